@@ -1,0 +1,33 @@
+namespace BSPEngine
+{
+    /// <summary>
+    /// Only the Makefile variable syntax is defined.
+    /// </summary>
+    public enum VariableExpansionSyntax
+    {
+        Makefile
+    }
+
+    /// <summary>
+    /// Expands environment variables in strings.
+    /// </summary>
+    public interface IVariableExpander
+    {
+        /// <summary>
+        /// Expands all variables in the string.
+        /// </summary>
+        string ExpandVariables(string str);
+    }
+
+
+    /// <summary>
+    /// Standard warning sink for non-fatal errors.
+    /// </summary>
+    public interface IWarningSink
+    {
+        /// <summary>
+        /// Logs a non-fatal problem and lets the operation continue.
+        /// </summary>
+        void LogWarning(string warning);
+    }
+}

@@ -1,0 +1,10 @@
+namespace BSPEngine
+{
+    /// <summary>
+    /// Identifies the project file to import.
+    /// </summary>
+    public struct ProjectImportParameters
+    {
+        public string ProjectFile;
+    }
+}

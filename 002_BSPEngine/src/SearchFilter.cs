@@ -1,0 +1,7 @@
+namespace BSPEngine
+{
+    /// <summary>
+    /// Returns true when arg matches the filter text.
+    /// </summary>
+    public delegate bool SearchFilter(object arg, string filter);
+}

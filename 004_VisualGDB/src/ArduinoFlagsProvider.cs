@@ -1,0 +1,36 @@
+using System.Linq;
+
+class ArduinoFlagsProvider : StatementRouter<un3, un3.c>
+{
+ public ArduinoFlagsProvider() : base(null)
+ {
+ // Two rewriters are registered, one for compiler flags and one for linker flags.
+ Register(new ArduinoFlagsProvider.ArduinoFlagsCategory(false));
+ Register(new ArduinoFlagsProvider.ArduinoFlagsCategory(true));
+ }
+ private class ArduinoFlagsCategory : IStatementRewriter<un3, un3.c>
+ {
+ private bool linkerFlags;
+ public ArduinoFlagsCategory(bool linkerFlags)
+ {
+ this.linkerFlags= linkerFlags;
+ }
+ public string Label
+ {
+ get
+ {
+ if (!this.linkerFlags)
+ return "arduino_cflags";
+ return "arduino_ldflags";
+ }
+ }
+ public VariableModel.IVariableSource Rewrite(IStatementFactory<un3, un3.c> factory, BuildLog2 log, CommandArguments args, IRewriteLogger logger, bool flag)
+ {
+ // The factory statement is cast directly; a different statement type would throw.
+ var statement = (pd3)factory.CreateStatement(null);
+ // Uses the first entry, or null when there is none, and picks the linker or compiler flag value
+ // by mode.
+ return new DescriptorResult(statement.c_4.FirstOrDefault(), linkerFlags ? statement.g : statement.b);
+ }
+ }
+}

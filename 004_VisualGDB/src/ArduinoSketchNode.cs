@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MeldeTia.Tools;
+using VisualGDB.Backend.AdvancedProjectHelpers;
+
+internal class ArduinoSketchNode : SourceItemNode
+{
+	readonly ArduinoProject arduinoProject;
+	bool isInitialized;
+	CommandHandler commandHandler;
+
+	public ArduinoSketchNode(ArduinoProject project, NodeContext context)
+		: base(project, context, true, true)
+	{
+		arduinoProject = project;
+		UpdateFilter(context);
+		// This is set only after UpdateFilter has run in the constructor.
+		isInitialized = true;
+		commandHandler = new CommandHandler(project, context);
+	}
+
+	protected override IIdentifiable[] GetExtraNodes()
+	{
+		List<IIdentifiable> nodes = new List<IIdentifiable>();
+
+		ProjectAnalysisResult analysis = SourceItem.a;
+
+		ProjectNodeContext openEmbedded = (object)analysis as ProjectNodeContext;
+		// Every child node below needs the analysis to be a ProjectNodeContext; any other result,
+		// including null, yields an empty list.
+		if (openEmbedded != null)
+		{
+			if (openEmbedded.d != null)
+				nodes.Add(new LibraryNode(openEmbedded, openEmbedded.d, true));
+
+			// Libraries whose ger is not a FileItem, or whose b flag is set, are left out. The
+			// rest are sorted by name, with a missing name sorting as an empty string, so those
+			// come first.
+			var libraries = (from library in SourceItem.a.c.f.Values
+							 let ger = (object)library.ger as FileItem
+							 where ger != null && !ger.b
+							 orderby ger.c?.Name ?? ""
+							 select new LibraryNode(openEmbedded, library, false)).ToArray();
+
+			nodes.Add(new FileGroupNode(libraries));
+
+			if (openEmbedded.h != null)
+				nodes.Add(new FolderNode3(openEmbedded.h));
+
+			// A failure while building the SPIFFS image info is logged and skipped, so the other
+			// nodes are still shown.
+			try
+			{
+				ImageBuilder.ImageDescriptor spiffsInfo = ((ArduinoProject)(object)project).CreateSpiffsBuildInfo();
+
+				// The image node is added only when the descriptor's i member is set; otherwise no
+				// SPIFFS node appears.
+				if (spiffsInfo.i != null)
+				{
+					var spiffs = new ImageFileNode(spiffsInfo);
+					project.b5<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>(spiffs, true);
+					nodes.Add(spiffs);
+				}
+			}
+			catch (Exception ex)
+			{
+				Diagnostics2.Log.m(ex, "failed to create SPIFFS node");
+			}
+		}
+
+		return nodes.ToArray();
+	}
+
+	protected override bool ShouldGroup(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FilterDefinition filter)
+	{
+		if (ArduinoProject.IsSketchImageEntry(filter))
+			return true;
+
+		return false;
+	}
+
+	protected override IEnumerable<IIdentifiable> GroupChildren(IEnumerable<SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode> info)
+	{
+		// Keys are display paths, with null mapped to an empty string. A later file with an equal
+		// path overrides an earlier one.
+		var additionGroupsByName = info.ToOverridingDictionary(a => GetPlatformPath(a), VirtualSourceFolder.PathComparer.Instance);
+		// Nodes built from the root sketch folder come first. The grouped files are then appended
+		// after them.
+		return ((object)project as ArduinoProject).ProjectModeSettings.RootSketchFolder
+			.CreateBackendObjectRecursively<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>(project, SourceItem, additionGroupsByName, null)
+			.Children.Concat(additionGroupsByName.Values.Cast<IIdentifiable>());
+	}
+
+	protected override object CreateBrowseObject()
+	{
+		return new BrowseObjectImpl(arduinoProject, this);
+	}
+
+	string GetPlatformPath(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file)
+	{
+		return project.GetDisplayPath(file) ?? "";
+	}
+
+	class CommandHandler : SourceItemNode.SourceItemCommands
+	{
+		public CommandHandler(ArduinoProject project, BuildTarget2 target)
+			: base(project, target, default(CommandId2?))
+		{
+			a = project;
+		}
+
+		public override bool? GetCommandState(object command)
+		{
+			// CommandId.a is always reported as enabled and refreshes the code model.
+			if (command is CommandId && (CommandId)command == CommandId.a)
+				return true;
+
+			if (command is CommandId2)
+			{
+				// These three commands are always enabled. They handle programming, the device
+				// terminal and code model h, and all other commands fall through to the base
+				// class.
+				switch ((CommandId2)command)
+				{
+					case CommandId2.i:
+					case CommandId2.b1:
+					case CommandId2.z:
+						return true;
+				}
+			}
+
+			return base.GetCommandState(command);
+		}
+
+		public override void ExecuteCommand(CommandArgs args, object command)
+		{
+			if (command is CommandId && (CommandId)command == CommandId.a)
+			{
+				a.CodeModelSource.e();
+				return;
+			}
+
+			if (command is CommandId2)
+			{
+				switch ((CommandId2)command)
+				{
+					case CommandId2.i:
+						a.ProgramWithPrompt(true);
+						return;
+
+					case CommandId2.b1:
+						a.OpenDeviceTerminal();
+						return;
+
+					case CommandId2.z:
+						a.CodeModelSource.h();
+						return;
+				}
+			}
+
+			base.ExecuteCommand(args, command);
+		}
+	}
+
+	class BrowseObjectImpl : SourceItemNode.BrowseObject
+	{
+		readonly ArduinoProject _ArduinoProject;
+
+		public BrowseObjectImpl(ArduinoProject project, SourceItemNode item) : base(project, item)
+		{
+			this._ArduinoProject = project;
+		}
+
+		public bool GroupSourcesByTypes
+		{
+			get { return _Project.t1.GroupSourcesByTypes; }
+			set
+			{
+				// Returning early when the value is unchanged avoids a needless j5_2_2_2 call.
+				if (_Project.t1.GroupSourcesByTypes == value)
+					return;
+				_Project.t1.GroupSourcesByTypes = value;
+				_Project.j5_2_2_2();
+			}
+		}
+
+		public bool GroupSourcesByPaths
+		{
+			get { return _Project.t1.GroupSourcesByPaths; }
+			set
+			{
+				if (_Project.t1.GroupSourcesByPaths == value)
+					return;
+				_Project.t1.GroupSourcesByPaths = value;
+				_Project.j5_2_2_2();
+			}
+		}
+	}
+}

@@ -1,0 +1,9 @@
+public class ArrayHolder
+{
+    public readonly Instruction[] Items;
+
+    public ArrayHolder(Instruction[] items)
+    {
+        Items = items;
+    }
+}

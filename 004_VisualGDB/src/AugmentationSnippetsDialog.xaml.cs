@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ObroVex.Augmentations;
+using MeldeTia.Trees.Presentable;
+using ObroVex.GUI.Models.Augmentations;
+
+partial class AITechniquesTree : SnippetTree
+{
+	public override string Title => @"AI Techniques";
+	public AITechniquesTree(DebugHost model) : base(model)
+	{
+		var globalRoot = model.GlobalSettings.Techniques.Data.Root;
+		var factory = new TechniqueNodeFactory(this);
+		factory.CreateNodes(Tree.Items, globalRoot, null, EditableSnippetScope.Global);
+		var workspaceRoot = model.WorkspaceSettings.Techniques?.Data?.Root;
+		// A missing workspace sheet leaves only global entries, and an empty root is not created.
+		if (workspaceRoot.HasValue)
+			factory.CreateNodes(Tree.Items, workspaceRoot.Value, null, EditableSnippetScope.Workspace);
+
+		// Deserialize runs after every node for both scopes is in Tree.Items, so it can reach all
+		// of them.
+		Deserialize(Tree.Items, true);
+		foreach (TreeNode item in Tree.Items)
+			item.ExpandCleanly();
+	}
+
+	public void SaveToSheet(SerializedFileStore<AITechniqueSheet> builder, EditableSnippetScope scope)
+	{
+		if (builder == null)
+			return;
+
+		// Snapshots start from an empty group, so the saved root holds only nodes that pass
+		// ApplyTo for this scope.
+		var ctx = new SnapshotContext<AITechniqueBody>(default(ItemTree<AITechniqueBody>.TreeGroup), scope);
+		foreach (TreeNode el in Tree.Items)
+			(el as EditableNode<AITechniqueBody>)?.ApplyTo(ctx);
+		
+		// The whole root for this scope is replaced, so entries not added by ApplyTo are dropped
+		// from this file.
+		builder.Data.Root = ctx.Sheet();
+		builder.Save();
+	}
+
+	protected override TreeNode CreateItem(ItemKind itemType, TreeNode parentItem)
+	{
+		switch (itemType)
+		{
+			case ItemKind.Group:
+				return new GroupNode<AITechniqueBody>(this, new ItemTree<AITechniqueBody>.TreeGroup() { Name = "<New group>" }, parentItem);
+			case ItemKind.Node:
+				// A fresh Guid gives the node its identity for ResolveNode, and the new node
+				// starts checked.
+				return new TechniqueNode(this, new ItemTree<AITechniqueBody>.TreeItem() { Label = "<New technique>", Id = Guid.NewGuid(), IsChecked = true }, parentItem, GetSelectedDefaultScopeOrNull());
+			default:
+				throw new ArgumentException($"Unsupported ItemType: {itemType}", nameof(itemType));
+		}
+	}
+
+	public void SelectTechnique(TagQuery query)
+	{
+		if (query == null)
+			return;
+
+		if (query.Tag != null)
+		{
+			// The search walks depth first in tree order and returns the first match, so with
+			// duplicate tags the earlier entry is picked.
+			foreach (var node in Tree.Items.OfType<EditableNode<AITechniqueBody>>())
+			{
+				var found = FindMatchingNode(node, query);
+				if (found != null)
+				{
+					Tree.SelectedNode = found;
+					return;
+				}
+			}
+		}
+	}
+
+	private TreeNode FindMatchingNode(EditableNode<AITechniqueBody> node, TagQuery query)
+	{
+		var technique = node as TechniqueNode;
+		if (technique != null)
+		{
+			if (technique.MatchesTag(query))
+				return technique;
+			return null;
+		}
+
+		var group = node as GroupNode<AITechniqueBody>;
+		if (group != null)
+		{
+			foreach (var child in group.Children.OfType<EditableNode<AITechniqueBody>>())
+			{
+				var found = FindMatchingNode(child, query);
+				if (found != null)
+					return found;
+			}
+		}
+
+		return null;
+	}
+
+	private class TechniqueNodeFactory : NodeFactory<AITechniqueBody>
+	{
+		private readonly AITechniquesTree _tree;
+
+		public TechniqueNodeFactory(AITechniquesTree tree) : base(tree, null)
+		{
+			_tree = tree;
+		}
+
+		protected override TreeNode CreateNode(TreeNode parent, ItemTree<AITechniqueBody>.TreeItem item, EditableSnippetScope scope)
+		{
+			return new TechniqueNode(_tree, item, parent, scope);
+		}
+	}
+
+	private partial class TechniqueNode : EditableNode<AITechniqueBody>, IEditableTechniqueNode, ILabeled, IChangeNotifier, IEditableTreeNode, ITreeItem, IChangeNotifier2
+	{
+		private readonly AITechniquesTree _tree;
+		private ItemTree<AITechniqueBody>.TreeItem _Wrapped;
+		public Guid TechniqueId => _Wrapped.Id;
+		public bool IsActive => _Wrapped.IsChecked;
+		private EditableSnippetScope _CurrentScope;
+
+		protected override bool? ReadCheckState() => _Wrapped.IsChecked;
+
+		public EditableSnippetScope CurrentScope { get { return _CurrentScope; } set {
+				_CurrentScope = value;
+				OnPropertyChanged(nameof(CurrentScope));
+				RefreshTree();
+			}
+		}
+		public LanguageFilter[] LanguageFilters => _tree.AllLanguages;
+		private LanguageFilter _SelectedLanguageFilter;
+		public LanguageFilter SelectedLanguageFilter {
+			get { return _SelectedLanguageFilter; }
+			set {
+				_SelectedLanguageFilter = value;
+				OnPropertyChanged(nameof(SelectedLanguageFilter));
+				RefreshTree();
+			}
+		}
+
+		public override object Icon => AISnippetIcons.Technique;
+		private string _Title;
+		private string _TagName;
+		private string _TechniqueText;
+
+		public override string Name
+		{
+			get { return _Title; }
+			set
+			{
+				_Title = value;
+				RefreshTree();
+				OnPropertyChanged(nameof(Name));
+			}
+		}
+		public string TagName
+		{
+			get { return _TagName; }
+			set
+			{
+				_TagName = value;
+				RefreshTree();
+				OnPropertyChanged(nameof(TagName));
+			}
+		}
+		public string TechniqueText
+		{
+			get { return _TechniqueText; }
+			set
+			{
+				_TechniqueText = value;
+				RefreshTree();
+				OnPropertyChanged(nameof(TechniqueText));
+			}
+		}
+
+		protected override void RefreshTree()
+		{
+			base.RefreshTree();
+			// Any edit recounts the language statistics for the whole tree.
+			_tree.UpdateLanguageStatistics();
+		}
+
+		public override void ApplyTo(SnapshotContext<AITechniqueBody> ctx)
+		{
+			// Each node is written only into the sheet of its own scope, so saving one scope
+			// leaves the other scope's nodes out.
+			if (CurrentScope != ctx.CurrentScope)
+				return;
+			_Wrapped.Label = _Title;
+			_Wrapped.Body.Text = _TechniqueText;
+			_Wrapped.Body.TagName = _TagName;
+			// The chosen language filter is stored in the Description field. It is read without a
+			// null check, so a node saved with no filter selected throws here.
+			_Wrapped.Description = _SelectedLanguageFilter.storedValue;
+			// An indeterminate check state is saved as unchecked.
+			_Wrapped.IsChecked = VisibleCheckState.GetValueOrDefault();
+			ctx.Items.Add(_Wrapped);
+		}
+
+		public override TreeNode ResolveNode(TreeNode other)
+		{
+			var technique = other as TechniqueNode;
+			// Nodes with the same TechniqueId count as the same node even if their labels or tags
+			// differ.
+			if (technique != null && technique.TechniqueId == TechniqueId)
+				return this;
+			return base.ResolveNode(other);
+		}
+
+		public bool MatchesTag(TagQuery query)
+		{
+			// Matching compares the stored body tag, not the edited _TagName, so edits count only
+			// after ApplyTo has copied them back. A leading '@' on the stored tag is ignored, but
+			// the query tag is compared as given.
+			if (_Wrapped.Body.TagName?.TrimStart('@') == query.Tag.Tag)
+				return true;
+			// Only a null tag falls back to the label. An empty string "" stays a tag and matches
+			// only an empty query tag.
+			if (_Wrapped.Body.TagName == null && _Wrapped.Label == query.Tag.Tag)
+				return true;		//Empty tag name is equivalent to a tag that matches the friendly name of a technique
+
+			return false;
+		}
+
+	}
+}

@@ -1,0 +1,706 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BSPEngine;
+using MeldeTia.Tools;
+using GardaTec.Dialogs;
+using ZalmeZa.Building;
+using ZalmeZa.Commands;
+using VisualGDB;
+using VisualGDB.Backend.Embedded.CMake;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Build.CMake;
+using VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.Backend.Subsystems.Project;
+using VisualGDB.CMakeClient;
+using VisualGDB.Common_GUI.WPF.Embedded.Classic;
+using VisualGDB.GUI.Portable.Embedded.Dialogs;
+
+
+
+/// <summary>
+/// Embedded CMake project model. Cache variables named after each target decide its framework data,
+/// and the targets are then linked to each other through their references.
+/// </summary>
+internal class BspCMakeProject : CMakeProject
+{
+    /// <summary>
+    /// Passes build output lines on to the output window. Lines with a parsed command go through
+    /// the command path; the rest are shown as warnings or errors.
+    /// </summary>
+    private class OutputLogger : p94
+	{
+		private readonly un1 output;
+
+		public OutputLogger(un1 output) { this.output = output; }
+
+        public void WriteOutput(string line, bool isWarning = false, CommandLineAction fullyParsedLine = null)
+        {
+			if (fullyParsedLine != null)
+				output.x_2(line, fullyParsedLine);
+			else
+                output.n_2(line, isWarning ? OutputLineType.Warning : OutputLineType.Error, null);
+        }
+    }
+
+    private readonly BspCache bspCache;
+
+    public BspCMakeProject(s25 host, VisualGDBProjectSettings2 settings, k63 services) : base(host, settings, services)
+    {
+        bspCache = new BspCache();
+        ProjectSettingsList = new NodeFactory();
+    }
+
+    protected override CMakeEditManager CreateModelBuilder() { return new EmbeddedProjectEditor(this); }
+
+    public EmbeddedProjectEditor ProjectView { get { return (EmbeddedProjectEditor)l; } }
+
+    /// <summary>
+    /// Handle to a BSP alias read from the CMake cache. The default value has no project, so its
+    /// ToString returns null and RootDirectory returns null.
+    /// </summary>
+    public struct BspAliasHandle
+	{
+		private readonly BspCMakeProject project;
+		private readonly string alias;
+
+		public BspAliasHandle(BspCMakeProject project, string alias) { this.project = project; this.alias = alias; }
+
+        public override string ToString()
+        {
+            return alias;
+        }
+
+        public string RootDirectory
+        {
+            get
+            {
+                IArtifactSource cache = project?.CMakeCache;
+                if (cache == null)
+                    return null;
+                return KeyNameExtensions.ComposeUnderscoredKey(cache, alias, "ROOT");
+            }
+        }
+	}
+
+	/// <summary>
+	/// Returns the default handle when the target, its name or its BSP_ALIAS cache entry is
+	/// missing. Callers get an empty handle rather than null.
+	/// </summary>
+	public BspAliasHandle FindBspAlias(ProjectModel2.ProjectTarget target)
+	{
+		string n = target?.y?.name;
+		if (n == null) return new BspAliasHandle();
+		string e = KeyNameExtensions.ComposeKey(CMakeCache, n, "BSP_ALIAS");
+		if (e == null)
+			return new BspAliasHandle();
+		return new BspAliasHandle(this, e);
+	}
+
+	/// <summary>
+	/// Adds a new platform configuration for simulation. All errors, including a duplicate platform
+	/// name, end up in the error dialog and never reach the caller.
+	/// </summary>
+	public void AddSimulationPlatform()
+	{
+		try
+		{
+			VisualGDBConfiguration n = AddSimulationPlatformWindow.Run(dbw.Configurations.IsNullOrEmpty());
+			if (n == null)
+				return;
+			List<VisualGDBConfiguration> cfg = dbw.Configurations ?? new List<VisualGDBConfiguration>();
+			if (cfg.FirstOrDefault(o => o.PlatformName == n.PlatformName) != null)
+				throw new Exception("'" + n.PlatformName + "' already exists.");
+			List<string> renames = new List<string>(), removals = new List<string>();
+			string mainPlatformName;
+			// With no configurations yet, the main platform entry has to be added first. Otherwise
+			// the project would be left with only the simulation platform. If the user renamed the
+			// main platform, the default name is queued for removal and the new name is queued for
+			// adding.
+			if (cfg.Count == 0)
+			{
+				mainPlatformName = w6;
+				if (n.NewMainPlatformName != null && n.NewMainPlatformName != w6)
+				{
+					mainPlatformName = n.NewMainPlatformName;
+					removals.Add(w6);
+					renames.Add(n.NewMainPlatformName);
+				}
+				cfg.Add(new VisualGDBConfiguration() { PlatformName = mainPlatformName });
+			}
+			CMakeBuildSubsystemSettings build = (((ProjectContext4)dby).u.Build as CMakeBuildSubsystemSettings)?.Clone();
+			if (build == null)
+				throw new Exception("Failed to load CMake build settings");
+			build.ToolchainID = n.Toolchain.Key;
+			cfg.Add(new VisualGDBConfiguration()
+			{
+					PlatformName = n.PlatformName,
+					ProjectSettingsOverride = new WindowsProjectSubsystemSettings(),
+					BuildSettingsOverride = build,
+					DebugSettingsOverride = new LocalDebugSubsystemSettings() { LaunchGDBSettings = new VisualGDBProjectHelpers.GDBLaunchParametersNewInstance() { DebuggedProgram = "$(SelectedCMakeTarget)", ProgramArguments = "$(SelectedCMakeTargetArgs)", WorkingDirectory = "$(SelectedCMakeTargetLaunchDir)" } },
+			});
+			// The rename and removal lists are passed to the IDE together after
+			// UpdateConfigurations, so its platform list matches the saved configurations.
+			renames.Add(n.PlatformName);
+			UpdateConfigurations(cfg);
+			AppHost.ActionRunner.CsvService.j2_2.m(renames.ToArray(), null, removals.ToArray(), null);
+
+			Dialogs2.j("Added the '" + n.PlatformName + "' platform. Use Visual Studio Configuration Manager to select it.");
+		}
+		catch (Exception ex)
+		{
+			Dialogs2.i1(ex);
+		}
+	}
+
+	/// <summary>
+	/// Returns null for a null target. A non-null target with no matching object throws instead of
+	/// returning null.
+	/// </summary>
+	public pu FindTargetObject(ProjectModel2.ProjectTarget a)
+	{
+		if (a == null) return null;
+		return Targets.FirstOrDefault(o => o.Target.UniqueID == a.UniqueID) ?? throw new Exception("Could not find a target object for " + a.UniqueID);
+	}
+
+	protected override void ConfigureBuildInfo(IDELevelProjectInfoForBuilding ex, lc1 b)
+	{
+		base.ConfigureBuildInfo(ex, b);
+
+		// Every resource source file used by a BSP-based target is added as an extra build
+		// dependency. Changing a resource then causes a rebuild.
+		List<string> deps = new List<string>();
+		foreach (pu t in Targets)
+			if (t.Target.n1 is FrameworkKinds.BspFramework framework)
+				if (framework.a != null)
+					foreach (ResourceEntry resource in framework.a)
+						deps.Add(resource.b.k);
+
+		if (ex.CMakeInfo != null)
+		{
+			EmbeddedCMakeExtension ext = new EmbeddedCMakeExtension();
+			ex.CMakeInfo.ShowMemoryUsageOutput = true;
+			ex.CMakeInfo.Extension = ext;
+			ex.CMakeInfo.ExtraDependencies = deps.ToArray();
+
+			// The BSP and test framework references come from the startup target only. Without a
+			// startup target that has references, the extension carries just the memory usage and
+			// dependency settings.
+			if (o2?.Target?.r?.b != null)
+			{
+				ext.StartupTargetReference = new CMakeTargetReference(o2.Target);
+				if (o2.Target?.n1 is FrameworkKinds.CMakeProjectData project)
+				{
+					ProjectModel2.ProjectTarget bspTarget = ((FrameworkKinds.BspFramework)project).b;
+					if (bspTarget != null)
+					{
+						ext.BSPReference = new CMakeTargetReference(bspTarget);
+						if (bspTarget.n1 is FrameworkKinds.BspData bsp)
+							ext.Resolved = new ResolvedBSPParameters() { Device = bsp.j, Reference = bsp.c };
+					}
+					if (project.b != null)
+						ext.TestFWReference = new CMakeTargetReference(project.b);
+				}
+			}
+		}
+
+		// The linker script comes from the LINKER_SCRIPT cache entry of a bsp_exe target. Empty
+		// values were already turned into null when the model was built.
+		if (o2?.Target?.n1 is FrameworkKinds.CMakeProjectData inst && !string.IsNullOrEmpty(inst.dux))
+			ex.KnownLinkerScript = new LinkerScriptInfo(inst.dux, null);
+	}
+
+	protected override void FillDebugInfo(IDELevelProjectInfoForDebugging a, lc1 b, pu c)
+	{
+		base.FillDebugInfo(a, b, c);
+		if (c.Target?.r?.b != null)
+		{
+			if (a.CMakeInfo?.Extension is EmbeddedCMakeExtension ext)
+				ext.AllReferences = c.Target.r.b.Where(o => o.d?.FullPath != null).Select(o => new SimplifiedCMakeReference() { FullPath = o.d.FullPath, Type = o.d.y?.type }).ToArray();
+		}
+	}
+
+	/// <summary>
+	/// Targets declared by a find_bsp statement never count as ambiguous.
+	/// </summary>
+	protected override bool IsTargetExcludedFromAmbiguity(ProjectModel2.ProjectTarget target)
+    {
+		return target?.u?.b.a.StatementName == "find_bsp";
+	}
+
+    /// <summary>
+    /// The out value reports whether coverage was already on before the call. The property is only
+    /// written when it was off, so calling this twice changes nothing the second time.
+    /// </summary>
+    public void EnableCoverageInstrumentation(out bool a)
+    {
+		// Coverage is a property of the BSP target that the startup target links to, not of the
+		// executable itself.
+		ProjectModel2.ProjectTarget p = (GetStartupTarget(true).Target?.n1 as FrameworkKinds.BspFramework)?.b;
+		if (p == null)
+			throw new Exception("Failed to locate the BSP target for the startup target");
+
+		ProjectModel2.ProjectTarget t = p;
+		PropertySet se = ProjectView.GetTargetProperties(t);
+		VariableModel.IPropertyContainer w = se.f("cc.instrumentation.coverage", true);
+		if (w is VariableModel.IDisplayable os)
+			a = os.Title == "1";
+		else
+			if (se is VariableModel.IToggleable mc)
+				a = mc.Enabled;
+			else
+				throw new Exception("Unexpected property type: " + w?.GetType());
+		if (!a)
+		{
+			if (w is VariableModel.IDisplayable os_1)
+				os_1.Title = "1";
+			else if (se is VariableModel.IToggleable mc_1)
+				mc_1.Enabled = true;
+		}
+	}
+
+	/// <summary>
+	/// Files inside a BSP root are shown relative to it. For example, with the root C:\bsp and the
+	/// file C:\bsp\src\a.c, the result is ${BSP_ROOT}/src/a.c. The prefix check ignores case, and
+	/// backslashes become forward slashes.
+	/// </summary>
+	public override string GetSourceDisplayPath(ProjectModel2.ProjectTarget target, ComponentEntry source, bool flag = false)
+	{
+		if (target?.n1 is FrameworkKinds.BspData inst && inst.b)
+		{
+			string fullPath = System.IO.Path.GetFullPath(source.k);
+			string bspRoot = System.IO.Path.GetFullPath(inst.m);
+			if (fullPath.StartsWith(bspRoot, StringComparison.InvariantCultureIgnoreCase))
+			{
+				return "${BSP_ROOT}" + fullPath.Substring(bspRoot.Length).Replace('\\', '/');
+			}
+		}
+		return CMakeCache?.Diagnostics?.d(source.k) ?? base.GetSourceDisplayPath(target, source, flag);
+	}
+
+	public j4 CreateBuildContext(BspTranslator a)
+	{
+		return new j4(CMakeCache, a.h, a.e, o2?.h_8.q);
+	}
+
+	public ToolchainSubtype ToolchainSubtype => dby?.m2?.p ?? 0;
+    public string ToolchainName => dby?.m2?.l1;
+	public bool HasWindowsConfiguration => ((CMakeProjectModel)this).w2.Configurations?.FirstOrDefault(o => o.ProjectSettingsOverride is WindowsProjectSubsystemSettings) != null;
+
+	public bool HasImportedProjectProfile => (dbw?.Project as EmbeddedProjectSubsystemSettings)?.ImportedProjectProfile != null;
+
+    /// <summary>
+    /// Builds the model in two passes. The first pass attaches framework data to every target and
+    /// fills the name map. The second pass resolves links between targets, which needs data on
+    /// targets that may appear later in the list. Any exception falls back to the base model, so a
+    /// bad cache entry degrades the view instead of failing the load.
+    /// </summary>
+    protected override pu UpdateTargetModel(ProjectModel2 model, bool flag, ProjectStateData state, CMakeConfiguration configuration)
+    {
+        try
+        {
+            ProjectModel2.ProjectTarget[] targets = model.z.ToArray();
+            Dictionary<string, ProjectModel2.ProjectTarget> targetsByName = new Dictionary<string, ProjectModel2.ProjectTarget>();
+            foreach (ProjectModel2.ProjectTarget g in targets)
+            {
+                // If a name appears twice, the later target wins in the map.
+                targetsByName[g.y.name] = g;
+				string name = g.y.name;
+                switch (g.u.gfe?.f.n)
+                {
+                    case "bsp":
+                    case "standalone_bsp":
+						string configurableProject = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "CONFIGURABLE_PROJECT");
+						FrameworkKinds.BspData bsp;
+						// A non-empty CONFIGURABLE_PROJECT marks a project configured by an
+						// external configurator. It gets LibraryData, which ReconfigureProject
+						// looks for later.
+						if (configurableProject != null && configurableProject != "")
+							bsp = new FrameworkKinds.LibraryData()
+							{ duw = configurableProject, a = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "CONFIGURATOR_ID"), c = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "GENERATED_PROJECT_PROFILE") };
+						else
+							bsp = new FrameworkKinds.BspData() { m = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "SOURCE"), d = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "EXPLICIT_LOCATION") };
+
+						bsp.r = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "COVERAGE_ENABLED") == "1";
+						// CMake lists are separated by ';'. A missing entry leaves the list null.
+						bsp.l = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "TARGETS_EXCLUDED_FROM_COVERAGE")?.Split(new[] { ';' });
+						bsp.j = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "MCU");
+
+                        ((FrameworkKinds.BspFramework)bsp).b = g;
+						bsp.h = (dby?.m2?.j()).GetValueOrDefault();
+						VisualGDB.Common_GUI.IDAndVersion id = new VisualGDB.Common_GUI.IDAndVersion(KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "ID"), KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "VERSION"));
+                        // BSP details are resolved only when an ID is present. Without one, the
+                        // target keeps just the values read from the cache.
+                        if (!string.IsNullOrEmpty(id.ID))
+                        {
+                            string managedFrom = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "MANAGED_FROM");
+							string projectProfile = KeyNameExtensions.ComposeUnderscoredKey(CMakeCache, name, "GENERATED_PROJECT_PROFILE");
+
+							bspCache.ResolveBspInfo(dby?.m2?.k1, id, bsp, managedFrom, projectProfile);
+					        bsp.c = id;
+                        }
+                        g.n1 = bsp;
+                        break;
+                    case "testfw":
+						FrameworkKinds.TestFrameworkData testFramework = new FrameworkKinds.TestFrameworkData() { a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID") };
+						testFramework.d = AppHost.j4(testFramework.a, out testFramework.b);
+						g.n1 = testFramework;
+						break;
+                    case "bsp_exe": g.n1 = new FrameworkKinds.CMakeProjectData() { dux = KeyNameExtensions.ComposeKey(CMakeCache, name, "LINKER_SCRIPT")?.NullIfEmpty(), a = KeyNameExtensions.ComposeKey(CMakeCache, name, "EXPLICIT_LINKER_SCRIPT")?.NullIfEmpty() }; break;
+                    case "bsp_lib": g.n1 = new FrameworkKinds.d(); break;
+                    case "bsp_framework":
+						ProjectModel2.ProjectTarget frameworkTarget = g;
+						FrameworkKinds.FrameworkData framework = new FrameworkKinds.FrameworkData()
+						{
+							a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID"),
+							b = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_CAPTION")
+						};
+						EmbeddedFrameworkType? frameworkType = EnumNameLookup<EmbeddedFrameworkType>.Parse(KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_TYPE"));
+                        framework.c = frameworkType.GetValueOrDefault();
+						frameworkTarget.n1 = framework;
+						break;
+                    case "standalone_framework":
+						ProjectModel2.ProjectTarget packageTarget = g;
+						FrameworkKinds.PackageData package = new FrameworkKinds.PackageData();
+						((FrameworkKinds.FrameworkData)package).a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_ID");
+						package.b = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_CAPTION");
+						package.a = KeyNameExtensions.ComposeKeySeparated(CMakeCache, name, "FRAMEWORK_LOCATION");
+						packageTarget.n1 = package;
+						break;
+                    case "auxiliary_exe_output": g.n1 = new FrameworkKinds.e(); break;
+                    case "resource_header": g.n1 = new FrameworkKinds.f(); break;
+                    case "resource_object": g.n1 = new FrameworkKinds.h(); break;
+                    case "embedded_target": g.n1 = new FrameworkKinds.ResourceOwnerData() { b = KeyNameExtensions.ComposeKeyPair(CMakeCache, name, "SOURCE_TARGET") }; break;
+                }
+                // Runs for every kind of BSP-based data, after the switch has set it.
+                if (g.n1 is FrameworkKinds.BspFramework pw8)
+					pw8.c = KeyNameExtensions.ComposeKey(CMakeCache, name, "IS_DUMMY") == "1";
+            }
+            foreach (ProjectModel2.ProjectTarget h in targets)
+            {
+                if (h.n1 is FrameworkKinds.BspFramework i)
+                {
+					if (h?.r?.b != null)
+					{
+						foreach (ProjectModel2.ReferenceEntry w in h.r.b)
+						{
+                            // A BSP reference becomes the target's BSP. Frameworks are also
+                            // recorded on that BSP, so the BSP knows which frameworks use it.
+                            if (w.d?.n1 is FrameworkKinds.BspData referencedBsp)
+							{
+                                i.b = w.d;
+                                if (i is FrameworkKinds.FrameworkData)
+                                    referencedBsp.f.Add(h);
+                            }
+							else if (w.d?.n1 is FrameworkKinds.TestFrameworkData)
+							{
+                                if (i is FrameworkKinds.CMakeProjectData inst)
+                                    inst.b = w.d;
+							}
+						}
+					}
+                    FrameworkKinds.PackageData inst1 = i as FrameworkKinds.PackageData;
+                    // A package with a location loads its definition from disk. Other frameworks
+                    // look theirs up through their BSP, or through the catalog, depending on the
+                    // framework type.
+                    if (inst1 != null && !inst1.a.IsNullOrEmpty())
+                        inst1.d = bspCache.LoadFrameworkDefinition(inst1.a);
+                    else
+                    {
+                        FrameworkKinds.FrameworkData framework = i as FrameworkKinds.FrameworkData;
+                        if (framework != null)
+						{
+							FrameworkKinds.BspData ii8 = i.b?.n1 as FrameworkKinds.BspData;
+							if (ii8 != null && framework.a != null)
+							{
+                                if (framework.c == EmbeddedFrameworkType.BSP)
+                                    framework.d = ii8.a?.BSP?.Frameworks?.FirstOrDefault(f => f.ClassID == framework.a || f.ID == framework.a);
+                                else if (framework.c == EmbeddedFrameworkType.EFP)
+                                    framework.d = AppHost.FrameworkCatalog.m1(framework.a);
+							}
+						}
+                    }
+                    // Resource names form a ';'-separated list. Entries without a SOURCE_FILE are
+                    // skipped, and the list is only assigned when at least one entry remains.
+                    string resources = KeyNameExtensions.ComposeKey(CMakeCache, h.y.name, "REFERENCED_RESOURCES")?.Trim().NullIfEmpty();
+                    if (resources != null)
+                    {
+                        FolderInfo folder = new FolderInfo(h.b1, PathKind.d);
+                        List<ResourceEntry> l_2 = new List<ResourceEntry>();
+                        foreach (string s in resources.Split(new [] { ';' }))
+                        {
+                            ResourceEntry p8 = null;
+							string sourceFile = KeyNameExtensions.ComposeKeyPair(CMakeCache, s, "SOURCE_FILE");
+                            if (!string.IsNullOrEmpty(sourceFile))
+                                p8 = new ResourceEntry() { d = s, b = folder.c(NativePath.GetFullPathOrNull(sourceFile)), c = h, e = targetsByName.GetOrDefault(s), f = KeyNameExtensions.ComposeKeyPair(CMakeCache, s, "RESOURCE_HEADER"), a = KeyNameExtensions.ComposeKeyPair(CMakeCache, s, "SECTION") };
+                            if (p8?.c != null)
+                                l_2.Add(p8);
+                        }
+                        if (l_2.Count > 0)
+                            i.a = l_2.ToArray();
+                    }
+                }
+                if (h.n1 is FrameworkKinds.ResourceOwnerData u && !string.IsNullOrEmpty(u.b))
+                    u.a = targetsByName.GetOrDefault(u.b);
+            }
+            // The existing tree builder is kept when it accepts the new model. Otherwise a new one
+            // is created.
+            if ((y1 as ProjectTreeBuilder)?.UpdateFilter(model) != true)
+                y1 = new ProjectTreeBuilder(this, model);
+            ProjectTreeBuilder treeBuilder = y1 as ProjectTreeBuilder;
+            if (treeBuilder.d != flag)
+				treeBuilder.d = flag;
+            return FindStartupTarget();
+        }
+        catch (Exception x_1)
+        {
+            Diagnostics2.Logger2.m(x_1, "Failed to build Embedded CMake target model");
+            return base.UpdateTargetModel(model, flag, state, configuration);
+        }
+    }
+
+    /// <summary>
+    /// Without an explicit target, the first externally configurable project is used. The project
+    /// state is reset afterwards so the regenerated structure is reloaded.
+    /// </summary>
+    public void ReconfigureProject(bool flag, ProjectModel2.ProjectTarget a = null)
+	{
+        if (a == null)
+            a = CodeModelTargets.FirstOrDefault(o => o.n1 is FrameworkKinds.LibraryData);
+        FrameworkKinds.LibraryData ex = a.n1 as FrameworkKinds.LibraryData ?? throw new Exception("Failed to load the externally configurable project information");
+		(AppHost.ActionRunner.r_2.f(ex.a) ?? throw new Exception("Failed to locate the external configurator")).d(ex, flag);
+		ResetProjectState(false);
+		Dialogs2.j("The project structure has been updated successfully.");
+	}
+
+    public override bool HasItemTarget(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
+    {
+        if (!base.HasItemTarget(a))
+            return false;
+        if (a.Owner is ProjectModel2.ProjectTarget b)
+        {
+            if (b.n1 is FrameworkKinds.BspData c)
+                return c.b;
+            if (b.n1 is FrameworkKinds.FrameworkData)
+                return false;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Framework targets are hidden, except packages and BspData whose flag is set.
+    /// </summary>
+    public override bool IsTargetAllowed(BuildTarget a)
+    {
+        if (a is ProjectModel2.ProjectTarget b)
+        {
+            if (b.n1 is FrameworkKinds.FrameworkData && !(b.n1 is FrameworkKinds.PackageData))
+            {
+                if (!(b.n1 is FrameworkKinds.BspData d) || !d.b)
+                    return false;
+            }
+        }
+        return base.IsTargetAllowed(a);
+    }
+
+    public override AddNewProjectItemWindow.Item[] GetAddNewItemTemplates()
+    {
+        List<AddNewProjectItemWindow.Item> items = new List<AddNewProjectItemWindow.Item>()
+        {
+             new AddNewProjectItemWindow.Item(){  Name = "Embedded Executable", FileNameBase = "Executable", Type = AddNewProjectItemWindow.ItemType.Executable,
+                 Tag = new ki2(){ c = "add_bsp_based_executable(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$\r\n\tGENERATE_BIN\r\n\tGENERATE_MAP)", a = "int main()\n{\n\tasm(\"nop\");\n\t//TODO: add your logic here\n\treturn 0;\n}\n" } },
+             new AddNewProjectItemWindow.Item(){  Name = "Embedded Static Library", FileNameBase = "StaticLibrary", Type = AddNewProjectItemWindow.ItemType.StaticLibrary,
+                 Tag = new ki2(){ c = "add_bsp_based_library(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$)", a = "int $$TARGETNAME$$Function()\n{\n\treturn 123;\n}\n", b = "#pragma once\r\n\r\n#ifdef __cplusplus\r\nextern \"C\"\r\n{\r\n#endif\r\n\r\nint $$TARGETNAME$$Function();\r\n\r\n#ifdef __cplusplus\r\n}\r\n#endif\r\n\r\n" } }
+        };
+
+        items.AddRange(CreateBuiltInItems());
+        if (EditionChecker.b(EditionChecker.Edition.a, false))
+            items.Add(new AddNewProjectItemWindow.Item() { Name = "Unit Test Executable", FileNameBase = "TestExecutable", Type = AddNewProjectItemWindow.ItemType.UnitTest,
+                Tag = new uy2(OnUnitTestProjectCreated) });
+
+        return items.ToArray();
+    }
+
+    /// <summary>
+    /// For BSPs with the flag set, the BSP source directory is returned. For packages, the
+    /// framework location is returned, and a missing location throws.
+    /// </summary>
+    public override string MatchesTarget(ProjectModel2.ProjectTarget c, string a, bool b)
+    {
+        if (c.n1 is FrameworkKinds.BspData c1 && c1.b)
+            return c1.m;
+        if (c.n1 is FrameworkKinds.PackageData c11)
+            return c11.a ?? throw new Exception("Could not locate the directory for " + c.y.name);
+        if (c.n1 is FrameworkKinds.CMakeProjectData || c.n1 is FrameworkKinds.d)
+            if (c.u?.d.a != null)
+                return System.IO.Path.GetDirectoryName(c.u.d.a);
+        return base.MatchesTarget(c, a, b);
+    }
+
+    public override bool CanExecuteOperation(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
+    {
+        if (a.Owner is ProjectModel2.ProjectTarget r)
+        {
+            if (r.n1 is FrameworkKinds.BspData || r.n1 is FrameworkKinds.FrameworkData)
+                return true;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Copies a BSP or framework file into the directory of the first executable that uses the same
+    /// BSP, and adds it to that executable. Declining the prompt throws OperationCanceledException.
+    /// An existing file at the destination is overwritten.
+    /// </summary>
+    public override void ApplyOperation(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
+	{
+		ProjectModel2.ProjectTarget bspTarget = ((a.Owner as ProjectModel2.ProjectTarget)?.n1 as FrameworkKinds.BspFramework)?.b;
+		if (bspTarget == null)
+			throw new Exception("Failed to locate the BSP corresponding to " + a.DisplayName);
+		ProjectModel2.ProjectTarget tg = CodeModelTargets.FirstOrDefault(o => o.n1 is FrameworkKinds.CMakeProjectData exe && ((FrameworkKinds.BspFramework)exe).b == bspTarget) ?? throw new Exception("No executables reference " + bspTarget.y.name);
+		string targetDir = System.IO.Path.GetFullPath(tg.b1);
+		string targetFile = System.IO.Path.Combine(targetDir, a.SourcePath.b);
+		string overwriteWarning = null;
+		if (System.IO.File.Exists(targetFile))
+			overwriteWarning = "\r\nTHE ORIGINAL CONTENTS OF " + targetFile + " WILL BE OVERWRITTEN.";
+		if (!Dialogs2.o1(a.SourcePath.b + " will be copied to " + targetDir + " and added directly to " + tg.y.name + " so that you can edit it." + overwriteWarning + "\r\nThe original file will be excluded from building. Proceed?"))
+			throw new OperationCanceledException();
+		System.IO.File.Copy(a.DisplayName, targetFile, true);
+		using (u1 c = new u1())
+			ProjectView.AddSourceFolders(tg, new ComponentEntry[] { new FolderInfo(tg.b1, PathKind.a).c(a.SourcePath.b) }, c, null, in5.a);
+		AppHost.ActionRunner.CsvService.l3(targetFile, -1, -1, CsvOpenMode.c);
+	}
+
+	public void ShowBspConversionDialog()
+    {
+    	// Uses the startup target, or else the first target whose value is "EXECUTABLE".
+    	pu primary = o2 ?? Targets.FirstOrDefault(o => o.b1 == "EXECUTABLE") ?? throw new Exception("Could not find the primary executable for the project");
+    	ManagedBSPConversionDialog.ModelImpl t = new ManagedBSPConversionDialog.ModelImpl(new BspConversion.BspConversionRequest(ActiveSourceDocument.q, primary, dbw, null));
+        if (AppHost.z1.ShowModelBasedWindow<bool>(t))
+        {
+        	// Runs only when the dialog reports success. The project state is then reset so the
+        	// converted BSP is picked up.
+        	k();
+            ResetProjectState(true);
+        }
+    }
+
+	private void OnUnitTestProjectCreated(AddNewProjectItemWindow.RunResult result)
+	{
+		ProjectView.AddTestFrameworkSample(result.FinalName, result.Location);
+	}
+
+    /// <summary>
+    /// Picks a tree node type for each model item. PackageData is tested before FrameworkData, so
+    /// packages get their own node.
+    /// </summary>
+    private class NodeFactory : ProjectItemFactory
+    {
+        public override AnalysisResult CreateItem(CMakeProject project, IIdentifiable item)
+        {
+            BspCMakeProject bspProject = (BspCMakeProject)project;
+            if (item is li1 projectItem)
+                return new BspProjectNode(project, projectItem);
+            if (item is ProjectModel2.ProjectTarget target)
+            {
+                ProjectModel2.ItemData data = target.n1;
+                if (data is FrameworkKinds.PackageData)
+                    return new pt(bspProject, target);
+                if (data is FrameworkKinds.FrameworkData)
+                    return new ja4(bspProject, target);
+                if (data is FrameworkKinds.CMakeProjectData)
+                    return new uh1(bspProject, target, false);
+                return new ns5(project, target, false);
+            }
+            if (item is ProjectModel2.CMakeSource source)
+                return new ix2(project, source);
+            if (item is ProjectModel2.ReferenceEntry reference)
+                return new kp5(project, reference);
+            if (item is EmbeddedResourceCategory resourceCategory)
+                return new al5(project, resourceCategory, this);
+            if (item is ResourceEntry resource)
+                return new ir3(bspProject, resource);
+            if (item is LinkerScriptCategory linkerScripts)
+                return new mi5(project, linkerScripts, this);
+            if (item is tk1 other)
+                return new zx3(bspProject, other);
+            return base.CreateItem(project, item);
+        }
+    }
+
+	/// <summary>
+	/// Caches loaded BSPs and translators, keyed by ID and version, and framework definitions,
+	/// keyed by file path, across model rebuilds.
+	/// </summary>
+	private class BspCache
+    {
+        private class CachedFramework
+        {
+            public EmbeddedFramework Framework;
+            public DateTime Timestamp;
+        }
+
+        private readonly Dictionary<VisualGDB.Common_GUI.IDAndVersion, LoadedBSP> loadedBsps;
+        private readonly Dictionary<VisualGDB.Common_GUI.IDAndVersion, BspTranslator> translators;
+        private readonly Dictionary<string, CachedFramework> frameworks;
+
+        public BspCache()
+        {
+            loadedBsps = new Dictionary<VisualGDB.Common_GUI.IDAndVersion, LoadedBSP>();
+            translators = new Dictionary<VisualGDB.Common_GUI.IDAndVersion, BspTranslator>();
+            frameworks = new Dictionary<string, CachedFramework>();
+        }
+
+        /// <summary>
+        /// Does nothing without a toolchain. When both the managed-from path and the project
+        /// profile are given, the BSP is resolved through a translator. Otherwise it is loaded from
+        /// the catalog and the MCU is looked up by the ID stored in the data.
+        /// </summary>
+        public void ResolveBspInfo(LoadedToolchain p, VisualGDB.Common_GUI.IDAndVersion d, FrameworkKinds.BspData c, string e, string b)
+        {
+			if (p == null)
+				return;
+            BspTranslator d2;
+            if (!string.IsNullOrEmpty(e) && !string.IsNullOrEmpty(b))
+            {
+                d2 = translators.GetOrInsert(d, key => new BspTranslator(AppHost.a1.g(d.ID), new FilePathInfo(e, System.IO.Path.GetDirectoryName(b)), d.Version));
+                if (d2 == null) return;
+                c.lkw = d2;
+                c.g = d2.d(p);
+                c.a = c.g?.BSP;
+                return;
+            }
+			LoadedBSP loadedBsp = loadedBsps.GetOrInsert(d, key => AppHost.FrameworkCatalog.l(p, d.ID, d.Version));
+			if (loadedBsp == null)
+				return;
+			c.a = loadedBsp;
+			c.g = loadedBsp.FindMCUByID(c.j);
+        }
+
+		/// <summary>
+		/// Returns null when EFP.xml is missing. A cached entry is reused while the file's write
+		/// time is unchanged. A failed load is cached as null too, so it is only retried after the
+		/// file changes.
+		/// </summary>
+		public EmbeddedFramework LoadFrameworkDefinition(string a)
+		{
+			string definitionFile = System.IO.Path.Combine(a, "EFP.xml");
+			if (!System.IO.File.Exists(definitionFile))
+				return null;
+			if (frameworks.TryGetValue(definitionFile, out CachedFramework cached) && System.IO.File.GetLastWriteTime(definitionFile) == cached.Timestamp)
+				return cached.Framework;
+			EmbeddedFramework framework = null;
+			try
+			{
+				framework = XmlTools.LoadObject<EmbeddedFrameworkPackage>(definitionFile).Frameworks.FirstOrDefault();
+			}
+			catch (Exception z2)
+			{
+				Diagnostics2.Logger2.m(z2, "failed to load " + definitionFile);
+			}
+			frameworks[definitionFile] = new CachedFramework() { Framework = framework, Timestamp = System.IO.File.GetLastWriteTime(definitionFile) };
+			return framework;
+		}
+	}
+}

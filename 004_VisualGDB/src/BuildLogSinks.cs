@@ -1,0 +1,59 @@
+using System;
+
+public static class BuildLogSinks
+{
+    public class ForwardingBuildLogSink : ZalmeZa.Building.IFormattedBuildLogLineSink
+    {
+        private ILogWriter writer;
+        public ForwardingBuildLogSink(ILogWriter writer) { this.writer = writer; }
+        /// <summary>
+        /// The writer is not null-checked, so constructing this sink with null makes the first line
+        /// throw.
+        /// </summary>
+        public void OutputBuildMessage(string formattedLine, string plainLine, BuildMessage message) { this.writer.WriteLine(formattedLine); }
+    }
+
+    public class ConsoleBuildLogSink : ZalmeZa.Building.IFormattedBuildLogLineSink
+    {
+        /// <summary>
+        /// The console gets the plain line rather than the formatted one.
+        /// </summary>
+        public void OutputBuildMessage(string formattedLine, string plainLine, BuildMessage message) { Console.WriteLine(plainLine); }
+    }
+
+    public class CallbackBuildLogSink : ZalmeZa.Building.IFormattedBuildLogLineSink
+    {
+        private readonly ILineSink lineSink;
+        public CallbackBuildLogSink(ILineSink lineSink) { this.lineSink = lineSink; }
+        /// <summary>
+        /// A null line sink is tolerated here, so a build started without a receiver discards its
+        /// lines instead of throwing.
+        /// </summary>
+        public void OutputBuildMessage(string formattedLine, string plainLine, BuildMessage message) { this.lineSink?.WriteLine(formattedLine); }
+    }
+
+    public class ProgressBuildLogSink : ZalmeZa.Building.IFormattedBuildLogLineSink
+    {
+        private Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter reporter;
+        public ProgressBuildLogSink(Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter reporter = null) { this.reporter = reporter; }
+        public void OutputBuildMessage(string formattedLine, string plainLine, BuildMessage message)
+        {
+            if (reporter != null)
+                reporter.AppendLogLine(formattedLine);
+            // Every line reaches the application log, whether or not a progress reporter was
+            // supplied.
+            AppHost.LogLine(formattedLine);
+        }
+    }
+
+    public class SimpleBuildLogSink : ZalmeZa.Building.IFormattedBuildLogLineSink
+    {
+        private VisualGDB.Builder.ISimpleFormattedBuildLogLineSink sink;
+        public SimpleBuildLogSink(VisualGDB.Builder.ISimpleFormattedBuildLogLineSink sink) { this.sink = sink; }
+        /// <summary>
+        /// Only this sink passes the plain line; the formatted line is dropped, and the original
+        /// message travels with it inside a SimpleBuildMessage.
+        /// </summary>
+        public void OutputBuildMessage(string formattedLine, string plainLine, BuildMessage message) { this.sink.OutputBuildMessage(new VisualGDB.Builder.SimpleBuildMessage(plainLine, message)); }
+    }
+}

@@ -1,0 +1,168 @@
+using System.Collections.Generic;
+using System.Linq;
+using MeldeTia.Tools;
+using ZalmeZa.BaseTypes;
+using VisualGDB.CMakeClient;
+
+internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>, DragItem, ITargetHolder<ProjectModel2.ProjectTarget>
+{
+	public CMakeFileItem(CMakeProject cmakeProject, SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode node, ProjectItemFactory factory) : base(cmakeProject, node, factory)
+	{
+		commandHandler = new CommandHandler(this);
+	}
+
+	protected override bool HasApp => project.HasItemTarget(h);
+
+	ProjectModel2.ProjectTarget ITargetHolder<ProjectModel2.ProjectTarget>.Value2 => c?.Owner as ProjectModel2.ProjectTarget;
+
+	object DragItem.Item2 => c;
+
+	protected override NodeResult RemoveItem(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode node, bool b)
+	{
+		return project.DeleteSourceFile(node);
+	}
+
+	protected override NodeResult RenameItem(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode node, string newName)
+	{
+		return project.RenameSourceFile(node, newName);
+	}
+
+	public override void SetPath(string path)
+	{
+		base.SetPath(path);
+		// Only build-list files are sent to the build machine after a path change; other source
+		// files are just renamed locally.
+		if (h.f is CMakeListsFile)
+			project.UploadChangedFile(this);
+	}
+
+	public ModifierKeys2 GetGroupStatus(IEnumerable<DragItem> items)
+	{
+		// A file with no owner cannot take a group drop.
+		if (h.f == null)
+			return ModifierKeys2.None;
+		// Dropping a set of items is only offered when every dragged item is a CMakeFileItem under
+		// this file's owner; a mixed or foreign selection gets no modifier at all.
+		if (items.FirstOrDefault(IsFromOtherOwner) != null)
+			return ModifierKeys2.None;
+		return ModifierKeys2.Control;
+	}
+
+	public override BrowseNode CreateProperties()
+	{
+		BuildTools.BuildRuleInfo rule;
+		SourceFileItem[] fileItems = project.l.e(this, c.SourcePath, out rule);
+		// When the project yields source-file items for this path, the property page shows them
+		// instead of the generic folder/file page.
+		if (!DataExtensions.IsNullOrEmpty(fileItems))
+			return new PropertyBag(new FolderFileItem<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.BrowseObject(this), Label, "Source File Properties") { d_2 = fileItems };
+		return base.CreateProperties();
+	}
+
+	private bool IsFromOtherOwner(DragItem item)
+	{
+		// Non-CMake items and items without an owner count as foreign, because their owner
+		// resolves to null.
+		return !ReferenceEquals((item as CMakeFileItem)?.c?.Owner, h.f);
+	}
+
+	private class CommandHandler : ICommandHandler
+	{
+		readonly CMakeFileItem owner;
+
+		public CommandHandler(CMakeFileItem item)
+		{
+			owner = item;
+		}
+
+		public object SelectedValue => null;
+
+		public void ExecuteCommand(CommandArgs args, object command)
+		{
+			if (command is CommandGroup group)
+			{
+				if (group == CommandGroup.j)
+					owner.project.StartSingleFileBuild(owner.Value2.d, SingleFileBuildMode.Compile);
+			}
+			else if (command is CommandId id)
+			{
+				switch (id)
+				{
+					case CommandId.h:
+						owner.project.StartSingleFileBuild(owner.Value2.d, SingleFileBuildMode.Assemble);
+						return;
+					case CommandId.j1:
+						owner.project.StartSingleFileBuild(owner.Value2.d, SingleFileBuildMode.Preprocess);
+						return;
+					case CommandId.q:
+						owner.project.l.q2(owner.c, true);
+						return;
+					case CommandId.k1:
+						owner.project.l.q2(owner.c, false);
+						return;
+					case CommandId.t2:
+						// The operation runs first, then the file is included, so inclusion sees
+						// the operation's result.
+						owner.project.ApplyOperation(owner.c);
+						owner.project.l.q2(owner.c, true);
+						return;
+					case CommandId.o2:
+						owner.project.l.f2_2_2(owner.c.Owner, false, owner.c.DisplayName);
+						return;
+					case CommandId.c2:
+						owner.project.l.f2_2_2(owner.c.Owner, true, owner.c.DisplayName);
+						return;
+					case CommandId.b2:
+						AppHost.ActionRunner.CsvService.q_2(owner.project.RemoteHost, new ShellInputArgs.c(PathUtil2.ParentDirectory(owner.c.DisplayName)), null);
+						return;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Files owned by a BuildProject are read-only here: every edit or build command below is
+		/// disabled for them.
+		/// </summary>
+		private bool IsEditable => !(owner.c.Owner is BuildProject);
+
+		public bool? QueryCommandState(object command)
+		{
+			if (command is CommandId id)
+			{
+				switch (id)
+				{
+					case CommandId.h:
+						return IsEditable && owner.project.TryBuildSingleFile(owner.Value2.d, SingleFileBuildMode.Assemble);
+					case CommandId.j1:
+						return IsEditable && owner.project.TryBuildSingleFile(owner.Value2.d, SingleFileBuildMode.Preprocess);
+					case CommandId.q:
+						// Include is offered only while the Read option is unset and exclude only
+						// while it is set, so at most one of the two is enabled.
+						return IsEditable && owner.c != null && !owner.c.HasOption(Permissions.Read);
+					case CommandId.t2:
+						return IsEditable && owner.c?.HasOption(Permissions.Read) == false && owner.project.CanExecuteOperation(owner.c);
+					case CommandId.k1:
+						return IsEditable && owner.c != null && owner.c.HasOption(Permissions.Read);
+					case CommandId.o2:
+						return IsEditable && (owner.c?.HasOption(Permissions.Write) ?? false) && owner.project.l.y_2_2(owner.c.Owner, false, owner.c.DisplayName);
+					case CommandId.c2:
+						// Both this and the previous case query availability with false, even
+						// though this command executes with true.
+						return IsEditable && owner.c?.HasOption(Permissions.Write) == false && owner.project.l.y_2_2(owner.c.Owner, false, owner.c.DisplayName);
+					case CommandId.b2:
+						// Opening the folder on the build machine is always available, even for
+						// non-editable files.
+						return true;
+					default:
+						return null;
+				}
+			}
+
+			// The compile group is handled apart from the single commands and is not gated by
+			// IsEditable.
+			if (command is CommandGroup group && group == CommandGroup.j)
+				return owner.project.TryBuildSingleFile(owner.Value2.d, SingleFileBuildMode.Compile);
+			return null;
+		}
+	}
+}

@@ -1,0 +1,2318 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using BSPEngine;
+using MeldeTia.Tools;
+using FenteRel;
+using ZalmeZa.Commands;
+using GalleRio.CppEngine;
+using GalleRio.IntelliSense;
+using VisualGDB;
+using VisualGDB.Backend;
+using VisualGDB.Backend.AdvancedProjectHelpers;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Build.CMake;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.Common_GUI.WPF;
+using VisualGDB.Core.CMakeClient;
+using VisualGDB.GUI.WPF;
+using VisualGDB.ProjectEngine;
+using VisualGDB.Wizard.Toolchains;
+using VisualGDBProjectHelpers;
+
+internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut, z9, ls2<ModelTypes.LibraryEntry>, IAdvancedProjectWithHeaderDiscoverySupport, GalleRio.CppEngine.IBuildSettingsAccesor, b2, ma2, yu
+{
+
+    internal static rq CreateProjectInstance(IconCatalog a, VisualGDB.VisualGDBProjectSettings2 b)
+    {
+        var cmake = (b.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings;
+        var android = cmake?.AndroidExtension;
+        if (android != null)
+            return new bh1(a, b, android);
+
+        var esp = cmake?.ESPIDFExtension;
+        if (esp != null)
+            return new EspIdfCMakeSubsystem(a, b, esp);
+
+        var nrf = cmake?.NRFConnectExtension;
+        if (nrf != null)
+            return new BuildRequest(a, b, nrf);
+
+        return new CMakeProject(a, b);
+    }
+
+    public System.Windows.Forms.ImageList IconImageList => x2.a;
+    public Guid ProjectGuid { get; private set; }
+    public Type[] ExportedTypes { get; } = new Type[] { typeof(CommandId), typeof(gk) };
+
+    public void StartDebugSession(bool a, string b = null)
+    {
+        var jd = v3;
+        var info = new IDELevelProjectInfoForDebugging();
+        FillProjectInfo(info, jd);
+        int port = CommandRunner.a2.h_2.CMake.CMakeDebuggerPort;
+        Reconfigure(a ? ReloadMode.ReloadModeClean : ReloadMode.ReloadModeDefault, port);
+        string hostName = bqg?.z1?.HostName ?? "localhost";
+        var flo = new GDBSessionLaunchOptions
+        {
+            MainSettingsFile = new ProjectSettingsFileInfo(bqe.SavedFileName),
+            ProjectInfo = info,
+            CMakeEndpoint = new GDBSessionLaunchOptions.CMakeDebuggerEndpoint { Hostname = hostName, Port = port, InitialTargetBreakpoint = b }
+        };
+        CommandRunner.a2.d_2.o_2(flo, false);
+    }
+
+    public virtual void BuildSourceFile(string b, SingleFileBuildMode a)
+    {
+        if (b == null)
+            return;
+
+        if (bqf != null)
+        {
+            // With direct SSH access, the local mirror prefix is replaced by "/". Example: prefix
+            // "C:\\m\\" and "C:\\m\\src/a.c" give "/src/a.c".
+            if (!b.StartsWith(bqf.e1))
+            {
+                DialogService.c1("Not a valid remote path: " + b);
+                return;
+            }
+            b = "/" + b.Substring(bqf.e1.Length);
+        }
+        else if (bqg?.o ?? false)
+            b = bqg.q.LocalSourcePathToGDBSourcePath(b, bqg.t, false);
+
+        var request = new CMakeBuildRequest();
+        ((cl2)request).b = VirtualProjectBuildType.Build;
+        request.d = b;
+        request.a = a;
+        ((cl2)request).a = true;
+        t(request);
+    }
+
+    public virtual bool CanBuildSourceFile(string a, SingleFileBuildMode b)
+        => true;
+
+    private CMakeBuildSubsystemSettings CMakeSettings
+        => (bqg ?? throw new Exception("Missing project context")).w.g as CMakeBuildSubsystemSettings ?? throw new Exception("Failed to locate CMake settings");
+
+    public void AddReferenceDirectory(CommandId a)
+    {
+        string dir;
+        if (bqg?.o ?? false)
+        {
+            using (var session = CommandRunner.a2.a1.a(this.RemoteHost, false))
+                dir = CommandRunner.w2(new ConnectionStream(session.j2), null, null, null, uc1.awx.a, false);
+        }
+        else
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "CMake Files|*.cmake", Title = "Add a CMake directory" };
+            if (dlg.ShowDialog() != true)
+                throw new OperationCanceledException();
+            dir = Path.GetDirectoryName(dlg.FileName).Replace('\\', '/');
+        }
+
+        if (a == CommandId.z)
+            CMakeSettings.ExtraPrefixDirectories = CMakeSettings.ExtraPrefixDirectories.EnsureNotNull().AppendSlow(dir).ToArray();
+        else
+            CMakeSettings.ExtraModuleDirectories = CMakeSettings.ExtraModuleDirectories.EnsureNotNull().AppendSlow(dir).ToArray();
+
+        o2();
+        Reconfigure(ReloadMode.ReloadModeDefault, 0);
+        DialogService.s("Successfully added a reference to " + dir + " to project settings.");
+    }
+
+    internal void SelectDebugExecutable()
+    {
+        if (bqg == null)
+            throw new Exception("No project context");
+
+        var host = bqg.c3 ? bqg.x : bqg.z1;
+        string path = null;
+        if (RemoteHostSettings.IsValid(host))
+            path = pv.u1(null, host, "/", uc1.awx.a);
+        else
+        {
+            var dlg = new System.Windows.Forms.OpenFileDialog { Title = "Locate an executable to debug ", Filter = "All files|*.*" };
+            if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                path = dlg.FileName.Replace('\\', '/');
+        }
+
+        if (path == null)
+            throw new OperationCanceledException();
+
+        var target = new DebugOnlyTarget { Path = path };
+        ProjectModeSettings.DebugOnlyTargets = ProjectModeSettings.DebugOnlyTargets.EnsureNotNull().AppendSlow(target).ToArray();
+        l1_4();
+        o2();
+    }
+
+    public void ScheduleReload(bool a = false)
+    {
+        if (a)
+        {
+            new Thread(DiscoverHeadersInBackground).Start();
+            return;
+        }
+
+        if (CurrentCodeModel == null)
+            return;
+
+        UpdateState();
+    }
+
+    public void CompleteLoad(bool a)
+    {
+        this.u = null;
+        // On a successful load with a live client, the client is restarted without a full
+        // reconfigure unless a clean reload was asked for.
+        if (base.q_2.c == m22.b && a2 != null && !a)
+        {
+            RefreshProjectContext(v3);
+            a2.v_4(null, false);
+        }
+        else
+            Reconfigure(a ? ReloadMode.ReloadModeClean : ReloadMode.ReloadModeDefault, 0);
+
+        if (base.q_2.c == m22.a)
+        {
+            var ex = this.u;
+            if (ex != null)
+                DialogService.p(ex);
+        }
+    }
+
+    #region Project loading / unloading
+
+    public CMakeProject(IconCatalog a, VisualGDB.VisualGDBProjectSettings2 b) : base(b)
+    {
+        this.i2 = new ItemFactory();
+        this.x2 = a;
+        this.z4 = new StartupTargetProvider(this);
+
+        this.m1 = CreateTargetTracker();
+        var cmake = bqe.Build as CMakeBuildSubsystemSettings ?? throw new Exception($"{bqe.SavedFileName} is not a CMake-based project");
+
+        this.r1 = CommandRunner.a2.d_2?.w_2(wh.c, true);
+        c1_2 = new il2(this);
+
+        // A project without a GUID gets one at first load, saved at once so the identity stays
+        // stable.
+        if ((cmake.ProjectModeSettings?.ProjectGUID ?? Guid.Empty) == Guid.Empty)
+        {
+            if (cmake.ProjectModeSettings == null)
+                cmake.ProjectModeSettings = new CMakeBuildSubsystemSettings.CMakeProjectModeSettings();
+
+            cmake.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
+            bqe.SaveOrThrow();
+        }
+
+        this.w2 = cmake.ProjectModeSettings;
+        this.ProjectGuid = w2.ProjectGUID;
+
+        if (w2.StartupTarget == null)
+            w2.StartupTarget = cmake.MainCMakeTarget;
+
+        this.j5 = w2.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", null);
+        base.a1_2 = t4 = new ConfigurationSet(this.CreateConfigurations());
+
+        this.r1?.b_2($"Loaded {bqe.SavedFileName}. Waiting for VS to set the active configuration...");
+
+        UpdateState(sl1.d(m22.d));
+    }
+
+    protected virtual p42[] CreateConfigurations()
+    {
+        if (bqe.Configurations.IsNullOrEmpty())
+            return DefaultConfigurations.ArraySelect(CreateDefaultConfiguration);
+
+        var cfgs = new HashSet<string>();
+        var x = new HashSet<string>();
+        foreach (var cfg in bqe.Configurations)
+        {
+            if (!string.IsNullOrEmpty(cfg.Name))
+                cfgs.Add(cfg.Name);
+            if (!string.IsNullOrEmpty(cfg.PlatformName))
+                x.Add(cfg.PlatformName);
+        }
+
+        var result = new List<jd2>();
+        // Missing names or platforms fall back to defaults; the result is the cross product.
+        // Example: 2 names and 1 platform give 2 configurations.
+        if (cfgs.Count == 0)
+            foreach (var baseCfg in DefaultConfigurations)
+                cfgs.Add(baseCfg);
+        if (x.Count == 0)
+            x.Add(CMakeProject.DefaultConfigurationName);
+        foreach (var platform in x)
+        foreach (var config in cfgs)
+            result.Add(new jd2(this, config, platform));
+        return result.ToArray();
+    }
+
+    internal void SetExtraFiles(SettingsFileSource a)
+    {
+        w2.ExtraFiles = a.a.ToArray();
+        o2();
+    }
+
+    public virtual IEnumerable<IRequestTarget> GetSourceProviders()
+    {
+        return new IRequestTarget[] { CurrentCodeModel.c, new SettingsFileSource(Path.GetDirectoryName(bqe.SavedFileName), w2.ExtraFiles) };
+    }
+
+    public static void ShowCMakeVersionWarning()
+    {
+        if (DialogService.v("Your CMake version does not report source locations for target-related statements. Many editing and navigation functions will not work. Do you want to see instructions on fixing this?"))
+            rx2.c(rx2.b.c1);
+        throw new OperationCanceledException();
+    }
+
+    public void SetStartupTarget(CMakeTargetNode a)
+    {
+        if (r4 != null)
+            r4.i2 = false;
+
+        r4 = a;
+        w2.StartupTarget = CMakeTargetNode.GetTargetName(a?.Model);
+        a.i2 = true;
+
+        o2();
+    }
+    public PropertyItem[] CreateSolutionExplorerWrappers()
+    {
+        var result = new[] { new PropertyItem { a = new SolutionExplorerPropertyWrapper(this), b = x2.b.c } };
+        if (IsRemoteBuild)
+            result = result.AppendSlow(new PropertyItem { a = new DeploymentSettingsWrapper(this), b = x2.b.b }).ToArray();
+        return result;
+
+    }
+    #endregion
+    #region Launch
+
+    protected override IDELevelProjectInfoForBuilding c1_4(p42 b, cl2 a)
+    {
+        if (!(b is jd2 jd))
+            throw new Exception($"Invalid CMake configuration object");
+
+        var result = new IDELevelProjectInfoForBuilding();
+        FillProjectInfo(result, jd);
+        result.CMakeInfo.ReconfigureProjectCallback = ReconfigureForMissingMakefile;
+        if (a is CMakeBuildRequest request)
+        {
+            if (request.e != null)
+            {
+                // With Ninja the build directory is not overridden per target.
+                if (CMakeSettings.CMakeMakefileType != "Ninja")
+                    result.CMakeInfo.BuildDirectoryOverride = request.e.i;
+                if (!ProjectItemSettings.BuildAllTargetsInSubdir)
+                    result.CMakeInfo.SpecificTargetName = request.e.p.name;
+                // A per-target alternate build name wins over the CMake target name.
+                if (j5.TryGetValue(CMakeTargetNode.GetTargetNameOrEmpty(request.e), out var settings) && !string.IsNullOrEmpty(settings.AlternateNameForBuilding))
+                    result.CMakeInfo.SpecificTargetName = settings.AlternateNameForBuilding;
+                result.CMakeInfo.DisconnectRawTerminal = request.c;
+            }
+
+            result.CMakeInfo.SpecificSourceFile = request.d;
+            result.CMakeInfo.SingleFileBuildMode = request.a;
+            result.CMakeInfo.Install = request.b;
+
+        }
+
+        return result;
+    }
+
+    #endregion
+    protected override void ScheduleDeferredReload()
+    {
+        if (base.q_2.c == m22.a)
+            CommandRunner.e3(ReloadDeferred, false);
+    }
+
+    #region Utility section
+
+    public bool IsUpToDate(bool a, p42 b)
+    {
+        if (k1 == null)
+            return false;
+
+        if (ProjectItemSettings.AlwaysConsiderOutdated)
+            return false;
+
+        // The project is up to date only when every file in the dependency database still has its
+        // recorded write time; any missing file, bad database or mismatch means outdated.
+        var markerFile = Path.Combine(k1, ProjectRoot.f3);
+        if (!File.Exists(markerFile))
+            return false;
+
+        var fdd = new FastDependencyDatabase(markerFile);
+        if (!fdd.IsValid)
+            return false;
+
+        foreach (var kv in fdd.AllData)
+            if (File.GetLastWriteTime(kv.Key) != kv.Value)
+            {
+                LoggingHub.w1.d($"CMake project is outdated due to {kv.Key}");
+                return false;
+            }
+        return true;
+    }
+
+    public void SetActiveConfiguration(p42 a)
+    {
+        if (!(a is jd2 jd))
+            return;
+
+        if (v3 == a)
+            return;
+
+        r1?.b_2($"{bqe?.SavedFileName}: active configuration changed to {jd.i_2}");
+
+        v3 = jd;
+        Reconfigure(ReloadMode.ReloadModeConfigurationChanged, 0);
+    }
+
+    #endregion
+
+    #region CMake Server interface
+
+    protected virtual void FillProjectInfo(IDELevelProjectInfoForBuilding a, jd2 b)
+    {
+        if (b == null)
+            return;
+
+        a.ConfigurationNameOverride = b.i_2;
+        a.ExplicitPlatformName = b.a_2;
+        var ce = new CMakeSpecificIDEInfo { CurrentConfiguration = b.e(w2.ConfigurationNameCase), AllCMakeFiles = CMakeInputFiles };
+        a.ProjectSpecificInfo = ce;
+
+        foreach (var v in CacheEntries.EnsureNotNull())
+        {
+            if (v.b.ToUpper() == "CMAKE_INSTALL_PREFIX")
+                ce.InstallPrefix = v.a;
+            else if (v.b.ToUpper() == "CMAKE_STAGING_PREFIX")
+                ce.StagingPrefix = v.a;
+        }
+
+        if (r4 != null)
+            a.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> { [ConfigurationVariable] = r4?.n1.c });
+    }
+
+    public virtual CMakeTargetNode[] TargetNodes
+        => EnumerateTargets(c1_2).ToArray();
+
+    public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => w2;
+
+    public global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1[] CurrentSourceItems
+        => c1_2.d_4.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetItems() ?? new global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1[0];
+
+    string[] CMakeInputFiles => d1?.c?.a?.ArraySelect(x => x.path);
+
+    protected virtual void FillDebugInfo(IDELevelProjectInfoForDebugging a, jd2 b, CMakeTargetNode c)
+    {
+        FillProjectInfo(a, b);
+
+        var rootDir = Path.GetDirectoryName(bqe.SavedFileName);
+        a.AllNatvisFiles = w2.ExtraFiles?.Select(x => Path.Combine(rootDir, x))?.ToArray();
+
+        if (c == null)
+            throw new CMakeProjectException($"No startup target defined for {bqe.SavedFileName}. Please select a startup target via VisualGDB Project Properties");
+
+        var ts = j5.GetOrDefault(c.DisplayName);
+
+        var currentDir = PathHelper.j(c.n1.c);
+
+        if (IsRemoteBuild || w2.SetLDLibraryPathFromDependentArtifacts)
+        {
+            var requiredTargets = new HashSet<ModelTypes.LibraryEntry> { c.Model };
+            int currentLen;
+            do
+            {
+                currentLen = requiredTargets.Count;
+                foreach (var t in requiredTargets.ToArray())
+                    foreach (var d in (t.r?.b).EnsureNotNull())
+                        if (d.a != null)
+                            requiredTargets.Add(d.a);
+            } while (requiredTargets.Count != currentLen);
+
+            if (IsRemoteBuild)
+            {
+                a.FirstDependentArtifactIsPrimaryTarget = true;
+                a.DeploymentDirectory = w2.DeploymentDirectory ?? bqg?.x2?.f2 ?? "/tmp";
+            }
+
+            var librariesForLDLibraryPath = new List<string>();
+
+            foreach (var t in TargetNodes)
+            {
+                var settings = j5.GetOrDefault(t.DisplayName);
+                // Targets outside the dependency closure are skipped unless their settings ask for
+                // deployment anyway.
+                if (!settings.Deployment.DeployIfNotSpecificallyReferenced && !requiredTargets.Contains(t.Model))
+                    continue;
+
+                if (IsRemoteBuild)
+                {
+
+                    DependentArtifact rt = new DependentArtifact
+                    {
+                        BuildHost = bqg.z1,
+                        DeploymentHost = bqg.x,
+                        ContainsDebugSymbols = true,
+                    };
+
+                    var dt = t.Model.l;
+                    if (dt != null)
+                    {
+                        rt.DeploymentCondition = RemoteDebugSubsystemSettings.DeploymentCondition.Never;
+                        rt.BuildPath = rt.DeploymentPath = dt.Path;
+                    }
+                    else
+                    {
+                        rt.DeploymentCondition = settings.Deployment.Mode;
+                        rt.BuildPath = t.n1.c;
+                        // The %(FileName) placeholder becomes the artifact file name. Example:
+                        // with no custom path, libfoo.so goes to "$(DeployDir)/libfoo.so".
+                        rt.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", t.n1.l);
+                    }
+
+                    // The startup target is inserted first, which
+                    // FirstDependentArtifactIsPrimaryTarget relies on; it is launched from the
+                    // deployment directory.
+                    if (t == c)
+                    {
+                        a.DependentArtifacts.Insert(0, rt);
+                        currentDir = "$(DeployDir)";
+                    }
+                    else
+                    {
+                        librariesForLDLibraryPath.Add(rt.DeploymentPath);
+                        a.DependentArtifacts.Add(rt);
+                    }
+
+                    if (!settings.Deployment.DoNotDeployVersionedBinaries)
+                    {
+                        foreach (var af in t.Model.v.EnsureNotNull())
+                        {
+                            var rt2 = rt.Clone();
+                            rt2.BuildPath = af;
+                            rt2.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", PathHelper.e(af));
+                            a.DependentArtifacts.Add(rt2);
+                        }
+
+                        foreach(var loc in t.Model.b.EnsureNotNull())
+                        {
+                            try
+                            {
+                                // Extra local files are attached only for local builds where the
+                                // file exists; they are marked never-deploy. Errors on odd paths
+                                // are ignored so one bad entry does not stop the launch.
+                                if (!bqg.o && System.IO.File.Exists(loc))
+                                {
+                                    var rt2 = rt.Clone();
+                                    rt2.DeploymentCondition = RemoteDebugSubsystemSettings.DeploymentCondition.Never;
+                                    rt2.BuildPath = loc;
+                                    rt2.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", PathHelper.e(loc));
+                                    a.DependentArtifacts.Add(rt2);
+                                }
+                            }
+                            catch { }
+                        }
+                    }
+                }
+                else if (t != c)
+                    librariesForLDLibraryPath.Add(t.n1.c);
+            }
+
+            if (w2.SetLDLibraryPathFromDependentArtifacts)
+                a.ExtraLibrariesForLDLibraryPath = librariesForLDLibraryPath.ToArray();
+        }
+
+
+        // Fills in an empty per-target working directory with the executable's directory, or with
+        // $(DeployDir) for remote deployment.
+        if (ts.Debug.WorkingDirectory.IsNullOrEmpty())
+            ts.Debug.WorkingDirectory = currentDir;
+
+        a.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> {
+            [ConfigurationVariable] = c.n1.c,
+            [ArgumentsVariable] = ts.Debug.Arguments,
+            [WorkingDirectoryVariable] = ts.Debug.WorkingDirectory
+        });
+    }
+
+    public string MapPath(string a)
+        => bqg?.t.j_2(a) ?? a;
+
+    #endregion
+
+    #region Using cmake.exe
+
+    public static string DefaultBuildDirectory
+    {
+        get
+        {
+            if (CommandRunner.a2.h_2.Common.Build.UseLegacyBuildDirectories)
+                return "VisualGDB/$(ConfigurationName)";
+            return "build/$(PlatformName)/$(ConfigurationName)";
+        }
+    }
+
+    protected virtual void OnBuildDirectoryPrepared(bf b, h9 a) { }
+
+    public void Reconfigure(ReloadMode b = ReloadMode.ReloadModeDefault, int a = 0)
+    {
+        try
+        {
+            var jd = v3;
+            if (jd == null)
+                return;
+            // Disposes the previous CMake client before starting another one, so two instances
+            // never write to the same build directory.
+            a2?.Dispose();
+            a2 = null;
+            r1?.a_2();
+
+            RefreshProjectContext(jd);
+            w1(bqg, u1);
+
+            k1 = ((fb1)bqg)?.h;
+            Directory.CreateDirectory(k1);
+            var ffa = new qk(ProjectItemSettings.RedundantTargetMode, ProjectItemSettings.SortTargetsByName);
+            var cz = new zc(k1, ffa, bqg);
+            var newData = cz.m();
+            // Keeps the previous code model when nothing could be read from the build directory,
+            // so the tree stays populated while CMake runs.
+            this.CurrentCodeModel = newData ?? CurrentCodeModel;
+            var bs = bqg.f4<b5>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
+            var buildDirs = bs.k(bqg, dw.b | dw.c);
+            bool isCygwin = bqg.l1()?.IsCygwin ?? false;
+            // Build directories are made absolute only for local non-Cygwin builds; remote and
+            // Cygwin paths are not Windows paths and must stay as given.
+            if (!bqg.o && !isCygwin)
+            {
+                buildDirs.e = System.IO.Path.GetFullPath(buildDirs.e);
+                buildDirs.j = System.IO.Path.GetFullPath(buildDirs.j);
+            }
+            k2 = buildDirs;
+            l2 = buildDirs.e;
+
+            // The cache shortcut applies only to a plain configuration switch without a debugger
+            // port, and only when a code model was read from disk and the subclass accepts it; the
+            // base CanReuseCache always refuses.
+            if ((b & ReloadMode.ReloadModeConfigurationChanged) != 0 && a == 0 && newData != null && CanReuseCache(newData, buildDirs, jd))
+            {
+                u1?.h("Cached code model is valid. Skipping reconfiguration...", false, null);
+                UpdateState(new sl1(m22.b, true));
+                return;
+            }
+
+            StartCMake(b, a, cz, bs, buildDirs, isCygwin);
+
+        }
+        catch (Exception ex)
+        {
+            u = ex;
+            UpdateState(sl1.d(m22.a));
+        }
+    }
+
+    private void StartCMake(ReloadMode d, int e, zc c, b5 f, bf b, bool a)
+    {
+        OnBuildDirectoryPrepared(b, u1);
+
+        if (e == 0)
+            UpdateState(new sl1(m22.d, new VisualGDB.Common_GUI.WPF.BasicStatusMessage("Loading project structure...", -1d)));
+        else
+            UpdateState(new sl1(m22.d, (VisualGDB.Common_GUI.WPF.BasicStatusMessage)null));
+
+        if ((d & ReloadMode.ReloadModeClean) != 0)
+        {
+            u1?.h(string.Format("Deleting {0}...", (object)b.j), false, null);
+            bqg.x1.g1(b.j);
+            bqg.x1.j1(b.j, null);
+            if (b.k != null)
+                f.j(bqg, b.k, true);
+        }
+
+        // Seeds the CMake client options: only "-D" cache definitions are taken from the user's
+        // CMake arguments (after variable expansion), then the build-directory extras are
+        // appended; a nonzero a enables the debugger port.
+        var ec = new s13.t
+        {
+            c = b.e,
+            b = b.j,
+            e = global::u.q(bqg.t.j_2(CMakeSettings.CMakeCommand.Arguments))
+                .Where(s => s.StartsWith("-D")).Select(bf.a.d).Concat(b.g).Select(s => s.clw(true)).ToArray(),
+            d = CMakeSettings.CMakeMakefileType ?? CommandRunner.a2.h_2.CMake.DefaultCMakeGenerator,
+            a = e
+        };
+
+        var vcr = f.m(bqg, b, true);
+        if (!bqg.o && !a)
+            vcr.Command = CommandRunner.r(CommandRunner.t1.d, CommandRunner.u.a);
+
+        var fingerprint = new q51
+        {
+            b = bqg.z1,
+            a = vcr.Command
+        };
+
+        // Marker file remembering that this host and command combination gave no file-API reply;
+        // when present and matching, later loads go straight to server mode instead of waiting on
+        // the file API again.
+        var markerFile = System.IO.Path.Combine(k1, "CMakeWithoutFileAPI.xml");
+        try
+        {
+            if (!n2.HasValue && System.IO.File.Exists(markerFile))
+                n2 = BSPEngine.XmlTools.LoadObject<q51>(markerFile);
+        }
+        catch
+        {
+        }
+
+        var api = CommandRunner.a2.h_2.CMake.CMakeAPI;
+        // With the Default API setting, server mode is chosen only when the saved fingerprint
+        // equals the current host and command; any change to either retries the file API first.
+        if (api == VisualGDBSettings.CMakeAPIType.Default)
+            api = n2.HasValue && n2.Value.Equals(fingerprint) ? VisualGDBSettings.CMakeAPIType.ServerAPI : VisualGDBSettings.CMakeAPIType.FileAPI;
+
+        if (api == VisualGDBSettings.CMakeAPIType.FileAPI)
+        {
+            if (e != 0)
+                vcr.AppendArguments("--debug-server-port=" + e);
+            var dir = vcr.WorkingDirectory;
+            if (a)
+                bqg?.j?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
+
+            a2 = new sl2(new dr(bqg.x1, vcr, dir), c, base.d3, ec.a != 0);
+        }
+        else
+        {
+            ii1 server;
+            if (bqg.o)
+                server = new b61(bqg.x1, vcr.Command, vcr.Environment);
+            else if (a)
+                server = new py2(bqg.l1().Location, vcr.Command, vcr.Environment);
+            else
+                server = new eu(vcr.Command, vcr.Environment);
+
+            a2 = new s13(server, ec, bqg.o, c) { r = q2 || !ProjectItemSettings.AutoRefreshProject };
+        }
+
+        a2.v_2 += (line, isError, action) => u1?.h(line, isError, action);
+        a2.n_2 += (sender, args) => CommandRunner.e3(() =>
+        {
+            if (!args.c && !string.IsNullOrEmpty(args.a))
+                CommandRunner.a2.d_2?.a2_2("CMake: " + args.a, args.b, args.d);
+            else
+                CommandRunner.a2.d_2?.a2_2(null, 0, 0);
+        }, false);
+        a2.b_2 += (sender, args) => ReportError(args.c);
+        c.c1 += (sender, args) =>
+        {
+            // A pv1 failure means the file API never replied: the fingerprint is stored in memory
+            // and on disk so the next Reconfigure picks server mode, then the reload is queued on
+            // the UI dispatcher.
+            if (args.c is pv1)
+            {
+                n2 = fingerprint;
+                BSPEngine.XmlTools.SaveObject(fingerprint, markerFile);
+                u1?.h("No reply via CMake file API. Restarting CMake in server mode...", false, null);
+                CommandRunner.e3(() => Reconfigure(ReloadMode.ReloadModeDefault, 0), false);
+                return;
+            }
+
+            // x3 makes the old-CMake dialog appear at most once per project instance; it only
+            // applies to remote or Cygwin builds.
+            if (args.a && !x3)
+            {
+                if ((bqg?.o ?? false) | a)
+                {
+                    x3 = true;
+                    CommandRunner.e3(() =>
+                    {
+                        if (DialogService.v("Looks like you are using an old CMake build (" + args.b + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
+                            rx2.c(rx2.b.c1);
+                    }, false);
+                }
+            }
+
+            // Runs on a worker thread because PrepareServerRestart may upload sources over the
+            // network; state changes are marshalled back through CommandRunner.e3.
+            new Thread(() =>
+            {
+                try
+                {
+                    // Only one retry: a reload already running with ReloadModeServer never
+                    // restarts itself again, which prevents an endless restart loop.
+                    if ((d & ReloadMode.ReloadModeServer) == 0 && PrepareServerRestart())
+                        CommandRunner.e3(() => Reconfigure(ReloadMode.ReloadModeServer, 0), false);
+                    else
+                    {
+                        u = args.c;
+                        CommandRunner.e3(SetFailedState, false);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    u = ex;
+                    CommandRunner.e3(SetFailedState, false);
+                }
+            }).Start();
+        };
+        c.p += OnCodeModelReceived;
+
+        a2.v_4(null, false);
+    }
+
+    protected virtual bool CanReuseCache(jc a, bf b, jd2 c)
+        => false;
+
+    private void RefreshProjectContext(jd2 a)
+    {
+        if (a == null)
+            return;
+
+        var info = new IDELevelProjectInfoForBuilding();
+        FillProjectInfo(info, a);
+        bqg?.Dispose();
+        bqg = CreateProjectContext(info);
+    }
+
+    private u7 CreateProjectContext(IDELevelProjectInfoForBuilding a)
+    {
+        u1?.Dispose();
+        u1 = CommandRunner.a2.d_2.r_2(new aw1(AdvancedBuildLogSinkRequestType.Configure, bqe, base.b_2));
+
+        var ctx = new u7(bqe, CommandRunner.a2.a1, u1?.d, u7.c2.b, by1.c, a);
+        if (bqe.Build is BuildSubsystemSettingsWithToolchain w)
+            if (w.Toolchain != null && w.ToolchainID.ID == null)
+            {
+                w.ToolchainID = CommandRunner.h3.t.x(ctx.z1, w.Toolchain, ctx.o1);
+                n();
+                ctx = new u7(bqe, CommandRunner.a2.a1, null, u7.c2.b, by1.a, a);
+            }
+
+        if (ctx.j == null && ctx.l2.ID != null)
+        {
+            if (ctx.o)
+                throw new System.Exception($"Missing toolchain: {ctx.l2.ID} on {ctx.z1.HostName}. Please re-import it via the Linux Project Wizard.");
+            throw new System.Exception($"Missing toolchain: {ctx.l2.ID}. Please install it via VisualGDB Package Manager.");
+        }
+        return ctx;
+    }
+
+    protected virtual void ApplyProjectContext(u7 a, bf c, m22 b) { }
+
+    bool UploadSourcesForServer()
+    {
+        // Returns true only for remote builds, after an upload of sources to the build machine;
+        // the caller treats that as grounds for a server restart.
+        if (bqg?.o != true)
+            return false;
+
+        u1?.h("Uploading sources to the build machine to initialize CMake Server...", false, null);
+
+        var a = new IDELevelProjectInfoForBuilding();
+        FillProjectInfo(a, ActiveConfigurationInfo);
+        using var bu = new bu(bqe, CommandRunner.a2.a1, a, u1?.d);
+        bu.c.c_2(false, out _);
+        return true;
+    }
+
+    bool PrepareServerRestart()
+    {
+        var wasUploadedWithInterceptors = UploadSourcesForServer();
+
+        // Atomically reads and clears the pending-reload flag, so it is acted on once even if
+        // several threads check it.
+        var removedCachedInterceptors = Interlocked.Exchange(ref x, 0) != 0;
+
+        return wasUploadedWithInterceptors || removedCachedInterceptors;
+    }
+
+    #endregion
+
+    #region Project update
+
+    private void SetFailedState()
+    {
+        UpdateState(sl1.d(m22.a));
+    }
+
+    public void Stop()
+    {
+        if (a2 != null)
+        {
+            a2.Dispose();
+            a2 = null;
+        }
+
+        UpdateState(sl1.d(m22.a));
+    }
+
+    public bool SupportsRemoteDebug()
+        => false;
+
+    public void OnPathChanged(string a) { }
+
+    /// <summary>
+    /// While loading is in progress, the request is only flagged in x; PrepareServerRestart later
+    /// consumes the flag with Interlocked.Exchange, so a reload requested mid-load forces one
+    /// restart instead of being lost.
+    /// </summary>
+    public override void OnReloadRequested()
+    {
+        if (base.q_2.c == m22.d)
+        {
+            x = 1;
+            return;
+        }
+
+        Reconfigure(ReloadMode.ReloadModeDefault, 0);
+    }
+
+    public override IDELevelProjectInfoForPropertyEditing CreatePropertyEditingInfo(p42 a = null)
+    {
+        var info = new IDELevelProjectInfoForPropertyEditing();
+        FillProjectInfo(info, a as jd2 ?? v3);
+        return info;
+    }
+
+    public string MapLocalPathToRemote(string a)
+    {
+        var ctx = bqg;
+        if (ctx == null)
+            throw new Exception("Failed to map path. Missing project context.");
+
+        // The strict mapping is tried first; the lenient one is used only when the target is not
+        // remote Unix.
+        string result = ctx.q.LocalSourcePathToGDBSourcePath(a, ctx.t, true);
+        if (result != null)
+            return result;
+
+        if (ctx.q.PathStyle != GDBPathStyle.RemoteUnix)
+            result = ctx.q.LocalSourcePathToGDBSourcePath(a, ctx.t, false);
+
+        if (result == null)
+            throw new Exception("Don't know how to map " + a + " to the path on the target system. Please select another location.");
+        return result;
+    }
+
+    public override void h_4()
+    {
+        base.h_4();
+        Reconfigure(ReloadMode.ReloadModeDefault, 0);
+    }
+
+    private void ReportError(Exception a)
+    {
+        if (u1 != null)
+        {
+            foreach (var line in a.ToString().Split('\n'))
+                u1?.h(line, true, null);
+            return;
+        }
+
+        r1?.b_2(a.ToString());
+    }
+
+    private void UpdateState(sl1? a = null)
+    {
+        if (a.HasValue)
+            base.q_2 = a.Value;
+
+        var state = base.q_2.c;
+        var model = CurrentCodeModel?.a;
+        if (state == m22.a && this.u != null)
+            ReportError(this.u);
+
+        ApplyProjectContext(bqg, k2, state);
+
+        if (model != null)
+        {
+            bool debugTargetsAdded = false;
+            if (ProjectModeSettings.DebugOnlyTargets != null)
+            {
+                foreach (var group in model.j)
+                {
+                    if (!debugTargetsAdded && ProjectModeSettings?.DebugOnlyTargets != null)
+                    {
+                        // Debug-only targets are injected into the first group only; earlier
+                        // injected entries (l != null) are removed first, so repeated updates do
+                        // not duplicate them.
+                        group.i = group.i.EnsureNotNull()
+                            .Where(t => t.l == null)
+                            .Concat(ProjectModeSettings.DebugOnlyTargets.Select(d => CreateDebugOnlyTarget(group, d)))
+                            .WhereNotNull()
+                            .ToArray();
+                        debugTargetsAdded = true;
+                    }
+                }
+            }
+
+            // When a target was renamed, the startup target, per-target settings and virtual
+            // folders move from the old name to the new one, and each change is saved.
+            var renamer = m1.UpdateTargetRenames(model, out di2 renames);
+            if (renamer != null)
+            {
+                if (w2.StartupTarget == CMakeTargetNode.GetTargetName(renamer.a))
+                {
+                    w2.StartupTarget = CMakeTargetNode.GetTargetName(renamer.b);
+                    o2();
+                }
+
+                if (j5.TryGetValue(CMakeTargetNode.GetTargetNameOrEmpty(renamer.a), out var settings))
+                {
+                    j5[CMakeTargetNode.GetTargetNameOrEmpty(renamer.b)] = settings;
+                    j5.Remove(CMakeTargetNode.GetTargetNameOrEmpty(renamer.a));
+                    o2();
+                }
+
+                if (renamer.RenameInFolders(w2.VirtualFolders))
+                    o2();
+            }
+
+            if (g8.a(g8.b.l, false) && CommandRunner.a2.h_2.CMake.DetectAmbiguousTargets)
+                CheckForMacroDefinedTargets(model?.b);
+
+            m92 provider = new IntelliSenseSetupProvider(this, model, bqg);
+            bqh.d(provider, state == m22.d);
+            bool failed = state == m22.a;
+            var startup = FindOrCreateTargetNode(model, failed, renames);
+            if (failed)
+                r1?.a_2();
+
+            r4?.SetFlag(false);
+            r4 = startup;
+            startup?.SetFlag(true);
+        }
+        else
+        {
+            if (!(c1_2 is il2))
+                c1_2 = new il2(this);
+            (c1_2 as il2)?.b(state);
+        }
+
+        if (state != m22.a)
+            u1?.l();
+
+        // The configure log sink lives only while loading; in any settled state it is disposed.
+        if (state != m22.d)
+        {
+            u1?.Dispose();
+            u1 = null;
+        }
+    }
+
+    private void CheckForMacroDefinedTargets(IEnumerable<ModelTypes.LibraryEntry> a)
+    {
+        int total = 0;
+        int notEditable = 0;
+        int unknown = 0;
+        foreach (var target in a.EnsureNotNull())
+        {
+            var type = target.p?.type;
+            if (type == null)
+                continue;
+
+            if (type == "STATIC_LIBRARY" || type == "SHARED_LIBRARY" || type == "EXECUTABLE")
+            {
+                total++;
+                var source = target.k1?.b.a.c;
+                if (source == null)
+                    unknown++;
+                else if (!target.k1.b.e)
+                    notEditable++;
+            }
+        }
+
+        // The tip shows when more than half of the targets with a known source location cannot be
+        // edited. Example: 10 targets, 2 unknown, 5 not editable; 5 > 8/2, so the tip shows.
+        if (notEditable > 0 && notEditable > (total - unknown) / 2)
+            base.h3 = new HighLevelFixTip();
+        else
+            base.h3 = null;
+    }
+
+    protected virtual CMakeTargetNode FindOrCreateTargetNode(ModelTypes a, bool b, di2 c)
+    {
+        if ((c1_2 as CMakeProjectItem)?.Load(a) != true)
+            c1_2 = new CMakeProjectItem(this, a);
+
+        var root = c1_2 as CMakeProjectItem;
+        if (root.IsFailed != b)
+            root.IsFailed = b;
+
+        var targets = EnumerateTargets(c1_2).ToArray();
+        var startup = targets.FirstOrDefault(IsStartupTarget);
+        if (startup == null)
+            startup = targets.FirstOrDefault(t => t.IsApplication);
+        return startup;
+    }
+
+    public void ShowSourceFile(CMakeUri b, bool a = false)
+    {
+        this.u2(b.e(), a);
+    }
+
+    public override void l1_4()
+    {
+        base.l1_4();
+        ScheduleReload(false);
+        bqh.q();
+    }
+
+    void cy2.s1(string b, bool a)
+    {
+        w2.ProjectItemSettings = ProjectItemSettings;
+        w2.TargetSpecificSettings = j5.Values.ToArray();
+        r2_2(b, a);
+    }
+
+    protected override void r2_2(string a, bool b)
+    {
+        if (bqe.Build is CMakeBuildSubsystemSettings cmake)
+            cmake.MainCMakeTarget = w2.StartupTarget;
+        base.r2_2(a, b);
+    }
+
+    #region Debugging
+
+    public bool IsCMakeConfiguration(p42 a)
+        => a is jd2;
+
+    public jd2 ActiveConfigurationInfo => v3;
+
+    public void SetConfiguration(p42 a, bool b)
+        => LaunchDebugSession(a, b, false, null);
+
+    public sealed override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging CreateDebugInfo()
+    {
+        var result = new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging();
+        FillDebugInfo(result, ActiveConfigurationInfo, r4);
+        return result;
+    }
+
+    internal void LaunchDebugSession(p42 b, bool c, bool a, CMakeTargetNode d)
+    {
+        var jd = b as jd2;
+
+        var settings = new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging();
+        if (base.f)
+        {
+            n();
+            base.f = false;
+        }
+
+        FillLaunchInfo(d, jd, settings);
+
+        if (bqe.Debug is DirectDebugSubsystemSettingsBase dsssb)
+        {
+            // Offers to point the debugged program at $(TargetPath) when a fixed other program is
+            // set; Python launches are exempt.
+            if (dsssb.LaunchGDBSettings is GDBLaunchParametersWithMainEXE mpt
+                && mpt.DebuggedProgram != null && mpt.DebuggedProgram != "$(TargetPath)" && mpt.DebuggedProgram != "$(SelectedCMakeTarget)"
+                && !(mpt is GDBLaunchParametersPython)
+                && DialogService.a1("The project debug settings are not configured to debug the startup or selected target. Do you want to fix the debug settings?"))
+            {
+                mpt.DebuggedProgram = "$(TargetPath)";
+                n();
+            }
+
+            if (dsssb.LaunchGDBSettings is GDBLaunchParametersNewInstance mpt2
+                && !dsssb.SuppressArgumentVariablesCheck
+                && (mpt2.WorkingDirectory != "$(SelectedCMakeTargetLaunchDir)"
+                    || mpt2.ProgramArguments != "$(SelectedCMakeTargetArgs)"))
+            {
+                var amb = new AdvancedMessageBox("The project debug settings are not configured to inherit the per-target working directory/program arguments specified via VS Properties. Do you want to fix the debug settings?", DefaultConfigurationName
+                   , AdvancedMessageBox.MessageBoxImageType.Question, "Don't show this message again", System.Windows.Forms.DialogResult.Yes, System.Windows.Forms.DialogResult.No);
+                amb.ShowDialog();
+                if (amb.PressedButtonResult is System.Windows.Forms.DialogResult dr && dr == System.Windows.Forms.DialogResult.Yes)
+                {
+                    mpt2.WorkingDirectory = "$(SelectedCMakeTargetLaunchDir)";
+                    mpt2.ProgramArguments = "$(SelectedCMakeTargetArgs)";
+                    o2();
+                    n();
+                }
+                else if (amb.CheckBoxIsChecked)
+                {
+                    dsssb.SuppressArgumentVariablesCheck = true;
+                    o2();
+                    n();
+                }
+            }
+
+        }
+
+        var flo = new GDBSessionLaunchOptions { MainSettingsFile = new ProjectSettingsFileInfo(bqe.SavedFileName), ProjectInfo = settings };
+
+        if (c)
+        {
+            rj runner = null;
+            // Runs the launcher on a worker thread; failures are shown on the UI thread, with the
+            // failure window skipped for cancellation.
+            new Thread(() =>
+            {
+                try
+                {
+                    using (runner = new rj(bqe, CommandRunner.a2.a1, flo, null, true))
+                    {
+                        var waiter = new kh();
+                        runner.r.g = waiter;
+                        runner.a(waiter);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    CommandRunner.e3(() =>
+                    {
+                        DialogService.i(ex);
+                        if (!(ex is OperationCanceledException))
+                            CommandRunner.z2(new DebuggingFailedWindow(ex, runner?.r));
+                    }, false);
+                }
+            }).Start();
+        }
+        else
+            CommandRunner.a2.d_2.o_2(flo, a);
+
+    }
+
+    protected virtual void FillLaunchInfo(CMakeTargetNode c, jd2 a, IDELevelProjectInfoForDebugging b)
+    {
+        var startup = c ?? r4;
+        // Python launches without a startup target use the first target found.
+        if (startup == null)
+            if (((bqe.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings) is GDBLaunchParametersPython)
+                startup = EnumerateTargets(c1_2).First();
+
+        if (startup == null)
+            throw new CMakeProjectException($"No startup target defined for CMake project. Please define a startup target by right-clicking on it.");
+
+        FillDebugInfo(b, a, startup);
+    }
+
+    #endregion
+
+    public void OnDebugSessionStart(p42 a) { }
+
+    protected static IEnumerable<CMakeTargetNode> EnumerateTargets(IRequestHandler a)
+    {
+        // A CMakeTargetNode ends the descent unless it is a ur2, whose children may hold more
+        // targets.
+        var target = a as CMakeTargetNode;
+        if (target != null)
+        {
+            yield return target;
+            if (!(target is ur2))
+                yield break;
+        }
+
+        foreach (var child in a.d_4.EnsureNotNull())
+            foreach (var t2 in EnumerateTargets(child))
+                yield return t2;
+    }
+
+    public CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings ProjectItemSettings { get => w2.ProjectItemSettings; set => w2.ProjectItemSettings = value; }
+    public ItemFactory SourceFileSettings { get => i2; protected set => i2 = value; }
+
+    public override CMakeUri ActiveTargetInfo => this.p2(this.l2);
+
+    #region Parsing cache file
+
+    internal jc CurrentCodeModel { get => d1; set => d1 = value; }
+
+    ModelTypes.LibraryEntry CreateDebugOnlyTarget(ModelTypes.ProjectGroupDescriptor b, DebugOnlyTarget a)
+    {
+        if (string.IsNullOrEmpty(a?.Path))
+            return null;
+
+        var bd = MeldeTia.Tools.DataExtensions.ReplaceIfNullOrEmpty(PathHelper.j(a.Path), "/");
+        return new ModelTypes.LibraryEntry(b, new qe2.Message.Reply.CodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = PathHelper.e(a.Path), fullName = PathHelper.e(a.Path), artifacts = new[] { a.Path } }) { l = a, u = a.Path };
+    }
+
+    #endregion
+
+    #endregion
+
+    public w02 GetProjectWatcher(bool a = true)
+        => CommandRunner.a2.d_2?.w_2(wh.c, a);
+    public override p42 ActiveConfiguration => v3;
+    public bool IsRemoteBuild => bqg?.c3 == true;
+    public RemoteHostSettings RemoteHost => bqg.z1;
+
+    public h21[] CacheEntries => d1?.b?.entries?.Select(e => new h21 { b = e.name, a = e.value })?.Where(e => e.b != null)?.ToArray();
+
+    public override SccInformation SourceControlInfo
+    {
+        get => this.ProjectModeSettings.SourceControl;
+        set { this.ProjectModeSettings.SourceControl = value; this.o2(); }
+    }
+
+    public Type ProjectTypeInfo
+        => null;
+
+    #region ls2 implementation
+
+    ITargetCollection<ModelTypes.LibraryEntry> ls2<ModelTypes.LibraryEntry>.i2 => m1;
+
+    public jo1 c4 { get; } = jo1.b;
+
+    public fm2 y2 => new fm2 { c = ProjectItemSettings.SortSourcesByName, b = ProjectItemSettings.FoldSingleItemPathLevels };
+
+    public override e6 CreateCompileSettings()
+    {
+        return new e6(this.o1, null, CreatePropertyEditingInfo(null), false, null, by1.c);
+    }
+
+    public virtual string GetSourceGroupPath(ModelTypes.LibraryEntry a, string c, bool b)
+    {
+        if (!c.IsNullOrEmpty())
+            return a.h1 + "/" + c;
+        if (!b)
+            return a.h1;
+        try
+        {
+            var unique = a.c.Select(x => PathHelper.j(x.n)).Distinct().ToArray();
+            if (unique.Length == 1)
+                return PathHelper.i(a.h1, unique[0]);
+            if (unique.Length > 1)
+            {
+                // A common prefix is taken from the shortest directory when every other directory
+                // starts with it. Example: "src" and "src/x" give "src"; "src" and "lib" give no
+                // shared prefix, so the group path stays a.h1.
+                var shortestFirst = unique.OrderBy(s => s.Length).ToArray();
+                if (shortestFirst.Skip(1).FirstOrDefault(s => !s.StartsWith(shortestFirst[0])) == null)
+                    return PathHelper.i(a.h1, shortestFirst[0]);
+            }
+        }
+        catch
+        {
+        }
+        return a.h1;
+    }
+
+    #endregion
+
+    #region High-level bookkeeping
+
+    public override bool TryGetVirtualFolder(eq2 c, out VirtualSourceFolder b, bool a = false)
+    {
+        if (c is ModelTypes.LibraryEntry target)
+        {
+            // Per-target settings are keyed by target name, with "" for unnamed targets; a missing
+            // entry is created only when a is true.
+            if (j5.TryGetValue(CMakeTargetNode.GetTargetNameOrEmpty(target) ?? "", out var ts))
+            {
+                b = ts.RootVirtualSourceFolder;
+                if (b == null && a)
+                    b = ts.RootVirtualSourceFolder = new VirtualSourceFolder();
+            }
+            else
+            {
+                if (a)
+                    j5[CMakeTargetNode.GetTargetNameOrEmpty(target)] = new CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings { RootVirtualSourceFolder = (b = new VirtualSourceFolder()), TargetID = CMakeTargetNode.GetTargetNameOrEmpty(target) };
+                else
+                    b = null;
+            }
+
+            return true;
+        }
+
+        return base.TryGetVirtualFolder(c, out b, a);
+    }
+
+    public override string GetItemDisplayName(object a)
+    {
+        if (a is global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1 x)
+            return x.i;
+        return base.GetItemDisplayName(a);
+    }
+
+    public ISymbolFindResultsNode CreateSymbolFindResult(op2 a)
+    {
+        var p = p2(a.c);
+        var path = p.e();
+        if (!path.a)
+            throw new Exception("Backtrace entry contains no path");
+        var lines = (base.d_2.d_2(path)?.e ?? base.d_2.g_2(path, false)?.h_2) ?? throw new Exception($"Failed to open {path}");
+        var text = lines.TryGet(a.f) ?? throw new Exception($"No line {a.d} in {path}");
+
+        return new SymbolFindResultNode(a, p, text);
+    }
+
+    #region Command-line arguments
+
+    public string GetProgramArguments()
+    {
+        string argsStr = (this.o1?.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings is GDBLaunchParametersNewInstance debugParams ? debugParams.ProgramArguments : null;
+        if (argsStr == "$(SelectedCMakeTargetArgs)")
+        {
+            string startSelectedTarget = this.r4?.DisplayName;
+            if (startSelectedTarget != null)
+                return j5.GetOrDefault(startSelectedTarget).Debug.Arguments ?? "";
+        }
+
+        return argsStr;
+    }
+
+    public bool TrySetProgramArguments(string a, out string b)
+    {
+        var dp = this.o1?.Debug is DirectDebugSubsystemSettingsBase d && d.LaunchGDBSettings is GDBLaunchParametersNewInstance debugParams ? debugParams : null;
+        if (dp?.ProgramArguments == "$(SelectedCMakeTargetArgs)")
+        {
+            string startSelectedTarget = this.r4?.DisplayName;
+            if (startSelectedTarget != null)
+            {
+                var ts = j5.GetOrDefault(startSelectedTarget);
+                b = ts.Debug.Arguments;
+                ts.Debug.Arguments = a;
+                j5[startSelectedTarget] = ts;
+
+                this.r4?.DebugSettings?.UpdateDebugArgs(a);
+                o2();
+                return true;
+            }
+        }
+
+        if (dp != null)
+        {
+            b = dp.ProgramArguments;
+            dp.ProgramArguments = a;
+            o2();
+            return true;
+        }
+
+        b = null;
+        return false;
+
+    }
+
+    #endregion
+
+    #region Bookkeeping for target configuration tracking
+
+    static void CollectPlatformsAndConfigurations(IEnumerable<fj2> c, out HashSet<string> a, out HashSet<string> b)
+    {
+        a = new HashSet<string>();
+        b = new HashSet<string>();
+        foreach (var bp in c)
+        {
+            if (bp.g != null)
+                b.Add(bp.g);
+            if (bp.a != null)
+                a.Add(bp.a);
+        }
+    }
+
+    public bool SyncConfigurations()
+    {
+        CollectPlatformsAndConfigurations(base.a1_2.k.Select(p => yg.a(p, null)), out var initialPlatforms, out var initialConfigurations);
+        var rci = new RuntimeConfigurationInfo(base.a1_2, DefaultConfigurations, new[] { DefaultConfigurationName });
+
+        var newCfg = ShowConfigurationManager(rci, out var f);
+
+        if (f)
+        {
+            // An empty list from the manager is stored as null, which makes CreateConfigurations
+            // fall back to the default set.
+            if (newCfg.IsNullOrEmpty())
+                o1.Configurations = null;
+            else
+                o1.Configurations = newCfg;
+
+            t4.b(CreateConfigurations());
+            o2();
+
+            CollectPlatformsAndConfigurations(base.a1_2.k.Select(p => yg.a(p, null)), out var newPlatforms, out var newConfigs);
+
+            CollectPlatformsAndConfigurations(CommandRunner.a2.d_2.g1_2.g_2, out var dPlatforms, out var dConfigs);
+
+            var addedPlatforms = newPlatforms.Except(initialPlatforms).ToArray();
+            // Configurations already in the solution are not offered for addition, and only
+            // removals that exist in the solution are offered.
+            var addedConfigs = newConfigs.Except(initialConfigurations).Except(dConfigs).ToArray();
+            var removedPlatforms = initialPlatforms.Except(newPlatforms).Intersect(dPlatforms).ToArray();
+            var removedConfigs = initialConfigurations.Except(newConfigs).Intersect(dConfigs).ToArray();
+
+            if (addedConfigs.Length != 0 || addedPlatforms.Length != 0 || removedConfigs.Length != 0 || removedPlatforms.Length != 0)
+            {
+                var strs = addedPlatforms.Select(s => $"\tAdd the '{s}' platform").Concat(
+                    addedConfigs.Select(s => $"\tAdd the '{s}' configuration")).Concat(
+                    removedPlatforms.Select(s => $"\tRemove the '{s}' platform")).Concat(
+                    removedConfigs.Select(s => $"\tRemove the '{s}' configuration"));
+
+                if (DialogService.a1($"Do you want to apply the following changes to the solution:\r\n{string.Join("\r\n", strs.ToArray())}"))
+                    CommandRunner.a2.d_2.g1_2.k(addedPlatforms, addedConfigs, removedPlatforms, removedConfigs);
+            }
+        }
+
+        return f;
+    }
+
+    protected virtual List<VisualGDBConfiguration> ShowConfigurationManager(RuntimeConfigurationInfo a, out bool b)
+        => AdvancedConfigurationManagerWindow.Run(o1, a, out b);
+
+    #endregion
+
+    #region Navigation
+
+    public void ReloadConfigurations()
+    {
+        base.d_2.e_2(null);
+
+        if (!m1.IsRefreshing)
+        {
+            m1.BeginRefresh();
+            Reconfigure(ReloadMode.ReloadModeDefault, 0);
+        }
+    }
+
+    static CMakeProject()
+    {
+        DefaultConfigurations = new string[] { "Debug", "Release", "RelWithDebInfo", "MinSizeRel" };
+    }
+
+    #endregion
+
+    #region Discovering headers
+
+    private void DiscoverHeadersInBackground()
+    {
+        try
+        {
+            var cm = d1?.a;
+            if (cm == null)
+                return;
+
+            DiscoverHeaders(cm);
+        }
+        catch (Exception ex)
+        {
+            LoggingHub.w1.g(ex, $"failed to discover headers for targets");
+        }
+        finally
+        {
+            CommandRunner.z(OnHeadersDiscovered);
+        }
+    }
+
+    public void OpenRemoteFile()
+    {
+        if (bqf == null)
+            throw new Exception("This command is only supported for projects configured to access remote filesystem directly via SSH");
+
+        var path = pv.u1(null, bqg.z1, null, uc1.awx.a);
+        if (path != null)
+            base.d_2.f_2(this.p2(path).e(), false);
+    }
+
+    protected virtual bool IsBuildableTarget(ModelTypes.LibraryEntry a)
+    {
+        if (a?.p.type == "UTILITY")
+            return false;
+        return true;
+    }
+
+    private void DiscoverHeaders(ModelTypes a)
+    {
+        if (a == null)
+            return;
+
+        Dictionary<SearchDirectoryKey, string[]> fc = new Dictionary<SearchDirectoryKey, string[]>();
+
+        using (LoggingHub.w1.m("Locating headers for CMake targets...", -1))
+        {
+            foreach (var target in a.b)
+            {
+                try
+                {
+
+                    if (!IsBuildableTarget(target))
+                        continue;
+
+                    var discoverySpecs = new List<HeaderDiscoveryBase>();
+                    HeaderDirectoryDiscovery autoDiscovery = null;
+                    var b = new MakefileItem(target.h1, jo1.c);
+
+                    var headerDiscoveryMode = ProjectModeSettings.DefaultHeaderDiscoveryMode;
+                    string[] wellKnownIncludeDirectories = null;
+
+                    if (j5.TryGetValue(CMakeTargetNode.GetTargetNameOrEmpty(target), out var settings))
+                    {
+                        wellKnownIncludeDirectories = settings.AlternateHeaderDirectories;
+                        if (settings.HeaderDiscoveryMode != CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.AsGlobalSettings)
+                            headerDiscoveryMode = settings.HeaderDiscoveryMode;
+
+                        foreach (var r in settings.ResourceDirectories.EnsureNotNull())
+                            discoverySpecs.Add(new RegexHeaderDiscovery(b, r, target));
+                    }
+
+                    // Automatic discovery runs only for explicit modes; None and an unresolved
+                    // AsGlobalSettings add nothing, while resource-directory regexes still apply.
+                    if (headerDiscoveryMode != CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None && headerDiscoveryMode != CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.AsGlobalSettings)
+                    {
+                        discoverySpecs.Add(autoDiscovery = new HeaderDirectoryDiscovery(b,
+                            wellKnownIncludeDirectories == null || wellKnownIncludeDirectories.Length == 0
+                            ? new[] { b.g }
+                            : wellKnownIncludeDirectories.Select(p => b.a(p)).ToArray(),
+                            headerDiscoveryMode == CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.HeaderDirectoryAndSubdirectories,
+                            ProjectModeSettings.HeaderExtensions ?? HeaderExtensions.Split(';')));
+                    }
+
+                    foreach (var spec in discoverySpecs)
+                    {
+                        foreach (var dir in spec.a)
+                        {
+                            // Without a direct SSH filesystem, remote paths are mapped to local
+                            // ones and missing directories are skipped; with it, files are listed
+                            // on the remote side.
+                            if (bqf == null)
+                            {
+                                var local = this.bqg.q.GDBSourcePathToLocalSourcePath(dir, this.bqg.t, this.bqg.o, false);
+                                if (local == null || !System.IO.Directory.Exists(local))
+                                    continue;
+
+                                var cacheKey = new SearchDirectoryKey { a = local, b = spec.c };
+                                // Listings are cached per directory and recursion flag, so targets
+                                // sharing a directory scan the disk once.
+                                foreach (var h in fc.GetOrInsert(cacheKey, eee => Directory.GetFiles(eee.a, "*", eee.b ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly)))
+                                    if (spec.b_2(h))
+                                    {
+                                        var rel = RelativePathHelper.c(local, h, false);
+                                        spec.d.Add(spec.b.f(PathHelper.i(dir, rel)));
+                                    }
+                            }
+                            else
+                            {
+                                SourceFileItem2[] files;
+                                if (spec.c)
+                                {
+                                    var cacheKey = new SearchDirectoryKey { a = dir, b = true };
+                                    files = fc.GetOrInsert(cacheKey, ListRemoteFilesRecursive).Where(spec.b_2).Select(s => spec.b.f(s)).ToArray();
+                                }
+                                else
+                                {
+                                    var cacheKey = new SearchDirectoryKey { a = dir, b = false };
+                                    files = fc.GetOrInsert(cacheKey, ListRemoteFiles).Where(spec.b_2).Select(s => spec.b.f(PathHelper.i(dir, s))).ToArray();
+                                }
+                                spec.d.AddRange(files);
+                            }
+                        }
+                    }
+
+                    if (autoDiscovery?.d?.Count > 0)
+                        target.p1 = autoDiscovery.d.ToArray();
+
+                    target.i1 = discoverySpecs.OfType<RegexHeaderDiscovery>().Select(s => s.d()).ToArray();
+                }
+                catch (Exception ex)
+                {
+                    LoggingHub.w1.g(ex, $"failed to discover headers for {target.p.name}");
+                }
+            }
+        }
+    }
+
+    private abstract partial class HeaderDiscoveryBase
+    {
+        protected HeaderDiscoveryBase(MakefileItem b, string[] a, bool c)
+        {
+            this.d = new List<SourceFileItem2>();
+            this.b = b;
+            this.a = a;
+            this.c = c;
+        }
+    }
+
+    private partial class HeaderDirectoryDiscovery : HeaderDiscoveryBase
+    {
+        public HeaderDirectoryDiscovery(MakefileItem a, string[] c, bool b, string[] d) : base(a, c, b)
+        {
+            this.a = d.ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+        }
+
+        public override bool b_2(string a)
+        {
+            return this.a.Contains(PathHelper.g(a));
+        }
+    }
+
+    private partial class RegexHeaderDiscovery : HeaderDiscoveryBase
+    {
+        public override bool b_2(string a)
+        {
+            // An empty regex list accepts every file.
+            if (this.b.Count == 0)
+                return true;
+            var fileName = PathHelper.e(a);
+            foreach (Regex re in this.b)
+                if (re.IsMatch(fileName))
+                    return true;
+            return false;
+        }
+
+        public ModelTypes.v d()
+        {
+            return new ModelTypes.v { b = base.d.ToArray(), a = this.a, c = this.c };
+        }
+    }
+
+    private partial struct SearchDirectoryKey
+    {
+        public override string ToString()
+        {
+            return this.a;
+        }
+    }
+
+    protected virtual void OnTargetsLoaded(jc a)
+    {
+
+    }
+
+    void OnCodeModelReceived(object b, jc a)
+    {
+        OnTargetsLoaded(a);
+        try
+        {
+            // Header discovery runs on the delivering thread before the UI update is queued, so
+            // the model assigned below already holds discovered headers.
+            DiscoverHeaders(a?.a);
+        }
+        catch (Exception ex)
+        {
+            LoggingHub.w1.g(ex, $"failed to discover headers for targets");
+        }
+
+        CommandRunner.e3(() =>
+          {
+              try
+              {
+                  // Results from a client replaced by a later Reconfigure are dropped: the sender
+                  // must still be the current a2.
+                  if (b != a2?.b2)
+                      return;
+                  // A model that carries an error object still updates the tree but marks the
+                  // project failed.
+                  if (a.a?.p != null)
+                      q_2 = new sl1(m22.a, true);
+                  else
+                      q_2 = new sl1(m22.b, true);
+                  this.CurrentCodeModel = a;
+                  m1.EndRefresh();
+                  UpdateState();
+              }
+              catch (Exception ex)
+              {
+                  this.u = ex;
+                  UpdateState(sl1.d(m22.a));
+              }
+          }, false);
+    }
+
+    public override void Dispose()
+    {
+        r1?.b_2("Shutting down CMake project for " + bqe.SavedFileName + "...");
+        a2?.Dispose();
+        bqf?.Dispose();
+        bqg?.Dispose();
+        r1?.Dispose();
+        m1.Dispose();
+        base.Dispose();
+    }
+
+    private void OnHeadersDiscovered()
+    {
+        ScheduleReload(false);
+    }
+
+    private bool IsStartupTarget(CMakeTargetNode a)
+        => CMakeTargetNode.GetTargetName(a.Model) == w2.StartupTarget;
+
+    private jd2 CreateDefaultConfiguration(string a)
+        => new jd2(this, a, null);
+
+    private bool ReconfigureForMissingMakefile(u7 a)
+    {
+        var server = this.a2;
+        // Reconfigures only when the project is not failed and a client that supports it exists;
+        // otherwise the caller handles the missing Makefile itself.
+        if (base.q_2.c == m22.a || server == null || !server.t_4)
+            return false;
+
+        zj1 forwarder = (line, isError, action) =>
+        {
+            if (action != null)
+            {
+                a.p()?.t_2(line, action);
+                return;
+            }
+            a.v(line, isError ? OutputLineType.StdErr : OutputLineType.StdOut);
+        };
+
+        try
+        {
+            server.v_2 += forwarder;
+            a.v("Reconfiguring project due to missing Makefile...", OutputLineType.Raw);
+            server.v_4(a.p()?.h_2(), true);
+        }
+        finally
+        {
+            // The forwarder is detached even when reconfiguration throws, so later CMake output
+            // does not reach a finished build log.
+            server.v_2 -= forwarder;
+        }
+        return true;
+    }
+
+    private void ReloadDeferred()
+    {
+        Reconfigure(ReloadMode.ReloadModeDefault, 0);
+    }
+
+    private string[] ListRemoteFilesRecursive(SearchDirectoryKey a)
+        => bqf.a1(a.a);
+
+    private string[] ListRemoteFiles(SearchDirectoryKey a)
+        => bqf.i1(new[] { bqf.n + "/" + a.a })[0].b.EnsureNotNull().ArraySelect(e => e.g);
+
+    #endregion
+
+    public void UploadBuildArtifact(SourceFileItem a)
+    {
+        var ch = a.n1;
+        try
+        {
+            if (bqg?.o == true && this.bqf == null)
+            {
+                if (!(this.bqg.x1?.x1 is xe2))
+                {
+                    r1?.b_2("Uploading " + ch.i + " to " + ch.c + "...");
+                    if (!this.bqg.x1.i(ch.c, ch.i, null))
+                        throw new Exception($"Failed to upload {ch.i} to {ch.c}");
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            DialogService.p(ex);
+        }
+
+        // w3 guards against re-entry: closing CMake-group documents can call back here, and the
+        // flag stops a nested reload.
+        if (!w3)
+        {
+            try
+            {
+                w3 = true;
+                base.d_2.e_2(h => (h as SourceFileItem)?.i?.g is CMakeFilesGroup);
+            }
+            finally
+            {
+                w3 = false;
+            }
+
+            m1.BeginRefresh();
+            Reconfigure(ReloadMode.ReloadModeDefault, 0);
+        }
+    }
+
+    public DiscoveredHeaderDirectoryAddContext[] GetSupportedAddContexts(string a)
+    {
+        var targets = new List<object>();
+        object selected = null;
+        if (a != null)
+        {
+            foreach (var target in TargetNodes)
+            {
+                targets.Add(target);
+                foreach (var src in target.Model.c)
+                {
+                    if (this.p2(src.g).i.ToLower() == a.ToLower())
+                    {
+                        LoggingHub.w1.d("Found " + a + " in the source file list for " + ((global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>)target).o + ".");
+                        selected = target;
+                        break;
+                    }
+                }
+            }
+        }
+
+        // With exactly one target, that target is preselected even when the file was not found in
+        // its sources.
+        if (targets.Count == 1)
+            selected = targets[0];
+
+        return new DiscoveredHeaderDirectoryAddContext[]
+        {
+            new DiscoveredHeaderDirectoryAddContext.SpecificTarget(DiscoveredHeaderDirectoryAddContext.TargetType.CMake, targets.ToArray(), selected)
+        };
+    }
+
+    public void AddIncludeDirectories(IEnumerable<AutoDiscoveredDirectory> a, DiscoveredHeaderDirectoryAddContext b)
+    {
+        var target = (b as DiscoveredHeaderDirectoryAddContext.SpecificTarget)?.SelectedTarget as CMakeTargetNode;
+        if (target == null)
+            throw new Exception("Cannot add CMake include directory without a known target");
+        // Include directories are added through the edit manager for the selected target's CMake
+        // file.
+        m1.AddIncludeDirectories(target.Model, this.l2, a);
+    }
+
+    public override string[] GetExtraFilesMatching(string a)
+    {
+        var baseDir = Path.GetDirectoryName(base.b_2);
+        return w2.ExtraFiles.EnsureNotNull()
+            .Where(f => f.EndsWith(a, StringComparison.InvariantCultureIgnoreCase))
+            .Select(f => Path.Combine(baseDir, f))
+            .ToArray();
+    }
+
+    public ProjectItemResult RenameSourceFile(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1 a, string b)
+    {
+        ProjectItemResult result;
+        if (a.g is NatvisFilesGroup natvis)
+            result = natvis.RenameItem(a, b);
+        else if (a.g is CMakeTargetNode target)
+            result = m1.RemoveOrRenameSourceFile(target.Model, a, b);
+        else
+            throw new NotSupportedException("Don't know how to rename a source file from " + a.g?.ToString());
+        return result;
+    }
+
+    public bool SourceFileExists(CMakeUri a)
+    {
+        if (a.f == PathComparison.c || bqf == null)
+            return File.Exists(a.i);
+        return bqf.r(a.i);
+    }
+
+    public ProjectItemResult DeleteSourceFile(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1 a)
+    {
+        ProjectItemResult result = default;
+        if (a.g is NatvisFilesGroup natvis)
+            natvis.RemoveItem(a);
+        else if (a.g is CMakeTargetNode target)
+            result = m1.RemoveOrRenameSourceFile(target.Model, a, null);
+        else
+            throw new NotSupportedException("Don't know how to delete a source file from " + a.g?.ToString());
+        return result;
+    }
+
+    public void BuildTarget(ModelTypes.LibraryEntry b, VirtualProjectBuildType c, bool d = false, bool a = false)
+    {
+        var request = new CMakeBuildRequest { e = b };
+        ((cl2)request).b = c;
+        request.b = d;
+        request.c = a;
+        ((cl2)request).a = true;
+        t(request);
+    }
+
+    public bool HasSourceItem(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1 a)
+        => a.g != null;
+
+
+    #endregion
+
+    protected virtual CMakeEditManager CreateTargetTracker()
+        => new CMakeEditManager(this);
+
+
+    private partial class IntelliSenseSetupProvider : m92
+    {
+        public IntelliSenseSetupProvider(CMakeProject c, ModelTypes a, u7 b)
+        {
+            this.f = c;
+            this.a = a;
+            this.d = b;
+
+            if (b?.o == true)
+                try
+                {
+                    if (RemoteHostSettings.ExtractHostName(b.z1, out var hostname))
+                        this.g = new n4().d(hostname, true);
+                }
+                catch
+                {
+                }
+        }
+
+        public void d_2(SourceFileCollection b, Dictionary<string, bool> a)
+        {
+            foreach (var t in (this.a?.b).EnsureNotNull())
+            {
+                foreach (var s in t.c)
+                {
+                    try
+                    {
+                        var p = this.f.p2(s.g).i;
+                        b[p] = (a.TryGetValue(PathHelper.g(p), out var fm) && fm);
+                    }
+                    catch
+                    {
+                    }
+                }
+
+                this.c(b, t, a);
+
+            }
+        }
+
+        public void b(SourceFileCollection b, Dictionary<string, bool> a)
+        {
+            if (!this.f.m1.IsCacheEmpty)
+                foreach (var target in (this.a?.b).EnsureNotNull())
+                    this.c(b, target, a);
+        }
+
+        void c(SourceFileCollection b, ModelTypes.LibraryEntry c, Dictionary<string, bool> a)
+        {
+            CMakeEditManager.EditableTargetState targetFileNamesList = this.f.m1.GetEditState(c);
+            if (targetFileNamesList == null) return;
+
+            foreach (var synthesizedImplicitAutogeneratedFile in targetFileNamesList.c)
+            {
+                // Synthesized files are added under the target's source directory; originals
+                // listed in a are removed and replaced by their mapped names, if any.
+                var dest = this.f.p2(c.h1 + "/" + synthesizedImplicitAutogeneratedFile).i;
+                b[dest] = a != null
+                    ? a.GetOrDefault(PathHelper.g(dest))
+                    : true;
+            }
+
+            foreach (var originalAutogeneratedFile in targetFileNamesList.a)
+            {
+                b.Remove(this.f.p2(c.h1 + "/" + originalAutogeneratedFile.Key).i);
+                //safety check when the value is null
+                if (originalAutogeneratedFile.Value.a != null)
+                {
+                    var dest = this.f.p2(c.h1 + "/" + originalAutogeneratedFile.Value.a).i;
+                    b[dest] = a != null
+                        ? a.GetOrDefault(PathHelper.g(dest))
+                        : true;
+                }
+            }
+        }
+
+        public bool f_2(string a)
+            => d?.w3(a, this.g) == true;
+
+        public fl1 e_2(CFLAGSFilters b, SourceFileCollection a, Dictionary<string, bool> d, IntelliSenseSetupProgressObject e, CodeSenseProfile c)
+        {
+            var map = new Dictionary<string, v6>(StringComparer.InvariantCultureIgnoreCase);
+            var defs = new List<v6>();
+
+            foreach (var target in (this.a?.b).EnsureNotNull())
+                if (!(target.e.c.IsNullOrEmpty()))
+                    foreach (var sg in target.e.b.EnsureNotNull())
+                        if (sg.a != null)
+                        {
+                            var inf = sg.b;
+                            // Every language except "C" is treated as C++ for this group of flags.
+                            var def = new v6(b) { b = (inf.language != "C") };
+                            var defid = def.i();
+                            defs.Add(def);
+                            foreach (var macro in inf.defines.EnsureNotNull())
+                                defid.h.Add(PreprocessorMacro.FromAEqualsBForm(macro.define, true));
+                            foreach (var include in inf.includes.EnsureNotNull())
+                                defid.cjk.Add(new xm2.d { b = PathHelper.c(include.path), f = include.isSystem ? xm2.j.b : xm2.j.a });
+                            if (!target.p.link.sysroot.path.IsNullOrEmpty())
+                                defid.c.Add("--sysroot=" + target.p.link.sysroot.path);
+
+                            foreach (var frag in inf.compileCommandFragments.EnsureNotNull())
+                                if (!string.IsNullOrEmpty(frag.fragment))
+                                    def.m(global::u.q(frag.fragment), false);
+
+                            foreach (var t in sg.a)
+                                try
+                                {
+                                    var p = this.f.p2(t.c.g).i;
+                                    map[p] = def;
+                                    bool included = false;
+                                    if (a != null)
+                                        a[p] = (d?.TryGetValue(PathHelper.g(p), out included) ?? false) & included;
+                                }
+                                catch
+                                {
+                                }
+                        }
+
+            if (a != null)
+            {
+                CommandRunner.o2(() => this.b(a, d));
+            }
+
+            return new fl1
+            {
+                f = map,
+                e = defs,
+                a = f.q_2.b
+                    ? ExistingFileReattachingMode.UseComparatorWhenPossible
+                    : ExistingFileReattachingMode.OnlyByPath
+            };
+        }
+    }
+
+    public partial class SettingsFileSource : IRequestTarget
+    {
+        public SettingsFileSource(string a, IEnumerable<string> b)
+        {
+            this.b = new MakefileItem(a, jo1.d);
+            var a1 = b?.ToList();
+            if (a1 == null)
+                a1 = new List<string>();
+
+            this.a = a1;
+        }
+        public string UniqueID => "<settings file list>";
+
+        public List<global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1> d(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry> a)
+        {
+            return this.a.EnsureNotNull().Select(c => new global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1(b.f(c), a) { e = 15 }).ToList();
+        }
+    }
+
+    private partial class SymbolFindResultNode : ISymbolFindResultsNode
+    {
+        public ColoredTextBlock[] Text => this.a;
+
+        public SymbolFindResultNode(op2 b, CMakeUri a, string c)
+        {
+            this.b = b;
+            this.c = a;
+
+            c = c.Trim();
+            var text = new List<ColoredTextBlock>();
+            text.Add(new ColoredTextBlock { Text = $"{b.c} ({b.d}): " });
+            // Highlights the first match of the search text in yellow; when there is none, the
+            // line is shown unmarked.
+            var pos = c.IndexOf(b.e ?? "");
+            if (b.e.IsNonTrivial() && pos != -1)
+            {
+                text.Add(new ColoredTextBlock { Text = c.Substring(0, pos) });
+                text.Add(new ColoredTextBlock { Text = c.Substring(pos, b.e.Length), Background = System.Windows.Media.Brushes.Yellow });
+                text.Add(new ColoredTextBlock { Text = c.Substring(pos + b.e.Length) });
+            }
+            else
+                text.Add(new ColoredTextBlock { Text = c });
+
+            this.a = text.ToArray();
+        }
+
+        public int ImageIndex => -1;
+
+        public ISymbolFindResultsNode[] ChildNodes => null;
+
+        public void OnDoubleClick()
+        {
+            // Line numbers in results start at 1, and the editor call takes them from 0.
+            CommandRunner.a2.d_2.h1_2(c.i, b.d - 1, -1, bk1.a);
+        }
+
+        public void TriggerTextUpdate()
+        { }
+    }
+
+
+
+    private class HighLevelFixTip : IHighLevelHeaderDiscoveryTip
+    {
+        public string Text => "Some targets in this project are defined via custom macros. We recommend defining a custom target schema so that VisualGDB can automatically edit the macros.";
+
+        public string ButtonText => "Show details";
+
+        public event EventHandler HighLevelFixAttempted;
+
+        public void Dispose()
+        {
+
+        }
+
+        public void DoPeriodicUpdates()
+        {
+
+        }
+
+        public void Execute()
+        {
+            rx2.c(rx2.b.d1);
+        }
+    }
+
+    private partial class CMakeBuildRequest : cl2
+    {
+    }
+
+    private partial class StartupTargetProvider : StartupTarget
+    {
+        public StartupTargetProvider(CMakeProject a)
+        {
+            this.h = a;
+        }
+
+        public object[] f_2
+            => h.TargetNodes.Where(a => a.IsApplication).ToArray();
+
+        public object a_2
+        {
+            get => h.r4;
+            set
+            {
+                if (value is CMakeTargetNode mt)
+                    this.h.SetStartupTarget(mt);
+                else
+                    throw new Exception("Invalid property value");
+            }
+        }
+
+        public bool g_2
+        {
+            get { return false; }
+        }
+
+        public bool d_2(object a)
+        {
+            return false;
+        }
+    }
+
+    private class ConfigurationSet : sb2, gv1
+    {
+        public ConfigurationSet(p42[] a) : base()
+        {
+            this.k = a;
+        }
+
+        public p42[] k
+        {
+            get => this.a;
+            private set => this.a = value;
+        }
+
+        public event EventHandler<i7> f_2;
+
+        public void b(p42[] a)
+        {
+            var platforms = this.k.Select(p => p.a_2).WhereNotNull().Distinct().ToArray();
+            var configs = this.k.Select(p => p.i_2).WhereNotNull().Distinct().ToArray();
+
+            // The old and new sets are compared: event jh2.b fires for added configurations, jh2.a
+            // for removed ones, jh2.c and jh2.e likewise for platforms.
+            k = a ?? new p42[0];
+
+            var newPlatforms = this.k.Select(p => p.a_2).WhereNotNull().Distinct().ToArray();
+            var newConfigs = this.k.Select(p => p.i_2).WhereNotNull().Distinct().ToArray();
+
+            f(newConfigs, configs, jh2.b);
+            f(configs, newConfigs, jh2.a);
+            f(newPlatforms, platforms, jh2.c);
+            f(platforms, newPlatforms, jh2.e);
+        }
+
+        private void f(string[] b, string[] c, jh2 a)
+        {
+            foreach (var n in c.Except(b))
+                this.f_2?.Invoke(this, new i7 { b = n, a = a });
+        }
+    }
+
+    private partial class SolutionExplorerPropertyWrapper : sg1
+    {
+        [System.ComponentModel.Category("Sorting/Grouping"), CategoryAttribute("Group Sources By Types", "If enabled, sources inside CMake targets will be grouped into virtual filters like 'Source Files' and 'Header Files' according to extensions.")]
+        public bool GroupSourcesByTypes { get => _Settings.GroupSourcesByTypes; set => _Settings.GroupSourcesByTypes = value; }
+
+        [System.ComponentModel.Category("Sorting/Grouping"), CategoryAttribute("Group Sources By Paths", "If enabled, sources from multiple directories will be grouped according to their directories.")]
+        public bool GroupSourcesByPaths { get => _Settings.GroupSourcesByPaths; set => _Settings.GroupSourcesByPaths = value; }
+
+        [System.ComponentModel.Category("Sorting/Grouping"), CategoryAttribute("Group Targets By Paths", "If enabled, targets from multiple directories will be grouped according to their directories.")]
+        public bool GroupTargetsByPaths { get => _Settings.GroupTargetsByPaths; set => _Settings.GroupTargetsByPaths = value; }
+
+        [System.ComponentModel.Category("Sorting/Grouping"), CategoryAttribute("Sort Targets By Name", "If enabled, targets will be shown in the alphabetic order (regardless of the order reported by CMake)")]
+        public bool SortTargetsByNames { get => _Settings.SortTargetsByName; set => _Settings.SortTargetsByName = value; }
+
+        [System.ComponentModel.Category("Sorting/Grouping"), CategoryAttribute("Sort Sources By Name", "If enabled, sources will be shown in the alphabetic order (regardless of the order reported by CMake)")]
+        public bool SortSourcesByNames { get => _Settings.SortSourcesByName; set => _Settings.SortSourcesByName = value; }
+
+        [System.ComponentModel.Category("Sorting/Grouping"), CategoryAttribute("Combine Trivial Folder Nodes", "If enabled, nested folder nodes with only 1 child will be automatically combined (e.g. 2x '..' into '../..').")]
+        public bool FoldSingleItemPathLevels { get => _Settings.FoldSingleItemPathLevels; set => _Settings.FoldSingleItemPathLevels = value; }
+
+        [System.ComponentModel.Category("Up-to-date Checks"), CategoryAttribute("Reload Project Automatically", "Automatically reload the project if CMake reports it as outdated.")]
+        public bool AutoRefreshProject { get => _Settings.AutoRefreshProject; set => _Settings.AutoRefreshProject = value; }
+
+        [System.ComponentModel.Category("Up-to-date Checks"), CategoryAttribute("Always Consider Outdated", "Bypasses the quick up-to-date check and always considers the project outdated.")]
+        public bool AlwaysConsiderOutdated { get => _Settings.AlwaysConsiderOutdated; set => _Settings.AlwaysConsiderOutdated = value; }
+
+        [System.ComponentModel.Category("Usability"), CategoryAttribute("Hide Redundant Targets", "This option allows hiding CMake targets that are reported multiple types within different projects (this normally happens when one CMake-level project references another one)")]
+        public CMakeBuildSubsystemSettings.RedundantTargetHideMode RedundantTargetMode { get => _Settings.RedundantTargetMode; set => _Settings.RedundantTargetMode = value; }
+
+        [System.ComponentModel.Category("Usability"), CategoryAttribute("Build all Targets in a Target's subdirectory", "If enabled, selecting 'Build Target' on a target in Solution Explorer will build all targets in that directory.")]
+        public bool BuildAllTargetsInSubdir { get => _Settings.BuildAllTargetsInSubdir; set => _Settings.BuildAllTargetsInSubdir = value; }
+
+
+        public SolutionExplorerPropertyWrapper(CMakeProject project)
+        {
+            _Project = project;
+            _Settings = _Project.ProjectItemSettings;
+        }
+
+        public IDisposable CreateCommitScope()
+        {
+            return new x01(EndCommit);
+        }
+
+        void EndCommit()
+        {
+            // Saves and reloads only when a setting actually changed on commit.
+            if (!_Settings.Equals(_Project.ProjectItemSettings))
+            {
+                _Project.ProjectItemSettings = _Settings;
+                _Project.ScheduleReload(false);
+                _Project.o2();
+            }
+        }
+    };
+
+    private partial class DeploymentSettingsWrapper : lr1, sg1
+    {
+        public DeploymentSettingsWrapper(CMakeProject project)
+        {
+            _Project = project;
+            BeforeLoad();
+        }
+
+
+        public IDisposable CreateCommitScope()
+        {
+            return new x01(EndCommit);
+        }
+
+        void EndCommit()
+        {
+            // Writes back and saves only when a deployment value changed.
+            if (_Project.w2.DeploymentDirectory != DeploymentDirectory || _Project.w2.SetLDLibraryPathFromDependentArtifacts != SetLDLibraryPathFromDependentArtifacts)
+            {
+                _Project.w2.DeploymentDirectory = DeploymentDirectory;
+                _Project.w2.SetLDLibraryPathFromDependentArtifacts = SetLDLibraryPathFromDependentArtifacts;
+                _Project.o2();
+            }
+        }
+
+
+        public void BeforeLoad()
+        {
+            DeploymentDirectory = _Project.w2.DeploymentDirectory;
+            SetLDLibraryPathFromDependentArtifacts = _Project.w2.SetLDLibraryPathFromDependentArtifacts;
+        }
+    };
+
+    protected class CMakeProjectException : Exception
+    {
+        public CMakeProjectException(string a) : base(a) { }
+    }
+}

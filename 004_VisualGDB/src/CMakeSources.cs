@@ -1,0 +1,437 @@
+using MeldeTia.Tools;
+using ZalmeZa.Building;
+using ZalmeZa.CodeModel;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using VisualGDB.CMakeClient;
+
+/// <summary>
+/// Tree node for one entry of a target's linked libraries. It can be shown in the property grid and
+/// removed through RemoveReference.
+/// </summary>
+internal class ReferenceItem : FileItemBase, IBrowsable
+{
+    private ProjectModel2.ReferenceEntry _DirectReference;
+
+    public ReferenceItem(CMakeProject hostingProject, ProjectModel2.ReferenceEntry reference) : base(hostingProject, false)
+    {
+        Style = DefaultFolderKind.g;
+        this.ShortName = reference.g;
+        IconIndex = CMakeImageIndex.Reference;
+        _DirectReference = reference;
+        // Runs the same refresh as a later model update, so a test-framework reference gets its
+        // unit-test icon and name straight away.
+        UpdateFilter(reference);
+    }
+
+    public class BrowseObject
+    {
+        private readonly ReferenceItem _Item;
+
+        public BrowseObject(ReferenceItem sourceFileItem)
+        {
+            _Item = sourceFileItem;
+        }
+        public string FullPath { get { return _Item._DirectReference?.e; } }
+        public string RawPath { get { return _Item._DirectReference?.c; } }
+    }
+
+
+    public override BrowseNode CreateProperties() => new PropertyBag(new BrowseObject(this), Label, "CMake Reference");
+
+    public virtual IconKind Kind => IconKind.e;
+
+    public string Label2 => null;
+
+    public bool IsContainer => false;
+
+    public override bool UpdateFilter(object tag)
+    {
+
+        // Returns true only when the tag is a reference whose e matches the current one, meaning
+        // this node now takes the new entry. Any other tag returns false and leaves the node
+        // unchanged.
+        if (tag is ProjectModel2.ReferenceEntry reference)
+        {
+            if (reference.e == _DirectReference?.e)
+            {
+                // Test-framework targets are labelled through the CMake cache. With no cache
+                // loaded the short name is null rather than falling back to g.
+                if(CMakeProject.IsTestFrameworkTarget(reference.d))
+                {
+                    IconIndex = CMakeImageIndex.UnitTest;
+                    IArtifactSource cache = project.CMakeCache;
+                    this.ShortName = cache == null ? null : KeyNameExtensions.ComposeKey(cache, reference.d.y.name, "TEST_FRAMEWORK_NAME");
+                }
+                else
+                {
+                    IconIndex = CMakeImageIndex.Reference;
+                    this.ShortName = reference.g;
+                }
+                // Keeps the newest entry so that later removal and the browse paths use current
+                // data.
+                _DirectReference = reference;
+                return true;
+            }
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// Looks up the matching target_link_libraries() entry before asking the user, so a missing
+    /// entry fails with an exception and no prompt appears.
+    /// </summary>
+    public void RemoveReference(bool allowParentShift)
+    {
+        ProjectModel2.ReferenceEntry direct = _DirectReference;
+        // d is the referenced target. Without it there is no name to match against the link
+        // statements.
+        if (direct.d == null)
+            throw new Exception("Could not locate a target corresponding to " + direct.e);
+        CMakeEditManager.BuildTargetInfo2 parent = project.l.GetReferencedProperties(direct.f);
+        string targetName = direct.d.y.name;
+        var linkLibrariesStatement = parent.b?.SelectMany(v => v.Entries).FirstOrDefault(v => v.f == targetName);
+
+        // If the entry does not match the target's plain name, the lookup tries again with the
+        // name given by GetTargetName.
+        if (linkLibrariesStatement == null)
+        {
+            var definedInFile = project.l.GetTargetName(direct.d);
+            linkLibrariesStatement = parent.b?.SelectMany(v => v.Entries).FirstOrDefault(v => v.f == definedInFile);
+        }
+
+        if (linkLibrariesStatement == null)
+            throw new Exception("Unable to locate a direct reference to " + direct.g + " among target_link_libraries() statements for " + direct.f.y.name);
+
+        if (Dialogs2.f("Remove reference to " + direct.g + "?"))
+        {
+            // Clearing f marks the statement entry for removal. The changes collection below must
+            // also be updated, or the reload rebuilds the old state.
+            linkLibrariesStatement.f = null;
+            var editedCMakeFile = project.l.GetTargetState(direct.f);
+            if (editedCMakeFile == null)
+                throw new Exception("Could not locate changes collection for target");
+            editedCMakeFile.c.Remove(direct.g);
+            editedCMakeFile.i.Add(direct.d.FullPath);
+
+            // Reloads so the tree drops this node. It runs only after the user confirms.
+            project.ReloadProject(false);
+        }
+    }
+
+    public void SetPath(string newPath)
+    {
+        throw new NotSupportedException();
+    }
+
+    public void OnPathChanged(string newPath)
+    {
+    }
+}
+
+/// <summary>
+/// Root node of the CMake project. It lays out the virtual folders and the targets, takes dropped
+/// folders to remove them from virtual folders, and handles the project-level commands.
+/// </summary>
+internal class ProjectItem2 : FileItemBase, ISymbolMapper
+{
+    private bool _IsFailed;
+    private UsageKind _UsedAPI;
+
+    public bool IsFailed
+    {
+        get
+        {
+            return _IsFailed;
+        }
+        // Setting the flag also changes the icon and caption. A failed project shows the whole m
+        // path plus " (failed)", otherwise the file name without extension.
+        set 
+        {
+            IconIndex = value ? CMakeImageIndex.CMake_DirtyFiles : CMakeImageIndex.CMake;
+            ShortName = value ? (Path2.m + " (failed)") : Path.GetFileNameWithoutExtension(Path2.m);
+            _IsFailed = value;
+        }
+    }
+
+    public UsageKind Usage
+    {
+        get
+        {
+            return _UsedAPI;
+        }
+        private set
+        {
+            _UsedAPI = value;
+        }
+    }
+
+    public ProjectItem2(CMakeProject hostingProject, ProjectModel2 tag) : base(hostingProject, true)
+    {
+        Path2 = new BrowseSettings(((CMakeProjectModel)hostingProject).x, ((CMakeProjectModel)hostingProject).x, false);
+        Style = DefaultFolderKind.f;
+        IconIndex = CMakeImageIndex.CMake;
+        // Called through the setter so that the icon and caption start in the not-failed state.
+        IsFailed = false;
+        Commands = CreateCommandHandler(hostingProject);
+        UpdateFilter(tag);
+    }
+
+    public class BrowseObject
+    {
+        private readonly ProjectItem2 _Item;
+
+        public string FullPath
+        {
+            get
+            {
+                return ((CMakeProjectModel)_Item.project).x;
+            }
+        }
+
+        [FormattingException("Code Model API", null)]
+        public UsageKind UsedAPI
+        {
+            get
+            {
+                return _Item.Usage;
+            }
+        }
+
+        public StartupTargetType StartupTarget
+        {
+            get
+            {
+                return _Item.project.p4;
+            }
+        }
+
+        public BrowseObject(ProjectItem2 rootCodeModelItem)
+        {
+            _Item = rootCodeModelItem;
+        }
+    }
+
+    /// <summary>
+    /// Walks the folder tree depth first, building one object per folder. Each listed content path
+    /// is mapped to its folder, and if a path appears in several folders the last one visited wins.
+    /// </summary>
+    private static void CreateVirtualFolders(List<VirtualProjectItemFolder> virtualFolders, ICollection<VirtualFolderObject> output, VirtualFolderObject parentFolder, Dictionary<string, VirtualFolderObject> virtualFolderMap)
+    {
+        foreach (var folder in virtualFolders.EnsureNotNull())
+        {
+            VirtualFolderObject newFolder = new VirtualFolderObject(folder, parentFolder);
+            output.Add(newFolder);
+            foreach(var path in folder.Contents)
+                virtualFolderMap[path] = newFolder;
+            CreateVirtualFolders(folder.Subfolders, newFolder.SubfolderObjects, newFolder, virtualFolderMap);
+        }
+    }
+
+    public override bool UpdateFilter(object tag)
+    {
+        var data = tag as ProjectModel2;
+        if (data == null)
+            return false;
+
+        // Usage is refreshed even when the model has no configurations and the method returns
+        // false.
+        Usage = data.m;
+        if (data.u.Length == 0)
+            return false;
+
+        List<VirtualFolderObject> virtualFolders = new List<VirtualFolderObject>();
+        Dictionary<string, VirtualFolderObject> virtualFolderMap = null;
+        // The virtual folder map stays null when no virtual folders are set, and FilterTargets
+        // must accept a null map.
+        if ((project.ProjectModeSettings.VirtualFolders?.Count ?? 0) > 0)
+        {
+            virtualFolderMap = new Dictionary<string, VirtualFolderObject>();
+            CreateVirtualFolders(project.ProjectModeSettings.VirtualFolders, virtualFolders, null, virtualFolderMap);
+
+            //Also apply folders to targets
+            foreach(ProjectModel2.ProjectTarget target in data.z)
+            {
+                if(virtualFolderMap.TryGetValue(target.a_4, out var folder))
+                {
+                    folder.MatchedItems.Add(target);
+                    target.q = folder;
+                }
+                else
+                    target.q = null;
+            }
+        }
+
+        ProjectModel2.CMakeConfig[] configs = data.u;
+        List<IIdentifiable> nodes = virtualFolders.Cast<IIdentifiable>().ToList();
+        virtualFolders = null;
+
+        // Subclasses may add nodes and may replace the configs array, so configs is read only
+        // after this call.
+        FilterTargets(nodes, data, virtualFolderMap, ref configs);
+
+        IEnumerable<IIdentifiable> tail;
+        // With exactly one configuration its items are shown directly. With several, each
+        // configuration becomes its own child node.
+        if (configs.Length == 1)
+        {
+            configs[0].h();
+            tail = GetFilteredItems(project.ProjectItemSettings.GroupTargetsByPaths, configs[0].i, configs[0].g, null, null);
+        }
+        else
+            tail = configs;
+
+        // Child order is virtual folders, then the targets or configurations, then any extra
+        // project sections.
+        UpdateChildrenRecursively2(nodes.Cast<IIdentifiable>().Concat(tail).Concat(project.GetExtraProjectSections()));
+        Commands = CreateCommandHandler(project);
+
+        return true;
+    }
+
+    protected virtual CommandHandlerBase CreateCommandHandler(CMakeProject hostingProject)
+    {
+        return new CommandHandlerBase(hostingProject);
+    }
+
+    protected virtual void FilterTargets(List<IIdentifiable> nodes, ProjectModel2 data, Dictionary<string, VirtualFolderObject> virtualFolderMap, ref ProjectModel2.CMakeConfig[] configs)
+    {
+    }
+
+    public override BrowseNode CreateProperties() => new PropertyBag(new BrowseObject(this), Label, "CMake Project") { d_2 = project.GetSolutionExplorerItems() };
+
+    /// <summary>
+    /// A drop is accepted, as Control, only when every dragged item has a folder parent. An empty
+    /// drag returns None.
+    /// </summary>
+    public ModifierKeys2 SelectSymbols(IEnumerable<DragItem> items)
+    {
+        if (items.FirstOrDefault() != null)
+        {
+            if (items.Select(v => v.ParentObject).OfType<IFolderItem>().Count() == items.Count())
+                return ModifierKeys2.Control;
+        }
+
+        return ModifierKeys2.None;
+    }
+
+    public void MapSymbols(IEnumerable<DragItem> items, ModifierKeys2 modifiers)
+    {
+        // The settings are saved and the project reloaded before the target path is reopened, so
+        // the refreshed tree already shows the folder removal.
+        foreach (var subfolder in items.Select(v => v.ParentObject).OfType<IFolderItem>())
+            SourceFilterFolder.RemoveFromFolders(subfolder, project.ProjectModeSettings.VirtualFolders);
+        project.SaveAndRefresh();
+        project.ReloadProject(false);
+
+        CMakeTargetItem targetItem = items.OfType<CMakeTargetItem>().FirstOrDefault();
+        if (targetItem != null)
+            project.ReloadFromFile(targetItem.Path2, false);
+    }
+
+    protected class CommandHandlerBase : ProjectItemCreator, ICommandTarget, ICommandHandler
+    {
+        public CommandHandlerBase(CMakeProject hostingProject) : base(hostingProject, default(BrowseSettings))
+        {
+        }
+
+        public override object ItemTag => null;
+
+        public override void ExecuteCommand(CommandArgs args, object command)
+        {
+            if (command is CommandId id)
+            {
+                switch (id)
+                {
+                    case CommandId.z:
+                        dbu.ResetProjectState(false);
+                        break;
+                    case CommandId.r2:
+                        dbu.ResetProjectState(true);
+                        break;
+                    case CommandId.h2:
+                    case CommandId.s1:
+                        dbu.LaunchDebugSession(id == CommandId.s1, null);
+                        break;
+                    case CommandId.l1:
+                        dbu.BuildTarget(null, VirtualProjectBuildType.Build, true, false, false);
+                        break;
+                    case CommandId.s2:
+                        dbu.CancelRunningBuild();
+                        break;
+                    case CommandId.w2:
+                        dbu.ProjectModeSettings.VirtualFolders.Add(new VirtualProjectItemFolder { Name = "New Virtual Folder" });
+                        dbu.SaveAndRefresh();
+                        dbu.ReloadProject(false);
+                        dbu.ReloadFromFile(new BrowseSettings("vfolder://New Virtual Folder"), true);
+                        break;
+                    case CommandId.w1:
+                        dbu.l.AddReferenceToCMakeDirectory(null);
+                        break;
+                    case CommandId.p1:
+                    case CommandId.n1:
+                        dbu.AddCMakeDirectory(id);
+                        break;
+                    case CommandId.l:
+                        dbu.AddDebugOnlyTarget();
+                        break;
+                }
+            }
+
+            // This selection check also runs after the CommandId switch. When it matches, the base
+            // handler is skipped.
+            if (command is SelectionKind selection && selection == SelectionKind.g)
+            {
+                dbu.q1(null, false);
+                return;
+            }
+
+            base.ExecuteCommand(args, command);
+        }
+
+        public MenuItem2[] GetCommandMenu(object context)
+        {
+            if (context is ContextKind kind && kind == ContextKind.x)
+                return dbu.CreateDebuggerSetups(null);
+            return null;
+        }
+
+        /// <summary>
+        /// The enable rules depend on c_4.b. Cancel is allowed only while the node mode is e, the
+        /// opposite of configure and debug, and Build only in mode d.
+        /// </summary>
+        public override bool? CanExecuteCommand(object command)
+        {
+            if (command is CommandId id)
+            {
+                switch (id)
+                {
+                    case CommandId.z:
+                    case CommandId.h2:
+                    case CommandId.s1:
+                        return dbu.c_4.b != NodeMode.e;
+                    case CommandId.r2:
+                        return dbu.c_4.b == NodeMode.c;
+                    case CommandId.s2:
+                        return dbu.c_4.b == NodeMode.e;
+                    case CommandId.w2:
+                    case CommandId.w1:
+                    case CommandId.p1:
+                    case CommandId.n1:
+                    case CommandId.l:
+                        return true;
+                    case CommandId.l1:
+                        return dbu.c_4.b == NodeMode.d;
+                }
+            }
+
+            if (command is SelectionKind selection && selection == SelectionKind.g)
+                return true;
+
+            return base.CanExecuteCommand(command);
+        }
+    }
+}

@@ -1,0 +1,972 @@
+using MeldeTia.Tools;
+using Dravidor.GUI.Portable.FilesAndLists;
+using Dravidor.ProjectSystems.BaseTypes;
+using Dravidor.ProjectSystems.CMake.Session.CMakeFileAPIModel;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ZalmeZa.Building;
+using VisualGDB.Backend.AdvancedProjectHelpers;
+using VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
+using VisualGDB.Backend.Subsystems.Build.CMake;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.CMakeClient;
+using VisualGDB.Common_GUI.WPF;
+using FileNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode;
+using FilterDefinition = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FilterDefinition;
+
+internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHolder<ProjectModel2.ProjectTarget>, ISymbolMapper, lr2, AnalysisResult, ch
+{
+    private string Type;
+    private bool ignoreModelChanges;
+
+    public bool IsExecutable
+    {
+        get
+        {
+            return Type == "EXECUTABLE";
+        }
+    }
+
+    public ProjectModel2.ProjectTarget Target { get; private set; }
+
+    public static string GetTargetName(ProjectModel2.ProjectTarget target)
+    {
+        if (target == null)
+            return null;
+
+        return target.y.name;
+    }
+
+    public static string GetTargetNameOrEmpty(ProjectModel2.ProjectTarget target1)
+    {
+        return target1.y?.name ?? "";
+    }
+
+    public string TargetName => GetTargetNameOrEmpty(Target);
+
+    object DragItem.d
+    {
+        get { return Target; }
+    }
+
+    public CMakeTargetItem(CMakeProject Owner, ProjectModel2.ProjectTarget target, bool ignoreLoadErrors = false)
+        : base(Owner, true)
+    {
+        Path2 = Owner.h1(target.FullPath);
+        if (Path2.n == null)
+            Path2 = BrowseSettings.k;
+        Type = target.y.type;
+
+        Style = DefaultFolderKind.c;
+
+        switch (Type ?? "")
+        {
+            case "EXECUTABLE":
+                IconIndex = CMakeImageIndex.File_Application;
+                break;
+            case "SHARED_LIBRARY":
+                IconIndex = CMakeImageIndex.File_SharedLibrary;
+                break;
+            case "STATIC_LIBRARY":
+            case "OBJECT_LIBRARY":
+                if (CMakeProject.IsTestFrameworkTarget(target))
+                    IconIndex = CMakeImageIndex.UnitTest;
+                else
+                    IconIndex = CMakeImageIndex.File_StaticLibrary;
+                break;
+            default:
+                IconIndex = CMakeImageIndex.File_Gear;
+                break;
+        }
+
+        if (target.g != null)
+            IconIndex = CMakeImageIndex.DebugOnlyTarget;
+
+        if (!ignoreLoadErrors)
+            UpdateFilter(target);
+    }
+
+    private IEnumerable<IIdentifiable> CreateAdvancedBackendObject(IEnumerable<FileNode> bob, VirtualSourceFolder folder, string category)
+    {
+        if (folder == null || bob == null)
+            return null;
+
+        var overrideDict = bob.ToOverridingDictionary(x => project.GetItemDisplayName(x) ?? "", VirtualSourceFolder.PathComparer.Instance);
+        // The count is recorded before the recursive call because that call removes the files it
+        // places into folders; an unchanged count means nothing was placed.
+        int initialCount = overrideDict.Count;
+        var backendObject = folder.CreateBackendObjectRecursively<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(project, Target, overrideDict, category);
+        // Returning null when no subfolders exist and no files were claimed tells the caller to
+        // fall back to plain path-based resolution.
+        if (folder.Subfolders.Count == 0 && overrideDict.Count == initialCount)
+            return null;
+        // Files left in the dictionary were not placed in any folder and are appended after the
+        // folder nodes.
+        return backendObject.Children.Concat(overrideDict.Values.Cast<IIdentifiable>());
+
+    }
+
+    protected virtual TargetItemNode CreateNode()
+    {
+        return new TargetItemNode(this);
+    }
+
+
+    public override bool UpdateFilter(object item)
+    {
+        ProjectModel2.ProjectTarget target = item as ProjectModel2.ProjectTarget;
+        if (target == null)
+            return false;
+
+        Target = target;
+        var folder = Path2;
+
+        // Target is stored before this check, so even a rejected update leaves the new target
+        // object in place; only the child rebuild and naming are skipped.
+        if (!folder.o(target.FullPath) || target.y.type != Type || ignoreModelChanges)
+            return false;
+
+        var bob = CreateNode();
+        Commands = bob;
+        Parent = bob;
+
+        string filterName;
+
+        // The assignment inside the condition means the test-framework name is used only when the
+        // cache exists and the composed key is non-null; otherwise the ambiguous-name branch is
+        // tried.
+        if (CMakeProject.IsTestFrameworkTarget(target) && (filterName = project.CMakeCache == null ? null : KeyNameExtensions.ComposeKey(project.CMakeCache, target.y.name, "TEST_FRAMEWORK_NAME")) != null)
+        {
+            ShortName = filterName;
+        }
+        else if (!string.IsNullOrEmpty(target.y?.name) && AppHost.ActionRunner.m1.CMake.DetectAmbiguousTargets)
+            ShortName = target.y.name;
+        else
+            ShortName = null;
+
+        UpdateChildrenRecursively2(GetChildNodes(false));
+
+        var ie = target.y?.LoadError;
+        if (ie != null)
+        {
+            ShortName = ie.Message;
+            IconIndex = CMakeImageIndex.Error;
+            // Once a load error has been shown, later model updates are refused by the check
+            // above, keeping the error text and icon in place.
+            ignoreModelChanges = true;
+        }
+
+        return true;
+    }
+
+    protected virtual void FilterSourceFiles(ref FileNode[] products)
+    {
+    }
+
+    public IEnumerable<IIdentifiable> GetChildNodes(bool explicitOnly = false)
+    {
+        var target = Target;
+        var folderInfo = new FolderInfo(target.b1, project.SourceTreeMode);
+        var flagsResolver = new FileFlagsResolver(project.CMakeCache);
+        // Object files flagged by the model are dropped before any grouping, so they never appear
+        // under the target.
+        FileNode[] objects = target.p1.Where(x => !IsIgnoredSourceFile(x)).ArraySelect(f => new FileNode(f.g.g(folderInfo), Target, flagsResolver.GetFlags(f)) { Data = f });
+
+        var ds = project.l.GetTargetState(target);
+        if (ds?.h?.Count > 0)
+        {
+            objects = objects.Concat(ds.h.Select(x => folderInfo.c(x)).Select(x => new FileNode(x, Target, Permissions.None))).ToArray();
+        }
+
+        if (target.o1 != null)
+        {
+            // Files already listed from the model are skipped so that extra entries never produce
+            // a duplicate node for the same path.
+            var existingEntries = objects.Select(x => x.SourcePath).ToHashSet(null);
+            objects = objects.Concat(target.o1.Where(x => !existingEntries.Contains(x)).Select(x => new FileNode(x.g(folderInfo), Target, Permissions.None))).ToArray();
+        }
+
+        FilterSourceFiles(ref objects);
+
+        {
+            var grouping = new Dictionary<string, FilterDefinition>();
+            var category = SourceFileCategory.MakeFallbackCategory(CMakeImageIndex.File_Generic);
+            VirtualSourceFolder vsf;
+            if (!project.TryGetVirtualFolder(target, CMakeProjectModel.t1.c, out vsf, false))
+                vsf = null;
+
+            foreach (var objFile in objects)
+            {
+                var resolvedCategory = project.r.b.e(PathUtil2.Normalize(objFile.FileExtension)) ?? category;
+                // Groups are keyed by filter name, so different categories sharing a name merge
+                // into one group.
+                if (!grouping.TryGetValue(resolvedCategory.FilterName, out FilterDefinition record))
+                    grouping[resolvedCategory.FilterName] = record = new FilterDefinition(resolvedCategory, target);
+
+                // Read takes precedence over Write, so a file that is both excluded and built with
+                // coverage shows only the excluded icon.
+                if (objFile.HasOption(Permissions.Read))
+                    objFile.kind = CMakeImageIndex.File_CPP_Excluded_From_Build;
+                else if (objFile.HasOption(Permissions.Write))
+                    objFile.kind = CMakeImageIndex.File_CPP_With_Coverage;
+                else
+                    objFile.kind = resolvedCategory.AssignedIconKey;
+
+                record.Items.Add(objFile);
+            }
+
+            IEnumerable<IIdentifiable> result;
+            if (explicitOnly)
+                result = objects;
+            else
+            {
+                var settings = project.SourceTreeOptions;
+                // Source groups win over type and path grouping, but only when the model actually
+                // reports at least one group.
+                if (project.ProjectItemSettings.FollowCMakeSourceGroups && (target.y as Target)?.sourceGroups?.Length > 0)
+                    result = CreateSourceGroupBackendObjects(objects);
+                else if (project.ProjectItemSettings.GroupSourcesByTypes)
+                {
+                    if (project.ProjectItemSettings.GroupSourcesByPaths)
+                        foreach (var entry in grouping.Values)
+                        {
+                            // Non-file items in the group are carried over after the folder tree
+                            // so they are not lost when the items are replaced.
+                            var collapsedFilters = CreateAdvancedBackendObject(entry.Items.OfType<FileNode>(), vsf, entry.FilterName)?.Concat(entry.Items.Where(x => !(x is FileNode)));
+                            if (collapsedFilters != null)
+                                entry.Items = collapsedFilters.ToList();
+                            else
+                                entry.Items = ResolveItems(project.ProjectItemSettings.GroupSourcesByPaths, new FolderInfo(target.b1, PathKind.c), entry.Items, Target, settings, ds?.e, new VirtualFolderItem(target, entry)).ToList();
+                        }
+                    result = grouping.Values.OrderBy(x => x.Priority).Cast<IIdentifiable>();
+                }
+                else
+                {
+                    var collapsedFilters = CreateAdvancedBackendObject(objects, vsf, null);
+                    if (collapsedFilters != null)
+                        result = collapsedFilters;
+                    else
+                        result = ResolveItems(project.ProjectItemSettings.GroupSourcesByPaths, new FolderInfo(target.b1, PathKind.c), objects, Target, settings, ds?.e, null);
+                }
+            }
+
+            // Extra model nodes are appended after the grouped sources regardless of the grouping
+            // mode.
+            if (target.s != null && target.s.Length > 0)
+                result = result.Concat(target.s.Cast<IIdentifiable>());
+
+            PrependExtraNodes(ref result);
+            return result;
+        }
+    }
+
+    private bool IsIgnoredSourceFile(ProjectModel2.BuildConfig.CMakeSourceFile f)
+    {
+        // Only files with the flag set are candidates for hiding; others stay even if they end in
+        // .o or .obj.
+        if (!f.d)
+            return false;
+        string extension = PathUtil2.GetFullPathOrNull(f.g.e)?.ToLower();
+        return extension == ".o" || extension == ".obj";
+    }
+
+    private IEnumerable<IIdentifiable> CreateSourceGroupBackendObjects(FileNode[] objects)
+    {
+        Settings2 sourceGroupFolder = new Settings2(null);
+        var roots = new Dictionary<string, FileNode>(vj2.b);
+        HashSet<string> excludedFiles = Target.t?.a?.Where(x => x.c == ProjectModel2.t.b).SelectMany(x => x.a.EnsureNotNull()).ToHashSet2(vj2.b);
+
+        foreach (var o in objects)
+        {
+            // Excluded files still go into the root dictionary below, so they stay reachable even
+            // though no folder lists them.
+            if (excludedFiles?.Contains(o.FileExtension) != true)
+            {
+                if (o.Data is ProjectModel2.BuildConfig.CMakeSourceFile cpp)
+                {
+                    var filter = sourceGroupFolder.CreateFolderRecursively(cpp.e?.a.name);
+                    filter.Files.Add(o.FileExtension);
+                }
+                else
+                    sourceGroupFolder.Files.Add(o.FileExtension);
+            }
+            // Later objects with the same path overwrite earlier ones, so each path yields one
+            // node.
+            roots[o.FileExtension] = o;
+        }
+
+        if (Target.t != null)
+            sourceGroupFolder.b(Target.t);
+
+        var result = sourceGroupFolder.CreateBackendObjectRecursively<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(project, Target, roots, "(root)");
+        // If nothing was moved into a folder, the flat list is returned unchanged instead of an
+        // empty tree.
+        if (result.Subfolders.Length == 0 && roots.Count == objects.Length)
+            return objects;
+        return result.Children.Concat(roots.Values.Cast<IIdentifiable>());
+    }
+
+    protected virtual void PrependExtraNodes(ref IEnumerable<IIdentifiable> children)
+    {
+        children = Target.i1.Concat(children);
+    }
+
+    protected virtual void AddSettingsPages(List<SourceFileItem> pages)
+    {
+    }
+
+    public TargetDebugSettingsObject DebugSettingsObject { get; private set; }
+
+    public override BrowseNode CreateProperties()
+    {
+        PropertyBag bag;
+        // Debug-only targets get a single Debug page; all other pages apply only to real CMake
+        // targets.
+        if (Target?.g != null)
+        {
+            bag = new PropertyBag(new DebugOnlyBrowseObject(this), Label, "Debug-only Target Properties");
+            bag.d_2 = new[]
+            {
+                new SourceFileItem { c = DebugSettingsObject = new TargetDebugSettingsObject(this), a = project.r.a.d, b = "Debug" }
+            };
+        }
+        else
+        {
+            BuildTools.BuildRuleInfo locationInfo;
+            SourceFileItem[] extraPages = project.l.e(this, null, out locationInfo);
+            bag = new PropertyBag(new BrowseObject(this, locationInfo), Label, "CMake Target Properties");
+            var pages = new List<SourceFileItem>();
+            // The Debug page is offered only for executables, and creating it replaces the
+            // DebugSettingsObject exposed by this item.
+            if (IsExecutable)
+                pages.Add(new SourceFileItem { c = DebugSettingsObject = new TargetDebugSettingsObject(this), a = project.r.a.d, b = "Debug" });
+
+            pages.Add(new SourceFileItem { c = new TargetHeaderSettingsObject(this), a = project.r.a.a, b = "Headers (Files Window)" });
+
+            // The Deployment page appears only for remote projects.
+            if (project.IsRemote)
+                pages.Add(new SourceFileItem { c = new TargetDeploymentSettingsObject(this), a = project.r.a.f, b = "Deployment" });
+
+            pages.AddRange(extraPages);
+            pages.Add(new SourceFileItem { c = new TargetAdvancedSettingsObject(this), a = project.r.a.c, b = "Advanced" });
+            AddSettingsPages(pages);
+            bag.d_2 = pages.ToArray();
+        }
+        return bag;
+    }
+
+    public override string ToString()
+    {
+        return Target?.y?.name ?? "(unknown target)";
+    }
+
+    public void SetModified(bool modified)
+    {
+        IsBold = modified;
+    }
+
+    public virtual IconKind BacktraceState
+    {
+        get
+        {
+            // Debug-only targets always report the second state; otherwise it depends on whether
+            // the first backtrace entry has a file path.
+            if (Target?.g == null && Target?.m1?.FirstOrDefault().RawFilePath == null)
+                return IconKind.d;
+            return IconKind.e;
+        }
+    }
+
+    public virtual bool HasBacktrace => Target?.m1?.FirstOrDefault().RawFilePath != null;
+
+    public virtual string DisplayName => project.l.GetTargetName(Target);
+
+    ProjectModel2.ProjectTarget ITargetHolder<ProjectModel2.ProjectTarget>.Value2
+    {
+        get { return Target; }
+    }
+
+    public virtual void ApplyBuildState(bool state)
+    {
+        // A debug-only target is removed by filtering it out of the settings by path and
+        // reloading, not by editing CMake files.
+        if (Target?.g != null)
+        {
+            var settings = project.ProjectModeSettings;
+            settings.DebugOnlyTargets = project.ProjectModeSettings.DebugOnlyTargets?.Where(x => x.Path != Target.g.Path).ToArray();
+            project.q();
+            project.OnProjectLoaded();
+            return;
+        }
+        project.l.RemoveTarget(Target, true);
+    }
+
+    public virtual void RenameTarget(string newName)
+    {
+        project.l.RenameTarget(Target, newName);
+    }
+
+    public void SetPath(string path)
+    {
+    }
+
+    public ModifierKeys2 GetMultiSelectionState(IEnumerable<DragItem> items)
+    {
+        // Multi-selection is allowed only when every selected item is a target.
+        if (items.FirstOrDefault(x => !(x is CMakeTargetItem)) != null)
+            return ModifierKeys2.None;
+        return ModifierKeys2.Control;
+    }
+
+    public ModifierKeys2 SelectSymbols(IEnumerable<DragItem> items)
+    {
+        // Dropping is accepted only when the first condition holds, a file or folder is among the
+        // items and this item has a target.
+        if (project.j3 == null && items.Any(x => x is CMakeFileItem || x is FolderItem) && Target != null)
+            return ModifierKeys2.Control;
+        return ModifierKeys2.None;
+    }
+
+    public void MapSymbols(IEnumerable<DragItem> items, ModifierKeys2 keys)
+    {
+        FolderItem.MoveItemsTo(project, Target, "", items);
+    }
+
+    public class BrowseObject
+    {
+        private readonly CMakeTargetItem _Item;
+        private readonly BuildTools.BuildRuleInfo _LocationInfo;
+
+        public BrowseObject(CMakeTargetItem item, BuildTools.BuildRuleInfo locationInfo)
+        {
+            _Item = item; _LocationInfo = locationInfo;
+        }
+
+        public string Name => _Item.Label;
+        public string Type => _Item.Target?.y.type;
+
+        public string FullPath => _Item.Target?.FullPath;
+
+        public string SourceDirectory => _Item.Target?.b1;
+        public string BuildDirectory => _Item.Target?.d;
+
+        public string DeclarationLocation => _LocationInfo?.d.ToString() ?? "(unknown)";
+
+        public string MatchingLayoutRuleName => _LocationInfo?.gfe?.f.n;
+
+        public string RawName => _Item.Target?.y?.name;
+    }
+
+    public class DebugOnlyBrowseObject
+    {
+        private readonly CMakeTargetItem _Item;
+
+        public DebugOnlyBrowseObject(CMakeTargetItem targetItem)
+        {
+            _Item = targetItem;
+        }
+
+        public string Path => _Item?.Target?.g?.Path ?? "???";
+    }
+
+    private class FileFlagsResolver
+    {
+        private readonly Dictionary<ProjectModel2.BuildConfig.d, Permissions> _FlagsByGroup;
+        private readonly IArtifactSource _ArtifactSource;
+
+        public FileFlagsResolver(IArtifactSource artifactSource)
+        {
+            _FlagsByGroup = new Dictionary<ProjectModel2.BuildConfig.d, Permissions>();
+            _ArtifactSource = artifactSource;
+        }
+
+        public Permissions GetFlags(ProjectModel2.BuildConfig.CMakeSourceFile file)
+        {
+            Permissions flags = GetGroupFlags(file);
+            // An explicit per-file value overrides the group result in both directions: true
+            // forces Read on, false clears it even if the group set it.
+            if (file.b.HasValue)
+            {
+                if (file.b.Value)
+                    flags |= Permissions.Read;
+                else
+                    flags &= ~Permissions.Read;
+            }
+            return flags;
+        }
+
+        private Permissions GetGroupFlags(ProjectModel2.BuildConfig.CMakeSourceFile file)
+        {
+            // Files with no compile group get Read only when the model check on their path passes;
+            // they never get the coverage flag because there are no fragments to scan.
+            if (file.a == null)
+            {
+                if (CMakeProjectModel.f1(file.g.e))
+                    return Permissions.Read;
+                return Permissions.None;
+            }
+
+            Permissions flags;
+            // Flags are computed once per compile group and cached, so files sharing a group reuse
+            // the result instead of rescanning every command fragment.
+            if (!_FlagsByGroup.TryGetValue(file.a, out flags))
+            {
+                flags = Permissions.None;
+                string coverageFlag = "-coverage";
+                foreach (var fragment in file.a.a?.compileCommandFragments ?? new TargetBase.CommandFragment[0])
+                {
+                    if (fragment.fragment != null)
+                    {
+                        int index = fragment.fragment.IndexOf(coverageFlag);
+                        // The match must sit at the start of the fragment or follow whitespace, so
+                        // a flag that merely ends in "-coverage" inside a longer token is not
+                        // counted; a later part of the same token still matches, since only the
+                        // preceding character is checked.
+                        if (index != -1 && (index == 0 || char.IsWhiteSpace(fragment.fragment[index - 1])))
+                            flags |= Permissions.Write;
+                    }
+                }
+                _FlagsByGroup[file.a] = flags;
+            }
+            return flags;
+        }
+    }
+
+    private class VirtualFolderItem : IItemProvider
+    {
+        private readonly ProjectModel2.ProjectTarget _Target;
+        private readonly FilterDefinition _Filter;
+
+        public VirtualFolderItem(ProjectModel2.ProjectTarget target, FilterDefinition filter)
+        {
+            _Target = target;
+            _Filter = filter;
+        }
+
+        public string FolderPath => "tfolder://[" + _Target.UniqueID + "]/" + _Filter.FilterName;
+    }
+
+    public class TargetDebugSettingsObject : ICommitScopeFactory
+    {
+        private readonly CMakeTargetItem _Target;
+        private CMakeBuildSubsystemSettings.CMakeTargetDebugSettings _Settings;
+        private readonly CMakeBuildSubsystemSettings.CMakeTargetDebugSettings _InitialSettings;
+
+        public TargetDebugSettingsObject(CMakeTargetItem targetItem)
+        {
+            _Target = targetItem;
+            _Settings = _Target.project.j1.GetOrDefault(targetItem.TargetName).Debug;
+            _InitialSettings = _Settings;
+        }
+
+        public void UpdateDebugArgs(string args)
+        {
+            _Settings.Arguments = args;
+        }
+
+        public IDisposable CreateCommitScope()
+        {
+            return new ActionDisposable(EndCommit);
+        }
+
+        [FormattingException("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
+        public string DebuggedApplication => _Target.Path2.n;
+
+        [FormattingException("Command Line Arguments", "Specifies the arguments to the target. They will be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
+        public string DebugArguments
+        {
+            get { return _Settings.Arguments; }
+            set { _Settings.Arguments = value; }
+        }
+
+        [FormattingException("Working Directory", "Specifies the working directory when launching the target. Will be subsitituted to $(SelectedCMakeTargetLaunchDir) when this target is debugged. Empty value defaults to the directory where the target is located.")]
+        public string WorkingDirectory
+        {
+            get { return _Settings.WorkingDirectory; }
+            set { _Settings.WorkingDirectory = value; }
+        }
+
+
+
+        private void EndCommit()
+        {
+            // Settings are written back only when they differ from the values loaded at
+            // construction, avoiding a needless save.
+            if (!_Settings.Equals(_InitialSettings))
+            {
+                var ts = _Target.project.j1.GetOrDefault(_Target.TargetName);
+                ts.Debug = _Settings;
+                // The key is stamped onto the entry so a newly created default entry is stored
+                // under this target's name.
+                ts.TargetID = _Target.TargetName;
+                _Target.project.j1[_Target.TargetName] = ts;
+                _Target.project.q();
+            }
+        }
+    }
+
+    public class TargetHeaderSettingsObject : ICommitScopeFactory
+    {
+        private readonly CMakeTargetItem _Target;
+        private CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings _Settings;
+
+        public TargetHeaderSettingsObject(CMakeTargetItem targetItem)
+        {
+            _Target = targetItem;
+            _Settings = _Target.project.j1.GetOrDefault(TargetKey);
+        }
+
+        string TargetKey
+        {
+            get
+            {
+                var t = _Target.Target;
+                // The target is resolved first so the settings key can differ from the raw target
+                // name; the same resolution runs on load and on commit so both use one key.
+                _Target.project.l.PrepareTarget(ref t, CMakeEditManager.ResolveMode.h);
+                return GetTargetNameOrEmpty(t);
+            }
+        }
+
+        public IDisposable CreateCommitScope()
+        {
+            return new ActionDisposable(EndCommit);
+        }
+
+
+
+        [FormattingException("Header Files in Solution Explorer", "Allows VisualGDB to automatically discover header files in specified directories.")]
+        public CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode HeaderDiscoveryMode
+        {
+            get { return _Settings.HeaderDiscoveryMode; }
+            set { _Settings.HeaderDiscoveryMode = value; }
+        }
+
+        [FormattingException("Header Directories for Solution Explorer", "Specifies header directories separated by ';' (absolute or relative to the target directory) where VisualGDB will search for header files. Leave empty to use the target directory.")]
+        public string HeaderDirectories
+        {
+            get { return string.Join(";", _Settings.AlternateHeaderDirectories ?? new string[0]); }
+            // Empty pieces are dropped, so "inc;;src;" stores two directories; a null value clears
+            // the list.
+            set { _Settings.AlternateHeaderDirectories = value?.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries); }
+        }
+        private void EndCommit()
+        {
+            var key = TargetKey;
+            var ts = _Target.project.j1.GetOrDefault(key);
+            ts.TargetID = key;
+
+            // Missing directory lists compare equal to empty ones, so clearing the field does not
+            // count as a change by itself.
+            if (ts.HeaderDiscoveryMode != _Settings.HeaderDiscoveryMode || !Enumerable.SequenceEqual(_Settings.AlternateHeaderDirectories ?? new string[0], ts.AlternateHeaderDirectories ?? new string[0]))
+            {
+                ts.AlternateHeaderDirectories = _Settings.AlternateHeaderDirectories;
+                ts.HeaderDiscoveryMode = _Settings.HeaderDiscoveryMode;
+                _Target.project.j1[key] = ts;
+                _Target.project.q();
+                // Header settings affect which files the tree shows, so the project is reloaded
+                // after saving.
+                _Target.project.OnProjectLoaded();
+            }
+        }
+    }
+
+
+    public class TargetAdvancedSettingsObject : ICommitScopeFactory
+    {
+        private readonly CMakeTargetItem _Target;
+        private CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings _Settings;
+
+        public StartupTargetType AdditionalVariables { get; private set; }
+
+        public TargetAdvancedSettingsObject(CMakeTargetItem targetItem)
+        {
+            _Target = targetItem;
+            _Settings = _Target.project.j1.GetOrDefault(targetItem.TargetName);
+            AdditionalVariables = new VariablesPropertyImpl(this);
+        }
+
+        public IDisposable CreateCommitScope()
+        {
+            return new ActionDisposable(EndCommit);
+        }
+
+
+        [FormattingException("Alternate Name for Building", "Specifies the name that will be passed to Make/Ninja when building this target via context menu in Solution Explorer.")]
+        public string AlternateNameForBuilding
+        {
+            get { return _Settings.AlternateNameForBuilding; }
+            set { _Settings.AlternateNameForBuilding = value; }
+        }
+
+
+        private void EndCommit()
+        {
+            var ts = _Target.project.j1.GetOrDefault(_Target.TargetName);
+            ts.TargetID = _Target.TargetName;
+            // Missing variable lists are compared as empty arrays so null and empty count as the
+            // same value.
+            if (ts.AlternateNameForBuilding != _Settings.AlternateNameForBuilding || !((ts.AdditionalInternalVariables ?? new PropertyDictionary.KeyValue[0]).SequenceEqual(_Settings.AdditionalInternalVariables ?? new PropertyDictionary.KeyValue[0])))
+            {
+                ts.AlternateNameForBuilding = _Settings.AlternateNameForBuilding;
+                ts.AdditionalInternalVariables = _Settings.AdditionalInternalVariables;
+                _Target.project.j1[_Target.TargetName] = ts;
+                _Target.project.q();
+                _Target.project.OnProjectLoaded();
+            }
+        }
+
+        private class VariablesPropertyImpl : StartupTargetType
+        {
+            private readonly TargetAdvancedSettingsObject _Object;
+
+            public VariablesPropertyImpl(TargetAdvancedSettingsObject obj)
+            {
+                _Object = obj;
+            }
+
+            public object[] SuggestedValues
+            {
+                get
+                {
+                    object[] vals = new string[] { EditLinkText };
+                    return vals;
+                }
+            }
+
+            public object Value
+            {
+                get { return string.Join(";", _Object._Settings.AdditionalInternalVariables.EnsureNotNull().ArraySelect(v => v.ToString())); }
+                set
+                {
+                    // Choosing the edit-link entry opens a list editor instead of parsing the
+                    // text; cancelling the editor leaves the variables untouched.
+                    if (value?.ToString() == EditLinkText)
+                    {
+                        var newValue = ListEditWindow.Run("Edit Additional Internal Variables", ListType.Variable, _Object._Settings.AdditionalInternalVariables.EnsureNotNull().ArraySelect(v => v.ToString()), ';');
+                        if (newValue != null)
+                            _Object._Settings.AdditionalInternalVariables = newValue.Where(x => x != "").ArraySelect(s => PropertyDictionary.KeyValue.FromString(s));
+                    }
+                    else
+                        _Object._Settings.AdditionalInternalVariables = (value?.ToString()?.Split(';')).EnsureNotNull().Where(x => x != "").ArraySelect(s => PropertyDictionary.KeyValue.FromString(s));
+                }
+            }
+
+            public bool SupportsCustomValues
+            {
+                get { return true; }
+            }
+
+            public bool IsDefaultValue(object value)
+            {
+                return false;
+            }
+        }
+    }
+
+    public class TargetDeploymentSettingsObject : ICommitScopeFactory
+    {
+        private readonly CMakeTargetItem _Target;
+        private CMakeBuildSubsystemSettings.CMakeTargetDeploymentSettings _Settings;
+        private readonly CMakeBuildSubsystemSettings.CMakeTargetDeploymentSettings _InitialSettings;
+
+        public TargetDeploymentSettingsObject(CMakeTargetItem targetItem)
+        {
+            _Target = targetItem;
+            _Settings = _Target.project.j1.GetOrDefault(targetItem.TargetName).Deployment;
+            _InitialSettings = _Settings;
+        }
+
+
+        public IDisposable CreateCommitScope()
+        {
+            return new ActionDisposable(EndCommit);
+        }
+
+        [FormattingException("Build Path", "Specifies the path to the target on the build machine.")]
+        public string BuildPath
+        {
+            get { return _Target.Path2.n; }
+        }
+
+        [FormattingException("Deployment Path", "Specifies the path where the target will be deployed.")]
+        public string DeploymentPath
+        {
+            // When no path is stored, the default template is shown, so an unset value never
+            // appears empty.
+            get { return _Settings.Path ?? "$(DeployDir)/%(FileName)"; }
+            set { _Settings.Path = value; }
+        }
+
+        [FormattingException("Deployment Mode", "Specifies how the target will be deployed.")]
+        public RemoteDebugSubsystemSettings.DeploymentCondition DeploymentMode
+        {
+            get { return _Settings.Mode; }
+            set { _Settings.Mode = value; }
+        }
+
+        [FormattingException("Deploy If Not Referenced", "If this setting is enabled, the target will be deployed even if it's not referenced by the target that is being debugged.")]
+        public bool DeployIfNotSpecificallyReferenced
+        {
+            get { return _Settings.DeployIfNotSpecificallyReferenced; }
+            set { _Settings.DeployIfNotSpecificallyReferenced = value; }
+        }
+
+        [FormattingException("Deploy Versioned Binaries", "If this setting is enabled, the versioned copy of the library (libNAME.so.version) will be deployed as well.")]
+        public bool DeployVersionedBinaries
+        {
+            // The stored flag is negative, so the property inverts it both ways.
+            get { return !_Settings.DoNotDeployVersionedBinaries; }
+            set { _Settings.DoNotDeployVersionedBinaries = !value; }
+        }
+
+        [FormattingException("Additional Names for Deployment", "Specifies additional names of the library (e.g. libNAME.so.version) that will be deployed together with the main instance, separated by ';'.")]
+        public string AdditionalNamesForDeployment
+        {
+            get { return _Settings.AdditionalNamesForDeplyoment; }
+            set { _Settings.AdditionalNamesForDeplyoment = value; }
+        }
+
+
+        private void EndCommit()
+        {
+            // Deployment settings are saved only when they changed since the page was opened.
+            if (!_Settings.Equals(_InitialSettings))
+            {
+                var ts = _Target.project.j1.GetOrDefault(_Target.TargetName);
+                ts.Deployment = _Settings;
+                ts.TargetID = _Target.TargetName;
+                _Target.project.j1[_Target.TargetName] = ts;
+                _Target.project.q();
+            }
+        }
+    }
+
+    protected class TargetItemNode : CommandHandlerBase<CMakeProject, ProjectModel2.ProjectTarget>, ICommandTarget, ICommandHandler
+    {
+        private readonly CMakeTargetItem _Item;
+
+        public TargetItemNode(CMakeTargetItem item)
+            : base(item.project, item.Target, null)
+        {
+            _Item = item;
+            b_4_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2 = CommandId.f;
+        }
+
+        public override bool? GetCommandState(object command)
+        {
+            if (command is CommandId id)
+            {
+                switch (id)
+                {
+                    case CommandId.w:
+                        return _Item.IsExecutable;
+                    case CommandId.w1:
+                    case CommandId.a:
+                        return true;
+                    case CommandId.j:
+                        // This command is enabled only when the project value checked here is set.
+                        return dbu.j3 != null;
+                    case CommandId.f2:
+                    case CommandId.m:
+                    case CommandId.y:
+                    case CommandId.e:
+                        return true;
+                    case CommandId.g2:
+                        return true;
+                    case CommandId.o2:
+                        return dbu.l.IsSourceIgnored(dbv, false, null);
+                    case CommandId.c2:
+                        return dbu.l.IsSourceIgnored(dbv, true, null);
+                }
+            }
+            else if (command is CommandGroup group)
+            {
+                switch (group)
+                {
+                    case CommandGroup.l:
+                    case CommandGroup.g:
+                        return _Item.IsExecutable;
+                    case CommandGroup.i:
+                        return true;
+                }
+            }
+            return base.GetCommandState(command);
+        }
+
+        public override void ExecuteCommand(CommandArgs args, object command)
+        {
+            CMakeProject cmakeProject = dbu;
+            if (command is CommandId id)
+            {
+                switch (id)
+                {
+                    case CommandId.w:
+                        cmakeProject.SaveAndRefresh(_Item);
+                        break;
+                    case CommandId.a:
+                        dbu.l.ManageTargetReferences(dbv);
+                        break;
+                    case CommandId.w1:
+                        dbu.l.AddReferenceToCMakeDirectory(dbv);
+                        break;
+                    case CommandId.j:
+                        AppHost.ActionRunner.CsvService.q_2(dbu.RemoteHost, new ShellInputArgs.c(dbv.b1), null);
+                        break;
+                    case CommandId.f2:
+                        dbu.BuildTarget(dbv, VirtualProjectBuildType.Build, false, false, false);
+                        break;
+                    case CommandId.m:
+                        dbu.BuildTarget(dbv, VirtualProjectBuildType.Build, true, false, false);
+                        break;
+                    case CommandId.y:
+                        dbu.BuildTarget(dbv, VirtualProjectBuildType.Clean, false, false, false);
+                        break;
+                    case CommandId.e:
+                        dbu.l.AddResourceDirectory(_Item.Target);
+                        break;
+                    case CommandId.k:
+                        dbu.l.OnTargetSelected(_Item.Target);
+                        break;
+                    case CommandId.g2:
+                        dbu.LaunchDebugSession(false, _Item.Target);
+                        break;
+                    case CommandId.c2:
+                        dbu.l.ApplyReferenceChange(dbv, true, null);
+                        break;
+                    case CommandId.o2:
+                        dbu.l.ApplyReferenceChange(dbv, false, null);
+                        break;
+                }
+            }
+            else if (command is CommandGroup group)
+            {
+                switch (group)
+                {
+                    case CommandGroup.l:
+                        cmakeProject.z1(cmakeProject.ActiveConfiguration, false, true, _Item, null);
+                        break;
+                    case CommandGroup.g:
+                        cmakeProject.z1(cmakeProject.ActiveConfiguration, false, false, _Item, null);
+                        break;
+                    case CommandGroup.i:
+                        dbu.ShowTargetBacktrace(dbv);
+                        break;
+                }
+            }
+            // The base handler always runs after the item-specific action, so commands not handled
+            // here still reach it.
+            base.ExecuteCommand(args, command);
+        }
+
+        public MenuItem2[] a_2(object context)
+        {
+            // Debugger setups are offered only for the one context kind; every other context gets
+            // no extra items.
+            if (context is ContextKind kind && kind == ContextKind.x)
+                return dbu.CreateDebuggerSetups(_Item);
+            return null;
+        }
+    }
+}

@@ -1,0 +1,105 @@
+using MeldeTia.Text;
+using ZalmeZa.Tools;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+
+/// <summary>
+/// Builds the colored list view text for code references.
+/// </summary>
+public static class CodeReferenceExtensions
+{
+  /// <summary>
+  /// Determines how a reference should be highlighted, depending on whether it writes to the symbol and whether it refers to a macro.
+  /// </summary>
+  public static CodeReferenceHighlightKind GetHighlightKind(this AccessFlagSet flags)
+  {
+    bool flag;
+
+    if (SymbolKindExtensions.IsReference(flags))
+    {
+      flag = SymbolKindExtensions.GetSemanticFlags(flags) == AccessMode.a;
+    }
+    else
+    {
+      flag = SymbolKindExtensions.GetReferenceFlags(flags) == AssignmentKind.h;
+    }
+
+    // The macro flag picks the family, and the write flag picks the variant within it.
+    if (SymbolKindExtensions.HasFlag(flags, AccessFlagSet.d))
+    {
+      if (!flag)
+        return CodeReferenceHighlightKind.Macro;
+      return CodeReferenceHighlightKind.MacroWrite;
+    }
+
+    if (!flag)
+      return CodeReferenceHighlightKind.Normal;
+    return CodeReferenceHighlightKind.Write;
+  }
+
+  /// <summary>
+  /// Returns the item text consisting of the location prefix followed either by the given text or by the highlighted source line.
+  /// </summary>
+  public static ColoredTextBlockCollection BuildLocationText(this DiagnosticLocation location, PathStyle pathStyle, string text = null)
+  {
+    ColoredTextBlock coloredTextBlock0 = default(ColoredTextBlock);
+    string s = location.d.f;
+
+    // A zero path style or an empty path leaves the prefix as the default block.
+    if (s != null && pathStyle != 0 && !string.IsNullOrEmpty(s))
+    {
+      // Line and column are stored zero-based and shown one-based, e.g. Line 11, CharOffset 4
+      // gives "(12, 5): ".
+      coloredTextBlock0 = new ColoredTextBlock((pathStyle == PathStyle.FullPath ? s : NativePath.GetFileName(s)) + string.Format("({0}, {1}): ", (object) (location.c_2.Line + 1), (object) (location.c_2.CharOffset + 1)));
+    }
+
+    // Given text replaces the source line and carries no highlight.
+    if (text != null)
+      return new ColoredTextBlockCollection(typeof (CodeReferenceHighlightKind), coloredTextBlock0, new ColoredTextBlock(text));
+    return SplitLineHighlight(location.g, coloredTextBlock0, GetHighlightKind(location.d.b));
+  }
+
+  /// <summary>
+  /// Constructs the text collection for an item, highlighting the referenced part of the source line.
+  /// </summary>
+  public static ColoredTextBlockCollection SplitLineHighlight(this SourceLine2 line, ColoredTextBlock prefix, CodeReferenceHighlightKind highlightKind)
+  {
+    if (string.IsNullOrEmpty(line.j))
+      return new ColoredTextBlockCollection(typeof (CodeReferenceHighlightKind), prefix);
+
+    // An out-of-range offset or length becomes an empty highlight at 0, so the whole trimmed line
+    // lands in the last block.
+    if (line.f < 0 || line.f >= line.j.Length || line.f + line.g > line.j.Length)
+    {
+      line.f = 0;
+      line.g = 0;
+    }
+
+    // Substring throws if the offset lies inside the leading whitespace (negative start) or the
+    // highlight reaches into trimmed trailing whitespace. The catch then falls back to
+    // unhighlighted text.
+    try
+    {
+      string s = line.j.Trim();
+      // The line is trimmed before display, so the column is shifted left by the leading
+      // whitespace. For example, with four leading spaces and offset 6, the highlight starts at 2
+      // in the trimmed text.
+      int num = line.f - (line.j.Length - line.j.TrimStart().Length);
+
+      return new ColoredTextBlockCollection(typeof (CodeReferenceHighlightKind), new ColoredTextBlock[]
+      {
+        prefix,
+        new ColoredTextBlock(s.Substring(0, num)),
+        new ColoredTextBlock(s.Substring(num, line.g), (int) highlightKind),
+        new ColoredTextBlock(s.Substring(num + line.g))
+      });
+    }
+    catch
+    {
+      return new ColoredTextBlockCollection(typeof (CodeReferenceHighlightKind), new string[]
+      {
+        prefix.Text + ": " + line.j
+      });
+    }
+  }
+}

@@ -1,0 +1,11 @@
+namespace CommonAIClients
+{
+	public struct ReplyParameters
+	{
+		public string StreamingModeLinePrefix;
+		public string StreamingModeEOF;
+
+		public ReplySelectors Selectors;
+		public ReplySelectors StreamingModeSelectors;
+	}
+}

@@ -1,0 +1,19 @@
+using CppProjectEngine;
+using VisualGDBExtensibility;
+using System.Security.Cryptography;
+
+namespace CppProjectEngine.CodeExplorer
+{
+	/// <summary>
+	/// Combines highlighting with language-entity data; CanFavorite tells whether IsFavorite can be
+	/// set on this item.
+	/// </summary>
+	public interface IGlobalSymbolItem : IHighlightableItem, ILanguageEntityItem
+	{
+		GlobalSymbolIcon Icon { get; }
+		HierarchicalNodeInfo Hierarchy { get; }
+		void ToggleExpanded();
+		bool IsFavorite { get; set; }
+		bool CanFavorite { get; }
+	}
+}

@@ -1,0 +1,10 @@
+namespace CppProjectEngine.CodeJumps
+{
+	/// <summary>
+	/// Lets an entity handle a click.
+	/// </summary>
+	public interface IClickableEntity
+	{
+		void HandleClick();
+	}
+}

@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+
+namespace CppProjectEngine.Interfaces
+{
+    /// <summary>
+    /// Diffs the per-file compiler overrides of two profiles into the updates the code-analysis
+    /// engine must apply.
+    /// </summary>
+    public static class CodeSenseProfileComparer
+    {
+        public static List<KeyValuePair<string, CompilerArguments>> ComputePendingFileUpdates(
+            string projectDir,
+            CodeSenseProfile oldProfile,
+            CodeSenseProfile newProfile)
+        {
+            // Keys ignore case, so paths differing only in letter case count as the same file.
+            Dictionary<string, CompilerArguments> filesToRemove = new Dictionary<string, CompilerArguments>(StringComparer.InvariantCultureIgnoreCase);
+
+            // A null old profile leaves this empty, so every file in the new profile is reported.
+            foreach (CodeSenseProfile.PerFileConfiguration file in oldProfile?.PerFileConfigurations ?? new CodeSenseProfile.PerFileConfiguration[0])
+                filesToRemove[file.FilePathRelativeToProject] = file.CompilerArgumentsOverride;
+
+            List<KeyValuePair<string, CompilerArguments>> rv = new List<KeyValuePair<string, CompilerArguments>>();
+
+            foreach (CodeSenseProfile.PerFileConfiguration file in newProfile.PerFileConfigurations ?? new CodeSenseProfile.PerFileConfiguration[0])
+            {
+                // A file is reported when it is new or its override differs by object.Equals.
+                if (!filesToRemove.TryGetValue(file.FilePathRelativeToProject, out var oldContents) || !object.Equals(oldContents, file.CompilerArgumentsOverride))
+                {
+                    string fullFileName;
+                    if (PathUtilities2.IsAbsolutePath(file.FilePathRelativeToProject))
+                        fullFileName = file.FilePathRelativeToProject;
+                    else
+                        fullFileName = Path.GetFullPath(Path.Combine(projectDir, file.FilePathRelativeToProject));
+
+                    rv.Add(new KeyValuePair<string, CompilerArguments>(fullFileName, file.CompilerArgumentsOverride));
+                }
+
+                // A null value marks the old entry as matched, so the final loop does not report
+                // it as removed.
+                filesToRemove[file.FilePathRelativeToProject] = null;
+            }
+
+            foreach (var file in filesToRemove)
+            {
+                if (file.Value != null)
+                    rv.Add(new KeyValuePair<string, CompilerArguments>(Path.Combine(projectDir, file.Key), null));
+            }
+
+            return rv;
+        }
+    }
+}

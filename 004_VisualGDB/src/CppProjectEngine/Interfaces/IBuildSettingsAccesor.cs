@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace CppProjectEngine.Interfaces
+{
+	public interface IBuildSettingsAccesor
+	{
+		DiscoveredHeaderDirectoryAddContext[] GetSupportedAddContexts(string referringFile);
+		void AddIncludeDirectories(IEnumerable<AutoDiscoveredDirectory> directories, DiscoveredHeaderDirectoryAddContext context);
+		/// <summary>
+		/// The Try prefix means callers should be ready for a null locator.
+		/// </summary>
+		IRemoteFileLocator TryCreateRemoteFileLocator();
+	}
+}

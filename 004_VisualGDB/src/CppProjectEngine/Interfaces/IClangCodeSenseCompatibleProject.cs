@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using ZalmeZa.Documents;
+using ZalmeZa.Editor.Coordinates;
+
+namespace CppProjectEngine.Interfaces
+{
+	/// <summary>
+	/// Disposable. Setup status comes through CodingAssistanceSetupStatus and the
+	/// BackgroundSetupStatusUpdated event.
+	/// </summary>
+	public interface IClangCodeSenseCompatibleProject : IDisposable
+	{
+		/// <summary>
+		/// supportedExtensions is a Dictionary, so each extension appears once, mapped to a bool.
+		/// </summary>
+		void Initialize(ClangFlagFilter filters, Dictionary<string, bool> supportedExtensions);
+		string GetCodeDatabaseDirectory(string solutionDir, string suggestedDirectoryName);
+		SourceFileList GetAllSourceFiles(bool includeDiscoveredHeaders);
+		CodeSenseProfile BuildInitialCodeSenseProfile();
+		event EventHandler<ConfigurationInvalidatedProjectArgs> CodingAssistanceConfigurationChanged;
+		CodingAssistanceSetupProgressObject CodingAssistanceSetupStatus { get; }
+		event Action<CodingAssistanceSetupProgressObject> BackgroundSetupStatusUpdated;
+		void CheckForChanges(bool foundHighLevelChanges);
+		IToolchainProvider2 RemoteFSAccessor { get; }
+		object TryCollectIDELevelInfo();
+		DomainSpecificLanguageExtension LanguageExtension { get; }
+		ITopSourceBarModel TopSourceBarModel { get; }
+	}
+}

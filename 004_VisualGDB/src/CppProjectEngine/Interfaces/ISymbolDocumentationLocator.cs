@@ -1,0 +1,15 @@
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Documents;
+using ZalmeZa.Composition;
+using OpenIndexer.Concerns.Locations;
+
+namespace CppProjectEngine.Interfaces
+{
+	public interface ISymbolDocumentationLocator
+	{
+		/// <summary>
+		/// Returns a struct, never null. A default summary has null strings.
+		/// </summary>
+		DocumentationSummary LookupDocumentationURL(ProjectCodeSense project, Localizer uniqueSymbolName, SymbolKind tokenType);
+	}
+}

@@ -1,0 +1,10 @@
+namespace CppProjectEngine.Interfaces
+{
+	/// <summary>
+	/// Tells whether references are shown with full file paths.
+	/// </summary>
+	public interface ISymbolReferenceFormatter
+	{
+		bool ShowFullFilePaths { get; }
+	}
+}

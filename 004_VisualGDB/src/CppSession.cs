@@ -1,0 +1,1460 @@
+using MeldeTia.Tools;
+
+public class CppSession : DisposableBase {
+	public const string Language = "cpp";
+	protected NativeEngine engine;
+	protected CppSession.EventRelay eventRelay;
+	protected NativeSourceStore sourceManager;
+	private bool verbose;
+	private FileHandle inputFileCacheKey;
+	private int shutdownRequested;
+	private bool forceRecheck;
+	private bool allowRecentPreambles = true;
+	private System.Collections.Generic.Dictionary<string, FileHandle> inputFileCache = new System.Collections.Generic.Dictionary<string, FileHandle>(System.StringComparer.InvariantCultureIgnoreCase);
+
+	/// <summary>
+	/// Null-safe: null is not a URL.
+	/// </summary>
+	public static bool IsUrl(string path) {
+		return path?.Contains("://") ?? false;
+	}
+
+	/// <summary>
+	/// URLs compare exactly. File paths are compared by the native path rule, and a URL never
+	/// equals a file path.
+	/// </summary>
+	public static bool PathEquals(string path1, string path2) {
+		if (path1 == null || path2 == null) {
+			return path1 == path2;
+		}
+
+		bool isUrl1 = IsUrl(path1);
+		bool isUrl2 = IsUrl(path2);
+		if (isUrl1 != isUrl2) {
+			return false;
+		}
+
+		if (isUrl1) {
+			return path1 == path2;
+		}
+
+		return NativePath.IsSamePath(path1, path2);
+	}
+
+	/// <summary>
+	/// Returns null for a null instance so callers can write using(Guard(x)) and test the guard for
+	/// null. A using statement on null is a no-op.
+	/// </summary>
+	internal static CppSession.ReleaseGuard<_Type> Guard<_Type>(_Type instance) where _Type : class {
+		if (instance == null) {
+			return null;
+		}
+
+		return new CppSession.ReleaseGuard<_Type>(instance);
+	}
+
+	public event System.Action<DiagnosticMessage> MessageReceived {
+		add {
+			this.eventRelay.ProgressReported += value;
+		}
+
+		remove {
+			this.eventRelay.ProgressReported -= value;
+		}
+	}
+
+	internal CppSession(EngineFactory factory, string mainContentsCacheDirectory, string[] sysIncludeFolders, string[] userIncludeFolders, string preamble, bool enableHelperMode) {
+		// "pack:" locations are not on disk, so directory and timestamp setup is skipped.
+		if (!mainContentsCacheDirectory.StartsWith("pack:")) {
+			if (!System.IO.Directory.Exists(mainContentsCacheDirectory)) {
+				System.IO.Directory.CreateDirectory(mainContentsCacheDirectory);
+			}
+
+			string path = System.IO.Path.Combine(mainContentsCacheDirectory, "PreambleTimestamp.txt");
+			// Written only once; the file's timestamp, not its text, marks project creation for
+			// the recent-change preamble rule.
+			if (!System.IO.File.Exists(path)) {
+				System.IO.File.WriteAllText(path, "This file tracks when the project was created. All source files modified within the last day AND after this file's timestamp will be considered recently changed and cached using preambles.");
+			}
+		}
+
+		// Array lengths are passed separately, and null arrays are sent with length 0.
+		this.engine = factory.n(mainContentsCacheDirectory, (sysIncludeFolders == null) ? 0 : sysIncludeFolders.Length, sysIncludeFolders, (userIncludeFolders == null) ? 0 : userIncludeFolders.Length, userIncludeFolders, preamble);
+		if (enableHelperMode) {
+			this.engine.n(1);
+		}
+
+		this.sourceManager = this.engine.o;
+		this.eventRelay = new CppSession.EventRelay(this.engine.l1);
+	}
+
+	public int Version {
+		get {
+			return this.engine.h1;
+		}
+	}
+
+	internal bool Verbose {
+		get {
+			return this.verbose;
+		}
+
+		private set {
+			this.verbose = value;
+		}
+	}
+
+	public void Configure(CompilerOptions cond, bool allowRecentPreambles = true, bool verbose = false) {
+		this.allowRecentPreambles = allowRecentPreambles;
+		this.engine.b1(ref cond);
+		this.Verbose = verbose;
+	}
+
+	protected UnitHandle OpenUnit(FileHandle info) {
+		return this.engine.d_2(info.c, info.d, info.g);
+	}
+
+	/// <summary>
+	/// URLs and rooted paths pass through; only relative paths are resolved against the process's
+	/// current directory.
+	/// </summary>
+	public static string NormalizePath(string path) {
+		if (path.Contains("://")) {
+			return path;
+		}
+
+		if (System.IO.Path.IsPathRooted(path)) {
+			return path;
+		}
+
+		return System.IO.Path.GetFullPath(path);
+	}
+
+	/// <summary>
+	/// Lookup order: an exact engine hit, then the caller's hint path (tu.f), or else the
+	/// per-dependency cache. A cached or hinted unit is trusted only if its include graph still
+	/// contains the file. Otherwise the lookup falls through to an asynchronous full search.
+	/// </summary>
+	public TranslationUnitLocator FindTranslationUnit(LookupRequest tu) {
+		FileHandle cachedFile = default(FileHandle);
+		if (this.Verbose) {
+			this.Log("Preparing TU lookup for " + tu.e + "...");
+		}
+
+		string fixedCase;
+		uint fileId = this.engine.p(tu.e, tu.d, out fixedCase);
+		if (fileId != 0) {
+			if (this.Verbose) {
+				this.Log(System.String.Format("Found {0} among sources (ID={1})", tu.e, fileId));
+			}
+
+			// true marks a direct hit; the recheck path below passes false.
+			return new TranslationUnitLocator(new FileHandle(tu.e, fileId, DataExtensions.NullIfEmpty(fixedCase)), true);
+		}
+
+		if (!string.IsNullOrEmpty(tu.f)) {
+			fileId = this.engine.p(tu.f, false, out fixedCase);
+			if (fileId != 0) {
+				cachedFile = new FileHandle(tu.f, fileId, DataExtensions.NullIfEmpty(fixedCase));
+			}
+		}
+		else if (tu.b) {
+			lock (this.inputFileCache) {
+				if (this.inputFileCacheKey.Equals((object)tu.g)) {
+					this.inputFileCache.TryGetValue(tu.e, out cachedFile);
+				}
+			}
+		}
+
+		if (cachedFile.i) {
+			if (this.Verbose) {
+				this.Log(System.String.Format("Found {0}=>{1} mapping in cache. Rechecking...", tu.e, cachedFile));
+			}
+
+			using (CppSession.ReleaseGuard<UnitHandle> unit = Guard(this.engine.d_2(cachedFile.c, cachedFile.d, null))) {
+				if (unit != null) {
+					try {
+						// 1 or 4 picks the graph access mode from tu.a; the same values are used
+						// in CheckInclusion.
+						using (CppSession.ReleaseGuard<IncludeGraphHandle> graph = Guard(unit.Value.r((AccessFlags2)(tu.a ? 1 : 4), 0, null))) {
+							if (graph != null) {
+								if (graph.Value.l(tu.e)) {
+									if (this.Verbose) {
+										this.Log(System.String.Format("{0} includes {1}. Performing full lookup...", cachedFile, tu.e));
+									}
+
+									if (this.allowRecentPreambles) {
+										cachedFile = this.RefreshUnit(tu.e, cachedFile, null);
+									}
+
+									return new TranslationUnitLocator(cachedFile, false);
+								}
+
+								if (this.Verbose) {
+									this.Log(System.String.Format("{0} does not include {1}. Performing full lookup...", cachedFile, tu.e));
+								}
+
+								// A stale mapping is dropped so the next lookup does not recheck
+								// the same unit again.
+								lock (this.inputFileCache) {
+									this.inputFileCache.Remove(tu.e);
+								}
+							}
+						}
+					}
+					catch {
+					}
+				}
+			}
+		}
+
+		if (this.Verbose) {
+			this.Log("Starting full TU lookup...");
+		}
+
+		TranslationUnitLocator locator = new TranslationUnitLocator(this, tu);
+		locator.Start(tu.i);
+		return locator;
+	}
+
+	public event System.Action<string> LogMessage;
+
+	public void Log(string msg) {
+		this.LogMessage?.Invoke(msg);
+	}
+
+	public string[] GetIncludeFiles(FileHandle fid, string path, string[] origFilters) {
+		System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
+		CppSession.FileFilter[] filters = DataExtensions.ArraySelect(origFilters, (string f) => new CppSession.FileFilter(f));
+		// Dependency data is requested with catchExceptions true. An entry is kept if any filter
+		// matches, and an empty filter list returns nothing.
+		foreach (Document2.EntityEntry entry in Document2.y(this.GetDependencyData(fid, path, DependencyFlags.i, true)).a.Values) {
+			if (System.Linq.Enumerable.Any(filters, (CppSession.FileFilter filter) => filter.Matches(entry))) {
+				list.Add(entry.k);
+			}
+		}
+
+		return list.ToArray();
+	}
+
+	internal bool IsCurrent(IncludeGraphHandle consumer) {
+		return consumer.g_2(this.engine);
+	}
+
+	public void Reset() {
+		this.engine.i();
+	}
+
+	public FileHandle RegisterFile(string file, string[] defines = null) {
+		file = NormalizePath(file);
+		uint val = this.engine.j1(file, (defines == null) ? 0 : defines.Length, defines, false, 0u, null);
+		return new FileHandle(file, val, null);
+	}
+
+	public CacheStatistics Compile(CppSession.CompilationBuffers s) {
+		CacheStatistics result;
+		this.engine.i1(s.Contents, s.Contents.Length, s.Metadata, s.Metadata.Length, s.Symbols, s.Symbols.Length, out result);
+		return result;
+	}
+
+	public void RemoveFile(string filePath) {
+		filePath = NormalizePath(filePath);
+		this.engine.k(filePath);
+	}
+
+	public void SetContents(string path, string content) {
+		path = NormalizePath(path);
+		byte[] bytes = System.Text.Encoding.UTF8.GetBytes(content);
+		this.engine.s(path, bytes, bytes.Length);
+	}
+
+	public void SetFileType(string path, bool useMemory = true) {
+		path = NormalizePath(path);
+		try {
+			this.engine.l(path, (ou5)(useMemory ? 0 : 1));
+		}
+		catch {
+		}
+	}
+
+	public void Clear() {
+		this.engine.c_2();
+	}
+
+	public void SetMacro(string fileName, int count, string displayName) {
+		this.engine.e_2(fileName, count, displayName);
+	}
+
+	public CompletionSession ResolveSymbol(FileHandle key, string file, int line, int column, int detail, string qualifiedSymbol = null) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(key))) {
+			if (p == null) {
+				return null;
+			}
+
+			// Callers pass zero-based positions; the engine takes one-based ones, so line 0,
+			// column 4 is sent as 1, 5.
+			using (CppSession.ReleaseGuard<vt4> p2 = Guard(p.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, null, null, (ErrorCode)0, qualifiedSymbol))) {
+				if (p2 == null) {
+					return null;
+				}
+
+				int count, tokenBytes, lineBytes;
+				p2.Value.g_2(out count, out tokenBytes, out lineBytes);
+				byte[] tokens = new byte[tokenBytes];
+				byte[] lines = new byte[lineBytes];
+				// No token bytes means nothing to copy, so the copy call is skipped.
+				int available = (tokenBytes == 0) ? 0 : p2.Value.e_2(tokens, tokenBytes, lines, lineBytes);
+				// The reported count is clamped to the entries actually copied, so a consumer
+				// never indexes past the buffers.
+				count = System.Math.Min(count, available);
+				w15 type = default(w15);
+				p2.Value.c_2(out type.b, out type.d, out type.c, out type.a);
+				CompletionMetadata metadata;
+				p2.Value.a_2(out metadata);
+				return new CompletionSession(count, tokens, lines, type, metadata, key);
+			}
+		}
+	}
+
+	public void SetSearchPaths(bool isMainFile, string[] paths, bool aggresive) {
+		// Null paths leave the engine's search paths untouched, unlike SetForcedIncludes, which
+		// clears them.
+		if (paths != null) {
+			this.engine.x(isMainFile, paths, paths.Length, aggresive);
+		}
+	}
+
+	public void SetForcedIncludes(string[] paths) {
+		// Null is sent as an empty list, so the engine clears the forced includes instead of
+		// keeping the old ones.
+		if (paths == null) {
+			paths = new string[0];
+		}
+
+		this.engine.t(0, paths, paths.Length);
+	}
+
+	public void SetFileOptions(string[] definesFiles, string[] inputFilesFiles, string[] subroutinesAndLabelsFiles) {
+		// Slots 0 to 2 are the engine's list types; SetOptionList also accepts other type values
+		// directly.
+		this.SetOptionList(0, definesFiles);
+		this.SetOptionList(1, inputFilesFiles);
+		this.SetOptionList(2, subroutinesAndLabelsFiles);
+	}
+
+	public void SetOptionList(int type, string[] items) {
+		if (items == null) {
+			items = new string[0];
+		}
+
+		for (int i = 0; i < items.Length; i++) {
+			// Everything up to and including the last ':' is dropped, so "a:b:c" becomes "c". The
+			// caller's array is modified in place.
+			int num = items[i].LastIndexOf(':');
+			if (num != -1) {
+				items[i] = items[i].Substring(num + 1);
+			}
+		}
+
+		this.engine.f_2((ej4)type, items, items.Length);
+	}
+
+	public int GetStatus() {
+		return this.engine.z();
+	}
+
+	public lc3 GetCompletions(FileHandle consumer, string file, int line, int column, int detail, string prefix, int prefixBytes, string exportSymbolName = null, string sourceContents = null) {
+		using (CppSession.ReleaseGuard<UnitHandle> cpp = Guard(this.OpenUnit(consumer))) {
+			if (cpp == null) {
+				return null;
+			}
+
+			using (CppSession.ReleaseGuard<vt4> fileWithDetail = Guard(cpp.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, prefix, sourceContents, (ErrorCode)prefixBytes, exportSymbolName))) {
+				if (fileWithDetail == null) {
+					return null;
+				}
+
+				lc3 lc = new lc3();
+				lc.e = fileWithDetail.Value.h(-1, this.engine, out lc.b, out lc.a, out lc.d, out lc.g, out lc.c, out lc.f);
+				return lc;
+			}
+		}
+	}
+
+	public byte[] GetDependencyData(FileHandle sources, string filter, DependencyFlags options, bool catchExceptions = true) {
+		using (CppSession.ReleaseGuard<UnitHandle> cpp = Guard(this.OpenUnit(sources))) {
+			if (cpp == null) {
+				return null;
+			}
+
+			using (CppSession.ReleaseGuard<IncludeGraphHandle> p = Guard(cpp.Value.r(AccessFlags2.Write, 0, null))) {
+				if (p == null) {
+					return null;
+				}
+
+				return DataExtensions.NullIfEmpty(p.Value.f_2(filter, options, catchExceptions));
+			}
+		}
+	}
+
+	public byte[] GetPreprocessed(FileHandle consumerId, string symbol, string[] labels) {
+		using (CppSession.ReleaseGuard<UnitHandle> cpp = Guard(this.OpenUnit(consumerId))) {
+			if (cpp == null) {
+				return null;
+			}
+
+			using (CppSession.ReleaseGuard<IncludeGraphHandle> p = Guard(cpp.Value.r(AccessFlags2.Read, labels.Length, labels))) {
+				if (p == null) {
+					return null;
+				}
+
+				return DataExtensions.NullIfEmpty(p.Value.k());
+			}
+		}
+	}
+
+	public CppSession.SymbolRange GetRange(FileHandle id, string fileName, int line, int column, int detail, string qualifiedSymbol, string diskPath) {
+		using (CppSession.ReleaseGuard<UnitHandle> cpp = Guard(this.OpenUnit(id))) {
+			if (cpp == null) {
+				return default(CppSession.SymbolRange);
+			}
+
+			// Bit 1024 is always added to the caller's detail flags for range queries.
+			using (CppSession.ReleaseGuard<vt4> fileWithDetail = Guard(cpp.Value.f_2(fileName, line + 1, column + 1, (CompletionFlags)(detail | 1024), qualifiedSymbol, null, (ErrorCode)0, diskPath))) {
+				if (fileWithDetail == null) {
+					return default(CppSession.SymbolRange);
+				}
+
+				CppSession.SymbolRange range = default(CppSession.SymbolRange);
+				// The engine writes End first and then Begin, matching its out-parameter order.
+				fileWithDetail.Value.b_2(out range.End, out range.Begin);
+				return range;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Completion is reported while the relay and engine are still alive. The engine is stopped
+	/// before the source store and relay are released, and it is released last.
+	/// </summary>
+	public override void Dispose() {
+		this.eventRelay.ReportCompleted();
+		this.engine.r();
+		r26.a(this.sourceManager, true);
+		this.sourceManager = null;
+		this.eventRelay.Dispose();
+		r26.a(this.engine, true);
+		this.engine = null;
+		base.Dispose();
+	}
+
+	public void SetMacros(string[] ignoreAtFront, string[] ignoreAsLast) {
+		this.engine.d1((ignoreAtFront == null) ? 0 : ignoreAtFront.Length, ignoreAtFront, (ignoreAsLast == null) ? 0 : ignoreAsLast.Length, ignoreAsLast);
+	}
+
+	public bool SetFileDependencies(string visibleFilePath, string[] lines) {
+		string path;
+		uint num = this.engine.p(visibleFilePath, true, out path);
+		if (num == 0) {
+			return false;
+		}
+
+		// Resolved with the visible path; the unit is released in finally even when the engine
+		// call throws.
+		UnitHandle unit = this.engine.d_2(num, visibleFilePath, null);
+		try {
+			// The first argument tells the engine whether a list was supplied, so null and an
+			// empty array are distinguished.
+			unit.a_2(lines != null, (lines == null) ? 0 : lines.Length, lines);
+		}
+		finally {
+			r26.a(unit, true);
+		}
+
+		return true;
+	}
+
+	public void Invalidate(FileHandle id) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.engine.d_2(id.c, id.d, id.g))) {
+			if (p == null) {
+				return;
+			}
+
+			p.Value.t();
+		}
+	}
+
+	public FileHandle GetFileHandle(string filePath) {
+		string path;
+		uint num = this.engine.p(filePath, true, out path);
+		if (num == 0) {
+			return default(FileHandle);
+		}
+
+		return new FileHandle(filePath, num, DataExtensions.NullIfEmpty(path));
+	}
+
+	public string[] GetEntries(FileHandle consumerId, char independentTokenSeparator) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumerId))) {
+			if (p == null) {
+				return null;
+			}
+
+			// '|' joins entries on the native side, so entries must not contain it. A null reply
+			// stays null.
+			return p.Value.o('|', independentTokenSeparator)?.Split('|');
+		}
+	}
+
+	/// <summary>
+	/// Failure to flag the unit is ignored; the new content still reaches the engine by file id.
+	/// </summary>
+	public void MarkChanged(FileHandle id, string content, bool useContentForPreambles) {
+		UnitHandle cpp = null;
+		try {
+			cpp = this.OpenUnit(id);
+			if (cpp == null) {
+				return;
+			}
+
+			cpp.h(true);
+		}
+		catch {
+		}
+		finally {
+			if (cpp != null) {
+				r26.a(cpp, true);
+			}
+		}
+
+		// The content is pushed even when no unit could be opened.
+		this.engine.a_2(id.c, content);
+	}
+
+	public void ClearChanged(FileHandle id, string content) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(id))) {
+			if (p == null) {
+				return;
+			}
+
+			p.Value.h(false);
+		}
+
+		this.engine.a_2(id.c, content);
+	}
+
+	public DependencyReader OpenReader(FileHandle consumers, bool isMainFile, DependencyFlags options) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumers))) {
+			if (p == null) {
+				return null;
+			}
+
+			AccessFlags2 flags = (AccessFlags2)(isMainFile ? 2 : 6);
+			// Unless DependencyFlags.n is requested, Append is added to the base mode (2 for main
+			// files, 6 otherwise).
+			if ((options & DependencyFlags.n) == 0) {
+				flags |= AccessFlags2.Append;
+			}
+
+			// Once a cache exists, ForceRecheck replaces every other flag with 257, including
+			// Append.
+			if (this.ForceRecheck) {
+				flags = (AccessFlags2)257;
+			}
+
+			// The returned graph is not released here; the DependencyReader takes ownership.
+			IncludeGraphHandle consumer = p.Value.r(flags, 0, null);
+			if (consumer == null) {
+				return null;
+			}
+
+			return new DependencyReader(this, consumer, options);
+		}
+	}
+
+	public byte[] GetRawContents(FileHandle consumerId, string filters, string[] providers) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumerId))) {
+			if (p == null) {
+				return null;
+			}
+
+			return DataExtensions.NullIfEmpty(p.Value.c_2(filters, providers, providers?.Length ?? 0));
+		}
+	}
+
+	public SymbolQuery CreateSymbolQuery(FileHandle id, string file, int line, int column, bool isPostFix, bool prune, string qualifiedSymbol = null) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(id))) {
+			if (p == null) {
+				return default(SymbolQuery);
+			}
+
+			CompletionFlags flags = CompletionFlags.b;
+			if (isPostFix) {
+				flags |= CompletionFlags.l;
+			}
+
+			if (prune) {
+				flags |= CompletionFlags.r;
+			}
+
+			using (CppSession.ReleaseGuard<vt4> p2 = Guard(p.Value.f_2(file, line + 1, column + 1, flags, null, null, (ErrorCode)0, qualifiedSymbol))) {
+				if (p2 == null) {
+					return default(SymbolQuery);
+				}
+
+				return new SymbolQuery(p2.Value, this.engine);
+			}
+		}
+	}
+
+	public global::SymbolInfo[] FindReferences(FileHandle consumer, string file, int line, string contents, int options, DependencyReader satelliteCache = null, int useLineFilter = -1) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumer))) {
+			if (p == null) {
+				return null;
+			}
+
+			// A graph borrowed from the reader stays owned by it. Only a graph created here is
+			// released in finally.
+			IncludeGraphHandle graph = satelliteCache?.p;
+			bool ownsGraph = false;
+			if (graph == null) {
+				graph = p.Value.r(AccessFlags2.Write, 0, null);
+				ownsGraph = true;
+			}
+
+			try {
+				if (graph == null) {
+					return null;
+				}
+
+				// A negative filter means "filter on the queried line".
+				if (useLineFilter < 0) {
+					useLineFilter = line;
+				}
+
+				// line is passed through unchanged, unlike the +1 conversion in the completion
+				// queries.
+				return graph.j(file, line, contents, (ReferenceFilter)options, p.Value, useLineFilter, this.engine);
+			}
+			finally {
+				if (ownsGraph && graph != null) {
+					r26.a(graph, true);
+				}
+			}
+		}
+	}
+
+	public CppSession.DependencyData FindSymbolLocations(FileHandle consumer, string file, global::SymbolInfo cursor, bool isMainFile, int futureProofingControl, bool requestStructInNamespace = false) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumer))) {
+			if (p == null) {
+				return null;
+			}
+
+			AccessFlags2 flags = AccessFlags2.Write;
+			if (requestStructInNamespace) {
+				flags = (AccessFlags2)12;
+			}
+
+			using (DependencyReader reader = new DependencyReader(this, p.Value.r(flags, 0, null), DependencyFlags.m)) {
+				return reader.s(cursor, file, isMainFile, futureProofingControl);
+			}
+		}
+	}
+
+	public SearchUpdate GetStatistics() {
+		return this.engine.u();
+	}
+
+	internal void Prepare() {
+		this.engine.h();
+	}
+
+	public bool HasOption(int id) {
+		return this.engine.v(id);
+	}
+
+	public FileHandle[] GetFileHandles(string fileName, bool absolutePath) {
+		return DataExtensions.ArraySelect(this.GetFileEntries(fileName, absolutePath), (System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2> p) => p.Key);
+	}
+
+	public System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>[] GetFileEntries(string fileName, bool absolutePath = false) {
+		cz5 cz = this.engine.g1(fileName, absolutePath);
+		if (cz == null) {
+			return null;
+		}
+
+		try {
+			int count = cz.a_2;
+			System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>[] array = new System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>[count];
+			for (int i = 0; i < count; i++) {
+				string text;
+				uint val;
+				ReadOptions2 value;
+				cz.b_2(i, out text, out val, out value);
+				array[i] = new System.Collections.Generic.KeyValuePair<FileHandle, ReadOptions2>(new FileHandle(text, val, null), value);
+			}
+
+			return array;
+		}
+		finally {
+			r26.a(cz, true);
+		}
+	}
+
+	public b03 GetInfo() {
+		b03 info;
+		this.engine.b_2(out info);
+		return info;
+	}
+
+	internal CppEngine.InclusionCheckResult CheckInclusion(FileHandle consumerId, string filePath, bool loadPchData) {
+		// The unit is opened without the handle's extra path, unlike OpenUnit.
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.engine.d_2(consumerId.c, consumerId.d, null))) {
+			if (p == null) {
+				return CppEngine.InclusionCheckResult.DoesNotContainFile;
+			}
+
+			using (CppSession.ReleaseGuard<IncludeGraphHandle> p2 = Guard(p.Value.r((AccessFlags2)(loadPchData ? 1 : 12), 0, null))) {
+				if (p2 == null) {
+					return CppEngine.InclusionCheckResult.DependencyDataUnavailable;
+				}
+
+				// 1 means the file is contained and 2 that it is not; unit and graph failures map
+				// to their own results above.
+				return (CppEngine.InclusionCheckResult)(p2.Value.l(filePath) ? 1 : 2);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Returns an empty handle after Dispose, once the engine is gone.
+	/// </summary>
+	public FileHandle RefreshUnit(string filePath, FileHandle consumerId = default(FileHandle), string altFilePathForPreambleCheck = null) {
+		if (this.engine == null) {
+			return default(FileHandle);
+		}
+
+		string fixedCase;
+		uint knownFileId;
+		if (consumerId.i) {
+			// A consumer with a recorded path is re-resolved first, so a stale id is replaced.
+			// Resolution errors keep the original handle.
+			if (consumerId.g != null) {
+				try {
+					knownFileId = this.engine.p(consumerId.g, false, out fixedCase);
+					if (knownFileId != 0) {
+						consumerId = new FileHandle(consumerId.g, knownFileId, null);
+					}
+				}
+				catch {
+				}
+			}
+
+			knownFileId = consumerId.c;
+		}
+		else if (!string.IsNullOrEmpty(altFilePathForPreambleCheck)) {
+			// With no consumer, the alternate path supplies the id used for the preamble check; 0
+			// means none.
+			knownFileId = this.engine.p(altFilePathForPreambleCheck, false, out fixedCase);
+		}
+		else {
+			knownFileId = 0u;
+		}
+
+		uint val = this.engine.j1(filePath, 0, null, true, knownFileId, consumerId.d);
+		return new FileHandle(filePath, val, consumerId.d);
+	}
+
+	/// <summary>
+	/// The cache has one key for all entries. Caching under new dependencies does not clear older
+	/// entries, but FindTranslationUnit reads them only while the key matches.
+	/// </summary>
+	internal void CacheMapping(string filePath, FileHandle fileId, FileHandle dependencies) {
+		lock (this.inputFileCache) {
+			this.inputFileCache[filePath] = fileId;
+			this.inputFileCacheKey = dependencies;
+		}
+	}
+
+	public void Shutdown() {
+		// Interlocked makes shutdown idempotent and thread-safe: only the first caller reaches the
+		// engine.
+		if (System.Threading.Interlocked.Exchange(ref this.shutdownRequested, 1) != 0) {
+			return;
+		}
+
+		this.engine.j();
+	}
+
+	internal static CppSession.SymbolInfo[] ReadSymbols(mb3 tuIterator, int index, out bool mainFile) {
+		s22 s = null;
+		System.Collections.Generic.List<CppSession.SymbolInfo> list = new System.Collections.Generic.List<CppSession.SymbolInfo>();
+		try {
+			// mainFile is assigned before any return because it is an out parameter.
+			mainFile = tuIterator != null ? tuIterator.e : false;
+			if (tuIterator == null) {
+				return null;
+			}
+
+			s = tuIterator.f(index);
+			if (s == null) {
+				return null;
+			}
+
+			// count is read once from the native list before the loop.
+			for (int i = 0, count = s.b_2; i < count; i++) {
+				CppSession.SymbolInfo symbol = default(CppSession.SymbolInfo);
+				uint kind;
+				s.a_2(i, out symbol.Name, out symbol.Line, out symbol.AlternateName, out symbol.Flags, out kind);
+				symbol.Kind = (SymbolKind)(int)kind;
+				list.Add(symbol);
+			}
+
+			return list.ToArray();
+		}
+		finally {
+			if (s != null) {
+				r26.a(s, true);
+			}
+		}
+	}
+
+	public CppSession.TranslationUnitResult ParseFiles(ActivityState options, CppSession.SymbolBinding[] filesInVirtualDir, DiagnosticMessage updatedParams) {
+		fa3[] array = new fa3[filesInVirtualDir.Length];
+		for (int i = 0; i < filesInVirtualDir.Length; i++) {
+			array[i].b = filesInVirtualDir[i].Flags;
+			array[i].a = SelectPath(filesInVirtualDir[i].Source, ref array[i].b);
+		}
+
+		mb3 mb = this.sourceManager.c_2(array, array.Length);
+		pj3 pj = this.eventRelay.RunParse(options, mb, updatedParams);
+		if (pj == null) {
+			return null;
+		}
+
+		return new CppSession.TranslationUnitResult(this, pj, mb, filesInVirtualDir.Length);
+	}
+
+	internal pj3 ParseSource(re1 offlineParser, ActivityState options, out s23 unit) {
+		unit = this.sourceManager.a_2();
+		zi1 zi = re5.b<zi1>(unit);
+		try {
+			return this.eventRelay.RunParse(options, zi, new DiagnosticMessage(Severity.Info, null) { b = offlineParser });
+		}
+		finally {
+			re5.a(zi);
+		}
+	}
+
+	private static string SelectPath(CppSession.SourceDescriptor source, ref CursorCategory category) {
+		bool flag = false;
+		// Only the bits under CursorCategory.j form the kind. Kinds 5 through 7 always use the
+		// primary path and never the alternate.
+		int kind = (int)(category & CursorCategory.j);
+		if (kind >= 5 && kind <= 7) {
+			flag = true;
+		}
+
+		string result;
+		if (flag && source.isVirtual) {
+			result = source.path;
+			// Virtual sources of those kinds keep their own path and get CursorCategory.a set.
+			category |= CursorCategory.a;
+		}
+		else {
+			result = (flag || string.IsNullOrEmpty(source.alternatePath)) ? source.path : source.alternatePath;
+			// -131073 is ~0x20000, so this clears only bit 17 and leaves every other category bit
+			// as the caller passed it.
+			category &= (CursorCategory)(-131073);
+		}
+
+		return result;
+	}
+
+	public CppSession.TranslationUnitResult ParseWithOptions(ActivityState options, CppSession.SearchRequest[] files, DiagnosticMessage updatedParams) {
+		string[] array = new string[files.Length];
+		int[] array2 = new int[files.Length];
+		for (int i = 0; i < files.Length; i++) {
+			array[i] = files[i].Name;
+			array2[i] = (int)files[i].Scope;
+			if (files[i].HasAlternate) {
+				// Bit 30 (0x40000000) is ORed over the Scope value to tell the engine an alternate
+				// name exists. Scope values must therefore stay below that bit.
+				array2[i] |= 1073741824;
+			}
+		}
+
+		mb3 mb = this.sourceManager.b_2(files.Length, array, array2);
+		pj3 pj = this.eventRelay.RunParse(options, mb, updatedParams);
+		if (pj == null) {
+			return null;
+		}
+
+		// All requests go into one iterator, so the result reports a single input file. ParseFiles
+		// instead reports one per binding.
+		return new CppSession.TranslationUnitResult(this, pj, mb, 1);
+	}
+
+	/// <summary>
+	/// Unlike PathEquals, this only unifies separators and case; it does not resolve relative
+	/// segments.
+	/// </summary>
+	public static bool PathsMatch(string path1, string path2) {
+		if (path1 == null || path2 == null) {
+			return path1 == null && path2 == null;
+		}
+
+		return path1.Replace('/', '\\').ToLower() == path2.Replace('/', '\\').ToLower();
+	}
+
+	public global::SymbolInfo FindDefinition(FileHandle d, string file, uint detail, bool needFilter = false) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(d))) {
+			if (p == null) {
+				return default(global::SymbolInfo);
+			}
+
+			using (CppSession.ReleaseGuard<IncludeGraphHandle> p2 = Guard(p.Value.r((AccessFlags2)(needFilter ? 8 : 2), 0, null))) {
+				if (p2 == null) {
+					return default(global::SymbolInfo);
+				}
+
+				global::SymbolInfo obj;
+				p2.Value.p(file, detail, out obj);
+				return obj;
+			}
+		}
+	}
+
+	public byte[] GetPreprocessedRange(FileHandle consumer, string symbol, int indexMSB, int indexLSB, int mask, int value) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumer))) {
+			if (p == null) {
+				return null;
+			}
+
+			return DataExtensions.NullIfEmpty(p.Value.k(symbol, indexMSB, indexLSB, mask, value));
+		}
+	}
+
+	public byte[] GetTokens(FileHandle id, string file, int line) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(id))) {
+			if (p == null) {
+				return null;
+			}
+
+			return DataExtensions.NullIfEmpty(p.Value.e_2(file, line));
+		}
+	}
+
+	public byte[] GetSymbolTable(FileHandle d, string relPath, int detail) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(d))) {
+			if (p == null) {
+				return null;
+			}
+
+			return DataExtensions.NullIfEmpty(p.Value.m(relPath, detail));
+		}
+	}
+
+	public byte[] GetHoverInfo(FileHandle consumerId, string symbol, int line, int fromColumn, int toColumn, int narrowToMask, int lexFlags) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumerId))) {
+			if (p == null) {
+				return null;
+			}
+
+			return DataExtensions.NullIfEmpty(p.Value.s(symbol, line, fromColumn, toColumn, narrowToMask, lexFlags));
+		}
+	}
+
+	public bool IsDirty(FileHandle consumer) {
+		using (CppSession.ReleaseGuard<UnitHandle> p = Guard(this.OpenUnit(consumer))) {
+			if (p == null) {
+				return false;
+			}
+
+			return p.Value.p;
+		}
+	}
+
+	public void SetCompileFlags(bool mainFile, string[] includeDirs, bool doInterimIndexing, bool alwaysRefresh, string[] behaviors) {
+		this.engine.e1(mainFile, (includeDirs != null) ? includeDirs.Length : 0, includeDirs, doInterimIndexing, alwaysRefresh, (behaviors != null) ? behaviors.Length : 0, behaviors);
+	}
+
+	public void SetFileFlag(string path, bool preserveRecords) {
+		this.engine.c1(path, preserveRecords);
+	}
+
+	internal bool AutoUpdate {
+		get {
+			return this.allowRecentPreambles;
+		}
+	}
+
+	public byte[] ReadFile(string name) {
+		return DataExtensions.NullIfEmpty(this.engine.q(name));
+	}
+
+	public void Save() {
+		this.engine.w();
+	}
+
+	public void SetWorkingDirectory(string value) {
+		this.engine.f1 = value;
+	}
+
+	public bool ForceRecheck {
+		get {
+			return this.forceRecheck;
+		}
+
+		private set {
+			this.forceRecheck = value;
+		}
+	}
+
+	/// <summary>
+	/// The private setter is used only here, so after this call ForceRecheck stays true for the
+	/// session.
+	/// </summary>
+	public jc1 CreateCache(string filesDir) {
+		this.ForceRecheck = true;
+		System.IO.Directory.CreateDirectory(filesDir);
+		return new jc1(this, this.engine.k1(filesDir));
+	}
+
+	internal class ReleaseGuard<_Type> : System.IDisposable where _Type : class {
+		public readonly _Type Value;
+
+		public ReleaseGuard(_Type instance) {
+			this.Value = instance;
+		}
+
+		public void Dispose() {
+			if (this.Value != null) {
+				r26.a(this.Value, true);
+			}
+		}
+	}
+
+	protected class EventRelay : System.IDisposable {
+		private s53 store;
+
+		public EventRelay(s53 store) {
+			this.store = store;
+		}
+
+		public void Dispose() {
+			r26.a(this.store, true);
+		}
+
+		public pj3 RunParse(ActivityState mainFileId, zi1 createInfo, DiagnosticMessage updatedParams) {
+			// Progress subscribers are notified before the parse starts, not after.
+			this.ProgressReported?.Invoke(updatedParams);
+			return this.store.a_2(mainFileId, createInfo);
+		}
+
+		public event System.Action<DiagnosticMessage> ProgressReported;
+
+		public void ReportCompleted() {
+			// Severity.Critical marks the final notification sent on Dispose.
+			this.ProgressReported?.Invoke(new DiagnosticMessage(Severity.Critical, null));
+		}
+	}
+
+	private class FileFilter {
+		private string fileNameOrPath;
+
+		private bool isWildCardSuffixed;
+
+		public FileFilter(string qualifier) {
+			// TrimEnd removes every trailing '*'. Only a trailing wildcard is supported, and
+			// matching is case-sensitive ordinal by default culture rules of StartsWith.
+			this.fileNameOrPath = qualifier.TrimEnd('*');
+			if (qualifier.EndsWith("*")) {
+				this.isWildCardSuffixed = true;
+			}
+		}
+
+		public bool Matches(Document2.EntityEntry item) {
+			if (this.isWildCardSuffixed) {
+				return item.h.StartsWith(this.fileNameOrPath);
+			}
+
+			return item.h == this.fileNameOrPath;
+		}
+	}
+
+	[System.Serializable]
+	public struct SourceLocation {
+		public string File;
+
+		public int Line;
+
+		public override string ToString() {
+			return System.String.Format("{0}: +{1}", System.IO.Path.GetFileName(this.File), this.Line);
+		}
+	}
+
+	[System.Serializable]
+	public struct IncludeEntry {
+		public string File;
+		public int Line;
+		public AccessFlagSet Flags;
+
+		public bool IsResolved {
+			get {
+				// Resolved means not a reference and with reference flags equal to
+				// AssignmentKind.i.
+				return !SymbolKindExtensions.IsReference(this.Flags) && SymbolKindExtensions.GetReferenceFlags(this.Flags) == AssignmentKind.i;
+			}
+		}
+
+		public bool IsMarked {
+			get {
+				return SymbolKindExtensions.HasFlag(this.Flags, AccessFlagSet.b);
+			}
+		}
+
+		public override string ToString() {
+			return System.String.Format("{0}: +{1}", System.IO.Path.GetFileName(this.File), this.Line);
+		}
+
+		public static CppSession.SourceLocation ToSourceLocation(CppSession.IncludeEntry entry) {
+			return new CppSession.SourceLocation { File = entry.File, Line = entry.Line };
+		}
+	}
+
+	[System.Serializable]
+	public class DependencyData {
+		private readonly byte[] bytes;
+		private readonly int count;
+
+		public uint Version {
+			get {
+				// uint.MaxValue means "no version": the buffer is null or shorter than the 4-byte
+				// header.
+				if (this.bytes != null && this.bytes.Length >= 4) {
+					return System.BitConverter.ToUInt32(this.bytes, 0);
+				}
+
+				return uint.MaxValue;
+			}
+		}
+
+		public DependencyData(byte[] content, int length) {
+			this.bytes = content;
+			this.count = length;
+		}
+
+		public CppSession.IncludeEntry[] ParseIncludes() {
+			System.Collections.Generic.List<CppSession.IncludeEntry> output = new System.Collections.Generic.List<CppSession.IncludeEntry>();
+			// Layout: a 4-byte header (read by Version), then records of [int32 name length][UTF-8
+			// name][int32 entry count][count × 5 bytes: int32 line + 1 flag byte]. For example, a
+			// record for "a.h" with 2 entries takes 4 + 3 + 4 + 10 = 21 bytes.
+			int startPos = 4;
+			while (true) {
+				// Parsing stops at the first truncated field, so a short buffer yields the
+				// complete records before it and never throws. Bounds are checked against count,
+				// not bytes.Length.
+				if (startPos + 4 > this.count) {
+					break;
+				}
+
+				int num = System.BitConverter.ToInt32(this.bytes, startPos);
+				startPos += 4;
+				if (startPos + num > this.count) {
+					break;
+				}
+
+				string @string = System.Text.Encoding.UTF8.GetString(this.bytes, startPos, num);
+				startPos += num;
+				if (startPos + 4 > this.count) {
+					break;
+				}
+
+				int num2 = System.BitConverter.ToInt32(this.bytes, startPos);
+				startPos += 4;
+				// Each entry is exactly 5 bytes, so the whole entry block is bounds-checked once
+				// before the loop.
+				if (startPos + num2 * 5 > this.count) {
+					break;
+				}
+
+				for (int i = 0; i < num2; i++, startPos += 5) {
+					CppSession.IncludeEntry item = default(CppSession.IncludeEntry);
+					item.File = @string;
+					item.Line = System.BitConverter.ToInt32(this.bytes, startPos);
+					// Only the low byte carries the flags; the cast widens it to AccessFlagSet.
+					item.Flags = (AccessFlagSet)this.bytes[startPos + 4];
+					output.Add(item);
+				}
+			}
+
+			return output.ToArray();
+		}
+	}
+
+	public class TranslationUnitResult : DisposableBase {
+		private CppSession owner;
+		private mb3 iterator;
+		private pj3 tracker;
+		private readonly int inputFilesInDir;
+
+		public TranslationUnitResult(CppSession owner, pj3 outputTracker, mb3 tuIterator, int inputFilesInDir) {
+			this.owner = owner;
+			this.iterator = tuIterator;
+			this.tracker = outputTracker;
+			this.inputFilesInDir = inputFilesInDir;
+		}
+
+		public bool Contains2(int timeoutMs = -1) {
+			return this.tracker.c_2(timeoutMs);
+		}
+
+		public CppSession.TranslationUnitResult.ProgressInfo GetProgress() {
+			SearchUpdate resultFromEngine = this.owner.GetStatistics();
+			// During a global table update, engine-wide statistics replace the tracker's per-parse
+			// progress.
+			if (resultFromEngine.g) {
+				return new CppSession.TranslationUnitResult.ProgressInfo {
+					Done = resultFromEngine.d, Total = resultFromEngine.c, File = resultFromEngine.b, Phase = CppEngine.SymbolSearchPhase.sspUpdatingGFT };
+			}
+
+			CppSession.TranslationUnitResult.ProgressInfo result = default(CppSession.TranslationUnitResult.ProgressInfo);
+			this.tracker.d_2(out result.Phase, out result.File, out result.Message, out result.Done, out result.Total);
+			return result;
+		}
+
+		/// <summary>
+		/// The iterator field is not cleared, only tracker, so a later GetData or GetSymbols still
+		/// sees it.
+		/// </summary>
+		public override void Dispose() {
+			r26.a(this.tracker, true);
+			r26.a(this.iterator, true);
+			this.tracker = null;
+		}
+
+		public md2 GetMetadata() {
+			md2 search;
+			this.tracker.b_2(out search);
+			return search;
+		}
+
+		public int[] GetIncludeIds(out bool mainFile) {
+			int[] reasons = null;
+			mainFile = false;
+			// With no iterator, this returns null and mainFile stays false.
+			this.iterator?.d(this.inputFilesInDir, out reasons, out mainFile);
+			return reasons;
+		}
+
+		public CppSession.SymbolInfo[] GetSymbols(int index, out bool mainFile) {
+			return CppSession.ReadSymbols(this.iterator, index, out mainFile);
+		}
+
+		public byte[] GetData(int index) {
+			s22 s = null;
+			try {
+				mb3 mb = this.iterator;
+				if (mb == null) {
+					return null;
+				}
+
+				s = mb.f(index);
+
+				if (s == null) {
+					return null;
+				}
+
+				int num = s.c_2;
+				// An empty payload is returned as null, like the NullIfEmpty results elsewhere.
+				if (num == 0) {
+					return null;
+				}
+
+				byte[] array = new byte[num];
+				// The engine may copy fewer bytes than it first reported; the array is trimmed to
+				// the copied length.
+				int num2 = s.e_2(array, num);
+				if (num2 != num) {
+					System.Array.Resize(ref array, num2);
+				}
+
+				return array;
+			}
+			finally {
+				if (s != null) {
+					r26.a(s, true);
+				}
+			}
+		}
+
+		public static bool TryFindFile(CppSession.IncludeReference[] references, string name, out int index) {
+			index = -1;
+			if (references == null || name == null) {
+				return false;
+			}
+
+			for (int i = 0; i < references.Length; i++) {
+				// Ordinal match: returns the first reference with this exact name.
+				if (references[i].Name == name) {
+					index = i;
+					return true;
+				}
+			}
+
+			return false;
+		}
+
+		public void Release() {
+			this.tracker.a_2();
+		}
+
+		[System.Serializable]
+		public struct ProgressInfo {
+			public CppEngine.SymbolSearchPhase Phase;
+
+			public string File;
+
+			public string Message;
+
+			public int Done;
+
+			public int Total;
+
+			public override string ToString() {
+				// Total of 0 gives a non-finite percentage rather than an exception, because the
+				// division is done in double.
+				return System.String.Format("[{0:f0}%] {1}", (this.Done * 100.0) / this.Total, this.Phase);
+			}
+		}
+	}
+
+	[System.Serializable]
+	public struct IncludeReference {
+		public CppSession.IncludeEntry Include;
+
+		public string Name;
+
+		public override string ToString() {
+			return System.String.Format("{0}: {1}:+{2}", this.Name, this.Include.File, this.Include.Line);
+		}
+	}
+
+	[System.Serializable]
+	public struct SymbolInfo {
+		public string Name;
+
+		public int Line;
+
+		public string AlternateName;
+
+		public AccessFlagSet Flags;
+
+		public SymbolKind Kind;
+
+		public bool IsReference {
+			get {
+				return SymbolKindExtensions.HasFlag(this.Flags, AccessFlagSet.d);
+			}
+		}
+
+		public bool IsDefinition {
+			get {
+				if (SymbolKindExtensions.IsReference(this.Flags)) {
+					return SymbolKindExtensions.GetSemanticFlags(this.Flags) == AccessMode.a;
+				}
+
+				return SymbolKindExtensions.GetReferenceFlags(this.Flags) == AssignmentKind.h;
+			}
+		}
+
+		public override string ToString() {
+			return this.Name;
+		}
+
+		public CppSession.SourceDescriptor ToSourceDescriptor() {
+			// Line -2 marks a non-virtual source; every other line value yields a virtual one.
+			return new CppSession.SourceDescriptor(this.Name, this.Line != -2, this.AlternateName);
+		}
+
+		public CppSession.IncludeEntry ToIncludeEntry() {
+			return new CppSession.IncludeEntry { File = this.Name, Line = this.Line, Flags = this.Flags };
+		}
+
+		public CppSession.SearchRequest ToSearchRequest(DisplayFormat outputFormat = DisplayFormat.c) {
+			return new CppSession.SearchRequest {
+				Name = this.Name, HasAlternate = this.AlternateName != null, Scope = outputFormat };
+		}
+	}
+
+	[System.Serializable]
+	public struct SourceDescriptor {
+		public readonly string path;
+
+		public readonly string alternatePath;
+
+		public readonly bool isVirtual;
+
+		public SourceDescriptor(string path, bool isVirtual, string alternatePath) {
+			this.path = path;
+			this.isVirtual = isVirtual;
+			this.alternatePath = alternatePath;
+		}
+
+		public SourceDescriptor(string path) : this(path, false, null) {
+		}
+
+		public string NormalizedPath {
+			get {
+				return Localizer.i(this.path, MemberFlags.f);
+			}
+		}
+
+		public string EffectivePath {
+			get {
+				if (!string.IsNullOrEmpty(this.alternatePath)) {
+					return this.alternatePath;
+				}
+
+				return this.path;
+			}
+		}
+
+		public override string ToString() {
+			return this.path;
+		}
+	}
+
+	[System.Serializable]
+	public struct SymbolRange {
+		public string Begin;
+
+		public string End;
+	}
+
+	[System.Serializable]
+	public struct SearchRequest {
+		public string Name;
+
+		public bool HasAlternate;
+
+		public DisplayFormat Scope;
+	}
+
+	[System.Serializable]
+	public struct SymbolBinding {
+		public CppSession.SourceDescriptor Source;
+
+		public CursorCategory Flags;
+	}
+
+	[System.Serializable]
+	public struct CompilationBuffers {
+		public byte[] Contents;
+
+		public byte[] Symbols;
+
+		public byte[] Metadata;
+	}
+}

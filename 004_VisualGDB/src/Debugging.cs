@@ -1,0 +1,82 @@
+public interface IBreakpointBinding
+{
+    ZalmeZa.Debugging.PortableBreakpointRequest Request { get; }
+    BreakpointLocation Location { get; }
+    IProjectNode[] Conditions { get; }
+    int Id { get; set; }
+}
+
+public interface ISubscriptionHost
+{
+    EditorHost Owner { get; }
+    void Refresh();
+    System.IDisposable Subscribe(object target, bool enable);
+}
+
+public interface IHiddenWatchItem : VisualGDB.Backend.AdvancedAnalysis.IAdvancedWatchItem
+{
+    bool IsHidden { get; }
+}
+
+internal interface IWatchSession2 : IItemGrid
+{
+    void Register(NodeChangedEventArgs args);
+    /// <summary>
+    /// Begin returns an IDisposable, so the caller ends the scope by disposing it; suspend defaults
+    /// to false.
+    /// </summary>
+    System.IDisposable Begin(bool suspend = false);
+    StateSnapshot GetEntry(int index);
+    string EntryName { get; }
+}
+
+public interface ITracepointCache
+{
+    TracepointCacheState GetState();
+    VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session.CachedTracepointInfo GetTracepointInfo(ZalmeZa.FileFormats.TraceFiles.PersistentTracepointLocation location);
+}
+
+public enum ThreadPriority : int
+{
+    None = 0,
+    Low = 1,
+    High = 2,
+}
+
+public enum ConnectionKind : int
+{
+    Default = 0,
+    Custom = 1,
+    Remote = 2,
+}
+
+/// <summary>
+/// Each value is a distinct power of two, so flags combine with bitwise OR and None (zero) means no
+/// flag set.
+/// </summary>
+[System.Flags]
+public enum WatchFlags : int
+{
+    None = 0,
+    Hidden = 1,
+    Locked = 2,
+    Modified = 4,
+    Pinned = 8,
+    Selected = 16,
+    Expanded = 32,
+    Dirty = 64,
+    Internal = 128,
+    Global = 256,
+    Temporary = 512,
+}
+
+public enum SessionState : int
+{
+    /// <summary>
+    /// Unknown is zero, so a default-initialized SessionState reads as Unknown.
+    /// </summary>
+    Unknown = 0,
+    Started = 1,
+    Stopped = 2,
+    Failed = 3,
+}

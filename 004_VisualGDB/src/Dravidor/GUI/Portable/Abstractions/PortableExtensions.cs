@@ -1,0 +1,115 @@
+using System;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Controls;
+using VisualGDBExtensibility;
+using System.Windows.Input;
+
+namespace Dravidor.GUI.Portable.Abstractions
+{
+	public static class PortableExtensions
+	{
+		public static Point? TranslatePointPortable(this UIElement element, Point point, UIElement relativeTo)
+		{
+			return element.TranslatePoint(point, relativeTo);
+		}
+
+		public static Size GetPortableSize(this UIElement element) => element.RenderSize;
+
+		public static bool IsVisiblePortable(this UIElement element) => element.IsVisible;
+
+		/// <summary>
+		/// Reads the current state of the button that changed: pressed means a press and released
+		/// means a release. Other buttons give Invalid.
+		/// </summary>
+		public static PointerUpdateKind GetPointerUpdateKind(this MouseButtonEventArgs evt)
+		{
+			switch (evt.ChangedButton)
+			{
+				case MouseButton.Left:
+					return (evt.LeftButton == MouseButtonState.Pressed) ? PointerUpdateKind.LeftButtonPressed : PointerUpdateKind.LeftButtonReleased;
+				case MouseButton.Right:
+					return (evt.RightButton == MouseButtonState.Pressed) ? PointerUpdateKind.RightButtonPressed : PointerUpdateKind.RightButtonReleased;
+				case MouseButton.Middle:
+					return (evt.MiddleButton == MouseButtonState.Pressed) ? PointerUpdateKind.MiddleButtonPressed : PointerUpdateKind.MiddleButtonReleased;
+				default:
+					return PointerUpdateKind.Invalid;
+			}
+		}
+
+		public static void DrawRoundedRectangle(this DrawingContext ctx, Brush brush, Pen pen, Rect rectangle, double radius)
+		{
+			ctx.DrawRoundedRectangle(brush, pen, rectangle, radius, radius);
+		}
+
+		/// <summary>
+		/// true captures the mouse to control, and false releases the capture.
+		/// </summary>
+		public static void CaptureMouse(this MouseEventArgs args, FrameworkElement control, bool capture)
+		{
+			if (capture)
+				control.CaptureMouse();
+			else
+				control.ReleaseMouseCapture();
+		}
+		public static bool IsLeftButtonDown(this MouseEventArgs e, FrameworkElement control) => e.LeftButton == MouseButtonState.Pressed;
+		public static bool IsMiddleButtonDown(this MouseEventArgs e, FrameworkElement control) => e.MiddleButton == MouseButtonState.Pressed;
+		public static bool IsRightButtonDown(this MouseEventArgs e, FrameworkElement control) => e.RightButton == MouseButtonState.Pressed;
+
+		public static bool IsMouseOverPortable(this IInputElement control) => control.IsMouseOver;
+		public static Point WithX(this Point point, double x) => new Point(x, point.Y);
+		public static Point WithY(this Point point, double y) => new Point(point.X, y);
+		public static Size WithWidth(this Size size, double width) => new Size(width, size.Height);
+		public static Size WithHeight(this Size size, double height) => new Size(size.Width, height);
+
+		/// <summary>
+		/// Disposing pops the clip. Pop removes the most recent push, so nested pushes must be
+		/// disposed in reverse order.
+		/// </summary>
+		public static IDisposable PushClip(this DrawingContext ctx, Rect rect)
+		{
+			ctx.PushClip(new RectangleGeometry(rect));
+			return new ActionDisposable(ctx.Pop);
+		}
+
+		public static IDisposable PushTranslateTransform(this DrawingContext ctx, double x, double y)
+		{
+			ctx.PushTransform(new TranslateTransform(x, y));
+			return new ActionDisposable(ctx.Pop);
+		}
+
+		/// <summary>
+		/// ToInt packs the channels as ARGB with alpha in the top byte, so 0x80FF0000 becomes A
+		/// 128, R 255, G 0, B 0.
+		/// </summary>
+		public static System.Windows.Media.Color ToColor(this PortableColor color)
+		{
+			uint argb = color.ToInt();
+			return System.Windows.Media.Color.FromArgb((byte)((argb >> 24) & 0xFF), (byte)((argb >> 16) & 0xFF), (byte)((argb >> 8) & 0xFF), (byte)(argb & 0xFF));
+		}
+
+		public static PortableColor ToPortableColor(this System.Windows.Media.Color color)
+		{
+			return new PortableColor(color.A, color.R, color.G, color.B);
+		}
+
+		/// <summary>
+		/// Moves the rectangle and keeps its size: (10,10,5,5) offset by (2,-3) gives (12,7,5,5).
+		/// </summary>
+		public static Rect WithOffset(this Rect rect, Vector vec)
+		{
+			return new Rect(rect.X + vec.X, rect.Y + vec.Y, rect.Width, rect.Height);
+		}
+
+		/// <summary>
+		/// rect is a copy, so the caller's value is untouched. Each side grows, so width 10 with dx
+		/// 2 becomes 14.
+		/// </summary>
+		public static Rect Inflated(this Rect rect, double dx, double dy)
+		{
+			rect.Inflate(dx, dy);
+			return rect;
+		}
+	}
+
+}

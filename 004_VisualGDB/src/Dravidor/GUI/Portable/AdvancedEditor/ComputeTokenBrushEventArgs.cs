@@ -1,0 +1,21 @@
+using System;
+using System.Windows.Media;
+
+namespace Dravidor.GUI.Portable.AdvancedEditor
+{
+	/// <summary>
+	/// Carries a token type and a brush; the brush field is writable so a handler can replace it.
+	/// </summary>
+	public class ComputeTokenBrushEventArgs : EventArgs
+	{
+		public EditorTokenType TokenType;
+
+		public Brush Brush;
+
+		public ComputeTokenBrushEventArgs(EditorTokenType tokenType, Brush brush)
+		{
+			TokenType = tokenType;
+			Brush = brush;
+		}
+	}
+}

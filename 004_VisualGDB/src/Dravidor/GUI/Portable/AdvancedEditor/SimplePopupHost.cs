@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Immutable;
+using Dravidor.ObjectSystem;
+using Dravidor.GUI.Portable.Converters;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media.Animation;
+using Dravidor.ObjectSystem.Keyboard;
+using Dravidor.GUI.Portable;
+using Dravidor.GUI.Portable.Abstractions;
+using Dravidor.GUI.Portable.AttachedProperties;
+using Dravidor.GUI.Portable.Commands;
+using Dravidor.GUI.Portable.Tools;
+using ZalmeZa.Editor;
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Editor.DebuggerTips;
+using ZalmeZa.Editor.Declarations;
+using ZalmeZa.Editor.Intellisense;
+using ZalmeZa.Editor.ObjectTips;
+using ZalmeZa.Editor.Search;
+using ZalmeZa.Editor.StructuredText;
+using ZalmeZa.Editor.StructuredText.Styling;
+using ZalmeZa.Editor.StructuredText.Styling.Token;
+using Dravidor.GUI.Portable.Thread;
+using ZalmeZa.UIElements;
+using ZalmeZa.HotSpots;
+using Dravidor.ObjectSystem.Keyboard.Model;
+using ZalmeZa.Editor.StructuredText.Snippets;
+using VisualGDBCore.Editor.Intellisense;
+using ZalmeZa.Editor.StructuredText.HighlightingDatabases;
+
+namespace Dravidor.GUI.Portable.AdvancedEditor
+{
+    /// <summary>
+    /// Minimal IDebuggerTipPopupHost over a Grid. AttachPopup leaves the popup as it is, so this
+    /// host neither parents nor tracks popups.
+    /// </summary>
+    public class SimplePopupHost : IDebuggerTipPopupHost
+    {
+        private readonly Grid _Control;
+
+        public SimplePopupHost(Grid control)
+        {
+            _Control = control;
+        }
+
+        public FrameworkElement Control => _Control;
+
+        public void AttachPopup(Popup popup)
+        {
+        }
+
+        public event EventHandler<KeyHandledEventArgs> PreviewPortableKeyboardEvent;
+    }
+}

@@ -1,0 +1,10 @@
+namespace Dravidor.GUI.Portable.SmartTextEditors
+{
+    public enum SettingTextSuggestionType
+    {
+        Variable,
+        EnvVariable,
+        File,
+        Folder,
+    }
+}

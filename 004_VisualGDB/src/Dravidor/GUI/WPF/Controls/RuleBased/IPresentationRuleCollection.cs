@@ -1,0 +1,10 @@
+using System.Windows;
+using System.Windows.Markup;
+
+namespace Dravidor.GUI.WPF.Controls.RuleBased
+{
+	public interface IPresentationRuleCollection
+	{
+		PresentationRule LookupRule(object key);
+	}
+}

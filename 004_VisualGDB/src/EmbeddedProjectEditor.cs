@@ -1,0 +1,1043 @@
+using BSPEngine;
+using MeldeTia.Tools;
+using Dravidor.GUI.Portable.Dialogs;
+using GardaTec.Dialogs;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using VisualGDB.Backend.AdvancedProjectHelpers;
+using VisualGDB.Backend.Embedded.CMake;
+using VisualGDB.Backend.Packages;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Build;
+using VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
+using VisualGDB.CMakeClient;
+using VisualGDB.Common_GUI.WPF.Embedded.Classic;
+using VisualGDB.TestEngine;
+
+/// <summary>
+/// Edits the CMake files of embedded projects: links targets to a single BSP and at most one test
+/// framework, imports and removes frameworks, copies or exports support packages, adds resources,
+/// linker scripts and test samples, and toggles per-platform and code-coverage exclusions.
+/// </summary>
+class EmbeddedProjectEditor : CMakeEditManager
+{
+	readonly BspCMakeProject project;
+
+	protected override ComponentLocation GetBaseDefinitions()
+	{
+		return new ComponentLocation(Path.Combine(project.r.c.e, "embedded"), Diagnostics2.i1, base.GetBaseDefinitions());
+	}
+
+	public EmbeddedProjectEditor(BspCMakeProject bspProject) : base(bspProject, AppHost.y3(), new CMakeDiscoveryOptions()) { project = bspProject; }
+
+
+	/// <summary>
+	/// A name match returns at once. Otherwise the last target whose defining statement sits at the
+	/// reference's line and file wins, so a later duplicate location overrides an earlier one.
+	/// Returns null when nothing matches.
+	/// </summary>
+	private CMakeTargetItem FindTarget(CMakeTargetReference reference, string ruleName, string alternativeRuleName = null)
+	{
+		CMakeTargetItem match = null;
+
+		foreach (var item in project.Targets)
+		{
+			if (reference.Name != null && item.Target.y.name == reference.Name)
+				return item;
+			var rule = item.Target.u;
+			if (rule == null)
+				continue;
+			{
+				// When a rule name is given, statements of any other rule (or of the alternative
+				// name) are skipped. A null alternative only matters if the rule name itself is
+				// null.
+				if (ruleName != null && rule.gfe?.f.n != ruleName && rule.gfe?.f.n != alternativeRuleName)
+					continue;
+			}
+			if (rule.b.a.LineNumber == reference.Location.LineNumber && NativePath.IsSamePath(rule.b.a.RawFilePath, reference.Location.RawFilePath))
+				match = item;
+		}
+
+		return match;
+	}
+
+	/// <summary>
+	/// The profile must come from CMake (ArmToolchainSettings). BSP settings are written to the BSP
+	/// target, while the linker script, memory list and test settings go to the startup target.
+	/// Returns the startup target, which may be null.
+	/// </summary>
+	public CMakeTargetItem CommitEmbeddedProfile(VisualGDB.Backend.Subsystems.Project.EmbeddedProfile profile, string hint = null)
+	{
+		var settings = profile as ArmToolchainSettings;
+		if (settings == null) throw new Exception("Cannot commit embedded profile that was not derived from CMake");
+
+		var bspTarget = FindTarget(settings.b, "bsp", "standalone_bsp");
+		if (bspTarget == null)
+			throw new Exception($"No BSP target matches {settings.b.Location.RawFilePath}:{settings.b.Location.LineNumber}");
+
+		var bspProperties = CreateSession(bspTarget, null);
+		xp.u1(bspProperties, profile, project.ActiveSourceDocument.d().d, GetProjectFile);
+
+		var startupTarget = project.GetStartupTarget(false);
+
+		var startupProperties = startupTarget == null ? null : CreateSession(startupTarget, null);
+		// An empty linker script path leaves the existing ld.script value untouched rather than
+		// clearing it.
+		if (!string.IsNullOrEmpty(profile.EditableLinkerScriptFile) && startupProperties != null)
+			PropertyExtensions.SetString(startupProperties.f("ld.script", true), profile.EditableLinkerScriptFile);
+
+		if (startupProperties != null)
+			PropertyExtensions.SetString(startupProperties.f("target.memlist_file", true), settings.f);
+
+		if (profile.ExtraMemories != null && settings.f != null)
+			BSPEngine.XmlTools.SaveObject(settings.ExtraMemories, xp.h1(settings));
+
+		if (profile.TestFrameworkID == null)
+		{
+			if (startupProperties != null)
+				PropertyExtensions.SetBool(startupProperties.f("tests.enable", true), false);
+		}
+		else
+		{
+			if (startupProperties != null)
+				PropertyExtensions.SetBool(startupProperties.f("tests.enable", true), true);
+
+			// Test framework settings fall back to the startup target when the referenced
+			// framework target is invalid or cannot be found.
+			var configProperties = startupProperties; //Try to use the explicit config file from the test framework
+
+			if (settings.e.IsValid)
+			{
+				var fw = FindTarget(settings.e, "testfw");
+				if (fw != null)
+					configProperties = CreateSession(fw, null);
+			}
+			if (configProperties != null)
+			{
+				// Both framework properties are written inside one scope opened by o(), so the ID
+				// and its configuration change together.
+				using (configProperties.o())
+				{
+					PropertyExtensions.SetString(configProperties.f("tests.fwref.id", true), profile.TestFrameworkID);
+					PropertyExtensions.SetList(configProperties.f("tests.fwref.configuration", true), xp.q1(profile.TestFrameworkProperties));
+				}
+			}
+		}
+
+		return startupTarget;
+	}
+
+	public void EditProfileIfConfirmed(ProjectModel2.ProjectTarget target, Func<VisualGDB.Backend.Subsystems.Project.EmbeddedProfile, BSPEngine.LoadedBSP.ConfiguredMCU, bool> confirm)
+	{
+		LoadProfile(target, out VisualGDB.Backend.Subsystems.Project.EmbeddedProfile profile, out BSPEngine.LoadedBSP.ConfiguredMCU mcu);
+		if(!confirm(profile, mcu))
+			return;
+		CommitEmbeddedProfile(profile, null);
+		project.ReloadConfigurationState();
+	}
+
+	/// <summary>
+	/// The ProjectTarget must carry BspData with a toolchain, otherwise this throws. The MCU
+	/// configuration is passed as null and inferred from the loaded profile, resolved relative to
+	/// the directory of the CMake file.
+	/// </summary>
+	private static void LoadProfile(ProjectModel2.ProjectTarget target, out VisualGDB.Backend.Subsystems.Project.EmbeddedProfile profile, out BSPEngine.LoadedBSP.ConfiguredMCU mcu)
+	{
+		var reference = new CMakeTargetReference(target);
+		profile = xp.j(default(CMakeTargetReference), reference, default(CMakeTargetReference));
+		var bspData = target.n1 as FrameworkKinds.BspData;
+		var toolchain = (bspData?.h.a) ?? throw new Exception("Missing toolchain object");
+		mcu = BspContext.n(toolchain, null/*Configuration can be inferred from the profile*/, profile, System.IO.Path.GetDirectoryName(reference.Location.RawFilePath), null, IProjectBuildContext.c);
+	}
+
+	public PropertySet GetConfigurationFor(CMakeTargetItem item)
+	{
+		return CreateSession(item, null);
+	}
+
+	/// <summary>
+	/// Bool values are stored as bool properties. Everything else is stored via ToString(), and a
+	/// null value becomes a null string. A null dictionary does nothing.
+	/// </summary>
+	public void ApplyConfigurationValues(CMakeTargetItem item, Dictionary<string, object> values)
+	{
+		if (values == null)
+			return;
+
+		var properties = GetConfigurationFor(item);
+		using (properties.o())
+		{
+			foreach (var pair in values)
+			{
+				var val = properties.f(pair.Key, true);
+				var value = pair.Value;
+				if (value is bool)
+				{
+					var flag = (bool)value;
+					PropertyExtensions.SetBool(val, flag);
+				}
+				else PropertyExtensions.SetString(val, pair.Value?.ToString());
+			}
+		}
+	}
+
+	public override BuildStatement CreateFileHandle(string path)
+	{
+		// Handles the path produced by the custom factory when its b flag is set, and falls back
+		// to the base handler otherwise.
+		var result = xp.j1.a.o3_2_2_2_2_2_2(path);
+		if (result.b)
+			return result;
+		return base.CreateFileHandle(path);
+	}
+
+
+	public override void ApplyLinkerSettings(ProjectModel2.ProjectTarget target, BuildFlagDefinition flag)
+	{
+
+		// Linker flags flagged by a?.b are redirected to the BSP target behind the framework. This
+		// throws if the target is not a BspFramework.
+		if (flag.a?.b ?? false)
+			target = ((target.n1 as FrameworkKinds.BspFramework)?.b) ?? throw new Exception($"Could not find a BSP target for {target.y?.name}");
+
+		base.ApplyLinkerSettings(target, flag);
+	}
+
+
+
+
+	protected override HashSet<string> GetTargetTypeKeywords(ProjectModel2.ProjectTarget target)
+	{
+		var hs = base.GetTargetTypeKeywords(target);
+		var t = project.ToolchainSubtype;
+
+		if (t != BSPEngine.ToolchainSubtype.Invalid)
+		{
+			// GCC is removed for every known subtype and added back only for ArmClangGNU. An
+			// unlisted subtype therefore ends up with neither GCC nor its own keyword.
+			hs.Remove("GCC");
+			switch (t)
+			{
+				case BSPEngine.ToolchainSubtype.ARMCC:
+					hs.Add("ARMCC");
+					break;
+				case BSPEngine.ToolchainSubtype.ArmClangGNU:
+					hs.Add("ARMCLANG");
+					hs.Add("GCC");
+					break;
+				case BSPEngine.ToolchainSubtype.IAR:
+					hs.Add("IAR");
+					break;
+			}
+		}
+		// An "arm-" toolchain prefix adds ARM independently of the subtype switch, so an
+		// ArmClangGNU project with such a toolchain gets ARM, ARMCLANG and GCC.
+		if (project.ToolchainName?.StartsWith("arm-") ?? false)
+			hs.Add("ARM");
+
+		return hs;
+	}
+
+
+	/// <summary>
+	/// Passing enabled=false adds the platform to target.excluded_platforms, and true removes it.
+	/// The platform defaults to the active configuration. Nothing is written or reloaded when the
+	/// state already matches.
+	/// </summary>
+	public void SetExcludedPlatform(ProjectModel2.ProjectTarget target, bool enabled, string platform = null)
+	{
+		var properties = GetTargetProperties(target);
+		var platformName = platform ?? (project.ActiveConfiguration?.o) ?? throw new Exception("Could not determine the active platform name");
+		var list = (properties.f("target.excluded_platforms", false) as VariableModel.IRegistry) ?? throw new Exception($"This target type does not support per-platform flags.");
+		var excluded = PropertyExtensions.GetList(list).Contains(platformName);
+		var shouldExclude = !enabled;
+		if (excluded != shouldExclude)
+		{	//State changes
+			if (shouldExclude)
+				list.Find(null, InsertPosition.a, platformName);
+			else
+			{
+				// Only the first matching entry is handled, so duplicate entries of the same
+				// platform would remain.
+				foreach (var val in list.Entries)
+				{
+					if (val.f == platformName)
+					{
+						list.Contains(val);
+						break;
+					}
+				}
+			}
+			project.ReloadConfigurationState();
+		}
+	}
+
+	class TargetReferenceSet : EditableReferenceSet
+	{
+		public List<EditableTargetReference> Bsps;
+		public List<EditableTargetReference> TestFrameworks;
+	}
+
+	/// <summary>
+	/// Reorders the references as BSPs first, then test frameworks, then the rest. Framework
+	/// entries that are not StandaloneEFP are dropped from the list entirely, so the user never
+	/// sees them.
+	/// </summary>
+	protected override void PrepareReferences(ProjectModel2.ProjectTarget target, ref EditableReferenceSet references)
+	{
+		var bsps = new List<EditableTargetReference>();
+		var fws = new List<EditableTargetReference>();
+		var other = new List<EditableTargetReference>();
+
+		foreach (var r in references.a)
+		{
+			var data = (r.Tag as ProjectModel2.ProjectTarget)?.n1;
+			if (data is FrameworkKinds.TestFrameworkData tf)
+			{
+				fws.Add(r);
+				r.Icon = ProjectReferenceIcon.TestFramework;
+				r.UsesSpecialSyntax = r.IsEditable = true;
+				r.PathHint = " (" + tf.d?.Name + ")";
+			}
+			else if(data is FrameworkKinds.BspData e)
+			{
+				bsps.Add(r);
+				r.Icon = ProjectReferenceIcon.BSP;
+				r.UsesSpecialSyntax = r.IsEditable = true;
+				r.PathHint = $" ({e.o})";
+			}
+			else if(data is FrameworkKinds.FrameworkData f)
+			{
+				if (f.c != EmbeddedFrameworkType.StandaloneEFP)
+					continue;
+				r.Icon = ProjectReferenceIcon.StandAloneFramework;
+				r.PathHint = $" ({f.b})";
+				other.Add(r);
+			}
+			else
+				other.Add(r);
+		}
+
+		// The subtype keeps the BSP and test framework lists so that ApplyReferenceChanges can
+		// find them after the user edits the list.
+		references = new TargetReferenceSet() { a = bsps.Concat(fws).Concat(other).ToArray(), Bsps = bsps, TestFrameworks = fws };
+	}
+
+	protected override void ApplyReferenceChanges(ProjectModel2.ProjectTarget target, TargetRecord record, TargetState state, BuildTargetInfo2 info, EditableReferenceSet references, ref bool changed)
+	{
+		// Validation runs first, so an invalid selection throws before any property is written.
+		OnReferencesAccepted(references);
+
+		if (references is TargetReferenceSet rr)
+		{
+			if (rr.Bsps.FirstOrDefault(t => t.HasChanged) != null)
+			{
+				var sel = rr.Bsps.SingleOrDefault(t => t.IsSelected)?.Tag as ProjectModel2.ProjectTarget ?? throw new Exception("Failed to locate new BSP");
+				// The default target names "BSP" and "TESTFW" are stored as an empty alias, and
+				// any other name is stored explicitly.
+				PropertyExtensions.SetString(record.b.f("bsp.alias", true), sel.y.name == "BSP" ? "" : sel.y.name);
+				changed = true;
+			}
+
+			if (rr.TestFrameworks.FirstOrDefault(t => t.HasChanged) != null)
+			{
+				var sel = rr.TestFrameworks.SingleOrDefault(t => t.IsSelected)?.Tag as ProjectModel2.ProjectTarget;
+				if (target.n1 is FrameworkKinds.CMakeProjectData)
+					PropertyExtensions.SetBool(record.b.f("tests.enable", true), sel != null);
+				PropertyExtensions.SetString(record.b.f("tests.alias", true), sel?.y?.name == "TESTFW" ? "" : sel?.y?.name);
+				changed = true;
+
+			}
+
+		}
+
+		base.ApplyReferenceChanges(target, record, state, info, references, ref changed);
+	}
+
+	protected override void OnReferencesAccepted(EditableReferenceSet references)
+	{
+		base.OnReferencesAccepted(references);
+
+		if (references is TargetReferenceSet rr)
+		{
+			if (rr.Bsps.FirstOrDefault(t => t.HasChanged) != null)
+			{
+				// Validation only applies when a BSP entry changed: exactly one must stay
+				// selected. Test frameworks allow zero or one.
+				if (rr.Bsps.Count(t => t.IsSelected) != 1)
+					throw new Exception($"Embedded projects must reference exactly 1 BSP");
+			}
+
+
+			if (rr.TestFrameworks.FirstOrDefault(t => t.HasChanged) != null)
+			{
+				if (rr.TestFrameworks.Count(t => t.IsSelected) > 1)
+					throw new Exception($"Embedded projects cannot reference more than 1 test framework");
+			}
+
+		}
+	}
+
+
+	public void EditStandaloneFramework(ProjectModel2.ProjectTarget target, FrameworkKinds.FrameworkData framework)
+	{
+		if (!EditionChecker.b(EditionChecker.Edition.a, false))
+			return;
+
+		// The import is placed into the startup target's CMake file just before its defining
+		// statement. Without a startup target it goes into the top-level CMakeLists.txt at the
+		// default position.
+		var tp = project.GetStartupTarget(false)?.Target;
+		var src = tp?.u?.d.a;
+		if (src == null)
+			src = Path.Combine(project.ActiveSourceDocument.q, "CMakeLists.txt");
+		VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source;
+		BSPEngine.LoadedBSP.ConfiguredMCU mcu;
+		LoadProfile(((FrameworkKinds.BspFramework)framework).b, out source, out mcu);
+		var cw = StandaloneFrameworkWindow.Run(mcu, framework.a, Path.GetDirectoryName(src));
+		if (cw.d == null)
+			return;
+
+		var doc = GetProjectFile(src) ?? throw new Exception($"Failed to start editing {src}. Try saving all files.");
+		CMakeStatement anch = null;
+		if (tp != null && tp.u?.d.a != null)
+			anch = doc.d_4(tp.u.d.b - 1);
+
+		// The framework path is made relative to the CMake file's directory and uses forward
+		// slashes, as CMake expects.
+		var item = new List<string> { "NAME", cw.b, "PATH", NativePath.GetRelativePath2(Path.GetDirectoryName(src), cw.d, false).Replace('\\', '/') };
+
+		if(((FrameworkKinds.BspFramework)framework).b.y.name != "BSP")
+		{	//Preserve user-requested BSP target name (and hence the default frameworks and properties)
+			item.Add("BSP_ALIAS");
+			item.Add(((FrameworkKinds.BspFramework)framework).b.y.name);
+		}
+
+		foreach (var pair in cw.c.EnsureNotNull())
+			item.Add($"{pair.Key}={pair.Value}");
+
+		var cmd = new BuildRequest("import_framework", item.ToArray());
+		doc.b_2(anch == null ? InsertPosition.a : InsertPosition.c, anch, cmd, out int lineNo);
+
+		// The imported framework is removed from the BSP's reference list by both ID and class ID,
+		// so it is no longer pulled in twice through the BSP.
+		source.ReferencedFrameworks = source.ReferencedFrameworks?.Except(new[] { cw.a.ID ?? "", cw.a.ClassID ?? "" }).ToArray();
+
+		CommitEmbeddedProfile(source);
+		// e marks that the new framework should also be referenced from the startup target. It is
+		// appended to that target's first referenced property list.
+		if (tp != null && cw.e)
+			base.GetReferencedProperties(tp).b[0].Find(null, InsertPosition.a, cw.b);
+		project.ReloadConfigurationState();
+
+	}
+
+	public void ConvertToStandaloneProject(ProjectModel2.ProjectTarget target)
+	{
+		try
+		{
+			if (!EditionChecker.b(EditionChecker.Edition.a, false))
+				return;
+
+			var args = StandaloneProjectConversionWindow.Run(target.y.name);
+
+			var source = project.CreatePropertyEditingInfo(null);
+			if (source.CMakeInfo?.Extension is EmbeddedCMakeExtension e)
+				e.BSPReference = new CMakeTargetReference(target ?? throw new Exception("Missing BSP target"));
+			else
+				throw new Exception("Failed to locate target extension");
+
+			using (var p = new ProjectConfiguration(((CMakeProjectModel)project).w2, null, source, false, null, IProjectBuildContext.e))
+				(p.j as LicenseDataBlock).h1(null, args.CopyFiles, args.BSPSubdirectory, project);
+			project.ReloadConfigurationState();
+
+
+		}
+		catch (Exception ex) { Dialogs2.n1(ex, true); }
+	}
+
+	public void CopyTargetUnderSourceControl(ProjectModel2.ProjectTarget target)
+	{
+		try
+		{
+			if (!EditionChecker.b(EditionChecker.Edition.a, false))
+				return;
+
+			if (target.n1 is FrameworkKinds.BspData k)
+			{
+				if (string.IsNullOrEmpty(k.a.Directory))
+					throw new Exception("Invalid BSP directory");
+
+				// The suggested destination is a BSP folder next to the source directory (the
+				// parent of q). The stored explicit path is relative to q and uses forward
+				// slashes.
+				var dir = BSPCopyWindow.Run(Path.GetFullPath(project.ActiveSourceDocument.q + @"\..\BSP"));
+				Directory.CreateDirectory(dir);
+
+				var oper = new BspCopier(k.a.Directory, dir);
+				AppHost.f1(oper.CopyFiles, "Copying BSP", "Copying BSP...", true, oper.CancelCopy);
+
+				PropertyExtensions.SetString(GetTargetProperties(target).f("bsp.explicit_path", true), NativePath.GetRelativePath2(project.ActiveSourceDocument.q, dir, false).Replace('\\', '/'));
+			}
+			else if (target.n1 is FrameworkKinds.TestFrameworkData g)
+			{
+				if (string.IsNullOrEmpty(g.b))
+					throw new Exception("Invalid test framework directory");
+
+				var dir = BSPCopyWindow.Run(Path.GetFullPath(project.ActiveSourceDocument.q + @"\..\TestFW"));
+				Directory.CreateDirectory(dir);
+
+				var oper = new BspCopier(g.b, dir);
+				AppHost.f1(oper.CopyFiles, "Copying Test Framework", "Copying Test Framework...", true, oper.CancelCopy);
+
+				PropertyExtensions.SetString(GetTargetProperties(target).f("tests.fwref.explicit_path", true), NativePath.GetRelativePath2(project.ActiveSourceDocument.q, dir, false).Replace('\\', '/'));
+			}
+			else
+				throw new Exception("Don't know how to copy this type of target under source control");
+			project.ReloadConfigurationState();
+		}
+		catch (Exception ex) { Dialogs2.n1(ex, true); }
+	}
+
+	class BspCopier
+	{
+		readonly string sourceDirectory;
+		readonly string targetDirectory;
+		bool cancelled;
+
+		public BspCopier(string source, string target)
+		{
+			sourceDirectory = source;
+			targetDirectory = target;
+		}
+
+		/// <summary>
+		/// Cleaner calls this per file. Throwing here is the only way a cancel request from the UI
+		/// stops the copy, and it returns true to keep copying otherwise.
+		/// </summary>
+		bool CheckCancelled(string file, bool flag)
+		{
+			if (cancelled)
+				throw new OperationCanceledException();
+			return true;
+		}
+		public void CopyFiles()
+		{
+			Cleaner.v(sourceDirectory, targetDirectory, CheckCancelled);
+		}
+		public void CancelCopy()
+		{
+			cancelled = true;
+		}
+	}
+
+
+	/// <summary>
+	/// Remembers the last export choices so the next export dialog in this editor starts with them.
+	/// </summary>
+	BSPCopyingParameters exportSessionHint;
+
+	public void ExportBspCopy(ProjectModel2.ProjectTarget target)
+	{
+		try
+		{
+			if (!EditionChecker.b(EditionChecker.Edition.a, false))
+				return;
+
+			LoadProfile(target, out VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source, out BSPEngine.LoadedBSP.ConfiguredMCU mcu);
+			var f = target.n1 as FrameworkKinds.BspData;
+			if (string.IsNullOrEmpty(f?.m))
+				throw new Exception("Unknown stand-alone BSP directory");
+
+			var args = BSPExportWindow.Run(mcu, target, project.Targets.ArraySelect(r => r.Target), exportSessionHint);
+			exportSessionHint = args;
+
+			BspExporter.ExportBsp(source, mcu, f.m, args);
+		}
+		catch (Exception ex) { Dialogs2.n1(ex, true); }
+	}
+
+
+	public override void AddSourceFolders(ProjectModel2.ProjectTarget target, ComponentEntry[] entries, u1 options, VirtualSourceFolder folder, in5 mode = in5.a)
+	{
+		if (target.n1 is FrameworkKinds.PackageData fw)
+		{
+			var root = fw.a ?? throw new Exception($"Unknown base directory for {target.y.name}");
+			var sources = new List<string>();
+			foreach (var r in entries)
+			{
+				var s = NativePath.GetRelativePath2(root, r.k, false);
+				// A relative path starting with ".." or a rooted path means the file lies outside
+				// the framework root, which would break the FRAMEWORK_ROOT-relative reference.
+				if (Path.IsPathRooted(s) || s.StartsWith(".."))
+					throw new Exception($"Embedded Frameworks can only contain sources inside the framework directory (i.e. {root})");
+				sources.Add("$$SYS:FRAMEWORK_ROOT$$/" + s.Replace('\\', '/'));
+			}
+
+			// Distinct() keeps repeated additions of the same file from duplicating entries in
+			// EFP.xml.
+			UpdateFrameworkPackage(root, ((FrameworkKinds.FrameworkData)fw).a, v => v.AdditionalSourceFiles = v.AdditionalSourceFiles.EnsureNotNull().Concat(sources).Distinct().ToArray());
+			GetOrCreateTargetRecord(ref target, ResolveMode.b, UpdateFlags.a).h.AddRange(entries.Select(v => v.k));
+			if (folder != null)
+			{
+				foreach (var r in entries)
+					folder.Files.Add(r.e);
+			}
+
+			// The refresh is deferred: OnRefreshing starts a new refresh once, after the reload
+			// triggered by OnProjectLoaded.
+			pendingRefresh = true;
+			project.OnProjectLoaded();
+
+		}
+		else
+			base.AddSourceFolders(target, entries, options, folder, mode);
+	}
+
+	bool pendingRefresh;
+	public override void OnRefreshing()
+	{
+		base.OnRefreshing();
+		if (pendingRefresh)
+		{
+			pendingRefresh = false;
+			BeginRefresh();
+		}
+	}
+
+	public void AddStandaloneFramework(ProjectModel2.ProjectTarget target, FrameworkKinds.FrameworkData framework)
+	{
+		var fw = framework as FrameworkKinds.PackageData;
+		if (fw == null)
+			throw new Exception("Not a stand-alone framework");
+
+		// Cancelling the customize window throws before EFP.xml is saved, so the package file is
+		// left unchanged.
+		UpdateFrameworkPackage(fw.a, ((FrameworkKinds.FrameworkData)fw).a, d => { if (!CustomizeStandaloneFrameworkWindow.Run(d, fw.a)) throw new OperationCanceledException(); });
+		project.ResetProjectState(false);
+	}
+
+	public void ConfigureFrameworkProperties(ProjectModel2.ProjectTarget target, FrameworkKinds.FrameworkData framework)
+	{
+		var fw = framework.d ?? throw new Exception($"Unknown framework");
+		if ((fw.ConfigurableProperties?.PropertyGroups?.Count ?? 0) == 0)
+			throw new Exception($"The framework does not define any configurable properties");
+
+		VariableModel.IPropertyContainer cfgProp;
+		if (framework is FrameworkKinds.PackageData)
+			cfgProp = GetTargetProperties(target).f("self.configuration", true);
+		else
+		{
+			var lib = ((FrameworkKinds.BspFramework)framework).b ?? throw new Exception($"Failed to locate the BSP");
+			cfgProp = GetTargetProperties(lib).f("bsp.frameworks.configuration", true);
+		}
+
+		var vals = PropertyExtensions.GetList(cfgProp).Select(s => KeyValueSplitter.ParseDefine(s, '=', s, "")).ToOverridingDictionary(t => t.Key, t => t.Value);
+		var res = VisualGDB.Common_GUI.WPF.Embedded.Classic.EditFrameworkPropertiesWindow.Run(fw, vals);
+		if (res != null)
+			PropertyExtensions.SetList(cfgProp, res.Select(v => $"{v.Key}={v.Value}").ToArray());
+	}
+
+	public void RemoveFramework(ProjectModel2.ProjectTarget target, FrameworkKinds.FrameworkData framework)
+	{
+		var lib = ((FrameworkKinds.BspFramework)framework).b ?? throw new Exception($"Failed to locate the BSP");
+		LoadProfile(lib, out VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source, out BSPEngine.LoadedBSP.ConfiguredMCU mcu);
+
+		var all = new Dictionary<string, BSPEngine.EmbeddedFramework>();
+		if (mcu?.BSP?.BSP?.Frameworks != null)
+		{
+			// Frameworks are indexed by both ID and class ID, because references may use either. A
+			// missing class ID maps to the empty key, which later entries overwrite.
+			foreach (var u in mcu.BSP.BSP.Frameworks)
+				if (u.IsCompatibleWithMCU(mcu.ExpandedMCU.ID))
+					all[u.ID] = all[u.ClassID ?? ""] = u;
+		}
+
+		if (mcu?.BSP?.Toolchain != null)
+		{
+			foreach (var u in AppHost.FrameworkCatalog.x2(mcu.BSP.Toolchain))
+				all[u.ID] = all[u.ClassID ?? ""] = u;
+		}
+
+		var f = all.GetOrDefault(framework.a) ?? throw new Exception($"Failed to locate framework");
+
+		var list = new HashSet<string>() { f.IDForReferenceList };
+
+		// Dependencies are expanded until the set stops growing. Every framework that the removed
+		// one requires is added to the removal set, and so on transitively. For example, removing
+		// A where A requires B and B requires C loops three times and removes {A,B,C}.
+		for (; ; )
+		{
+			var nc = list.Count;
+			foreach (var id in list.ToArray())
+			{
+				if (!all.TryGetValue(id, out var fw))
+					continue;
+				if (fw?.RequiredFrameworks != null)
+					foreach (var r in fw.RequiredFrameworks)
+						if (all.TryGetValue(r, out var req))
+							list.Add(req.IDForReferenceList);
+
+			}
+			if (nc == list.Count)
+				break;
+		}
+
+		// The set always holds at least the chosen framework, so the confirmation is always shown.
+		// Declining throws OperationCanceledException before anything is removed.
+		if (list.Count > 0)
+		{
+			var sb = new StringBuilder();
+			foreach (var id in list)
+			{
+				if (all.TryGetValue(id, out var t))
+					sb.AppendLine("\t" + t.UserFriendlyName);
+			}
+			if (!Dialogs2.o1($"Removing this framework will also remove the following frameworks from all projects using this BSP:\r\n{sb}Proceed?"))
+				throw new OperationCanceledException();
+		}
+
+		var refs = GetTargetProperties(lib).f("bsp.frameworks", true) as VariableModel.IRegistry ?? throw new Exception($"Framework references are not a list property");
+		// The entries are copied into an array because entries are removed while iterating.
+		foreach (var r in refs.Entries.ToArray())
+		{
+			if (list.Contains(r.f ?? ""))
+				refs.Contains(r);
+		}
+
+		project.ReloadConfigurationState();
+	}
+
+
+	//Returns true if at least one file was changed
+	static bool ReplaceFileReference(ref string[] files, string oldPath, string newName)
+	{
+		if (files == null)
+			return false;
+
+		bool found = false;
+		for (int i = 0; i < files.Length; i++)
+		{
+			if (files[i].EqualsInsensitive(oldPath))
+			{
+				if (newName == null)
+					files[i] = null;
+				else
+					files[i] = PathUtil2.ReplaceFileName(files[i], newName);
+				found = true;
+			}
+		}
+
+		if (found && newName == null)
+			files = files.WhereNotNullArray();
+
+		return found;
+	}
+
+	/// <summary>
+	/// Framework package targets are renamed or removed in EFP.xml (both source and header lists)
+	/// and in the target's record, using the same root checks as AddSourceFolders. A null or empty
+	/// newName marks the file as removed.
+	/// </summary>
+	public override NodeResult RenameSourceFile(ProjectModel2.ProjectTarget target, SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode node, string newName)
+	{
+		if (target.n1 is FrameworkKinds.PackageData fw)
+		{
+			var root = fw.a ?? throw new Exception($"Unknown base directory for {target.y.name}");
+			var relativePath = NativePath.GetRelativePath2(root, node.DisplayName, false);
+			if (Path.IsPathRooted(relativePath) || relativePath.StartsWith(".."))
+				throw new Exception($"Embedded Frameworks can only contain sources inside the framework directory (i.e. {root})");
+			var frameworkPath = "$$SYS:FRAMEWORK_ROOT$$/" + relativePath.Replace('\\', '/');
+
+			UpdateFrameworkPackage(root, ((FrameworkKinds.FrameworkData)fw).a, v => { ReplaceFileReference(ref v.AdditionalSourceFiles, frameworkPath, newName); ReplaceFileReference(ref v.AdditionalHeaderFiles, frameworkPath, newName); });
+			var record = GetOrCreateTargetRecord(ref target, ResolveMode.b, UpdateFlags.a);
+			var source = BrowseSettings.f(node.DisplayName);
+
+			NodeResult e;
+			if (!string.IsNullOrEmpty(newName))
+			{
+				var header = BrowseSettings.f(PathUtil2.ReplaceFileName(node.DisplayName, newName));
+				string dir = PathUtil2.ReplaceFileName(node.FileExtension, newName);
+
+				((TargetState)record).f.GetOrInsertNew(node.FileExtension).c = dir;
+				node.ApplySegment(dir, true);
+				record.eha.Add(dir);
+				e = new NodeResult
+				{
+					a = header,
+					d = source,
+					b = project.x1(source.q, header.q)
+				};
+			}
+			else
+			{
+				((TargetState)record).f.GetOrInsertNew(node.FileExtension).a = true;
+				e = new NodeResult
+				{
+					d = source,
+					b = project.e5(Priority3.Medium, new[] { source.q })
+				};
+			}
+
+			pendingRefresh = true;
+			project.OnProjectLoaded();
+
+			return e;
+		}
+		return base.RenameSourceFile(target, node, newName);
+	}
+
+
+	/// <summary>
+	/// Loads EFP.xml from the directory, applies the update to the framework with the matching ID,
+	/// saves, and then runs file checks. It throws if the ID is absent, and then nothing is saved.
+	/// </summary>
+	public static void UpdateFrameworkPackage(string directory, string frameworkID, Action<BSPEngine.EmbeddedFramework> update)
+	{
+		var path = Path.Combine(directory, "EFP.xml");
+		var efp = BSPEngine.XmlTools.LoadObject<EmbeddedFrameworkPackage>(path);
+		var fw = efp.Frameworks.FirstOrDefault(v => v.ID == frameworkID) ?? throw new Exception($"Could not locate the '{frameworkID}' framework in {directory}");
+		update(fw);
+
+		BSPEngine.XmlTools.SaveObject(efp, path);
+		FrameworkFileChecks.b(efp, directory, true);
+	}
+
+	protected override string FormatLibraryDeclaration(string name)
+	{
+		return $"add_bsp_based_library(NAME {name} SOURCES";
+	}
+
+	public void AddTestFrameworkSample(string targetName, string directory)
+	{
+		// Uses the project's TESTFW target if there is one. Otherwise it falls back to
+		// TinyEmbeddedTest, installing it from the catalog if needed, and adds a
+		// find_test_framework statement in the directory.
+		var fw = (project.Targets.FirstOrDefault(v => v.Target.y.name == "TESTFW")?.Target?.n1 as FrameworkKinds.TestFrameworkData)?.d;
+
+		if (fw == null)
+		{
+			var whd = AppHost.s1().FirstOrDefault(v => v.Key.ID == "com.dravidor.unittest.tinyembtest");
+			fw = whd.Key;
+			if (fw == null)
+			{
+				var pkg = PackageCatalogProvider.j(false, PackageCatalogProvider.c.c);
+				var pac = pkg?.Packages?.OfType<DownloadablePackageCatalog.TFPSummary>().FirstOrDefault(v => v.PackageID == "com.dravidor.unittest.tinyembtest");
+				if (pac == null)
+					throw new Exception($"Could not locate TinyEmbeddedTest package");
+
+				var vis = pac.ToInstallationJob();
+				PackageInstaller.InstallPackages(new[] { vis }.ToList(), false);
+				whd = AppHost.s1().FirstOrDefault(v => v.Key.ID == "com.dravidor.unittest.tinyembtest");
+				fw = whd.Key ?? throw new Exception("Failed to download TinyEmbeddedTest");
+			}
+
+			LinkTargetReference(project.h1(directory), "", $"find_test_framework(ID {fw.ID})", null, null, CMakeEditManager.b1.c);
+		}
+
+		StringBuilder sb = new StringBuilder();
+		var ctb = new TestFrameworkDefinition.TestPlatformBuild();
+		// Common settings are merged before embedded ones, so embedded values are applied last.
+		ctb.MergeWith(fw.Common);
+		ctb.MergeWith(fw.Embedded);
+
+		foreach (var r in ctb.IncludeLines.EnsureNotNull())
+			sb.AppendLine(r);
+		sb.AppendLine();
+		sb.AppendLine("int main()");
+		sb.AppendLine("{");
+		foreach (var r in ctb.InitializationLines.EnsureNotNull())
+			sb.AppendLine("\t" + r);
+		sb.AppendLine("\treturn 0;");
+		sb.AppendLine("}");
+
+		var srcs = new List<n2>();
+		srcs.Add(new n2 { b = $"$$TARGETNAME$$.cpp", a = sb.ToString() });
+
+		// Only the first sample's files are copied, and files that do not exist are skipped
+		// silently.
+		var sml = ctb.Samples?.FirstOrDefault();
+		if (sml?.Files != null)
+		{
+			foreach (var rf in sml.Files)
+			{
+				var src = rf.Replace("$$SYS:TESTFW_BASE$$", AppHost.p1);
+				if (File.Exists(src))
+					srcs.Add(new n2 { b = Path.GetFileName(src).Replace("$$PROJECTNAME$$", u1), a = File.ReadAllText(src) });
+			}
+		}
+
+
+
+		LinkTargetReference(project.h1(directory), targetName, "add_bsp_based_executable(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$\r\n\tGENERATE_BIN\r\n\tGENERATE_MAP\r\n\tBUILD_UNIT_TESTS)",
+			srcs.ToArray(), null, CMakeEditManager.b1.c);
+	}
+
+	public void GetReferencedProperties(ProjectModel2.ProjectTarget target)
+	{
+		var files = project.t2(project.h1(target.b1), "All Files|*.*", project.h1(project.MatchesTarget(target, null, false)), out string[] fil);
+		if (files.IsNullOrEmpty())
+			return;
+		var doc = GetProjectFile(target.u.d.a) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.u.d.a}");
+		var nam = new HashSet<string>(project.CodeModel?.c?.z?.Select(t => t.y.name ?? "")?.ToHashSet() ?? new HashSet<string>());
+		foreach (var file in files)
+		{
+			var nm = NativePath.SanitizeName(file.b, NativePath.SanitizeOptions.Identifier);
+			// A unique resource name is found by trying name, name2, ... name98. If all of them
+			// are taken, the bare name is reused.
+			for (int index = 1; index < 99; index++)
+			{
+				var nt = nm;
+				if (index > 1)
+					nt += index.ToString();
+				if (!nam.Contains(nt))
+				{
+					nm = nt;
+					nam.Add(nt);
+					break;
+				}
+			}
+
+			var cmd = new BuildRequest("add_embedded_resource",
+				"NAME", nm,
+				"SOURCE", file.e.Replace('\\', '/'),
+				"TARGETS", GetTargetName(target))
+			{ d = true };
+			doc.b_2(InsertPosition.a, null, cmd, out var lineNo);
+			// The project is reloaded after each resource is inserted, so that every file is added
+			// to the already updated document.
+			project.ReloadConfigurationState();
+		}
+	}
+
+	public void EmbedTargetOutput(ProjectModel2.ProjectTarget target)
+	{
+		// Only other CMake project targets can act as the source, and a target cannot embed its
+		// own output.
+		var cpy = project.CodeModelTargets.Where(t => (t.n1 is FrameworkKinds.CMakeProjectData) && t != target).ToArray();
+		if (cpy.IsNullOrEmpty())
+			throw new Exception("The project does not contain other executable targets. Please add it via project context menu first.");
+
+		var res = EmbedTargetOutputWindow.Run(cpy.ArraySelect(t => t.y.name), target.y.name);
+		var doc = GetProjectFile(target.u.d.a) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.u.d.a}");
+		var cmd = new BuildRequest("embed_target_output", "FROM_TARGET", res.SourceTarget ?? throw new Exception("Missing source target"),
+			"IN_TARGETS", GetTargetName(target),
+			"SECTION", res.SectionName)
+		{ d = true };
+		doc.b_2(InsertPosition.a, null, cmd, out var lineNo);
+		project.ReloadConfigurationState();
+	}
+
+
+	public void AddLinkerScript(ProjectModel2.ProjectTarget target)
+	{
+		var files = project.t2(project.h1(target.b1), "Linker Scripts|*.ld;*.lds", project.h1(project.MatchesTarget(target, null, false)), out string[] fil);
+		var file = files.FirstOrDefault()?.e;
+		if (file != null)
+		{
+			PropertyExtensions.SetString(GetTargetProperties(target).f("ld.script", true), file);
+			project.ReloadConfigurationState();
+		}
+	}
+
+	public void CopyLinkerScriptLocally(ProjectModel2.ProjectTarget target)
+	{
+		var file = (target.n1 as FrameworkKinds.CMakeProjectData)?.dux;
+		if (string.IsNullOrEmpty(file))
+			throw new Exception($"Unknown linker script for {target.y.name}");
+		if (!File.Exists(file))
+			throw new Exception($"Missing {file}");
+		var dst = Path.Combine(GetTargetPath(target), Path.GetFileName(file));
+		// The overwrite prompt repeats until the chosen name is free or overwrite is confirmed.
+		// Cancelling either dialog aborts the copy. A new name keeps only its file name part.
+		while (File.Exists(dst))
+		{
+			var dlg = new AdvancedMessageBox(AppHost.z1, dst + " already exists. Overwrite?", "VisualGDB", CommonMessageBoxImageType.Question, null,
+				new AdvancedMessageBox.ButtonDescription() { Name = "_Overwrite", Result = true },
+				new AdvancedMessageBox.ButtonDescription() { Name = "_Rename", Result = false },
+				CommonDialogResult.Cancel);
+			AppHost.z1.ShowModalWindowSync(dlg);
+			if (dlg.PressedButtonResult is bool b)
+			{
+				if (b)
+					break;
+				else
+				{
+					var Name = AppHost.z1.CommonDialogs.AskForString("Enter new linker script name", "Please enter the new name for the local copy of the linker script:", Path.GetFileName(dst), "New name:");
+					if (Name == null)
+						throw new OperationCanceledException();
+					dst = Path.Combine(GetTargetPath(target), Path.GetFileName(Name));
+				}
+			}
+			else
+				throw new OperationCanceledException();
+		}
+
+		File.WriteAllText(dst, File.ReadAllText(file));
+		// The ld.script property stores the bare file name, which relies on the copy being placed
+		// in the target's own directory.
+		PropertyExtensions.SetString(GetTargetProperties(target).f("ld.script", true), Path.GetFileName(dst));
+		project.ReloadConfigurationState();
+	}
+
+
+	public override bool IsSourceIgnored(IItemOwner owner, bool expected, string path)
+	{
+		try
+		{
+			// Applies only to frameworks of a BSP whose flag r is set. Any file path counts as
+			// ignored. For a whole target, the result compares membership in l with the expected
+			// state. Errors yield false.
+			if (owner is ProjectModel2.ProjectTarget h && h.n1 is FrameworkKinds.BspFramework r && r.b?.n1 is FrameworkKinds.BspData fb && fb.r)
+			{
+				if (path != null)
+					return true;
+				return (fb.l.EnsureNotNull().Contains(h.y.name)) == expected;
+			}
+		}
+		catch { }
+		return false;
+	}
+
+	public override void ApplyReferenceChange(IItemOwner owner, bool include, string path)
+	{
+		if (owner is ProjectModel2.ProjectTarget h && h.n1 is FrameworkKinds.BspFramework r && r.b?.n1 is FrameworkKinds.BspData fb && fb.r)
+		{
+			var t = GetTargetProperties(r.b);
+
+			VariableModel.IPropertyContainer prop;
+			string val;
+			if (path == null)
+			{
+				// A null path toggles the whole target in the coverage exclusions, and a non-null
+				// path toggles a single source file reference.
+				prop = t.f("bsp.coverage.exclude.targets", true);
+				val = h.y.name;
+			}
+			else
+			{
+				prop = t.f("bsp.coverage.exclude.files", true);
+				var source = new FolderInfo(h.b1, PathKind.c).c(path);
+				val = GetSourceReference(h, source, false);
+			}
+
+			// Including something that is not excluded, or excluding something that is already
+			// excluded, throws instead of silently doing nothing.
+			if (include)
+			{
+				if (!PropertyExtensions.GetList(prop).Contains(val))
+					throw new Exception($"{val} is not excluded from code coverage");
+				PropertyExtensions.RemoveListItem(prop, val);
+			}
+			else
+			{
+				if (PropertyExtensions.GetList(prop).Contains(val))
+					throw new Exception($"{val} is already excluded from code coverage");
+				PropertyExtensions.AppendList(prop, new[] { val });
+			}
+		}
+	}
+}

@@ -1,0 +1,32 @@
+using System;
+
+/// <summary>
+/// Holds an enum value and an optional replacement that overrides it when set.
+/// </summary>
+public struct EnumPair
+{
+	public readonly Enum Primary;
+	public readonly Enum Alternate;
+
+	EnumPair(Enum Primary, Enum Alternate = null)
+	{
+		this.Primary = Primary;
+		this.Alternate = Alternate;
+	}
+
+	public static EnumPair Create<Ty>(Ty Primary, Ty Alternate) where Ty : Enum
+	{
+		// An alternate equal to the enum's default (zero) value counts as absent, so Effective
+		// falls back to Primary.
+		if (Alternate.Equals(default(Ty)))
+			return new EnumPair(Primary, null);
+		return new EnumPair(Primary, Alternate);
+	}
+
+	public Enum Effective => Alternate ?? Primary;
+
+	public static EnumPair FromEnum(Enum Value)
+	{
+		return new EnumPair(Value, null);
+	}
+}

@@ -1,0 +1,819 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BSPEngine;
+using MeldeTia.Tools;
+using Dravidor.GUI.Portable.Services;
+using Dravidor.ProjectSystems.CMake.Session.CMakeFileAPIModel;
+using GardaTec.Terminal;
+using ZalmeZa.Building;
+using ZalmeZa.Commands;
+using ZalmeZa.Documents;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Build.CMake;
+using VisualGDB.CMakeClient;
+using Model = GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl;
+
+internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
+{
+	internal static readonly ToolchainFilter Esp32Toolchain = new ToolchainFilter(ToolchainType.Embedded, "xtensa-esp32-elf;esp32", (ToolchainSubtype[])null);
+	internal static readonly ToolchainFilter Esp8266Toolchain = new ToolchainFilter(ToolchainType.Embedded, "xtensa-lx106-elf;esp8266", (ToolchainSubtype[])null);
+	internal static readonly ToolchainFilter AnyEspToolchain = new ToolchainFilter(ToolchainType.Embedded, "xtensa-esp32-elf;esp32;xtensa-lx106-elf;esp8266", (ToolchainSubtype[])null);
+
+	private CMakeBuildSubsystemSettings.ESPIDFSettings _settings;
+	private PartitionTableItem _partitionTableItem;
+
+	public EspIdfCMakeProjectModel(s25 host, VisualGDB.VisualGDBProjectSettings2 projectSettings, CMakeBuildSubsystemSettings.ESPIDFSettings IDFSettings, k63 version)
+		: base(host, projectSettings, version)
+	{
+		_settings = IDFSettings;
+		ProjectSettingsList = new PartitionNodeFactory();
+		b4 = true;
+	}
+
+	protected override CMakeEditManager CreateModelBuilder() => new EspIdfProject3(this);
+
+	protected override Func<BuildOptions, bool> CreateBuildMessageFilter(PathSegments segments, BuildEnvironment2 environment)
+	{
+		if (Platform2.IsPrimaryPlatform && segments.d == null)
+			return null;
+
+		var cmakeSettings = segments.s4<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
+
+		var ESPIDFSettings = cmakeSettings.a.ProjectModeSettings?.EffectiveExtension as
+			CMakeBuildSubsystemSettings.ESPIDFSettings;
+
+		string envDir = CheckoutLocator.a(segments, ESPIDFSettings?.IDFCheckout);
+
+		if (envDir == null)
+			return null;
+
+		// If the cache file exists, CMake already prepared the environment and no filter is
+		// installed. Otherwise the first build message rebuilds the cache.
+		if (File.Exists(Path.Combine(envDir, "dravidor_env_cache.txt")))
+		{
+			return null; //The environment has been prepared during CMake runs
+		}
+
+		// The filter always returns true. The cache rebuild runs on every message it is given.
+		return el =>
+		{
+			environment.g_2("Rebuilding ESP-IDF environment cache...", false, null);
+			cmakeSettings.k(segments, ReportOptions.Detailed);
+			return true;
+		};
+	}
+
+	/// <summary>
+	/// Inserts an UnresolvedComponentTarget in front of each configuration for which md4.l returns
+	/// null. The extra i++ skips past the configuration that just moved forward, so each original
+	/// entry is checked only once and nothing is inserted twice.
+	/// </summary>
+	protected override DeviceInfo[] CreateConfigurations()
+	{
+		List<DeviceInfo> result = base.CreateConfigurations().ToList();
+
+		if (EditionChecker.b(EditionChecker.Edition.a, false))
+		{
+			for (int i = 0; i < result.Count; i++)
+			{
+				if (md4.l(result[i].h_2) == null)
+				{
+					result.Insert(i, new UnresolvedComponentTarget(this, result[i].h_2));
+					i++;
+				}
+			}
+		}
+
+		return result.ToArray();
+	}
+
+	static ESPIDFProjectDescription ParseProjectDescriptionFile(string buildDir)
+	{
+		string jsonPath = Path.Combine(buildDir, "project_description.json");
+		if (!File.Exists(jsonPath))
+			throw new Exception(jsonPath + " doesn't exist.");
+
+		return (ESPIDFProjectDescription)JsonSerialization.DeserializeValue(
+			typeof(ESPIDFProjectDescription), JsonReader.ParseDocument(File.ReadAllText(jsonPath)), false);
+	}
+
+	protected override void OnBeforeBuild(CMakeConfiguration configuration, BuildEnvironment2 environment)
+	{
+		base.OnBeforeBuild(configuration, environment);
+		try
+		{
+			// This file is written by OnBeforeStateApplied and holds the IDF_PATH used by the last
+			// configure run.
+			string path = Path.Combine(configuration.i, n);
+			string idfPath = configuration.j?.FirstOrDefault(x => x.c == "IDF_PATH").enq;
+
+			if (idfPath != null)
+				idfPath = Path.GetFullPath(idfPath);
+			if (idfPath != null && File.Exists(path))
+			{
+				string old = File.ReadAllText(path).Trim();
+				// Only a change in the cached IDF_PATH (compared case-insensitively) triggers the
+				// wipe. The length check keeps very short paths, such as a drive root, from being
+				// deleted recursively.
+				if (StringComparer.InvariantCultureIgnoreCase.Compare(idfPath, old) != 0 && configuration.i.Length >
+					5) // Clean the extra paranoid way as the cache may refer to non-existent files after the initial checkout.
+				{
+					environment?.g_2($"ESP-IDF path changed from {old} to {idfPath}. Deleting {configuration.i}...", false, null);
+					ProjectBuildBase.g(Path.GetFullPath(configuration.i), 5d);
+				}
+			}
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.Logger2.m(ex,
+				"Failed to check the ESP-IDF project parameters consistency");
+		}
+	}
+
+	protected override void FillDebugInfo(
+		IDELevelProjectInfoForDebugging generatorInfo, lc1 configuration, CMakeTargetItem item)
+	{
+		base.FillDebugInfo(generatorInfo, configuration, item);
+		try
+		{
+			string dir = ProjectInfo?.i;
+			if (dir == null)
+				throw new Exception("Unable to determine CMake build directory");
+			ESPIDFFlasherArgs data = (ProjectInfo ?? throw new Exception("Unknown flasher args")).j;
+			generatorInfo.AdditionalEmbeddedVariables = CheckoutLocator.c(data, dby, dir);
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.Logger2.m(ex, "Failed to query ESP-IDF-specific CMake info");
+		}
+	}
+
+	public ToolchainInfo ModelSubsystem => dby?.m2;
+
+	protected override void ConfigureBuildInfo(IDELevelProjectInfoForBuilding buildInfo, lc1 configuration)
+	{
+		base.ConfigureBuildInfo(buildInfo, configuration);
+		if (buildInfo.CMakeInfo != null)
+		{
+			buildInfo.CMakeInfo.ShowMemoryUsageOutput = true;
+			// Empty port or baud values are dropped, so the build environment never exports a
+			// blank ESPPORT or ESPBAUD.
+			buildInfo.CMakeInfo.ExtraBuildEnvironment = new ModifiedEnvirionment
+			{
+				Records = new[]
+				{
+					new ModifiedEnvirionment.Record("ESPPORT", dby?.g3.a_2_2_2_2_2(_settings.COMPort) ?? _settings.COMPort),
+					new ModifiedEnvirionment.Record("ESPBAUD", dby?.g3.a_2_2_2_2_2(_settings.BaudRate) ?? _settings.BaudRate),
+				}.Where(r => !string.IsNullOrEmpty(r.Value)).ToList()
+			};
+
+			var extension = new CMakeSpecificIDEInfo.ESPIDFExtension
+			{
+				SDKConfigFile = ProjectInfo?.e,
+				ProjectDescription = ProjectInfo?.a
+			};
+			buildInfo.CMakeInfo.Extension = extension;
+
+			if (IsUnitTestMode)
+			{
+				buildInfo.CMakeInfo.HasUnitTests = true;
+				IEnumerable<ProjectModel2.ProjectTarget> targets = ProjectInfo?.n;
+				if (targets == null)
+					extension.TestableComponents = null;
+				else
+					extension.TestableComponents = DataExtensions.WhereNotNullArray(targets
+						.Where(t => (t.n1 as HostState)?.a == HostState.HostStateKind.a)
+						.Select(CreateTestableComponentInfo));
+			}
+		}
+
+		EspIdfSdk sdk = FindSdk();
+		if (sdk != null)
+		{
+			IdfProjectConfig project = ProjectInfo;
+			if (project != null)
+			{
+				// The GDB name is the monitor tool prefix plus "gdb" and the platform extension,
+				// e.g. "xtensa-esp32-elf-gdb.exe" on Windows. The first matching directory in the
+				// export path order wins.
+				string gdbName = project.a?.monitor_toolprefix + "gdb" + Platform2.ExecutableExtension;
+				EspIdfLocations.ExportEnvironment environment = sdk.j(project.k);
+				Diagnostics2.Logger2.e($"Trying to locate {gdbName} for debugging {((CMakeProjectModel)this).x}...");
+				foreach (string dir in environment.Paths)
+				{
+					string candidate = Path.Combine(dir, gdbName);
+					if (File.Exists(candidate))
+					{
+						Diagnostics2.Logger2.e("GDB found in " + candidate + "!");
+						buildInfo.GDBExecutableOverride = candidate;
+						return;
+					}
+				}
+			}
+		}
+	}
+
+	private EspIdfSdk FindSdk()
+	{
+		if (dby?.m2?.e1 is EspIdfSdk sdk)
+			return sdk;
+
+		if (dby?.d != null)
+			return yf4.a(AppHost.FrameworkCatalog.k1);
+
+		return null;
+	}
+
+	private CMakeSpecificIDEInfo.ESPIDFExtension.TestableComponentInfo CreateTestableComponentInfo(ProjectModel2.ProjectTarget target)
+	{
+		string dir = target?.b1;
+		if (dir == null)
+			return null;
+
+		return new CMakeSpecificIDEInfo.ESPIDFExtension.TestableComponentInfo
+		{
+			ComponentName = Path.GetFileName(dir),
+			TestPath = Path.GetFullPath(Path.Combine(dir, d))
+		};
+	}
+
+	protected override void OnBeforeStateApplied(PathSegments segments, CMakeConfiguration configuration, NodeMode mode)
+	{
+		base.OnBeforeStateApplied(segments, configuration, mode);
+		try
+		{
+			if (mode == NodeMode.d)
+			{
+				// Only NodeMode.d records IDF_PATH. OnBeforeBuild later compares against this
+				// value to detect a switch to another checkout.
+				string idfPath = configuration.j?.FirstOrDefault(x => x.c == "IDF_PATH").enq;
+				if (idfPath != null && configuration.i != null)
+					File.WriteAllText(Path.Combine(configuration.i, n), idfPath);
+			}
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.Logger2.m(ex, "failed to save cached ESP-IDF CMake project info");
+		}
+	}
+
+	public IdfProjectConfig ProjectInfo { get; private set; }
+
+	/// <summary>
+	/// Creates the per-target state on first use and stores it on the target.
+	/// </summary>
+	private static HostState GetHostState(ProjectModel2.ProjectTarget target)
+	{
+		if (target.n1 is HostState state)
+			return state;
+		target.n1 = state = new HostState();
+		return state;
+	}
+
+	protected override CMakeTargetItem UpdateTargetModel(ProjectModel2 model, bool useEspressifImage, ProjectStateData state, CMakeConfiguration configuration)
+	{
+		try
+		{
+			IdfProjectConfig projectInfo = CreateProjectInfo(model, state, configuration, _settings);
+			ProjectInfo = projectInfo;
+			UpdateSpiffsItems(projectInfo);
+
+			// The existing main item is reused when it accepts the new project info. Otherwise it
+			// is replaced.
+			if ((y1 as EspIdfMainItem)?.UpdateFilter(projectInfo) != true)
+				y1 = new EspIdfMainItem(this, projectInfo);
+
+			try
+			{
+				// The prerequisite check runs only in unit test mode. It may set
+				// SuppressTestPrerequisiteChecks so it is not repeated.
+				if (IsUnitTestMode && ProjectInfo != null && c_4.c && !_settings.SuppressTestPrerequisiteChecks)
+					IdfNames.b(this, out _settings.SuppressTestPrerequisiteChecks);
+			}
+			catch (Exception ex)
+			{
+				Dialogs2.i1(ex);
+			}
+
+			(y1 as EspIdfMainItem)?.SetEspressifImage(useEspressifImage);
+			return (EspIdfMainItem)y1;
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.Logger2.m(ex, "Failed to build ESP-IDF-specific CMake target model");
+			return base.UpdateTargetModel(model, useEspressifImage, state, configuration);
+		}
+	}
+
+	private void UpdateSpiffsItems(IdfProjectConfig projectInfo)
+	{
+		foreach (BuildProject spiffs in projectInfo.f.Values)
+		{
+			// Failures are swallowed per image, so one broken SPIFFS target does not hide the
+			// others.
+			try
+			{
+				if (spiffs.b != null)
+				{
+					string sourceDir = PropertyExtensions.GetString(ModelBuilder.GetTargetProperties(spiffs.b).f("spiffs.source", true));
+					if (sourceDir != null)
+					{
+						string targetDir = MatchesTarget(spiffs.b, null, false);
+						spiffs.c = new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.ContainerNode(
+							new FolderInfo(targetDir, PathKind.a).c(sourceDir), (IIdentifiable[])null, (IItemOwner)spiffs)
+						{
+							CollapsedIcon = CMakeImageIndex.File_Generic
+						};
+					}
+				}
+			}
+			catch
+			{
+			}
+		}
+
+		try
+		{
+			n62 nodeUpdater = new n62(dbx, dby);
+			nodeUpdater.q<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(
+				DataExtensions.WhereNotNullArray(projectInfo.f.Values.Select(p => p.c)));
+		}
+		catch
+		{
+		}
+	}
+
+	internal static ESPIDFFlasherArgs ReadFlasherArgs(string buildDir)
+	{
+		string path = Path.Combine(buildDir, "flasher_args.json");
+		if (!File.Exists(path))
+			throw new Exception($@"Missing {path}");
+
+		return (ESPIDFFlasherArgs)JsonSerialization.DeserializeValue(
+			typeof(ESPIDFFlasherArgs), JsonReader.ParseDocument(File.ReadAllText(path)), false);
+	}
+
+	/// <summary>
+	/// Two passes over model.z are needed. The first fills targetsByDirectory, so the second can
+	/// attach a test subfolder (named d) to the component in its parent directory, wherever either
+	/// appears in the list.
+	/// </summary>
+	private static IdfProjectConfig CreateProjectInfo(ProjectModel2 model, ProjectStateData state, CMakeConfiguration configuration, CMakeBuildSubsystemSettings.ESPIDFSettings settings)
+	{
+		string idfPath = configuration.j?.FirstOrDefault(x => x.c == "IDF_PATH").enq;
+		if (idfPath != null)
+			idfPath = Path.GetFullPath(idfPath);
+
+		IdfProjectConfig result = new IdfProjectConfig { i = configuration.i, h = configuration.b, k = idfPath };
+
+		try
+		{
+			ESPIDFProjectDescription description = ParseProjectDescriptionFile(configuration.i);
+			string configFile = description.config_file;
+			// A relative config_file is resolved against configuration.b, not the build directory.
+			if (!Path.IsPathRooted(configFile))
+				configFile = Path.Combine(configuration.b, configFile);
+			result.e = Path.GetFullPath(configFile);
+			result.a = description;
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.Logger2.m(ex, "failed to parse additional ESP-IDF project structures");
+		}
+
+		try
+		{
+			if (result.e != null && File.Exists(result.e))
+			{
+				McuMessage kconfig = new McuMessage(new global::b.z[0], h34.b, result.e, (VisualGDB.GUI.Portable.Common.Models.KConfigPreferenceCollection)null, (string)null, (string)null);
+				kconfig.g("IDF_CMAKE", "1");
+				result.l = kconfig;
+			}
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.Logger2.m(ex, "failed to parse " + result.e);
+		}
+
+		// The project must contain an EXECUTABLE target, otherwise the whole model update falls
+		// back to the base implementation.
+		result.m = model.z.FirstOrDefault(t => t.y.type == "EXECUTABLE") ?? throw new Exception("Failed to locate the primary target of the ESP-IDF project");
+		result.o.f = (state as StringListSettings)?.Entries;
+
+		var targetsByDirectory = new Dictionary<string, ProjectModel2.ProjectTarget>(StringComparer.InvariantCultureIgnoreCase);
+		foreach (ProjectModel2.ProjectTarget target in model.z)
+		{
+			try
+			{
+				if (target.b1 != null && target.y.type == "STATIC_LIBRARY")
+				{
+					string dir = Path.GetFullPath(target.b1);
+					targetsByDirectory[dir] = target;
+					// A static library is marked testable when it has a d subfolder. It is also
+					// marked enabled when its folder name is listed in the saved UniqueEntries.
+					if (Directory.Exists(Path.Combine(dir, d)))
+					{
+						GetHostState(target).a = HostState.HostStateKind.a;
+						if ((state as StringListSettings)?.UniqueEntries?.Contains(Path.GetFileName(dir)) ?? false)
+							GetHostState(target).f = true;
+					}
+				}
+			}
+			catch
+			{
+			}
+
+			try
+			{
+				if (target.y.type == "UTILITY")
+				{
+					string ruleName = target.u?.gfe?.f.n;
+					if (ruleName == "spiffs_target")
+					{
+						string name = target.y.name;
+						RegexMatch match;
+						// The first regex group is the image name. The build and program targets
+						// of one SPIFFS image share a single entry in result.f, created on first
+						// use.
+						if ((match = AppHost.FrameworkCatalog.k1.x.a_2.SPIFFSBuildTarget.Match(name)).Success)
+							DataExtensions.GetOrInsertNew(result.f, match.Groups[1].Value).b = target;
+						else if ((match = AppHost.FrameworkCatalog.k1.x.a_2.SPIFFSProgramTarget.Match(name)).Success)
+							DataExtensions.GetOrInsertNew(result.f, match.Groups[1].Value).a = target;
+					}
+				}
+			}
+			catch
+			{
+			}
+		}
+
+		try
+		{
+			result.j = ReadFlasherArgs(configuration.i);
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.Logger2.m(ex, "failed to parse flasher args");
+		}
+
+		foreach (ProjectModel2.ProjectTarget target in model.z)
+		{
+			if (target == result.m)
+				continue;
+
+			if (target.y.type == "STATIC_LIBRARY")
+			{
+				ProjectModel2.ProjectTarget parent = null;
+				bool isInsideIdf;
+				try
+				{
+					string dir = target.b1;
+					if (dir != null)
+						dir = Path.GetFullPath(dir);
+					if (StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetFileName(dir), d) == 0)
+						targetsByDirectory.TryGetValue(Path.GetDirectoryName(dir), out parent);
+					// When idfPath is null, StartsWith throws. The catch then treats the component
+					// as outside ESP-IDF.
+					isInsideIdf = dir.StartsWith(idfPath, StringComparison.InvariantCultureIgnoreCase);
+				}
+				catch (Exception ex)
+				{
+					Diagnostics2.Logger2.m(ex, "failed to determine target type for " + target.FullPath);
+					isInsideIdf = false;
+				}
+
+				if (isInsideIdf)
+					GetHostState(target).b = true;
+
+				// The test target and its component point to each other, with the flag marking the
+				// back-link. Such tests are not also listed as IDF or user components.
+				if (parent != null)
+				{
+					GetHostState(parent).d(target, false);
+					GetHostState(target).d(parent, true);
+				}
+				else if (isInsideIdf)
+					result.c.d(target);
+				else if (result.b == null && IsMainComponent(target.y, settings))
+					result.b = target;
+				else
+					result.o.d(target);
+			}
+			else
+				result.d.d(target);
+		}
+
+		// If no main component matched, the first ordinary user component is promoted and removed
+		// from that list so it is not shown twice. A project made only of ESP-IDF components is
+		// rejected.
+		if (result.b == null)
+		{
+			if (result.o.e.Count > 0)
+			{
+				result.b = result.o.e[0];
+				result.o.e.RemoveAt(0);
+			}
+			else
+				throw new Exception("Could not find any components outside the ESP-IDF folder");
+		}
+
+		return result;
+	}
+
+	public void ReadOrWritePartition(CommandId command, uint offset, uint size)
+	{
+		EnvironmentService cmakeSettings = dby?.s4<EnvironmentService>(false);
+		if (cmakeSettings == null)
+			throw new Exception("Failed to locate CMake build subsystem");
+
+		CMakeConfiguration configuration = cmakeSettings.k(dby, ReportOptions.None);
+		string esptool = Path.Combine(configuration.j.FirstOrDefault(x => x.c == "IDF_PATH")?.enq ?? throw new Exception("Unknown ESP-IDF location"), "components/esptool_py/esptool/esptool.py");
+		if (!File.Exists(esptool))
+			throw new Exception("Missing " + esptool);
+
+		// The Python from the configuration is preferred. The IDF checkout lookup is only a
+		// fallback.
+		PythonEnvironment python = configuration.m ?? PythonLocator.Instance.FindEnvironment(new PythonClientSubsystem.IdfCheckoutSource(_settings.IDFCheckout)) ?? throw new Exception("Missing Python");
+
+		if (command == CommandId.v2)
+		{
+			string fileName = AppHost.z1.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Save, "Save Partition Contents", "Binary Files|*.bin"));
+			// A cancelled dialog aborts without touching the device.
+			if (fileName == null)
+				return;
+
+			// The tool runs in the chosen file's directory, so only the file name is passed. An
+			// offset of 36864 and size of 24576 are written as 0x9000 0x6000.
+			ProgramRunner.ExecuteAndCaptureOutput(python.PythonCommand(string.Format("\"{0}\" {1} read_flash 0x{2:x} 0x{3:x} \"{4}\"", esptool, EsptoolArguments, offset, size, Path.GetFileName(fileName)), Path.GetDirectoryName(fileName), null),
+				"Reading memory", "Failed to read FLASH memory", default(HelpTopics.HelpTopic?));
+			Dialogs2.j("Partition contents saved to " + fileName);
+			return;
+		}
+
+		string sourceFile = AppHost.z1.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Open, "Program Partition from File", "Binary Files|*.bin"));
+		if (sourceFile == null)
+			return;
+
+		python.PythonCommand(string.Format("\"{0}\" {1} write_flash 0x{2:x} 0x{3:x} \"{4}\"", esptool, EsptoolArguments, offset, size, Path.GetFileName(sourceFile)), Path.GetDirectoryName(sourceFile), null);
+		Dialogs2.j("Partition contents programmed from " + sourceFile);
+	}
+
+	/// <summary>
+	/// Each switch carries a leading space so it can be appended directly to a command. With COM3
+	/// and 115200 it gives " --port COM3 --baud 115200". Unset values are omitted.
+	/// </summary>
+	private string EsptoolArguments
+	{
+		get
+		{
+			StringBuilder result = new StringBuilder();
+			if (!DataExtensions.IsNullOrEmpty(_settings.COMPort))
+				result.Append(" --port " + dby.g3.a_2_2_2_2_2(_settings.COMPort));
+			if (!DataExtensions.IsNullOrEmpty(_settings.BaudRate))
+				result.Append(" --baud " + dby.g3.a_2_2_2_2_2(_settings.BaudRate));
+			return result.ToString();
+		}
+	}
+
+	private static bool IsMainComponent(TargetBase target, CMakeBuildSubsystemSettings.ESPIDFSettings settings)
+	{
+		if (!string.IsNullOrEmpty(settings.MainComponentName))
+			return target.name == settings.MainComponentName;
+
+		// Without an explicit setting, the usual ESP-IDF main component names are accepted.
+		return target.name == "main" || target.name == "idf_component_main" || target.nameOnDisk == "libmain.a";
+	}
+
+	public void SetMainComponent(string folderName)
+	{
+		_settings.MainComponentName = folderName;
+		SaveAndRefresh();
+		t3(CMakeProject.d6.c, null);
+	}
+
+	public string ConvertToGdbSourcePath(string sourcePath)
+	{
+		return dby.h.LocalSourcePathToGDBSourcePath(sourcePath, dby.g3, false);
+	}
+
+	public bool? CanExecuteCommand(CommandId2 command, CMakeTargetItem item)
+	{
+		switch (command)
+		{
+			// Flash and erase are available only at project level, not for a selected target.
+			case CommandId2.i:
+			case CommandId2.o:
+				return item == null;
+			case CommandId2.q:
+			case CommandId2.k1:
+			case CommandId2.v1:
+			case CommandId2.e2:
+				return true;
+			case CommandId2.s1:
+				return dbw.DeviceTerminalSettings != null && EditionChecker.b(EditionChecker.Edition.a, false);
+			default:
+				return false;
+		}
+	}
+
+	public void ExecuteCommand(CommandId2 command, CMakeTargetItem item)
+	{
+		switch (command)
+		{
+			case CommandId2.q:
+				OpenIdfTerminal(null).GoToFolder(new DocumentPath(dby.c, null, default(bool?)));
+				break;
+			case CommandId2.v1:
+				OpenIdfTerminal("menuconfig");
+				break;
+			case CommandId2.e2:
+				OpenIdfTerminal(EsptoolArguments + " monitor");
+				break;
+			case CommandId2.i:
+				// Flashing goes through idf.py in a raw terminal only when requested. Otherwise
+				// the CMake "flash" target is built.
+				if (_settings.UseRawTerminalForFLASHProgramming)
+					OpenIdfTerminal(EsptoolArguments + " flash");
+				else
+					OnValue(true);
+				break;
+			case CommandId2.o:
+				OpenIdfTerminal(EsptoolArguments + " erase-flash");
+				break;
+			case CommandId2.k1:
+				{
+					IQueryBuilder queryBuilder = ((CMakeProjectModel)this).k5;
+					ProjectModel2.ProjectTarget target = item?.Target ?? ProjectInfo?.b;
+					// Opens CMakeLists.txt of the selected target, or of the main component when
+					// nothing is selected.
+					queryBuilder.Append(h1(target?.b1 + "/CMakeLists.txt").d(), false);
+				}
+				break;
+			case CommandId2.s1:
+				Complete();
+				break;
+		}
+	}
+
+	private Model OpenIdfTerminal(string arguments = null)
+	{
+		CheckoutLocator idfProj = dby?.b1<CheckoutLocator>();
+		if (idfProj == null)
+			throw new Exception("Failed to locate ESP-IDF project subsystem");
+
+		EnvironmentService cmakeSettings = dby?.s4<EnvironmentService>(false);
+		if (cmakeSettings == null)
+			throw new Exception("Failed to locate CMake build subsystem");
+
+		// The terminal command uses this toolchain's build directory name after -B, so idf.py acts
+		// on the same build tree as the IDE.
+		EspIdfToolchain toolchain = idfProj.m(dby, _settings.IDFCheckout, "sdkconfig", dby.g3.a_2_2_2_2_2(cmakeSettings.a.BinaryDirectory), false, "");
+
+		var terminal = AppHost.ActionRunner.CsvService.x2(global::m3.b) as Model ??
+					   throw new Exception("Failed to open smart terminal");
+
+		if (arguments != null)
+		{
+			var artifacts = new List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact>();
+			cmakeSettings.d_2(dby, artifacts);
+			var environment = artifacts.OfType<ProjectLevelSmartTerminalContext.NamedEnvironmentWithIcon>().FirstOrDefault();
+			// Without a named environment, the terminal opens but no command is started.
+			if (environment != null)
+				terminal.StartCommand(new LaunchSpec("idf.py -B " + toolchain.BuildDirName + " " + arguments, new DocumentPath(dby.c, null, default(bool?)), (ModifiedEnvirionment)environment));
+		}
+
+		return terminal;
+	}
+
+	public override string MatchesTarget(ProjectModel2.ProjectTarget target, string sourceFile, bool forDwarfDebugInfo)
+	{
+		// Source lookups for the executable are redirected to the main component, whose directory
+		// holds the user's sources.
+		if (target == ProjectInfo?.m)
+			target = ProjectInfo.b ?? throw new Exception("Could not find main component for ESP-IDF project.");
+
+		return base.MatchesTarget(target, sourceFile, forDwarfDebugInfo);
+	}
+
+	private void BuildTargetByName(string component)
+	{
+		ProjectModel2.ProjectTarget target = CodeModel?.c?.z?.FirstOrDefault(t => t.y.name == component);
+
+		if (target == null)
+			throw new Exception($"Failed to locate the '{component}' target");
+
+		BuildTarget(target, VirtualProjectBuildType.Build, false, true, false);
+	}
+
+	public void OnValue(bool? value)
+	{
+		BuildTargetByName("flash");
+	}
+
+	public override CMakeTargetItem[] Targets
+	{
+		get
+		{
+			CMakeTargetItem[] items = base.Targets;
+			// The main item is replaced by its inner item in the returned list.
+			for (int i = 0; i < items.Length; i++)
+			{
+				if (items[i] is EspIdfMainItem mainItem)
+					items[i] = mainItem.b;
+			}
+			return items;
+		}
+	}
+
+	protected override bool IsNonUtilityTarget(ProjectModel2.ProjectTarget target)
+	{
+		// The executable is never treated as a non-utility target. Its sources are shown through
+		// the main component instead.
+		if (target?.y.type == "EXECUTABLE")
+			return false;
+
+		return base.IsNonUtilityTarget(target);
+	}
+
+	public bool IsUnitTestMode => ActiveConfiguration is UnresolvedComponentTarget;
+
+	public void UpdateTestComponents(ProjectModel2.ProjectTarget[] components, bool enable)
+	{
+		// Test components are identified by their folder name, matching the names stored in
+		// EnabledUnitTests.
+		if (!ApplyUnitTestSelection(DataExtensions.ArraySelect(components, t => Path.GetFileName(t.b1)), enable))
+		{
+			Dialogs2.o("Could not find any test components to update");
+			return;
+		}
+
+		base.k();
+		t3(CMakeProject.d6.c, null);
+	}
+
+	public bool ApplyUnitTestSelection(string[] components, bool enable)
+	{
+		CMakeBuildSubsystemSettings.ESPIDFSettings settings = _settings;
+		// Returns true only when the number of enabled tests changed. Distinct keeps re-enabling a
+		// component from adding a duplicate, and removing an absent name changes nothing.
+		int oldCount = settings.EnabledUnitTests?.Length ?? 0;
+
+		if (enable)
+			settings.EnabledUnitTests = DataExtensions.EnsureNotNull<string>(settings.EnabledUnitTests).Concat(components).Distinct().ToArray();
+		else
+			settings.EnabledUnitTests = DataExtensions.EnsureNotNull<string>(settings.EnabledUnitTests).Except(components).ToArray();
+
+		return oldCount != settings.EnabledUnitTests.Length;
+	}
+
+	public EspIdfProject3 ModelBuilder => (EspIdfProject3)base.l;
+
+	internal AnalysisResult CreateOutputTracker(PartitionTableFile partitionTable)
+	{
+		return _partitionTableItem = new PartitionTableItem(this, partitionTable);
+	}
+
+	protected override void DisposeOutputTracker(un1 tracker)
+	{
+		base.DisposeOutputTracker(tracker);
+		try
+		{
+			// The partition table view is refreshed after output tracking ends. Errors are ignored
+			// so disposal always completes.
+			_partitionTableItem?.Refresh();
+		}
+		catch
+		{
+		}
+	}
+
+	private class UnresolvedComponentTarget : lc1
+	{
+		public UnresolvedComponentTarget(CMakeProject project, string path)
+			: base(project, md4.k(path), (string)null)
+		{
+		}
+	}
+
+	public partial struct ESPIDFFlasherArgs
+	{
+		/// <summary>
+		/// Produces flasher arguments as offset/path pairs followed by write_flash_args. With
+		/// flash_files {"0x1000": "bootloader/bootloader.bin"} and buildDir C:\b, it yields
+		/// "0x1000" followed by the file joined onto "C:/b". An empty path leaves only the offset.
+		/// </summary>
+		public string GetCommandLine(string buildDir)
+		{
+			return string.Join(" ",
+				flash_files
+					.EnsureNotNull().SelectMany(
+						kv => new[] {kv.Key, string.IsNullOrEmpty(kv.Value) ? "" : PathUtil2.Combine(buildDir.Replace('\\', '/'), kv.Value)}).Where(s =>
+							s != "")
+					.Concat(write_flash_args.EnsureNotNull())
+					.ToArray());
+		}
+	}
+}

@@ -1,0 +1,1144 @@
+using Dravidor;
+using Dravidor.CS;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using CppProjectEngine.Interfaces;
+using CppProjectEngine.Interfaces.Categories.BuildEnvironments;
+using GardaTec;
+using ZalmeZa;
+using ZalmeZa.Commands;
+using VisualGDB;
+using VisualGDB.ExternalProjectSubsystems;
+using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
+using VisualGDB.ExternalProjectSubsystems.Embedded.GPIOHelpers.BSP.IO;
+using VisualGDBExtensibility.Extensions;
+using MeldeTia.Tools;
+using Dravidor.GUI.Portable.Dialogs;
+using GardaTec.Dialogs;
+using VisualGDB.Backend.Subsystems;
+
+internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor, IHighLevelHeaderDiscoveryTipProvider, INullableSink
+{
+    public class ProjectStateTracker : EmbeddedProjectBase.b
+    {
+        public ProjectStateTracker(PathSegments context)
+            :   base(context)
+        {
+        }
+
+        public void RecordBuildState(EspIdfToolchain toolchain)
+        {
+            this.d(new HeaderPathClassifier(), this.c.c + "\\" + toolchain.BuildDirName, new string[] { Path.Combine(this.c.c, "Makefile"), Path.Combine(this.c.c, toolchain.SdkConfigName) });
+        }
+    }
+
+    private class ConfigurationCollection2 : q21, IStatusNotifier, ConfigurationSet
+    {
+        private readonly EspIdfProject owner;
+        private readonly List<ConfigurationEntry2> entries;
+
+        public ConfigurationCollection2(EspIdfProject owner)
+        {
+            this.owner = owner;
+            this.entries = this.owner.dbw.Configurations.Select(EntryFactory.Instance2.CreateEntry).ToList();
+        }
+
+        public DeviceInfo[] Entries
+        {
+            get
+            {
+                var result = this.entries.ToArray();
+                return result;
+            }
+        }
+
+        public event EventHandler<SourceEventArgs>  StatusChanged;
+
+        public void AddConfiguration(string name, string baseName)
+        {
+            var matcher = new TargetNameMatcher();
+            matcher.targetName = name;
+            if (this.entries.FirstOrDefault(matcher.MatchesTargetName) != null)
+            {
+                throw new ArgumentException(matcher.targetName + " already exists");
+            }
+
+            // Each new configuration gets its own output folder under build/ and its own sdkconfig
+            // file, both derived from the sanitized name. A configuration named "Release" gets
+            // "build/Release" and "sdkconfig-release", with only the sdkconfig name lowercased.
+            var configuration = new VisualGDBConfiguration() { Name = matcher.targetName, BuildSettingsExtension = new ESPIDFBuildSubsystemSettingsExtension() { OutputSubdirectory = "build/" + NativePath.SanitizeName(matcher.targetName, NativePath.SanitizeOptions.Default), SDKConfigFile = "sdkconfig-" + NativePath.SanitizeName(matcher.targetName.ToLower(), NativePath.SanitizeOptions.Default) } };
+            // The settings list is updated before the cached entry list, so the event raised below
+            // already sees both lists holding the new configuration.
+            this.owner.dbw.Configurations.Add(configuration);
+            this.entries.Add(new ConfigurationEntry2(configuration));
+            this.StatusChanged?.Invoke(this, new SourceEventArgs() { Source = EventOwner.a, Message = matcher.targetName });
+            ((CMakeProjectModel)this.owner).q();
+        }
+
+        public void RemoveConfiguration(string name)
+        {
+            var filter = new ConfigNameFilter();
+            filter.configName = name;
+
+            // The matching configurations are captured before RemoveAll runs, because their
+            // SDKConfigFile values are needed afterwards to delete the files on disk.
+            var removed = this.owner.dbw.Configurations.Where(filter.MatchesConfigName).ToArray();
+            // When nothing matches, the method returns early, so neither the cached entries nor
+            // the listeners are touched for an unknown name.
+            if (this.owner.dbw.Configurations.RemoveAll(filter.MatchesConfigNameForRemoval) == 0)
+            {
+                return;
+            }
+
+            // File cleanup is best effort. Any failure here, including a missing project
+            // directory, is swallowed so that the entry list and the notification still stay in
+            // step with the settings.
+            try
+            {
+                var projectDir = this.owner.dby?.c;
+                foreach (var configuration in removed)
+                {
+                    var sdkConfigFile = (configuration.BuildSettingsExtension as ESPIDFBuildSubsystemSettingsExtension)?.SDKConfigFile;
+                    if (sdkConfigFile != null)
+                    {
+                        var path = Path.Combine(projectDir, sdkConfigFile);
+                        if (File.Exists(path))
+                        {
+                            File.Delete(path);
+                        }
+
+                        // The .old copy next to the sdkconfig file is deleted as well, so no stale
+                        // configuration file is left behind for this configuration.
+                        path = path + ".old";
+                        if (File.Exists(path))
+                        {
+                            File.Delete(path);
+                        }
+                    }
+                }
+            }
+            catch
+            {
+            }
+
+            this.entries.RemoveAll(filter.MatchesEntryName);
+            this.StatusChanged?.Invoke(this, new SourceEventArgs() { Source = EventOwner.e, Message = filter.configName });
+            ((CMakeProjectModel)this.owner).q();
+        }
+
+        [Serializable]
+        private sealed class EntryFactory
+        {
+            public static readonly EntryFactory Instance2;
+
+            static EntryFactory()
+            {
+                EntryFactory.Instance2 = new EntryFactory();
+            }
+
+            internal ConfigurationEntry2 CreateEntry(VisualGDBConfiguration configuration)
+            {
+                return new ConfigurationEntry2(configuration);
+            }
+        }
+
+        private sealed class TargetNameMatcher
+        {
+            public string targetName;
+
+            internal bool MatchesTargetName(ConfigurationEntry2 entry)
+            {
+                return entry.ConfigName == this.targetName;
+            }
+        }
+
+        private sealed class ConfigNameFilter
+        {
+            public string configName;
+
+            internal bool MatchesConfigName(VisualGDBConfiguration configuration)
+            {
+                return configuration.Name == this.configName;
+            }
+
+            internal bool MatchesConfigNameForRemoval(VisualGDBConfiguration configuration)
+            {
+                return configuration.Name == this.configName;
+            }
+
+            internal bool MatchesEntryName(ConfigurationEntry2 entry)
+            {
+                return entry.ConfigName == this.configName;
+            }
+        }
+    }
+
+    public class ConfigurationEntry2 : DeviceInfo
+    {
+        private readonly VisualGDBConfiguration configuration;
+        private readonly string providerName;
+
+        public ConfigurationEntry2(VisualGDBConfiguration configuration)
+        {
+            this.configuration = configuration;
+            this.providerName = "VisualGDB";
+        }
+
+        public string ConfigName
+        {
+            get
+            {
+                return this.configuration.Name;
+            }
+        }
+
+        public string ProviderName
+        {
+            get
+            {
+                return this.providerName;
+            }
+        }
+
+        public bool? IsDebugConfig
+        {
+            get
+            {
+                // This is a heuristic based only on the name. Any configuration whose lowercased
+                // name contains "debug" counts as a debug configuration, and a null name yields
+                // false.
+                return this.ConfigName?.ToLower()?.Contains("debug") ?? false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// This sorts tracked paths into three kinds for the up-to-date snapshot. Paths matched by f1
+    /// come first, then makefiles and other build files, and everything else falls into the
+    /// remaining kind.
+    /// </summary>
+    public class HeaderPathClassifier : BuildSystemBase.aff
+    {
+        public BuildSystemBase.w Classify(string path)
+        {
+            if (CMakeProjectModel.f1(path))
+            {
+                return BuildSystemBase.w.a;
+            }
+
+            if (EspIdfProject.IsMakefileOrBuildFile(path))
+            {
+                return BuildSystemBase.w.c;
+            }
+
+            return BuildSystemBase.w.b;
+        }
+    }
+
+    private class EspIdfCodeModelProvider : ProjectBuildBase
+    {
+        private readonly EspIdfProject owner;
+        private readonly SettingsProvider buildEnvironment;
+
+        public EspIdfCodeModelProvider(EspIdfProject project, BuildEnvironment2 environment)
+        :  base( project.dby, project.dbx, environment, ((BuildSystemBase)project).a.b, null )
+        {
+            this.owner = project;
+            // Only the settings provider type fetched here is supported. Any other build subsystem
+            // fails at construction time rather than later, when the code model is queried.
+            this.buildEnvironment = project.dby.s4<SettingsProvider>(false) ?? throw new Exception("Unexpected build subsystem for the advanced ESP-IDF project");
+        }
+
+        protected override BuildResult BuildSnapshot(ProjectAnalysisResult[] results, string snapshotFile)
+        {
+            // A null result set produces the default BuildResult, so no snapshot file is written.
+            if (results == null)
+            {
+                return default(BuildResult);
+            }
+
+            try
+            {
+                var toolchain = this.buildEnvironment.d(this.cyb);
+                var writer = new BuildSystemBase.SnapshotWriter(new HeaderPathClassifier());
+
+                var projectDir = this.cyb.c;
+                // The sdkconfig file and the top-level Makefile are always recorded, so editing
+                // either of them marks the snapshot stale even when no source file changed.
+                writer.d(Path.Combine(projectDir, toolchain.SdkConfigName));
+                writer.d(Path.Combine(projectDir, "Makefile"));
+
+                foreach (var result in results)
+                {
+                    if (result.c?.f != null)
+                    {
+                        foreach (var node in result.c.f.Values)
+                        {
+                            foreach (var input in node.a)
+                            {
+                                // Whole directories are recorded non-recursively, so adding or
+                                // removing a file next to an input also invalidates the snapshot.
+                                writer.j(Path.GetDirectoryName(this.owner.h1(input.a.h.k).q), false);
+                            }
+
+                            if (node.ger is kd5 component)
+                            {
+                                writer.j(this.owner.h1(component.f.b).q, false);
+                            }
+                        }
+                    }
+                }
+
+                // Every .mk file under the project folder is tracked, which covers each
+                // component.mk at any depth.
+                foreach (var makeFile in Directory.GetFiles(projectDir, "*.mk", SearchOption.AllDirectories))
+                {
+                    writer.d(makeFile);
+                }
+
+                writer.b(snapshotFile);
+                return toolchain.GetPathEntry();
+            }
+            catch (Exception ex)
+            {
+                Diagnostics2.Logger2.m(ex, "failed to build the canonical build system state snapshot");
+                return default(BuildResult);
+            }
+        }
+
+        /// <summary>
+        /// Reads COMPONENT_SRCDIRS from component.mk and returns absolute paths. A missing
+        /// makefile, a missing variable or a parse error all yield an empty array.
+        /// </summary>
+        private string[] GetSourceDirectories(string componentDir)
+        {
+            try
+            {
+                var makefilePath = Path.Combine(componentDir, "component.mk");
+                if (File.Exists(makefilePath))
+                {
+                    var makefile = new Makefile(makefilePath, (string[])null);
+                    var directories = makefile.GetWords("COMPONENT_SRCDIRS", " ", 0, -1);
+                    if (directories == null)
+                    {
+                        return new string[] { };
+                    }
+
+                    for (int index = 0; index < directories.Length; index++)
+                    {
+                        // Relative entries are relative to the component folder and use forward
+                        // slashes, so they are converted to Windows separators. Other entries go
+                        // through h1 path mapping instead.
+                        if (PathUtil2.IsRelative(directories[index]))
+                        {
+                            directories[index] = Path.Combine(componentDir, directories[index].Replace('/', '\\'));
+                        }
+                        else
+                        {
+                            directories[index] = this.owner.h1(directories[index]).q;
+                        }
+                    }
+
+                    return directories;
+                }
+            }
+            catch (Exception ex)
+            {
+                Diagnostics2.Logger2.m(ex, "failed to extract source directories from ESP-IDF component in " + componentDir);
+            }
+
+            return new string[] { };
+        }
+
+        protected override ProjectAnalysisResult[] ParseCodeModel(IEnumerable<string> lines)
+        {
+            var model = new jv4().g(lines);
+            if (model.c != null)
+            {
+                // The components folder beneath the reported root is exposed as the extra search
+                // location for this model.
+                model.g = new string[] { this.owner.h1(model.c?.ToString() + "/components").q };
+            }
+
+            foreach (var node in ((ProjectAnalysisResult)model).c.f.Values)
+            {
+                var mapper = new ComponentFileMapper();
+                mapper.component = node.ger as kd5;
+
+                if (mapper.component != null)
+                {
+                    if (mapper.component.f != null)
+                    {
+                        // Every component starts out marked as a primary component here. The flag
+                        // is cleared again below for components that either executable already
+                        // links.
+                        mapper.component.a = true;
+
+                        if (this.owner.espIdfSettings.ProjectModeSettings.HeaderScanMode != HeaderScanMode.Disabled)
+                        {
+                            try
+                            {
+                                var enumerator = new HeaderFileEnumerator();
+
+                                var componentDir = this.owner.h1(mapper.component.f.b).q;
+                                string[] searchDirs;
+                                // RootComponentDir mode scans the whole component tree
+                                // recursively. The other mode scans only the top level of each
+                                // input folder, the component folder and the COMPONENT_SRCDIRS
+                                // folders, with duplicates removed without regard to case.
+                                if (this.owner.espIdfSettings.ProjectModeSettings.HeaderScanMode == HeaderScanMode.RootComponentDir)
+                                {
+                                    searchDirs = new string[] { componentDir };
+                                    enumerator.searchOption = SearchOption.AllDirectories;
+                                }
+                                else
+                                {
+                                    searchDirs = node.a.Select(this.GetInputDirectory).Concat(new[] { componentDir }).Concat(this.GetSourceDirectories(componentDir)).Distinct(System.StringComparer.InvariantCultureIgnoreCase).ToArray();
+                                    Diagnostics2.Logger2.e(string.Format("Will search for headers for {0} in {1} directories: ", PathUtil2.ToFullPath(node.FullPath), searchDirs.Length) + string.Join("; ", searchDirs));
+                                    enumerator.searchOption = SearchOption.TopDirectoryOnly;
+                                }
+
+                                // Paths matched by f1 are dropped, and the remaining paths are
+                                // converted to GDB paths and then resolved to entries under the
+                                // component's folder.
+                                mapper.component.d_2 = searchDirs.SelectMany(enumerator.EnumerateHeaders).Where(ModelFilters.Instance2.IsNonPrivateHeaderDir).Select(this.ConvertToGdbPath).Select(mapper.ResolveFile).ToArray();
+                                Diagnostics2.Logger2.e(string.Format("Found {0} header files for {1}:  ", mapper.component.d_2.Length, PathUtil2.ToFullPath(node.FullPath)) + string.Join("; ", mapper.component.d_2.Select(ModelFilters.Instance2.GetFilePath).ToArray()));
+                            }
+                            catch (Exception ex)
+                            {
+                                Diagnostics2.Logger2.m(ex, "failed to fetch header files for " + node?.FullPath);
+                            }
+                        }
+                    }
+                }
+            }
+
+            Diagnostics2.Logger2.e(string.Format("ESP-IDF code model: found {0} targets: ", ((ProjectAnalysisResult)model).c.f.Count));
+            foreach (var entry in ((ProjectAnalysisResult)model).c.f)
+            {
+                Diagnostics2.Logger2.e(string.Format("    {0}: {1} inputs, IsStaticLibrary={2}", entry.Value.e, entry.Value.a?.Count, entry.Value.c));
+            }
+
+            var executables = ((ProjectAnalysisResult)model).c.f.Values.Where(ModelFilters.Instance2.IsNotStaticLibrary).ToArray();
+            // The bootloader is an executable too, but it must never be picked as the primary
+            // target. It is left out of the candidate list here.
+            var bootloader = executables.FirstOrDefault(ModelFilters.Instance2.IsBootloaderTarget);
+            var candidates = executables.Except(new[] { bootloader }).ToArray();
+            if (candidates.Length == 0)
+            {
+                throw new Exception("ESP-IDF build log did not report any built executables. Try building the project and check the output for error messages.");
+            }
+
+            if (candidates.Length == 1)
+            {
+                model.e = candidates[0];
+            }
+            else
+            {
+                // When several candidates remain, one ending in .elf is preferred. Without one,
+                // the first candidate in dictionary order wins.
+                model.e = candidates.FirstOrDefault(ModelFilters.Instance2.IsElfTarget) ?? candidates[0];
+            }
+
+            Diagnostics2.Logger2.e(string.Format("Found {0} potential primary targets. Picked {1}.", candidates.Length, model.e.FullPath));
+
+            if (bootloader?.ger is q63 bootloaderTarget)
+            {
+                bootloaderTarget.a = bootloaderTarget.d.EnsureNotNull().FirstOrDefault(ModelFilters.Instance2.IsLibmainTarget);
+            }
+
+            // Components linked into the bootloader or the primary executable lose the primary
+            // flag. Only the components left unlinked are appended to the primary target's
+            // dependencies below.
+            foreach (var target in new[] { bootloader, model.e })
+            {
+                if (target?.ger is q63 executable)
+                {
+                    foreach (var dependency in executable.d.EnsureNotNull())
+                    {
+                        if (dependency.ger is kd5 component)
+                        {
+                            component.a = false;
+                        }
+                    }
+                }
+            }
+
+            if (model.e.ger is q63 primary)
+            {
+                primary.a = primary.d.EnsureNotNull().FirstOrDefault(ModelFilters.Instance2.IsLibmainArchive);
+                primary.b = bootloader;
+                var toolchain = this.buildEnvironment.d(this.cyb);
+                var projectFolder = new FolderInfo(this.owner.ToGdbPathChecked(toolchain.ProjectDir), PathKind.d);
+                primary.c = projectFolder;
+                // The Makefile and sdkconfig are attached to the primary target as project-level
+                // files, matching the two files tracked in the snapshot.
+                primary.e = new ComponentEntry[] { projectFolder.c("Makefile"), projectFolder.c(toolchain.SdkConfigName) };
+                primary.d = primary.d.Concat(((ProjectAnalysisResult)model).c.f.Values.Where(ModelFilters.Instance2.IsPrimaryComponent)).ToArray();
+                model.f = primary.a?.a.FirstOrDefault().a?.h;
+            }
+            else
+            {
+                throw new Exception($"{model.e} is not an ELF file");
+            }
+
+            return new[] { model };
+        }
+
+        protected override BuildSession StartCodeModelQuery(ILineListener listener)
+        {
+            var context = this.owner.dby ?? throw new Exception("Missing project context");
+            var remoteDir = context.h.LocalSourcePathToGDBSourcePath(((ProjectContext4)context).f, context.g3, false);
+            var projectDir = context.c;
+            var toolchain = this.buildEnvironment.d(this.cyb);
+            var sdkConfig = Path.Combine(projectDir, toolchain.SdkConfigName);
+
+            CommandLineAction command;
+            // When no sdkconfig exists, make defconfig runs first to generate one, so the copy and
+            // the dry run below have a configuration to read.
+            if (!File.Exists(sdkConfig))
+            {
+                command = toolchain.CreateShellCommand("make defconfig " + toolchain.BuildMakeArguments(remoteDir + "/CodeSenseDir", null));
+                command = context.g3.i(command, true);
+                this.cya?.g_2($"Regenerating {sdkConfig}....", false, command);
+                context.o(command, BuildMessages2.b, (VisualGDBExtensibility.CommandFlags)0, true);
+            }
+
+            var workingSdkConfig = Path.Combine(((ProjectContext4)context).f, "sdkconfig");
+
+            var upToDate = false;
+
+            try
+            {
+                // Any error while comparing the files counts as out of date, and the copy below is
+                // then attempted.
+                if (File.Exists(sdkConfig) && File.Exists(workingSdkConfig) && File.ReadAllText(sdkConfig) == File.ReadAllText(workingSdkConfig))
+                {
+                    upToDate = true;
+                }
+            }
+            catch
+            {
+            }
+
+            // The copy happens only when the contents differ, so the working sdkconfig keeps its
+            // timestamp and make does not rebuild needlessly.
+            if (!upToDate)
+            {
+                File.Copy(sdkConfig, workingSdkConfig, true);
+            }
+
+            var partitionTableCommand = "make partition_table " + toolchain.BuildMakeArguments(remoteDir + "/CodeSenseDir", remoteDir + "/sdkconfig");
+            // Before the dry run, the partition table is actually built. The dry run uses -n -k,
+            // so it lists every command without compiling and keeps going past failing targets,
+            // and the code model is parsed from that output. Both commands use the temporary
+            // CodeSenseDir, so the normal build folder is never touched.
+            var dryRunCommand = "make -n -k " + toolchain.BuildMakeArguments(remoteDir + "/CodeSenseDir", remoteDir + "/sdkconfig");
+            var queryCommand = toolchain.CreateShellCommand(partitionTableCommand + " && " + dryRunCommand);
+            queryCommand = context.g3.i(queryCommand, true);
+
+            this.cya?.g_2("Querying code model....", false, queryCommand);
+            var executor = new ActionExecutor(queryCommand, listener, null, RunOptions.c.d, null);
+            // These three pseudo lines are injected ahead of the make output, so the parser knows
+            // the temporary and normal build folders and the SDK root before any real line
+            // arrives.
+            listener.LineReceived(executor, SwitchState.On, "VisualGDB: TemporaryBuildDir=" + remoteDir + "/CodeSenseDir");
+            listener.LineReceived(executor, SwitchState.On, "VisualGDB: NormalBuildDir=" + toolchain.ProjectDir + "/" + toolchain.BuildDirName);
+            listener.LineReceived(executor, SwitchState.On, "VisualGDB: ESPIDFRoot=" + toolchain.SdkPathValue);
+            executor.i();
+            return new CommandRunnerBase(executor);
+        }
+
+        private string GetInputDirectory(CodeModel2.InputInfo input)
+        {
+            return Path.GetDirectoryName(this.owner.h1(input.a.h.k).q);
+        }
+
+        private string ConvertToGdbPath(string path)
+        {
+            return this.owner.ToGdbPath(path);
+        }
+
+        [Serializable]
+        private sealed class ModelFilters
+        {
+            public static readonly ModelFilters Instance2;
+
+            static ModelFilters()
+            {
+                ModelFilters.Instance2 = new ModelFilters();
+            }
+
+            internal bool IsNonPrivateHeaderDir(string path)
+            {
+                return !CMakeProjectModel.f1(path);
+            }
+
+            internal string GetFilePath(ComponentEntry entry)
+            {
+                return entry.k;
+            }
+
+            internal bool IsNotStaticLibrary(CodeModel2.ItemTreeNode node)
+            {
+                return !node.c;
+            }
+
+            internal bool IsBootloaderTarget(CodeModel2.ItemTreeNode node)
+            {
+                return PathUtil2.Canonicalize(node.e.k).ToLower() == "bootloader";
+            }
+
+            internal bool IsElfTarget(CodeModel2.ItemTreeNode node)
+            {
+                return node.e.k.EndsWith(".elf", StringComparison.InvariantCultureIgnoreCase);
+            }
+
+            internal bool IsLibmainTarget(CodeModel2.ItemTreeNode node)
+            {
+                return PathUtil2.Canonicalize(node.e.k) == "libmain";
+            }
+
+            internal bool IsLibmainArchive(CodeModel2.ItemTreeNode node)
+            {
+                return PathUtil2.Canonicalize(node.e.k) == "libmain";
+            }
+
+            internal bool IsPrimaryComponent(CodeModel2.ItemTreeNode node)
+            {
+                return (node.ger as kd5)?.a ?? false;
+            }
+        }
+
+        private sealed class ComponentFileMapper
+        {
+            public kd5 component;
+
+            internal ComponentEntry ResolveFile(string path)
+            {
+                return this.component.f.c(path);
+            }
+        }
+
+        private sealed class HeaderFileEnumerator
+        {
+            public SearchOption searchOption;
+
+            internal IEnumerable<string> EnumerateHeaders(string directory)
+            {
+                return EmbeddedProjectBase.e(directory, "*", this.searchOption);
+            }
+        }
+    }
+
+    private class AddContextTarget
+    {
+        public readonly EspIdfComponentHandler.ComponentInfo discovery;
+
+        public AddContextTarget( EspIdfComponentHandler.ComponentInfo discovery )
+        {
+            this.discovery = discovery;
+        }
+
+        public override string ToString()
+        {
+            return PathUtil2.ToFullPath(this.discovery.d.FullPath);
+        }
+    }
+
+    [Serializable]
+    private sealed class Filters2
+    {
+        public static readonly Filters2 Instance2;
+
+        static Filters2()
+        {
+            Filters2.Instance2 = new Filters2();
+        }
+
+        internal bool HasBuildOutput(ProjectAnalysisResult result)
+        {
+            return result.e != null;
+        }
+
+        internal string GetHeaderDirectory(CodeModel2.SourceFileInfo file)
+        {
+            return PathUtil2.ParentDirectory(file.h.j);
+        }
+
+        internal bool IsSdkConfigHeader(CppProjectEngine.Interfaces.MissingHeaderFile file)
+        {
+            return PathUtil2.ToFullPath(file.Name).ToLower() == "sdkconfig.h";
+        }
+    }
+
+    private sealed class IncludePathMapper
+    {
+        public EspIdfComponentHandler.ComponentInfo target;
+        public EspIdfProject owner;
+
+        public IncludePathMapper()
+        {
+        }
+
+        internal string ToRelativeIncludePath(AutoDiscoveredDirectory directory)
+        {
+            return NativePath.GetRelativePath2(this.owner.h1(this.target.a).q, directory.OriginalDirectory, false).Replace('\\', '/');
+        }
+    }
+
+    private readonly ESPIDFProjectSubsystemSettings espIdfSettings;
+    private readonly ConfigurationCollection2 configurationStore;
+    private CMakeProjectModel.f4 discoveryTip;
+
+    protected override string StatusMessage
+    {
+        get
+        {
+            return "Querying ESP-IDF code model...";
+        }
+    }
+
+    public EspIdfProject( ExternalProjectImages images, VisualGDB.VisualGDBProjectSettings2 settings )
+        :  base( images, settings )
+    {
+        this.espIdfSettings = dbw.Project as ESPIDFProjectSubsystemSettings;
+        if (this.espIdfSettings == null)
+        {
+            throw new Exception(dbw.SavedFileName + " is not an ESP-IDF-based project");
+        }
+
+        this.adapter = new o12(this);
+
+        // A project without a GUID gets a new one, which is saved right away so that the value
+        // stays stable across reloads.
+        if ((this.espIdfSettings.ProjectModeSettings?.ProjectGUID ?? default(Guid)) == default(Guid))
+        {
+            if (this.espIdfSettings.ProjectModeSettings == null)
+            {
+                this.espIdfSettings.ProjectModeSettings = new ESPIDFProjectModeSettings();
+            }
+
+            this.espIdfSettings.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
+            dbw.SaveOrThrow();
+        }
+
+        // A project with no configurations is seeded with the defaults from SettingsProvider and
+        // saved before the configuration collection reads them.
+        if ((settings.Configurations?.Count ?? 0) == 0)
+        {
+            settings.Configurations = SettingsProvider.b();
+            dbw.SaveOrThrow();
+        }
+
+        this.configurationStore = new ConfigurationCollection2(this);
+        this.configurationSource = this.configurationStore;
+        headerDiscovery = new EspIdfComponentHandler(this);
+    }
+
+    override protected void r_2( DeviceInfo configuration, IDELevelProjectInfoForBuilding info )
+    {
+        base.r_2( configuration, info );
+
+        if (info is IDELevelProjectInfoForPropertyEditing editingInfo)
+        {
+            var directories = new List<string>();
+
+            foreach (var result in this.cyg.EnsureNotNull())
+            {
+                if (result.c?.f != null)
+                {
+                    foreach (var node in result.c.f.Values)
+                    {
+                        if (node.ger is kd5 component)
+                        {
+                            directories.Add(this.h1(component.f.b).q);
+                        }
+                    }
+                }
+            }
+
+            editingInfo.KConfigDirectories = directories.ToArray();
+        }
+    }
+
+    override protected bool i_4(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node)
+    {
+        return IsMakefileOrBuildFile(node?.DisplayName);
+    }
+
+    public override AdvancedProjectModeSettingsBase AdvancedModeSettings
+    {
+        get
+        {
+            return this.ProjectModeSettings;
+        }
+    }
+
+    public ESPIDFProjectModeSettings ProjectModeSettings
+    {
+        get
+        {
+            return this.espIdfSettings.ProjectModeSettings;
+        }
+    }
+
+    private string ToGdbPathChecked(string path)
+    {
+        var context = dby ?? throw new Exception("Missing project context for " + this.x);
+        return context.h.LocalSourcePathToGDBSourcePath(path, context.g3, false);
+    }
+
+    public  string ToGdbPath(string path)
+    {
+        return dby.h.LocalSourcePathToGDBSourcePath(path, dby.g3, false);
+    }
+
+    protected override ProjectBuildBase CreateCodeModelProvider( DeviceInfo configuration, BuildEnvironment2 environment, BuildSystemBase.afc options )
+    {
+        return new EspIdfCodeModelProvider(this, environment);
+    }
+
+    override protected BuildTarget2 CreateCodeModelTarget(ProjectAnalysisResult[] results)
+    {
+        // Only results that carry a primary executable count. When none has one, the method throws
+        // rather than building a target model from nothing.
+        var result = results.FirstOrDefault(Filters2.Instance2.HasBuildOutput) ?? throw new Exception("ESP-IDF code model did not report any ELF targets");
+        return zf5.g(result, result.e, false);
+    }
+
+    override protected SourceItemNode CreateTargetModel( BuildTarget2 target )
+    {
+        if (target is zf5 elfTarget)
+        {
+            return new EspIdfProject2(this, elfTarget, true);
+        }
+
+        return base.CreateTargetModel( target );
+    }
+
+    public override AnalysisResult CreateBuildTarget(IIdentifiable item, NullSettingsSerializer serializer)
+    {
+        switch (item)
+        {
+            case ps2 psTarget:
+                return new f21(this, psTarget, psTarget.b);
+            case zf5 elfTarget:
+                return new EspIdfProject2(this, elfTarget, false);
+            case mo1 componentTarget:
+                return new e65(this, componentTarget);
+        }
+
+        return base.CreateBuildTarget(item, serializer);
+    }
+
+    override public bool IsUpToDate(bool quickCheck, DeviceInfo configuration)
+    {
+        try
+        {
+            var context = dby;
+            if (context != null)
+            {
+                var tracker = new ProjectStateTracker(context);
+                // The quick check compares the recorded snapshot. If it throws, or there is no
+                // project context, the base class check is used instead.
+                return tracker.e();
+            }
+        }
+        catch (Exception ex)
+        {
+            Diagnostics2.Logger2.m(ex, "failed to perform a quick up-to-date check");
+        }
+
+        return base.IsUpToDate(quickCheck, configuration);
+    }
+
+    override public string GetOutputFilePath( BuildTarget2 target, string relativePath, bool useSourceDirectory )
+    {
+        var baseDir = target.h.b;
+
+        if (useSourceDirectory)
+        {
+            // The source directory is used only when every file in the target shares one parent
+            // folder. Otherwise the path falls back to the target's base folder.
+            var directories = target.n.Select(Filters2.Instance2.GetHeaderDirectory).Distinct().ToArray();
+            if (directories.Length == 1)
+            {
+                baseDir = directories[0];
+            }
+        }
+
+        return PathUtil2.Combine( baseDir, relativePath );
+    }
+
+    override public void AddProjectItems( object context, List<AddNewProjectItemWindow.Item> items )
+    {
+        base.AddProjectItems( context, items );
+        items.Add( new AddNewProjectItemWindow.Item() { Name = "Make file", FileNameBase = "component.mk", Type = AddNewProjectItemWindow.ItemType.GenericFile, Tag = "" } );
+    }
+
+    static public bool IsMakefileOrBuildFile(string path)
+    {
+        if (path == null)
+        {
+            return false;
+        }
+
+        // ToFullPath and GetFullPathOrNull are used here to get the file name and the extension,
+        // and both are compared without regard to case.
+        var fileName = PathUtil2.ToFullPath(path).ToLower();
+        if (fileName == "makefile")
+        {
+            return true;
+        }
+
+        var extension = PathUtil2.GetFullPathOrNull(path).ToLower();
+        if (extension == ".mk" || extension == ".projbuild")
+        {
+            return true;
+        }
+
+        return false;
+    }
+
+    public override bool? GetCapability( CommandId2 command, BuildTarget2 target, string subPath )
+    {
+        switch (command)
+        {
+            case CommandId2.n1:
+            case CommandId2.q:
+                return true;
+            case CommandId2.i:
+                if (target is zf5 && subPath == null)
+                {
+                    return true;
+                }
+
+                break;
+
+            case CommandId2.s1:
+                return dbw.DeviceTerminalSettings != null && EditionChecker.b(EditionChecker.Edition.a, false);
+
+            case CommandId2.k1:
+                return target is mo1;
+            case CommandId2.x1:
+                return false;
+        }
+
+        return base.GetCapability(command, target, subPath);
+    }
+
+    public override void ExecuteCommand( CommandId2 command, BuildTarget2 target, string subPath )
+    {
+        var provider = dby?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
+        var toolchain = provider.d(dby ?? throw new Exception("No valid project context"));
+        var path = target?.h?.b;
+
+        if (path != null && subPath != null)
+        {
+            path = PathUtil2.Combine(path, subPath);
+        }
+
+        // A path is never passed for the ELF target itself, so the shell opens at its default
+        // location.
+        if (target is zf5 && subPath == null)
+        {
+            path = null;
+        }
+
+        switch (command)
+        {
+            case CommandId2.q:
+                toolchain.LaunchShell(path);
+                return;
+            case CommandId2.i:
+                this.OnValue(false);
+                return;
+            case CommandId2.k1:
+                var componentMakefile = (target as mo1)?.b.f?.g("component.mk");
+                if (componentMakefile == null)
+                {
+                    throw new Exception("Failed to locate component.mk");
+                }
+
+                var browseSettings = this.h1(componentMakefile);
+                this.k5.o1_2(browseSettings.d(), false);
+                return;
+            case CommandId2.n1:
+                var mapDir = Path.Combine(dby.c, toolchain.BuildDirName);
+                var mapFile = Directory.GetFiles(mapDir, "*.map").FirstOrDefault() ?? throw new Exception("No map files in " + mapDir + ". Please build your project first.");
+                this.k5.o1_2(new FileLocation(mapFile, ItemType2.d), false);
+                return;
+
+            case CommandId2.s1:
+                this.Complete();
+                return;
+
+            case CommandId2.x1:
+                this.headerDiscovery.OnItemsChanged(target);
+                return;
+        }
+
+        base.ExecuteCommand(command, target, subPath);
+    }
+
+    /// <summary>
+    /// A null answer asks the user whether to build first. Answering No flashes the current output,
+    /// Cancel aborts, and Yes queues flashing as the action to run after the build.
+    /// </summary>
+    public void OnValue(bool? answer)
+    {
+        if (!this.IsUpToDate(false, null))
+        {
+            CommonDialogResult result;
+            if (answer.HasValue)
+            {
+                result = answer.Value ? CommonDialogResult.Yes : CommonDialogResult.No;
+            }
+            else
+            {
+                result = Dialogs2.j1(Path.GetFileNameWithoutExtension(this.x) + " has changed since last build. Do you want to build it before programming?");
+            }
+
+            switch (result)
+            {
+                case CommonDialogResult.No:
+                    break;
+                case CommonDialogResult.Cancel:
+                    return;
+                case CommonDialogResult.Yes:
+                    AppHost.ActionRunner.CsvService.j2_2.l(new Action(this.ProgramFlash));
+                    return;
+            }
+        }
+
+        this.ProgramFlash();
+    }
+
+    private void ProgramFlash()
+    {
+        try
+        {
+            // The scope from i1_2 is held for the whole flash run and disposed even when the run
+            // throws.
+            using (AppHost.ActionRunner.CsvService?.i1_2(null))
+            {
+                var provider = dby?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
+                var toolchain = provider.d(dby ?? throw new Exception("No valid project context"));
+                ProgramRunner.ExecuteAndCaptureOutput(toolchain.CreateShellCommand("make flash " + toolchain.BuildMakeArguments(null, null)), "Programming FLASH memory", "FLASH programming failed", new Nullable<HelpTopics.HelpTopic>());
+            }
+        }
+        catch ( Exception ex )
+        {
+            Dialogs2.i1( ex );
+        }
+    }
+
+    override public IDELevelProjectInfoForDebugging GetDebugInfo( DeviceInfo configuration )
+    {
+        var info = base.GetDebugInfo(configuration);
+        var provider = dby?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
+        var toolchain = provider.d(dby ?? throw new Exception("No valid project context"));
+        info.AdditionalEmbeddedVariables = (this.cyg?.FirstOrDefault() as tx3)?.a?.f(dby ?? throw new Exception("Project context not set for ESP-IDF project"), toolchain, true);
+        return info;
+    }
+
+    public DiscoveredHeaderDirectoryAddContext[] GetSupportedAddContexts(string path)
+    {
+        var targets = new List<object>();
+        object selected = null;
+
+        path = Path.GetFullPath(path);
+
+        var handler = (EspIdfComponentHandler)headerDiscovery;
+        // Components that fail to convert, or that have no discovery data, are skipped. The
+        // component owning the given source file is preselected, compared as full paths without
+        // regard to case.
+        foreach (var entry in cyg?.FirstOrDefault()?.c?.f?.EnsureNotNull())
+        {
+            try
+            {
+                var componentInfo = handler.CreateComponentInfo(entry.Value);
+                if (componentInfo.d == null)
+                {
+                    continue;
+                }
+
+                var target = new AddContextTarget(componentInfo);
+                foreach (var input in entry.Value.a)
+                {
+                    var file = this.h1(input.a.h.k);
+                    if (System.StringComparer.InvariantCultureIgnoreCase.Compare(file.q, path) == 0)
+                    {
+                        selected = target;
+                        break;
+                    }
+                }
+
+                targets.Add(target);
+            }
+            catch
+            {
+            }
+        }
+
+        return new DiscoveredHeaderDirectoryAddContext[] {
+            new DiscoveredHeaderDirectoryAddContext.SpecificTarget( DiscoveredHeaderDirectoryAddContext.TargetType.ESPIDF, targets.ToArray(), selected ) };
+    }
+
+    public void AddIncludeDirectories(IEnumerable<AutoDiscoveredDirectory> directories, DiscoveredHeaderDirectoryAddContext context)
+    {
+        var mapper = new IncludePathMapper();
+        mapper.owner = this;
+
+        var target = (context as DiscoveredHeaderDirectoryAddContext.SpecificTarget)?.SelectedTarget as AddContextTarget;
+        if (target?.discovery.d == null)
+        {
+            return;
+        }
+
+        var handler = (EspIdfComponentHandler)headerDiscovery;
+        mapper.target = target.discovery;
+        // Directories are appended to COMPONENT_PRIV_INCLUDEDIRS as paths relative to the
+        // component and written with forward slashes, which is the form make expects.
+        var setting = handler.GetMakefileVariable(mapper.target.b, "COMPONENT_PRIV_INCLUDEDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.a);
+        setting.Variables = setting.Variables.b(directories.ArraySelect(mapper.ToRelativeIncludePath));
+
+        this.f(true);
+    }
+
+    public override IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(MissingHeaderFile[] files, bool interactive)
+    {
+        var sdkConfigHeader = files?.FirstOrDefault(Filters2.Instance2.IsSdkConfigHeader);
+        if (sdkConfigHeader != null)
+        {
+            // One tip instance is created lazily and reused for every missing sdkconfig.h report.
+            if (this.discoveryTip == null)
+            {
+                this.discoveryTip = new CMakeProjectModel.f4(this);
+            }
+
+            return this.discoveryTip;
+        }
+
+        return base.TryGetHighLevelHeaderDiscoveryTip(files, interactive);
+    }
+
+    override protected void OnProjectUnloaded(un1 args)
+    {
+        // The tip is reset through AppHost.x1 instead of inline, and only then does base unloading
+        // continue.
+        AppHost.x1(new Action(this.ResetDiscoveryTip));
+        base.OnProjectUnloaded(args);
+    }
+
+    private void ResetDiscoveryTip()
+    {
+        this.discoveryTip?.b();
+    }
+}

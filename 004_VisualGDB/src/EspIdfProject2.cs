@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MeldeTia.Tools;
+using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
+
+internal partial class EspIdfProject2 : SourceItemNode, IBrowsable
+{
+    /// <summary>
+    /// Despite the name, this is the underlying ExecutableTarget.
+    /// </summary>
+    public ExecutableTarget HasError => (ExecutableTarget)SourceItem;
+    public bool IsComponentTarget => FIsComponentMode;
+
+    /// <summary>
+    /// Component mode shows the node as a single-group link, with source-item commands and the
+    /// component browse object. Otherwise it gets a properties editor command.
+    /// </summary>
+    public EspIdfProject2(EspIdfProject coi, ExecutableTarget node, bool forceComponentMode = false) : base(coi, node, true, true)
+    {
+        m_ESPIDFCOI = coi;
+        FIsComponentMode = forceComponentMode;
+        CanShowItem(node);
+        IsSingleGroup = forceComponentMode;
+        if (IsComponentTarget)
+            Commands = new SourceItemNode.SourceItemCommands(coi, node, null);
+        else
+            Commands = new ValueEditorNode(coi, node, null, CommandId2.Properties);
+    }
+
+    public override bool IsLink => IsComponentTarget;
+    public override string Caption
+    {
+        // Shows PROJECT_NAME from the primary Makefile. Any failure, or an empty value, falls back
+        // to Label so that the tree never throws while drawing.
+        get
+        {
+            try
+            {
+                var mpi = HasError.Assignment?.MakefileDir ?? throw new Exception("Failed to locate the primary makefile for the current target");
+                var makefile = new Makefile(project.GetEntry(mpi.BaseDir).FullPath + "\\Makefile", (string[])null);
+                var name = makefile.GetValue("PROJECT_NAME", 0, -1);
+                if (!string.IsNullOrEmpty(name))
+                    return name;
+            }
+            catch
+            {
+            }
+            return Label;
+        }
+    }
+
+    public override void SetProjectName(string name)
+    {
+        var mpi = HasError.Assignment?.MakefileDir ?? throw new Exception("Failed to locate the primary makefile for the current target");
+        var makefile = project.GetEntry(mpi.BaseDir + "/Makefile");
+        // A simple assignment placed at the end replaces the name rather than appending to it.
+        var v = ((EspIdfComponentHandler)project.ComponentHandler).GetMakefileVariable(makefile, "PROJECT_NAME", null, Makefile.AssignmentOperator.Simple, InsertPosition.AtEnd);
+        v.Variables = ItemValue.FromString(name);
+        ShortName = name;
+    }
+
+    protected override IIdentifiable[] GetExtraNodes()
+    {
+        return new IIdentifiable[] { HasError.Icon, new ComponentIcon(HasError, false), new ComponentIcon(HasError, true) }.WhereNotNull().ToArray();
+    }
+
+    protected override object CreateBrowseObject()
+    {
+        if (IsComponentTarget)
+            return new BrowseProperties(m_ESPIDFCOI, this);
+        return base.CreateBrowseObject();
+    }
+
+    protected override void AddProperties(List<SourceFileItem> properties)
+    {
+        base.AddProperties(properties);
+    }
+
+    private partial class BrowseProperties : SourceItemNode.BrowseObject
+    {
+        public BrowseProperties(EspIdfProject coi, SourceItemNode project) : base(coi, project)
+        {
+            m_COI = coi;
+        }
+
+        public string ComponentPath => ((EspIdfProject2)owner).HasError?.Root?.BaseDir;
+
+        public bool GroupSourcesByPaths
+        {
+            get
+            {
+                return _Project.AdvancedModeSettings.GroupSourcesByPaths;
+            }
+            set
+            {
+                // Unchanged values return early to avoid a needless re-extraction.
+                if (_Project.AdvancedModeSettings.GroupSourcesByPaths == value)
+                    return;
+                _Project.AdvancedModeSettings.GroupSourcesByPaths = value;
+                _Project.AdviseNeedsReextraction();
+            }
+        }
+
+        public bool GroupSourcesByTypes
+        {
+            get
+            {
+                return _Project.AdvancedModeSettings.GroupSourcesByTypes;
+            }
+            set
+            {
+                if (_Project.AdvancedModeSettings.GroupSourcesByTypes == value)
+                    return;
+                _Project.AdvancedModeSettings.GroupSourcesByTypes = value;
+                _Project.AdviseNeedsReextraction();
+            }
+        }
+
+        public HeaderScanMode HeaderScanMode
+        {
+            get
+            {
+                return m_COI.ProjectModeSettings.HeaderScanMode;
+            }
+            // A scan mode change saves the filter settings and then triggers a code model
+            // re-extraction.
+            set
+            {
+                if (m_COI.ProjectModeSettings.HeaderScanMode == value)
+                    return;
+                m_COI.ProjectModeSettings.HeaderScanMode = value;
+                _Project.SaveDisplayFilterSettings();
+                _Project.AdviseCodeModelNeedsReextraction(false, null);
+            }
+        }
+    }
+}

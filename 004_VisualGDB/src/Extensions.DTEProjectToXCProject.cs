@@ -1,0 +1,19 @@
+using System.Windows.Forms;
+using ZalmeZa.Interfaces;
+using ZalmeZa.DevicesManagement;
+using System.Web.UI.WebControls;
+using UsbDriverTool;
+using ZalmeZa;
+
+
+/// <summary>
+/// Plain data record; all fields are public and unvalidated, so arrays may be null.
+/// </summary>
+public class ProjectInfo2
+{
+  public bool IsEnabled;
+  public ProjectEntry[] Entries;
+  public string Name;
+  public ProjectSection[] Sections;
+  public OutlineNode[] References;
+}

@@ -1,0 +1,35 @@
+using System;
+
+partial class ExternalProject : ComponentReference
+{
+    private readonly string _assignedPath;
+    public readonly MbedConfiguration Configuration;
+
+    /// <summary>
+    /// The name is the path the project was assigned at construction.
+    /// </summary>
+    public string Name { get { return _assignedPath; } }
+    public ExternalProject(string assignedPath, MbedConfiguration configuration, MbedProjectSubsystem collector)
+    {
+        _assignedPath = assignedPath;
+        Configuration = configuration;
+        this.collector = collector;
+    }
+
+    public bool IsSupported { get { return true; } }
+
+    public virtual ComponentSource Source { get { return null; } }
+
+    /// <summary>
+    /// The project's configuration serves as its component index.
+    /// </summary>
+    IItemIndex ComponentReference.Index { get { return Configuration; } }
+
+    /// <summary>
+    /// Resetting is not supported and always throws.
+    /// </summary>
+    public void Reset()
+    {
+        throw new NotSupportedException();
+    }
+}

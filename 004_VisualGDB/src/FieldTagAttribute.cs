@@ -1,0 +1,10 @@
+using System;
+
+/// <summary>
+/// Applicable only to fields.
+/// </summary>
+[AttributeUsage(AttributeTargets.Field)]
+[ChunkMarker]
+public class FieldTagAttribute : Attribute
+{
+}

@@ -1,0 +1,277 @@
+using MeldeTia.Tools;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using VisualGDB.CMakeClient;
+
+/// <summary>
+/// Folder node inside a target. It can be renamed, and files or subfolders dropped on it move into
+/// its target.
+/// </summary>
+internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>, IBrowsable, ISymbolMapper, DragItem
+{
+    public FolderItem(CMakeProject hostingProject, SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.GroupNode group, ProjectItemFactory factory)
+        : base(hostingProject, group, factory, CMakeImageIndex.Folder_Normal_Closed, CMakeImageIndex.Folder_Normal_Open)
+    {
+    }
+
+    public IconKind Kind => IconKind.d;
+
+    public string Label3 => Label;
+
+    /// <summary>
+    /// Items can be dropped only on e-style folders while j3 is null.
+    /// </summary>
+    public bool CanMoveInto => Style == DefaultFolderKind.e && project.j3 == null;
+
+    public void ToggleSelection(bool selected)
+    {
+        throw new NotSupportedException();
+    }
+
+    public void OnPathChanged(string newPath)
+    {
+    }
+
+    /// <summary>
+    /// Folders with no target are ignored. The rename is applied to the CMake sources first, and
+    /// then the node's paths and name are updated to match.
+    /// </summary>
+    public void Rename(string newName)
+    {
+        ProjectModel2.ProjectTarget target = dbt.Target;
+        if (target == null)
+            return;
+
+        string oldPath = dbt.LastSegment.TrimEnd('/');
+        var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(target, target, oldPath, PathUtil2.ReplaceFileName(oldPath, newName));
+        project.l.ExecuteSourceOperation(operation);
+        Path2 = new BrowseSettings(PathUtil2.ReplaceFileName(Path2.n, newName), PathUtil2.ReplaceFileName(Path2.q, newName), Path2.j == ItemType2.b);
+        this.ShortName = newName;
+    }
+
+    public ModifierKeys2 SelectSymbols(IEnumerable<DragItem> items)
+    {
+        if (project.j3 == null)
+        {
+            if (items.Any(v => v is CMakeFileItem || v is FolderItem) && dbt.Target != null)
+                return ModifierKeys2.Control;
+        }
+        return ModifierKeys2.None;
+    }
+
+    public void MapSymbols(IEnumerable<DragItem> items, ModifierKeys2 modifiers)
+    {
+        ProjectModel2.ProjectTarget target = dbt.Target;
+        if (target == null)
+            return;
+
+        MoveItemsTo(project, target, dbt.LastSegment, items);
+    }
+
+    /// <summary>
+    /// Dropped files are grouped by their source target so there is one copy operation per target.
+    /// Folder moves run at once, in drag order, before any file copies.
+    /// </summary>
+    public static void MoveItemsTo(CMakeProject hostingProject, ProjectModel2.ProjectTarget destinationTarget, string destinationPath, IEnumerable<DragItem> items)
+    {
+        var filesByTarget = new Dictionary<ProjectModel2.ProjectTarget, List<ProjectModel2.BuildConfig.CMakeSourceFile>>();
+        foreach (DragItem item in items)
+        {
+            if (item is CMakeFileItem fileItem)
+            {
+                if (fileItem.c?.f is ProjectModel2.ProjectTarget fileTarget && fileItem.c.a is ProjectModel2.BuildConfig.CMakeSourceFile sourceFile)
+                {
+                    if (!filesByTarget.TryGetValue(fileTarget, out var files))
+                        filesByTarget[fileTarget] = files = new List<ProjectModel2.BuildConfig.CMakeSourceFile>();
+                    files.Add(sourceFile);
+                    continue;
+                }
+            }
+
+            if (item is FolderItem folder)
+            {
+                ProjectModel2.ProjectTarget sourceTarget = folder.dbt.Target;
+                if (sourceTarget != null)
+                {
+                    string folderPath = folder.dbt.FilePath;
+                    // Stops a folder from being dropped onto itself. Moving it into one of its own
+                    // subfolders is not checked here.
+                    if (NativePath.ArePathsEqual(Path.Combine(destinationTarget.FullPath, destinationPath), folderPath))
+                        throw new Exception("Cannot move " + folderPath + " inside itself");
+
+                    var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(sourceTarget, destinationTarget, folder.dbt.LastSegment, PathUtil.b1(destinationPath, PathUtil.s(folder.dbt.FilePath), PathSemanticsFlags.Default)) { b = true };
+                    hostingProject.l.ExecuteSourceOperation(operation);
+                }
+            }
+        }
+
+        // A non-empty destination gets exactly one trailing "/". For example "src\\" becomes
+        // "src/". An empty or null destination stays as it is, so files land at the target root.
+        string prefix = destinationPath;
+        if (!string.IsNullOrEmpty(prefix))
+            prefix = prefix.TrimEnd('/', '\\') + "/";
+
+        foreach (var pair in filesByTarget)
+        {
+            var operation = new CMakeEditManager.SourceOperation.FileCopyOperation(pair.Key, destinationTarget, pair.Value, prefix);
+            hostingProject.l.ExecuteSourceOperation(operation);
+        }
+    }
+
+    /// <summary>
+    /// Folders with a target get per-target commands. Folders that only group targets get a creator
+    /// for the folder path. All other folders get no commands and no parent.
+    /// </summary>
+    protected override void InitializeFrom(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.GroupNode group)
+    {
+        Path2 = project.BuildDirectoryPattern(group.FilePath, group.Target, group.Provider);
+        if (group.Target != null)
+        {
+            var handler = new CommandHandlerBase<CMakeProject, ProjectModel2.ProjectTarget>(project, group.Target, group.LastSegment);
+            Commands = handler;
+            Parent = handler;
+            return;
+        }
+
+        if (group.Items.FirstOrDefault(v => v is ProjectModel2.ProjectTarget) != null)
+        {
+            var creator = new ProjectItemCreator(project, Path2);
+            Commands = creator;
+            Parent = creator;
+            return;
+        }
+
+        Commands = null;
+        Parent = null;
+    }
+
+    public object ParentObject => null;
+
+    public ModifierKeys2 QueryDragEffect(IEnumerable<DragItem> items)
+    {
+        if (CanMoveInto)
+            return ModifierKeys2.Control;
+        return ModifierKeys2.None;
+    }
+}
+
+internal class CMakeGroupNode : TreeNodeBase2
+{
+    public CMakeGroupNode(CMakeProject hostingProject) : base(hostingProject, new CommandHandler(hostingProject))
+    {
+    }
+
+    public override EnumPair NodeImage => EnumPair.FromEnum(CMakeImageIndex.CMake);
+
+    /// <summary>
+    /// Mode e shows only a progress node. Mode c shows an error node plus the CMake files folder
+    /// when input exists. Any other mode leaves the node empty.
+    /// </summary>
+    public void BuildChildren(NodeMode mode)
+    {
+        b_2.Clear();
+        switch (mode)
+        {
+            case NodeMode.e:
+                b_2.Add(new ProgressNode(dbq));
+                return;
+            case NodeMode.c:
+                b_2.Add(new ErrorNode(dbq));
+                CMakeListsFile input = ((CMakeProject)dbp).GetCMakeFileApiInput();
+                if (input != null)
+                    b_2.Add(new CMakeFilesFolderItem((CMakeProject)dbp, input));
+                return;
+        }
+    }
+
+    private class ProgressNode : TreeNodeBase2.ProgressNodeBase
+    {
+        public ProgressNode(ICommandHandler handler) : base(handler)
+        {
+        }
+
+        public override EnumPair NodeImage => EnumPair.FromEnum(CMakeImageIndex.Progress);
+
+        public override bool RunAction()
+        {
+            // The scope is opened and closed at once, so only its side effects run.
+            using (AppHost.ActionRunner.CsvService.k1_2(NodeExpansionMode.Collapsed, true))
+            {
+            }
+            return true;
+        }
+    }
+
+    private class ErrorNode : TreeNodeBase2.ErrorNodeBase
+    {
+        public ErrorNode(ICommandHandler handler) : base(handler, null)
+        {
+        }
+
+        public override EnumPair NodeImage => EnumPair.FromEnum(CMakeImageIndex.Error);
+    }
+
+    private class CommandHandler : ICommandHandler
+    {
+        private readonly CMakeProject _Project;
+
+        public CommandHandler(CMakeProject hostingProject)
+        {
+            _Project = hostingProject;
+        }
+
+        public object Tag => CommandId.m1;
+
+        public void ExecuteCommand(CommandArgs args, object command)
+        {
+            if (command is CommandId id)
+            {
+                switch (id)
+                {
+                    case CommandId.s2:
+                        _Project.CancelRunningBuild();
+                        return;
+                    case CommandId.z:
+                        _Project.t3(CMakeProject.d6.c, null);
+                        return;
+                    case CommandId.r2:
+                        _Project.t3(CMakeProject.d6.f, null);
+                        return;
+                    case CommandId.h2:
+                    case CommandId.s1:
+                        _Project.LaunchDebugSession(id == CommandId.s1, null);
+                        return;
+                    case CommandId.p:
+                        // Null-conditional calls allow the service, or the scope it returns, to be
+                        // absent.
+                        AppHost.ActionRunner.CsvService?.k1_2(NodeExpansionMode.Collapsed, true)?.Dispose();
+                        return;
+                }
+            }
+        }
+
+        public bool? CanExecuteCommand(object command)
+        {
+            if (command is CommandId id)
+            {
+                switch (id)
+                {
+                    case CommandId.s2:
+                        return _Project.c_4.b == NodeMode.e;
+                    case CommandId.p:
+                        return true;
+                    case CommandId.z:
+                    case CommandId.h2:
+                    case CommandId.s1:
+                        return _Project.c_4.b != NodeMode.e;
+                    case CommandId.r2:
+                        return _Project.c_4.b == NodeMode.c;
+                }
+            }
+            // A null result tells the caller this handler does not decide the command.
+            return null;
+        }
+    }
+}

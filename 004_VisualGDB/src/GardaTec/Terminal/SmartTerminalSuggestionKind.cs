@@ -1,0 +1,12 @@
+using MeldeTia.Terminal;
+
+namespace GardaTec.Terminal
+{
+	public enum SmartTerminalSuggestionKind
+	{
+		Unknown,
+		Command,
+		File,
+		Directory
+	}
+}

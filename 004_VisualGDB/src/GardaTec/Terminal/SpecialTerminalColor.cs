@@ -1,0 +1,15 @@
+using MeldeTia.Terminal;
+using MeldeTia.Utils;
+using System.Runtime.Remoting;
+
+namespace GardaTec.Terminal
+{
+	public enum SpecialTerminalColor
+	{
+		None,
+		SuccessfulCommand,
+		FailedCommand,
+		HighlightedMessage,
+		SearchMatch
+	}
+}

@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+
+public partial class GdbSession2 : GdbSession
+{
+    void WalkFrames(ResponseSession a, StopContext b)
+    {
+        MiResponse ak = b.a;
+        if (ak == null || ak.a == null)
+            return;
+
+        if (cachedEntry == null || !cachedEntry.HasLocations)
+            return;
+
+        bool am;
+        // A stop reported with the temporary breakpoint's own number matches without checking the
+        // frame address.
+        if (b.i == cachedEntry.Number)
+            am = true;
+        else
+        {
+            ulong bj = ak.a.i("frame.addr");
+            ulong[] by = cachedEntry.FilteredLocations
+                .Select<BreakpointManager.AddressRange, ulong>(DelegateCache.ItemNameSelector.f)
+                .Where<ulong>(DelegateCache.ItemNameSelector.d)
+                .ToArray();
+            // The frame address has its lowest bit cleared before matching, so an address with bit
+            // 0 set (e.g. 0x08000101) matches a location at 0x08000100; a zero address never
+            // matches.
+            am = bj != 0 && by.Contains(bj & 0xFFFFFFFEUL);
+        }
+
+        if (!am)
+            return;
+
+        foreach (var dh in cachedEntry.FilteredLocations)
+        {
+            List<BreakpointManager.Breakpoint2> dt = Options.GetBreakpointsForAddress(dh.s);
+            if (dt == null || dt.Count == 0)
+                continue;
+            // If any location address is shared with another breakpoint, or held by a different
+            // one, the stop is not reported as reaching the entry point.
+            if (dt.Count > 1 || dt[0] != cachedEntry)
+                return;
+        }
+
+        var w = ItemEventArgs.h(b.c.b, GDBController.KnownStopReason.EntryPoint);
+        w.b = ak;
+        w.d = cachedEntry;
+        b.b = GDBController.KnownStopReason.EntryPoint;
+        ExamineMemoryWithX(w);
+    }
+
+    protected override void OnStateCleared(ExecutionState2 a)
+    {
+        if (!ga && !base.e2)
+        { var ak = Interlocked.Exchange(ref cachedEntry, null); if (ak != null) Options.DeleteBreakpoint(ak); }
+        base.OnStateCleared(a);
+        Limits.d();
+    }
+
+    public virtual void OnNavigating(int b, ref string a)
+    {
+    }
+
+    public virtual string GetCacheKey(GdbDebugger.SharedLibrary2 a)
+    {
+        return null;
+    }
+
+    public void ReleaseCurrent() 
+    {
+        if (cachedEntry != null)
+            Options.DeleteBreakpoint(cachedEntry);
+        cachedEntry = null;
+    }
+
+} 

@@ -1,0 +1,7 @@
+/// <summary>
+/// TContext appears only as a type tag; no member here uses it.
+/// </summary>
+public interface IContextSource<TContext>
+{
+	MessageRouter Source { get; }
+}

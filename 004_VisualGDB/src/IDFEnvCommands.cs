@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using GardaTec.Dialogs;
+using VisualGDB.ExternalProjectSubsystems.Embedded;
+using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
+
+/// <summary>
+/// Edit manager that creates Zephyr libraries and remembers newly added ones until the targets are
+/// cleared.
+/// </summary>
+internal class ZephyrTarget : CMakeEditManager
+{
+    readonly List<string> mNewLibraries = new List<string>();
+
+    protected override ComponentLocation GetBaseDefinitions() { return new ComponentLocation(Path.Combine(Project.Environment.Settings.SDKDirectory, "nrfconnect"), Diagnostics2.Logger2, base.GetBaseDefinitions()); }
+
+    public override void PrepareTarget(ref ProjectModel2.ProjectTarget target, CMakeEditManager.ResolveMode mode)
+    {
+        // Edits aimed at the root target go to the main component instead, and that component must
+        // exist.
+        if (target == Project.CurrentTargets?.RootTarget)
+        {
+            ProjectModel2.ProjectTarget mainComponent = Project.CurrentTargets?.MainComponent;
+            if (mainComponent == null)
+                throw new Exception("Failed to locate main ESP-IDF component");
+            target = mainComponent;
+        }
+    }
+
+    #region Add new Zephyr library
+    public void AddLibrary()
+    {
+        string targetDirectory = Project.CachedInfo?.MainSourceDirectory;
+        if (targetDirectory == null)
+            throw new Exception("Unknown main source directory");
+        FolderInfo folder = new FolderInfo(targetDirectory, PathKind.Directory);
+        AddNewProjectItemWindow.Item[] aItems = new AddNewProjectItemWindow.Item[]
+        {
+            new AddNewProjectItemWindow.Item()
+            {
+                Name = "Zephyr Library",
+                Type = AddNewProjectItemWindow.ItemType.StaticLibrary,
+                FileNameBase = "Library",
+            }
+        };
+        AddNewProjectItemWindow.RunResult runResult = AddNewProjectItemWindow.Run(AppHost.NewLibraryIcon, aItems, folder.DefaultLocation, new ServiceProvider<NRFConnectCMakeProject>(Project), null);
+        if (runResult.Item == null)
+            return;
+        // The name is recorded before the directory is imported, so it is tracked even if a later
+        // step throws.
+        mNewLibraries.Add(runResult.FinalName);
+
+        var dir = Project.AddImportedDirectoryAndFlushChanges(Path.Combine(runResult.Location, runResult.FinalName));
+
+        // $$TARGETNAME$$ and $$TARGETSOURCES$$ are placeholders. The new library also links
+        // against the current Zephyr library.
+        const string cmakeTemplate = "zephyr_library($$TARGETNAME$$)\r\nzephyr_library_sources($$TARGETNAME$$ $$TARGETSOURCES$$)\r\nzephyr_link_libraries(${ZEPHYR_CURRENT_LIBRARY})";
+
+        LinkTargetReference(dir, runResult.FinalName, cmakeTemplate, new CMakeEditManager.EmbeddedProjectItemTemplate[] { new CMakeEditManager.EmbeddedProjectItemTemplate() { Name = "$$TARGETNAME$$.cpp", Content = "//TODO: add your library code here" } }, null, CMakeEditManager.TemplateFlags.AddToBuild | CMakeEditManager.TemplateFlags.OpenFiles);
+    }
+    /// <summary>
+    /// Libraries added but not yet reloaded still count as loaded targets.
+    /// </summary>
+    protected override bool HasLoadedTargets { get => base.HasLoadedTargets || mNewLibraries.Count > 0; }
+    protected override void ClearTargets()
+    {
+        base.ClearTargets();
+        mNewLibraries.Clear();
+    }
+
+    public override CMakeEditManager.ItemReferenceRenamer ApplyTargetOverrides(ProjectModel2 model, out ProjectStateData state)
+    {
+        var result = base.ApplyTargetOverrides(model, out state);
+        // This replaces whatever state the base call produced with the list of new libraries.
+        state = new ESPIDFMatchProperties() { NewLibraries = mNewLibraries.ToArray() };
+        return result;
+    }
+
+    protected override HashSet<string> GetTargetTypeKeywords(ProjectModel2.ProjectTarget target)
+    {
+        var filter = base.GetTargetTypeKeywords(target);
+        // The "app" component builds an executable, so its keywords swap the static library type
+        // for the executable type.
+        if (target?.Component?.name == "app")
+        {
+            filter.Add("EXECUTABLE");
+            filter.Remove("STATIC_LIBRARY");
+        }
+        return filter;
+    }
+    #endregion
+}
+
+/// <summary>
+/// Python client for mbed. Its version string is major.minor, read from the mbed OS tree.
+/// </summary>
+public class MbedPythonClient : PythonClientSubsystem
+{
+    public MbedPythonClient(string version)
+        : base(PythonClientType.mbed, version)
+    {
+    }
+
+    public override string PythonLocation { get => AppHost.ActionRunner.Settings.Common.Tools.PythonLocationForMbed; set => AppHost.ActionRunner.Settings.Common.Tools.PythonLocationForMbed = value; }
+
+    public MbedPythonClient(VisualGDB.Backend.Subsystems.BuildSubsystemSettingsBase b, string projectRoot)
+        : this(GetMbedOSRootPath(b, projectRoot))
+    {
+    }
+
+    public static MbedPythonClient FromPath(string path) { return new MbedPythonClient(ValidateMbedOSFolder(path)); }
+
+    private static string GetMbedOSRootPath(VisualGDB.Backend.Subsystems.BuildSubsystemSettingsBase b, string projectRoot)
+    {
+        try
+        {
+            string checkoutDir = (b as MbedBuildSubsystemSettings)?.SharedCheckout;
+            string result = Tools.ResolveSharedCheckoutPath(checkoutDir, projectRoot, false);
+            // Without a shared checkout, the client falls back to mbed-os under the project root.
+            if (result == null)
+                result = Path.Combine(projectRoot, "mbed-os");
+            return ValidateMbedOSFolder(result);
+        }
+        catch
+        {
+            // Any failure while resolving or validating the path gives a null version.
+            return null;
+        }
+    }
+
+    private static string ValidateMbedOSFolder(string folder)
+    {
+        try
+        {
+            CppEngine.BuildMessageParsers.CppRegularExpressionCollection.MbedRegexes regexes = VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.Mbed;
+            string versionFile = Path.Combine(folder, regexes.VersionFile);
+            string major = null, minor = null;
+            // Later matching lines overwrite earlier ones, and both parts must be found. For
+            // example, major 6 and minor 15 give "6.15".
+            foreach (var line in File.ReadAllLines(versionFile))
+            {
+                var m = regexes.MajorVersion.Match(line);
+                if (m.Success)
+                    major = m.Groups[1].Value;
+
+                m = regexes.MinorVersion.Match(line);
+                if (m.Success)
+                    minor = m.Groups[1].Value;
+            }
+            if (major != null && minor != null)
+                return major + "." + minor;
+        }
+        catch
+        {
+        }
+        // A missing file, an unreadable file or an absent version part all give null.
+        return null;
+    }
+
+    internal override void EnsureEnvironment(PythonEnvironment env, bool interactive)
+    {
+        // Base setup runs first, so the environment exists before it is checked for mbed scripts.
+        base.EnsureEnvironment(env, interactive);
+        if (!MbedCommands.IsMbedInstalled(env))
+        {
+            if (!interactive && !Dialogs2.YesNo($"The Python environment in '{ env.RootPath }' is missing mbed scripts. Do you want to install them automatically?"))
+                throw new OperationCanceledException();
+            MbedCommands.InstallMbedPackages(env);
+        }
+    }
+}

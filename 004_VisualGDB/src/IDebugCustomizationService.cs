@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using BSPEngine;
+using VisualGDB.Backend.Subsystems.Settings;
+using VisualGDBExtensibility;
+
+/// <summary>
+/// Disposable, so the customization session's resources are tied to this object's lifetime.
+/// </summary>
+internal interface IDebugCustomizationService : IDisposable
+{
+	bool IsEnabled { get; }
+	event StateChangedHandler StateChanged;
+	/// <summary>
+	/// The apply flag lets settings be passed without being applied immediately.
+	/// </summary>
+	void ApplySettings(DebugCustomizationSettings settings, bool apply);
+	void SetLogging(bool enabled);
+	GdbSession2 Profile { get; }
+	CommandRunner2 Transport { get; }
+	string ProfileName { get; }
+	void LoadProfile(CustomizationProfile profile);
+	void Disconnect();
+	IEnumerable<IHighLevelLanguageEngine> GetEngines();
+	/// <summary>
+	/// The result comes back through the out status rather than a return value.
+	/// </summary>
+	void ReadStatus(int first, int second, out uint status);
+	StepOverInterruptsContext StepContext { get; }
+}

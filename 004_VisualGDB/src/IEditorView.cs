@@ -1,0 +1,17 @@
+using System;
+
+/// <summary>
+/// Extends IDisposable, so whoever creates a view should dispose it.
+/// </summary>
+public interface IEditorView : IDisposable
+{
+    object Control { get; }
+
+    event Action CloseRequested;
+
+    bool OnCompletionKeyIntercepted(LogLevel level);
+    aa OnCharacterIntercepted(char character);
+    void OnCaretMoved(ZalmeZa.Editor.Coordinates.SourceCoordinates position);
+
+    void RefilterCollection();
+}

@@ -1,0 +1,7 @@
+public interface IFactory : TokenizerState
+{
+	/// <summary>
+	/// Each call yields one LineToken; the factory is itself a tokenizer state.
+	/// </summary>
+	LineToken Create();
+}

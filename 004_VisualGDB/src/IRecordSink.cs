@@ -1,0 +1,5 @@
+public interface IRecordSink
+{
+	string Title { get; }
+	void Apply(ShellChannel channel, string data);
+}

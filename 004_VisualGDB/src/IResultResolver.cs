@@ -1,0 +1,4 @@
+public interface IResultResolver
+{
+	IDocumentView LookupItem(string name);
+}

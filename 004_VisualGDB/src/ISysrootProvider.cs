@@ -1,0 +1,7 @@
+/// <summary>
+/// Internal, so it is visible only within its assembly.
+/// </summary>
+internal interface ISysrootProvider
+{
+    VisualGDB.Backend.Subsystems.SysrootSource Sysroot { get; }
+}

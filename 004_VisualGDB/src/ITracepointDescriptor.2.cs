@@ -1,0 +1,5 @@
+public interface ITracepointDescriptor
+{
+	ITracepointInfo Location { get; }
+	string UserFriendlyName { get; }
+}

@@ -1,0 +1,7 @@
+public interface ITransformer : ICommandHandler
+{
+	/// <summary>
+	/// outputs is an out parameter and must be assigned on every return path.
+	/// </summary>
+	void Transform(CommandArgs args, object context, ICommandHandler[] inputs, out ICommandHandler[] outputs);
+}

@@ -1,0 +1,4 @@
+public interface IWorker
+{
+	void Run();
+}

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
+using static VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace;
+
+internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectableNode, ICheckableNode, AnalysisResult, IStatefulNode, IProjectTarget
+{
+	public ImportedAppTarget(XilinxVitisProject repository, ImportedAppModel app) : base(repository, app, false)
+	{
+		BrowseImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Console;
+	}
+
+	protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ImportedAppModel>.BrowseObject CreateAppBrowseObject()
+	{
+		return new BrowseObjectImpl(this).Annotate(kLocation, "Imported Application");
+	}
+
+	/// <summary>
+	/// Imported apps have no child nodes in the tree.
+	/// </summary>
+	protected override IEnumerable<IIdentifiable> GetChildNodes(ImportedAppModel app)
+	{
+		return new IIdentifiable[0];
+	}
+
+	/// <summary>
+	/// The CPU name comes from the imported app's own CPUName, not from a workspace lookup.
+	/// </summary>
+	public string ImportedDebuggableCpu => ParsedVitisWorkspace.TranslateCPUInstanceToDebuggableCPUName(Item.App.CPUName);
+
+	public override object AppKind => CommandId2.OpenWithDefault;
+
+	protected override bool? GetCheckState(object id)
+	{
+		var commandId = id as CommandId2?;
+		if (commandId != null)
+		{
+			if (commandId.Value == CommandId2.SetAsStartupProject)
+				return true;
+		}
+		else if (id is CommandGroup)
+		{
+			var group = (CommandGroup)id;
+			if (group == CommandGroup.RunApplication || group == CommandGroup.DebugApplication)
+				return AppHost.ActionRunner.CsvService?.RuntimeLocked != true;
+		}
+
+		return base.GetCheckState(id);
+	}
+
+	protected override void SetCheckState(CommandArgs owner, object id)
+	{
+		var commandId = id as CommandId2?;
+		if (commandId != null)
+		{
+			if (commandId.Value == CommandId2.SetAsStartupProject)
+			{
+				Repository.SelectStartupApplication(this);
+				return;
+			}
+		}
+		else if (id is CommandGroup)
+		{
+			var group = (CommandGroup)id;
+			if (group == CommandGroup.RunApplication || group == CommandGroup.DebugApplication)
+			{
+				Repository.LaunchApplicationDebug(this, group == CommandGroup.DebugApplication);
+				return;
+			}
+		}
+
+		base.SetCheckState(owner, id);
+	}
+
+	public string GetImportedToolchain(ParsedVitisWorkspace workspace)
+	{
+		return Item.App.ToolchainTarget;
+	}
+
+	/// <summary>
+	/// The base CollectPaths is not called, so every path that matters is set here. The executable
+	/// is the imported file itself, resolved to a full path.
+	/// </summary>
+	protected override void CollectPaths(ParsedVitisWorkspace a, ref TargetItemBase<ImportedAppModel>.BuildPaths args)
+	{
+		// The platform is matched by name, falling back to the first platform. With no platforms,
+		// the next line dereferences null.
+		var platform = a.Platforms.FirstOrDefault(p => p.Name == Item.App.PlatformName) ?? a.Platforms.FirstOrDefault();
+
+		// The XSA path is resolved to a full path and uses forward slashes; when it is null, the
+		// hardware file is left unchanged.
+		if (platform.XSAFile != null)
+			args.HardwareFile = Path.GetFullPath(platform.XSAFile).Replace('\\', '/');
+
+		args.DebugCPUName = ImportedDebuggableCpu;
+		args.ExecutableFile = Path.GetFullPath(Item.FullPath);
+
+		var domain = platform.FSBLDomain;
+
+		if (domain != null)
+		{
+			// As for workspace apps, the boot loader is set only when the FSBL domain's built-in
+			// app has a path.
+			if (domain.BuiltInApp?.FullPath != null)
+			{
+				args.FSBLFile = domain.BuiltInApp.FullPath.Replace('\\', '/');
+				args.FSBLCPUName = ParsedVitisWorkspace.TranslateCPUInstanceToDebuggableCPUName(domain.CPUName);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Shown as a radio button: checking one imported app makes it the active one.
+	/// </summary>
+	public override IconKind CheckState => IconKind.RadioButton;
+
+	/// <summary>
+	/// The selected argument is ignored, and every call switches to this app.
+	/// </summary>
+	public override void SetChecked(bool selected)
+	{
+		Repository.SwitchApplication(Item.App);
+	}
+
+	BrowseSettings IProjectTarget.ProjectBrowser => Identity;
+
+	class BrowseObjectImpl : BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ImportedAppModel>.BrowseObjectBase<ImportedAppTarget>
+	{
+		public BrowseObjectImpl(ImportedAppTarget item) : base(item)
+		{
+		}
+
+		public string RelativePath => _Item.Item.App.RelativePath;
+		public string FullPath => _Item.Item.FullPath;
+		public string PlatformName => _Item.Item.App.PlatformName;
+		public string ProcessorName => _Item.Item.App.CPUName;
+		public string ToolchainTarget => _Item.Item.App.ToolchainTarget;
+	}
+}

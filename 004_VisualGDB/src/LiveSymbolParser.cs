@@ -1,0 +1,182 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MeldeTia.Tools;
+using VisualGDBExtensibility.LiveWatch;
+
+public partial class LiveSymbolParser : ILiveSymbolParser, x91, IDisposable, ya1
+{
+	private class PinnedEnumVariable : t, IPinnedEnumVariable, IPinnedVariable
+	{
+		private readonly SimpleEnumValue[] _enumValues;
+
+		public PinnedEnumVariable(ya1 parser, PinnedVariableExpression expression, ulong address, o61.i1 enumType, o61.f1 baseType, o info)
+			: base(parser, expression, address, baseType, info)
+		{
+			List<o61.i1.bxd> values = enumType.f;
+			// A null value list leaves EnumValues null rather than empty.
+			_enumValues = values == null ? null : DataExtensions.ArraySelect(values, v => new SimpleEnumValue(v.a, v.b));
+		}
+
+		public SimpleEnumValue[] EnumValues => _enumValues;
+	}
+
+	private class PinnedStructVariable : b, IPinnedVariable
+	{
+		private readonly pj _type;
+
+		public PinnedStructVariable(ya1 parser, PinnedVariableExpression expression, ulong address, o61.k type, o info)
+			: base(parser, address, ((o61.t)type).b.Value, expression, type.s, info)
+		{
+			_type = type.m();
+		}
+
+		public PinnedVariableType Type => PinnedVariableType.Struct;
+
+		public ScalarVariableType Subtype => ScalarVariableType.Void;
+
+		public override string ToString() => Expression.ToString();
+
+		public IPinnedVariable[] LookupChildren(ulong address)
+		{
+			return BuildChildren(fxl, _type.e<o61.k>(), Expression, Address, ".");
+		}
+
+		/// <summary>
+		/// Members that cannot be resolved are dropped, so the children may be fewer than the
+		/// declared members.
+		/// </summary>
+		public static IPinnedVariable[] BuildChildren(ya1 parser, o61.k type, PinnedVariableExpression expression, ulong address, string separator = ".")
+		{
+			List<IPinnedVariable> children = new List<IPinnedVariable>();
+			foreach (o61.k.bxc member in type.b)
+			{
+				IPinnedVariable child = BuildChild(parser, type, member, expression, address, separator);
+				if (child != null)
+					children.Add(child);
+			}
+
+			// With alphabetical ordering on, the declaration order is replaced by a
+			// case-insensitive sort on the display name.
+			if (rb2.g2.e_2.Embedded.LiveVariables.OrderStructFieldsAlphabetically)
+				children.Sort((x, y) => StringComparer.InvariantCultureIgnoreCase.Compare(x.UserFriendlyName, y.UserFriendlyName));
+
+			return children.ToArray();
+		}
+
+		/// <summary>
+		/// Returns null when the member's size is unknown or it has no name, after logging the
+		/// reason.
+		/// </summary>
+		public static IPinnedVariable BuildChild(ya1 parser, o61.k parentType, o61.k.bxc member, PinnedVariableExpression expression, ulong address, string separator = ".")
+		{
+			o61 memberType = parentType.g1.j(member.l)?.o();
+			int? size = memberType?.a_2_2_2_2_2_2_2_2();
+			if (!size.HasValue)
+			{
+				kb2.m1.c(string.Format("Unknown size for {0}::{1} (field at offset {2})", parentType.s, member.e, member.c));
+				return null;
+			}
+
+			// A member flagged this way is shown as a cast of the parent address to its own type,
+			// named by the type in brackets, and is given no field name.
+			if (member.q)
+				return LiveSymbolParser.e(parser, memberType, address + (uint)member.c, expression.Derive("((" + memberType.s + "){0})"), new o { c = "[" + memberType.s + "]" });
+
+			if (member.e == null)
+			{
+				kb2.m1.c(string.Format("Unknown name field of {0} at offset {1}", parentType.s, member.c));
+				return null;
+			}
+
+			// For a bitfield, the call can move the offset, so the adjusted value is what the
+			// address is built from.
+			int offset = member.c;
+			o info = new o
+			{
+				c = member.e,
+				d = parser.a_4(member),
+				a = BitfieldMemberInfo.FromDWARFTag(member.d, member.h, member.s, size.Value, ref offset)
+			};
+			return LiveSymbolParser.e(parser, memberType, address + (uint)offset, expression.Derive("{0}" + separator + member.e), info);
+		}
+
+		protected override bool MatchesFilter(x filter)
+		{
+			return filter.c(_type);
+		}
+
+		public IPinnedVariable LookupSpecificChild(string name, ulong address = 0UL, bool throwIfNotFound = false)
+		{
+			o61.k structType = _type.e<o61.k>();
+			o61.k.bxc member = structType.b.FirstOrDefault(m => m.e == name);
+			// FirstOrDefault yields a default member when none matches, so a null name means the
+			// lookup failed.
+			if (member.e == null)
+			{
+				if (throwIfNotFound)
+					throw new p(structType.s, name);
+				return null;
+			}
+
+			return BuildChild(fxl, structType, member, Expression, Address, ".");
+		}
+	}
+
+	private abstract partial class StructTypeBase
+	{
+		private class PinnedStructType : StructTypeBase, IPinnedVariableStructType, IPinnedVariableType
+		{
+			private readonly o61.k _type;
+
+			public PinnedStructType(o61.k type)
+				: base(type)
+			{
+				_type = type;
+				IEnumerable<o61.k.bxc> namedMembers = type.b?.Where(m => m.e != null);
+				// Unnamed members are left out, and when names repeat the later member takes that
+				// name.
+				ibg = namedMembers == null ? null : DataExtensions.ToOverridingDictionary<string, PinnedStructMember, o61.k.bxc>(namedMembers, m => m.e, CreateMember, null);
+			}
+
+			public override string ToString() => _type.s;
+
+			public IPinnedVariableStructMember LookupMember(string name, bool throwIfMissing)
+			{
+				PinnedStructMember member = DataExtensions.GetOrDefault(ibg, name);
+				// A missing member gives null unless throwIfMissing is set.
+				if (member == null && throwIfMissing)
+					throw new Exception("'" + _type.s + "' does not have a member '" + name + "'");
+				return member;
+			}
+
+			public IPinnedVariableStructMember[] AllMembers => ibg.Values.OrderBy(m => m.Offset).ToArray();
+
+			private PinnedStructMember CreateMember(o61.k.bxc member)
+			{
+				return new PinnedStructMember(this, member);
+			}
+
+			private class PinnedStructMember : IPinnedVariableStructMember
+			{
+				private readonly PinnedStructType _owner;
+				private readonly o61.k.bxc _member;
+
+				public PinnedStructMember(PinnedStructType owner, o61.k.bxc member)
+				{
+					_owner = owner;
+					_member = member;
+				}
+
+				public uint Offset => (uint)_member.c;
+
+				public string Name => _member.e;
+
+				/// <summary>
+				/// Gives 0 when the member's type or its size cannot be resolved.
+				/// </summary>
+				public int Size => _owner.d.g1?.j(_member.l)?.a_2_2_2_2_2_2_2_2() ?? 0;
+			}
+		}
+	}
+}

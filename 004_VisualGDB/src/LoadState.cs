@@ -1,0 +1,7 @@
+using VisualGDBExtensibility;
+using ZalmeZa.FileFormats.TraceFiles;
+
+/// <summary>
+/// Idle is 0, so an uninitialised LoadState reads as Idle.
+/// </summary>
+public enum LoadState { Idle, Loading, Ready, Faulted }

@@ -1,0 +1,530 @@
+using System;
+using ZalmeZa.Documents;
+
+public static class DapRequestArguments
+{
+	/// <summary>
+	/// Nullable members below mark optional protocol fields; null means the field was not supplied.
+	/// Each ToString reports only one identifying field for logging.
+	/// </summary>
+	public struct ConfigurationArguments
+	{
+		public string AdapterId;
+		public string ClientName;
+		public string Locale;
+		public string WorkingDirectory;
+
+		public override string ToString()
+		{
+			return $@"AdapterID: {AdapterId}";
+		}
+	}
+
+	public struct StopOnEntryOptions
+	{
+		public bool? StopOnExit;
+		public bool? StopOnEntry;
+
+		public override string ToString()
+		{
+			return $"StopOnEntry: {StopOnEntry}";
+		}
+	}
+
+	public struct SetBreakpointsArguments
+	{
+		public SourceLocation Source;
+		public SourceBreakpoint[] Breakpoints;
+		public bool? DryRun;
+
+		public override string ToString()
+		{
+			// A null Breakpoints array is reported as 0 breakpoints rather than throwing. The
+			// other array ToString methods use the same rule.
+			return $"Source: {Source.Path}, Breakpoints: {Breakpoints?.Length ?? 0}";
+		}
+
+		public struct SourceBreakpoint
+		{
+			public int Line;
+			public int? Column;
+			public string Condition;
+			public string HitCondition;
+			public string LogMessage;
+
+			public override string ToString()
+			{
+				return $"Line: {Line}";
+			}
+		}
+
+		public struct SourceLocation
+		{
+			public string Path;
+			public string Name;
+
+			public override string ToString()
+			{
+				return $"Path: {Path}";
+			}
+		}
+	}
+
+	public struct ThreadReference
+	{
+		public int ThreadId;
+		/// <summary>
+		/// ThreadIdOverride and ThreadIdHint are optional next to the required ThreadId. Which one
+		/// wins is left to the consumer.
+		/// </summary>
+		public int? ThreadIdOverride;
+		public int? ThreadIdHint;
+
+		public override string ToString()
+		{
+			return $"ThreadId: {ThreadId}";
+		}
+	}
+
+	public struct StackFrameReference
+	{
+		public int FrameId;
+
+		public override string ToString()
+		{
+			return $"FrameId: {FrameId}";
+		}
+	}
+
+	public struct EvaluateArguments
+	{
+		public string Expression;
+		public int? FrameId;
+		public string Context;
+
+		public override string ToString()
+		{
+			return $"Expression: {Expression}";
+		}
+	}
+
+	public struct VariablesArguments
+	{
+		/// <summary>
+		/// In the debug adapter protocol, a VariablesReference greater than zero names a container
+		/// whose children can be fetched. Zero means no children.
+		/// </summary>
+		public int VariablesReference;
+		public string Filter;
+		/// <summary>
+		/// Start and Count page through indexed children. Null for both requests all of them.
+		/// </summary>
+		public int? Start;
+		public int? Count;
+
+		public override string ToString()
+		{
+			return $"VariablesReference: {VariablesReference}";
+		}
+	}
+
+	public struct ThreadArguments
+	{
+		public int? ThreadId;
+
+		public override string ToString()
+		{
+			return $"ThreadId: {ThreadId}";
+		}
+	}
+
+	public struct DisconnectArguments
+	{
+		public bool? Restart;
+		public bool? TerminateDebuggee;
+		public bool? SuspendDebuggee;
+
+		public override string ToString()
+		{
+			return $"TerminateDebuggee: {TerminateDebuggee}";
+		}
+	}
+
+	public struct RestartArguments
+	{
+		public bool? Restart;
+
+		public override string ToString()
+		{
+			return $"Restart: {Restart}";
+		}
+	}
+}
+
+public static class DapResponseBodies
+{
+	public struct BreakpointInfo
+	{
+		public int? Id;
+		/// <summary>
+		/// Verified false means the adapter accepted the breakpoint but could not bind it yet.
+		/// Message may explain why.
+		/// </summary>
+		public bool Verified;
+		public string Message;
+		public int? Line;
+
+		public override string ToString()
+		{
+			return $"Id: {Id}, Verified: {Verified}";
+		}
+	}
+
+	public struct SetBreakpointsResponseBody
+	{
+		public BreakpointInfo[] Breakpoints;
+
+		public override string ToString()
+		{
+			return $"Breakpoints: {Breakpoints?.Length ?? 0}";
+		}
+	}
+
+	public struct ThreadInfo
+	{
+		public int Id;
+		public string Name;
+
+		public override string ToString()
+		{
+			return $"Id: {Id}, Name: {Name}";
+		}
+	}
+
+	public struct SourceInfo
+	{
+		public string Path;
+		public string Name;
+
+		public override string ToString()
+		{
+			return $"Path: {Path}";
+		}
+	}
+
+	public struct StackFrameInfo
+	{
+		public int Id;
+		public string Name;
+		public SourceInfo Source;
+		public int Line;
+
+		public override string ToString()
+		{
+			return $"Id: {Id}, Name: {Name}, Line: {Line}";
+		}
+	}
+
+	public struct StackTraceResponseBody
+	{
+		public StackFrameInfo[] StackFrames;
+
+		public override string ToString()
+		{
+			return $"Frames: {StackFrames?.Length ?? 0}";
+		}
+	}
+
+	public struct ScopeInfo
+	{
+		public string Name;
+		public string PresentationHint;
+		/// <summary>
+		/// Scopes reuse the variables request. Passing this value as
+		/// VariablesArguments.VariablesReference lists the scope's variables.
+		/// </summary>
+		public int VariablesReference;
+		public int? NamedVariables;
+		public int? IndexedVariables;
+		/// <summary>
+		/// Expensive scopes are ones a client may choose not to fetch automatically.
+		/// </summary>
+		public bool Expensive;
+
+		public override string ToString()
+		{
+			return $"Name: {Name}, VariablesReference: {VariablesReference}";
+		}
+	}
+
+	public struct ScopesResponseBody
+	{
+		public ScopeInfo[] Scopes;
+
+		public override string ToString()
+		{
+			return $"Scopes: {Scopes?.Length ?? 0}";
+		}
+	}
+
+	public struct EvaluateResponseBody
+	{
+		public string Result;
+		public string Type;
+		public int VariablesReference;
+		public int? NamedVariables;
+		public int? IndexedVariables;
+		public string PresentationHint;
+
+		public override string ToString()
+		{
+			return $"Result: {Result}";
+		}
+	}
+
+	public struct VariableInfo
+	{
+		public string Name;
+		public string Value;
+		public string Type;
+		public int VariablesReference;
+		public int? NamedVariables;
+		public int? IndexedVariables;
+
+		public override string ToString()
+		{
+			return $"{Name} = {Value}";
+		}
+	}
+
+	public struct VariablesResponseBody
+	{
+		public VariableInfo[] Variables;
+
+		public override string ToString()
+		{
+			return $"Variables: {Variables?.Length ?? 0}";
+		}
+	}
+}
+
+[Instrument("debugger")]
+public static class DebuggerRequests
+{
+	#region Custom requests
+
+	[Instrument("instrument")]
+	public class InstrumentBreakRequest : ContextForwarder<ItemDescriptor>
+	{
+		public string SessionKey;
+		public int ThreadId;
+		public InstrumentBreakRequest(MessageRouter router) : base(router)
+		{ }
+	}
+
+	[Instrument("evaluate")]
+	public class ThreadIndexRequest : ContextForwarder<ItemDescriptor>
+	{
+		/// <summary>
+		/// -1 selects the thread that caused the stop without enumerating the thread table. Any
+		/// other value indexes that table.
+		/// </summary>
+		[SymbolName("Thread index in thread table. For 'current thread', use -1 and don't query all threads.")]
+		public int ThreadIndex;
+
+		public ThreadIndexRequest(MessageRouter router) : base(router)
+		{}
+	}
+
+	[Instrument("evaluate")]
+	[SymbolName("Returns all threads. Only use when need information about threads other than the thread that caused the stop.")]
+	public class AllThreadsRequest : ContextForwarder<ItemDescriptor>
+	{
+		public AllThreadsRequest(MessageRouter router) : base(router)
+		{
+			ci5.a("Impl this");
+		}
+	}
+
+	[Instrument("evaluate")]
+	public class EvaluateRequest : ContextForwarder<ItemDescriptor>
+	{
+		public string Expression;
+		/// <summary>
+		/// -1 keeps the current thread. Any other value evaluates on the thread at that index.
+		/// </summary>
+		public int ThreadIndexOverride = -1;
+
+		[SymbolName("Zero-based frame index. Optional.")]
+		public int FrameIndex;
+
+		public EvaluateRequest(MessageRouter router) : base(router)
+		{ }
+	}
+
+	[Instrument("evaluate")]
+	public class ThreadCountRequest : ContextForwarder<ItemDescriptor>
+	{
+		public int ThreadCount;
+
+		public ThreadCountRequest(MessageRouter router) : base(router)
+		{}
+	}
+
+	[Instrument("instrument")]
+	public class InstrumentRemoveRequest : ContextForwarder<ItemDescriptor>
+	{
+		public int ThreadId;
+
+		public InstrumentRemoveRequest(MessageRouter router) : base(router)
+		{}
+	}
+
+	[Instrument("evaluate")]
+	public class StepRequest : ContextForwarder<ItemDescriptor>
+	{
+		public string Granularity;
+		public StepGranularity StepKind;
+		public int ThreadId;
+
+		/// <summary>
+		/// Ten granularities collapse into four single-bit masks: 1 for statement/line, 2 for
+		/// instruction/address, 4 for function/block/module, and 8 for thread/task/process. Any
+		/// other value yields 0. The mask is not the enum value: Module (8) maps to 4, and Process
+		/// (9) maps to 8.
+		/// </summary>
+		public static int GetStepMask(StepGranularity kind)
+		{
+			switch(kind)
+			{
+				case StepGranularity.Statement:
+				case StepGranularity.Line:
+					return 1;
+				case StepGranularity.Instruction:
+				case StepGranularity.Address:
+					return 2;
+				case StepGranularity.Function:
+				case StepGranularity.Block:
+				case StepGranularity.Module:
+					return 4;
+				case StepGranularity.Thread:
+				case StepGranularity.Task:
+				case StepGranularity.Process:
+					return 8;
+				default:
+					return 0;
+			}
+		}
+
+		public int GetStepFlags()
+		{
+			return GetStepMask(StepKind);
+		}
+
+		/// <summary>
+		/// The step chunk is written for this index, kind and thread before the request itself is
+		/// visited. Reordering changes what the serializer emits first.
+		/// </summary>
+		public void Execute(ml3 target, int index)
+		{
+			DebugStateSerializer.MemoryChunkSerializer serializer = new DebugStateSerializer.MemoryChunkSerializer();
+			serializer.WriteMemoryChunk(index, StepKind, ThreadId, target);
+			serializer.Visit<ItemDescriptor>(this);
+		}
+
+		public StepRequest(MessageRouter router) : base(router)
+		{ }
+
+		/// <summary>
+		/// These numeric values are not bit flags. Use GetStepMask to obtain the flag for a kind.
+		/// </summary>
+		public enum StepGranularity
+		{
+			Statement = 0,
+			Line = 1,
+			Instruction = 2,
+			Address = 3,
+			Function = 4,
+			Block = 5,
+			Thread = 6,
+			Task = 7,
+			Module = 8,
+			Process = 9,
+		}
+	}
+
+	#endregion
+}
+
+public static class SourceRequests
+{
+
+	[SymbolName("Shows the definition of a symbol referenced in existing code.")]
+	public class SymbolDefinitionRequest : ContextForwarder<ItemDescriptor>
+	{
+		public string Token;
+
+		[SymbolName("Optional request type. Defaults to funcbody, looking up function body. Other supported types are listed in instructions.")]
+		public string RequestType;
+
+		[SymbolName("Specifies the source file where the token is located.")]
+		public string SourceFile;
+
+		/// <summary>
+		/// The number is the one shown in the explicit "&lt;N&gt;:" label, not a position counted
+		/// independently.
+		/// </summary>
+		[SymbolName("Specifies the line number (from the explicit '<N>:' label) where the token is located.")]
+		public int LineNumber;
+
+		[SymbolName("Entire line contents up to the end of the token. Only needed if the same line has multiple tokens with the same value. E.g. for 'node->next = next', disambiguation can be 'node->next' or 'node->next = next'")]
+		public string Context;
+
+		public SymbolDefinitionRequest(MessageRouter router) : base(router)
+		{}
+
+		/// <summary>
+		/// Checks run in a fixed order: token, then source file, then whether the file is known.
+		/// Each failure throws ArgumentException with a message meant for the requester.
+		/// </summary>
+		public SymbolLoad ResolveSymbol(DocumentResolver Result)
+		{
+			if(string.IsNullOrEmpty(Token))
+				throw new ArgumentException("Missing symbol token");
+
+			if(string.IsNullOrEmpty(SourceFile))
+				throw new ArgumentException("Symbol requests must include the referring file");
+
+			// A null RequestType defaults to "funcbody", the function-body lookup.
+			SymbolLoad.RawSymbolResolutionRequest Raw = new SymbolLoad.RawSymbolResolutionRequest(Token, SourceFile, LineNumber, RequestType ?? "funcbody", Context);
+
+			// Only files the resolver already knows about can be named. An invalid path is
+			// rejected before any lookup runs.
+			DocumentPath Path = Result.GetPathFromName(SourceFile);
+			if(!Path.IsValid)
+				throw new ArgumentException("Unknown file name: " + SourceFile + ". Can only use files already shown in prior steps.");
+
+			return new SymbolLoad(Raw, Path, Source);
+		}
+	}
+
+	[SymbolName("Shows the entire function given the file and line. Only use it when you want to see code referred by the debugger, that is not already shown.")]
+	public class FunctionSourceRequest : ContextForwarder<ItemDescriptor>
+	{
+		public string FilePath;
+
+		public int LineNumber;
+
+		public FunctionSourceRequest(MessageRouter router) : base(router)
+		{}
+	}
+
+	[SymbolName("Reads the entire contents of a particular file.")]
+	public class FileContentsRequest : ContextForwarder<ItemDescriptor>
+	{
+		public string FileName;
+
+		public FileContentsRequest(MessageRouter router) : base(router)
+		{}
+	}
+}

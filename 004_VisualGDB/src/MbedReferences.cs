@@ -1,0 +1,158 @@
+using System;
+using System.IO;
+using System.Linq;
+using MeldeTia.Tools;
+
+class MbedLibraryNode : SourceItemNode, IBrowsable
+{
+	public LibrarySource Library
+	{
+		get
+		{
+			// If the item is not an MbedLibraryItem, the cast yields null and accessing TreeNode
+			// throws NullReferenceException.
+			return (base.SourceItem as MbedLibraryItem).TreeNode?.Payload as LibrarySource;
+		}
+	}
+
+	public MbedLibraryNode(MbedProjectSubsystem subsystem, MbedLibraryItem item)
+		: base(subsystem, item, true, false)
+	{
+		IconIndex = ExternalProjectImages.ExternalProjectImageIndex.Package;
+		Commands = new LibraryNodeProperties(subsystem, item);
+	}
+
+	protected override IIdentifiable[] GetExtraNodes()
+	{
+		return new IIdentifiable[]
+		{
+			LibraryDependencyNodes.Create(base.SourceItem.Context, Library, base.SourceItem)
+		}.WhereNotNull().ToArray();
+	}
+
+	protected override object CreateBrowseObject()
+	{
+		return new BrowseObjectImpl((MbedProjectSubsystem)project, this);
+	}
+
+	public override IconKind ItemKind
+	{
+		get
+		{
+			// Only libraries backed by a reference file can be removed. Libraries without one are
+			// shown as permanent.
+			if (Library?.ReferenceFile == null)
+				return IconKind.Permanent;
+
+			return IconKind.Removable;
+		}
+	}
+
+	public override void RefreshTreeItem(bool deleteFiles)
+	{
+		string referenceFile = Library?.ReferenceFile;
+		if (referenceFile == null)
+			throw new Exception("Cannot delete a library");
+
+		((MbedProjectSubsystem)project).CodeModel.RemoveLibrary(Path.GetFileNameWithoutExtension(referenceFile), deleteFiles);
+	}
+
+	private class BrowseObjectImpl : SourceItemNode.BrowseObject
+	{
+		private readonly MbedProjectSubsystem _MbedProject;
+		private readonly MbedLibraryNode _MbedItem;
+
+		public BrowseObjectImpl(MbedProjectSubsystem project, MbedLibraryNode item)
+			: base(project, item)
+		{
+			_MbedProject = project;
+			_MbedItem = item;
+		}
+
+		public string ReferenceFile
+		{
+			get
+			{
+				return _MbedItem?.Library?.ReferenceFile;
+			}
+		}
+
+		public string Reference
+		{
+			get
+			{
+				try
+				{
+					if (ReferenceFile == null)
+						return "";
+
+					// Only the first line is shown, cut to 1024 characters to keep the property
+					// grid small.
+					string firstLine = File.ReadAllLines(ReferenceFile)?.FirstOrDefault() ?? "";
+					if (firstLine.Length > 1024)
+						firstLine = firstLine.Substring(0, 1024);
+
+					return firstLine;
+				}
+				catch (Exception ex)
+				{
+					// Read errors are shown in the property value instead of being thrown out of
+					// the getter.
+					return "(" + ex.Message + ")";
+				}
+			}
+		}
+	}
+
+	private class LibraryNodeProperties : SourceItemNode.SourceItemCommands
+	{
+		private readonly MbedProjectSubsystem m_Subsystem;
+		private readonly MbedLibraryItem m_Item;
+
+		public LibraryNodeProperties(MbedProjectSubsystem subsystem, MbedLibraryItem item)
+			: base(subsystem, item, default(CommandId2?))
+		{
+			m_Subsystem = subsystem;
+			m_Item = item;
+		}
+
+		public override bool? GetCommandState(object command)
+		{
+			if (command is CommandId2 id && id == CommandId2.ChangeLibraryVersion)
+				return true;
+
+			return base.GetCommandState(command);
+		}
+
+		public override void ExecuteCommand(CommandArgs args, object command)
+		{
+			if (command is CommandId2 id && id == CommandId2.ChangeLibraryVersion)
+			{
+				// A payload that is not a LibrarySource raises an error instead of passing null
+				// on.
+				m_Subsystem.CodeModel.UpdateLibraryVersion(m_Item.TreeNode.Payload as LibrarySource ?? throw new Exception("Invalid mbed library"));
+				return;
+			}
+
+			base.ExecuteCommand(args, command);
+		}
+	}
+}
+
+class MbedLoadingNode : ProjectNodeBase
+{
+	public MbedLoadingNode(MbedProjectSubsystem subsystem, MbedPackageInfo package)
+		: base(subsystem, false)
+	{
+		// The package's unique ID is used to identify this placeholder node.
+		Path2 = new BrowseSettings(package.UniqueID);
+		ShortName = package.Name + " (loading...)";
+		IconIndex = ExternalProjectImages.ExternalProjectImageIndex.Package;
+	}
+
+	public override bool CanShowItem(object item)
+	{
+		// The placeholder node never shows any child items.
+		return false;
+	}
+}

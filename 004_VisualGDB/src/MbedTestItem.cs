@@ -1,0 +1,163 @@
+using System.Linq;
+using MeldeTia.Tools;
+using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
+
+/// <summary>
+/// Tree node for one test source file; its command handler can disable, build or open the test.
+/// </summary>
+internal class MbedTestItem : SourceItemNode, IBrowsable
+{
+    public ProjectFileNode HasError
+    {
+        get
+        {
+            return SourceItem as ProjectFileNode;
+        }
+    }
+
+    public MbedTestItem(MbedProjectSubsystem project, ProjectFileNode file)
+        : base(project, file, true, false)
+    {
+        m_2 = dh2.ExternalProjectImageIndex.Test;
+        g_2 = new MbedTestCaseItem(project, file);
+    }
+
+    protected override IIdentifiable[] GetExtraNodes()
+    {
+        return new IIdentifiable[0];
+    }
+
+    protected override object CreateBrowseObject()
+    {
+        return new BrowseObjectImpl((MbedProjectSubsystem)dbs, this);
+    }
+
+    public override IconKind ItemKind
+    {
+        get
+        {
+            return IconKind.b;
+        }
+    }
+
+    /// <summary>
+    /// A refresh takes this file's test out of the project node instead of redrawing it.
+    /// </summary>
+    public override void RefreshTreeItem(bool force)
+    {
+        ((MbedProjectNode)dbs.c_6).RemoveTest(HasError);
+    }
+
+    public class BrowseObjectImpl : SourceItemNode.BrowseObject
+    {
+        private readonly MbedProjectSubsystem _MbedProject;
+        private readonly MbedTestItem _MbedItem;
+
+        public BrowseObjectImpl(MbedProjectSubsystem project, MbedTestItem item)
+            : base(project, item)
+        {
+            _MbedProject = project;
+            _MbedItem = item;
+        }
+
+        public string ShortName
+        {
+            get
+            {
+                // Null file or entry gives a null name rather than an exception in the property
+                // view.
+                ProjectFileNode file = _MbedItem.HasError;
+                if (file == null)
+                    return null;
+                ProjectEntry3 entry = file.b;
+                if (entry == null)
+                    return null;
+                return entry.b.Name;
+            }
+        }
+    }
+
+    private class MbedTestCaseItem : SourceItemNode.SourceItemCommands, ITestCaseProvider, ICommandHandler, ITransformer
+    {
+        private readonly MbedProjectSubsystem _Project;
+        private readonly ProjectFileNode _File;
+
+        public MbedTestCase TestCaseInfo
+        {
+            get
+            {
+                // With no entry for the file, this falls back to the default test case instead of
+                // throwing.
+                return _File.b?.b ?? default(MbedTestCase);
+            }
+        }
+
+        MbedTestCase ITestCaseProvider.TestCase => TestCaseInfo;
+
+        public MbedTestCaseItem(MbedProjectSubsystem project, ProjectFileNode file)
+            : base(project, file, CommandId2.j1)
+        {
+            _Project = project;
+            _File = file;
+        }
+
+        public override bool? GetCommandState(object command)
+        {
+            if (command is CommandId2)
+            {
+                CommandId2 id = (CommandId2)command;
+                // These four commands are always enabled for a test node; everything else is left
+                // to the base handler.
+                if (id == CommandId2.c1 || id == CommandId2.p || id == CommandId2.i1 || id == CommandId2.h1)
+                    return true;
+            }
+            return base.GetCommandState(command);
+        }
+
+        public override void ExecuteCommand(CommandArgs args, object command)
+        {
+            if (command is CommandId2)
+            {
+                CommandId2 id = (CommandId2)command;
+                if (id == CommandId2.c1)
+                {
+                    // Opens the test source file by its full path; the command goes no further to
+                    // the base handler.
+                    CommandServiceRegistry.v1(null, false, false, _File.FullPath, null);
+                    return;
+                }
+            }
+            base.ExecuteCommand(args, command);
+        }
+
+        public void Transform(CommandArgs args, object command, ICommandHandler[] handlers, out ICommandHandler[] result)
+        {
+            result = null;
+            if (!(command is CommandId2))
+                return;
+
+            CommandId2 id = (CommandId2)command;
+            if (id == CommandId2.p)
+            {
+                // Every selected node that supplies a test case is disabled in one call, and the
+                // returned providers report which handlers took the command.
+                ITestCaseProvider[] providers = handlers.OfType<ITestCaseProvider>().ToArray();
+                _Project.SetTestCaseStates(DataExtensions.ArraySelect(providers, p => p.TestCase), MbedTestCaseState.Disabled);
+                result = providers;
+                return;
+            }
+
+            if (id != CommandId2.i1 && id != CommandId2.h1)
+                return;
+
+            // Only MbedTestCaseItem handlers are built, so other providers in a mixed selection
+            // are left out of the build and of the result.
+            MbedTestCaseItem[] items = handlers.OfType<MbedTestCaseItem>().ToArray();
+            // Both commands take the same path and differ only in the build mode cast from the
+            // number, i1 giving 2 and h1 giving 1.
+            _Project.BuildUnitTests(DataExtensions.ArraySelect(items, i => i.TestCaseInfo),
+                (MbedUnitTestBuildContext.UnitTestMode)(id == CommandId2.i1 ? 2 : 1));
+            result = items;
+        }
+    }
+}

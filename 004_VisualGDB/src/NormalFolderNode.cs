@@ -1,0 +1,69 @@
+using MeldeTia.Tools;
+
+/// <summary>
+/// Tree node for a plain project folder, shown with the normal closed and open folder icons.
+/// </summary>
+class NormalFolderNode : TreeItemBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>, IBrowsable
+{
+    public NormalFolderNode(BuildSystemBase owner, SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode description, NullSettingsSerializer serializer)
+        : base(owner, description, serializer, ExternalProjectImages.ExternalProjectImageIndex.Folder_Normal_Closed, ExternalProjectImages.ExternalProjectImageIndex.Folder_Normal_Open)
+    {
+    }
+
+    public IconKind NodeKind => project.GetIconKind();
+
+    public string DisplayName => Label;
+
+    /// <summary>
+    /// Any icon kind other than zero counts as having children.
+    /// </summary>
+    public bool HasChildren => project.GetIconKind() != 0;
+
+    public void Delete(bool b)
+    {
+        var result = project.Items.UpdateFolder(Definition, null, b);
+        DisposeAll(result);
+    }
+
+    public void OnPathChanged(string path)
+    { }
+
+    /// <summary>
+    /// The project is updated before the definition is renamed, and the node path is read from the
+    /// result only after its resources are disposed.
+    /// </summary>
+    public void RenameFolder(string folder)
+    {
+        var result = project.Items.UpdateFolder(Definition, folder, false);
+        Definition.Rename(folder);
+        DisposeAll(result);
+        Path2 = result.Primary.Path;
+    }
+
+    /// <summary>
+    /// Disposes every resource returned by a folder update, primary first, and tolerates a null
+    /// related list and null resources.
+    /// </summary>
+    void DisposeAll(FolderUpdateResult result)
+    {
+        result.Primary.Resource?.Dispose();
+        foreach (NodeResult item in result.Related.EnsureNotNull())
+            item.Resource?.Dispose();
+    }
+
+    protected override void InitializeFrom(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode description)
+    {
+        Path2 = project.ResolvePath(description.FilePath, description.Target, description.Provider);
+        // A folder with a build target gets its own command editor as both command handler and
+        // parent; without one, both are cleared.
+        if (description.Target != null)
+        {
+            var editor = new ValueEditorNode(project, description.Target, description.LastSegment, default(CommandId2?));
+            Commands = editor;
+            Parent = editor;
+            return;
+        }
+        Commands = null;
+        Parent = null;
+    }
+}

@@ -1,0 +1,309 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+using VisualGDB.Backend.ProjectLoadChecks;
+
+static partial class NrfConnectSdk
+{
+    /// <summary>
+    /// The SDK checkout holds this file with the installed version string; a checkout counts as
+    /// matching only when its whole content equals the requested version exactly.
+    /// </summary>
+    private const string ProductVersionsListFile = "NRFConnectVersion.txt";
+    public const string RepositoryUrl = "https://github.com/NordicPlayground/fw-nrfconnect-nrf";
+
+    public static string SdkRootDirectory
+    {
+        get
+        {
+            return Path.Combine(AppHost.o, "NRFConnect");
+        }
+    }
+
+    /// <summary>
+    /// Returns the default location when the version is null or no checkout root has been chosen
+    /// yet, so callers must treat an unset root like a missing SDK.
+    /// </summary>
+    static SdkLocation GetSourceDescriptor(string version)
+    {
+        if (version == null)
+            return default(SdkLocation);
+
+        var nrfconnectRootDir = AppHost.ActionRunner.m1.Embedded.Other.NRFConnectCheckoutDirectory;
+        if (string.IsNullOrEmpty(nrfconnectRootDir))
+            return default(SdkLocation);
+
+        return new SdkLocation(Path.Combine(nrfconnectRootDir, version));
+    }
+
+    /// <summary>
+    /// Builds up flags; Complete needs both a usable Python environment over the checkout and an
+    /// exact version record. An unset location or missing root folder gives None.
+    /// </summary>
+    static SdkState GetInstallationState(SdkLocation descriptor, String version)
+    {
+        if (!descriptor.k || !Directory.Exists(descriptor.j))
+            return SdkState.None;
+        var state = SdkState.None;
+
+        if (Directory.Exists(descriptor.d))
+        {
+            var environment = PythonLocator.Instance.FindEnvironment(new PythonClientSubsystem.afq(version));
+            // The environment must initialize against the checkout; if no environment exists or
+            // initializing yields null, the checkout is not counted as present.
+            if (environment?.Initialize(descriptor.d, descriptor.g, PythonEnvironment.InitializeMode.None) != null)
+                state |= SdkState.CheckoutPresent;
+        }
+
+        var verPath = Path.Combine(descriptor.j, ProductVersionsListFile);
+        if (File.Exists(verPath) && File.ReadAllText(verPath) == version)
+            state |= SdkState.VersionMatches;
+        return state;
+    }
+
+    public static string GetSdkSummary(bool force)
+    {
+        return PackageInstaller.AuxiliaryPackages.GPerf.c(force, false, PathMode.a);
+    }
+
+    /// <summary>
+    /// Default mode only reports an existing complete SDK and never prompts or downloads. Reinstall
+    /// may ask for a root folder, then reruns the whole clone even when the SDK is already
+    /// complete.
+    /// </summary>
+    public static SdkLocation GetOrInstallSdk(string desiredVersion, bool testingPackage, InstallMode mode = InstallMode.Default)
+    {
+        if (desiredVersion == null)
+            return default(SdkLocation);
+
+        if (testingPackage)
+        {
+            var manager = AppHost.FrameworkCatalog.t;
+            try
+            {
+                return new SdkLocation(manager.u(desiredVersion));
+            }
+            catch (Exception)
+            {
+                // For packaged SDKs the first lookup failure is retried once, after the reinstall
+                // call in Reinstall mode; a second failure propagates to the caller.
+                if (mode == InstallMode.Reinstall)
+                    manager.k(desiredVersion);
+                return new SdkLocation(manager.u(desiredVersion));
+            }
+        }
+        else
+        {
+            String rootDir;
+            if (String.IsNullOrEmpty(AppHost.ActionRunner.m1.Embedded.Other.NRFConnectCheckoutDirectory))
+            {
+                if (mode == InstallMode.Default)
+                    return default(SdkLocation);
+
+                rootDir = AppHost.z1.CommonDialogs.AskForString("Select root NRFConnect SDK directory",
+                    "Please specify a directory where VisualGDB will download NRFConnect SDKs. The directory must be located under the same drive letter as the rest of your projects.", null,
+                    "Directory", null);
+
+                // An empty answer cancels the whole install rather than saving an empty root,
+                // which would make every later lookup return the default location.
+                if (String.IsNullOrEmpty(rootDir))
+                    throw new OperationCanceledException();
+
+                // The root is saved before any download so later checks resolve the same folder
+                // even if the clone fails.
+                AppHost.ActionRunner.m1.Embedded.Other.NRFConnectCheckoutDirectory = rootDir;
+                AppHost.ActionRunner.m1.Save();
+            }
+
+            var dst = GetSourceDescriptor(desiredVersion);
+            if (GetInstallationState(dst, desiredVersion) == SdkState.Complete && mode != InstallMode.Reinstall)
+                return dst;
+
+            // Without Reinstall an incomplete SDK is left alone, so Verify behaves like Default
+            // here.
+            if (mode != InstallMode.Reinstall)
+                return default(SdkLocation);
+
+            var handler = PythonLocator.Instance.EnsurePython(new PythonClientSubsystem.afq(desiredVersion)).Initialize(dst.d, dst.f, PythonEnvironment.InitializeMode.Skip);
+            var steps = new List<ActionStep>();
+
+            steps.AddRange(handler.b());
+
+            // The marker lets a retried install skip west init, which would fail on an already
+            // initialized folder, while the update step still runs every time.
+            string westInitCompleted = Path.Combine(dst.j, "WestInitCompleted.txt");
+            if (!File.Exists(westInitCompleted))
+            {
+                // Quotes are stripped from the version so it cannot end the quoted --mr argument
+                // early.
+                var init = handler.o("west", "init -m " + RepositoryUrl + " --mr \"" + desiredVersion.Replace("\"", "") + "\"", dst.j, null);
+                steps.Add(new ActionStep("Initializing west repository", init)
+                {
+                    a = progress => File.WriteAllText(westInitCompleted, "done")
+                });
+            }
+            var update = handler.o("west", "update", dst.j, null);
+            steps.Add(new ActionStep("Checking out files", update)
+            {
+                a = progress => GetSdkSummary(true)
+            });
+
+            var manifest = dst.g;
+            steps.AddRange(handler.e(manifest));
+            ProgramRunner.InstallPackages(steps, "Cloning the NRFConnect SDK", "Failed to clone the NRFConnect SDK", true, GitPathLocator.b, null);
+            // The version file is written last, so a failed clone leaves no record and the SDK is
+            // never reported Complete.
+            handler.g(manifest);
+            File.WriteAllText(Path.Combine(dst.j, ProductVersionsListFile), desiredVersion);
+
+            return dst;
+        }
+    }
+
+    private partial class MissingPythonPrompt : RepairPromptBase
+    {
+        private readonly PythonClientSubsystem.afq toolchain;
+        private readonly ProjectRepairPrompt prompt;
+
+        public MissingPythonPrompt(PythonClientSubsystem.afq toolchain)
+        {
+            prompt = new ProjectRepairPrompt.Alternative(ProjectRepairPromptIcon.Package,
+                "The this computer is missing a Python installation required to build this project.", "Install", "Ignore");
+            this.toolchain = toolchain;
+        }
+
+        #region ProjectRepairPrompt
+
+        public string Title => "Missing Python";
+
+        public ProjectRepairPrompt Prompt => prompt;
+
+        public void HandleRepairRequest(RepairContext context, object parameter)
+        {
+            var option = parameter as YesNoOption;
+            // Only an explicit "no" answer is ignored; a null or non-yes/no parameter still
+            // installs.
+            if (option != null && !option.b)
+                return;
+
+            PythonLocator.Instance.DownloadPython(toolchain);
+            context.g(PromptResult.a);
+        }
+        #endregion ProjectRepairPrompt
+    }
+
+    #region Alternativ Can_Install_Package
+
+    private class MissingSdkPrompt : RepairPromptBase
+    {
+        private string version;
+        private readonly bool testingPackage;
+        private readonly ProjectRepairPrompt prompt;
+
+        public MissingSdkPrompt(string version, bool testingPackage = false)
+        {
+            this.version = version;
+            this.testingPackage = testingPackage;
+            prompt = new ProjectRepairPrompt.Alternative(ProjectRepairPromptIcon.Package, "This computer is missing NRFConnect SDK " + this.version + ".", "Install", "Ignore");
+        }
+
+        #region ProjectRepairPrompt
+
+        public string Title => "Missing NRFConnect " + version;
+
+        public ProjectRepairPrompt Prompt => prompt;
+
+        public void HandleRepairRequest(RepairContext context, object parameter)
+        {
+            var option = parameter as YesNoOption;
+            if (option != null && !option.b)
+                return;
+
+            NrfConnectSdk.GetOrInstallSdk(version, testingPackage, InstallMode.Reinstall);
+            context.g(PromptResult.a);
+        }
+        #endregion ProjectRepairPrompt
+
+        public struct SdkVersionArgs
+        {
+            public string Version;
+        }
+    }
+    #endregion Alternativ Can_Install_Package
+
+    public class NrfConnectPackageCheck : IResolver2
+    {
+        public CheckOutcome Resolve(IDataSourceContext context)
+        {
+            // When checks are disabled in settings, the check returns early without binding any
+            // prompt.
+            if (!AppHost.ActionRunner.m1.Common.ProjectLoadChecks.CheckNRFConnectPackages)
+                return CheckOutcome.d;
+
+            VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings settings =
+(((ProjectContext4)context.c_4).y.j as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings.EffectiveExtension as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings;
+
+            // settings can be null here if the project is not in NRFConnect mode, and this
+            // dereference would then throw; the null-conditional below does not guard this line.
+            string originalVersion = settings.SDKVersion;
+
+            if (context.c_4.m2?.e1 is kx2.bkl)
+            {
+                if (originalVersion != null)
+                {
+                    var manager = AppHost.FrameworkCatalog.t;
+
+                    try
+                    {
+                        manager.u(originalVersion);
+                    }
+                    catch (Exception)
+                    {
+                        context.Bind(new MissingSdkPrompt.SdkVersionArgs() { Version = originalVersion }, MessageKind.i, new MissingSdkPrompt(originalVersion, true), MessageOptions.c);
+                    }
+                }
+            }
+            else
+            {
+                // A missing Python environment is reported separately, so both the Python and the
+                // SDK prompt can appear at once.
+                var defaultToolchain = new PythonClientSubsystem.afq(settings?.SDKVersion);
+
+                if (PythonLocator.Instance.FindEnvironment(defaultToolchain) == null)
+                    context.Bind(default(MissingPythonPrompt.a), MessageKind.i, new MissingPythonPrompt(defaultToolchain), MessageOptions.c);
+
+                if (originalVersion != null)
+                {
+                    // Any state short of Complete, including only a version mismatch, offers a
+                    // full reinstall.
+                    if (GetInstallationState(GetSourceDescriptor(originalVersion), originalVersion) != SdkState.Complete)
+                    {
+                        context.Bind(new MissingSdkPrompt.SdkVersionArgs()
+                        { Version = originalVersion }, MessageKind.i, new MissingSdkPrompt(originalVersion, false), MessageOptions.c);
+                    }
+                }
+            }
+            return CheckOutcome.c;
+        }
+    }
+
+    /// <summary>
+    /// Complete is the union of both flags, so comparisons against it require every flag set.
+    /// </summary>
+    [Flags]
+    private enum SdkState
+    {
+        None = 0,
+        CheckoutPresent = 1,
+        VersionMatches = 2,
+        Complete = 3,
+    }
+
+    public enum InstallMode
+    {
+        Default = 0,
+        Reinstall = 1,
+        Verify = 2,
+    }
+}

@@ -1,0 +1,19 @@
+public static class NullSafeEquality
+{
+    /// <summary>
+    /// Two nulls are equal; one null and one non-null are not.
+    /// </summary>
+    public static bool AreEqualSafe(TokenizerState left, TokenizerState right)
+    {
+        if (left == null || right == null)
+            return (object)left == (object)right;
+        return left.IsSameAs(right);
+    }
+
+    public static bool AreEqualValues(IColorMappable left, IColorMappable right)
+    {
+        if (left == null || right == null)
+            return (object)left == (object)right;
+        return left.Equals(right);
+    }
+}

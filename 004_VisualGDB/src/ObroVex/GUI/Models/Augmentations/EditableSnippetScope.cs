@@ -1,0 +1,8 @@
+namespace ObroVex.GUI.Models.Augmentations
+{
+	public enum EditableSnippetScope
+	{
+		Workspace,
+		Global,
+	}
+}

@@ -1,0 +1,7 @@
+namespace ObroVex.GUI.Models.PromptEditor
+{
+	public interface IExpandedPromptAlternative
+	{
+		string Prompt { get; }
+	}
+}

@@ -1,0 +1,12 @@
+using ObroVex.Code.AI;
+
+namespace ObroVex.GUI.Models.PromptEditor
+{
+    public enum PromptTagType
+    {
+        None,
+        Technique,
+        File,
+        Symbol,
+    }
+}

@@ -1,0 +1,12 @@
+namespace ObroVex.GUI.VirtualDocuments
+{
+    public enum AIArtifactType
+	{
+		Step,
+		ToolCall,
+		IncomingSnippet,
+		OutgoingSnippet,
+		FailedToolCall,
+		UserInput,
+	}
+}

@@ -1,0 +1,9 @@
+namespace ObroVex.Templates
+{
+	public enum AISessionTimelineType
+	{
+		Editing,
+		ContextDiscovery,
+		Auxiliary,
+	}
+}

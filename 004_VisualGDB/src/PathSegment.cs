@@ -1,0 +1,30 @@
+public abstract partial class PathSegment
+{
+	public class DotSegment : PathSegment
+	{
+		readonly string Name;
+
+		public DotSegment(string name)
+		{
+			Name = name;
+		}
+
+		public override string Text => "." + Name;
+	}
+
+	public class BracketSegment : PathSegment
+	{
+		readonly string Key;
+
+		public BracketSegment(string key)
+		{
+			Key = key;
+		}
+
+		/// <summary>
+		/// Backslashes are escaped before quotes, so the backslashes added for quotes are not
+		/// doubled. For example, a"b becomes ["a\"b"].
+		/// </summary>
+		public override string Text => "[\"" + Key.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"]";
+	}
+}

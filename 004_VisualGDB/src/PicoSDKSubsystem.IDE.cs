@@ -1,0 +1,346 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using MeldeTia.Tools;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Build.CMake;
+using VisualGDB.Integration.RaspberryPi.Project;
+using VisualGDB.Integration.RaspberryPi.Subsystems;
+using VisualGDB.Integration.RaspberryPi.GUI.RaspberryPi;
+using VendorSDKManager.Backend.PicoSDK;
+using CppProjectEngine.Interfaces;
+using GardaTec.Dialogs;
+using GardaTec.Terminal;
+using ZalmeZa.Documents;
+
+internal class PicoSDKProjectSubsystem : CMakeProject
+{
+    PicoSDKSettingsExtension RPiSettings;
+    string _SdkDirectory;
+
+    public PicoSDKProjectSubsystem(IDEProjectSession Session, VisualGDB.VisualGDBProjectSettings2 VisualGDBProjectSettings, PicoSDKSettingsExtension rpi, IProjectConfigurationCallbacks Callbacks)
+        : base(Session, VisualGDBProjectSettings, Callbacks)
+    {
+        RPiSettings = rpi;
+        UsePIO = true;
+        ProjectSettingsList = new NodeRendererFactory();
+    }
+
+    protected override CMakeEditManager CreateModelBuilder()
+    {
+        return new PicoCMakeProjectSubsystem(this);
+    }
+
+    public static bool IsPicoSdkProject(ProjectModel2.CMakeConfig Type)
+    {
+        return Type?.Kind == "pico_sdk";
+    }
+
+    protected override CMakeTargetItem UpdateTargetModel(ProjectModel2 Project, bool allowExecutables, ProjectStateData LoadingInfo, CMakeConfiguration cmakeCache)
+    {
+        // The folder is reused when its filter accepts the new project model; otherwise it is
+        // rebuilt for this model.
+        if ((_SDKReferenceHolder as RaspberryPiFolder)?.UpdateFilter(Project) != true)
+            _SDKReferenceHolder = new RaspberryPiFolder(this, Project);
+
+        var srh = _SDKReferenceHolder as RaspberryPiFolder;
+        if (srh.IsExecutableSupported != allowExecutables)
+            srh.IsExecutableSupported = allowExecutables;
+
+        // Targets whose config kind is the SDK's own are never offered as the startup target.
+        var candidates = GetTargetsFromItems(_SDKReferenceHolder).Where(x => !IsPicoSdkProject(x.Target?.Config)).ToArray();
+
+        // A saved startup target wins by name; if none matches, the first executable is used, and
+        // the result is null when neither exists.
+        var startupTarget = candidates.FirstOrDefault(x => CMakeTargetItem.GetTargetName(x.Target) == ProjectModeSettings.StartupTarget);
+        if (startupTarget == null)
+            startupTarget = candidates.FirstOrDefault(x => x.IsExecutable);
+
+        return startupTarget;
+    }
+
+    public string SdkDirectory
+    {
+        get { return _SdkDirectory; }
+        private set { _SdkDirectory = value; }
+    }
+
+    protected override void OnBeforeBuild(CMakeConfiguration configuration, BuildEnvironment2 environment)
+    {
+        base.OnBeforeBuild(configuration, environment);
+        // The SDK path comes from the PICO_SDK_PATH CMake variable and is reset on each build,
+        // becoming null when that variable is missing.
+        string sdkPath = configuration.Variables?.FirstOrDefault(x => x.Name == "PICO_SDK_PATH").Value;
+        if (sdkPath != null)
+            sdkPath = NativePath.GetFullPathOrNull(sdkPath);
+        SdkDirectory = sdkPath;
+    }
+
+    protected override void FillDebugInfo(IDELevelProjectInfoForDebugging info, ProjectBuildContext context, CMakeTargetItem target)
+    {
+        base.FillDebugInfo(info, context, target);
+    }
+
+    protected override void OnHeaderDiscoveryTarget(ProjectModel2.ProjectTarget target, string directory, ref CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode mode, ref string[] directories)
+    {
+        base.OnHeaderDiscoveryTarget(target, directory, ref mode, ref directories);
+        // SDK folders are added only when header discovery is active and the SDK path is known.
+        if (mode != CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None && SdkDirectory != null)
+        {
+            // When no directories were reported, the target's own directory is kept so that adding
+            // SDK folders does not replace it.
+            if (directories.IsNullOrEmpty() && !directory.IsNullOrEmpty())
+                directories = new[] { directory };
+
+            // Folders compare case-insensitively, matching Windows path semantics, so the same
+            // folder is not listed twice.
+            var sdkDirectories = target.Components.Where(x => IsSdkEntry(x)).Select(x => Path.GetDirectoryName(x.FilePath)).Distinct(StringComparer.InvariantCultureIgnoreCase).ToArray();
+            directories = directories.EnsureNotNull().Concat(sdkDirectories).Distinct(StringComparer.InvariantCultureIgnoreCase).ToArray();
+        }
+    }
+
+    private bool IsSdkEntry(ComponentEntry entry)
+    {
+        try
+        {
+            // Errors from path comparison, such as malformed paths, are treated as no match.
+            if (SdkDirectory != null && NativePath.ArePathsEqual(entry.FilePath, SdkDirectory))
+                return true;
+        }
+        catch { }
+        return false;
+    }
+
+    public override void AddNewItemSources(object node, List<AddNewProjectItemWindow.Item> items)
+    {
+        base.AddNewItemSources(node, items);
+        if (node is ProjectModel2.ProjectTarget target)
+        {
+            items.Add(new AddNewProjectItemWindow.Item
+            {
+                Name = "Raspberry Pi PIO File",
+                FileNameBase = Path.GetFileNameWithoutExtension(target.Definition.name) + ".pio",
+                Type = AddNewProjectItemWindow.ItemType.GenericFile,
+                Tag = new NewFileTemplate { Contents = ".program " + target.Definition.name + "\r\nloop:\r\n\tjmp loop\r\n\r\n% c-sdk {\r\n //TODO: Add C/C++ code here that should be copied to the generated header file\r\n%}\r\n" }
+            });
+        }
+    }
+
+    protected override void ConfigureBuildInfo(IDELevelProjectInfoForBuilding info, ProjectBuildContext context)
+    {
+        base.ConfigureBuildInfo(info, context);
+        if (info.CMakeInfo != null)
+            info.CMakeInfo.ExtraDependencies = PioFiles.Select(x => x.Name).ToArray();
+
+        // The GDB override is applied only for the managed Pico SDK toolchain, and only when a GDB
+        // executable is found.
+        if (Session?.ActiveConfiguration?.Toolchain is PicoSdkToolchainProvider.PicoSdkManagedToolchain)
+        {
+            string gdbPath = FindGdbPath();
+            if (gdbPath != null)
+                info.GDBExecutableOverride = gdbPath;
+        }
+    }
+
+    public IEnumerable<PioHeaderGenerator> PioFiles => CodeModelTargets.Select(x => x.Data).OfType<PioHeaderGenerator>();
+
+    public override string FileDialogFilter => base.DefaultFileDialogFilter + "|PIO Files|*.pio";
+
+    /// <summary>
+    /// Applies each named SDK patch in order and reports the first failure through an error dialog
+    /// instead of rethrowing, so patches before the failing one stay applied on disk.
+    /// </summary>
+    public void ApplySdkPatches(params string[] IDs)
+    {
+        try
+        {
+            foreach (var ID in IDs)
+            {
+                var patch = PicoSDKRules.Instance.SDKPatches.FirstOrDefault(x => x.ID == ID);
+                // The patch entry is tested through its ID rather than against null, so an
+                // unmatched ID is detected by an empty ID on the default entry.
+                if (patch.ID == null)
+                    throw new Exception($"Could not find an SDK patch matching {ID}");
+                var pathToPatch = Path.Combine(SdkDirectory ?? throw new Exception("Unknown SDK directory"), patch.File);
+                if (!File.Exists(pathToPatch))
+                    throw new Exception($"Missing {pathToPatch}");
+                bool wasPatched = false;
+                var lines = File.ReadAllLines(pathToPatch).ToList();
+                for (int i = 0; i < lines.Count; i++)
+                {
+                    // A line matches when it equals either the main or the alternate line after
+                    // trimming, so differences in indentation do not prevent a match.
+                    if (lines[i].Trim() == patch.Line.Trim() || lines[i].Trim() == patch.AlternateLine?.Trim())
+                    {
+                        string indent = KeyValueSplitter.GetLeadingWhitespace(lines[i]);
+                        // A non-negative KeyLine indexes LinesAfter; a negative one counts back
+                        // from the end of LinesBefore, so -1 selects its last line.
+                        string keyLine = (patch.KeyLine >= 0) ? patch.LinesAfter?.TryGet(patch.KeyLine) : patch.LinesBefore?.TryGet(patch.LinesBefore.Length + patch.KeyLine);
+                        if (keyLine == null)
+                            throw new Exception($"Invalid key line for {ID}");
+
+                        // The key line doubles as a marker: if the file already holds it exactly,
+                        // the patch counts as applied and the file is left untouched, which makes
+                        // repeated runs harmless.
+                        if (!lines.Contains(keyLine))
+                        {
+                            // LinesAfter are inserted first, below the match, so the index i still
+                            // points at the matched line when LinesBefore is inserted.
+                            if (patch.LinesAfter != null)
+                                lines.InsertRange(i + 1, patch.LinesAfter.Select(x => indent + x));
+                            // LinesBefore go in at i - 1, which places them above the line
+                            // preceding the match; with a match on the first line this index is
+                            // -1.
+                            if (patch.LinesBefore != null)
+                                lines.InsertRange(i - 1, patch.LinesBefore.Select(x => indent + x));
+                            File.WriteAllLines(pathToPatch, lines.ToArray());
+                        }
+                        // Only the first matching line is handled; the result counts as success
+                        // whether it was just written or already present.
+                        wasPatched = true;
+                        break;
+                    }
+                }
+                if (!wasPatched)
+                    throw new Exception($"Could not apply the '{ID}' patch");
+            }
+        }
+        catch (Exception ex)
+        {
+            Dialogs2.ReportError(ex);
+        }
+    }
+
+    protected override ITopSourceBarModel CreateTopSourceBarModel(ProjectModel2 ParsedData)
+    {
+        // The counter names are crossed: pio counts PicoSDKDefaults targets and cmake counts
+        // PioHeaderGenerator targets. The PIO bar appears only when the first count is positive
+        // and the second is zero.
+        int cmake = 0, pio = 0;
+        foreach (var p in ParsedData.Targets)
+            if (p.Data is PicoSDKDefaults)
+                pio++;
+            else if (p.Data is PioHeaderGenerator)
+                ++cmake;
+
+        if (cmake == 0 && pio > 0)
+            return new PioTopBarModel(this);
+
+        return base.CreateTopSourceBarModel(ParsedData);
+    }
+
+    public bool? CanRunCommand(CommandId2 command, CMakeTargetItem item)
+    {
+        if (command == CommandId2.FlashUF2 || command == CommandId2.OpenPicotool)
+            return true;
+
+        return null;
+    }
+
+    public void ExecuteCommand(CommandId2 Command, CMakeTargetItem item)
+    {
+        switch (Command)
+        {
+            case CommandId2.FlashUF2:
+                FlashUF2();
+                break;
+            case CommandId2.OpenPicotool:
+                OpenPicoTool();
+                break;
+        }
+    }
+
+    private void FlashUF2()
+    {
+        // The startup target's output path must exist, and the .uf2 file written next to it under
+        // the same name is what gets flashed, so a file such as app.elf maps to app.uf2.
+        var startupTarget = StartupTargetNode?.Path2.FullPath;
+        if (startupTarget == null)
+            throw new Exception("No startup target defined");
+
+        var startupTargetPath = startupTarget;
+        if (!File.Exists(startupTargetPath))
+            throw new Exception($"{startupTargetPath} does not exist. Please build the project first.");
+
+        var uf2Path = Path.ChangeExtension(startupTargetPath, ".uf2");
+        if (!File.Exists(uf2Path))
+            throw new Exception($"{uf2Path} does not exist. Please build the project first.");
+
+        AppHost.WindowManager.ShowModelBasedWindow<bool>(new FLASHProgrammingDialog.ModelImpl(uf2Path));
+    }
+
+    private SmartTerminalToolWindow.ModelImpl OpenPicoTool(string CommandLine = null)
+    {
+        if (Session?.GetSubsystem<PicoSDKMcuSubsystem>() == null)
+            throw new Exception("Failed to locate PicoSDK project subsystem");
+
+        var build = Session?.GetSubsystem<EnvironmentService>(false);
+        if (build == null)
+            throw new Exception("Failed to locate CMake build subsystem");
+
+        // The terminal opens even without a command line; picotool is started only when one is
+        // given and a named build environment is available.
+        var im = AppHost.ActionRunner.CsvService.OpenToolWindow(ToolWindowKind.SmartTerminal) as SmartTerminalToolWindow.ModelImpl
+            ?? throw new Exception("Failed to open smart terminal");
+        if (CommandLine != null)
+        {
+            var artifacts = new List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact>();
+            build.CollectProjectLevelArtifacts(Session, artifacts);
+            var env = Enumerable.OfType<ProjectLevelSmartTerminalContext.NamedEnvironmentWithIcon>(artifacts).FirstOrDefault();
+            if (env != null)
+                im.StartCommand(new LaunchSpec("picotool", new DocumentPath(Session.ProjectDirectory, null, null), env));
+        }
+        return im;
+    }
+
+    public override string[] GetToolchainDirectories(ProjectConfiguration configuration)
+    {
+        var cmakePath = CMakeCache?.GetEntry("CMAKE_C_COMPILER");
+        try
+        {
+            if (!string.IsNullOrEmpty(cmakePath))
+                return new[] { Path.GetFullPath(Path.GetDirectoryName(Path.GetDirectoryName(cmakePath))) };
+        }
+        catch { }
+        return base.GetToolchainDirectories(configuration);
+    }
+
+    class PioTopBarModel : IAdvancedTopBarFixModel, ITopSourceBarModel, IDisposable
+    {
+        public PioTopBarModel(PicoSDKProjectSubsystem subsystem)
+        {
+            project = subsystem;
+            buttons = new ITopBarControl[]
+            {
+                new SimpleTopBarButton("Patch SDK",PatchSDK),
+                new SimpleTopBarButton("Read More",()=>HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.PicoSdkPatching)),
+            };
+        }
+
+        public string Text => "This project contains PIO files. VisualGDB can show them in Solution Explorer if you patch the Pico SDK to report them.";
+
+        public ITopBarControl[] Controls => buttons;
+
+        void PatchSDK()
+        {
+            // Resetting the project state afterwards forces a reload, so the patched SDK reports
+            // its PIO files. The success message is shown even when the patch failed, because
+            // ApplySdkPatches handles its own errors.
+            project.ApplySdkPatches("pio.cmake");
+            project.ResetProjectState(false);
+            Dialogs2.ShowMessage("The SDK has been patched successfully.");
+        }
+
+        public event EventHandler StateChanged;
+        public void Dispose()
+        {
+        }
+
+        public void DoPeriodicUpdates()
+        {
+        }
+        ITopBarControl[] buttons;
+        PicoSDKProjectSubsystem project;
+    }
+}

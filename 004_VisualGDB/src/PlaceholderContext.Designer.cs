@@ -1,0 +1,6 @@
+public class PlaceholderContext
+{
+	public PlaceholderContext()
+	{
+	}
+}

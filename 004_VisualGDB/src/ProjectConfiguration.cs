@@ -1,0 +1,1072 @@
+using BSPEngine;
+using CppProjectEngine.Interfaces;
+using Microsoft.Win32;
+using Dravidor;
+using MeldeTia.Tools;
+using Dravidor.GUI.Portable.FilesAndLists;
+using Dravidor.ProjectSystems.CodeModel;
+using Dravidor.ProjectSystems.CodeModel.Reconstructed;
+using GardaTec.Terminal;
+using ZalmeZa;
+using ZalmeZa.Commands;
+using ZalmeZa.Documents;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Media;
+using VisualGDB;
+using VisualGDB.Backend;
+using VisualGDB.Backend.AdvancedProjectHelpers;
+using VisualGDB.Backend.NewToolchainEngine;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Settings;
+using VisualGDB.Common_GUI;
+using VisualGDB.Common_GUI.WPF;
+using VisualGDB.Interfaces.Plugins;
+using VisualGDBExtensibility;
+using VisualGDBProjectHelpers;
+
+class ProjectConfiguration:PathSegments
+{
+	public readonly ReferenceTriple Settings;
+	public ITemplateProvider BuildSubsystem => buildSubsystem;
+	private ITemplateProvider buildSubsystem;
+	public BuildSettingsProvider DebugSubsystem => debugSubsystem;
+	private BuildSettingsProvider debugSubsystem;
+	internal TemplateOptions ToolchainSubsystem => toolchainSubsystem;
+	private TemplateOptions toolchainSubsystem;
+	public readonly ShortcutList Shortcuts;
+	protected virtual CustomBuildSettings DesignSettings => null;
+	public readonly SharedCache SharedState = new SharedCache();
+
+	public ProjectConfiguration(VisualGDBProjectSettings2 d,ProjectConfiguration c,IDELevelProjectInfoForPropertyEditing e,bool f=false,ActionRunnerBase g=null,IProjectBuildContext a=IProjectBuildContext.e,AlternateDebuggerSetup b=null)
+	:base(d,AppHost.ActionRunner.w_2,g,PathSegments.DeploymentOptionsDefaults.f,a,e,b,null)
+	{
+		// When c is given, the new object shares c's settings triple and shared cache, not copies,
+		// so edits through either are seen by both.
+		if(c==null || c.Settings==null)
+			this.Settings=new ReferenceTriple();
+		else
+			this.Settings=c.Settings;
+		SharedState=c?.SharedState??new SharedCache();
+
+		IVisualGDBDesignExtension visualGDBDesignExtension=null;
+		// The design extension is created only when f is set and the edition check passes. A
+		// factory failure is logged and the extension stays null.
+		if(f && EditionChecker.b(EditionChecker.Edition.a,false))
+		{
+			try
+			{
+				IVisualGDBExtensionFactory v=o1();
+				if(v!=null)
+					visualGDBDesignExtension=v.CreateDesignExtension(new b4(this));
+			}
+			catch (Exception ex)
+			{
+				d1("Cannot get project extension factory: "+ex.Message,ZalmeZa.Building.OutputLineType.Error);
+			}
+		}
+
+		b3.k_2(a1,h);
+		Shortcuts=new ShortcutList(d.CustomShortcuts,this,visualGDBDesignExtension);
+
+		// Creation order matters: the debug subsystem needs the build one, and the toolchain
+		// subsystem needs both.
+		buildSubsystem=b3.s_2_2_2_2_2_2_2_2_2_2(this,Settings.First);
+		debugSubsystem=a3.g_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(this,buildSubsystem,Settings.Second);
+		toolchainSubsystem=day.h_2(this,buildSubsystem,debugSubsystem,Settings.Third);
+	}
+	public void ApplyRemoteHostSettings()
+	{
+		if(RemoteHostSettings.IsValid(b))
+		{
+			h.Directories.RemoveAll(v=>v.Source==VisualGDBProjectHelpers.SourceDirMappingEntry.MappingSource.SourceCache);
+			new SourceMappingContext().b(b,h);
+		}
+	}
+	/// <summary>
+	/// The three lookups use the same mapping: kind a is debug, b is toolchain and d is build. Any
+	/// other kind throws.
+	/// </summary>
+	public INodeProcessor GetSubsystem(SubsystemKind a)
+	{
+		switch (a)
+		{
+		case SubsystemKind.a:
+			return a3;
+		case SubsystemKind.b:
+			return day;
+		case SubsystemKind.d:
+			return b3;
+		default:
+			throw new ArgumentException("Invalid subsystem type!");
+		}
+	}
+	public IBuildSettingsProvider GetSubsystemData(SubsystemKind a)
+	{
+		switch (a)
+		{
+		case SubsystemKind.a:
+			return debugSubsystem;
+		case SubsystemKind.b:
+			return toolchainSubsystem;
+		case SubsystemKind.d:
+			return buildSubsystem;
+		default:
+			throw new ArgumentException("Invalid subsystem type!");
+		}
+	}
+	public IConverterInfo GetSubsystemSettings(SubsystemKind a)
+	{
+		switch (a)
+		{
+		case SubsystemKind.a:
+			return x4;
+		case SubsystemKind.b:
+			return daz;
+		case SubsystemKind.d:
+			return r2;
+		default:
+			throw new ArgumentException("Invalid subsystem type!");
+		}
+	}
+	public _Type GetSubsystemAs<_Type>() where _Type : class, DebugSubsystemBase
+	{
+		return day as _Type;
+	}
+	public const string RemoteUriPrefix = "vgdb://remote";
+	public const string TargetMachineKey = "TargetMachine";
+	public void EditProject(BuildTarget3 b,IProjectDescriptor a=null)
+	{
+		using var v=b.z(null);
+		ApplyProjectEdit(b,v,a);
+	}
+	/// <summary>
+	/// Each subsystem with pending settings applies them, clears them, and is then recreated from
+	/// the cleared settings. Build must run first because the debug and toolchain factories take
+	/// the build subsystem, and the toolchain factory also takes the debug one.
+	/// </summary>
+	public void ApplyProjectEdit(BuildTarget3 b,IProjectEditContext a,IProjectDescriptor c)
+	{
+		var v=new BuildManager(){d=this,b=b,e=a,c=c?.Config.b};
+		if(this.Settings.First!=null)
+		{
+			this.buildSubsystem.b_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(v,this.Settings.First);
+			this.Settings.First=null;
+			this.buildSubsystem=this.b3.s_2_2_2_2_2_2_2_2_2_2(this,this.Settings.First);
+		}
+		// The debug step is skipped when no debug subsystem exists, which leaves Settings.Second
+		// pending.
+		if(this.Settings.Second!=null && this.debugSubsystem!=null)
+		{
+			this.debugSubsystem.b_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(v,this.Settings.Second);
+			this.Settings.Second=null;
+			this.debugSubsystem=this.a3.g_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(this,buildSubsystem,this.Settings.Second);
+		}
+		if(this.Settings.Third!=null)
+		{
+			this.toolchainSubsystem.b_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(v,this.Settings.Third);
+			this.Settings.Third=null;
+			this.toolchainSubsystem=day.h_2(this,buildSubsystem,debugSubsystem,this.Settings.Third);
+		}
+		SharedState.b();
+	}
+	/// <summary>
+	/// Returns the entries of b that were not produced from the earlier detected list a. If any
+	/// entry of a cannot be found in b, the list no longer matches what was detected and an empty
+	/// list is returned. A null b gives an empty list and a null a returns a copy of b. Example:
+	/// b={A,B,X} and a={A,B} gives {X}, but a={A,C} gives {} because C is unmatched.
+	/// </summary>
+	List<string> ExtractUserEntries(IEnumerable<string> b,IEnumerable<string> a,bool c)
+	{
+		if(b==null)
+			return new ();
+		if(a==null)
+			return new (b);
+		var d=new Dictionary<string,bool> (VirtualSourceFolder.PathComparer.Instance);
+		var e=new Dictionary<string,bool> (VirtualSourceFolder.PathComparer.Instance);
+		// Quotes are trimmed first. Relative entries of a are resolved against n4 and compared
+		// with the raw entries of b. Absolute ones are compared with the mapped form of each entry
+		// of b, from the converter or from the source mappings.
+		foreach(var f in a)
+		{
+			var g=f.Trim('\"');
+			if (PathUtil2.IsRelative(g))
+				e[System.IO.Path.Combine(n4,PathUtil.w(g))]=false;
+			else
+				d[g]=false;
+		}
+		var h=new List<string>(b);
+		GdbPathConverter converter=null;
+		if(c)
+			converter=new ();
+		for(int i=0;i<h.Count;i++)
+		{
+			string j;
+			if(c && converter!=null)
+				j=converter.c(h[i]);
+			else
+				j=base.h.LocalSourcePathToGDBSourcePath(h[i],g3,false);
+			if(j!=null && d.ContainsKey(j))
+			{
+				// The post-decrement keeps i on the element that slid into the removed slot.
+				h.RemoveAt(i--);
+				d[j]=true;
+			}
+			else if(e.ContainsKey(h[i]))
+			{
+				e[h[i]]=true;
+				h.RemoveAt(i--);
+			}
+		}
+		var n=true;
+		foreach(var o in d)
+		{
+			if(!o.Value)
+			{
+				n=false;
+				break;
+			}
+		}
+		foreach(var p in e)
+		{
+			if(!p.Value)
+			{
+				n=false;
+				break;
+			}
+		}
+		if(!n)
+			h.Clear();
+		return h;
+	}
+	public void ApplyIncludeSettings(IConfigurationContext a,out List<string> b)
+	{
+		b=new ();
+		if(a == null || debugSubsystem==null || !debugSubsystem.d_2)
+			return;
+		var v=debugSubsystem.o_2_2_2_2_2_2_2_2_2_2_2(buildSubsystem);
+		if (v==null)
+			return;
+		// User entries must be extracted before a.h is overwritten on the next line, because they
+		// are compared with the previously detected lists held in a.h.
+		var c=ExtractUserEntries(a?.g,a?.h?.RawIncludeDirs,false);
+		var d=ExtractUserEntries(a?.p,a?.h?.ForcedIncludeFiles,true);
+		a.h = v;
+		if(this.z4)
+		{
+			var e=new List<string>();
+			var f=new List<string>();
+			foreach (var g in v.RawIncludeDirs)
+			{
+				// "." is skipped here, so it is never re-added as an include directory.
+				if (g == ".")
+					continue;
+				if (PathUtil2.IsRelative(g))
+					e.Add(g);
+				else
+					f.Add(PathUtil2.NormalizePath(g));
+			}
+			// If any existing entry already used the remote prefix, absolute directories keep that
+			// form instead of being mapped to local paths.
+			if (a.g?.FirstOrDefault(s=>s.StartsWith(RemoteUriPrefix))!=null)
+				a.g=f.Select(s=>RemoteUriPrefix+s).ToList();
+			else
+				a.g=(new SourceMappingContext()).q(this.b,f,SourceMappingContext.MappingMode2.a,h,g3,null,false);
+			if (a.g == null)
+				a.g = new();
+			foreach (var g in e)
+			{
+				try
+				{
+					// A relative directory that cannot be combined is dropped instead of aborting
+					// the whole update.
+					a.g.Add(System.IO.Path.Combine(n4,PathUtil.w(g)));
+				}
+				catch
+				{
+				}
+			}
+			a.p=new();
+			if (v.ForcedIncludeFiles!=null && v.ForcedIncludeFiles.Count>0)
+			{
+				var g=new GdbPathConverter();
+				foreach (var ff in v.ForcedIncludeFiles)
+				{
+					try
+					{
+						var p = z4 ? g.g(base.y,ff,false) : h.GDBSourcePathToLocalSourcePath(ff, g3, false, false);
+						if (p != null)
+							a.p.Add(p);
+					}
+					catch
+					{
+					}
+				}
+
+			}
+			a.p.AddRange(d);
+		}
+		else
+			a.g=VisualGDB.Wizard.Toolchains.ToolchainDefinition.MapDetectedIncludeDirs(h,v,((ProjectContext4)this).h,null);
+
+		if(!(b3 is ManagedSubsystem))
+		{
+			// Entries under the test framework base are removed from the user list and the
+			// framework's own directories are appended, so these are not duplicated on every
+			// update.
+			var f=AppHost.r(AppHost.h1.a);
+			var g=f["SYS:TESTFW_BASE"];
+			for(var i=0;i<c.Count;i++)
+			{
+				if(c[i].StartsWith(g,StringComparison.InvariantCultureIgnoreCase))
+					c.RemoveAt(i--);
+			}
+			var h=a1;
+			if(h?.a?.AdditionalIncludeDirs != null)
+				c.AddRange(h.k(f));
+			if(h?.a?.AdditionalPreprocessorMacros != null && a!=null)
+				a.h?.PreprocessorMacros?.AddRange(h.c(f));
+		}
+
+
+		// User-added directories go after the detected ones.
+		a.g.AddRange(c);
+	}
+	public void SelectToolchain(ToolchainSelectionHolder a)
+	{
+		var v=debugSubsystem.k_2?.Key??t2;
+		var d=debugSubsystem.k_2?.BSPToolchain??m2?.k1;
+		b3.t_2(this,a,v,d);
+	}
+	public CompilerInfo CodeSenseSession=>debugSubsystem?.u_2_2_2_2_2_2_2_2_2_2_2();
+	
+	public void CleanupProjectFiles(IProjectEditContext a)
+	{
+		var v=debugSubsystem==null?null:debugSubsystem.u_2_2_2_2_2_2_2_2_2_2_2();
+		if(v != null && v.k)
+			v.m(a);
+		// Deletes the saved settings file when it exists.
+		if (!string.IsNullOrEmpty(((ProjectContext4)this).u.SavedFileName) && System.IO.File.Exists(((ProjectContext4)this).u.SavedFileName))
+			System.IO.File.Delete(((ProjectContext4)this).u.SavedFileName);
+	}
+	public IEnumerable<LaunchConfiguration> GetLaunchConfigurations()
+	{
+		return b3.j1_2(this);
+	}
+	public IEnumerable<ProjectTarget2> GetProjectTargets()
+	{
+		return b3.b1_2(this);
+	}
+	public IPathResolver2 RemoteConfig=>x4;
+	public override void Dispose()
+	{
+		// The base is disposed before the debug subsystem.
+		base.Dispose();
+		debugSubsystem?.Dispose();
+	}
+	internal CodeSenseProfile BuildCodeSenseProfile(IProjectDescriptor a,ICppLanguageService b)
+	{
+		// The timestamp is taken before the flags are gathered, so it marks the start of the
+		// build.
+		var v=DateTime.Now;
+		var settings=IConfigurationContext.l(a, out var prefixFileName);
+		// Null settings throw; the rest of the method assumes settings is non-null.
+		if(settings==null)
+			throw new Exception("Cannot load IntelliSense settings for "+a.Target.l_2);
+		var c=ClangTargetFlags.BuildTargetFlags(AppHost.CacheRoot,settings?.h?.PreprocessorMacros);
+		var f=SourceMappingContext.h(this.b,true);
+
+		var d=new List<string>();
+		var e=new List<string>();
+		foreach (var g in settings.g.EnsureNotNull())
+		{
+			try
+			{
+				var h=g3.a_2_2_2_2_2(g);
+				if (h.StartsWith(RemoteUriPrefix))
+					d.Add(h.Substring(RemoteUriPrefix.Length));
+				else
+					e.Add(h);
+			}
+			catch
+			{
+			}
+		}
+		// Remote-prefixed directories are mapped in one batch and appended after the local ones.
+		if (d.Count>0)
+		{
+			var g=new SourceMappingContext();
+			e.AddRange(g.q(this.b,d,SourceMappingContext.MappingMode2.a,base.h,g3,null,false).EnsureNotNull());
+		}
+		foreach (var q in e)
+		{
+			try
+			{
+				string g;
+				if (System.IO.Path.IsPathRooted(q))
+					g=System.IO.Path.GetFullPath(q);
+				else
+					g=System.IO.Path.GetFullPath(System.IO.Path.Combine(((ProjectContext4)this).h,q));
+				// Directories that do not exist are silently left out. m3 decides between -isystem
+				// and -I for the existing ones.
+				if(System.IO.Directory.Exists(g))
+				{
+					if(m3(g,f))
+					{
+						c.Add("-isystem");
+						c.Add(g);
+					}
+					else
+						c.Add("-I"+g);
+				}
+			}
+			catch
+			{
+			}
+		}
+		if(settings.r!=null)
+		{
+			foreach (var g in settings.r)
+			{
+				var h=g3.a_2_2_2_2_2(g.Value);
+				// An empty value produces a bare define. Example: FOO=1 gives -DFOO=1, FOO=""
+				// gives -DFOO.
+				var q=string.IsNullOrEmpty(h)?"":("="+h);
+				c.Add($"-D{g3.a_2_2_2_2_2(g.Key)}{q}");
+			}
+		}
+		if(settings.p!=null)
+		{
+			foreach (var g in settings.p)
+			{
+				try
+				{
+					var s=g3.a_2_2_2_2_2(g);
+					var v0=System.IO.Path.IsPathRooted(s);
+					c.Add("-include");
+					if(v0)
+						c.Add(s);
+					else
+						c.Add(System.IO.Path.Combine(((ProjectContext4)this).h,s));
+				}
+				catch
+				{
+				}
+			}
+		}
+
+		try
+		{
+			if(prefixFileName!=null && System.IO.File.Exists(prefixFileName))
+			{
+				c.Add("-include");
+				c.Add(prefixFileName);
+				var v0=false;
+				// Only the first #if line is inspected. If it does not mention the CodeSense
+				// marker, the prefix file is moved aside and regenerated with that marker. A file
+				// without any #if is left unchanged.
+				using (var v1=new System.IO.StreamReader(prefixFileName))
+				{
+					var line=v1.ReadLine();
+					while(!v1.EndOfStream)
+					{
+						if(line==null)
+							break;
+						if(line.Trim().StartsWith("#if"))
+						{
+							if(line.Contains("__DRAVIDOR_CODESENSE__"))
+								break;
+							v0 = true;
+							break;
+						}
+						line=v1.ReadLine();
+					}
+				}
+				var resolver=new IConfigurationContext.MacroPathResolver(((ProjectContext4)this).h,a?.Configuration);
+				if(v0 && settings.h!=null)
+				{
+					AppHost.ActionRunner.CsvService?.z_2(prefixFileName);
+					ProcessTerminator.MoveAsideFile(prefixFileName);
+					settings.h.SaveToVSHeaderFile(prefixFileName,p=>resolver.c(p,true),"__DRAVIDOR_CODESENSE__");
+				}
+			}
+		}
+		catch
+		{
+		}
+		try
+		{
+			// gcc_compat.h is included after every other forced include.
+			var v4=AppHost.w3("gcc_compat.h");
+			if (File.Exists(v4))
+			{
+				c.Add("-include");
+				c.Add(v4);
+			}
+		}
+		catch
+		{
+		}
+
+		// C and C++ start from the same flag chunk. The debug subsystem's state may then layer its
+		// own space-separated flags over each one.
+		var flags=new CompilerFlagChunkForCodeSense(c);
+		var profile=new CodeSenseProfile(){
+			ProjectPath=a.Target.l_2,
+			ConfigurationAndPlatform=a.Config.b,
+			DefaultCFLAGS=flags,
+			DefaultCXXFLAGS=flags,
+			Timestamp=v,
+			ExternalSourceSetFiles=((ProjectContext4)this).u.CodeSense.ExternalSourceFileList==null?null:new []{((ProjectContext4)this).u.CodeSense.ExternalSourceFileList},
+			ProviderSpecificTag=((ProjectContext4)this).u.SavedFileName,
+		};
+		if(debugSubsystem!=null)
+		{
+			var state=debugSubsystem.p_2();
+			if(state.b!=null)
+				profile.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(state.b.Split(' '),profile.DefaultCFLAGS);
+			if(state.a!=null)
+				profile.DefaultCXXFLAGS=new CompilerFlagChunkForCodeSense(state.a.Split(' '),profile.DefaultCXXFLAGS);
+			var projectDir=System.IO.Path.GetDirectoryName(a.Target.l_2);
+			profile.DependenciesRelativeToProject=ArrayComparer.SelectToArray<string,string>(state.d,p=>NativePath.GetRelativePath2(projectDir,p,false));
+		}
+		return profile;
+	}
+	internal void UpdateCodeSense(CodeSenseProfile a,ICppLanguageService b)
+	{
+		(debugSubsystem as CodeSenseHandler)?.b1(a,b);
+	}
+	public TemplateExport ExportTemplate(BuildTarget3 a,string b)
+	{
+		var v=new BuildConfig(){a=a};
+		// Throws when there is no build subsystem or when it cannot produce a template.
+		if(buildSubsystem==null)
+			throw new Exception("This type of project cannot be exported to a template");
+		var c=buildSubsystem.CreateProjectTemplate(v,debugSubsystem,toolchainSubsystem);
+		if(c==null)
+			throw new Exception("The current project type cannot be exported to a template");
+		return new (this,c,v,b);
+	}
+	public AutoDiscoveredDirectory DiscoverDirectory(string buildPath)
+	{
+		// Remote URLs are made relative to this.c when c is set and y2 rejects the path. Otherwise
+		// the URL path is used as is.
+		if (PathSegments.o4(buildPath, out var codingAssistancePath))
+		{
+			if (this.c != null && !y2(codingAssistancePath))
+			{
+				var localPath=PathUtil2.MakeRelative(this.c,codingAssistancePath,true);
+				return new AutoDiscoveredDirectory(AutoDiscoveredDirectoryType.RemoteURL,buildPath,null,localPath,codingAssistancePath);
+			}
+			else
+			{
+			return new AutoDiscoveredDirectory(
+				AutoDiscoveredDirectoryType.RemoteURL,
+				buildPath,
+				null,
+				codingAssistancePath,
+				codingAssistancePath);
+			}
+		}
+
+		var fullPath=NativePath.GetExactCase(buildPath);
+		var toolchainDir=g3.a_2_2_2_2_2("$(ToolchainDir)");
+		// A toolchain directory that is empty or still contains an unexpanded variable counts as
+		// absent.
+		if (string.IsNullOrEmpty(toolchainDir) || toolchainDir?.Contains("$(") == true)
+			toolchainDir = null;
+		var rel=NativePath.GetRelativePath2(((ProjectContext4)this).h,fullPath,false);
+		if (string.IsNullOrEmpty(rel))
+			rel=".";
+		bool isSelectorPath = false;
+		// The path equal to AppHost.p is never classified as project-relative, even when it lies
+		// under the project.
+		if(NativePath.ArePathsEqual(fullPath,AppHost.p))
+			isSelectorPath=true;
+
+		if (NativePath.ArePathsEqual(fullPath, toolchainDir) && !(b3 is OtherSubsystem))
+		{
+			var toolchainPath = "$(ToolchainDir)" + fullPath.Substring(PathUtil.c(toolchainDir).Length);
+			if(z1(out var sysroot) && NativePath.ArePathsEqual(fullPath,sysroot))
+			{
+				var rel2=NativePath.GetRelativePath2(sysroot,fullPath,false);
+				if (rel2!=null)
+					return new AutoDiscoveredDirectory(AutoDiscoveredDirectoryType.FromSysroot, buildPath, toolchainPath, "=/" + rel2.Replace('\\', '/'), fullPath);
+			}
+			return new AutoDiscoveredDirectory(AutoDiscoveredDirectoryType.FromToolchainDirectory, buildPath, toolchainPath, toolchainPath.Replace('\\', '/'), fullPath);
+		}
+		else if (!System.IO.Path.IsPathRooted(rel) && !isSelectorPath)
+		{
+			// An empty relative path has already become ".", which maps to $(ProjectDir).
+			return new AutoDiscoveredDirectory(AutoDiscoveredDirectoryType.RelativeToProject, buildPath, rel == "." ? "$(ProjectDir)" : rel, rel.Replace('\\', '/'), fullPath);
+		}
+		else
+		{
+			var mapped = h.LocalSourcePathToGDBSourcePath(fullPath, g3, z4);
+
+			// A path that no source mapping covers is returned as Invalid, with no
+			// coding-assistance path.
+			if (mapped != null)
+				return new AutoDiscoveredDirectory(AutoDiscoveredDirectoryType.GenericAbsoluteOrFromAppdata, buildPath, fullPath, mapped, fullPath);
+			else
+				return new AutoDiscoveredDirectory(AutoDiscoveredDirectoryType.Invalid, buildPath, buildPath, null, null);
+		}
+	}
+
+	public void SaveDiscoveredDirectories(IEnumerable<AutoDiscoveredDirectory> c,IProjectDescriptor b,bool a = true)
+	{
+		var v=new List<string>();
+		var iResult=default(IConfigurationContext);
+		// Coding-assistance paths are written back only for make configurations.
+		if(b.Configuration is IMakeConfiguration)
+			iResult=IConfigurationContext.e(b);
+		foreach(var d in c)
+		{
+			// Entries missing either path are skipped with a warning. An empty build path is
+			// stored as ".".
+			if(d.BuildPath == null || d.CodingAssistancePath == null)
+			{
+				Diagnostics2.e1.e("Warning: skipping an incomplete auto-detected directory");
+				continue;
+			}
+			string e=d.BuildPath;
+			if(e!=null)
+			{
+				if(e=="")
+					e=".";
+				v.Add(e);
+				if(iResult != null)
+					iResult.g?.Add(d.CodingAssistancePath);
+			}
+		}
+		// When a is false the debug subsystem's directory list is left unchanged, but the
+		// configuration context is still saved.
+		if(a)
+			DebugSubsystem.h_2(v,ref Settings.Second);
+		iResult?.t(b);
+	}
+	public void AddSourceMapping(BuildFlagDefinition a,string b=null)
+	{
+		DebugSubsystem.m_2(a,b,ref Settings.Second);
+	}
+	public ProjectCreationContext CreateToolchainEditContext(string a)
+	{
+		var v = m2?.e1 as ManagedToolchain;
+		// Only a ManagedToolchain can be edited; any other toolchain throws.
+		if(v==null)
+			throw new Exception("Failed to load toolchain referenced in "+((ProjectContext4)this).u?.SavedFileName+". Please check your settings.");
+
+		return new ProjectCreationContext(){
+			ProjectPath=a,
+			ProjectSettings=((ProjectContext4)this).u,
+			Toolchain=v,
+			SourceHostSettings=b3.h_2,
+			TargetHostSettings=base.c1,
+			Context=DebugSubsystem.e_2(),
+		};
+	}
+	public static void ApplyPerFileFlags(CodeSenseProfile c, string[] a, string[] b)
+	{
+		if(c?.PerFileConfigurations == null)
+			return;
+
+		var ss=a.IsNullOrEmpty()?null:new CompilerFlagChunkForCodeSense(a);
+		var ss2=b.IsNullOrEmpty()?null:new CompilerFlagChunkForCodeSense(b);
+		foreach (var perFile in c.PerFileConfigurations)
+		{
+			if (perFile.CompilerArgumentsOverride != null)
+			{
+				// Files whose name does not end in .c get the C++ flags. A null file path falls
+				// back to the C flags. Null or empty flag arrays leave overrides unchanged.
+				var flags=perFile.FilePathRelativeToProject?.EndsWith(".c", StringComparison.InvariantCultureIgnoreCase)==false?ss2:ss;
+				if(flags!=null)
+					perFile.CompilerArgumentsOverride = perFile.CompilerArgumentsOverride.e(flags);
+			}
+		}
+	}
+
+	public void ApplyCodeSenseFlags(CodeSenseProfile a)
+	{
+		if(((ProjectContext4)this).u.CodeSense.CFLAGS!=null && a.DefaultCFLAGS!=null)
+			a.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(((ProjectContext4)this).u.CodeSense.CFLAGS.Split(' '),a.DefaultCFLAGS);
+		if(((ProjectContext4)this).u.CodeSense.CXXFLAGS!=null && a.DefaultCXXFLAGS!=null)
+			a.DefaultCXXFLAGS=new CompilerFlagChunkForCodeSense(((ProjectContext4)this).u.CodeSense.CXXFLAGS.Split(' '),a.DefaultCXXFLAGS);
+
+		ApplyPerFileFlags(a,((ProjectContext4)this).u.CodeSense.CFLAGS?.Split(' '),((ProjectContext4)this).u.CodeSense.CXXFLAGS?.Split(' '));
+
+		a.Settings=((ProjectContext4)this).u.CodeSense.ExtraSettings;
+		a.DownloadablePackageRoots=new [] {(b3 as ManagedSubsystem)?.b_2(),AppHost.FrameworkCatalog?.Directories.EFPBase,AppHost.FrameworkCatalog?.Directories.TestFWBase}.WhereNotNull().ToArray();
+
+		try
+		{
+			var v=new {root=((ProjectContext4)this).h};
+			a.AdditionalCodedTracepointDirectories = ((ProjectContext4)this).u.CodedTracepoints?.ExtraDirectoriesToScan?.ArraySelect(c=>PathUtil.b1(v.root,c,MeldeTia.Tools.PathSemanticsFlags.Default));
+		}
+		catch
+		{
+		}
+		// Analyzer flags go after the defaults and after every existing per-file override. Files
+		// without an override are not touched.
+		if (((ProjectContext4)this).u.CodeSense.CodeAnalyzerSettings.Valid)
+		{
+			var extra=new CompilerFlagChunkForCodeSense(((ProjectContext4)this).u.CodeSense.CodeAnalyzerSettings.AppendTo(new string[0]));
+			a.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(a.DefaultCFLAGS,extra.Flags);
+			a.DefaultCXXFLAGS=new CompilerFlagChunkForCodeSense(a.DefaultCXXFLAGS,extra.Flags);
+			if (a.PerFileConfigurations != null)
+				foreach (var perFile in a.PerFileConfigurations)
+				{
+					if (perFile.CompilerArgumentsOverride != null)
+						perFile.CompilerArgumentsOverride = perFile.CompilerArgumentsOverride.e(extra);
+				}
+		}
+
+		if (b3 is ManagedSubsystem)
+			a.Settings.ShowVariableSizes=true;
+	}
+
+	public void RegisterPathServices(ResourceDictionary a, SysrootResolver b, bool c=false)
+	{
+		if(a==null)
+			return;
+		a[ModelTransformerKeys.DefaultPathTransformer]=new ProjectPathTransformer(this,b);
+		a[ModelTransformerKeys.PersistentDirectoriesManager]=new PersistentDirectoryStore(this);
+		if(g3 is BuildLogSink v)
+			a[ModelTransformerKeys.DefaultCompletionProvider]=new PathCompletionProvider(v);
+		if(c) {
+			HostSettingsPersister.b(a,this.b, null);
+			HostSettingsPersister.b(a,g2, TargetMachineKey);
+		}
+	}
+	public static ProjectConfiguration FindProjectContext(UserControl a)
+	{
+		return (a.TryFindResource("DravidorProjectContextProvider") as ProjectContextProvider)?.GetMostRecentProjectContext() as ProjectConfiguration;
+	}
+	public void SynchronizeSysroot(string a)
+	{
+		if(EditionChecker.b(EditionChecker.Edition.a,false)
+			&& buildSubsystem is ISysrootProvider v
+			&& v.Sysroot!=null)
+		{
+			var v0=g3.e(v.Sysroot.Host);
+			var v1=g3.a_2_2_2_2_2(v.Sysroot.Path);
+			SysrootSynchronizationWindow.Run(a,v0,v1,true);
+		}
+		else
+			SysrootSynchronizationWindow.Run(a,y3,"/",true);
+	}
+
+	public void CollectBuildArtifacts(List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact> a)
+	{
+		var v=RemotePathHelpers.CreateDocumentPath(b,base.c);
+		a.Add(new ProjectLevelSmartTerminalContext.NamedDirectory()
+		{
+			Icon=ProjectLevelSmartTerminalContext.BuildArtifactIcon.Build,
+			Path=v,
+			Name="Build directory",
+		});
+
+		var buildPath=g3.a_2_2_2_2_2(b3.f_2);
+		var v2=RemotePathHelpers.CreateDocumentPath(b,buildPath);
+		// The source directory is listed only when it differs from the build directory. The
+		// project directory is compared with the source directory, not the build directory.
+		if(v2.IsValid && v2!=v)
+			a.Add(new ProjectLevelSmartTerminalContext.NamedDirectory()
+			{
+				Icon=RemoteHostSettings.IsValid(b)?ProjectLevelSmartTerminalContext.BuildArtifactIcon.HardDrive:ProjectLevelSmartTerminalContext.BuildArtifactIcon.SourceCode,
+				Path=v2,
+				Name="Source directory",
+			});
+
+		if(y3!=null)
+		{
+			var v3=RemotePathHelpers.CreateDocumentPath(y3,PathUtil2.ParentDirectory(this.v2));
+			if(v3.IsValid)
+				a.Add(new ProjectLevelSmartTerminalContext.NamedDirectory()
+				{
+					Icon=ProjectLevelSmartTerminalContext.BuildArtifactIcon.Linux,
+					Path=v3,
+					Name="Deployment directory",
+				});
+		}
+
+		var v4=RemotePathHelpers.CreateDocumentPath(null,((ProjectContext4)this).h);
+		if(v4.IsValid && v4!=v2)
+			a.Add(new ProjectLevelSmartTerminalContext.NamedDirectory()
+			{
+				Icon=ProjectLevelSmartTerminalContext.BuildArtifactIcon.Windows,
+				Path=v4,
+				Name="Project directory",
+			});
+
+		{
+			if(b3 is TerminalArtifactProvider v5)
+				v5.d_2(this,a);
+			if(a3 is TerminalArtifactProvider v6)
+				v6.d_2(this,a);
+		}
+	}
+
+	public class ShortcutList
+	{
+		VisualGDB.Backend.Subsystems.Settings.CustomShortcutSettings shortcutSettings;
+		ProjectConfiguration project;
+		public ShortcutList(VisualGDB.Backend.Subsystems.Settings.CustomShortcutSettings c,ProjectConfiguration b,VisualGDBExtensibility.IVisualGDBDesignExtension a)
+		{
+			shortcutSettings=c;
+			project=b;
+			if(a!=null && EditionChecker.b(EditionChecker.Edition.a,false))
+			{
+				var v=a.CustomShortcuts;
+				if(v!=null)
+					this.extensionShortcuts.AddRange(v);
+			}
+		}
+		public int ShortcutCount=>(shortcutSettings?.Shortcuts.Count??0)+extensionShortcuts.Count;
+		public void RunShortcut(int a)
+		{
+			// Indexes cover the extension shortcuts first, then the settings shortcuts. Example:
+			// with 2 extension and 3 settings shortcuts, index 3 runs settings shortcut 1, named
+			// "2 ...".
+			if(a<this.extensionShortcuts.Count)
+			{
+				var v=new ProjectSettingsLauncher();
+				// The extension only hands settings to the launcher. When it does, they are saved
+				// to a temporary file, a session is started from that file, and the file is then
+				// deleted.
+				this.extensionShortcuts[a].Execute(v);
+				if(v.Settings!=null)
+				{
+					var fn=AppHost.TempFiles();
+					v.Settings.SaveAsOrThrow(fn,false);
+					AppHost.ActionRunner.CsvService?.o2_2(new GDBSessionLaunchOptions(){MainSettingsFile=new ProjectSettingsFileInfo(fn)},false);
+					File.Delete(fn);
+				}
+			}
+			else
+			{
+				a-=this.extensionShortcuts.Count;
+				if(a<0 || shortcutSettings==null || a>=shortcutSettings.Shortcuts.Count)
+					return;
+				Diagnostics2.e1.e($"Running low-level shortcut #{a}...");
+			new ProcessSignals.CustomActionListRunner(project,true).ExecuteActions(shortcutSettings.Shortcuts[a]);
+			}
+		}
+		public string GetShortcutName(int a)
+		{
+			if(a<this.extensionShortcuts.Count)
+				return this.extensionShortcuts[a].Name;
+			else
+			{
+				a-=this.extensionShortcuts.Count;
+				if(a<0 || shortcutSettings==null || a>=shortcutSettings.Shortcuts.Count)
+					return "Invalid shortcut";
+				// Names are numbered from 1 within the settings shortcuts only.
+				return $"{a+1} {shortcutSettings.Shortcuts[a].GetName()}";
+			}
+		}
+		List<IVisualGDBCustomShortcut> extensionShortcuts=new ();
+		class ProjectSettingsLauncher:VisualGDBExtensibility.IVisualGDBDebugLauncher
+		{
+			public VisualGDB.VisualGDBProjectSettings2 Settings;
+			public void LaunchDebugSession(object a)
+			{
+				// Only a VisualGDBProjectSettings2 object is accepted; anything else throws.
+				if(a is VisualGDBProjectSettings2 v)
+					this.Settings=v;
+				else
+					throw new Exception("Expected a project settings object of type "+typeof(VisualGDBProjectSettings2).Name);
+			}
+		}
+	}
+	public class ToolchainSelectionHolder
+	{
+		public ToolchainSelectionController Controller
+		{
+			get;
+			private set;
+		}
+		internal void ResetController()
+		{
+			Controller=null;
+		}
+		internal void CreateController(ToolchainFilter b,ToolchainSelectionDefaults a)
+		{
+			Controller=new(b,a);
+		}
+	}
+	public class ProjectCreationContext
+	{
+		public string ProjectPath;
+		public VisualGDBProjectSettings2 ProjectSettings;
+		public RemoteHostSettings SourceHostSettings,TargetHostSettings;
+		public ManagedToolchain Toolchain;
+		public ConfigurationExport Context;
+	}
+	class ProjectPathTransformer:IPathTransformer
+	{
+		readonly ProjectConfiguration project;
+		SysrootResolver sysrootResolver;
+		public ProjectPathTransformer(ProjectConfiguration a,SysrootResolver b)
+		{
+			this.project=a;
+			this.sysrootResolver=b;
+		}
+
+		bool IsTargetMachine(IFSAccessor a)
+		{
+			return RemoteHostSettings.AreEqual((a as HostSettingsPersister)?.c,this.project.b);
+		}
+
+		public void MapPath(MapPathEventArgs a)
+		{
+			if(this.project == null)
+			{
+				return;
+			}
+
+			if(a.Direction==PathDirection.FromUser)
+			{
+				// A path the user picks on the target machine is stored relative to the category
+				// base. This is done only when the relative form is not rooted, which means the
+				// path lies under that base. An empty result becomes ".".
+				if(a.UseRelativePath && IsTargetMachine(a.TargetMachineAccessor)&& this.project.o3(PathCategories.a)!=null)
+				{
+					var v=NativePath.GetRelativePath2(this.project.o3(PathCategories.a),a.Path,false);
+					if(v!=null && !System.IO.Path.IsPathRooted(v))
+					{
+						a.Path=v.Replace('\\','/');
+						if(a.Path=="")
+							a.Path=".";
+						return;
+					}
+				}
+
+				// Sysroot and source-mapping substitution apply only when z4 is off. Variable
+				// substitution may still replace the result afterwards.
+				if(!this.project.z4 && a.IsSubstitutionAllowed(AutoPathTransformationTypes.SubstituteSysroot))
+				{
+					if(sysrootResolver?.TryRelativizePath(ref a.Path,false)==true)
+						return;
+					a.Path=((ProjectContext4)this.project).y.m.CustomSourceDirectories.LocalSourcePathToGDBSourcePath(a.Path,this.project.g3,false);
+				}
+				if(a.IsSubstitutionAllowed(AutoPathTransformationTypes.SubstituteVariables))
+				{
+					// Related variable names arrive as one string separated by '|'.
+					var v=this.project.g3.d1_2_2_2(a.Path,a.RelatedVariableNames==null?new string[0]:a.RelatedVariableNames.Split('|'));
+					if(v!=null)
+					{
+						a.Path=v;
+						return;
+					}
+				}
+			}
+			else
+			{
+				// Variables are expanded before the relative check, so a path that expands to an
+				// absolute one is not rebased.
+				if(a.IsSubstitutionAllowed(AutoPathTransformationTypes.SubstituteVariables))
+					a.Path=this.project.g3.a_2_2_2_2_2(a.Path);
+				try
+				{
+					if(IsTargetMachine(a.TargetMachineAccessor) && this.project.o3(PathCategories.a)!=null && PathUtil2.IsRelative(a.Path))
+					{
+						// Paths from the host settings accessor are normalized in the remote
+						// style. Others are resolved with the local file system rules.
+						if(a.TargetMachineAccessor is HostSettingsPersister)
+							a.Path=PathUtil2.NormalizePath(PathUtil2.Combine(this.project.o3(PathCategories.a),a.Path));
+						else
+							a.Path=System.IO.Path.GetFullPath(System.IO.Path.Combine(this.project.o3(PathCategories.a),a.Path));
+						return;
+					}
+				}
+				catch
+				{
+				}
+				if(!this.project.z4 && a.IsSubstitutionAllowed(AutoPathTransformationTypes.SubstituteSysroot))
+				{
+					if(sysrootResolver?.TryResolvePath(ref a.Path)==true)
+						return;
+					a.Path=((ProjectContext4)this.project).y.m.CustomSourceDirectories.GDBSourcePathToLocalSourcePath(a.Path,this.project.g3,false,false);
+				}
+			}
+		}
+
+		public void RebasePath(RebasePathEventArgs a)
+		{
+			if(IsTargetMachine(a.Accessor)&& this.project.o3(PathCategories.a)!=null)
+			{
+				if(a.Direction==PathDirection.FromUser)
+				{
+					var v=NativePath.GetRelativePath2(this.project.o3(PathCategories.a),a.Path,false);
+					if(v!=null && !System.IO.Path.IsPathRooted(v))
+					{
+						a.Path=v.Replace('\\','/');
+						if(a.Path=="")
+							a.Path=".";
+						return;
+					}
+				}
+				else
+				{
+					// Paths starting with "=" are left alone; this is the form DiscoverDirectory
+					// gives to sysroot-relative paths.
+					if(PathUtil2.IsRelative(a.Path) && !a.Path.StartsWith("="))
+					{
+						if(a.Accessor is HostSettingsPersister)
+							a.Path=PathUtil2.NormalizePath(PathUtil2.Combine(this.project.o3(PathCategories.a),a.Path));
+						else
+							a.Path=System.IO.Path.GetFullPath(System.IO.Path.Combine(this.project.o3(PathCategories.a),a.Path));
+						return;
+					}
+				}
+			}
+		}
+	}
+
+	class PersistentDirectoryStore:IPersistentDirectoriesManager
+	{
+		ProjectConfiguration project;
+		public PersistentDirectoryStore(ProjectConfiguration a)
+		{
+			project=a;
+		}
+		public static string FindAutomationId(FrameworkElement a)
+		{
+			try
+			{
+				// Walks up the visual tree to the nearest element with an automation id. Any
+				// failure yields null.
+				for(var v=a;v!=null;v=VisualTreeHelper.GetParent(v)as FrameworkElement)
+				{
+					var v0=AutomationProperties.GetAutomationId(v);
+					if(!string.IsNullOrEmpty(v0))
+						return v0;
+				}
+			}
+			catch
+			{
+			}
+			return null;
+		}
+		string GetKey(FrameworkElement a)
+		{
+			// Elements with no automation id in their ancestry share one key per project, ending
+			// in ":".
+			return ((ProjectContext4)project).u?.SavedFileName + ":" + FindAutomationId(a);
+		}
+		public void SetDefaultDirectory(FrameworkElement b,string a)
+		{
+			CommonGUIPreferences.Instance.RememberPath(this.GetKey(b),a,true);
+		}
+		public string TryGetDefaultDirectory(FrameworkElement a)
+		{
+			return CommonGUIPreferences.Instance.TryGetPath(this.GetKey(a),null);
+		}
+	}
+}

@@ -1,0 +1,7 @@
+internal class ProjectEntryHolder : EntryBase
+{
+    /// <summary>
+    /// The project entry this holder stands for.
+    /// </summary>
+    public ProjectEntry Source;
+}

@@ -1,0 +1,10 @@
+using System;
+
+// ReSharper disable once InconsistentNaming
+[AttributeUsage(AttributeTargets.Method)]
+public class ProvidesChunkAttribute : Attribute
+{
+    public ProvidesChunkAttribute()
+    {
+    }
+}

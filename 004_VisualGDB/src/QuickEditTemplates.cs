@@ -1,0 +1,258 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using MeldeTia.Trees.Presentable;
+using ObroVex.Augmentations;
+using ObroVex.GUI.Models.Augmentations;
+using ZalmeZa.SymbolIndexes;
+using ZalmeZa.Tools;
+
+internal partial class QuickEditTemplates : SnippetTree
+{
+	public override string DisplayName
+	{
+		get
+		{
+			return "Quick Edit Templates";
+		}
+	}
+
+	/// <summary>
+	/// Built once per instance from the public static fields of IndexableNameSubtype that carry a
+	/// TemplateAttribute; fields whose attribute has a null Label are dropped, so the array may be
+	/// empty.
+	/// </summary>
+	private readonly TemplateInfo[] templates = typeof(IndexableNameSubtype)
+		.GetFields(BindingFlags.Static | BindingFlags.Public)
+		.Where(field => field.GetCustomAttributes(typeof(TemplateAttribute), false).Any())
+		.Select(field => new TemplateInfo(
+			field.Name,
+			(field.GetCustomAttributes(typeof(TemplateAttribute), false).FirstOrDefault() as TemplateAttribute)?.Label,
+			SymbolTypeMapper.ToGeneralizedSymbolType((IndexableNameSubtype)field.GetValue(null))))
+		.Where(template => template.Label != null)
+		.ToArray();
+
+	public QuickEditTemplates(DebugHost host) : base(host)
+	{
+		ItemTree<AIQuickEditTemplateBody>.TreeGroup globalRoot = host.GlobalSettings.QuickEditTemplates.Data.Root;
+		NodeFactory factory = new NodeFactory(this);
+		factory.AddChildren(Tree.Children, globalRoot, null, EditableSnippetScope.Global);
+
+		// The workspace store, its data or its root may be missing; in that case only the global
+		// tree is shown.
+		ItemTree<AIQuickEditTemplateBody>.TreeGroup? workspaceRoot = host.WorkspaceSettings.QuickEditTemplates?.Data?.Root;
+		if (workspaceRoot.HasValue)
+			factory.AddChildren(Tree.Children, workspaceRoot.Value, null, EditableSnippetScope.Workspace);
+
+		// Nodes are refreshed before the top-level ones are expanded.
+		RefreshNodes(Tree.Children, true);
+		foreach (TreeNode node in Tree.Children)
+			node.Expand();
+	}
+
+	public TemplateInfo[] Templates
+	{
+		get
+		{
+			return templates;
+		}
+	}
+
+	public void WriteSheet(SerializedFileStore<AIQuickEditTemplateSheet> store, EditableSnippetScope scope)
+	{
+		// A missing store is silently skipped, so a scope without a backing file writes nothing.
+		if (store == null)
+			return;
+
+		// The snapshot starts from an empty default group, so nodes that do not match the scope
+		// are left out of the rebuilt root and the store's previous root is fully replaced.
+		SnapshotContext<AIQuickEditTemplateBody> context = new SnapshotContext<AIQuickEditTemplateBody>(default(ItemTree<AIQuickEditTemplateBody>.TreeGroup), scope);
+		foreach (TreeNode node in Tree.Children)
+			(node as EditableNode<AIQuickEditTemplateBody>)?.ApplyTo(context);
+
+		store.Data.Root = context.BuildRoot();
+		store.Save();
+	}
+
+	protected override TreeNode CreateNode(ItemKind itemType, TreeNode parent)
+	{
+		TreeNode result;
+		switch (itemType)
+		{
+			case ItemKind.Group:
+				result = new GroupNode<AIQuickEditTemplateBody>(this, new ItemTree<AIQuickEditTemplateBody>.TreeGroup { Name = "<New group>" }, parent);
+				break;
+			case ItemKind.Item:
+				// New templates get a fresh Id and start enabled in the editor's default scope.
+				result = new TemplateNode(this, new ItemTree<AIQuickEditTemplateBody>.TreeItem { Label = "<New edit template>", Id = Guid.NewGuid(), IsChecked = true }, parent, GetDefaultScope());
+				break;
+			default:
+				throw new ArgumentException(string.Format("Unsupported ItemType: {0}", itemType), "itemType");
+		}
+		return result;
+	}
+
+	private class NodeFactory : SnippetTree.NodeFactory<AIQuickEditTemplateBody>
+	{
+		private readonly QuickEditTemplates owner;
+
+		public NodeFactory(QuickEditTemplates owner) : base(owner, null)
+		{
+			this.owner = owner;
+		}
+
+		protected override TreeNode CreateChild(TreeNode parent, ItemTree<AIQuickEditTemplateBody>.TreeItem item, EditableSnippetScope scope)
+		{
+			return new TemplateNode(owner, item, parent, scope);
+		}
+	}
+
+	private partial class TemplateNode : EditableNode<AIQuickEditTemplateBody>, IEditableEditTemplateNode, ILabeled, IChangeNotifier, IEditableTreeNode, ITreeItem, IChangeNotifier2
+	{
+		private readonly QuickEditTemplates owner;
+		private ItemTree<AIQuickEditTemplateBody>.TreeItem item;
+		private readonly EntityFilter entityTypeFilter;
+		private EditableSnippetScope scope;
+		private LanguageFilter languageFilter;
+		private string name;
+		private string initialPrompt;
+
+		public Guid Id
+		{
+			get
+			{
+				return item.Id;
+			}
+		}
+
+		public bool IsEnabled
+		{
+			get
+			{
+				return item.IsChecked;
+			}
+		}
+
+		public EntityFilter EntityTypeFilter
+		{
+			get
+			{
+				return entityTypeFilter;
+			}
+		}
+
+		public EditableSnippetScope CurrentScope
+		{
+			get
+			{
+				return scope;
+			}
+			set
+			{
+				scope = value;
+				OnPropertyChanged("CurrentScope");
+				NotifyChanged();
+			}
+		}
+
+		public LanguageFilter[] LanguageFilters
+		{
+			get
+			{
+				return owner.LanguageFilters;
+			}
+		}
+
+		public LanguageFilter SelectedLanguageFilter
+		{
+			get
+			{
+				return languageFilter;
+			}
+			set
+			{
+				languageFilter = value;
+				OnPropertyChanged("SelectedLanguageFilter");
+				NotifyChanged();
+			}
+		}
+
+		protected override bool? GetCheckState()
+		{
+			return item.IsChecked;
+		}
+
+		public override object Icon
+		{
+			get
+			{
+				return GeneralizedSymbolType.Event;
+			}
+		}
+
+		public override string Name
+		{
+			get
+			{
+				return name;
+			}
+			set
+			{
+				name = value;
+				NotifyChanged();
+				OnPropertyChanged("Name");
+			}
+		}
+
+		public string InitialPrompt
+		{
+			get
+			{
+				return initialPrompt;
+			}
+			set
+			{
+				initialPrompt = value;
+				NotifyChanged();
+				OnPropertyChanged("InitialPrompt");
+			}
+		}
+
+		/// <summary>
+		/// Every edit also flags the whole editor as modified, so property setters must go through
+		/// NotifyChanged rather than assigning fields directly.
+		/// </summary>
+		protected override void NotifyChanged()
+		{
+			base.NotifyChanged();
+			owner.MarkModified();
+		}
+
+		public override void ApplyTo(SnapshotContext<AIQuickEditTemplateBody> context)
+		{
+			// Each scope is written separately, so a node only contributes to the snapshot whose
+			// scope matches its own; nodes of the other scope are skipped here and saved by their
+			// own WriteSheet call.
+			if (CurrentScope != context.Scope)
+				return;
+
+			item.Label = name;
+			item.Body.Instructions = new AIQuickEditInstructions.Simple { Instructions = initialPrompt };
+			item.Body.TypeFilter = EntityTypeFilter.Value;
+			item.Description = languageFilter.Value;
+			// A null visible check state is saved as unchecked.
+			item.IsChecked = VisibleCheckState.GetValueOrDefault();
+			context.Items.Add(item);
+		}
+
+		public override TreeNode FindExisting(TreeNode other)
+		{
+			TemplateNode node = other as TemplateNode;
+			// Templates are matched by Id rather than by label, so two templates with the same
+			// name stay distinct during refresh.
+			if (node != null && node.Id == Id)
+				return this;
+			return base.FindExisting(other);
+		}
+	}
+}

@@ -1,0 +1,305 @@
+using MeldeTia.Tools;
+using ZalmeZa.Documents;
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Parsing.SemanticOutline;
+using ZalmeZa.Parsing.SemanticOutline.Patcher;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+public static class NodeRunCollapser
+{
+	public delegate TNode RunCombiner<TNode>(TNode[] subNodes) where TNode : class, ISemanticOutlineNode;
+	/// <summary>
+	/// Collapses each maximal run of consecutive nodes matching nodeSelector into a single node
+	/// made by onEditCreated, keeping non-matching nodes in place. For example, with S matching,
+	/// [a, S, S, b, S] becomes [a, combine(S, S), b, combine(S)].
+	/// </summary>
+	public static TNode[] CollapseMatchingRuns<TNode>(TNode[] input, Func<TNode, bool> nodeSelector, RunCombiner<TNode> onEditCreated) where TNode : class, ISemanticOutlineNode
+	{
+		// When nothing matches, the input array itself is returned rather than a copy.
+		if (!input.Any(nodeSelector))
+			return input;
+
+		var output = new List<TNode>();
+
+		// int.MaxValue marks "no run open". Because it is never less than any index, the run
+		// checks below are skipped while no run is open.
+		int startOfCurrentRun = int.MaxValue;
+
+		for (int i = 0; i < input.Length; i++)
+		{
+			if (nodeSelector(input[i]))
+			{
+				if (startOfCurrentRun == int.MaxValue)
+					startOfCurrentRun = i;
+			}
+			else
+			{
+				// A run is open only if it started before the current non-matching node. It is
+				// flushed before that node so the output keeps the original order.
+				if (startOfCurrentRun < i)
+				{
+					var subNodes = input.Slice(startOfCurrentRun, i - startOfCurrentRun);
+					var edit = onEditCreated(subNodes);
+					output.Add(edit);
+				}
+				output.Add(input[i]);
+				startOfCurrentRun = int.MaxValue;
+			}
+		}
+		// Flushes a run that reaches the end of the input, since no non-matching node follows it
+		// to trigger the flush.
+		if (startOfCurrentRun < input.Length)
+		{
+			var subNodes = input.Slice(startOfCurrentRun, input.Length - startOfCurrentRun);
+			var edit = onEditCreated(subNodes);
+			output.Add(edit);
+		}
+
+		return output.ToArray();
+	}
+
+}
+
+public static class SelectionResolver
+{
+	public struct SelectionResult
+	{
+		public PresentableSemanticOutlineNode PrimaryNode, SecondaryNode;
+		/// <summary>
+		/// Falls back to PrimaryNode when there is no secondary match.
+		/// </summary>
+		private PresentableSemanticOutlineNode UnnecessaryParent => SecondaryNode ?? PrimaryNode;
+		/// <summary>
+		/// Null whenever a secondary match exists, so the target is only set when the cursor
+		/// resolves without one.
+		/// </summary>
+		private PresentableSemanticOutlineNode NecessaryParent => SecondaryNode != null ? null : PrimaryNode;
+		public SemanticTreeNodeHighlight Highlight;
+		public SelectionInfo BuildSelectionInfo()
+		{
+			var topParent = PrimaryNode?.WalkParentChain(true).OfType<PresentableSemanticOutlineNode>().FirstOrDefault(o => (o.InnerNode.Flags & SemanticOutlineNodeFlags.CanAutoSelectFromRange) != 0);
+			// EnclosingNode is left null when it would just repeat the target.
+			return new SelectionInfo(NecessaryParent, UnnecessaryParent) { SecondaryNode = SecondaryNode, Highlight = Highlight, Scope = PrimaryNode, EnclosingNode = topParent != NecessaryParent ? topParent : null };
+		}
+	}
+
+	public struct SelectionInfo
+	{
+		public readonly PresentableSemanticOutlineNode Target;
+		public readonly PresentableSemanticOutlineNode Anchor;
+		public PresentableSemanticOutlineNode EnclosingNode;
+		public PresentableSemanticOutlineNode SecondaryNode;
+		public SemanticTreeNodeHighlight Highlight;
+		public PresentableSemanticOutlineNode Scope;
+
+		public SelectionInfo(PresentableSemanticOutlineNode target, PresentableSemanticOutlineNode anchor = null)
+		{
+			Target = target;
+			Anchor = anchor ?? target;
+			Scope = null;
+			EnclosingNode = SecondaryNode = null;
+			Highlight = SemanticTreeNodeHighlight.None;
+		}
+	}
+
+	/// <summary>
+	/// Descends from the nearest ancestor of parent that contains c. It stops at a leaf, or at the
+	/// deepest node with no child containing c.
+	/// </summary>
+	public static SelectionResult ResolveSelection(SourceCoordinates c, PresentableSemanticOutlineNode parent, IEnumerable<PresentableSemanticOutlineNode> rootNodes)
+	{
+		// Re-roots parent on its own chain so the search never starts inside a node that excludes
+		// the cursor.
+		parent = parent?.WalkParentChain(true)?.OfType<PresentableSemanticOutlineNode>()?.FirstOrDefault(o => o.InnerNode.EntireRange.Contains(c));
+		PresentableSemanticOutlineNode n, closestMatchInStatementContext, closestMatchInOverlappedContext;
+		for (; ; )
+		{
+			n = SelectionResolver.FindContainingNode(parent?.ChildrenIfCanRecurse ?? rootNodes, c, out closestMatchInOverlappedContext, out closestMatchInStatementContext);
+			if (n == null)
+			{
+				n = parent;
+				break;
+			}
+			else if (n.ChildrenIfCanRecurse.IsNullOrEmpty())
+				break;
+			else
+				parent = n;
+		}
+		var result = new SelectionResult { PrimaryNode = n };
+		// A neighbour is only chosen when the cursor did not land on a leaf. The next node after
+		// the cursor is preferred over the last node before it.
+		if (n == null || n.ChildrenIfCanRecurse?.Count > 0)
+		{
+			if (closestMatchInStatementContext != null)
+			{
+				result.SecondaryNode = closestMatchInStatementContext;
+				result.Highlight = SemanticTreeNodeHighlight.Top;
+			}
+			else if (closestMatchInOverlappedContext != null)
+			{
+				// Walks to the deepest last child so the highlight sits at the bottom of the
+				// preceding node.
+				while (closestMatchInOverlappedContext != null && closestMatchInOverlappedContext.ChildrenIfCanRecurse?.Count > 0)
+					closestMatchInOverlappedContext = closestMatchInOverlappedContext.ChildNodes?.Last();
+				result.SecondaryNode = closestMatchInOverlappedContext;
+				result.Highlight = SemanticTreeNodeHighlight.Bottom;
+			}
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Returns the first node containing position. Failing that, it returns the last childless node
+	/// whose lines span position. closestParentScope ends up as the last node ending before
+	/// position, and closestChildScope as the first node starting after it.
+	/// </summary>
+	static PresentableSemanticOutlineNode FindContainingNode(IEnumerable<PresentableSemanticOutlineNode> where, SourceCoordinates position, out PresentableSemanticOutlineNode closestParentScope, out PresentableSemanticOutlineNode closestChildScope)
+	{
+		PresentableSemanticOutlineNode containingNode = null;
+		PresentableSemanticOutlineNode closestMatchInOverlappedContext = null;
+		closestParentScope = closestChildScope = null;
+		foreach (var node in (where ?? (IEnumerable<PresentableSemanticOutlineNode>)new PresentableSemanticOutlineNode[0]).OfType<PresentableSemanticOutlineNode>())
+		{
+			var node_range = node.InnerNode.EntireRange;
+			if (node_range.Contains(position))
+			{
+				containingNode = node;
+				break;
+			}
+
+			if (position.Line >= node_range.InclusiveStart.Line && position.Line <= node_range.ExclusiveEnd.Line)
+				closestMatchInOverlappedContext = node;
+			if (node_range.ExclusiveEnd < position)
+				closestParentScope = node;
+			else if (node_range.InclusiveStart > position && closestChildScope == null)
+				closestChildScope = node;
+
+		}
+		// A line-overlap candidate with children is discarded, so only a leaf counts as an overlap
+		// match.
+		if (closestMatchInOverlappedContext?.ChildNodes?.Count > 0)
+			closestMatchInOverlappedContext = null;
+		return containingNode ?? closestMatchInOverlappedContext;
+	}
+}
+
+internal static class ReferenceEmitter
+{
+
+	/// <summary>
+	/// In Brief mode, non-atomic scopes are added as replaceable, with their auto-sibling children
+	/// added as header context. Otherwise the scope is added exactly.
+	/// </summary>
+	static void IncludePersistentScope(ReferenceBuilder psob, RootedSemanticOutlineNode scope, ReferencedNodeQuotingMode mode)
+	{
+		if ((mode is ReferencedNodeQuotingMode.Brief) && (scope.Flags & SemanticOutlineNodeFlags.ExportedAtomically) == 0)
+		{
+			psob.AddNode(scope, DescribedNodeType.ReferencedReplaceable);
+			foreach (var child in scope.ChildNodes.AllNodes)
+				if ((child.Flags & SemanticOutlineNodeFlags.NoAutoSibling) == 0)
+					psob.AddNode(child, DescribedNodeType.HeaderContext);
+		}
+		else
+			psob.AddNode(scope, DescribedNodeType.ReferencedExact);
+
+
+		// Sibling headers are added only while nestingLevel is 0. Each ancestor raises it by one,
+		// and a decrement in the same pass keeps it at 0, so the next ancestor up also contributes
+		// its siblings.
+		int nestingLevel = 0;
+		var siblingHost = scope;
+		for (var p = scope.Parent; p != null; p = p.Parent)
+		{
+			if ((mode is ReferencedNodeQuotingMode.Full f) && f.Parameters.IncludeCondensedSiblings)
+			{
+				if (nestingLevel == 0 && (p.Flags & SemanticOutlineNodeFlags.NonAutoSiblingScope) != 0)
+				{
+					siblingHost = p;
+					nestingLevel--;
+				}
+				else if (nestingLevel == 0)
+				{
+					// siblingHost is skipped because it is already added as the scope or as an
+					// ancestor.
+					foreach (var child in p.ChildNodes.AllNodes)
+						if ((child.Flags & SemanticOutlineNodeFlags.NoAutoSibling) == 0 && !ReferenceEquals(child, siblingHost))
+							psob.AddNode(child, DescribedNodeType.HeaderContext);
+
+					if ((p.Flags & SemanticOutlineNodeFlags.PassThroughSiblingWise) != 0)
+					{
+						nestingLevel--;
+						siblingHost = p;
+					}
+				}
+			}
+			psob.AddNode(p, DescribedNodeType.ReferencedReplaceable);
+			nestingLevel++;
+		}
+
+		if (mode is ReferencedNodeQuotingMode.Full f2 && f2.Parameters.IncludeImportStatements)
+			psob.IncludeGloballyUsedItems();
+	}
+
+	public static Document BuildReferences(ReferenceRequest cache, WrappedSemanticOutline baseOutline, params PersistentScope[] scopes)
+	{
+		var psob = new ReferenceBuilder(baseOutline, cache.Scanner);
+		foreach (var scope in scopes)
+		{
+			var nodeRef = scope.Node;
+			// Invalid references, and references that no longer resolve in the outline, are
+			// skipped silently.
+			if (!nodeRef.IsValid)
+				continue;
+			var node = baseOutline.LookupNode(scope.Node);
+			if (node != null)
+				ReferenceEmitter.IncludePersistentScope(psob, node, scope.Mode);
+		}
+		return psob.Finalize(baseOutline, cache);
+	}
+
+}
+
+public class SemanticPatchSet : EventContext
+{
+	public struct ReferenceEntry
+	{
+		public Document Reference;
+		public string Label;
+	}
+
+	readonly List<ReferenceEntry> _references = new List<ReferenceEntry>();
+	readonly List<PersistentScope> _requestedScopes = new List<PersistentScope>();
+
+	/// <summary>
+	/// Returns a copy, so callers cannot change the requested scopes.
+	/// </summary>
+	public PersistentScope[] Scopes => _requestedScopes.ToArray();
+
+	public void AddScope(PersistentScope scope) => _requestedScopes.Add(scope);
+
+	public void AddReference(Document reference, string label) => _references.Add(new ReferenceEntry { Reference = reference, Label = label });
+
+	public ReferenceEntry[] References => _references.ToArray();
+
+	public class FileEditSet
+	{
+		public readonly DocumentPath Path;
+		public CoarseTextEdit[] Edits => editList.ToArray();
+		protected readonly List<CoarseTextEdit> editList = new List<CoarseTextEdit>();
+		public FileEditSet(DocumentPath file) => Path = file;
+	}
+	private class FileEditAccumulator : FileEditSet
+	{
+		public FileEditAccumulator(DocumentPath file) : base(file) { }
+		internal void Append(CoarseTextEdit edit) => editList.Add(edit);
+	}
+	Dictionary<DocumentPath, FileEditAccumulator> _index = new Dictionary<DocumentPath, FileEditAccumulator>();
+
+	public FileEditSet[] FileEdits => _index.Values.Select(i => (FileEditSet)i).ToArray();
+	/// <summary>
+	/// Groups edits by file. Within each file, they stay in the order they were added.
+	/// </summary>
+	public void AddEdit(CoarseTextEdit edit) => _index.GetOrInsert(edit.File, f => new FileEditAccumulator(f)).Append(edit);
+}

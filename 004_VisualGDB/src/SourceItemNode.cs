@@ -1,0 +1,294 @@
+using System.Collections.Generic;
+using System.Linq;
+using MeldeTia.Tools;
+
+class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
+{
+ public class BrowseObject
+ {
+ protected readonly SourceItemNode owner;
+ protected readonly BuildSystemBase _Project;
+ public BrowseObject(BuildSystemBase project, SourceItemNode item)
+ {
+ _Project = project;
+ owner = item;
+ }
+ public string Name
+ {
+ get
+ {
+ return owner.Label;
+ }
+ }
+ public string FullPath
+ {
+ get
+ {
+ return owner.SourceItem?.FullPath;
+ }
+ }
+ }
+ public bool HasError
+ {
+ get
+ {
+ return hasError;
+ }
+ set
+ {
+ // Clearing the error restores the target's own icon rather than a fixed default.
+ IconIndex = value ? ExternalProjectImages.ExternalProjectImageIndex.Error : SourceItem.j;
+ hasError = value;
+ }
+ }
+ public BuildTarget2 SourceItem;
+ System.Type itemType;
+ bool hasError;
+ readonly bool isStandalone;
+ public SourceItemNode(BuildSystemBase buildSystem, BuildTarget2 item, bool standalone = false, bool deferUpdate = false) : base(buildSystem, true)
+ {
+ this.SourceItem= item;
+ isStandalone= standalone;
+ // A standalone node gets browse settings built from the build system alone, skipping the path
+ // lookup and the path and type checks in CanShowItem.
+ if (standalone)
+ {
+ Path2= new BrowseSettings(buildSystem.x,buildSystem.x);
+ }
+ else
+ {
+ Path2= buildSystem.h1(item.FullPath);
+ // When the lookup yields no path, shared default settings are used instead.
+ if (Path2.n==null)
+ Path2=BrowseSettings.k;
+ }
+ itemType= item.GetType();
+ Style= DefaultFolderKind.a;
+ IconIndex= item.j;
+ // With deferUpdate set, children are built later by an explicit CanShowItem call.
+ if (!deferUpdate)
+ CanShowItem(item);
+ Commands= new SourceItemCommands(project,item);
+ }
+ protected virtual IIdentifiable[] GetExtraNodes()
+ {
+ return new IIdentifiable[0];
+ }
+ protected virtual bool ShouldGroup(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FilterDefinition filter)
+ {
+ return false;
+ }
+ protected virtual IEnumerable<IIdentifiable> GroupChildren(IEnumerable<SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode> files)
+ {
+ return null;
+ }
+ /// <summary>
+ /// Accepts only a target with a path; once bound, the node refuses targets with a different path.
+ /// </summary>
+ public override bool CanShowItem(object obj)
+ {
+ BuildTarget2 target = obj as BuildTarget2;
+ if (target?.FullPath==null)
+ return false;
+ if (this.SourceItem?.FullPath!=null && this.SourceItem.FullPath!=target.FullPath)
+ return false;
+ this.SourceItem=target;
+ this.ShortName = target.p ?? PathUtil2.Canonicalize(target.FullPath);
+ BrowseSettings settings;
+ if (!isStandalone)
+ {
+ settings = this.Path2;
+ // A non-standalone node also rejects targets outside its browse path or of another runtime type
+ // than the first target.
+ if (!settings.o(target.FullPath) || target.GetType()!=itemType)
+ return false;
+ }
+ // Null collections are treated as empty, so a target without sources yields an empty tree.
+ var files = target.n.EnsureNotNull()
+ .Select(file => new SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode(file.h.g(target.h), this.SourceItem, Permissions.None))
+ .Concat(target.l.EnsureNotNull()
+ .Select(entry => new SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode(entry.g(target.h), this.SourceItem, Permissions.None)))
+ .ToArray();
+ Dictionary<string, SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FilterDefinition> filters = new Dictionary<string, SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FilterDefinition>();
+ var fallbackCategory = VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories.SourceFileCategory.MakeFallbackCategory(ExternalProjectImages.ExternalProjectImageIndex.File_Generic);
+ foreach (var file in files)
+ {
+ // Files whose extension matches no known category fall into a shared generic category.
+ var category = project.a.b.e(PathUtil2.ToFullPath(file.FileExtension)) ?? fallbackCategory;
+ SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FilterDefinition
+ filter;
+ // One filter per category name; categories sharing a name are merged into one filter.
+ if (!filters.TryGetValue(category.FilterName, out filter))
+ filter = filters[category.FilterName] = new SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FilterDefinition(category, target);
+ file.kind = category.AssignedIconKey;
+ filter.Items.Add(file);
+ }
+ // Falls back to the target's owner folder when the target has no folder of its own.
+ FolderInfo folder = target.h ?? target.a.a;
+ if (project.t1.GroupSourcesByTypes)
+ {
+ foreach (var filter in filters.Values)
+ {
+ // Custom grouping only reshapes file nodes; other nodes already in the filter are kept after the
+ // grouped ones.
+ if (ShouldGroup(filter))
+ filter.Items = GroupChildren(filter.Items.OfType<SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode>()).Concat(filter.Items.Where(node => !(node is SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode))).ToList();
+ else if (project.t1.GroupSourcesByPaths)
+ filter.Items = ResolveItems(project.t1.GroupSourcesByPaths, folder, filter.Items, this.SourceItem, SortOptions.b, target.q, null).ToList();
+ }
+ // Extra nodes come first, then filters ordered by priority.
+ UpdateChildrenRecursively2(GetExtraNodes().Concat(filters.Values.OrderBy(x=>x.Priority).Cast<IIdentifiable>()));
+ }
+ else
+ {
+ IEnumerable<IIdentifiable> nodes;
+ // A null filter asks subclasses whether to group the ungrouped flat file list.
+ if (ShouldGroup(null))
+ nodes = GroupChildren(files);
+ else
+ {
+ nodes = ResolveItems(project.t1.GroupSourcesByPaths, folder, files, this.SourceItem, SortOptions.b, target.q, null);
+ }
+ UpdateChildrenRecursively2(GetExtraNodes().Concat(nodes));
+ }
+ return true;
+ }
+ protected virtual object CreateBrowseObject(){ return new BrowseObject(project,this); }
+ /// <summary>
+ /// Sealed so subclasses extend the property list through AddProperties and CreateBrowseObject
+ /// instead.
+ /// </summary>
+ public sealed override BrowseNode CreateProperties()
+ {
+ PropertyBag properties = new PropertyBag(CreateBrowseObject(), Label, "Target Properties");
+ List<SourceFileItem>
+ items = new List<SourceFileItem>();
+ AddProperties(items);
+ properties.d_2=items.ToArray();
+ return properties;
+ }
+ protected virtual void AddProperties(List<SourceFileItem>
+ items)
+ {
+ NodeHelper helper;
+ items.AddRange(project.c_6.e(this, null, out helper));
+ }
+ public virtual IconKind ItemKind
+ {
+ get
+ {
+ return IconKind.d;
+ }
+ }
+ public virtual string Caption
+ {
+ get
+ {
+ return null;
+ }
+ }
+ public virtual bool IsLink
+ {
+ get
+ {
+ return false;
+ }
+ }
+ BuildTarget2 ITargetHolder<BuildTarget2>.Value2
+ {
+ get
+ {
+ return SourceItem;
+ }
+ }
+ public virtual void SetProjectName(string name)
+ {
+ }
+ public virtual void OnNameChanged(string name)
+ {
+ }
+ protected class SourceItemCommands : ValueEditorNode, ICommandTarget, ICommandHandler
+ {
+ public override void ExecuteCommand(CommandArgs args, object command)
+ {
+ if (command is CommandId2 id)
+ {
+ switch (id)
+ {
+ case CommandId2.e:
+ CommandServiceRegistry.a_16_2_2_2_2();
+ return;
+ case CommandId2.h2:
+ CommandServiceRegistry.z(true);
+ return;
+ }
+ }
+ if (command is SelectionKind selection)
+ {
+ if (selection==SelectionKind.g)
+ {
+ CommandServiceRegistry.q1();
+ return;
+ }
+ }
+ if (command is CommandGroup group)
+ {
+ switch (group)
+ {
+ case CommandGroup.g:
+ CommandServiceRegistry.v1();
+ return;
+ case CommandGroup.l:
+ CommandServiceRegistry.v1(null,false,true);
+ return;
+ }
+ }
+ // Commands not handled above fall through to the base editor.
+ base.ExecuteCommand(args, command);
+ }
+ public MenuItem2[] QueryCommands(object context)
+ {
+ if (context is ContextKind kind)
+ {
+ if (kind==ContextKind.x)
+ return CommandServiceRegistry.c1();
+ }
+ return null;
+ }
+ public override bool? GetCommandState(object command)
+ {
+ if (command is CommandId2 id)
+ {
+ switch (id)
+ {
+ case CommandId2.e:
+ // The two commands are mutually exclusive: exactly one is enabled for the current mode.
+ return CommandServiceRegistry.c_4.b==NodeMode.e;
+ case CommandId2.h2:
+ return CommandServiceRegistry.c_4.b!=NodeMode.e;
+ }
+ }
+ if (command is SelectionKind selection)
+ {
+ if (selection==SelectionKind.g)
+ return true;
+ }
+ if (command is CommandGroup group)
+ {
+ switch (group)
+ {
+ case CommandGroup.l:
+ case CommandGroup.l9:
+ return CommandServiceRegistry.a1_2();
+ case CommandGroup.c:
+ // This group is always reported disabled for targets.
+ return false;
+ }
+ }
+ return base.GetCommandState(command);
+ }
+ public SourceItemCommands(BuildSystemBase buildSystem, BuildTarget2 item, CommandId2? command = null) : base(buildSystem, item, null, command)
+ {
+ }
+ }
+}

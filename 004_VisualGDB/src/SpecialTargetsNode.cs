@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+
+internal class SpecialTargetsNode : ProjectSettingsBase<SpecialTargetsSource>
+{
+	public SpecialTargetsNode(BuildSystemBase buildSystem, SpecialTargetsSource source)
+		: base(buildSystem, "Special Targets", ExternalProjectImages.ExternalProjectImageIndex.Folder_Normal_Closed, ExternalProjectImages.ExternalProjectImageIndex.Folder_Normal_Open, source, true)
+	{
+		// Suffix ":targets" separates this node from the folder and the components node sharing
+		// the same path.
+		Identity = new BrowseSettings(source.a?.FullPath + ":targets");
+		IsSelectable(source);
+	}
+
+	protected override string GetLabel(SpecialTargetsSource source)
+	{
+		// Label differs from the "Special Targets" name passed to the base.
+		return "Targets";
+	}
+
+	protected override IEnumerable<IIdentifiable> GetChildren(SpecialTargetsSource source)
+	{
+		return source.a.b();
+	}
+
+	public override bool IsSelectable(object obj)
+	{
+		return base.IsSelectable(obj);
+	}
+}

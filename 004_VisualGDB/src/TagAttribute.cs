@@ -1,0 +1,13 @@
+using System;
+using UsbDriverTool;
+
+/// <summary>
+/// Carries no data; only its presence on a target matters.
+/// </summary>
+public class TagAttribute : Attribute
+{
+	public TagAttribute()
+		: base()
+	{
+	}
+}

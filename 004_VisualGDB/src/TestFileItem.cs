@@ -1,0 +1,105 @@
+using System.Linq;
+using MeldeTia.Tools;
+using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
+
+internal class TestFileItem : ProjectNodeBase
+{
+    public TestFileInfo CurrentState { get; private set; }
+
+    public TestFileItem(MbedProjectSubsystem project, TestFileInfo info)
+        : base(project, false)
+    {
+        // When c is set the node shows the test name as loading; otherwise it shows the canonical
+        // path with the excluded icon.
+        if (info.c)
+        {
+            m_2 = dh2.ExternalProjectImageIndex.Test;
+            j1 = info.d.Name + " (loading...)";
+        }
+        else
+        {
+            m_2 = dh2.ExternalProjectImageIndex.ExcludedTest;
+            j1 = PathUtil2.Canonicalize(info.d.FullPath);
+        }
+        g_2 = new TestFileItemState(project, info);
+    }
+
+    public override bool CanShowItem(object item)
+    {
+        TestFileInfo info = item as TestFileInfo;
+        if (info == null)
+            return false;
+
+        // Once a state is bound, only an item with the same test name and the same c flag may
+        // replace it; the first item is always accepted.
+        if (CurrentState != null)
+        {
+            if (CurrentState.d.Name != info.d.Name)
+                return false;
+            if (CurrentState.c != info.c)
+                return false;
+        }
+
+        // The accepted item becomes the current state, so later matches compare against it.
+        CurrentState = info;
+        return true;
+    }
+
+    private class TestFileItemState : ICommandHandler, ITransformer, ITestCaseProvider
+    {
+        private readonly MbedProjectSubsystem _Project;
+        private readonly TestFileInfo _Info;
+
+        public object NodeKind
+        {
+            get
+            {
+                return CommandId2.j;
+            }
+        }
+
+        public MbedTestCase TestCase
+        {
+            get
+            {
+                return _Info.d;
+            }
+        }
+
+        public TestFileItemState(MbedProjectSubsystem project, TestFileInfo info)
+        {
+            _Project = project;
+            _Info = info;
+        }
+
+        public bool? GetCommandState(object command)
+        {
+            if (command is CommandId2 && (CommandId2)command == CommandId2.g)
+                return true;
+            return null;
+        }
+
+        /// <summary>
+        /// A single node runs the same enable path as a multi-selection, with itself as the only
+        /// handler.
+        /// </summary>
+        public void ExecuteCommand(CommandArgs args, object command)
+        {
+            ICommandHandler[] unused;
+            Transform(args, command, new ICommandHandler[] { this }, out unused);
+        }
+
+        public void Transform(CommandArgs args, object command, ICommandHandler[] handlers, out ICommandHandler[] result)
+        {
+            result = null;
+            // Only command g is handled; it sets every selected provider's test case to Enabled,
+            // and result lists them.
+            if (command is CommandId2 && (CommandId2)command == CommandId2.g)
+            {
+                ITestCaseProvider[] providers = handlers.OfType<ITestCaseProvider>().ToArray();
+                _Project.SetTestCaseStates(DataExtensions.ArraySelect(providers, p => p.TestCase), MbedTestCaseState.Enabled);
+                result = providers;
+            }
+        }
+    }
+}

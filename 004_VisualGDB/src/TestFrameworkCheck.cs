@@ -1,0 +1,43 @@
+using BSPEngine;
+using MeldeTia.Tools;
+using System;
+using VisualGDB.Backend;
+using VisualGDB.Backend.Packages;
+using VisualGDB.Backend.ProjectLoadChecks;
+using VisualGDB.Interfaces.Plugins;
+
+class TestFrameworkCheck : IResolver2
+{
+	public CheckOutcome Resolve(IDataSourceContext context)
+	{
+		if (!AppHost.ActionRunner.Settings.Common.ProjectLoadChecks.CheckTestFrameworks)
+			return CheckOutcome.NotApplicable;
+		// The project's own build configuration takes precedence; the restored BSP's test
+		// framework is the fallback.
+		string tfpref = ((ProjectContext4)context.ConfigurationHost)?.BuildConfiguration?.TestFrameworkID;
+		if (tfpref == null)
+			tfpref = context.ConfigurationHost?.GetComponent<BspContext>()?.RestoredBSP?.TestFrameworkID;
+		string testFrameworkID = tfpref;
+
+		if (string.IsNullOrEmpty(testFrameworkID))
+			return CheckOutcome.Completed;
+		// The package prompt is raised only while the host has no project plugins loaded.
+		if (context.ConfigurationHost.ProjectPlugins == null)
+		{
+			var error = context.Packages.QueryPackageByID<DownloadablePackageCatalog.TFPSummary>(testFrameworkID);
+			// An ID unknown to the package catalog is an error, not a silent skip.
+			if (error == null)
+				throw new Exception("Don't know how to install " + testFrameworkID);
+			context.Bind(new TestFrameworkState { FrameworkId = testFrameworkID },
+				MessageKind.TestFramework,
+				new EmbeddedPackageCheck.MissingPackagePrompt(ProjectRepairPromptIcon.Test, error),
+				MessageOptions.Default);
+		}
+		return CheckOutcome.Completed;
+	}
+
+	private struct TestFrameworkState
+	{
+		public string FrameworkId;
+	}
+}

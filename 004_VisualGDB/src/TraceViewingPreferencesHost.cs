@@ -1,0 +1,11 @@
+using ZalmeZa.Debugging.Tracing;
+
+public class TraceViewingPreferencesHost : PreferencesBase
+{
+	public TraceViewingPreferences ViewPreferences
+	{
+		get { return GetPreferences(); }
+		// Assigning null stores default settings instead.
+		set { SetPreferences(value ?? new TraceViewingPreferences()); }
+	}
+}

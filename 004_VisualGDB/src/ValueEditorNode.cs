@@ -1,0 +1,40 @@
+/// <summary>
+/// Routes tree commands for a build target to the shared command registry.
+/// </summary>
+class ValueEditorNode : CommandHandlerBase<BuildSystemBase, BuildTarget2>
+{
+    public ValueEditorNode(BuildSystemBase owner, BuildTarget2 target, string name = null, CommandId2? commandId = null) : base(owner, target, name)
+    {
+        // Without a command id, the base class keeps its own command value.
+        if (commandId.HasValue)
+            CommandValue = commandId.Value;
+    }
+
+    public override bool? GetCommandState(object obj)
+    {
+        if (obj is CommandGroup)
+        {
+            // The primary group is always reported as enabled; other groups fall through to the
+            // base.
+            if ((CommandGroup)obj == CommandGroup.Primary)
+                return true;
+        }
+        else if (obj is CommandId2)
+            return CommandServiceRegistry.QueryState((CommandId2)obj, SelectionService, Context);
+        return base.GetCommandState(obj);
+    }
+
+    public override void ExecuteCommand(CommandArgs args, object value)
+    {
+        if (value is CommandGroup)
+        {
+            // Only the primary group runs the default command, scoped to this project; the base
+            // handler still runs afterwards.
+            if ((CommandGroup)value == CommandGroup.Primary)
+                CommandServiceRegistry.Default.Run(SelectionService, CommandServiceRegistry.GetScope(Project), Context);
+        }
+        else if (value is CommandId2)
+            CommandServiceRegistry.Execute((CommandId2)value, SelectionService, Context);
+        base.ExecuteCommand(args, value);
+    }
+}

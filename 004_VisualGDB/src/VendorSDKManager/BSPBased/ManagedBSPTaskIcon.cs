@@ -1,0 +1,18 @@
+using Dravidor;
+using System.Windows;
+using VisualGDB.VSIXProjectSupport;
+using ZalmeZa.Core.Settings;
+
+namespace VendorSDKManager.BSPBased
+{
+	/// <summary>
+	/// None is value 0 and the default.
+	/// </summary>
+	public enum ManagedBSPTaskIcon
+	{
+		None,
+		Configure,
+		Refresh,
+		Pack,
+	}
+}

@@ -1,0 +1,61 @@
+using System;
+using System.ComponentModel.Design;
+using System.Diagnostics.CodeAnalysis;
+using System.IO.Pipes;
+using System.Management;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+using System.Windows;
+using BSPEngine;
+using BSPEngine.BSPGen;
+using EnvDTE;
+using EnvDTE80;
+using Extensibility;
+using Microsoft.VisualStudio.CommandBars;
+using Microsoft.VisualStudio.OLE.Interop;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.Win32;
+using Dravidor;
+using MeldeTia;
+using MeldeTia.Cygwin;
+using MeldeTia.Serialization;
+using MeldeTia.Validators;
+using DravidorDevCore.Licensing;
+using DravidorDevCore.ManagedCommands;
+using DravidorDevCore.ProjectGen;
+using DravidorDevCore.Serialization;
+using DravidorDevCore.Settings;
+using DravidorDevCore.ThirdPartyAdapters.BinaryInformation;
+using DravidorDevCore.ToolWindows;
+using DravidorDevCore.ToolWindows.CMake.Configurator;
+using GardaTec;
+using GardaTec.Abstractions;
+using GardaTec.Extensions;
+using ZalmeZa;
+using ZalmeZa.GUI;
+using MeldeTia;
+using MeldeTia.Logging;
+using MeldeTia.DiagnosticInfo;
+using MeldeTia.XML;
+using Microsoft.VisualStudio.PlatformUI;
+using DravidorDevCore.PeripheralRegisters.RegisterWindow;
+
+namespace VisualGDB.Add_In
+{
+	/// <summary>
+	/// Activation reasons for the SSH Console tool window. The attribute names the group and gives
+	/// it no default flags.
+	/// </summary>
+	[ActivationReason("SSH Console", ActivationReasonFlags.None)]
+	public enum SSHConsoleActivationReason
+	{
+		/// <summary>
+		/// Raised for a starting debug session and implicit by default, while the group-level flags
+		/// stay None.
+		/// </summary>
+		[DebugSessionStarting(ActivationReasonFlags.ImplicitByDefault)]
+		SessionStarting,
+	}
+}

@@ -1,0 +1,9 @@
+namespace VisualGDB.Backend.AdvancedBuildLogs.Repair
+{
+	public enum AdvancedBuildRepairActionIcon
+	{
+		Find,
+		Help,
+		BrowseFolder,
+	}
+}

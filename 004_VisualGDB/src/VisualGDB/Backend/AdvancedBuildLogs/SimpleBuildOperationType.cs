@@ -1,0 +1,13 @@
+namespace VisualGDB.Backend.AdvancedBuildLogs
+{
+    /// <summary>
+    /// Configure runs the configure step apart from building.
+    /// </summary>
+    public enum SimpleBuildOperationType
+    {
+        Build,
+        Rebuild,
+        Clean,
+        Configure
+    }
+}

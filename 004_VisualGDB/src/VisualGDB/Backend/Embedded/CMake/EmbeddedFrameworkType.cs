@@ -1,0 +1,11 @@
+namespace VisualGDB.Backend.Embedded.CMake
+{
+	public enum EmbeddedFrameworkType
+	{
+		Unknown,
+		BSP,
+		EFP,
+		StandaloneEFP,
+		KEIL,
+	}
+}

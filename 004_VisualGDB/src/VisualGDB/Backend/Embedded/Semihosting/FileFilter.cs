@@ -1,0 +1,9 @@
+namespace VisualGDB.Backend.Embedded.Semihosting
+{
+	public enum FileFilter
+	{
+		All,
+		None,
+		OwnFilesOnly,
+	}
+}

@@ -1,0 +1,17 @@
+namespace VisualGDB.Backend.ProjectLoadChecks
+{
+	public enum ProjectRepairPromptIcon
+	{
+		None,
+		Build,
+		Chip,
+		Debug,
+		Warning,
+		Package,
+		Upgrade,
+		Linux,
+		Test,
+		Sync,
+		CMake,
+	}
+}

@@ -1,0 +1,11 @@
+namespace VisualGDB.Backend
+{
+	public enum ProjectReportType
+	{
+		Profiling,
+		Tracing,
+		Project,
+		CMake,
+		Kernel,
+	}
+}

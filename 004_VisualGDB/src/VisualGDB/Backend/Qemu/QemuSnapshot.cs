@@ -1,0 +1,45 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Diagnostics.Contracts;
+using System.Windows;
+using BSPEngine;
+using BSPEngine.BSPGen;
+using EnvDTE;
+using Microsoft.VisualStudio.Shell.Interop;
+using SharpCompress.Readers;
+using Dravidor;
+using VisualGDB.Backend;
+using MeldeTia;
+using MeldeTia.Logging;
+using MeldeTia.NamedPipes;
+using MeldeTia.Serialization;
+using DravidorDevCore;
+using DravidorDevCore.Serialization;
+using DravidorDevCore.ToolWindows;
+using DravidorDevCore.ThirdPartyAdapters.BinaryInformation;
+using GardaTec.Extensions;
+using DravidorDevCore.ProjectGen;
+using DravidorDevCore.ManagedCommands;
+using MeldeTia.WPFUtils;
+using MeldeTia.WPFUtils.DialogBox;
+using DravidorDevCore.ProjectCreation;
+using VirtualMachineController;
+using VirtualMachineController.Interfaces;
+using Microsoft.VisualStudio.Shell.Flavor;
+using ZalmeZa.GUI;
+
+namespace VisualGDB.Backend.Qemu
+{
+	/// <summary>
+	/// This is a mutable struct with public fields. default(QemuSnapshot) has null Name,
+	/// Description and Tag, a DateTime.MinValue Timestamp, and IsOffline set to false.
+	/// </summary>
+	public struct QemuSnapshot
+	{
+		public string Name;
+		public string Description;
+		public DateTime Timestamp;
+		public string Tag;
+		public bool IsOffline;
+	}
+}

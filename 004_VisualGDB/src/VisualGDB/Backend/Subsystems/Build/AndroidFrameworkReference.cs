@@ -1,0 +1,7 @@
+namespace VisualGDB.Backend.Subsystems.Build
+{
+	public struct AndroidFrameworkReference
+	{
+		public string FrameworkID;
+	}
+}

@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ComponentModel;
+
+namespace VisualGDB.Common_GUI.Configuration_editors
+{
+    partial class ProjectPropertiesEditModel : INotifyPropertyChanged, IDisposable
+    {
+        /// <summary>
+        /// Commits the open page, applies the configuration and writes the settings file; with a
+        /// migration callback the configuration is rebuilt from settings and the pages are
+        /// recreated unless the dialog is closing.
+        /// </summary>
+        public void Save(bool isClosing = false, ProjectVisitorCallback migrationCallback = null, string mainFileName = null, Action onSave = null)
+        {
+            SaveAttempted = true;
+            bool recreatePages = false;
+            SaveResult? saveResult = null;
+            VisualGDBProjectSettings2 settings = projectContext2.f;
+            // An explicit file name wins; otherwise the first non-null of the saved name and the
+            // two context paths is used.
+            if (mainFileName == null)
+                mainFileName = settings.SavedFileName ?? projectContext2.g ?? projectContext2.a;
+
+            if (currentConfig != null)
+            {
+                if (isReadOnly)
+                {
+                    if (currentPageHolder != null)
+                    {
+                        using (var scope = new EditScope(this))
+                            saveResult = SaveProjectSettings(currentPageHolder, scope);
+                    }
+                    else if (!currentConfig.c.a)
+                        recreatePages = true;
+                }
+
+                // Runs even when no page result was saved, so the toolchain is always applied to
+                // the current configuration.
+                currentConfig.n(toolchainConfig.g, toolchainConfig);
+
+                if (saveResult.HasValue && saveResult.Value.a)
+                {
+                    List<string> backupsToRestore;
+                    currentConfig.d(buildRunner.b, out backupsToRestore);
+                    buildRunner.h(null, t54.a);
+                }
+
+                buildRunner.k(toolchainConfig);
+            }
+
+            bool saveSettingsAtEnd = false;
+            isReadOnly = false;
+
+            if (onSave != null)
+                onSave();
+
+            // With a callback and this flag set, the settings file is written only after the
+            // callback and page rebuild; without a callback it is written now, and never when a
+            // debugger setup exists.
+            if (migrationCallback != null && ((PathSegments)currentConfig).q)
+                saveSettingsAtEnd = true;
+            else if (debuggerSetup == null)
+                SaveSettingsFile(mainFileName);
+
+            isReadOnly = false;
+
+            if (migrationCallback != null)
+            {
+                // A pending change that could not be committed would be lost when the
+                // configuration is rebuilt below, so the save stops here.
+                if (currentConfig != null && currentConfig.c != null && !currentConfig.c.a)
+                    throw new Exception("Internal error: cannot commit some of the pending changes. Please re-open the properties dialog.");
+
+                jc5 callbackResult = new jc5();
+                currentConfig = new ProjectConfiguration(settings, null, CollectIDELevelInfo(), false, null, IProjectBuildContext.e, debuggerSetup);
+                migrationCallback(toolchainConfig, currentConfig, callbackResult);
+
+                SettingsFileFilter filter = AppHost.ActionRunner.CsvService;
+                if (filter != null)
+                    filter.h1_2(v12.c);
+
+                // Built a second time so it picks up whatever the callback changed in the
+                // settings.
+                currentConfig = new ProjectConfiguration(settings, null, CollectIDELevelInfo(), false, null, IProjectBuildContext.e, debuggerSetup);
+                if (callbackResult.b)
+                {
+                    try
+                    {
+                        List<string> reloadedBackups;
+                        currentConfig.d(buildRunner.b, out reloadedBackups);
+                        buildRunner.b.t(toolchainConfig);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed reload is reported but does not stop the pages from being
+                        // recreated.
+                        Dialogs2.i1(ex);
+                    }
+
+                    recreatePages = true;
+                }
+            }
+
+            if (!isClosing && currentConfig != null)
+            {
+                PageSearchState searchState = new PageSearchState();
+                searchState.a = currentPageHolder?.Text;
+                if (recreatePages)
+                {
+                    using (var scope = new EditScope(this))
+                        RebuildPages(currentConfig, scope);
+                }
+
+                // Falls back to the first page when the previous page title is no longer found;
+                // this requires at least one page.
+                SelectedPage = onDemandPages.FirstOrDefault(searchState.b) ?? onDemandPages[0];
+            }
+
+            if (saveSettingsAtEnd)
+                SaveSettingsFile(mainFileName);
+
+            Unsaved = false;
+        }
+    }
+}

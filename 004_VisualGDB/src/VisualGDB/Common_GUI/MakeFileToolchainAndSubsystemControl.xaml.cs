@@ -1,0 +1,24 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Runtime.Serialization.Json;
+using VisualGDB.DeviceSupport.BSP;
+using VisualGDBExtensibility;
+using VisualGDBExtensibility.SmartConfigurators;
+using System.Runtime.CompilerServices;
+using VisualGDB.Dialogs;
+
+namespace VisualGDB.Common_GUI
+{
+    /// <summary>
+    /// Skipped sits between Queued and Running, so its integer value differs from its position in a
+    /// task's lifetime.
+    /// </summary>
+    public enum TrackableTaskStatus
+    {
+        Queued,
+        Skipped,
+        Running,
+        Succeeded,
+        Failed,
+    }
+}

@@ -1,0 +1,6 @@
+using talnenex.Utilities;
+using VisualGDB.Utils;
+
+namespace VisualGDB.ExternalProjectSubsystems.Embedded
+{
+}

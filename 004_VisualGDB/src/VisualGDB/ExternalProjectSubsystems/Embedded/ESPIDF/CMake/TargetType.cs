@@ -1,0 +1,15 @@
+using VisualGDB.NativeCMake;
+using VisualGDB.Utils;
+
+namespace VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake
+{
+    /// <summary>
+    /// Declared without a modifier, so it is internal to its assembly.
+    /// </summary>
+    enum TargetType
+    {
+        IDFComponent,
+        CustomComponent,
+        OtherTarget,
+    }
+}

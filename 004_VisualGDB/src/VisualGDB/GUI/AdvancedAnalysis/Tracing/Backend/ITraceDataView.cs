@@ -1,0 +1,21 @@
+namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend
+{
+	public enum TracepointTypeIcon
+	{
+		None,
+		KernelTracepoint,
+		Function,
+		InlineFunction,
+		Module,
+		SourceLine,
+		Unknown,
+		Folder
+	}
+
+	public enum VariableTraceMode
+	{
+		None,
+		Shallow,
+		Deep,
+	}
+}

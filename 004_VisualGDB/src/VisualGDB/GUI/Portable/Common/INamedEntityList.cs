@@ -1,0 +1,6 @@
+using VisualGDB.Utils;
+using System.Web;
+
+namespace VisualGDB.GUI.Portable.Common
+{
+}

@@ -1,0 +1,6 @@
+using BSPEngine.PropertyEntry.Enumerated;
+using VisualGDB.GUI.Portable;
+
+namespace VisualGDB.GUI.Portable.Embedded
+{
+}

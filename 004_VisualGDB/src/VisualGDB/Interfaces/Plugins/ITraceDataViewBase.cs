@@ -1,0 +1,11 @@
+namespace VisualGDB.Interfaces.Plugins
+{
+    public interface ITraceDataViewBase
+    {
+        string RelatedTraceFile { get; }
+
+        string PersistentViewID { get; }
+
+        string WindowTitle { get; }
+    }
+}

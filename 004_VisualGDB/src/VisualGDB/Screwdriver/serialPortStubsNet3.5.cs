@@ -1,0 +1,5 @@
+using System.IO.Ports;
+
+namespace VisualGDB.Screwdriver
+{
+}

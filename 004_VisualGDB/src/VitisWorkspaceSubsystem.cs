@@ -1,0 +1,341 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
+using VisualGDB.Integration.Xilinx.XilinxGUI;
+using static VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace;
+
+internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
+{
+	public AppView(XilinxVitisProject repository, ParsedApp app) : base(repository, app, true)
+	{
+		BrowseImageIndex = app.IsLibrary ? ExternalProjectImages.ExternalProjectImageIndex.Library : ExternalProjectImages.ExternalProjectImageIndex.EmbeddedApp;
+	}
+
+	protected override bool MatchesLibraryFlag(ParsedApp other)
+	{
+		return Item.IsLibrary == other.IsLibrary;
+	}
+
+	public ParsedApp App => Item;
+
+	protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ParsedApp>.BrowseObject CreateAppBrowseObject()
+	{
+		// Library apps are labelled "Library" in the browse panel; everything else is labelled
+		// "Application".
+		return new BrowseObjectImpl(this).Annotate(kLocation, App.IsLibrary ? "Library" : "Application");
+	}
+
+	protected override void SetLabel(ParsedApp a)
+	{
+		base.SetLabel(a);
+	}
+
+	/// <summary>
+	/// Library apps get only the base items. Other apps also list the nodes the navigator
+	/// associates with them; the CPU-config node it returns is discarded.
+	/// </summary>
+	protected override void AddAppItems(List<SourceFileItem> target)
+	{
+		base.AddAppItems(target);
+		if (!Item.IsLibrary)
+		{
+			NodeHelper aCPUConfigNode;
+			target.AddRange(Repository.Navigator.GetAssociatedNodes(this, null, out aCPUConfigNode));
+		}
+	}
+
+	public override object AppKind => CommandId2.OpenWithDefault;
+
+	/// <summary>
+	/// Returning null from this method hides a command, true enables it, and any other case falls
+	/// through to the base class.
+	/// </summary>
+	protected override bool? GetCheckState(object id)
+	{
+		var commandId = id as CommandId2?;
+		if(commandId != null)
+		{
+			switch(commandId.Value)
+			{
+				case CommandId2.ConfigureBSP:
+				case CommandId2.Build:
+				case CommandId2.Rebuild:
+					// Build, rebuild and BSP configuration stay enabled unless the runtime reports
+					// itself locked. A missing CsvService counts as unlocked, because null !=
+					// true.
+					return AppHost.ActionRunner.CsvService?.RuntimeLocked != true;
+				case CommandId2.GenericQuickOpenCommand:
+					return true;
+				// A library cannot be started or opened as a folder, so these two commands are
+				// enabled only for non-library apps.
+				case CommandId2.SetAsStartupProject:
+				case CommandId2.OpenContainingFolder:
+					return !Item.IsLibrary;
+			}
+		}
+		else if(id is CommandGroup)
+		{
+			switch((CommandGroup)id)
+			{
+				case CommandGroup.RunApplication:
+				case CommandGroup.DebugApplication:
+					return true;
+
+				// Profiling is hidden (null) for non-library apps. Libraries fall through to the
+				// base class instead.
+				case CommandGroup.ProfileApplication:
+					if (!Item.IsLibrary)
+						return null;
+					break;
+			}
+		}
+
+		return base.GetCheckState(id);
+	}
+
+	protected override void SetCheckState(CommandArgs owner, object id)
+	{
+		var commandId = id as CommandId2?;
+		if(commandId != null)
+		{
+			switch(commandId.Value)
+			{
+				case CommandId2.Build:
+					// The second argument separates Build (false) from Rebuild (true). Both queue
+					// only this one app as the template.
+					Repository.QueueBuildRequest(new ProjectEntry.TemplateEntry { Templates = new IIdentifiable[] { Item } }, false, false);
+					return;
+
+				case CommandId2.Rebuild:
+					Repository.QueueBuildRequest(new ProjectEntry.TemplateEntry { Templates = new IIdentifiable[] { Item } }, true, false);
+					return;
+
+				case CommandId2.SetAsStartupProject:
+					Repository.SelectStartupApplication(this);
+					return;
+
+				// The chain is app -> platform -> system -> active-configuration mapping ->
+				// domain. The domain is matched by the mapping's DomainName across all domain
+				// groups. Any missing link throws with the app name, so the BSP is never
+				// configured against a guessed domain.
+				case CommandId2.ConfigureBSP:
+				{
+					var ws = Item.ContainingWorkspace;
+					var platform = ws?.TryLookupPlatformForApp(Item);
+
+					if (platform == null)
+						throw new Exception("Failed to locate the platform for " + Item.Name);
+
+					var system = ws.Systems.FirstOrDefault(s => s.Name == Item.System) ?? throw new Exception("Failed to locate the system for " + Item.Name);
+					// If the system has no active configuration, this step throws instead of
+					// continuing with an empty mapping.
+					var mapping = system.ActiveConfiguration?.AppMappings.FirstOrDefault(m => m.AppName == Item.Name) ?? throw new Exception("Failed to locate app mapping for " + Item.Name);
+					var domain = platform.DomainGroups.SelectMany(g => g.Domains).FirstOrDefault(d => d.Name == mapping.DomainName);
+
+					if (domain == null)
+						throw new Exception("Failed to locate the domain for " + Item.Name);
+
+					Repository.ConfigureBsp(() => new ISelectableXilinxBSPScope[] { new XilinxBSPConfigurationContext(Repository.XsctInstance, domain.MakeDescriptor(), false) });
+					return;
+				}
+
+				case CommandId2.OpenContainingFolder:
+					Repository.Navigator.OpenContainingFolder(this);
+					return;
+
+				case CommandId2.GenericQuickOpenCommand:
+					Repository.Navigator.QuickOpen(Item.Name);
+					return;
+			}
+		}
+		else if(id is CommandGroup)
+		{
+			var group = (CommandGroup)id;
+			if (group == CommandGroup.RunApplication || group == CommandGroup.DebugApplication)
+			{
+				// Run and Debug share one entry point; the flag is true only for Debug.
+				Repository.LaunchApplicationDebug(this, group == CommandGroup.DebugApplication);
+				return;
+			}
+		}
+
+		base.SetCheckState(owner, id);
+	}
+
+	public string GetAppToolchain(ParsedVitisWorkspace workspace)
+	{
+		return workspace.LookupToolchainForApp(Item);
+	}
+
+	/// <summary>
+	/// The paths are written with forward slashes, e.g. C:\w\hw.xsa becomes C:/w/hw.xsa.
+	/// </summary>
+	protected override void CollectPaths(ParsedVitisWorkspace a, ref TargetItemBase<ParsedApp>.BuildPaths args)
+	{
+		base.CollectPaths(a, ref args);
+		// The platform whose file matches the app's platform is preferred, otherwise the first
+		// external platform. Only the first hardware configuration's XSA is used. If any step is
+		// missing, the hardware file stays as the base class left it.
+		var xsa = (a.ExternalPlatforms.FirstOrDefault(p => p.PlatformFile == Item.Platform) ?? a.ExternalPlatforms.FirstOrDefault())?.HardwareConfigurations?.FirstOrDefault()?.XSAFile;
+
+		if (xsa != null)
+			args.HardwareFile = Path.GetFullPath(xsa).Replace('\\', '/');
+
+		// The debug CPU is set only when the app names a CPU instance; otherwise the base value is
+		// kept.
+		if (Item.CPUInstance != null)
+			args.DebugCPUName = AppDebuggableCpu;
+
+		// This falls back to the first platform when no platform is mapped to the app. If the
+		// workspace has no platforms at all, this dereferences null.
+		var domain = (a.TryLookupPlatformForApp(Item) ?? a.Platforms.FirstOrDefault()).FSBLDomain;
+
+		if (domain != null)
+		{
+			// A boot loader is passed only when the FSBL domain has a built-in app with a known
+			// path. Its CPU name is translated into the debuggable form.
+			if (domain.BuiltInApp?.FullPath != null)
+			{
+				args.FSBLFile = domain.BuiltInApp.FullPath.Replace('\\', '/');
+				args.FSBLCPUName = ParsedVitisWorkspace.TranslateCPUInstanceToDebuggableCPUName(domain.CPUName);
+			}
+		}
+	}
+
+	public string AppDebuggableCpu => Item.DebuggableCPUName;
+
+	BrowseSettings IProjectTarget.ProjectBrowser => Identity;
+
+	public class BrowseObjectImpl : BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ParsedApp>.BrowseObjectBase<AppView>
+	{
+		public string Name => Object?.Name;
+		public string Location => Object?.BaseDirectory;
+		public string TargetProcessor => Object?.CPUInstance;
+		public string DebuggableTarget => Object?.DebuggableCPUName;
+
+		public BrowseObjectImpl(AppView item) : base(item)
+		{
+		}
+	}
+}
+
+internal class SpecialAppTarget : TargetItemBase<SpecialApp>, IProjectTarget
+{
+	public SpecialAppTarget(XilinxVitisProject repository, SpecialApp app) : base(repository, app, true)
+	{
+		BrowseImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Console;
+	}
+
+	/// <summary>
+	/// Returns null when the item has no containing domain or BSP. The workspace argument is not
+	/// used.
+	/// </summary>
+	public string GetSpecialToolchain(ParsedVitisWorkspace workspace)
+	{
+		return Item?.ContainingDomain?.BSP?.ToolchainTarget;
+	}
+
+	protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, SpecialApp>.BrowseObject CreateAppBrowseObject()
+	{
+		return new BrowseObjectImpl(this).Annotate(kLocation, "Special Application");
+	}
+
+	public override object AppKind => CommandId2.OpenWithDefault;
+
+	/// <summary>
+	/// Starting this app is always allowed. Run and Debug are enabled unless the runtime is locked.
+	/// </summary>
+	protected override bool? GetCheckState(object id)
+	{
+		var commandId = id as CommandId2?;
+		if (commandId != null)
+		{
+			if (commandId.Value == CommandId2.SetAsStartupProject)
+				return true;
+		}
+		else if (id is CommandGroup)
+		{
+			var group = (CommandGroup)id;
+			if (group == CommandGroup.RunApplication || group == CommandGroup.DebugApplication)
+				return AppHost.ActionRunner.CsvService?.RuntimeLocked != true;
+		}
+
+		return base.GetCheckState(id);
+	}
+
+	protected override void SetCheckState(CommandArgs owner, object id)
+	{
+		var commandId = id as CommandId2?;
+		if (commandId != null)
+		{
+			if (commandId.Value == CommandId2.SetAsStartupProject)
+			{
+				Repository.SelectStartupApplication(this);
+				return;
+			}
+		}
+		else if (id is CommandGroup)
+		{
+			var group = (CommandGroup)id;
+			if (group == CommandGroup.RunApplication || group == CommandGroup.DebugApplication)
+			{
+				Repository.LaunchApplicationDebug(this, group == CommandGroup.DebugApplication);
+				return;
+			}
+		}
+
+		base.SetCheckState(owner, id);
+	}
+
+	protected override void CollectPaths(ParsedVitisWorkspace a, ref TargetItemBase<SpecialApp>.BuildPaths args)
+	{
+		base.CollectPaths(a, ref args);
+		// Special apps always clear the boot-loader path, so any inherited FSBL is not loaded
+		// before them.
+		args.FSBLFile = "";
+
+		// The hardware file comes from the containing platform's XSA, without resolving it to a
+		// full path. It is null if the domain or platform is missing.
+		args.HardwareFile = Item.ContainingDomain?.ContainingPlatform?.XSAFile?.Replace('\\', '/');
+		args.DebugCPUName = ParsedVitisWorkspace.TranslateCPUInstanceToDebuggableCPUName(Item.ContainingDomain?.CPUName);
+	}
+
+	public string SpecialDebuggableCpu => null;
+
+	BrowseSettings IProjectTarget.ProjectBrowser => Identity;
+
+	public class BrowseObjectImpl : BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, SpecialApp>.BrowseObjectBase<SpecialAppTarget>
+	{
+		public string Name => Object?.Name;
+		public string Location => Object?.BaseDirectory;
+
+		public BrowseObjectImpl(SpecialAppTarget item) : base(item)
+		{
+		}
+	}
+}
+
+
+/// <summary>
+/// This folder node always shows the fixed name "System Apps" and lists the folder's Apps as its
+/// children.
+/// </summary>
+internal class SystemAppsFolder : FolderNodeBase<FolderModel, XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget>
+{
+	public SystemAppsFolder(XilinxVitisProject repository, FolderModel folder, ProjectViewFactory factory) : base(repository, "System Apps", ExternalProjectImages.ExternalProjectImageIndex.Folder_Filter_Closed, ExternalProjectImages.ExternalProjectImageIndex.Folder_Filter_Open, factory, folder, false)
+	{
+		Identity = new BrowseSettings(folder.UniqueID);
+	}
+
+	protected override string GetFolderName(FolderModel folder)
+	{
+		return "System Apps";
+	}
+
+	protected override IEnumerable<IIdentifiable> GetFolderChildren(FolderModel folder)
+	{
+		return folder.Apps;
+	}
+}

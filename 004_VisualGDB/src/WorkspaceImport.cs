@@ -1,0 +1,118 @@
+using System.Linq;
+using MeldeTia.Tools;
+
+/// <summary>
+/// Hosts the wizard that adds a domain and application to a platform already present in an imported
+/// workspace.
+/// </summary>
+internal static class WorkspaceImport
+{
+	public static void ShowImportWizard(IWorkspaceModel context, VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace workspace, string platformName, string prePopParam)
+	{
+		var info = new ImportWizardData { WorkspacePath = workspace.FullPath, PlatformName = platformName };
+
+		VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.VitisTypes.DomainProperties[] existingDomains = null;
+		string[] HLs = null;
+		// Fails before any UI is shown when the named platform is not in the parsed workspace.
+		var platform = workspace.Platforms.FirstOrDefault(p => p.Name == platformName) ?? throw new System.Exception("Unrecognized platform: " + platformName);
+		System.Func<Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter, int> querySoftwareHierarchy = progressAction =>
+		{
+			// The platform is loaded first so that existing domains can be queried for it; if that
+			// fails, existingDomains stays null and the app list is still attempted.
+			try
+			{
+				context.u(platformName);
+				progressAction.ReportTaskCompletion(true);
+				existingDomains = context.s1().ArraySelect(d => context.z(d));
+			}
+			catch
+			{
+			}
+
+			try
+			{
+				HLs = System.Linq.Enumerable.Concat(context.l1.o(null), context.l1.i()).ToArray();
+			}
+			catch
+			{
+			}
+
+			return 0;
+		};
+		context.g(querySoftwareHierarchy, "Analyzing workspace", 500, new string[]
+		{
+			"Loading platform...",
+			"Querying existing domains...",
+			"Querying existing apps..."
+		});
+
+		var domain = new VisualGDB.WPF.Wizards.Embedded.Xilinx.NewXilinxDomainPage().Controller;
+		domain.ConfigurePage += _ =>
+		{
+			// Unlike the platform wizard, the domain page receives the platform's XSA file and the
+			// existing domains, so it can see which names are already taken.
+			domain.Initialize(context, platform.XSAFile, existingDomains);
+		};
+		domain.ExportData += _ =>
+		{
+			info.DomainParams = domain.DomainParameters;
+		};
+
+		var app = new VisualGDB.WPF.Wizards.Embedded.Xilinx.NewXilinxAppPage().Controller;
+		app.ConfigurePage += _ =>
+		{
+			app.Initialize(context, info.DomainParams, platform.XSAFile, "Application", HLs, prePopParam, false);
+		};
+		app.ExportData += _ =>
+		{
+			info.AppParams = app.Parameters;
+		};
+
+		var w = new Dravidor.GUI.Portable.Dialogs.WizardWindow(AppHost.z1, "New Xilinx Platform", new Dravidor.GUI.Portable.Dialogs.WizardPageController[] { domain, app }) { Width = 870, Height = 700 };
+		Dravidor.GUI.Portable.Legacy.ItemizedAction<int> wizard = progressAction =>
+		{
+			return create(info, context, progressAction);
+		};
+
+		w.Controller.WizardFinishing += (s1, e) =>
+		{
+			// Three labels for three steps; the first step reloads the platform by name in case
+			// the workspace state changed while the wizard was open.
+			AppHost.ActionRunner.g_2<int>(new Dravidor.GUI.Portable.Legacy.ItemizedAction<int>(wizard), "Creating Hardware Platform", default(ErrorHandler), new string[]
+			{
+				"Loading platform...",
+                "Creating Domain...",
+				"Creating app..."
+			});
+		};
+		AppHost.d3(w);
+	}
+
+	private static int create(ImportWizardData info, IWorkspaceModel context, Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter progressAction)
+	{
+		progressAction.ReportTaskProgress(-1, -1, null);
+		using (new ProgressScope(context, progressAction))
+		{
+			// The domain and app calls below refer to this platform by name, so it has to be
+			// loaded first.
+			context.u(info.PlatformName);
+			progressAction.ReportTaskCompletion(true);
+
+			context.v(info.DomainParams.f, info.DomainParams.c, info.DomainParams.d, "cpp", info.DomainParams.b, info.AppParams.a);
+			progressAction.ReportTaskCompletion(true);
+
+			context.k1(info.AppParams.b, info.PlatformName, info.DomainParams.f, info.DomainParams.c, info.AppParams.a, info.AppParams.c, false);
+			progressAction.ReportTaskCompletion(true);
+		}
+		return 0;
+	}
+
+
+	class ImportWizardData
+	{
+		public DomainParameters DomainParams;
+		public AppParameters AppParams;
+		public string WorkspacePath;
+		public string PlatformName;
+	}
+}

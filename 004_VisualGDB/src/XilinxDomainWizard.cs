@@ -1,0 +1,153 @@
+using MeldeTia.Tools;
+using Dravidor.GUI.Portable.Dialogs;
+using Dravidor.GUI.Portable.Legacy;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
+using VisualGDB.WPF.Wizards.Embedded.Xilinx;
+
+static class XilinxDomainWizard
+{
+    static DomainParameters DomainFromPage(VitisTypes.DomainProperties domain)
+    {
+        return new DomainParameters
+        {
+            Architecture = domain.Architecture,
+            Processor = domain.Processor,
+            Name = domain.Name,
+            OS = domain.OS
+        };
+    }
+
+    public static void ShowNewXilinxWizard(IWorkspaceModel tools, ParsedVitisWorkspace workspace, string platform, string appName, bool library)
+    {
+        string selectedPlatform = platform;
+        var context = new DomainContext { WorkspacePath = workspace.FullPath, PlatformName = selectedPlatform };
+        VitisTypes.DomainProperties[] existingDomains = null;
+        var existingApps = new Dictionary<string, string>();
+        string[] allApps = null;
+
+        // Fails before any workspace analysis if the platform name is not among the parsed
+        // platforms.
+        var platformData = workspace.Platforms.FirstOrDefault(p => p.Name == selectedPlatform) ?? throw new Exception("Unrecognized platform: " + selectedPlatform);
+        // Every lookup failure inside is swallowed, so the wizard still opens with whatever data
+        // was gathered; only a null domain list stops it afterwards.
+        tools.RunOperations<int>(reporter =>
+        {
+            try
+            {
+                tools.LoadPlatform(selectedPlatform);
+                reporter.ReportTaskCompletion(true);
+
+                // Boot domains are excluded, so they can never be chosen as the target of a new
+                // app or library.
+                existingDomains = tools.GetDomainNames().Select(d => tools.QueryDomain(d)).ArrayWhere(d => !d.IsBootDomain);
+
+                // Existing apps are collected only when a system name is given; the map keeps one
+                // app per domain, the last one seen winning.
+                if (appName != null)
+                    foreach (var bspApp in (tools.AppManager.QuerySystem(appName).Applications ?? new string[0]))
+                    {
+                        // A single unreadable app is skipped rather than aborting the rest of the
+                        // scan.
+                        try
+                        {
+                            var bspAppProperties = tools.AppManager.GetAppProperties(bspApp);
+                            if (bspAppProperties.Domain != null)
+                                existingApps[bspAppProperties.Domain] = bspApp;
+                        }
+                        catch
+                        {
+                        }
+                    }
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                // Apps and libraries are merged into one list, presumably so the app page can
+                // check the new name against both.
+                allApps = tools.AppManager.GetApps(null).Concat(tools.AppManager.GetLibraries()).ToArray();
+            }
+            catch
+            {
+            }
+
+            return 0;
+        }, "Analyzing workspace", 500, new[] { "Loading platform...", "Querying existing domains...", "Querying existing apps..." });
+
+        // This is reached when loading the platform or querying its domains threw, since the
+        // domain list is assigned only on success.
+        if (existingDomains == null)
+            throw new Exception("No domains found in the platform. Please create a domain first.");
+
+        string kind = library ? "Library" : "App";
+
+        var domainPage = new ExistingXilinxDomainPage().Controller;
+        // The page is initialized when it is shown, after the background analysis above has filled
+        // the captured variables.
+        domainPage.ConfigurePage += page =>
+        {
+            domainPage.Initialize(existingDomains, existingApps, library);
+        };
+
+        domainPage.ExportData += page =>
+        {
+            context.Domain = DomainFromPage(domainPage.Domain);
+        };
+
+        var appPage = new NewXilinxAppPage().Controller;
+
+        appPage.ConfigurePage += page =>
+        {
+            // Reads context.Domain, which is set only when the domain page exports its data, so
+            // that page must come first.
+            appPage.Initialize(tools, context.Domain, platformData.XSAFile, library ? "Library" : "Application", allApps, appName, library);
+        };
+
+        appPage.ExportData += page =>
+        {
+            context.Tools = appPage.Parameters;
+        };
+
+        var wizard = new WizardWindow(AppHost.MainWindow, "New Xilinx " + kind, new WizardPageController[] { domainPage, appPage })
+        {
+            Width = 870,
+            Height = 700
+        };
+        wizard.Controller.WizardFinishing += (s, e) =>
+        {
+            // Runs only once the wizard is finishing, when both pages have exported into the
+            // shared context.
+            AppHost.ActionRunner.RunOperations<int>(reporter => RunCreation(context, tools, reporter, library), "Creating " + kind, default(ErrorHandler), new[] { "Loading platform...", "Creating " + kind + "..." });
+        };
+        AppHost.ShowWizardWindow(wizard);
+    }
+
+    static int RunCreation(DomainContext context, IWorkspaceModel tools, IItemizedProgressReporter reporter, bool isLibrary)
+    {
+        reporter.ReportTaskProgress(-1, -1, null);
+        using (new ProgressScope(tools, reporter))
+        {
+            tools.LoadPlatform(context.PlatformName);
+            reporter.ReportTaskCompletion(true);
+            // Libraries are created without a platform name; applications are bound to the
+            // selected platform.
+            tools.CreateApp(context.Tools.Name, isLibrary ? null : context.PlatformName, context.Domain.Name, context.Domain.OS, context.Tools.Template, context.Tools.Language, isLibrary);
+            reporter.ReportTaskCompletion(true);
+        }
+
+        return 0;
+    }
+
+    class DomainContext
+    {
+        public DomainParameters Domain;
+        public AppParameters Tools;
+        public string WorkspacePath;
+        public string PlatformName;
+    }
+}

@@ -1,0 +1,9 @@
+namespace ZalmeZa.BaseTypes
+{
+	public enum SingleFileBuildMode
+	{
+		Compile,
+		Preprocess,
+		Assemble
+	}
+}

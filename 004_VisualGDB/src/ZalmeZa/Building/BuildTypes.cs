@@ -1,0 +1,83 @@
+using EnvDTE;
+using EnvDTE80;
+using Microsoft.Win32;
+using System.CodeDom;
+using System.Windows.Forms;
+using MeldeTia.Settings;
+using MeldeTia.Persistence;
+using MeldeTia.Utils;
+using System.Xml.Serialization;
+using ZalmeZa.DataCollection;
+using ZalmeZa.Logging;
+using MeldeTia.Persistence.ObjectValidation;
+using System.Security.Cryptography;
+using MeldeTia.Win32;
+using ZalmeZa.Commands;
+
+namespace ZalmeZa.Building
+{
+	public enum SimpleBuildOperationType
+	{
+		Build,
+		Rebuild,
+		Clean,
+		Configure
+	}
+
+	/// <summary>
+	/// Unlike SimpleBuildOperationType, this has no Configure member, so casting between the two by
+	/// value fails for Configure.
+	/// </summary>
+	public enum VirtualProjectBuildType
+	{
+		Build,
+		Rebuild,
+		Clean,
+	}
+
+	/// <summary>
+	/// Both fields are null in a default-initialised struct.
+	/// </summary>
+	public struct SimplifiedProjectReference
+	{
+		public string ShortName;
+		public string RelativePath;
+	}
+
+	/// <summary>
+	/// RawStderr keeps unparsed lines from the error stream apart from Raw ones.
+	/// </summary>
+	public enum OutputLineType
+	{
+		Warning,
+		Error,
+		Info,
+		Verbose,
+		Raw,
+		RawStderr
+	}
+
+	public enum BuildMessageNodeType
+	{
+		None,
+		Note,
+		Warning,
+		Error,
+	}
+
+	public enum ErrorSourceIcon
+	{
+		Build,
+		Configuration,
+		QuickCheck,
+		BuildAndCheck,
+		Terminal
+	}
+
+	public enum PostBuildLinkIcon
+	{
+		None,
+		Chip,
+		Reload
+	}
+}

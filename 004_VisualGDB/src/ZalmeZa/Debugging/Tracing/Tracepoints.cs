@@ -1,0 +1,34 @@
+using System.Security.Policy;
+using System.Xml.Serialization;
+using EnvDTE90;
+using MeldeTia.Utils;
+using MeldeTia.Persistence;
+using ZalmeZa.Commands;
+using MeldeTia.Settings;
+using MeldeTia.Logging;
+using MeldeTia.UI;
+
+namespace ZalmeZa.Debugging.Tracing
+{
+	public interface ITraceSessionStopper
+	{
+		/// <summary>
+		/// Ends the current trace session.
+		/// </summary>
+		void StopSession();
+	}
+
+	public enum TracepointGroupingMode
+	{
+		ByFolder,
+		Flat,
+		ByFile,
+	}
+
+	public enum VariableTraceMode
+	{
+		None,
+		Shallow,
+		Deep
+	}
+}

@@ -1,0 +1,17 @@
+using BSPEngine;
+using Dravidor;
+using ZalmeZa.Core.Settings;
+
+namespace ZalmeZa.Parsing.SemanticOutline
+{
+	/// <summary>
+	/// In a default instance both arrays are null and SnippetSizeLimit is 0.
+	/// </summary>
+	public struct CodeTrimmingSettings
+	{
+		public string[] IgnoredDirectories;
+		public string[] IgnoredSymbolSpecifiers;
+		public int SnippetSizeLimit;
+		public bool IgnoreSymbolsFromSystemDirectories;
+	}
+}

@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.IO;
+
+public class SshChannelStream : Stream
+{
+	protected SshSession _Session;
+	protected IntPtr _Channel;
+	bool _ForReading;
+	long _Length;
+	long _Transferred;
+	bool _ReadPartially;
+	bool _CloseRequested;
+
+	public SshChannelStream(SshSession session, IntPtr channel, bool forReading, long length)
+	{
+		_Session = session;
+		_Channel = channel;
+		_ForReading = forReading;
+		_Length = length;
+	}
+
+	public override bool CanRead
+	{
+		get { return _ForReading; }
+	}
+
+	public override bool CanSeek
+	{
+		get { return false; }
+	}
+
+	public override bool CanWrite
+	{
+		get { return !_ForReading; }
+	}
+
+	public override void Flush()
+	{
+	}
+
+	public override long Length
+	{
+		get { return _Length; }
+	}
+
+	public override long Position
+	{
+		get { throw new NotSupportedException(); }
+		set { throw new NotSupportedException(); }
+	}
+
+	public override long Seek(long offset, SeekOrigin origin)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override void SetLength(long value)
+	{
+		throw new NotSupportedException();
+	}
+
+	public bool ReadPartially
+	{
+		get { return _ReadPartially; }
+		set { _ReadPartially = value; }
+	}
+
+	public override int Read(byte[] buffer, int offset, int count)
+	{
+		if (!_ForReading)
+			throw new NotSupportedException();
+
+		// Reads never go past the declared length; once Length bytes are transferred count becomes
+		// 0 and Read returns 0.
+		if (count > _Length - _Transferred)
+			count = (int)(_Length - _Transferred);
+
+		int done = 0;
+		while (done < count)
+		{
+			int read = _Session.j3(_Channel, 0, buffer, offset + done, count - done);
+			if (read > 0)
+				Interlocked.Add(ref _Transferred, read);
+
+			// With ReadPartially set, or on a zero or negative result, the loop ends; bytes
+			// already read are returned first, and an error or zero result is passed back only
+			// when nothing was read.
+			if (read <= 0 || ReadPartially)
+			{
+				if (done != 0)
+					break;
+				return read;
+			}
+			done += read;
+		}
+		return done;
+	}
+
+	public override void Write(byte[] buffer, int offset, int count)
+	{
+		if (_ForReading)
+			throw new NotSupportedException();
+
+		_Session.f4(_Channel, 0, buffer, offset, count);
+		Interlocked.Add(ref _Transferred, count);
+	}
+
+	void ReleaseChannel()
+	{
+		// The close request is queued only once, as Close and Dispose both call this.
+		if (!_CloseRequested)
+		{
+			_CloseRequested = true;
+			_Session.z2(new SshSession.LIBSSH2Action<int>(CloseChannel));
+		}
+
+		if (_Channel != IntPtr.Zero)
+			_Session.u2(ref _Channel);
+	}
+
+	public override void Close()
+	{
+		base.Close();
+		ReleaseChannel();
+	}
+
+	protected override void Dispose(bool disposing)
+	{
+		base.Dispose(disposing);
+		ReleaseChannel();
+	}
+
+	int CloseChannel()
+	{
+		return Libssh2Native.libssh2_channel_close(_Channel);
+	}
+}
+
+public partial class SshShellChannel : SshChannelStream, IChannelReader, IChannelInfo
+{
+	readonly object _ReaderLock = new object();
+	object _ReaderRegistration;
+	bool _EofReported;
+
+	public bool IsReading
+	{
+		get { return _ReaderRegistration != null; }
+		set
+		{
+			lock (_ReaderLock)
+			{
+				if (IsReading == value)
+					return;
+
+				if (value)
+				{
+					_ReaderRegistration = _Session.a4(this);
+					return;
+				}
+
+				_Session.e3(_ReaderRegistration);
+				_ReaderRegistration = null;
+			}
+		}
+	}
+
+	void IChannelReader.a_2(ref byte[] buffer, ref bool connectionLost, ref int eventCount, List<ThreadStart> deferredActions)
+	{
+		int read = _Session.r3(_Channel, 0, buffer);
+		// -43 from the read is treated as a lost connection; the data callback still runs for a
+		// zero result.
+		if (read == -43)
+			connectionLost = true;
+
+		if (read > 0)
+			eventCount = eventCount + read;
+
+		if (read >= 0 && DataReceived != null)
+		{
+			try
+			{
+				DataReceived(this, buffer, 0, read, 0);
+			}
+			catch (Exception)
+			{
+			}
+		}
+
+		// End of file is reported once; when a deferred list is given, Closed is raised later by
+		// the caller instead of inside this read callback.
+		if (Libssh2Native.libssh2_channel_eof(_Channel) > 0 && !_EofReported)
+		{
+			if (Closed != null)
+			{
+				if (deferredActions != null)
+					deferredActions.Add(new ThreadStart(RaiseClosed));
+				else
+					Closed(this);
+			}
+			_EofReported = true;
+			eventCount = eventCount + 1;
+		}
+	}
+
+	protected override void Dispose(bool disposing)
+	{
+		base.Dispose(disposing);
+		// Runs after the base release, so the reader registration is removed even after the
+		// channel is closed.
+		IsReading = false;
+	}
+
+	public event DataReceivedHandler DataReceived;
+
+	public event ChannelClosedHandler Closed;
+
+	void RaiseClosed()
+	{
+		Closed(this);
+	}
+}

@@ -1,0 +1,61 @@
+/// <summary>
+/// Tree node for a project file whose icon kind comes from the project's item list.
+/// </summary>
+class ProjectItemNode : FolderFileItem<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>
+{
+    public ProjectItemNode(BuildSystemBase owner, SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, NullSettingsSerializer serializer) : base(owner, file, serializer)
+    {
+    }
+
+    public override void SetPath(string path)
+    {
+        // The base path is updated before the project records the file's new path.
+        base.SetPath(path);
+        project.SetFilePath(File, path);
+    }
+
+    protected override bool HasApp
+    {
+        get
+        {
+            IconKind kind;
+            return project.Items.TryGetIconKind(File, out kind);
+        }
+    }
+
+    public override IconKind Kind
+    {
+        get
+        {
+            IconKind kind;
+            // Files the item list does not know fall back to the default icon kind.
+            if (!project.Items.TryGetIconKind(File, out kind))
+                return IconKind.Default;
+            return kind;
+        }
+    }
+
+    protected override NodeResult RemoveItem(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, bool b)
+    {
+        // A null name makes the update a removal; the flag is passed through unchanged.
+        return project.Items.UpdateFile(file, null, b);
+    }
+
+    protected override NodeResult RenameItem(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, string name)
+    {
+        // Renaming always passes false where removal passes the caller's flag.
+        return project.Items.UpdateFile(file, name, false);
+    }
+}
+
+
+/// <summary>
+/// Virtual source folder node using the filter folder icons.
+/// </summary>
+class VirtualSourceFolderNode : lh3<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>
+{
+    public VirtualSourceFolderNode(BuildSystemBase owner, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2> description, IProjectAnalyzer<BuildSystemBase> analyzer)
+        : base(owner, description, analyzer, ExternalProjectImages.ExternalProjectImageIndex.Folder_Filter_Closed, ExternalProjectImages.ExternalProjectImageIndex.Folder_Filter_Open)
+    {
+    }
+}

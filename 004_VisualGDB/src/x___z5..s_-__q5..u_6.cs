@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BSPEngine;
+using CppProjectEngine.Interfaces;
+using LanlaLix.Logic;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Settings;
+using VisualGDB.ExternalProjectSubsystems.Embedded;
+using VisualGDB.TestEngine;
+using VisualGDBProjectHelpers;
+
+internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, IDisposable
+{
+    /// <summary>
+    /// Starts as the $(ProjectDir) macro, not an expanded path; subclasses may replace it through
+    /// the protected setter.
+    /// </summary>
+    private string _mcuDefinitionFilePath = "$(ProjectDir)";
+
+    private readonly string _frameworkName;
+
+    private readonly ExternalEmbeddedProjectSubsystemSettings _settings;
+
+    public abstract LoadedBSP.ConfiguredMCU LoadConfiguredMcu(PathSegments segments, object toolchain);
+
+    public virtual void Dispose()
+    {
+    }
+
+    public virtual void OnProjectTypeChanged(ProjectTypeSummary summary)
+    {
+    }
+
+    public virtual void Process(PropertyPageList pages)
+    {
+        g4.a(pages);
+    }
+
+    public string ProjectDir
+    {
+        get
+        {
+            return this._mcuDefinitionFilePath;
+        }
+
+        protected set
+        {
+            this._mcuDefinitionFilePath = value;
+        }
+    }
+
+    public string Caption
+    {
+        get
+        {
+            return this._frameworkName;
+        }
+    }
+
+    public ZalmeZa.Commands.RemoteHostSettings RemoteHost
+    {
+        get
+        {
+            return null;
+        }
+    }
+
+    public ZalmeZa.Commands.RemoteHostSettings FallbackRemoteHost
+    {
+        get
+        {
+            return null;
+        }
+    }
+
+    public bool IsRemote
+    {
+        get
+        {
+            return false;
+        }
+    }
+
+    public void TryCheckOut(BuildEnvironment environment, bool force, out bool checkedOut)
+    { 
+        checkedOut = false;
+    }
+
+    public virtual ProcessorBase CreateProvider(PathSegments segments)
+    {
+        return new oc();
+    }
+
+    public virtual void OnSettingsApplied(ZalmeZa.Commands.RemoteHostSettings host, BuildEnvironment environment, SourceDirMapping sourceDirMapping, VisualGDBPropertySheet[] propertySheets)
+    {
+    }
+
+    public virtual void OnPrepare(TestFrameworkSettings settings, SourceDirMapping sourceDirMapping)
+    {
+    }
+
+    /// <summary>
+    /// Binds the loaded toolchain as the main project toolchain, with selection defaults taken from
+    /// the key.
+    /// </summary>
+    public void RegisterToolchain(PathSegments segments, ProjectConfiguration.aov configuration, ToolchainKey toolchainKey, BSPEngine.LoadedToolchain loadedToolchain)
+    {
+        configuration.f(new ToolchainFilter(ToolchainType.MainProjectToolchain, loadedToolchain), ToolchainSelectionDefaults.b(toolchainKey));
+    }
+
+    public System.Collections.Generic.IEnumerable<d64> GetFileTemplates(PathSegments segments)
+    {
+        return null;
+    }
+
+    public System.Collections.Generic.IEnumerable<hk3> GetConfigurations(PathSegments segments)
+    {
+        return null;
+    }
+
+    /// <summary>
+    /// Each call loads the configured device again and wraps it in a fresh context.
+    /// </summary>
+    public virtual ITemplateProvider CreateMemoryContext(PathSegments segments, object toolchain)
+    {
+        return new EmbeddedMemoryContext(this, LoadConfiguredMcu(segments, toolchain), segments);
+    }
+
+    public virtual ToolchainInfo GetLinkerOptions(PathSegments segments)
+    {
+        return segments.m2;
+    }
+
+    protected EmbeddedProjectBase2(ProjectContext4 context)
+    {
+        // Settings of any other type leave _settings null, which GetMcuDefinitionPath treats as no
+        // definition file.
+        this._settings = context.y.m as ExternalEmbeddedProjectSubsystemSettings;
+    }
+
+    /// <summary>
+    /// Returns null when no definition file is set; otherwise expands the stored path against the
+    /// project.
+    /// </summary>
+    public virtual string GetMcuDefinitionPath(ProjectContext project)
+    {
+        if (!string.IsNullOrEmpty(this._settings?.MCUDefinitionFile))
+        {
+            return project.g3.a_2_2_2_2_2(this._settings.MCUDefinitionFile);
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Returns true even when no CMake model or matching settings are found; false only when an
+    /// exception was shown to the user.
+    /// </summary>
+    public bool TrySetMcuDefinitionFile(ProjectContext project, string newFile, bool updateProject)
+    {
+        try
+        {
+            // A missing service, an unknown saved file or a configuration that is not CMake all
+            // leave projectModel null and skip the update.
+            BuildTarget3 buildTarget = AppHost.ActionRunner.CsvService?.t2(((ProjectContext4)project).u.SavedFileName);
+            CMakeProjectModel projectModel = (buildTarget as CMakeConfiguration2)?.i;
+            if (projectModel != null)
+            {
+            	var settings = projectModel.w2.Project as ExternalEmbeddedProjectSubsystemSettings; 
+            	if(settings != null)
+            	{
+	                settings.MCUDefinitionFile = newFile;
+	                // Applied only after the new file is stored in the settings, so the refresh
+	                // sees the new path.
+	                buildTarget.d_2();
+                }
+            }
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Exception e = ex;
+            Dialogs2.i1(e);
+            return false;
+        }
+    }
+
+    public bool SupportsDebugging
+    {
+        get
+        {
+            return false;
+        }
+    }
+
+    public bool IsHidden
+    {
+        get
+        {
+            return false;
+        }
+    }
+
+    public virtual lq1 DefaultLayout
+    {
+        get
+        {
+            return lq1.d;
+        }
+    }
+
+    public virtual NonInstrumentableFunctionCollection NonInstrumentableFunctions
+    {
+        get
+        {
+            return default(NonInstrumentableFunctionCollection);
+        }
+    }
+
+    /// <summary>
+    /// Prefers the memory map parsed from the linker script; any failure there is logged and the
+    /// map falls back to the one from the device definition.
+    /// </summary>
+    public virtual AdvancedMemoryMap LoadMemoryMap(LoadedBSP.ConfiguredMCU configuredMCU, LinkerScriptInfo linkerScriptInfo, PathSegments segments)
+    {
+        try
+        {
+            // Raising here routes a missing script through the same logging and fallback as a
+            // parse failure.
+            if (!File.Exists(linkerScriptInfo.Path))
+            {
+                throw new FileNotFoundException("Missing " + linkerScriptInfo);
+            }
+            return ns3.b(linkerScriptInfo.Path, linkerScriptInfo.SearchPath, new OutputLineHandler(segments.d1));
+        }
+        catch (Exception e)
+        {
+            Diagnostics2.w1.m(e, "failed to load the embedded memory list from the linker script file");
+        }
+        // Without a configured device or an expanded definition there is no fallback, so null
+        // means no map at all.
+        if (configuredMCU == null)
+        {
+            return null;
+        }
+        // The configured device must be a LoadedBSP.LoadedMCU, otherwise this cast throws outside
+        // the try block.
+        MCU expandedMCU = ((LoadedBSP.LoadedMCU)configuredMCU).ExpandedMCU;
+        if (expandedMCU == null)
+        {
+            return null;
+        }
+        return expandedMCU.GetEffectiveMemoryMap();
+    }
+
+    public virtual TestFrameworkSettings CreateTestRunner(PathSegments segments, object toolchain, TestFrameworkDefinition testFramework)
+    {
+        return null;
+    }
+}

@@ -1,0 +1,728 @@
+using CppProjectEngine.Interfaces;
+using Microsoft.VisualStudio.Core.Imaging;
+using Microsoft.VisualStudio.Editor;
+using Microsoft.VisualStudio.Imaging;
+using Microsoft.VisualStudio.Imaging.Interop;
+using Microsoft.VisualStudio.Language.Intellisense.AsyncCompletion;
+using Microsoft.VisualStudio.Language.Intellisense.AsyncCompletion.Data;
+using Microsoft.VisualStudio.Package;
+using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Adornments;
+using Microsoft.VisualStudio.Text.Editor;
+using Microsoft.VisualStudio.TextManager.Interop;
+using MeldeTia.Tools;
+using Dravidor.GUI.WPF;
+using GardaTec.Suggestions;
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Editor.Suggestions;
+using ZalmeZa.Parsing;
+using System;
+using System.Collections.Generic;
+using System.Collections.Immutable;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Controls;
+
+internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IAsyncCompletionCommitManager
+{
+    private EngineClient engine;
+    private Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService editorAdapters;
+
+    public class CompletionPresenter : ICompletionPresenter, IDisposable
+    {
+        readonly Microsoft.VisualStudio.Text.Editor.ITextView textView;
+        readonly EngineClient engine;
+        private Microsoft.VisualStudio.Text.Editor.ISpaceReservationManager reservationManager;
+        private Microsoft.VisualStudio.Text.Editor.ISpaceReservationAgent popupAgent;
+
+        public CompletionPresenter(Microsoft.VisualStudio.Text.Editor.ITextView textView, EngineClient engine, ITextBuffer b, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService x)
+        {
+            this.textView = textView;
+            this.engine = engine;
+        }
+
+        public event EventHandler<CompletionFilterChangedEventArgs> FiltersChanged;
+        public event EventHandler<CompletionItemSelectedEventArgs> CompletionItemSelected;
+        public event EventHandler<CompletionItemEventArgs> CommitRequested;
+        public event EventHandler<CompletionClosedEventArgs> CompletionClosed;
+
+        public void Close()
+        {
+            if (popupAgent != null && reservationManager != null)
+            {
+                reservationManager.AgentChanged -= OnAgentChanged;
+                reservationManager.RemoveAgent(popupAgent);
+                popupAgent = null;
+            }
+        }
+
+        public void Dispose()
+        {
+            if (reservationManager != null)
+                reservationManager.AgentChanged -= OnAgentChanged;
+        }
+
+        public void Open(IAsyncCompletionSession session, CompletionPresentationViewModel viewModel)
+        {
+            if (reservationManager == null)
+            {
+                Microsoft.VisualStudio.Text.Editor.ISpaceReservationManager manager = (textView as Microsoft.VisualStudio.Text.Editor.IWpfTextView)?.GetSpaceReservationManager("completion");
+                manager.AgentChanged += OnAgentChanged;
+                reservationManager = manager;
+            }
+
+            popupAgent = reservationManager.CreatePopupAgent(viewModel.ApplicableToSpan, Microsoft.VisualStudio.Text.Adornments.PopupStyles.None, new ListBox { Width = 100, ItemsSource = new[] { "item1", "item2", "item3" }, Focusable = false });
+            reservationManager.AddAgent(popupAgent);
+        }
+
+        private void OnAgentChanged(object s, Microsoft.VisualStudio.Text.Editor.SpaceReservationAgentChangedEventArgs e)
+        {
+            if (e.NewAgent == null && e.OldAgent == popupAgent)
+                Close();
+        }
+
+        public void Update(IAsyncCompletionSession session, CompletionPresentationViewModel viewModel)
+        {
+        }
+    }
+
+    public CodeCompletionSource(EngineClient parser, ITextBuffer tb, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService x)
+    {
+        engine = parser;
+        editorAdapters = x;
+        // Commit candidates are printable ASCII 32..125 (94 codes) minus letters, so typing a
+        // letter extends the filter while digits, punctuation and space can commit.
+        PotentialCommitCharacters = Enumerable.Range(32, 94).Select(c => (char)c).Where(c => (c < 'a' || c > 'z') && (c < 'A' || c > 'Z')).ToArray();
+
+        // The image cache is stored on the shared language service object so every completion
+        // source reuses one cache and its registered image handles instead of adding images again.
+        var ds = engine.u ?? throw new Exception("Failed to locate the language service object");
+        imageCache = ds.y1 as ImageCache;
+        if (imageCache == null)
+            ds.y1 = imageCache = new ImageCache(ds.r_2);
+
+        logger = engine.u.m_2.DebugLogger;
+    }
+
+    public IEnumerable<char> PotentialCommitCharacters { get; }
+
+    private class ImageCache
+    {
+        private readonly ILanguageServiceImageList img;
+        private Dictionary<ImageKey, IImageHandle> dic = new Dictionary<ImageKey, IImageHandle>();
+        private readonly ImageLibrary imageLibrary;
+
+        public ImageCache(ILanguageServiceImageList img)
+        {
+            this.img = img;
+            imageLibrary = ImageLibrary.Default;
+        }
+
+        public ImageElement GetImageElement(ImageKey a)
+        {
+            if (!a.d())
+                return null;
+            IImageHandle handle;
+            // The lock guards the dictionary because descriptions and list updates can request
+            // icons from different threads.
+            lock (dic)
+            {
+                // A null handle is cached too, so a key whose bitmap could not be produced is not
+                // retried on later lookups.
+                if (!dic.TryGetValue(a, out handle))
+                {
+                    var img = this.img?.ToWinformsBitmap(a);
+                    if (img != null)
+                        handle = imageLibrary.AddCustomImage(WPFTools.ToWPFImage(img), false);
+
+                    dic[a] = handle;
+                }
+            }
+
+            if (handle == null)
+                return null;
+            // The moniker string embeds the key so each distinct icon gets its own image element
+            // identity.
+            return new ImageElement(handle.Moniker.ToImageId(), $"{"VisualGDB"}.CodeCompletion.Icon.{a}");
+        }
+    }
+
+
+    static CompletionPoint GetCompletionPoint(SnapshotPoint cp)
+    {
+        int pos = cp.Position;
+        var line = cp.GetContainingLine() ?? throw new Exception("Failed to locate matching line");
+
+        var txt = cp.Snapshot.GetText(line.Start.Position, pos - line.Start.Position);
+
+        // End stays at the caret; Start walks back over identifier characters, so the span covers
+        // the partially typed word. For "foo.ba|", Start moves back 2 to the 'b'.
+        int startPos = pos, endPos = pos;
+        for (int i = txt.Length - 1; i >= 0 && CharClassifier.g(txt[i]); i--)
+            startPos--;
+
+        return new CompletionPoint { Start = startPos, End = endPos, Line = line };
+    }
+
+    public async Task<CompletionContext> GetCompletionContextAsync(IAsyncCompletionSession session, CompletionTrigger trigger, SnapshotPoint cp, SnapshotSpan applicableToSpan, CancellationToken token)
+    {
+        logger?.b_2("GetCompletionContextAsync() - starting");
+        var coords = GetCompletionPoint(cp);
+
+        var parser = (ParserHost)engine.u.m_2.Parser;
+        // Only typing counts as automatic; deletion, backspace and explicit invocation are all
+        // treated as manual requests.
+        bool isManual = trigger.Reason != CompletionTriggerReason.Insertion;
+        var parseContext = new ParseContext(engine.y2, null, coords.ToCoordinates(), qk.k(engine.GetTokenInfo(coords.LineNumber, coords.StartColumn)), engine.q(coords.LineNumber, coords.EndColumn, isManual));
+        var src = new TextViewAdapter(session.TextView, engine);
+        SourceParseRequest.CodeComplete cc = new SourceParseRequest.CodeComplete(engine.w.w.i1, parseContext, src, null, null, isManual);
+
+        // Parsing runs on the thread pool so the editor thread is not blocked while the parser
+        // computes suggestions.
+        await Task.Run(() => { parser.k(cc); });
+        // A null parse result falls back to a default ParseResult, whose null list makes the
+        // method return an empty context.
+        var intellisense = cc.Result?.d_2(src, new SourceCoordinates(coords.LineNumber, coords.StartColumn)) ?? default(ParseResult);
+        if (intellisense.c == null)
+        {
+            logger?.b_2($"GetCompletionContextAsync({coords}) -> empty");
+            return CompletionContext.Empty;
+        }
+
+        var loff = intellisense.a;
+        try
+        {
+            SnippetInfo snippet = intellisense.d;
+            // When the parser supplies both texts, the text just before the word is rewritten (g
+            // to h) before the list is shown, and all stored positions shift by the length
+            // difference.
+            if (snippet.g != null && snippet.h != null)
+            {
+                int delta = snippet.h.Length - snippet.g.Length;
+                var span = new Microsoft.VisualStudio.Text.Span(coords.Start - snippet.g.Length, snippet.g.Length);
+                // The replacement happens only if the buffer still holds the expected text, since
+                // the user may have typed while parsing ran.
+                if (session.TextView.TextBuffer.CurrentSnapshot.GetText(span) == snippet.g)
+                {
+                    session.TextView.TextBuffer.Replace(span, snippet.h);
+                    coords.Start += delta;
+                    coords.End += delta;
+                    // The line is refetched from the new snapshot because the stored line object
+                    // belongs to the snapshot before the replacement.
+                    coords.Line = session.TextView.TextSnapshot.GetLineFromLineNumber(coords.Line.LineNumber);
+                    snippet.e(ref loff);
+                }
+            }
+        }
+        catch
+        {
+        }
+
+        SuggestionSession completionListWrapper = new SuggestionSession(new SuggestionList(intellisense));
+        (engine.u.m_2 as fk4)?.BindSessionParametersToPersistentSettings(completionListWrapper);
+
+        logger?.b_2("GetCompletionContextAsync() before switch to GUI thread");
+
+        logger?.b_2("GetCompletionContextAsync() switched to GUI thread");
+        // Attaching stores the session in the completion session properties; the later callbacks
+        // find it there and bail out if it is missing.
+        new CompletionSession(session, completionListWrapper, coords, engine, engine.u, src, intellisense.b, loff).Attach();
+
+        // These placeholder items only size the initial list; the real items are built in
+        // UpdateCompletionListAsync, which maps by index into the suggestion list.
+        CompletionItem[] items = new CompletionItem[completionListWrapper.d().f_2().Length];
+        for (int i = 0; i < items.Length; i++)
+            items[i] = new CompletionItem("#" + i, this);
+
+        logger?.b_2($"GetCompletionContextAsync({coords}) -> {items.Length} results");
+        return new CompletionContext(ImmutableArray.Create(items));
+    }
+
+    private static bool ContainsNonIdentifierChars(string filter)
+    {
+        if (filter == null)
+            return false;
+        foreach (var ch in filter.ToCharArray())
+        {
+            if (!CharClassifier.g(ch))
+                return true;
+        }
+
+        return false;
+    }
+
+    private CompletionFilterWithState ToFilterState(ICategoryFilterButton c)
+    {
+        // The filter state is cached in the button's Tag, so the same CompletionFilter instance is
+        // returned on each update and only its selected flag is refreshed from IsChecked.
+        var state = c.Tag as CompletionFilterWithState ?? new CompletionFilterWithState(new CompletionFilter(c.Text, c.AccessKey.ToString(), imageCache.GetImageElement(new ImageKey(c.Icon))), true, c.IsChecked);
+        c.Tag = state = state.WithSelected(c.IsChecked);
+        return state;
+    }
+
+    private CompletionItemWithHighlight MakeCompletionItem(SuggestionItem suggestion, int index)
+    {
+        string displayText = suggestion?.n_2() ?? "???";
+        var item = new CompletionItem(displayText, this, imageCache.GetImageElement(suggestion != null ? suggestion.m_2() : default(ImageKey)));
+        // The index ties the editor item back to the suggestion list entry; descriptions and
+        // commits look it up through this key.
+        item.Properties[itemIndexKey] = index;
+        // Bit 1 of the flags marks an item whose whole display text is highlighted as a match.
+        if (suggestion != null && ((int)suggestion.f_2() & 1) != 0)
+            return new CompletionItemWithHighlight(item, ImmutableArray.Create(new Span(0, displayText.Length)));
+        return new CompletionItemWithHighlight(item);
+    }
+
+    public async Task<ImmutableArray<CompletionItem>> SortCompletionListAsync(IAsyncCompletionSession session, AsyncCompletionSessionInitialDataSnapshot data, CancellationToken token)
+    {
+        // The list is returned unsorted; ordering is left to the suggestion session's own
+        // filtering.
+        return data.InitialList;
+    }
+
+
+    private class CompletionSession : EngineClient.y1
+    {
+        public readonly SuggestionSession sessionData;
+        public readonly TextViewAdapter textViewAdapter;
+        public readonly IAsyncCompletionSession completionSession;
+        public readonly ICategoryFilterButton[] filterButtons;
+        private readonly Dictionary<string, ICategoryFilterButton> filtersByName;
+        public CompletionPoint triggerPosition;
+        private EngineClient engine;
+        private IDisposable topLevelBarSuppression;
+        public readonly SessionSettings settings;
+        public readonly SourceCoordinates caretCoordinates;
+
+        public bool IsActive
+        {
+            get => isActive;
+            private set => isActive = value;
+        }
+
+        public int selectedIndex = -1;
+
+        private bool isActive = true;
+
+        public CompletionSession(IAsyncCompletionSession session, SuggestionSession sessionData, CompletionPoint coords, EngineClient engine, LanguageService languageService, TextViewAdapter adapter, SessionSettings settings, SourceCoordinates caretCoordinates)
+        {
+            completionSession = session;
+            this.sessionData = sessionData;
+            textViewAdapter = adapter;
+            this.settings = settings;
+            this.caretCoordinates = caretCoordinates;
+            filterButtons = sessionData.x(true);
+            // Buttons are indexed by their text because the editor reports selected filters by
+            // display text.
+            filtersByName = filterButtons.EnsureNotNull().ToOverridingDictionary(b => b.Text, null);
+            triggerPosition = coords;
+            session.Dismissed += OnDismissed;
+            session.ItemCommitted += OnItemCommitted;
+            this.engine = engine;
+            engine.a3 = this;
+            // Top-level bar updates are suppressed while the list is open; Close disposes the
+            // suppression handle.
+            topLevelBarSuppression = languageService?.m_2?.SuppressTopLevelBarChanges();
+        }
+
+        void Close()
+        {
+            lm2.c(ref topLevelBarSuppression);
+            IsActive = false;
+
+            // The engine's current-session slot is cleared only if it still points to this
+            // session, so a newer session that replaced it is left intact.
+            Interlocked.CompareExchange(ref engine.a3, null, this);
+        }
+
+        void OnItemCommitted(object sender, CompletionItemEventArgs e)
+        {
+            Close();
+        }
+
+        void OnDismissed(object sender, EventArgs e)
+        {
+            Close();
+        }
+
+        public static CompletionSession GetSession(IAsyncCompletionSession s)
+        {
+            s.Properties.TryGetProperty(typeof(CompletionSession), out CompletionSession result);
+            return result;
+        }
+
+        public string GetSearchText()
+        {
+            var caret = completionSession.TextView.Selection.Start.Position;
+            // If the caret moved before the word start (for example by backspacing past it), the
+            // search text is empty instead of a negative-length read.
+            if (caret.Position < triggerPosition.Start)
+                return "";
+            // Leading colons are dropped so text typed right after a scope separator still filters
+            // by the name alone.
+            return caret.Snapshot.GetText(triggerPosition.Start, caret.Position - triggerPosition.Start)?.TrimStart(':');
+        }
+
+        public void Attach()
+        {
+            completionSession.Properties[typeof(CompletionSession)] = this;
+        }
+
+        internal void SetFilterChecked(string name, bool val)
+        {
+            ICategoryFilterButton button;
+            if (filtersByName.TryGetValue(name, out button))
+                button.IsChecked = val;
+        }
+    }
+
+    public struct CompletionPoint
+    {
+        public int Start;
+        public int End;
+        public ITextSnapshotLine Line;
+
+        public int LineNumber => Line.LineNumber;
+
+        public int EndColumn => End - Line.Start.Position;
+
+        public int StartColumn => Start - Line.Start.Position;
+
+        public int Length => End - Start;
+
+        public override string ToString()
+        {
+            var line = Line.GetText();
+            // Marks the completion span with angle brackets inside the line text for log output,
+            // e.g. "foo.<ba>r".
+            return line.Substring(0, StartColumn) + "<" + line.Substring(StartColumn, EndColumn - StartColumn) + ">" + line.Substring(EndColumn);
+        }
+
+        public SourceCoordinates ToCoordinates()
+        {
+            return new SourceCoordinates(LineNumber, StartColumn);
+        }
+    }
+
+    private class TextViewAdapter : gt2, mg, iq1, i54, l14, wf5
+    {
+        private ITextView textView;
+        private readonly EngineClient engine;
+
+        public TextViewAdapter(ITextView textView, EngineClient engine)
+        {
+            this.textView = textView;
+            this.engine = engine;
+        }
+
+        private ITextSnapshot Snapshot => textView.TextSnapshot;
+
+        public SourceCoordinates CaretCoordinates
+        {
+            get
+            {
+                var point = textView.Caret.Position.BufferPosition;
+                var line = point.GetContainingLine();
+                return new SourceCoordinates(line.LineNumber, point.Position - line.Start.Position);
+            }
+            set
+            {
+                var point = textView.TextSnapshot.GetLineFromLineNumber(value.Line).Start.Add(value.CharOffset);
+                textView.Caret.MoveTo(point);
+            }
+        }
+
+        public SourceCoordinates GetCaretCoordinates()
+        {
+            return CaretCoordinates;
+        }
+
+        public int LineCount => Snapshot.LineCount;
+
+        public SourceCoordinates GetCoordinatesAt(int position)
+        {
+            var line = Snapshot.GetLineFromPosition(position);
+            return new SourceCoordinates(line.LineNumber, position - line.Start.Position);
+        }
+
+        public int GetLineLength(int line)
+        {
+            return Snapshot.GetLineFromLineNumber(line).Length;
+        }
+
+        public string GetText(SourceRange range, bool throwOnError = true)
+        {
+            try
+            {
+                var snapshot = Snapshot;
+                int endLine = range.ExclusiveEnd.Line;
+                // A negative or int.MaxValue end line means "to the end of the document"; an empty
+                // snapshot yields an empty string.
+                if (endLine < 0 || endLine == int.MaxValue)
+                {
+                    if (snapshot.LineCount == 0)
+                        return "";
+                    endLine = snapshot.LineCount - 1;
+                }
+
+                int endOffset = range.ExclusiveEnd.CharOffset;
+                // The same sentinel values for the end offset mean "to the end of that line".
+                if (endOffset < 0 || endOffset == int.MaxValue)
+                    endOffset = snapshot.GetLineFromLineNumber(endLine).Length;
+
+                int start = GetPosition(range.InclusiveStart);
+                int end = GetPosition(new SourceCoordinates(endLine, endOffset));
+                return textView.TextSnapshot.GetText(start, end - start);
+            }
+            catch (Exception) when (!throwOnError)
+            {
+                return "";
+            }
+        }
+
+        public TokenRange GetTokenAt(SourceCoordinates coords)
+        {
+            // A negative offset asks for the line-level token rather than a token at a column.
+            if (coords.CharOffset < 0)
+                return new TokenRange(engine.o2(coords.Line), 0, 0);
+
+            TokenInfo token = engine.GetTokenInfo(coords.Line, coords.CharOffset);
+            return new TokenRange(token.Token, token.StartIndex, token.EndIndex);
+        }
+
+        public int GetPosition(SourceCoordinates coords)
+        {
+            return Snapshot.GetLineFromLineNumber(coords.Line).Start.Position + coords.CharOffset;
+        }
+
+        public void ReplaceText(SourceRange range, string text)
+        {
+            int start = GetPosition(range.InclusiveStart);
+            int end = GetPosition(range.ExclusiveEnd);
+            textView.TextBuffer.Replace(new Span(start, end - start), text);
+        }
+    }
+
+    public async Task<object> GetDescriptionAsync(IAsyncCompletionSession session, CompletionItem item, CancellationToken token)
+    {
+        try
+        {
+            CompletionSession data = CompletionSession.GetSession(session) ?? throw new Exception("Missing session extension");
+
+            var itemAtts = item.Properties;
+            int itemIndex;
+            if (!itemAtts.TryGetProperty(itemIndexKey, out itemIndex))
+                return "";
+
+            // The description popup is created through PackageServices, and an empty string is
+            // returned when the index has no data.
+            PopupTarget itemData = data.sessionData.g.t(itemIndex, pi1.Default);
+            if (itemData == null)
+                return "";
+
+            return PackageServices.h1(() => new SuggestionDescriptionPopup(PackageServices.c(), itemData, null));
+        }
+        catch
+        {
+            return "";
+        }
+    }
+
+    public CompletionStartData InitializeCompletion(CompletionTrigger t, SnapshotPoint tp, CancellationToken token)
+    {
+        logger?.b_2("InitializeCompletion()");
+        try
+        {
+            // Completion is offered only when the engine reports it is enabled.
+            if (!engine.s)
+                return new CompletionStartData(CompletionParticipation.DoesNotProvideItems, default(SnapshotSpan));
+
+            switch (t.Reason)
+            {
+                case CompletionTriggerReason.Insertion:
+                case CompletionTriggerReason.Deletion:
+                case CompletionTriggerReason.Invoke:
+                case CompletionTriggerReason.Backspace:
+                    break;
+                default:
+                    return new CompletionStartData(CompletionParticipation.DoesNotProvideItems, default(SnapshotSpan));
+            }
+
+            var loff = GetCompletionPoint(tp);
+
+            var tokenInfo = engine.GetTokenInfo(loff.LineNumber, loff.EndColumn);
+            // Typing starts a session only at a member-select trigger token; other triggers are
+            // accepted unconditionally.
+            if (t.Reason == CompletionTriggerReason.Insertion)
+            {
+                if (0 == (tokenInfo.Trigger & TokenTriggers.MemberSelect))
+                    return new CompletionStartData(CompletionParticipation.DoesNotProvideItems, default(SnapshotSpan));
+            }
+
+            var span = new SnapshotSpan(tp.Snapshot, new Span(loff.Start, loff.Length));
+            try
+            {
+                logger?.b_2($"InitializeCompletion({loff.LineNumber}, {loff.StartColumn}):  \"{loff}\"");
+            }
+            catch
+            {
+            }
+            return new CompletionStartData(CompletionParticipation.ProvidesItems, span);
+        }
+        catch (Exception ex)
+        {
+            // Exceptions are logged and completion is declined so a failure never reaches the
+            // editor.
+            Diagnostics2.c1.d(ex, "failed to create completion session");
+        }
+        return new CompletionStartData(CompletionParticipation.DoesNotProvideItems, default(SnapshotSpan));
+    }
+
+    public async Task<FilteredCompletionModel> UpdateCompletionListAsync(IAsyncCompletionSession s, AsyncCompletionSessionDataSnapshot data, CancellationToken token)
+    {
+        logger?.b_2("UpdateCompletionListAsync() - background thread");
+        var ctx = CompletionSession.GetSession(s);
+        if (ctx == null)
+            return null;
+
+        logger?.b_2("UpdateCompletionListAsync() - GUI thread");
+
+        string filter = ctx.GetSearchText().TrimStart();
+        // Filter toggles made in the editor UI are copied to the session's buttons before
+        // filtering so the list reflects them.
+        foreach (var f in data.SelectedFilters.EnsureNotNull())
+            ctx.SetFilterChecked(f.Filter.DisplayText, f.IsSelected);
+
+        logger?.b_2("UpdateCompletionListAsync() UpdateList starting");
+        var completionList = ctx.sessionData.m(filter);
+        logger?.b_2("UpdateCompletionListAsync() UpdateList done");
+
+        var items = completionList.b.d.EnsureNotNull().Select(e => MakeCompletionItem(ctx.sessionData.d().f_2().TryGet(e.c), e.c)).ToArray();
+
+        logger?.b_2("UpdateCompletionListAsync() created items");
+
+        var ci = completionList.e();
+        // A negative selected index from the list means nothing selected; the editor receives 0,
+        // while the real value is kept for commit decisions.
+        int selected = Math.Max(0, ci.b);
+        ctx.selectedIndex = ci.b;
+
+        logger?.b_2($"UpdateCompletionListAsync(\"{filter}\") -> {items.Length} results");
+
+        // With no matches, text containing non-identifier characters closes the session; otherwise
+        // the typed text is shown as a single item so the list stays open.
+        if (items.Length == 0)
+        {
+            if (ContainsNonIdentifierChars(filter))
+            {
+                s.Dismiss();
+                return null;
+            }
+
+            items = new CompletionItemWithHighlight[] {new CompletionItemWithHighlight(new CompletionItem(filter, this))};
+        }
+
+        // A confirmed selection is hard-selected; otherwise it is soft-selected so typing a commit
+        // character does not insert it.
+        var result = new FilteredCompletionModel(ImmutableArray.Create(items), selected, ctx.filterButtons.Where(f => f.IsVisible).Select(ToFilterState).ToImmutableArray(), ci.a ? UpdateSelectionHint.Selected : UpdateSelectionHint.SoftSelected, false, null);
+        logger?.b_2("UpdateCompletionListAsync() returning");
+        return result;
+    }
+
+    public bool ShouldCommitCompletion(IAsyncCompletionSession s, SnapshotPoint caretPos, char typedChar, CancellationToken token)
+    {
+        try
+        {
+            var ctx = CompletionSession.GetSession(s);
+            if (ctx == null)
+                return false;
+
+            string filter = ctx.GetSearchText();
+            // Without session settings, any non-identifier character commits.
+            bool result = ctx.settings?.c_2(filter, ctx.selectedIndex, typedChar) ?? !CharClassifier.g(typedChar);
+
+
+            logger?.b_2($"ShouldCommitCompletion('{typedChar}', {token.IsCancellationRequested}) -> {result}");
+            return result;
+        }
+        catch (Exception ex)
+        {
+            logger?.b_2($"ShouldCommitCompletion('{typedChar}') -> {ex.Message}");
+            return false;
+        }
+    }
+
+    public CommitResult TryCommit(IAsyncCompletionSession session, ITextBuffer b, CompletionItem item, char typedChar, CancellationToken token)
+    {
+        var ctx = CompletionSession.GetSession(session);
+        // Commit is cancelled when nothing is selected, which leaves the typed text as it is.
+        if (ctx == null || ctx.selectedIndex < 0)
+            return new CommitResult(true, CommitBehavior.CancelCommit);
+
+        IVsTextView textView = editorAdapters.GetViewAdapter(session.TextView);
+        logger?.b_2($"TryCommit({ctx.selectedIndex})");
+
+        if (ctx.selectedIndex < 0)
+            return new CommitResult(true, CommitBehavior.CancelCommit);
+
+        if (!item.Properties.TryGetProperty<int>(itemIndexKey, out int itemIndex))
+            return new CommitResult(true, CommitBehavior.CancelCommit);
+
+        string filter = ctx.GetSearchText();
+
+        // The suggestion is notified before the edit is applied.
+        ctx.sessionData.d().f_2().TryGet(itemIndex)?.h_2();
+        bool confirmed = true;
+
+        if (ctx.settings is CommitHandler facade)
+        {
+            CommitContext editInfo = new CommitArguments(engine, textView, ctx.sessionData.g, ctx.textViewAdapter, ctx.caretCoordinates, filter, itemIndex, confirmed, typedChar);
+            // If the handler does not perform the edit, the item text replaces the applicable span
+            // directly.
+            if (!facade.g_2_2_2_2_2_2(editInfo))
+            {
+                logger?.b_2($"TryCommit(): fallback commit of '{editInfo.a}'");
+                if (!editInfo.a.IsNullOrEmpty())
+                    b.Replace(session.ApplicableToSpan.GetSpan(b.CurrentSnapshot).Span, editInfo.a);
+            }
+        }
+
+        var finishState = CommitDecision.a(typedChar, confirmed);
+        var st = engine.v.a();
+        if (st != null)
+        {
+            st.e = finishState;
+            var origAtCaret = session.TextView.Selection.Start;
+            try
+            {
+                // Argument hint state is set when the caret follows an opening parenthesis or a
+                // comma was typed.
+                if (origAtCaret.Position.Position > 0 && origAtCaret.Position.Snapshot.GetText()[origAtCaret.Position.Position - 1] == '(' || typedChar == ',')
+                    st.i = true;
+            }
+            catch
+            {
+            }
+
+            if (!finishState.c)
+            {
+                // Committing with an opening bracket still counts as finished, and the bracket is
+                // recorded for the follow-up handling.
+                if (typedChar == '(' || typedChar == '<' || typedChar == '[')
+                {
+                    st.e.c = true;
+                    st.f = typedChar;
+                }
+            }
+        }
+
+        // When the finish state is set, Return and Tab are passed on to later command handlers as
+        // well.
+        return new CommitResult(true, st != null && st.e.c ? CommitBehavior.RaiseFurtherReturnKeyAndTabKeyCommandHandlers : CommitBehavior.None);
+    }
+
+    private readonly DebugLogger logger;
+    private object itemIndexKey = new object();
+    private readonly ImageCache imageCache;
+}

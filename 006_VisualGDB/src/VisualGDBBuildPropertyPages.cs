@@ -1,0 +1,485 @@
+using System;
+using System.ComponentModel.Design;
+using System.IO;
+using System.Linq;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio;
+using Microsoft.Win32;
+using MeldeTia.Tools;
+
+internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageServiceObject.IClangFormatSettingsSynchronizer
+{
+	private ClangFormatOptions _LastValue;
+	private readonly string _TargetPath;
+
+	public string SettingsFile => _TargetPath;
+
+	public ClangFormatSettingsSynchronizer(string targetPath)
+	{
+		_TargetPath = targetPath;
+	}
+
+	public void SynchronizeSettings(IndentationSettings bspSettings, CppProjectEngine.Settings.CppLanguageServiceSettings langSettings)
+	{
+		try
+		{
+			ClangFormatOptions clangFormatSettings = new ClangFormatOptions(bspSettings, langSettings);
+			// Skips all file work when the options match the ones from the previous call.
+			// _LastValue starts as default(ClangFormatOptions), and struct Equals compares every
+			// field, including the nullable brace-wrapping values.
+			if (clangFormatSettings.Equals(_LastValue))
+			{
+				return;
+			}
+
+			// _LastValue is stored before the file is read or written.
+			_LastValue = clangFormatSettings;
+			System.Collections.Generic.List<string> list;
+			if (System.IO.File.Exists(_TargetPath))
+			{
+				list = System.IO.File.ReadAllLines(_TargetPath).ToList();
+			}
+			else
+			{
+				// When the file does not exist yet, a minimal YAML document is used: a comment
+				// line, the "---" start marker and the "..." end marker. The parsed group then
+				// starts empty and every option is added from scratch.
+				list = new string[3] { "#Generated from Visual Studio settings", "---", "..." }.ToList();
+			}
+
+			ClangFormatDocument configFile = new ClangFormatDocument(list.ToArray());
+			ClangFormatConfig group = configFile.GetYamlGroup();
+			// Keys are matched without regard to case, so an existing "tabwidth" line is updated
+			// rather than duplicated as "TabWidth".
+			System.Collections.Generic.Dictionary<string, ClangFormatConfig.ConfigEntry> dictionary = group.Entries.ToOverridingDictionary((ClangFormatConfig.ConfigEntry e) => e.Key,
+				System.StringComparer.InvariantCultureIgnoreCase);
+			clangFormatSettings.ApplyOptions(dictionary);
+			// Defaults are added only when the file has no BasedOnStyle. In that case ColumnLimit
+			// is set to "0" even if the file already has a ColumnLimit.
+			if (!dictionary.ContainsKey("BasedOnStyle"))
+			{
+				dictionary["BasedOnStyle"] = new ClangFormatConfig.ConfigEntry.ScalarEntry { Key = "BasedOnStyle", Value = "llvm" };
+				dictionary["ColumnLimit"] = new ClangFormatConfig.ConfigEntry.ScalarEntry { Key = "ColumnLimit", Value = "0" };
+			}
+
+			// Entries are written sorted by lower-cased key, so the output order stays stable no
+			// matter how the dictionary was filled.
+			group.Entries = dictionary.Values.OrderBy((ClangFormatConfig.ConfigEntry v) => v.Key.ToLower()).ToList();
+			ClangFormatDocument.TextEdit[] array = configFile.Rewrite(group);
+			if (array.Length != 0)
+			{
+				// Edits are applied from the highest line index down, so every index refers to the
+				// original line numbering. Applying them in ascending order would shift later
+				// indexes after each insert or remove. Reverse runs before the stable sort, so
+				// edits on the same line with the same GetOrder value run in the reverse of the
+				// order Rewrite returned them.
+				ClangFormatDocument.TextEdit[] array2 = array.Reverse().OrderByDescending((ClangFormatDocument.TextEdit l) => l.FilteredLineIndex)
+					.ThenBy((ClangFormatDocument.TextEdit l) => l.GetOrder())
+					.ToArray();
+				// Tracks the last removed index, so that several Remove edits aimed at one line
+				// delete it only once. Without this, a second RemoveAt would delete the
+				// neighbouring line.
+				int num = -1;
+				ClangFormatDocument.TextEdit[] array3 = array2;
+				foreach (ClangFormatDocument.TextEdit edit in array3)
+				{
+					switch (edit.Kind)
+					{
+					case ClangFormatDocument.EditKind.Remove:
+						if (num != edit.FilteredLineIndex)
+						{
+							list.RemoveAt(edit.FilteredLineIndex);
+							num = edit.FilteredLineIndex;
+						}
+
+						break;
+					case ClangFormatDocument.EditKind.Modify:
+						list[edit.FilteredLineIndex] = edit.Line;
+						break;
+					case ClangFormatDocument.EditKind.InsertAfter:
+						// InsertAfter places the new line at index + 1. Edits run from high to low
+						// index, so lines inserted this way do not move any edit still waiting to
+						// be applied.
+						list.Insert(edit.FilteredLineIndex + 1, edit.Line);
+						break;
+					}
+				}
+
+				// The file is rewritten only when Rewrite produced edits. Otherwise an existing
+				// file is left untouched.
+				System.IO.File.WriteAllLines(_TargetPath, list.ToArray());
+			}
+		}
+		catch (System.Exception e)
+		{ 
+			Diagnostics2.Log.LogException(e,"failed to synchronize clang-format settings");
+		}
+	}
+
+    /// <summary>
+    /// A snapshot of the editor's indentation and brace settings, compared against the previous
+    /// snapshot to decide whether the file needs rewriting.
+    /// </summary>
+    public struct ClangFormatOptions
+    {
+        public readonly IndentationSettings indentation;
+
+        public bool indentBraces;
+
+        public bool indentNamespaceContents;
+
+        public NewLineOptions newLines;
+
+        public ClangFormatOptions(IndentationSettings bspSettings, CppProjectEngine.Settings.CppLanguageServiceSettings languageServiceSettings)
+        {
+            this = default(ClangFormatOptions);
+            this.indentation = bspSettings;
+            CppEngine.Statements.StatementFormattingSettings formatting = languageServiceSettings.Formatting;
+            indentBraces = formatting.Indentation.IndentBraces;
+            indentNamespaceContents = formatting.Indentation.IndentNamespaceContents;
+            newLines = new NewLineOptions
+            {
+                controlBlocks = GetBraceWrappingSetting(formatting.NewLines.ControlBlocks),
+                types = GetBraceWrappingSetting(formatting.NewLines.Types),
+                namespaces = GetBraceWrappingSetting(formatting.NewLines.Namespaces),
+                functions = GetBraceWrappingSetting(formatting.NewLines.Functions),
+                elseOnNewLine = formatting.NewLines.Else,
+                catchOnNewLine = formatting.NewLines.Catch
+            };
+        }
+
+        /// <summary>
+        /// No maps to false and Yes maps to true. Any other mode maps to null, which Set(bool?)
+        /// treats as "true" only when the file does not already have that key.
+        /// </summary>
+        private static bool? GetBraceWrappingSetting(CppEngine.Statements.StatementFormattingSettings.NewLineMode mode)
+        {
+            if (mode != CppEngine.Statements.StatementFormattingSettings.NewLineMode.No)
+            {
+                if (mode == CppEngine.Statements.StatementFormattingSettings.NewLineMode.Yes)
+                {
+                    return true;
+                }
+            }
+            else
+            {
+                return false;
+            }
+
+            return null;
+        }
+
+        public void ApplyOptions(System.Collections.Generic.Dictionary<string, ClangFormatConfig.ConfigEntry> dictionary)
+        {
+            // IndentWidth is written to four keys: ConstructorInitializerIndentWidth,
+            // ContinuationIndentWidth, IndentWidth and TabWidth. TabWidth uses TabWidth instead.
+            // With TabWidth 4 and IndentWidth 2, the result is TabWidth: 4 and the other three
+            // keys at 2.
+            Set(dictionary, "TabWidth", indentation.TabWidth.ToString());
+            Set(dictionary, "ConstructorInitializerIndentWidth", indentation.IndentWidth.ToString());
+            Set(dictionary, "ContinuationIndentWidth", indentation.IndentWidth.ToString());
+            Set(dictionary, "IndentWidth", indentation.IndentWidth.ToString());
+            Set(dictionary, "UseTab", indentation.IndentWithTabs ? "Always" : "Never");
+            Set(dictionary, "NamespaceIndentation", indentNamespaceContents ? "All" : "None");
+            // force keeps an existing scalar BreakBeforeBraces value and only adds "Custom" when
+            // the key is missing or is not a scalar.
+            Set(dictionary, "BreakBeforeBraces", "Custom", force: true);
+            ClangFormatConfig.ConfigEntry value;
+            ClangFormatConfig.ConfigEntry.BraceWrappingEntry braceWrapping;
+            // An existing BraceWrapping block is reused so that sub-keys not set here are
+            // preserved. Any other kind of entry under that key is replaced.
+            if (dictionary.TryGetValue("BraceWrapping", out value) && value is ClangFormatConfig.ConfigEntry.BraceWrappingEntry sub)
+            {
+                braceWrapping = sub;
+            }
+            else
+            {
+                braceWrapping = new ClangFormatConfig.ConfigEntry.BraceWrappingEntry { Key = "BraceWrapping" };
+                dictionary["BraceWrapping"] = braceWrapping;
+            }
+            System.Collections.Generic.Dictionary<string, ClangFormatConfig.ConfigEntry> dictionary2 = braceWrapping.Entries.ToOverridingDictionary((ClangFormatConfig.ConfigEntry e) => e.Key,
+				System.StringComparer.InvariantCultureIgnoreCase);
+            Set(dictionary2, "AfterControlStatement", newLines.controlBlocks);
+            Set(dictionary2, "AfterClass", newLines.types);
+            Set(dictionary2, "AfterEnum", newLines.types);
+            Set(dictionary2, "AfterStruct", newLines.types);
+            Set(dictionary2, "AfterUnion", newLines.types);
+            Set(dictionary2, "AfterNamespace", newLines.namespaces);
+            Set(dictionary2, "AfterFunction", newLines.functions);
+            Set(dictionary2, "BeforeElse", newLines.elseOnNewLine);
+            Set(dictionary2, "BeforeCatch", newLines.catchOnNewLine);
+            Set(dictionary2, "IndentBraces", indentBraces);
+            // Sub-entries are written back sorted the same way as the top-level keys.
+            braceWrapping.Entries = dictionary2.Values.OrderBy((ClangFormatConfig.ConfigEntry v) => v.Key.ToLower()).ToArray();
+        }
+
+        private void Set(System.Collections.Generic.Dictionary<string, ClangFormatConfig.ConfigEntry> dictionary, string key, bool? boolValue)
+        {
+            if (!boolValue.HasValue)
+            {
+                Set(dictionary, key, "true", force: true);
+            }
+            else
+            {
+                Set(dictionary, key, boolValue.Value ? "true" : "false");
+            }
+        }
+
+        private void Set(System.Collections.Generic.Dictionary<string, ClangFormatConfig.ConfigEntry> dictionary, string key, string value, bool force = false)
+        {
+            // A non-scalar entry under the key is replaced by a scalar. An existing scalar is
+            // overwritten unless force is set.
+            if (dictionary.TryGetValue(key, out var value2) && value2 is ClangFormatConfig.ConfigEntry.ScalarEntry atomic)
+            {
+                if (!force)
+                {
+                    atomic.Value = value;
+                }
+            }
+            else
+            {
+                dictionary[key] = new ClangFormatConfig.ConfigEntry.ScalarEntry { Key = key, Value = value };
+            }
+        }
+
+        public struct NewLineOptions
+        {
+            public bool? controlBlocks;
+
+            public bool? types;
+
+            public bool? namespaces;
+
+            public bool? functions;
+
+            public bool? elseOnNewLine;
+
+            public bool? catchOnNewLine;
+        }
+    }
+}
+
+internal class ConditionalMenuCommand : System.ComponentModel.Design.MenuCommand, ICommandItem
+{
+    private VisualGDB.VSPackage.VisualGDBPackageCommon package;
+
+    public bool IsDefaultVisible;
+
+    public bool useEnabledState;
+
+    public readonly System.Guid commandSetGuid;
+
+    public virtual bool ContextAvailable
+    {
+        get
+        {
+            return contextAvailable;
+        }
+        set
+        {
+            contextAvailable = value;
+            // useEnabledState selects which property the combined flag drives. The other property
+            // is left as it was.
+            if (useEnabledState)
+            {
+                Enabled = contextAvailable && commandAvailable;
+                return;
+            }
+            base.Visible = contextAvailable && commandAvailable;
+        }
+    }
+
+    public virtual bool CommandAvailable
+    {
+        get
+        {
+            return commandAvailable;
+        }
+        set
+        {
+            commandAvailable = value;
+            if (useEnabledState)
+            {
+                Enabled = contextAvailable && commandAvailable;
+                return;
+            }
+            base.Visible = contextAvailable && commandAvailable;
+        }
+    }
+
+    public override bool Enabled
+    {
+        get
+        {
+            return base.Enabled;
+        }
+        set
+        {
+            base.Enabled = value;
+        }
+    }
+
+    internal event System.EventHandler Executed;
+
+    private bool contextAvailable = true;
+
+    private bool commandAvailable = true;
+
+    /// <summary>
+    /// The handler is static because the base constructor runs before this instance exists. It gets
+    /// the instance back from sender.
+    /// </summary>
+    public ConditionalMenuCommand(VisualGDB.VSPackage.VisualGDBPackageCommon package, CommandID commandId, string commandSetGuid) : base(new System.EventHandler(OnInvoked), commandId)
+    {
+        this.package = package;
+        // A null string gives Guid.Empty. A string that is not a valid GUID makes the Guid
+        // constructor throw.
+        if (commandSetGuid == null)
+        {
+            this.commandSetGuid = System.Guid.Empty;
+            return;
+        }
+        this.commandSetGuid = new System.Guid(commandSetGuid);
+    }
+
+    /// <summary>
+    /// Exceptions from Execute are caught here, so they are handed to ErrorReporter instead of
+    /// propagating out of the menu invocation.
+    /// </summary>
+    private static void OnInvoked(object sender, System.EventArgs e)
+    {
+        try
+        {
+            ((ConditionalMenuCommand)sender).Execute();
+        }
+        catch (System.Exception ex)
+        {
+            ErrorReporter.HandleException(ex, true);
+        }
+    }
+
+    public virtual void Execute()
+    {
+        // Subscribers receive a null sender and null EventArgs.
+        Executed?.Invoke(null, null);
+    }
+
+    public override string ToString()
+    {
+        string text = GetType().FullName;
+        if (!Enabled)
+        {
+            text += " [disabled]";
+        }
+        if (!Visible)
+        {
+            text += " [hidden]";
+        }
+        return text;
+    }
+}
+
+internal class PackageMenuCommand : OleMenuCommand, ICommandItem
+{
+    public readonly System.Guid commandGuid;
+
+    protected VisualGDB.VSPackage.VisualGDBPackageCommon commonPackage;
+
+    protected CommandID commandId;
+
+    /// <summary>
+    /// Drives only Enabled or only Visible, depending on useEnabledState. OnBeforeQueryStatus sets
+    /// Visible again on every status query, so IsVisible decides the final visibility.
+    /// </summary>
+    public bool Available
+    {
+        get
+        {
+            return available;
+        }
+        set
+        {
+            available = value;
+            if (useEnabledState)
+            {
+                Enabled = available;
+                return;
+            }
+            base.Visible = available;
+        }
+    }
+
+    private bool available = true;
+
+    protected bool useEnabledState = true;
+
+    public PackageMenuCommand(VisualGDB.VSPackage.VisualGDBPackageCommon package, CommandID id) : base(new System.EventHandler(OnInvoked), id)
+    {
+        commonPackage = package;
+        commandId = id;
+        base.BeforeQueryStatus += OnBeforeQueryStatus;
+    }
+
+    /// <summary>
+    /// The command set GUID comes from the GUID attribute of the enum type, and the enum value
+    /// becomes the command number.
+    /// </summary>
+    public PackageMenuCommand(VisualGDB.VSPackage.VisualGDBPackageCommon package, PackageCommandId id) : this(package, new CommandID(typeof(PackageCommandId).GUID, (int)id))
+    {
+    }
+
+    public PackageMenuCommand(VisualGDB.VSPackage.VisualGDBPackageCommon package, ToolsCommandSet id) : this(package, new CommandID(typeof(ToolsCommandSet).GUID, (int)id))
+    {
+    }
+
+    /// <summary>
+    /// Only this constructor sets commandGuid. The others leave it at Guid.Empty.
+    /// </summary>
+    public PackageMenuCommand(VisualGDB.VSPackage.VisualGDBPackageCommon package, PackageCommandId id, string guid) : this(package, id)
+    {
+        if (guid == null)
+        {
+            commandGuid = System.Guid.Empty;
+            return;
+        }
+        commandGuid = new System.Guid(guid);
+    }
+
+    /// <summary>
+    /// IsVisible receives the current Enabled value and may change it. Both results are applied on
+    /// every status query, using the context from CommandManager.
+    /// </summary>
+    private void OnBeforeQueryStatus(object sender, System.EventArgs e)
+    {
+        bool enabled = Enabled;
+        object context = commonPackage.CommandManager.GetCommandContext();
+        Visible = IsVisible(context, ref enabled);
+        Enabled = enabled;
+    }
+
+    private static void OnInvoked(object sender, System.EventArgs e)
+    {
+        try
+        {
+            PackageMenuCommand command = (PackageMenuCommand)sender;
+            command.Execute(command.commonPackage.CommandManager.GetCommandContext());
+        }
+        catch (System.Exception ex)
+        {
+            ErrorReporter.ReportException(ex);
+        }
+    }
+
+    public virtual void Execute(object context)
+    {
+    }
+
+    /// <summary>
+    /// The base returns false, so a command that does not override this is hidden.
+    /// </summary>
+    protected virtual bool IsVisible(object context, ref bool enabled)
+    {
+        return false;
+    }
+}

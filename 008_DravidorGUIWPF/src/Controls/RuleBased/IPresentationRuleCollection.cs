@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace Dravidor.GUI.WPF.Controls.RuleBased
+{
+	public interface IPresentationRuleCollection
+	{
+		/// <summary>
+		/// Returns the rule for a key, or null when none matches.
+		/// </summary>
+		PresentationRule LookupRule(object key);
+	}
+}

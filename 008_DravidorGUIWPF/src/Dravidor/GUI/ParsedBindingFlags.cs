@@ -1,0 +1,17 @@
+using System;
+using System.Windows;    
+using System.Windows.Controls;
+
+namespace Dravidor.GUI
+{
+	/// <summary>
+	/// Powers of two, so both options can be combined with |.
+	/// </summary>
+	[Flags]
+	public enum ParsedBindingFlags
+	{
+		None = 0,
+		SetDirectlyIfNoBinding = 1,
+		FallbackToDataContext = 2
+	}
+}

@@ -1,0 +1,13 @@
+namespace Dravidor.GUI.WPF.SmartTextEditors
+{
+    public enum CompletionSessionAction
+    {
+        /// <summary>
+        /// None is zero, so a default SuggestionFilteringResult requests no action.
+        /// </summary>
+        None,
+        Commit, //Commit text
+        Cancel, //Close completion session
+        CommitAndMaybeReopen,
+    }
+}

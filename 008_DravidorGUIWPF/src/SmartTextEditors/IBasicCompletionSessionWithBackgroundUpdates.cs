@@ -1,0 +1,14 @@
+using System;
+using Dravidor.GUI.WPF.SmartTextEditors;
+
+namespace Dravidor.GUI.WPF.SmartTextEditors
+{
+	public interface IBasicCompletionSessionWithBackgroundUpdates : IBasicCompletionSession
+	{
+		/// <summary>
+		/// Raised when the selection changes through a background update rather than through direct
+		/// input.
+		/// </summary>
+		event EventHandler<CompletionSelectionUpdatedEventArgs> SelectionUpdated;
+	}
+}

@@ -1,0 +1,246 @@
+using global::System;
+using global::System.Collections.Generic;
+using global::System.Linq;
+using global::System.Text;
+using global::Microsoft.VisualStudio.Debugger.Interop;
+using global::VisualGDB.VSPackage;
+using global::VisualGDBExtensibility;
+using global::VisualGDB;
+using global::System.IO;
+using global::ZalmeZa.Editor.Coordinates;
+using global::System.Runtime.InteropServices;
+
+/// <summary>
+/// Code, memory and document context in one object, so GetDocumentContext returns itself.
+/// </summary>
+class SourceContext : MemoryContext, global::Microsoft.VisualStudio.Debugger.Interop.IDebugCodeContext2, global::Microsoft.VisualStudio.Debugger.Interop.IDebugMemoryContext2, global::Microsoft.VisualStudio.Debugger.Interop.IDebugDocumentContext2
+{
+    private IStackFrame frame;
+    private FrameLocation location;
+    public SourceContext(DebugSession session, ulong address, IStackFrame frame, MemoryContext parent = null, FrameLocation location = default(FrameLocation)) : base(session, address, parent)
+    {
+        this.frame = frame;
+        this.location = location;
+    }
+    public int Compare(enum_DOCCONTEXT_COMPARE compare, IDebugDocumentContext2[] contexts, uint count, out uint foundIndex)
+    {
+        foundIndex = 0;
+        return unchecked((int)0x80004001);
+    }
+
+    public int EnumCodeContexts(out IEnumDebugCodeContexts2 contexts)
+    {
+        contexts = new CodeContextEnumerator { b = this };
+        return 0;
+    }
+    public int GetDocument(out IDebugDocument2 document)
+    {
+        document = null;
+        return unchecked((int)0x80004001);
+    }
+    /// <summary>
+    /// Resolves once and caches; a nonzero location.d marks it done. Address 0 is therefore
+    /// resolved again on every call.
+    /// </summary>
+    public void ResolveLocation()
+    {
+        if (this.location.d != 0)
+            return;
+        this.location = new FrameLocation { d = this.address };
+        // Frame data is used only when the frame sits exactly at this address. Otherwise the
+        // function and source location come from the session's lookup.
+        if (frame != null && frame.Address == this.address)
+        {
+            this.location.a = new FunctionSymbol(frame.FunctionName, 0);
+            this.location.e = frame.FileAndLine;
+            this.location.b = frame.ModuleName;
+        }
+        else
+        {
+            this.location.a = session.h_4()?.d_2(this.address) ?? default(FunctionSymbol);
+            this.location.e = session.h_4()?.a_4(this.address) ?? default(RawSourceLocation);
+        }
+    }
+    public SourceRangeInfo GetResolvedRange()
+    {
+        ResolveLocation();
+        if (!this.location.e.IsValid)
+            return default(SourceRangeInfo);
+        // Invalid source locations yield an empty range instead of being passed to the lookup.
+        return session.h_4().e_2(this.location.e);
+    }
+    public int GetLanguageInfo(ref string languageName, ref Guid languageGuid)
+    {
+        // A frame's own language wins. Without a frame, a valid source location is reported as
+        // C++, and no location returns 1 with a null name.
+        if (frame != null)
+        {
+            var info = frame.GetLanguageNameAndGUID();
+            languageName = info.Name;
+            languageGuid = info.GUID;
+            return 0;
+        }
+        ResolveLocation();
+        if (!this.location.e.IsValid)
+        {
+            languageName = null;
+            languageGuid = Guid.Empty;
+            return 1;
+        }
+        languageName = "C++";
+        languageGuid = new Guid("3A12D0B7-C26C-11D0-B442-00A0244A1DD2");
+        return 0;
+    }
+
+    public int GetName(enum_GETNAME_TYPE type, out string name)
+    {
+        ResolveLocation();
+        switch (type)
+        {
+            case enum_GETNAME_TYPE.GN_NAME:
+            case enum_GETNAME_TYPE.GN_FILENAME:
+                name = session?.x_2_2_2_2_2_2(this.location.e.File);
+                // May null the name, which turns the result into 1.
+                this.ResolveMissingSourcePath(ref name);
+                if (name == null)
+                    return 1;
+                // URL sources are registered with the active package before being handed to the
+                // debugger.
+                if (IsUrl(name))
+                    VisualGDBPackageCommon.ProvideActiveInstance(true, null)?.EnsureURLIsDebuggable(name);
+                return 0;
+            default:
+                name = null;
+                return 1;
+        }
+    }
+
+    /// <summary>
+    /// Any "://" anywhere counts, not only a leading scheme.
+    /// </summary>
+    private static bool IsUrl(string path)
+    {
+        return path.IndexOf("://") != -1;
+    }
+    /// <summary>
+    /// Leaves empty paths, existing rooted paths and URLs unchanged. When locating missing sources
+    /// is off, the path is logged and cleared. Otherwise it is reset to the raw location path and
+    /// DebugSession2 may rewrite it. On an exception the path keeps whatever value it had reached.
+    /// </summary>
+    private void ResolveMissingSourcePath(ref string path)
+    {
+        try
+        {
+            if (string.IsNullOrEmpty(path))
+                return;
+            if (Path.IsPathRooted(path) && File.Exists(path))
+                return;
+            if (IsUrl(path))
+                return;
+            if (!ExtensibilityHelper.Host.a_2().Common.Debug.LocateMissingSourceFiles)
+            {
+                Log.v1.l("Invalid or missing source file: " + path);
+                path = null;
+                return;
+            }
+
+            path = this.location.e.File.Path;
+            (session as DebugSession2)?.r1(ref path);
+        }
+        catch (Exception ex)
+        {
+            Log.v1.j(ex, "failed to resolve " + path);
+        }
+    }
+
+    public int GetSourceRange(TEXT_POSITION[] start, TEXT_POSITION[] end)
+    {
+        return GetStatementRange(start, end);
+    }
+
+    public int GetStatementRange(TEXT_POSITION[] start, TEXT_POSITION[] end)
+    {
+        ResolveLocation();
+        if (!this.location.e.IsValid)
+            return 1;
+
+        start[0] = new TEXT_POSITION { dwColumn = 0, dwLine = (uint)(this.location.e.OneBasedLine - 1) };
+        if (this.location.c.HasValue)
+            end[0] = new TEXT_POSITION { dwColumn = 0, dwLine = (uint)(this.location.c.Value - 1) };
+        else
+            end[0] = new TEXT_POSITION { dwColumn = 0, dwLine = (uint)(this.location.e.OneBasedLine - 1) };
+
+        return 0;
+    }
+
+    public int Seek(int count, out IDebugDocumentContext2 context)
+    {
+        context = null;
+        return unchecked((int)0x80004001);
+    }
+    public override string ToString()
+    {
+        // Pads to at least 8 hex digits, e.g. 0x1a2b prints "0x00001a2b".
+        return string.Format("0x{0:x8}", address);
+    }
+    public int GetDocumentContext(out IDebugDocumentContext2 context)
+    {
+        context = this;
+        return 0;
+    }
+    /// <summary>
+    /// Replaces dwFields with only the fields filled here. The module URL is reported only when a
+    /// module name is known. Address strings fall back to "???" when the session lookup is null.
+    /// </summary>
+    public override int GetInfo(enum_CONTEXT_INFO_FIELDS dwFields, CONTEXT_INFO[] ao)
+    {
+        ResolveLocation();
+        var flags = dwFields;
+        enum_CONTEXT_INFO_FIELDS flags2 = 0;
+
+        if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_MODULEURL) != 0 && this.location.b != null)
+        {
+            flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_MODULEURL;
+            ao[0].bstrModuleUrl = this.location.b;
+        }
+
+        if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_FUNCTION) != 0)
+        {
+            flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_FUNCTION;
+            ao[0].bstrFunction = this.location.a.d;
+        }
+
+        if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE) != 0)
+        {
+            flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE;
+            ao[0].bstrAddressAbsolute = session.h_4()?.g_2(address, 8) ?? "???";
+        }
+
+        if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET) != 0)
+        {
+            flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET;
+            ao[0].bstrAddressOffset = session.h_4()?.g_2(address, 8) ?? "???";
+        }
+
+        if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS) != 0)
+        {
+            flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS;
+            ao[0].bstrAddress = session.h_4()?.g_2(address, 8) ?? "???";
+        }
+
+        ao[0].dwFields = flags2;
+        return 0;
+    }
+    /// <summary>
+    /// Forwards each interface member to the shared base enumerator.
+    /// </summary>
+    public class CodeContextEnumerator : VisualGDB.ComHelperBase.e<IDebugCodeContext2, IEnumDebugCodeContexts2>, global::Microsoft.VisualStudio.Debugger.Interop.IEnumDebugCodeContexts2
+    {
+        int global::Microsoft.VisualStudio.Debugger.Interop.IEnumDebugCodeContexts2.Next(uint celt, IDebugCodeContext2[] rgelt, ref uint rgceltFetched) => base.Next(celt, rgelt, ref rgceltFetched);
+        int global::Microsoft.VisualStudio.Debugger.Interop.IEnumDebugCodeContexts2.Skip(uint celt) => base.Skip(celt);
+        int global::Microsoft.VisualStudio.Debugger.Interop.IEnumDebugCodeContexts2.Reset() => base.Reset();
+        int global::Microsoft.VisualStudio.Debugger.Interop.IEnumDebugCodeContexts2.Clone(out IEnumDebugCodeContexts2 ppEnum) => base.Clone(out ppEnum);
+        int global::Microsoft.VisualStudio.Debugger.Interop.IEnumDebugCodeContexts2.GetCount(out uint pcelt) => base.GetCount(out pcelt);
+    }
+
+}

@@ -1,0 +1,96 @@
+using System;
+using EnvDTE;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio.TextManager.Interop;
+using ZalmeZa.Documents;
+using ZalmeZa.Editor.Coordinates;
+
+class ActiveDocumentContext : ContextBase, IDocumentContext
+{
+	public CppBuildErrorTracker Host;
+	readonly DocumentBuffer _ContentSource;
+	readonly DocumentLocation _Location;
+
+	public DocumentBuffer ContentSource => _ContentSource;
+
+	public ActiveDocumentContext(CppBuildErrorTracker host, SourceCoordinates coordinates, DocumentBuffer contentSource)
+	{
+		// _Location stays default when no document is active.
+		Host = host;
+		_ContentSource = contentSource;
+		Document activeDocument = Host.Dte.ActiveDocument;
+		if (activeDocument != null)
+		{
+			// Invalid coordinates fall back to the caret; DTE lines and columns are 1-based, so 1
+			// is subtracted from each.
+			if (!coordinates.Valid)
+			{
+				TextSelection selection = (TextSelection)activeDocument.Selection;
+				coordinates = new SourceCoordinates(selection.CurrentLine - 1, selection.CurrentColumn - 1);
+			}
+			_Location = new DocumentLocation(DocumentPathHelper.ToDocumentPath(activeDocument.FullName), coordinates);
+		}
+	}
+
+	public DocumentPath ActiveDocumentPath
+	{
+		get
+		{
+			string fullName = Host.Dte.ActiveDocument?.FullName;
+			// No active document yields the default path.
+			if (fullName == null)
+				return default(DocumentPath);
+			return DocumentPathHelper.ToDocumentPath(fullName);
+		}
+	}
+
+	public string Language => "cpp";
+
+	public DocumentLocation Location => _Location;
+
+	public bool IsEnabled => true;
+
+	public event EventHandler<DocumentEventArgs2> ContextChanged;
+
+	public SelectionResult GetSelection(DocumentPath path)
+	{
+		string fullPath = DocumentPathHelper.GetFullPath(path);
+		var serviceProvider = new ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)Host.Dte);
+		// Indent settings are returned only for an open document with a hierarchy and a valid
+		// parsed source file.
+		if (VsShellUtilities.IsDocumentOpen(serviceProvider, fullPath, Guid.Empty, out IVsUIHierarchy hierarchy, out uint itemId, out IVsWindowFrame frame) && hierarchy != null)
+		{
+			IVsTextView textView = VsShellUtilities.GetTextView(frame);
+			IVsTextLines lines = null;
+			if (textView != null)
+				textView.GetBuffer(out lines);
+
+			var codeSource = new ReflectedPropertyAccessor(lines).ReadProperty(typeof(CodeSource)) as CodeSource;
+			if (codeSource != null)
+			{
+				var fileInfo = codeSource.Host?.Parser?.SourceFile as SourceFileInfo;
+				if (fileInfo != null)
+				{
+					var settings = fileInfo?.GetIndentSettings() ?? default(IndentSettings);
+					// A zero indent size is treated as unknown, giving the default result.
+					if (settings.Size > 0)
+						return new SelectionResult { Settings = settings };
+				}
+			}
+		}
+
+		return default(SelectionResult);
+	}
+
+	public DocumentHandle Lookup(DocumentPath path, CreateOptions options, EditOptions editOptions = default(EditOptions))
+	{
+		return Host.CreateDocumentHandle(path, options, editOptions);
+	}
+
+	public DocumentPath ResolveDocumentPath(string name = null, DocumentPath basePath = default(DocumentPath))
+	{
+		// Always returns the default path, whatever the input.
+		return default(DocumentPath);
+	}
+}

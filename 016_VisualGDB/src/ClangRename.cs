@@ -1,0 +1,749 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using CppLanguageService;
+using CppProjectEngine.Settings;
+using VisualGDB.Backend.AdvancedAnalysis;
+
+internal class CodeMapCommandProvider : ICodeMapBackend
+{
+    internal readonly CppLanguageServiceObject service;
+    private ICodeMapCommand[] commands;
+    private CodeMapView currentView;
+
+    public event Action<string> StatusChanged;
+
+    public CodeMapCommandProvider(CppLanguageServiceObject languageService)
+    {
+        service = languageService;
+
+        // Each reverse command uses the same relation kind as its forward pair and passes
+        // reverse=true, so links are drawn from the found node to the selected one and the arrow
+        // keeps pointing caller-to-callee, derived-to-base and so on.
+        commands = new ICodeMapCommand[]
+            {
+                new RelatedNodesCommand(this, NodeKind.Function, NodeKind.Function, SearchKind.Calls, RelationKind.Calls, false, "Show Called Functions", "Locating called functions"),
+                new RelatedNodesCommand(this, NodeKind.Function, NodeKind.Function, SearchKind.Calls | SearchKind.Reverse, RelationKind.Calls, true, "Show Functions Calling This", "Locating calling functions"),
+                new RelatedNodesCommand(this, NodeKind.Function, NodeKind.Function, SearchKind.Overrides, RelationKind.Overrides, false, "Show Overridden Methods", "Locating overridden methods"),
+                new RelatedNodesCommand(this, NodeKind.Function, NodeKind.Function, SearchKind.Overrides | SearchKind.Reverse, RelationKind.Overrides, true, "Show Methods Overriding This", "Locating overriding functions"),
+
+                new RelatedNodesCommand(this, NodeKind.Type, NodeKind.Type, SearchKind.BaseTypes, RelationKind.Inherits, false, "Show Base Types", "Locating base types"),
+                new RelatedNodesCommand(this, NodeKind.Type, NodeKind.Type, SearchKind.BaseTypes | SearchKind.Reverse, RelationKind.Inherits, true, "Show Derived Types", "Locating derived types"),
+                new RelatedNodesCommand(this, NodeKind.Function, NodeKind.Data, SearchKind.DataUses, RelationKind.References, false, "Show Referenced Data", "Locating referenced data"),
+                new RelatedNodesCommand(this, NodeKind.Data, NodeKind.Function, SearchKind.DataUses | SearchKind.Reverse, RelationKind.References, true, "Show Functions Referencing This", "Locating referencing functions"),
+                new ShowContainingTypeCommand(this),
+                new ShowTypeContentsCommand(this),
+                new AddToWatchCommand(this),
+            };
+
+        // Tracks the active code map view so status updates follow whichever graph is currently
+        // shown.
+        languageService.InnerService.CodeMapViews.Subscribe(new Action<CodeMapView>(OnViewChanged));
+    }
+
+    private bool ActivateNodes(CodeNode[] nodes)
+    {
+        foreach (CodeNode node in nodes)
+        {
+            // Only the first node that belongs to this language service is navigated to; nodes
+            // from other services are skipped, and false tells the host nothing was handled.
+            if (node.GetLanguageServiceGuid() == typeof(CppLanguageServiceObject).GUID)
+            {
+                CodeSenseProjectWrapper project = service.ProjectManager.GetActiveNonClosingEngine() as CodeSenseProjectWrapper;
+                if (project == null) return false;
+                EntityModel.EntityKey key = ToNodeKey(node);
+
+                ReferenceSearch.Query query = new ReferenceSearch.Query(new ReferenceSearch.QuerySpec { Entity = key, Kind = SearchKind.Definition }, null);
+                ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindDefinitionScope, SearchPurpose.GotoDefinition, new ReferenceSearch.Query[] { query });
+                // Navigation is marshalled through the service's BeginInvoke and not run directly,
+                // so this method returns true before navigation has happened.
+                project.Service.BeginInvoke(new ThreadStart(delegate
+                {
+                    EntityReference reference = new EntityReference { ID = key.ID, Kind = key.HasName ? EntityReferenceKind.Named : EntityReferenceKind.Unnamed };
+                    project.Service.InnerService.Navigator.NavigateTo(project.backend, search, reference, query, NavigationManager.ActivationReason.CodeMap, false);
+                }));
+                return true;
+            }
+        }
+
+        return false;
+    }
+
+    NodeActivationHandler ICodeMapBackend.ActivationHandler
+    {
+        get { return new NodeActivationHandler(ActivateNodes); }
+    }
+
+    public ICodeMapCommand[] Commands
+    {
+        get { return commands; }
+    }
+
+    public Guid CommandSetGuid
+    {
+        get { return typeof(ExecCommandId).GUID; }
+    }
+
+    public int CommandId
+    {
+        get { return 1792; }
+    }
+
+    public int MenuId
+    {
+        get { return 4099; }
+    }
+
+    public static EntityModel.EntityKey ToNodeKey(CodeNode node)
+    {
+        // "???" is the placeholder GetOrCreateNode stores for a named entity with an empty name.
+        // It still counts as named here (hasName is computed first) but is passed on as a null
+        // name, so the key round-trips to the same entity.
+        string name = node.GetSymbolName();
+        bool hasName = !string.IsNullOrEmpty(name);
+        if (name == "???") name = null;
+
+        return new EntityModel.EntityKey(node.GetId(), hasName, name);
+    }
+
+    internal static CodeNode GetOrCreateNode(CodeMapContext context, EntityModel.EntityKey key, NodeKind kind, bool stripScope)
+    {
+        // NodeKind.None means the entity kind has no code map equivalent; callers treat null as
+        // "skip this result".
+        if (kind == NodeKind.None)
+            return null;
+
+        // Reuses an existing node with the same ID so repeated searches add links to one node and
+        // never duplicate it.
+        CodeNode node = context.FindNode(key.ID);
+        if (node == null)
+        {
+            node = context.CreateNode(key.ID);
+            if (stripScope)
+            {
+                // With scope stripping the short name is shown and the qualified name is kept as
+                // the full name.
+                node.SetDisplayName(SymbolNameParser.StripScope(key.ID, NameFormat.Unqualified));
+                node.SetFullName(key.GetDisplayName());
+            }
+            else
+                node.SetDisplayName(key.GetDisplayName());
+
+            node.SetKind(kind);
+            // An empty symbol name would make ToNodeKey treat the node as unnamed, so "???" is
+            // stored to keep HasName true.
+            if (key.HasName)
+                node.SetSymbolName(string.IsNullOrEmpty(key.Name) ? "???" : key.Name);
+        }
+        return node;
+    }
+
+    internal static EntityModel.RelationQueryNode BuildNodeInfo(CodeNode node)
+    {
+        EntityModel.EntityKey key = ToNodeKey(node);
+        EntityModel.RelationQueryNode info = new EntityModel.RelationQueryNode { HasName = key.HasName, ID = key.ID };
+        NodeKind kind = node.GetKind();
+        // Functions ask for call, override and data-use edges and types for inheritance edges; any
+        // other kind leaves Kinds at its default.
+        if (kind == NodeKind.Function)
+            info.Kinds = EdgeKind.Call | EdgeKind.Override | EdgeKind.DataUse;
+        else if (kind == NodeKind.Type)
+            info.Kinds = EdgeKind.Inheritance;
+        return info;
+    }
+
+    internal static void ApplyRelations(CodeMapContext context, CodeNode[] nodes, IEnumerable<ReferenceSearch.Relation> relations)
+    {
+        if (relations != null)
+        {
+            foreach (ReferenceSearch.Relation relation in relations)
+            {
+                // Relation endpoints are indices into the nodes array passed to the query;
+                // out-of-range indices are ignored and never throw.
+                if (relation.From >= 0 && relation.From < nodes.Length && relation.To >= 0 && relation.To < nodes.Length)
+                {
+                    RelationKind kind = MapRelationKind(relation.Kind);
+                    // Edge kinds with no code map relation are dropped.
+                    if (kind != RelationKind.None)
+                        context.AddLink(nodes[relation.From], nodes[relation.To], kind);
+                }
+            }
+        }
+    }
+
+    internal static RelationKind MapRelationKind(EdgeKind kind)
+    {
+        switch (kind)
+        {
+            case EdgeKind.Call:
+                return RelationKind.Calls;
+            case EdgeKind.Override:
+                return RelationKind.Overrides;
+            case EdgeKind.Inheritance:
+                return RelationKind.Inherits;
+            case EdgeKind.DataUse:
+                return RelationKind.References;
+            default:
+                return RelationKind.None;
+        }
+    }
+
+    public bool AlwaysShowBackup
+    {
+        get { return service.Settings.CodeMap.AlwaysShowBackupCommand; }
+    }
+
+    public CodeMapView CurrentView
+    {
+        get { return currentView; }
+        set
+        {
+            // Assigning the same view again is a no-op, so the handler is never subscribed twice.
+            if (value == currentView)
+                return;
+            // Unsubscribes from the previous view first so a replaced view stops raising status
+            // updates here.
+            if (currentView != null)
+                currentView.GraphChanged.Remove(new EventHandler<GraphEventArgs>(OnGraphChanged));
+            currentView = value;
+            if (currentView != null)
+                currentView.GraphChanged.Add(new EventHandler<GraphEventArgs>(OnGraphChanged));
+            // Reports null when there is no view, which lets listeners clear the status.
+            StatusChanged?.Invoke(currentView?.GetGraph().Root.Name);
+        }
+    }
+
+    private void OnGraphChanged(object sender, GraphEventArgs e)
+    {
+        GraphEventArgs.GraphLoaded loaded = e as GraphEventArgs.GraphLoaded;
+        if (loaded != null)
+            StatusChanged?.Invoke(loaded.Graph.Root.Name);
+    }
+
+    private void OnViewChanged(CodeMapView view)
+    {
+        CurrentView = view;
+    }
+}
+
+internal class ReferenceSearchBase
+{
+    protected ReferenceSearch activeSearch;
+
+    public void CancelSearch()
+    {
+        // Copies the field first because the search thread can set it to null between the check
+        // and the Cancel call.
+        ReferenceSearch search = activeSearch;
+        if (search != null)
+            search.Cancel();
+    }
+
+    protected void SearchAndApplyReferences(CodeMapContext context, ProgressReporter progress, CodeSenseProjectWrapper project)
+    {
+        // Queries relations among every node already on the map, linking new results to existing
+        // nodes as well.
+        CodeNode[] nodes = context.GetAllNodes();
+        if (nodes != null)
+        {
+            ReferenceSearch.QuerySpec spec = default(ReferenceSearch.QuerySpec);
+            spec.Kind = SearchKind.Relations;
+            spec.Nodes = ArrayHelpers.SelectToArray<CodeNode, EntityModel.RelationQueryNode>(nodes, CodeMapCommandProvider.BuildNodeInfo);
+            ReferenceSearch.Query query = spec.CreateQuery(null);
+            ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindReferencesScope, SearchPurpose.FindReferences, new ReferenceSearch.Query[] { query });
+            activeSearch = search;
+
+            // Polls in 500 ms steps so progress can be reported while the search runs; the loop
+            // only ends once the search says it is complete, cancelled or not.
+            for (; ; )
+            {
+                ReferenceSearch.Progress status = search.WaitForResult(500);
+                if (status.Completed)
+                {
+                    // Relation indices refer to this same nodes array, so it must be the one
+                    // passed to BuildNodeInfo above.
+                    CodeMapCommandProvider.ApplyRelations(context, nodes, query.Relations);
+                    break;
+                }
+                if (progress != null)
+                    progress.Report(status.Description, status.Percentage);
+            }
+            activeSearch = null;
+        }
+    }
+}
+
+internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
+{
+    private CodeMapCommandProvider provider;
+    private NodeKind sourceKind;
+    private NodeKind targetKind;
+    private SearchKind searchKind;
+    private string title;
+    private string statusMessage;
+    private RelationKind relationKind;
+    private bool reverse;
+
+    public RelatedNodesCommand(
+        CodeMapCommandProvider provider,
+        NodeKind sourceKind,
+        NodeKind targetKind,
+        SearchKind searchKind,
+        RelationKind relationKind,
+        bool reverse,
+        string title,
+        string statusMessage)
+    {
+        this.provider = provider;
+        this.sourceKind = sourceKind;
+        this.targetKind = targetKind;
+        this.searchKind = searchKind;
+        this.title = title;
+        this.statusMessage = statusMessage;
+        this.relationKind = relationKind;
+        this.reverse = reverse;
+    }
+
+    public string GetResultTitle(CodeNode[] nodes)
+    {
+        return title;
+    }
+
+    public void Execute(CodeMapContext context, ProgressReporter progress)
+    {
+        try
+        {
+            // Stays true until some selected node yields at least one result that the user agrees
+            // to show; only then is "No items found" skipped.
+            bool hasEntry = true;
+            CodeSenseProjectWrapper project = provider.service.ProjectManager.GetActiveNonClosingEngine() as CodeSenseProjectWrapper;
+            if (project == null) return;
+
+            bool isEnabled;
+            string optionName;
+            CodeNode[] nodes = context.GetSelectedNodes();
+            for (int i = 0; i < nodes.Length; i++)
+            {
+                CodeNode node = nodes[i];
+                // Selected nodes from other language services, or of a kind this command does not
+                // accept, are ignored.
+                if (node.GetLanguageServiceGuid() != typeof(CppLanguageServiceObject).GUID || node.GetKind() != sourceKind)
+                    continue;
+
+                ReferenceSearch.QuerySpec spec = default(ReferenceSearch.QuerySpec);
+                spec.Entity = CodeMapCommandProvider.ToNodeKey(node);
+                spec.Kind = searchKind;
+                ReferenceSearch.Query query = spec.CreateQuery(null);
+                ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindReferencesScope, SearchPurpose.FindReferences, new ReferenceSearch.Query[] { query });
+                activeSearch = search;
+
+                for (; ; )
+                {
+                    ReferenceSearch.Progress status = search.WaitForResult(500);
+                    if (status.Completed)
+                    {
+                        if (query.Results == null || query.Results.Length == 0)
+                            break;
+
+                        // Above the configured threshold the user is asked to confirm first. The
+                        // prompt must run on the service's thread, so this worker waits on two
+                        // events.
+                        if (query.Results.Length > provider.service.Settings.CodeMap.TooManyNodesWarningThreshold)
+                        {
+                            ManualResetEvent promptShown = new ManualResetEvent(false);
+                            ManualResetEvent dismissed = new ManualResetEvent(false);
+                            bool proceed = false;
+                            provider.service.BeginInvoke(new ThreadStart(delegate
+                            {
+                                promptShown.Set();
+                                proceed = MessageBox.Show("Found " + query.Results.Length.ToString() + " results for '" + node.GetDisplayName() + "'. Displaying all of them may take a long time. Do you want to proceed?", "Clang IntelliSense", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes;
+                                dismissed.Set();
+                            }));
+                            // If the prompt has not started within 5 seconds, the results are
+                            // shown without an answer; once it has started, the wait for the
+                            // user's reply has no limit.
+                            if (promptShown.WaitOne(5000, false))
+                            {
+                                dismissed.WaitOne();
+                                // Declining skips only this node; the other selected nodes are
+                                // still searched.
+                                if (!proceed)
+                                    break;
+                            }
+                        }
+
+                        hasEntry = false;
+                        foreach (ReferenceSearch.Result result in query.Results)
+                        {
+                            EntityModel.EntityKey key = result.Entity.ToKey();
+                            CodeNode target = CodeMapCommandProvider.GetOrCreateNode(context, key, targetKind, provider.service.Settings.CodeMap.StripScopeFromNodeNames);
+                            // A null target means the result's kind maps to nothing, so no link is
+                            // added.
+                            if (target != null)
+                            {
+                                if (reverse)
+                                    context.AddLink(target, node, relationKind);
+                                else
+                                    context.AddLink(node, target, relationKind);
+                            }
+                        }
+                        break;
+                    }
+                    if (progress != null)
+                        progress.Report(status.Description, status.Percentage);
+                }
+                activeSearch = null;
+            }
+
+            // The hint about scope is given only when the search was limited to less than the
+            // entire solution.
+            if (hasEntry)
+            {
+                if (project.Service.Settings.Indexing.Search.FindReferencesScope != CppLanguageServiceSettings.ProjectSearchMode.EntireSolution)
+                    context.ReportMessage("No items found. Try expanding reference finding scope to Entire Solution.");
+                else
+                    context.ReportMessage("No items found.");
+            }
+            else if (provider.service.Settings.CodeMap.FetchConnectionsToExistingNodes)
+                SearchAndApplyReferences(context, progress, project);
+
+            isEnabled = true;
+            optionName = null;
+            // Search kinds are compared exactly, so the Reverse variants match no case and never
+            // produce the "indexing disabled" note.
+            switch (searchKind)
+            {
+                case SearchKind.Calls:
+                    isEnabled = project.Service.Settings.Indexing.GlobalCache.IndexCallTree;
+                    optionName = "call";
+                    break;
+                case SearchKind.BaseTypes:
+                    isEnabled = project.Service.Settings.Indexing.GlobalCache.IndexInheritanceTree;
+                    optionName = "inheritance";
+                    break;
+                case SearchKind.Overrides:
+                    isEnabled = project.Service.Settings.Indexing.GlobalCache.IndexOverrideTree;
+                    optionName = "override";
+                    break;
+                case SearchKind.DataUses:
+                    isEnabled = project.Service.Settings.Indexing.GlobalCache.IndexDataUses;
+                    optionName = "data use";
+                    break;
+            }
+            // The note explains that results may be incomplete; it is added even when results were
+            // found.
+            if (!isEnabled)
+                context.ReportMessage("Indexing for the " + optionName + " tree is disabled in Language Options. The results will only include recently modified files.");
+        }
+        catch (Exception e)
+        {
+            // Any failure is passed to the service's fatal error reporting and never reaches the
+            // code map host.
+            provider.service.InnerService.ReportFatalError(e);
+        }
+    }
+
+    public NodeKind[] NodeKinds
+    {
+        get { return new NodeKind[] { sourceKind }; }
+    }
+
+    public string StatusMessage
+    {
+        get { return statusMessage; }
+    }
+}
+
+internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapCommand
+{
+    protected readonly CodeMapCommandProvider provider;
+
+    public abstract NodeKind[] NodeKinds { get; }
+
+    public abstract string GetResultTitle(CodeNode[] nodes);
+
+    protected abstract CodeNode[] CollectResults(CodeNode node, IProject project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress);
+
+    public abstract string StatusMessage { get; }
+
+    protected CodeMapCommandBase(CodeMapCommandProvider provider)
+    {
+        this.provider = provider;
+    }
+
+    public void Execute(CodeMapContext context, ProgressReporter progress)
+    {
+        // Set by LocateSymbol as an out-style flag; its value is not read afterwards.
+        bool locationOutdated = false;
+        try
+        {
+            bool hasEntry = true;
+            NodeKind[] kinds = NodeKinds;
+            foreach (CodeNode node in context.GetSelectedNodes())
+            {
+                if (node.GetLanguageServiceGuid() != typeof(CppLanguageServiceObject).GUID || !ArrayHelpers.Contains<NodeKind>(kinds, node.GetKind()))
+                    continue;
+
+                CodeSenseProjectWrapper project = provider.service.ProjectManager.GetActiveNonClosingEngine() as CodeSenseProjectWrapper;
+                // With no active project the whole command stops, even if earlier nodes have
+                // already been processed.
+                if (project == null) return;
+
+                EntityModel.EntityKey target = CodeMapCommandProvider.ToNodeKey(node);
+                ReferenceSearch.QuerySpec spec = default(ReferenceSearch.QuerySpec);
+                spec.Entity = target;
+                spec.Kind = SearchKind.Definition;
+                ReferenceSearch.Query query = spec.CreateQuery(null);
+                // Looks up the selected entity's definition and not its references, because the
+                // call graph has to be built from a source location.
+                ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindReferencesScope, SearchPurpose.GotoDefinition, new ReferenceSearch.Query[] { query });
+                activeSearch = search;
+
+                for (; ; )
+                {
+                    ReferenceSearch.Progress status = search.WaitForResult(500);
+                    if (status.Completed)
+                    {
+                        SymbolLocation location = default(SymbolLocation);
+                        IProject searchProject = search.GetProject();
+                        if (searchProject != null && query.Results != null && query.Results.Length != 0)
+                        {
+                            // Uses the first result whose file exists and gives a valid location;
+                            // results in files that are not on disk are skipped.
+                            foreach (ReferenceSearch.Result result in query.Results)
+                            {
+                                string path = result.Entity.FilePath;
+                                if (!string.IsNullOrEmpty(path) && File.Exists(path))
+                                {
+                                    location = searchProject.LocateSymbol(path, false, default(SymbolLocation), ref locationOutdated);
+                                    if (location.IsValid())
+                                        break;
+                                }
+                            }
+                        }
+
+                        if (!location.IsValid() || searchProject == null)
+                            break;
+
+                        // Nesting and entity tables are requested because the subclasses read
+                        // scope membership and entity IDs from them.
+                        CallGraph graph = searchProject.BuildCallGraph(location, null, CallGraphOptions.IncludeNesting | CallGraphOptions.IncludeEntities, true);
+                        if (graph == null || graph.Entities == null)
+                            break;
+
+                        // Finds the graph-local key of the selected entity by matching its global
+                        // ID; if none matches, the default pair has a null GlobalID and this node
+                        // is skipped.
+                        KeyValuePair<uint, CallGraph.Entity> entry = ArrayHelpers.FirstOrDefault<KeyValuePair<uint, CallGraph.Entity>>(
+                            graph.Entities,
+                            new ArrayHelpers.Transform<KeyValuePair<uint, CallGraph.Entity>, bool>(p => p.Value.GlobalID == target.ID),
+                            default(KeyValuePair<uint, CallGraph.Entity>));
+                        if (entry.Value.GlobalID == null)
+                            break;
+
+                        CodeNode[] results = CollectResults(node, searchProject, location, entry.Key, graph, context, progress);
+                        // An empty or null result counts as "nothing found" for this node, so
+                        // AddToWatchCommand, which always returns null, always gets the "No items
+                        // found" message.
+                        if (results == null || results.Length == 0)
+                            break;
+
+                        hasEntry = false;
+                        break;
+                    }
+                    if (progress != null)
+                        progress.Report(status.Description, status.Percentage);
+                }
+
+                // Unlike RelatedNodesCommand, the message and the follow-up relation search run
+                // once per selected node here, not once after all of them.
+                if (hasEntry)
+                {
+                    if (project.Service.Settings.Indexing.Search.FindReferencesScope != CppLanguageServiceSettings.ProjectSearchMode.EntireSolution)
+                        context.ReportMessage("No items found. Try expanding reference finding scope to Entire Solution.");
+                    else
+                        context.ReportMessage("No items found.");
+                }
+                else if (provider.service.Settings.CodeMap.FetchConnectionsToExistingNodes)
+                    SearchAndApplyReferences(context, progress, project);
+
+                activeSearch = null;
+            }
+        }
+        catch (Exception e)
+        {
+            provider.service.InnerService.ReportFatalError(e);
+        }
+    }
+}
+
+internal partial class ShowContainingTypeCommand : CodeMapCommandBase
+{
+    public ShowContainingTypeCommand(CodeMapCommandProvider provider)
+        : base(provider)
+    {
+    }
+
+    public override string GetResultTitle(CodeNode[] nodes)
+    {
+        return "Show Containing Type";
+    }
+
+    public override string StatusMessage
+    {
+        get { return "Searching for containing type"; }
+    }
+
+    protected override CodeNode[] CollectResults(CodeNode node, IProject project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress)
+    {
+        if (graph == null || graph.Nesting == null || graph.Entities == null)
+            return null;
+
+        List<CodeNode> results = new List<CodeNode>();
+        // Searches every scope for one that lists the selected entity as a member; that scope's
+        // entity is the container.
+        foreach (KeyValuePair<uint, CallGraph.NestingTable.Scope> scope in graph.Nesting.Scopes)
+        {
+            if (scope.Value.Members == null)
+                continue;
+
+            foreach (CallGraph.NestingTable.Scope.Member member in scope.Value.Members)
+            {
+                if (member.EntityKey != key)
+                    continue;
+
+                CallGraph.Entity container;
+                // A container that is missing from the entity table or cannot be resolved ends the
+                // search in this scope only; the outer loop goes on to the next scope.
+                if (!graph.Entities.TryGetValue(scope.Value.EntityKey, out container))
+                    break;
+
+                EntityReference reference = project.ResolveEntity(location, container.GlobalID, scope.Value.EntityKey, false);
+                if (reference.ID == null)
+                    break;
+
+                CodeNode containerNode = CodeMapCommandProvider.GetOrCreateNode(context, EntityReferenceConverter.ToKey(reference), NodeKindMapper.FromEntityKind(scope.Value.Kind), provider.service.Settings.CodeMap.StripScopeFromNodeNames);
+                if (containerNode == null)
+                    break;
+
+                // Also links the container to members that are already on the map, so existing
+                // nodes show their containment too.
+                foreach (CallGraph.NestingTable.Scope.Member sibling in scope.Value.Members)
+                {
+                    CallGraph.Entity entity;
+                    if (graph.Entities.TryGetValue(sibling.EntityKey, out entity))
+                    {
+                        CodeNode siblingNode = context.FindNode(entity.GlobalID);
+                        if (siblingNode != null)
+                            context.AddLink(containerNode, siblingNode, RelationKind.Contains);
+                    }
+                }
+
+                results.Add(containerNode);
+                context.AddLink(containerNode, node, RelationKind.Contains);
+                break;
+            }
+        }
+        return results.ToArray();
+    }
+}
+
+internal class AddToWatchCommand : CodeMapCommandBase
+{
+    public AddToWatchCommand(CodeMapCommandProvider provider)
+        : base(provider)
+    {
+    }
+
+    public override NodeKind[] NodeKinds
+    {
+        get
+        {
+            // With no real-time watch available the command accepts no node kinds, so it never
+            // runs on any node.
+            if (ServiceLocator.Instance.GetRealtimeWatch().IsAvailable())
+                return new NodeKind[] { NodeKind.Data, NodeKind.Function };
+            return new NodeKind[0];
+        }
+    }
+
+    public override string GetResultTitle(CodeNode[] nodes)
+    {
+        return "Add to Real-time Watch";
+    }
+
+    public override string StatusMessage
+    {
+        get { return "Adding to real-time watch"; }
+    }
+
+    protected override CodeNode[] CollectResults(CodeNode node, IProject project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress)
+    {
+        CallGraph.Entity entity;
+        // Without the entity no watch request can be built; the exception ends up in the base
+        // Execute handler.
+        if (!graph.Entities.TryGetValue(key, out entity))
+            throw new Exception("Failed to retireve entity name");
+
+        ServiceLocator.Instance.GetRealtimeWatch().RequestToWatch(new RealtimeWatchRequest.ByClangID
+        {
+            ClangGlobalID = entity.GlobalID,
+            DemangledName = entity.GetDemangledName(),
+        });
+        return null;
+    }
+}
+
+internal class ShowTypeContentsCommand : CodeMapCommandBase
+{
+    public ShowTypeContentsCommand(CodeMapCommandProvider provider)
+        : base(provider)
+    {
+    }
+
+    public override NodeKind[] NodeKinds
+    {
+        get { return new NodeKind[] { NodeKind.Type }; }
+    }
+
+    public override string GetResultTitle(CodeNode[] nodes)
+    {
+        return "Show Type Contents";
+    }
+
+    public override string StatusMessage
+    {
+        get { return "Searching for type contents"; }
+    }
+
+    protected override CodeNode[] CollectResults(CodeNode node, IProject project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress)
+    {
+        if (graph == null || graph.Nesting == null || graph.Entities == null)
+            return null;
+
+        List<CodeNode> results = new List<CodeNode>();
+        CallGraph.NestingTable.Scope scope;
+        // The type's own graph key names its scope; a type without a nesting entry or members
+        // gives an empty result.
+        if (graph.Nesting.Scopes.TryGetValue(key, out scope) && scope.Members != null)
+        {
+            foreach (CallGraph.NestingTable.Scope.Member member in scope.Members)
+            {
+                CallGraph.Entity entity;
+                if (graph.Entities.TryGetValue(member.EntityKey, out entity))
+                {
+                    // Members whose kind maps to no node kind come back null and are left out.
+                    CodeNode memberNode = CodeMapCommandProvider.GetOrCreateNode(context, entity.ToKey(), NodeKindMapper.FromEntityKind(member.Kind), provider.service.Settings.CodeMap.StripScopeFromNodeNames);
+                    if (memberNode != null)
+                    {
+                        results.Add(memberNode);
+                        context.AddLink(node, memberNode, RelationKind.Contains);
+                    }
+                }
+            }
+        }
+        return results.ToArray();
+    }
+}

@@ -1,0 +1,136 @@
+using CppLanguageService;
+using CppProjectEngine.Interfaces;
+using Dravidor.ProjectSystems.CodeModel.Reconstructed;
+using System;
+using System.Collections.Generic;
+
+/// <summary>
+/// Wraps one project's analysis backend, which is created in the constructor and owned by this
+/// wrapper.
+/// </summary>
+internal class CodeSenseProjectWrapper : ICodeSenseBackend, IDisposable
+{
+    private readonly CppLanguageServiceObject _Service;
+    public readonly IClangCodeSenseCompatibleProject advancedProject;
+    public readonly IProject backend;
+    private readonly bool _IsVcppBased;
+
+    public CppLanguageServiceObject Service => _Service;
+
+    private string BackendProjectPath => backend.GetProjectPath();
+
+    public IRemoteFSServerStatisticsObject RemoteStatistics => backend.RemoteStatistics;
+
+    public bool ContainsFile(string path)
+    {
+        return backend.ContainsFile(path);
+    }
+
+    public CodeSenseProjectWrapper(CppLanguageServiceObject service, IProjectAdapter project, CodeSenseProjectContext context, CodeSenseProfile profile)
+    {
+        advancedProject = (project.GetFrontend() as ICppProjectFrontend)?.AdvancedProject;
+        _IsVcppBased = profile.IsVCPPBased;
+        _Service = service;
+        backend = service.InnerService.CreateProjectBackend(project, context, profile);
+    }
+
+    public void ApplyCompilerFlags(CompilerFlagChunkForCodeSense first, CompilerFlagChunkForCodeSense second)
+    {
+        backend.ApplyCompilerFlags(first, second);
+    }
+
+    public void RefreshProject()
+    {
+        backend.Refresh();
+    }
+
+    public void UpdateDefines(List<KeyValuePair<string, MacroDefinition>> defines)
+    {
+        backend.UpdateDefines(defines);
+    }
+
+    public void SetPrecompiledHeader(string path, bool enabled)
+    {
+        backend.SetPrecompiledHeader(path, enabled);
+    }
+
+    public void ClearFileState(string path)
+    {
+        backend.ClearFileState(path);
+    }
+
+    public void HookOpenFiles(List<string> files)
+    {
+        try
+        {
+            backend.SetOpenFiles(files);
+            // Re-points documents that were already open and belong to this project. Documents on
+            // the VC++ or VisualGDB service are switched to this service. Other documents have
+            // their source backend recreated if it is not this backend.
+            foreach (DocumentBase document in _Service.ServiceWrapper.OpenDocuments.GetAll())
+            {
+                if (!backend.OwnsFile(document.GetFile().FullPath))
+                    continue;
+
+                if (document.GetLanguageServiceMarker() is ToolWindowMarker)
+                {
+                    backend.Logger.LogMessage(string.Format("Replacing VC++ language service for {0}", document.GetFile()), LogSeverity.Info);
+                    if (document is ILanguageServiceConsumer consumer)
+                        consumer.LanguageService = _Service;
+                }
+                else if (document.GetLanguageServiceMarker() is EditorFactoryMarker)
+                {
+                    backend.Logger.LogMessage(string.Format("Replacing VisualGDB language service for {0}", document.GetFile()), LogSeverity.Info);
+                    if (document is ILanguageServiceConsumer consumer)
+                        consumer.LanguageService = _Service;
+                }
+                else
+                {
+                    IEditorDocument editorDocument = document.GetEditorDocument();
+                    if (editorDocument != null && (editorDocument.GetBackendInfo() as SourceFileInfo)?.Backend != backend)
+                    {
+                        backend.Logger.LogMessage(string.Format("Recreating source backend for {0}", document.GetFile()), LogSeverity.Info);
+                        editorDocument.ResetBackend(SourceBackendResetMode.Recreate);
+                    }
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            // Any failure here is logged as a warning and is not rethrown, so creating the project
+            // still continues.
+            backend.Logger.LogException(ex, "while trying to hook previously open files belonging to " + BackendProjectPath, ErrorSeverity.Warning);
+        }
+    }
+
+    public SourceTree[] ProjectItems => backend.GetSourceTrees();
+
+    public void Dispose()
+    {
+        backend.Dispose();
+        // Clears the backend registration after disposing the backend. ProjectPath is still read
+        // from the disposed backend at this point.
+        _Service.ServiceWrapper.SetProjectBackend(ProjectPath, null);
+    }
+
+    public void SetFileFlag(string path, bool value)
+    {
+        backend.SetFileFlag(path, value);
+    }
+
+    public string ProjectPath => BackendProjectPath;
+
+    public bool IsVcppBased => _IsVcppBased;
+
+    public string[] SourceFiles => backend.GetSourceFiles();
+
+    public List<string> GetIncludedFiles()
+    {
+        return backend.GetIncludedFiles();
+    }
+
+    public bool ApplySettings(PerProjectCodeSenseSettings settings)
+    {
+        return backend.ApplySettings(settings);
+    }
+}

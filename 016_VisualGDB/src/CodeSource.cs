@@ -1,0 +1,1137 @@
+using CppProjectEngine.Completion;
+using CppProjectEngine;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Package;
+using Microsoft.VisualStudio.TextManager.Interop;
+using MeldeTia.Tools;
+using ZalmeZa.Editor.Coordinates;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using IVsTextColorState = Microsoft.VisualStudio.TextManager.Interop.IVsTextColorState;
+using ParseReason = Microsoft.VisualStudio.Package.ParseReason;
+using VSConstants = Microsoft.VisualStudio.VSConstants;
+internal class CodeSource : Source, BackendClient
+{
+    public class ParseSink : AuthoringSink
+    {
+        public readonly CodeSource Owner;
+
+        internal MemberInfo[] tags;
+
+        internal System.Collections.Generic.List<TextSpan> matchSpans;
+
+        public readonly bool IsMatching;
+
+        internal CompletionSource resultData;
+
+        public ParseSink(CodeSource b, ParseReason e, int d, int a, int c, bool f)
+            : base(e, d, a, c)
+        {
+            Owner = b;
+            IsMatching = f;
+        }
+
+        public void ScheduleHighlights(TextSpan[] a)
+        {
+            void AddValidSpans(TextSpan[] spans)
+            {
+                try
+                {
+                    foreach (TextSpan span in spans)
+                    {
+                        if (TextSpanHelper.ValidSpan(Owner, span))
+                        {
+                            if (matchSpans == null)
+                            {
+                                matchSpans = new System.Collections.Generic.List<TextSpan>();
+                            }
+                            matchSpans.Add(span);
+                        }
+                    }
+                }
+                catch
+                {
+                }
+            }
+
+            // A null or empty array adds nothing, so no work is queued.
+            if ((a?.Length ?? 0) == 0)
+            {
+                return;
+            }
+            // The spans are validated and collected on a queued callback rather than inline;
+            // matchSpans stays null until at least one valid span arrives, which is how
+            // OnBraceMatchParsed tells that there is nothing to highlight.
+            ServiceLocator.o1.s_2().n(() => AddValidSpans(a));
+        }
+
+        internal void SetTags(MemberInfo[] a)
+        {
+            tags = a;
+        }
+
+        public void AddHiddenRegions(System.Collections.Generic.List<DiagnosticInfo> a)
+        {
+            try
+            {
+                if (a == null)
+                {
+                    return;
+                }
+                // Definition spans are rebuilt from scratch on every call, so a region that
+                // vanishes from the parse also drops out of CollapseToDefinitions.
+                Owner.definitionSpans.Clear();
+                foreach (DiagnosticInfo item in a)
+                {
+                    ProcessHiddenRegions = true;
+                    NewHiddenRegion region = default(NewHiddenRegion);
+                    region.dwBehavior = 0u;
+                    // Regions whose c flag is false start with state 1 (expanded); the rest start
+                    // with state 0.
+                    region.dwState = (uint)((!item.c) ? 1u : 0u);
+                    region.iType = 1;
+                    region.pszBanner = item.d;
+                    region.tsHiddenText = VsTextExtensions.ToTextSpan(item.i);
+                    region.dwClient = Owner.HiddenRegionCookie;
+                    AddHiddenRegion(region);
+                    // Only regions flagged a are remembered as definitions; CollapseToDefinitions
+                    // acts on these spans alone.
+                    if (item.a)
+                    {
+                        Owner.definitionSpans?.Add(VsTextExtensions.ToTextSpan(item.i));
+                    }
+                }
+            }
+            catch
+            {
+            }
+        }
+    }
+
+    protected CommentInfo CommentFormat;
+
+    public readonly string FilePath;
+
+    public VisualGdbLanguageService Language
+    {
+        get
+        {
+            return (VisualGdbLanguageService)base.LanguageService;
+        }
+    }
+
+    public readonly SourceFile Host;
+
+    public OutlineInfo Session;
+
+    public event System.EventHandler Changed;
+
+    public readonly uint HiddenRegionCookie;
+
+    private bool isParsePending;
+
+    public bool IsParsePending
+    {
+        get
+        {
+            return isParsePending;
+        }
+        private set
+        {
+            isParsePending = value;
+        }
+    }
+
+    public bool EnableAdvancedQuickInfo()
+    {
+        if (Language?.Configuration2?.Parser is gx parser && parser.i_2<CppProjectEngine.Parser.AdvancedQuickInfoRequest>())
+        {
+            IsParsePending = true;
+            return true;
+        }
+        return false;
+    }
+
+    private TextLineChange[] lastChanges;
+
+    private CompletionSet completionSet;
+
+    public readonly ScopeStack Scopes = new ScopeStack();
+
+    private int lastWordLine = -1;
+
+    private int lastWordColumn = -1;
+
+    private char lastTypedChar;
+
+    private MethodData methodData;
+
+    private BraceMatch lastBraceMatch;
+
+    private System.Collections.Generic.HashSet<TextSpan> definitionSpans = new System.Collections.Generic.HashSet<TextSpan>();
+
+    public VSConstants.VSStd97CmdID CommandId;
+
+    private ISuggestedActionsSink suggestedActionsSink;
+
+    internal SnippetViewFilter.ExpansionAction tipData;
+
+    internal ElapsedTimer Timing;
+
+    internal DateTime LastChangeTime;
+
+    private ServiceHub serviceHub;
+
+    private readonly bool legacyCompletionFlag;
+
+    private IParseState stateProvider;
+
+    internal IBusyState busyState;
+
+    private TipSource tipSource;
+
+    public CodeSource(VisualGdbLanguageService d, IVsTextLines e, Colorizer c, CommentInfo a, SourceFile b)
+        : base(d, e, c)
+    {
+        CommentFormat = a;
+        Host = b;
+        b.Reparsed += new System.EventHandler(OnHostReparsed);
+        FilePath = GetFilePath();
+        UpdateSuggestedActionsSink();
+        serviceHub = ServiceHub.FromTextLines(e);
+        serviceHub?.Publish<AnnotationSource>(b?.Extension?.d2);
+        try
+        {
+            // Reads the base class's private cookie by reflection so hidden regions created here
+            // carry the same client id the base class uses to find and replace its own regions; if
+            // the field is missing or unreadable the fallback value 25 is used instead.
+            object value = typeof(Source).GetField("HiddenRegionCookie", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            HiddenRegionCookie = Convert.ToUInt32(value);
+        }
+        catch
+        {
+            HiddenRegionCookie = 25u;
+        }
+    }
+
+    private void OnHostReparsed(object b, System.EventArgs a)
+    {
+        suggestedActionsSink = null;
+        UpdateSuggestedActionsSink();
+    }
+
+    public void CollapseToDefinitions()
+    {
+        TextSpan[] array = new TextSpan[1] { GetDocumentSpan() };
+        ErrorHandler.ThrowOnFailure(GetHiddenTextSession().EnumHiddenRegions(1u, HiddenRegionCookie, array, out IVsEnumHiddenRegions ppenum));
+        IVsHiddenRegion[] rgelt = new IVsHiddenRegion[1];
+        // All state changes are grouped into one compound action so a single undo restores every
+        // region.
+        using (new CompoundAction(this, "CollapseToDefinitions"))
+        {
+            // Fetches one region per call and stops on any non-zero return or an empty fetch, so a
+            // failing enumerator ends the loop instead of throwing.
+            while (ppenum.Next(1u, rgelt, out var pceltFetched) == 0 && pceltFetched == 1)
+            {
+                rgelt[0].GetState(out var pdwState);
+                // Only regions that currently have bit 1 set are considered; for a definition span
+                // that bit is cleared, which is the collapse step.
+                if ((pdwState & 1) != 1)
+                {
+                    continue;
+                }
+                TextSpan[] array2 = new TextSpan[1];
+                ErrorHandler.ThrowOnFailure(rgelt[0].GetSpan(array2));
+                if (definitionSpans.Contains(array2[0]))
+                {
+                    pdwState ^= 1u;
+                    ErrorHandler.ThrowOnFailure(rgelt[0].SetState(pdwState, 0u));
+                }
+            }
+        }
+    }
+
+    public override string GetFilePath()
+    {
+        return Language?.ResolveDocumentPath(GetTextLines());
+    }
+
+    private void UpdateSuggestedActionsSink()
+    {
+        serviceHub?.Publish<AnnotationSource>(Host?.Extension?.d2);
+        // The annotation source is republished on every call, but the sink is looked up only once
+        // until OnHostReparsed clears it.
+        if (suggestedActionsSink != null)
+        {
+            return;
+        }
+        m2 provider = Host?.Extension?.z;
+        if (provider != null)
+        {
+            ReflectedPropertyAccessor accessor = new ReflectedPropertyAccessor(base.GetTextLines());
+            suggestedActionsSink = accessor.ReadProperty(typeof(ISuggestedActionsSink)) as ISuggestedActionsSink;
+            // Registers this object on the text buffer so other components can find it; when no
+            // sink was found it is also registered under BackendClient.
+            accessor.WriteProperty(typeof(CodeSource), this);
+            if (suggestedActionsSink == null)
+            {
+                accessor.WriteProperty(typeof(BackendClient), this);
+            }
+        }
+        suggestedActionsSink?.i_2(provider);
+    }
+
+    public override CommentInfo GetCommentFormat()
+    {
+        return CommentFormat;
+    }
+
+    private void AdjustSpanEnd(ref TextSpan a)
+    {
+        // A selection ending at column 0 of a line does not really include that line, so the end
+        // moves back to the end of the previous line before commenting. For example, an end of
+        // line 5, column 0 becomes the end of line 4. If line 4 does not exist, the exception is
+        // swallowed and the span is left as it is.
+        if (a.iEndIndex == 0)
+        {
+            try
+            {
+                a.iEndLine--;
+                a.iEndIndex = GetLineLength(a.iEndLine);
+            }
+            catch
+            {
+            }
+        }
+    }
+
+    public override TextSpan CommentSpan(TextSpan a)
+    {
+        // When the extension handles the request itself, the span it writes back is returned
+        // unchanged and the base commenting is skipped.
+        if (Host?.Extension?.p(GetBufferInfo(null), ref a, true) == true)
+        {
+            return a;
+        }
+        AdjustSpanEnd(ref a);
+        return base.CommentSpan(a);
+    }
+
+    public override TextSpan UncommentSpan(TextSpan a)
+    {
+        // The span is captured before the extension can rewrite it through the ref argument, so
+        // when the extension handles uncommenting the caller gets back the original span, not the
+        // rewritten one.
+        SourceSpan visibleSpan = TokenConversions.TextSpanToNativeSpan(a);
+        if (Host?.Extension?.p(GetBufferInfo(null), ref a, false) == true)
+        {
+            return TokenConversions.NativeSpanToTextSpan(visibleSpan);
+        }
+        AdjustSpanEnd(ref a);
+        return base.UncommentSpan(a);
+    }
+
+    internal static bool IsWordChar(char a)
+    {
+        if ((a >= '0' && a <= '9') || (a >= 'a' && a <= 'z') || (a >= 'A' && a <= 'Z') || a == '_')
+        {
+            return true;
+        }
+        return false;
+    }
+
+    public override AuthoringSink CreateAuthoringSink(ParseReason b, int c, int a)
+    {
+        if (b == ParseReason.Goto)
+        {
+            Language?.Configuration2?.DebugLogger?.b_2("Preparing for GoTo parsing", LogSeverity.Info);
+        }
+        bool flag = false;
+        switch (b)
+        {
+            case ParseReason.MemberSelect:
+            case ParseReason.MemberSelectAndHighlightBraces:
+            case ParseReason.CompleteWord:
+            case ParseReason.DisplayMemberList:
+                // Only word starts mark a sink as matching. MemberSelectAndHighlightBraces passes
+                // false so that the typed-character rule in IsWordStart can also apply.
+                flag = IsWordStart(c, a, b != ParseReason.MemberSelectAndHighlightBraces);
+                if (flag)
+                {
+                    lastWordLine = c;
+                    lastWordColumn = a;
+                }
+                else
+                {
+                    // Any non-word position clears the remembered position to -1/-1, so the
+                    // follow-on rule in IsWordStart cannot fire from a stale location.
+                    lastWordColumn = (lastWordLine = -1);
+                }
+                break;
+        }
+        return new ParseSink(this, b, c, a, Language.Preferences.MaxErrorMessages, flag);
+    }
+
+    internal bool IsWordStart(int b, int a, bool c)
+    {
+        bool result = false;
+        try
+        {
+            string line = GetLine(b);
+            if (line != null && a < line.Length)
+            {
+                // A column of 0 is a word start only if it holds a word character. At column 0
+                // with a non-word character, the next test reads line[-1], which throws; the catch
+                // below then logs it and the result stays false.
+                if (a == 0 && IsWordChar(line[a]))
+                {
+                    result = true;
+                }
+                else if (!IsWordChar(line[a - 1]))
+                {
+                    result = true;
+                }
+                else if (a >= 1 && a < line.Length && lastTypedChar == line[a - 1] && !c && IsWordChar(line[a]) && (a < 2 || !IsWordChar(line[a - 2])))
+                {
+                    result = true;
+                }
+            }
+
+            // The position is also accepted when it sits one column after the last recorded word
+            // start on the same line during typing, so a word that is still growing keeps its
+            // completion session.
+            if (!result && lastWordLine == b && lastWordColumn == a - 1 && lastWordColumn != -1 && lastTypedChar != 0)
+            {
+                result = true;
+            }
+
+            if (!result)
+            {
+                Language?.Configuration2?.DebugLogger.b_2($"Creating non-word-start authoring sink (text=\"{line}\", col={a}, lastLine={lastWordLine}, lastCol={lastWordColumn}, ch={(int)lastTypedChar})", LogSeverity.Info);
+            }
+        }
+        catch (Exception s)
+        {
+            Language?.Configuration2?.DebugLogger.e(s, "Failed to determine start-of-word status", ErrorSeverity.Warning);
+        }
+        return result;
+    }
+
+    public override void Dispose()
+    {
+        // Session is cleared atomically so a parse callback running on another thread sees either
+        // the old session or null, never a half-released one.
+        Interlocked.Exchange(ref Session, null);
+        if (suggestedActionsSink != null)
+        {
+            suggestedActionsSink.m_2();
+            suggestedActionsSink = null;
+        }
+        base.Dispose();
+        // Listeners hear about the change only after base disposal has finished.
+        Changed?.Invoke(this, System.EventArgs.Empty);
+    }
+
+    public TextLineChange[] LastChanges
+    {
+        get
+        {
+            return lastChanges;
+        }
+        private set
+        {
+            lastChanges = value;
+        }
+    }
+
+    public bool IsInteractive
+    {
+        get
+        {
+            return false;
+        }
+    }
+
+    public override void OnChangeLineText(TextLineChange[] b, int a)
+    {
+        base.OnChangeLineText(b, a);
+        LastChanges = b;
+        // Only the first change record is forwarded to the extension; any further records in the
+        // array are not.
+        if (b != null && b.Length != 0)
+        {
+            ISourceFile extension = Host.Extension;
+            SourceCoordinates start = new SourceCoordinates(b[0].iStartLine, b[0].iStartIndex);
+            SourceCoordinates oldEnd = new SourceCoordinates(b[0].iOldEndLine, b[0].iOldEndIndex);
+            SourceCoordinates newEnd = new SourceCoordinates(b[0].iNewEndLine, b[0].iNewEndIndex);
+            ys2 change = new ys2(start, oldEnd, newEnd);
+            TextViewEditor editor = GetBufferInfo(null);
+            extension?.g(editor, editor?.GetUndoContext(), change);
+        }
+        LastChangeTime = DateTime.Now;
+    }
+
+    public override CompletionSet CreateCompletionSet()
+    {
+        if (Language.Configuration2.SupportsExtendedCompletionInterfaces)
+        {
+            return completionSet = new CompletionSetAdapter(Language.GetImageList(), this);
+        }
+        return completionSet = base.CreateCompletionSet();
+    }
+
+    internal TextViewEditor GetBufferInfo(IVsTextView a)
+    {
+        return Host.viewRegistry.c(a);
+    }
+
+    public override void OnCommand(IVsTextView b, VSConstants.VSStd2KCmdID c, char a)
+    {
+        ISourceFile extension = Host.Extension;
+        if (c == VSConstants.VSStd2KCmdID.TYPECHAR)
+        {
+            if (extension != null)
+            {
+                extension.b2(GetBufferInfo(b), a);
+            }
+        }
+        else if (c == VSConstants.VSStd2KCmdID.BACKSPACE)
+        {
+            if (extension != null)
+            {
+                extension.b2(GetBufferInfo(b), '\b');
+            }
+        }
+        else if (c == VSConstants.VSStd2KCmdID.TAB)
+        {
+            if (extension != null)
+            {
+                extension.b2(GetBufferInfo(b), '\t');
+            }
+        }
+        else if (c == VSConstants.VSStd2KCmdID.RETURN)
+        {
+            if (extension != null)
+            {
+                extension.b2(GetBufferInfo(b), '\n');
+            }
+        }
+        try
+        {
+            if (c == VSConstants.VSStd2KCmdID.TYPECHAR)
+            {
+                if (IsInteractive)
+                {
+                    // No branch takes this early return, because IsInteractive always returns
+                    // false.
+                    return;
+                }
+
+                // The typed character is visible only for the duration of the base command
+                // handling (word-start checks and method tips read it), and the finally block
+                // always resets it to '\0'.
+                lastTypedChar = a;
+            }
+
+            base.OnCommand(b, c, a);
+        }
+        finally
+        {
+            lastTypedChar = '\0';
+        }
+    }
+
+    public override void Completion(IVsTextView a, TokenInfo b, Microsoft.VisualStudio.Package.ParseReason c)
+    {
+        if (c == Microsoft.VisualStudio.Package.ParseReason.MemberSelectAndHighlightBraces || c == Microsoft.VisualStudio.Package.ParseReason.MemberSelect)
+        {
+            bool? skip;
+            // While a completion list is displayed but not yet committed, member-select triggers
+            // are ignored so the open list is not replaced.
+            if (completionSet is not { IsDisplayed: not false })
+            {
+                skip = null;
+            }
+            else
+            {
+                CompletionSetAdapter adapter = completionSet as CompletionSetAdapter;
+                skip = ((adapter != null) ? new bool?(!adapter.Committed) : null);
+            }
+            if (skip == true)
+            {
+                return;
+            }
+        }
+        if (Language?.Configuration2?.ShouldCancelParse(c) == true)
+        {
+            return;
+        }
+        base.Completion(a, b, c);
+    }
+
+    public int GetColorStateAtLineStart(int a)
+    {
+        if (!(GetTextLines() is IVsTextColorState pIVsTextColorState))
+        {
+            return 0;
+        }
+        int iState;
+        // If the buffer does not expose color state, or the call fails, state 0 is returned.
+        int result = ((!ErrorHandler.Failed(pIVsTextColorState.GetColorStateAtStartOfLine(a, out iState))) ? iState : 0);
+        return result;
+    }
+
+    public override MethodData CreateMethodData()
+    {
+        return methodData = base.CreateMethodData();
+    }
+
+    private void OnMethodTipParsed(ParseRequest a)
+    {
+        try
+        {
+            // Results are applied only if the buffer has not changed since the request was made.
+            // An empty result dismisses the tip, and stale results only close a tip that is
+            // already showing.
+            if (a.Timestamp == base.ChangeCount && methodData != null)
+            {
+                if (a.Scope.GetMethods(a.Line, a.Col, null) is MethodCollection methods)
+                {
+                    if (methods.GetCount() > 0)
+                    {
+                        methodData.Refresh(a.View, methods, methods.e, TextLinesExtensions.ToTextSpan(methods.b.c));
+                        return;
+                    }
+                }
+                base.DismissCompletor();
+            }
+            else if (methodData != null && methodData.IsDisplayed)
+            {
+                methodData.Close();
+            }
+        }
+        catch
+        {
+        }
+    }
+
+    public override void MethodTip(IVsTextView c, int b, int a, TokenInfo d)
+    {
+        // Method tips are not requested while an identifier is being typed.
+        if (!IsWordChar(lastTypedChar))
+        {
+            BeginParse(b, a, d, Microsoft.VisualStudio.Package.ParseReason.MethodTip, c, OnMethodTipParsed);
+        }
+    }
+
+    public override void MatchBraces(IVsTextView d, int c, int a, TokenInfo b)
+    {
+        if (Host.Extension != null && Host.Extension.o1)
+        {
+            BraceMatch match = lastBraceMatch;
+            // The cached highlight is shown at once when the same token on the same line is
+            // matched again; the parse below then refreshes it.
+            if (match != null && match.Token != null && b != null && match.Token.StartIndex == b.StartIndex && match.Line == c)
+            {
+                if (match.Spans != null)
+                {
+                    d.HighlightMatchingBrace((uint)Language.Preferences.HighlightMatchingBraceFlags, (uint)match.Spans.Length, match.Spans);
+                }
+            }
+            BeginParse(c, a, b, Microsoft.VisualStudio.Package.ParseReason.HighlightBraces, d, OnBraceMatchParsed);
+        }
+        else
+        {
+            base.MatchBraces(d, c, a, b);
+        }
+    }
+
+    private void OnBraceMatchParsed(ParseRequest a)
+    {
+        try
+        {
+            // Results are dropped if the buffer changed after the request or if no valid spans
+            // were collected.
+            if (Language == null || a.Timestamp != base.ChangeCount || !(a.Sink is ParseSink) || (a.Sink as ParseSink).matchSpans == null)
+            {
+                return;
+            }
+            TextSpan[] array = (a.Sink as ParseSink).matchSpans.ToArray();
+            lastBraceMatch = new BraceMatch
+            {
+                Spans = array,
+                Token = a.TokenInfo,
+                Line = a.Line
+            };
+            ErrorHandler.ThrowOnFailure(a.View.HighlightMatchingBrace((uint)Language.Preferences.HighlightMatchingBraceFlags, (uint)array.Length, array));
+        }
+        catch
+        {
+        }
+    }
+
+    private static string FormatLocation(string b, int d, int c, string a)
+    {
+        return string.Format("{0}:{1}:{2}:{3}", b, d, c, a);
+    }
+
+    private void OnParseCompleted(ParseRequest a)
+    {
+        try
+        {
+            if (Language == null)
+            {
+                return;
+            }
+
+            // The parse time is recorded before the result is processed, so it advances even if
+            // applying the result fails.
+            base.LastParseTime = a.Timestamp;
+            vi result = (a.Sink as ParseSink)?.resultData?.b(new ParseContext(this, a.View));
+            if (result != null)
+            {
+                ApplyTags(result.b);
+                if (result.c != null)
+                {
+                    Language.UpdateErrors(result.c, GetFilePath(), result.e);
+                }
+
+                if (result.a != null)
+                {
+                    ApplyHiddenRegionSpans(result.a);
+                }
+
+                if (result.d)
+                {
+                    a.View.GetBuffer(out IVsTextLines ppBuffer);
+                    (ppBuffer as IVsTextColorState)?.ReColorizeLines(-1, -1);
+                    try
+                    {
+                        if (ErrorHandler.Succeeded(a.View.GetCaretPos(out var piLine, out var piCol)))
+                        {
+                            MatchBraces(a.View, piLine, piCol, GetTokenInfo(piLine, piCol));
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+            else if (a.Timestamp == base.ChangeCount && Language?.ErrorTasks != null)
+            {
+                if (a.Sink is ParseSink sink)
+                {
+                    ApplyTags(sink.tags);
+                }
+
+                if (a.Sink.ProcessHiddenRegions)
+                {
+                    // The base sink keeps its hidden regions in a private field, so they are read
+                    // by reflection; if the field is missing, region updates are skipped silently.
+                    if (typeof(AuthoringSink).GetField("hiddenRegions", BindingFlags.Instance | BindingFlags.NonPublic) is FieldInfo fieldInfo)
+                    {
+                        if (fieldInfo.GetValue(a.Sink) is ArrayList value)
+                        {
+                            ProcessHiddenRegions(value);
+                        }
+                    }
+                }
+            }
+
+            Language.OnParseComplete(a);
+        }
+        catch
+        {
+        }
+    }
+
+    public override void BeginParse()
+    {
+        IVsTextView vsTextView = Language.LastActiveTextView;
+        if (vsTextView == null)
+        {
+            return;
+        }
+
+        // Parsing runs only when the last active view is showing this buffer.
+        if (ErrorHandler.Failed(vsTextView.GetBuffer(out IVsTextLines ppBuffer)) || ppBuffer != GetTextLines())
+        {
+            return;
+        }
+
+        IsDirty = false;
+        if (Language?.Configuration2?.SupportsSecondaryParsingThread ?? false)
+        {
+            ParseRequest parseRequest = Language.CreateParseRequest(this, 0, 0, new TokenInfo(), GetText(), GetFilePath(), ParseReason.Check, vsTextView);
+            // The request is stamped with the current change count so callbacks can discard it if
+            // the text has changed since.
+            parseRequest.Timestamp = base.ChangeCount;
+            Language.QueueParse(parseRequest, OnParseCompleted);
+        }
+        else
+        {
+            BeginParse(0, 0, new TokenInfo(), ParseReason.Check, vsTextView, OnParseCompleted);
+        }
+    }
+
+    public override void ReformatSpan(EditArray b, TextSpan a)
+    {
+        if (Host.Extension is { } extension)
+        {
+            ErrorHandler.ThrowOnFailure(b.TextView.GetBuffer(out IVsTextLines ppBuffer));
+            ErrorHandler.ThrowOnFailure(ppBuffer.GetLineCount(out var plCount));
+            System.Collections.Generic.IEnumerable<TextChange> enumerable = extension.r1(GetBufferInfo(b.TextView), VsTextExtensions.ToSourceRange(a), FormatMode.Selection, out SourceRange? prangeToSelect);
+            foreach (TextChange item in enumerable.EnsureNotNull())
+            {
+                TextSpan span = VsTextExtensions.ToTextSpan(item.d);
+                string newText = item.c;
+                // An edit that starts or ends past the last line is moved to the end of the last
+                // line, and that line's ending is put in front of its text. For example, with 10
+                // lines an edit aimed at line 10 is inserted at the end of line 9 after a newline.
+                if (span.iStartLine >= plCount || span.iEndLine >= plCount)
+                {
+                    if (plCount == 0)
+                    {
+                        continue;
+                    }
+                    string text = TextLinesExtensions.GetLineEnding(ppBuffer, plCount - 1);
+                    ErrorHandler.ThrowOnFailure(ppBuffer.GetLengthOfLine(plCount - 1, out var plLength));
+                    span.iStartLine = plCount - 1;
+                    span.iStartIndex = plLength;
+                    newText = text + newText;
+                }
+                b.Add(new EditSpan(span, newText));
+            }
+
+            if (prangeToSelect.HasValue)
+            {
+                IVsTextView textView = b.TextView;
+                // Edits are applied now so the selection refers to the reformatted text; when
+                // there is no range to select, applying them is left to the caller.
+                b.ApplyEdits();
+                SelectRange(textView, prangeToSelect.Value);
+            }
+        }
+        else
+        {
+            base.ReformatSpan(b, a);
+        }
+    }
+
+    public static void SelectRange(IVsTextView b, SourceRange a)
+    {
+        if (a.IsValid)
+        {
+            b.SetSelection(a.InclusiveStart.Line, a.InclusiveStart.CharOffset, a.ExclusiveEnd.Line, a.ExclusiveEnd.CharOffset);
+        }
+    }
+
+    public bool AutoIndent(IVsTextView a)
+    {
+        ErrorHandler.ThrowOnFailure(a.GetCaretPos(out var piLine, out var piCol));
+        ISourceFile extension = Host.Extension;
+        if (extension == null)
+        {
+            return false;
+        }
+
+        string smartIndentation = extension.c1(GetBufferInfo(a), piLine, out var tokenPrefix);
+        if (smartIndentation == null)
+        {
+            return false;
+        }
+
+        string line = GetLine(piLine);
+        int num;
+        // Counts the leading spaces and tabs on the line, so only the existing indentation is
+        // replaced.
+        for (num = 0; num < line.Length && (line[num] == ' ' || line[num] == '\t'); num++)
+        {
+        }
+
+        if (smartIndentation != line.Substring(0, num))
+        {
+            a.ReplaceTextOnLine(piLine, 0, num, smartIndentation, smartIndentation.Length);
+        }
+
+        if (piCol < smartIndentation.Length && tokenPrefix == null)
+        {
+            a.SetCaretPos(piLine, smartIndentation.Length);
+        }
+
+        if (tokenPrefix != null && piLine > 0 && ErrorHandler.Succeeded(a.GetBuffer(out IVsTextLines ppBuffer)))
+        {
+            // The prefix is inserted at the start of the caret line along with the newline style
+            // of the line above it, which pushes the current text down one line; the caret then
+            // goes just after the prefix.
+            string text = tokenPrefix + GetNewLine(piLine - 1);
+            TextSpan[] deletedSpan = new TextSpan[1];
+            // The buffer API takes a BSTR, which is always freed, even if the replace call fails.
+            nint intPtr = Marshal.StringToBSTR(text);
+            try
+            {
+                ppBuffer.ReplaceLines(piLine, 0, piLine, 0, intPtr, text.Length, deletedSpan);
+            }
+            finally
+            {
+                Marshal.FreeBSTR(intPtr);
+            }
+
+            a.SetCaretPos(piLine, tokenPrefix.Length);
+        }
+
+        return true;
+    }
+
+    public void OnRefreshRequested(ISuggestedActionsSink a)
+    {
+        UpdateSuggestedActionsSink();
+    }
+
+    public void ApplyTags(MemberInfo[] a)
+    {
+        // A null argument clears the decorations and errors instead of leaving stale ones.
+        if (a == null)
+        {
+            a = new MemberInfo[0];
+        }
+
+        Host.decorations = a;
+        Language?.ErrorTasks?.h(a, base.GetTextLines());
+    }
+
+    public override void OnHiddenRegionChange(IVsHiddenRegion b, HIDDEN_REGION_EVENT a, int c)
+    {
+        base.OnHiddenRegionChange(b, a, c);
+    }
+
+    public void ApplyHiddenRegionSpans(System.Collections.Generic.IEnumerable<DiagnosticInfo> a)
+    {
+        // A throwaway sink is used only to gather regions in the form that ProcessHiddenRegions
+        // expects.
+        AuthoringSink source = new AuthoringSink(ParseReason.Check, 0, 0, 0)
+        {
+            ProcessHiddenRegions = true
+        };
+        definitionSpans.Clear();
+        foreach (DiagnosticInfo item in a.EnsureNotNull())
+        {
+            NewHiddenRegion region = default(NewHiddenRegion);
+            region.dwBehavior = 0u;
+            region.dwState = (uint)((!item.c) ? 1u : 0u);
+            region.iType = 1;
+            region.pszBanner = item.d;
+            region.tsHiddenText = VsTextExtensions.ToTextSpan(item.i);
+            region.dwClient = HiddenRegionCookie;
+            source.AddHiddenRegion(region);
+            if (item.a)
+            {
+                definitionSpans.Add(VsTextExtensions.ToTextSpan(item.i));
+            }
+        }
+
+        if (typeof(AuthoringSink).GetField("hiddenRegions", BindingFlags.Instance | BindingFlags.NonPublic) is FieldInfo fieldInfo)
+        {
+            if (fieldInfo.GetValue(source) is ArrayList value)
+            {
+                ProcessHiddenRegions(value);
+            }
+        }
+    }
+
+    public ParseRequest CreateParseRequestAt(int b, out TokenSpan a)
+    {
+        GetLineIndexOfPosition(b, out var line, out var col);
+        int positionOfLineIndex = GetPositionOfLineIndex(line, 0);
+        TokenInfo tokenInfo = GetTokenInfo(line, col);
+        // The token bounds are turned from column offsets into absolute buffer positions by adding
+        // the position of the line start.
+        a = new TokenSpan
+        {
+            Start = positionOfLineIndex + tokenInfo.StartIndex,
+            End = positionOfLineIndex + tokenInfo.EndIndex
+        };
+        IVsTextView lastActiveTextView = Language.LastActiveTextView;
+        if (lastActiveTextView == null)
+        {
+            throw new Exception("Last known active text view not defined");
+        }
+
+        return Language.CreateParseRequest(this, line, col, tokenInfo, GetText(), GetFilePath(), ParseReason.Goto, lastActiveTextView);
+    }
+
+    public CodeAuthoringScope ParseAt(int a)
+    {
+        ParseRequest parseRequest = CreateParseRequestAt(a, out _);
+        if (!(Language.ParseSource(parseRequest) is CodeAuthoringScope result))
+        {
+            throw new Exception("Source parse failed");
+        }
+
+        return result;
+    }
+
+    [Obsolete("Use 'IsCompletionSessionActive()' instead", true)]
+    public bool LegacyCompletionFlag
+    {
+        get
+        {
+            return legacyCompletionFlag;
+        }
+    }
+
+    public bool IsCompletionSessionActive2()
+    {
+        // A session counts as active if the base completor is active, an adapter session exists,
+        // or the busy state reports activity.
+        if (base.IsCompletorActive)
+        {
+            return true;
+        }
+
+        if ((completionSet as CompletionSetAdapter)?.Session != null)
+        {
+            return true;
+        }
+
+        IBusyState state = busyState;
+        if (state != null && state.IsActive)
+        {
+            return true;
+        }
+
+        return false;
+    }
+
+    public IParseState StateProvider
+    {
+        get
+        {
+            return stateProvider;
+        }
+        set
+        {
+            stateProvider = value;
+        }
+    }
+
+    public bool IsBusy()
+    {
+        if (IsCompletionSessionActive2())
+        {
+            return true;
+        }
+
+        if (StateProvider?.HasSession == true)
+        {
+            return true;
+        }
+
+        return false;
+    }
+
+    public void SetOperation(string b, SourceRange a)
+    {
+        tipData = new SnippetViewFilter.SnippetXmlAction
+        {
+            snippetXml = b,
+            span = VsTextExtensions.ToTextSpan(a),
+            kind = SnippetViewFilter.PendingAction.FormatOnCommit
+        };
+    }
+
+    public void NotifyChange(pm1 a)
+    {
+        tipSource ??= new ReflectedPropertyAccessor(GetTextLines()).ReadProperty(typeof(TipSource)) as TipSource;
+        tipSource?.a(a);
+    }
+
+    private class BraceMatch
+    {
+        public TextSpan[] Spans;
+
+        public TokenInfo Token;
+
+        public int Line;
+    }
+
+    internal class ElapsedTimer
+    {
+        public DateTime Start;
+
+        public DateTime End;
+
+        public double ElapsedMilliseconds
+        {
+            get
+            {
+                // Both values are in milliseconds; IdleMilliseconds measures from End to the
+                // current moment.
+                return (End - Start).TotalMilliseconds;
+            }
+        }
+
+        public double IdleMilliseconds
+        {
+            get
+            {
+                return (DateTime.Now - End).TotalMilliseconds;
+            }
+        }
+    }
+
+    private class ParseContext : tx3
+    {
+        private readonly CodeSource owner;
+
+        private IVsTextView view;
+
+        private readonly EditorSession session;
+
+        public EditorSession Scope
+        {
+            get
+            {
+                return session;
+            }
+        }
+
+        public ParseContext(CodeSource a, IVsTextView b)
+        {
+            owner = a;
+            view = b;
+            session = a.GetBufferInfo(b);
+        }
+    }
+
+    public interface IParseState
+    {
+        bool HasSession { get; }
+
+        void SetActive(bool a);
+
+        IValueProvider GetState2(int a);
+    }
+
+    public struct TokenSpan
+    {
+        public int Start;
+
+        public int End;
+    }
+
+    public interface IValueProvider
+    {
+        object GetValue2();
+    }
+
+    public interface IBusyState
+    {
+        bool IsActive { get; }
+    }
+}

@@ -1,0 +1,92 @@
+using System;
+using Microsoft.VisualStudio.TextManager.Interop;
+using ZalmeZa.Editor.Coordinates;
+
+internal interface CommandHost
+{
+    object[] Values { get; }
+
+    object Current { get; set; }
+
+    CommandState Kind { get; }
+
+    event EventHandler ValueChanged;
+}
+
+internal interface MenuHost : CommandHost
+{
+    void Refresh();
+
+    CommandState DisplayKind { get; }
+
+    event EventHandler StateChanged;
+}
+
+internal enum CommandState
+{
+    Button = 0,
+    Toggle = 1,
+    Combo = 2,
+}
+
+internal interface CommandItemSource
+{
+    DynamicCommandItem[] Snapshots { get; }
+}
+
+internal interface DynamicCommandItem
+{
+    void Update();
+}
+
+internal interface ControllerBase
+{
+    void Initialize();
+
+    bool TryExecute(CommandContext context, CommandArguments arguments, CommandResult result);
+
+    void Activate();
+
+    void Deactivate();
+}
+
+internal interface ContextBinding
+{
+    bool IsEnabled { get; set; }
+}
+
+internal interface SessionFactoryBase
+{
+    IPopupSession CreatePopupSession(IVsTextView view, SourceCoordinates position);
+}
+
+public interface IActivationProvider
+{
+    object GetValue();
+}
+
+/// <summary>
+/// Each member is a single bit, but with no zero member and no [Flags], default(PaneFlags) is
+/// unnamed and combinations print as numbers.
+/// </summary>
+internal enum PaneFlags
+{
+    Dockable = 1,
+    Floating = 2,
+    Tabbed = 4,
+    Hidden = 8,
+}
+
+/// <summary>
+/// Each value is one bit, four positions apart (0x1, 0x10, 0x100 and on), so combinations never
+/// overlap; ReadOnly | Modified is 17.
+/// </summary>
+public enum DocumentFlags
+{
+    ReadOnly = 1,
+    Modified = 16,
+    Hidden = 256,
+    Temporary = 4096,
+    External = 65536,
+    Pinned = 1048576,
+}

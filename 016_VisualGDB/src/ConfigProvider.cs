@@ -1,0 +1,862 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using System.Windows.Threading;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Shell.Interop;
+using ZalmeZa.Building;
+using ZalmeZa.Parsing.BuildLog;
+using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
+
+[ComVisible(true)]
+internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgProvider, IVsExtensibleObject
+{
+	private ProjectCfg[] cfgs;
+	private BuildJob activeBuild;
+	private IProviderOwner owner;
+	private CallbackRegistry<IVsCfgProviderEvents> callbacks = new CallbackRegistry<IVsCfgProviderEvents>();
+	private ProjectNode project;
+
+	private ProjectCfg[] GetProjectCfgs()
+	{
+		// Built once and cached; OnConfigurationsChanged clears the cache so the next call
+		// rebuilds it from the configuration manager.
+		if (cfgs == null)
+			cfgs = project.j2.u().a_2().Select(source => new ProjectCfg(this, source)).ToArray();
+		return cfgs;
+	}
+
+	/// <summary>
+	/// Throws if the project has no configuration manager. Change events are subscribed only when
+	/// the manager also implements ConfigManagerNotifier; otherwise the cached list is never
+	/// cleared.
+	/// </summary>
+	public ConfigProvider(ProjectNode project, IProviderOwner owner)
+	{
+		this.project = project;
+		this.owner = owner;
+		ConfigManager manager = this.project.j2.u();
+		if (manager == null)
+			throw new Exception("No configuration manager found for " + project);
+
+		ConfigManagerNotifier notifier = manager as ConfigManagerNotifier;
+		if (notifier != null)
+			notifier.c_2(new EventHandler<ConfigEventArgs>(OnConfigurationsChanged));
+	}
+
+	/// <summary>
+	/// Copies at most min(count, source.Length) items. actualCount always receives the full source
+	/// length, so a caller can pass count 0 to ask for the size first. Example: 3 configurations
+	/// and count 0 copy nothing and report 3.
+	/// </summary>
+	private static int CopyToOutput<TSource, TOutput>(TSource[] source, uint count, TOutput[] output, uint[] actualCount) where TSource : TOutput
+	{
+		if (output != null)
+		{
+			for (int i = 0; i < Math.Min((int)count, source.Length); i++)
+				output[i] = source[i];
+		}
+		if (actualCount != null)
+			actualCount[0] = (uint)source.Length;
+		return VSConstants.S_OK;
+	}
+
+	public int GetCfgs(uint celt, IVsCfg[] cfgArray, uint[] pcActual, uint[] prgfFlags)
+	{
+		// No flags are ever reported.
+		if (prgfFlags != null)
+			prgfFlags[0] = 0;
+		return CopyToOutput(GetProjectCfgs(), celt, cfgArray, pcActual);
+	}
+
+	public int GetCfgNames(uint celt, string[] rgbstr, uint[] pcActual)
+	{
+		// Configurations are name/platform pairs, so names repeat. Example: Debug|x64 and
+		// Debug|ARM give one "Debug".
+		return CopyToOutput(GetProjectCfgs().Select(c => c.Source.i_2()).Distinct().ToArray(), celt, rgbstr, pcActual);
+	}
+
+	public int GetPlatformNames(uint celt, string[] rgbstr, uint[] pcActual)
+	{
+		// Duplicates are removed the same way as configuration names.
+		return CopyToOutput(GetProjectCfgs().Select(c => c.Source.g_2_2_2_2_2_2_2_2()).Distinct().ToArray(), celt, rgbstr, pcActual);
+	}
+
+	public int GetCfgOfName(string pszCfgName, string pszPlatformName, out IVsCfg ppCfg)
+	{
+		// Both the configuration name and the platform must match exactly. When nothing matches,
+		// ppCfg is null and E_FAIL is returned.
+		ppCfg = GetProjectCfgs().FirstOrDefault(c => c.Source.g_2_2_2_2_2_2_2_2() == pszPlatformName && c.Source.i_2() == pszCfgName);
+		if (ppCfg == null)
+			return VSConstants.E_FAIL;
+		return VSConstants.S_OK;
+	}
+
+	/// <summary>
+	/// Supported only when the configuration manager also implements ConfigWriter; otherwise
+	/// E_FAIL. fPrivate is ignored.
+	/// </summary>
+	public int AddCfgsOfCfgName(string pszCfgName, string pszCloneCfgName, int fPrivate)
+	{
+		ConfigWriter writer = project.j2.u() as ConfigWriter;
+		if (writer != null)
+		{
+			writer.g(pszCfgName, pszCloneCfgName);
+			return VSConstants.S_OK;
+		}
+		return VSConstants.E_FAIL;
+	}
+
+	public int DeleteCfgsOfCfgName(string pszCfgName)
+	{
+		// Same rule as adding: only a ConfigWriter manager can delete, otherwise E_FAIL.
+		ConfigWriter writer = project.j2.u() as ConfigWriter;
+		if (writer != null)
+		{
+			writer.d(pszCfgName);
+			return VSConstants.S_OK;
+		}
+		return VSConstants.E_FAIL;
+	}
+
+	public int RenameCfgsOfCfgName(string pszOldName, string pszNewName)
+	{
+		throw new NotSupportedException();
+	}
+
+	public int AddCfgsOfPlatformName(string pszPlatformName, string pszClonePlatformName)
+	{
+		throw new NotSupportedException();
+	}
+
+	public int DeleteCfgsOfPlatformName(string pszPlatformName)
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// The supported platforms are taken to be the platforms that already exist.
+	/// </summary>
+	public int GetSupportedPlatformNames(uint celt, string[] rgbstr, uint[] pcActual)
+	{
+		return GetPlatformNames(celt, rgbstr, pcActual);
+	}
+
+	public int GetCfgProviderProperty(int propid, out object value)
+	{
+		// Unlisted property ids report false and still return S_OK.
+		value = false;
+		switch ((__VSCFGPROPID)propid)
+		{
+			case __VSCFGPROPID.VSCFGPROPID_SupportsCfgAdd:
+				// Add and delete are advertised only when the manager implements ConfigWriter,
+				// matching AddCfgsOfCfgName and DeleteCfgsOfCfgName.
+				value = project.j2.u() is ConfigWriter;
+				break;
+			case __VSCFGPROPID.VSCFGPROPID_SupportsCfgDelete:
+				value = project.j2.u() is ConfigWriter;
+				break;
+			case __VSCFGPROPID.VSCFGPROPID_SupportsCfgRename:
+				value = false;
+				break;
+			case __VSCFGPROPID.VSCFGPROPID_SupportsPlatformAdd:
+				value = false;
+				break;
+			case __VSCFGPROPID.VSCFGPROPID_SupportsPlatformDelete:
+				value = false;
+				break;
+		}
+		return VSConstants.S_OK;
+	}
+
+	public int AdviseCfgProviderEvents(IVsCfgProviderEvents pCPE, out uint pdwCookie)
+	{
+		return callbacks.Advise(pCPE, out pdwCookie);
+	}
+
+	public int UnadviseCfgProviderEvents(uint dwCookie)
+	{
+		return callbacks.Unadvise(dwCookie);
+	}
+
+	private void OnConfigurationsChanged(object sender, ConfigEventArgs e)
+	{
+		// The cache is cleared before the sinks are notified, so a sink that queries
+		// configurations again gets the new list.
+		cfgs = null;
+		// An exception from one sink is swallowed, but it also skips every sink after it. Unknown
+		// event kinds notify nobody.
+		try
+		{
+			foreach (IVsCfgProviderEvents sink in callbacks.Callbacks)
+			{
+				switch (e.b)
+				{
+					case CfgEventKind.CfgNameAdded:
+						sink.OnCfgNameAdded(e.a);
+						break;
+					case CfgEventKind.CfgNameDeleted:
+						sink.OnCfgNameDeleted(e.a);
+						break;
+					case CfgEventKind.PlatformNameAdded:
+						sink.OnPlatformNameAdded(e.a);
+						break;
+					case CfgEventKind.PlatformNameDeleted:
+						sink.OnPlatformNameDeleted(e.a);
+						break;
+				}
+			}
+		}
+		catch
+		{
+		}
+	}
+
+	public int OpenProjectCfg(string szProjectCfgCanonicalName, out IVsProjectCfg ppIVsProjectCfg)
+	{
+		throw new UnimplementedException();
+	}
+
+	public int get_UsesIndependentConfigurations(out int pfUsesIndependentConfigurations)
+	{
+		throw new UnimplementedException();
+	}
+
+	public int GetAutomationObject(string pszPropName, out object ppDisp)
+	{
+		throw new UnimplementedException();
+	}
+
+	/// <summary>
+	/// Runs one build, clean or rebuild on a worker thread. Output and completion are marshalled
+	/// back to the dispatcher of the thread that created the job, so it must be created on that
+	/// thread.
+	/// </summary>
+	private class BuildJob : IFormattedBuildLogLineSink
+	{
+		private BuildRunner runner;
+		private ConfigSource source;
+		private VirtualProjectBuildType buildType;
+		private Thread workerThread;
+		private ManualResetEvent cancelEvent = new ManualResetEvent(false);
+		private Exception error;
+		private readonly Dispatcher dispatcher;
+		private DispatcherTimer tickTimer;
+		private IVsOutputWindowPane pane;
+		private IVsOutputWindowPane2 pane2;
+		private readonly string projectName;
+		private readonly BuildHandle buildHandle;
+		private int completionPending;
+		private readonly Queue<QueuedMessage> queue = new Queue<QueuedMessage>();
+		private readonly BuildParameters parameters;
+		private int reportingDepth;
+		private ProjectNode project;
+
+		public event Action<Exception> Failed;
+		public event ThreadStart Tick;
+
+		public BuildJob(BuildRunner runner, ConfigSource source, VirtualProjectBuildType buildType, IVsOutputWindowPane pane, ProjectNode project, BuildParameters parameters)
+		{
+			// Captured here; every later BeginInvoke targets this thread.
+			dispatcher = Dispatcher.CurrentDispatcher ?? throw new Exception("Dispatcher is not available");
+			this.parameters = parameters;
+			this.pane = pane;
+			projectName = project.a1();
+			this.project = project;
+			this.runner = runner;
+			this.source = source;
+			this.buildType = buildType;
+			buildHandle = runner.d_4(this, buildType, cancelEvent, null);
+			pane2 = (IVsOutputWindowPane2)pane;
+			// Raises Tick every 500 ms on the dispatcher until the worker finishes.
+			tickTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(500), DispatcherPriority.Normal, OnTimerTick, dispatcher);
+			workerThread = new Thread(RunBuild);
+		}
+
+		public bool IsFinished
+		{
+			get { return !workerThread.IsAlive; }
+		}
+
+		/// <summary>
+		/// Cancellation is cooperative: it only signals cancelEvent. When waiting, the join runs in
+		/// 100 ms slices and pumps Windows messages in between, so the dispatcher keeps running
+		/// while the caller waits.
+		/// </summary>
+		public void StopBuild(bool wait)
+		{
+			cancelEvent.Set();
+			if (wait)
+			{
+				while (!workerThread.Join(100))
+					System.Windows.Forms.Application.DoEvents();
+			}
+		}
+
+		internal void StartJob()
+		{
+			// Old error tasks are cleared before any new message can be queued.
+			project.ClearErrorTasks();
+			tickTimer.Start();
+			workerThread.Start();
+		}
+
+		/// <summary>
+		/// Runs on the worker thread. OnWorkerFinished is always posted, whether the build
+		/// succeeds, throws or is cancelled; a failure is kept in error for the Failed handlers.
+		/// </summary>
+		private void RunBuild()
+		{
+			try
+			{
+				Mutex mutex = runner.g_6();
+				// Waits 500 ms quietly; if the mutex is still held, it reports the wait once and
+				// then blocks with no timeout.
+				if (mutex != null && !mutex.WaitOne(500))
+				{
+					ServiceLocator.g3(new Action(ReportWaiting));
+					mutex.WaitOne();
+				}
+				try
+				{
+					runner.f_4(buildType, source, buildHandle, cancelEvent, parameters);
+				}
+				finally
+				{
+					// Released only after the runner returns or throws.
+					mutex?.ReleaseMutex();
+				}
+			}
+			catch (Exception ex)
+			{
+				error = ex;
+			}
+			finally
+			{
+				dispatcher.BeginInvoke(new ThreadStart(OnWorkerFinished));
+			}
+		}
+
+		/// <summary>
+		/// Called from the worker thread. Each call posts a drain; drains that find the queue
+		/// already empty do nothing.
+		/// </summary>
+		public void OutputBuildMessage(string line, string formattedText, BuildMessage2 message = default(BuildMessage2))
+		{
+			lock (queue)
+			{
+				queue.Enqueue(new QueuedMessage { text = formattedText, info = message });
+			}
+			dispatcher.BeginInvoke(new ThreadStart(ReportQueuedMessages));
+		}
+
+		private void ReportQueuedMessages()
+		{
+			// Guards against re-entry. COM calls below can pump messages and dispatch another
+			// drain while this one is running.
+			if (reportingDepth != 0)
+				return;
+
+			Logger.q1.a("ReportQueuedMessages()");
+			try
+			{
+				reportingDepth++;
+				int reported = 0;
+				while (true)
+				{
+					QueuedMessage message;
+					int count;
+					lock (queue)
+					{
+						count = queue.Count;
+						if (count < 1)
+							break;
+						message = queue.Dequeue();
+					}
+
+					Logger.q1.a(string.Format("ReportQueuedMessages() - {0} queued messages", count));
+					try
+					{
+						VSTASKPRIORITY priority;
+						ParsedBuildMessageType type = message.info.e;
+						// Only errors and warnings for which the location check passes become task
+						// items. Everything else is written to the pane as plain text.
+						if (type == ParsedBuildMessageType.Error && message.info.l.e())
+							priority = VSTASKPRIORITY.TP_HIGH;
+						else if (type == ParsedBuildMessageType.Warning && message.info.l.e())
+							priority = VSTASKPRIORITY.TP_NORMAL;
+						else
+						{
+							pane.OutputString(message.text + "\r\n");
+							continue;
+						}
+
+						Logger.q1.a(string.Format("ReportQueuedMessages() - reporting: {0}:{1} - {2} ({3})", message.info.l.c.FullPath, message.info.l.a, message.info.d, projectName));
+						// When special reporting is on and the project accepts the task itself,
+						// only the pane text is written. Otherwise the pane creates the task item
+						// from the location.
+						if (ServiceLocator.o1.w_2().Common.GUI.SpecialErrorReportingForRemoteFiles && project.AddErrorTask(message.info, priority))
+							pane.OutputString(message.text);
+						else
+						{
+							LogLocation location = message.info.l;
+							pane2.OutputTaskItemStringEx2(message.text + "\r\n", priority, (VSTASKCATEGORY)10, null, -1, location.c.FullPath, (uint)location.a.Line, (uint)location.a.CharOffset, projectName, message.info.d, "");
+						}
+						// Counts only messages that became tasks. A message whose call throws is
+						// logged and skipped.
+						reported++;
+					}
+					catch (Exception ex)
+					{
+						Logger.q1.d(ex, "OutputTaskItemStringEx2() failed");
+					}
+				}
+
+				// Flushes only when at least one task was added.
+				if (reported > 0)
+				{
+					Logger.q1.a("FlushToTaskList()");
+					pane.FlushToTaskList();
+					Logger.q1.a("FlushToTaskList() - done");
+				}
+			}
+			finally
+			{
+				reportingDepth--;
+				// If the worker finished during this drain, the deferred Failed is raised here.
+				// The Exchange makes sure it is raised only once.
+				if (Interlocked.Exchange(ref completionPending, 0) != 0)
+					Failed?.Invoke(error);
+			}
+
+			int remaining;
+			lock (queue)
+			{
+				remaining = queue.Count;
+			}
+			if (remaining > 0)
+				Logger.q1.a(string.Format("Exiting ReportQueuedMessages() with {0} messages already queued up", remaining));
+		}
+
+		private void OnTimerTick(object sender, EventArgs e)
+		{
+			Tick?.Invoke();
+		}
+
+		private void ReportWaiting()
+		{
+			pane.OutputStringThreadSafe("Waiting for the project configuration to complete...\r\n");
+		}
+
+		/// <summary>
+		/// Failed is raised with null on success. When a drain is in progress, the event is
+		/// deferred to the end of that drain so completion never comes before the queued messages.
+		/// </summary>
+		private void OnWorkerFinished()
+		{
+			try
+			{
+				tickTimer.Stop();
+				if (reportingDepth > 0)
+					completionPending = 1;
+				else
+					Failed?.Invoke(error);
+			}
+			catch
+			{
+			}
+
+			try
+			{
+				// Completion is reported as successful only when no exception was stored.
+				buildHandle?.o1_2(buildType, error == null);
+				((IDisposable)buildHandle)?.Dispose();
+			}
+			catch
+			{
+			}
+		}
+
+		private struct QueuedMessage
+		{
+			public string text;
+			public BuildMessage2 info;
+		}
+	}
+
+	public class BaseCfg : IVsCfg
+	{
+		public readonly ConfigSource Source;
+
+		public BaseCfg(ConfigSource source)
+		{
+			Source = source;
+		}
+
+		public int get_DisplayName(out string pbstrDisplayName)
+		{
+			// Shown as "Name|Platform", for example "Debug|x64"; this is also used as the
+			// canonical name.
+			pbstrDisplayName = Source.i_2() + "|" + Source.g_2_2_2_2_2_2_2_2();
+			return VSConstants.S_OK;
+		}
+
+		public int get_IsDebugOnly(out int pfIsDebugOnly)
+		{
+			// f_2 is a nullable flag. true means debug-only and false means release-only; null
+			// makes both getters return 0.
+			pfIsDebugOnly = Source.f_2() == true ? 1 : 0;
+			return VSConstants.S_OK;
+		}
+
+		public int get_IsReleaseOnly(out int pfIsReleaseOnly)
+		{
+			pfIsReleaseOnly = Source.f_2() == false ? 1 : 0;
+			return VSConstants.S_OK;
+		}
+
+		public override string ToString()
+		{
+			return Source.i_2();
+		}
+	}
+
+	public class ProjectCfg : BaseCfg, IVsProjectCfg, IVsCfg, Microsoft.VisualStudio.OLE.Interop.ISpecifyPropertyPages, IManagedPropertyHost, IVsDebuggableProjectCfg
+	{
+		public readonly ConfigProvider provider;
+		private BuildableCfg buildableCfg;
+		private PropertyPageEntry[] pages;
+		private PageSource pageSource;
+
+		public ProjectCfg(ConfigProvider provider, ConfigSource source) : base(source)
+		{
+			this.provider = provider;
+		}
+
+		public int EnumOutputs(out IVsEnumOutputs ppIVsEnumOutputs)
+		{
+			ppIVsEnumOutputs = null;
+			return VSConstants.E_NOTIMPL;
+		}
+
+		public int OpenOutput(string szOutputCanonicalName, out IVsOutput ppIVsOutput)
+		{
+			ppIVsOutput = null;
+			return VSConstants.E_NOTIMPL;
+		}
+
+		public int get_ProjectCfgProvider(out IVsProjectCfgProvider ppIVsProjectCfgProvider)
+		{
+			ppIVsProjectCfgProvider = provider;
+			return VSConstants.S_OK;
+		}
+
+		/// <summary>
+		/// Created lazily once per configuration, so build-status subscribers stay attached to the
+		/// same object.
+		/// </summary>
+		public int get_BuildableProjectCfg(out IVsBuildableProjectCfg ppIVsBuildableProjectCfg)
+		{
+			if (buildableCfg == null)
+				buildableCfg = new BuildableCfg(this);
+			ppIVsBuildableProjectCfg = buildableCfg;
+			return VSConstants.S_OK;
+		}
+
+		public int get_CanonicalName(out string pbstrCanonicalName)
+		{
+			return get_DisplayName(out pbstrCanonicalName);
+		}
+
+		public int get_Platform(out Guid pguidPlatform)
+		{
+			pguidPlatform = Guid.Empty;
+			return VSConstants.S_OK;
+		}
+
+		public int get_IsPackaged(out int pfIsPackaged)
+		{
+			pfIsPackaged = 0;
+			return VSConstants.S_OK;
+		}
+
+		public int get_IsSpecifyingOutputSupported(out int pfIsSpecifyingOutputSupported)
+		{
+			pfIsSpecifyingOutputSupported = 1;
+			return VSConstants.S_OK;
+		}
+
+		public int get_TargetCodePage(out uint puiTargetCodePage)
+		{
+			puiTargetCodePage = (uint)Encoding.Default.CodePage;
+			return VSConstants.S_OK;
+		}
+
+		public int get_UpdateSequenceNumber(Microsoft.VisualStudio.OLE.Interop.ULARGE_INTEGER[] puliUSN)
+		{
+			puliUSN[0] = default(Microsoft.VisualStudio.OLE.Interop.ULARGE_INTEGER);
+			return VSConstants.S_OK;
+		}
+
+		public int get_RootURL(out string pbstrRootURL)
+		{
+			pbstrRootURL = null;
+			return VSConstants.S_OK;
+		}
+
+		public IServiceProvider ServiceProvider
+		{
+			get
+			{
+				IServiceProvider serviceProvider;
+				provider.project.GetSite(out serviceProvider);
+				return serviceProvider;
+			}
+		}
+
+		public object GetService(Type type)
+		{
+			UpdatePages();
+			PropertyPageEntry[] currentPages = pages;
+			if (currentPages == null)
+				return null;
+			return currentPages.FirstOrDefault(p => p.c == type).b;
+		}
+
+		/// <summary>
+		/// Pages are re-fetched when the owner supplies a different page source. If the source
+		/// becomes null, the previous pages are kept.
+		/// </summary>
+		private void UpdatePages()
+		{
+			PageSource source = provider.owner?.PageSource;
+			if (pages == null || source != pageSource)
+			{
+				if (source != null)
+				{
+					pages = source.d_2(Source);
+					pageSource = source;
+				}
+			}
+		}
+
+		public void GetPages(Microsoft.VisualStudio.OLE.Interop.CAUUID[] pPages)
+		{
+			UpdatePages();
+			if ((pages?.Length ?? 0) > 0)
+				pPages[0] = Microsoft.VisualStudio.Shell.PackageUtilities.CreateCAUUIDFromGuidArray(pages.Select(p => p.c.GUID).ToArray());
+		}
+
+		public int DebugLaunch(uint grfLaunch)
+		{
+			__VSDBGLAUNCHFLAGS flags = (__VSDBGLAUNCHFLAGS)grfLaunch;
+			DebugLaunchProvider launcher = provider.project.j2 as DebugLaunchProvider;
+			if (launcher == null)
+				return VSConstants.E_FAIL;
+
+			// The NoDebug flag starts the program without the debugger; any other flags start a
+			// debug session.
+			if ((flags & __VSDBGLAUNCHFLAGS.DBGLAUNCH_NoDebug) == __VSDBGLAUNCHFLAGS.DBGLAUNCH_NoDebug)
+				launcher.b_12_2(Source, true);
+			else
+				launcher.b_12_2(Source, false);
+			return VSConstants.S_OK;
+		}
+
+		public int QueryDebugLaunch(uint grfLaunch, out int pfCanLaunch)
+		{
+			// Reports 0 when the project is not a DebugLaunchProvider.
+			pfCanLaunch = ((provider.project.j2 as DebugLaunchProvider)?.a_10(Source) ?? false) ? 1 : 0;
+			return VSConstants.S_OK;
+		}
+
+		public void NotifyUpdate()
+		{
+			provider.project.j2.c1_2(Source);
+		}
+	}
+
+	private class BuildableCfg : IVsBuildableProjectCfg
+	{
+		private ProjectCfg cfg;
+		private CallbackRegistry<IVsBuildStatusCallback> callbacks = new CallbackRegistry<IVsBuildStatusCallback>();
+
+		public BuildableCfg(ProjectCfg cfg)
+		{
+			this.cfg = cfg;
+		}
+
+		public int get_ProjectCfg(out IVsProjectCfg ppIVsProjectCfg)
+		{
+			ppIVsProjectCfg = cfg;
+			return VSConstants.S_OK;
+		}
+
+		public int AdviseBuildStatusCallback(IVsBuildStatusCallback pIVsBuildStatusCallback, out uint pdwCookie)
+		{
+			return callbacks.Advise(pIVsBuildStatusCallback, out pdwCookie);
+		}
+
+		public int UnadviseBuildStatusCallback(uint dwCookie)
+		{
+			return callbacks.Unadvise(dwCookie);
+		}
+
+		private BuildRunner Runner
+		{
+			get { return cfg.provider.project.j2 as BuildRunner; }
+		}
+
+		private void BeginBuild(BuildRunner runner, VirtualProjectBuildType buildType, IVsOutputWindowPane pane)
+		{
+			// Any subscriber that sets continueBuild to 0 aborts the start with
+			// OperationCanceledException before a job exists.
+			cfg.provider.project.e.f();
+			int continueBuild = 1;
+			foreach (IVsBuildStatusCallback callback in callbacks.Callbacks)
+			{
+				callback.BuildBegin(ref continueBuild);
+				if (continueBuild == 0)
+					throw new OperationCanceledException();
+			}
+
+			BuildJob job = new BuildJob(runner, cfg.Source, buildType, pane, cfg.provider.project, cfg.provider.project.ExchangeBuildRequest());
+			job.Failed += error =>
+			{
+				// User cancellation is not reported as an error, but subscribers still get
+				// BuildEnd with 0.
+				if (error != null && !(error is UserCancelException))
+				{
+					ServiceLocator.g3(new Action(() => pane.OutputStringThreadSafe(ErrorReporter.g(error).Message + "\r\n")));
+					if (error is ReviewPresetsException)
+					{
+						if (ErrorReporter.f1(error.Message + ".\r\nWould you like to review and configure the CMake presets for the current project?"))
+							(cfg.provider.project.j2 as PresetsService).s3(null, true);
+					}
+					else
+						ErrorReporter.n1(error);
+				}
+
+				foreach (IVsBuildStatusCallback callback in callbacks.Callbacks)
+					callback.BuildEnd(error == null ? 1 : 0);
+			};
+			// A subscriber's veto only signals cancellation; it does not wait. Exceptions from
+			// Tick handlers are swallowed.
+			job.Tick += () =>
+			{
+				try
+				{
+					int continueTick = 1;
+					foreach (IVsBuildStatusCallback callback in callbacks.Callbacks)
+					{
+						callback.Tick(ref continueTick);
+						if (continueTick == 0)
+							job.StopBuild(false);
+					}
+				}
+				catch
+				{
+				}
+			};
+			// Stored before the thread starts, so the IsFinished checks already see this job as
+			// running.
+			cfg.provider.activeBuild = job;
+			job.StartJob();
+		}
+
+		public int StartBuild(IVsOutputWindowPane pIVsOutputWindowPane, uint dwOptions)
+		{
+			BuildRunner runner = Runner;
+			// Only one build or clean at a time per provider. A job that is still running causes
+			// E_FAIL.
+			if (runner == null || cfg.provider.activeBuild?.IsFinished == false)
+				return VSConstants.E_FAIL;
+
+			// Bit 1 of dwOptions selects Rebuild; otherwise a normal Build runs.
+			BeginBuild(runner, (dwOptions & 1u) != 0 ? VirtualProjectBuildType.Rebuild : VirtualProjectBuildType.Build, pIVsOutputWindowPane);
+			return VSConstants.S_OK;
+		}
+
+		public int StartClean(IVsOutputWindowPane pIVsOutputWindowPane, uint dwOptions)
+		{
+			BuildRunner runner = Runner;
+			if (runner == null || cfg.provider.activeBuild?.IsFinished == false)
+				return VSConstants.E_FAIL;
+
+			BeginBuild(runner, VirtualProjectBuildType.Clean, pIVsOutputWindowPane);
+			return VSConstants.S_OK;
+		}
+
+		public int StartUpToDateCheck(IVsOutputWindowPane pIVsOutputWindowPane, uint dwOptions)
+		{
+			BuildRunner runner = Runner;
+			if (runner == null)
+				return VSConstants.E_FAIL;
+			// Refused while the pending build request has flag c set. A successful check consumes
+			// the request.
+			if (cfg.provider.project.PeekBuildRequest()?.c ?? false)
+				return VSConstants.E_FAIL;
+			if (!runner.j_2(pIVsOutputWindowPane == null, cfg.Source))
+				return VSConstants.E_FAIL;
+
+			cfg.provider.project.ExchangeBuildRequest();
+			return VSConstants.S_OK;
+		}
+
+		public int QueryStatus(out int pfBuildDone)
+		{
+			// Reports done when no job has ever been started.
+			pfBuildDone = (cfg.provider.activeBuild?.IsFinished ?? true) ? 1 : 0;
+			return VSConstants.S_OK;
+		}
+
+		public int Stop(int fSync)
+		{
+			BuildJob job = cfg.provider.activeBuild;
+			if (job == null)
+				return VSConstants.S_OK;
+			job.StopBuild(fSync != 0);
+			return VSConstants.S_OK;
+		}
+
+		public int Wait(uint dwMilliseconds, int fTickWhenMessageQNotEmpty)
+		{
+			return VSConstants.E_NOTIMPL;
+		}
+
+		public int QueryStartBuild(uint dwOptions, int[] pfSupported, int[] pfReady)
+		{
+			if (pfSupported != null)
+				pfSupported[0] = Runner != null ? 1 : 0;
+			if (pfReady != null)
+				pfReady[0] = (cfg.provider.activeBuild?.IsFinished ?? true) ? 1 : 0;
+			return VSConstants.S_OK;
+		}
+
+		public int QueryStartClean(uint dwOptions, int[] pfSupported, int[] pfReady)
+		{
+			if (pfSupported != null)
+				pfSupported[0] = Runner != null ? 1 : 0;
+			if (pfReady != null)
+				pfReady[0] = (cfg.provider.activeBuild?.IsFinished ?? true) ? 1 : 0;
+			return VSConstants.S_OK;
+		}
+
+		public int QueryStartUpToDateCheck(uint dwOptions, int[] pfSupported, int[] pfReady)
+		{
+			if (pfSupported != null)
+				pfSupported[0] = Runner != null ? 1 : 0;
+			if (pfReady != null)
+				pfReady[0] = 1;
+			return VSConstants.S_OK;
+		}
+	}
+
+	public interface IProviderOwner
+	{
+		PageSource PageSource { get; }
+	}
+}

@@ -1,0 +1,385 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Media;
+using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Editor;
+using Microsoft.VisualStudio.TextManager.Interop;
+using MeldeTia.Tools;
+using Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations;
+using Dravidor.GUI.Portable.Theming;
+using Dravidor.ObjectSystem.Keyboard;
+using ObroVex.GUI.Models.PromptEditor;
+using ObroVex.Settings;
+using ZalmeZa.Documents;
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Parsing.BuildLog;
+using ZalmeZa.Parsing.SemanticOutline;
+using VisualGDB.VSPackage;
+
+/// <summary>
+/// Collects build and background-scan errors for the AI engine and tracks documents that are
+/// awaiting edits but have no open editor yet.
+/// </summary>
+public class CppBuildErrorTracker : ErrorSourceBase
+{
+	internal readonly CppLanguageService.CppLanguageServiceObject cppService;
+	public readonly EnvDTE.DTE Dte;
+	public const string LastBuildName = "last build";
+	public readonly Microsoft.VisualStudio.Shell.ServiceProvider serviceProvider;
+	public readonly Microsoft.VisualStudio.ComponentModelHost.IComponentModel componentModel;
+	public readonly VisualGDBPackageCommon Package;
+	public readonly Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService editorAdapters;
+	private readonly AddIn addIn;
+	private readonly IEnumColorManager colorManager;
+	public readonly Microsoft.VisualStudio.Text.Operations.ITextUndoHistoryRegistry undoHistoryRegistry;
+	/// <summary>
+	/// Keyed by full path and compared case-insensitively, so differently cased paths to one file
+	/// share a single entry.
+	/// </summary>
+	Dictionary<string, EditableDocument> pendingDocuments=new Dictionary<string, EditableDocument>(StringComparer.OrdinalIgnoreCase);
+	internal readonly ChangesetAdornmentProvider changesetAdorner;
+	internal CppBuildErrorTracker(VisualGDBPackageCommon vdb,AddIn vAssist)
+	{
+		this.addIn=vAssist;
+		// Created before the language-service check, so the field is set even though the
+		// constructor may still throw.
+		backgroundScan=new BackgroundScanAction(this);
+		this.cppService=vdb.GetCppLanguageServiceInstance();
+		this.serviceProvider=new Microsoft.VisualStudio.Shell.ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)vAssist.Dte2);
+		// Every later service lookup goes through the language service, so construction fails
+		// early when it has no host.
+		if(this.cppService?.InnerHost==null)
+			throw new Exception("Clang Language Service is not running");
+
+		this.colorManager=new PromptTagColorManager();
+		this.Package=vdb;
+		this.Dte=vAssist.Dte2;
+		this.componentModel=this.cppService.GetService<Microsoft.VisualStudio.ComponentModelHost.SComponentModel,Microsoft.VisualStudio.ComponentModelHost.IComponentModel>();
+		
+		this.editorAdapters = this.componentModel.GetService<Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService>()??throw new Exception("Failed to query IVsEditorAdaptersFactoryService");
+		this.undoHistoryRegistry=this.componentModel.GetService<Microsoft.VisualStudio.Text.Operations.ITextUndoHistoryRegistry>();
+		// The listener receives this tracker through SetHost, so it can report closed views back
+		// to HandleViewClosed.
+		EditorViewListener f2=this.componentModel.GetService<EditorViewListener>();
+		if(f2==null)
+			throw new Exception("Missing TextView listener");
+		this.changesetAdorner=this.componentModel.GetService<ChangesetAdornmentProvider>()??throw new Exception("Missing changeset adorner");
+		f2.SetHost(this);
+		// The adorner reads its review preferences from this property; it must be set here, before
+		// any change session starts.
+		this.changesetAdorner.ReviewPreferences=((IDiagnostics)ServiceLocator.k1()).b<AIEngineVSHost.ChangeReviewPreferences>();
+		this.cppService.ServiceWrapper.KeyPressRequested+=OnKeyPress;
+		vdb.ProjectLoadMonitor.b_2+=OnProjectLoadMonitorChanged;
+		vdb.ProjectLoadMonitor.l_2+=OnProjectLoadMonitorUpdated;
+	}
+
+	private void OnKeyPress(object s, VisualGdbLanguageService.StatementKeyEventArgs e)
+	{
+		if (e.KeyCode == PortableKeyCode.Return)
+		{
+			addIn.aiEngine?.d()?.g2();
+		}
+	}
+
+	public CodeModel2 CppCodeModel {get{ return Package.GetCppLanguageServiceInstance()?.InnerService?.p();}}
+	public ICodeAnnotationPresenterFactoryCollection AnnotationPresenters { get { return this.cppService.InnerService.q(); } }
+	public IEnumColorManager ColorManager => colorManager;
+
+	/// <summary>
+	/// Neither DisplayName nor ResolveDocument is supported; callers must not use them on this
+	/// source.
+	/// </summary>
+	public string DisplayName => throw new NotSupportedException();
+
+	public event EventHandler ErrorsChanged;
+
+	public SymbolSearchBase CreateSession(DocumentOpenRequest language)=>new SymbolSearchSession(this,language);
+
+	public DocumentItem ResolveDocument(string key)
+	{
+		throw new NotSupportedException();
+	}
+
+	public LanguageInfo[] GetSupportedLanguages()=>new []{new LanguageInfo("cpp","C/C++")};
+
+	public ObroVex.GUI.DialogWindows.AgreementDialog.AgreementSummary AgreementInfo => new ObroVex.GUI.DialogWindows.AgreementDialog.AgreementSummary { Title = "Evaluation Model Access", URL = "https://vendor.example/ai/models/terms.xml" };
+	private GlobalSymbolList session;
+	
+	internal GlobalSymbolList Session { get => session; set => session = value; }
+	
+	public void Refresh(FileChange items)
+	{
+	}
+
+	/// <summary>
+	/// Files for which i() is true are skipped, and the rest are grouped by their a value, with one
+	/// reporter per group. Cancellation is checked only between groups.
+	/// </summary>
+	public void ReportErrors(SourceDocument[] editorFiles, ToolSettings[] updatedFiles, ErrorReportingContext cancellationCheck)
+	{
+		foreach (var group in editorFiles.Where(f=>!f.i()).GroupBy(f=>f.a))
+		{
+			if(cancellationCheck!=null && cancellationCheck.a_4())
+				return;
+			ErrorReporter2 reporter=new ErrorReporter2(cppService.InnerService);
+			reporter.c(group.ToArray(), updatedFiles, cancellationCheck);
+		}
+	}
+
+	public SemanticOutlineProviderBase CreateCodeContext(DocumentPath file, bool abort_if_file_not_in_project, DocumentPath relative_to_file)
+	{
+		// The project is resolved from the full path, and it may be null for files outside any
+		// project.
+		var p=cppService.InnerHost.FindProjectForSourceFile(DocumentPathHelper.GetFullPath(file));
+		p?.k();
+		var fileName=DocumentPathHelper.GetFullPath(file);
+
+		SourceFileInfo f=null;
+
+		DocumentContent semanticOutline=null;
+
+		// When the file is open, the outline uses the editor buffer's text, which can hold unsaved
+		// edits, rather than the file on disk.
+		if (Microsoft.VisualStudio.Shell.VsShellUtilities.IsDocumentOpen(serviceProvider, fileName, Guid.Empty, out _, 
+			out _, out IVsWindowFrame fr))
+		{
+			var pointer = Microsoft.VisualStudio.Shell.VsShellUtilities.GetTextView(fr);
+			Microsoft.VisualStudio.TextManager.Interop.IVsTextLines fi = null;
+			pointer?.GetBuffer(out fi );
+			var fa=new ReflectedPropertyAccessor(fi).ReadProperty(typeof(CodeSource)) as CodeSource;
+			if(fa!=null)
+				f=(fa.Host?.w?.i1 as SourceFileInfo);
+			var tx=fi==null ? null : VsTextExtensions.GetText(fi, SourceRange.EntireDocument, false);
+			if(tx!=null)
+				semanticOutline=new DocumentContent(tx);
+		}
+
+		var fx = new OutlineContext(file, f, relative_to_file);
+		// Text source order: open editor buffer, then the project's copy, then a disk read. The
+		// disk read throws if the file is missing.
+		var ta = semanticOutline??(p?.h2(fileName) ?? new DocumentContent(System.IO.File.ReadAllText(fileName)));
+
+		var outline = f?.s5();
+		return new SemanticOutlineSource(fx, this.cppService.InnerService.l3,ta , p, outline);
+	}
+	
+	internal DocumentHandle CreateDocumentHandle(DocumentPath doc_path, CreateOptions monitor, EditOptions pc)
+	{
+		string fileName=DocumentPathHelper.GetFullPath(doc_path);
+
+		Microsoft.VisualStudio.Text.Editor.IWpfTextView wt=null;
+		if (Microsoft.VisualStudio.Shell.VsShellUtilities.IsDocumentOpen(serviceProvider, fileName, Guid.Empty, 
+			out _, out _, out var fr))
+		{
+			var pointer = Microsoft.VisualStudio.Shell.VsShellUtilities.GetTextView(fr);
+			wt = editorAdapters.GetWpfTextView(pointer);
+		}
+		
+		// Documents without an open view are remembered by full path so that a later view can be
+		// attached to them.
+		var ap = new EditableDocument(this, doc_path, monitor, pc, wt);
+		if(wt == null)
+			pendingDocuments[fileName]=ap;
+		return ap;
+	}
+	
+	/// <summary>
+	/// Must be called when a document is done, or its entry stays in the pending map.
+	/// </summary>
+	internal void ForgetDocument(DocumentPath path)
+	{
+		pendingDocuments.Remove(DocumentPathHelper.GetFullPath(path));
+	}
+	internal void HandleViewClosed(IWpfTextView wt)
+	{
+		Microsoft.VisualStudio.Text.ITextDocument td;
+		if(((Microsoft.VisualStudio.Utilities.IPropertyOwner)wt.TextBuffer).Properties.TryGetProperty(typeof(Microsoft.VisualStudio.Text.ITextDocument), out
+				td))
+		{
+			// The lookup uses the buffer's FilePath as it stands, so it only finds a match when
+			// that path is in the same full form the map was filled with.
+			if (td?.FilePath is string p && pendingDocuments.TryGetValue(p,out var ap))
+				ap.SetTextView(wt);
+		}
+		
+	}
+	public Microsoft.VisualStudio.Text.Editor.IWpfTextView OpenTextView(DocumentPath filePath)
+	{
+		string fileName=DocumentPathHelper.GetFullPath(filePath);
+		// Opens the document if it is not already open, then returns the WPF view that wraps the
+		// native text view.
+		Microsoft.VisualStudio.Shell.VsShellUtilities.OpenDocument(serviceProvider, fileName, Guid.Empty, out _, out _, out var fr);
+		var pointer=Microsoft.VisualStudio.Shell.VsShellUtilities.GetTextView(fr);
+		return this.editorAdapters.GetWpfTextView(pointer);
+	}
+
+	
+	public ContextBase CreateOutlineNodeView(RootedSemanticOutlineNode item, DocumentBuffer buffer)
+	{
+		return new ActiveDocumentContext
+			(this, item?.PrimaryLocation ?? SourceCoordinates.Invalid, buffer);
+	}
+
+	public CodeTrimmingSettings CreateTrimmingSettings(PreferencesBase<AIEditingPreferences> ch)
+	{
+		// The size limit and excluded symbols come from global settings, but skipping well-known
+		// files comes from the preferences passed in.
+		var s = ServiceLocator.o1.w_2();
+		// ExcludedSymbols is split on ';'. If it is null, IgnoredSymbolSpecifiers is null too.
+		return new CodeTrimmingSettings {SnippetSizeLimit = s.AI.CodeSizeLimitPerRequest,
+			IgnoredSymbolSpecifiers = s.AI.ExcludedSymbols?.Split(';'), IgnoreSymbolsFromSystemDirectories = ((IPreferencesSource<AIEditingPreferences>)ch).d_4().SkipWellKnownFiles
+			};
+	}
+
+	public void ReportState(ReviewState mode)
+	{
+		if (mode == ReviewState.PerEditBlock)
+			TelemetryReporter2.a(TelemetryReporter2.TelemetryEvent.ChangeReviewPerBlockEnabled);
+		else
+			TelemetryReporter2.a(TelemetryReporter2.TelemetryEvent.ChangeReviewPerOperationEnabled);
+	}
+
+	public ErrorAction[] GetActionableErrors(ScanOptions configuration,
+	    DocumentPath path)
+	{
+		List<ErrorAction> rs = new List<ErrorAction>();
+		// Build errors are skipped when configuration.a is set, and only the background scan is
+		// considered.
+		if (!configuration.a)
+		{
+			var ap = GetBuildErrors();
+			if (ap != null)
+				rs.Add(ap);
+		}
+
+		try
+		{
+			// Stops at the first project file that matches the path, so the scan action is added
+			// at most once.
+			foreach (var file in cppService.InnerService.b5().SelectMany(p => p.v4()))
+			{
+				if (CppEngineService.m2(file.l, path.FullPath))
+				{
+					if (BackgroundScanAction.CollectReferences(file).Length > 0)
+						rs.Add(backgroundScan);
+					break;
+				}
+			}
+		}
+		catch(Exception e)
+        {
+			// A failed scan is logged and skipped, so any build errors collected above are still
+			// returned.
+			cppService.InnerService.b3(e, "failed to compute actionable errors");
+        }
+
+		return rs.ToArray();
+	}
+
+	/// <summary>
+	/// Converts the errors reported by VisualGDB's build subsystem to AI issues
+	/// </summary>
+	public ErrorAction GetBuildErrors()
+	{
+		// Reads the field once so that a build finishing during this call cannot swap the log
+		// halfway through.
+		var log = lastBuildReport;
+		if (log != null)
+		{
+			// Only Error and Fatal messages count, so a log with nothing but warnings gives null.
+			var messages = log.AllMessages?.ArrayWhere(m =>
+				m.Record.e == ParsedBuildMessageType.Error || m.Record.e == ParsedBuildMessageType.Fatal);
+
+			if (messages?.Length > 0)
+				return new BuildErrorsAction(LastBuildName, messages.ArraySelect(m => m.Record.i()));
+		}
+
+		return null;
+	}
+
+	BuildLog2 lastBuildReport;
+	public void OnBuildLogUpdated(BuildLogEvents.BuildLogEntry report)
+	{
+		// Only build-category entries replace the stored log, and entries of other categories
+		// leave it unchanged.
+		if (report.d == BuildLogCategory.Build)
+		{
+			if (report.c is BuildLog2 vr)
+				lastBuildReport = vr;
+		}
+	}
+
+	private void OnProjectLoadMonitorChanged()
+	{
+		ErrorsChanged?.Invoke(this, EventArgs.Empty);
+	}
+
+	private void OnProjectLoadMonitorUpdated()
+	{
+		ErrorsChanged?.Invoke(this, EventArgs.Empty);
+	}
+
+	private BackgroundScanAction backgroundScan;
+
+	private class PromptTagColorManager : IEnumColorManager
+	{
+		/// <summary>
+		/// Colors are fixed, so the generation never changes.
+		/// </summary>
+		public int Generation => 0;
+
+		public Color? GetTokenColor(object token)
+		{
+			if (token is PromptTagType)
+				return Colors.Blue;
+			return null;
+		}
+	}
+
+	private class BackgroundScanAction : ErrorAction
+	{
+		private CppBuildErrorTracker owner;
+
+		public BackgroundScanAction(CppBuildErrorTracker owner) => this.owner = owner;
+		public string Description => "background scan";
+		public override string ToString() => Description;
+		public ActionableReference[] References
+		{
+			get
+			{
+				var msgs=new List<ActionableReference>();
+				// Covers every file in every project, not just one path. A file that throws is
+				// skipped so that the rest are still reported.
+				foreach(var p in owner.cppService.InnerService.b5().SelectMany(project=>project.v4()))
+				{
+					try
+					{
+						var current = CollectReferences(p);
+						msgs.AddRange(current);
+					}
+					catch
+					{
+						
+					}
+				}
+
+				return msgs.ToArray();
+			}
+		}
+		public bool IsRecoverable => false;
+
+		public static ActionableReference[] CollectReferences(SourceFileInfo p)
+		{
+			// The analysis is disposed after use. A null analysis, or one without results, gives
+			// an empty array.
+			using (var analysis = p.m3(false, false))
+			{
+				return (analysis?.a()?.b?.g2).EnsureNotNull()
+					.ArrayWhere(it => it.a.d == ReferenceKind.Errors && CppEngineService.m2(it.a.f, p.l))
+					.ArraySelect(it => it.d());
+			}
+		}
+	}
+}

@@ -1,0 +1,542 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.OLE.Interop;
+using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio.TextManager.Interop;
+using CppProjectEngine.Interfaces;
+using CppProjectEngine.Settings;
+using ZalmeZa.Documents;
+using ZalmeZa.Editor.Coordinates;
+using VisualGDB.Backend.AdvancedAnalysis;
+using VisualGDB.Common_GUI.WPF;
+
+internal class CppEditorAdapter : ISourceFile, IDisposable
+{
+    const int CommandEnabled = (int)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED);
+
+    public readonly CppLanguageService.CppLanguageServiceObject ServiceObject;
+    readonly string path;
+    public readonly SourceFileInfo EditorContext;
+    public CppEditorAdapter(CppLanguageService.CppLanguageServiceObject s, SourceFileInfo h)
+    {
+        EditorContext = h;
+        ServiceObject = s;
+        path = h.l;
+    }
+
+    public SymbolLocation ActiveSnapshot { get { return this.EditorContext.y5(); } }
+
+    public EngineLogger ErrorLog { get { return this.EditorContext.m; } }
+    bool disposalCompleted;
+
+    /// <summary>
+    /// EditorContext is disposed before the snapshot is handed to w1, so ActiveSnapshot is read
+    /// from an already disposed context; the flag is set last, so IsDisposed stays false if either
+    /// call throws.
+    /// </summary>
+    public void Dispose()
+    {
+        this.EditorContext.Dispose();
+        this.EditorContext.f.w1(ActiveSnapshot, EditorContext);
+        disposalCompleted = true;
+    }
+
+    public EngineLogger MessageSink { get { return this.EditorContext.g2(); } }
+
+    public void OnModified(EditorSession filePath, un2 changes, ys2 logWriter)
+    {
+        try
+        {
+            this.EditorContext.n(filePath, changes, logWriter);
+        }
+        catch(Exception ex)
+        {
+            this.MessageSink.e(ex, "while trying to process source change event", ErrorSeverity.Error);
+        }
+    }
+
+    public string FilePath { get { return path; } }
+
+    public CppLanguageService.CppLanguageServiceObject Service { get { return ServiceObject; } }
+
+    public bool IsAvailable { get { return true; } }
+
+    /// <summary>
+    /// Returns the default entity when the cursor is invalid or when any part of the synchronized
+    /// chain is null, so callers get an empty value instead of an exception.
+    /// </summary>
+    private de5 GetEntityAtCursor(EditorSession filePath)
+    {
+        var cursor = ((EditorTextView)filePath).b_6();
+        if (!cursor.Valid)
+            return default(de5);
+        TokenSpan token = ((ParseContext)filePath).e_2(cursor);
+        using (var sync = this.EditorContext.m3(false, false))
+            return (sync?.a()?.b?.d1(cursor.WithCharOffset(token.b))).GetValueOrDefault();
+    }
+
+    public int GetCommandStatus(EditorSession filePath, ExecCommandId command)
+    {
+        switch(command)
+        {
+            case ExecCommandId.Add_to_CodeMap:
+            case ExecCommandId.Go_To_Code_Explorer:
+                return CommandEnabled;
+            case ExecCommandId.Add_Realtime_Watch:
+                var entity = GetEntityAtCursor(filePath);
+                var filter = dk3.o;
+                // The live watch command is enabled only when the entity kind passes the filter
+                // and the debugger service reports that it can add watches.
+                if (filter.q(entity.c) && ServiceLocator.o1.r_2().i2_2())
+                    return CommandEnabled;
+                return 0;
+            case ExecCommandId.Walk_Disassembly_Here:
+                return CommandEnabled;
+            case ExecCommandId.AI_Edit:
+                var engine = ServiceObject.AIEngine;
+                // AI edit stays disabled while the engine is missing or while d() reports a
+                // non-null state.
+                if (engine == null || engine.d() != null)
+                    return 0;
+                return CommandEnabled;
+            default:
+                return 0;
+        }
+    }
+
+    public int ExecuteCommand(EditorSession filePath, ExecCommandId command, uint pcmdexecopt, IntPtr pvain, IntPtr pvaout)
+    {
+        try
+        {
+            EntityReferences[] entities;
+            switch (command)
+            {
+                case ExecCommandId.Add_to_CodeMap:
+                    EditorContext.f.k();
+                    EditorContext.f.l3(ActiveSnapshot, path, EditorContext, filePath.a_4(), null);
+                    break;
+                case ExecCommandId.Add_Realtime_Watch:
+                    // GetEntityReferencesForCommand throws rather than returning an empty array,
+                    // so indexing [0] is reached only when there is at least one match.
+                    entities = GetEntityReferencesForCommand(filePath);
+                    ServiceLocator.o1.r_2().m1_2(new RealtimeWatchRequest.ByClangID() { ClangGlobalID = entities[0].Entity.b, DemangledName = ec.b(entities[0].Entity) });
+                    break;
+                case ExecCommandId.Go_To_Code_Explorer:
+                    entities = GetEntityReferencesForCommand(filePath);
+                    ServiceObject.InnerService.d5.OpenCodeExplorer(true, entities[0].Entity.b);
+                    break;
+                case ExecCommandId.Walk_Disassembly_Here:
+                    EditorContext.i4();
+                    break;
+                case ExecCommandId.AI_Edit:
+                    ServiceObject.InnerHost.InitiateAIEdit(default(e85), SourceCoordinates.Invalid, null);
+                    break;
+            }
+        }
+        catch (Exception ex)
+        {
+            // Every failure is logged and S_OK is still returned, so the shell never sees a failed
+            // command.
+            EditorContext.f.z.e(ex, "while trying handle context menu command", ErrorSeverity.Error);
+        }
+        return VSConstants.S_OK;
+    }
+
+    private EntityReferences[] GetEntityReferencesForCommand(EditorSession filePath)
+    {
+        var entity = ((EditorTextView)filePath).b_6();
+        TokenSpan token = ((ParseContext)filePath).e_2(entity);
+        var r = EditorContext.r2(entity.WithCharOffset(token.b), CharClassifier.TokenType.Identifier, null, true, gj5.Any, lf5.None, true, SourceFileInfo.p2.Symbol);
+        if (r == null || r.Length == 0)
+            throw new Exception("Cannot locate entity at cursor location");
+        return r;
+    }
+
+    public void OnCursorLineChanged(EditorSession filePath, int caret)
+    {
+        if (ServiceObject.InnerService.c3)
+        {
+            EditorContext.f.k();
+            EditorContext.f.w3(ActiveSnapshot, path, filePath.a_4(), EditorContext);
+        }
+        (ServiceLocator.o1.r_2()?.r2() as r92)?.a?.Disassembly?.OnActiveDocumentLineChanged(path, caret);
+    }
+
+    public NativeTokenInfo TokenizeLine(ITextBuffer2 parserOptions, string text)
+    {
+        CppTokenizerWrapper na = new CppTokenizerWrapper(ServiceObject.InnerService);
+        try
+        {
+            int ds = 0;
+            // Tokenizes the watch line as an expression; only the last token is kept, and an empty
+            // result gives the default token.
+            var r = na.f(new TokenizationRequest(text, -1, null, null, af4.Expression, default(DocumentPath)), ref ds, null, true).d();
+            NativeTokenInfo result = default(NativeTokenInfo);
+            if (r != null)
+                foreach (var a in r)
+                    result = a;
+            return result;
+        }
+        catch (Exception ex)
+        {
+            ErrorLog.e(ex, "while trying to tokenize a watch window line", ErrorSeverity.Error);
+            return default(NativeTokenInfo);
+        }
+    }
+
+    public string[] GetAutoExpressions(EditorSession filePath, SourceCoordinates cursor, int how)
+    {
+        try
+        {
+            var rv = EditorContext.t5(filePath, cursor, how);
+            // The pseudo-expression for the returned value is added only when the debugger says
+            // one is available.
+            if (ServiceLocator.o1.r_2().g1_2())
+                rv.Add("[returned value]");
+            return rv.ToArray();
+        }
+        catch(Exception ex)
+        {
+            ErrorLog.e(ex, "while trying to scan for auto expressions", ErrorSeverity.Error);
+            // A null result, not an empty array, signals a failed scan.
+            return null;
+        }
+    }
+
+    public SourceRange GetExpressionRange(EditorSession filePath, SourceCoordinates atPos)
+    {
+        return ServiceObject.InnerService.h3(
+            filePath,
+            atPos,
+            EditorContext?.a_2() ?? false
+        )?.a() ?? SourceRange.Invalid;
+    }
+
+    public void ProcessTypedChar(EditorSession filePath, char proposedChar, ref bool handled)
+    {
+        EditorContext.r4(filePath, proposedChar, ref handled);
+    }
+
+    public void InsertChar(ISourceFileEditorWithSnippets source, char cCh)
+    {
+        this.EditorContext.e1((EditorSession)source, cCh);
+    }
+
+    public string GetTokenAt(EditorSession filePath, int pos, out string typeName)
+    {
+        return this.EditorContext.v(filePath, pos, out typeName);
+    }
+
+    public m2 Formatter { get { return EditorContext.e4; } }
+
+    public AnnotationSource Tooltips { get { return EditorContext.a5; } }
+
+    public Adornment GetCodeView(DocumentSnapshot snapshot) => EditorContext.d(snapshot);
+
+    public bool IsCommandEnabled(ExpansionCommand command, EditorSession filePath)
+    {
+        switch(command)
+        {
+            case ExpansionCommand.AddToCodeMap:
+                // The command is enabled only when the cursor entity maps to a non-zero code map
+                // node kind.
+                return i2.a(GetEntityAtCursor(filePath).c) != 0;
+            case ExpansionCommand.OpenIncludeFile:
+                var cursor = ((EditorTextView)filePath).b_6();
+                if (!cursor.Valid)
+                    return false;
+                return v32.b(((ParseContext)filePath).e_2(cursor).a) == CharClassifier.TokenType.IncludePath;
+            case ExpansionCommand.SwitchHeaderSource:
+                return true;
+            case ExpansionCommand.Rename:
+                try
+                {
+                    using (var a = EditorContext.m3(false, false))
+                        if (a?.a()?.b?.s != null)
+                        {
+                            var at = ((EditorTextView)filePath).b_6();
+                            if (!at.Valid)
+                                return false;
+                            var be = a.a().b?.s.d(at);
+                            if (be?.c != null)
+                                return true;
+                        }
+                }
+                catch (Exception p)
+                {
+                    this.ErrorLog.e(p, "while trying to rename entity", ErrorSeverity.Error);
+                }
+                return false;
+            default:
+                return false;
+        }
+    }
+
+    public void ExecuteContextCommand(ExpansionCommand command, EditorSession filePath, ExpansionOptions options)
+    {
+        switch (command)
+        {
+            case ExpansionCommand.AddToCodeMap:
+                AddToCodeMap(filePath, options);
+                break;
+            case ExpansionCommand.SwitchHeaderSource:
+                try
+                {
+                    // Any extension that is not a source extension counts as a header, so the
+                    // search looks for the opposite kind.
+                    bool isHeader = !ServiceObject.IsSourceFileExtension(System.IO.Path.GetExtension(path));
+                    string baseNameWithoutExtension = System.IO.Path.GetFileNameWithoutExtension(path);
+                    string directory = System.IO.Path.GetDirectoryName(path);
+                    MessageSink.b_2("Searching for a source/header file matching " + path + "...", LogSeverity.Info);
+
+                    string firstMatch = null;
+                    // Project files are searched first; a match in the same directory wins at
+                    // once, and otherwise the first match anywhere is remembered as a fallback.
+                    foreach (var p in EditorContext.f.o4())
+                        if (IsCounterpartFile(p, baseNameWithoutExtension, isHeader))
+                        {
+                            if (firstMatch == null)
+                                firstMatch = p;
+                            if (string.Compare(System.IO.Path.GetDirectoryName(p), directory, StringComparison.InvariantCultureIgnoreCase) == 0)
+                            {
+                                MessageSink.b_2("\tFound full match: " + p + ".", LogSeverity.Info);
+                                ServiceObject.ServiceWrapper.o_2(p, SourceRange.Invalid, true, false);
+                                return;
+                            }
+                            else
+                                MessageSink.b_2("\tFound a partial match: " + p + ".", LogSeverity.Info);
+                        }
+                    if (firstMatch != null)
+                    {
+                        MessageSink.b_2("No full match found. Opening a partial match: " + firstMatch + ".", LogSeverity.Info);
+                        ServiceObject.ServiceWrapper.o_2(firstMatch, SourceRange.Invalid, true, false);
+                        return;
+                    }
+                    MessageSink.b_2("No match found. Looking for other similar files in " + System.IO.Path.GetDirectoryName(path) + "...", LogSeverity.Info);
+                    // If the project has no match, the search falls back to same-named files on
+                    // disk in this file's directory, keeping only supported extensions.
+                    foreach(var p in Directory.GetFiles(System.IO.Path.GetDirectoryName(path), System.IO.Path.GetFileNameWithoutExtension(path) + ".*"))
+                    {
+                        MessageSink.b_2("Found " + p + ".", LogSeverity.Info);
+                        if (ServiceObject.IsSupportedFileExtension(System.IO.Path.GetExtension(p)) && IsCounterpartFile(p, baseNameWithoutExtension, isHeader))
+                        {
+                            ServiceObject.ServiceWrapper.o_2(p, SourceRange.Invalid, true, false);
+                            return;
+                        }
+                    }
+                    MessageSink.b_2("No match found. Looking for open documents with similar names...", LogSeverity.Info);
+
+                    // The last fallback is any open document whose name matches the counterpart.
+                    foreach (DocumentBase document in ServiceObject.ServiceWrapper.g_2.b())
+                        if (IsCounterpartFile(document.q_2().FullPath, baseNameWithoutExtension, isHeader))
+                        {
+                            MessageSink.b_2(string.Format("Found {0}", document.q_2()), LogSeverity.Info);
+                            ServiceObject.ServiceWrapper.o_2(document.q_2().FullPath, SourceRange.Invalid, true, false);
+                            return;
+                        }
+
+                    var sb = ServiceObject.GetService<SVsStatusbar, IVsStatusbar>();
+                    if (sb != null)
+                        sb.SetText("No " + (isHeader ? "source" : "header") + " with a name of " + baseNameWithoutExtension + " found in " + EditorContext.f.u4());
+                }
+                catch(Exception ex)
+                {
+                    EditorContext.f.m4.g(ex);
+                }
+                break;
+            case ExpansionCommand.OpenIncludeFile:
+                try
+                {
+                    var s = j8.u(this.EditorContext, (ParseContext)filePath, ((EditorTextView)filePath).b_6());
+                    // The resolved include path is opened if the engine recognizes it or if it
+                    // exists on disk; otherwise the user gets a status bar hint.
+                    if (!string.IsNullOrEmpty(s) && (CppEngineService.j(s) || File.Exists(s)))
+                        ServiceObject.ServiceWrapper.o_2(s, SourceRange.Invalid, true, false);
+                    else
+                    {
+                        var sb = ServiceObject.GetService<SVsStatusbar, IVsStatusbar>();
+                        if (sb != null)
+                            sb.SetText("Cannot resolve the #include directive. Please check your include search path in IntelliSense settings.");
+                    }
+                }
+                catch(Exception ex)
+                {
+                    ErrorLog.e(ex, "while trying to open included document", ErrorSeverity.Error);
+                }
+                break;
+            case ExpansionCommand.Rename:
+                try
+                {
+                    using (var sync = EditorContext.m3(false, false))
+                    {
+                        if (sync?.a()?.b?.s != null)
+                        {
+                            var baseCoordinates = ((EditorTextView)filePath).b_6();
+                            // An invalid cursor silently ends the rename without a message.
+                            if (!baseCoordinates.Valid)
+                                break;
+                            var entity = sync.a().b?.s.d(baseCoordinates) ?? default(ja4.i);
+                            if (entity.c == null)
+                                throw new Exception("Invalid rename trigger");
+                            // The entity start is translated into the current snapshot because the
+                            // parsed tree can lag behind edits; a failed translation aborts so the
+                            // wrong text is not renamed.
+                            var translatedPosition = sync.a().b.a_2(entity.a.InclusiveStart, AdornmentTracker.PositionBias.Left);
+                            if (!translatedPosition.Valid)
+                                throw new Exception("Failed to locate the token in the updated file. Please save your code and retry.");
+
+                            // RenameSymbolGlobally is passed by ref so the user's choice is
+                            // remembered across renames in this editor.
+                            var newName = RenameWindow.Ask(entity.c, entity.d.m(), ref RenameSymbolGlobally);
+                            // A cancelled dialog or an unchanged name skips the rename.
+                            if (newName != null && newName != entity.c)
+                                z93.o(EditorContext, filePath, entity, translatedPosition, newName, !RenameSymbolGlobally, null);
+                        }
+                    }
+                }
+                catch(Exception ex)
+                {
+                    EditorContext.f.m4.g(ex);
+                }
+                break;
+        }
+    }
+
+    bool RenameSymbolGlobally;
+
+    public event EventHandler StateChanged;
+
+    /// <summary>
+    /// Matches names without case and requires the opposite kind: a source file when isHeader is
+    /// true, a header otherwise.
+    /// </summary>
+    private bool IsCounterpartFile(string p, string baseNameWithoutExtension, bool isHeader)
+    {
+        if (string.Compare(baseNameWithoutExtension, Path.GetFileNameWithoutExtension(p), StringComparison.InvariantCultureIgnoreCase) != 0)
+            return false;
+        return ServiceObject.IsSourceFileExtension(Path.GetExtension(p)) == isHeader;
+    }
+
+    private void AddToCodeMap(EditorSession filePath, ExpansionOptions options)
+    {
+        try
+        {
+            var cursor = ((EditorTextView)filePath).b_6();
+            TokenSpan token = ((ParseContext)filePath).e_2(cursor);
+            EditorContext.f.k();
+            var entities = EditorContext.r2(cursor.WithCharOffset(token.b), CharClassifier.TokenType.Identifier, null, true, gj5.Any, lf5.None, true, SourceFileInfo.p2.Symbol);
+            if (entities == null || entities.Length == 0)
+                throw new Exception("Cannot locate entity at cursor location");
+            var map = options.n().a_2();
+            CodeMapCommandProvider.GetOrCreateNode(map, ec.e(entities[0].Entity), i2.a(entities[0].Entity.e), this.Service.Settings.CodeMap.StripScopeFromNodeNames);
+            if (this.Service.Settings.CodeMap.FetchConnectionsToExistingNodes)
+            {
+                CodeNode[] nodes = ((CodeMapContext)map).f();
+                // Relations are fetched only when the map holds more than one node, since one node
+                // has nothing to connect to.
+                if (nodes != null && nodes.Length > 1)
+                {
+                    var query = new ReferenceSearch.h();
+                    query.d = SearchKind.Relations;
+                    query.a = ArrayHelpers.SelectToArray<CodeNode, om1.h3>(nodes, node => CodeMapCommandProvider.BuildNodeInfo(node));
+                    var request = query.c(null);
+                    var search = new ReferenceSearch(EditorContext.f, ServiceObject.Settings.Indexing.Search.FindReferencesScope, dq2.g, new ReferenceSearch.o[] { request });
+                    z85.c(search, ec.b(entities[0].Entity));
+                    // Relations are applied only when the first search request succeeded.
+                    if (search.s(0).b)
+                        CodeMapCommandProvider.ApplyRelations(map, nodes, request.d);
+                }
+            }
+            map.i();
+        }
+        catch (Exception ex)
+        {
+            EditorContext.h3.e(ex, "while trying to add entity on code map", ErrorSeverity.Error);
+            // A MissingMethodException is taken as a sign that the host is too old for the code
+            // map API, so it gets a specific message.
+            if (ex is MissingMethodException)
+                MessageBox.Show("Your Visual Studio version is too old. Please install VS2012 Update 3 or later.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            else
+                EditorContext.f.m4.g(ex);
+        }
+    }
+
+    public void GetPlatformObject(EditorSession filePath, out object result)
+    {
+        try
+        {
+            result = vz3.c(IntPtr.Zero);
+        }
+        catch
+        {
+            result = null;
+        }
+    }
+
+    public bool ShowClipboardRing(Point ab, ThreadStart processNextEntry) => ServiceObject.ClipboardRing.i(ab.X, ab.Y, processNextEntry);
+
+    public void SetClipboardText(EditorSession filePath, object vs)
+    {
+        try
+        {
+            ServiceObject.ClipboardRing.e(vs as string);
+        }
+        catch
+        {
+        }
+    }
+
+    public bool ToggleLineComment(ISourceFileEditorWithSnippets source, ref TextSpan r, bool start)
+    {
+        var lc = ((ParseContext)source).g();
+        var cmds = new List<TextChange>();
+        // A selection ending at column 0 of a line does not include that line.
+        int end = r.iEndLine;
+        if (r.iEndIndex == 0) end--;
+        // Lines are walked from bottom to top and clamped to the line count, so edits collected
+        // for later lines do not shift the ranges of earlier ones.
+        for (int i = Math.Min(end, lc - 1); i >= r.iStartLine; i--)
+        {
+            var l = TextEditHelper.e((ITextEditor)source, i);
+            if (l != null)
+            {
+                if (start)
+                {
+                    int skip = 0;
+                    // With this style the "//" goes after the leading whitespace; otherwise it
+                    // goes at column 0.
+                    if (ServiceObject.Settings.TypingAssist.CommentingStyle == CppLanguageServiceSettings.CommentingStyle.WhitespacePrefixAfterCommentPrefix)
+                        skip = qu.a(l).Length;
+                    cmds.Add(new TextChange(SourceRange.MakeSingleLine(i, skip, skip), "//", co5.Original));
+                }
+                else
+                {
+                    int skip = (qu.a(l) ?? "").Length;
+                    // Uncommenting removes "//" only when it follows the leading whitespace
+                    // directly; lines without it are left as they are.
+                    if (l.Length >= skip + 2 && l[skip] == '/' && l[skip + 1] == '/')
+                        cmds.Add(new TextChange(SourceRange.MakeSingleLine(i, skip, skip + 2), "", co5.Original));
+                }
+            }
+        }
+        // All changes are applied in one batch.
+        CodeFormatter.d((EditorSession)source, cmds, null, null);
+        return true;
+    }
+
+    public IEnumerable<TextChange> GetTextEdits(EditorSession filePath, SourceRange changedSpan, FormatMode c, out SourceRange? selectionAfterFormatting) => EditorContext.q1(filePath, changedSpan, c, out selectionAfterFormatting);
+
+    public Guid LanguageGuid { get { return typeof(ToolWindowMarker).GUID; } }
+
+    public IFileEncodingManager FileEncodingManager { set => EditorContext.s(value); }
+    public bool UsesSuggestionList { get { return this.Service.EffectiveSuggestionListGUI == CppLanguageServiceSettings.SuggestionListGUIType.VisualStudio2019; } }
+
+    public SourceTree Context { get { return EditorContext; } }
+
+    public bool IsDisposed { get { return disposalCompleted; } }
+}

@@ -1,0 +1,228 @@
+using System;
+using System.IO;
+using VisualGDB.Add_In;
+using VisualGDB.Add_In.Tool_Windows.WPF;
+using VisualGDB.Backend;
+using VisualGDB.GUI.Portable.Debugging;
+using VisualGDB.VSPackage;
+
+/// <summary>
+/// Keeps tool windows and debugger commands in step with the debug session: attaches them on start
+/// or state change and detaches them when it ends.
+/// </summary>
+internal class DebugSessionHandler : IDebugSessionHandler
+{
+	/// <summary>
+	/// Static, so it is shared by every handler; cleared when the IDE returns to design mode.
+	/// </summary>
+	public static bool DebugActive;
+
+	private readonly VisualGDBPackageCommon _package;
+	private readonly AddIn _addIn;
+	private readonly DebugIntegration _debugIntegration;
+	private bool _hasTerminal;
+	private bool _restoreConsole;
+	private bool _consoleRedirected;
+	private bool _keepTerminalOpen;
+
+	public event Action SessionChanged;
+
+	public TestSession CurrentSession
+	{
+		get;
+		private set;
+	}
+
+	public void ShowProfilingReport(ProjectReportFileInfo report, bool openInEditor)
+	{
+		if (File.Exists(report.FullPath))
+		{
+			_addIn.ProfilingReportsWindow?.Activate(ProjectReportsActivationReason.ReportCreated, control => control.Controller.OnProfilingReportCreated(report));
+			if (openInEditor)
+				ServiceLocator.Host.GetDebugIntegration().OpenDocument(report.FullPath, -1, -1, OpenDocumentFlags.None);
+		}
+	}
+
+	public void RefreshRegisterView()
+	{
+		_addIn.embeddedRegistersWindow?.RunIfCreated(host => host.InnerControl?.ResetCacheAndUpdateView());
+	}
+
+	private void OnSessionClosed(CommandResult result)
+	{
+		// Recorded before the session is dropped, because OnEnterDesignMode later needs to know
+		// whether a terminal existed.
+		_hasTerminal = result.GetTargetInfo()?.GetComponent(TargetComponentSet.ComponentType.Terminal).Instance != null;
+		CurrentSession = null;
+		try
+		{
+			// Subscriber failures are swallowed so the command and tool cleanup below still runs.
+			SessionChanged?.Invoke();
+		}
+		catch
+		{
+		}
+
+		_addIn.StepOverInterruptsCommand.SessionWrapper = null;
+		_addIn.RestartDeviceCommand.SessionWrapper = null;
+		foreach (ControllerBase item in _addIn.ToolItems)
+			item.OnSessionEnded();
+
+		_addIn.AddVisualWatchCommand.Available = false;
+		_addIn.AddLiveVariableCommand.Available = false;
+		_package.GetCppLanguageServiceInstance()?.SetCurrentlyDebuggedProject(null);
+	}
+
+	public void ClearDebugViews()
+	{
+		_addIn.cmakeDebuggerWindow.Deactivate();
+	}
+
+	private void AttachCallStack(CommandResult result, CommandContext context)
+	{
+		ServiceLocator.InvokeOnGuiThread(() => (ServiceLocator.Host.GetDebugIntegration()?.GetCallStackWindow() as DebugStackWindow)?.Control?.DebugStack?.AttachGDBSession(result));
+	}
+
+	public void HandleExceptionEvent(TraceSession activation)
+	{
+		try
+		{
+			ServiceLocator.InvokeOnGuiThread(() => _addIn.toolCommands?.Activate(activation));
+		}
+		catch
+		{
+		}
+	}
+
+	public void OnDebugStateChanged(DebugSession2 session)
+	{
+		TestSession testSession = session as TestSession;
+		CommandResult result = testSession?.Result;
+		CurrentSession = testSession;
+		SessionChanged?.Invoke();
+
+		CommandContext context = result?.GetCommandContext();
+		CommandArguments arguments = result?.Arguments;
+		var memoryAccessor = result?.GetMemoryAccessor();
+
+		// Up to four memory windows (instances 0 to 3) are updated; instances not yet created are
+		// skipped, not created.
+		for (int i = 0; i < 4; i++)
+		{
+			AdvancedMemoryToolWindow memoryWindow = _package.FindToolWindow(typeof(AdvancedMemoryToolWindow), i, false) as AdvancedMemoryToolWindow;
+			// A null accessor detaches the window when the session is not a TestSession.
+			if (memoryWindow != null)
+				memoryWindow.GetControl(true).AttachMemoryAccessor(i, memoryAccessor);
+		}
+
+		foreach (ControllerBase item in _addIn.ToolItems)
+		{
+			bool attached = false;
+			try
+			{
+				// A controller that throws or declines is cleared, so no window keeps data from an
+				// earlier session.
+				attached = item.TryAttachSession(context, arguments, result);
+			}
+			catch
+			{
+			}
+			if (!attached)
+				item.ClearView();
+		}
+
+		_package.RaisePortableDebugEvent(new StateChangedArgs.FrameChangedArgs(testSession?.CurrentFrame));
+		_addIn.AddVisualWatchCommand.Available = context != null;
+		_addIn.AddLiveVariableCommand.Available = arguments?.Target is LiveMemoryTarget;
+		_addIn.StepOverInterruptsCommand.SessionWrapper = result;
+		_addIn.RestartDeviceCommand.SessionWrapper = result;
+
+		// Both flags start equal; _restoreConsole outlives the reset of _consoleRedirected until
+		// design mode.
+		_restoreConsole = _consoleRedirected = result?.Arguments?.Target?.IsConsoleRedirected() ?? false;
+		_keepTerminalOpen = result?.GetProjectSettings()?.DeviceTerminalSettings?.KeepOpenAfterExit ?? false;
+
+		var languageService = _package.GetCppLanguageServiceInstance();
+		if (languageService != null && result != null)
+		{
+			// The language service is told which project is being debugged only when the settings
+			// have a saved file name.
+			if (result.GetProjectSettings()?.SavedFileName != null)
+			{
+				try
+				{
+					EnvDTE.Project project = ProjectLocator.FindProjectByName(_addIn.Dte2, result.GetProjectSettings().SavedFileName);
+					languageService.SetCurrentlyDebuggedProject(project == null ? null : project.FullName);
+				}
+				catch
+				{
+				}
+			}
+		}
+	}
+
+	private void OnEnterDesignMode(EnvDTE.dbgEventReason reason)
+	{
+		DebugActive = false;
+		try
+		{
+			_package.RaisePortableDebugEvent(new StateChangedArgs.ClearedArgs(null));
+		}
+		catch
+		{
+		}
+
+		// The console is restored only if it was redirected and the ended session had a terminal.
+		_addIn.OnDebugSessionEnded(_restoreConsole, _consoleRedirected && _hasTerminal);
+		if (_keepTerminalOpen)
+			_addIn.RawTerminalWindow.Show(null, ToolWindowActivationMode.Default);
+		// Reset so the next session starts without stale redirection state.
+		_restoreConsole = _consoleRedirected = false;
+	}
+
+	private void OnEnterRunMode(EnvDTE.dbgEventReason reason)
+	{
+		// Views are cleared only when no debug session is marked active.
+		if (!DebugActive)
+		{
+			foreach (ControllerBase item in _addIn.ToolItems)
+			{
+				try
+				{
+					item.ClearView();
+				}
+				catch
+				{
+				}
+			}
+		}
+	}
+
+	public void OnDebugStarted(DebugSession2 session)
+	{
+		TestSession testSession = session as TestSession;
+		if (testSession != null)
+		{
+			_addIn.gdbSessionWindow.Activate(GDBSessionActivationReason.SessionStarting, host => host.InnerControl?.OnSessionStarting(testSession));
+			foreach (ControllerBase item in _addIn.ToolItems)
+				item.OnSessionStarting();
+
+			// The call stack is attached only once the session reports it is ready, because a
+			// context is needed first.
+			testSession.WhenReady(context => AttachCallStack(testSession.Result, context));
+			testSession.Result.AddClosedHandler((sender, e) => OnSessionClosed(testSession.Result));
+		}
+		else
+		{
+			CMakeDebugSession cmakeSession = session as CMakeDebugSession;
+			if (cmakeSession != null)
+			{
+				// A CMake session replaces the GDB session window with the CMake debugger window.
+				_addIn.gdbSessionWindow.Deactivate();
+				_addIn.cmakeDebuggerWindow.Activate(CMakeDebuggerActivationReason.SessionStarted, control => control.SetSession(cmakeSession));
+			}
+		}
+
+		_package.RaisePortableDebugEvent(new StateChangedArgs.StartedArgs());
+	}
+}

@@ -1,0 +1,114 @@
+using System;
+using Dravidor.LanguageServices.Interfaces;
+
+/// <summary>
+/// Both base interfaces are inherited, so every implementation must also supply Dispose and the
+/// ILanguageServiceExtensions members.
+/// </summary>
+internal interface ExtraImageSource : IDisposable, ILanguageServiceExtensions
+{
+    IParser Parser { get; }
+
+    CommentSettings Commenter { get; }
+
+    ColorableItem2[] ColorableItems { get; }
+
+    ITokenizer GetTokenizer();
+
+    string Name { get; }
+
+    string FormatFilterList { get; }
+
+    ISourceFile CreateSourceFileExtension(IEditorDocument document);
+
+    EngineLogger DebugLogger { get; }
+
+    bool SupportsExtendedCompletionInterfaces { get; }
+
+    void OnWrapperAttached(VisualGdbLanguageService wrapper);
+
+    ExtraImageEnum[] ExtraImageEnumsForImageList { get; }
+
+    bool SupportAutoBracesAroundSelection { get; }
+
+    IImageListProvider ImageListProvider { get; }
+
+    ICodeMapBackend CodeMapBackend { get; }
+
+    bool SupportsSecondaryParsingThread { get; }
+
+    AdaptiveReparseOptions AdaptiveReparseSettings { get; }
+
+    bool ShouldCancelParse(ParseReasonWrapper reason);
+
+    /// <summary>
+    /// Disposing the returned object ends the suppression; hold it in a using block so it is
+    /// released even when an exception escapes.
+    /// </summary>
+    IDisposable SuppressTopLevelBarChanges();
+}
+
+internal interface EditorHost : ExtraImageSource, IDisposable, ILanguageServiceExtensions
+{
+    CustomPresenterFactory CustomSuggestionPresenterFactory { get; }
+
+    void BindSessionParametersToPersistentSettings(ISessionEvents session);
+}
+
+internal interface ExpressionResolver : ExtraImageSource, IDisposable, ILanguageServiceExtensions
+{
+    /// <summary>
+    /// C# requires start and end to be assigned on every return, so read them only when the method
+    /// returns true.
+    /// </summary>
+    bool TryGetFullExpression(string line, int position, out int start, out int end);
+}
+
+public interface IImageListProvider
+{
+    int ErrorImageIndex { get; }
+
+    int WarningImageIndex { get; }
+
+    int NoteImageIndex { get; }
+
+    System.Windows.Forms.ImageList CreateImageList();
+}
+
+public interface ICodeMapBackend
+{
+    CodeMapModel Model { get; }
+
+    ICodeMapCommand[] Commands { get; }
+
+    Guid CommandGroup { get; }
+
+    int PrimaryCommandId { get; }
+
+    int SecondaryCommandId { get; }
+
+    bool IsAvailable { get; }
+
+    event Action<string> StatusChanged;
+}
+
+public struct CommentSettings
+{
+    public string LineComment;
+    public string BlockCommentStart;
+    public string BlockCommentEnd;
+    public bool PreferBlockComments;
+}
+
+/// <summary>
+/// Plain fields with no validation: nothing here keeps MinimumDelay below MaximumDelay or
+/// SmallEditThreshold below LargeEditThreshold.
+/// </summary>
+public struct AdaptiveReparseOptions
+{
+    public bool Enabled;
+    public int MinimumDelay;
+    public int MaximumDelay;
+    public int SmallEditThreshold;
+    public int LargeEditThreshold;
+}

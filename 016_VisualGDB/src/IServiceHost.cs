@@ -1,0 +1,63 @@
+using System;
+using CppProjectEngine.Interfaces;
+using Microsoft.VisualStudio.TextManager.Interop;
+using ZalmeZa.Editor.Coordinates;
+
+internal interface IServiceHost
+{
+    ExtraImageSource Configuration2 { get; }
+
+    void OnIdle(bool periodic);
+
+    bool ThemeWindow(IntPtr hwnd);
+
+    ThemeProviderBase FontsAndColors { get; }
+
+    string ResolveDocumentPath(IVsTextLines buffer);
+
+    void ApplyErrorListSettings(ParseFlags flags);
+
+    /// <summary>
+    /// Omitting the last two arguments opens the file activated and not in preview.
+    /// </summary>
+    IOpenedSourceFileEditor OpenSourceFile(string path, SourceRange range, bool activate = true, bool preview = false);
+
+    bool IsDebugging { get; }
+
+    object GetService(Type serviceType);
+
+    ExpansionOptions CodeMap { get; }
+
+    ILanguageServiceImageList ImageList { get; }
+
+    object GetProjectDocument(string path);
+
+    void ReportCommentTasks(string path, CommentBasedTaskCollection[] tasks);
+
+    SpanInfo Preferences { get; }
+
+    DocumentSourceBase DocumentManager { get; }
+
+    IEditorDocument[] LiveSources { get; }
+}
+
+/// <summary>
+/// Start and End are meaningful only when IsValid is true; a default instance has IsValid false and
+/// both offsets zero.
+/// </summary>
+public struct SpanInfo
+{
+    public bool IsValid;
+    public int Start;
+    public int End;
+}
+
+/// <summary>
+/// A default instance has all three flags false.
+/// </summary>
+public struct ParseFlags
+{
+    public bool ShowWarnings;
+    public bool ShowMessages;
+    public bool ShowErrors;
+}

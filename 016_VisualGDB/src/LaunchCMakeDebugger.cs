@@ -1,0 +1,31 @@
+using System;
+
+partial class AddIn
+{
+    private class LaunchCMakeDebugger : CommandBase3
+    {
+        public LaunchCMakeDebugger(AddIn parent) :
+             base(parent, CommandBase3.VisibilityRule.CMakeProject, false, CommandGroup.LaunchCMakeDebugger, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
+        {
+        }
+
+        public override void Execute()
+        {
+            try
+            {
+                var startupPrj = ProjectLocator.GetStartupProjectOrThrow(Instance.Dte2) ?? throw new Exception("No startup project found");
+                var prxy = startupPrj.Object as ProjectNode;
+                // Only advanced CMake projects support the CMake debugger; other projects produce
+                // a message for the user.
+                var impl = prxy?.BusinessObject as AdvancedCMakeProject ?? throw new Exception("The startup project is not an advanced CMake project");
+                // The false and null arguments are passed to SwitchToDebugMode unchanged; their
+                // meaning is defined by that method.
+                impl.SwitchToDebugMode(false, null);
+            }
+            catch (Exception ex)
+            {
+                ErrorReporter.ReportExceptionToUser(ex);
+            }
+        }
+    }
+}

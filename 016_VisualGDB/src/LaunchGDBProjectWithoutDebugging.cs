@@ -1,0 +1,113 @@
+using System;
+using ZalmeZa.Terminal.LowLevel;
+using VisualGDB;
+using VisualGDB.GUI.WPF;
+
+partial class AddIn
+{
+    private class LaunchGDBProjectWithoutDebugging : CommandBase3
+    {
+        public LaunchGDBProjectWithoutDebugging(AddIn parent) :
+             base(parent, CommandBase3.VisibilityRule.EmbeddedProject, false, CommandGroup.ProgramWithoutDebugging, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
+        {
+        }
+
+        public override void Execute()
+        {
+            ExecuteForProject(Instance, null);
+        }
+
+        /// <summary>
+        /// A null prj is resolved by ResolveLaunchOptions through its ref parameter, so prj can
+        /// hold a project after this call.
+        /// </summary>
+        public static void ExecuteForProject(AddIn instance, EnvDTE.Project prj)
+        {
+            GDBSessionLaunchOptions options = null;
+            try
+            {
+                options = LaunchOptionsResolver.ResolveLaunchOptions(instance, ref prj, null);
+            }
+            catch (Exception ex)
+            {
+                ErrorReporter.ReportExceptionToUser(ex);
+                return;
+            }
+
+            DebugSessionManager mgr = null;
+            DeviceTerminalSettings terminal = null;
+
+            VisualGDBProjectSettings2 settings = null;
+            try
+            {
+                settings = SessionFactory.MergeOptionsIntoSettings(options);
+                // Projects with their own programming logic handle the device themselves; when
+                // ProgramDevice returns true the generic flow below is skipped, including the
+                // success message and terminal.
+                if ((prj?.Object as ProjectNode)?.BusinessObject is ICustomProgrammingProject customProject)
+                    if (customProject.ProgramDevice())
+                        return;
+
+                if (settings.DeviceTerminalSettings?.ShowAfterProgramming == true)
+                {
+                    terminal = settings.DeviceTerminalSettings;
+                    // The terminal settings are filled in before programming starts, so the
+                    // terminal can open as soon as programming succeeds.
+                    ArduinoProject.FillMissingTerminalPortSettings(ref terminal, settings, false);
+                }
+
+                ServiceLocator.Instance.RunWithProgress<int>(reporter =>
+                {
+                    // Passing -1 for both values shows indeterminate progress, since programming
+                    // has no known step count.
+                    reporter.ReportTaskProgress(-1, -1, null);
+                    using (var updater = new FormattedLogLineBuildOperationStatus(new LogLineSinks.ReporterSink(reporter), LogLineFormat.Plain, null, null))
+                    using (var sharedContext = new CommandArguments(settings, ServiceLocator.Instance.GetRuleDataCache(), options, updater, SharedContextPurpose.Programming, ProjectSettingsBase.ContextFeatures.All))
+                    {
+                        var logger = new ProgrammingLogCollector();
+
+                        sharedContext.SessionManager.ProgrammingLog = logger;
+                        // Captured outside the lambda so the failure window below can show session
+                        // details if programming throws.
+                        mgr = sharedContext.SessionManager;
+                        // Aborting from the progress window disposes the context to interrupt the
+                        // programming that is running.
+                        reporter.Aborted += () => ((IProjectBuildInfo)sharedContext)?.Dispose();
+                        // Checks for an abort that happened before the handler above was attached.
+                        if (reporter.IsAborted)
+                            throw new OperationCanceledException();
+                        sharedContext.ProgressReporter = reporter;
+                        sharedContext.CommandEvents.Subscribe(command =>
+                        {
+                            command.AddLogSink((source, data, type, line, tag, timestamp) => reporter.AppendLogLine(line));
+                            command.AddLogSink(logger.OnLogLine);
+                        });
+                        sharedContext.ExecuteProgramming(logger);
+                    }
+                    return 0;
+                }, "Programming target memory", default(ProgressWindowOptions), new[] { "Programming memory" });
+                ErrorReporter.ShowConfirmationOneTime("The device has been programmed successfully.", ref ServiceLocator.Instance.GetSettings().Embedded.Other.ConfirmMemoryProgramming);
+            }
+            catch (EmbeddedDebugEngine.ConfigurationException ex)
+            {
+                ErrorReporter.ShowErrorMessage(ex.Message);
+            }
+            catch (Exception dbgEx)
+            {
+                ErrorReporter.LogSupportException(dbgEx);
+                // After a cancellation the terminal still opens and no failure window is shown;
+                // any other error clears the terminal and shows the failure window.
+                if(!(dbgEx is OperationCanceledException))
+                {
+                    terminal = null;
+                    ServiceLocator.ShowDialog(new DebuggingFailedWindow(dbgEx, mgr));
+                }
+            }
+            // The terminal opens only after programming succeeds or is cancelled; configuration
+            // errors also leave it set.
+            if (terminal != null)
+                try { ServiceLocator.Instance.GetTerminalManager().ShowOrCreateTerminal(terminal, settings, options?.ProjectInfo?.RawTerminalResetSequence, null); }
+                catch (Exception e) { ErrorReporter.ReportExceptionToUser(e); }
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using System;
+using EnvDTE;
+using ZalmeZa.Terminal.LowLevel;
+using VisualGDB;
+using VisualGDB.Common_GUI.WPF;
+
+partial class AddIn
+{
+    private class OpenSerialTerminalContext : ContextCommandBase
+    {
+        private readonly AddIn _Instance;
+
+        public OpenSerialTerminalContext(AddIn parent) : base(parent.Package, ContextCommandId.OpenSerialTerminal)
+        {
+            _Instance = parent;
+        }
+
+        public override void Execute(object obj)
+        {
+            try
+            {
+                // Settings are opened with true here, unlike other commands, because a newly
+                // chosen port may be saved back below.
+                using (var settings = _Instance.GetProject(obj as Project ?? throw new Exception("Not a project object"), true).OpenSettings(true))
+                {
+                    DeviceTerminalSettingsEx mode = settings.GetSettings().DeviceTerminalSettings;
+                    VisualGDBProjectSettings2 associated = settings.GetSettings();
+                    if (mode == null)
+                    {
+                        var port = COMPortSelectionWindow.Run("Please select a COM port to open:", true);
+                        mode = new DeviceTerminalSettingsEx { Connection = new DeviceTerminalSettings.ConnectionSettings.Serial { ComPortName = port.Port } };
+                        // The chosen port is saved to the project only when AutoOpen is set;
+                        // otherwise the terminal opens with no project settings.
+                        if (port.AutoOpen)
+                        {
+                            settings.GetSettings().DeviceTerminalSettings = mode;
+                            settings.SaveNow();
+                        }
+                        else
+                            associated = null;
+                    }
+                    ServiceLocator.Instance.GetTerminalManager().ShowOrCreateTerminal(mode, associated, null, null);
+                }
+            }
+            catch (Exception ex)
+            {
+                // Errors go to ReportExceptionIfDebugging, not the ReportExceptionToUser used by
+                // the other commands.
+                ErrorReporter.ReportExceptionIfDebugging(ex, true);
+            }
+        }
+
+        protected override bool IsVisible(object contextObj, ref bool enabled)
+        {
+            // Both enabled and visible depend on the Custom edition check.
+            return enabled = EditionGate.IsAvailable(EditionGate.Feature.CustomEdition, false);
+        }
+    }
+}

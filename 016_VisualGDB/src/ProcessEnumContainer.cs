@@ -1,0 +1,20 @@
+using Microsoft.VisualStudio.Debugger.Interop;
+using VisualGDB.ComHelperBase;
+
+
+internal class ProcessEnumContainer : HostContext
+{
+    // enumerator for processes
+    private class ProcessEnumerator : BaseEnum<IDebugProcess2, ProcessSnapshot, IEnumDebugProcesses2>, IEnumDebugProcesses2
+    {
+        /// <summary>
+        /// Each explicit member forwards to the BaseEnum method of the same name, which supplies
+        /// the enumerator's behaviour.
+        /// </summary>
+        int IEnumDebugProcesses2.Next(uint celt, IDebugProcess2[] rgelt, ref uint pceltFetched) => Next(celt, rgelt, ref pceltFetched);
+        int IEnumDebugProcesses2.Skip(uint celt) => Skip(celt);
+        int IEnumDebugProcesses2.Reset() => Reset();
+        int IEnumDebugProcesses2.Clone(out IEnumDebugProcesses2 ppEnum) => Clone(out ppEnum);
+        int IEnumDebugProcesses2.GetCount(out uint pcelt) => GetCount(out pcelt);
+    }
+}

@@ -1,0 +1,20 @@
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Debugger.Interop;
+using VisualGDB.ComHelperBase;
+
+
+internal class ProcessListContainer : HostContext
+{
+    private class ProcessListEnumerator : BaseEnum<IDebugProcess2, StartupProjectAttachLauncher, IEnumDebugProcesses2>, IEnumDebugProcesses2
+    {
+        /// <summary>
+        /// Same forwarding as the snapshot enumerator, but the items come from a
+        /// StartupProjectAttachLauncher source.
+        /// </summary>
+        int IEnumDebugProcesses2.Next(uint celt, IDebugProcess2[] rgelt, ref uint pceltFetched) => Next(celt, rgelt, ref pceltFetched);
+        int IEnumDebugProcesses2.Skip(uint celt) => Skip(celt);
+        int IEnumDebugProcesses2.Reset() => Reset();
+        int IEnumDebugProcesses2.Clone(out IEnumDebugProcesses2 ppEnum) => Clone(out ppEnum);
+        int IEnumDebugProcesses2.GetCount(out uint pcelt) => GetCount(out pcelt);
+    }
+}

@@ -1,0 +1,70 @@
+using EnvDTE;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Project = EnvDTE.Project;
+using MeldeTia.Tools;
+
+/// <summary>
+/// Children of one project node, exposed as a DTE collection. The list is captured on first access
+/// and not refreshed afterwards.
+/// </summary>
+class ProjectItemsCollection : ProjectItems
+{
+	private ProjectAutomation _project;
+	private readonly ProjectItem2 _file;
+	private readonly object _parent;
+	private ProjectItem[] _projects;
+
+	public ProjectItemsCollection(ProjectAutomation project, ProjectItem2 file, object parent)
+	{
+		_project = project;
+		_file = file;
+		_parent = parent;
+	}
+
+	private ProjectItem[] Projects
+	{
+		get
+		{
+			if(_projects==null)
+				_projects = _file.GetChildren().EnsureNotNull().Select(p => new ProjectItemAutomation(_project, p, this)).Where(p=>p!=null).ToArray();
+			return _projects;
+		}
+	}
+
+	/// <summary>
+	/// DTE indexes are 1-based: Item(1) returns the first child. Index 0 or above the count throws
+	/// IndexOutOfRange.
+	/// </summary>
+	public ProjectItem Item(object index)
+	{
+		return Projects[System.Convert.ToInt32(index) - 1];
+	}
+
+	public IEnumerator GetEnumerator() => Projects.GetEnumerator();
+
+	public ProjectItem AddFromFile(string FileName) { throw new System.NotImplementedException(); }
+
+	public ProjectItem AddFromTemplate(string FileName, string Name) { throw new System.NotImplementedException(); }
+
+	public ProjectItem AddFromDirectory(string Directory) { throw new System.NotImplementedException(); }
+
+	public ProjectItem AddFolder(string Name, string Kind = EnvDTE.Constants.vsProjectItemKindPhysicalFolder) { throw new System.NotImplementedException(); }
+
+	public ProjectItem AddFromFileCopy(string FilePath) { throw new System.NotImplementedException(); }
+
+	public object Parent => _parent;
+
+	/// <summary>
+	/// Count reads the live children, so it can differ from the cached list that Item and
+	/// GetEnumerator use.
+	/// </summary>
+	public int Count => _file.GetChildren()?.Count ?? 0;
+
+	public DTE DTE => _project.DTE;
+
+	public string Kind => _file.GetKind().ToString();
+
+	public Project ContainingProject => _project;
+}

@@ -1,0 +1,88 @@
+using System;
+using System.Windows.Forms;
+using EnvDTE;
+using Microsoft.VisualStudio.Shell.Interop;
+using VisualGDB;
+using VisualGDB.VSPackage;
+
+/// <summary>
+/// Visual editor for a project's settings file; the model is built from the solution project and
+/// configuration that own the file.
+/// </summary>
+internal class ProjectSettingsEditorPane : DocumentDataPane
+{
+	VisualGDB.GUI.Portable.Common.InnerProjectPropertiesControl control;
+	const string SettingsExtension = ".vgdbsettings";
+
+	public ProjectSettingsEditorPane(System.IServiceProvider serviceProvider, VisualGDBPackageCommon packageCommon) : base(serviceProvider, typeof(ViewerEditorFactory), SettingsExtension)
+	{
+		control = new VisualGDB.GUI.Portable.Common.InnerProjectPropertiesControl();
+		dte = (DTE)serviceProvider.GetService(typeof(DTE));
+		package = packageCommon;
+		Content = control;
+		
+		window = null;
+	}
+
+	private readonly DTE dte;
+	private readonly VisualGDBPackageCommon package;
+	private IWin32Window window;
+	private IProjectInfo projectInfo;
+	private string settingsFile;
+	public override IWin32Window Window { get { return window; } }
+	
+	protected override void LoadDocument(string fileName)
+	{
+		var location = ProjectLocator.FindProjectBySettingsFile(dte, fileName);
+		
+		// Settings files that do not belong to a loaded project cannot be edited here.
+		if (location.Project == null)
+			throw new Exception("No project in the current solution corresponds to " + fileName + ". Cannot edit settings visually.");
+			
+		projectInfo = package.EnsureAddInIsInitialized(false).o4(location.Project, true);
+		
+		var configuration = projectInfo.k_2(new ConfigurationKey(location.Configuration.ConfigurationName, location.Configuration.PlatformName), true);
+		control.Model = new VisualGDB.Common_GUI.Configuration_editors.ProjectPropertiesEditModel(configuration, false, null, null, null);
+		
+		settingsFile = fileName;
+	}
+
+	/// <summary>
+	/// A missing control or model counts as clean.
+	/// </summary>
+	public override int IsDocDataDirty(out int dirty) { var isDirty = control?.Model?.a(); dirty = isDirty.GetValueOrDefault() ? 1 : 0; return 0; }
+	
+	private void SaveSettings(string fileName)
+	{
+		// If nothing has been loaded yet there is no model to save.
+		if (projectInfo == null)
+			return;
+		
+		control?.Model?.t(false, null, fileName, null);
+		ServiceLocator.o1.r_2().r1_2(projectInfo.y());
+	}
+	
+	public override int Save(string fileName, int remember, uint format) { SaveSettings(fileName); return 0; }
+	
+	/// <summary>
+	/// Saving can cause the IDE to call SaveDocData again; this counter makes nested calls return
+	/// at once.
+	/// </summary>
+	int recursionDepth = 0;
+	
+	public override int SaveDocData(VSSAVEFLAGS saveType, out string pbstrMkDocumentNew, out int pfSaveCanceled)
+	{
+		// The moniker stays the same: the file is always saved in place.
+		pbstrMkDocumentNew = settingsFile;
+		pfSaveCanceled = 0;
+		
+		if (recursionDepth != 0)
+			return 0;
+			
+		++recursionDepth;
+		try { SaveSettings(settingsFile); }
+		finally { --recursionDepth; }
+			
+		return 0;
+	}
+}

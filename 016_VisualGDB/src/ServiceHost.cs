@@ -1,0 +1,358 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Microsoft.Win32;
+using Dravidor.GUI.Portable;
+using Dravidor.GUI.Portable.Legacy;
+using Dravidor.GUI.Portable.Services;
+using VisualGDB;
+using VisualGDB.VSPackage;
+
+/// <summary>
+/// Hosts services shared by the package: settings, SSH sessions, timers, deferred startup actions
+/// and exception logs.
+/// </summary>
+internal class ServiceHost : GlobalPackageComponent, IDisposable
+{
+	private readonly VisualGDBPackageCommon _package;
+	private System.Windows.Forms.Timer _cleanupTimer;
+	private readonly StorageProvider _storage;
+	private readonly VisualGDBSettings _settings;
+	private bool _isGuiTesting;
+	private readonly IInvoker _uiInvoker;
+	private int _sessionId;
+	private readonly SessionFactory2 _sshManager;
+	private AddIn _addIn;
+	private ReentrancyGuard _initGuard;
+	private TimerScheduler _timers;
+	private List<Action> _deferredActions;
+	private readonly DebugEventHub _eventHub;
+	private readonly string _exceptionDumpDir;
+
+	public StorageProvider Storage
+	{
+		get { return _storage; }
+	}
+
+	public ServiceHost(VisualGDBPackageCommon package, Size2 size, StorageProvider storage)
+	{
+		_settings = new VisualGDBSettings(true);
+		IInvoker invoker = new PortableCrossThreadInvoker();
+		invoker.SetLogger(Logger.EngineLog);
+		_uiInvoker = invoker;
+		_initGuard = new ReentrancyGuard();
+		_deferredActions = new List<Action>();
+		_eventHub = new DebugEventHub();
+		_storage = storage;
+		// Any cross-thread GUI access reported here is logged to a file under the user data
+		// directory.
+		IActionCommand.InvalidThreadHandler = OnInvalidThreadAccess;
+		_package = package;
+		Timers = new TimerScheduler(false, null);
+		_sshManager = new SessionFactory2(false, Settings.Common.Debug.EnableControllingTerminalWorkaround, false)
+		{
+			PtySettings = new SshTransport.PtyTiming
+			{
+				MinimalDelay = Settings.Common.SSH.MinimalDelayBetweenPtyRequests,
+				ExtraDelay = Settings.Common.SSH.ExtraPtyRequestDelay
+			}
+		};
+		// SessionId is taken from the width of the size passed in; the height is not used.
+		SessionId = size.Width;
+
+		try
+		{
+			_cleanupTimer = new System.Windows.Forms.Timer();
+			// Every 10 seconds (10000 ms) idle SSH sessions are cleaned up using the configured
+			// timeout in minutes.
+			_cleanupTimer.Interval = 10000;
+			_cleanupTimer.Enabled = true;
+			_cleanupTimer.Tick += OnCleanupTimerTick;
+		}
+		catch
+		{
+		}
+
+		RegistryKey key = ServiceLocator.OpenSettingsKey(true);
+		if (key != null)
+		{
+			object guiTesting = key.GetValue("EnableGUITesting");
+			// Only a DWORD value of exactly 1 turns GUI testing on; a string "1" or any other
+			// number leaves it off.
+			if (guiTesting is int && (int)guiTesting == 1)
+				IsGuiTesting = true;
+
+			_exceptionDumpDir = key.GetValue("AutoExceptionDumpDir") as string;
+			// Exception logging is wired up only when a dump directory is set in the registry.
+			if (ExceptionDumpDir != null)
+			{
+				AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
+				ServiceLocator.GetGuiService().MessageBoxes.ExceptionReportHook += OnExceptionReported;
+			}
+		}
+	}
+
+	private void OnInvalidThreadAccess(object sender, StackTrace trace)
+	{
+		try
+		{
+			string directory = Path.Combine(ServiceLocator.GetUserDataDirectory(), "InvalidGUIThreadTraces");
+			Directory.CreateDirectory(directory);
+			string fileName = Path.Combine(directory, DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".txt");
+			StringWriter writer = new StringWriter();
+			writer.WriteLine(string.Format("Time: {0}\r\nVersion: {1}\r\nClass: {2}\r\nTrace:", DateTime.Now, PortableGUIService.ProductVersionString, sender.GetType().FullName));
+			foreach (var frame in trace.GetFrames())
+				writer.WriteLine("at " + frame.GetMethod().DeclaringType.FullName + "." + frame.GetMethod().Name);
+			File.WriteAllText(fileName, writer.ToString());
+		}
+		catch
+		{
+		}
+	}
+
+	private void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
+	{
+		Exception ex = e.ExceptionObject as Exception;
+		if (ex != null)
+			LogException(ex, ExceptionSource.Crash, "crash");
+	}
+
+	public void LogException(Exception ex, ExceptionSource source, string context)
+	{
+		try
+		{
+			string directory = ExceptionDumpDir;
+			if (directory != null)
+			{
+				string details = LoadStatus.FormatException(ex, PortableGUIService.ProductVersionString);
+				// A named mutex serializes appends to Exceptions.txt across processes sharing the
+				// directory.
+				Mutex mutex = new Mutex(false, "{6DD93677-32FE-4E8C-BE54-DFDF4EB0B298}");
+				try
+				{
+					// The header carries the numeric ExceptionSource, the context and the product
+					// version, followed by the formatted details.
+					string text = string.Format("*** [{0}] EXCEPTION/{1} @{2} ||| {3}\r\n", DateTime.Now, (int)source, context, PortableGUIService.ProductVersionString) + details;
+					mutex.WaitOne();
+					Directory.CreateDirectory(directory);
+					File.AppendAllText(Path.Combine(directory, "Exceptions.txt"), text);
+				}
+				finally
+				{
+					mutex.ReleaseMutex();
+				}
+			}
+		}
+		catch
+		{
+		}
+	}
+
+	public VisualGDBSettings Settings
+	{
+		get { return _settings; }
+	}
+
+	public bool IsGuiTesting
+	{
+		get { return _isGuiTesting; }
+		private set { _isGuiTesting = value; }
+	}
+
+	public IInvoker UiInvoker
+	{
+		get { return _uiInvoker; }
+	}
+
+	public int SessionId
+	{
+		get { return _sessionId; }
+		private set { _sessionId = value; }
+	}
+
+	public bool IsOnMainThread
+	{
+		get { return _package.IsThisMainThread; }
+	}
+
+	public SessionFactory2 SshManager
+	{
+		get { return _sshManager; }
+	}
+
+	public DebugSessionBase CurrentBackend
+	{
+		// Unlike GetBackend, this may run the lazy initialization.
+		get { return GetServices(false)?.ConsoleFocusService; }
+	}
+
+	public DebugSessionBase GetBackend()
+	{
+		return _addIn?.ConsoleFocusService;
+	}
+
+	/// <summary>
+	/// Creates the AddIn lazily on the first call from the main thread. Calls from other threads,
+	/// or re-entrant calls during creation, get null.
+	/// </summary>
+	internal AddIn GetServices(bool throwOnError = false)
+	{
+		if (_addIn == null)
+		{
+			try
+			{
+				if (!IsOnMainThread)
+					return null;
+
+				EnvDTE.DTE dte = _package.GetService<EnvDTE.DTE, EnvDTE.DTE>();
+				if (dte == null)
+					throw new Exception("DTE is not available");
+
+				using (ReentrancyGuard.Scope scope = _initGuard.Enter())
+				{
+					// A nested call during AddIn construction must not build a second instance.
+					if (!scope.Acquired)
+						return null;
+
+					RegistryKey key = ServiceLocator.OpenSettingsKey(true);
+					Logger.Instance.WriteLine("Initializing " + PortableGUIService.ProductVersionString);
+
+					object trackStack = key?.GetValue("TrackInitializationStack");
+					// A positive DWORD logs the call stack that triggered initialization, to help
+					// trace which caller started it.
+					if (trackStack is int && (int)trackStack > 0)
+					{
+						foreach (var frame in new StackTrace().GetFrames())
+							Logger.Instance.WriteLine("at " + frame.GetMethod().DeclaringType.FullName + "." + frame.GetMethod().Name);
+					}
+
+					using (Logger.Instance.BeginScope("Level 2 initialization", -1))
+					{
+						_addIn = new AddIn(dte, _package, this);
+					}
+
+					// Runs after the AddIn exists and before commands are refreshed, in the order
+					// the actions were queued; the list is then emptied.
+					foreach (Action action in _deferredActions)
+						action?.Invoke();
+					_deferredActions.Clear();
+
+					_addIn.OnCommandsReady();
+					_package.CommandManager.RefreshCommands();
+					ServiceLocator.OnAddInCreated();
+					// Timers start only after initialization succeeds.
+					Timers.Start();
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Instance.ReportException(ex, "failed to initialize add-in");
+				// If creation threw, _addIn stays null, so a later call tries again.
+				if (throwOnError)
+					throw;
+			}
+		}
+		return _addIn;
+	}
+
+	public IDebugSessionHandler Platform
+	{
+		get { return GetServices(false)?.ConsoleFocusService?.debugSession; }
+	}
+
+	public TimerScheduler Timers
+	{
+		get { return _timers; }
+		private set { _timers = value; }
+	}
+
+	public bool IsRemoteHost
+	{
+		get { return false; }
+	}
+
+	public void RaiseNotification(PaneWriteTarget target, string text, bool activate)
+	{
+		_addIn?.ConsoleFocusService.WritePane(target, text, activate);
+	}
+
+	public TResult RunItemized<TResult>(ItemizedAction<TResult> operation, string description, ItemizedOperationOptions options, params string[] arguments)
+	{
+		TResult result = default(TResult);
+		// Runs inside the backend's progress host when one accepts the operation; otherwise it
+		// falls back to a GUI runner on the GUI thread.
+		if (CurrentBackend?.GetProgressHost()?.RunItemizedOperation(reporter => result = operation(reporter), description, options.Mode, arguments) ?? false)
+			return result;
+
+		return ServiceLocator.InvokeWithResult(() => ItemizedOperationRunner.Run(ServiceLocator.GetGuiService(), operation, description, options, arguments));
+	}
+
+	public void RunOnGuiThread(string message)
+	{
+		ServiceLocator.PostToGuiThread(() => ErrorReporter.Report(message));
+	}
+
+	public bool TryDeferAction(Action action)
+	{
+		// Once the AddIn exists, the action is not queued and the caller is expected to run it
+		// directly; null actions are rejected.
+		if (_addIn != null || action == null)
+			return false;
+		_deferredActions.Add(action);
+		return true;
+	}
+
+	public event EventHandler Changed;
+
+	public void Dispose()
+	{
+		// Subscribers are notified before the AddIn and timers are disposed.
+		Changed?.Invoke(this, EventArgs.Empty);
+		_addIn?.Dispose();
+		Timers?.Dispose();
+	}
+
+	public IChannel GetChannel(ChannelKey key)
+	{
+		return _addIn?.projectLoadHandler.GetChannel(key);
+	}
+
+	public string GetConfigPath()
+	{
+		return ServiceLocator.GetConfigDirectory();
+	}
+
+	public DebugEventHub EventHub
+	{
+		get { return _eventHub; }
+	}
+
+	public string ExceptionDumpDir
+	{
+		get { return _exceptionDumpDir; }
+	}
+
+	private void OnCleanupTimerTick(object sender, EventArgs e)
+	{
+		SshManager.CleanupIdleSessions(Settings.Common.SSH.SSHSessionCleanupTimeoutMinutes);
+	}
+
+	private void OnExceptionReported(Exception ex)
+	{
+		LogException(ex, ExceptionSource.GuiReport, "reported from GUI");
+	}
+
+	public struct Size2
+	{
+		public int Width;
+		public int Height;
+
+		public Size2(int width, int height)
+		{
+			Width = width;
+			Height = height;
+		}
+	}
+}

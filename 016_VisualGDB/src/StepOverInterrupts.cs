@@ -1,0 +1,39 @@
+using System;
+
+partial class AddIn
+{
+    internal class StepOverInterrupts : ContextCommandBase
+    {
+        private CommandResult _SessionWrapper;
+        private AddIn Instance;
+        public StepOverInterrupts(AddIn parent) : base(parent.Package, ContextCommandId.StepOverInterrupts)
+        {
+            Instance = parent;
+            this.Checked = true;
+        }
+
+        /// <summary>
+        /// Moves the change handler to the new wrapper and syncs Checked at once; a null wrapper
+        /// leaves the command unchecked.
+        /// </summary>
+        public CommandResult SessionWrapper { get { return _SessionWrapper; } set { var cur = _SessionWrapper; if (cur != null) cur.StepOverInterruptsChanged -= Value_StepOverInterruptsChanged; _SessionWrapper = value; if (value != null) value.StepOverInterruptsChanged += Value_StepOverInterruptsChanged; Value_StepOverInterruptsChanged(null, null); } }
+        private void Value_StepOverInterruptsChanged(object sender, EventArgs e)
+        {
+            Checked = SessionWrapper?.StepOverInterrupts == true;
+        }
+
+        public override void Execute(object obj)
+        {
+            // Does nothing when there is no session; otherwise the session flag and the check mark
+            // flip together.
+            if (SessionWrapper is CommandResult w)
+                w.StepOverInterrupts = Checked = !w.StepOverInterrupts;
+        }
+
+        protected override bool IsVisible(object contextObj, ref bool enabled)
+        {
+            // Shown only when the debug engine reports a set of non-interruptable breakpoints.
+            return SessionWrapper?.DebugSession?.DebugEngineInstance?.GetNonInterruptableBreakpoints() != null;
+        }
+    }
+}

@@ -1,0 +1,163 @@
+using EnvDTE;
+using Microsoft.VisualStudio.VCProjectEngine;
+using Dravidor;
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using VisualGDB;
+using VisualGDB.Interfaces.Plugins;
+using VisualGDB.VSPackage;
+
+/// <summary>
+/// Builds Visual C++ projects from a template file, adds the three default filters and wraps the
+/// result in a VCProjectAdapter.
+/// </summary>
+public class VcProjectFactory : xo3
+{
+	public string ProjectExtension
+	{
+		get
+		{
+			return "vcxproj";
+		}
+	}
+
+	private static VCFilter CreateFilter(VCProject project, string name, string filter)
+	{
+		// The filter is created under a throwaway GUID name and renamed afterwards; DoEvents
+		// between steps lets the project engine process pending messages.
+		VCFilter vCFilter = (VCFilter)project.AddFilter(Guid.NewGuid().ToString());
+		Application.DoEvents();
+		vCFilter.Name = name;
+		Application.DoEvents();
+		vCFilter.Filter = filter;
+		return vCFilter;
+	}
+
+	public IVCProject CreateProject(Solution solution, string destination, string projectName, string vsInstallDir, bool exclusive, ProjectTemplateOptions options)
+	{
+		// The template path is resolved in order: product template (when options are given), NMake
+		// template, then the Visual Studio default template, then a copy beside this assembly.
+		string text = null;
+		bool flag = false;
+		if (options != null)
+		{
+			text = Path.Combine(Path.GetDirectoryName(ServiceLocator.q1()), string.Format("ProjectTemplates\\vs{0}.vcxproj", ServiceLocator.o1.v_2()));
+		}
+		else
+		{
+			string text2 = Path.Combine(Path.GetDirectoryName(ServiceLocator.q1()), string.Format("ProjectTemplates\\vs{0}-NMake.vcxproj", ServiceLocator.o1.v_2()));
+			if (File.Exists(text2))
+			{
+				text = text2;
+				// Records that the NMake template was used, so its configuration types are kept as
+				// defined in the template.
+				flag = true;
+			}
+		}
+		if (text == null)
+		{
+			// vsInstallDir is concatenated directly, so it must end with a path separator.
+			text = vsInstallDir + "..\\..\\VC\\VCWizards\\default." + this.ProjectExtension;
+			if (!File.Exists(text))
+			{
+				string[] array = new string[]
+				{
+					vsInstallDir + "VC\\VCWizards\\default." + this.ProjectExtension,
+					Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "default.vcxproj")
+				};
+				foreach (string text3 in array)
+				{
+					if (File.Exists(text3))
+					{
+						text = text3;
+						break;
+					}
+				}
+				if (!File.Exists(text))
+				{
+					Logger.Log3.a("Missing " + text);
+					VisualGDBPackageCommon.ReportMissingVCPPTools("Failed to create a project from " + text + " (" + text + " does not exist)", null);
+					// Cancellation is thrown after the missing tools have been reported, so
+					// callers can stop without a second error message.
+					throw new OperationCanceledException();
+				}
+			}
+		}
+		Project project;
+		try
+		{
+			string path = Path.Combine(destination, Path.GetFileNameWithoutExtension(projectName));
+			// AddFromTemplate fails if a subdirectory named after the project already exists, so
+			// this is checked first.
+			if (Directory.Exists(path))
+			{
+				string text4 = "Visual Studio will not be able to create a project in " + destination + " because it already has a '" + Path.GetFileNameWithoutExtension(projectName) + "' subdirectory.";
+				// Only an empty directory is offered for deletion; a non-empty one stops creation
+				// with an error.
+				if (Directory.GetFiles(path).Length == 0 && Directory.GetDirectories(path).Length == 0)
+				{
+					if (ErrorReporter.c(text4 + "\nDo you want to delete " + path + "?"))
+					{
+						// If the user declines, AddFromTemplate still runs and may raise a
+						// COMException, which is handled below.
+						Directory.Delete(path);
+					}
+				}
+				else
+				{
+					Exception ex = new Exception(text4);
+					throw ex;
+				}
+			}
+			project = solution.AddFromTemplate(text, destination, projectName, exclusive);
+		}
+		catch (COMException ex2)
+		{
+			VisualGDBPackageCommon.ReportMissingVCPPTools("Failed to create a project from " + text, ex2);
+			throw new OperationCanceledException();
+		}
+		if (project == null)
+		{
+			return null;
+		}
+		VCProject vCProject = (VCProject)project.Object;
+		if (vCProject == null)
+		{
+			return null;
+		}
+		VcProjectFactory.CreateFilter(vCProject, "Source files", "cpp;c;cc;cxx;def;odl;idl;hpj;bat;asm;asmx");
+		VcProjectFactory.CreateFilter(vCProject, "Header files", "h;hpp;hxx;hm;inl;inc;xsd");
+		VcProjectFactory.CreateFilter(vCProject, "Resource files", "rc;ico;cur;bmp;dlg;rc2;rct;bin;rgs;gif;jpg;jpeg;jpe;resx;tiff;tif;png;wav");
+		// A project built from the plain default template has no configuration type set by this
+		// code, so every configuration is marked as unknown.
+		if (options == null && !flag)
+		{
+			foreach (VCConfiguration vCConfiguration in (IVCCollection)vCProject.Configurations)
+			{
+				vCConfiguration.ConfigurationType = ConfigurationTypes.typeUnknown;
+			}
+		}
+		return new VCProjectAdapter(solution, vCProject, project.FullName);
+	}
+
+	/// <summary>
+	/// Returns null when the project is not a Visual C++ project.
+	/// </summary>
+	internal static VCProjectAdapter WrapProject(Solution solution, Project project)
+	{
+		VCProject vCProject = project.Object as VCProject;
+		if (vCProject == null)
+		{
+			return null;
+		}
+		return new VCProjectAdapter(solution, vCProject, project.FullName);
+	}
+
+	public IVCProject WrapExistingProject(Solution solution, Project project)
+	{
+		return VcProjectFactory.WrapProject(solution, project);
+	}
+}

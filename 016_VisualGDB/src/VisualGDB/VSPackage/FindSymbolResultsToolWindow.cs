@@ -1,0 +1,28 @@
+using System;
+using System.Runtime.InteropServices;
+using Microsoft.VisualStudio.Shell;
+
+namespace VisualGDB.VSPackage
+{
+
+	[Guid("880975F6-37C4-429A-B133-94530441F944")]
+	public class FindSymbolResultsToolWindow : PortableToolWindow<GardaTec.Search.SymbolResultsToolWindow.ModelImpl>
+	{
+		public FindSymbolResultsToolWindow()
+		    : base(DoCreateWindow, ToolWindowImage.CodeParameterList, "Find Symbol Results [Clang]", true)
+		{
+		}
+
+	    private static GardaTec.Search.SymbolResultsToolWindow.ModelImpl DoCreateWindow()
+	    {
+	        var p = VisualGDBPackageCommon.ProvideActiveInstance();
+	        var i = p?.EnsureAddInIsInitialized(false);
+	        var cls = p?.GetCppLanguageServiceInstance();
+	        // Returns null when the add-in or the C++ language service is unavailable. The lazy
+	        // window then shows no control and tries the factory again on later demand.
+	        if (i == null || cls == null)
+	            return null;
+	        return new GardaTec.Search.SymbolResultsToolWindow.ModelImpl(i.IdeGuiService, ServiceLocator.Core.GetServices(), cls.SymbolOperationHostAdapter);
+	    }
+	}
+}

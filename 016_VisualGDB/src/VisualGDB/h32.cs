@@ -1,0 +1,5 @@
+using Microsoft.VisualStudio.Shell;
+
+namespace VisualGDB
+{
+}

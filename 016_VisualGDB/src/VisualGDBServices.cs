@@ -1,0 +1,111 @@
+using System.IO;
+using MeldeTia.Tools;
+using VisualGDB.VSPackage;
+
+/// <summary>
+/// Exposes the package, DTE solution and shared locators to the project services.
+/// </summary>
+internal class VisualGDBServices : IProjectServiceHostFeatures
+{
+	private readonly SolutionPathProvider _Solution;
+	private readonly VisualGDBPackageCommon _Package;
+	/// <summary>
+	/// A dedicated lock object is used, so outside code locking SyncRoot cannot contend with
+	/// unrelated locks.
+	/// </summary>
+	private readonly object _SyncRoot = new SyncLock();
+
+	public VisualGDBServices(VisualGDBPackageCommon package)
+	{
+		_Solution = new SolutionPathProvider(package.DTE);
+		_Package = package;
+	}
+
+	public void NotifyChanged(SolutionChangedArgs args)
+	{
+		_Solution.OnSolutionChanged(args);
+	}
+
+	public ISolutionInfo Solution
+	{
+		get { return _Solution; }
+	}
+
+	public string ProductName
+	{
+		get { return "VisualGDB"; }
+	}
+
+	public string ProductVersion
+	{
+		get { return ServiceLocator.GetProductVersion(); }
+	}
+
+	public IInvoker Configuration
+	{
+		get { return ServiceLocator.Current.GetInvoker(); }
+	}
+
+	public DocumentSourceBase Documents
+	{
+		get { return _Package.DocumentManager; }
+	}
+
+	public object SyncRoot
+	{
+		get { return _SyncRoot; }
+	}
+
+	public IDiagnostics Diagnostics
+	{
+		get { return ServiceLocator.GetDiagnostics(); }
+	}
+
+	public IServiceRegistry Services
+	{
+		get { return ServiceLocator.GetServiceRegistry(); }
+	}
+
+	public IDebugEngine PortableDebugger
+	{
+		get { return _Package.PortableDebugger; }
+	}
+
+	private class SolutionPathProvider : ISolutionInfo
+	{
+		private readonly EnvDTE.DTE _DTE;
+
+		public SolutionPathProvider(EnvDTE.DTE dte)
+		{
+			_DTE = dte;
+		}
+
+		public SolutionPathInfo SolutionPath
+		{
+			// DTE is read through the main thread, so this getter can be called from any thread.
+			get { return ServiceLocator.InvokeOnMainThread<SolutionPathInfo>(GetSolutionPath); }
+		}
+
+		public event ObservableEventHandler<ISolutionInfo, SolutionChangedArgs> SolutionChanged;
+
+		public void OnSolutionChanged(SolutionChangedArgs args)
+		{
+			SolutionChanged?.Invoke(this, args);
+		}
+
+		private SolutionPathInfo GetSolutionPath()
+		{
+			string fullName = _DTE.Solution.FullName;
+			// With no solution open, the default value is returned instead of throwing on path
+			// parsing.
+			if (DataExtensions.IsNullOrEmpty(fullName))
+				return default(SolutionPathInfo);
+
+			return new SolutionPathInfo(Path.GetDirectoryName(fullName), Path.GetFileName(fullName));
+		}
+	}
+
+	private class SyncLock : LockToken
+	{
+	}
+}

@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using Dravidor.LanguageServices.Interfaces;
+
+namespace Dravidor.LanguageServices
+{
+	/// <summary>
+	/// Dynamically creates objects (tokenizer, parser, etc) to support Makefile language.
+	/// </summary>
+	[Guid("4C2EFE0B-9DB7-4321-A3FC-13836E0E62F3")]
+	public class MakefileLanguageService : BaseLanguageService, IDisposable, ILanguageServiceExtensions
+	{
+		/// <summary>
+		/// Language name used to register the service; the extensions below are the file types it
+		/// handles.
+		/// </summary>
+		public const string _Name = "makefile";
+		public const string Extension1 = ".Makefile";
+		public const string Extension2 = ".mk";
+		public const string Extension3 = ".mak";
+		private readonly IParser _Parser;
+		private readonly CommentSettings _Commenter;
+		private readonly ColorableItem[] _ColorableItems;
+		public readonly bool IsVS2010OrOlder;
+
+		public bool SupportsSecondaryParsingThread
+		{
+			get { return false; }
+		}
+
+		public IDisposable SuppressTopLevelBarChanges()
+		{
+			return null;
+		}
+
+		public ActivityLog DebugLogger { get; } = NullDebugLogger.Instance;
+
+		public MakefileLanguageService(bool isVS2010OrOlder)
+		{
+			_Parser = new MakefileParser(this);
+			IsVS2010OrOlder = isVS2010OrOlder;
+
+			// '#' is set as the block-end marker and block comments are enabled for the
+			// comment/uncomment commands.
+			_Commenter = new CommentSettings { BlockEnd = "#", UsesBlockComments = true };
+			// One item per Colors value. Only the first five are filled, and they match the Color
+			// numbers 1 to 5 the tokenizer emits.
+			_ColorableItems = new ColorableItem[Enum.GetValues(typeof(Colors)).Length];
+			_ColorableItems[0] = new ColorableItem("Identifier", ColorStyle.Tilde, ColorStyle.Pointer, null, null);
+			_ColorableItems[1] = new ColorableItem("Keyword", ColorStyle.Preprocessor, ColorStyle.Identifier, null, null);
+			_ColorableItems[2] = new ColorableItem("Comment", ColorStyle.Operator, ColorStyle.Pointer, null, null);
+			_ColorableItems[3] = new ColorableItem("String", ColorStyle.Character, ColorStyle.Identifier, null, null);
+			_ColorableItems[4] = new ColorableItem("User Types", ColorStyle.CloseParen, ColorStyle.Identifier, null, null);
+		}
+
+		public IParser Parser { get { return _Parser; } }
+		public CommentSettings Commenter { get { return _Commenter; } }
+		public ColorableItem[] ColorableItems { get { return _ColorableItems; } }
+
+		public ITokenizer GetTokenizer()
+		{
+			return new MakefileTokenizer();
+		}
+
+		public string Name
+		{
+			get { return _Name; }
+		}
+
+		public string FormatFilterList
+		{
+			// Filter pairs are separated by '\n' in the order display text, then pattern.
+			get { return "Makefile (*.mk)\n*.mk\nMakefile (*.mak)\n*.mak"; }
+		}
+
+		public void OnWrapperAttached(IServiceWrapper wrapper)
+		{
+			OuterService = wrapper;
+		}
+
+		public ISourceFile CreateSourceFileExtension(IFileExtensionSource context)
+		{
+			return null;
+		}
+
+		#region IDisposable Members
+
+		public void Dispose()
+		{
+		}
+
+		#endregion
+
+		public bool SupportsExtendedCompletionInterfaces
+		{
+			get { return true; }
+		}
+
+		public IEnumerable<IImageItem> ExtraImagesForImageList
+		{
+			get { return null; }
+		}
+		public bool SupportAutoBracesAroundSelection
+		{
+			get { return false; }
+		}
+
+		public IImageListProvider ImageListProvider
+		{
+			get { return null; }
+		}
+
+		public ICodeMapBackend CodeMapBackend
+		{
+			get { return null; }
+		}
+
+		/// <summary>
+		/// The default settings are returned, so no adaptive reparse tuning is applied.
+		/// </summary>
+		public ReparseSettings AdaptiveReparseSettings
+		{
+			get { return default(ReparseSettings); }
+		}
+
+
+		public IServiceWrapper OuterService
+		{
+			get;
+			private set;
+		}
+
+
+		public bool ShouldCancelParse(ParseReasonWrapper reason)
+		{
+			return false;
+		}
+
+		public void ReportException(Exception ex, bool reportToLogger)
+		{
+		}
+	}
+}

@@ -1,0 +1,160 @@
+using GalleRio;
+using System.Collections.Generic;
+using EnvDTE;
+using System;
+using System.Windows.Forms;
+using Microsoft.VisualStudio.TextManager.Interop;
+using CppProjectEngine.Interfaces;
+using ZalmeZa.Editor.Bufferization.Stateless;
+using ZalmeZa;
+using Dravidor.LanguageServices.Interfaces;
+
+/// <summary>
+/// critical defaults to true, so callers that omit it report every exception as critical.
+/// </summary>
+public delegate void NotificationDelegate(Exception ex, bool critical = true);
+public interface IImageCollector
+{
+    void AddImages(IImageItem image);
+}
+
+public interface ProjectLookup
+{
+    IVCProject ResolveProject(Solution solution, Project project);
+}
+
+/// <summary>
+/// The three index properties are positions in the list returned by CreateImageList and must stay
+/// valid for it.
+/// </summary>
+public interface IImageListProvider
+{
+    int ErrorImageIndex
+    {
+        get;
+    }
+
+    int WarningImageIndex
+    {
+        get;
+    }
+
+    int NoteImageIndex
+    {
+        get;
+    }
+
+    ImageList CreateImageList();
+}
+
+public interface IServiceWrapper
+{
+    BaseLanguageService Language { get; }
+    void OnIdle(bool inModal);
+    bool IsWindowHandle(IntPtr handle);
+    ao Colorizer { get; }
+
+    string GetFilePath(IVsTextLines pBuffer);
+
+    void ApplyFlags(EditorFlags flags);
+    /// <summary>
+    /// Opens a file and positions the cursor in it.
+    /// </summary>
+    IOpenedSourceFileEditor OpenSourceFileEditor(string path, TextSpan2 cursorPosition, bool tryHarder = true, bool forceAttachedState = false);
+
+    bool IsDebugging { get; }
+
+    object GetService(Type serviceType);
+
+    CommandArgs Debugger { get; }
+
+    ILanguageServiceImageList ImageList { get; }
+    object GetOption(string key);
+    void SetTasks(string path, CommentBasedTaskCollection[] taskLists);
+    ServicePreferences Preferences { get; }
+    x34 Options { get; }
+    IFileExtensionSource[] SourceFiles { get; }
+
+    Dravidor.LanguageServices.Interfaces.ISimpleSelectableEntity SelectItem(gi3 selectedDefinition, Dravidor.LanguageServices.Interfaces.ISimpleSelectableEntity[] alternatives);
+}
+
+/// <summary>
+/// StartIndex and EndIndex are declared together on one line and both default to zero.
+/// </summary>
+public struct ServicePreferences
+{
+    public bool IsActive;
+    public int StartIndex, EndIndex;
+}
+
+public struct EditorFlags
+{
+    public bool CanEdit;
+    public bool CanSave;
+    public bool IsDirty;
+}
+
+internal enum CommandId
+{
+    /// <summary>
+    /// Command ids run consecutively from 32768 to 32777; keep them distinct when adding entries.
+    /// </summary>
+    Cut = 32768,
+    Copy = 32769,
+    Paste = 32770,
+    Undo = 32771,
+    Redo = 32772,
+    Find = 32773,
+    Replace = 32774,
+    GoToLine = 32775,
+    SelectAll = 32776,
+    Comment = 32777
+}
+
+public interface ITokenizer
+{
+    /// <summary>
+    /// value is passed by ref, so an implementation can hand state from one line to the next call.
+    /// </summary>
+    IEnumerable<LexerToken> TokenizeLine(ILineContext lines, string text, ref int value, ISourceFile sourceFile);
+}
+
+public interface IExtendedTokenizer : ITokenizer
+{
+    /// <summary>
+    /// Adds a start position and a saveTokens switch to TokenizeLine; value is still carried by
+    /// ref.
+    /// </summary>
+    IEnumerable<LexerToken> TokenizeLineEx(ILineContext lines, int startPosition, string text, ref int value, ISourceFile sourceFile, bool saveTokens);
+}
+
+public interface IParser
+{
+    /// <summary>
+    /// forScopes selects a parser built for scope information instead of a full parse.
+    /// </summary>
+    ParseContext CreateParser(IParseSource request, bool forScopes);
+}
+
+public interface ILineContext
+{
+    object Tag { get; }
+    string GetText();
+    int Length { get; }
+    int GetOffset(int index);
+    string GetFragment(TextSpan2 span);
+}
+
+public interface IParseSource
+{
+    ConfigurationEntry Scope { get; }
+    gd Lexer { get; }
+    /// <summary>
+    /// Moves the parse source back to the given position.
+    /// </summary>
+    void Rewind(int position);
+    mp Buffer { get; }
+    ParseReasonWrapper Reason { get; }
+    zf2 Errors { get; }
+    xy2 Cursor { get; }
+}
