@@ -47,18 +47,6 @@ public enum BuildState
 /// omitted means true.
 /// </summary>
 public delegate void ErrorHandler2(Exception b, bool a = true);
-public interface ICodeMapBackend
-{
-	Guid Id { get; }
-
-	int Height { get; }
-	int Width { get; }
-	CodeMapNode Root { get; }
-	CodeMapEntry[] Children { get; }
-	bool IsExpanded { get; }
-
-	event Action<string> NameChanged;
-}
 public interface IParser
 {
 	ParseResult Parse(IParseContext a, bool b);
