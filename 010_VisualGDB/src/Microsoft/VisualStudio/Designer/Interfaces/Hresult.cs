@@ -416,12 +416,6 @@ public interface IParseContext
 	Dravidor.LanguageServices.Interfaces.ParseReasonWrapper Reason { get; }
 	IReparseAdvisor Settings { get; }
 }
-[StructLayout(LayoutKind.Sequential)]
-public struct ReparseSettings
-{
-	public bool Enabled;
-	public int Delay, Threshold, MaxDepth, MinDepth;
-}
 internal interface ICodeSenseSettings : IDisposable
 {
 	void SetCompilerFlagChunks(Dravidor.ProjectSystems.CodeModel.Reconstructed.CompilerFlagChunkForCodeSense a, Dravidor.ProjectSystems.CodeModel.Reconstructed.CompilerFlagChunkForCodeSense b);
