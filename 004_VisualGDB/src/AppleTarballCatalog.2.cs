@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-internal class AppleTarballCatalog
+internal partial class AppleTarballCatalog
 {
 	/// <summary>
 	/// Wraps a stream and counts the bytes read; Length reports the size given by the caller, not

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 {
 	/// <summary>
 	/// Parses a gdb "x/&lt;len&gt;xb" dump into bytes, or returns null when the reply is empty, a

@@ -5,7 +5,7 @@ using Dravidor;
 using System.CodeDom.Compiler;
 
 
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 {
     /// <summary>
     /// Returns null when the command fails or yields no output; otherwise returns one entry per

@@ -7,7 +7,7 @@ using GDBController;
 /// <summary>
 /// Defines a partial class for GDB controller that implements disassembling stuff
 /// </summary>
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 { 
 
     private DisassemblyLine[] ReadInstructions(ulong address, int withCount)

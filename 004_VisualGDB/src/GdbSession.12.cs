@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 {
     public virtual TargetInfo ReadTargetInfo()
     {

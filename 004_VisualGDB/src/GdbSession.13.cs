@@ -1,6 +1,6 @@
 using System.Threading;
 
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 {
     protected override void ReleaseResources(ref bool released, bool disposing)
     {

@@ -12,7 +12,7 @@ using DravidorVSPlugin;
 using VisualGDBExpressions;
 using System.Windows.Automation;
 
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 {
     static string NormalizePath(string path, bool resolveParentReferences, bool convertBackslashes)
     {

@@ -1,6 +1,6 @@
 using System;
 
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 {
 	public override string FormatAddress(ulong address, int minDigits = 0)
 	{

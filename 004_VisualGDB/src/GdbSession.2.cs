@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Dravidor;
 using MeldeTia.Tools;
 
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 {
 	public VariableObject CreateVariable(string expression, int contextId, int frameIndex, out string errorMessage, string displayName = null)
 	{

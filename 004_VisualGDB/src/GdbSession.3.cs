@@ -6,7 +6,7 @@ using MeldeTia.Tools;
 using System.Web;
 using System.Text.RegularExpressions;
 
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 {
 	public List<VariableObject> ListFrameVariables(int thread, int frame)
 	{

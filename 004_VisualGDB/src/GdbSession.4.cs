@@ -1,6 +1,6 @@
 using MeldeTia.Tools;
 
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 {
 	/// <summary>
 	/// Lists a variable's children through GDB/MI; returns null when no listing works or the reply

@@ -6,7 +6,7 @@ using System.Windows.Threading;
 using VisualGDBExtensibility;
 using BSPEngine;
 
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 {
     public bool TryAssignValue(VariableObject variable, string value, out string errorMessage)
     {

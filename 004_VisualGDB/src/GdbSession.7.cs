@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 {
     private byte[] ReadMemoryBytes(ulong address, int length, out UInt32 addressOfData)
     {

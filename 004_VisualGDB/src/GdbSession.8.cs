@@ -1,4 +1,4 @@
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 {
     /// <summary>
     /// Builds one disassembly record from an MI tuple; returns null when the address or the

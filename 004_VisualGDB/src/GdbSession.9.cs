@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-public partial class GdbSession : DebuggerBase
+public partial class GdbSession : GdbDebugger
 {
 	/// <summary>
 	/// Returns null if the command yields no record, if asm_insns is missing, or if any matching

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using VisualGDBExtensibility;
 
-public abstract class GdbSession : GdbDebugger
+public abstract partial class GdbSession : GdbDebugger
 {
     GDBController.GDBWorkaroundDatabase workarounds;
     bool sourceFilesLoaded;

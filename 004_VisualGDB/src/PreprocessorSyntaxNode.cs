@@ -7,7 +7,7 @@ using System.Collections.Generic;
 /// Base of every foldable node. The span runs from Start to End, and the node yields an outline
 /// entry only when it covers at least one line break.
 /// </summary>
-public abstract class PreprocessorSyntaxNode
+public abstract partial class PreprocessorSyntaxNode
 {
     public readonly FilePos Start;
     public FilePos End;
@@ -165,7 +165,7 @@ public abstract class PreprocessorSyntaxNode
         public override string Kind => "#pragma region " + RegionName;
     }
 
-    public class ConditionalGroupNode : PreprocessorSyntaxNode
+    public partial class ConditionalGroupNode : PreprocessorSyntaxNode
     {
         private readonly SourceCoordinates foldStart;
         public readonly FilePos Closer;

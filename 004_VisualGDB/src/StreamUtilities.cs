@@ -87,5 +87,7 @@ public partial class StreamUtilities
 			// Closing the wrapper also closes the wrapped stream.
 			inner.Close();
 		}
+
+		Stream inner;
 	}
 }

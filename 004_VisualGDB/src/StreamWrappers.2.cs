@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-internal class StreamWrappers
+public partial class StreamWrappers
 {
 	/// <summary>
 	/// Reports a fixed Length and counts Position only from bytes returned by Read. Seek, Write and
