@@ -1513,8 +1513,8 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			return null;
 
 		var dataObject = new DataObject();
-		dataObject.AddStringMedium(ClipboardFormat.ProjectItems, projectReferences, true);
-		dataObject.AddStringMedium(ClipboardFormat.ProjectPath, new StringBuilder(RootNode.GetCanonicalName().Path), true);
+		dataObject.AddStringFormat(ClipboardFormat.ProjectItems, projectReferences, true);
+		dataObject.AddStringFormat(ClipboardFormat.ProjectPath, new StringBuilder(RootNode.GetCanonicalName().Path), true);
 		return dataObject;
 	}
 

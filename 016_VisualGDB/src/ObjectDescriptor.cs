@@ -10,7 +10,6 @@ using System.Linq;
 using MeldeTia;
 using VisualGDB.Debugger;
 
-[ComVisible(true)]
 public partial class ObjectDescriptor : ICustomTypeDescriptor
 {
     private class PropertyItem : ObjectPropertyDescriptor

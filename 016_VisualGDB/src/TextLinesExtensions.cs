@@ -4,7 +4,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using ZalmeZa.Editor.Coordinates;
 
 #pragma warning disable 1591
-public static class TextLinesExtensions
+public static partial class TextLinesExtensions
 {
 	/// <summary>
 	/// A negative hintLineNo appends after the last line: the text is inserted at the end of that

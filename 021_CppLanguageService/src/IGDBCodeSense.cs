@@ -23,30 +23,6 @@ public interface ProjectLookup
     IVCProject ResolveProject(Solution solution, Project project);
 }
 
-/// <summary>
-/// The three index properties are positions in the list returned by CreateImageList and must stay
-/// valid for it.
-/// </summary>
-public interface IImageListProvider
-{
-    int ErrorImageIndex
-    {
-        get;
-    }
-
-    int WarningImageIndex
-    {
-        get;
-    }
-
-    int NoteImageIndex
-    {
-        get;
-    }
-
-    ImageList CreateImageList();
-}
-
 public interface IServiceWrapper
 {
     BaseLanguageService Language { get; }
@@ -109,31 +85,6 @@ internal enum CommandId
     GoToLine = 32775,
     SelectAll = 32776,
     Comment = 32777
-}
-
-public interface ITokenizer
-{
-    /// <summary>
-    /// value is passed by ref, so an implementation can hand state from one line to the next call.
-    /// </summary>
-    IEnumerable<LexerToken> TokenizeLine(ILineContext lines, string text, ref int value, ISourceFile sourceFile);
-}
-
-public interface IExtendedTokenizer : ITokenizer
-{
-    /// <summary>
-    /// Adds a start position and a saveTokens switch to TokenizeLine; value is still carried by
-    /// ref.
-    /// </summary>
-    IEnumerable<LexerToken> TokenizeLineEx(ILineContext lines, int startPosition, string text, ref int value, ISourceFile sourceFile, bool saveTokens);
-}
-
-public interface IParser
-{
-    /// <summary>
-    /// forScopes selects a parser built for scope information instead of a full parse.
-    /// </summary>
-    ParseContext CreateParser(IParseSource request, bool forScopes);
 }
 
 public interface ILineContext

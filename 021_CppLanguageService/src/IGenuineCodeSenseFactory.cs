@@ -30,14 +30,3 @@ public interface BaseLanguageService : IDisposable, ILanguageServiceExtensions
     /// </summary>
     IDisposable SuppressTopLevelBarChanges();
 }
-
-/// <summary>
-/// UsesBlockComments tells whether BlockStart and BlockEnd apply; LineComment is separate from
-/// them.
-/// </summary>
-public struct CommentSettings
-{
-    public string LineComment, BlockStart;
-    public string BlockEnd;
-    public bool UsesBlockComments;
-}

@@ -4,7 +4,7 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.TextManager.Interop;
 using ZalmeZa.Editor.Coordinates;
 
-public static class TextLinesExtensions
+public static partial class TextLinesExtensions
 {
     /// <summary>
     /// Any failing HRESULT throws; line text is read from column 0 to the reported line length.

@@ -13,46 +13,6 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.TextManager.Interop;
 using ZalmeZa.BuildTasks;
 
-/// <summary>
-/// Holds parse results. The constructor fills only the three fields whose type matches result, and
-/// leaves the rest null.
-/// </summary>
-public struct ParseContext
-{
-	public List<TextSpan2[]> SpanGroups;
-	public List<ErrorItem> ErrorItems;
-	public TokenSpan[] Tokens;
-	public CheckResult Scope;
-	public CompletionList SourceFile;
-	public DataTipInfo SymbolRef;
-	public GoToTarget ProjectRef;
-	public IImportList ImportList;
-
-	public ParseContext(object result)
-	{
-		SourceFile = result as CompletionList;
-		SymbolRef = result as DataTipInfo;
-		ProjectRef = result as GoToTarget;
-		SpanGroups = null;
-		ErrorItems = null;
-		ImportList = null;
-		Tokens = null;
-		Scope = null;
-	}
-}
-
-public class SourceChangedEventArgs : EventArgs
-{
-	public readonly ISourceFile Source;
-	public readonly IParseResult Result;
-
-	public SourceChangedEventArgs(ISourceFile file, IParseResult location)
-	{
-		Source = file;
-		Result = location;
-	}
-}
-
 [Guid("B2F072B0-ABC1-11D0-9D62-00C04FD9DFD9")]
 public class EmptyServiceMarker : ILanguageServiceExtensions
 {

@@ -493,23 +493,3 @@ class CMakeCompletionSource : ParseContext.ICompletionSourceFactory, ParseContex
 	    return default(KeyValuePair<string, TextRange>);
 	}
 }
-
-namespace CyraTecImpl.CMake
-{
-	public class CMakeData
-	{
-		public Command[] Commands;
-
-		public class Command
-		{
-			public string Name;
-		}
-
-		public Variable[] BuiltInVariables;
-
-		public class Variable
-		{
-			public string Name;
-		}
-	}
-}

@@ -130,52 +130,6 @@ internal sealed class Fnv1aHasher
 		return hash;
 	}
 }
-internal class BuildInfo
-{
-	public const string Copyright = "Copyright (c) 2012-2020 Dravidor OU";
-
-	public const string Company = "Dravidor OU";
-
-	public const string PublicKey = "0024000004800000940000000602000000240000525341310004000001000100459d8608b8c0f31e25d41c0cc17647a3cc2c1abff07411b71349302fca1520cd05a2929094d4bac22573457e9b94cd4160ce6deb4c048c0930ac001a99ce68de1c82dfbf5572c2e10e47ac04196731ac8f299492c9ad40e26b81382aef531cf52c57423967b60c532fd0deeb0405da6a3599d3d67f59ecfbbe9f26e61aa9c2a7";
-
-	public const string ProductName = "VisualGDB";
-
-	public const string ReleaseVersion = "5.6";
-
-	public const string MajorMinorVersion = "5.6";
-
-	public const int Build = 1;
-
-	public const string VersionSuffix = ".1";
-
-	public const string Stage = "Beta 2";
-
-	public const int Revision = 84279297;
-
-	public const string EmptyValue = null;
-
-	public const string FullVersion = "5.6.2.1";
-
-	public const string AssemblyVersion = "5.6.2.1";
-
-	/// <summary>
-	/// Preprocessor symbol name; kept as a constant so every user spells it the same way.
-	/// </summary>
-	public const string CodeSenseDefine = "__DRAVIDOR_CODESENSE__";
-
-	public static string ThreeComponentVersion
-	{
-		get
-		{
-			string[] parts = "5.6.2.1".Split('.');
-			if (parts.Length > 3)
-			{
-				Array.Resize(ref parts, 3);
-			}
-			return string.Join(".", parts);
-		}
-	}
-}
 public class CompletionEntry
 {
 	public string Text;
@@ -580,34 +534,6 @@ public struct ColorItem
 		documentation = null;
 	}
 }
-namespace Dravidor.LanguageServices.Interfaces
-{
-	[System.Serializable]
-	public class CommentBasedTaskCollection
-	{
-		[System.Serializable]
-		public struct Task
-		{
-			public string Text;
-
-			public int Line;
-
-			public int Character;
-		}
-
-		public string FilePath;
-
-		public System.DateTime Timestamp;
-
-		public bool Matched;
-
-		/// <summary>
-		/// Created at construction so Tasks is never null after deserialising or building a new
-		/// instance.
-		/// </summary>
-		public System.Collections.Generic.List<Task> Tasks = new System.Collections.Generic.List<Task>();
-	}
-}
 /// <summary>
 /// Classifies one char for line-breaking. Only tab, CR and LF count as whitespace here.
 /// </summary>
@@ -915,85 +841,6 @@ public struct ItemGroup
 	}
 }
 public delegate bool TextFilter(string text);
-public interface IParseRequest
-{
-	string FilePath
-	{
-		get;
-	}
-
-	string Source
-	{
-		get;
-	}
-
-	int Line
-	{
-		get;
-	}
-
-	int Column
-	{
-		get;
-	}
-
-	int Offset
-	{
-		get;
-	}
-
-	IEditSession session
-	{
-		get;
-	}
-
-	Microsoft.VisualStudio.TextManager.Interop.IVsTextView View
-	{
-		get;
-	}
-
-	Dravidor.LanguageServices.Interfaces.ParseReasonWrapper reason
-	{
-		get;
-	}
-
-	ClassifiedToken token
-	{
-		get;
-	}
-
-	ITextBuffer buffer
-	{
-		get;
-	}
-
-	ParseContext.TriggerKind trigger
-	{
-		get;
-	}
-
-	bool isManual
-	{
-		get;
-	}
-
-	TextRange range
-	{
-		get;
-	}
-
-	string language
-	{
-		get;
-	}
-
-	bool isEnabled
-	{
-		get;
-	}
-
-	void Seek(int offset);
-}
 [System.Flags]
 public enum SpanOptions
 {
@@ -1136,16 +983,6 @@ public struct ClassifiedToken
 
 	public TokenType tokenType;
 }
-public interface IProjectEvents
-{
-	event Action<Microsoft.VisualStudio.Shell.Interop.IVsHierarchy, bool> ProjectLoaded;
-
-	event Action<Microsoft.VisualStudio.Shell.Interop.IVsHierarchy, bool> ProjectUnloaded;
-
-	event Action SolutionClosed;
-
-	event Action Idle;
-}
 internal interface ISmartTagResolver : ISmartTagHost, IUniversalSmartTag, System.IDisposable
 {
 	SmartTagState Resolve(ITextBuffer buffer, ISmartTagSpanProvider provider, out SmartTagSpan span, out bool changed);
@@ -1170,21 +1007,6 @@ internal interface INode
 	}
 
 	bool Matches(ClangSourceAnalyzer analyzer);
-}
-/// <summary>
-/// The values are bit patterns. SyntaxMask, 240, equals Operator|Literal|Comment|Preprocessor
-/// (16+32+64+128) and excludes Keyword and Identifier.
-/// </summary>
-public enum TokenCategory
-{
-	Identifier = 2,
-	Keyword = 1,
-	SyntaxMask = 240,
-	None = 0,
-	Preprocessor = 128,
-	Comment = 64,
-	Literal = 32,
-	Operator = 16
 }
 public enum SearchDirection
 {
@@ -1292,7 +1114,6 @@ public interface IEntryCollection
 
 	IndexRange GetRange(string name);
 }
-public delegate void ErrorHandler2(System.Exception exception);
 /// <summary>
 /// Flag values can be combined. Internal sits at 0x1000, far above the configuration bits.
 /// </summary>
@@ -1304,14 +1125,6 @@ internal enum ConfigurationFlags
 	Release = 2,
 	Trace = 4,
 	Internal = 0x1000
-}
-public struct EditorPreferences
-{
-	public bool isEnabled;
-
-	public int tabSize;
-
-	public int indentSize;
 }
 internal struct SmartTagSpan
 {

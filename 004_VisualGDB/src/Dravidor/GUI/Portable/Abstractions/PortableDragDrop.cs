@@ -15,7 +15,7 @@ namespace Dravidor.GUI.Portable.Abstractions
 		public static void DoDragDrop(DependencyObject source, MouseEventArgs e, object data, DragDropEffects effects, Type keyType = null)
 		{
 			if(keyType != null)
-				DragDrop.DoDragDrop(source, new DataObject(keyType, data), effects);
+				DragDrop.DoDragDrop(source, new System.Windows.DataObject(keyType, data), effects);
 			else
 				DragDrop.DoDragDrop(source, data, effects);
 		}

@@ -59,10 +59,6 @@ public interface ICodeMapBackend
 
 	event Action<string> NameChanged;
 }
-public interface IParser
-{
-	ParseResult Parse(IParseContext a, bool b);
-}
 /// <summary>
 /// As with PropertyInfo, field order is the native layout, and the BStr attribute covers all four
 /// strings.
@@ -355,17 +351,6 @@ internal interface IIncomingCallFilter
 	[PreserveSig]
 	int MessagePending(IntPtr b, int a, int c);
 }
-public interface IImageListProvider
-{
-	int ErrorImageIndex { get; }
-	int WarningImageIndex { get; }
-	int NoteImageIndex { get; }
-	System.Windows.Forms.ImageList CreateImageList();
-}
-public interface ITokenizer
-{
-	IEnumerable<Token> TokenizeLine(ILineSource b, string d, ref int a, ISourceFileHandler c);
-}
 [StructLayout(LayoutKind.Sequential)]
 public struct CommentDelimiters
 {
@@ -406,11 +391,6 @@ internal enum MarkerFlags
 	Task = 32,
 	Hidden = 64,
 	None = 0,
-}
-internal interface IServiceHost
-{
-	object GetService(Type a);
-	Microsoft.VisualStudio.OLE.Interop.IServiceProvider ServiceProvider { get; }
 }
 [ComVisible(true), Guid("8FD7F3BB-C09E-4c0c-830F-114FFA8BF4F8"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 public interface IItemInfoProvider
@@ -780,10 +760,6 @@ internal interface IDataSource
 	object[] Items { get; }
 	object Value { get; set; }
 	event EventHandler Changed;
-}
-internal interface ICodeSenseFactory
-{
-	ICodeSenseSettings Create(IProjectContext a, IProfileSource c, CppProjectEngine.Interfaces.CodeSenseProfile b);
 }
 public enum ChangeKind
 {

@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+public interface IParser
+{
+	ParseResult Parse(IParseContext a, bool b);
+}
