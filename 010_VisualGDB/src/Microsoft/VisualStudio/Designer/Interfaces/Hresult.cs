@@ -47,10 +47,6 @@ public enum BuildState
 /// omitted means true.
 /// </summary>
 public delegate void ErrorHandler2(Exception b, bool a = true);
-public interface IParser
-{
-	ParseResult Parse(IParseContext a, bool b);
-}
 /// <summary>
 /// As with PropertyInfo, field order is the native layout, and the BStr attribute covers all four
 /// strings.
@@ -343,17 +339,6 @@ internal interface IIncomingCallFilter
 	[PreserveSig]
 	int MessagePending(IntPtr b, int a, int c);
 }
-public interface IImageListProvider
-{
-	int ErrorImageIndex { get; }
-	int WarningImageIndex { get; }
-	int NoteImageIndex { get; }
-	System.Windows.Forms.ImageList CreateImageList();
-}
-public interface ITokenizer
-{
-	IEnumerable<Token> TokenizeLine(ILineSource b, string d, ref int a, ISourceFileHandler c);
-}
 [StructLayout(LayoutKind.Sequential)]
 public struct CommentDelimiters
 {
@@ -394,11 +379,6 @@ internal enum MarkerFlags
 	Task = 32,
 	Hidden = 64,
 	None = 0,
-}
-internal interface IServiceHost
-{
-	object GetService(Type a);
-	Microsoft.VisualStudio.OLE.Interop.IServiceProvider ServiceProvider { get; }
 }
 [ComVisible(true), Guid("8FD7F3BB-C09E-4c0c-830F-114FFA8BF4F8"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 public interface IItemInfoProvider
@@ -762,10 +742,6 @@ internal interface IDataSource
 	object[] Items { get; }
 	object Value { get; set; }
 	event EventHandler Changed;
-}
-internal interface ICodeSenseFactory
-{
-	ICodeSenseSettings Create(IProjectContext a, IProfileSource c, CppProjectEngine.Interfaces.CodeSenseProfile b);
 }
 public enum ChangeKind
 {
