@@ -250,7 +250,7 @@ internal class CommandLineRunner
 				else if (lcase == "/noinline")
 					noInlineFunctions = true;
 				else if (lcase == "/v")
-					Diagnostics4.d(true, false);
+					Diagnostics4.SetEnabled(true, false);
 				else if (lcase == "/decover")
 					speedTestUnitTests = true;
 				else if (lcase == "/diag")

@@ -4,14 +4,8 @@ using Microsoft.Win32;
 using System.CodeDom;
 using System.Windows.Forms;
 using MeldeTia.Settings;
-using MeldeTia.Persistence;
-using MeldeTia.Utils;
 using System.Xml.Serialization;
-using ZalmeZa.DataCollection;
-using ZalmeZa.Logging;
-using MeldeTia.Persistence.ObjectValidation;
 using System.Security.Cryptography;
-using MeldeTia.Win32;
 using ZalmeZa.Commands;
 
 namespace ZalmeZa.Building
