@@ -6,7 +6,7 @@ namespace BSPEngine
     public struct VendorSampleConfiguration
     {
         public string[] Frameworks;
-        public PropertyDictionary2 Configuration;
-        public PropertyDictionary2 MCUConfiguration;
+        public PropertyDictionary Configuration;
+        public PropertyDictionary MCUConfiguration;
     }
 }

@@ -14,7 +14,7 @@ internal class BoolFieldSerializer : FieldHookBase
         // Values that are not bool are ignored.
         if (value is bool enabled)
         {
-            Diagnostics4.SetEnabled(enabled, true);
+            Diagnostics4.EnableVerboseOutput(enabled, true);
         }
     }
 }

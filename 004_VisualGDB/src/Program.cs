@@ -161,7 +161,7 @@ internal class CommandLineRunner
 		// The working directory defaults to the current directory of the process.
 		ProjectBuilder.BuildSettings customLaunchInfo = new ProjectBuilder.BuildSettings()
 		{
-			g = Environment.CurrentDirectory
+			WorkingDirectory = Environment.CurrentDirectory
 		};
 
 		// /break is handled before any other parsing. Releasing the named semaphore signals the
@@ -179,7 +179,7 @@ internal class CommandLineRunner
 		bool noInlineFunctions = false;
 		bool speedTestUnitTests = false;
 		TestFilterOptions testOptions = new TestFilterOptions() { OutputTarget = OutputMode.Console };
-		a02 traceParameters = new a02();
+		TracingParameterSet traceParameters = new TracingParameterSet();
 		Diagnostics4.j();
 
 		string exeName = Path.GetFileName(Assembly.GetEntryAssembly().Location);
@@ -250,7 +250,7 @@ internal class CommandLineRunner
 				else if (lcase == "/noinline")
 					noInlineFunctions = true;
 				else if (lcase == "/v")
-					Diagnostics4.SetEnabled(true, false);
+					Diagnostics4.EnableVerboseOutput(true, false);
 				else if (lcase == "/decover")
 					speedTestUnitTests = true;
 				else if (lcase == "/diag")
@@ -362,12 +362,12 @@ internal class CommandLineRunner
 					global::System.Console.WriteLine("Key updated");
 					return 0;
 				}
-				else if (lcase.StartsWith("/config:") && string.IsNullOrEmpty(customLaunchInfo.b))
-					customLaunchInfo.b = arg.Substring(8);
-				else if (lcase.StartsWith("/platform:") && string.IsNullOrEmpty(customLaunchInfo.f))
-					customLaunchInfo.f = arg.Substring(10);
+				else if (lcase.StartsWith("/config:") && string.IsNullOrEmpty(customLaunchInfo.Configuration))
+					customLaunchInfo.Configuration = arg.Substring(8);
+				else if (lcase.StartsWith("/platform:") && string.IsNullOrEmpty(customLaunchInfo.Platform))
+					customLaunchInfo.Platform = arg.Substring(10);
 				else if (lcase.StartsWith("/solution:"))
-					customLaunchInfo.h = arg.Substring(10);
+					customLaunchInfo.SolutionPath = arg.Substring(10);
 				else if (lcase.StartsWith("/si"))
 				{
 					var sig = new zk().g();
@@ -395,15 +395,15 @@ internal class CommandLineRunner
 				else if (lcase.StartsWith("/attrregex:"))
 					testOptions.AttributePattern = new Regex(arg.Substring(11));
 				else if (lcase.StartsWith("/traceconfig:"))
-					traceParameters.a = arg.Substring(13);
+					traceParameters.FileName = arg.Substring(13);
 				else if (lcase.StartsWith("/tracereport:"))
-					traceParameters.c = Path.GetFullPath(arg.Substring(13));
+					traceParameters.ReportFile = Path.GetFullPath(arg.Substring(13));
 				else if (lcase.StartsWith("/xmltracereport:"))
-					traceParameters.e = Path.GetFullPath(arg.Substring(16));
+					traceParameters.ExportedDescription = Path.GetFullPath(arg.Substring(16));
 				else if (lcase.StartsWith("/skipstops:"))
-					traceParameters.b = arg.Substring(11).Split(';');
+					traceParameters.SkipStops = arg.Substring(11).Split(';');
 				else if (lcase == "/usetracesubdir")
-					traceParameters.d = true;
+					traceParameters.UseTraceSubdirectory = true;
 				else if (lcase.StartsWith("/dumpsshkey:"))
 				{
 					string keyFile = arg.Substring(12);
@@ -425,11 +425,11 @@ internal class CommandLineRunner
 					File.Delete(path);
 				}
 				else if (lcase.StartsWith("/generatedmakefile:"))
-					customLaunchInfo.c = arg.Substring(19);
+					customLaunchInfo.GeneratedMakefile = arg.Substring(19);
 				else if (lcase.StartsWith("/targetpath:"))
-					customLaunchInfo.e = arg.Substring(12);
+					customLaunchInfo.TargetPath = arg.Substring(12);
 				else if (lcase.StartsWith("/cancelevent:"))
-					customLaunchInfo.a = arg.Substring(13);
+					customLaunchInfo.CancelEvent = arg.Substring(13);
 				else if (lcase.StartsWith("/teamsync"))
 				{
 					VisualGDB.MSBuild.BuildHelper.EnsureRelevantAssembliesAreLoaded(false);
@@ -581,15 +581,15 @@ internal class CommandLineRunner
 					if (string.IsNullOrEmpty(testOptions.OutputPath))
 						Console.WriteLine("Hint: use /output:<file name> or /vsoutput:<file name> to produce a structured XML test run report.");
 					UnitTestTargetInfo cinfo = null;
-					var info = ProjectBuilder.l(new ProjectBuilder.ProjectLaunchInfo() { b = settingsFile, a = customLaunchInfo });
+					var info = ProjectBuilder.l(new ProjectBuilder.ProjectLaunchInfo() { SettingsFile = settingsFile, BuildSettings = customLaunchInfo });
 					// A relative /targetpath: is resolved against the current directory before it
 					// is used as a CMake target.
-					if (PathUtil2.IsRelative(customLaunchInfo.e))
-						customLaunchInfo.e = Path.GetFullPath(customLaunchInfo.e);
-					if (customLaunchInfo.e != null)
+					if (PathUtil2.IsRelative(customLaunchInfo.TargetPath))
+						customLaunchInfo.TargetPath = Path.GetFullPath(customLaunchInfo.TargetPath);
+					if (customLaunchInfo.TargetPath != null)
 					{
-						cinfo = new UnitTestTargetInfo() { RawPath = customLaunchInfo.e };
-						SetCMakeExtraParameters(info, customLaunchInfo.e);
+						cinfo = new UnitTestTargetInfo() { RawPath = customLaunchInfo.TargetPath };
+						SetCMakeExtraParameters(info, customLaunchInfo.TargetPath);
 					}
 					info.TracingParameters = traceParameters;
 					// A CMake project run without /targetpath: only gets a warning; the tests
@@ -602,32 +602,32 @@ internal class CommandLineRunner
 				}
 				else if (mode == BuildMode.TraceProjectRun)
 				{
-					string xpath = customLaunchInfo.e;
+					string xpath = customLaunchInfo.TargetPath;
 					if (xpath != null)
 						xpath = Path.GetFullPath(xpath);
 					// With /usetracesubdir, the executable is copied into a folder named after the
 					// trace config. For example, "C:\t\cfg.xml" gives "C:\t\cfg". Default report
 					// paths go there too, and an old XML report is deleted first.
-					if (traceParameters.d && traceParameters.a != null && xpath != null)
+					if (traceParameters.UseTraceSubdirectory && traceParameters.FileName != null && xpath != null)
 					{
-						var xdir = Path.Combine(Path.GetDirectoryName(traceParameters.a), Path.GetFileNameWithoutExtension(traceParameters.a));
+						var xdir = Path.Combine(Path.GetDirectoryName(traceParameters.FileName), Path.GetFileNameWithoutExtension(traceParameters.FileName));
 						Directory.CreateDirectory(xdir);
 						var newName = Path.Combine(xdir, Path.GetFileName(xpath));
 						global::System.Console.WriteLine("Copying " + Path.GetFileName(xpath) + " to " + xdir + "...");
 						File.Copy(xpath, newName, true);
-						if (traceParameters.c == null)
-							traceParameters.c = Path.Combine(xdir, "report.tracereport");
-						if (traceParameters.e == null)
-							traceParameters.e = Path.Combine(xdir, "report.xml");
-						if (File.Exists(traceParameters.e))
-							File.Delete(traceParameters.e);
+						if (traceParameters.ReportFile == null)
+							traceParameters.ReportFile = Path.Combine(xdir, "report.tracereport");
+						if (traceParameters.ExportedDescription == null)
+							traceParameters.ExportedDescription = Path.Combine(xdir, "report.xml");
+						if (File.Exists(traceParameters.ExportedDescription))
+							File.Delete(traceParameters.ExportedDescription);
 						xpath = newName;
 					}
 
 					IDELevelProjectInfoForDebugging tmp = new IDELevelProjectInfoForDebugging() { TargetPath = xpath, TracingParameters = traceParameters };
 					if (xpath != null)
 						SetCMakeExtraParameters(tmp, xpath);
-					RunTraceSession(settingsFile, tmp, traceParameters.b);
+					RunTraceSession(settingsFile, tmp, traceParameters.SkipStops);
 				}
 				else if (mode == BuildMode.RegenerateCMake)
 				{

@@ -264,9 +264,9 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
         }
 
         if (settings.Common.Output.EnableVerboseOutput)
-            BuildOutputOptions.EnableVerboseOutput(true, true);
+            Diagnostics4.EnableVerboseOutput(true, true);
         if (!settings.Common.Files.BackupMakefiles)
-            BuildOutputOptions.EnableMakefileBackups(false, true);
+            Diagnostics4.EnableMakefileBackups(false, true);
 
         // Applied only when a VC project engine is present and the editor's major version is 14 or
         // higher.
