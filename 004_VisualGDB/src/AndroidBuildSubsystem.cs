@@ -21,7 +21,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
     /// </summary>
     public bool Build(bool a_synchronous, System.Threading.EventWaitHandle baseTaskBeingBuilt)
     {
-        if (!EditionChecker.IsFeatureAvailable(EditionChecker.Edition.Custom, false))
+        if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
         {
             Dialogs2.ShowError("Your edition of VisualGDB does not support Android projects.");
             throw new System.NotSupportedException();
@@ -122,7 +122,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
     /// </summary>
     public bool Clean(System.Threading.EventWaitHandle baseTaskBeingBuilt)
     {
-        if (!EditionChecker.IsFeatureAvailable(EditionChecker.Edition.Custom, false))
+        if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
         {
             Dialogs2.ShowError("Your edition of VisualGDB does not support Android projects.");
             throw new System.NotSupportedException();

@@ -183,7 +183,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 
 	public void ApplySettings(DebugCustomizationSettings customization, bool reload)
 	{
-		if (!EditionChecker.IsSupported(EditionChecker.Edition.Custom, false))
+		if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 		{
 			Dialogs2.ShowWarning("Your edition of VisualGDB does not support Android projects.");
 			throw new global::System.OperationCanceledException();
@@ -287,7 +287,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		AndroidLauncher.LaunchResult result;
 		if (!string.IsNullOrEmpty(standaloneExecutable))
 		{
-			if (!EditionChecker.IsSupported(EditionChecker.Edition.Ultimate, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false))
 			{
 				Dialogs2.ShowWarning("You need the Ultimate edition to debug stand-alone executable projects.");
 				throw new global::System.OperationCanceledException();

@@ -29,7 +29,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
     /// </summary>
     public override IVCProject DoRunWizardOrThrowException(IProjectWizard2 projectEngineInstance, string projectDirectory, string projectName)
     {
-        if (!EditionChecker.IsEditionSupported(EditionChecker.Edition.Custom, false))
+        if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
         {
             Dialogs2.ShowError("Your edition of VisualGDB does not support Android projects.");
             throw new OperationCanceledException();

@@ -144,13 +144,13 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
                     case CommandId.MakeBspStandalone:
                         // A null data object or non-BSP data gives a null result, which compares
                         // unequal to false, so the command is disabled.
-                        return EditionChecker.Check(EditionChecker.Edition.Custom, false) && (data as FrameworkKinds.BspData)?.IsStandalone == false && !(data is FrameworkKinds.LibraryData);
+                        return EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false) && (data as FrameworkKinds.BspData)?.IsStandalone == false && !(data is FrameworkKinds.LibraryData);
                     case CommandId.RevertBspToShared:
-                        return EditionChecker.Check(EditionChecker.Edition.Custom, false) && data is FrameworkKinds.BspData standaloneBsp && standaloneBsp.IsStandalone;
+                        return EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false) && data is FrameworkKinds.BspData standaloneBsp && standaloneBsp.IsStandalone;
                     case CommandId.ExportBspProject:
                         // Export requires a shared BSP with no linked project that is not a
                         // library.
-                        return EditionChecker.Check(EditionChecker.Edition.Custom, false) && data is FrameworkKinds.BspData sharedBsp && !sharedBsp.IsStandalone && (string.IsNullOrEmpty(sharedBsp.LinkedProject) & !(sharedBsp is FrameworkKinds.LibraryData));
+                        return EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false) && data is FrameworkKinds.BspData sharedBsp && !sharedBsp.IsStandalone && (string.IsNullOrEmpty(sharedBsp.LinkedProject) & !(sharedBsp is FrameworkKinds.LibraryData));
                     case CommandId.UpdateVendorBsp:
                         return (data as FrameworkKinds.BspData)?.Translator?.Provider is RenesasBspProvider;
                     default:

@@ -515,7 +515,7 @@ internal class BspCMakeProject : CMakeProject
         };
 
         items.AddRange(CreateBuiltInItems());
-        if (EditionChecker.b(EditionChecker.Edition.a, false))
+        if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             items.Add(new AddNewProjectItemWindow.Item() { Name = "Unit Test Executable", FileNameBase = "TestExecutable", Type = AddNewProjectItemWindow.ItemType.UnitTest,
                 Tag = new uy2(OnUnitTestProjectCreated) });
 

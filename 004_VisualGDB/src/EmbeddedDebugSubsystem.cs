@@ -76,7 +76,7 @@ class EmbeddedDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
     {
         // An unsupported edition shows an error and cancels the launch by throwing rather than
         // returning null.
-        if (!EditionChecker.IsEnabled(EditionChecker.Edition.Embedded, false))
+        if (!EditionChecker.IsAvailable(EditionChecker.Edition.Embedded, false))
         {
             Dialogs2.ShowError("Your edition of VisualGDB does not support Embedded projects.");
             throw new OperationCanceledException();
@@ -101,10 +101,10 @@ class EmbeddedDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
 
         pages.Add(new VisualGDB.GUI.Portable.PropertyPages.Embedded.EmbeddedDebugPropertyPage.Stub());
         pages.Add(new VisualGDB.GUI.Portable.PropertyPages.Embedded.EmbeddedDebugPropertyPage2.Stub());
-        if (EditionChecker.IsEnabled(EditionChecker.Edition.RealtimeWatch, false))
+        if (EditionChecker.IsAvailable(EditionChecker.Edition.RealtimeWatch, false))
             AppHost.ActionRunner.Current.AddPropertyPages(pages);
 
-        if (EditionChecker.IsEnabled(EditionChecker.Edition.RealtimeWatch, false))
+        if (EditionChecker.IsAvailable(EditionChecker.Edition.RealtimeWatch, false))
         {
             var project = pages.Context?.GetService<EmbeddedProject>();
             if (project != null)

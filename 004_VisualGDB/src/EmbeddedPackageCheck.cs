@@ -186,7 +186,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 				buttons.Add(new AdvancedMessageBox.ButtonDescription { Name = "Use version " + bspInfo.package.PackageVersion, Result = bspInfo.package });
 				msg += "\r\nFound BSP with version " + bspInfo.package.PackageVersion + " in " + bspInfo.directory + ".";
 			}
-			if (EditionChecker.b(EditionChecker.Edition.a, false)) {
+			if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false)) {
 				buttons.Add(new AdvancedMessageBox.ButtonDescription { Name = "Locate BSP", Result = new LocateBspChoice() });
 			}
 			buttons.Add(new AdvancedMessageBox.ButtonDescription { Name = "Cancel", Result = null });

@@ -384,7 +384,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 	public void EditStandaloneFramework(ProjectModel2.ProjectTarget target, FrameworkKinds.FrameworkData framework)
 	{
-		if (!EditionChecker.b(EditionChecker.Edition.a, false))
+		if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 			return;
 
 		// The import is placed into the startup target's CMake file just before its defining
@@ -439,7 +439,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		try
 		{
-			if (!EditionChecker.b(EditionChecker.Edition.a, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 				return;
 
 			var args = StandaloneProjectConversionWindow.Run(target.y.name);
@@ -463,7 +463,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		try
 		{
-			if (!EditionChecker.b(EditionChecker.Edition.a, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 				return;
 
 			if (target.n1 is FrameworkKinds.BspData k)
@@ -544,7 +544,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	{
 		try
 		{
-			if (!EditionChecker.b(EditionChecker.Edition.a, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 				return;
 
 			LoadProfile(target, out VisualGDB.Backend.Subsystems.Project.EmbeddedProfile source, out BSPEngine.LoadedBSP.ConfiguredMCU mcu);

@@ -75,7 +75,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	{
 		List<DeviceInfo> result = base.CreateConfigurations().ToList();
 
-		if (EditionChecker.b(EditionChecker.Edition.a, false))
+		if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 		{
 			for (int i = 0; i < result.Count; i++)
 			{
@@ -613,7 +613,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			case CommandId2.e2:
 				return true;
 			case CommandId2.s1:
-				return dbw.DeviceTerminalSettings != null && EditionChecker.b(EditionChecker.Edition.a, false);
+				return dbw.DeviceTerminalSettings != null && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
 			default:
 				return false;
 		}

@@ -922,7 +922,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
                 break;
 
             case CommandId2.s1:
-                return dbw.DeviceTerminalSettings != null && EditionChecker.b(EditionChecker.Edition.a, false);
+                return dbw.DeviceTerminalSettings != null && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
 
             case CommandId2.k1:
                 return target is mo1;

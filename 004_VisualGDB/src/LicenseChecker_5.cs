@@ -277,7 +277,7 @@ class LicenseChecker
                         k.SetValue("FloatingMode", 1);
                         return StartFloatingSession(t2.h(), r, false);
                     }
-                    LicenseExpiry.a = DateTime.Now.AddDays(d);
+                    LicenseExpiry.ExpirationDate = DateTime.Now.AddDays(d);
                     // A day count of zero takes the other expiry path and the text is returned as
                     // is. Any other count requires a key block.
                     if (d != 0)
@@ -292,10 +292,10 @@ class LicenseChecker
 
                         KeyHolder.p.g(x);
                         LicenseWriter.b(KeyHolder.p);
-                        LicenseManager.t.a1();
+                        LicenseManager.Instance.a1();
                     }
                     else
-                        LicenseExpiry.j();
+                        LicenseExpiry.MarkExpired();
                     return e;
                 }
                 
@@ -314,8 +314,8 @@ class LicenseChecker
                     byte[] data = new byte[x.Length - p.Length - 2 - extra];
                     for (int i = p.Length + 2 + extra; i < x.Length; i++)
                         data[i - p.Length - 2 - extra] = x[i];
-                    LicenseManager.t.z(data);
-                    LicenseManager.t.s(true);
+                    LicenseManager.Instance.z(data);
+                    LicenseManager.Instance.s(true);
 
                     return "iThank you for purchasing VisualGDB.";
                 }

@@ -182,7 +182,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	{
 		// Returns only the main result when test scanning is off, the edition lacks it, or either
 		// test output file is missing.
-		if (!scanTests || !EditionChecker.IsEditionAvailable(EditionChecker.Edition.Custom, false))
+		if (!scanTests || !EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 			return new ProjectAnalysisResult[] { result };
 
 		string testCaseListFile = Path.Combine(frameworkPath, TestCaseListRelativePath);

@@ -123,7 +123,7 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 	{
 		// Test mode needs both the edition check and a configuration flagged TestMode. The result
 		// is stored for IsTestBuild.
-		bool testMode = EditionChecker.b(EditionChecker.Edition.a, false) && c is MbedPlatformConfiguration cfg && cfg.TestMode;
+		bool testMode = EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false) && c is MbedPlatformConfiguration cfg && cfg.TestMode;
 		IsTestBuild = testMode;
 
 		// A RestoreMbedOsRequest tag makes this build context restore the OS checkout.
@@ -567,7 +567,7 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 			foreach (var debug in new[] { true, false })
 			{
 				yield return new MbedPlatformConfiguration(cfg, debug, false);
-				if (EditionChecker.b(EditionChecker.Edition.a, false))
+				if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 					yield return new MbedPlatformConfiguration(cfg, debug, true);
 			}
 		}

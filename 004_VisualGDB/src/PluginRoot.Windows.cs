@@ -200,7 +200,7 @@ public class MinGwProjectWizard : ProjectWizardBase2
 
 	public override IVCProject DoRunWizardOrThrowException(IProjectWizard2 ctx, string projectDirectory, string projectFileName)
 	{
-		if (!EditionChecker.IsFeatureAvailable(EditionChecker.Edition.WindowsProjects, false))
+		if (!EditionChecker.IsAvailable(EditionChecker.Edition.WindowsProjects, false))
 		{
 			Dialogs2.ShowError("Your edition of VisualGDB does not support Windows projects.");
 			throw new OperationCanceledException();

@@ -168,7 +168,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     }
     else if(action is AndroidCustomAction)
     {
-      if(!EditionChecker.b(EditionChecker.Edition.b, false))
+      if(!EditionChecker.IsAvailable(EditionChecker.Edition.Android, false))
         throw new Exception("Your edition of VisualGDB does not support Android actions.");
 
       // Android action types not listed here do nothing. The same goes for unmatched non-Android

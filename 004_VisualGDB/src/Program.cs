@@ -116,7 +116,7 @@ internal class CommandLineRunner
 	static void RefactorScript(string[] args)
 	{
 		ConfigurationLocator.q();
-		if (!EditionChecker.b(EditionChecker.Edition.a, false))
+		if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 		{
 			Console.WriteLine("Your edition of VisualGDB does not support RefactorScripts.");
 			return;
@@ -305,7 +305,7 @@ internal class CommandLineRunner
 					using (var co = new zv4.d(new GuiServiceHost()))
 					{
 						VisualGDB.MSBuild.BuildHelper.EnsureRelevantAssembliesAreLoaded(false);
-						if (!EditionChecker.b(EditionChecker.Edition.m, false))
+						if (!EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false))
 						{
 							Console.WriteLine("This feature requires the Ultimate edition of VisualGDB");
 							return 1;
@@ -433,7 +433,7 @@ internal class CommandLineRunner
 				else if (lcase.StartsWith("/teamsync"))
 				{
 					VisualGDB.MSBuild.BuildHelper.EnsureRelevantAssembliesAreLoaded(false);
-					if (!EditionChecker.b(EditionChecker.Edition.a, false))
+					if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 						return 1;
 					// Removing the 9 characters of "/teamsync" leaves either an empty string or
 					// ":<path>". The path is applied only if that directory exists.

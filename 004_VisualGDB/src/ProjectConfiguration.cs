@@ -58,7 +58,7 @@ class ProjectConfiguration:PathSegments
 		IVisualGDBDesignExtension visualGDBDesignExtension=null;
 		// The design extension is created only when f is set and the edition check passes. A
 		// factory failure is logged and the extension stays null.
-		if(f && EditionChecker.b(EditionChecker.Edition.a,false))
+		if(f && EditionChecker.IsAvailable(EditionChecker.Edition.Custom,false))
 		{
 			try
 			{
@@ -749,7 +749,7 @@ class ProjectConfiguration:PathSegments
 	}
 	public void SynchronizeSysroot(string a)
 	{
-		if(EditionChecker.b(EditionChecker.Edition.a,false)
+		if(EditionChecker.IsAvailable(EditionChecker.Edition.Custom,false)
 			&& buildSubsystem is ISysrootProvider v
 			&& v.Sysroot!=null)
 		{
@@ -820,7 +820,7 @@ class ProjectConfiguration:PathSegments
 		{
 			shortcutSettings=c;
 			project=b;
-			if(a!=null && EditionChecker.b(EditionChecker.Edition.a,false))
+			if(a!=null && EditionChecker.IsAvailable(EditionChecker.Edition.Custom,false))
 			{
 				var v=a.CustomShortcuts;
 				if(v!=null)

@@ -92,7 +92,7 @@ internal class ProjectTreeBuilder : ProjectItem2
                 if (id == CommandId.ConvertImportedProject)
                     return ((BspCMakeProject)Project).HasImportedProjectProfile;
                 if (id == CommandId.AddSimulationPlatform)
-                    return EditionChecker.Check(EditionChecker.Edition.Custom, false) && !((BspCMakeProject)Project).HasWindowsConfiguration;
+                    return EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false) && !((BspCMakeProject)Project).HasWindowsConfiguration;
             }
             return base.CanExecuteCommand(command);
         }
@@ -110,7 +110,7 @@ internal class ProjectTreeBuilder : ProjectItem2
                 {
                     // The edition is checked again on execute because the command can be invoked
                     // without going through CanExecuteCommand.
-                    if (!EditionChecker.Check(EditionChecker.Edition.Custom, false))
+                    if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                         throw new NotSupportedException();
                     ((BspCMakeProject)Project).AddSimulationPlatform();
                     return;

@@ -35,7 +35,7 @@ class RemoteDebugSession : LaunchGDBSessionBase, ILaunchGDBSession, INodeProcess
 	public IDebugCustomizationService CreateLaunchSession(ProjectContext context, GDBSessionLaunchOptions options)
 	{
 		// Cancellation after the error dialog stops the launch without a second error report.
-		if (!EditionChecker.HasFeature(EditionChecker.Edition.Linux, false))
+		if (!EditionChecker.IsAvailable(EditionChecker.Edition.Linux, false))
 		{
 			Dialogs2.ShowError("Your edition of VisualGDB does not support Linux projects.");
 			throw new System.OperationCanceledException();
@@ -61,7 +61,7 @@ class RemoteDebugSession : LaunchGDBSessionBase, ILaunchGDBSession, INodeProcess
 
 		res.Add(new VisualGDB.GUI.Portable.PropertyPages.Debugging.RemoteDebugPropertyPage.Stub());
 
-		if (EditionChecker.HasFeature(EditionChecker.Edition.LinuxDynamicAnalysis, false))
+		if (EditionChecker.IsAvailable(EditionChecker.Edition.LinuxDynamicAnalysis, false))
 		{
 			res.Add(new LinuxDynamicAnalysisSettingsPage.Stub());
 			res.Add(new CodeCoverageSettingsPage.Stub());
@@ -69,7 +69,7 @@ class RemoteDebugSession : LaunchGDBSessionBase, ILaunchGDBSession, INodeProcess
 
 		// Symbol page is gated by the same dynamic-analysis feature as the pages above, so all
 		// three appear together.
-		if (EditionChecker.HasFeature(EditionChecker.Edition.LinuxDynamicAnalysis, false))
+		if (EditionChecker.IsAvailable(EditionChecker.Edition.LinuxDynamicAnalysis, false))
 			res.Add(new DebugSymbolsPropertyPage.Stub());
 	}
 

@@ -331,9 +331,9 @@ internal class FrameworkTargetItem : EmbeddedTargetItem
       return true;
      case CommandId.EditBsp:
       // Editing a BSP or a package also requires the Ultimate edition.
-      return frameworkItem.framework.Type == EmbeddedFrameworkType.BSP && EditionChecker.IsEditionAvailable(EditionChecker.Edition.Ultimate, false);
+      return frameworkItem.framework.Type == EmbeddedFrameworkType.BSP && EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false);
      case CommandId.EditPackage:
-      return frameworkItem.framework is FrameworkKinds.PackageData && EditionChecker.IsEditionAvailable(EditionChecker.Edition.Ultimate, false);
+      return frameworkItem.framework is FrameworkKinds.PackageData && EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false);
      case CommandId.RemoveFramework:
       // The core BSP cannot be removed from here; every other framework kind can.
       return !(frameworkItem.framework is FrameworkKinds.BspData);

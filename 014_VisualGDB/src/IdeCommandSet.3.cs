@@ -174,7 +174,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
 		// Coverage needs both a supported debug type and the AdvancedAnalysis edition feature;
 		// otherwise the window is disabled rather than left showing a stale report.
-		if (StartupProjectWithCoverage.IsCoverageSupportedByProjectType(settings?.Debug) && EditionChecker.IsFeatureEnabled(EditionChecker.EditionFeature.AdvancedAnalysis, false))
+		if (StartupProjectWithCoverage.IsCoverageSupportedByProjectType(settings?.Debug) && EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 		{
 			Diagnostics2.Trace.Log("showing coverage report viewer...");
 			codeCoverageWindow.ShowForReason(CodeCoverageActivationReason.DebuggerActivated, tc => tc.OnCurrentProjectChanged());
@@ -258,7 +258,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
 			// Tracing views are fed only when the debugger extension reports tracing on and the
 			// edition allows AdvancedAnalysis; otherwise the bridge gets nulls and clears itself.
-			if ((SettingsLoader.TryGetExtension<TraceCollectingDebugger>(debugMode, true)?.IsTracingEnabled(debugMode) ?? false) && EditionChecker.IsFeatureEnabled(EditionChecker.EditionFeature.AdvancedAnalysis, false))
+			if ((SettingsLoader.TryGetExtension<TraceCollectingDebugger>(debugMode, true)?.IsTracingEnabled(debugMode) ?? false) && EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 				EventBridge.Update(settings, props);
 			else
 				EventBridge.Update(null, null);

@@ -423,7 +423,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 		/// </summary>
 		public void AttachEditor(DebugStopInfo session)
 		{
-			if (EditionChecker.a(EditionChecker.EditionFeature.CustomEdition, false) && session != null)
+			if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false) && session != null)
 			{
 				if ((object)session.h1_2() != this)
 				{
@@ -662,7 +662,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
 		public override void Execute()
 		{
-			if (!EditionChecker.a(EditionChecker.EditionFeature.Android, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Android, false))
 			{
 				Dialogs2.s("Your edition of VisualGDB does not support Android projects!");
 				return;
@@ -798,7 +798,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
 		public override void Execute()
 		{
-			if (!EditionChecker.a(EditionChecker.EditionFeature.Android, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Android, false))
 			{
 				Dialogs2.s("Your edition of VisualGDB does not support Android projects.");
 				return;
@@ -874,7 +874,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
 		public override void Execute()
 		{
-			if (!EditionChecker.a(EditionChecker.EditionFeature.Android, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Android, false))
 			{
 				Dialogs2.s("Your edition of VisualGDB does not support Android projects.");
 				return;
@@ -916,7 +916,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
 		public override void Execute()
 		{
-			if (!EditionChecker.a(EditionChecker.EditionFeature.Android, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Android, false))
 			{
 				Dialogs2.s("Your edition of VisualGDB does not support Android projects.");
 				return;
@@ -960,7 +960,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 		{
 			try
 			{
-				if (!EditionChecker.a(EditionChecker.EditionFeature.Android, false))
+				if (!EditionChecker.IsAvailable(EditionChecker.Edition.Android, false))
 				{
 					Dialogs2.s("Your edition of VisualGDB does not support Android projects!");
 					return;
@@ -1027,7 +1027,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 		public static void DoExecute(IdeCommandSet instance, Project prj, string explicitTestSettingsFile = null)
 		{
 			IdeCommandSet commandSet = instance;
-			if (!EditionChecker.a(EditionChecker.EditionFeature.CustomEdition, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 			{
 				Dialogs2.s("This feature requires a Custom edition of VisualGDB");
 				return;
@@ -1107,7 +1107,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 				Dialogs2.s("Cannot determine VisualGDB settings file for the startup project");
 				return;
 			}
-			if (EditionChecker.a(EditionChecker.EditionFeature.CustomEdition, false))
+			if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 			{
 				launchOptions.IntegrationTestFileToRecord = testSettingsFile;
 			}

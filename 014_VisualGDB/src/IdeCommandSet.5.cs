@@ -72,7 +72,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
         public void DoExecute(EnvDTE.Project prj)
         {
-            if (!EditionChecker.IsFeatureAvailable(EditionChecker.EditionFeature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 Dialogs2.Show("Profiling is only supported in Custom and Ultimate editions of VisualGDB");
                 return;
@@ -152,7 +152,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
                     // resultProfilingSettings is non-null here, because every branch above either
                     // sets it, returns or throws. If this check fails, options.ProfilingSettings
                     // is left as resolved and is stored that way.
-                    if (EditionChecker.IsFeatureAvailable(EditionChecker.EditionFeature.Custom, false))
+                    if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                     {
                         options.ProfilingSettings = resultProfilingSettings;
                         // This is the same object as resultProfilingSettings, so the session
@@ -550,7 +550,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
         {
             // The assignment also sets enabled, so visibility and enablement both follow the
             // edition.
-            return enabled = EditionChecker.IsFeatureAvailable(EditionChecker.EditionFeature.Custom, false);
+            return enabled = EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
         }
     }
 
@@ -786,7 +786,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
         {
             try
             {
-                if (!EditionChecker.IsFeatureAvailable(EditionChecker.EditionFeature.Custom, false))
+                if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                     throw new Exception("Your edition of VisualGDB does not support custom project features.");
 
                 EnvDTE.Project dteProject;

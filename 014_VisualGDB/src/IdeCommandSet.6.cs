@@ -36,7 +36,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
         protected override bool IsVisible(object contextObj, ref bool enabled)
         {
             // Without the Custom edition the command is hidden before any project is inspected.
-            if (!EditionChecker.a(EditionChecker.EditionFeature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                 return false;
             try
             {
@@ -263,7 +263,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
         {
             ExtensionHost.ServiceLocator.h2()?.a2();
 
-            if (!EditionChecker.a(EditionChecker.EditionFeature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 Dialogs2.s("You need to upgrade to the Custom Edition to use this feature");
                 return;
@@ -336,7 +336,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
         {
             ExtensionHost.ServiceLocator.h2()?.a2();
 
-            if (!EditionChecker.a(EditionChecker.EditionFeature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 Dialogs2.s("You need to upgrade to the Custom Edition to use this feature");
                 return;
@@ -389,7 +389,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
         public override void Execute()
         {
             // Either the Custom or the Ultimate edition allows this command.
-            if (!EditionChecker.a(EditionChecker.EditionFeature.Custom, false) && !EditionChecker.a(EditionChecker.EditionFeature.Ultimate, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false) && !EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false))
             {
                 Dialogs2.s("You need to upgrade to the Ultimate Edition to use this feature!");
                 return;
@@ -431,7 +431,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
         public override void Execute()
         {
             ExtensionHost.ServiceLocator.h2()?.a2();
-            if (!EditionChecker.a(EditionChecker.EditionFeature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 Dialogs2.s("You need to upgrade to the Custom Edition to use this feature");
                 return;
@@ -544,7 +544,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
         public override void Execute()
         {
-            if (!EditionChecker.a(EditionChecker.EditionFeature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 Dialogs2.s("This feature requires the Custom edition or higher!");
                 return;
@@ -562,7 +562,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
         public override void Execute()
         {
-            if (!EditionChecker.a(EditionChecker.EditionFeature.Arduino, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Arduino, false))
             {
                 Dialogs2.s("Your product license to does not support this feature!");
                 return;
@@ -579,7 +579,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
         public override void Execute()
         {
-            if (!EditionChecker.a(EditionChecker.EditionFeature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 Dialogs2.s("You need to upgrade to the Custom Edition to use this feature");
                 return;
@@ -725,7 +725,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
         public override void Execute()
         {
             // Either the Linux or the Embedded edition allows this command.
-            if (!EditionChecker.a(EditionChecker.EditionFeature.Linux, false) && !EditionChecker.a(EditionChecker.EditionFeature.Embedded, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Linux, false) && !EditionChecker.IsAvailable(EditionChecker.Edition.Embedded, false))
             {
                 Dialogs2.s("Your product license to does not support this feature!");
                 return;

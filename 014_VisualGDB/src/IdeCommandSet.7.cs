@@ -153,7 +153,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 		if (context != null && session?.GetExpressionEvaluator() != null)
 		{
 			var backend = session.Launch?.Backend as EmbeddedDebugBackend;
-			if (backend != null && EditionChecker.IsFeatureAvailable(EditionChecker.EditionFeature.AdvancedAnalysis, false))
+			if (backend != null && EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 			{
 				var model = new RealTimeWatchBackend(session, backend);
 				// The window is still shown when real-time watch is off, but with the Inactive
@@ -169,7 +169,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 	{
 		// Within the AdvancedAnalysis edition the handler always returns true, even when it only
 		// disables the window, so the window is kept in step with every session.
-		if (EditionChecker.IsFeatureAvailable(EditionChecker.EditionFeature.AdvancedAnalysis, false))
+		if (EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 		{
 			// A test session takes precedence over plain integration test data; the latter also
 			// gets the embedded timestamp manager when the backend provides one.
@@ -187,7 +187,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
 	private bool ShowChronometer(SessionContext context, ActivationContext activation, DebugSession session)
 	{
-		if (EditionChecker.IsFeatureAvailable(EditionChecker.EditionFeature.AdvancedAnalysis, false))
+		if (EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 		{
 			var backend = session?.Launch.Backend as EmbeddedDebugBackend;
 			if (backend != null && backend.GetTimestampManager() != null)
@@ -201,7 +201,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
 	private bool ShowLiveTracing(SessionContext context, ActivationContext activation, DebugSession session)
 	{
-		if (EditionChecker.IsFeatureAvailable(EditionChecker.EditionFeature.AdvancedAnalysis, false))
+		if (EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 		{
 			var backend = session?.Launch.Backend as EmbeddedDebugBackend;
 			if (backend != null && backend.GetTracingClient() != null)
@@ -331,7 +331,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
 	private bool ShowPicoDebugger(SessionContext context, ActivationContext activation, DebugSession session)
 	{
-		if (EditionChecker.IsFeatureAvailable(EditionChecker.EditionFeature.AdvancedAnalysis, false))
+		if (EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 		{
 			ProjectSubsystemSettingsBase subsystemSettings;
 			if (session == null)

@@ -220,7 +220,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
             try
             {
                 // The license exception is shown through the same error dialog as other failures.
-                if (!EditionChecker.CheckLicense(EditionFeature.ProjectTemplates, false))
+                if (!EditionChecker.IsAvailable(EditionChecker.Edition.ProjectTemplates, false))
                     throw new Exception("This feature requires the Custom edition or higher");
 
                 if (!SaveUnsavedProjects(AddIn.Dte2))
@@ -238,7 +238,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
         {
             get => base.Enabled;
             // The command is enabled only when requested and the license allows project templates.
-            set => base.Enabled = value && EditionChecker.CheckLicense(EditionFeature.ProjectTemplates, false);
+            set => base.Enabled = value && EditionChecker.IsAvailable(EditionChecker.Edition.ProjectTemplates, false);
         }
     }
 

@@ -61,7 +61,7 @@ class KextDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
 
 	public IDebugCustomizationService CreateSession(ProjectContext context, GDBSessionLaunchOptions options)
 	{
-		if (!EditionChecker.IsFeatureAvailable(EditionChecker.Edition.Linux, false))
+		if (!EditionChecker.IsAvailable(EditionChecker.Edition.Linux, false))
 		{
 			Dialogs2.ShowError("Your edition of VisualGDB does not support Linux projects.");
 			throw new OperationCanceledException();

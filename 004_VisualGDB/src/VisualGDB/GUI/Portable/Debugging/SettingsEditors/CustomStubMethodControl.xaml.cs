@@ -165,7 +165,7 @@ namespace VisualGDB.GUI.Portable.Debugging.SettingsEditors
 				set { _StartupDelay = value; OnPropertyChanged(nameof(StartupDelay)); }
 			}
 
-			public bool CanChangeTarget => EditionChecker.IsEditionAvailable(EditionChecker.Edition.Custom, false);
+			public bool CanChangeTarget => EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
 			public string IntroText => "VisualGDB will use the following GDB Stub that will allow GDB to access hardware:";
 
 		}
