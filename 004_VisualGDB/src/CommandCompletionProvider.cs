@@ -193,7 +193,7 @@ class CommandCompletionProvider : IBasicCompletionProvider
 			m_LastText = fullText.Substring(m_SessionStartIndex, newMaxIndex - m_SessionStartIndex);
 				
 
-			if (!string.IsNullOrEmpty(m_LastText) && !Lexer2.IsValidSymbolName(m_LastText))
+			if (!string.IsNullOrEmpty(m_LastText) && !Lexer2.IsIdentifier(m_LastText))
 				return new SuggestionFilteringResult { Action = CompletionSessionAction.CancelAndMaybeReopen };
 			m_Semaphore.Release();
 			return UpdateFilteredSuggestions();

@@ -214,7 +214,7 @@ internal class CompileCommandDatabase
 				if(line == null)
 					break;
 				
-				Lexer2.Token[] tokens = parser.Parse(line, ref state, false);
+				Lexer2.Token[] tokens = parser.Tokenize(line, ref state, false);
 				if(tokens == null)
 					continue;
 				

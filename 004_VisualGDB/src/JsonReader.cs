@@ -149,7 +149,7 @@ public static class JsonReader
 		// Newlines become spaces so the lexer sees one line, and the offsets stay the same because
 		// each replacement is one character. Token offsets therefore index straight into the
 		// original text.
-		var tokens = new Lexer2(null, null, false).TokenizeLine(text.Replace('\n', ' ').Replace('\r', ' '), ref ttt, 0);
+		var tokens = new Lexer2(null, null, false).Tokenize(text.Replace('\n', ' ').Replace('\r', ' '), ref ttt, 0);
 		// A null token list gives a null result. An input with no tokens returns whatever
 		// ParseValue makes of a fresh enumerator.
 		if (tokens == null)
@@ -170,7 +170,7 @@ public static class JsonReader
 		for (int i = 0; i < lines.Length; i++)
 		{
 			var tokenType = Lexer2.TokenType.Whitespace;
-			foreach (var token in lexer.TokenizeLine(lines[i], ref tokenType, 0))
+			foreach (var token in lexer.Tokenize(lines[i], ref tokenType, 0))
 			{
 				// Whatever follows the first token starting with "//" is cut off, but only when
 				// the lexer sees "//" as the start of its own token. A "//" inside a string

@@ -37,7 +37,7 @@ public class Lexer : Lexer2
 	{
 		// Spacing data is requested only when needed. Flag value 1 is what the base tokenizer
 		// takes as ExtractSpacingData.
-		return GetTokens(text, ref lastToken, needSpacingData ? TokenizerFlags.ExtractSpacingData : 0);
+		return Tokenize(text, ref lastToken, needSpacingData ? TokenizerFlags.ExtractSpacingData : 0);
 	}
 
 	static class TokenizerFlags

@@ -490,7 +490,7 @@ internal class NatvisExpressionResolver
             string parentNameForNestedExpressions = parentExpressionForEvaluator + (parent.IsPointer ? "->" : ".");
 
             Lexer2.TokenType oldType = Lexer2.TokenType.Whitespace;
-            Lexer2.Token[] toks = basicTokenizer.a(orig, ref oldType, true);
+            Lexer2.Token[] toks = basicTokenizer.Tokenize(orig, ref oldType, true);
             StringBuilder sb = new StringBuilder();
 
             bool isPrevTokenDot = false;
@@ -504,7 +504,7 @@ internal class NatvisExpressionResolver
 
             foreach (Lexer2.Token tok in toks)
             {
-                string str = orig.Substring(tok.b, tok.a);
+                string str = orig.Substring(tok.Start, tok.Length);
 
                 if (str == "static_cast" || str == "dynamic_cast" || str == "reinterpret_cast")
                     isInsideStaticCast = 0;
@@ -522,7 +522,7 @@ internal class NatvisExpressionResolver
                 // another identifier, and does not start with a digit. An identifier right after
                 // '(' or '*' at the start may be left alone when the debug setting treats
                 // bracketed expressions as casts.
-                bool patchBareIdentifiers = !isPrevTokenDot && tok.e == Lexer2.TokenType.Identifier && !isPrevTokenIdentifier && str.Length > 0 && str.Length > 0 && !char.IsDigit(str[0]) && isInsideStaticCast < 0 &&
+                bool patchBareIdentifiers = !isPrevTokenDot && tok.Type == Lexer2.TokenType.Identifier && !isPrevTokenIdentifier && str.Length > 0 && str.Length > 0 && !char.IsDigit(str[0]) && isInsideStaticCast < 0 &&
                                                         (!isInsideParentheses || !isWaitingToken || !AppHost.ActionRunner.m1.Common.Debug.TreatBracketedNatvisExpressionsAsCast);
 
                 if (str != "(" && str != "*")
@@ -533,7 +533,7 @@ internal class NatvisExpressionResolver
                     sb.Append("(");
                     sb.Append(parentNameForNestedExpressions);
                 }
-                else if (sb.Length > 0 && Lexer2.b(sb[sb.Length - 1]))
+                else if (sb.Length > 0 && Lexer2.IsIdentifierChar(sb[sb.Length - 1]))
                     sb.Append(" ");
 
                 sb.Append(str);
@@ -545,7 +545,7 @@ internal class NatvisExpressionResolver
 
                 isPrevTokenDot = str == "." || str == "->" || str == "::";
                 isInsideParentheses = str == "(";
-                isPrevTokenIdentifier = tok.e == Lexer2.TokenType.Identifier;
+                isPrevTokenIdentifier = tok.Type == Lexer2.TokenType.Identifier;
             }
 
             return sb.ToString();
@@ -563,7 +563,7 @@ internal class NatvisExpressionResolver
 
             string typeName = parent.Type;
             Lexer2.TokenType oldType = Lexer2.TokenType.Whitespace;
-            Lexer2.Token[] toks = basicTokenizer.a(typeName, ref oldType, true);
+            Lexer2.Token[] toks = basicTokenizer.Tokenize(typeName, ref oldType, true);
 
             List<string> args = new List<string>();
             try
@@ -574,7 +574,7 @@ internal class NatvisExpressionResolver
 
                 foreach (Lexer2.Token tok in toks)
                 {
-                    string str = typeName.Substring(tok.b, tok.a);
+                    string str = typeName.Substring(tok.Start, tok.Length);
                     if (!isInsideTemplateArgs)
                     {
                         if (str == "<")

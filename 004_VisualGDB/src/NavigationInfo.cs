@@ -535,14 +535,14 @@ public class NavigationInfo
                         text = text.Substring(0, end);
 
                     Lexer2.TokenType state = Lexer2.TokenType.Whitespace;
-                    Lexer2.Token[] tokens = _Lexer.a(text, ref state, true);
+                    Lexer2.Token[] tokens = _Lexer.Tokenize(text, ref state, true);
                     StringBuilder result = new StringBuilder();
                     // Drops whitespace and comments, then puts back one space wherever the source
                     // had whitespace before a token. For example, "int  foo( int a ) {" becomes
                     // "int foo( int a )".
                     foreach (Lexer2.Token token in tokens)
                     {
-                        if (token.e != Lexer2.TokenType.Whitespace && token.e != Lexer2.TokenType.Comment)
+                        if (token.Type != Lexer2.TokenType.Whitespace && token.Type != Lexer2.TokenType.Comment)
                         {
                             string tokenText = text.Substring(token.b, token.a);
                             if (token.b > 0 && char.IsWhiteSpace(text[token.b - 1]) && result.Length > 0)

@@ -750,7 +750,7 @@ public partial class ProjectCodeSense : IDisposable
 
                     foreach (SourceText.SourceLine line in ReadSourceText(file.Path.FullPath).GetLines())
                     {
-                        var tokens = commentScanner.TokenizeLine(line.Text, ref contextState, true);
+                        var tokens = commentScanner.Tokenize(line.Text, ref contextState, true);
                         if (tokens != null)
                         {
                             if (_Disposing)
@@ -1857,7 +1857,7 @@ public partial class ProjectCodeSense : IDisposable
             // Lines are tokenized in order so multi-line lexer state stays correct; this relies on
             // the sort order, since lineIndex never moves back.
             while (state.lineIndex < line)
-                state.tokens = lexer.TokenizeLine(state.lines[++state.lineIndex], ref state.tokenType, true);
+                state.tokens = lexer.Tokenize(state.lines[++state.lineIndex], ref state.tokenType, true);
 
             int column = locations[index].Range.InclusiveStart.CharOffset;
             if (state.tokens != null)
@@ -2465,7 +2465,7 @@ public partial class ProjectCodeSense : IDisposable
 
         public TokenLineSource(string line, Lexer2.TokenType tokenType)
         {
-            _Tokens = new Lexer(null, false).TokenizeLine(line, ref tokenType, false);
+            _Tokens = new Lexer(null, false).Tokenize(line, ref tokenType, false);
             _Line = line;
         }
 

@@ -553,7 +553,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 	{
 		// A zero character means completion was requested explicitly rather than triggered by
 		// typing.
-		if (a == 0 || Lexer2.b(a))
+		if (a == 0 || Lexer2.IsIdentifierChar(a))
 			return new BasicCompletionSession(_GetCompletionSuggestions());
 		return null;
 	}

@@ -6,7 +6,7 @@ public static class SourceRangeExtensions
     public static SourceRange GetRangeAt(this ITextSource d, SourceCoordinates coordinates, RangeOptions qualify)
     {
         var line = GetLineText(d, coordinates.Line);
-        return Lexer2.GetRangeForClassification(line, coordinates, qualify);
+        return Lexer2.GetWordExtents(line, coordinates, qualify);
     }
 
     /// <summary>
@@ -65,7 +65,7 @@ public static class SourceRangeExtensions
 
             // The filter ends a word when nothing follows it on the line or the next character is
             // not an identifier character.
-            filterEndsWord = (proposedFilter.Length == textAfter.Length) || !Lexer2.IsIdChar(textAfter[proposedFilter.Length]);
+            filterEndsWord = (proposedFilter.Length == textAfter.Length) || !Lexer2.IsIdentifierChar(textAfter[proposedFilter.Length]);
             diagnotics?.Log($"Updated filter for ({filterRange}): '{proposedFilter}' ({proposedFilter?.Length} characters)", Constants.Debug);
             return proposedFilter;
         }

@@ -50,15 +50,15 @@ public class TemplateParser
         Lexer2.Token token = CurrentToken;
         // The bracket check comes before the end check because a default token past the end is
         // never a "{" bracket.
-        if (token.Type == Lexer2.TokenType.Bracket && token.GetValue(_Text) == "{")
+        if (token.Type == Lexer2.TokenType.Bracket && token.GetText(_Text) == "{")
             return GetGroup();
         if (IsTokenIndexOutOfRange)
             return null;
         SyntaxNode2.LeafNode pattern = new SyntaxNode2.LeafNode();
         {//SyntaxNode2 initializer start
-            pattern.Location = token.StartIndex;
+            pattern.Location = token.Start;
         }//SyntaxNode2 initializer end
-        pattern.Pattern = token.GetValue(_Text);
+        pattern.Pattern = token.GetText(_Text);
         pattern.Kind = NodeKind.Keyword;
         SyntaxNode2 result = pattern;
         // The token was captured before advancing, so the kind set below still refers to the
@@ -74,7 +74,7 @@ public class TemplateParser
 
     SyntaxNode2.GroupNode GetGroup()
     {
-        int startIndex = CurrentToken.StartIndex;
+        int startIndex = CurrentToken.Start;
 
         //Skip opening {
         if (!MoveToNextToken())
@@ -88,13 +88,13 @@ public class TemplateParser
         {
             Lexer2.Token token = CurrentToken;
             if (insertTextIndex < 0)
-                insertTextIndex = token.StartIndex;
-            if (token.Type == Lexer2.TokenType.Bracket && token.GetValue(_Text) == "}")
+                insertTextIndex = token.Start;
+            if (token.Type == Lexer2.TokenType.Bracket && token.GetText(_Text) == "}")
             {
                 // When a closing brace is found, this records the end index of the token before
                 // it.
                 if (insertTextIndex > 0 && _CurrentTokenIndex > 0)
-                    insertTextAfterElement = _Tokens[_CurrentTokenIndex - 1].EndIndex;
+                    insertTextAfterElement = _Tokens[_CurrentTokenIndex - 1].End;
                 MoveToNextToken();
                 break;
             }
@@ -119,7 +119,7 @@ public class TemplateParser
         Lexer2.TokenType firstChar = Lexer2.TokenType.Whitespace;
         // Whitespace is passed as the starting state, so the text is lexed as if preceded by
         // whitespace.
-        var tokens = tokenizer.Parse(text, ref firstChar, false);
+        var tokens = tokenizer.Tokenize(text, ref firstChar, false);
         TemplateParser parser = new TemplateParser(text, tokens);
         List<SyntaxNode2> rules = new List<SyntaxNode2>();
         // Top-level rules are read until the token stream runs out, so empty text yields an empty

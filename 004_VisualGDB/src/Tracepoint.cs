@@ -410,7 +410,7 @@ public class Tracepoint : SignatureHelp
 				}
 				else if (token.Kind == Lexer2.TokenType.Bracket)
 				{
-					if (Lexer2.IsOpenBracket(token.Text[0]))
+					if (Lexer2.IsOpeningBracket(token.Text[0]))
 					{
 						depth++;
 						segment.Append(token.Text, tokenStart, tokenEnd);

@@ -61,9 +61,9 @@ public static class LexerExtensions
 
             Lexer2.Token[] tokens;
             if (skip == 0)
-                tokens = lexer.h(line.Text.TrimEnd('\r', '\n'), ref state, 0);
+                tokens = lexer.Tokenize(line.Text.TrimEnd('\r', '\n'), ref state, 0);
             else
-                tokens = lexer.h(line.Text.Substring(skip).TrimEnd('\r', '\n'), ref state, 0);
+                tokens = lexer.Tokenize(line.Text.Substring(skip).TrimEnd('\r', '\n'), ref state, 0);
 
             // A null result is treated as a line with no tokens, so later code can index Tokens
             // without a check.
@@ -76,8 +76,7 @@ public static class LexerExtensions
             {
                 for (int i = 0; i < tokens.Length; i++)
                 {
-                    tokens[i].b += skip;
-                    tokens[i].d += skip;
+                    tokens[i].Start += skip;
                 }
             }
 
@@ -98,12 +97,12 @@ public static class LexerExtensions
         {
             Lexer2.Token last = tokens[tokens.Length - 1];
             // A single-character last token that is a backslash marks the line as continued.
-            if (last.a == 1 && last.b < text.Length && text[last.b] == '\\')
+            if (last.Length == 1 && last.Start < text.Length && text[last.Start] == '\\')
                 return true;
 
-            if (last.e == Lexer2.TokenType.Comment && last.a >= 2 && last.d <= text.Length && text[last.b + 1] != '/')
+            if (last.Type == Lexer2.TokenType.Comment && last.Length >= 2 && last.End <= text.Length && text[last.Start + 1] != '/')
             {
-                if (text[last.d - 2] != '*' || text[last.d - 1] != '/')
+                if (text[last.End - 2] != '*' || text[last.End - 1] != '/')
                     return true;
             }
         }
@@ -121,7 +120,7 @@ public static class LexerExtensions
             // Whether a line belongs to a directive is decided only on a line that is not a
             // continuation. Continued lines inherit it from the line before.
             if (!previousContinued)
-                inDirective = line.Tokens.Length != 0 && line.Tokens[0].e == Lexer2.TokenType.PreprocessorDirective;
+                inDirective = line.Tokens.Length != 0 && line.Tokens[0].Type == Lexer2.TokenType.PreprocessorDirective;
 
             if (!(skipDirectives && inDirective))
             {
@@ -130,25 +129,25 @@ public static class LexerExtensions
                     // With trimTrivia, the last token of a continued line is dropped as well,
                     // along with comments and whitespace.
                     if ((trimTrivia && line.Line.IsTerminated && i == line.Tokens.Length - 1) ||
-                        (trimTrivia && (line.Tokens[i].e == Lexer2.TokenType.Comment || line.Tokens[i].e == Lexer2.TokenType.Whitespace)))
+                        (trimTrivia && (line.Tokens[i].Type == Lexer2.TokenType.Comment || line.Tokens[i].Type == Lexer2.TokenType.Whitespace)))
                         continue;
 
                     // Prefix is the text between the previous token and this one. For the first
                     // token it runs from the start of the line.
                     int prevEnd = 0;
                     if (i > 0)
-                        prevEnd = line.Tokens[i - 1].d;
+                        prevEnd = line.Tokens[i - 1].End;
 
                     // This fails with a clear message before Substring can throw on a token that
                     // runs past the line.
-                    if (line.Tokens[i].d > line.Line.Text.Length)
+                    if (line.Tokens[i].End > line.Line.Text.Length)
                         throw new Exception("Unexpected token location");
 
                     yield return new TokenInfo
                     {
                         Line = line.Line,
-                        Prefix = line.Line.Text.Substring(prevEnd, line.Tokens[i].b - prevEnd),
-                        Value = line.Line.Text.Substring(line.Tokens[i].b, line.Tokens[i].a),
+                        Prefix = line.Line.Text.Substring(prevEnd, line.Tokens[i].Start - prevEnd),
+                        Value = line.Line.Text.Substring(line.Tokens[i].Start, line.Tokens[i].Length),
                         IsFirstToken = i == 0,
                         Token = line.Tokens[i],
                         TokenIndex = i
@@ -195,12 +194,12 @@ public static class LexerExtensions
 
         public SourceCoordinates Start
         {
-            get { return new SourceCoordinates(Line?.Offset ?? 0, Token.b); }
+            get { return new SourceCoordinates(Line?.Offset ?? 0, Token.Start); }
         }
 
         public SourceCoordinates End
         {
-            get { return new SourceCoordinates(Line?.Offset ?? 0, Token.d); }
+            get { return new SourceCoordinates(Line?.Offset ?? 0, Token.End); }
         }
 
         public override string ToString() { return Prefix + Value; }
