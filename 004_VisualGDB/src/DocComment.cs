@@ -2,14 +2,14 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Plain data holder. Properties starts empty, so callers can add entries without a null check.
+/// Plain data holder. Params starts empty, so callers can add entries without a null check.
 /// </summary>
 public class DocComment
 {
-	public string Name;
-	public string Path;
-	public string Version;
-	public string Author;
+	public string Brief;
+	public string RawText;
+	public string NonRequired;
+	public string Returns;
 
-	public Dictionary<string, string> Properties = new Dictionary<string, string>();
+	public Dictionary<string, string> Params = new Dictionary<string, string>();
 }

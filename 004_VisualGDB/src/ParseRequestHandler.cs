@@ -1423,13 +1423,13 @@ public class ParseRequestHandler : IParseRequestHandler
 									switch (file.CodeSense.Host.Settings.ArgumentHints.CommentVerbosityLevel)
 									{
 										case CppLanguageServiceSettings.CommentVerbosityLevel.Brief:
-											documentation = comment.Name;
+											documentation = comment.Brief;
 											break;
 										case CppLanguageServiceSettings.CommentVerbosityLevel.Extended:
-											documentation = (comment.Name + "\n\n" + comment.Version + "\n" + comment.Author).Trim();
+											documentation = (comment.Brief + "\n\n" + comment.NonRequired + "\n" + comment.Returns).Trim();
 											break;
 										case CppLanguageServiceSettings.CommentVerbosityLevel.Full:
-											documentation = comment.Path;
+											documentation = comment.RawText;
 											break;
 									}
 								}
