@@ -46,9 +46,9 @@ public static class LexerExtensions
             int skip = 0;
             if (!started)
             {
-                // Lines that end before startOffset are skipped without being lexed, so the lexer
-                // state is not carried through them.
-                if (startOffset > end)
+                // Lines that end before startOffset (past their line break) are skipped without
+                // being lexed, so the lexer state is not carried through them.
+                if (startOffset > end || (startOffset == end && text[end - 1] == '\n'))
                     continue;
                 // Example: a line at offset 10 with startOffset 14 gives skip 4. The lexer then
                 // sees the line from its fifth character on.

@@ -1,0 +1,104 @@
+using System.Linq;
+using Xunit;
+
+public class CodeSenseTests
+{
+    static string[] Texts(string line, Lexer2.Token[] tokens)
+    {
+        return tokens.Select(t => t.Type + ":" + t.GetText(line)).ToArray();
+    }
+
+    [Fact]
+    public void LexerSplitsALineIntoTypedTokens()
+    {
+        var lexer = new Lexer2(null, null, false);
+        var state = Lexer2.TokenType.Whitespace;
+        string line = "if (p->count >= 10) return \"a\\\"b\"; // done";
+        Assert.Equal(new[] {
+            "Keyword:if", "Bracket:(", "Identifier:p", "Operator:->", "Identifier:count", "Operator:>=", "Identifier:10", "Bracket:)",
+            "Keyword:return", "StringLiteral:\"a\\\"b\"", "Operator:;", "Comment:// done" }, Texts(line, lexer.Tokenize(line, ref state, 0)));
+        Assert.Equal(Lexer2.TokenType.Whitespace, state);
+    }
+
+    [Fact]
+    public void LexerCarriesABlockCommentToTheNextLine()
+    {
+        var lexer = new Lexer2(null, null, false);
+        var state = Lexer2.TokenType.Whitespace;
+        Assert.Equal(new[] { "Identifier:x", "Comment:/* open" }, Texts("x /* open", lexer.Tokenize("x /* open", ref state, 0)));
+        Assert.Equal(Lexer2.TokenType.Comment, state);
+        Assert.Equal(new[] { "Comment:still */", "Identifier:y" }, Texts("still */ y", lexer.Tokenize("still */ y", ref state, 0)));
+        Assert.Equal(Lexer2.TokenType.Whitespace, state);
+    }
+
+    [Fact]
+    public void LexerReadsIncludeDirectivesAndMacros()
+    {
+        var lexer = new Lexer2(new System.Collections.Generic.Dictionary<string, int> { { "DEBUG", 1 } }, null, false);
+        var state = Lexer2.TokenType.Whitespace;
+        string include = "# include <stdio.h>";
+        Assert.Equal(new[] { "PreprocessorDirective:# include", "IncludeDirectiveArgument:<stdio.h>" }, Texts(include, lexer.Tokenize(include, ref state, true)));
+        Assert.Equal(new[] { "PreprocessorDirective:#", "Identifier:include", "IncludeDirectiveArgument:<stdio.h>" }, Texts(include, lexer.Tokenize(include, ref state, false)));
+        string ifdef = "#if DEBUG > 0";
+        Assert.Equal(new[] { "PreprocessorDirective:#if", "PreprocessorMacro:DEBUG", "Operator:>", "Identifier:0" }, Texts(ifdef, lexer.Tokenize(ifdef, ref state, 0)));
+    }
+
+    [Fact]
+    public void SplitLinesFollowsContinuedDirectives()
+    {
+        var lexer = new Lexer2(null, null, false);
+        string text = "#define A \\\n  1\nint b;\n";
+        var lines = lexer.SplitLines(text, 0).ToArray();
+        // The first line ends with a backslash, the second does not, so enumeration stops there.
+        Assert.Equal(2, lines.Length);
+        Assert.True(lines[0].Line.IsTerminated);
+        Assert.False(lines[1].Line.IsTerminated);
+
+        var all = lexer.SplitLines(text, 0, text.Length).ToArray();
+        var tokens = lexer.EnumerateTokens(all, trimTrivia: true, skipDirectives: true).ToArray();
+        Assert.Equal(new[] { "int", "b", ";" }, tokens.Select(t => t.Value).ToArray());
+        Assert.Equal(" ", tokens[1].Prefix);
+        Assert.Equal(new ZalmeZa.Editor.Coordinates.SourceCoordinates(2, 4), tokens[1].Start);
+    }
+
+    [Fact]
+    public void SplitLinesStartsAtTheLineHoldingTheOffset()
+    {
+        var lexer = new Lexer2(null, null, false);
+        string text = "a;\nb c\n";
+        var lines = lexer.SplitLines(text, 5, text.Length).ToArray();
+        // Lexing starts at offset 5 ("c"), and offsets of the tokens still count from the line start.
+        Assert.Equal("c", lines[0].Tokens.Single().GetText(lines[0].Line.Text));
+        // An offset at the very start of a line begins with that line, not with the end of the one before.
+        lines = lexer.SplitLines(text, 3, text.Length).ToArray();
+        Assert.Equal(new[] { "b", "c" }, lines[0].Tokens.Select(t => t.GetText(lines[0].Line.Text)).ToArray());
+        // At the end of a last line without a line break, that line is still returned.
+        Assert.Single(lexer.SplitLines("x", 1).ToArray());
+    }
+
+    [Fact]
+    public void TokenizerPairsBracketsAndReportsUnbalancedOnes()
+    {
+        var tokenizer = new Tokenizer(new Settings());
+        bool error = false;
+        var tokens = tokenizer.TokenizeString("f(a[1], 'x y');", ref error, false, true);
+        Assert.False(error);
+        Assert.Equal(new[] { "f", "(", "a", "[", "1", "]", ",", "x y", ")", ";" }, tokens.Select(t => t.Text).ToArray());
+        Assert.Equal(8, tokens[1].PairIndex);
+        Assert.Equal(5, tokens[3].PairIndex);
+        // The search steps over a paired bracket's contents, so the comma inside f(...) is found
+        // only when the search starts inside the brackets.
+        Assert.Equal(-1, Tokenizer.FindText(tokens, 0, tokens.Length - 1, ","));
+        Assert.Equal(6, Tokenizer.FindText(tokens, 2, tokens.Length - 1, ","));
+
+        tokenizer.TokenizeString("g(x]", ref error, false, true);
+        Assert.True(error);
+    }
+
+    class Settings : Tokenizer.ITokenizerSettings
+    {
+        public string WordChars { get { return "abcdefghijklmnopqrstuvwxyz0123456789_"; } }
+        public string OpenBrackets { get { return "([{"; } }
+        public string CloseBrackets { get { return ")]}"; } }
+    }
+}
