@@ -17,7 +17,7 @@ internal class BreakpointErrorEvent2 : ProgramScopedSyncEvent, IDebugBreakpointE
         m_breakpoint = breakpoint;
     }
 
-    public override Type InterfaceType { get { return typeof(IDebugBreakpointErrorEvent2); } }
+    public override Type EventInterface { get { return typeof(IDebugBreakpointErrorEvent2); } }
 
     // Retrieves the breakpoint that failed
     public int GetErrorBreakpoint(out IDebugErrorBreakpoint2 breakpoint)

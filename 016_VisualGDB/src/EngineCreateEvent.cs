@@ -24,5 +24,5 @@ internal class EngineCreateEvent : ProgramScopedSyncEvent, IDebugEngineCreateEve
         return VSConstants.S_OK;
     }
 
-    public override Type InterfaceType { get { return typeof(IDebugEngineCreateEvent2); } }
+    public override Type EventInterface { get { return typeof(IDebugEngineCreateEvent2); } }
 }

@@ -22,7 +22,7 @@ internal class ExceptionEvent : StopScopedEvent, IDebugExceptionEvent2
         m_context = context;
     }
 
-    public override Type InterfaceType { get { return typeof(IDebugExceptionEvent2); } }
+    public override Type EventInterface { get { return typeof(IDebugExceptionEvent2); } }
 
     public int CanPassToDebuggee()
     {

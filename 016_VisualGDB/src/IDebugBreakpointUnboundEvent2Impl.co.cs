@@ -18,7 +18,7 @@ class BreakpointUnboundEvent : ImmediateProgramEvent, IDebugBreakpointUnboundEve
         m_bs = breakpoint;
     }
 
-    public override Type InterfaceType { get { return typeof(IDebugBreakpointUnboundEvent2); } }
+    public override Type EventInterface { get { return typeof(IDebugBreakpointUnboundEvent2); } }
 
     // Get the breakpoint that was unbound by this event
     public int GetBreakpoint (out IDebugBoundBreakpoint2 ppBP)

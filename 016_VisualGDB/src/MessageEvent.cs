@@ -14,7 +14,7 @@ internal partial class MessageEvent : ProgramScopedSyncEvent, IDebugMessageEvent
     {
     }
 
-    public override Type InterfaceType { get { return typeof(IDebugMessageEvent2); } }
+    public override Type EventInterface { get { return typeof(IDebugMessageEvent2); } }
 
     // Retrieves a message to be displayed to the end user
     public int GetMessage(enum_MESSAGETYPE[] pMessageType, out string pbstrMessage, out uint pdwType, out string pbstrHelpFileName, out uint pdwHelpId)

@@ -16,7 +16,7 @@ class MultiBreakpointBoundEvent : ImmediateProgramEvent, IDebugBreakpointBoundEv
         m_owner = owner;
         m_bs = bs;
     }
-    public override Type InterfaceType { get { return typeof(IDebugBreakpointBoundEvent2); } }
+    public override Type EventInterface { get { return typeof(IDebugBreakpointBoundEvent2); } }
 
     // Get the breakpoints bound by this event
     public int EnumBoundBreakpoints(out IEnumDebugBoundBreakpoints2 ppEnum)

@@ -17,7 +17,7 @@ internal class PendingBreakpointBoundEvent : ProgramScopedSyncEvent, IDebugBreak
         m_bp = bp;
     }
 
-    public override Type InterfaceType { get { return typeof(IDebugBreakpointBoundEvent2); } }
+    public override Type EventInterface { get { return typeof(IDebugBreakpointBoundEvent2); } }
 
     // Enumerates the bound breakpoints that are bound to an individual location
     public int EnumBoundBreakpoints(out IEnumDebugBoundBreakpoints2 ppEnum)

@@ -2,7 +2,7 @@ using MeldeTia.Settings;
 
 namespace AIEngineVSHost
 {
-	[Page("Editor/Review")]
+	[ClassLabel("Editor/Review")]
 	public class ChangeReviewPreferences
 	{
 		public YesNoAsk ConfirmAllOnSave;

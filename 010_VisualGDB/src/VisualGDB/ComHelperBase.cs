@@ -1,0 +1,98 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace VisualGDB
+{
+    /// <summary>
+    /// Base of the objects handed to the IDE over COM (debug engine objects, editor factories,
+    /// document data). Its nested classes implement the IEnumXxx pattern of the debugger
+    /// interfaces; a subclass forwards each interface member to the method of the same name.
+    /// </summary>
+    [ComVisible(true)]
+    public class ComHelperBase
+    {
+        public abstract class EnumeratorBase<T, TEnum> : ComHelperBase where T : class where TEnum : class
+        {
+            private uint m_Position;
+
+            protected abstract T[] Items { get; }
+
+            /// <summary>
+            /// Copies up to celt items from the current position. S_FALSE (1) when fewer were
+            /// left than asked for.
+            /// </summary>
+            public int Next(uint celt, T[] rgelt, ref uint pceltFetched)
+            {
+                T[] items = Items;
+                uint fetched = 0;
+                while (fetched < celt && m_Position < items.Length)
+                    rgelt[fetched++] = items[m_Position++];
+                pceltFetched = fetched;
+                return fetched == celt ? 0 : 1;
+            }
+
+            public int Skip(uint celt)
+            {
+                uint count = (uint)Items.Length;
+                if (m_Position + celt > count)
+                {
+                    m_Position = count;
+                    return 1;
+                }
+                m_Position += celt;
+                return 0;
+            }
+
+            public int Reset()
+            {
+                m_Position = 0;
+                return 0;
+            }
+
+            /// <summary>
+            /// The copy holds the same items and starts at the same position.
+            /// </summary>
+            public int Clone(out TEnum ppEnum)
+            {
+                ppEnum = (TEnum)MemberwiseClone();
+                return 0;
+            }
+
+            public int GetCount(out uint pcelt)
+            {
+                pcelt = (uint)Items.Length;
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// Enumerates the array in b, handing each element out as T.
+        /// </summary>
+        public class c<T, TSource, TEnum> : EnumeratorBase<T, TEnum> where T : class where TSource : T where TEnum : class
+        {
+            public TSource[] b;
+
+            protected override T[] Items => b == null ? new T[0] : Array.ConvertAll(b, x => (T)x);
+        }
+
+        /// <summary>
+        /// Enumerates the one object in a (nothing when it is null).
+        /// </summary>
+        public class d<T, TEnum> : EnumeratorBase<T, TEnum> where T : class where TEnum : class
+        {
+            public T a;
+
+            protected override T[] Items => a == null ? new T[0] : new[] { a };
+        }
+
+        /// <summary>
+        /// Enumerates the one object in b (nothing when it is null).
+        /// </summary>
+        public class e<T, TEnum> : EnumeratorBase<T, TEnum> where T : class where TEnum : class
+        {
+            public T b;
+
+            protected override T[] Items => b == null ? new T[0] : new[] { b };
+        }
+    }
+}
