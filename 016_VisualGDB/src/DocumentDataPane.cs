@@ -118,7 +118,7 @@ public abstract class DocumentDataPane : WindowPane, IOleCommandTarget, IVsPersi
 		}
 		catch (System.Exception ex)
 		{
-			ErrorReporter.n1(ex);
+			ErrorReporter.ReportException(ex);
 			return -2147467259;
 		}
 	}
