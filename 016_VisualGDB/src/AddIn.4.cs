@@ -397,7 +397,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 	private class AndroidSettings : CommandBase3
 	{
-		public AndroidSettings(AddIn parent) : base(parent, CommandType.ToolstripMenu, true, CommandGroup.AndroidSettings, null) { }
+		public AndroidSettings(AddIn parent) : base(parent, CommandPlacement.ToolstripMenu, true, CommandGroup.AndroidSettings, null) { }
 
 		public override void Execute()
 		{
@@ -407,7 +407,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 	private class AndroidFrameworks : CommandBase3
 	{
-		public AndroidFrameworks(AddIn parent) : base(parent, CommandType.ToolstripMenu, true, CommandGroup.AndroidFrameworks, null) { }
+		public AndroidFrameworks(AddIn parent) : base(parent, CommandPlacement.ToolstripMenu, true, CommandGroup.AndroidFrameworks, null) { }
 
 		public override void Execute()
 		{
@@ -417,7 +417,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 	private class AndroidCompatCenter : CommandBase3
 	{
-		public AndroidCompatCenter(AddIn parent) : base(parent, CommandType.ToolstripMenu, true, CommandGroup.AndroidCompatCenter, null) { }
+		public AndroidCompatCenter(AddIn parent) : base(parent, CommandPlacement.ToolstripMenu, true, CommandGroup.AndroidCompatCenter, null) { }
 
 		public override void Execute()
 		{
@@ -427,7 +427,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 	private class AndroidSDKManager : CommandBase3
 	{
-		public AndroidSDKManager(AddIn parent) : base(parent, CommandType.ToolstripMenu, true, CommandGroup.AndroidSDKManager, null) { }
+		public AndroidSDKManager(AddIn parent) : base(parent, CommandPlacement.ToolstripMenu, true, CommandGroup.AndroidSDKManager, null) { }
 
 		public override void Execute()
 		{
@@ -437,7 +437,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 	private class AndroidAVDManager : CommandBase3
 	{
-		public AndroidAVDManager(AddIn parent) : base(parent, CommandType.ToolstripMenu, true, CommandGroup.AndroidAVDManager, null) { }
+		public AndroidAVDManager(AddIn parent) : base(parent, CommandPlacement.ToolstripMenu, true, CommandGroup.AndroidAVDManager, null) { }
 
 		public override void Execute()
 		{
@@ -463,8 +463,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		protected abstract void DoExecuteOrThrowException(AndroidLauncher launcher, ProjectSettingsFileInfo settingsFile);
 
-		protected AndroidLaunchCommandBase(AddIn parent, NamedCommand command, string menuGUID) : base(parent, CommandType.BeforeCompile, true, command, menuGUID) { }
-		protected AndroidLaunchCommandBase(AddIn parent, CommandGroup ctype, string menuGUID) : base(parent, CommandType.BeforeCompile, true, ctype, menuGUID) { }
+		protected AndroidLaunchCommandBase(AddIn parent, NamedCommand command, string menuGUID) : base(parent, CommandPlacement.BeforeCompile, true, command, menuGUID) { }
+		protected AndroidLaunchCommandBase(AddIn parent, CommandGroup ctype, string menuGUID) : base(parent, CommandPlacement.BeforeCompile, true, ctype, menuGUID) { }
 
 		public override void Execute()
 		{
@@ -572,7 +572,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		public const string CommandText = "Debug Android App";
 
-		public AndroidDebug(AddIn parent) : base(parent, CommandType.BeforeCompile, true, CommandGroup.AndroidDebug, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}") { }
+		public AndroidDebug(AddIn parent) : base(parent, CommandPlacement.BeforeCompile, true, CommandGroup.AndroidDebug, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}") { }
 
 		public override void Execute()
 		{
@@ -597,7 +597,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 	private class AndroidDebugStartup : CommandBase3
 	{
-		public AndroidDebugStartup(AddIn parent) : base(parent, CommandType.BeforeCompile, true, NamedCommand.DebugAndroidAppStartup, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
+		public AndroidDebugStartup(AddIn parent) : base(parent, CommandPlacement.BeforeCompile, true, NamedCommand.DebugAndroidAppStartup, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
 		{
 			Checked = ServiceLocator.Instance.GetGlobalSettings().Android.Debug.DebugAppStartup;
 		}
@@ -611,7 +611,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 	private class AndroidDisableSourceQuery : CommandBase3
 	{
-		public AndroidDisableSourceQuery(AddIn parent) : base(parent, CommandType.BeforeCompile, true, NamedCommand.DoNotQuerySourcePaths, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
+		public AndroidDisableSourceQuery(AddIn parent) : base(parent, CommandPlacement.BeforeCompile, true, NamedCommand.DoNotQuerySourcePaths, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
 		{
 			Checked = ServiceLocator.Instance.GetGlobalSettings().Android.Debug.DoNotQueryAllSourceFiles;
 		}
@@ -625,7 +625,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 	private class AndroidDebugDeployed : CommandBase3
 	{
-		public AndroidDebugDeployed(AddIn parent) : base(parent, CommandType.BeforeCompile, true, NamedCommand.DebugDeployedApp, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
+		public AndroidDebugDeployed(AddIn parent) : base(parent, CommandPlacement.BeforeCompile, true, NamedCommand.DebugDeployedApp, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
 		{
 			Checked = ServiceLocator.Instance.GetGlobalSettings().Android.Debug.DebugDeployedApp;
 		}
@@ -639,7 +639,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 	private class AndroidViewLog : CommandBase3
 	{
-		public AndroidViewLog(AddIn parent) : base(parent, CommandType.ToolstripMenu, true, CommandGroup.AndroidViewLog, null) { }
+		public AndroidViewLog(AddIn parent) : base(parent, CommandPlacement.ToolstripMenu, true, CommandGroup.AndroidViewLog, null) { }
 
 		public override void Execute()
 		{
@@ -666,7 +666,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 	private class OpenAndroidFileManager : CommandBase3
 	{
-		public OpenAndroidFileManager(AddIn parent) : base(parent, CommandType.ToolstripMenu, true, CommandGroup.OpenAndroidFileManager, null) { }
+		public OpenAndroidFileManager(AddIn parent) : base(parent, CommandPlacement.ToolstripMenu, true, CommandGroup.OpenAndroidFileManager, null) { }
 
 		public override void Execute()
 		{
@@ -693,7 +693,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 	private class AndroidOpenShell : CommandBase3
 	{
-		public AndroidOpenShell(AddIn parent) : base(parent, CommandType.ToolstripMenu, true, CommandGroup.AndroidOpenShell, null) { }
+		public AndroidOpenShell(AddIn parent) : base(parent, CommandPlacement.ToolstripMenu, true, CommandGroup.AndroidOpenShell, null) { }
 
 		public override void Execute()
 		{
@@ -730,7 +730,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		public const string CommandText = "Start Debugging with GDB";
 
-		public LaunchGDBProject(AddIn parent) : base(parent, CommandType.Debug, false, CommandGroup.LaunchGDBProject, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}") { }
+		public LaunchGDBProject(AddIn parent) : base(parent, CommandPlacement.Debug, false, CommandGroup.LaunchGDBProject, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}") { }
 
 		public override void Execute()
 		{
@@ -747,7 +747,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 	public class RecordIntegrationTest : CommandBase3
 	{
-		public RecordIntegrationTest(AddIn parent) : base(parent, CommandType.IntegrationTest, false, CommandGroup.RecordIntegrationTest, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}") { }
+		public RecordIntegrationTest(AddIn parent) : base(parent, CommandPlacement.IntegrationTest, false, CommandGroup.RecordIntegrationTest, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}") { }
 
 		public override void Execute()
 		{

@@ -293,33 +293,33 @@ internal partial class AddIn : StartupProjectController, IDisposable
     private class ShowCppEngineStatus : CommandBase3
     {
         public ShowCppEngineStatus(AddIn parent)
-            : base(parent, CommandBase3.CommandCategory.Tools, false, CommandGroup.ShowCppEngineStatus, null)
+            : base(parent, CommandBase3.CommandPlacement.Tools, false, CommandGroup.ShowCppEngineStatus, null)
         {
         }
 
         public override void Execute()
         {
-            Parent.cppEngineStatusWindow.ActivateWindow((ClangIntellISenseDiagnosticsToolControl control) => control.UpdateDataContext(), ToolWindowActivationMode.Activate);
+            Instance.cppEngineStatusWindow.ActivateWindow((ClangIntellISenseDiagnosticsToolControl control) => control.UpdateDataContext(), ToolWindowActivationMode.Activate);
         }
     }
 
     private class ShowDiagnosticsConsole : CommandBase3
     {
         public ShowDiagnosticsConsole(AddIn parent)
-            : base(parent, CommandBase3.CommandCategory.Tools, false, CommandGroup.ShowDiagnosticsConsole, null)
+            : base(parent, CommandBase3.CommandPlacement.Tools, false, CommandGroup.ShowDiagnosticsConsole, null)
         {
         }
 
         public override void Execute()
         {
-            Parent.diagnosticsWindow.ActivateWindow(null, ToolWindowActivationMode.Activate);
+            Instance.diagnosticsWindow.ActivateWindow(null, ToolWindowActivationMode.Activate);
         }
     }
 
     private class ExportProjectTemplate : CommandBase3
     {
         public ExportProjectTemplate(AddIn parent)
-            : base(parent, CommandBase3.CommandCategory.Project, false, CommandGroup.ExportProjectTemplate, null)
+            : base(parent, CommandBase3.CommandPlacement.Project, false, CommandGroup.ExportProjectTemplate, null)
         {
         }
 
@@ -345,7 +345,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 if (!EditionGate.IsAvailable(EditionGate.Feature.ProjectTemplateExport, false))
                     throw new Exception("This feature requires the Custom edition or higher");
 
-                if (!SaveUnsavedProjects(Parent.Dte2))
+                if (!SaveUnsavedProjects(Instance.Dte2))
                     return;
 
                 ServiceLocator.ShowDialog(new TemplateExportWindow());

@@ -133,7 +133,7 @@ public enum LineKind
     Mixed = 5,
 }
 
-public enum VisibilityScope
+public enum SymbolVisibilityScope
 {
     None = 0,
     Private = 1,
