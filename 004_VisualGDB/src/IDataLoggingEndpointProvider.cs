@@ -1,4 +1,4 @@
 /// <summary>
 /// Handlers get the session, a string and a data object.
 /// </summary>
-public delegate void SessionEventHandler(ResponseSession session, string text, j91 data);
+public delegate void SessionEventHandler(ResponseSession session, string text, ICommandSource data);

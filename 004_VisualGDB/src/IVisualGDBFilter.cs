@@ -1,7 +1,5 @@
 using System;
 
-public delegate void RecordUpdatedHandler(ResponseSession context, GdbEventTarget project, GdbStreamKind toolchain, string status, object sender, DateTime t);
-
 public delegate void ValueChangedHandler(string s, SwitchState c);
 
 /// <summary>

@@ -3,10 +3,6 @@ using System.Windows.Forms;
 using MeldeTia.Tasks;
 
 /// <summary>
-/// Raised with the session the selected item belongs to, plus the event data.
-/// </summary>
-public delegate void ItemSelectedHandler(ResponseSession session, ItemEventArgs args);
-/// <summary>
 /// Reports a range from start to end for the item at index, out of count items.
 /// </summary>
 public delegate void BoundsChangedHandler(int index, int count, long start, long end);

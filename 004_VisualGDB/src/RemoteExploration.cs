@@ -37,4 +37,3 @@ public interface IStateApplier
 	void Apply(SearchResultNode node, bool firstFlag, bool secondFlag);
 }
 
-public delegate void ProgressCallback(ResponseSession source, int severity, string msg);

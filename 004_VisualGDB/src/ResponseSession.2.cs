@@ -3,8 +3,44 @@ using System.Threading;
 
 public partial class ResponseSession : ILineListener, IDisposable
 {
+    private abstract class CollectorBase : CommandState
+    {
+        public object State
+        {
+            get { return Context; }
+            set { Context = value; }
+        }
+
+        public abstract EventWaitHandle CompletionEvent { get; }
+        public abstract string[] OutputLines { get; }
+        public abstract void ReportProgress(string text);
+        /// <summary>
+        /// Releases whoever waits for the command, with or without its result.
+        /// </summary>
+        public abstract void Signal();
+
+        public override string[] Lines => OutputLines;
+        public override EventWaitHandle Completion => CompletionEvent;
+
+        public override void Cancel()
+        {
+            Signal();
+        }
+
+        public override void Fail(string message)
+        {
+            ReportProgress(message);
+            Signal();
+        }
+    }
+
     private partial class SingleResponseCollector : CollectorBase
     {
+        private ManualResetEvent _resultReady;
+        private CommandResult _result;
+        private bool _keepPlainLines;
+        private CommandChannel _channel;
+
         /// <summary>
         /// Reuses the collector for a new command: the event is reset before the result is
         /// replaced, so a waiter cannot pick up the stale result.
@@ -36,13 +72,13 @@ public partial class ResponseSession : ILineListener, IDisposable
             // output.
             if (line[0] == '^')
             {
-                _result.ResultRecord = line;
+                _result.ResultLine = line;
                 _resultReady.Set();
                 return;
             }
             if (line[0] == '~')
             {
-                _result.ConsoleLines.Add(KeyValueSplitter.Unescape(line.Substring(1)));
+                _result.ConsoleOutput.Add(KeyValueSplitter.Unescape(line.Substring(1)));
                 return;
             }
             if (line[0] == '@')
@@ -52,7 +88,7 @@ public partial class ResponseSession : ILineListener, IDisposable
             }
             // Lines with no recognized prefix are kept only when the caller asked for them.
             if (_keepPlainLines)
-                _result.ConsoleLines.Add(line);
+                _result.ConsoleOutput.Add(line);
         }
 
         public override EventWaitHandle CompletionEvent => _resultReady;
@@ -65,7 +101,7 @@ public partial class ResponseSession : ILineListener, IDisposable
             return result;
         }
 
-        public override string[] OutputLines => _result?.ConsoleLines?.ToArray();
+        public override string[] OutputLines => _result?.ConsoleOutput?.ToArray();
 
         public override void Finish()
         {
@@ -85,6 +121,13 @@ public partial class ResponseSession : ILineListener, IDisposable
 
     private partial class IndexedResponseCollector : CollectorBase
     {
+        private ManualResetEvent _resultsReady;
+        private CommandResult[] _results;
+        private ulong _firstToken;
+        private uint _count;
+        private ulong _lastToken;
+        private uint _completedCount;
+
         public IndexedResponseCollector(ulong firstToken, uint count)
         {
             _resultsReady = new ManualResetEvent(false);
@@ -129,10 +172,10 @@ public partial class ResponseSession : ILineListener, IDisposable
                 bool allDone = false;
                 // A duplicate result record for the same token is stored but not counted twice, so
                 // completion fires only once.
-                if (_results[index].ResultRecord == null)
+                if (_results[index].ResultLine == null)
                     allDone = ++_completedCount == _count;
 
-                _results[index].ResultRecord = rest;
+                _results[index].ResultLine = rest;
                 if (allDone)
                 {
                     _resultsReady.Set();
@@ -140,7 +183,7 @@ public partial class ResponseSession : ILineListener, IDisposable
                 }
             }
             else if (line[0] == '~')
-                _results[index].ConsoleLines.Add(KeyValueSplitter.Unescape(line.Substring(1)));
+                _results[index].ConsoleOutput.Add(KeyValueSplitter.Unescape(line.Substring(1)));
         }
 
         public CommandResult[] TakeResults()

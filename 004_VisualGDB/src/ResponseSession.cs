@@ -4,8 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 
-using VisualGDBExtensibility;
-using VisualGDBExpressions;
+using static MiOutput;
 
 public partial class ResponseSession : ILineListener, IDisposable
 {

@@ -412,22 +412,6 @@ public interface IResourceProvider
 /// </summary>
 public delegate void StatusChangedHandler<TSender>(TSender sender, string status, object data);
 
-public struct RegexPatterns
-{
-    public SerializableRegex Pattern1;
-    public SerializableRegex Pattern2;
-    public SerializableRegex Pattern3;
-    public SerializableRegex Pattern4;
-    public SerializableRegex Pattern5;
-    public SerializableRegex Pattern6;
-    public SerializableRegex Pattern7;
-    public SerializableRegex Pattern8;
-    public SerializableRegex Pattern9;
-    public SerializableRegex Pattern10;
-    public SerializableRegex Pattern11;
-    public string Label;
-}
-
 public interface ICoordinateResolver
 {
     object Context { get; }

@@ -1,0 +1,33 @@
+using System;
+
+/// <summary>
+/// Runs an action when disposed; also helpers to dispose fields safely.
+/// </summary>
+public class ActionDisposable : IDisposable
+{
+    private Action action;
+
+    public ActionDisposable(Action action)
+    {
+        this.action = action;
+    }
+
+    /// <summary>
+    /// The action runs once, however often Dispose is called.
+    /// </summary>
+    public void Dispose()
+    {
+        Action toRun = System.Threading.Interlocked.Exchange(ref action, null);
+        toRun?.Invoke();
+    }
+
+    /// <summary>
+    /// Disposes the object the reference holds, if any, and sets the reference to null first, so
+    /// no other reader sees an object being disposed.
+    /// </summary>
+    public static void DisposeAndClear<T>(ref T obj) where T : class
+    {
+        T value = System.Threading.Interlocked.Exchange(ref obj, null);
+        (value as IDisposable)?.Dispose();
+    }
+}

@@ -1,0 +1,1 @@
+public delegate void BreakpointChangeHandler(ResponseSession session, StopContext context);

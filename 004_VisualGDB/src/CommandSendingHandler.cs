@@ -1,0 +1,1 @@
+public delegate void CommandSendingHandler(ResponseSession session, ExecutionState2 state);

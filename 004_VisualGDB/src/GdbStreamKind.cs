@@ -1,0 +1,18 @@
+/// <summary>
+/// The kind of a line in the GDB session log.
+/// </summary>
+public enum GdbStreamKind
+{
+    Console = 0,
+    TargetOutput = 1,
+    Log = 2,
+    Result = 3,
+    AsyncExec = 4,
+    Notification = 5,
+    Malformed = 6,
+    Internal = 7,
+    Notice = 8,
+    Warning = 9,
+    Error = 10,
+    Debug = 11,
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Answers GDB's questions about loading shared-library symbols; while one is set, GDB stops on
+/// library events and loads no symbols on its own.
+/// </summary>
+public interface IPromptHandler
+{
+}

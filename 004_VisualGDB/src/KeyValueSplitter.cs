@@ -1,0 +1,77 @@
+using System.Globalization;
+using System.Text;
+
+/// <summary>
+/// String helpers for the text that GDB and the tools exchange.
+/// </summary>
+public static class KeyValueSplitter
+{
+    /// <summary>
+    /// Turns a C string literal as GDB/MI prints it ("text\n" with its quotes) into its text. Text
+    /// that does not start with a quote is returned unchanged; a missing closing quote ends the
+    /// text at the end of the input.
+    /// </summary>
+    public static string Unescape(string text)
+    {
+        if (text == null || text.Length == 0 || text[0] != '"')
+            return text;
+
+        StringBuilder result = new StringBuilder(text.Length);
+        for (int i = 1; i < text.Length; i++)
+        {
+            char c = text[i];
+            if (c == '"')
+                break;
+            if (c != '\\' || i + 1 >= text.Length)
+            {
+                result.Append(c);
+                continue;
+            }
+
+            c = text[++i];
+            switch (c)
+            {
+                case 'n': result.Append('\n'); break;
+                case 't': result.Append('\t'); break;
+                case 'r': result.Append('\r'); break;
+                case 'a': result.Append('\a'); break;
+                case 'b': result.Append('\b'); break;
+                case 'f': result.Append('\f'); break;
+                case 'v': result.Append('\v'); break;
+                case 'e': result.Append('\x1b'); break;
+                default:
+                    if (c >= '0' && c <= '7')
+                    {
+                        // Up to three octal digits give one byte value.
+                        int value = 0, digits = 0;
+                        while (digits < 3 && i < text.Length && text[i] >= '0' && text[i] <= '7')
+                        {
+                            value = value * 8 + (text[i] - '0');
+                            i++;
+                            digits++;
+                        }
+                        i--;
+                        result.Append((char)value);
+                    }
+                    else
+                        result.Append(c);
+                    break;
+            }
+        }
+        return result.ToString();
+    }
+
+    /// <summary>
+    /// Parses an unsigned number, hexadecimal with a 0x prefix or decimal.
+    /// </summary>
+    public static bool ParseULong(string text, out ulong value)
+    {
+        value = 0;
+        if (text == null)
+            return false;
+        text = text.Trim();
+        if (text.StartsWith("0x") || text.StartsWith("0X"))
+            return ulong.TryParse(text.Substring(2), NumberStyles.HexNumber, null, out value);
+        return ulong.TryParse(text, out value);
+    }
+}

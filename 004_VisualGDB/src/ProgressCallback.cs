@@ -1,0 +1,1 @@
+public delegate void ProgressCallback(ResponseSession source, int severity, string msg);
