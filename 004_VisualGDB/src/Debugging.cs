@@ -69,14 +69,3 @@ public enum WatchFlags : int
     Global = 256,
     Temporary = 512,
 }
-
-public enum SessionState : int
-{
-    /// <summary>
-    /// Unknown is zero, so a default-initialized SessionState reads as Unknown.
-    /// </summary>
-    Unknown = 0,
-    Started = 1,
-    Stopped = 2,
-    Failed = 3,
-}

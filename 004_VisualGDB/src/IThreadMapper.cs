@@ -7,4 +7,9 @@ public interface IThreadMapper
     bool Refresh();
     void SelectThread(int threadId);
     void SendThreadEvents();
+    /// <summary>
+    /// The threads to show, in place of the ones GDB lists.
+    /// </summary>
+    int[] ThreadIds { get; }
+    string GetThreadName(int threadId);
 }

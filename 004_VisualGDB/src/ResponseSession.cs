@@ -100,7 +100,7 @@ public partial class ResponseSession : ILineListener, IDisposable
         get { return version; }
     }
 
-    protected virtual void DetectGdbVersion()
+    protected virtual void OnSessionStarted()
     {
         CommandResult result = ExecuteMiCapturingOutput("-gdb-version");
         if (result != null && result.Succeeded && result.ConsoleOutput.Count > 0)
@@ -231,7 +231,7 @@ public partial class ResponseSession : ILineListener, IDisposable
 
         if (waitForOutput)
             outputEvent.WaitOne(5000, false);
-        DetectGdbVersion();
+        OnSessionStarted();
         return true;
     }
 
@@ -671,7 +671,7 @@ public partial class ResponseSession : ILineListener, IDisposable
         StopContext context = new StopContext(stop.Reason, stop.Notification, RegisterRef.FromId(stop.ThreadId), sessionProvider, stop.Extra);
         int? number = stop.Notification?.Results?.GetInt("", -1);
         context.Number = number.GetValueOrDefault(-1);
-        PrepareStop(stop, context);
+        OnTargetStopped(stop, context);
 
         ExecutionState.ResumeAction action = state.TakeStopEvent();
         if (action == null)
@@ -877,7 +877,7 @@ public partial class ResponseSession : ILineListener, IDisposable
         get { return stopPending; }
     }
 
-    protected virtual void PrepareStop(ItemEventArgs stop, StopContext context)
+    protected virtual void OnTargetStopped(ItemEventArgs stop, StopContext context)
     {
         sessionProvider.Stop = stop;
         StopPreparing?.Invoke(this, context);
@@ -962,7 +962,7 @@ public partial class ResponseSession : ILineListener, IDisposable
         }
 
         ExecutionState2 executionState = new ExecutionState2 { Async = isAsync };
-        OnCommandSending(executionState);
+        OnStateCleared(executionState);
         if (executionState.PendingActions.Count > 0 && !executionState.Cancel)
         {
             new Thread(() =>
@@ -1019,7 +1019,7 @@ public partial class ResponseSession : ILineListener, IDisposable
         return succeeded;
     }
 
-    protected virtual void OnCommandSending(ExecutionState2 executionState)
+    protected virtual void OnStateCleared(ExecutionState2 executionState)
     {
         using (resumeGate.EnterThreadHold())
         {
@@ -1341,7 +1341,7 @@ public partial class ResponseSession : ILineListener, IDisposable
             }
 
             if (command.StartsWith("target ") || command.StartsWith("-target-select "))
-                OnBeforeTargetCommand();
+                OnReset();
 
             DateTime start = DateTime.Now;
             lock (executionLock)
@@ -1486,7 +1486,7 @@ public partial class ResponseSession : ILineListener, IDisposable
         }
     }
 
-    protected internal virtual void OnBeforeTargetCommand()
+    protected internal virtual void OnReset()
     {
     }
 

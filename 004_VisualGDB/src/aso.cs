@@ -1,3 +1,4 @@
+using static MiOutput;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
@@ -83,7 +84,7 @@ public abstract class GdbDebugger : ResponseSession
 
     protected GdbDebugger(RegexPatterns patterns, GDBController.GDBSettings settings) : base(patterns, settings) { }
     public RegisterSet RegisterSetKind { get { return registerSet; } }
-    public virtual bool Run(out string error) { return nb("-exec-run", false, out error); }
+    public virtual bool Run(out string error) { return ExecuteCommandQuiet("-exec-run", false, out error); }
     protected virtual void OnAttached()
     {
     }
@@ -93,7 +94,7 @@ public abstract class GdbDebugger : ResponseSession
         // stop; cleared again on failure so a later unrelated stop is not treated as one.
         if (handleFirstStop)
             firstStopPending = 1;
-        if (!nb(("-target-attach " + processId).ToString(), false, out error))
+        if (!ExecuteCommandQuiet(("-target-attach " + processId).ToString(), false, out error))
         {
             firstStopPending = 0;
             return false;
@@ -106,41 +107,41 @@ public abstract class GdbDebugger : ResponseSession
         error = null;
         // Frame 0 is selected first so the step starts from the innermost frame rather than a
         // frame chosen earlier in the UI.
-        CommandResult selectResult = ka("-stack-select-frame 0", default(CommandOptions2));
+        CommandResult selectResult = ExecuteMi("-stack-select-frame 0", default(CommandOptions2));
         if (selectResult == null)
             return false;
-        if (!selectResult.c)
+        if (!selectResult.Succeeded)
         {
-            error = selectResult.a;
+            error = selectResult.ErrorMessage;
             return false;
         }
         string threadSuffix = "";
         // When GDB accepts --thread the thread is named on the command itself; otherwise the
         // thread is selected beforehand. A threadId of -1 steps whatever thread is current.
-        if (!this.p5.ForceSingleThreadedMode && threadId != -1)
+        if (!this.Settings.ForceSingleThreadedMode && threadId != -1)
         {
-            if (this.q8.d)
+            if (this.VersionInfo.IsLldb)
                 threadSuffix = string.Format(" --thread {0}", threadId);
             else
-                s1(DebugThread.b(threadId));
+                SwitchThread(DebugThread.FromThreadId(threadId));
         }
         bool succeeded;
         switch (kind)
         {
             case StepKind.Next:
-                succeeded = this.nb("-exec-next" + threadSuffix, true, out error);
+                succeeded = this.ExecuteCommandQuiet("-exec-next" + threadSuffix, true, out error);
                 break;
             case StepKind.NextInstruction:
-                succeeded = this.nb("-exec-next-instruction" + threadSuffix, true, out error);
+                succeeded = this.ExecuteCommandQuiet("-exec-next-instruction" + threadSuffix, true, out error);
                 break;
             case StepKind.Finish:
-                succeeded = this.nb("-exec-finish" + threadSuffix, true, out error);
+                succeeded = this.ExecuteCommandQuiet("-exec-finish" + threadSuffix, true, out error);
                 break;
             case StepKind.StepInto:
-                succeeded = this.nb("-exec-step" + threadSuffix, true, out error);
+                succeeded = this.ExecuteCommandQuiet("-exec-step" + threadSuffix, true, out error);
                 break;
             case StepKind.StepInstruction:
-                succeeded = this.nb("-exec-step-instruction" + threadSuffix, true, out error);
+                succeeded = this.ExecuteCommandQuiet("-exec-step-instruction" + threadSuffix, true, out error);
                 break;
             default:
                 return false;
@@ -162,11 +163,11 @@ public abstract class GdbDebugger : ResponseSession
     NameDemangler demangler = NameDemangler.Create();
     public virtual StackFrame2[] GetStackFrames(int threadId, bool listArguments, bool withValues, int count = -1, int firstFrame = 0, CommandOptions2 options = default(CommandOptions2))
     {
-        return GetStackFramesForSelector(DebugThread.b(threadId), listArguments, withValues, count, firstFrame, options);
+        return GetStackFramesForSelector(DebugThread.FromThreadId(threadId), listArguments, withValues, count, firstFrame, options);
     }
     public virtual StackFrame2[] GetStackFramesForThread(RegisterRef threadRef, bool listArguments, bool withValues, int count = -1, int firstFrame = 0, CommandOptions2 options = default(CommandOptions2))
     {
-        return GetStackFramesForSelector(DebugThread.a(threadRef), listArguments, withValues, count, firstFrame, options);
+        return GetStackFramesForSelector(DebugThread.FromThreadRef(threadRef), listArguments, withValues, count, firstFrame, options);
     }
     protected virtual void OnFramesLoaded(StackFrame2[] frames)
     {
@@ -187,16 +188,16 @@ public abstract class GdbDebugger : ResponseSession
         {
             if (count == -1)
                 count = 100;
-            response = this.y(string.Format("-stack-list-frames {0} {1}", firstFrame, firstFrame + count - 1), thread, -1, false, false, options);
+            response = this.ExecuteFrameCommand(string.Format("-stack-list-frames {0} {1}", firstFrame, firstFrame + count - 1), thread, -1, false, false, options);
         }
         else
         {
-            response = this.y("-stack-list-frames", thread, -1, false, false, options);
+            response = this.ExecuteFrameCommand("-stack-list-frames", thread, -1, false, false, options);
         }
         List<MiInstruction> frames = null;
         bool listedOneByOne = false;
-        if (response?.a != null)
-            frames = response.a.d("stack");
+        if (response?.Results != null)
+            frames = response.Results.GetResultList("stack");
         int level;
         List<MiInstruction> singleFrame;
         ulong programCounter;
@@ -212,10 +213,10 @@ public abstract class GdbDebugger : ResponseSession
                 frames = new List<MiInstruction>();
                 for (level = 0; level < 100; level++)
                 {
-                    response = this.y(string.Format("-stack-list-frames {0} {1}", level, level), thread, -1, false, false, options);
-                    if (response == null || response.a == null)
+                    response = this.ExecuteFrameCommand(string.Format("-stack-list-frames {0} {1}", level, level), thread, -1, false, false, options);
+                    if (response == null || response.Results == null)
                         break;
-                    singleFrame = response.a.d("stack");
+                    singleFrame = response.Results.GetResultList("stack");
                     if (singleFrame == null)
                         break;
                     frames.AddRange(singleFrame);
@@ -245,14 +246,14 @@ public abstract class GdbDebugger : ResponseSession
             // firstFrame through firstFrame + frames.Count - 1.
             if (listedOneByOne || firstFrame != 0 || count != -1)
             {
-                response = this.y(string.Format("-stack-list-arguments {0} {1} {2}", printValues, firstFrame, firstFrame + frames.Count - 1), thread, -1, false, false, options);
+                response = this.ExecuteFrameCommand(string.Format("-stack-list-arguments {0} {1} {2}", printValues, firstFrame, firstFrame + frames.Count - 1), thread, -1, false, false, options);
             }
             else
             {
-                response = this.y(string.Format("-stack-list-arguments {0}", printValues), thread, -1, false, false, options);
+                response = this.ExecuteFrameCommand(string.Format("-stack-list-arguments {0}", printValues), thread, -1, false, false, options);
             }
-            if (response != null && response.b == "done" && response.a != null)
-                arguments = response.a.d("stack-args");
+            if (response != null && response.RecordClass == "done" && response.Results != null)
+                arguments = response.Results.GetResultList("stack-args");
         }
         return this.ParseFrames(frames, arguments);
     }
@@ -260,10 +261,10 @@ public abstract class GdbDebugger : ResponseSession
     {
         if (result == null)
             return null;
-        var response = this.r(result, true, false);
+        var response = this.ParseResult(result, true, false);
         if (response == null)
             return null;
-        return this.ParseFrames(response?.a.d("stack"), null);
+        return this.ParseFrames(response?.Results.GetResultList("stack"), null);
     }
     internal StackFrame2 GetFrameFromValue(MiValue value)
     {
@@ -286,45 +287,45 @@ public abstract class GdbDebugger : ResponseSession
             MiInstruction entry = frames[index];
             if (entry == null)
                 continue;
-            MiTuple tuple = entry.a as MiTuple;
+            MiTuple tuple = entry.Value as MiTuple;
             if (tuple == null)
                 continue;
             result[index] = new StackFrame2();
-            result[index].Level = tuple.f("level", -1);
-            result[index].Address = tuple.i("addr");
-            result[index].FunctionName = tuple.b("func");
+            result[index].Level = tuple.GetInt("level", -1);
+            result[index].Address = tuple.GetULong("addr");
+            result[index].FunctionName = tuple.GetString("func");
             // GDB reports "??" for an unknown function; it becomes null so ToString and
             // FormatLocation fall back to the address.
             if (result[index].FunctionName == "??")
                 result[index].FunctionName = null;
             DemangleInPlace(ref result[index].FunctionName);
-            result[index].FullName = tuple.b("fullname");
+            result[index].FullName = tuple.GetString("fullname");
             // Without a fullname the path is joined from dir and file with '/'; with no dir the
             // bare file name, possibly null, is used.
             if (result[index].FullName == null)
             {
-                string file = tuple.b("file");
-                string dir = tuple.b("dir");
+                string file = tuple.GetString("file");
+                string dir = tuple.GetString("dir");
                 if (dir == null)
                     result[index].FullName = file;
                 else
                     result[index].FullName = dir + "/" + file;
             }
-            result[index].LineNumber = tuple.f("line", -1);
+            result[index].LineNumber = tuple.GetInt("line", -1);
             // Some GDB builds report the library under "from", others under "shlibname".
-            result[index].FromLibrary = tuple.b("from");
+            result[index].FromLibrary = tuple.GetString("from");
             if (result[index].FromLibrary == null)
-                result[index].FromLibrary = tuple.b("shlibname");
+                result[index].FromLibrary = tuple.GetString("shlibname");
             result[index].Library = this.FindLibraryByName(result[index].FromLibrary);
             if (arguments == null || index >= arguments.Count)
                 continue;
             // Arguments are matched to frames by position, and the level check then drops any
             // entry whose level differs from the frame's, so a misaligned argument list leaves
             // Arguments null instead of attaching the wrong values.
-            MiTuple argumentTuple = arguments[index].a as MiTuple;
-            if (argumentTuple == null || argumentTuple.f("level", -1) != result[index].Level)
+            MiTuple argumentTuple = arguments[index].Value as MiTuple;
+            if (argumentTuple == null || argumentTuple.GetInt("level", -1) != result[index].Level)
                 continue;
-            IEnumerable<MiValue> argumentValues = argumentTuple.e("args");
+            IEnumerable<MiValue> argumentValues = argumentTuple.GetList("args");
             if (argumentValues == null)
                 continue;
             result[index].Arguments = new List<StackFrame2.FrameArgument>();
@@ -333,7 +334,7 @@ public abstract class GdbDebugger : ResponseSession
                 MiTuple argument = argumentValue as MiTuple;
                 if (argument == null)
                     continue;
-                result[index].Arguments.Add(new StackFrame2.FrameArgument { Name = argument.b("name"), Value = argument.b("value") });
+                result[index].Arguments.Add(new StackFrame2.FrameArgument { Name = argument.GetString("name"), Value = argument.GetString("value") });
             }
         }
         return result;
@@ -341,11 +342,11 @@ public abstract class GdbDebugger : ResponseSession
     protected override void OnSessionStarted()
     {
         base.OnSessionStarted();
-        this.p6("-gdb-set disassembly-flavor intel", default(CommandOptions2));
+        this.ExecuteMi("-gdb-set disassembly-flavor intel", default(CommandOptions2));
         // Demangling inside GDB is turned off in that case so names arrive mangled and are
         // demangled here instead.
-        if (!this.q8.d)
-            this.ka("-gdb-set print demangle off", default(CommandOptions2));
+        if (!this.VersionInfo.IsLldb)
+            this.ExecuteMi("-gdb-set print demangle off", default(CommandOptions2));
     }
     public void LoadRegisterNames()
     {
@@ -353,15 +354,15 @@ public abstract class GdbDebugger : ResponseSession
         // next call queries GDB again.
         if (registerNames != null)
             return;
-        MiResponse response = this.u4("-data-list-register-names");
+        MiResponse response = this.ExecuteDoneCommand("-data-list-register-names");
         if (response != null)
         {
-            IEnumerable<MiValue> values = response.a.e("register-names");
+            IEnumerable<MiValue> values = response.Results.GetList("register-names");
             List<string> names = new List<string>();
             if (values != null)
                 foreach (MiValue value in values)
                 {
-                    names.Add(value.a_2_2_2_2());
+                    names.Add(value.AsString());
                 };
             RegisterNameTable table = new RegisterNameTable { Names = names.ToArray() };
             // Duplicate names keep the index of their last occurrence.
@@ -405,9 +406,9 @@ public abstract class GdbDebugger : ResponseSession
         return this.registerNames != null && this.registerNames.Indices.ContainsKey(name);
     }
     public List<KeyValuePair<string, string>> GetRegisterValuesForThread(int threadId, int frameLevel, int radix)
-    { return ReadRegisterValues(DebugThread.b(threadId), frameLevel, radix); }
+    { return ReadRegisterValues(DebugThread.FromThreadId(threadId), frameLevel, radix); }
     public List<KeyValuePair<string, string>> GetRegisterValuesForThreadId(RegisterRef threadRef, int frameLevel, int radix)
-    { return ReadRegisterValues(DebugThread.a(threadRef), frameLevel, radix); }
+    { return ReadRegisterValues(DebugThread.FromThreadRef(threadRef), frameLevel, radix); }
     internal List<KeyValuePair<string, string>> ReadRegisterValues(DebugThread thread, int frameLevel, int radix)
     {
         this.LoadRegisterNames();
@@ -416,7 +417,7 @@ public abstract class GdbDebugger : ResponseSession
         string format = "x";
         // The raw setting takes precedence over the radix; any radix other than 10 or 16 keeps the
         // hexadecimal default.
-        if (this.p5.ExamineRegistersInRawFormat)
+        if (this.Settings.ExamineRegistersInRawFormat)
             format = "r";
         else
             switch (radix)
@@ -428,10 +429,10 @@ public abstract class GdbDebugger : ResponseSession
                     format = "x";
                     break;
             }
-        MiResponse response = this.y("-data-list-register-values " + format, thread, frameLevel, false, false, default(CommandOptions2));
+        MiResponse response = this.ExecuteFrameCommand("-data-list-register-values " + format, thread, frameLevel, false, false, default(CommandOptions2));
         if (response == null)
             return null;
-        IEnumerable<MiValue> values = response.a.e("register-values");
+        IEnumerable<MiValue> values = response.Results.GetList("register-values");
         if (values == null)
             return null;
         List<KeyValuePair<string, string>> result = new List<KeyValuePair<string, string>>();
@@ -443,10 +444,10 @@ public abstract class GdbDebugger : ResponseSession
             // A missing register number defaults to int.MaxValue so the bounds check below skips
             // the entry; numbers are indices into the name list loaded from
             // -data-list-register-names.
-            int number = tuple.f("number", int.MaxValue);
+            int number = tuple.GetInt("number", int.MaxValue);
             if (number >= this.registerNames.Names.Length)
                 continue;
-            string text = tuple.b("value");
+            string text = tuple.GetString("value");
             if (text == null)
                 continue;
             result.Add(new KeyValuePair<string, string>(this.registerNames.Names[number], text));
@@ -455,18 +456,18 @@ public abstract class GdbDebugger : ResponseSession
     }
     public List<int> GetThreadIds()
     {
-        MiResponse response = this.v2("-thread-list-ids", default(CommandOptions2));
+        MiResponse response = this.ExecuteDoneCommand("-thread-list-ids", default(CommandOptions2));
         if (response == null)
             return null;
-        System.Collections.Generic.List<MiInstruction> entries = response.a.d("thread-ids");
+        System.Collections.Generic.List<MiInstruction> entries = response.Results.GetResultList("thread-ids");
         if (entries == null)
             return null;
         List<int> ids = new List<int>();
         foreach (MiInstruction entry in entries)
         {
-            if (entry.b != "thread-id")
+            if (entry.Name != "thread-id")
                 continue;
-            string text = entry.a.a_2_2_2_2();
+            string text = entry.Value.AsString();
             int id;
             if (text != null && int.TryParse(text, out id))
                 ids.Add(id);
@@ -514,7 +515,7 @@ public abstract class GdbDebugger : ResponseSession
         // Exchange clears the flag atomically, so the first-stop handling runs once for a single
         // Attach even if stops arrive concurrently.
         if (System.Threading.Interlocked.Exchange(ref this.firstStopPending, 0) != 0)
-            context.g.b_2(true)?.Dispose();
+            context.Session.CreateHold(true)?.Dispose();
         cachedThreads = null;
         base.OnTargetStopped(args, context);
     }
@@ -522,18 +523,18 @@ public abstract class GdbDebugger : ResponseSession
     {
         // When d4 is set the thread list comes from it rather than from GDB, and the current
         // thread dcq is appended if absent so it always appears in the list.
-        if (this.d4 != null)
+        if (this.ThreadMapper != null)
         {
             List<ThreadInfo> threads = new List<ThreadInfo>();
-            var threadIds = this.d4.g_2;
+            var threadIds = this.ThreadMapper.ThreadIds;
             if (threadIds != null)
             {
-                if (this.dcq is int && !threadIds.Contains((int)this.dcq))
-                    threadIds = threadIds.Concat(new int[] { (int)this.dcq }).ToArray();
-                y7(threadIds);
+                if (this.MappedThreadId is int && !threadIds.Contains((int)this.MappedThreadId))
+                    threadIds = threadIds.Concat(new int[] { (int)this.MappedThreadId }).ToArray();
+                UpdateThreadFlags(threadIds);
                 foreach (var id in threadIds)
                 {
-                    string name = this.d4.e_2(id);
+                    string name = this.ThreadMapper.GetThreadName(id);
                     if (string.IsNullOrEmpty(name))
                         name = "Thread " + id;
 
@@ -543,32 +544,32 @@ public abstract class GdbDebugger : ResponseSession
             return threads;
         }
         // In forced single-threaded mode an empty list is returned without querying GDB.
-        if (this.p5.ForceSingleThreadedMode)
+        if (this.Settings.ForceSingleThreadedMode)
             return new List<ThreadInfo>();
-        MiResponse response = this.v2(p5.Features.ThreadInfoSupported ? "-thread-info" : "-thread-list-ids", options);
+        MiResponse response = this.ExecuteDoneCommand(Settings.Features.ThreadInfoSupported ? "-thread-info" : "-thread-list-ids", options);
         if (response == null)
             return null;
         List<ThreadInfo> result = new List<ThreadInfo>();
         {
-            System.Collections.Generic.IEnumerable<MiValue> threadValues = response.a.e("threads");
+            System.Collections.Generic.IEnumerable<MiValue> threadValues = response.Results.GetList("threads");
             // Without a "threads" result the reply came from -thread-list-ids, so each thread is
             // selected in turn to read its current frame for Location.
             if (threadValues == null)
             {
-                foreach (MiValue idValue in response.a.e("thread-ids"))
+                foreach (MiValue idValue in response.Results.GetList("thread-ids"))
                 {
                     ThreadInfo thread = new ThreadInfo();
-                    if (int.TryParse(idValue.a_2_2_2_2(), out thread.Id))
+                    if (int.TryParse(idValue.AsString(), out thread.Id))
                     {
-                        string idText = idValue.a_2_2_2_2();
+                        string idText = idValue.AsString();
                         int id;
                         if (idText != null && int.TryParse(idText, out id))
                         {
-                            MiResponse frameResponse = this.r(this.s1(DebugThread.a(RegisterRef.a(id))), true, false);
-                            if (frameResponse != null && frameResponse.b == "done" && frameResponse.a != null)
+                            MiResponse frameResponse = this.ParseResult(this.SwitchThread(DebugThread.FromThreadRef(RegisterRef.FromId(id))), true, false);
+                            if (frameResponse != null && frameResponse.RecordClass == "done" && frameResponse.Results != null)
                             {
-                                string function = frameResponse.a.b("frame.func");
-                                ulong address = frameResponse.a.i("frame.addr");
+                                string function = frameResponse.Results.GetString("frame.func");
+                                ulong address = frameResponse.Results.GetULong("frame.addr");
                                 thread.Location = FormatLocation(address, function, FindLibraryByAddress(address));
                             }
                         }
@@ -581,24 +582,24 @@ public abstract class GdbDebugger : ResponseSession
             {
                 MiTuple tuple = threadValue as MiTuple;
                 ThreadInfo thread = new ThreadInfo();
-                thread.Id = tuple.f("id", -1);
+                thread.Id = tuple.GetInt("id", -1);
                 // Older replies use "thread-id" instead of "id"; threads with neither are skipped.
                 if (thread.Id == -1)
-                    thread.Id = tuple.f("thread-id", -1);
+                    thread.Id = tuple.GetInt("thread-id", -1);
                 if (thread.Id == -1)
                     continue;
-                thread.TargetId = tuple.b("target-id");
+                thread.TargetId = tuple.GetString("target-id");
                 if (thread.TargetId == null)
-                    thread.TargetId = tuple.b("pthread-id");
-                thread.ThreadName = tuple.b("name");
+                    thread.TargetId = tuple.GetString("pthread-id");
+                thread.ThreadName = tuple.GetString("name");
                 // The target id falls back from "target-id" to "pthread-id" and then to the thread
                 // name.
                 if (thread.TargetId == null)
                     thread.TargetId = thread.ThreadName;
-                thread.State = tuple.b("state");
-                thread.Details = tuple.b("details");
-                string function = tuple.b("frame.func");
-                ulong address = tuple.i("frame.addr");
+                thread.State = tuple.GetString("state");
+                thread.Details = tuple.GetString("details");
+                string function = tuple.GetString("frame.func");
+                ulong address = tuple.GetULong("frame.addr");
                 thread.Location = FormatLocation(address, function, FindLibraryByAddress(address));
                 DemangleInPlace(ref thread.Location);
                 result.Add(thread);
@@ -619,7 +620,7 @@ public abstract class GdbDebugger : ResponseSession
         }
         if (command == "c" || command == "continue")
         {
-            this.b4(out error);
+            this.TryContinue(out error);
             return true;
         }
         if (command == "s" || command == "step")
@@ -653,25 +654,25 @@ public abstract class GdbDebugger : ResponseSession
     {
         // Exit commands run before the exit action, and -gdb-exit is always sent last regardless
         // of the chosen action.
-        oa();
+        RequestBreakIn();
         if (ExitCommands != null)
             foreach (var exitCommand in ExitCommands)
-                u9(exitCommand);
-        if (p5.ExitAction == GDBController.ExitAction.KillApp)
+                ExecuteUserInput(exitCommand);
+        if (Settings.ExitAction == GDBController.ExitAction.KillApp)
         {
-            p7("kill");
+            ExecuteCommandFormat("kill");
         }
-        else if (p5.ExitAction == GDBController.ExitAction.Disconnect)
-            ka("-target-disconnect", default(CommandOptions2));
-        else if (p5.ExitAction == GDBController.ExitAction.Detach)
-            ka("-target-detach", default(CommandOptions2));
-        ka("-gdb-exit", default(CommandOptions2));
-        p3();
+        else if (Settings.ExitAction == GDBController.ExitAction.Disconnect)
+            ExecuteMi("-target-disconnect", default(CommandOptions2));
+        else if (Settings.ExitAction == GDBController.ExitAction.Detach)
+            ExecuteMi("-target-detach", default(CommandOptions2));
+        ExecuteMi("-gdb-exit", default(CommandOptions2));
+        MarkTerminating();
     }
     public string GetGdbSetting(string name)
     {
-        MiResponse response = this.v2("-gdb-show " + name, default(CommandOptions2));
-        return response?.a?.b("value");
+        MiResponse response = this.ExecuteDoneCommand("-gdb-show " + name, default(CommandOptions2));
+        return response?.Results?.GetString("value");
     }
 }
 public class NameDemangler
