@@ -1,0 +1,9 @@
+namespace BSPEngine
+{
+    /// <summary>
+    /// One toolchain of a DownloadableToolchainSet.
+    /// </summary>
+    public class DownloadableToolchain
+    {
+    }
+}

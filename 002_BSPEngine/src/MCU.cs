@@ -1,0 +1,13 @@
+namespace BSPEngine
+{
+    /// <summary>
+    /// A device as a BSP describes it.
+    /// </summary>
+    public class MCU
+    {
+        public string ID;
+        public string UserFriendlyName;
+
+        public override string ToString() => UserFriendlyName ?? ID;
+    }
+}

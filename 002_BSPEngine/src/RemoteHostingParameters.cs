@@ -1,0 +1,9 @@
+namespace BSPEngine
+{
+    /// <summary>
+    /// How the remote host of an IRemoteHostingContext is used.
+    /// </summary>
+    public class RemoteHostingParameters
+    {
+    }
+}
