@@ -25,9 +25,13 @@ namespace RTXThreadPlugin.LiveWatch
             _Params = heapParams;
         }
 
+        /// <summary>
+        /// An unreadable pointer reads as null.
+        /// </summary>
         ulong ReadPointer(ulong address, int size)
         {
-            return _Source.Engine.Memory.ReadMemory(address, size).ToUlong();
+            var value = _Source.Engine.Memory.ReadMemory(address, size);
+            return value.Value == null ? 0 : value.ToUlong();
         }
 
         /// <summary>
