@@ -19,13 +19,13 @@ class VisualGdbBuildRunner
 		try
 		{
 			// A .vgdbsettings file with an inline build mode is used directly; anything else is
-			// resolved through ProjectResolver.
+			// resolved through CommandLineProjectResolver.
 			if (projectFile.EndsWith(".vgdbsettings", StringComparison.InvariantCultureIgnoreCase) && IsInlineMode(mode))
 				settings = new ProjectBuilder.ProjectLaunchInfo { SettingsFile = projectFile, BuildSettings = buildSettings };
 			else
-				settings = ProjectResolver.ResolveProject(projectFile, buildSettings);
+				settings = CommandLineProjectResolver.ResolveProject(projectFile, buildSettings);
 			if (configuration != null)
-				settings.Configuration = configuration;
+				settings.BuildSettings.Configuration = configuration;
 		}
 		catch (Exception ex)
 		{
@@ -33,7 +33,7 @@ class VisualGdbBuildRunner
 			return false;
 		}
 
-		var projectSettings = ConfigurationLocator.LoadProjectSettings(new VisualGDB.ProjectSettingsFileInfo(settings.SettingsFile, settings.Configuration));
+		var projectSettings = ConfigurationLocator.LoadProjectSettings(new VisualGDB.ProjectSettingsFileInfo(settings.SettingsFile, settings.ProjectFile));
 		if (projectSettings == null)
 		{
 			Log("Cannot load project settings from " + settings.SettingsFile + ".");

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Xml;
 
-internal class ProjectResolver
+internal class CommandLineProjectResolver
 {
     public static ProjectBuilder.ProjectLaunchInfo ResolveProject(string path, ProjectBuilder.BuildSettings settings)
     {
@@ -95,7 +95,7 @@ internal class ProjectResolver
             settingsFile = path;
         }
 
-        return new ProjectBuilder.ProjectLaunchInfo { ProjectFile = projectFile, SettingsFile = settingsFile, Settings = settings };
+        return new ProjectBuilder.ProjectLaunchInfo { ProjectFile = projectFile, SettingsFile = settingsFile, BuildSettings = settings };
     }
 }
 
