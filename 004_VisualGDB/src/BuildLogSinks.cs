@@ -2,7 +2,7 @@ using System;
 
 public static class BuildLogSinks
 {
-    public class ForwardingBuildLogSink : ZalmeZa.Building.IFormattedBuildLogLineSink
+    public class ForwardingBuildLogSink : VisualGDB.Builder.IFormattedBuildLogLineSink
     {
         private ILogWriter writer;
         public ForwardingBuildLogSink(ILogWriter writer) { this.writer = writer; }
@@ -13,7 +13,7 @@ public static class BuildLogSinks
         public void OutputBuildMessage(string formattedLine, string plainLine, BuildMessage message) { this.writer.WriteLine(formattedLine); }
     }
 
-    public class ConsoleBuildLogSink : ZalmeZa.Building.IFormattedBuildLogLineSink
+    public class ConsoleBuildLogSink : VisualGDB.Builder.IFormattedBuildLogLineSink
     {
         /// <summary>
         /// The console gets the plain line rather than the formatted one.
@@ -21,7 +21,7 @@ public static class BuildLogSinks
         public void OutputBuildMessage(string formattedLine, string plainLine, BuildMessage message) { Console.WriteLine(plainLine); }
     }
 
-    public class CallbackBuildLogSink : ZalmeZa.Building.IFormattedBuildLogLineSink
+    public class CallbackBuildLogSink : VisualGDB.Builder.IFormattedBuildLogLineSink
     {
         private readonly ILineSink lineSink;
         public CallbackBuildLogSink(ILineSink lineSink) { this.lineSink = lineSink; }
@@ -29,10 +29,10 @@ public static class BuildLogSinks
         /// A null line sink is tolerated here, so a build started without a receiver discards its
         /// lines instead of throwing.
         /// </summary>
-        public void OutputBuildMessage(string formattedLine, string plainLine, BuildMessage message) { this.lineSink?.WriteLine(formattedLine); }
+        public void OutputBuildMessage(string formattedLine, string plainLine, BuildMessage message) { this.lineSink?.WriteMessage(formattedLine); }
     }
 
-    public class ProgressBuildLogSink : ZalmeZa.Building.IFormattedBuildLogLineSink
+    public class ProgressBuildLogSink : VisualGDB.Builder.IFormattedBuildLogLineSink
     {
         private Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter reporter;
         public ProgressBuildLogSink(Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter reporter = null) { this.reporter = reporter; }
@@ -46,7 +46,7 @@ public static class BuildLogSinks
         }
     }
 
-    public class SimpleBuildLogSink : ZalmeZa.Building.IFormattedBuildLogLineSink
+    public class SimpleBuildLogSink : VisualGDB.Builder.IFormattedBuildLogLineSink
     {
         private VisualGDB.Builder.ISimpleFormattedBuildLogLineSink sink;
         public SimpleBuildLogSink(VisualGDB.Builder.ISimpleFormattedBuildLogLineSink sink) { this.sink = sink; }

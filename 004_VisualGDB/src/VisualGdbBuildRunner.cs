@@ -85,9 +85,9 @@ class VisualGdbBuildRunner
 
 	InlineBuilder m_coreBuildClient;
 
-	private ZalmeZa.Building.IFormattedBuildLogLineSink m_logLineSink;
+	private VisualGDB.Builder.IFormattedBuildLogLineSink m_logLineSink;
 
-	public VisualGdbBuildRunner(int builderId, bool disableInlineBuild, ZalmeZa.Building.IFormattedBuildLogLineSink logSink)
+	public VisualGdbBuildRunner(int builderId, bool disableInlineBuild, VisualGDB.Builder.IFormattedBuildLogLineSink logSink)
 	{
 		// Without a sink, messages go to the console.
 		m_logLineSink = logSink ?? new BuildLogSinks.ConsoleBuildLogSink();

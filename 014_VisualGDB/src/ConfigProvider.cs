@@ -253,7 +253,7 @@ class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgProvider, I
 	/// Runs one build, rebuild or clean on a worker thread. Messages are handed to the dispatcher
 	/// thread that created the job, and the IDE is ticked every 500 ms while the build runs.
 	/// </summary>
-	private class BackgroundBuildJob : ZalmeZa.Building.IFormattedBuildLogLineSink
+	private class BackgroundBuildJob : VisualGDB.Builder.IFormattedBuildLogLineSink
 	{
 		private IBuildableProject buildable;
 		private IBuildConfiguration configuration;

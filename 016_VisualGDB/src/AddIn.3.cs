@@ -693,7 +693,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				this.package = package;
 			}
 
-			public IEnumerable<BuildMessage2> TaskItems
+			public IEnumerable<BuildMessage> TaskItems
 			{
 				get
 				{
@@ -707,7 +707,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					uint[] fetched = new uint[1];
 					VSTASKCATEGORY[] category = new VSTASKCATEGORY[1];
 					VSTASKPRIORITY[] priority = new VSTASKPRIORITY[1];
-					List<BuildMessage2> messages = new List<BuildMessage2>();
+					List<BuildMessage> messages = new List<BuildMessage>();
 
 					// The loop stops on a failed Next call or when no item is fetched.
 					while (ErrorHandler.Succeeded(taskItems.Next(1u, item, fetched)) && fetched[0] == 1u)
@@ -717,7 +717,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 						if (ErrorHandler.Succeeded(item[0].Category(category)) && category[0] == VSTASKCATEGORY.CAT_CODESENSE)
 							continue;
 
-						BuildMessage2 message = default(BuildMessage2);
+						BuildMessage message = default(BuildMessage);
 						item[0].get_Text(out message.d);
 						string document;
 						item[0].Document(out document);

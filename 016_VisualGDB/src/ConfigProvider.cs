@@ -344,7 +344,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		/// Called from the worker thread. Each call posts a drain; drains that find the queue
 		/// already empty do nothing.
 		/// </summary>
-		public void OutputBuildMessage(string line, string formattedText, BuildMessage2 message = default(BuildMessage2))
+		public void OutputBuildMessage(string line, string formattedText, BuildMessage message = default(BuildMessage))
 		{
 			lock (queue)
 			{
@@ -483,7 +483,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		private struct QueuedMessage
 		{
 			public string text;
-			public BuildMessage2 info;
+			public BuildMessage info;
 		}
 	}
 

@@ -304,7 +304,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         return path?.Contains("://") ?? false;
     }
 
-    public bool AddErrorTask(BuildMessage2 message, VSTASKPRIORITY priority)
+    public bool AddErrorTask(BuildMessage message, VSTASKPRIORITY priority)
     {
         // Only remote files get tasks here. Returning false tells the caller the message was not
         // handled.
@@ -1116,11 +1116,11 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     private class BuildMessageTask : Task, IVsErrorItem
     {
-        private readonly BuildMessage2 message;
+        private readonly BuildMessage message;
         private readonly ProjectNode project;
         private readonly __VSERRORCATEGORY category;
 
-        public BuildMessageTask(ProjectNode project, BuildMessage2 message)
+        public BuildMessageTask(ProjectNode project, BuildMessage message)
         {
             this.project = project;
             this.message = message;
@@ -1170,7 +1170,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     private class BuildErrorTask : BuildMessageTask
     {
-        public BuildErrorTask(ProjectNode project, BuildMessage2 message)
+        public BuildErrorTask(ProjectNode project, BuildMessage message)
             : base(project, message)
         {
         }
@@ -1178,7 +1178,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     private class UrlTask : BuildMessageTask
     {
-        public UrlTask(ProjectNode project, BuildMessage2 message)
+        public UrlTask(ProjectNode project, BuildMessage message)
             : base(project, message)
         {
             // Tasks created through AddErrorTask use this category, so ClearErrorTasks removes

@@ -6,6 +6,6 @@ namespace VisualGDB.Builder
         /// The structured message is optional; its default value means only the text lines are
         /// given.
         /// </summary>
-        void OutputBuildMessage(string originalLine, string vsFriendlyLine, StructuredBuildMessage equivalentStructuredMessage = default(StructuredBuildMessage));
+        void OutputBuildMessage(string originalLine, string vsFriendlyLine, BuildMessage equivalentStructuredMessage = default(BuildMessage));
     }
 }
