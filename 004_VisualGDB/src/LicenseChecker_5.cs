@@ -199,7 +199,7 @@ class LicenseChecker
         byte[] r;
         try
         {
-            k = AppHost.k3(true);
+            k = AppHost.OpenRegistryKey(true);
             r = k.GetValue("RegistrationKey") as byte[];
             // Only a 12-byte stored key is accepted. Just the first 8 bytes are sent.
             if (r.Length != 12)
@@ -216,7 +216,7 @@ class LicenseChecker
             ChallengeCipher t2 = new ChallengeCipher((byte[])KeyHolder.n, t1.Fingerprint);
             Array.Resize(ref r, 8);
             byte[] p = Encoding.UTF8.GetBytes(ProductCode);
-            RegistryKey keyBase = AppHost.k3(true);
+            RegistryKey keyBase = AppHost.OpenRegistryKey(true);
             string seatTag = keyBase.GetValue("Tag") as string;
             // FloatingMode 2 shows the session server window, and 1 keeps it hidden.
             if (m != 0)

@@ -55,7 +55,7 @@ internal class CommandLineRunner
 			string[] lines = File.ReadAllLines(logFile);
 			foreach (string line in lines)
 			{
-				parser.n_2(line, OutputLineType.Raw, null);
+				parser.ParseAndFormatBuildLogLine(line, OutputLineType.Raw, null);
 				// The progress line is redrawn at most about once a second, so printing does not
 				// dominate the timing being measured.
 				if ((DateTime.Now - lastReport).TotalSeconds > 1)
@@ -357,7 +357,7 @@ internal class CommandLineRunner
 					if (bkey.Length != 12)
 						throw new global::System.Exception("");
 
-					AppHost.k3(true).SetValue("RegistrationKey", bkey);
+					AppHost.OpenRegistryKey(true).SetValue("RegistrationKey", bkey);
 
 					global::System.Console.WriteLine("Key updated");
 					return 0;
