@@ -33,7 +33,7 @@ public class CMakeWriter
 	public IDisposable BeginIf(string expression)
 	{
 		buffer.WriteLine("if(" + expression + ")");
-		var guard = buffer.BeginBlock();
+		var guard = buffer.Indent();
 		// Disposing closes the indented block before writing endif(), so endif() sits at the outer
 		// level.
 		return new ActionDisposable(() =>
@@ -45,7 +45,7 @@ public class CMakeWriter
 
 	public string GetScript()
 	{
-		return buffer.GetResult();
+		return buffer.ToString();
 	}
 
 	static string Escape(string s)
@@ -59,6 +59,6 @@ public class CMakeWriter
 
 	public IDisposable Indent()
 	{
-		return buffer.BeginBlock();
+		return buffer.Indent();
 	}
 }

@@ -59,12 +59,12 @@ public struct DeclarationInfo
 	{
 		// A null ReturnType prints as an empty list. Parameters and Scopes go through
 		// EnsureNotNull so the log still works when they are unset.
-		logger.LogLine("Return types: " + string.Join(", ", ReturnType ?? new string[0]));
-		logger.LogLine("Args:");
+		logger.WriteLine("Return types: " + string.Join(", ", ReturnType ?? new string[0]));
+		logger.WriteLine("Args:");
 		using (logger.Indent())
 			foreach (var arg in Parameters.EnsureNotNull())
-				logger.LogLine(arg.ToString());
-		logger.LogLine("Scopes:");
+				logger.WriteLine(arg.ToString());
+		logger.WriteLine("Scopes:");
 		using (logger.Indent())
 			foreach (var arg in Scopes.EnsureNotNull())
 				arg.Log(logger);
@@ -94,11 +94,11 @@ public struct DeclarationInfo
 
 		public void Log(IndentedTextBuilder logger)
 		{
-			logger.LogLine("Name:  " + Name);
-			logger.LogLine("FQN:   " + FullyQualfiedName);
-			logger.LogLine("File:  " + PathUtil2.ToFullPath(File));
-			logger.LogLine($"Type:  {Type}");
-			logger.LogLine($"Range: {Start}..{End}");
+			logger.WriteLine("Name:  " + Name);
+			logger.WriteLine("FQN:   " + FullyQualfiedName);
+			logger.WriteLine("File:  " + PathUtil2.ToFullPath(File));
+			logger.WriteLine($"Type:  {Type}");
+			logger.WriteLine($"Range: {Start}..{End}");
 		}
 	}
 

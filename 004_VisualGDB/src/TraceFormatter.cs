@@ -9,10 +9,10 @@ public static class TraceFormatter
     public static string FormatEvent(ITraceEvent evt, StructuredTraceData data)
     {
         IndentedTextBuilder b = new IndentedTextBuilder();
-        b.AppendText("=== " + evt.UserFriendlyName + " ===");
-        using (b.BeginIdentSection())
+        b.WriteLine("=== " + evt.UserFriendlyName + " ===");
+        using (b.Indent())
             FormatZeroLevelObjects(b, data?.Nodes);
-        b.AppendText("");
+        b.WriteLine("");
         return b.ToString();
     }
 
@@ -64,11 +64,11 @@ public static class TraceFormatter
             }
             
             
-            b.AppendText(n.DisplayName + " = " + n.Value + extraText);
+            b.WriteLine(n.DisplayName + " = " + n.Value + extraText);
             // When raw bytes stand in for children, the children are not printed.
             if (n.Children != null && !suppressChildren)
             {
-                using (b.BeginIdentSection())
+                using (b.Indent())
                     FormatZeroLevelObjects(b, n.Children.OfType<RecordedVariableNode>().ToArray());
             }
         }

@@ -1,0 +1,71 @@
+/// <summary>
+/// The kind of a C/C++ symbol in the code model. SymbolKindExtensions.GetKindDescription gives the
+/// text shown for each kind.
+/// </summary>
+public enum SymbolKind
+{
+	//Static method
+	a,
+	b,
+	//Struct
+	c,
+	//Label
+	d,
+	//Method
+	e,
+	//Static field
+	f,
+	//Pure virtual method
+	g,
+	//Preprocessor macro
+	h,
+	//Enum constant
+	i,
+	//Function pointer
+	j,
+	k,
+	//Function argument
+	l,
+	//Field
+	m,
+	//Function pointer field
+	n,
+	//Enum
+	o,
+	//Function pointer
+	p,
+	//Constructor/destructor
+	q,
+	//Function pointer static field
+	r,
+	//Class template
+	s,
+	//Template type
+	t,
+	//Local variable
+	u,
+	//Template value
+	v,
+	//Function
+	w,
+	//Function template
+	x,
+	//Static function
+	y,
+	//Virtual destructor
+	z,
+	//Typedef
+	a1,
+	//Virtual method
+	b1,
+	//Class
+	c1,
+	//Implicit method
+	d1,
+	//Namespace
+	e1,
+	//Variable
+	f1,
+	//Translation unit
+	g1,
+}
