@@ -78,25 +78,12 @@ public enum Priority3
 	High
 }
 
-public enum ViewMode
-{
-	Default,
-	Compact,
-	Expanded
-}
-
 /// <summary>
 /// The Enum constraint needs C# 7.3 or later.
 /// </summary>
 public interface ISettingWriter<Ty> where Ty : Enum
 {
 	void Write(Ty type, string value);
-}
-
-public enum ToggleState
-{
-	Off,
-	On
 }
 
 public interface ILogWriter

@@ -25,36 +25,6 @@ using MeldeTia.Trees.Naming;
 using MeldeTia.Trees.Presentable;
 using MeldeTia.Trees.TreeControl;
 
-/// <summary>
-/// Project-tree folder entry. The first constructor resolves the folder's relative path against the
-/// project's dependent file system and keeps the original FolderRef.
-/// </summary>
-internal class FolderItem : HierarchyNodeBase<VitisProject, ExplorerImages.ImageIndex, ParsedTarget>.FolderEntry
-{
-    public FolderItem(VitisProject project, PhysicalFolderReference folderRef, LazyImageNode parent)
-        : base(new PathResolver(project.BaseDependencyTracker.DependentFileSystem, PathMode.Default).GetReference(folderRef.RelativePath), null, parent)
-    {
-        this.FolderRef = folderRef;
-    }
-
-    public FolderItem(SourceReference folder, ProjectItem[] children = null, LazyImageNode parent = null) : base(folder, children, parent)
-    {
-    }
-
-    FolderItem(FolderItem parentFolder, string name, ProjectItem[] children = null)
-        : base(parentFolder, name, children)
-    {
-    }
-
-    /// <summary>
-    /// The renamed copy is built from this folder and starts with no children.
-    /// </summary>
-    public override HierarchyNodeBase<VitisProject, ExplorerImages.ImageIndex, ParsedTarget>.FolderEntry WithName(string name)
-    {
-        return new FolderItem(this, name, null);
-    }
-}
-
 abstract class TargetItemBase2 : HierarchyNodeBase<VitisProject, ExplorerImages.ImageIndex, ParsedTarget>
 {
     protected TargetItemBase2(VitisProject project, bool enabled = true) : base(project, new BuildSettings(), enabled) { }

@@ -3,18 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.VisualStudio;
 
-public struct ProjectEntry
-{
-	public BaseProjectNode Owner;
-	public uint Index;
-
-	public ProjectEntry(BaseProjectNode owner, uint index)
-	{
-		Owner = owner;
-		Index = index;
-	}
-}
-
 internal class UnimplementedException : NotImplementedException
 {
 	public UnimplementedException()

@@ -175,17 +175,6 @@ public enum ExpansionCommand
 }
 
 /// <summary>
-/// Read | Write is 3, both bits set.
-/// </summary>
-[Flags]
-public enum AccessFlags
-{
-    None = 0,
-    Read = 1,
-    Write = 2,
-}
-
-/// <summary>
 /// Bold | Italic is 3; Normal is the absence of both bits.
 /// </summary>
 [Flags]

@@ -5,12 +5,6 @@ using System.Windows.Threading;
 
 namespace Dravidor.GUI.WPF.AttachedProperties
 {
-	public enum AutoFocusMode
-	{
-		None,
-		FocusOnLoad,
-		FocusAndSelectAllOnLoad,
-	}
 
 
 	public class AdvancedFocusManager

@@ -8,6 +8,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 
 using CyraTecImpl.CMake;
 using System.Xml.Serialization;
+using VisualGDB.Backend.Subsystems.Build.CMake;
 
 class CMakeQuickInfoSource : IParseContextFactory
 {

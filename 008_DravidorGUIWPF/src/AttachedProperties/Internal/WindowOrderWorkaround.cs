@@ -2,11 +2,6 @@ using System.Windows;
 
 namespace Dravidor.GUI.WPF.AttachedProperties.Internal
 {
-	public enum WindowOrderWorkaroundMode
-	{
-		None,
-		Win32,
-	}
 
 	class WindowOrderWorkaround
 	{

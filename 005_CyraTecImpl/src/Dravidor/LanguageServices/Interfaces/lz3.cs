@@ -1270,17 +1270,6 @@ public interface IListItem
 		set;
 	}
 }
-/// <summary>
-/// Starts at 1, so the default value 0 has no name.
-/// </summary>
-public enum ItemSize
-{
-	Small = 1,
-	Medium,
-	Large,
-	Huge,
-	Maximum
-}
 public enum KeyCode
 {
 	Key0,
@@ -1474,14 +1463,6 @@ public struct Descriptor
 public interface IBraceValidator
 {
 	bool IsValid(ITextBuffer buffer, Microsoft.VisualStudio.TextManager.Interop.IVsTextView view);
-}
-public struct OptionFlags
-{
-	public bool IsEnabled;
-
-	public bool ShowHints;
-
-	public bool ShowErrors;
 }
 public enum TokenType
 {

@@ -14,6 +14,7 @@ using VisualGDB.Add_In;
 using VisualGDB.Add_In.Features;
 using Dravidor.GUI.WPF.Controls;
 using Dravidor.GUI.WPF.Dialogs;
+using VisualGDB.GUI.Portable.ToolWindows;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using VisualGDB.Common_GUI;
+using VisualGDB.Common_GUI.WPF;
 
 namespace VisualGDB.GUI.Portable.Debugging
 {

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.GUI.Portable.Embedded.Models;
+using ITargetListSource = VisualGDB.GUI.Portable.Embedded.Models.ITargetListSource;
 
 namespace VisualGDB.GUI.Portable.Wizards
 {

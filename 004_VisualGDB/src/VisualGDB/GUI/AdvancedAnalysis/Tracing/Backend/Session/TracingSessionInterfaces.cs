@@ -52,10 +52,4 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
         void Apply(bool checkboxIsChecked);
     }
 
-    public enum TracepointState
-    {
-        Disabled,
-        Enabled,
-        Suspended,
-    }
 }

@@ -1,6 +1,7 @@
 using System;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 using VisualGDBExtensibility;
+using ZalmeZa.FileFormats.TraceFiles;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles
 {

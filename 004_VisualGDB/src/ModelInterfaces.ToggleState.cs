@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Parsing.SemanticOutline;
+
+public enum ToggleState
+{
+	Off,
+	On
+}

@@ -1,0 +1,18 @@
+using Microsoft.VisualStudio.Shell.Interop;
+using ZalmeZa;
+using GalleRio;
+using GalleRio.CppEngine;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using VisualGDB.WPF.Adornments;
+
+public struct OptionFlags
+{
+	public bool IsEnabled;
+
+	public bool ShowHints;
+
+	public bool ShowErrors;
+}
