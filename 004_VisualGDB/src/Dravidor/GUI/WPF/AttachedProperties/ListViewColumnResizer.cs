@@ -209,7 +209,7 @@ namespace Dravidor.GUI.WPF.AttachedProperties
 							if (_Presenter != null)
 							{
 								_Presenter.SizeChanged += _Presenter_SizeChanged;
-								_ScrollViewer = _Presenter.FindVisualParent<ScrollViewer>();
+								_ScrollViewer = WPFTools.FindVisualParent<ScrollViewer>(_Presenter);
 								if (_ScrollViewer != null)
 									_ScrollViewer.ScrollChanged += _ScrollViewer_ScrollChanged;
 							}
@@ -290,7 +290,7 @@ namespace Dravidor.GUI.WPF.AttachedProperties
 			var padding = GetGridViewHeaderPadding(lv);
 			if (padding != null)
 			{
-				var rowPresenter = lv.FindChild<GridViewHeaderRowPresenter>();
+				var rowPresenter = WPFTools.FindChild<GridViewHeaderRowPresenter>(lv);
 				if (rowPresenter != null)
 					rowPresenter.Margin = padding.Value;
 			}
