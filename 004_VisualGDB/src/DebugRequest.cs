@@ -206,9 +206,9 @@ public class DebugRequest
             ".."
         }, StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length != 0)
-            KeyValueSplitter.i2(parts[0].Trim(), out start);
+            KeyValueSplitter.ParseULong(parts[0].Trim(), out start);
         if (parts.Length > 1)
-            KeyValueSplitter.i2(parts[1].Trim(), out end);
+            KeyValueSplitter.ParseULong(parts[1].Trim(), out end);
     }
     public Dictionary<string, Breakpoint2> Breakpoints = new Dictionary<string, Breakpoint2>();
     public Dictionary<string, SubroutineTrigger> SubroutineTriggers = new Dictionary<string, SubroutineTrigger>();

@@ -1,3 +1,4 @@
+using static MiOutput;
 using System.Collections.Generic;
 
 public partial class GdbSession : GdbDebugger

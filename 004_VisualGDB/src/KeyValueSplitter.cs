@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 
@@ -73,5 +74,17 @@ public static class KeyValueSplitter
         if (text.StartsWith("0x") || text.StartsWith("0X"))
             return ulong.TryParse(text.Substring(2), NumberStyles.HexNumber, null, out value);
         return ulong.TryParse(text, out value);
+    }
+
+    /// <summary>
+    /// Splits "key=value" at the first separator. Without a separator the pair is (keyIfMissing,
+    /// valueIfMissing).
+    /// </summary>
+    public static KeyValuePair<string, string> SplitAtNearestSeparator(string text, char separator, string keyIfMissing, string valueIfMissing)
+    {
+        int index = text == null ? -1 : text.IndexOf(separator);
+        if (index == -1)
+            return new KeyValuePair<string, string>(keyIfMissing, valueIfMissing);
+        return new KeyValuePair<string, string>(text.Substring(0, index), text.Substring(index + 1));
     }
 }
