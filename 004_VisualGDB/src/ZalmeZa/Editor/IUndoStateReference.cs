@@ -1,4 +1,3 @@
-using ZalmeZa.Editor.CodeAnnotations;
 
 namespace ZalmeZa.Editor
 {

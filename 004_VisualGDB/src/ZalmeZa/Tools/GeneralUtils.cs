@@ -1,4 +1,3 @@
-using Dravidor.Ide;
 
 namespace ZalmeZa.Tools
 {

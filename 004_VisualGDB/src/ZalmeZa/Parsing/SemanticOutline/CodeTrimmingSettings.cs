@@ -1,6 +1,5 @@
 using BSPEngine;
 using Dravidor;
-using ZalmeZa.Core.Settings;
 
 namespace ZalmeZa.Parsing.SemanticOutline
 {

@@ -1,6 +1,5 @@
 using System.Net.Sockets;
 using Dravidor;
-using ZalmeZa.Core.Settings;
 using Microsoft.Win32;
 using System.Windows.Controls;
 using System.Windows.Threading;

@@ -1,9 +1,5 @@
 using Dravidor;
-using ZalmeZa.Core.Settings;
 using System.Windows;
-using VendorSDKManager;
-using VendorSDKManager.Backend.ESP32;
-using VisualGDB.Backend.Common.IXVIRO32CubeMonitor;
 
 namespace ZalmeZa.Parsing.SemanticOutline.Patcher
 {
