@@ -1,10 +1,6 @@
-using MeldeTia.Utils;
 using MeldeTia.Settings;
 using System.Xml.Serialization;
-using ZalmeZa.Logging;
-using MeldeTia.Persistence;
 using System.Windows.Forms;
-using MeldeTia.Win32;
 
 namespace ZalmeZa.Debugging.Tracing
 {

@@ -1,12 +1,8 @@
 using System.Security.Policy;
 using System.Xml.Serialization;
 using EnvDTE90;
-using MeldeTia.Utils;
-using MeldeTia.Persistence;
 using ZalmeZa.Commands;
 using MeldeTia.Settings;
-using MeldeTia.Logging;
-using MeldeTia.UI;
 
 namespace ZalmeZa.Debugging.Tracing
 {
