@@ -2,9 +2,9 @@ using System;
 using System.IO;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
 
-class AppTargetItem : ItemNodeBase<ProjectContext, ImageResources.ImageIndex, ParsedVitisWorkspace.ParsedTarget>
+class AppTargetItem : ItemNodeBase<ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedVitisWorkspace.ParsedTarget>
 {
-	public AppTargetItem(ProjectContext context, TreeNodeGeneric<ProjectContext, ImageResources.ImageIndex, ParsedVitisWorkspace.ParsedTarget>.NodeArgs args, ItemOptions options) : base(context, args, options)
+	public AppTargetItem(ProjectContext context, TreeNodeGeneric<ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedVitisWorkspace.ParsedTarget>.NodeArgs args, ItemOptions options) : base(context, args, options)
 	{
 	}
 
@@ -30,7 +30,7 @@ class AppTargetItem : ItemNodeBase<ProjectContext, ImageResources.ImageIndex, Pa
 		}
 	}
 
-	protected override OperationResult ApplyAddition(TreeNodeGeneric<ProjectContext, ImageResources.ImageIndex, ParsedVitisWorkspace.ParsedTarget>.NodeArgs args, bool force)
+	protected override OperationResult ApplyAddition(TreeNodeGeneric<ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedVitisWorkspace.ParsedTarget>.NodeArgs args, bool force)
 	{
 		// Additions and renames only apply to app targets. Any other target throws.
 		var target = Args?.Target as ParsedVitisWorkspace.ParsedApp ?? throw new Exception("Failed to locate the app");
@@ -52,7 +52,7 @@ class AppTargetItem : ItemNodeBase<ProjectContext, ImageResources.ImageIndex, Pa
 		return new OperationResult() { Local = WorkspaceContext.RunVitisTaskClosingProject(args.FullPath) };
 	}
 
-	protected override OperationResult ApplyRename(TreeNodeGeneric<ProjectContext, ImageResources.ImageIndex, ParsedVitisWorkspace.ParsedTarget>.NodeArgs args, string newName)
+	protected override OperationResult ApplyRename(TreeNodeGeneric<ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedVitisWorkspace.ParsedTarget>.NodeArgs args, string newName)
 	{
 		var target = Args?.Target as ParsedVitisWorkspace.ParsedApp ?? throw new Exception("Failed to locate the app");
 		var renamed = args.Parent.FindResource(newName);

@@ -18,8 +18,8 @@ internal partial class SourceFilterItem : ProjectItemBase, IProjectSettings, IDr
         NodePath = new MakefilePath(Folder.Path);
         Handler = new FolderNodeHandler(Storage, this);
 
-        _ImageIndex = ImageResources.ImageIndex.Folder_Filter_Closed;
-        _SelectedImageIndex = ImageResources.ImageIndex.Folder_Filter_Open;
+        _ImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Folder_Filter_Closed;
+        _SelectedImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Folder_Filter_Open;
 
         // Must be assigned before SetSourceItem, which reads _Folder.Folder and would throw on a
         // null field.

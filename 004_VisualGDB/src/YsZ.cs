@@ -8,11 +8,11 @@ using static VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedV
 
 class ApplicationNode : ProjectNodeBase<ParsedApp>, ITreeItemWithStaticCallback
 {
-    public ApplicationNode(ProjectContext b, ParsedApp a) : base(b, a, true) { imageIndex = a.IsLibrary ? ImageResources.ImageIndex.Library : ImageResources.ImageIndex.GeneralApp; }
+    public ApplicationNode(ProjectContext b, ParsedApp a) : base(b, a, true) { imageIndex = a.IsLibrary ? ExternalProjectImages.ExternalProjectImageIndex.Library : ExternalProjectImages.ExternalProjectImageIndex.GeneralApp; }
     protected override bool MatchesLibraryKind(ParsedApp app) { return item.IsLibrary == app.IsLibrary; }
 
     public ParsedApp App => item; 
-    protected override BrowseNodeBase<ProjectContext, ImageResources.ImageIndex, ParsedTarget, ItemOptions, ParsedApp>.BrowseAnnotation CreateBrowseObject()
+    protected override BrowseNodeBase<ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ItemOptions, ParsedApp>.BrowseAnnotation CreateBrowseObject()
     {
         return new BrowseObjectImpl(this).Annotate(blueBoldFont, item.IsLibrary ? "Library" : "Application");
     }
@@ -29,7 +29,7 @@ class ApplicationNode : ProjectNodeBase<ParsedApp>, ITreeItemWithStaticCallback
     /// <summary>
     /// Custom property browser implementation
     /// </summary>
-    public class BrowseObjectImpl : BrowseNodeBase<ProjectContext, ImageResources.ImageIndex, ParsedTarget, ItemOptions, ParsedApp>.BrowseObjectBase<ApplicationNode>
+    public class BrowseObjectImpl : BrowseNodeBase<ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ItemOptions, ParsedApp>.BrowseObjectBase<ApplicationNode>
     {
         public string Name => Object?.Name;
         public string Location => Object?.BaseDirectory;
@@ -178,10 +178,10 @@ class ApplicationNode : ProjectNodeBase<ParsedApp>, ITreeItemWithStaticCallback
 
 class SpecialApplicationNode : ProjectNodeBase<SpecialApp>, ITreeItemWithStaticCallback
 {
-    public SpecialApplicationNode(ProjectContext b, SpecialApp a) : base(b, a, true) { imageIndex = ImageResources.ImageIndex.Console; }
+    public SpecialApplicationNode(ProjectContext b, SpecialApp a) : base(b, a, true) { imageIndex = ExternalProjectImages.ExternalProjectImageIndex.Console; }
 
     public string LookupToolchain(ParsedVitisWorkspace a) => item?.ContainingDomain?.BSP?.ToolchainTarget;
-    protected override BrowseNodeBase<ProjectContext, ImageResources.ImageIndex, ParsedTarget, ItemOptions, SpecialApp>.BrowseAnnotation CreateBrowseObject()
+    protected override BrowseNodeBase<ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ItemOptions, SpecialApp>.BrowseAnnotation CreateBrowseObject()
     {
         return new BrowseObjectImpl(this).Annotate(blueBoldFont, "Special Application");
     }
@@ -246,7 +246,7 @@ class SpecialApplicationNode : ProjectNodeBase<SpecialApp>, ITreeItemWithStaticC
     /// <summary>
     /// Custom property browser implementation
     /// </summary>
-    public class BrowseObjectImpl : BrowseNodeBase<ProjectContext, ImageResources.ImageIndex, ParsedTarget, ItemOptions, SpecialApp>.BrowseObjectBase<SpecialApplicationNode>
+    public class BrowseObjectImpl : BrowseNodeBase<ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ItemOptions, SpecialApp>.BrowseObjectBase<SpecialApplicationNode>
     {
         public string Name => Object?.Name;
         public string Location => Object?.BaseDirectory;
@@ -254,21 +254,21 @@ class SpecialApplicationNode : ProjectNodeBase<SpecialApp>, ITreeItemWithStaticC
     }
 }
 
-class SystemAppsFolder : WorkspaceBrowserGroup<SystemAppsGroup, ProjectContext, ImageResources.ImageIndex, ParsedTarget>
+class SystemAppsFolder : WorkspaceBrowserGroup<SystemAppsGroup, ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget>
 {
     /// <summary>
     /// The state ID comes from the group's unique ID, so the folder's saved tree state follows the
     /// group rather than its fixed label.
     /// </summary>
-    public SystemAppsFolder(ProjectContext b, SystemAppsGroup a, ItemOptions c) : base(b, "System Apps", ImageResources.ImageIndex.Folder_Filter_Closed, ImageResources.ImageIndex.Folder_Filter_Open, c, a, false) { stateID = new ProjectFileRef(a.UniqueID); }
+    public SystemAppsFolder(ProjectContext b, SystemAppsGroup a, ItemOptions c) : base(b, "System Apps", ExternalProjectImages.ExternalProjectImageIndex.Folder_Filter_Closed, ExternalProjectImages.ExternalProjectImageIndex.Folder_Filter_Open, c, a, false) { stateID = new ProjectFileRef(a.UniqueID); }
     protected override string GetLabel(SystemAppsGroup item) { return "System Apps"; }
     protected override IEnumerable<IItemDescriptor> GetChildren(SystemAppsGroup a) { return a.Item; }
 }
 
 class ImportedApplicationNode : ProjectNodeBase<ImportedApplication>, IProjectNode, ITreeItemWithStaticCallback
 {
-    public ImportedApplicationNode(ProjectContext b, ImportedApplication a) : base(b, a, false) { imageIndex = ImageResources.ImageIndex.Console; }
-    protected override BrowseNodeBase<ProjectContext, ImageResources.ImageIndex, ParsedTarget, ItemOptions, ImportedApplication>.BrowseAnnotation CreateBrowseObject() { return new ImportedApplicationBrowseObject(this).Annotate(blueBoldFont, "Imported Application"); }
+    public ImportedApplicationNode(ProjectContext b, ImportedApplication a) : base(b, a, false) { imageIndex = ExternalProjectImages.ExternalProjectImageIndex.Console; }
+    protected override BrowseNodeBase<ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ItemOptions, ImportedApplication>.BrowseAnnotation CreateBrowseObject() { return new ImportedApplicationBrowseObject(this).Annotate(blueBoldFont, "Imported Application"); }
     /// <summary>
     /// Imported applications have no children in the tree.
     /// </summary>
@@ -349,7 +349,7 @@ class ImportedApplicationNode : ProjectNodeBase<ImportedApplication>, IProjectNo
     /// <summary>
     /// Custom property browser implementation
     /// </summary>
-    private class ImportedApplicationBrowseObject : BrowseNodeBase<ProjectContext, ImageResources.ImageIndex, ParsedTarget, ItemOptions, ImportedApplication>.BrowseObjectBase<ImportedApplicationNode>
+    private class ImportedApplicationBrowseObject : BrowseNodeBase<ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ItemOptions, ImportedApplication>.BrowseObjectBase<ImportedApplicationNode>
     {
         public ImportedApplicationBrowseObject(ImportedApplicationNode a) : base(a) { }
         public string RelativePath => _Item.item.Item.RelativePath;

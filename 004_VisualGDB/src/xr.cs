@@ -33,7 +33,7 @@ abstract partial class ProjectNodeBase<TargetType> : TreeNodeBase<TargetType>, I
 
 	public ProjectNodeBase(ProjectContext context, TargetType target, bool showImplicitSources = true) : base(context, target, showImplicitSources)
 	{
-		ImageIndex = ImageResources.ImageIndex.Archive;
+		ImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Archive;
 	}
 
 	protected override void LoadTargetState(TargetType target)
@@ -109,7 +109,7 @@ abstract partial class ProjectNodeBase<TargetType> : TreeNodeBase<TargetType>, I
 		ret.VitisAppProject = ((ParsedVitisWorkspace.ParsedTarget)TargetObject)?.FullPath?.Replace('\\', '/');
 	}
 
-	IItemDescriptor CreateSubdirNode(FolderLocation location, ParsedVitisWorkspace.FolderSnapshot folderSnapshot, FolderFlags ruleSet, ImageResources.ImageIndex imageIndex, string suppressedCaption = null)
+	IItemDescriptor CreateSubdirNode(FolderLocation location, ParsedVitisWorkspace.FolderSnapshot folderSnapshot, FolderFlags ruleSet, ExternalProjectImages.ExternalProjectImageIndex imageIndex, string suppressedCaption = null)
 		=> CreateSubfolderNodeFromContainedFolders((TargetContext)TargetObject, location, folderSnapshot, ruleSet, imageIndex, suppressedCaption);
 
 	/// <summary>
@@ -123,17 +123,17 @@ abstract partial class ProjectNodeBase<TargetType> : TreeNodeBase<TargetType>, I
 			.ToArray();
 
 		foreach (var f in filterNodes)
-			WorkspaceContext.PopulateFileViewFilter<ProjectContext, ImageResources.ImageIndex, ParsedVitisWorkspace.ParsedTarget>(f, true);
+			WorkspaceContext.PopulateFileViewFilter<ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedVitisWorkspace.ParsedTarget>(f, true);
 
 		// Null descriptors are dropped. This covers targets that are not ParsedApp, where the
 		// linker-script folder is null.
 		return MeldeTia.Tools.DataExtensions.WhereNotNull(new IItemDescriptor[]
 			{
-				CreateSubdirNode(null, TargetObject.SourceFiles, new FolderItemFactory(FolderItemFactory.RuleSetKind.SourceFiles, this), ImageResources.ImageIndex.File_CPP, suppressedCaption:   "Source Files"),
-				CreateSubdirNode(null, TargetObject.HeaderFiles, new FolderItemFactory(FolderItemFactory.RuleSetKind.IncludeDirs, this), ImageResources.ImageIndex.File_Header, suppressedCaption: "Header Files"),
+				CreateSubdirNode(null, TargetObject.SourceFiles, new FolderItemFactory(FolderItemFactory.RuleSetKind.SourceFiles, this), ExternalProjectImages.ExternalProjectImageIndex.File_CPP, suppressedCaption:   "Source Files"),
+				CreateSubdirNode(null, TargetObject.HeaderFiles, new FolderItemFactory(FolderItemFactory.RuleSetKind.IncludeDirs, this), ExternalProjectImages.ExternalProjectImageIndex.File_Header, suppressedCaption: "Header Files"),
 				CreateSubdirNode(null,
 				(TargetObject as ParsedVitisWorkspace.ParsedApp)?.AllLinkerScripts, new FolderItemFactory(FolderItemFactory.RuleSetKind.LinkerScripts, this),
-				ImageResources.ImageIndex.File_Generic, suppressedCaption: "Linker Scripts"),
+				ExternalProjectImages.ExternalProjectImageIndex.File_Generic, suppressedCaption: "Linker Scripts"),
 			}.Concat(filterNodes));
 	}
 
@@ -146,7 +146,7 @@ abstract partial class ProjectNodeBase<TargetType> : TreeNodeBase<TargetType>, I
 
 	ResourceFolderNode CreateFilterNode(PhysicalFolderReference pfr)
 	{
-		return new ResourceFolderNode(WorkspaceContext, pfr, (TargetContext)TargetObject) { ImageIndex = ImageResources.ImageIndex.File_Generic };
+		return new ResourceFolderNode(WorkspaceContext, pfr, (TargetContext)TargetObject) { ImageIndex = ExternalProjectImages.ExternalProjectImageIndex.File_Generic };
 	}
 }
 
@@ -154,15 +154,15 @@ class BspLibraryNode : ProjectNodeBase<ParsedVitisWorkspace.BSPLibrary>
 {
 	public BspLibraryNode(ProjectContext context, ParsedVitisWorkspace.BSPLibrary target) : base(context, target, true)
 	{
-		ImageIndex = ImageResources.ImageIndex.Archive;
+		ImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Archive;
 	}
 
-	protected override BrowseNodeBase<ProjectContext, ImageResources.ImageIndex, ParsedVitisWorkspace.ParsedTarget, ItemOptions, ParsedVitisWorkspace.BSPLibrary>.BrowseAnnotation CreateBrowseObject()
+	protected override BrowseNodeBase<ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedVitisWorkspace.ParsedTarget, ItemOptions, ParsedVitisWorkspace.BSPLibrary>.BrowseAnnotation CreateBrowseObject()
 	{
 		return new BrowseObjectImpl(this).Annotate(OverridenPropertyAttributes, "Library");
 	}
 
-	public class BrowseObjectImpl : BrowseNodeBase<ProjectContext, ImageResources.ImageIndex, ParsedVitisWorkspace.ParsedTarget, ItemOptions, ParsedVitisWorkspace.BSPLibrary>.BrowseObjectBase<BspLibraryNode>
+	public class BrowseObjectImpl : BrowseNodeBase<ProjectContext, ExternalProjectImages.ExternalProjectImageIndex, ParsedVitisWorkspace.ParsedTarget, ItemOptions, ParsedVitisWorkspace.BSPLibrary>.BrowseObjectBase<BspLibraryNode>
 	{
 		public string Name => Object?.Name;
 		public string Version => Object?.Version;

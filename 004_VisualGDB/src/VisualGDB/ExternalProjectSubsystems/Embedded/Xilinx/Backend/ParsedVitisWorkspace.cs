@@ -1,0 +1,359 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using VisualGDB.Backend;
+
+namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
+{
+    /// <summary>
+    /// What VitisWorkspaceScanner found in a Vitis workspace directory: the application projects,
+    /// the system projects, the platforms with their domains and BSPs, and the platforms that the
+    /// applications refer to from outside the workspace.
+    /// </summary>
+    public class ParsedVitisWorkspace
+    {
+        public string FullPath;
+        public List<ParsedApp> Apps = new List<ParsedApp>();
+        public List<ParsedSystem> Systems = new List<ParsedSystem>();
+        public List<ParsedPlatform> Platforms = new List<ParsedPlatform>();
+        public List<BSPLibrary> Libraries = new List<BSPLibrary>();
+        public List<ParsedExternalPlatform> ExternalPlatforms = new List<ParsedExternalPlatform>();
+
+        public IEnumerable<Domain> AllDomains => Platforms.SelectMany(p => p.DomainGroups ?? new DomainGroup[0]).SelectMany(g => g.Domains);
+
+        /// <summary>
+        /// Every target with source files: the applications and the applications built into the
+        /// domains.
+        /// </summary>
+        public IEnumerable<ParsedTarget> AllTargets => Apps.Cast<ParsedTarget>().Concat(AllDomains.Select(d => d.BuiltInApp).Where(a => a != null));
+
+        /// <summary>
+        /// Points the platforms, systems, applications and domains back at what contains them.
+        /// </summary>
+        public void SetupBackLinks()
+        {
+            foreach (var app in Apps)
+                app.ContainingWorkspace = this;
+            foreach (var system in Systems)
+                system.ContainingWorkspace = this;
+            foreach (var platform in Platforms)
+            {
+                platform.ContainingWorkspace = this;
+                foreach (var group in platform.DomainGroups ?? new DomainGroup[0])
+                    foreach (var domain in group.Domains)
+                        domain.ContainingPlatform = platform;
+            }
+        }
+
+        /// <summary>
+        /// The platform whose file the application names, or null.
+        /// </summary>
+        public ParsedPlatform TryLookupPlatformForApp(ParsedApp app) => TryLookupPlatformByFile(app?.Platform);
+
+        public ParsedPlatform TryLookupPlatformForSystem(ParsedSystem system) => TryLookupPlatformByFile(system?.PlatformFile);
+
+        ParsedPlatform TryLookupPlatformByFile(string platformFile)
+        {
+            if (string.IsNullOrEmpty(platformFile))
+                return null;
+            return Platforms.FirstOrDefault(p => p.PlatformFile != null && string.Equals(Path.GetFullPath(p.PlatformFile), Path.GetFullPath(platformFile), StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// A directory as the scanner saw it: the names of the files it kept and the subdirectories
+        /// that hold any of them.
+        /// </summary>
+        public class FolderSnapshot
+        {
+            public string FullPath;
+            public List<string> Files = new List<string>();
+            public List<FolderSnapshot> Subfolders = new List<FolderSnapshot>();
+
+            /// <summary>
+            /// Full paths of all files, this directory first.
+            /// </summary>
+            public IEnumerable<string> GetAllFiles()
+            {
+                return Files.Select(f => Path.Combine(FullPath, f)).Concat(Subfolders.SelectMany(s => s.GetAllFiles()));
+            }
+        }
+
+        /// <summary>
+        /// Something built from sources under BaseDirectory: an application, a library of a BSP or
+        /// an application built into a domain.
+        /// </summary>
+        public class ParsedTarget
+        {
+            public string BaseDirectory;
+            public FolderSnapshot SourceFiles;
+            public FolderSnapshot HeaderFiles;
+            public List<string> RelativeIncludeDirs = new List<string>();
+            public List<string> PreprocessorMacros = new List<string>();
+
+            public string FullPath => BaseDirectory;
+
+            public string UniqueID => GetType().Name + ":" + BaseDirectory;
+
+            public virtual string LinkerScript => null;
+
+            public IEnumerable<string> GetAllSourceFiles() => SourceFiles?.GetAllFiles() ?? Enumerable.Empty<string>();
+
+            public IEnumerable<string> GetAllHeaderFiles() => HeaderFiles?.GetAllFiles() ?? Enumerable.Empty<string>();
+        }
+
+        public class ParsedApp : ParsedTarget
+        {
+            public string ProjectFile;
+            public string Name;
+            public string CPU;
+            public string System;
+            public string CPUInstance;
+            public string OS;
+            public bool IsLibrary;
+            public string SourceDirectory;
+            public string Platform;
+            public ParsedVitisWorkspace ContainingWorkspace;
+            public FolderSnapshot AllLinkerScripts;
+            public List<ParsedAppConfiguration> Configurations = new List<ParsedAppConfiguration>();
+            public ParsedAppConfiguration ActiveConfiguration;
+            public readonly PendingAppChanges PendingChanges = new PendingAppChanges();
+
+            /// <summary>
+            /// The resources that the Eclipse project file links from outside the app directory.
+            /// </summary>
+            public EclipseResource[] OutOfTreeSources = new EclipseResource[0];
+
+            public string EclipseProjectFile => Path.Combine(BaseDirectory, ".project");
+
+            /// <summary>
+            /// The active configuration's linker script, resolved against the app directory.
+            /// </summary>
+            public override string LinkerScript
+            {
+                get
+                {
+                    var script = ActiveConfiguration?.LinkerScript;
+                    if (string.IsNullOrEmpty(script))
+                        return null;
+                    return Path.GetFullPath(Path.Combine(SourceDirectory ?? BaseDirectory, script));
+                }
+            }
+
+            /// <summary>
+            /// Reads the linked resources of the Eclipse project file again. A missing or broken file
+            /// gives none.
+            /// </summary>
+            public void LoadOutOfTreeSources()
+            {
+                var result = new List<EclipseResource>();
+                try
+                {
+                    if (File.Exists(EclipseProjectFile))
+                    {
+                        var doc = new XmlDocument();
+                        doc.Load(EclipseProjectFile);
+                        foreach (XmlElement link in doc.SelectNodes("/projectDescription/linkedResources/link"))
+                            result.Add(new EclipseResource
+                            {
+                                Name = link["name"]?.InnerText,
+                                Type = link["type"]?.InnerText,
+                                RelativePath = link["location"]?.InnerText ?? link["locationURI"]?.InnerText,
+                            });
+                    }
+                }
+                catch
+                {
+                    result.Clear();
+                }
+                OutOfTreeSources = result.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Changes to an application's files made in the project tree and not yet written to the
+        /// Vitis project.
+        /// </summary>
+        public class PendingAppChanges
+        {
+            public readonly List<string> AddedFiles = new List<string>();
+            public readonly List<string> AddedDirectories = new List<string>();
+
+            /// <summary>
+            /// Full path of a file => its new name, or null when the file was removed.
+            /// </summary>
+            public readonly Dictionary<string, string> RenamedFiles = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
+
+            public void AddPath(string fullPath)
+            {
+                if (!AddedFiles.Contains(fullPath, StringComparer.InvariantCultureIgnoreCase))
+                    AddedFiles.Add(fullPath);
+            }
+
+            public void BindFile(string directory, string name)
+            {
+                var path = Path.Combine(directory, name);
+                if (!AddedDirectories.Contains(path, StringComparer.InvariantCultureIgnoreCase))
+                    AddedDirectories.Add(path);
+            }
+
+            public void RecordRename(string fullPath, string newName)
+            {
+                RenamedFiles[fullPath] = newName;
+            }
+
+            public void QueueFileCopy(string fullPath, string newName) => RecordRename(fullPath, newName);
+        }
+
+        public class ParsedAppConfiguration
+        {
+            public string Name;
+            public string Class;
+            public string OutputName;
+            public string BuildSubdirectory;
+            public string LinkerScript;
+            public List<string> IncludeDirectories = new List<string>();
+            public List<string> PreprocessorMacros = new List<string>();
+        }
+
+        public class ParsedSystem
+        {
+            public string ProjectFile;
+            public string Name;
+            public string PlatformFile;
+            public string SysConfig;
+            public ParsedVitisWorkspace ContainingWorkspace;
+            public List<ParsedSystemConfiguration> Configurations = new List<ParsedSystemConfiguration>();
+            public ParsedSystemConfiguration ActiveConfiguration;
+        }
+
+        public class ParsedSystemConfiguration
+        {
+            public string Name;
+            public List<ParsedApplicationMapping> AppMappings = new List<ParsedApplicationMapping>();
+        }
+
+        public class ParsedApplicationMapping
+        {
+            public string AppName;
+            public string AppConfig;
+            public string DomainName;
+        }
+
+        public class ParsedPlatform
+        {
+            public string Name;
+            public string DeviceType;
+            public string PlatformFile;
+            public string XSAFile;
+            public DomainGroup[] DomainGroups = new DomainGroup[0];
+            public ParsedVitisWorkspace ContainingWorkspace;
+        }
+
+        /// <summary>
+        /// The domains of a platform that run on one CPU.
+        /// </summary>
+        public class DomainGroup
+        {
+            public string CPUName;
+            public List<Domain> Domains = new List<Domain>();
+        }
+
+        public class Domain
+        {
+            public string Name;
+            public string CPUName;
+            public string OS;
+            public string Type;
+            public string Architecture;
+            public string RootDirectory;
+            public BSP BSP;
+            public SpecialApp BuiltInApp;
+            public ParsedPlatform ContainingPlatform;
+        }
+
+        /// <summary>
+        /// An application that a domain builds itself (such as a boot loader), read from its
+        /// makefile.
+        /// </summary>
+        public class SpecialApp : ParsedTarget
+        {
+            public string Name;
+            public string OutputName;
+            public string RawLinkerScript;
+
+            public override string LinkerScript => string.IsNullOrEmpty(RawLinkerScript) ? null : Path.GetFullPath(Path.Combine(BaseDirectory, RawLinkerScript));
+        }
+
+        public class BSP
+        {
+            public string Root;
+            public string Processor;
+            public string CompilerExeName;
+            public BSPProcessorDirectory[] ProcessorDirectories = new BSPProcessorDirectory[0];
+
+            /// <summary>
+            /// True when a processor directory has too few headers to be a generated BSP.
+            /// </summary>
+            public bool IsMissingIncludes => ProcessorDirectories.Any(d => !d.IncludeDirectoryIsComplete);
+        }
+
+        public class BSPProcessorDirectory
+        {
+            public string Path;
+            public FolderSnapshot IncludeDirectory;
+            public bool IncludeDirectoryIsComplete;
+            public List<BSPLibrary> Libraries = new List<BSPLibrary>();
+        }
+
+        public class BSPLibrary : ParsedTarget
+        {
+            public string Name;
+            public string Version;
+        }
+
+        /// <summary>
+        /// A platform that applications refer to, read from its metadata file.
+        /// </summary>
+        public class ParsedExternalPlatform
+        {
+            public string PlatformFile;
+            public List<HardwareConfiguration> HardwareConfigurations = new List<HardwareConfiguration>();
+            public List<SoftwareConfiguration> SoftwareConfigurations = new List<SoftwareConfiguration>();
+        }
+
+        public class HardwareConfiguration
+        {
+            public string XSAFile;
+        }
+
+        public class SoftwareConfiguration
+        {
+            public string BaseDirectory;
+            public string DefaultConfiguration;
+            public SystemConfiguration[] Configurations = new SystemConfiguration[0];
+        }
+
+        public class SystemConfiguration
+        {
+            public string Name;
+            public string DefaultProcessorGroup;
+            public ExternalProcessorGroup[] ProcessorGroups = new ExternalProcessorGroup[0];
+        }
+
+        public class ExternalProcessorGroup
+        {
+            public string Name;
+            public string CPUInstance;
+            public string CPUType;
+            public ExternalOS[] OSes = new ExternalOS[0];
+        }
+
+        public class ExternalOS
+        {
+            public string Name;
+            public string[] IncludePaths;
+        }
+    }
+}
