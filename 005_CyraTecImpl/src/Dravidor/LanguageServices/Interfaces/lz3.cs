@@ -652,11 +652,6 @@ public struct SelectionState
 
 	public int anchor;
 }
-public enum ToggleState
-{
-	Off,
-	On
-}
 public interface IMemberProvider
 {
 	System.Collections.Generic.IEnumerable<ClassifiedToken> GetMembers(ISymbolSource source, string text, ref int position, IEditSession session);
