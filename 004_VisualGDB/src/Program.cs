@@ -55,7 +55,7 @@ internal class CommandLineRunner
 			string[] lines = File.ReadAllLines(logFile);
 			foreach (string line in lines)
 			{
-				parser.n_2(line, OutputLineType.Raw, null);
+				parser.ParseAndFormatBuildLogLine(line, OutputLineType.Raw, null);
 				// The progress line is redrawn at most about once a second, so printing does not
 				// dominate the timing being measured.
 				if ((DateTime.Now - lastReport).TotalSeconds > 1)
@@ -116,7 +116,7 @@ internal class CommandLineRunner
 	static void RefactorScript(string[] args)
 	{
 		ConfigurationLocator.q();
-		if (!EditionChecker.b(EditionChecker.Edition.a, false))
+		if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 		{
 			Console.WriteLine("Your edition of VisualGDB does not support RefactorScripts.");
 			return;
@@ -305,7 +305,7 @@ internal class CommandLineRunner
 					using (var co = new zv4.d(new GuiServiceHost()))
 					{
 						VisualGDB.MSBuild.BuildHelper.EnsureRelevantAssembliesAreLoaded(false);
-						if (!EditionChecker.b(EditionChecker.Edition.m, false))
+						if (!EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false))
 						{
 							Console.WriteLine("This feature requires the Ultimate edition of VisualGDB");
 							return 1;
@@ -357,7 +357,7 @@ internal class CommandLineRunner
 					if (bkey.Length != 12)
 						throw new global::System.Exception("");
 
-					AppHost.k3(true).SetValue("RegistrationKey", bkey);
+					AppHost.OpenRegistryKey(true).SetValue("RegistrationKey", bkey);
 
 					global::System.Console.WriteLine("Key updated");
 					return 0;
@@ -433,7 +433,7 @@ internal class CommandLineRunner
 				else if (lcase.StartsWith("/teamsync"))
 				{
 					VisualGDB.MSBuild.BuildHelper.EnsureRelevantAssembliesAreLoaded(false);
-					if (!EditionChecker.b(EditionChecker.Edition.a, false))
+					if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 						return 1;
 					// Removing the 9 characters of "/teamsync" leaves either an empty string or
 					// ":<path>". The path is applied only if that directory exists.
