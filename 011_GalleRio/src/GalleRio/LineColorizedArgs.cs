@@ -14,7 +14,7 @@ namespace GalleRio
         /// Class information for the span. No emptiness rule is kept here, so consumers should
         /// allow for null.
         /// </summary>
-        public List<MEF.MEFClassInfo> Infos;
+        public List<MEFClassInfo> Infos;
         
     }
 }

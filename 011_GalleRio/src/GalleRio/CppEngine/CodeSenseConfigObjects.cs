@@ -9,7 +9,6 @@ using System.IO;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows;
-using GalleRio.Chat;
 using System.Xml.Serialization;
 
 #endregion
