@@ -27,7 +27,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 			return service;
 		}
 	}
-	gw2<SourceFileUtils> backend;
+	EngineConnection<SourceFileUtils> backend;
 	private GalleRio.CppEngine.SourceFileCollection sourceFiles, externalSourceFiles;
 	private readonly string projectFile;
 	private readonly bool suppressClangMacros;
@@ -135,7 +135,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		this.downloadablePackageRoots = profile?.DownloadablePackageRoots;
 		DiscoveryMode = settings.DiscoverySettings?.Mode ?? default(HeaderDiscoveryMode);
 
-		backend = new gw2<SourceFileUtils>(hostService.EngineHost.a, () => hostService.EngineHost.l<SourceFileUtils>(host => CreateBackend(host, remoteFileServer), ToggleState.Off), true);
+		backend = new EngineConnection<SourceFileUtils>(hostService.EngineHost.Transport, () => hostService.EngineHost.Invoke<SourceFileUtils>(host => CreateBackend(host, remoteFileServer), ToggleState.Off), true);
 
 		if (service.Settings.Comments.ScanEntireProjectForComments && !(profile?.SuppressTaskScanning ?? false))
 		{
@@ -151,7 +151,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 			{
 				var mainSketch = LoadSourceText(arduino.MainSketchPath);
 				prototypeInjectionPoint = PrototypeInjectionLocator.FindInjectionPoint(arduino.MainSketchPath, mainSketch, arduino.PrototypeMacroName, ProjectLogger);
-				backend.o(ApplyArduinoPrototypes, ToggleState.Off);
+				backend.Invoke(ApplyArduinoPrototypes, ToggleState.Off);
 			}
 			catch (Exception ex)
 			{
@@ -162,7 +162,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 	public SymbolEntry[] FindSymbolEntries(ProjectContext context, string path, string[] names)
 	{
-		return w41.d<SymbolEntry[]>(backend.l<byte[]>(x => x.w1(context, path, names), ToggleState.Off), 0, default(sg2.c));
+		return w41.d<SymbolEntry[]>(backend.Invoke<byte[]>(x => x.w1(context, path, names), ToggleState.Off), 0, default(sg2.c));
 	}
 
 	internal ClangFormatSession GetClangFormatSession(string path)
@@ -225,17 +225,17 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 			if (configFile == null)
 				configFile = service.Host.ClangFormatSettingsSynchronizer.d;
 
-			return new ClangFormatSession(service, backend.a, configFile, () =>
+			return new ClangFormatSession(service, backend.Transport, configFile, () =>
 			{
 				// The formatter is created lazily on the engine host, and the config is loaded at
 				// that point. A missing or unreadable config leaves the formatter on its defaults.
-				var formatter = service.EngineHost.l<ii>(host => host.r(), ToggleState.Off);
+				var formatter = service.EngineHost.Invoke<RemoteTextBuffer>(host => host.CreateTextBuffer(), ToggleState.Off);
 				try
 				{
 					if (configFile != null && File.Exists(configFile))
 					{
 						string text = LoadSourceText(configFile).Text;
-						formatter.c(service.FilterIgnoredStatements(text));
+						formatter.SetText(service.FilterIgnoredStatements(text));
 					}
 				}
 				catch (Exception ex)
@@ -445,7 +445,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	{
 		try
 		{
-			backend.o(x => x.m3(), ToggleState.Off);
+			backend.Invoke(x => x.m3(), ToggleState.Off);
 		}
 		catch
 		{
@@ -454,7 +454,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 	public bool IsFileOpen(ProjectContext context)
 	{
-		return backend.l<bool>(x => x.b1(context), ToggleState.Off);
+		return backend.Invoke<bool>(x => x.b1(context), ToggleState.Off);
 	}
 
 	bool IsSupportedFile(string path)
@@ -462,7 +462,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		return service.IsCompileExtension(Path.GetExtension(path));
 	}
 
-	private SourceFileUtils CreateBackend(jt2 host, wa2 fileServer)
+	private SourceFileUtils CreateBackend(CppEngineProxy host, wa2 fileServer)
 	{
 		var externalSources = LoadExternalSources();
 		SourceFileUtils c = null;
@@ -629,7 +629,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	{
 		try
 		{
-			service.EngineHost.o(host => host.p(), ToggleState.Off);
+			service.EngineHost.Invoke(host => host.RetryHeaderDiscovery(), ToggleState.Off);
 		}
 		catch (Exception ex)
 		{
@@ -641,9 +641,9 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	{
 		try
 		{
-			service.EngineHost.o(host => host.m(), ToggleState.Off);
+			service.EngineHost.Invoke(host => host.CancelHeaderSearch(), ToggleState.Off);
 			if (resetDirectories)
-				backend.o(x => x.x2(false, null, false, false, null), ToggleState.Off);
+				backend.Invoke(x => x.x2(false, null, false, false, null), ToggleState.Off);
 		}
 		catch (Exception ex)
 		{
@@ -655,7 +655,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	{
 		try
 		{
-			backend.l<int>(x =>
+			backend.Invoke<int>(x =>
 			{
 				x.n(headers, entries, replace);
 				return 0;
@@ -671,7 +671,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	{
 		try
 		{
-			backend.l<int>(delegate(SourceFileUtils x)
+			backend.Invoke<int>(delegate(SourceFileUtils x)
 			{
 				x.f(directory, recursive);
 				return 0;
@@ -687,7 +687,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	{
 		try
 		{
-			backend.l<int>(delegate(SourceFileUtils x)
+			backend.Invoke<int>(delegate(SourceFileUtils x)
 			{
 				x.y3(docID, tu_to_remove_from_context, true);
 				return 0;
@@ -776,7 +776,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 	public void ReplaceFlagChunk(GalleRio.CppEngine.CompilerFlagChunkForCodeSense newCFlags, GalleRio.CppEngine.CompilerFlagChunkForCodeSense newCxxFlags)
 	{
-		backend?.l<int>(delegate(SourceFileUtils x)
+		backend?.Invoke<int>(delegate(SourceFileUtils x)
 		{
 			newCFlags = flagsFilter.g(newCFlags, true, null);
 			newCxxFlags = flagsFilter.g(newCxxFlags, false, null);
@@ -790,7 +790,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 	public void Refresh()
 	{
-		backend?.o(x => x.r3(), ToggleState.Off);
+		backend?.Invoke(x => x.r3(), ToggleState.Off);
 		service.PostToUiThread(ReparseProjectFiles);
 	}
 
@@ -815,7 +815,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		try
 		{
 			var changedFiles = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
-			backend.o(x =>
+			backend.Invoke(x =>
 			{
 				foreach (var pair in flags)
 					try
@@ -847,7 +847,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		try
 		{
 			if (add && IsSupportedFile(path))
-				backend.l<int>(x =>
+				backend.Invoke<int>(x =>
 				{
 					x.q2(path, null);
 					return 0;
@@ -863,7 +863,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	{
 		try
 		{
-			backend.l<int>(x =>
+			backend.Invoke<int>(x =>
 			{
 				x.m2(path);
 				return 0;
@@ -922,7 +922,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		// The engine is called only when add is true, so the removal branch inside the callback is
 		// never reached.
 		if (add)
-			backend.l<int>(delegate(SourceFileUtils x)
+			backend.Invoke<int>(delegate(SourceFileUtils x)
 			{
 				if (add && IsSupportedFile(path))
 					x.q2(path, null);
@@ -934,7 +934,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 	public PendingMasterUnit RequestTranslationUnit(string path, bool firstFlag, ProjectContext important_file, bool secondFlag = true, bool local_files_only = true)
 	{
-		return backend.l<PendingMasterUnit>(x => x.v2(path, true, !firstFlag, false, important_file, secondFlag, local_files_only), ToggleState.Off);
+		return backend.Invoke<PendingMasterUnit>(x => x.v2(path, true, !firstFlag, false, important_file, secondFlag, local_files_only), ToggleState.Off);
 	}
 
 	public IEditSession GetTranslationUnit(string path, bool firstFlag)
@@ -960,7 +960,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	{
 		ProjectContext r = default(ProjectContext);
 		bool resultFlag = false;
-		var unit = backend.l<PendingMasterUnit>(x =>
+		var unit = backend.Invoke<PendingMasterUnit>(x =>
 		{
 			var pending = x.v2(path, true, !firstFlag, false, context, true, true);
 			pending.t(100, ref r, ref resultFlag);
@@ -979,7 +979,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 	public ProjectContext LookupFileId(string path)
 	{
-		return backend.l<ProjectContext>(x => x.a(path), ToggleState.Off);
+		return backend.Invoke<ProjectContext>(x => x.a(path), ToggleState.Off);
 	}
 
 	internal op2 RequestCompletions(ProjectContext document, string document_path, int line_0, int char_pos, bool firstOption, bool secondOption, bool thirdOption, ImmediateCompletionRequest toggle, string overlay = null)
@@ -1000,7 +1000,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 			fake_overlay = BuildImmediateOverlay(document_path, ref line_0, ref char_pos, toggle, out line_pos, out adj_col);
 		else if (overlay != null)
 			fake_overlay = overlay;
-		var ss = backend.l<k22>(x => x.f4(document, document_path, line_0, char_pos, flags, fake_overlay), ToggleState.Off);
+		var ss = backend.Invoke<k22>(x => x.f4(document, document_path, line_0, char_pos, flags, fake_overlay), ToggleState.Off);
 
 		if (ss == null)
 			return null;
@@ -1057,7 +1057,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		bool flag = service.Settings.ArgumentHints.ResolveTemplateTypes;
 		bool unqualify = service.Settings.ArgumentHints.QualifyTypedefs;
 
-		var result = backend.l<hf1>(x => x.z3(document, document_path, adj_line, adj_col, flag, unqualify, fake_overlay), ToggleState.Off);
+		var result = backend.Invoke<hf1>(x => x.z3(document, document_path, adj_line, adj_col, flag, unqualify, fake_overlay), ToggleState.Off);
 		if (fake_overlay != null)
 		{
 			// Results from an overlay are reported relative to the injected location, so the
@@ -1090,7 +1090,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		else if (kind != CharClassifier.KeywordKind.ts_CppCharConstant)
 			symbolName = null;
 		StaticHelpers.DoNothing();
-		return backend.l<SymbolMatch[]>(x =>
+		return backend.Invoke<SymbolMatch[]>(x =>
 		{
 			int line = session.Context.GetOffset(coords, default(LocationMapper.MappingMode));
 			int column = LoadSourceText(docPath)?.GetByteOffset(coords) ?? line;
@@ -1109,7 +1109,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 	public SymbolMatch GetSymbolAt(ProjectContext context, SearchTargetKind symbol, SearchFlags flags)
 	{
-		return backend.l<SymbolMatch>(x =>
+		return backend.Invoke<SymbolMatch>(x =>
 		{
 			var t = x.i1(context, null, symbol, false, (int)flags)?.d();
 			if (t == null || t.Length < 1)
@@ -1335,7 +1335,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 			ProjectLogger.ReportException(ex, "while trying to check " + session?.FilePath + " for inconsistent line endings");
 		}
 
-		backend?.l<int>(x =>
+		backend?.Invoke<int>(x =>
 		{
 			x.a4(path);
 			ApplyArduinoPrototypes(x);
@@ -1400,7 +1400,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 				foreach (var pair in updatedContents)
 					bufferContents[pair.Key] = pair.Value;
 
-			backend.l<int>(x =>
+			backend.Invoke<int>(x =>
 			{
 				foreach (var pair in updatedContents)
 					x.k1(pair.Key, pair.Value);
@@ -1429,20 +1429,20 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		if (overrideName != null)
 			offset = 0;
 
-		parseResult = backend.l<a63>(x => x.f1(command_group.d, path, line, column, flags, name, (int)kind, command_group.h, overrideName), ToggleState.Off);
+		parseResult = backend.Invoke<a63>(x => x.f1(command_group.d, path, line, column, flags, name, (int)kind, command_group.h, overrideName), ToggleState.Off);
 		return toolTipBuilder.f(parseResult, offset, formatOption, service.Settings.CodeCompletion.ParseStructuredCommentsInTooltips, service.Settings.CodeCompletion.ShowFunctionDeclarationInTooltips);
 	}
 
 	public SourceFileUtils.g GetSymbolTokenInfo(ProjectContext context, string path, int line, int column, string first, string second)
 	{
-		return backend.l<SourceFileUtils.g>(x => x.z1(context, path, line, column, 39, first, second), ToggleState.Off);
+		return backend.Invoke<SourceFileUtils.g>(x => x.z1(context, path, line, column, 39, first, second), ToggleState.Off);
 	}
 
-	internal string[] GetIncludedFiles(ProjectContext context) => backend.l<string[]>(x => x.q3(context), ToggleState.Off);
+	internal string[] GetIncludedFiles(ProjectContext context) => backend.Invoke<string[]>(x => x.q3(context), ToggleState.Off);
 
 	public ProjectContext GetFileHandle(string path)
 	{
-		return backend.l<ProjectContext>(x =>
+		return backend.Invoke<ProjectContext>(x =>
 		{
 			return x.o1(path, default(ProjectContext));
 		}, ToggleState.Off);
@@ -1458,7 +1458,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 				openBuffers.Remove(path);
 			this.extraFiles.Remove(path);
 			ReleaseSourceFile(session);
-			backend.l<int>(x =>
+			backend.Invoke<int>(x =>
 			{
 				x.y3(context, path, false);
 				return 0;
@@ -1474,7 +1474,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	{
 		if (backend == null)
 			return;
-		backend.l<int>(x =>
+		backend.Invoke<int>(x =>
 		{
 			x.c2(context, path);
 			return 0;
@@ -1487,7 +1487,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		{
 			ProjectLogger.Info2("Active document changed to " + path);
 			this.RefreshOpenBuffers();
-			backend.l<int>(x =>
+			backend.Invoke<int>(x =>
 			{
 				x.h2(context);
 				return 0;
@@ -1508,12 +1508,12 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		RdbParser parseResult = null;
 		try
 		{
-			parseResult = backend.l<RdbParser>(x => x.r(document, path, true, options), ToggleState.Off);
+			parseResult = backend.Invoke<RdbParser>(x => x.r(document, path, true, options), ToggleState.Off);
 			if (parseResult == null)
 				return null;
 			RdbParser.RdbSource source;
 			using (ProjectLogger.TimeOperation("Exporting parse results"))
-				source = backend.l<RdbParser.RdbSource>(x => parseResult.r(), ToggleState.Off);
+				source = backend.Invoke<RdbParser.RdbSource>(x => parseResult.r(), ToggleState.Off);
 			ProjectLogger.InfoFormat("Checked {0}: {1} error records", path, source.e == null ? 0 : source.e.Length);
 
 			var analyzer = new ClangSourceAnalyzer(this, path, text, source, outline_groups, document, ProjectLogger);
@@ -1543,7 +1543,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 	public void RequestStateReset()
 	{
-		backend?.o(x => x.n1(), ToggleState.Off);
+		backend?.Invoke(x => x.n1(), ToggleState.Off);
 	}
 
 	public static bool IsRemotePath(string path)
@@ -1606,7 +1606,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 			if (bufferContents.TryGetValue(path, out var c))
 				return new SourceText(c);
 		if (remoteFileServer != null && path.Contains("://"))
-			return new SourceText(backend.l<byte[]>(x => x.o2(path), ToggleState.Off));
+			return new SourceText(backend.Invoke<byte[]>(x => x.o2(path), ToggleState.Off));
 		return new SourceText(File.ReadAllBytes(path));
 	}
 
@@ -1831,7 +1831,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 				offset = text.GetByteOffset(new ZalmeZa.SourceCoordinates(resolved.Line, 0));
 			else offset = 0;
 
-			var definition = backend.l<SourceFileUtils.FileLocation>(x => session.GetHandle().o(resolved.File, offset, name), ToggleState.Off);
+			var definition = backend.Invoke<SourceFileUtils.FileLocation>(x => session.GetHandle().o(resolved.File, offset, name), ToggleState.Off);
 			if (definition.a == null)
 				return null;
 
@@ -1897,9 +1897,9 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 			throw new InvalidOperationException("Cannot combine relation search and regular search into the same search operation");
 
 		if (searchRelation)
-			return backend.l<SourceFileUtils.SymbolSearchOperation>(x => x.v3(options, specs.SelectMany(s => s.Target.d.EnsureNotNull()).ToArray()), ToggleState.Off);
+			return backend.Invoke<SourceFileUtils.SymbolSearchOperation>(x => x.v3(options, specs.SelectMany(s => s.Target.d.EnsureNotNull()).ToArray()), ToggleState.Off);
 		else
-			return backend.l<SourceFileUtils.SymbolSearchOperation>(x => x.i2(options, specs.Select(s => new SourceFileUtils.d4 { a = s.Target.c, b = s.Target.a }).ToArray()), ToggleState.Off);
+			return backend.Invoke<SourceFileUtils.SymbolSearchOperation>(x => x.i2(options, specs.Select(s => new SourceFileUtils.d4 { a = s.Target.c, b = s.Target.a }).ToArray()), ToggleState.Off);
 	}
 
 	internal string[] GetDependencyFiles()
@@ -1911,7 +1911,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	{
 		try
 		{
-			var bytes = backend.l<byte[]>(x => x.j1(context, path, options, extended), ToggleState.Off);
+			var bytes = backend.Invoke<byte[]>(x => x.j1(context, path, options, extended), ToggleState.Off);
 			if (bytes == null)
 				throw new Exception("Cannot fetch extended RDB data block - no further information available");
 
@@ -1943,13 +1943,13 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 	public SearchTargetKind GetSymbolInfo(ProjectContext context, string path, uint id)
 	{
-		return backend.l<SearchTargetKind>(x => x.y2(context, path, id), ToggleState.Off);
+		return backend.Invoke<SearchTargetKind>(x => x.y2(context, path, id), ToggleState.Off);
 	}
 
 	public TemplateCatalog BuildFunctionStub(ProjectContext context, string path, int first, int second, int third, int fourth)
 	{
 		RefreshOpenBuffers();
-		var bytes = backend.l<byte[]>(x => x.d3(context, path, first, second, third, fourth), ToggleState.Off);
+		var bytes = backend.Invoke<byte[]>(x => x.d3(context, path, first, second, third, fourth), ToggleState.Off);
 		if (bytes == null)
 			throw new Exception("Failed to collect information required to build a function/method stub");
 		return w41.d<TemplateCatalog>(bytes, 0, default(sg2.c));
@@ -1958,7 +1958,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	public InitializerSpec BuildMethodStub(ProjectContext context, string path, int offset)
 	{
 		RefreshOpenBuffers();
-		var bytes = backend.l<byte[]>(x => x.e4(context, path, offset), ToggleState.Off);
+		var bytes = backend.Invoke<byte[]>(x => x.e4(context, path, offset), ToggleState.Off);
 		if (bytes == null)
 			throw new Exception("Failed to collect information required to build a function/method stub");
 		return w41.d<InitializerSpec>(bytes, 0, default(sg2.c));
@@ -1967,7 +1967,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	internal mu1 BuildStubSignature(ProjectContext context, string path, int first, int second, int third, int fourth, int fifth)
 	{
 		RefreshOpenBuffers();
-		var bytes = backend.l<byte[]>(x => x.p2(context, path, first, second, third, fourth, fifth), ToggleState.Off);
+		var bytes = backend.Invoke<byte[]>(x => x.p2(context, path, first, second, third, fourth, fifth), ToggleState.Off);
 		if (bytes == null)
 			throw new Exception("Failed to collect information required to build a function/method stub");
 		return w41.d<mu1>(bytes, 0, default(sg2.c));
@@ -1989,11 +1989,11 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		}
 	}
 
-	public qz1.b RdbSummary
+	public EngineMessage.StatusSummary RdbSummary
 	{
 		get
 		{
-			return backend?.l<qz1.b>(x => x.g2(), ToggleState.On);
+			return backend?.Invoke<EngineMessage.StatusSummary>(x => x.g2(), ToggleState.On);
 		}
 	}
 
@@ -2045,7 +2045,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		if (settings.Equals(newSettings))
 			return false;
 		settings = newSettings;
-		backend.l<int>(ReapplyIndexingSettings, ToggleState.Off);
+		backend.Invoke<int>(ReapplyIndexingSettings, ToggleState.Off);
 		return true;
 	}
 
@@ -2064,7 +2064,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	{
 		try
 		{
-			return backend.l<bool>(x => parser.v(), ToggleState.Off);
+			return backend.Invoke<bool>(x => parser.v(), ToggleState.Off);
 		}
 		catch
 		{
@@ -2074,13 +2074,13 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 	public sz2 GetSymbolDetails(ProjectContext context, string path, int offset)
 	{
-		var bytes = backend.l<byte[]>(x => x.c4(context, path, offset), ToggleState.Off);
+		var bytes = backend.Invoke<byte[]>(x => x.c4(context, path, offset), ToggleState.Off);
 		return w41.d<sz2>(bytes, 0, default(sg2.c));
 	}
 
 	public void RunOnBackend(re3 job)
 	{
-		backend.o(x =>
+		backend.Invoke(x =>
 		{
 			job.e(x, MultiFileSearchOptions.Background);
 		}, ToggleState.Off);
@@ -2111,7 +2111,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 	{
 		public readonly string FilePath;
 		private ClangIntelliSenseService service;
-		private gw2<ii> engine;
+		private EngineConnection<RemoteTextBuffer> engine;
 		private DateTime lastWriteTime;
 
 		public byte[] FormatWithCache(string fileName, byte[] data, int offset, int length, ref int cursor, out byte[] replacements, int flags = 0)
@@ -2120,10 +2120,10 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 			byte[] replacementData = null;
 			try
 			{
-				return engine.l<byte[]>(formatter =>
+				return engine.Invoke<byte[]>(formatter =>
 				{
 					// Formatting throws when the formatter reports it is not ready.
-					if (!formatter.b())
+					if (!formatter.IsReady())
 						throw new g92();
 					if (FilePath != null)
 					{
@@ -2136,14 +2136,14 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 							if (time != lastWriteTime)
 							{
 								lastWriteTime = time;
-								formatter.c(service.FilterIgnoredStatements(File.ReadAllText(FilePath)));
+								formatter.SetText(service.FilterIgnoredStatements(File.ReadAllText(FilePath)));
 							}
 						}
 						catch
 						{
 						}
 					}
-					return formatter.h(fileName, data, offset, length, ref cursorPosition, ref replacementData, flags);
+					return formatter.Format(fileName, data, offset, length, ref cursorPosition, ref replacementData, flags);
 				}, ToggleState.Off);
 			}
 			finally
@@ -2155,13 +2155,13 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 		public void Dispose()
 		{
-			engine.b();
+			engine.Close();
 		}
 
-		public ClangFormatSession(ClangIntelliSenseService service, i61 host, string filePath, i61.b<ii> factory)
+		public ClangFormatSession(ClangIntelliSenseService service, EngineTransport host, string filePath, EngineTransport.ObjectFactory<RemoteTextBuffer> factory)
 		{
 			this.service = service;
-			engine = new gw2<ii>(host, factory, true);
+			engine = new EngineConnection<RemoteTextBuffer>(host, factory, true);
 			FilePath = filePath;
 			try
 			{
@@ -2415,7 +2415,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		{
 			get
 			{
-				a1 stats = _Backend.backend.l<a1>(x => x.z2(), ToggleState.Off);
+				a1 stats = _Backend.backend.Invoke<a1>(x => x.z2(), ToggleState.Off);
 				return (_Backend.RemoteFileSystemContext as IRemoteFSServerStatisticsProvider)?.Metrics.EnsureNotNull().Concat(new RemoteFSServerStatisticalMetric[]
 				{
 					new RemoteFSServerStatisticalMetric("Total cache updates", RemoteFSServerStatisticalMetric.FormatCountAndTime(_Backend.remoteFileServer.v(), _Backend.remoteFileServer.f())),

@@ -62,6 +62,13 @@ public class CppEngineProxy : MarshalByRefObject, IDisposable
 	public RemoteTextBuffer CreateTextBuffer() => new RemoteTextBuffer(m_Engine);
 
 	/// <summary>
+	/// Header discovery runs in the engine for all of its projects.
+	/// </summary>
+	public void RetryHeaderDiscovery() => m_Engine.RetryHeaderDiscovery();
+
+	public void CancelHeaderSearch() => m_Engine.CancelHeaderDiscovery();
+
+	/// <summary>
 	/// Takes the engine's queued messages, waiting up to timeoutMs for the first one.
 	/// </summary>
 	public EngineMessage[] ReadMessages(int timeoutMs)

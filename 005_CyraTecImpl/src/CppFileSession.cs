@@ -2439,16 +2439,16 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 		if (result == null)
 			return null;
 		string formatted = text;
-		foreach (ii.f replacement in ii.d(result, replacementData))
+		foreach (RemoteTextBuffer.Replacement replacement in RemoteTextBuffer.DecodeReplacements(result, replacementData))
 		{
-			if (replacement.b <= byteOffset && replacement.d != null)
+			if (replacement.Offset <= byteOffset && replacement.Text != null)
 			{
-				int start = sourceText.e(replacement.b);
-				int end = sourceText.e(replacement.b + replacement.e);
-				formatted = formatted.Substring(0, start) + replacement.d + formatted.Substring(end);
+				int start = sourceText.e(replacement.Offset);
+				int end = sourceText.e(replacement.Offset + replacement.Length);
+				formatted = formatted.Substring(0, start) + replacement.Text + formatted.Substring(end);
 				// The caret follows the line start as replacements change its length; for example,
 				// a replacement of 2 chars with 6 moves it by 4.
-				caret += replacement.d.Length - (end - start);
+				caret += replacement.Text.Length - (end - start);
 			}
 		}
 		if (caret > 0 && caret < formatted.Length)
@@ -2557,11 +2557,11 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 		{
 			List<ClangSourceAnalyzer.AddressedItem<int, SpanEdit>> starts = new List<ClangSourceAnalyzer.AddressedItem<int, SpanEdit>>();
 			List<ClangSourceAnalyzer.AddressedItem<int, SpanEdit>> ends = new List<ClangSourceAnalyzer.AddressedItem<int, SpanEdit>>();
-			foreach (ii.f replacement in ii.d(result, replacementData))
+			foreach (RemoteTextBuffer.Replacement replacement in RemoteTextBuffer.DecodeReplacements(result, replacementData))
 			{
 				SpanEdit edit = new SpanEdit { edit = replacement };
-				starts.Add(new ClangSourceAnalyzer.AddressedItem<int, SpanEdit>(replacement.b, edit));
-				ends.Add(new ClangSourceAnalyzer.AddressedItem<int, SpanEdit>(replacement.a(), edit));
+				starts.Add(new ClangSourceAnalyzer.AddressedItem<int, SpanEdit>(replacement.Offset, edit));
+				ends.Add(new ClangSourceAnalyzer.AddressedItem<int, SpanEdit>(replacement.End(), edit));
 			}
 			// Replacement start and end byte offsets are mapped back to line and column positions
 			// in two batches.
@@ -3510,13 +3510,13 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 	/// </summary>
 	private class SpanEdit
 	{
-		public ii.f edit;
+		public RemoteTextBuffer.Replacement edit;
 		public SourceCoordinates start;
 		public SourceCoordinates end;
 
 		public KeyValuePair<TextSpan, string> ToTextEdit()
 		{
-			return new KeyValuePair<TextSpan, string>(TextSpanConverter.f(new SourceRange(this.start, this.end)), this.edit.d);
+			return new KeyValuePair<TextSpan, string>(TextSpanConverter.f(new SourceRange(this.start, this.end)), this.edit.Text);
 		}
 	}
 

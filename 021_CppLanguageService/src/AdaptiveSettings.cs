@@ -1,4 +1,3 @@
-using ZalmeZa.Editor.Bufferization.Stateless;
 
 /// <summary>
 /// Values start at 1, so a zero-initialised ReparseMode matches no named member.

@@ -30,16 +30,16 @@ public static partial class TextLinesExtensions
         return coords.CompareWithTextSpan(start, end);
     }
 
-    public static TextSpan ToTextSpan(this TextSpan2 span)
+    public static TextSpan ToTextSpan(this SourceRange span)
     {
-        return new TextSpan { iStartLine = span.o.Line, iStartIndex = span.o.CharOffset, iEndLine = span.j.Line, iEndIndex = span.j.CharOffset };
+        return new TextSpan { iStartLine = span.InclusiveStart.Line, iStartIndex = span.InclusiveStart.CharOffset, iEndLine = span.ExclusiveEnd.Line, iEndIndex = span.ExclusiveEnd.CharOffset };
     }
 
-    public static TextSpan2 ToTextRange(this TextSpan span)
+    public static SourceRange ToTextRange(this TextSpan span)
     {
         SourceCoordinates start = new SourceCoordinates(span.iStartLine, span.iStartIndex);
         SourceCoordinates end = new SourceCoordinates(span.iEndLine, span.iEndIndex);
-        return new TextSpan2(start, end);
+        return new SourceRange(start, end);
     }
 
     /// <summary>
@@ -61,9 +61,9 @@ public static partial class TextLinesExtensions
         }
     }
 
-    public static string GetTextInSpan(this IVsTextLines lines, TextSpan2 span, bool throwOnFailure)
+    public static string GetTextInSpan(this IVsTextLines lines, SourceRange span, bool throwOnFailure)
     {
-        int endLine = span.j.Line;
+        int endLine = span.ExclusiveEnd.Line;
         // A negative or int.MaxValue end line means the end of the buffer; an empty buffer gives
         // an empty string.
         if (endLine < 0 || endLine == int.MaxValue)
@@ -73,14 +73,14 @@ public static partial class TextLinesExtensions
             endLine--;
         }
 
-        int endIndex = span.j.CharOffset;
+        int endIndex = span.ExclusiveEnd.CharOffset;
         // A negative or int.MaxValue end column means the end of the line; the HRESULT of this
         // call is not checked.
         if (endIndex < 0 || endIndex == int.MaxValue)
             lines.GetLengthOfLine(endLine, out endIndex);
 
         string text;
-        int hr = lines.GetLineText(span.o.Line, span.o.CharOffset, endLine, endIndex, out text);
+        int hr = lines.GetLineText(span.InclusiveStart.Line, span.InclusiveStart.CharOffset, endLine, endIndex, out text);
         // Without throwOnFailure, a failed read returns null instead of raising an exception.
         if (throwOnFailure)
             ErrorHandler.ThrowOnFailure(hr);
