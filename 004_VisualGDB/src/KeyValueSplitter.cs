@@ -62,6 +62,50 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// The longest start that all the strings share; empty when there are none.
+    /// </summary>
+    public static string GetCommonPrefix(System.Collections.Generic.IEnumerable<string> strings, bool ignoreCase)
+    {
+        string prefix = null;
+        foreach (var s in strings)
+        {
+            if (prefix == null)
+            {
+                prefix = s ?? "";
+                continue;
+            }
+            int len = 0;
+            int max = System.Math.Min(prefix.Length, s?.Length ?? 0);
+            while (len < max && (ignoreCase ? char.ToUpperInvariant(prefix[len]) == char.ToUpperInvariant(s[len]) : prefix[len] == s[len]))
+                len++;
+            prefix = prefix.Substring(0, len);
+            if (len == 0)
+                break;
+        }
+        return prefix ?? "";
+    }
+
+    /// <summary>
+    /// Gives a byte count in the largest unit (K, M, G, T) that keeps it at 1 or more, such as
+    /// "1.5M" or, with the unit, "1.5 MB". Counts below 1024 are written in full.
+    /// </summary>
+    public static string FormatSize(long size, bool withUnit)
+    {
+        string[] prefixes = { "", "K", "M", "G", "T" };
+        double value = size;
+        int index = 0;
+        while (System.Math.Abs(value) >= 1024 && index < prefixes.Length - 1)
+        {
+            value /= 1024;
+            index++;
+        }
+        string number = index == 0 ? size.ToString() : value.ToString(value < 10 ? "0.##" : value < 100 ? "0.#" : "0");
+        if (withUnit)
+            return number + " " + prefixes[index] + "B";
+        return number + prefixes[index];
+    }
+
+    /// <summary>
     /// Parses an unsigned number, hexadecimal with a 0x prefix or decimal.
     /// </summary>
     public static bool ParseULong(string text, out ulong value)

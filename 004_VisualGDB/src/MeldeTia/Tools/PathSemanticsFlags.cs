@@ -14,6 +14,10 @@ namespace MeldeTia.Tools
 		DetectSlashTypeFromInputs = 4,
 		CaseSensitiveUnixPaths = 8,
 		/// <summary>
+		/// Compares without case whatever the kind of path.
+		/// </summary>
+		IgnoreCase = 16,
+		/// <summary>
 		/// Default combines PreferPlatformSlash with DetectSlashTypeFromInputs, which gives 2 | 4 =
 		/// 6.
 		/// </summary>
