@@ -8,7 +8,7 @@ using ZalmeZa.Commands;
 /// Dialog that edits a directory list. The list editor fills the whole window, and the form's
 /// properties pass straight through to it.
 /// </summary>
-public class DirectoryListEditForm : DialogFormBase
+public class DirectoryListEditForm : DpiAwareForm
 {
     #region Designer
     private System.ComponentModel.IContainer components = null;

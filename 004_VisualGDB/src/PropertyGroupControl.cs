@@ -44,7 +44,7 @@ public class PropertyGroupControl : Dravidor.GUI.DpiAwareControl
     [System.ComponentModel.DefaultValue(false)]
     public bool RowButtonsEnabled { get { return RowButtonsVisible; } set { RowButtonsVisible = value; } }
 
-    public override string DisplayName { get { return  lblPropertyGroupName.Text; } set { lblPropertyGroupName.Text = value; } }
+    public override string Text { get { return  lblPropertyGroupName.Text; } set { lblPropertyGroupName.Text = value; } }
 
     public void BindGroup(PropertyGroup group, Dictionary<string, Control> controls)
     {

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 
-public class StringEditForm : EditFormBase
+public class StringEditForm : DpiAwareForm
 {
 	private IContainer components;
 

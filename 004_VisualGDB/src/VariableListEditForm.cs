@@ -8,7 +8,7 @@ using VisualGDBProjectHelpers;
 /// Dialog that edits a list of build variables. Items and Variables read and write the list control
 /// directly.
 /// </summary>
-public class VariableListEditForm : DialogFormBase
+public class VariableListEditForm : DpiAwareForm
 {
     public string[] Items { get { return lecItems.Values; } set { lecItems.Values = value; } }
     public BuildVariable[] Variables { get { return lecItems.VariableBindings; } set { lecItems.VariableBindings = value; } }

@@ -1,5 +1,3 @@
-using ObroVex.Code.AI;
-using ObroVex.Configuration;
 using System;
 
 namespace ObroVex.Interfaces

@@ -1,4 +1,3 @@
-using ObroVex.Code.AI;
 
 namespace ObroVex.GUI.Models.PromptEditor
 {

@@ -1,0 +1,13 @@
+using System.Xml.Serialization;
+
+namespace ObroVex.Interfaces
+{
+    /// <summary>
+    /// One message of a chat with the AI model; the kinds are text and tool-call results.
+    /// </summary>
+    [XmlInclude(typeof(TextChatMessage)), XmlInclude(typeof(ToolChatMessage))]
+    public abstract class ChatMessageBase
+    {
+        public ChatMessageOrigin Origin;
+    }
+}
