@@ -265,7 +265,7 @@ public class NodeFilter<TCommonBase> : ObservableBase, IFilterable<TCommonBase> 
     public FilterResult ApplyFilterToNode(TCommonBase node)
     {
         if (string.IsNullOrEmpty(FilterText))
-            return FilterResult.Normal(ProgressPhase.Start);
+            return FilterResult.Create(ProgressPhase.Start);
 
         if (node is ITextFilterable aggregationContainer)
             return aggregationContainer.ApplyTextFilter(FilterText);
@@ -273,7 +273,7 @@ public class NodeFilter<TCommonBase> : ObservableBase, IFilterable<TCommonBase> 
         // A null name is treated as empty, so it only matches when the filter itself is empty,
         // which returns earlier.
         if ((node.Name ?? "").IndexOf(FilterText, StringComparison.OrdinalIgnoreCase) >= 0)
-            return new FilterResult(ProgressPhase.Start, MatchReason.Normal);
-        return FilterResult.Normal(ProgressPhase.Build);
+            return new FilterResult(ProgressPhase.Start, MatchReason.DescendantNodesMatched);
+        return FilterResult.Create(ProgressPhase.Build);
     }
 }

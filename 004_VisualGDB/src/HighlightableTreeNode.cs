@@ -1,4 +1,5 @@
 using MeldeTia.Text;
+using Dravidor.GUI.WPF.Basics;
 using MeldeTia.Trees.Presentable;
 using System;
 using System.Collections.Generic;
@@ -35,7 +36,7 @@ public class HighlightableTreeNode<TCommonBase, THighlightEnum> : TreeNodeBase3<
 		if (Name != null && Name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
 			return new FilterResult(ProgressPhase.Start, MatchReason.DescendantNodesMatched);
 
-		return FilterResult.RegularNonMatch(ProgressPhase.Build);
+		return FilterResult.Create(ProgressPhase.Build);
 	}
 
 	/// <summary>

@@ -73,7 +73,7 @@ public class NodeFilterManager<TCommonBase> : NodeStore<TCommonBase> where TComm
 			{
 				// One expansion scope per pass; the previous scope is disposed only after the new
 				// one exists, so the forced expansions are swapped rather than briefly dropped.
-				filterSubTree = FilterSource?.GetConcreteObject("filters");
+				filterSubTree = FilterSource?.CreateScope("filters");
 				foreach (var n in Nodes)
 					ApplyClientSideFilters(n, filters, filterSubTree, SelectedNode);
 
@@ -91,7 +91,7 @@ public class NodeFilterManager<TCommonBase> : NodeStore<TCommonBase> where TComm
 					if (FilterSource != null)
 					{
 						for (var p = (SelectedNode as ExpandableNode)?.ParentExpandableNode; p != null; p = p.ParentExpandableNode)
-							(filterSubTree ?? (filterSubTree = FilterSource?.GetConcreteObject("filters")))?.ForceNodeToBeExpanded(p);
+							(filterSubTree ?? (filterSubTree = FilterSource?.CreateScope("filters")))?.TrackNode(p);
 					}
 
 				}
@@ -182,7 +182,7 @@ public class NodeFilterManager<TCommonBase> : NodeStore<TCommonBase> where TComm
 			// Expansion is skipped when matches lie inside expandable descendants, which
 			// presumably expand themselves.
 			if (subTree != null && node is ExpandableNode eNode && !hasDescendantMatchesInExpandableNodes)
-				subTree.ForceNodeToBeExpanded(eNode);
+				subTree.TrackNode(eNode);
 		}
 
 		if (finallyIncluded)

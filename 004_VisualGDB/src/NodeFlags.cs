@@ -75,7 +75,7 @@ public static class NodeFlags
                 // Only nodes that stay visible because of a descendant are expanded; a node that
                 // matched itself keeps its collapsed state.
                 if (matched & expandMatches)
-                    item.IsCollapsed = false;
+                    item.IsExpanded = true;
                 return matched;
         }
     }

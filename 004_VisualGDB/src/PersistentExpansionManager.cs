@@ -54,7 +54,7 @@ public class PersistentExpansionManager : ExpansionManagerBase
             _Records[persistentID] = new NodeExpansionRecord { userOverride = expandedState };
     }
 
-    public IExpansionScope CreateScope(string sourceID = null)
+    public override IExpansionScope CreateScope(string sourceID = null)
         => new PersistentExpansionScope(this, sourceID);
 
     /// <summary>

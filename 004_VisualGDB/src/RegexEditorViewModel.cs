@@ -290,7 +290,7 @@ public class RegexEditorViewModel : ObservableBase
 			newItem.RefreshCheckState();
 			MarkUnsaved();
 			(ps?.ChildNodes ?? Tree.Items).Add(newItem);
-			newItem.UpdateRenamingState(RenameAction.Begin);
+			newItem.UpdateRenamingState(RenameAction.StartRenaming);
 			Tree.SelectedNode = newItem;
 			return newItem;
 		}
@@ -368,7 +368,7 @@ public class RegexEditorViewModel : ObservableBase
 
 		public string[] TestLines2 { get => _testLines; set => _testLines = value; }
 
-		public RegexTreeNode(RegexEditorViewModel model, string name, RegexTreeNode parent = null) : base(CacheScope.Shared, name, null)
+		public RegexTreeNode(RegexEditorViewModel model, string name, RegexTreeNode parent = null) : base(CacheScope.Highlight, name, null)
 		{
 			this.owner = model;
 			this.Parent2 = parent;

@@ -6,7 +6,7 @@ public class ScopedRegistry<TCommonBase>
 	/// Every instance is bound to the same cache scope; only the id varies.
 	/// </summary>
 	public ScopedRegistry(string id = null)
-		: base(CacheScope.b, id)
+		: base(CacheScope.Highlight, id)
 	{
 	}
 }

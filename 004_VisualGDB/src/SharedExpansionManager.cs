@@ -6,7 +6,7 @@ public class SharedExpansionManager : ExpansionManagerBase
     /// <summary>
     /// sourceID is not used by this manager.
     /// </summary>
-    public IExpansionScope BeginScope(string sourceID = null)
+    public override IExpansionScope CreateScope(string sourceID = null)
     {
         return new ExpansionScope(this);
     }

@@ -153,12 +153,6 @@ public interface IDescriptorMapper
     string GetName(VariableModel.VariableSpec spec);
 }
 
-public enum ItemState
-{
-    ExpansionMode = 0,
-    UserAction = 1
-}
-
 public enum Priority2
 {
     Level0 = 0,

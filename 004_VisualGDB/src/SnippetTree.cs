@@ -77,7 +77,7 @@ public abstract partial class SnippetTree : ObservableBase
 			SortNodes(parent, false);
 
 			// Renaming starts after sorting, once the node is at its final place.
-			sett.UpdateRenamingState(RenameAction.Begin);
+			sett.UpdateRenamingState(RenameAction.StartRenaming);
 
 			_settings.SelectedNode = sett;
 		}
@@ -92,7 +92,7 @@ public abstract partial class SnippetTree : ObservableBase
 	public class TreeNode : CheckableTreeNode<SnippetTree.TreeNode, CacheScope>, IChangeNotifier, IEditableTreeNode, ITreeItem, IChangeNotifier2
 	{
 		readonly SnippetTree owner;
-		public TreeNode(string name, SnippetTree target, SnippetTree.TreeNode parent = null) : base(CacheScope.Instance, name, parent)
+		public TreeNode(string name, SnippetTree target, SnippetTree.TreeNode parent = null) : base(CacheScope.Highlight, name, parent)
 		{
 			owner = target;
 		}

@@ -22,12 +22,6 @@ public interface IMessageLog
     FilterSet ProjectFilters { get; }
 }
 
-public interface ITreeNode : ExpandableNode, IChangeNotifier2
-{
-    bool IsDefaultExpanded { get; }
-    event ArgsEventHandler<ITreeNode, EventArgs> NodeExpandedChangedByUser;
-}
-
 /// <summary>
 /// Collapsed is 0, so a default NodeExpansionMode value means collapsed.
 /// </summary>

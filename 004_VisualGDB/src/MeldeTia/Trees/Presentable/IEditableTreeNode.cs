@@ -1,8 +1,8 @@
 using System.Linq;
 using System.Windows;
-using MeldeTia.Trees.Searching;
 using MeldeTia.Trees.Presentable;
 using MeldeTia.Text;
+using Dravidor.GUI.WPF.Basics;
 
 namespace MeldeTia.Trees.Presentable
 {

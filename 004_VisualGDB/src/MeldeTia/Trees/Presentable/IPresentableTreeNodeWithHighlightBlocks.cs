@@ -1,4 +1,5 @@
 using MeldeTia.Text;
+using Dravidor.GUI.WPF.Basics;
 
 namespace MeldeTia.Trees.Presentable
 {

@@ -1,0 +1,5 @@
+public enum ItemState
+{
+    ExpansionMode = 0,
+    UserAction = 1
+}
