@@ -28,7 +28,7 @@ public class AssemblyResolver : IDisposable
             return null;
 
         string shortName = args.Name.Substring(0, comma);
-        string currentDir = Path.GetDirectoryName(AppHost.k1);
+        string currentDir = Path.GetDirectoryName(AppHost.InstallDirectory);
 
         try
         {

@@ -36,7 +36,7 @@ public class AssemblyResolver2
 
 	private System.Reflection.Assembly OnAssemblyResolve(object sender, System.ResolveEventArgs args)
 	{
-		string shortName = KeyValueSplitter.x1(args.Name, ',', null);
+		string shortName = KeyValueSplitter.GetPrefix(args.Name, ',', null);
 		// Returning null leaves the load failing as it would without this handler.
 		if (shortName != null && this._assemblyPaths.TryGetValue(shortName, out var path))
 			return System.Reflection.Assembly.LoadFrom(path);

@@ -795,7 +795,7 @@ internal class BspManager : IDisposable
 	{
 		try
 		{
-			string fn = Path.Combine(AppHost.o, filename);
+			string fn = Path.Combine(AppHost.DataDirectory, filename);
 			if (File.Exists(fn) )
 				return File.GetLastWriteTime(fn);
 		}
@@ -846,7 +846,7 @@ internal class BspManager : IDisposable
 				{
 					if (modifications[i].VariableName == "PATH")
 					{
-						modifications[i].Value += ";" + AppHost.k1;
+						modifications[i].Value += ";" + AppHost.InstallDirectory;
 						var mak = CcacheOptions.b(CcacheOptions.c.c, CcacheOptions.LocateMode.a);
 						if (!string.IsNullOrEmpty(mak))
 							modifications[i].Value += ";" + Path.GetDirectoryName(mak);

@@ -1,5 +1,4 @@
 using System;
-using Dravidor.GUI.Portable.Attributes;
 using VisualGDBExtensibility;
 
 /// <summary>

@@ -78,7 +78,7 @@ class KeilBspSynthesizer
 		{
 			if(XmlExtensions.TryGetAttribute(family, "Dfamily", out var dfamily) && XmlExtensions.TryGetAttribute(family, "Dvendor", out var dvendor))
 			{
-				dvendor = KeyValueSplitter.SplitKeyOrDefault(dvendor, ':', dvendor);
+				dvendor = KeyValueSplitter.GetPrefix(dvendor, ':', dvendor);
 				var familyHeaders = TryParseToolFlags(family);
 
 				var headerCPU = default(ProcessorInfo);

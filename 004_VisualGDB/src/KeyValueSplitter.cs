@@ -86,6 +86,15 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// The part of the text before the first separator; defaultValue when there is no separator.
+    /// </summary>
+    public static string GetPrefix(string text, char separator, string defaultValue)
+    {
+        int index = text == null ? -1 : text.IndexOf(separator);
+        return index == -1 ? defaultValue : text.Substring(0, index);
+    }
+
+    /// <summary>
     /// Gives a byte count in the largest unit (K, M, G, T) that keeps it at 1 or more, such as
     /// "1.5M" or, with the unit, "1.5 MB". Counts below 1024 are written in full.
     /// </summary>

@@ -70,7 +70,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 				// Only a build folder inside the project folder is excluded. Its first path
 				// segment under the project folder is the directory that gets skipped.
 				if (ProjectContext.BuildDir.StartsWith(projectDir + "\\", StringComparison.InvariantCultureIgnoreCase))
-					buildSubdir = KeyValueSplitter.GetFirstToken(ProjectContext.BuildDir.Substring(projectDir.Length + 1), '\\', null);
+					buildSubdir = KeyValueSplitter.GetPrefix(ProjectContext.BuildDir.Substring(projectDir.Length + 1), '\\', null);
 
 				var excludedDirs = DataExtensions.ToHashSet(new string[] { buildSubdir, codeDBFolder, ".visualgdb" }.WhereNotNull(), StringComparer.InvariantCultureIgnoreCase);
 				foreach (string dir in Directory.GetDirectories(projectDir))

@@ -17,7 +17,7 @@ static partial class NrfConnectSdk
     {
         get
         {
-            return Path.Combine(AppHost.o, "NRFConnect");
+            return Path.Combine(AppHost.DataDirectory, "NRFConnect");
         }
     }
 

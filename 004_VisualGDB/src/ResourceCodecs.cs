@@ -35,7 +35,7 @@ public static class ResourceCodecs
 
 		public string GetString(int index)
 		{
-			return m_Decoder.c(index);
+			return m_Decoder.GetString(index);
 		}
 	}
 }

@@ -61,6 +61,6 @@ public class StringTable
 
     public string GetString(int offset)
     {
-        return ResourceDecoder.b(offset, stringData.GetBuffer(), (int)stringData.Length);
+        return ResourceDecoder.Decode(offset, stringData.GetBuffer(), (int)stringData.Length);
     }
 }

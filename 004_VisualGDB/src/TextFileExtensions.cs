@@ -4,9 +4,9 @@ public static class TextFileExtensions
 {
     public static void WriteFileIfChanged(this IndentedStringWriter writer, string fileName)
     {
-        // The file name is combined under AppHost.o, so a rooted fileName would replace that
+        // The file name is combined under AppHost.DataDirectory, so a rooted fileName would replace that
         // directory.
-        string tempPath = Path.Combine(AppHost.o, fileName);
+        string tempPath = Path.Combine(AppHost.DataDirectory, fileName);
         string content = writer.ToString();
         // Skipping identical content keeps the file's timestamp, so anything keyed on modification
         // time sees no change.

@@ -139,7 +139,7 @@ namespace VisualGDB.Backend.Qemu
                     var network = ExtraOptions?.FirstOrDefault(o => o.Key?.ToLower() == "net").Value ?? "10.0.2.0";
 
                     IPAddress address;
-                    if(!IPAddress.TryParse(KeyValueSplitter.x1(network, '/', network), out address))
+                    if(!IPAddress.TryParse(KeyValueSplitter.GetPrefix(network, '/', network), out address))
                         address = IPAddress.Parse("10.0.2.0");
 
                     // Converted to a host-order integer so that the masks below apply.
