@@ -1,4 +1,3 @@
-using ZalmeZa.FileFormats.TraceFiles;
 
 internal interface INullableSink
 {

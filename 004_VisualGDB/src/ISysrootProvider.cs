@@ -3,5 +3,5 @@
 /// </summary>
 internal interface ISysrootProvider
 {
-    VisualGDB.Backend.Subsystems.SysrootSource Sysroot { get; }
+    VisualGDB.Backend.Subsystems.Project.SysrootSource Sysroot { get; }
 }

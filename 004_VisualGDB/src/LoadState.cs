@@ -1,5 +1,4 @@
 using VisualGDBExtensibility;
-using ZalmeZa.FileFormats.TraceFiles;
 
 /// <summary>
 /// Idle is 0, so an uninitialised LoadState reads as Idle.

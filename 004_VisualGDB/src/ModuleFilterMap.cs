@@ -1,7 +1,6 @@
 using MeldeTia.Tools;
 using System.Collections.Generic;
 using VisualGDB.Backend.Subsystems.Debugging;
-using VisualGDB.BackendInterfaces;
 
 public class ModuleFilterMap
 {

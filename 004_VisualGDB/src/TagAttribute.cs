@@ -1,5 +1,4 @@
 using System;
-using UsbDriverTool;
 
 /// <summary>
 /// Carries no data; only its presence on a target matters.

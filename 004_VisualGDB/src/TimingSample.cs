@@ -1,4 +1,3 @@
-using ZalmeZa.FileFormats.TraceFiles;
 
 /// <summary>
 /// This is a mutable struct with public fields, so changes made to a copy leave the original

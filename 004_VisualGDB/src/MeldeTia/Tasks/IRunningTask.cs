@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using MeldeTia.Logging;
 
 namespace MeldeTia.Tasks
 {
