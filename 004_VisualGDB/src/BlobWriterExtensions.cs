@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using MeldeTia.Collections;
 
 public static partial class BlobWriterExtensions
 {

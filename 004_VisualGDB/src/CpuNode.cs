@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx;
-using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
 
 /// <summary>
 /// Tree node for one CPU's domain group; its children are that group's domains.

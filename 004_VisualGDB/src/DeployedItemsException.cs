@@ -1,5 +1,4 @@
 using System;
-using DeploymentModel;
 
 public class DeployedItemsException : Exception {
     internal readonly DeployedItemSummary[] DeployedItems;

@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ObroVex.Interfaces;
-using ObroVex.Session.SavedAISession;
-using ObroVex.Templates.AdvancedPromptTemplate;
 
 /// <summary>
 /// Parses a reply into options, each delimited by the request's begin and end marker lines.

@@ -1,6 +1,4 @@
 using System.Windows.Forms;
-using ZalmeZa.Interfaces;
-using ZalmeZa.DevicesManagement;
 using System.Web.UI.WebControls;
 using UsbDriverTool;
 using ZalmeZa;

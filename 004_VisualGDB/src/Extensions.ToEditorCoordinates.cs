@@ -1,5 +1,4 @@
 using ZalmeZa;
-using ZalmeZa.DevicesManagement;
 using System.Windows;
 using System.Net.NetworkInformation;
 using ZalmeZa.Documents;

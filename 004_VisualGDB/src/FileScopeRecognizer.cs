@@ -1,4 +1,3 @@
-using CppEngine.BuildMessageParsers;
 using ZalmeZa.Commands;
 
 internal class FileScopeRecognizer : BuildMessageParserBase, IScopeRecognizer

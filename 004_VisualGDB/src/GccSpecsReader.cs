@@ -1,6 +1,5 @@
 using System;
 using System.Text.RegularExpressions;
-using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using System.Collections.Generic;
 
 public static class GccSpecsReader

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using MeldeTia.Collections;
 
 public static partial class HashTables
 {

@@ -1,7 +1,6 @@
 using MeldeTia.Tools;
 using System;
 using System.Linq;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Formatting;
 
 /// <summary>
 /// Allocation helpers for a target memory heap; each wraps Heap.Allocate and places the result in

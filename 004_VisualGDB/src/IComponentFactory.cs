@@ -1,4 +1,3 @@
-using MeldeTia.Components;
 
 public interface IComponentFactory<TArg, TInterface>
 {

@@ -1,5 +1,4 @@
 using System;
-using Dravidor.Parsing;
 using System.Windows.Forms;
 using Dravidor;
 using System.Security;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
 using static VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace;
 
 internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectableNode, ICheckableNode, AnalysisResult, IStatefulNode, IProjectTarget

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using MeldeTia.Collections;
 using IO = System.IO;
 using MeldeTia;
 using Diagnostics = System.Diagnostics;

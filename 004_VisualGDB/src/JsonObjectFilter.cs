@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ZalmeZa.FileFormats.JSONObject;
 
 public static class JsonObjectFilter
 {

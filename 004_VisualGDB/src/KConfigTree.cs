@@ -1,5 +1,4 @@
 using System.Linq;
-using KConfigModel;
 using VisualGDB.GUI.Portable.Common.Models;
 using MeldeTia.Trees.Presentable;
 

@@ -3,11 +3,9 @@ using System.Reflection;
 using BSPEngine;
 using VisualGDB;
 using VisualGDB.Backend;
-using VisualGDB.Backend.UserProjectTemplate;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.AdvancedProjectHelpers;
 using VisualGDB.TestEngine;
-using VisualGDB.Backend.ClangFormat;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 using VendorSDKManager.BSPBased;
 

@@ -5,7 +5,6 @@ using VisualGDB.Backend.Subsystems.Build;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Wizard.Toolchains;
-using VisualGDB.UtilityBase;
 using BSPEngine;
 using VisualGDBExtensibility;
 using ZalmeZa.Commands;

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using ZalmeZa;
-using ZalmeZa.DevicesManagement.UI;
 using System.Windows;
 using System.Threading;
-using ZalmeZa.Interfaces;
-using ZalmeZa.Parsing.IntelliSense;
 
 /// <summary>
 /// Holds one reference and raises ValueChanged only when the stored reference actually changes.

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Dravidor.GUI.Portable.Legacy;
 public static class ProgressReporterFactory
 {
     private class GuiProgressReporter : IItemizedProgressReporter, IGuiThreadInvoker

@@ -1,6 +1,5 @@
 using CppProjectEngine;
 using CppProjectEngine.CodeJumps;
-using CppProjectEngine.Expressions;
 using CppProjectEngine.Interfaces;
 
 /// <summary>

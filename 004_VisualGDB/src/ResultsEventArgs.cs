@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Windows;
-using VisualGDBExtensibility.VSPackageInterfaces.CoreDebug;
 
 public class ResultsEventArgs : EventArgs
 {

@@ -3,9 +3,6 @@ using MeldeTia;
 using MeldeTia.Tools;
 using System;
 using System.Linq;
-using Dravidor.SyntaxHighlighting;
-using Dravidor.Text;
-using ZalmeZa.Parsing.Extensions;
 using ZalmeZa.Parsing.SemanticOutline;
 
 public static class ScopeMerger

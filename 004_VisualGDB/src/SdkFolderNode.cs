@@ -1,5 +1,4 @@
 using VisualGDB.CMakeClient;
-using ZalmeZa.CodeModel.CMake;
 
 /// <summary>
 /// Virtual folder holding the Pico SDK targets.

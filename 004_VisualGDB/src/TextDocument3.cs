@@ -2,7 +2,6 @@ using System.Drawing.Imaging;
 using System.Linq;
 using System.Windows.Forms;
 using ZalmeZa.Editor;
-using ZalmeZa.Editor.TextDocumentCommands;
 
 public class TextDocument3 : IEditableDocument, IKeywordHighlightingEditor
 {

@@ -1,19 +1,13 @@
 using BSPEngine;
-using BSPGenerationTools;
 using Microsoft.Win32;
-using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using System;
 using System.Management;
 using System.ServiceProcess;
 using VisualGDB.Backend;
 using VisualGDB.Backend.NewToolchainEngine;
-using VisualGDB.Forms;
-using VisualGDB.Linux_Packages;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
-using vgdbAPIv8;
-using DotNetUtils;
 
 public static class ToolFlagsGccSpecExtensions
 {

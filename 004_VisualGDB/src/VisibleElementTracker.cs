@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using MeldeTia.Tools;
-using Dravidor.GUI.Portable.Tools;
 using VisualGDB.GUI.AdvancedAnalysis.GUI;
 
 internal class VisibleElementTracker<Ty> where Ty : class, IPresentableElement

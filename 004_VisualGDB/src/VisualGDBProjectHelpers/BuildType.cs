@@ -1,11 +1,4 @@
 using ZalmeZa.Commands;
-using ZalmeZa.Managed;
-using VisualGDB.GUI.Wizards;
-using ZalmeZa.Workflows.VisualStudio;
-using ZalmeZa.Extensibility;
-using VisualGDB.GUI.Portable.Builds;
-using ZalmeZa.Misc;
-using VisualGDB.GUI.Wpf.Interfaces;
 
 namespace VisualGDBProjectHelpers
 {

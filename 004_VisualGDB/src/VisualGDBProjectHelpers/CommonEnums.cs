@@ -2,7 +2,6 @@ using System.Linq;
 using Dravidor;
 using VisualGDB;
 using VisualGDBExtensibility;
-using Dravidor.Settings;
 
 namespace VisualGDBProjectHelpers
 {

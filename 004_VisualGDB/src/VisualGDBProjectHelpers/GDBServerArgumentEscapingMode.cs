@@ -1,14 +1,10 @@
 using System;
 using System.Windows.Markup;
-using ZalmeZa.GUI.Portable;
-using ZalmeZa.GUI.Wpf;
-using ZalmeZa.Misc;
 using VisualGDBExtensibility;
 using System.Windows;
 using System.Windows.Controls;
 using VisualGDB.GUI.Portable.Common;
 using VisualGDB.GUI.Portable.Debugging;
-using VisualGDB.GUI.Portable.PropertyPages.Common;
 
 namespace VisualGDBProjectHelpers
 {

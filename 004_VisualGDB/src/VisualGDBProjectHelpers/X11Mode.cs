@@ -1,11 +1,5 @@
 using System.Sockets;
-using ZalmeZa.Common;
-using ZalmeZa.Extensibility;
-using ZalmeZa.Linux;
-using ZalmeZa.Managed;
-using ZalmeZa.Misc;
 using VisualGDB.GUI.Portable.Common;
-using VisualGDB.GUI.Wpf.PackageManagement;
 using System.Xml.Serialization;
 using VisualGDB.Backend;
 

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Windows;
-using MeldeTia.Trees.Searching;
 using MeldeTia.Trees.Presentable;
 using MeldeTia.Text;
 
