@@ -24,9 +24,9 @@ public abstract class KeyHandledEventArgs : EventArgs
         public readonly PortableKeyCode Code;
         public readonly PortableKeyModifiers Modifiers;
 
-        public KeyInput ToKeyInput()
+        public KeyShortcut ToKeyInput()
         {
-            return new KeyInput(Modifiers, Code);
+            return new KeyShortcut(Modifiers, Code);
         }
 
         public KeyDownEventArgs(PortableKeyCode code, PortableKeyModifiers modifiers)

@@ -1,0 +1,13 @@
+namespace Dravidor.GUI.Portable.Abstractions
+{
+	public enum PointerUpdateKind
+	{
+		Invalid,
+		LeftButtonPressed,
+		LeftButtonReleased,
+		MiddleButtonPressed,
+		MiddleButtonReleased,
+		RightButtonPressed,
+		RightButtonReleased,
+	}
+}
