@@ -1,0 +1,69 @@
+using System.IO;
+using Microsoft.Win32;
+
+namespace Dravidor.GUI.Portable.Services
+{
+	/// <summary>
+	/// File and folder selection dialogs of a GUI service. Each returns null when the user
+	/// cancels.
+	/// </summary>
+	public class PortableCommonDialogs
+	{
+		private readonly PortableGUIService _Service;
+
+		public PortableCommonDialogs(PortableGUIService service)
+		{
+			_Service = service;
+		}
+
+		static void ApplyInitialDirectory(FileDialog dlg, string initialDir, string initialValue)
+		{
+			if (!string.IsNullOrEmpty(initialValue))
+			{
+				dlg.FileName = Path.GetFileName(initialValue);
+				if (string.IsNullOrEmpty(initialDir))
+					initialDir = Path.GetDirectoryName(initialValue);
+			}
+			if (!string.IsNullOrEmpty(initialDir) && Directory.Exists(initialDir))
+				dlg.InitialDirectory = initialDir;
+		}
+
+		public string ShowFileDialog(FileBrowseRequest request)
+		{
+			FileDialog dlg = request.Type == FileDialogType.Save ? (FileDialog)new SaveFileDialog() : new OpenFileDialog();
+			if (request.Title != null)
+				dlg.Title = request.Title;
+			if (request.Filter != null)
+				dlg.Filter = request.Filter;
+			ApplyInitialDirectory(dlg, request.InitialDir, request.InitialValue);
+			return _Service.Invoker.Invoke(() => dlg.ShowDialog() == true ? dlg.FileName : null);
+		}
+
+		public string[] ShowMultiFileDialog(MultiFileBrowseRequest request)
+		{
+			var dlg = new OpenFileDialog { Multiselect = true };
+			if (request.Title != null)
+				dlg.Title = request.Title;
+			if (request.Filter != null)
+				dlg.Filter = request.Filter;
+			ApplyInitialDirectory(dlg, request.InitialDir, null);
+			return _Service.Invoker.Invoke(() => dlg.ShowDialog() == true ? dlg.FileNames : null);
+		}
+
+		/// <summary>
+		/// Lets the user pick a folder, starting at <paramref name="initialPath"/> when it exists.
+		/// </summary>
+		public string ShowOpenFolderDialog(string title, string initialPath)
+		{
+			return _Service.Invoker.Invoke(() =>
+			{
+				using (var dlg = new System.Windows.Forms.FolderBrowserDialog { Description = title, ShowNewFolderButton = true })
+				{
+					if (!string.IsNullOrEmpty(initialPath) && Directory.Exists(initialPath))
+						dlg.SelectedPath = initialPath;
+					return dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK ? dlg.SelectedPath : null;
+				}
+			});
+		}
+	}
+}

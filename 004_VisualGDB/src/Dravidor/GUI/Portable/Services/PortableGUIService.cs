@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using Dravidor.GUI.Portable.Abstractions;
+using Dravidor.GUI.Portable.Dialogs;
+using Dravidor.ObjectSystem.Keyboard;
+
+namespace Dravidor.GUI.Portable.Services
+{
+	/// <summary>
+	/// The GUI service of the process: message boxes, common dialogs, the UI-thread invoker and
+	/// modal windows. The host creates one instance (a subclass for its windowing system) on the
+	/// UI thread; the last one created is the one that LocateOnce finds.
+	/// </summary>
+	public abstract class PortableGUIService
+	{
+		protected static PortableGUIService _Instance;
+
+		public readonly string ProductName;
+		public readonly Assembly PrimaryAssembly;
+		public readonly string DefaultWindowIconURL;
+
+		public readonly PortableMessageBoxes MessageBoxes;
+		public readonly PortableCommonDialogs CommonDialogs;
+		public readonly PortableInvoker Invoker;
+
+		/// <summary>
+		/// The large image shown on the banner of wizards; null shows none.
+		/// </summary>
+		public string WizardLogoURL { get; set; }
+
+		public PortableKeyModifiers CurrentKeyModifiers => PortableKeyboard.GetCurrentKeyModifiers();
+
+		/// <summary>
+		/// Diagnostic lines about window handling.
+		/// </summary>
+		public event Action<string> OutputDebugLine;
+
+		protected PortableGUIService(string productName, Assembly primaryAssembly, string defaultWindowIconURL)
+		{
+			ProductName = productName;
+			PrimaryAssembly = primaryAssembly;
+			DefaultWindowIconURL = defaultWindowIconURL;
+			Invoker = new PortableInvoker(Dispatcher.CurrentDispatcher);
+			MessageBoxes = new PortableMessageBoxes(this);
+			CommonDialogs = new PortableCommonDialogs(this);
+			_Instance = this;
+		}
+
+		/// <summary>
+		/// The version of the product's primary assembly, or of this library while no service
+		/// exists (as in the command-line program).
+		/// </summary>
+		public static string ProductVersionString => (_Instance?.PrimaryAssembly ?? typeof(PortableGUIService).Assembly).GetName().Version.ToString();
+
+		/// <summary>
+		/// Returns the GUI service that the element works under. When there is none, this returns
+		/// null, or throws if <paramref name="throwIfNotFound"/> is set.
+		/// </summary>
+		public static PortableGUIService LocateOnce(DependencyObject element, bool throwIfNotFound = true)
+		{
+			var service = _Instance;
+			if (service == null && throwIfNotFound)
+				throw new InvalidOperationException("No GUI service has been created");
+			return service;
+		}
+
+		public void LogLine(string line) => OutputDebugLine?.Invoke(line);
+
+		#region Exceptions
+		/// <summary>
+		/// Shows the exception to the user through the service of the sender. A cancelled
+		/// operation is not an error and is not shown.
+		/// </summary>
+		public static void ReportException(object sender, Exception ex)
+		{
+			var service = sender is DependencyObject obj ? LocateOnce(obj, false) : _Instance;
+			if (service != null)
+				service.ReportException(ex);
+			else
+				LogException(ex, null);
+		}
+
+		public static void ReportExceptionStatic(Exception ex) => ReportException(null, ex);
+
+		public void ReportException(Exception ex)
+		{
+			if (ex is OperationCanceledException)
+				return;
+			LogException(ex, null);
+			MessageBoxes.ShowException(ex);
+		}
+
+		public static void LogException(Exception ex, string hint)
+		{
+			var text = hint == null ? ex.ToString() : hint + ": " + ex;
+			Trace.WriteLine(text);
+			_Instance?.LogLine(text);
+		}
+
+		/// <summary>
+		/// Runs an action of a GUI handler and reports what it throws instead of passing it on.
+		/// </summary>
+		public static void WrapExceptions(DependencyObject sender, Action action)
+		{
+			try
+			{
+				action();
+			}
+			catch (Exception ex)
+			{
+				ReportException(sender, ex);
+			}
+		}
+		#endregion
+
+		public static void OpenURLOrDirectory(string urlOrDirectory)
+		{
+			Process.Start(new ProcessStartInfo(urlOrDirectory) { UseShellExecute = true });
+		}
+
+		#region Windows
+		private readonly List<WindowWrapper> _OpenWindows = new List<WindowWrapper>();
+		private readonly ConditionalWeakTable<Window, WindowWrapper> _Wrappers = new ConditionalWeakTable<Window, WindowWrapper>();
+
+		internal void RegisterOpenWindow(WindowWrapper wrapper)
+		{
+			lock (_OpenWindows)
+				if (!_OpenWindows.Contains(wrapper))
+					_OpenWindows.Add(wrapper);
+		}
+
+		internal void UnregisterWindow(WindowWrapper wrapper)
+		{
+			lock (_OpenWindows)
+				_OpenWindows.Remove(wrapper);
+		}
+
+		protected WindowWrapper ProvideWindowMonitor(Window window) => _Wrappers.GetValue(window, CreateWindowWrapper);
+
+		protected virtual WindowWrapper CreateWindowWrapper(Window window) => new WindowWrapper(this, window);
+
+		/// <summary>
+		/// A window that already has an owner keeps it.
+		/// </summary>
+		protected virtual bool ShouldSetOwnerForWindow(Window window) => window.Owner == null;
+
+		/// <summary>
+		/// The owner of a new dialog: the active one of this service's visible windows, else the
+		/// one opened last, else the application's main window.
+		/// </summary>
+		Window LocateOwnerWindow(Window window)
+		{
+			Window[] candidates;
+			lock (_OpenWindows)
+				candidates = _OpenWindows.Select(w => w.Window).Where(w => w != window && w.IsVisible).ToArray();
+			var owner = candidates.FirstOrDefault(w => w.IsActive) ?? candidates.LastOrDefault();
+			if (owner == null)
+			{
+				var main = Application.Current?.MainWindow;
+				if (main != null && main != window && main.IsVisible)
+					owner = main;
+			}
+			return owner;
+		}
+
+		/// <summary>
+		/// Shows the window as a modal dialog over the window that owns it and returns its
+		/// DialogResult.
+		/// </summary>
+		public virtual bool? ShowModalWindowSync(Window window)
+		{
+			ProvideWindowMonitor(window);
+			if (ShouldSetOwnerForWindow(window))
+			{
+				var owner = LocateOwnerWindow(window);
+				if (owner != null)
+					window.Owner = owner;
+			}
+
+			if (window.Icon == null && DefaultWindowIconURL != null)
+			{
+				try
+				{
+					window.Icon = new BitmapImage(new Uri(DefaultWindowIconURL, UriKind.Absolute));
+				}
+				catch (Exception ex)
+				{
+					LogException(ex, "Failed to load the window icon");
+				}
+			}
+
+			return window.ShowDialog();
+		}
+		#endregion
+
+		/// <summary>
+		/// Shows a plain message box through the host's own means, when it has any. Null means
+		/// the host has none.
+		/// </summary>
+		public virtual CommonDialogResult? TryShowFallbackMessageBox(AdvancedMessageBoxRequest rq) => null;
+	}
+}

@@ -1,0 +1,42 @@
+using System;
+using System.Windows.Threading;
+
+namespace Dravidor.GUI.Portable.Services
+{
+	/// <summary>
+	/// Runs code on the UI thread of a GUI service.
+	/// </summary>
+	public class PortableInvoker
+	{
+		private readonly Dispatcher _Dispatcher;
+
+		public PortableInvoker(Dispatcher dispatcher)
+		{
+			_Dispatcher = dispatcher;
+		}
+
+		/// <summary>
+		/// Runs the function on the UI thread and waits for its result. Called on the UI thread,
+		/// it runs at once.
+		/// </summary>
+		public T Invoke<T>(Func<T> func)
+		{
+			if (_Dispatcher.CheckAccess())
+				return func();
+			return _Dispatcher.Invoke(func);
+		}
+
+		public void Invoke(Action action)
+		{
+			if (_Dispatcher.CheckAccess())
+				action();
+			else
+				_Dispatcher.Invoke(action);
+		}
+
+		/// <summary>
+		/// Queues the action on the UI thread and returns without waiting.
+		/// </summary>
+		public void BeginInvoke(Action action) => _Dispatcher.BeginInvoke(action);
+	}
+}

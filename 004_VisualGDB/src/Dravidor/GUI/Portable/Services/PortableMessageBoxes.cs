@@ -1,0 +1,72 @@
+using System;
+using Dravidor.GUI.Portable.Dialogs;
+using MeldeTia.Settings;
+
+namespace Dravidor.GUI.Portable.Services
+{
+	/// <summary>
+	/// Message boxes of a GUI service. They are shown on the UI thread whatever thread asks, and
+	/// through the host's message box (see PortableGUIService.TryShowFallbackMessageBox); a host
+	/// without one answers None to every box.
+	/// </summary>
+	public class PortableMessageBoxes
+	{
+		private readonly PortableGUIService _Service;
+
+		/// <summary>
+		/// Called for every exception reported to the user, before it is shown.
+		/// </summary>
+		public event Action<Exception> ExceptionReportHook;
+
+		public PortableMessageBoxes(PortableGUIService service)
+		{
+			_Service = service;
+		}
+
+		/// <summary>
+		/// Shows the box and returns the button that closed it. The check box, if any, keeps its
+		/// value when the host's box cannot show it.
+		/// </summary>
+		public CommonDialogResult Show(AdvancedMessageBoxRequest request, AdvancedMessageBoxCheckBoxContext checkBox)
+		{
+			if (request.Title == null)
+				request.Title = _Service.ProductName;
+			return _Service.Invoker.Invoke(() => _Service.TryShowFallbackMessageBox(request)) ?? CommonDialogResult.None;
+		}
+
+		public CommonDialogResult Show(string message, CommonMessageBoxImageType icon)
+		{
+			return Show(new AdvancedMessageBoxRequest(message, CommonMessageBoxButtons.OK, icon), null);
+		}
+
+		/// <summary>
+		/// Asks a yes/no question; true means Yes.
+		/// </summary>
+		public bool Ask(string question, CommonMessageBoxImageType icon)
+		{
+			return Show(new AdvancedMessageBoxRequest(question, CommonMessageBoxButtons.YesNo, icon), null) == CommonDialogResult.Yes;
+		}
+
+		/// <summary>
+		/// A stored Yes or No is kept without asking and gives false. Otherwise the user is asked
+		/// and the answer goes into <paramref name="value"/>; the result is true when the user
+		/// also chose to keep the answer for the next time.
+		/// </summary>
+		public bool ResolveYesNoAsk(ref YesNoAsk value, string question)
+		{
+			if (value == YesNoAsk.Yes || value == YesNoAsk.No)
+				return false;
+
+			var remember = new AdvancedMessageBoxCheckBoxContext("Remember my choice", false);
+			var answer = Show(new AdvancedMessageBoxRequest(question, CommonMessageBoxButtons.YesNo, CommonMessageBoxImageType.Question), remember);
+			value = answer == CommonDialogResult.Yes ? YesNoAsk.Yes : YesNoAsk.No;
+			return remember.IsChecked;
+		}
+
+		public void ShowException(Exception ex)
+		{
+			ExceptionReportHook?.Invoke(ex);
+			Show(ex.Message, CommonMessageBoxImageType.Error);
+		}
+	}
+}
