@@ -2,23 +2,16 @@ using System.Web.UI;
 using Dravidor;
 using System.Windows.Controls;
 using System.Windows;
-using Dravidor.Windows;
 using VisualGDBExtensibility;
-using Microsoft.VisualStudio.VCProject;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Threading;
 using System.Web.UI.WebControls;
-using VisualGDB.CustomMarkers;
 using Microsoft.VisualStudio.Shell.Interop;
 using VisualGDB;
 using System.Runtime.Remoting.Contexts;
 using System.Web;
 using System.Windows.Forms;
-using BSPEngine.FieldConstraints;
-using GuiLabs.Undo;
-using BSPLocalization.Resources;
 using VisualGDB.Common_GUI.WPF.Property_pages;
-using VisualGDBExpressions;
 using Timer = System.Windows.Threading.DispatcherTimer;
 
 namespace VisualGDB

@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using System.Web.UI;
 using System.Windows.Forms;
 using Timer = System.Windows.Threading.DispatcherTimer;
-using VisualGDB.Backend.SubsystemImplementations;
 
 namespace VisualGDB
 {

@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Windows;
 using BSPEngine;
-using BSPEngine.BSPGen;
 using EnvDTE;
 using EnvDTE80;
 using Extensibility;
@@ -19,28 +18,12 @@ using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.Win32;
 using Dravidor;
 using MeldeTia;
-using MeldeTia.Cygwin;
-using MeldeTia.Serialization;
-using MeldeTia.Validators;
-using DravidorDevCore.Licensing;
-using DravidorDevCore.ManagedCommands;
-using DravidorDevCore.ProjectGen;
-using DravidorDevCore.Serialization;
-using DravidorDevCore.Settings;
-using DravidorDevCore.ThirdPartyAdapters.BinaryInformation;
-using DravidorDevCore.ToolWindows;
-using DravidorDevCore.ToolWindows.CMake.Configurator;
 using GardaTec;
 using GardaTec.Abstractions;
-using GardaTec.Extensions;
 using ZalmeZa;
 using ZalmeZa.GUI;
 using MeldeTia;
-using MeldeTia.Logging;
-using MeldeTia.DiagnosticInfo;
-using MeldeTia.XML;
 using Microsoft.VisualStudio.PlatformUI;
-using DravidorDevCore.PeripheralRegisters.RegisterWindow;
 
 namespace VisualGDB.Add_In
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using VisualGDB.Wizard.Toolchains;
-using VisualGDB.Wizard.Toolchains.Installation;
 using MeldeTia;
 using VisualGDB.Backend;
 

@@ -1,11 +1,9 @@
 using System.IO.Pipes;
 using System.Runtime.Serialization.Formatters.Binary;
 using MeldeTia;
-using System.Windows.Automation.Peers.AutomationPeerSearchService;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Windows;
-using DravidorDevCore.ToolWindows;
 using VisualGDB.Backend.Embedded.MemoryExplorer;
 
 namespace VisualGDB.AutoTests

@@ -1,5 +1,4 @@
 using System.Windows.Automation.Peers;
-using System.Windows.Automation.Peers.AutomationPeerSearchService;
 using System.Windows.Media.Media3D;
 using System.Windows;
 using System.ServiceModel;

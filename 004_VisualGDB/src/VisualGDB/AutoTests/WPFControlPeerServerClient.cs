@@ -3,7 +3,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using System.Windows.Automation.Peers;
 using System.Windows;
-using System.Windows.Automation.Peers.AutomationPeerSearchService;
 using System.Windows.Controls;
 
 namespace VisualGDB.AutoTests

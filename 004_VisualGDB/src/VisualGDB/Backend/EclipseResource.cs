@@ -1,5 +1,3 @@
-using Dravidor.EmbeddedDebugging;
-using ZalmeZa.Commands.Processes;
 using System;
 
 namespace VisualGDB.Backend

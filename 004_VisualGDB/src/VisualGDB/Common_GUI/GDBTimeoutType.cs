@@ -1,8 +1,6 @@
 using System.Windows.Forms;
-using VisualGDB.Backend.Logging;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDBExtensibility;
-using VisualGDBExtensibility.VisualStudio;
 
 namespace VisualGDB.Common_GUI
 {

@@ -3,9 +3,7 @@ using System.Windows.Controls;
 using System.Runtime.Serialization.Json;
 using VisualGDB.DeviceSupport.BSP;
 using VisualGDBExtensibility;
-using VisualGDBExtensibility.SmartConfigurators;
 using System.Runtime.CompilerServices;
-using VisualGDB.Dialogs;
 
 namespace VisualGDB.Common_GUI
 {

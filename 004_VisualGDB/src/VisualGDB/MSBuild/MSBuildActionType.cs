@@ -1,4 +1,3 @@
-using ZalmeZa.Managed;
 using ZalmeZa.Commands;
 
 namespace VisualGDB.MSBuild

@@ -12,7 +12,7 @@ namespace VisualGDB.Add_In.Tool_Windows
 		/// <summary>
 		/// Off unless the user enables it, so loading a project does not pop up the reports window.
 		/// </summary>
-		[ActivationReasonInfo("Project Loaded", ActivationReasonFlags.DisabledByDefault)] ProjectLoaded,
+		[ActivationReasonInfo("Project Loaded", ActivationReasonFlags.DelayedByDefault)] ProjectLoaded,
 		[ActivationReasonInfo("Profiling Report Created", ActivationReasonFlags.None)] ReportCreated,
 	}
 }

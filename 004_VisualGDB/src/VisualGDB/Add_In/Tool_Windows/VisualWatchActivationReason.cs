@@ -14,13 +14,13 @@ namespace VisualGDB.Add_In.Tool_Windows
 		/// <summary>
 		/// Only refreshes the window if it is already shown rather than forcing it open.
 		/// </summary>
-		[ActivationReasonInfo("Debug Session Starting (has existing watches)", ActivationReasonFlags.UpdateContentsIfActive)]
+		[ActivationReasonInfo("Debug Session Starting (has existing watches)", ActivationReasonFlags.ImplicitByDefault)]
 		SessionStartedWithWatches,
-		[ActivationReasonInfo("Debug Session Starting (has no watches)", ActivationReasonFlags.DisabledByDefault)]
+		[ActivationReasonInfo("Debug Session Starting (has no watches)", ActivationReasonFlags.DelayedByDefault)]
 		SessionStartedWithNoWatches,
 		/// <summary>
 		/// Adding a watch always brings the window forward so the new plot is visible.
 		/// </summary>
-		[ActivationReasonInfo("Watch added", ActivationReasonFlags.ForceActivation)] WatchAdded,
+		[ActivationReasonInfo("Watch added", ActivationReasonFlags.DirectUserRequest)] WatchAdded,
 	};
 }

@@ -1,4 +1,3 @@
-using DravidorDevCore.ProjectGen;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Web;

@@ -8,9 +8,7 @@ using EnvDTE80;
 using BSPEngine;
 using VisualGDBProjectHelpers;
 using System.Windows.Forms;
-using ZalmeZa.BackgroundTasks;
 using VisualGDBExtensibility;
-using ZalmeZa.VSIntegration;
 using VSLangProj;
 using VSLangProj80;
 using System.Collections;
@@ -20,9 +18,7 @@ using VisualGDB.Backend.Subsystems.Build;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.NewToolchainEngine;
 using CppProjectEngine.Reconstructed;
-using CppComponents;
 using VisualGDB.Backend.Subsystems.Project;
-using VisualGDBExtensibility.Settings;
 
 namespace VisualGDB.Backend.AdvancedProjectHelpers
 {

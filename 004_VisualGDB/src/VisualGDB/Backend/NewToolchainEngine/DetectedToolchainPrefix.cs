@@ -1,8 +1,6 @@
 using ZalmeZa;
-using ZalmeZa.BackgroundTasks;
 using ZalmeZa.Commands;
 using BSPEngine;
-using VisualGDBExpressions;
 using VisualGDB.Backend.AdvancedProjectHelpers;
 using CppProjectEngine;
 

@@ -1,5 +1,4 @@
 using GardaTec;
-using GardaTec.Extensions;
 using ZalmeZa.GUI;
 using MeldeTia;
 

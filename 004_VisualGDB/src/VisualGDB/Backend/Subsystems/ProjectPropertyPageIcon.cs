@@ -1,8 +1,6 @@
-using GardaTec.Extensions;
 using System.Windows.Threading;
 using MeldeTia;
 using MeldeTia.Settings;
-using DravidorDevCore;
 using Dravidor;
 
 namespace VisualGDB.Backend.Subsystems

@@ -1,7 +1,6 @@
 using BSPEngine;
 using System.Xml.Serialization;
 using VisualGDBProjectHelpers;
-using VisualGDBProjectHelpers.ObjectModel;
 
 namespace VisualGDB.Backend.Subsystems
 {

@@ -6,19 +6,11 @@ using System.ComponentModel;
 using System.Collections.ObjectModel;
 using VisualGDB.Common_GUI;
 using VisualGDB.Backend;
-using VisualGDB.Common;
 using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Controls;
 using VisualGDBExtensibility;
-using VisualGDBExpressions;
-using VisualGDB.Backend.Remote_utilities;
-using VisualGDB.Backend.Tracing;
 using System.Windows.Interop;
-using VisualGDB.Common_GUI.Config_objects_draft;
-using VisualGDB.WinForms_simplifications;
-using VisualGDB.Declarative_GUI;
-using VisualGDB.VSIntegration;
 
 namespace VisualGDB.Common_GUI.Configuration_editors
 {

@@ -8,6 +8,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
 using VisualGDB.GUI.WPF;
+using Dravidor.GUI.WPF.Text;
 
 namespace VisualGDB.Common_GUI.WPF {
 	/// <summary>

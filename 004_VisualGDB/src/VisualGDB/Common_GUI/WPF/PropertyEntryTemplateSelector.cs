@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using PropertyListEditor.Controller;
 using BSPEngine;
 
 namespace VisualGDB.Common_GUI.WPF

@@ -19,6 +19,7 @@ using VisualGDB.Backend.TeamSettings;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.TestEngine;
 using VisualGDB.Wizard.Toolchains;
+using VisualTTY;
 using static MeldeTia.Tools.DataExtensions;
 
 namespace VisualGDB.Common_GUI.WPF

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Dravidor.GUI.Portable;
-using Dravidor.GUI.Portable.Legacy;
 using VisualGDB.Add_In.Tool_Windows.WPF;
 using Forms = System.Windows.Forms;
 using VisualGDB.Add_In;

@@ -8,20 +8,8 @@ using Microsoft.Win32;
 using Dravidor;
 using ZalmeZa;
 using ZalmeZa.Commands;
-using DravidorVSPluginInterface;
-using VGUtils.VsCommands;
 using VisualGDB;
-using VisualGDB.Eclipse;
-using VisualGDB.Eclipse.Interop;
 using VisualGDB.LinuxKernel;
-using VisualGDB.LinuxKernel.GdbSupport;
-using VisualGDB.LinuxKernel.GdbSupport.MemoryDumps;
-using VisualGDB.LinuxKernel.KernelRelease;
-using VisualGDB.LinuxKernel.KernelRelease.ConfigurationStub;
-using VisualGDB.LinuxKernel.Subsystems;
-using VisualGDB.LinuxKernel.Subsystems.DebugMethod;
-using VisualGDB.Utils;
-using VisualGDB.VsCommands;
 
 namespace VisualGDB.Common_GUI.WPF
 { 

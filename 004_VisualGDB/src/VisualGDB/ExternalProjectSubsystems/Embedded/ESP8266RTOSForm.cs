@@ -1,5 +1,3 @@
-using talnenex.Utilities;
-using VisualGDB.Utils;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded
 {

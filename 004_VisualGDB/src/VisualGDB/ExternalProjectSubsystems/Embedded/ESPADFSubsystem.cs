@@ -1,7 +1,4 @@
-using VisualGDB.NativeCMake;
 using VisualGDBExtensibility;
-using VisualGDBExtensibility.SettingsBase;
-using VisualGDBExtensibility.VSIntegration;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded {
 }

@@ -1,6 +1,4 @@
-using VisualGDB.NativeCMake;
 using VisualGDBExtensibility;
-using VisualGDBExtensibility.VSIntegration;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded
 {

@@ -1,5 +1,5 @@
 using System;
-using VisualGDB.Expressions;
+using GalleRio;
 
 namespace VisualGDB.Interfaces.Plugins
 {

@@ -1,5 +1,6 @@
 using GardaTec.Abstractions;
 using System;
+using GalleRio;
 
 namespace VisualGDB.Interfaces.Plugins
 {

@@ -1,6 +1,7 @@
 using System;
 using VisualGDB.Interfaces.Plugins;
 using VisualGDB.WPF.Qemu;
+using GalleRio;
 
 namespace VisualGDB.Interfaces.Plugins
 {

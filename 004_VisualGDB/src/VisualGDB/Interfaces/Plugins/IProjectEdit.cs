@@ -1,4 +1,5 @@
 using System;
+using GalleRio;
 
 namespace VisualGDB.Interfaces.Plugins
 {

@@ -1,4 +1,3 @@
-using Dravidor.UI.Core.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,12 +1,8 @@
-using ZalmeZa.GUI.Wpf;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using VisualGDB.CMakeClient;
-using VisualGDB.CMakeClient.PresetEntries;
-using VisualGDB.Integration.Debugging.Trace;
-using VisualGDB.Integration.Debugging.TraceReaction;
 using VisualGDB.Wizard.Common;
 using VisualGDBProjectHelpers;
 

@@ -5,9 +5,8 @@ using System.Windows.Controls;
 using VisualGDB.Common_GUI.WPF;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable;
-using PropertyGridEditors.Editors;
 using Dravidor.GUI.Portable.FilesAndLists;
-using Dravidor.ProjectSystems.BaseTypes;
+using VisualGDB.Core.CMakeClient;
 
 namespace VisualGDB.WPF.CMake
 {

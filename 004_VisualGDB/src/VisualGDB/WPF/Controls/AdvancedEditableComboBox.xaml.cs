@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using VisualGDBExtensibility;
+using Dravidor.GUI.WPF.Basics;
 
 namespace VisualGDB.WPF.Controls
 {

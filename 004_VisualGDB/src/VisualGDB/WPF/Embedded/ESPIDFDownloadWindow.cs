@@ -1,6 +1,5 @@
 using MeldeTia.Settings;
 using MeldeTia.Tools;
-using Dravidor.GUI.Portable.Legacy;
 using Dravidor.GUI.WPF.Controls.Basic;
 using System;
 using System.Collections.Generic;

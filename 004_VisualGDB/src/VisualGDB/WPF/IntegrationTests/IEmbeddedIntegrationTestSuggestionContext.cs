@@ -1,14 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using ZalmeZa.Debugging.Disassembler;
-using ZalmeZa.Extensibility;
-using ZalmeZa.GUI.Wpf;
-using ZalmeZa.Managed;
-using ZalmeZa.Misc;
-using ZalmeZa.Workflows.VisualStudio;
 using VisualGDB.Backend;
-using VisualGDB.Backend.Embedded.IntegrationTests.VisualGDBTestSet;
 
 namespace VisualGDB.WPF.IntegrationTests
 {

@@ -7,11 +7,10 @@ using VisualGDBExtensibility;
 using ZalmeZa.Commands;
 using System.Windows.Threading;
 using VisualGDB.Common_GUI;
-using Dravidor.VisualGDB.Linux;
 using System.Windows.Interop;
 using AlviVia;
 using GalleRio;
-using VisualGDBExtensions;
+using Dravidor.GUI.WPF.Controls.Basic;
 
 namespace VisualGDB.WPF.LinuxKernel
 {

@@ -6,9 +6,7 @@ using System.Windows.Threading;
 using Dravidor;
 using Microsoft.Win32;
 using Dravidor.GUI.WPF.FilesAndLists;
-using Dravidor.VisualGDB.Linux;
 using VisualGDB.Common_GUI;
-using VisualGDB.Common;
 
 namespace VisualGDB.WPF.LinuxKernel
 {

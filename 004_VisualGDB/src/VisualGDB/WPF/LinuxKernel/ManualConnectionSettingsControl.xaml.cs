@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDBExtensibility;
 using VisualGDB.Common_GUI;
-using Dravidor.VisualGDB.Linux;
 using System.Windows.Threading;
 
 namespace VisualGDB.WPF.LinuxKernel

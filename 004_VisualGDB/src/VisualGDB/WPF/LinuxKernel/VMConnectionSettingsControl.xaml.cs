@@ -4,11 +4,7 @@ using VisualGDB.Common_GUI.WPF;
 using Dravidor;
 using VisualGDBExtensibility;
 using AlviVia;
-using VisualGDBExpressions;
-using VisualGDB.GuiUtils;
 using System.Windows.Threading;
-using VisualGDB.Common;
-using VisualGDB.Internal;
 
 namespace VisualGDB.WPF.LinuxKernel
 {

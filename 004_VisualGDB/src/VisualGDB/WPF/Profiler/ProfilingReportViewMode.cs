@@ -2,12 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using VisualGDB.Profiler;
-using ZalmeZa.GUI.Wpf;
-using ZalmeZa.Managed;
-using ZalmeZa.Misc;
-using ZalmeZa.GUI.Common;
-using ZalmeZa.WPF.Plugins.Profiler;
 
 namespace VisualGDB.WPF.Profiler
 {

@@ -1,13 +1,5 @@
-using ZalmeZa.GUI.Common;
-using ZalmeZa.Misc;
-using ZalmeZa.Common;
 using System.Windows;
-using ZalmeZa.Linux;
 using System.Windows.Threading;
-using ZalmeZa.GUI.Wpf;
-using ZalmeZa.GUI.Portable;
-using ZalmeZa.Extensibility.Linux;
-using VisualGDB.GUI.Wpf.Wizards.Linux;
 
 namespace VisualGDB.WPF.Wizards
 {

@@ -13,7 +13,6 @@ namespace VisualGDB.Wizard.Embedded
     using VisualGDB.Backend.NewToolchainEngine;
     using VisualGDB.Backend.Subsystems;
     using VisualGDB.Backend.Subsystems.Project;
-    using VisualGDB.Backend.UserProjectTemplate;
     using VisualGDB.Common_GUI.WPF;
     using VisualGDB.TestEngine;
     using VisualGDB.WPF.Wizards.Embedded;

@@ -1,12 +1,7 @@
 using System.Windows;
 using System.Windows.Markup;
 using VisualGDBExtensibility;
-using ZalmeZa.GUI.Wpf;
-using ZalmeZa.Misc;
-using ZalmeZa.Common;
 using VisualGDBProjectHelpers;
-using ZalmeZa.Extensibility;
-using VisualGDB.GUI.Wpf.Wizards.Embedded;
 using System.Windows.Controls;
 using VisualGDB.GUI.Portable.Wizards.Embedded;
 

@@ -1,5 +1,4 @@
 using ZalmeZa.Commands;
-using VisualGDB.WPF.Framework.Settings;
 
 namespace VisualGDB.Wizard.Linux
 {

@@ -5,15 +5,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using Dravidor.GUI.Portable.Tools;
 using VisualGDB.Common_GUI.WPF;
 using MeldeTia.Tools;
 using System.Windows.Forms.Integration;
 using Microsoft.Win32;
 using VisualGDB.Add_In;
-using VisualGDB.Add_In.Features;
 using Dravidor.GUI.WPF.Controls;
 using Dravidor.GUI.WPF.Dialogs;
+using GalleRio.GUI;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {

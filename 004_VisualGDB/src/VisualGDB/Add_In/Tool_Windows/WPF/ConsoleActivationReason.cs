@@ -1,3 +1,5 @@
+using GardaTec.Abstractions;
+using ZalmeZa.GUI;
 using System;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
@@ -5,24 +7,24 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
     /// <summary>
     /// The categories set how strongly each event brings the console window to the front.
     /// </summary>
-    [ActivationDisplay("Console Windows", ActivationCategory.Normal)]
+    [ActivationReason("Console Windows", ActivationReasonFlags.None)]
     public enum ConsoleActivationReason
     {
         /// <summary>
         /// Changing the window mode is a low-category event.
         /// </summary>
-        [ActivationDisplay("Window Mode Changed", ActivationCategory.Low)]
+        [ActivationReason("Window Mode Changed", ActivationReasonFlags.DirectUserRequest)]
         MultiWindowModeChanged,
         /// <summary>
         /// A starting debug session is the high-category event here.
         /// </summary>
-        [ActivationCategoryAttribute(ActivationCategory.High)]
+        [DebugSessionStarting(ActivationReasonFlags.ImplicitByDefault)]
         DebugSessionStarted,
-        [ActivationDisplay("Debug Session Ended", ActivationCategory.Low)]
+        [ActivationReason("Debug Session Ended", ActivationReasonFlags.DirectUserRequest)]
         DebugSessionEnded,
-        [ActivationDisplay("Output Channel Opened", ActivationCategory.Normal)]
+        [ActivationReason("Output Channel Opened", ActivationReasonFlags.None)]
         ConsoleChanged,
-        [ActivationDisplay("Memory Warning Triggered", ActivationCategory.Normal)]
+        [ActivationReason("Memory Warning Triggered", ActivationReasonFlags.None)]
         MemoryWarningTriggered
 
     }

@@ -1,3 +1,5 @@
+using GardaTec.Abstractions;
+using ZalmeZa.GUI;
 using Dravidor;
 using System.Windows.Controls;
 
@@ -6,15 +8,15 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
     /// <summary>
     /// The attributes set how strongly each reason brings the window to the front.
     /// </summary>
-    [ActivationDisplay("GDB Session", ActivationCategory.Normal)]
+    [ActivationReason("GDB Session", ActivationReasonFlags.None)]
     public enum GDBSessionActivationReason
     {
         /// <summary>
         /// A session that is starting gets the highest category.
         /// </summary>
-        [ActivationCategoryAttribute(ActivationCategory.Highest)]
+        [DebugSessionStarting(ActivationReasonFlags.RequiresControlInstance)]
         SessionStarting,
-        [ActivationDisplay("Operation Progress Displayed", ActivationCategory.Normal)]
+        [ActivationReason("Operation Progress Displayed", ActivationReasonFlags.None)]
         ProgressDisplayed
     }
 }

@@ -1,15 +1,17 @@
+using GardaTec.Abstractions;
+using ZalmeZa.GUI;
 using Dravidor;
 using System.Windows.Controls;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {
-    [ActivationDisplay("Hardware Tracing", ActivationCategory.Normal)]
+    [ActivationReason("Hardware Tracing", ActivationReasonFlags.None)]
     public enum HardwareTracingActivationReason
     {
         /// <summary>
         /// Starting a tracing session uses the normal category.
         /// </summary>
-        [ActivationCategoryAttribute(ActivationCategory.Normal)]
+        [DebugSessionStarting(ActivationReasonFlags.None)]
         SessionStarted
     }
 

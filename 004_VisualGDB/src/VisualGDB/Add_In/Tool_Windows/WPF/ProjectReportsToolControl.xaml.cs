@@ -10,6 +10,7 @@ using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Converters;
 using Dravidor.GUI.Portable.Filters;
 using VisualGDB.Add_In.Tool_Windows;
+using GalleRio.GUI;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {

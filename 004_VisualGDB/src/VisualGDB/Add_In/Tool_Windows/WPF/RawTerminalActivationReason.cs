@@ -1,3 +1,5 @@
+using GardaTec.Abstractions;
+using ZalmeZa.GUI;
 using Dravidor;
 using System.Windows.Controls;
 
@@ -7,15 +9,15 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
     /// Activation reasons for the raw terminal, with categories that set how strongly each one
     /// brings it forward.
     /// </summary>
-    [ActivationDisplay("Raw Terminal", ActivationCategory.Normal)]
+    [ActivationReason("Raw Terminal", ActivationReasonFlags.None)]
     public enum RawTerminalActivationReason
     {
-        [ActivationCategoryAttribute(ActivationCategory.High)]
+        [DebugSessionStarting(ActivationReasonFlags.ImplicitByDefault)]
         SessionStarting,
         /// <summary>
         /// Reconnects after FLASH programming.
         /// </summary>
-        [ActivationDisplay("Reconnect after FLASH programming", ActivationCategory.Normal)]
+        [ActivationReason("Reconnect after FLASH programming", ActivationReasonFlags.None)]
         AutoReconnect
     }
 }

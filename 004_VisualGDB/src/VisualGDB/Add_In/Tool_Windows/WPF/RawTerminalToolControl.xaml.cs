@@ -10,11 +10,10 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Xml.Serialization;
-using VisualGDB.Common_GUI.WPF.COMPortSelector;
-using VisualGDB.Common_GUI.WPF.DevicePicker;
-using VisualGDB.Dialogs;
 using VisualTTY.DeviceTerminal;
 using VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial;
+using BSPEngine;
+using GalleRio.GUI;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {

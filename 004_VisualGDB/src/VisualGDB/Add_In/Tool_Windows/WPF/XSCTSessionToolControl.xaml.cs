@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using VisualGDB.Common_GUI.WPF;
 using MeldeTia.Tools;
+using GalleRio.GUI;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {

@@ -1,11 +1,8 @@
 using System.ComponentModel;
-using VisualGDBExpressions;
-using VisualGDBExpressions.DataTypes;
 using MeldeTia.Tools;
 using VisualGDBExtensibility;
-using VisualGDBExtensibility.Interop;
 using VisualGDB.Common_GUI.WPF;
-using VisualGDBCore.Embedded.Tool_Windows.WPF.LiveWatch.DataProviders;
+using Dravidor.GUI.WPF.Basics;
 
 namespace VisualGDB.Backend.Embedded.LiveWatch
 {

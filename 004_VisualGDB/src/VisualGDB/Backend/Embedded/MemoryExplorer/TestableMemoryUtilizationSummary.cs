@@ -5,25 +5,15 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Tagging;
 using Dravidor;
 using MeldeTia;
-using DravidorDevCore;
-using DravidorDevCore.ProjectGen;
 using ZalmeZa;
-using DravidorDevCore.Settings;
 using MeldeTia.Settings;
 using System.Windows;
 using Microsoft.VisualStudio.Utilities;
-using MeldeTia.Varexp;
-using VisualGDBExpressions;
-using MeldeTia.WPFUtils;
-using BSPEngine.BSPGen;
 using EnvDTE;
-using MeldeTia.Logging;
 using VisualGDBExtensibility;
 using VisualGDB.Add_In.Tool_Windows.WPF;
 using System.Windows.Automation.Peers;
-using System.Windows.Automation.Peers.AutomationPeerSearchService;
 using System.Linq.Expressions;
-using DravidorDevCore.ToolWindows;
 
 namespace VisualGDB.Backend.Embedded.MemoryExplorer
 {

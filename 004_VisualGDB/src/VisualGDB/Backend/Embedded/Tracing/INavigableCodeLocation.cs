@@ -1,15 +1,6 @@
-using DravidorDevCore.ProjectGen;
 using BSPEngine;
-using DravidorDevCore;
-using VisualGDB.SemihostedTracing;
-using DravidorDevCore.Varparser;
 using MeldeTia;
-using VisualGDBExpressions;
 using System.Windows.Automation.Peers;
-using System.Windows.Automation.Peers.AutomationPeerSearchService;
-using DravidorDevCore.ToolWindows;
-using MeldeTia.WPFUtils;
-using DravidorDevCore.FontProvider;
 using System.Windows.Threading;
 using System.Security.Cryptography;
 using System.Xml.Serialization;

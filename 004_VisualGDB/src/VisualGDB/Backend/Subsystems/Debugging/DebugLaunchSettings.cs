@@ -1,28 +1,16 @@
-using DravidorDevCore.ProjectGen;
 using System.Xml.Serialization;
-using DravidorDevCore.Settings.Imaging;
-using DravidorDevCore.Serialization.Collectors;
 using Dravidor;
-using MeldeTia.Serialization;
 using MeldeTia.Settings;
 using GardaTec;
-using GardaTec.Extensions;
-using DravidorDevCore.Settings;
 using BSPEngine;
 using System.Windows;
 using System.Diagnostics.CodeAnalysis;
-using VisualGDB.SemihostedTracing;
-using MeldeTia.Varexp;
 using ZalmeZa.GUI;
-using MeldeTia.Controls;
 using VirtualMachineController;
-using DravidorDevCore.ThirdPartyAdapters.BSPGenerator;
 using Microsoft.Win32;
 using MeldeTia;
-using VisualGDB.RemoteGDB;
 using System.Xaml;
 using System.Windows.Controls;
-using DravidorDevCore.Settings.Renderers;
 
 namespace VisualGDB.Backend.Subsystems.Debugging
 {

@@ -1,9 +1,5 @@
 using System.Xml.Serialization;
-using Dravidor.ProjectSystems.CodeModel.Reconstructed;
-using VisualGDB.Backend.ProjectSystem;
-using VisualGDB.Backend.Subsystems.Settings;
 using VisualGDBExtensibility;
-using VisualGDBExpressions;
 
 namespace VisualGDB.Backend.Subsystems.Debugging
 {

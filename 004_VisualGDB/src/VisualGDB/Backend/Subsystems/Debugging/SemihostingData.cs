@@ -1,13 +1,8 @@
 using System;
 using System.Windows.Forms;
 using MeldeTia;
-using MeldeTia.GUI;
-using VisualGDB.Backend.Linux;
 using VisualGDB.Backend.Subsystems.Project;
-using VisualGDB.Backend.Subsystems.Remote.Linux;
-using VisualGDB.Backend.Subsystems.Remote.ProjectSync;
 using VisualGDBExtensibility;
-using VisualGDBExpressions.HLDP.Backend;
 
 namespace VisualGDB.Backend.Subsystems.Debugging
 {

@@ -5,11 +5,6 @@ using MeldeTia;
 using VirtualMachineController;
 using VirtualMachineController.Interfaces;
 using VisualGDB.Backend.Subsystems.Build;
-using VisualGDB.Backend.Subsystems.Build.CMake.Script;
-using VisualGDB.Backend.Subsystems.Build.CMake.Script.Runtime;
-using VisualGDB.Backend.Subsystems.Emulator;
-using VisualGDB.Backend.Subsystems.Machine;
-using VisualGDB.Backend.Subsystems.Remote;
 using VisualGDBExtensibility;
 
 namespace VisualGDB.Backend.Subsystems.Project

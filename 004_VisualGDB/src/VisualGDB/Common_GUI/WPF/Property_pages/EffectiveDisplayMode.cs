@@ -1,4 +1,3 @@
-using talnenex.Messages;
 using System.IO.Ports;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,6 +1,5 @@
 using BSPEngine;
 using Dravidor;
-using AlviVia.SearchableComboBox;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,21 +13,16 @@ using File = System.IO.File;
 using Directory = System.IO.Directory;
 using VisualGDBExtensibility;
 using System.Windows.Media;
-using Dravidor.FileIO;
 using VisualGDB.Properties;
-using Dravidor.Windows;
-using GuiLabs.Undo;
 
 using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Windows.Forms;
-using VisualGDB.Backend.Subsystems.Implementation;
 using MeldeTia.Tools;
-using AlviVia.MenuButton;
 using static VisualGDB.Common_GUI.WPF.Property_pages.PropertyPageHelpers;
-using BSPEngine.FieldConstraints;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Common_GUI.WPF.Property_pages;
+using Dravidor.GUI.WPF.Basics;
 
 namespace VisualGDB.Common_GUI.WPF.Property_pages
 {

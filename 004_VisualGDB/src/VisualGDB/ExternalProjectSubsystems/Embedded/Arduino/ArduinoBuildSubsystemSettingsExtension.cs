@@ -1,6 +1,6 @@
 using System.Xml.Serialization;
-using Dravidor.ProjectSystems.BaseTypes;
 using VisualGDB.Backend.Subsystems;
+using BSPEngine;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.Arduino
 {

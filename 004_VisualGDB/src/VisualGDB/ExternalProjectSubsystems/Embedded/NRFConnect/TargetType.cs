@@ -1,5 +1,3 @@
-using VisualGDB.NativeCMake;
-using VisualGDB.Utils;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.NRFConnect
 {

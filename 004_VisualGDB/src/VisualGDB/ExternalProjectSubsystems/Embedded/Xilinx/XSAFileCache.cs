@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
-using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.VitisTypes;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx
 {

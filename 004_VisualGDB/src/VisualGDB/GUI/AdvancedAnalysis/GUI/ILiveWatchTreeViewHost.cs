@@ -1,4 +1,3 @@
-using Dravidor.UI.Tree;
 using System.Windows.Controls;
 using VisualGDB.Backend.AdvancedAnalysis;
 

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using VisualGDB.Backend.AdvancedAnalysis;
 using VisualGDB.GUI.AdvancedAnalysis.LiveWatch;
+using Dravidor.GUI.WPF.SmartTextEditors;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI
 {

@@ -1,5 +1,4 @@
 using VisualGDBExtensibility.LiveWatch;
-using VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Watch.Plotting;
 using System.Windows;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch

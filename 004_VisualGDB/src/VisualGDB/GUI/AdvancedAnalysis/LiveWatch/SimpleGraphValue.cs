@@ -3,6 +3,7 @@ using Dravidor.GUI.Portable.Controls.Specialized;
 using System;
 using System.Linq;
 using VisualGDBExtensibility.LiveWatch;
+using Dravidor.GUI.WPF.Controls.ComboBoxes;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
 {

@@ -1,4 +1,3 @@
-using VisualGDB.Utils.XapiExpressions;
 using VisualGDBExtensibility;
 using VisualGDBExtensibility.LiveWatch;
 

@@ -1,4 +1,3 @@
-using VisualGDB.Utils;
 using System.Web;
 
 namespace VisualGDB.GUI.Portable.Common

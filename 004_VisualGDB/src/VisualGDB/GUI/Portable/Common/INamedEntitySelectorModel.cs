@@ -1,4 +1,3 @@
-using VisualGDB.Utils;
 
 namespace VisualGDB.GUI.Portable.Common
 {

@@ -14,7 +14,6 @@ using MeldeTia;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Controls.Basic;
-using Dravidor.GUI.Portable.Legacy;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.Portable.Theming;
 using Dravidor.ObjectSystem.Keyboard;
@@ -22,7 +21,6 @@ using VisualGDB;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.GUI.Portable.Debugging.Models;
 using VisualGDB.WPF;
-using VisualGDB.WPF.Licensing;
 
 namespace VisualGDB.GUI.Portable.Debugging
 {

@@ -1,12 +1,11 @@
 using Dravidor;
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.GUI.Portable.Debugging;
-using Dravidor.GUI.Portable.Tools;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using VisualGDB.Common_GUI;
+using Dravidor.GUI.WPF;
 
 namespace VisualGDB.GUI.Portable.Debugging
 {

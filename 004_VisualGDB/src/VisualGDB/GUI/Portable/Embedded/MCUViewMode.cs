@@ -1,7 +1,5 @@
-using VisualGDB.Utils;
 using VisualGDBExtensibility;
 using BSPEngine;
-using BSPEngine.PropertyEntry.Enumerated;
 using VisualGDB.GUI.Portable;
 
 namespace VisualGDB.GUI.Portable.Embedded

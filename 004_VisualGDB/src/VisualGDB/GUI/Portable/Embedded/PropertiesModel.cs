@@ -1,5 +1,4 @@
 using System;
-using BSPEngine.PropertyEntry.Enumerated;
 using VisualGDBExtensibility;
 using VisualGDB.GUI.Portable;
 

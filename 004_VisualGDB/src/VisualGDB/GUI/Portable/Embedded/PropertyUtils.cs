@@ -1,4 +1,3 @@
-using BSPEngine.PropertyEntry.Enumerated;
 using VisualGDB.GUI.Portable;
 
 namespace VisualGDB.GUI.Portable.Embedded

@@ -1,5 +1,4 @@
 using System;
-using VisualGDB.Toolchains;
 
 namespace VisualGDB.Integration.RaspberryPi.Tools
 {

@@ -11,14 +11,11 @@ using System.Windows.Controls;
 using VisualGDB.Backend.Subsystems.Build;
 using BSPEngine;
 using Dravidor.GUI.Portable.Dialogs;
-using VisualGDB.Backend.CustomCommands;
 using ZalmeZa;
-using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using Dravidor.GUI.Portable.FilesAndLists;
 using MeldeTia.Tools;
-using Dravidor.ProjectSystems.CodeModel;
 using Dravidor.ProjectSystems.CMake;
-using VisualGDB.BSPEngine.ManagedProxy;
+using CppProjectEngine.Reconstructed;
 
 namespace VisualGDB.WPF.Wizards.Common
 {

@@ -5,7 +5,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using VisualGDB.Backend.NewToolchainEngine;
-using VisualGDB.Connectivity;
 using ZalmeZa.Commands;
 using BSPEngine;
 

@@ -5,13 +5,8 @@ using VisualGDB.Wizard.Portable.Embedded;
 using BSPEngine;
 using System.Windows.Controls;
 using Dravidor.GUI.Portable.Dialogs;
-using VisualGDB.Toolchains;
 using VisualGDB.GUI.Portable.Embedded;
 using VisualGDB.Common_GUI.WPF;
-using Kindel.WPF.Validation;
-using VisualGDB.GUI.Portable.FilterControl;
-using VisualGDB.Common_GUI.Imaging;
-using VisualGDB.GUI.Portable.CMakeProjectParameters;
 
 namespace VisualGDB.WPF.Wizards.Embedded
 {

@@ -4,14 +4,13 @@ using VisualGDB.Wizard.Portable.Embedded;
 using VisualGDB.GUI.Portable.Embedded;
 using System.Linq;
 using BSPEngine;
-using VisualGDB.GUI.Portable.Embedded.Dialogs;
-using Dravidor.ProjectSystems.BaseTypes;
 using Dravidor.GUI.Portable;
 using VisualGDB.Backend;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Common_GUI.WPF;
-using VisualGDB.Backend.UserProjectTemplate;
 using VisualGDB.Wizard;
+using Dravidor.GUI.Portable.Dialogs;
+using VisualGDB.Wizard.Windows;
 
 namespace VisualGDB.WPF.Wizards.Embedded
 {

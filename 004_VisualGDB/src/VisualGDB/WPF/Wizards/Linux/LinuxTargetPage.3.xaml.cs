@@ -5,16 +5,10 @@ using System.Windows.Controls;
 using Dravidor;
 using Dravidor.GUI.Portable.Dialogs;
 using System.Windows.Controls.Primitives;
-using ZalmeZa.Commands.Wizards;
 using VisualGDB.Backend;
 using PhysicalDriveMap = System.Collections.Generic.Dictionary<string, PhysicalDrive>;
-using Dravidor.Validation;
 using Microsoft.Win32;
 using Microsoft.Windows.Controls;
-using Dravidor.Wpf.Validation;
-using visualGDB;
-using VisualGDBWizards;
-using VisualGDB.Wizards;
 using VisualGDB.Backend.NewToolchainEngine;
 
 namespace VisualGDB.WPF.Wizards.Linux

@@ -1,7 +1,6 @@
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Common;
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.GUI.Portable.MasterDetail;
 using ZalmeZa.Commands;
 using System;
 using System.Windows;
@@ -11,8 +10,8 @@ using UsbDriverTool;
 using VisualGDB.Backend;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems.Project;
-using VisualGDB.Linux_Packages;
 using VisualGDB.Wizard.Linux;
+using VisualGDB.Wizard.Windows;
 
 namespace VisualGDB.WPF.Wizards.Linux
 {

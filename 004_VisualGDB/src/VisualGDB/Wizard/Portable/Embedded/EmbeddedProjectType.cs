@@ -1,11 +1,7 @@
 using System.Windows;
 using System.Windows.Markup;
 using VisualGDBExtensibility;
-using ZalmeZa.GUI.Wpf;
-using ZalmeZa.Misc;
-using ZalmeZa.Common;
 using VisualGDBProjectHelpers;
-using ZalmeZa.Extensibility;
 
 namespace VisualGDB.Wizard.Portable.Embedded
 {

@@ -1,5 +1,6 @@
 using System;
 using VisualGDB.Common_GUI.WPF;
+using Dravidor.GUI.WPF.Basics;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 {

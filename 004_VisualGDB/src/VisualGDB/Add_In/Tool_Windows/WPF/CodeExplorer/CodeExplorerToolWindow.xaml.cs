@@ -1,10 +1,7 @@
 using Microsoft.VisualStudio.Shell;
 using Dravidor;
-using VisualGDB.Embedded.CodeExplorer;
 using GardaTec;
-using DravidorDevCore.Toolchains.NVStudio;
 using System.Windows.Threading;
-using DravidorDevCore.ToolWindows;
 using ZalmeZa.GUI;
 using BSPEngine;
 

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using CppProjectEngine.CodeExplorer;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 {

@@ -2,21 +2,11 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using MeldeTia.Tools;
-using VisualGDBExtensibility.CMSIS;
-using VisualGDBExtensibility.Interop;
 using VisualGDBExtensibility.LiveWatch;
-using VisualGDB.Interop.Dialogs.LiveWatchGraphSettingsDialog;
 using System.Windows.Media;
-using MeldeTia.Tools.MathEngine;
-using VisualGDBExpressions;
-using MeldeTia.Tools.DSP;
 using System.Numerics;
 using Microsoft.Win32;
-using MeldeTia.Tools.CSV;
-using VisualGDBExpressions.DataTypes;
-using GalleRio.Plugin;
-using VisualGDB.WPF.DragAndDrop;
-using GalleRio.GUI22;
+using VisualGDB.GUI.AdvancedAnalysis.LiveWatch;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF.LiveWatch
 {

@@ -1,12 +1,9 @@
 using MeldeTia;
 using VirtualMachineController;
 using VirtualMachineController.Interfaces;
-using VisualGDB.Backend.Auxiliary.Lua;
 using VisualGDB.Backend.Subsystems.Build;
 using VisualGDB.Backend.Subsystems.Build.CMake;
-using VisualGDB.Backend.Subsystems.Machine;
 using VisualGDB.Backend.Subsystems.Project;
-using VisualGDB.Backend.Subsystems.Remote;
 
 namespace VisualGDB.Backend.Subsystems.Build.CMake
 {

@@ -1,5 +1,4 @@
 using System;
-using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
 
 namespace VisualGDB.Common_GUI.WPF.Embedded.Xilinx
 {

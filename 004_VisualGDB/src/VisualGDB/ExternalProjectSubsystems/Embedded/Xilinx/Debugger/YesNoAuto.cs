@@ -1,4 +1,3 @@
-using VisualGDB.Utils.XapiExpressions;
 using VisualGDBExtensibility;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Debugger

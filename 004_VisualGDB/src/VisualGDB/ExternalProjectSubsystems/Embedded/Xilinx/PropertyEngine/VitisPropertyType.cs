@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using VisualGDB.Utils.XapiExpressions;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.PropertyEngine
 {

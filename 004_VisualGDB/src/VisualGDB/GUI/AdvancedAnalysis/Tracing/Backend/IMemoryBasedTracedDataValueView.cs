@@ -1,4 +1,3 @@
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Formatting;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend
 {

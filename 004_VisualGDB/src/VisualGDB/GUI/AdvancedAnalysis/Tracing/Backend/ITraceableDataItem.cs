@@ -1,6 +1,4 @@
 using System;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Sources;
-using VisualGDB.ExpressionEvaluation;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend
 {

@@ -1,4 +1,3 @@
-using VisualGDB.Utils;
 using VisualGDB.GUI.Portable;
 
 namespace VisualGDB.GUI.Portable.Common.ActionEditors

@@ -3,19 +3,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 
-using Dravidor.GUI.Portable.Controls.Advanced.Tooltips;
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.GUI.Portable.Controls.Advanced;
 
 using Microsoft.Win32;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor;
-using Dravidor.TextControls;
 using System.Windows.Media.TextFormatting;
-using Dravidor.GUI.Portable.Abstractions.Awesomium;
-using Dravidor.GUI.Portable.Abstractions.Behaviors;
-using Dravidor.Awesomium;
-using Dravidor.GUI.Portable.Controls.Advanced.HostBrowser;
 using BSPEngine;
 
 namespace VisualGDB.GUI.Portable.Debugging.SettingsEditors

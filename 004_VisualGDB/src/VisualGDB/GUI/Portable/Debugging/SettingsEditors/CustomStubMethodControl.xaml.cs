@@ -2,7 +2,6 @@ using BSPEngine;
 using Dravidor;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable;
-using Dravidor.GUI.Portable.Tools;
 using ZalmeZa.Commands;
 using System;
 using System.Collections.Generic;

@@ -3,6 +3,7 @@ using BSPEngine;
 using VisualGDBExtensibility;
 using System.IO.Ports;
 using VisualGDB.GUI.Portable;
+using VisualGDB.WPF.Wizards.Controls;
 
 namespace VisualGDB.GUI.Portable.Embedded.Models
 {

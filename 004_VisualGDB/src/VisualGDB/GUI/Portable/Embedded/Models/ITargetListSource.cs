@@ -1,7 +1,6 @@
 using Dravidor.GUI.Portable.Controls;
 using System.ComponentModel;
 using VisualGDB.Common_GUI.WPF;
-using VisualGDB.ToolchainManagement;
 
 namespace VisualGDB.GUI.Portable.Embedded.Models
 {

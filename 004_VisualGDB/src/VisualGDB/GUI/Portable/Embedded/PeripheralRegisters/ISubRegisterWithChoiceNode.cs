@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using VisualGDB.Expressions;
 
 namespace VisualGDB.GUI.Portable.Embedded.PeripheralRegisters
 {

@@ -3,16 +3,9 @@ using System.Windows;
 using System.Windows.Controls;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
-using Dravidor.GUI.Portable.Tools;
-using VisualGDB.Backend.Tools;
-using VisualGDB.Backend.Subsystems.Services;
-using ZalmeZa.Cast;
 using System.Linq;
 using Dravidor.GUI.Portable.Converters;
-using VisualGDB.Backend.Subsystems.Settings;
-using VisualGDB.Backend.Subsystems.Debugging.Policies;
 using ZalmeZa;
-using VisualGDB.Backend.ProjectHelpers;
 using Dravidor.GUI.Portable;
 
 namespace VisualGDB.GUI.Portable.PropertyPages.Debugging

@@ -1,8 +1,6 @@
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.GUI.Portable.Infrastructure;
 using Dravidor.GUI.Portable.Services;
-using Dravidor.GUI.Portable.Tools;
 using System.Windows.Controls;
 
 namespace VisualGDB.GUI.Portable.PropertyPages.Debugging

@@ -3,22 +3,11 @@ using System.Windows;
 using System.Windows.Controls;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
-using Dravidor.GUI.Portable.Tools;
-using VisualGDB.Backend.Tools;
-using VisualGDB.Backend.Subsystems.Services;
-using ZalmeZa.Cast;
 using System.Windows.Media;
 using Dravidor.GUI.Portable.Converters;
-using VisualGDB.Backend.Subsystems.Settings;
-using VisualGDB.Backend.Subsystems.Debugging.Policies;
 using ZalmeZa;
-using VisualGDB.Backend.ProjectHelpers;
 using Dravidor.GUI.Portable;
-using VisualGDB.Common_GUI.Dialogs;
 using Dravidor.GUI.Portable.Controls.Basic;
-using VisualGDB.Common_GUI.Images;
-using VisualGDB.Common_GUI.Dialogs.Windows6;
-using VisualGDB.Common.Subsystems;
 
 namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 {

@@ -1,9 +1,7 @@
 using System.Windows.Forms;
-using ZalmeZa.GUI.Portable;
 using VisualGDBExtensibility;
 using VisualGDB.GUI.Portable.Common;
 using VisualGDB.GUI.Portable.Debugging;
-using VisualGDB.GUI.Portable.PropertyPages.Common;
 using VisualGDB.GUI.Portable.PropertyPages.Debugging;
 
 namespace VisualGDB.GUI.Portable.PropertyPages.Debugging

@@ -3,26 +3,13 @@ using System.Windows;
 using System.Windows.Controls;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
-using Dravidor.GUI.Portable.Tools;
-using VisualGDB.Backend.Tools;
-using VisualGDB.Backend.Subsystems.Services;
-using ZalmeZa.Cast;
 using ZalmeZa.Commands;
 using System.Linq;
 using Dravidor.GUI.Portable.Converters;
-using VisualGDB.Backend.Subsystems.Settings;
-using VisualGDB.Backend.Subsystems.Debugging.Policies;
 using ZalmeZa;
-using VisualGDB.Backend.ProjectHelpers;
 using DebugSubsystem = VisualGDB.Backend.Subsystems.Debugging.RemoteDebugSubsystemSettings;
 using Dravidor.GUI.Portable;
-using VisualGDB.Common_GUI.Dialogs;
 using Dravidor.GUI.Portable.Controls.Basic;
-using VisualGDB.Common_GUI.Images;
-using VisualGDB.Common_GUI.Dialogs.Windows6;
-using VisualGDB.Common.Subsystems;
-using VisualGDB.Common_GUI.WPF.Property_pages.Debug;
-using VisualGDB.Common.Subsystems.BackgroundAPIConsole;
 
 namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 {

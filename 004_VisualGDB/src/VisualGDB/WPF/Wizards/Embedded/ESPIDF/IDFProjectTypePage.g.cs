@@ -13,10 +13,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.ESPIDF {
     using System.Windows.Shapes;
     using Dravidor.GUI.Portable;
     using Dravidor.GUI.Portable.Dialogs;
-    using Dravidor.GUI.Portable.Dialogs.WPF;
     using Dravidor.GUI.Portable.FilesAndLists;
-    using Dravidor.GUI.Portable.ListBoxes;
-    using VisualGDB.Wizard.Embedded.ESPIDF;
 
     internal class IDFProjectTypePage : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector {
         private bool _contentLoaded;

@@ -3,7 +3,6 @@ using ZalmeZa.Commands;
 using MeldeTia.Tools;
 using Dravidor.GUI.WPF;
 using Dravidor.GUI.WPF.Dialogs;
-using Dravidor.Processes;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -8,7 +8,6 @@ using System.IO;
 using Dravidor;
 using VisualGDB.Mount_Manager;
 using System.Management;
-using VisualGDB.Wizards;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Windows.Forms;

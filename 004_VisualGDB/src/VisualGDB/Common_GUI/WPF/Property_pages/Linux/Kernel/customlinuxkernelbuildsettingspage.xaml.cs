@@ -4,8 +4,6 @@ using Microsoft.Win32;
 using Dravidor;
 using ZalmeZa.Commands;
 using VisualGDB.LinuxKernel;
-using VisualGDB.LinuxKernel.KernelRelease;
-using Dravidor.TextJson;
 
 namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 {

@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using Dravidor;
+using Dravidor.GUI.WPF.Basics;
 
 
 namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel

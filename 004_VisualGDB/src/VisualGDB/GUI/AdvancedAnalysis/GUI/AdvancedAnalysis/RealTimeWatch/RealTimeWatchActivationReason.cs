@@ -1,23 +1,25 @@
+using GardaTec.Abstractions;
+using ZalmeZa.GUI;
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
 {
     /// <summary>
     /// A session started without real-time watch gets the lowest category, so it rarely brings the
     /// window forward.
     /// </summary>
-    [ActivationDisplay("Real-time Watch", ActivationCategory.Normal)]
+    [ActivationReason("Real-time Watch", ActivationReasonFlags.None)]
     public enum RealTimeWatchActivationReason
     {
         /// <summary>
         /// A session that supports real-time watch is high category.
         /// </summary>
-        [ActivationDisplay("Debug Session Starting", ActivationCategory.High)]
+        [ActivationReason("Debug Session Starting", ActivationReasonFlags.ImplicitByDefault)]
         CompatibleSessionStarted,
-        [ActivationDisplay("Debug Session Starting (real-time watch disabled)", ActivationCategory.Lowest)]
+        [ActivationReason("Debug Session Starting (real-time watch disabled)", ActivationReasonFlags.DelayedByDefault)]
         IncompatibleSessionStarted,
         /// <summary>
         /// Adding a watch is low category.
         /// </summary>
-        [ActivationDisplay("Real-time Watch Added", ActivationCategory.Low)]
+        [ActivationReason("Real-time Watch Added", ActivationReasonFlags.DirectUserRequest)]
         WatchAdded
     }
 }

@@ -1,7 +1,6 @@
 using BSPEngine;
 using MeldeTia.Tools;
 using Dravidor.GUI.WPF.Controls.Basic;
-using ZalmeZa.Debugging.Tracing.TraceViewingPreferences;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,3 @@
-using VisualGDB.BuiltinTypes;
-using VisualGDB.ExpressionEvaluation;
-using VisualGDB.RawDataAccess;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch
 {

@@ -10,11 +10,10 @@ using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Converters;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.GUI.AdvancedAnalysis.LiveWatch;
-using VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchNodes;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Formatting;
 using VisualGDBExtensibility.LiveWatch;
 using ZalmeZa.Debugging.Tracing;
+using VisualGDB.Backend.Subsystems.Debugging;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI.Tracing.Test
 {

@@ -1,4 +1,3 @@
-using Dravidor.CrossThreadAccess;
 using System;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Configuration

@@ -1,9 +1,8 @@
-using Dravidor.CrossThreadAccess;
-using Dravidor.DiskFilters;
 using Dravidor.GUI.Portable.Controls.Specialized;
 using Dravidor.GUI.Portable.Filters;
 using System.Collections.Generic;
 using System.ComponentModel;
+using Dravidor.GUI.WPF.FilesAndLists;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 {

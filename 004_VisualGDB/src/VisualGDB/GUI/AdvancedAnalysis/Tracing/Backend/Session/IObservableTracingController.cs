@@ -1,6 +1,5 @@
 using ZalmeZa.FileFormats.TraceFiles;
 using System.ComponentModel;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Symbols;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 {

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using ZalmeZa.Debugging.Tracing;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.FileFormat;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 {

@@ -1,5 +1,5 @@
 using ZalmeZa.Debugging.Tracing;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.FileFormat;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 {

@@ -1,7 +1,7 @@
 using System;
 using ZalmeZa.Debugging.Tracing;
 using ZalmeZa.FileFormats.TraceFiles;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Formatting;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZalmeZa.Debugging.Tracing.TraceViewingPreferences;
 using ZalmeZa.FileFormats.TraceFiles;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session

@@ -1,9 +1,5 @@
 using ZalmeZa.Debugging.Tracing;
 using ZalmeZa.FileFormats.TraceFiles;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Processing;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Storage;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Symbols;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.FileFormat;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 {

@@ -1,5 +1,4 @@
 using VisualGDB.GUI.Portable.Analysis;
-using VisualGDBExtensibility.Expressions;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 {

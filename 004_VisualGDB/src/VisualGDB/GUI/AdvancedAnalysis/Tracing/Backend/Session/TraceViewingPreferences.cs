@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using MeldeTia.Tools;
-using VisualGDB.Configuration.ProjectManagement;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using VisualGDB.Configuration.ProjectManagement;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session

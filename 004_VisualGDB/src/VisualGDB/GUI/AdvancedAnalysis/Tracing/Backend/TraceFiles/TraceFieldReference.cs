@@ -1,6 +1,5 @@
 using MeldeTia.Tools;
 using System;
-using VisualGDB.Configuration.ProjectManagement;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles
 {
