@@ -16,7 +16,6 @@ using System.Web;
 using System.Windows.Forms;
 using VisualGDB.Common_GUI;
 using System.Xml.Serialization;
-using OutputFormatter = VisualGDB.Diagnostics.OutputFormatter;
 using Timer = System.Windows.Threading.DispatcherTimer;
 using VisualGDB.Backend.Subsystems.Debugging;
 

@@ -1,6 +1,5 @@
 using VisualGDBProjectHelpers;
 using System.Windows;
-using Microsoft.Extensions.Options;
 
 namespace VisualGDB.Wizard
 {

@@ -1,5 +1,4 @@
-using GardaTec.Abstractions;
-using ZalmeZa.GUI;
+using GalleRio.GUI;
 using Dravidor;
 using System.Windows.Controls;
 
@@ -8,7 +7,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
     /// <summary>
     /// The attributes set how strongly each reason brings the window to the front.
     /// </summary>
-    [ActivationReason("GDB Session", ActivationReasonFlags.None)]
+    [ActivationReasonInfo("GDB Session", ActivationReasonFlags.None)]
     public enum GDBSessionActivationReason
     {
         /// <summary>
@@ -16,7 +15,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
         /// </summary>
         [DebugSessionStarting(ActivationReasonFlags.RequiresControlInstance)]
         SessionStarting,
-        [ActivationReason("Operation Progress Displayed", ActivationReasonFlags.None)]
+        [ActivationReasonInfo("Operation Progress Displayed", ActivationReasonFlags.None)]
         ProgressDisplayed
     }
 }

@@ -1,11 +1,10 @@
-using GardaTec.Abstractions;
-using ZalmeZa.GUI;
+using GalleRio.GUI;
 using Dravidor;
 using System.Windows.Controls;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {
-    [ActivationReason("Hardware Tracing", ActivationReasonFlags.None)]
+    [ActivationReasonInfo("Hardware Tracing", ActivationReasonFlags.None)]
     public enum HardwareTracingActivationReason
     {
         /// <summary>

@@ -1,5 +1,4 @@
-using GardaTec.Abstractions;
-using ZalmeZa.GUI;
+using GalleRio.GUI;
 using Dravidor;
 using System.Windows.Controls;
 
@@ -9,7 +8,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
     /// Activation reasons for the raw terminal, with categories that set how strongly each one
     /// brings it forward.
     /// </summary>
-    [ActivationReason("Raw Terminal", ActivationReasonFlags.None)]
+    [ActivationReasonInfo("Raw Terminal", ActivationReasonFlags.None)]
     public enum RawTerminalActivationReason
     {
         [DebugSessionStarting(ActivationReasonFlags.ImplicitByDefault)]
@@ -17,7 +16,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
         /// <summary>
         /// Reconnects after FLASH programming.
         /// </summary>
-        [ActivationReason("Reconnect after FLASH programming", ActivationReasonFlags.None)]
+        [ActivationReasonInfo("Reconnect after FLASH programming", ActivationReasonFlags.None)]
         AutoReconnect
     }
 }

@@ -73,7 +73,7 @@ namespace VisualGDB.GUI.Portable.Wizards
 			{
 				base.CommitPage(commitMode);
 				// Only Next saves the choice. Other commit modes leave the registry unchanged.
-				if(commitMode == PageCommitMode.NextClicked)
+				if(commitMode == PageCommitMode.NextPageSelected)
 					ToolchainController?.SaveToRegistry();
             }
 

@@ -178,7 +178,7 @@ namespace VisualGDB.WPF.Wizards.Common
 				// These checks run only when moving forward with local CMake. An exception,
 				// including OperationCanceledException from a declined prompt, escapes before
 				// base.CommitPage runs.
-				if(commitMode == PageCommitMode.PageLeftInNextDirection && _UseLocalCMake)
+				if(commitMode == PageCommitMode.NextPageSelected && _UseLocalCMake)
 				{
 					if (string.IsNullOrEmpty(SourceDirectory))
 						throw new Exception("Please specify the soruce directory");

@@ -73,7 +73,7 @@ namespace VisualGDB.WPF.Wizards.Common
 			{
 				// Only leaving forward requires an existing directory. Going back is allowed with
 				// any value.
-				if (commitMode == PageCommitMode.PageLeftInNextDirection && !Directory.Exists(SourceRootDirectory))
+				if (commitMode == PageCommitMode.NextPageSelected && !Directory.Exists(SourceRootDirectory))
 					throw new Exception(SourceRootDirectory + " does not exist!");
 				base.CommitPage(commitMode);
 			}

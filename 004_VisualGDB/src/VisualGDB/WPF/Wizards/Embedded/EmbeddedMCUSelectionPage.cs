@@ -21,7 +21,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 			{
 				// Validation, toolchain testing and code generation happen only when moving
 				// forward; other modes only save the toolchain settings.
-				if (commitMode == Dravidor.GUI.Portable.Dialogs.PageCommitMode.NextPage)
+				if (commitMode == Dravidor.GUI.Portable.Dialogs.PageCommitMode.NextPageSelected)
 				{
 					if (_SelectedToolchain == null)
 						throw new Exception("Please select a toolchain.");

@@ -9,7 +9,7 @@ namespace VisualGDB.WPF.Wizards.Linux
         {
             public override void CommitPage(Dravidor.GUI.Portable.Dialogs.PageCommitMode commitMode)
             {
-                if (commitMode == Dravidor.GUI.Portable.Dialogs.PageCommitMode.CurrentPage)
+                if (commitMode == Dravidor.GUI.Portable.Dialogs.PageCommitMode.NextPageSelected)
                 {
                     Diagnostics2.Log.Write("Committing LinuxTargetPage...");
 

@@ -13,7 +13,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 			{
 				// Restore saved settings only on first activation, keeping choices made on later
 				// visits.
-				if (activationMode == PageActivationMode.First)
+				if (activationMode == PageActivationMode.WizardLoading)
 				{
 					switch (_GeneralRegKey.GetIntValue("CrossCompile", 0))
 					{

@@ -4,8 +4,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch
     public interface IGraphExpressionEvaluator
     {
         /// <summary>
-        /// Type sizes are taken from the GdbSession2 session state.
+        /// Type sizes are the primitive type sizes of the GDB session.
         /// </summary>
-        GdbSession2.SessionState BuiltinTypeSizes { get; }
+        GdbSession.PrimitiveTypeSizes2 BuiltinTypeSizes { get; }
     }
 }

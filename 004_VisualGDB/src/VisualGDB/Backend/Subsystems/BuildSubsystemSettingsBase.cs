@@ -1,0 +1,13 @@
+using System.Xml.Serialization;
+
+namespace VisualGDB.Backend.Subsystems
+{
+    public class BuildSubsystemSettingsBase
+    {
+        /// <summary>
+        /// Set at runtime from the configuration and never written to the settings file.
+        /// </summary>
+        [XmlIgnore]
+        public BuildSubsystemSettingsExtensionBase Extension;
+    }
+}
