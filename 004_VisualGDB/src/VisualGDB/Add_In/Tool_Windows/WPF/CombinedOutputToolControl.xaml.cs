@@ -13,6 +13,7 @@ using VisualGDB.Add_In;
 using Dravidor.GUI.WPF.Controls;
 using Dravidor.GUI.WPF.Dialogs;
 using GalleRio.GUI;
+using VisualGDB.GUI.Portable.ToolWindows;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {

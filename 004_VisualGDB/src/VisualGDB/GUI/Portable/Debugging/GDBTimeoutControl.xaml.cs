@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using VisualGDB.Common_GUI;
 using Dravidor.GUI.WPF;
+using VisualGDB.Common_GUI.WPF;
 
 namespace VisualGDB.GUI.Portable.Debugging
 {
