@@ -1,3 +1,4 @@
+using GalleRio.GUI;
 using System;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
@@ -5,24 +6,24 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
     /// <summary>
     /// The categories set how strongly each event brings the console window to the front.
     /// </summary>
-    [ActivationDisplay("Console Windows", ActivationCategory.Normal)]
+    [ActivationReasonInfo("Console Windows", ActivationReasonFlags.None)]
     public enum ConsoleActivationReason
     {
         /// <summary>
         /// Changing the window mode is a low-category event.
         /// </summary>
-        [ActivationDisplay("Window Mode Changed", ActivationCategory.Low)]
+        [ActivationReasonInfo("Window Mode Changed", ActivationReasonFlags.DirectUserRequest)]
         MultiWindowModeChanged,
         /// <summary>
         /// A starting debug session is the high-category event here.
         /// </summary>
-        [ActivationCategoryAttribute(ActivationCategory.High)]
+        [DebugSessionStarting(ActivationReasonFlags.ImplicitByDefault)]
         DebugSessionStarted,
-        [ActivationDisplay("Debug Session Ended", ActivationCategory.Low)]
+        [ActivationReasonInfo("Debug Session Ended", ActivationReasonFlags.DirectUserRequest)]
         DebugSessionEnded,
-        [ActivationDisplay("Output Channel Opened", ActivationCategory.Normal)]
+        [ActivationReasonInfo("Output Channel Opened", ActivationReasonFlags.None)]
         ConsoleChanged,
-        [ActivationDisplay("Memory Warning Triggered", ActivationCategory.Normal)]
+        [ActivationReasonInfo("Memory Warning Triggered", ActivationReasonFlags.None)]
         MemoryWarningTriggered
 
     }

@@ -2,7 +2,6 @@ using BSPEngine;
 using Dravidor;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable;
-using Dravidor.GUI.Portable.Tools;
 using ZalmeZa.Commands;
 using System;
 using System.Collections.Generic;
@@ -165,7 +164,7 @@ namespace VisualGDB.GUI.Portable.Debugging.SettingsEditors
 				set { _StartupDelay = value; OnPropertyChanged(nameof(StartupDelay)); }
 			}
 
-			public bool CanChangeTarget => EditionChecker.IsEditionAvailable(EditionChecker.Edition.Custom, false);
+			public bool CanChangeTarget => EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
 			public string IntroText => "VisualGDB will use the following GDB Stub that will allow GDB to access hardware:";
 
 		}
