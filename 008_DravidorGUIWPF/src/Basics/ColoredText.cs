@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
-namespace Dravidor.GUI.WPF.Basics
+namespace MeldeTia.Text
 {
     [Obfuscation(Exclude = true)]
     public struct ColoredTextBlock

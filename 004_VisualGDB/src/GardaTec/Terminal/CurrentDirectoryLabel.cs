@@ -167,7 +167,7 @@ namespace GardaTec.Terminal
 
 			// The last name chunk is the current folder itself, and clearing its target makes it
 			// unclickable. This runs before truncation, so it also holds for the shortened path.
-			foreach (var chunk in _Chunks.ToArray().Reverse())
+			foreach (var chunk in Enumerable.Reverse(_Chunks.ToArray()))
 			{
 				if (chunk.Target != null)
 				{

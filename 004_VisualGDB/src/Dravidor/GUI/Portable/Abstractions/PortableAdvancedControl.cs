@@ -17,6 +17,9 @@ namespace Dravidor.GUI.Portable.Abstractions
 	public class PortableAdvancedControl : Control
 	{
 		protected ChildCollection Children { get; }
+
+		protected double GetActualWidth() => ActualWidth;
+		protected double GetActualHeight() => ActualHeight;
 		
 		public PortableAdvancedControl()
 		{

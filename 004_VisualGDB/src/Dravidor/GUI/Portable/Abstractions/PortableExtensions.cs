@@ -16,6 +16,14 @@ namespace Dravidor.GUI.Portable.Abstractions
 
 		public static Size GetPortableSize(this UIElement element) => element.RenderSize;
 
+		public static double GetActualWidth(this FrameworkElement element) => element.ActualWidth;
+		public static double GetActualHeight(this FrameworkElement element) => element.ActualHeight;
+
+		/// <summary>
+		/// Hidden elements are collapsed, so they take no space.
+		/// </summary>
+		public static void SetVisibilityPortable(this UIElement element, bool visible) => element.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+
 		public static bool IsVisiblePortable(this UIElement element) => element.IsVisible;
 
 		/// <summary>
