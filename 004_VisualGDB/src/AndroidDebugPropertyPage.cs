@@ -11,7 +11,7 @@ using VisualGDB.Backend.Subsystems.Debugging;
 
 internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
 {
-	internal class PropertyPageFactory : PropertyPageFactoryBase, IPropertyPageDescriptor
+	internal class PropertyPageFactory : SettingsCaster.PropertyPageFactoryBase, IPropertyPageDescriptor
 	{
 		/// <summary>
 		/// Pages are ordered by this key; 3*1024*1024 gives 3145728.

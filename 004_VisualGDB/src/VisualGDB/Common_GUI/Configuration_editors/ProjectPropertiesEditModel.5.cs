@@ -106,7 +106,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 				return Definition.Title;
 			}
 
-			public virtual void CreatePageIfMissing(ProjectConfiguration configuration, PropertyPageArgs settingsChanged, ProjectPropertiesEditModel model, RouteEntry route)
+			public virtual void CreatePageIfMissing(ProjectConfiguration configuration, SettingsChangedHandler settingsChanged, ProjectPropertiesEditModel model, RouteEntry route)
 			{
 				PageEventRelay relay = new PageEventRelay();
 				relay.Owner = model;
@@ -135,7 +135,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 				if (other == null || other.GetType() != GetType()) return;
 				if (other.Page == null || other.Definition == null || Definition == null) return;
 				if (Definition.GetType() != other.Definition.GetType()) return;
-				if (!Definition.a(other.Definition)) return;
+				if (!Definition.IsEquivalentTo(other.Definition)) return;
 				if (!other.Page.TryUpdateProjectContext(configuration, route)) return;
 
 				// Page and host move together, and the source loses both, so exactly one holder

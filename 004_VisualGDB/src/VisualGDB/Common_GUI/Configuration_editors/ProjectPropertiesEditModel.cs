@@ -16,7 +16,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 		{				
 			// OfType skips entries that are not PageHolder, and nulls too.
 			foreach (PageHolder model in onDemandPages.OfType<PageHolder>())
-				model.CreatePageIfMissing(currentConfig, new PropertyPageArgs(ProjectQuery), this, requiredFeatures);
+				model.CreatePageIfMissing(currentConfig, new SettingsChangedHandler(ProjectQuery), this, requiredFeatures);
 		}
 
 		#endregion

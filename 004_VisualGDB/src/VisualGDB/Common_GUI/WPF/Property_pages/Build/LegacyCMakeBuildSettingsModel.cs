@@ -262,7 +262,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 			SettingsChanged?.Invoke(this, EventArgsHolder.Empty);
 		}
 
-		public event SettingsChangedEventHandler SettingsChanged;
+		public event SettingsChangedHandler SettingsChanged;
 
 		const string RELATIVE_DIR_START = "${CMAKE_SOURCE_DIR}/";
 

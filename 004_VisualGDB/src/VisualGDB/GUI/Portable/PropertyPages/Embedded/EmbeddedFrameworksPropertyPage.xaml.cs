@@ -113,7 +113,7 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Embedded
                     settings.TroubleshootGeneratedConfigurationFiles = TroubleshootGeneratedConfigurationFiles;
             }
 
-            public event SettingsChangedEventHandler SettingsChanged;
+            public event SettingsChangedHandler SettingsChanged;
 
             /// <summary>
             /// Returns false for any build subsystem other than EmbeddedFrameworkTool and then
