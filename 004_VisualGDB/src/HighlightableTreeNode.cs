@@ -1,5 +1,4 @@
 using MeldeTia.Text;
-using Dravidor.GUI.WPF.Basics;
 using MeldeTia.Trees.Presentable;
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Windows;
 using MeldeTia.Trees.Presentable;
 using MeldeTia.Text;
-using Dravidor.GUI.WPF.Basics;
 
 namespace MeldeTia.Trees.Presentable
 {

@@ -1,5 +1,4 @@
 using MeldeTia.Text;
-using Dravidor.GUI.WPF.Basics;
 
 namespace MeldeTia.Trees.Presentable
 {
