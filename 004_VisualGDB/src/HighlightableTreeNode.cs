@@ -35,7 +35,7 @@ public class HighlightableTreeNode<TCommonBase, THighlightEnum> : TreeNodeBase3<
 		if (Name != null && Name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
 			return new FilterResult(ProgressPhase.Start, MatchReason.DescendantNodesMatched);
 
-		return FilterResult.RegularNonMatch(ProgressPhase.Build);
+		return FilterResult.Create(ProgressPhase.Build);
 	}
 
 	/// <summary>
