@@ -166,7 +166,7 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 					// The flag is set before Array is written, so the Array branch below sees it
 					// and does not write Text back. Without it the two properties would keep
 					// updating each other.
-					if (!ArraysEqual(Unwrap(Array), sa) && !new BindingTarget(this.GetBindingExpression(ArrayProperty.WPFProperty), null).TryUpdate(sa))
+					if (!ArraysEqual(Unwrap(Array), sa) && !new ParsedBinding(this.GetBindingExpression(ArrayProperty.WPFProperty), null).Set(sa))
 						Array = new ArrayWrapper(sa);
 					TextChanged?.Invoke(this, EventArgs.Empty);
 				}
@@ -186,7 +186,7 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 					var txt = string.Join(Separator.ToString(), arr);
 					// The value goes through the Text binding first, and the local value is set
 					// only when TryUpdate returns false.
-					if (Text != txt && !new BindingTarget(this.GetBindingExpression(TextProperty.WPFProperty), null).TryUpdate(txt))
+					if (Text != txt && !new ParsedBinding(this.GetBindingExpression(TextProperty.WPFProperty), null).Set(txt))
 						Text = txt;
 					TextChanged?.Invoke(this, EventArgs.Empty);
 				}
@@ -257,9 +257,9 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 				// A null or empty array becomes "". The OnPropertyChanged branch for Text turns ""
 				// back into a null array, not an empty one.
 				var s = (array == null || array.Length == 0) ? "" : string.Join(Separator.ToString(), array);
-				if (Text != s && !new BindingTarget(this.GetBindingExpression(TextProperty.WPFProperty), null).TryUpdate(s))
+				if (Text != s && !new ParsedBinding(this.GetBindingExpression(TextProperty.WPFProperty), null).Set(s))
 					Text = s;
-				if (!ArraysEqual(Unwrap(Array), array) && !new BindingTarget(this.GetBindingExpression(ArrayProperty.WPFProperty), null).TryUpdate(array))
+				if (!ArraysEqual(Unwrap(Array), array) && !new ParsedBinding(this.GetBindingExpression(ArrayProperty.WPFProperty), null).Set(array))
 					Array = new ArrayWrapper(array);
 			}
 			catch

@@ -144,13 +144,13 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 				var converter = Converter;
 				// The target type comes from the binding on Value. Any failure, including a
 				// missing binding, becomes ErrorText instead of propagating.
-				var input = new BindingTarget(GetBindingExpression(ValueProperty), null);
+				var input = new ParsedBinding(GetBindingExpression(ValueProperty), null);
 				object rv;
 				if (converter != null)
-					rv = converter.ConvertBack(Controller.Text, input.MemberProperty.PropertyType, null,
+					rv = converter.ConvertBack(Controller.Text, input.Property.PropertyType, null,
 						CultureInfo.CurrentCulture);
 				else
-					rv = Convert.ChangeType(Controller.Text, input.MemberProperty.PropertyType);
+					rv = Convert.ChangeType(Controller.Text, input.Property.PropertyType);
 				// Value is written only after conversion succeeds. On failure it keeps its last
 				// valid value and the typed text stays.
 				input.Set(rv);

@@ -53,14 +53,14 @@ namespace Dravidor.GUI.Portable.Controls.Basic
         /// Evaluated once per process; true only on runtimes whose major version is below 4.
         /// </summary>
         static bool NeedsVersionWorkaround = Environment.Version.Major < 4;
-        BindingTarget _IsCheckedBinding;
+        ParsedBinding _IsCheckedBinding;
         bool _BindingFixInProgress;
 
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
             base.OnPropertyChanged(e);
 
-            // The flag stops re-entry, since AssignConstant and SetBinding below change IsChecked
+            // The flag stops re-entry, since Set and SetBinding below change IsChecked
             // again.
             if (NeedsVersionWorkaround && e.Property == IsCheckedProperty && !_BindingFixInProgress)
             {
@@ -74,12 +74,12 @@ namespace Dravidor.GUI.Portable.Controls.Basic
                     if (_IsCheckedBinding?.IsValid == true && expr == null)
                     {
                         //Value must be the same before we make it a binding
-                        _IsCheckedBinding.AssignConstant(e.NewValue);
-                        SetBinding(IsCheckedProperty, _IsCheckedBinding.Binding.ParentBinding);
+                        _IsCheckedBinding.Set(e.NewValue);
+                        SetBinding(IsCheckedProperty, _IsCheckedBinding.Expression.ParentBinding);
                         return;
                     }
                     else
-                        _IsCheckedBinding = new BindingTarget(expr, null);
+                        _IsCheckedBinding = new ParsedBinding(expr, null);
                 }
                 finally
                 {
