@@ -106,7 +106,7 @@ internal class BspCMakeProject : CMakeProject
 	{
 		try
 		{
-			VisualGDBConfiguration n = AddSimulationPlatformWindow.Run(dbw.Configurations.IsNullOrEmpty());
+			var n = AddSimulationPlatformWindow.Run(dbw.Configurations.IsNullOrEmpty());
 			if (n == null)
 				return;
 			List<VisualGDBConfiguration> cfg = dbw.Configurations ?? new List<VisualGDBConfiguration>();

@@ -9,8 +9,9 @@ using System.IO;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows;
-using GalleRio.Chat;
 using System.Xml.Serialization;
+using CppProjectEngine.Interfaces;
+using CppProjectEngine.Settings;
 
 #endregion
 

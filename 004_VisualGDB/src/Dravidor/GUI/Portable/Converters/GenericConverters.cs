@@ -9,6 +9,7 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Reflection;
 using MeldeTia.Tools;
+using Dravidor.Settings;
 
 namespace Dravidor.GUI.Portable.Converters
 {
