@@ -44,13 +44,13 @@ internal class AndroidLauncher
     /// </summary>
     public AndroidLauncher(PathSegments info, bool noDevice = false)
     {
-        _ProjectFileName = ((ProjectContext4)info).u.SavedFileName;
+        _ProjectFileName = ((ProjectContext4)info).ProjectSettings.SavedFileName;
         _ProjectDir = info.c;
-        _ProjectSettings = ((ProjectContext4)info).u;
+        _ProjectSettings = ((ProjectContext4)info).ProjectSettings;
         ApkLocator locator = info.w;
         string[] libraryDirs = locator?.r(info);
         _AltLibraryDirectory = libraryDirs?.FirstOrDefault();
-        _AndroidSettings = ((ProjectContext4)info).u.Debug as AndroidDebugSubsystemSettings;
+        _AndroidSettings = ((ProjectContext4)info).ProjectSettings.Debug as AndroidDebugSubsystemSettings;
         if (_AndroidSettings == null)
             throw new Exception("Android project launcher requires an Android project");
         _BinaryDir = info.g3.a_2_2_2_2_2(info.w.d_4);

@@ -129,7 +129,7 @@ internal class BspCMakeProject : CMakeProject
 				}
 				cfg.Add(new VisualGDBConfiguration() { PlatformName = mainPlatformName });
 			}
-			CMakeBuildSubsystemSettings build = (((ProjectContext4)dby).u.Build as CMakeBuildSubsystemSettings)?.Clone();
+			CMakeBuildSubsystemSettings build = (((ProjectContext4)dby).ProjectSettings.Build as CMakeBuildSubsystemSettings)?.Clone();
 			if (build == null)
 				throw new Exception("Failed to load CMake build settings");
 			build.ToolchainID = n.Toolchain.Key;

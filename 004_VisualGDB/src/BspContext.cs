@@ -50,7 +50,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 	public BspContext(ProjectContext4 model, EmbeddedProjectSubsystemSettings settings, IProjectBuildContext customizationContext)
 	{
 		ProjectSettings = settings;
-		_projectDir = model.ProjectDir;
+		_projectDir = model.ProjectDirectory;
 		_customizationContext = customizationContext;
 
 		if (settings.QuickDebugProfile != null)
@@ -62,7 +62,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 			Profile = Profile.Clone();
 			// When the build subsystem is not CMakeBuildSubsystemSettings, a default ToolchainKey
 			// is used, and its ID and Version go into the profile.
-			var refs = (model.Subsystems.Build as CMakeBuildSubsystemSettings)?.ToolchainID ?? new ToolchainKey();
+			var refs = (model.Configuration.Build as CMakeBuildSubsystemSettings)?.ToolchainID ?? new ToolchainKey();
 			Profile.ToolchainID = refs.ID;
 			Profile.ToolchainVersion = refs.Version;
 
@@ -128,7 +128,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 			// Marks the profile as not loaded from a file. Its toolchain always comes from the
 			// CMake build settings.
 			profileGenerated = true;
-			var toolchain = (model.Subsystems.Build as CMakeBuildSubsystemSettings)?.ToolchainID ?? new ToolchainKey();
+			var toolchain = (model.Configuration.Build as CMakeBuildSubsystemSettings)?.ToolchainID ?? new ToolchainKey();
 			Profile.ToolchainID = toolchain.ID;
 			Profile.ToolchainVersion = toolchain.Version;
 		}
@@ -797,7 +797,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 				SaveProfileInformation();
 			else if (Profile is ArmToolchainSettings)
 			{
-				if (AppHost.ActionRunner.CsvService.FindProject(((ProjectContext4)configData).ProjectFile.SavedFileName)?.GetProject() is BspCMakeProject proj)
+				if (AppHost.ActionRunner.CsvService.FindProject(((ProjectContext4)configData).ProjectSettings.SavedFileName)?.GetProject() is BspCMakeProject proj)
 				{
 					// Paths must be relative to the project root, so the "$(ProjectDir)" prefix
 					// and any leading separator are dropped.
@@ -811,7 +811,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 				if (importedProject != null)
 				{
 					importedProject.MCUDefinitionFile = mcuFileName;
-					var target = AppHost.ActionRunner.CsvService.FindProject(((ProjectContext4)configData).ProjectFile.SavedFileName);
+					var target = AppHost.ActionRunner.CsvService.FindProject(((ProjectContext4)configData).ProjectSettings.SavedFileName);
 					if (target?.GetProject() is BspCMakeProject proj)
 					{
 						var settings = proj.SubsystemSettings.Project as EmbeddedProjectSubsystemSettings;

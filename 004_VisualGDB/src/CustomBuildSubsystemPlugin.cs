@@ -10,7 +10,7 @@ internal class CustomBuildSubsystemPlugin : IPathResolver2, IConverterInfo, IBui
     /// </summary>
     public BuildSubsystemBase Resolve(ProjectContext4 context, ISubsystem subsystem)
     {
-        VisualGDB.Backend.Subsystems.Build.BasicCustomBuildSubsystemSettings settings = context.Configuration.BuildSettings as VisualGDB.Backend.Subsystems.Build.BasicCustomBuildSubsystemSettings;
+        VisualGDB.Backend.Subsystems.Build.BasicCustomBuildSubsystemSettings settings = context.Configuration.Build as VisualGDB.Backend.Subsystems.Build.BasicCustomBuildSubsystemSettings;
         if (settings == null)
         {
             throw new System.Exception("Invalid VisualGDB settings - expected " + typeof(VisualGDB.Backend.Subsystems.Build.BasicCustomBuildSubsystemSettings).Name);

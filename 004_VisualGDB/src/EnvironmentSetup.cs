@@ -28,7 +28,7 @@ internal class DebugSettingsUpdater<SettingsType> : ExtremeOperationPrivateMetad
         // A null cast result counts as not external, so the project is saved directly.
         if (projectSettings?.IsExternal ?? false)
         {
-            var project = ((ProjectContext4)_info).Project;
+            var project = ((ProjectContext4)_info).ProjectSettings;
             var externalProject = AppHost.ActionRunner.CsvService.FindSolutionElementByFilePath(project.SavedFileName) as CMakeConfiguration2;
             if (externalProject == null)
                 throw new Exception("Failed to locate the project object for " + project.SavedFileName);
@@ -46,12 +46,12 @@ internal class DebugSettingsUpdater<SettingsType> : ExtremeOperationPrivateMetad
         }
         else
         {
-            var sdSettings = ((ProjectContext4)_info).Project.Debug as SettingsType;
+            var sdSettings = ((ProjectContext4)_info).ProjectSettings.Debug as SettingsType;
 
             if (sdSettings != null)
                 _onLoad(sdSettings);
 
-            ((ProjectContext4)_info).Project.SaveOrThrow();
+            ((ProjectContext4)_info).ProjectSettings.SaveOrThrow();
         }
     }
 }
@@ -60,7 +60,7 @@ internal class AndroidDebugSubsystemFactory : DebugSettings, IConverterInfo
 {
     public IDebugSubsystem CreateSession(ProjectContext4 _callbacks, ISubsystem method, BuildSubsystemBase environmentSetup)
     {
-        var androidSettings = _callbacks.Configuration.CustomSettings as AndroidDebugSubsystemSettings;
+        var androidSettings = _callbacks.Configuration.Debug as AndroidDebugSubsystemSettings;
         // Only Android debug settings can drive this session.
         if (androidSettings == null)
             throw new Exception("Invalid VisualGDB settings - expected " + typeof (AndroidDebugSubsystemSettings).Name);

@@ -33,7 +33,7 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
           Arguments = " /t:clean";
         System.Diagnostics.ProcessStartInfo StartInfo = new System.Diagnostics.ProcessStartInfo();
         StartInfo.FileName = "msbuild.exe";
-        StartInfo.Arguments = System.IO.Path.Combine(((ProjectContext4)this.daw).h, this.settings.ProjectFile) + " /property:Platform=" + PlatformName + " /property:Configuration=" + ((ProjectContext4)this.daw).u.ConfigurationName + Arguments;
+        StartInfo.Arguments = System.IO.Path.Combine(((ProjectContext4)this.daw).ProjectDirectory, this.settings.ProjectFile) + " /property:Platform=" + PlatformName + " /property:Configuration=" + ((ProjectContext4)this.daw).ProjectSettings.ConfigurationName + Arguments;
         StartInfo.UseShellExecute = false;
         System.Diagnostics.Process process = System.Diagnostics.Process.Start(StartInfo);
         if (Diagnostics4.VerboseLogging)

@@ -30,8 +30,8 @@ partial class MbedBuildSystem : ProjectBuildBase
 	private void SaveSettingsToSnapshot(BuildSystemBase.SnapshotWriter writer)
 	{
 		var projectContext = (ProjectContext4)ProjectContext;
-		if (projectContext.Subsystems.BuildSettings is MbedBuildSubsystemSettings buildSettings &&
-			projectContext.Subsystems.ProjectSettings is MbedProjectSubsystemSettings projectSettings)
+		if (projectContext.Configuration.Build is MbedBuildSubsystemSettings buildSettings &&
+			projectContext.Configuration.Project is MbedProjectSubsystemSettings projectSettings)
 		{
 			try
 			{
@@ -50,7 +50,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			}
 		}
 
-		writer.AddProjectFile(projectContext.ProjectFile.SavedFileName);
+		writer.AddProjectFile(projectContext.ProjectSettings.SavedFileName);
 	}
 
 	protected override BuildResult BuildProjectSnapshot(ProjectAnalysisResult[] results, string snapshotFile)

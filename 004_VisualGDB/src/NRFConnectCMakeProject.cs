@@ -234,7 +234,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			string workspaceDir = null;
 			// A relative BoardRoot is expanded and resolved against the project directory; it is
 			// used only when set.
-			if (((ProjectContext4)Engine).Settings.ProjectSubsystemSpecificSettings is NRFConnectProjectSubsystemSettings nsettings && !string.IsNullOrEmpty(nsettings.BoardRoot))
+			if (((ProjectContext4)Engine).Configuration.Project is NRFConnectProjectSubsystemSettings nsettings && !string.IsNullOrEmpty(nsettings.BoardRoot))
 				workspaceDir = Path.Combine(((ProjectContext4)Engine).ProjectDirectory, Engine.Expressions.ExpandPlatformIndependentProperties(nsettings.BoardRoot));
 
 			var platformDialog = new EmbeddedPlatformsWindow(new NRFConnectPlatformSource(nrf, oldPlatforms, workspaceDir));
@@ -293,7 +293,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 	{
 		var result = base.GetExtraProjectSections();
 
-		var ext = ((ProjectContext4)Engine)?.Settings.ProjectSubsystemSpecificSettings.Extension as NRFConnectProjectSubsystemSettingsExtension;
+		var ext = ((ProjectContext4)Engine)?.Configuration.Project.Extension as NRFConnectProjectSubsystemSettingsExtension;
 		if (ext != null)
 			result = result.PrependSlow(new DeviceTreeOverlayItem(this, ext));
 
@@ -326,7 +326,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 
 	public void CopyBoardDirectory(BoardTarget model)
 	{
-		var ext = ((ProjectContext4)Engine)?.Settings.ProjectSubsystemSpecificSettings as NRFConnectProjectSubsystemSettings ?? throw new Exception("Undefined project settings extension");
+		var ext = ((ProjectContext4)Engine)?.Configuration.Project as NRFConnectProjectSubsystemSettings ?? throw new Exception("Undefined project settings extension");
 		var boardDir = model.Location.FullPath;
 		// Goes three levels up from the board directory. For example, .../boards/arm/nrf52dk gives
 		// a relative name of boards\arm\nrf52dk under its parent.

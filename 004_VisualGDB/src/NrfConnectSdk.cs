@@ -242,7 +242,7 @@ static partial class NrfConnectSdk
                 return CheckOutcome.d;
 
             VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings settings =
-(((ProjectContext4)context.c_4).y.j as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings.EffectiveExtension as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings;
+(((ProjectContext4)context.c_4).Configuration.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings.EffectiveExtension as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings;
 
             // settings can be null here if the project is not in NRFConnect mode, and this
             // dereference would then throw; the null-conditional below does not guard this line.

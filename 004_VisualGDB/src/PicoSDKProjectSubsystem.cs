@@ -35,7 +35,7 @@ class PicoSDKProjectSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettin
     {
         // The settings object must be the Pico-specific type; any other type fails construction
         // rather than surfacing later as null settings.
-        Settings = parent.Settings.Setting as PicoSDKProjectSubsystemSettings ?? throw new Exception("Invalid settings object for PicoSDK project subsystem");
+        Settings = parent.Configuration.Project as PicoSDKProjectSubsystemSettings ?? throw new Exception("Invalid settings object for PicoSDK project subsystem");
     }
 
     public override void OnProjectTypeChanged(ProjectTypeSummary summary)
@@ -120,9 +120,9 @@ class PicoSDKProjectSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettin
     public override LoadedBSP.ConfiguredMCU LoadConfiguredMcu(PathSegments project, object settings)
     {
         // Returns null for projects whose CMake mode settings carry no Pico extension.
-        var emb = (((ProjectContext4)project).Settings.ProjectModeSettings as CMakeBuildSubsystemSettings)?.ProjectModeSettings?.Extension as PicoSDKSettingsExtension;
+        var emb = (((ProjectContext4)project).Configuration.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings?.Extension as PicoSDKSettingsExtension;
         if (emb != null)
-            return CreateConfiguredMcu(project.Toolchain, emb.SDK, emb.Configuration.Board, emb.PicoPlatform, (((ProjectContext4)project).c1 as IDELevelProjectInfoForDebugging)?.GDBExecutableOverride);
+            return CreateConfiguredMcu(project.Toolchain, emb.SDK, emb.Configuration.Board, emb.PicoPlatform, (((ProjectContext4)project).IdeInfo as IDELevelProjectInfoForDebugging)?.GDBExecutableOverride);
 
         return null;
     }

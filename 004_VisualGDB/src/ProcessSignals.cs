@@ -22,10 +22,10 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     if(ctx == null)
       throw new ArgumentNullException(nameof(ctx));
 
-    if(((ProjectContext4)ctx).z)
+    if(((ProjectContext4)ctx).IsDisposed)
       throw new InvalidOperationException("Cannot run custom action list on a disposed project context");
 
-    this.mFilePathResolver = new ActionPathContext(((ProjectContext4)ctx).h);
+    this.mFilePathResolver = new ActionPathContext(((ProjectContext4)ctx).ProjectDirectory);
     _ctx = ctx;
     _allowDisabledActionLists = allowDisabledActionLists;
 
@@ -908,7 +908,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       // failed actions.
       int failedCount = AppHost.ActionRunner.g_2<int>(new ItemizedAction<int>(progress => RunActionList(progress, actionList.List)), "Executing actions...", default(ErrorHandler), actionNames.ToArray());
 
-      if(((ProjectContext4)_ctx).u.CustomShortcuts?.ShowMessageAfterExecuting ?? false)
+      if(((ProjectContext4)_ctx).ProjectSettings.CustomShortcuts?.ShowMessageAfterExecuting ?? false)
       {
         AdvancedMessageBox messageBox;
         if(failedCount != 0)
@@ -922,8 +922,8 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
         // session.
         if(messageBox.CheckBoxIsChecked)
         {
-          ((ProjectContext4)_ctx).u.CustomShortcuts.ShowMessageAfterExecuting = false;
-          ((ProjectContext4)_ctx).u.SaveOrThrow();
+          ((ProjectContext4)_ctx).ProjectSettings.CustomShortcuts.ShowMessageAfterExecuting = false;
+          ((ProjectContext4)_ctx).ProjectSettings.SaveOrThrow();
         }
       }
     }

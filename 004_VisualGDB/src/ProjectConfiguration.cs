@@ -313,7 +313,7 @@ class ProjectConfiguration:PathSegments
 			a.p.AddRange(d);
 		}
 		else
-			a.g=VisualGDB.Wizard.Toolchains.ToolchainDefinition.MapDetectedIncludeDirs(h,v,((ProjectContext4)this).h,null);
+			a.g=VisualGDB.Wizard.Toolchains.ToolchainDefinition.MapDetectedIncludeDirs(h,v,((ProjectContext4)this).ProjectDirectory,null);
 
 		if(!(b3 is ManagedSubsystem))
 		{
@@ -352,8 +352,8 @@ class ProjectConfiguration:PathSegments
 		if(v != null && v.k)
 			v.m(a);
 		// Deletes the saved settings file when it exists.
-		if (!string.IsNullOrEmpty(((ProjectContext4)this).u.SavedFileName) && System.IO.File.Exists(((ProjectContext4)this).u.SavedFileName))
-			System.IO.File.Delete(((ProjectContext4)this).u.SavedFileName);
+		if (!string.IsNullOrEmpty(((ProjectContext4)this).ProjectSettings.SavedFileName) && System.IO.File.Exists(((ProjectContext4)this).ProjectSettings.SavedFileName))
+			System.IO.File.Delete(((ProjectContext4)this).ProjectSettings.SavedFileName);
 	}
 	public IEnumerable<LaunchConfiguration> GetLaunchConfigurations()
 	{
@@ -412,7 +412,7 @@ class ProjectConfiguration:PathSegments
 				if (System.IO.Path.IsPathRooted(q))
 					g=System.IO.Path.GetFullPath(q);
 				else
-					g=System.IO.Path.GetFullPath(System.IO.Path.Combine(((ProjectContext4)this).h,q));
+					g=System.IO.Path.GetFullPath(System.IO.Path.Combine(((ProjectContext4)this).ProjectDirectory,q));
 				// Directories that do not exist are silently left out. m3 decides between -isystem
 				// and -I for the existing ones.
 				if(System.IO.Directory.Exists(g))
@@ -453,7 +453,7 @@ class ProjectConfiguration:PathSegments
 					if(v0)
 						c.Add(s);
 					else
-						c.Add(System.IO.Path.Combine(((ProjectContext4)this).h,s));
+						c.Add(System.IO.Path.Combine(((ProjectContext4)this).ProjectDirectory,s));
 				}
 				catch
 				{
@@ -488,7 +488,7 @@ class ProjectConfiguration:PathSegments
 						line=v1.ReadLine();
 					}
 				}
-				var resolver=new IConfigurationContext.MacroPathResolver(((ProjectContext4)this).h,a?.Configuration);
+				var resolver=new IConfigurationContext.MacroPathResolver(((ProjectContext4)this).ProjectDirectory,a?.Configuration);
 				if(v0 && settings.h!=null)
 				{
 					AppHost.ActionRunner.CsvService?.z_2(prefixFileName);
@@ -523,8 +523,8 @@ class ProjectConfiguration:PathSegments
 			DefaultCFLAGS=flags,
 			DefaultCXXFLAGS=flags,
 			Timestamp=v,
-			ExternalSourceSetFiles=((ProjectContext4)this).u.CodeSense.ExternalSourceFileList==null?null:new []{((ProjectContext4)this).u.CodeSense.ExternalSourceFileList},
-			ProviderSpecificTag=((ProjectContext4)this).u.SavedFileName,
+			ExternalSourceSetFiles=((ProjectContext4)this).ProjectSettings.CodeSense.ExternalSourceFileList==null?null:new []{((ProjectContext4)this).ProjectSettings.CodeSense.ExternalSourceFileList},
+			ProviderSpecificTag=((ProjectContext4)this).ProjectSettings.SavedFileName,
 		};
 		if(debugSubsystem!=null)
 		{
@@ -581,7 +581,7 @@ class ProjectConfiguration:PathSegments
 		// absent.
 		if (string.IsNullOrEmpty(toolchainDir) || toolchainDir?.Contains("$(") == true)
 			toolchainDir = null;
-		var rel=NativePath.GetRelativePath2(((ProjectContext4)this).h,fullPath,false);
+		var rel=NativePath.GetRelativePath2(((ProjectContext4)this).ProjectDirectory,fullPath,false);
 		if (string.IsNullOrEmpty(rel))
 			rel=".";
 		bool isSelectorPath = false;
@@ -660,11 +660,11 @@ class ProjectConfiguration:PathSegments
 		var v = m2?.e1 as ManagedToolchain;
 		// Only a ManagedToolchain can be edited; any other toolchain throws.
 		if(v==null)
-			throw new Exception("Failed to load toolchain referenced in "+((ProjectContext4)this).u?.SavedFileName+". Please check your settings.");
+			throw new Exception("Failed to load toolchain referenced in "+((ProjectContext4)this).ProjectSettings?.SavedFileName+". Please check your settings.");
 
 		return new ProjectCreationContext(){
 			ProjectPath=a,
-			ProjectSettings=((ProjectContext4)this).u,
+			ProjectSettings=((ProjectContext4)this).ProjectSettings,
 			Toolchain=v,
 			SourceHostSettings=b3.h_2,
 			TargetHostSettings=base.c1,
@@ -693,29 +693,29 @@ class ProjectConfiguration:PathSegments
 
 	public void ApplyCodeSenseFlags(CodeSenseProfile a)
 	{
-		if(((ProjectContext4)this).u.CodeSense.CFLAGS!=null && a.DefaultCFLAGS!=null)
-			a.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(((ProjectContext4)this).u.CodeSense.CFLAGS.Split(' '),a.DefaultCFLAGS);
-		if(((ProjectContext4)this).u.CodeSense.CXXFLAGS!=null && a.DefaultCXXFLAGS!=null)
-			a.DefaultCXXFLAGS=new CompilerFlagChunkForCodeSense(((ProjectContext4)this).u.CodeSense.CXXFLAGS.Split(' '),a.DefaultCXXFLAGS);
+		if(((ProjectContext4)this).ProjectSettings.CodeSense.CFLAGS!=null && a.DefaultCFLAGS!=null)
+			a.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(((ProjectContext4)this).ProjectSettings.CodeSense.CFLAGS.Split(' '),a.DefaultCFLAGS);
+		if(((ProjectContext4)this).ProjectSettings.CodeSense.CXXFLAGS!=null && a.DefaultCXXFLAGS!=null)
+			a.DefaultCXXFLAGS=new CompilerFlagChunkForCodeSense(((ProjectContext4)this).ProjectSettings.CodeSense.CXXFLAGS.Split(' '),a.DefaultCXXFLAGS);
 
-		ApplyPerFileFlags(a,((ProjectContext4)this).u.CodeSense.CFLAGS?.Split(' '),((ProjectContext4)this).u.CodeSense.CXXFLAGS?.Split(' '));
+		ApplyPerFileFlags(a,((ProjectContext4)this).ProjectSettings.CodeSense.CFLAGS?.Split(' '),((ProjectContext4)this).ProjectSettings.CodeSense.CXXFLAGS?.Split(' '));
 
-		a.Settings=((ProjectContext4)this).u.CodeSense.ExtraSettings;
+		a.Settings=((ProjectContext4)this).ProjectSettings.CodeSense.ExtraSettings;
 		a.DownloadablePackageRoots=new [] {(b3 as ManagedSubsystem)?.b_2(),AppHost.FrameworkCatalog?.Directories.EFPBase,AppHost.FrameworkCatalog?.Directories.TestFWBase}.WhereNotNull().ToArray();
 
 		try
 		{
-			var v=new {root=((ProjectContext4)this).h};
-			a.AdditionalCodedTracepointDirectories = ((ProjectContext4)this).u.CodedTracepoints?.ExtraDirectoriesToScan?.ArraySelect(c=>PathUtil.b1(v.root,c,MeldeTia.Tools.PathSemanticsFlags.Default));
+			var v=new {root=((ProjectContext4)this).ProjectDirectory};
+			a.AdditionalCodedTracepointDirectories = ((ProjectContext4)this).ProjectSettings.CodedTracepoints?.ExtraDirectoriesToScan?.ArraySelect(c=>PathUtil.b1(v.root,c,MeldeTia.Tools.PathSemanticsFlags.Default));
 		}
 		catch
 		{
 		}
 		// Analyzer flags go after the defaults and after every existing per-file override. Files
 		// without an override are not touched.
-		if (((ProjectContext4)this).u.CodeSense.CodeAnalyzerSettings.Valid)
+		if (((ProjectContext4)this).ProjectSettings.CodeSense.CodeAnalyzerSettings.Valid)
 		{
-			var extra=new CompilerFlagChunkForCodeSense(((ProjectContext4)this).u.CodeSense.CodeAnalyzerSettings.AppendTo(new string[0]));
+			var extra=new CompilerFlagChunkForCodeSense(((ProjectContext4)this).ProjectSettings.CodeSense.CodeAnalyzerSettings.AppendTo(new string[0]));
 			a.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(a.DefaultCFLAGS,extra.Flags);
 			a.DefaultCXXFLAGS=new CompilerFlagChunkForCodeSense(a.DefaultCXXFLAGS,extra.Flags);
 			if (a.PerFileConfigurations != null)
@@ -795,7 +795,7 @@ class ProjectConfiguration:PathSegments
 				});
 		}
 
-		var v4=RemotePathHelpers.CreateDocumentPath(null,((ProjectContext4)this).h);
+		var v4=RemotePathHelpers.CreateDocumentPath(null,((ProjectContext4)this).ProjectDirectory);
 		if(v4.IsValid && v4!=v2)
 			a.Add(new ProjectLevelSmartTerminalContext.NamedDirectory()
 			{
@@ -953,7 +953,7 @@ class ProjectConfiguration:PathSegments
 				{
 					if(sysrootResolver?.TryRelativizePath(ref a.Path,false)==true)
 						return;
-					a.Path=((ProjectContext4)this.project).y.m.CustomSourceDirectories.LocalSourcePathToGDBSourcePath(a.Path,this.project.g3,false);
+					a.Path=((ProjectContext4)this.project).Configuration.Project.CustomSourceDirectories.LocalSourcePathToGDBSourcePath(a.Path,this.project.g3,false);
 				}
 				if(a.IsSubstitutionAllowed(AutoPathTransformationTypes.SubstituteVariables))
 				{
@@ -992,7 +992,7 @@ class ProjectConfiguration:PathSegments
 				{
 					if(sysrootResolver?.TryResolvePath(ref a.Path)==true)
 						return;
-					a.Path=((ProjectContext4)this.project).y.m.CustomSourceDirectories.GDBSourcePathToLocalSourcePath(a.Path,this.project.g3,false,false);
+					a.Path=((ProjectContext4)this.project).Configuration.Project.CustomSourceDirectories.GDBSourcePathToLocalSourcePath(a.Path,this.project.g3,false,false);
 				}
 			}
 		}
@@ -1058,7 +1058,7 @@ class ProjectConfiguration:PathSegments
 		{
 			// Elements with no automation id in their ancestry share one key per project, ending
 			// in ":".
-			return ((ProjectContext4)project).u?.SavedFileName + ":" + FindAutomationId(a);
+			return ((ProjectContext4)project).ProjectSettings?.SavedFileName + ":" + FindAutomationId(a);
 		}
 		public void SetDefaultDirectory(FrameworkElement b,string a)
 		{

@@ -70,7 +70,7 @@ class ProjectTestRunnerFactory : ISnapshotSource
         var greentea = (m_platform.TestReportChannel as GreenteaTestReportingChannel) ?? throw new Exception("Failed to obtain greentea test report channel");
         // A null segment only yields a null extension here; the casts of m_segment further down
         // still require it.
-        ProjectSubsystemSettingsExtensionBase extension = m_segment == null ? null : ((ProjectContext4)m_segment).Project.Settings?.Extension;
+        ProjectSubsystemSettingsExtensionBase extension = m_segment == null ? null : ((ProjectContext4)m_segment).Configuration.Project?.Extension;
         var serialPort = (extension as MbedProjectSubsystemSettingsExtension)?.COMPort;
         if (string.IsNullOrEmpty(serialPort))
             throw new Exception("Unspecified COM port for obtaining test results from the device. Please specify it via VisualGDB Project Properties.");
@@ -86,7 +86,7 @@ class ProjectTestRunnerFactory : ISnapshotSource
 
         DeviceTerminal connection = new DeviceTerminal(serialPort, new ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings() { BaudRate = baudRate });
 
-        MbedUnitTestSettings unittestSettings = (((ProjectContext4)m_segment).Project.Settings as MbedProjectSubsystemSettings)?.TestSettings;
+        MbedUnitTestSettings unittestSettings = (((ProjectContext4)m_segment).Configuration.Project as MbedProjectSubsystemSettings)?.TestSettings;
         string resetCommand = (m_segment.TargetInfo as MbedSettingsBase)?.ResetCommand;
         // Each call builds a new connection and executor and replaces the previous one, so Reset
         // and ItemChanged then act on the newest one.

@@ -18,7 +18,7 @@ class RemoteDebugSubsystem : DebugSettings, IConverterInfo, IProjectInfoSink
 	{
 		// Any other settings type means the project was configured for a different subsystem, so
 		// creation fails outright.
-		var remote = context.Project.DebugSettings as RemoteDebugSubsystemSettings;
+		var remote = context.Configuration.Debug as RemoteDebugSubsystemSettings;
 		if (remote == null)
 			throw new Exception("Invalid VisualGDB settings - expected " + nameof(RemoteDebugSubsystemSettings));
 

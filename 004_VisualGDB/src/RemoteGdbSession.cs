@@ -525,7 +525,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
             BuildPath = mainOutput,
             DeploymentHost = context.TargetHost,
             DeploymentPath = deploymentPath,
-            DeploymentCondition = (context.Configuration.DebugSettings as RemoteDebugSubsystemSettings)?.DeploymentMode,
+            DeploymentCondition = (context.Configuration.Debug as RemoteDebugSubsystemSettings)?.DeploymentMode,
             MachineToRunGDBServer = context.DebugHost,
             ShortProjectName = context.ShortProjectName
         };

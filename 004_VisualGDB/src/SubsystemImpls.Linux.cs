@@ -45,7 +45,7 @@ class LinuxProjectSubsystemFactory : IProjectSubsystem, IConverterInfo, ISetting
 
     public ISubsystem CreateSubsystem(ProjectContext4 a_Context, IProjectBuildContext a_BuildContext)
     {
-        LinuxProjectSubsystemSettings linux = a_Context.Configuration.SubsystemSettings as LinuxProjectSubsystemSettings;
+        LinuxProjectSubsystemSettings linux = a_Context.Configuration.Project as LinuxProjectSubsystemSettings;
         // The settings object must be the Linux type; any other type, or none at all, is rejected
         // here instead of failing later inside the subsystem.
         if (linux == null)

@@ -64,11 +64,11 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		if (_TestPlatform.TestReportChannel is TestReportChannelBase.SemihostingBasedTestChannel)
 			(Session.q as IDebugController)?.Detach();
 
-		((ProjectContext4)Session).y.d.AdditionalGDBSettings.ExamineMemoryWithXCommand = true;
+		((ProjectContext4)Session).Configuration.Debug.AdditionalGDBSettings.ExamineMemoryWithXCommand = true;
 
 		if ((argumentBasedTestSelection = _TestPlatform.TestSelection as ArgumentBasedTestSelection) != null)
 		{
-			if(!(((ProjectContext4)Session).y.d is DirectDebugSubsystemSettingsBase directDebugSettings))
+			if(!(((ProjectContext4)Session).Configuration.Debug is DirectDebugSubsystemSettingsBase directDebugSettings))
 				throw new Exception(@"Argument-based test selection only works with debug subsystems based on DirectDebugSubsystemSettingsBase");
 
 			var replacer = new BuildLogSink();
@@ -153,7 +153,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 
 			if (_TestPlatform.TestReportChannel is TestReportChannelBase.PipeBasedTestChannelWithEnv envChannel)
 			{
-                if (!(((ProjectContext4)Session).y.d is DirectDebugSubsystemSettingsBase directDebugSettings))
+                if (!(((ProjectContext4)Session).Configuration.Debug is DirectDebugSubsystemSettingsBase directDebugSettings))
 					throw new Exception(@"Pipe-based test reporting only works with debug subsystems based on DirectDebugSubsystemSettingsBase");
 
                 if (directDebugSettings.LaunchGDBSettings is GDBLaunchParametersNewInstance debUISettings)

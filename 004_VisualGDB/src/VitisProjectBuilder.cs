@@ -88,7 +88,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 
 	private bool RunWithWorkspace(System.Action<IWorkspaceModel, ParsedVitisWorkspace, ProjectEntry, System.Threading.EventWaitHandle> action, System.Threading.EventWaitHandle cancelEvent)
 	{
-		VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisProjectIDEInfo info = ((ProjectContext4)context)?.c1?.ProjectSpecificInfo as VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisProjectIDEInfo;
+		VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisProjectIDEInfo info = ((ProjectContext4)context)?.IdeInfo?.ProjectSpecificInfo as VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisProjectIDEInfo;
 		if (info?.Project == null)
 		{
 			context.d1("Xilinx Vitis projects cannot be built via the command-line interface", ZalmeZa.Building.OutputLineType.Error);
@@ -233,7 +233,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		HashSet<string> selectedApps = null;
 		HashSet<string> selectedSystems = null;
 		bool rebuildRequired = false;
-		System.DateTime settingsTime = System.IO.File.GetLastWriteTime(((ProjectContext4)context).u.SavedFileName);
+		System.DateTime settingsTime = System.IO.File.GetLastWriteTime(((ProjectContext4)context).ProjectSettings.SavedFileName);
 		if (!controller.f.InvalidateTargetsWhenSettingsChanged)
 		{
 			// With MinValue, the settings file never looks newer than an artifact, so settings

@@ -91,9 +91,9 @@ class WindowsProjectSubsystem : ITemplateProvider, IBuildSettingsProvider, IDisp
 	{
 		return new LinuxUserProjectTemplate(((ProjectContext4)_Backend).HostRoot)
 		{
-			DebugSettings = (object)((ProjectContext4)_Backend).DeviceSubsystem.DebugSubsystemSettings as RemoteDebugSubsystemSettings,
+			DebugSettings = (object)((ProjectContext4)_Backend).Configuration.Debug as RemoteDebugSubsystemSettings,
 			ProjectSettings = ProjectSettings,
-			DeploymentDir = PathUtil2.ParentDirectory(((object)((ProjectContext4)_Backend).DeviceSubsystem.DebugSubsystemSettings as RemoteDebugSubsystemSettings)?.DeploymentTargetPath),
+			DeploymentDir = PathUtil2.ParentDirectory(((object)((ProjectContext4)_Backend).Configuration.Debug as RemoteDebugSubsystemSettings)?.DeploymentTargetPath),
 			ToolchainID = _Backend.ToolchainID,
 			BuildSettings = buildSettingsGenerator.CreateBuildSettings(setup, transactionContext)
 		};

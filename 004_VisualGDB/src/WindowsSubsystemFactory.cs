@@ -7,7 +7,7 @@ class WindowsSubsystemFactory : IProjectSubsystem, IConverterInfo
 	{
 		// The 'as' cast yields null for any other settings type, which is rejected below instead
 		// of building a project with null settings.
-		var wsettings = (object)backend.DeviceSubsystem.ProjectSubsystemSettings as WindowsProjectSubsystemSettings;
+		var wsettings = (object)backend.Configuration.Project as WindowsProjectSubsystemSettings;
 		if(wsettings == null)
 			throw new Exception("Invalid VisualGDB settings - expected " + typeof(WindowsProjectSubsystemSettings).Name);
 		return new WindowsProject(backend, wsettings);

@@ -7,7 +7,7 @@ internal class ToolchainRepairCheck : IResolver2
 	{
 		var settings = ctx.Project;
 
-		var thisConfig = ((ProjectContext4)settings).ProjectSettings.BuildSettings as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain;
+		var thisConfig = ((ProjectContext4)settings).ProjectSettings.Build as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain;
 		// Only projects without their own project file are scanned per configuration; each
 		// configuration whose build settings override names a toolchain that cannot be located
 		// gets its own warning, tied to that override.
@@ -15,7 +15,7 @@ internal class ToolchainRepairCheck : IResolver2
 		{
 			// A null configuration list is treated as empty, so no per-configuration warnings are
 			// raised.
-			foreach (var config in ((ProjectContext4)settings).VisualGDBProjectFile.Configurations ?? new List<VisualGDB.VisualGDBConfiguration>())
+			foreach (var config in ((ProjectContext4)settings).ProjectSettings.Configurations ?? new List<VisualGDB.VisualGDBConfiguration>())
 				if (config.ProjectSettingsOverride == null)
 					if (config.BuildSettingsOverride is VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain creatorConfig && AppHost.FrameworkCatalog.ToolchainResolver.LocateToolchain(settings.RemoteHost, null, creatorConfig.ToolchainID, default(BSPEngine.ToolchainType), IProjectBuildContext.None) == null)
 					{
@@ -154,7 +154,7 @@ internal class ToolchainRepairCheck : IResolver2
                         hostOverride.SubstituteDefaultRemoteToolchainID(ctx.ProjectFile, info.Key, key);
                     else
                     {
-                        var thisConfig = ((ProjectContext4)settings).ProjectSettings.BuildSettings as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain;
+                        var thisConfig = ((ProjectContext4)settings).ProjectSettings.Build as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain;
                         if (thisConfig != null)
                             thisConfig.ToolchainID = key;
                         else

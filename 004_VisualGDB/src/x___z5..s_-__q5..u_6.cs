@@ -136,7 +136,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
     {
         // Settings of any other type leave _settings null, which GetMcuDefinitionPath treats as no
         // definition file.
-        this._settings = context.y.m as ExternalEmbeddedProjectSubsystemSettings;
+        this._settings = context.Configuration.Project as ExternalEmbeddedProjectSubsystemSettings;
     }
 
     /// <summary>
@@ -162,7 +162,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         {
             // A missing service, an unknown saved file or a configuration that is not CMake all
             // leave projectModel null and skip the update.
-            BuildTarget3 buildTarget = AppHost.ActionRunner.CsvService?.t2(((ProjectContext4)project).u.SavedFileName);
+            BuildTarget3 buildTarget = AppHost.ActionRunner.CsvService?.t2(((ProjectContext4)project).ProjectSettings.SavedFileName);
             CMakeProjectModel projectModel = (buildTarget as CMakeConfiguration2)?.i;
             if (projectModel != null)
             {

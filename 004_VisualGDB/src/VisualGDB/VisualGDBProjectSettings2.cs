@@ -87,7 +87,7 @@ namespace VisualGDB
 					{
 						if (!type.IsClass || type.IsAbstract || type.ContainsGenericParameters || !IsPublic(type) || type.GetConstructor(Type.EmptyTypes) == null)
 							continue;
-						if (!baseTypes.Any(b => b != type && b.IsAssignableFrom(type)))
+						if (!baseTypes.Any(b => b.IsAssignableFrom(type)))
 							continue;
 						// XmlSerializer refuses two types under one XML name; the first one found is kept.
 						var xmlType = type.GetCustomAttribute<XmlTypeAttribute>();

@@ -878,7 +878,7 @@ namespace VisualGDB.GUI.Portable
 				// The serializer is created once per updater and reused, with known types so
 				// polymorphic settings round-trip.
 				if (_Serializer == null)
-					_Serializer = new System.Xml.Serialization.XmlSerializer(typeof(object), ConfigurationLocator.KnownTypes);
+					_Serializer = new System.Xml.Serialization.XmlSerializer(typeof(object), VisualGDBProjectSettings2.SerializationTypes);
 
 				using (var ms = new System.IO.MemoryStream())
 				{

@@ -25,7 +25,7 @@ class KextDebugSubsystemFactory : DebugSettings, IConverterInfo
 
 	public DebugSubsystemBase CreateSubsystem(ProjectContext4 vcConfig, ISubsystem subsystem, BuildSubsystemBase buildSubsystem)
 	{
-		if (!(vcConfig.DebuggingSettings.Subsystem is KEXTDebugSubsystemSettings ps))
+		if (!(vcConfig.Configuration.Debug is KEXTDebugSubsystemSettings ps))
 			throw new Exception("Invalid VisualGDB settings - expected " + typeof(KEXTDebugSubsystemSettings).Name);
 
 		return new KextDebugSubsystem(vcConfig, ps, subsystem, buildSubsystem);

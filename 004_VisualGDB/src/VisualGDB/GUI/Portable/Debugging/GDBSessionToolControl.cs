@@ -650,7 +650,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 			internal void HandleViewFiles()
 			{
 				// Listing is refused when only relative paths are used or while the target runs.
-				if (((ProjectContext4)_SessionWrapper.Context).Project.Settings.AdditionalGDBSettings.UseRelativePathsOnly)
+				if (((ProjectContext4)_SessionWrapper.Context).Configuration.Debug.AdditionalGDBSettings.UseRelativePathsOnly)
 				{
 					Dialogs2.ShowWarning("You have disabled source file querying in VisualGDB Project Settings or via Android debugging options. VisualGDB will not be able to show the source file list.");
 					return;

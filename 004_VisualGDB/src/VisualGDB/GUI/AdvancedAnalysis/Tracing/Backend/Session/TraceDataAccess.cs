@@ -274,7 +274,7 @@ public class TracepointCache
         // Reports go into a "TraceReports" folder under the project's cache directory, falling
         // back to its output directory, then the general directory.
         var data = new TracepointCache(Path.Combine(((ProjectContext4)project).CacheDirectory ?? ((ProjectContext4)project).OutputDirectory ?? generalCacheDirectory ?? throw new Exception("Failed to determine report directory"), "TraceReports"), cacheDirectory,
-            (((ProjectContext4)project).ProjectInfo as IDELevelProjectInfoForDebugging)?.TracingParameters);
+            (((ProjectContext4)project).IdeInfo as IDELevelProjectInfoForDebugging)?.TracingParameters);
         return data;
     }
 
