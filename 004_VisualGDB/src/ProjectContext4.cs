@@ -10,7 +10,7 @@ using VisualGDB.Backend.Subsystems;
 /// active configuration and platform, what the IDE passed on about the project, and the project
 /// directory. PathSegments builds the project context on it.
 /// </summary>
-internal abstract class ProjectContext4 : IDisposable
+public abstract class ProjectContext4 : IDisposable
 {
 	/// <summary>
 	/// The settings as stored in the project's settings file; changes to them are saved there.

@@ -85,9 +85,9 @@ namespace VisualGDB
 					var xmlNames = new HashSet<string>();
 					foreach (var type in allTypes)
 					{
-						if (!type.IsClass || type.IsAbstract || type.ContainsGenericParameters || !IsPublic(type) || type.GetConstructor(Type.EmptyTypes) == null)
+						if (!DerivesFromAny(type, baseTypes))
 							continue;
-						if (!baseTypes.Any(b => b.IsAssignableFrom(type)))
+						if (type.IsAbstract || type.ContainsGenericParameters || !IsPublic(type) || type.GetConstructor(Type.EmptyTypes) == null)
 							continue;
 						// XmlSerializer refuses two types under one XML name; the first one found is kept.
 						var xmlType = type.GetCustomAttribute<XmlTypeAttribute>();
@@ -98,6 +98,16 @@ namespace VisualGDB
 				}
 				return _SerializationTypes;
 			}
+		}
+
+		static bool DerivesFromAny(Type type, Type[] baseTypes)
+		{
+			// Only the chain of base classes is read, so that types whose fields refer to assemblies
+			// missing on this machine are not loaded.
+			for (var t = type; t != null; t = t.BaseType)
+				if (baseTypes.Contains(t))
+					return true;
+			return false;
 		}
 
 		static bool IsPublic(Type type)
