@@ -61,7 +61,7 @@ public class PageRegistry
     #region Properties
 
 	// The key is the category and the page name joined by a backslash, matching the two arguments
-	// each page passes to PropertyPageBase. For example, CCppOutputPage passes ("Output",
+	// each page passes to ManagedPropertyPage. For example, CCppOutputPage passes ("Output",
 	// "C/C++"), so its key is "C/C++\\Output". Pages with a null category are keyed by the page
 	// name alone, such as "General" or "Custom". The key has to change together with the
 	// constructor arguments.
@@ -119,9 +119,9 @@ public class PageRegistry
 	};
 
 	// Every page is ComVisible, and each one only supplies its page name and category to
-	// PropertyPageBase.
+	// ManagedPropertyPage.
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class LibrarianGeneralPage : PropertyPageBase
+	public class LibrarianGeneralPage : ManagedPropertyPage
 	{
 		public LibrarianGeneralPage() : base("General", "Librarian")
 		{
@@ -129,7 +129,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class LibrarianCustomStepPage : PropertyPageBase
+	public class LibrarianCustomStepPage : ManagedPropertyPage
 	{
 		public LibrarianCustomStepPage() : base("Custom Step", "Librarian")
 		{
@@ -137,7 +137,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class LibrarianCommandLinePage : PropertyPageBase
+	public class LibrarianCommandLinePage : ManagedPropertyPage
 	{
 		public LibrarianCommandLinePage() : base("Command Line", "Librarian")
 		{
@@ -145,7 +145,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppGeneralPage : PropertyPageBase
+	public class CCppGeneralPage : ManagedPropertyPage
 	{
 		public CCppGeneralPage() : base("General", "C/C++")
 		{
@@ -153,7 +153,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppOptimizationPage : PropertyPageBase
+	public class CCppOptimizationPage : ManagedPropertyPage
 	{
 		public CCppOptimizationPage() : base("Optimization", "C/C++")
 		{
@@ -161,7 +161,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppPreprocessorPage : PropertyPageBase
+	public class CCppPreprocessorPage : ManagedPropertyPage
 	{
 		public CCppPreprocessorPage() : base("Preprocessor", "C/C++")
 		{
@@ -169,7 +169,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppPrecompiledHeadersPage : PropertyPageBase
+	public class CCppPrecompiledHeadersPage : ManagedPropertyPage
 	{
 		public CCppPrecompiledHeadersPage() : base("Precompiled Headers", "C/C++")
 		{
@@ -177,7 +177,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppKeilPage : PropertyPageBase
+	public class CCppKeilPage : ManagedPropertyPage
 	{
 		public CCppKeilPage() : base("Keil", "C/C++")
 		{
@@ -185,7 +185,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppAdvancedPage : PropertyPageBase
+	public class CCppAdvancedPage : ManagedPropertyPage
 	{
 		public CCppAdvancedPage() : base("Advanced", "C/C++")
 		{
@@ -193,7 +193,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppWarningsDeclarationsPage : PropertyPageBase
+	public class CCppWarningsDeclarationsPage : ManagedPropertyPage
 	{
 		public CCppWarningsDeclarationsPage() : base("Warnings (Declarations)", "C/C++")
 		{
@@ -201,7 +201,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppWarningsBehaviorPage : PropertyPageBase
+	public class CCppWarningsBehaviorPage : ManagedPropertyPage
 	{
 		public CCppWarningsBehaviorPage() : base("Warnings (Behavior)", "C/C++")
 		{
@@ -209,7 +209,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppWarningsOtherPage : PropertyPageBase
+	public class CCppWarningsOtherPage : ManagedPropertyPage
 	{
 		public CCppWarningsOtherPage() : base("Warnings (Other)", "C/C++")
 		{
@@ -217,7 +217,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppInstrumentationPage : PropertyPageBase
+	public class CCppInstrumentationPage : ManagedPropertyPage
 	{
 		public CCppInstrumentationPage() : base("Instrumentation", "C/C++")
 		{
@@ -225,7 +225,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppCustomStepPage : PropertyPageBase
+	public class CCppCustomStepPage : ManagedPropertyPage
 	{
 		public CCppCustomStepPage() : base("Custom Step", "C/C++")
 		{
@@ -233,7 +233,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppOutputPage : PropertyPageBase
+	public class CCppOutputPage : ManagedPropertyPage
 	{
 		public CCppOutputPage() : base("Output", "C/C++")
 		{
@@ -241,7 +241,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppCommandLinePage : PropertyPageBase
+	public class CCppCommandLinePage : ManagedPropertyPage
 	{
 		public CCppCommandLinePage() : base("Command Line", "C/C++")
 		{
@@ -249,7 +249,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class LinkerGeneralPage : PropertyPageBase
+	public class LinkerGeneralPage : ManagedPropertyPage
 	{
 		public LinkerGeneralPage() : base("General", "Linker")
 		{
@@ -257,7 +257,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class LinkerAdvancedPage : PropertyPageBase
+	public class LinkerAdvancedPage : ManagedPropertyPage
 	{
 		public LinkerAdvancedPage() : base("Advanced", "Linker")
 		{
@@ -265,7 +265,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class LinkerScriptPage : PropertyPageBase
+	public class LinkerScriptPage : ManagedPropertyPage
 	{
 		public LinkerScriptPage() : base("Linker Script", "Linker")
 		{
@@ -273,7 +273,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class LinkerCustomStepPage : PropertyPageBase
+	public class LinkerCustomStepPage : ManagedPropertyPage
 	{
 		public LinkerCustomStepPage() : base("Custom Step", "Linker")
 		{
@@ -281,7 +281,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class LinkerCommandLinePage : PropertyPageBase
+	public class LinkerCommandLinePage : ManagedPropertyPage
 	{
 		public LinkerCommandLinePage() : base("Command Line", "Linker")
 		{
@@ -289,7 +289,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class LinkerMemoryLayoutPage : PropertyPageBase
+	public class LinkerMemoryLayoutPage : ManagedPropertyPage
 	{
 		public LinkerMemoryLayoutPage() : base("Memory Layout", "Linker")
 		{
@@ -297,7 +297,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class LinkerReportingPage : PropertyPageBase
+	public class LinkerReportingPage : ManagedPropertyPage
 	{
 		public LinkerReportingPage() : base("Reporting", "Linker")
 		{
@@ -305,7 +305,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class LinkerOutputPage : PropertyPageBase
+	public class LinkerOutputPage : ManagedPropertyPage
 	{
 		public LinkerOutputPage() : base("Output", "Linker")
 		{
@@ -313,7 +313,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class LinkerRuntimeLibraryPage : PropertyPageBase
+	public class LinkerRuntimeLibraryPage : ManagedPropertyPage
 	{
 		public LinkerRuntimeLibraryPage() : base("Runtime Library", "Linker")
 		{
@@ -321,7 +321,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppArmPage : PropertyPageBase
+	public class CCppArmPage : ManagedPropertyPage
 	{
 		public CCppArmPage() : base("ARM", "C/C++")
 		{
@@ -329,7 +329,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppStandardLibraryPage : PropertyPageBase
+	public class CCppStandardLibraryPage : ManagedPropertyPage
 	{
 		public CCppStandardLibraryPage() : base("Standard Library", "C/C++")
 		{
@@ -337,7 +337,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppAssemblerPage : PropertyPageBase
+	public class CCppAssemblerPage : ManagedPropertyPage
 	{
 		public CCppAssemblerPage() : base("Assembler", "C/C++")
 		{
@@ -345,7 +345,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class ExportedSettingsPublicPage : PropertyPageBase
+	public class ExportedSettingsPublicPage : ManagedPropertyPage
 	{
 		public ExportedSettingsPublicPage() : base("Public", "Exported Settings")
 		{
@@ -353,7 +353,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class ExportedSettingsInterfacePage : PropertyPageBase
+	public class ExportedSettingsInterfacePage : ManagedPropertyPage
 	{
 		public ExportedSettingsInterfacePage() : base("Interface", "Exported Settings")
 		{
@@ -361,7 +361,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class GeneralPage : PropertyPageBase
+	public class GeneralPage : ManagedPropertyPage
 	{
 		/// <summary>
 		/// A null category puts this page at the top level. This is why its key in PageTypesByName
@@ -373,7 +373,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class ExportedSettingsPage : PropertyPageBase
+	public class ExportedSettingsPage : ManagedPropertyPage
 	{
 		public ExportedSettingsPage() : base("Exported Settings", null)
 		{
@@ -381,7 +381,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class BspGeneralPage : PropertyPageBase
+	public class BspGeneralPage : ManagedPropertyPage
 	{
 		public BspGeneralPage() : base("General", "BSP")
 		{
@@ -389,7 +389,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class BspCompilerSettingsPage : PropertyPageBase
+	public class BspCompilerSettingsPage : ManagedPropertyPage
 	{
 		public BspCompilerSettingsPage() : base("Compiler Settings", "BSP")
 		{
@@ -397,7 +397,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class BspLanguageOptionsPage : PropertyPageBase
+	public class BspLanguageOptionsPage : ManagedPropertyPage
 	{
 		public BspLanguageOptionsPage() : base("Language Options", "BSP")
 		{
@@ -405,7 +405,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class BspCodeCoveragePage : PropertyPageBase
+	public class BspCodeCoveragePage : ManagedPropertyPage
 	{
 		public BspCodeCoveragePage() : base("Code Coverage", "BSP")
 		{
@@ -413,7 +413,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class BspStandalonePage : PropertyPageBase
+	public class BspStandalonePage : ManagedPropertyPage
 	{
 		public BspStandalonePage() : base("Stand-alone", "BSP")
 		{
@@ -421,7 +421,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class EmbeddedProjectPage : PropertyPageBase
+	public class EmbeddedProjectPage : ManagedPropertyPage
 	{
 		public EmbeddedProjectPage() : base("Embedded Project", null)
 		{
@@ -429,7 +429,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class UnitTestsPage : PropertyPageBase
+	public class UnitTestsPage : ManagedPropertyPage
 	{
 		public UnitTestsPage() : base("Unit Tests", null)
 		{
@@ -437,7 +437,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class EmbeddedLibraryPage : PropertyPageBase
+	public class EmbeddedLibraryPage : ManagedPropertyPage
 	{
 		public EmbeddedLibraryPage() : base("Embedded Library", null)
 		{
@@ -445,7 +445,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class FrameworkGeneralPage : PropertyPageBase
+	public class FrameworkGeneralPage : ManagedPropertyPage
 	{
 		public FrameworkGeneralPage() : base("General", "Framework")
 		{
@@ -453,7 +453,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class EmbeddedResourcePage : PropertyPageBase
+	public class EmbeddedResourcePage : ManagedPropertyPage
 	{
 		public EmbeddedResourcePage() : base("Embedded Resource", null)
 		{
@@ -461,7 +461,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class VitisAppCCppPage : PropertyPageBase
+	public class VitisAppCCppPage : ManagedPropertyPage
 	{
 		/// <summary>
 		/// Here "C/C++" is the page name and "Vitis App" is the category, so the key is "Vitis
@@ -473,7 +473,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class VitisAppAssemblerPage : PropertyPageBase
+	public class VitisAppAssemblerPage : ManagedPropertyPage
 	{
 		public VitisAppAssemblerPage() : base("Assembler", "Vitis App")
 		{
@@ -481,7 +481,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class VitisAppLinkerPage : PropertyPageBase
+	public class VitisAppLinkerPage : ManagedPropertyPage
 	{
 		public VitisAppLinkerPage() : base("Linker", "Vitis App")
 		{
@@ -489,7 +489,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class AdvancedPage : PropertyPageBase
+	public class AdvancedPage : ManagedPropertyPage
 	{
 		public AdvancedPage() : base("Advanced", null)
 		{
@@ -497,7 +497,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CustomPage : PropertyPageBase
+	public class CustomPage : ManagedPropertyPage
 	{
 		public CustomPage() : base("Custom", null)
 		{
@@ -505,7 +505,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class CCppCustomPage : PropertyPageBase
+	public class CCppCustomPage : ManagedPropertyPage
 	{
 		/// <summary>
 		/// Same page name as CustomPage. Only the "C/C++" category separates the two keys.
@@ -516,7 +516,7 @@ public class PageRegistry
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
-	public class LinkerCustomPage : PropertyPageBase
+	public class LinkerCustomPage : ManagedPropertyPage
 	{
 		public LinkerCustomPage() : base("Custom", "Linker")
 		{

@@ -1,5 +1,4 @@
 using Dravidor.GUI.WPF.Text;
-using Dravidor.Threading;
 using System.Windows;
 
 namespace Dravidor.GUI.WPF.Dialogs

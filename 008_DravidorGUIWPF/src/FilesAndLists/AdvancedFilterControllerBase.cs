@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using MeldeTia.Text;
 using MeldeTia.Tools;
 using Dravidor.GUI.WPF.SmartTextEditors;
+using Dravidor.GUI.WPF.Basics;
 
 namespace Dravidor.GUI.WPF.FilesAndLists
 {

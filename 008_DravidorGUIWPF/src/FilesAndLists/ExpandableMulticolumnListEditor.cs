@@ -8,8 +8,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Markup;
 using MeldeTia.Tools;
-using Dravidor.GUI.WPF.Filtering;
 using Dravidor.GUI.WPF.SmartTextEditors;
+using Dravidor.GUI.WPF.Basics;
 
 namespace Dravidor.GUI.WPF.FilesAndLists
 {

@@ -1,6 +1,7 @@
 using System;
 using MeldeTia.Tools;
 using Dravidor.GUI.WPF.SmartTextEditors;
+using Dravidor.GUI.WPF.Basics;
 
 namespace Dravidor.GUI.WPF.FilesAndLists
 {

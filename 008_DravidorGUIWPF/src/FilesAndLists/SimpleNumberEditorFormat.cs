@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Dravidor.Parsing;
 using Dravidor.GUI.WPF.SmartTextEditors;
 
 namespace Dravidor.GUI.WPF.FilesAndLists

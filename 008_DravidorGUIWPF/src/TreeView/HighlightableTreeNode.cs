@@ -3,6 +3,7 @@ using MeldeTia.Trees;
 using Dravidor.GUI.WPF.FilesAndLists;
 using System;
 using System.ComponentModel;
+using Dravidor.GUI.WPF.Basics;
 
 namespace Dravidor.GUI.WPF.TreeView
 {

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using MeldeTia;
 using MeldeTia.Tools;
+using Dravidor.GUI.WPF.Basics;
 
 namespace Dravidor.GUI.WPF.Controls.ComboBoxes
 {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using Dravidor.GUI.WPF.Basics;
 
 namespace Dravidor.GUI.WPF.Controls.Specialized
 {

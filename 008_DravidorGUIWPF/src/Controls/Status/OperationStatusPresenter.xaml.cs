@@ -6,6 +6,7 @@ using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Controls.Status;
 using System.Reflection;
 using System;
+using Dravidor.GUI.WPF.Basics;
 
 namespace Dravidor.GUI.WPF.Controls.Status
 {

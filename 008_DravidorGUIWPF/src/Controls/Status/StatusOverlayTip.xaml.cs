@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using MeldeTia;
 using Dravidor.GUI.Portable.Abstractions;
+using Dravidor.GUI.WPF.Basics;
 
 namespace Dravidor.GUI.WPF.Controls.Status
 {

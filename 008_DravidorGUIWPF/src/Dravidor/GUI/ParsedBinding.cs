@@ -52,11 +52,27 @@ namespace Dravidor.GUI
 
 		public static void UpdateSource(FrameworkElement obj, DependencyProperty property, object value, ParsedBindingFlags flags = ParsedBindingFlags.SetDirectlyIfNoBinding)
 		{
-			var fallbackToDataContext = (flags & ParsedBindingFlags.FallbackToDataContext) != 0;
+			object fallbackDataContext = null;
+			if ((flags & ParsedBindingFlags.FallbackToDataContext) != 0)
+				fallbackDataContext = obj.DataContext;
+			else if ((flags & ParsedBindingFlags.DeferToParent) != 0)
+				fallbackDataContext = (obj.Parent as FrameworkElement)?.DataContext;
+			var parsed = new ParsedBinding(obj.GetBindingExpression(property), fallbackDataContext);
+			// With AllowReverseConversion the binding's own converter turns the value back into
+			// the source's type before it is written.
+			var converter = parsed.Expression?.ParentBinding?.Converter;
+			if ((flags & ParsedBindingFlags.AllowReverseConversion) != 0 && converter != null && parsed.IsValid)
+				value = converter.ConvertBack(value, parsed.Property.PropertyType, parsed.Expression.ParentBinding.ConverterParameter, parsed.Expression.ParentBinding.ConverterCulture ?? System.Globalization.CultureInfo.CurrentCulture);
 			// Set returns false when the path could not be resolved; only then, and only with
 			// SetDirectlyIfNoBinding, is the value written to the dependency property itself.
-			if (!new ParsedBinding(obj.GetBindingExpression(property), fallbackToDataContext ? obj.DataContext : null).Set(value) && (flags & ParsedBindingFlags.SetDirectlyIfNoBinding) != 0)
-				obj.SetValue(property, value);
+			// ClearDependencyProperties clears the local value instead when the value is null.
+			if (!parsed.Set(value))
+			{
+				if (value == null && (flags & ParsedBindingFlags.ClearDependencyProperties) != 0)
+					obj.ClearValue(property);
+				else if ((flags & ParsedBindingFlags.SetDirectlyIfNoBinding) != 0)
+					obj.SetValue(property, value);
+			}
 		}
 
 		public bool IsValid { get { return Property != null && Target != null; } }
