@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using Dravidor.GUI.Portable.FilesAndLists;
 
 namespace Dravidor.GUI.WPF.FilesAndLists
 {
@@ -50,19 +51,19 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 		public override DataTemplate SelectTemplate(object item, DependencyObject container)
 		{
 			// The checks run in order and the first matching item type decides the template.
-			if (item is ExpandableListEditor.ListContext.Item.PlainString)
+			if (item is ExpandableListEditingModel.Item.PlainString)
 				return String;
-			if (item is ExpandableListEditor.ListContext.Item.KeyValue)
+			if (item is ExpandableListEditingModel.Item.KeyValue)
 				return KeyValue;
-			if (item is ExpandableListEditor.ListContext.Item.File)
+			if (item is ExpandableListEditingModel.Item.File)
 				return File;
-			if (item is ExpandableListEditor.ListContext.Item.Folder)
+			if (item is ExpandableListEditingModel.Item.Folder)
 				return Folder;
-			if (item is ExpandableListEditor.ListContext.Item.FolderWithRelFlag)
+			if (item is ExpandableListEditingModel.Item.FolderWithRelFlag)
 				return FolderWithRelFlag;
-			if (item is ExpandableListEditor.ListContext.Item.StringWithFlag)
+			if (item is ExpandableListEditingModel.Item.StringWithFlag)
 				return StringWithFlag;
-			if(item is ExpandableListEditor.ListContext.Item.CustomItemBase)
+			if(item is ExpandableListEditingModel.Item.CustomItemBase)
 			{
 				// Walks up the visual tree from the item container so a custom entry uses the
 				// template of the nearest enclosing ExpandableListEditor; the first match wins.
@@ -77,7 +78,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 				// falling back to the base selector.
 				return null;
 			}
-			if (item is ExpandableListEditor.ListContext.Item.StringWithOptionalMinus)
+			if (item is ExpandableListEditingModel.Item.StringWithOptionalMinus)
 				return StringWithOptionalMinus;
 			return base.SelectTemplate(item, container);
 		}

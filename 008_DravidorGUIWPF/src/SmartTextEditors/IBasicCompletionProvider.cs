@@ -1,4 +1,5 @@
 using Dravidor.GUI.WPF.FilesAndLists;
+using Dravidor.GUI.Portable.SmartTextEditors;
 
 namespace Dravidor.GUI.WPF.SmartTextEditors
 {
@@ -15,7 +16,7 @@ namespace Dravidor.GUI.WPF.SmartTextEditors
         string EmptyText { get; }
         BasicCompletionSuggestion[] FilteredSuggestions { get; }
         void Cancel();
-        SuggestionFilteringResult UpdateItems(string entireTextBoxText, int cursorPosition, TextChangeCollection textChanges);
+        SuggestionFilteringResult UpdateItems(string entireTextBoxText, int cursorPosition, PortableTextChangedEventArgs textChanges);
         /// <summary>
         /// The whole text and the caret are rewritten through ref parameters.
         /// </summary>

@@ -1,5 +1,6 @@
 using System;
 using Dravidor.GUI.WPF.SmartTextEditors;
+using Dravidor.GUI.Portable.SmartTextEditors;
 
 namespace Dravidor.GUI.WPF.SmartTextEditors
 {

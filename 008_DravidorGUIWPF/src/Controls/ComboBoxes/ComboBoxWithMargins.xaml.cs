@@ -8,7 +8,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Resources;
 using System.Windows.Documents;
-using Dravidor.GUI.Portable.Controls.ComboBoxes;
 using System.Windows.Input;
 
 namespace Dravidor.GUI.WPF.Controls.ComboBoxes
