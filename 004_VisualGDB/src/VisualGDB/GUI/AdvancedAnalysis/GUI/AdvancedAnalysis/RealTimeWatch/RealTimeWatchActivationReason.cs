@@ -1,23 +1,24 @@
+using GalleRio.GUI;
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
 {
     /// <summary>
     /// A session started without real-time watch gets the lowest category, so it rarely brings the
     /// window forward.
     /// </summary>
-    [ActivationDisplay("Real-time Watch", ActivationCategory.Normal)]
+    [ActivationReasonInfo("Real-time Watch", ActivationReasonFlags.None)]
     public enum RealTimeWatchActivationReason
     {
         /// <summary>
         /// A session that supports real-time watch is high category.
         /// </summary>
-        [ActivationDisplay("Debug Session Starting", ActivationCategory.High)]
+        [ActivationReasonInfo("Debug Session Starting", ActivationReasonFlags.ImplicitByDefault)]
         CompatibleSessionStarted,
-        [ActivationDisplay("Debug Session Starting (real-time watch disabled)", ActivationCategory.Lowest)]
+        [ActivationReasonInfo("Debug Session Starting (real-time watch disabled)", ActivationReasonFlags.DelayedByDefault)]
         IncompatibleSessionStarted,
         /// <summary>
         /// Adding a watch is low category.
         /// </summary>
-        [ActivationDisplay("Real-time Watch Added", ActivationCategory.Low)]
+        [ActivationReasonInfo("Real-time Watch Added", ActivationReasonFlags.DirectUserRequest)]
         WatchAdded
     }
 }
