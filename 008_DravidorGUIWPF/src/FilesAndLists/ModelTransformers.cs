@@ -49,9 +49,9 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 	public class LocalFSAccessor : IFSAccessor
 	{
 	    public static LocalFSAccessor Instance = new LocalFSAccessor();
-		public string BrowseFile(FileBrowseRequest request)
+		public string BrowseFile(Portable.Services.FileBrowseRequest request)
 		{
-			if (request.Type == FileDialogType.OpenFile)
+			if (request.Type == Portable.Services.FileDialogType.Open)
 			{
 				OpenFileDialog dlg = new OpenFileDialog() { Title = request.Title, Filter = request.Filter, InitialDirectory = request.InitialDir, FileName = request.InitialValue };
 				// A full path in InitialValue is split so the dialog opens in its folder with only
