@@ -7,7 +7,7 @@ namespace VisualGDB.WPF.LinuxKernel
         /// <summary>
         /// Empty OK handler: the window closes with no check on the entered symbol location.
         /// </summary>
-        private void OKCancelBar_OKClicked(object sender, Common_GUI.WPF.OKCancelBar.CancellableEventArgs e)
+        private void OKCancelBar_OKClicked(object sender, Dravidor.GUI.WPF.Controls.Basic.OKCancelBar.CancellableEventArgs e)
         {
         }
     }
