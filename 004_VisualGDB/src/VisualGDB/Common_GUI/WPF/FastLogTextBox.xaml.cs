@@ -10,7 +10,7 @@ using System.Windows.Threading;
 using VisualGDB.GUI.WPF;
 using Dravidor.GUI.WPF.Text;
 
-namespace VisualGDB.Common_GUI.WPF {
+namespace Dravidor.GUI.WPF.Controls.Specialized {
 	/// <summary>
 	/// Interaction logic for FastLogTextBox.xaml
 	/// </summary>
