@@ -30,8 +30,8 @@ partial class MbedBuildSystem : ProjectBuildBase
 	private void SaveSettingsToSnapshot(BuildSystemBase.SnapshotWriter writer)
 	{
 		var projectContext = (ProjectContext4)ProjectContext;
-		if (projectContext.Subsystems.BuildSettings is MbedBuildSubsystemSettings buildSettings &&
-			projectContext.Subsystems.ProjectSettings is MbedProjectSubsystemSettings projectSettings)
+		if (projectContext.Configuration.Build is MbedBuildSubsystemSettings buildSettings &&
+			projectContext.Configuration.Project is MbedProjectSubsystemSettings projectSettings)
 		{
 			try
 			{
@@ -50,7 +50,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			}
 		}
 
-		writer.AddProjectFile(projectContext.ProjectFile.SavedFileName);
+		writer.AddProjectFile(projectContext.ProjectSettings.SavedFileName);
 	}
 
 	protected override BuildResult BuildProjectSnapshot(ProjectAnalysisResult[] results, string snapshotFile)
@@ -70,7 +70,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 				// Only a build folder inside the project folder is excluded. Its first path
 				// segment under the project folder is the directory that gets skipped.
 				if (ProjectContext.BuildDir.StartsWith(projectDir + "\\", StringComparison.InvariantCultureIgnoreCase))
-					buildSubdir = KeyValueSplitter.GetFirstToken(ProjectContext.BuildDir.Substring(projectDir.Length + 1), '\\', null);
+					buildSubdir = KeyValueSplitter.GetPrefix(ProjectContext.BuildDir.Substring(projectDir.Length + 1), '\\', null);
 
 				var excludedDirs = DataExtensions.ToHashSet(new string[] { buildSubdir, codeDBFolder, ".visualgdb" }.WhereNotNull(), StringComparer.InvariantCultureIgnoreCase);
 				foreach (string dir in Directory.GetDirectories(projectDir))
