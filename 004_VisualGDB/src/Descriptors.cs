@@ -20,25 +20,6 @@ public interface IItemDescriptor
     string Tag { get; }
 }
 
-/// <summary>
-/// TEnum is limited to value types deriving from System.Enum, so only enum types can be selected
-/// here.
-/// </summary>
-public interface IEnumSelector<TEnum> : IOptionSource where TEnum : struct, System.Enum
-{
-    TEnum Value { get; }
-}
-
-public interface ITargetProvider : IOptionSource
-{
-    TargetDescriptor[] Targets { get; }
-}
-
-public interface IItemListProvider
-{
-    System.Collections.Generic.List<LogEntry2> GetItems();
-}
-
 public interface IActivationSource<ActivationReasonEnum>
 {
     event System.Action<ActivationReasonEnum> ActivateRequested;

@@ -23,34 +23,6 @@ internal static class BuildArtifactKinds
 	public const string SingleFileKind = "SINGLE_FILE";
 }
 
-public static class AccessPolicies
-{
-	/// <summary>
-	/// Each value is a separate bit, so a mask such as Read | Write (3) can carry several rights at
-	/// once, and None (0) means no right is set.
-	/// </summary>
-	[Flags]
-	public enum AccessFlags
-	{
-		None = 0,
-		Read = 1,
-		Write = 2,
-		Execute = 4
-	}
-
-	public interface IAccessProcessor
-	{
-		IAccessContext Context { get; }
-		IAccessOptions Options { get; }
-		ProjectInfo2 Process(IAccessRequest request);
-	}
-
-	public interface IExtendedAccessProcessor : IEndpointPair
-	{
-		AccessFlags Secondary { get; }
-	}
-}
-
 /// <summary>
 /// The values are distinct powers of two, so options combine with |; for example, Primary |
 /// Tertiary is 5.
@@ -86,11 +58,6 @@ public interface ISettingWriter<Ty> where Ty : Enum
 	void Write(Ty type, string value);
 }
 
-public interface ILogWriter
-{
-	void Log(ILogSink sink, string format, object[] args);
-}
-
 [ComVisible(false)]
 public delegate void CompletionHandler();
 
@@ -116,60 +83,6 @@ public interface IEntityContainer<Ty> where Ty : class, new()
 	event ArgsEventHandler<IEntityContainer<Ty>, ValueEventArgs<Ty>> ItemChanged;
 }
 
-public interface ISourceAnalyzer : ISourceBase, IFileSession, IDisposable, IDisposableResource
-{
-	IEnumerable<DocumentRun> FindIssues(ISourceDocument buffer, SourceRange range, CodeActionOptions options, out SourceRange? outline);
-	string[] GetSuggestions(ISourceDocument buffer, SourceCoordinates position);
-	string Format(ISourceDocument buffer, SourceCoordinates position, string previousName);
-}
-
-public interface IRangeProvider : ILimitBase
-{
-	int? Limit { get; }
-	int? GetMinimum();
-	int? GetMaximum();
-}
-
-public static class EditorContracts
-{
-	public interface IEditorContext : IEndpointPair
-	{
-		ExpressionBase Expression { get; }
-		SourceCoordinates Position { get; }
-	}
-
-	public interface IEditorHost
-	{
-		IEditorHostState State { get; }
-	}
-}
-
-public interface IStatementRewriter<_Statement, _NewStatementArgs> where _Statement : ComponentReference
-{
-	string Label { get; }
-	VariableModel.IVariableSource Rewrite(IStatementFactory<_Statement, _NewStatementArgs> factory, BuildLog2 log, CommandArguments arguments, IRewriteLogger logger, bool flag);
-}
-
-public interface IModelConverter<TModel, TSmallUpdateClass>
-{
-	TModel Convert(IModelSource source);
-}
-
-internal interface ITraceParameterFactory : IDebugSettingsValidator, DebugSettings, IConverterInfo
-{
-	VisualGDB.GDBSessionLaunchOptions.TraceDebugParameters CreateTraceParameters(object settings);
-}
-
-public interface ILayoutListener
-{
-	void OnLayoutPassCompleted(ILayoutPass[] passes);
-}
-
-public interface IImportResolver : IImportBase
-{
-	void ResolveImports(List<IImportItem> items, out List<string> messages, string context, Action<string> logger);
-}
-
 /// <summary>
 /// Failure is 0, so default(ResultKind) and an unset field both read as Failure.
 /// </summary>
@@ -185,22 +98,4 @@ public interface IChunkFactory
 	/// The class, new() constraint lets the factory create each chunk type without arguments.
 	/// </summary>
 	IWritableValueSource<TChunk> CreateChunk<TChunk>() where TChunk : class, new();
-}
-
-public interface IIndexedSource
-{
-	int Index { get; }
-	ISourceReference Source { get; }
-	string Describe();
-}
-
-public interface IProjectSession : ISessionBase, IDisposable
-{
-	IProjectSession2 CreateSession(IProjectRef project, ISessionConfig config);
-	IFileSession Evaluate(IDocumentHandle2 document, IProjectSession2 session);
-	ISemanticOutlineParser OutlineParser { get; }
-	IDecodable Options { get; }
-	Type ValueType { get; }
-	string Version { get; }
-	string Path { get; }
 }

@@ -3,29 +3,10 @@ using Dravidor.ObjectSystem.Keyboard;
 using ZalmeZa.Terminal.LowLevel;
 using System;
 
-public struct SourceBundle
-{
-    public IncludeEntry[] Entries;
-    public string Label;
-}
-
 internal interface IPayloadReader
 {
     int Position { get; }
     object ReadObject(byte[] data, int offset);
-}
-
-public interface IMessageLog
-{
-    ItemInfo[] AllMessages { get; }
-    event ArgsEventHandler<IMessageLog, CommandEventArgs> MessagesChanged;
-    FilterSet ProjectFilters { get; }
-}
-
-public interface ITreeNode : ExpandableNode, IChangeNotifier2
-{
-    bool IsDefaultExpanded { get; }
-    event ArgsEventHandler<ITreeNode, EventArgs> NodeExpandedChangedByUser;
 }
 
 /// <summary>
@@ -40,16 +21,6 @@ public enum NodeExpansionMode
 public interface IReadinessState
 {
     bool IsReady { get; }
-}
-
-public interface IKeyboardHandler : IDisposable
-{
-    IAnnotationLink ActiveKeymap { get; set; }
-    void HandleKey(ClickArgs2 args, PortableKeyModifiers modifiers);
-    MemoryUsageInfo LastEvent { get; }
-    event ValueChangedHandler2<IKeyboardHandler, MemoryUsageInfo> KeyPressed;
-    bool IsRepeating { get; }
-    bool IsEnabled { get; }
 }
 
 public interface IAsyncOperation<TResult> : IRunningTask, System.ComponentModel.INotifyPropertyChanged
@@ -72,28 +43,6 @@ public enum ActivityState
 public interface IDisplayable
 {
     string Label { get; }
-}
-
-public interface IOutlineNode
-{
-    bool IsSelectable { get; }
-    string Text { get; }
-    ZalmeZa.Parsing.SemanticOutline.ActionableReference[] ActionableReferences { get; }
-}
-
-/// <summary>
-/// In default(QuickSyncRequest), the array and string fields are null, not empty.
-/// </summary>
-public struct QuickSyncRequest
-{
-    public FileEntry3[] Outputs;
-    public string Name;
-    public FileEntry3[] Inputs;
-    public string Path;
-    public ProfileSource Source;
-    public SyncPolicy Policy;
-    public SyncContext Context;
-    public ManagedLibSSH2.QuickSync.QuickSyncOverwriteTrigger Trigger;
 }
 
 public interface IValueLookup
@@ -130,14 +79,6 @@ public enum AccessFlags2
     Delete = 0x8,
 }
 
-public interface IIndexedSeries<TIndex> : IBlobSource
-{
-    int Locate(TIndex index, ToggleState3 state, bool exact, out bool found);
-    int Count { get; }
-    int Length { get; }
-    TIndex IndexAt(int position, ToggleState3 state);
-}
-
 /// <summary>
 /// Off takes the implicit value 0, so a default PowerState is Off.
 /// </summary>
@@ -145,24 +86,4 @@ public enum PowerState
 {
     Off,
     On,
-}
-
-public struct TerminalProfile
-{
-    public bool WrapLines;
-    public string Font;
-    public string Banner;
-    public string Name;
-    public DeviceTerminalSettings.TerminalColors Colors;
-    public DeviceTerminalSettings.LineEndingType LineEnding;
-    public DeviceTerminalSettings.HexTerminalSettings Hex;
-    public DeviceTerminalSettings.CharacterDisplayMode DisplayMode;
-    public bool AutoScroll;
-}
-
-public interface IResultProvider
-{
-    NodeInfo.NodeDescriptor[] Enumerate();
-    DataNode Resolve(LocalizedString text, ScanOptions options);
-    IAsyncOperation<DataNode[]> Fetch(SourceQuery2 query);
 }

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Parsing.SemanticOutline;
+
+public interface IIndexedSource
+{
+	int Index { get; }
+	ISourceReference Source { get; }
+	string Describe();
+}

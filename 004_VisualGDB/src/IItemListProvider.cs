@@ -1,0 +1,4 @@
+public interface IItemListProvider
+{
+    System.Collections.Generic.List<LogEntry2> GetItems();
+}

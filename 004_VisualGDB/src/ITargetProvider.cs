@@ -1,0 +1,4 @@
+public interface ITargetProvider : IOptionSource
+{
+    TargetDescriptor[] Targets { get; }
+}

@@ -1,0 +1,10 @@
+using MeldeTia.Tasks;
+using Dravidor.ObjectSystem.Keyboard;
+using ZalmeZa.Terminal.LowLevel;
+using System;
+
+public interface ITreeNode : ExpandableNode, IChangeNotifier2
+{
+    bool IsDefaultExpanded { get; }
+    event ArgsEventHandler<ITreeNode, EventArgs> NodeExpandedChangedByUser;
+}
