@@ -96,6 +96,67 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// Splits a command line into its arguments at whitespace outside double quotes. Each
+    /// argument keeps its quotes and backslashes as written; UnescapeArgument removes them.
+    /// </summary>
+    public static System.Collections.Generic.List<string> SplitArguments(string commandLine)
+    {
+        var result = new System.Collections.Generic.List<string>();
+        if (commandLine == null)
+            return result;
+        var current = new StringBuilder();
+        bool inQuotes = false, inArgument = false;
+        for (int i = 0; i < commandLine.Length; i++)
+        {
+            char c = commandLine[i];
+            if (char.IsWhiteSpace(c) && !inQuotes)
+            {
+                if (inArgument)
+                    result.Add(current.ToString());
+                current.Clear();
+                inArgument = false;
+                continue;
+            }
+            inArgument = true;
+            if (c == '\\' && i + 1 < commandLine.Length && commandLine[i + 1] == '"')
+            {
+                current.Append(c).Append('"');
+                i++;
+                continue;
+            }
+            if (c == '"')
+                inQuotes = !inQuotes;
+            current.Append(c);
+        }
+        if (inArgument)
+            result.Add(current.ToString());
+        return result;
+    }
+
+    /// <summary>
+    /// Turns one argument as SplitArguments gives it into its value: quotes are dropped and \"
+    /// becomes a quote ("a b" gives a b; x=\"1\" gives x="1").
+    /// </summary>
+    public static string UnescapeArgument(string argument)
+    {
+        if (argument == null)
+            return null;
+        var result = new StringBuilder(argument.Length);
+        for (int i = 0; i < argument.Length; i++)
+        {
+            char c = argument[i];
+            if (c == '\\' && i + 1 < argument.Length && argument[i + 1] == '"')
+            {
+                result.Append('"');
+                i++;
+            }
+            else if (c != '"')
+                result.Append(c);
+        }
+        return result.ToString();
+    }
+
+    /// <summary>
     /// Gives a byte count in the largest unit (K, M, G, T) that keeps it at 1 or more, such as
     /// "1.5M" or, with the unit, "1.5 MB". Counts below 1024 are written in full.
     /// </summary>

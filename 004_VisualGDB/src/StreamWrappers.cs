@@ -4,6 +4,8 @@ public partial class StreamWrappers
 {
     private partial class ReadFullyStream : Stream
     {
+        private readonly Stream _inner;
+
         public ReadFullyStream(Stream inner)
         {
             _inner = inner;
