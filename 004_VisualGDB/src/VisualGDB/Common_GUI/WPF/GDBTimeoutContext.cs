@@ -8,7 +8,7 @@ namespace VisualGDB.Common_GUI.WPF
     /// State shown while a debugger command stalls; refreshed by GDBTimeoutControl on every timer
     /// tick.
     /// </summary>
-    public class GDBTimeoutContext : ControllerBase
+    public class GDBTimeoutContext : ObservableBase
     {
         public GDBTimeoutType Type { get; set; }
         public string CommandName { get; }

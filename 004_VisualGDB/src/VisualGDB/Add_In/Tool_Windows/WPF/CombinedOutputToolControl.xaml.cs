@@ -27,7 +27,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 		/// ConsoleManager and raises activation requests when the best console changes or a memory
 		/// warning appears.
 		/// </summary>
-		public class ControllerImpl : ControllerBase
+		public class ControllerImpl : ObservableBase
 		{
 			public event Action<ConsoleActivationReason> WindowActivationRequested;
 			ProgramConsoleControl _ConsoleControl;
@@ -113,7 +113,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			/// Wraps the console entry behind the memory banner. Message is recomputed on each
 			/// UpdateMessage so the reported size follows the buffer's growth.
 			/// </summary>
-			public class MemoryUseWarningImpl : ControllerBase
+			public class MemoryUseWarningImpl : ObservableBase
 			{
 				ConsoleManager.ConsoleEntry _Console;
 				public MemoryUseWarningImpl(ConsoleManager.ConsoleEntry console) { _Console = console; }

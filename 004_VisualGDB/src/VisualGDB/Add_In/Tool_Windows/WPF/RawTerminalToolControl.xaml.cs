@@ -97,7 +97,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			TitleChanged?.Invoke(this, new TitleChangedEventArgs() { NewTitle = _Controller.ConnectionName });
 			AuxiliaryController.AttachResetSequence(boardResetSequence);
 		}
-		public class AuxiliaryControllerImpl : ControllerBase
+		public class AuxiliaryControllerImpl : ObservableBase
 		{
 			public ObservableCollection<COMPortWrapper> COMPorts { get; } = new ObservableCollection<COMPortWrapper>();
 			COMPortWrapper _SelectedCOMPort;

@@ -27,7 +27,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			fastGDBConsole1.AppendLineFromWorkerThread(lineType, direction, line, line, isInternalCommand, timestamp);
 		}
 
-		public class ControllerImpl : ControllerBase
+		public class ControllerImpl : ObservableBase
 		{
 			string _ActiveCommandText;
 			XsctSession _Session;

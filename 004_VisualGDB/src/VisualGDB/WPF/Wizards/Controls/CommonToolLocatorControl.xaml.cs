@@ -67,7 +67,7 @@ namespace VisualGDB.WPF.Wizards.Controls
 			remove => Controller.FilterToolChecks -= value;
 		}
 
-		public class ControllerImpl : ControllerBase
+		public class ControllerImpl : ObservableBase
 		{
 			List<ICommonToolCheck> _Checks = new List<ICommonToolCheck>();
 			public ICommonToolCheck[] VisibleChecks

@@ -20,7 +20,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 
         public ControllerImpl Controller { get; }
 
-        public class ControllerImpl : ControllerBase
+        public class ControllerImpl : ObservableBase
         {
             private BSPEngine.LoadedBSP.LoadedMCU _MCU;
             public BSPEngine.LoadedBSP.LoadedMCU MCU
