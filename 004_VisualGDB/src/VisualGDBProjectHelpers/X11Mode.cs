@@ -1,4 +1,3 @@
-using System.Sockets;
 using VisualGDB.GUI.Portable.Common;
 using System.Xml.Serialization;
 using VisualGDB.Backend;
