@@ -106,7 +106,7 @@ internal class BspCMakeProject : CMakeProject
 	{
 		try
 		{
-			VisualGDBConfiguration n = AddSimulationPlatformWindow.Run(dbw.Configurations.IsNullOrEmpty());
+			var n = AddSimulationPlatformWindow.Run(dbw.Configurations.IsNullOrEmpty());
 			if (n == null)
 				return;
 			List<VisualGDBConfiguration> cfg = dbw.Configurations ?? new List<VisualGDBConfiguration>();
@@ -129,7 +129,7 @@ internal class BspCMakeProject : CMakeProject
 				}
 				cfg.Add(new VisualGDBConfiguration() { PlatformName = mainPlatformName });
 			}
-			CMakeBuildSubsystemSettings build = (((ProjectContext4)dby).u.Build as CMakeBuildSubsystemSettings)?.Clone();
+			CMakeBuildSubsystemSettings build = (((ProjectContext4)dby).ProjectSettings.Build as CMakeBuildSubsystemSettings)?.Clone();
 			if (build == null)
 				throw new Exception("Failed to load CMake build settings");
 			build.ToolchainID = n.Toolchain.Key;
