@@ -1,6 +1,3 @@
-using MeldeTia.Tasks;
-using Dravidor.ObjectSystem.Keyboard;
-using ZalmeZa.Terminal.LowLevel;
 using System;
 
 public interface ITreeNode : ExpandableNode, IChangeNotifier2
