@@ -1,4 +1,5 @@
 using System;
+using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
 
 namespace VisualGDB.Common_GUI.WPF.Embedded.Xilinx
 {
