@@ -63,6 +63,120 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// The longest start that all the strings share; empty when there are none.
+    /// </summary>
+    public static string GetCommonPrefix(System.Collections.Generic.IEnumerable<string> strings, bool ignoreCase)
+    {
+        string prefix = null;
+        foreach (var s in strings)
+        {
+            if (prefix == null)
+            {
+                prefix = s ?? "";
+                continue;
+            }
+            int len = 0;
+            int max = System.Math.Min(prefix.Length, s?.Length ?? 0);
+            while (len < max && (ignoreCase ? char.ToUpperInvariant(prefix[len]) == char.ToUpperInvariant(s[len]) : prefix[len] == s[len]))
+                len++;
+            prefix = prefix.Substring(0, len);
+            if (len == 0)
+                break;
+        }
+        return prefix ?? "";
+    }
+
+    /// <summary>
+    /// The part of the text before the first separator; defaultValue when there is no separator.
+    /// </summary>
+    public static string GetPrefix(string text, char separator, string defaultValue)
+    {
+        int index = text == null ? -1 : text.IndexOf(separator);
+        return index == -1 ? defaultValue : text.Substring(0, index);
+    }
+
+    /// <summary>
+    /// Splits a command line into its arguments at whitespace outside double quotes. Each
+    /// argument keeps its quotes and backslashes as written; UnescapeArgument removes them.
+    /// </summary>
+    public static System.Collections.Generic.List<string> SplitArguments(string commandLine)
+    {
+        var result = new System.Collections.Generic.List<string>();
+        if (commandLine == null)
+            return result;
+        var current = new StringBuilder();
+        bool inQuotes = false, inArgument = false;
+        for (int i = 0; i < commandLine.Length; i++)
+        {
+            char c = commandLine[i];
+            if (char.IsWhiteSpace(c) && !inQuotes)
+            {
+                if (inArgument)
+                    result.Add(current.ToString());
+                current.Clear();
+                inArgument = false;
+                continue;
+            }
+            inArgument = true;
+            if (c == '\\' && i + 1 < commandLine.Length && commandLine[i + 1] == '"')
+            {
+                current.Append(c).Append('"');
+                i++;
+                continue;
+            }
+            if (c == '"')
+                inQuotes = !inQuotes;
+            current.Append(c);
+        }
+        if (inArgument)
+            result.Add(current.ToString());
+        return result;
+    }
+
+    /// <summary>
+    /// Turns one argument as SplitArguments gives it into its value: quotes are dropped and \"
+    /// becomes a quote ("a b" gives a b; x=\"1\" gives x="1").
+    /// </summary>
+    public static string UnescapeArgument(string argument)
+    {
+        if (argument == null)
+            return null;
+        var result = new StringBuilder(argument.Length);
+        for (int i = 0; i < argument.Length; i++)
+        {
+            char c = argument[i];
+            if (c == '\\' && i + 1 < argument.Length && argument[i + 1] == '"')
+            {
+                result.Append('"');
+                i++;
+            }
+            else if (c != '"')
+                result.Append(c);
+        }
+        return result.ToString();
+    }
+
+    /// <summary>
+    /// Gives a byte count in the largest unit (K, M, G, T) that keeps it at 1 or more, such as
+    /// "1.5M" or, with the unit, "1.5 MB". Counts below 1024 are written in full.
+    /// </summary>
+    public static string FormatSize(long size, bool withUnit)
+    {
+        string[] prefixes = { "", "K", "M", "G", "T" };
+        double value = size;
+        int index = 0;
+        while (System.Math.Abs(value) >= 1024 && index < prefixes.Length - 1)
+        {
+            value /= 1024;
+            index++;
+        }
+        string number = index == 0 ? size.ToString() : value.ToString(value < 10 ? "0.##" : value < 100 ? "0.#" : "0");
+        if (withUnit)
+            return number + " " + prefixes[index] + "B";
+        return number + prefixes[index];
+    }
+
+    /// <summary>
     /// Parses an unsigned number, hexadecimal with a 0x prefix or decimal.
     /// </summary>
     public static bool ParseULong(string text, out ulong value)

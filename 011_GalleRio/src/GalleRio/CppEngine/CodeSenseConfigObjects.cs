@@ -10,6 +10,8 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Xml.Serialization;
+using CppProjectEngine.Interfaces;
+using CppProjectEngine.Settings;
 
 #endregion
 

@@ -8,8 +8,9 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
 using VisualGDB.GUI.WPF;
+using Dravidor.GUI.WPF.Text;
 
-namespace VisualGDB.Common_GUI.WPF {
+namespace Dravidor.GUI.WPF.Controls.Specialized {
 	/// <summary>
 	/// Interaction logic for FastLogTextBox.xaml
 	/// </summary>

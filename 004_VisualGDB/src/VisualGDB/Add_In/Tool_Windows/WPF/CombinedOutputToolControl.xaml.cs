@@ -5,15 +5,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using Dravidor.GUI.Portable.Tools;
 using VisualGDB.Common_GUI.WPF;
 using MeldeTia.Tools;
 using System.Windows.Forms.Integration;
 using Microsoft.Win32;
 using VisualGDB.Add_In;
-using VisualGDB.Add_In.Features;
 using Dravidor.GUI.WPF.Controls;
 using Dravidor.GUI.WPF.Dialogs;
+using GalleRio.GUI;
 using VisualGDB.GUI.Portable.ToolWindows;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
@@ -28,7 +27,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 		/// ConsoleManager and raises activation requests when the best console changes or a memory
 		/// warning appears.
 		/// </summary>
-		public class ControllerImpl : ControllerBase
+		public class ControllerImpl : ObservableBase
 		{
 			public event Action<ConsoleActivationReason> WindowActivationRequested;
 			ProgramConsoleControl _ConsoleControl;
@@ -114,7 +113,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			/// Wraps the console entry behind the memory banner. Message is recomputed on each
 			/// UpdateMessage so the reported size follows the buffer's growth.
 			/// </summary>
-			public class MemoryUseWarningImpl : ControllerBase
+			public class MemoryUseWarningImpl : ObservableBase
 			{
 				ConsoleManager.ConsoleEntry _Console;
 				public MemoryUseWarningImpl(ConsoleManager.ConsoleEntry console) { _Console = console; }

@@ -10,11 +10,10 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Xml.Serialization;
-using VisualGDB.Common_GUI.WPF.COMPortSelector;
-using VisualGDB.Common_GUI.WPF.DevicePicker;
-using VisualGDB.Dialogs;
 using VisualTTY.DeviceTerminal;
 using VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial;
+using BSPEngine;
+using GalleRio.GUI;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {
@@ -98,7 +97,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			TitleChanged?.Invoke(this, new TitleChangedEventArgs() { NewTitle = _Controller.ConnectionName });
 			AuxiliaryController.AttachResetSequence(boardResetSequence);
 		}
-		public class AuxiliaryControllerImpl : ControllerBase
+		public class AuxiliaryControllerImpl : ObservableBase
 		{
 			public ObservableCollection<COMPortWrapper> COMPorts { get; } = new ObservableCollection<COMPortWrapper>();
 			COMPortWrapper _SelectedCOMPort;

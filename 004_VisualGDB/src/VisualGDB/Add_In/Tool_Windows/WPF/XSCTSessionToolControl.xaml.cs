@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using VisualGDB.Common_GUI.WPF;
 using MeldeTia.Tools;
+using GalleRio.GUI;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {
@@ -26,7 +27,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			fastGDBConsole1.AppendLineFromWorkerThread(lineType, direction, line, line, isInternalCommand, timestamp);
 		}
 
-		public class ControllerImpl : ControllerBase
+		public class ControllerImpl : ObservableBase
 		{
 			string _ActiveCommandText;
 			XsctSession _Session;
