@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using VisualGDBExtensibility;
+using Xunit;
+using ZalmeZa.Commands;
+
+public class CommandRunnerTests
+{
+    class Collector : ILineListener
+    {
+        public readonly List<string> Output = new List<string>(), Errors = new List<string>();
+        public readonly ManualResetEvent Done = new ManualResetEvent(false);
+        public int? ExitCode;
+
+        public void LineReceived(CommandChannel channel, SwitchState state, string line)
+        {
+            lock (this)
+                (state == SwitchState.On ? Output : Errors).Add(line);
+        }
+
+        public void SessionTerminated(CommandChannel channel, int? exitCode)
+        {
+            ExitCode = exitCode;
+            Done.Set();
+        }
+    }
+
+    [Fact]
+    public void LocalTargetRunsAProgramAndCollectsItsOutput()
+    {
+        var environment = new ExpandedEnvironment();
+        environment.Records.Add(new ModifiedEnvirionment.Record("GREETING", "hello from %USER_PART%"));
+        environment.Records.Insert(0, new ModifiedEnvirionment.Record("USER_PART", "the test"));
+
+        var collector = new Collector();
+        using (var target = new LocalFileSystem())
+        using (var channel = target.StartProcess(collector, "sh", "-c \"echo $GREETING; pwd; echo oops 1>&2; exit 3\"", Path.GetTempPath(), environment, CommandFlags.None))
+        {
+            Assert.NotNull(channel);
+            Assert.True(collector.Done.WaitOne(20000));
+        }
+
+        Assert.Equal(3, collector.ExitCode);
+        Assert.Equal(new[] { "hello from the test", Path.GetFullPath(Path.GetTempPath()).TrimEnd('/') }, collector.Output);
+        Assert.Equal(new[] { "oops" }, collector.Errors);
+    }
+
+    [Fact]
+    public void LocalProcessTakesInputAndStopsOnInterrupt()
+    {
+        var collector = new Collector();
+        var process = new RunOptions("sh", "-c \"read line; echo got $line; trap 'echo interrupted; exit 7' INT; while true; do sleep 0.1; done\"", null, null, collector, null, RunOptions.OutputFraming.Lines, null, null);
+        using (process)
+        {
+            process.Start();
+            process.SendLine("abc");
+            for (int i = 0; i < 100 && collector.Output.Count == 0; i++)
+                Thread.Sleep(100);
+            Assert.True(process.IsAttached);
+            Thread.Sleep(300);
+            Assert.True(process.Interrupt());
+            Assert.True(collector.Done.WaitOne(20000));
+        }
+
+        Assert.Equal(new[] { "got abc", "interrupted" }, collector.Output);
+        Assert.Equal(7, collector.ExitCode);
+    }
+
+    [Fact]
+    public void AProgramThatCannotStartGivesNoChannel()
+    {
+        using (var target = new LocalFileSystem())
+            Assert.Null(target.StartProcess(new Collector(), "/nonexistent/program", "", null, null, CommandFlags.None));
+    }
+}
