@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using Microsoft.Win32;
 
 /// <summary>
 /// Where the program keeps its files, and the services that every part of it shares.
@@ -38,5 +39,30 @@ public static class AppHost
 		client.Proxy = WebRequest.GetSystemWebProxy();
 		client.Proxy.Credentials = CredentialCache.DefaultCredentials;
 		return client;
+	}
+
+	const string RegistryRoot = @"Software\Dravidor\VisualGDB";
+
+	/// <summary>
+	/// The program's key under HKEY_CURRENT_USER; a writable key is created if it is missing, a
+	/// read-only one is null then.
+	/// </summary>
+	public static RegistryKey OpenRegistryKey(bool writable)
+	{
+		return writable ? Registry.CurrentUser.CreateSubKey(RegistryRoot) : Registry.CurrentUser.OpenSubKey(RegistryRoot, false);
+	}
+
+	public static RegistryKey OpenRegistryKey(string subkey, bool writable)
+	{
+		string path = RegistryRoot + "\\" + subkey;
+		return writable ? Registry.CurrentUser.CreateSubKey(path) : Registry.CurrentUser.OpenSubKey(path, false);
+	}
+
+	/// <summary>
+	/// HKEY_LOCAL_MACHINE as 64-bit programs see it, also from a 32-bit process.
+	/// </summary>
+	public static RegistryKey GetLocalMachine64Key()
+	{
+		return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 	}
 }
