@@ -1,8 +1,5 @@
 using System.IO;
-using VisualGDB.Settings;
 using System.Runtime.InteropServices;
-using ZalmeZa.Misc;
-using QuasaRix.VisualTTY.Native;
 
 namespace VisualTTY
 {

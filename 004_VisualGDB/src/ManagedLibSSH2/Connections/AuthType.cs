@@ -1,7 +1,4 @@
-using ManagedLibSSH2.Logs;
 using MeldeTia;
-using MeldeTia.Logs;
-using ManagedLibSSH2.Transport;
 using MeldeTia.Text;
 
 namespace ManagedLibSSH2.Connections

@@ -1,5 +1,4 @@
 using MeldeTia.Text;
-using ManagedLibSSH2.Logs;
 using MeldeTia.Tools;
 
 namespace ManagedLibSSH2.QuickSync

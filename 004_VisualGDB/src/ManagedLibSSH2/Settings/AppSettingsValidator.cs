@@ -1,9 +1,6 @@
 using ManagedLibSSH2.Connections;
-using ManagedLibSSH2.General;
-using ManagedLibSSH2.Logs;
 using ManagedLibSSH2.QuickSync;
 using MeldeTia;
-using MeldeTia.Logs;
 using System.Windows.Controls;
 
 namespace ManagedLibSSH2.Settings
