@@ -96,7 +96,7 @@ namespace VisualTTY
 
 			try
 			{
-				DirectoryUtils.ForceDirectory(Path.GetDirectoryName(FileName));
+				Directory.CreateDirectory(Path.GetDirectoryName(FileName));
 			}
 			catch
 			{
@@ -166,7 +166,7 @@ namespace VisualTTY
 		/// </summary>
 		public SSHConnectionSettings CloneSlow()
 		{
-			return ObjectCloner.Deserialize<SSHConnectionSettings>(ObjectCloner.Serialize(this, new Type[0]), new Type[0]);
+			return BSPEngine.XmlTools.LoadObjectFromString<SSHConnectionSettings>(BSPEngine.XmlTools.SaveObjectToString(this, new Type[0]), new Type[0]);
 		}
 
 		/// <summary>
