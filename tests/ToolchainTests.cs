@@ -72,4 +72,30 @@ public class ToolchainTests : IDisposable
                 key.DeleteValue(valueName);
         }
     }
+
+    [Fact]
+    public void ABspToolchainBecomesADefinitionOfItsTools()
+    {
+        var loaded = new LoadedToolchain(new ToolchainSource.Other(_Dir), new Toolchain
+        {
+            ToolchainID = "test.arm",
+            ToolchainName = "ARM",
+            GNUTargetID = "arm-none-eabi",
+            GDBExecutable = "gdb-multiarch",
+            Make = "make",
+            Ninja = "/opt/ninja",
+        }, false);
+
+        var definition = loaded.CreateToolchainDefinition();
+
+        string exe = Platform2.ExecutableExtension;
+        Assert.Equal(_Dir, definition.Location);
+        Assert.Equal(@"$(ToolchainDir)\bin\arm-none-eabi-gcc" + exe, definition.GCC);
+        Assert.Equal(@"$(ToolchainDir)\bin\gdb-multiarch", definition.GDB);
+        Assert.Equal(@"$(ToolchainDir)\bin\make", definition.Make);
+        Assert.Equal("/opt/ninja", definition.Ninja);
+        Assert.Equal(new[] { @"$(ToolchainDir)\bin" }, definition.AdditionalPathDirectories);
+        Assert.Same(loaded, definition.BSPToolchainObject);
+        Assert.Equal(VisualGDBProjectHelpers.GDBPathStyle.MinGWUnixSlash, definition.SourceDirMapping.PathStyle);
+    }
 }

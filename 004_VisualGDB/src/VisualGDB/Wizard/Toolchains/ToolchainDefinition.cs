@@ -1,0 +1,82 @@
+using System.Xml.Serialization;
+using BSPEngine;
+using VisualGDBProjectHelpers;
+
+namespace VisualGDB.Wizard.Toolchains
+{
+	/// <summary>
+	/// A toolchain described by the paths of its programs (the contents of CustomToolchain.xml):
+	/// each tool is a full path, a name found through PATH on the build machine, or a path that
+	/// starts with $(ToolchainDir). UnixSystem says whether the programs run on a Unix machine
+	/// (remote or local) rather than on Windows.
+	/// </summary>
+	public class ToolchainDefinition
+	{
+		public const string DefaultGccToolchainID = "com.dravidor.toolchain.default-gcc";
+		public const string DefaultLlvmToolchainID = "com.dravidor.toolchain.default-llvm";
+
+		public string UniqueID;
+		public string Name;
+		/// <summary>
+		/// The toolchain's directory ($(ToolchainDir)); null for tools found through PATH.
+		/// </summary>
+		public string Location;
+
+		public string GCC;
+		public string GXX;
+		public string GDB;
+		public string AR;
+		public string OBJCOPY;
+		public string Make;
+		public string Ninja;
+		public string CMake;
+
+		/// <summary>
+		/// Directories that go before PATH when the tools run.
+		/// </summary>
+		public string[] AdditionalPathDirectories;
+		/// <summary>
+		/// NAME=value lines added to the tools' environment.
+		/// </summary>
+		public string[] ExtraEnvironment;
+		/// <summary>
+		/// A script that the shell sources before running a tool (Unix toolchains only).
+		/// </summary>
+		public string EnvironmentSetupFile;
+
+		public bool UnixSystem;
+		public bool IsCygwin;
+		public CygwinShellMode ShellMode;
+		public ArgumentEscapingMode ArgumentEscapingMode;
+		public SourceDirMapping SourceDirMapping;
+		/// <summary>
+		/// GDB is stopped with Ctrl+Break instead of Ctrl+C (Cygwin-based toolchains).
+		/// </summary>
+		public bool RequireCtrlBreak;
+
+		/// <summary>
+		/// The toolchain of a BSP that this definition was made from, if any.
+		/// </summary>
+		[XmlIgnore]
+		public LoadedToolchain BSPToolchainObject;
+
+		public ToolchainDefinition()
+		{
+		}
+
+		public ToolchainDefinition(bool unixSystem)
+		{
+			UnixSystem = unixSystem;
+		}
+
+		/// <summary>
+		/// One of the toolchains that use the build machine's own gcc or clang through PATH.
+		/// </summary>
+		public bool IsDefaultToolchain()
+		{
+			return UniqueID == DefaultGccToolchainID || UniqueID == DefaultLlvmToolchainID;
+		}
+
+		public override string ToString() => Name ?? UniqueID;
+	}
+}
