@@ -2,6 +2,7 @@ using System.Linq;
 using Dravidor;
 using VisualGDB;
 using VisualGDBExtensibility;
+using Dravidor.Settings;
 
 namespace VisualGDBProjectHelpers
 {
