@@ -9,7 +9,7 @@ namespace VisualGDB.Backend.Subsystems
 	/// Values are explicit and consecutive from 0 to 40, so a new icon would take 41.
 	/// default(ProjectPropertyPageIcon) is None.
 	/// </summary>
-	[IconEnum("Property Pages", 32, CustomLoaderType = typeof(IconLoader))]
+	[IconEnum("Property Pages", 32, CustomLoaderType = typeof(PropertyPageIconProvider))]
 	public enum ProjectPropertyPageIcon
 	{
 		None = 0,
