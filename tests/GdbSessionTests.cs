@@ -12,7 +12,8 @@ int counter;
 int add(int a, int b) { return a + b; }
 int main(void)
 {
-    counter = add(20, 22);
+    int sum = add(20, 22);
+    counter = sum;
     return counter - 42;
 }
 ";
@@ -78,6 +79,51 @@ int main(void)
             Assert.False(bad.Succeeded);
             Assert.Contains("no_such_symbol", bad.ErrorMessage);
 
+            stopped.Reset();
+            Assert.True(session.TryContinue(out error), error);
+            Assert.True(stopped.WaitOne(20000), "no exit reported");
+            Assert.Equal(GDBController.KnownStopReason.Exited, stop.Reason);
+        }
+    }
+
+    [Fact]
+    public void StopsAtBreakpointStepsAndReadsLocals()
+    {
+        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
+        ItemEventArgs stop = null;
+        var stopped = new ManualResetEvent(false);
+        session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
+
+        using (var channel = new GdbProcessChannel(session, dir))
+        {
+            Assert.True(session.AttachTransport(channel, true));
+            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+
+            var breakpoint = session.Options.SetBreakpoint("prog.c", 6, null);
+            Assert.NotNull(breakpoint);
+            Assert.True(breakpoint.HasLocations);
+
+            string error;
+            Assert.True(session.Run(out error), error);
+            Assert.True(stopped.WaitOne(20000), "no stop reported");
+            Assert.Equal(GDBController.KnownStopReason.Breakpoint, stop.Reason);
+            Assert.Same(breakpoint, stop.Extra);
+
+            stopped.Reset();
+            Assert.True(session.Step(GdbDebugger.StepKind.Next, stop.ThreadId, false, out error), error);
+            Assert.True(stopped.WaitOne(20000), "no stop after the step");
+            Assert.Equal(GDBController.KnownStopReason.StepComplete, stop.Reason);
+
+            Assert.Equal("42", session.EvaluateExpression("sum", stop.ThreadId, 0));
+            var locals = session.ListLocals(stop.ThreadId, 0);
+            var sum = Assert.Single(locals, v => v.Expression == "sum");
+            Assert.Equal("42", session.GetVariableValue(sum));
+            Assert.Equal("int", session.GetVariableType(sum));
+
+            Assert.Null(session.RunCommandByKind("no_such_symbol", stop.ThreadId, 0, out error));
+            Assert.Contains("unable to create variable object", error);
+
+            Assert.True(session.Options.DeleteBreakpoint(breakpoint));
             stopped.Reset();
             Assert.True(session.TryContinue(out error), error);
             Assert.True(stopped.WaitOne(20000), "no exit reported");

@@ -62,7 +62,7 @@ public class CTypeParser
 	/// ignored), trailing array, '&amp;', '*', then plain words. Because '&lt;' and '&gt;' are
 	/// brackets, searches skip over template arguments.
 	/// </summary>
-	private TypeDescriptor MatchRange(Tokenizer.Token[] tokens, int index, int last, GdbSession2.SessionState li) {
+	private TypeDescriptor MatchRange(Tokenizer.Token[] tokens, int index, int last, GdbSession2.PrimitiveTypeSizes li) {
 		int c = Tokenizer.FindNext(tokens, index, last, delegate(Tokenizer.Token t) { return t.IsBracketChar('('); });
 		if (c != -1)
 		{
@@ -91,7 +91,7 @@ public class CTypeParser
 		c = Tokenizer.FindNext(tokens, index, last, delegate(Tokenizer.Token t) { return t.Text.Contains("&"); });
 		if (c != -1) {
 			return new TypeDescriptor.ReferenceType {
-				Qualifiers = li.h
+				Qualifiers = li.PointerSize
 			};
 		}
 
@@ -104,7 +104,7 @@ public class CTypeParser
 				GuessKind(ref targetKind, tokens[c - 1].Text);
 
 			return new TypeDescriptor.PointerType {
-				Qualifiers = li.h,
+				Qualifiers = li.PointerSize,
 				Target = targetKind
 			};
 		}
@@ -139,13 +139,13 @@ public class CTypeParser
 		if (name == "char")
 			return new TypeDescriptor.CharType {
 				IsSigned = signed,
-				Size = li.j
+				Size = li.CharSize
 			};
 
 		if (name == "wchar_t")
 			return new TypeDescriptor.CharType {
 				IsSigned = signed,
-				Size = li.a
+				Size = li.WCharSize
 			};
 		
 		// Combinations not listed, such as "short long int" or three "long"s, fall through to
@@ -155,55 +155,55 @@ public class CTypeParser
 				if (longCount == 0)
 					return new TypeDescriptor.IntegerType {
 						IsSigned = signed,
-						Size = li.f
+						Size = li.ShortSize
 					};
 			} else
 				if (longCount == 0)
 					return new TypeDescriptor.IntegerType {
 						IsSigned = signed,
-						Size = li.i
+						Size = li.IntSize
 					};
 				else if (longCount == 1)
 					return new TypeDescriptor.IntegerType {
 						IsSigned = signed,
-						Size = li.d
+						Size = li.LongSize
 					};
 				else if (longCount == 2)
 					return new TypeDescriptor.IntegerType {
 						IsSigned = signed,
-						Size = li.c
+						Size = li.LongLongSize
 					};
 		}
 		else if (name == "short")
 			return new TypeDescriptor.IntegerType {
 				IsSigned = signed,
-				Size = li.f
+				Size = li.ShortSize
 			};
 		else if (name == "long") {
 			if (longCount == 1)
 				return new TypeDescriptor.IntegerType {
 					IsSigned = signed,
-					Size = li.d
+					Size = li.LongSize
 				};
 			else if (longCount == 2)
 				return new TypeDescriptor.IntegerType {
 					IsSigned = signed,
-					Size = li.c
+					Size = li.LongLongSize
 				};
 		}
 		else if (name == "float") {
 			return new TypeDescriptor.FloatType {
-				Size = li.b
+				Size = li.FloatSize
 			};
 		}
 		else if (name == "double") {
 			// "long double" uses its own size field.
 			if (longCount != 0)
 				return new TypeDescriptor.FloatType {
-					Size = li.e
+					Size = li.LongDoubleSize
 				};
 			else return new TypeDescriptor.FloatType {
-				Size = li.g
+				Size = li.DoubleSize
 			};
 		}
 		else {
@@ -224,7 +224,7 @@ public class CTypeParser
     {
     }
 
-    public TypeDescriptor Parse(string typeName, GdbSession2.SessionState li)
+    public TypeDescriptor Parse(string typeName, GdbSession2.PrimitiveTypeSizes li)
     {
 		if (typeName == null)
             return new TypeDescriptor.UnknownType();

@@ -18,6 +18,14 @@ public struct CommandOptions2
 
     DateTime deadline;
 
+    /// <summary>
+    /// Set when the caller gave a limit or an interrupt event, rather than the defaults.
+    /// </summary>
+    public bool IsSpecified
+    {
+        get { return Timeout != 0 || InterruptEvent != null; }
+    }
+
     public void Prepare()
     {
         deadline = Timeout > 0 ? DateTime.Now.AddMilliseconds(Timeout) : DateTime.MaxValue;

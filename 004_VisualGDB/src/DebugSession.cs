@@ -37,7 +37,7 @@ internal class DebugSession
 		{
 			return;
 		}
-		CompletionHandle waiter = session.d6(false);
+		CompletionHandle waiter = session.TryAcquireSession(false);
 		if (waiter != null)
 		{
 			new Thread(() =>
@@ -94,7 +94,7 @@ internal class DebugSession
 			}
 		}
 		// Reached whenever no breakpoint was placed.
-		session.ub();
+		session.ReportStopOrDefault();
 	}
 
 	public void Arm(GdbSession2 session, int threadNumber, bool fromCaller)
@@ -116,12 +116,12 @@ internal class DebugSession
 	{
 		if (temporaryBreakpoint != null)
 		{
-			CompletionHandle handle = session.d6(false);
+			CompletionHandle handle = session.TryAcquireSession(false);
 			if (handle != null)
 			{
 				// Computed before the thread starts, while temporaryBreakpoint still refers to the
 				// breakpoint that may have been hit.
-				bool isCleanStop = reason == KnownStopReason.BreakpointHit && breakpointNumber == temporaryBreakpoint.y_2;
+				bool isCleanStop = reason == KnownStopReason.Breakpoint && breakpointNumber == temporaryBreakpoint.Number;
 				new Thread(() =>
 				{
 					using (handle)
@@ -158,7 +158,7 @@ internal class DebugSession
 						GdbSession.StackFrame2 frameInfo = session.GetFrame(threadNumber, frame.Level, false, default(CommandOptions2));
 						if (frameInfo != null && frameInfo.FrameAddress == current.frameAddress)
 						{
-							handle.b_2();
+							handle.Continue();
 							return;
 						}
 					}

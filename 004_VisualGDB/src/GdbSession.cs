@@ -55,12 +55,12 @@ public abstract partial class GdbSession : GdbDebugger
     {
         // The list is fetched at most once per attach. OnAttached resets the flag, and a null
         // reply leaves it unset so the next call retries.
-        if (sourceFilesLoaded || p5.UseRelativePathsOnly)
+        if (sourceFilesLoaded || Settings.UseRelativePathsOnly)
             return;
-        var response = v2("-file-list-exec-source-files");
+        var response = ExecuteDoneCommand("-file-list-exec-source-files");
         if (response == null)
             return;
-        var files = response.d("files");
+        var files = response.GetValue("files");
 
         if (files == null)
             return;
@@ -75,13 +75,13 @@ public abstract partial class GdbSession : GdbDebugger
         // shapes are read the same way.
         if (files is MiOutput.MiList)
         {
-            foreach (var item in (files as MiOutput.MiList).a)
+            foreach (var item in (files as MiOutput.MiList).Items)
             {
                 var tuple = item as MiOutput.MiTuple;
                 if (tuple != null)
                 {
-                    var file = tuple.b("file");
-                    var fullName = tuple.b("fullname");
+                    var file = tuple.GetString("file");
+                    var fullName = tuple.GetString("fullname");
                     if (file != null)
                     {
                         // Files without a full path are kept once each in unresolvedFileNames,
@@ -102,13 +102,13 @@ public abstract partial class GdbSession : GdbDebugger
         }
         else if (files is MiOutput.MiTuple)
         {
-            foreach (var instruction in (files as MiOutput.MiTuple).c)
+            foreach (var instruction in (files as MiOutput.MiTuple).Items)
             {
-                var tuple = instruction.a as MiOutput.MiTuple;
+                var tuple = instruction.Value as MiOutput.MiTuple;
                 if (tuple != null)
                 {
-                    var file = tuple.b("file");
-                    var fullName = tuple.b("fullname");
+                    var file = tuple.GetString("file");
+                    var fullName = tuple.GetString("fullname");
                     if (file != null)
                     {
                         if (fullName == null)
@@ -147,12 +147,12 @@ public abstract partial class GdbSession : GdbDebugger
     protected override void OnSessionStarted()
     {
         base.OnSessionStarted();
-        workarounds = GDBController.GDBWorkaroundDatabase.Load(ab.f, q8);
+        workarounds = GDBController.GDBWorkaroundDatabase.Load(Patterns.WorkaroundDirectory, VersionInfo);
         // When the pattern database cannot be loaded, an empty database is used so later lookups
         // fail softly inside their try blocks instead of hitting null.
         if (workarounds == null)
         {
-            d8("Failed to load regular expressions for non-MI commands! Debugging will be limited.");
+            LogError("Failed to load regular expressions for non-MI commands! Debugging will be limited.");
             workarounds = new GDBController.GDBWorkaroundDatabase();
         }
     }
@@ -165,13 +165,13 @@ public abstract partial class GdbSession : GdbDebugger
         address = 0;
         try
         {
-            CommandResult result = u2(workarounds.GetSymbolAddr.CommandFormat, symbol);
+            CommandResult result = ExecuteDoneFormatted(workarounds.GetSymbolAddr.CommandFormat, symbol);
             if (result == null)
                 return false;
 
             // Reply lines are joined with spaces and embedded newlines flattened, so the pattern
             // sees one line even when GDB wraps its output.
-            var text = string.Join(" ", result.d.ToArray()).Replace('\n', ' ');
+            var text = string.Join(" ", result.ConsoleOutput.ToArray()).Replace('\n', ' ');
             return workarounds.GetSymbolAddr.Parse(text, out address);
         }
         catch (System.Exception)
@@ -190,11 +190,11 @@ public abstract partial class GdbSession : GdbDebugger
 
         try
         {
-            CommandResult result = u2(workarounds.FindSymbolByAddr.CommandFormat, address);
+            CommandResult result = ExecuteDoneFormatted(workarounds.FindSymbolByAddr.CommandFormat, address);
             if (result == null)
                 return null;
 
-            var text = string.Join(" ", result.d.ToArray()).Replace('\n', ' ');
+            var text = string.Join(" ", result.ConsoleOutput.ToArray()).Replace('\n', ' ');
             // A reply was received, so its parse result may be cached even when no symbol name was
             // found.
             doNotCache = false;
@@ -219,11 +219,11 @@ public abstract partial class GdbSession : GdbDebugger
         endAddress = (startAddress = 0);
         try
         {
-            CommandResult result = u2(workarounds.GetLineAddr.CommandFormat, file, line);
+            CommandResult result = ExecuteDoneFormatted(workarounds.GetLineAddr.CommandFormat, file, line);
             if (result == null)
                 return false;
 
-            var text = string.Join(" ", result.d.ToArray()).Replace('\n', ' ');
+            var text = string.Join(" ", result.ConsoleOutput.ToArray()).Replace('\n', ' ');
             return workarounds.GetLineAddr.Parse(text, out startAddress, out endAddress);
         }
         catch (System.Exception)
@@ -232,43 +232,43 @@ public abstract partial class GdbSession : GdbDebugger
         }
     }
 
-    FileAndOneBasedLine LookupFileAndLine(ulong address)
+    RawSourceLocation LookupFileAndLine(ulong address)
     {
         try
         {
-            CommandResult result = u2(workarounds.FindLineByAddr.CommandFormat, address);
+            CommandResult result = ExecuteDoneFormatted(workarounds.FindLineByAddr.CommandFormat, address);
             return ParseFileAndLine(result);
         }
         catch
         {
-            return default(FileAndOneBasedLine);
+            return default(RawSourceLocation);
         }
     }
 
-    FileAndOneBasedLine ParseFileAndLine(CommandResult result)
+    RawSourceLocation ParseFileAndLine(CommandResult result)
     {
         if (result == null)
-            return default(FileAndOneBasedLine);
+            return default(RawSourceLocation);
 
-        var text = string.Join(" ", result.d.ToArray()).Replace('\n', ' ');
+        var text = string.Join(" ", result.ConsoleOutput.ToArray()).Replace('\n', ' ');
         string file;
         int line;
         if (!workarounds.FindLineByAddr.Parse(text, out file, out line))
-            return default(FileAndOneBasedLine);
+            return default(RawSourceLocation);
         file = MapSourceFileName(file);
-        return new FileAndOneBasedLine(file, line);
+        return new RawSourceLocation(file, line);
     }
 
-    public FileAndOneBasedLine GetFileAndLine(ulong address)
+    public RawSourceLocation GetFileAndLine(ulong address)
     {
         return symbolCache.GetCachedLocation(address, LookupFileAndLine);
     }
 
-    public FileAndOneBasedLine ResolveLocation(string location, ulong address)
+    public RawSourceLocation ResolveLocation(string location, ulong address)
     {
         try
         {
-            CommandResult result = u2("info line " + location);
+            CommandResult result = ExecuteDoneFormatted("info line " + location);
             // An invalid result here, or an exception, falls back to the address-based lookup,
             // which goes through the cache.
             var resolved = ParseFileAndLine(result);
@@ -289,10 +289,10 @@ public abstract partial class GdbSession : GdbDebugger
     {
         try
         {
-            var result = u2(workarounds.ListModules.ListCommand);
+            var result = ExecuteDoneFormatted(workarounds.ListModules.ListCommand);
             if (result == null)
                 return null;
-            return workarounds.ListModules.Parse(result.d.ToArray());
+            return workarounds.ListModules.Parse(result.ConsoleOutput.ToArray());
         }
         catch (System.Exception)
         {
@@ -308,8 +308,8 @@ public abstract partial class GdbSession : GdbDebugger
             Address = address, FunctionName = GetSymbolName(address, out symbolAddress), Level = 0,
         };
         var location = GetFileAndLine(address);
-        frame.FullName = location.File;
-        frame.LineNumber = location.Line;
+        frame.FullName = location.File.Path;
+        frame.LineNumber = location.OneBasedLine;
         return frame;
     }
 
@@ -319,16 +319,16 @@ public abstract partial class GdbSession : GdbDebugger
         {
             // In single-threaded mode no thread is selected, so the frame level refers to whatever
             // thread GDB currently has selected.
-            if (!p5.ForceSingleThreadedMode)
-                s1(ResponseSession.DebugThread.b(threadId));
+            if (!Settings.ForceSingleThreadedMode)
+                SwitchThread(ResponseSession.DebugThread.FromThreadId(threadId));
 
             CommandResult result = null;
             if (useFrameInfoCommand)
-                result = o2(options, workarounds.GetFrameInfo.CommandTemplate, frameLevel);
+                result = ExecuteRawFormatted(options, workarounds.GetFrameInfo.CommandTemplate, frameLevel);
 
-            if (result != null && result.c)
+            if (result != null && result.Succeeded)
             {
-                StackFrame2 frame = workarounds.GetFrameInfo.Parse(result.d);
+                StackFrame2 frame = workarounds.GetFrameInfo.Parse(result.ConsoleOutput);
                 ulong symbolAddress;
                 // Resolving the name costs an extra GDB round trip, so it happens only on request
                 // and only when a symbol address is known.
@@ -337,10 +337,10 @@ public abstract partial class GdbSession : GdbDebugger
                 return frame;
             }
 
-            var response = v2(string.Format("-data-evaluate -expression --thread {0} --frame {1} $fp", threadId, frameLevel), options);
-            if (response != null && response.a != null)
+            var response = ExecuteDoneCommand(string.Format("-data-evaluate -expression --thread {0} --frame {1} $fp", threadId, frameLevel), options);
+            if (response != null && response.Results != null)
             {
-                ulong framePointer = response.a.i("value");
+                ulong framePointer = response.Results.GetULong("value");
                 if (framePointer != 0)
                 {
                     // Once the frame-info command has failed and the $fp fallback has worked,
@@ -411,7 +411,7 @@ public abstract partial class GdbSession : GdbDebugger
 
     class SymbolCache
     {
-        Dictionary<ulong, FileAndOneBasedLine> locations = new Dictionary<ulong, FileAndOneBasedLine>();
+        Dictionary<ulong, RawSourceLocation> locations = new Dictionary<ulong, RawSourceLocation>();
         Dictionary<ulong, CacheEntry> symbols = new Dictionary<ulong, CacheEntry>();
         const int MaxEntries = 1024;
 
@@ -421,14 +421,14 @@ public abstract partial class GdbSession : GdbDebugger
             symbols.Clear();
         }
 
-        public FileAndOneBasedLine GetCachedLocation(ulong address, Func<ulong, FileAndOneBasedLine> lookup)
+        public RawSourceLocation GetCachedLocation(ulong address, Func<ulong, RawSourceLocation> lookup)
         {
             // The cache is emptied wholesale once it passes MaxEntries rather than evicting single
             // entries, so a lookup right after the clear always goes back to GDB.
             if (locations.Count > MaxEntries)
                 locations.Clear();
 
-            FileAndOneBasedLine location;
+            RawSourceLocation location;
             if (!locations.TryGetValue(address, out location))
                 locations[address] = location = lookup(address);
             return location;
@@ -459,7 +459,7 @@ public abstract partial class GdbSession : GdbDebugger
         public void AddLocation(string file, int line, ulong address)
         {
             lock (locations)
-                locations[address] = new FileAndOneBasedLine(file, line);
+                locations[address] = new RawSourceLocation(file, line);
         }
 
         public void AddSymbol(ulong address, string name, uint symbolAddress)
@@ -556,7 +556,7 @@ public abstract partial class GdbSession : GdbDebugger
         // Two command syntaxes are built from the same arguments. With the flag unset the 'handle'
         // form puts the signal first; otherwise the 'process handle' form puts the options first
         // and the signal last. Unset arguments are left out of the command.
-        if (!q8.d)
+        if (!VersionInfo.IsLldb)
         {
             command = "handle " + signal;
             if (stop.HasValue)
@@ -577,17 +577,17 @@ public abstract partial class GdbSession : GdbDebugger
                 command += " -p " + (pass.Value ? "true" : "false");
             command += " " + signal;
         }
-        var result = p7(command);
-        return result != null && result.c;
+        var result = ExecuteCommandFormat(command);
+        return result != null && result.Succeeded;
     }
 
     protected SignalInfo[] GetSignalInfos()
     {
         try
         {
-            var result = u2(workarounds.InfoSignals.ListCommand);
+            var result = ExecuteDoneFormatted(workarounds.InfoSignals.ListCommand);
             if (result != null)
-                return workarounds.InfoSignals.Parse(result.d);
+                return workarounds.InfoSignals.Parse(result.ConsoleOutput);
         }
         catch
         {
@@ -599,11 +599,11 @@ public abstract partial class GdbSession : GdbDebugger
     {
         try
         {
-            CommandResult result = u2(workarounds.CreateCatchpoint.Command, eventName);
+            CommandResult result = ExecuteDoneFormatted(workarounds.CreateCatchpoint.Command, eventName);
             if (result == null)
                 return -1;
 
-            foreach (var line in result.d)
+            foreach (var line in result.ConsoleOutput)
             {
                 var match = workarounds.CreateCatchpoint.ReplyTemplate.Match(line);
                 // The first reply line that matches gives the number; -1 means no reply or no
@@ -619,21 +619,21 @@ public abstract partial class GdbSession : GdbDebugger
         return -1;
     }
 
-    public FileAndOneBasedLine[] FindTypeLocations(string typeName)
+    public RawSourceLocation[] FindTypeLocations(string typeName)
     {
         // The name is anchored with ^ and $ so that GDB returns only exact matches. Regex
         // characters in typeName are passed through unescaped.
-        CommandResult result = u2("info types ^" + typeName + "$");
-        if (result == null || result.d == null)
+        CommandResult result = ExecuteDoneFormatted("info types ^" + typeName + "$");
+        if (result == null || result.ConsoleOutput == null)
             return null;
 
-        List<FileAndOneBasedLine> locations = new List<FileAndOneBasedLine>();
+        List<RawSourceLocation> locations = new List<RawSourceLocation>();
         string currentFile = null;
         bool expectFileName = false;
 
-        foreach (var line in result.d.Select(l => l.Trim()))
+        foreach (var line in result.ConsoleOutput.Select(l => l.Trim()))
         {
-            if (line.IsNonTrivial())
+            if (!line.IsNullOrEmpty())
             {
                 // The output is read as a small state machine: a "File" line makes the next line
                 // the current file, with any trailing colon removed, and numbered lines that
@@ -652,7 +652,7 @@ public abstract partial class GdbSession : GdbDebugger
                     int colon = line.IndexOf(':');
                     int lineNumber;
                     if (colon > 0 && int.TryParse(line.Substring(0, colon), out lineNumber))
-                        locations.Add(new FileAndOneBasedLine(currentFile, lineNumber));
+                        locations.Add(new RawSourceLocation(currentFile, lineNumber));
                 }
             }
         }
@@ -667,10 +667,10 @@ public abstract partial class GdbSession : GdbDebugger
         {
             if (workarounds.ResolveTypedef.Command == null)
                 return null;
-            var result = j1(workarounds.ResolveTypedef.Command, typeName);
+            var result = ExecuteFormattedValue(workarounds.ResolveTypedef.Command, typeName);
             if (result == null)
                 return null;
-            foreach (var line in result.d)
+            foreach (var line in result.ConsoleOutput)
             {
                 var match = workarounds.ResolveTypedef.ReplyTemplate.Match(line);
                 if (match.Success)
@@ -712,11 +712,11 @@ public abstract partial class GdbSession : GdbDebugger
         {
             if (workarounds.CompareSections.Command == null)
                 return null;
-            var result = u2(workarounds.CompareSections.Command);
+            var result = ExecuteDoneFormatted(workarounds.CompareSections.Command);
             if (result == null)
                 return null;
             var comparisons = new List<SectionComparison>();
-            foreach (var line in result.d)
+            foreach (var line in result.ConsoleOutput)
             {
                 var match = workarounds.CompareSections.SectionLineRegex.Match(line.Trim());
                 if (match.Success)
@@ -777,12 +777,12 @@ public abstract partial class GdbSession : GdbDebugger
     {
         if (workarounds.QueryInferiors.Command == null)
             return null;
-        var result = u2(workarounds.QueryInferiors.Command);
+        var result = ExecuteDoneFormatted(workarounds.QueryInferiors.Command);
         if (result == null)
             return null;
 
         List<InferiorInfo> inferiors = new List<InferiorInfo>();
-        foreach (var line in result.d)
+        foreach (var line in result.ConsoleOutput)
         {
             var match = workarounds.QueryInferiors.LineRegex.Match(line.Trim());
             if (match.Success)
@@ -806,11 +806,11 @@ public abstract partial class GdbSession : GdbDebugger
         // wins.
         foreach (var command in workarounds.InfoSections.Commands)
         {
-            var result = u2(command);
+            var result = ExecuteDoneFormatted(command);
             if (result != null)
             {
                 SourceFileSection[] sections = ParseSections(result);
-                if (sections.EnsureNotNull().Select(s => s.a?.Length ?? 0).Sum() > 0)
+                if (sections.EnsureNotNull().Select(s => s.Sections?.Length ?? 0).Sum() > 0)
                     return sections;
             }
         }
@@ -822,7 +822,7 @@ public abstract partial class GdbSession : GdbDebugger
         List<SourceFileSection> files = new List<SourceFileSection>();
         string currentFile = null;
         List<ElfSection> sections = new List<ElfSection>();
-        foreach (var line in result.d)
+        foreach (var line in result.ConsoleOutput)
         {
             var match = workarounds.InfoSections.FileRegex.Match(line.Trim());
             if (match.Success)
@@ -833,8 +833,8 @@ public abstract partial class GdbSession : GdbDebugger
                 {
                     files.Add(new SourceFileSection
                     {
-                        b = currentFile,
-                        a = sections.ToArray(),
+                        File = currentFile,
+                        Sections = sections.ToArray(),
                     });
                 }
                 sections.Clear();
@@ -858,8 +858,8 @@ public abstract partial class GdbSession : GdbDebugger
         {
             files.Add(new SourceFileSection
             {
-                b = currentFile,
-                a = sections.ToArray(),
+                File = currentFile,
+                Sections = sections.ToArray(),
             });
         }
         return files.ToArray();

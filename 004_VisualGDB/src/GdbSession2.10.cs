@@ -9,10 +9,10 @@ public partial class GdbSession2 : GdbSession
         {
             // Each byte goes out as its own -data-write-memory command with word size 1 and count
             // 1; the byte value is formatted in decimal, the address in hex.
-            MiOutput.MiResponse response = r(ka(string.Format("-data-write-memory 0x{0:x} x 1 {1}", address + (ulong)offset, data[offset]), default(CommandOptions2)), true, false);
+            MiOutput.MiResponse response = ParseResult(ExecuteMi(string.Format("-data-write-memory 0x{0:x} x 1 {1}", address + (ulong)offset, data[offset]), default(CommandOptions2)), true, false);
             // A null response or any result class other than "done" stops the loop, so bytes
             // before the failing offset stay written.
-            if (response == null || response.b != "done")
+            if (response == null || response.RecordClass != "done")
                 return false;
         }
         return true;
@@ -21,10 +21,10 @@ public partial class GdbSession2 : GdbSession
     private DisassembledInstruction ParseInstruction(MiOutput.MiTuple tuple)
     {
         DisassembledInstruction instruction = new DisassembledInstruction();
-        if (!tuple.a("address", out instruction.Address))
+        if (!tuple.TryGetULong("address", out instruction.Address))
             return null;
 
-        instruction.Text = tuple.b("inst");
+        instruction.Text = tuple.GetString("inst");
         if (instruction.Text == null)
             return null;
 
@@ -35,10 +35,10 @@ public partial class GdbSession2 : GdbSession
             instruction.Operands = match.Groups[2].ToString();
         }
 
-        instruction.FunctionName = tuple.b("func-name");
+        instruction.FunctionName = tuple.GetString("func-name");
         // Offset falls back to 0 when the record has none.
-        instruction.Offset = tuple.f("offset", 0);
-        string opcodes = tuple.b("opcodes");
+        instruction.Offset = tuple.GetInt("offset", 0);
+        string opcodes = tuple.GetString("opcodes");
         if (opcodes == null)
             return instruction;
 

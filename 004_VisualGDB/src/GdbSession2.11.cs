@@ -1,3 +1,4 @@
+using static MiOutput;
 using System.Collections.Generic;
 
 public partial class GdbSession2 : GdbSession
@@ -10,7 +11,7 @@ public partial class GdbSession2 : GdbSession
     {
         // Mode 1 asks GDB for mixed source and assembly, so each result entry carries a file, a
         // line and its instructions.
-        MiResponse response = ExecuteCommand(string.Format("-data-disassemble -s 0x{0:x} -e 0x{1:x} -- 1", start, end), default(CommandOptions2));
+        MiResponse response = ExecuteDoneCommand(string.Format("-data-disassemble -s 0x{0:x} -e 0x{1:x} -- 1", start, end), default(CommandOptions2));
         if (response == null)
             return null;
 
@@ -34,7 +35,7 @@ public partial class GdbSession2 : GdbSession
             int line = tuple.GetInt("line", -1);
             if (line == -1)
             {
-                line = (int)tuple.GetHexValue("line");
+                line = (int)tuple.GetULong("line");
                 if (line == 0)
                     line = -1;
             }
@@ -43,7 +44,7 @@ public partial class GdbSession2 : GdbSession
                 continue;
 
             fileName = MapSourceFileName(fileName);
-            IEnumerable<MiValue> asmLines = tuple.GetValues("line_asm_insn");
+            IEnumerable<MiValue> asmLines = tuple.GetList("line_asm_insn");
             // A malformed instruction list fails the whole call rather than returning a partial
             // grouping.
             if (asmLines == null)
@@ -88,7 +89,7 @@ public partial class GdbSession2 : GdbSession
     /// </summary>
     public DisassembledInstruction[] GetLines(ulong address, int count)
     {
-        if (!ModeSettings.PreferDisassemble)
+        if (!VersionInfo.IsLldb)
             return GetDisassembly(address, count);
 
         return Disassemble(address, count);

@@ -13,19 +13,19 @@ public partial class GdbSession2 : GdbSession
         if (flavorUnsupported)
             flavor = "";
 
-        CommandResult result = p7("di -s 0x{0:x} -c {1} " + flavor, new object[] { addr, count });
-        if (result == null || !result.c || result.d == null)
+        CommandResult result = ExecuteCommandFormat("di -s 0x{0:x} -c {1} " + flavor, new object[] { addr, count });
+        if (result == null || !result.Succeeded || result.ConsoleOutput == null)
             return null;
 
         // Any output line mentioning "flavor" is taken as the target refusing Intel syntax; the
         // flag is remembered so later calls skip the option, and this call retries once without
         // it.
-        if (result.d.FirstOrDefault(s => s.Contains("flavor")) != null)
+        if (result.ConsoleOutput.FirstOrDefault(s => s.Contains("flavor")) != null)
         {
             flavorUnsupported = true;
             flavor = "";
-            result = p7("di -s 0x{0:x} -c {1} " + flavor, new object[] { addr, count });
-            if (result == null || !result.c || result.d == null)
+            result = ExecuteCommandFormat("di -s 0x{0:x} -c {1} " + flavor, new object[] { addr, count });
+            if (result == null || !result.Succeeded || result.ConsoleOutput == null)
                 return null;
         }
 
@@ -33,19 +33,19 @@ public partial class GdbSession2 : GdbSession
 
         string curgroup = null;
 
-        foreach (string s in result.d.SelectMany(s => s.Split('\n')))
+        foreach (string s in result.ConsoleOutput.SelectMany(s => s.Split('\n')))
         {
             // Lines with a backtick but no bracket are group headers; the group they name sticks
             // to every following instruction until the next header.
             if (s.Contains("`") && !s.Contains("["))
             {
-                RegexMatch m = ab.i.Match(s);
+                RegexMatch m = Patterns.FunctionHeader.Match(s);
                 if (m.Success)
                     curgroup = m.Groups[1].Value;
             }
             else
             {
-                RegexMatch m = ab.e.Match(s);
+                RegexMatch m = Patterns.InstructionLine.Match(s);
                 if (m.Success)
                 {
                     string addrText = m.Groups[2].Value;
@@ -62,17 +62,17 @@ public partial class GdbSession2 : GdbSession
                         var verboseDescription = m.Groups[4].ToString().Trim();
                         DisassembledInstruction instruction = new DisassembledInstruction
                         {
-                            a = startAddr,
-                            e = verboseDescription,
-                            g = curgroup,
-                            b = totalSize
+                            Address = startAddr,
+                            Text = verboseDescription,
+                            FunctionName = curgroup,
+                            Offset = totalSize
                         };
                         // Entries whose description does not match keep d and c unset.
                         m = outputPattern.Match(verboseDescription);
                         if (m.Success)
                         {
-                            instruction.d = m.Groups[1].ToString();
-                            instruction.c = m.Groups[2].ToString();
+                            instruction.Mnemonic = m.Groups[1].ToString();
+                            instruction.Operands = m.Groups[2].ToString();
                         }
                         ret.Add(instruction);
                     }

@@ -1,3 +1,4 @@
+using static MiOutput;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -5,21 +6,20 @@ using System.Text;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
 using MeldeTia;
-using EmbeddedFileSystemUtils;
 
 public partial class GdbSession2 : GdbSession
 {
 	private DisassembledInstruction[] GetDisassembly(ulong address, int count)
 	{
-		CommandResult result = RunGDBContinueCommand("x/{0}i 0x{1:x}", new object[] { count, address });
+		CommandResult result = ExecuteCommandFormat("x/{0}i 0x{1:x}", new object[] { count, address });
 		if (result == null)
 			return null;
 
 		// Stops one short of the last line because a joined message takes the following line;
 		// after a merge i is stepped back so the joined line is scanned again for another message.
-		for (int i = 0; i < result.Lines.Count - 1; i++)
+		for (int i = 0; i < result.ConsoleOutput.Count - 1; i++)
 		{
-			string line = result.Lines[i];
+			string line = result.ConsoleOutput[i];
 			int start = line.IndexOf("Reading in symbols for");
 			if (start != -1)
 			{
@@ -28,14 +28,14 @@ public partial class GdbSession2 : GdbSession
 				{
 					// Drops the progress text up to and including "..." and glues the next line
 					// on, since the message splits one instruction line in two.
-					result.Lines[i] = line.Substring(0, start) + line.Substring(end + 3).TrimStart (new char[]{'\r', '\n'}) + result.Lines[i + 1];
-					result.Lines.RemoveAt(i + 1);
+					result.ConsoleOutput[i] = line.Substring(0, start) + line.Substring(end + 3).TrimStart (new char[]{'\r', '\n'}) + result.ConsoleOutput[i + 1];
+					result.ConsoleOutput.RemoveAt(i + 1);
 					i--;
 				}
 			}
 		}
 		List<DisassembledInstruction> instructions = new List<DisassembledInstruction>();
-		foreach (string line in result.Lines)
+		foreach (string line in result.ConsoleOutput)
 		{
 			RegexMatch match = Patterns.DisassemblyLine.Match(line);
 			if (match.Success)
@@ -82,7 +82,7 @@ public partial class GdbSession2 : GdbSession
 		}
 
 		// An empty result counts as failure unless the output was cut short.
-		if (instructions.Count == 0 && !result.CutShort)
+		if (instructions.Count == 0 && result.Succeeded)
 			return null;
 		if (instructions.Count == 1 && string.IsNullOrEmpty (instructions[0].Text))
 			return null;
@@ -99,7 +99,7 @@ public partial class GdbSession2 : GdbSession
 	{
 		if (variable.IsSynthetic)
 			return null;
-		MiResponse response = RunMiCommand("-var-info-path-expression " + variable.Path, default(CommandOptions2));
+		MiResponse response = ExecuteDoneCommand("-var-info-path-expression " + variable.Name, default(CommandOptions2));
 		if (response == null)
 			return null;
 		return response.Results.GetString("path_expr");
@@ -107,7 +107,7 @@ public partial class GdbSession2 : GdbSession
 
 	public bool DisassemblyDisabled
 	{
-		get { return this.MyConfig.DisableDisassembly; }
-		set { this.MyConfig.DisableDisassembly = value; }
+		get { return this.Settings.DisableDisassembly; }
+		set { this.Settings.DisableDisassembly = value; }
 	}
 }

@@ -10,24 +10,24 @@ public partial class GdbSession2 : GdbSession
     {
         // Without target command support, or with no answer, an empty default TargetInfo is
         // returned.
-        if (!m_Backend.Features.SupportTargetCommand)
+        if (!Settings.Features.SupportTargetCommand)
             return default(TargetInfo);
 
-        CommandResult rslt = this.RunGdbCommand("info target", new object[0]);
-        if (rslt == null || rslt.answerStrings == null)
+        CommandResult rslt = this.ExecuteCommandFormat("info target", new object[0]);
+        if (rslt == null || rslt.ConsoleOutput == null)
             return default(TargetInfo);
 
         TargetInfo ret = new TargetInfo();
 
-        foreach(string line in rslt.answerStrings)
+        foreach(string line in rslt.ConsoleOutput)
         {
-            RegexMatch match = m_Regexes.regexTargetEntryPoint.Match(line);
+            RegexMatch match = Patterns.regexTargetEntryPoint.Match(line);
             // The first matching line wins for each field; later matches are ignored once a value
             // is set.
             if (match.Success && ret.symEntryPoint == null)
                 ret.symEntryPoint = match.Groups[1].ToString().Trim('\'', '\"', ' ', '\t');
 
-            match = m_Regexes.regexTargetProcessID.Match(line);
+            match = Patterns.regexTargetProcessID.Match(line);
             if (match.Success && ret.nProcessID == 0)
             {
                 string pid = match.Groups[1].ToString();
@@ -41,7 +41,7 @@ public partial class GdbSession2 : GdbSession
                 int.TryParse(pid, out ret.nProcessID);
             }
 
-            match = m_Regexes.regexTargetEntryPointAddr.Match(line);
+            match = Patterns.regexTargetEntryPointAddr.Match(line);
             if (match.Success && ret.nEntryPointAddr == 0)
                 KeyValueSplitter.ParseULong(match.Groups[1].Value, out ret.nEntryPointAddr);
         }

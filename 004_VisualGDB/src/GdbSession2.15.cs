@@ -4,10 +4,10 @@ public partial class GdbSession2 : GdbSession
 {
     private void SetStepIntoBreakpoint()
     {
-        if (this.Mode == BreakpointMode.a)
+        if (this.Mode == BreakpointMode.FakeLoading)
             return;
 
-        string sValueToStepInto = this.p5.StepIntoNewInstanceEntry;
+        string sValueToStepInto = this.Settings.StepIntoNewInstanceEntry;
         if (sValueToStepInto == null || sValueToStepInto.Length <= 0)
             return;
 
@@ -21,7 +21,7 @@ public partial class GdbSession2 : GdbSession
         // failure just like null.
         if (this.cachedEntry == null || !this.cachedEntry.HasLocations)
         {
-            OnAsyncRecord("Warning: could not set a breakpoint on " + sValueToStepInto + ". 'Step into new instance' will not work.", true, GdbStreamKind.d, null, DateTime.MinValue);
+            WriteLog("Warning: could not set a breakpoint on " + sValueToStepInto + ". 'Step into new instance' will not work.", true, GdbStreamKind.Warning, null, DateTime.MinValue);
             if (this.cachedEntry != null)
             {
                 // Deleting the unresolved breakpoint and clearing the cache lets a later call
@@ -32,6 +32,6 @@ public partial class GdbSession2 : GdbSession
             return;
         }
 
-        this.a8 += new BreakpointChangeHandler(this.WalkFrames);
+        this.StopPrepared += new BreakpointChangeHandler(this.WalkFrames);
     }
 }

@@ -1,3 +1,4 @@
+using static MiOutput;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,8 +8,8 @@ public partial class GdbSession2 : GdbSession
 {
     void WalkFrames(ResponseSession a, StopContext b)
     {
-        MiResponse ak = b.a;
-        if (ak == null || ak.a == null)
+        MiResponse ak = b.Notification;
+        if (ak == null || ak.Results == null)
             return;
 
         if (cachedEntry == null || !cachedEntry.HasLocations)
@@ -17,14 +18,14 @@ public partial class GdbSession2 : GdbSession
         bool am;
         // A stop reported with the temporary breakpoint's own number matches without checking the
         // frame address.
-        if (b.i == cachedEntry.Number)
+        if (b.Number == cachedEntry.Number)
             am = true;
         else
         {
-            ulong bj = ak.a.i("frame.addr");
+            ulong bj = ak.Results.GetULong("frame.addr");
             ulong[] by = cachedEntry.FilteredLocations
-                .Select<BreakpointManager.AddressRange, ulong>(DelegateCache.ItemNameSelector.f)
-                .Where<ulong>(DelegateCache.ItemNameSelector.d)
+                .Select(location => location.Address)
+                .Where(address => address != 0)
                 .ToArray();
             // The frame address has its lowest bit cleared before matching, so an address with bit
             // 0 set (e.g. 0x08000101) matches a location at 0x08000100; a zero address never
@@ -37,7 +38,7 @@ public partial class GdbSession2 : GdbSession
 
         foreach (var dh in cachedEntry.FilteredLocations)
         {
-            List<BreakpointManager.Breakpoint2> dt = Options.GetBreakpointsForAddress(dh.s);
+            List<BreakpointManager.Breakpoint2> dt = Options.GetBreakpointsForAddress(dh.Address);
             if (dt == null || dt.Count == 0)
                 continue;
             // If any location address is shared with another breakpoint, or held by a different
@@ -46,19 +47,18 @@ public partial class GdbSession2 : GdbSession
                 return;
         }
 
-        var w = ItemEventArgs.h(b.c.b, GDBController.KnownStopReason.EntryPoint);
-        w.b = ak;
-        w.d = cachedEntry;
-        b.b = GDBController.KnownStopReason.EntryPoint;
-        ExamineMemoryWithX(w);
+        var w = ItemEventArgs.Create(b.Thread.Id, GDBController.KnownStopReason.EntryPoint);
+        w.Notification = ak;
+        w.Extra = cachedEntry;
+        b.Reason = GDBController.KnownStopReason.EntryPoint;
+        SetStopEvent(w);
     }
 
     protected override void OnStateCleared(ExecutionState2 a)
     {
-        if (!ga && !base.e2)
+        if (EntryPointReached)
         { var ak = Interlocked.Exchange(ref cachedEntry, null); if (ak != null) Options.DeleteBreakpoint(ak); }
         base.OnStateCleared(a);
-        Limits.d();
     }
 
     public virtual void OnNavigating(int b, ref string a)

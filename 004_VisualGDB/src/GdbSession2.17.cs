@@ -30,7 +30,7 @@ public partial class GdbSession2 : GdbSession
         if (HasPendingResume())
             o.BeginCheck(this, e.ThreadId);
         else
-            o.OnStopped(this, e.ThreadId, e.StopReason, context.Index);
+            o.OnStopped(this, e.ThreadId, e.Reason, context.Number);
     }
 
     public static string TrimTrailingQuote(string text)
@@ -53,8 +53,8 @@ public partial class GdbSession2 : GdbSession
 
     public bool IsCompleted
     {
-        get { return t; }
-        private set { t = value; }
+        get { return isCompleted; }
+        private set { isCompleted = value; }
     }
 
     public virtual bool IsEnabled
@@ -73,7 +73,7 @@ public partial class GdbSession2 : GdbSession
         // none are enabled, this returns null, which a using statement accepts.
         if (StringComparer.InvariantCultureIgnoreCase.Compare(GetGdbSetting("breakpoint always-inserted"), "on") == 0)
         {
-            BreakpointManager.Breakpoint2[] enabledBreakpoints = DataExtensions.ArrayWhere<BreakpointManager.Breakpoint2>(Options.GetBreakpoints(true), DelegateCache.ItemNameSelector.IsEnabled);
+            BreakpointManager.Breakpoint2[] enabledBreakpoints = DataExtensions.ArrayWhere<BreakpointManager.Breakpoint2>(Options.GetBreakpoints(true), breakpoint => breakpoint.IsEnabled);
             if (!DataExtensions.IsNullOrEmpty<BreakpointManager.Breakpoint2>(enabledBreakpoints))
                 return Options.DisableBreakpoints(enabledBreakpoints);
         }
@@ -130,30 +130,30 @@ public partial class GdbSession2 : GdbSession
     {
         // Sends nothing when the cached state already matches. The cache changes only after the
         // option is sent.
-        if (i4 == enabled)
+        if (backtracePastMain == enabled)
             return;
         SetGdbOption("backtrace past-main", enabled ? "on" : "off");
-        i4 = enabled;
+        backtracePastMain = enabled;
     }
 
     private void ReleaseCommandOptions()
     {
-        lock (v2)
+        lock (LastResult)
         {
             // Only the recorded owning thread clears the options.
-            if (k4 == Thread.CurrentThread.ManagedThreadId)
+            if (lockOwnerThreadId == Thread.CurrentThread.ManagedThreadId)
             {
-                j2 = default(CommandOptions2);
-                k4 = -1;
+                activeContext = default(CommandOptions2);
+                lockOwnerThreadId = -1;
             }
         }
     }
 
     public partial class BreakpointManager
     {
-        private GdbSession2 session;
-        private PendingBreakpointCommand pendingCommand;
-        private BreakpointsChangedHandler breakpointsChangedHandler;
+        private GdbSession2 Owner;
+        private PendingBreakpointCommand activeScope;
+        private BreakpointsChangedHandler breakpointsChanged;
         private bool updating;
         private Action<BreakpointRequest, Breakpoint2> breakpointCreated;
         private EventHandler<BreakpointChangedEventArgs> breakpointChanged;
@@ -166,9 +166,9 @@ public partial class GdbSession2 : GdbSession
             return new PendingBreakpointCommand(this, command);
         }
 
-        public BreakpointListenerBase SelectedItem
+        public BreakpointListenerBase LibraryTable
         {
-            get { return x1; }
+            get { return sharedLibraryTracker; }
         }
     }
 }

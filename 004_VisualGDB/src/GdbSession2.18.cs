@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using MeldeTia.Tools;
 using VisualGDBExtensibility;
+using static MiOutput;
 
 public partial class GdbSession2 : GdbSession
 {
@@ -64,8 +65,8 @@ public partial class GdbSession2 : GdbSession
         {
             Owner = owner;
 
-            Owner.AfterConsoleOutput += OnGdbOutput;
-            ((ResponseSession)Owner).BeforeStopListeners += OnStopped;
+            Owner.LogWritten += OnGdbOutput;
+            ((ResponseSession)Owner).StopPreparing += OnStopped;
         }
 
         /// <summary>
@@ -78,8 +79,8 @@ public partial class GdbSession2 : GdbSession
             UpdateContext update = new UpdateContext();
             update.manager = this;
             update.target = session;
-            MiResponse frameLocation = context.Response;
-            InferiorContext inferior = context.Inferior;
+            MiResponse frameLocation = context.Notification;
+            InferiorContext inferior = context.Session;
             GDBController.KnownStopReason stopReason = context.Reason;
             // The pending library list is copied and cleared here, so each load or unload notice
             // is processed by exactly one stop.
@@ -92,32 +93,32 @@ public partial class GdbSession2 : GdbSession
             if (stopCounter == 1 || stopReason == GDBController.KnownStopReason.SharedLibraryEvent)
             {
                 PendingUpdate pending = new PendingUpdate { context = update };
-                bool noBreakpoint = context.BreakpointNumber == -1;
-                pending.completion = inferior.CreateCompletion(noBreakpoint);
+                bool noBreakpoint = context.Number == -1;
+                pending.completion = inferior.CreateHold(noBreakpoint);
                 new Thread(pending.Apply).Start();
             }
             else if (update.updates.Length != 0)
             {
-                new Thread(new DeferredUpdate { context = update, completion = inferior.CreateCompletion(false) }.Apply).Start();
+                new Thread(new DeferredUpdate { context = update, completion = inferior.CreateHold(false) }.Apply).Start();
             }
 
             sharedLibraryTracker.StartLoad(inferior, Owner);
 
             int bpNumber = -1;
 
-            if (stopReason == GDBController.KnownStopReason.BreakpointHit && frameLocation != null && frameLocation.Tuple != null)
-                bpNumber = context.BreakpointNumber;
-            else if (stopReason == GDBController.KnownStopReason.DataBreakpoint && frameLocation != null && frameLocation.Tuple != null)
+            if (stopReason == GDBController.KnownStopReason.Breakpoint && frameLocation != null && frameLocation.Results != null)
+                bpNumber = context.Number;
+            else if (stopReason == GDBController.KnownStopReason.DataBreakpoint && frameLocation != null && frameLocation.Results != null)
             {
-                if (frameLocation?.Tuple?.OtherNodes != null)
+                if (frameLocation?.Results != null)
                 {
-                    foreach (KeyValuePair<string, MiValue> pair in frameLocation.Tuple.OtherNodes)
+                    foreach (MiInstruction pair in frameLocation.Results.Items)
                     {
-                        if (pair.Key.EndsWith("pt"))
+                        if (pair.Name.EndsWith("pt"))
                         {
-                            if ((pair.Value as MiTuple)?.OtherNodes?.ContainsKey("number") ?? false)
+                            if ((pair.Value as MiTuple)?["number"] != null)
                             {
-                                bpNumber = ((MiTuple)pair.Value).GetInt32("number", -1);
+                                bpNumber = ((MiTuple)pair.Value).GetInt("number", -1);
                                 break;
                             }
                         }
@@ -133,7 +134,7 @@ public partial class GdbSession2 : GdbSession
             if (bpNumber == -1 && stopReason == GDBController.KnownStopReason.SignalReceived && Owner.UseUserDefinedBreakpointsOnly)
             {
                 ulong pc;
-                if (frameLocation?.Tuple != null && frameLocation.Tuple.GetUI64("frame.addr", out pc))
+                if (frameLocation?.Results != null && frameLocation.Results.TryGetULong("frame.addr", out pc))
                 {
                     lock (breakpoints)
                     {
@@ -155,13 +156,13 @@ public partial class GdbSession2 : GdbSession
             {
                 BreakpointUpdateContext bpContext = new BreakpointUpdateContext();
                 bpContext.context = update;
-                context.BreakpointNumber = bpNumber;
+                context.Number = bpNumber;
                 bpContext.breakpoint = null;
 
                 lock (breakpoints)
                 {
                     breakpoints.TryGetValue(bpNumber, out bpContext.breakpoint);
-                    string disposition = frameLocation?.FindMember("disp")?.AsString();
+                    string disposition = frameLocation?.GetValue("disp")?.AsString();
                     if (bpContext.breakpoint != null)
                     {
                         if (bpContext.breakpoint.IsTemporary || disposition == "del")
@@ -196,17 +197,17 @@ public partial class GdbSession2 : GdbSession
                 // context.Breakpoint. The worker decides later whether the stop stays visible.
                 if (bpContext.breakpoint.RequiresRefresh(bpContext.context.forced))
                 {
-                    new Thread(new NestedUpdateContext { updateContext = bpContext, completion = inferior.CreateCompletion(false) }.Run).Start();
+                    new Thread(new NestedUpdateContext { updateContext = bpContext, completion = inferior.CreateHold(false) }.Run).Start();
                     return;
                 }
 
                 if (bpContext.breakpoint.Status != BreakpointStatus.Normal)
                 {
-                    new Thread(new ManualStopUpdate { updateContext = bpContext, completion = inferior.CreateCompletion(false) }.Run).Start();
+                    new Thread(new ManualStopUpdate { updateContext = bpContext, completion = inferior.CreateHold(false) }.Run).Start();
                     return;
                 }
 
-                context.Breakpoint = bpContext.breakpoint;
+                context.Extra = bpContext.breakpoint;
             }
         }
 
@@ -224,12 +225,12 @@ public partial class GdbSession2 : GdbSession
                 {
                     foreach (BreakpointUpdate library in updates)
                     {
-                        if (library.Loaded && library.LibraryPath != null)
+                        if (library.IsLoaded && library.Path != null)
                         {
-                            if (filter.ShouldLoadSymbols(library.LibraryPath))
-                                Owner.ExecuteConsoleCommand("sharedlibrary {0}", new object[] { library.LibraryPath.Replace("\\", "\\\\") });
+                            if (filter.ShouldLoadSymbols(library.Path))
+                                Owner.ExecuteCommandFormat("sharedlibrary {0}", new object[] { library.Path.Replace("\\", "\\\\") });
                             else
-                                Owner.LogMessage(GdbStreamKind.Log, "Skipping symbol loading for " + library.LibraryPath + " due to project configuration...");
+                                Owner.WriteLogEntry(GdbStreamKind.Log, "Skipping symbol loading for " + library.Path + " due to project configuration...");
                         }
                     }
                 }
@@ -271,10 +272,10 @@ public partial class GdbSession2 : GdbSession
         List<Breakpoint2> LoadBreakpointsFromGdb()
         {
             List<Breakpoint2> list = new List<Breakpoint2>();
-            if (Owner.Configuration.Features.ReliableBreakpointNotifications)
+            if (Owner.Settings.Features.ReliableBreakpointNotifications)
                 return list;
 
-            MiResponse result = Owner.ExecuteCommand("-break-list", default(CommandOptions2));
+            MiResponse result = Owner.ExecuteDoneCommand("-break-list", default(CommandOptions2));
             if (result == null)
                 return list;
 
@@ -282,12 +283,12 @@ public partial class GdbSession2 : GdbSession
 
             // Two table layouts are accepted: BreakpointTable.body as a list, or the bkpt entries
             // placed directly inside BreakpointTable as a tuple.
-            MiValue body = result.FindMember("BreakpointTable.body");
+            MiValue body = result.GetValue("BreakpointTable.body");
             if (body is MiList)
                 bkpts = ((MiList)body).Items;
             else if (body == null)
             {
-                body = result.FindMember("BreakpointTable");
+                body = result.GetValue("BreakpointTable");
                 if (body is MiTuple)
                     bkpts = ((MiTuple)body).Items;
             }
@@ -362,7 +363,7 @@ public partial class GdbSession2 : GdbSession
 
         public Breakpoint2 SetBreakpoint(string location, int line, string condition, bool allowRetry = true, bool isCatchpoint = false)
         {
-            using (CompletionHandle consoleHandle = Owner.EnterConsole(Owner.RequireConsoleLock))
+            using (CompletionHandle consoleHandle = Owner.TryAcquireSession(Owner.AsyncSupportsBreakpoints))
             {
                 int retryCount = 0;
                 // Fallback chain: the path as given, then the path translated by the owner, then
@@ -401,10 +402,10 @@ public partial class GdbSession2 : GdbSession
                         // manager.
                         if (!warnedShortNames && bp != null && bp.HasLocations)
                         {
-                            Owner.OnAsyncRecord("Warning: your GDB did not accept a breakpoint in " + translatedPath + ", but accepted it using the name-only syntax (" + Path.GetFileName(translatedPath) + "). ", true, GdbStreamKind.Warning, null, DateTime.MinValue);
-                            Owner.OnAsyncRecord(ProductName + " will now use short file names instead of full paths to set breakpoints.", true, GdbStreamKind.Warning, null, DateTime.MinValue);
-                            Owner.OnAsyncRecord("This might cause strange bugs if you have multiple files with the same name in different directories.", true, GdbStreamKind.Warning, null, DateTime.MinValue);
-                            Owner.OnAsyncRecord("Please consider updating the GDB executable in your toolchain/system.", true, GdbStreamKind.Warning, null, DateTime.MinValue);
+                            Owner.WriteLog("Warning: your GDB did not accept a breakpoint in " + translatedPath + ", but accepted it using the name-only syntax (" + Path.GetFileName(translatedPath) + "). ", true, GdbStreamKind.Warning, null, DateTime.MinValue);
+                            Owner.WriteLog(ProductName + " will now use short file names instead of full paths to set breakpoints.", true, GdbStreamKind.Warning, null, DateTime.MinValue);
+                            Owner.WriteLog("This might cause strange bugs if you have multiple files with the same name in different directories.", true, GdbStreamKind.Warning, null, DateTime.MinValue);
+                            Owner.WriteLog("Please consider updating the GDB executable in your toolchain/system.", true, GdbStreamKind.Warning, null, DateTime.MinValue);
                             warnedShortNames = true;
                         }
                         return bp;
@@ -420,7 +421,7 @@ public partial class GdbSession2 : GdbSession
                     else
                     {
                         //As a last resort try to set the breakpoint using the file name alone
-                        if (retryCount == 0 && Owner.Configuration.UseRelativePathsOnly)
+                        if (retryCount == 0 && Owner.Settings.UseRelativePathsOnly)
                         {
                             translatedPath = PathUtil2.ToFullPath(location);
                             if (bp != null)
@@ -448,7 +449,7 @@ public partial class GdbSession2 : GdbSession
             bp.IgnoreCount = count;
             bp.SkipMode = mode;
 
-            using (Owner.EnterConsole(Owner.RequireConsoleLock))
+            using (Owner.TryAcquireSession(Owner.AsyncSupportsBreakpoints))
                 bp.ApplySkipCount(Owner);
 
             return true;
@@ -459,7 +460,7 @@ public partial class GdbSession2 : GdbSession
             if (breakpoints == null || breakpoints.Count <= 0 || breakpointsChanged == null)
                 return;
 
-            using (CompletionHandle handle = Owner.AcquireConsoleLock(lockConsole))
+            using (CompletionHandle handle = Owner.TryAcquireSession(lockConsole))
                 breakpointsChanged.Invoke(breakpoints, handle, true);
         }
 
@@ -476,13 +477,13 @@ public partial class GdbSession2 : GdbSession
                 return;
             }
 
-            using (Owner.EnterConsole(false))
+            using (Owner.TryAcquireSession(false))
             {
                 SharedLibraryCollector collector = new SharedLibraryCollector();
                 collector.collected = new List<Breakpoint2>();
                 BreakpointsChangedHandler handler = collector.OnBreakpointsUpdated;
                 Owner.Options.BreakpointsUpdated += handler;
-                Owner.ExecuteConsoleCommand("sharedlibrary", new object[0]);
+                Owner.ExecuteCommandFormat("sharedlibrary", new object[0]);
                 Owner.Options.BreakpointsUpdated -= handler;
 
                 updated = Owner.Options.LoadBreakpointsFromGdb();
@@ -500,7 +501,7 @@ public partial class GdbSession2 : GdbSession
         /// </summary>
         public void MoveBreakpoint(Breakpoint2 breakpoint, string newFile, List<Breakpoint2> changedBreakpoints)
         {
-            if (breakpoint == null || breakpoint.Request2.Kind != BreakpointKind.Normal)
+            if (breakpoint == null || breakpoint.Request2.Kind != BreakpointKind.FileLine)
                 throw new ArgumentException("The specified breakpoint cannot be moved.");
 
             Breakpoint3 bp = breakpoint as Breakpoint3;
@@ -526,7 +527,7 @@ public partial class GdbSession2 : GdbSession
                 // later in one batch.
                 if (changedBreakpoints == null)
                 {
-                    using (CompletionHandle handle = Owner.AcquireConsoleLock(true))
+                    using (CompletionHandle handle = Owner.TryAcquireSession(true))
                         breakpointsChanged.Invoke(new List<Breakpoint2> { breakpoint }, handle, true);
                 }
                 else
@@ -582,16 +583,16 @@ public partial class GdbSession2 : GdbSession
                     bkpt = mnode.Value as MiTuple;
                     if (bkpt != null)
                     {
-                        n = bkpt.GetInt32("number", -1);
+                        n = bkpt.GetInt("number", -1);
                         if (n != -1)
                         {
                             ulong addr;
                             // An all-ones address is treated as "no address", like an unresolved
                             // pending breakpoint.
-                            if (bkpt.GetUI64("addr", out addr) && addr != ulong.MaxValue)
+                            if (bkpt.TryGetULong("addr", out addr) && addr != ulong.MaxValue)
                                 return new[] { new BreakpointLocation(addr, bkpt) };
 
-                            if (bkpt.GetText("addr") == "<MULTIPLE>")
+                            if (bkpt.GetString("addr") == "<MULTIPLE>")
                             {
                                 var result = new List<BreakpointLocation>();
                                 i++;
@@ -606,7 +607,7 @@ public partial class GdbSession2 : GdbSession
                                         break;
                                     }
                                     MiTuple addrNode = nextNode.Value as MiTuple;
-                                    if (addrNode != null && addrNode.GetUI64("addr", out addr))
+                                    if (addrNode != null && addrNode.TryGetULong("addr", out addr))
                                         result.Add(new BreakpointLocation(addr, addrNode));
                                     i++;
                                 }
@@ -614,8 +615,8 @@ public partial class GdbSession2 : GdbSession
                                 if (result.Count == 0)
                                 {
                                     //Process nested subnodes
-                                    foreach (var subnode in bkpt.GetMemberList("locations").EnsureNotNull().OfType<MiTuple>())
-                                        if (subnode.GetUI64("addr", out addr))
+                                    foreach (var subnode in bkpt.GetList("locations").EnsureNotNull().OfType<MiTuple>())
+                                        if (subnode.TryGetULong("addr", out addr))
                                             result.Add(new BreakpointLocation(addr, subnode));
                                 }
 
@@ -623,9 +624,9 @@ public partial class GdbSession2 : GdbSession
                                     return result.ToArray();
                             }
 
-                            if (bkpt.GetText("type")?.Contains("watchpoint") ?? false)
+                            if (bkpt.GetString("type")?.Contains("watchpoint") ?? false)
                             {
-                                var what = bkpt.GetText("what");
+                                var what = bkpt.GetString("what");
                                 if (what?.StartsWith("*") == true && GDBController.GDBWorkaroundDatabase.ParseAddr(what.Substring(1), out addr))
                                     return new[] { new BreakpointLocation(addr, null) };
                             }
@@ -644,21 +645,21 @@ public partial class GdbSession2 : GdbSession
 
         static RawSourceLocation ToSourceLocation(MiTuple tuple)
         {
-            string f = tuple.GetText("fullname");
-            int l = tuple.GetInt32("line", -1);
+            string f = tuple.GetString("fullname");
+            int l = tuple.GetInt("line", -1);
             return new RawSourceLocation(f, l);
         }
 
         Breakpoint2 CreateBreakpoint(BreakpointRequest bpParams, string condition = null)
         {
             // The limit counts only tracked breakpoints. Zero or less means no limit.
-            if (Owner.Configuration.MaxBreakpointLimit > 0 && breakpoints.Count >= Owner.Configuration.MaxBreakpointLimit)
+            if (Owner.Settings.MaxBreakpointLimit > 0 && breakpoints.Count >= Owner.Settings.MaxBreakpointLimit)
                 throw new Exception("User-defined breakpoint limit exceeded. Please remove some breakpoints or adjust the limit via Advanced GDB Settings page.");
 
-            if (!((ResponseSession)Owner).IsRunning)
+            if (!Owner.IsAccepting)
                 throw new OperationCanceledException();
 
-            using (Owner.EnterConsole(Owner.RequireConsoleLock))
+            using (Owner.TryAcquireSession(Owner.AsyncSupportsBreakpoints))
             {
                 // expandState records whether this GDB accepts the pending-breakpoint option. Once
                 // false, it is never sent again.
@@ -672,18 +673,18 @@ public partial class GdbSession2 : GdbSession
                 if (pending != null)
                     result = pending.GetResult();
                 else
-                    result = Owner.WaitForResponse(Owner.SendCommandAsync(bpParams.CommandText, default(CommandOptions2)), true, false);
+                    result = Owner.ParseResult(Owner.ExecuteMi(bpParams.CommandText, default(CommandOptions2)), true, false);
 
-                if (Owner.expandState.Value && result != null && result.Status == "error" && result.Tuple != null)
+                if (Owner.expandState.Value && result != null && result.RecordClass == "error" && result.Results != null)
                 {
-                    string m = result.Tuple.GetText("msg");
+                    string m = result.Results.GetString("msg");
                     // An older GDB rejected the pending option. The flag is turned off for the
                     // whole session and the command is resent without it.
                     if (m != null && m.Contains("Unknown option") && bpParams.Pending)
                     {
                         Owner.expandState.Value = false;
                         bpParams.Pending = false;
-                        result = Owner.WaitForResponse(Owner.SendCommandAsync(bpParams.CommandText, default(CommandOptions2)), true, false);
+                        result = Owner.ParseResult(Owner.ExecuteMi(bpParams.CommandText, default(CommandOptions2)), true, false);
                     }
                 }
 
@@ -692,20 +693,20 @@ public partial class GdbSession2 : GdbSession
 
                 // Both "done" and "breakpoint-created" mean success here. A missing result tuple
                 // is treated as failure.
-                if (result.Status != "done" && result.Status != "breakpoint-created" || result.Tuple == null)
+                if (result.RecordClass != "done" && result.RecordClass != "breakpoint-created" || result.Results == null)
                     throw new ThrowingGdbOutputException("Failed to create a breakpoint", result);
 
                 Breakpoint3 bp;
                 if (bpParams.IsWatch)
                 {
                     MiTuple node = null;
-                    if (result?.Tuple?.OtherNodes != null)
+                    if (result?.Results != null)
                     {
-                        foreach (KeyValuePair<string, MiValue> pair in result.Tuple.OtherNodes)
+                        foreach (MiInstruction pair in result.Results.Items)
                         {
-                            if (pair.Key.EndsWith("pt"))
+                            if (pair.Name.EndsWith("pt"))
                             {
-                                if ((pair.Value as MiTuple)?.OtherNodes?.ContainsKey("number") ?? false)
+                                if ((pair.Value as MiTuple)?["number"] != null)
                                     node = (MiTuple)pair.Value;
                             }
                         }
@@ -714,14 +715,14 @@ public partial class GdbSession2 : GdbSession
                     if (node == null)
                         throw new Exception("Data breakpoint command did not return a 'hw-awpt' parameter");
 
-                    int n = node.GetInt32("number", -1);
+                    int n = node.GetInt("number", -1);
                     if (n == -1)
                         throw new Exception("Data breakpoint command did not return a breakpoint number");
 
                     BreakpointLocation[] addrList = null;
 
                     ulong addr;
-                    var exp = node.GetText("exp");
+                    var exp = node.GetString("exp");
                     // Only a literal *0x… expression gives a known address. For example, "*0x1000"
                     // gives 0x1000. Other expressions leave the locations unknown.
                     if (exp != null && exp.StartsWith("*0x") && ulong.TryParse(exp.Substring(3), NumberStyles.HexNumber, null, out addr))
@@ -734,7 +735,7 @@ public partial class GdbSession2 : GdbSession
                     int i = 0;
                     MiTuple bkpt;
                     int n;
-                    var addrList = ParseBreakpointLocations(result.Tuple.Items, ref i, out bkpt, out n);
+                    var addrList = ParseBreakpointLocations(result.Results.Items, ref i, out bkpt, out n);
                     if (bkpt == null || n == -1)
                         throw new Exception("The breakpoint command did not return a breakpoint number");
 
@@ -743,12 +744,12 @@ public partial class GdbSession2 : GdbSession
                     // recursive call cannot loop because Hardware is now true.
                     if (!bpParams.Hardware && AnyFilterMatches(addrList))
                     {
-                        Owner.SendCommandAsync(string.Format("-break-delete {0}", n), default(CommandOptions2));
+                        Owner.ExecuteMi(string.Format("-break-delete {0}", n), default(CommandOptions2));
                         bpParams.Hardware = true;
                         return CreateBreakpoint(bpParams, condition);
                     }
 
-                    bp = new Breakpoint3(this, n, addrList, bpParams, condition, bkpt.GetText("enabled") != "n");
+                    bp = new Breakpoint3(this, n, addrList, bpParams, condition, bkpt.GetString("enabled") != "n");
                 }
 
                 // The breakpoint is registered before BreakpointCreated fires, so handlers can
@@ -858,7 +859,7 @@ public partial class GdbSession2 : GdbSession
             if (string.IsNullOrEmpty(id?.Trim()))
                 throw new Exception("Invalid breakpoint ID");
 
-            if (Owner.WaitForResponse(Owner.SendFormattedCommand(Owner.RequireConsoleLock, "-break-{0}able {1}", new object[] { enable ? "en" : "dis", id }), true, false)?.Status != "done")
+            if (Owner.ParseResult(Owner.ExecuteFormattedHeld(Owner.AsyncSupportsBreakpoints, "-break-{0}able {1}", new object[] { enable ? "en" : "dis", id }), true, false)?.RecordClass != "done")
                 return false;
 
             return true;
@@ -871,7 +872,7 @@ public partial class GdbSession2 : GdbSession
             // Numbers are space-separated because -break-disable takes several at once. Disposing
             // the result re-enables them.
             scope.numbers = string.Join(" ", bps.ArraySelect(p => p.Number.ToString()));
-            Owner.ExecuteCommand("-break-disable " + scope.numbers, default(CommandOptions2));
+            Owner.ExecuteDoneCommand("-break-disable " + scope.numbers, default(CommandOptions2));
             return new ActionDisposable(scope.Reenable);
         }
 
@@ -880,11 +881,11 @@ public partial class GdbSession2 : GdbSession
             if (Owner.FakeLoadingMode)
                 return true;
 
-            MiResponse result = Owner.WaitForResponse(Owner.SendFormattedCommand(Owner.RequireConsoleLock, "-break-delete {0}", new object[] { b.Number }), true, false);
+            MiResponse result = Owner.ParseResult(Owner.ExecuteFormattedHeld(Owner.AsyncSupportsBreakpoints, "-break-delete {0}", new object[] { b.Number }), true, false);
 
             if (result == null)
                 return false;
-            if (result.Status != "done")
+            if (result.RecordClass != "done")
                 return false;
 
             // The breakpoint is removed from the table only after GDB confirms the deletion. On

@@ -26,7 +26,7 @@ public partial class GdbSession2 : GdbSession
 					int index = 0;
 					MiOutput.MiTuple details;
 					int count;
-					BreakpointLocation[] newLocations = ParseBreakpointLocations(info.c, ref index, out details, out count);
+					BreakpointLocation[] newLocations = ParseBreakpointLocations(info.Items, ref index, out details, out count);
 					if (breakpoint.UpdateLocations(newLocations))
 						breakpointsChanged?.Invoke(new List<Breakpoint2> { breakpoint }, null, false);
 				}
@@ -45,27 +45,27 @@ public partial class GdbSession2 : GdbSession
 					numbers.Append(" " + breakpoint.Number.ToString());
 			}
 			if (numbers.Length != 0)
-				Owner.ka(string.Format("-break-enable{0}", numbers), default(CommandOptions2));
+				Owner.ExecuteMi(string.Format("-break-enable{0}", numbers), default(CommandOptions2));
 		}
 
 		public string GetSourceFullName(Breakpoint2 breakpoint)
 		{
 			if (!(breakpoint is Breakpoint3))
 				return null;
-			MiOutput.MiResponse response = Owner.r(Owner.ka(string.Format("-break-info {0}", breakpoint.Number), default(CommandOptions2)), true, false);
+			MiOutput.MiResponse response = Owner.ParseResult(Owner.ExecuteMi(string.Format("-break-info {0}", breakpoint.Number), default(CommandOptions2)), true, false);
 			if (response == null)
 				return null;
 			System.Collections.IEnumerable entries = null;
 			// The breakpoint table arrives either as a tuple holding a "body" list or, in other
 			// output shapes, as a bare tuple of entries. Both are handled.
-			MiOutput.MiValue table = response.d("BreakpointTable.body");
+			MiOutput.MiValue table = response.GetValue("BreakpointTable.body");
 			if (table is MiOutput.MiList)
-				entries = (table as MiOutput.MiList).a;
+				entries = (table as MiOutput.MiList).Items;
 			else if (table == null)
 			{
-				table = response.d("BreakpointTable");
+				table = response.GetValue("BreakpointTable");
 				if (table is MiOutput.MiTuple)
-					entries = (table as MiOutput.MiTuple).c;
+					entries = (table as MiOutput.MiTuple).Items;
 			}
 			if (entries != null)
 			{
@@ -73,19 +73,19 @@ public partial class GdbSession2 : GdbSession
 				{
 					MiOutput.MiTuple info = null;
 					if (entry is MiOutput.MiInstruction)
-						info = (entry as MiOutput.MiInstruction).a as MiOutput.MiTuple;
+						info = (entry as MiOutput.MiInstruction).Value as MiOutput.MiTuple;
 					else
 						info = entry as MiOutput.MiTuple;
 					if (info != null)
 					{
-						string fullName = info.b("fullname");
+						string fullName = info.GetString("fullname");
 						if (fullName != null)
 							return fullName;
 						// When the breakpoint has no top-level fullname, the first location with
 						// an absolute path beginning with "/" is used.
-						foreach (MiOutput.MiInstruction location in ((IEnumerable<MiOutput.MiInstruction>)info.d("locations")).EnsureNotNull())
+						foreach (MiOutput.MiInstruction location in ((IEnumerable<MiOutput.MiInstruction>)info.GetResultList("locations")).EnsureNotNull())
 						{
-							string path = (location.a as MiOutput.MiTuple)?.b("fullname");
+							string path = (location.Value as MiOutput.MiTuple)?.GetString("fullname");
 							if (path != null && path.StartsWith("/"))
 								return path;
 						}
@@ -97,7 +97,7 @@ public partial class GdbSession2 : GdbSession
 
 		private Breakpoint3 CreateCatchpoint(string request)
 		{
-			using (Owner.d6(Owner.m7))
+			using (Owner.TryAcquireSession(Owner.AsyncSupportsBreakpoints))
 			{
 				// Returns -1 when the back end refuses the catchpoint. Callers then get null and
 				// store nothing.
@@ -121,7 +121,7 @@ public partial class GdbSession2 : GdbSession
 			// text.
 			catchpoints.SyncSyscalls(this, ref catchpoints.syscallCatchpoints,
 				summary.Syscalls.EnsureNotNull().Select(s => "syscall " + s).Concat((summary.CXXCatchpoints?.Select(c => c.Request)).EnsureNotNull()));
-			u2 = summary;
+			catchpointSummary = summary;
 		}
 
 		public void InterceptStepCommand(ResponseSession session, ref string command, ref bool changed)
@@ -158,7 +158,7 @@ public partial class GdbSession2 : GdbSession
 
 		public CatchpointSummary LastCatchpointSummary
 		{
-			get { return u2; }
+			get { return catchpointSummary; }
 		}
 
 		public class BreakpointChangedEventArgs : EventArgs
@@ -357,7 +357,7 @@ public partial class GdbSession2 : GdbSession
 					// load may have finished in between.
 					if (!loaded || dirty)
 					{
-						var stream = context.b_2(false);
+						var stream = context.CreateHold(false);
 						var th = new Thread(() =>
 						{
 							if (!loaded || dirty)
@@ -379,7 +379,7 @@ public partial class GdbSession2 : GdbSession
 					dirty = false;
 					var List = session.ListModules();
 					if (List != null)
-						d = List;
+						Libraries = List;
 				}
 			}
 
@@ -389,21 +389,21 @@ public partial class GdbSession2 : GdbSession
 					return;
 				// An update without a base address or a path cannot be matched, so the whole table
 				// is marked for a reload instead.
-				if (!update.h.HasValue || update.d == null)
+				if (!update.BaseAddress.HasValue || update.Path == null)
 				{
 					dirty = true;
 					return;
 				}
 
-				lock (d)
+				lock (Libraries)
 				{
-					if (update.g)
+					if (update.IsLoaded)
 					{
-						var Entry = update.c;
+						var Entry = update.Library;
 						if (Entry == null)
 						{
 							Entry = new GdbDebugger.SharedLibrary2();
-							Entry.Path = update.d;
+							Entry.Path = update.Path;
 							// The name is the part after the last slash or backslash, so both
 							// Windows and POSIX paths work.
 							var lastSlashIdx = Entry.Path.LastIndexOfAny(new char[] { '\\', '/' });
@@ -411,22 +411,22 @@ public partial class GdbSession2 : GdbSession
 								Entry.Name = Entry.Path;
 							else
 								Entry.Name = Entry.Path.Substring(lastSlashIdx + 1);
-							if (update.e.HasValue)
-								Entry.Size = update.e.Value;
-							Entry.BaseAddress = update.h.Value;
-							Entry.IsLoaded = update.a;
-							Entry.LoadedFrom = update.b;
+							if (update.Size.HasValue)
+								Entry.Size = update.Size.Value;
+							Entry.BaseAddress = update.BaseAddress.Value;
+							Entry.IsLoaded = update.SymbolsLoaded;
+							Entry.LoadedFrom = update.SymbolPath;
 						}
-						d.Add(Entry);
+						Libraries.Add(Entry);
 					}
 					else
 					{
-						for (int i = 0; i < d.Count; i++)
+						for (int i = 0; i < Libraries.Count; i++)
 						{
 							// A library matching either the base address or the path is removed.
 							// i-- re-checks the index after each removal.
-							if (d[i].BaseAddress == update.h.Value || d[i].Path == update.d)
-								d.RemoveAt(i--);
+							if (Libraries[i].BaseAddress == update.BaseAddress.Value || Libraries[i].Path == update.Path)
+								Libraries.RemoveAt(i--);
 						}
 					}
 				}
@@ -435,7 +435,7 @@ public partial class GdbSession2 : GdbSession
 			{
 				// The list reference is copied once, because OnTableLoaded may swap it. Each
 				// search then locks the list it actually reads.
-				var list = d;
+				var list = Libraries;
 				if (list == null)
 					return null;
 				lock (list)
@@ -451,7 +451,7 @@ public partial class GdbSession2 : GdbSession
 
 			public override GdbDebugger.SharedLibrary2 FindByAddress(ulong Hash)
 			{
-				var list = d;
+				var list = Libraries;
 				if (list == null)
 					return null;
 				lock (list)
@@ -487,7 +487,7 @@ public partial class GdbSession2 : GdbSession
 
 			public MiOutput.MiResponse GetResult()
 			{
-				return request.d;
+				return request.Record;
 			}
 		}
 
@@ -620,12 +620,12 @@ public partial class GdbSession2 : GdbSession
 			public BreakpointLocation(ulong address, MiOutput.MiTuple BasicInfo = null)
 			{
 				this.address = address;
-				number = BasicInfo?.b("number");
-				functionName = BasicInfo?.b("func");
+				number = BasicInfo?.GetString("number");
+				functionName = BasicInfo?.GetString("func");
 				if (BasicInfo != null)
 				{
-					string Filename = BasicInfo.b("fullname");
-					int Line = BasicInfo.f("line", -1);
+					string Filename = BasicInfo.GetString("fullname");
+					int Line = BasicInfo.GetInt("line", -1);
 					sourceLocation = new RawSourceLocation(Filename, Line);
 				}
 				else
@@ -645,7 +645,7 @@ public partial class GdbSession2 : GdbSession
 			int number;
 			readonly bool isPending;
 			object tag;
-			ExpressionValue2 valueObject;
+			VisualGDBExpressions.ExpressionValue valueObject;
 			int baseHitCount;
 			int hitCount;
 			LocationFilter locationFilter;
@@ -687,7 +687,7 @@ public partial class GdbSession2 : GdbSession
 				set { tag = value; }
 			}
 
-			public ExpressionValue2 ValueObject
+			public VisualGDBExpressions.ExpressionValue ValueObject
 			{
 				get { return valueObject; }
 				set { valueObject = value; }
@@ -705,7 +705,7 @@ public partial class GdbSession2 : GdbSession
 					if (NewShift == hitCount)
 						return;
 					hitCount = NewShift;
-					using (Manager.Owner.d6(Manager.Owner.m7))
+					using (Manager.Owner.TryAcquireSession(Manager.Owner.AsyncSupportsBreakpoints))
 						ApplySkipCount(Manager.Owner);
 				}
 			}
@@ -724,7 +724,7 @@ public partial class GdbSession2 : GdbSession
 				}
 			}
 
-			public bool Enabled
+			public bool IsEnabled
 			{
 				get { return enabled; }
 				set
@@ -814,7 +814,7 @@ public partial class GdbSession2 : GdbSession
 
 			public bool ContainsAddress(ulong addr)
 			{
-				if (!Enabled)
+				if (!IsEnabled)
 					return false;
 				AddressRange[] attr = FilteredLocations;
 				if (attr == null)
@@ -858,7 +858,7 @@ public partial class GdbSession2 : GdbSession
 				// breakpoint hit. The handle is completed and nothing is re-applied.
 				if (checkCondition && appliedCondition != null && session.TryEvaluateAddress(appliedCondition, out conditionValue, -1, -1) && conditionValue == 0)
 				{
-					handle.b_2();
+					handle.Continue();
 					return;
 				}
 				if (Condition != null && ConditionEnabled)
@@ -866,7 +866,7 @@ public partial class GdbSession2 : GdbSession
 					string LocalConstantValue = session.EvaluateExpression(Condition, -1, -1, true);
 					if (LocalConstantValue == null)
 					{
-						session.d8(GdbSession2.b4 + " was unable to evaluate the breakpoint condition expression.");
+						session.LogError(GdbSession2.ProductName + " was unable to evaluate the breakpoint condition expression.");
 						return;
 					}
 					// The condition is sent as "(expr) != value", with value being what expr
@@ -875,7 +875,7 @@ public partial class GdbSession2 : GdbSession
 					string condition = string.Format("({0}) != {1}", Condition, LocalConstantValue);
 					if (!SendCondition(condition))
 					{
-						session.d8(GdbSession2.b4 + " was unable to update the breakpoint condition.");
+						session.LogError(GdbSession2.ProductName + " was unable to update the breakpoint condition.");
 						return;
 					}
 				}
@@ -940,20 +940,20 @@ public partial class GdbSession2 : GdbSession
 				// When the back end does not report hits reliably, the base hit count is re-read
 				// from the "times" field of -break-info before the skip value is computed. Only
 				// the first tuple entry is used.
-				if (!ad1.p5.Features.ReliableBreakpointNotifications)
+				if (!ad1.Settings.Features.ReliableBreakpointNotifications)
 				{
-					var ad3 = ad1.r(ad1.ka(string.Format("-break-info {0}", Number), default(CommandOptions2)), true, false);
+					var ad3 = ad1.ParseResult(ad1.ExecuteMi(string.Format("-break-info {0}", Number), default(CommandOptions2)), true, false);
 					if (ad3 != null)
 					{
 						System.Collections.IEnumerable ProcessedStopList = null;
-						var StopList = ad3.d("BreakpointTable.body");
+						var StopList = ad3.GetValue("BreakpointTable.body");
 						if (StopList is MiOutput.MiList)
-							ProcessedStopList = (StopList as MiOutput.MiList).a;
+							ProcessedStopList = (StopList as MiOutput.MiList).Items;
 						else if (StopList == null)
 						{
-							StopList = ad3.d("BreakpointTable");
+							StopList = ad3.GetValue("BreakpointTable");
 							if (StopList is MiOutput.MiTuple)
-								ProcessedStopList = (StopList as MiOutput.MiTuple).c;
+								ProcessedStopList = (StopList as MiOutput.MiTuple).Items;
 
 						}
 						if (ProcessedStopList != null)
@@ -962,12 +962,12 @@ public partial class GdbSession2 : GdbSession
 							{
 								MiOutput.MiTuple BasicInfo = null;
 								if (it is MiOutput.MiInstruction)
-									BasicInfo = (it as MiOutput.MiInstruction).a as MiOutput.MiTuple;
+									BasicInfo = (it as MiOutput.MiInstruction).Value as MiOutput.MiTuple;
 								else
 									BasicInfo = it as MiOutput.MiTuple;
 								if (BasicInfo != null)
 								{
-									int TimesHit = BasicInfo.f("times", -1);
+									int TimesHit = BasicInfo.GetInt("times", -1);
 									if (TimesHit == -1)
 										break;
 									baseHitCount = TimesHit;
@@ -1008,10 +1008,10 @@ public partial class GdbSession2 : GdbSession
 				}
 				// -break-after takes the number of hits still to ignore. Zero means the next hit
 				// stops.
-				var ad4 = ad1.r(ad1.ka("-break-after " + Number + " " + BreakAfterValue, default(CommandOptions2)), true, false);
-				if (ad4 == null || ad4.b != "done")
+				var ad4 = ad1.ParseResult(ad1.ExecuteMi("-break-after " + Number + " " + BreakAfterValue, default(CommandOptions2)), true, false);
+				if (ad4 == null || ad4.RecordClass != "done")
 				{
-					ad1.d8(GdbSession2.b4 + " was unable to update the breakpoint skip count.");
+					ad1.LogError(GdbSession2.ProductName + " was unable to update the breakpoint skip count.");
 				}
 			}
 
@@ -1022,8 +1022,8 @@ public partial class GdbSession2 : GdbSession
 
 			bool SendCondition(string condition)
 			{
-				var ad6 = Manager.Owner.u4("-break-condition " + Number + " " + condition);
-				if (ad6 == null || ad6.b != "done")
+				var ad6 = Manager.Owner.ExecuteDoneCommand("-break-condition " + Number + " " + condition);
+				if (ad6 == null || ad6.RecordClass != "done")
 					return false;
 				appliedCondition = condition.NullIfEmpty();
 				return true;
@@ -1036,7 +1036,7 @@ public partial class GdbSession2 : GdbSession
 				ConditionEnabled = a;
 				Condition = b;
 				GdbSession2 j2 = Manager.Owner;
-				using (j2.d6(j2.m7))
+				using (j2.TryAcquireSession(j2.AsyncSupportsBreakpoints))
 				{
 					if (a && !string.IsNullOrEmpty(b))
 					{

@@ -14,33 +14,33 @@ public partial class GdbSession2 : GdbSession
 		functionCallResult = null;
 
 		string childKey = name;
-		if (!this.q8.d)
+		if (!this.VersionInfo.IsLldb)
 			childKey = childKey.Replace("\"", "\\\"");
 
-		MiOutput.MiResponse r = this.v3(string.Format("-var-create - * \"{0}\"", childKey), thread, frame, out functionCallResult, true, true, GetCurrentContext(default(CommandOptions2)));
+		MiOutput.MiResponse r = this.ExecuteFrameSensitive(string.Format("-var-create - * \"{0}\"", childKey), thread, frame, out functionCallResult, true, true, GetCurrentContext(default(CommandOptions2)));
 		if (r == null)
 			return null;
 
 		// Only a "done" result yields a variable; any other class is treated as an error whose
 		// "msg" field is reported.
-		if (r.b != "done")
+		if (r.RecordClass != "done")
 		{
-			if (r.a != null)
-				functionCallResult = r.a.b("msg");
+			if (r.Results != null)
+				functionCallResult = r.Results.GetString("msg");
 			return null;
 		}
 
-		if (r.a == null)
+		if (r.Results == null)
 			return null;
 
-		string varName = r.a.b("name");
+		string varName = r.Results.GetString("name");
 		if (varName == null)
 			return null;
 
-		var v = new VariableObject(this, varName, expr ?? name, true, thread, frame, r.a);
-		v.f.b = r.a.b("value");
-		v.f.c = r.a.b("type");
-		v.f.a = new VariableResult(r.a);
+		var v = new VariableObject(this, varName, expr ?? name, true, thread, frame, r.Results);
+		v.Info.Value = r.Results.GetString("value");
+		v.Info.Type = r.Results.GetString("type");
+		v.Info.Result = new VariableResult(r.Results);
 
 		return v;
 	}
@@ -50,12 +50,12 @@ public partial class GdbSession2 : GdbSession
 		if (isEnabled2 == false)
 			return null;
 
-		CommandResult command = this.ka("-complete \"" + (a ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"", default(CommandOptions2));
+		CommandResult command = this.ExecuteMi("-complete \"" + (a ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"", default(CommandOptions2));
 		if (command == null)
 			return null;
 
-		MiOutput.MiResponse tel = this.r(command, true, false);
-		MiOutput.MiValue unit = tel != null ? tel.d("matches") : null;
+		MiOutput.MiResponse tel = this.ParseResult(command, true, false);
+		MiOutput.MiValue unit = tel != null ? tel.GetValue("matches") : null;
 		MiOutput.MiList matches = unit as MiOutput.MiList;
 		if (matches == null)
 		{
@@ -71,20 +71,20 @@ public partial class GdbSession2 : GdbSession
 		if (!isEnabled2.HasValue)
 			isEnabled2 = true;
 
-		List<MiOutput.MiValue> results = matches.a;
+		List<MiOutput.MiValue> results = matches.Items;
 		if (results == null)
 			return null;
 
-		return DataExtensions.ArraySelect(results, ax => ax.Expression);
+		return DataExtensions.ArraySelect(results, ax => ax.AsString());
 	}
 
 	public VariableObject GetCurrentVariable()
 	{
-		ResponseSession.FrameArgs args = ((ResponseSession)this).a1;
-		if (args.a == null)
+		ResponseSession.FrameArgs args = ((ResponseSession)this).LastResultVariable;
+		if (args.Name == null)
 			return null;
 
 		string error;
-		return RunCommandByKind(args.a, args.b, 0, out error, ReturnedValueLabel);
+		return RunCommandByKind(args.Name, args.ThreadId, 0, out error, ReturnedValueLabel);
 	}
 }

@@ -12,15 +12,15 @@ public partial class GdbSession2 : GdbSession
 		DeleteTrackedVariables();
 		// GDB is sent -stack-list-variables when the processor reports support for it, otherwise
 		// -stack-list-locals; the same word is used to read the result collection.
-		string LocalsMethod = (mProcessor.Features.ListLocalsSupported) ? "variables" : "locals";
-		MiOutput.MiResponse objLocals = Command("-stack-list-" + LocalsMethod + " 0", ResponseSession.DebugThread.FromId(thread), frame, false, false, null);
+		string LocalsMethod = (Settings.Features.ListLocalsSupported) ? "variables" : "locals";
+		MiOutput.MiResponse objLocals = ExecuteFrameCommand("-stack-list-" + LocalsMethod + " 0", ResponseSession.DebugThread.FromThreadId(thread), frame, false, false);
 		if(objLocals == null)
 			return null;
-		IEnumerable<MiOutput.MiValue> vars = DataExtensions.EnsureNotNull(objLocals.Results.GetCollection(LocalsMethod));
+		IEnumerable<MiOutput.MiValue> vars = DataExtensions.EnsureNotNull(objLocals.Results.GetList(LocalsMethod));
 		VariableObject retVal = null;
 		// The variable recorded at the last thread change is listed first, but only for the
 		// innermost frame of that same thread.
-		if (frame == 0 && this.mThreadChangeLocationVariable.Value != null && this.mThreadChangeLocationVariable.ThreadId == thread)
+		if (frame == 0 && LastResultVariable.Name != null && LastResultVariable.ThreadId == thread)
 				retVal = this.GetCurrentVariable();
 		List<VariableObject> res = new List<VariableObject>();
 		if (retVal != null)
@@ -34,7 +34,7 @@ public partial class GdbSession2 : GdbSession
 			if (tv != null)
 			{
 				if (tv.Name == "name")
-					name = tv.Value.RemoveQuotes();
+					name = tv.Value.AsString();
 			}
 			else
 			{
@@ -64,18 +64,18 @@ public partial class GdbSession2 : GdbSession
 	public string EvaluateExpression(string expression, int thread = -1, int stackFrame = -1, bool AlreadyEscaped = true)
 	{
 		string rubbish;
-		return EvaluateCore(expression, ResponseSession.DebugThread.FromId(thread), stackFrame, out rubbish, AlreadyEscaped);
+		return EvaluateCore(expression, ResponseSession.DebugThread.FromThreadId(thread), stackFrame, out rubbish, AlreadyEscaped);
 	}
 
 	public string EvaluateInRegister(string expression, RegisterRef threadRef, int stackFrame, bool AlreadyEscaped = true)
 	{
 		string rubbish;
-		return EvaluateCore(expression, ResponseSession.DebugThread.FromRef(threadRef), stackFrame, out rubbish, AlreadyEscaped);
+		return EvaluateCore(expression, ResponseSession.DebugThread.FromThreadRef(threadRef), stackFrame, out rubbish, AlreadyEscaped);
 	}
 
 	public string EvaluateWithStatus(string expression, int thread, int stackFrame, out string valueimage, bool AlreadyEscaped = true)
 	{
-		return EvaluateCore(expression, ResponseSession.DebugThread.FromId(thread), stackFrame, out valueimage, AlreadyEscaped);
+		return EvaluateCore(expression, ResponseSession.DebugThread.FromThreadId(thread), stackFrame, out valueimage, AlreadyEscaped);
 	}
 
 	/// <summary>
@@ -89,10 +89,10 @@ public partial class GdbSession2 : GdbSession
 	/// <returns>Value of the expression, or null if the command failed.</returns>
 	internal string EvaluateCore(string expression, ResponseSession.DebugThread thread, int stackFrame, out string valueimage, bool AlreadyEscaped = true)
 	{
-		if (!mQuirks.UsesLegacyManagedValueAPI)
+		if (VersionInfo.IsLldb)
 			expression = System.Text.RegularExpressions.Regex.Escape(expression);
 
-		MiOutput.MiResponse Obj = Command(string.Format("-data-evaluate-expression \"{0}\"", expression), thread, stackFrame, out valueimage, AlreadyEscaped, true, null);
+		MiOutput.MiResponse Obj = ExecuteFrameSensitive(string.Format("-data-evaluate-expression \"{0}\"", expression), thread, stackFrame, out valueimage, AlreadyEscaped, true);
 		if (Obj != null)
 			return Obj.Results.GetString("value");
 		else
@@ -116,7 +116,7 @@ public partial class GdbSession2 : GdbSession
 
 	public ulong GetProgramCounterForThread(int thread)
 	{
-		return GetProgramCounter(ResponseSession.DebugThread.FromId(thread));
+		return GetProgramCounter(ResponseSession.DebugThread.FromThreadId(thread));
 	}
 
 	public void DeleteTrackedVariables()
@@ -140,7 +140,7 @@ public partial class GdbSession2 : GdbSession
 		// The -var-delete commands are sent after the lock is released, so GDB traffic never runs
 		// while trackedVariables is held.
 		foreach (string s in objectsToDelete)
-			Send_NoExceptions("-var-delete " + s, null);
+			ExecuteMi("-var-delete " + s);
 	}
 
 	/// <summary>
@@ -151,20 +151,20 @@ public partial class GdbSession2 : GdbSession
 		MiOutput.MiResponse obj;
 		// The type is cached in vi.Info.type, so -var-info-type is only sent while it is still
 		// null.
-		if(vi.Info.type == null)
+		if(vi.Info.Type == null)
 		{
-			obj = ReadCommandResults(this.Send_NoExceptions("-var-info-type "+ vi.mhName, null), true, false);
+			obj = ParseResult(this.ExecuteMi("-var-info-type "+ vi.Name), true, false);
 		}
 		else
-			return vi.Info.type;
+			return vi.Info.Type;
 		
 		// A failed or non-"done" reply returns null and leaves the cache empty, so the next call
 		// asks GDB again.
-		if(obj == null || obj.Result != "done" || obj.Results == null)
+		if(obj == null || obj.RecordClass != "done" || obj.Results == null)
 			return null;
 		else
-			vi.Info.type = obj.Results.GetString("type");
+			vi.Info.Type = obj.Results.GetString("type");
 
-		return vi.Info.type;
+		return vi.Info.Type;
 	}
 }

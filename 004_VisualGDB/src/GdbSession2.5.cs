@@ -25,7 +25,7 @@ public partial class GdbSession2 : GdbSession
         string options = "";
         if (simpleValues)
         {
-            if (this.DebuggerVersion.Features.SimpleValuesFlagSupported)
+            if (this.Settings.Features.SimpleValuesFlagSupported)
                 options = " --simple-values";
         }
 
@@ -63,7 +63,7 @@ public partial class GdbSession2 : GdbSession
 
                         if (slice != null)
                         {
-                            result = this.ExecuteCommand(
+                            result = this.ExecuteDoneCommand(
                                 "-var-list-children" + options + " " + slice.Name, default(CommandOptions2));
                             sliced = true;
                         }
@@ -74,7 +74,7 @@ public partial class GdbSession2 : GdbSession
 
         if (result == null)
         {
-            result = this.ExecuteCommand(
+            result = this.ExecuteDoneCommand(
                 "-var-list-children" + options + " " + variable.Name + range, default(CommandOptions2));
         }
 
@@ -82,7 +82,7 @@ public partial class GdbSession2 : GdbSession
         // disabled for the rest of the session.
         if (result == null)
         {
-            result = this.ExecuteCommand("-var-list-children" + options + " " + variable.Name, default(CommandOptions2));
+            result = this.ExecuteDoneCommand("-var-list-children" + options + " " + variable.Name, default(CommandOptions2));
             if (result == null)
                 return null;
             this.expandState.NoRangeSupport = true;
@@ -96,15 +96,15 @@ public partial class GdbSession2 : GdbSession
             new System.Collections.Generic.List<GdbSession2.VariableObject>();
         if (result.Results.GetInt("numchild", -1) <= 0)
             return list;
-        MiOutput.MiValue children = result.Find("children");
+        MiOutput.MiValue children = result.GetValue("children");
         if (children is MiOutput.MiList)
             items = ((MiOutput.MiList) children).Items;
         else if (children is MiOutput.MiTuple)
-            items = ((MiOutput.MiTuple) children).Values;
+            items = ((MiOutput.MiTuple) children).Items;
         else
             return null;
 
-        bool isMap = result.Find("displayhint")?.AsString() == "map";
+        bool isMap = result.GetValue("displayhint")?.AsString() == "map";
         string mapKey = null;
         foreach (object item in items)
         {

@@ -5,17 +5,17 @@ public partial class GdbSession2 : GdbSession
 	public VariableResult FetchChildren(VariableObject variable)
 	{
 		// A cached result is reused until it is flagged for refresh.
-		if (variable.State.Result.NeedsRefresh)
+		if (variable.Info.Result.NeedsRefresh)
 		{
-			MiOutput.MiResponse response = RunCommand("-var-info-num-children " + variable.Name, default(CommandOptions2));
-			variable.State.Result = new VariableResult(response != null ? response.Results : null);
+			MiOutput.MiResponse response = ExecuteDoneCommand("-var-info-num-children " + variable.Name, default(CommandOptions2));
+			variable.Info.Result = new VariableResult(response != null ? response.Results : null);
 		}
-		return variable.State.Result;
+		return variable.Info.Result;
 	}
 
 	public bool TryAssignValue(VariableObject variable, string value, out string error)
 	{
-		CommandResult result = ExecuteCommand("-var-assign " + variable.Name + " " + value, default(CommandOptions2));
+		CommandResult result = ExecuteMi("-var-assign " + variable.Name + " " + value, default(CommandOptions2));
 		if (result == null)
 		{
 			error = "Cannot execute GDB command";
@@ -24,10 +24,10 @@ public partial class GdbSession2 : GdbSession
 		MiOutput.MiResponse response = ParseResult(result, true, false);
 		if (response == null)
 		{
-			error = result.Message;
+			error = result.ErrorMessage;
 			return false;
 		}
-		if (response.ResultClass == "done")
+		if (response.RecordClass == "done")
 		{
 			error = null;
 			return true;
@@ -43,7 +43,7 @@ public partial class GdbSession2 : GdbSession
 	public void SetArchitecture(string architecture)
 	{
 		if (!string.IsNullOrEmpty(architecture))
-			ExecuteCommand("-gdb-set architecture " + architecture, default(CommandOptions2));
+			ExecuteMi("-gdb-set architecture " + architecture, default(CommandOptions2));
 	}
 
 	public void ApplyExecutionStatus(GdbDebugger.RegisterSet? registerSet)
@@ -57,9 +57,9 @@ public partial class GdbSession2 : GdbSession
 		}
 		// Extended register sets advance $epc2 by 3; all others advance $pc by 2.
 		if (registerSet == GdbDebugger.RegisterSet.Extended)
-			SetRegister("$epc2", "$pc + 3");
+			SetGdbVariable("$epc2", "$pc + 3");
 		else
-			SetRegister("$pc", "$pc + 2");
+			SetGdbVariable("$pc", "$pc + 2");
 	}
 
 	public virtual void OnSessionReset()
@@ -77,32 +77,32 @@ public partial class GdbSession2 : GdbSession
 		remove { u -= value; }
 	}
 
-	protected override void OnAsyncRecord(string text, bool isError, GdbStreamKind kind, object context, DateTime timestamp)
+	protected override void WriteLog(string text, bool isError, GdbStreamKind kind, object context, DateTime timestamp)
 	{
-		base.OnAsyncRecord(text, isError, kind, context, timestamp);
+		base.WriteLog(text, isError, kind, context, timestamp);
 		if (kind == GdbStreamKind.Notification)
 		{
 			BreakpointUpdate update = ParseLibraryEvent(text);
 			if (update != null)
 			{
-				r2.Add(update);
+				loadedLibraries.Add(update);
 				Options.OnSharedLibraryEvent(update);
-				if (update.Name != null)
+				if (update.Path != null)
 				{
 					// Copy the handler so an unsubscribe between the check and the call cannot
 					// null it.
 					var handler = u;
 					if (handler != null)
-						handler(this, new ChangeArgs { Name = update.Name, IsLoaded = update.IsLoaded });
+						handler(this, new ChangeArgs { Name = update.Path, IsLoaded = update.IsLoaded });
 				}
 			}
 		}
 	}
 
-	protected override void OnBreakpointModified(MiOutput.MiResponse response)
+	protected override void HandleAsyncRecord(MiOutput.MiResponse response)
 	{
-		base.OnBreakpointModified(response);
-		if (response.ResultClass == "breakpoint-modified" && response.Results != null)
+		base.HandleAsyncRecord(response);
+		if (response.RecordClass == "breakpoint-modified" && response.Results != null)
 		{
 			int times = response.Results.GetInt("bkpt.times", -1);
 			int number = response.Results.GetInt("bkpt.number", -1);
@@ -124,26 +124,26 @@ public partial class GdbSession2 : GdbSession
 
 		MiOutput.MiResponse response = ParseRecord(record, true, false);
 		BreakpointUpdate update = new BreakpointUpdate { IsLoaded = loaded };
-		var hostName = response.FindValue("host-name");
-		string name = hostName != null ? hostName.GetText() : null;
+		var hostName = response.GetValue("host-name");
+		string name = hostName != null ? hostName.AsString() : null;
 		// Prefer host-name and fall back to id. The name may stay null, in which case no
 		// LibraryLoaded event is raised.
 		if (name == null)
 		{
-			var id = response.FindValue("id");
-			name = id != null ? id.GetText() : null;
+			var id = response.GetValue("id");
+			name = id != null ? id.AsString() : null;
 		}
-		update.Name = name;
-		var symbolsLoaded = response.FindValue("symbols-loaded");
+		update.Path = name;
+		var symbolsLoaded = response.GetValue("symbols-loaded");
 		// Only the text "1" counts as loaded; a missing field gives false.
-		update.SymbolsLoaded = (symbolsLoaded != null ? symbolsLoaded.GetText() : null) == "1";
+		update.SymbolsLoaded = (symbolsLoaded != null ? symbolsLoaded.AsString() : null) == "1";
 		return update;
 	}
 
 	public bool WriteMemory(ulong value)
 	{
 		// "-" lets GDB choose the variable name and "*" binds it to the current frame.
-		MiOutput.MiResponse response = RunCommand("-var-create - * " + Label, default(CommandOptions2));
+		MiOutput.MiResponse response = ExecuteDoneCommand("-var-create - * " + Label, default(CommandOptions2));
 		if (response == null)
 			return false;
 		string name = response.Results.GetString("name");
@@ -151,8 +151,8 @@ public partial class GdbSession2 : GdbSession
 			return false;
 		// The temporary variable is deleted whether or not the assignment succeeded, so a failed
 		// write does not leave it behind in GDB.
-		bool ok = RunCommand(string.Format("-var-assign {0} 0x{1:x}", name, value), default(CommandOptions2)) != null;
-		ExecuteCommand("-var-delete " + name, default(CommandOptions2));
+		bool ok = ExecuteDoneCommand(string.Format("-var-assign {0} 0x{1:x}", name, value), default(CommandOptions2)) != null;
+		ExecuteMi("-var-delete " + name, default(CommandOptions2));
 		return ok;
 	}
 

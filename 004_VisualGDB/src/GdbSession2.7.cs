@@ -8,20 +8,20 @@ public partial class GdbSession2 : GdbSession
 			return false;
 
 		string path = library.Path.Replace('\\', '/');
-		CommandResult result = p7("sharedlibrary " + PathUtil2.ToFullPath(path), new object[0]);
-		if (result == null || !result.c)
+		CommandResult result = ExecuteCommandFormat("sharedlibrary " + PathUtil2.ToFullPath(path), new object[0]);
+		if (result == null || !result.Succeeded)
 		{
-			result = p7("add-symbol-file {0}", new object[] { path });
+			result = ExecuteCommandFormat("add-symbol-file {0}", new object[] { path });
 			if (result == null)
 				return false;
 		}
 
-		return result.c;
+		return result.Succeeded;
 	}
 
 	public override string FormatAddress(ulong address, int minDigits = 0)
 	{
-		int size = PrimitiveTypes?.h ?? 8;
+		int size = PrimitiveTypes?.PointerSize ?? 8;
 		int digits = size * 2;
 		ulong mask;
 		// A shift by 64 would wrap in C#, so the full mask is set directly.
@@ -40,12 +40,12 @@ public partial class GdbSession2 : GdbSession
 	{
 		get
 		{
-			return p5.ExamineMemoryWithXCommand;
+			return Settings.ExamineMemoryWithXCommand;
 		}
 
 		set
 		{
-			p5.ExamineMemoryWithXCommand = value;
+			Settings.ExamineMemoryWithXCommand = value;
 		}
 	}
 
@@ -53,9 +53,9 @@ public partial class GdbSession2 : GdbSession
 	{
 		bytesRead = 0;
 		ulong mask = ulong.MaxValue;
-		if (PrimitiveTypes.h > 0 && PrimitiveTypes.h < 8)
+		if (PrimitiveTypes.PointerSize > 0 && PrimitiveTypes.PointerSize < 8)
 		{
-			mask = (1UL << PrimitiveTypes.h * 8) - 1UL;
+			mask = (1UL << PrimitiveTypes.PointerSize * 8) - 1UL;
 			address &= mask;
 			// The sum is masked to the pointer width, so a wrap past the top of the address space
 			// shows as a result below the start. Example, 4-byte pointers: 0xFFFFFFF0 + 0x20 masks
@@ -66,7 +66,7 @@ public partial class GdbSession2 : GdbSession
 				int trimmedSize = (int)(mask - (address & mask)) + 1;
 				if (trimmedSize < 0 || trimmedSize > size)
 				{
-					d8("Invalid trimmed memory read size: " + trimmedSize.ToString());
+					LogError("Invalid trimmed memory read size: " + trimmedSize.ToString());
 					return null;
 				}
 				size = trimmedSize;
@@ -78,10 +78,10 @@ public partial class GdbSession2 : GdbSession
 		if (data != null)
 			return data;
 
-		if (p5.Features.ByteLevelMemoryCommandsAvailable)
+		if (Settings.Features.ByteLevelMemoryCommandsAvailable)
 			return ReadMemory2(address, size, out bytesRead);
 
-		if (p5.ExamineMemoryWithXCommand)
+		if (Settings.ExamineMemoryWithXCommand)
 			return ReadMemoryWithExamine(address, size);
 
 		return ReadMemory(address, size);

@@ -14,12 +14,12 @@ public partial class GdbSession2 : GdbSession
 	{
 		try
 		{
-			CommandResult result = ExecuteConsoleCommand("x/{0}xb 0x{1:x}", new object[] { size, address });
-			if (result == null || result.lines == null)
+			CommandResult result = ExecuteCommandFormat("x/{0}xb 0x{1:x}", new object[] { size, address });
+			if (result == null || result.ConsoleOutput == null)
 				return null;
 			ulong expectedAddress = address;
 			List<byte> rv = new List<byte>();
-			foreach (string l in result.lines)
+			foreach (string l in result.ConsoleOutput)
 			{
 				// Lines without a colon-tab separator carry no dump data and are skipped.
 				int idx = l.IndexOf(":\t");
@@ -72,11 +72,11 @@ public partial class GdbSession2 : GdbSession
 	private byte[] ReadMemory(ulong address, int size)
 	{
 		// Requests size single-byte words in one row, hex formatted.
-		MiOutput.MiResponse result = ExecuteMIInterpreterCommand(string.Format("-data-read-memory 0x{0:x} x 1 1 {1}", address, size), default(CommandOptions2));
+		MiOutput.MiResponse result = ExecuteDoneCommand(string.Format("-data-read-memory 0x{0:x} x 1 1 {1}", address, size), default(CommandOptions2));
 		if (result == null)
 			return null;
 
-		IEnumerable<MiOutput.MiValue> memoryRecords = result.record.FindChildrenByVariable("memory");
+		IEnumerable<MiOutput.MiValue> memoryRecords = result.Results.GetList("memory");
 		if (memoryRecords == null)
 			return null;
 
@@ -85,7 +85,7 @@ public partial class GdbSession2 : GdbSession
 		{
 			if (l is MiOutput.MiTuple)
 			{
-				dataRecords = (l as MiOutput.MiTuple).FindChildrenByVariable("data");
+				dataRecords = (l as MiOutput.MiTuple).GetList("data");
 				break;
 			}
 		}
@@ -96,7 +96,7 @@ public partial class GdbSession2 : GdbSession
 		List<byte> rv = new List<byte>();
 		foreach (MiOutput.MiValue l in dataRecords)
 		{
-			string hexData = l.GetResultedValueAsStr();
+			string hexData = l.AsString();
 			// Any malformed element fails the whole read instead of returning a partial buffer.
 			if (hexData == null)
 				return null;

@@ -1,3 +1,4 @@
+using static MiOutput;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,13 +10,13 @@ public partial class GdbSession2 : GdbSession
     {
         unreadableAddresses = 0;
         string error;
-        MiResponse command = ExecuteMiCommand(string.Format("-data-read-memory-bytes 0x{0:x} {1}", address, length), out error);
+        MiResponse command = ExecuteWithError(string.Format("-data-read-memory-bytes 0x{0:x} {1}", address, length), out error);
         if (command == null)
             if (error.Contains("Undefined MI command"))
             {
                 // Recorded so later reads and writes go straight to the older commands instead of
                 // failing on this one first.
-                Gdb.Features.ByteLevelMemoryCommandsAvailable = false;
+                Settings.Features.ByteLevelMemoryCommandsAvailable = false;
                 return ReadMemory(address, length);
             }
             else return null;
@@ -29,8 +30,8 @@ public partial class GdbSession2 : GdbSession
         {
             if (!(e is MiTuple))
                 break;
-            contents = (e as MiTuple).GetStringIfExists("contents");
-            offset = (e as MiTuple).GetStringIfExists("offset");
+            contents = (e as MiTuple).GetString("contents");
+            offset = (e as MiTuple).GetString("offset");
             break;
         }
 
@@ -54,9 +55,9 @@ public partial class GdbSession2 : GdbSession
 
     public bool WriteMemory(ulong address, byte[] bytes, int length)
     {
-        if (Gdb.Features.ByteLevelMemoryCommandsAvailable)
+        if (Settings.Features.ByteLevelMemoryCommandsAvailable)
             return WriteMemoryBytes(address, bytes, length);
-        else return WriteMemoryBytesUsingSet(address, bytes, length);
+        else return WriteMemoryBytewise(address, bytes, length);
     }
 
     private bool WriteMemoryBytes(ulong address, byte[] bytes, int length)
@@ -66,12 +67,12 @@ public partial class GdbSession2 : GdbSession
             hex.AppendFormat("{0:x2}", bytes[z]);
         // Bytes are sent as one quoted lowercase hex string, so a length of 3 from address 0x1000
         // becomes "0x1000 \"0a1bff\"".
-        CommandResult result = RunCommand(string.Format("-data-write-memory-bytes 0x{0:x} \"{1}\"", address, hex), default(CommandOptions2));
+        CommandResult result = ExecuteMi(string.Format("-data-write-memory-bytes 0x{0:x} \"{1}\"", address, hex), default(CommandOptions2));
         if (result == null)
             return false;
-        MiResponse mi = ParseResponse(result, true, false);
+        MiResponse mi = ParseResult(result, true, false);
         if (mi == null)
             return false;
-        else return mi.Class == "done";
+        else return mi.RecordClass == "done";
     }
 }

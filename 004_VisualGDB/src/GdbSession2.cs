@@ -1,3 +1,4 @@
+using static MiOutput;
 using System;
 using System.Threading;
 
@@ -8,28 +9,28 @@ public partial class GdbSession2 : GdbSession
         // Backslashes are doubled before quotes are escaped, so the added quote escapes are not
         // doubled again; the name sits inside a quoted MI string.
         string escapedName = (typeName ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
-        CommandResult result = p6("-data-evaluate-expression \"sizeof(" + escapedName + ")\"", default(CommandOptions2));
+        CommandResult result = ExecuteMi("-data-evaluate-expression \"sizeof(" + escapedName + ")\"", default(CommandOptions2));
         if (result == null && throwOnError)
-            throw new oz3();
+            throw new Exception("Failed to execute the GDB command");
 
-        MiResponse response = r(result, true, false);
-        string status = response == null ? null : response.b;
+        MiResponse response = ParseResult(result, true, false);
+        string status = response == null ? null : response.RecordClass;
         if (status == "done")
         {
-            MiTuple tuple = response == null ? null : response.a;
+            MiTuple tuple = response == null ? null : response.Results;
             if (tuple != null)
-                return tuple.f("value", -1);
+                return tuple.GetInt("value", -1);
         }
 
         if (!throwOnError)
             return -1;
 
-        if (response == null || response.b == "done")
+        if (response == null || response.RecordClass == "done")
             throw new Exception("Failed to parse GDB output");
-        throw new Exception("GDB error: " + response.b);
+        throw new Exception("GDB error: " + response.RecordClass);
     }
 
-    public SessionState PrimitiveTypes
+    public PrimitiveTypeSizes PrimitiveTypes
     {
         get
         {
@@ -38,36 +39,36 @@ public partial class GdbSession2 : GdbSession
 
             // While l1 is set, an empty state is returned and nothing is cached, so a later read
             // queries the debugger again.
-            if (((ResponseSession)this).l1)
-                return new SessionState();
+            if (IsGdbTerminated)
+                return new PrimitiveTypeSizes();
 
-            SessionState types = new SessionState();
+            PrimitiveTypeSizes types = new PrimitiveTypeSizes();
             int pointerSize;
-            types.h = pointerSize = GetTypeSize("void *", false);
+            types.PointerSize = pointerSize = GetTypeSize("void *", false);
             // A failed pointer or int size returns an empty state without caching, so the sizes
             // are retried on the next read.
             if (pointerSize == -1)
-                return new SessionState();
+                return new PrimitiveTypeSizes();
 
-            types.i = GetTypeSize("int", false);
-            if (types.i < 0)
-                return new SessionState();
+            types.IntSize = GetTypeSize("int", false);
+            if (types.IntSize < 0)
+                return new PrimitiveTypeSizes();
 
             // The remaining sizes are kept even when they are -1, meaning the debugger could not
             // evaluate that type.
-            types.f = GetTypeSize("short", false);
-            types.d = GetTypeSize("long", false);
-            types.c = GetTypeSize("long long", false);
-            types.j = GetTypeSize("char", false);
-            types.a = GetTypeSize("wchar_t", false);
-            types.b = GetTypeSize("float", false);
-            types.g = GetTypeSize("double", false);
-            types.e = GetTypeSize("long double", false);
+            types.ShortSize = GetTypeSize("short", false);
+            types.LongSize = GetTypeSize("long", false);
+            types.LongLongSize = GetTypeSize("long long", false);
+            types.CharSize = GetTypeSize("char", false);
+            types.WCharSize = GetTypeSize("wchar_t", false);
+            types.FloatSize = GetTypeSize("float", false);
+            types.DoubleSize = GetTypeSize("double", false);
+            types.LongDoubleSize = GetTypeSize("long double", false);
 
             // With a 2-byte wchar_t, the target wide charset is set to UTF-16 so wide strings
             // decode correctly.
-            if (types.a == 2)
-                p6("-gdb-set target-wide-charset UTF-16", default(CommandOptions2));
+            if (types.WCharSize == 2)
+                ExecuteMi("-gdb-set target-wide-charset UTF-16", default(CommandOptions2));
 
             state = types;
             return state;
@@ -80,13 +81,13 @@ public partial class GdbSession2 : GdbSession
         {
             activeContext = lockPolicy;
             lockOwnerThreadId = Thread.CurrentThread.ManagedThreadId;
-            return new ActionDisposable(new Action(s3));
+            return new ActionDisposable(new Action(ReleaseCommandOptions));
         }
     }
 
     private CommandOptions2 GetCurrentContext(CommandOptions2 defaultPolicy = default(CommandOptions2))
     {
-        if (defaultPolicy.i)
+        if (defaultPolicy.IsSpecified)
             return defaultPolicy;
 
         lock (LastResult)
@@ -102,11 +103,11 @@ public partial class GdbSession2 : GdbSession
 
     public VariableObject RunCommandByKind(string expression, int threadId, int frame, out string error, string name = null)
     {
-        return CreateVariable(expression, ResponseSession.DebugThread.b(threadId), frame, out error, name);
+        return CreateVariable(expression, ResponseSession.DebugThread.FromThreadId(threadId), frame, out error, name);
     }
 
     public VariableObject RunCommandByType(string expression, RegisterRef thread, int frame, out string error, string name = null)
     {
-        return CreateVariable(expression, ResponseSession.DebugThread.a(thread), frame, out error, name);
+        return CreateVariable(expression, ResponseSession.DebugThread.FromThreadRef(thread), frame, out error, name);
     }
 }

@@ -177,6 +177,15 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// Makes a C string literal of the text, as GDB/MI takes quoted arguments: the reverse of
+    /// Unescape for quotes and backslashes.
+    /// </summary>
+    public static string Quote(string text)
+    {
+        return "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+    }
+
+    /// <summary>
     /// Parses an unsigned number, hexadecimal with a 0x prefix or decimal.
     /// </summary>
     public static bool ParseULong(string text, out ulong value)

@@ -116,6 +116,14 @@ public class MiOutput
         }
 
         /// <summary>
+        /// Reads an unsigned number like GetULong; false when the value is missing or not a number.
+        /// </summary>
+        public bool TryGetULong(string path, out ulong value)
+        {
+            return KeyValueSplitter.ParseULong(GetString(path), out value);
+        }
+
+        /// <summary>
         /// The values of a list, or of a tuple, at the path; for named results inside a list their
         /// values.
         /// </summary>

@@ -28,7 +28,18 @@ public struct RegexPatterns
     public SerializableRegex regexTargetEntryPoint;
     public SerializableRegex regexTargetEntryPointAddr;
     public SerializableRegex regexTargetProcessID;
-    public SerializableRegex Pattern10;
-    public SerializableRegex Pattern11;
-    public string Label;
+    /// <summary>
+    /// Matches the header line of a function in the "di" (LLDB disassemble) output; group 1 is
+    /// the function.
+    /// </summary>
+    public SerializableRegex FunctionHeader;
+    /// <summary>
+    /// Matches an instruction line of the "di" output: group 2 the address, 3 the offset, 4 the
+    /// instruction text.
+    /// </summary>
+    public SerializableRegex InstructionLine;
+    /// <summary>
+    /// The folder with the .gdbworkaround files that describe how to read console commands.
+    /// </summary>
+    public string WorkaroundDirectory;
 }

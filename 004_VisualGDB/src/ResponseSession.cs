@@ -669,7 +669,7 @@ public partial class ResponseSession : ILineListener, IDisposable
         StopFunction = stop != null ? stop.Function : null;
         state.BeginStopAnalysis(stop);
         StopContext context = new StopContext(stop.Reason, stop.Notification, RegisterRef.FromId(stop.ThreadId), sessionProvider, stop.Extra);
-        int? number = stop.Notification?.Results?.GetInt("", -1);
+        int? number = stop.Notification?.Results?.GetInt("bkptno", -1);
         context.Number = number.GetValueOrDefault(-1);
         OnTargetStopped(stop, context);
 

@@ -792,7 +792,7 @@ namespace GDBController
 								GDBWorkaroundDatabase result = (GDBWorkaroundDatabase)serializer.Deserialize(fs);
 								// A file must fit on both VersionRegex and IsLLDB. A file whose
 								// XML omits VersionRegex keeps the constructor default "^7\.".
-								if (result.VersionRegex.Match(gdbVersion.g).Success && result.IsLLDB == gdbVersion.d)
+								if (result.VersionRegex.Match(gdbVersion.Version).Success && result.IsLLDB == gdbVersion.IsLldb)
 									return result;
 							}
 						}
@@ -808,7 +808,7 @@ namespace GDBController
 				// The embedded resource is returned without checking VersionRegex, and only
 				// gdbVersion.d picks between the two resource names. If the resource is missing or
 				// fails to deserialize, Load returns null.
-				Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(gdbVersion.d ? "GDBController.WorkaroundDatabase.lldb.gdbworkaround" : "GDBController.WorkaroundDatabase.default.gdbworkaround");
+				Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(gdbVersion.IsLldb ? "GDBController.WorkaroundDatabase.lldb.gdbworkaround" : "GDBController.WorkaroundDatabase.default.gdbworkaround");
 				if (stream != null)
 					return (GDBWorkaroundDatabase)serializer.Deserialize(stream);
 			}

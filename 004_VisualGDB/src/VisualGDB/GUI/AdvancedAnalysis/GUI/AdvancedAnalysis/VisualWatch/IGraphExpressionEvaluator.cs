@@ -9,6 +9,6 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch
         /// <summary>
         /// Type sizes are taken from the GdbSession2 session state.
         /// </summary>
-        GdbSession2.SessionState BuiltinTypeSizes { get; }
+        GdbSession2.PrimitiveTypeSizes BuiltinTypeSizes { get; }
     }
 }

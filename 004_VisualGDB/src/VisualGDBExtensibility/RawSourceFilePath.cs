@@ -1,0 +1,20 @@
+namespace VisualGDBExtensibility
+{
+    /// <summary>
+    /// A source file path as the debugger reports it, before any mapping to a local file.
+    /// </summary>
+    public struct RawSourceFilePath
+    {
+        public readonly string Path;
+
+        public RawSourceFilePath(string path)
+        {
+            Path = path;
+        }
+
+        public override string ToString()
+        {
+            return Path;
+        }
+    }
+}
