@@ -5,43 +5,48 @@ using System.Threading;
 using VisualGDB.Backend;
 using VisualGDBExtensibility;
 
-public partial class SharedLibrarySession : GdbSession {
+public partial class SharedLibrarySession : GdbSession2 {
+    /// <summary>
+    /// The process GDB last reported switching to ("[Switching to process N ...]").
+    /// </summary>
+    int processId;
+
     public SharedLibrarySession(GDBController.GDBSettings a) : base(a, RegularExpressionCollection.BuildGDBSessionProfile()) {
-        this.u5(500);
+        this.StartKeepAlive(500);
     }
 
-    protected override void OnAsyncRecord(string b, bool c, LogLevel d, object e, DateTime a) {
+    protected override void WriteLog(string b, bool c, GdbStreamKind d, object e, DateTime a) {
         string prefix = "~\"[Switching to process ";
-        if (d == LogLevel.k && b != null && b.StartsWith(prefix)) {
+        if (d == GdbStreamKind.Console && b != null && b.StartsWith(prefix)) {
             int num = b.IndexOf(' ', prefix.Length);
             if (num != -1) {
-                int.TryParse(b.Substring(prefix.Length, num - prefix.Length), out this.a);
+                int.TryParse(b.Substring(prefix.Length, num - prefix.Length), out this.processId);
             }
         }
-        base.OnAsyncRecord(b, c, d, e, a);
+        base.WriteLog(b, c, d, e, a);
     }
 
-    protected override BreakpointUpdate ParseLibraryRecord(string line) {
-        MiOutput.MiRecord record;
+    protected override BreakpointUpdate ParseLibraryEvent(string line) {
+        MiOutput.MiResponse record;
         BreakpointUpdate result;
         try {
             if (line.StartsWith("=shlibs-added")) {
-                record = this.d5(line, true, false);
-                if (record == null || record.c == null) {
+                record = this.ParseRecord(line, true, false);
+                if (record == null || record.Results == null) {
                     result = null;
                 } else {
                     BreakpointUpdate update = new BreakpointUpdate();
-                    update.f = true;
-                    update.e = record.c.g("shlib-info.path");
+                    update.IsLoaded = true;
+                    update.Path = record.Results.GetString("shlib-info.path");
                     ulong value = 0uL;
-                    if (!record.c.dpf("shlib-info.loaded_addr", out value)) {
-                        record.c.dpf("shlib-info.dyld-addr", out value);
+                    if (!record.Results.TryGetULong("shlib-info.loaded_addr", out value)) {
+                        record.Results.TryGetULong("shlib-info.dyld-addr", out value);
                     }
                     if (value != 0uL) {
-                        update.g = new ulong?(value);
+                        update.BaseAddress = new ulong?(value);
                     }
-                    update.c = record.c.g("shlib-info.dsym-objpath");
-                    update.b = (update.c != null);
+                    update.SymbolPath = record.Results.GetString("shlib-info.dsym-objpath");
+                    update.SymbolsLoaded = (update.SymbolPath != null);
                     result = update;
                 }
             } else {
@@ -54,7 +59,7 @@ public partial class SharedLibrarySession : GdbSession {
     }
 
 
-    public override List<DebugModel.BreakpointInfo> GetModules() {
+    public override List<GdbDebugger.SharedLibrary2> ListModules() {
         return null;
     }
 
@@ -71,7 +76,7 @@ public partial class SharedLibrarySession : GdbSession {
         }
 
         public bool Execute(CommandContext navigateTo, bool showMessageBoxes) {
-            if (c == null || c.a == 0 || this.b == null) {
+            if (c == null || c.processId == 0 || this.b == null) {
                 return false;
             }
             new Thread(new ThreadStart(this.SendInterrupt)).Start();
@@ -79,7 +84,7 @@ public partial class SharedLibrarySession : GdbSession {
         }
 
         private void SendInterrupt() {
-            this.b.z1("kill", "-s INT " + c.a.ToString(), null, null, null, -1, default(CommandFlags));
+            this.b.z1("kill", "-s INT " + c.processId.ToString(), null, null, null, -1, default(CommandFlags));
         }
     }
 }
