@@ -1,15 +1,16 @@
+using GalleRio.GUI;
 using Dravidor;
 using System.Windows.Controls;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {
-    [ActivationDisplay("Hardware Tracing", ActivationCategory.Normal)]
+    [ActivationReasonInfo("Hardware Tracing", ActivationReasonFlags.None)]
     public enum HardwareTracingActivationReason
     {
         /// <summary>
         /// Starting a tracing session uses the normal category.
         /// </summary>
-        [ActivationCategoryAttribute(ActivationCategory.Normal)]
+        [DebugSessionStarting(ActivationReasonFlags.None)]
         SessionStarted
     }
 

@@ -14,7 +14,6 @@ using MeldeTia;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Controls.Basic;
-using Dravidor.GUI.Portable.Legacy;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.Portable.Theming;
 using Dravidor.ObjectSystem.Keyboard;
@@ -22,7 +21,6 @@ using VisualGDB;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.GUI.Portable.Debugging.Models;
 using VisualGDB.WPF;
-using VisualGDB.WPF.Licensing;
 
 namespace VisualGDB.GUI.Portable.Debugging
 {
@@ -652,7 +650,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 			internal void HandleViewFiles()
 			{
 				// Listing is refused when only relative paths are used or while the target runs.
-				if (((ProjectContext4)_SessionWrapper.Context).Project.Settings.AdditionalGDBSettings.UseRelativePathsOnly)
+				if (((ProjectContext4)_SessionWrapper.Context).Configuration.Debug.AdditionalGDBSettings.UseRelativePathsOnly)
 				{
 					Dialogs2.ShowWarning("You have disabled source file querying in VisualGDB Project Settings or via Android debugging options. VisualGDB will not be able to show the source file list.");
 					return;

@@ -11,14 +11,11 @@ using System.Windows.Controls;
 using VisualGDB.Backend.Subsystems.Build;
 using BSPEngine;
 using Dravidor.GUI.Portable.Dialogs;
-using VisualGDB.Backend.CustomCommands;
 using ZalmeZa;
-using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using Dravidor.GUI.Portable.FilesAndLists;
 using MeldeTia.Tools;
-using Dravidor.ProjectSystems.CodeModel;
 using Dravidor.ProjectSystems.CMake;
-using VisualGDB.BSPEngine.ManagedProxy;
+using CppProjectEngine.Reconstructed;
 
 namespace VisualGDB.WPF.Wizards.Common
 {
@@ -181,7 +178,7 @@ namespace VisualGDB.WPF.Wizards.Common
 				// These checks run only when moving forward with local CMake. An exception,
 				// including OperationCanceledException from a declined prompt, escapes before
 				// base.CommitPage runs.
-				if(commitMode == PageCommitMode.PageLeftInNextDirection && _UseLocalCMake)
+				if(commitMode == PageCommitMode.NextPageSelected && _UseLocalCMake)
 				{
 					if (string.IsNullOrEmpty(SourceDirectory))
 						throw new Exception("Please specify the soruce directory");
