@@ -1,7 +1,6 @@
 using BSPEngine;
 using Microsoft.Win32;
 using Dravidor;
-using ZalmeZa.Core.Settings;
 using ZalmeZa.GUI;
 using System;
 using System.Collections.Generic;

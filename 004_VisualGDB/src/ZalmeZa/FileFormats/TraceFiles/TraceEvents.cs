@@ -1,4 +1,3 @@
-using ZalmeZa.Core.Settings;
 using ZalmeZa.GUI;
 using System.Xml.Serialization;
 
