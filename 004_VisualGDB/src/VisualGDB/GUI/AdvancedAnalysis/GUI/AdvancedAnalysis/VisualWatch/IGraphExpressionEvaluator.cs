@@ -6,6 +6,6 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch
         /// <summary>
         /// Type sizes are the primitive type sizes of the GDB session.
         /// </summary>
-        GdbSession.PrimitiveTypeSizes2 BuiltinTypeSizes { get; }
+        GdbSession2.PrimitiveTypeSizes BuiltinTypeSizes { get; }
     }
 }
