@@ -95,6 +95,64 @@ public class CodeSenseTests
         Assert.True(error);
     }
 
+    // Reads every top-level statement of a C/C++ text, formats it at level 0 and returns the
+    // reformatted text (four spaces per level).
+    static string Format(string text, CppEngine.Statements.StatementFormattingSettings settings, out CppEngine.Statements.StatementReader reader)
+    {
+        var lexer = new Lexer(null, false);
+        var tokens = lexer.EnumerateTokens(lexer.SplitLines(text, 0, text.Length), true, true);
+        var buffer = new CppEngine.Statements.EditBuffer(text, tokens, CppEngine.Statements.Dialect.ExistingCode, "    ");
+        using (reader = new CppEngine.Statements.StatementReader(tokens, true, settings, null, -1, -1))
+        {
+            CppEngine.Statements.SyntaxNode statement;
+            while ((statement = reader.ParseStatement()) != null)
+                statement.Format(settings, 0, buffer);
+        }
+        return buffer.Apply();
+    }
+
+    [Fact]
+    public void FormatterLaysOutAFunctionBody()
+    {
+        string text = "void f(int a,int b) {\nif(a>b){\nreturn a;\n}\n  else return b;\nfor(;;);\n}\n";
+        Assert.Equal("void f(int a, int b)\n{\n    if (a > b)\n    {\n        return a;\n    }\n    else return b;\n    for (;;)\n        ;\n}\n",
+            Format(text, CppEngine.Statements.StatementFormattingSettings.Default, out _));
+
+        // With braces kept on their lines and 'else' after the closing brace.
+        var settings = CppEngine.Statements.StatementFormattingSettings.Default;
+        settings.NewLines.Functions = CppEngine.Statements.StatementFormattingSettings.NewLineMode.Keep;
+        settings.NewLines.ControlBlocks = CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove;
+        settings.NewLines.Else = false;
+        settings.Spacing.BinaryOperators = CppEngine.Statements.StatementFormattingSettings.SpacingMode.RemoveSpaces;
+        Assert.Equal("int g(int a) {\n    if (a<0) {\n        a = -a;\n    } else {\n        a++;\n    }\n}",
+            Format("int g(int a) {\n  if (a < 0)\n{\na = - a;\n}\nelse\n  {\na ++;}\n}", settings, out _));
+        // A block whose braces share a line is left where it is in existing code.
+        Assert.Equal("int h() {\n    if (x)\n{ y(); }\n}", Format("int h() {\nif (x)\n{ y(); }\n}", settings, out _));
+    }
+
+    [Fact]
+    public void FormatterIndentsClassMembersEnumValuesAndCaseLabels()
+    {
+        string text = "class A : public B {\npublic:\nint x;\nenum E{X,\nY};\nvoid f() { switch(x) {\ncase 1:\nbreak;\ndefault:\nx = 0;\n} }\n};\n";
+        Assert.Equal("class A : public B\n{\npublic:\n    int x;\n    enum E\n    {\n        X,\n        Y\n    };\n    void f()\n    {\n        switch (x)\n        {\n            case 1:\n                break;\n            default:\n                x = 0;\n        }\n    }\n};\n",
+            Format(text, CppEngine.Statements.StatementFormattingSettings.Default, out _));
+    }
+
+    [Fact]
+    public void StatementReaderReportsAndSkipsWhatItCannotRead()
+    {
+        CppEngine.Statements.StatementReader reader;
+        // A case label without its ':' fails the whole function; the reader records where.
+        Format("void f() { switch (x) { case 1 break; } }", CppEngine.Statements.StatementFormattingSettings.Default, out reader);
+        var error = reader.Errors.Single();
+        Assert.Equal("Expected ':' after the case expression", error.Message);
+        Assert.Equal(";", error.Token.Value);
+
+        // A stray ')' after a top-level statement is skipped (and left as it is), and the statements
+        // after it are read.
+        Assert.Equal("a );\nb = 1;", Format("a ) ;\nb=1;", CppEngine.Statements.StatementFormattingSettings.Default, out reader));
+    }
+
     class Settings : Tokenizer.ITokenizerSettings
     {
         public string WordChars { get { return "abcdefghijklmnopqrstuvwxyz0123456789_"; } }

@@ -31,22 +31,22 @@ public class OperatorSpacingRule : SpacingRuleBase
         // index 0 has no previous neighbour, and the last index has no next neighbour.
         Expression previous = (siblings == null || index == 0) ? null : siblings[index - 1];
         Expression next = (siblings == null || index == siblings.Length - 1) ? null : siblings[index + 1];
-        while (next is ScopedName) next = ((ScopedName)next).f;
+        while (next is ScopedName) next = ((ScopedName)next).Head;
 
         bool skipBefore = false;
         bool skipAfter = false;
         StatementFormattingSettings.SpacingMode mode = settings.Spacing.BinaryOperators;
         // After the keyword operator, as in operator=, no space is forced before the symbol.
-        if (previous != null && previous.f.Value == "operator")
+        if (previous != null && previous.LastToken.Value == "operator")
             skipBefore = true;
 
-        switch (this.e.Value)
+        switch (this.FirstToken.Value)
         {
             case ",":
                 // A token that starts a line is never touched, so the existing indentation is
                 // kept.
-                if (!this.e.IsFirstToken) buffer.v(this.e, (settings.Spacing.BeforeCommas) ? " " : "");
-                if (next != null && !next.e.IsFirstToken) buffer.v(next.e, settings.Spacing.AfterCommas ? " " : "");
+                if (!this.FirstToken.IsFirstToken) buffer.MoveToWhitespace(this.FirstToken, (settings.Spacing.BeforeCommas) ? " " : "");
+                if (next != null && !next.FirstToken.IsFirstToken) buffer.MoveToWhitespace(next.FirstToken, settings.Spacing.AfterCommas ? " " : "");
                 return;
 
             case "::":
@@ -54,10 +54,10 @@ public class OperatorSpacingRule : SpacingRuleBase
             case ".":
                 // A leading dot, or one right after a comma, is left alone because it may be a
                 // designated initializer such as .x = 1.
-                if (settings.Spacing.RemoveSpacesAroundScopeOperators && !(this.e.Value == "." && (previous == null || previous.f.Value == ",")))
+                if (settings.Spacing.RemoveSpacesAroundScopeOperators && !(this.FirstToken.Value == "." && (previous == null || previous.LastToken.Value == ",")))
                 {
-                    if (!this.e.IsFirstToken) buffer.v(this.e, "");
-                    if (next != null && !next.e.IsFirstToken) buffer.v(next.e, "");
+                    if (!this.FirstToken.IsFirstToken) buffer.MoveToWhitespace(this.FirstToken, "");
+                    if (next != null && !next.FirstToken.IsFirstToken) buffer.MoveToWhitespace(next.FirstToken, "");
                 }
                 return;
 
@@ -68,20 +68,20 @@ public class OperatorSpacingRule : SpacingRuleBase
             case "-":
                 // A minus after a non-operator operand is binary, so it falls through to the
                 // general binary spacing.
-                if (this.e.Value == "-" && previous != null && !(previous is OperatorSpacingRule))
+                if (this.FirstToken.Value == "-" && previous != null && !(previous is OperatorSpacingRule))
                     break;
                 // ++ and -- may be postfix, so they are not assumed to be prefix operators.
-                isPrefix = this.e.Value != "++" && this.e.Value != "--";
+                isPrefix = this.FirstToken.Value != "++" && this.FirstToken.Value != "--";
 
                 if (settings.Spacing.RemoveSpacesAroundUnaryOperators)
                 {
                     if (!isPrefix && previous != null && !(previous is OperatorSpacingRule))
                     {
-                        if (!this.e.IsFirstToken)
-                            buffer.v(this.e, "");
+                        if (!this.FirstToken.IsFirstToken)
+                            buffer.MoveToWhitespace(this.FirstToken, "");
                     }
-                    else if (next != null && (isPrefix || !(next is OperatorSpacingRule)) && !next.e.IsFirstToken)
-                        buffer.v(next.e, "");
+                    else if (next != null && (isPrefix || !(next is OperatorSpacingRule)) && !next.FirstToken.IsFirstToken)
+                        buffer.MoveToWhitespace(next.FirstToken, "");
                 }
                 return;
 
@@ -100,8 +100,8 @@ public class OperatorSpacingRule : SpacingRuleBase
                 // these are comparisons or shifts, and spacing inside << or >> is skipped.
                 if (HasMatchingAngleBracket(siblings, index))
                     return;
-                skipBefore |= (previous != null && previous.f.Value == this.f.Value);
-                skipAfter |= (next != null && next.f.Value == this.f.Value);
+                skipBefore |= (previous != null && previous.LastToken.Value == this.LastToken.Value);
+                skipAfter |= (next != null && next.LastToken.Value == this.LastToken.Value);
                 break;
 
             case "&&":
@@ -109,7 +109,7 @@ public class OperatorSpacingRule : SpacingRuleBase
             case "*":
                 if (next is NumericLiteralRule)
                 {
-                    string text = next.e.Value; //Pointer/ref or multiply
+                    string text = next.FirstToken.Value; //Pointer/ref or multiply
                     // A following digit means multiplication or bitwise and, so binary spacing
                     // applies. Otherwise it is a pointer or reference declarator and is left
                     // alone.
@@ -117,9 +117,9 @@ public class OperatorSpacingRule : SpacingRuleBase
                         break;
                     return;
                 }
-                if ((next is ExpressionNode) || next == null || next is TemplateArgumentNode || (next != null && (next.e.Value == "<" || next.e.Value == ">" || next.e.Value == "," || next.e.Value == "=" || next.e.Value == "...")) || (next is OperatorSpacingRule && ((OperatorSpacingRule)next).e.Value == this.e.Value)) //Reference/parameter pack/trailing & or pointer type
+                if ((next is ExpressionNode) || next == null || next is TemplateArgumentNode || (next != null && (next.FirstToken.Value == "<" || next.FirstToken.Value == ">" || next.FirstToken.Value == "," || next.FirstToken.Value == "=" || next.FirstToken.Value == "...")) || (next is OperatorSpacingRule && ((OperatorSpacingRule)next).FirstToken.Value == this.FirstToken.Value)) //Reference/parameter pack/trailing & or pointer type
                     return;
-                if ((previous is OperatorSpacingRule) && (((OperatorSpacingRule)previous).e.Value == this.e.Value)) //Second ** / &&
+                if ((previous is OperatorSpacingRule) && (((OperatorSpacingRule)previous).FirstToken.Value == this.FirstToken.Value)) //Second ** / &&
                     return;
                 break;
             case "...":
@@ -128,19 +128,19 @@ public class OperatorSpacingRule : SpacingRuleBase
 
         if (mode == StatementFormattingSettings.SpacingMode.RemoveSpaces)
         {
-            if (!this.e.IsFirstToken && previous != null && !skipBefore)
-                buffer.v(this.e, "");
-            if (next != null && !next.e.IsFirstToken && !skipAfter)
-                buffer.v(next.e, "");
+            if (!this.FirstToken.IsFirstToken && previous != null && !skipBefore)
+                buffer.MoveToWhitespace(this.FirstToken, "");
+            if (next != null && !next.FirstToken.IsFirstToken && !skipAfter)
+                buffer.MoveToWhitespace(next.FirstToken, "");
         }
         else if (mode == StatementFormattingSettings.SpacingMode.InsertSpaces)
         {
             // Inserting only fills in where there is no existing whitespace, so a user's wider
             // spacing is preserved.
-            if (!this.e.IsFirstToken && this.e.Prefix == "" && previous != null && !skipBefore)
-                buffer.v(this.e, " ");
-            if (next != null && !next.e.IsFirstToken && next.e.Prefix == "" && !skipAfter)
-                buffer.v(next.e, " ");
+            if (!this.FirstToken.IsFirstToken && this.FirstToken.Prefix == "" && previous != null && !skipBefore)
+                buffer.MoveToWhitespace(this.FirstToken, " ");
+            if (next != null && !next.FirstToken.IsFirstToken && next.FirstToken.Prefix == "" && !skipAfter)
+                buffer.MoveToWhitespace(next.FirstToken, " ");
         }
     }
 
@@ -150,7 +150,7 @@ public class OperatorSpacingRule : SpacingRuleBase
     /// </summary>
     private bool HasMatchingAngleBracket(Expression[] siblings, int index)
     {
-        string text = e.Value;
+        string text = FirstToken.Value;
         int step;
         string counterpart;
         switch (text)
@@ -171,7 +171,7 @@ public class OperatorSpacingRule : SpacingRuleBase
             return true;
 
         for (int i = index + step; i >= 0 && i < siblings.Length; i += step)
-            if ((siblings[i] is OperatorSpacingRule) && siblings[i].e.Value == counterpart)
+            if ((siblings[i] is OperatorSpacingRule) && siblings[i].FirstToken.Value == counterpart)
                 return true;
 
         return false;

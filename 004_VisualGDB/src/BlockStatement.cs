@@ -34,7 +34,7 @@ public class BlockStatement : ExpressionStatement
 
         if (_Block != null)
         {
-            bool isGlobal = state.Dialect == Dialect.NestedExpression;
+            bool isGlobal = state.Dialect == Dialect.NewCode;
             int block = formatting.Indentation.IndentBlockContents ? 1 : 0;
             // 'extern' blocks use their own indent setting in place of the general block setting.
             if (FirstToken.Value == "extern")

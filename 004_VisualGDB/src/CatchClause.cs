@@ -73,7 +73,7 @@ public class CatchClause : SyntaxNode
             _Condition.ApplySpacing(this, null, formatting, indentation, state);
         }
 
-        bool isGlobal = state.Dialect == Dialect.NestedExpression;
+        bool isGlobal = state.Dialect == Dialect.NewCode;
         _Block.FormatBody(formatting, indentation, state, isGlobal ? formatting.NewLines.NewControlBlocks : formatting.NewLines.ControlBlocks, formatting.Indentation.IndentBlockContents ? 1 : 0);
     }
 

@@ -65,7 +65,7 @@ public class StatementBlock : SyntaxNode
 		return ret;
 	}
 
-	public override TokenInfo OpeningBrace
+	public override TokenInfo FirstToken
 	{
 		get
 		{
@@ -73,7 +73,7 @@ public class StatementBlock : SyntaxNode
 		}
 	}
 
-	public override TokenInfo ClosingBrace
+	public override TokenInfo LastToken
 	{
 		get
 		{
@@ -81,7 +81,7 @@ public class StatementBlock : SyntaxNode
 		}
 	}
 
-	public override IEnumerable<SyntaxNode> GetChildren()
+	public override IEnumerable<SyntaxNode> EnumerateChildren()
 	{
 		return Statements;
 	}
@@ -105,11 +105,11 @@ public class StatementBlock : SyntaxNode
 			{
 				if (isEmpty)
 				{
-					buffer.SetSpacingBefore(closing, settings.Spacing.BetweenEmptyBraces ? " " : "");
+					buffer.MoveToWhitespace(closing, settings.Spacing.BetweenEmptyBraces ? " " : "");
 					if (!opening.IsFirstToken)
-						buffer.SetSpacingBefore(opening, " ");
+						buffer.MoveToWhitespace(opening, " ");
 					else
-						buffer.SetIndentation(opening, indent);
+						buffer.MoveToLineStart(opening, indent);
 				}
 				done = true;
 			}
@@ -118,17 +118,17 @@ public class StatementBlock : SyntaxNode
 		if (!done)
 		{
 			if (newLineMode == NewLineMode.Remove)
-				buffer.SetSpacingBefore(opening, " ");
+				buffer.MoveToWhitespace(opening, " ");
 			else if (newLineMode == NewLineMode.Add)
-				buffer.InsertNewLineBefore(opening, indent + (indentBraces ? 1 : 0));
+				buffer.MoveToNewLine(opening, indent + (indentBraces ? 1 : 0));
 			else if (opening.IsFirstToken)
-				buffer.SetIndentation(opening, indent + (indentBraces ? 1 : 0));
+				buffer.MoveToLineStart(opening, indent + (indentBraces ? 1 : 0));
 			else
-				buffer.SetSpacingBefore(opening, " ");
+				buffer.MoveToWhitespace(opening, " ");
 
 			// Closing braces use the same extra indent as the opening brace, so both line up. For
 			// example, with indent 2 and IndentBraces on, both go to level 3.
-			buffer.InsertNewLineBefore(closing, indent + (indentBraces ? 1 : 0));
+			buffer.MoveToNewLine(closing, indent + (indentBraces ? 1 : 0));
 		}
 	}
 
@@ -143,7 +143,7 @@ public class StatementBlock : SyntaxNode
 			// only when the block already spans several lines, so one-line blocks keep their
 			// shape.
 			if (settings.NewLines.AfterOpeningBrace && Statements.Count != 0 && ReferenceEquals(Statements[0].FirstToken.Line, openingBrace.Line) && !ReferenceEquals(openingBrace.Line, closingBrace.Line))
-				buffer.InsertNewLineBefore(Statements[0].FirstToken, innerIndent);
+				buffer.MoveToNewLine(Statements[0].FirstToken, innerIndent);
 
 			foreach (SyntaxNode statement in Statements)
 				statement.Format(settings, innerIndent, buffer);
@@ -188,7 +188,7 @@ public class ClassDeclaration : TypeDeclaration
 			StatementBlock body = Body;
 			if (body == null)
 				return SourceCoordinates.Invalid;
-			return body.OpeningBrace.Start;
+			return body.FirstToken.Start;
 		}
 	}
 
@@ -199,7 +199,7 @@ public class ClassDeclaration : TypeDeclaration
 			StatementBlock body = Body;
 			if (body == null)
 				return SourceCoordinates.Invalid;
-			return body.ClosingBrace.Start;
+			return body.LastToken.Start;
 		}
 	}
 
@@ -262,7 +262,7 @@ public class ClassDeclaration : TypeDeclaration
 		return new ClassDeclaration(keyword, name, body, declarators, terminator, baseClasses, colon);
 	}
 
-	public override IEnumerable<SyntaxNode> GetChildren()
+	public override IEnumerable<SyntaxNode> EnumerateChildren()
 	{
 		if (Body != null)
 			yield return Body;
@@ -316,7 +316,7 @@ public class TypedefDeclaration : SyntaxNode
 		return new TypedefDeclaration(opKeyword, statement);
 	}
 
-	public override TokenInfo KeywordToken
+	public override TokenInfo FirstToken
 	{
 		get
 		{
@@ -324,10 +324,7 @@ public class TypedefDeclaration : SyntaxNode
 		}
 	}
 
-	/// <summary>
-	/// The value returned is the target's last token, not its first.
-	/// </summary>
-	public override TokenInfo TargetStartToken
+	public override TokenInfo LastToken
 	{
 		get
 		{
@@ -335,7 +332,7 @@ public class TypedefDeclaration : SyntaxNode
 		}
 	}
 
-	public override IEnumerable<SyntaxNode> GetChildren()
+	public override IEnumerable<SyntaxNode> EnumerateChildren()
 	{
 		yield return target;
 	}
@@ -402,7 +399,7 @@ public class TemplateDeclaration : SyntaxNode
 		return new TemplateDeclaration(opKeyword, declaration, inner);
 	}
 
-	public override TokenInfo TemplateKeywordToken
+	public override TokenInfo FirstToken
 	{
 		get
 		{
@@ -410,7 +407,7 @@ public class TemplateDeclaration : SyntaxNode
 		}
 	}
 
-	public override TokenInfo DeclarationStartToken
+	public override TokenInfo LastToken
 	{
 		get
 		{
@@ -418,7 +415,7 @@ public class TemplateDeclaration : SyntaxNode
 		}
 	}
 
-	public override IEnumerable<SyntaxNode> GetChildren()
+	public override IEnumerable<SyntaxNode> EnumerateChildren()
 	{
 		yield return statement;
 	}
@@ -439,7 +436,7 @@ public class TemplateDeclaration : SyntaxNode
 		// The parameter list is formatted after the declaration, at the indent that may have been
 		// raised above.
 		if (parameters != null)
-			parameters.FormatExpression(this, null, settings, indent, buffer);
+			parameters.ApplySpacing(this, null, settings, indent, buffer);
 	}
 }
 
@@ -459,7 +456,7 @@ public class EnumDeclaration : TypeDeclaration
 	/// <summary>
 	/// No children are returned, so enumerator values are not visited as statements.
 	/// </summary>
-	public override IEnumerable<SyntaxNode> GetChildren()
+	public override IEnumerable<SyntaxNode> EnumerateChildren()
 	{
 		yield break;
 	}
@@ -470,9 +467,9 @@ public class EnumDeclaration : TypeDeclaration
 		if (!reader.Advance())
 			return null;
 
-		// 'class' after 'enum' is skipped only when the reader is not nested. When nested, 'class'
-		// is left in place and becomes part of the name expression.
-		if (reader.CurrentToken.Value == "class" && !reader.IsNested)
+		// 'class' after 'enum' is skipped only in C++. In plain C, 'class' is left in place and
+		// becomes part of the name expression.
+		if (reader.CurrentToken.Value == "class" && reader.isEnabled)
 		{
 			if (!reader.Advance())
 				return null;
@@ -517,7 +514,7 @@ public class EnumDeclaration : TypeDeclaration
 		}
 	}
 
-	public override SourceCoordinates EnumBodyStart
+	public override SourceCoordinates BodyStart
 	{
 		get
 		{
@@ -528,7 +525,7 @@ public class EnumDeclaration : TypeDeclaration
 		}
 	}
 
-	public override SourceCoordinates EnumBodyEnd
+	public override SourceCoordinates BodyEnd
 	{
 		get
 		{
@@ -549,7 +546,7 @@ public class EnumDeclaration : TypeDeclaration
 		}
 
 		if (Declarators != null)
-			Declarators.FormatExpression(this, null, settings, indent, buffer);
+			Declarators.ApplySpacing(this, null, settings, indent, buffer);
 	}
 }
 
@@ -596,7 +593,7 @@ public class NamespaceDeclaration : SyntaxNode
 		return new NamespaceDeclaration(opKeyword, namespaceName, namespaceScope);
 	}
 
-	public override TokenInfo KeywordToken
+	public override TokenInfo FirstToken
 	{
 		get
 		{
@@ -604,7 +601,7 @@ public class NamespaceDeclaration : SyntaxNode
 		}
 	}
 
-	public override TokenInfo BodyStartToken
+	public override TokenInfo LastToken
 	{
 		get
 		{
@@ -612,7 +609,7 @@ public class NamespaceDeclaration : SyntaxNode
 		}
 	}
 
-	public override IEnumerable<SyntaxNode> GetChildren()
+	public override IEnumerable<SyntaxNode> EnumerateChildren()
 	{
 		yield return body;
 	}

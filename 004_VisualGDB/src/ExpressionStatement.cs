@@ -202,7 +202,7 @@ public class ExpressionStatement : SyntaxNode
     /// True for statements closed by anything other than ';', e.g. before 'else', '}' or end of
     /// input.
     /// </summary>
-    public bool IsUnterminated
+    public override bool IsUnterminated
     {
         get { return _Terminator.Value != ";"; }
     }

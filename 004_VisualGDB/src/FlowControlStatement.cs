@@ -76,7 +76,7 @@ public class FlowControlStatement : SyntaxNode
 		get { return _Keyword; }
 	}
 
-	public BlockNode OwnerBlock
+	public StatementNode OwnerBlock
 	{
 		get
 		{
@@ -85,7 +85,7 @@ public class FlowControlStatement : SyntaxNode
 	}
 
 	//Specifies the corresponding code block
-	internal void AssignControlTarget(BlockNode block)
+	internal void AssignControlTarget(StatementNode block)
 	{
 		if (_OwnerBlock != null)
 			throw new SyntaxException(_Keyword, "Control statement already assigned");
@@ -96,7 +96,7 @@ public class FlowControlStatement : SyntaxNode
 	private LexerExtensions.TokenInfo _Keyword;
 	private LexerExtensions.TokenInfo _EndToken;
 	private FlowKind _TransferType;
-	private BlockNode _OwnerBlock;
+	private StatementNode _OwnerBlock;
 
 	public override LexerExtensions.TokenInfo LastToken
 	{

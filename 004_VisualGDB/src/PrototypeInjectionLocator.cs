@@ -42,13 +42,13 @@ public static class PrototypeInjectionLocator
                         var statement = nextNode as BlockStatement;
                         // Only a block statement whose tag is a line fragment gives a usable
                         // position; the first such block wins.
-                        if (statement != null && statement.Statement.Tag as LexerExtensions.LineTextFragment != null)
+                        if (statement != null && statement.FirstToken.Line as LexerExtensions.LineTextFragment != null)
                         {
                             // The position is the line's global start offset plus the token's
                             // offset within the line, e.g. 120 + 4 gives char 124.
-                            var position = ((LexerExtensions.LineTextFragment)statement.Statement.Tag).LineNumber + nextNode.Statement.Token.Position;
+                            var position = ((LexerExtensions.LineTextFragment)statement.FirstToken.Line).LineNumber + nextNode.FirstToken.Token.Start;
                             var bytePosition = source.globalOffsetToBytePosition(position);
-                            log?.WriteMessage(string.Format("Injecting function prototypes in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePath, bytePosition, position, ((LexerExtensions.LineText)statement.Statement.Tag).Offset + 1), Constants.Info);
+                            log?.WriteMessage(string.Format("Injecting function prototypes in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePath, bytePosition, position, ((LexerExtensions.LineText)statement.FirstToken.Line).Offset + 1), Constants.Info);
                             return new InjectionPoint { FilePath = filePath, ByteOffset = bytePosition, Content = content };
                         }
                     }
@@ -73,7 +73,7 @@ public static class PrototypeInjectionLocator
                             // instead of moving to the next line.
                             break;
                         }
-                        var position = p.LineNumber + tokenWithStatements.Position;
+                        var position = p.LineNumber + tokenWithStatements.Start;
                         var bytePosition = source.globalOffsetToBytePosition(position);
                         log?.WriteMessage(string.Format("Injecting function prototypes at fallback location in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePath, bytePosition, position, ((LexerExtensions.LineText)p).Offset + 1), Constants.Info);
                         return new InjectionPoint { FilePath = filePath, ByteOffset = bytePosition, Content = content };

@@ -47,7 +47,7 @@ public class TryStatement : SyntaxNode
         base.Format(formatting, indentation, state);
         // Nested-expression dialect picks the 'new' control block line setting instead of the
         // regular one.
-        bool isGlobal = state.Dialect == Dialect.NestedExpression;
+        bool isGlobal = state.Dialect == Dialect.NewCode;
         _Block.FormatBody(formatting, indentation, state, isGlobal ? formatting.NewLines.NewControlBlocks : formatting.NewLines.ControlBlocks, formatting.Indentation.IndentBlockContents ? 1 : 0);
         foreach (var c in _CatchRange)
             c.Format(formatting, indentation, state);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using GalleRio.CppEngine;
 
 namespace CppProjectEngine.Interfaces
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
+using GalleRio.CppEngine;
 
 namespace CppProjectEngine.Interfaces
 {

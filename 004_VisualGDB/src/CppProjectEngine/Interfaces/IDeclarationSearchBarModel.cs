@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using MeldeTia.Trees.Presentable;
+using GalleRio.CppEngine;
 
 namespace CppProjectEngine.Interfaces
 {

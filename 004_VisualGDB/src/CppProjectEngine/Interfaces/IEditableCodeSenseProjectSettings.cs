@@ -1,5 +1,6 @@
 using System;
 using CppProjectEngine.Interfaces;
+using GalleRio.CppEngine;
 
 namespace CppProjectEngine.Interfaces
 {

@@ -1,4 +1,5 @@
 using ZalmeZa.Documents;
+using GalleRio.CppEngine;
 
 namespace CppProjectEngine.Interfaces
 {

@@ -1,4 +1,5 @@
 using MeldeTia.Trees.Presentable;
+using GalleRio.CppEngine;
 
 namespace CppProjectEngine.Interfaces
 {

@@ -1,3 +1,4 @@
+using GalleRio.CppEngine;
 namespace CppProjectEngine.Interfaces
 {
 	public interface IHighLevelHeaderDiscoveryTipProvider : IBuildSettingsAccesor

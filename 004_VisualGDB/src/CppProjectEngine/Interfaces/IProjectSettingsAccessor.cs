@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using GalleRio.CppEngine;
 
 namespace CppProjectEngine.Interfaces
 {

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using GalleRio.CppEngine;
 
 namespace CppProjectEngine.Interfaces
 {

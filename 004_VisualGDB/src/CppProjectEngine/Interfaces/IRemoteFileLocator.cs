@@ -4,6 +4,7 @@ using ZalmeZa.Editor.Coordinates;
 using Dravidor.Presentables.DependencyGraphs;
 using ZalmeZa.Documents;
 using Microsoft.Win32;
+using GalleRio.CppEngine;
 
 namespace CppProjectEngine.Interfaces
 {

@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Linq;
 using CppProjectEngine.Interfaces;
 using MeldeTia.Tools;
+using GalleRio.CppEngine;
 namespace CppProjectEngine.SourceBars
 {
 	/// <summary>

@@ -1,0 +1,10 @@
+namespace CppEngine.Statements
+{
+    public enum FlowKind
+    {
+        Break,
+        Continue,
+        Case,
+        Default,
+    }
+}
