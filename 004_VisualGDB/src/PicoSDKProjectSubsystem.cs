@@ -26,12 +26,12 @@ using VisualGDB.Integration.RaspberryPi.Tools;
 /// board header, feeds CMake variables and PATH entries to the build, and adds the SDK property
 /// pages.
 /// </summary>
-class PicoSDKProjectSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IProjectPropertyPageProvider, ISubsystem, INodeProcessor, IDisposable, ExtensionHooks, ICMakeBuildSubsystemCallback
+class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IProjectPropertyPageProvider, ISubsystem, INodeProcessor, IDisposable, ExtensionHooks, ICMakeBuildSubsystemCallback
 {
     public readonly PicoSDKProjectSubsystemSettings Settings;
     public const string SdkPathVariable = "PICO_SDK_PATH";
 
-    public PicoSDKProjectSubsystem(ProjectContext4 parent, IProjectBuildContext buildContext) : base(parent)
+    public PicoSDKSubsystem(ProjectContext4 parent, IProjectBuildContext buildContext) : base(parent)
     {
         // The settings object must be the Pico-specific type; any other type fails construction
         // rather than surfacing later as null settings.
@@ -186,7 +186,7 @@ class PicoSDKProjectSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettin
                 {
                     var dir = sdk?.Directory;
                     if (dir != null)
-                        context.CMakeSettings.Add(new CMakeConfiguration.CMakeVariable(PicoSDKProjectSubsystem.SdkPathVariable, dir.Replace('\\', '/')));
+                        context.CMakeSettings.Add(new CMakeConfiguration.CMakeVariable(PicoSDKSubsystem.SdkPathVariable, dir.Replace('\\', '/')));
 
                     var toolchain = context.Project.Toolchain;
                     if (toolchain != null)
@@ -232,7 +232,7 @@ class PicoSDKProjectSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettin
                 // CMake receives the path under the binary directory, while the file is written
                 // under the project save directory.
                 var frameworksPath = context.f.BinaryDirectory + "/DravidorFrameworks.cmake";
-                var model = context.Project.FindSubsystemSettingsSource<PicoSDKProjectSubsystem>()?.LoadConfiguredMcu(context.Project, null);
+                var model = context.Project.FindSubsystemSettingsSource<PicoSDKSubsystem>()?.LoadConfiguredMcu(context.Project, null);
                 if (model != null)
                 {
                     var cmake = context.ProjectSaveDirectory + "/DravidorFrameworks.cmake";

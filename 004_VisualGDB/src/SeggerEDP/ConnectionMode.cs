@@ -5,13 +5,13 @@ namespace SeggerEDP
 		/// <summary>
 		/// The pretty names are the labels shown to the user.
 		/// </summary>
-		[PrettyName("USB (automatic)")]
+		[DisplayText("USB (automatic)")]
 		USBAuto,
 
-		[PrettyName("USB (specific S/N)")]
+		[DisplayText("USB (specific S/N)")]
 		USBSpecific,
 
-		[PrettyName("TCP/IP")]
+		[DisplayText("TCP/IP")]
 		Remote,
 	}
 }

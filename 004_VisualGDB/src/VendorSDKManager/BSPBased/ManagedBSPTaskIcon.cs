@@ -1,7 +1,5 @@
 using Dravidor;
 using System.Windows;
-using VisualGDB.VSIXProjectSupport;
-using ZalmeZa.Core.Settings;
 
 namespace VendorSDKManager.BSPBased
 {

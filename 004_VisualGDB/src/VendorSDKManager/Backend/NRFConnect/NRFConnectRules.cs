@@ -4,10 +4,8 @@ using System.Text.RegularExpressions;
 using ZalmeZa.Tools;
 using System.Windows;
 using System.Collections.Concurrent;
-using Dravidor.NRF52;
 using Dravidor.GUI;
 using MeldeTia;
-using ZalmeZa.Projects;
 
 namespace VendorSDKManager.Backend.NRFConnect
 {
