@@ -437,7 +437,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
     protected override SourceItemNode CreateHeaderSource(BuildTarget2 target)
     {
         if (target is NodeContext context)
-            return new SketchTargetNode(this, context);
+            return new ArduinoSketchNode(this, context);
         return base.CreateHeaderSource(target);
     }
 
