@@ -34,7 +34,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
     readonly ArduinoHeaderDiscovery headerDiscovery;
     readonly BoardConfigurationList boardConfigurations;
 
-    protected override string ProgressMessage
+    protected override string QueryingStatusText
     {
         get { return "Querying Arduino code model..."; }
     }
@@ -201,7 +201,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
         {
             // Falls back to the first sketch file when no main sketch is set, and throws if the
             // project has no sketch files.
-            return Path.Combine(SketchFolder.SourceDirectory, ProjectModeSettings.MainSketchFile ?? ProjectModeSettings.GetAllSketchFiles().FirstOrDefault() ?? throw new Exception("The Arduino project contains no sketch files"));
+            return Path.Combine(ProjectPaths.SourceDirectory, ProjectModeSettings.MainSketchFile ?? ProjectModeSettings.GetAllSketchFiles().FirstOrDefault() ?? throw new Exception("The Arduino project contains no sketch files"));
         }
     }
 
@@ -317,7 +317,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
         }
     }
 
-    public override BrowseSettings SketchFolder
+    public override BrowseSettings ProjectPaths
     {
         get
         {
@@ -327,7 +327,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
         }
     }
 
-    public override AdvancedProjectModeSettingsBase ModeSettings
+    public override AdvancedProjectModeSettingsBase AdvancedModeSettings
     {
         get { return arduinoSettings.ProjectModeSettings; }
     }
@@ -337,15 +337,15 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
         get { return arduinoSettings.ProjectModeSettings; }
     }
 
-    public override string GetOutputDirectory(BuildTarget2 target, string subdirectory, bool flag)
+    public override string ResolvePath(BuildTarget2 target, string subdirectory, bool flag)
     {
         string directory;
         // Sketch targets build in the sketch folder; libraries build in their own source
         // directory, falling back to the sketch folder.
         if (target is NodeContext)
-            directory = SketchFolder.BaseDirectory;
+            directory = ProjectPaths.BaseDirectory;
         else if (target is LibraryNode library)
-            directory = library.Extension?.Library?.SourceDirectory ?? SketchFolder.BaseDirectory;
+            directory = library.Extension?.Library?.SourceDirectory ?? ProjectPaths.BaseDirectory;
         else
             throw new NotSupportedException("Unexpected Arduino target type: " + target?.GetType()?.FullName);
 
@@ -384,7 +384,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
         return new ArduinoCodeModelBuilder(this, environment);
     }
 
-    protected override BuildTarget2 CreateArduinoTarget(ProjectAnalysisResult[] results)
+    protected override BuildTarget2 CreateCodeModelTarget(ProjectAnalysisResult[] results)
     {
         var context = results?.FirstOrDefault() as ProjectNodeContext;
         if (context == null)
@@ -393,7 +393,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
         return new NodeContext(context, context.PrimaryTarget ?? throw new Exception("Arduino code model is missing the primary target"), ProjectSettings.SavedFileName);
     }
 
-    protected override bool IsSketchFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node)
+    protected override bool IsComponentFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node)
     {
         if (node == null)
             return false;
@@ -434,11 +434,11 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
         return base.GetTopBarModel(results);
     }
 
-    protected override SourceItemNode CreateHeaderSource(BuildTarget2 target)
+    protected override SourceItemNode CreateTargetNode(BuildTarget2 target)
     {
         if (target is NodeContext context)
             return new ArduinoSketchNode(this, context);
-        return base.CreateHeaderSource(target);
+        return base.CreateTargetNode(target);
     }
 
     public override string FileFilter
@@ -450,7 +450,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
     {
         try
         {
-            string sketchPath = Path.Combine(SketchFolder.SourceDirectory, sketchFile);
+            string sketchPath = Path.Combine(ProjectPaths.SourceDirectory, sketchFile);
             // Full paths are compared case-sensitively, so paths differing only in letter case
             // count as different files. Invalid paths give false.
             return StringComparer.InvariantCulture.Compare(Path.GetFullPath(path), Path.GetFullPath(sketchPath)) == 0;
@@ -461,7 +461,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
         }
     }
 
-    public override AnalysisResult CreateItemHandler(IIdentifiable item, NullSettingsSerializer serializer)
+    public override AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer)
     {
         if (item is SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FilterDefinition filter)
             return new ReferenceCleanupNode(this, filter, serializer);
@@ -480,14 +480,14 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
         else if (item is ImageFileNode image)
             return new FolderNode2(this, serializer, image);
 
-        return base.CreateItemHandler(item, serializer);
+        return base.CreateNodeFor(item, serializer);
     }
 
     public override string GetDisplayPath(object item)
     {
         var file = item as SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode;
         if (file != null && file.Owner is NodeContext)
-            return new FolderInfo(SketchFolder.SourceDirectory, PathKind.Default).GetItem(file.DisplayName).DisplayPath;
+            return new FolderInfo(ProjectPaths.SourceDirectory, PathKind.Default).GetItem(file.DisplayName).DisplayPath;
         return base.GetDisplayPath(item);
     }
 

@@ -155,7 +155,7 @@ class WicedProject : EmbeddedProjectBase
     private readonly WICEDProjectSubsystemSettings projectSettings;
     private readonly ConfigurationCollection2 configurationList;
 
-    protected override string StatusText => "Querying WICED code model...";
+    protected override string QueryingStatusText => "Querying WICED code model...";
 
     public WicedProject(ExternalProjectImages images, VisualGDBProjectSettings2 settings) : base(images, settings)
     {
@@ -245,7 +245,7 @@ class WicedProject : EmbeddedProjectBase
         return IsMakefile(file?.DisplayName);
     }
 
-    public override AdvancedProjectModeSettingsBase ModeSettings => ProjectModeSettings;
+    public override AdvancedProjectModeSettingsBase AdvancedModeSettings => ProjectModeSettings;
     public WICEDProjectModeSettings ProjectModeSettings => projectSettings.ProjectModeSettings;
 
     public string ToGdbSourcePath(string path)
@@ -253,12 +253,12 @@ class WicedProject : EmbeddedProjectBase
         return BuildSystem.PathConverter.LocalSourcePathToGDBSourcePath(path, BuildSystem.GDBBackend, false);
     }
 
-    protected override ProjectBuildBase CreateFileProvider(DeviceInfo configuration, BuildEnvironment2 environment, BuildSystemBase.BuildContext context)
+    protected override ProjectBuildBase CreateCodeModelBuilder(DeviceInfo configuration, BuildEnvironment2 environment, BuildSystemBase.BuildRequest context)
     {
         return new WicedCodeModelProvider(this, environment);
     }
 
-    protected override BuildTarget2 CreateBuildTarget(ProjectAnalysisResult[] results)
+    protected override BuildTarget2 CreateCodeModelTarget(ProjectAnalysisResult[] results)
     {
         ProjectAnalysisResult result = results.FirstOrDefault(r => r.PrimaryTarget != null);
         if (result == null)
@@ -267,16 +267,16 @@ class WicedProject : EmbeddedProjectBase
         return ElfBuildTarget.Create(result, result.PrimaryTarget);
     }
 
-    protected override SourceItemNode CreateBrowseItem(BuildTarget2 target)
+    protected override SourceItemNode CreateTargetNode(BuildTarget2 target)
     {
         ElfBuildTarget elfTarget = target as ElfBuildTarget;
         if (elfTarget != null)
             return new BrowseItemNode(this, elfTarget, true);
         else
-            return base.CreateBrowseItem(target);
+            return base.CreateTargetNode(target);
     }
 
-    public override AnalysisResult CreateProjectItem(IIdentifiable item, NullSettingsSerializer serializer)
+    public override AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer)
     {
         FolderNodeSource folderSource = item as FolderNodeSource;
         if (folderSource != null)
@@ -294,7 +294,7 @@ class WicedProject : EmbeddedProjectBase
         if (component != null)
             return new ComponentNode(this, component);
 
-        return base.CreateProjectItem(item, serializer);
+        return base.CreateNodeFor(item, serializer);
     }
 
     /// <summary>
@@ -315,7 +315,7 @@ class WicedProject : EmbeddedProjectBase
         return base.IsUpToDate(isDebug, configuration);
     }
 
-    public override string GetOutputName(BuildTarget2 target, string fileName, bool mustBeWritable)
+    public override string ResolvePath(BuildTarget2 target, string fileName, bool mustBeWritable)
     {
         string original = target.Folder.Path;
         // A writable output is placed next to the target's sources, but only when they all sit in
@@ -343,15 +343,15 @@ class WicedProject : EmbeddedProjectBase
         return false;
     }
 
-    public override bool? GetFlagState(CommandId2 command, BuildTarget2 target, string externalSourcePath)
+    public override bool? GetCapability(CommandId2 command, BuildTarget2 target, string externalSourcePath)
     {
         // Download and makefile-query commands are offered only for the ELF image target.
         if (command == CommandId2.ConfigureFile || command == CommandId2.ProcessIncludedProjects)
             return target is ElfBuildTarget;
-        return base.GetFlagState(command, target, externalSourcePath);
+        return base.GetCapability(command, target, externalSourcePath);
     }
 
-    public override void ApplyAction(CommandId2 command, BuildTarget2 target, string externalSourcePath)
+    public override void ExecuteCommand(CommandId2 command, BuildTarget2 target, string externalSourcePath)
     {
         WicedBuildSubsystem subsystem = BuildSystem?.GetService<WicedBuildSubsystem>(false);
         if (subsystem == null)
@@ -367,7 +367,7 @@ class WicedProject : EmbeddedProjectBase
                 QueryBuilder.Append(GetBrowseSettings(environment.MakefilePath).GetLocation(), false);
                 break;
             default:
-                base.ApplyAction(command, target, externalSourcePath);
+                base.ExecuteCommand(command, target, externalSourcePath);
                 break;
         }
     }
@@ -717,25 +717,25 @@ class BrowseItemNode : SourceItemNode
         public string SourceDirectory => ((BuildTarget2)((BrowseItemNode)owner).Component)?.Folder?.Path;
         public bool GroupModulesByPaths
         {
-            get => _Project.ModeSettings.GroupSourcesByPaths;
+            get => _Project.AdvancedModeSettings.GroupSourcesByPaths;
             set
             {
                 // Setting the same value again is ignored, which avoids a needless save and
                 // reload.
-                if (_Project.ModeSettings.GroupSourcesByPaths == value)
+                if (_Project.AdvancedModeSettings.GroupSourcesByPaths == value)
                     return;
-                _Project.ModeSettings.GroupSourcesByPaths = value;
+                _Project.AdvancedModeSettings.GroupSourcesByPaths = value;
                 _Project.SaveSettingsAndReloadSources();
             }
         }
         public bool GroupSourcesByTypes
         {
-            get => _Project.ModeSettings.GroupSourcesByTypes;
+            get => _Project.AdvancedModeSettings.GroupSourcesByTypes;
             set
             {
-                if (_Project.ModeSettings.GroupSourcesByTypes == value)
+                if (_Project.AdvancedModeSettings.GroupSourcesByTypes == value)
                     return;
-                _Project.ModeSettings.GroupSourcesByTypes = value;
+                _Project.AdvancedModeSettings.GroupSourcesByTypes = value;
                 _Project.SaveSettingsAndReloadSources();
             }
         }

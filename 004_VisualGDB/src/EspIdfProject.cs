@@ -24,7 +24,7 @@ using VisualGDB.Backend.Subsystems;
 
 internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor, IHighLevelHeaderDiscoveryTipProvider, INullableSink
 {
-    public class ProjectStateTracker : EmbeddedProjectBase.b
+    public class ProjectStateTracker : EmbeddedProjectBase.QuickCheckBase
     {
         public ProjectStateTracker(PathSegments context)
             :   base(context)
@@ -100,7 +100,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
             // step with the settings.
             try
             {
-                var projectDir = this.owner.dby?.c;
+                var projectDir = this.owner.ProjectContext?.c;
                 foreach (var configuration in removed)
                 {
                     var sdkConfigFile = (configuration.BuildSettingsExtension as ESPIDFBuildSubsystemSettingsExtension)?.SDKConfigFile;
@@ -222,21 +222,21 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
     /// come first, then makefiles and other build files, and everything else falls into the
     /// remaining kind.
     /// </summary>
-    public class HeaderPathClassifier : BuildSystemBase.aff
+    public class HeaderPathClassifier : BuildSystemBase.FileClassifier
     {
-        public BuildSystemBase.w Classify(string path)
+        public BuildSystemBase.FileType Classify(string path)
         {
-            if (CMakeProjectModel.f1(path))
+            if (CMakeProjectModel.IsSourceFile(path))
             {
-                return BuildSystemBase.w.a;
+                return BuildSystemBase.FileType.Source;
             }
 
             if (EspIdfProject.IsMakefileOrBuildFile(path))
             {
-                return BuildSystemBase.w.c;
+                return BuildSystemBase.FileType.Makefile;
             }
 
-            return BuildSystemBase.w.b;
+            return BuildSystemBase.FileType.Other;
         }
     }
 
@@ -246,12 +246,12 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
         private readonly SettingsProvider buildEnvironment;
 
         public EspIdfCodeModelProvider(EspIdfProject project, BuildEnvironment2 environment)
-        :  base( project.dby, project.dbx, environment, ((BuildSystemBase)project).a.b, null )
+        :  base( project.ProjectContext, project.ProjectHost, environment, ((BuildSystemBase)project).Options.Mode, null )
         {
             this.owner = project;
             // Only the settings provider type fetched here is supported. Any other build subsystem
             // fails at construction time rather than later, when the code model is queried.
-            this.buildEnvironment = project.dby.s4<SettingsProvider>(false) ?? throw new Exception("Unexpected build subsystem for the advanced ESP-IDF project");
+            this.buildEnvironment = project.ProjectContext.s4<SettingsProvider>(false) ?? throw new Exception("Unexpected build subsystem for the advanced ESP-IDF project");
         }
 
         protected override BuildResult BuildSnapshot(ProjectAnalysisResult[] results, string snapshotFile)
@@ -492,7 +492,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
 
         protected override BuildSession StartCodeModelQuery(ILineListener listener)
         {
-            var context = this.owner.dby ?? throw new Exception("Missing project context");
+            var context = this.owner.ProjectContext ?? throw new Exception("Missing project context");
             var remoteDir = context.h.LocalSourcePathToGDBSourcePath(((ProjectContext4)context).f, context.g3, false);
             var projectDir = context.c;
             var toolchain = this.buildEnvironment.d(this.cyb);
@@ -576,7 +576,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
 
             internal bool IsNonPrivateHeaderDir(string path)
             {
-                return !CMakeProjectModel.f1(path);
+                return !CMakeProjectModel.IsSourceFile(path);
             }
 
             internal string GetFilePath(ComponentEntry entry)
@@ -696,7 +696,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
     private readonly ConfigurationCollection2 configurationStore;
     private CMakeProjectModel.f4 discoveryTip;
 
-    protected override string StatusMessage
+    protected override string QueryingStatusText
     {
         get
         {
@@ -741,9 +741,9 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
         headerDiscovery = new EspIdfComponentHandler(this);
     }
 
-    override protected void r_2( DeviceInfo configuration, IDELevelProjectInfoForBuilding info )
+    override protected void ApplyBuildInfo( DeviceInfo configuration, IDELevelProjectInfoForBuilding info )
     {
-        base.r_2( configuration, info );
+        base.ApplyBuildInfo( configuration, info );
 
         if (info is IDELevelProjectInfoForPropertyEditing editingInfo)
         {
@@ -767,7 +767,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
         }
     }
 
-    override protected bool i_4(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node)
+    override protected bool IsComponentFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node)
     {
         return IsMakefileOrBuildFile(node?.DisplayName);
     }
@@ -790,16 +790,16 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
 
     private string ToGdbPathChecked(string path)
     {
-        var context = dby ?? throw new Exception("Missing project context for " + this.x);
+        var context = ProjectContext ?? throw new Exception("Missing project context for " + this.x);
         return context.h.LocalSourcePathToGDBSourcePath(path, context.g3, false);
     }
 
     public  string ToGdbPath(string path)
     {
-        return dby.h.LocalSourcePathToGDBSourcePath(path, dby.g3, false);
+        return ProjectContext.h.LocalSourcePathToGDBSourcePath(path, ProjectContext.g3, false);
     }
 
-    protected override ProjectBuildBase CreateCodeModelProvider( DeviceInfo configuration, BuildEnvironment2 environment, BuildSystemBase.afc options )
+    protected override ProjectBuildBase CreateCodeModelBuilder( DeviceInfo configuration, BuildEnvironment2 environment, BuildSystemBase.BuildRequest options )
     {
         return new EspIdfCodeModelProvider(this, environment);
     }
@@ -812,17 +812,17 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
         return zf5.g(result, result.e, false);
     }
 
-    override protected SourceItemNode CreateTargetModel( BuildTarget2 target )
+    override protected SourceItemNode CreateTargetNode( BuildTarget2 target )
     {
         if (target is zf5 elfTarget)
         {
             return new EspIdfProject2(this, elfTarget, true);
         }
 
-        return base.CreateTargetModel( target );
+        return base.CreateTargetNode( target );
     }
 
-    public override AnalysisResult CreateBuildTarget(IIdentifiable item, NullSettingsSerializer serializer)
+    public override AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer)
     {
         switch (item)
         {
@@ -834,14 +834,14 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
                 return new e65(this, componentTarget);
         }
 
-        return base.CreateBuildTarget(item, serializer);
+        return base.CreateNodeFor(item, serializer);
     }
 
     override public bool IsUpToDate(bool quickCheck, DeviceInfo configuration)
     {
         try
         {
-            var context = dby;
+            var context = ProjectContext;
             if (context != null)
             {
                 var tracker = new ProjectStateTracker(context);
@@ -858,7 +858,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
         return base.IsUpToDate(quickCheck, configuration);
     }
 
-    override public string GetOutputFilePath( BuildTarget2 target, string relativePath, bool useSourceDirectory )
+    override public string ResolvePath( BuildTarget2 target, string relativePath, bool useSourceDirectory )
     {
         var baseDir = target.h.b;
 
@@ -876,9 +876,9 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
         return PathUtil2.Combine( baseDir, relativePath );
     }
 
-    override public void AddProjectItems( object context, List<AddNewProjectItemWindow.Item> items )
+    override public void AddNewItems( object context, List<AddNewProjectItemWindow.Item> items )
     {
-        base.AddProjectItems( context, items );
+        base.AddNewItems( context, items );
         items.Add( new AddNewProjectItemWindow.Item() { Name = "Make file", FileNameBase = "component.mk", Type = AddNewProjectItemWindow.ItemType.GenericFile, Tag = "" } );
     }
 
@@ -935,8 +935,8 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
 
     public override void ExecuteCommand( CommandId2 command, BuildTarget2 target, string subPath )
     {
-        var provider = dby?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
-        var toolchain = provider.d(dby ?? throw new Exception("No valid project context"));
+        var provider = ProjectContext?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
+        var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
         var path = target?.h?.b;
 
         if (path != null && subPath != null)
@@ -970,7 +970,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
                 this.k5.o1_2(browseSettings.d(), false);
                 return;
             case CommandId2.n1:
-                var mapDir = Path.Combine(dby.c, toolchain.BuildDirName);
+                var mapDir = Path.Combine(ProjectContext.c, toolchain.BuildDirName);
                 var mapFile = Directory.GetFiles(mapDir, "*.map").FirstOrDefault() ?? throw new Exception("No map files in " + mapDir + ". Please build your project first.");
                 this.k5.o1_2(new FileLocation(mapFile, ItemType2.d), false);
                 return;
@@ -1028,8 +1028,8 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
             // throws.
             using (AppHost.ActionRunner.CsvService?.i1_2(null))
             {
-                var provider = dby?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
-                var toolchain = provider.d(dby ?? throw new Exception("No valid project context"));
+                var provider = ProjectContext?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
+                var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
                 ProgramRunner.ExecuteAndCaptureOutput(toolchain.CreateShellCommand("make flash " + toolchain.BuildMakeArguments(null, null)), "Programming FLASH memory", "FLASH programming failed", new Nullable<HelpTopics.HelpTopic>());
             }
         }
@@ -1042,9 +1042,9 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
     override public IDELevelProjectInfoForDebugging GetDebugInfo( DeviceInfo configuration )
     {
         var info = base.GetDebugInfo(configuration);
-        var provider = dby?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
-        var toolchain = provider.d(dby ?? throw new Exception("No valid project context"));
-        info.AdditionalEmbeddedVariables = (this.cyg?.FirstOrDefault() as tx3)?.a?.f(dby ?? throw new Exception("Project context not set for ESP-IDF project"), toolchain, true);
+        var provider = ProjectContext?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
+        var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
+        info.AdditionalEmbeddedVariables = (this.cyg?.FirstOrDefault() as tx3)?.a?.f(ProjectContext ?? throw new Exception("Project context not set for ESP-IDF project"), toolchain, true);
         return info;
     }
 

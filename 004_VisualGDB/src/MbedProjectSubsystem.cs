@@ -77,7 +77,7 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 	{
 		// Writes a placeholder, so the file exists but holds no usable profile until a build
 		// regenerates it.
-		File.WriteAllText(dby.c + @"\PatchedProfile.json", "#This file must be regenerated before the build");
+		File.WriteAllText(ProjectContext.c + @"\PatchedProfile.json", "#This file must be regenerated before the build");
 	}
 
 	private static string StripQuotes(string sPath)
@@ -91,7 +91,7 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 	{
 		get
 		{
-			string dir = dby?.n4 ?? Path.GetDirectoryName(x);
+			string dir = ProjectContext?.n4 ?? Path.GetDirectoryName(x);
 			return new BrowseSettings(dir, dir, false);
 		}
 	}
@@ -119,7 +119,7 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 		private set { isTestBuild = value; }
 	}
 
-	protected override ProjectBuildBase CreateConfiguredBuildContext(DeviceInfo c, BuildEnvironment2 mSrc, BuildSystemBase.afc tag)
+	protected override ProjectBuildBase CreateCodeModelBuilder(DeviceInfo c, BuildEnvironment2 mSrc, BuildSystemBase.BuildRequest tag)
 	{
 		// Test mode needs both the edition check and a configuration flagged TestMode. The result
 		// is stored for IsTestBuild.
@@ -127,10 +127,10 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 		IsTestBuild = testMode;
 
 		// A RestoreMbedOsRequest tag makes this build context restore the OS checkout.
-		return new MbedBuildSystem(this, mSrc, dby, dbx, testMode, tag is RestoreMbedOsRequest);
+		return new MbedBuildSystem(this, mSrc, ProjectContext, ProjectHost, testMode, tag is RestoreMbedOsRequest);
 	}
 
-	protected override BuildTarget2 BuildTargetGroup(ProjectAnalysisResult[] scenarioMatch)
+	protected override BuildTarget2 CreateCodeModelTarget(ProjectAnalysisResult[] scenarioMatch)
 	{
 		// pick the first target group in the list
 		var selectedTarget = scenarioMatch?.FirstOrDefault();
@@ -214,16 +214,16 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 		Dialogs2.j($"Successfully created the '{result.SelectedTargetName}' platform. You can switch to it via Visual Studio Configuration Manager.");
 	}
 
-	protected override bool ShouldSkipRefresh(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode a)
+	protected override bool IsComponentFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode a)
 	{
 		return false;
 	}
 
-	protected override SourceItemNode CreateTargetHandler(BuildTarget2 a)
+	protected override SourceItemNode CreateTargetNode(BuildTarget2 a)
 	{
 		if (a is l53)
 			return new MbedSourceFolderNode(this, a as l53);
-		return base.CreateTargetHandler(a);
+		return base.CreateTargetNode(a);
 	}
 
 	public override AnalysisResult CreateNodeFor(IIdentifiable a, NullSettingsSerializer b)
@@ -243,9 +243,9 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 		return base.CreateNodeFor(a, b);
 	}
 
-	public override string ToDisplayString(object a)
+	public override string GetDisplayPath(object a)
 	{
-		return base.ToDisplayString(a);
+		return base.GetDisplayPath(a);
 	}
 
 	public DiscoveredHeaderDirectoryAddContext[] GetSupportedAddContexts(string targetRelativePath)
@@ -258,15 +258,15 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 		throw new NotSupportedException("Cannot add include directories to Mbed projects");
 	}
 
-	public override bool TryGetVirtualFolder(BuildTarget t, CMakeProjectModel.t1 commonBuildData, out VirtualSourceFolder compiledSubFolder, bool callerReleaseMode = false)
+	public override bool TryGetVirtualFolder(BuildTarget t, CMakeProjectModel.SourceFolderKind commonBuildData, out VirtualSourceFolder compiledSubFolder, bool callerReleaseMode = false)
 	{
 		compiledSubFolder = null;
 		return false;
 	}
 
-	protected override void ApplyMbedBuildInfo(DeviceInfo buildConfiguration, IDELevelProjectInfoForBuilding a)
+	protected override void ApplyBuildInfo(DeviceInfo buildConfiguration, IDELevelProjectInfoForBuilding a)
 	{
-		base.ApplyMbedBuildInfo(buildConfiguration, a);
+		base.ApplyBuildInfo(buildConfiguration, a);
 
 		var path = cyg?.OfType<h21>()?.FirstOrDefault();
 		if (path != null)
@@ -319,10 +319,10 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 				}
 
 				//We use Replace() here because the linker script usually resides in the project dir, while the rest of paths are to the shared layer
-				if (linkerScript != null && !Path.IsPathRooted(linkerScript) && dby != null)
+				if (linkerScript != null && !Path.IsPathRooted(linkerScript) && ProjectContext != null)
 				{
 					linkerScript = linkerScript.Replace(path.b.Replace('\\', '/'), path.c);
-					linkerScript = Path.Combine(dby.n4, linkerScript);
+					linkerScript = Path.Combine(ProjectContext.n4, linkerScript);
 				}
 
 				// Macros are taken from the first source file of this target. If it has none, the
@@ -407,8 +407,8 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 	{
 		try
 		{
-			if (dby != null)
-				return new MbedUpToDateChecker(dby).e();
+			if (ProjectContext != null)
+				return new MbedUpToDateChecker(ProjectContext).e();
 		}
 		catch (Exception ex)
 		{
@@ -418,16 +418,16 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 		return base.IsUpToDate(release, b);
 	}
 
-	protected override void RegisterProgressParser(BuildLogParser a)
+	protected override void RegisterOutputFilters(BuildLogParser a)
 	{
-		base.RegisterProgressParser(a);
+		base.RegisterOutputFilters(a);
 		a.a(new MbedBuildProgressParser());
 	}
 
 	public ty1 GetBuildSettingsSubsystem()
 	{
 		MbedBuildSubsystemSettingsExtension spec;
-		return dby.s4<MbedService>(true).e(dby, out spec);
+		return ProjectContext.s4<MbedService>(true).e(ProjectContext, out spec);
 	}
 
 	protected override void ResetBuildTimestamp(CodeModelEntry.FileConfiguration a)
@@ -450,9 +450,9 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 		base.ResetBuildTimestamp(a);
 	}
 
-	protected override IDELevelProjectInfoForBuilding ApplyTestBuildContext(DeviceInfo mode, EntryBase overrides)
+	protected override IDELevelProjectInfoForBuilding GetProjectInfo(DeviceInfo mode, EntryBase overrides)
 	{
-		var result = base.ApplyTestBuildContext(mode, overrides);
+		var result = base.GetProjectInfo(mode, overrides);
 		var mbedIDE = result?.ProjectSpecificInfo as MbedProjectIDEInfo;
 
 		var mbed = mode as MbedPlatformConfiguration;
@@ -664,24 +664,24 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 		public MbedBuildSubsystemSettingsExtension BuildSettings => (MbedBuildSubsystemSettingsExtension)Configuration.BuildSettingsExtension;
 	}
 
-	public class MbedFileClassifier : BuildSystemBase.aff
+	public class MbedFileClassifier : BuildSystemBase.FileClassifier
 	{
-		public BuildSystemBase.w ClassifyFile(string fullName)
+		public BuildSystemBase.FileType Classify(string fullName)
 		{
 			var name = Path.GetFileName(fullName).ToLower();
 			// Mbed metadata files get their own class. The name is lowercased first, so the check
 			// ignores case.
 			if (name == "mbed_app.json" || name == "mbed_lib.json" || name.EndsWith(".lib") || name.EndsWith(".bld") || name == ".mbedignore")
-				return BuildSystemBase.w.c;
+				return BuildSystemBase.FileType.Makefile;
 
-			if (CMakeProjectModel.f1(fullName) || CMakeProjectModel.d5(fullName))
-				return BuildSystemBase.w.a;
+			if (CMakeProjectModel.IsSourceFile(fullName) || CMakeProjectModel.d5(fullName))
+				return BuildSystemBase.FileType.Source;
 
-			return BuildSystemBase.w.b;
+			return BuildSystemBase.FileType.Other;
 		}
 	}
 
-	public class MbedUpToDateChecker : EmbeddedProjectBase.b
+	public class MbedUpToDateChecker : EmbeddedProjectBase.QuickCheckBase
 	{
 		public MbedUpToDateChecker(PathSegments txTarget)
 		: base(txTarget)
@@ -721,7 +721,7 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 		}
 	}
 
-	public class RestoreMbedOsRequest : BuildSystemBase.afc
+	public class RestoreMbedOsRequest : BuildSystemBase.BuildRequest
 	{
 	}
 }
