@@ -1404,7 +1404,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
             Directory.CreateDirectory(((ProjectContext4)Context).BuildDirectory);
             CommandLineAction command = spiffsSettings.CreateCodeModelCommand(Context, codeModelPath, true);
             command = Context.Host.WrapCommand(command, true);
-            var executor = new ActionExecutor(command, listener, (string)null, RunOptions.Flags.None, (ConsoleSignals.IWarningReporter)null);
+            var executor = new RunOptions(command, listener, (string)null, RunOptions.Flags.None, (ConsoleSignals.IWarningReporter)null);
 
             var output = Log?.StartCommandOutput(command, null);
             if (output != null)

@@ -578,7 +578,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		command.Environment.Records.Add(new ModifiedEnvirionment.Record("DRAVIDOR_GCC_COMMAND_DUMPER_INSTANCE", commandLineDumperGuid));
 		var output = BuildConsole?.BeginCommandOutput(command, null);
 
-		var executor = new ActionExecutor(command, listener, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Mode.Default, null);
+		var executor = new RunOptions(command, listener, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null);
 		if (output != null)
 		{
 			executor.OutputReceived += (kind, text) => output.AppendLine(text, kind == SwitchState.Off);
@@ -597,7 +597,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		try
 		{
 			printFeedback.OutputLine += (channel, kind, text) => output?.AppendLine(text, kind == SwitchState.Off);
-			using (var proc = new ActionExecutor(command, printFeedback, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Mode.Default, null))
+			using (var proc = new RunOptions(command, printFeedback, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null))
 			{
 				proc.Start();
 				WaitHandle[] wh = new ManualResetEvent[] { printFeedback.Finished, m_CancellationProcessCancel }.WhereNotNullArray();
@@ -626,7 +626,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		try
 		{
 			theCapture.OutputLine += (channel, kind, text) => output?.AppendLine(text, kind == SwitchState.Off);
-			using (var proc = new ActionExecutor(testCommand, theCapture, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Mode.Default, null))
+			using (var proc = new RunOptions(testCommand, theCapture, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null))
 			{
 				proc.Start();
 				WaitHandle[] wh = new ManualResetEvent[] { theCapture.Finished, m_CancellationProcessCancel }.WhereNotNullArray();
@@ -682,7 +682,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	{
 		private readonly string DumperPath;
 		private readonly string InstanceId;
-		private readonly ActionExecutor OwnerSession;
+		private readonly RunOptions OwnerSession;
 		private readonly Process DumperProcess;
 		private readonly JobObject ServerHandle;
 
@@ -709,7 +709,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 				Diagnostics2.Log.WriteLine(e.Data);
 		}
 
-		public CommandDumperServer(string commandLineDumperPath, string guid, string dumpServerPath, ActionExecutor executor) : base(executor)
+		public CommandDumperServer(string commandLineDumperPath, string guid, string dumpServerPath, RunOptions executor) : base(executor)
 		{
 			DumperPath = commandLineDumperPath;
 			InstanceId = guid;

@@ -30,14 +30,14 @@ internal static class MbedCommands
 		return t.PythonCommand($"\"{CliExeLocation}\" " + arguments, baseDir, environment);
 	}
 
-	public static ActionExecutor StartMbedProcess(this PythonEnvironment t,
+	public static RunOptions StartMbedProcess(this PythonEnvironment t,
 		string arguments,
 		string baseDir,
 		ILineListener receiver)
 	{
 		// The executor is returned already started; the caller owns it and receives output through
 		// the listener.
-		var executor = new ActionExecutor(t.RunMbedCommand(arguments, baseDir, null), receiver, null, RunOptions.Mode.Default, null);
+		var executor = new RunOptions(t.RunMbedCommand(arguments, baseDir, null), receiver, null, RunOptions.Flags.Default, null);
 		executor.Start();
 		return executor;
 	}
