@@ -2,17 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
-using Dravidor.ProjectSystems.CMake.Session.CMakeServerMessage.Reply;
+using static Dravidor.ProjectSystems.CMake.Session.CMakeServerMessage.Reply;
 using ZalmeZa;
-using Dravidor.Expressions;
-using MeldeTia.Debug;
-using Dravidor.CoreUI.PropertyGridEx;
 using System.IO;
-using Dravidor.ProjectSystems.BaseTypes;
-using Dravidor.ProjectSystems.CMake.Session.CMakeFileAPIModel;
+using static VisualGDB.Core.CMakeClient.CMakeFileAPIModel;
+using VisualGDB.Core.CMakeClient;
+using VisualGDB.Backend.Subsystems.Build.CMake;
 using MeldeTia;
-using MeldeTia.WPF;
-using Dravidor.ProjectSystems.BaseTypes.EvaluatorTypes;
 using System.Collections.Concurrent;
 
 
@@ -57,7 +53,7 @@ public partial class ProjectModel2 : IIdentifiable
 
 		var map = new Dictionary<string, ProjectTarget>();
 
-		if (hideMode != ModelOptions.RedundantTargetHideMode.DoNotHide)
+		if (hideMode != CMakeBuildSubsystemSettings.RedundantTargetHideMode.DoNotHide)
 		{
 			// Targets whose output paths coincide are grouped. Within a group they are ordered by
 			// the length of their project's source directory, so the first is the outermost
@@ -65,7 +61,7 @@ public partial class ProjectModel2 : IIdentifiable
 			foreach (var g in Targets.GroupBy(t => t.FullPath).Where(t => t.Count() > 1))
 			{
 				var rg = g.OrderBy(t => t.Project?.SourceDirectory?.Length ?? 0).ToArray();
-				if (hideMode == ModelOptions.RedundantTargetHideMode.HideInnerProjectTargets)
+				if (hideMode == CMakeBuildSubsystemSettings.RedundantTargetHideMode.HideInnerProjectTargets)
 					foreach (var x in rg.Skip(1))	//Keep the shortest path
 						x.IsHidden = true;
 				else
@@ -215,7 +211,7 @@ public partial class ProjectModel2 : IIdentifiable
 		public OutputFile(ComponentEntry file, string fileName)
 		{
 			File = file;
-			MatchesName = file.Path == PathUtil2.Normalize(fileName);
+			MatchesName = file.Path == PathUtil2.NormalizePath(fileName);
 		}
 
 		public string UniqueID => File.FullText;
@@ -397,7 +393,7 @@ public partial class ProjectModel2 : IIdentifiable
 		public string FilePath;
 		public int LineNumber;
 
-		public BacktraceLocation(ZalmeZa.CodeModel.TargetBacktraceEntry btEntry)
+		public BacktraceLocation(Dravidor.PropertyEngine.TargetBacktraceEntry btEntry)
 		{
 			FilePath = PathUtil2.NormalizePath(btEntry.RawFilePath);
 			LineNumber = btEntry.LineNumber;
@@ -467,7 +463,7 @@ public partial class ProjectModel2 : IIdentifiable
 
 		public readonly BacktraceStatement[] Statements;
 
-		public readonly ZalmeZa.CodeModel.TargetBacktraceEntry[] BacktraceEntries;
+		public readonly Dravidor.PropertyEngine.TargetBacktraceEntry[] BacktraceEntries;
 
 		public BuildConfig BuildData;
 
@@ -566,6 +562,10 @@ public partial class ProjectModel2 : IIdentifiable
 			}
 		}
 
+		ComponentEntry IPathProvider.Location => ArtifactDirectory;
+
+		string IFolderItem.Item => UniqueID;
+
 		public override string ToString() => FullPath;
 
 		public ProjectTarget(CMakeConfig prj, CMakeServerCodeModel.Target target) : this(prj, prj.CreateTargetBase(target), new BuildConfig(target))
@@ -579,12 +579,12 @@ public partial class ProjectModel2 : IIdentifiable
 			BacktraceEntries = BuildBacktrace(RawModel.backtrace);
 		}
 
-		public ZalmeZa.CodeModel.TargetBacktraceEntry[] BuildBacktrace(int stackTop)
+		public Dravidor.PropertyEngine.TargetBacktraceEntry[] BuildBacktrace(int stackTop)
 		{
 			if (RawModel.backtraceGraph.nodes == null)
 				return null;
 
-			var res = new List<ZalmeZa.CodeModel.TargetBacktraceEntry>();
+			var res = new List<Dravidor.PropertyEngine.TargetBacktraceEntry>();
 			var visited = new HashSet<int>();
 
 			// Walks from the innermost frame towards the root. It stops at node 0, at an index
@@ -600,7 +600,7 @@ public partial class ProjectModel2 : IIdentifiable
 			return res.ToArray();
 		}
 
-		public ZalmeZa.CodeModel.TargetBacktraceEntry ExpandBacktrace(int nodeIndex)
+		public Dravidor.PropertyEngine.TargetBacktraceEntry ExpandBacktrace(int nodeIndex)
 		{
 			return RawModel.backtraceGraph.ExpandNode(nodeIndex, Project.Paths.source);
 		}
@@ -654,6 +654,13 @@ public partial class ProjectModel2 : IIdentifiable
 				return StatementName;
 			}
 		}
+	}
+
+	/// <summary>
+	/// Data that a project mode attaches to a target of the model (ProjectTarget.ExternalOwner).
+	/// </summary>
+	public abstract class ItemData
+	{
 	}
 
 	public class ResourceDirectory : IIdentifiable, IItemOwner

@@ -198,7 +198,7 @@ public static class JsonSerialization
                     if (c2 == null)
                         foreach (var attr in i.GetCustomAttributes(typeof(JsonNameAttribute), false).OfType<JsonNameAttribute>())
                         {
-                            c2 = dic.TryLookupValue(attr.b ?? "");
+                            c2 = dic.TryLookupValue(attr.Name ?? "");
                             if (c2 != null)
                                 break;
                         }
@@ -223,7 +223,7 @@ public static class JsonSerialization
         // not as null.
         if (value == null)
         {
-            dic.b("{}");
+            dic.NewLine("{}");
             return;
         }
 
@@ -232,13 +232,13 @@ public static class JsonSerialization
         // branch and come out as their public members.
         if (type == typeof(int))
         {
-            dic.h(value.ToString());
+            dic.Append(value.ToString());
             return;
         }
 
         if (type == typeof(string))
         {
-            dic.h("\"" + EscapeString((string)value) + "\"");
+            dic.Append("\"" + EscapeString((string)value) + "\"");
             return;
         }
 
@@ -246,34 +246,34 @@ public static class JsonSerialization
         {
             bool first = true;
 
-            dic.h("[");
-            using (dic.i())
+            dic.Append("[");
+            using (dic.Indent())
             {
-                dic.b("");
+                dic.NewLine("");
                 foreach (var i in (Array)value)
                 {
                     if (first)
                         first = false;
                     else
                     {
-                        dic.h(",");
-                        dic.b("");
+                        dic.Append(",");
+                        dic.NewLine("");
                     }
 
                     WriteValue(i, builder);
                 }
             }
 
-            dic.b("]");
+            dic.NewLine("]");
             return;
         }
 
         if (type.IsClass || type.IsValueType)
         {
-            dic.h("{");
-            using (dic.i())
+            dic.Append("{");
+            using (dic.Indent())
             {
-                dic.b("");
+                dic.NewLine("");
                 bool first = true;
 
                 // Properties are written before fields, and null members are left out entirely.
@@ -285,25 +285,25 @@ public static class JsonSerialization
                         string name = i.Name;
 
                         var attr = i.GetCustomAttributes(typeof(JsonNameAttribute), false).OfType<JsonNameAttribute>().FirstOrDefault();
-                        // A JsonName attribute renames the member only when its a flag is set; a
-                        // set flag with a null name skips the member.
-                        if (attr != null && attr.a)
+                        // A JsonName attribute renames the member only when its UseForWriting flag is
+                        // set; a set flag with a null name skips the member.
+                        if (attr != null && attr.UseForWriting)
                         {
-                            if (attr.b == null)
+                            if (attr.Name == null)
                                 continue;
 
-                            name = attr.b;
+                            name = attr.Name;
                         }
 
                         if (first)
                             first = false;
                         else
                         {
-                            dic.h(",");
-                            dic.b("");
+                            dic.Append(",");
+                            dic.NewLine("");
                         }
 
-                        dic.h("\"" + EscapeString(name) + "\": ");
+                        dic.Append("\"" + EscapeString(name) + "\": ");
                         WriteValue(memberValue, builder);
                     }
                 }
@@ -316,28 +316,28 @@ public static class JsonSerialization
                         string name = i.Name;
 
                         var attr = i.GetCustomAttributes(typeof(JsonNameAttribute), false).OfType<JsonNameAttribute>().FirstOrDefault();
-                        if (attr != null && attr.a)
+                        if (attr != null && attr.UseForWriting)
                         {
-                            if (attr.b == null)
+                            if (attr.Name == null)
                                 continue;
 
-                            name = attr.b;
+                            name = attr.Name;
                         }
 
                         if (first)
                             first = false;
                         else
                         {
-                            dic.h(",");
-                            dic.b("");
+                            dic.Append(",");
+                            dic.NewLine("");
                         }
 
-                        dic.h("\"" + EscapeString(name) + "\": ");
+                        dic.Append("\"" + EscapeString(name) + "\": ");
                         WriteValue(memberValue, builder);
                     }
                 }
             }
-            dic.b("}");
+            dic.NewLine("}");
             return;
         }
 
@@ -390,7 +390,7 @@ public static class JsonSerialization
 
         WriteValue(a, func);
 
-        return func.l();
+        return func.ToString();
     }
 
     public static string[] SerializeToLines(object a)
@@ -398,7 +398,7 @@ public static class JsonSerialization
         IndentedTextBuilder func = new IndentedTextBuilder();
         WriteValue(a, func);
 
-        return func.k();
+        return func.GetLines();
     }
 }
 

@@ -64,17 +64,17 @@ public class EntryLogger
             }
         }
 
-        public void Log(string text, Constants flags = Constants.a)
+        public void Log(string text, Constants flags = Constants.Default)
         {
             try
             {
                 // Resetting the relative time happens before the entry is written, so this entry
                 // is already measured from the new origin.
-                if ((flags & Constants.b) != 0) owner.Backend?.ResetRelativeTime();
-                // When both flags are set, Constants.c is checked first, so it wins over
-                // Constants.e. Anything else falls back to Info.
-                if ((flags & Constants.c) != 0) owner.WriteEntry(EntryType.Error, this.component, text);
-                else if ((flags & Constants.e) != 0) owner.WriteEntry(EntryType.Warning, this.component, text);
+                if ((flags & Constants.ResetRelativeTime) != 0) owner.Backend?.ResetRelativeTime();
+                // When both flags are set, Constants.Error is checked first, so it wins over
+                // Constants.Warning. Anything else falls back to Info.
+                if ((flags & Constants.Error) != 0) owner.WriteEntry(EntryType.Error, this.component, text);
+                else if ((flags & Constants.Warning) != 0) owner.WriteEntry(EntryType.Warning, this.component, text);
                 else owner.WriteEntry(EntryType.Info, this.component, text);
             }
             catch { }
@@ -96,7 +96,7 @@ public class EntryLogger
             owner.WriteEntry(EntryType.Exception, this.component, exception.Message + " " + text, exception);
         }
 
-        public IOperationScope BeginOperation(string name, int id = -1, ScopeOptions options = ScopeOptions.a)
+        public IOperationScope BeginOperation(string name, int id = -1, ScopeOptions options = ScopeOptions.None)
         {
             // The id and options arguments are ignored. Each call starts its own timer, which the
             // caller must dispose.

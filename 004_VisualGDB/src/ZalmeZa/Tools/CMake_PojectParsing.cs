@@ -1,10 +1,6 @@
 using Dravidor;
 using ZalmeZa.Parsing.SemanticOutline;
 using System.Xml.Serialization;
-using Dravidor.Logic;
-using Dravidor.Configuration;
-using Dravidor.Utils;
-using VendorSDKManager.Backend.ESP32;
 using MeldeTia;
 
 namespace ZalmeZa.Tools
@@ -21,17 +17,17 @@ namespace ZalmeZa.Tools
     /// </summary>
     public struct CMakeRegexes
     {
-        public SerializableCompiledRegex Message;
-        public SerializableCompiledRegex GenericMessage;
+        public SerializableRegex Message;
+        public SerializableRegex GenericMessage;
 
 
-        public SerializableCompiledRegex MessageLine;
-        public SerializableCompiledRegex CallStackStart;
-        public SerializableCompiledRegex CallStackEntry;
-        public SerializableCompiledRegex SeeAlso;
+        public SerializableRegex MessageLine;
+        public SerializableRegex CallStackStart;
+        public SerializableRegex CallStackEntry;
+        public SerializableRegex SeeAlso;
 
 
-        public SerializableCompiledRegex BuildingSingleFile;
+        public SerializableRegex BuildingSingleFile;
         /// <summary>
         /// Null, not empty, in a default instance, so callers must check before iterating.
         /// </summary>

@@ -177,9 +177,9 @@ namespace VisualGDB.Core.CMakeClient
             /// Wraps this model together with the translation settings; a new wrapper is built on
             /// each call.
             /// </summary>
-            internal ExtendedCodeModel ToExtendedCodeModel(TranslationSettings translationSettings)
+            internal ProjectModel2 ToExtendedCodeModel(GenerationOptions translationSettings)
             {
-                return new ExtendedCodeModel(this, translationSettings);
+                return new ProjectModel2(this, translationSettings);
             }
 
         }
@@ -340,7 +340,7 @@ namespace VisualGDB.Core.CMakeClient
                         if (commands != null && nodes[i].command >= 0 && nodes[i].command < commands.Length)
                             result.StatementName = commands[nodes[i].command];
                         if (files != null && nodes[i].file >= 0 && nodes[i].file < files.Length)
-                            result.RawFilePath = PathHelper2.AppendUnixPathToWindows(optionalBaseDirectory, files[nodes[i].file]);
+                            result.RawFilePath = PathUtil2.Combine(optionalBaseDirectory, files[nodes[i].file]);
                     }
 
                     return result;
