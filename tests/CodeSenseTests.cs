@@ -153,6 +153,21 @@ public class CodeSenseTests
         Assert.Equal("a );\nb = 1;", Format("a ) ;\nb=1;", CppEngine.Statements.StatementFormattingSettings.Default, out reader));
     }
 
+    [Fact]
+    public void ArduinoPrototypesGoBeforeTheFirstFunction()
+    {
+        // The comment holds a two-byte character, so the byte offset is one more than the
+        // character offset of 'void'.
+        string sketch = "#include <Arduino.h>\n// na\u00efve sketch\nint led = 13;\nvoid setup() {\n  pinMode(led, OUTPUT);\n}\n";
+        var point = PrototypeInjectionLocator.FindInjectionPoint("a.ino", new SourceText(sketch), "PROTOTYPES", null);
+        Assert.Equal(sketch.IndexOf("void") + 1, point.ByteOffset);
+        Assert.Equal("a.ino", point.FilePath);
+
+        // Without a function, the first line of code is used.
+        sketch = "#define X 1\n\nint a = X;\n";
+        Assert.Equal(sketch.IndexOf("int"), PrototypeInjectionLocator.FindInjectionPoint("b.ino", new SourceText(sketch), "P", null).ByteOffset);
+    }
+
     class Settings : Tokenizer.ITokenizerSettings
     {
         public string WordChars { get { return "abcdefghijklmnopqrstuvwxyz0123456789_"; } }

@@ -28,7 +28,7 @@ public static class PrototypeInjectionLocator
                 var environment = new Lexer(null, false);
                 // The split lines are enumerated twice, once by the statement reader and again by
                 // the fallback loop below.
-                IEnumerable<LexerExtensions.LineTokens> statements = LexerExtensions.SplitLines(environment, source.content, 0, int.MaxValue);
+                IEnumerable<LexerExtensions.LineTokens> statements = LexerExtensions.SplitLines(environment, source.Text, 0, int.MaxValue);
                 using (var configuration = new StatementReader(LexerExtensions.EnumerateTokens(environment, statements, true, true), true, StatementFormattingSettings.Default, null, -1, -1))
                 {
                     for (; ; )
@@ -47,8 +47,8 @@ public static class PrototypeInjectionLocator
                             // The position is the line's global start offset plus the token's
                             // offset within the line, e.g. 120 + 4 gives char 124.
                             var position = ((LexerExtensions.LineTextFragment)statement.FirstToken.Line).LineNumber + nextNode.FirstToken.Token.Start;
-                            var bytePosition = source.globalOffsetToBytePosition(position);
-                            log?.WriteMessage(string.Format("Injecting function prototypes in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePath, bytePosition, position, ((LexerExtensions.LineText)statement.FirstToken.Line).Offset + 1), Constants.Info);
+                            var bytePosition = source.ToByteOffset(position);
+                            log?.Log(string.Format("Injecting function prototypes in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePath, bytePosition, position, ((LexerExtensions.LineText)statement.FirstToken.Line).Offset + 1), Constants.Info);
                             return new InjectionPoint { FilePath = filePath, ByteOffset = bytePosition, Content = content };
                         }
                     }
@@ -74,18 +74,18 @@ public static class PrototypeInjectionLocator
                             break;
                         }
                         var position = p.LineNumber + tokenWithStatements.Start;
-                        var bytePosition = source.globalOffsetToBytePosition(position);
-                        log?.WriteMessage(string.Format("Injecting function prototypes at fallback location in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePath, bytePosition, position, ((LexerExtensions.LineText)p).Offset + 1), Constants.Info);
+                        var bytePosition = source.ToByteOffset(position);
+                        log?.Log(string.Format("Injecting function prototypes at fallback location in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePath, bytePosition, position, ((LexerExtensions.LineText)p).Offset + 1), Constants.Info);
                         return new InjectionPoint { FilePath = filePath, ByteOffset = bytePosition, Content = content };
                     }
                 }
-                log?.WriteMessage("Could not locate any functions in " + filePath, Constants.Info);
+                log?.Log("Could not locate any functions in " + filePath, Constants.Info);
                 return null;
             }
         }
         catch (Exception ex)
         {
-            log?.WriteException(ex, "while trying to determine injection point for Arduino function prototypes", ProbeOptions.None);
+            log?.LogException(ex, "while trying to determine injection point for Arduino function prototypes", ProbeOptions.None);
             return null;
         }
     }
