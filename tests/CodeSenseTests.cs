@@ -168,6 +168,27 @@ public class CodeSenseTests
         Assert.Equal(sketch.IndexOf("int"), PrototypeInjectionLocator.FindInjectionPoint("b.ino", new SourceText(sketch), "P", null).ByteOffset);
     }
 
+    [Fact]
+    public void CodeAssistanceSettingsKeepTheirFormattingOptionsInTheRegistry()
+    {
+        var settings = new CppProjectEngine.Settings.CppLanguageServiceSettings();
+        settings.Formatting.NewLines.Else = false;
+        settings.Formatting.Indentation.IndentLabels = CppEngine.Statements.StatementFormattingSettings.LabelIndentation.Half;
+        try
+        {
+            settings.Save();
+            var loaded = CppProjectEngine.Settings.CppLanguageServiceSettingsLoader.Load();
+            Assert.False(loaded.Formatting.NewLines.Else);
+            Assert.Equal(CppEngine.Statements.StatementFormattingSettings.LabelIndentation.Half, loaded.Formatting.Indentation.IndentLabels);
+            // A value left at its default is not stored, and loads as the default.
+            Assert.True(loaded.Formatting.NewLines.Catch);
+        }
+        finally
+        {
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(CppProjectEngine.Settings.CppLanguageServiceSettingsLoader.RegistryPath, false);
+        }
+    }
+
     class Settings : Tokenizer.ITokenizerSettings
     {
         public string WordChars { get { return "abcdefghijklmnopqrstuvwxyz0123456789_"; } }

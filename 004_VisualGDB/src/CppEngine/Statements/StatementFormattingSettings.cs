@@ -118,71 +118,65 @@ namespace CppEngine.Statements
             public bool AddSemicolonToTypeBodies;
         }
 
-        public IndentationSettings Indentation;
-        public SpacingSettings Spacing;
-        public NewLineSettings NewLines;
-        public AutoFormatSettings AutoFormat;
+        public IndentationSettings Indentation = new IndentationSettings()
+        {
+            IndentBlockContents = true,
+            IndentCaseLabels = true,
+            IndentCaseContents = true,
+            IndentLabels = LabelIndentation.Leftmost,
+            IndentNamespaceContents = true,
+            IndentExternBlockContents = true,
+            IndentComments = true,
+            EnableParenthesisBasedIndentation = true,
+            UnindentTypedClosingBraces = true,
+        };
+
+        public SpacingSettings Spacing = new SpacingSettings()
+        {
+            BinaryOperators = SpacingMode.InsertSpaces,
+            AssignmentOperator = SpacingMode.InsertSpaces,
+            ConditionalOperator = SpacingMode.InsertSpaces,
+            RemoveSpacesAroundUnaryOperators = true,
+            RemoveSpacesAroundScopeOperators = true,
+            AfterCommas = true,
+            RemoveBeforeSemicolons = true,
+            AfterSemicolons = true,
+            AfterControlBlockKeyword = true,
+            EnumValueAlignment = true,
+        };
+
+        public NewLineSettings NewLines = new NewLineSettings()
+        {
+            Functions = NewLineMode.Add,
+            NewFunctions = NewLineMode.Add,
+            Types = NewLineMode.Add,
+            NewTypes = NewLineMode.Add,
+            ControlBlocks = NewLineMode.Add,
+            NewControlBlocks = NewLineMode.Add,
+            Namespaces = NewLineMode.Add,
+            NewNamespaces = NewLineMode.Add,
+            AfterOpeningBrace = true,
+            Else = true,
+            Catch = true,
+            BeforeEmptyLoopBodies = SpaceOrNewLine.Newline,
+            MemberInitializers = MemberInitializerLayout.EndLinesWithCommas,
+        };
+
+        public AutoFormatSettings AutoFormat = new AutoFormatSettings()
+        {
+            Semicolon = true,
+            ClosingBrace = true,
+            BraceCompletion = true,
+            ElseKeyword = true,
+            AddSemicolonToTypeBodies = true,
+        };
 
         /// <summary>
         /// A new object on every read, so a caller that changes its copy leaves the defaults intact.
         /// </summary>
         public static StatementFormattingSettings Default
         {
-            get
-            {
-                return new StatementFormattingSettings
-                {
-                    Indentation = new IndentationSettings
-                    {
-                        IndentBlockContents = true,
-                        IndentCaseLabels = true,
-                        IndentCaseContents = true,
-                        IndentLabels = LabelIndentation.Leftmost,
-                        IndentNamespaceContents = true,
-                        IndentExternBlockContents = true,
-                        IndentComments = true,
-                        EnableParenthesisBasedIndentation = true,
-                        UnindentTypedClosingBraces = true,
-                    },
-                    Spacing = new SpacingSettings
-                    {
-                        BinaryOperators = SpacingMode.InsertSpaces,
-                        AssignmentOperator = SpacingMode.InsertSpaces,
-                        ConditionalOperator = SpacingMode.InsertSpaces,
-                        RemoveSpacesAroundUnaryOperators = true,
-                        RemoveSpacesAroundScopeOperators = true,
-                        AfterCommas = true,
-                        RemoveBeforeSemicolons = true,
-                        AfterSemicolons = true,
-                        AfterControlBlockKeyword = true,
-                        EnumValueAlignment = true,
-                    },
-                    NewLines = new NewLineSettings
-                    {
-                        Functions = NewLineMode.Add,
-                        NewFunctions = NewLineMode.Add,
-                        Types = NewLineMode.Add,
-                        NewTypes = NewLineMode.Add,
-                        ControlBlocks = NewLineMode.Add,
-                        NewControlBlocks = NewLineMode.Add,
-                        Namespaces = NewLineMode.Add,
-                        NewNamespaces = NewLineMode.Add,
-                        AfterOpeningBrace = true,
-                        Else = true,
-                        Catch = true,
-                        BeforeEmptyLoopBodies = SpaceOrNewLine.Newline,
-                        MemberInitializers = MemberInitializerLayout.EndLinesWithCommas,
-                    },
-                    AutoFormat = new AutoFormatSettings
-                    {
-                        Semicolon = true,
-                        ClosingBrace = true,
-                        BraceCompletion = true,
-                        ElseKeyword = true,
-                        AddSemicolonToTypeBodies = true,
-                    },
-                };
-            }
+            get { return new StatementFormattingSettings(); }
         }
     }
 }
