@@ -13,6 +13,8 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
+using VisualGDB.Backend.CodeSense.CodeJumps;
+using VisualGDB.Backend.CodeSense;
 
 /// <summary>
 /// Tracks label targets in editors and runs at most one aggregate reference search at a time on a

@@ -1,4 +1,6 @@
 using System.ComponentModel;
+using VisualGDB.Backend.CodeSense.CodeJumps;
+using VisualGDB.Backend.CodeSense;
 
 namespace CppProjectEngine.CodeJumps
 {

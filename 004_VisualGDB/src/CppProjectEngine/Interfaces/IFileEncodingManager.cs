@@ -1,4 +1,3 @@
-using Dravidor.Presentables.DependencyGraphs;
 using MeldeTia.Trees.Presentable;
 
 namespace CppProjectEngine.Interfaces

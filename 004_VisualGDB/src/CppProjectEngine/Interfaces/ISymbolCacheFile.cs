@@ -1,5 +1,4 @@
 using System;
-using CppProjectEngine.Filesystem.LocationMapping;
 using ZalmeZa.Editor.Coordinates;
 
 namespace CppProjectEngine.Interfaces
