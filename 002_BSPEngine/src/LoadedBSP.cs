@@ -8,11 +8,17 @@ namespace BSPEngine
     public class LoadedBSP
     {
         /// <summary>
+        /// The toolchain that builds for the BSP's devices.
+        /// </summary>
+        public LoadedToolchain Toolchain;
+
+        /// <summary>
         /// A device of the BSP with its inherited settings expanded.
         /// </summary>
         public class LoadedMCU
         {
             public MCU ExpandedMCU;
+            public LoadedBSP BSP;
         }
 
         /// <summary>
@@ -30,6 +36,7 @@ namespace BSPEngine
             }
 
             public MCU ExpandedMCU => MCU?.ExpandedMCU;
+            public LoadedBSP BSP => MCU?.BSP;
         }
     }
 }

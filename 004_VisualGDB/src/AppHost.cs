@@ -21,6 +21,12 @@ public static class AppHost
 	}
 
 	/// <summary>
+	/// A folder of content that ships with the program (RTOS profiles, live watch plug-ins, FLASH
+	/// patchers), beside its assemblies.
+	/// </summary>
+	public static string LocateBSPFolder(string subdir) => Path.Combine(InstallDirectory, subdir);
+
+	/// <summary>
 	/// The machine's data folder for the program: downloaded SDKs, packs, toolchains and keys.
 	/// </summary>
 	public static string DataDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VisualGDB");

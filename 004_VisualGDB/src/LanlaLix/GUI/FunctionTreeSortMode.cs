@@ -1,4 +1,3 @@
-using ZalmeZa.Core.Settings;
 using System.Windows.Controls;
 
 namespace LanlaLix.GUI

@@ -1,8 +1,6 @@
 using Dravidor;
 using MeldeTia;
-using ZalmeZa.Core;
 using ZalmeZa.Editor;
-using ZalmeZa.Editor.Core;
 using System.Runtime.Serialization.Json;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;

@@ -48,14 +48,14 @@ class PatcherFactory
 							}
 							catch(Exception ex)
 							{
-								Diagnostics2.Log2.LogException(ex, "failed to load embedded plugin from " + subdir);
+								Diagnostics2.Log.Error(ex, "failed to load embedded plugin from " + subdir);
 							}
 						}
 					}
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log2.LogException(ex, "failed to load embedded plugins");
+			Diagnostics2.Log.Error(ex, "failed to load embedded plugins");
 		}
 		return rs.ToArray();
 	}
@@ -83,14 +83,15 @@ class PatcherFactory
 					PathSegments.EnsureOfficialVisualGDBBuild();
 					// Needs a public parameterless constructor. A missing type or constructor ends
 					// in the catch below, so that plug-in is skipped rather than failing the whole
-					// list.
-					var pi = (VisualGDBExtensibility.LiveWatch.ILiveWatchPlugin)Assembly.LoadFile(Path.Combine(lwp.BaseDirectory, lwp.PluginModule)).GetType(lwp.PluginClass).GetConstructor(new Type[0]).Invoke(new object[0]);
+					// list. LoadFrom, as for FLASH patchers, so that an assembly already loaded
+					// (the core itself) is reused and its interface types stay the same.
+					var pi = (VisualGDBExtensibility.LiveWatch.ILiveWatchPlugin)Assembly.LoadFrom(Path.Combine(lwp.BaseDirectory, lwp.PluginModule)).GetType(lwp.PluginClass).GetConstructor(new Type[0]).Invoke(new object[0]);
 					if(pi != null)
 						rs.Add(pi);
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.Log2.LogException(ex, "failed to load plugin for " + lwp.UniqueID);
+					Diagnostics2.Log.Error(ex, "failed to load plugin for " + lwp.UniqueID);
 				}
 			}
 		

@@ -1,0 +1,10 @@
+namespace BSPEngine
+{
+	/// <summary>
+	/// The class that a FLASH patcher plug-in exports (FLASHPatcher.xml names it); the core creates
+	/// it through its public parameterless constructor.
+	/// </summary>
+	public interface IFLASHPatcher
+	{
+	}
+}
