@@ -7,6 +7,13 @@ namespace BSPEngine
     {
         public string ID;
         public string UserFriendlyName;
+        /// <summary>
+        /// The main FLASH and RAM regions; a base of 0xFFFFFFFF means the region is unknown.
+        /// </summary>
+        public uint FLASHBase = uint.MaxValue;
+        public int FLASHSize;
+        public uint RAMBase = uint.MaxValue;
+        public int RAMSize;
 
         public override string ToString() => UserFriendlyName ?? ID;
     }

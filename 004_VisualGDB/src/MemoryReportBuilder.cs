@@ -27,9 +27,9 @@ public class MemoryReportBuilder
 
             // Ranges are half-open, and RAM is tested first, so a section in an overlap of the two
             // ranges counts as RAM.
-            if (section.Address >= mcu.ExpandedMCU.RAMBase && section.Address < mcu.ExpandedMCU.RAMBase + mcu.ExpandedMCU.RAMSize)
+            if (section.Address >= mcu.ExpandedMCU.RAMBase && section.Address < mcu.ExpandedMCU.RAMBase + (ulong)mcu.ExpandedMCU.RAMSize)
                 sectionType = ElfBase.ImageSection.SectionKind.Ram;
-            else if (section.Address >= mcu.ExpandedMCU.FLASHBase && section.Address < mcu.ExpandedMCU.FLASHBase + mcu.ExpandedMCU.FLASHSize)
+            else if (section.Address >= mcu.ExpandedMCU.FLASHBase && section.Address < mcu.ExpandedMCU.FLASHBase + (ulong)mcu.ExpandedMCU.FLASHSize)
                 sectionType = ElfBase.ImageSection.SectionKind.Flash;
             else
                 sectionType = ElfBase.ImageSection.SectionKind.Other2;
@@ -142,7 +142,7 @@ public class MemoryReportBuilder
 
         public void AddMcuMemory(MCUMemory mem)
         {
-            AddRegion(mem.Name, mem.Address, mem.Size, mem.Flags.HasFlag(MemoryFlags.Hidden));
+            AddRegion(mem.Name, mem.Address, mem.Size, mem.Flags.HasFlag(MCUMemoryFlags.HideInMemoryExplorer));
         }
 
         public void AddRegion(string name, ulong baseAddress, ulong size, bool isNonNormal = false)
@@ -173,9 +173,10 @@ public class MemoryReportBuilder
             if (result != null)
                 return result;
 
-            // Addresses outside every region share a single lazily created "Unknown" entry.
+            // Addresses outside every region share a single lazily created "Unknown" entry. Its
+            // empty range contains no address, so later lookups pass over it.
             if (_UnknownMemory == null)
-                _Memories.Add(_UnknownMemory = new MemoryRegionMatcher(new MemoryUtilizationReport.MemoryUtilization() { MemoryName = "Unknown"}));
+                _Memories.Add(_UnknownMemory = new MemoryRegionMatcher(new MemoryUtilizationReport.MemoryUtilization() { MemoryName = "Unknown", Extension = new MemoryUtilizationReport.MemoryUtilization.ExtensionRecord() }));
             return _UnknownMemory;
         }
     }

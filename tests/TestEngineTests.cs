@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using VisualGDB.TestEngine;
+using Xunit;
+
+/// <summary>
+/// The test report stream as the test runners read it: packets written by the test side, read
+/// back by the reader the command-line runner and the test adapter use.
+/// </summary>
+public class TestEngineTests
+{
+    /// <summary>
+    /// Hands out one byte per read and, like the remote pipe, accepts only offset 0.
+    /// </summary>
+    class TrickleStream : TestReportingProtocolReader.IBasicStream
+    {
+        readonly Queue<byte> _Data;
+        public TrickleStream(IEnumerable<byte> data) => _Data = new Queue<byte>(data);
+        public int Read(byte[] buffer, int offset, int count)
+        {
+            if (offset != 0)
+                throw new NotSupportedException();
+            if (_Data.Count == 0)
+                return 0;
+            buffer[0] = _Data.Dequeue();
+            return 1;
+        }
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public void ReadsTheReportOfOneFailedTest()
+    {
+        string longMessage = new string('x', 300);
+        var failure = new TestReportingProtocolReader.TestFailedPacket(new TestReportingProtocolReader.TestFailedPacket.TestObject[]
+        {
+            new TestReportingProtocolReader.TestFailedPacket.TestObject.ErrorSummary("expected 1"),
+            new TestReportingProtocolReader.TestFailedPacket.TestObject.CallStack(new[] { new TestReportingProtocolReader.TestFailedPacket.TestObject.CodeLocation { Function = "TestA", File = "tests.c", Line = 12 } }),
+        });
+        var bytes = new List<byte>();
+        bytes.AddRange(new TestReportingProtocolReader.TestStartingPacket { TestID = 7, ReferenceAddress = 0x8000100, TestName = "TestA" }.Synthesize());
+        // A timestamp packet only paces the sender: 5 bytes of payload, type 6 and the value.
+        bytes.AddRange(new byte[] { 5, 6, 1, 0, 0, 0 });
+        bytes.AddRange(new TestReportingProtocolReader.TestMessagePacket(TestReportingProtocolReader.TestMessageSeverity.tmsWarning, longMessage).Synthesize());
+        bytes.AddRange(failure.Synthesize());
+        bytes.AddRange(new TestReportingProtocolReader.TestEndedPacket().Synthesize());
+
+        var reader = new TestReportingProtocolReader();
+        var stream = new TrickleStream(bytes);
+        var started = Assert.IsType<TestReportingProtocolReader.TestStartingPacket>(reader.ReadPacket(stream));
+        Assert.Equal(7U, started.TestID);
+        Assert.Equal(0x8000100UL, started.ReferenceAddress);
+        Assert.Equal("TestA", started.TestName);
+
+        var message = Assert.IsType<TestReportingProtocolReader.TestMessagePacket>(reader.ReadPacket(stream));
+        Assert.Equal(TestReportingProtocolReader.TestMessageSeverity.Warning, message.Severity);
+        Assert.Equal(longMessage, message.Message);
+
+        var failed = Assert.IsType<TestReportingProtocolReader.TestFailedPacket>(reader.ReadPacket(stream));
+        Assert.Equal("expected 1", failed.Objects.OfType<TestReportingProtocolReader.TestFailedPacket.TestObject.ErrorSummary>().Single().Summary);
+        var frame = failed.Objects.OfType<TestReportingProtocolReader.TestFailedPacket.TestObject.CallStack>().Single().Frames.Single();
+        Assert.Equal(("TestA", "tests.c", 12), (frame.Function, frame.File, frame.Line));
+
+        Assert.IsType<TestReportingProtocolReader.TestEndedPacket>(reader.ReadPacket(stream));
+        Assert.Null(reader.ReadPacket(stream));
+    }
+
+    [Fact]
+    public void OutcomesOrderFromPassedToFailed()
+    {
+        Assert.True(TestReportingProtocolReader.TestOutcome.Passed < TestReportingProtocolReader.TestOutcome.Skipped);
+        Assert.True(TestReportingProtocolReader.TestOutcome.SuccededWithWarnings < TestReportingProtocolReader.TestOutcome.Failed);
+        Assert.Equal(TestReportingProtocolReader.TestOutcome.Succeeded, TestReportingProtocolReader.TestOutcome.Passed);
+    }
+
+    [Fact]
+    public void TruncatedPacketEndsTheStream()
+    {
+        byte[] packet = new TestReportingProtocolReader.TestMessagePacket(TestReportingProtocolReader.TestMessageSeverity.tmsInfo, "hello").Synthesize();
+        Assert.Null(new TestReportingProtocolReader().ReadPacket(new TrickleStream(packet.Take(packet.Length - 1))));
+    }
+}
