@@ -300,16 +300,16 @@ public partial class TraceViewManager : ObservableBase, ITraceDataViewManager, I
             {
                 if (_field.ItemSize != -4)
                     throw (new Exception("Unexpected index size: " + _field.ItemSize));
-                _writer.Write(data.e);
+                _writer.Write(data.Offset);
                 _field.DataSize += 4;
             }
             else
             {
                 // An item shorter than the fixed size leaves no record, so the event does not
                 // appear in this field's rows.
-                if (data.c < _field.ItemSize)
+                if (data.Length < _field.ItemSize)
                     return;
-                _buffer.Write(data.f, data.e, _field.ItemSize);
+                _buffer.Write(data.Data, data.Offset, _field.ItemSize);
                 _field.DataSize += _field.ItemSize;
             }
 
@@ -875,7 +875,7 @@ public partial class TraceViewManager : ObservableBase, ITraceDataViewManager, I
                         ? new TracedData(
                             // ReSharper disable once PossibleNullReferenceException
                             row.Event.Data,
-                            BitConverter.ToInt32(CurrentEvent.f, CurrentEvent.e))
+                            BitConverter.ToInt32(CurrentEvent.Data, CurrentEvent.Offset))
                         : CurrentEvent;
             foreach (int column in _columns)
             {

@@ -475,8 +475,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
         {
             UserFriendlyName = userFriendlyName;
             Icon = icon;
-            FileName = location.FileName;
-            Line = location.Line;
+            FileName = location.FilePath;
+            Line = location.LineNumber;
         }
     }
 }
