@@ -25,7 +25,7 @@ public static class JsonReader
 				Value = Unescape(line.Substring(tokenEnum.Current.Start, tokenEnum.Current.Length))
 			};
 		}
-		else if (tokenEnum.Current.Type == Lexer2.TokenType.Identifier)
+		else if (tokenEnum.Current.Type == Lexer2.TokenType.Identifier || tokenEnum.Current.Type == Lexer2.TokenType.Keyword)
 		{
 			var ident = line.Substring(tokenEnum.Current.Start, tokenEnum.Current.Length);
 			ulong intv;

@@ -8,5 +8,11 @@ namespace VisualGDB.Backend.Subsystems
 	public class BuildSubsystemSettingsWithToolchain : BuildSubsystemSettingsBase
 	{
 		public ToolchainKey ToolchainID;
+
+		/// <summary>
+		/// A toolchain definition stored in the project itself (older project files); when set and
+		/// ToolchainID is empty, the project registers it and saves the key it gets.
+		/// </summary>
+		public Toolchain Toolchain;
 	}
 }

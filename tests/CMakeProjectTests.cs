@@ -1,0 +1,144 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using BSPEngine;
+using VisualGDB;
+using VisualGDB.Backend.AdvancedProjectHelpers;
+using VisualGDB.Backend.Subsystems.Build.CMake;
+using VisualGDB.Core.CMakeClient;
+using Xunit;
+
+public class CMakeProjectTests : IDisposable
+{
+    readonly string _Dir = Path.Combine(Path.GetTempPath(), "s03-cmake-" + Guid.NewGuid().ToString("N"));
+
+    public CMakeProjectTests()
+    {
+        Directory.CreateDirectory(_Dir);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(_Dir, true);
+    }
+
+    static void Run(string exe, string args, string dir)
+    {
+        var psi = new ProcessStartInfo(exe, args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        using (var p = Process.Start(psi))
+        {
+            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            Assert.True(p.ExitCode == 0, exe + " " + args + ":\n" + output);
+        }
+    }
+
+    /// <summary>
+    /// Configures a project with a library and an executable linked to it, asking CMake for the
+    /// code model through the file API, and reads the reply the way the reply loader does.
+    /// </summary>
+    CMakeFileAPIModel.CodeModel ConfigureAndReadCodeModel()
+    {
+        string src = Path.Combine(_Dir, "src"), build = Path.Combine(_Dir, "build");
+        Directory.CreateDirectory(Path.Combine(src, "lib"));
+        File.WriteAllText(Path.Combine(src, "CMakeLists.txt"), "cmake_minimum_required(VERSION 3.10)\nproject(demo C)\nadd_subdirectory(lib)\nadd_executable(app main.c)\ntarget_link_libraries(app util)\n");
+        File.WriteAllText(Path.Combine(src, "lib", "CMakeLists.txt"), "add_library(util STATIC util.c)\n");
+        File.WriteAllText(Path.Combine(src, "main.c"), "int util(void);\nint main(void) { return util(); }\n");
+        File.WriteAllText(Path.Combine(src, "lib", "util.c"), "int util(void) { return 0; }\n");
+
+        string query = Path.Combine(build, ".cmake", "api", "v1", "query");
+        Directory.CreateDirectory(query);
+        File.WriteAllText(Path.Combine(query, "codemodel-v2"), "");
+        Run("cmake", "-G Ninja -DCMAKE_BUILD_TYPE=Debug \"" + src + "\"", build);
+
+        string reply = Path.Combine(build, ".cmake", "api", "v1", "reply");
+        string indexFile = Directory.GetFiles(reply, "index-*.json").OrderByDescending(f => f).First();
+        var index = JsonSerialization.Deserialize<CMakeFileAPIModel.Index>(JsonReader.ParseDocument(File.ReadAllText(indexFile)));
+        var codeModel = JsonSerialization.Deserialize<CMakeFileAPIModel.CodeModel>(JsonReader.ParseDocument(File.ReadAllText(Path.Combine(reply, index.reply["codemodel-v2"].jsonFile))));
+        for (int i = 0; i < codeModel.configurations.Length; i++)
+            codeModel.configurations[i].LoadedTargets = codeModel.configurations[i].targets.Select(t => JsonSerialization.Deserialize<CMakeFileAPIModel.Target>(JsonReader.ParseDocument(File.ReadAllText(Path.Combine(reply, t.jsonFile))), true)).ToArray();
+        return codeModel;
+    }
+
+    [Fact]
+    public void TheFileApiCodeModelBecomesTargetsWithTheirLinksAndSources()
+    {
+        var model = ConfigureAndReadCodeModel().ToExtendedCodeModel(new GenerationOptions(CMakeBuildSubsystemSettings.RedundantTargetHideMode.DoNotHide, true));
+
+        Assert.Equal(UsageKind.FileAPI, model.Status);
+        Assert.Null(model.LoadError);
+        var project = Assert.Single(model.Projects);
+        Assert.Equal("demo", project.Name);
+        // Sorted by name.
+        Assert.Equal(new[] { "app", "util" }, project.Targets.Select(t => t.RawModel.name).ToArray());
+
+        var app = project.Targets[0];
+        var util = project.Targets[1];
+        Assert.Equal("EXECUTABLE", app.RawModel.type);
+        Assert.Equal("STATIC_LIBRARY", util.RawModel.type);
+        Assert.EndsWith("/lib", util.BuildDirectory);
+        Assert.Equal(util.FullPath, util.Outputs.Outputs[0].File.FullText);
+
+        // The link fragment naming the library's output resolves to the library target.
+        var reference = Assert.Single(app.Links.Dependencies);
+        Assert.Same(util, reference.Target);
+        Assert.Same(app, reference.Owner);
+        Assert.False(reference.IsImplicit);
+        Assert.Empty(util.Links.Dependencies);
+
+        Assert.Equal(new[] { "main.c" }, app.SourceFilePaths.Select(f => Path.GetFileName(f.FullPath)).ToArray());
+        Assert.Equal(new[] { "util.c" }, util.SourceFilePaths.Select(f => Path.GetFileName(f.FullPath)).ToArray());
+        Assert.Equal("C", util.BuildData.CompileGroups.Single().Group.language);
+
+        // The statement that defines the target is found through the backtrace graph.
+        Assert.Equal("add_library", util.BacktraceEntries[0].StatementName);
+        Assert.EndsWith("lib/CMakeLists.txt", util.BacktraceEntries[0].RawFilePath.Replace('\\', '/'));
+    }
+
+    [Fact]
+    public void CMakeBuildSettingsSurviveTheProjectFile()
+    {
+        string file = Path.Combine(_Dir, "demo.vgdbsettings");
+        var settings = new VisualGDBProjectSettings2(file)
+        {
+            Build = new CMakeBuildSubsystemSettings
+            {
+                ConfigurationType = CMakeBuildSubsystemSettings.CMakeBuildType.RelWithDebInfo,
+                BinaryDirectory = "build/$(ConfigurationName)",
+                CMakeMakefileType = "Ninja",
+                ToolchainID = new ToolchainKey("test.gcc", "1.0"),
+                ProjectModeSettings = new CMakeBuildSubsystemSettings.CMakeProjectModeSettings
+                {
+                    ProjectGUID = Guid.NewGuid(),
+                    ProjectItemSettings = new CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings { GroupSourcesByTypes = true, RedundantTargetMode = CMakeBuildSubsystemSettings.RedundantTargetHideMode.HideOuterProjectTargets },
+                    TargetSpecificSettings = new[]
+                    {
+                        new CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings
+                        {
+                            TargetID = "app",
+                            Debug = new CMakeBuildSubsystemSettings.CMakeTargetDebugSettings { Arguments = "--verbose" },
+                            RootVirtualSourceFolder = new VirtualSourceFolder { Name = "root", Files = { "a.c" } },
+                        },
+                    },
+                    NRFConnectExtension = new CMakeBuildSubsystemSettings.NRFConnectSettings { SDKVersion = "2.5.0" },
+                },
+            },
+        };
+        settings.SaveOrThrow();
+
+        var loaded = (CMakeBuildSubsystemSettings)VisualGDBProjectSettings2.Load(file).Build;
+
+        Assert.True(loaded.IsNinja);
+        Assert.Equal(CMakeBuildSubsystemSettings.CMakeBuildType.RelWithDebInfo, loaded.ConfigurationType);
+        Assert.Equal("test.gcc", loaded.ToolchainID.ID);
+        var mode = loaded.ProjectModeSettings;
+        Assert.Equal(((CMakeBuildSubsystemSettings)settings.Build).ProjectModeSettings.ProjectGUID, mode.ProjectGUID);
+        Assert.Equal(((CMakeBuildSubsystemSettings)settings.Build).ProjectModeSettings.ProjectItemSettings, mode.ProjectItemSettings);
+        var target = Assert.Single(mode.TargetSpecificSettings);
+        Assert.Equal("--verbose", target.Debug.Arguments);
+        Assert.Equal(new[] { "a.c" }, target.RootVirtualSourceFolder.Files);
+        // The SDK extension is the effective one.
+        Assert.Equal("2.5.0", Assert.IsType<CMakeBuildSubsystemSettings.NRFConnectSettings>(mode.EffectiveExtension).SDKVersion);
+    }
+}
