@@ -4,17 +4,17 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-using ProjectNode = ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>;
-using ProjectBackendObject = VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>;
+using ProjectNode = ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>;
+using ProjectBackendObject = VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>;
 
-abstract class ProjectItemBase : ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>
+abstract class ProjectItemBase : ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>
 {
     protected ProjectItemBase(CMakeProject project, bool expandable = true) : base(project, project.SourceFileSettings, expandable)
     {
     }
 }
 
-abstract class GroupItemBase<_UnderlyingType> : ItemBase<_UnderlyingType, CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry> where _UnderlyingType : class
+abstract class GroupItemBase<_UnderlyingType> : ItemBase<_UnderlyingType, CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget> where _UnderlyingType : class
 {
     protected GroupItemBase(CMakeProject project, string caption, IconCatalog.ImageIndex closedIcon, IconCatalog.ImageIndex openIcon, _UnderlyingType item)
         : base(project, caption, closedIcon, openIcon, project.SourceFileSettings, item, false)
@@ -24,9 +24,9 @@ abstract class GroupItemBase<_UnderlyingType> : ItemBase<_UnderlyingType, CMakeP
 
 class AdditionalOutputItem : ProjectItemBase
 {
-    private readonly ModelTypes.OutputFile _Output;
+    private readonly ProjectModel2.OutputFile _Output;
 
-    public AdditionalOutputItem(CMakeProject project, ModelTypes.OutputFile output) : base(project, false)
+    public AdditionalOutputItem(CMakeProject project, ProjectModel2.OutputFile output) : base(project, false)
     {
         // Build outputs are produced by the build and can only be viewed, never edited, from the
         // tree.
@@ -41,7 +41,7 @@ class AdditionalOutputItem : ProjectItemBase
 
     public override bool Matches(object newItem)
     {
-        var output = newItem as ModelTypes.OutputFile;
+        var output = newItem as ProjectModel2.OutputFile;
         if (output == null)
             return false;
 
@@ -68,27 +68,27 @@ class AdditionalOutputItem : ProjectItemBase
     }
 }
 
-class AdditionalOutputsGroup : GroupItemBase<ModelTypes.OutputsGroup>
+class AdditionalOutputsGroup : GroupItemBase<ProjectModel2.OutputList>
 {
-    public AdditionalOutputsGroup(CMakeProject p, ModelTypes.OutputsGroup item) : base(p, "Additional Outputs", IconCatalog.ImageIndex.Folder_Output_Closed, IconCatalog.ImageIndex.Folder_Output_Open, item)
+    public AdditionalOutputsGroup(CMakeProject p, ProjectModel2.OutputList item) : base(p, "Additional Outputs", IconCatalog.ImageIndex.Folder_Output_Closed, IconCatalog.ImageIndex.Folder_Output_Open, item)
     {
         // The URI carries the target id, so each target's outputs group gets its own identity; a
         // missing target gives an empty id segment.
         ItemUri = new CMakeUri("cmake://" + item.Target?.Id + "/outputs");
     }
 
-    protected override string GetCaption(ModelTypes.OutputsGroup folder) => folder.Target?.Info.name;
+    protected override string GetCaption(ProjectModel2.OutputList folder) => folder.Target?.Info.name;
 
-    protected override IEnumerable<IRequestTarget> GetChildren(ModelTypes.OutputsGroup folder)
+    protected override IEnumerable<IRequestTarget> GetChildren(ProjectModel2.OutputList folder)
     {
         // Hidden outputs are left out of the tree.
         return folder.Outputs.Where(f => !f.IsHidden).Cast<IRequestTarget>();
     }
 }
 
-class ReferencesGroup : GroupItemBase<ModelTypes.ReferencesList>, CommandTarget
+class ReferencesGroup : GroupItemBase<ProjectModel2.CMakeSource>, CommandTarget
 {
-    public ReferencesGroup(CMakeProject p, ModelTypes.ReferencesList folder) : base(p, "References", IconCatalog.ImageIndex.Reference, IconCatalog.ImageIndex.Reference, folder)
+    public ReferencesGroup(CMakeProject p, ProjectModel2.CMakeSource folder) : base(p, "References", IconCatalog.ImageIndex.Reference, IconCatalog.ImageIndex.Reference, folder)
     {
         ItemUri = new CMakeUri("cmake://" + folder.Target?.Id + "/references");
         CommandHandler = this;
@@ -114,9 +114,9 @@ class ReferencesGroup : GroupItemBase<ModelTypes.ReferencesList>, CommandTarget
         return null;
     }
 
-    protected override string GetCaption(ModelTypes.ReferencesList folder) => folder.Target?.Info.name;
+    protected override string GetCaption(ProjectModel2.CMakeSource folder) => folder.Target?.Info.name;
 
-    protected override IEnumerable<IRequestTarget> GetChildren(ModelTypes.ReferencesList folder)
+    protected override IEnumerable<IRequestTarget> GetChildren(ProjectModel2.CMakeSource folder)
     {
         // When an edit session exists, references removed in it are hidden by full path and
         // references added in it are appended, so pending changes show before the reload.
@@ -302,16 +302,16 @@ class CMakeFilesGroup : GroupItemBase<CMakeFilesList>
     public ProjectNode.FileNode[] GetItems() => CreateFileItems(Item);
 }
 
-class ResourceDirectoryItem : GroupItemBase<ModelTypes.ResourceDirectory>, IRemovableItem
+class ResourceDirectoryItem : GroupItemBase<ProjectModel2.ResourceDirectory>, IRemovableItem
 {
-    public ResourceDirectoryItem(CMakeProject p, ModelTypes.ResourceDirectory directory) : base(p, directory.Reference?.Name, IconCatalog.ImageIndex.Folder_Resource_Closed, IconCatalog.ImageIndex.Folder_Resource_Open, directory)
+    public ResourceDirectoryItem(CMakeProject p, ProjectModel2.ResourceDirectory directory) : base(p, directory.Reference?.Name, IconCatalog.ImageIndex.Folder_Resource_Closed, IconCatalog.ImageIndex.Folder_Resource_Open, directory)
     {
         ItemUri = new CMakeUri(directory.UniqueID);
     }
 
     public override bool Matches(object newItem)
     {
-        var newDescr = newItem as ModelTypes.ResourceDirectory;
+        var newDescr = newItem as ProjectModel2.ResourceDirectory;
         if (newDescr == null)
             return false;
 
@@ -331,13 +331,13 @@ class ResourceDirectoryItem : GroupItemBase<ModelTypes.ResourceDirectory>, IRemo
 
     public bool HasSubtree => false;
 
-    protected override string GetCaption(ModelTypes.ResourceDirectory directory) => directory.Reference.Name;
+    protected override string GetCaption(ProjectModel2.ResourceDirectory directory) => directory.Reference.Name;
 
-    protected override ItemBase<ModelTypes.ResourceDirectory, CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
+    protected override ItemBase<ProjectModel2.ResourceDirectory, CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
 
-    private ProjectNode.FileNode[] CreateFileItems(ModelTypes.ResourceDirectory directory) => directory.Files.Select(CreateFileItem).ToArray();
+    private ProjectNode.FileNode[] CreateFileItems(ProjectModel2.ResourceDirectory directory) => directory.Files.Select(CreateFileItem).ToArray();
 
-    protected override IEnumerable<IRequestTarget> GetChildren(ModelTypes.ResourceDirectory directory)
+    protected override IEnumerable<IRequestTarget> GetChildren(ProjectModel2.ResourceDirectory directory)
     {
         var items = CreateFileItems(directory);
         if (items == null)
@@ -381,7 +381,7 @@ class ResourceDirectoryItem : GroupItemBase<ModelTypes.ResourceDirectory>, IRemo
 
     private ProjectNode.FileNode CreateFileItem(SourceFileItem2 file) => new ProjectNode.FileNode(file, this) { Flags = 15 };
 
-    public class BrowseObject : ItemBase<ModelTypes.ResourceDirectory, CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.BrowseObject
+    public class BrowseObject : ItemBase<ProjectModel2.ResourceDirectory, CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.BrowseObject
     {
         private readonly ResourceDirectoryItem _Item;
 
@@ -451,7 +451,7 @@ class LoadingPackageItem : ProjectItemBase
     public override bool Matches(object newItem) => false;
 }
 
-class VirtualFolderItem : FilteredFolderBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>
+class VirtualFolderItem : FilteredFolderBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>
 {
     public VirtualFolderItem(CMakeProject p, ProjectBackendObject backend, IItemFactory<CMakeProject> factory) : base(p, backend, factory, IconCatalog.ImageIndex.Folder_Filter_Closed, IconCatalog.ImageIndex.Folder_Filter_Open)
     {
@@ -469,7 +469,7 @@ class VirtualFolderItem : FilteredFolderBase<CMakeProject, IconCatalog.ImageInde
     }
 }
 
-class ProjectSubtreeItem : SubtreeItemBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>
+class ProjectSubtreeItem : SubtreeItemBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>
 {
     public ProjectSubtreeItem(CMakeProject p, ProjectNode.SubtreeEntry entry, ItemFactory factory) : base(p, entry, factory, IconCatalog.ImageIndex.Folder_Filter_Closed, IconCatalog.ImageIndex.Folder_Filter_Open)
     {
@@ -479,7 +479,7 @@ class ProjectSubtreeItem : SubtreeItemBase<CMakeProject, IconCatalog.ImageIndex,
     {
         if (entry.Target != null)
         {
-            var handler = new TargetCommandTarget<CMakeProject, ModelTypes.LibraryEntry>(Project, entry.Target, null) { PropertyHost = this.PropertyHost };
+            var handler = new TargetCommandTarget<CMakeProject, ProjectModel2.ProjectTarget>(Project, entry.Target, null) { PropertyHost = this.PropertyHost };
             CommandHandler = handler;
             EditHandler = handler;
             return;
@@ -490,7 +490,7 @@ class ProjectSubtreeItem : SubtreeItemBase<CMakeProject, IconCatalog.ImageIndex,
     }
 }
 
-class TargetItem : TargetItemBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>
+class TargetItem : TargetItemBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>
 {
     public TargetItem(CMakeProject p, ProjectNode.TargetEntry entry, ItemFactory factory) : base(p, entry, factory, IconCatalog.ImageIndex.Folder_Normal_Closed, IconCatalog.ImageIndex.Folder_Normal_Open)
     {
@@ -501,7 +501,7 @@ class TargetItem : TargetItemBase<CMakeProject, IconCatalog.ImageIndex, ModelTyp
         ItemUri = Project.MakeItemUri(entry.Path);
         if (entry.Target != null)
         {
-            var handler = new TargetCommandTarget<CMakeProject, ModelTypes.LibraryEntry>(Project, entry.Target, entry.Configuration);
+            var handler = new TargetCommandTarget<CMakeProject, ProjectModel2.ProjectTarget>(Project, entry.Target, entry.Configuration);
             CommandHandler = handler;
             EditHandler = handler;
             return;
@@ -509,7 +509,7 @@ class TargetItem : TargetItemBase<CMakeProject, IconCatalog.ImageIndex, ModelTyp
 
         // A node with no target of its own but with at least one library entry among its children
         // gets project-level commands; otherwise it has none.
-        if (entry.Children.FirstOrDefault(c => c is ModelTypes.LibraryEntry) != null)
+        if (entry.Children.FirstOrDefault(c => c is ProjectModel2.ProjectTarget) != null)
         {
             var projectHandler = new ProjectCommandTarget(Project, ItemUri);
             CommandHandler = projectHandler;
@@ -524,9 +524,9 @@ class TargetItem : TargetItemBase<CMakeProject, IconCatalog.ImageIndex, ModelTyp
 
 class CMakeReferenceItem : ProjectItemBase, IRemovableItem
 {
-    private readonly ModelTypes.Reference _Reference;
+    private readonly ProjectModel2.ReferenceEntry _Reference;
 
-    public CMakeReferenceItem(CMakeProject p, ModelTypes.Reference reference) : base(p, false)
+    public CMakeReferenceItem(CMakeProject p, ProjectModel2.ReferenceEntry reference) : base(p, false)
     {
         State = ItemStates.ReadOnly;
         Caption = reference.Name;
@@ -537,7 +537,7 @@ class CMakeReferenceItem : ProjectItemBase, IRemovableItem
 
     public override bool Matches(object newItem)
     {
-        var reference = newItem as ModelTypes.Reference;
+        var reference = newItem as ProjectModel2.ReferenceEntry;
         if (reference != null)
         {
             if (reference.FullPath == _Reference?.FullPath)

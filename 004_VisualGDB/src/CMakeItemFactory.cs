@@ -3,7 +3,7 @@ internal class CMakeItemFactory : ItemFactory
 	public override IRequestHandler CreateItem(CMakeProject project, IRequestTarget target)
 	{
 		BuildRequest request = (BuildRequest)(object)project;
-		ModelTypes.LibraryEntry entry = target as ModelTypes.LibraryEntry;
+		ProjectModel2.ProjectTarget entry = target as ProjectModel2.ProjectTarget;
 
 		if (entry != null)
 		{

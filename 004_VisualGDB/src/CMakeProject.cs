@@ -23,7 +23,7 @@ using VisualGDB.ProjectEngine;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDBProjectHelpers;
 
-internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut, z9, ls2<ModelTypes.LibraryEntry>, IAdvancedProjectWithHeaderDiscoverySupport, GalleRio.CppEngine.IBuildSettingsAccesor, b2, ma2, yu
+internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut, z9, ls2<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, GalleRio.CppEngine.IBuildSettingsAccesor, b2, ma2, yu
 {
 
     internal static rq CreateProjectInstance(IconCatalog a, VisualGDB.VisualGDBProjectSettings2 b)
@@ -405,8 +405,8 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
 
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => w2;
 
-    public global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1[] CurrentSourceItems
-        => c1_2.d_4.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetItems() ?? new global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1[0];
+    public global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1[] CurrentSourceItems
+        => c1_2.d_4.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetItems() ?? new global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1[0];
 
     string[] CMakeInputFiles => d1?.c?.a?.ArraySelect(x => x.path);
 
@@ -426,7 +426,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
 
         if (IsRemoteBuild || w2.SetLDLibraryPathFromDependentArtifacts)
         {
-            var requiredTargets = new HashSet<ModelTypes.LibraryEntry> { c.Model };
+            var requiredTargets = new HashSet<ProjectModel2.ProjectTarget> { c.Model };
             int currentLen;
             do
             {
@@ -1008,7 +1008,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
         }
     }
 
-    private void CheckForMacroDefinedTargets(IEnumerable<ModelTypes.LibraryEntry> a)
+    private void CheckForMacroDefinedTargets(IEnumerable<ProjectModel2.ProjectTarget> a)
     {
         int total = 0;
         int notEditable = 0;
@@ -1038,7 +1038,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
             base.h3 = null;
     }
 
-    protected virtual CMakeTargetNode FindOrCreateTargetNode(ModelTypes a, bool b, di2 c)
+    protected virtual CMakeTargetNode FindOrCreateTargetNode(ProjectModel2 a, bool b, di2 c)
     {
         if ((c1_2 as CMakeProjectItem)?.Load(a) != true)
             c1_2 = new CMakeProjectItem(this, a);
@@ -1226,13 +1226,13 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
 
     internal jc CurrentCodeModel { get => d1; set => d1 = value; }
 
-    ModelTypes.LibraryEntry CreateDebugOnlyTarget(ModelTypes.ProjectGroupDescriptor b, DebugOnlyTarget a)
+    ProjectModel2.ProjectTarget CreateDebugOnlyTarget(ProjectModel2.CMakeConfig b, DebugOnlyTarget a)
     {
         if (string.IsNullOrEmpty(a?.Path))
             return null;
 
         var bd = MeldeTia.Tools.DataExtensions.ReplaceIfNullOrEmpty(PathHelper.j(a.Path), "/");
-        return new ModelTypes.LibraryEntry(b, new qe2.Message.Reply.CodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = PathHelper.e(a.Path), fullName = PathHelper.e(a.Path), artifacts = new[] { a.Path } }) { l = a, u = a.Path };
+        return new ProjectModel2.ProjectTarget(b, new qe2.Message.Reply.CodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = PathHelper.e(a.Path), fullName = PathHelper.e(a.Path), artifacts = new[] { a.Path } }) { l = a, u = a.Path };
     }
 
     #endregion
@@ -1258,7 +1258,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
 
     #region ls2 implementation
 
-    ITargetCollection<ModelTypes.LibraryEntry> ls2<ModelTypes.LibraryEntry>.i2 => m1;
+    ITargetCollection<ProjectModel2.ProjectTarget> ls2<ProjectModel2.ProjectTarget>.i2 => m1;
 
     public jo1 c4 { get; } = jo1.b;
 
@@ -1269,7 +1269,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
         return new e6(this.o1, null, CreatePropertyEditingInfo(null), false, null, by1.c);
     }
 
-    public virtual string GetSourceGroupPath(ModelTypes.LibraryEntry a, string c, bool b)
+    public virtual string GetSourceGroupPath(ProjectModel2.ProjectTarget a, string c, bool b)
     {
         if (!c.IsNullOrEmpty())
             return a.h1 + "/" + c;
@@ -1302,7 +1302,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
 
     public override bool TryGetVirtualFolder(eq2 c, out VirtualSourceFolder b, bool a = false)
     {
-        if (c is ModelTypes.LibraryEntry target)
+        if (c is ProjectModel2.ProjectTarget target)
         {
             // Per-target settings are keyed by target name, with "" for unnamed targets; a missing
             // entry is created only when a is true.
@@ -1328,7 +1328,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
 
     public override string GetItemDisplayName(object a)
     {
-        if (a is global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1 x)
+        if (a is global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 x)
             return x.i;
         return base.GetItemDisplayName(a);
     }
@@ -1511,14 +1511,14 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
             base.d_2.f_2(this.p2(path).e(), false);
     }
 
-    protected virtual bool IsBuildableTarget(ModelTypes.LibraryEntry a)
+    protected virtual bool IsBuildableTarget(ProjectModel2.ProjectTarget a)
     {
         if (a?.p.type == "UTILITY")
             return false;
         return true;
     }
 
-    private void DiscoverHeaders(ModelTypes a)
+    private void DiscoverHeaders(ProjectModel2 a)
     {
         if (a == null)
             return;
@@ -1835,7 +1835,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
                 {
                     if (this.p2(src.g).i.ToLower() == a.ToLower())
                     {
-                        LoggingHub.w1.d("Found " + a + " in the source file list for " + ((global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>)target).o + ".");
+                        LoggingHub.w1.d("Found " + a + " in the source file list for " + ((global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>)target).o + ".");
                         selected = target;
                         break;
                     }
@@ -1873,7 +1873,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
             .ToArray();
     }
 
-    public ProjectItemResult RenameSourceFile(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1 a, string b)
+    public ProjectItemResult RenameSourceFile(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 a, string b)
     {
         ProjectItemResult result;
         if (a.g is NatvisFilesGroup natvis)
@@ -1892,7 +1892,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
         return bqf.r(a.i);
     }
 
-    public ProjectItemResult DeleteSourceFile(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1 a)
+    public ProjectItemResult DeleteSourceFile(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 a)
     {
         ProjectItemResult result = default;
         if (a.g is NatvisFilesGroup natvis)
@@ -1904,7 +1904,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
         return result;
     }
 
-    public void BuildTarget(ModelTypes.LibraryEntry b, VirtualProjectBuildType c, bool d = false, bool a = false)
+    public void BuildTarget(ProjectModel2.ProjectTarget b, VirtualProjectBuildType c, bool d = false, bool a = false)
     {
         var request = new CMakeBuildRequest { e = b };
         ((cl2)request).b = c;
@@ -1914,7 +1914,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
         t(request);
     }
 
-    public bool HasSourceItem(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1 a)
+    public bool HasSourceItem(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 a)
         => a.g != null;
 
 
@@ -1926,7 +1926,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
 
     private partial class IntelliSenseSetupProvider : m92
     {
-        public IntelliSenseSetupProvider(CMakeProject c, ModelTypes a, u7 b)
+        public IntelliSenseSetupProvider(CMakeProject c, ProjectModel2 a, u7 b)
         {
             this.f = c;
             this.a = a;
@@ -1971,7 +1971,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
                     this.c(b, target, a);
         }
 
-        void c(SourceFileCollection b, ModelTypes.LibraryEntry c, Dictionary<string, bool> a)
+        void c(SourceFileCollection b, ProjectModel2.ProjectTarget c, Dictionary<string, bool> a)
         {
             CMakeEditManager.EditableTargetState targetFileNamesList = this.f.m1.GetEditState(c);
             if (targetFileNamesList == null) return;
@@ -2072,9 +2072,9 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
         }
         public string UniqueID => "<settings file list>";
 
-        public List<global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1> d(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry> a)
+        public List<global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1> d(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget> a)
         {
-            return this.a.EnsureNotNull().Select(c => new global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1(b.f(c), a) { e = 15 }).ToList();
+            return this.a.EnsureNotNull().Select(c => new global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1(b.f(c), a) { e = 15 }).ToList();
         }
     }
 

@@ -32,7 +32,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 
 	public VisualGDBSettings.CMakeAPIType ApiType { get; private set; }
 
-	public CMakeProjectItem(CMakeProject project, ModelTypes model) : base(project, true)
+	public CMakeProjectItem(CMakeProject project, ProjectModel2 model) : base(project, true)
 	{
 		n1 = new CMakeUri(((ProjectRoot)project).b_2, ((ProjectRoot)project).b_2, false);
 		z = ItemStates.b;
@@ -63,7 +63,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 
 	public override bool Load(object data)
 	{
-		ModelTypes model = data as ModelTypes;
+		ProjectModel2 model = data as ProjectModel2;
 		if (model == null)
 			return false;
 
@@ -80,7 +80,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 			AddVirtualFolders(s1.ProjectModeSettings.VirtualFolders, folders, null, foldersByItem);
 			// Every library entry has its folder link reset here, so an entry removed from all
 			// folders is not left pointing at a stale folder.
-			foreach (ModelTypes.LibraryEntry entry in model.b)
+			foreach (ProjectModel2.ProjectTarget entry in model.b)
 			{
 				VirtualFolderTree.VirtualFolder folder;
 				if (foldersByItem.TryGetValue(entry.y, out folder))

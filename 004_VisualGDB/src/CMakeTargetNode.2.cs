@@ -8,24 +8,24 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 using MeldeTia.Tools;
 using VisualGDB.Backend.Subsystems.Debugging;
 
-internal partial class CMakeTargetNode : ProjectItemBase, jn1, ISelectable, ISelectedDescriptor<ModelTypes.LibraryEntry>
+internal partial class CMakeTargetNode : ProjectItemBase, jn1, ISelectable, ISelectedDescriptor<ProjectModel2.ProjectTarget>
 {
 	string _TargetType;
 
 	public bool IsApplication => _TargetType == ExecutableTargetType;
 
-	public ModelTypes.LibraryEntry Model { get; private set; }
+	public ProjectModel2.ProjectTarget Model { get; private set; }
 
 	/// <summary>
 	/// Throws if p is null on a non-null target; GetTargetNameOrEmpty tolerates null p but not a
 	/// null target.
 	/// </summary>
-	public static string GetTargetName(ModelTypes.LibraryEntry target) => target?.p.name;
-	public static string GetTargetNameOrEmpty(ModelTypes.LibraryEntry target) => target.p?.name ?? "";
+	public static string GetTargetName(ProjectModel2.ProjectTarget target) => target?.p.name;
+	public static string GetTargetNameOrEmpty(ProjectModel2.ProjectTarget target) => target.p?.name ?? "";
 
 	public string DisplayName => GetTargetNameOrEmpty(this.Model);
 
-	public CMakeTargetNode(CMakeProject project, ModelTypes.LibraryEntry target, bool skipRefresh = false) : base(project, true)
+	public CMakeTargetNode(CMakeProject project, ProjectModel2.ProjectTarget target, bool skipRefresh = false) : base(project, true)
 	{
 		// Falls back to CMakeUri.h when the target path does not resolve (c is null), so n1 is
 		// never left without a value.
@@ -78,7 +78,7 @@ internal partial class CMakeTargetNode : ProjectItemBase, jn1, ISelectable, ISel
 
 	public override bool Refresh(object model)
 	{
-		var target = model as ModelTypes.LibraryEntry;
+		var target = model as ProjectModel2.ProjectTarget;
 		if (target == null)
 			return false;
 
@@ -290,7 +290,7 @@ internal partial class CMakeTargetNode : ProjectItemBase, jn1, ISelectable, ISel
 
 	public virtual string Identifier => s1.m1.GetTargetName(Model);
 
-	ModelTypes.LibraryEntry ISelectedDescriptor<ModelTypes.LibraryEntry>.a
+	ProjectModel2.ProjectTarget ISelectedDescriptor<ProjectModel2.ProjectTarget>.a
 	{
 		get
 		{
@@ -361,7 +361,7 @@ internal partial class CMakeTargetNode : ProjectItemBase, jn1, ISelectable, ISel
 			_LocationInfo = locationInfo;
 		}
 
-		public string Name => ((ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>)_Item).o;
+		public string Name => ((ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>)_Item).o;
 		public string Type => _Item.Model?.p.type;
 		public string FullPath => _Item.Model?.f_2;
 		public string SourceDirectory => _Item.Model?.h1;
@@ -589,7 +589,7 @@ internal partial class CMakeTargetNode : ProjectItemBase, jn1, ISelectable, ISel
 		}
 	}
 
-	protected class TargetCommandHandler : k01<CMakeProject, ModelTypes.LibraryEntry>
+	protected class TargetCommandHandler : k01<CMakeProject, ProjectModel2.ProjectTarget>
 	{
 		readonly CMakeTargetNode _Node;
 

@@ -156,7 +156,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         }
     }
 
-    private CMakeSpecificIDEInfo.ESPIDFExtension.TestableComponentInfo GetTestableComponentInfo(ModelTypes.LibraryEntry arg)
+    private CMakeSpecificIDEInfo.ESPIDFExtension.TestableComponentInfo GetTestableComponentInfo(ProjectModel2.ProjectTarget arg)
     {
         string nameOnDisk = arg?.SourceDirectory;
         if (nameOnDisk == null)
@@ -199,7 +199,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
 
     public EspIdfTargetModel CurrentModel { get => currentModel; private set => currentModel = value; }
 
-    private static ComponentExtraState GetExtraState(ModelTypes.LibraryEntry t)
+    private static ComponentExtraState GetExtraState(ProjectModel2.ProjectTarget t)
     {
         if (t.ExtraData is ComponentExtraState es)
             return es;
@@ -207,7 +207,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         return es;
     }
 
-    protected override CMakeTargetNode FindOrCreateTargetNode(ModelTypes c, bool showErrors, ICMakeProjectConfigurationProvider configurationProvider)
+    protected override CMakeTargetNode FindOrCreateTargetNode(ProjectModel2 c, bool showErrors, ICMakeProjectConfigurationProvider configurationProvider)
     {
         try
         {
@@ -220,7 +220,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
             else
                 pd.RegularComponents.Configuration = null;
 
-            var componentsByPath = new Dictionary<string, ModelTypes.LibraryEntry>(StringComparer.InvariantCultureIgnoreCase);
+            var componentsByPath = new Dictionary<string, ProjectModel2.ProjectTarget>(StringComparer.InvariantCultureIgnoreCase);
 
             foreach (var t in c.Targets)
             {
@@ -254,7 +254,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
                     continue;
                 else if (t.Definition.type == "STATIC_LIBRARY")
                 {
-                    ModelTypes.LibraryEntry containingComponent = null;
+                    ProjectModel2.ProjectTarget containingComponent = null;
                     string path;
                     bool isExternal;
                     try
@@ -420,7 +420,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         }
     }
 
-    public override string GetSourceGroupPath(ModelTypes.LibraryEntry toOpen, string projectName, bool flag)
+    public override string GetSourceGroupPath(ProjectModel2.ProjectTarget toOpen, string projectName, bool flag)
     {
         // The executable target has no sources of its own, so its files are grouped under the
         // startup component.
@@ -454,7 +454,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         }
     }
 
-    protected override bool IsBuildableTarget(ModelTypes.LibraryEntry t)
+    protected override bool IsBuildableTarget(ProjectModel2.ProjectTarget t)
     {
         // The executable is left out of the buildable targets; building happens through components
         // or the flash target.
@@ -490,7 +490,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         return configFolder;
     }
 
-    public void UpdateTestComponents(ModelTypes.LibraryEntry[] newTargets, bool enabled)
+    public void UpdateTestComponents(ProjectModel2.ProjectTarget[] newTargets, bool enabled)
     {
         // Test components are keyed by their folder name. The configuration is regenerated only
         // when the enabled set actually changed.

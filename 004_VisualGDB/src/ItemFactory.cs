@@ -1,5 +1,5 @@
-using ProjectNode = ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>;
-using ProjectBackendObject = VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>;
+using ProjectNode = ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>;
+using ProjectBackendObject = VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>;
 
 /// <summary>
 /// Maps each tree data object to the node type that shows it; the order of the cases matters for
@@ -17,17 +17,17 @@ class ItemFactory
                 return new ProjectSubtreeItem(parent, ft, this);
             case ProjectNode.TargetEntry fld:
                 return new TargetItem(parent, fld, this);
-            case ModelTypes.ProjectGroupDescriptor removeItem:
+            case ProjectModel2.CMakeConfig removeItem:
                 return new ProjectSettingsItem(parent, removeItem);
-            case ModelTypes.LibraryEntry artItem:
+            case ProjectModel2.ProjectTarget artItem:
                 return new CMakeTargetNode(parent, artItem, false);
-            case ModelTypes.ReferencesList artFolder:
+            case ProjectModel2.CMakeSource artFolder:
                 return new ReferencesGroup(parent, artFolder);
-            case ModelTypes.Reference refItem:
+            case ProjectModel2.ReferenceEntry refItem:
                 return new CMakeReferenceItem(parent, refItem);
-            case ModelTypes.OutputsGroup artOutputsFolder:
+            case ProjectModel2.OutputList artOutputsFolder:
                 return new AdditionalOutputsGroup(parent, artOutputsFolder);
-            case ModelTypes.OutputFile artOutputFile:
+            case ProjectModel2.OutputFile artOutputFile:
                 return new AdditionalOutputItem(parent, artOutputFile);
             case CMakeProject.SettingsFileSource natvisFolderObject:
                 return new NatvisFilesGroup(parent, natvisFolderObject);
@@ -39,7 +39,7 @@ class ItemFactory
                 return new FolderItem(parent, folderItemObject);
             case ProjectBackendObject fi:
                 return new VirtualFolderItem(parent, fi, this);
-            case ModelTypes.ResourceDirectory rdp:
+            case ProjectModel2.ResourceDirectory rdp:
                 return new ResourceDirectoryItem(parent, rdp);
             case LoadingPackage phi:
                 return new LoadingPackageItem(parent, phi);

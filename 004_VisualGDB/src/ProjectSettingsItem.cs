@@ -3,9 +3,9 @@
 /// </summary>
 internal class ProjectSettingsItem : ProjectItemBase
 {
-	private ModelTypes.ProjectGroupDescriptor _Descriptor;
+	private ProjectModel2.CMakeConfig _Descriptor;
 
-	public ProjectSettingsItem(CMakeProject project, ModelTypes.ProjectGroupDescriptor descriptor) : base(project, true)
+	public ProjectSettingsItem(CMakeProject project, ProjectModel2.CMakeConfig descriptor) : base(project, true)
 	{
 		n1 = project.p2(descriptor.j);
 		// Falls back to a default URI when the source directory cannot be resolved.
@@ -23,7 +23,7 @@ internal class ProjectSettingsItem : ProjectItemBase
 
 	public override bool Load(object data)
 	{
-		ModelTypes.ProjectGroupDescriptor group = data as ModelTypes.ProjectGroupDescriptor;
+		ProjectModel2.CMakeConfig group = data as ProjectModel2.CMakeConfig;
 		if (group == null)
 			return false;
 

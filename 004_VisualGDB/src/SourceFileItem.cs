@@ -7,9 +7,9 @@ using VisualGDB.ProjectEngine;
 /// Tree node for one source file inside a target or files group. It offers compile, preprocess and
 /// assemble for just that file.
 /// </summary>
-internal class SourceFileItem : ProjectItemBase2<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>, ISelectable, ISelectedDescriptor<ModelTypes.LibraryEntry>
+internal class SourceFileItem : ProjectItemBase2<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>, ISelectable, ISelectedDescriptor<ProjectModel2.ProjectTarget>
 {
-	public SourceFileItem(CMakeProject project, ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1 node, ItemFactory factory) : base(project, node, factory)
+	public SourceFileItem(CMakeProject project, ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 node, ItemFactory factory) : base(project, node, factory)
 	{
 		e_2 = new SourceFileCommandHandler(this);
 	}
@@ -17,7 +17,7 @@ internal class SourceFileItem : ProjectItemBase2<CMakeProject, IconCatalog.Image
 	protected override bool IsApplicable
 		=> s1.HasSourceItem(bqd);
 
-	ModelTypes.LibraryEntry ISelectedDescriptor<ModelTypes.LibraryEntry>.SelectedDescriptor
+	ProjectModel2.ProjectTarget ISelectedDescriptor<ProjectModel2.ProjectTarget>.SelectedDescriptor
 	{
 		get
 		{
@@ -29,10 +29,10 @@ internal class SourceFileItem : ProjectItemBase2<CMakeProject, IconCatalog.Image
 	/// <summary>
 	/// Deleting and renaming are passed to the project, which applies them to the CMake sources.
 	/// </summary>
-	protected override ProjectItemResult CreateChildItem(ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1 node, bool flag)
+	protected override ProjectItemResult CreateChildItem(ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 node, bool flag)
 		=> s1.DeleteSourceFile(node);
 
-	protected override ProjectItemResult CreateNamedItem(ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ModelTypes.LibraryEntry>.x1 node, string name)
+	protected override ProjectItemResult CreateNamedItem(ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 node, string name)
 		=> s1.RenameSourceFile(node, name);
 
 	public override void OnRenamed(string newName)
