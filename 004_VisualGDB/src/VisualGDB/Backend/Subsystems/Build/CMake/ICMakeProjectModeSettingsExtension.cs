@@ -11,6 +11,7 @@ namespace VisualGDB.Backend.Subsystems.Build.CMake
 	[XmlInclude(typeof(CMakeBuildSubsystemSettings.AndroidSettings))]
 	[XmlInclude(typeof(CMakeBuildSubsystemSettings.ESPIDFSettings))]
 	[XmlInclude(typeof(CMakeBuildSubsystemSettings.NRFConnectSettings))]
+	[XmlInclude(typeof(VisualGDB.Integration.RaspberryPi.Subsystems.PicoSDKSettingsExtension))]
 	public abstract class ICMakeProjectModeSettingsExtension
 	{
 	}
