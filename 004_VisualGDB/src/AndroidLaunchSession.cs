@@ -214,14 +214,14 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 			// run-as check, and every failure reaches the caller as a cancellation.
 			if (ex is FileNotFoundException)
 			{
-				AppHost.RunOnUiThread(delegate
+				AppHost.Invoke(delegate
 				{
 					Dialogs2.ShowException(ex);
 				});
 			}
 			else if (!(ex is global::System.OperationCanceledException))
 			{
-				AppHost.RunOnUiThread(delegate
+				AppHost.Invoke(delegate
 				{
 					HandleRunAsError(report);
 				});
@@ -380,7 +380,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 						modulesToFix.Add(module);
 					}
 				}
-				if (modulesToFix.Count > 0 && AppHost.InvokeOnUiThread<bool>(() => Dialogs2.Confirm(string.Format("Your GDB version ({0}) is incompatible with the DWARF4 debug information format produced by GCC {1}. You may encounter problems evaluating local variables. Do you want to switch debug information format to DWARF2?", target.VersionInfo, compilerVersion))))
+				if (modulesToFix.Count > 0 && AppHost.Invoke<bool>(() => Dialogs2.Confirm(string.Format("Your GDB version ({0}) is incompatible with the DWARF4 debug information format produced by GCC {1}. You may encounter problems evaluating local variables. Do you want to switch debug information format to DWARF2?", target.VersionInfo, compilerVersion))))
 				{
 					foreach (AndroidModule item in modulesToFix)
 					{
@@ -392,7 +392,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 					SaveModulesCommand saveCommand = (SaveModulesCommand)editor.CreateSaveCommand();
 					saveCommand.Modules = modules;
 					editor.ExecuteCommand(new BuildManager(), saveCommand);
-					AppHost.RunOnUiThread(delegate
+					AppHost.Invoke(delegate
 					{
 						Dialogs2.ShowMessage("Settings updated. Please build your project and start debugging again.");
 					});
@@ -515,7 +515,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 				}
 				catch (global::System.Exception ex)
 				{
-					AppHost.RunOnUiThread(delegate
+					AppHost.Invoke(delegate
 					{
 						Dialogs2.ShowException(ex);
 					});
@@ -717,7 +717,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 			string rootFolder = Path.Combine(AppHost.DataDirectory, "AndroidGDB\\toolchains");
 			if (!Directory.Exists(rootFolder))
 			{
-				if (AppHost.InvokeOnUiThread<bool>(() => Dialogs2.AskYesNo("The gdb shipped with your Android NDK has known reliability problems. Do you want to automatically download a stable replacement?")))
+				if (AppHost.Invoke<bool>(() => Dialogs2.AskYesNo("The gdb shipped with your Android NDK has known reliability problems. Do you want to automatically download a stable replacement?")))
 				{
 					try
 					{
@@ -758,7 +758,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 					}
 					catch (global::System.Exception ex)
 					{
-						AppHost.RunOnUiThread(delegate
+						AppHost.Invoke(delegate
 						{
 							Dialogs2.ShowException(ex);
 						});

@@ -917,7 +917,7 @@ internal class AndroidLauncher
             {
                 if (process.Name.Contains(_APKFile.j))
                 {
-                    Diagnostics2.DebugLog.e(string.Format("Watching Android process #{0} ({1})", process.ProcessId, process.Name));
+                    Diagnostics2.Log.Info(string.Format("Watching Android process #{0} ({1})", process.ProcessId, process.Name));
                     appPids.Add(process.ProcessId);
                     // The character right after the package name tells the processes apart.
                     // "com.x:svc" is service "svc" and is chosen only when that service was
@@ -1015,7 +1015,7 @@ internal class AndroidLauncher
                 appProcessPath = alternatePath;
         }
 
-        Diagnostics2.DebugLog.e("Detected the following PIDs for " + _APKFile?.j + ": " + string.Join(", ", appPids.Select(pid => pid.ToString()).ToArray()));
+        Diagnostics2.Log.Info("Detected the following PIDs for " + _APKFile?.j + ": " + string.Join(", ", appPids.Select(pid => pid.ToString()).ToArray()));
 
         return new LaunchResult
         {
@@ -1092,7 +1092,7 @@ internal class AndroidLauncher
             if (string.IsNullOrEmpty(toolchainName))
             {
                 requiresRunAsFix = false;
-                Diagnostics2.WarningLog.e("Cannot detect the current toolchain. VisualGDB will be unable to select a usable workaround for the linker breakpoint problem. Please select a workaround mode manually.");
+                Diagnostics2.Log.Warning("Cannot detect the current toolchain. VisualGDB will be unable to select a usable workaround for the linker breakpoint problem. Please select a workaround mode manually.");
                 return AndroidDebugSubsystemSettings.LinkerWorkaroundMode.Disabled;
             }
 
@@ -1315,7 +1315,7 @@ internal class AndroidLauncher
                 builtAbis.Add(Path.GetFileName(dir));
             if (builtAbis.Count > 1)
             {
-                string tempFile = AppHost.b1();
+                string tempFile = AppHost.GetTempFileName();
                 try
                 {
                     long smallestSize = long.MaxValue;
@@ -1623,7 +1623,7 @@ internal class AndroidLauncher
     {
         if (string.IsNullOrEmpty(workingDir))
             workingDir = deviceDir;
-        string tempFile = AppHost.b1();
+        string tempFile = AppHost.GetTempFileName();
 
         try
         {

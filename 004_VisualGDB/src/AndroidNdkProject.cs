@@ -56,7 +56,7 @@ class AndroidNdkProject : CMakeProject
         }
         catch(Exception ex)
         {
-            Diagnostics2.Logger2.LogException(ex, "Failed to load NDK platform list");
+            Diagnostics2.Log.Error(ex, "Failed to load NDK platform list");
             return base.CreateConfigurations();
         }
     }
@@ -139,13 +139,13 @@ class AndroidNdkProject : CMakeProject
         if (_Toolchain.TargetArgument != null && !cFlags.GetEffectiveCFLAGS(false).Contains("--target="))
             cFlags = cFlags.Merge(new ToolFlags() { COMMONFLAGS = "--target=" + _Toolchain.TargetArgument });
 
-        Diagnostics2.Logger2.Log($"Testing {compiler} with {cFlags.EffectiveCXXFLAGS}...");
+        Diagnostics2.Log.Info($"Testing {compiler} with {cFlags.EffectiveCXXFLAGS}...");
 
         var specs = GccSpecsReader.ReadRawGccSpecs(new CommandInvoker(args => CompilerSpecsProvider.RunCompilerProbe(cFlags, compiler, args, null)), forceCPP ? "c++" : "c", null);
         if (specs == null)
-            Diagnostics2.Logger2.Log("Failed to extract specs");
+            Diagnostics2.Log.Info("Failed to extract specs");
         else
-            Diagnostics2.Logger2.Log($"Extracted valid specs with {specs.RawIncludeDirs.Count} include dirs and {specs.PreprocessorMacros.Count} macros");
+            Diagnostics2.Log.Info($"Extracted valid specs with {specs.RawIncludeDirs.Count} include dirs and {specs.PreprocessorMacros.Count} macros");
         return specs;
     }
 
@@ -230,10 +230,10 @@ class AndroidNdkProject : CMakeProject
 
         public ToolchainLocator(ProjectConfiguration configuration)
         {
-            Diagnostics2.Logger2.Log("Locating Android GCC/clang from CMake...");
+            Diagnostics2.Log.Info("Locating Android GCC/clang from CMake...");
 
             var conf = configuration.Variables.ExpandVariables("$(CMakeConfigurationDir)");
-            Diagnostics2.Logger2.Log($"Configuration directory: {conf}");
+            Diagnostics2.Log.Info($"Configuration directory: {conf}");
             // The config directory comes from a variable expansion that may fail, and all compiler
             // and target discovery below scans it.
             if (conf == null || !Directory.Exists(conf))
@@ -276,9 +276,9 @@ class AndroidNdkProject : CMakeProject
                 }
             }
 
-            Diagnostics2.Logger2.Log($"Located the following --target specifiers in {numFiles} Android CMake build files:");
+            Diagnostics2.Log.Info($"Located the following --target specifiers in {numFiles} Android CMake build files:");
             foreach (var kv in dict)
-                Diagnostics2.Logger2.Log($"   {kv.Key} : {kv.Value}");
+                Diagnostics2.Log.Info($"   {kv.Key} : {kv.Value}");
 
             // FirstOrDefault on an empty dictionary yields a default pair whose Key is null, so
             // TargetArgument stays null when no build.make holds a --target flag and no flag is

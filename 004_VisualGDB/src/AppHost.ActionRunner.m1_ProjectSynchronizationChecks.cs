@@ -328,26 +328,26 @@ internal class ImportedProjectSynchronizer : IResolver2
 
 			var projectDir = Path.GetDirectoryName(project.ProjectFile);
 			var embedded = bsp.EmbeddedProfile;
-			Diagnostics2.Log.WriteLine("Updating " + project.ProjectFile + "...");
+			Diagnostics2.Log.Info("Updating " + project.ProjectFile + "...");
 
 			// The new import is read before anything is changed, so a failing importer throws
 			// before the project is touched.
 			var replacement = ReimportProject(projectDir, embedded.ImportedProject);
-			Diagnostics2.Log.WriteLine("Applying changes to " + project.ProjectFile + "...");
+			Diagnostics2.Log.Info("Applying changes to " + project.ProjectFile + "...");
 
 			using (var upd = new ProjectConfiguration(((ProjectContext4)native).ProjectSettings, null, ((ProjectContext4)native).IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, IProjectBuildContext.Default, null))
 			{
 				// Sync uses the old profile as the baseline for what came from the previous
 				// import. The profile must be replaced only after Sync, at the line below.
 				Sync((upd.Processor as LicenseDataBlock).GlobalExecutableMacros, projectDir, project, embedded.ImportedProject, replacement, true);
-				Diagnostics2.Log.WriteLine("Project synchronization completed");
+				Diagnostics2.Log.Info("Project synchronization completed");
 			}
 
 			bsp.EmbeddedProfile.ImportedProject = ImportedProjectConverter.CreateProfile(projectDir, replacement);
-			Diagnostics2.Log.WriteLine("Saving embedded profile...");
+			Diagnostics2.Log.Info("Saving embedded profile...");
 			bsp.Save();
 
-			Diagnostics2.Log.WriteLine("Finished updating the project");
+			Diagnostics2.Log.Info("Finished updating the project");
 		}
 
 		protected BSPEngine.ImportedExternalProject ReimportProject(string projectDir, VisualGDB.Backend.Subsystems.Project.ImportedProjectProfile info)
@@ -356,7 +356,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			var imp = importers.FirstOrDefault(i => i.UniqueID == info.ImporterID);
 			if (imp == null)
 				throw new Exception("Failed to find a project importer plugin: " + info.ImporterID);
-			Diagnostics2.Log.WriteLine("Re-importing " + info.RelativeProjectPath + "...");
+			Diagnostics2.Log.Info("Re-importing " + info.RelativeProjectPath + "...");
 			// The importer settings saved with the profile are restored so that the re-import
 			// repeats the original import. If they fail to load, the error is reported and the
 			// importer runs with its current settings.
@@ -370,7 +370,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 					}
 					catch (Exception ex)
 					{
-						Diagnostics2.Plugins.ReportException(ex, "failed to apply previous importer settings");
+						Diagnostics2.Log.Error(ex, "failed to apply previous importer settings");
 					}
 			}
 
@@ -419,14 +419,14 @@ internal class ImportedProjectSynchronizer : IResolver2
 					cmake);
 				synchronizer.Synchronize();
 
-				Diagnostics2.Log.WriteLine("Project synchronization completed");
+				Diagnostics2.Log.Info("Project synchronization completed");
 			}
 
 			// The new profile is written next to the CMake project, under its inclusion path. Its
 			// timestamps then match the files, and the prompt stops appearing.
 			BSPEngine.XmlTools.SaveObject(ImportedProjectConverter.CreateProfile(projectDir, replacement),
 				ImportedProjectFiles.GetProfileLocation(_Descriptor.FullPath, _Descriptor.InclusionPath));
-			Diagnostics2.Log.WriteLine("Finished updating the project");
+			Diagnostics2.Log.Info("Finished updating the project");
 			ctx.NotifyCompleted(PromptResult.Updated);
 		}
 	}
@@ -456,7 +456,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 
 		public void Synchronize()
 		{
-			Diagnostics2.Log.WriteLine("Preparing synchronization...");
+			Diagnostics2.Log.Info("Preparing synchronization...");
 			var helper = new CMakeFileSet();
 			var addWin32Executable = ImportedProjectFiles.FindTarget(helper, _ProjectPath, "add_bsp_based_executable", "bsp_exe", _InclusionPath);
 
@@ -478,7 +478,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 						if (int.TryParse(args.TryGet(lvl + 1), out var v))
 						{
 							level = v + 1;
-							Diagnostics2.Log.WriteLine($"Found a {cmd.CommandName} statement with level {v}");
+							Diagnostics2.Log.Info($"Found a {cmd.CommandName} statement with level {v}");
 						}
 					}
 				}
@@ -491,7 +491,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			var mp = Path.GetDirectoryName(_ProjectPath);
 			
 			var conv = PathConverter.Create(mp, projectPath, _InclusionPath);
-			Diagnostics2.Log.WriteLine("Setting base dir for " + _InclusionPath + " to " + projectPath + "...");
+			Diagnostics2.Log.Info("Setting base dir for " + _InclusionPath + " to " + projectPath + "...");
 
 			if (!_OldProject.Configurations.IsNullOrEmpty() && !_NewProject.Configurations.IsNullOrEmpty())
 				ImportedProjectFiles.ArgumentUpdater.UpdatePaths(addWin32Executable, _OldProject.Configurations[0].Settings, _NewProject.Configurations[0].Settings, _GlobalMacros, mp, conv);

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Windows;
+using Dravidor.GUI.Portable.Services;
 using Microsoft.Win32;
 
 /// <summary>
@@ -64,5 +66,88 @@ public static class AppHost
 	public static RegistryKey GetLocalMachine64Key()
 	{
 		return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+	}
+
+	/// <summary>
+	/// The GUI service of the running program; null while none has been created (as in the
+	/// command-line program).
+	/// </summary>
+	public static PortableGUIService GUIService => PortableGUIService.LocateOnce(null, false);
+
+	/// <summary>
+	/// Runs the action on the UI thread and waits for it; without a GUI service it runs at once.
+	/// </summary>
+	public static void Invoke(Action action)
+	{
+		var service = GUIService;
+		if (service != null)
+			service.Invoker.Invoke(action);
+		else
+			action();
+	}
+
+	public static T Invoke<T>(Func<T> func)
+	{
+		var service = GUIService;
+		return service != null ? service.Invoker.Invoke(func) : func();
+	}
+
+	/// <summary>
+	/// Queues the action on the UI thread without waiting; without a GUI service it runs at once.
+	/// </summary>
+	public static void BeginInvoke(Action action)
+	{
+		var service = GUIService;
+		if (service != null)
+			service.Invoker.BeginInvoke(action);
+		else
+			action();
+	}
+
+	/// <summary>
+	/// Shows the window modally on the UI thread, owned by the GUI service's windows when there is
+	/// one.
+	/// </summary>
+	public static bool? ShowDialog(Window window)
+	{
+		return Invoke(() => GUIService?.ShowModalWindowSync(window) ?? window.ShowDialog());
+	}
+
+	/// <summary>
+	/// Creates an empty temporary file and returns its path; the caller deletes it.
+	/// </summary>
+	public static string GetTempFileName()
+	{
+		return Path.GetTempFileName();
+	}
+
+	/// <summary>
+	/// Creates an empty temporary file that is deleted when the returned object is disposed.
+	/// </summary>
+	public static TemporaryFile CreateTemporaryFile()
+	{
+		return new TemporaryFile(GetTempFileName());
+	}
+
+	public sealed class TemporaryFile : IDisposable
+	{
+		public readonly string Path;
+
+		public TemporaryFile(string path)
+		{
+			Path = path;
+		}
+
+		public void Dispose()
+		{
+			try
+			{
+				File.Delete(Path);
+			}
+			catch (Exception ex)
+			{
+				Diagnostics2.Log.Error(ex, "failed to delete " + Path);
+			}
+		}
 	}
 }

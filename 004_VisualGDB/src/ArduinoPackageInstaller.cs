@@ -52,7 +52,7 @@ static class ArduinoPackageInstaller
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.Log.m(ex, "failed to install an Arduino package");
+				Diagnostics2.Log.Error(ex, "failed to install an Arduino package");
 				rep.AppendLogLine(ex.Message);
 				innnerExceptions.Add(ex);
 				rep.ReportTaskCompletion(false);

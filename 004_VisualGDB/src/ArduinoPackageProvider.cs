@@ -289,7 +289,7 @@ class ArduinoPackageProvider : PMUIBase
                 }
                 catch(Exception ex)
                 {
-                    Diagnostics2.Log.LogError(ex, "failed to apply Arduino package index");
+                    Diagnostics2.Log.Error(ex, "failed to apply Arduino package index");
                 }
             }
         }

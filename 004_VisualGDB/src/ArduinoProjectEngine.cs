@@ -245,7 +245,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics2.Logger2.LogException(ex, "failed to detect GCC");
+                    Diagnostics2.Log.Error(ex, "failed to detect GCC");
                 }
             }
         }
@@ -374,7 +374,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
         }
         catch (Exception ex)
         {
-            Diagnostics2.Logger2.LogException(ex, "failed to perform a quick up-to-date check");
+            Diagnostics2.Log.Error(ex, "failed to perform a quick up-to-date check");
         }
         return base.IsUpToDate(flag, configuration);
     }
@@ -620,7 +620,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics2.Log.LogException(ex, "failed to analyze gcc path");
+                    Diagnostics2.Log.Error(ex, "failed to analyze gcc path");
                 }
             }
         }
@@ -954,7 +954,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
                 // marks the build as outdated.
                 if (File.GetLastWriteTime(record.Key) != record.Value)
                 {
-                    Diagnostics2.Logger2.LogMessage("Arduino project is outdated due to " + record.Key);
+                    Diagnostics2.Log.Info("Arduino project is outdated due to " + record.Key);
                     return false;
                 }
 
@@ -972,7 +972,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
                     {
                         if (!knownFiles.Contains(file))
                         {
-                            Diagnostics2.Logger2.LogMessage("Arduino project is outdated due to new file: " + file);
+                            Diagnostics2.Log.Info("Arduino project is outdated due to new file: " + file);
                             return false;
                         }
                     }
@@ -980,7 +980,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
             }
             catch (Exception ex)
             {
-                Diagnostics2.Logger2.LogException(ex, "Failed to check for new sources in source directories");
+                Diagnostics2.Log.Error(ex, "Failed to check for new sources in source directories");
                 // If the directory scan fails, the build is reported as outdated rather than
                 // risking an upload of stale output.
                 return false;
@@ -990,7 +990,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
             // lists only a few files cannot report a build as up to date.
             if (recordCount < 16)
             {
-                Diagnostics2.Logger2.LogMessage("Arduino project has too little dependency records: " + recordCount.ToString());
+                Diagnostics2.Log.Info("Arduino project has too little dependency records: " + recordCount.ToString());
                 return false;
             }
 
@@ -1127,7 +1127,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
                     }
                     catch (Exception ex)
                     {
-                        Diagnostics2.Log.LogException(ex, "failed to parse additional Arduino inputs");
+                        Diagnostics2.Log.Error(ex, "failed to parse additional Arduino inputs");
                     }
                 }
 
@@ -1242,7 +1242,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
                 }
                 catch (Exception packageException)
                 {
-                    Diagnostics2.Log.LogException(packageException, "failed to locate outdated packages");
+                    Diagnostics2.Log.Error(packageException, "failed to locate outdated packages");
                 }
 
                 var placeholderTarget = new CodeModel2.ItemTreeNode
@@ -1346,7 +1346,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
                         SourceFile = new CodeModel2.SourceFileInfo(sketchFile, sketchFile.GetRelatedItem(sketchFile.RelativePath + ".o"), new[] { "-include", contextFile }.Concat((mainInvocation?.Arguments).EnsureNotNull()))
                     };
 
-                    Diagnostics2.Log.LogMessage(string.Format("Attaching {0} to {1}...", contextFile, sketchFile));
+                    Diagnostics2.Log.Info(string.Format("Attaching {0} to {1}...", contextFile, sketchFile));
                     inputs.Add(input);
                     // The header is written before the current sketch's own include is appended,
                     // so a file never includes itself.
@@ -1373,7 +1373,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
             }
             catch (Exception ex)
             {
-                Diagnostics2.Logger2.LogException(ex, "Failed to discover headers for " + library.Name);
+                Diagnostics2.Log.Error(ex, "Failed to discover headers for " + library.Name);
             }
 
             var target = new CodeModel2.ItemTreeNode { IsLibrary = true };

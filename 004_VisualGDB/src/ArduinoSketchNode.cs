@@ -65,7 +65,7 @@ internal class ArduinoSketchNode : SourceItemNode
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.Log.m(ex, "failed to create SPIFFS node");
+				Diagnostics2.Log.Error(ex, "failed to create SPIFFS node");
 			}
 		}
 

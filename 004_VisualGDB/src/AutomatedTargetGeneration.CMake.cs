@@ -775,7 +775,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                     }
                     catch (Exception ex)
                     {
-                        Diagnostics2.Logger2.LogException(ex, "failed to update target references");
+                        Diagnostics2.Log.Error(ex, "failed to update target references");
                     }
                 }
 
@@ -798,7 +798,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                     }
                     catch (Exception ex)
                     {
-                        Diagnostics2.Logger2.LogException(ex, "failed to update target references for " + otherTarget.Model?.name);
+                        Diagnostics2.Log.Error(ex, "failed to update target references for " + otherTarget.Model?.name);
                     }
                 }
 
@@ -873,7 +873,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics2.Logger2.LogException(ex, "failed to update target references");
+                    Diagnostics2.Log.Error(ex, "failed to update target references");
                 }
             }
 
@@ -892,7 +892,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics2.Logger2.LogException(ex, "failed to update target references for " + otherTarget.Model?.name);
+                    Diagnostics2.Log.Error(ex, "failed to update target references for " + otherTarget.Model?.name);
                 }
             }
         }
@@ -1126,12 +1126,12 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                     // A custom definition directory is layered on top of the base definitions, and
                     // only if it exists. Errors are logged and the base set is kept.
                     if (Directory.Exists(directory))
-                        definitions = new ComponentLocation(directory, Diagnostics2.Logger2, definitions);
+                        definitions = new ComponentLocation(directory, Diagnostics2.Log, definitions);
                 }
             }
             catch (Exception ex)
             {
-                Diagnostics2.Logger2.LogException(ex, "failed to load target defnitions");
+                Diagnostics2.Log.Error(ex, "failed to load target defnitions");
             }
 
             m_TargetDefinitions = definitions;
@@ -1204,7 +1204,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         PropertySet properties = parseResult.CreateProperties<CMakeStatement, BuildRequest>(context, m_FileContext, null, router, this, InstantiationMode.Editable)
             ?? throw new Exception("Failed to instantiate structured properties for " + target.Model?.name);
 
-        Diagnostics2.Logger2.LogInfo("Created property list for " + target.Model?.name + " using " + router.Plugins.FirstOrDefault().Name + " and " + parseResult.Sources.FirstOrDefault().Name);
+        Diagnostics2.Log.Info("Created property list for " + target.Model?.name + " using " + router.Plugins.FirstOrDefault().Name + " and " + parseResult.Sources.FirstOrDefault().Name);
         Context.AddSettings(properties.ParserSettings.EnsureNotNull().Concat(router.Exceptions));
         record.Definition = definition;
         record.Properties = properties;

@@ -230,7 +230,7 @@ internal class PackageInstaller
     {
         if (!Dialogs2.AskYesNo(warning + ".\nWould you like to specify a different installation folder instead?"))
             return null;
-        return AppHost.UI.CommonDialogs.ShowOpenFolderDialog("Select Installation Folder", null);
+        return AppHost.GUIService.CommonDialogs.ShowOpenFolderDialog("Select Installation Folder", null);
     }
 
     private static void FixupExtractedFiles(string directory, params string[] fileNames)
@@ -259,7 +259,7 @@ internal class PackageInstaller
             }
             catch (Exception ex)
             {
-                Diagnostics2.BSP.LogException(ex, "failed to patch BSP in " + directory);
+                Diagnostics2.Log.Error(ex, "failed to patch BSP in " + directory);
             }
         }
     }
@@ -333,7 +333,7 @@ internal class PackageInstaller
 
     public static string DownloadFile(URLWithParameters[] urls, long size, string hash, int threads, IItemizedProgressReporter reporter = null, string targetPath = null, FileReadyCallback callback = null)
     {
-        string path = targetPath ?? AppHost.CreateTempFilePath();
+        string path = targetPath ?? AppHost.GetTempFileName();
         if (DataExtensions.IsNullOrEmpty(urls))
             throw new Exception("Empty URL list");
 
@@ -536,9 +536,9 @@ internal class PackageInstaller
 
     private static CommonDialogResult ShowRetryDialog(Exception error)
     {
-        var dlg = new AdvancedMessageBox(AppHost.UI, error.Message, "VisualGDB", CommonMessageBoxImageType.Error, null,
+        var dlg = new AdvancedMessageBox(AppHost.GUIService, error.Message, "VisualGDB", CommonMessageBoxImageType.Error, null,
             new AdvancedMessageBox.ButtonDescription[] { CommonDialogResult.Retry, CommonDialogResult.Cancel });
-        AppHost.UI.ShowModalWindowSync(dlg);
+        AppHost.GUIService.ShowModalWindowSync(dlg);
         return (CommonDialogResult?)dlg.PressedButtonResult ?? CommonDialogResult.Abort;
     }
 
@@ -714,7 +714,7 @@ internal class PackageInstaller
             {
                 if (reporter != null)
                     reporter.AppendLogLine("Cannot install " + job.Description + ": " + ex.Message);
-                Diagnostics2.Tools.LogException(ex, "Failed to install a package");
+                Diagnostics2.Log.Error(ex, "Failed to install a package");
                 faults.Add(ex);
                 anyFailed = true;
             }
@@ -831,7 +831,7 @@ internal class PackageInstaller
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics2.Tools.LogException(ex, "exception while updating packages");
+                    Diagnostics2.Log.Error(ex, "exception while updating packages");
                 }
             }
             else
@@ -840,10 +840,10 @@ internal class PackageInstaller
 
         if (productUpdate != null)
         {
-            var dlg = new AdvancedMessageBox(AppHost.UI, "Do you want to update VisualGDB to version " + productUpdate.PackageVersion + "?\r\nThis will close all Visual Studio instances without any further confirmation.",
+            var dlg = new AdvancedMessageBox(AppHost.GUIService, "Do you want to update VisualGDB to version " + productUpdate.PackageVersion + "?\r\nThis will close all Visual Studio instances without any further confirmation.",
                 "VisualGDB", CommonMessageBoxImageType.Question, "Hide product updates from the automatically suggested update list",
                 new AdvancedMessageBox.ButtonDescription[] { CommonDialogResult.Yes, CommonDialogResult.No });
-            AppHost.UI.ShowModalWindowSync(dlg);
+            AppHost.GUIService.ShowModalWindowSync(dlg);
             if (dlg.PressedButtonResult is CommonDialogResult result)
             {
                 if (result == CommonDialogResult.No && dlg.CheckBoxIsChecked)
@@ -1091,7 +1091,7 @@ internal class PackageInstaller
             }
             catch (Exception ex)
             {
-                Diagnostics2.Tools.LogException(ex, $"failed to locate {DisplayName}");
+                Diagnostics2.Log.Error(ex, $"failed to locate {DisplayName}");
             }
 
             path = null;
@@ -1125,7 +1125,7 @@ internal class PackageInstaller
 
         public string BrowseForLocation()
         {
-            string path1 = AppHost.UI.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Open, "Locate " + DisplayName, DisplayName + "|" + Path.GetFileName(m_BinaryType)));
+            string path1 = AppHost.GUIService.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Open, "Locate " + DisplayName, DisplayName + "|" + Path.GetFileName(m_BinaryType)));
             if (path1 == null) throw new OperationCanceledException();
             AssignPath?.Invoke(ConvertPath(path1, PathMode.Executable, m_PreferredPathType));
             AppHost.ActionRunner.Settings.Save();
@@ -1186,12 +1186,12 @@ internal class PackageInstaller
 
             if (!AppHost.ActionRunner.IsHeadless && downloadMissingPackage != CcacheOptions.LocateMode.DownloadAutomatically)
             {
-                var dlg = new AdvancedMessageBox(AppHost.UI, $"VisualGDB could not locate {DisplayName} on this computer. Please select its location manually,\nor click 'Download' to download and install it under %LOCALAPPDATA% automatically.",
+                var dlg = new AdvancedMessageBox(AppHost.GUIService, $"VisualGDB could not locate {DisplayName} on this computer. Please select its location manually,\nor click 'Download' to download and install it under %LOCALAPPDATA% automatically.",
                     "VisualGDB",
                     CommonMessageBoxImageType.Warning, null, new[] { new AdvancedMessageBox.ButtonDescription { IsDefault = true, Name = $"Download {DisplayName} Automatically", Result = true, },
                             new AdvancedMessageBox.ButtonDescription{ IsDefault = false, Name = "Locate Manually", Result = false},
                             new AdvancedMessageBox.ButtonDescription { IsCancel = true, Name = "Cancel",Result = null }});
-                AppHost.UI.ShowModalWindowSync(dlg);
+                AppHost.GUIService.ShowModalWindowSync(dlg);
                 if (dlg.PressedButtonResult is bool useAuto)
                 {
                     if (!useAuto)
@@ -1288,10 +1288,10 @@ internal class PackageInstaller
 
         private static object ShowPathWarningDialog(FileExtractEventArgs args)
         {
-            var dlg = new AdvancedMessageBox(AppHost.UI, "The '" + args.Path + "' path is too long.\nPlease try relocating your BSP directory by setting HKEY_CURRENT_USER\\Software\\Dravidor\\VisualGDB\\BSPEngine\\BaseDirectory.",
+            var dlg = new AdvancedMessageBox(AppHost.GUIService, "The '" + args.Path + "' path is too long.\nPlease try relocating your BSP directory by setting HKEY_CURRENT_USER\\Software\\Dravidor\\VisualGDB\\BSPEngine\\BaseDirectory.",
                 "VisualGDB", CommonMessageBoxImageType.Error, null,
                 new AdvancedMessageBox.ButtonDescription[] { CommonDialogResult.Abort, CommonDialogResult.Ignore });
-            AppHost.UI.ShowModalWindowSync(dlg);
+            AppHost.GUIService.ShowModalWindowSync(dlg);
             return dlg.PressedButtonResult;
         }
     }

@@ -115,7 +115,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Logger2.LogException(ex, "failed to create partition table object");
+			Diagnostics2.Log.Error(ex, "failed to create partition table object");
 			return null;
 		}
 	}

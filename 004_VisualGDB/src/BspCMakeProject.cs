@@ -455,7 +455,7 @@ internal class BspCMakeProject : CMakeProject
         }
         catch (Exception x_1)
         {
-            Diagnostics2.Logger2.m(x_1, "Failed to build Embedded CMake target model");
+            Diagnostics2.Log.Error(x_1, "Failed to build Embedded CMake target model");
             return base.UpdateTargetModel(model, flag, state, configuration);
         }
     }
@@ -577,7 +577,7 @@ internal class BspCMakeProject : CMakeProject
     	// Uses the startup target, or else the first target whose value is "EXECUTABLE".
     	pu primary = o2 ?? Targets.FirstOrDefault(o => o.b1 == "EXECUTABLE") ?? throw new Exception("Could not find the primary executable for the project");
     	ManagedBSPConversionDialog.ModelImpl t = new ManagedBSPConversionDialog.ModelImpl(new BspConversion.BspConversionRequest(ActiveSourceDocument.q, primary, dbw, null));
-        if (AppHost.z1.ShowModelBasedWindow<bool>(t))
+        if (AppHost.GUIService.ShowModelBasedWindow<bool>(t))
         {
         	// Runs only when the dialog reports success. The project state is then reset so the
         	// converted BSP is picked up.
@@ -697,7 +697,7 @@ internal class BspCMakeProject : CMakeProject
 			}
 			catch (Exception z2)
 			{
-				Diagnostics2.Logger2.m(z2, "failed to load " + definitionFile);
+				Diagnostics2.Log.Error(z2, "failed to load " + definitionFile);
 			}
 			frameworks[definitionFile] = new CachedFramework() { Framework = framework, Timestamp = System.IO.File.GetLastWriteTime(definitionFile) };
 			return framework;

@@ -89,7 +89,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 				{
 					// Reported and swallowed, so the project still loads without the external
 					// translator.
-					Diagnostics2.Errors.ReportException(ex, "failed to load external imported project");
+					Diagnostics2.Log.Error(ex, "failed to load external imported project");
 				}
 			}
 		}
@@ -103,7 +103,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.Errors.ReportException(ex, "failed to load project profile");
+					Diagnostics2.Log.Error(ex, "failed to load project profile");
 				}
 			}
 
@@ -119,7 +119,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 				}
 				catch(Exception ex)
 				{
-					Diagnostics2.Errors.ReportException(ex, "failed to generate CMake-based embedded profile");
+					Diagnostics2.Log.Error(ex, "failed to generate CMake-based embedded profile");
 					model.Log(ex.Message, ZalmeZa.Building.OutputLineType.Error);
 					this.Profile = new EmbeddedProfile() { BspID = ImportToolsUtilities.UnknownCMakeBSPID, BSPSubdirectory = ".", InPlaceMCU = new MCU { ID = "UNKNOWN" }};
 				}
@@ -308,7 +308,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		catch (Exception ex)
 		{
 			// Load errors are only logged, then handled like a missing BSP below.
-			Diagnostics2.Log.ReportException(ex, "failed to load BSP");
+			Diagnostics2.Log.Error(ex, "failed to load BSP");
 		}
 
 		if (bsp == null)
@@ -396,7 +396,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 						if (!requiredFrameworks.Contains(req))
 						{
 							requiredFrameworks.Add(req);
-							Diagnostics2.Log.WriteLine("Recursively referenced " + req + " during project update");
+							Diagnostics2.Log.Info("Recursively referenced " + req + " during project update");
 							foundNews = true;
 						}
 					}
@@ -412,7 +412,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 						if (!fwProperties.ContainsKey(def.Key))
 						{
 							fwProperties[def.Key] = def.Value;
-							Diagnostics2.Log.WriteLine("Setting " + def.Key + " = " + def.Value + " during project upgrade");
+							Diagnostics2.Log.Info("Setting " + def.Key + " = " + def.Value + " during project upgrade");
 						}
 			Profile.FrameworkProperties = PropertyDictionary.MakePropertyDictionary(fwProperties);
 
@@ -433,7 +433,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		}
 		catch(Exception ex)
 		{
-			Diagnostics2.Errors.ReportException(ex, "failed to update BSP reference version");
+			Diagnostics2.Log.Error(ex, "failed to update BSP reference version");
 		}
 	}
 
@@ -846,7 +846,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.Errors.ReportException(ex, "failed to load custom memory list file");
+				Diagnostics2.Log.Error(ex, "failed to load custom memory list file");
 			}
 		}
 
@@ -865,7 +865,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.Errors.ReportException(ex, "failed to load the embedded memory list from the linker script file");
+					Diagnostics2.Log.Error(ex, "failed to load the embedded memory list from the linker script file");
 				}
 			}
 		}

@@ -250,7 +250,7 @@ internal class BspManager : IDisposable
 		{
 			// A failure here is logged and not rethrown, so the other lookup files written by the
 			// constructor are unaffected.
-			Diagnostics2.o.m(ex, "failed to update framework list file");
+			Diagnostics2.Log.Error(ex, "failed to update framework list file");
 		}
 	}
 
@@ -351,7 +351,7 @@ internal class BspManager : IDisposable
 	/// <param name="directory"></param>
 	public void RegisterImportedBsp(string target, string id, string directory)
 	{
-		Diagnostics2.y.e("Registering BSP(" + id + ") for " + target + " in " + directory + "...");
+		Diagnostics2.Log.Info("Registering BSP(" + id + ") for " + target + " in " + directory + "...");
 
 		// The key is created when missing. Re-registering the same ID under a target replaces the
 		// previous directory. The constructor picks up the entries the next time it runs.
@@ -401,7 +401,7 @@ internal class BspManager : IDisposable
 		if(loadedToolchain.Toolchain.Subtype == ToolchainSubtype.KeilMDK_ARM || loadedToolchain.Toolchain.Subtype == ToolchainSubtype.KeilMDK_8051)
 		{
 			var converter = new KeilBspSynthesizer();
-			using (Diagnostics2.y.l("Synthesizing BSPs from Keil packs", -1))
+			using (Diagnostics2.Log.Measure("Synthesizing BSPs from Keil packs", -1))
 				return converter.t(loadedToolchain);
 		}
 		else if (loadedToolchain.Toolchain.Subtype == ToolchainSubtype.IAR)
@@ -416,7 +416,7 @@ internal class BspManager : IDisposable
 					return new List<LoadedBSP> { singleBsp };
 			}
 
-			using (Diagnostics2.y.l("Synthesizing BSPs from IAR device lists", -1))
+			using (Diagnostics2.Log.Measure("Synthesizing BSPs from IAR device lists", -1))
 				return converter.i(loadedToolchain);
 		}
 
@@ -443,7 +443,7 @@ internal class BspManager : IDisposable
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.y.m(ex, "failed to load BSP from " + bsp?.Directory);
+				Diagnostics2.Log.Error(ex, "failed to load BSP from " + bsp?.Directory);
 			}
 		}
 		return result;
@@ -829,11 +829,11 @@ internal class BspManager : IDisposable
 		public FileDownloader Downloader => AppHost.w2;
 		public int DownloadThreadLimit => 5;
 
-		public Dravidor.GUI.Portable.Services.PortableGUIService GUIService => AppHost.z1;
+		public Dravidor.GUI.Portable.Services.PortableGUIService GUIService => AppHost.GUIService;
 
 		public void LogException(Exception ex, string message)
 		{
-			Diagnostics2.y.m(ex, message);
+			Diagnostics2.Log.Error(ex, message);
 		}
 
 		public void AdjustBuildCommandEnvironment(BuildCommand operation, ref ModifiedEnvirionment.Record[] modifications)
@@ -983,13 +983,13 @@ internal class BspManager : IDisposable
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.t1.m(ex, "failed to load " + file);
+					Diagnostics2.Log.Error(ex, "failed to load " + file);
 				}
 			}
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.t1.m(ex, "failed to create a list of importers");
+			Diagnostics2.Log.Error(ex, "failed to create a list of importers");
 		}
 		return result;
 	}
@@ -1063,7 +1063,7 @@ internal class BspManager : IDisposable
 						{
 							if (bspKey != null)
 							{
-								Diagnostics2.y.e($"Loading imported BSPs for {bspKey}...");
+								Diagnostics2.Log.Info($"Loading imported BSPs for {bspKey}...");
 								// Imported BSPs are appended after the sort, so they keep registry
 								// order and can create lists for targets that have no embedded
 								// BSPs.
@@ -1075,22 +1075,22 @@ internal class BspManager : IDisposable
 										var dir2 = bspKey.GetValue(name) as string;
 										if(string.IsNullOrEmpty(dir2) || !Directory.Exists(dir2))
 										{
-											Diagnostics2.y.e($"Invalid/empty imported SDK location for {name}: {dir2}");
+											Diagnostics2.Log.Info($"Invalid/empty imported SDK location for {name}: {dir2}");
 											continue;
 										}
 
 										var loaded = LoadedBSP.Load(new BSPSummary(dir2), null);
 										if(loaded != null)
 										{
-											Diagnostics2.y.e($"Loaded imported BSP for {target} from {dir2}");
+											Diagnostics2.Log.Info($"Loaded imported BSP for {target} from {dir2}");
 											list.Add(new ExtendedBSPSummary(loaded, null) { ImportedTag = new ImportedBSPTag { ID = name, Target = target } });
 										}
 										else
-											Diagnostics2.y.e($"Empty imported BSP for {target} in {dir2}");
+											Diagnostics2.Log.Info($"Empty imported BSP for {target} in {dir2}");
 									}
 									catch (Exception ex)
 									{
-										Diagnostics2.y.m(ex, "failed to load imported BSP: " + name);
+										Diagnostics2.Log.Error(ex, "failed to load imported BSP: " + name);
 									}
 								}
 							}
@@ -1098,7 +1098,7 @@ internal class BspManager : IDisposable
 					}
 					catch (Exception ex)
 					{
-						Diagnostics2.y.m(ex, "failed to enumerate imported BSPs");
+						Diagnostics2.Log.Error(ex, "failed to enumerate imported BSPs");
 					}
 				}
 
@@ -1115,7 +1115,7 @@ internal class BspManager : IDisposable
 				list.Add(new ExtendedBSPSummary(bsp, ctx));
 		}catch(Exception ex)
 		{
-			Diagnostics2.f.m(ex, "failed to load BSP from " + subd);
+			Diagnostics2.Log.Error(ex, "failed to load BSP from " + subd);
 		}
 	}
 

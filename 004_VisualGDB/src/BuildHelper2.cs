@@ -61,7 +61,7 @@ class BuildHelper2
             }
             else
             {
-                localPath = AppHost.TempFiles();
+                localPath = AppHost.GetTempFileName();
             }
 
             // Stays equal to localPath when the build host is this machine, which lets the cleanup
@@ -76,7 +76,7 @@ class BuildHelper2
                 {
                     // The artifact is brought to this machine first because the target and the
                     // build host can be reached through different runners.
-                    remotePath = AppHost.TempFiles();
+                    remotePath = AppHost.GetTempFileName();
                     if (!req.Download(localPath, remotePath, out _, null))
                         throw new Exception("Failed to download " + remotePath + " to " + localPath);
                 }

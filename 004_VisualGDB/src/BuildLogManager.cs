@@ -175,7 +175,7 @@ public class BuildLogManager
     BuildSession CreateLog(SimpleBuildOperationType buildType, bool isRequest, BuildRequestTag tag)
     {
         var ob = new ObservableBuildStatus(buildType, isRequest, "VisualGDB");
-        var log = new AdvancedBuildLog(_ThreadInvoker, ob, BuildLogCategory.Build, Diagnostics2.Default, false) { Tag = tag };
+        var log = new AdvancedBuildLog(_ThreadInvoker, ob, BuildLogCategory.Build, Diagnostics2.Log, false) { Tag = tag };
         return new BuildSession(this, log);
     }
 
@@ -211,7 +211,7 @@ public class BuildLogManager
             }
             catch (Exception ex)
             {
-                Diagnostics2.Default.WriteException(ex, "failed to execute delayed handler");
+                Diagnostics2.Log.Error(ex, "failed to execute delayed handler");
             }
         }
         else
@@ -224,7 +224,7 @@ public class BuildLogManager
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics2.Default.WriteException(ex, "failed to invoke delayed handler");
+                    Diagnostics2.Log.Error(ex, "failed to invoke delayed handler");
                 }
             }, DispatchPriority.Normal);
         }
@@ -298,7 +298,7 @@ public class BuildLogManager
 
         // The Write option makes the configuration log close automatically.
         bool autoClose = (context.Options & ChannelOptions2.Write) != 0;
-        var log = new AdvancedBuildLog(_ThreadInvoker, status, BuildLogCategory.Configuration, Diagnostics2.Default, autoClose) { Tag = new BuildRequestTag(BuildLogKind.Configuration) { Request = context } };
+        var log = new AdvancedBuildLog(_ThreadInvoker, status, BuildLogCategory.Configuration, Diagnostics2.Log, autoClose) { Tag = new BuildRequestTag(BuildLogKind.Configuration) { Request = context } };
 
         // Places the new configuration log in its slot, which raises an Unknown event because it
         // differs from the previous one.
@@ -351,7 +351,7 @@ public class BuildLogManager
             }
             catch (Exception ex)
             {
-                Diagnostics2.Logger2.WriteException(ex, "failed to process solution build results");
+                Diagnostics2.Log.Error(ex, "failed to process solution build results");
             }
             //We cannot call it from the background thread because the autorepairer may open dialogs
             _Controller.CompleteLog(outcome == BuildOutcome.Succeeded ? EffectiveBuildStepStatus.Succeeded : EffectiveBuildStepStatus.Failed, statusLog, details);

@@ -120,7 +120,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
             Instrumentation = false;
     }
 
-    AppHost.ProfilingState _LocalLaunchPath;
+    AppHost.TemporaryFile _LocalLaunchPath;
     bool _LocalTarget;
 
     /// <summary>
@@ -177,7 +177,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
                                     Directory.CreateDirectory(Path.GetDirectoryName(_ProfilingReportPath));
                                     conversionProcess = CreateLanlaLix();
 
-                                    AppHost.RunOnUIThread(() => AppHost.ActionRunner.CsvService.SetStatus("Analyzing profiler output..."));
+                                    AppHost.Invoke(() => AppHost.ActionRunner.CsvService.SetStatus("Analyzing profiler output..."));
                                     if (AppHost.ActionRunner.Configuration.Common.Profiling.KeepRawValgrindReports)
                                         logCopyStream = File.Create(Path.ChangeExtension(_ProfilingReportPath, ".callgrind"));
                                 }
@@ -216,7 +216,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
                                 Directory.CreateDirectory(Path.GetDirectoryName(_ProfilingReportPath));
                                 conversionProcess = CreateLanlaLix();
 
-                                AppHost.RunOnUIThread(() => AppHost.ActionRunner.CsvService.SetStatus("Analyzing profiler output..."));
+                                AppHost.Invoke(() => AppHost.ActionRunner.CsvService.SetStatus("Analyzing profiler output..."));
 
                                 if (AppHost.ActionRunner.Configuration.Common.Profiling.KeepRawValgrindReports)
                                     logCopyStream = File.Create(Path.ChangeExtension(_ProfilingReportPath, ".callgrind"));
@@ -236,7 +236,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
                         if (conversionProcess == null)
                             message += "no output detected";
                         else message += "report conversion started";
-                        Diagnostics2.Logger.Log(message);
+                        Diagnostics2.Log.Info(message);
                     }
                 }
                 else
@@ -250,14 +250,14 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
             // Closing stdin is what signals end of input to the converter; WaitForExit below would
             // otherwise never return.
             conversionProcess.StandardInput.BaseStream.Close();
-            Diagnostics2.Logger.Log("Finished sending data to profiler report converter");
-            AppHost.RunOnUIThread(new Action(this.OnBeforeConvertingProfilingResults));
+            Diagnostics2.Log.Info("Finished sending data to profiler report converter");
+            AppHost.Invoke(new Action(this.OnBeforeConvertingProfilingResults));
 
             conversionProcess.WaitForExit();
-            Diagnostics2.Logger.Log("Profiler report converter exited with code " + conversionProcess.ExitCode);
+            Diagnostics2.Log.Info("Profiler report converter exited with code " + conversionProcess.ExitCode);
             if (conversionProcess.ExitCode != 0)
                 AppHost.ActionRunner.ReportError("Failed to convert profiler report. Use View->Other Windows->VisualGDB Diagnostics Console to view details.");
-            AppHost.RunOnUIThread(new Action(this.OnProfilingReportReady));
+            AppHost.Invoke(new Action(this.OnProfilingReportReady));
         }
         finally
         {
@@ -292,7 +292,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
 
         Process proc = rs;
 
-        Diagnostics2.Logger.Log("Starting profiling report converter: " + proc.StartInfo.FileName + " " + proc.StartInfo.Arguments);
+        Diagnostics2.Log.Info("Starting profiling report converter: " + proc.StartInfo.FileName + " " + proc.StartInfo.Arguments);
         // Output handlers are attached and async reads started after Start, so redirected stdout
         // and stderr cannot fill up and stall the converter.
         proc.Start();
@@ -308,7 +308,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
     private void Proc_OutputDataReceived(object sender, DataReceivedEventArgs e)
     {
         if (e.Data != null)
-            Diagnostics2.Logger.Log(e.Data);
+            Diagnostics2.Log.Info(e.Data);
     }
 
     /// <summary>
@@ -325,13 +325,13 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
     /// Asks valgrind for a dump through the monitor command and finds the new file by comparing
     /// directory listings taken before and after. The caller owns the returned temporary file.
     /// </summary>
-    public AppHost.ProfilingState CaptureSnapshot()
+    public AppHost.TemporaryFile CaptureSnapshot()
     {
         if (_GDBSession == null)
             throw new Exception("Cannot build a profiling state snapshot without an active session");
 
-        AppHost.ProfilingState snapshot = AppHost.CreateTemporaryFile();
-        using (AppHost.ProfilingState dumpFile = AppHost.CreateTemporaryFile())
+        AppHost.TemporaryFile snapshot = AppHost.CreateTemporaryFile();
+        using (AppHost.TemporaryFile dumpFile = AppHost.CreateTemporaryFile())
         {
             try
             {

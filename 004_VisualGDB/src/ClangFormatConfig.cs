@@ -23,7 +23,7 @@ internal class ClangFormatConfig {
         }
         // Without a '---' line, parsing starts at the first line and only a warning is logged.
         if (idx == lines.Length) {
-            Diagnostics2.i.e("Warning: clang-format file is missing the '---' line");
+            Diagnostics2.Log.Info("Warning: clang-format file is missing the '---' line");
             idx = 0;
         }
 

@@ -16,7 +16,7 @@ class CodeModelQuery
 {
     public static ArduinoCodeModel QueryCodeModel(string path)
     {
-        string buildDirectory = AppHost.TempFiles();
+        string buildDirectory = AppHost.GetTempFileName();
         // The temporary path may exist as a file. It is removed so the directory can be created.
         if (File.Exists(buildDirectory))
             File.Delete(buildDirectory);

@@ -9,7 +9,7 @@ class CommandRunner
         try
         {
             Process p = new Process();
-            Diagnostics2.Instance.LogDebugEvent("Running " + fileName + " " + arguments + "...");
+            Diagnostics2.Log.Info("Running " + fileName + " " + arguments + "...");
             p.StartInfo.FileName = fileName;
             p.StartInfo.Arguments = arguments;
             if (Environment.OSVersion.Version.Major >= 6)
@@ -21,7 +21,7 @@ class CommandRunner
         }
         catch (Exception e)
         {
-            Diagnostics2.Instance.LogException(e, "failed to run command");
+            Diagnostics2.Log.Error(e, "failed to run command");
         }
     }
 }

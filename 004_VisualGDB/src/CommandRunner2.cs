@@ -230,7 +230,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
             }
         }
 
-        string tempFile = AppHost.b1();
+        string tempFile = AppHost.GetTempFileName();
         string errorMessage = null;
         try
         {
@@ -298,7 +298,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
         }
         catch (Exception ex)
         {
-            Diagnostics2.Logger.m(ex, "failed to upload " + fileName);
+            Diagnostics2.Log.Error(ex, "failed to upload " + fileName);
             return null;
         }
     }
@@ -799,13 +799,13 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
 
         if (showSummary)
         {
-            var box = new AdvancedMessageBox(AppHost.z1, "Synchronization complete. " + totals.f(), "VisualGDB", CommonMessageBoxImageType.Info, null, new AdvancedMessageBox.ButtonDescription[] { (AdvancedMessageBox.ButtonDescription)CommonDialogResult.OK });
+            var box = new AdvancedMessageBox(AppHost.GUIService, "Synchronization complete. " + totals.f(), "VisualGDB", CommonMessageBoxImageType.Info, null, new AdvancedMessageBox.ButtonDescription[] { (AdvancedMessageBox.ButtonDescription)CommonDialogResult.OK });
             if (warnings.Count > 0)
                 box.SetDetailProvider(string.Format("View {0} warnings", warnings.Count), () => string.Join("\n", warnings.ToArray()), false);
-            AppHost.z1.ShowModalWindowSync(box);
+            AppHost.GUIService.ShowModalWindowSync(box);
         }
 
-        Diagnostics2.x.e(string.Format("Synchronized {0} folders. ", requests.Length) + totals.ToString());
+        Diagnostics2.Log.Info(string.Format("Synchronized {0} folders. ", requests.Length) + totals.ToString());
         return totals;
     }
 

@@ -22,7 +22,7 @@ internal abstract class CommandRunnerBase : ShellCommandBuilder, ConnectionTarge
 	/// </summary>
 	public bool RunCopyScript(string baseDirectory, IEnumerable<FileMapping> files, IEnumerable<MemoryUploadedFile> memoryFiles, OutputLineHandler output, BoundsChangedHandler progress = null, TransferErrorHandler errorHandler = null)
 	{
-		string tempScriptFile = AppHost.GetTempFilePath();
+		string tempScriptFile = AppHost.GetTempFileName();
 		List<string> tempBackups = new List<string>();
 		try
 		{
@@ -76,7 +76,7 @@ internal abstract class CommandRunnerBase : ShellCommandBuilder, ConnectionTarge
 						{
 							// The content is staged as a Windows temp file so the script can copy
 							// it through its mapped Linux path.
-							string srcPath2 = AppHost.GetTempFilePath();
+							string srcPath2 = AppHost.GetTempFileName();
 							File.WriteAllBytes(srcPath2, hexFile.Content);
 							tempBackups.Add(srcPath2);
 							var dstPath2 = PathUtil2.Combine(baseDirectory, hexFile.RemotePath);
@@ -476,7 +476,7 @@ internal abstract class CommandRunnerBase : ShellCommandBuilder, ConnectionTarge
 				string password = pass == 0 ? Distro.SavedPassword : null;
 
 				if (password == null)
-					AppHost.RunOnUiThread(() =>
+					AppHost.Invoke(() =>
 					{
 						if (!VisualGDB.WPF.PasswordRequestWindow.AskForPassword(new ManagedLibSSH2.Connections.SSHConnectionSettings { UserName = Environment.UserName, HostName = "Linux Subsystem" }, ref password, false, null))
 							throw new OperationCanceledException();

@@ -84,8 +84,8 @@ public class CompilerSpecsProvider
 				}
 			}
 			finalArgs = new string(argsBuilder);
-			argsFile = Path.ChangeExtension(AppHost.TempFiles(), ".rsp");
-			Diagnostics2.ErrorLog.WriteLine("Saved the following args to " + argsFile + ": " + finalArgs);
+			argsFile = Path.ChangeExtension(AppHost.GetTempFileName(), ".rsp");
+			Diagnostics2.Log.Info("Saved the following args to " + argsFile + ": " + finalArgs);
 			File.WriteAllText(argsFile, finalArgs);
 			// The response file path itself uses forward slashes and is quoted, so a temp path
 			// containing spaces stays a single argument.
@@ -105,7 +105,7 @@ public class CompilerSpecsProvider
 					// Empty input is piped into the compiler so that it preprocesses nothing and
 					// exits rather than waiting on the console.
 					var fullCmd = string.Format("/c type nul | {0} {1}", gcc, finalArgs);
-					Diagnostics2.ErrorLog.WriteLine("Testing local gcc directly cmd " + fullCmd);
+					Diagnostics2.Log.Info("Testing local gcc directly cmd " + fullCmd);
 					output = tmp.ExecuteShellCommand("cmd", fullCmd, null, environment, 10000, CommandFlags.None, null);
 				}
 				else
@@ -115,12 +115,12 @@ public class CompilerSpecsProvider
 					if(gcc.Contains(" "))
 						gcc = "\\\"" + gcc + "\\\"";
 					var fullCmd = string.Format(@"-c ""echo | {0} {1}""", gcc, finalArgs);
-					Diagnostics2.ErrorLog.WriteLine("Testing local gcc directly: " + fullCmd);
+					Diagnostics2.Log.Info("Testing local gcc directly: " + fullCmd);
 					// Falls back to sh when SHELL is unset.
 					output = tmp.ExecuteShellCommand(Environment.GetEnvironmentVariable("SHELL") ?? "sh", fullCmd, null, environment, 10000, CommandFlags.None, null);
 				}
 
-				Diagnostics2.ErrorLog.WriteLine(string.Format("GCC test exited with code {0}", output.ExitCode));
+				Diagnostics2.Log.Info(string.Format("GCC test exited with code {0}", output.ExitCode));
 			}
 
 			if(!output.Success)
@@ -149,7 +149,7 @@ public class CompilerSpecsProvider
 		// handling, and it does not redirect for pipes.
 		if(args.Length > 4096)
 		{
-			argsFile = Path.ChangeExtension(AppHost.TempFiles(), ".rsp");
+			argsFile = Path.ChangeExtension(AppHost.GetTempFileName(), ".rsp");
 			args = args.Replace('\\', '/');
 			File.WriteAllText(argsFile, args);
 			// Kept so that the exception returned on failure can show the response file contents.
@@ -252,16 +252,16 @@ public class CompilerSpecsProvider
 					string resolvedPath = bash.PathMapper.ExpandPath(ret.RawIncludeDirs[i]);
 					if(resolvedPath != null && !Directory.Exists(resolvedPath))
 					{
-						Diagnostics2.ErrorLog.WriteLine("GCC reported an LXSS include path that is unreadable from the Windows side: " + ret.RawIncludeDirs[i] + ". Trying to resolve it with readlink...");
+						Diagnostics2.Log.Info("GCC reported an LXSS include path that is unreadable from the Windows side: " + ret.RawIncludeDirs[i] + ". Trying to resolve it with readlink...");
 						var readlink = Executor.ExecuteShellCommand("readlink", "-f \"" + ret.RawIncludeDirs[i] + "\"", null, null, -1, CommandFlags.None, null);
 						string fixedPath = readlink.OnlyMeaningfullStdOutLine;
 						if(fixedPath != null)
 						{
-							Diagnostics2.ErrorLog.WriteLine("Path resolved to " + fixedPath + ". Validating...");
+							Diagnostics2.Log.Info("Path resolved to " + fixedPath + ". Validating...");
 							resolvedPath = bash.PathMapper.ExpandPath(fixedPath);
 							if(resolvedPath != null && Directory.Exists(resolvedPath))
 							{
-								Diagnostics2.ErrorLog.WriteLine("Resolved path successfully mapped to " + resolvedPath + ".");
+								Diagnostics2.Log.Info("Resolved path successfully mapped to " + resolvedPath + ".");
 								// The Linux-side path is stored, not the mapped Windows path, and
 								// only once the mapped path is confirmed to exist; otherwise the
 								// entry stays as reported.

@@ -309,7 +309,7 @@ class WicedProject : EmbeddedProjectBase
         }
         catch (Exception ex)
         {
-            Diagnostics2.Logger2.HandleException(ex, "failed to perform a quick up-to-date check");
+            Diagnostics2.Log.Error(ex, "failed to perform a quick up-to-date check");
         }
 
         return base.IsUpToDate(isDebug, configuration);
@@ -518,26 +518,26 @@ class WicedProject : EmbeddedProjectBase
                         else
                         {
                             directories = target.Inputs.Select(i => Path.GetDirectoryName(project.GetBrowseSettings(i.Source.Entry.FullPath).LocalPath)).Concat(new string[] { componentDir }).Distinct(StringComparer.InvariantCultureIgnoreCase).ToArray();
-                            Diagnostics2.Logger2.Info(string.Format("Will search for headers for {0} in {1} directories: ", PathUtil2.ToFullPath(target.FullPath), directories.Length) + string.Join("; ", directories));
+                            Diagnostics2.Log.Info(string.Format("Will search for headers for {0} in {1} directories: ", PathUtil2.ToFullPath(target.FullPath), directories.Length) + string.Join("; ", directories));
                             searchOption = SearchOption.TopDirectoryOnly;
                         }
 
                         // Any file that is not a source file counts as a header here, so makefiles
                         // and other files in these folders are listed too.
                         component.Components = directories.SelectMany(dir => EmbeddedProjectBase.EnumerateFiles(dir, "*", searchOption)).Where(f => !CMakeProjectModel.IsSourceFile(f)).Select(f => project.ToGdbSourcePath(f)).Select(f => component.Folder.GetEntry(f)).ToArray();
-                        Diagnostics2.Logger2.Info(string.Format("Found {0} header files for {1}:  ", component.Components.Length, PathUtil2.ToFullPath(target.FullPath)) + string.Join("; ", component.Components.Select(h => h.FullPath).ToArray()));
+                        Diagnostics2.Log.Info(string.Format("Found {0} header files for {1}:  ", component.Components.Length, PathUtil2.ToFullPath(target.FullPath)) + string.Join("; ", component.Components.Select(h => h.FullPath).ToArray()));
                     }
                     catch (Exception ex)
                     {
-                        Diagnostics2.Logger2.HandleException(ex, "failed to fetch header files for " + target?.FullPath);
+                        Diagnostics2.Log.Error(ex, "failed to fetch header files for " + target?.FullPath);
                     }
                 }
             }
 
-            Diagnostics2.Logger2.Info(string.Format("WICED code model: found {0} targets: ", model.Targets.Count));
+            Diagnostics2.Log.Info(string.Format("WICED code model: found {0} targets: ", model.Targets.Count));
             foreach (KeyValuePair<ComponentEntry, CodeModel2.ItemTreeNode> t in model.Targets)
             {
-                Diagnostics2.Logger2.Info(string.Format("    {0}: {1} inputs, IsStaticLibrary={2}", t.Value.Entry, t.Value.Inputs?.Count, t.Value.IsStaticLibrary));
+                Diagnostics2.Log.Info(string.Format("    {0}: {1} inputs, IsStaticLibrary={2}", t.Value.Entry, t.Value.Inputs?.Count, t.Value.IsStaticLibrary));
             }
 
             // Targets whose canonical name is DCT are kept apart from the executables, so that a
@@ -569,7 +569,7 @@ class WicedProject : EmbeddedProjectBase
                     result.PrimaryTarget = others[0];
             }
 
-            Diagnostics2.Logger2.Info(string.Format("Found {0} potential primary targets. Picked {1}.", others.Length, result.PrimaryTarget.FullPath));
+            Diagnostics2.Log.Info(string.Format("Found {0} potential primary targets. Picked {1}.", others.Length, result.PrimaryTarget.FullPath));
 
             ElfRecord elf = result.PrimaryTarget.Source as ElfRecord;
             if (elf != null)
@@ -585,7 +585,7 @@ class WicedProject : EmbeddedProjectBase
                 }
                 catch(Exception ex)
                 {
-                    Diagnostics2.Logger2.HandleException(ex, "failed to parse WICED app Makefile");
+                    Diagnostics2.Log.Error(ex, "failed to parse WICED app Makefile");
                 }
 
                 // The fallback takes the first component whose canonical name is not "resources".

@@ -246,7 +246,7 @@ public class ConfigurationResult : CompilerSpecsProvider, System.IDisposable
         {
             // A specs failure does not fail detection. The caller still gets the version result,
             // and gets the error only when spec errors are reported.
-            Diagnostics2.w1.m(ex, "failed to detect ARMClang specs");
+            Diagnostics2.Log.Error(ex, "failed to detect ARMClang specs");
             if (this.reportSpecErrors)
                 result.Error = ex;
         }

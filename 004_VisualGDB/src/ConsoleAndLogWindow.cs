@@ -24,7 +24,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 	List<LogEntry2> _AllRecords = new List<LogEntry2>();
 	public GdbConsoleModel(DocumentHost host, UiDispatcher dispatcher, IEnumColorManager2 tokenColors = null)
 	{
-		_TokenColors = tokenColors ?? AppHost.Instance.ThemingEngine.CommonColors;
+		_TokenColors = tokenColors ?? AppHost.GUIService.ThemingEngine.CommonColors;
 		_Document = new LogDocument(host, _ViewMode);
 		_Throttler = new ScanThrottle(dispatcher, 100, 3, OnConsoleThrottlerTick);
 		_Host = host;

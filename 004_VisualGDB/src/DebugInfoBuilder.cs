@@ -199,17 +199,17 @@ public class DebugInfoBuilder
 		};
 		if (string.IsNullOrEmpty(dependentArtifact.BuildPath))
 		{
-			Diagnostics2.Instance.Trace("Main project output undefined for " + Path.GetFileNameWithoutExtension(item.Project.SavedFileName) + ". Skipping...");
+			Diagnostics2.Log.Info("Main project output undefined for " + Path.GetFileNameWithoutExtension(item.Project.SavedFileName) + ". Skipping...");
 			return null;
 		}
 		if (string.IsNullOrEmpty(dependentArtifact.DeploymentPath))
 		{
-			Diagnostics2.Instance.Trace("No deployment path specified for " + dependentArtifact.BuildPath + ". Skipping...");
+			Diagnostics2.Log.Info("No deployment path specified for " + dependentArtifact.BuildPath + ". Skipping...");
 			return null;
 		}
 		if (!RemoteHostSettings.IsValid(dependentArtifact.DeploymentHost))
 		{
-			Diagnostics2.Instance.Trace("No deployment host specified for " + dependentArtifact.BuildPath + ". Skipping...");
+			Diagnostics2.Log.Info("No deployment host specified for " + dependentArtifact.BuildPath + ". Skipping...");
 			return null;
 		}
 		return dependentArtifact;
@@ -243,7 +243,7 @@ public class DebugInfoBuilder
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.Instance.TraceException(ex, "failed to build deployable artifact for " + resultingBinaryPath);
+					Diagnostics2.Log.Error(ex, "failed to build deployable artifact for " + resultingBinaryPath);
 				}
 			}
 		}

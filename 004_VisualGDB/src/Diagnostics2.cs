@@ -29,7 +29,47 @@ internal static class Diagnostics2
 		/// </summary>
 		public void Error(Exception ex, string message)
 		{
-			Write("error: ", message + ": " + ex?.Message);
+			Write("error: ", ex == null ? message : message + ": " + ex.Message);
+		}
+
+		public void Warning(string text)
+		{
+			Write("warning: ", text);
+		}
+
+		/// <summary>
+		/// Logs the start of an operation and, on disposal, how long it took; an operation that
+		/// took less than <paramref name="minimumMilliseconds"/> is not reported (-1 reports all).
+		/// </summary>
+		public IDisposable Measure(string operation, int minimumMilliseconds)
+		{
+			Write("", operation + "...");
+			return new MeasuredScope(this, operation, minimumMilliseconds);
+		}
+
+		sealed class MeasuredScope : IDisposable
+		{
+			readonly DiagnosticLog _Log;
+			readonly string _Operation;
+			readonly int _Minimum;
+			readonly Stopwatch _Watch = Stopwatch.StartNew();
+			bool _Done;
+
+			public MeasuredScope(DiagnosticLog log, string operation, int minimum)
+			{
+				_Log = log;
+				_Operation = operation;
+				_Minimum = minimum;
+			}
+
+			public void Dispose()
+			{
+				if (_Done)
+					return;
+				_Done = true;
+				if (_Watch.ElapsedMilliseconds >= _Minimum)
+					_Log.Write("", string.Format("{0} took {1} msec", _Operation, _Watch.ElapsedMilliseconds));
+			}
 		}
 	}
 }

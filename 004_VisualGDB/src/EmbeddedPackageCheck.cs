@@ -196,7 +196,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 			if (AppHost.ActionRunner.h1)
 				result = downloadTarget ?? throw new System.Exception("Failed to download " + ep.BspID + " " + ep.BspVersion);
 			else {
-				var amb = new AdvancedMessageBox(AppHost.z1, msg, "VisualGDB", CommonMessageBoxImageType.Warning, null, buttons.ToArray());
+				var amb = new AdvancedMessageBox(AppHost.GUIService, msg, "VisualGDB", CommonMessageBoxImageType.Warning, null, buttons.ToArray());
 				AppHost.d3(amb);
 				result = amb.PressedButtonResult;
 			}

@@ -28,7 +28,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 	protected override ComponentLocation GetBaseDefinitions()
 	{
-		return new ComponentLocation(Path.Combine(project.r.c.e, "embedded"), Diagnostics2.i1, base.GetBaseDefinitions());
+		return new ComponentLocation(Path.Combine(project.r.c.e, "embedded"), Diagnostics2.Log, base.GetBaseDefinitions());
 	}
 
 	public EmbeddedProjectEditor(BspCMakeProject bspProject) : base(bspProject, AppHost.y3(), new CMakeDiscoveryOptions()) { project = bspProject; }
@@ -955,18 +955,18 @@ class EmbeddedProjectEditor : CMakeEditManager
 		// Cancelling either dialog aborts the copy. A new name keeps only its file name part.
 		while (File.Exists(dst))
 		{
-			var dlg = new AdvancedMessageBox(AppHost.z1, dst + " already exists. Overwrite?", "VisualGDB", CommonMessageBoxImageType.Question, null,
+			var dlg = new AdvancedMessageBox(AppHost.GUIService, dst + " already exists. Overwrite?", "VisualGDB", CommonMessageBoxImageType.Question, null,
 				new AdvancedMessageBox.ButtonDescription() { Name = "_Overwrite", Result = true },
 				new AdvancedMessageBox.ButtonDescription() { Name = "_Rename", Result = false },
 				CommonDialogResult.Cancel);
-			AppHost.z1.ShowModalWindowSync(dlg);
+			AppHost.GUIService.ShowModalWindowSync(dlg);
 			if (dlg.PressedButtonResult is bool b)
 			{
 				if (b)
 					break;
 				else
 				{
-					var Name = AppHost.z1.CommonDialogs.AskForString("Enter new linker script name", "Please enter the new name for the local copy of the linker script:", Path.GetFileName(dst), "New name:");
+					var Name = AppHost.GUIService.CommonDialogs.AskForString("Enter new linker script name", "Please enter the new name for the local copy of the linker script:", Path.GetFileName(dst), "New name:");
 					if (Name == null)
 						throw new OperationCanceledException();
 					dst = Path.Combine(GetTargetPath(target), Path.GetFileName(Name));

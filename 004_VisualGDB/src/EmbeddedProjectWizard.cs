@@ -169,7 +169,7 @@ public class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWizard
             }
             catch (Exception ex)
             {
-                Diagnostics2.Logger2.WriteException(ex, "failed to detect main file");
+                Diagnostics2.Log.Error(ex, "failed to detect main file");
             }
 
             projectSettings.SaveAsOrThrow(projectFile, true);

@@ -130,7 +130,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
         }
         catch (Exception ex)
         {
-            Diagnostics2.Log5.LogException(ex, "failed to run virtual tests");
+            Diagnostics2.Log.Error(ex, "failed to run virtual tests");
             ReportFailure(Session.DebugSession.GdbSession, default(ResponseSession.DebugThread), ex.Message, 0, true);
             _responseAvailable.Write(new TestEndedPacket());
         }

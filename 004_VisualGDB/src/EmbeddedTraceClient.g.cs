@@ -152,7 +152,7 @@ internal class EmbeddedTraceClient : ObservableBase, IDisposable, IEmbeddedCodeC
         }
         this.functionMap = new FunctionMap(allLines, this.sortedSymbols);
         this.stepper = new EmbeddedStepper(tracer, this.functionMap, disassemblyTextProvider, elfFile, target);
-        Diagnostics2.Log.WriteLine(string.Format("Tracing client created. {0} sections, {1} symbols, {2} line records", this.allSections.Length, this.functionMap.SortedSymbols.Length, this.functionMap.SortedLines.Length));
+        Diagnostics2.Log.Info(string.Format("Tracing client created. {0} sections, {1} symbols, {2} line records", this.allSections.Length, this.functionMap.SortedSymbols.Length, this.functionMap.SortedLines.Length));
     }
     public void Dispose()
     {
@@ -165,7 +165,7 @@ internal class EmbeddedTraceClient : ObservableBase, IDisposable, IEmbeddedCodeC
                 System.DateTime now = System.DateTime.Now;
                 string path = Path.Combine(dir, NativePath.SanitizeName(now.ToString(), NativePath.SanitizeOptions.Default)) + ".scovreport";
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                using (Diagnostics2.Log.BeginOperation("Creating " + path, -1))
+                using (Diagnostics2.Log.Measure("Creating " + path, -1))
                 {
                     using (CoverageReportWriter w = new CoverageReportWriter(path))
                     {
@@ -212,7 +212,7 @@ internal class EmbeddedTraceClient : ObservableBase, IDisposable, IEmbeddedCodeC
             }
             catch (System.Exception e)
             {
-                Diagnostics2.Log.ReportException(e, "failed to create a trace-based coverage report");
+                Diagnostics2.Log.Error(e, "failed to create a trace-based coverage report");
             }
         }
         this.stopEvent.Set();
@@ -329,7 +329,7 @@ internal class EmbeddedTraceClient : ObservableBase, IDisposable, IEmbeddedCodeC
                 }
                 catch (System.Exception e)
                 {
-                    Diagnostics2.Log.ReportException(e, "failed to update instruction trace statistics");
+                    Diagnostics2.Log.Error(e, "failed to update instruction trace statistics");
                 }
             }
             while (!this.stopEvent.WaitOne(AppHost.ActionRunner.Themes.Embedded.Profiler.TracePollPeriod));
@@ -396,14 +396,14 @@ internal class EmbeddedTraceClient : ObservableBase, IDisposable, IEmbeddedCodeC
     }
     public List<FileLineList> GetFunctionsInPotentiallyMatchingFiles(string filePath)
     {
-        Diagnostics2.Log.WriteLine("Querying line highlights for " + filePath + "...");
+        Diagnostics2.Log.Info("Querying line highlights for " + filePath + "...");
         LineInfoDecoder.LineEntry[] lines = (from a in this.functionMap.SortedLines
                                              where IsSameFile(a.File.OriginalPath, filePath)
                                              select a).ToArray();
         TracedSymbolContext[] symbols = (from a in this.allSymbols
                                          where IsSameFile(a.DefinitionLocation.File, filePath)
                                          select a).ToArray();
-        Diagnostics2.Log.WriteLine(string.Format("Found {0} matching line records and {1} symbol records", lines.Length, symbols.Length));
+        Diagnostics2.Log.Info(string.Format("Found {0} matching line records and {1} symbol records", lines.Length, symbols.Length));
         const int MaxLogicalLinesPerFile = 65536;
         int sourceLines = lines.MaxOrDefault(a => a.Line).GetValueOrDefault();
         int symbolLines = symbols.MaxOrDefault(a => a.DefinitionLocation.Line + 1).GetValueOrDefault();
@@ -447,7 +447,7 @@ internal class EmbeddedTraceClient : ObservableBase, IDisposable, IEmbeddedCodeC
                 resultLines[line].DeclaredFunctions = resultLines[line].DeclaredFunctions.AppendSlow<IFunctionEntry>(sym);
             }
         }
-        Diagnostics2.Log.WriteLine(string.Format("Returning a list of {0} line highilghting entries", result.Lines?.Length));
+        Diagnostics2.Log.Info(string.Format("Returning a list of {0} line highilghting entries", result.Lines?.Length));
         return new List<FileLineList>() { result };
     }
     public List<CodeOnlyStackFrame> GetSnapshots(ulong address)

@@ -52,9 +52,9 @@ internal static class EnvironmentValidator
 				rs[lineTrimmed.Substring(0, equalSign)] = lineTrimmed.Substring(equalSign + 1);
 		}
 
-		Diagnostics2.ErrorLog.WriteLine("Unexpected output from 'env':");
+		Diagnostics2.Log.Info("Unexpected output from 'env':");
 		foreach (string line in output)
-			Diagnostics2.ErrorLog.WriteLine("  " + line);
+			Diagnostics2.Log.Info("  " + line);
 
 		throw new Exception("Cannot parse the output of env - missing start/end marker");
 	}
@@ -93,12 +93,12 @@ internal static class EnvironmentValidator
 				// Byte 3 (Ctrl+C) interrupts whatever is still running in the remote shell before
 				// the timeout is reported.
 				reader.Stdin.Write(new byte[] { 3 }, 0, 1);
-				Diagnostics2.Logger.WriteLine("Environment validation failed");
-				Diagnostics2.Logger.WriteLine("Environment validation command line: " + InteractiveCommand.TrimEnd());
+				Diagnostics2.Log.Info("Environment validation failed");
+				Diagnostics2.Log.Info("Environment validation command line: " + InteractiveCommand.TrimEnd());
 				string accumulatedOutput = accumulator.Output ?? "";
-				Diagnostics2.Logger.WriteLine(string.Format("Environment validation response ({0} characters, timeout={1}): ", accumulatedOutput.Length, timeout));
+				Diagnostics2.Log.Info(string.Format("Environment validation response ({0} characters, timeout={1}): ", accumulatedOutput.Length, timeout));
 				foreach (string line in accumulatedOutput.Split('\n'))
-					Diagnostics2.Logger.WriteLine("  " + line.TrimEnd());
+					Diagnostics2.Log.Info("  " + line.TrimEnd());
 				throw new TimeoutException("Timed out waiting for 'env' command");
 			}
 

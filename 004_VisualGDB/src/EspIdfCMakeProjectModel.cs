@@ -128,7 +128,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Logger2.m(ex,
+			Diagnostics2.Log.Error(ex,
 				"Failed to check the ESP-IDF project parameters consistency");
 		}
 	}
@@ -147,7 +147,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Logger2.m(ex, "Failed to query ESP-IDF-specific CMake info");
+			Diagnostics2.Log.Error(ex, "Failed to query ESP-IDF-specific CMake info");
 		}
 	}
 
@@ -201,13 +201,13 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				// export path order wins.
 				string gdbName = project.a?.monitor_toolprefix + "gdb" + Platform2.ExecutableExtension;
 				EspIdfLocations.ExportEnvironment environment = sdk.j(project.k);
-				Diagnostics2.Logger2.e($"Trying to locate {gdbName} for debugging {((CMakeProjectModel)this).x}...");
+				Diagnostics2.Log.Info($"Trying to locate {gdbName} for debugging {((CMakeProjectModel)this).x}...");
 				foreach (string dir in environment.Paths)
 				{
 					string candidate = Path.Combine(dir, gdbName);
 					if (File.Exists(candidate))
 					{
-						Diagnostics2.Logger2.e("GDB found in " + candidate + "!");
+						Diagnostics2.Log.Info("GDB found in " + candidate + "!");
 						buildInfo.GDBExecutableOverride = candidate;
 						return;
 					}
@@ -256,7 +256,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Logger2.m(ex, "failed to save cached ESP-IDF CMake project info");
+			Diagnostics2.Log.Error(ex, "failed to save cached ESP-IDF CMake project info");
 		}
 	}
 
@@ -303,7 +303,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Logger2.m(ex, "Failed to build ESP-IDF-specific CMake target model");
+			Diagnostics2.Log.Error(ex, "Failed to build ESP-IDF-specific CMake target model");
 			return base.UpdateTargetModel(model, useEspressifImage, state, configuration);
 		}
 	}
@@ -381,7 +381,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Logger2.m(ex, "failed to parse additional ESP-IDF project structures");
+			Diagnostics2.Log.Error(ex, "failed to parse additional ESP-IDF project structures");
 		}
 
 		try
@@ -395,7 +395,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Logger2.m(ex, "failed to parse " + result.e);
+			Diagnostics2.Log.Error(ex, "failed to parse " + result.e);
 		}
 
 		// The project must contain an EXECUTABLE target, otherwise the whole model update falls
@@ -456,7 +456,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Logger2.m(ex, "failed to parse flasher args");
+			Diagnostics2.Log.Error(ex, "failed to parse flasher args");
 		}
 
 		foreach (ProjectModel2.ProjectTarget target in model.z)
@@ -481,7 +481,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.Logger2.m(ex, "failed to determine target type for " + target.FullPath);
+					Diagnostics2.Log.Error(ex, "failed to determine target type for " + target.FullPath);
 					isInsideIdf = false;
 				}
 
@@ -540,7 +540,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		if (command == CommandId.v2)
 		{
-			string fileName = AppHost.z1.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Save, "Save Partition Contents", "Binary Files|*.bin"));
+			string fileName = AppHost.GUIService.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Save, "Save Partition Contents", "Binary Files|*.bin"));
 			// A cancelled dialog aborts without touching the device.
 			if (fileName == null)
 				return;
@@ -553,7 +553,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			return;
 		}
 
-		string sourceFile = AppHost.z1.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Open, "Program Partition from File", "Binary Files|*.bin"));
+		string sourceFile = AppHost.GUIService.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Open, "Program Partition from File", "Binary Files|*.bin"));
 		if (sourceFile == null)
 			return;
 

@@ -80,7 +80,7 @@ class EspIdfCheckoutCheck : IResolver2
 			}
 			catch(Exception e)
 			{
-				Diagnostics2.Logger2.Exception(e, "failed to enumerate IDF checkouts");
+				Diagnostics2.Log.Error(e, "failed to enumerate IDF checkouts");
 			}
 			// The install option is added last, so it appears after every retarget option and is
 			// present even when none were found.

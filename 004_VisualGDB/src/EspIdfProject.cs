@@ -306,7 +306,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
             }
             catch (Exception ex)
             {
-                Diagnostics2.Logger2.m(ex, "failed to build the canonical build system state snapshot");
+                Diagnostics2.Log.Error(ex, "failed to build the canonical build system state snapshot");
                 return default(BuildResult);
             }
         }
@@ -349,7 +349,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
             }
             catch (Exception ex)
             {
-                Diagnostics2.Logger2.m(ex, "failed to extract source directories from ESP-IDF component in " + componentDir);
+                Diagnostics2.Log.Error(ex, "failed to extract source directories from ESP-IDF component in " + componentDir);
             }
 
             return new string[] { };
@@ -399,7 +399,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
                                 else
                                 {
                                     searchDirs = node.a.Select(this.GetInputDirectory).Concat(new[] { componentDir }).Concat(this.GetSourceDirectories(componentDir)).Distinct(System.StringComparer.InvariantCultureIgnoreCase).ToArray();
-                                    Diagnostics2.Logger2.e(string.Format("Will search for headers for {0} in {1} directories: ", PathUtil2.ToFullPath(node.FullPath), searchDirs.Length) + string.Join("; ", searchDirs));
+                                    Diagnostics2.Log.Info(string.Format("Will search for headers for {0} in {1} directories: ", PathUtil2.ToFullPath(node.FullPath), searchDirs.Length) + string.Join("; ", searchDirs));
                                     enumerator.searchOption = SearchOption.TopDirectoryOnly;
                                 }
 
@@ -407,21 +407,21 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
                                 // converted to GDB paths and then resolved to entries under the
                                 // component's folder.
                                 mapper.component.d_2 = searchDirs.SelectMany(enumerator.EnumerateHeaders).Where(ModelFilters.Instance2.IsNonPrivateHeaderDir).Select(this.ConvertToGdbPath).Select(mapper.ResolveFile).ToArray();
-                                Diagnostics2.Logger2.e(string.Format("Found {0} header files for {1}:  ", mapper.component.d_2.Length, PathUtil2.ToFullPath(node.FullPath)) + string.Join("; ", mapper.component.d_2.Select(ModelFilters.Instance2.GetFilePath).ToArray()));
+                                Diagnostics2.Log.Info(string.Format("Found {0} header files for {1}:  ", mapper.component.d_2.Length, PathUtil2.ToFullPath(node.FullPath)) + string.Join("; ", mapper.component.d_2.Select(ModelFilters.Instance2.GetFilePath).ToArray()));
                             }
                             catch (Exception ex)
                             {
-                                Diagnostics2.Logger2.m(ex, "failed to fetch header files for " + node?.FullPath);
+                                Diagnostics2.Log.Error(ex, "failed to fetch header files for " + node?.FullPath);
                             }
                         }
                     }
                 }
             }
 
-            Diagnostics2.Logger2.e(string.Format("ESP-IDF code model: found {0} targets: ", ((ProjectAnalysisResult)model).c.f.Count));
+            Diagnostics2.Log.Info(string.Format("ESP-IDF code model: found {0} targets: ", ((ProjectAnalysisResult)model).c.f.Count));
             foreach (var entry in ((ProjectAnalysisResult)model).c.f)
             {
-                Diagnostics2.Logger2.e(string.Format("    {0}: {1} inputs, IsStaticLibrary={2}", entry.Value.e, entry.Value.a?.Count, entry.Value.c));
+                Diagnostics2.Log.Info(string.Format("    {0}: {1} inputs, IsStaticLibrary={2}", entry.Value.e, entry.Value.a?.Count, entry.Value.c));
             }
 
             var executables = ((ProjectAnalysisResult)model).c.f.Values.Where(ModelFilters.Instance2.IsNotStaticLibrary).ToArray();
@@ -445,7 +445,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
                 model.e = candidates.FirstOrDefault(ModelFilters.Instance2.IsElfTarget) ?? candidates[0];
             }
 
-            Diagnostics2.Logger2.e(string.Format("Found {0} potential primary targets. Picked {1}.", candidates.Length, model.e.FullPath));
+            Diagnostics2.Log.Info(string.Format("Found {0} potential primary targets. Picked {1}.", candidates.Length, model.e.FullPath));
 
             if (bootloader?.ger is q63 bootloaderTarget)
             {
@@ -852,7 +852,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
         }
         catch (Exception ex)
         {
-            Diagnostics2.Logger2.m(ex, "failed to perform a quick up-to-date check");
+            Diagnostics2.Log.Error(ex, "failed to perform a quick up-to-date check");
         }
 
         return base.IsUpToDate(quickCheck, configuration);
@@ -1131,9 +1131,9 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
 
     override protected void OnProjectUnloaded(un1 args)
     {
-        // The tip is reset through AppHost.x1 instead of inline, and only then does base unloading
+        // The tip is reset through AppHost.Invoke instead of inline, and only then does base unloading
         // continue.
-        AppHost.x1(new Action(this.ResetDiscoveryTip));
+        AppHost.Invoke(new Action(this.ResetDiscoveryTip));
         base.OnProjectUnloaded(args);
     }
 

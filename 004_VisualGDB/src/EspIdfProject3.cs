@@ -11,7 +11,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 {
 	protected override ComponentLocation GetBaseDefinitions()
 	{
-		return new ComponentLocation(System.IO.Path.Combine(((CMakeProject)Project).Toolchain.Definition.Directory, "espidf"), Diagnostics2.Logger2, base.GetBaseDefinitions());
+		return new ComponentLocation(System.IO.Path.Combine(((CMakeProject)Project).Toolchain.Definition.Directory, "espidf"), Diagnostics2.Log, base.GetBaseDefinitions());
 	}
 	public override void PrepareTarget(ref ProjectModel2.ProjectTarget component, ResolveMode flags)
 	{

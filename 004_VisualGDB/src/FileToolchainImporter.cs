@@ -49,7 +49,7 @@ public class FileToolchainImporter : BasicToolchainProviderBase, IMultiStepToolc
 			}
 			else
 			{
-				fileName = AppHost.Services.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Open, Host.InstallerMask, Filter));
+				fileName = AppHost.GUIService.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Open, Host.InstallerMask, Filter));
 				if (fileName == null)
 					throw new OperationCanceledException();
 			}

@@ -244,7 +244,7 @@ public class FlashPatchCommand
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log4.LogException(ex, "failed to open " + path);
+			Diagnostics2.Log.Error(ex, "failed to open " + path);
 			return null;
 		}
 	}

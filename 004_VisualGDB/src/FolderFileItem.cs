@@ -83,7 +83,7 @@ abstract class FolderFileItem<ProjectType, IconIndexType, TargetType> : SourceNo
 			// aborts without saving anything.
 			if (string.IsNullOrEmpty(AppHost.ActionRunner.Settings.Common.Tools.QtDesignerLocation) && Dialogs2.AskYesNo("In order to edit the .ui files, please install Qt Designer. Would you like to specify its location now?"))
 			{
-				string designerPath = AppHost.GUI.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Open, "Locate Qt Designer", "Qt Designer|designer.exe"));
+				string designerPath = AppHost.GUIService.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Open, "Locate Qt Designer", "Qt Designer|designer.exe"));
 				if (designerPath == null)
 					return false;
 				AppHost.ActionRunner.Settings.Common.Tools.QtDesignerLocation = designerPath;

@@ -160,7 +160,7 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
             // overrides may return text to write.
             contents = null;
 
-            string name = AppHost.Instance.CommonDialogs.AskForString("Enter New File Name", "Please enter the name of the file to create", "file.txt", "Name:", null);
+            string name = AppHost.GUIService.CommonDialogs.AskForString("Enter New File Name", "Please enter the name of the file to create", "file.txt", "Name:", null);
 
             if (name == null)
                 return null;
@@ -171,7 +171,7 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
 
         protected virtual string[] PromptFilesToCopy()
         {
-            return AppHost.Instance.CommonDialogs.ShowMultiFileDialog(new MultiFileBrowseRequest("Select Files To Copy", "All Files|*.*", null));
+            return AppHost.GUIService.CommonDialogs.ShowMultiFileDialog(new MultiFileBrowseRequest("Select Files To Copy", "All Files|*.*", null));
         }
 
         public virtual void ExecuteCommand(CommandArgs Arg1, object Arg2)
@@ -185,7 +185,7 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
                         _Item.Refresh();
                         return;
                     case CommandId2.CreateFolder:
-                        string folder = AppHost.Instance.CommonDialogs.AskForString("Enter Folder Name", "Please enter the name of the folder to create", "New Folder", "Name:", null);
+                        string folder = AppHost.GUIService.CommonDialogs.AskForString("Enter Folder Name", "Please enter the name of the folder to create", "New Folder", "Name:", null);
                         // If the dialog is cancelled, the code breaks out of the switch and
                         // nothing is created.
                         if (folder != null)

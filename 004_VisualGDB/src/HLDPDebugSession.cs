@@ -130,7 +130,7 @@ abstract class HldpDebugSession : ILifecycle, IDisposable, IDebugSession
 	/// </summary>
 	void ReportFatalError(Exception ex)
 	{
-		Diagnostics2.Logger4.LogException(ex, "Fatal HLDP excepion");
+		Diagnostics2.Log.Error(ex, "Fatal HLDP excepion");
 		State = DebugState.Failed;
 		if (Interlocked.Exchange(ref FatalErrorReported, 1) == 0)
 			SessionStateChanged?.Invoke(this, new SessionStateEventArgs(false));

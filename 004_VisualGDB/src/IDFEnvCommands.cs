@@ -14,7 +14,7 @@ internal class ZephyrTarget : CMakeEditManager
 {
     readonly List<string> mNewLibraries = new List<string>();
 
-    protected override ComponentLocation GetBaseDefinitions() { return new ComponentLocation(Path.Combine(Project.Environment.Settings.SDKDirectory, "nrfconnect"), Diagnostics2.Logger2, base.GetBaseDefinitions()); }
+    protected override ComponentLocation GetBaseDefinitions() { return new ComponentLocation(Path.Combine(Project.Environment.Settings.SDKDirectory, "nrfconnect"), Diagnostics2.Log, base.GetBaseDefinitions()); }
 
     public override void PrepareTarget(ref ProjectModel2.ProjectTarget target, CMakeEditManager.ResolveMode mode)
     {

@@ -36,7 +36,7 @@ internal class IarBspSynthesizer
 
     public static IEnumerable<IarPackageEntry> EnumerateDevicePackages(string toolchainDir)
     {
-        Diagnostics2.Logger.LogMessage("Looking for IAR packages for " + toolchainDir + "...");
+        Diagnostics2.Log.Info("Looking for IAR packages for " + toolchainDir + "...");
         var ret = new List<IarPackageEntry>();
 
         if (!string.IsNullOrEmpty(toolchainDir) && !Directory.Exists(toolchainDir))
@@ -80,7 +80,7 @@ internal class IarBspSynthesizer
         {
             // A cache file that cannot be read is only logged. The BSP is then rebuilt from the
             // package files.
-            Diagnostics2.Logger.LogException(ex, "Failed to load cached BSP for " + family);
+            Diagnostics2.Log.Error(ex, "Failed to load cached BSP for " + family);
         }
 
         if (bsp == null)
@@ -133,7 +133,7 @@ internal class IarBspSynthesizer
             }
             catch (Exception ex)
             {
-                Diagnostics2.Logger.LogException(ex, "failed to load " + file);
+                Diagnostics2.Log.Error(ex, "failed to load " + file);
             }
         }
 
@@ -161,7 +161,7 @@ internal class IarBspSynthesizer
         // File.Exists(null) is false, so a menu without a data element is also skipped.
         if (!File.Exists(file))
         {
-            Diagnostics2.Logger.LogMessage("Missing " + file);
+            Diagnostics2.Log.Info("Missing " + file);
             return null;
         }
 
@@ -189,7 +189,7 @@ internal class IarBspSynthesizer
             // A failing value, such as an overflowing hex address, is logged, and parsing
             // continues with the next line.
             try { ParseConfigValue(mcu, cppFlags, section + "/" + kv.Key.Trim(), kv.Value.Trim(), toolchainDir, supportPackage); }
-            catch (Exception ex) { Diagnostics2.Logger.LogException(ex, "failed to parse config for " + id); }
+            catch (Exception ex) { Diagnostics2.Log.Error(ex, "failed to parse config for " + id); }
         }
 
         // The collected --cpu and --fpu flags are appended to any existing COMMONFLAGS, separated

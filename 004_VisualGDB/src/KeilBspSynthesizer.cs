@@ -253,7 +253,7 @@ class KeilBspSynthesizer
 
 	void ReportError(string file, Exception ex)
 	{
-		Diagnostics2.Logger.LogException(ex, "failed to parse " + file);
+		Diagnostics2.Log.Error(ex, "failed to parse " + file);
 	}
 
 	public static IEnumerable<string> EnumerateSearchDirectories(string preferredKeilDirectory)
@@ -283,7 +283,7 @@ class KeilBspSynthesizer
 
 	public static IEnumerable<PackEntry> ScanPackEntries(string preferredKeilDirectory)
 	{
-		Diagnostics2.Logger.LogInfo("Looking for Keil packages for " + preferredKeilDirectory + "...");
+		Diagnostics2.Log.Info("Looking for Keil packages for " + preferredKeilDirectory + "...");
 		List<PackEntry> result = new List<PackEntry>();
 
 		if (string.IsNullOrEmpty(preferredKeilDirectory) || Directory.Exists(preferredKeilDirectory))
@@ -292,11 +292,11 @@ class KeilBspSynthesizer
 			{
 				if(!Directory.Exists(rootDirectory))
 				{
-					Diagnostics2.Logger.LogInfo("Skipping missing " + rootDirectory + "...");
+					Diagnostics2.Log.Info("Skipping missing " + rootDirectory + "...");
 					continue;
 				}
 
-				Diagnostics2.Logger.LogInfo("Scanning " + rootDirectory + "...");
+				Diagnostics2.Log.Info("Scanning " + rootDirectory + "...");
 				int count = 0;
 				foreach (var vendorDirectory in Directory.GetDirectories(rootDirectory))
 				{
@@ -319,7 +319,7 @@ class KeilBspSynthesizer
 					}
 				}
 
-				Diagnostics2.Logger.LogInfo($"Found {count} packages in {rootDirectory}.");
+				Diagnostics2.Log.Info($"Found {count} packages in {rootDirectory}.");
 			}
 		}
 

@@ -9,7 +9,7 @@ class KeilPatcher
 {
 	static void Log(string s)
 	{
-		Diagnostics2.Log2.TraceMessage(s);
+		Diagnostics2.Log.Info(s);
 	}
 
 	/// <summary>

@@ -27,7 +27,7 @@ public class KernelTracepointProvider : ITracepointDescriptor
 
     private void AddWarning(string message)
     {
-        Diagnostics2.Log4.AddWarning(message);
+        Diagnostics2.Log.Warning(message);
     }
 
 

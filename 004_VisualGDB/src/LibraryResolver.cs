@@ -160,7 +160,7 @@ internal class LibraryResolver
                     }
                     catch (Exception ex)
                     {
-                        Diagnostics2.Current.LogException(ex, "failed to query the contents of " + e.path);
+                        Diagnostics2.Log.Error(ex, "failed to query the contents of " + e.path);
                     }
                 }
             }
@@ -320,7 +320,7 @@ internal class LibraryResolver
         }
         catch (Exception ex)
         {
-            Diagnostics2.ErrorLog.LogException(ex, "failed to test toolchain");
+            Diagnostics2.Log.Error(ex, "failed to test toolchain");
             return new Cache.CachedToolchainContext();
         }
     }

@@ -398,7 +398,7 @@ class MessageDisplay
                 y = Dravidor.GUI.Portable.Dialogs.CommonMessageBoxImageType.Error;
                 break;
         }
-        AppHost.z1.MessageBoxes.Show(key.Substring(1), y);
+        AppHost.GUIService.MessageBoxes.Show(key.Substring(1), y);
     }
 }
 

@@ -197,7 +197,7 @@ internal partial class LinuxProfilingSession : ProfilingSessionBase
 					message += ValgrindExited ? "has exited" : "is still running";
 					message += ", ";
 					message += converter == null ? "no output detected" : "report conversion started";
-					Diagnostics2.DiagnosticsConsole.Log(message);
+					Diagnostics2.Log.Info(message);
 				}
 			}
 
@@ -207,10 +207,10 @@ internal partial class LinuxProfilingSession : ProfilingSessionBase
 
 			// Closing stdin signals end of input so the converter can finish and exit.
 			converter.StandardInput.BaseStream.Close();
-			Diagnostics2.DiagnosticsConsole.Log("Finished sending data to profiler report converter");
+			Diagnostics2.Log.Info("Finished sending data to profiler report converter");
 			AppServices.InvokeOnUIThread(ShowBuildingStatus);
 			converter.WaitForExit();
-			Diagnostics2.DiagnosticsConsole.Log("Profiler report converter exited with code " + converter.ExitCode);
+			Diagnostics2.Log.Info("Profiler report converter exited with code " + converter.ExitCode);
 			if (converter.ExitCode != 0)
 				AppServices.Host.ReportError("Failed to convert profiler report. Use View->Other Windows->VisualGDB Diagnostics Console to view details.");
 
@@ -294,7 +294,7 @@ internal partial class LinuxProfilingSession : ProfilingSessionBase
 			RedirectStandardOutput = true,
 		};
 
-		Diagnostics2.DiagnosticsConsole.Log("Starting profiling report converter: " + process.StartInfo.FileName + " " + process.StartInfo.Arguments);
+		Diagnostics2.Log.Info("Starting profiling report converter: " + process.StartInfo.FileName + " " + process.StartInfo.Arguments);
 		process.Start();
 		// Output is only logged to the diagnostics console.
 		process.OutputDataReceived += OnConverterOutput;
@@ -307,7 +307,7 @@ internal partial class LinuxProfilingSession : ProfilingSessionBase
 	void OnConverterOutput(object sender, DataReceivedEventArgs e)
 	{
 		if (e.Data != null)
-			Diagnostics2.DiagnosticsConsole.Log(e.Data);
+			Diagnostics2.Log.Info(e.Data);
 	}
 
 	public void ShowProgressWindow()

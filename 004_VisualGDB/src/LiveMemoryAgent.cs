@@ -247,7 +247,7 @@ public class LiveMemoryAgent : BSPEngine.ILiveMemoryEvaluator3
 				}
 				catch (System.Exception ex)
 				{
-					Diagnostics2.Instance.LogException(ex, "received unexpected line from live memory reader");
+					Diagnostics2.Log.Error(ex, "received unexpected line from live memory reader");
 					HasFailed = true;
 				}
 			}

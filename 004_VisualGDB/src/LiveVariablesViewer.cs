@@ -160,7 +160,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 					// is discarded, so the default lines stay.
 					if (lines.Count > 1000)
 					{
-						Diagnostics2.Logger3.e(string.Format("Too many grid lines (size={0}, spacing={1}, cnt = {2}, range={3}, step={4})", b.GraphAreaSizeInPixels, b.GridSettings.SpacingParameter, maxLines, b.MaxValue - b.MinValue, step));
+						Diagnostics2.Log.Info(string.Format("Too many grid lines (size={0}, spacing={1}, cnt = {2}, range={3}, step={4})", b.GraphAreaSizeInPixels, b.GridSettings.SpacingParameter, maxLines, b.MaxValue - b.MinValue, step));
 						return;
 					}
 				}
@@ -176,7 +176,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.Logger3.m(ex, "failed to interpret value scaling anchors");
+				Diagnostics2.Log.Error(ex, "failed to interpret value scaling anchors");
 			}
 		};
 		base.r1 += HandleMouseDown;
@@ -251,7 +251,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Logger3.m(ex, "Unhandled exception while handing live variables mouse input");
+			Diagnostics2.Log.Error(ex, "Unhandled exception while handing live variables mouse input");
 		}
 	}
 
@@ -396,7 +396,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Logger3.m(ex, "Unhandled exception while handing live variables mouse input");
+			Diagnostics2.Log.Error(ex, "Unhandled exception while handing live variables mouse input");
 		}
 	}
 

@@ -214,7 +214,7 @@ class LiveWatchPlotter:ObservableBase, IPlottingController,ChartHost
     }
     catch (Exception ex) {
       // Failures are logged and swallowed so that one bad update does not stop later refreshes.
-      Diagnostics2.Log2.m (ex, "failed to update live variables");
+      Diagnostics2.Log.Error(ex, "failed to update live variables");
     }
   }
 
@@ -461,7 +461,7 @@ class LiveWatchPlotter:ObservableBase, IPlottingController,ChartHost
             graph.c1.AddSimple (this.samples [nextPointIndex].Msec, formatter.ToNumber (this.samples [nextPointIndex].RawValue));
           }
           catch (Exception ex) {
-            Diagnostics2.d1.m (ex, "failed to update live watch");
+            Diagnostics2.Log.Error(ex, "failed to update live watch");
           }
           this.nextPointIndex++;
         }

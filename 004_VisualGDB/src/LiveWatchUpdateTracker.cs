@@ -21,7 +21,7 @@ internal class LiveWatchUpdateTracker
       }
       catch (Exception ex)
       {
-        Diagnostics2.d1.m(ex, "failed to update live watch node");
+        Diagnostics2.Log.Error(ex, "failed to update live watch node");
       }
       // The node is marked even when UpdateState throws, so it is not retried, and its last
       // RawValue is returned.

@@ -26,7 +26,7 @@ public class LocateToolchainProvider : BasicToolchainProviderBase
             validationMap[Path.GetFileName(tc.ValidityTestFile)] = tc;
         }
 
-        string fileName = AppHost.z1.CommonDialogs.ShowFileDialog(new Dravidor.GUI.Portable.Services.FileBrowseRequest(Dravidor.GUI.Portable.Services.FileDialogType.Open,
+        string fileName = AppHost.GUIService.CommonDialogs.ShowFileDialog(new Dravidor.GUI.Portable.Services.FileBrowseRequest(Dravidor.GUI.Portable.Services.FileDialogType.Open,
             "Locate an IAR/Keil/CXSTM8 toolchain",
             "Keil/IAR/CXSTM8 binaries|" + string.Join(";", validationMap.Keys.ToArray())));
         if (fileName == null)

@@ -321,7 +321,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 					}
 					catch (Exception ex)
 					{
-						Diagnostics2.Instance.LogException(ex, "failed to extract " + r.Name + "/" + p.Name);
+						Diagnostics2.Log.Error(ex, "failed to extract " + r.Name + "/" + p.Name);
 					}
 				}
 				if (props.Count > 0)
@@ -535,7 +535,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.Instance.LogException(ex, "Failed to set optimization flags");
+					Diagnostics2.Log.Error(ex, "Failed to set optimization flags");
 				}
 			}
 			if (RenameTarget)
@@ -546,7 +546,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.Instance.LogException(ex, "Failed to update extension");
+					Diagnostics2.Log.Error(ex, "Failed to update extension");
 				}
 			}
 		}

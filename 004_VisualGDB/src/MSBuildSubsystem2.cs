@@ -91,7 +91,7 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
       if (!exists)
       {
         this.daw.y.o("mkdir", "-p \"" + PathUtil2.ParentDirectory(RemoteMakeFile) + "\"", null, null, -1, CommandFlags.None, null);
-        Diagnostics2.a.e("Uploading generated " + makeFileName + " to " + RemoteMakeFile + "...");
+        Diagnostics2.Log.Info("Uploading generated " + makeFileName + " to " + RemoteMakeFile + "...");
         if (!this.daw.y.n2(RemoteMakeFile, makeFileName, new OutputLineHandler(this.daw.d1)))
           throw new Exception("Failed to upload " + makeFileName + " to " + RemoteMakeFile);
       }

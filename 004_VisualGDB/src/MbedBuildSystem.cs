@@ -46,7 +46,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.Log.HandleException(ex, "failed to save mbed settings to canonical project snapshot file");
+				Diagnostics2.Log.Error(ex, "failed to save mbed settings to canonical project snapshot file");
 			}
 		}
 
@@ -110,7 +110,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log.HandleException(ex, "failed to build the canonical build system state snapshot");
+			Diagnostics2.Log.Error(ex, "failed to build the canonical build system state snapshot");
 		}
 
 		return default(BuildResult);
@@ -269,7 +269,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			}
 
 			if (!found)
-				Diagnostics2.Log.WriteLine("Could not find a test case binary corresponding to " + kv.Key);
+				Diagnostics2.Log.Info("Could not find a test case binary corresponding to " + kv.Key);
 		}
 
 		return testCases.Values.ToArray();
@@ -411,7 +411,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log.HandleException(ex, "failed to extract mbed libraries");
+			Diagnostics2.Log.Error(ex, "failed to extract mbed libraries");
 		}
 	}
 
@@ -482,7 +482,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 							}
 							catch (Exception ex)
 							{
-								Diagnostics2.Log.HandleException(ex, "failed to enumerate headers from " + flag.Value);
+								Diagnostics2.Log.Error(ex, "failed to enumerate headers from " + flag.Value);
 							}
 						}
 					}
@@ -494,7 +494,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log.HandleException(ex, "failed to discover header files for mbed project");
+			Diagnostics2.Log.Error(ex, "failed to discover header files for mbed project");
 		}
 	}
 
@@ -665,7 +665,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.Log.HandleException(ex, $"failed to path from mbed test report: {text}");
+					Diagnostics2.Log.Error(ex, $"failed to path from mbed test report: {text}");
 				}
 			}
 			if (tv.Name != null && tv.FullPath != null)
@@ -706,7 +706,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		private void Process_DataReceived(object sender, DataReceivedEventArgs e)
 		{
 			if (e.Data != null)
-				Diagnostics2.Log.WriteLine(e.Data);
+				Diagnostics2.Log.Info(e.Data);
 		}
 
 		public CommandDumperServer(string commandLineDumperPath, string guid, string dumpServerPath, ActionExecutor executor) : base(executor)

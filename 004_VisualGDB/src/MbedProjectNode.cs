@@ -291,7 +291,7 @@ partial class MbedProjectNode : ComponentModelBase
 
 		try
 		{
-			var name = AppHost.Gui.CommonDialogs.AskForString("Enter the Library Name", "Please enter the new library name:", null, "Name:", null);
+			var name = AppHost.GUIService.CommonDialogs.AskForString("Enter the Library Name", "Please enter the new library name:", null, "Name:", null);
 			if (string.IsNullOrEmpty(name))
 				return;
 
@@ -317,7 +317,7 @@ partial class MbedProjectNode : ComponentModelBase
 	{
 		try
 		{
-			var url = AppHost.Gui.CommonDialogs.AskForString("Enter the Online Library URL", "Please enter the online library URL:", null, "URL:", null);
+			var url = AppHost.GUIService.CommonDialogs.AskForString("Enter the Online Library URL", "Please enter the online library URL:", null, "URL:", null);
 			if (string.IsNullOrEmpty(url))
 				return;
 
@@ -442,11 +442,11 @@ partial class MbedProjectNode : ComponentModelBase
 			{
 				// Both outcomes run on the GUI thread because the callback and the view updates
 				// touch the UI.
-				AppHost.RunOnGuiThread(() => { m_Callback?.Invoke(); m_Project.Subsystem.Reload(false, null); });
+				AppHost.Invoke(() => { m_Callback?.Invoke(); m_Project.Subsystem.Reload(false, null); });
 				return;
 			}
 
-			AppHost.RunOnGuiThread(() =>
+			AppHost.Invoke(() =>
 			{
 				// On failure the library is taken out of the pending list so it shows up in the
 				// tree again.

@@ -171,9 +171,9 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 			}
 			else if (targetsFound.Count > 0)
 			{
-				Diagnostics2.b2.e("Found multiple potential targets dirs:");
+				Diagnostics2.Log.Info("Found multiple potential targets dirs:");
 				foreach (var t in targetsFound)
-					Diagnostics2.b2.e("\t" + t);
+					Diagnostics2.Log.Info("\t" + t);
 			}
 		}
 
@@ -412,7 +412,7 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.b2.m(ex, "failed to perform a quick up-to-date check");
+			Diagnostics2.Log.Error(ex, "failed to perform a quick up-to-date check");
 		}
 
 		return base.IsUpToDate(release, b);

@@ -43,7 +43,7 @@ internal class McuDefinitionLoader
     {
         if (path.EndsWith(".svd", StringComparison.InvariantCultureIgnoreCase))
         {
-            using (Diagnostics2.Log2.ScopedOperation("Importing " + path, -1))
+            using (Diagnostics2.Log.Measure("Importing " + path, -1))
                 Definition = SVDImporter.TryImport(path, "Imported definition");
         }
         else
@@ -66,7 +66,7 @@ internal class McuDefinitionLoader
             }
             catch (Exception ex)
             {
-                Diagnostics2.Log2.ReportException(ex, "failed to load " + p);
+                Diagnostics2.Log.Error(ex, "failed to load " + p);
             }
         }
 

@@ -57,7 +57,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Logger2.HandleException(ex, "Failed to build ESP-IDF-specific CMake target model");
+			Diagnostics2.Log.Error(ex, "Failed to build ESP-IDF-specific CMake target model");
 			return base.UpdateTargetModel(model, buildSucceeded, details, configuration);
 		}
 	}
@@ -218,7 +218,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Logger2.HandleException(ex, "failed to save cached NRFConnect project info");
+			Diagnostics2.Log.Error(ex, "failed to save cached NRFConnect project info");
 		}
 	}
 
@@ -240,7 +240,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			var platformDialog = new EmbeddedPlatformsWindow(new NRFConnectPlatformSource(nrf, oldPlatforms, workspaceDir));
 
 			// A cancelled dialog returns null, which leaves the configurations unchanged.
-			if (!AppHost.ShowModalDialog(platformDialog).GetValueOrDefault())
+			if (!AppHost.ShowDialog(platformDialog).GetValueOrDefault())
 			{
 				haveOldPlatforms = false;
 				return null;

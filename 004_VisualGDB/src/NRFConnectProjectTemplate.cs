@@ -175,7 +175,7 @@ public class NRFConnectProjectTemplate : ProjectWizardBase3<NrfWizardPageData>
 		// Raising the event once applies the initial page visibility before the dialog opens.
 		wizard.RaiseUpdatePageVisibilityEvent();
 
-		return AppHost.ShowModalDialog(wizardController);
+		return AppHost.ShowDialog(wizardController);
 	}
 
 }

@@ -234,7 +234,7 @@ internal class NRFConnectSubsystem : ProjectContext3, IHighLevelHeaderDiscoveryT
 				boardRoot = Path.Combine(ProjectDeclaration.ProjectDirectory, ProjectDeclaration.Macros.Expand(settings.BoardRoot));
 
 			var window = new EmbeddedPlatformsWindow(new BoardSelectionContext(sdkDir, selectedBoards, boardRoot));
-			if (!AppHost.ShowModal(window).GetValueOrDefault())
+			if (!AppHost.ShowDialog(window).GetValueOrDefault())
 			{
 				changed = false;
 				return null;

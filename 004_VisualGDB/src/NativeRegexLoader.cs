@@ -89,7 +89,7 @@ internal static class NativeRegexLoader
             if (AppHost.ActionRunner.IsInteractive)
                 Dialogs2.ShowException(ex);
             else
-                Diagnostics2.Instance.ReportHandledException(ex, "failed to load regular expressions");
+                Diagnostics2.Log.Error(ex, "failed to load regular expressions");
             return null;
         }
     }

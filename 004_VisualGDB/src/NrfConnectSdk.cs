@@ -101,7 +101,7 @@ static partial class NrfConnectSdk
                 if (mode == InstallMode.Default)
                     return default(SdkLocation);
 
-                rootDir = AppHost.z1.CommonDialogs.AskForString("Select root NRFConnect SDK directory",
+                rootDir = AppHost.GUIService.CommonDialogs.AskForString("Select root NRFConnect SDK directory",
                     "Please specify a directory where VisualGDB will download NRFConnect SDKs. The directory must be located under the same drive letter as the rest of your projects.", null,
                     "Directory", null);
 

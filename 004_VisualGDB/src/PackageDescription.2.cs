@@ -79,7 +79,7 @@ public partial class PackageDescription	// CMSIS package parser
 		if (pdscFiles.Length == 0)
 			throw new Exception("No .pdsc files found in " + path);
 		else if(pdscFiles.Length > 1)
-			Diagnostics2.x1.e($"Found {pdscFiles.Length} .pdsc files in {path}. Loading component list from {pdscFiles[0]}");
+			Diagnostics2.Log.Info($"Found {pdscFiles.Length} .pdsc files in {path}. Loading component list from {pdscFiles[0]}");
 		var doc = new XmlDocument();
 		// With no resolver, the document's external references are not fetched.
 		doc.XmlResolver = null;
@@ -293,7 +293,7 @@ public partial class PackageDescription	// CMSIS package parser
 	#region Utils
 	private void Error(string v)
 	{
-		Diagnostics2.x1.e(v + " (in " + PortableRoot + ")");
+		Diagnostics2.Log.Info(v + " (in " + PortableRoot + ")");
 	}
 	#endregion
 }

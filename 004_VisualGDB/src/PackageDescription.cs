@@ -375,7 +375,7 @@ public partial class PackageDescription	// CMSIS package parser
 			source = other.source;
 		}
 
-		public void LogMessage(string error) => Diagnostics2.x1.e(error);
+		public void LogMessage(string error) => Diagnostics2.Log.Info(error);
 
 		public string ResolveMacro(string name)
 		{

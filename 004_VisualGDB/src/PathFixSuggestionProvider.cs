@@ -132,7 +132,7 @@ internal class PathFixSuggestionProvider : SuggestionProviderBase, IResultResolv
     /// </summary>
     internal void RaiseChangedOnUiThread()
     {
-        AppHost.RunOnUiThread(() => m_PathFixesChanged?.Invoke(this, EventArgs.Empty));
+        AppHost.Invoke(() => m_PathFixesChanged?.Invoke(this, EventArgs.Empty));
     }
 
     private class PathFixSuggestionBarView : IDocumentView, IDisposable

@@ -56,7 +56,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			{
 				// Parse failures are logged and whatever was read before the failure is still
 				// returned.
-				Diagnostics2.Logger2.LogException(ex, $"failed to parse {path}");
+				Diagnostics2.Log.Error(ex, $"failed to parse {path}");
 			}
 		}
 		return result;

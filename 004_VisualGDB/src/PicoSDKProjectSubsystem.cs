@@ -90,7 +90,7 @@ class PicoSDKProjectSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettin
             }
             catch (Exception ex)
             {
-                Diagnostics2.Logger2.m(ex, "failed to build PicoSDK device");
+                Diagnostics2.Log.Error(ex, "failed to build PicoSDK device");
             }
         }
 

@@ -112,7 +112,7 @@ static class PicoSdkManager
             }
             catch (Exception ex)
             {
-                Diagnostics2.Logger2.LogException(ex, "failed to load embedded PicoSDKs");
+                Diagnostics2.Log.Error(ex, "failed to load embedded PicoSDKs");
             }
 
             if (!embeddedOnly)
@@ -134,14 +134,14 @@ static class PicoSdkManager
                     }
                     catch (Exception ex)
                     {
-                        Diagnostics2.Logger2.LogException(ex, "failed to process" + i.Reference.ToString());
+                        Diagnostics2.Log.Error(ex, "failed to process" + i.Reference.ToString());
                     }
                 }
             }
         }
         catch (Exception ex)
         {
-            Diagnostics2.Logger2.LogException(ex, "failed to enumerate Raspberry Pi Pico SDKs");
+            Diagnostics2.Log.Error(ex, "failed to enumerate Raspberry Pi Pico SDKs");
         }
 
         return rs.ToArray();

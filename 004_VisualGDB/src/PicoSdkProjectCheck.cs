@@ -42,7 +42,7 @@ internal partial class PicoSdkProjectCheck : IResolver2
 					}
 					catch (Exception ex)
 					{
-						Diagnostics2.Logger2.ReportException(ex, "failed to check PicoSDK versions");
+						Diagnostics2.Log.Error(ex, "failed to check PicoSDK versions");
 					}
 				}
 			}

@@ -76,7 +76,7 @@ internal static class PlatformWizardHost
 			info.AppParams = app.Parameters;
 		};
 
-		var w = new Dravidor.GUI.Portable.Dialogs.WizardWindow(AppHost.z1, "New Xilinx Platform", new Dravidor.GUI.Portable.Dialogs.WizardPageController[] { platform, domain, app }) { Width = 870, Height = 700 };
+		var w = new Dravidor.GUI.Portable.Dialogs.WizardWindow(AppHost.GUIService, "New Xilinx Platform", new Dravidor.GUI.Portable.Dialogs.WizardPageController[] { platform, domain, app }) { Width = 870, Height = 700 };
 		Dravidor.GUI.Portable.Legacy.ItemizedAction<int> wizard = progressAction =>
 		{
 			return create(info, context, progressAction);

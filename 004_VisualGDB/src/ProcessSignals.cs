@@ -269,7 +269,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     {
       // The script runs from a .bat copy beside the base path. The base file itself is removed, so
       // only the .bat remains.
-      var scriptBasePath = AppHost.b1();
+      var scriptBasePath = AppHost.GetTempFileName();
       tmpFile = Path.ChangeExtension(scriptBasePath, ".bat");
       File.WriteAllText(tmpFile, action.ScriptFileContents);
       Cleaner.DeleteFileIfExists(scriptBasePath);
@@ -527,7 +527,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       else
       {
         //Remote-to-local-to-remote copying
-        string tmpFile = AppHost.b1();
+        string tmpFile = AppHost.GetTempFileName();
         try
         {
           if(!srcHost.TryDownloadFile(action.SourceFilePath, tmpFile, out string srcError, null))
@@ -885,13 +885,13 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
         {
           try
           {
-            AppHost.x1(() => AppHost.ActionRunner.CsvService.u2("Running custom action list..."));
+            AppHost.Invoke(() => AppHost.ActionRunner.CsvService.u2("Running custom action list..."));
             RunActionList(null, actionList.List);
-            AppHost.x1(() => AppHost.ActionRunner.CsvService.u2(null));
+            AppHost.Invoke(() => AppHost.ActionRunner.CsvService.u2(null));
           }
           catch(Exception ex)
           {
-            Diagnostics2.e1.m(ex, "failed to execute a background action list");
+            Diagnostics2.Log.Error(ex, "failed to execute a background action list");
           }
         });
 
@@ -912,11 +912,11 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       {
         AdvancedMessageBox messageBox;
         if(failedCount != 0)
-          messageBox = new AdvancedMessageBox(AppHost.z1, "Failed executing custom shortcut. See the Output pane for more details.", "VisualGDB", CommonMessageBoxImageType.Warning, "Do not show this message again", new AdvancedMessageBox.ButtonDescription[] { (AdvancedMessageBox.ButtonDescription)CommonDialogResult.OK });
+          messageBox = new AdvancedMessageBox(AppHost.GUIService, "Failed executing custom shortcut. See the Output pane for more details.", "VisualGDB", CommonMessageBoxImageType.Warning, "Do not show this message again", new AdvancedMessageBox.ButtonDescription[] { (AdvancedMessageBox.ButtonDescription)CommonDialogResult.OK });
         else
-          messageBox = new AdvancedMessageBox(AppHost.z1, "The custom shortcut was executed successfully. See the Output pane for more details.", "VisualGDB", CommonMessageBoxImageType.Info, "Do not show this message again", new AdvancedMessageBox.ButtonDescription[] { (AdvancedMessageBox.ButtonDescription)CommonDialogResult.OK });
+          messageBox = new AdvancedMessageBox(AppHost.GUIService, "The custom shortcut was executed successfully. See the Output pane for more details.", "VisualGDB", CommonMessageBoxImageType.Info, "Do not show this message again", new AdvancedMessageBox.ButtonDescription[] { (AdvancedMessageBox.ButtonDescription)CommonDialogResult.OK });
 
-        AppHost.z1.ShowModalWindowSync(messageBox);
+        AppHost.GUIService.ShowModalWindowSync(messageBox);
 
         // The opt-out is saved to the project settings right away, so it lasts beyond this
         // session.
@@ -958,7 +958,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
               if(!(ex is OperationCanceledException))
                 failedCount++;
 
-              Diagnostics2.e1.m(ex, "failed to execute a custom action");
+              Diagnostics2.Log.Error(ex, "failed to execute a custom action");
               runner.AppendLogLine(ex.Message, OutputLineType.Error);
               progress?.ReportTaskCompletion(false);
             }

@@ -113,7 +113,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         if(createGDBServer)
             cmdLine += " --vgdb=yes --vgdb-error=0";
         string commandLine = Launch.commandPrefix + " " + ValgrindPath + " " + cmdLine + " " + Launch.command;
-        Diagnostics2.c2.e("Launching Valgrind...");
+        Diagnostics2.Log.Info("Launching Valgrind...");
 
         var commands = new CommandPair
             {
@@ -144,8 +144,8 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
             }
         catch(Exception ex)
             {
-            Diagnostics2.c2.m(ex, "failed to process callgrind output");
-            AppHost.x1(() => AppHost.ActionRunner.CsvService.u2("Profiling failed: " + ex.Message));
+            Diagnostics2.Log.Error(ex, "failed to process callgrind output");
+            AppHost.Invoke(() => AppHost.ActionRunner.CsvService.u2("Profiling failed: " + ex.Message));
             }
         finally
             {
@@ -205,7 +205,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         if(AppHost.ActionRunner.Themes.Common.Profiling.DelayBeforeValgrindVgdb > 0)
             {
             int delay = AppHost.ActionRunner.Themes.Common.Profiling.DelayBeforeValgrindVgdb;
-            Diagnostics2.c2.e(string.Format("Waiting for {0} before starting {1}...", delay, action));
+            Diagnostics2.Log.Info(string.Format("Waiting for {0} before starting {1}...", delay, action));
             Thread.Sleep(delay);
             }
         return action;

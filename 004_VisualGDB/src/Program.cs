@@ -311,7 +311,7 @@ internal class CommandLineRunner
 							return 1;
 						}
 
-						var wnd = new VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch.Standalone.StandaloneLiveWatchWindow(AppHost.z1, args);
+						var wnd = new VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch.Standalone.StandaloneLiveWatchWindow(AppHost.GUIService, args);
 						co.dtc(wnd);
 						return 0;
 					}

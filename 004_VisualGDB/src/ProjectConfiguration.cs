@@ -632,7 +632,7 @@ class ProjectConfiguration:PathSegments
 			// stored as ".".
 			if(d.BuildPath == null || d.CodingAssistancePath == null)
 			{
-				Diagnostics2.e1.e("Warning: skipping an incomplete auto-detected directory");
+				Diagnostics2.Log.Info("Warning: skipping an incomplete auto-detected directory");
 				continue;
 			}
 			string e=d.BuildPath;
@@ -842,7 +842,7 @@ class ProjectConfiguration:PathSegments
 				this.extensionShortcuts[a].Execute(v);
 				if(v.Settings!=null)
 				{
-					var fn=AppHost.TempFiles();
+					var fn=AppHost.GetTempFileName();
 					v.Settings.SaveAsOrThrow(fn,false);
 					AppHost.ActionRunner.CsvService?.o2_2(new GDBSessionLaunchOptions(){MainSettingsFile=new ProjectSettingsFileInfo(fn)},false);
 					File.Delete(fn);
@@ -853,7 +853,7 @@ class ProjectConfiguration:PathSegments
 				a-=this.extensionShortcuts.Count;
 				if(a<0 || shortcutSettings==null || a>=shortcutSettings.Shortcuts.Count)
 					return;
-				Diagnostics2.e1.e($"Running low-level shortcut #{a}...");
+				Diagnostics2.Log.Info($"Running low-level shortcut #{a}...");
 			new ProcessSignals.CustomActionListRunner(project,true).ExecuteActions(shortcutSettings.Shortcuts[a]);
 			}
 		}

@@ -17,7 +17,7 @@ class ProjectImportService : IProjectImportService
 	public ProjectImporterInvocationContext Context { get; }
 
 	private readonly IBasicGUIService gui = new MessageBoxService();
-	private readonly IBasicLoggingService log = new LoggingAdapter(Diagnostics2.Section);
+	private readonly IBasicLoggingService log = new LoggingAdapter(Diagnostics2.Log);
 	public ProjectImportService(ProjectImporterInvocationContext context, Dictionary<string, string> toolMap = null) { Context = context; toolOverrides = toolMap; }
 	/// <summary>
 	/// Only percent-sign syntax without path transformers is accepted; any other syntax throws
@@ -36,7 +36,7 @@ class ProjectImportService : IProjectImportService
   	}
 	public string GetTemporaryFileName()
 	{
-		return AppHost.GetTemporaryFileName();
+		return AppHost.GetTempFileName();
 	}
 	/// <summary>
 	/// When an override map was given, the registry is never consulted, and a tool ID missing from

@@ -39,7 +39,7 @@ public static class ProjectToolLocations
 
         if (string.IsNullOrEmpty(location) || !File.Exists(location))
         {
-          location = AppHost.z1.CommonDialogs.ShowFileDialog(new Dravidor.GUI.Portable.Services.FileBrowseRequest(Dravidor.GUI.Portable.Services.FileDialogType.Open, "Locate " + i.Name, i.Filter));
+          location = AppHost.GUIService.CommonDialogs.ShowFileDialog(new Dravidor.GUI.Portable.Services.FileBrowseRequest(Dravidor.GUI.Portable.Services.FileDialogType.Open, "Locate " + i.Name, i.Filter));
           // Cancelling the dialog aborts the whole import rather than leaving this tool without a
           // location.
           if (location == null)

@@ -232,7 +232,7 @@ class PythonLocator
 	public static PythonEnvironment BrowseForPython(PythonClientSubsystem subsystem)
 	{
 		var request = new FileBrowseRequest(FileDialogType.Open, "Locate Python", "Python Interpreter|python.exe");
-		string file = AppHost.UI.CommonDialogs.ShowFileDialog(request);
+		string file = AppHost.GUIService.CommonDialogs.ShowFileDialog(request);
 		if (file == null)
 			throw new OperationCanceledException();
 
@@ -348,7 +348,7 @@ class PythonEnvironment
 		if (Directory.Exists(Path.Combine(RootPath, @"lib\site-packages\pip")))
 			return new ActionStep[0];
 
-		var pipInstaller = Path.ChangeExtension(AppHost.TempFiles.GetTempFileName(), ".py");
+		var pipInstaller = Path.ChangeExtension(AppHost.GetTempFileName(), ".py");
 
 		var step1 = new ActionStep("Downloading pip", null)
 		{

@@ -103,7 +103,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log2.m(ex, @"custom real-time watch read failed");
+			Diagnostics2.Log.Error(ex, @"custom real-time watch read failed");
 		}
 	}
 

@@ -40,7 +40,7 @@ class RemoteDebugSubsystem : DebugSettings, IConverterInfo, IProjectInfoSink
 
 	public void ApplyProjectInfo(ProjectInfoContext projectInfo, IDELevelProjectInfoForDebugging debugInfo)
 	{
-		Diagnostics2.TRACE.Info("Locating deployed dependencies for project...");
+		Diagnostics2.Log.Info("Locating deployed dependencies for project...");
 
 		// A failure on one dependency is logged and skipped so the remaining dependencies are
 		// still collected.
@@ -67,7 +67,7 @@ class RemoteDebugSubsystem : DebugSettings, IConverterInfo, IProjectInfoSink
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.TRACE.Error(ex, "failed to extract deployment settings for a dependency");
+				Diagnostics2.Log.Error(ex, "failed to extract deployment settings for a dependency");
 			}
 		}
 	}

@@ -156,7 +156,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
                 }
                 catch (Exception Exc)
                 {
-                    Diagnostics2.WarningLog.LogException(Exc, "Failed to set gdb's sysroot");
+                    Diagnostics2.Log.Error(Exc, "Failed to set gdb's sysroot");
                 }
 
             string newDebugSymbols = Session.ShowGdbSetting("debug-file-directory");
@@ -300,7 +300,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         // Returning null drops the artifact, because the caller filters nulls with WhereNotNull.
         if (a == null || a.DeploymentCondition.GetValueOrDefault() == RemoteDebugSubsystemSettings.DeploymentCondition.Never)
         {
-            Diagnostics2.InfoLog.Write("Deployment disabled for " + a?.BuildPath);
+            Diagnostics2.Log.Info("Deployment disabled for " + a?.BuildPath);
             return null;
         }
 
@@ -328,7 +328,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
                                 throw new Exception("Missing objcopy");
 
                             string objCopyPath = objcopyPath;
-                            if (!buildFS.RunCommand(objCopyPath, "--strip-debug \"" + transfer.SourceFilePath + "\" \"" + strippedPath + "\"", null, Context.Toolchain.GetEnvironment(), -1, CommandFlags.None, (line, type) => Diagnostics2.WarningLog.Write(line)).Succeeded)
+                            if (!buildFS.RunCommand(objCopyPath, "--strip-debug \"" + transfer.SourceFilePath + "\" \"" + strippedPath + "\"", null, Context.Toolchain.GetEnvironment(), -1, CommandFlags.None, (line, type) => Diagnostics2.Log.Info(line)).Succeeded)
                                 throw new Exception("Failed to strip debug symbols. Objcopy failed.");
                         }
                         catch
@@ -347,7 +347,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
             {
                 // On any failure the transfer keeps pointing at the unstripped file, because the
                 // path is replaced only after stripping succeeds.
-                Diagnostics2.WarningLog.LogException(Exc, "failed to strip debug symbols from " + transfer.SourceFilePath);
+                Diagnostics2.Log.Error(Exc, "failed to strip debug symbols from " + transfer.SourceFilePath);
             }
 
         // Static libraries (".a", any case) are skipped unless the global option allows deploying
@@ -355,7 +355,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         if (!AppHost.ActionRunner.Themes.Common.Files.DeployStaticLibraries)
             if (a.BuildPath?.EndsWith(".a", StringComparison.InvariantCultureIgnoreCase) ?? false)
             {
-                Diagnostics2.InfoLog.Write("Skipping deployment of static library: " + a.BuildPath);
+                Diagnostics2.Log.Info("Skipping deployment of static library: " + a.BuildPath);
                 return null;
             }
 
@@ -363,7 +363,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         // global option allows it.
         if (!AppHost.ActionRunner.Themes.Common.Files.DeployToDifferentTargets && !a.DeploymentHost.Equals(Context.TargetHost))
         {
-            Diagnostics2.InfoLog.Write("Skipping deployment of " + a.BuildPath + " due to mismatching deployment host");
+            Diagnostics2.Log.Info("Skipping deployment of " + a.BuildPath + " due to mismatching deployment host");
             return null;
         }
 
@@ -393,7 +393,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         }
         catch (Exception Exc)
         {
-            Diagnostics2.WarningLog.LogException(Exc, "failed to create the live memory evaluator");
+            Diagnostics2.Log.Error(Exc, "failed to create the live memory evaluator");
         }
     }
 

@@ -42,7 +42,7 @@ static class SectionFixer
 			foreach (var section in elf.Sections)
 				section.Segment = null;
 
-			Diagnostics2.Log2.TraceMessage($"Found {patchesApplied} Keil-style section(s) in {path} that will not be loaded by GDB. Rebuilding the program table...");
+			Diagnostics2.Log.Info($"Found {patchesApplied} Keil-style section(s) in {path} that will not be loaded by GDB. Rebuilding the program table...");
 			modified = true;
 		}
 
@@ -59,7 +59,7 @@ static class SectionFixer
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log2.TraceException(ex, "failed to fix Keil-specific errors in " + path);
+			Diagnostics2.Log.Error(ex, "failed to fix Keil-specific errors in " + path);
 		}
 
 		// The file is written back only when at least one of the two passes changed something.

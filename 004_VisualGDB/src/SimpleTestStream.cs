@@ -101,7 +101,7 @@ abstract class ReportStreamBase : TestReportingProtocolReader.IBasicStream, IDis
 					&& pkt[1] == 6)
 				{
 					_LastAcceptedTestTimestamp = BitConverter.ToUInt32(pkt, 2);
-					Diagnostics2.Log5.e("Received test pipe timestamp: " + _LastAcceptedTestTimestamp);
+					Diagnostics2.Log.Info("Received test pipe timestamp: " + _LastAcceptedTestTimestamp);
 					_TimestampSignal.Release();
 				}
 
@@ -321,7 +321,7 @@ class RemoteShellReportStream : TimestampGatedStream
 		_SSHProcess = ssh.g3("echo " + _Marker + " && cat \"" + pipeName + "\"", null, ChannelOptions.d);
 		_SSHProcess.DataReceived += new BufferReceivedCallback(_SSHProcess_OutputDataReceived);
 		_SSHProcess.IsOpen = true;
-		Diagnostics2.Log5.e("Waiting for '" + _Marker +"' to appear on the remote test status pipe...");
+		Diagnostics2.Log.Info("Waiting for '" + _Marker +"' to appear on the remote test status pipe...");
 	}
 
 	void _SSHProcess_OutputDataReceived(object sender, byte[] data, int ofs, int len, int process_finished)
@@ -341,9 +341,9 @@ class RemoteShellReportStream : TimestampGatedStream
 			if (_Buffer.EndsWith(_Marker + "\n"))
 			{
 				int extra = _Buffer.Length - _Marker.Length - 1;
-				Diagnostics2.Log5.e("Received '" + _Marker + "'. Starting test result readout...");
+				Diagnostics2.Log.Info("Received '" + _Marker + "'. Starting test result readout...");
 				if(extra > 0)
-					Diagnostics2.Log5.e("Warning: extra output before test pipe output: " + _Buffer.Substring(0, extra));
+					Diagnostics2.Log.Info("Warning: extra output before test pipe output: " + _Buffer.Substring(0, extra));
 				_Started = true;
 				break;
 			}
@@ -406,7 +406,7 @@ class LocalPipeReportStream : TimestampGatedStream
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log5.m(ex, "failed to read test output pipe");
+			Diagnostics2.Log.Error(ex, "failed to read test output pipe");
 		}
 		finally
 		{
@@ -463,7 +463,7 @@ class RawStreamReportStream : TimestampGatedStream
 		}
 		catch (Exception ex)
 		{
-            Diagnostics2.Log5.m(ex, "failed to read test output stream");
+            Diagnostics2.Log.Error(ex, "failed to read test output stream");
 		}
 		finally
 		{

@@ -130,7 +130,7 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 						Project.Matcher.AddSource(Target, SourceChangeKind.Manual);
 						List<AddNewProjectItemWindow.Item> templates = new List<AddNewProjectItemWindow.Item>();
 						Project.CollectNewItemTemplates(Target, templates);
-						AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(AppHost.GUI, templates.ToArray(), startingPath, this, null);
+						AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(AppHost.GUIService, templates.ToArray(), startingPath, this, null);
 
 						string targetDir = Project.MatchesTarget(Target, null, false);
 						BrowseSettings location = Project.GetLocationPath(result.Location);
@@ -208,7 +208,7 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 			}
 			else if (selection == SelectionKind.AddDraggableFolder)
 			{
-				string folderPath = AppHost.GUI.CommonDialogs.ShowOpenFolderDialog("Add a draggable folder...", RealRealStartingPath);
+				string folderPath = AppHost.GUIService.CommonDialogs.ShowOpenFolderDialog("Add a draggable folder...", RealRealStartingPath);
 				// A cancelled folder dialog returns null and nothing is attached.
 				if (folderPath != null)
 				{

@@ -23,7 +23,7 @@ class SourceTokenProvider : StatementContainer<SettingNode, BuildEnvironment4>, 
     }
     catch (Exception ex)
     {
-      Diagnostics2.Logger2.m(ex, "failed to parse " + this.FilePath);
+      Diagnostics2.Log.Error(ex, "failed to parse " + this.FilePath);
     }
   
     return result;

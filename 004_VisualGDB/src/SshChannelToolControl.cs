@@ -707,7 +707,7 @@ public class SshChannelToolControl : TerminalHostBase
 	public static TcpClient CreateX11Client()
 	{
 		TcpClient client = new TcpClient();
-		Diagnostics2.Logger.Log("Received X11 channel request. Trying localhost:6000...");
+		Diagnostics2.Log.Info("Received X11 channel request. Trying localhost:6000...");
 		IAsyncResult initialResult = client.BeginConnect("localhost", 6000, null, null);
 		if (initialResult.AsyncWaitHandle.WaitOne(300, false) == true)
 		{
@@ -721,11 +721,11 @@ public class SshChannelToolControl : TerminalHostBase
 				// A completed but failed connect cannot be finished again, so the result is
 				// dropped.
 				initialResult = null;
-				Diagnostics2.Logger.LogException(ex, "failed to open an X11 channel");
+				Diagnostics2.Log.Error(ex, "failed to open an X11 channel");
 			}
 		}
 
-		Diagnostics2.Logger.Log("No local X server running. Invoking location GUI...");
+		Diagnostics2.Log.Info("No local X server running. Invoking location GUI...");
 		return FindXServerClient(client, initialResult);
 	}
 

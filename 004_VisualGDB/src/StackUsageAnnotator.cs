@@ -304,12 +304,12 @@ internal class StackUsageAnnotator : IAnnotationProvider2, IAnnotationBase
 			if (_componentStackUsage != null && _componentStackUsage.Value > 0)
 				str += string.Format(" + {0} bytes in stack", _componentStackUsage);
 
-			var mainLabel = new CppProjectEngine.GUI.WPF.CodeAnnotationLabel(_owner._codeAnnotationResources, AppHost.z1) {Label = str};
+			var mainLabel = new CppProjectEngine.GUI.WPF.CodeAnnotationLabel(_owner._codeAnnotationResources, AppHost.GUIService) {Label = str};
 			mainLabel.Clicked += NavigateToFunction;
 			if (!_usableDescriptor)
 				return mainLabel;
 
-			var stackLabel = new CppProjectEngine.GUI.WPF.CodeAnnotationLabel(_owner._codeAnnotationResources, AppHost.z1) {Label = _descriptor.ToString()};
+			var stackLabel = new CppProjectEngine.GUI.WPF.CodeAnnotationLabel(_owner._codeAnnotationResources, AppHost.GUIService) {Label = _descriptor.ToString()};
 			stackLabel.Clicked += NavigateToStackInformation;
 
 			return new System.Windows.Controls.StackPanel
@@ -369,7 +369,7 @@ internal class StackUsageAnnotator : IAnnotationProvider2, IAnnotationBase
 				str += string.Format("offset = {0}", _descriptor.Offset);
 			}
 
-			return new CppProjectEngine.GUI.WPF.CodeAnnotationLabel(_owner._codeAnnotationResources, AppHost.z1) {Label = str};
+			return new CppProjectEngine.GUI.WPF.CodeAnnotationLabel(_owner._codeAnnotationResources, AppHost.GUIService) {Label = str};
 		}
 	}
 

@@ -154,7 +154,7 @@ public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsPro
         }
         catch (Exception ex)
         {
-            Diagnostics2.Logger3.LogException(ex, "failed to update serial port list");
+            Diagnostics2.Log.Error(ex, "failed to update serial port list");
         }
     }
 

@@ -541,7 +541,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		}
 		catch (Exception ex)
 		{
-			AppHost.x1(() => Dialogs2.ShowException(ex));
+			AppHost.Invoke(() => Dialogs2.ShowException(ex));
 		}
 	}
 

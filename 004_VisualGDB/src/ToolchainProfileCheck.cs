@@ -76,7 +76,7 @@ class ToolchainProfileCheck : IResolver2
 
                 if (isMissing)
                 {
-                    Diagnostics2.Default.WriteLine("Found a missing toolchain profile. Expanded var snapshot: " + string.Join("\n", expanded));
+                    Diagnostics2.Log.Info("Found a missing toolchain profile. Expanded var snapshot: " + string.Join("\n", expanded));
                     var info = new ToolchainRepairState
                     {
                         ProjectKey = context.ConfigurationHost.ToolchainKey,

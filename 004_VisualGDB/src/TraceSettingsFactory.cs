@@ -4,7 +4,7 @@ public static class TraceSettingsFactory
 {
     public static TraceSettingsInfo CreateProvider(string name, ISettingsSource source)
     {
-        return new TraceSettingsInfo(name, Diagnostics2.Default, new TraceSettingsSerializer(source));
+        return new TraceSettingsInfo(name, Diagnostics2.Log, new TraceSettingsSerializer(source));
     }
 
     /// <summary>

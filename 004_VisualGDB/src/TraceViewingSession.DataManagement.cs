@@ -327,7 +327,7 @@ public partial class TraceViewManager : ObservableBase, ITraceDataViewManager, I
         /// <param name="error"></param>
         public void LogError(gi error)
         {
-            Diagnostics2.Log4.e(string.Format("Trace indexing error #{0}", (int) error));
+            Diagnostics2.Log.Info(string.Format("Trace indexing error #{0}", (int) error));
         }
 
         /// <summary>
@@ -845,7 +845,7 @@ public partial class TraceViewManager : ObservableBase, ITraceDataViewManager, I
             }
             catch (Exception ex)
             {
-                Diagnostics2.Log4.m(ex, "failed to load trace data");
+                Diagnostics2.Log.Error(ex, "failed to load trace data");
             }
         }
 

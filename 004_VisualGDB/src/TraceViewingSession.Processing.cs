@@ -70,7 +70,7 @@ partial class TraceViewManager
                         _pendingCallbacks.Clear();
 
                         if (callbacks.Length != 0)
-                            AppHost.x1(() => RunCallbacks(callbacks));
+                            AppHost.Invoke(() => RunCallbacks(callbacks));
                         IndexingCompleted?.Invoke(this, EventArgs.Empty);
                         return;
                     }
@@ -79,7 +79,7 @@ partial class TraceViewManager
         }
         catch (Exception exception)
         {
-            Diagnostics2.Log4.m(exception, "failed to index trace data");
+            Diagnostics2.Log.Error(exception, "failed to index trace data");
             // After a failure, callbacks stay queued and run after the next completed pass.
             lock (_lock)
                 _indexingThread = null;

@@ -135,7 +135,7 @@ public class TraceableFunctionProvider : TraceableBase, ITraceableSource, ITrace
 			{
 				// One failing variable is logged and skipped so the remaining globals are still
 				// listed.
-				Diagnostics2.Default.Trace(ex, "failed to enumerable global variables");
+				Diagnostics2.Log.Error(ex, "failed to enumerable global variables");
 			}
 		}
 	}

@@ -166,14 +166,14 @@ public class TracepointController : ObservableBase, IObservableTracingController
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.Log4.m(ex, "failed to complete the trace file");
+				Diagnostics2.Log.Error(ex, "failed to complete the trace file");
 			}
 			ActionDisposable.DisposeAndClear(ref _Data);
 			if (!hadToResumeDevice)
 			{
 				if (session?.ExportedDescription == null)
 				{
-					Diagnostics2.Log4.e("Deleting " + reportPath + " because it has not recorded any events");
+					Diagnostics2.Log.Info("Deleting " + reportPath + " because it has not recorded any events");
 					Cleaner.DeleteFileIfExists(reportPath);
 					reportPath = null;
 				}
@@ -183,7 +183,7 @@ public class TracepointController : ObservableBase, IObservableTracingController
 			session.Journal.d = foundCommonPath?.BuildCondensedView();
 		if (reportPath != null)
 		{
-			AppHost.x1(() =>
+			AppHost.Invoke(() =>
 			{
 				AppHost.l3.i_2.u2("Tracing report created.");
 				AppHost.l3?.t_2?.g_2(new ProjectReportFileInfo(ProjectReportType.Tracing, reportPath, PathUtil2.Canonicalize(reportPath)), AppHost.l3.m1.Tracing.OpenReportsAfterSessions);
@@ -256,9 +256,9 @@ public class TracepointController : ObservableBase, IObservableTracingController
 			{
 				reported = true;
 				if (suspended)
-					Diagnostics2.Log4.e("Tracepoint updates are suspended. Waiting...");
+					Diagnostics2.Log.Info("Tracepoint updates are suspended. Waiting...");
 				else
-					Diagnostics2.Log4.e("Tracepoint controller is waiting for the live memory engine...");
+					Diagnostics2.Log.Info("Tracepoint controller is waiting for the live memory engine...");
 			}
 
 			// The session being cleared ends the wait and drops the queued requests.
@@ -268,7 +268,7 @@ public class TracepointController : ObservableBase, IObservableTracingController
 		}
 
 		if (reported)
-			Diagnostics2.Log4.e("Tracepoint updates are nwo resumed. Applying queued updates...");
+			Diagnostics2.Log.Info("Tracepoint updates are nwo resumed. Applying queued updates...");
 
 		PersistentTracepoint[] tracepoints;
 		lock (_RequestedTracepointUpdates)

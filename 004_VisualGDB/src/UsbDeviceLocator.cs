@@ -55,7 +55,7 @@ class UsbDeviceLocator
 		var result = new List<DiscoveredInstance>();
 
 		if (trace)
-			Diagnostics2.w1.e("Discovering USB devices...");
+			Diagnostics2.Log.Info("Discovering USB devices...");
 
 		lock (_devicesByVID)
 		{
@@ -90,7 +90,7 @@ class UsbDeviceLocator
 						{
 							var parent = DeviceInformationSet.LocateParentDevice(serialContainerID);
 							if (trace)
-								Diagnostics2.w1.e($"Located parent device {serialContainerID} => {parent}");
+								Diagnostics2.Log.Info($"Located parent device {serialContainerID} => {parent}");
 							serialContainerID = parent;
 						}
 
@@ -152,12 +152,12 @@ class UsbDeviceLocator
 
 		if (trace)
 		{
-			Diagnostics2.w1.e(string.Format("Found {0} USB device instances:", result.Count));
+			Diagnostics2.Log.Info(string.Format("Found {0} USB device instances:", result.Count));
 			foreach (var d in result)
 			{
-				Diagnostics2.w1.e(d.Instance.Device.InstanceID ?? "");
-				Diagnostics2.w1.e($"\tSubjectToDuplicateElimination = {d.SubjectToDuplicateElimination}");
-				Diagnostics2.w1.e($"\tPhysicalInstanceID = {d.PhysicalInstanceID}");
+				Diagnostics2.Log.Info(d.Instance.Device.InstanceID ?? "");
+				Diagnostics2.Log.Info($"\tSubjectToDuplicateElimination = {d.SubjectToDuplicateElimination}");
+				Diagnostics2.Log.Info($"\tPhysicalInstanceID = {d.PhysicalInstanceID}");
 			}
 		}
 

@@ -100,7 +100,7 @@ public abstract class FileBackedValue<_Type>
 public class TrackedObjectStore<Ty> : FileStore<Ty> where Ty : ConfigStore.SerializableObjectWithFileNameTracking
 {
 	public TrackedObjectStore (string relativePath, string name, Func<Ty, string> getName)
-		: base(Path.Combine(AppHost.DataDirectory, relativePath), name, getName, (string file, Exception ex) => Diagnostics2.Errors.Warning(ex, "failed to process" + file))
+		: base(Path.Combine(AppHost.DataDirectory, relativePath), name, getName, (string file, Exception ex) => Diagnostics2.Log.Error(ex, "failed to process" + file))
 	{
 	}
 }

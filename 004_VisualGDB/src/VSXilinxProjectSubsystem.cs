@@ -202,7 +202,7 @@ class AppSourcesFolder : FolderNode<XilinxVitisProject, ExternalProjectImages.Ex
         {
             var items = new List<AddNewProjectItemWindow.Item>();
             folder.project.FetchNewExternalProjectItems(null, items);
-            var window = AddNewProjectItemWindow.Run(AppHost.Instance, items.ToArray(), folder.Source.Location.FullPath, new ServiceProvider<XilinxVitisProject>(folder.project), null);
+            var window = AddNewProjectItemWindow.Run(AppHost.GUIService, items.ToArray(), folder.Source.Location.FullPath, new ServiceProvider<XilinxVitisProject>(folder.project), null);
 
             // A null or non-string tag on the chosen template becomes an empty name.
             name = (window.Item.Tag as string) ?? "";
@@ -219,7 +219,7 @@ class AppSourcesFolder : FolderNode<XilinxVitisProject, ExternalProjectImages.Ex
         protected override void CopyFilesIn()
         {
             var app = folder.Source.Owner as VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp ?? throw new Exception("Failed to locate the app object");
-            var files = AppHost.Instance.CommonDialogs.ShowMultiFileDialog(new MultiFileBrowseRequest("Add Files to Target", "Sources and Headers|*.c;*.cpp;*.S;*.h;*.hpp;*.ld", null));
+            var files = AppHost.GUIService.CommonDialogs.ShowMultiFileDialog(new MultiFileBrowseRequest("Add Files to Target", "Sources and Headers|*.c;*.cpp;*.S;*.h;*.hpp;*.ld", null));
             if (files == null || files.Length == 0)
                 return;
             var baseDir = app.BaseDirectory;

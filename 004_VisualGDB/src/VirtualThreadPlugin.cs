@@ -37,7 +37,7 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 	{
 		get
 		{
-			Diagnostics2.Default.Info("Virtual thread IDs requested.");
+			Diagnostics2.Log.Info("Virtual thread IDs requested.");
 			PopulateThreadsIfNeeded();
 			if (_Threads == null)
 				return new int[0];
@@ -62,12 +62,12 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 
 			try
 			{
-				Diagnostics2.Default.Info("Querying thread list from the thread provider...");
+				Diagnostics2.Log.Info("Querying thread list from the thread provider...");
 				threads = _Provider.GetVirtualThreads(this);
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.Default.Warning(ex, "failed to query thread list");
+				Diagnostics2.Log.Error(ex, "failed to query thread list");
 			}
 
 			// Stays true only when no provider thread reports itself as executing, so a CPU thread
@@ -314,9 +314,9 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 
 	public ulong? EvaluateIntegralExpression(string expression)
 	{
-		Diagnostics2.Log2.Write("Evaluating " + expression + " for virtual thread plugin...");
+		Diagnostics2.Log.Info("Evaluating " + expression + " for virtual thread plugin...");
 		var str = _Connection.EvaluateExpression(expression, -1, -1, true);
-		Diagnostics2.Log2.Write("Result: " + str);
+		Diagnostics2.Log.Info("Result: " + str);
 
 		if(str == null)
 			return null;
@@ -324,11 +324,11 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 		var expr = ExpressionEvaluatorHelper.Parse(str, new CTypeParser.TypeDescriptor.PointerType(), _Connection.PrimitiveTypes.ProcessingSettings) as VisualGDBExpressions.ExpressionValue.Integral;
 		if (expr == null)
 		{
-			Diagnostics2.Log2.Write("Failed to parse result");
+			Diagnostics2.Log.Info("Failed to parse result");
 			return null;
 		}
 
-		Diagnostics2.Log2.Write($"Parsed result: 0x{expr.Value:x8}");
+		Diagnostics2.Log.Info($"Parsed result: 0x{expr.Value:x8}");
 
 		return expr.Value;
 	}
@@ -424,7 +424,7 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 	public void ResetThreadCache()
 	{
 		// Only the list is rebuilt. Selection, backups and the cached active ID stay as they are.
-		Diagnostics2.Default.Info($"Resetting cached virtual threads ({_Threads != null})");
+		Diagnostics2.Log.Info($"Resetting cached virtual threads ({_Threads != null})");
 		_Threads = null;
 	}
 

@@ -151,7 +151,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 			}
 			catch(Exception ex)
 			{
-				Diagnostics2.Log3.HandleExceptionAsWarning(ex, $"failed to query system project list");
+				Diagnostics2.Log.Error(ex, $"failed to query system project list");
 			}
 			return retval;
 		}, "Analyzing workspace...", 500, "Querying apps...", "Querying systems...");

@@ -578,7 +578,7 @@ internal partial class VitisProject : ProjectBase, IXilinxProject, IStartupAppPr
 				if (ex == null && ws != null)
 					logSink.MarkSucceeded();
 				logSink.Dispose();
-				AppHost.InvokeOnMainThread(() => PopulateVisualGDBWorkspace(ws, ex, false));
+				AppHost.Invoke(() => PopulateVisualGDBWorkspace(ws, ex, false));
 			};
 			m_WorkspaceLoader.Start();
 		}
@@ -702,7 +702,7 @@ internal partial class VitisProject : ProjectBase, IXilinxProject, IStartupAppPr
 
 		// The cached workspace is re-applied without reparsing. Nothing happens if no workspace
 		// has loaded yet.
-		AppHost.InvokeOnMainThread(() => PopulateVisualGDBWorkspace(ws, null, false));
+		AppHost.Invoke(() => PopulateVisualGDBWorkspace(ws, null, false));
 	}
 
 	public DiscoveredHeaderDirectoryAddContext[] GetSupportedAddContexts(string file)
@@ -770,7 +770,7 @@ internal partial class VitisProject : ProjectBase, IXilinxProject, IStartupAppPr
 	protected override void OnAfterLoad()
 	{
 		// The BSP include check runs on the main thread after loading.
-		AppHost.InvokeOnMainThread(ApplyXSCTSuggestedBSPIDE);
+		AppHost.Invoke(ApplyXSCTSuggestedBSPIDE);
 		base.OnAfterLoad();
 	}
 

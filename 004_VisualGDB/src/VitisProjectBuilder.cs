@@ -310,7 +310,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				}
 			}
 		}
-		Diagnostics2.Log3.e(string.Format("Advanced up-to-date checks took {0} msec", checkTimer.ElapsedMilliseconds));
+		Diagnostics2.Log.Info(string.Format("Advanced up-to-date checks took {0} msec", checkTimer.ElapsedMilliseconds));
 
 		HashSet<string> loadedApps = null;
 		if (!rebuildRequired)
@@ -683,7 +683,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		}
 		catch (System.Exception ex)
 		{
-			Diagnostics2.Log3.m(ex, "failed to patch Makefile in " + directory);
+			Diagnostics2.Log.Error(ex, "failed to patch Makefile in " + directory);
 		}
 	}
 

@@ -115,7 +115,7 @@ public class VitisToolchain
         }
         catch (Exception ex)
         {
-            Diagnostics2.Log3.Report(ex, "failed to locate Vitis installation");
+            Diagnostics2.Log.Error(ex, "failed to locate Vitis installation");
         }
 
         return null;
@@ -129,13 +129,13 @@ public class VitisToolchain
 
         // The prompt runs on the main thread. Declining or cancelling the file dialog throws
         // OperationCanceledException instead of returning null.
-        return AppHost.InvokeOnMainThread(() => {
+        return AppHost.Invoke(() => {
             if (!Dialogs2.AskYesNo("Could not find the Xilinx Vitis installation. Do you want to locate it manually?"))
                 throw new System.OperationCanceledException();
 
             Dravidor.GUI.Portable.Services.FileBrowseRequest r = new Dravidor.GUI.Portable.Services.FileBrowseRequest(
                 Dravidor.GUI.Portable.Services.FileDialogType.Open, "Locate Vitis Directory", "Vitis Settings Script|settings64.bat");
-            string selectedFile = AppHost.Gui.CommonDialogs.ShowFileDialog(r);
+            string selectedFile = AppHost.GUIService.CommonDialogs.ShowFileDialog(r);
 
             if (string.IsNullOrEmpty(selectedFile))
                 throw new System.OperationCanceledException();

@@ -183,7 +183,7 @@ internal class WindowLocationManager
         }
         catch (Exception ex)
         {
-            Diagnostics2.Logger3.Log(ex, "failed to apply saved window location");
+            Diagnostics2.Log.Error(ex, "failed to apply saved window location");
         }
     }
 

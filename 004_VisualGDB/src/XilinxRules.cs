@@ -323,7 +323,7 @@ internal abstract partial class TargetItemBase<TargetType> : BackendItemNode<Tar
             string psInitFile = Directory.GetFiles(Path.GetDirectoryName(paths.PlatformFile), XilinxRules.Instance.PSInitFileMask).FirstOrDefault();
             if (psInitFile == null)
             {
-                Diagnostics2.Log3.LogWarning("Could not find any PS init files in " + Path.GetDirectoryName(paths.PlatformFile));
+                Diagnostics2.Log.Warning("Could not find any PS init files in " + Path.GetDirectoryName(paths.PlatformFile));
                 // If no file matches, a warning is logged and the key is still set, to an empty
                 // string.
                 psInitFile = "";

@@ -128,7 +128,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     {
         if (path == null)
         {
-            path = AppHost.Services.CommonDialogs.ShowFileDialog(new FileBrowseRequest() { Title = "Import an external Xilinx app", Filter = "ELF files|*.elf|All Files|*.*", Type = FileDialogType.Open });
+            path = AppHost.GUIService.CommonDialogs.ShowFileDialog(new FileBrowseRequest() { Title = "Import an external Xilinx app", Filter = "ELF files|*.elf|All Files|*.*", Type = FileDialogType.Open });
             if (path == null)
                 return;
         }
@@ -185,11 +185,11 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
 
                 if (existingExport != null && File.Exists(existingExport))
                 {
-                    Diagnostics2.Log3.Log("Found " + existingExport + " for " + platform.Name + ". Skipping rebuild.");
+                    Diagnostics2.Log.Info("Found " + existingExport + " for " + platform.Name + ". Skipping rebuild.");
                 }
                 else
                 {
-                    Diagnostics2.Log3.Log("Could not find any .xpfm files in " + exportDir + ". Doing a quick platform regeneration.");
+                    Diagnostics2.Log.Info("Could not find any .xpfm files in " + exportDir + ". Doing a quick platform regeneration.");
                     try
                     {
                         // SetActivePlatform throws when XSCT does not know the platform yet. In
@@ -212,7 +212,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             }
             catch (Exception ex)
             {
-                Diagnostics2.Log3.LogException(ex, "failed to register " + platform.Name + " with XSCT");
+                Diagnostics2.Log.Error(ex, "failed to register " + platform.Name + " with XSCT");
             }
         }
     }
@@ -296,7 +296,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             {
                 if (XilinxSubsystemController.IsArtifactUpToDate(cfg, app, lastModified, out string outdatedReason) != ArtifactQuickCheckResult.UpToDate)
                 {
-                    Diagnostics2.Log3.Log(app.Title + " is outdated due to " + outdatedReason);
+                    Diagnostics2.Log.Info(app.Title + " is outdated due to " + outdatedReason);
                     return false;
                 }
             }
@@ -305,7 +305,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         }
         catch (Exception ex)
         {
-            Diagnostics2.Log3.LogException(ex, "failed to perform a quick up-to-date check");
+            Diagnostics2.Log.Error(ex, "failed to perform a quick up-to-date check");
         }
 
         return false;
@@ -370,7 +370,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         get => m_StartupApp; 
         set
         {
-            Diagnostics2.Log3.Log("Xilinx startup app changed to " + value?.Title);
+            Diagnostics2.Log.Info("Xilinx startup app changed to " + value?.Title);
 
             // The previous app is deselected before the new one is selected, so at most one app
             // carries the selection mark.
@@ -391,13 +391,13 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         }
         catch { } 
 
-        Diagnostics2.Log3.Log("Requested target: " + forcedStartupApp?.Title + ", startup app: " + StartupApplicationSetting?.Title);
+        Diagnostics2.Log.Info("Requested target: " + forcedStartupApp?.Title + ", startup app: " + StartupApplicationSetting?.Title);
         // An explicitly requested app wins over the current startup app.
         if (forcedStartupApp == null)
             forcedStartupApp = StartupApplicationSetting;
 
         var mainBinaryPath = forcedStartupApp?.MainBinary.Path;
-        Diagnostics2.Log3.Log("Main target path: " + mainBinaryPath);
+        Diagnostics2.Log.Info("Main target path: " + mainBinaryPath);
 
         if (mainBinaryPath != null)
             info.TargetPath = mainBinaryPath.Replace('\\', '/');
@@ -569,7 +569,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         // The requested configuration is used first, then the active one, then the first known
         // configuration.
         var cfg = requestedConfig ?? m_LastRequestedConfig ?? AllConfigs?.Configurations?.FirstOrDefault();
-        Diagnostics2.Log3.Log("Collecting IDE-level information for " + cfg?.ConfigurationName + "...");
+        Diagnostics2.Log.Info("Collecting IDE-level information for " + cfg?.ConfigurationName + "...");
         FillIdeProjectInfo(cfg, info);
         return info;
     }
@@ -651,7 +651,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
                 if (error == null && workspace != null)
                     buildLog.Complete();
                 buildLog.Dispose();
-                AppHost.ExecuteOnUIThread(() => OnWorkspaceParsed(workspace, error, false));
+                AppHost.Invoke(() => OnWorkspaceParsed(workspace, error, false));
             };
 
             m_WorkspaceLoader.ParseWorkspaceAsynchronously();
@@ -798,7 +798,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         if (ws == null)
             return;
 
-        AppHost.ExecuteOnUIThread(() =>
+        AppHost.Invoke(() =>
         {
             OnWorkspaceParsed(ws, null, false);
         });
@@ -862,7 +862,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
 
     protected override void OnProjectLoaded(CoderefreshParser context)
     {
-        AppHost.ExecuteOnUIThread(OnNonOptionalRecoderefreshRequested);
+        AppHost.Invoke(OnNonOptionalRecoderefreshRequested);
         base.OnProjectLoaded(context);
     }
 

@@ -235,7 +235,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         }
         catch (Exception e)
         {
-            Diagnostics2.w1.m(e, "failed to load the embedded memory list from the linker script file");
+            Diagnostics2.Log.Error(e, "failed to load the embedded memory list from the linker script file");
         }
         // Without a configured device or an expanded definition there is no fallback, so null
         // means no map at all.

@@ -59,7 +59,7 @@ internal class ClangFormatEditorPane : ToolWindowPaneBase
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log.LogException(ex, "failed to query clang-format styles");
+			Diagnostics2.Log.Error(ex, "failed to query clang-format styles");
 		}
 	}
 

@@ -574,7 +574,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         {
             // Exceptions are logged and completion is declined so a failure never reaches the
             // editor.
-            Diagnostics2.c1.d(ex, "failed to create completion session");
+            Diagnostics2.Log.Error(ex, "failed to create completion session");
         }
         return new CompletionStartData(CompletionParticipation.DoesNotProvideItems, default(SnapshotSpan));
     }

@@ -39,7 +39,7 @@ public class NavigableSymbolSourceProvider : INavigableSymbolSourceProvider
         {
             if (buffer.ContentType.TypeName != "C/C++ (VisualGDB)")
             {
-                Diagnostics2.Log2.a("Not a CppEngine source. Skipping NavigableSymbolSource creation");
+                Diagnostics2.Log.Info("Not a CppEngine source. Skipping NavigableSymbolSource creation");
                 return null;
             }
 
@@ -51,7 +51,7 @@ public class NavigableSymbolSourceProvider : INavigableSymbolSourceProvider
         }
         catch (Exception e)
         {
-            Diagnostics2.Log2.d(e, "Failed to create a NavigableSymbolSource");
+            Diagnostics2.Log.Error(e, "Failed to create a NavigableSymbolSource");
             return null;
         }
     }
@@ -89,7 +89,7 @@ internal class NavigableSymbolSource : INavigableSymbolSource
                 EngineClient src = m_textBuffer.Properties.GetProperty<EngineClient>(typeof(EngineClient));
                 if (src != null)
                 {
-                    Diagnostics2.Log2.a("Finding navigable symbols for " + m_textBuffer);
+                    Diagnostics2.Log.Info("Finding navigable symbols for " + m_textBuffer);
 
                     // Edge-inclusive translation keeps the start valid if the buffer changed since
                     // the span was taken.
@@ -104,14 +104,14 @@ internal class NavigableSymbolSource : INavigableSymbolSource
                     return new NavigableSymbol(scope as PeekSource, m_VsTextView, new SnapshotSpan(m_textBuffer.CurrentSnapshot, span.b, span.a - span.b + 1));
                 }
                 else
-                    Diagnostics2.Log2.a("No source associated with " + m_textBuffer + ". Cannot create a peekable item source.");
+                    Diagnostics2.Log.Info("No source associated with " + m_textBuffer + ". Cannot create a peekable item source.");
             }
             else
-                Diagnostics2.Log2.a("No backend client found. Could not create the PeekableItemSource");
+                Diagnostics2.Log.Info("No backend client found. Could not create the PeekableItemSource");
         }
         catch (Exception e)
         {
-            Diagnostics2.Log2.d(e, "AugmentPeekSession() failed");
+            Diagnostics2.Log.Error(e, "AugmentPeekSession() failed");
         }
 
         return null;

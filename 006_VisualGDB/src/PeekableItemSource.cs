@@ -45,7 +45,7 @@ internal partial class PeekableItemSource : IPeekableItemSource
         }
         catch (Exception e)
         {
-            Diagnostics2.Log2.d(e, "AugmentPeekSession() failed");
+            Diagnostics2.Log.Error(e, "AugmentPeekSession() failed");
         }
     }
 

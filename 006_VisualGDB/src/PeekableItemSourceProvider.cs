@@ -28,7 +28,7 @@ public partial class PeekableItemSourceProvider : IPeekableItemSourceProvider
             // filters on it.
             if (textBuffer.ContentType.TypeName != "C/C++ (VisualGDB)")
             {
-                Diagnostics2.Log2.a("Not a CppEngine source. Skipping PeekableItemSource creation");
+                Diagnostics2.Log.Info("Not a CppEngine source. Skipping PeekableItemSource creation");
                 return null;
             }
 
@@ -38,20 +38,20 @@ public partial class PeekableItemSourceProvider : IPeekableItemSourceProvider
                 EngineClient src = textBuffer.Properties.GetProperty<EngineClient>(typeof(EngineClient));
                 if (src != null)
                 {
-                    Diagnostics2.Log2.a("Creating PeekableItemSoruce for " + textBuffer);
+                    Diagnostics2.Log.Info("Creating PeekableItemSoruce for " + textBuffer);
                     return new PeekableItemSource(src, textBuffer, m_PeekResultFactory);
                 }
                 else
-                    Diagnostics2.Log2.a("No source associated with " + textBuffer +
+                    Diagnostics2.Log.Info("No source associated with " + textBuffer +
                                           ". Cannot create a peekable item source.");
             }
             else
-                Diagnostics2.Log2.a("No backend client found. Could not create the PeekableItemSource");
+                Diagnostics2.Log.Info("No backend client found. Could not create the PeekableItemSource");
         }
         catch (Exception e)
         {
             // Any failure is logged and swallowed so the editor simply gets no peek source.
-            Diagnostics2.Log2.d(e, "Failed to create a PeekableItemSource");
+            Diagnostics2.Log.Error(e, "Failed to create a PeekableItemSource");
         }
 
         return null;

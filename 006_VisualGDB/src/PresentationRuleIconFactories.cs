@@ -14,7 +14,7 @@ internal class MemoryEditorServices : EditorServicesBase
 	{
 		var ret = VisualGDBPackageCommon.ProvideActiveInstance(true, null)?.FontsAndColorsReader?.GetMemoryEditorTheme();
 		if (ret == null)
-			Diagnostics2.GeneralLogs.Log("Failed to load memory editor theme from package instance.");
+			Diagnostics2.Log.Info("Failed to load memory editor theme from package instance.");
 		return ret.GetValueOrDefault();
 
 	}

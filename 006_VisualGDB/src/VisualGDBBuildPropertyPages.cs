@@ -113,7 +113,7 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
 		}
 		catch (System.Exception e)
 		{ 
-			Diagnostics2.Log.LogException(e,"failed to synchronize clang-format settings");
+			Diagnostics2.Log.Error(e,"failed to synchronize clang-format settings");
 		}
 	}
 

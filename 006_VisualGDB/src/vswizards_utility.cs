@@ -100,12 +100,12 @@ public class WizardHostBase : IWizardHost
 		object pVar;
 		env.GetProperty(VSPROPID_IsSolutionSaveAsRequired, out pVar);
 
-		Diagnostics2.ProgressLogs.Log("Created a new project. VSPROPID_IsSolutionSaveAsRequired = " + (pVar?.ToString()));
+		Diagnostics2.Log.Info("Created a new project. VSPROPID_IsSolutionSaveAsRequired = " + (pVar?.ToString()));
 
 		if (pVar is bool && (bool)pVar)
 		{
 			int setResult = env.SetProperty(VSPROPID_IsSolutionSaveAsRequired, false);
-			Diagnostics2.ProgressLogs.Log($"Set VSPROPID_IsSolutionSaveAsRequired = 0, result = 0x{setResult:x8}");
+			Diagnostics2.Log.Info($"Set VSPROPID_IsSolutionSaveAsRequired = 0, result = 0x{setResult:x8}");
 		}
 	}
 

@@ -436,7 +436,7 @@ class CompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IA
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.ErrorHandler.Caught(ex, "failed to create completion session");
+			Diagnostics2.Log.Error(ex, "failed to create completion session");
 		}
 		return CompletionStartData.DoesNotParticipateInCompletion;
 	}

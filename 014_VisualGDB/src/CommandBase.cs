@@ -83,7 +83,7 @@ internal class CommandBase
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.logInstance.Exception(ex, "failed to handle startup project change");
+			Diagnostics2.Log.Error(ex, "failed to handle startup project change");
 		}
 	}
 

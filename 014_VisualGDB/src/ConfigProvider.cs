@@ -373,7 +373,7 @@ class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgProvider, I
 			if (reportDepth != 0)
 				return;
 
-			Diagnostics2.Log.Trace("ReportQueuedMessages()");
+			Diagnostics2.Log.Info("ReportQueuedMessages()");
 			try
 			{
 				reportDepth++;
@@ -390,7 +390,7 @@ class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgProvider, I
 						msg = messageQueue.Dequeue();
 					}
 
-					Diagnostics2.Log.Trace(string.Format("ReportQueuedMessages() - {0} queued messages", count));
+					Diagnostics2.Log.Info(string.Format("ReportQueuedMessages() - {0} queued messages", count));
 					try
 					{
 						VSTASKPRIORITY priority;
@@ -407,7 +407,7 @@ class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgProvider, I
 							continue;
 						}
 
-						Diagnostics2.Log.Trace(string.Format("ReportQueuedMessages() - reporting: {0}:{1} - {2} ({3})", msg.Details.Location.File.FullPath, msg.Details.Location.Position, msg.Details.Text, projectName));
+						Diagnostics2.Log.Info(string.Format("ReportQueuedMessages() - reporting: {0}:{1} - {2} ({3})", msg.Details.Location.File.FullPath, msg.Details.Location.Position, msg.Details.Text, projectName));
 						// When the remote-file setting is on and the node accepts the task, the
 						// node owns the task item and only the text goes to the pane. No "\r\n" is
 						// added on this path.
@@ -424,15 +424,15 @@ class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgProvider, I
 					}
 					catch (Exception ex)
 					{
-						Diagnostics2.Log.ReportException(ex, "OutputTaskItemStringEx2() failed");
+						Diagnostics2.Log.Error(ex, "OutputTaskItemStringEx2() failed");
 					}
 				}
 
 				if (reported > 0)
 				{
-					Diagnostics2.Log.Trace("FlushToTaskList()");
+					Diagnostics2.Log.Info("FlushToTaskList()");
 					pane.FlushToTaskList();
-					Diagnostics2.Log.Trace("FlushToTaskList() - done");
+					Diagnostics2.Log.Info("FlushToTaskList() - done");
 				}
 			}
 			finally
@@ -450,7 +450,7 @@ class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgProvider, I
 				remaining = messageQueue.Count;
 			}
 			if (remaining > 0)
-				Diagnostics2.Log.Trace(string.Format("Exiting ReportQueuedMessages() with {0} messages already queued up", remaining));
+				Diagnostics2.Log.Info(string.Format("Exiting ReportQueuedMessages() with {0} messages already queued up", remaining));
 		}
 
 		private void OnTimerTick(object sender, EventArgs e)

@@ -106,8 +106,8 @@ internal partial class DebuggerBridge
 
 			if (ExtensionHost.GetGUIService() is GUIService gs)
 				gs.LocateMainApplicationWindow += OnLocateMainApplicationWindow;
-			ExtensionHost.GetGUIService().OutputDebugLine += Diagnostics2.Log.WriteLine;
-			ExtensionHost.GetGUIService().OutputExceptionLog += Diagnostics2.Log.Report;
+			ExtensionHost.GetGUIService().OutputDebugLine += Diagnostics2.Log.Info;
+			ExtensionHost.GetGUIService().OutputExceptionLog += Diagnostics2.Log.Error;
 			ExtensionHost.GetGUIService().TopLevelWindowChanged += TopLevelWindowChanged;
 		}
 

@@ -501,7 +501,7 @@ internal partial class DebuggerBridge : ComponentBase, IDisposable
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.Log.Report(ex, "Failed to open " + path);
+					Diagnostics2.Log.Error(ex, "Failed to open " + path);
 				}
 	}
 
@@ -546,15 +546,15 @@ internal partial class DebuggerBridge : ComponentBase, IDisposable
 
 	public void ShowCoverageReport(string path, string title)
 	{
-		Diagnostics2.Output.WriteLine("Loading " + path + "...");
+		Diagnostics2.Log.Info("Loading " + path + "...");
 		try
 		{
 			if (commandSet.codeCoverageWindow.SafelyExecute(new Action<CoverageReportsToolControl>((w) => w.ShowReport(path, title)), ToolWindowActivationMode.ActivateIfNotVisible) == null)
-				Diagnostics2.Output.WriteLine("Warning: no coverage report tool window");
+				Diagnostics2.Log.Info("Warning: no coverage report tool window");
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Output.Report(ex, "Failed to open " + path + ".");
+			Diagnostics2.Log.Error(ex, "Failed to open " + path + ".");
 		}
 	}
 
@@ -682,7 +682,7 @@ internal partial class DebuggerBridge : ComponentBase, IDisposable
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log.Report(ex, "failed to check out " + path);
+			Diagnostics2.Log.Error(ex, "failed to check out " + path);
 		}
 	}
 

@@ -658,7 +658,7 @@ partial class ExpressionProperty: ComHelperBase, IDebugExpression2, IDebugProper
 
             // A VSPropertyObject of some other type is reported and treated as absent.
             if (property != null)
-                Diagnostics2.Instance.ReportImportantWindowsMessage("Unexpected type of VSPropertyObject: " + property.GetType().FullName);
+                Diagnostics2.Log.Info("Unexpected type of VSPropertyObject: " + property.GetType().FullName);
 
             return null;
         }

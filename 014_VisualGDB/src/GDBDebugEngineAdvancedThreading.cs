@@ -634,7 +634,7 @@ class ThreadRegistry
 
     void state_AdvancedInfoRequested(LowLevelThreadState obj)
     {
-        Diagnostics2.Threads.Log("Advanced thread info requested");
+        Diagnostics2.Log.Info("Advanced thread info requested");
         GetFullThreadsList();
     }
 
@@ -732,7 +732,7 @@ class ThreadRegistry
 
     public IEnumerable<LowLevelThreadState> GetThreadsFor(LogicalThread logicalThread)
     {
-        Diagnostics2.ThreadEnumeration.Log(String.Format("Full thread list requested ({0})", m_Engine.FullThreadEnumerationActive));
+        Diagnostics2.Log.Info(String.Format("Full thread list requested ({0})", m_Engine.FullThreadEnumerationActive));
         if (m_Engine.FullThreadEnumerationActive)
             GetFullThreadsList();
 
@@ -749,11 +749,11 @@ class ThreadRegistry
 
     private void GetFullThreadsList()
     {
-        Diagnostics2.Threads.Log("Querying all threads from GDB session...");
+        Diagnostics2.Log.Info("Querying all threads from GDB session...");
         // An empty or failed query changes nothing, so a transient failure does not mark every
         // thread as exited.
         var list = m_Interface.QueryThreadList(default(ThreadListQueryParameters))?.ToArray();
-        Diagnostics2.Threads.Log(String.Format("Got {0} threads.", list?.Length));
+        Diagnostics2.Log.Info(String.Format("Got {0} threads.", list?.Length));
 
         if (list == null || list.Length == 0)
             return;

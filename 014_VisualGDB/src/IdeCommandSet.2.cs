@@ -322,7 +322,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 		}
 		catch (Exception e)
 		{
-			Diagnostics2.y.f(e, "Failed to query project information for 'launch without debugging'");
+			Diagnostics2.Log.Error(e, "Failed to query project information for 'launch without debugging'");
 			return false;
 		}
 	}
@@ -334,12 +334,12 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 			// A null, empty or whitespace-only executable is never redirected.
 			if (string.IsNullOrEmpty(executable?.Trim()))
 			{
-				Diagnostics2.x.l("ShouldRedirectToVisualGDBImpl() with empty launched exe.");
+				Diagnostics2.Log.Info("ShouldRedirectToVisualGDBImpl() with empty launched exe.");
 				launchOptions = null;
 				return false;
 			}
 
-			Diagnostics2.x.l("ShouldRedirectToVisualGDBImpl(): " + executable + " " + arguments);
+			Diagnostics2.Log.Info("ShouldRedirectToVisualGDBImpl(): " + executable + " " + arguments);
 			launchOptions = null;
 			// An intercepting Quick Debug preset takes priority over whatever executable was
 			// requested.
@@ -449,7 +449,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 		}
 		catch (Exception e)
 		{
-			Diagnostics2.x.f(e, "failed to start a debug session");
+			Diagnostics2.Log.Error(e, "failed to start a debug session");
 			// The error is logged and then rethrown, so callers still see the failure.
 			throw;
 		}

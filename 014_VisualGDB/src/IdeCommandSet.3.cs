@@ -176,12 +176,12 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 		// otherwise the window is disabled rather than left showing a stale report.
 		if (StartupProjectWithCoverage.IsCoverageSupportedByProjectType(settings?.Debug) && EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 		{
-			Diagnostics2.Trace.Log("showing coverage report viewer...");
+			Diagnostics2.Log.Info("showing coverage report viewer...");
 			codeCoverageWindow.ShowForReason(CodeCoverageActivationReason.DebuggerActivated, tc => tc.OnCurrentProjectChanged());
 		}
 		else
 		{
-			Diagnostics2.Trace.Log("hiding coverage report viewer...");
+			Diagnostics2.Log.Info("hiding coverage report viewer...");
 			codeCoverageWindow.Disable();
 		}
 
@@ -232,7 +232,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 				profilingReportsWindow.Deactivate();
 			}
 		}
-		catch (Exception ex) { Diagnostics2.logInstance.LogException(ex, "failed to update project report list"); }
+		catch (Exception ex) { Diagnostics2.Log.Error(ex, "failed to update project report list"); }
 
 		try
 		{
@@ -263,7 +263,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 			else
 				EventBridge.Update(null, null);
 		}
-		catch (Exception ex) { Diagnostics2.logInstance.LogException(ex, "failed to update tracing GUI"); }
+		catch (Exception ex) { Diagnostics2.Log.Error(ex, "failed to update tracing GUI"); }
 	}
 
 	internal ProjectLaunchContext LoadProjectSettings(Project project)
@@ -277,7 +277,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 			if (set.SettingsFileExists)
 				return new ProjectLaunchContext(SettingsLoader.LoadSettings(set), null, LaunchOptionsFactory.Create(WrapProject(project, true), false), false, null, BuildMode.Default, null);
 		}
-		catch (Exception ex) { Diagnostics2.logInstance.LogException(ex, "failed to load settings for " + project.FullName); }
+		catch (Exception ex) { Diagnostics2.Log.Error(ex, "failed to load settings for " + project.FullName); }
 
 		var ProjPath = Path.GetDirectoryName(project.FullName);
 		return new ProjectLaunchContext(new VisualGDBProjectSettings2(Path.Combine(ProjPath, "tmp.vgdbsettings"))
@@ -311,7 +311,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 		using (validator)
 		{
 			try { validator.Run(); }
-			catch (Exception ex) { Diagnostics2.logInstance.LogException(ex, "load-time project checks failed"); }
+			catch (Exception ex) { Diagnostics2.Log.Error(ex, "load-time project checks failed"); }
 		}
 	}
 

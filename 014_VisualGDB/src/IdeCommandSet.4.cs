@@ -191,7 +191,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 						}
 						catch (Exception ex)
 						{
-							Diagnostics2.e.f(ex, "failed to reattach backend to the trace data view for " + this.filePath);
+							Diagnostics2.Log.Error(ex, "failed to reattach backend to the trace data view for " + this.filePath);
 						}
 					}
 				}
@@ -392,7 +392,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.e.f(ex, "failed to update active tracing session object");
+				Diagnostics2.Log.Error(ex, "failed to update active tracing session object");
 			}
 		}
 

@@ -456,7 +456,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
         {
             var ex = e?.Exception;
             if (ex != null)
-                Diagnostics2.Log.LogEvent(ex, "unhandled exception in properties window");
+                Diagnostics2.Log.Error(ex, "unhandled exception in properties window");
         }
     }
 
@@ -777,7 +777,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
             }
             catch (Exception ex)
             {
-                Diagnostics2.logInstance.LogEvent(ex, "failed to query VCFilter properties");
+                Diagnostics2.Log.Error(ex, "failed to query VCFilter properties");
                 return defaultValue;
             }
         }

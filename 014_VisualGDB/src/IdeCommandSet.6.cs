@@ -1069,7 +1069,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
                 {
                     // Any failure is logged and shows as no shortcut, so the getter never throws
                     // to the menu.
-                    Diagnostics2.p1.f(ex, "failed to handle custom shortcut list");
+                    Diagnostics2.Log.Error(ex, "failed to handle custom shortcut list");
                     return null;
                 }
             }

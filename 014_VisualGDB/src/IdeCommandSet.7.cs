@@ -50,14 +50,14 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
 			if (e.Controller != null)
 			{
-				Diagnostics2.Logger.Log("Enabling CodeExplorer command...");
+				Diagnostics2.Log.Info("Enabling CodeExplorer command...");
 				// A non-null controller means a code model is available; the window is shown and
 				// bound to it together with the details handler.
 				codeExplorerWindow.ShowForReason(CodeExplorerActivationReason.Other, x => x.Initialize(e.Controller, handler));
 			}
 			else
 			{
-				Diagnostics2.Logger.Log("Disabling CodeExplorer command...");
+				Diagnostics2.Log.Info("Disabling CodeExplorer command...");
 				// The control's controller is cleared before deactivating so the window stops
 				// referring to a controller that is no longer current.
 				var currentControl = codeExplorerWindow.GetControl();
@@ -68,7 +68,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Logger.Exception(ex, "failed to update CodeExplorer");
+			Diagnostics2.Log.Error(ex, "failed to update CodeExplorer");
 		}
 	}
 

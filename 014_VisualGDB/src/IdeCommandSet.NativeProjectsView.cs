@@ -60,7 +60,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
                 }
                 catch (Exception e)
                 {
-                    Diagnostics2.Default.Error(e, "failed to handle custom shortcut list");
+                    Diagnostics2.Log.Error(e, "failed to handle custom shortcut list");
                     return null;
                 }
             }
@@ -207,7 +207,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
 
             if (result != VSConstants.S_OK)
             {
-                Diagnostics2.Default.Log($"Canceling project template export, SaveSolutionElement() returned 0x{result:x8}");
+                Diagnostics2.Log.Info($"Canceling project template export, SaveSolutionElement() returned 0x{result:x8}");
                 return false;
             }
 
@@ -366,7 +366,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
         void ReloadSolution()
         {
             string pathName = addIn.Dte2.Solution.FullName;
-            Diagnostics2.logInstance.Log("Trying to reload solution (" + pathName + ") to work around vs project reloading bug...");
+            Diagnostics2.Log.Info("Trying to reload solution (" + pathName + ") to work around vs project reloading bug...");
             // A solution that was never saved has an empty FullName. A path is derived next to the
             // first project that has a file, e.g. C:\w\app.vcxproj gives C:\w\app.sln.
             if (pathName == "")
@@ -461,15 +461,15 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
                             // the rest are still returned.
                             foreach (Project referencedProject in (object[])projectBuildDependency.RequiredProjects)
                                 try { referencedProjects.Add(addIn.WrapProject(referencedProject, true)); }
-                                catch (Exception e) { Diagnostics2.logInstance.Error(e, "Failed to query project settings file location for a referenced project"); }
+                                catch (Exception e) { Diagnostics2.Log.Error(e, "Failed to query project settings file location for a referenced project"); }
                         }
-                        catch (Exception e) { Diagnostics2.logInstance.Error(e, "Failed to query project references"); }
+                        catch (Exception e) { Diagnostics2.Log.Error(e, "Failed to query project references"); }
                     }
 
                 }
                 catch (Exception e)
                 {
-                    Diagnostics2.logInstance.Error(e, "Failed to enumerate referenced projects");
+                    Diagnostics2.Log.Error(e, "Failed to enumerate referenced projects");
                 }
 
                 foreach (IProjectHandle p in referencedProjects)
@@ -680,7 +680,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
                     if (proj.addIn.Dte.SourceControl.IsItemUnderSCC(FullName))
                         proj.addIn.Dte.SourceControl.CheckOutItem(FullName);
                 }
-                catch (Exception e) { Diagnostics2.logInstance.Error(e, "Failed to check out project file: " + FullName); }
+                catch (Exception e) { Diagnostics2.Log.Error(e, "Failed to check out project file: " + FullName); }
 
                 // The project is saved before notifications are suppressed, so pending edits are
                 // on disk before the reload.

@@ -232,7 +232,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
         PackageCommon.DocumentManager.Initialize();
         PackageCommon.RegisterLanguageServices(ide);
         PackageCommon.CheckoutFeaturesAndShowWelcomeMessages();
-        using (Diagnostics2.Timing.Measure("Checking fonts/colors", -1))
+        using (Diagnostics2.Log.Measure("Checking fonts/colors", -1))
         {
             PackageCommon.EnsureAllFontsAndColorsItemsExist(Dte);
         }

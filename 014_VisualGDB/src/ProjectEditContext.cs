@@ -678,7 +678,7 @@ internal class ProjectEditContext : IProjectEditContext, IDisposable
 						}
 						catch (Exception ex)
 						{
-							Diagnostics2.ErrorReporter.HandleNonFatalException(ex, "Failed to add " + file.RelativePath);
+							Diagnostics2.Log.Error(ex, "Failed to add " + file.RelativePath);
 						}
 					}
 				}
@@ -736,7 +736,7 @@ internal class ProjectEditContext : IProjectEditContext, IDisposable
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.ErrorReporter.HandleNonFatalException(ex, "Failed to exclude " + addedFile.RelativePath + " from build");
+					Diagnostics2.Log.Error(ex, "Failed to exclude " + addedFile.RelativePath + " from build");
 				}
 		}
 

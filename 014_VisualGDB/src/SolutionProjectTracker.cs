@@ -303,7 +303,7 @@ internal class SolutionProjectTracker : IDisposable
 			}
 			else if (ipp != null)
 			{
-				Diagnostics2.traceLog.LogVerbose("Recomputing IDE-level info for a cached project context...");
+				Diagnostics2.Log.Info("Recomputing IDE-level info for a cached project context...");
 				_CachedContext.UpdateIDEFlags(ipp);
 			}
 			return _CachedContext;
@@ -398,7 +398,7 @@ internal class SolutionProjectTracker : IDisposable
 			}
 			catch (Exception e)
 			{
-				Diagnostics2.settingsLog.LogError(e, "failed to load settings for project");
+				Diagnostics2.Log.Error(e, "failed to load settings for project");
 			}
 			return null;
 		}
@@ -468,7 +468,7 @@ internal class SolutionProjectTracker : IDisposable
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.logInstance.LogError(ex, "failed to compute base directory for " + this.Name);
+					Diagnostics2.Log.Error(ex, "failed to compute base directory for " + this.Name);
 				}
 				// Falls back to the project file's directory when the build context is unavailable
 				// or throws.

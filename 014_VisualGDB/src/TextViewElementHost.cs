@@ -125,7 +125,7 @@ class TextViewElementHost : ITextViewOverlay
 			_nLines = nLines;
 			if (Microsoft.VisualStudio.ErrorHandler.Failed(_TextView.GetLineHeight(out height)))
 			{
-				Diagnostics2.p1.l("Failed to query line height");
+				Diagnostics2.Log.Info("Failed to query line height");
 				return null;
 			}
 

@@ -147,7 +147,7 @@ internal class ToolWindowHost<_ControlClass, _WindowClass, _ActivationReasonEnum
                         }
                         catch (Exception ex)
                         {
-                            Diagnostics2.Instance.SuppressException(ex, "failed to run control initializer");
+                            Diagnostics2.Log.Error(ex, "failed to run control initializer");
                         }
                     }, null);
         }

@@ -72,7 +72,7 @@ public class VcProjectProvider : ProjectProviderBase
 
 			if(!File.Exists(TemplatePath))
 			{
-				Diagnostics2.logInstance.LogError("Missing " + TemplatePath);
+				Diagnostics2.Log.Error(null, "Missing " + TemplatePath);
 				VisualGDBPackageCommon.ReportMissingVCPPTools("Failed to create a project from " + TemplatePath + " (" + TemplatePath + " does not exist)", null);
 				throw new OperationCanceledException();
 			}

@@ -180,7 +180,7 @@ class VirtualProjectNode : VirtualHierarchyBase, IVsProject2, IVsProject, IVsGet
         }
         catch (Exception ex)
         {
-            Diagnostics2.logInstance.LogException(ex, "failed to request an SCC-related operation");
+            Diagnostics2.Log.Error(ex, "failed to request an SCC-related operation");
         }
         return null;
     }
@@ -221,7 +221,7 @@ class VirtualProjectNode : VirtualHierarchyBase, IVsProject2, IVsProject, IVsGet
         }
         catch (Exception ex)
         {
-            Diagnostics2.logInstance.LogException(ex, "failed to report directory (" + dir + ") to SCC");
+            Diagnostics2.Log.Error(ex, "failed to report directory (" + dir + ") to SCC");
         }
     }
 
@@ -405,7 +405,7 @@ class VirtualProjectNode : VirtualHierarchyBase, IVsProject2, IVsProject, IVsGet
         finally
         {
             if (Diagnostics2.traceLog.IsEnabled())
-                Diagnostics2.traceLog.LogMessage($"IsDocumentInProject(\"{HostProject.GetPathToProjectFile()}\", \"{pszMkDocument}\") -> {pfFound}/{pdwPriority?.FirstOrDefault()}/{pitemid}");
+                Diagnostics2.Log.Info($"IsDocumentInProject(\"{HostProject.GetPathToProjectFile()}\", \"{pszMkDocument}\") -> {pfFound}/{pdwPriority?.FirstOrDefault()}/{pitemid}");
         }
     }
 
@@ -591,7 +591,7 @@ class VirtualProjectNode : VirtualHierarchyBase, IVsProject2, IVsProject, IVsGet
         }
         catch (Exception ex)
         {
-            Diagnostics2.logInstance.LogException(ex, "failed to register project with Source Control");
+            Diagnostics2.Log.Error(ex, "failed to register project with Source Control");
         }
     }
 
@@ -739,7 +739,7 @@ class VirtualProjectNode : VirtualHierarchyBase, IVsProject2, IVsProject, IVsGet
             }
             catch (Exception ex)
             {
-                Diagnostics2.logInstance.LogException(ex, "failed to get an instance of SVsSccManager");
+                Diagnostics2.Log.Error(ex, "failed to get an instance of SVsSccManager");
             }
         }
         return _SccManager;
@@ -772,7 +772,7 @@ class VirtualProjectNode : VirtualHierarchyBase, IVsProject2, IVsProject, IVsGet
 
     public int SetSccLocation(string pszSccProjectName, string pszSccAuxPath, string pszSccLocalPath, string pszSccProvider)
     {
-        Diagnostics2.logInstance.LogMessage("SetSccLocation(" + pszSccProjectName + ", " + pszSccAuxPath + ", " + pszSccLocalPath + ", " + pszSccProvider + ")");
+        Diagnostics2.Log.Info("SetSccLocation(" + pszSccProjectName + ", " + pszSccAuxPath + ", " + pszSccLocalPath + ", " + pszSccProvider + ")");
         var sccProject = HostProject as ISourceControlledProject;
         if (sccProject != null)
             sccProject.SetSccInformation(new SccInformation { ProjectName = pszSccProjectName, AuxPath = pszSccAuxPath, LocalPath = pszSccLocalPath, Provider = pszSccProvider });
@@ -851,7 +851,7 @@ class VirtualProjectNode : VirtualHierarchyBase, IVsProject2, IVsProject, IVsGet
         if (pszMkDocumentOld == pszMkDocumentNew && FindItemId(pszMkDocumentOld) != 0)
             return VSConstants.S_OK;
 
-        Diagnostics2.traceLog.LogMessage("Unsupported TransferItem(" + pszMkDocumentOld + " => " + pszMkDocumentNew + ")");
+        Diagnostics2.Log.Info("Unsupported TransferItem(" + pszMkDocumentOld + " => " + pszMkDocumentNew + ")");
         throw new ProjectOperationNotSupportedException();
     }
     #endregion
@@ -937,7 +937,7 @@ class VirtualProjectNode : VirtualHierarchyBase, IVsProject2, IVsProject, IVsGet
         }
         catch (Exception ex)
         {
-            Diagnostics2.logInstance.LogException(ex, "failed to update the active project configuration for " + HostProject?.GetPathToProjectFile());
+            Diagnostics2.Log.Error(ex, "failed to update the active project configuration for " + HostProject?.GetPathToProjectFile());
         }
     }
 
@@ -1008,7 +1008,7 @@ class VirtualProjectNode : VirtualHierarchyBase, IVsProject2, IVsProject, IVsGet
             }
             catch (Exception ex)
             {
-                Diagnostics2.logInstance.LogException(ex, "failed to complete an SCC-related operation");
+                Diagnostics2.Log.Error(ex, "failed to complete an SCC-related operation");
             }
         }
     }
@@ -1110,7 +1110,7 @@ class VirtualProjectNode : VirtualHierarchyBase, IVsProject2, IVsProject, IVsGet
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics2.traceLog.LogException(ex, "failed to apply active configuration change");
+                    Diagnostics2.Log.Error(ex, "failed to apply active configuration change");
                 }
             }
             return VSConstants.S_OK;

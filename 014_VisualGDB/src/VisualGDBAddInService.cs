@@ -197,16 +197,16 @@ class VisualGDBAddInService : AddInServiceBase, IDisposable
 						return null;
 
 					RegistryKey key = ExtensionHost.OpenSettingsKey(true);
-					Diagnostics2.Log.WriteLine("Initializing " + PortableGUIService.ProductVersionString);
+					Diagnostics2.Log.Info("Initializing " + PortableGUIService.ProductVersionString);
 
 					object trackValue = key?.GetValue("TrackInitializationStack");
 					if (trackValue is int depth && depth > 0)
 					{
 						foreach (StackFrame frame in new StackTrace().GetFrames())
-							Diagnostics2.Log.WriteLine("at " + frame.GetMethod().DeclaringType.FullName + "." + frame.GetMethod().Name);
+							Diagnostics2.Log.Info("at " + frame.GetMethod().DeclaringType.FullName + "." + frame.GetMethod().Name);
 					}
 
-					using (Diagnostics2.Log.MeasureScope("Level 2 initialization", -1))
+					using (Diagnostics2.Log.Measure("Level 2 initialization", -1))
 					{
 						// Set before pending actions run, so QueueUntilInitialized from those
 						// actions returns false rather than adding to the list being walked.
@@ -227,7 +227,7 @@ class VisualGDBAddInService : AddInServiceBase, IDisposable
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.Log.LogException(ex, "failed to initialize add-in");
+				Diagnostics2.Log.Error(ex, "failed to initialize add-in");
 				// Without throwOnError the failure is only logged and commandSet stays null, so
 				// the next call retries.
 				if (throwOnError)

@@ -232,9 +232,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		// Only an empty or missing LOCALAPPDATA triggers the prompt. A variable that is set to a
 		// different directory is left alone.
-		if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LOCALAPPDATA")) && ErrorReporter.PromptYesNo("The LOCALAPPDATA environment variable is not set correctly. Do you want to set it to " + ServiceLocator.GetLocalApplicationDataDir() + "?"))
+		if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LOCALAPPDATA")) && ErrorReporter.PromptYesNo("The LOCALAPPDATA environment variable is not set correctly. Do you want to set it to " + AppHost.GetLocalApplicationDataDir() + "?"))
 		{
-			Environment.SetEnvironmentVariable("LOCALAPPDATA", ServiceLocator.GetLocalApplicationDataDir(), EnvironmentVariableTarget.User);
+			Environment.SetEnvironmentVariable("LOCALAPPDATA", AppHost.GetLocalApplicationDataDir(), EnvironmentVariableTarget.User);
 			ErrorReporter.ReportError("Environment updated. Please restart Visual Studio using Start menu (or relogin to ensure the changes take effect).");
 		}
 	}
@@ -244,7 +244,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		// The executable directory is resolved once and cached in PackageGlobals. Later calls
 		// return the cached value.
 		if (PackageGlobals.Current.VisualGDBExecutableDir == null)
-			PackageGlobals.Current.VisualGDBExecutableDir = Path.GetDirectoryName(ServiceLocator.GetVisualGDBExecutable());
+			PackageGlobals.Current.VisualGDBExecutableDir = Path.GetDirectoryName(AppHost.GetVisualGDBExecutable());
 		return PackageGlobals.Current.VisualGDBExecutableDir;
 	}
 
@@ -260,7 +260,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			bool changed = false;
 			if (string.IsNullOrEmpty(settings.Android.Tools.AndroidStudioPath))
 			{
-				var key = ServiceLocator.GetLocalMachineRegistryKey()?.OpenSubKey(@"SOFTWARE\Android Studio");
+				var key = AppHost.GetLocalMachineRegistryKey()?.OpenSubKey(@"SOFTWARE\Android Studio");
 				if (key?.GetValue("Path") is string path && Directory.Exists(path))
 				{
 					settings.Android.Tools.AndroidStudioPath = path;
@@ -379,7 +379,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (project == null)
 				return false;
 
-			string tmpFile = ServiceLocator.GetTempFileName();
+			string tmpFile = AppHost.GetTempFileName();
 			XmlTools.SaveObject(LaunchSettingsFactory.CreateLaunchInformation(loadProjectConfiguration(project, true), ProjectFileHelper.Normalize(new ProjectSettingsFileInfo(projectFile))), tmpFile);
 			generatedPath = tmpFile;
 			return true;
@@ -412,7 +412,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			extraParams = null;
 			if (QuickDebugPreset.InterceptNormalDebugging && QuickDebugPreset.LastUsedPreset != null)
 			{
-				ServiceLocator.ReportInfo("Launching last used Quick Debug preset instead of the current project. Use the Quick Debug window to disable this option.");
+				AppHost.ReportInfo("Launching last used Quick Debug preset instead of the current project. Use the Quick Debug window to disable this option.");
 				extraParams = XmlTools.SaveObjectToString(new GDBSessionLaunchOptions { QuickDebugPreset = QuickDebugPreset.LastUsedPreset, PresetFileName = QuickDebugPreset.LastUsedPreset.SavedFileName });
 				return true;
 			}
@@ -442,7 +442,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		// Null, rather than an empty array, signals that the list could not be determined.
 		if (project == null)
 		{
-			ServiceLocator.ReportInfo("Cannot determine the list of " + hint + " files - no main project detected");
+			AppHost.ReportInfo("Cannot determine the list of " + hint + " files - no main project detected");
 			return null;
 		}
 
@@ -452,7 +452,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			// and null is returned.
 			if (project is ProjectAutomation)
 			{
-				ServiceLocator.ReportInfo(project.Name + " is not a VC++ project. Skipping search for " + hint + " files");
+				AppHost.ReportInfo(project.Name + " is not a VC++ project. Skipping search for " + hint + " files");
 				return null;
 			}
 
@@ -463,12 +463,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			// hint is an extension without the dot. For example, "natvis" matches both "a.natvis"
 			// and "B.NATVIS".
 			var ret = prj.AllFileObjects.Where(f => f.IncludedPath.EndsWith("." + hint, StringComparison.InvariantCultureIgnoreCase)).Select(f => f.IncludedPath).ToArray();
-			ServiceLocator.ReportInfo("Found " + ret.Length + " .natvis files in the current project");
+			AppHost.ReportInfo("Found " + ret.Length + " .natvis files in the current project");
 			return ret;
 		}
 		catch (Exception ex)
 		{
-			ServiceLocator.ReportInfo("Cannot determine the list of natvis files - " + ex.Message);
+			AppHost.ReportInfo("Cannot determine the list of natvis files - " + ex.Message);
 			return null;
 		}
 	}
@@ -494,7 +494,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			info.clsidCustom = GDBDebugEngine.EngineGuid;
 			info.clsidPortSupplier = GDBPortSupplier.Id;
 			info.bstrPortName = "$default";
-			info.bstrOptions = XmlTools.SaveObjectToString(parameters, ServiceLocator.GetSerializationTypes());
+			info.bstrOptions = XmlTools.SaveObjectToString(parameters, AppHost.GetSerializationTypes());
 			info.grfLaunch = 0;
 			// DBGLAUNCH_NoDebug starts the target through the same engine without attaching the
 			// debugger.

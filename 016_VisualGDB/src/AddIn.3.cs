@@ -214,7 +214,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 						projectInfo = WrapProject(project, true);
 						// The search stops at the first locator that reports anything. Only the
 						// yes/no answer matters, not the number of reports.
-						foreach (IProjectReportLocator locator in DataExtensions.EnsureNotNull<IProjectReportLocator>(ServiceLocator.o1.j_2().p()))
+						foreach (IProjectReportLocator locator in DataExtensions.EnsureNotNull<IProjectReportLocator>(AppHost.o1.j_2().p()))
 						{
 							if (locator.HasReportsForProject(projectInfo))
 							{
@@ -348,11 +348,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				return false;
 			default:
 				bool dontAskAgain = false;
-				bool answer = AdvancedMessageBox.Show(ServiceLocator.c(), question, "VisualGDB", CommonMessageBoxImageType.Question, "Do not show this message again", ref dontAskAgain, new CommonDialogResult[] { CommonDialogResult.Yes, CommonDialogResult.No }) == CommonDialogResult.Yes;
+				bool answer = AdvancedMessageBox.Show(AppHost.c(), question, "VisualGDB", CommonMessageBoxImageType.Question, "Do not show this message again", ref dontAskAgain, new CommonDialogResult[] { CommonDialogResult.Yes, CommonDialogResult.No }) == CommonDialogResult.Yes;
 				if (dontAskAgain)
 				{
 					saveChoice?.Invoke(answer ? YesNoAsk.Yes : YesNoAsk.No);
-					ServiceLocator.o1.w_2().Save();
+					AppHost.o1.w_2().Save();
 				}
 				return answer;
 		}
@@ -500,7 +500,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public static bool UseSeparateConsoles
 		{
-			get { return !ServiceLocator.o1.w_2().Common.GUI.UseCombinedConsoleWindow; }
+			get { return !AppHost.o1.w_2().Common.GUI.UseCombinedConsoleWindow; }
 		}
 
 		/// <summary>
@@ -767,7 +767,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			// Otherwise the request keeps its default proxy.
 			WebClient.b((HttpWebRequest request) =>
 			{
-				IWebProxy proxy = ServiceLocator.m();
+				IWebProxy proxy = AppHost.m();
 				if (proxy != null)
 					request.Proxy = proxy;
 			});
@@ -775,7 +775,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public PortableGUIService GUIService
 		{
-			get { return ServiceLocator.c(); }
+			get { return AppHost.c(); }
 		}
 
 		public um3 WebClient
@@ -795,7 +795,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public IEnumColorManager TokenColors
 		{
-			get { return ServiceLocator.c().ThemingEngine.CommonColors; }
+			get { return AppHost.c().ThemingEngine.CommonColors; }
 		}
 
 		public void FocusOnActiveDocument()
@@ -809,7 +809,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		/// </summary>
 		public zu1 OpenFile(DocumentPath path, int line = -1, int column = -1, y5 options = null)
 		{
-			ServiceLocator.o1.r_2().OpenDocument(DocumentPathHelper.GetFullPath(path), line, column, OpenDocumentFlags.None);
+			AppHost.o1.r_2().OpenDocument(DocumentPathHelper.GetFullPath(path), line, column, OpenDocumentFlags.None);
 			return null;
 		}
 
@@ -887,7 +887,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			// opens the document without activating it.
 			if (!location.a())
 				return;
-			ServiceLocator.o1.r_2()?.OpenDocument(location.b, location.c, -1, navigation == default(cf2) ? OpenDocumentFlags.None : OpenDocumentFlags.NoActivate);
+			AppHost.o1.r_2()?.OpenDocument(location.b, location.c, -1, navigation == default(cf2) ? OpenDocumentFlags.None : OpenDocumentFlags.NoActivate);
 		}
 	}
 }

@@ -354,7 +354,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public IProjectInfo Project
 		{
-			get { return ServiceLocator.Instance.GetProjectRegistry().FindProjectByPath(fullProjectPath); }
+			get { return AppHost.Instance.GetProjectRegistry().FindProjectByPath(fullProjectPath); }
 		}
 
 		public VisualGDBProjectSettings2 Settings
@@ -368,7 +368,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			{
 				DeveloperLog.LogWarning("This should not get called every 500 msec when the coverage viewer is active");
 
-				using (var debugGen = new ProjectSettingsBase(_Settings, ServiceLocator.Instance.GetSystemStatus(), null, ProjectSettingsBase.SettingsPurpose.Default, BuildFlags.None, null, null, null))
+				using (var debugGen = new ProjectSettingsBase(_Settings, AppHost.Instance.GetSystemStatus(), null, ProjectSettingsBase.SettingsPurpose.Default, BuildFlags.None, null, null, null))
 					return debugGen.GetCoverageOrTraceReportDirectory();
 			}
 			catch
@@ -446,11 +446,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 			if (File.Exists(avdManagerEXE))
 			{
-				Process.Start(new ProcessStartInfo(avdManagerEXE) { EnvironmentVariables = { ["JAVA_HOME"] = ServiceLocator.Instance.GetGlobalSettings().Android.Tools.JDKPath }, UseShellExecute = false });
+				Process.Start(new ProcessStartInfo(avdManagerEXE) { EnvironmentVariables = { ["JAVA_HOME"] = AppHost.Instance.GetGlobalSettings().Android.Tools.JDKPath }, UseShellExecute = false });
 			}
 			else if (File.Exists(androidEXE))
 			{
-				Process.Start(new ProcessStartInfo() { FileName = androidEXE, Arguments = "avd", WorkingDirectory = Path.GetDirectoryName(androidEXE), EnvironmentVariables = { ["JAVA_HOME"] = ServiceLocator.Instance.GetGlobalSettings().Android.Tools.JDKPath }, UseShellExecute = false, CreateNoWindow = true });
+				Process.Start(new ProcessStartInfo() { FileName = androidEXE, Arguments = "avd", WorkingDirectory = Path.GetDirectoryName(androidEXE), EnvironmentVariables = { ["JAVA_HOME"] = AppHost.Instance.GetGlobalSettings().Android.Tools.JDKPath }, UseShellExecute = false, CreateNoWindow = true });
 			}
 			else if (ErrorReporter.ShowYesNoMessage("Android SDK path is not set correctly. Do you want to set it now?"))
 			{
@@ -500,7 +500,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					CommandArguments settings;
 
 					if (dteProj.FullName != null && StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetExtension(dteProj.FullName), ".androidproj") == 0)
-						settings = new CommandArguments(SessionFactory.ImportJavaProject(dteProj.FullName), ServiceLocator.Instance.GetSystemStatus(), new GDBSessionLaunchOptions(null), null, DebugFlags.None, ProjectSettingsBase.SettingsPurpose.Android);
+						settings = new CommandArguments(SessionFactory.ImportJavaProject(dteProj.FullName), AppHost.Instance.GetSystemStatus(), new GDBSessionLaunchOptions(null), null, DebugFlags.None, ProjectSettingsBase.SettingsPurpose.Android);
 					else
 					{
 						if (af.ProjectFile == null)
@@ -516,7 +516,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 						}
 
 						VisualGDBProjectSettings2 dbpSettings = ProjectFileHelper.LoadProjectSettings(LaunchSettings.GetSettingsFile(af));
-						settings = new CommandArguments(dbpSettings, ServiceLocator.Instance.GetSystemStatus(), new GDBSessionLaunchOptions(LaunchSettingsFactory.CreateProjectInfo(Instance.GetDebugProjectInfo(dteProj, true), dbpSettings)), null, DebugFlags.None, ProjectSettingsBase.SettingsPurpose.Android);
+						settings = new CommandArguments(dbpSettings, AppHost.Instance.GetSystemStatus(), new GDBSessionLaunchOptions(LaunchSettingsFactory.CreateProjectInfo(Instance.GetDebugProjectInfo(dteProj, true), dbpSettings)), null, DebugFlags.None, ProjectSettingsBase.SettingsPurpose.Android);
 					}
 
 					androidLauncher = new AndroidLauncher(settings, true);
@@ -599,13 +599,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		public AndroidDebugStartup(AddIn parent) : base(parent, CommandPlacement.BeforeCompile, true, NamedCommand.DebugAndroidAppStartup, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
 		{
-			Checked = ServiceLocator.Instance.GetGlobalSettings().Android.Debug.DebugAppStartup;
+			Checked = AppHost.Instance.GetGlobalSettings().Android.Debug.DebugAppStartup;
 		}
 
 		public override void Execute()
 		{
-			Checked = ServiceLocator.Instance.GetGlobalSettings().Android.Debug.DebugAppStartup = !ServiceLocator.Instance.GetGlobalSettings().Android.Debug.DebugAppStartup;
-			ServiceLocator.Instance.GetGlobalSettings().Save();
+			Checked = AppHost.Instance.GetGlobalSettings().Android.Debug.DebugAppStartup = !AppHost.Instance.GetGlobalSettings().Android.Debug.DebugAppStartup;
+			AppHost.Instance.GetGlobalSettings().Save();
 		}
 	}
 
@@ -613,13 +613,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		public AndroidDisableSourceQuery(AddIn parent) : base(parent, CommandPlacement.BeforeCompile, true, NamedCommand.DoNotQuerySourcePaths, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
 		{
-			Checked = ServiceLocator.Instance.GetGlobalSettings().Android.Debug.DoNotQueryAllSourceFiles;
+			Checked = AppHost.Instance.GetGlobalSettings().Android.Debug.DoNotQueryAllSourceFiles;
 		}
 
 		public override void Execute()
 		{
-			Checked = ServiceLocator.Instance.GetGlobalSettings().Android.Debug.DoNotQueryAllSourceFiles = !ServiceLocator.Instance.GetGlobalSettings().Android.Debug.DoNotQueryAllSourceFiles;
-			ServiceLocator.Instance.GetGlobalSettings().Save();
+			Checked = AppHost.Instance.GetGlobalSettings().Android.Debug.DoNotQueryAllSourceFiles = !AppHost.Instance.GetGlobalSettings().Android.Debug.DoNotQueryAllSourceFiles;
+			AppHost.Instance.GetGlobalSettings().Save();
 		}
 	}
 
@@ -627,13 +627,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		public AndroidDebugDeployed(AddIn parent) : base(parent, CommandPlacement.BeforeCompile, true, NamedCommand.DebugDeployedApp, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
 		{
-			Checked = ServiceLocator.Instance.GetGlobalSettings().Android.Debug.DebugDeployedApp;
+			Checked = AppHost.Instance.GetGlobalSettings().Android.Debug.DebugDeployedApp;
 		}
 
 		public override void Execute()
 		{
-			Checked = ServiceLocator.Instance.GetGlobalSettings().Android.Debug.DebugDeployedApp = !ServiceLocator.Instance.GetGlobalSettings().Android.Debug.DebugDeployedApp;
-			ServiceLocator.Instance.GetGlobalSettings().Save();
+			Checked = AppHost.Instance.GetGlobalSettings().Android.Debug.DebugDeployedApp = !AppHost.Instance.GetGlobalSettings().Android.Debug.DebugDeployedApp;
+			AppHost.Instance.GetGlobalSettings().Save();
 		}
 	}
 

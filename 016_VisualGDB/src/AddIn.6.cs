@@ -348,7 +348,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 if (!SaveUnsavedProjects(Instance.Dte2))
                     return;
 
-                ServiceLocator.ShowDialog(new TemplateExportWindow());
+                AppHost.ShowDialog(new TemplateExportWindow());
             }
             catch (Exception ex)
             {

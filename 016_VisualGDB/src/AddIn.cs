@@ -151,14 +151,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
             int days;
             if (cv2.j())
             {
-                string directory = ServiceLocator.t1();
+                string directory = AppHost.t1();
                 bool checkKey = true;
                 try
                 {
                     // Reading the stored key is skipped only if activation.key exists, both
                     // ServiceLocator flags are false, and the user declines the update prompt. Any
                     // exception during this test leaves checkKey true, so the key is still read.
-                    if (!ServiceLocator.o1.q1() && !ServiceLocator.o1.j1() && File.Exists(Path.Combine(directory, "activation.key")) && !ErrorReporter.j1(AddIn.ExpectedValue))
+                    if (!AppHost.o1.q1() && !AppHost.o1.j1() && File.Exists(Path.Combine(directory, "activation.key")) && !ErrorReporter.j1(AddIn.ExpectedValue))
                     {
                         checkKey = false;
                     }
@@ -178,7 +178,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             else if (expirationDate != DateTime.MinValue && !cv2.g && text == null)
             {
-                if (ServiceLocator.o1.q1() || ErrorReporter.j1(AddIn.SecondaryCheckValue))
+                if (AppHost.o1.q1() || ErrorReporter.j1(AddIn.SecondaryCheckValue))
                 {
                     TelemetryEvents.q.o(out key, out days, null);
                     if (key != null)
@@ -250,7 +250,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             Environment.SetEnvironmentVariable("VISUALGDB_PRE_DOTNET4", "1");
         }
         // A timeout of 0 disables the watchdog, and deadlockWatchdog stays null.
-        if (ServiceLocator.o1.w_2().Common.Other.DeadlockCheckTimeout != 0)
+        if (AppHost.o1.w_2().Common.Other.DeadlockCheckTimeout != 0)
         {
             this.deadlockWatchdog = new DeadlockWatchdog();
         }
@@ -259,8 +259,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
         // instead.
         try
         {
-            Microsoft.Win32.RegistryKey registryKey = ServiceLocator.n3(writable: true);
-            ServiceLocator.j4(null, writable: true)?.SetValue("Loaded", 1);
+            Microsoft.Win32.RegistryKey registryKey = AppHost.n3(writable: true);
+            AppHost.j4(null, writable: true)?.SetValue("Loaded", 1);
             // The workaround is installed unless DisableVAXWorkarounds exists as a nonzero int. A
             // missing key, a missing value or a non-int value all leave it enabled.
             if (registryKey == null || !(registryKey.GetValue("DisableVAXWorkarounds") is int) || (int)registryKey.GetValue("DisableVAXWorkarounds") == 0)
@@ -276,13 +276,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
         }
         this.c6();
-        ServiceLocator.o1.w_2().UpdateVSEnvironment();
+        AppHost.o1.w_2().UpdateVSEnvironment();
         // The field is read through reflection by name. If the field is renamed or is not an int,
         // this line throws during construction.
-        DebugEvent2.e6 = (int)ServiceLocator.o1.w_2().Common.Debug.GetType().GetField("MinimalPauseBetweenResumeAndBreakIn").GetValue(ServiceLocator.o1.w_2().Common.Debug);
+        DebugEvent2.e6 = (int)AppHost.o1.w_2().Common.Debug.GetType().GetField("MinimalPauseBetweenResumeAndBreakIn").GetValue(AppHost.o1.w_2().Common.Debug);
         // The static flag keeps the launch patcher to one install per process, even if several
         // AddIn instances are created.
-        if (!AddIn.launchPatcherInstalled && this.Dte != null && ServiceLocator.o1.w_2().Common.Debug.EnableLaunchPatcher)
+        if (!AddIn.launchPatcherInstalled && this.Dte != null && AppHost.o1.w_2().Common.Debug.EnableLaunchPatcher)
         {
             this.u();
             AddIn.launchPatcherInstalled = true;
@@ -306,7 +306,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             a11.a(activationKey);
         }
-        VisualGDBSettings visualGDBSettings = ServiceLocator.o1.w_2();
+        VisualGDBSettings visualGDBSettings = AppHost.o1.w_2();
         if (visualGDBSettings.Common.Build.EnableInlineBuilder)
         {
             try
@@ -336,7 +336,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         this.toolCommands = new ToolCommandSet(this);
         this.guiHost = new GuiHostImpl(Dte2, Package, new VisualGDBServices(Package));
         Package.CommandManager.StartupProjectChanged += new Action<MenuCommandManager.StartupProjectInfo>(this.HandleProjectChange);
-        if (pe3.l() && pe3.c() && !ServiceLocator.o1.q1())
+        if (pe3.l() && pe3.c() && !AppHost.o1.q1())
         {
             pe3.j();
         }
@@ -345,9 +345,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
         try
         {
             this.aiHost = new CppBuildErrorTracker(package, this);
-            this.aiEngine = new AIEngine((IServices)ServiceLocator.y2.d(), this.IdeGuiService, null, ServiceLocator.h3("AIEngine"), this.aiHost, w74.VisualGDB);
+            this.aiEngine = new AIEngine((IServices)AppHost.y2.d(), this.IdeGuiService, null, AppHost.h3("AIEngine"), this.aiHost, w74.VisualGDB);
             this.aiEngine.i2.k(new EvaluationProvider());
-            AddIn.LoadServiceProfiles(this.aiEngine.i2, ServiceLocator.h3("AIEngine"));
+            AddIn.LoadServiceProfiles(this.aiEngine.i2, AppHost.h3("AIEngine"));
             Package.ProjectLoadMonitor.l_2 += new Action(aiEngine.m1);
         }
         catch (Exception ex2)

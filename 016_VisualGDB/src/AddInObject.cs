@@ -232,7 +232,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 if (!File.Exists(logFile))
                     throw new Exception(logFile + " does not exist.");
 
-                ServiceLocator.Services.GetAddIn()?.ShowDocument(logFile, -1, -1, OpenDocumentFlags.None);
+                AppHost.Services.GetAddIn()?.ShowDocument(logFile, -1, -1, OpenDocumentFlags.None);
             }
             catch (Exception ex)
             {
@@ -351,10 +351,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 // The settings context is opened only to decide whether the project is remote and
                 // to find the settings file's directory. The dump file is chosen through a remote
                 // browser or a local dialog accordingly.
-                using (var ctx = new ProjectSettingsBase(ProjectFileHelper.LoadSettings(LaunchSettings.ToSettingsFileInfo(project)), ServiceLocator.Services.GetHostServices(), null, ProjectSettingsBase.LoadMode.Default, ContextFlags.CreationOnly, null, null, null))
+                using (var ctx = new ProjectSettingsBase(ProjectFileHelper.LoadSettings(LaunchSettings.ToSettingsFileInfo(project)), AppHost.Services.GetHostServices(), null, ProjectSettingsBase.LoadMode.Default, ContextFlags.CreationOnly, null, null, null))
                 {
                     if (ctx.IsRemote())
-                        file = ServiceLocator.BrowseRemote(new RemoteHostLease(ctx.GetRemoteHost().Connection), null, FileExtensionHelper.GetDirectoryName(ctx.GetSettingsFilePath()), null, FileDialogType.File, false);
+                        file = AppHost.BrowseRemote(new RemoteHostLease(ctx.GetRemoteHost().Connection), null, FileExtensionHelper.GetDirectoryName(ctx.GetSettingsFilePath()), null, FileDialogType.File, false);
                     else
                     {
                         var dlg = new OpenFileDialog();
@@ -400,7 +400,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            ServiceLocator.Services.GetAddIn()?.EnsureOutputPaneAccess();
+            AppHost.Services.GetAddIn()?.EnsureOutputPaneAccess();
 
             if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
             {
@@ -411,7 +411,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             var wnd = new QuickDebugWindow();
             // A dialog closed without a true result cancels the command. GetValueOrDefault treats
             // a null result as cancel.
-            if (!ServiceLocator.ShowModalWindow(wnd).GetValueOrDefault())
+            if (!AppHost.ShowDialog(wnd).GetValueOrDefault())
                 return;
 
             var preset = wnd.Controller.Preset;
@@ -441,7 +441,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            ServiceLocator.Services.GetAddIn()?.EnsureOutputPaneAccess();
+            AppHost.Services.GetAddIn()?.EnsureOutputPaneAccess();
 
             if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
             {
@@ -450,13 +450,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
 
             var wnd = new QuickDebugCMakeWindow();
-            if (!ServiceLocator.ShowModalWindow(wnd).GetValueOrDefault())
+            if (!AppHost.ShowDialog(wnd).GetValueOrDefault())
                 return;
 
             var preset = wnd.Controller.Preset;
             // The same port is passed to CMake's debug server and to the debug session, so both
             // sides must read it from this one setting.
-            int port = ServiceLocator.Services.GetSettings().CMake.CMakeDebuggerPort;
+            int port = AppHost.Services.GetSettings().CMake.CMakeDebuggerPort;
             var options = new VisualGDB.GDBSessionLaunchOptions()
             {
                 CMakeQuickDebugPreset = preset,
@@ -470,7 +470,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             var cmakeCommand = ((ICommandLineBuilder)new CommandLineBuilders()).CreateCMakeCommandLine(preset.Action, true);
             cmakeCommand.AppendArguments("--debug-server-port=" + port);
 
-            RemoteProcess session = ServiceLocator.Services.GetHostServices().OpenSession(preset.RemoteHost, LogVerbosity.Normal, null);
+            RemoteProcess session = AppHost.Services.GetHostServices().OpenSession(preset.RemoteHost, LogVerbosity.Normal, null);
 
             var client = new CommandClient(session);
 
@@ -486,7 +486,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 throw;
             }
 
-            ServiceLocator.Services.GetAddIn().StartDebugSession(options, false);
+            AppHost.Services.GetAddIn().StartDebugSession(options, false);
         }
 
         /// <summary>
@@ -500,7 +500,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             public CommandClient(RemoteProcess target)
             {
                 _Target = target;
-                _Stream = ServiceLocator.Services.GetAddIn().GetOutputPane(PaneKind.General, true);
+                _Stream = AppHost.Services.GetAddIn().GetOutputPane(PaneKind.General, true);
             }
             public void LineReceived(IRemoteSession sender, IOutputStreamController stream, string line)
             {
@@ -578,7 +578,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            ServiceLocator.Services.GetAddIn()?.EnsureOutputPaneAccess();
+            AppHost.Services.GetAddIn()?.EnsureOutputPaneAccess();
 
             if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
             {
@@ -588,7 +588,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
             var options = LaunchOptionsResolver.GetLaunchOptions(Instance, null, null);
             options.HighLevelParameters = new VisualGDB.GDBSessionLaunchOptions.TraceDebugParameters();
-            ServiceLocator.Services.GetAddIn().StartDebugSession(options, false);
+            AppHost.Services.GetAddIn().StartDebugSession(options, false);
         }
     }
     private class AboutVisualGDB : CommandBase3
@@ -676,7 +676,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 // manager window opens. Cancelling an upgrade during this step ends the command
                 // without an error.
                 PackageBootstrapHelper.InitializePackage(typeof(BSPEngine.BoardSupportPackage).Assembly);
-                ServiceLocator.ShowModalWindow(new VisualGDB.GUI.WPF.PackageManagerWindow(null, default(FixedPackageFilter), default(BSPEngine.ToolchainType)));
+                AppHost.ShowDialog(new VisualGDB.GUI.WPF.PackageManagerWindow(null, default(FixedPackageFilter), default(BSPEngine.ToolchainType)));
             }
             catch (PackageUpgradeHelper.UpgradeCanceledException)
             {
@@ -698,9 +698,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 return;
             }
 
-            ServiceLocator.ShowModalWindow(new TeamSettingsWindow());
+            AppHost.ShowDialog(new TeamSettingsWindow());
             // Settings are saved and broadcast even if the team settings window was cancelled.
-            ServiceLocator.SaveAndBroadcastSettings();
+            AppHost.SaveAndBroadcastSettings();
         }
     }
 
@@ -815,7 +815,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     }
                 }
 
-                if (ServiceLocator.Services.IsConsoleVisible())
+                if (AppHost.Services.IsConsoleVisible())
                     ErrorReporter.ActivateConsole();
             }
             catch (Exception ex)
@@ -864,7 +864,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     }
                 }
 
-                if (ServiceLocator.Services.IsConsoleVisible())
+                if (AppHost.Services.IsConsoleVisible())
                     ErrorReporter.ActivateConsole();
             }
             catch (Exception ex)

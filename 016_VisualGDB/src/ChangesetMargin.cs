@@ -84,8 +84,8 @@ class ChangesetMargin : ContentControl, IWpfTextViewMargin
 		if (initialized)
 			return;
 		initialized = true;
-		ServiceLocator.GetGdbHost().ThemingEngine.ThemeControl(this);
-		ServiceLocator.GetGdbHost().Install(this);
+		AppHost.GetGdbHost().ThemingEngine.ThemeControl(this);
+		AppHost.GetGdbHost().Install(this);
 	}
 }
 

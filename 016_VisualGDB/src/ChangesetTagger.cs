@@ -250,7 +250,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				outliningManager.RegionsChanged += OnRegionsChanged;
 				outliningManager.RegionsCollapsed += OnRegionsCollapsed;
 				outliningManager.RegionsExpanded += OnRegionsExpanded;
-				var overlayModel = ScrollBarOverlayAdapter.Wrap<sr3>(new HighlightProvider(this), new AdvancedScrollBar.DiffOverlayAttributeManager(ServiceLocator.c().ThemingEngine.CommonColors));
+				var overlayModel = ScrollBarOverlayAdapter.Wrap<sr3>(new HighlightProvider(this), new AdvancedScrollBar.DiffOverlayAttributeManager(AppHost.c().ThemingEngine.CommonColors));
 				statusMargin.Initialize();
 				statusMargin.Content = scrollBarOverlay = new ScrollBarOverlayElement(overlayModel, GetTotalLineCount);
 			}
@@ -325,7 +325,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			if (preferences != null && ((IPreferencesSource<ChangeReviewPreferences>)preferences).d_4() != null)
 			{
 				var confirmAll = ((IPreferencesSource<ChangeReviewPreferences>)preferences).d_4().ConfirmAllOnSave;
-				if (ServiceLocator.c().MessageBoxes.ResolveYesNoAsk(ref confirmAll, "Do you want to confirm all suggested edits when saving files?"))
+				if (AppHost.c().MessageBoxes.ResolveYesNoAsk(ref confirmAll, "Do you want to confirm all suggested edits when saving files?"))
 				{
 					tagger.provider.ReviewPreferences.a_4().ConfirmAllOnSave = confirmAll;
 					tagger.provider.ReviewPreferences.h_2();
@@ -808,14 +808,14 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			public object GetValue2()
 			{
 				var popup = new SimpleDiffPopup(lines.ToArray(), brushes);
-				ServiceLocator.c().Install(popup);
+				AppHost.c().Install(popup);
 				return popup;
 			}
 		}
 
 		public CodeSource.IValueProvider CreatePopup(int line)
 		{
-			return ServiceLocator.c().Invoker.e<DiffPopupContent>(() =>
+			return AppHost.c().Invoker.e<DiffPopupContent>(() =>
 				{
 					if (lines.TryGet(line) == null)
 						return default;

@@ -677,7 +677,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			// Reattaching is deferred to the work queue. isReattaching stops the same wrapper from
 			// being queued twice before it is replaced, since a new wrapper starts with the flag
 			// cleared.
-			ServiceLocator.WorkQueue.Enqueue(() =>
+			AppHost.WorkQueue.Enqueue(() =>
 			{
 				foreach (var entry in entries)
 				{
@@ -963,7 +963,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 		public IEditableCodeSenseProjectSettings GetEditableProjectSettings(bool forWriting)
 		{
-			IProjectInfo project = ServiceLocator.ProjectManager.GetProjectRegistry().FindProject(ProjectPath.FullPath);
+			IProjectInfo project = AppHost.ProjectManager.GetProjectRegistry().FindProject(ProjectPath.FullPath);
 			if (project == null)
 				throw new Exception("Could not find " + ProjectPath.ToString());
 
@@ -1187,7 +1187,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			// Per-file updates are applied only when no reattach is pending, because a reattach
 			// rebuilds the backend and would discard them.
 			if (updates.Count > 0 && PendingReattach == null)
-				ServiceLocator.WorkQueue.Enqueue(() => Backend.ApplyFileUpdates(updates));
+				AppHost.WorkQueue.Enqueue(() => Backend.ApplyFileUpdates(updates));
 
 			// The new profile becomes current even when a reattach is pending, so the next
 			// comparison starts from it and does not raise the same change twice.
@@ -1511,7 +1511,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 					if (needsEngineRefresh || args.ReparseOpenFiles)
 					{
-						ServiceLocator.BeginInvoke(() =>
+						AppHost.BeginInvoke(() =>
 						{
 							if (needsEngineRefresh)
 								owner._AssistDatabase.InnerService.RefreshEngine();

@@ -663,7 +663,7 @@ internal class AddToWatchCommand : CodeMapCommandBase
         {
             // With no real-time watch available the command accepts no node kinds, so it never
             // runs on any node.
-            if (ServiceLocator.Instance.GetRealtimeWatch().IsAvailable())
+            if (AppHost.Instance.GetRealtimeWatch().IsAvailable())
                 return new NodeKind[] { NodeKind.Data, NodeKind.Function };
             return new NodeKind[0];
         }
@@ -687,7 +687,7 @@ internal class AddToWatchCommand : CodeMapCommandBase
         if (!graph.Entities.TryGetValue(key, out entity))
             throw new Exception("Failed to retireve entity name");
 
-        ServiceLocator.Instance.GetRealtimeWatch().RequestToWatch(new RealtimeWatchRequest.ByClangID
+        AppHost.Instance.GetRealtimeWatch().RequestToWatch(new RealtimeWatchRequest.ByClangID
         {
             ClangGlobalID = entity.GlobalID,
             DemangledName = entity.GetDemangledName(),

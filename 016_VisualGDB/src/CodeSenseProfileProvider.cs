@@ -100,14 +100,14 @@ public partial class CodeSenseProfileProvider
                 useClang = true;
                 break;
             default:
-                useClang = ServiceLocator.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault;
+                useClang = AppHost.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault;
                 break;
         }
         if (!useClang)
         {
             // Even when Clang is off, a native profile is kept if the version value is below 14.
             // Native IntelliSense cannot handle custom MSBuild platforms there.
-            if (selection.Kind == ProfileKind.NativeProfile && ServiceLocator.o1.v_2() < 14)
+            if (selection.Kind == ProfileKind.NativeProfile && AppHost.o1.v_2() < 14)
             {
                 c.ReportLogLine(false, "Native VS IntelliSense only supports custom MSBuild platforms starting from VS2015. Using Clang IntelliSense for " + selection.Project.d1() + " instead.");
             }
@@ -179,7 +179,7 @@ public partial class CodeSenseProfileProvider
     {
         // The global option is checked first. The tests further down only look at the settings
         // file when this option is on.
-        if (!ServiceLocator.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
+        if (!AppHost.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
         {
             return null;
         }
@@ -213,7 +213,7 @@ public partial class CodeSenseProfileProvider
                         return null;
                     }
                 }
-                else if (!ServiceLocator.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
+                else if (!AppHost.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
                 {
                     return null;
                 }
@@ -226,7 +226,7 @@ public partial class CodeSenseProfileProvider
                     codeSenseProfile.DependenciesRelativeToProject[codeSenseProfile.DependenciesRelativeToProject.Length - 1] = Path.GetFileName(projectSettingsFileInfo.SettingsFile);
                 }
             }
-            else if (!ServiceLocator.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
+            else if (!AppHost.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
             {
                 return null;
             }
@@ -287,7 +287,7 @@ public partial class CodeSenseProfileProvider
             {
                 VisualGDBProjectSettings2 settings = ProjectFileHelper.d(this.settingsFile);
                 this.context = new ProjectBuildContext(settings, null, this.vsProject as IDELevelProjectInfoForPropertyEditing, false, null, default(c33), null);
-                IProjectInfo project = ServiceLocator.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
+                IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
                 this.buildSettingsAccessor = (project != null ? (object)project.h1() : null) as IBuildSettingsAccesor;
             }
         }
@@ -332,11 +332,11 @@ public partial class CodeSenseProfileProvider
             IProjectInfo project = null;
             if (addContext is DiscoveredHeaderDirectoryAddContext.CodingAssistance)
             {
-                project = ServiceLocator.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
+                project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
                 this.context.i1(directories, project.k_2(project.r_2(), true), addContext is DiscoveredHeaderDirectoryAddContext.BuildAndCodingAssistance);
                 this.context.i(project, (ConfigurationBase)null);
             }
-            ServiceLocator.o1.r_2().r1_2(project.y());
+            AppHost.o1.r_2().r1_2(project.y());
         }
 
         public IRemoteFileLocator TryCreateRemoteFileLocator()
@@ -344,7 +344,7 @@ public partial class CodeSenseProfileProvider
             try
             {
                 EnsureLoaded();
-                IProjectInfo project = ServiceLocator.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
+                IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
                 if (project == null)
                 {
                     throw new Exception("Could not find the project for " + this.settingsFile.ProjectFilePath);
@@ -443,7 +443,7 @@ public partial class CodeSenseProfileProvider
         public void ApplyConfigurationChanges(IEnumerable<SuggestedConfigurationChange> changes)
         {
             HashSet<FixableBuildErrors.FixAction> pendingActions = DataExtensions.ToHashSet<FixableBuildErrors.FixAction>(changes.OfType<ConfigurationChange>().Select(change => change.FixAction).Cast<FixableBuildErrors.FixAction>(), null);
-            IProjectInfo project = ServiceLocator.o1.r_2().g2_2(this.settingsFile.ProjectFilePath) ?? throw new Exception("Could not find the project object");
+            IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath) ?? throw new Exception("Could not find the project object");
             // Each action gets the pending set and may change it. The loop takes the first item
             // each time and stops when the set is empty.
             while (pendingActions.Count > 0)
@@ -485,7 +485,7 @@ public partial class CodeSenseProfileProvider
                     // the symbol.
                     if (projectHeaders == null)
                     {
-                        IProjectInfo project = ServiceLocator.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
+                        IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
                         string[] headerFiles = project?.l1(".h");
                         projectHeaders = headerFiles == null ? null : DataExtensions.ToHashSet2<string>(headerFiles.Select(file => TextUtilities.n(file)), StringComparer.InvariantCultureIgnoreCase);
                     }
@@ -508,7 +508,7 @@ public partial class CodeSenseProfileProvider
         {
             using (ProjectBuildContext context = new ProjectBuildContext(ProjectFileHelper.d(settingsFile), null, vsProject as IDELevelProjectInfoForPropertyEditing, false, null, default(c33), null))
             {
-                IProjectInfo project = ServiceLocator.o1.r_2().g2_2(settingsFile.ProjectFilePath);
+                IProjectInfo project = AppHost.o1.r_2().g2_2(settingsFile.ProjectFilePath);
                 if (project == null)
                 {
                     throw new Exception("Failed to locate the project object");
@@ -527,7 +527,7 @@ public partial class CodeSenseProfileProvider
 
         public string ProvideCodingAssistanceOnlyPCHFile(string sourceFile)
         {
-            IProjectInfo project = ServiceLocator.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
+            IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
             if (project == null)
             {
                 throw new Exception("Could not find " + this.settingsFile.ProjectFilePath);
@@ -547,7 +547,7 @@ public partial class CodeSenseProfileProvider
 
         public void EnableLightWeightReferenceAnalysis()
         {
-            IProjectInfo project = ServiceLocator.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
+            IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
             if (project == null)
             {
                 throw new Exception("Could not find " + this.settingsFile.ProjectFilePath);

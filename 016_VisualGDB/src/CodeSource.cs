@@ -67,7 +67,7 @@ internal class CodeSource : Source, BackendClient
             // The spans are validated and collected on a queued callback rather than inline;
             // matchSpans stays null until at least one valid span arrives, which is how
             // OnBraceMatchParsed tells that there is nothing to highlight.
-            ServiceLocator.o1.s_2().n(() => AddValidSpans(a));
+            AppHost.o1.s_2().n(() => AddValidSpans(a));
         }
 
         internal void SetTags(MemberInfo[] a)

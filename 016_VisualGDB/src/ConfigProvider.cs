@@ -317,7 +317,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 				// then blocks with no timeout.
 				if (mutex != null && !mutex.WaitOne(500))
 				{
-					ServiceLocator.g3(new Action(ReportWaiting));
+					AppHost.g3(new Action(ReportWaiting));
 					mutex.WaitOne();
 				}
 				try
@@ -398,7 +398,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 						// When special reporting is on and the project accepts the task itself,
 						// only the pane text is written. Otherwise the pane creates the task item
 						// from the location.
-						if (ServiceLocator.o1.w_2().Common.GUI.SpecialErrorReportingForRemoteFiles && project.AddErrorTask(message.info, priority))
+						if (AppHost.o1.w_2().Common.GUI.SpecialErrorReportingForRemoteFiles && project.AddErrorTask(message.info, priority))
 							pane.OutputString(message.text);
 						else
 						{
@@ -730,7 +730,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 				// BuildEnd with 0.
 				if (error != null && !(error is UserCancelException))
 				{
-					ServiceLocator.g3(new Action(() => pane.OutputStringThreadSafe(ErrorReporter.g(error).Message + "\r\n")));
+					AppHost.g3(new Action(() => pane.OutputStringThreadSafe(ErrorReporter.g(error).Message + "\r\n")));
 					if (error is ReviewPresetsException)
 					{
 						if (ErrorReporter.f1(error.Message + ".\r\nWould you like to review and configure the CMake presets for the current project?"))

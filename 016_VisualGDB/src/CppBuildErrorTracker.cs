@@ -69,7 +69,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 		f2.SetHost(this);
 		// The adorner reads its review preferences from this property; it must be set here, before
 		// any change session starts.
-		this.changesetAdorner.ReviewPreferences=((IDiagnostics)ServiceLocator.k1()).b<AIEngineVSHost.ChangeReviewPreferences>();
+		this.changesetAdorner.ReviewPreferences=((IDiagnostics)AppHost.k1()).b<AIEngineVSHost.ChangeReviewPreferences>();
 		this.cppService.ServiceWrapper.KeyPressRequested+=OnKeyPress;
 		vdb.ProjectLoadMonitor.b_2+=OnProjectLoadMonitorChanged;
 		vdb.ProjectLoadMonitor.l_2+=OnProjectLoadMonitorUpdated;
@@ -226,7 +226,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 	{
 		// The size limit and excluded symbols come from global settings, but skipping well-known
 		// files comes from the preferences passed in.
-		var s = ServiceLocator.o1.w_2();
+		var s = AppHost.o1.w_2();
 		// ExcludedSymbols is split on ';'. If it is null, IgnoredSymbolSpecifiers is null too.
 		return new CodeTrimmingSettings {SnippetSizeLimit = s.AI.CodeSizeLimitPerRequest,
 			IgnoredSymbolSpecifiers = s.AI.ExcludedSymbols?.Split(';'), IgnoreSymbolsFromSystemDirectories = ((IPreferencesSource<AIEditingPreferences>)ch).d_4().SkipWellKnownFiles

@@ -92,7 +92,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 var filter = dk3.o;
                 // The live watch command is enabled only when the entity kind passes the filter
                 // and the debugger service reports that it can add watches.
-                if (filter.q(entity.c) && ServiceLocator.o1.r_2().i2_2())
+                if (filter.q(entity.c) && AppHost.o1.r_2().i2_2())
                     return CommandEnabled;
                 return 0;
             case ExecCommandId.Walk_Disassembly_Here:
@@ -124,7 +124,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     // GetEntityReferencesForCommand throws rather than returning an empty array,
                     // so indexing [0] is reached only when there is at least one match.
                     entities = GetEntityReferencesForCommand(filePath);
-                    ServiceLocator.o1.r_2().m1_2(new RealtimeWatchRequest.ByClangID() { ClangGlobalID = entities[0].Entity.b, DemangledName = ec.b(entities[0].Entity) });
+                    AppHost.o1.r_2().m1_2(new RealtimeWatchRequest.ByClangID() { ClangGlobalID = entities[0].Entity.b, DemangledName = ec.b(entities[0].Entity) });
                     break;
                 case ExecCommandId.Go_To_Code_Explorer:
                     entities = GetEntityReferencesForCommand(filePath);
@@ -164,7 +164,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             EditorContext.f.k();
             EditorContext.f.w3(ActiveSnapshot, path, filePath.a_4(), EditorContext);
         }
-        (ServiceLocator.o1.r_2()?.r2() as r92)?.a?.Disassembly?.OnActiveDocumentLineChanged(path, caret);
+        (AppHost.o1.r_2()?.r2() as r92)?.a?.Disassembly?.OnActiveDocumentLineChanged(path, caret);
     }
 
     public NativeTokenInfo TokenizeLine(ITextBuffer2 parserOptions, string text)
@@ -196,7 +196,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             var rv = EditorContext.t5(filePath, cursor, how);
             // The pseudo-expression for the returned value is added only when the debugger says
             // one is available.
-            if (ServiceLocator.o1.r_2().g1_2())
+            if (AppHost.o1.r_2().g1_2())
                 rv.Add("[returned value]");
             return rv.ToArray();
         }

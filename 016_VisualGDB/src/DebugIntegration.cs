@@ -498,7 +498,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 		if (IsThisMainThread)
 			addIn.RealTimeWatchWindow.Post(RealTimeWatchActivationReason.VisualizeWatchCommandInvoked, toolControlCallback);
 		else
-			ServiceLocator.InvokeOnGuiThread<int>(delegate
+			AppHost.Invoke<int>(delegate
 			{
 				try
 				{
@@ -983,7 +983,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 
 	public void ShowXsctSession(XsctSessionInfo session, bool activate = false)
 	{
-		ServiceLocator.RunOnGuiThread(() =>
+		AppHost.Invoke(() =>
 		{
 			addIn.xsctSessionWindow.ActivateAndRun((ToolWindowHost<VisualGDB.GUI.Portable.ToolWindows.XSCTSessionToolControl.ControllerImpl> w) => { w.InnerControl.AttachSession(session); }, activate);
 		});
@@ -1244,7 +1244,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 			// The bar for the active frame is attached later on the UI thread. The Contains check
 			// skips it if the set was disposed in the meantime, and the ByFrame check skips it if
 			// the frame was bound by a window-shown event first.
-			ServiceLocator.RunOnGuiThread(() =>
+			AppHost.Invoke(() =>
 			{
 				var frame = tracker.ActiveWindowFrame;
 				if (frame != null)
@@ -1591,7 +1591,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 
 		public void Show3()
 		{
-			ServiceLocator.RunOnGuiThread(() => pane.ActivatePane());
+			AppHost.Invoke(() => pane.ActivatePane());
 		}
 
 		/// <summary>
@@ -1599,7 +1599,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 		/// </summary>
 		public void Dispose()
 		{
-			ServiceLocator.RunOnGuiThread(() => pane.RemoveScope(this));
+			AppHost.Invoke(() => pane.RemoveScope(this));
 		}
 
 		public void WriteLine(string text)
@@ -1620,7 +1620,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 		public BreakpointSuspender(AddIn addIn)
 		{
 			suspendedBreakpoints = new List<Breakpoint>();
-			ServiceLocator.RunOnGuiThread(() =>
+			AppHost.Invoke(() =>
 			{
 				if (disposed)
 					return;
@@ -1643,7 +1643,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 
 		public void Dispose()
 		{
-			ServiceLocator.RunOnGuiThread(RestoreBreakpoints);
+			AppHost.Invoke(RestoreBreakpoints);
 		}
 
 		private void RestoreBreakpoints()
@@ -1721,7 +1721,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 
 		public void Dispose()
 		{
-			ServiceLocator.RunOnGuiThread(Reconnect);
+			AppHost.Invoke(Reconnect);
 		}
 
 		private void Reconnect()
@@ -1747,11 +1747,11 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 			this.owner = owner;
 			uiShell = owner.package.GetService<SVsUIShell, IVsUIShell>();
 			shell = owner.package.GetService<SVsShell, IVsShell>();
-			if (ServiceLocator.GetGuiService() is Dravidor.GUI.WPF.GUIService guiService)
+			if (AppHost.GetGuiService() is Dravidor.GUI.WPF.GUIService guiService)
 				guiService.LocateMainApplicationWindow += OnLocateMainApplicationWindow;
-			ServiceLocator.GetGuiService().OutputDebugLine += Logger.Log2.OutputDebugLine;
-			ServiceLocator.GetGuiService().OutputExceptionLog += Logger.Log2.OutputException;
-			ServiceLocator.GetGuiService().TopLevelWindowChanged += OnTopLevelWindowChanged;
+			AppHost.GetGuiService().OutputDebugLine += Logger.Log2.OutputDebugLine;
+			AppHost.GetGuiService().OutputExceptionLog += Logger.Log2.OutputException;
+			AppHost.GetGuiService().TopLevelWindowChanged += OnTopLevelWindowChanged;
 		}
 
 		private bool IsShellModal()
@@ -1774,14 +1774,14 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 			{
 				if (!IsShellModal())
 				{
-					(ServiceLocator.GetGuiService() as Dravidor.GUI.WPF.GUIService)?.LogWindowRelatedLine("Modeless mode ON");
+					(AppHost.GetGuiService() as Dravidor.GUI.WPF.GUIService)?.LogWindowRelatedLine("Modeless mode ON");
 					uiShell.EnableModeless(0);
 					modelessDisabled = true;
 				}
 			}
 			else if (e.TopLevelWindow == null && modelessDisabled)
 			{
-				(ServiceLocator.GetGuiService() as Dravidor.GUI.WPF.GUIService)?.LogWindowRelatedLine("Modeless mode OFF");
+				(AppHost.GetGuiService() as Dravidor.GUI.WPF.GUIService)?.LogWindowRelatedLine("Modeless mode OFF");
 				RestoreModeless();
 			}
 		}

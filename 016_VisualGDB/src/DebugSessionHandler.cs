@@ -39,7 +39,7 @@ internal class DebugSessionHandler : IDebugSessionHandler
 		{
 			_addIn.ProfilingReportsWindow?.Activate(ProjectReportsActivationReason.ReportCreated, control => control.Controller.OnProfilingReportCreated(report));
 			if (openInEditor)
-				ServiceLocator.Host.GetDebugIntegration().OpenDocument(report.FullPath, -1, -1, OpenDocumentFlags.None);
+				AppHost.Host.GetDebugIntegration().OpenDocument(report.FullPath, -1, -1, OpenDocumentFlags.None);
 		}
 	}
 
@@ -80,14 +80,14 @@ internal class DebugSessionHandler : IDebugSessionHandler
 
 	private void AttachCallStack(CommandResult result, CommandContext context)
 	{
-		ServiceLocator.InvokeOnGuiThread(() => (ServiceLocator.Host.GetDebugIntegration()?.GetCallStackWindow() as DebugStackWindow)?.Control?.DebugStack?.AttachGDBSession(result));
+		AppHost.Invoke(() => (AppHost.Host.GetDebugIntegration()?.GetCallStackWindow() as DebugStackWindow)?.Control?.DebugStack?.AttachGDBSession(result));
 	}
 
 	public void HandleExceptionEvent(TraceSession activation)
 	{
 		try
 		{
-			ServiceLocator.InvokeOnGuiThread(() => _addIn.toolCommands?.Activate(activation));
+			AppHost.Invoke(() => _addIn.toolCommands?.Activate(activation));
 		}
 		catch
 		{

@@ -45,10 +45,10 @@ partial class AddIn
                 // There is no progress window here, so the reporter sink is built with a null
                 // reporter.
                 using (var updater = new FormattedLogLineBuildOperationStatus(new LogLineSinks.ReporterSink(null), LogLineFormat.Plain, null, null))
-                using (var sharedContext = new CommandArguments(settings, ServiceLocator.Instance.GetRuleDataCache(), options, updater, SharedContextPurpose.Deployment, ProjectSettingsBase.ContextFeatures.All))
+                using (var sharedContext = new CommandArguments(settings, AppHost.Instance.GetRuleDataCache(), options, updater, SharedContextPurpose.Deployment, ProjectSettingsBase.ContextFeatures.All))
                     sharedContext.DeployProjectRules();
                 // The confirmation appears only if every rule deployed without an exception.
-                ErrorReporter.ShowConfirmationOneTime("The project output(s) have been deployed.", ref ServiceLocator.Instance.GetSettings().Common.Other.ConfirmTargetDeployment);
+                ErrorReporter.ShowConfirmationOneTime("The project output(s) have been deployed.", ref AppHost.Instance.GetSettings().Common.Other.ConfirmTargetDeployment);
             }
             catch (Exception ex)
             {

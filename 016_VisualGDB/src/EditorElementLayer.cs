@@ -306,7 +306,7 @@ internal class EditorElementLayer : TextAdornmentHost
 
 	public IDisposable AddElement(FrameworkElement element, bool appendAtEnd)
 	{
-		ServiceLocator.c().Install(element);
+		AppHost.c().Install(element);
 		if (this.multiViewHost == null)
 		{
 			if (this.pendingElements == null)

@@ -249,7 +249,7 @@ partial class ExpressionProperty : ComHelperBase,
     {
         // Evaluation is already done when the property is built, so async evaluation only
         // schedules the completion event through the service locator.
-        ServiceLocator.h1<int>(RaiseCompletionEvent);
+        AppHost.h1<int>(RaiseCompletionEvent);
         return 0;
     }
 
@@ -313,7 +313,7 @@ partial class ExpressionProperty : ComHelperBase,
     {
         // Telemetry is sent on about one call in five (Next(5) == 3), or whenever the service
         // locator's condition holds.
-        if (RandomSource.a.Next(5) == 3 || ServiceLocator.o1.q1())
+        if (RandomSource.a.Next(5) == 3 || AppHost.o1.q1())
             Tracer.c(TelemetryEvents.q);
 
         // An integral value is taken directly as the address.
@@ -471,8 +471,8 @@ partial class ExpressionProperty : ComHelperBase,
 
     static ValueFormattingOptions GetFormattingOptions(uint radix)
     {
-        return new ValueFormattingOptions((int)radix, ServiceLocator.o1.w_2().Common.Debug.Unescape8BitChars, ServiceLocator.o1.w_2().Common.Debug.ShowHexAndDecValues,
-            ServiceLocator.o1.w_2().Common.Debug.ValueGroupSeparator);
+        return new ValueFormattingOptions((int)radix, AppHost.o1.w_2().Common.Debug.Unescape8BitChars, AppHost.o1.w_2().Common.Debug.ShowHexAndDecValues,
+            AppHost.o1.w_2().Common.Debug.ValueGroupSeparator);
     }
 
     public int GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS fields, uint radix, uint timeout, IDebugReference2[] args, uint argCount, DEBUG_PROPERTY_INFO[] info)
@@ -724,7 +724,7 @@ partial class ExpressionProperty : ComHelperBase,
 
         // After a successful write the service locator is notified, so other views can refresh.
         // The plain SetValueAsString does not do this.
-        ServiceLocator.o1?.k_2()?.s();
+        AppHost.o1?.k_2()?.s();
 
         return 0;
     }

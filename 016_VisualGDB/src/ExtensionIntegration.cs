@@ -106,12 +106,12 @@ class TextBufferEditor : ParseContext, ITextEditor, ILineSource, IPositionProvid
     {
         // Text reads are marshalled to the UI thread, so this may be called from a background
         // parser.
-        return ServiceLocator.Instance.GetUiThread().ExecuteOnUiThread(() => VsTextExtensions.GetText(textLines, range, includeTrailingNewlines));
+        return AppHost.Instance.GetUiThread().ExecuteOnUiThread(() => VsTextExtensions.GetText(textLines, range, includeTrailingNewlines));
     }
 
     public TokenSpan GetTokenInfo(SourceCoordinates pos)
     {
-        return ServiceLocator.Instance.GetUiThread().ExecuteOnUiThread(() =>
+        return AppHost.Instance.GetUiThread().ExecuteOnUiThread(() =>
         {
             // Without a code source there is no tokenizer, so a token of kind 0 spanning nothing
             // at the offset is returned.

@@ -541,7 +541,7 @@ class EditableDocument : DocumentHandle, IDisposable
 				this.tracker = tracker;
 			}
 
-			public IInvoker Invoker => ServiceLocator.GetGdbHost().Invoker;
+			public IInvoker Invoker => AppHost.GetGdbHost().Invoker;
 
 			public bool? AskUser(string question)
 			{

@@ -160,7 +160,7 @@ internal class FontColorCacheResetter
 				}
 			}
 
-			RegistryKey key = ServiceLocator.OpenSettingsKey(true);
+			RegistryKey key = AppHost.OpenSettingsKey(true);
 			if (lastHost != null && key != null)
 			{
 				try

@@ -45,7 +45,7 @@ partial class AddIn
                 // no longer be used.
                 string name = prj.FullName;
                 var wnd = new VisualGDB.Common_GUI.WPF.ProjectPropertiesWindow3(addIn.GetProject(prj, true), pageTypeToSelect);
-                ServiceLocator.ShowDialog(wnd);
+                AppHost.ShowDialog(wnd);
                 // Cached session and language service settings are dropped only if the user tried
                 // to save, so later sessions read the new settings.
                 if (wnd.SaveAttempted)

@@ -6,7 +6,7 @@ using System.Windows.Interop;
 
 public abstract class SettingsOptionsPageBase : OptionsDialogPage
 {
-    protected override CppProjectEngine.Interfaces.IReflectableSettings SettingsProvider => ServiceLocator.GlobalComponent.GetSettings();
+    protected override CppProjectEngine.Interfaces.IReflectableSettings SettingsProvider => AppHost.GlobalComponent.GetSettings();
 }
 
 public abstract class CppLanguageServiceOptionsPageBase : OptionsDialogPage
@@ -19,7 +19,7 @@ public abstract class CppLanguageServiceOptionsPageBase : OptionsDialogPage
     {
         get
         {
-            ServiceLocator.GlobalComponent.GetIde()?.EnsureLanguageServiceLoaded();
+            AppHost.GlobalComponent.GetIde()?.EnsureLanguageServiceLoaded();
             if (CppLanguageService.CppLanguageServiceObject.ActiveService == null)
                 throw new Exception("CppLanguageService not active");
             return CppLanguageService.CppLanguageServiceObject.ActiveService.Settings;

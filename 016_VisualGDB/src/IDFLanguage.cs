@@ -34,7 +34,7 @@ class PioTokenizer : ITokenizer
         {
             try
             {
-                string[] userTypes = ServiceLocator.Instance.GetLanguagePackage()?.GetCompletionService()?.InnerService?.GetUserTypes();
+                string[] userTypes = AppHost.Instance.GetLanguagePackage()?.GetCompletionService()?.InnerService?.GetUserTypes();
                 if (userTypes != null)
                     customScanner = new LineScanner(userTypes, false);
             }

@@ -56,13 +56,13 @@ partial class AddIn
                     ArduinoProject.FillMissingTerminalPortSettings(ref terminal, settings, false);
                 }
 
-                ServiceLocator.Instance.RunWithProgress<int>(reporter =>
+                AppHost.Instance.RunWithProgress<int>(reporter =>
                 {
                     // Passing -1 for both values shows indeterminate progress, since programming
                     // has no known step count.
                     reporter.ReportTaskProgress(-1, -1, null);
                     using (var updater = new FormattedLogLineBuildOperationStatus(new LogLineSinks.ReporterSink(reporter), LogLineFormat.Plain, null, null))
-                    using (var sharedContext = new CommandArguments(settings, ServiceLocator.Instance.GetRuleDataCache(), options, updater, SharedContextPurpose.Programming, ProjectSettingsBase.ContextFeatures.All))
+                    using (var sharedContext = new CommandArguments(settings, AppHost.Instance.GetRuleDataCache(), options, updater, SharedContextPurpose.Programming, ProjectSettingsBase.ContextFeatures.All))
                     {
                         var logger = new ProgrammingLogCollector();
 
@@ -86,7 +86,7 @@ partial class AddIn
                     }
                     return 0;
                 }, "Programming target memory", default(ProgressWindowOptions), new[] { "Programming memory" });
-                ErrorReporter.ShowConfirmationOneTime("The device has been programmed successfully.", ref ServiceLocator.Instance.GetSettings().Embedded.Other.ConfirmMemoryProgramming);
+                ErrorReporter.ShowConfirmationOneTime("The device has been programmed successfully.", ref AppHost.Instance.GetSettings().Embedded.Other.ConfirmMemoryProgramming);
             }
             catch (EmbeddedDebugEngine.ConfigurationException ex)
             {
@@ -100,13 +100,13 @@ partial class AddIn
                 if(!(dbgEx is OperationCanceledException))
                 {
                     terminal = null;
-                    ServiceLocator.ShowDialog(new DebuggingFailedWindow(dbgEx, mgr));
+                    AppHost.ShowDialog(new DebuggingFailedWindow(dbgEx, mgr));
                 }
             }
             // The terminal opens only after programming succeeds or is cancelled; configuration
             // errors also leave it set.
             if (terminal != null)
-                try { ServiceLocator.Instance.GetTerminalManager().ShowOrCreateTerminal(terminal, settings, options?.ProjectInfo?.RawTerminalResetSequence, null); }
+                try { AppHost.Instance.GetTerminalManager().ShowOrCreateTerminal(terminal, settings, options?.ProjectInfo?.RawTerminalResetSequence, null); }
                 catch (Exception e) { ErrorReporter.ReportExceptionToUser(e); }
         }
     }

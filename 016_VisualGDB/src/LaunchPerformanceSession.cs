@@ -82,14 +82,14 @@ partial class AddIn
 
                             // A cancelled or closed dialog leaves newSettings null and ends the
                             // command without launching anything.
-                            if (ServiceLocator.ShowDialog(wnd) != true)
+                            if (AppHost.ShowDialog(wnd) != true)
                                 return;
                             newSettings = wnd.Controller.Settings;
                         }
                         else if (ctx.GetSetup<LinuxToolchainSetup>() != null)
                         {
                             var wnd = new NewLinuxProfilingSessionWindow(ProfilingHelpers.UploadExtraSamplesIfNeeded(iprj, false) ?? new LanlaLixSettings());
-                            if (ServiceLocator.ShowDialog(wnd) != true)
+                            if (AppHost.ShowDialog(wnd) != true)
                                 return;
                             newSettings = wnd.Controller.Settings;
                         }

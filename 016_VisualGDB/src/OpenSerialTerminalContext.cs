@@ -39,7 +39,7 @@ partial class AddIn
                         else
                             associated = null;
                     }
-                    ServiceLocator.Instance.GetTerminalManager().ShowOrCreateTerminal(mode, associated, null, null);
+                    AppHost.Instance.GetTerminalManager().ShowOrCreateTerminal(mode, associated, null, null);
                 }
             }
             catch (Exception ex)

@@ -86,7 +86,7 @@ public partial class ProjectAutomation : EnvDTE.Project, ISupportVSProperties
 	/// The configuration manager is built on the main thread, since it comes from the shell's
 	/// extensibility service.
 	/// </summary>
-	public ConfigurationManager ConfigurationManager => ServiceLocator.RunOnMainThread<ConfigurationManager>(GetConfigManager);
+	public ConfigurationManager ConfigurationManager => AppHost.Invoke<ConfigurationManager>(GetConfigManager);
 	public Globals Globals => null;
 	public ProjectItem ParentProjectItem => null;
 	public CodeModel CodeModel => null;

@@ -88,7 +88,7 @@ internal class ProjectContextTracker : IDisposable
                 }
 
                 // The alias table changed since the context was built, so the context is rebuilt.
-                if (lastAliasUpdateTime != ServiceLocator.Instance.GetGDBAliasManager().Aliases.GetTimestamp())
+                if (lastAliasUpdateTime != AppHost.Instance.GetGDBAliasManager().Aliases.GetTimestamp())
                     cachedContext = null;
             }
 
@@ -104,7 +104,7 @@ internal class ProjectContextTracker : IDisposable
                     projectInfo = tracker._Controller.GetProjectInfo(dteProject, true);
 
                 // Remembers which alias table version this context was built against.
-                lastAliasUpdateTime = ServiceLocator.Instance.GetGDBAliasManager().Aliases.GetTimestamp();
+                lastAliasUpdateTime = AppHost.Instance.GetGDBAliasManager().Aliases.GetTimestamp();
                 cachedContext = new ProjectBuildContext(settings, null,
                     ide ?? LaunchSettingsFactory.ComputeIDEInfo(projectInfo, true),
                     true, null, BuildContextFlags.None, null);
@@ -307,7 +307,7 @@ internal class ProjectContextTracker : IDisposable
         public void OpenEnvironmentSetEditor()
         {
             SaveSettings(TerminalProjectSaveFlags.SkipSavingFiles);
-            ServiceLocator.Instance.GetProjectPropertiesController().OpenProjectProperties(Settings.SavedFileName, true, typeof(SmartTerminalSettingsPage.Stub));
+            AppHost.Instance.GetProjectPropertiesController().OpenProjectProperties(Settings.SavedFileName, true, typeof(SmartTerminalSettingsPage.Stub));
         }
 
         public override void SaveSettings(TerminalProjectSaveFlags saveFlags)

@@ -163,7 +163,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
                             // The user may go on with a rename that source control rejected.
                             // Choosing to ignore further errors is saved in the settings, so later
                             // rejections skip the prompt.
-                            if (!ServiceLocator.o1.w_2().Common.Other.IgnoreSourceControlRenamingErrors)
+                            if (!AppHost.o1.w_2().Common.Other.IgnoreSourceControlRenamingErrors)
                             {
                                 var ignoreFurtherErrors = false;
                                 if (!ErrorReporter.b("Visual Studio's Source Control logic rejected renaming of " + Path.GetFileName(request.a()) + ". Do you want to proceed renaming it anyway?", "Ignore further source control errors", ref ignoreFurtherErrors, CommonMessageBoxImageType.Warning))
@@ -171,8 +171,8 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
                                 if (ignoreFurtherErrors)
                                 {
-                                    ServiceLocator.o1.w_2().Common.Other.IgnoreSourceControlRenamingErrors = true;
-                                    ServiceLocator.o1.w_2().Save();
+                                    AppHost.o1.w_2().Common.Other.IgnoreSourceControlRenamingErrors = true;
+                                    AppHost.o1.w_2().Save();
                                 }
                             }
                         }
@@ -567,7 +567,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     public override IRemoteFileAccessManager RemoteFileAccessManager => j2.t2();
 
-    public string SolutionFilePath => ServiceLocator.q(GetSolutionFilePath);
+    public string SolutionFilePath => AppHost.q(GetSolutionFilePath);
 
     int IPersistFileFormat.IsDirty(out int pfIsDirty)
     {
@@ -707,7 +707,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
         // A remote file is downloaded to the path in r2.a and read from there. r2 is disposed
         // after the read.
-        using (ServiceLocator.r2 r2 = ServiceLocator.m1())
+        using (AppHost.r2 r2 = AppHost.m1())
         {
             RemoteFileAccessManager.i(document.d, r2.a);
             return File.ReadAllText(r2.a);

@@ -59,7 +59,7 @@ internal class ProjectSettingsEditorPane : DocumentDataPane
 			return;
 		
 		control?.Model?.t(false, null, fileName, null);
-		ServiceLocator.o1.r_2().r1_2(projectInfo.y());
+		AppHost.o1.r_2().r1_2(projectInfo.y());
 	}
 	
 	public override int Save(string fileName, int remember, uint format) { SaveSettings(fileName); return 0; }

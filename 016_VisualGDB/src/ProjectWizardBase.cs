@@ -150,7 +150,7 @@ public class ProjectWizardBase : IWizardContext
         /// Read once when the host is created, unlike GUIService which is looked up on every
         /// access.
         /// </summary>
-        private readonly IServiceRegistry preferences = ServiceLocator.GetPreferences();
+        private readonly IServiceRegistry preferences = AppHost.GetPreferences();
 
         public WizardHost(ProjectWizardBase wizard)
         {
@@ -159,7 +159,7 @@ public class ProjectWizardBase : IWizardContext
 
         public PortableGUIService GUIService
         {
-            get { return ServiceLocator.GetGUIService(); }
+            get { return AppHost.GetGUIService(); }
         }
 
         public IServiceRegistry Preferences
@@ -172,7 +172,7 @@ public class ProjectWizardBase : IWizardContext
             // Only the global package component is served; any other type yields default, which is
             // null for reference types.
             if (typeof(TComponent) == typeof(GlobalPackageComponent))
-                return (TComponent)(object)ServiceLocator.GlobalComponent;
+                return (TComponent)(object)AppHost.GlobalComponent;
             return default(TComponent);
         }
 
@@ -182,7 +182,7 @@ public class ProjectWizardBase : IWizardContext
             string pathToOpen = fileToOpen.FullPath;
             // An unset DocumentPath gives a null FullPath, so no document is opened.
             if (pathToOpen != null)
-                ServiceLocator.GlobalComponent.GetIde().OpenDocument(pathToOpen, -1, -1, OpenDocumentFlags.None);
+                AppHost.GlobalComponent.GetIde().OpenDocument(pathToOpen, -1, -1, OpenDocumentFlags.None);
         }
     }
 }
@@ -280,7 +280,7 @@ public class DteWizard<_WizardClass> : ProjectWizardBase, IDTWizard, IWizardCont
 
             addIn.RefreshState();
             ClearSaveAsRequirement();
-            if (ServiceLocator.GlobalComponent.HasPendingErrorReports())
+            if (AppHost.GlobalComponent.HasPendingErrorReports())
                 ErrorReporter.ShowPendingReports();
 
             retval = wizardResult.wizardResultSuccess;

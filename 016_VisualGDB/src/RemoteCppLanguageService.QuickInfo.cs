@@ -45,7 +45,7 @@ class QuickInfoSource : IQuickInfoSource
 
 		var triggerPoint = session.GetTriggerPoint(_subjectBuffer.CurrentSnapshot).Value;
 
-		if (ServiceLocator.Instance.GetGeneralSettings()?.IsAggressiveParsingDisabled() ?? false)
+		if (AppHost.Instance.GetGeneralSettings()?.IsAggressiveParsingDisabled() ?? false)
 			return;
 
 		// Second pass: the reopened session consumes the finished content once, and clearing the

@@ -75,7 +75,7 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 		{
 		}
 
-		RegistryKey key = ServiceLocator.OpenSettingsKey(true);
+		RegistryKey key = AppHost.OpenSettingsKey(true);
 		if (key != null)
 		{
 			object guiTesting = key.GetValue("EnableGUITesting");
@@ -89,7 +89,7 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 			if (ExceptionDumpDir != null)
 			{
 				AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
-				ServiceLocator.GetGuiService().MessageBoxes.ExceptionReportHook += OnExceptionReported;
+				AppHost.GetGuiService().MessageBoxes.ExceptionReportHook += OnExceptionReported;
 			}
 		}
 	}
@@ -98,7 +98,7 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 	{
 		try
 		{
-			string directory = Path.Combine(ServiceLocator.GetUserDataDirectory(), "InvalidGUIThreadTraces");
+			string directory = Path.Combine(AppHost.GetUserDataDirectory(), "InvalidGUIThreadTraces");
 			Directory.CreateDirectory(directory);
 			string fileName = Path.Combine(directory, DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".txt");
 			StringWriter writer = new StringWriter();
@@ -216,7 +216,7 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 					if (!scope.Acquired)
 						return null;
 
-					RegistryKey key = ServiceLocator.OpenSettingsKey(true);
+					RegistryKey key = AppHost.OpenSettingsKey(true);
 					Logger.Instance.WriteLine("Initializing " + PortableGUIService.ProductVersionString);
 
 					object trackStack = key?.GetValue("TrackInitializationStack");
@@ -241,7 +241,7 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 
 					_addIn.OnCommandsReady();
 					_package.CommandManager.RefreshCommands();
-					ServiceLocator.OnAddInCreated();
+					AppHost.OnAddInCreated();
 					// Timers start only after initialization succeeds.
 					Timers.Start();
 				}
@@ -286,12 +286,12 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 		if (CurrentBackend?.GetProgressHost()?.RunItemizedOperation(reporter => result = operation(reporter), description, options.Mode, arguments) ?? false)
 			return result;
 
-		return ServiceLocator.InvokeWithResult(() => ItemizedOperationRunner.Run(ServiceLocator.GetGuiService(), operation, description, options, arguments));
+		return AppHost.InvokeWithResult(() => ItemizedOperationRunner.Run(AppHost.GetGuiService(), operation, description, options, arguments));
 	}
 
 	public void RunOnGuiThread(string message)
 	{
-		ServiceLocator.PostToGuiThread(() => ErrorReporter.Report(message));
+		AppHost.PostToGuiThread(() => ErrorReporter.Report(message));
 	}
 
 	public bool TryDeferAction(Action action)
@@ -321,7 +321,7 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 
 	public string GetConfigPath()
 	{
-		return ServiceLocator.GetConfigDirectory();
+		return AppHost.GetConfigDirectory();
 	}
 
 	public DebugEventHub EventHub

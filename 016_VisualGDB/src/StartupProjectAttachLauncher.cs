@@ -51,10 +51,10 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
         {
             // Any setting other than No (Yes or Ask) tries the startup project; any failure below
             // is logged and falls through to the default settings.
-            if (ServiceLocator.Instance.GlobalSettings.Common.Debug.UseProjectSettingsWhenAttaching != VisualGDBSettings.YesNoAsk.No)
+            if (AppHost.Instance.GlobalSettings.Common.Debug.UseProjectSettingsWhenAttaching != VisualGDBSettings.YesNoAsk.No)
             {
                 Logger.Log3.Info("Checking if we can reuse startup project settings while attaching...");
-                DebugSessionBase solution = ServiceLocator.Instance.Solution;
+                DebugSessionBase solution = AppHost.Instance.Solution;
                 IProjectInfo linuxProject = solution.QueryProjectInfo(solution.GetStartupProjectPath());
                 if (linuxProject == null)
                     throw new Exception($"Could not find startup project: {solution.GetStartupProjectPath()}");
@@ -68,10 +68,10 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
                 var debugParameters = debugSettings.LaunchGDBSettings;
                 // Reuse only happens when the project's deployment host, or its effective build
                 // host if none is set, names the same host as the attach action's remote host.
-                if ((linuxProjectSettings.DeploymentHost ?? ServiceLocator.Instance.HostManager.GetEffectiveHostSettings(linuxProjectSettings.BuildHost, true))?.HostName == ((CustomActionWithSingleHost)m_RDP.Action).RemoteHost.HostName)
+                if ((linuxProjectSettings.DeploymentHost ?? AppHost.Instance.HostManager.GetEffectiveHostSettings(linuxProjectSettings.BuildHost, true))?.HostName == ((CustomActionWithSingleHost)m_RDP.Action).RemoteHost.HostName)
                 {
                     bool reuse = false;
-                    switch (ServiceLocator.Instance.GlobalSettings.Common.Debug.UseProjectSettingsWhenAttaching)
+                    switch (AppHost.Instance.GlobalSettings.Common.Debug.UseProjectSettingsWhenAttaching)
                     {
                         case VisualGDBSettings.YesNoAsk.Yes:
                             reuse = true;
@@ -80,12 +80,12 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
                         // Yes or No.
                         case VisualGDBSettings.YesNoAsk.Ask:
                             bool dontAskAgain = false;
-                            reuse = AdvancedMessageBox.Show(ServiceLocator.GetPackage(), $"Do you want to inherit path mappings and other settings from {Path.GetFileNameWithoutExtension(linuxProject.ProjectFileName)}?", "VisualGDB", CommonMessageBoxImageType.Question, 
+                            reuse = AdvancedMessageBox.Show(AppHost.GetPackage(), $"Do you want to inherit path mappings and other settings from {Path.GetFileNameWithoutExtension(linuxProject.ProjectFileName)}?", "VisualGDB", CommonMessageBoxImageType.Question, 
                                 "Do not show this message again", ref dontAskAgain, CommonDialogResult.Yes, CommonDialogResult.No) == CommonDialogResult.Yes;
                             if (dontAskAgain)
                             {
-                                ServiceLocator.Instance.GlobalSettings.Common.Debug.UseProjectSettingsWhenAttaching = reuse ? VisualGDBSettings.YesNoAsk.Yes : VisualGDBSettings.YesNoAsk.No;
-                                ServiceLocator.Instance.GlobalSettings.Save();
+                                AppHost.Instance.GlobalSettings.Common.Debug.UseProjectSettingsWhenAttaching = reuse ? VisualGDBSettings.YesNoAsk.Yes : VisualGDBSettings.YesNoAsk.No;
+                                AppHost.Instance.GlobalSettings.Save();
                             }
                             break;
                     }

@@ -21,7 +21,7 @@ partial class TestHostSession : DebugHostBase, ITestHost
         {
             // With sendTestEXE set, the main executable path goes to the test host as a
             // NUL-terminated ASCII string over the pipe named by its process ID.
-            m_Pipe = ServiceLocator.ConnectToNamedPipeServer(process.Id);
+            m_Pipe = AppHost.ConnectToNamedPipeServer(process.Id);
             m_Pipe?.Write(0, Encoding.ASCII.GetBytes(mainEXE + "\0"), 0, -1);
         }
     }
@@ -109,7 +109,7 @@ partial class TestHostSession : DebugHostBase, ITestHost
             }
             catch (Exception ex)
             {
-                ServiceLocator.GUIInvoke(() =>
+                AppHost.Invoke(() =>
                 {
                     try
                     {
@@ -132,7 +132,7 @@ partial class TestHostSession : DebugHostBase, ITestHost
                 EventToWaitFor.Set();
             }
 
-            ServiceLocator.GUIInvoke(() => SnapTestProcess());
+            AppHost.Invoke(() => SnapTestProcess());
         }
 
         public void Release(TestHostSession targetProcess)
@@ -190,7 +190,7 @@ partial class TestHostSession : DebugHostBase, ITestHost
         }
     }
 
-    private int TestProcessSetupTimeout => ServiceLocator.Instance.GlobalSettings.Common.Test.TestProcessSetupTimeout;
+    private int TestProcessSetupTimeout => AppHost.Instance.GlobalSettings.Common.Test.TestProcessSetupTimeout;
 
     public void BeginSession(ISessionCallback callback)
     {
@@ -205,7 +205,7 @@ partial class TestHostSession : DebugHostBase, ITestHost
 
         // Waits up to the configured timeout off the GUI thread; the completer then reports either
         // the session or the error.
-        ServiceLocator.GetPackage().Invoker.RunBackgroundTaskWithInvokedCompleter<TestHostInfo>(ctx => 
+        AppHost.GetPackage().Invoker.RunBackgroundTaskWithInvokedCompleter<TestHostInfo>(ctx => 
         WaitForTestInfo(TestProcessSetupTimeout), (ctx, obj, ex) =>
         {
             if (ex != null)

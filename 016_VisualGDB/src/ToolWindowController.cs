@@ -147,7 +147,7 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
         if (control == null)
             return;
 
-        ServiceLocator.InvokeOnMainThread(() => { updater(control); return 0; });
+        AppHost.Invoke(() => { updater(control); return 0; });
     }
 
     void SetCommandEnabled(object val)

@@ -44,11 +44,11 @@ public class VcProjectFactory : xo3
 		bool flag = false;
 		if (options != null)
 		{
-			text = Path.Combine(Path.GetDirectoryName(ServiceLocator.q1()), string.Format("ProjectTemplates\\vs{0}.vcxproj", ServiceLocator.o1.v_2()));
+			text = Path.Combine(Path.GetDirectoryName(AppHost.q1()), string.Format("ProjectTemplates\\vs{0}.vcxproj", AppHost.o1.v_2()));
 		}
 		else
 		{
-			string text2 = Path.Combine(Path.GetDirectoryName(ServiceLocator.q1()), string.Format("ProjectTemplates\\vs{0}-NMake.vcxproj", ServiceLocator.o1.v_2()));
+			string text2 = Path.Combine(Path.GetDirectoryName(AppHost.q1()), string.Format("ProjectTemplates\\vs{0}-NMake.vcxproj", AppHost.o1.v_2()));
 			if (File.Exists(text2))
 			{
 				text = text2;

@@ -479,9 +479,9 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
 
     private void OnStartupCommand(object sender, EventArgs e)
     {
-        // Raising CommandsChanged is deferred through ServiceLocator.v3 rather than run inline in
+        // Raising CommandsChanged is deferred through AppHost.v3 rather than run inline in
         // the command handler.
-        ServiceLocator.v3(RaiseCommandsChanged);
+        AppHost.v3(RaiseCommandsChanged);
     }
 
     private void RaiseCommandsChanged()

@@ -38,12 +38,12 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 
 	public string ProductVersion
 	{
-		get { return ServiceLocator.GetProductVersion(); }
+		get { return AppHost.GetProductVersion(); }
 	}
 
 	public IInvoker Configuration
 	{
-		get { return ServiceLocator.Current.GetInvoker(); }
+		get { return AppHost.Current.GetInvoker(); }
 	}
 
 	public DocumentSourceBase Documents
@@ -58,12 +58,12 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 
 	public IDiagnostics Diagnostics
 	{
-		get { return ServiceLocator.GetDiagnostics(); }
+		get { return AppHost.GetDiagnostics(); }
 	}
 
 	public IServiceRegistry Services
 	{
-		get { return ServiceLocator.GetServiceRegistry(); }
+		get { return AppHost.GetServiceRegistry(); }
 	}
 
 	public IDebugEngine PortableDebugger
@@ -83,7 +83,7 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 		public SolutionPathInfo SolutionPath
 		{
 			// DTE is read through the main thread, so this getter can be called from any thread.
-			get { return ServiceLocator.InvokeOnMainThread<SolutionPathInfo>(GetSolutionPath); }
+			get { return AppHost.Invoke<SolutionPathInfo>(GetSolutionPath); }
 		}
 
 		public event ObservableEventHandler<ISolutionInfo, SolutionChangedArgs> SolutionChanged;

@@ -113,7 +113,7 @@ public class VisualGDBTestContainerDiscoverer : ITestContainerDiscoverer
 			try
 			{
 				var timer = DateTime.Now;
-				foreach (var project in ServiceLocator.o1.r_2().m_2().s(true))
+				foreach (var project in AppHost.o1.r_2().m_2().s(true))
 				{
 					var testSetSearchDirs = project.l1("").EnsureNotNull().Where(x => File.Exists(x)).ToArray();
 					try

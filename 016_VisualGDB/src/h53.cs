@@ -319,7 +319,7 @@ public class LazyControlToolWindow<_ControlClass> : ControlToolWindowBase<_Contr
 		var fe = window as FrameworkElement;
 		if (fe != null)
 		{
-			ServiceLocator.GetUiManager().Install(fe);
+			AppHost.GetUiManager().Install(fe);
 			return fe;
 		}
 
@@ -345,7 +345,7 @@ public class LazyControlToolWindow<_ControlClass> : ControlToolWindowBase<_Contr
 			{
 				// Failures while applying the style are ignored, so a missing theme leaves default
 				// visuals rather than breaking window creation.
-				var style = ServiceLocator.Environment.GetHost()?.TryGetSDKVisualStyle();
+				var style = AppHost.Environment.GetHost()?.TryGetSDKVisualStyle();
 				if (style != null)
 					fw.ApplyVisualSettings(style);
 			}

@@ -145,7 +145,7 @@ namespace CppLanguageService
 			// created beforehand so the reporter can write there.
 			if (Settings.Other.SuggestUploadingCrashDumps)
 			{
-				var appFolder = Path.Combine(ServiceLocator.GetApplicationSettingsFolder(), "CppEngineDumps");
+				var appFolder = Path.Combine(AppHost.GetApplicationSettingsFolder(), "CppEngineDumps");
 				Directory.CreateDirectory(appFolder);
 
 				var exe = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "EngineCrashReporter.exe");
@@ -174,11 +174,11 @@ namespace CppLanguageService
 
 			_UIThread = Thread.CurrentThread;
 			_InnerHost = new InnerHostImpl(this, features);
-			InnerService = new CppEngineService(InnerHost, globalLog, ServiceLocator.GetGuiHost(), null);
+			InnerService = new CppEngineService(InnerHost, globalLog, AppHost.GetGuiHost(), null);
 			InnerService.SetLogPrefix("[Clang IntelliSense] ");
 			DebugLogger = InnerService.LogManager.Get(EngineLogManager.Component.Editor);
 			if (InnerService.Settings.CodeJumps.ShowOnlineDocumentationLinks)
-				InnerService.AddDocumentationLocator(new DocumentationLocator("https://symbols.example/hwsupport/symdoc?ver=6.2.0.1", Path.Combine(ServiceLocator.GetApplicationSettingsFolder(), "DocumentedSymbols.xml")));
+				InnerService.AddDocumentationLocator(new DocumentationLocator("https://symbols.example/hwsupport/symdoc?ver=6.2.0.1", Path.Combine(AppHost.GetApplicationSettingsFolder(), "DocumentedSymbols.xml")));
 
 			InnerService.ConfigureCrashDumpReporting(ProjectService_ConfigureCrashDumpReporting);
 
@@ -801,7 +801,7 @@ namespace CppLanguageService
 						Directory.CreateDirectory(Path.GetDirectoryName(_CompressedCatalogFileName));
 						try
 						{
-							ServiceLocator.SafeWebClient client = ServiceLocator.CreateWebClient();
+							AppHost.SafeWebClient client = AppHost.CreateWebClient();
 							// The If-Modified-Since header is sent only when a non-empty cached
 							// file exists; an empty or absent file forces a full download.
 							if (lwt != DateTime.MinValue && new FileInfo(_CompressedCatalogFileName).Length > 0)
@@ -871,7 +871,7 @@ namespace CppLanguageService
 		private class SuggestionPresenterFactory : CustomPresenterFactory
 		{
 			CppLanguageServiceObject _Service;
-			private readonly ResourceDictionary _CppProjectGUIStyles = ServiceLocator.LoadStyleDictionary();
+			private readonly ResourceDictionary _CppProjectGUIStyles = AppHost.LoadStyleDictionary();
 
 			public bool IsEnabled => _Service.EffectiveSuggestionListGUI == CppLanguageServiceSettings.SuggestionListGUIType.Native;
 
@@ -946,7 +946,7 @@ namespace CppLanguageService
 			return InnerService.GetKnownCodeAnalyzerSettings(proj.Project);
 		}
 
-		public readonly IClangFormatSettingsSynchronizer ClangFormatSettingsSynchronizer = new ClangFormatSettingsSynchronizer(ServiceLocator.GetApplicationSettingsFolder() + "\\.clang-format");
+		public readonly IClangFormatSettingsSynchronizer ClangFormatSettingsSynchronizer = new ClangFormatSettingsSynchronizer(AppHost.GetApplicationSettingsFolder() + "\\.clang-format");
 
 		public bool IsMainClangFormatSettingsFile(string path)
 		{
@@ -965,7 +965,7 @@ namespace CppLanguageService
 
 		public void DisplayFlags(string[] flags)
 		{
-			ServiceLocator.ShowDialog(new CFLAGSInspectionWindow(flags));
+			AppHost.ShowDialog(new CFLAGSInspectionWindow(flags));
 		}
 
 		public bool ShowCodeExplorerAutomatically
@@ -993,7 +993,7 @@ namespace CppLanguageService
 		{
 			private readonly CppLanguageServiceObject _Service;
 			private ThemeMapping? _Theme;
-			public object ControlStyleDictionary { get; } = ServiceLocator.LoadStyleDictionary();
+			public object ControlStyleDictionary { get; } = AppHost.LoadStyleDictionary();
 			public InnerHostImpl(CppLanguageServiceObject service, EngineFeatures features) : base(service._Package)
 			{
 				_Service = service;
@@ -1069,19 +1069,19 @@ namespace CppLanguageService
 				if (!_SmartTagWarningShown)
 				{
 					_SmartTagWarningShown = true;
-					if (ServiceLocator.Instance.GetSettings().Common.GUI.ShowMEFWarning)
+					if (AppHost.Instance.GetSettings().Common.GUI.ShowMEFWarning)
 					{
-						var mb = new Dialogs.AdvancedMessageBox(ServiceLocator.GetGuiHost(), "Cannot connect to the smart tag backend. Do you want to attempt fixing this by resetting the MEF cache?", "VisualGDB", Dialogs.CommonMessageBoxImageType.Warning, "Do not show this warning again", new[] {(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.Yes, (Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.No });
+						var mb = new Dialogs.AdvancedMessageBox(AppHost.GetGuiHost(), "Cannot connect to the smart tag backend. Do you want to attempt fixing this by resetting the MEF cache?", "VisualGDB", Dialogs.CommonMessageBoxImageType.Warning, "Do not show this warning again", new[] {(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.Yes, (Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.No });
 						mb.SetDetailProvider("Read more about MEF cache issues", () => 
 							{ 
 								TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.MefCacheIssues); 
 								return null; 
 							}, false);
-						ServiceLocator.ShowDialog(mb);
+						AppHost.ShowDialog(mb);
 						if (mb.CheckBoxIsChecked)
 						{
-							ServiceLocator.Instance.GetSettings().Common.GUI.ShowMEFWarning = false;
-							ServiceLocator.Instance.GetSettings().Save();
+							AppHost.Instance.GetSettings().Common.GUI.ShowMEFWarning = false;
+							AppHost.Instance.GetSettings().Save();
 						}
 
 						// Button 0 is Yes; only then are the cached MEF component files deleted,
@@ -1090,7 +1090,7 @@ namespace CppLanguageService
 						{
 							var dte = _Service.DTE;
 
-							foreach (var f in Directory.GetFiles(ServiceLocator.GetAppDataFolder() + "\\Microsoft\\VisualStudio\\" + Path.GetFileName(dte.RegistryRoot) + "\\ComponentModelCache", "*.cache", SearchOption.AllDirectories))
+							foreach (var f in Directory.GetFiles(AppHost.GetAppDataFolder() + "\\Microsoft\\VisualStudio\\" + Path.GetFileName(dte.RegistryRoot) + "\\ComponentModelCache", "*.cache", SearchOption.AllDirectories))
 							{
 								try
 								{
@@ -1101,9 +1101,9 @@ namespace CppLanguageService
 									//Should be fine
 								}
 							}
-							var mb2 = new Dialogs.AdvancedMessageBox(ServiceLocator.GetGuiHost(), "MEF cache has been reset. Please restart Visual Studio. If it doesn't help, please try resetting it manually.", "VisualGDB", Dialogs.CommonMessageBoxImageType.Information, null,new []{(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.OK});
+							var mb2 = new Dialogs.AdvancedMessageBox(AppHost.GetGuiHost(), "MEF cache has been reset. Please restart Visual Studio. If it doesn't help, please try resetting it manually.", "VisualGDB", Dialogs.CommonMessageBoxImageType.Information, null,new []{(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.OK});
 							mb2.SetDetailProvider("Read more about MEF cache issues",()=> { TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.MefCacheIssues); return null; }, false);
-							ServiceLocator.ShowDialog(mb2);
+							AppHost.ShowDialog(mb2);
 						}
 					}
 				}
@@ -1130,7 +1130,7 @@ namespace CppLanguageService
 
 			public void OpenCodeExplorer(bool globalsMode, string selectionFQN)
 			{
-				if (ServiceLocator.Instance.GetToolWindows().GetToolWindow(ToolWindowKind.CodeExplorer) is ICodeExplorerToolControl ctrl)
+				if (AppHost.Instance.GetToolWindows().GetToolWindow(ToolWindowKind.CodeExplorer) is ICodeExplorerToolControl ctrl)
 					if (ctrl.Controller is ICodeExplorerController controller)
 					{
 						try
@@ -1224,7 +1224,7 @@ namespace CppLanguageService
 				// visible.
 				if (!fullPath.EndsWith("gcc_compat.h", StringComparison.InvariantCultureIgnoreCase))
 					return false;
-				if (CppEngineService.PathsEqual(fullPath, ServiceLocator.GetSdkFilePath("gcc_compat.h")))
+				if (CppEngineService.PathsEqual(fullPath, AppHost.GetSdkFilePath("gcc_compat.h")))
 					return true;
 				return false;
 			}
@@ -1254,7 +1254,7 @@ namespace CppLanguageService
 				// accepted on request, then the progress window is shown and null is returned.
 				if (currentSession != null)
 				{
-					if (currentSession.GetState() == AISessionState.WaitingForReview && ServiceLocator.GetGuiHost().MessageBoxes.Ask("Cannot add new scopes while still reviewing AI edits. Accept all edits and switch to adding scopes?", Dialogs.CommonMessageBoxImageType.Warning))
+					if (currentSession.GetState() == AISessionState.WaitingForReview && AppHost.GetGuiHost().MessageBoxes.Ask("Cannot add new scopes while still reviewing AI edits. Accept all edits and switch to adding scopes?", Dialogs.CommonMessageBoxImageType.Warning))
 					{
 						currentSession.Accept();
 					}

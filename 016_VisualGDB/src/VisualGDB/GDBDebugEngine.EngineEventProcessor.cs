@@ -79,7 +79,7 @@ namespace VisualGDB
                         InvokeCallback(cb, n.program, n);
                     else
                     {
-                        ServiceLocator.g3(delegate()
+                        AppHost.g3(delegate()
                         {
                             InvokeCallback(cb, n.program, n);
                         });

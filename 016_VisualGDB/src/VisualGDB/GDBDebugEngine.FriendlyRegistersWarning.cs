@@ -31,7 +31,7 @@ namespace VisualGDB
             {
                 // No timer is created once the user has turned the warning off, so the other
                 // members do nothing.
-                if (ServiceLocator.o1.w_2().Common.Debug.ShowNoRegisterGroupsWarning)
+                if (AppHost.o1.w_2().Common.Debug.ShowNoRegisterGroupsWarning)
                 {
                     this.timer = new Timer();
                     this.timer.Interval = RegisterGroupsWarning.interval;
@@ -51,7 +51,7 @@ namespace VisualGDB
                 {
                     // For v_2 values 8 and 9, the hint is shown only when the Registers tool
                     // window is actually visible.
-                    if (ServiceLocator.o1.v_2() == 8 || ServiceLocator.o1.v_2() == 9)
+                    if (AppHost.o1.v_2() == 8 || AppHost.o1.v_2() == 9)
                     {
                         //Do not show this warning if the Registers window is not open
                         if (!(VSPackage.VisualGDBPackageCommon.ProvideActiveInstance(true, null)?.IsToolWindowVisible("{CA4B8FF5-BFC7-11D2-9929-00C04F68FDAF}") ?? false))
@@ -64,7 +64,7 @@ namespace VisualGDB
                     // The timer is stopped before the message, so the hint appears at most once
                     // for each timer.
                     timer?.Stop();
-                    ErrorReporter.k("Warning: it looks like you have a Registers window open with no register groups selected. Please right-click in the Registers window and enable the groups you want to see.", ref ServiceLocator.o1.w_2().Common.Debug.ShowNoRegisterGroupsWarning);
+                    ErrorReporter.k("Warning: it looks like you have a Registers window open with no register groups selected. Please right-click in the Registers window and enable the groups you want to see.", ref AppHost.o1.w_2().Common.Debug.ShowNoRegisterGroupsWarning);
                 }
             }
 

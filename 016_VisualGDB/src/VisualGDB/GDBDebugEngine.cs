@@ -62,7 +62,7 @@ namespace VisualGDB
             // so every failure here is ignored and the delay stays 0.
             try
             {
-                var key = ServiceLocator.n3(true);
+                var key = AppHost.n3(true);
                 if (key != null)
                 {
                     var obj = key.GetValue("EngineInitializationDelay");
@@ -185,7 +185,7 @@ namespace VisualGDB
             catch (Exception ex2)
             {
                 var ex = ex2;
-                ServiceLocator.g3(delegate()
+                AppHost.g3(delegate()
                 {
                     this.HandleFatalDebuggingError(process, session, ex);
                 });
@@ -199,7 +199,7 @@ namespace VisualGDB
 
         void RunOnGDBSTAThread(ThreadStart start)
         {
-            ServiceLocator.q<int>(
+            AppHost.q<int>(
                 delegate()
             {
                 start();
@@ -225,7 +225,7 @@ namespace VisualGDB
 
                 wrapper.w_2();
 
-                ServiceLocator.v3(delegate
+                AppHost.v3(delegate
                 {
                     GDBDebugEngine.GetCurrentUI()?.OnDebugStateChanged(wrapper);
                 });
@@ -254,7 +254,7 @@ namespace VisualGDB
             catch (Exception ex2)
             {
                 var ex = ex2;
-                ServiceLocator.g3(delegate()
+                AppHost.g3(delegate()
                 {
                     try
                     {
@@ -287,7 +287,7 @@ namespace VisualGDB
             catch (Exception ex2)
             {
                 var ex = ex2;
-                ServiceLocator.g3(delegate()
+                AppHost.g3(delegate()
                 {
                     try
                     {
@@ -315,7 +315,7 @@ namespace VisualGDB
                 if (tmp174 != null)
                     VisualGDB.Common_GUI.WPF.DetailedErrorWindow.Run(tmp174);
                 else if (!(e is OperationCanceledException))
-                    ServiceLocator.u2(new VisualGDB.GUI.WPF.DebuggingFailedWindow(e, (session as hl2)?.b()?.e));
+                    AppHost.u2(new VisualGDB.GUI.WPF.DebuggingFailedWindow(e, (session as hl2)?.b()?.e));
             }
 
             // Silent, because the user has already seen the dialog for this error.
@@ -333,17 +333,17 @@ namespace VisualGDB
             {
                 if (se.Reason == IncompleteTracingSetupException.NotReadyReason.RelocationRecordsNotFound)
                 {
-                    ServiceLocator.g3(delegate()
+                    AppHost.g3(delegate()
                     {
                         if (ErrorReporter.c("Failed to auto-detect the tracing settings for the project. Would you like to review them manually?"))
-                            ServiceLocator.o1.r_2().o_2(se.SettingsFilePath, true, typeof(VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.Settings.EmbeddedTracingPropertyPage.Stub));
+                            AppHost.o1.r_2().o_2(se.SettingsFilePath, true, typeof(VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.Settings.EmbeddedTracingPropertyPage.Stub));
                     });
 
                     return true;
                 }
                 else if (se.Reason == IncompleteTracingSetupException.NotReadyReason.MissingRelocationRecordsInProjectSettings)
                 {
-                    ServiceLocator.g3(delegate()
+                    AppHost.g3(delegate()
                     {
                         if (ErrorReporter.c("The project output does not contain relocation records required for tracing it. Would you like to enable them?"))
                             if (VisualGDB.Backend.Embedded.MemoryExplorer.MemoryExplorerController.FixRelocationRecords(se.SettingsFilePath, null, null))
@@ -392,7 +392,7 @@ namespace VisualGDB
         {
             try
             {
-                ServiceLocator.y3("Creating pending breakpoint...\r\n");
+                AppHost.y3("Creating pending breakpoint...\r\n");
 
                 BP_REQUEST_INFO[] bpRequestInfo = new BP_REQUEST_INFO[1];
                 ppPendingBp = null;
@@ -519,7 +519,7 @@ namespace VisualGDB
 
             // Views are cleared and the session disposed on the thread used by v3, after the host
             // has stopped listening for its events.
-            ServiceLocator.v3(delegate()
+            AppHost.v3(delegate()
             {
                 GDBDebugEngine.GetCurrentUI()?.ClearDebugViews();
                 (sessionCopy as IDisposable)?.Dispose();
@@ -561,7 +561,7 @@ namespace VisualGDB
             {
                 // Anything else expects options to be serialized GDBSessionLaunchOptions XML; a
                 // parse failure is reported to the user and returns E_FAIL with a null process.
-                GDBSessionLaunchOptions o = BSPEngine.XmlTools.LoadObjectFromString<GDBSessionLaunchOptions>(options, ServiceLocator.g4());
+                GDBSessionLaunchOptions o = BSPEngine.XmlTools.LoadObjectFromString<GDBSessionLaunchOptions>(options, AppHost.g4());
                 process = new eg(dte, o);
                 return VSConstants.S_OK;
             }
@@ -807,7 +807,7 @@ namespace VisualGDB
             if (oldHost == null && oldSessionWrapper == null)
                 return;
 
-            ServiceLocator.g3(delegate()
+            AppHost.g3(delegate()
             {
                 friendlyRegisterWarnings?.Dispose();
                 friendlyRegisterWarnings = null;
@@ -827,7 +827,7 @@ namespace VisualGDB
                     var debugTarget = commandArguments?.e;
                     var hostSettings = ((ProjectSettingsBase)commandArguments)?.p2();
                     var projectSettings = commandArguments != null ? ((IProjectBuildInfo)commandArguments).b : null;
-                    ServiceLocator.g3(delegate()
+                    AppHost.g3(delegate()
                     {
                         ReportDebuggingFailure(debugTarget, hostSettings, projectSettings, gdbCrashed);
                     });
@@ -849,23 +849,23 @@ namespace VisualGDB
         {
             // Each kind of failure has its own "do not show again" setting; the one chosen is
             // cleared and saved when the user ticks the box.
-            if (gdbCrashed ? ServiceLocator.o1.w_2().Common.Debug.WarnIfGDBCrashes : ServiceLocator.o1.w_2().Common.Debug.WarnIfNoBreakpointsAreHit)
+            if (gdbCrashed ? AppHost.o1.w_2().Common.Debug.WarnIfGDBCrashes : AppHost.o1.w_2().Common.Debug.WarnIfNoBreakpointsAreHit)
             {
                 // When n3 returns true, the dialog is not shown.
                 if (CommandResult.n3(debugTarget, hostSettings, projectSettings))
                     return;
 
                 var window = new VisualGDB.GUI.WPF.DebuggingFailedWindow(gdbCrashed, debugTarget);
-                ServiceLocator.u2(window);
+                AppHost.u2(window);
 
                 if (window.DoNotShowAgain)
                 {
                     if (gdbCrashed)
-                        ServiceLocator.o1.w_2().Common.Debug.WarnIfGDBCrashes = false;
+                        AppHost.o1.w_2().Common.Debug.WarnIfGDBCrashes = false;
                     else
-                        ServiceLocator.o1.w_2().Common.Debug.WarnIfNoBreakpointsAreHit = false;
+                        AppHost.o1.w_2().Common.Debug.WarnIfNoBreakpointsAreHit = false;
 
-                    ServiceLocator.o1.w_2().Save();
+                    AppHost.o1.w_2().Save();
                 }
             }
         }

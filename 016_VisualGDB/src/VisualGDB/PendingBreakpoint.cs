@@ -188,7 +188,7 @@ namespace VisualGDB
 
             // The constructor registers this pending breakpoint with the target, so the target can
             // reach it later.
-            if (RandomSource.a.Next(13) == 7 || ServiceLocator.o1.q1())
+            if (RandomSource.a.Next(13) == 7 || AppHost.o1.q1())
                 TelemetryReporter.a(TelemetryEvents.q);
 
             ((IBreakpointControl)target).h_2(this);

@@ -123,7 +123,7 @@ namespace VisualGDB.CMakeClient
 			{
 				// Failures are logged and swallowed. Presets and files registered before the
 				// failure stay.
-				Diagnostics2.Logger2.LogException(ex, "failed to parse " + path);
+				Diagnostics2.Log.Error(ex, "failed to parse " + path);
 			}
 		}
 
@@ -496,7 +496,7 @@ namespace VisualGDB.CMakeClient
 					}
 					catch (Exception ex)
 					{
-						Diagnostics2.Logger2.LogException(ex, "failed to parse a preset in " + file.FullPath);
+						Diagnostics2.Log.Error(ex, "failed to parse a preset in " + file.FullPath);
 					}
 					if (preset != null)
 						yield return preset;

@@ -382,7 +382,7 @@ public abstract class ControlToolWindowBase<ControlClass> : ToolWindowPane, IVsW
 								}
 								catch (Exception ex)
 								{
-									Diagnostics2.DebugLogger.DisplayError(ex, "failed to initialize " + typeof(ControlClass).Name);
+									Diagnostics2.Log.Error(ex, "failed to initialize " + typeof(ControlClass).Name);
 								}
 							}));
 						}
@@ -422,7 +422,7 @@ public abstract class ControlToolWindowBase<ControlClass> : ToolWindowPane, IVsW
 		// dispatcher callback.
 		try
 		{
-			Diagnostics2.DebugLogger.Log("Automatically re-activating " + GetType().Name + " tool window...");
+			Diagnostics2.Log.Info("Automatically re-activating " + GetType().Name + " tool window...");
 			((IVsWindowFrame)Frame).Show();
 		}
 		catch { }

@@ -190,7 +190,7 @@ public abstract class ControlToolWindowBase<_ControlClass> : Microsoft.VisualStu
 						}
 						catch (Exception ex)
 						{
-							Diagnostics2.Instance.TraceException(ex, $"failed to initialize {typeof(_ControlClass).Name}");
+							Diagnostics2.Log.Error(ex, $"failed to initialize {typeof(_ControlClass).Name}");
 						}
 					}
 					));
@@ -219,7 +219,7 @@ public abstract class ControlToolWindowBase<_ControlClass> : Microsoft.VisualStu
 				{
 					try
 					{
-						Diagnostics2.Instance.LogLow("Automatically re-activating " + GetType().Name + " tool window...");
+						Diagnostics2.Log.Info("Automatically re-activating " + GetType().Name + " tool window...");
 						((Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame)Frame).Show();
 					}
 					catch

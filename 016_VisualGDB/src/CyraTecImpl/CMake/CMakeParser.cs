@@ -118,7 +118,7 @@ namespace CyraTecImpl.CMake
         {
             // On Visual Studio 16 and later, quick-info and completion parse requests are
             // cancelled and everything else proceeds. Before 16, nothing is cancelled.
-            if (ServiceLocator.Environment.GetVisualStudioVersion() >= 16)
+            if (AppHost.Environment.GetVisualStudioVersion() >= 16)
             {
                 if (reason == ParseReasonWrapper.QuickInfo)
                     return true;
@@ -298,7 +298,7 @@ class CMakeParser : IParser
         {
             // The project lookup reads editor state, so it runs on the main thread. Any failure
             // yields an empty result.
-            LookupResult lookup = ServiceLocator.RunOnMainThread<LookupResult>(() => FindProject(request));
+            LookupResult lookup = AppHost.Invoke<LookupResult>(() => FindProject(request));
             if (lookup.Project == null || lookup.Text == null)
                 return default(ParseResult);
 

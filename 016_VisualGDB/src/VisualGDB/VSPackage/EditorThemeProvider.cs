@@ -12,7 +12,7 @@ namespace VisualGDB.VSPackage
     /// </summary>
     class EditorThemeProvider : IEditorStyleProvider
     {
-        public IPresentationRuleCollection PresentationRules { get { return ServiceLocator.GetGUIService().IconLibrary; } }
+        public IPresentationRuleCollection PresentationRules { get { return AppHost.GetGUIService().IconLibrary; } }
 
         public static readonly EditorThemeProvider Default = new EditorThemeProvider();
 

@@ -22,7 +22,7 @@ namespace VisualGDB.VSPackage
 	        // window then shows no control and tries the factory again on later demand.
 	        if (i == null || cls == null)
 	            return null;
-	        return new GardaTec.Search.SymbolResultsToolWindow.ModelImpl(i.IdeGuiService, ServiceLocator.Core.GetServices(), cls.SymbolOperationHostAdapter);
+	        return new GardaTec.Search.SymbolResultsToolWindow.ModelImpl(i.IdeGuiService, AppHost.Core.GetServices(), cls.SymbolOperationHostAdapter);
 	    }
 	}
 }

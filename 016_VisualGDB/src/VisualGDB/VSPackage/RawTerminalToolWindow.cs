@@ -16,7 +16,7 @@ namespace VisualGDB.VSPackage
 		{
             // The terminal model is built without its last three arguments, and the IDE may be
             // null if the add-in is not initialized.
-            return new LowLevelTerminalToolControl.ModelImpl(ServiceLocator.Core.GetServices(), GetGenericIde(), null, null, null);
+            return new LowLevelTerminalToolControl.ModelImpl(AppHost.Core.GetServices(), GetGenericIde(), null, null, null);
 		}
     }
 }

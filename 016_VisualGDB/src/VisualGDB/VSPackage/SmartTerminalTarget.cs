@@ -101,7 +101,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 	public void OpenFileInEditor(DocumentPath path, SourceCoordinates? coordinates = null)
 	{
 		// -1 for line and offset opens the file without moving the caret.
-		ServiceLocator.Instance.GetDocumentManager().OpenDocument(DocumentPathConverter.ToLocalPath(path),
+		AppHost.Instance.GetDocumentManager().OpenDocument(DocumentPathConverter.ToLocalPath(path),
 			coordinates.HasValue ? coordinates.Value.Line : -1,
 			coordinates.HasValue ? coordinates.Value.CharOffset : -1,
 			OpenDocumentFlags.None);
@@ -121,7 +121,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 		{
 			string unused;
 			RemoteHostSettings host = RemoteHostSettings.TryParseURL("vgdb", targetID, out unused) ?? throw new Exception("Unknown target: " + targetID);
-			RemoteProcess connection = ServiceLocator.Instance.GetConnectionManager().Connect(host, ConnectionPurpose.Terminal, null);
+			RemoteProcess connection = AppHost.Instance.GetConnectionManager().Connect(host, ConnectionPurpose.Terminal, null);
 
 			if (connection.Target is ShellCommandTarget shellTarget)
 			{
@@ -142,7 +142,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 					// target's own command line builder; OpenPath is handed over so the script
 					// file can be deleted afterwards.
 					PathHolder holder = new PathHolder();
-					holder.path = ServiceLocator.GetTempFileName();
+					holder.path = AppHost.GetTempFileName();
 					CommandTarget.WriteCommandScript(request.ProcessRequest.CommandLine, request.ProcessRequest.WorkingDirectory, request.ProcessRequest.Environment, CommandFlags.None, holder.path, ref unused);
 					return LocalTerminalSession.Start(
 						new TerminalCommandRequest(new TerminalProcessRequest(commandEnvironment.BuildCommandLine(holder.path), new DocumentPath(Environment.CurrentDirectory, null, null), null), request.TerminalSize),
@@ -161,9 +161,9 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 
 	public void ViewTextAsDocument(string text, string title)
 	{
-		string tempFile = ServiceLocator.GetTempFileName();
+		string tempFile = AppHost.GetTempFileName();
 		File.WriteAllText(tempFile, text);
-		ServiceLocator.Instance.GetDocumentManager().OpenDocument(tempFile, -1, -1, OpenDocumentFlags.None);
+		AppHost.Instance.GetDocumentManager().OpenDocument(tempFile, -1, -1, OpenDocumentFlags.None);
 	}
 
 	public DocumentPath ShowFileDialog(DocumentPath path, string title, PortableGUIService guiService)
@@ -182,9 +182,9 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 			throw new Exception("Invalid remote host: " + path.TargetID);
 
 		// The connection only lives for the duration of the remote dialog.
-		using (RemoteProcess connection = ServiceLocator.Instance.GetConnectionManager().Connect(host, ConnectionPurpose.Default, null))
+		using (RemoteProcess connection = AppHost.Instance.GetConnectionManager().Connect(host, ConnectionPurpose.Default, null))
 		{
-			return new DocumentPath(ServiceLocator.ShowRemoteFileDialog(new RemoteFileBrowser(connection.FileAccess), null, path.FullPath, host.HostName, FileDialogType.Open, false), path.TargetID, null);
+			return new DocumentPath(AppHost.ShowRemoteFileDialog(new RemoteFileBrowser(connection.FileAccess), null, path.FullPath, host.HostName, FileDialogType.Open, false), path.TargetID, null);
 		}
 	}
 
@@ -194,7 +194,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 
 		public GlobalSmartTerminalPreferences CurrentPreferences
 		{
-			get { return ServiceLocator.Instance.GetGlobalSettings().SmartTerminal; }
+			get { return AppHost.Instance.GetGlobalSettings().SmartTerminal; }
 		}
 
 		public int Priority
@@ -226,7 +226,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 		public void SaveIfModified()
 		{
 			if (_IsEditing)
-				ServiceLocator.Instance.GetGlobalSettings().Save();
+				AppHost.Instance.GetGlobalSettings().Save();
 			_IsEditing = false;
 		}
 	}
@@ -256,7 +256,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 		/// </summary>
 		public SmartTerminalSuggestion[] RunLookup(TerminalLookupRequest request)
 		{
-			using (RemoteProcess connection = ServiceLocator.Instance.GetConnectionManager().Connect(_Host, ConnectionPurpose.Default, null))
+			using (RemoteProcess connection = AppHost.Instance.GetConnectionManager().Connect(_Host, ConnectionPurpose.Default, null))
 			{
 				SuggestionComparer sorter = new SuggestionComparer();
 				List<SmartTerminalSuggestion> suggestions = new List<SmartTerminalSuggestion>();

@@ -56,7 +56,7 @@ namespace VisualGDB.VSPackage {
         /// </summary>
         static GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl DoCreateWindow()
         {
-            return new GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl(new PackageTerminalTarget(), ServiceLocator.ServiceHost.GetServices(), ServiceLocator.GetGUIService());
+            return new GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl(new PackageTerminalTarget(), AppHost.ServiceHost.GetServices(), AppHost.GetGUIService());
         }
     }
 
@@ -71,7 +71,7 @@ namespace VisualGDB.VSPackage {
         {
             // Null when either there is no IDE component or the IDE has no engine yet; both cases
             // hit the throw below.
-            var engine = ServiceLocator.GlobalComponent.GetIde()?.GetAIEngine();
+            var engine = AppHost.GlobalComponent.GetIde()?.GetAIEngine();
             if (engine == null)
                 throw new Exception("AI engine has not been initialized");
 

@@ -99,14 +99,14 @@ namespace VisualGDB.VSPackage
             {
                 // The value is stored in the shared host options rather than in this object. Every
                 // read goes back to the current host.
-                get => ServiceLocator.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault;
+                get => AppHost.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault;
 
                 set
                 {
-                    ServiceLocator.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault = value;
+                    AppHost.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault = value;
                     // Each assignment saves the options immediately. The setter does not raise
                     // ValueChanged; callers must invoke OnValueChanged themselves.
-                    ServiceLocator.CurrentHost.GetOptions().Save();
+                    AppHost.CurrentHost.GetOptions().Save();
                 }
             }
 
@@ -128,7 +128,7 @@ namespace VisualGDB.VSPackage
         {
             // The registry value is cast to the enum unchecked. 0 means Disabled, 1 OutOfProc and
             // 2 InProc, following the declaration order of CppLanguageServiceMode.
-            object storedMode = ServiceLocator.OpenRegistryKey(true)?.GetValue("CppLanguageServiceSupport");
+            object storedMode = AppHost.OpenRegistryKey(true)?.GetValue("CppLanguageServiceSupport");
 
             if (storedMode is int resolvedMode)
                 _CppLanguageServiceMode = (CppLanguageServiceMode)resolvedMode;
@@ -260,7 +260,7 @@ namespace VisualGDB.VSPackage
 
                         // Text manager hooking happens only when the PatchTextManager option is
                         // on. It happens after delayed initialization.
-                        if (ServiceLocator.CurrentHost.GetOptions().Common.CodingAssistance.PatchTextManager)
+                        if (AppHost.CurrentHost.GetOptions().Common.CodingAssistance.PatchTextManager)
                             DoHookTextManager(dte, obj);
                         // The service is stored only after its setup succeeds. A factory that
                         // throws leaves _CppLanguageService null.
@@ -345,7 +345,7 @@ namespace VisualGDB.VSPackage
                 // Uses the terminal font only when it exists and the option is on. Otherwise it
                 // falls back to the code font. If neither is available, the terminal keys are left
                 // unchanged.
-                if (allSettings.TerminalFontData?.FontFamily is FontFamily fnt && ServiceLocator.CurrentHost.GetOptions().Common.GUI.UseCommandWindowFont)
+                if (allSettings.TerminalFontData?.FontFamily is FontFamily fnt && AppHost.CurrentHost.GetOptions().Common.GUI.UseCommandWindowFont)
                 {
                     resources.Resources[CommonThemeKeys.Fonts.TerminalFontFamilyKey] = fnt;
                     resources.Resources[CommonThemeKeys.Fonts.TerminalFontSizeKey] = allSettings.TerminalFontSize;
@@ -364,15 +364,15 @@ namespace VisualGDB.VSPackage
 
         private void RunSynchronousInitializationFromMainThread()
         {
-            ServiceLocator.Initialize(null, null, null);
+            AppHost.Initialize(null, null, null);
             RemoteErrorInfo.Init();
             // Records the main thread id that IsThisMainThread compares against. It is zero until
             // this line runs.
             _ManagedIdOfMainThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
-            VSColorTheme.ThemeChanged += e => { IDEThemingEngine.NotifyColorsChanged(ServiceLocator.GetGUIService(), VSColorTheme.GetThemedColor(EnvironmentColors.ComboBoxGlyphColorKey).ToWPFColor()); };
+            VSColorTheme.ThemeChanged += e => { IDEThemingEngine.NotifyColorsChanged(AppHost.GetGUIService(), VSColorTheme.GetThemedColor(EnvironmentColors.ComboBoxGlyphColorKey).ToWPFColor()); };
 
-            ServiceLocator.GetGUIService().FontEngine.FontLoadCallback = LoadFonts;
-            FontsAndColorsReader.RegisterThemes(ServiceLocator.GetGUIService());
+            AppHost.GetGUIService().FontEngine.FontLoadCallback = LoadFonts;
+            FontsAndColorsReader.RegisterThemes(AppHost.GetGUIService());
 
             try
             {
@@ -398,8 +398,8 @@ namespace VisualGDB.VSPackage
                     var pkgConfig = new ServiceHost.Size2(15, VSYear);
 
                     // The previous host is saved so Dispose can restore it.
-                    _FallbackHost = ServiceLocator.CurrentHost;
-                    ServiceLocator.CurrentHost = Host = new ServiceHost(this, pkgConfig, new ProductionIPCServiceFactory());
+                    _FallbackHost = AppHost.CurrentHost;
+                    AppHost.CurrentHost = Host = new ServiceHost(this, pkgConfig, new ProductionIPCServiceFactory());
 
                     if (Host.IsGuiTesting)
                     {
@@ -426,7 +426,7 @@ namespace VisualGDB.VSPackage
                 // Set only after every factory registration has been attempted. Hooks run after
                 // this, outside the service locator lock.
                 _Initialized = true;
-                ServiceLocator.RunOutsideLock(() =>
+                AppHost.RunOutsideLock(() =>
                 {
                     ProjectLoadMonitor.ActivateHooksIfNecessary();
                     CommandManager.RefreshStartupProject();
@@ -510,7 +510,7 @@ namespace VisualGDB.VSPackage
         {
             try
             {
-                if (ServiceLocator.OpenRegistryKey(true).GetValue("CppEngineLogDir") is string dir)
+                if (AppHost.OpenRegistryKey(true).GetValue("CppEngineLogDir") is string dir)
                 {
                     try
                     {
@@ -625,7 +625,7 @@ namespace VisualGDB.VSPackage
             CommandManager?.Dispose();
             ProjectLoadMonitor?.Dispose();
 
-            ServiceLocator.CurrentHost = _FallbackHost;
+            AppHost.CurrentHost = _FallbackHost;
             Host?.Dispose();
             base.Dispose(disposing);
         }
@@ -697,7 +697,7 @@ namespace VisualGDB.VSPackage
         {
             if (_CppLanguageService != null)
             {
-                RegistryKey key = ServiceLocator.OpenRegistryKey(true);
+                RegistryKey key = AppHost.OpenRegistryKey(true);
                 if (key == null)
                     return;
 
@@ -709,13 +709,13 @@ namespace VisualGDB.VSPackage
 
                     // The list is wrapped in ";" so only a whole entry matches. For example,
                     // "A;CppEngine" becomes ";A;CppEngine;", which contains ";CppEngine;".
-                    ServiceLocator.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault = checkoutFeatures == "*" || (";" + checkoutFeatures + ";").Contains(";CppEngine;");
-                    ServiceLocator.CurrentHost.GetOptions().Save();
+                    AppHost.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault = checkoutFeatures == "*" || (";" + checkoutFeatures + ";").Contains(";CppEngine;");
+                    AppHost.CurrentHost.GetOptions().Save();
                     key.SetValue("FeatureCheckoutComplete", 1);
                 }
 
                 string enabled = "";
-                bool engineEnabled = ServiceLocator.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault;
+                bool engineEnabled = AppHost.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault;
                 // The welcome message may change engineEnabled. The option is saved below only if
                 // the value differs.
                 _CppLanguageService.ShowWelcomeMessageIfEnabled(ref engineEnabled, "VisualGDB");
@@ -724,10 +724,10 @@ namespace VisualGDB.VSPackage
 
                 key.SetValue("EnabledFeatures", enabled);
 
-                if (engineEnabled != ServiceLocator.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
+                if (engineEnabled != AppHost.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
                 {
-                    ServiceLocator.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault = engineEnabled;
-                    ServiceLocator.CurrentHost.GetOptions().Save();
+                    AppHost.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault = engineEnabled;
+                    AppHost.CurrentHost.GetOptions().Save();
                 }
             }
         }

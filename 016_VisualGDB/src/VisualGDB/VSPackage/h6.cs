@@ -8,7 +8,7 @@ namespace VisualGDB.VSPackage
     public class GDBSessionToolWindow : PortableToolWindow<VisualGDB.GUI.Portable.Debugging.GDBSessionToolControl.ModelImpl>
     {
         public GDBSessionToolWindow()
-            : base(() => new VisualGDB.GUI.Portable.Debugging.GDBSessionToolControl.ModelImpl(ServiceLocator.Core.GetServices(), GetGenericIde(), ServiceLocator.GetUiManager().ThemingEngine.CommonColors), ToolWindowImage.Console, "GDB Session", true)
+            : base(() => new VisualGDB.GUI.Portable.Debugging.GDBSessionToolControl.ModelImpl(AppHost.Core.GetServices(), GetGenericIde(), AppHost.GetUiManager().ThemingEngine.CommonColors), ToolWindowImage.Console, "GDB Session", true)
         {
         }
     }
@@ -21,7 +21,7 @@ namespace VisualGDB.VSPackage
         /// factory.
         /// </summary>
         public CombinedConsoleToolWindow()
-	        : base(() => new VisualGDB.GUI.Portable.ToolWindows.CombinedOutputToolControl.ControllerImpl(ServiceLocator.Core.GetServices(), GetGenericIde().IDE.GetConnectionManager()), ToolWindowImage.Output, "VisualGDB Output", false)
+	        : base(() => new VisualGDB.GUI.Portable.ToolWindows.CombinedOutputToolControl.ControllerImpl(AppHost.Core.GetServices(), GetGenericIde().IDE.GetConnectionManager()), ToolWindowImage.Output, "VisualGDB Output", false)
         {
         }
 	}
@@ -39,7 +39,7 @@ namespace VisualGDB.VSPackage
     public class EmbeddedRegistersToolWindow : PortableToolWindow<VisualGDB.GUI.Portable.Embedded.PeripheralRegisters.HardwareRegistersToolControl.ControllerImpl>
     {
         public EmbeddedRegistersToolWindow()
-            : base(() => new VisualGDB.GUI.Portable.Embedded.PeripheralRegisters.HardwareRegistersToolControl.ControllerImpl(ServiceLocator.Core.GetServices(), GetGenericIde()), ToolWindowImage.Registers, "Hardware Registers", false)
+            : base(() => new VisualGDB.GUI.Portable.Embedded.PeripheralRegisters.HardwareRegistersToolControl.ControllerImpl(AppHost.Core.GetServices(), GetGenericIde()), ToolWindowImage.Registers, "Hardware Registers", false)
         {
         }
     }

@@ -64,7 +64,7 @@ namespace VisualGDB.VSPackage
 
 	    private static VisualGDB.GUI.Portable.ToolWindows.XSCTSessionToolControl.ControllerImpl DoCreateWindow()
 	    {
-	        return new VisualGDB.GUI.Portable.ToolWindows.XSCTSessionToolControl.ControllerImpl(ServiceLocator.Core.GetServices());
+	        return new VisualGDB.GUI.Portable.ToolWindows.XSCTSessionToolControl.ControllerImpl(AppHost.Core.GetServices());
 	    }
 	}
 

@@ -350,7 +350,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                     }
                     catch (Exception e)
                     {
-                        Diagnostics2.Instance.LogException(e, "failed to delete " + nodePath);
+                        Diagnostics2.Log.Error(e, "failed to delete " + nodePath);
                         exceptions.Add(e);
                     }
                 }

@@ -84,7 +84,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				// is still the attached one, so a later session is never detached by an earlier
 				// one's event.
 				if (session != null)
-					session.Disposed += (s, e) => { AppHost.RunOnGUIThread(() => { if (s == _Session) AttachSession(null, out _); }); };
+					session.Disposed += (s, e) => { AppHost.Invoke(() => { if (s == _Session) AttachSession(null, out _); }); };
 
 				OnPropertyChanged(nameof(HasSession));
 			}

@@ -140,7 +140,7 @@ class KextDebugSession : IDebugCustomizationService, IDisposable
 		var targetKEXT = expressionResolver.ExpandExpressions(S.TargetKEXTLocation) + "/" + PathUtil2.ToFullPath(targetFile);
 		remoteTargetKEXT = targetKEXT;
 
-		string localTempOutput = AppHost.TempFiles();
+		string localTempOutput = AppHost.GetTempFileName();
 		// A random name keeps concurrent sessions on the same Mac from overwriting each other's
 		// archive.
 		string remoteTempArchive = "/tmp/" + Guid.NewGuid() + ".tgz";

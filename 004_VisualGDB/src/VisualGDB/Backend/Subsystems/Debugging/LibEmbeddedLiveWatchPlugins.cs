@@ -48,14 +48,14 @@ class PatcherFactory
 							}
 							catch(Exception ex)
 							{
-								Diagnostics2.Log2.LogException(ex, "failed to load embedded plugin from " + subdir);
+								Diagnostics2.Log.Error(ex, "failed to load embedded plugin from " + subdir);
 							}
 						}
 					}
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log2.LogException(ex, "failed to load embedded plugins");
+			Diagnostics2.Log.Error(ex, "failed to load embedded plugins");
 		}
 		return rs.ToArray();
 	}
@@ -90,7 +90,7 @@ class PatcherFactory
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.Log2.LogException(ex, "failed to load plugin for " + lwp.UniqueID);
+					Diagnostics2.Log.Error(ex, "failed to load plugin for " + lwp.UniqueID);
 				}
 			}
 		

@@ -568,14 +568,14 @@ namespace VisualGDB.GUI.Portable.Debugging
 								// from this session on the GUI thread.
 								if (rslt.GDBMessages?.FirstOrDefault(l => l.StartsWith("Loaded symbols for")) != null)
 								{
-									AppHost.InvokeOnGuiThread(() => { AppHost.ActionRunner.CsvService.UpdateDriverSessionsFromGDBSession(wrp); });
+									AppHost.Invoke(() => { AppHost.ActionRunner.CsvService.UpdateDriverSessionsFromGDBSession(wrp); });
 								}
 
 								if (bkpts.Count > 0)
 								{
 									// Mapping runs on the GUI thread. Its exceptions are shown in
 									// a dialog there rather than reaching the worker.
-									AppHost.InvokeOnGuiThread(() =>
+									AppHost.Invoke(() =>
 									{
 										try
 										{
@@ -732,11 +732,11 @@ namespace VisualGDB.GUI.Portable.Debugging
 							using (_SessionWrapper.Session.TryAcquireSession(false))
 								return new MemoryComparisonReport(ef, sections, _SessionWrapper, r);
 						}), "Reading target memory", default(ErrorHandler), sections.Select(s => s.Name).ToArray());
-						AppHost.InvokeOnGuiThread(() => DisplayMemoryComparisonReport(report));
+						AppHost.Invoke(() => DisplayMemoryComparisonReport(report));
 					}
 					catch (Exception ex)
 					{
-						AppHost.InvokeOnGuiThread(() => Dialogs2.ReportException(ex, true));
+						AppHost.Invoke(() => Dialogs2.ReportException(ex, true));
 					}
 				}).Start();
 			}

@@ -202,7 +202,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 					{
 						m.a.d_2.b_2(cfg);
 						Directory.CreateDirectory(_ProjectDir);
-						result = m.a.e_2(AppHost.z1, new NamedOptionSet(_ProjectDir, _ProjectName, null, cfg));
+						result = m.a.e_2(AppHost.GUIService, new NamedOptionSet(_ProjectDir, _ProjectName, null, cfg));
 					}
 
 					BSPEngine.MCU mcu = m.a.a_2(new FilePathInfo(result.b, null));
@@ -285,7 +285,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 			{
 				// Repairs only when there is a fatal error, then reruns the configurator to
 				// refresh the status.
-				FatalError?.a(AppHost.z1);
+				FatalError?.a(AppHost.GUIService);
 				ApplySelectedTranslator();
 			}
 

@@ -11,7 +11,7 @@ namespace VisualGDB.WPF.Wizards.Linux
             {
                 if (commitMode == Dravidor.GUI.Portable.Dialogs.PageCommitMode.NextPageSelected)
                 {
-                    Diagnostics2.Log.Write("Committing LinuxTargetPage...");
+                    Diagnostics2.Log.Info("Committing LinuxTargetPage...");
 
                     // The toolchain test runs only if no earlier result is cached, so a result
                     // from a previous test is reused and the standard prompt is skipped.
@@ -30,7 +30,7 @@ namespace VisualGDB.WPF.Wizards.Linux
                         }
                     }
 
-                    Diagnostics2.Log.Write("Toolchain tested");
+                    Diagnostics2.Log.Info("Toolchain tested");
 
                     // Stored mode values: 0 means remote build, 1 means build on Windows, 2 means
                     // LXSS. UseLXSS is checked first and wins if BuildOnWindows is also set.
@@ -84,7 +84,7 @@ namespace VisualGDB.WPF.Wizards.Linux
                     }
                     else if (UseLXSS)
                     {
-                        Diagnostics2.Log.Write("Saving preferences");
+                        Diagnostics2.Log.Info("Saving preferences");
                         LXSSToolchainController.SaveToRegistry();
                     }
                     else
@@ -98,7 +98,7 @@ namespace VisualGDB.WPF.Wizards.Linux
                         Dialogs2.ShowPendingActions();
                     }
 
-                    Diagnostics2.Log.Write("Page committed");
+                    Diagnostics2.Log.Info("Page committed");
                 }
 
                 base.CommitPage(commitMode);

@@ -52,7 +52,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
                 };
                 // A null dialog result, from closing without confirming, counts as cancel through
                 // GetValueOrDefault, so the profile keeps its old values.
-                if (AppHost.x1(window).GetValueOrDefault())
+                if (AppHost.ShowDialog(window).GetValueOrDefault())
                 {
                     // Both members are written back together, so the framework IDs and their
                     // properties stay from the same edit.

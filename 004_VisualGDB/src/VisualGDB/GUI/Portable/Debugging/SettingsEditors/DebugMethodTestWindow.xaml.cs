@@ -75,7 +75,7 @@ namespace VisualGDB.GUI.Portable.Debugging.SettingsEditors
 		/// </summary>
 		void ThrowTestFailedException()
 		{
-			if (AppHost.InvokeOnUiThread(() => _Configurator.TryFixSettingsFromStubError(_Stub)))
+			if (AppHost.Invoke(() => _Configurator.TryFixSettingsFromStubError(_Stub)))
 				throw new OperationCanceledException();
 
 			throw new Exception(_Stub.TryGetMeaningfulErrorMessageFromStubOutput() ?? "Stub exited before a gdb connection could be made");

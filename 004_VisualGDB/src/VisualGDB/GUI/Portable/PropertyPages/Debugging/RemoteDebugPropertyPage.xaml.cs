@@ -293,7 +293,7 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 			internal void VerifyDeploymentSettings()
 			{
 				var profile = DebugInfoBuilder.GetDebuggingInfo(_Project, _ProjectContext.ProjectSettings);
-				using (var glsp = new BuildLogParser(new BuildLogSinks.ForwardingBuildLogSink(Diagnostics2.Logger3), BuildLogContext.Default, null, null))
+				using (var glsp = new BuildLogParser(new BuildLogSinks.ForwardingBuildLogSink(Diagnostics2.Log), BuildLogContext.Default, null, null))
 				using (var debugger = new ProjectContext(_ProjectContext.ProjectSettings, AppHost.ActionRunner.Instance, new GDBSessionLaunchOptions(profile), glsp, DeploymentFlags.Default, PathSegments.DeploymentOptionsDefaults.Default))
 				{
 					// A session that is not a RemoteGdbSession yields an empty list. The window
