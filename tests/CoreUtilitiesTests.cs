@@ -80,4 +80,29 @@ public class CoreUtilitiesTests : IDisposable
         Assert.Equal("../lib/x.c", PathUtil.Transform("/home/u/app", "/home/u/lib/x.c", PathUtil.PathSemanticsOptions.Relative, MeldeTia.Tools.PathSemanticsFlags.Default));
         Assert.Equal("/opt/x.c", PathUtil.Transform("/home/u/app", "/opt/x.c", PathUtil.PathSemanticsOptions.FullPath, MeldeTia.Tools.PathSemanticsFlags.Default));
     }
+
+    [Fact]
+    public void MergedToolFlagsJoinBothSidesAndTakeTheNewLinkerScript()
+    {
+        var device = new BSPEngine.ToolFlags { COMMONFLAGS = "-mcpu=cortex-m4", LinkerScript = "flash.ld", AdditionalLibraries = new[] { "m" } };
+        var merged = device.Merge(new BSPEngine.ToolFlags { COMMONFLAGS = "-g", LinkerScript = "ram.ld", AdditionalLibraries = new[] { "c" } });
+
+        var snapshot = new LinkerFlagsSnapshot(merged, merged.LinkerScript);
+
+        Assert.Equal("-mcpu=cortex-m4 -g", merged.COMMONFLAGS);
+        Assert.Equal(new[] { "m", "c" }, snapshot.Libraries);
+        Assert.Equal("ram.ld", snapshot.Label);
+        Assert.Equal("flash.ld", device.LinkerScript);
+        Assert.Equal("-Tram.ld -lm -lc", merged.GetEffectiveLDFLAGS(BSPEngine.ToolFlags.LDFlagComponent.All & ~BSPEngine.ToolFlags.LDFlagComponent.DeviceSpecificSettings));
+    }
+
+    [Fact]
+    public void IndentationMovesALineFromOnePrefixToAnother()
+    {
+        // Four spaces (4 columns) against an old prefix of two tabs (8) and a new prefix of two
+        // spaces: no text match, so 2 + (8 - 4) = 6 columns.
+        Assert.Equal("      ", Indentation.MergeIndentation("    ", "\t\t", "  ", new IndentOptions(4, false)));
+        Assert.Equal("\t  ", Indentation.MergeIndentation("    ", "\t\t", "  ", new IndentOptions(4, true)));
+        Assert.Equal("  \t", Indentation.MergeIndentation("\t", "\t\t", "  ", new IndentOptions(4, false)));
+    }
 }
