@@ -13,12 +13,12 @@ using Dravidor.GUI.Portable.Dialogs;
 internal class EmbeddedPackageCheck : IResolver2 {
 	public CheckOutcome Resolve(IDataSourceContext context) {
 		if (!AppHost.ActionRunner.m1.Common.ProjectLoadChecks.CheckEmbeddedPackages)
-			return CheckOutcome.d;
+			return CheckOutcome.Skipped;
 
 		var p = context.c_4;
 		var e = p?.b1<BspContext>();
 		if (e == null)
-			return CheckOutcome.c;
+			return CheckOutcome.Done;
 
 		bool missing = false;
 		var bd = e.i;
@@ -108,7 +108,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 			}
 		}
 
-		return missing ? CheckOutcome.a: CheckOutcome.c;
+		return missing ? CheckOutcome.Incomplete : CheckOutcome.Done;
 	}
 	/// <summary>
 	/// A BSP is in-place when it has the reserved ID, a relative path, or an external translator.

@@ -17,7 +17,7 @@ class EspIdfCheckoutCheck : IResolver2
 	public CheckOutcome Resolve(IDataSourceContext loadSettings)
 	{
 		if(!AppHost.ActionRunner.IDE.Common.ProjectLoadChecks.CheckESPIDFCheckouts)
-			return CheckOutcome.NoIssues;
+			return CheckOutcome.Skipped;
 
 		PathSegments project = loadSettings.Project;
 		// CMake projects keep the checkout under the ESP-IDF extension settings; any null along
@@ -30,7 +30,7 @@ class EspIdfCheckoutCheck : IResolver2
 			if(legacySettings != null)
 				checkout = legacySettings.IDFCheckout;
 			else
-				return CheckOutcome.InformationalMessage; //Not an ESP-IDF project
+				return CheckOutcome.Done; //Not an ESP-IDF project
 		}
 		else
 			checkout = settings.IDFCheckout;
@@ -38,7 +38,7 @@ class EspIdfCheckoutCheck : IResolver2
 		// Without a toolchain there is no place to resolve the checkout directory from, so the
 		// check stops here.
 		if(project.Toolchain == null)
-			return CheckOutcome.RequiresUserInput;
+			return CheckOutcome.Incomplete;
 
 		string dir = CheckoutLocator.GetInstallationDir(project, checkout);
 		// A null directory is treated the same as a directory that does not exist, so both lead to
@@ -55,7 +55,7 @@ class EspIdfCheckoutCheck : IResolver2
 			if(dir == null || (deps != null && deps.Length > 0))
 				loadSettings.Bind(new CheckoutReport { Version = checkout.Version, Interactive = true }, MessageKind.ConfigurationCritical, new MissingDependenciesPrompt(checkout, dir, deps), MessageOptions.Default);
 		}
-		return CheckOutcome.InformationalMessage;
+		return CheckOutcome.Done;
 	}
 
 	class MissingSdkCheckoutPrompt : RepairPromptBase

@@ -24,7 +24,7 @@ partial class MbedPackageCheck : IResolver2
         else if (!MbedCommands.IsMbedInstalled(python))
             ctx.Bind(default(PromptKind), MessageKind.Warning, new MissingPackagesRepair(python, m_pythonClient), MessageOptions.Default);
 
-        return CheckOutcome.Continue;
+        return CheckOutcome.Done;
     }
 
     class MissingPackagesRepair : RepairPromptBase

@@ -239,7 +239,7 @@ static partial class NrfConnectSdk
             // When checks are disabled in settings, the check returns early without binding any
             // prompt.
             if (!AppHost.ActionRunner.m1.Common.ProjectLoadChecks.CheckNRFConnectPackages)
-                return CheckOutcome.d;
+                return CheckOutcome.Skipped;
 
             VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings settings =
 (((ProjectContext4)context.c_4).Configuration.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings.EffectiveExtension as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings;
@@ -284,7 +284,7 @@ static partial class NrfConnectSdk
                     }
                 }
             }
-            return CheckOutcome.c;
+            return CheckOutcome.Done;
         }
     }
 

@@ -10,7 +10,7 @@ internal partial class PicoSdkProjectCheck : IResolver2
 	public CheckOutcome Resolve(IDataSourceContext context)
 	{
 		if (!AppHost.ActionRunner.Settings.Common.ProjectLoadChecks.CheckPicoSDKCheckouts)
-			return CheckOutcome.NotApplicable;
+			return CheckOutcome.Skipped;
 
 		// Settings that are not CMake, or a mode without a Pico extension, leave data null; the
 		// check then falls through to the build-tools version test below.
@@ -62,7 +62,7 @@ internal partial class PicoSdkProjectCheck : IResolver2
 				context.Bind(default(MissingBuildToolsPrompt.ToolsKey), MessageKind.RepairAction, new MissingBuildToolsPrompt(null), MessageOptions.Default);
 		}
 
-		return CheckOutcome.Checked;
+		return CheckOutcome.Done;
 	}
 
 	private class MissingPicoSdkPrompt : RepairPromptBase

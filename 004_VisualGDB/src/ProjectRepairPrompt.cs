@@ -58,7 +58,7 @@ internal class ArduinoPackageRepairCheck : IResolver2
         // Returning here skips every package and library check; only the build-tools warning can
         // have been bound.
         if (!AppHost.ActionRunner.Settings.Common.ProjectLoadChecks.CheckArduinoPackages)
-            return CheckOutcome.stoppedAfterWrongType;
+            return CheckOutcome.Skipped;
 
         ArduinoProject source = output.Target as ArduinoProject;
         string intermediateFolder = source?.IntermediateFolder;
@@ -66,14 +66,14 @@ internal class ArduinoPackageRepairCheck : IResolver2
         // A target that is not an ArduinoProject, or has no intermediate folder, has nothing
         // recorded to check.
         if (intermediateFolder == null)
-            return CheckOutcome.scanned;
+            return CheckOutcome.Done;
 
         // The dependency list sits next to the intermediate folder with its extension replaced by
         // ".adeps"; if the file is absent, nothing is reported.
         string fileName = Path.ChangeExtension(intermediateFolder, ".adeps");
 
         if (!File.Exists(fileName))
-            return CheckOutcome.scanned;
+            return CheckOutcome.Done;
 
         ArduinoDependencyCollection dependencies = BSPEngine.XmlTools.LoadObject<ArduinoDependencyCollection>(fileName);
 
@@ -141,7 +141,7 @@ internal class ArduinoPackageRepairCheck : IResolver2
             }
         }
 
-        return CheckOutcome.scanned;
+        return CheckOutcome.Done;
 
     }
 

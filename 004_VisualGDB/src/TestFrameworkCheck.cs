@@ -11,7 +11,7 @@ class TestFrameworkCheck : IResolver2
 	public CheckOutcome Resolve(IDataSourceContext context)
 	{
 		if (!AppHost.ActionRunner.Settings.Common.ProjectLoadChecks.CheckTestFrameworks)
-			return CheckOutcome.NotApplicable;
+			return CheckOutcome.Skipped;
 		// The project's own build configuration takes precedence; the restored BSP's test
 		// framework is the fallback.
 		string tfpref = ((ProjectContext4)context.ConfigurationHost)?.BuildConfiguration?.TestFrameworkID;
@@ -20,7 +20,7 @@ class TestFrameworkCheck : IResolver2
 		string testFrameworkID = tfpref;
 
 		if (string.IsNullOrEmpty(testFrameworkID))
-			return CheckOutcome.Completed;
+			return CheckOutcome.Done;
 		// The package prompt is raised only while the host has no project plugins loaded.
 		if (context.ConfigurationHost.ProjectPlugins == null)
 		{
@@ -33,7 +33,7 @@ class TestFrameworkCheck : IResolver2
 				new EmbeddedPackageCheck.MissingPackagePrompt(ProjectRepairPromptIcon.Test, error),
 				MessageOptions.Default);
 		}
-		return CheckOutcome.Completed;
+		return CheckOutcome.Done;
 	}
 
 	private struct TestFrameworkState

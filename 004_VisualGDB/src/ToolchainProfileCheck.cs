@@ -14,11 +14,11 @@ class ToolchainProfileCheck : IResolver2
     public CheckOutcome Resolve(IDataSourceContext context)
     {
         if (!AppHost.ActionRunner.Settings.Common.ProjectLoadChecks.CheckMSBuildToolchains)
-            return CheckOutcome.NotApplicable;
+            return CheckOutcome.Skipped;
 
         BuildTarget3 pr = context.Source;
         if (pr == null)
-            return CheckOutcome.NotApplicable;
+            return CheckOutcome.Skipped;
 
         var cfg = pr.Project.Configurations.FirstOrDefault(c => c.NameIncludingPlatform == pr.ConfigurationName);
         if (cfg != null)
@@ -36,12 +36,12 @@ class ToolchainProfileCheck : IResolver2
                 {
                     context.Bind(typeof(InconsistentConfigurationCheck), MessageKind.Configuration, new InconsistentConfigurationCheck(), MessageOptions.Default);
 
-                    return CheckOutcome.Completed;
+                    return CheckOutcome.Done;
                 }
 
                 // When rebuilding is turned off, a missing profile is not even reported.
                 if ((AppHost.ActionRunner.Settings.Common.Other.RebuildMissingToolchainProfiles == VisualGDB.VisualGDBSettings.YesNoAsk.No))
-                    return CheckOutcome.Completed;
+                    return CheckOutcome.Done;
 
 
                 string toolchainProfileDir = expanded[2];
@@ -93,7 +93,7 @@ class ToolchainProfileCheck : IResolver2
             }
         }
 
-        return CheckOutcome.Completed;
+        return CheckOutcome.Done;
     }
 
     private class InconsistentConfigurationCheck : RepairPromptBase

@@ -27,15 +27,15 @@ internal class ToolchainRepairCheck : IResolver2
 		// With no toolchain ID and no toolchain on the build settings, there is nothing to check.
 		if (settings.ToolchainID.ID == null)
 			if (thisConfig?.Toolchain == null)
-				return CheckOutcome.Continue;
+				return CheckOutcome.Done;
 
 		// A non-null initial toolchain means the project's toolchain was found, so no
 		// project-level warning is needed.
 		if (settings.InitialToolchain != null)
-			return CheckOutcome.Continue;
+			return CheckOutcome.Done;
 		var target = new ToolchainTarget(settings.ToolchainID, settings.RemoteHost, settings.ToolchainType);
 		ctx.Bind(target, MessageKind.Warning, new MissingToolchainAction(target, null), MessageOptions.None);
-		return CheckOutcome.Continue;
+		return CheckOutcome.Done;
 	}
 
 	/// <summary>
