@@ -103,7 +103,7 @@ internal class CommandLineRunner
 		catch (Exception ex)
 		{
 			if (Diagnostics4.VerboseLogging)
-				Console.WriteLine("VisualGDB found an error: " + Dialogs2.z(ex, false));
+				Console.WriteLine("VisualGDB found an error: " + Dialogs2.GetExceptionText(ex, false));
 			else
 				Console.WriteLine("VisualGDB found an error: " + ex.Message);
 			Environment.ExitCode = 1;
@@ -187,7 +187,7 @@ internal class CommandLineRunner
 		// These leading commands look only at fixed positions and return at once. Anything after
 		// their expected arguments is ignored.
 		if (firstArg == "/install")
-			return ck4.d(args);
+			return MSBuildInstaller.RunFromArguments(args);
 
 		if (firstArg == "/trace2xml" && args.Length >= 2)
 		{
@@ -263,10 +263,11 @@ internal class CommandLineRunner
 				}
 				else if (lcase.StartsWith("/vagrant_ssh:"))
 				{
-					// 13 is the length of "/vagrant_ssh:". An unrecognised ID only prints usage,
-					// and parsing then continues with the next argument.
-					var vagrantVMIdentifier = vv2.l(arg.Substring(13), null);
-					if (!vagrantVMIdentifier.b)
+					// 13 is the length of "/vagrant_ssh:". An unknown ID throws; a machine listed
+					// without an ID or Vagrantfile only prints usage, and parsing then continues
+					// with the next argument.
+					var vagrantVMIdentifier = VagrantHelper.FindMachine(arg.Substring(13), null);
+					if (!vagrantVMIdentifier.IsValid)
 					{
 						Console.WriteLine("Usage: " + exeName
 							+ " /vagrant_ssh:<vagrant machine ID> to open a graphical SSH client to the specified Vagrant VM");
@@ -274,7 +275,7 @@ internal class CommandLineRunner
 					else
 					{
 						Console.WriteLine("Preparing a Vagrant VM...");
-						SSHConnectionSettings ssh = vv2.p(vagrantVMIdentifier, null);
+						SSHConnectionSettings ssh = VagrantHelper.CreateConnectionSettings(vagrantVMIdentifier, null);
 						SshConnectionInfo client = TempFileCleaner.d(ssh);
 						// A failed connection waits for a key so the message stays visible, then
 						// exits with 0.
@@ -490,7 +491,7 @@ internal class CommandLineRunner
 						}
 						catch (Exception ex)
 						{
-							global::System.Console.WriteLine("*** " + Dialogs2.g(ex).Message + " ***");
+							global::System.Console.WriteLine("*** " + Dialogs2.GetInnermostException(ex).Message + " ***");
 
 							return 1;
 						}

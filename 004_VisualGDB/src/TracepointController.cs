@@ -696,7 +696,7 @@ public class TracepointController : ObservableBase, IObservableTracingController
 			/// compares TotalCount to decide whether the cached instance is still current.
 			/// </summary>
 			public PhysicalTracepointsException(KeyValuePair<IProbe, Exception>[] failures, int physicalCount, int errorVersion)
-				: base($"{failures.Length}/{physicalCount} physical tracepoints failed:\r\n" + string.Join("\r\n", failures.ArraySelect(f => $"{f.Key}: {Dialogs2.g(f.Value).Message}")), failures[0].Value)
+				: base($"{failures.Length}/{physicalCount} physical tracepoints failed:\r\n" + string.Join("\r\n", failures.ArraySelect(f => $"{f.Key}: {Dialogs2.GetInnermostException(f.Value).Message}")), failures[0].Value)
 			{
 				Failures = failures;
 				FailedCount = physicalCount;

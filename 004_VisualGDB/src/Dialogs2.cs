@@ -1,0 +1,36 @@
+using System;
+using System.Text;
+
+/// <summary>
+/// Helpers for reporting errors to the user.
+/// </summary>
+public static class Dialogs2
+{
+	/// <summary>
+	/// The exception that started a chain of wrapped ones (the last InnerException).
+	/// </summary>
+	public static Exception GetInnermostException(Exception ex)
+	{
+		while (ex?.InnerException != null)
+			ex = ex.InnerException;
+		return ex;
+	}
+
+	/// <summary>
+	/// Type and message of each exception in the chain, outermost first, one per line; with
+	/// <paramref name="includeStackTrace"/> each is followed by its stack trace.
+	/// </summary>
+	public static string GetExceptionText(Exception ex, bool includeStackTrace)
+	{
+		var sb = new StringBuilder();
+		for (var scan = ex; scan != null; scan = scan.InnerException)
+		{
+			if (sb.Length > 0)
+				sb.AppendLine();
+			sb.Append(scan.GetType().FullName + ": " + scan.Message);
+			if (includeStackTrace && scan.StackTrace != null)
+				sb.AppendLine().Append(scan.StackTrace);
+		}
+		return sb.ToString();
+	}
+}
