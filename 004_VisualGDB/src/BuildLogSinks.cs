@@ -4,8 +4,8 @@ public static class BuildLogSinks
 {
     public class ForwardingBuildLogSink : VisualGDB.Builder.IFormattedBuildLogLineSink
     {
-        private ILogWriter writer;
-        public ForwardingBuildLogSink(ILogWriter writer) { this.writer = writer; }
+        private System.IO.TextWriter writer;
+        public ForwardingBuildLogSink(System.IO.TextWriter writer) { this.writer = writer; }
         /// <summary>
         /// The writer is not null-checked, so constructing this sink with null makes the first line
         /// throw.
@@ -42,7 +42,7 @@ public static class BuildLogSinks
                 reporter.AppendLogLine(formattedLine);
             // Every line reaches the application log, whether or not a progress reporter was
             // supplied.
-            AppHost.LogLine(formattedLine);
+            Diagnostics2.Log.Info(formattedLine);
         }
     }
 

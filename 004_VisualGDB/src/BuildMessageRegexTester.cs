@@ -104,7 +104,7 @@ static class BuildMessageRegexTester
 
 		public void StoreLogLine(LogLine line)
 		{
-			ParsedMessages.Add(line.CompactMessage);
+			ParsedMessages.Add(line.Data);
 		}
 		public List<LogLineData> ParsedMessages = new List<LogLineData>();
 		public List<BuildMessage> CompletedMessages = new List<BuildMessage>();

@@ -1,6 +1,5 @@
 using ZalmeZa.Parsing.BuildLog;
 using ZalmeZa.Parsing.SemanticOutline;
-using ZalmeZa.VisualGDBExtensibility.DriverSpecific;
 
 public struct BuildMessageState
 {
@@ -23,6 +22,6 @@ public struct BuildMessageState
     /// </summary>
     public void AssignFrom(BuildMessage entry)
     {
-        this.Assign(entry.LogEntryType, entry.Message, entry.InternalMessage);
+        this.Assign(entry.Type, entry.Message, entry.Location);
     }
 }

@@ -59,9 +59,9 @@ public class CMakeParserFactory : BuildMessageParserBase, IPathTranslator
 						Ret.Type = m.Groups[1].Value == "Warning"	? ParsedBuildMessageType.Warning : ParsedBuildMessageType.Error;
 						// Log line numbers are 1-based and LogSource is 0-based; int.Parse throws
 						// if the group is not a valid int.
-						Ret.Start = new LogSource(operation.FilePath(m.Groups[3].Value), m.Groups[3].Value, int.Parse(m.Groups[4].Value) - 1, 0);
+						Ret.Location = new LogSource(operation.Locate(m.Groups[3].Value), m.Groups[3].Value, int.Parse(m.Groups[4].Value) - 1, 0);
 						Ret.CompilerToolName = m.Groups[5].Value.Trim(new[] { ' ', '(', ')' });
-						marker = new LogLineData(line, Ret.Brush, Ret.Start, m.Groups, 3, 1);
+						marker = new LogLineData(line, Ret.Brush, Ret.Location, m.Groups, 3, 1);
 						State = MessageState.Message;
 						return ParseResult2.ContinueWithoutInterruption | ParseResult2.InterruptedAfterThisLine;
 						}
@@ -122,8 +122,8 @@ public class CMakeParserFactory : BuildMessageParserBase, IPathTranslator
 						{
 						if (CallStack == null)
 							CallStack = new List<BuildNote>();
-						BuildNote item = new BuildNote { Location3 = m.Groups[3].Value.Trim(new[] {'(', ')', ' '}) };
-						item.Location = new LogSource(operation.FilePath(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, 0);
+						BuildNote item = new BuildNote { Name = m.Groups[3].Value.Trim(new[] {'(', ')', ' '}) };
+						item.Location = new LogSource(operation.Locate(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, 0);
 						marker = new LogLineData(line, BrushKind2.None, item.Location, m.Groups, 1, 1);
 						CallStack.Add(item);
 						return ParseResult2.ContinueWithoutInterruption;
@@ -158,8 +158,8 @@ public class CMakeParserFactory : BuildMessageParserBase, IPathTranslator
 				}
 			// The see-also line carries no line number, so the note points to the first line of
 			// the file.
-			pbm = new BuildMessage() {Start = new LogSource(operation.FilePath(m.Groups[1].Value), m.Groups[1].Value, 0, 0), Message = "See CMake Log for more details", Type = ParsedBuildMessageType.Note};
-			marker = new LogLineData(line, BrushKind2.None, pbm.Start, m.Groups[1]);
+			pbm = new BuildMessage() {Location = new LogSource(operation.Locate(m.Groups[1].Value), m.Groups[1].Value, 0, 0), Message = "See CMake Log for more details", Type = ParsedBuildMessageType.Note};
+			marker = new LogLineData(line, BrushKind2.None, pbm.Location, m.Groups[1]);
 			return ParseResult2.ContinueWithoutInterruption | ParseResult2.PerformInterruptingOperationsAfter | ParseResult2.InterruptedAfterThisLine;
 			}
 		}
@@ -259,7 +259,7 @@ public class LinkerParserFactory : BuildMessageParserBase, IPathTranslator
 				additionalOffset = m.Groups[3].Index;
 				}
 			string messageAfterLd;
-			if (!ParseLocationInMessage(line.Substring(additionalOffset), operation, additionalOffset, out result.FilePosition, out result.LengthInTheFile, out result.AlreadyAppendedMarkupSymbols, out messageAfterLd))
+			if (!ParseLocationInMessage(line.Substring(additionalOffset), operation, additionalOffset, out result.FilePosition, out result.LinkStart, out result.LinkLength, out messageAfterLd))
 				{
 				// Without a recognisable location the text after the prefix becomes a Note and
 				// ends the message.
@@ -283,7 +283,7 @@ public class LinkerParserFactory : BuildMessageParserBase, IPathTranslator
 					// note follows it.
 					if (CallStack == null)
 						CallStack = new List<BuildNote>() {new BuildNote() {Location = result.FilePosition}};
-					CallStack.Add(new BuildNote {Location = location, Type = NoteKind.Definition, Location3 = "here"});
+					CallStack.Add(new BuildNote {Location = location, Kind = NoteKind.Definition, Name = "here"});
 					}
 				}
 			if ((m = Parent.regexes.LD.Error.Match(messageAfterLd)).Success)
@@ -292,8 +292,8 @@ public class LinkerParserFactory : BuildMessageParserBase, IPathTranslator
 				Ret.Type = ParsedBuildMessageType.Warning;
 			else
 				Ret.Type = ParsedBuildMessageType.Note;
-			result.MessageType = Ret.Brush;
-			Ret.Start = result.FilePosition;
+			result.Brush = Ret.Brush;
+			Ret.Location = result.FilePosition;
 			Ret.Message = messageAfterLd;
 			messageState.AssignFrom(Ret);
 			return ParseResult2.ContinueWithoutInterruption | ParseResult2.InterruptedAfterThisLine | ParseResult2.PerformInterruptingOperationsAfter;
@@ -305,9 +305,9 @@ public class LinkerParserFactory : BuildMessageParserBase, IPathTranslator
 				{
 				if (CallStack == null)
 					CallStack = new List<BuildNote>();
-				BuildNote item = new BuildNote() {Location = startPos, Location2 = m.Groups[1].Value, Location3 = m.Groups[2].Value, Type = NoteKind.Scope};
+				BuildNote item = new BuildNote() {Location = startPos, Context = m.Groups[1].Value, Name = m.Groups[2].Value, Kind = NoteKind.Context};
 				CallStack.Add(item);
-				messageState.Assign(ParsedBuildMessageType.Note, "In " + item.Location2 + " '" + item.Location3 + "'", startPos);
+				messageState.Assign(ParsedBuildMessageType.Note, "In " + item.Context + " '" + item.Name + "'", startPos);
 				return true;
 				}
 			return false;
@@ -334,7 +334,7 @@ public class LinkerParserFactory : BuildMessageParserBase, IPathTranslator
 				{
 				LogSource pos = GccMessageParser.BuildLocation(m.Groups, operation, 1, 0);
 				marker = new LogLineData(line, BrushKind2.Error, pos, m.Groups, 1, 2);
-				pbm = new BuildMessage() {Start = pos, Type = ParsedBuildMessageType.Error, Message = m.Groups[4].Value};
+				pbm = new BuildMessage() {Location = pos, Type = ParsedBuildMessageType.Error, Message = m.Groups[4].Value};
 				}
 			else
 				{

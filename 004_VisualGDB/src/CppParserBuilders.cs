@@ -66,12 +66,12 @@ public class ToolMessageParser : BuildMessageParserBase, IPathTranslator
 			{
 				// Any category other than exactly "warning" is reported as the default message
 				// type.
-				msg.eType = (m.Groups[1].Value == "warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
+				msg.Type = (m.Groups[1].Value == "warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
 				// Group 3 holds the file, groups 4 and 5 the line and column.
-				msg.sourceLoc = GccMessageParser.BuildLocation(m.Groups, d, 3);
-				msg.sDescription = m.Groups[6].Value;
+				msg.Location = GccMessageParser.BuildLocation(m.Groups, d, 3);
+				msg.Message = m.Groups[6].Value;
 				status.AssignFrom(msg);
-				result = new LogLineData(s, msg.brushKind, msg.sourceLoc, m.Groups, 1, 1);
+				result = new LogLineData(s, msg.Brush, msg.Location, m.Groups, 1, 1);
 				return ParseResult2.AcceptedButPossibleContinuation | ParseResult2.Complete | ParseResult2.MessageStart;
 			}
 			result = default(LogLineData);
@@ -143,7 +143,7 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 				// is started.
 				if (next != GccContextKind.Disambiguation || CustomLocatorStackProvider == null) CustomLocatorStackProvider = new List<BuildNote>();
 				var pos = BuildLocation(m.Groups, d, 1);
-				var buildMessageLocatorInfo = new BuildNote { Location = pos, Context = m.Groups[4].Value, Name = m.Groups[5].Value, Suffix = NoteKind.Context };
+				var buildMessageLocatorInfo = new BuildNote { Location = pos, Context = m.Groups[4].Value, Name = m.Groups[5].Value, Kind = NoteKind.Context };
 				CustomLocatorStackProvider.Add(buildMessageLocatorInfo);
 				state.Assign(ParsedBuildMessageType.Note, "In " + buildMessageLocatorInfo.Context + " '" + buildMessageLocatorInfo.Name + "'", pos);
 				result = new LogLineData(s, BrushKind2.None, pos, m.Groups[2]);
@@ -258,12 +258,12 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 				// this line.
 				if (expectedCodeQuote != GccSessionState.Idle) { result = default(LogLineData); return ParseResult2.Error; }
 
-				msg.eType = ParseMessageType(m.Groups[4].Value);
-				msg.sourceLoc = BuildLocation(m.Groups, d, 1);
-				msg.sDescription = m.Groups[5].Value;
-				msg.ePresentationOptions = MessageFlags.WrapMessage;
+				msg.Type = ParseMessageType(m.Groups[4].Value);
+				msg.Location = BuildLocation(m.Groups, d, 1);
+				msg.Message = m.Groups[5].Value;
+				msg.PresentationOptions = MessageFlags.WrapMessage;
 				// Notes are marked as continuation parents so later lines can attach to them.
-				if (msg.eType == ParsedBuildMessageType.Note) msg.ePresentationOptions |= MessageFlags.ContinuationParent;
+				if (msg.Type == ParsedBuildMessageType.Note) msg.PresentationOptions |= MessageFlags.ContinuationParent;
 				msg.IncludedFrom = FromMultiLocationInfo.collectLocators?.ToArray();
 				// Required-from lines read earlier in this session go after the context lines from
 				// the state.
@@ -274,19 +274,19 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 				// A trailing bracketed tag becomes the category: "unused variable 'x'
 				// [-Wunused-variable]" gives category "-Wunused-variable" and description "unused
 				// variable 'x'". Length - n - 2 leaves out both brackets.
-				if (msg.sDescription.EndsWith("]"))
+				if (msg.Message.EndsWith("]"))
 				{
-					var n = msg.sDescription.IndexOf('[');
+					var n = msg.Message.IndexOf('[');
 					if (n != -1)
 					{
-						msg.sSourceSpecificIDCategory = msg.sDescription.Substring(n + 1, msg.sDescription.Length - n - 2);
-						msg.sDescription = msg.sDescription.Substring(0, n);
+						msg.SourceSpecificIDCategory = msg.Message.Substring(n + 1, msg.Message.Length - n - 2);
+						msg.Message = msg.Message.Substring(0, n);
 					}
 				}
-				msg.sDescription = msg.sDescription.Trim();
+				msg.Message = msg.Message.Trim();
 				expectedCodeQuote = GccSessionState.Detailed;
 				singleMessage = true;
-				result = new LogLineData(s, msg.brushKind, msg.sourceLoc, m.Groups, 1, 2);
+				result = new LogLineData(s, msg.Brush, msg.Location, m.Groups, 1, 2);
 				status.AssignFrom(msg);
 				return ParseResult2.AcceptedButPossibleContinuation | ParseResult2.MessageStart;
 			}
@@ -296,7 +296,7 @@ public class GccMessageParser : BuildMessageParserBase, IPathTranslator
 				var pos = BuildLocation(m.Groups, d, 1);
 				// Template instantiation steps are gathered until the diagnostic they lead to is
 				// read.
-				var buildMessageLocatorInfo = new BuildNote { Location = pos, Name = m.Groups[5].Value, Suffix = NoteKind.RequiredFrom };
+				var buildMessageLocatorInfo = new BuildNote { Location = pos, Name = m.Groups[5].Value, Kind = NoteKind.RequiredFrom };
 				pendingRequiredFromLocations.Add(buildMessageLocatorInfo);
 				expectedCodeQuote = GccSessionState.Detailed;
 				singleMessage = false;
@@ -397,7 +397,7 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 			RegexMatch m;
 			// Once a message has started, every non-blank line is either the start of an
 			// instantiation note or continues the description.
-			if (msg.sDescription != null)
+			if (msg.Message != null)
 			{
 				if ((m = parent.regexes.IAR.InstantiationStart.Match(txt)).Success)
 				{
@@ -406,8 +406,8 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 					return HandleInstantiation(d);
 				}
 
-				result = new LogLineData(s, msg.brushKind, default(LogSource));
-				msg.sDescription += " " + txt;
+				result = new LogLineData(s, msg.Brush, default(LogSource));
+				msg.Message += " " + txt;
 				return ParseResult2.AcceptedButPossibleContinuation;
 			}
 
@@ -420,14 +420,14 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 					n = 1;
 					expectedCodeQuote = IarQuoteState.Idle;
 				}
-				msg.eType = (m.Groups[3].Value == "Warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
+				msg.Type = (m.Groups[3].Value == "Warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
 				// This format carries no column, so column 0 is used; the line is converted to
 				// 0-based.
-				msg.sourceLoc = new LogSource(d.Locate(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, 0);
-				msg.sourceSpecificIDPrefix = m.Groups[4].Value.TrimEnd(':');
-				msg.sDescription = m.Groups[5].Value;
+				msg.Location = new LogSource(d.Locate(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, 0);
+				msg.SourceSpecificIDPrefix = m.Groups[4].Value.TrimEnd(':');
+				msg.Message = m.Groups[5].Value;
 				state.AssignFrom(msg);
-				result = new LogLineData(s, msg.brushKind, msg.sourceLoc, m.Groups, 1, 1);
+				result = new LogLineData(s, msg.Brush, msg.Location, m.Groups, 1, 1);
 				return ParseResult2.AcceptedButPossibleContinuation | ParseResult2.MessageStart;
 			}
 
@@ -441,13 +441,13 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 			RegexMatch m;
 			if ((m = parent.regexes.IAR.InstantiationMessage.Match(overrideText ?? "")).Success)
 			{
-				pendingRequiredFromInformation = new BuildNote { Name = m.Groups[1].Value, Suffix = NoteKind.RequiredFrom, Location = new LogSource(d.Locate(m.Groups[3].Value), m.Groups[3].Value, int.Parse(m.Groups[2].Value) - 1, 0) };
+				pendingRequiredFromInformation = new BuildNote { Name = m.Groups[1].Value, Kind = NoteKind.RequiredFrom, Location = new LogSource(d.Locate(m.Groups[3].Value), m.Groups[3].Value, int.Parse(m.Groups[2].Value) - 1, 0) };
 				return ParseResult2.AcceptedButPossibleContinuation | ParseResult2.Complete;
 			}
 			else if ((m = parent.regexes.IAR.SameFileInstantiationMessage.Match(overrideText ?? "")).Success)
 			{
 				// The same-file form gives no file name, so the message's own file is used.
-				pendingRequiredFromInformation = new BuildNote { Name = m.Groups[1].Value, Suffix = NoteKind.RequiredFrom, Location = new LogSource(msg.sourceLoc.sFile, msg.sourceLoc.file, int.Parse(m.Groups[2].Value) - 1, 0) };
+				pendingRequiredFromInformation = new BuildNote { Name = m.Groups[1].Value, Kind = NoteKind.RequiredFrom, Location = new LogSource(msg.Location.sFile, msg.Location.file, int.Parse(m.Groups[2].Value) - 1, 0) };
 				return ParseResult2.AcceptedButPossibleContinuation | ParseResult2.Complete;
 			}
 
@@ -474,12 +474,12 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 			linesToSkip = 0;
 			// After the first line, only indented continuation lines are accepted; anything else
 			// ends the message.
-			if (msg.sDescription != null)
+			if (msg.Message != null)
 			{
 				if (parent.regexes.IAR.LinkerMessageContinuation.IsMatch(s))
 				{
-					msg.sDescription += " " + s.Trim();
-					result = new LogLineData(s, msg.brushKind, default(LogSource));
+					msg.Message += " " + s.Trim();
+					result = new LogLineData(s, msg.Brush, default(LogSource));
 					return ParseResult2.AcceptedButPossibleContinuation;
 				}
 
@@ -489,10 +489,10 @@ public class IarMessageParser : BuildMessageParserBase, IPathTranslator
 
 			if (m.Success)
 			{
-				msg.eType = (m.Groups[1].Value == "Warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
-				msg.sourceSpecificIDPrefix = m.Groups[2].Value;
-				msg.sDescription = m.Groups[3].Value;
-				result = new LogLineData(s, msg.brushKind, default(LogSource));
+				msg.Type = (m.Groups[1].Value == "Warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
+				msg.SourceSpecificIDPrefix = m.Groups[2].Value;
+				msg.Message = m.Groups[3].Value;
+				result = new LogLineData(s, msg.Brush, default(LogSource));
 				return ParseResult2.AcceptedButPossibleContinuation | ParseResult2.MessageStart;
 			}
 
@@ -566,35 +566,35 @@ public class KeilMessageParser : BuildMessageParserBase, IPathTranslator
 			RegexMatch m;
 			if ((m = parent.regexes.Keil.CompilerMessage.Match(s)).Success)
 			{
-				msg.eType = (m.Groups[3].Value == "Warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
+				msg.Type = (m.Groups[3].Value == "Warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
 				// No column in this form; column 0 is used.
-				msg.sourceLoc = new LogSource(d.Locate(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, 0);
-				msg.sourceSpecificIDPrefix = m.Groups[4].Value.TrimEnd(':');
-				msg.sDescription = m.Groups[5].Value;
+				msg.Location = new LogSource(d.Locate(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, 0);
+				msg.SourceSpecificIDPrefix = m.Groups[4].Value.TrimEnd(':');
+				msg.Message = m.Groups[5].Value;
 				state.AssignFrom(msg);
-				result = new LogLineData(s, msg.brushKind, msg.sourceLoc, m.Groups, 1, 1);
+				result = new LogLineData(s, msg.Brush, msg.Location, m.Groups, 1, 1);
 				expectedCodeQuote = KeilQuoteState.Reported;
 				return ParseResult2.AcceptedButPossibleContinuation | ParseResult2.MessageStart;
 			}
 
 			if ((m = parent.regexes.Keil.CompilerMessageWithColumn.Match(s)).Success)
 			{
-				msg.eType = (m.Groups[4].Value == "Warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
-				msg.sourceLoc = new LogSource(d.Locate(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, int.Parse(m.Groups[3].Value) - 1);
-				msg.sourceSpecificIDPrefix = m.Groups[5].Value.TrimEnd(':');
-				msg.sDescription = m.Groups[6].Value;
+				msg.Type = (m.Groups[4].Value == "Warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
+				msg.Location = new LogSource(d.Locate(m.Groups[1].Value), m.Groups[1].Value, int.Parse(m.Groups[2].Value) - 1, int.Parse(m.Groups[3].Value) - 1);
+				msg.SourceSpecificIDPrefix = m.Groups[5].Value.TrimEnd(':');
+				msg.Message = m.Groups[6].Value;
 				state.AssignFrom(msg);
-				result = new LogLineData(s, msg.brushKind, msg.sourceLoc, m.Groups, 1, 1);
+				result = new LogLineData(s, msg.Brush, msg.Location, m.Groups, 1, 1);
 				expectedCodeQuote = KeilQuoteState.Reported;
 				return ParseResult2.AcceptedButPossibleContinuation | ParseResult2.MessageStart;
 			}
 			else if ((m = parent.regexes.Keil.LinkerMessage.Match(s)).Success)
 			{
-				msg.eType = (m.Groups[1].Value == "Warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
-				msg.sourceSpecificIDPrefix = m.Groups[2].Value.TrimEnd(':');
-				msg.sDescription = m.Groups[3].Value;
+				msg.Type = (m.Groups[1].Value == "Warning") ? ParsedBuildMessageType.Warning : default(ParsedBuildMessageType);
+				msg.SourceSpecificIDPrefix = m.Groups[2].Value.TrimEnd(':');
+				msg.Message = m.Groups[3].Value;
 				state.AssignFrom(msg);
-				result = new LogLineData(s, msg.brushKind, msg.sourceLoc, m.Groups, 1, 1);
+				result = new LogLineData(s, msg.Brush, msg.Location, m.Groups, 1, 1);
 				return ParseResult2.AcceptedButPossibleContinuation | ParseResult2.Complete | ParseResult2.MessageStart;
 			}
 			result = default(LogLineData);
@@ -643,16 +643,16 @@ public class LintMessageParser : BuildMessageParserBase, IPathTranslator
 			{
 				switch (m.Groups[1].Value)
 				{
-					case "error": msg.eType = ParsedBuildMessageType.Error; break;
-					case "warning": msg.eType = ParsedBuildMessageType.Warning; break;
+					case "error": msg.Type = ParsedBuildMessageType.Error; break;
+					case "warning": msg.Type = ParsedBuildMessageType.Warning; break;
 					// Severities other than "error" and "warning" are shown as notes.
-					default: msg.eType = ParsedBuildMessageType.Note; break;
+					default: msg.Type = ParsedBuildMessageType.Note; break;
 				}
 
-				msg.sourceSpecificIDPrefix = m.Groups[2].Value.TrimEnd(':');
-				msg.sDescription = m.Groups[3].Value;
+				msg.SourceSpecificIDPrefix = m.Groups[2].Value.TrimEnd(':');
+				msg.Message = m.Groups[3].Value;
 				state.AssignFrom(msg);
-				result = new LogLineData(s, msg.brushKind, default(LogSource));
+				result = new LogLineData(s, msg.Brush, default(LogSource));
 				return ParseResult2.AcceptedButPossibleContinuation | ParseResult2.Complete;
 			}
 			return ParseResult2.AcceptedButPossibleContinuation;

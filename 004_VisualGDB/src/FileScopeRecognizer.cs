@@ -1,3 +1,4 @@
+using CppEngine.BuildMessageParsers;
 using ZalmeZa.Commands;
 
 internal class FileScopeRecognizer : BuildMessageParserBase, IScopeRecognizer
@@ -17,7 +18,7 @@ internal class FileScopeRecognizer : BuildMessageParserBase, IScopeRecognizer
 	/// <summary>
 	/// Returns null when the line does not announce a file, letting other recognizers try it.
 	/// </summary>
-	public IBuildLogSource CreateParser(string line, ref NamedText text)
+	public IBuildLogSource CreateScopeState(string line, ref NamedText text)
 	{
 		if (regexes.Mbed.FileScope.IsMatch(line))
 		{
@@ -47,7 +48,7 @@ internal class FileScopeRecognizer : BuildMessageParserBase, IScopeRecognizer
 			this.recognizer = recognizer;
 		}
 
-		public ScopeParseResult ParseFileScope(string line, out CommandLineAction action)
+		public ScopeParseResult ProcessLine(string line, out CommandLineAction action)
 		{
 			action = null;
 			RegexMatch match = this.recognizer.regexes.Mbed.FileScope.Match(line);

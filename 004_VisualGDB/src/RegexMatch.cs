@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 public class RegexMatch
 {
     private readonly Match match;
+    private BasicRegexGroup[] groups;
 
     public RegexMatch(Match match)
     {
@@ -17,9 +18,18 @@ public class RegexMatch
         get { return match.Success; }
     }
 
-    public GroupCollection Groups
+    public BasicRegexGroup[] Groups
     {
-        get { return match.Groups; }
+        get
+        {
+            if (groups == null)
+            {
+                groups = new BasicRegexGroup[match.Groups.Count];
+                for (int i = 0; i < groups.Length; i++)
+                    groups[i] = new BasicRegexGroup(match.Groups[i]);
+            }
+            return groups;
+        }
     }
 
     public string Value

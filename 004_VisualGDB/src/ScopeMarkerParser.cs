@@ -1,7 +1,7 @@
-public class ScopeMarkerParser : BuildMessageParserBase, IBuildMessageParser
+public class ScopeMarkerParser : BuildMessageParserBase, IScopeRecognizer
 {
 	public ScopeMarkerParser(CppEngine.BuildMessageParsers.CppRegularExpressionCollection.BuildMessageRegexes regexes) : base(regexes) { }
-	public int ScopeLimit { get { return 2000; } }
+	public int Priority { get { return 2000; } }
 
 	public IBuildLogSource CreateScopeState(string messageReadFromCompiler, ref NamedText pathPrefix)
 	{
@@ -22,9 +22,9 @@ public class ScopeMarkerParser : BuildMessageParserBase, IBuildMessageParser
 			m_Parent = parent;
 		}
 
-		LinkerCommand IBuildLogSource.Result2 { get { return m_ParseResult; } }
+		LinkerCommand IBuildLogSource.Scope { get { return m_ParseResult; } }
 
-		public ParsingState ProcessLine(string line, out ZalmeZa.Commands.CommandLineAction specialAction)
+		public ScopeParseResult ProcessLine(string line, out ZalmeZa.Commands.CommandLineAction specialAction)
 		{
 			specialAction = null;
 			// The first line must match the start marker again. Its first group becomes the label;
@@ -36,17 +36,17 @@ public class ScopeMarkerParser : BuildMessageParserBase, IBuildMessageParser
 				{
 					m_HasStuff = true;
 					m_ParseResult.Label = m.Groups[1].Value;
-					return ParsingState.SessionConitnues;
+					return ScopeParseResult.Continue;
 				}
-				else return ParsingState.SessionAborted;
+				else return ScopeParseResult.ScopeEnded;
 			}
 			else
 			{
 				// Every later line is consumed until the end marker. The end-marker line itself
 				// ends the session.
 				if (m_Parent.regexes.Lint.EndOfScope.Match(line).Success)
-					return ParsingState.SessionAborted;
-				else return ParsingState.SessionConitnues;
+					return ScopeParseResult.ScopeEnded;
+				else return ScopeParseResult.Continue;
 			}
 		}
 	}

@@ -59,20 +59,20 @@ internal class MbedMessageRecognizer : BuildMessageParserBase, IPathTranslator
 				// The path is split across groups 2 and 3 and rejoined before it is resolved.
 				string str = string.Concat(match.Groups[2].Value, match.Groups[3].Value);
 				// Any severity word other than "error", in any case, is reported as a warning.
-				this.message.MessageType = (match.Groups[1].Value.ToLower() == "error" ? ParsedBuildMessageType.Error : ParsedBuildMessageType.Warning);
-				this.message.Text = match.Groups[5].Value;
+				this.message.Type = (match.Groups[1].Value.ToLower() == "error" ? ParsedBuildMessageType.Error : ParsedBuildMessageType.Warning);
+				this.message.Message = match.Groups[5].Value;
 				// Tool positions are 1-based and stored 0-based, so "12:5" becomes line 11, column
 				// 4; a missing or non-numeric part stays null through the subtraction and ends as
 				// 0.
-				this.message.Location = new LogSource(pathResolver.Resolve(str), str, (DataExtensions.TryGet<Nullable<int>>(nullables, 0) - 1).GetValueOrDefault(), (DataExtensions.TryGet<Nullable<int>>(nullables, 1) - 1).GetValueOrDefault());
+				this.message.Location = new LogSource(pathResolver.Locate(str), str, (DataExtensions.TryGet<Nullable<int>>(nullables, 0) - 1).GetValueOrDefault(), (DataExtensions.TryGet<Nullable<int>>(nullables, 1) - 1).GetValueOrDefault());
 				lineData = new LogLineData(line, this.message.Brush, this.message.Location, match.Groups, 2, 2);
 				return ParseResult2.Accepted | ParseResult2.MessageCreated | ParseResult2.LineConsumed;
 			}
 			// Fallback for messages with no location; the log line gets no source position.
 			if ((match = this.recognizer.regexes.Mbed.GenericMessage.Match(line)).Success)
 			{
-				this.message.MessageType = (match.Groups[1].Value.ToLower() == "error" ? ParsedBuildMessageType.Error : ParsedBuildMessageType.Warning);
-				this.message.Text = match.Groups[2].Value;
+				this.message.Type = (match.Groups[1].Value.ToLower() == "error" ? ParsedBuildMessageType.Error : ParsedBuildMessageType.Warning);
+				this.message.Message = match.Groups[2].Value;
 				lineData = new LogLineData(line, this.message.Brush, default(LogSource));
 				return ParseResult2.Accepted | ParseResult2.MessageCreated | ParseResult2.LineConsumed;
 			}

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Text.RegularExpressions;
+using System.Xml.Serialization;
 
 namespace MeldeTia
 {
@@ -52,14 +54,30 @@ namespace MeldeTia
 			}
 		}
 
+		/// <summary>
+		/// When set, the time of each match is added up in it.
+		/// </summary>
+		[XmlIgnore]
+		public RegexProfiler Profiler;
+
 		public RegexMatch Match(string text)
 		{
-			return new RegexMatch(Regex.Match(text ?? ""));
+			if (Profiler == null)
+				return new RegexMatch(Regex.Match(text ?? ""));
+			var watch = Stopwatch.StartNew();
+			var match = Regex.Match(text ?? "");
+			Profiler.Record(expression, watch.Elapsed, match.Success);
+			return new RegexMatch(match);
 		}
 
 		public bool IsMatch(string text)
 		{
-			return text != null && Regex.IsMatch(text);
+			if (Profiler == null)
+				return text != null && Regex.IsMatch(text);
+			var watch = Stopwatch.StartNew();
+			bool result = text != null && Regex.IsMatch(text);
+			Profiler.Record(expression, watch.Elapsed, result);
+			return result;
 		}
 
 		public override string ToString()

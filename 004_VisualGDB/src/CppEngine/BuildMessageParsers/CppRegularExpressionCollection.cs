@@ -1,0 +1,176 @@
+using MeldeTia;
+
+namespace CppEngine.BuildMessageParsers
+{
+	/// <summary>
+	/// The regular expressions that the build message parsers match build log lines against, per
+	/// tool. The group numbers that each parser reads are noted on the fields.
+	/// </summary>
+	public class CppRegularExpressionCollection
+	{
+		public BuildMessageRegexes BuildMessages = new BuildMessageRegexes();
+
+		public class BuildMessageRegexes
+		{
+			public GCCRegexes GCC = new GCCRegexes();
+			public LDRegexes LD = new LDRegexes();
+			public CMakeRegexes CMake = new CMakeRegexes();
+			public IARRegexes IAR = new IARRegexes();
+			public KeilRegexes Keil = new KeilRegexes();
+			public CXSTM8Regexes CXSTM8 = new CXSTM8Regexes();
+			public LintRegexes Lint = new LintRegexes();
+			public MbedRegexes Mbed = new MbedRegexes();
+		}
+
+		public class GCCRegexes
+		{
+			/// <summary>
+			/// 1 file, 2 line, 3 column, 4 severity, 5 text.
+			/// </summary>
+			public SerializableRegex DetailedMessage;
+			/// <summary>
+			/// 2 file, 3 line, 4 column.
+			/// </summary>
+			public SerializableRegex InclusionMessage;
+			/// <summary>
+			/// 1 file, 2 line, 3 column, 4 kind of scope, 5 name.
+			/// </summary>
+			public SerializableRegex DisambiguationMessage;
+			/// <summary>
+			/// 1 file, 2 line, 3 column, 5 name.
+			/// </summary>
+			public SerializableRegex RequiredFromMessage;
+			public SerializableRegex PossibleCodeQuote;
+			public SerializableRegex CodeQuoteUnderline;
+		}
+
+		public class LDRegexes
+		{
+			/// <summary>
+			/// 3 the text after the linker's name.
+			/// </summary>
+			public SerializableRegex LineWithLDPrefix;
+			public SerializableRegex FallbackError;
+			/// <summary>
+			/// 1 file, 2 line, 3 column, 4 text.
+			/// </summary>
+			public SerializableRegex FallbackLocationRule;
+			/// <summary>
+			/// 1 file, 3 line, 4 column, 5 end of the location, 6 text.
+			/// </summary>
+			public SerializableRegex MessageWithLocation;
+			/// <summary>
+			/// As MessageWithLocation, after 1 the object file.
+			/// </summary>
+			public SerializableRegex MessageWithObjectFileLocation;
+			/// <summary>
+			/// 1 the message, 2 the location of the first definition.
+			/// </summary>
+			public SerializableRegex FirstDefinedHereMessage;
+			/// <summary>
+			/// 1 kind of scope, 2 name.
+			/// </summary>
+			public SerializableRegex DisambiguationMessage;
+			public SerializableRegex Error;
+			public SerializableRegex Warning;
+		}
+
+		public class CMakeRegexes
+		{
+			/// <summary>
+			/// 1 severity, 3 file, 4 line, 5 command.
+			/// </summary>
+			public SerializableRegex Message;
+			/// <summary>
+			/// 1 severity, 3 text.
+			/// </summary>
+			public SerializableRegex GenericMessage;
+			public SerializableRegex MessageLine;
+			/// <summary>
+			/// 1 file.
+			/// </summary>
+			public SerializableRegex SeeAlso;
+			public SerializableRegex CallStackStart;
+			/// <summary>
+			/// 1 file, 2 line, 3 command.
+			/// </summary>
+			public SerializableRegex CallStackEntry;
+		}
+
+		public class IARRegexes
+		{
+			/// <summary>
+			/// 1 file, 2 line, 3 severity, 4 message number, 5 text.
+			/// </summary>
+			public SerializableRegex CompilerMessage;
+			/// <summary>
+			/// 1 severity, 2 message number, 3 text.
+			/// </summary>
+			public SerializableRegex LinkerMessage;
+			public SerializableRegex LinkerMessageContinuation;
+			public SerializableRegex InstantiationStart;
+			/// <summary>
+			/// 1 name, 2 line, 3 file.
+			/// </summary>
+			public SerializableRegex InstantiationMessage;
+			/// <summary>
+			/// 1 name, 2 line.
+			/// </summary>
+			public SerializableRegex SameFileInstantiationMessage;
+		}
+
+		public class KeilRegexes
+		{
+			/// <summary>
+			/// 1 file, 2 line, 3 severity, 4 message number, 5 text.
+			/// </summary>
+			public SerializableRegex CompilerMessage;
+			/// <summary>
+			/// 1 file, 2 line, 3 column, 4 severity, 5 message number, 6 text.
+			/// </summary>
+			public SerializableRegex CompilerMessageWithColumn;
+			/// <summary>
+			/// 1 severity, 2 message number, 3 text.
+			/// </summary>
+			public SerializableRegex LinkerMessage;
+		}
+
+		public class CXSTM8Regexes
+		{
+			/// <summary>
+			/// 1 severity, 2 tool, 3 file, 4 line, 5 column, 6 text.
+			/// </summary>
+			public SerializableRegex ToolMessage;
+		}
+
+		public class LintRegexes
+		{
+			/// <summary>
+			/// 1 the module that the scope is for.
+			/// </summary>
+			public SerializableRegex StartOfScope;
+			public SerializableRegex EndOfScope;
+			public SerializableRegex Location;
+			/// <summary>
+			/// 1 severity, 2 message number, 3 text.
+			/// </summary>
+			public SerializableRegex Message;
+		}
+
+		public class MbedRegexes
+		{
+			/// <summary>
+			/// 1 severity, 2 directory, 3 file name, 4 "line:column", 5 text.
+			/// </summary>
+			public SerializableRegex Message;
+			/// <summary>
+			/// 1 severity, 2 text.
+			/// </summary>
+			public SerializableRegex GenericMessage;
+			/// <summary>
+			/// 2 the file being compiled.
+			/// </summary>
+			public SerializableRegex FileScope;
+		}
+	}
+}

@@ -1,0 +1,8 @@
+public enum ScopeParseResult
+{
+	Continue,
+	/// <summary>
+	/// The scope ends with this line.
+	/// </summary>
+	ScopeEnded,
+}

@@ -1,0 +1,12 @@
+/// <summary>
+/// The kind of tool that a build step runs.
+/// </summary>
+public enum ToolKind
+{
+	Unknown,
+	Compiler,
+	Assembler,
+	Linker,
+	Archiver,
+	Custom,
+}

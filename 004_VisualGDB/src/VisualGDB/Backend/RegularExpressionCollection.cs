@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using System.Reflection;
+using CppEngine.BuildMessageParsers;
+using BSPEngine;
+using MeldeTia;
+
+namespace VisualGDB.Backend
+{
+	/// <summary>
+	/// The program's regular expressions, read from RegularExpressions.xml beside the core.
+	/// </summary>
+	public class RegularExpressionCollection : CppRegularExpressionCollection
+	{
+		public const string FileName = "RegularExpressions.xml";
+
+		static RegularExpressionCollection _Instance;
+		static readonly object _Lock = new object();
+
+		public static RegularExpressionCollection Instance
+		{
+			get
+			{
+				lock (_Lock)
+				{
+					if (_Instance == null)
+						_Instance = XmlTools.LoadObject<RegularExpressionCollection>(Path.Combine(AppHost.InstallDirectory, FileName));
+					return _Instance;
+				}
+			}
+		}
+
+		/// <summary>
+		/// From now on, the time that each expression of the collection takes is added up in the
+		/// profiler.
+		/// </summary>
+		public void AttachProfiler(RegexProfiler profiler)
+		{
+			AttachProfiler(this, profiler);
+		}
+
+		static void AttachProfiler(object obj, RegexProfiler profiler)
+		{
+			if (obj == null)
+				return;
+			foreach (var field in obj.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+			{
+				var value = field.GetValue(obj);
+				if (value is SerializableRegex regex)
+					regex.Profiler = profiler;
+				else if (value != null && field.FieldType.IsClass && field.FieldType != typeof(string) && !field.FieldType.IsArray)
+					AttachProfiler(value, profiler);
+			}
+		}
+	}
+}
