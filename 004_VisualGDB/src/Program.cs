@@ -147,7 +147,7 @@ internal class CommandLineRunner
 	{
 		// The HashSet removes duplicate locations when several types live in the same assembly.
 		return new HashSet<string>(new string[] {
-			GetVerifiedAssemblyLocation(typeof(GdbCompletionHost)),
+			GetVerifiedAssemblyLocation(typeof(CommandCompletionProvider)),
 		}).ToArray();
 	}
 
@@ -371,7 +371,7 @@ internal class CommandLineRunner
 					customLaunchInfo.SolutionPath = arg.Substring(10);
 				else if (lcase.StartsWith("/si"))
 				{
-					var sig = new zk().g();
+					var sig = new MachineFingerprint().Fingerprint;
 					var sb = new StringBuilder();
 					foreach (var b in sig)
 						sb.AppendFormat("{0:X2}", b);
@@ -776,7 +776,7 @@ internal class CommandLineRunner
 
 	static void RunUnitTests(string settingsFile, TestFilterOptions options, IDELevelProjectInfoForDebugging ideInfo, UnitTestTargetInfo customTargetInfo)
 	{
-		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogContext.f, null, null))
+		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogContext.Default, null, null))
 		using (var session = k1.c(settingsFile, log, ideInfo, customTargetInfo))
 		{
 			List<CallFrame> tests = session?.p1();
