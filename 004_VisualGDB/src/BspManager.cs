@@ -42,7 +42,7 @@ internal class BspManager : IDisposable
 		m_LastEClipseDetectionTime = GetDetectionTimestamp("FindToolchain.props");
 
 		if(waitForIdle)
-			AppHost.ActionRunner.v_2?.d1(true, hf2.z.c);
+			AppHost.ActionRunner.TeamSettings?.Reload(true, VisualGDB.Backend.TeamSettings.TeamSettingsEngine.EngineMode.Automatic);
 		try
 		{
 			var rk = Microsoft.Win32.Registry.CurrentUser?.OpenSubKey(SettingsRegistryKey);

@@ -16,6 +16,7 @@ using Dravidor.ProjectSystems.BaseTypes;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Settings;
+using VisualGDB.Backend.TeamSettings;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 using VisualGDBExtensibility;
 
@@ -153,7 +154,7 @@ internal class CommandLineRunner
 
 	private static int RunMain(string[] args)
 	{
-		AppHost.ActionRunner = new AppHost.l2(new id1(), null);
+		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(new ConsoleOutputSink(), null);
 		BuildMode mode = BuildMode.BuildOnly;
 		bool pauseOnLaunch = false;
 		List<string> projects = new List<string>();
@@ -445,14 +446,14 @@ internal class CommandLineRunner
 						{
 							var xpath = arg2.Substring(1);
 							Console.WriteLine("Setting team settings path to " + xpath + "...");
-							oldInst.Settings.a = new hf2.b1() { a = true, b = xpath };
+							oldInst.TeamSettings.GlobalSettings = new TeamSettingsState() { Enabled = true, Location = xpath };
 						}
 						// This is checked after the optional path assignment, so a valid path
 						// given here can switch syncing on.
-						if (oldInst.Settings.e)
+						if (oldInst.TeamSettings.IsEnabled)
 						{
-							Console.WriteLine("Synchronizing settings with " + oldInst.Settings.a.b + "...");
-							oldInst.Settings.d1(true, hf2.z.c);
+							Console.WriteLine("Synchronizing settings with " + oldInst.TeamSettings.GlobalSettings.Location + "...");
+							oldInst.TeamSettings.Reload(true, TeamSettingsEngine.EngineMode.Automatic);
 						}
 						else
 							Console.WriteLine("Team settings not enabled. Please specify the location manually (e.g. /teamsync:\\\\server\\share)");
@@ -961,17 +962,17 @@ internal class CommandLineRunner
 	/// Installs itself as AppHost.ActionRunner for its lifetime and restores the previous runner on
 	/// Dispose. Scopes must be disposed in reverse order of creation.
 	/// </summary>
-	public class TeamSettingsScope : AppHost.l2, IDisposable
+	public class TeamSettingsScope : AppHost.ConsoleActionRunner, IDisposable
 	{
 		readonly ProjectWizardComponent oldInstance;
-		readonly hf2 config;
+		readonly TeamSettingsEngine config;
 
-		public override hf2 Settings => config;
+		public override TeamSettingsEngine TeamSettings => config;
 
 		public TeamSettingsScope(bool saveConfig = true)
-			: base(new id1(), null)
+			: base(new ConsoleOutputSink(), null)
 		{
-			config = new hf2(saveConfig, new ConsoleOutputSink());
+			config = new TeamSettingsEngine(saveConfig, new ConsoleOutputSink());
 			oldInstance = AppHost.ActionRunner;
 			AppHost.ActionRunner = this;
 		}
@@ -979,7 +980,7 @@ internal class CommandLineRunner
 		public void Dispose()
 		{
 			AppHost.ActionRunner = oldInstance;
-			Settings.Dispose();
+			TeamSettings.Dispose();
 		}
 	}
 
