@@ -19,6 +19,7 @@ using VisualGDB.Backend.Subsystems.Settings;
 using VisualGDB.Backend.TeamSettings;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 using VisualGDBExtensibility;
+using VisualTTY;
 
 internal class CommandLineRunner
 {
