@@ -16,8 +16,10 @@ using Dravidor.ProjectSystems.BaseTypes;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Settings;
+using VisualGDB.Backend.TeamSettings;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 using VisualGDBExtensibility;
+using VisualTTY;
 
 internal class CommandLineRunner
 {
@@ -103,7 +105,7 @@ internal class CommandLineRunner
 		catch (Exception ex)
 		{
 			if (Diagnostics4.VerboseLogging)
-				Console.WriteLine("VisualGDB found an error: " + Dialogs2.z(ex, false));
+				Console.WriteLine("VisualGDB found an error: " + Dialogs2.GetExceptionText(ex, false));
 			else
 				Console.WriteLine("VisualGDB found an error: " + ex.Message);
 			Environment.ExitCode = 1;
@@ -147,13 +149,13 @@ internal class CommandLineRunner
 	{
 		// The HashSet removes duplicate locations when several types live in the same assembly.
 		return new HashSet<string>(new string[] {
-			GetVerifiedAssemblyLocation(typeof(GdbCompletionHost)),
+			GetVerifiedAssemblyLocation(typeof(CommandCompletionProvider)),
 		}).ToArray();
 	}
 
 	private static int RunMain(string[] args)
 	{
-		AppHost.ActionRunner = new AppHost.l2(new id1(), null);
+		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(new ConsoleOutputSink(), null);
 		BuildMode mode = BuildMode.BuildOnly;
 		bool pauseOnLaunch = false;
 		List<string> projects = new List<string>();
@@ -187,7 +189,7 @@ internal class CommandLineRunner
 		// These leading commands look only at fixed positions and return at once. Anything after
 		// their expected arguments is ignored.
 		if (firstArg == "/install")
-			return ck4.d(args);
+			return MSBuildInstaller.RunFromArguments(args);
 
 		if (firstArg == "/trace2xml" && args.Length >= 2)
 		{
@@ -263,10 +265,11 @@ internal class CommandLineRunner
 				}
 				else if (lcase.StartsWith("/vagrant_ssh:"))
 				{
-					// 13 is the length of "/vagrant_ssh:". An unrecognised ID only prints usage,
-					// and parsing then continues with the next argument.
-					var vagrantVMIdentifier = vv2.l(arg.Substring(13), null);
-					if (!vagrantVMIdentifier.b)
+					// 13 is the length of "/vagrant_ssh:". An unknown ID throws; a machine listed
+					// without an ID or Vagrantfile only prints usage, and parsing then continues
+					// with the next argument.
+					var vagrantVMIdentifier = VagrantHelper.FindMachine(arg.Substring(13), null);
+					if (!vagrantVMIdentifier.IsValid)
 					{
 						Console.WriteLine("Usage: " + exeName
 							+ " /vagrant_ssh:<vagrant machine ID> to open a graphical SSH client to the specified Vagrant VM");
@@ -274,7 +277,7 @@ internal class CommandLineRunner
 					else
 					{
 						Console.WriteLine("Preparing a Vagrant VM...");
-						SSHConnectionSettings ssh = vv2.p(vagrantVMIdentifier, null);
+						SSHConnectionSettings ssh = VagrantHelper.CreateConnectionSettings(vagrantVMIdentifier, null);
 						SshConnectionInfo client = TempFileCleaner.d(ssh);
 						// A failed connection waits for a key so the message stays visible, then
 						// exits with 0.
@@ -370,7 +373,7 @@ internal class CommandLineRunner
 					customLaunchInfo.SolutionPath = arg.Substring(10);
 				else if (lcase.StartsWith("/si"))
 				{
-					var sig = new zk().g();
+					var sig = new MachineFingerprint().Fingerprint;
 					var sb = new StringBuilder();
 					foreach (var b in sig)
 						sb.AppendFormat("{0:X2}", b);
@@ -444,14 +447,14 @@ internal class CommandLineRunner
 						{
 							var xpath = arg2.Substring(1);
 							Console.WriteLine("Setting team settings path to " + xpath + "...");
-							oldInst.Settings.a = new hf2.b1() { a = true, b = xpath };
+							oldInst.TeamSettings.GlobalSettings = new TeamSettingsState() { Enabled = true, Location = xpath };
 						}
 						// This is checked after the optional path assignment, so a valid path
 						// given here can switch syncing on.
-						if (oldInst.Settings.e)
+						if (oldInst.TeamSettings.IsEnabled)
 						{
-							Console.WriteLine("Synchronizing settings with " + oldInst.Settings.a.b + "...");
-							oldInst.Settings.d1(true, hf2.z.c);
+							Console.WriteLine("Synchronizing settings with " + oldInst.TeamSettings.GlobalSettings.Location + "...");
+							oldInst.TeamSettings.Reload(true, TeamSettingsEngine.EngineMode.Automatic);
 						}
 						else
 							Console.WriteLine("Team settings not enabled. Please specify the location manually (e.g. /teamsync:\\\\server\\share)");
@@ -490,7 +493,7 @@ internal class CommandLineRunner
 						}
 						catch (Exception ex)
 						{
-							global::System.Console.WriteLine("*** " + Dialogs2.g(ex).Message + " ***");
+							global::System.Console.WriteLine("*** " + Dialogs2.GetInnermostException(ex).Message + " ***");
 
 							return 1;
 						}
@@ -775,7 +778,7 @@ internal class CommandLineRunner
 
 	static void RunUnitTests(string settingsFile, TestFilterOptions options, IDELevelProjectInfoForDebugging ideInfo, UnitTestTargetInfo customTargetInfo)
 	{
-		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogContext.f, null, null))
+		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogContext.Default, null, null))
 		using (var session = k1.c(settingsFile, log, ideInfo, customTargetInfo))
 		{
 			List<CallFrame> tests = session?.p1();
@@ -960,17 +963,17 @@ internal class CommandLineRunner
 	/// Installs itself as AppHost.ActionRunner for its lifetime and restores the previous runner on
 	/// Dispose. Scopes must be disposed in reverse order of creation.
 	/// </summary>
-	public class TeamSettingsScope : AppHost.l2, IDisposable
+	public class TeamSettingsScope : AppHost.ConsoleActionRunner, IDisposable
 	{
 		readonly ProjectWizardComponent oldInstance;
-		readonly hf2 config;
+		readonly TeamSettingsEngine config;
 
-		public override hf2 Settings => config;
+		public override TeamSettingsEngine TeamSettings => config;
 
 		public TeamSettingsScope(bool saveConfig = true)
-			: base(new id1(), null)
+			: base(new ConsoleOutputSink(), null)
 		{
-			config = new hf2(saveConfig, new ConsoleOutputSink());
+			config = new TeamSettingsEngine(saveConfig, new ConsoleOutputSink());
 			oldInstance = AppHost.ActionRunner;
 			AppHost.ActionRunner = this;
 		}
@@ -978,7 +981,7 @@ internal class CommandLineRunner
 		public void Dispose()
 		{
 			AppHost.ActionRunner = oldInstance;
-			Settings.Dispose();
+			TeamSettings.Dispose();
 		}
 	}
 
