@@ -31,6 +31,11 @@ namespace MeldeTia.Text
     {
         public readonly ColoredTextBlock[] Blocks;
         public readonly Type TypeEnum;
+        /// <summary>
+        /// The enum that the blocks' Style values belong to; null gives every block the
+        /// presenter's own font style.
+        /// </summary>
+        public Type StyleEnum { get; set; }
 
         public const int NoHighlight = 0;
         public const int NoStyle = 0;

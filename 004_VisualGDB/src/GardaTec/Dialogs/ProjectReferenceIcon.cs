@@ -1,11 +1,8 @@
 using EnvDTE;
-using MeldeTia.Persistence;
 using ZalmeZa;
 using System.Windows;
 using System.Windows.Forms;
 using MeldeTia.Settings;
-using MeldeTia.Utils;
-using MeldeTia.Logging;
 
 namespace GardaTec.Dialogs
 {

@@ -1,7 +1,6 @@
 using EnvDTE;
 using EnvDTE80;
 using MeldeTia.Settings;
-using MeldeTia.Utils;
 using System.Runtime.Remoting.Messaging;
 using System.Web.Configuration;
 using System.Windows.Forms;

@@ -1,4 +1,3 @@
-using MeldeTia.Terminal;
 
 namespace GardaTec.Terminal
 {

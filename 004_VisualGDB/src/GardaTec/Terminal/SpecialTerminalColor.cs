@@ -1,5 +1,3 @@
-using MeldeTia.Terminal;
-using MeldeTia.Utils;
 using System.Runtime.Remoting;
 
 namespace GardaTec.Terminal

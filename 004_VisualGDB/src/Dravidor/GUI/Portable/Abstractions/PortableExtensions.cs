@@ -87,6 +87,15 @@ namespace Dravidor.GUI.Portable.Abstractions
 		}
 
 		/// <summary>
+		/// 1 draws opaque, 0 invisible; disposing pops the opacity.
+		/// </summary>
+		public static IDisposable PushOpacityPortable(this DrawingContext ctx, double opacity)
+		{
+			ctx.PushOpacity(opacity);
+			return new ActionDisposable(ctx.Pop);
+		}
+
+		/// <summary>
 		/// ToInt packs the channels as ARGB with alpha in the top byte, so 0x80FF0000 becomes A
 		/// 128, R 255, G 0, B 0.
 		/// </summary>

@@ -9,6 +9,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Dialogs;
+using Dravidor.GUI.Portable.Theming;
 using Dravidor.ObjectSystem.Keyboard;
 
 namespace Dravidor.GUI.Portable.Services
@@ -29,6 +30,7 @@ namespace Dravidor.GUI.Portable.Services
 		public readonly PortableMessageBoxes MessageBoxes;
 		public readonly PortableCommonDialogs CommonDialogs;
 		public readonly PortableInvoker Invoker;
+		public readonly ThemingEngine ThemingEngine;
 
 		/// <summary>
 		/// The large image shown on the banner of wizards; null shows none.
@@ -48,6 +50,7 @@ namespace Dravidor.GUI.Portable.Services
 			PrimaryAssembly = primaryAssembly;
 			DefaultWindowIconURL = defaultWindowIconURL;
 			Invoker = new PortableInvoker(Dispatcher.CurrentDispatcher);
+			ThemingEngine = new ThemingEngine(defaultWindowIconURL);
 			MessageBoxes = new PortableMessageBoxes(this);
 			CommonDialogs = new PortableCommonDialogs(this);
 			_Instance = this;
