@@ -1,5 +1,4 @@
 using Dravidor;
-using ZalmeZa.Editor.CodeAnnotations;
 using System.Windows;
 
 namespace ZalmeZa.Editor.Interfaces

@@ -8,11 +8,11 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 	/// </summary>
 	public class ComputeTokenBrushEventArgs : EventArgs
 	{
-		public EditorTokenType TokenType;
+		public IColorMappable TokenType;
 
 		public Brush Brush;
 
-		public ComputeTokenBrushEventArgs(EditorTokenType tokenType, Brush brush)
+		public ComputeTokenBrushEventArgs(IColorMappable tokenType, Brush brush)
 		{
 			TokenType = tokenType;
 			Brush = brush;

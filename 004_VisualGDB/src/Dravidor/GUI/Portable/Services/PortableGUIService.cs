@@ -31,6 +31,7 @@ namespace Dravidor.GUI.Portable.Services
 		public readonly PortableCommonDialogs CommonDialogs;
 		public readonly PortableInvoker Invoker;
 		public readonly ThemingEngine ThemingEngine;
+		public readonly PortableIconLibrary IconLibrary = new PortableIconLibrary();
 
 		/// <summary>
 		/// The large image shown on the banner of wizards; null shows none.

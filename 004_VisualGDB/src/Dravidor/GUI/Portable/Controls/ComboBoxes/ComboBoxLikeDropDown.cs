@@ -1,6 +1,7 @@
 using System;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.RuleBased;
+using Dravidor.GUI.WPF.Controls.ComboBoxes;
 
 namespace Dravidor.GUI.Portable.Controls.ComboBoxes
 {

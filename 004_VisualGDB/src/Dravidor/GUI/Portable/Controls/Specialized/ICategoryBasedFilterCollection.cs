@@ -1,3 +1,5 @@
+using Dravidor.GUI.WPF.Controls.Specialized;
+
 namespace Dravidor.GUI.Portable.Controls.Specialized
 {
     public interface ICategoryBasedFilterCollection

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using Dravidor.GUI.WPF.Controls.Specialized;
 
 namespace Dravidor.GUI.Portable.Controls.Specialized
 {

@@ -2,8 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Dravidor.GUI.WPF.Controls.ValueEditBoxes;
-using Dravidor.VSIntegration.Debugger;
 
 namespace Dravidor.GUI.WPF.Controls.ComboBoxes
 {
