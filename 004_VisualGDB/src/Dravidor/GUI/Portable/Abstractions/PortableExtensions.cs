@@ -80,6 +80,8 @@ namespace Dravidor.GUI.Portable.Abstractions
 			return new ActionDisposable(ctx.Pop);
 		}
 
+		public static IDisposable MonitorVisibility(this UIElement element, Action<bool> handler) => PortableSimpleControl.MonitorVisibility(element, handler);
+
 		public static IDisposable PushTranslateTransform(this DrawingContext ctx, double x, double y)
 		{
 			ctx.PushTransform(new TranslateTransform(x, y));

@@ -16,6 +16,17 @@ namespace Dravidor.GUI.Portable.Abstractions
 		/// </summary>
 		public Rect Bounds => new Rect(RenderSize);
 
+		/// <summary>
+		/// Calls the handler with the new state each time the element is shown or hidden, until
+		/// the returned object is disposed.
+		/// </summary>
+		public static System.IDisposable MonitorVisibility(UIElement element, System.Action<bool> handler)
+		{
+			DependencyPropertyChangedEventHandler onChanged = (s, e) => handler((bool)e.NewValue);
+			element.IsVisibleChanged += onChanged;
+			return new ActionDisposable(() => element.IsVisibleChanged -= onChanged);
+		}
+
 		protected T GetValue<T>(StyledProperty<T> property) => property.GetValue(this);
 
 		protected void SetValue<T>(StyledProperty<T> property, T value) => property.SetValue(this, value);

@@ -32,6 +32,7 @@ namespace Dravidor.GUI.Portable.Services
 		public readonly PortableInvoker Invoker;
 		public readonly ThemingEngine ThemingEngine;
 		public readonly PortableIconLibrary IconLibrary = new PortableIconLibrary();
+		public readonly PortableMenuItemFactory MenuItemFactory;
 
 		/// <summary>
 		/// The large image shown on the banner of wizards; null shows none.
@@ -54,6 +55,7 @@ namespace Dravidor.GUI.Portable.Services
 			ThemingEngine = new ThemingEngine(defaultWindowIconURL);
 			MessageBoxes = new PortableMessageBoxes(this);
 			CommonDialogs = new PortableCommonDialogs(this);
+			MenuItemFactory = new PortableMenuItemFactory(this);
 			_Instance = this;
 		}
 
