@@ -300,16 +300,16 @@ public partial class TraceViewManager : ObservableBase, ITraceDataViewManager, I
             {
                 if (_field.ItemSize != -4)
                     throw (new Exception("Unexpected index size: " + _field.ItemSize));
-                _writer.Write(data.e);
+                _writer.Write(data.Offset);
                 _field.DataSize += 4;
             }
             else
             {
                 // An item shorter than the fixed size leaves no record, so the event does not
                 // appear in this field's rows.
-                if (data.c < _field.ItemSize)
+                if (data.Length < _field.ItemSize)
                     return;
-                _buffer.Write(data.f, data.e, _field.ItemSize);
+                _buffer.Write(data.Data, data.Offset, _field.ItemSize);
                 _field.DataSize += _field.ItemSize;
             }
 
@@ -327,7 +327,7 @@ public partial class TraceViewManager : ObservableBase, ITraceDataViewManager, I
         /// <param name="error"></param>
         public void LogError(gi error)
         {
-            Diagnostics2.Log4.e(string.Format("Trace indexing error #{0}", (int) error));
+            Diagnostics2.Log.Info(string.Format("Trace indexing error #{0}", (int) error));
         }
 
         /// <summary>
@@ -845,7 +845,7 @@ public partial class TraceViewManager : ObservableBase, ITraceDataViewManager, I
             }
             catch (Exception ex)
             {
-                Diagnostics2.Log4.m(ex, "failed to load trace data");
+                Diagnostics2.Log.Error(ex, "failed to load trace data");
             }
         }
 
@@ -875,7 +875,7 @@ public partial class TraceViewManager : ObservableBase, ITraceDataViewManager, I
                         ? new TracedData(
                             // ReSharper disable once PossibleNullReferenceException
                             row.Event.Data,
-                            BitConverter.ToInt32(CurrentEvent.f, CurrentEvent.e))
+                            BitConverter.ToInt32(CurrentEvent.Data, CurrentEvent.Offset))
                         : CurrentEvent;
             foreach (int column in _columns)
             {
