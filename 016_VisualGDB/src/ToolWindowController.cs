@@ -5,13 +5,14 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using VisualGDB.VSPackage;
 using VisualGDB.Add_In;
+using GalleRio.GUI;
 
 /// <summary>
 /// Controls one tool window: creating it lazily, activating it, hiding or disabling it, and
 /// enabling its menu command. State tracks whether it was last activated or disabled.
 /// </summary>
 class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> : ControllerBase
-    where TControlClass : class, IToolWindowControl
+    where TControlClass : class, IToolWindowBase
     where TWindowClass : ControlToolWindowBase<TControlClass>
 {
     readonly VisualGDBPackageCommon DTE;

@@ -7,8 +7,9 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using VisualGDB.WPF.EDPViewer;
+using GalleRio.GUI;
 
-public partial class ToolWindowHost<TControl>: ContentControl, IToolWindowControl, IActivationProvider where TControl: IPortableToolWindow
+public partial class ToolWindowHost<TControl>: ContentControl, IToolWindowBase, IActivationProvider where TControl: IPortableToolWindow
 {
 	/// <summary>
 	/// Called lazily by EnsureControlIsCreated; the factory must not return null or creation
@@ -47,10 +48,10 @@ public partial class ToolWindowHost<TControl>: ContentControl, IToolWindowContro
 
 	void OnInnerTitleChanged(object sender, EventArgs e)
 	{
-		TitleChanged?.Invoke(this, new TitleChangedEventArgs() { Title = InnerControl.Name });
+		TitleChanged?.Invoke(this, new TitleChangedEventArgs() { NewText = InnerControl.Name });
 	}
 
-	bool IToolWindowControl.IsEnabled => true;
+	bool IToolWindowBase.IsEnabled => true;
 
 	public FrameworkElement HostedElement => this;
 

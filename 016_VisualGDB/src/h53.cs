@@ -13,11 +13,12 @@ using Dravidor.GUI.WPF;
 using GardaTec;
 using VisualGDB.Add_In.Tool_Windows.WPF;
 using VisualGDB.VSPackage;
+using GalleRio.GUI;
 
 /// <summary>
 /// All window panes are built on top of ToolWindowPane and must have their own GUID.
 /// </summary>
-public abstract class ControlToolWindowBase<_ControlClass> : ToolWindowPane, IVsWindowFrameNotify, IVsWindowFrameNotify2 where _ControlClass : IToolWindowControl
+public abstract class ControlToolWindowBase<_ControlClass> : ToolWindowPane, IVsWindowFrameNotify, IVsWindowFrameNotify2 where _ControlClass : IToolWindowBase
 {
 	protected readonly Func<_ControlClass> ControlFactory;
 
@@ -247,7 +248,7 @@ public abstract class ControlToolWindowBase<_ControlClass> : ToolWindowPane, IVs
 /// Creates the control on first demand and caches it. A factory that returns null is called again
 /// on the next GetControl(true).
 /// </summary>
-public class LazyControlToolWindow<_ControlClass> : ControlToolWindowBase<_ControlClass> where _ControlClass : class, IToolWindowControl
+public class LazyControlToolWindow<_ControlClass> : ControlToolWindowBase<_ControlClass> where _ControlClass : class, IToolWindowBase
 {
 	private _ControlClass instance;
 	private ContentControl m_FrameworkHost;
@@ -281,7 +282,7 @@ public class LazyControlToolWindow<_ControlClass> : ControlToolWindowBase<_Contr
 	private void OnTitleChanged(object sender, TitleChangedEventArgs e)
 	{
 		// A null argument clears the caption instead of keeping the old one.
-		Caption = e != null ? e.Title : null;
+		Caption = e != null ? e.NewText : null;
 	}
 
 	protected override System.Windows.Forms.Control GetHostedControl()
@@ -384,7 +385,7 @@ public class DefaultControlToolWindow<_ControlClass> : LazyControlToolWindow<_Co
 }
 
 public class FrameworkControlToolWindow<_ControlClass>
-	: LazyControlToolWindow<_ControlClass> where _ControlClass : FrameworkElement, IToolWindowControl
+	: LazyControlToolWindow<_ControlClass> where _ControlClass : FrameworkElement, IToolWindowBase
 {
 	/// <summary>
 	/// Framework element windows always pass hideInDebugMode as false.

@@ -25,6 +25,7 @@ using Dravidor.GUI.Portable.Theming;
 using Dravidor.GUI.WPF;
 using Task = System.Threading.Tasks.Task;
 using CyraTecImpl.CMake;
+using GalleRio.GUI;
 
 namespace VisualGDB.VSPackage
 {
@@ -652,7 +653,7 @@ namespace VisualGDB.VSPackage
 
         #region Advanced Tool Windows
         public TControl ShowAdvancedToolWindow<TControl, TWindow>(int number)
-            where TControl : System.Windows.FrameworkElement, IToolWindowControl
+            where TControl : System.Windows.FrameworkElement, IToolWindowBase
             where TWindow : FrameworkControlToolWindow<TControl>
         {
             if (FindToolWindow(typeof(TWindow), number, true) is TWindow ctrl && ctrl.Frame != null)

@@ -198,6 +198,12 @@ namespace Dravidor.GUI.Portable.Services
 
 			return window.ShowDialog();
 		}
+
+		/// <summary>
+		/// Shows the model's dialog and returns the result the model made of the button that
+		/// closed it.
+		/// </summary>
+		public _Result ShowModelBasedWindow<_Result>(IModalViewModelWithResult<_Result> model) => new ModalContentWindow().Run(this, model);
 		#endregion
 
 		/// <summary>

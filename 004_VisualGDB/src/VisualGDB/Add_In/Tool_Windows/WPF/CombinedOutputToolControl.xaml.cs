@@ -20,7 +20,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 	/// <summary>
 	/// Interaction logic for CombinedOutputToolControl.xaml
 	/// </summary>
-	public partial class CombinedOutputToolControl : UserControl, IToolWindow, IRawTerminalHost, IConsoleOutputWindow, IActivatable<ConsoleActivationReason>
+	public partial class CombinedOutputToolControl : UserControl, IToolWindowBase, IActivationSource<ConsoleActivationReason>
 	{
 		/// <summary>
 		/// Keeps the combined window's console list and selection in step with the attached

@@ -17,7 +17,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
     /// <summary>
     /// Interaction logic for ProjectReportsToolControl.xaml
     /// </summary>
-    public partial class ProjectReportsToolControl : UserControl, IToolWindowHost, ILoadStatusListener
+    public partial class ProjectReportsToolControl : UserControl, IToolWindowBase, ILoadStatusListener
     {
         /// <summary>
         /// The XAML binds the control's DataContext to this controller, so every binding in the
@@ -225,7 +225,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                     if (title != _Title)
                     {
                         _Title = title;
-                        TitleChanged?.Invoke(this, new TitleChangedEventArgs { NewTitle = title });
+                        TitleChanged?.Invoke(this, new TitleChangedEventArgs { NewText = title });
                     }
                     try
                     {

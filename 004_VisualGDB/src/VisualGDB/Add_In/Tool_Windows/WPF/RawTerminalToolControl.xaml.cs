@@ -17,7 +17,7 @@ using GalleRio.GUI;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {
-	public partial class RawTerminalToolControl : UserControl, IConsoleOutputWindow, IToolWindow, IRawTerminalHost
+	public partial class RawTerminalToolControl : UserControl, IToolWindowBase
 	{
 		readonly DeviceTerminalController _Controller = new DeviceTerminalController();
 		VisualGDBProjectSettings2 _ProjectSettings;
@@ -94,7 +94,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			_Controller.ShowVerticalScrollbar = AppHost.Toolchain2.CommonSettings.Common.GUI.ShowVerticalScrollBarInRawTerminal;
 			_Controller.TimingLabelFormat = AppHost.Toolchain2.CommonSettings.Common.GUI.RawTerminalTimeLabelFormat;
 			_ProjectSettings = projectSettings;
-			TitleChanged?.Invoke(this, new TitleChangedEventArgs() { NewTitle = _Controller.ConnectionName });
+			TitleChanged?.Invoke(this, new TitleChangedEventArgs() { NewText = _Controller.ConnectionName });
 			AuxiliaryController.AttachResetSequence(boardResetSequence);
 		}
 		public class AuxiliaryControllerImpl : ObservableBase

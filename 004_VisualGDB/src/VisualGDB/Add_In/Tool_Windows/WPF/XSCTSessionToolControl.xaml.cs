@@ -11,7 +11,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 	/// <summary>
 	/// Interaction logic for XSCTSessionToolControl.xaml
 	/// </summary>
-	public partial class XSCTSessionToolControl : UserControl, IToolWindow, IRawTerminalHost
+	public partial class XSCTSessionToolControl : UserControl, IToolWindowBase
 	{
 		public XSCTSessionToolControl()
 		{
