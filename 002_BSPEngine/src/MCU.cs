@@ -7,6 +7,7 @@ namespace BSPEngine
     {
         public string ID;
         public string UserFriendlyName;
+        public string FamilyID;
 
         public override string ToString() => UserFriendlyName ?? ID;
     }

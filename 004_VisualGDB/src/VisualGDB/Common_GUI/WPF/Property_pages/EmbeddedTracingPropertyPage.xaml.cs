@@ -56,7 +56,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 			HelpLauncher.ShowHelp(HelpLauncher.HelpTopic.SoftwareTracing);
 		}
 
-		public class ControllerImpl : NotifyPropertyChangedImpl, IProjectSettingsHandler, IPropertyPage, ISettingsSerializer, GatedTextValue.IGatedTextValueClient
+		public class ControllerImpl : ObservableBase, IComponentHost2, GatedTextValue.IGatedTextValueClient
 		{
 			private bool _SettingsImportInProgress;
 			private bool _EnableTracing;
@@ -82,9 +82,10 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 			private DriverConfigurator _TracingDriverConfigurator;
 			private System.Xml.XmlElement _TracingDriverConfiguration;
 			private DebuggingDriver _DefaultDriver;
-			private LoadedBSP.ConfiguredMCU _MCU;
+			private LoadedBSP.LoadedMCU _MCU;
 			private VisualGDBProjectSettings2 _Settings;
-			private BuildProject _Project;
+			private BuildTarget3 _Project;
+			private IDELevelProjectInfoForDebugging _DebuggingInfo;
 			private TracepointMechainsmWrapper[] _TracepointMechanisms;
 			private TracepointMechainsmWrapper _SelectedTracepointMechanism;
 
@@ -137,7 +138,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 			{
 				OnPropertyChanged(name);
 				if (!_SettingsImportInProgress)
-					SettingsChanged?.Invoke(this, EmptyEventArgs.Instance);
+					SettingsChanged?.Invoke(this, EventArgs.Empty);
 			}
 
 			public BasicStatusMessage LowLevelError
@@ -342,7 +343,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 
 			private void _TracingDriverConfigurator_SettingsChanged(object sender, EventArgs e)
 			{
-				SettingsChanged?.Invoke(this, EmptyEventArgs.Instance);
+				SettingsChanged?.Invoke(this, EventArgs.Empty);
 			}
 
 			public object TracingDriverConfigurator
@@ -395,7 +396,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 
 			private void _SelectedTracepointMechanism_PropertyChanged(object sender, PropertyChangedEventArgs e)
 			{
-				SettingsChanged?.Invoke(this, EmptyEventArgs.Instance);
+				SettingsChanged?.Invoke(this, EventArgs.Empty);
 			}
 
 			public UIElement WPFControl { get; }
@@ -408,11 +409,11 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 				}
 			}
 
-			public ControlAutoSizeMode AutoSizeMode
+			public PropertyPageAutoSizeMode AutoSizeMode
 			{
 				get
 				{
-					return ControlAutoSizeMode.Fill;
+					return PropertyPageAutoSizeMode.Stretch;
 				}
 			}
 
@@ -420,7 +421,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 
 			private EmbeddedSoftwareTracingSettings ComputeDefaultSettings(string[] endOfStackSymbols)
 			{
-				string familyID = ((MCUFamily)((LoadedBSP.LoadedMCU)_MCU)?.ExpandedMCU)?.ID;
+				string familyID = _MCU?.ExpandedMCU?.FamilyID;
 				// The catalog entry is shallow-cloned so setting AutoStart below does not change
 				// the shared catalog instance.
 				EmbeddedSoftwareTracingSettings settings = DefaultTracingCatalog.DefaultTracingLibrary.AllSettings.FirstOrDefault(x => x.IsMatch(_FoundSymbolNames, familyID))?.Settings?.ShallowClone() ?? new EmbeddedSoftwareTracingSettings();
@@ -448,8 +449,8 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 					// SettingsChanged. Loading values therefore does not mark the page as
 					// modified. The flag is reset in the finally block, even when import throws.
 					_SettingsImportInProgress = true;
-					EmbeddedDebugSubsystemSettings settings = SettingsHelper.GetSettings<EmbeddedDebugSubsystemSettings>(settingsObject);
-					string[] endOfStackSymbols = EmbeddedDebugTool.GetEndOfStackSymbols(settings, ((LoadedBSP.LoadedMCU)_MCU)?.ExpandedMCU);
+					EmbeddedDebugSubsystemSettings settings = SettingsCaster.Cast<EmbeddedDebugSubsystemSettings>(settingsObject);
+					string[] endOfStackSymbols = EmbeddedDebugTool.GetEndOfStackSymbols(settings, _MCU?.ExpandedMCU);
 
 					// These defaults are set first so the combo boxes have a selection even when
 					// the stored placement mode uses a different field. The mode-specific branches
@@ -547,9 +548,9 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 				return size.ToString();
 			}
 
-			public void ExportSettings(object settingsObject, ExportContext ectx)
+			public void ExportSettings(object settingsObject, BuildEventArgs ectx)
 			{
-				EmbeddedDebugSubsystemSettings settings = SettingsHelper.GetSettings<EmbeddedDebugSubsystemSettings>(settingsObject);
+				EmbeddedDebugSubsystemSettings settings = SettingsCaster.Cast<EmbeddedDebugSubsystemSettings>(settingsObject);
 				UpdateTracingSettings();
 				settings.SoftwareTracingSettings = _TracingSettings;
 			}
@@ -648,19 +649,20 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 			public event OneWayTransformHandler OneWayTransformRequested;
 			public event CloseAndRunHandler RequestCloseWindowAndRunProjectAction;
 
-			public bool TryUpdateProjectContext(ProjectContext newProjectContext, ProjectLoadContext ctx2)
+			public bool TryUpdateProjectContext(ProjectConfiguration newProjectContext, RouteEntry ctx2)
 			{
 				try
 				{
 					// The page reads sections and symbols from the built ELF output, so a missing
 					// output file is reported as an error telling the user to build first.
-					string outputFile = ((ProjectOutputContext)newProjectContext).OutputFile ?? throw new Exception("Project output is unknown");
+					string outputFile = newProjectContext.IdeInfo?.TargetPath ?? throw new Exception("Project output is unknown");
 					if (!File.Exists(outputFile))
 						throw new System.IO.FileNotFoundException(outputFile + " doesn't exist. Please build the project first.");
 
-					_MCU = (newProjectContext.TargetContext as ProjectMcuContext)?.MCU;
-					_Settings = ((ProjectSettingsContext)newProjectContext).Settings;
-					_Project = ctx2.Project;
+					_MCU = (newProjectContext.BuildSubsystem as EmbeddedFrameworkTool)?.ConfiguredMCU;
+					_Settings = newProjectContext.ProjectSettings;
+					_DebuggingInfo = newProjectContext.IdeInfo;
+					_Project = ctx2.Source;
 
 					using (ElfImage image = new ElfImage(outputFile, (ElfImage.ImageOptions)null, (ImageFilter[])null))
 					{
@@ -756,7 +758,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 
 			internal void ComputeLayout()
 			{
-				IDELevelProjectInfoForDebugging debuggingInfo = (_Project?.GetContext() as ProjectContext2)?.GetDebuggingInfo();
+				IDELevelProjectInfoForDebugging debuggingInfo = _DebuggingInfo;
 				using (DebugSession session = new DebugSession(_Settings, DialogService.DriverRegistry.Instance, new GDBSessionLaunchOptions(debuggingInfo), null, true))
 				{
 					EmbeddedDebugTool tool = session.Tool as EmbeddedDebugTool ?? throw new Exception("Expected an embedded debug tool");
@@ -766,7 +768,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 
 			public void OnGatedTextValueChanged()
 			{
-				SettingsChanged?.Invoke(this, EmptyEventArgs.Instance);
+				SettingsChanged?.Invoke(this, EventArgs.Empty);
 			}
 
 			public class SectionWrapper
@@ -988,7 +990,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 			}
 		}
 
-		internal class Stub : SettingsHelper.PageProviderBase, IPropertyPageProvider
+		internal class Stub : SettingsCaster.PropertyPageFactoryBase, IPropertyPageDescriptor
 		{
 			public int SortOrder
 			{
@@ -999,11 +1001,11 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 				}
 			}
 
-			public System.Drawing.Image Icon
+			public ProjectPropertyPageIcon Icon
 			{
 				get
 				{
-					return VisualGDB.Properties.Resources.record32;
+					return ProjectPropertyPageIcon.Record;
 				}
 			}
 
@@ -1015,7 +1017,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 				}
 			}
 
-			public IPropertyPage CreatePropertyPage(ProjectContext newProjectContext, ProjectLoadContext ctx2)
+			public IComponentHost2 CreatePropertyPage(ProjectConfiguration newProjectContext, RouteEntry ctx2)
 			{
 				EmbeddedTracingPropertyPage page = new EmbeddedTracingPropertyPage();
 				// Load errors are already shown through LowLevelError, so the returned value is

@@ -7,8 +7,23 @@ namespace VisualGDB.WPF.Wizards.Linux
 {
 	internal partial class LinuxTargetPage : UserControl
 	{
+		public LinuxTargetPage()
+		{
+			InitializeComponent();
+			DataContext = Controller = new ControllerImpl(this);
+		}
+
+		public ControllerImpl Controller { get; }
+
 		public partial class ControllerImpl : WizardPageController
 		{
+			readonly LinuxTargetPage _Control;
+
+			public ControllerImpl(LinuxTargetPage control) : base(control, "Building and debugging")
+			{
+				_Control = control;
+			}
+
 			public override void PreparePage(PageActivationMode activationMode)
 			{
 				// Restore saved settings only on first activation, keeping choices made on later
