@@ -46,7 +46,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.Log.HandleException(ex, "failed to save mbed settings to canonical project snapshot file");
+				Diagnostics2.Log.Error(ex, "failed to save mbed settings to canonical project snapshot file");
 			}
 		}
 
@@ -110,7 +110,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log.HandleException(ex, "failed to build the canonical build system state snapshot");
+			Diagnostics2.Log.Error(ex, "failed to build the canonical build system state snapshot");
 		}
 
 		return default(BuildResult);
@@ -269,7 +269,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			}
 
 			if (!found)
-				Diagnostics2.Log.WriteLine("Could not find a test case binary corresponding to " + kv.Key);
+				Diagnostics2.Log.Info("Could not find a test case binary corresponding to " + kv.Key);
 		}
 
 		return testCases.Values.ToArray();
@@ -411,7 +411,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log.HandleException(ex, "failed to extract mbed libraries");
+			Diagnostics2.Log.Error(ex, "failed to extract mbed libraries");
 		}
 	}
 
@@ -482,7 +482,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 							}
 							catch (Exception ex)
 							{
-								Diagnostics2.Log.HandleException(ex, "failed to enumerate headers from " + flag.Value);
+								Diagnostics2.Log.Error(ex, "failed to enumerate headers from " + flag.Value);
 							}
 						}
 					}
@@ -494,7 +494,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log.HandleException(ex, "failed to discover header files for mbed project");
+			Diagnostics2.Log.Error(ex, "failed to discover header files for mbed project");
 		}
 	}
 
@@ -578,7 +578,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		command.Environment.Records.Add(new ModifiedEnvirionment.Record("DRAVIDOR_GCC_COMMAND_DUMPER_INSTANCE", commandLineDumperGuid));
 		var output = BuildConsole?.BeginCommandOutput(command, null);
 
-		var executor = new ActionExecutor(command, listener, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Mode.Default, null);
+		var executor = new RunOptions(command, listener, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null);
 		if (output != null)
 		{
 			executor.OutputReceived += (kind, text) => output.AppendLine(text, kind == SwitchState.Off);
@@ -597,7 +597,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		try
 		{
 			printFeedback.OutputLine += (channel, kind, text) => output?.AppendLine(text, kind == SwitchState.Off);
-			using (var proc = new ActionExecutor(command, printFeedback, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Mode.Default, null))
+			using (var proc = new RunOptions(command, printFeedback, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null))
 			{
 				proc.Start();
 				WaitHandle[] wh = new ManualResetEvent[] { printFeedback.Finished, m_CancellationProcessCancel }.WhereNotNullArray();
@@ -626,7 +626,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		try
 		{
 			theCapture.OutputLine += (channel, kind, text) => output?.AppendLine(text, kind == SwitchState.Off);
-			using (var proc = new ActionExecutor(testCommand, theCapture, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Mode.Default, null))
+			using (var proc = new RunOptions(testCommand, theCapture, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null))
 			{
 				proc.Start();
 				WaitHandle[] wh = new ManualResetEvent[] { theCapture.Finished, m_CancellationProcessCancel }.WhereNotNullArray();
@@ -665,7 +665,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.Log.HandleException(ex, $"failed to path from mbed test report: {text}");
+					Diagnostics2.Log.Error(ex, $"failed to path from mbed test report: {text}");
 				}
 			}
 			if (tv.Name != null && tv.FullPath != null)
@@ -682,7 +682,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	{
 		private readonly string DumperPath;
 		private readonly string InstanceId;
-		private readonly ActionExecutor OwnerSession;
+		private readonly RunOptions OwnerSession;
 		private readonly Process DumperProcess;
 		private readonly JobObject ServerHandle;
 
@@ -706,10 +706,10 @@ partial class MbedBuildSystem : ProjectBuildBase
 		private void Process_DataReceived(object sender, DataReceivedEventArgs e)
 		{
 			if (e.Data != null)
-				Diagnostics2.Log.WriteLine(e.Data);
+				Diagnostics2.Log.Info(e.Data);
 		}
 
-		public CommandDumperServer(string commandLineDumperPath, string guid, string dumpServerPath, ActionExecutor executor) : base(executor)
+		public CommandDumperServer(string commandLineDumperPath, string guid, string dumpServerPath, RunOptions executor) : base(executor)
 		{
 			DumperPath = commandLineDumperPath;
 			InstanceId = guid;
