@@ -166,10 +166,10 @@ namespace VisualGDB.Common_GUI.WPF
           throw new Exception("No item selected");
 
         string fullName = ItemName ?? "";
-        if (PathHelper2.Normalize(fullName) == "")
+        if (PathUtil2.NormalizePath(fullName) == "")
         {
           if (_SelectedItem?.FileNameBase != null)
-            fullName += PathHelper2.Normalize(_SelectedItem.FileNameBase);
+            fullName += PathUtil2.NormalizePath(_SelectedItem.FileNameBase);
         }
 
         return new RunResult { Item = _SelectedItem, FinalName = fullName, Location = ItemLocation };
