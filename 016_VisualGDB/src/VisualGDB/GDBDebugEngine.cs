@@ -336,7 +336,7 @@ namespace VisualGDB
                     AppHost.g3(delegate()
                     {
                         if (ErrorReporter.c("Failed to auto-detect the tracing settings for the project. Would you like to review them manually?"))
-                            AppHost.o1.r_2().o_2(se.SettingsFilePath, true, typeof(VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.Settings.EmbeddedTracingPropertyPage.Stub));
+                            AppHost.o1.r_2().o_2(se.SettingsFilePath, true, typeof(VisualGDB.Common_GUI.WPF.Property_pages.EmbeddedTracingPropertyPage.Stub));
                     });
 
                     return true;
