@@ -7,6 +7,7 @@ namespace BSPEngine
     {
         public string ID;
         public string UserFriendlyName;
+        public string FamilyID;
         /// <summary>
         /// The main FLASH and RAM regions; a base of 0xFFFFFFFF means the region is unknown.
         /// </summary>
