@@ -3,12 +3,16 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using MeldeTia;
+using System.Linq;
+using VisualGDBExpressions;
 using Xunit;
 
 public class GdbSessionTests : IDisposable
 {
     const string Program = @"
 int counter;
+struct point { int x; int y; const char *name; };
+struct point origin = { 3, -4, ""origin"" };
 int add(int a, int b) { return a + b; }
 int main(void)
 {
@@ -36,6 +40,17 @@ int main(void)
         Directory.Delete(dir, true);
     }
 
+    /// <summary>
+    /// GDB runs through the program's own local process launcher, which hands its output lines to
+    /// the session.
+    /// </summary>
+    RunOptions StartGdb(ILineListener session)
+    {
+        var gdb = new RunOptions("gdb", "-q -nx --interpreter=mi2", dir, null, session, null, RunOptions.OutputFraming.Lines, null, null);
+        gdb.Start();
+        return gdb;
+    }
+
     static RegexPatterns GdbPatterns()
     {
         return new RegexPatterns
@@ -56,7 +71,7 @@ int main(void)
         var stopped = new ManualResetEvent(false);
         session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
 
-        using (var channel = new GdbProcessChannel(session, dir))
+        using (var channel = StartGdb(session))
         {
             Assert.True(session.AttachTransport(channel, true));
             Assert.True(session.VersionInfo.IsValid);
@@ -94,12 +109,12 @@ int main(void)
         var stopped = new ManualResetEvent(false);
         session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
 
-        using (var channel = new GdbProcessChannel(session, dir))
+        using (var channel = StartGdb(session))
         {
             Assert.True(session.AttachTransport(channel, true));
             Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
 
-            var breakpoint = session.Options.SetBreakpoint("prog.c", 6, null);
+            var breakpoint = session.Options.SetBreakpoint("prog.c", 8, null);
             Assert.NotNull(breakpoint);
             Assert.True(breakpoint.HasLocations);
 
@@ -152,59 +167,83 @@ int main(void)
         Assert.Null(partial.Results.GetValue("b"));
     }
 
-    /// <summary>
-    /// Runs GDB as a local process and hands its output lines to the session.
-    /// </summary>
-    class GdbProcessChannel : CommandChannel
+    [Fact]
+    public void EvaluatesStructIntoExpressionModel()
     {
-        readonly Process process;
+        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
+        ItemEventArgs stop = null;
+        var stopped = new ManualResetEvent(false);
+        session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
 
-        public GdbProcessChannel(ILineListener listener, string workDir)
+        using (var channel = StartGdb(session))
         {
-            process = Process.Start(new ProcessStartInfo("gdb", "-q -nx --interpreter=mi2")
-            {
-                WorkingDirectory = workDir,
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            });
-            new Thread(() =>
-            {
-                string line;
-                while ((line = process.StandardOutput.ReadLine()) != null)
-                    listener.LineReceived(this, SwitchState.On, line);
-                process.WaitForExit();
-                listener.SessionTerminated(this, process.ExitCode);
-            }) { IsBackground = true }.Start();
-            new Thread(() =>
-            {
-                string line;
-                while ((line = process.StandardError.ReadLine()) != null)
-                    listener.LineReceived(this, SwitchState.Off, line);
-            }) { IsBackground = true }.Start();
+            Assert.True(session.AttachTransport(channel, true));
+            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+            Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
+            string error;
+            Assert.True(session.Run(out error), error);
+            Assert.True(stopped.WaitOne(20000), "no stop reported");
+
+            var evaluator = new ProgramExpressionEvaluator(session, stop.ThreadId, 0);
+            Assert.Null(evaluator.CreateExpression("no_such_symbol"));
+
+            IExpression origin = evaluator.CreateExpression("origin");
+            Assert.Equal("struct point", origin.Type);
+            Assert.IsType<ExpressionValue.Composite>(origin.Value);
+            Assert.Equal(2 * 4 + session.PrimitiveTypes.PointerSize, origin.Size);
+
+            ExpressionChildRange range;
+            Assert.Equal(3, origin.Children.QueryChildrenCount(out range));
+            var members = origin.Children.QueryChildren(0, 3).Children;
+            Assert.Equal(new[] { "x", "y", "name" }, members.Select(m => m.ShortName));
+
+            var x = Assert.IsType<ExpressionValue.Integral>(members[0].Value);
+            Assert.Equal(3ul, x.Value);
+            Assert.Equal("(origin).x", members[0].TryGetFullName());
+            var y = Assert.IsType<ExpressionValue.Integral>(members[1].Value);
+            Assert.Equal(-4, y.SignedValue);
+            Assert.Equal("-4", y.ToString());
+            Assert.Equal("0xfffffffc", y.ToString(new ValueFormattingOptions(16, false)));
+
+            var name = members[2];
+            Assert.True(name.IsPointer);
+            Assert.True(name.HasRawStringValue);
+            Assert.Equal("origin", name.GetRawStringValue(name.Value));
+            ulong address = ((ExpressionValue.Integral)name.Value).Value;
+            Assert.Equal("origin", evaluator.ExamineMemoryAsString(address, BasicStringFormat.UTF8));
+
+            Assert.True(members[0].TrySetValue("7", out error), error);
+            Assert.Equal(7ul, ((ExpressionValue.Integral)members[0].Value).Value);
+            Assert.Equal(7ul, ((ExpressionValue.Integral)evaluator.EvaluateExpression("origin.x", "int")).Value);
+            Assert.False(members[1].TrySetValue("no_such_symbol", out error));
+            Assert.Contains("no_such_symbol", error);
         }
+    }
 
-        public bool IsAttached => !process.HasExited;
+    [Fact]
+    public void ReadsGdbValueTextAsTypedValues()
+    {
+        var int32 = new CTypeParser.TypeDescriptor.IntegerType { IsSigned = true, Size = 4 };
+        var minusOne = (ExpressionValue.Integral)ExpressionEvaluatorHelper.ChangeType("-1", int32, 8);
+        Assert.Equal(0xFFFFFFFFul, minusOne.Value);
+        Assert.Equal(-1, minusOne.SignedValue);
+        Assert.Null(ExpressionEvaluatorHelper.ChangeType("1.5", int32, 8));
+        Assert.Null(ExpressionEvaluatorHelper.ChangeType("true", int32, 8));
 
-        public void SendLine(string line)
-        {
-            process.StandardInput.WriteLine(line);
-            process.StandardInput.Flush();
-        }
+        var character = (ExpressionValue.Integral)ExpressionEvaluatorHelper.ChangeType("65 'A'", new CTypeParser.TypeDescriptor.CharType { Size = 1 }, 8);
+        Assert.Equal(65ul, character.Value);
+        Assert.Equal(" 'A'", character.Suffix);
 
-        public bool Interrupt() => false;
-        public void OnCommandFinished() { }
-        public void ReportProgress(string text) { }
+        // Without a type the text decides: a function pointer's type comes before its address, a
+        // structure is one bracketed summary.
+        var function = (ExpressionValue.Integral)ExpressionEvaluatorHelper.ChangeType("{int (int, int)} 0x401136 <add>", null, 8);
+        Assert.Equal(0x401136ul, function.Value);
+        Assert.Equal(" <add>", function.Suffix);
+        Assert.IsType<ExpressionValue.Composite>(ExpressionEvaluatorHelper.ChangeType("{x = 1, y = {a = 2}}", null, 8));
+        Assert.IsType<ExpressionValue.Custom>(ExpressionEvaluatorHelper.ChangeType("<optimized out>", null, 8));
 
-        public void Dispose()
-        {
-            if (!process.HasExited)
-            {
-                SendLine("-gdb-exit");
-                if (!process.WaitForExit(5000))
-                    process.Kill();
-            }
-        }
+        var utf8 = new ExpressionValue.Custom("\"caf\\303\\251\"");
+        Assert.Equal("\"caf\u00e9\"", utf8.ToString(new ValueFormattingOptions(10, true)));
+        Assert.Equal("\"caf\\303\\251\"", utf8.ToString(new ValueFormattingOptions(10, false)));
     }
 }

@@ -210,4 +210,65 @@ public static class KeyValueSplitter
             return new KeyValuePair<string, string>(keyIfMissing, valueIfMissing);
         return new KeyValuePair<string, string>(text.Substring(0, index), text.Substring(index + 1));
     }
+
+    /// <summary>
+    /// Decodes the runs of octal escapes above 127 that GDB prints for non-ASCII bytes
+    /// ("\303\251") as UTF-8, leaving the rest of the text and its quotes as they are. A run that
+    /// is no valid UTF-8 stays escaped.
+    /// </summary>
+    public static string Unescape8BitChars(string text)
+    {
+        if (text == null || text.IndexOf('\\') == -1)
+            return text;
+
+        StringBuilder result = new StringBuilder(text.Length);
+        List<byte> run = new List<byte>();
+        int runStart = -1;
+        for (int i = 0; i <= text.Length; i++)
+        {
+            int value;
+            if (i + 3 < text.Length && text[i] == '\\' && TryParseOctal(text, i + 1, out value) && value >= 0x80)
+            {
+                if (runStart == -1)
+                    runStart = i;
+                run.Add((byte)value);
+                i += 3;
+                continue;
+            }
+
+            if (runStart != -1)
+            {
+                try
+                {
+                    result.Append(new UTF8Encoding(false, true).GetString(run.ToArray()));
+                }
+                catch (DecoderFallbackException)
+                {
+                    result.Append(text, runStart, i - runStart);
+                }
+                run.Clear();
+                runStart = -1;
+            }
+
+            if (i == text.Length)
+                break;
+            result.Append(text[i]);
+            // An escaped backslash is copied whole, so that its second half starts no escape.
+            if (text[i] == '\\' && i + 1 < text.Length && text[i + 1] == '\\')
+                result.Append(text[++i]);
+        }
+        return result.ToString();
+    }
+
+    static bool TryParseOctal(string text, int start, out int value)
+    {
+        value = 0;
+        for (int i = start; i < start + 3; i++)
+        {
+            if (text[i] < '0' || text[i] > '7')
+                return false;
+            value = value * 8 + (text[i] - '0');
+        }
+        return true;
+    }
 }

@@ -25,7 +25,7 @@ internal class NatvisExpressionResolver
             int idx = rawValue.IndexOf('"');
             if(idx == -1)
             {
-                ExpressionValue.Integral intVal = ExpressionEvaluatorHelper.b(rawValue, null, 4) as ExpressionValue.Integral;
+                ExpressionValue.Integral intVal = ExpressionEvaluatorHelper.ChangeType(rawValue, null, 4) as ExpressionValue.Integral;
                 if (intVal != null)
                 {
                     string str = conv(intVal.Value, format.Contains("u") ? BasicStringFormat.UTF8 : BasicStringFormat.Native);
@@ -43,7 +43,7 @@ internal class NatvisExpressionResolver
                 // string literal is dropped.
                 rawValue = rawValue.Substring(idx);
                 if(format == "su")
-                    try { rawValue = KeyValueSplitter.d1(rawValue); } catch { }
+                    try { rawValue = KeyValueSplitter.Unescape8BitChars(rawValue); } catch { }
                 return rawValue;
             }
         }

@@ -1,0 +1,23 @@
+namespace VisualGDBExpressions
+{
+    /// <summary>
+    /// How the expression views print values: the radix of numbers, whether characters above 127
+    /// are shown as they are instead of as escapes, whether decimal numbers also show their hex
+    /// form, and the separator between digit groups (none when null).
+    /// </summary>
+    public struct ValueFormattingOptions
+    {
+        public readonly int Radix;
+        public readonly bool Unescape8BitChars;
+        public readonly bool ShowHexAndDecValues;
+        public readonly string GroupSeparator;
+
+        public ValueFormattingOptions(int radix, bool unescape8BitChars, bool showHexAndDecValues = false, string groupSeparator = null)
+        {
+            Radix = radix;
+            Unescape8BitChars = unescape8BitChars;
+            ShowHexAndDecValues = showHexAndDecValues;
+            GroupSeparator = groupSeparator;
+        }
+    }
+}
