@@ -1,7 +1,7 @@
 namespace VisualGDBExpressions
 {
     /// <summary>
-    /// How a member is reached: its C++ access section, or a value that comes from a call.
+    /// How a member is reached: its C++ access section, or a property getter.
     /// </summary>
     public enum AccessType
     {
@@ -14,9 +14,5 @@ namespace VisualGDBExpressions
         /// A property shown through its getter.
         /// </summary>
         Getter,
-        /// <summary>
-        /// A value computed by calling into the target or the debugger.
-        /// </summary>
-        Called,
     }
 }

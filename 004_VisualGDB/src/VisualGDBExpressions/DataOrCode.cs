@@ -15,6 +15,5 @@ namespace VisualGDBExpressions
         /// A node made up by the views (a group, a placeholder).
         /// </summary>
         Fake,
-        Neither,
     }
 }

@@ -1,0 +1,43 @@
+using System.Text;
+using System.Threading;
+
+/// <summary>
+/// The common part of the programs and connections shown in a console (CommandArgs2): it keeps
+/// everything the program has printed and knows whether it still runs. Subclasses report their
+/// output and their end.
+/// </summary>
+public abstract class TransportBase
+{
+	readonly StringBuilder _AllText = new StringBuilder();
+	readonly ManualResetEvent _Exited = new ManualResetEvent(false);
+
+	/// <summary>
+	/// Everything reported so far, standard output and errors in the order they came.
+	/// </summary>
+	public string AllText
+	{
+		get
+		{
+			lock (_AllText)
+				return _AllText.ToString();
+		}
+	}
+
+	public bool IsRunning => !_Exited.WaitOne(0);
+
+	protected void ReportOutput(string text, bool isError)
+	{
+		if (string.IsNullOrEmpty(text))
+			return;
+		lock (_AllText)
+			_AllText.Append(text);
+	}
+
+	/// <summary>
+	/// The program has ended (with the exit code when it is known).
+	/// </summary>
+	protected void ReportExit(int? exitCode)
+	{
+		_Exited.Set();
+	}
+}
