@@ -246,4 +246,41 @@ int main(void)
         Assert.Equal("\"caf\u00e9\"", utf8.ToString(new ValueFormattingOptions(10, true)));
         Assert.Equal("\"caf\\303\\251\"", utf8.ToString(new ValueFormattingOptions(10, false)));
     }
+
+    [Fact]
+    public void ListsCallStackWithArgumentsAndLocals()
+    {
+        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
+        ItemEventArgs stop = null;
+        var stopped = new ManualResetEvent(false);
+        session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
+
+        using (var channel = StartGdb(session))
+        {
+            Assert.True(session.AttachTransport(channel, true));
+            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+            Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
+            string error;
+            Assert.True(session.Run(out error), error);
+            Assert.True(stopped.WaitOne(20000), "no stop reported");
+
+            var frames = GdbStackFrame.ListFrames(session, stop.ThreadId);
+            Assert.Equal(new[] { "add", "main" }, frames.Select(f => f.FunctionName));
+            VisualGDBExtensibility.IStackFrame top = frames[0];
+            Assert.Equal(0, top.Level);
+            Assert.False(top.IsPseudoFrame);
+            Assert.Equal("prog.c", Path.GetFileName(top.FileAndLine.File.Path));
+            Assert.Equal(5, top.FileAndLine.OneBasedLine);
+            Assert.Equal("a = 20, b = 22", top.BuildArgumentsHint(true, true));
+            Assert.Equal("a, b", top.BuildArgumentsHint(true, false));
+            Assert.Equal("C++", top.GetLanguageNameAndGUID().Name);
+
+            var locals = top.GetLocals().Cast<IExpression>().ToDictionary(l => l.ShortName);
+            Assert.Equal(22ul, ((ExpressionValue.Integral)locals["b"].Value).Value);
+
+            var callerLocals = frames[1].GetLocals().Cast<IExpression>().ToList();
+            var sum = Assert.Single(callerLocals, l => l.ShortName == "sum");
+            Assert.Equal("int", sum.Type);
+        }
+    }
 }

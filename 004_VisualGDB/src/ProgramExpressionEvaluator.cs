@@ -36,6 +36,20 @@ public class ProgramExpressionEvaluator : IExpressionEvaluator
         return new VariableExpression(this, variable, true, AccessType.NA);
     }
 
+    /// <summary>
+    /// The locals and arguments of the frame; null when GDB cannot list them.
+    /// </summary>
+    public List<IExpression> GetLocals()
+    {
+        List<GdbSession2.VariableObject> variables = _Session.ListLocals(_ThreadId, _Frame);
+        if (variables == null)
+            return null;
+        List<IExpression> result = new List<IExpression>();
+        foreach (var variable in variables)
+            result.Add(new VariableExpression(this, variable, true, AccessType.NA));
+        return result;
+    }
+
     public ExpressionValue EvaluateExpression(string expression, string type)
     {
         if (!_Session.VersionInfo.IsLldb)

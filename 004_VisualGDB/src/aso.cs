@@ -26,7 +26,7 @@ public abstract class GdbDebugger : ResponseSession
         ArmCore = 1,
         Extended = 2,
     }
-    public class SharedLibrary2
+    public class SharedLibrary2 : VisualGDBExtensibility.IDebugModule
     {
         public string Name;
         public string Path;
@@ -35,8 +35,10 @@ public abstract class GdbDebugger : ResponseSession
         public ulong Size;
         public bool IsLoaded;
         public string LoadedFrom;
-        public object Tag;
+        public object Tag { get; set; }
         public ulong EndAddress => BaseAddress + Size;
+        public string ShortName => System.IO.Path.GetFileName(Path ?? Name ?? "");
+        public ulong StartAddress => BaseAddress;
         public bool Contains(ulong address) { return address >= BaseAddress && address < EndAddress; }
         public override string ToString() { return string.Format("{0} at 0x{1:x}", Name, BaseAddress); }
     }

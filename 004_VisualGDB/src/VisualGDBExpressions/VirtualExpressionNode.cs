@@ -1,35 +1,40 @@
 namespace VisualGDBExpressions
 {
     /// <summary>
-    /// A node that stands for no expression of the program: a "[Raw View]" entry or an error
-    /// placeholder. It shows a fixed text and cannot be changed.
+    /// A node that stands for no expression of the program: a "[Raw View]" entry, a visualizer's
+    /// synthetic item or an error placeholder. It shows a fixed text and children and cannot be
+    /// changed.
     /// </summary>
     public class VirtualExpressionNode : IExpression
     {
         readonly string _Name;
         readonly string _ValueText;
-        readonly IExpressionChildProvider _Children;
 
         /// <summary>
         /// Shown instead of the text given to the constructor when set.
         /// </summary>
         public ExpressionValue FixedValue;
+        /// <summary>
+        /// The text for the string viewers; none when null.
+        /// </summary>
+        public string RawStringValue;
+        public IExpressionChildProvider FixedChildren;
 
         public VirtualExpressionNode(string name, string valueText, IExpressionChildProvider children)
         {
             _Name = name;
             _ValueText = valueText;
-            _Children = children;
+            FixedChildren = children;
         }
 
         public string ShortName => _Name;
         public string Type => "";
 
-        public bool HasRawStringValue => false;
+        public bool HasRawStringValue => RawStringValue != null;
 
         public string GetRawStringValue(ExpressionValue value)
         {
-            return null;
+            return RawStringValue;
         }
 
         public bool IsArray => false;
@@ -38,7 +43,7 @@ namespace VisualGDBExpressions
         public int Size => 0;
 
         public ExpressionValue Value => FixedValue ?? new ExpressionValue.Custom(_ValueText);
-        public IExpressionChildProvider Children => _Children;
+        public IExpressionChildProvider Children => FixedChildren;
 
         public AccessType AccessType => AccessType.NA;
         public DataOrCode DataOrCode => DataOrCode.Fake;
