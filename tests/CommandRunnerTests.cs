@@ -74,3 +74,93 @@ public class CommandRunnerTests
             Assert.Null(target.StartProcess(new Collector(), "/nonexistent/program", "", null, null, CommandFlags.None));
     }
 }
+
+public class SshTargetTests : IClassFixture<SshServerFixture>
+{
+    readonly SshServerFixture _Server;
+
+    public SshTargetTests(SshServerFixture server)
+    {
+        _Server = server;
+        Assert.True(server.Available, "sshd (openssh-server) is needed for the SSH tests");
+    }
+
+    FileSystemHost Connect()
+    {
+        var connection = new SshConnectionInfo(_Server.CreateSettings(), null);
+        connection.Connect();
+        return new FileSystemHost(connection, true);
+    }
+
+    class Collector : ILineListener
+    {
+        public readonly List<string> Output = new List<string>(), Errors = new List<string>();
+        public readonly ManualResetEvent Done = new ManualResetEvent(false);
+        public int? ExitCode;
+
+        public void LineReceived(CommandChannel channel, SwitchState state, string line)
+        {
+            lock (this)
+                (state == SwitchState.On ? Output : Errors).Add(line);
+        }
+
+        public void SessionTerminated(CommandChannel channel, int? exitCode)
+        {
+            ExitCode = exitCode;
+            Done.Set();
+        }
+    }
+
+    [Fact]
+    public void SshTargetRunsARemoteCommandInItsDirectoryAndEnvironment()
+    {
+        var environment = new ExpandedEnvironment();
+        environment.Records.Add(new ModifiedEnvirionment.Record("GREETING", "hello from ${HOME}"));
+        var collector = new Collector();
+        using (var host = Connect())
+        using (var channel = host.StartProcess(collector, "echo", "$GREETING; pwd; echo oops 1>&2; exit 3", "/tmp", environment, CommandFlags.None))
+        {
+            Assert.NotNull(channel);
+            Assert.True(collector.Done.WaitOne(20000));
+        }
+
+        Assert.Equal(3, collector.ExitCode);
+        Assert.Equal(new[] { "hello from " + System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "/tmp" }, collector.Output);
+        Assert.Equal(new[] { "oops" }, collector.Errors);
+    }
+
+    [Fact]
+    public void SshTargetUploadsFilesIntoNewDirectoriesAndDownloadsThem()
+    {
+        string remoteDir = _Server.Directory + "/upload/" + System.Guid.NewGuid().ToString("N");
+        string local = Path.GetTempFileName();
+        File.WriteAllText(local, "local file");
+        try
+        {
+            using (var host = Connect())
+            {
+                var files = new[] { new FileMapping("sub/a.txt", local) };
+                var memory = new[] { new MemoryUploadedFile("b.txt", System.Text.Encoding.ASCII.GetBytes("in memory")) };
+                int lastIndex = -1;
+                Assert.True(host.RunCopyScript(remoteDir, files, memory, null, (index, count, done, total) => lastIndex = index));
+                Assert.Equal(2, lastIndex);
+
+                Assert.Equal("local file", File.ReadAllText(remoteDir + "/sub/a.txt"));
+                Assert.Equal("in me", System.Text.Encoding.ASCII.GetString(host.ReadFileHeader(remoteDir + "/b.txt", 5)));
+
+                string copy = Path.GetTempFileName();
+                Assert.True(host.TryCopyFromLinux(remoteDir + "/b.txt", copy, out var error));
+                Assert.Null(error);
+                Assert.Equal("in memory", File.ReadAllText(copy));
+                File.Delete(copy);
+
+                Assert.False(host.TryCopyFromLinux(remoteDir + "/missing.txt", copy, out error));
+                Assert.NotNull(error);
+            }
+        }
+        finally
+        {
+            File.Delete(local);
+        }
+    }
+}

@@ -225,7 +225,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
             using (SourceStream source = connection.y(remotePath))
             using (var ms = new MemoryStream())
             {
-                StreamCopier.e(source, ms, null, -1L);
+                StreamCopier.CopyStream(source, ms, null, -1L);
                 return ms.ToArray();
             }
         }

@@ -531,7 +531,7 @@ public class IndexedStorageWriter : IDisposable
                 throw new Exception("Unexpected temporary file state");
             header.h = owner.stream.Position;
             source.Position = 0;
-            if (StreamCopier.e(source, owner.stream, null, -1) != header.c)
+            if (StreamCopier.CopyStream(source, owner.stream, null, -1) != header.c)
                 throw new Exception("Failed to merge the stream");
             owner.streamHeaders.ProvideSlot(this.index) = header;
             source.Dispose();

@@ -522,7 +522,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       {
         using(SourceStream src = srcCtx.y(action.SourceFilePath))
         using(DestinationStream dst = dstCtx.r4(action.DestinationFilePath, src.Length, default(DateTime), default(int?)))
-          StreamCopier.e(src, dst, new StreamCopier.CopyProgressCallback(this.ReportProgress), -1);
+          StreamCopier.CopyStream(src, dst, new StreamCopier.CopyProgressCallback(this.ReportProgress), -1);
       }
       else
       {

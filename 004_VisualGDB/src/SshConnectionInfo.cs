@@ -1,0 +1,188 @@
+using System;
+using System.IO;
+using Renci.SshNet;
+using Renci.SshNet.Sftp;
+using VisualTTY;
+
+/// <summary>
+/// One signed-in SSH connection to a host described by <see cref="SSHConnectionSettings"/>: commands
+/// run over its exec channels and files move over its SFTP channel, which is opened on first use.
+/// </summary>
+public class SshConnectionInfo : IDisposable
+{
+	public const int DefaultPort = 22;
+
+	public readonly SSHConnectionSettings Settings;
+	readonly SshClient _Client;
+	readonly ConnectionInfo _ConnectionInfo;
+	readonly object _SftpLock = new object();
+	SftpClient _Sftp;
+	bool _Disposed;
+
+	/// <summary>
+	/// The settings' host name may carry a port ("host:2222"). The password signs in with the
+	/// Password type and unlocks the key file with the key types.
+	/// </summary>
+	public SshConnectionInfo(SSHConnectionSettings settings, string password)
+	{
+		Settings = settings ?? throw new ArgumentNullException("settings");
+		string host = SSHConnectionSettings.StripPortNumber(settings.HostName);
+		int port = DefaultPort;
+		int idx = settings.HostName.IndexOf(':');
+		if (idx != -1 && !int.TryParse(settings.HostName.Substring(idx + 1), out port))
+			throw new Exception("Invalid port number in " + settings.HostName);
+
+		AuthenticationMethod method;
+		if (settings.AuthenticationType == AuthType.Password)
+			method = new PasswordAuthenticationMethod(settings.UserName, password ?? "");
+		else
+		{
+			string keyFile = settings.ExplicitKeyFile;
+			if (string.IsNullOrEmpty(keyFile))
+				keyFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "id_rsa");
+			var key = string.IsNullOrEmpty(password) ? new PrivateKeyFile(keyFile) : new PrivateKeyFile(keyFile, password);
+			method = new PrivateKeyAuthenticationMethod(settings.UserName, key);
+		}
+
+		_ConnectionInfo = new ConnectionInfo(host, port, settings.UserName, method);
+		_Client = new SshClient(_ConnectionInfo);
+		if (settings.KeepaliveInterval > 0)
+			_Client.KeepAliveInterval = TimeSpan.FromSeconds(settings.KeepaliveInterval);
+	}
+
+	public string HostName => Settings.HostName;
+	public string UserName => Settings.UserName;
+
+	public bool IsConnected => !_Disposed && _Client.IsConnected;
+
+	/// <summary>
+	/// Signs in; an unreachable host, a refused key or password throws.
+	/// </summary>
+	public void Connect()
+	{
+		_Client.Connect();
+	}
+
+	/// <summary>
+	/// Starts a command on the host. Its output streams are read by the caller; disposing the
+	/// command closes its channel.
+	/// </summary>
+	public SshCommand CreateCommand(string commandText)
+	{
+		if (!IsConnected)
+			throw new Exception("Not connected to " + HostName);
+		return _Client.CreateCommand(commandText);
+	}
+
+	SftpClient Sftp
+	{
+		get
+		{
+			lock (_SftpLock)
+			{
+				if (_Sftp == null || !_Sftp.IsConnected)
+				{
+					_Sftp?.Dispose();
+					_Sftp = new SftpClient(_ConnectionInfo);
+					_Sftp.Connect();
+				}
+				return _Sftp;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Opens a remote file for reading; a missing file throws.
+	/// </summary>
+	public SourceStream OpenSFTPStream(string remotePath)
+	{
+		SftpFileStream stream = Sftp.Open(remotePath, FileMode.Open, FileAccess.Read);
+		return new SourceStream(stream, remotePath);
+	}
+
+	/// <summary>
+	/// Creates (or truncates) a remote file for writing. A given time becomes its modification time
+	/// and a given mode its permissions, both once the stream is closed.
+	/// </summary>
+	public DestinationStream CreateFileTransferStream(string remotePath, long expectedSize, DateTime modificationTime, int? mode)
+	{
+		SftpClient sftp = Sftp;
+		SftpFileStream stream = sftp.Open(remotePath, FileMode.Create, FileAccess.Write);
+		return new DestinationStream(stream, remotePath, expectedSize, () =>
+		{
+			if (modificationTime == default(DateTime) && !mode.HasValue)
+				return;
+			SftpFileAttributes attributes = sftp.GetAttributes(remotePath);
+			if (modificationTime != default(DateTime))
+				attributes.LastWriteTime = modificationTime;
+			if (mode.HasValue)
+				attributes.SetPermissions((short)Convert.ToInt16(Convert.ToString(mode.Value, 8)));
+			sftp.SetAttributes(remotePath, attributes);
+		});
+	}
+
+	public bool FileExists(string remotePath)
+	{
+		try
+		{
+			return Sftp.GetAttributes(remotePath).IsRegularFile;
+		}
+		catch (Renci.SshNet.Common.SftpPathNotFoundException)
+		{
+			return false;
+		}
+	}
+
+	public bool DirectoryExists(string remotePath)
+	{
+		try
+		{
+			return Sftp.GetAttributes(remotePath).IsDirectory;
+		}
+		catch (Renci.SshNet.Common.SftpPathNotFoundException)
+		{
+			return false;
+		}
+	}
+
+	/// <summary>
+	/// Creates the directory and the missing directories above it.
+	/// </summary>
+	public void CreateDirectory(string remotePath)
+	{
+		string path = remotePath.Replace('\\', '/').TrimEnd('/');
+		if (path == "" || DirectoryExists(path))
+			return;
+		int idx = path.LastIndexOf('/');
+		if (idx > 0)
+			CreateDirectory(path.Substring(0, idx));
+		Sftp.CreateDirectory(path);
+	}
+
+	public void DeleteFile(string remotePath)
+	{
+		Sftp.DeleteFile(remotePath);
+	}
+
+	public SftpFileAttributes GetAttributes(string remotePath)
+	{
+		return Sftp.GetAttributes(remotePath);
+	}
+
+	public System.Collections.Generic.IEnumerable<ISftpFile> ListDirectory(string remotePath)
+	{
+		return Sftp.ListDirectory(remotePath);
+	}
+
+	public override string ToString() => Settings.DisplayName;
+
+	public void Dispose()
+	{
+		if (_Disposed)
+			return;
+		_Disposed = true;
+		lock (_SftpLock)
+			_Sftp?.Dispose();
+		_Client.Dispose();
+	}
+}
