@@ -12,7 +12,7 @@ using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Legacy;
 using VisualGDBExtensibility;
 
-public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
+public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwner
 {
     public readonly ConnectionTarget target;
     private readonly RemoteHostSettings hostSettings;
@@ -49,8 +49,8 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
         // Local and null transports share one static transferer. Any other transport gets its own
         // instance bound to this runner.
         if (transport is LocalFileSystem || transport == null)
-            return LocalHost.a;
-        return new ec(this);
+            return LocalHost.Instance;
+        return new RemoteFileController(this);
     }
 
     public string ConnectionKey
@@ -71,7 +71,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
     public static void EnsureConnected(ref CommandRunner2 runner)
     {
         FileSystemHost host = runner?.target as FileSystemHost;
-        if (host != null && !host.c_2())
+        if (host != null && !host.TestConnection())
         {
             runner.Dispose();
             runner = AppHost.ActionRunner.w_2.y1(runner.HostSettings, ConnectionMode.b, null);
@@ -178,12 +178,12 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
 
             if (timeout == -1)
                 collector.b();
-            else if (!collector.q(timeout))
+            else if (!collector.Accept(timeout))
                 return new CommandResult2(HostSettings, action, -1, null);
 
-            channel.e_2_2_2_2_2_2_2_2_2();
-            int exitCode = collector.j;
-            List<string> lines = new List<string>(collector.g_2);
+            channel.OnCommandFinished();
+            int exitCode = collector.ExitCode;
+            List<string> lines = new List<string>(collector.Lines);
             // Error lines follow all output lines; the two streams are not interleaved in their
             // order of arrival.
             collector.AppendErrorLines(lines);
@@ -194,7 +194,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
     public CommandResult2 RunCommandChecked(string command, string arguments, string workDir = null, ModifiedEnvirionment environment = null, int timeout = -1, CommandFlags flags = CommandFlags.None, OutputLineHandler onLine = null)
     {
         var result = RunCommand(command, arguments, workDir, environment, timeout, flags, onLine);
-        result.f();
+        result.EnsureSuccess();
         return result;
     }
 
@@ -219,10 +219,10 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
     /// </summary>
     public byte[] DownloadBytes(string remotePath)
     {
-        SshConnectionInfo connection = (target as FileSystemHost)?.w1;
+        SshConnectionInfo connection = (target as FileSystemHost)?.Connection;
         if (connection != null)
         {
-            using (SourceStream source = connection.y(remotePath))
+            using (SourceStream source = connection.OpenSFTPStream(remotePath))
             using (var ms = new MemoryStream())
             {
                 StreamCopier.CopyStream(source, ms, null, -1L);
@@ -346,7 +346,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
             if (envCache.TryGetValue(name, out val))
                 return val;
             var reply = RunCommand("echo", "$" + name, null, null, -1, CommandFlags.None, null);
-            List<string> output = reply.a;
+            List<string> output = reply.OutputLines;
             // An empty or failed reply returns null without caching, so the next lookup for that
             // name runs the command again.
             if (output == null || output.Count == 0)
@@ -416,7 +416,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
     {
         try
         {
-            ((ISshConnection)controller).a_2(path, (line, stream) => onLine?.Invoke(line, stream == default(SwitchState) ? OutputLineType.Error : OutputLineType.Info));
+            ((ISshConnection)controller).RunScriptFile(path, (line, stream) => onLine?.Invoke(line, stream == default(SwitchState) ? OutputLineType.Error : OutputLineType.Info));
             return true;
         }
         catch (Exception ex)
@@ -428,12 +428,12 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
 
     public bool FileExists(string path)
     {
-        return controller.c_2(path);
+        return controller.FileExists(path);
     }
 
     public bool DirectoryExists(string path)
     {
-        return controller.f_2(path);
+        return controller.DirectoryExists(path);
     }
 
     /// <summary>
@@ -443,7 +443,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
     {
         try
         {
-            controller.h_2(path);
+            controller.CreateDirectory(path);
             return true;
         }
         catch
@@ -456,7 +456,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
     {
         try
         {
-            controller.g_2(path);
+            controller.DeleteFile(path);
             return true;
         }
         catch
@@ -472,9 +472,9 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
     /// </summary>
     public bool? TryFindCommand(string fileName)
     {
-        if (RunCommand("which", fileName, null, null, -1, CommandFlags.None, null).d)
+        if (RunCommand("which", fileName, null, null, -1, CommandFlags.None, null).Success)
             return true;
-        if (RunCommand("which", "which", null, null, -1, CommandFlags.None, null).d)
+        if (RunCommand("which", "which", null, null, -1, CommandFlags.None, null).Success)
             return false;
         return null;
     }
@@ -584,12 +584,12 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
 
             if (timeout == -1)
                 collector.b();
-            else if (!collector.q(timeout))
+            else if (!collector.Accept(timeout))
                 throw new TimeoutException();
 
-            channel.e_2_2_2_2_2_2_2_2_2();
+            channel.OnCommandFinished();
 
-            return new CommandOutput() { ExitCode = collector.j, Output = collector.OutputLines.ToArray(), ErrorOutput = collector.ErrorLines.ToArray() };
+            return new CommandOutput() { ExitCode = collector.ExitCode, Output = collector.OutputLines.ToArray(), ErrorOutput = collector.ErrorLines.ToArray() };
         }
     }
 
@@ -665,7 +665,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
         }
     }
 
-    ISshConnection r74.Controller2
+    ISshConnection IFileControllerOwner.Controller2
     {
         get { return controller; }
     }
@@ -909,17 +909,17 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
     {
         public IPipedProcess Pipe;
 
-        public bool h_2()
+        public bool Interrupt()
         {
-            return Pipe.h_2();
+            return Pipe.SendInterrupt();
         }
 
         /// <summary>
         /// A newline is appended, so callers pass the line without a terminator.
         /// </summary>
-        public void u_2(string line)
+        public void SendLine(string line)
         {
-            Pipe.i_2(line + "\n");
+            Pipe.WriteText(line + "\n");
         }
 
         public void Dispose()
@@ -927,12 +927,16 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
             Pipe.Dispose();
         }
 
-        public bool v_2
+        public bool IsAttached
         {
-            get { return Pipe.v_2; }
+            get { return Pipe.IsRunning; }
         }
 
-        public void e_2_2_2_2_2_2_2_2_2()
+        public void OnCommandFinished()
+        {
+        }
+
+        public void ReportProgress(string text)
         {
         }
     }
@@ -957,7 +961,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
             this.collectOutput = collectOutput;
         }
 
-        public int j
+        public int ExitCode
         {
             get { return exitCode; }
             set { exitCode = value; }
@@ -996,13 +1000,13 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
         public void SessionTerminated(CommandChannel sender, int? code)
         {
             if (code.HasValue)
-                j = code.Value;
+                ExitCode = code.Value;
             else
-                j = -1;
+                ExitCode = -1;
             CompletionEvent.Set();
         }
 
-        public bool q(int timeout)
+        public bool Accept(int timeout)
         {
             return CompletionEvent.WaitOne(timeout, false);
         }
@@ -1012,12 +1016,12 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
             return CompletionEvent.WaitOne();
         }
 
-        public List<string> g_2
+        public List<string> Lines
         {
             get { return OutputLines; }
         }
 
-        public string n
+        public string Output
         {
             get { return string.Join("\n", ErrorLines.ToArray()); }
         }
@@ -1036,10 +1040,10 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
             lines.AddRange(ErrorLines);
         }
 
-        public void k(string line)
+        public void Append(string line)
         {
             if (Channel != null)
-                Channel.u_2(line);
+                Channel.SendLine(line);
         }
     }
 
@@ -1093,7 +1097,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
                 throw new Exception("Asynchronous process has not been started");
             if (disposed)
                 throw new Exception("The process has been killed/disposed");
-            channel.h_2();
+            channel.Interrupt();
         }
 
         public void SendLine(string line)
@@ -1102,7 +1106,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
                 throw new Exception("Asynchronous process has not been started");
             if (disposed)
                 throw new Exception("The process has been killed/disposed");
-            channel.u_2(line);
+            channel.SendLine(line);
         }
 
         /// <summary>
@@ -1359,12 +1363,12 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, r74
 
         public bool q()
         {
-            return channel?.h_2() ?? false;
+            return channel?.Interrupt() ?? false;
         }
 
         public void l(string line)
         {
-            channel?.u_2(line);
+            channel?.SendLine(line);
         }
 
         /// <summary>

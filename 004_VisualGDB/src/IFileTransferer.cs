@@ -1,0 +1,17 @@
+/// <summary>
+/// The file system of a command target (this computer or a remote host), seen through paths of
+/// that target.
+/// </summary>
+public interface IFileTransferer : ISshConnection
+{
+	bool FileExists(string path);
+	bool DirectoryExists(string path);
+	/// <summary>
+	/// Creates the directory with the missing directories above it; throws on failure.
+	/// </summary>
+	void CreateDirectory(string path);
+	/// <summary>
+	/// Removes the file; throws on failure.
+	/// </summary>
+	void DeleteFile(string path);
+}

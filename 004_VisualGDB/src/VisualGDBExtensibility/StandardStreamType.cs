@@ -1,0 +1,8 @@
+namespace VisualGDBExtensibility
+{
+	public enum StandardStreamType
+	{
+		StandardOutput,
+		StandardError,
+	}
+}
