@@ -63,6 +63,12 @@ namespace BSPEngine
 		public bool RequiresExplicitSysrootSpecification;
 
 		/// <summary>
+		/// Flags that every compiler and linker invocation of the toolchain gets (include and
+		/// library directories may start with $(ToolchainDir)).
+		/// </summary>
+		public ToolFlags CompilationFlags;
+
+		/// <summary>
 		/// Raised by the vendor when the layout of the toolchain's directory changes.
 		/// </summary>
 		public int TargetSpecificLayoutVersion;

@@ -49,6 +49,11 @@ public static class AppHost
 		return client;
 	}
 
+	/// <summary>
+	/// Finds programs in PATH (and the platform's other program folders) for the whole program.
+	/// </summary>
+	public static readonly ToolchainLocator ShellEnvironment = new ToolchainLocator();
+
 	const string RegistryRoot = @"Software\Dravidor\VisualGDB";
 
 	/// <summary>

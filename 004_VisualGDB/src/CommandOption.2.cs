@@ -12,7 +12,7 @@ public abstract partial class CommandOption
 				readonly string typeName;
 				readonly string argument;
 
-				public override OptionType Category
+				public override OptionType Kind
 				{
 					get { return OptionType.Enum; }
 				}

@@ -104,7 +104,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		var toolchain = project?.Toolchain;
 		if (toolchain != null)
 		{
-			if (!project.IsDirectSsh && toolchain.Host == PathMode2.Local)
+			if (!project.IsDirectSsh && toolchain.Host == PathMode2.Native)
 				cmd.Environment = ModifiedEnvirionment.Merge(new ModifiedEnvirionment(new string[] { "PATH", string.Format("{0}\\bin;{0}\\usr\\bin;%PATH%", toolchain.NormalizedRoot) }), cmd.Environment, true);
 
 			cmd.Environment = ModifiedEnvirionment.Merge(toolchain.GetFullEnvironment(), cmd.Environment, true);

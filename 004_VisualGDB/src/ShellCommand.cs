@@ -1,5 +1,10 @@
 public abstract partial class ShellCommand
 {
+	/// <summary>
+	/// The text typed into the shell to run the command.
+	/// </summary>
+	public abstract string CommandText { get; }
+
 	public class ChangeDirectoryCommand : ShellCommand
 	{
 		readonly string m_Directory;

@@ -6,7 +6,6 @@ using System.Linq;
 using BSPEngine;
 using MeldeTia.Tools;
 using ZalmeZa.Commands;
-using ZalmeZa.Toolchains;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDBProjectHelpers;
@@ -259,7 +258,7 @@ public class ToolchainInfo : Toolchain2
         if (optionalOrFixedPath != null)
             RestoreFrom(tool, optionalOrFixedPath, settings);
         else if (Host == PathMode2.Native)
-            _ToolPaths[(int) tool] = AppHost.AddExtensionIfMissing(toolName + ".exe");
+            _ToolPaths[(int) tool] = toolName + Platform2.ExecutableExtension;
         else
             _ToolPaths[(int) tool] = toolName;
     }
@@ -286,7 +285,7 @@ public class ToolchainInfo : Toolchain2
         // absent locally, is gdb-multiarch from PATH tried instead.
         if (this.Host == PathMode2.Native && !Platform2.IsPrimaryPlatform && !this.ToolExists(KnownToolchainTool.GDB, null))
         {
-            string? multiarch = AppHost.ShellEnvironment.TryFindInPath("gdb-multiarch", false);
+            string? multiarch = AppHost.ShellEnvironment.FindExecutable("gdb-multiarch", false);
             if (multiarch != null)
                 return multiarch;
         }
@@ -327,7 +326,7 @@ public class ToolchainInfo : Toolchain2
         string gcc = GetToolPath(KnownToolchainTool.GCC)!;
         if (!File.Exists(gcc))
             throw new Exception($"GCC executable ({gcc}) does not exist");
-        var r = new ProcessRunner2(gcc, "-print-sysroot", Path.GetDirectoryName(gcc), _Environment, null, false);
+        var r = new RunOptions(gcc, "-print-sysroot", Path.GetDirectoryName(gcc), _Environment, null, null, RunOptions.OutputFraming.Lines, null, null);
         var outputs = r.RunAndReturnResultOnSuccess(true, true);
         if (outputs == null || outputs.Count < 1)
             throw new Exception("Cannot detect toolchain sysroot");

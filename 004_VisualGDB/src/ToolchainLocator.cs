@@ -25,7 +25,7 @@ public class ToolchainLocator
 
     public List<string> GetSearchDirectories(string name)
     {
-        return Cleaner.d(this.ExtraSearchPaths).GetOrDefault(name);
+        return Cleaner.IndexExecutablesOnPath(this.ExtraSearchPaths).GetOrDefault(name);
     }
 
     public string FindExecutable(string fileName, bool throwIfNotFound = false)

@@ -1,0 +1,129 @@
+using System;
+using BSPEngine;
+using VisualGDB.Wizard.Toolchains;
+using VisualGDBProjectHelpers;
+
+namespace VisualGDB.Backend.NewToolchainEngine
+{
+	/// <summary>
+	/// A toolchain that the program knows: one installed from a package (its toolchain.xml, see
+	/// <see cref="LoadedToolchain"/>) or one described by the user (<see cref="CustomToolchain"/>).
+	/// Either way it is computed into a <see cref="ToolchainDefinition"/>, which is evaluated for a
+	/// build into a <see cref="ToolchainInfo"/>.
+	/// </summary>
+	public class ManagedToolchain : FullToolchainInfo
+	{
+		public readonly LoadedToolchain BSPToolchain;
+		public readonly CustomToolchain CustomToolchain;
+		ToolchainDefinition _ComputedToolchain;
+
+		public ManagedToolchain(LoadedToolchain toolchain)
+		{
+			BSPToolchain = toolchain ?? throw new ArgumentNullException("toolchain");
+		}
+
+		public ManagedToolchain(CustomToolchain toolchain)
+		{
+			CustomToolchain = toolchain ?? throw new ArgumentNullException("toolchain");
+		}
+
+		/// <summary>
+		/// The toolchain's directory; null for a custom toolchain whose tools are found through
+		/// PATH.
+		/// </summary>
+		public virtual string Location => BSPToolchain != null ? BSPToolchain.Directory : CustomToolchain.Toolchain?.Location;
+
+		public override string UniqueID => BSPToolchain != null ? BSPToolchain.Toolchain.ToolchainID : CustomToolchain.Toolchain?.UniqueID;
+
+		public override string Name => BSPToolchain != null ? BSPToolchain.Toolchain.ToString() : CustomToolchain.Name ?? CustomToolchain.Toolchain?.Name;
+
+		/// <summary>
+		/// A package toolchain is told apart by its compiler version; a custom one has none.
+		/// </summary>
+		public ToolchainKey Key => new ToolchainKey(UniqueID, BSPToolchain?.Toolchain.GCCVersion);
+
+		/// <summary>
+		/// Imported and custom toolchains can be removed from the list; ones installed or found
+		/// elsewhere cannot.
+		/// </summary>
+		public override bool IsDeletable => CustomToolchain != null || BSPToolchain.Source is ToolchainSource.Imported;
+
+		public override ToolchainIconType Icon
+		{
+			get
+			{
+				if (CustomToolchain != null)
+					return CustomToolchain.Toolchain?.IsCygwin == true ? ToolchainIconType.Cygwin : CustomToolchain.Toolchain?.UnixSystem == true ? ToolchainIconType.Linux : ToolchainIconType.Windows;
+				return BSPToolchain.Toolchain.IsCygwinBased ? ToolchainIconType.Cygwin : ToolchainIconType.Embedded;
+			}
+		}
+
+		public override string DetailLine => Location;
+
+		public override string UserFriendlyTarget => BSPToolchain?.Toolchain.GNUTargetID ?? (CustomToolchain.Toolchain?.UnixSystem == true ? "Linux" : null);
+
+		/// <summary>
+		/// The custom toolchain's definition, or one computed from the package toolchain: its
+		/// programs under $(ToolchainDir) with the toolchain's prefix, its binary directory before
+		/// PATH and its extra environment.
+		/// </summary>
+		public ToolchainDefinition ComputedToolchain
+		{
+			get
+			{
+				if (CustomToolchain != null)
+					return CustomToolchain.Toolchain;
+				return _ComputedToolchain ?? (_ComputedToolchain = ComputeDefinition(BSPToolchain));
+			}
+		}
+
+		static ToolchainDefinition ComputeDefinition(LoadedToolchain loaded)
+		{
+			Toolchain toolchain = loaded.Toolchain;
+			string binDir = loaded.DirectoryReferenceForCommandTemplates + (string.IsNullOrEmpty(toolchain.BinaryDirectory) ? "" : "\\" + toolchain.BinaryDirectory);
+
+			var definition = new ToolchainDefinition(false)
+			{
+				UniqueID = toolchain.ToolchainID,
+				Name = toolchain.ToString(),
+				Location = loaded.Directory,
+				GCC = loaded.MakeToolName("gcc", toolchain.GCCExecutable),
+				GXX = loaded.MakeToolName("g++", toolchain.GXXExecutable),
+				GDB = loaded.MakeToolName("gdb", toolchain.GDBExecutable),
+				AR = loaded.MakeToolName("ar", null),
+				OBJCOPY = loaded.MakeToolName("objcopy", null),
+				Make = ResolveMakeOrNinja(toolchain.Make, binDir),
+				Ninja = ResolveMakeOrNinja(toolchain.Ninja, loaded.DirectoryReferenceForCommandTemplates),
+				AdditionalPathDirectories = loaded.GetAdditionalPath(),
+				ExtraEnvironment = toolchain.ExtraEnvironment,
+				IsCygwin = toolchain.IsCygwinBased,
+				ArgumentEscapingMode = toolchain.ArgumentEscapingMode,
+				SourceDirMapping = new SourceDirMapping(),
+				BSPToolchainObject = loaded,
+			};
+			return definition;
+		}
+
+		/// <summary>
+		/// make and ninja are given relative to a base directory, as a full path, or starting with a
+		/// $(macro); null when the toolchain has none.
+		/// </summary>
+		static string ResolveMakeOrNinja(string value, string baseDirectory)
+		{
+			if (string.IsNullOrEmpty(value))
+				return null;
+			if (value.StartsWith("$(") || System.IO.Path.IsPathRooted(value))
+				return value;
+			return baseDirectory + "\\" + value;
+		}
+
+		/// <summary>
+		/// The toolchain as it runs for a build: its tools, environment and sysroot. Variables of
+		/// the settings are expanded in the tool paths.
+		/// </summary>
+		public ToolchainInfo Evaluate(BuildEnvironment settings, EvaluationContext2 context)
+		{
+			return new ToolchainInfo(ComputedToolchain, Location, settings, BSPToolchain, this, context);
+		}
+	}
+}
