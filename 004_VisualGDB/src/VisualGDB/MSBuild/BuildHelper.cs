@@ -1,14 +1,243 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using BSPEngine;
+using Dravidor.GUI.Portable.Services;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Builder;
+using VisualGDB.Interfaces;
+using VisualGDBProjectHelpers;
+using ZalmeZa.Building;
+using ZalmeZa.Parsing.BuildLog;
 
 namespace VisualGDB.MSBuild
 {
 	/// <summary>
-	/// Build steps that the MSBuild tasks (part 013) and the command-line program share.
+	/// Build steps that the MSBuild tasks (part 013) and the command-line program share. An
+	/// instance serves one task of one project: it reads the project's settings file, maps the
+	/// paths the tools print to local paths, and sends the tools' output, parsed into errors and
+	/// warnings, to the task's log.
 	/// </summary>
-	public class BuildHelper
+	public class BuildHelper : IDisposable
 	{
+		/// <summary>
+		/// A failure whose message says all there is to say; the tasks log only the message.
+		/// </summary>
+		public class BuildFailedException : Exception
+		{
+			public BuildFailedException(string message)
+				: base(message)
+			{
+			}
+		}
+
+		readonly ISimpleFormattedBuildLogLineSink _Sink;
+		readonly IBuildEvents _AdvancedLog;
+		readonly BuildLogParser _Parser;
+
+		public readonly string SettingsFile;
+		public readonly string ProjectName;
+		public readonly VisualGDBProjectSettings2 Settings;
+		/// <summary>
+		/// What InitializeBuiltProjectContext recorded about the build; null where a task runs
+		/// outside a build (IntelliSense command lines).
+		/// </summary>
+		public readonly IDELevelProjectInfoForBuilding ProjectInfo;
+		public readonly MSBuildActionType ActionType;
+
+		/// <summary>
+		/// Reads the settings file; a missing or unreadable file throws. Lines from the tools go to
+		/// the sink, and also to the advanced build log when one is given.
+		/// </summary>
+		public BuildHelper(string settingsFile, string projectName, IDELevelProjectInfoForBuilding projectInfo, ISimpleFormattedBuildLogLineSink sink, MSBuildActionType actionType = MSBuildActionType.Default, IBuildEvents advancedLog = null)
+		{
+			SettingsFile = settingsFile;
+			ProjectName = projectName;
+			ProjectInfo = projectInfo;
+			ActionType = actionType;
+			_Sink = sink;
+			_AdvancedLog = advancedLog;
+
+			if (string.IsNullOrEmpty(settingsFile) || !File.Exists(settingsFile))
+				throw new BuildFailedException("Missing project settings file: " + settingsFile);
+			Settings = VisualGDBProjectSettings2.Load(settingsFile);
+
+			var context = new BuildLogContext(actionType == MSBuildActionType.Build ? AdvancedBuildLogSinkRequestType.Build : AdvancedBuildLogSinkRequestType.Auxiliary,
+				ChannelOptions2.None, projectName, settingsFile, null, Settings.BuildMessageTemplateFile);
+			_Parser = new BuildLogParser(new SinkAdapter(sink), context, null, advancedLog);
+		}
+
+		/// <summary>
+		/// The build context of a project as InitializeBuiltProjectContext records it for the
+		/// tasks that run after it.
+		/// </summary>
+		public static IDELevelProjectInfoForBuilding BuildSettings(string settingsFile, string targetPath, string solutionPath, ReferencedProjectInformation[] referencedProjects, TestContainerGenerationContext testContainerOptions)
+		{
+			if (string.IsNullOrEmpty(settingsFile) || !File.Exists(settingsFile))
+				throw new BuildFailedException("Missing project settings file: " + settingsFile);
+
+			return new IDELevelProjectInfoForBuilding
+			{
+				TargetPath = targetPath,
+				SolutionFile = solutionPath,
+				ReferencedProjects = referencedProjects ?? new ReferencedProjectInformation[0],
+				TestContainerOptions = testContainerOptions,
+			};
+		}
+
+		/// <summary>
+		/// A line printed by a tool: errors and warnings in it are recognized by the build message
+		/// parsers and reported as such; other lines pass as they are. The parser tracks the scope
+		/// of the file being built from the lines themselves, so fileScope adds nothing to it.
+		/// </summary>
+		public void SendLineToOutputSinks(string line, bool isStderr, IDisposable fileScope = null)
+		{
+			_Parser.ParseAndFormatBuildLogLine(line, isStderr ? OutputLineType.RawStderr : OutputLineType.Raw, null);
+		}
+
+		/// <summary>
+		/// A line that the task itself produces (not a tool): reported with the given severity,
+		/// without being parsed.
+		/// </summary>
+		public void SendSyntheticLineToAdvancedSink(string line, OutputLineType type, IDisposable fileScope)
+		{
+			var message = default(BuildMessage);
+			var brush = BrushKind2.None;
+			if (type == OutputLineType.Error || type == OutputLineType.Warning)
+			{
+				message = new BuildMessage { Type = type == OutputLineType.Error ? ParsedBuildMessageType.Error : ParsedBuildMessageType.Warning, Message = line };
+				brush = type == OutputLineType.Error ? BrushKind2.Error : BrushKind2.Warning;
+			}
+
+			_Sink?.OutputBuildMessage(new SimpleBuildMessage(line, message));
+			_AdvancedLog?.StoreLogLine(new LogLine(new LogLineData(line, brush, default(LogSource)), null, null, null, default(BuildMessageState), message));
+		}
+
+		/// <summary>
+		/// Turns a path as the build tools see it into the local path: the project's source
+		/// directory mappings first (the longest remote directory wins), then the Cygwin drive
+		/// form. A path that no mapping covers is returned as it is, or null when
+		/// nullIfNotMapped is set and the path is not a local absolute path.
+		/// </summary>
+		public string GCCSourcePathToLocalSourcePath(string path, bool nullIfNotMapped)
+		{
+			if (string.IsNullOrEmpty(path))
+				return nullIfNotMapped ? null : path;
+
+			var mapping = Settings.Project?.CustomSourceDirectories;
+			string unixPath = path.Replace('\\', '/');
+			SourceDirMappingEntry bestEntry = null;
+			foreach (var entry in mapping?.Directories ?? new List<SourceDirMappingEntry>())
+			{
+				if (string.IsNullOrEmpty(entry.RemoteDir) || string.IsNullOrEmpty(entry.LocalDir))
+					continue;
+				string remoteDir = entry.RemoteDir.Replace('\\', '/').TrimEnd('/');
+				if (unixPath == remoteDir || unixPath.StartsWith(remoteDir + "/"))
+					if (bestEntry == null || remoteDir.Length > bestEntry.RemoteDir.Replace('\\', '/').TrimEnd('/').Length)
+						bestEntry = entry;
+			}
+
+			if (bestEntry != null)
+			{
+				string remoteDir = bestEntry.RemoteDir.Replace('\\', '/').TrimEnd('/');
+				string rest = unixPath.Substring(remoteDir.Length).TrimStart('/');
+				if (rest == "")
+					return bestEntry.LocalDir;
+				return Path.Combine(bestEntry.LocalDir, rest.Replace('/', Path.DirectorySeparatorChar));
+			}
+
+			// "/cygdrive/c/dir" stands for "c:/dir".
+			if (unixPath.StartsWith("/cygdrive/") && unixPath.Length >= 11 && char.IsLetter(unixPath[10]) && (unixPath.Length == 11 || unixPath[11] == '/'))
+				return unixPath[10] + ":" + (unixPath.Length > 11 ? unixPath.Substring(11) : "/");
+
+			if (nullIfNotMapped && !Path.IsPathRooted(path))
+				return null;
+			return path;
+		}
+
+		/// <summary>
+		/// Replaces each $$NAME$$ (e.g. $$VGDB:MyVar$$) with the value of the project variable of
+		/// that name, as the IDE passes them on; a name that is not defined stays as it is.
+		/// </summary>
+		public string ExpandUserVariables(string text)
+		{
+			if (text == null || !text.Contains("$$"))
+				return text;
+
+			var variables = ProjectInfo?.ExtraProjectVariables == null ? new Dictionary<string, string>() : PropertyDictionary.ReadPropertyDictionary(ProjectInfo.ExtraProjectVariables);
+			var sb = new StringBuilder();
+			int pos = 0;
+			while (pos < text.Length)
+			{
+				int start = text.IndexOf("$$", pos, StringComparison.Ordinal);
+				int end = start == -1 ? -1 : text.IndexOf("$$", start + 2, StringComparison.Ordinal);
+				if (end == -1)
+					break;
+
+				string name = text.Substring(start + 2, end - start - 2);
+				sb.Append(text, pos, start - pos);
+				if (variables.TryGetValue(name, out var value))
+				{
+					sb.Append(value);
+					pos = end + 2;
+				}
+				else
+				{
+					// The closing "$$" may open the next reference, so only the opening one is
+					// passed over.
+					sb.Append("$$");
+					pos = start + 2;
+				}
+			}
+			sb.Append(text, pos, text.Length - pos);
+			return sb.ToString();
+		}
+
+		public static string ProductVersionString => PortableGUIService.ProductVersionString;
+
+		/// <summary>
+		/// Records a failure that the task reports only as a warning (or not at all) in the
+		/// diagnostic log.
+		/// </summary>
+		public static void StoreException(Exception ex, string context)
+		{
+			Diagnostics2.Log.Error(ex, context);
+		}
+
+		public static void LogIntelliSenseRelatedException(Exception ex, string context)
+		{
+			Diagnostics2.Log.Error(ex, context);
+		}
+
+		public void StoreDiagnosticLine(string line)
+		{
+			Diagnostics2.Log.Info(line);
+		}
+
+		/// <summary>
+		/// Ends the message that the tool's last lines left open, so that it is reported.
+		/// </summary>
+		public void Dispose()
+		{
+			_Parser.Dispose();
+		}
+
+		class SinkAdapter : IFormattedBuildLogLineSink
+		{
+			readonly ISimpleFormattedBuildLogLineSink _Sink;
+
+			public SinkAdapter(ISimpleFormattedBuildLogLineSink sink)
+			{
+				_Sink = sink;
+			}
+
+			public void OutputBuildMessage(string originalLine, string vsFriendlyLine, BuildMessage equivalentStructuredMessage)
+			{
+				_Sink?.OutputBuildMessage(new SimpleBuildMessage(originalLine, equivalentStructuredMessage));
+			}
+		}
+
 		/// <summary>
 		/// Loads the assemblies that the core refers to, so that the types a build step touches
 		/// later resolve from the core's folder. A load failure is thrown only when asked to.

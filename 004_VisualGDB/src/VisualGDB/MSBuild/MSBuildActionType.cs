@@ -11,6 +11,16 @@ namespace VisualGDB.MSBuild
         OutputMemoryUtilization,
         Other,
         UpdateDependencyDatabase,
-        ResolveIncludeDirectories
+        ResolveIncludeDirectories,
+        /// <summary>
+        /// What the MSBuild tasks of part 013 do with a BuildHelper: a tool run of the build
+        /// (its output goes to the build log), IntelliSense command lines and coverage data,
+        /// post-build steps, the file records of a remote build, and a task of no particular kind.
+        /// </summary>
+        Build,
+        TrackSourceFiles,
+        Normal,
+        PrepareRemoteBuild,
+        Default
     }
 }

@@ -48,7 +48,12 @@ namespace ZalmeZa.Building
 		Info,
 		Verbose,
 		Raw,
-		RawStderr
+		RawStderr,
+		/// <summary>
+		/// A line that a build step writes about itself; like Info, it is left out of the build
+		/// log when of low importance.
+		/// </summary>
+		CustomMessage
 	}
 
 	public enum BuildMessageNodeType

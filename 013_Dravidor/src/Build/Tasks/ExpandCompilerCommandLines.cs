@@ -91,7 +91,7 @@ namespace Dravidor.Build.Tasks
 			}
 			catch (Exception ex)
 			{
-				base.OutputException(ex);
+				base.OutputException(ex, false);
 				return false;
 			}
 		}

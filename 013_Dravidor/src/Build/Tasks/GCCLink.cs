@@ -160,7 +160,7 @@ namespace Dravidor.Build.Tasks
 			// All link settings are taken from the first source item only.
 			var additionalInputs = Sources[0].GetMetadata("AdditionalLinkerInputs");
 
-			bool useLinkerGroups = (ToolchainSubtype == VisualGDBTask.KnownToolchainSubtype.GNU) && IsMetadataTrue(Sources[0], "UseLinkerGroups");
+			bool useLinkerGroups = (ToolchainSubtype == VisualGDBTask.KnownToolchainSubtype.GCC) && IsMetadataTrue(Sources[0], "UseLinkerGroups");
 
 			var output = Sources[0].GetMetadata("OutputFile");
 			string finalOutput = null;
@@ -188,7 +188,7 @@ namespace Dravidor.Build.Tasks
 			var additionalInputSwitch = switches.FirstOrDefault(sw => sw.Name == "AdditionalLibraryNames".ToString());
 			// GNU links need this switch because user libraries are appended after the object
 			// files, not in the switch block.
-			if (ToolchainSubtype == VisualGDBTask.KnownToolchainSubtype.GNU && additionalInputSwitch == null)
+			if (ToolchainSubtype == VisualGDBTask.KnownToolchainSubtype.GCC && additionalInputSwitch == null)
 				throw new Exception("Failed to find the 'AdditionalLibraryNames' switch");
 
 			if(additionalInputSwitch != null)

@@ -10,7 +10,6 @@ using System.Xml;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Builder;
 using VisualGDB.MSBuild;
-using VisualGDBExtensibility.Shared;
 
 namespace Dravidor.Build.Tasks
 {

@@ -8,6 +8,11 @@ namespace Dravidor.Build.Tasks
     {
         static int _Initialized;
         public static DateTime AssemblyInitializationTime;
+        /// <summary>
+        /// The file of the core assembly, once Initialize has loaded what it refers to; null
+        /// before.
+        /// </summary>
+        public static string Location;
 
         public static void Initialize()
         {
@@ -23,6 +28,7 @@ namespace Dravidor.Build.Tasks
             VisualGDB.MSBuild.BuildHelper.EnsureRelevantAssembliesAreLoaded(true);
             // Set only once the load call above returns without throwing.
             AssemblyInitializationTime = DateTime.Now;
+            Location = typeof(VisualGDB.MSBuild.BuildHelper).Assembly.Location;
         }
 
         private static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)

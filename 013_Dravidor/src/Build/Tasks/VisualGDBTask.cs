@@ -220,7 +220,7 @@ namespace Dravidor.Build.Tasks
 			return path;
 		}
 
-		protected override StringDictionary EnvironmentOverride
+		protected override Dictionary<string, string> EnvironmentOverride
 		{
 			get
 			{
@@ -228,7 +228,7 @@ namespace Dravidor.Build.Tasks
 				// name clashes.
 				if (ExtraPath == null)
 					return null;
-				return new StringDictionary()
+				return new Dictionary<string, string>()
 							{
 								{ "PATH", "%PATH%;" + ExtraPath },
 							};
