@@ -239,13 +239,18 @@ namespace VisualGDB.MSBuild
 		}
 
 		/// <summary>
-		/// Loads the assemblies that the core refers to, so that the types a build step touches
-		/// later resolve from the core's folder. A load failure is thrown only when asked to.
+		/// Loads the assemblies that the core refers to and that lie beside it, so that the types a
+		/// build step touches later resolve from the core's folder. The framework's own assemblies
+		/// (the UI libraries, the host's MSBuild engine) are left to load from the host when a type
+		/// of theirs is used. A load failure is thrown only when asked to.
 		/// </summary>
 		public static void EnsureRelevantAssembliesAreLoaded(bool throwOnFailure)
 		{
+			string directory = Path.GetDirectoryName(typeof(BuildHelper).Assembly.Location);
 			foreach (var name in typeof(BuildHelper).Assembly.GetReferencedAssemblies())
 			{
+				if (!File.Exists(Path.Combine(directory, name.Name + ".dll")))
+					continue;
 				try
 				{
 					AppDomain.CurrentDomain.Load(name);

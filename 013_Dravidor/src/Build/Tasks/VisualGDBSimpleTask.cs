@@ -294,7 +294,9 @@ namespace Dravidor.Build.Tasks
 				{
 					OnOutputOutOfDate(inv, outOfDateStatus);
 					var directory = Path.GetDirectoryName(inv.ResponseFile);
-					if(!Directory.Exists(directory))
+					// An output in the project directory itself has an empty folder, which must not be
+					// passed to CreateDirectory.
+					if(directory != "" && !Directory.Exists(directory))
 						Directory.CreateDirectory(directory);
 					// Written before the tool runs so the next GetOutOfDateStatus compares against
 					// these flags.
