@@ -16,8 +16,10 @@ using Dravidor.ProjectSystems.BaseTypes;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Settings;
+using VisualGDB.Backend.TeamSettings;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 using VisualGDBExtensibility;
+using VisualTTY;
 
 internal class CommandLineRunner
 {
@@ -147,13 +149,13 @@ internal class CommandLineRunner
 	{
 		// The HashSet removes duplicate locations when several types live in the same assembly.
 		return new HashSet<string>(new string[] {
-			GetVerifiedAssemblyLocation(typeof(GdbCompletionHost)),
+			GetVerifiedAssemblyLocation(typeof(CommandCompletionProvider)),
 		}).ToArray();
 	}
 
 	private static int RunMain(string[] args)
 	{
-		AppHost.ActionRunner = new AppHost.l2(new id1(), null);
+		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(new ConsoleOutputSink(), null);
 		BuildMode mode = BuildMode.BuildOnly;
 		bool pauseOnLaunch = false;
 		List<string> projects = new List<string>();
@@ -312,7 +314,7 @@ internal class CommandLineRunner
 							return 1;
 						}
 
-						var wnd = new VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch.Standalone.StandaloneLiveWatchWindow(AppHost.z1, args);
+						var wnd = new VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch.Standalone.StandaloneLiveWatchWindow(AppHost.GUIService, args);
 						co.dtc(wnd);
 						return 0;
 					}
@@ -371,7 +373,7 @@ internal class CommandLineRunner
 					customLaunchInfo.SolutionPath = arg.Substring(10);
 				else if (lcase.StartsWith("/si"))
 				{
-					var sig = new zk().g();
+					var sig = new MachineFingerprint().Fingerprint;
 					var sb = new StringBuilder();
 					foreach (var b in sig)
 						sb.AppendFormat("{0:X2}", b);
@@ -445,14 +447,14 @@ internal class CommandLineRunner
 						{
 							var xpath = arg2.Substring(1);
 							Console.WriteLine("Setting team settings path to " + xpath + "...");
-							oldInst.Settings.a = new hf2.b1() { a = true, b = xpath };
+							oldInst.TeamSettings.GlobalSettings = new TeamSettingsState() { Enabled = true, Location = xpath };
 						}
 						// This is checked after the optional path assignment, so a valid path
 						// given here can switch syncing on.
-						if (oldInst.Settings.e)
+						if (oldInst.TeamSettings.IsEnabled)
 						{
-							Console.WriteLine("Synchronizing settings with " + oldInst.Settings.a.b + "...");
-							oldInst.Settings.d1(true, hf2.z.c);
+							Console.WriteLine("Synchronizing settings with " + oldInst.TeamSettings.GlobalSettings.Location + "...");
+							oldInst.TeamSettings.Reload(true, TeamSettingsEngine.EngineMode.Automatic);
 						}
 						else
 							Console.WriteLine("Team settings not enabled. Please specify the location manually (e.g. /teamsync:\\\\server\\share)");
@@ -776,7 +778,7 @@ internal class CommandLineRunner
 
 	static void RunUnitTests(string settingsFile, TestFilterOptions options, IDELevelProjectInfoForDebugging ideInfo, UnitTestTargetInfo customTargetInfo)
 	{
-		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogContext.f, null, null))
+		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogContext.Default, null, null))
 		using (var session = k1.c(settingsFile, log, ideInfo, customTargetInfo))
 		{
 			List<CallFrame> tests = session?.p1();
@@ -961,17 +963,17 @@ internal class CommandLineRunner
 	/// Installs itself as AppHost.ActionRunner for its lifetime and restores the previous runner on
 	/// Dispose. Scopes must be disposed in reverse order of creation.
 	/// </summary>
-	public class TeamSettingsScope : AppHost.l2, IDisposable
+	public class TeamSettingsScope : AppHost.ConsoleActionRunner, IDisposable
 	{
 		readonly ProjectWizardComponent oldInstance;
-		readonly hf2 config;
+		readonly TeamSettingsEngine config;
 
-		public override hf2 Settings => config;
+		public override TeamSettingsEngine TeamSettings => config;
 
 		public TeamSettingsScope(bool saveConfig = true)
-			: base(new id1(), null)
+			: base(new ConsoleOutputSink(), null)
 		{
-			config = new hf2(saveConfig, new ConsoleOutputSink());
+			config = new TeamSettingsEngine(saveConfig, new ConsoleOutputSink());
 			oldInstance = AppHost.ActionRunner;
 			AppHost.ActionRunner = this;
 		}
@@ -979,7 +981,7 @@ internal class CommandLineRunner
 		public void Dispose()
 		{
 			AppHost.ActionRunner = oldInstance;
-			Settings.Dispose();
+			TeamSettings.Dispose();
 		}
 	}
 
