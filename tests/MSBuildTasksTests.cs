@@ -184,6 +184,35 @@ public class MSBuildTasksTests : IDisposable
     }
 
     [Fact]
+    public void TheRemoteBuildMakefileBuildsTheProjectWithMake()
+    {
+        Compile("main", "int main() { return 3; }\n");
+
+        Build("RemoteBuild");
+        Assert.False(File.Exists(Path.Combine(_Dir, "Debug", "app")));
+
+        // The build machine runs the makefile in the project's directory, as here.
+        string log = Run("make", "-f Debug/Project.msbuild-mak", _Dir, out int exitCode);
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Linking Debug/app...", log);
+        Run(Path.Combine(_Dir, "Debug", "app"), "", _Dir, out exitCode);
+        Assert.Equal(3, exitCode);
+    }
+
+    [Fact]
+    public void TheRemoteBuildNinjaFileBuildsTheProjectWithNinja()
+    {
+        Compile("main", "int main() { return 3; }\n");
+
+        Build("RemoteBuild", "RemoteBuildTool=Ninja");
+
+        string log = Run("ninja", "-f Debug/Project.msbuild-ninja", _Dir, out int exitCode);
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Linking Debug/app...", log);
+        Assert.True(File.Exists(Path.Combine(_Dir, "Debug", "app")));
+    }
+
+    [Fact]
     public void GenericGNUToolRunsItsCommandTemplateOverTheSources()
     {
         Compile("a", "int a(void) { return 1; }\n");

@@ -403,7 +403,9 @@ namespace Dravidor.Build.Tasks
 		private static string ExtractOffsetsFromStackTrace(Exception ex)
 		{
 			var trace = new StackTrace(ex);
-			return string.Join(", ", trace.GetFrames().Select(f => string.Format("{0}.{1}:{2}", f.GetMethod().DeclaringType.FullName, f.GetMethod().Name, f.GetILOffset())).ToArray());
+			// A frame of generated or native code has no method (and an empty trace no frames);
+			// the offsets must not fail the report of the exception itself.
+			return string.Join(", ", (trace.GetFrames() ?? new StackFrame[0]).Select(f => string.Format("{0}.{1}:{2}", f.GetMethod()?.DeclaringType?.FullName, f.GetMethod()?.Name, f.GetILOffset())).ToArray());
 		}
 
 		/// <summary>
