@@ -35,16 +35,12 @@ namespace VisualGDB.MSBuild
 		readonly ISimpleFormattedBuildLogLineSink _Sink;
 		readonly IBuildEvents _AdvancedLog;
 		readonly BuildLogParser _Parser;
-
-		public readonly string SettingsFile;
-		public readonly string ProjectName;
-		public readonly VisualGDBProjectSettings2 Settings;
+		readonly VisualGDBProjectSettings2 _Settings;
 		/// <summary>
 		/// What InitializeBuiltProjectContext recorded about the build; null where a task runs
 		/// outside a build (IntelliSense command lines).
 		/// </summary>
-		public readonly IDELevelProjectInfoForBuilding ProjectInfo;
-		public readonly MSBuildActionType ActionType;
+		readonly IDELevelProjectInfoForBuilding _ProjectInfo;
 
 		/// <summary>
 		/// Reads the settings file; a missing or unreadable file throws. Lines from the tools go to
@@ -52,19 +48,16 @@ namespace VisualGDB.MSBuild
 		/// </summary>
 		public BuildHelper(string settingsFile, string projectName, IDELevelProjectInfoForBuilding projectInfo, ISimpleFormattedBuildLogLineSink sink, MSBuildActionType actionType = MSBuildActionType.Default, IBuildEvents advancedLog = null)
 		{
-			SettingsFile = settingsFile;
-			ProjectName = projectName;
-			ProjectInfo = projectInfo;
-			ActionType = actionType;
+			_ProjectInfo = projectInfo;
 			_Sink = sink;
 			_AdvancedLog = advancedLog;
 
 			if (string.IsNullOrEmpty(settingsFile) || !File.Exists(settingsFile))
 				throw new BuildFailedException("Missing project settings file: " + settingsFile);
-			Settings = VisualGDBProjectSettings2.Load(settingsFile);
+			_Settings = VisualGDBProjectSettings2.Load(settingsFile);
 
 			var context = new BuildLogContext(actionType == MSBuildActionType.Build ? AdvancedBuildLogSinkRequestType.Build : AdvancedBuildLogSinkRequestType.Auxiliary,
-				ChannelOptions2.None, projectName, settingsFile, null, Settings.BuildMessageTemplateFile);
+				ChannelOptions2.None, projectName, settingsFile, null, _Settings.BuildMessageTemplateFile);
 			_Parser = new BuildLogParser(new SinkAdapter(sink), context, null, advancedLog);
 		}
 
@@ -125,7 +118,7 @@ namespace VisualGDB.MSBuild
 			if (string.IsNullOrEmpty(path))
 				return nullIfNotMapped ? null : path;
 
-			var mapping = Settings.Project?.CustomSourceDirectories;
+			var mapping = _Settings.Project?.CustomSourceDirectories;
 			string unixPath = path.Replace('\\', '/');
 			SourceDirMappingEntry bestEntry = null;
 			foreach (var entry in mapping?.Directories ?? new List<SourceDirMappingEntry>())
@@ -165,7 +158,7 @@ namespace VisualGDB.MSBuild
 			if (text == null || !text.Contains("$$"))
 				return text;
 
-			var variables = ProjectInfo?.ExtraProjectVariables == null ? new Dictionary<string, string>() : PropertyDictionary.ReadPropertyDictionary(ProjectInfo.ExtraProjectVariables);
+			var variables = PropertyDictionary.ReadPropertyDictionary(_ProjectInfo?.ExtraProjectVariables);
 			var sb = new StringBuilder();
 			int pos = 0;
 			while (pos < text.Length)
