@@ -17,46 +17,11 @@ public interface IProjectEvents
 
 	event Action BuildFinished;
 }
-public enum BuildState
-{
-	/// <summary>
-	/// Numbering starts at 1, so default(BuildState) is 0 and is not Idle. An unset field reads as
-	/// no named state. The rest follow as Queued 2, Running 3, Succeeded 4, Failed 5.
-	/// </summary>
-	Idle = 1,
-	Queued,
-	Running,
-	Succeeded,
-	Failed
-}
 /// <summary>
 /// A delegate's default parameter applies only when it is invoked through this type, where a
 /// omitted means true.
 /// </summary>
 public delegate void ErrorHandler2(Exception b, bool a = true);
-/// <summary>
-/// As with PropertyInfo, field order is the native layout, and the BStr attribute covers all four
-/// strings.
-/// </summary>
-[StructLayout(LayoutKind.Sequential)]
-public struct ItemInfo
-{
-	public ItemFlags Flags;
-	public uint Index, Size, Handle;
-	[MarshalAs(UnmanagedType.BStr)]
-	public string Name, Caption, Path, Description;
-	public uint State;
-	public ItemKind Kind;
-}
-internal interface ISourceScanner
-{
-	void Reset();
-	bool Scan(DebugStateContext c, IScanContext a, DebugSessionState b);
-
-	void Pause();
-
-	void Resume();
-}
 public enum ViewMode
 {
 	Hidden, Compact, Expanded
@@ -66,27 +31,6 @@ public interface IProjectResolver
 	VisualGDB.Interfaces.Plugins.IVCProject ResolveProject(EnvDTE.Solution a, EnvDTE.Project b);
 }
 
-internal interface ILanguageService : IDisposable, ILanguageHost
-{
-	IParser Parser { get; }
-	bool ShouldCancelParse(Dravidor.LanguageServices.Interfaces.ParseReasonWrapper a);
-	CommentDelimiters Commenter { get; }
-	ColorableItemDefinition[] ColorableItems { get; }
-	ITokenizer GetTokenizer();
-	string Name { get; }
-	string FormatFilterList { get; }
-	IDisposable SuppressTopLevelBarChanges();
-	ISourceFileHandler CreateSourceFileExtension(SourceFileInfo a);
-	IDebugLogger DebugLogger { get; }
-	bool SupportsExtendedCompletionInterfaces { get; }
-	void OnWrapperAttached(IWrapperHost a);
-	ImageEnumValue[] ExtraImageEnumsForImageList { get; }
-	bool SupportAutoBracesAroundSelection { get; }
-	IImageListProvider ImageListProvider { get; }
-	ICodeMapBackend CodeMapBackend { get; }
-	bool SupportsSecondaryParsingThread { get; }
-	ReparseSettings AdaptiveReparseSettings { get; }
-}
 internal enum ReparseFlags
 {
 	/// <summary>
@@ -100,116 +44,11 @@ public interface IValueProvider
 	object GetValue();
 }
 
-/// <summary>
-/// The Guid identifies this interface to COM. Because it is IUnknown-based, native callers bind to
-/// methods by vtable slot in declaration order. Renaming is harmless, but reordering, inserting or
-/// changing the Guid breaks existing callers.
-/// </summary>
-[ComVisible(true), Guid("8590DD4C-BF52-4AEF-8348-E0DAC9C65268"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-public interface IDebugPropertyEnumerator
-{
-	/// <summary>
-	/// PreserveSig returns the HRESULT as int instead of turning failures into exceptions, so
-	/// callers must check the result themselves.
-	/// </summary>
-	[PreserveSig]
-	int GetPropertyInfo(uint a, out PropertyInfo b);
-	[PreserveSig]
-	int GetCount(out uint a);
-	[PreserveSig]
-	int Skip(uint a);
-	[PreserveSig]
-	int Reset();
-	/// <summary>
-	/// String parameters on COM interfaces marshal as BSTR by default. The out value is allocated
-	/// by the callee and freed by the marshaler.
-	/// </summary>
-	[PreserveSig]
-	int GetDisplayName(out string a);
-	[PreserveSig]
-	int SetDisplayName(string a);
-}
-internal interface IStatusSource : IDataSource
-{
-	void Refresh();
-	SourceKind Owner { get; }
-	event EventHandler StatusChanged;
-}
-/// <summary>
-/// Sequential layout makes field order the native layout, including padding before the 8-byte
-/// Address. Reordering fields or changing their types breaks native readers.
-/// </summary>
-[StructLayout(LayoutKind.Sequential)]
-public struct PropertyInfo
-{
-	public ItemFlags Flags;
-	public uint Line, Column, Length;
-	/// <summary>
-	/// The MarshalAs applies to all four strings in this declaration, so each one crosses as a
-	/// BSTR.
-	/// </summary>
-	[MarshalAs(UnmanagedType.BStr)]
-	public string Name, Value, Type, Category;
-	public uint Attributes;
-	public ItemKind Kind;
-	public ulong Address;
-	public uint Size;
-	public int Depth;
-}
-/// <summary>
-/// Whole (3) numerically equals Backward | Wrap. With no [Flags], these are single modes, not
-/// combinable bits.
-/// </summary>
-public enum SearchMode
-{
-	Forward = 0,
-	Backward = 1,
-	Wrap = 2,
-	Whole = 3,
-}
-internal enum SourceKind
-{
-	None, File, Buffer
-}
 public struct EditorPreferences
 {
 	public bool ShowTabs;
 	public int TabSize;
 	public int IndentSize;
-}
-public interface ISourceFileHandler : IDisposable
-{
-	void Initialize(SourceHandle c, ZalmeZa.Editor.Coordinates.IMarkupSink b, IErrorSink a);
-
-	void Attach(CppProjectEngine.Interfaces.ISourceFileEditorWithSnippets a, char b);
-
-	void Detach(SourceHandle c, char b, ref bool a);
-	bool IsReady { get; }
-	int GetLineCount(SourceHandle b, ZalmeZa.Editor.Coordinates.IEditContext a);
-	int GetLineLength(SourceHandle d, ZalmeZa.Editor.Coordinates.IEditContext c, uint b, IntPtr a, IntPtr e);
-	void SetLine(SourceHandle b, int a);
-	Token FindToken(ILineSource b, string a);
-	string[] GetText(SourceHandle a, ZalmeZa.Editor.Coordinates.SourceCoordinates b, int c);
-	ZalmeZa.Editor.Coordinates.SourceRange GetRange(SourceHandle b, ZalmeZa.Editor.Coordinates.SourceCoordinates a);
-	string GetWord(SourceHandle c, int b, out string a);
-	IEnumerable<ScopeTag> GetTokens(SourceHandle c, ZalmeZa.Editor.Coordinates.SourceRange d, SearchOptions a, out ZalmeZa.Editor.Coordinates.SourceRange? b);
-	IVariableScope Tokenizer { get; }
-	ITextRegion Host { get; }
-	ITokenInfo GetSnippet(ITokenKey a);
-	bool CanSearch(SearchMode b, SourceHandle a);
-	void Search(SearchMode b, SourceHandle a, IStatusCallback c);
-	void SaveState(SourceHandle a, out object b);
-	void RestoreState(SourceHandle b, object a);
-	bool Contains(System.Drawing.Point b, System.Threading.ThreadStart a);
-	bool TryInsert(CppProjectEngine.Interfaces.ISourceFileEditorWithSnippets c, ref Microsoft.VisualStudio.TextManager.Interop.TextSpan b, bool a);
-	Guid Id { get; }
-	CppProjectEngine.Interfaces.IFileEncodingManager EncodingManager { set; }
-	bool IsDirty { get; }
-	ISettingsItem Settings { get; }
-}
-internal interface IExpressionLanguageService : ILanguageService, IDisposable, ILanguageHost
-{
-	bool TryGetFullExpression(string a, int d, out int c, out int b);
 }
 public enum ExportFormat
 {
@@ -218,12 +57,6 @@ public enum ExportFormat
 	/// format.
 	/// </summary>
 	Text = 1, Html = 2, Rtf, Xml = 4, Json = 5
-}
-internal interface IVCProjectFiles : IProjectItem, IProjectBase
-{
-	System.Collections.Generic.IEnumerable<Microsoft.VisualStudio.VCProjectEngine.VCFile> Files { get; }
-	Microsoft.VisualStudio.VCProjectEngine.VCProject Project { get; }
-	IDisposable EnumerateFiles();
 }
 internal interface IDirtyTracker
 {
@@ -243,16 +76,6 @@ public interface ISettingsApplier
 {
 	void Apply(VisualGDB.VisualGDBProjectSettings2 a);
 }
-internal interface ISuggestionLanguageService : ILanguageService, IDisposable, ILanguageHost
-{
-	IPresenterFactory CustomSuggestionPresenterFactory { get; }
-	void BindSessionParametersToPersistentSettings(SessionParameters a);
-}
-public interface IHostBindable : IEditorClient
-{
-	ILanguageHost Host { set; }
-}
-internal delegate void DebugEngineHandler(VisualGDB.GDBDebugEngine a);
 /// <summary>
 /// This Guid is the IID of the standard COM IMessageFilter, whose three methods it mirrors in
 /// order. COM calls them by slot, so order and int returns must stay as declared.
@@ -312,39 +135,6 @@ internal enum MarkerFlags
 	Hidden = 64,
 	None = 0,
 }
-[ComVisible(true), Guid("8FD7F3BB-C09E-4c0c-830F-114FFA8BF4F8"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-public interface IItemInfoProvider
-{
-	[PreserveSig]
-	int GetItemInfo(uint b, out ItemInfo a);
-}
-public interface IParseContext
-{
-	ILexerScope Tokens { get; }
-	void SetPosition(int a);
-	IDocumentSource Source { get; }
-	IScanner2 Scanner { get; }
-	ISettingsItem Buffer { get; }
-	Dravidor.LanguageServices.Interfaces.ParseReasonWrapper Reason { get; }
-	IReparseAdvisor Settings { get; }
-}
-internal interface ICodeSenseSettings : IDisposable
-{
-	void SetCompilerFlagChunks(Dravidor.ProjectSystems.CodeModel.Reconstructed.CompilerFlagChunkForCodeSense a, Dravidor.ProjectSystems.CodeModel.Reconstructed.CompilerFlagChunkForCodeSense b);
-	void SetPreprocessorDefines(System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, ValueKind>> a);
-	void SetCompilerFlag(string a, bool b);
-	void RemoveCompilerFlag(string a);
-	string[] IncludePaths { get; }
-	void SetIncludePath(string a, bool b);
-	string Name { get; }
-	void SetIncludePaths(System.Collections.Generic.List<string> a);
-	System.Collections.Generic.List<string> GetIncludePaths();
-	bool IsEnabled { get; }
-	void Reset();
-	bool ApplyProfile(CppProjectEngine.Interfaces.PerProjectCodeSenseSettings a);
-	bool HasFlag(string a);
-	ISettingsItem[] Profiles { get; }
-}
 public enum WindowMessage
 {
 	Value259 = 259,
@@ -366,33 +156,6 @@ public enum WindowMessage
 	Value530 = 530,
 	Value531 = 531,
 }
-public interface IExtendedTokenizer : ITokenizer
-{
-	IEnumerable<Token> TokenizeLineEx(ILineSource a, int e, string d, ref int b, ISourceFileHandler f, bool c);
-}
-internal interface IEditorHost
-{
-	ILanguageService LanguageService { get; }
-	object GetService(Type a);
-	bool IsDebugging { get; }
-	object GetData(string a);
-	void SetPreferences(ViewState a);
-	void OnIdle(bool a);
-	/// <summary>
-	/// The defaults c = true and a = false are compiled into each caller, so changing them here
-	/// affects only code that is rebuilt.
-	/// </summary>
-	CppProjectEngine.Interfaces.IOpenedSourceFileEditor OpenSourceFileEditor(string d, ZalmeZa.Editor.Coordinates.SourceRange b, bool c = true, bool a = false);
-	bool IsKeyMessage(IntPtr a);
-	IFileSystemWatcher Clipboard { get; }
-	IEditorSettingsHost Settings { get; }
-	string GetLineText(Microsoft.VisualStudio.TextManager.Interop.IVsTextLines a);
-	void SetCommentTasks(string a, CppProjectEngine.Interfaces.CommentBasedTaskCollection[] b);
-	CppProjectEngine.Interfaces.ILanguageServiceImageList ImageList { get; }
-	SourceFileInfo[] Documents { get; }
-	IStatusCallback Selection { get; }
-	EditorPreferences Preferences { get; }
-}
 public interface ILineSource
 {
 	object Owner { get; }
@@ -400,17 +163,6 @@ public interface ILineSource
 	int LineCount { get; }
 	string GetRangeText(ZalmeZa.Editor.Coordinates.SourceRange a);
 	int GetLineLength(int a);
-}
-internal interface IDataSource
-{
-	SourceKind Kind { get; }
-	object[] Items { get; }
-	object Value { get; set; }
-	event EventHandler Changed;
-}
-public enum ChangeKind
-{
-	None = 0, Added = 1, Removed = 2, Modified = 3, Renamed = 4, Moved = 5
 }
 namespace Microsoft.VisualStudio.Designer.Interfaces
 {
