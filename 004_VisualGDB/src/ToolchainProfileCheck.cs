@@ -14,11 +14,11 @@ class ToolchainProfileCheck : IResolver2
     public CheckOutcome Resolve(IDataSourceContext context)
     {
         if (!AppHost.ActionRunner.Settings.Common.ProjectLoadChecks.CheckMSBuildToolchains)
-            return CheckOutcome.NotApplicable;
+            return CheckOutcome.Skipped;
 
         BuildTarget3 pr = context.Source;
         if (pr == null)
-            return CheckOutcome.NotApplicable;
+            return CheckOutcome.Skipped;
 
         var cfg = pr.Project.Configurations.FirstOrDefault(c => c.NameIncludingPlatform == pr.ConfigurationName);
         if (cfg != null)
@@ -36,12 +36,12 @@ class ToolchainProfileCheck : IResolver2
                 {
                     context.Bind(typeof(InconsistentConfigurationCheck), MessageKind.Configuration, new InconsistentConfigurationCheck(), MessageOptions.Default);
 
-                    return CheckOutcome.Completed;
+                    return CheckOutcome.Done;
                 }
 
                 // When rebuilding is turned off, a missing profile is not even reported.
                 if ((AppHost.ActionRunner.Settings.Common.Other.RebuildMissingToolchainProfiles == VisualGDB.VisualGDBSettings.YesNoAsk.No))
-                    return CheckOutcome.Completed;
+                    return CheckOutcome.Done;
 
 
                 string toolchainProfileDir = expanded[2];
@@ -76,7 +76,7 @@ class ToolchainProfileCheck : IResolver2
 
                 if (isMissing)
                 {
-                    Diagnostics2.Default.WriteLine("Found a missing toolchain profile. Expanded var snapshot: " + string.Join("\n", expanded));
+                    Diagnostics2.Log.Info("Found a missing toolchain profile. Expanded var snapshot: " + string.Join("\n", expanded));
                     var info = new ToolchainRepairState
                     {
                         ProjectKey = context.ConfigurationHost.ToolchainKey,
@@ -93,7 +93,7 @@ class ToolchainProfileCheck : IResolver2
             }
         }
 
-        return CheckOutcome.Completed;
+        return CheckOutcome.Done;
     }
 
     private class InconsistentConfigurationCheck : RepairPromptBase

@@ -80,9 +80,20 @@ namespace Dravidor.GUI.Portable.Abstractions
 			return new ActionDisposable(ctx.Pop);
 		}
 
+		public static IDisposable MonitorVisibility(this UIElement element, Action<bool> handler) => PortableSimpleControl.MonitorVisibility(element, handler);
+
 		public static IDisposable PushTranslateTransform(this DrawingContext ctx, double x, double y)
 		{
 			ctx.PushTransform(new TranslateTransform(x, y));
+			return new ActionDisposable(ctx.Pop);
+		}
+
+		/// <summary>
+		/// 1 draws opaque, 0 invisible; disposing pops the opacity.
+		/// </summary>
+		public static IDisposable PushOpacityPortable(this DrawingContext ctx, double opacity)
+		{
+			ctx.PushOpacity(opacity);
 			return new ActionDisposable(ctx.Pop);
 		}
 

@@ -9,6 +9,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Dialogs;
+using Dravidor.GUI.Portable.Theming;
 using Dravidor.ObjectSystem.Keyboard;
 
 namespace Dravidor.GUI.Portable.Services
@@ -29,6 +30,9 @@ namespace Dravidor.GUI.Portable.Services
 		public readonly PortableMessageBoxes MessageBoxes;
 		public readonly PortableCommonDialogs CommonDialogs;
 		public readonly PortableInvoker Invoker;
+		public readonly ThemingEngine ThemingEngine;
+		public readonly PortableIconLibrary IconLibrary = new PortableIconLibrary();
+		public readonly PortableMenuItemFactory MenuItemFactory;
 
 		/// <summary>
 		/// The large image shown on the banner of wizards; null shows none.
@@ -48,8 +52,10 @@ namespace Dravidor.GUI.Portable.Services
 			PrimaryAssembly = primaryAssembly;
 			DefaultWindowIconURL = defaultWindowIconURL;
 			Invoker = new PortableInvoker(Dispatcher.CurrentDispatcher);
+			ThemingEngine = new ThemingEngine(defaultWindowIconURL);
 			MessageBoxes = new PortableMessageBoxes(this);
 			CommonDialogs = new PortableCommonDialogs(this);
+			MenuItemFactory = new PortableMenuItemFactory(this);
 			_Instance = this;
 		}
 
@@ -198,6 +204,12 @@ namespace Dravidor.GUI.Portable.Services
 
 			return window.ShowDialog();
 		}
+
+		/// <summary>
+		/// Shows the model's dialog and returns the result the model made of the button that
+		/// closed it.
+		/// </summary>
+		public _Result ShowModelBasedWindow<_Result>(IModalViewModelWithResult<_Result> model) => new ModalContentWindow().Run(this, model);
 		#endregion
 
 		/// <summary>
