@@ -22,7 +22,7 @@ public class ElfFile
 
 	List<ElfSection> _Sections = new List<ElfSection>();
 
-	List<IPixelFormat> _PendingSymbols = new List<IPixelFormat>();
+	List<IELFSymbol> _PendingSymbols = new List<IELFSymbol>();
 
 	Dictionary<int, SymbolUpdate> _UpdatedSymbols = new Dictionary<int, SymbolUpdate>();
 
@@ -45,7 +45,7 @@ public class ElfFile
 			for (int i = 0; i < rawSections.Count; i++)
 			{
 				var rawSnection = rawSections[i];
-				var rawContents = rawSnection.Entry.IsActive ? reader.ReadSectionData(rawSnection.Entry) : (new byte[0]);
+				var rawContents = rawSnection.Entry.HasContents ? reader.ReadSectionData(rawSnection.Entry) : (new byte[0]);
 
 				var section = new ElfSection { Offset = (long)rawSnection.Entry.SHOffset, Data = rawContents, Header = rawSnection.Entry, Name = rawSnection.Name, Index = i };
 				_Sections.Add(section);
@@ -101,7 +101,7 @@ public class ElfFile
 		if (_SymbolTable == null)
 			throw new Exception("Missing symbol table in the ELF file");
 
-		var sym = FileHeader.IsLittleEndian ? new ELFSymbol64() : (IPixelFormat)new ELFSymbol32();
+		var sym = FileHeader.Is64Bit ? new ELFSymbol64() : (IELFSymbol)new ELFSymbol32();
 		sym.Name = AddString2(name);
 		sym.Value = (uint)value;
 		sym.Size = (uint)size;
@@ -167,7 +167,7 @@ public class ElfFile
 					var baseDistance = (long)(section.Header.SHAddr - (prev.Header.SHAddr + prev.Header.SHSize));
 					if (addrDistance != baseDistance)
 						sameGroup = false;
-					else if (addrDistance < 0 || (ulong)addrDistance > section.Header.StageValue)
+					else if (addrDistance < 0 || (ulong)addrDistance > section.Header.SHAddrAlign)
 						sameGroup = false;
 				}
 			}
@@ -198,7 +198,7 @@ public class ElfFile
 
 	public AddressReference[] ReadRelocations(byte[] rawData, uint sectionType)
 	{
-		return new ElfBase.RelocationTable(FileHeader.IsLittleEndian, sectionType, rawData).LoadRelocationsWithoutAddend();
+		return new ElfBase.RelocationTable(FileHeader.Is64Bit, sectionType, rawData).LoadRelocationsWithoutAddend();
 	}
 
 	/// <summary>
@@ -238,14 +238,14 @@ public class ElfFile
 		if (sectionType != 9)
 			throw new NotImplementedException("Saving of relocations with addends is not supported");
 
-		return FileHeader.IsLittleEndian ? Save_rel_entries64(relocations) : Save_rel_entries32(relocations);
+		return FileHeader.Is64Bit ? Save_rel_entries64(relocations) : Save_rel_entries32(relocations);
 	}
 
 	public ElfSection FindSectionAt(ulong address)
 	{
 		foreach (var section in _Sections)
 		{
-			if (section.Header.IsMarked && section.ContainsAddress(address))
+			if (section.Header.IsAllocated && section.ContainsAddress(address))
 				return section;
 		}
 		return null;
@@ -294,13 +294,13 @@ public class ElfFile
 
 	public ElfSection AddSection(string name, byte[] data, ulong baseAddress, ulong? newAddress, SectionParameters options)
 	{
-		IExecutionState entry = FileHeader.IsLittleEndian ? new ExecutionState() : (IExecutionState)new ELFSectionEntry32();
+		IELFSectionEntry entry = FileHeader.Is64Bit ? new ELFSectionEntry64() : (IELFSectionEntry)new ELFSectionEntry32();
 		entry.SHName = AddString(name);
 		entry.SHType = (uint)(int)options.Type;
 		entry.SHFlags = (uint)(int)options.Flags;
 		entry.SHEntSize = (uint)options.Alignment;
 		entry.SHAddr = (uint)(baseAddress);
-		entry.StageValue = 4;
+		entry.SHAddrAlign = 4;
 		entry.SHSize = (ulong)((data != null) ? data.Length : 0);
 
 		// The section gets the next index and no file offset yet; Save assigns the offset.
@@ -318,7 +318,7 @@ public class ElfFile
 	{
 		var symbolData = _SymbolTable.Data;
 		var stringData = _Sections.FirstOrDefault(s => s.Name == ".strtab")?.Data;
-		return DwarfReader.ReadSymbols(symbolData, stringData, _HeaderSection.Header, zeroItemOptions);
+		return ElfBase.ReadSymbols(symbolData, stringData, _HeaderSection.Header, zeroItemOptions);
 	}
 
 	public void Save(string path = null)
@@ -342,7 +342,7 @@ public class ElfFile
 
 		if (_UpdatedSymbols.Count > 0)
 		{
-			var elf64 = _HeaderSection.Header.IsLittleEndian;
+			var elf64 = _HeaderSection.Header.Is64Bit;
 			foreach (var kv in _UpdatedSymbols)
 			{
 				// The value field sits at byte 8 of a 64-bit entry and at byte 4 of a 32-bit
@@ -363,7 +363,7 @@ public class ElfFile
 
 				// The stored value must still equal the value read earlier. This guards against
 				// editing the wrong entry.
-				if (oldval != kv.Value.Symbol.StValue)
+				if (oldval != kv.Value.Symbol.Address)
 					throw new Exception("Unexpected old symbol address for " + kv.Value.Symbol.Name);
 				newval.CopyTo(_SymbolTable.Data, newArea);
 
@@ -396,9 +396,9 @@ public class ElfFile
 		var groupedSections = CreateSectionGroups();
 
 		var loadableSegments = groupedSections.Count(g => g.HasAddress);
-		ProgramHeaders.Segments = new IRegisterBlock[loadableSegments];
+		ProgramHeaders.Segments = new IELFProgramHeader[loadableSegments];
 
-		var headerSize = Marshal.SizeOf(FileHeader.IsLittleEndian ? typeof(ELFProgramHeader64) : typeof(ELFProgramHeader32));
+		var headerSize = Marshal.SizeOf(FileHeader.Is64Bit ? typeof(ELFProgramHeader64) : typeof(ELFProgramHeader32));
 
 		int curSegment = 0;
 
@@ -416,7 +416,7 @@ public class ElfFile
 		{
 			if (group.HasAddress)
 			{
-				IRegisterBlock existingSegment = null;
+				IELFProgramHeader existingSegment = null;
 				foreach (var s in group.Sections)
 				{
 					if (s.Segment != null)
@@ -430,15 +430,15 @@ public class ElfFile
 					ProgramHeaders.Segments[curSegment] = existingSegment;
 				else
 				{
-					var segment = FileHeader.IsLittleEndian ? new ELFProgramHeader64() : (IRegisterBlock)new ELFProgramHeader32();
-					segment.DefaultValue = 16;
-					segment.RegisterSize = 7;
-					segment.RegisterCount = 1;
+					var segment = FileHeader.Is64Bit ? new ELFProgramHeader64() : (IELFProgramHeader)new ELFProgramHeader32();
+					segment.Alignment = 16;
+					segment.Flags = 7;
+					segment.Type = 1;
 					ProgramHeaders.Segments[curSegment] = segment;
 				}
 
 				// Each loadable group starts at its segment's alignment, taken from DefaultValue.
-				curPosition = AlignTo(curPosition, ProgramHeaders.Segments[curSegment].DefaultValue);
+				curPosition = AlignTo(curPosition, ProgramHeaders.Segments[curSegment].Alignment);
 			}
 
 			ElfSection prev = null;
@@ -457,15 +457,15 @@ public class ElfFile
 							throw new Exception("Cannot place the " + s.Name + " section in " + FileName + ". Relative offset would be negative.");
 
 						ulong alignment = (ulong)newAddr - curPosition;
-						if (alignment > s.Header.StageValue * 2 && alignment > (1024 * 1024))
+						if (alignment > s.Header.SHAddrAlign * 2 && alignment > (1024 * 1024))
 							throw new Exception(string.Format("Cannot place the {0} section in {1}. Section gap ({2}) exceeds section alignment", s.Name, FileName, alignment));
 						curPosition += alignment;
 					}
 				}
-				else if (s.Header.IsActive)
+				else if (s.Header.HasContents)
 				{
 					// Groups that are not loaded are only aligned per section, using StageValue.
-					curPosition = AlignTo(curPosition, s.Header.StageValue);
+					curPosition = AlignTo(curPosition, s.Header.SHAddrAlign);
 				}
 
 				s.Offset = (long)curPosition;
@@ -473,7 +473,7 @@ public class ElfFile
 
 				// Only active sections become the reference for the next gap and for the segment
 				// size below.
-				if (s.Header.IsActive)
+				if (s.Header.HasContents)
 					prev = s;
 			}
 
@@ -483,14 +483,14 @@ public class ElfFile
 				var last = group.Sections[group.Sections.Count - 1];
 				// The segment records the first section's file offset and original address, plus
 				// the new address from the first section.
-				ProgramHeaders.Segments[curSegment].StartAddress = (uint)first.Offset;
-				ProgramHeaders.Segments[curSegment].EndAddress = (uint)first.Header.SHAddr;
-				ProgramHeaders.Segments[curSegment].Stride = (uint)first.NewAddress.GetValueOrDefault();
+				ProgramHeaders.Segments[curSegment].Offset = (uint)first.Offset;
+				ProgramHeaders.Segments[curSegment].VirtualAddress = (uint)first.Header.SHAddr;
+				ProgramHeaders.Segments[curSegment].PhysicalAddress = (uint)first.NewAddress.GetValueOrDefault();
 				if (prev == null)
-					ProgramHeaders.Segments[curSegment].LowerBound = 0;
+					ProgramHeaders.Segments[curSegment].FileSize = 0;
 				else
-					ProgramHeaders.Segments[curSegment].LowerBound = (uint)(prev.Offset + prev.Data.Length - first.Offset);
-				ProgramHeaders.Segments[curSegment].UpperBound = (uint)(last.Header.SHAddr + last.Header.SHSize - first.Header.SHAddr);
+					ProgramHeaders.Segments[curSegment].FileSize = (uint)(prev.Offset + prev.Data.Length - first.Offset);
+				ProgramHeaders.Segments[curSegment].MemorySize = (uint)(last.Header.SHAddr + last.Header.SHSize - first.Header.SHAddr);
 				curSegment++;
 			}
 		}
@@ -503,7 +503,7 @@ public class ElfFile
 			_Sections[i].Header.SHOffset = (uint)_Sections[i].Offset;
 			// Only active sections take their size from the data; the others keep the size from
 			// the header.
-			if (_Sections[i].Header.IsActive)
+			if (_Sections[i].Header.HasContents)
 				_Sections[i].Header.SHSize = (uint)_Sections[i].Data.Length;
 		}
 
@@ -558,11 +558,11 @@ public class ElfFile
 	{
 		// Relocation sections (types 9 and 4) are keyed by the index of the section they patch,
 		// taken from FlagBits. If two share a key, only one is kept.
-		var sections = Sections.Where(x => x.Header.SHType == 9 || x.Header.SHType == 4).ToOverridingDictionary(x => (int)x.Header.FlagBits);
+		var sections = Sections.Where(x => x.Header.SHType == 9 || x.Header.SHType == 4).ToOverridingDictionary(x => (int)x.Header.SHInfo);
 		Dictionary<int, int> rv = new Dictionary<int, int>();
 
 		foreach (var section in Sections)
-			if (section.Header.IsActive && section.Header.IsMarked && sections.TryGetValue(section.Index, out var relocationSection))
+			if (section.Header.HasContents && section.Header.IsAllocated && sections.TryGetValue(section.Index, out var relocationSection))
 			{
 				AddressReference[] rels = ReadRelocations(relocationSection.Data, relocationSection.Header.SHType);
 				for (int i = 0; i < rels.Length; i++)
@@ -581,12 +581,12 @@ public class ElfFile
 	/// </summary>
 	public int ApplyRelocations(RelocationEngine relocator)
 	{
-		var sections = Sections.Where(x => x.Header.SHType == 9 || x.Header.SHType == 4).ToOverridingDictionary(x => (int)x.Header.FlagBits);
+		var sections = Sections.Where(x => x.Header.SHType == 9 || x.Header.SHType == 4).ToOverridingDictionary(x => (int)x.Header.SHInfo);
 
 		int rv = 0;
 		using (var r = new RelocationWriters.Relocator(relocator))
 			foreach (var section in Sections)
-				if (section.Header.IsActive && section.Header.IsMarked && sections.TryGetValue(section.Index, out var relocationSection))
+				if (section.Header.HasContents && section.Header.IsAllocated && sections.TryGetValue(section.Index, out var relocationSection))
 				{
 					var rels = ReadRelocations(relocationSection.Data, relocationSection.Header.SHType);
 					for (int i = 0; i < rels.Length; i++)
@@ -595,7 +595,7 @@ public class ElfFile
 						{
 							// The patch position is the relocation address relative to the
 							// section's original start address.
-							r.Relocate(rels[i].Address, rels[i].TypeCode, update.Symbol.StValue, update.Address, section.Data, (int)(rels[i].Address - section.Header.SHAddr));
+							r.Relocate(rels[i].Address, rels[i].TypeCode, update.Symbol.Address, update.Address, section.Data, (int)(rels[i].Address - section.Header.SHAddr));
 							rv++;
 						}
 					}
@@ -618,7 +618,7 @@ public class ElfFile
 
 	public class ElfSection : ElfBlock, ISectionPlacement
 	{
-		private IExecutionState _Header;
+		private IELFSectionEntry _Header;
 
 		public string Name;
 
@@ -626,11 +626,11 @@ public class ElfFile
 
 		public byte[] Data;
 
-		private IRegisterBlock _Segment;
+		private IELFProgramHeader _Segment;
 
 		public int Index;
 
-		public IExecutionState Header
+		public IELFSectionEntry Header
 		{
 			get { return _Header; }
 			set { _Header = value; }
@@ -642,7 +642,7 @@ public class ElfFile
 			set { _NewAddress = value; }
 		}
 
-		public IRegisterBlock Segment
+		public IELFProgramHeader Segment
 		{
 			get { return _Segment; }
 			set { _Segment = value; }
@@ -692,7 +692,7 @@ public class ElfFile
 
 	public class SectionHeaderTable : ElfBlock
 	{
-		public IExecutionState[] Headers;
+		public IELFSectionEntry[] Headers;
 
 		public override byte[] GetContent()
 		{
@@ -712,17 +712,17 @@ public class ElfFile
 
 	public class ProgramHeaderTable : ElfBlock
 	{
-		public IRegisterBlock[] Segments;
+		public IELFProgramHeader[] Segments;
 
 		internal ProgramHeaderTable(ElfBase reader, IFileHeader header)
 		{
 			Offset = (long)header.ProgramHeaderOffset;
 			var data = reader.ReadBytes((long)header.ProgramHeaderOffset, header.ProgramHeaderCount * header.ProgramHeaderEntrySize);
-			Segments = new IRegisterBlock[(int)header.ProgramHeaderCount];
-			var itemReader = reader.GetReader(typeof(IRegisterBlock));
+			Segments = new IELFProgramHeader[(int)header.ProgramHeaderCount];
+			var itemReader = reader.GetReader(typeof(IELFProgramHeader));
 			for (int i = 0; i < Segments.Length; i++)
 			{
-				IRegisterBlock currentEntry = (IRegisterBlock)itemReader.ReadObject(data, i * header.ProgramHeaderEntrySize);
+				IELFProgramHeader currentEntry = (IELFProgramHeader)itemReader.ReadObject(data, i * header.ProgramHeaderEntrySize);
 				Segments[i] = currentEntry;
 			}
 		}
@@ -739,10 +739,10 @@ public class ElfFile
 
 				foreach (var section in sections)
 				{
-					if (section.Header.SHAddr >= segment.EndAddress && section.Header.SHAddr + section.Header.SHSize <= segment.EndAddress + segment.LowerBound)
+					if (section.Header.SHAddr >= segment.VirtualAddress && section.Header.SHAddr + section.Header.SHSize <= segment.VirtualAddress + segment.FileSize)
 					{
 						section.Segment = segment?.Duplicate();
-						section.NewAddress = section.Header.SHAddr - segment.EndAddress + segment.Stride;
+						section.NewAddress = section.Header.SHAddr - segment.VirtualAddress + segment.PhysicalAddress;
 					}
 				}
 			}
@@ -774,7 +774,7 @@ public class ElfFile
 
 	private class SegmentGroup
 	{
-		public IRegisterBlock Segment;
+		public IELFProgramHeader Segment;
 		public bool HasAddress;
 		public List<ElfSection> Sections = new List<ElfSection>();
 	}

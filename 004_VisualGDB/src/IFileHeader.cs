@@ -5,9 +5,10 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 /// <summary>
-/// Serialization may yield either BinaryHeader or ExtendedHeader behind this interface.
+/// The header of an ELF file. Serialization may yield either ELFHeader32 or ELFHeader64 behind
+/// this interface.
 /// </summary>
-[Subtypes(typeof(BinaryHeader), typeof(ExtendedHeader))]
+[Subtypes(typeof(ELFHeader32), typeof(ELFHeader64))]
 public interface IFileHeader
 {
     ushort ObjectType { get; set; }
@@ -29,8 +30,9 @@ public interface IFileHeader
     ushort SectionNameIndex { get; set; }
 
     /// <summary>
-    /// Byte order and validity are derived from the header, so they have no setter.
+    /// Word size and byte order are derived from the header's identification bytes, so they have
+    /// no setter.
     /// </summary>
-    bool IsLittleEndian { get; }
-    bool IsValid { get; }
+    bool Is64Bit { get; }
+    bool IsBigEndian { get; }
 }

@@ -22,20 +22,20 @@ class RelocationApplier
         this.considerIncludes = considerIncludes;
     }
 
-    public void ApplyPatch(byte[] data, ElfBase.AddressInfo2 si, long ba)
+    public void ApplyPatch(byte[] data, ElfBase.SectionInfo si, long ba)
     {
         if (data == null || si == null)
             return;
         if (patchers == null)
-            patchers = new RelocationPatcher[elf.b2.Count];
-        if (si.h < 0 || si.h >= patchers.Length)
+            patchers = new RelocationPatcher[elf.Sections.Count];
+        if (si.Index < 0 || si.Index >= patchers.Length)
             return;
         if (symbolAddresses == null)
             symbolAddresses = ComputeSymbolAddresses();
-        if (patchers[si.h] == null)
-            patchers[si.h] = new RelocationPatcher(elf.j1(si), symbolAddresses, elf.o.i1);
+        if (patchers[si.Index] == null)
+            patchers[si.Index] = new RelocationPatcher(elf.GetRelocationTable(si), symbolAddresses, elf.Header.Machine);
 
-        patchers[si.h].Apply(data, ba);
+        patchers[si.Index].Apply(data, ba);
     }
 
     public ulong GetAddress(int index)
@@ -47,31 +47,31 @@ class RelocationApplier
 
     ulong[] ComputeSymbolAddresses()
     {
-        ElfSymbol[] symbols = elf.h1(ResolverOptions.j.h(), false);
-        var maxIndex = symbols.Max(symbol => symbol.e);
+        ElfSymbol[] symbols = elf.LoadSymbols(ResolverOptions.AddNullStringForZeroItem, false);
+        var maxIndex = symbols.Max(symbol => symbol.Index);
         ulong[] sectionAddresses = LayoutSections();
         ulong[] result = new ulong[maxIndex + 1];
         foreach (var symbol in symbols)
         {
             // Only symbols of kind ValueThree or symbols with a name get an address; all others
             // stay 0.
-            if (symbol.e < result.Length && (symbol.h == StepCode.ValueThree || !string.IsNullOrEmpty(symbol.f)))
+            if (symbol.Index < result.Length && (symbol.Type == StepCode.ValueThree || !string.IsNullOrEmpty(symbol.Name)))
             {
-                ElfBase.AddressInfo2 section = elf.b2.TryGet(symbol.g);
+                ElfBase.SectionInfo section = elf.Sections.ElementAtOrDefault(symbol.SectionIndex);
                 if (section == null)
                     continue;
-                ulong address = sectionAddresses[section.h];
-                if (symbol.h != StepCode.ValueThree)
+                ulong address = sectionAddresses[section.Index];
+                if (symbol.Type != StepCode.ValueThree)
                 {
                     // A symbol keeps its offset from its section's start when the section is moved
                     // to its laid-out address.
-                    var delta = symbol.d - section.f1;
+                    var delta = symbol.Address - section.Address;
                     address += delta;
                 }
-                else if (!(section.v || considerIncludes))
+                else if (!(section.IsAllocated || considerIncludes))
                     address = UnresolvedAddress;
 
-                result[symbol.e] = address;
+                result[symbol.Index] = address;
             }
         }
 
@@ -82,9 +82,9 @@ class RelocationApplier
     {
         // Later entries with the same name replace earlier ones; a null name is stored under the
         // empty key.
-        var knownAddresses = sections.EnsureNotNull().ToOverridingDictionary(section => section.b ?? "", section => section.a);
-        var allSections = elf.b2;
-        bool noLoadedAddresses = !allSections.Any(section => section.v && section.f1 != 0);
+        var knownAddresses = sections.EnsureNotNull().ToOverridingDictionary(section => section.Name ?? "", section => section.Address);
+        var allSections = elf.Sections;
+        bool noLoadedAddresses = !allSections.Any(section => section.IsAllocated && section.Address != 0);
         // With no section carrying a load address and no explicit layout given, loaded sections
         // are packed upward from this base in table order.
         ulong nextAddress = 0x10000000;
@@ -92,28 +92,28 @@ class RelocationApplier
 
         for (int i = 0; i < allSections.Count; i++)
         {
-            if (noLoadedAddresses && sections.IsNullOrEmpty() && allSections[i].v)
+            if (noLoadedAddresses && sections.IsNullOrEmpty() && allSections[i].IsAllocated)
             {
                 ulong alignment = 8;
                 // Alignment is the smallest power of two, at least 8, that reaches the section's
-                // alignment, capped at 1 MiB. Example: j = 20 gives 32; j = 0 gives 8.
-                for (; alignment < allSections[i].j && alignment < 0x100000; alignment <<= 1)
+                // alignment, capped at 1 MiB. Example: alignment 20 gives 32; alignment 0 gives 8.
+                for (; alignment < allSections[i].Alignment && alignment < 0x100000; alignment <<= 1)
                 {
                 }
                 // Rounds up to the alignment. Example: next 0x10000005 with alignment 8 gives
                 // 0x10000008.
                 result[i] = ((nextAddress + alignment - 1) & ~(alignment - 1));
-                nextAddress = result[i] + allSections[i].a;
+                nextAddress = result[i] + allSections[i].Size;
             }
             else
             {
                 ulong address;
                 // A name listed in the supplied sections overrides the section's own address;
                 // otherwise the address from the image is kept.
-                if (allSections[i].f.IsNonTrivial() && knownAddresses.TryGetValue(allSections[i].f, out address))
+                if (allSections[i].Name.IsNonTrivial() && knownAddresses.TryGetValue(allSections[i].Name, out address))
                     result[i] = address;
                 else
-                    result[i] = allSections[i].f1;
+                    result[i] = allSections[i].Address;
             }
         }
 
@@ -130,7 +130,7 @@ class RelocationApplier
         public bool IsEnabled
         {
             get
-            { return table.b; }
+            { return table.HasAddends; }
         }
 
         object syncRoot = new object();
@@ -144,18 +144,18 @@ class RelocationApplier
 
         int FindFirstIndex(ulong address)
         {
-            int high = table.g - 1, low = 0;
+            int high = table.Count - 1, low = 0;
 
-            if (table.p(0, false).Address == address)
+            if (table.GetEntry(0, false).Address == address)
                 return 0;
-            if (table.p(high, false).Address == address)
+            if (table.GetEntry(high, false).Address == address)
                 return high;
             while (low <= high)
             {
                 var middle = (high + low) / 2;
-                if (table.p(middle, false).Address == address)
+                if (table.GetEntry(middle, false).Address == address)
                     return middle;
-                if (table.p(middle, false).Address > address)
+                if (table.GetEntry(middle, false).Address > address)
                     high = middle - 1;
                 else
                     low = middle + 1;
@@ -170,14 +170,14 @@ class RelocationApplier
         {
             lock (syncRoot)
             {
-                if (data == null || table.g == 0)
+                if (data == null || table.Count == 0)
                     return;
                 // Starts up to MaxPatchSize bytes before the buffer, so a patch that begins
                 // earlier but runs into the buffer is still written.
                 int index = FindFirstIndex((ulong)Math.Max(ba - MaxPatchSize, 0));
-                for (; index < table.g; index++)
+                for (; index < table.Count; index++)
                 {
-                    var reloc = table.p(index, true);
+                    var reloc = table.GetEntry(index, true);
                     var offset = (long)reloc.Address - ba;
                     if (offset < -MaxPatchSize)
                         continue;
@@ -185,14 +185,14 @@ class RelocationApplier
                     // the scan.
                     if (offset > data.Length)
                         break;
-                    var writer = RelocationWriters.c(model, reloc.TypeCode);
+                    var writer = RelocationWriters.GetWriter(model, reloc.TypeCode);
                     if (!writer.HasWidth)
                         continue;
                     if (reloc.Index < 0 || reloc.Index >= symbolAddresses.Length)
                         continue;
                     var address = symbolAddresses[reloc.Index];
                     if (address != UnresolvedAddress)
-                        writer.WriteAddend(data, (int)offset, address, reloc.Offset.GetValueOrDefault(), !table.b);
+                        writer.WriteAddend(data, (int)offset, address, reloc.Offset.GetValueOrDefault(), !table.HasAddends);
                 }
             }
         }

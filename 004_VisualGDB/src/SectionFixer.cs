@@ -21,15 +21,15 @@ static class SectionFixer
 		var elf = new ElfFile(path, null);
 		int patchesApplied = 0;
 
-		foreach (var segment in (elf.ProgramHeaders?.Entries).EnsureNotNull())
+		foreach (var segment in (elf.ProgramHeaders?.Segments).EnsureNotNull())
 			foreach (var section in elf.Sections)
 			{
 				if (section.Header.IsAllocated &&
-					section.Header.HasFileData &&
-					addressRangeContains(section.Header.Address, section.Header.Size, segment.StartAddress, segment.LowerBound) &&
-					!addressRangeContains(section.Header.LoadAddress, section.Header.Size, segment.EndAddress, segment.LowerBound))
+					section.Header.HasContents &&
+					addressRangeContains(section.Header.SHAddr, section.Header.SHSize, segment.VirtualAddress, segment.FileSize) &&
+					!addressRangeContains(section.Header.SHOffset, section.Header.SHSize, segment.Offset, segment.FileSize))
 				{
-					section.NewAddress = section.Header.Address - segment.StartAddress + segment.Stride;
+					section.NewAddress = section.Header.SHAddr - segment.VirtualAddress + segment.PhysicalAddress;
 					patchesApplied++;
 				}
 			}

@@ -124,21 +124,6 @@ public interface IStatementFactory<_Statement, _NewStatementArgs> where _Stateme
 }
 
 /// <summary>
-/// The Subtypes attribute lists the concrete types accepted in place of this interface, so a new
-/// implementation has to be added there.
-/// </summary>
-[Subtypes(typeof(gy), typeof(up4))]
-public interface IPixelFormat
-{
-    uint UIntValue { get; set; }
-    byte FirstByte { get; set; }
-    byte SecondByte { get; set; }
-    ushort UShortValue { get; set; }
-    ulong FirstULong { get; set; }
-    ulong SecondULong { get; set; }
-}
-
-/// <summary>
 /// Changes are announced through INotifyPropertyChanged, and entries are exposed as an asynchronous
 /// operation instead of a ready collection.
 /// </summary>

@@ -39,6 +39,14 @@ namespace MeldeTia.Tools
 			return string.IsNullOrEmpty(text);
 		}
 
+		/// <summary>
+		/// The text holds something besides white space.
+		/// </summary>
+		public static bool IsNonTrivial(this string text)
+		{
+			return !string.IsNullOrWhiteSpace(text);
+		}
+
 		public static TResult[] ArraySelect<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector)
 		{
 			if (items == null)

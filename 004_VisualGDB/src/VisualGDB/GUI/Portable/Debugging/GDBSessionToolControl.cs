@@ -725,7 +725,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 
 						var ef = new ElfFile(elf, null);
 						// Only sections that are allocated and have file contents are compared.
-						var sections = ef.Sections.Where(s => s.Header.IsAlloc && s.Header.HasContents).ToArray();
+						var sections = ef.Sections.Where(s => s.Header.IsAllocated && s.Header.HasContents).ToArray();
 						var report = AppHost.ActionRunner.WaitAndRetrieveValue(new ItemizedAction<MemoryComparisonReport>(r =>
 						{
 							// The session is held while target memory is read.
