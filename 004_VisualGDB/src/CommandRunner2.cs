@@ -55,7 +55,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
     public string ConnectionKey
     {
-        get { return AppHost.ActionRunner.w_2.x1(HostSettings); }
+        get { return AppHost.ActionRunner.w_2.GetConnectionKey(HostSettings); }
     }
 
     public bool UploadFiles(string targetDir, IEnumerable<FileMapping> files, IEnumerable<MemoryUploadedFile> contents, OutputLineHandler onLine = null, BoundsChangedHandler onProgress = null, TransferErrorHandler onError = null)
@@ -74,7 +74,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         if (host != null && !host.TestConnection())
         {
             runner.Dispose();
-            runner = AppHost.ActionRunner.w_2.y1(runner.HostSettings, ConnectionMode.b, null);
+            runner = AppHost.ActionRunner.w_2.Connect(runner.HostSettings, ConnectionMode.Generic, null);
         }
     }
 

@@ -543,14 +543,14 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
             queryCommand = context.g3.i(queryCommand, true);
 
             this.cya?.g_2("Querying code model....", false, queryCommand);
-            var executor = new ActionExecutor(queryCommand, listener, null, RunOptions.c.d, null);
+            var executor = new RunOptions(queryCommand, listener, null, RunOptions.Flags.NoWindow, null);
             // These three pseudo lines are injected ahead of the make output, so the parser knows
             // the temporary and normal build folders and the SDK root before any real line
             // arrives.
             listener.LineReceived(executor, SwitchState.On, "VisualGDB: TemporaryBuildDir=" + remoteDir + "/CodeSenseDir");
             listener.LineReceived(executor, SwitchState.On, "VisualGDB: NormalBuildDir=" + toolchain.ProjectDir + "/" + toolchain.BuildDirName);
             listener.LineReceived(executor, SwitchState.On, "VisualGDB: ESPIDFRoot=" + toolchain.SdkPathValue);
-            executor.i();
+            executor.Start();
             return new CommandRunnerBase(executor);
         }
 

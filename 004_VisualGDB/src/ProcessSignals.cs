@@ -374,14 +374,14 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
 
     if(!action.IsRemote)
     {
-      RunOptions.c psf = RunOptions.c.c | RunOptions.c.d;
+      RunOptions.Flags psf = RunOptions.Flags.UseJobObject | RunOptions.Flags.NoWindow;
 
       var psr = new RunOptions(action, receiver, _operationAbortedEvent == null ? null : ProjectContext4.s(true), psf, null);
 
       if((flags & CommandFlags.ElevateOnlyIfNeeded) == CommandFlags.ElevateOnlyIfNeeded)
-        psr.x();
+        psr.ElevateIfNeeded();
 
-      psr.i();
+      psr.Start();
       session = psr;
     }
     else

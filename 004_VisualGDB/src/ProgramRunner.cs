@@ -160,7 +160,7 @@ internal class ProgramRunner
 		reporter.ReportTaskProgress(-1, -1, null);
 		Diagnostics2.Tracer.LogCommand(action, null);
 
-		var executor = new ActionExecutor(action, collector, null, RunOptions.Mode.Default, null);
+		var executor = new RunOptions(action, collector, null, RunOptions.Flags.Default, null);
 		executor.Start();
 		// Polling every 100 ms lets an abort from the progress window stop the process without
 		// waiting for it to end.
