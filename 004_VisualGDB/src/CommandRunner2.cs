@@ -695,7 +695,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
                 if (settings.DisableDravidorSync)
                     request.Policy |= SyncPolicy.a;
                 request.Context = new SyncContext() { b = settings.DisableTarTimestamps, a = settings.TimestampDelta };
-                SshConnectionInfo connection = sshHost.w1;
+                SshConnectionInfo connection = sshHost.Connection;
                 FileTransfer transfer = AppHost.ActionRunner.w_2.i2;
                 transfer.y.b = logTransfers;
                 return transfer.b(connection, request, reporter, session, filter, log);
@@ -747,7 +747,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
         FileSystemHost sshHost = target as FileSystemHost;
         if (sshHost != null)
-            return transfer.l(sshHost.w1, path, reporter, policy, entries);
+            return transfer.l(sshHost.Connection, path, reporter, policy, entries);
 
         throw new Exception("This target type does not support running QuickSync-based directory queries");
     }
@@ -840,7 +840,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             {
                 f64.HostSettings settings = sshHost.t1;
                 if (runner != null)
-                    runner.n_2(string.Format("Current timestamp offset for {0} is {1} (generation={2}).", sshHost.u.HostName, settings.TimestampDelta, settings.SettingsGeneration), OutputLineType.Warning, null);
+                    runner.n_2(string.Format("Current timestamp offset for {0} is {1} (generation={2}).", sshHost.Connection.HostName, settings.TimestampDelta, settings.SettingsGeneration), OutputLineType.Warning, null);
             }
         }
         return new SyncResult(totals, tracker.WarningCount);

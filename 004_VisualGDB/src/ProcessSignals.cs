@@ -515,13 +515,13 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     {
       // A direct stream copy needs both hosts to expose a FileSystemHost connection. Otherwise the
       // file goes through a local temporary file.
-      SshConnectionInfo srcCtx = (srcHost.target as FileSystemHost)?.w1;
-      SshConnectionInfo dstCtx = (dstHost.target as FileSystemHost)?.w1;
+      SshConnectionInfo srcCtx = (srcHost.target as FileSystemHost)?.Connection;
+      SshConnectionInfo dstCtx = (dstHost.target as FileSystemHost)?.Connection;
 
       if(srcCtx != null && dstCtx != null)
       {
-        using(SourceStream src = srcCtx.y(action.SourceFilePath))
-        using(DestinationStream dst = dstCtx.r4(action.DestinationFilePath, src.Length, default(DateTime), default(int?)))
+        using(SourceStream src = srcCtx.OpenSFTPStream(action.SourceFilePath))
+        using(DestinationStream dst = dstCtx.CreateFileTransferStream(action.DestinationFilePath, src.Length, default(DateTime), default(int?)))
           StreamCopier.CopyStream(src, dst, new StreamCopier.CopyProgressCallback(this.ReportProgress), -1);
       }
       else
