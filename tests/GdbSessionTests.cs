@@ -283,4 +283,64 @@ int main(void)
             Assert.Equal("int", sum.Type);
         }
     }
+
+    [Fact]
+    public void ChangesSignalHandlingAndKeepsOnlyTheChanges()
+    {
+        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
+        using (var channel = StartGdb(session))
+        {
+            Assert.True(session.AttachTransport(channel, true));
+            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+
+            var signals = session.SignalController;
+            var sigint = Assert.Single(signals.GetSignalList(), s => s.Name == "SIGINT");
+            Assert.Equal(true, sigint.Stop);
+            Assert.Equal(false, sigint.Pass);
+            Assert.Equal("Interrupt", sigint.Description);
+
+            signals.RegisterSignalNames(new[] { new GdbSession.SignalInfo { Name = "SIGUSR1", Stop = false, Print = true } }, true);
+            var usr1 = Assert.Single(signals.GetSignalList(), s => s.Name == "SIGUSR1");
+            Assert.Equal(false, usr1.Stop);
+            var change = Assert.Single(signals.GetAppliedList(true));
+            Assert.Equal("SIGUSR1", change.Name);
+            Assert.Equal(false, change.Stop);
+            Assert.Null(change.Print);
+
+            // A change recorded without applying waits; setting a signal back to GDB's default
+            // drops its change.
+            signals.RegisterSignalNames(new[] { new GdbSession.SignalInfo { Name = "SIGALRM", Stop = true } }, false);
+            Assert.Equal(false, signals.GetSignalList().Single(s => s.Name == "SIGALRM").Stop);
+            Assert.Equal(new[] { "SIGUSR1" }, signals.GetAppliedList(false).Select(s => s.Name));
+            signals.RegisterSignalNames(new[] { new GdbSession.SignalInfo { Name = "SIGUSR1", Stop = true } }, true);
+            Assert.Equal(true, signals.GetSignalList().Single(s => s.Name == "SIGALRM").Stop);
+            Assert.Equal(true, signals.GetSignalList().Single(s => s.Name == "SIGUSR1").Stop);
+            Assert.Equal(new[] { "SIGALRM" }, signals.GetAppliedList(false).Select(s => s.Name));
+        }
+    }
+
+    [Fact]
+    public void ResolvesSymbolsAndLinesThroughConsoleCommands()
+    {
+        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
+        using (var channel = StartGdb(session))
+        {
+            Assert.True(session.AttachTransport(channel, true));
+            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+
+            ulong counter;
+            Assert.True(session.TryGetSymbolAddress("counter", out counter));
+            ulong expected;
+            Assert.True(KeyValueSplitter.ParseULong(session.EvaluateExpression("&counter").Split(' ')[0], out expected));
+            Assert.Equal(expected, counter);
+            Assert.False(session.TryGetSymbolAddress("no_such_symbol", out counter));
+
+            ulong start, end;
+            Assert.True(session.TryGetLineAddress("prog.c", 5, out start, out end));
+            Assert.True(end > start);
+            ulong symbolAddress;
+            Assert.Equal("add", session.GetSymbolName(start, out symbolAddress));
+            Assert.Equal("add", session.GetSymbolName(end - 1, out symbolAddress));
+        }
+    }
 }

@@ -25,6 +25,8 @@ public abstract partial class GdbSession : GdbDebugger
 
     protected GdbSession(RegexPatterns patterns, GDBController.GDBSettings settings) : base(patterns, settings)
     {
+        if (!settings.DisableSignals)
+            SignalController = new SignalTracker(this);
     }
 
     protected override void OnAttached()
