@@ -343,4 +343,41 @@ int main(void)
             Assert.Equal("add", session.GetSymbolName(end - 1, out symbolAddress));
         }
     }
+
+    [Fact]
+    public void ReadsFrameModulesAndSectionsThroughConsoleCommands()
+    {
+        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
+        ItemEventArgs stop = null;
+        var stopped = new ManualResetEvent(false);
+        session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
+
+        using (var channel = StartGdb(session))
+        {
+            Assert.True(session.AttachTransport(channel, true));
+            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+            Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
+            string error;
+            Assert.True(session.Run(out error), error);
+            Assert.True(stopped.WaitOne(20000), "no stop reported");
+
+            GdbSession.StackFrame2 frame = session.GetFrame(stop.ThreadId, 0);
+            Assert.NotNull(frame);
+            Assert.True(frame.Cfa == frame.FrameAddress && frame.ReturnAddress != 0);
+            Assert.Contains(frame.Arguments, r => r.Name2 == "rip" || r.Name2 == "pc" || r.Name2 == "eip");
+
+            var inferior = Assert.Single(session.GetThreadIds());
+            Assert.True(inferior.IsDefault);
+            Assert.True(inferior.Pid > 0);
+
+            Assert.Equal("struct point", session.ResolveTypedefName("struct point"));
+
+            var main = session.GetInfoSections().First();
+            Assert.EndsWith("prog", main.File);
+            Assert.Contains(main.Sections, s => s.Name == ".text" && s.Address != 0);
+
+            var modules = session.ListModules();
+            Assert.Contains(modules, m => m.Name.StartsWith("libc.so") && m.IsLoaded && m.Size > 0);
+        }
+    }
 }
