@@ -25,7 +25,8 @@ public abstract partial class GdbSession : GdbDebugger
 
     protected GdbSession(RegexPatterns patterns, GDBController.GDBSettings settings) : base(patterns, settings)
     {
-        if (!settings.DisableSignals)
+        // Settings, not the argument: the base puts defaults in place of null settings.
+        if (!Settings.DisableSignals)
             SignalController = new SignalTracker(this);
     }
 
