@@ -14,7 +14,7 @@ using MeldeTia.Tools;
 public class ElfBase : IDisposable
 {
 	const uint SHT_SYMTAB = 2, SHT_RELA = 4, SHT_NOBITS = 8, SHT_REL = 9;
-	const ulong SHF_WRITE = 1, SHF_ALLOC = 2;
+	const ulong SHF_WRITE = 1, SHF_ALLOC = 2, SHF_EXECINSTR = 4;
 	const uint PT_LOAD = 1;
 	const ushort ET_REL = 1;
 
@@ -164,7 +164,20 @@ public class ElfBase : IDisposable
 
 		public bool IsAllocated => Entry.IsAllocated;
 		public bool IsWritable => (Flags & SHF_WRITE) != 0;
+		public bool IsExecutable => (Flags & SHF_EXECINSTR) != 0;
 		public bool HasContents => Entry.HasContents;
+
+		/// <summary>
+		/// A copy of this section placed at another address.
+		/// </summary>
+		public SectionInfo WithAddress(ulong address)
+		{
+			var copy = (SectionInfo)MemberwiseClone();
+			copy.Address = address;
+			return copy;
+		}
+
+		public bool Contains(ulong address) => address >= Address && address < Address + Size;
 
 		public override string ToString()
 		{
@@ -563,10 +576,58 @@ public class ElfBase : IDisposable
 	/// </summary>
 	public RelocationTable GetRelocationTable(SectionInfo section)
 	{
-		var relocations = _Sections.FirstOrDefault(s => (s.Type == SHT_REL || s.Type == SHT_RELA) && s.Info == section.Index);
+		return GetRelocationSection(section.Index) ?? new RelocationTable(Is64Bit, SHT_REL, null);
+	}
+
+	/// <summary>
+	/// The SHT_REL or SHT_RELA section whose info field names the section with the given index;
+	/// null if the section has no relocations.
+	/// </summary>
+	public RelocationTable GetRelocationSection(int sectionIndex)
+	{
+		var relocations = _Sections.FirstOrDefault(s => (s.Type == SHT_REL || s.Type == SHT_RELA) && s.Info == sectionIndex);
 		if (relocations == null)
-			return new RelocationTable(Is64Bit, SHT_REL, null);
+			return null;
 		return new RelocationTable(Is64Bit, relocations.Type, ReadSectionData(relocations));
+	}
+
+	/// <summary>
+	/// The contents of a section, as a stream.
+	/// </summary>
+	public Stream OpenSection(SectionInfo section)
+	{
+		return new MemoryStream(ReadSectionData(section), false);
+	}
+
+	/// <summary>
+	/// Copies what the file places in memory from address on (the initial contents of allocated
+	/// sections, by the address they are loaded at), across adjacent sections, into buffer. Returns
+	/// the number of bytes copied; missingBytes gets the number of bytes after them, up to the next
+	/// such section or to the end of the request, that the file does not hold.
+	/// </summary>
+	public int ReadContents(ulong address, byte[] buffer, int offset, int count, out ulong missingBytes)
+	{
+		var loaded = _Sections.Where(s => s.IsAllocated && s.HasContents && s.Size > 0).OrderBy(s => s.LoadAddress ?? s.Address).ToArray();
+		int done = 0;
+		for (;;)
+		{
+			ulong at = address + (ulong)done;
+			var section = loaded.FirstOrDefault(s => at >= (s.LoadAddress ?? s.Address) && at < (s.LoadAddress ?? s.Address) + s.Size);
+			if (section == null || done >= count)
+				break;
+			ulong start = at - (section.LoadAddress ?? section.Address);
+			int chunk = (int)Math.Min(section.Size - start, (ulong)(count - done));
+			byte[] data = ReadBytes((long)(section.FileOffset + start), chunk);
+			data.CopyTo(buffer, offset + done);
+			done += data.Length;
+			if (data.Length < chunk)
+				break;
+		}
+
+		ulong end = address + (ulong)done, remaining = (ulong)(count - done);
+		var next = loaded.Select(s => s.LoadAddress ?? s.Address).Where(a => a > end).DefaultIfEmpty(ulong.MaxValue).Min();
+		missingBytes = Math.Min(remaining, next - end);
+		return done;
 	}
 
 	/// <summary>

@@ -68,7 +68,7 @@ public class FlashPatchCommand
 
 		if (patcherSettings.Placement == FLASHPatcherPlacement.Explicit)
 			placementAddress = patcherSettings.ExplicitAddress;
-		else if (patcherSettings.Placement == FLASHPatcherPlacement.AutoAtStartOfRAM && lastBackedUpAddress != null)
+		else if (patcherSettings.Placement == FLASHPatcherPlacement.StartOfRAM && lastBackedUpAddress != null)
 		{
 			// Example: RAM at 0x20000000 and a backup limit of 0x20005000 give 0x5000 bytes. A
 			// 0x1000-byte patcher with a 0x800 buffer is placed at 0x20003800, rounded down to 16
@@ -86,7 +86,7 @@ public class FlashPatchCommand
 		}
 
 		_PatcherLoaderInfo = loader.Link(maxBufferSize, placementAddress);
-		if (patcherSettings.Placement != FLASHPatcherPlacement.AutoAtStartOfRAM)
+		if (patcherSettings.Placement != FLASHPatcherPlacement.StartOfRAM)
 		{
 			// Probes the last pointer-sized word of the work area. If it is unreadable, the buffer
 			// is shrunk to the readable part.
@@ -509,7 +509,7 @@ public class FlashPatchCommand
 			{
 				var loadedSections = elf.Sections
 					.OrderBy(s => s.Address)
-					.Where(s => s.Flags.IsAllocated)
+					.Where(s => s.IsAllocated)
 					.ArraySelect(s => new SectionInfo(s.Name, s.Address, s.Size));
 				return new PatcherLoader(baseDirectory, module, loadedSections, module.StackSize);
 			}
@@ -537,7 +537,7 @@ public class FlashPatchCommand
 
 			using (var elf = new ElfBase(path, null, overrides?.Values.ToArray()))
 			{
-				ElfBase.AddressInfo2[] loadableSections = elf.Sections.OrderBy(s => s.Address).ArrayWhere(s => s.Flags.IsAllocated);
+				ElfBase.SectionInfo[] loadableSections = elf.Sections.OrderBy(s => s.Address).ArrayWhere(s => s.IsAllocated);
 				if (loadableSections.Length == 0)
 					throw new Exception("No loadable sections in " + module.Path);
 
@@ -578,7 +578,7 @@ public class FlashPatchCommand
 				{
 					// Only a moved image needs relocations. This checks the section that holds the
 					// async entry point.
-					if ((elf.GetRelocationSection(asyncEntryPoint.SectionIndex)?.RecordCount ?? 0) == 0)
+					if ((elf.GetRelocationSection(asyncEntryPoint.SectionIndex)?.Count ?? 0) == 0)
 						throw new Exception(module.Path + " contains no relocation records and cannot be moved to another location. Consider placing the FLASH patcher at the beginning of RAM");
 				}
 

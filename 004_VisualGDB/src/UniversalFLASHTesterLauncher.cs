@@ -107,7 +107,7 @@ public class FlashPatcherTester
 		// GDB expects forward slashes in paths, so backslashes are converted here and in the
 		// commands below.
 		Overrides["SYS:TESTDIR"] = m_WorkDir.Replace('\\', '/');
-		var Patcher = PatcherFactory.BuildPatcher(Setup.Patcher, true);
+		var Patcher = PatcherFactory.CreateFlashPatcher(Setup.Patcher, true);
 
 		Exception LastException = null;
 
