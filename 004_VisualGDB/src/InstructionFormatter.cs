@@ -39,9 +39,7 @@ public static class InstructionFormatter
                     return $"ldr r{o.Rt}, [sp, #{o.Imm8 * 4u}]";
                 }
                 else if (instruction is      ThumbEncodings.StrSpImmediate) { var o = (      ThumbEncodings.StrSpImmediate)instruction;
-                    // Unlike the load form above, the register number comes from Imm8 and the word
-                    // offset from Rt.
-                    return $"str r{o.Imm8}, [sp, #{o.Rt * 4u}]";
+                    return $"str r{o.Rt}, [sp, #{o.Imm8 * 4u}]";
                 }
             // Unknown instruction types still produce text rather than failing.
             return instruction.ToString();

@@ -1,0 +1,87 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+/// <summary>
+/// The Thumb instruction encodings that trace programs are built from, against instructions
+/// assembled by the GNU assembler for ARM: decoding, the listing text and writing them back.
+/// </summary>
+public class ThumbEncodingTests : IDisposable
+{
+    readonly string dir = Path.Combine(Path.GetTempPath(), "thumb-" + Path.GetRandomFileName());
+
+    public ThumbEncodingTests()
+    {
+        Directory.CreateDirectory(dir);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(dir, true);
+    }
+
+    void Run(string program, string args)
+    {
+        var process = Process.Start(new ProcessStartInfo(program, args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true });
+        process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+    }
+
+    byte[] Assemble(string instruction)
+    {
+        File.WriteAllText(Path.Combine(dir, "insn.s"), ".syntax unified\n.thumb\n" + instruction + "\n");
+        Run("arm-none-eabi-as", "-o insn.o insn.s");
+        Run("arm-none-eabi-objcopy", "-O binary -j .text insn.o insn.bin");
+        return File.ReadAllBytes(Path.Combine(dir, "insn.bin"));
+    }
+
+    delegate bool Decoder<T>(byte[] data, int offset, out T instruction);
+
+    /// <summary>
+    /// Decodes the assembled instruction, checks its listing text and that it is written back as
+    /// the same bytes.
+    /// </summary>
+    T Check<T>(string instruction, Decoder<T> decode, Func<T, IEncodable> encode, string expectedText = null)
+    {
+        byte[] bytes = Assemble(instruction);
+        Assert.True(decode(bytes, 0, out T decoded), instruction);
+        IEncodable encodable = encode(decoded);
+        Assert.Equal(expectedText ?? instruction, encodable.ToString());
+        var written = new byte[encodable.Size];
+        Assert.Equal(bytes.Length, encodable.Emit(written, 0));
+        Assert.Equal(bytes, written);
+        return decoded;
+    }
+
+    [Fact]
+    public void LoadsAndStoresAreDecodedListedAndWrittenBack()
+    {
+        Check<ThumbEncodings.StrSpImmediate>("str r3, [sp, #8]", ThumbEncodings.StrSpImmediate.TryDecode, i => i.ToInstruction());
+        Check<ThumbEncodings.LdrSpImmediate>("ldr r5, [sp, #20]", ThumbEncodings.LdrSpImmediate.TryDecode, i => i.ToInstruction());
+        Check<ThumbEncodings.LdrImmediate>("ldr r3, [r1, #12]", ThumbEncodings.LdrImmediate.TryDecode, i => i.ToInstruction());
+        Check<ThumbEncodings.StrhImmediate>("strh r4, [r6, #2]", ThumbEncodings.StrhImmediate.TryDecode, i => i.ToInstruction());
+        Check<ThumbEncodings.LdrbImmediate>("ldrb r0, [r7, #3]", ThumbEncodings.LdrbImmediate.TryDecode, i => i.ToInstruction());
+        Check<ThumbEncodings.LdrLiteral>("ldr r1, [pc, #16]", ThumbEncodings.LdrLiteral.TryDecode, i => i.ToInstruction());
+        Check<ThumbEncodings.MovRegister>("mov r8, r0", ThumbEncodings.MovRegister.TryDecode, i => i.ToInstruction());
+    }
+
+    [Fact]
+    public void WideLiteralLoadKeepsTheDirectionOfItsOffset()
+    {
+        var load = Check<ThumbEncodings.WideLdrLiteral>("ldr.w r3, [pc, #-8]", ThumbEncodings.WideLdrLiteral.TryDecode, i => i.ToInstruction(), "ldr.w r3, 8");
+        Assert.Equal(3u, load.Register);
+        // The add bit (bit 12 of Offset) is clear for a negative offset.
+        Assert.Equal(8u, load.Offset);
+        Assert.False(ThumbEncodings.WideLdrLiteral.TryDecode(Assemble("ldr.w r3, [r1, #12]"), 0, out _));
+    }
+
+    [Fact]
+    public void EncodingsRefuseWordsOfOtherInstructions()
+    {
+        var store = new ThumbEncodings.StrSpImmediate();
+        var ex = Assert.Throws<Exception>(() => store.Value = 0x9D05);
+        Assert.Contains("tSTRspi", ex.Message);
+    }
+}
