@@ -646,6 +646,91 @@ public class ElfBase : IDisposable
 		return ReadSymbols(ReadSectionData(symbolTable), ReadSectionData(_Sections[(int)symbolTable.Link]), Header, options).ToArray();
 	}
 
+	/// <summary>
+	/// The contents of a section, read with the number forms of the DWARF sections.
+	/// </summary>
+	public class ElfSectionStream : MemoryStream
+	{
+		public ElfSectionStream(byte[] data)
+			: base(data, 0, data.Length, false, true)
+		{
+		}
+
+		public bool IsAtEnd => Position >= Length;
+
+		/// <summary>
+		/// All bytes of the section.
+		/// </summary>
+		public byte[] GetData() => GetBuffer();
+
+		/// <summary>
+		/// An unsigned LEB128 number: 7 bits per byte, lowest first, bit 7 set on all but the last.
+		/// </summary>
+		public uint ReadULEB128()
+		{
+			uint result = 0;
+			for (int shift = 0; ; shift += 7)
+			{
+				int b = ReadByte();
+				if (b < 0)
+					throw new EndOfStreamException("Truncated LEB128 number");
+				if (shift < 32)
+					result |= (uint)(b & 0x7F) << shift;
+				if ((b & 0x80) == 0)
+					return result;
+			}
+		}
+
+		/// <summary>
+		/// A signed LEB128 number: as ReadULEB128, sign-extended from bit 6 of the last byte.
+		/// </summary>
+		public long ReadSLEB128()
+		{
+			long result = 0;
+			int shift = 0;
+			int b;
+			do
+			{
+				b = ReadByte();
+				if (b < 0)
+					throw new EndOfStreamException("Truncated LEB128 number");
+				if (shift < 64)
+					result |= (long)(b & 0x7F) << shift;
+				shift += 7;
+			} while ((b & 0x80) != 0);
+			if (shift < 64 && (b & 0x40) != 0)
+				result |= -1L << shift;
+			return result;
+		}
+
+		/// <summary>
+		/// A zero-terminated UTF-8 string; the terminator is consumed.
+		/// </summary>
+		public string ReadNullTerminatedString()
+		{
+			var bytes = new System.Collections.Generic.List<byte>();
+			for (int b = ReadByte(); b > 0; b = ReadByte())
+				bytes.Add((byte)b);
+			return Encoding.UTF8.GetString(bytes.ToArray());
+		}
+	}
+
+	/// <summary>
+	/// The section with the given name, as a stream; null if the file has none, or an exception
+	/// when required is set.
+	/// </summary>
+	public ElfSectionStream OpenSectionStream(string name, bool required)
+	{
+		var section = _Sections.FirstOrDefault(s => s.Name == name);
+		if (section == null)
+		{
+			if (required)
+				throw new Exception("Missing " + name + " section in " + (Path ?? "the ELF file"));
+			return null;
+		}
+		return new ElfSectionStream(ReadSectionData(section));
+	}
+
 	public virtual void Dispose()
 	{
 		if (_OwnsStream)
