@@ -461,7 +461,7 @@ public partial class AugmentationEditorNode : bj3, n2
 {
     private partial class GuidelineEditorItem : k
     {
-        public GuidelineEditorItem(AugmentationEditorNode owner, string title, GuidelineTreeModel model) : base(owner.a1, title, model)
+        public GuidelineEditorItem(AugmentationEditorNode owner, string title, GuidelineTreeRoot model) : base(owner.a1, title, model)
         {
             EmbeddedPresenter = new ObroVex.GUI.Augmentations.AIGuidelineEditingPage(model);
             this.a = model;
@@ -498,7 +498,7 @@ public partial class AugmentationEditorNode : bj3, n2
 
     private partial class TemplateEditorItem : k
     {
-        public TemplateEditorItem(AugmentationEditorNode owner, string title, QuickEditTemplatesTree tree) : base(owner.a1, title, tree)
+        public TemplateEditorItem(AugmentationEditorNode owner, string title, QuickEditTemplates tree) : base(owner.a1, title, tree)
         {
             this.b = owner;
             this.a = tree;

@@ -67,7 +67,7 @@ public class LiveWatchPluginPage : LiveWatchViewBase, IDisposable
 
     public override void ClearNodes()
     {
-        Tree.RootNodes.Clear();
+        Tree.Nodes.Clear();
         _currentNodes = null;
     }
 
@@ -104,7 +104,7 @@ public class LiveWatchPluginPage : LiveWatchViewBase, IDisposable
         {
             // Maps the new node list onto the existing root nodes under the update lock, wrapping
             // any added nodes in adapters.
-            TreeNodeMapper.ApplyTransformation<GridItem, LiveWatchNodeAdapter>(array, Tree.RootNodes, (ILiveWatchNode n) => new LiveWatchNodeAdapter(null, n, base.Controller, null, null));
+            TreeNodeMapper.ApplyTransformation<GridItem, LiveWatchNodeAdapter>(array, Tree.Nodes, (ILiveWatchNode n) => new LiveWatchNodeAdapter(null, n, base.Controller, null, null));
             _currentNodes = array;
         }
         base.RefreshNodes();

@@ -79,7 +79,7 @@ public class RegexEditorViewModel : ObservableBase
 		_title = title;
 		_itemModel = new AIEditor(this);
 		if (sheet.Items != null)
-			PopulateTree(sheet.Items, Tree.Items);
+			PopulateTree(sheet.Items, Tree.Nodes);
 		_linesModel = new PromptState(null);
 		_linesView = new DocumentRenderer(lineProvider, _linesModel, false, null, null);
 		_linesModel.ContentChanged.Subscribe(OnTestLinesChanged, HandlerOptions.UIThread);
@@ -88,7 +88,7 @@ public class RegexEditorViewModel : ObservableBase
 		Tree.SelectionChanged += OnRegexSelectionChanged;
 
 		// Check states are computed once the whole tree has been built.
-		foreach (var item in Tree.Items)
+		foreach (var item in Tree.Nodes)
 			item.RefreshCheckState();
 	}
 
@@ -213,11 +213,11 @@ public class RegexEditorViewModel : ObservableBase
 
 			// The result list is swapped in with events suppressed, instead of raising a
 			// notification per node.
-			using (_parsedMessageTree.SuppressEvents(false))
+			using (_parsedMessageTree.SuspendRefresh(false))
 			{
-				_parsedMessageTree.Items.Clear();
+				_parsedMessageTree.Nodes.Clear();
 				foreach (var x in resultItems)
-					_parsedMessageTree.Items.Add(x);
+					_parsedMessageTree.Nodes.Add(x);
 			}
 
 			// For example, 3 matching lines out of 5 non-empty ones gives "3/5 lines match the
@@ -226,7 +226,7 @@ public class RegexEditorViewModel : ObservableBase
 		}
 		catch (Exception ex)
 		{
-			_parsedMessageTree.Items.Clear();
+			_parsedMessageTree.Nodes.Clear();
 			TestSummary = ex.Message;
 		}
 	}
@@ -275,7 +275,7 @@ public class RegexEditorViewModel : ObservableBase
 			ps = ps.Parent2;
 
 		RegexTreeNode newItem;
-		using (Tree.SuppressEvents(false))
+		using (Tree.SuspendRefresh(false))
 		{
 			if (type == NodeKind.Group)
 				newItem = new RuleGroupNode(this, new RegularExpressionSheet.RuleGroup() { Name = "New Group" }, ps);
@@ -289,7 +289,7 @@ public class RegexEditorViewModel : ObservableBase
 				newItem = new RuleNode(this, new RegularExpressionSheet.Rule() { Name = "New Regex", SchemaID = "BuildMessage" }, ps);
 			newItem.RefreshCheckState();
 			MarkUnsaved();
-			(ps?.ChildNodes ?? Tree.Items).Add(newItem);
+			(ps?.ChildNodes ?? Tree.Nodes).Add(newItem);
 			newItem.UpdateRenamingState(RenameAction.StartRenaming);
 			Tree.SelectedNode = newItem;
 			return newItem;
@@ -318,7 +318,7 @@ public class RegexEditorViewModel : ObservableBase
 			selPage.TestLines2 = _linesModel.GetAllContent(false);
 		var sheet = new RegularExpressionSheet();
 		sheet.Schemas = _schemasByName.Values.ToArray();
-		sheet.Items = ExportItems(Tree.Items);
+		sheet.Items = ExportItems(Tree.Nodes);
 		if (clearModifiedFlag)
 			IsUnaved = false;
 
@@ -379,7 +379,7 @@ public class RegexEditorViewModel : ObservableBase
 			if (Parent2 != null)
 				Parent2.ChildNodes.Remove(this);
 			else
-				owner.Tree.Items.Remove(this);
+				owner.Tree.Nodes.Remove(this);
 			owner.MarkUnsaved();
 			// Parent2 decides which collection the node is removed from. It is cleared only after
 			// the removal.

@@ -52,7 +52,7 @@ public class TreeUpdateScheduler<TCommonBase> : SelectionInfo, IContextHolder<TC
 
         lock (Owner)
         {
-            using (_Store.BeginUpdate(true))
+            using (_Store.SuspendRefresh(true))
             {
                 foreach (var n in notifications)
                     n.Execute();
@@ -67,7 +67,7 @@ public class TreeUpdateScheduler<TCommonBase> : SelectionInfo, IContextHolder<TC
         // flush are overwritten.
         var node = Interlocked.Exchange(ref _NodeToUpdate, default(TCommonBase));
         if (node != null)
-            _Store.CompleteNodeLoad(node, this);
+            _Store.SetSelectedNode(node, this);
         Updated?.Invoke(this, EventArgs.Empty);
 
         // The next interval is ten times this flush's duration, never under 300 ms; a flush taking
@@ -114,7 +114,7 @@ public class TreeUpdateScheduler<TCommonBase> : SelectionInfo, IContextHolder<TC
         // As in Bind, with no dispatcher or a busy one, the load completes immediately.
         if (_Dispatcher?.IsBusy ?? true)
         {
-            _Store.CompleteNodeLoad(content, this);
+            _Store.SetSelectedNode(content, this);
             return;
         }
 

@@ -104,15 +104,15 @@ namespace GardaTec.Build
 			// All grouping maps and counts are rebuilt from scratch; expansion survives only
 			// through _ExpandedStates, looked up by Key in each node constructor.
 			_IncrementalContext.Clear();
-			MessageTree.SourceList.Clear();
+			MessageTree.Nodes.Clear();
 			_TypeFilters.ResetCounts();
 			using (MessageTree.BeginManualUpdates(false))
 			{
 				DoAddMessages(_InnerCollection.AllMessages);
 				if (_SortMode != BuildMessageSorters.None)
-					MessageTree.SourceList.Sort(CompareMessagesForSorting);
+					MessageTree.Nodes.Sort(CompareMessagesForSorting);
 				else if (_ViewMode == BuildMessageViewKind.ByFile && PrioritizeErrors)
-					MessageTree.SourceList.Sort(CompareMessagesForSorting);
+					MessageTree.Nodes.Sort(CompareMessagesForSorting);
 			}
 		}
 
@@ -121,7 +121,7 @@ namespace GardaTec.Build
 			// Without PrioritizeErrors both names refer to SourceList itself, so nodes are
 			// appended straight into the tree in arrival order. With it they are buffered in
 			// separate lists and merged at the end of the batch.
-			IList<BuildMessageNodeBase> errors = MessageTree.SourceList, nonErrors = MessageTree.SourceList;
+			IList<BuildMessageNodeBase> errors = MessageTree.Nodes, nonErrors = MessageTree.Nodes;
 			if (PrioritizeErrors)
 			{
 				errors = new List<BuildMessageNodeBase>();
@@ -165,15 +165,15 @@ namespace GardaTec.Build
 				{
 					// Errors from this batch go in front of the first non-error already in the
 					// tree, so every error stays above every non-error across incremental batches.
-					var firstNonError = MessageTree.SourceList.IndexOf(n => !n.IsError);
+					var firstNonError = MessageTree.Nodes.IndexOf(n => !n.IsError);
 					if (firstNonError != null)
 					{
-						MessageTree.SourceList.InsertRange(firstNonError.Value, errors);
-						MessageTree.SourceList.AddRange(nonErrors);
+						MessageTree.Nodes.InsertRange(firstNonError.Value, errors);
+						MessageTree.Nodes.AddRange(nonErrors);
 					}
 					else
 						// No non-error nodes present: append errors at the end
-						MessageTree.SourceList.AddRange(errors.Concat(nonErrors));
+						MessageTree.Nodes.AddRange(errors.Concat(nonErrors));
 				}
 			}
 		}
@@ -183,7 +183,7 @@ namespace GardaTec.Build
 			if (!_IncrementalContext.FileGroupNodes.TryGetValue(rec.Location.Document, out var groupNode))
 			{
 				_IncrementalContext.FileGroupNodes[rec.Location.Document] = groupNode = new FileBasedMessageGroupNode(this, rec.Location.Document);
-				MessageTree.SourceList.Add(groupNode);
+				MessageTree.Nodes.Add(groupNode);
 			}
 
 			groupNode.AddChild(node, PrioritizeErrors);
@@ -348,7 +348,7 @@ namespace GardaTec.Build
 			{
 				// Descendants are copied to an array first, so changing expansion does not affect
 				// the enumeration.
-				foreach (var node in TreeNodeExtensions.Descendants(MessageTree.SourceList).ToArray())
+				foreach (var node in TreeNodeExtensions.Descendants(MessageTree.Nodes).ToArray())
 					node.SetIsExpandedFromGUIThread(expand, ItemState.ExpansionMode);
 			}
 		}

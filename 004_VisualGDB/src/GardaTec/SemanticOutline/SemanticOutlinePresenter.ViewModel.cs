@@ -26,8 +26,8 @@ namespace GardaTec.SemanticOutline
 
 			private void Tree_SelectionChanged(object sender, SelectionChangedArgs<PresentableSemanticOutlineNode, SelectionInfo> e)
 			{
-				if (e.SenderTag != this && _Outline != null)
-					_Outline.SetSelectedNode(e.NewSelection, this);
+				if (e.Initiator != this && _Outline != null)
+					_Outline.SetSelectedNode(e.CurrentValue, this);
 			}
 
 			public bool ShowChangedNodesOnly
@@ -76,25 +76,25 @@ namespace GardaTec.SemanticOutline
 
 			private void Outline_SelectionChanged(object sender, SelectionChangedArgs<PresentableSemanticOutlineNode, UpdateReason> e)
 			{
-				if (e.SenderTag != this)
-					Tree.SetSelectedNode(e.NewSelection, this);
+				if (e.Initiator != this)
+					Tree.SetSelectedNode(e.CurrentValue, this);
 			}
 
 			public void OnNodesChanged()
 			{
 				// HasChanges is copied into the filter inside the same batch that rebuilds the
 				// items. The filter then sees the current state when nodes are re-evaluated.
-				using (Tree.DispatchEvents())
+				using (Tree.SuspendRefresh())
 				{
 					OnPropertyChanged(nameof(HasChanges));
 					_ChangedItemsFilter.HasChanges = HasChanges;
-					Tree.Items.Clear();
+					Tree.Nodes.Clear();
 					if (_Outline != null)
-						Tree.Items.AddRange(_Outline.Nodes);
+						Tree.Nodes.AddRange(_Outline.Nodes);
 				}
 			}
 
-			public IDisposable HoldRowUpdating() => Tree.DispatchEvents();
+			public IDisposable HoldRowUpdating() => Tree.SuspendRefresh();
 
 			private class ChangedItemsFilter : IFilterable<PresentableSemanticOutlineNode>
 			{
@@ -106,21 +106,21 @@ namespace GardaTec.SemanticOutline
 					// counts as unchanged when its state is Normal and it has no changes.
 					if (ShowChangedNodesOnly && node.DiffState == DiffTextKind.Normal && !node.HasChanges)
 					{
-						result = FilterResult.FromValue(ProgressPhase.Build);
+						result = FilterResult.Create(ProgressPhase.Build);
 					}
 					else
 					{
 						if (node.DiffState == DiffTextKind.Normal)
-							result = FilterResult.FromValue(ProgressPhase.Finish);
+							result = FilterResult.Create(ProgressPhase.Finish);
 						else
-							result = FilterResult.FromValue(ProgressPhase.Start);
+							result = FilterResult.Create(ProgressPhase.Start);
 						if (node.Parent?.DiffState == DiffTextKind.Normal)
-							result.Reasons |= MatchReason.Text;
+							result.Layers |= MatchReason.Text;
 					}
 
 					// InnerNode must be non-null for every filtered node.
 					if ((node.InnerNode.Flags & SemanticOutlineNodeFlags.DoNotRecurse) != 0)
-						result.Reasons |= MatchReason.Aggregate;
+						result.Layers |= MatchReason.Aggregate;
 
 					return result;
 				}

@@ -40,30 +40,30 @@ namespace GardaTec.Settings
 				_AutoJumpedToAllMatches = false;
 				// The combined page lists nodes from every page. Any other selection is remembered
 				// so it can be restored when the filter is cleared.
-				if(e.NewSelection is CombinedPageNode)
+				if(e.CurrentValue is CombinedPageNode)
 				{
-					using (SettingTree.DispatchEvents())
+					using (SettingTree.SuspendRefresh())
 					{
-						SettingTree.Items.Clear();
+						SettingTree.Nodes.Clear();
 						if (_Collection != null)
-							_Collection.ExportAllNodes(SettingTree.Items);
+							_Collection.ExportAllNodes(SettingTree.Nodes);
 					}
 				}
 				else
 				{
 					_NormallySelectedPage = PageTree.SelectedNode;
-					using (SettingTree.DispatchEvents())
+					using (SettingTree.SuspendRefresh())
 					{
-						SettingTree.Items.Clear();
-						if (e.NewSelection?.TopLevelPropertyNodes != null)
-							SettingTree.Items.AddRange(e.NewSelection.TopLevelPropertyNodes);
+						SettingTree.Nodes.Clear();
+						if (e.CurrentValue?.TopLevelPropertyNodes != null)
+							SettingTree.Nodes.AddRange(e.CurrentValue.TopLevelPropertyNodes);
 					}
 				}
 
 				// The old setting selection is dropped on every page change. An empty list shows
 				// the select-a-page hint.
 				SettingTree.SelectedNode = null;
-				if (SettingTree.Items.Count == 0)
+				if (SettingTree.Nodes.Count == 0)
 					NoItemsHint = SelectPageHint;
 				else
 					NoItemsHint = null;
@@ -111,12 +111,12 @@ namespace GardaTec.Settings
 						if(_CombinedPage == null)
 						{
 							_CombinedPage = new CombinedPageNode(_Collection);
-							PageTree.Items.Insert(0, _CombinedPage);
+							PageTree.Nodes.Insert(0, _CombinedPage);
 						}
 					}
 					else if(_CombinedPage != null)
 					{
-						PageTree.Items.Remove(_CombinedPage);
+						PageTree.Nodes.Remove(_CombinedPage);
 						_CombinedPage = null;
 						PageTree.SelectedNode = _NormallySelectedPage;
 					}
@@ -159,7 +159,7 @@ namespace GardaTec.Settings
 
 				public override FilterResult ApplyTextFilter(string text)
 				{
-					return FilterResult.FromValue(ProgressPhase.Start);
+					return FilterResult.Create(ProgressPhase.Start);
 				}
 
 				public override MeldeTia.Text.ColoredTextBlockCollection HighlightBlocks => null;
@@ -188,11 +188,11 @@ namespace GardaTec.Settings
 				{
 					_Collection = value;
 					OnPropertyChanged(nameof(Collection));
-					using (PageTree.DispatchEvents())
+					using (PageTree.SuspendRefresh())
 					{
-						PageTree.Items.Clear();
+						PageTree.Nodes.Clear();
 						if(value != null)
-							PageTree.Items.AddRange(value.TopLevelNodes);
+							PageTree.Nodes.AddRange(value.TopLevelNodes);
 					}
 				}
 			}

@@ -272,7 +272,7 @@ namespace VendorSDKManager.GUI
                 try
                 {
                     ToolCheckResult = null;
-                    using (ToolTree.BeginStructuralChange(false))
+                    using (ToolTree.SuspendRefresh(false))
                     {
                         // Iterates over a snapshot because nodes are removed inside the loop. A
                         // type node left with no versions after the reset came only from
@@ -303,7 +303,7 @@ namespace VendorSDKManager.GUI
             private void ApplyToolResults(BuildToolItem[] results)
             {
                 int matchedCount = 0, missingCount = 0, upgradeCount = 0;
-                using (ToolTree.BeginStructuralChange(false))
+                using (ToolTree.SuspendRefresh(false))
                 {
                     foreach (var r in results)
                     {
@@ -557,14 +557,14 @@ namespace VendorSDKManager.GUI
 			/// </summary>
 			private void RebuildNodes(IGuiServiceClient[] sdks, ListingEntry[] tools, Dictionary<IGuiServiceClient, StatusReport> validationResults)
 			{
-				using (SDKTree.BeginStructuralChange(false))
+				using (SDKTree.SuspendRefresh(false))
 				{
 					SDKTree.Nodes.Clear();
 					foreach (var sdk in sdks)
 						SDKTree.Nodes.Add(new SDKNode(this, sdk, validationResults.GetOrDefault(sdk)));
 				}
 
-				using (ToolTree.BeginStructuralChange(false))
+				using (ToolTree.SuspendRefresh(false))
 				{
 					ToolTree.Nodes.Clear();
 					foreach (var group in tools.GroupBy(tool => tool.Requirement))

@@ -163,7 +163,7 @@ namespace VendorSDKManager.GUI
                     {
                         // The tree is cleared before the empty check, so an empty result leaves no
                         // stale nodes.
-                        ExampleTree.RootNodes.Clear();
+                        ExampleTree.Nodes.Clear();
                         if (samples.IsNullOrEmpty())
                         {
                             // Caption, when set, is used as the warning text in place of the
@@ -209,7 +209,7 @@ namespace VendorSDKManager.GUI
                             current.AddChild(enode);
                         }
                         foreach (var child in topNode.ChildNodes)
-                            ExampleTree.RootNodes.Add(child);
+                            ExampleTree.Nodes.Add(child);
                     }
 
                     // Selecting after the update block also raises SelectionChanged, which fills

@@ -190,7 +190,7 @@ namespace GardaTec.Debugging.ToolWindows
             /// </summary>
             void ResetTreeNodes()
             {
-                using (Tree.CreateNotificationScope(false))
+                using (Tree.SuspendRefresh(false))
                 {
                     foreach (var node in _ThreadNodes.Values)
                         node.Dispose();
@@ -239,7 +239,7 @@ namespace GardaTec.Debugging.ToolWindows
                 if (threads == null)
                     return;
 
-                using (Tree.CreateNotificationScope(false))
+                using (Tree.SuspendRefresh(false))
                 {
                     ResetTreeNodes();
                     foreach (var t in threads ?? new DebugThread[0])
@@ -255,7 +255,7 @@ namespace GardaTec.Debugging.ToolWindows
             {
                 if (e is ItemsEventArgs<DebugThread>.ItemsReplacedEventArgs a)
                 {
-                    using (Tree.CreateNotificationScope(false))
+                    using (Tree.SuspendRefresh(false))
                     {
                         if (a.OldItems != null)
                             foreach (var t in a.OldItems)
@@ -336,7 +336,7 @@ namespace GardaTec.Debugging.ToolWindows
             /// </summary>
             internal void SetExpandedStateForAll(bool expanded)
             {
-                using (Tree.CreateNotificationScope(false))
+                using (Tree.SuspendRefresh(false))
                 {
                     foreach (var node in Tree.Nodes.OfType<ThreadNode>())
                         node.SetIsExpandedFromGUIThread(expanded, ItemState.UserAction);
@@ -362,8 +362,8 @@ namespace GardaTec.Debugging.ToolWindows
                 public override FilterResult ApplyTextFilter(string text)
                 {
                     var tmp = base.ApplyTextFilter(text);
-                    if (tmp.State == PortableNodeFilteringState.NoMatches)
-                        return new FilterResult(tmp.State, MatchReason.NotMatched);
+                    if (tmp.Phase == ProgressPhase.Build)
+                        return new FilterResult(tmp.Phase, MatchReason.NotMatched);
                     return tmp;
                 }
 

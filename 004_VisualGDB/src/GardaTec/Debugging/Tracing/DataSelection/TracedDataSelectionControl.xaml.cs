@@ -20,7 +20,7 @@ namespace GardaTec.Debugging.Tracing.DataSelection
 			{
 				TraceableModel = model;
 				// Only the children of the top-level node are shown, not the node itself.
-				Tree.InnerCollection.AddRange(topLevelNode.SubItems);
+				Tree.Nodes.AddRange(topLevelNode.SubItems);
 			}
 		}
 

@@ -786,7 +786,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 
 			internal void SelectTracepoint(ITagSource tracepoint)
 			{
-                var tracepointNode = LocateTracepointNodeRecursively(Tree.RootNodes, tracepoint);
+                var tracepointNode = LocateTracepointNodeRecursively(Tree.Nodes, tracepoint);
 				if (tracepointNode != null)
 				{
 					// Every ancestor is expanded first so the selected node is visible in the
@@ -875,7 +875,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 				if (_WorkspacePreferences != null)
 					_WorkspacePreferences.ItemChanged -= OnWorkspacePreferencesEvent;
 				// Root nodes are disposed before the base class.
-				foreach (var n in Tree.RootNodes)
+				foreach (var n in Tree.Nodes)
 					n.Dispose();
                 base.Dispose();
 			}
