@@ -715,7 +715,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
         
         try
         {
-            using (ProjectConfiguration projectConfiguration = new ProjectConfiguration(settings, null, DebugInfoBuilder.GetPropertyEditingInfo(buildTarget, false), false, null, IProjectBuildContext.Default, null))
+            using (ProjectConfiguration projectConfiguration = new ProjectConfiguration(settings, null, DebugInfoBuilder.GetPropertyEditingInfo(buildTarget, false), false, null, ContextFlags.Default, null))
             {
                 IConfigurationContext configurationContext = new IConfigurationContext();
                 bool completed = false;
@@ -730,7 +730,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
                     CustomBuildSettings testFrameworkSettings = projectConfiguration.Subsystems.TestFramework as CustomBuildSettings;
                     if (testFrameworkSettings != null)
                         testFrameworkSettings.TestPlatformSettings = new ProjectBuildInfo() { PlatformID = selections.ModePage.TestFramework.ID, PropertyValueTable = testPlatform.ConfigurableProperties?.GetDefaultPropertyValues() };
-                    using (ProjectConfiguration testConfiguration = new ProjectConfiguration(projectConfiguration.ProjectSettings, projectConfiguration, DebugInfoBuilder.GetPropertyEditingInfo(buildTarget, false), false, null, IProjectBuildContext.Default, null))
+                    using (ProjectConfiguration testConfiguration = new ProjectConfiguration(projectConfiguration.ProjectSettings, projectConfiguration, DebugInfoBuilder.GetPropertyEditingInfo(buildTarget, false), false, null, ContextFlags.Default, null))
                     {
                         testConfiguration.Create(buildTarget, projectEditContext, null);
                         testConfiguration.ProjectSettings.SaveOrThrow();

@@ -31,16 +31,16 @@ internal class BspCMakeProject : CMakeProject
     /// </summary>
     private class OutputLogger : p94
 	{
-		private readonly un1 output;
+		private readonly ActionRunnerBase output;
 
-		public OutputLogger(un1 output) { this.output = output; }
+		public OutputLogger(ActionRunnerBase output) { this.output = output; }
 
         public void WriteOutput(string line, bool isWarning = false, CommandLineAction fullyParsedLine = null)
         {
 			if (fullyParsedLine != null)
-				output.x_2(line, fullyParsedLine);
+				output.LogCommand(line, fullyParsedLine);
 			else
-                output.n_2(line, isWarning ? OutputLineType.Warning : OutputLineType.Error, null);
+                output.LogMessage(line, isWarning ? OutputLineType.Warning : OutputLineType.Error, null);
         }
     }
 

@@ -37,7 +37,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 
 	private readonly ManagedToolchain _toolchain;
 	private string _projectDir;
-	private readonly IProjectBuildContext _customizationContext;
+	private readonly ContextFlags _customizationContext;
 	public readonly bool profileGenerated;
 	private readonly ToolchainInfo _materializedToolchain;
 
@@ -47,7 +47,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 	/// EmbeddedProfileFile. profileFilePath is set only in that last case, so
 	/// SaveProfileInformation writes to disk only for file-based profiles.
 	/// </summary>
-	public BspContext(ProjectContext4 model, EmbeddedProjectSubsystemSettings settings, IProjectBuildContext customizationContext)
+	public BspContext(ProjectContext4 model, EmbeddedProjectSubsystemSettings settings, ContextFlags customizationContext)
 	{
 		ProjectSettings = settings;
 		_projectDir = model.ProjectDirectory;
@@ -142,7 +142,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		// While the project is loading, an unknown toolchain is tolerated so the project can still
 		// open. ToolchainInstance and _materializedToolchain then stay null. In every other
 		// context this throws.
-		if (ToolchainInstance == null && _customizationContext != IProjectBuildContext.ProjectLoad)
+		if (ToolchainInstance == null && _customizationContext != ContextFlags.ProjectLoad)
 			throw new Exception("Unknown toolchain: " + Profile.ToolchainID + ". Check the toolchain reference in " + profileFilePath + ".");
 
 		// Evaluated once here. GetEvaluatedConfiguration returns this cached value whatever
@@ -251,7 +251,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 	/// BSP lookup by ID and version. A missing BSP or MCU gives a stub MCU during project load and
 	/// an exception otherwise.
 	/// </summary>
-	public static LoadedBSP.ConfiguredMCU ResolveMCU(LoadedToolchain eob, string mcuID, EmbeddedProfile profile, string rootDir, PropertyDictionary dictMCUProperties, IProjectBuildContext customizationContext)
+	public static LoadedBSP.ConfiguredMCU ResolveMCU(LoadedToolchain eob, string mcuID, EmbeddedProfile profile, string rootDir, PropertyDictionary dictMCUProperties, ContextFlags customizationContext)
 	{
 		var parameters = (profile as ArmToolchainSettings)?.ResolvedParameters;
 
@@ -313,7 +313,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 
 		if (bsp == null)
 		{
-			if (customizationContext == IProjectBuildContext.ProjectLoad)
+			if (customizationContext == ContextFlags.ProjectLoad)
 				return CreateStubMCU(dictMCUProperties, rootDir, eob);
 			throw new UnknownBspException(bspID, bspVersion);
 		}
@@ -321,7 +321,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		var mcu = bsp.FindMCUByID(effectiveMcuID);
 		if (mcu == null)
 		{
-			if (customizationContext == IProjectBuildContext.ProjectLoad)
+			if (customizationContext == ContextFlags.ProjectLoad)
 				return CreateStubMCU(dictMCUProperties, rootDir, eob);
 			throw new Exception("Unknown MCU: " + profile.McuID);
 		}
@@ -861,7 +861,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 					if (!File.Exists(linkerScript.Path))
 						throw new FileNotFoundException("Missing " + linkerScript);
 
-					return LinkerScriptMemoryBuilder.BuildAdvancedMemoryMap(linkerScript.Path, context.ConvertLinkerScriptIncludePathToList(ProjectSettings.LinkerScriptIncludeSearchPath), new OutputLineHandler(context.ReportOutputLine));
+					return LinkerScriptMemoryBuilder.BuildAdvancedMemoryMap(linkerScript.Path, context.ConvertLinkerScriptIncludePathToList(ProjectSettings.LinkerScriptIncludeSearchPath), new OutputLineHandler(context.ReportLine));
 				}
 				catch (Exception ex)
 				{

@@ -13,7 +13,7 @@ using ZalmeZa.Parsing.BuildLog;
 /// to the sink, in the form the IDE's output window links to its source where the line shows a
 /// message; the lines, the scopes and the finished messages go to the build events.
 /// </summary>
-public class BuildLogParser : IDisposable
+public class BuildLogParser : ActionRunnerBase, IDisposable
 {
 	readonly IFormattedBuildLogLineSink _Sink;
 	readonly IBuildEvents _Events;
@@ -160,6 +160,24 @@ public class BuildLogParser : IDisposable
 		_Sink?.OutputBuildMessage(data.Text, formattedLine, message);
 		_Events?.StoreLogLine(new LogLine(data, pending, _ScopeHandle, action, state, default(BuildMessage)));
 	}
+
+	public void LogMessage(string text, OutputLineType type, CommandLineAction actionForFiltering = null)
+	{
+		ParseAndFormatBuildLogLine(text, type, actionForFiltering);
+	}
+
+	/// <summary>
+	/// Command lines go into the log as the lines of output do, as raw lines.
+	/// </summary>
+	public void LogCommand(string commandLine, CommandLineAction actionForFiltering)
+	{
+		ParseAndFormatBuildLogLine(commandLine, OutputLineType.Raw, actionForFiltering);
+	}
+
+	/// <summary>
+	/// A parsed log cannot be stopped from here.
+	/// </summary>
+	public System.Threading.EventWaitHandle GetStopEvent() => null;
 
 	/// <summary>
 	/// Ends the message that is still open, as the end of the output ends it.

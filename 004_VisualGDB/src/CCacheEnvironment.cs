@@ -80,9 +80,9 @@ internal class CCacheEnvironment
             hits[key] = hits.GetOrDefault(key) + 1;
         }
 
-        buildLog.LogLine("------------------- CCache Statistics -------------------", OutputLineType.Raw);
+        buildLog.ReportLine("------------------- CCache Statistics -------------------", OutputLineType.Raw);
         
         foreach (var kv in hits)    
-            buildLog.LogLine(string.Format("{0,-10}: {1} file(s)", kv.Key, kv.Value), OutputLineType.Raw);
+            buildLog.ReportLine(string.Format("{0,-10}: {1} file(s)", kv.Key, kv.Value), OutputLineType.Raw);
     }
 }

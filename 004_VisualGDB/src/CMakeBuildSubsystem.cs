@@ -381,7 +381,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 						try
 						{
 							var cachedSource = pathMapper.ResolvePath(cacheEntry.FullPath);
-							var relativePath = NativePath.GetRelativePath2(projectContext.Path, cachedSource, false);
+							var relativePath = NativePath.GetRelativePath2(projectContext.ProjectDirectory, cachedSource, false);
 							// Only a ".c" extension (any case) selects the C defaults. Everything
 							// else is diffed against the C++ defaults.
 							bool isC = relativePath.EndsWith(".c", StringComparison.CurrentCultureIgnoreCase);
@@ -410,7 +410,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 				if (cfgs.Count > 0)
 				{
 					profileStructure.PerFileConfigurations = LoadedBSP.Combine(profileStructure.PerFileConfigurations, cfgs.ToArray());
-					profileStructure.DependenciesRelativeToProject = LoadedBSP.Combine(profileStructure.DependenciesRelativeToProject, new[] { NativePath.GetRelativePath2(projectContext.Path, compileCommands, false) });
+					profileStructure.DependenciesRelativeToProject = LoadedBSP.Combine(profileStructure.DependenciesRelativeToProject, new[] { NativePath.GetRelativePath2(projectContext.ProjectDirectory, compileCommands, false) });
 				}
 			}
 			else if (!String.IsNullOrEmpty(compileCommands))
@@ -420,7 +420,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 					languageService.ReportLogLine(false, compileCommands + " not found. CMake build flags will be imported when you build the project...");
 					// The database is recorded as a dependency even before it exists, so the
 					// import can follow once a build creates it.
-					profileStructure.DependenciesRelativeToProject = LoadedBSP.Combine(profileStructure.DependenciesRelativeToProject, new[] { NativePath.GetRelativePath2(projectContext.Path, compileCommands, false) });
+					profileStructure.DependenciesRelativeToProject = LoadedBSP.Combine(profileStructure.DependenciesRelativeToProject, new[] { NativePath.GetRelativePath2(projectContext.ProjectDirectory, compileCommands, false) });
 				}
 				catch
 				{

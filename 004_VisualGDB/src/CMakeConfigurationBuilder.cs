@@ -576,7 +576,7 @@ class CMakeConfigurationBuilder
             }
 
             m_Properties.ReportCommand(action.CommandLine, OutputLineType.Raw, action);
-            m_Properties.CommandRunner.Run(action.Command, action.Arguments, idfPath, action.Environment, -1, CommandFlags.None, new OutputLineHandler(m_Properties.OutputCallback));
+            m_Properties.CommandRunner.Run(action.Command, action.Arguments, idfPath, action.Environment, -1, CommandFlags.None, new OutputLineHandler(m_Properties.ReportLine));
 
             // Only variables that differ from this process's environment are kept, so the cache
             // holds what the setup scripts added or changed rather than a full copy of the shell

@@ -45,7 +45,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
 
         // The profiler is disposed before the context, so its temporary log file goes away while
         // the connection still exists.
-        using (ProjectContext launch = new ProjectContext(settings, AppHost.ActionRunner.Backend, options, null, LaunchMode.Default, PathSegments.Kind.Default))
+        using (ProjectContext launch = new ProjectContext(settings, AppHost.ActionRunner.Backend, options, null, LaunchMode.Default, PathSegments.ContextKind.Default))
         using (CallgrindProfiler prof = new CallgrindProfiler(launch, options.ProfilingSettings))
             prof.ShowProgress();
     }

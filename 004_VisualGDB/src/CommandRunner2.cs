@@ -833,14 +833,14 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         if (tracker.ClockSkewDetected)
         {
             if (runner != null)
-                runner.n_2("The target's clock might be out-of-sync with this computer's clock. Use the Tools->VisualGDB->SSH Host Manager->Host-wide Settings to configure the timestamp offset.", OutputLineType.Warning, null);
+                runner.LogMessage("The target's clock might be out-of-sync with this computer's clock. Use the Tools->VisualGDB->SSH Host Manager->Host-wide Settings to configure the timestamp offset.", OutputLineType.Warning, null);
 
             FileSystemHost sshHost = target as FileSystemHost;
             if (sshHost != null)
             {
                 f64.HostSettings settings = sshHost.t1;
                 if (runner != null)
-                    runner.n_2(string.Format("Current timestamp offset for {0} is {1} (generation={2}).", sshHost.Connection.HostName, settings.TimestampDelta, settings.SettingsGeneration), OutputLineType.Warning, null);
+                    runner.LogMessage(string.Format("Current timestamp offset for {0} is {1} (generation={2}).", sshHost.Connection.HostName, settings.TimestampDelta, settings.SettingsGeneration), OutputLineType.Warning, null);
             }
         }
         return new SyncResult(totals, tracker.WarningCount);
@@ -1284,7 +1284,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         public ProgressCancelTracker(ActionRunnerBase runner, Action<ProgressEventArgs> onProgress)
         {
             this.runner = runner;
-            cancelEvent = this.runner?.h_2();
+            cancelEvent = this.runner?.GetStopEvent();
             this.onProgress = onProgress;
         }
 
@@ -1316,7 +1316,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             }
             if (!isClockWarning)
                 WarningCount++;
-            runner?.n_2(e.b.ToString(), OutputLineType.Warning, null);
+            runner?.LogMessage(e.b.ToString(), OutputLineType.Warning, null);
         }
     }
 

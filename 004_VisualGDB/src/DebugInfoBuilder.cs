@@ -199,7 +199,7 @@ public class DebugInfoBuilder
 		};
 		if (string.IsNullOrEmpty(dependentArtifact.BuildPath))
 		{
-			Diagnostics2.Log.Info("Main project output undefined for " + Path.GetFileNameWithoutExtension(item.Project.SavedFileName) + ". Skipping...");
+			Diagnostics2.Log.Info("Main project output undefined for " + Path.GetFileNameWithoutExtension(item.ProjectSettings.SavedFileName) + ". Skipping...");
 			return null;
 		}
 		if (string.IsNullOrEmpty(dependentArtifact.DeploymentPath))

@@ -5,7 +5,7 @@ using VisualGDBExtensibility;
 
 internal class EmbeddedProjectSubsystemDescriptor : IProjectSubsystem, IConverterInfo, ISubsystemProvider, ISettingsResolver
 {
-    public ISubsystem CreateSubsystem(ProjectContext4 context, IProjectBuildContext buildContext)
+    public ISubsystem CreateSubsystem(ProjectContext4 context, ContextFlags buildContext)
     {
         VisualGDB.Backend.Subsystems.Project.EmbeddedProjectSubsystemSettings settings = context.ProjectSettings.Project as VisualGDB.Backend.Subsystems.Project.EmbeddedProjectSubsystemSettings;
         // Any other settings type cannot build a BspContext, so creation stops here.

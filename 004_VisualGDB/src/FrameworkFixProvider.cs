@@ -45,7 +45,7 @@ class FrameworkFixProvider
 
 	static void UpdateBSPEnvironment(BuildTarget3 target, PathSegments context, HashSet<string> frameworks, Dictionary<string, string> newSettings, Dictionary<string, string> minimumSettings)
 	{
-		using (var configuration = new ProjectConfiguration(context.u, null, context.c1 as IDELevelProjectInfoForPropertyEditing, false, null, IProjectBuildContext.e, null))
+		using (var configuration = new ProjectConfiguration(context.ProjectSettings, null, context.IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
 		{
 			var projectInfo = configuration.j as oi;
 			var properties = projectInfo.a_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2() as eo;
@@ -73,7 +73,7 @@ class FrameworkFixProvider
 
 			// A second configuration is built from the modified one before calling n, so the
 			// target is regenerated from the updated properties.
-			using (var updatedConfiguration = new ProjectConfiguration(configuration.u, configuration, configuration.c1 as IDELevelProjectInfoForPropertyEditing, false, null, IProjectBuildContext.e, null))
+			using (var updatedConfiguration = new ProjectConfiguration(configuration.ProjectSettings, configuration, configuration.IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
 			{
 				updatedConfiguration.n(target, null);
 			}

@@ -593,7 +593,7 @@ internal class LibraryResolver
             // The project configuration is run again after the flag change so the target picks up
             // the new settings.
             var projectContext = (ProjectContext4)m_Query.errors.Context;
-            using (var configuration = new ProjectConfiguration(projectContext.ProjectSettings, m_Query.errors.Context, projectContext.IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, IProjectBuildContext.Default, null))
+            using (var configuration = new ProjectConfiguration(projectContext.ProjectSettings, m_Query.errors.Context, projectContext.IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
             {
                 configuration.Run(target, null);
             }

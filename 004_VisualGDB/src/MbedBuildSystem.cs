@@ -351,7 +351,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		// Each .bld or .lib file in the project folder, taken by name without extension, becomes a
 		// library candidate. Names are case-insensitive, and a later duplicate overrides an
 		// earlier one.
-		IEnumerable<BuildFileEntry> buildFiles = Directory.GetFiles(project.ProjectDir, "*.*")
+		IEnumerable<BuildFileEntry> buildFiles = Directory.GetFiles(project.ProjectDirectory, "*.*")
 			.Select(f => new BuildFileEntry { Name = Path.GetFileNameWithoutExtension(f), FilePath = f, Extension = Path.GetExtension(f).ToLower(), IsFile = true })
 			.Where(f => f.Extension == ".bld" || f.Extension == ".lib");
 

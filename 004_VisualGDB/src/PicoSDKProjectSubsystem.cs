@@ -31,7 +31,7 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
     public readonly PicoSDKProjectSubsystemSettings Settings;
     public const string SdkPathVariable = "PICO_SDK_PATH";
 
-    public PicoSDKSubsystem(ProjectContext4 parent, IProjectBuildContext buildContext) : base(parent)
+    public PicoSDKSubsystem(ProjectContext4 parent, ContextFlags buildContext) : base(parent)
     {
         // The settings object must be the Pico-specific type; any other type fails construction
         // rather than surfacing later as null settings.

@@ -40,7 +40,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       _progress = progress;
     }
     else
-      _operationAbortedEvent = ctx.p1;
+      _operationAbortedEvent = ctx.StopEvent;
 
     _allowBackgroundCommands = allowBackgroundCommands;
     _logToProject = logToProject;
@@ -71,9 +71,9 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     if(_logToProject && _ctx != null)
     {
       if(action != null)
-        _ctx.q()?.LogCommand(str, action);
+        _ctx.Output?.LogCommand(str, action);
       else
-        _ctx.d1(str, lineType);
+        _ctx.ReportLine(str, lineType);
     }
 
     _progress?.AppendLogLine(str);
@@ -187,7 +187,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
   private void RunSetVariableFromCommandAction(SetVariableFromCommandAction action)
   {
     AppendLogLine(action.ToString(), OutputLineType.Info);
-    var host = _ctx.e1(action.RemoteHost, true);
+    var host = _ctx.GetCommandRunner(action.RemoteHost, true);
 
     if(host == null)
       throw new Exception($"Error: no host specified for the following action: {action}");
@@ -215,12 +215,12 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
   {
     AppendLogLine(action.ToString(), OutputLineType.Info);
     AppendLogLine("'Create tarball' custom action is deprecated. Please use the advanced folder synchronization action.", OutputLineType.Warning);
-    var host = _ctx.e1(action.RemoteHost, false);
+    var host = _ctx.GetCommandRunner(action.RemoteHost, false);
 
     if(host == null)
       throw new Exception($"Error: no host specified for the following action: {action}");
 
-    if(!host.TryRunScript(action.RemoteDirectory, action.LocalFile, "cjhf", out var error, new OutputLineHandler(_ctx.d1)))
+    if(!host.TryRunScript(action.RemoteDirectory, action.LocalFile, "cjhf", out var error, new OutputLineHandler(_ctx.ReportLine)))
     {
       if(error != null)
         throw new Exception($"Error: {error}");
@@ -260,7 +260,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
   {
     AppendLogLine(action.ToString(), OutputLineType.Info);
 
-    var host = _ctx.e1(action.RemoteHost, true);
+    var host = _ctx.GetCommandRunner(action.RemoteHost, true);
     if(host == null)
       throw new Exception(string.Format("Error: could not create a target for the following action: {0}", action));
 
@@ -309,7 +309,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
   {
     AppendLogLine(action.ToString(), OutputLineType.Info);
 
-    var host = _ctx.e1(action.RemoteHost, false);
+    var host = _ctx.GetCommandRunner(action.RemoteHost, false);
 
     if(host == null)
       throw new Exception($"Error: no host specified for the following action: {action}");
@@ -323,7 +323,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
   {
     AppendLogLine(action.ToString(), OutputLineType.Info);
 
-    var host = _ctx.e1(action.SourceHost, false);
+    var host = _ctx.GetCommandRunner(action.SourceHost, false);
 
     if(host == null)
       throw new Exception($"Error: no host specified for the following action: {action}");
@@ -344,7 +344,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
   {
     AppendLogLine(action.ToString(), OutputLineType.Info);
 
-    var host = _ctx.e1(action.RemoteHost, false);
+    var host = _ctx.GetCommandRunner(action.RemoteHost, false);
     string v;
     if(host == null || host.IsLocal)
       v = File.ReadAllText(action.FilePath);
@@ -391,7 +391,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       if(_operationAbortedEvent != null && !runInBackground)
         flags |= CommandFlags.TrapCtrlC;
 
-      session = _ctx.e1(action.RemoteHost, false).StartProcessFromAction(receiver, action, flags);
+      session = _ctx.GetCommandRunner(action.RemoteHost, false).StartProcessFromAction(receiver, action, flags);
     }
 
     // Background sessions are neither waited on nor disposed here. ProcessSignal disposes them
@@ -472,8 +472,8 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
   {
     AppendLogLine(action.ToString(), OutputLineType.Verbose);
 
-    var srcHost = _ctx.e1(action.SourceHost, false);
-    var dstHost = _ctx.e1(action.DestinationHost, false);
+    var srcHost = _ctx.GetCommandRunner(action.SourceHost, false);
+    var dstHost = _ctx.GetCommandRunner(action.DestinationHost, false);
 
     // Local hosts are mapped to null, so the branches below only separate remote from local.
     if(srcHost != null && srcHost.IsLocal)
@@ -680,7 +680,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     var includeMasks = new KeyValuePair<Regex, bool>[includedFileMasks.Count];
 
     for(int i = 0; i < includedFileMasks.Count; i++)
-      includeMasks[i] = PathSegments.e1(includedFileMasks[i], false);
+      includeMasks[i] = PathSegments.CreateRegexFromPattern(includedFileMasks[i], false);
 
     files = new List<FileMapping>();
 
@@ -704,12 +704,12 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
 
   public void LogMessage(string s, OutputLineType type, CommandLineAction actionForFiltering = null)
   {
-    _ctx?.q()?.LogMessage(s, type, actionForFiltering);
+    _ctx?.Output?.LogMessage(s, type, actionForFiltering);
   }
 
   public void LogCommand(string cmdLine, CommandLineAction actionForFiltering)
   {
-    _ctx?.q()?.LogCommand(cmdLine, actionForFiltering);
+    _ctx?.Output?.LogCommand(cmdLine, actionForFiltering);
   }
 
   /// <summary>
@@ -717,12 +717,12 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
   /// </summary>
   public EventWaitHandle GetStopEvent()
   {
-    return _operationAbortedEvent ?? _ctx?.p1;
+    return _operationAbortedEvent ?? _ctx?.StopEvent;
   }
 
   public void SetBuildType(VirtualProjectBuildType buildType, bool flag)
   {
-    _ctx?.q()?.SetBuildType(buildType, flag);
+    _ctx?.Output?.SetBuildType(buildType, flag);
   }
 
   readonly PathSegments _ctx;

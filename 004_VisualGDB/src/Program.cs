@@ -712,7 +712,7 @@ internal class CommandLineRunner
 		global::System.Console.WriteLine("Loading project...");
 		using (var q = new TempFileCleaner(true, true, true))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
-		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.q2.b))
+		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
 		{
 			string lastStop = null;
 			var stopped = new ManualResetEvent(false);
@@ -931,7 +931,7 @@ internal class CommandLineRunner
 
 		using (var q = new TempFileCleaner(true, true, true))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
-		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.q2.b))
+		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
 		{
 			chv.d1(null);
 		}

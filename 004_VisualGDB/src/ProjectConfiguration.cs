@@ -44,8 +44,8 @@ class ProjectConfiguration:PathSegments
 	protected virtual CustomBuildSettings DesignSettings => null;
 	public readonly SharedCache SharedState = new SharedCache();
 
-	public ProjectConfiguration(VisualGDBProjectSettings2 d,ProjectConfiguration c,IDELevelProjectInfoForPropertyEditing e,bool f=false,ActionRunnerBase g=null,IProjectBuildContext a=IProjectBuildContext.e,AlternateDebuggerSetup b=null)
-	:base(d,AppHost.ActionRunner.w_2,g,PathSegments.DeploymentOptionsDefaults.f,a,e,b,null)
+	public ProjectConfiguration(VisualGDBProjectSettings2 d,ProjectConfiguration c,IDELevelProjectInfoForPropertyEditing e,bool f=false,ActionRunnerBase g=null,ContextFlags a=ContextFlags.Default,AlternateDebuggerSetup b=null)
+	:base(d,AppHost.ActionRunner.w_2,g,PathSegments.ContextKind.Configuration,a,e,b)
 	{
 		// When c is given, the new object shares c's settings triple and shared cache, not copies,
 		// so edits through either are seen by both.
@@ -68,7 +68,7 @@ class ProjectConfiguration:PathSegments
 			}
 			catch (Exception ex)
 			{
-				d1("Cannot get project extension factory: "+ex.Message,ZalmeZa.Building.OutputLineType.Error);
+				ReportLine("Cannot get project extension factory: "+ex.Message,ZalmeZa.Building.OutputLineType.Error);
 			}
 		}
 

@@ -508,13 +508,13 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         // An empty output or deployment path yields null with a warning in the output pane.
         if (string.IsNullOrEmpty(mainOutput))
         {
-            context.WriteToOutputPane("Main project output undefined for " + Path.GetFileNameWithoutExtension(context.Project.SavedFileName) + ". Skipping...", OutputLineType.Warning);
+            context.ReportLine("Main project output undefined for " + Path.GetFileNameWithoutExtension(context.ProjectSettings.SavedFileName) + ". Skipping...", OutputLineType.Warning);
             return null;
         }
 
         if (string.IsNullOrEmpty(deploymentPath))
         {
-            context.WriteToOutputPane("No deployment path specified for " + mainOutput + ". Skipping...", OutputLineType.Warning);
+            context.ReportLine("No deployment path specified for " + mainOutput + ". Skipping...", OutputLineType.Warning);
             return null;
         }
 

@@ -384,7 +384,7 @@ internal class StackUsageAnnotator : IAnnotationProvider2, IAnnotationBase
 				VisualGDB.VisualGDBProjectSettings2 settings = ConfigurationLocator.k(new VisualGDB.ProjectSettingsFileInfo(filename));
 				// If loading fails, _configuration stays null and GetLocalPath only makes paths
 				// absolute.
-				_configuration = new ProjectConfiguration(settings, null, ideProjectInfo, false, null, IProjectBuildContext.e, null);
+				_configuration = new ProjectConfiguration(settings, null, ideProjectInfo, false, null, ContextFlags.Default, null);
 			}
 			catch
 			{

@@ -43,7 +43,7 @@ class LinuxProjectSubsystemFactory : IProjectSubsystem, IConverterInfo, ISetting
         return new IResolver2[] { new LinuxProjectComponent(), new TestFrameworkCheck() };
     }   
 
-    public ISubsystem CreateSubsystem(ProjectContext4 a_Context, IProjectBuildContext a_BuildContext)
+    public ISubsystem CreateSubsystem(ProjectContext4 a_Context, ContextFlags a_BuildContext)
     {
         LinuxProjectSubsystemSettings linux = a_Context.Configuration.Project as LinuxProjectSubsystemSettings;
         // The settings object must be the Linux type; any other type, or none at all, is rejected

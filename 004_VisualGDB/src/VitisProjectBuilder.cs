@@ -25,7 +25,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 
 		internal void OnLogMessage(GdbStreamKind kind, GdbEventTarget target, string text, bool flag, System.DateTime time)
 		{
-			context.d1(text, (ZalmeZa.Building.OutputLineType)((kind != GdbStreamKind.f) ? 4 : 5));
+			context.ReportLine(text, (ZalmeZa.Building.OutputLineType)((kind != GdbStreamKind.f) ? 4 : 5));
 		}
 	}
 
@@ -45,13 +45,13 @@ class VitisProjectBuilder : ProjectBuildBase2
 			this.path = path;
 			try
 			{
-				this.context.d1("Preserving " + path + "...", ZalmeZa.Building.OutputLineType.Raw);
+				this.context.ReportLine("Preserving " + path + "...", ZalmeZa.Building.OutputLineType.Raw);
 				content = System.IO.File.ReadAllBytes(path);
 				timestamp = System.IO.File.GetLastWriteTime(path);
 			}
 			catch (System.Exception ex)
 			{
-				this.context.d1(ex.Message, ZalmeZa.Building.OutputLineType.Error);
+				this.context.ReportLine(ex.Message, ZalmeZa.Building.OutputLineType.Error);
 			}
 		}
 
@@ -63,14 +63,14 @@ class VitisProjectBuilder : ProjectBuildBase2
 				// up-to-date checks still see the original file.
 				if (System.IO.File.GetLastWriteTime(path) != timestamp)
 				{
-					context.d1("Restoring " + path + "...", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine("Restoring " + path + "...", ZalmeZa.Building.OutputLineType.Raw);
 					System.IO.File.WriteAllBytes(path, content);
 					System.IO.File.SetLastWriteTime(path, timestamp);
 				}
 			}
 			catch (System.Exception ex)
 			{
-				context.d1(ex.Message, ZalmeZa.Building.OutputLineType.Error);
+				context.ReportLine(ex.Message, ZalmeZa.Building.OutputLineType.Error);
 			}
 		}
 	}
@@ -91,7 +91,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisProjectIDEInfo info = ((ProjectContext4)context)?.IdeInfo?.ProjectSpecificInfo as VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisProjectIDEInfo;
 		if (info?.Project == null)
 		{
-			context.d1("Xilinx Vitis projects cannot be built via the command-line interface", ZalmeZa.Building.OutputLineType.Error);
+			context.ReportLine("Xilinx Vitis projects cannot be built via the command-line interface", ZalmeZa.Building.OutputLineType.Error);
 			return false;
 		}
 		if (info.Workspace == null)
@@ -110,7 +110,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		}
 		catch (System.Exception ex)
 		{
-			context.d1(ex.Message, ZalmeZa.Building.OutputLineType.Error);
+			context.ReportLine(ex.Message, ZalmeZa.Building.OutputLineType.Error);
 			VitisException vitisException = ex as VitisException;
 			if (vitisException != null)
 			{
@@ -128,7 +128,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				}
 				if (workspaceLocked)
 				{
-					context.d1("The current workspace might be open in another instance of Vitis. Please try closing all Vitis processes (eclipse.exe) and try again.", ZalmeZa.Building.OutputLineType.Error);
+					context.ReportLine("The current workspace might be open in another instance of Vitis. Please try closing all Vitis processes (eclipse.exe) and try again.", ZalmeZa.Building.OutputLineType.Error);
 				}
 			}
 			return false;
@@ -305,7 +305,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				if (XilinxSubsystemController.m(context, artifact, settingsTime, out var changeReason) != default(UpToDateStatus))
 				{
 					rebuildRequired = librariesChanged = true;
-					context.d1(artifact.j + " needs rebuilding due to " + changeReason + ". Launching a long rebuild via XSCT...", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine(artifact.j + " needs rebuilding due to " + changeReason + ". Launching a long rebuild via XSCT...", ZalmeZa.Building.OutputLineType.Raw);
 					break;
 				}
 			}
@@ -324,7 +324,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 					UpToDateStatus status = XilinxSubsystemController.m(context, appArtifact, settingsTime, out var changeReason);
 					if (status == UpToDateStatus.b)
 					{
-						context.d1(app.Name + " needs Makefile regeneration due to " + changeReason,
+						context.ReportLine(app.Name + " needs Makefile regeneration due to " + changeReason,
 							ZalmeZa.Building.OutputLineType.Raw);
 						if (loadedApps == null)
 						{
@@ -367,7 +367,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 
 				if (loadedApps?.Contains(app.Name) == false)
 				{
-					context.d1(app.Name + " is not loaded by XSCT. Skipping...", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine(app.Name + " is not loaded by XSCT. Skipping...", ZalmeZa.Building.OutputLineType.Raw);
 					continue;
 				}
 				try
@@ -424,7 +424,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				string placeholderFile;
 				if (!rebuildPlatform && (ContainsPlaceholders(app, workspaceModel.d1, out placeholderFile) | reloadFailed))
 				{
-					context.d1(placeholderFile + " contains placeholders. The " + platform.Name + " platform will be regenerated.", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine(placeholderFile + " contains placeholders. The " + platform.Name + " platform will be regenerated.", ZalmeZa.Building.OutputLineType.Raw);
 					rebuildPlatform = true;
 				}
 				if (rebuildPlatform)
@@ -488,7 +488,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 			{
 				if (!app.IsLibrary && librariesChanged && appArtifact.f != null)
 				{
-					context.d1("Re-linking " + appArtifact.f + " due to updated libraries", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine("Re-linking " + appArtifact.f + " due to updated libraries", ZalmeZa.Building.OutputLineType.Raw);
 					// Deleting the linked output forces make to relink it.
 					Cleaner.DeleteFileIfExists(appArtifact.f);
 				}
@@ -525,7 +525,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 			}
 		}
 
-		context.d1("Building up-to-date file database...", ZalmeZa.Building.OutputLineType.Raw);
+		context.ReportLine("Building up-to-date file database...", ZalmeZa.Building.OutputLineType.Raw);
 		ElapsedTimer updateTimer = new ElapsedTimer();
 		if (rebuildRequired)
 		{
@@ -537,7 +537,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 			}
 			updatedTargets += artifacts.Count;
 		}
-		context.d1(string.Format("Updated dependency database from {0} targets in {1:f0} msec", updatedTargets, updateTimer.ElapsedMilliseconds), ZalmeZa.Building.OutputLineType.Raw);
+		context.ReportLine(string.Format("Updated dependency database from {0} targets in {1:f0} msec", updatedTargets, updateTimer.ElapsedMilliseconds), ZalmeZa.Building.OutputLineType.Raw);
 	}
 
 	private void BuildSystemProject(IWorkspaceModel workspaceModel, ParsedVitisWorkspace.ParsedSystem system, EventWaitHandle cancelEvent)
@@ -676,7 +676,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 					newLines.Insert(i = i + 1, "");
 					newLines.Insert(i = i + 1, rules.BSPRebuildTarget + ":");
 					File.WriteAllLines(makefile, newLines.ToArray());
-					context.d1("Patched " + makefile + " to avoid unnecessary rebuilds", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine("Patched " + makefile + " to avoid unnecessary rebuilds", ZalmeZa.Building.OutputLineType.Raw);
 					return;
 				}
 			}
@@ -787,7 +787,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		// second query is not caught and propagates.
 		if (activeApps.Count == 0 && expectApps)
 		{
-			context.d1("XSCT reported no active apps. Trying to re-import the workspace...", ZalmeZa.Building.OutputLineType.Raw);
+			context.ReportLine("XSCT reported no active apps. Trying to re-import the workspace...", ZalmeZa.Building.OutputLineType.Raw);
 			workspaceModel.d(context.n4);
 			activeApps = workspaceModel.l1.o(cancelEvent).ToHashSet<string>(null);
 		}

@@ -564,7 +564,7 @@ internal partial class XilinxVitisProject : EmbeddedProjectBase, IXilinxAppRunti
 		return new BuildLogPreparationDescriptor(
 			ProjectSettings, null,
 			GetIdeInfoForPropertyEditing(null),
-			false, null, OutputVerbosity.Normal, null);
+			false, null, ContextFlags.Default, null);
 	}
 
 	public override string[] GetSourceFilesWithExtension(string extension)
@@ -610,7 +610,7 @@ internal partial class XilinxVitisProject : EmbeddedProjectBase, IXilinxAppRunti
 				request.Flags |= BuildLogRequestFlags.Silent;
 
 			var buildLog = DebugLog.Instance.Backend.CreateBuildLog(request);
-			CurrentLaunchContext = new LaunchContext(ProjectSettings, DebugLog.Instance.ToolchainManager, buildLog?.Sink, LaunchContext.ContextKind.Configure, OutputVerbosity.Normal, GetIdeInfoForBuilding(_selectedConfiguration, null), null, null);
+			CurrentLaunchContext = new LaunchContext(ProjectSettings, DebugLog.Instance.ToolchainManager, buildLog?.Sink, LaunchContext.ContextKind.Configure, ContextFlags.Default, GetIdeInfoForBuilding(_selectedConfiguration, null), null, null);
 
 			string xsctLog = null;
 			if (_VitisSettings.LogXSCTCommunication)

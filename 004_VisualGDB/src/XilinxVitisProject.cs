@@ -577,7 +577,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
 
     public override ProjectConfiguration CreateProjectEditor()
     {
-        return new ProjectConfiguration(ProjectSettings, null, GetPropertyEditingInfo(null), false, null, IProjectBuildContext.Default, null);
+        return new ProjectConfiguration(ProjectSettings, null, GetPropertyEditingInfo(null), false, null, ContextFlags.Default, null);
     }
     
     public override string[] GetFilesWithExtension(string extension)
@@ -625,7 +625,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
                 logContext.Channels |= ChannelOptions2.Write;
 
             var buildLog = AppHost.ActionRunner.CsvService.OpenBuildLog(logContext);
-            m_ConfigurationContext = new PathSegments(ProjectSettings, AppHost.ActionRunner.Environment, buildLog?.Output, PathSegments.ContextKind.Configuration, IProjectBuildContext.Default, GetBuildInfo(m_LastRequestedConfig, null), null, null);
+            m_ConfigurationContext = new PathSegments(ProjectSettings, AppHost.ActionRunner.Environment, buildLog?.Output, PathSegments.ContextKind.Configuration, ContextFlags.Default, GetBuildInfo(m_LastRequestedConfig, null), null);
 
             string logPath = null;
             if(vitisSettings.LogXSCTCommunication)

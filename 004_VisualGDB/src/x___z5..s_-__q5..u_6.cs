@@ -231,7 +231,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
             {
                 throw new FileNotFoundException("Missing " + linkerScriptInfo);
             }
-            return ns3.b(linkerScriptInfo.Path, linkerScriptInfo.SearchPath, new OutputLineHandler(segments.d1));
+            return ns3.b(linkerScriptInfo.Path, linkerScriptInfo.SearchPath, new OutputLineHandler(segments.ReportLine));
         }
         catch (Exception e)
         {

@@ -285,7 +285,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		{
 			ProjectSettingsFileInfo settingsFile = LaunchSettings.a(ProjectLocator.GetLaunchSettings(project, true, null));
 			if (settingsFile.SettingsFileExists)
-				return new ProjectBuildContext(ProjectFileHelper.d(settingsFile), null, LaunchSettingsFactory.d(WrapProject(project, true), false), false, null, default(c33), null);
+				return new ProjectBuildContext(ProjectFileHelper.d(settingsFile), null, LaunchSettingsFactory.d(WrapProject(project, true), false), false, null, default(ContextFlags), null);
 		}
 		catch (Exception ex)
 		{
@@ -299,7 +299,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			Build = new DummyBuildSubsystemSettings(),
 			Debug = new LocalDebugSubsystemSettings()
 		};
-		return new ProjectBuildContext(fallbackSettings, null, LaunchSettingsFactory.d(WrapProject(project, true), false), false, null, default(c33), null);
+		return new ProjectBuildContext(fallbackSettings, null, LaunchSettingsFactory.d(WrapProject(project, true), false), false, null, default(ContextFlags), null);
 	}
 
 	private void RunLoadTimeChecks(EnvDTE.Project project, t85 presets, oo1 checkContext)

@@ -131,7 +131,7 @@ public partial class CodeSenseProfileProvider
         {
             return this.CreateFallbackProfile(selection);
         }
-        using (ProjectBuildContext context = new ProjectBuildContext(selection.Settings, null, LaunchSettingsFactory.d(selection.Project, false), false, null, default(c33), null))
+        using (ProjectBuildContext context = new ProjectBuildContext(selection.Settings, null, LaunchSettingsFactory.d(selection.Project, false), false, null, default(ContextFlags), null))
         {
             CodeSenseProfile codeSenseProfile;
             if (selection.Kind == ProfileKind.NativeProfile)
@@ -199,7 +199,7 @@ public partial class CodeSenseProfileProvider
                 // CreateSettingsAccessor can find it later.
                 codeSenseProfile.ProviderSpecificTag = projectSettingsFileInfo.SettingsFile;
                 VisualGDBProjectSettings2 projectSettings = ProjectFileHelper.d(projectSettingsFileInfo);
-                using (ProjectBuildContext context = new ProjectBuildContext(projectSettings, null, null, false, null, default(c33), null))
+                using (ProjectBuildContext context = new ProjectBuildContext(projectSettings, null, null, false, null, default(ContextFlags), null))
                 {
                     context.d1(codeSenseProfile);
                 }
@@ -286,7 +286,7 @@ public partial class CodeSenseProfileProvider
             if (this.context == null)
             {
                 VisualGDBProjectSettings2 settings = ProjectFileHelper.d(this.settingsFile);
-                this.context = new ProjectBuildContext(settings, null, this.vsProject as IDELevelProjectInfoForPropertyEditing, false, null, default(c33), null);
+                this.context = new ProjectBuildContext(settings, null, this.vsProject as IDELevelProjectInfoForPropertyEditing, false, null, default(ContextFlags), null);
                 IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
                 this.buildSettingsAccessor = (project != null ? (object)project.h1() : null) as IBuildSettingsAccesor;
             }
@@ -506,7 +506,7 @@ public partial class CodeSenseProfileProvider
 
         private static void ApplyConfigurationFileEntry(ProjectSettingsFileInfo settingsFile, object vsProject, ConfigurationFixDatabase.ConfigurationFileEntry entry)
         {
-            using (ProjectBuildContext context = new ProjectBuildContext(ProjectFileHelper.d(settingsFile), null, vsProject as IDELevelProjectInfoForPropertyEditing, false, null, default(c33), null))
+            using (ProjectBuildContext context = new ProjectBuildContext(ProjectFileHelper.d(settingsFile), null, vsProject as IDELevelProjectInfoForPropertyEditing, false, null, default(ContextFlags), null))
             {
                 IProjectInfo project = AppHost.o1.r_2().g2_2(settingsFile.ProjectFilePath);
                 if (project == null)

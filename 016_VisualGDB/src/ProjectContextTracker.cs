@@ -107,7 +107,7 @@ internal class ProjectContextTracker : IDisposable
                 lastAliasUpdateTime = AppHost.Instance.GetGDBAliasManager().Aliases.GetTimestamp();
                 cachedContext = new ProjectBuildContext(settings, null,
                     ide ?? LaunchSettingsFactory.ComputeIDEInfo(projectInfo, true),
-                    true, null, BuildContextFlags.None, null);
+                    true, null, ContextFlags.None, null);
             }
             else if (ide != null)
             {

@@ -9,6 +9,12 @@ namespace VisualGDB.Backend.Subsystems
 	public class IDELevelProjectInfoForDebugging
 	{
 		public string TargetPath;
+		/// <summary>
+		/// The configuration and platform the IDE has selected; null leaves the project's own.
+		/// </summary>
+		public string ConfigurationNameOverride;
+		public string ExplicitPlatformName;
+		public LinkerScriptInfo KnownLinkerScript;
 		public PropertyDictionary ExtraProjectVariables;
 		public SpecificIDEInfoBase ProjectSpecificInfo;
 		public TracingParameterSet TracingParameters;

@@ -18,7 +18,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 			// Captured before Export, since Export may change currentConfig.
 			string oldToolchainID = currentConfig.ToolchainID;
 			ExportResult exported = page.Export(currentConfig, settings);
-			ProjectConfiguration newConfig = new ProjectConfiguration(settings, currentConfig, CollectIDELevelInfo(), false, null, IProjectBuildContext.Default, debuggerSetup);
+			ProjectConfiguration newConfig = new ProjectConfiguration(settings, currentConfig, CollectIDELevelInfo(), false, null, ContextFlags.Default, debuggerSetup);
 
 			if (newConfig.ToolchainID != oldToolchainID && newConfig.ToolchainHandler != null)
 			{
@@ -27,7 +27,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 					newConfig.ToolchainHandler.MigrateBuildSettings(currentConfig.ToolchainID, newConfig.ToolchainID, settings.Build);
 					// Rebuilt so later steps see the migrated build settings. If migration throws,
 					// the configuration built before migration is kept.
-					newConfig = new ProjectConfiguration(settings, newConfig, CollectIDELevelInfo(), false, null, IProjectBuildContext.Default, debuggerSetup);
+					newConfig = new ProjectConfiguration(settings, newConfig, CollectIDELevelInfo(), false, null, ContextFlags.Default, debuggerSetup);
 				}
 				catch
 				{
@@ -44,7 +44,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 					// Replaces the whole build settings block, so the configuration is rebuilt on
 					// the next line.
 					settings.Build = exported.SubsystemConverter.ConvertBuildSettings(newConfig, toolchainConfig.Target, toolchainConfig?.Configuration?.ConvertToMakefileConfiguration());
-					newConfig = new ProjectConfiguration(settings, newConfig, CollectIDELevelInfo(), false, null, IProjectBuildContext.Default, debuggerSetup);
+					newConfig = new ProjectConfiguration(settings, newConfig, CollectIDELevelInfo(), false, null, ContextFlags.Default, debuggerSetup);
 				}
 
 				if (exported.ToolchainChanged && currentConfig.ToolchainHandler.CanTestToolchain)

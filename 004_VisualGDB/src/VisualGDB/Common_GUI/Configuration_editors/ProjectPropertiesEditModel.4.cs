@@ -74,7 +74,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     throw new Exception("Internal error: cannot commit some of the pending changes. Please re-open the properties dialog.");
 
                 jc5 callbackResult = new jc5();
-                currentConfig = new ProjectConfiguration(settings, null, CollectIDELevelInfo(), false, null, IProjectBuildContext.e, debuggerSetup);
+                currentConfig = new ProjectConfiguration(settings, null, CollectIDELevelInfo(), false, null, ContextFlags.Default, debuggerSetup);
                 migrationCallback(toolchainConfig, currentConfig, callbackResult);
 
                 SettingsFileFilter filter = AppHost.ActionRunner.CsvService;
@@ -83,7 +83,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
                 // Built a second time so it picks up whatever the callback changed in the
                 // settings.
-                currentConfig = new ProjectConfiguration(settings, null, CollectIDELevelInfo(), false, null, IProjectBuildContext.e, debuggerSetup);
+                currentConfig = new ProjectConfiguration(settings, null, CollectIDELevelInfo(), false, null, ContextFlags.Default, debuggerSetup);
                 if (callbackResult.b)
                 {
                     try

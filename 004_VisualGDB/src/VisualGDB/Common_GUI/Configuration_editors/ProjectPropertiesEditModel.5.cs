@@ -34,7 +34,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 			if (y == null)
 				y = new BuildRunner(l1);
 			if (configuration == null)
-				configuration = new ProjectConfiguration(m.ProjectSettings, o, CollectIDELevelInfo(), false, null, IProjectBuildContext.e, j1);
+				configuration = new ProjectConfiguration(m.ProjectSettings, o, CollectIDELevelInfo(), false, null, ContextFlags.Default, j1);
 
 			o = configuration;
 			// Stays true when the configuration has no build subsystem.

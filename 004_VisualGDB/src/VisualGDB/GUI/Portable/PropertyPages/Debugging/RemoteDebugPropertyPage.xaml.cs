@@ -294,7 +294,7 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 			{
 				var profile = DebugInfoBuilder.GetDebuggingInfo(_Project, _ProjectContext.ProjectSettings);
 				using (var glsp = new BuildLogParser(new BuildLogSinks.ForwardingBuildLogSink(Diagnostics2.Log), BuildLogContext.Default, null, null))
-				using (var debugger = new ProjectContext(_ProjectContext.ProjectSettings, AppHost.ActionRunner.Instance, new GDBSessionLaunchOptions(profile), glsp, DeploymentFlags.Default, PathSegments.DeploymentOptionsDefaults.Default))
+				using (var debugger = new ProjectContext(_ProjectContext.ProjectSettings, AppHost.ActionRunner.Instance, new GDBSessionLaunchOptions(profile), glsp, DeploymentFlags.Default, PathSegments.ContextKind.Default))
 				{
 					// A session that is not a RemoteGdbSession yields an empty list. The window
 					// still opens after the message, showing no items.

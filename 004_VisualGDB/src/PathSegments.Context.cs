@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using System.Threading;
+using BSPEngine;
+using VisualGDB;
+using VisualGDB.Backend.Subsystems;
+using ZalmeZa.Building;
+using ZalmeZa.Commands;
+
+/// <summary>
+/// The project context: a loaded project (see ProjectContext4), with the connections to the
+/// hosts it builds and runs on, and the output that the work done for it reports to.
+/// </summary>
+internal partial class PathSegments : ProjectContext4
+{
+	/// <summary>
+	/// What the context is for: a build, debug or other run of the project (Default), or the
+	/// configuration of the project while it is loaded or edited (Configuration).
+	/// </summary>
+	public enum ContextKind
+	{
+		Default,
+		Configuration,
+	}
+
+	public readonly ContextKind Kind;
+	public readonly ContextFlags Flags;
+	/// <summary>
+	/// May be null: the lines and commands reported to the context are then dropped.
+	/// </summary>
+	public readonly ActionRunnerBase Output;
+	/// <summary>
+	/// The debugger setup chosen instead of the project's own; null for the project's own.
+	/// </summary>
+	public readonly AlternateDebuggerSetup DebuggerSetup;
+	readonly ConnectionPool _Connections;
+
+	/// <summary>
+	/// The configuration and platform come from what the IDE selected (ideInfo); without it, the
+	/// project's own configuration applies.
+	/// </summary>
+	public PathSegments(VisualGDBProjectSettings2 settings, ConnectionPool connections, ActionRunnerBase output, ContextKind kind, ContextFlags flags, IDELevelProjectInfoForDebugging ideInfo, AlternateDebuggerSetup debuggerSetup = null)
+		: base(settings, ideInfo, ideInfo?.ConfigurationNameOverride, ideInfo?.ExplicitPlatformName)
+	{
+		_Connections = connections;
+		Output = output;
+		Kind = kind;
+		Flags = flags;
+		DebuggerSetup = debuggerSetup;
+	}
+
+	public void ReportLine(string text, OutputLineType type)
+	{
+		Output?.LogMessage(text, type, null);
+	}
+
+	/// <summary>
+	/// Reports a command line that is about to run; its output lines are reported with the same
+	/// action, so that they can be told apart.
+	/// </summary>
+	public void ReportCommand(string commandLine, OutputLineType type, CommandLineAction action)
+	{
+		Output?.LogMessage(commandLine, type, action);
+	}
+
+	/// <summary>
+	/// Set when the user stops the work done for the project; null when it cannot be stopped.
+	/// </summary>
+	public EventWaitHandle StopEvent => Output?.GetStopEvent();
+
+	/// <summary>
+	/// A command runner for the host: this computer when the host is not set, an SSH host through
+	/// the context's connections otherwise. A lightweight runner suits short commands.
+	/// </summary>
+	public CommandRunner2 GetCommandRunner(RemoteHostSettings host, bool lightweight)
+	{
+		if (!RemoteHostSettings.IsValid(host))
+			return CommandRunner2.CreateLocal();
+		if (_Connections == null)
+			throw new InvalidOperationException("The project context has no connections to remote hosts: cannot connect to " + host.HostName);
+		return _Connections.Connect(host, lightweight ? ConnectionMode.Lightweight : ConnectionMode.Command, null);
+	}
+
+	/// <summary>
+	/// A file mask as the rules of a file list give it: a wildcard, with a '-' in front for a
+	/// mask that excludes the files it matches. The key matches a file name; the value is true for
+	/// an inclusion. For example, "-*.o" gives a regex for "*.o" and false.
+	/// </summary>
+	public static KeyValuePair<Regex, bool> CreateRegexFromPattern(string pattern, bool ignoreCase)
+	{
+		bool include = true;
+		pattern = (pattern ?? "").Trim();
+		if (pattern.StartsWith("-"))
+		{
+			include = false;
+			pattern = pattern.Substring(1);
+		}
+		return new KeyValuePair<Regex, bool>(WildcardHelper.WildcardToRegex(pattern, ignoreCase), include);
+	}
+}
