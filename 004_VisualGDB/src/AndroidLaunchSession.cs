@@ -147,7 +147,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		: base(paths)
 	{
 		this.settings = settings;
-		projectPath = paths.Variables.Expand(target.ProjectPath);
+		projectPath = paths.BuildEnv.ExpandVariables(target.ProjectPath);
 		isLibraryOnly = !apkLocator.IsApplication;
 		reinstallMode = apkLocator.ReinstallMode;
 		settingsFileName = ((ProjectContext4)paths).ProjectSettings.SavedFileName;

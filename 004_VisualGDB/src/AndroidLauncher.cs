@@ -53,8 +53,8 @@ internal class AndroidLauncher
         _AndroidSettings = ((ProjectContext4)info).ProjectSettings.Debug as AndroidDebugSubsystemSettings;
         if (_AndroidSettings == null)
             throw new Exception("Android project launcher requires an Android project");
-        _BinaryDir = info.g3.a_2_2_2_2_2(info.w.d_4);
-        _ReadManifest(info.w.n(info.g3), noDevice);
+        _BinaryDir = info.BuildEnv.ExpandVariables(info.w.d_4);
+        _ReadManifest(info.w.n(info.BuildEnv), noDevice);
         _LogSink = ((object)info as ProjectContext)?.a;
     }
 

@@ -836,7 +836,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 	{
 		if(ProjectSettings.MemoryMapOverride != null)
 		{
-			string filePath = Path.Combine(_projectDir, context.MacroResolutionEngine.ResolvePotentialMacros(ProjectSettings.MemoryMapOverride));
+			string filePath = Path.Combine(_projectDir, context.BuildEnv.ExpandVariables(ProjectSettings.MemoryMapOverride));
 			try
 			{
 				if (!File.Exists(filePath))

@@ -290,14 +290,14 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 			return null;
 		if (project.IsDirectSsh)
 			return Path.Combine(((ProjectContext4)project).ProjectDirectory, CompileCommandsFileName);
-		return project.BuildEnv.ExpandStringWithMacros("$(BuildDir)/" + cmakeSettings.BinaryDirectory + "/compile_commands.json");
+		return project.BuildEnv.ExpandVariables("$(BuildDir)/" + cmakeSettings.BinaryDirectory + "/compile_commands.json");
 	}
 
 	internal string GetBuildDirectory(PathSegments project)
 	{
 		// Trailing separators are trimmed before joining, so the binary directory is not appended
 		// after a doubled slash.
-		return PathUtil.CombinePaths(project.BuildEnv.ExpandStringWithMacros(project.BuildDirectory.TrimEnd('/', '\\')), project.BuildEnv.ExpandStringWithMacros(cmakeSettings.BinaryDirectory), PathSemanticsFlags.Default);
+		return PathUtil.CombinePaths(project.BuildEnv.ExpandVariables(project.BuildDirectory.TrimEnd('/', '\\')), project.BuildEnv.ExpandVariables(cmakeSettings.BinaryDirectory), PathSemanticsFlags.Default);
 	}
 
 	public CMakeConfiguration CreateCommandContext(PathSegments project, ReportOptions options)

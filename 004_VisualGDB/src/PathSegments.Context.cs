@@ -34,6 +34,12 @@ internal partial class PathSegments : ProjectContext4
 	/// The debugger setup chosen instead of the project's own; null for the project's own.
 	/// </summary>
 	public readonly AlternateDebuggerSetup DebuggerSetup;
+	/// <summary>
+	/// The project's build variables, $(Name) in paths and command lines: the project directory,
+	/// the configuration, the platform and target that the IDE selected, and the variables it
+	/// passed on; the subsystems add their own.
+	/// </summary>
+	public readonly BuildEnvironment BuildEnv = new BuildLogSink();
 	readonly ConnectionPool _Connections;
 
 	/// <summary>
@@ -48,6 +54,22 @@ internal partial class PathSegments : ProjectContext4
 		Kind = kind;
 		Flags = flags;
 		DebuggerSetup = debuggerSetup;
+
+		SetVariable("ProjectDir", ProjectDirectory);
+		SetVariable("ConfigurationName", Configuration.ConfigurationName);
+		SetVariable("PlatformName", ideInfo?.ExplicitPlatformName);
+		SetVariable("TargetPath", ideInfo?.TargetPath);
+		foreach (var kv in PropertyDictionary.ReadPropertyDictionary(ideInfo?.ExtraProjectVariables))
+			SetVariable(kv.Key, kv.Value);
+	}
+
+	/// <summary>
+	/// A value that is not known leaves the variable unset, so that $(Name) stays as it is.
+	/// </summary>
+	void SetVariable(string name, string value)
+	{
+		if (value != null)
+			BuildEnv.SetVariableValue(name, value);
 	}
 
 	public void ReportLine(string text, OutputLineType type)

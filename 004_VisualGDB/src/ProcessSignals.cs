@@ -51,11 +51,11 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     _lineSink?.Dispose();
   }
 
-  BuildEnvironment CurrentEnvironment => _ctx.g3;
+  BuildEnvironment CurrentEnvironment => _ctx.BuildEnv;
 
   public bool EvaluateCondition(CustomActionCondition condition)
   {
-    string v1 = CurrentEnvironment.a_2_2_2_2_2(condition?.Expression) ?? "";
+    string v1 = CurrentEnvironment.ExpandVariables(condition?.Expression) ?? "";
     string v2 = condition?.Value ?? "";
 
     return v1 == v2;
@@ -144,7 +144,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
         if(lr.Condition != null && !EvaluateCondition(lr.Condition))
           return;
 
-        var actualPath = CurrentEnvironment.a_2_2_2_2_2(lr.RelativePath);
+        var actualPath = CurrentEnvironment.ExpandVariables(lr.RelativePath);
 
         if(actualPath != null)
         {
@@ -197,7 +197,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
 
     if(v != null)
     {
-      CurrentEnvironment.n_2_2(action.VariableName, v);
+      CurrentEnvironment.SetVariableValue(action.VariableName, v);
       if(Diagnostics4.VerboseLogging)
         AppendLogLine("$(" + action.VariableName + ") set to " + v, OutputLineType.Info);
     }
@@ -208,7 +208,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
   private void RunSetVariableFromExpressionAction(SetVariableFromExpression action)
   {
     AppendLogLine(action.ToString(), OutputLineType.Info);
-    CurrentEnvironment.n_2_2(action.VariableName, action.Expression);
+    CurrentEnvironment.SetVariableValue(action.VariableName, action.Expression);
   }
 
   void RunCreateTarballAction(VisualGDBProjectHelpers.CreateTarballAction action)
@@ -354,7 +354,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     if(v != null)
     {
       v = v.Trim();
-      CurrentEnvironment.n_2_2(action.VariableName, v);
+      CurrentEnvironment.SetVariableValue(action.VariableName, v);
     }
 
     if(Diagnostics4.VerboseLogging)

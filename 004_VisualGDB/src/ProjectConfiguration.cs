@@ -211,7 +211,7 @@ class ProjectConfiguration:PathSegments
 			if(c && converter!=null)
 				j=converter.c(h[i]);
 			else
-				j=base.h.LocalSourcePathToGDBSourcePath(h[i],g3,false);
+				j=base.h.LocalSourcePathToGDBSourcePath(h[i],BuildEnv,false);
 			if(j!=null && d.ContainsKey(j))
 			{
 				// The post-decrement keeps i on the element that slid into the removed slot.
@@ -277,7 +277,7 @@ class ProjectConfiguration:PathSegments
 			if (a.g?.FirstOrDefault(s=>s.StartsWith(RemoteUriPrefix))!=null)
 				a.g=f.Select(s=>RemoteUriPrefix+s).ToList();
 			else
-				a.g=(new SourceMappingContext()).q(this.b,f,SourceMappingContext.MappingMode2.a,h,g3,null,false);
+				a.g=(new SourceMappingContext()).q(this.b,f,SourceMappingContext.MappingMode2.a,h,BuildEnv,null,false);
 			if (a.g == null)
 				a.g = new();
 			foreach (var g in e)
@@ -300,7 +300,7 @@ class ProjectConfiguration:PathSegments
 				{
 					try
 					{
-						var p = z4 ? g.g(base.y,ff,false) : h.GDBSourcePathToLocalSourcePath(ff, g3, false, false);
+						var p = z4 ? g.g(base.y,ff,false) : h.GDBSourcePathToLocalSourcePath(ff, BuildEnv, false, false);
 						if (p != null)
 							a.p.Add(p);
 					}
@@ -388,7 +388,7 @@ class ProjectConfiguration:PathSegments
 		{
 			try
 			{
-				var h=g3.a_2_2_2_2_2(g);
+				var h=BuildEnv.ExpandVariables(g);
 				if (h.StartsWith(RemoteUriPrefix))
 					d.Add(h.Substring(RemoteUriPrefix.Length));
 				else
@@ -402,7 +402,7 @@ class ProjectConfiguration:PathSegments
 		if (d.Count>0)
 		{
 			var g=new SourceMappingContext();
-			e.AddRange(g.q(this.b,d,SourceMappingContext.MappingMode2.a,base.h,g3,null,false).EnsureNotNull());
+			e.AddRange(g.q(this.b,d,SourceMappingContext.MappingMode2.a,base.h,BuildEnv,null,false).EnsureNotNull());
 		}
 		foreach (var q in e)
 		{
@@ -434,11 +434,11 @@ class ProjectConfiguration:PathSegments
 		{
 			foreach (var g in settings.r)
 			{
-				var h=g3.a_2_2_2_2_2(g.Value);
+				var h=BuildEnv.ExpandVariables(g.Value);
 				// An empty value produces a bare define. Example: FOO=1 gives -DFOO=1, FOO=""
 				// gives -DFOO.
 				var q=string.IsNullOrEmpty(h)?"":("="+h);
-				c.Add($"-D{g3.a_2_2_2_2_2(g.Key)}{q}");
+				c.Add($"-D{BuildEnv.ExpandVariables(g.Key)}{q}");
 			}
 		}
 		if(settings.p!=null)
@@ -447,7 +447,7 @@ class ProjectConfiguration:PathSegments
 			{
 				try
 				{
-					var s=g3.a_2_2_2_2_2(g);
+					var s=BuildEnv.ExpandVariables(g);
 					var v0=System.IO.Path.IsPathRooted(s);
 					c.Add("-include");
 					if(v0)
@@ -576,7 +576,7 @@ class ProjectConfiguration:PathSegments
 		}
 
 		var fullPath=NativePath.GetExactCase(buildPath);
-		var toolchainDir=g3.a_2_2_2_2_2("$(ToolchainDir)");
+		var toolchainDir=BuildEnv.ExpandVariables("$(ToolchainDir)");
 		// A toolchain directory that is empty or still contains an unexpanded variable counts as
 		// absent.
 		if (string.IsNullOrEmpty(toolchainDir) || toolchainDir?.Contains("$(") == true)
@@ -608,7 +608,7 @@ class ProjectConfiguration:PathSegments
 		}
 		else
 		{
-			var mapped = h.LocalSourcePathToGDBSourcePath(fullPath, g3, z4);
+			var mapped = h.LocalSourcePathToGDBSourcePath(fullPath, BuildEnv, z4);
 
 			// A path that no source mapping covers is returned as Invalid, with no
 			// coding-assistance path.
@@ -736,7 +736,7 @@ class ProjectConfiguration:PathSegments
 			return;
 		a[ModelTransformerKeys.DefaultPathTransformer]=new ProjectPathTransformer(this,b);
 		a[ModelTransformerKeys.PersistentDirectoriesManager]=new PersistentDirectoryStore(this);
-		if(g3 is BuildLogSink v)
+		if(BuildEnv is BuildLogSink v)
 			a[ModelTransformerKeys.DefaultCompletionProvider]=new PathCompletionProvider(v);
 		if(c) {
 			HostSettingsPersister.b(a,this.b, null);
@@ -753,8 +753,8 @@ class ProjectConfiguration:PathSegments
 			&& buildSubsystem is ISysrootProvider v
 			&& v.Sysroot!=null)
 		{
-			var v0=g3.e(v.Sysroot.Host);
-			var v1=g3.a_2_2_2_2_2(v.Sysroot.Path);
+			var v0=BuildEnv.e(v.Sysroot.Host);
+			var v1=BuildEnv.ExpandVariables(v.Sysroot.Path);
 			SysrootSynchronizationWindow.Run(a,v0,v1,true);
 		}
 		else
@@ -771,7 +771,7 @@ class ProjectConfiguration:PathSegments
 			Name="Build directory",
 		});
 
-		var buildPath=g3.a_2_2_2_2_2(b3.f_2);
+		var buildPath=BuildEnv.ExpandVariables(b3.f_2);
 		var v2=RemotePathHelpers.CreateDocumentPath(b,buildPath);
 		// The source directory is listed only when it differs from the build directory. The
 		// project directory is compared with the source directory, not the build directory.
@@ -953,12 +953,12 @@ class ProjectConfiguration:PathSegments
 				{
 					if(sysrootResolver?.TryRelativizePath(ref a.Path,false)==true)
 						return;
-					a.Path=((ProjectContext4)this.project).Configuration.Project.CustomSourceDirectories.LocalSourcePathToGDBSourcePath(a.Path,this.project.g3,false);
+					a.Path=((ProjectContext4)this.project).Configuration.Project.CustomSourceDirectories.LocalSourcePathToGDBSourcePath(a.Path,this.project.BuildEnv,false);
 				}
 				if(a.IsSubstitutionAllowed(AutoPathTransformationTypes.SubstituteVariables))
 				{
 					// Related variable names arrive as one string separated by '|'.
-					var v=this.project.g3.d1_2_2_2(a.Path,a.RelatedVariableNames==null?new string[0]:a.RelatedVariableNames.Split('|'));
+					var v=this.project.BuildEnv.d1_2_2_2(a.Path,a.RelatedVariableNames==null?new string[0]:a.RelatedVariableNames.Split('|'));
 					if(v!=null)
 					{
 						a.Path=v;
@@ -971,7 +971,7 @@ class ProjectConfiguration:PathSegments
 				// Variables are expanded before the relative check, so a path that expands to an
 				// absolute one is not rebased.
 				if(a.IsSubstitutionAllowed(AutoPathTransformationTypes.SubstituteVariables))
-					a.Path=this.project.g3.a_2_2_2_2_2(a.Path);
+					a.Path=this.project.BuildEnv.ExpandVariables(a.Path);
 				try
 				{
 					if(IsTargetMachine(a.TargetMachineAccessor) && this.project.o3(PathCategories.a)!=null && PathUtil2.IsRelative(a.Path))
@@ -992,7 +992,7 @@ class ProjectConfiguration:PathSegments
 				{
 					if(sysrootResolver?.TryResolvePath(ref a.Path)==true)
 						return;
-					a.Path=((ProjectContext4)this.project).Configuration.Project.CustomSourceDirectories.GDBSourcePathToLocalSourcePath(a.Path,this.project.g3,false,false);
+					a.Path=((ProjectContext4)this.project).Configuration.Project.CustomSourceDirectories.GDBSourcePathToLocalSourcePath(a.Path,this.project.BuildEnv,false,false);
 				}
 			}
 		}

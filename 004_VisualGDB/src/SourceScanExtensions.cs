@@ -17,7 +17,7 @@ static class SourceScanExtensions
  // paths are collected.
  if (!token.EndsWith(":"))
  {
- var localPath = segments.h.GDBSourcePathToLocalSourcePath(token, segments.g3);
+ var localPath = segments.h.GDBSourcePathToLocalSourcePath(token, segments.BuildEnv);
  // Relative paths are resolved against the base directory from the path segments, not the scanned
  // directory.
  if (!System.IO.Path.IsPathRooted(localPath))

@@ -243,7 +243,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		// Narrowing to the startup app applies only when the workspace has no library apps.
 		if (entry == null && controller.f.BuildStartupAppOnly && workspace.Apps.FirstOrDefault(app => app.IsLibrary) == null)
 		{
-			string startupAppPath = context.g3.a_2_2_2_2_2("$(SelectedVitisAppPath)");
+			string startupAppPath = context.BuildEnv.ExpandVariables("$(SelectedVitisAppPath)");
 			var startupApp = workspace.Apps.FirstOrDefault(app => NativePath.IsSamePath(app.FullPath, startupAppPath));
 			if (startupApp != null)
 			{
@@ -372,7 +372,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				}
 				try
 				{
-					workspaceModel.l1.c(app.Name, context.g3.a_2_2_2_2_2("$(ConfigurationName)"));
+					workspaceModel.l1.c(app.Name, context.BuildEnv.ExpandVariables("$(ConfigurationName)"));
 				}
 				catch
 				{
@@ -544,12 +544,12 @@ class VitisProjectBuilder : ProjectBuildBase2
 	{
 		// Output goes to a subdirectory named after the configuration, next to the system project
 		// file.
-		string outputDirectory = Path.Combine(Path.GetDirectoryName(system.ProjectFile), context.g3.a_2_2_2_2_2("$(ConfigurationName)"));
+		string outputDirectory = Path.Combine(Path.GetDirectoryName(system.ProjectFile), context.BuildEnv.ExpandVariables("$(ConfigurationName)"));
 		Directory.CreateDirectory(outputDirectory);
 		ParsedVitisWorkspace.ParsedSystemConfiguration configuration = system.ActiveConfiguration ?? throw new System.Exception("Failed to locate current configuration for " + system.Name);
 		VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisBuildSubsystemSettings.SystemProjectSettings systemSettings = controller.f.SystemProjects?.FirstOrDefault(settings => settings.SystemName == system.Name);
-		string platformFile = context.g3.a_2_2_2_2_2(systemSettings?.PlatformFileOverride) ?? system.PlatformFile;
-		string bifFile = context.g3.a_2_2_2_2_2(systemSettings?.BIFFile) ?? Path.Combine(outputDirectory, "system.bif");
+		string platformFile = context.BuildEnv.ExpandVariables(systemSettings?.PlatformFileOverride) ?? system.PlatformFile;
+		string bifFile = context.BuildEnv.ExpandVariables(systemSettings?.BIFFile) ?? Path.Combine(outputDirectory, "system.bif");
 		// The BIF file is generated only when missing, unless settings demand regeneration every
 		// time.
 		if (!File.Exists(bifFile) || controller.f.AlwaysRebuildBIFFiles)
@@ -595,7 +595,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		}
 		{
 			string arguments = "--xpfm \"" + platformFile.WithForwardSlashes() + "\" --sys_config " + system.SysConfig + " --bif \"" + bifFile.WithForwardSlashes() + "\" ";
-			string bitstreamFile = context.g3.a_2_2_2_2_2("$(FPGABitstreamFile)");
+			string bitstreamFile = context.BuildEnv.ExpandVariables("$(FPGABitstreamFile)");
 			if (!string.IsNullOrEmpty(bitstreamFile) && File.Exists(bitstreamFile))
 			{
 				arguments += "--bitstream \"" + bitstreamFile + "\" ";
