@@ -1057,14 +1057,14 @@ internal class AIEditSession : SessionBase
 
         private ModelRunOutcome RunModel(string modelName, ChatSession chat, ModelRunInfo runInfo, ToolDefinitions tools)
         {
-            var runner = chat.CreateRunner(runInfo, _Messages.ToArray(), tools) ?? throw new Exception("Unknown model: " + modelName);
+            var runner = chat.CreateCompletionRun(runInfo, _Messages.ToArray(), tools) ?? throw new Exception("Unknown model: " + modelName);
             ModelRunOutcome outcome = default(ModelRunOutcome);
             string title = TextUtil.Truncate(_OriginalRequest?.OriginalUserPrompt, 20) ?? "Edit " + _OriginalRequest.PrimaryFile.FileName;
             using (var request = _Session.Host.ChatLog.BeginRequest(title, runInfo, _Messages.ToArray(), this, stateTracker, tools))
             {
                 try
                 {
-                    outcome = runner.Run(request);
+                    outcome = runner.Execute(request);
                     request.Complete(outcome);
                 }
                 catch (Exception ex)

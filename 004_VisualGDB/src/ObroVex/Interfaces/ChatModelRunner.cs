@@ -1,0 +1,10 @@
+namespace ObroVex.Interfaces
+{
+	/// <summary>
+	/// One run of a chat model over a prepared conversation.
+	/// </summary>
+	public interface ChatModelRunner
+	{
+		ModelRunOutcome Execute(IHttpRequestContext session);
+	}
+}
