@@ -8,8 +8,19 @@ using Microsoft.Win32;
 /// <summary>
 /// Where the program keeps its files, and the services that every part of it shares.
 /// </summary>
-public static class AppHost
+public static partial class AppHost
 {
+	/// <summary>
+	/// The host that runs actions in this process: set by the program's start (the command-line
+	/// runner, a GUI host, the IDE package) and replaced for the lifetime of nested hosts.
+	/// </summary>
+	public static ProjectWizardComponent ActionRunner { get; set; }
+
+	/// <summary>
+	/// The folder that the user chose last in a file or folder dialog of the program.
+	/// </summary>
+	public static string LastPath { get; set; }
+
 	/// <summary>
 	/// The folder of the program's own assemblies, ending with a separator.
 	/// </summary>

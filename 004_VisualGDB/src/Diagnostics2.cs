@@ -9,6 +9,19 @@ internal static class Diagnostics2
 {
 	public static readonly DiagnosticLog Log = new DiagnosticLog();
 
+	/// <summary>
+	/// Runs the action on the GUI thread of the application and waits for it; at once where there
+	/// is no application or the caller is on that thread.
+	/// </summary>
+	public static void InvokeOnDefaultGUIThread(Action action)
+	{
+		var dispatcher = System.Windows.Application.Current?.Dispatcher;
+		if (dispatcher == null || dispatcher.CheckAccess())
+			action();
+		else
+			dispatcher.Invoke(action);
+	}
+
 	public class DiagnosticLog
 	{
 		void Write(string kind, string text)

@@ -112,7 +112,7 @@ internal class CommandLineRunner
 			return;
 		}
 
-		AppHost.ActionRunner?.w_2?.Dispose();
+		AppHost.ActionRunner?.Connections?.Dispose();
 	}
 
 	static void RefactorScript(string[] args)

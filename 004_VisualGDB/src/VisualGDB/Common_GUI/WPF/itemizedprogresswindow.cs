@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Dravidor.GUI.Portable;
+using Dravidor.GUI.Portable.Legacy;
 using VisualGDB.Add_In.Tool_Windows.WPF;
 using Forms = System.Windows.Forms;
 using VisualGDB.Add_In;
@@ -40,7 +41,7 @@ namespace VisualGDB.Common_GUI.WPF
 		/// the action's result, or throws OperationCanceledException if aborted, or else the
 		/// intercepted exception.
 		/// </summary>
-		public static T RunAction<T>(ItemizedAction<T> action, string title, string caption, ExceptionHandlerDelegate exceptionHandler, int noFormTimeout, params string[] stages)
+		public static T RunAction<T>(ItemizedAction<T> action, string title, string caption, ErrorHandler exceptionHandler, int noFormTimeout, params string[] stages)
 		{
 			using (DockedProgressPresenterModel.DynamicItemizedProgressContext ctx = new DockedProgressPresenterModel.DynamicItemizedProgressContext(new PortableCrossThreadInvoker(), caption, stages))
 			{

@@ -1,0 +1,23 @@
+public static partial class AppHost
+{
+	public partial class ConsoleActionRunner
+	{
+		ConnectionPool _Connections;
+
+		/// <summary>
+		/// Made on first use, so a run that never connects anywhere opens no pool.
+		/// </summary>
+		public ConnectionPool Connections
+		{
+			get
+			{
+				lock (this)
+				{
+					if (_Connections == null)
+						_Connections = new ConnectionPool(SshSettingsStore.Default);
+					return _Connections;
+				}
+			}
+		}
+	}
+}

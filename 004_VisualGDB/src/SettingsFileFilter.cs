@@ -1,0 +1,8 @@
+/// <summary>
+/// The solution that the IDE has open, as an action runner hands it to the actions (its
+/// projects, output panes and status bar). The IDE package provides it; hosts outside the IDE
+/// have none.
+/// </summary>
+public interface SettingsFileFilter
+{
+}

@@ -1,0 +1,26 @@
+using System;
+
+/// <summary>
+/// Runs code on the thread that owns a user interface; the GUI invokers and the inline one for
+/// hosts without a GUI derive from it.
+/// </summary>
+public abstract class UiDispatcher
+{
+	/// <summary>
+	/// Whether dispatched code runs at once on the calling thread.
+	/// </summary>
+	public virtual bool IsSynchronous => false;
+
+	protected abstract void BeginInvoke(Action aWhat, DispatchPriority priority);
+	protected abstract object Invoke(Func<object> aWhat);
+
+	/// <summary>
+	/// Queues the action and returns without waiting for it.
+	/// </summary>
+	public void InvokeAsync(Action action, DispatchPriority priority = DispatchPriority.Normal) => BeginInvoke(action, priority);
+
+	/// <summary>
+	/// Runs the function on the GUI thread and waits for its result.
+	/// </summary>
+	public T InvokeSync<T>(Func<T> func) => (T)Invoke(() => func());
+}

@@ -1,0 +1,4 @@
+/// <summary>
+/// Receives one value (a logged line, a changed setting).
+/// </summary>
+public delegate void ValueHandler<T>(T value);

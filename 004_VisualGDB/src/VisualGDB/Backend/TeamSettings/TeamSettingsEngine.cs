@@ -1,0 +1,133 @@
+using System;
+using System.IO;
+using BSPEngine;
+
+namespace VisualGDB.Backend.TeamSettings
+{
+	/// <summary>
+	/// Keeps this computer in step with the settings that a team shares in a common folder. Where
+	/// the folder is and when it was last read (TeamSettingsState) is kept in the program's data
+	/// folder; Reload reads the shared file and applies it.
+	/// </summary>
+	public class TeamSettingsEngine : IDisposable
+	{
+		public enum EngineMode
+		{
+			/// <summary>
+			/// Started by the program itself (at start-up, from the command line): messages go to
+			/// the log only.
+			/// </summary>
+			Automatic,
+			/// <summary>
+			/// Started by the user from the team settings window.
+			/// </summary>
+			Interactive,
+		}
+
+		public const string SharedSettingsFileName = "TeamSettings.xml";
+
+		readonly bool _SaveConfig;
+		readonly ILineSink _Log;
+
+		public TeamSettingsState GlobalSettings { get; set; }
+
+		/// <summary>
+		/// The shared settings as last read from the team folder; null before the first Reload or
+		/// when the folder holds none.
+		/// </summary>
+		public VisualGDBTeamSettings TheSettingsObject { get; private set; }
+
+		public static string StateFile => Path.Combine(AppHost.DataDirectory, "TeamSettingsState.xml");
+
+		public bool IsEnabled => GlobalSettings != null && GlobalSettings.Enabled && !string.IsNullOrEmpty(GlobalSettings.Location);
+
+		/// <summary>
+		/// With saveConfig set, the state (also one changed through GlobalSettings) is written back
+		/// when the engine is disposed.
+		/// </summary>
+		public TeamSettingsEngine(bool saveConfig, ILineSink log)
+		{
+			_SaveConfig = saveConfig;
+			_Log = log;
+			try
+			{
+				if (File.Exists(StateFile))
+					GlobalSettings = XmlTools.LoadObject<TeamSettingsState>(StateFile);
+			}
+			catch (Exception ex)
+			{
+				Diagnostics2.Log.Error(ex, "cannot read " + StateFile);
+			}
+
+			if (GlobalSettings == null)
+				GlobalSettings = new TeamSettingsState();
+		}
+
+		/// <summary>
+		/// Reads the shared file and applies it: shared SSH connections that this computer does not
+		/// know yet are added to its hosts, and shared template folders replace the local ones. The
+		/// file is read again only when it changed since the last time, unless force is set.
+		/// </summary>
+		public void Reload(bool force, EngineMode mode)
+		{
+			if (!IsEnabled)
+				return;
+
+			string file = Path.Combine(GlobalSettings.Location, SharedSettingsFileName);
+			if (!File.Exists(file))
+			{
+				WriteLine("No shared settings found in " + GlobalSettings.Location);
+				TheSettingsObject = null;
+				return;
+			}
+
+			DateTime timestamp = File.GetLastWriteTimeUtc(file);
+			if (!force && TheSettingsObject != null && timestamp == GlobalSettings.Timestamp)
+				return;
+
+			TheSettingsObject = XmlTools.LoadObject<VisualGDBTeamSettings>(file);
+			GlobalSettings.Timestamp = timestamp;
+			GlobalSettings.StateTimestamp = DateTime.Now;
+
+			var store = SshSettingsStore.Default;
+			foreach (var conn in TheSettingsObject.SharedConnections ?? new System.Collections.Generic.List<VisualGDBTeamSettings.SharedSSHConnectionSettings>())
+			{
+				if (conn?.Settings == null || store.FindSSHSettingsForHost(conn.Settings.HostName, conn.Settings.UserName) != null)
+					continue;
+				WriteLine("Adding shared SSH connection " + conn.Settings.UserName + "@" + conn.Settings.HostName);
+				store.AddConnection(conn.Settings);
+			}
+
+			var shared = TheSettingsObject.SharedGlobalSettings;
+			var settings = AppHost.ActionRunner?.Settings;
+			if (shared != null && settings != null && (shared.ProjectTemplateDirectory != null || shared.CustomActionTemplateDirectory != null))
+			{
+				if (shared.ProjectTemplateDirectory != null)
+					settings.Common.Directories.ProjectTemplateDirectory = shared.ProjectTemplateDirectory;
+				if (shared.CustomActionTemplateDirectory != null)
+					settings.Common.Directories.CustomActionTemplateDirectory = shared.CustomActionTemplateDirectory;
+				settings.Save();
+			}
+
+			WriteLine("Team settings are up to date.");
+		}
+
+		void WriteLine(string text)
+		{
+			if (_Log != null)
+				_Log.WriteMessage(text);
+			else
+				Diagnostics2.Log.Info(text);
+		}
+
+		public void Dispose()
+		{
+			if (_SaveConfig)
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(StateFile));
+				XmlTools.SaveObject(GlobalSettings, StateFile);
+			}
+			_Log?.OnFinished();
+		}
+	}
+}

@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using VisualTTY;
+
+namespace VisualGDB.Backend.TeamSettings
+{
+	/// <summary>
+	/// The settings that a team shares through a common folder: SSH connections (with their
+	/// passwords, if shared), template folders and the packages every member should have.
+	/// </summary>
+	public class VisualGDBTeamSettings
+	{
+		public class SharedSSHConnectionSettings
+		{
+			public SSHConnectionSettings Settings;
+			public byte[] Password;
+		}
+
+		public class GlobalSettingsOverride
+		{
+			/// <summary>
+			/// A null folder leaves the member's own setting in force.
+			/// </summary>
+			public string ProjectTemplateDirectory;
+			public string CustomActionTemplateDirectory;
+		}
+
+		public List<SharedSSHConnectionSettings> SharedConnections = new List<SharedSSHConnectionSettings>();
+		public GlobalSettingsOverride SharedGlobalSettings = new GlobalSettingsOverride();
+		public List<SharedPackageID> SharedPackages = new List<SharedPackageID>();
+	}
+}
