@@ -34,7 +34,7 @@ internal class ApkInspector
 		{
 			throw new System.Exception("Failed to dump APK contents with AAPT: " + string.Join("\n", list.ToArray()));
 		}
-		string alternateGDBServerName = AppHost.ActionRunner.Themes.Android.Tweaking.AlternateGDBServerName;
+		string alternateGDBServerName = AppHost.ActionRunner.Settings.Android.Tweaking.AlternateGDBServerName;
 		foreach (string text in list)
 		{
 			if (text.StartsWith("lib/"))

@@ -110,7 +110,7 @@ internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
 				try
 				{
 					bool found = false;
-					ToolchainIndex ndk = new ToolchainIndex(AppHost.ActionRunner.Themes.Android.Tools.NDKPath);
+					ToolchainIndex ndk = new ToolchainIndex(AppHost.ActionRunner.Settings.Android.Tools.NDKPath);
 					foreach(string s in ndk.Toolchains)
 					{
 						string name = System.IO.Path.GetFileName(s);

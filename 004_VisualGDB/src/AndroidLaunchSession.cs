@@ -251,12 +251,12 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		AppHost.LogStatus("Launching Android project...");
 		// A pending attach forces startup debugging and a relaunch of an already running app. The
 		// relaunch decision is written into the settings object itself.
-		bool flag = AppHost.ActionRunner.Themes.Android.Debug.DebugAppStartup || (Context.PendingAttach != null);
+		bool flag = AppHost.ActionRunner.Settings.Android.Debug.DebugAppStartup || (Context.PendingAttach != null);
 		if (Context.PendingAttach != null)
 		{
 			settings.AlreadyRunningDecision = VisualGDBProjectHelpers.AlreadyRunningDecision.Relaunch;
 		}
-		bool flag2 = AppHost.ActionRunner.Themes.Android.Debug.DebugDeployedApp;
+		bool flag2 = AppHost.ActionRunner.Settings.Android.Debug.DebugDeployedApp;
 		string launchAMStartParameters = settings.LaunchAMStartParameters;
 		string startupActivity = settings.StartupActivity;
 		AndroidQuickDebugPreset androidQuickDebugPreset = settings.CustomDebugPreset as AndroidQuickDebugPreset;
@@ -313,7 +313,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		}
 		report.Result = result;
 		// Relative-paths-only is applied to project settings only, never to presets.
-		if (androidQuickDebugPreset == null && AppHost.ActionRunner.Themes.Android.Debug.DoNotQueryAllSourceFiles)
+		if (androidQuickDebugPreset == null && AppHost.ActionRunner.Settings.Android.Debug.DoNotQueryAllSourceFiles)
 		{
 			if (settings.AdditionalGDBSettings == null)
 			{
@@ -332,7 +332,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 				TerminateGDBServerOnExit = false
 			}
 		};
-		if (AppHost.ActionRunner.Themes.Android.Tweaking.ShowDWARF4Warning)
+		if (AppHost.ActionRunner.Settings.Android.Tweaking.ShowDWARF4Warning)
 		{
 			CheckDwarfCompatibility(target);
 		}
@@ -416,7 +416,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		try
 		{
 			string ndkGdb = QueryNdkGdb(abi);
-			ToolchainIndex toolchainIndex = new ToolchainIndex(AppHost.ActionRunner.Themes.Android.Tools.NDKPath);
+			ToolchainIndex toolchainIndex = new ToolchainIndex(AppHost.ActionRunner.Settings.Android.Tools.NDKPath);
 			AndroidQuickDebugPreset androidQuickDebugPreset = settings.CustomDebugPreset as AndroidQuickDebugPreset;
 			string toolchain = toolchainIndex.SelectToolchain(abi, (androidQuickDebugPreset != null && !string.IsNullOrEmpty(androidQuickDebugPreset.ToolchainWithGDB)) ? androidQuickDebugPreset.ToolchainWithGDB : settings.ToolchainWithGDB, ndkGdb);
 			if (toolchain == null)
@@ -440,14 +440,14 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		string binDirectory;
 		try
 		{
-			binDirectory = Path.Combine(AppHost.ActionRunner.Themes.Android.Tools.NDKPath, "prebuilt\\windows-x86_64\\bin");
+			binDirectory = Path.Combine(AppHost.ActionRunner.Settings.Android.Tools.NDKPath, "prebuilt\\windows-x86_64\\bin");
 			if (Directory.Exists(binDirectory))
 			{
 				// When both prebuilt directories exist, the second assignment replaces this one,
 				// so only prebuilt\windows\bin ends up on PATH.
 				action.Environment = ModifiedEnvirionment.FromSingleString("PATH=%PATH%;" + binDirectory);
 			}
-			binDirectory = Path.Combine(AppHost.ActionRunner.Themes.Android.Tools.NDKPath, "prebuilt\\windows\\bin");
+			binDirectory = Path.Combine(AppHost.ActionRunner.Settings.Android.Tools.NDKPath, "prebuilt\\windows\\bin");
 			if (Directory.Exists(binDirectory))
 			{
 				action.Environment = ModifiedEnvirionment.FromSingleString("PATH=%PATH%;" + binDirectory);
@@ -483,7 +483,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 			{
 				AppHost.LogStatus("    GDB reported by ndk-build: " + ndkGdb);
 			}
-			ToolchainIndex toolchainIndex = new ToolchainIndex(AppHost.ActionRunner.Themes.Android.Tools.NDKPath);
+			ToolchainIndex toolchainIndex = new ToolchainIndex(AppHost.ActionRunner.Settings.Android.Tools.NDKPath);
 			string toolchainName = ((preset != null && !string.IsNullOrEmpty(preset.ToolchainWithGDB)) ? preset.ToolchainWithGDB : settings.ToolchainWithGDB);
 			string toolchainDirectory = toolchainIndex.SelectToolchain(launchResult.Abi, toolchainName, ndkGdb);
 			// The gdb reported by ndk-build is used only when no toolchain directory was selected.
@@ -549,7 +549,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		string logPath = ProjectContext4.CreateSessionLogPath(true);
 		target.LogNotice(action.CommandLine);
 		RunOptions.RunFlags flags = RunOptions.RunFlags.Default;
-		if (AppHost.ActionRunner.Themes.Common.Debug.RunGDBInJobObjects)
+		if (AppHost.ActionRunner.Settings.Common.Debug.RunGDBInJobObjects)
 		{
 			flags |= RunOptions.RunFlags.UseJobObject;
 		}

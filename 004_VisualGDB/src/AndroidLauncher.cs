@@ -78,7 +78,7 @@ internal class AndroidLauncher
 
     public AndroidLauncher(object info, string projectDir)
     {
-        _ProjectDir = projectDir + "\\" + AppHost.ActionRunner.Themes.Android.Integration.VSAndroidDirectoryName;
+        _ProjectDir = projectDir + "\\" + AppHost.ActionRunner.Settings.Android.Integration.VSAndroidDirectoryName;
         _BinaryDir = Path.Combine(_ProjectDir, "bin");
         _AndroidSettings = new AndroidDebugSubsystemSettings();
         _ReadManifest(Path.Combine(_ProjectDir, "AndroidManifest.xml"));
@@ -101,7 +101,7 @@ internal class AndroidLauncher
         var aapt = SdkTools.AaptPath;
 
         if (!File.Exists(aapt))
-            throw new Exception("Cannot locate aapt.exe in " + AppHost.ActionRunner.Themes.Android.Tools.SDKPath + "!");
+            throw new Exception("Cannot locate aapt.exe in " + AppHost.ActionRunner.Settings.Android.Tools.SDKPath + "!");
 
         _APKInfo = new ApkInspector(preset.APKFile, aapt);
         _QuickDebugPreset = preset;
@@ -240,7 +240,7 @@ internal class AndroidLauncher
             return taskHandler(progress);
         };
 
-        return AppHost.ActionRunner.g_2<_ReturnType>(task, info, default(ErrorHandler), ArrayComparer.SelectToArray<LaunchStage, string>(stages, LaunchProgress.DescribeStage));
+        return AppHost.ActionRunner.RunItemized<_ReturnType>(task, info, default(ErrorHandler), ArrayComparer.SelectToArray<LaunchStage, string>(stages, LaunchProgress.DescribeStage));
     }
 
     /// <summary>
@@ -911,7 +911,7 @@ internal class AndroidLauncher
         // Polls the process list until a matching process appears or the configured startup
         // timeout runs out. Every process whose name contains the package name is recorded in
         // appPids, even if it is not the target.
-        while ((DateTime.Now - waitStart).TotalMilliseconds < AppHost.ActionRunner.Themes.Android.Tweaking.AppStartupTimeoutMsec)
+        while ((DateTime.Now - waitStart).TotalMilliseconds < AppHost.ActionRunner.Settings.Android.Tweaking.AppStartupTimeoutMsec)
         {
             foreach (var process in adb.GetProcesses())
             {
@@ -1114,7 +1114,7 @@ internal class AndroidLauncher
 
             gui.InvokeGUIAction(() =>
             {
-                AppHost.ActionRunner.g_2<int>(reporter =>
+                AppHost.ActionRunner.RunItemized<int>(reporter =>
                 {
                     reporter.Aborted += () => check.f();
                     reporter.ThrowIfCanceled = true;
@@ -1266,7 +1266,7 @@ internal class AndroidLauncher
         else
         {
             // Candidates are tried in order. With LLDB, only liblldbserver.so is accepted.
-            string[] candidateNames = new[] { "gdbserver", "libgdbserver.so", AppHost.ActionRunner.Themes.Android.Tweaking.AlternateGDBServerName };
+            string[] candidateNames = new[] { "gdbserver", "libgdbserver.so", AppHost.ActionRunner.Settings.Android.Tweaking.AlternateGDBServerName };
             if (useLldb)
                 candidateNames = new[] { "liblldbserver.so" };
             string abiDir = libraryDir + "\\" + abi;
@@ -1289,7 +1289,7 @@ internal class AndroidLauncher
                 // In this mode a missing local server is an error. The user may first copy one in,
                 // which cancels debugging so the project can be rebuilt. Any other outcome ends in
                 // the exception below.
-                if (AppHost.ActionRunner.Themes.Android.Debug.CheckLocalGDBServerOnDebugging)
+                if (AppHost.ActionRunner.Settings.Android.Debug.CheckLocalGDBServerOnDebugging)
                 {
                     if (Directory.Exists(abiDir))
                         _OfferGDBServerInstallation(abiDir, abi, useLldb);
@@ -1414,7 +1414,7 @@ internal class AndroidLauncher
             return _FindPrebuiltBinary(abi, lldbDir, "lldb-server");
         }
         // Example layout: <NDK>\prebuilt\<folder>\gdbserver\gdbserver.
-        return _FindPrebuiltBinary(abi, Path.Combine(AppHost.ActionRunner.Themes.Android.Tools.NDKPath, "prebuilt"), "gdbserver\\gdbserver");
+        return _FindPrebuiltBinary(abi, Path.Combine(AppHost.ActionRunner.Settings.Android.Tools.NDKPath, "prebuilt"), "gdbserver\\gdbserver");
     }
 
     /// <summary>
@@ -1947,7 +1947,7 @@ internal class AndroidLauncher
 
         bool winReadOnly = false;
 
-        string sdkPath = AppHost.ActionRunner.Themes.Android.Tools.SDKPath;
+        string sdkPath = AppHost.ActionRunner.Settings.Android.Tools.SDKPath;
         Guid g = Guid.NewGuid();
         // Probes write access with a unique file name. If the SDK folder is not writable, the tool
         // is started elevated through the "runas" verb, on Windows versions with major version 6
@@ -1973,7 +1973,7 @@ internal class AndroidLauncher
             }
         }
 
-        Environment.SetEnvironmentVariable("JAVA_HOME", AppHost.ActionRunner.Themes.Android.Tools.JDKPath);
+        Environment.SetEnvironmentVariable("JAVA_HOME", AppHost.ActionRunner.Settings.Android.Tools.JDKPath);
 
         ProcessStartInfo startInfo;
         if (File.Exists(sdkManager))

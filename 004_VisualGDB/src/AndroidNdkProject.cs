@@ -18,14 +18,14 @@ class AndroidNdkProject : CMakeProject
         : base(context, settings, null)
     {
         _AndroidSettings = androidSettings;
-        _NDKFolderFilter = new IgnoredSubfolderSet(AppHost.ActionRunner.GlobalSettings.CMake.IngoredCMakeSubfolders);
+        _NDKFolderFilter = new IgnoredSubfolderSet(AppHost.ActionRunner.Settings.CMake.IngoredCMakeSubfolders);
     }
 
     protected override DeviceInfo[] CreateConfigurations()
     {
         try
         {
-            var ndkLocation = AppHost.ActionRunner.GlobalSettings.Android.Tools.NDKPath;
+            var ndkLocation = AppHost.ActionRunner.Settings.Android.Tools.NDKPath;
             // The ABI list is read from the NDK's prebuilt STL folders: stlport first, then
             // llvm-libc++. Each subfolder name becomes one platform.
             var libDir      = Path.Combine(ndkLocation, @"sources\cxx-stl\stlport\libs");

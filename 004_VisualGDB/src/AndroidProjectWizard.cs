@@ -204,7 +204,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
                 string buildGradleFile = Path.Combine(Path.Combine(gradleProjectDirectory, selections.ProjectPage.AppSubdirectory), "build.gradle");
                 if (File.Exists(buildGradleFile) && File.ReadAllText(buildGradleFile).Contains("productFlavors"))
                 {
-                    List<string> taskLines = AppHost.ActionRunner.RunWithProgress<List<string>>(reporter =>
+                    List<string> taskLines = AppHost.ActionRunner.RunItemized<List<string>>(reporter =>
                     {
                         ToolProcess gradleProcess = new ToolProcess(Path.Combine(gradleProjectDirectory, "gradlew.bat"), "tasks", gradleProjectDirectory, null, (source, line) => reporter.AppendLogLine(line), false);
                         return gradleProcess.RunAndCollectOutput(true, false);
@@ -469,11 +469,11 @@ public class AndroidProjectWizard : ProjectWizardBase2
                     {
                         // The file is rewritten only when the path differs from the configured SDK
                         // path.
-                        if (StringComparer.InvariantCulture.Compare(System.IO.Path.GetFullPath(detectedPath), System.IO.Path.GetFullPath(AppHost.ActionRunner.GlobalSettings.Android.Tools.SDKPath)) != 0)
+                        if (StringComparer.InvariantCulture.Compare(System.IO.Path.GetFullPath(detectedPath), System.IO.Path.GetFullPath(AppHost.ActionRunner.Settings.Android.Tools.SDKPath)) != 0)
                         {
                             // The configured SDK path is written back with backslashes doubled
                             // again, to match the properties file format.
-                            lines[i] = @"sdk.dir=" + AppHost.ActionRunner.GlobalSettings.Android.Tools.SDKPath.Replace(@"\", @"\\");
+                            lines[i] = @"sdk.dir=" + AppHost.ActionRunner.Settings.Android.Tools.SDKPath.Replace(@"\", @"\\");
                             File.WriteAllLines(localPropsFile, lines);
                         }
                     }

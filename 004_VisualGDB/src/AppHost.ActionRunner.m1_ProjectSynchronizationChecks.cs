@@ -23,7 +23,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 	{
 		// The global switch turns the whole check off and reports it as skipped. The per-project
 		// switch below reports it as done, so the two cases stay distinguishable.
-		if (!AppHost.ActionRunner.m1.Common.ProjectLoadChecks.CheckImportedProjects)
+		if (!AppHost.ActionRunner.Settings.Common.ProjectLoadChecks.CheckImportedProjects)
 			return CheckOutcome.Skipped;
 
 		var bsp = context.NativeProjectAccessor?.TryGetSubsystem<BspContext>();

@@ -13,7 +13,7 @@ static class ArduinoPackageInstaller
 
         using (ExtractionPathWarning eeSet = new ExtractionPathWarning())
         {
-            return AppHost.ActionRunner.g_2<int>(new ItemizedAction<int>(rep => InstallEach(rep, packages, eeSet)), "Installing Arduino packages...", default(ErrorHandler), itemNames);
+            return AppHost.ActionRunner.RunItemized<int>(new ItemizedAction<int>(rep => InstallEach(rep, packages, eeSet)), "Installing Arduino packages...", default(ErrorHandler), itemNames);
         }
     }
 

@@ -109,7 +109,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
             ApplyBuildInfo(null, info);
             // The build info supplies the board-specific reset sequence sent when the terminal
             // opens.
-            AppHost.ActionRunner.CsvService.OpenTerminal(terminalSettings, ProjectSettings, info.RawTerminalResetSequence, ProjectContext?.Host);
+            AppHost.ActionRunner.ActiveSession.OpenTerminal(terminalSettings, ProjectSettings, info.RawTerminalResetSequence, ProjectContext?.Host);
         }
         catch (Exception ex)
         {
@@ -144,7 +144,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
                 case CommonDialogResult.No:
                     break;
                 case CommonDialogResult.Yes:
-                    AppHost.ActionRunner.CsvService.Builder.RunAfterBuild(UploadSketch);
+                    AppHost.ActionRunner.ActiveSession.Builder.RunAfterBuild(UploadSketch);
                     return;
                 case CommonDialogResult.Cancel:
                     return;
@@ -166,12 +166,12 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
             uploader.Prepare();
             // The terminal on the upload port is suspended during the upload, so the port is free
             // for the uploader and then restored.
-            using (AppHost.ActionRunner.CsvService?.SuspendTerminal(uploader.ComPort))
+            using (AppHost.ActionRunner.ActiveSession?.SuspendTerminal(uploader.ComPort))
             {
                 ProgramRunner.ExecuteAndCaptureOutput(uploader.BuildCommand(true), "Uploading sketch file...", "Failed to upload the compiled sketch", null);
             }
 
-            Dialogs2.ShowInfo("Arduino sketch has been successfully uploaded.", ref AppHost.ActionRunner.UserSettings.Embedded.Other.ConfirmMemoryProgramming);
+            Dialogs2.ShowInfo("Arduino sketch has been successfully uploaded.", ref AppHost.ActionRunner.Settings.Embedded.Other.ConfirmMemoryProgramming);
             if (ProjectSettings.DeviceTerminalSettings?.ShowAfterProgramming ?? false)
                 OpenDeviceTerminal();
         }
@@ -736,7 +736,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
 
         var uploader = ArduinoUploader.Create(ProjectContext, properties);
         uploader.Prepare();
-        using (AppHost.ActionRunner.CsvService?.SuspendTerminal(uploader.ComPort))
+        using (AppHost.ActionRunner.ActiveSession?.SuspendTerminal(uploader.ComPort))
         {
             CommandLineAction command = uploader.BuildCommand(true);
             // The image offset is passed as lower-case hex with a "0x" prefix, for example
@@ -746,7 +746,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
             ProgramRunner.InstallPackages(steps, "Updating SPIFFS partition", "Failed to build/program SPIFFS image", true, null, null);
         }
 
-        Dialogs2.ShowInfo("SPIFFS image has been successfully uploaded.", ref AppHost.ActionRunner.UserSettings.Embedded.Other.ConfirmMemoryProgramming);
+        Dialogs2.ShowInfo("SPIFFS image has been successfully uploaded.", ref AppHost.ActionRunner.Settings.Embedded.Other.ConfirmMemoryProgramming);
     }
 
     public class BoardConfigurationList : IStatusNotifier, ConfigurationSet

@@ -248,12 +248,12 @@ internal class ArduinoProjectHandler : ComponentModelBase
 
 			// A configuration added for several boards is reloaded only once.
 			foreach (string name in addedConfigurations.Select(c => c.Name).Distinct())
-				AppHost.ActionRunner.CsvService?.ConfigurationCache.Reload(name, null, false);
+				AppHost.ActionRunner.ActiveSession?.ConfigurationCache.Reload(name, null, false);
 
 			HashSet<string> removedNames = MeldeTia.Tools.DataExtensions.ToHashSet<string>(removedConfigurations.Select(c => c.Name), StringComparer.InvariantCultureIgnoreCase);
 			// Configurations are purged by name, ignoring case. CsvService may be null, and then
 			// nothing is reloaded or purged.
-			AppHost.ActionRunner.CsvService?.PurgeConfigurations(new Predicate<string>(removedNames.Contains));
+			AppHost.ActionRunner.ActiveSession?.PurgeConfigurations(new Predicate<string>(removedNames.Contains));
 		}
 	}
 

@@ -173,7 +173,7 @@ internal class PackageInstaller
                 }
             }
 
-            if (log.LineCount > 0 && !AppHost.ActionRunner.IsHeadless)
+            if (log.LineCount > 0 && AppHost.ActionRunner.IsInteractive)
                 AppHost.BeginInvoke(() => LogViewWindow.Run(log, "Found the following warnings while installing the package:"));
         }
         catch
@@ -209,7 +209,7 @@ internal class PackageInstaller
 
         if (warning != null)
         {
-            if (AppHost.ActionRunner.IsHeadless)
+            if (!AppHost.ActionRunner.IsInteractive)
                 throw new Exception(warning + ". Please try relocating it by setting HKEY_CURRENT_USER\\SOFTWARE\\Dravidor\\VisualGDB\\BSPEngine\\BaseDirectory to a different path.");
 
             string newPath = AppHost.Invoke(() => PromptForFolder(warning));
@@ -685,7 +685,7 @@ internal class PackageInstaller
         }
         else
         {
-            AppHost.ActionRunner.RunWithProgress<object>(installAction, "Installing Packages", new ErrorHandler((Exception ex, ref bool handled) => { }), actions.ToArray());
+            AppHost.ActionRunner.RunItemized<object>(installAction, "Installing Packages", new ErrorHandler((Exception ex, ref bool handled) => { }), actions.ToArray());
         }
 
         return installed;
@@ -755,7 +755,7 @@ internal class PackageInstaller
 
     public static void InstallPackageWithProgress(string packagePath, PackageKind kind)
     {
-        AppHost.ActionRunner.RunWithProgress<object>(new ItemizedAction<object>(reporter =>
+        AppHost.ActionRunner.RunItemized<object>(new ItemizedAction<object>(reporter =>
         {
             InstallPackageFromTemp(packagePath, kind, reporter);
             return null;
@@ -835,7 +835,7 @@ internal class PackageInstaller
                 }
             }
             else
-                AppHost.ActionRunner.RunWithProgress<object>(updateAction, "Updating Tools", default(ErrorHandler), actions.ToArray());
+                AppHost.ActionRunner.RunItemized<object>(updateAction, "Updating Tools", default(ErrorHandler), actions.ToArray());
         }
 
         if (productUpdate != null)
@@ -854,7 +854,7 @@ internal class PackageInstaller
                 else if (result == CommonDialogResult.Yes)
                 {
                     int threads = AppHost.ActionRunner.Settings.Common.Other.DownloadThreads;
-                    string downloadedFile = AppHost.ActionRunner.RunWithProgress<string>(
+                    string downloadedFile = AppHost.ActionRunner.RunItemized<string>(
                         new ItemizedAction<string>(reporter => DownloadFile(productUpdate.BuildURLList(), productUpdate.PackageSize, productUpdate.PackageHash, threads, reporter, null, null)),
                         "Downloading update..", default(ErrorHandler), new[] { "Downloading installer" });
                     string installer = Path.ChangeExtension(downloadedFile, ".msi");
@@ -1184,7 +1184,7 @@ internal class PackageInstaller
             if (downloadMissingPackage == CcacheOptions.LocateMode.ThrowIfMissing)
                 throw new Exception($"Could not locate {DisplayName}");
 
-            if (!AppHost.ActionRunner.IsHeadless && downloadMissingPackage != CcacheOptions.LocateMode.DownloadAutomatically)
+            if (AppHost.ActionRunner.IsInteractive && downloadMissingPackage != CcacheOptions.LocateMode.DownloadAutomatically)
             {
                 var dlg = new AdvancedMessageBox(AppHost.GUIService, $"VisualGDB could not locate {DisplayName} on this computer. Please select its location manually,\nor click 'Download' to download and install it under %LOCALAPPDATA% automatically.",
                     "VisualGDB",

@@ -196,7 +196,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 					case CommandId.CollapseAll:
 						// The returned object is disposed at once, so only the collapse itself is
 						// kept.
-						AppHost.ActionRunner.CsvService?.SetExpansionMode(NodeExpansionMode.Collapsed, true)?.Dispose();
+						AppHost.ActionRunner.ActiveSession?.SetExpansionMode(NodeExpansionMode.Collapsed, true)?.Dispose();
 						return;
 					case CommandId.StartDebugging:
 					case CommandId.StartWithoutDebugging:

@@ -144,7 +144,7 @@ internal class BspCMakeProject : CMakeProject
 			// UpdateConfigurations, so its platform list matches the saved configurations.
 			renames.Add(n.PlatformName);
 			UpdateConfigurations(cfg);
-			AppHost.ActionRunner.CsvService.j2_2.m(renames.ToArray(), null, removals.ToArray(), null);
+			AppHost.ActionRunner.ActiveSession.j2_2.m(renames.ToArray(), null, removals.ToArray(), null);
 
 			Dialogs2.j("Added the '" + n.PlatformName + "' platform. Use Visual Studio Configuration Manager to select it.");
 		}
@@ -569,7 +569,7 @@ internal class BspCMakeProject : CMakeProject
 		System.IO.File.Copy(a.DisplayName, targetFile, true);
 		using (u1 c = new u1())
 			ProjectView.AddSourceFolders(tg, new ComponentEntry[] { new FolderInfo(tg.b1, PathKind.a).c(a.SourcePath.b) }, c, null, in5.a);
-		AppHost.ActionRunner.CsvService.l3(targetFile, -1, -1, CsvOpenMode.c);
+		AppHost.ActionRunner.ActiveSession.l3(targetFile, -1, -1, CsvOpenMode.c);
 	}
 
 	public void ShowBspConversionDialog()

@@ -797,7 +797,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 				SaveProfileInformation();
 			else if (Profile is ArmToolchainSettings)
 			{
-				if (AppHost.ActionRunner.CsvService.FindProject(((ProjectContext4)configData).ProjectSettings.SavedFileName)?.GetProject() is BspCMakeProject proj)
+				if (AppHost.ActionRunner.ActiveSession.FindProject(((ProjectContext4)configData).ProjectSettings.SavedFileName)?.GetProject() is BspCMakeProject proj)
 				{
 					// Paths must be relative to the project root, so the "$(ProjectDir)" prefix
 					// and any leading separator are dropped.
@@ -811,7 +811,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 				if (importedProject != null)
 				{
 					importedProject.MCUDefinitionFile = mcuFileName;
-					var target = AppHost.ActionRunner.CsvService.FindProject(((ProjectContext4)configData).ProjectSettings.SavedFileName);
+					var target = AppHost.ActionRunner.ActiveSession.FindProject(((ProjectContext4)configData).ProjectSettings.SavedFileName);
 					if (target?.GetProject() is BspCMakeProject proj)
 					{
 						var settings = proj.SubsystemSettings.Project as EmbeddedProjectSubsystemSettings;
@@ -979,7 +979,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		if (profileFilePath == null)
 			return;
 
-		AppHost.ActionRunner.CsvService?.OnBeforeSavingProfile(profileFilePath);
+		AppHost.ActionRunner.ActiveSession?.OnBeforeSavingProfile(profileFilePath);
 		XmlTools.SaveObject(Profile, profileFilePath);
 	}
 

@@ -1190,15 +1190,15 @@ internal class BspManager : IDisposable
 
 	private class EspressifPathProvider : LocationSettings
 	{
-		public string BaseDirectory => AppHost.ActionRunner.m1.Common.Tools.EspressifToolsDirectory;
+		public string BaseDirectory => AppHost.ActionRunner.Settings.Common.Tools.EspressifToolsDirectory;
 
-		public string CheckoutRootDirectory => AppHost.ActionRunner.m1.Common.Tools.EspressifSDKDirectory;
+		public string CheckoutRootDirectory => AppHost.ActionRunner.Settings.Common.Tools.EspressifSDKDirectory;
 
 		public void UpdateDirectories(string toolsDirectory, string sdkRootDirectory)
 		{
-			AppHost.ActionRunner.m1.Common.Tools.EspressifToolsDirectory = toolsDirectory;
-			AppHost.ActionRunner.m1.Common.Tools.EspressifSDKDirectory = sdkRootDirectory;
-			AppHost.ActionRunner.m1.Save();
+			AppHost.ActionRunner.Settings.Common.Tools.EspressifToolsDirectory = toolsDirectory;
+			AppHost.ActionRunner.Settings.Common.Tools.EspressifSDKDirectory = sdkRootDirectory;
+			AppHost.ActionRunner.Settings.Save();
 		}
 	}
 

@@ -168,7 +168,7 @@ public class BuildLogManager
             "MemoryExplorer",
             "Go to Embedded Memory Explorer",
             PostBuildLinkIcon.Chip,
-            () => AppHost.ActionRunner.CsvService?.GoToToolWindow(ToolWindowType.MemoryExplorer),
+            () => AppHost.ActionRunner.ActiveSession?.GoToToolWindow(ToolWindowType.MemoryExplorer),
             PostBuildPlaceholders.MemoryExplorer);
     }
 

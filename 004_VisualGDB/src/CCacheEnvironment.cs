@@ -22,7 +22,7 @@ internal class CCacheEnvironment
     {
         // Debug output is enabled by either the caller's flag or the global setting; both paths
         // add the same record.
-        if ((flags & CCacheOptions.DebugMode) != 0 || AppHost.ActionRunner.Customization.CCache.EnableDebugMode)
+        if ((flags & CCacheOptions.DebugMode) != 0 || AppHost.ActionRunner.Settings.CCache.EnableDebugMode)
             environment.Add(new ModifiedEnvirionment.Record("CCACHE_DEBUG", "1"));
         
         if ((flags & CCacheOptions.SloppyTimeMacros) != 0)
@@ -31,28 +31,28 @@ internal class CCacheEnvironment
         if (!string.IsNullOrEmpty(toolchainRootDir))
             environment.Add(new ModifiedEnvirionment.Record("CCACHE_BASEDIR", toolchainRootDir));
         
-        string cacheDir = AppHost.ActionRunner.Customization.CCache.CacheLocation;
+        string cacheDir = AppHost.ActionRunner.Settings.CCache.CacheLocation;
 
         // The Mbed location replaces the general cache directory only when the flag is set and
         // that location is non-empty; otherwise the general one stays.
-        if ((flags & CCacheOptions.MbedCache) != 0 && !string.IsNullOrEmpty(AppHost.ActionRunner.Customization.CCache.MbedCacheLocation))
-            cacheDir = AppHost.ActionRunner.Customization.CCache.MbedCacheLocation;
+        if ((flags & CCacheOptions.MbedCache) != 0 && !string.IsNullOrEmpty(AppHost.ActionRunner.Settings.CCache.MbedCacheLocation))
+            cacheDir = AppHost.ActionRunner.Settings.CCache.MbedCacheLocation;
 
         if (!string.IsNullOrEmpty(cacheDir))
             environment.Add(new ModifiedEnvirionment.Record("CCACHE_DIR", cacheDir));
 
         // Zero passes this check, so a size of 0 is emitted as "0M"; only negative values skip the
         // limit.
-        if (AppHost.ActionRunner.Customization.CCache.CacheSize >= 0)
-            environment.Add(new ModifiedEnvirionment.Record("CCACHE_MAXSIZE", AppHost.ActionRunner.Customization.CCache.CacheSize.ToString() + "M"));
+        if (AppHost.ActionRunner.Settings.CCache.CacheSize >= 0)
+            environment.Add(new ModifiedEnvirionment.Record("CCACHE_MAXSIZE", AppHost.ActionRunner.Settings.CCache.CacheSize.ToString() + "M"));
 
-        if (AppHost.ActionRunner.Customization.CCache.EnableHardlinking)
+        if (AppHost.ActionRunner.Settings.CCache.EnableHardlinking)
             environment.Add(new ModifiedEnvirionment.Record("CCACHE_HARDLINK", "1"));
 
         // Entries are separated by ';' and each is parsed by Record.FromString; appended last, so
         // they follow the records added above.
-        if (!string.IsNullOrEmpty(AppHost.ActionRunner.Customization.CCache.ExtraCCacheEnvironment))
-            foreach(var item in AppHost.ActionRunner.Customization.CCache.ExtraCCacheEnvironment.Split(';'))
+        if (!string.IsNullOrEmpty(AppHost.ActionRunner.Settings.CCache.ExtraCCacheEnvironment))
+            foreach(var item in AppHost.ActionRunner.Settings.CCache.ExtraCCacheEnvironment.Split(';'))
                 environment.Add(ModifiedEnvirionment.Record.FromString(item));
 
         return PackageInstaller.AuxiliaryPackages.CCache.Locate(locateMode);
@@ -60,7 +60,7 @@ internal class CCacheEnvironment
 
     public static void PrintStatistics(PathSegments buildLog, DateTime CCacheStart, string dir)
     {
-        if (!AppHost.ActionRunner.Customization.CCache.EnableDebugMode)
+        if (!AppHost.ActionRunner.Settings.CCache.EnableDebugMode)
             return;
 
         const string id = "] Result: ";

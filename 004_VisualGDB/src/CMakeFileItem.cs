@@ -113,7 +113,7 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 						owner.project.l.f2_2_2(owner.c.Owner, true, owner.c.DisplayName);
 						return;
 					case CommandId.b2:
-						AppHost.ActionRunner.CsvService.q_2(owner.project.RemoteHost, new ShellInputArgs.c(PathUtil2.ParentDirectory(owner.c.DisplayName)), null);
+						AppHost.ActionRunner.ActiveSession.q_2(owner.project.RemoteHost, new ShellInputArgs.c(PathUtil2.ParentDirectory(owner.c.DisplayName)), null);
 						return;
 				}
 			}

@@ -140,7 +140,7 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
         {
             ShortName = filterName;
         }
-        else if (!string.IsNullOrEmpty(target.y?.name) && AppHost.ActionRunner.m1.CMake.DetectAmbiguousTargets)
+        else if (!string.IsNullOrEmpty(target.y?.name) && AppHost.ActionRunner.Settings.CMake.DetectAmbiguousTargets)
             ShortName = target.y.name;
         else
             ShortName = null;
@@ -912,7 +912,7 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
                         dbu.l.AddReferenceToCMakeDirectory(dbv);
                         break;
                     case CommandId.j:
-                        AppHost.ActionRunner.CsvService.q_2(dbu.RemoteHost, new ShellInputArgs.c(dbv.b1), null);
+                        AppHost.ActionRunner.ActiveSession.q_2(dbu.RemoteHost, new ShellInputArgs.c(dbv.b1), null);
                         break;
                     case CommandId.f2:
                         dbu.BuildTarget(dbv, VirtualProjectBuildType.Build, false, false, false);

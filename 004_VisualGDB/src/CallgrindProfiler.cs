@@ -177,8 +177,8 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
                                     Directory.CreateDirectory(Path.GetDirectoryName(_ProfilingReportPath));
                                     conversionProcess = CreateLanlaLix();
 
-                                    AppHost.Invoke(() => AppHost.ActionRunner.CsvService.SetStatus("Analyzing profiler output..."));
-                                    if (AppHost.ActionRunner.Configuration.Common.Profiling.KeepRawValgrindReports)
+                                    AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.SetStatus("Analyzing profiler output..."));
+                                    if (AppHost.ActionRunner.Settings.Common.Profiling.KeepRawValgrindReports)
                                         logCopyStream = File.Create(Path.ChangeExtension(_ProfilingReportPath, ".callgrind"));
                                 }
 
@@ -216,9 +216,9 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
                                 Directory.CreateDirectory(Path.GetDirectoryName(_ProfilingReportPath));
                                 conversionProcess = CreateLanlaLix();
 
-                                AppHost.Invoke(() => AppHost.ActionRunner.CsvService.SetStatus("Analyzing profiler output..."));
+                                AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.SetStatus("Analyzing profiler output..."));
 
-                                if (AppHost.ActionRunner.Configuration.Common.Profiling.KeepRawValgrindReports)
+                                if (AppHost.ActionRunner.Settings.Common.Profiling.KeepRawValgrindReports)
                                     logCopyStream = File.Create(Path.ChangeExtension(_ProfilingReportPath, ".callgrind"));
                             }
 
@@ -395,12 +395,12 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
 
     private void OnBeforeConvertingProfilingResults()
     {
-        AppHost.ActionRunner.CsvService.SetStatus("Building " + _ProfilingReportPath + "...");
+        AppHost.ActionRunner.ActiveSession.SetStatus("Building " + _ProfilingReportPath + "...");
     }
 
     private void OnProfilingReportReady()
     {
-        AppHost.ActionRunner.CsvService.SetStatus("Profiling report created.");
+        AppHost.ActionRunner.ActiveSession.SetStatus("Profiling report created.");
         AppHost.ActionRunner?.ReportViewer?.OpenReport(new ProjectReportFileInfo(ProjectReportType.Profiling, _ProfilingReportPath, OriginalOptions.SessionName), true);
     }
 

@@ -1,6 +1,6 @@
 using System.Windows.Media;
-using Profiling = AppHost.ActionRunner.m1.Common.Profiling;
-using Tracing = AppHost.ActionRunner.m1.Tracing;
+using Profiling = AppHost.ActionRunner.Settings.Common.Profiling;
+using Tracing = AppHost.ActionRunner.Settings.Tracing;
 
 /// <summary>
 /// Every colour is built from a fresh value on each access, so opacity settings read from Profiling

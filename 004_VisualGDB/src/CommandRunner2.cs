@@ -55,7 +55,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
     public string ConnectionKey
     {
-        get { return AppHost.ActionRunner.w_2.GetConnectionKey(HostSettings); }
+        get { return AppHost.ActionRunner.Connections.GetConnectionKey(HostSettings); }
     }
 
     public bool UploadFiles(string targetDir, IEnumerable<FileMapping> files, IEnumerable<MemoryUploadedFile> contents, OutputLineHandler onLine = null, BoundsChangedHandler onProgress = null, TransferErrorHandler onError = null)
@@ -74,7 +74,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         if (host != null && !host.TestConnection())
         {
             runner.Dispose();
-            runner = AppHost.ActionRunner.w_2.Connect(runner.HostSettings, ConnectionMode.Generic, null);
+            runner = AppHost.ActionRunner.Connections.Connect(runner.HostSettings, ConnectionMode.Generic, null);
         }
     }
 
@@ -680,7 +680,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         {
             StreamWriter log = null;
             var filter = new TransferFilter(sshHost, errorHandler);
-            bool logTransfers = AppHost.ActionRunner.Themes.Common.SSH.LogDravidorSyncTransfers;
+            bool logTransfers = AppHost.ActionRunner.Settings.Common.SSH.LogDravidorSyncTransfers;
             if (logTransfers)
             {
                 Directory.CreateDirectory(request.Name);
@@ -696,7 +696,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
                     request.Policy |= SyncPolicy.a;
                 request.Context = new SyncContext() { b = settings.DisableTarTimestamps, a = settings.TimestampDelta };
                 SshConnectionInfo connection = sshHost.Connection;
-                FileTransfer transfer = AppHost.ActionRunner.w_2.i2;
+                FileTransfer transfer = AppHost.ActionRunner.Connections.i2;
                 transfer.y.b = logTransfers;
                 return transfer.b(connection, request, reporter, session, filter, log);
             }
@@ -734,7 +734,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
     public zs ListRemoteDirectory(string path, pv reporter = null, SyncPolicy policy = SyncPolicy.h, FileEntry3[] entries = null)
     {
-        FileTransfer transfer = AppHost.ActionRunner.w_2.i2;
+        FileTransfer transfer = AppHost.ActionRunner.Connections.i2;
         if (target is LocalFileSystem)
             return transfer.l(null, path, reporter, policy, entries);
 
@@ -770,7 +770,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
         List<string> warnings = new List<string>();
 
-        SyncTotals totals = AppHost.ActionRunner.g_2<SyncTotals>(new ItemizedAction<SyncTotals>(reporter =>
+        SyncTotals totals = AppHost.ActionRunner.RunItemized<SyncTotals>(new ItemizedAction<SyncTotals>(reporter =>
         {
             SyncTotals result = default(SyncTotals);
             for (int i = 0; i < requests.Length; i++)
@@ -1210,7 +1210,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
     public class FileModeProvider : ry1
     {
-        private qk5.d executableExtensions = new qk5.d(AppHost.ActionRunner.Themes.Common.SSH.ExecutableExtensions?.Split(new char[] { ';' }));
+        private qk5.d executableExtensions = new qk5.d(AppHost.ActionRunner.Settings.Common.SSH.ExecutableExtensions?.Split(new char[] { ';' }));
 
         public int a(PathUtilities path)
         {

@@ -268,7 +268,7 @@ internal abstract class CommandRunnerBase : ShellCommandBuilder, ConnectionTarge
 	public static CommandRunnerBase CreateForDistro(ExecutionContext distro)
 	{
 		// A global setting chooses which session implementation is used.
-		if (AppHost.ActionRunner.Themes.Common.Tools.UseOptimizedWSLInterface)
+		if (AppHost.ActionRunner.Settings.Common.Tools.UseOptimizedWSLInterface)
 		{
 			return new ShellCommandProvider(distro);
 		}
@@ -278,7 +278,7 @@ internal abstract class CommandRunnerBase : ShellCommandBuilder, ConnectionTarge
 
 	public static CommandSessionBase CreateProcess(ExecutionContext distro, string command, string arguments, VisualGDBExtensibility.CommandFlags flags, CommandSessionTarget target)
 	{
-		if (AppHost.ActionRunner.Themes.Common.Tools.UseOptimizedWSLInterface)
+		if (AppHost.ActionRunner.Settings.Common.Tools.UseOptimizedWSLInterface)
 		{
 			return new ShellCommandProvider.ShellCommandSession(distro, new ZalmeZa.Commands.CommandLineAction
 			{

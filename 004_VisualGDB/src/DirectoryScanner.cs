@@ -184,12 +184,12 @@ class DirectoryScanner : INotifyPropertyChanged
 		SkipCMakeFiles = skipCMakeFiles;
 		Worker = new Thread(ThreadProc);
 
-		foreach (var e in AppHost.ActionRunner.Themes.Common.Files.SourceExtensionsToImport.Split(';'))
+		foreach (var e in AppHost.ActionRunner.Settings.Common.Files.SourceExtensionsToImport.Split(';'))
 			_Extensions[e] = true;
 
 		// Header extensions are stored after source ones, so an extension in both lists counts as
 		// a header.
-		foreach (var e in AppHost.ActionRunner.Themes.Common.Files.HeaderExtensionsToImport.Split(';'))
+		foreach (var e in AppHost.ActionRunner.Settings.Common.Files.HeaderExtensionsToImport.Split(';'))
 			_Extensions[e] = false;
 
 		if (overrideFilterTypes != null)

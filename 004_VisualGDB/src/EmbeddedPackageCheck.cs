@@ -12,7 +12,7 @@ using Dravidor.GUI.Portable.Dialogs;
 
 internal class EmbeddedPackageCheck : IResolver2 {
 	public CheckOutcome Resolve(IDataSourceContext context) {
-		if (!AppHost.ActionRunner.m1.Common.ProjectLoadChecks.CheckEmbeddedPackages)
+		if (!AppHost.ActionRunner.Settings.Common.ProjectLoadChecks.CheckEmbeddedPackages)
 			return CheckOutcome.Skipped;
 
 		var p = context.c_4;

@@ -80,8 +80,8 @@ internal class EmbeddedTraceClient : ObservableBase, IDisposable, IEmbeddedCodeC
     }
     public static System.Windows.Media.Color GetFadeColor(System.DateTime lastHit, double period)
     {
-        int minOpacity = AppHost.ActionRunner.Themes.Common.Profiling.LiveCodeCoverageMinOpacity;
-        int maxOpacity = AppHost.ActionRunner.Themes.Common.Profiling.LiveCodeCoverageMaxOpacity;
+        int minOpacity = AppHost.ActionRunner.Settings.Common.Profiling.LiveCodeCoverageMinOpacity;
+        int maxOpacity = AppHost.ActionRunner.Settings.Common.Profiling.LiveCodeCoverageMaxOpacity;
         if (lastHit == System.DateTime.MinValue)
         {
             return ColorPalette.RedWithAlpha(minOpacity);
@@ -332,7 +332,7 @@ internal class EmbeddedTraceClient : ObservableBase, IDisposable, IEmbeddedCodeC
                     Diagnostics2.Log.Error(e, "failed to update instruction trace statistics");
                 }
             }
-            while (!this.stopEvent.WaitOne(AppHost.ActionRunner.Themes.Embedded.Profiler.TracePollPeriod));
+            while (!this.stopEvent.WaitOne(AppHost.ActionRunner.Settings.Embedded.Profiler.TracePollPeriod));
         }
         finally
         {

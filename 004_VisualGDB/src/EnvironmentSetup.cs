@@ -29,7 +29,7 @@ internal class DebugSettingsUpdater<SettingsType> : ExtremeOperationPrivateMetad
         if (projectSettings?.IsExternal ?? false)
         {
             var project = ((ProjectContext4)_info).ProjectSettings;
-            var externalProject = AppHost.ActionRunner.CsvService.FindSolutionElementByFilePath(project.SavedFileName) as CMakeConfiguration2;
+            var externalProject = AppHost.ActionRunner.ActiveSession.FindSolutionElementByFilePath(project.SavedFileName) as CMakeConfiguration2;
             if (externalProject == null)
                 throw new Exception("Failed to locate the project object for " + project.SavedFileName);
 

@@ -672,7 +672,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		// on the same build tree as the IDE.
 		EspIdfToolchain toolchain = idfProj.m(dby, _settings.IDFCheckout, "sdkconfig", dby.g3.a_2_2_2_2_2(cmakeSettings.a.BinaryDirectory), false, "");
 
-		var terminal = AppHost.ActionRunner.CsvService.x2(global::m3.b) as Model ??
+		var terminal = AppHost.ActionRunner.ActiveSession.x2(global::m3.b) as Model ??
 					   throw new Exception("Failed to open smart terminal");
 
 		if (arguments != null)

@@ -16,7 +16,7 @@ class EspIdfCheckoutCheck : IResolver2
 {
 	public CheckOutcome Resolve(IDataSourceContext loadSettings)
 	{
-		if(!AppHost.ActionRunner.IDE.Common.ProjectLoadChecks.CheckESPIDFCheckouts)
+		if(!AppHost.ActionRunner.Settings.Common.ProjectLoadChecks.CheckESPIDFCheckouts)
 			return CheckOutcome.Skipped;
 
 		PathSegments project = loadSettings.Project;

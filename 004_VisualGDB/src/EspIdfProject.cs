@@ -1012,7 +1012,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
                 case CommonDialogResult.Cancel:
                     return;
                 case CommonDialogResult.Yes:
-                    AppHost.ActionRunner.CsvService.j2_2.l(new Action(this.ProgramFlash));
+                    AppHost.ActionRunner.ActiveSession.j2_2.l(new Action(this.ProgramFlash));
                     return;
             }
         }
@@ -1026,7 +1026,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
         {
             // The scope from i1_2 is held for the whole flash run and disposed even when the run
             // throws.
-            using (AppHost.ActionRunner.CsvService?.i1_2(null))
+            using (AppHost.ActionRunner.ActiveSession?.i1_2(null))
             {
                 var provider = ProjectContext?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
                 var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));

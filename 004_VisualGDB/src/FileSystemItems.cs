@@ -197,7 +197,7 @@ internal class CMakeGroupNode : TreeNodeBase2
         public override bool RunAction()
         {
             // The scope is opened and closed at once, so only its side effects run.
-            using (AppHost.ActionRunner.CsvService.k1_2(NodeExpansionMode.Collapsed, true))
+            using (AppHost.ActionRunner.ActiveSession.k1_2(NodeExpansionMode.Collapsed, true))
             {
             }
             return true;
@@ -246,7 +246,7 @@ internal class CMakeGroupNode : TreeNodeBase2
                     case CommandId.p:
                         // Null-conditional calls allow the service, or the scope it returns, to be
                         // absent.
-                        AppHost.ActionRunner.CsvService?.k1_2(NodeExpansionMode.Collapsed, true)?.Dispose();
+                        AppHost.ActionRunner.ActiveSession?.k1_2(NodeExpansionMode.Collapsed, true)?.Dispose();
                         return;
                 }
             }

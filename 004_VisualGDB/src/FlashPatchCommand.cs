@@ -47,10 +47,10 @@ public class FlashPatchCommand
 
 		uint maxBufferSize;
 		if (isAsyncPatcher)
-			maxBufferSize = (uint)AppHost.ActionRunner.Themes.Embedded.FLASHPatcher.AsyncBufferSize;
+			maxBufferSize = (uint)AppHost.ActionRunner.Settings.Embedded.FLASHPatcher.AsyncBufferSize;
 		else
 		{
-			maxBufferSize = (uint)AppHost.ActionRunner.Themes.Embedded.FLASHPatcher.SyncBufferSize;
+			maxBufferSize = (uint)AppHost.ActionRunner.Settings.Embedded.FLASHPatcher.SyncBufferSize;
 			// With no pages, Min throws InvalidOperationException.
 			uint minEraseInterval = _CachedPages.Min(p => p.Page.Size);
 			

@@ -221,7 +221,7 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
                             Directory.CreateDirectory(Path.GetDirectoryName(name));
                             File.WriteAllText(name, contents);
                             RefreshAfterAdd(NewItemKind.File, Path.GetFileName(name));
-                            AppHost.ActionRunner.CsvService.OpenDocument(name, -1, -1, CsvOpenMode.Default);
+                            AppHost.ActionRunner.ActiveSession.OpenDocument(name, -1, -1, CsvOpenMode.Default);
                         }
                         break;
                 }

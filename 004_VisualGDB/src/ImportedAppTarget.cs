@@ -43,7 +43,7 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 		{
 			var group = (CommandGroup)id;
 			if (group == CommandGroup.RunApplication || group == CommandGroup.DebugApplication)
-				return AppHost.ActionRunner.CsvService?.RuntimeLocked != true;
+				return AppHost.ActionRunner.ActiveSession?.RuntimeLocked != true;
 		}
 
 		return base.GetCheckState(id);

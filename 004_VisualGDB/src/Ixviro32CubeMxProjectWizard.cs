@@ -44,7 +44,7 @@ public class Ixviro32CubeMxProjectWizard : ProjectWizardBase
         // The whole script is built in memory and written once, replacing any existing
         // CMakeLists.txt.
         var writer = new System.IO.StringWriter();
-        writer.WriteLine($"cmake_minimum_required(VERSION {AppHost.ActionRunner.ToolSettings.CMake.MinimumVersion})");
+        writer.WriteLine($"cmake_minimum_required(VERSION {AppHost.ActionRunner.Settings.CMake.MinimumVersion})");
         writer.WriteLine();
         writer.WriteLine($"project({safeName} LANGUAGES C CXX ASM)");
         writer.WriteLine();

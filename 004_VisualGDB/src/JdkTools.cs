@@ -6,7 +6,7 @@ public class JdkTools
     /// All JDK paths are built from the configured JDK root on each read without checking the file
     /// exists.
     /// </summary>
-    public static string JavaPath => GetJavaPath(AppHost.ActionRunner.m1.Android.Tools.JDKPath);
+    public static string JavaPath => GetJavaPath(AppHost.ActionRunner.Settings.Android.Tools.JDKPath);
     public static string GetJavaPath(string jdkRoot)
     {
         try
@@ -20,7 +20,7 @@ public class JdkTools
         }
     }
 
-    public static string ToolsJarPath => GetToolsJarPath(AppHost.ActionRunner.m1.Android.Tools.JDKPath);
+    public static string ToolsJarPath => GetToolsJarPath(AppHost.ActionRunner.Settings.Android.Tools.JDKPath);
     public static string GetToolsJarPath(string jdkRoot)
     {
         try
@@ -34,7 +34,7 @@ public class JdkTools
         }
     }
 
-    public static string JarsignerPath => GetJarsignerPath(AppHost.ActionRunner.m1.Android.Tools.JDKPath);
+    public static string JarsignerPath => GetJarsignerPath(AppHost.ActionRunner.Settings.Android.Tools.JDKPath);
     public static string GetJarsignerPath(string jdkRoot)
     {
         try
@@ -47,7 +47,7 @@ public class JdkTools
         }
     }
 
-    public static string KeytoolPath => GetKeytoolPath(AppHost.ActionRunner.m1.Android.Tools.JDKPath);
+    public static string KeytoolPath => GetKeytoolPath(AppHost.ActionRunner.Settings.Android.Tools.JDKPath);
     public static string GetKeytoolPath(string jdkRoot)
     {
         try

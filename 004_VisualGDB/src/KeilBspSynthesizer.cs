@@ -262,7 +262,7 @@ class KeilBspSynthesizer
 		// "C:\Keil\pack".
 		yield return Path.GetFullPath(Path.Combine(preferredKeilDirectory, @"..\pack"));
 		yield return Path.Combine(AppHost.DataDirectory, "Arm\\Packs");
-		foreach (var extraDirectory in (AppHost.ActionRunner.Themes.Embedded.Keil.ExtraPackDirectories ?? "").Split(';'))
+		foreach (var extraDirectory in (AppHost.ActionRunner.Settings.Embedded.Keil.ExtraPackDirectories ?? "").Split(';'))
 		{
 			bool exists;
 			try

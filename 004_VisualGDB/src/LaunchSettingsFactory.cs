@@ -100,7 +100,7 @@ static class LaunchSettingsFactory
         {
             // Other project files expect the Android project in a subdirectory under the project
             // directory.
-            ret.Project = new AndroidProjectSubsystemSettings { AndroidProjectPath = "$(ProjectDir)\\" + AppHost.ActionRunner.Instance.Android.Integration.VSAndroidDirectoryName };
+            ret.Project = new AndroidProjectSubsystemSettings { AndroidProjectPath = "$(ProjectDir)\\" + AppHost.ActionRunner.Settings.Android.Integration.VSAndroidDirectoryName };
             ret.Build = new VSAndroidBuildSubsystemSettings { IsDebugConfiguration = true };
         }
         ret.Debug = new VisualGDB.Android.AndroidDebugSubsystemSettings();

@@ -20,18 +20,18 @@ class LiveVariablesViewer : ThemableGraphViewer
 		public bool IsChecked {
 			// The ID list is stored as one ';'-separated setting. Padding both sides with ';'
 			// stops one ID from matching inside another.
-			get { return (";" + AppHost.ActionRunner.m1.Embedded.LiveVariables.RangeFunctions + ";").Contains(";" + ID + ";"); }
+			get { return (";" + AppHost.ActionRunner.Settings.Embedded.LiveVariables.RangeFunctions + ";").Contains(";" + ID + ";"); }
 			set {
 				// This skips the write when nothing changes, so a repeated set can neither append
 				// a duplicate ID nor raise an extra change notification.
 				if (IsChecked == value)
 					return;
-				var ids = AppHost.ActionRunner.m1.Embedded.LiveVariables.RangeFunctions.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+				var ids = AppHost.ActionRunner.Settings.Embedded.LiveVariables.RangeFunctions.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 				if (value)
 					ids = ids.AppendSlow(ID);
 				else
 					ids = ids.Except(new[] { ID }).ToArray();
-				AppHost.ActionRunner.m1.Embedded.LiveVariables.RangeFunctions = String.Join(";", ids);
+				AppHost.ActionRunner.Settings.Embedded.LiveVariables.RangeFunctions = String.Join(";", ids);
 				OnPropertyChanged("IsChecked");
 			}
 		}
@@ -114,7 +114,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 		{
 			try
 			{
-				string kw = AppHost.ActionRunner.m1.Embedded.LiveVariables.ValueScalingAnchors;
+				string kw = AppHost.ActionRunner.Settings.Embedded.LiveVariables.ValueScalingAnchors;
 				if (String.IsNullOrEmpty(kw))
 					return;
 

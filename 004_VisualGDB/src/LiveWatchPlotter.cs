@@ -35,7 +35,7 @@ class LiveWatchPlotter:ObservableBase, IPlottingController,ChartHost
     this.controller = controller;
     viewer = new LiveVariablesViewer (this);
     viewer.AdditionalPadding = new System.Windows.Forms.Padding ();
-    viewer.c = AppHost.ActionRunner.m1.Embedded.LiveVariables.ShowLegend;
+    viewer.c = AppHost.ActionRunner.Settings.Embedded.LiveVariables.ShowLegend;
 
     Viewer.FormatXValue += FormatTimeLabel;
     Viewer.FormatYValue += FormatValueLabel;
@@ -65,7 +65,7 @@ class LiveWatchPlotter:ObservableBase, IPlottingController,ChartHost
     Viewer.l ();
     viewer.ResetLiveState ();
     colorPool.k ();
-    colorPool.g = VisualGDBSettings.ParseColorList (AppHost.ActionRunner.m1.Embedded.LiveVariables.DefaultColors).ToList ();
+    colorPool.g = VisualGDBSettings.ParseColorList (AppHost.ActionRunner.Settings.Embedded.LiveVariables.DefaultColors).ToList ();
     graphs.Clear ();
     startTime = DateTime.Now;
     totalPausedTime = TimeSpan.Zero;
@@ -299,8 +299,8 @@ class LiveWatchPlotter:ObservableBase, IPlottingController,ChartHost
     set {
       // The setting is saved right away, so the legend state also applies to plotters created
       // later through the constructor.
-      Viewer.c = AppHost.ActionRunner.m1.Embedded.LiveVariables.ShowLegend = value;
-      AppHost.ActionRunner.m1.Save ();
+      Viewer.c = AppHost.ActionRunner.Settings.Embedded.LiveVariables.ShowLegend = value;
+      AppHost.ActionRunner.Settings.Save ();
       OnPropertyChanged (nameof (ShowLegend));
     }
   }

@@ -131,7 +131,7 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 						Project.StartRefresh(CMakeProject.RefreshMode.Clean, null);
 						return;
 					case CommandId.CollapseAll:
-						AppHost.ActionRunner.CsvService?.SetAllNodesExpansion(NodeExpansionMode.Collapsed, true)?.Dispose();
+						AppHost.ActionRunner.ActiveSession?.SetAllNodesExpansion(NodeExpansionMode.Collapsed, true)?.Dispose();
 						return;
 					case CommandId.AddResourceDirectory:
 						Project.EditManager.AddResourceDirectory(m_Target.m_AppComponent.Target);

@@ -66,7 +66,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			if (Directory.Exists(projectDir))
 			{
 				string buildSubdir = null;
-				string codeDBFolder = AppHost.ActionRunner.CsvService?.GetLanguageService()?.InnerService?.Settings.Indexing.Other.CodeDBFolderName;
+				string codeDBFolder = AppHost.ActionRunner.ActiveSession?.GetLanguageService()?.InnerService?.Settings.Indexing.Other.CodeDBFolderName;
 				// Only a build folder inside the project folder is excluded. Its first path
 				// segment under the project folder is the directory that gets skipped.
 				if (ProjectContext.BuildDir.StartsWith(projectDir + "\\", StringComparison.InvariantCultureIgnoreCase))

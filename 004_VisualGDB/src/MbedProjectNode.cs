@@ -130,12 +130,12 @@ partial class MbedProjectNode : ComponentModelBase
 
 				// Two added platforms can share a library, so duplicate URLs are added only once.
 				foreach (var url in libsToReference.Select(l => l.Value).Distinct())
-					AppHost.ActionRunner.CsvService?.Libraries.Add(url, null, false);
+					AppHost.ActionRunner.ActiveSession?.Libraries.Add(url, null, false);
 
 				// Library names are compared without regard to case when deciding which ones to
 				// remove.
 				var namesToRemove = libsToDereference.Select(l => l.Value).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
-				AppHost.ActionRunner.CsvService?.RemoveLibraries(name => namesToRemove.Contains(name));
+				AppHost.ActionRunner.ActiveSession?.RemoveLibraries(name => namesToRemove.Contains(name));
 			}
 		}
 		catch (Exception ex)
@@ -425,7 +425,7 @@ partial class MbedProjectNode : ComponentModelBase
 			m_Project = project;
 			m_Name = name;
 			m_Callback = callback;
-			m_Logger = AppHost.ActionRunner.CsvService?.CreateLogger(NodeExpansionMode.Collapsed, true);
+			m_Logger = AppHost.ActionRunner.ActiveSession?.CreateLogger(NodeExpansionMode.Collapsed, true);
 		}
 
 		public void LineReceived(CommandChannel session, SwitchState stream, string line)

@@ -209,7 +209,7 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 		var cfgsAdded = new List<ConfigurationIdentifier>();
 		platformConfigurations.AddPlatform(result.SelectedTargetName, cfgsAdded);
 		foreach (var c in cfgsAdded.Select(c => c.c).Distinct())
-			AppHost.ActionRunner.CsvService?.j2_2.a_2(c, null, false);
+			AppHost.ActionRunner.ActiveSession?.j2_2.a_2(c, null, false);
 
 		Dialogs2.j($"Successfully created the '{result.SelectedTargetName}' platform. You can switch to it via Visual Studio Configuration Manager.");
 	}

@@ -523,7 +523,7 @@ internal class NatvisExpressionResolver
                 // '(' or '*' at the start may be left alone when the debug setting treats
                 // bracketed expressions as casts.
                 bool patchBareIdentifiers = !isPrevTokenDot && tok.Type == Lexer2.TokenType.Identifier && !isPrevTokenIdentifier && str.Length > 0 && str.Length > 0 && !char.IsDigit(str[0]) && isInsideStaticCast < 0 &&
-                                                        (!isInsideParentheses || !isWaitingToken || !AppHost.ActionRunner.m1.Common.Debug.TreatBracketedNatvisExpressionsAsCast);
+                                                        (!isInsideParentheses || !isWaitingToken || !AppHost.ActionRunner.Settings.Common.Debug.TreatBracketedNatvisExpressionsAsCast);
 
                 if (str != "(" && str != "*")
                     isWaitingToken = false;

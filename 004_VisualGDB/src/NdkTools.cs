@@ -5,7 +5,7 @@ public class NdkTools
     /// <summary>
     /// Resolves against the configured NDK folder each time it is read.
     /// </summary>
-    public static string NdkBuildPath => GetNdkBuildPath(AppHost.ActionRunner.m1.Android.Tools.NDKPath);
+    public static string NdkBuildPath => GetNdkBuildPath(AppHost.ActionRunner.Settings.Android.Tools.NDKPath);
 
     public static string GetNdkBuildPath(string ndkPath)
     {
@@ -20,7 +20,7 @@ public class NdkTools
         }
     }
 
-    public static string SamplesPath => GetSamplesPath(AppHost.ActionRunner.m1.Android.Tools.NDKPath);
+    public static string SamplesPath => GetSamplesPath(AppHost.ActionRunner.Settings.Android.Tools.NDKPath);
     public static string GetSamplesPath(string ndkPath)
     {
         try

@@ -30,7 +30,7 @@ static partial class NrfConnectSdk
         if (version == null)
             return default(SdkLocation);
 
-        var nrfconnectRootDir = AppHost.ActionRunner.m1.Embedded.Other.NRFConnectCheckoutDirectory;
+        var nrfconnectRootDir = AppHost.ActionRunner.Settings.Embedded.Other.NRFConnectCheckoutDirectory;
         if (string.IsNullOrEmpty(nrfconnectRootDir))
             return default(SdkLocation);
 
@@ -96,7 +96,7 @@ static partial class NrfConnectSdk
         else
         {
             String rootDir;
-            if (String.IsNullOrEmpty(AppHost.ActionRunner.m1.Embedded.Other.NRFConnectCheckoutDirectory))
+            if (String.IsNullOrEmpty(AppHost.ActionRunner.Settings.Embedded.Other.NRFConnectCheckoutDirectory))
             {
                 if (mode == InstallMode.Default)
                     return default(SdkLocation);
@@ -112,8 +112,8 @@ static partial class NrfConnectSdk
 
                 // The root is saved before any download so later checks resolve the same folder
                 // even if the clone fails.
-                AppHost.ActionRunner.m1.Embedded.Other.NRFConnectCheckoutDirectory = rootDir;
-                AppHost.ActionRunner.m1.Save();
+                AppHost.ActionRunner.Settings.Embedded.Other.NRFConnectCheckoutDirectory = rootDir;
+                AppHost.ActionRunner.Settings.Save();
             }
 
             var dst = GetSourceDescriptor(desiredVersion);
@@ -238,7 +238,7 @@ static partial class NrfConnectSdk
         {
             // When checks are disabled in settings, the check returns early without binding any
             // prompt.
-            if (!AppHost.ActionRunner.m1.Common.ProjectLoadChecks.CheckNRFConnectPackages)
+            if (!AppHost.ActionRunner.Settings.Common.ProjectLoadChecks.CheckNRFConnectPackages)
                 return CheckOutcome.Skipped;
 
             VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.NRFConnectSettings settings =

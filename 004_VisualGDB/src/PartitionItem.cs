@@ -79,7 +79,7 @@ class PartitionItem : FileItemBase, IBrowsable, DragItem, ISymbolMapper
 		if (!Entry2.Table.IsLoaded)
 			throw new PartitionTable.PartitionNotLoadedException();
 
-		CsvTable csv = AppHost.ActionRunner.CsvService.Open(Entry2.Table.CsvPath, -1, -1, CsvOpenMode.Edit);
+		CsvTable csv = AppHost.ActionRunner.ActiveSession.Open(Entry2.Table.CsvPath, -1, -1, CsvOpenMode.Edit);
 		string[] lines = csv.GetLines();
 		int partitionIndex = 0;
 		for (int i = 0; i < lines.Length; i++)
@@ -133,7 +133,7 @@ class PartitionItem : FileItemBase, IBrowsable, DragItem, ISymbolMapper
 		if (!Entry2.Table.IsLoaded)
 			throw new PartitionTable.PartitionNotLoadedException();
 
-		CsvTable csv = AppHost.ActionRunner.CsvService.Open(Entry2.Table.CsvPath, -1, -1, CsvOpenMode.Edit);
+		CsvTable csv = AppHost.ActionRunner.ActiveSession.Open(Entry2.Table.CsvPath, -1, -1, CsvOpenMode.Edit);
 		string[] lines = csv.GetLines();
 		List<int> partitionLines = new List<int>();
 		for (int i = 0; i < lines.Length; i++)

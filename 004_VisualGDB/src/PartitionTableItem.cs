@@ -48,7 +48,7 @@ partial class PartitionTableItem : FileItemBase
 			// yields a path rather than an exception.
 			string genPath = Path.Combine(Project.ProjectInfo?.BuildDirectory ?? "Unknown build directory", "partition_table\\partition-table.bin");
 
-			var lines = AppHost.ActionRunner.CsvService.Open(csv, -1, -1, CsvOpenMode.ReadOnly)?.GetLines();
+			var lines = AppHost.ActionRunner.ActiveSession.Open(csv, -1, -1, CsvOpenMode.ReadOnly)?.GetLines();
 
 			// The old model's Changed handler is removed before replacement so a discarded table
 			// cannot keep this node alive or push stale entries.
@@ -113,11 +113,11 @@ partial class PartitionTableItem : FileItemBase
 	{
 		if (!PartitionTableLogic.IsLoaded)
 			throw new PartitionTable.PartitionNotLoadedException();
-		AppHost.ActionRunner.CsvService.Open(PartitionFile.Csv, -1, -1, CsvOpenMode.Edit).InsertLine(-1, record.ToCsvLine());
+		AppHost.ActionRunner.ActiveSession.Open(PartitionFile.Csv, -1, -1, CsvOpenMode.Edit).InsertLine(-1, record.ToCsvLine());
 		if (targetDirectory != null)
 		{
 			Project.ModelBuilder.AddSpiffsImage(record.dut, targetDirectory, autoProgram);
-			AppHost.ActionRunner.CsvService.NotifyChanged(ProjectChangeKind.Targets);
+			AppHost.ActionRunner.ActiveSession.NotifyChanged(ProjectChangeKind.Targets);
 		}
 		PartitionTableReload();
 	}
@@ -254,7 +254,7 @@ partial class PartitionTableItem : FileItemBase
 						Dialogs2.ShowInfo("The project has been switched to a custom partition table layout. You can now add entries via the context menu in Solution Explorer.");
 						break;
 					case CommandId.EditPartitionTable:
-						AppHost.ActionRunner.CsvService.Open(item.PartitionFile.Csv, -1, -1, CsvOpenMode.OpenInEditor);
+						AppHost.ActionRunner.ActiveSession.Open(item.PartitionFile.Csv, -1, -1, CsvOpenMode.OpenInEditor);
 						break;
 					case CommandId.AddPartition:
 						item.EnsureCustomPartitionTableLayout();

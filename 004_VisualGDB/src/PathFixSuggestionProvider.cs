@@ -32,7 +32,7 @@ internal class PathFixSuggestionProvider : SuggestionProviderBase, IResultResolv
         _host = host;
         // Either link in the chain may be null, so there may be no subscription, and Dispose then
         // does nothing.
-        _eventSubscription = AppHost.ActionRunner.CsvService?.Events?.Subscribe(this);
+        _eventSubscription = AppHost.ActionRunner.ActiveSession?.Events?.Subscribe(this);
     }
 
     /// <summary>

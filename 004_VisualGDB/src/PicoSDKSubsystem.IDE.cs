@@ -281,7 +281,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
 
         // The terminal opens even without a command line; picotool is started only when one is
         // given and a named build environment is available.
-        var im = AppHost.ActionRunner.CsvService.OpenToolWindow(ToolWindowKind.SmartTerminal) as SmartTerminalToolWindow.ModelImpl
+        var im = AppHost.ActionRunner.ActiveSession.OpenToolWindow(ToolWindowKind.SmartTerminal) as SmartTerminalToolWindow.ModelImpl
             ?? throw new Exception("Failed to open smart terminal");
         if (CommandLine != null)
         {

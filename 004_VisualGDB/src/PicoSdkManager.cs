@@ -81,7 +81,7 @@ static class PicoSdkManager
         {
             // A configured checkout directory wins; an empty setting falls back to a PicoSDK
             // folder under the application directory.
-            var location = AppHost.ActionRunner.Instance.Embedded.Other.PicoSDKCheckoutDirectory;
+            var location = AppHost.ActionRunner.Settings.Embedded.Other.PicoSDKCheckoutDirectory;
             if (string.IsNullOrEmpty(location))
                 location = Path.Combine(AppHost.BaseDir, "PicoSDK");
             return location;

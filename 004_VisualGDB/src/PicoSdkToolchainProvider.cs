@@ -28,8 +28,8 @@ public partial class PicoSdkToolchainProvider : ManagedToolchainBase
         {
             // Reads and writes the shared tool setting; each assignment saves the settings at
             // once.
-            get => AppHost.ActionRunner.Instance.Common.Tools.PicoSDKBaseDirectory;
-            set { AppHost.ActionRunner.Instance.Common.Tools.PicoSDKBaseDirectory = value; AppHost.ActionRunner.Instance.Save(); }
+            get => AppHost.ActionRunner.Settings.Common.Tools.PicoSDKBaseDirectory;
+            set { AppHost.ActionRunner.Settings.Common.Tools.PicoSDKBaseDirectory = value; AppHost.ActionRunner.Settings.Save(); }
         }
     }
 

@@ -534,7 +534,7 @@ public class PioDebugger : ObservableBase, IPIODebugger, IDisposable
             return;
         }
 
-        var colors = VisualGDBSettings.ParseColorList(AppHost.ActionRunner.Themes.Embedded.LiveVariables.DefaultColors);
+        var colors = VisualGDBSettings.ParseColorList(AppHost.ActionRunner.Settings.Embedded.LiveVariables.DefaultColors);
         var span = new List<CodeHighlightingController.HighlightedSourceLocation>();
         bool caretMoved = false;
         for (int i = 0; i < StateMachines.Length; i++)
@@ -551,7 +551,7 @@ public class PioDebugger : ObservableBase, IPIODebugger, IDisposable
             if (!caretMoved && setCaret)
             {
                 caretMoved = true;
-                AppHost.ActionRunner.CsvService.ShowSourceCodeLine(pc.File, pc.Line, -1, CsvOpenMode.DefineAsCurrentAndActivateExisting);
+                AppHost.ActionRunner.ActiveSession.ShowSourceCodeLine(pc.File, pc.Line, -1, CsvOpenMode.DefineAsCurrentAndActivateExisting);
             }
         }
         _CPUHighlighting?.SetHighlightedSourceLocations(span.ToArray());

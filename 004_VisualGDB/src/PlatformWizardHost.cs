@@ -86,7 +86,7 @@ internal static class PlatformWizardHost
 		{
 			// The three step names match the three ReportTaskCompletion calls in create, one per
 			// step.
-			AppHost.ActionRunner.g_2<int>(new Dravidor.GUI.Portable.Legacy.ItemizedAction<int>(wizard), "Creating Hardware Platform", default(Dravidor.GUI.Portable.Legacy.ErrorHandler), new string[]
+			AppHost.ActionRunner.RunItemized<int>(new Dravidor.GUI.Portable.Legacy.ItemizedAction<int>(wizard), "Creating Hardware Platform", default(Dravidor.GUI.Portable.Legacy.ErrorHandler), new string[]
 			{
 				"Creating Platform...",
                 "Creating Domain...",

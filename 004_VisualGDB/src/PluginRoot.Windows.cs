@@ -236,7 +236,7 @@ public class MinGwProjectWizard : ProjectWizardBase2
 
 				ctx.Initialize(null);
 				ctx.FindProject(settings.SavedFileName);
-				AppHost.ActionRunner.CsvService.TryStartOpening(settings.SavedFileName);
+				AppHost.ActionRunner.ActiveSession.TryStartOpening(settings.SavedFileName);
 			}
 			return null;
 		}

@@ -58,7 +58,7 @@ internal class ProcessLaunching
 			if (((int)flags & FlagSecondary) != 0)
 				Flags |= FlagSecondary;
 
-			if (AppHost.ActionRunner.m1.Common.Tools.EnableWSLHangWorkaround)
+			if (AppHost.ActionRunner.Settings.Common.Tools.EnableWSLHangWorkaround)
 				Flags |= FlagWslHangWorkaround;
 		}
 

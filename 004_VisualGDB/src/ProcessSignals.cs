@@ -30,7 +30,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     _allowDisabledActionLists = allowDisabledActionLists;
 
     if(expansionMode.HasValue)
-      _lineSink = AppHost.n<ILineSink>(() => AppHost.ActionRunner.CsvService?.k1_2(expansionMode.Value, true));
+      _lineSink = AppHost.n<ILineSink>(() => AppHost.ActionRunner.ActiveSession?.k1_2(expansionMode.Value, true));
 
     if(progress != null)
     {
@@ -885,9 +885,9 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
         {
           try
           {
-            AppHost.Invoke(() => AppHost.ActionRunner.CsvService.u2("Running custom action list..."));
+            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.u2("Running custom action list..."));
             RunActionList(null, actionList.List);
-            AppHost.Invoke(() => AppHost.ActionRunner.CsvService.u2(null));
+            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.u2(null));
           }
           catch(Exception ex)
           {
@@ -906,7 +906,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       var actionNames = actionList.List.Select(a => a.ToString());
       // The progress dialog lists one entry per action, and the returned value is the number of
       // failed actions.
-      int failedCount = AppHost.ActionRunner.g_2<int>(new ItemizedAction<int>(progress => RunActionList(progress, actionList.List)), "Executing actions...", default(ErrorHandler), actionNames.ToArray());
+      int failedCount = AppHost.ActionRunner.RunItemized<int>(new ItemizedAction<int>(progress => RunActionList(progress, actionList.List)), "Executing actions...", default(ErrorHandler), actionNames.ToArray());
 
       if(((ProjectContext4)_ctx).ProjectSettings.CustomShortcuts?.ShowMessageAfterExecuting ?? false)
       {

@@ -67,7 +67,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         if(!Launch.context.RunCommand("mkfifo", "\"" + WorkDirectory + "/" + LogFileName + "\"", null, null, -1, default(CommandFlags), null).d)
             throw new Exception("Failed to a FIFO for valgrind log in " + WorkDirectory);
 
-        Connection = AppHost.ActionRunner.w_2.y1(Launch.context.HostSettings, ConnectionMode.c, null);
+        Connection = AppHost.ActionRunner.Connections.y1(Launch.context.HostSettings, ConnectionMode.c, null);
         DebugSubsystem = context;
         }
 
@@ -81,7 +81,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
 
         AppHost.e(() =>
         {
-            var manager = new cp2(sshEngine.HostSettings, AppHost.ActionRunner.w_2);
+            var manager = new cp2(sshEngine.HostSettings, AppHost.ActionRunner.Connections);
             string installedVersion;
             if(!manager.e(GdbSettings.c, out installedVersion) && Dialogs2.o1("The target Linux machine is missing the 'valgrind' package required for profiling. Do you want to install it automatically?"))
                 manager.l(new TestableLinuxPackage[] { GdbSettings.c }, null);
@@ -145,7 +145,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         catch(Exception ex)
             {
             Diagnostics2.Log.Error(ex, "failed to process callgrind output");
-            AppHost.Invoke(() => AppHost.ActionRunner.CsvService.u2("Profiling failed: " + ex.Message));
+            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.u2("Profiling failed: " + ex.Message));
             }
         finally
             {
@@ -202,9 +202,9 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
             };
 
         // An optional configured pause before the caller launches vgdb.
-        if(AppHost.ActionRunner.Themes.Common.Profiling.DelayBeforeValgrindVgdb > 0)
+        if(AppHost.ActionRunner.Settings.Common.Profiling.DelayBeforeValgrindVgdb > 0)
             {
-            int delay = AppHost.ActionRunner.Themes.Common.Profiling.DelayBeforeValgrindVgdb;
+            int delay = AppHost.ActionRunner.Settings.Common.Profiling.DelayBeforeValgrindVgdb;
             Diagnostics2.Log.Info(string.Format("Waiting for {0} before starting {1}...", delay, action));
             Thread.Sleep(delay);
             }

@@ -85,9 +85,9 @@ internal class ProgramRunner
 	{
 		ILineSink outputSink = null;
 		if (activateOutputPane)
-			outputSink = AppHost.ActionRunner.CsvService?.CreateOutputSink(NodeExpansionMode.Collapsed, AppHost.ActionRunner.Settings.Embedded.Other.ActivateOutputPaneWhenProgramming);
+			outputSink = AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, AppHost.ActionRunner.Settings.Embedded.Other.ActivateOutputPaneWhenProgramming);
 
-		AppHost.ActionRunner.RunWithProgress<int>(reporter => RunActions(reporter, actions, outputCallback, outputSink, actionName, failureLevel),
+		AppHost.ActionRunner.RunItemized<int>(reporter => RunActions(reporter, actions, outputCallback, outputSink, actionName, failureLevel),
 			title,
 			new ErrorHandler(HandleException),
 			actions.ArraySelect(step => step.Name));
@@ -141,7 +141,7 @@ internal class ProgramRunner
 
 	public static string[] ExecuteAndCaptureOutput(CommandLineAction action, string title, string label, HelpTopic? failureLevel = null)
 	{
-		return AppHost.ActionRunner.RunWithProgress<string[]>(reporter => RunAndCollectOutput(action, reporter, label, failureLevel),
+		return AppHost.ActionRunner.RunItemized<string[]>(reporter => RunAndCollectOutput(action, reporter, label, failureLevel),
 			title,
 			new ErrorHandler(HandleException),
 			new[] { title });

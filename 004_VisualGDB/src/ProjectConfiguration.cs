@@ -45,7 +45,7 @@ class ProjectConfiguration:PathSegments
 	public readonly SharedCache SharedState = new SharedCache();
 
 	public ProjectConfiguration(VisualGDBProjectSettings2 d,ProjectConfiguration c,IDELevelProjectInfoForPropertyEditing e,bool f=false,ActionRunnerBase g=null,IProjectBuildContext a=IProjectBuildContext.e,AlternateDebuggerSetup b=null)
-	:base(d,AppHost.ActionRunner.w_2,g,PathSegments.DeploymentOptionsDefaults.f,a,e,b,null)
+	:base(d,AppHost.ActionRunner.Connections,g,PathSegments.DeploymentOptionsDefaults.f,a,e,b,null)
 	{
 		// When c is given, the new object shares c's settings triple and shared cache, not copies,
 		// so edits through either are seen by both.
@@ -491,7 +491,7 @@ class ProjectConfiguration:PathSegments
 				var resolver=new IConfigurationContext.MacroPathResolver(((ProjectContext4)this).ProjectDirectory,a?.Configuration);
 				if(v0 && settings.h!=null)
 				{
-					AppHost.ActionRunner.CsvService?.z_2(prefixFileName);
+					AppHost.ActionRunner.ActiveSession?.z_2(prefixFileName);
 					ProcessTerminator.MoveAsideFile(prefixFileName);
 					settings.h.SaveToVSHeaderFile(prefixFileName,p=>resolver.c(p,true),"__DRAVIDOR_CODESENSE__");
 				}
@@ -844,7 +844,7 @@ class ProjectConfiguration:PathSegments
 				{
 					var fn=AppHost.GetTempFileName();
 					v.Settings.SaveAsOrThrow(fn,false);
-					AppHost.ActionRunner.CsvService?.o2_2(new GDBSessionLaunchOptions(){MainSettingsFile=new ProjectSettingsFileInfo(fn)},false);
+					AppHost.ActionRunner.ActiveSession?.o2_2(new GDBSessionLaunchOptions(){MainSettingsFile=new ProjectSettingsFileInfo(fn)},false);
 					File.Delete(fn);
 				}
 			}

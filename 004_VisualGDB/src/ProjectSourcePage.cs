@@ -147,7 +147,7 @@ internal class ProjectSourcePage : SourcePageBase
             }
             pnlNoSamples.Visible = lvSamples.Items.Count == 0;
 
-            GetFrameworks(AppHost.ActionRunner.Themes.Android.Integration.FrameworksDir);
+            GetFrameworks(AppHost.ActionRunner.Settings.Android.Integration.FrameworksDir);
         }
     }
 
@@ -732,8 +732,8 @@ internal class ProjectSourcePage : SourcePageBase
                     if (dlg.o() != DialogResult.OK)
                         return;
 
-                    AppHost.ActionRunner.Themes.Android.Integration.FrameworksDir = dlg.b;
-                    AppHost.ActionRunner.Themes.Save();
+                    AppHost.ActionRunner.Settings.Android.Integration.FrameworksDir = dlg.b;
+                    AppHost.ActionRunner.Settings.Save();
 
                     bitem.frameworks = new AndroidFrameworkCatalog(dlg.b);
                 }

@@ -129,7 +129,7 @@ class PythonLocator
 		if (IsValidPythonDirectory(path))
 			return new PythonEnvironment(path);
 
-		path = AppHost.ActionRunner.GlobalSettings.Common.Tools.DefaultPythonLocation;
+		path = AppHost.ActionRunner.Settings.Common.Tools.DefaultPythonLocation;
 		if (IsValidPythonDirectory(path))
 			return new PythonEnvironment(path);
 
@@ -239,13 +239,13 @@ class PythonLocator
 		// Stores the folder, not the file, because IsValidPythonDirectory and PythonEnvironment
 		// expect a directory holding python.exe.
 		subsystem.PythonLocation = Path.GetDirectoryName(file);
-		AppHost.ActionRunner.GlobalSettings.Save();
+		AppHost.ActionRunner.Settings.Save();
 		return new PythonEnvironment(subsystem.PythonLocation);
 	}
 
 	public static void ApplyProxySettings(ref ModifiedEnvirionment env)
 	{
-		var settings = AppHost.ActionRunner.GlobalSettings.Common.Other;
+		var settings = AppHost.ActionRunner.Settings.Common.Other;
 		// No proxy or export mode None leaves env untouched, even when it is null.
 		if (string.IsNullOrEmpty(settings.Proxy) || settings.ProxyVariable == VisualGDB.VisualGDBSettings.ProxyExportMode.None)
 			return;

@@ -302,7 +302,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 		// Anything that is not a function symbol is resolved through GDB as a variable.
 		if (s.f == null || (s.h != StepCode.Function2 && s.h != StepCode.FunctionAlias))
 		{
-			var frame = AppHost.ActionRunner.CsvService.r2;
+			var frame = AppHost.ActionRunner.ActiveSession.r2;
 			var res = _Process.p.RunCommandByKind(a, frame.b, frame.a, out _, null);
 			if (res != null)
 			{

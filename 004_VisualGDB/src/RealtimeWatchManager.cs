@@ -262,7 +262,7 @@ class RealtimeWatchManager
         {
             var tblMode = (RTOSObjectSelectionMode.TableBasedSelection)mode;
 
-            var m = AppHost.ActionRunner.CsvService.r2;
+            var m = AppHost.ActionRunner.ActiveSession.r2;
             ulong size;
             if (!GDBController.GDBWorkaroundDatabase.ParseAddr(session.EvaluateExpression("sizeof(" + tblMode.SlotVectorExpression + ")", m.b, m.a, true), out size))
                 throw new Exception("Could not determine the size of " + tblMode.SlotVectorExpression);

@@ -178,7 +178,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
             if (!loadAllSymbols)
                 Session.PromptHandler = new SharedLibrarySymbolFilter(Settings.SharedLibrarySymbols);
 
-            m_AddSymbolCommands = (AppHost.ActionRunner.CsvService?.ActiveHost as MemoryExplorerHost)?.BackendHelper?.CreateSymbolLoader(Context.Project.SavedFileName, !loadAllSymbols);
+            m_AddSymbolCommands = (AppHost.ActionRunner.ActiveSession?.ActiveHost as MemoryExplorerHost)?.BackendHelper?.CreateSymbolLoader(Context.Project.SavedFileName, !loadAllSymbols);
 
             if (m_AddSymbolCommands != null)
             {
@@ -352,7 +352,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
 
         // Static libraries (".a", any case) are skipped unless the global option allows deploying
         // them.
-        if (!AppHost.ActionRunner.Themes.Common.Files.DeployStaticLibraries)
+        if (!AppHost.ActionRunner.Settings.Common.Files.DeployStaticLibraries)
             if (a.BuildPath?.EndsWith(".a", StringComparison.InvariantCultureIgnoreCase) ?? false)
             {
                 Diagnostics2.Log.Info("Skipping deployment of static library: " + a.BuildPath);
@@ -361,7 +361,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
 
         // Artifacts whose deployment host differs from the target host are skipped unless the
         // global option allows it.
-        if (!AppHost.ActionRunner.Themes.Common.Files.DeployToDifferentTargets && !a.DeploymentHost.Equals(Context.TargetHost))
+        if (!AppHost.ActionRunner.Settings.Common.Files.DeployToDifferentTargets && !a.DeploymentHost.Equals(Context.TargetHost))
         {
             Diagnostics2.Log.Info("Skipping deployment of " + a.BuildPath + " due to mismatching deployment host");
             return null;

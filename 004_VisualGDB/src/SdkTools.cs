@@ -7,7 +7,7 @@ public class SdkTools
     /// Each property resolves against the configured SDK folder on every read; the Get methods take
     /// an explicit path.
     /// </summary>
-    public static string AdbPath => GetAdbPath(AppHost.ActionRunner.m1.Android.Tools.SDKPath);
+    public static string AdbPath => GetAdbPath(AppHost.ActionRunner.Settings.Android.Tools.SDKPath);
 
     public static string GetAdbPath(string sdkPath)
     {
@@ -22,7 +22,7 @@ public class SdkTools
         }
     }
 
-    public static string AvdManagerPath => GetAvdManagerPath(AppHost.ActionRunner.m1.Android.Tools.SDKPath);
+    public static string AvdManagerPath => GetAvdManagerPath(AppHost.ActionRunner.Settings.Android.Tools.SDKPath);
 
     public static string GetAvdManagerPath(string sdkPath)
     {
@@ -36,7 +36,7 @@ public class SdkTools
         }
     }
 
-    public static string AndroidBatPath => GetAndroidBatPath(AppHost.ActionRunner.m1.Android.Tools.SDKPath);
+    public static string AndroidBatPath => GetAndroidBatPath(AppHost.ActionRunner.Settings.Android.Tools.SDKPath);
     public static string GetAndroidBatPath(string sdkPath)
     {
         try
@@ -49,7 +49,7 @@ public class SdkTools
         }
     }
 
-    public static string SdkManagerPath => GetSdkManagerPath(AppHost.ActionRunner.m1.Android.Tools.SDKPath);
+    public static string SdkManagerPath => GetSdkManagerPath(AppHost.ActionRunner.Settings.Android.Tools.SDKPath);
 
     public static string GetSdkManagerPath(string sdkPath)
     {
@@ -63,7 +63,7 @@ public class SdkTools
         }
     }
 
-    public static string ZipalignPath => GetZipalignPath(AppHost.ActionRunner.m1.Android.Tools.SDKPath);
+    public static string ZipalignPath => GetZipalignPath(AppHost.ActionRunner.Settings.Android.Tools.SDKPath);
 
     public static string GetZipalignPath(string sdkPath)
     {
@@ -98,7 +98,7 @@ public class SdkTools
         }
     }
 
-    public static string AaptPath => GetAaptPath(AppHost.ActionRunner.m1.Android.Tools.SDKPath);
+    public static string AaptPath => GetAaptPath(AppHost.ActionRunner.Settings.Android.Tools.SDKPath);
 
     public static string GetAaptPath(string sdkPath)
     {
@@ -134,7 +134,7 @@ public class SdkTools
         }
     }
 
-    public static string[] DdmlibJars => GetDdmlibJars(AppHost.ActionRunner.m1.Android.Tools.SDKPath);
+    public static string[] DdmlibJars => GetDdmlibJars(AppHost.ActionRunner.Settings.Android.Tools.SDKPath);
     public static string[] GetDdmlibJars(string sdkPath)
     {
         try

@@ -237,20 +237,20 @@ public class SshChannelToolControl : TerminalHostBase
 
 		DpiAwareForm.StyleToolStrip(toolStrip1, true);
 
-		terminalEmulatorControl1.DirectKeyInput = btnCaptureKeys.Checked = AppHost.ActionRunner.GlobalSettings.Common.SSH.CaptureGlobalKeysInSSHConsole;
+		terminalEmulatorControl1.DirectKeyInput = btnCaptureKeys.Checked = AppHost.ActionRunner.Settings.Common.SSH.CaptureGlobalKeysInSSHConsole;
 		terminalEmulatorControl1.Emulator.StatusTextChanged += OnStatusTextChanged;
 	}
 
 	protected override void ApplyTerminalAppearance(TerminalAppearance appearance)
 	{
 		base.ApplyTerminalAppearance(appearance);
-		if (AppHost.ActionRunner.GlobalSettings.Common.GUI.UseBlackWhiteConsoleColorScheme)
+		if (AppHost.ActionRunner.Settings.Common.GUI.UseBlackWhiteConsoleColorScheme)
 		{
 			terminalEmulatorControl1.BackColor = Color.Black;
 			terminalEmulatorControl1.ForeColor = Color.White;
 		}
 
-		if (appearance.FontFamily != null && AppHost.ActionRunner.GlobalSettings.Common.GUI.UseCommandWindowFont)
+		if (appearance.FontFamily != null && AppHost.ActionRunner.Settings.Common.GUI.UseCommandWindowFont)
 			terminalEmulatorControl1.Font = Dravidor.GUI.WPF.WPFTools.ToWinformsFont(appearance.FontFamily, appearance.FontSize);
 	}
 
@@ -282,7 +282,7 @@ public class SshChannelToolControl : TerminalHostBase
 
 		protected override string InitialCustomXServer
 		{
-			get { return AppHost.ActionRunner.GlobalSettings.Common.Tools.XMingLocation; }
+			get { return AppHost.ActionRunner.Settings.Common.Tools.XMingLocation; }
 		}
 
 		protected override XServerType InitialXServer
@@ -301,7 +301,7 @@ public class SshChannelToolControl : TerminalHostBase
 
 			try
 			{
-				AppHost.ActionRunner.RunWithProgress<int>(
+				AppHost.ActionRunner.RunItemized<int>(
 					(p) =>
 					{
 						while (!controller.m_SocketReady.WaitOne(100))
@@ -740,7 +740,7 @@ public class SshChannelToolControl : TerminalHostBase
 		{
 			try
 			{
-				string existingLocation = AppHost.ActionRunner.GlobalSettings.Common.Tools.XMingLocation;
+				string existingLocation = AppHost.ActionRunner.Settings.Common.Tools.XMingLocation;
 				if (string.IsNullOrEmpty(existingLocation) || !File.Exists(existingLocation))
 				{
 					var ctrl = new XMingLocationDialog(client, initialResult, existingLocation);
@@ -755,8 +755,8 @@ public class SshChannelToolControl : TerminalHostBase
 					{
 						try
 						{
-							AppHost.ActionRunner.GlobalSettings.Common.Tools.XMingLocation = existingLocation;
-							AppHost.ActionRunner.GlobalSettings.Save();
+							AppHost.ActionRunner.Settings.Common.Tools.XMingLocation = existingLocation;
+							AppHost.ActionRunner.Settings.Save();
 						}
 						catch
 						{

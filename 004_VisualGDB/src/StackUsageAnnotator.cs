@@ -214,7 +214,7 @@ internal class StackUsageAnnotator : IAnnotationProvider2, IAnnotationBase
 
 	internal void Register()
 	{
-		AppHost.ActionRunner.CsvService?.b3()?.InnerService?.q?.j(this);
+		AppHost.ActionRunner.ActiveSession?.b3()?.InnerService?.q?.j(this);
 	}
 
 	public static int GetIndentation(string[] lines, int ldx)

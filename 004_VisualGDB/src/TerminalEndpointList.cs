@@ -33,7 +33,7 @@ public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsPro
             return;
         }
 
-        var remote = AppHost.ActionRunner.CsvService.TryGetConnection(project.SavedFileName);
+        var remote = AppHost.ActionRunner.ActiveSession.TryGetConnection(project.SavedFileName);
         remote?.ReloadRemoteSettingsNow();
     }   
 
@@ -221,7 +221,7 @@ public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsPro
             return new TerminalProfile
             {
                 Name = terminalTitle,
-                Font = AppHost.ActionRunner.Options.Common.GUI.RawTerminalTimeLabelFormat,
+                Font = AppHost.ActionRunner.Settings.Common.GUI.RawTerminalTimeLabelFormat,
                 WrapLines = (deviceSettings as DeviceTerminalSettingsEx)?.KeepOpenAfterExit ?? false,
                 Colors = deviceSettings.Colors,
                 LineEnding = deviceSettings.LineEnding,

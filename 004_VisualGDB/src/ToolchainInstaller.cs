@@ -69,7 +69,7 @@ public class ToolchainInstaller : ObservableBase
             var itemizedReporter = ProgressReporterFactory.CreateReporter(progress);
             itemizedReporter.ThrowIfCanceled = true;
 
-            packageFileName = PackageInstaller.DownloadFile(_RegistryEntry.BuildURLList(), _RegistryEntry.PackageSize, _RegistryEntry.PackageHash, AppHost.ActionRunner.Preferences.Common.Other.DownloadThreads, itemizedReporter, null, null);
+            packageFileName = PackageInstaller.DownloadFile(_RegistryEntry.BuildURLList(), _RegistryEntry.PackageSize, _RegistryEntry.PackageHash, AppHost.ActionRunner.Settings.Common.Other.DownloadThreads, itemizedReporter, null, null);
             // The package is run as an installer, so a downloaded file without an .exe extension
             // is renamed before it is executed.
             if (!packageFileName.EndsWith(".exe", StringComparison.InvariantCultureIgnoreCase))

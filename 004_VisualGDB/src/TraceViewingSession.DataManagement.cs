@@ -651,7 +651,7 @@ public partial class TraceViewManager : ObservableBase, ITraceDataViewManager, I
 
         private uint PickUnusedColor()
         {
-            var defaultColors = VisualGDBSettings.ParseColorList(AppHost.ActionRunner.Themes.Embedded.LiveVariables.DefaultColors)
+            var defaultColors = VisualGDBSettings.ParseColorList(AppHost.ActionRunner.Settings.Embedded.LiveVariables.DefaultColors)
                 .Select(color => (uint) color.ToArgb());
             var usedColors = _indexes.Select(index => index.Color).ToHashSet();
             // FirstOrDefault yields 0 when every default color is taken. The fallback is a random

@@ -51,14 +51,14 @@ class TracepointSideBarManager : IDisposable, IResultResolver, ITracepointSideBa
     }
     public bool ShowSideBars
     {
-        get => IsConfiguring ? AppHost.ActionRunner.m1.Tracing.ShowSideBarsWhenConfiguring : AppHost.ActionRunner.m1.Tracing.ShowSideBarsWhenTracing;
+        get => IsConfiguring ? AppHost.ActionRunner.Settings.Tracing.ShowSideBarsWhenConfiguring : AppHost.ActionRunner.Settings.Tracing.ShowSideBarsWhenTracing;
         set
         {
-            if (IsConfiguring) AppHost.ActionRunner.m1.Tracing.ShowSideBarsWhenConfiguring = value;
-            else AppHost.ActionRunner.m1.Tracing.ShowSideBarsWhenTracing = value;
+            if (IsConfiguring) AppHost.ActionRunner.Settings.Tracing.ShowSideBarsWhenConfiguring = value;
+            else AppHost.ActionRunner.Settings.Tracing.ShowSideBarsWhenTracing = value;
             // The preference is saved right away and then applied, so the choice persists
             // separately for configuring and for tracing.
-            AppHost.ActionRunner.m1.Save();
+            AppHost.ActionRunner.Settings.Save();
             UpdateSideBarRegistration();
         }
     }

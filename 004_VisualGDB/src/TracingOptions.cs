@@ -4,13 +4,13 @@ public class TracingOptions
     /// Each getter reads the live host preferences on every access, so changes apply without
     /// recreating this object.
     /// </summary>
-    public bool SkipSpecialSymbols => AppHost.ActionRunner.Preferences.Tracing.SkipSpecialGlobalSymbols;
+    public bool SkipSpecialSymbols => AppHost.ActionRunner.Settings.Tracing.SkipSpecialGlobalSymbols;
 
-    public bool ExpandLocalsByDefault => AppHost.ActionRunner.Preferences.Tracing.ExpandLocalsByDefault;
+    public bool ExpandLocalsByDefault => AppHost.ActionRunner.Settings.Tracing.ExpandLocalsByDefault;
 
-    public bool MarkFavoriteOnAdd => AppHost.ActionRunner.Preferences.Tracing.MarkTracepointsFavoriteOnAdd;
+    public bool MarkFavoriteOnAdd => AppHost.ActionRunner.Settings.Tracing.MarkTracepointsFavoriteOnAdd;
 
-    public int TraceUpdateDelay => AppHost.ActionRunner.Preferences.Tracing.TraceUpdateDelayAfterPause;
+    public int TraceUpdateDelay => AppHost.ActionRunner.Settings.Tracing.TraceUpdateDelayAfterPause;
 
     /// <summary>
     /// Unlike the other members this is a per-instance field, so changing it on Default affects

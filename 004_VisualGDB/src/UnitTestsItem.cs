@@ -97,7 +97,7 @@ internal class UnitTestsItem : FileItemBase
 				switch (id)
 				{
 					case CommandId.SwitchToTestConfiguration:
-						var activeConfiguration = AppHost.ActionRunner.CsvService.SolutionConfigurations.Find(default(ConfigurationIdentifier)) ?? throw new Exception("Unable to locate active solution configuration");
+						var activeConfiguration = AppHost.ActionRunner.ActiveSession.SolutionConfigurations.Find(default(ConfigurationIdentifier)) ?? throw new Exception("Unable to locate active solution configuration");
 						ConfigurationIdentifier testConfiguration = activeConfiguration.Identifier;
 						// The test configuration keeps the active platform and only changes the
 						// name.
@@ -108,7 +108,7 @@ internal class UnitTestsItem : FileItemBase
 						// The test configuration is prepared before it is looked up. If it still
 						// cannot be found, an exception is thrown.
 						IdfNames.PrepareTestConfiguration(model, out bool created);
-						(AppHost.ActionRunner.CsvService.SolutionConfigurations.Find(testConfiguration) ?? throw new Exception("Could not locate the '" + testConfiguration.Name + "' solution configuration. Please try deleting the .sln file and opening the project file directly. This will re-create the missing test configuration.")).Activate();
+						(AppHost.ActionRunner.ActiveSession.SolutionConfigurations.Find(testConfiguration) ?? throw new Exception("Could not locate the '" + testConfiguration.Name + "' solution configuration. Please try deleting the .sln file and opening the project file directly. This will re-create the missing test configuration.")).Activate();
 						return;
 					case CommandId.EnableUnitTests:
 						// Passes only this handler, so a direct call enables tests for this

@@ -142,7 +142,7 @@ class VagrantHelper
 
 	public static string FindVagrantExecutable()
 	{
-		var loc = AppHost.ActionRunner.Themes.Common.Tools.VagrantLocation;
+		var loc = AppHost.ActionRunner.Settings.Common.Tools.VagrantLocation;
 		if (!string.IsNullOrEmpty(loc))
 			if (File.Exists(loc))
 				return loc;
@@ -235,7 +235,7 @@ class VagrantHelper
 
 		if (sshConfig == null)
 		{
-			var env = string.IsNullOrEmpty(AppHost.ActionRunner.Themes.Common.Tools.VagrantEnvironment) ? null : ModifiedEnvirionment.FromSingleString(AppHost.ActionRunner.Themes.Common.Tools.VagrantEnvironment);
+			var env = string.IsNullOrEmpty(AppHost.ActionRunner.Settings.Common.Tools.VagrantEnvironment) ? null : ModifiedEnvirionment.FromSingleString(AppHost.ActionRunner.Settings.Common.Tools.VagrantEnvironment);
 			if (ProcessRunner.RunAndReturnOutput(progress, vagrantLocation, "up " + vm.Name, vm.VagrantfilePath, env) == null)
 				throw new Exception("Failed to start the " + vm.ToString() + " VM");
 
@@ -295,6 +295,6 @@ class VagrantHelper
 			return CreateConnectionSettings(vm, null);
 		}
 		else
-			return AppHost.ActionRunner.RunItemizedOperationWithProgress<SSHConnectionSettings>(progress => CreateConnectionSettings(vm, progress), "Preparing a Vagrant machine", default(ErrorHandler), new string[] { "Preparing a Vagrant machine" });
+			return AppHost.ActionRunner.RunItemized<SSHConnectionSettings>(progress => CreateConnectionSettings(vm, progress), "Preparing a Vagrant machine", default(ErrorHandler), new string[] { "Preparing a Vagrant machine" });
 	}
 }

@@ -279,7 +279,7 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 		// in flight.
 		using (Dispatcher.CurrentDispatcher?.DisableProcessing())
 		{
-			if (AppHost.ActionRunner.Themes.Embedded.Other.ParallelizeRegisterUpdatingCommands)
+			if (AppHost.ActionRunner.Settings.Embedded.Other.ParallelizeRegisterUpdatingCommands)
 			{
 				// Any missing or failed group result fails the whole update.
 				var results = _Connection.SendCommandGroup(regUpdateCommands.ToArray());

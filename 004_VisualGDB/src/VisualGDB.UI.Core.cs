@@ -251,7 +251,7 @@ AWin.Title = "About VisualGDB";
 
 
 
-AppHost.ActionRunner.CsvService?.Run();
+AppHost.ActionRunner.ActiveSession?.Run();
 
 
 int mode = 0;

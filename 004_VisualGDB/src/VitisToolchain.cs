@@ -81,7 +81,7 @@ public class VitisToolchain
         if (repoDirs.Length > 0)
             environment.Add(IWorkspaceModel.MakeRepositoryPathVariable(repoDirs));
         ToolInvocation script = new ToolInvocation(xsctBat, directory, environment.ToArray(), appDiagName);
-        AppHost.ActionRunner.CsvService?.Register(script, false);
+        AppHost.ActionRunner.ActiveSession?.Register(script, false);
         return new IWorkspaceModel(script, this, makefile);
     }
 

@@ -65,7 +65,7 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 					// Build, rebuild and BSP configuration stay enabled unless the runtime reports
 					// itself locked. A missing CsvService counts as unlocked, because null !=
 					// true.
-					return AppHost.ActionRunner.CsvService?.RuntimeLocked != true;
+					return AppHost.ActionRunner.ActiveSession?.RuntimeLocked != true;
 				case CommandId2.GenericQuickOpenCommand:
 					return true;
 				// A library cannot be started or opened as a folder, so these two commands are
@@ -259,7 +259,7 @@ internal class SpecialAppTarget : TargetItemBase<SpecialApp>, IProjectTarget
 		{
 			var group = (CommandGroup)id;
 			if (group == CommandGroup.RunApplication || group == CommandGroup.DebugApplication)
-				return AppHost.ActionRunner.CsvService?.RuntimeLocked != true;
+				return AppHost.ActionRunner.ActiveSession?.RuntimeLocked != true;
 		}
 
 		return base.GetCheckState(id);

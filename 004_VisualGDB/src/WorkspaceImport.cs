@@ -78,7 +78,7 @@ internal static class WorkspaceImport
 		{
 			// Three labels for three steps; the first step reloads the platform by name in case
 			// the workspace state changed while the wizard was open.
-			AppHost.ActionRunner.g_2<int>(new Dravidor.GUI.Portable.Legacy.ItemizedAction<int>(wizard), "Creating Hardware Platform", default(Dravidor.GUI.Portable.Legacy.ErrorHandler), new string[]
+			AppHost.ActionRunner.RunItemized<int>(new Dravidor.GUI.Portable.Legacy.ItemizedAction<int>(wizard), "Creating Hardware Platform", default(Dravidor.GUI.Portable.Legacy.ErrorHandler), new string[]
 			{
 				"Loading platform...",
                 "Creating Domain...",

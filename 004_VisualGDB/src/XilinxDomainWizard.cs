@@ -122,7 +122,7 @@ static class XilinxDomainWizard
         {
             // Runs only once the wizard is finishing, when both pages have exported into the
             // shared context.
-            AppHost.ActionRunner.RunOperations<int>(reporter => RunCreation(context, tools, reporter, library), "Creating " + kind, default(ErrorHandler), new[] { "Loading platform...", "Creating " + kind + "..." });
+            AppHost.ActionRunner.RunItemized<int>(reporter => RunCreation(context, tools, reporter, library), "Creating " + kind, default(ErrorHandler), new[] { "Loading platform...", "Creating " + kind + "..." });
         };
         AppHost.ShowWizardWindow(wizard);
     }

@@ -64,7 +64,7 @@ internal class DomainItem : BackendItemNode<Domain>, IExplorerNode, ISubsystemGr
                 case CommandId2.RegenerateBSP:
                     // Selecting or regenerating a BSP is allowed only when the domain has one and
                     // the CSV service is not busy. A missing service counts as not busy.
-                    return Object?.BSP != null && AppHost.ActionRunner.CsvService?.IsBusy != true;
+                    return Object?.BSP != null && AppHost.ActionRunner.ActiveSession?.IsBusy != true;
             }
         }
         return base.GetCheckState(commandId);
@@ -159,7 +159,7 @@ internal class SystemProjectItem : BackendItemNode<SystemNode>
                 case CommandId2.CleanSystem:
                     // Build, rebuild and clean are disabled while the CSV service is busy, so a
                     // second system build cannot be queued on top of a running one.
-                    return AppHost.ActionRunner.CsvService?.IsBusy != true;
+                    return AppHost.ActionRunner.ActiveSession?.IsBusy != true;
             }
         }
         return base.GetCheckState(commandId);

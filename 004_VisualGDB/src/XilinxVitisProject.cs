@@ -28,7 +28,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     public XilinxVitisProject(ExternalProjectImages loadingContext, VisualGDBProjectSettings2 settings) : base(settings)
     {
         host = loadingContext;
-        m_ExistentialToken = AppHost.ActionRunner.CsvService?.CreateOrTryGetFileVersionLogger(NodeExpansionMode.Collapsed, true);
+        m_ExistentialToken = AppHost.ActionRunner.ActiveSession?.CreateOrTryGetFileVersionLogger(NodeExpansionMode.Collapsed, true);
         vitisSettings = ProjectSettings.Project as XilinxVitisProjectSubsystemSettings;
         if(vitisSettings == null)
             throw new Exception(ProjectSettings.SavedFileName + " is not an Xilinx Vitis-based project");
@@ -339,7 +339,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             ProjectInfo = GetDebuggingInfo()
         };
 
-        AppHost.ActionRunner.CsvService.OpenGDBSession(options, false);
+        AppHost.ActionRunner.ActiveSession.OpenGDBSession(options, false);
     }
 
     public IWorkspaceModel LaunchXsct()
@@ -487,7 +487,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         var debugInfo = (ProjectSettings.Debug as EmbeddedDebugSubsystemSettings).DebugMethod.Configuration ?? throw new Exception("Missing debug method configuration");
 
         var dbg = XmlTools.LoadObject<XilinxDebugSettings>(debugInfo, new Type[0]);
-        AppHost.ActionRunner.RunWithProgress<int>(new ItemizedAction<int>((window) =>
+        AppHost.ActionRunner.RunItemized<int>(new ItemizedAction<int>((window) =>
         {
             using (new XsctExtensions.ProgressScope(xscopeReq, window))
             {
@@ -504,7 +504,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         if (!desc.HasBSP)
             throw new Exception("Incomplete domain descriptor");
 
-        AppHost.ActionRunner.RunWithProgress<int>(new ItemizedAction<int>((window) =>
+        AppHost.ActionRunner.RunItemized<int>(new ItemizedAction<int>((window) =>
         {
             window.ReportTaskProgress(-1, -1, null);
             using (var req = XsctInstance.Requests.RegenerateBSPForRootDomain_Async(desc))
@@ -525,7 +525,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         // domain in the same order.
         var descs = platform.DomainGroups.EnsureNotNull().SelectMany(domains => domains.Domains).Where(d => d.BSP?.Root != null).ToArray();
 
-        AppHost.ActionRunner.RunWithProgress<int>(new ItemizedAction<int>((window) =>
+        AppHost.ActionRunner.RunItemized<int>(new ItemizedAction<int>((window) =>
             {
                 window.ReportTaskProgress(-1, -1, null);
                 foreach (var desc in descs)
@@ -624,7 +624,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             if ((type & CoderefreshInitializationType.ForceRegeneration) != 0)
                 logContext.Channels |= ChannelOptions2.Write;
 
-            var buildLog = AppHost.ActionRunner.CsvService.OpenBuildLog(logContext);
+            var buildLog = AppHost.ActionRunner.ActiveSession.OpenBuildLog(logContext);
             m_ConfigurationContext = new PathSegments(ProjectSettings, AppHost.ActionRunner.Environment, buildLog?.Output, PathSegments.ContextKind.Configuration, IProjectBuildContext.Default, GetBuildInfo(m_LastRequestedConfig, null), null, null);
 
             string logPath = null;
@@ -789,7 +789,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             ProjectInfo = dbgInfo
         };
 
-        AppHost.ActionRunner.CsvService.OpenGDBSession(options, debugging);
+        AppHost.ActionRunner.ActiveSession.OpenGDBSession(options, debugging);
     }
 
     public void NotifyWorkspaceChanged()

@@ -230,7 +230,7 @@ internal class VitisPlatformItem : BackendItemNode<ParsedPlatform>
                 case CommandId2.RegenerateBsp:
                     // Build, clean and BSP commands are disabled while the service is busy; a
                     // missing service counts as not busy, so they stay enabled.
-                    return AppHost.ActionRunner.CsvService?.IsBusy != true;
+                    return AppHost.ActionRunner.ActiveSession?.IsBusy != true;
                 case CommandId2.ProgramFpga:
                     return true;
             }

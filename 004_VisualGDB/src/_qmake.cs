@@ -298,7 +298,7 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 				Directory.CreateDirectory(localDir);
 				QuickSyncRequest request = new QuickSyncRequest() { Source = ProfileSource.Remote, Path = remoteDir, Name = localDir, Outputs = FileEntry3.CreateMasks(new string[] { "*.c", "*.cpp", "*.h" }, false) };
 				currentEnvironment.CurrentUploader.SyncFiles(new QuickSyncRequest[] { request }, currentEnvironment.CreateCancellation(), null, DownloadOptions.Flags.Overwrite, null);
-				AppHost.ActionRunner.CsvService?.UpdateCoverage(AppHost.ActionRunner.CsvService?.FindProject(((ProjectContext4)currentEnvironment).Document.SavedFileName)?.Coverage);
+				AppHost.ActionRunner.ActiveSession?.UpdateCoverage(AppHost.ActionRunner.ActiveSession?.FindProject(((ProjectContext4)currentEnvironment).Document.SavedFileName)?.Coverage);
 				{
 					LinuxProjectSubsystemSettings linuxSettings = ((ProjectContext4)currentEnvironment).Configuration.Settings as LinuxProjectSubsystemSettings;
 					// When the main source transfer uses a local cache, the cache is synced with

@@ -230,12 +230,12 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
     switch (id)
     {
      case CommandId.OpenResourceHeader:
-      AppHost.ActionRunner.CsvService.OpenFile(NativePath.GetFullPathOrThrow(resourceItem.Resource.Header), -1, -1, CsvOpenMode.Editor);
+      AppHost.ActionRunner.ActiveSession.OpenFile(NativePath.GetFullPathOrThrow(resourceItem.Resource.Header), -1, -1, CsvOpenMode.Editor);
       return;
      // When no symbol navigator service is available, nothing happens and no warning is shown. A
      // failed lookup warns because an unused resource may not be linked into the output.
      case CommandId.GoToResourceSymbol:
-      var navigator = AppHost.ActionRunner.CsvService.GetService(ServiceKind.SymbolNavigator) as ISymbolNavigator;
+      var navigator = AppHost.ActionRunner.ActiveSession.GetService(ServiceKind.SymbolNavigator) as ISymbolNavigator;
       if (navigator != null && !navigator.NavigateToSymbol(resourceItem.Resource.Name, 0UL))
       {
        Dialogs2.ShowWarning("Could not find the '" + resourceItem.Resource.Name + "' symbol in the project output. Make sure the code explicitly uses the resource, or enable the 'Link When not Used' option.");

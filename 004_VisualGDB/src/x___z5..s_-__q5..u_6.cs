@@ -162,7 +162,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         {
             // A missing service, an unknown saved file or a configuration that is not CMake all
             // leave projectModel null and skip the update.
-            BuildTarget3 buildTarget = AppHost.ActionRunner.CsvService?.t2(((ProjectContext4)project).ProjectSettings.SavedFileName);
+            BuildTarget3 buildTarget = AppHost.ActionRunner.ActiveSession?.t2(((ProjectContext4)project).ProjectSettings.SavedFileName);
             CMakeProjectModel projectModel = (buildTarget as CMakeConfiguration2)?.i;
             if (projectModel != null)
             {

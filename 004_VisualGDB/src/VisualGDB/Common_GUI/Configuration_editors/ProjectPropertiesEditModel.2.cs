@@ -48,7 +48,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                         return result;
                     }
 
-                    SettingsFileFilter filter = AppHost.ActionRunner.CsvService;
+                    SettingsFileFilter filter = AppHost.ActionRunner.ActiveSession;
                     // When the filter reports this outcome, the lookup is abandoned as cancelled
                     // instead of falling back to defaults.
                     if (filter.j3(info.SettingsFile, null) == LookupOutcome.d)

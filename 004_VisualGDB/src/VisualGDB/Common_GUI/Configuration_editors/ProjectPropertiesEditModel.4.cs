@@ -77,7 +77,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 currentConfig = new ProjectConfiguration(settings, null, CollectIDELevelInfo(), false, null, IProjectBuildContext.e, debuggerSetup);
                 migrationCallback(toolchainConfig, currentConfig, callbackResult);
 
-                SettingsFileFilter filter = AppHost.ActionRunner.CsvService;
+                SettingsFileFilter filter = AppHost.ActionRunner.ActiveSession;
                 if (filter != null)
                     filter.h1_2(v12.c);
 

@@ -1127,7 +1127,7 @@ namespace VisualGDB.Common_GUI.WPF
 
                 public string CustomProjectTemplateDir
                 {
-                    get => AppHost.ActionRunner.Themes.Common.Directories.ProjectTemplateDirectory;
+                    get => AppHost.ActionRunner.Settings.Common.Directories.ProjectTemplateDirectory;
                     set
                     {
                         if (value == CustomProjectTemplateDir)
@@ -1135,8 +1135,8 @@ namespace VisualGDB.Common_GUI.WPF
 
                         // The local directory is always saved. The shared copy follows it only
                         // while sharing is on.
-                        AppHost.ActionRunner.Themes.Common.Directories.ProjectTemplateDirectory = value;
-                        AppHost.ActionRunner.Themes.Save();
+                        AppHost.ActionRunner.Settings.Common.Directories.ProjectTemplateDirectory = value;
+                        AppHost.ActionRunner.Settings.Save();
 
                         if (ShareCustomProjectTemplateDir)
                         {
@@ -1150,14 +1150,14 @@ namespace VisualGDB.Common_GUI.WPF
 
                 public string CustomActionTemplateDir
                 {
-                    get => AppHost.ActionRunner.Themes.Common.Directories.CustomActionTemplateDirectory;
+                    get => AppHost.ActionRunner.Settings.Common.Directories.CustomActionTemplateDirectory;
                     set
                     {
                         if (value == CustomActionTemplateDir)
                             return;
 
-                        AppHost.ActionRunner.Themes.Common.Directories.CustomActionTemplateDirectory = value;
-                        AppHost.ActionRunner.Themes.Save();
+                        AppHost.ActionRunner.Settings.Common.Directories.CustomActionTemplateDirectory = value;
+                        AppHost.ActionRunner.Settings.Save();
 
                         if (ShareCustomActionTemplateDir)
                         {

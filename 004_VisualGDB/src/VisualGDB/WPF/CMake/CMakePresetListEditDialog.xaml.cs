@@ -112,7 +112,7 @@ namespace VisualGDB.WPF.CMake
 					{
 						try
 						{
-							var accessor = AppHost.ActionRunner.CsvService.CreateFromFullPath(file.FullPath, -1, -1, CsvOpenMode.ReadWrite);
+							var accessor = AppHost.ActionRunner.ActiveSession.CreateFromFullPath(file.FullPath, -1, -1, CsvOpenMode.ReadWrite);
 							accessor.ReplaceText(0, accessor.GetFileContents().Length, newLines);
 							accessor.UpdateFileOnDisk();
 							break;
@@ -289,7 +289,7 @@ namespace VisualGDB.WPF.CMake
 						{
 							try
 							{
-								var accessor = AppHost.ActionRunner.CsvService.CreateFromFullPath(file.FullPath, -1, -1, CsvOpenMode.ReadWrite);
+								var accessor = AppHost.ActionRunner.ActiveSession.CreateFromFullPath(file.FullPath, -1, -1, CsvOpenMode.ReadWrite);
 								accessor.ReplaceText(0, accessor.GetFileContents().Length, newLines);
 								accessor.UpdateFileOnDisk();
 								break;

@@ -212,7 +212,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                 using (Tree.EnterBatchScope(0))
                 {
                     Tree.RootItems.Clear();
-                    if (AppHost.ActionRunner.CsvService == null)
+                    if (AppHost.ActionRunner.ActiveSession == null)
                         return;
                     _Locators = AppHost.ActionRunner.SolutionExplorer.ActiveProjectReportLocators;
                     if (_Locators.IsNullOrEmpty())
@@ -231,7 +231,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                     {
                         // Each failure is swallowed at its own level: a failing locator skips only
                         // its results, and a failing project is left out of the list.
-                        foreach (var p in AppHost.ActionRunner.CsvService.ProjectManager.GetProjects(false))
+                        foreach (var p in AppHost.ActionRunner.ActiveSession.ProjectManager.GetProjects(false))
                         {
                             try
                             {
@@ -344,7 +344,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                     var nodePath = node?.Info.FullPath;
                     try
                     {
-                        AppHost.ActionRunner.CsvService?.InvalidateProjectReports(nodePath, false);
+                        AppHost.ActionRunner.ActiveSession?.InvalidateProjectReports(nodePath, false);
                         File.Delete(nodePath);
                         node.Parent?.Children?.Remove(node);
                     }
@@ -371,7 +371,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                 try
                 {
                     if (path != null && File.Exists(path))
-                        AppHost.ActionRunner.CsvService?.OpenSolutionRelativePath(path, -1, -1, CsvOpenMode.Default);
+                        AppHost.ActionRunner.ActiveSession?.OpenSolutionRelativePath(path, -1, -1, CsvOpenMode.Default);
                 }
                 catch (Exception e)
                 {

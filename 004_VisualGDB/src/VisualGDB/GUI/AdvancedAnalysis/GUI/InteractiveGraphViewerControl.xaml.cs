@@ -334,7 +334,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI
                 // Colors restart from the beginning of the theme list on each rebuild, so columns
                 // keep the same order of colors.
                 _GraphColorProvider.Reset();
-                _GraphColorProvider.Colors = VisualGDBSettings.ParseColorList(AppHost.ActionRunner.Themes.Embedded.LiveVariables.DefaultColors).ToList();
+                _GraphColorProvider.Colors = VisualGDBSettings.ParseColorList(AppHost.ActionRunner.Settings.Embedded.LiveVariables.DefaultColors).ToList();
 
                 Viewer.Reset();
 

@@ -183,11 +183,11 @@ namespace VisualGDB.GUI.Portable.Debugging
 
 			public bool CaseInsensitive
 			{
-				get { return AppHost.ActionRunner.Themes.Common.GDBSession.CaseInsensitiveSearchInGDBSession; }
+				get { return AppHost.ActionRunner.Settings.Common.GDBSession.CaseInsensitiveSearchInGDBSession; }
 				set
 				{
-					AppHost.ActionRunner.Themes.Common.GDBSession.CaseInsensitiveSearchInGDBSession = value;
-					AppHost.ActionRunner.Themes.Save();
+					AppHost.ActionRunner.Settings.Common.GDBSession.CaseInsensitiveSearchInGDBSession = value;
+					AppHost.ActionRunner.Settings.Save();
 					OnPropertyChanged(nameof(CaseInsensitive));
 				}
 			}
@@ -498,7 +498,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 						//This is a signal command.
 						var newSignal = KeyValueSplitter.SecondWord(line, ' ', null);
 						wr.Session.QueueSignal(newSignal);
-						AppHost.ActionRunner.CsvService?.SetLastResumeCommand("-exec-continue", false);
+						AppHost.ActionRunner.ActiveSession?.SetLastResumeCommand("-exec-continue", false);
 						return;
 					}
 				}
@@ -507,7 +507,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 				// command. It is not passed to BeginRunningCommandFromBackgroundThread.
 				if (VisualGDB.Backend.RegularExpressionCollection.Instance.GDB.ResumingCommand.IsMatch(line))
 				{
-					AppHost.ActionRunner.CsvService?.SetLastResumeCommand(line, false);
+					AppHost.ActionRunner.ActiveSession?.SetLastResumeCommand(line, false);
 				}
 				else
 				{
@@ -516,7 +516,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 					// the command falls through and runs as typed.
 					if (line == "compare-sections")
 					{
-						if (AppHost.PromptAndSave(ref AppHost.ActionRunner.Themes.Embedded.Other.HookCompareSections, "Use the advanced interactive memory comparison instead of the 'compare-sections' command?"))
+						if (AppHost.PromptAndSave(ref AppHost.ActionRunner.Settings.Embedded.Other.HookCompareSections, "Use the advanced interactive memory comparison instead of the 'compare-sections' command?"))
 						{
 							HandleVerifyMemory();
 							return;
@@ -568,7 +568,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 								// from this session on the GUI thread.
 								if (rslt.GDBMessages?.FirstOrDefault(l => l.StartsWith("Loaded symbols for")) != null)
 								{
-									AppHost.Invoke(() => { AppHost.ActionRunner.CsvService.UpdateDriverSessionsFromGDBSession(wrp); });
+									AppHost.Invoke(() => { AppHost.ActionRunner.ActiveSession.UpdateDriverSessionsFromGDBSession(wrp); });
 								}
 
 								if (bkpts.Count > 0)
@@ -624,7 +624,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 							resolved = new GdbSession2.BreakpointManager.BreakpointRequest(i.OriginalLocation);
 
 						using (wrp.Session.Options.BeginScope(i))
-							AppHost.ActionRunner.CsvService?.AttachBreakpointLinesToProject(resolved);
+							AppHost.ActionRunner.ActiveSession?.AttachBreakpointLinesToProject(resolved);
 					}
 				}
 			}
@@ -753,22 +753,22 @@ namespace VisualGDB.GUI.Portable.Debugging
 
 				if (Dialogs2.AskQuestion($"Found {report.Mismatches.Length} differences between the project output and the actual memory contents of the device. This could be normal if the firmware already started running. Do you want to review the differences?"))
 				{
-					AppHost.ShowDialog(new MemoryComparisonWindow(report, AppHost.ActionRunner.CsvService.FindAnyDebugSessionWrapper()));
+					AppHost.ShowDialog(new MemoryComparisonWindow(report, AppHost.ActionRunner.ActiveSession.FindAnyDebugSessionWrapper()));
 				}
 
 			}
 
 			internal void HandleHideTip()
 			{
-				AppHost.ActionRunner.Themes.Common.Debug.ShowSlowSymbolLoadTip = false;
-				AppHost.ActionRunner.Themes.Save();
+				AppHost.ActionRunner.Settings.Common.Debug.ShowSlowSymbolLoadTip = false;
+				AppHost.ActionRunner.Settings.Save();
 				// Clearing the tip collapses its panel through the null trigger in the XAML.
 				DebugTip = null;
 			}
 
 			internal void HandleManageToolWindows()
 			{
-				ToolWindowManagerWindow.Run(AppHost.ActionRunner.CsvService.ToolWindowHost, typeof(GDBSessionActivationReason));
+				ToolWindowManagerWindow.Run(AppHost.ActionRunner.ActiveSession.ToolWindowHost, typeof(GDBSessionActivationReason));
 			}
 
 			public bool ShouldKeepForPerspective(Perspective perspective, bool? presentInLayout)
@@ -802,22 +802,22 @@ namespace VisualGDB.GUI.Portable.Debugging
 
 			public bool ShowTimings
 			{
-				get => AppHost.ActionRunner.Themes.Common.GDBSession.ShowGDBTimingBar;
+				get => AppHost.ActionRunner.Settings.Common.GDBSession.ShowGDBTimingBar;
 				set
 				{
-					AppHost.ActionRunner.Themes.Common.GDBSession.ShowGDBTimingBar = value;
-					AppHost.ActionRunner.Themes.Save();
+					AppHost.ActionRunner.Settings.Common.GDBSession.ShowGDBTimingBar = value;
+					AppHost.ActionRunner.Settings.Save();
 					OnPropertyChanged(nameof(ShowTimings));
 				}
 			}
 
 			public bool AutoCompleteCommands
 			{
-				get => AppHost.ActionRunner.Themes.Common.GDBSession.EnableCommandCompletion;
+				get => AppHost.ActionRunner.Settings.Common.GDBSession.EnableCommandCompletion;
 				set
 				{
-					AppHost.ActionRunner.Themes.Common.GDBSession.EnableCommandCompletion = value;
-					AppHost.ActionRunner.Themes.Save();
+					AppHost.ActionRunner.Settings.Common.GDBSession.EnableCommandCompletion = value;
+					AppHost.ActionRunner.Settings.Save();
 					OnPropertyChanged(nameof(AutoCompleteCommands));
 				}
 			}
@@ -905,7 +905,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 	    {
 		    Model = model;
 		    InitializeComponent();
-		    if ((AppHost.ActionRunner.CsvService?.MainLoader as MemoryExplorerHost)?.BackendHelper is DebugTipNotifier notifier)
+		    if ((AppHost.ActionRunner.ActiveSession?.MainLoader as MemoryExplorerHost)?.BackendHelper is DebugTipNotifier notifier)
 			    notifier.StatusMessageChanged += (t) => Model.DebugTip = t;
 	    }
 

@@ -54,7 +54,7 @@ namespace VisualGDB.WPF.Wizards.Common
 			public ControllerImpl(CMakeImportSourcePage control) : base(control, "Import CMake Project")
 			{
 				_Control = control;
-				ToolchainFileInitialDirectory = AppHost.ActionRunner.Themes.CMake.DefaultCMakeToolchainDirectory ?? "";
+				ToolchainFileInitialDirectory = AppHost.ActionRunner.Settings.CMake.DefaultCMakeToolchainDirectory ?? "";
 				BuildSubdirectory = CMakeProject.BuildDirectoryPattern;
 			}
 

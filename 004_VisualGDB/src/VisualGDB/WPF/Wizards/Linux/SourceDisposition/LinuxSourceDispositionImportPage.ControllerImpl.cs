@@ -27,7 +27,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 				: base(control, "Source code access")
 			{
 				_DeleteDisappearedFiles = deleteDisappearedFiles;
-				UploadedFileMasks = AppHost.ActionRunner.Themes.Common.Files.SourceTransferDefaultFileMasks;
+				UploadedFileMasks = AppHost.ActionRunner.Settings.Common.Files.SourceTransferDefaultFileMasks;
 				HasExcludedMasks = true;
 				ExcludedMasks = "*.o";
 			}

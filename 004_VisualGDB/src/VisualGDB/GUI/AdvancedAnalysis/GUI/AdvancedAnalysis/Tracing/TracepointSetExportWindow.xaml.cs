@@ -62,10 +62,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
             /// </summary>
             public bool DeleteAfterExport
             {
-                get { return AppHost.ActionRunner.Themes.Tracing.DeleteExportedTracepoints; }
+                get { return AppHost.ActionRunner.Settings.Tracing.DeleteExportedTracepoints; }
                 set {
-                    AppHost.ActionRunner.Themes.Tracing.DeleteExportedTracepoints = value;
-                    AppHost.ActionRunner.Themes.Save();
+                    AppHost.ActionRunner.Settings.Tracing.DeleteExportedTracepoints = value;
+                    AppHost.ActionRunner.Settings.Save();
                     OnPropertyChanged(nameof(DeleteAfterExport));
                 }
             }
@@ -101,7 +101,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 
                 // Global sets go under the cache root. Otherwise a loaded solution is required,
                 // and export fails with a message when there is none.
-                var baseFolder = ExportToGlobalScope ? AppHost.CacheRoot : (AppHost.ActionRunner.CsvService?.SolutionSettings?.SolutionConfigurationFolder ?? throw new Exception("No solution found"));
+                var baseFolder = ExportToGlobalScope ? AppHost.CacheRoot : (AppHost.ActionRunner.ActiveSession?.SolutionSettings?.SolutionConfigurationFolder ?? throw new Exception("No solution found"));
                 var folder = Path.Combine(baseFolder, TracepointSetFolderName);
 
                 // The name is sanitized before ".xml" is appended, so different typed names can

@@ -269,7 +269,7 @@ public class TracepointCache
 
     internal static TracepointCache CreateFromProject(PathSegments project, string generalCacheDirectory)
     {
-        AppHost.ActionRunner.CsvService?.EnterFunction();
+        AppHost.ActionRunner.ActiveSession?.EnterFunction();
         string cacheDirectory = ((ProjectContext4)project).OutputDirectory ?? generalCacheDirectory ?? throw new Exception("Failed to determine cache directory");
         // Reports go into a "TraceReports" folder under the project's cache directory, falling
         // back to its output directory, then the general directory.
@@ -280,7 +280,7 @@ public class TracepointCache
 
     internal static TracepointCache CreateFromSettings(VisualGDBProjectSettings2 project, IDELevelProjectInfoForBuilding info, string generalCacheDirectory)
     {
-        AppHost.ActionRunner.CsvService?.EnterFunction();
+        AppHost.ActionRunner.ActiveSession?.EnterFunction();
         string cacheDirectory = ProjectContext4.GetOutputDirectory(project, info, true) ?? generalCacheDirectory ?? throw new Exception("Failed to determine cache directory");
         // Reports here go under the folder of the settings file, and no exported set is used.
         var data = new TracepointCache(
