@@ -430,7 +430,7 @@ internal class AndroidLauncher
         {
             if (projectInfo.SettingsFileExists)
             {
-                VisualGDBProjectSettings2 project = ConfigurationLocator.k(projectInfo);
+                VisualGDBProjectSettings2 project = VisualGDB.VisualGDBProjectSettings2.Load(projectInfo);
                 if (project != null && project.Build is VisualGDB.Backend.Subsystems.Build.AndroidBuildSubsystemSettings)
                 {
                     if (SettingsCaster.a<VisualGDB.Backend.Subsystems.Build.AndroidBuildSubsystemSettings>(project.Build).IsDebugConfiguration)
@@ -461,7 +461,7 @@ internal class AndroidLauncher
         string startupActivity = null;
         try
         {
-            var debugSettings = SettingsCaster.a<AndroidDebugSubsystemSettings>(ConfigurationLocator.k(projectInfo).Debug);
+            var debugSettings = SettingsCaster.a<AndroidDebugSubsystemSettings>(VisualGDB.VisualGDBProjectSettings2.Load(projectInfo).Debug);
             if (!string.IsNullOrEmpty(debugSettings.StartupActivity))
                 startupActivity = debugSettings.StartupActivity;
         }

@@ -146,7 +146,7 @@ internal static class MakefileSynchronizer
                                         {
                                             // The temporary context for the referenced project is
                                             // disposed as soon as the lookup ends.
-                                            using (BuildProjectContext dependent = new BuildProjectContext(ConfigurationLocator.LoadFrom(new ProjectSettingsFileInfo(refProjFName, pr)), ((ProjectContext4)b).Log, null, null))
+                                            using (BuildProjectContext dependent = new BuildProjectContext(VisualGDB.VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(refProjFName, pr)), ((ProjectContext4)b).Log, null, null))
                                                 drp = cur.TryFindMakefileForReferencedProject(dependent);
                                         }
                                     }

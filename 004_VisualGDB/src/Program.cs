@@ -117,7 +117,7 @@ internal class CommandLineRunner
 
 	static void RefactorScript(string[] args)
 	{
-		ConfigurationLocator.q();
+		ConfigurationLocator.CreateDefaultSettings();
 		if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 		{
 			Console.WriteLine("Your edition of VisualGDB does not support RefactorScripts.");
@@ -708,7 +708,7 @@ internal class CommandLineRunner
 
 	public static void RunTraceSession(string cprojectFile, IDELevelProjectInfoForDebugging ideInfo, string[] skipStops)
 	{
-		var settings = ConfigurationLocator.k(new ProjectSettingsFileInfo(Path.GetFullPath(cprojectFile)));
+		var settings = VisualGDB.VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(Path.GetFullPath(cprojectFile)));
 		global::System.Console.WriteLine("Loading project...");
 		using (var q = new TempFileCleaner(true, true, true))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
@@ -927,7 +927,7 @@ internal class CommandLineRunner
 
 	static void DebugRun(ProjectSettingsFileInfo ideSettings, IDELevelProjectInfoForDebugging ideInfo)
 	{
-		var settings = ConfigurationLocator.k(ideSettings);
+		var settings = VisualGDB.VisualGDBProjectSettings2.Load(ideSettings);
 
 		using (var q = new TempFileCleaner(true, true, true))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))

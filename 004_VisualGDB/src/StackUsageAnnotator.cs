@@ -381,7 +381,7 @@ internal class StackUsageAnnotator : IAnnotationProvider2, IAnnotationBase
 		{
 			try
 			{
-				VisualGDB.VisualGDBProjectSettings2 settings = ConfigurationLocator.k(new VisualGDB.ProjectSettingsFileInfo(filename));
+				VisualGDB.VisualGDBProjectSettings2 settings = VisualGDB.VisualGDBProjectSettings2.Load(new VisualGDB.ProjectSettingsFileInfo(filename));
 				// If loading fails, _configuration stays null and GetLocalPath only makes paths
 				// absolute.
 				_configuration = new ProjectConfiguration(settings, null, ideProjectInfo, false, null, IProjectBuildContext.e, null);

@@ -33,7 +33,7 @@ class VisualGdbBuildRunner
 			return false;
 		}
 
-		var projectSettings = ConfigurationLocator.LoadProjectSettings(new VisualGDB.ProjectSettingsFileInfo(settings.SettingsFile, settings.ProjectFile));
+		var projectSettings = VisualGDB.VisualGDBProjectSettings2.Load(new VisualGDB.ProjectSettingsFileInfo(settings.SettingsFile, settings.ProjectFile));
 		if (projectSettings == null)
 		{
 			Log("Cannot load project settings from " + settings.SettingsFile + ".");

@@ -44,7 +44,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     result.g = info.SettingsFile;
                     if (!info.SettingsFileExists)
                     {
-                        result.f = ConfigurationLocator.q();
+                        result.f = ConfigurationLocator.CreateDefaultSettings();
                         return result;
                     }
 
@@ -54,7 +54,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     if (filter.j3(info.SettingsFile, null) == LookupOutcome.d)
                         throw new OperationCanceledException();
 
-                    result.f = ConfigurationLocator.k(info);
+                    result.f = VisualGDB.VisualGDBProjectSettings2.Load(info);
                     return result;
                 }
             }
@@ -89,7 +89,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                         result.g = settings;
                         if (File.Exists(settings))
                         {
-                            result.f = ConfigurationLocator.k(new ProjectSettingsFileInfo(settings, context.Target.l_2));
+                            result.f = VisualGDB.VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(settings, context.Target.l_2));
                             return result;
                         }
                     }
@@ -99,9 +99,9 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             // A path stored in g takes precedence over the default path in a.
             string settingsFile = result.g ?? result.a;
             if (File.Exists(settingsFile))
-                result.f = ConfigurationLocator.k(new ProjectSettingsFileInfo(settingsFile, context.Target.l_2));
+                result.f = VisualGDB.VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(settingsFile, context.Target.l_2));
             else
-                result.f = ConfigurationLocator.q();
+                result.f = ConfigurationLocator.CreateDefaultSettings();
 
             return result;
         }
