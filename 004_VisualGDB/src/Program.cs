@@ -295,17 +295,17 @@ internal class CommandLineRunner
 				}
 				else if (lcase == "/pkgmgr")
 				{
-					using (var co = new zv4.d(new GuiServiceHost()))
+					using (var co = new GuiWindowScope(new GuiServiceHost()))
 					{
 						var wnd = new VisualGDB.GUI.WPF.PackageManagerWindow(null,
 							VisualGDB.Interfaces.Plugins.FixedPackageFilter.None, 0);
-						co.dtc(wnd);
+						co.ShowWindow(wnd);
 						AppHost.y2();
 					}
 				}
 				else if (lcase == "/livewatch")
 				{
-					using (var co = new zv4.d(new GuiServiceHost()))
+					using (var co = new GuiWindowScope(new GuiServiceHost()))
 					{
 						VisualGDB.MSBuild.BuildHelper.EnsureRelevantAssembliesAreLoaded(false);
 						if (!EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false))
@@ -315,20 +315,20 @@ internal class CommandLineRunner
 						}
 
 						var wnd = new VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch.Standalone.StandaloneLiveWatchWindow(AppHost.GUIService, args);
-						co.dtc(wnd);
+						co.ShowWindow(wnd);
 						return 0;
 					}
 				}
 				else if (lcase == "/about")
 				{
-					using (new zv4.d(new GuiServiceHost()))
+					using (new GuiWindowScope(new GuiServiceHost()))
 					{
 						AboutWindowPresenter.ShowAbout();
 					}
 				}
 				else if (lcase == "/intro")
 				{
-					using (new zv4.d(new GuiServiceHost()))
+					using (new GuiWindowScope(new GuiServiceHost()))
 					{
 						bool unused = false;
 						d63.b(ref unused);
@@ -336,7 +336,7 @@ internal class CommandLineRunner
 				}
 				else if (lcase == "/qemu")
 				{
-					using (new zv4.d(new GuiServiceHost()))
+					using (new GuiWindowScope(new GuiServiceHost()))
 					{
 						VisualGDB.WPF.Qemu.QemuVMListWindow.Run(AppSettingsHost.v.h, null);
 					}
