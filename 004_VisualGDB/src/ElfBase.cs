@@ -14,7 +14,7 @@ using MeldeTia.Tools;
 public class ElfBase : IDisposable
 {
 	const uint SHT_SYMTAB = 2, SHT_RELA = 4, SHT_NOBITS = 8, SHT_REL = 9;
-	const ulong SHF_WRITE = 1, SHF_ALLOC = 2;
+	const ulong SHF_WRITE = 1, SHF_ALLOC = 2, SHF_EXECINSTR = 4;
 	const uint PT_LOAD = 1;
 	const ushort ET_REL = 1;
 
@@ -164,7 +164,20 @@ public class ElfBase : IDisposable
 
 		public bool IsAllocated => Entry.IsAllocated;
 		public bool IsWritable => (Flags & SHF_WRITE) != 0;
+		public bool IsExecutable => (Flags & SHF_EXECINSTR) != 0;
 		public bool HasContents => Entry.HasContents;
+
+		/// <summary>
+		/// A copy of this section placed at another address.
+		/// </summary>
+		public SectionInfo WithAddress(ulong address)
+		{
+			var copy = (SectionInfo)MemberwiseClone();
+			copy.Address = address;
+			return copy;
+		}
+
+		public bool Contains(ulong address) => address >= Address && address < Address + Size;
 
 		public override string ToString()
 		{
@@ -563,10 +576,58 @@ public class ElfBase : IDisposable
 	/// </summary>
 	public RelocationTable GetRelocationTable(SectionInfo section)
 	{
-		var relocations = _Sections.FirstOrDefault(s => (s.Type == SHT_REL || s.Type == SHT_RELA) && s.Info == section.Index);
+		return GetRelocationSection(section.Index) ?? new RelocationTable(Is64Bit, SHT_REL, null);
+	}
+
+	/// <summary>
+	/// The SHT_REL or SHT_RELA section whose info field names the section with the given index;
+	/// null if the section has no relocations.
+	/// </summary>
+	public RelocationTable GetRelocationSection(int sectionIndex)
+	{
+		var relocations = _Sections.FirstOrDefault(s => (s.Type == SHT_REL || s.Type == SHT_RELA) && s.Info == sectionIndex);
 		if (relocations == null)
-			return new RelocationTable(Is64Bit, SHT_REL, null);
+			return null;
 		return new RelocationTable(Is64Bit, relocations.Type, ReadSectionData(relocations));
+	}
+
+	/// <summary>
+	/// The contents of a section, as a stream.
+	/// </summary>
+	public Stream OpenSection(SectionInfo section)
+	{
+		return new MemoryStream(ReadSectionData(section), false);
+	}
+
+	/// <summary>
+	/// Copies what the file places in memory from address on (the initial contents of allocated
+	/// sections, by the address they are loaded at), across adjacent sections, into buffer. Returns
+	/// the number of bytes copied; missingBytes gets the number of bytes after them, up to the next
+	/// such section or to the end of the request, that the file does not hold.
+	/// </summary>
+	public int ReadContents(ulong address, byte[] buffer, int offset, int count, out ulong missingBytes)
+	{
+		var loaded = _Sections.Where(s => s.IsAllocated && s.HasContents && s.Size > 0).OrderBy(s => s.LoadAddress ?? s.Address).ToArray();
+		int done = 0;
+		for (;;)
+		{
+			ulong at = address + (ulong)done;
+			var section = loaded.FirstOrDefault(s => at >= (s.LoadAddress ?? s.Address) && at < (s.LoadAddress ?? s.Address) + s.Size);
+			if (section == null || done >= count)
+				break;
+			ulong start = at - (section.LoadAddress ?? section.Address);
+			int chunk = (int)Math.Min(section.Size - start, (ulong)(count - done));
+			byte[] data = ReadBytes((long)(section.FileOffset + start), chunk);
+			data.CopyTo(buffer, offset + done);
+			done += data.Length;
+			if (data.Length < chunk)
+				break;
+		}
+
+		ulong end = address + (ulong)done, remaining = (ulong)(count - done);
+		var next = loaded.Select(s => s.LoadAddress ?? s.Address).Where(a => a > end).DefaultIfEmpty(ulong.MaxValue).Min();
+		missingBytes = Math.Min(remaining, next - end);
+		return done;
 	}
 
 	/// <summary>
@@ -583,6 +644,91 @@ public class ElfBase : IDisposable
 			return null;
 		}
 		return ReadSymbols(ReadSectionData(symbolTable), ReadSectionData(_Sections[(int)symbolTable.Link]), Header, options).ToArray();
+	}
+
+	/// <summary>
+	/// The contents of a section, read with the number forms of the DWARF sections.
+	/// </summary>
+	public class ElfSectionStream : MemoryStream
+	{
+		public ElfSectionStream(byte[] data)
+			: base(data, 0, data.Length, false, true)
+		{
+		}
+
+		public bool IsAtEnd => Position >= Length;
+
+		/// <summary>
+		/// All bytes of the section.
+		/// </summary>
+		public byte[] GetData() => GetBuffer();
+
+		/// <summary>
+		/// An unsigned LEB128 number: 7 bits per byte, lowest first, bit 7 set on all but the last.
+		/// </summary>
+		public uint ReadULEB128()
+		{
+			uint result = 0;
+			for (int shift = 0; ; shift += 7)
+			{
+				int b = ReadByte();
+				if (b < 0)
+					throw new EndOfStreamException("Truncated LEB128 number");
+				if (shift < 32)
+					result |= (uint)(b & 0x7F) << shift;
+				if ((b & 0x80) == 0)
+					return result;
+			}
+		}
+
+		/// <summary>
+		/// A signed LEB128 number: as ReadULEB128, sign-extended from bit 6 of the last byte.
+		/// </summary>
+		public long ReadSLEB128()
+		{
+			long result = 0;
+			int shift = 0;
+			int b;
+			do
+			{
+				b = ReadByte();
+				if (b < 0)
+					throw new EndOfStreamException("Truncated LEB128 number");
+				if (shift < 64)
+					result |= (long)(b & 0x7F) << shift;
+				shift += 7;
+			} while ((b & 0x80) != 0);
+			if (shift < 64 && (b & 0x40) != 0)
+				result |= -1L << shift;
+			return result;
+		}
+
+		/// <summary>
+		/// A zero-terminated UTF-8 string; the terminator is consumed.
+		/// </summary>
+		public string ReadNullTerminatedString()
+		{
+			var bytes = new System.Collections.Generic.List<byte>();
+			for (int b = ReadByte(); b > 0; b = ReadByte())
+				bytes.Add((byte)b);
+			return Encoding.UTF8.GetString(bytes.ToArray());
+		}
+	}
+
+	/// <summary>
+	/// The section with the given name, as a stream; null if the file has none, or an exception
+	/// when required is set.
+	/// </summary>
+	public ElfSectionStream OpenSectionStream(string name, bool required)
+	{
+		var section = _Sections.FirstOrDefault(s => s.Name == name);
+		if (section == null)
+		{
+			if (required)
+				throw new Exception("Missing " + name + " section in " + (Path ?? "the ELF file"));
+			return null;
+		}
+		return new ElfSectionStream(ReadSectionData(section));
 	}
 
 	public virtual void Dispose()

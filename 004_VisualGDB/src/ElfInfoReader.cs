@@ -127,20 +127,20 @@ public class AbbreviationTable
 		for (;;)
 		{
 			// A zero index ends the table, and no entry is stored for it.
-			var idx = s.ReadUInt32();
+			var idx = s.ReadULEB128();
 			if (idx == 0)
 				break;
 
 			Abbreviation newWord = new Abbreviation();
 
-			newWord.Tag = (DwarfConstants.dwarf_tag)(ushort)s.ReadUInt32();
+			newWord.Tag = (DwarfConstants.dwarf_tag)(ushort)s.ReadULEB128();
 			newWord.HasChildren = s.ReadByte() != 0;
 
 			attributes.Clear();
 			for (;;)
 			{
-				var attrib = (DwarfConstants.dwarf_attribute)(ushort)s.ReadUInt32();
-				var form = (DwarfConstants.dwarf_form)(byte)s.ReadUInt32();
+				var attrib = (DwarfConstants.dwarf_attribute)(ushort)s.ReadULEB128();
+				var form = (DwarfConstants.dwarf_form)(byte)s.ReadULEB128();
 				long constValue = 0;
 				// An attribute and form pair that are both zero ends the attribute list of this
 				// entry.
@@ -149,7 +149,7 @@ public class AbbreviationTable
 				// Only this form carries its value in the table itself, as a LEB128 number after
 				// the form.
 				if (form == DwarfConstants.dwarf_form.DW_FORM_implicit_const)
-					constValue = s.LEB128();
+					constValue = s.ReadSLEB128();
 
 				attributes.Add(new AttributeSpec() { Attribute = attrib, Form = form, ImplicitValue = constValue });
 			}

@@ -8,7 +8,7 @@ public static class LineInfoDecoder
 {
     public static void RunProgram(LineProgram program, ElfBase.ElfSectionStream stream, LineProgramInterpreter.LineEventHandler handler)
     {
-        LineProgramInterpreter.RunStateMachine(program, new LineProgramInterpreter.ByteReader(stream.s()), handler);
+        LineProgramInterpreter.RunStateMachine(program, new LineProgramInterpreter.ByteReader(stream.GetData()), handler);
     }
 
     public static LineSequence ReadLines(LineProgram program, ElfBase.ElfSectionStream stream, bool collect, ref bool[] requiredLoadedHeaders)
@@ -20,7 +20,7 @@ public static class LineInfoDecoder
         rowCollector.Entries = new List<LineEntry>();
         rowCollector.HasRows = false;
 
-        LineProgramInterpreter.RunStateMachine(rowCollector.Program, new LineProgramInterpreter.ByteReader(stream.s()), rowCollector.OnEvent);
+        LineProgramInterpreter.RunStateMachine(rowCollector.Program, new LineProgramInterpreter.ByteReader(stream.GetData()), rowCollector.OnEvent);
 
         if (!rowCollector.HasRows)
             return null;
