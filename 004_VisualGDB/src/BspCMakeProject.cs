@@ -31,16 +31,16 @@ internal class BspCMakeProject : CMakeProject
     /// </summary>
     private class OutputLogger : p94
 	{
-		private readonly un1 output;
+		private readonly ActionRunnerBase output;
 
-		public OutputLogger(un1 output) { this.output = output; }
+		public OutputLogger(ActionRunnerBase output) { this.output = output; }
 
         public void WriteOutput(string line, bool isWarning = false, CommandLineAction fullyParsedLine = null)
         {
 			if (fullyParsedLine != null)
-				output.x_2(line, fullyParsedLine);
+				output.LogCommand(line, fullyParsedLine);
 			else
-                output.n_2(line, isWarning ? OutputLineType.Warning : OutputLineType.Error, null);
+                output.LogMessage(line, isWarning ? OutputLineType.Warning : OutputLineType.Error, null);
         }
     }
 
@@ -144,7 +144,7 @@ internal class BspCMakeProject : CMakeProject
 			// UpdateConfigurations, so its platform list matches the saved configurations.
 			renames.Add(n.PlatformName);
 			UpdateConfigurations(cfg);
-			AppHost.ActionRunner.CsvService.j2_2.m(renames.ToArray(), null, removals.ToArray(), null);
+			AppHost.ActionRunner.ActiveSession.j2_2.m(renames.ToArray(), null, removals.ToArray(), null);
 
 			Dialogs2.j("Added the '" + n.PlatformName + "' platform. Use Visual Studio Configuration Manager to select it.");
 		}
@@ -569,7 +569,7 @@ internal class BspCMakeProject : CMakeProject
 		System.IO.File.Copy(a.DisplayName, targetFile, true);
 		using (u1 c = new u1())
 			ProjectView.AddSourceFolders(tg, new ComponentEntry[] { new FolderInfo(tg.b1, PathKind.a).c(a.SourcePath.b) }, c, null, in5.a);
-		AppHost.ActionRunner.CsvService.l3(targetFile, -1, -1, CsvOpenMode.c);
+		AppHost.ActionRunner.ActiveSession.l3(targetFile, -1, -1, CsvOpenMode.c);
 	}
 
 	public void ShowBspConversionDialog()

@@ -38,7 +38,7 @@ public class DwarfLineTable
     {
         EntryFormat[] formats = ReadEntryFormats(_in);
         byte[] b = new byte[8];
-        uint count = _in.d();
+        uint count = _in.ReadULEB128();
         if (count > _in.Length - _in.Position)
             throw new IOException("Invalid DWARF file entry count");
         FileNameEntry[] result = new FileNameEntry[(int)count];
@@ -76,7 +76,7 @@ public class DwarfLineTable
         List<string> dirs = new List<string> { DebugFileDirectory };
         while (true)
         {
-            string dir = _in.w();
+            string dir = _in.ReadNullTerminatedString();
             if (string.IsNullOrEmpty(dir))
                 break;
             dirs.Add(CompilationUnit.x1(DebugFileDirectory, dir));
@@ -87,13 +87,13 @@ public class DwarfLineTable
 
         while (true)
         {
-            string name = _in.w();
+            string name = _in.ReadNullTerminatedString();
             if (string.IsNullOrEmpty(name))
                 break;
 
-            uint dirIndex = _in.d();
-            _in.d();
-            _in.d();
+            uint dirIndex = _in.ReadULEB128();
+            _in.ReadULEB128();
+            _in.ReadULEB128();
             fileEntries.Add(new FileNameEntry { a = (int)dirIndex, b = name });
         }
 
@@ -122,8 +122,8 @@ public class DwarfLineTable
         {
             formats[i] = new EntryFormat
             {
-                ContentType = (DwarfConstants.dwarf_file_table_content_type)(int)_in.d(),
-                Form = (DwarfConstants.dwarf_form)(byte)_in.d()
+                ContentType = (DwarfConstants.dwarf_file_table_content_type)(int)_in.ReadULEB128(),
+                Form = (DwarfConstants.dwarf_form)(byte)_in.ReadULEB128()
             };
         }
 
@@ -133,7 +133,7 @@ public class DwarfLineTable
     internal static DwarfLineTable ReadLineTable(ElfBase.ElfSectionStream _in, ulong debug_line_offset, string DebugFileDirectory, DwarfReader isHex, DebugInfo dwarfParser, string primaryFileName, LineProgram debugContext = null)
     {
         _in.Seek((long)debug_line_offset, SeekOrigin.Begin);
-        bool bigEndian = ((ElfBase)isHex).i;
+        bool bigEndian = ((ElfBase)isHex).IsBigEndian;
         LineProgramHeader header = default(LineProgramHeader);
 
         byte[] b = new byte[8];
@@ -175,7 +175,7 @@ public class DwarfLineTable
 
         for (int i = 1; i <= header.i - 1; i++)
         {
-            uint opcodeLength = _in.d();
+            uint opcodeLength = _in.ReadULEB128();
             if (debugContext != null)
                 debugContext.c?.Add((byte)opcodeLength);
         }

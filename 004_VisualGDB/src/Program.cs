@@ -112,12 +112,12 @@ internal class CommandLineRunner
 			return;
 		}
 
-		AppHost.ActionRunner?.w_2?.Dispose();
+		AppHost.ActionRunner?.Connections?.Dispose();
 	}
 
 	static void RefactorScript(string[] args)
 	{
-		ConfigurationLocator.q();
+		ConfigurationLocator.CreateDefaultSettings();
 		if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 		{
 			Console.WriteLine("Your edition of VisualGDB does not support RefactorScripts.");
@@ -295,17 +295,17 @@ internal class CommandLineRunner
 				}
 				else if (lcase == "/pkgmgr")
 				{
-					using (var co = new zv4.d(new GuiServiceHost()))
+					using (var co = new GuiWindowScope(new GuiServiceHost()))
 					{
 						var wnd = new VisualGDB.GUI.WPF.PackageManagerWindow(null,
 							VisualGDB.Interfaces.Plugins.FixedPackageFilter.None, 0);
-						co.dtc(wnd);
+						co.ShowWindow(wnd);
 						AppHost.y2();
 					}
 				}
 				else if (lcase == "/livewatch")
 				{
-					using (var co = new zv4.d(new GuiServiceHost()))
+					using (var co = new GuiWindowScope(new GuiServiceHost()))
 					{
 						VisualGDB.MSBuild.BuildHelper.EnsureRelevantAssembliesAreLoaded(false);
 						if (!EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false))
@@ -315,20 +315,20 @@ internal class CommandLineRunner
 						}
 
 						var wnd = new VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch.Standalone.StandaloneLiveWatchWindow(AppHost.GUIService, args);
-						co.dtc(wnd);
+						co.ShowWindow(wnd);
 						return 0;
 					}
 				}
 				else if (lcase == "/about")
 				{
-					using (new zv4.d(new GuiServiceHost()))
+					using (new GuiWindowScope(new GuiServiceHost()))
 					{
 						AboutWindowPresenter.ShowAbout();
 					}
 				}
 				else if (lcase == "/intro")
 				{
-					using (new zv4.d(new GuiServiceHost()))
+					using (new GuiWindowScope(new GuiServiceHost()))
 					{
 						bool unused = false;
 						d63.b(ref unused);
@@ -336,7 +336,7 @@ internal class CommandLineRunner
 				}
 				else if (lcase == "/qemu")
 				{
-					using (new zv4.d(new GuiServiceHost()))
+					using (new GuiWindowScope(new GuiServiceHost()))
 					{
 						VisualGDB.WPF.Qemu.QemuVMListWindow.Run(AppSettingsHost.v.h, null);
 					}
@@ -708,11 +708,11 @@ internal class CommandLineRunner
 
 	public static void RunTraceSession(string cprojectFile, IDELevelProjectInfoForDebugging ideInfo, string[] skipStops)
 	{
-		var settings = ConfigurationLocator.k(new ProjectSettingsFileInfo(Path.GetFullPath(cprojectFile)));
+		var settings = VisualGDB.VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(Path.GetFullPath(cprojectFile)));
 		global::System.Console.WriteLine("Loading project...");
 		using (var q = new TempFileCleaner(true, true, true))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
-		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.q2.b))
+		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
 		{
 			string lastStop = null;
 			var stopped = new ManualResetEvent(false);
@@ -927,11 +927,11 @@ internal class CommandLineRunner
 
 	static void DebugRun(ProjectSettingsFileInfo ideSettings, IDELevelProjectInfoForDebugging ideInfo)
 	{
-		var settings = ConfigurationLocator.k(ideSettings);
+		var settings = VisualGDB.VisualGDBProjectSettings2.Load(ideSettings);
 
 		using (var q = new TempFileCleaner(true, true, true))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
-		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.q2.b))
+		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
 		{
 			chv.d1(null);
 		}

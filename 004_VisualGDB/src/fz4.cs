@@ -18,91 +18,6 @@ public class DwarfReader : ElfBase
     public const string SectionNameDebugFrame = ".debug_frame";
     public const string SectionNameDebugLoc = ".debug_loc";
     public const string SectionNameDebugLoclists = ".debug_loclists";
-    public static List<ElfSymbol> ReadSymbols(byte[] symbolTable, byte[] stringTable, IFileHeader header, ResolverOptions options)
-    {
-        List<ElfSymbol> result = new List<ElfSymbol>();
-        if (symbolTable == null || stringTable == null)
-            return result;
-        // Machine value 40 is the ELF code for ARM.
-        bool isArm = header.Machine == 40;
-        IPayloadReader entryReader = ElfBase.m(header.IsLittleEndian ? typeof(up4) : typeof(gy), header.IsValid);
-        int entrySize = entryReader.Position;
-        // Any trailing bytes shorter than a whole entry are ignored.
-        int count = symbolTable.Length / entrySize;
-        result.Capacity = count;
-        for (int index = 0; index < count; index++)
-        {
-            IPixelFormat entry = (IPixelFormat)entryReader.ReadObject(symbolTable, index * entrySize);
-            // With options.b set, symbols at address zero are dropped.
-            if ((entry.h != 0UL || !options.b))
-            {
-                string name = null;
-                // A name offset of zero, or one past the string table, leaves the name null.
-                if ((0 != entry.f) && (((long)((ulong)entry.f)) < stringTable.Length))
-                {
-                    int end = 0;
-                    end = ((int)entry.f);
-                    // A name with no terminating zero runs to the end of the table.
-                    for (; end < stringTable.Length; end++)
-                        if ((0 == stringTable[end]))
-                            break;
-                    name = System.Text.Encoding.ASCII.GetString(stringTable, ((int)entry.f), ((end - ((int)entry.f))));
-                }
-                // Unnamed symbols are kept only when options.g is set.
-                if ((!string.IsNullOrEmpty(name) || options.g))
-                {
-                    // Names starting with '$' are dropped unless options.i is set. Null names pass
-                    // this test, so name[0] is never read on null.
-                    if ((null == name || options.i || name[0] != '$'))
-                    {
-                        // The low four bits of the info byte hold the symbol type and the high
-                        // four bits the binding, as in the ELF symbol table layout.
-                        StepCode type = ((StepCode)(entry.e & 15));
-                        // On ARM with options.d set, every address except those of type ValueOne
-                        // goes through ElfBase.m1.
-                        if ((isArm && options.d && type != StepCode.ValueOne))
-                            entry.h = ElfBase.m1(entry.h);
-                        result.Add(new ElfSymbol { d = entry.h, f = name, b = entry.a, h = type, a = ((sf2)(((entry.e >> 4) & 15))), e = index, g = entry.j });
-                    }
-                }
-            }
-        }
-        // Derives symbols from marker triples. For example, foo_start = 0x1000 and foo_end =
-        // 0x1400 add a symbol "foo" at 0x1000 with size 0x400.
-        if (options.e)
-        {
-            Dictionary<string, SymbolRange> ranges = new Dictionary<string, SymbolRange>();
-            HashSet<ulong> sizedAddresses = new HashSet<ulong>();
-            // Only unsized symbols count as markers. The suffix lengths 6, 4 and 5 strip "_start",
-            // "_end" and "_size". If a marker name repeats, the last one seen wins.
-            foreach (ElfSymbol symbol in result)
-                if (null != symbol.f)
-                    if (0UL != symbol.b)
-                        sizedAddresses.Add(symbol.d);
-                    else if (symbol.f.EndsWith("_start"))
-                        DataExtensions.GetOrInsertNew(ranges, symbol.f.Substring(0, (symbol.f.Length - 6))).Start = symbol.d;
-                    else if (symbol.f.EndsWith("_end"))
-                        (DataExtensions.GetOrInsertNew(ranges, symbol.f.Substring(0, (symbol.f.Length - 4)))).End = symbol.d;
-                    else if (symbol.f.EndsWith("_size"))
-                        (DataExtensions.GetOrInsertNew(ranges, symbol.f.Substring(0, (symbol.f.Length - 5)))).Size = symbol.d;
-            // A range needs a start plus either an end or a size. It is skipped when a symbol with
-            // a nonzero size already sits at that start address, so no duplicate is added.
-            foreach (var pair in ranges)
-                if (pair.Value.Start.HasValue)
-                    if (pair.Value.End.HasValue || pair.Value.Size.HasValue)
-                        if (!sizedAddresses.Contains(pair.Value.Start.Value))
-                        {
-                            ulong size;
-                            // When both an end and a size are present, the end takes precedence.
-                            if (pair.Value.End.HasValue)
-                                size = (pair.Value.End.Value - pair.Value.Start.Value);
-                            else
-                                size = (pair.Value.Size.Value);
-                            result.Add(new ElfSymbol { f = pair.Key, d = pair.Value.Start.Value, b = size, h = StepCode.ValueOne });
-                        }
-        }
-        return result;
-    }
     private Dictionary<ulong, AbbreviationTable> abbrevTables = new Dictionary<ulong, AbbreviationTable>();
     public DwarfReader(Stream stream, LoadCallback loadCallback = null, bool ownsStream = true, ElfSection[] sections = null, string path = null, bool flag = false) : base(stream, loadCallback, ownsStream, sections, path, flag)
     {
@@ -118,7 +33,7 @@ public class DwarfReader : ElfBase
     }
     public RangeEntry[] GetAddressRanges(out AddressInfo2 section, out int entrySize)
     {
-        entrySize = RangeEntry.g(base.o.IsLittleEndian);
+        entrySize = RangeEntry.g(base.Header.Is64Bit);
         section = this.g(DwarfReader.SectionNameDebugRanges);
         byte[] data = this.v2(section, true);
         if (null == data)
@@ -144,7 +59,7 @@ public class DwarfReader : ElfBase
         // The section stream can be shared, so it is rewound before the units are read from the
         // start.
         stream.Position = 0;
-        return global::DebugInfo.w(stream, base.i);
+        return global::DebugInfo.w(stream, base.IsBigEndian);
     }
     public SymbolIndex CreateSymbolIndex()
     {
@@ -168,9 +83,9 @@ public class DwarfReader : ElfBase
     }
     public FdeIndex BuildSymbols(jj4 mode, FileFlags flags, ResolverOptions options, LocationReaderFactory locationReaders = null, BuildProgress progress = null)
     {
-        ElfSymbol[] elfSymbols = this.h1(options, false).ToArray();
+        ElfSymbol[] elfSymbols = this.LoadSymbols(options, false).ToArray();
         ulong[] addresses = this.b(elfSymbols);
-        be1[] sectionInfos = base.b2.ArraySelect((section) => new be1(section));
+        be1[] sectionInfos = base.Sections.ArraySelect((section) => new be1(section));
         int index;
         // The addresses array is indexed in parallel with the section list.
         if (addresses != null)
@@ -192,7 +107,7 @@ public class DwarfReader : ElfBase
         if (progress != null)
             progress.c_2("Matching ELF/DWARF symbols...");
 
-        var index2 = new FdeIndex(symbols, elfSymbols, mode, base.o.Machine, sectionInfos, null, fdeEntries, null, new RangeListProvider(this), false);
+        var index2 = new FdeIndex(symbols, elfSymbols, mode, base.Header.Machine, sectionInfos, null, fdeEntries, null, new RangeListProvider(this), false);
         if (progress != null)
             progress.c_2(string.Format("Built {0} combined symbols", index2.j1.Length));
         return index2;
@@ -201,10 +116,10 @@ public class DwarfReader : ElfBase
     {
         try
         {
-            ElfSectionStream stream = y2(DwarfReader.SectionNameDebugFrame, false);
+            ElfSectionStream stream = OpenSectionStream(DwarfReader.SectionNameDebugFrame, false);
             if ((null == stream))
                 return null;
-            CallFrameReader frameReader = new CallFrameReader(factory, stream, addressSize, base.i);
+            CallFrameReader frameReader = new CallFrameReader(factory, stream, addressSize, base.IsBigEndian);
             List<FdeEntry> entries = new List<FdeEntry>();
             // A malformed entry ends the scan, but the entries read before it are kept.
             while (!frameReader.g)
@@ -235,12 +150,6 @@ public class DwarfReader : ElfBase
     {
         return new AddressSectionReader(this);
     }
-    private class SymbolRange
-    {
-        public Nullable<ulong> Start;
-        public Nullable<ulong> End;
-        public Nullable<ulong> Size;
-    }
     public class SymbolIndex
     {
         private readonly Dictionary<ulong, SourceLocation> byAddress = new Dictionary<ulong, SourceLocation>();
@@ -264,10 +173,10 @@ public class DwarfReader : ElfBase
         public bool TryFindSymbol(ElfSymbol symbol, out SourceLocation location, bool adjustAddress = false)
         {
             ulong address = symbol.d;
-            // adjustAddress applies the same ElfBase.m1 mapping used on ARM symbols, so that the
+            // adjustAddress applies the same ElfBase.ClearThumbBit mapping used on ARM symbols, so that the
             // lookup key matches.
             if (adjustAddress)
-                address = ElfBase.m1(address);
+                address = ElfBase.ClearThumbBit(address);
             // A hit counts only if the location has a file. The lookup tries the address first and
             // then falls back to the name.
             if ((this.byAddress.TryGetValue(address, out location) && location.HasFile))
@@ -287,10 +196,10 @@ public class DwarfReader : ElfBase
             dieTrees = new Dictionary<CompilationUnit, DebugInfo.DieTree>();
             this.reader = reader;
             ElfSectionStream stream;
-            stream = reader.y2(DwarfReader.SectionNameDebugRanges, false);
+            stream = reader.OpenSectionStream(DwarfReader.SectionNameDebugRanges, false);
             if ((null != stream))
                 this.rangesReader = new RangeListReader(stream);
-            stream = reader.y2(DwarfReader.SectionNameDebugRnglists, false);
+            stream = reader.OpenSectionStream(DwarfReader.SectionNameDebugRnglists, false);
             if ((null != stream))
                 this.rnglistsReader = new fj1(stream, this.reader.CreateAddressReader());
         }
