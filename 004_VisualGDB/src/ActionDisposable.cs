@@ -22,6 +22,17 @@ public class ActionDisposable : IDisposable
     }
 
     /// <summary>
+    /// Disposes every item that is not null.
+    /// </summary>
+    public static void DisposeAll<T>(System.Collections.Generic.IEnumerable<T> items) where T : IDisposable
+    {
+        if (items == null)
+            return;
+        foreach (var item in items)
+            item?.Dispose();
+    }
+
+    /// <summary>
     /// Disposes the object the reference holds, if any, and sets the reference to null first, so
     /// no other reader sees an object being disposed.
     /// </summary>

@@ -18,18 +18,18 @@ public class DwarfLineTable
     public string GetFilePath(int index)
     {
         FileNameEntry entry = files == null ? default(FileNameEntry) : DataExtensions.TryGet(files, index);
-        if (entry.b == null)
+        if (entry.Name == null)
             return null;
 
-        string directory = directories == null ? null : DataExtensions.TryGet(directories, entry.a);
-        return CompilationUnit.x1(directory, entry.b);
+        string directory = directories == null ? null : DataExtensions.TryGet(directories, entry.DirectoryIndex);
+        return CompilationUnit.CombinePath(directory, entry.Name);
     }
 
     internal string JoinPath(int directoryIndex, string fileName)
     {
         FileNameEntry entry = new FileNameEntry(directoryIndex, fileName);
-        string directory = directories == null ? null : DataExtensions.TryGet(directories, entry.a);
-        return CompilationUnit.x1(directory, entry.b);
+        string directory = directories == null ? null : DataExtensions.TryGet(directories, entry.DirectoryIndex);
+        return CompilationUnit.CombinePath(directory, entry.Name);
     }
 
     public int FileCount => files?.Length ?? 0;
@@ -45,25 +45,25 @@ public class DwarfLineTable
 
         for (int i = 0; i < (int)count; i++)
         {
-            result[i].a = -1;
+            result[i].DirectoryIndex = -1;
             foreach (EntryFormat format in formats)
             {
                 bool isPathOrIndex = format.ContentType == DwarfConstants.dwarf_file_table_content_type.DW_LNCT_path || format.ContentType == DwarfConstants.dwarf_file_table_content_type.DW_LNCT_directory_index;
-                DebugInfo.DieAttributes.AttributeValue value = dwarfParser.s(_in, default(AbbreviationTable.AttributeSpec), format.Form, b, !isPathOrIndex);
+                DebugInfo.DieAttributes.AttributeValue value = dwarfParser.ReadAttributeValue(_in, default(AbbreviationTable.AttributeSpec), format.Form, b, !isPathOrIndex);
 
                 if (format.ContentType == DwarfConstants.dwarf_file_table_content_type.DW_LNCT_path)
                 {
                     DebugInfo.DieAttributes.AttributeValue.StringFormValue str = value as DebugInfo.DieAttributes.AttributeValue.StringFormValue;
                     if (str == null)
                         throw new Exception("Directory name is not a string");
-                    result[i].b = str.b_2_2_2(isHex);
+                    result[i].Name = str.GetString(isHex);
                 }
                 else if (format.ContentType == DwarfConstants.dwarf_file_table_content_type.DW_LNCT_directory_index)
                 {
                     DebugInfo.DieAttributes.AttributeValue.DwarfAttribute number = value as DebugInfo.DieAttributes.AttributeValue.DwarfAttribute;
                     if (number == null)
                         throw new Exception("Directory index is not a number");
-                    result[i].a = (int)number.c_2_2_2();
+                    result[i].DirectoryIndex = (int)number.Value;
                 }
             }
         }
@@ -79,11 +79,11 @@ public class DwarfLineTable
             string dir = _in.ReadNullTerminatedString();
             if (string.IsNullOrEmpty(dir))
                 break;
-            dirs.Add(CompilationUnit.x1(DebugFileDirectory, dir));
+            dirs.Add(CompilationUnit.CombinePath(DebugFileDirectory, dir));
         }
 
         List<FileNameEntry> fileEntries = new List<FileNameEntry>();
-        fileEntries.Add(new FileNameEntry { a = 0, b = primaryFileName });
+        fileEntries.Add(new FileNameEntry { DirectoryIndex = 0, Name = primaryFileName });
 
         while (true)
         {
@@ -94,7 +94,7 @@ public class DwarfLineTable
             uint dirIndex = _in.ReadULEB128();
             _in.ReadULEB128();
             _in.ReadULEB128();
-            fileEntries.Add(new FileNameEntry { a = (int)dirIndex, b = name });
+            fileEntries.Add(new FileNameEntry { DirectoryIndex = (int)dirIndex, Name = name });
         }
 
         return new DwarfLineTable(dirs.ToArray(), fileEntries.ToArray());
@@ -105,14 +105,14 @@ public class DwarfLineTable
         FileNameEntry[] dirEntries = ReadFileEntries(_in, isHex, dwarfParser);
         for (int i = 0; i < dirEntries.Length; i++)
         {
-            string dir = dirEntries[i].b;
+            string dir = dirEntries[i].Name;
             if (string.IsNullOrEmpty(dir))
                 throw new Exception("Unspecified path for directory #" + i.ToString());
-            dirEntries[i].b = CompilationUnit.x1(DebugFileDirectory, dir);
+            dirEntries[i].Name = CompilationUnit.CombinePath(DebugFileDirectory, dir);
         }
 
         FileNameEntry[] fileEntries = ReadFileEntries(_in, isHex, dwarfParser);
-        return new DwarfLineTable(DataExtensions.ArraySelect<FileNameEntry, string>(dirEntries, entry => entry.b), fileEntries);
+        return new DwarfLineTable(DataExtensions.ArraySelect<FileNameEntry, string>(dirEntries, entry => entry.Name), fileEntries);
     }
 
     private static EntryFormat[] ReadEntryFormats(ElfBase.ElfSectionStream _in)
@@ -141,57 +141,57 @@ public class DwarfLineTable
         if (_in.Read(b, 0, 4) != 4)
             throw new IOException("Cannot read DWARF line number program length");
         ByteSwap.ConditionalReverse(bigEndian, b, 0, 4);
-        header.h = BitConverter.ToUInt32(b, 0);
-        if (header.h == 0xffffffff)
+        header.UnitLength = BitConverter.ToUInt32(b, 0);
+        if (header.UnitLength == 0xffffffff)
         {
             if (_in.Read(b, 0, 8) != 8)
                 throw new IOException("Cannot read DWARF line number program length");
             ByteSwap.ConditionalReverse(bigEndian, b, 0, 8);
-            header.h = BitConverter.ToUInt64(b, 0);
-            header.a = true;
+            header.UnitLength = BitConverter.ToUInt64(b, 0);
+            header.Is64BitFormat = true;
         }
 
         if (_in.Read(b, 0, 2) != 2)
             throw new IOException("Cannot read DWARF compilation unit version");
         ByteSwap.ConditionalReverse(bigEndian, b, 0, 2);
-        header.e = BitConverter.ToUInt16(b, 0);
+        header.Version = BitConverter.ToUInt16(b, 0);
 
-        if (header.e >= 5)
+        if (header.Version >= 5)
         {
-            header.k = (byte)_in.ReadByte();
-            header.f = (byte)_in.ReadByte();
+            header.AddressSize = (byte)_in.ReadByte();
+            header.SegmentSelectorSize = (byte)_in.ReadByte();
         }
 
-        header.d = (uint)DebugInfo.u(_in, b, header.a, bigEndian, "header length");
-        header.b = (byte)_in.ReadByte();
+        header.HeaderLength = (uint)DebugInfo.ReadOffset(_in, b, header.Is64BitFormat, bigEndian, "header length");
+        header.MinimumInstructionLength = (byte)_in.ReadByte();
 
-        if (header.e >= 4)
-            header.g = (byte)_in.ReadByte();
+        if (header.Version >= 4)
+            header.MaximumOperationsPerInstruction = (byte)_in.ReadByte();
 
-        header.c = (byte)_in.ReadByte();
-        header.l = (sbyte)_in.ReadByte();
-        header.j = (byte)_in.ReadByte();
-        header.i = (byte)_in.ReadByte();
+        header.DefaultIsStmt = (byte)_in.ReadByte();
+        header.LineBase = (sbyte)_in.ReadByte();
+        header.LineRange = (byte)_in.ReadByte();
+        header.OpcodeBase = (byte)_in.ReadByte();
 
-        for (int i = 1; i <= header.i - 1; i++)
+        for (int i = 1; i <= header.OpcodeBase - 1; i++)
         {
             uint opcodeLength = _in.ReadULEB128();
             if (debugContext != null)
-                debugContext.c?.Add((byte)opcodeLength);
+                debugContext.StandardOpcodeLengths?.Add((byte)opcodeLength);
         }
 
         DwarfLineTable table;
-        if (header.e >= 5)
+        if (header.Version >= 5)
             table = ReadFileTableV5(_in, DebugFileDirectory, isHex, dwarfParser);
         else
             table = ReadLegacyFileTable(_in, DebugFileDirectory, primaryFileName);
 
         if (debugContext != null)
         {
-            debugContext.g = header;
-            debugContext.h = table;
-            debugContext.k = (long)debug_line_offset;
-            debugContext.a = _in.Position;
+            debugContext.Header = header;
+            debugContext.FileTable = table;
+            debugContext.UnitOffset = (long)debug_line_offset;
+            debugContext.ProgramStart = _in.Position;
         }
 
         return table;
@@ -204,32 +204,32 @@ public class DwarfLineTable
 
         int[] directoryIds = new int[directories.Length];
         for (int i = 0; i < directories.Length; i++)
-            directoryIds[i] = Project.k(PathUtil.e(directories[i]), true);
+            directoryIds[i] = Project.GetDirectoryId(PathUtil2.NormalizePath(directories[i]), true);
 
         int[] projectFileIndexes = new int[files.Length];
 
         for (int rfni = 0; rfni < files.Length; rfni++)
         {
-            int diri = DataExtensions.TryGet2(directoryIds, files[rfni].a).GetValueOrDefault(-1);
+            int diri = DataExtensions.TryGet2(directoryIds, files[rfni].DirectoryIndex).GetValueOrDefault(-1);
             int fileId;
 
             if (diri >= 0)
-                fileId = Project.e(diri, files[rfni].b, true);
+                fileId = Project.GetFileId(diri, files[rfni].Name, true);
             else // needed for System header files
             {
-                int lastSlash = files[rfni].b?.LastIndexOfAny(new char[] { '\\', '/' }) ?? -1;
+                int lastSlash = files[rfni].Name?.LastIndexOfAny(new char[] { '\\', '/' }) ?? -1;
                 if (lastSlash == -1)
                     fileId = -1;
                 else
                 {
-                    diri = Project.k(PathUtil2.NormalizePath(files[rfni].b.Substring(0, lastSlash)), true);
-                    fileId = Project.e(diri, files[rfni].b.Substring(lastSlash + 1), true);
+                    diri = Project.GetDirectoryId(PathUtil2.NormalizePath(files[rfni].Name.Substring(0, lastSlash)), true);
+                    fileId = Project.GetFileId(diri, files[rfni].Name.Substring(lastSlash + 1), true);
                 }
             }
 
             projectFileIndexes[rfni] = fileId;
             if (fileId >= 0 && requiredLoadedHeaders != null && rfni < requiredLoadedHeaders.Length && requiredLoadedHeaders[rfni])
-                Project.t(fileId, sourceLoadFlags);
+                Project.SetFlags(fileId, sourceLoadFlags);
         }
 
         return projectFileIndexes;

@@ -647,6 +647,24 @@ public class ElfBase : IDisposable
 	}
 
 	/// <summary>
+	/// When the caller placed some sections at other addresses than the file gives them, moves the
+	/// symbols of those sections by the same distance and returns the address of every section;
+	/// null when all sections are where the file puts them.
+	/// </summary>
+	public ulong[] ApplySectionAddresses(ElfSymbol[] symbols)
+	{
+		if (_Sections.All(s => s.Address == s.Entry.SHAddr))
+			return null;
+		for (int i = 0; i < (symbols?.Length ?? 0); i++)
+		{
+			int index = symbols[i].SectionIndex;
+			if (index > 0 && index < _Sections.Count)
+				symbols[i].Address += _Sections[index].Address - _Sections[index].Entry.SHAddr;
+		}
+		return _Sections.Select(s => s.Address).ToArray();
+	}
+
+	/// <summary>
 	/// The contents of a section, read with the number forms of the DWARF sections.
 	/// </summary>
 	public class ElfSectionStream : MemoryStream

@@ -19,7 +19,7 @@ public struct AddressRange
 	{
 		// Start and End are offsets from the unit's virtual address; the address is added only for
 		// display.
-		return $"{Unit}: {Start + Unit.VirtualAddress.Address32:x} -> {End + Unit.VirtualAddress.Address32:x}";
+		return $"{Unit}: {Start + (uint)Unit.BaseAddress:x} -> {End + (uint)Unit.BaseAddress:x}";
 	}
 }
 

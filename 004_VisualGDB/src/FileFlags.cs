@@ -17,4 +17,6 @@ public enum FileFlags
 	Compressed = 128,
 	Encrypted = 256,
 	Sparse = 512,
+	IgnoreErrors = 1024,
+	System = 2048,
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using MeldeTia.Tools;
 using static System.FormattableString;
+using DW_AT = ZalmeZa.ELFParser.DwarfConstants.dwarf_attribute;
 
 class KeilPatcher
 {
@@ -92,7 +93,7 @@ class KeilPatcher
 
 		readonly RangeEntry[] allRanges;
 
-		ElfBase.AddressInfo2 addressInfo;
+		ElfBase.SectionInfo addressInfo;
 		int addressSize;
 		public List<KeilFixup> patches = new List<KeilFixup>();
 
@@ -114,7 +115,7 @@ class KeilPatcher
 			{
 				var ranges = collector.MergeRanges();
 				// Converts the attribute's byte offset into an index into allRanges.
-				var position = (int)startTag.DW_TAG_RangesPositionInBytes() / addressSize;
+				var position = (int)startTag.Value / addressSize;
 				var actualRanges = new List<RangeEntry>();
 				for (int i = position; i < allRanges.Length && !allRanges[i].IsLast; i++)
 				{
@@ -144,7 +145,7 @@ class KeilPatcher
 				// ranges already match. This is because the whole section is rewritten.
 				if (startTag is DebugInfo.DwarfRangeAttribute rangeAttribute && rangeAttribute.attributeType == DW_AT.DW_AT_ranges)
 				{
-					patches.Add(new KeilFixup() { offset = rangeAttribute.offsetInSectionInBytes, ranges = ranges, originalValue = startTag.DW_TAG_RangesPositionInBytes() });
+					patches.Add(new KeilFixup() { offset = rangeAttribute.offsetInSectionInBytes, ranges = ranges, originalValue = startTag.Value });
 				}
 				else
 				{

@@ -46,14 +46,14 @@ public static class LineInfoDecoder
     private static SourceFile checkedGetFile(LineProgram program, List<SourceFile> files, ushort fileRegIdx)
     {
         int index = fileRegIdx;
-        if (index >= program.h.FileCount + (program.b?.Count ?? 0))
+        if (index >= program.FileTable.FileCount + (program.DefinedFiles?.Count ?? 0))
             return null;
 
         while (index >= files.Count)
             files.Add(null);
 
         if (files[index] == null)
-            files[index] = new SourceFile(program.j(fileRegIdx));
+            files[index] = new SourceFile(program.GetFilePath(fileRegIdx));
 
         return files[index];
     }
@@ -63,8 +63,8 @@ public static class LineInfoDecoder
         //DWARF specification 6.2.5
         public static long RunStateMachine(LineProgram program, ByteReader reader, LineEventHandler handler)
         {
-            long position = program.a;
-            long end = program.k + (long)program.g.h + program.i;
+            long position = program.ProgramStart;
+            long end = program.End;
             LineStateMachine state = new LineStateMachine(program, handler);
 
             while (position < end)
@@ -95,7 +95,7 @@ public static class LineInfoDecoder
                             file.ModificationTime = reader.ReadUnsignedLeb(ref position);
                             file.Length = reader.ReadUnsignedLeb(ref position);
                             LineProgram owner = state.Program;
-                            (owner.b ?? (owner.b = new List<FileDescriptor>())).Add(file);
+                            (owner.DefinedFiles ?? (owner.DefinedFiles = new List<FileDescriptor>())).Add(file);
                             continue;
                         default:
                             position += remaining;
@@ -103,7 +103,7 @@ public static class LineInfoDecoder
                     }
                 }
 
-                if (opcode < program.g.i)
+                if (opcode < program.Header.OpcodeBase)
                 {
                     switch (opcode)
                     {
@@ -111,7 +111,7 @@ public static class LineInfoDecoder
                             state.EmitRow(position);
                             continue;
                         case 2: //DW_LNS_advance_pc
-                            state.Address += reader.ReadUnsignedLeb(ref position) * program.g.b;
+                            state.Address += reader.ReadUnsignedLeb(ref position) * program.Header.MinimumInstructionLength;
                             continue;
                         case 3: //DW_LNS_advance_line
                             state.Line += (int)reader.ReadSignedLeb(ref position);
@@ -129,7 +129,7 @@ public static class LineInfoDecoder
                             state.BasicBlock = true;
                             continue;
                         case 8: //DW_LNS_const_add_pc
-                            int delta = (byte)(255 - program.g.i) / program.g.j * program.g.b;
+                            int delta = (byte)(255 - program.Header.OpcodeBase) / program.Header.LineRange * program.Header.MinimumInstructionLength;
                             state.Address += (ulong)delta;
                             continue;
                         case 9: //DW_LNS_fixed_advance_pc
@@ -145,15 +145,15 @@ public static class LineInfoDecoder
                             state.Isa = (uint)reader.ReadUnsignedLeb(ref position);
                             continue;
                         default:
-                            for (byte argCount = program.c[opcode - 1], i = 0; i < argCount; i++)
+                            for (byte argCount = program.StandardOpcodeLengths[opcode - 1], i = 0; i < argCount; i++)
                                 reader.SkipSignedLeb(ref position);
                             continue;
                     }
                 }
 
-                byte adjustedOpcode = (byte)(opcode - program.g.i);
-                int addressAdvance = adjustedOpcode / program.g.j * program.g.b;
-                int lineAdvance = program.g.l + adjustedOpcode % program.g.j;
+                byte adjustedOpcode = (byte)(opcode - program.Header.OpcodeBase);
+                int addressAdvance = adjustedOpcode / program.Header.LineRange * program.Header.MinimumInstructionLength;
+                int lineAdvance = program.Header.LineBase + adjustedOpcode % program.Header.LineRange;
                 state.Line += lineAdvance;
                 state.Address += (ulong)addressAdvance;
                 state.EmitRow(position);
@@ -323,7 +323,7 @@ public static class LineInfoDecoder
             private int rowCount;
 
             public LineStateMachine(LineProgram program, LineEventHandler handler)
-                : base(program.g.c != 0)
+                : base(program.Header.DefaultIsStmt != 0)
             {
                 Program = program;
                 this.handler = handler;
@@ -347,12 +347,12 @@ public static class LineInfoDecoder
 
             public void ResetState()
             {
-                Reset(Program.g.c != 0);
+                Reset(Program.Header.DefaultIsStmt != 0);
             }
 
             public override string ToString()
             {
-                string result = string.Format("{0}:{1}  => {2:x8}", PathUtil2.ToFullPath(Program.j(File)), Line, Address);
+                string result = string.Format("{0}:{1}  => {2:x8}", PathUtil2.ToFullPath(Program.GetFilePath(File)), Line, Address);
                 if (IsStmt)
                     result += " [stmt]";
                 if (BasicBlock)

@@ -19,7 +19,7 @@ public class SymbolCollection
     {
         get
         {
-            return Symbols.SelectMany(x => x.allFiles);
+            return Symbols.SelectMany(x => x.AllFiles);
         }
     }
 
@@ -32,9 +32,9 @@ public class SymbolCollection
         get
         {
             if (Types != null)
-                return Types.types;
+                return Types.Types;
 
-            return Symbols.Select(x => x.exportedTypes).OfType<TypeCollection>().SelectMany(x => x.Types);
+            return Symbols.Select(x => x.ExportedTypes).OfType<TypeCollection>().SelectMany(x => x.Types);
         }
     }
 
@@ -77,10 +77,10 @@ public class SymbolCollection
 
         w.Write(FormatVersion);
         Strings.Write(w);
-        Types.write(w);
+        Types.Write(w);
         w.Write(Symbols.Length);
         foreach (var c in Symbols)
-            c.write(w);
+            c.Write(w);
     }
 
     public static SymbolCollection Load(BinaryReader r)
@@ -89,10 +89,10 @@ public class SymbolCollection
             throw new Exception("Mismatching format version");
 
         var fileIndex = SourceFileTable.Read(r);
-        var exportedTypes = TypeDictionary.read(r);
+        var exportedTypes = TypeDictionary.Read(r);
         var compilands = new CompilationUnit[r.ReadInt32()];
         for (int i = 0; i < compilands.Length; i++)
-            compilands[i] = CompilationUnit.read(r, fileIndex, exportedTypes);
+            compilands[i] = CompilationUnit.Read(r, fileIndex, exportedTypes);
 
         return new SymbolCollection(compilands, fileIndex, exportedTypes);
     }
@@ -137,7 +137,7 @@ public class SymbolCollection
             var d = new Dictionary<string, int>();
             for (int i = 0; i < Strings.Count; i++)
             {
-                string name = normalizePath(Strings.getFile(i));
+                string name = normalizePath(Strings.GetFile(i));
                 if (!string.IsNullOrEmpty(name))
                     d[name] = i;
             }
@@ -208,19 +208,19 @@ public class SymbolCollection
                 try
                 {
                     bool cancel = false;
-                    using (var defs = Progress?.begin(file, i, sourceFiles.Length, ref cancel))
+                    using (var defs = Progress?.CreateCollector(file, i, sourceFiles.Length, ref cancel))
                     {
                         if (cancel)
                             break;
 
                         // Indexes come from the count of units kept so far, so they stay
                         // contiguous when earlier files were skipped.
-                        m = CompilationUnit.create(this, file, defs, result.Count);
-                        Progress?.changed($"Processed {m.fileName}: {m.symbolCount} symbols in {sw.ElapsedMilliseconds:f0} msec");
+                        m = CompilationUnit.Create(this, file, defs, result.Count);
+                        Progress?.OnMessage($"Processed {m.Name}: {m.SymbolCount} symbols in {sw.ElapsedMilliseconds:f0} msec");
                     }
                 } catch (Exception ex)
                 {
-                    if (Progress?.exception(file, ex) == true || HasOption(FileFlags.IgnoreErrors))
+                    if (Progress?.OnAttributeError(file, ex) == true || HasOption(FileFlags.IgnoreErrors))
                         continue;
 
                     throw;
@@ -246,9 +246,9 @@ public class SymbolCollection
             var globalTypes = TypeBuilder?.Finish();
             if (globalTypes != null)
             {
-                Progress?.changed("Merging type definitions...");
+                Progress?.OnMessage("Merging type definitions...");
                 foreach (var unit in units)
-                    unit.mergeTypes(globalTypes);
+                    unit.MergeTypes(globalTypes);
             }
 
             // The file table is frozen only after all units and type merging have finished adding

@@ -37,7 +37,7 @@ public class SymbolResolver2 : IAddressResolver
 		try
 		{
 			// For duplicate symbol addresses the last symbol listed wins in the address map.
-			Symbols = execDetails.GetIntersectingAddresses(mapping, false).ToArray();
+			Symbols = execDetails.LoadSymbols(mapping, false).ToArray();
 			foreach (var d in Symbols)
 				debugAddrToExecAddr[d.Address] = d;
 

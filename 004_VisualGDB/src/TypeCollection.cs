@@ -16,7 +16,7 @@ public class TypeCollection : Scope
 		return type;
 	}
 
-	public Definition FindType(EntityId id)
+	public override Definition FindType(EntityId id)
 	{
 		if (id.IsGlobal)
 			return _FrozenResolver?.FindType(id);

@@ -3,15 +3,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using CM = Dravidor.CastExtensions;
 using System.IO;
 using System.Xml.XPath;
 using System.Xml.Serialization;
 
 public class DwarfReader : ElfBase
 {
-    public readonly o1 DebugInfo, DebugAbbrev, DebugStr, DebugLine, DebugLineStr;
-    private readonly o1[] allSections;
+    public readonly DebugSection DebugInfo, DebugAbbrev, DebugStr, DebugLine, DebugLineStr;
+    private readonly DebugSection[] allSections;
     public const string SectionNameDebugInfo = ".debug_info";
     public const string SectionNameDebugRanges = ".debug_ranges";
     public const string SectionNameDebugRnglists = ".debug_rnglists";
@@ -19,23 +18,23 @@ public class DwarfReader : ElfBase
     public const string SectionNameDebugLoc = ".debug_loc";
     public const string SectionNameDebugLoclists = ".debug_loclists";
     private Dictionary<ulong, AbbreviationTable> abbrevTables = new Dictionary<ulong, AbbreviationTable>();
-    public DwarfReader(Stream stream, LoadCallback loadCallback = null, bool ownsStream = true, ElfSection[] sections = null, string path = null, bool flag = false) : base(stream, loadCallback, ownsStream, sections, path, flag)
+    public DwarfReader(Stream stream, LoadCallback loadCallback = null, bool ownsStream = true, ElfSection[] sections = null, string path = null, bool flag = false) : base(stream, loadCallback, ownsStream, sections, path)
     {
-        this.DebugInfo = new o1(this, ".debug_info", false);
-        this.DebugAbbrev = new o1(this, ".debug_abbrev", false);
-        this.DebugStr = new o1(this, ".debug_str", true);
-        this.DebugLine = new o1(this, ".debug_line", false);
-        this.DebugLineStr = new o1(this, ".debug_line_str", false);
+        this.DebugInfo = new DebugSection(this, ".debug_info", false);
+        this.DebugAbbrev = new DebugSection(this, ".debug_abbrev", false);
+        this.DebugStr = new DebugSection(this, ".debug_str", true);
+        this.DebugLine = new DebugSection(this, ".debug_line", false);
+        this.DebugLineStr = new DebugSection(this, ".debug_line_str", false);
         this.allSections = new[] { this.DebugInfo, this.DebugAbbrev, this.DebugStr, this.DebugLine, this.DebugLineStr };
     }
     public DwarfReader(string path, LoadCallback loadCallback = null, ElfSection[] sections = null, bool flag = false) : this(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), loadCallback, true, sections, path, flag)
     {
     }
-    public RangeEntry[] GetAddressRanges(out AddressInfo2 section, out int entrySize)
+    public RangeEntry[] GetAddressRanges(out SectionInfo section, out int entrySize)
     {
-        entrySize = RangeEntry.g(base.Header.Is64Bit);
-        section = this.g(DwarfReader.SectionNameDebugRanges);
-        byte[] data = this.v2(section, true);
+        entrySize = RangeEntry.GetPackedSize(base.Header.Is64Bit);
+        section = Sections.FirstOrDefault(s => s.Name == DwarfReader.SectionNameDebugRanges);
+        byte[] data = section == null ? null : ReadSectionData(section);
         if (null == data)
             return null;
         RangeEntry[] entries = new RangeEntry[(data.Length / entrySize)];
@@ -49,17 +48,17 @@ public class DwarfReader : ElfBase
         // Tables are cached per .debug_abbrev offset, so units that share an offset parse it once.
         if (this.abbrevTables.TryGetValue(offset, out table))
             return table;
-        table = AbbreviationTable.Parse(this.DebugAbbrev.d(true), offset);
+        table = AbbreviationTable.Parse(this.DebugAbbrev.Open(true), offset);
         this.abbrevTables[offset] = table;
         return table;
     }
     public DebugInfo[] ReadCompilationUnits()
     {
-        ElfSectionStream stream = this.DebugInfo.d(true);
+        ElfSectionStream stream = this.DebugInfo.Open(true);
         // The section stream can be shared, so it is rewound before the units are read from the
         // start.
         stream.Position = 0;
-        return global::DebugInfo.w(stream, base.IsBigEndian);
+        return global::DebugInfo.ReadUnits(stream, base.IsBigEndian);
     }
     public SymbolIndex CreateSymbolIndex()
     {
@@ -68,48 +67,49 @@ public class DwarfReader : ElfBase
     public override void Dispose()
     {
         // The section wrappers are disposed before the base class releases the stream.
-        ActionDisposable.h<o1>(allSections);
+        ActionDisposable.DisposeAll(allSections);
         base.Dispose();
     }
     public IDisposable CreateSectionLifetime()
     {
         // Disposing the returned object ends the lifetime of all five debug sections together.
-        return new fu2(this.allSections.ArraySelect((section) => section.a()));
+        IDisposable[] lifetimes = this.allSections.ArraySelect((section) => section.Lock());
+        return new ActionDisposable(() => ActionDisposable.DisposeAll(lifetimes));
     }
     public SymbolCollection LoadUnits(FileFlags flags, BuildProgress progress = null)
     {
         using (var builder = new SymbolCollection.SymbolCollectionBuilder(this, flags, progress))
             return builder.Build();
     }
-    public FdeIndex BuildSymbols(jj4 mode, FileFlags flags, ResolverOptions options, LocationReaderFactory locationReaders = null, BuildProgress progress = null)
+    public FdeIndex BuildSymbols(SymbolSource mode, FileFlags flags, ResolverOptions options, LocationReaderFactory locationReaders = null, BuildProgress progress = null)
     {
         ElfSymbol[] elfSymbols = this.LoadSymbols(options, false).ToArray();
-        ulong[] addresses = this.b(elfSymbols);
-        be1[] sectionInfos = base.Sections.ArraySelect((section) => new be1(section));
+        ulong[] addresses = this.ApplySectionAddresses(elfSymbols);
+        SectionAddress[] sectionInfos = base.Sections.ArraySelect((section) => new SectionAddress(section));
         int index;
         // The addresses array is indexed in parallel with the section list.
         if (addresses != null)
             for (index = 0; index < sectionInfos.Length; index++)
-                sectionInfos[index].a = addresses[index];
+                sectionInfos[index].Address = addresses[index];
         FdeEntry[] fdeEntries = null;
         SymbolCollection symbols = this.LoadUnits(flags, progress);
         if (null != addresses)
-            FdeIndex.n(symbols, sectionInfos);
+            FdeIndex.RelocateSymbols(symbols, sectionInfos);
         // The FDE index is built only for Compressed files that have location readers and at least
         // one unit. It uses the first unit's address size for the whole frame section.
         if ((((flags & FileFlags.Compressed)) != 0) && null != locationReaders && !symbols.Symbols.IsNullOrEmpty())
         {
             if (null != progress)
-                progress.c_2("Computing FDE index...");
-            fdeEntries = this.ComputeFdeIndex(locationReaders, symbols.Symbols[0].p1.b);
+                progress.OnMessage("Computing FDE index...");
+            fdeEntries = this.ComputeFdeIndex(locationReaders, symbols.Symbols[0].Header.AddressSize);
 
         }
         if (progress != null)
-            progress.c_2("Matching ELF/DWARF symbols...");
+            progress.OnMessage("Matching ELF/DWARF symbols...");
 
-        var index2 = new FdeIndex(symbols, elfSymbols, mode, base.Header.Machine, sectionInfos, null, fdeEntries, null, new RangeListProvider(this), false);
+        var index2 = new FdeIndex(symbols, elfSymbols, mode, base.Header.Machine, sectionInfos, fdeEntries, new RangeListProvider(this));
         if (progress != null)
-            progress.c_2(string.Format("Built {0} combined symbols", index2.j1.Length));
+            progress.OnMessage(string.Format("Built {0} combined symbols", index2.Symbols.Length));
         return index2;
     }
     FdeEntry[] ComputeFdeIndex(LocationReaderFactory factory, int addressSize)
@@ -122,31 +122,31 @@ public class DwarfReader : ElfBase
             CallFrameReader frameReader = new CallFrameReader(factory, stream, addressSize, base.IsBigEndian);
             List<FdeEntry> entries = new List<FdeEntry>();
             // A malformed entry ends the scan, but the entries read before it are kept.
-            while (!frameReader.g)
+            while (!frameReader.IsAtEnd)
             {
                 try
                 {
-                    CallFrameReader.FdeDetails details = frameReader.h(false);
+                    CallFrameReader.FdeDetails details = frameReader.ReadNext(false);
                     if ((null == details))
                         break;
                     CallFrameReader.FdeRecord record = (details as CallFrameReader.FdeRecord);
                     // Records whose e value is zero are left out of the index.
-                    if ((null != record && 0UL != record.e))
-                        entries.Add(new FdeEntry(record.e, record.g));
+                    if ((null != record && 0UL != record.StartAddress))
+                        entries.Add(new FdeEntry(record.StartAddress, record.Offset));
                 }
                 catch { break; }
             }
             // Entries are returned sorted ascending by start address.
-            entries.Sort((first, second) => first.b.CompareTo(second.b));
+            entries.Sort((first, second) => first.StartAddress.CompareTo(second.StartAddress));
             return entries.ToArray();
         }
         catch (Exception ex)
         {
-            factory.q(ex, "Failed to compute FDE index");
+            factory.ReportError(ex, "Failed to compute FDE index");
             return null;
         }
      }
-    public wi1 CreateAddressReader()
+    public IDebugAddressReader CreateAddressReader()
     {
         return new AddressSectionReader(this);
     }
@@ -156,23 +156,23 @@ public class DwarfReader : ElfBase
         private readonly Dictionary<string, SourceLocation> byName = new Dictionary<string, SourceLocation>();
         public SymbolIndex(DwarfReader reader)
         {
-            foreach (var symbol in reader.BuildSymbols(jj4.a, FileFlags.d, ResolverOptions.f).j1)
+            foreach (var symbol in reader.BuildSymbols(SymbolSource.ElfSymbols, FileFlags.Write | FileFlags.System, ResolverOptions.Default).Symbols)
             {
-                ulong address = symbol.o;
+                ulong address = symbol.Address;
                 // Addresses 0 and ulong.MaxValue are not indexed. When an address or name repeats,
                 // the later symbol overwrites the earlier one.
                 if ((address != 0 && address != ulong.MaxValue))
-                    this.byAddress[address] = symbol.d;
-                SourceLocation3 location = symbol.llv;
-                CompilationUnit.Function2 function = location.b;
-                string name = function.i;
+                    this.byAddress[address] = symbol.Location;
+                SourceLocation3 location = symbol.Symbol;
+                CompilationUnit.Function2 function = location.Function;
+                string name = function.Name;
                 if (((object)name) != null)
-                    this.byName[name] = symbol.d;
+                    this.byName[name] = symbol.Location;
             }
         }
         public bool TryFindSymbol(ElfSymbol symbol, out SourceLocation location, bool adjustAddress = false)
         {
-            ulong address = symbol.d;
+            ulong address = symbol.Address;
             // adjustAddress applies the same ElfBase.ClearThumbBit mapping used on ARM symbols, so that the
             // lookup key matches.
             if (adjustAddress)
@@ -181,12 +181,12 @@ public class DwarfReader : ElfBase
             // then falls back to the name.
             if ((this.byAddress.TryGetValue(address, out location) && location.HasFile))
                 return true;
-            if ((symbol.f != null && this.byName.TryGetValue(symbol.f, out location) && location.HasFile))
+            if ((symbol.Name != null && this.byName.TryGetValue(symbol.Name, out location) && location.HasFile))
                 return true;
             return false;
         }
     }
-    class RangeListProvider : uy
+    class RangeListProvider : IRangeListProvider
     {
         private DwarfReader reader;
         private RangeReaderBase rangesReader, rnglistsReader;
@@ -201,19 +201,19 @@ public class DwarfReader : ElfBase
                 this.rangesReader = new RangeListReader(stream);
             stream = reader.OpenSectionStream(DwarfReader.SectionNameDebugRnglists, false);
             if ((null != stream))
-                this.rnglistsReader = new fj1(stream, this.reader.CreateAddressReader());
+                this.rnglistsReader = new RnglistsReader(stream, this.reader.CreateAddressReader(), reader.IsBigEndian);
         }
         public IEnumerable<RangeEntry> GetRanges(CompilationUnit unit, ulong offset)
         {
             // Units of version 5 and later read ranges from .debug_rnglists, and older units from
             // .debug_ranges. When the matching section is absent, an empty list is returned.
-            RangeReaderBase rangeReader = (((unit.p1.c >= 5)) ? this.rnglistsReader : this.rangesReader);
+            RangeReaderBase rangeReader = (((unit.Header.Version >= 5)) ? this.rnglistsReader : this.rangesReader);
             if ((null != rangeReader))
-                return rangeReader.ReadRanges(unit.p1, ((long)offset));
+                return rangeReader.ReadRanges(unit.Header, ((long)offset));
             return new RangeEntry[0];
         }
     }
-    class AddressSectionReader : wi1
+    class AddressSectionReader : IDebugAddressReader
     {
         public AddressSectionReader(DwarfReader reader)
         {

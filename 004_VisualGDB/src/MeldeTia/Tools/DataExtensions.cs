@@ -112,6 +112,35 @@ namespace MeldeTia.Tools
 			return null;
 		}
 
+		//Returns the element at index, or null when the list is null or the index is out of range
+		public static T? TryGet2<T>(this IList<T> items, int index) where T : struct
+		{
+			if (items == null || index < 0 || index >= items.Count)
+				return null;
+			return items[index];
+		}
+
+		/// <summary>
+		/// In a list sorted by key, the index of the last element whose key is not above the given
+		/// one (compare gives the element's order against the key); -1 when every element is above it.
+		/// </summary>
+		public static int BinarySearchForLowerBound<T, TKey>(this IList<T> items, TKey key, Func<T, TKey, int> compare)
+		{
+			int low = 0, high = (items?.Count ?? 0) - 1, result = -1;
+			while (low <= high)
+			{
+				int middle = low + (high - low) / 2;
+				if (compare(items[middle], key) <= 0)
+				{
+					result = middle;
+					low = middle + 1;
+				}
+				else
+					high = middle - 1;
+			}
+			return result;
+		}
+
 		public static TValue GetOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue = default(TValue))
 		{
 			TValue value;

@@ -1,0 +1,68 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+/// <summary>
+/// Reading the DWARF of a program built by gcc: which file and line each ELF symbol comes from.
+/// </summary>
+public class DwarfSymbolTests : IDisposable
+{
+    const string Program = @"int counter = 5;
+
+int twice(int x)
+{
+    return x * 2;
+}
+
+int main(void)
+{
+    return twice(counter);
+}
+";
+
+    readonly string dir = Path.Combine(Path.GetTempPath(), "dwarf-" + Path.GetRandomFileName());
+
+    public DwarfSymbolTests()
+    {
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "prog.c"), Program);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(dir, true);
+    }
+
+    void Build(string dwarfVersion)
+    {
+        var process = Process.Start(new ProcessStartInfo("gcc", "-g " + dwarfVersion + " -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+    }
+
+    [Theory]
+    [InlineData("-gdwarf-4")]
+    [InlineData("-gdwarf-5")]
+    public void FindsTheSourceLineOfEachFunction(string dwarfVersion)
+    {
+        Build(dwarfVersion);
+        using (var reader = new DwarfReader(Path.Combine(dir, "prog")))
+        {
+            var index = reader.CreateSymbolIndex();
+            var symbols = reader.LoadSymbols(ResolverOptions.Default, false).ToArray();
+
+            SourceLocation location;
+            Assert.True(index.TryFindSymbol(symbols.Single(s => s.Name == "twice"), out location));
+            Assert.Equal("prog.c", Path.GetFileName(location.FileName));
+            Assert.Equal(3, location.Line);
+
+            Assert.True(index.TryFindSymbol(symbols.Single(s => s.Name == "main"), out location));
+            Assert.Equal(8, location.Line);
+
+            // A symbol that the program's own units do not describe has no location.
+            Assert.False(index.TryFindSymbol(symbols.Single(s => s.Name == "_start"), out location));
+        }
+    }
+}
