@@ -65,4 +65,27 @@ int main(void)
             Assert.False(index.TryFindSymbol(symbols.Single(s => s.Name == "_start"), out location));
         }
     }
+
+    [Fact]
+    public void PlacesAGlobalVariableAtItsSymbolAddress()
+    {
+        Build("-gdwarf-4");
+        using (var reader = new DwarfReader(Path.Combine(dir, "prog")))
+        {
+            var index = reader.BuildSymbols(SymbolSource.DefaultSymbolRoot, FileFlags.Write | FileFlags.System, ResolverOptions.Default);
+            var counter = index.Symbols.Single(s => s.Name == "counter");
+            var main = index.Symbols.Single(s => s.Name == "main");
+            Assert.False(counter.IsFunction);
+            Assert.Equal(reader.LoadSymbols(ResolverOptions.Default, false).Single(s => s.Name == "counter").Address, counter.Address);
+
+            var resolver = new LocationResolver(reader, index, new LocationReaderFactory(), main.Unit, main.Symbol.Function.DieOffset, "main", true);
+            var location = resolver.GetVariableLocation(counter.Symbol.Function);
+            var piece = Assert.IsType<DebugFrame.LocationPiece.AddressPiece>(Assert.Single(location.Pieces));
+            Assert.Equal(counter.Address, piece.Address);
+            Assert.Equal(0, location.Offset);
+
+            // A function has no location of its own.
+            Assert.Throws<Exception>(() => resolver.GetVariableLocation(main.Symbol.Function));
+        }
+    }
 }
