@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 
 namespace BSPEngine
 {
@@ -11,6 +13,110 @@ namespace BSPEngine
         /// The toolchain that builds for the BSP's devices.
         /// </summary>
         public LoadedToolchain Toolchain;
+
+        /// <summary>
+        /// The package as its description file gives it.
+        /// </summary>
+        public BoardSupportPackage BSP;
+
+        /// <summary>
+        /// The folder of the package; the BSP_ROOT of its paths.
+        /// </summary>
+        public string Directory;
+
+        /// <summary>
+        /// The ID of the package this one was made from, when it was made from another one.
+        /// </summary>
+        public string OriginatingBSP;
+
+        /// <summary>
+        /// The devices of the package, each merged with its family.
+        /// </summary>
+        public List<LoadedMCU> MCUs = new List<LoadedMCU>();
+
+        /// <summary>
+        /// The name of the description file in a package folder.
+        /// </summary>
+        public const string PackageFileName = "BSP.xml";
+
+        public override string ToString() => BSP?.PackageID ?? Directory;
+
+        /// <summary>
+        /// Reads the description file of the package in the given folder.
+        /// </summary>
+        public static BoardSupportPackage LoadBSPObject(string directory)
+        {
+            return XmlTools.LoadObject<BoardSupportPackage>(Path.Combine(directory, PackageFileName));
+        }
+
+        /// <summary>
+        /// A loaded package made from a description that was put together here (from another
+        /// vendor's device files) rather than read from a package folder.
+        /// </summary>
+        public static LoadedBSP SynthesizeForToolchain(LoadedToolchain toolchain, string directory, BoardSupportPackage bsp)
+        {
+            var result = new LoadedBSP { Toolchain = toolchain, Directory = directory, BSP = bsp };
+            var families = new Dictionary<string, MCUFamily>();
+            foreach (var family in bsp.MCUFamilies ?? new MCUFamily[0])
+                if (family?.ID != null)
+                    families[family.ID] = family;
+
+            foreach (var mcu in bsp.SupportedMCUs ?? new MCU[0])
+            {
+                MCUFamily family = null;
+                if (mcu.FamilyID != null)
+                    families.TryGetValue(mcu.FamilyID, out family);
+                result.MCUs.Add(new LoadedMCU { BSP = result, ExpandedMCU = Expand(mcu, family) });
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// A copy of the device with the settings of its family before its own.
+        /// </summary>
+        static MCU Expand(MCU mcu, MCUFamily family)
+        {
+            if (family == null)
+                return mcu;
+            var result = mcu.ShallowCopy();
+            result.CompilationFlags = (family.CompilationFlags ?? new ToolFlags()).Merge(mcu.CompilationFlags);
+            result.AdditionalHeaderFiles = Combine(family.AdditionalHeaderFiles, mcu.AdditionalHeaderFiles);
+            result.AdditionalSystemVars = Combine(family.AdditionalSystemVars, mcu.AdditionalSystemVars);
+            return result;
+        }
+
+        public LoadedMCU FindMCUByID(string id)
+        {
+            return MCUs.FirstOrDefault(m => m.ExpandedMCU?.ID == id);
+        }
+
+        /// <summary>
+        /// Two sets of command-line flags as one, separated by a space; an empty side gives the
+        /// other one.
+        /// </summary>
+        public static string Combine(string first, string second) => Combine(first, second, " ");
+
+        public static string Combine(string first, string second, string separator)
+        {
+            if (string.IsNullOrEmpty(first))
+                return second;
+            if (string.IsNullOrEmpty(second))
+                return first;
+            return first + separator + second;
+        }
+
+        /// <summary>
+        /// The items of both lists, first the first one's; a null list counts as empty, and two
+        /// null lists give null.
+        /// </summary>
+        public static T[] Combine<T>(T[] first, IEnumerable<T> second)
+        {
+            if (second == null)
+                return first;
+            if (first == null)
+                return second.ToArray();
+            return first.Concat(second).ToArray();
+        }
 
         /// <summary>
         /// A device of the BSP with its inherited settings expanded.

@@ -15,6 +15,51 @@ namespace BSPEngine
         public int FLASHSize;
         public uint RAMBase = uint.MaxValue;
         public int RAMSize;
+        /// <summary>
+        /// The path of the device in the device tree of the package, such as "Vendor\\Family\\Subfamily".
+        /// </summary>
+        public string HierarchicalPath;
+        public ToolFlags CompilationFlags;
+        public string[] AdditionalHeaderFiles;
+        public SysVarEntry[] AdditionalSystemVars;
+        public AdvancedMemoryMap MemoryMap;
+        /// <summary>
+        /// The register description file of the device (an SVD or similar file).
+        /// </summary>
+        public string MCUDefinitionFile;
+        public KeilExtension KeilExtension;
+        public string[] AdditionalSourceFiles;
+        /// <summary>
+        /// Symbols that the linker script needs; a test build defines each of them as 0.
+        /// </summary>
+        public string[] SymbolsRequiredByLinkerScript;
+        /// <summary>
+        /// The name of the program's entry function when it is not "main".
+        /// </summary>
+        public string MainFunctionName;
+        /// <summary>
+        /// Lines put before the test program that checks the device's build settings.
+        /// </summary>
+        public string[] AdditionalTestProgramLines;
+
+        /// <summary>
+        /// The memory map that the BSP gives, or else one made of the main FLASH and RAM regions;
+        /// null when neither is known.
+        /// </summary>
+        public AdvancedMemoryMap GetEffectiveMemoryMap()
+        {
+            if (MemoryMap?.Memories != null && MemoryMap.Memories.Length > 0)
+                return MemoryMap;
+
+            var memories = new System.Collections.Generic.List<MCUMemory>();
+            if (FLASHBase != uint.MaxValue && FLASHSize > 0)
+                memories.Add(new MCUMemory { Name = "FLASH", Address = FLASHBase, Size = (ulong)FLASHSize, Flags = MCUMemoryFlags.IsDefaultFLASH });
+            if (RAMBase != uint.MaxValue && RAMSize > 0)
+                memories.Add(new MCUMemory { Name = "RAM", Address = RAMBase, Size = (ulong)RAMSize });
+            return memories.Count == 0 ? null : new AdvancedMemoryMap { Memories = memories.ToArray() };
+        }
+
+        internal MCU ShallowCopy() => (MCU)MemberwiseClone();
 
         public override string ToString() => UserFriendlyName ?? ID;
     }

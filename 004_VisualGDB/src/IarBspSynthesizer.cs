@@ -182,7 +182,7 @@ internal class IarBspSynthesizer
                 continue;
             }
 
-            var kv = KeyValueSplitter.ParseDefine(line, '=', null, null);
+            var kv = KeyValueSplitter.SplitAtNearestSeparator(line, '=', null, null);
             if (kv.Key == null)
                 continue;
 
@@ -312,7 +312,7 @@ internal class IarBspSynthesizer
                 section = stripped.Trim('[', ']');
             else if (section == "SfrInclude")
             {
-                var kv = KeyValueSplitter.ParseDefine(stripped, '=', null, null);
+                var kv = KeyValueSplitter.SplitAtNearestSeparator(stripped, '=', null, null);
 
                 // Only the first "file" key in [SfrInclude] that points to an existing file is
                 // used. The key comparison ignores case.
@@ -383,7 +383,7 @@ internal class IarBspSynthesizer
                 return new IarPackageId();
 
             // Splits at '/'. A missing part leaves IsValid false.
-            var kv = KeyValueSplitter.ParseDefine(id, '/', null, null);
+            var kv = KeyValueSplitter.SplitAtNearestSeparator(id, '/', null, null);
 
             return new IarPackageId(kv.Key, kv.Value);
         }

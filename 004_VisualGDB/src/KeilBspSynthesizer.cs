@@ -183,8 +183,8 @@ class KeilBspSynthesizer
 				if (XmlExtensions.TryGetAttribute(mem, "id", out var id)
 					&& XmlExtensions.TryGetAttribute(mem, "start", out var start)
 					&& XmlExtensions.TryGetAttribute(mem, "size", out var size)
-					&& KeyValueSplitter.TryParseUInt64(start, out var startAddr)
-					&& KeyValueSplitter.TryParseUInt64(size, out var sizeI))
+					&& KeyValueSplitter.ParseULong(start, out var startAddr)
+					&& KeyValueSplitter.ParseULong(size, out var sizeI))
 					memory.Add(new MCUMemory { Address = startAddr, Size = sizeI, Name = id });
 			}
 		}
@@ -351,7 +351,7 @@ class KeilBspSynthesizer
 			if (id.Contains(".."))
 				return new PackId();	//Path traversal exploit?
 			// "KEIL:ST/IXVIRO32F4xx_DFP" gives Vendor "ST" and Pack "IXVIRO32F4xx_DFP".
-			var kv = KeyValueSplitter.ParseDefine(id, '/', null, null);
+			var kv = KeyValueSplitter.SplitAtNearestSeparator(id, '/', null, null);
 			return new PackId(kv.Key, kv.Value);
 		}
 	}

@@ -1,11 +1,24 @@
 using System;
+using System.Collections.Generic;
 
 /// <summary>
 /// Compares version strings such as "7.12.1" or "2.1.0-rc1" part by part: numeric parts as
 /// numbers, others as text.
 /// </summary>
-public static class VersionComparer
+public class VersionComparer : IComparer<string>
 {
+    readonly bool _IgnoreCase;
+
+    /// <summary>
+    /// A comparer for sorting version strings, such as folder names of package versions.
+    /// </summary>
+    public VersionComparer(bool ignoreCase)
+    {
+        _IgnoreCase = ignoreCase;
+    }
+
+    public int Compare(string left, string right) => Compare(left, right, _IgnoreCase);
+
     /// <summary>
     /// Returns a negative number if left is older, 0 if equal, positive if newer. A missing part
     /// counts as 0 ("1.2" equals "1.2.0"). With ignoreCase text parts compare without case. A null

@@ -1,0 +1,35 @@
+namespace BSPEngine
+{
+	/// <summary>
+	/// A board support package as its description file gives it: the package's identity, its
+	/// device families and the devices it supports.
+	/// </summary>
+	public class BoardSupportPackage
+	{
+		public string PackageID;
+		public string PackageVersion;
+		public string PackageDescription;
+		/// <summary>
+		/// The GNU target of the toolchain that builds for the package's devices, such as
+		/// "arm-eabi".
+		/// </summary>
+		public string GNUTargetID;
+		/// <summary>
+		/// Projects made with a package version older than this one must be set up again.
+		/// </summary>
+		public string FirstCompatibleVersion;
+		/// <summary>
+		/// The oldest BSP engine that can load the package.
+		/// </summary>
+		public string MinimumEngineVersion;
+		public MCUFamily[] MCUFamilies;
+		public MCU[] SupportedMCUs;
+		/// <summary>
+		/// Folders of the package's sample projects, and of the samples that its tests build.
+		/// </summary>
+		public string[] Examples;
+		public string[] TestExamples;
+
+		public override string ToString() => PackageID;
+	}
+}
