@@ -7,22 +7,26 @@ namespace BSPEngine
     public class AlignedIORequest
     {
         public ulong Address;
-        public int WordSize;
+        public uint WordSize;
         public uint WordCount;
         public byte[] Buffer;
         public int BufferOffset;
         public LiveMemoryIODirection Direction;
+        /// <summary>
+        /// Whatever the issuer wants to find the request's purpose by.
+        /// </summary>
+        public object Tag;
 
         public uint WordsDone;
-        public string ErrorMessage;
+        public string ErrorDetails;
 
         public int ByteCount => (int)(WordCount * WordSize);
         public int BytesDone => (int)(WordsDone * WordSize);
 
-        public void Complete(int wordsDone, string errorMessage)
+        public void Complete(uint wordsDone, string errorDetails)
         {
-            WordsDone = (uint)wordsDone;
-            ErrorMessage = errorMessage;
+            WordsDone = wordsDone;
+            ErrorDetails = errorDetails;
         }
     }
 }

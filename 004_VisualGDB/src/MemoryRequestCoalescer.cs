@@ -125,7 +125,7 @@ internal class MemoryRequestCoalescer
                 // bytes were read.
                 if (merged.WordsDone == merged.WordCount)
                 {
-                    if (merged.Direction == LiveMemoryIODirection.Read || merged.Direction == LiveMemoryIODirection.ReadExtra)
+                    if (merged.Direction == LiveMemoryIODirection.Read || merged.Direction == LiveMemoryIODirection.PartialRead)
                     {
                         int offset = (int)(requests[index].Address - merged.Address);
                         Array.Copy(this.MergedBuffer, offset, requests[index].Buffer, requests[index].BufferOffset, requests[index].ByteCount);
@@ -169,7 +169,7 @@ internal class MemoryRequestCoalescer
             switch(requests[i].Direction)
             {
                 case LiveMemoryIODirection.Read:
-                case LiveMemoryIODirection.ReadExtra:
+                case LiveMemoryIODirection.PartialRead:
 
 
                     // Bulk reads are tried only for several words of at least 4 bytes. An
@@ -212,9 +212,9 @@ internal class MemoryRequestCoalescer
                         catch (Exception ex)
                         {
                             error = ex.Message;
-                            // ReadExtra keeps the words read before the failure. Read reports 0
+                            // PartialRead keeps the words read before the failure. Read reports 0
                             // words on any failure.
-                            if (requests[i].Direction != LiveMemoryIODirection.ReadExtra)
+                            if (requests[i].Direction != LiveMemoryIODirection.PartialRead)
                             {
                                 wordsDone = 0;
                             }
@@ -345,12 +345,12 @@ internal class MemoryRequestCoalescer
         int mergeCount = 0;
         foreach (int index in order)
         {
-            // Only requests with the same word size and direction are merged. ReadExtra is never
+            // Only requests with the same word size and direction are merged. PartialRead is never
             // merged because it keeps partial results, and a merged request completes its parts
             // all-or-nothing.
             if (current != null && requests[index].WordSize == current.WordSize &&
                 current.Direction == requests[index].Direction
-                && current.Direction != LiveMemoryIODirection.ReadExtra)
+                && current.Direction != LiveMemoryIODirection.PartialRead)
             {
                 bool merge = false;
                 // Overlapping or touching requests add no gap cost. AddUnderlying takes the larger
@@ -421,8 +421,8 @@ internal class MemoryRequestCoalescer
         // A null array gives zero totals.
         foreach (AlignedIORequest request in (requests ?? new AlignedIORequest[0]))
         {
-            totals.b++;
-            totals.a += request.ByteCount;
+            totals.RequestCount++;
+            totals.ByteCount += request.ByteCount;
         }
 
         return totals;
