@@ -8,7 +8,7 @@ using Microsoft.Win32;
 /// <summary>
 /// Where the program keeps its files, and the services that every part of it shares.
 /// </summary>
-public static class AppHost
+public static partial class AppHost
 {
 	/// <summary>
 	/// The folder of the program's own assemblies, ending with a separator.
@@ -31,7 +31,12 @@ public static class AppHost
 	/// <summary>
 	/// The machine's data folder for the program: downloaded SDKs, packs, toolchains and keys.
 	/// </summary>
-	public static string DataDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VisualGDB");
+	public static string DataDirectory => Path.Combine(LocalAppDataDirectory, "VisualGDB");
+
+	/// <summary>
+	/// The user's local application data folder (what LOCALAPPDATA names).
+	/// </summary>
+	public static string LocalAppDataDirectory => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
 	/// <summary>
 	/// The folder for data that the program can make again: device caches, exported presets.
@@ -44,9 +49,21 @@ public static class AppHost
 	public static WebClient CreateWebClient()
 	{
 		var client = new WebClient();
-		client.Proxy = WebRequest.GetSystemWebProxy();
-		client.Proxy.Credentials = CredentialCache.DefaultCredentials;
+		client.Proxy = SystemProxy;
 		return client;
+	}
+
+	/// <summary>
+	/// The system's proxy, with the user's credentials.
+	/// </summary>
+	public static IWebProxy SystemProxy
+	{
+		get
+		{
+			var proxy = WebRequest.GetSystemWebProxy();
+			proxy.Credentials = CredentialCache.DefaultCredentials;
+			return proxy;
+		}
 	}
 
 	const string RegistryRoot = @"Software\Dravidor\VisualGDB";

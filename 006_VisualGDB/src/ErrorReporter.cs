@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Windows.Forms;
+using Dravidor.GUI.Portable.Dialogs;
 
 /// <summary>
 /// Shows errors that reach the package's outer handlers to the user. A cancelled operation is
@@ -15,5 +16,68 @@ public static class ErrorReporter
 
 		Trace.TraceError(ex.ToString());
 		MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+	}
+
+	/// <summary>
+	/// The format's {0} takes the exception's message ("Failed to register X: {0}").
+	/// </summary>
+	public static void ReportException(string format, Exception ex)
+	{
+		if (ex == null || ex is OperationCanceledException)
+			return;
+
+		Trace.TraceError(ex.ToString());
+		ShowError(string.Format(format, ex.Message));
+	}
+
+	public static void ShowError(string message)
+	{
+		MessageBox.Show(message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+	}
+
+	public static void ShowMessage(string message)
+	{
+		MessageBox.Show(message, "Information", MessageBoxButtons.OK, MessageBoxIcon.Information);
+	}
+
+	/// <summary>
+	/// Shows the message while <paramref name="showAgain"/> is set; the user can turn it off for
+	/// the next times (the caller saves the setting that holds it).
+	/// </summary>
+	public static void ShowMessage(string message, ref bool showAgain)
+	{
+		if (!showAgain)
+			return;
+		if (MessageBox.Show(message + "\r\n\r\nShow this message next time?", "Information", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.No)
+			showAgain = false;
+	}
+
+	/// <summary>
+	/// True means Yes.
+	/// </summary>
+	public static bool AskYesNo(string question)
+	{
+		return MessageBox.Show(question, "Question", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+	}
+
+	public static CommonDialogResult AskYesNoCancel(string question)
+	{
+		switch (MessageBox.Show(question, "Question", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question))
+		{
+			case DialogResult.Yes:
+				return CommonDialogResult.Yes;
+			case DialogResult.No:
+				return CommonDialogResult.No;
+			default:
+				return CommonDialogResult.Cancel;
+		}
+	}
+
+	/// <summary>
+	/// Reports a failure that can be tried again; true means Retry.
+	/// </summary>
+	public static bool AskRetry(string message)
+	{
+		return MessageBox.Show(message, "Error", MessageBoxButtons.RetryCancel, MessageBoxIcon.Error) == DialogResult.Retry;
 	}
 }

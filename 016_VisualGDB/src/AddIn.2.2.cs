@@ -22,7 +22,7 @@ partial class AddIn
             }
             catch (System.Exception e)
             {
-                Logger.Log3.LogException(e, "failed to query VCFilter properties");
+                Diagnostics2.Log.Error(e, "failed to query VCFilter properties");
                 return defaultValue;
             }
         }

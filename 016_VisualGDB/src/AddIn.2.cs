@@ -222,20 +222,20 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		// The comparison ignores case. An unset VISUALGDB_DIR (null) never equals a non-null
 		// directory, so the user is prompted in that case.
-		if (StringComparer.InvariantCultureIgnoreCase.Compare(vgdbDir, vgdbDirOnPath) != 0 && ErrorReporter.PromptYesNoFormatted("The {0} environment variable is not set correctly. Do you want to set it to {1}?", "VISUALGDB_DIR", vgdbDir))
+		if (StringComparer.InvariantCultureIgnoreCase.Compare(vgdbDir, vgdbDirOnPath) != 0 && ErrorReporter.AskYesNo(string.Format("The {0} environment variable is not set correctly. Do you want to set it to {1}?", "VISUALGDB_DIR", vgdbDir)))
 		{
 			// Only the user-level variable is written, and this process's environment is not
 			// updated. That is why a restart is requested.
 			Environment.SetEnvironmentVariable("VISUALGDB_DIR", vgdbDir, EnvironmentVariableTarget.User);
-			ErrorReporter.ReportError("Environment updated. Please restart Visual Studio using Start menu (or re-login to ensure the changes take effect).");
+			ErrorReporter.ShowError("Environment updated. Please restart Visual Studio using Start menu (or re-login to ensure the changes take effect).");
 		}
 
 		// Only an empty or missing LOCALAPPDATA triggers the prompt. A variable that is set to a
 		// different directory is left alone.
-		if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LOCALAPPDATA")) && ErrorReporter.PromptYesNo("The LOCALAPPDATA environment variable is not set correctly. Do you want to set it to " + AppHost.GetLocalApplicationDataDir() + "?"))
+		if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LOCALAPPDATA")) && ErrorReporter.AskYesNo("The LOCALAPPDATA environment variable is not set correctly. Do you want to set it to " + AppHost.LocalAppDataDirectory + "?"))
 		{
-			Environment.SetEnvironmentVariable("LOCALAPPDATA", AppHost.GetLocalApplicationDataDir(), EnvironmentVariableTarget.User);
-			ErrorReporter.ReportError("Environment updated. Please restart Visual Studio using Start menu (or relogin to ensure the changes take effect).");
+			Environment.SetEnvironmentVariable("LOCALAPPDATA", AppHost.LocalAppDataDirectory, EnvironmentVariableTarget.User);
+			ErrorReporter.ShowError("Environment updated. Please restart Visual Studio using Start menu (or relogin to ensure the changes take effect).");
 		}
 	}
 
@@ -244,7 +244,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		// The executable directory is resolved once and cached in PackageGlobals. Later calls
 		// return the cached value.
 		if (PackageGlobals.Current.VisualGDBExecutableDir == null)
-			PackageGlobals.Current.VisualGDBExecutableDir = Path.GetDirectoryName(AppHost.GetVisualGDBExecutable());
+			PackageGlobals.Current.VisualGDBExecutableDir = Path.GetDirectoryName(AppHost.InstallDirectory);
 		return PackageGlobals.Current.VisualGDBExecutableDir;
 	}
 
@@ -260,7 +260,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			bool changed = false;
 			if (string.IsNullOrEmpty(settings.Android.Tools.AndroidStudioPath))
 			{
-				var key = AppHost.GetLocalMachineRegistryKey()?.OpenSubKey(@"SOFTWARE\Android Studio");
+				var key = AppHost.GetLocalMachine64Key()?.OpenSubKey(@"SOFTWARE\Android Studio");
 				if (key?.GetValue("Path") is string path && Directory.Exists(path))
 				{
 					settings.Android.Tools.AndroidStudioPath = path;
@@ -386,7 +386,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		}
 		catch (Exception ex)
 		{
-			Logger.Error.Write(ex, "Failed to query project information for 'launch without debugging'");
+			Diagnostics2.Log.Error(ex, "Failed to query project information for 'launch without debugging'");
 			return false;
 		}
 	}
@@ -404,15 +404,15 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		{
 			if (string.IsNullOrWhiteSpace(exe))
 			{
-				Logger.Trace.Write("ShouldRedirectToVisualGDBImpl() with empty launched exe.");
+				Diagnostics2.Log.Info("ShouldRedirectToVisualGDBImpl() with empty launched exe.");
 				extraParams = null;
 				return false;
 			}
-			Logger.Trace.Write("ShouldRedirectToVisualGDBImpl(): " + exe + " " + dir);
+			Diagnostics2.Log.Info("ShouldRedirectToVisualGDBImpl(): " + exe + " " + dir);
 			extraParams = null;
 			if (QuickDebugPreset.InterceptNormalDebugging && QuickDebugPreset.LastUsedPreset != null)
 			{
-				AppHost.ReportInfo("Launching last used Quick Debug preset instead of the current project. Use the Quick Debug window to disable this option.");
+				Diagnostics2.Log.Info("Launching last used Quick Debug preset instead of the current project. Use the Quick Debug window to disable this option.");
 				extraParams = XmlTools.SaveObjectToString(new GDBSessionLaunchOptions { QuickDebugPreset = QuickDebugPreset.LastUsedPreset, PresetFileName = QuickDebugPreset.LastUsedPreset.SavedFileName });
 				return true;
 			}
@@ -442,7 +442,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		// Null, rather than an empty array, signals that the list could not be determined.
 		if (project == null)
 		{
-			AppHost.ReportInfo("Cannot determine the list of " + hint + " files - no main project detected");
+			Diagnostics2.Log.Info("Cannot determine the list of " + hint + " files - no main project detected");
 			return null;
 		}
 
@@ -452,7 +452,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			// and null is returned.
 			if (project is ProjectAutomation)
 			{
-				AppHost.ReportInfo(project.Name + " is not a VC++ project. Skipping search for " + hint + " files");
+				Diagnostics2.Log.Info(project.Name + " is not a VC++ project. Skipping search for " + hint + " files");
 				return null;
 			}
 
@@ -463,12 +463,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			// hint is an extension without the dot. For example, "natvis" matches both "a.natvis"
 			// and "B.NATVIS".
 			var ret = prj.AllFileObjects.Where(f => f.IncludedPath.EndsWith("." + hint, StringComparison.InvariantCultureIgnoreCase)).Select(f => f.IncludedPath).ToArray();
-			AppHost.ReportInfo("Found " + ret.Length + " .natvis files in the current project");
+			Diagnostics2.Log.Info("Found " + ret.Length + " .natvis files in the current project");
 			return ret;
 		}
 		catch (Exception ex)
 		{
-			AppHost.ReportInfo("Cannot determine the list of natvis files - " + ex.Message);
+			Diagnostics2.Log.Info("Cannot determine the list of natvis files - " + ex.Message);
 			return null;
 		}
 	}
@@ -520,7 +520,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		}
 		catch (Exception ex)
 		{
-			Logger.Trace.Write(ex, "failed to start a debug session");
+			Diagnostics2.Log.Error(ex, "failed to start a debug session");
 			// The exception is logged and rethrown, so callers still see the launch failure.
 			throw;
 		}

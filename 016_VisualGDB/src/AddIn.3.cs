@@ -173,12 +173,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		// the window is disabled.
 		if (StartupProjectWithCoverage.IsCoverageSupportedByProjectType(initializer.coverageProject?.Debug) && EditionGate.a(EditionGate.Feature.AdvancedAnalysis, false))
 		{
-			Logger.l1.a("showing coverage report viewer...");
+			Diagnostics2.Log.Info("showing coverage report viewer...");
 			CodeCoverageWindow.ActivateWithReason(CodeCoverageActivationReason.Default, initializer.InitializeCoverageReports);
 		}
 		else
 		{
-			Logger.l1.a("hiding coverage report viewer...");
+			Diagnostics2.Log.Info("hiding coverage report viewer...");
 			CodeCoverageWindow.DisableWindow();
 		}
 
@@ -237,7 +237,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		}
 		catch (Exception ex)
 		{
-			Logger.Log3.d(ex, "failed to update project report list");
+			Diagnostics2.Log.Error(ex, "failed to update project report list");
 		}
 
 		try
@@ -270,7 +270,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		}
 		catch (Exception ex)
 		{
-			Logger.Log3.d(ex, "failed to update tracing GUI");
+			Diagnostics2.Log.Error(ex, "failed to update tracing GUI");
 		}
 	}
 
@@ -289,7 +289,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		}
 		catch (Exception ex)
 		{
-			Logger.Log3.d(ex, "failed to load settings for " + project.FullName);
+			Diagnostics2.Log.Error(ex, "failed to load settings for " + project.FullName);
 		}
 
 		// The fallback settings file sits next to the project file and is not read from disk here.
@@ -328,7 +328,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			}
 			catch (Exception ex)
 			{
-				Logger.Log3.d(ex, "load-time project checks failed");
+				Diagnostics2.Log.Error(ex, "load-time project checks failed");
 			}
 		}
 	}
@@ -348,7 +348,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				return false;
 			default:
 				bool dontAskAgain = false;
-				bool answer = AdvancedMessageBox.Show(AppHost.c(), question, "VisualGDB", CommonMessageBoxImageType.Question, "Do not show this message again", ref dontAskAgain, new CommonDialogResult[] { CommonDialogResult.Yes, CommonDialogResult.No }) == CommonDialogResult.Yes;
+				bool answer = AdvancedMessageBox.Show(AppHost.GUIService, question, "VisualGDB", CommonMessageBoxImageType.Question, "Do not show this message again", ref dontAskAgain, new CommonDialogResult[] { CommonDialogResult.Yes, CommonDialogResult.No }) == CommonDialogResult.Yes;
 				if (dontAskAgain)
 				{
 					saveChoice?.Invoke(answer ? YesNoAsk.Yes : YesNoAsk.No);
@@ -767,7 +767,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			// Otherwise the request keeps its default proxy.
 			WebClient.b((HttpWebRequest request) =>
 			{
-				IWebProxy proxy = AppHost.m();
+				IWebProxy proxy = AppHost.SystemProxy;
 				if (proxy != null)
 					request.Proxy = proxy;
 			});
@@ -775,7 +775,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public PortableGUIService GUIService
 		{
-			get { return AppHost.c(); }
+			get { return AppHost.GUIService; }
 		}
 
 		public um3 WebClient
@@ -795,7 +795,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public IEnumColorManager TokenColors
 		{
-			get { return AppHost.c().ThemingEngine.CommonColors; }
+			get { return AppHost.GUIService.ThemingEngine.CommonColors; }
 		}
 
 		public void FocusOnActiveDocument()

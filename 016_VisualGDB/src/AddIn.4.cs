@@ -106,7 +106,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			}
 			catch (Exception ex)
 			{
-				Logger.Default.LogException(ex, "failed to update active tracing session object");
+				Diagnostics2.Log.Error(ex, "failed to update active tracing session object");
 			}
 		}
 
@@ -327,7 +327,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 						}
 						catch (Exception ex)
 						{
-							Logger.Default.LogException(ex, "failed to reattach backend to the trace data view for " + traceFilePath);
+							Diagnostics2.Log.Error(ex, "failed to reattach backend to the trace data view for " + traceFilePath);
 						}
 					}
 				}
@@ -452,7 +452,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			{
 				Process.Start(new ProcessStartInfo() { FileName = androidEXE, Arguments = "avd", WorkingDirectory = Path.GetDirectoryName(androidEXE), EnvironmentVariables = { ["JAVA_HOME"] = AppHost.Instance.GetGlobalSettings().Android.Tools.JDKPath }, UseShellExecute = false, CreateNoWindow = true });
 			}
-			else if (ErrorReporter.ShowYesNoMessage("Android SDK path is not set correctly. Do you want to set it now?"))
+			else if (ErrorReporter.AskYesNo("Android SDK path is not set correctly. Do you want to set it now?"))
 			{
 				((IActionCommand)new AndroidSettingsForm()).Run();
 			}
@@ -475,7 +475,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			}
 			if (!AndroidLocations.Default.ArePathsValid())
 			{
-				if (ErrorReporter.ShowYesNoMessage("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
+				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
 					((IActionCommand)new AndroidSettingsForm()).Run();
 
 				if (!AndroidLocations.Default.ArePathsValid())
@@ -531,7 +531,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				DoExecuteOrThrowException(androidLauncher, LaunchSettings.GetSettingsFile(af));
 			}
 			catch (OperationCanceledException) { }
-			catch (Exception e) { ErrorReporter.ShowError(e); }
+			catch (Exception e) { ErrorReporter.ReportException(e); }
 		}
 	}
 
@@ -542,7 +542,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		protected override void DoExecuteOrThrowException(AndroidLauncher launcher, ProjectSettingsFileInfo settingsFile)
 		{
 			launcher.Deploy(settingsFile);
-			ErrorReporter.ShowInformation("The application has been deployed successfully.");
+			ErrorReporter.ShowMessage("The application has been deployed successfully.");
 		}
 	}
 
@@ -553,7 +553,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		protected override void DoExecuteOrThrowException(AndroidLauncher launcher, ProjectSettingsFileInfo settingsFile)
 		{
 			launcher.Remove();
-			ErrorReporter.ShowInformation("The app has been uninstalled successfully.");
+			ErrorReporter.ShowMessage("The app has been uninstalled successfully.");
 		}
 	}
 
@@ -564,7 +564,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		protected override void DoExecuteOrThrowException(AndroidLauncher launcher, ProjectSettingsFileInfo settingsFile)
 		{
 			launcher.Launch(settingsFile);
-			ErrorReporter.ShowInformation("The application has been started successfully. Please check the screen of your device.");
+			ErrorReporter.ShowMessage("The application has been started successfully. Please check the screen of your device.");
 		}
 	}
 
@@ -584,7 +584,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 			if (!AndroidLocations.Default.ArePathsValid())
 			{
-				if (ErrorReporter.ShowYesNoMessage("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
+				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
 					((IActionCommand)new AndroidSettingsForm()).Run();
 
 				if (!AndroidLocations.Default.ArePathsValid())
@@ -651,7 +651,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 			if (!AndroidLocations.Default.ArePathsValid())
 			{
-				if (ErrorReporter.ShowYesNoMessage("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
+				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
 					((IActionCommand)new AndroidSettingsForm()).Run();
 
 				if (!AndroidLocations.Default.ArePathsValid())
@@ -660,7 +660,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 			try { Instance.logCatWindow.ActivateWindow((LogCatModel c) => AndroidLauncher.StartLogCat(c), ToolWindowActivationMode.LetFocusGo); }
 			catch (OperationCanceledException) { }
-			catch (Exception e) { ErrorReporter.ShowError(e); }
+			catch (Exception e) { ErrorReporter.ReportException(e); }
 		}
 	}
 
@@ -678,7 +678,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 			if (!AndroidLocations.Default.ArePathsValid())
 			{
-				if (ErrorReporter.ShowYesNoMessage("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
+				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
 					((IActionCommand)new AndroidSettingsForm()).Run();
 
 				if (!AndroidLocations.Default.ArePathsValid())
@@ -687,7 +687,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 			try { Instance.AndroidFileManagerWindow.ActivateWindow((FileManagerModel c) => c.Refresh(), ToolWindowActivationMode.Normal); }
 			catch (OperationCanceledException) { }
-			catch (Exception e) { ErrorReporter.ShowError(e); }
+			catch (Exception e) { ErrorReporter.ReportException(e); }
 		}
 	}
 
@@ -707,7 +707,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 				if (!AndroidLocations.Default.ArePathsValid())
 				{
-					if (ErrorReporter.ShowYesNoMessage("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
+					if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
 						((IActionCommand)new AndroidSettingsForm()).Run();
 
 					if (!AndroidLocations.Default.ArePathsValid())
@@ -718,7 +718,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			}
 			catch (Exception e)
 			{
-				ErrorReporter.ShowError(e);
+				ErrorReporter.ReportException(e);
 			}
 		}
 	}
@@ -740,7 +740,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		public static void DoDebugStartupProject(AddIn Instance)
 		{
 			try { Instance.LaunchGDBWithLaunchOptions(LaunchOptionsResolver.GetLaunchOptions(Instance, null, null), false); }
-			catch (Exception e) { ErrorReporter.ShowError(e); }
+			catch (Exception e) { ErrorReporter.ReportException(e); }
 		}
 	}
 	#endregion
@@ -770,7 +770,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			var dte = gpi.Dte2;
 			if (dte.Debugger.Breakpoints.Count > 0)
 			{
-				if (!ErrorReporter.ShowYesNoMessage("Recording an Embedded Integration Test will remove all existing breakpoints, stop the program at the entry point and record further debug actions. Proceed?"))
+				if (!ErrorReporter.AskYesNo("Recording an Embedded Integration Test will remove all existing breakpoints, stop the program at the entry point and record further debug actions. Proceed?"))
 					return;
 
 				foreach (EnvDTE.Breakpoint b in dte.Debugger.Breakpoints.OfType<EnvDTE.Breakpoint>().ToArray())
@@ -784,7 +784,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				string[] settings = adder.GetPropertyValues("");
 				if (settings == null || settings.Length == 0)
 				{
-					if (!ErrorReporter.ShowYesNoMessage(adder.Name2 + " does not include any files defining integration tests. Do you want to create one?"))
+					if (!ErrorReporter.AskYesNo(adder.Name2 + " does not include any files defining integration tests. Do you want to create one?"))
 						return;
 
 					string settingsFile = Path.Combine(Path.GetDirectoryName(prj.FullName), Path.ChangeExtension(prj.Name, ".vgdbtests"));
@@ -813,7 +813,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 			GDBSessionLaunchOptions launchOptions = null;
 			try { launchOptions = LaunchOptionsResolver.GetLaunchOptions(gpi, prj, null); }
-			catch (Exception e) { ErrorReporter.ShowError(e); return; }
+			catch (Exception e) { ErrorReporter.ReportException(e); return; }
 			if (!launchOptions.MainSettingsFile.SettingsFileExists)
 			{
 				ErrorReporter.ShowMessage("Cannot determine VisualGDB settings file for the startup project");

@@ -46,8 +46,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
         private IShortcutCommand cachedItem;
         private CommandState state;
 
-        public event EventHandler ShortcutChanged;
-        public event EventHandler ListChanged;
+        public event EventHandler Changed;
+        public event EventHandler ReloadAvailabilityChanged;
 
         public object[] Items
         {
@@ -57,7 +57,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
         }
 
-        public object Shortcut
+        public object Current
         {
             get
             {
@@ -89,7 +89,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 {
                     // Failures are logged and return null without changing State, so the toolbar
                     // stays as it was.
-                    Logger.Log2.LogException(ex, "failed to handle custom shortcut list");
+                    Diagnostics2.Log.Error(ex, "failed to handle custom shortcut list");
                     return null;
                 }
             }
@@ -110,11 +110,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 if (state == value)
                     return;
                 state = value;
-                ShortcutChanged?.Invoke(this, EventArgs.Empty);
+                Changed?.Invoke(this, EventArgs.Empty);
             }
         }
 
-        public CommandState ActiveState
+        public CommandState ReloadAvailabilityStatus
         {
             get
             {
@@ -127,7 +127,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             this.owner = owner;
         }
 
-        public void Reset3()
+        public void ReloadState()
         {
             cachedItem?.Execute();
         }
@@ -195,8 +195,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
         private DynamicCommandItem selectedItem;
         private CommandState state;
 
-        public event EventHandler ShortcutChanged;
-        public event EventHandler ListChanged;
+        public event EventHandler Changed;
+        public event EventHandler ReloadAvailabilityChanged;
 
         public object[] Items
         {
@@ -207,7 +207,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
         }
 
-        public object Shortcut
+        public object Current
         {
             get
             {
@@ -239,7 +239,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    Logger.Log2.LogException(ex, "failed to handle custom shortcut list");
+                    Diagnostics2.Log.Error(ex, "failed to handle custom shortcut list");
                     return null;
                 }
             }
@@ -262,11 +262,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 if (state == value)
                     return;
                 state = value;
-                ShortcutChanged?.Invoke(this, EventArgs.Empty);
+                Changed?.Invoke(this, EventArgs.Empty);
             }
         }
 
-        public CommandState ActiveState
+        public CommandState ReloadAvailabilityStatus
         {
             get
             {
@@ -279,7 +279,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             this.owner = owner;
         }
 
-        public void Reset2()
+        public void ReloadState()
         {
             selectedItem?.Execute();
         }
@@ -332,7 +332,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             if (result == VSConstants.S_OK)
                 return true;
 
-            Logger.Log2.Log(string.Format("Canceling project template export, SaveSolutionElement() returned 0x{0:x8}", result));
+            Diagnostics2.Log.Info(string.Format("Canceling project template export, SaveSolutionElement() returned 0x{0:x8}", result));
             return false;
         }
 
@@ -352,7 +352,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.Report(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
 
@@ -435,7 +435,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     }
                     catch (Exception ex)
                     {
-                        ErrorReporter.Report(ex);
+                        ErrorReporter.ReportException(ex);
                     }
                 });
             }
@@ -500,7 +500,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         private void ReloadSolution()
         {
             string _SolutionName = addIn.Dte2.Solution.FullName;
-            Logger.Log3.Log("Trying to reload solution (" + _SolutionName + ") to work around vs project reloading bug...");
+            Diagnostics2.Log.Info("Trying to reload solution (" + _SolutionName + ") to work around vs project reloading bug...");
             // An unsaved solution has an empty FullName; a path is taken from the first project
             // that has a file, with its extension changed, e.g. C:\w\app.vcxproj becomes
             // C:\w\app.sln.
@@ -842,7 +842,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    Logger.Log3.LogException(ex, "Failed to check out project file: " + FullName);
+                    Diagnostics2.Log.Error(ex, "Failed to check out project file: " + FullName);
                 }
 
                 // The project is saved before reload is suppressed so pending in-memory changes

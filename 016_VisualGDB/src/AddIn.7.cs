@@ -99,19 +99,19 @@ internal partial class AddIn : StartupProjectController, IDisposable
                                                 }
                                                 catch (Exception ex)
                                                 {
-                                                    Logger.Log3.Exception(ex, "Failed to query project settings file location for a referenced project");
+                                                    Diagnostics2.Log.Error(ex, "Failed to query project settings file location for a referenced project");
                                                 }
                                             }
                                         }
                                         catch (Exception ex)
                                         {
-                                            Logger.Log3.Exception(ex, "Failed to query project references");
+                                            Diagnostics2.Log.Error(ex, "Failed to query project references");
                                         }
                                     }
                                 }
                                 catch (Exception ex)
                                 {
-                                    Logger.Log3.Exception(ex, "Failed to enumerate referenced projects");
+                                    Diagnostics2.Log.Error(ex, "Failed to enumerate referenced projects");
                                 }
 
                                 // From this point on, the list is walked through state -3, the
@@ -417,14 +417,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 var detailsCallback = new CodeExplorerDetailsCallback(InitializeCodeExplorerDetails);
                 if (args.Controller != null)
                 {
-                    Logger.Log2.Info("Enabling CodeExplorer command...");
+                    Diagnostics2.Log.Info("Enabling CodeExplorer command...");
                     // The details callback is created before activation and handed to Initialize,
                     // so the details pane can be shown or disabled from the controller later on.
                     addIn.codeExplorerWindow.ActivateWithReason(CodeExplorerActivationReason.Automatic, control => control.Initialize(args.Controller, detailsCallback));
                 }
                 else
                 {
-                    Logger.Log2.Info("Disabling CodeExplorer command...");
+                    Diagnostics2.Log.Info("Disabling CodeExplorer command...");
                     // Clearing the controller before disabling the window stops a control that
                     // stays open from pointing at a controller that has gone away.
                     CodeExplorerToolControl control = addIn.codeExplorerWindow.GetControl();
@@ -435,7 +435,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                Logger.Log2.Exception(ex, "failed to update CodeExplorer");
+                Diagnostics2.Log.Error(ex, "failed to update CodeExplorer");
             }
         }
 

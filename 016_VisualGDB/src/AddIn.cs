@@ -151,14 +151,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
             int days;
             if (cv2.j())
             {
-                string directory = AppHost.t1();
+                string directory = AppHost.DataDirectory;
                 bool checkKey = true;
                 try
                 {
                     // Reading the stored key is skipped only if activation.key exists, both
                     // ServiceLocator flags are false, and the user declines the update prompt. Any
                     // exception during this test leaves checkKey true, so the key is still read.
-                    if (!AppHost.o1.q1() && !AppHost.o1.j1() && File.Exists(Path.Combine(directory, "activation.key")) && !ErrorReporter.j1(AddIn.ExpectedValue))
+                    if (!AppHost.o1.q1() && !AppHost.o1.j1() && File.Exists(Path.Combine(directory, "activation.key")) && !ErrorReporter.AskYesNo(AddIn.ExpectedValue))
                     {
                         checkKey = false;
                     }
@@ -178,7 +178,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             else if (expirationDate != DateTime.MinValue && !cv2.g && text == null)
             {
-                if (AppHost.o1.q1() || ErrorReporter.j1(AddIn.SecondaryCheckValue))
+                if (AppHost.o1.q1() || ErrorReporter.AskYesNo(AddIn.SecondaryCheckValue))
                 {
                     TelemetryEvents.q.o(out key, out days, null);
                     if (key != null)
@@ -259,8 +259,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
         // instead.
         try
         {
-            Microsoft.Win32.RegistryKey registryKey = AppHost.n3(writable: true);
-            AppHost.j4(null, writable: true)?.SetValue("Loaded", 1);
+            Microsoft.Win32.RegistryKey registryKey = AppHost.OpenRegistryKey(writable: true);
+            AppHost.OpenRegistryKey(true)?.SetValue("Loaded", 1);
             // The workaround is installed unless DisableVAXWorkarounds exists as a nonzero int. A
             // missing key, a missing value or a non-int value all leave it enabled.
             if (registryKey == null || !(registryKey.GetValue("DisableVAXWorkarounds") is int) || (int)registryKey.GetValue("DisableVAXWorkarounds") == 0)
@@ -268,7 +268,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 string text = gd5.c().b(this.Dte, (IntPtr)this.Dte.MainWindow.HWnd);
                 if (text != null)
                 {
-                    ErrorReporter.m1("Failed to install a workaround for VAX compatibility issues: " + text);
+                    ErrorReporter.ShowError("Failed to install a workaround for VAX compatibility issues: " + text);
                 }
             }
         }
@@ -291,7 +291,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         base.Package.DocumentManager.j();
         base.Package.RegisterLanguageServices(dte);
         base.Package.CheckoutFeaturesAndShowWelcomeMessages();
-        using (Logger.y1.i("Checking fonts/colors", -1))
+        using (Diagnostics2.Log.Measure("Checking fonts/colors", -1))
         {
             base.Package.EnsureAllFontsAndColorsItemsExist(this.Dte);
         }
@@ -317,7 +317,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.n1(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
         if (visualGDBSettings.Common.Output.EnableVerboseOutput)
@@ -345,14 +345,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
         try
         {
             this.aiHost = new CppBuildErrorTracker(package, this);
-            this.aiEngine = new AIEngine((IServices)AppHost.y2.d(), this.IdeGuiService, null, AppHost.h3("AIEngine"), this.aiHost, w74.VisualGDB);
+            this.aiEngine = new AIEngine((IServices)AppHost.y2.d(), this.IdeGuiService, null, Path.Combine(AppHost.DataDirectory, "AIEngine"), this.aiHost, w74.VisualGDB);
             this.aiEngine.i2.k(new EvaluationProvider());
-            AddIn.LoadServiceProfiles(this.aiEngine.i2, AppHost.h3("AIEngine"));
+            AddIn.LoadServiceProfiles(this.aiEngine.i2, Path.Combine(AppHost.DataDirectory, "AIEngine"));
             Package.ProjectLoadMonitor.l_2 += new Action(aiEngine.m1);
         }
         catch (Exception ex2)
         {
-            ErrorReporter.l1("Failed to initialize the AI engine: {0}", ex2, CommonMessageBoxButtons.OK);
+            ErrorReporter.ReportException("Failed to initialize the AI engine: {0}", ex2);
         }
     }
 

@@ -158,7 +158,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportError(ex, true);
+                ErrorReporter.ReportException(ex);
             }
         }
 
@@ -236,7 +236,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowErrorMessage(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
 
@@ -382,7 +382,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportError(ex, true);
+                ErrorReporter.ReportException(ex);
             }
         }
 
@@ -404,7 +404,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
             if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
             {
-                ErrorReporter.ShowErrorMessage("You need to upgrade to the Custom Edition to use this feature");
+                ErrorReporter.ShowError("You need to upgrade to the Custom Edition to use this feature");
                 return;
             }
 
@@ -445,7 +445,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
             if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
             {
-                ErrorReporter.ShowErrorMessage("You need to upgrade to the Custom Edition to use this feature");
+                ErrorReporter.ShowError("You need to upgrade to the Custom Edition to use this feature");
                 return;
             }
 
@@ -537,7 +537,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false) &&
                         !EditionGate.IsFeatureIncluded(EditionGate.Feature.Ultimate, false))
             {
-                ErrorReporter.ShowErrorMessage("You need to upgrade to the Ultimate Edition to use this feature!");
+                ErrorReporter.ShowError("You need to upgrade to the Ultimate Edition to use this feature!");
                 return;
             }
 
@@ -545,7 +545,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // stops quietly without a further error.
             if (!GDBSettingsObject.Instance.AndroidPathsAreCorrect())
             {
-                if (ErrorReporter.AskForConfirmation("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
+                if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
                 {
                     ((IActionCommand)new AndroidSetupPage()).ShowModalDialog();
                 }
@@ -582,7 +582,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
             if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
             {
-                ErrorReporter.ShowErrorMessage("You need to upgrade to the Custom Edition to use this feature");
+                ErrorReporter.ShowError("You need to upgrade to the Custom Edition to use this feature");
                 return;
             }
 
@@ -694,7 +694,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
             {
-                ErrorReporter.ShowErrorMessage("This feature requires the Custom edition or higher!");
+                ErrorReporter.ShowError("This feature requires the Custom edition or higher!");
                 return;
             }
 
@@ -714,7 +714,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Advanced, false))
             {
-                ErrorReporter.ShowErrorMessage("Your product license to does not support this feature!");
+                ErrorReporter.ShowError("Your product license to does not support this feature!");
                 return;
             }
 
@@ -732,7 +732,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
             {
-                ErrorReporter.ShowErrorMessage("You need to upgrade to the Custom Edition to use this feature");
+                ErrorReporter.ShowError("You need to upgrade to the Custom Edition to use this feature");
                 return;
             }
 
@@ -759,7 +759,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ext)
             {
-                ErrorReporter.ShowErrorMessage(ext);
+                ErrorReporter.ReportException(ext);
             }
         }
 
@@ -820,7 +820,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowErrorMessage(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
     }
@@ -869,7 +869,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowErrorMessage(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
     }
@@ -885,7 +885,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Linux, false) &&
                         !EditionGate.IsFeatureIncluded(EditionGate.Feature.Embedded, false))
             {
-                ErrorReporter.ShowErrorMessage("Your product license to does not support this feature!");
+                ErrorReporter.ShowError("Your product license to does not support this feature!");
                 return;
             }
 
@@ -918,7 +918,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowErrorMessage(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
 
@@ -944,7 +944,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportError(ex, true);
+                ErrorReporter.ReportException(ex);
             }
         }
     }
@@ -963,7 +963,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportError(ex, true);
+                ErrorReporter.ReportException(ex);
             }
         }
     }
@@ -979,7 +979,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             owner = parent;
         }
         
-        public object[] ProgramArgumentSuggestions
+        public object[] Items
         {
             get
             {
@@ -1023,7 +1023,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        public object ProgramArguments
+        public object Current
         {
             get
             {
@@ -1083,7 +1083,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter.ShowErrorMessage(ex);
+                    ErrorReporter.ReportException(ex);
                 }
             }
         }
@@ -1093,7 +1093,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return owner.solutionEventSink.GetActiveContext();
         }
 
-        public CommandState CurrentConfiguration
+        public CommandState State
         {
             get
             {

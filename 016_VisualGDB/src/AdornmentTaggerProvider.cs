@@ -57,7 +57,7 @@ public class AdornmentTaggerProvider : IViewTaggerProvider, IVsTrackProjectDocum
 		}
 		catch (Exception ex)
 		{
-			Logger.o1.d(ex, "failed to create adornment manager");
+			Diagnostics2.Log.Error(ex, "failed to create adornment manager");
 			return null;
 		}
 

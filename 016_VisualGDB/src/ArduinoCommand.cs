@@ -39,7 +39,7 @@ partial class AddIn
             }
             catch (System.Exception ex)
             {
-                ErrorReporter.ReportExceptionToUser(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
     }

@@ -31,7 +31,7 @@ partial class AddIn
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportExceptionToUser(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
     }

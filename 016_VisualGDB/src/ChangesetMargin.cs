@@ -84,8 +84,8 @@ class ChangesetMargin : ContentControl, IWpfTextViewMargin
 		if (initialized)
 			return;
 		initialized = true;
-		AppHost.GetGdbHost().ThemingEngine.ThemeControl(this);
-		AppHost.GetGdbHost().Install(this);
+		AppHost.GUIService.ThemingEngine.ThemeControl(this);
+		AppHost.GUIService.Install(this);
 	}
 }
 

@@ -161,7 +161,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 		}
 		catch (Exception ex)
 		{
-			Logger.k1.d(ex, "failed to rebuild changeset adornments");
+			Diagnostics2.Log.Error(ex, "failed to rebuild changeset adornments");
 		}
 
 		ITextSnapshot snapshot = view.TextSnapshot;
@@ -250,7 +250,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				outliningManager.RegionsChanged += OnRegionsChanged;
 				outliningManager.RegionsCollapsed += OnRegionsCollapsed;
 				outliningManager.RegionsExpanded += OnRegionsExpanded;
-				var overlayModel = ScrollBarOverlayAdapter.Wrap<sr3>(new HighlightProvider(this), new AdvancedScrollBar.DiffOverlayAttributeManager(AppHost.c().ThemingEngine.CommonColors));
+				var overlayModel = ScrollBarOverlayAdapter.Wrap<sr3>(new HighlightProvider(this), new AdvancedScrollBar.DiffOverlayAttributeManager(AppHost.GUIService.ThemingEngine.CommonColors));
 				statusMargin.Initialize();
 				statusMargin.Content = scrollBarOverlay = new ScrollBarOverlayElement(overlayModel, GetTotalLineCount);
 			}
@@ -312,7 +312,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			}
 			catch (Exception ex)
 			{
-				Logger.x.d(ex, "failed to update collapsed regions");
+				Diagnostics2.Log.Error(ex, "failed to update collapsed regions");
 			}
 		}
 
@@ -325,7 +325,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			if (preferences != null && ((IPreferencesSource<ChangeReviewPreferences>)preferences).d_4() != null)
 			{
 				var confirmAll = ((IPreferencesSource<ChangeReviewPreferences>)preferences).d_4().ConfirmAllOnSave;
-				if (AppHost.c().MessageBoxes.ResolveYesNoAsk(ref confirmAll, "Do you want to confirm all suggested edits when saving files?"))
+				if (AppHost.GUIService.MessageBoxes.ResolveYesNoAsk(ref confirmAll, "Do you want to confirm all suggested edits when saving files?"))
 				{
 					tagger.provider.ReviewPreferences.a_4().ConfirmAllOnSave = confirmAll;
 					tagger.provider.ReviewPreferences.h_2();
@@ -508,7 +508,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 					}
 					catch (Exception ex)
 					{
-						Logger.k1.d(ex, "failed to rebuild changeset adornments");
+						Diagnostics2.Log.Error(ex, "failed to rebuild changeset adornments");
 					}
 				}
 			}
@@ -808,14 +808,14 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			public object GetValue2()
 			{
 				var popup = new SimpleDiffPopup(lines.ToArray(), brushes);
-				AppHost.c().Install(popup);
+				AppHost.GUIService.Install(popup);
 				return popup;
 			}
 		}
 
 		public CodeSource.IValueProvider CreatePopup(int line)
 		{
-			return AppHost.c().Invoker.e<DiffPopupContent>(() =>
+			return AppHost.GUIService.Invoker.e<DiffPopupContent>(() =>
 				{
 					if (lines.TryGet(line) == null)
 						return default;
@@ -1196,7 +1196,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 
 				if (indexesToRemove.Count == 0)
 				{
-					ErrorReporter.y("No edits found at the current caret position. Please select one or more edits first.");
+					ErrorReporter.ShowMessage("No edits found at the current caret position. Please select one or more edits first.");
 					return;
 				}
 

@@ -61,7 +61,7 @@ internal class ClangFormatEditorFactory : EditorFactoryBase
             }
             catch (Exception ex)
             {
-                Logger.Instance.Warning(ex, "failed to query clang-format styles");
+                Diagnostics2.Log.Error(ex, "failed to query clang-format styles");
             }
         }
     }
@@ -180,7 +180,7 @@ internal class ClangFormatFrame : DocumentDataPane, Microsoft.VisualStudio.TextM
         }
         catch (Exception ex)
         {
-            ErrorReporter.UnhandledException(ex);
+            ErrorReporter.ReportException(ex);
         }
         finally
         {
@@ -213,7 +213,7 @@ internal class ClangFormatFrame : DocumentDataPane, Microsoft.VisualStudio.TextM
         }
         catch (Exception ex)
         {
-            ErrorReporter.UnhandledException(ex);
+            ErrorReporter.ReportException(ex);
         }
     }
 
@@ -226,7 +226,7 @@ internal class ClangFormatFrame : DocumentDataPane, Microsoft.VisualStudio.TextM
         }
         catch (Exception ex)
         {
-            ErrorReporter.UnhandledException(ex);
+            ErrorReporter.ReportException(ex);
         }
     }
 
@@ -238,7 +238,7 @@ internal class ClangFormatFrame : DocumentDataPane, Microsoft.VisualStudio.TextM
         }
         catch (Exception ex)
         {
-            ErrorReporter.UnhandledException(ex);
+            ErrorReporter.ReportException(ex);
         }
     }
 
@@ -313,7 +313,7 @@ internal class ClangFormatFrame : DocumentDataPane, Microsoft.VisualStudio.TextM
         }
         catch (Exception ex)
         {
-            ErrorReporter.UnhandledException(ex);
+            ErrorReporter.ReportException(ex);
             // A null return tells the control that the list could not be built.
             return null;
         }

@@ -374,7 +374,7 @@ public partial class CodeSenseProfileProvider
             }
             catch (Exception ex)
             {
-                Logger.Log3.d(ex, "failed to create the remote file locator");
+                Diagnostics2.Log.Error(ex, "failed to create the remote file locator");
                 return null;
             }
         }
@@ -394,7 +394,7 @@ public partial class CodeSenseProfileProvider
             }
             catch (Exception ex)
             {
-                Logger.Log3.d(ex, "failed to load automatic fix database");
+                Diagnostics2.Log.Error(ex, "failed to load automatic fix database");
             }
         }
 
@@ -521,7 +521,7 @@ public partial class CodeSenseProfileProvider
                 cg1 editor = new cg1(file, template);
                 editor.a[entry.Name] = entry.Value;
                 editor.c();
-                ErrorReporter.y("Successfully updated " + Path.GetFileName(file) + ". Please save all files to apply the changes.");
+                ErrorReporter.ShowMessage("Successfully updated " + Path.GetFileName(file) + ". Please save all files to apply the changes.");
             }
         }
 

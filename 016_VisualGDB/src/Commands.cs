@@ -4,39 +4,39 @@ using ZalmeZa.Editor.Coordinates;
 
 internal interface CommandHost
 {
-    object[] Values { get; }
+    object[] Items { get; }
 
     object Current { get; set; }
 
-    CommandState Kind { get; }
+    CommandState State { get; }
 
-    event EventHandler ValueChanged;
+    event EventHandler Changed;
 }
 
 internal interface MenuHost : CommandHost
 {
-    void Refresh();
+    void ReloadState();
 
-    CommandState DisplayKind { get; }
+    CommandState ReloadAvailabilityStatus { get; }
 
-    event EventHandler StateChanged;
+    event EventHandler ReloadAvailabilityChanged;
 }
 
 internal enum CommandState
 {
-    Button = 0,
-    Toggle = 1,
-    Combo = 2,
+    Hidden = 0,
+    Disabled = 1,
+    Enabled = 2,
 }
 
 internal interface CommandItemSource
 {
-    DynamicCommandItem[] Snapshots { get; }
+    DynamicCommandItem[] Items { get; }
 }
 
 internal interface DynamicCommandItem
 {
-    void Update();
+    void Execute();
 }
 
 internal interface ControllerBase

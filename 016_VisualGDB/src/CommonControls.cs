@@ -21,7 +21,7 @@ internal class ImageListAdapter : CppProjectEngine.Interfaces.ILanguageServiceIm
     public ImageListAdapter(System.Windows.Forms.ImageList ilist, ExtraImageSource resolver, Microsoft.VisualStudio.Shell.Interop.IVsUIShell shell)
     {
         imageList = ilist;
-        guiService = AppHost.c();
+        guiService = AppHost.GUIService;
         baseImageCount = ilist.Images.Count;
         for (int i = 0; i < baseImageCount; i++)
             images.Add(new ImageEntry(this, i));

@@ -317,7 +317,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 				// then blocks with no timeout.
 				if (mutex != null && !mutex.WaitOne(500))
 				{
-					AppHost.g3(new Action(ReportWaiting));
+					AppHost.Invoke(new Action(ReportWaiting));
 					mutex.WaitOne();
 				}
 				try
@@ -360,7 +360,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 			if (reportingDepth != 0)
 				return;
 
-			Logger.q1.a("ReportQueuedMessages()");
+			Diagnostics2.Log.Info("ReportQueuedMessages()");
 			try
 			{
 				reportingDepth++;
@@ -377,7 +377,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 						message = queue.Dequeue();
 					}
 
-					Logger.q1.a(string.Format("ReportQueuedMessages() - {0} queued messages", count));
+					Diagnostics2.Log.Info(string.Format("ReportQueuedMessages() - {0} queued messages", count));
 					try
 					{
 						VSTASKPRIORITY priority;
@@ -394,7 +394,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 							continue;
 						}
 
-						Logger.q1.a(string.Format("ReportQueuedMessages() - reporting: {0}:{1} - {2} ({3})", message.info.l.c.FullPath, message.info.l.a, message.info.d, projectName));
+						Diagnostics2.Log.Info(string.Format("ReportQueuedMessages() - reporting: {0}:{1} - {2} ({3})", message.info.l.c.FullPath, message.info.l.a, message.info.d, projectName));
 						// When special reporting is on and the project accepts the task itself,
 						// only the pane text is written. Otherwise the pane creates the task item
 						// from the location.
@@ -411,16 +411,16 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 					}
 					catch (Exception ex)
 					{
-						Logger.q1.d(ex, "OutputTaskItemStringEx2() failed");
+						Diagnostics2.Log.Error(ex, "OutputTaskItemStringEx2() failed");
 					}
 				}
 
 				// Flushes only when at least one task was added.
 				if (reported > 0)
 				{
-					Logger.q1.a("FlushToTaskList()");
+					Diagnostics2.Log.Info("FlushToTaskList()");
 					pane.FlushToTaskList();
-					Logger.q1.a("FlushToTaskList() - done");
+					Diagnostics2.Log.Info("FlushToTaskList() - done");
 				}
 			}
 			finally
@@ -438,7 +438,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 				remaining = queue.Count;
 			}
 			if (remaining > 0)
-				Logger.q1.a(string.Format("Exiting ReportQueuedMessages() with {0} messages already queued up", remaining));
+				Diagnostics2.Log.Info(string.Format("Exiting ReportQueuedMessages() with {0} messages already queued up", remaining));
 		}
 
 		private void OnTimerTick(object sender, EventArgs e)
@@ -730,14 +730,14 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 				// BuildEnd with 0.
 				if (error != null && !(error is UserCancelException))
 				{
-					AppHost.g3(new Action(() => pane.OutputStringThreadSafe(ErrorReporter.g(error).Message + "\r\n")));
+					AppHost.Invoke(new Action(() => pane.OutputStringThreadSafe(error.Message + "\r\n")));
 					if (error is ReviewPresetsException)
 					{
-						if (ErrorReporter.f1(error.Message + ".\r\nWould you like to review and configure the CMake presets for the current project?"))
+						if (ErrorReporter.AskYesNo(error.Message + ".\r\nWould you like to review and configure the CMake presets for the current project?"))
 							(cfg.provider.project.j2 as PresetsService).s3(null, true);
 					}
 					else
-						ErrorReporter.n1(error);
+						ErrorReporter.ReportException(error);
 				}
 
 				foreach (IVsBuildStatusCallback callback in callbacks.Callbacks)

@@ -2,10 +2,10 @@ using System;
 using System.Windows.Forms;
 
 /// <summary>
-/// Form-like host that fills itself with a newly created control of the given type and takes its
+/// Tool window control that fills itself with a newly created control of the given type and takes its
 /// title from that control.
 /// </summary>
-public class ControlHost<_ControlTy> : pv4 where _ControlTy : UserControl, new()
+public class ControlHost<_ControlTy> : ToolWindowModel where _ControlTy : UserControl, new()
 {
 	private readonly _ControlTy control;
 

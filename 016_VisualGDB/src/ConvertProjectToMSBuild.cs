@@ -22,7 +22,7 @@ partial class AddIn
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportExceptionToUser(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
 

@@ -108,7 +108,7 @@ class DeadlockWatchdog : IDeadlockInfoProvider, IDisposable
 					var trace = GetUpdatedStackTrace();
 					if (trace != null && (!AppHost.o1.w_2().Common.Other.IgnoreDeadlocksWithNoDravidorFrames || ContainsDravidorCode(trace)))
 						using (var controller = new DeadlockReportWindow.Controller(trace, this))
-							AppHost.u2(new DeadlockReportWindow() { DataContext = controller });
+							AppHost.ShowDialog(new DeadlockReportWindow() { DataContext = controller });
 				}
 			}
 			else

@@ -82,11 +82,11 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 					if (mgr != null)
 						annotationManager = mgr;
 					else
-						Logger.Log2.OutputDebugLine("Could not locate the code annotation manager without any error");
+						Diagnostics2.Log.Info("Could not locate the code annotation manager without any error");
 				}
 				catch (Exception ex)
 				{
-					Logger.Log2.OutputException(ex, "failed to locate the code annotation manager");
+					Diagnostics2.Log.Error(ex, "failed to locate the code annotation manager");
 				}
 
 				if (annotationManager != null)
@@ -101,7 +101,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 					break;
 				}
 
-				Logger.Log2.OutputDebugLine("Retrying annotation manager lookup...");
+				Diagnostics2.Log.Info("Retrying annotation manager lookup...");
 				// DoEvents pumps the Windows Forms message loop and can re-enter other UI handlers
 				// while this getter is still running.
 				System.Windows.Forms.Application.DoEvents();
@@ -538,7 +538,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 			{
 				addIn.Dte2.Debugger.Breakpoints.Add("", "", 1, 1, "", dbgBreakpointConditionType.dbgBreakpointConditionTypeWhenTrue, "", String.Format("0x{0:x8}", address), 1, "", 0, dbgHitCountType.dbgHitCountTypeNone);
 			}
-			ErrorReporter.ReportMessage("Breakpoint added. You can use the Breakpoints window to view it.");
+			ErrorReporter.ShowMessage("Breakpoint added. You can use the Breakpoints window to view it.");
 		}
 		catch (Exception ex)
 		{
@@ -570,7 +570,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 				}
 				catch (Exception ex)
 				{
-					Logger.Log2.OutputException(ex, "Failed to open " + p);
+					Diagnostics2.Log.Error(ex, "Failed to open " + p);
 				}
 	}
 
@@ -694,7 +694,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 
 	public void ShowCoverageReport(string title, string filePath)
 	{
-		Logger.Default.OutputDebugLine("Loading " + title + "...");
+		Diagnostics2.Log.Info("Loading " + title + "...");
 		try
 		{
 			var wnd = addIn.CodeCoverageWindow.ExecuteSafeTransaction((CoverageReportsToolControl w) =>
@@ -702,11 +702,11 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 				w.ShowReport(title, filePath);
 			}, ToolWindowActivationMode.ActivateAndAlwaysForceExternalExceptionsToGUIThread);
 			if (wnd == null)
-				Logger.Default.OutputDebugLine("Warning: no coverage report tool window");
+				Diagnostics2.Log.Info("Warning: no coverage report tool window");
 		}
 		catch (Exception ex)
 		{
-			Logger.Default.OutputException(ex, "Failed to open " + title + ".");
+			Diagnostics2.Log.Error(ex, "Failed to open " + title + ".");
 		}
 	}
 
@@ -846,7 +846,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 		}
 		catch (Exception ex)
 		{
-			Logger.Log2.OutputException(ex, "failed to check out " + filePath);
+			Diagnostics2.Log.Error(ex, "failed to check out " + filePath);
 		}
 	}
 
@@ -1747,11 +1747,11 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 			this.owner = owner;
 			uiShell = owner.package.GetService<SVsUIShell, IVsUIShell>();
 			shell = owner.package.GetService<SVsShell, IVsShell>();
-			if (AppHost.GetGuiService() is Dravidor.GUI.WPF.GUIService guiService)
+			if (AppHost.GUIService is Dravidor.GUI.WPF.GUIService guiService)
 				guiService.LocateMainApplicationWindow += OnLocateMainApplicationWindow;
-			AppHost.GetGuiService().OutputDebugLine += Logger.Log2.OutputDebugLine;
-			AppHost.GetGuiService().OutputExceptionLog += Logger.Log2.OutputException;
-			AppHost.GetGuiService().TopLevelWindowChanged += OnTopLevelWindowChanged;
+			AppHost.GUIService.OutputDebugLine += Logger.Log2.OutputDebugLine;
+			AppHost.GUIService.OutputExceptionLog += Logger.Log2.OutputException;
+			AppHost.GUIService.TopLevelWindowChanged += OnTopLevelWindowChanged;
 		}
 
 		private bool IsShellModal()
@@ -1774,14 +1774,14 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 			{
 				if (!IsShellModal())
 				{
-					(AppHost.GetGuiService() as Dravidor.GUI.WPF.GUIService)?.LogWindowRelatedLine("Modeless mode ON");
+					(AppHost.GUIService as Dravidor.GUI.WPF.GUIService)?.LogWindowRelatedLine("Modeless mode ON");
 					uiShell.EnableModeless(0);
 					modelessDisabled = true;
 				}
 			}
 			else if (e.TopLevelWindow == null && modelessDisabled)
 			{
-				(AppHost.GetGuiService() as Dravidor.GUI.WPF.GUIService)?.LogWindowRelatedLine("Modeless mode OFF");
+				(AppHost.GUIService as Dravidor.GUI.WPF.GUIService)?.LogWindowRelatedLine("Modeless mode OFF");
 				RestoreModeless();
 			}
 		}

@@ -157,7 +157,7 @@ internal class DebugProperty : VisualGDB.ComHelperBase, IDebugProperty3, IDebugP
 	/// </summary>
 	public int EvaluateAsync(enum_EVALFLAGS dwFlags, IDebugEventCallback2 pExprCallback)
 	{
-		AppHost.Run<int>(expressionCompleted);
+		AppHost.BeginInvoke(() => expressionCompleted());
 		return VSConstants.S_OK;
 	}
 

@@ -35,7 +35,7 @@ partial class AddIn
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportExceptionToUser(ex);
+                ErrorReporter.ReportException(ex);
                 return;
             }
 
@@ -48,11 +48,11 @@ partial class AddIn
                 using (var sharedContext = new CommandArguments(settings, AppHost.Instance.GetRuleDataCache(), options, updater, SharedContextPurpose.Deployment, ProjectSettingsBase.ContextFeatures.All))
                     sharedContext.DeployProjectRules();
                 // The confirmation appears only if every rule deployed without an exception.
-                ErrorReporter.ShowConfirmationOneTime("The project output(s) have been deployed.", ref AppHost.Instance.GetSettings().Common.Other.ConfirmTargetDeployment);
+                ErrorReporter.ShowMessage("The project output(s) have been deployed.", ref AppHost.Instance.GetSettings().Common.Other.ConfirmTargetDeployment);
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportExceptionToUser(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
     }

@@ -35,7 +35,7 @@ internal class DynamicVisualGdbCommand : OleMenuCommand
         }
         catch (Exception ex)
         {
-            ErrorReporter.ReportSystemError(ex);
+            ErrorReporter.ReportException(ex);
         }
     }
 
@@ -54,7 +54,7 @@ internal class DynamicVisualGdbCommand : OleMenuCommand
         // Options are refetched only when more than 250 ms passed since the previous lookup; the
         // time is updated on every lookup.
         if ((DateTime.Now - _LastHashUpdate).TotalMilliseconds > 250)
-            _Options = m_Controller.Options;
+            _Options = m_Controller.Items;
         _LastHashUpdate = DateTime.Now;
         
         return _Options?.TryGet(id - m_Id);

@@ -45,7 +45,7 @@ partial class AddIn
             }
             catch (System.Exception ex)
             {
-                ErrorReporter.ReportExceptionToUser(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
     }

@@ -239,7 +239,7 @@ internal class EditorElementLayer : TextAdornmentHost
 			}
 			catch (Exception ex)
 			{
-				Logger.Log2.d(ex, "failed to translate editor line layout");
+				Diagnostics2.Log.Error(ex, "failed to translate editor line layout");
 			}
 		}
 	}
@@ -306,7 +306,7 @@ internal class EditorElementLayer : TextAdornmentHost
 
 	public IDisposable AddElement(FrameworkElement element, bool appendAtEnd)
 	{
-		AppHost.c().Install(element);
+		AppHost.GUIService.Install(element);
 		if (this.multiViewHost == null)
 		{
 			if (this.pendingElements == null)

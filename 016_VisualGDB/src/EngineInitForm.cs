@@ -3,7 +3,7 @@ using System;
 using System.Windows.Forms;
 using System.Windows.Threading;
 
-public partial class EngineInitForm : BaseForm
+public partial class EngineInitForm : DpiAwareForm
 {
 	int timeToLeft;
 

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using VisualGDB;
 
-public class EngineSelectionDialog : BaseForm
+public class EngineSelectionDialog : DpiAwareForm
 {
     private System.ComponentModel.IContainer components;
     private Button button1;

@@ -75,7 +75,7 @@ public class EvaluationProvider : IChatProvider, IEvaluationProvider
 			// Seat ID is the formatted machine ID, computed once per driver.
 			_GUID = AddressParser.FormatBytes(new MachineIdProvider().GetMachineId());
 
-			using (RegistryKey myKey = AppHost.OpenSettingsKey(true))
+			using (RegistryKey myKey = AppHost.OpenRegistryKey(true))
 			{
 				// Only a 12-byte registry blob is accepted; any other length, a missing value or a
 				// missing key leaves _KeyID null.

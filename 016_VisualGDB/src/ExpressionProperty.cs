@@ -249,7 +249,7 @@ partial class ExpressionProperty : ComHelperBase,
     {
         // Evaluation is already done when the property is built, so async evaluation only
         // schedules the completion event through the service locator.
-        AppHost.h1<int>(RaiseCompletionEvent);
+        AppHost.BeginInvoke(() => RaiseCompletionEvent());
         return 0;
     }
 
@@ -637,7 +637,7 @@ partial class ExpressionProperty : ComHelperBase,
                 return property;
 
             if (propertyObject != null)
-                Logger.v.a("Unexpected type of VSPropertyObject: " + propertyObject.GetType().FullName);
+                Diagnostics2.Log.Info("Unexpected type of VSPropertyObject: " + propertyObject.GetType().FullName);
 
             return null;
         }

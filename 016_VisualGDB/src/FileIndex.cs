@@ -541,11 +541,11 @@ class EditableDocument : DocumentHandle, IDisposable
 				this.tracker = tracker;
 			}
 
-			public IInvoker Invoker => AppHost.GetGdbHost().Invoker;
+			public IInvoker Invoker => AppHost.GUIService.Invoker;
 
 			public bool? AskUser(string question)
 			{
-				var result = ErrorReporter.AskYesNoCancel("{0}", question);
+				var result = ErrorReporter.AskYesNoCancel(question);
 				if (result == CommonDialogResult.Cancel)
 					return null;
 				return result == CommonDialogResult.Yes;
@@ -557,7 +557,7 @@ class EditableDocument : DocumentHandle, IDisposable
 				if (setting == YesNoAsk.Yes || setting == YesNoAsk.No)
 					return false;
 
-				var result = ErrorReporter.AskYesNoCancel("{0}", question);
+				var result = ErrorReporter.AskYesNoCancel(question);
 				if (result == CommonDialogResult.Cancel)
 					throw new OperationCanceledException();
 

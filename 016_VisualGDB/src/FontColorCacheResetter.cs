@@ -160,7 +160,7 @@ internal class FontColorCacheResetter
 				}
 			}
 
-			RegistryKey key = AppHost.OpenSettingsKey(true);
+			RegistryKey key = AppHost.OpenRegistryKey(true);
 			if (lastHost != null && key != null)
 			{
 				try
@@ -204,17 +204,17 @@ internal class FontColorCacheResetter
 				ClearCache(dte, package, log);
 			}
 
-			ErrorReporter.ReportSilently(new Exception("Fonts/colors cache inconsistency detected. Full Log:\r\n" + string.Join("\r\n", log)));
+			Diagnostics2.Log.Warning("Fonts/colors cache inconsistency detected. Full Log:\r\n" + string.Join("\r\n", log));
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.LogException(ex, "failed to reset fonts and colors cache");
+			Diagnostics2.Log.Error(ex, "failed to reset fonts and colors cache");
 		}
 		finally
 		{
 			// EnsureNotNull covers the nulled log on success.
 			foreach (string line in DataExtensions.EnsureNotNull(log))
-				Logger.Instance.Log(line);
+				Diagnostics2.Log.Info(line);
 		}
 	}
 }

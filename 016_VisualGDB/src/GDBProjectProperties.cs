@@ -59,7 +59,7 @@ partial class AddIn
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportExceptionToUser(ex);
+                ErrorReporter.ReportException(ex);
             }
             finally
             {
@@ -71,7 +71,7 @@ partial class AddIn
         {
             var ex = e?.Exception;
             if (ex != null)
-                Logger.Log2.LogException(ex, "unhandled exception in properties window");
+                Diagnostics2.Log.Error(ex, "unhandled exception in properties window");
         }
     }
 }

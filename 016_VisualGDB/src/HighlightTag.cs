@@ -20,7 +20,7 @@ class RefactorTagFormat : MarkerFormatDefinition
 		{
 			// Light text means a dark theme: average of R, G, B over 255 above 0.5. Example: text
 			// (220,220,220) gives 0.86, so dark colors are used.
-			if ((Application.Current.TryFindResource(CommonThemeKeys.Control.TextBrushKey) as SolidColorBrush)?.Color is Color textColor &&
+			if ((Application.Current.TryFindResource(Dravidor.GUI.Portable.CommonThemeKeys.Control.TextBrushKey) as SolidColorBrush)?.Color is Color textColor &&
 			((1.0 * textColor.R + textColor.G + textColor.B) / (0xff * 3) > 0.5))
 				useDarkColors = true;
 

@@ -24,7 +24,7 @@ partial class AddIn
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportExceptionToUser(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
     }

@@ -30,7 +30,7 @@ partial class AddIn
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportExceptionToUser(ex);
+                ErrorReporter.ReportException(ex);
                 return;
             }
 
@@ -86,15 +86,15 @@ partial class AddIn
                     }
                     return 0;
                 }, "Programming target memory", default(ProgressWindowOptions), new[] { "Programming memory" });
-                ErrorReporter.ShowConfirmationOneTime("The device has been programmed successfully.", ref AppHost.Instance.GetSettings().Embedded.Other.ConfirmMemoryProgramming);
+                ErrorReporter.ShowMessage("The device has been programmed successfully.", ref AppHost.Instance.GetSettings().Embedded.Other.ConfirmMemoryProgramming);
             }
             catch (EmbeddedDebugEngine.ConfigurationException ex)
             {
-                ErrorReporter.ShowErrorMessage(ex.Message);
+                ErrorReporter.ShowError(ex.Message);
             }
             catch (Exception dbgEx)
             {
-                ErrorReporter.LogSupportException(dbgEx);
+                Diagnostics2.Log.Error(dbgEx, "failed to program the device");
                 // After a cancellation the terminal still opens and no failure window is shown;
                 // any other error clears the terminal and shows the failure window.
                 if(!(dbgEx is OperationCanceledException))
@@ -107,7 +107,7 @@ partial class AddIn
             // errors also leave it set.
             if (terminal != null)
                 try { AppHost.Instance.GetTerminalManager().ShowOrCreateTerminal(terminal, settings, options?.ProjectInfo?.RawTerminalResetSequence, null); }
-                catch (Exception e) { ErrorReporter.ReportExceptionToUser(e); }
+                catch (Exception e) { ErrorReporter.ReportException(e); }
         }
     }
 }

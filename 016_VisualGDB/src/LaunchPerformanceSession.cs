@@ -38,7 +38,7 @@ partial class AddIn
         {
             if (!EditionGate.IsAvailable(EditionGate.Feature.CustomEdition, false))
             {
-                ErrorReporter.ReportInformationalMessage("Profiling is only supported in Custom and Ultimate editions of VisualGDB");
+                ErrorReporter.ShowMessage("Profiling is only supported in Custom and Ultimate editions of VisualGDB");
                 return;
             }
 
@@ -46,11 +46,11 @@ partial class AddIn
 
             GDBSessionLaunchOptions options;
             try { options = LaunchOptionsResolver.GetLaunchOptions(Instance, prj, null); }
-            catch (Exception ex) { ErrorReporter.ReportExceptionToUser(ex); return; }
+            catch (Exception ex) { ErrorReporter.ReportException(ex); return; }
 
             // Without a settings file there is nothing to build the profiling context from, so the
             // command stops here.
-            if (!options.MainSettingsFile.SettingsFileExists) { ErrorReporter.ReportInformationalMessage("Cannot determine VisualGDB settings file for the startup project"); return; }
+            if (!options.MainSettingsFile.SettingsFileExists) { ErrorReporter.ShowMessage("Cannot determine VisualGDB settings file for the startup project"); return; }
 
             var iprj = Instance.GetProject(prj, true);
             string sessionDir;
@@ -76,7 +76,7 @@ partial class AddIn
                               ctx.SetRebasingMode(RebasingMode.DetectAutomatically, null);
                               settings.SaveNow();
                               ctx.Cleanup(iprj, null);
-                              ErrorReporter.ShowInformationalMessage("Project settings changed. Please build your project again.");
+                              ErrorReporter.ShowMessage("Project settings changed. Please build your project again.");
                               return true;
                             };
 
@@ -115,7 +115,7 @@ partial class AddIn
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter.ReportExceptionToUser(ex);
+                    ErrorReporter.ReportException(ex);
                     return;
                 }
         }

@@ -78,7 +78,7 @@ internal class OleIdleComponent : IOleComponent, IDisposable
 				if (!_ErrorReported)
 				{
 					_ErrorReported = true;
-					ErrorReporter.Report(ex);
+					ErrorReporter.ReportException(ex);
 				}
 			}
 		}

@@ -44,9 +44,8 @@ partial class AddIn
             }
             catch (Exception ex)
             {
-                // Errors go to ReportExceptionIfDebugging, not the ReportExceptionToUser used by
-                // the other commands.
-                ErrorReporter.ReportExceptionIfDebugging(ex, true);
+                // Errors are logged, not shown to the user as the other commands do.
+                Diagnostics2.Log.Error(ex, "failed to open a serial terminal");
             }
         }
 

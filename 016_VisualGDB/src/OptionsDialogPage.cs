@@ -58,7 +58,7 @@ public abstract partial class OptionsDialogPage : DialogPage
 							}
 							catch (Exception ex)
 							{
-								ErrorReporter.Report(ex);
+								ErrorReporter.ReportException(ex);
 							}
 						}
 					}

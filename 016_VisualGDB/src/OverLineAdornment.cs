@@ -145,7 +145,7 @@ class OverLineTagger : ITagger<InterLineAdornmentTag>
 			}
 			catch(Exception ex)
 			{
-				Logger.Editor.LogException(ex, "Failed to apply adornment list");
+				Diagnostics2.Log.Error(ex, "Failed to apply adornment list");
 			}
 		}
 
@@ -273,7 +273,7 @@ class OverLineTagger : ITagger<InterLineAdornmentTag>
 		}
 		catch (Exception ex)
 		{
-			Logger.Editor.LogException(ex, "Failed to report changed adornment tags");
+			Diagnostics2.Log.Error(ex, "Failed to report changed adornment tags");
 		}
 	}
 
@@ -423,7 +423,7 @@ class OverLineSpaceAgent : ISpaceReservationAgent
 	/// </summary>
 	internal void RebuildAdornments()
 	{
-		using (Logger.Editor.BeginActivity("Rebuild all adornments", 5))
+		using (Diagnostics2.Log.Measure("Rebuild all adornments", 5))
 		{
 			try
 			{
@@ -438,7 +438,7 @@ class OverLineSpaceAgent : ISpaceReservationAgent
 			}
 			catch (Exception ex)
 			{
-				Logger.Editor.LogException(ex, "failed to rebuild over-line adornments");
+				Diagnostics2.Log.Error(ex, "failed to rebuild over-line adornments");
 			}
 		}
 	}
@@ -461,7 +461,7 @@ class OverLineSpaceAgent : ISpaceReservationAgent
 
 		List<OverLineAdornment> elementsFromRange=null;
 		
-		using (Logger.Editor.BeginActivity("Lookup adornments for line starting at " + line.Start.Position, 5))
+		using (Diagnostics2.Log.Measure("Lookup adornments for line starting at " + line.Start.Position, 5))
 		{
 			if (adornmentSettings != null && _isInDisassembly)
 			{
@@ -615,7 +615,7 @@ class OverLineSpaceAgent : ISpaceReservationAgent
 
 	public Geometry PositionAndDisplay(Geometry brokenSpaceDesired)
 	{
-		using (Logger.Editor.BeginActivity("OverLineAdornmentManager.PositionAndDisplay()", -1))
+		using (Diagnostics2.Log.Measure("OverLineAdornmentManager.PositionAndDisplay()", -1))
 		{
 			var geometryGroup = new PathGeometry();
 

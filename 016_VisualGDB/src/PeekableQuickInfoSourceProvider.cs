@@ -31,7 +31,7 @@ class PeekableQuickInfoSourceProvider : IQuickInfoSourceProvider
 			// that a buffer of another type gets no source.
 			if (textBuffer.ContentType.TypeName != "C/C++ (VisualGDB)")
 			{
-				Logger.Default.Log("Not a CppEngine source. Skipping QuickInfoSource creation");
+				Diagnostics2.Log.Info("Not a CppEngine source. Skipping QuickInfoSource creation");
 				return null;
 			}
 
@@ -42,18 +42,18 @@ class PeekableQuickInfoSourceProvider : IQuickInfoSourceProvider
 				// info; otherwise null is returned and no tooltip source is made.
 				if (source?.EnableAdvancedQuickInfo() == true)
 				{
-					Logger.Default.Log("Creating QuickInfoSource for " + textBuffer?.ToString());
+					Diagnostics2.Log.Info("Creating QuickInfoSource for " + textBuffer?.ToString());
 					return new QuickInfoSource(source, textBuffer, this.QuickInfoBroker);
 				}
 				else
-					Logger.Default.Log("No source associated with " + textBuffer?.ToString() + ". Cannot create a peekable item source.");
+					Diagnostics2.Log.Info("No source associated with " + textBuffer?.ToString() + ". Cannot create a peekable item source.");
 			}
 			else
-				Logger.Default.Log("No backend client found. Could not create the PeekableItemSource");
+				Diagnostics2.Log.Info("No backend client found. Could not create the PeekableItemSource");
 		}
 		catch (Exception ex)
 		{
-			Logger.Default.LogException(ex, "Failed to create a PeekableItemSource");
+			Diagnostics2.Log.Error(ex, "Failed to create a PeekableItemSource");
 		}
 		return null;
 	}

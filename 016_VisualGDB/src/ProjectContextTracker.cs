@@ -112,7 +112,7 @@ internal class ProjectContextTracker : IDisposable
             else if (ide != null)
             {
                 // The cached context is kept, but its IDE info is replaced with the fresh value.
-                Logger.Default.DebugLine("Recomputing IDE-level info for a cached project context...");
+                Diagnostics2.Log.Info("Recomputing IDE-level info for a cached project context...");
                 ((IProjectBuildInfo)cachedContext).SetIDEInfo(ide);
             }
 
@@ -199,7 +199,7 @@ internal class ProjectContextTracker : IDisposable
             catch (Exception ex)
             {
                 // Load errors are logged and swallowed; callers just see null settings.
-                Logger.Log2.Error(ex, "failed to load settings for project");
+                Diagnostics2.Log.Error(ex, "failed to load settings for project");
             }
             return null;
         }
@@ -267,7 +267,7 @@ internal class ProjectContextTracker : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    Logger.Log3.Error(ex, "failed to compute base directory for " + Name);
+                    Diagnostics2.Log.Error(ex, "failed to compute base directory for " + Name);
                 }
                 return new DocumentPath(Path.GetDirectoryName(Project.FullName), null, null);
             }

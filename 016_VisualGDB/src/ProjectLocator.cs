@@ -261,7 +261,7 @@ internal class ProjectLocator
 			// "C:\p\app.vcxproj" with "Debug" gives "C:\p\app-Debug.vgdbsettings".
 			if (settingsFile?.EndsWith(".vgdbsettings", StringComparison.InvariantCultureIgnoreCase) != true)
 			{
-				Logger.Log3.Log("Project output is not a settings file (" + settingsFile + "). Guessing settings file path from project name.");
+				Diagnostics2.Log.Info("Project output is not a settings file (" + settingsFile + "). Guessing settings file path from project name.");
 				string withoutExtension = AddressParser.Split(project.FullName, '.', null);
 				if (withoutExtension == null)
 					throw new Exception("Project full path (" + project.FullName + ") contains no extension");
@@ -429,14 +429,14 @@ internal class ProjectLocator
 							}
 							catch (Exception ex)
 							{
-								Logger.Log3.LogException(ex, "Failed to query settings file for a configuration");
+								Diagnostics2.Log.Error(ex, "Failed to query settings file for a configuration");
 							}
 						}
 					}
 				}
 				catch (Exception ex)
 				{
-					Logger.Log3.LogException(ex, "Failed to query settings file for a project");
+					Diagnostics2.Log.Error(ex, "Failed to query settings file for a project");
 				}
 
 				return false;
@@ -508,7 +508,7 @@ internal class ProjectLocator
 		}
 		catch (Exception ex)
 		{
-			Logger.Log3.LogException(ex, "Failed to determine project output");
+			Diagnostics2.Log.Error(ex, "Failed to determine project output");
 			return null;
 		}
 	}

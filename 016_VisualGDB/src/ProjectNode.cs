@@ -116,7 +116,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         {
             // Any failure here is logged and swallowed. A missing load-status bar never stops the
             // project from loading.
-            Logger.Log3.d(ex, "failed to create a project load status bar");
+            Diagnostics2.Log.Error(ex, "failed to create a project load status bar");
         }
     }
 
@@ -166,7 +166,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
                             if (!AppHost.o1.w_2().Common.Other.IgnoreSourceControlRenamingErrors)
                             {
                                 var ignoreFurtherErrors = false;
-                                if (!ErrorReporter.b("Visual Studio's Source Control logic rejected renaming of " + Path.GetFileName(request.a()) + ". Do you want to proceed renaming it anyway?", "Ignore further source control errors", ref ignoreFurtherErrors, CommonMessageBoxImageType.Warning))
+                                if (!ErrorReporter.ShowError("Visual Studio's Source Control logic rejected renaming of " + Path.GetFileName(request.a()) + ". Do you want to proceed renaming it anyway?", "Ignore further source control errors", ref ignoreFurtherErrors, CommonMessageBoxImageType.Warning))
                                     throw new OperationCanceledException("Source Control Logic does not allow renaming this file");
 
                                 if (ignoreFurtherErrors)
@@ -197,7 +197,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         }
         catch (Exception ex)
         {
-            Logger.Log3.d(ex, "failed to request an SCC-related operation");
+            Diagnostics2.Log.Error(ex, "failed to request an SCC-related operation");
         }
 
         return null;
@@ -232,7 +232,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         }
         catch (Exception ex)
         {
-            Logger.Log3.d(ex, "failed to report directory (" + text + ") to SCC");
+            Diagnostics2.Log.Error(ex, "failed to report directory (" + text + ") to SCC");
         }
     }
 
@@ -428,7 +428,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         {
             // The trace runs in finally, so it also records calls that end in an exception.
             if (Logger.i.d_2())
-                Logger.i.a($"IsDocumentInProject(\"{j2.y()}\", \"{pszMkDocument}\") -> {pfFound}/{pdwPriority?.FirstOrDefault()}/{pitemid}");
+                Diagnostics2.Log.Info($"IsDocumentInProject(\"{j2.y()}\", \"{pszMkDocument}\") -> {pfFound}/{pdwPriority?.FirstOrDefault()}/{pitemid}");
         }
     }
 
@@ -617,7 +617,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         }
         catch (Exception ex)
         {
-            Logger.Log3.d(ex, "failed to register project with Source Control");
+            Diagnostics2.Log.Error(ex, "failed to register project with Source Control");
         }
     }
 
@@ -771,7 +771,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
             }
             catch (Exception ex)
             {
-                Logger.Log3.d(ex, "failed to get an instance of SVsSccManager");
+                Diagnostics2.Log.Error(ex, "failed to get an instance of SVsSccManager");
             }
         }
 
@@ -802,7 +802,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     public int SetSccLocation(string pszProjectName, string pszAuxProjPath, string pszLocalPath, string pszProvider)
     {
-        Logger.Log3.a("SetSccLocation(" + pszProjectName + ", " + pszAuxProjPath + ", " + pszLocalPath + ", " + pszProvider + ")");
+        Diagnostics2.Log.Info("SetSccLocation(" + pszProjectName + ", " + pszAuxProjPath + ", " + pszLocalPath + ", " + pszProvider + ")");
         bf2 sccProject = j2 as bf2;
         if (sccProject != null)
         {
@@ -894,7 +894,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         if (pszOldMkDocument == pszNewMkDocument && j(pszOldMkDocument) != 0u)
             return 0;
 
-        Logger.i.a("Unsupported TransferItem(" + pszOldMkDocument + " => " + pszNewMkDocument + ")");
+        Diagnostics2.Log.Info("Unsupported TransferItem(" + pszOldMkDocument + " => " + pszNewMkDocument + ")");
         throw new UnimplementedException();
     }
 
@@ -911,7 +911,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
     public void SetAsStartupProject()
     {
         IVsSolutionBuildManager buildManager = w1<SVsSolutionBuildManager, IVsSolutionBuildManager>();
-        if (ErrorHandler.Succeeded(buildManager.get_StartupProject(out var ppHierProject)) && ppHierProject != this && ErrorReporter.c(
+        if (ErrorHandler.Succeeded(buildManager.get_StartupProject(out var ppHierProject)) && ppHierProject != this && ErrorReporter.AskYesNo(
             "Do you also want to set " + FileExtensionHelper.f(j2.y()) + " as a startup project on the solution level?"))
             ErrorHandler.ThrowOnFailure(buildManager.set_StartupProject(this));
     }
@@ -967,7 +967,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         }
         catch (Exception ex)
         {
-            Logger.Log3.d(ex, "failed to update the active project configuration for " + j2?.y());
+            Diagnostics2.Log.Error(ex, "failed to update the active project configuration for " + j2?.y());
         }
     }
 
@@ -1109,7 +1109,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
             }
             catch (Exception ex)
             {
-                Logger.Log3.d(ex, "failed to complete an SCC-related operation");
+                Diagnostics2.Log.Error(ex, "failed to complete an SCC-related operation");
             }
         }
     }
@@ -1232,7 +1232,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
                 }
                 catch (Exception ex)
                 {
-                    Logger.i.d(ex, "failed to apply active configuration change");
+                    Diagnostics2.Log.Error(ex, "failed to apply active configuration change");
                 }
             }
 

@@ -125,13 +125,13 @@ public class ProjectWizardBase : IWizardContext
 
         object isSaveAsRequired;
         vsSolution.GetProperty(VSPROPID_IsSolutionSaveAsRequired, out isSaveAsRequired);
-        Logger.Log3.WriteLine("Created a new project. VSPROPID_IsSolutionSaveAsRequired = " + isSaveAsRequired?.ToString());
+        Diagnostics2.Log.Info("Created a new project. VSPROPID_IsSolutionSaveAsRequired = " + isSaveAsRequired?.ToString());
 
         // Only a boxed true is cleared; a missing or non-bool value is logged and left alone.
         if (isSaveAsRequired is bool && (bool)isSaveAsRequired)
         {
             int result = vsSolution.SetProperty(VSPROPID_IsSolutionSaveAsRequired, false);
-            Logger.Log3.WriteLine(string.Format("Set VSPROPID_IsSolutionSaveAsRequired = 0, result = 0x{0:x8}", result));
+            Diagnostics2.Log.Info(string.Format("Set VSPROPID_IsSolutionSaveAsRequired = 0, result = 0x{0:x8}", result));
         }
     }
 
@@ -159,7 +159,7 @@ public class ProjectWizardBase : IWizardContext
 
         public PortableGUIService GUIService
         {
-            get { return AppHost.GetGUIService(); }
+            get { return AppHost.GUIService; }
         }
 
         public IServiceRegistry Preferences
@@ -250,7 +250,7 @@ public class DteWizard<_WizardClass> : ProjectWizardBase, IDTWizard, IWizardCont
             solutionName = (string)contextParams[5];
 
             // Declining the warning backs out of the wizard instead of failing it.
-            if (localDirectory.Contains(" ") && !ErrorReporter.AskUser("The project path contains spaces.\nGDB does not support paths with spaces correctly. Some of your breakpoints will not work.\nDo you want to proceed with the current path nonetheless?.", new object[] { "VisualGDB", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation }))
+            if (localDirectory.Contains(" ") && !ErrorReporter.AskYesNo("The project path contains spaces.\nGDB does not support paths with spaces correctly. Some of your breakpoints will not work.\nDo you want to proceed with the current path nonetheless?.", new object[] { "VisualGDB", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation }))
             {
                 retval = wizardResult.wizardResultBackOut;
                 return;
@@ -293,7 +293,7 @@ public class DteWizard<_WizardClass> : ProjectWizardBase, IDTWizard, IWizardCont
             else
             {
                 retval = wizardResult.wizardResultFailure;
-                ErrorReporter.ReportException(ex, true);
+                ErrorReporter.ReportException(ex);
             }
         }
     }

@@ -29,7 +29,7 @@ internal static class ProjectWizardHelper
 		List<AddNewProjectItemWindow.Item> items = new List<AddNewProjectItemWindow.Item>();
 		string rootDir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(VisualGDB.VisualGDBSettings).Assembly.Location), "WizardTemplates");
 		string ourAssembly = typeof(VisualGDBPackageCommon).Assembly.Location;
-		Microsoft.Win32.RegistryKey key = AppHost.j4("Preferences\\Wizards", true);
+		Microsoft.Win32.RegistryKey key = AppHost.OpenRegistryKey("Preferences\\Wizards", true);
 		// Each .vsdir line describes one wizard; only lines with at least 9 pipe-separated fields
 		// are used, of which field 0 is the .vsz path relative to rootDir, 2 the display name, 6
 		// the icon resource id and 8 the default file name base.
@@ -81,7 +81,7 @@ internal static class ProjectWizardHelper
 		IDTWizard wizard;
 		// The last used location is stored in the registry and falls back to a fixed default the
 		// first time.
-		var res = AddNewProjectItemWindow.Run(AppHost.c(), items.ToArray(), key?.GetValue("DefaultProjectLocation") as string ?? "c:\\projects", new SimpleLocalProjectItemWindowCallbacks(AppHost.c()), null);
+		var res = AddNewProjectItemWindow.Run(AppHost.GUIService, items.ToArray(), key?.GetValue("DefaultProjectLocation") as string ?? "c:\\projects", new SimpleLocalProjectItemWindowCallbacks(AppHost.GUIService), null);
 		{
 			// A null Item or a Tag that is not a Guid means the dialog was cancelled, and nothing
 			// further happens.
@@ -113,7 +113,7 @@ internal static class ProjectWizardHelper
 	public static void RunImportProjectWizard(VisualGDBPackageCommon pkg)
 	{
 		var model = new ImportProjectDialog.ModelImpl(new IImportingProjectWizard[] { new ImportingWizard(new ProjectWizardConstructionContext()) });
-		var result = AppHost.c().ShowModelBasedWindow<ImportProjectDialog.WizardSelectionResult>(model);
+		var result = AppHost.GUIService.ShowModelBasedWindow<ImportProjectDialog.WizardSelectionResult>(model);
 
 		// No wizard selected is reported as cancellation rather than returning silently.
 		if (result.Wizard == null)

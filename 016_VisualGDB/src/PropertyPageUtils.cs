@@ -506,7 +506,7 @@ public partial class ObjectDescriptor : ICustomTypeDescriptor
             }
             catch (Exception ex)
             {
-                Logger.Log2.Trace(ex, "failed to query value for the '" + Name + "' property");
+                Diagnostics2.Log.Error(ex, "failed to query value for the '" + Name + "' property");
                 return null;
             }
         }
@@ -587,7 +587,7 @@ public partial class ObjectDescriptor : ICustomTypeDescriptor
             }
             catch (Exception ex)
             {
-                Logger.Log2.Trace(ex, "failed to instantiate the '" + name + "' property");
+                Diagnostics2.Log.Error(ex, "failed to instantiate the '" + name + "' property");
             }
 
             return null;

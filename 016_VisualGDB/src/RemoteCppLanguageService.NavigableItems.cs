@@ -29,7 +29,7 @@ public class NavigableSymbolSourceProvider : INavigableSymbolSourceProvider
         {
             if (textBuffer.ContentType.TypeName != "C/C++ (VisualGDB)")
             {
-                Logger.Log.LogMessage("Not a CppEngine source. Skipping NavigableSymbolSource creation");
+                Diagnostics2.Log.Info("Not a CppEngine source. Skipping NavigableSymbolSource creation");
                 return null;
             }
             // Without the adapter service there is no IVsTextView to navigate in, so creation
@@ -41,7 +41,7 @@ public class NavigableSymbolSourceProvider : INavigableSymbolSourceProvider
         }
         catch (Exception ex)
         {
-            Logger.Log.LogException(ex, "Failed to create a NavigableSymbolSource");
+            Diagnostics2.Log.Error(ex, "Failed to create a NavigableSymbolSource");
         }
         return null;
     }
@@ -74,7 +74,7 @@ class NavigableSymbolSource : INavigableSymbolSource
                 var model = _subjectBuffer.Properties.GetProperty<CodeSource>(typeof(CodeSource));
                 if (model != null)
                 {
-                    Logger.Log.LogMessage($"Finding navigable symbols for {_subjectBuffer}");
+                    Diagnostics2.Log.Info($"Finding navigable symbols for {_subjectBuffer}");
                     // The trigger span can come from an older snapshot; translating it keeps the
                     // position consistent with the current text used for the returned span.
                     var translateSpan = triggerSpan.TranslateTo(_subjectBuffer.CurrentSnapshot, SpanTrackingMode.EdgeInclusive);
@@ -90,14 +90,14 @@ class NavigableSymbolSource : INavigableSymbolSource
                     return new NavigableSymbol(engineObject as CodeAuthoringScope, VsTextView, new SnapshotSpan(_subjectBuffer.CurrentSnapshot, tokenSpan.Start, tokenSpan.End - tokenSpan.Start + 1));
                 }
                 else
-                    Logger.Log.LogMessage($"No source associated with {_subjectBuffer}. Cannot create a peekable item source.");
+                    Diagnostics2.Log.Info($"No source associated with {_subjectBuffer}. Cannot create a peekable item source.");
             }
             else
-                Logger.Log.LogMessage("No backend client found. Could not create the PeekableItemSource");
+                Diagnostics2.Log.Info("No backend client found. Could not create the PeekableItemSource");
         }
         catch (Exception ex)
         {
-            Logger.Log.LogException(ex, "AugmentPeekSession() failed");
+            Diagnostics2.Log.Error(ex, "AugmentPeekSession() failed");
         }
 
         // Null tells the editor nothing is navigable here, including after any logged failure.

@@ -23,7 +23,7 @@ public partial class PeekableItemSourceProvider : IPeekableItemSourceProvider
 		{
 			if (textBuffer.ContentType.TypeName != "C/C++ (VisualGDB)")
 			{
-				Logger.Log.LogMessage("Not a CppEngine source. Skipping PeekableItemSource creation");
+				Diagnostics2.Log.Info("Not a CppEngine source. Skipping PeekableItemSource creation");
 				return null;
 			}
 			if (textBuffer.Properties.ContainsProperty(typeof(CodeSource)))
@@ -32,17 +32,17 @@ public partial class PeekableItemSourceProvider : IPeekableItemSourceProvider
 
 				if (model != null)
 				{
-					Logger.Log.LogMessage($"Creating PeekableItemSoruce for {textBuffer}");
+					Diagnostics2.Log.Info($"Creating PeekableItemSoruce for {textBuffer}");
 					return new PeekableItemSource(model, textBuffer, PeekResultFactory);
 				}
-				Logger.Log.LogMessage($"No source associated with {textBuffer}. Cannot create a peekable item source.");
+				Diagnostics2.Log.Info($"No source associated with {textBuffer}. Cannot create a peekable item source.");
 			}
 			else
-				Logger.Log.LogMessage("No backend client found. Could not create the PeekableItemSource");
+				Diagnostics2.Log.Info("No backend client found. Could not create the PeekableItemSource");
 		}
 		catch (Exception ex)
 		{
-			Logger.Log.LogException(ex, "Failed to create a PeekableItemSource");
+			Diagnostics2.Log.Error(ex, "Failed to create a PeekableItemSource");
 		}
 
 		return null;
@@ -75,7 +75,7 @@ partial class PeekableItemSource : IPeekableItemSource
 		}
 		catch(Exception ex)
 		{
-			Logger.Log.LogException(ex, "AugmentPeekSession() failed");
+			Diagnostics2.Log.Error(ex, "AugmentPeekSession() failed");
 		}
 	}
 	public void Dispose()

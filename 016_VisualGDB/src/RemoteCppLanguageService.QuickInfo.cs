@@ -132,7 +132,7 @@ class QuickInfoSource : IQuickInfoSource
 				}
 				catch (Exception ex)
 				{
-					Logger.Log2.LogException(ex, "Extended QuickInfo failed");
+					Diagnostics2.Log.Error(ex, "Extended QuickInfo failed");
 				}
 			});
 			thread.Start();
@@ -152,7 +152,7 @@ class QuickInfoSource : IQuickInfoSource
 			}
 			catch (Exception ex)
 			{
-				Logger.Log2.LogException(ex, "Failed to report results");
+				Diagnostics2.Log.Error(ex, "Failed to report results");
 			}
 		}
 

@@ -16,20 +16,20 @@ public class RenameHighlightTaggerProvider : IViewTaggerProvider
 		try
 		{
 			string typeName = buffer.ContentType.TypeName;
-			Logger.Instance.VerboseLog("RenameHighlightSmartTaggerProvider: creating tagger for " + typeName + "...");
+			Diagnostics2.Log.Info("RenameHighlightSmartTaggerProvider: creating tagger for " + typeName + "...");
 			// Only VisualGDB C/C++ buffers get this tagger, even though the export matches every
 			// "text" buffer.
 			if (typeName != "C/C++ (VisualGDB)")
 				return null;
 			var rv = RefactorTaggerFactory.Create(view, buffer) as ITagger<T>;
 			if(rv != null)
-				Logger.Instance.VerboseLog("RenameHighlightSmartTaggerProvider: created tagger for " + typeName + "...");
+				Diagnostics2.Log.Info("RenameHighlightSmartTaggerProvider: created tagger for " + typeName + "...");
 
 			return rv;
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.ErrorLog(ex, "RenameHighlightSmartTaggerProvider: failed to create a smart tagger");
+			Diagnostics2.Log.Error(ex, "RenameHighlightSmartTaggerProvider: failed to create a smart tagger");
 			return null;
 		}
 	}

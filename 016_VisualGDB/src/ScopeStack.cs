@@ -4,7 +4,6 @@ using Microsoft.VisualStudio.Text.Formatting;
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using VisualGDB.Log;
 
 /// <summary>
 /// Stack of nested scopes; disposing a handle pops it together with every scope opened above it.

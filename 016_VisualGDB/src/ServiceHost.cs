@@ -75,7 +75,7 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 		{
 		}
 
-		RegistryKey key = AppHost.OpenSettingsKey(true);
+		RegistryKey key = AppHost.OpenRegistryKey(true);
 		if (key != null)
 		{
 			object guiTesting = key.GetValue("EnableGUITesting");
@@ -89,7 +89,7 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 			if (ExceptionDumpDir != null)
 			{
 				AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
-				AppHost.GetGuiService().MessageBoxes.ExceptionReportHook += OnExceptionReported;
+				AppHost.GUIService.MessageBoxes.ExceptionReportHook += OnExceptionReported;
 			}
 		}
 	}
@@ -98,7 +98,7 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 	{
 		try
 		{
-			string directory = Path.Combine(AppHost.GetUserDataDirectory(), "InvalidGUIThreadTraces");
+			string directory = Path.Combine(AppHost.DataDirectory, "InvalidGUIThreadTraces");
 			Directory.CreateDirectory(directory);
 			string fileName = Path.Combine(directory, DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".txt");
 			StringWriter writer = new StringWriter();
@@ -216,8 +216,8 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 					if (!scope.Acquired)
 						return null;
 
-					RegistryKey key = AppHost.OpenSettingsKey(true);
-					Logger.Instance.WriteLine("Initializing " + PortableGUIService.ProductVersionString);
+					RegistryKey key = AppHost.OpenRegistryKey(true);
+					Diagnostics2.Log.Info("Initializing " + PortableGUIService.ProductVersionString);
 
 					object trackStack = key?.GetValue("TrackInitializationStack");
 					// A positive DWORD logs the call stack that triggered initialization, to help
@@ -225,10 +225,10 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 					if (trackStack is int && (int)trackStack > 0)
 					{
 						foreach (var frame in new StackTrace().GetFrames())
-							Logger.Instance.WriteLine("at " + frame.GetMethod().DeclaringType.FullName + "." + frame.GetMethod().Name);
+							Diagnostics2.Log.Info("at " + frame.GetMethod().DeclaringType.FullName + "." + frame.GetMethod().Name);
 					}
 
-					using (Logger.Instance.BeginScope("Level 2 initialization", -1))
+					using (Diagnostics2.Log.Measure("Level 2 initialization", -1))
 					{
 						_addIn = new AddIn(dte, _package, this);
 					}
@@ -248,7 +248,7 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 			}
 			catch (Exception ex)
 			{
-				Logger.Instance.ReportException(ex, "failed to initialize add-in");
+				Diagnostics2.Log.Error(ex, "failed to initialize add-in");
 				// If creation threw, _addIn stays null, so a later call tries again.
 				if (throwOnError)
 					throw;
@@ -286,12 +286,12 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 		if (CurrentBackend?.GetProgressHost()?.RunItemizedOperation(reporter => result = operation(reporter), description, options.Mode, arguments) ?? false)
 			return result;
 
-		return AppHost.InvokeWithResult(() => ItemizedOperationRunner.Run(AppHost.GetGuiService(), operation, description, options, arguments));
+		return AppHost.Invoke(() => ItemizedOperationRunner.Run(AppHost.GUIService, operation, description, options, arguments));
 	}
 
 	public void RunOnGuiThread(string message)
 	{
-		AppHost.PostToGuiThread(() => ErrorReporter.Report(message));
+		AppHost.BeginInvoke(() => ErrorReporter.ReportException(message));
 	}
 
 	public bool TryDeferAction(Action action)
@@ -321,7 +321,7 @@ internal class ServiceHost : GlobalPackageComponent, IDisposable
 
 	public string GetConfigPath()
 	{
-		return AppHost.GetConfigDirectory();
+		return AppHost.DataDirectory;
 	}
 
 	public DebugEventHub EventHub

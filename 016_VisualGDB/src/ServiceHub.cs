@@ -6,7 +6,6 @@ using MeldeTia.Tools;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using VisualGDB.Log;
 
 /// <summary>
 /// Per-buffer registry with one service instance per type; subscribers are called whenever a

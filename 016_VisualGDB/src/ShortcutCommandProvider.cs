@@ -78,7 +78,7 @@ class ShortcutCommandProvider
 
 		public void Execute()
 		{
-			Logger.Log3.a(string.Format("Running custom shortcut #{0}...", index));
+			Diagnostics2.Log.Info(string.Format("Running custom shortcut #{0}...", index));
 			// Passes true here while CanExecute passes false, so the context may be created on
 			// execution but not while checking availability.
 			var ctx = Entry.GetBuildContext(true) ?? throw new Exception("Failed to obtain the project context for the action");
@@ -178,7 +178,7 @@ class ShortcutCommandProvider
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.n1(ex);
+				ErrorReporter.ReportException(ex);
 			}
 		}
 
@@ -221,7 +221,7 @@ class ShortcutCommandProvider
 			}
 			catch (Exception ex)
 			{
-				Logger.Log2.d(ex, "failed to query custom shortcuts for project");
+				Diagnostics2.Log.Error(ex, "failed to query custom shortcuts for project");
 			}
 
 			if (ctx == null || count <= 0)
@@ -237,7 +237,7 @@ class ShortcutCommandProvider
 				}
 				catch (Exception ex)
 				{
-					Logger.Log2.d(ex, "failed to create a custom shortcuts #" + i.ToString());
+					Diagnostics2.Log.Error(ex, "failed to create a custom shortcuts #" + i.ToString());
 				}
 
 				if (command != null)

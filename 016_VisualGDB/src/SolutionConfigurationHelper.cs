@@ -63,7 +63,7 @@ class SolutionConfigurationHelper
                 foreach (string project in outdatedProjects)
                     message.AppendFormat("\t{0}\r\n", System.IO.Path.GetFileNameWithoutExtension(project));
                 message.Append("Please go to Configuration Manager and recheck configurations selected for those projects.");
-                ErrorReporter.ReportError(message.ToString());
+                ErrorReporter.ShowError(message.ToString());
             }
 
             // The solution was reopened, so the configuration is looked up again rather than

@@ -53,7 +53,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
             // is logged and falls through to the default settings.
             if (AppHost.Instance.GlobalSettings.Common.Debug.UseProjectSettingsWhenAttaching != VisualGDBSettings.YesNoAsk.No)
             {
-                Logger.Log3.Info("Checking if we can reuse startup project settings while attaching...");
+                Diagnostics2.Log.Info("Checking if we can reuse startup project settings while attaching...");
                 DebugSessionBase solution = AppHost.Instance.Solution;
                 IProjectInfo linuxProject = solution.QueryProjectInfo(solution.GetStartupProjectPath());
                 if (linuxProject == null)
@@ -123,7 +123,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
         {
             // Any exception above, including a missing startup project or wrong project type, ends
             // up here and the default settings below are used.
-            Logger.Log3.Error(ex, "Failed to load startup project settings");
+            Diagnostics2.Log.Error(ex, "Failed to load startup project settings");
         }
 
         // Default path: a build-less Linux project on the attach action's host, targeting the
@@ -163,9 +163,9 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
         if (!((IProcessAttachable)obj).AttachToProcess(m_ProcessID, out error, false))
         {
             if (!string.IsNullOrEmpty(error))
-                ErrorReporter.ErrorFormat("Cannot attach to the process. GDB has reported the following error:\n{0}\nPlease ensure that you have sufficient security permissions.", error);
+                ErrorReporter.ShowError(string.Format("Cannot attach to the process. GDB has reported the following error:\n{0}\nPlease ensure that you have sufficient security permissions.", error));
             else
-                ErrorReporter.Error("Cannot attach to the process. Please ensure that you have sufficient security permissions.");
+                ErrorReporter.ShowError("Cannot attach to the process. Please ensure that you have sufficient security permissions.");
         }
     }
 }

@@ -123,7 +123,7 @@ class StartupProjectController
 		}
 		catch (Exception ex)
 		{
-			Logger.Log3.d(ex, "failed to handle startup project change");
+			Diagnostics2.Log.Error(ex, "failed to handle startup project change");
 		}
 	}
 

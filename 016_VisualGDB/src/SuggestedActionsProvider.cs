@@ -16,20 +16,20 @@ public class SuggestedActionsSourceProvider : ISuggestedActionsSourceProvider
 		try
 		{
 			string typeName = textBuffer.ContentType.TypeName;
-			Logger.Shared.VerboseLog("DravidorSuggestedActionsProvider: creating tagger for " + typeName + "...");
+			Diagnostics2.Log.Info("DravidorSuggestedActionsProvider: creating tagger for " + typeName + "...");
 			// Only VisualGDB C/C++ buffers are handled; any other content type returns null.
 			if (typeName != "C/C++ (VisualGDB)")
 			{
-				Logger.Instance.VerboseLog("DravidorSuggestedActionsProvider: Not a CppEngine source. Skipping SuggestedActionsSource creation");
+				Diagnostics2.Log.Info("DravidorSuggestedActionsProvider: Not a CppEngine source. Skipping SuggestedActionsSource creation");
 				return null;
 			}
 
-			Logger.Instance.VerboseLog("DravidorSuggestedActionsProvider: Creating a SuggestedActionsSource for " + SuggestedActionsFactory.GetFilePath(textBuffer) + "...");
+			Diagnostics2.Log.Info("DravidorSuggestedActionsProvider: Creating a SuggestedActionsSource for " + SuggestedActionsFactory.GetFilePath(textBuffer) + "...");
 			return SuggestedActionsFactory.CreateActionsSource(textView, textBuffer) as ISuggestedActionsSource;
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.ErrorLog(ex, "DravidorSuggestedActionsProvider: Failed to create a SuggestedActionsSource");
+			Diagnostics2.Log.Error(ex, "DravidorSuggestedActionsProvider: Failed to create a SuggestedActionsSource");
 			return null;
 		}
 	}
@@ -54,8 +54,8 @@ class SuggestedActionsFactory
 	public static object CreateActionsSource(ITextView textView, ITextBuffer textBuffer)
 	{
 		var reference = SmartTagSource.TryCreateFor(textView, textBuffer);
-		Logger.Instance.VerboseLog("Creating a SuggestedActionsProvider for " + GetFilePath(textBuffer) + "...");
-		Logger.Instance.VerboseLog("Attempting a fix for TemplateBarAdornmentManager...");
+		Diagnostics2.Log.Info("Creating a SuggestedActionsProvider for " + GetFilePath(textBuffer) + "...");
+		Diagnostics2.Log.Info("Attempting a fix for TemplateBarAdornmentManager...");
 		try
 		{
 
@@ -80,7 +80,7 @@ class SuggestedActionsFactory
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.ErrorLog(ex, "failed to execute the workaround for TemplateBarAdornmentManager bug");
+			Diagnostics2.Log.Error(ex, "failed to execute the workaround for TemplateBarAdornmentManager bug");
 		}
 
 		// The source is returned even if the backend hookup below fails.
@@ -90,18 +90,18 @@ class SuggestedActionsFactory
 			if (textBuffer.Properties.ContainsProperty(typeof(BackendClient)))
 			{
 				var client = textBuffer.Properties.GetProperty<BackendClient>(typeof(BackendClient));
-				Logger.Instance.VerboseLog("Backend client " + (client == null ? "missing" : "found"));
+				Diagnostics2.Log.Info("Backend client " + (client == null ? "missing" : "found"));
 				// The cast throws if the source is not an ISuggestedActionsSink; the catch below
 				// logs it.
 				client?.OnNewSuggestedActionsProviderCreated((ISuggestedActionsSink)reference);
 			}
 			else
-				Logger.Instance.VerboseLog("No backend client found. Could not create the SuggestedActionsProvider");
+				Diagnostics2.Log.Info("No backend client found. Could not create the SuggestedActionsProvider");
 
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.ErrorLog(ex, "Failed to create a SuggestedActionsProvider");
+			Diagnostics2.Log.Error(ex, "Failed to create a SuggestedActionsProvider");
 		}
 		return provider;
 	}

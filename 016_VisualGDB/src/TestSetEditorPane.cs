@@ -26,13 +26,13 @@ internal class TestSetEditorPane : AutoCreateControlPane<TestSetEditControl>
 	/// The saved-file subscription is undone in Dispose; if it is left in place, the pane keeps
 	/// being called after it closes.
 	/// </summary>
-	public TestSetEditorPane(System.IServiceProvider serviceProvider, VisualGDBPackageCommon packageCommon) : base(serviceProvider, typeof(ViewerEditorFactory), TestSetExtension) { package = packageCommon; editorControl.RecordNewTest += OnRecordNewTest; AppHost.e2.a(OnTestSetSaved); }
+	public TestSetEditorPane(System.IServiceProvider serviceProvider, VisualGDBPackageCommon packageCommon) : base(serviceProvider, typeof(ViewerEditorFactory), TestSetExtension) { package = packageCommon; editorControl.RecordNewTest += OnRecordNewTest; AppHost.TestSetSaved += OnTestSetSaved; }
 	/// <summary>
-	/// The reload runs through AppHost.g3 and compares paths without regard to case, so
+	/// The reload runs through AppHost.Invoke and compares paths without regard to case, so
 	/// another spelling of the same file still matches.
 	/// </summary>
-	private void OnTestSetSaved(string path) { AppHost.g3(new Action(() => { if (CurrentFile != null && StringComparer.InvariantCultureIgnoreCase.Compare(path, CurrentFile) == 0) LoadDocument(CurrentFile); })); }
-	protected override void Dispose(bool disposing) { base.Dispose(disposing); AppHost.e2.c(OnTestSetSaved); }
+	private void OnTestSetSaved(string path) { AppHost.Invoke(new Action(() => { if (CurrentFile != null && StringComparer.InvariantCultureIgnoreCase.Compare(path, CurrentFile) == 0) LoadDocument(CurrentFile); })); }
+	protected override void Dispose(bool disposing) { base.Dispose(disposing); AppHost.TestSetSaved -= OnTestSetSaved; }
 	/// <summary>
 	/// Unsaved edits are written out first so the recording works on the current file; the owning
 	/// project comes from the hierarchy root's automation object.
@@ -56,7 +56,7 @@ internal class TestSetEditorPane : AutoCreateControlPane<TestSetEditControl>
 		XmlTools.SaveObject(testSet, fileName);
 		// Other open editors are told about the save; this pane receives the notice too and
 		// reloads itself.
-		AppHost.e2.d(fileName);
+		AppHost.NotifyTestSetSaved(fileName);
 		editorControl.IsUnsaved = false;
 	}
 	

@@ -39,7 +39,7 @@ public static partial class TextLinesExtensions
 		if (isInsert)
 			toReplace = lineBreak + toReplace;
 
-		lines.ReplaceRange(range.ToEmptyRange(), toReplace);
+		lines.ReplaceRange(SourceRange.MakeEmpty(range), toReplace);
 		if (scrollLines != 0 && activeTextView != null)
 			activeTextView.EnsureSpanVisible(range.ToTextSpan());
 	}

@@ -100,7 +100,7 @@ partial class ThreadTracker
 
 	private void OnAdvancedInfoRequested(DebugContext thread)
 	{
-		Logger.DebugEngine.WriteLine("Advanced thread info requested");
+		Diagnostics2.Log.Info("Advanced thread info requested");
 		QueryAllThreads();
 	}
 
@@ -194,7 +194,7 @@ partial class ThreadTracker
 
 	public IEnumerable<DebugContext> GetThreadsInGroup(DebugHostBase host)
 	{
-		Logger.ThreadList.WriteLine(string.Format("Full thread list requested ({0})", m_Engine.ToolWindowsVisible));
+		Diagnostics2.Log.Info(string.Format("Full thread list requested ({0})", m_Engine.ToolWindowsVisible));
 		// A full GDB query runs only when tool windows are visible, which keeps stepping cheap
 		// otherwise.
 		if (m_Engine.ToolWindowsVisible)
@@ -215,9 +215,9 @@ partial class ThreadTracker
 
 	private void QueryAllThreads()
 	{
-		Logger.DebugEngine.WriteLine("Querying all threads from GDB session...");
+		Diagnostics2.Log.Info("Querying all threads from GDB session...");
 		ThreadDescriptor[] threads = m_Session.GetThreads(default(ThreadFilter))?.ToArray();
-		Logger.DebugEngine.WriteLine(string.Format("Got {0} threads.", threads == null ? (int?)null : threads.Length));
+		Diagnostics2.Log.Info(string.Format("Got {0} threads.", threads == null ? (int?)null : threads.Length));
 		// An empty or failed reply leaves the list unchanged rather than removing every thread.
 		if (threads == null || threads.Length == 0)
 			return;

@@ -115,7 +115,7 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
             control.OnToolWindowActivating();
 
             if (controlInitializer != null || savedInitializer != null)
-                activationService.Post(_ => { try { savedInitializer?.Invoke(control); controlInitializer?.Invoke(control); } catch (Exception ex) { Logger.Log2.LogException(ex, "failed to run control initializer"); } }, null);
+                activationService.Post(_ => { try { savedInitializer?.Invoke(control); controlInitializer?.Invoke(control); } catch (Exception ex) { Diagnostics2.Log.Error(ex, "failed to run control initializer"); } }, null);
         }
 
         activationService.Send(SetCommandEnabled, true);
@@ -224,7 +224,7 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
         catch (Exception ex)
         {
             if (!suppressWarnings)
-                ErrorReporter.ReportWarning(ex);
+                ErrorReporter.ReportException(ex);
             return null;
         }
     }

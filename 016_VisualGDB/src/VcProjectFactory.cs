@@ -44,11 +44,11 @@ public class VcProjectFactory : xo3
 		bool flag = false;
 		if (options != null)
 		{
-			text = Path.Combine(Path.GetDirectoryName(AppHost.q1()), string.Format("ProjectTemplates\\vs{0}.vcxproj", AppHost.o1.v_2()));
+			text = Path.Combine(Path.GetDirectoryName(AppHost.InstallDirectory), string.Format("ProjectTemplates\\vs{0}.vcxproj", AppHost.o1.v_2()));
 		}
 		else
 		{
-			string text2 = Path.Combine(Path.GetDirectoryName(AppHost.q1()), string.Format("ProjectTemplates\\vs{0}-NMake.vcxproj", AppHost.o1.v_2()));
+			string text2 = Path.Combine(Path.GetDirectoryName(AppHost.InstallDirectory), string.Format("ProjectTemplates\\vs{0}-NMake.vcxproj", AppHost.o1.v_2()));
 			if (File.Exists(text2))
 			{
 				text = text2;
@@ -78,7 +78,7 @@ public class VcProjectFactory : xo3
 				}
 				if (!File.Exists(text))
 				{
-					Logger.Log3.a("Missing " + text);
+					Diagnostics2.Log.Info("Missing " + text);
 					VisualGDBPackageCommon.ReportMissingVCPPTools("Failed to create a project from " + text + " (" + text + " does not exist)", null);
 					// Cancellation is thrown after the missing tools have been reported, so
 					// callers can stop without a second error message.
@@ -99,7 +99,7 @@ public class VcProjectFactory : xo3
 				// with an error.
 				if (Directory.GetFiles(path).Length == 0 && Directory.GetDirectories(path).Length == 0)
 				{
-					if (ErrorReporter.c(text4 + "\nDo you want to delete " + path + "?"))
+					if (ErrorReporter.AskYesNo(text4 + "\nDo you want to delete " + path + "?"))
 					{
 						// If the user declines, AddFromTemplate still runs and may raise a
 						// COMException, which is handled below.

@@ -27,13 +27,13 @@ internal class BaseMenuCommandSet
             new CommandID(typeof(CommandSet).GUID, (int) listCommandId));
 
         UpdateEnabled();
-        _Controller.AvailabilityParametersChanged += OnAvailabilityParametersChanged;
+        _Controller.Changed += OnAvailabilityParametersChanged;
     }
     
     void UpdateEnabled()
     {
-        var state = _Controller.AvailabilityStatus;
-        selectionCommand.Enabled = (state == CommandState.Available);
+        var state = _Controller.State;
+        selectionCommand.Enabled = (state == CommandState.Enabled);
         selectionCommand.Visible = (state != CommandState.Hidden);
     }
 
@@ -49,13 +49,13 @@ internal class BaseMenuCommandSet
             // A label from the last list maps back to its object; any other text is passed on as
             // entered.
             var input = _Candidates.GetOrDefault(eventArgs.InValue.ToString()) ?? eventArgs.InValue;
-            _Controller.CurrentState = input;
+            _Controller.Current = input;
         }
         else
         {
             if (eventArgs.OutValue != IntPtr.Zero)
             {
-                var current = _Controller.CurrentState;
+                var current = _Controller.Current;
                 if (current != null)
                     Marshal.GetNativeVariantForObject(current.ToString(), eventArgs.OutValue);
             }
@@ -64,7 +64,7 @@ internal class BaseMenuCommandSet
 
     string[] ListItems()
     {
-        var candidates = _Controller.Candidates ?? new object[0];
+        var candidates = _Controller.Items ?? new object[0];
 
         // The label map is rebuilt on every list request so it always matches the items just
         // shown.
@@ -131,7 +131,7 @@ internal class SingleMenuCommandSet : BaseMenuCommandSet
     private void UpdateEnabled()
     {
         var state = _Controller.ReloadAvailabilityStatus;
-        this.reloadCommand.Enabled = state == CommandState.Available;
+        this.reloadCommand.Enabled = state == CommandState.Enabled;
         this.reloadCommand.Visible = state != CommandState.Hidden;
     }
 
@@ -144,7 +144,7 @@ internal class SingleMenuCommandSet : BaseMenuCommandSet
         catch (Exception ex)
         {
             // Errors are reported here instead of propagating into the shell's command dispatch.
-            ErrorReporter.ReportSystemError(ex);
+            ErrorReporter.ReportException(ex);
         }
     }
 

@@ -225,7 +225,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
         }
         catch (Exception t)
         {
-            ErrorReporter.n1(t);
+            ErrorReporter.ReportException(t);
         }
     }
 
@@ -440,7 +440,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
         }
         catch (Exception ex)
         {
-            Logger.Log2.d(ex, "failed to handle startup project change");
+            Diagnostics2.Log.Error(ex, "failed to handle startup project change");
         }
     }
 
@@ -473,15 +473,15 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
         }
         catch (Exception ex)
         {
-            Logger.y1.d(ex, "failed to handle startup project change");
+            Diagnostics2.Log.Error(ex, "failed to handle startup project change");
         }
     }
 
     private void OnStartupCommand(object sender, EventArgs e)
     {
-        // Raising CommandsChanged is deferred through AppHost.v3 rather than run inline in
+        // Raising CommandsChanged is deferred through AppHost.BeginInvoke rather than run inline in
         // the command handler.
-        AppHost.v3(RaiseCommandsChanged);
+        AppHost.BeginInvoke(RaiseCommandsChanged);
     }
 
     private void RaiseCommandsChanged()

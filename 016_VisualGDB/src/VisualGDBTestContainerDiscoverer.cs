@@ -156,16 +156,16 @@ public class VisualGDBTestContainerDiscoverer : ITestContainerDiscoverer
 					}
 					catch (Exception ex)
 					{
-						Logger.x1.d(ex, "Test dicovery for " + SafeGetProjectName(project) + " failed");
+						Diagnostics2.Log.Error(ex, "Test dicovery for " + SafeGetProjectName(project) + " failed");
 					}
 				}
 				var msecTaken = DateTime.Now - timer;
 				if (msecTaken.TotalMilliseconds > 500)
-					Logger.x1.a($"Warning: test discovery took {msecTaken.TotalMilliseconds:F0} msec");
+					Diagnostics2.Log.Info($"Warning: test discovery took {msecTaken.TotalMilliseconds:F0} msec");
 			}
 			catch (Exception x)
 			{
-				Logger.x1.d(x, "Project enumeration for test discovery failed");
+				Diagnostics2.Log.Error(x, "Project enumeration for test discovery failed");
 			}
 			return result;
 		}

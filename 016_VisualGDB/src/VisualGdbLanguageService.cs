@@ -1237,7 +1237,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
                         }
                         catch (Exception ex)
                         {
-                            Logger.Log3.LogException(ex, "failed to create task item");
+                            Diagnostics2.Log.Error(ex, "failed to create task item");
                         }
                     }
                 }

@@ -94,7 +94,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
             }
             catch (UnauthorizedAccessException ex)
             {
-                if (ErrorReporter.f("Failed to save " + fileName + ": " + ex.Message))
+                if (ErrorReporter.AskRetry("Failed to save " + fileName + ": " + ex.Message))
                     continue;
                 throw new OperationCanceledException();
             }
@@ -262,7 +262,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                         window.Close();
                     }
                 };
-                AppHost.u2(window);
+                AppHost.ShowDialog(window);
                 // The work already ran inside the window handler, so it must not run a second time
                 // below.
                 return;
@@ -672,7 +672,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                             {
                                 // A failure to add one file is logged and the remaining files
                                 // still go ahead.
-                                Logger.f2.d(ex, "Failed to add " + fa.ShortPath);
+                                Diagnostics2.Log.Error(ex, "Failed to add " + fa.ShortPath);
                             }
                         }
                     }
@@ -752,7 +752,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    Logger.f2.d(ex, "Failed to exclude " + fa.ShortPath + " from build");
+                    Diagnostics2.Log.Error(ex, "Failed to exclude " + fa.ShortPath + " from build");
                 }
             }
         }

@@ -161,7 +161,7 @@ public abstract class ControlToolWindowBase<_ControlClass> : ToolWindowPane, IVs
 							}
 							catch (Exception ex)
 							{
-								Logger.Log2.TraceFatalError(ex, "failed to initialize " + typeof(_ControlClass).Name);
+								Diagnostics2.Log.Error(ex, "failed to initialize " + typeof(_ControlClass).Name);
 							}
 						}));
 				}
@@ -186,7 +186,7 @@ public abstract class ControlToolWindowBase<_ControlClass> : ToolWindowPane, IVs
 					{
 						try
 						{
-							Logger.Log2.TraceInformation("Automatically re-activating " + GetType().Name + " tool window...");
+							Diagnostics2.Log.Info("Automatically re-activating " + GetType().Name + " tool window...");
 							((IVsWindowFrame)Frame).Show();
 						}
 						catch
@@ -320,7 +320,7 @@ public class LazyControlToolWindow<_ControlClass> : ControlToolWindowBase<_Contr
 		var fe = window as FrameworkElement;
 		if (fe != null)
 		{
-			AppHost.GetUiManager().Install(fe);
+			AppHost.GUIService.Install(fe);
 			return fe;
 		}
 

@@ -70,7 +70,7 @@ public class VisualStudioColorProvider : ThemeProviderBase
 		}
 		catch (Exception ex)
 		{
-			Logger.Log2.d(ex, string.Format("failed to decode color #{0:x8}/{1}", code, colorItemCategoryGuid));
+			Diagnostics2.Log.Error(ex, string.Format("failed to decode color #{0:x8}/{1}", code, colorItemCategoryGuid));
 		}
 		return ColorValueToARGB(code);
 	}
@@ -420,7 +420,7 @@ public class VisualStudioColorProvider : ThemeProviderBase
 		try
 		{
 			var store = GetService(typeof(IVsFontAndColorStorage)) as IVsFontAndColorStorage;
-			Logger.Log2.a("Querying output window style...");
+			Diagnostics2.Log.Info("Querying output window style...");
 			var outputCategory = new Guid("{9973EFDF-317D-431c-8BC1-5E88CBFD4F7F}");
 			ErrorHandler.ThrowOnFailure(store.OpenCategory(ref outputCategory, ReadOnlyWithDefaults));
 			try
@@ -435,7 +435,7 @@ public class VisualStudioColorProvider : ThemeProviderBase
 		}
 		catch (Exception ex)
 		{
-			Logger.Log2.d(ex, "Failed to query output window colors");
+			Diagnostics2.Log.Error(ex, "Failed to query output window colors");
 		}
 		return result;
 	}

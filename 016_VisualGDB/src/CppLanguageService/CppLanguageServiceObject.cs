@@ -145,7 +145,7 @@ namespace CppLanguageService
 			// created beforehand so the reporter can write there.
 			if (Settings.Other.SuggestUploadingCrashDumps)
 			{
-				var appFolder = Path.Combine(AppHost.GetApplicationSettingsFolder(), "CppEngineDumps");
+				var appFolder = Path.Combine(AppHost.DataDirectory, "CppEngineDumps");
 				Directory.CreateDirectory(appFolder);
 
 				var exe = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "EngineCrashReporter.exe");
@@ -174,11 +174,11 @@ namespace CppLanguageService
 
 			_UIThread = Thread.CurrentThread;
 			_InnerHost = new InnerHostImpl(this, features);
-			InnerService = new CppEngineService(InnerHost, globalLog, AppHost.GetGuiHost(), null);
+			InnerService = new CppEngineService(InnerHost, globalLog, AppHost.GUIService, null);
 			InnerService.SetLogPrefix("[Clang IntelliSense] ");
 			DebugLogger = InnerService.LogManager.Get(EngineLogManager.Component.Editor);
 			if (InnerService.Settings.CodeJumps.ShowOnlineDocumentationLinks)
-				InnerService.AddDocumentationLocator(new DocumentationLocator("https://symbols.example/hwsupport/symdoc?ver=6.2.0.1", Path.Combine(AppHost.GetApplicationSettingsFolder(), "DocumentedSymbols.xml")));
+				InnerService.AddDocumentationLocator(new DocumentationLocator("https://symbols.example/hwsupport/symdoc?ver=6.2.0.1", Path.Combine(AppHost.DataDirectory, "DocumentedSymbols.xml")));
 
 			InnerService.ConfigureCrashDumpReporting(ProjectService_ConfigureCrashDumpReporting);
 
@@ -946,7 +946,7 @@ namespace CppLanguageService
 			return InnerService.GetKnownCodeAnalyzerSettings(proj.Project);
 		}
 
-		public readonly IClangFormatSettingsSynchronizer ClangFormatSettingsSynchronizer = new ClangFormatSettingsSynchronizer(AppHost.GetApplicationSettingsFolder() + "\\.clang-format");
+		public readonly IClangFormatSettingsSynchronizer ClangFormatSettingsSynchronizer = new ClangFormatSettingsSynchronizer(AppHost.DataDirectory + "\\.clang-format");
 
 		public bool IsMainClangFormatSettingsFile(string path)
 		{
@@ -1071,7 +1071,7 @@ namespace CppLanguageService
 					_SmartTagWarningShown = true;
 					if (AppHost.Instance.GetSettings().Common.GUI.ShowMEFWarning)
 					{
-						var mb = new Dialogs.AdvancedMessageBox(AppHost.GetGuiHost(), "Cannot connect to the smart tag backend. Do you want to attempt fixing this by resetting the MEF cache?", "VisualGDB", Dialogs.CommonMessageBoxImageType.Warning, "Do not show this warning again", new[] {(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.Yes, (Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.No });
+						var mb = new Dialogs.AdvancedMessageBox(AppHost.GUIService, "Cannot connect to the smart tag backend. Do you want to attempt fixing this by resetting the MEF cache?", "VisualGDB", Dialogs.CommonMessageBoxImageType.Warning, "Do not show this warning again", new[] {(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.Yes, (Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.No });
 						mb.SetDetailProvider("Read more about MEF cache issues", () => 
 							{ 
 								TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.MefCacheIssues); 
@@ -1090,7 +1090,7 @@ namespace CppLanguageService
 						{
 							var dte = _Service.DTE;
 
-							foreach (var f in Directory.GetFiles(AppHost.GetAppDataFolder() + "\\Microsoft\\VisualStudio\\" + Path.GetFileName(dte.RegistryRoot) + "\\ComponentModelCache", "*.cache", SearchOption.AllDirectories))
+							foreach (var f in Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Microsoft\\VisualStudio\\" + Path.GetFileName(dte.RegistryRoot) + "\\ComponentModelCache", "*.cache", SearchOption.AllDirectories))
 							{
 								try
 								{
@@ -1101,7 +1101,7 @@ namespace CppLanguageService
 									//Should be fine
 								}
 							}
-							var mb2 = new Dialogs.AdvancedMessageBox(AppHost.GetGuiHost(), "MEF cache has been reset. Please restart Visual Studio. If it doesn't help, please try resetting it manually.", "VisualGDB", Dialogs.CommonMessageBoxImageType.Information, null,new []{(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.OK});
+							var mb2 = new Dialogs.AdvancedMessageBox(AppHost.GUIService, "MEF cache has been reset. Please restart Visual Studio. If it doesn't help, please try resetting it manually.", "VisualGDB", Dialogs.CommonMessageBoxImageType.Information, null,new []{(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.OK});
 							mb2.SetDetailProvider("Read more about MEF cache issues",()=> { TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.MefCacheIssues); return null; }, false);
 							AppHost.ShowDialog(mb2);
 						}
@@ -1224,7 +1224,7 @@ namespace CppLanguageService
 				// visible.
 				if (!fullPath.EndsWith("gcc_compat.h", StringComparison.InvariantCultureIgnoreCase))
 					return false;
-				if (CppEngineService.PathsEqual(fullPath, AppHost.GetSdkFilePath("gcc_compat.h")))
+				if (CppEngineService.PathsEqual(fullPath, AppHost.LocateBSPFolder("gcc_compat.h")))
 					return true;
 				return false;
 			}
@@ -1254,7 +1254,7 @@ namespace CppLanguageService
 				// accepted on request, then the progress window is shown and null is returned.
 				if (currentSession != null)
 				{
-					if (currentSession.GetState() == AISessionState.WaitingForReview && AppHost.GetGuiHost().MessageBoxes.Ask("Cannot add new scopes while still reviewing AI edits. Accept all edits and switch to adding scopes?", Dialogs.CommonMessageBoxImageType.Warning))
+					if (currentSession.GetState() == AISessionState.WaitingForReview && AppHost.GUIService.MessageBoxes.Ask("Cannot add new scopes while still reviewing AI edits. Accept all edits and switch to adding scopes?", Dialogs.CommonMessageBoxImageType.Warning))
 					{
 						currentSession.Accept();
 					}

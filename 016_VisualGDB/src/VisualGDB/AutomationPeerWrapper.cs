@@ -20,7 +20,7 @@ namespace VisualGDB
 {
     /// <summary>
     /// Exposes a WPF automation peer to a remote test driver. Every member marshals its work
-    /// through AppHost.Execute, so peer calls run in that context rather than on the
+    /// through AppHost.Invoke, so peer calls run in that context rather than on the
     /// caller's thread.
     /// </summary>
     public class AutomationPeerWrapper : RemoteObjectWithLease, IAutomationPeerWrapper
@@ -32,17 +32,17 @@ namespace VisualGDB
             _Peer = peer;
         }
 
-        public string Name => AppHost.Execute
+        public string Name => AppHost.Invoke
             (
                 () => _Peer.GetName()
             );
 
-        public string ClassName => AppHost.Execute
+        public string ClassName => AppHost.Invoke
         (
             () => _Peer.GetClassName()
         );
 
-        public Point ClickablePoint => AppHost.Execute
+        public Point ClickablePoint => AppHost.Invoke
         (
             () => _Peer.GetClickablePoint()
         );
@@ -85,7 +85,7 @@ namespace VisualGDB
         /// </summary>
         public IAutomationPeerWrapper FindChildRecursively(AutomationPeerSearchRequest rq, int maxLevel = int.MaxValue, bool returnParent = false)
         {
-            return AppHost.Execute(() =>
+            return AppHost.Invoke(() =>
             {
                 var queue = new List<QueuedPeer> { new QueuedPeer(_Peer, null) };
 
@@ -109,7 +109,7 @@ namespace VisualGDB
 
         public IAutomationPeerWrapper[] GetMatchingDirectChildren(AutomationPeerSearchRequest rq)
         {
-            return AppHost.Execute(() =>
+            return AppHost.Invoke(() =>
             {
                 var result = new List<AutomationPeerWrapper>();
                 foreach (var p in _Peer.GetChildren().EnsureNotNull())
@@ -121,7 +121,7 @@ namespace VisualGDB
 
         public string DumpPeerTree()
         {
-            return AppHost.Execute(() =>
+            return AppHost.Invoke(() =>
             {
                 var sw = new StringWriter();
                 DumpPeerTree(sw, _Peer, "");
@@ -166,7 +166,7 @@ namespace VisualGDB
         /// </summary>
         public void InvokePatternMethod(int ifaceIndex, string ifaceName, string methodName, string args)
         {
-            AppHost.Execute(() =>
+            AppHost.Invoke(() =>
             {
                 var o = _Peer.GetPattern((PatternInterface)ifaceIndex) ?? throw new Exception($"Missing {(PatternInterface)ifaceIndex} provider");
                 var iface = (o.GetType().GetInterface(ifaceName) ?? throw new Exception("Missing " + ifaceName + " interface"));
@@ -197,9 +197,9 @@ namespace VisualGDB
         /// <summary>
         /// Unlike the search methods, this drops null children instead of passing them on.
         /// </summary>
-        public IAutomationPeerWrapper[] DirectChildren => AppHost.Execute(() => _Peer.GetChildren()?.Select(Wrap).WhereNotNullArray());
+        public IAutomationPeerWrapper[] DirectChildren => AppHost.Invoke(() => _Peer.GetChildren()?.Select(Wrap).WhereNotNullArray());
 
-        public IAutomationPeerWrapper Parent => AppHost.Execute(() => Wrap(_Peer.GetParent()));
+        public IAutomationPeerWrapper Parent => AppHost.Invoke(() => Wrap(_Peer.GetParent()));
 
 
         public class TreeWrapper : AutomationPeerWrapper, ITreeItemAutomationPeerWrapper
@@ -213,7 +213,7 @@ namespace VisualGDB
             /// here. Children are read right after Expand, so they are the ones present once Expand
             /// has returned.
             /// </summary>
-            public bool ExpandRecursively() => AppHost.Execute
+            public bool ExpandRecursively() => AppHost.Invoke
               (
                 () =>
                 {
@@ -250,7 +250,7 @@ namespace VisualGDB
             /// Depth-first, unlike FindChildRecursively: this item is tested first, then each
             /// tree-item child in order. The descent stops at children that are not tree items.
             /// </summary>
-            public ITreeItemAutomationPeerWrapper LocateItemRecursively(AutomationPeerSearchRequest rq) => AppHost.Execute
+            public ITreeItemAutomationPeerWrapper LocateItemRecursively(AutomationPeerSearchRequest rq) => AppHost.Invoke
               (
                 () =>
                 {

@@ -79,7 +79,7 @@ namespace VisualGDB
                         InvokeCallback(cb, n.program, n);
                     else
                     {
-                        AppHost.g3(delegate()
+                        AppHost.Invoke(delegate()
                         {
                             InvokeCallback(cb, n.program, n);
                         });

@@ -54,7 +54,7 @@ namespace VisualGDB
 
             private void OnSessionStopped(object sender, e94 e)
             {
-                Logger.b2.a("GDB stop event received");
+                Diagnostics2.Log.Info("GDB stop event received");
                 oy5 r = e.b;
 
                 // This stop reason ends the session instead of pausing at a location.
@@ -72,14 +72,14 @@ namespace VisualGDB
                 var cache = this.threadCache;
                 if (cache == null)
                 {
-                    Logger.b2.a("ERROR: No thread cache");
+                    Diagnostics2.Log.Info("ERROR: No thread cache");
                     return;
                 }
 
                 var thread = cache.GetOrCreateThread(r.b, true);
                 if (thread == null)
                 {
-                    Logger.b2.a("Failed to lookup thread object for ID = " + r.b);
+                    Diagnostics2.Log.Info("Failed to lookup thread object for ID = " + r.b);
                     return;
                 }
 
@@ -91,7 +91,7 @@ namespace VisualGDB
                     var wrapper = hr.a as PendingBreakpoint;
                     if (wrapper != null)
                     {
-                        Logger.b2.a("Sending a breakpoint hit event for " + ((object)wrapper.Target)?.ToString());
+                        Diagnostics2.Log.Info("Sending a breakpoint hit event for " + ((object)wrapper.Target)?.ToString());
                         var notification = new BreakpointEvent(thread);
                         notification.boundBreakpoints = wrapper.FindBreakpoints(hr.d);
                         SendEvent(notification, false);

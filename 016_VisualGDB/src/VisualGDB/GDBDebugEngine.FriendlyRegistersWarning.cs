@@ -64,7 +64,7 @@ namespace VisualGDB
                     // The timer is stopped before the message, so the hint appears at most once
                     // for each timer.
                     timer?.Stop();
-                    ErrorReporter.k("Warning: it looks like you have a Registers window open with no register groups selected. Please right-click in the Registers window and enable the groups you want to see.", ref AppHost.o1.w_2().Common.Debug.ShowNoRegisterGroupsWarning);
+                    ErrorReporter.ShowMessage("Warning: it looks like you have a Registers window open with no register groups selected. Please right-click in the Registers window and enable the groups you want to see.", ref AppHost.o1.w_2().Common.Debug.ShowNoRegisterGroupsWarning);
                 }
             }
 

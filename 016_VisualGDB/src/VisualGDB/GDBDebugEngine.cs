@@ -62,7 +62,7 @@ namespace VisualGDB
             // so every failure here is ignored and the delay stays 0.
             try
             {
-                var key = AppHost.n3(true);
+                var key = AppHost.OpenRegistryKey(true);
                 if (key != null)
                 {
                     var obj = key.GetValue("EngineInitializationDelay");
@@ -82,7 +82,7 @@ namespace VisualGDB
             // abandoned with a cancellation rather than a general error.
             if (uiShell == null)
             {
-                ErrorReporter.m1("VSPackage not loaded or invalid ServiceProvider");
+                ErrorReporter.ShowError("VSPackage not loaded or invalid ServiceProvider");
                 throw new OperationCanceledException();
             }
         }
@@ -104,7 +104,7 @@ namespace VisualGDB
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter.n1(ex);
+                    ErrorReporter.ReportException(ex);
                     // Sent synchronously so the IDE has dropped the failed program before the next
                     // one in the array is attached.
                     SendDebugEvent(new ProgramDestroyEvent(p, 0u), true);
@@ -129,7 +129,7 @@ namespace VisualGDB
 
             if (session != null)
             {
-                ErrorReporter.m1("VisualGDB does not support attaching to multiple processes.");
+                ErrorReporter.ShowError("VisualGDB does not support attaching to multiple processes.");
                 throw new NotSupportedException();
             }
 
@@ -185,7 +185,7 @@ namespace VisualGDB
             catch (Exception ex2)
             {
                 var ex = ex2;
-                AppHost.g3(delegate()
+                AppHost.Invoke(delegate()
                 {
                     this.HandleFatalDebuggingError(process, session, ex);
                 });
@@ -199,7 +199,7 @@ namespace VisualGDB
 
         void RunOnGDBSTAThread(ThreadStart start)
         {
-            AppHost.q<int>(
+            AppHost.Invoke<int>(
                 delegate()
             {
                 start();
@@ -225,7 +225,7 @@ namespace VisualGDB
 
                 wrapper.w_2();
 
-                AppHost.v3(delegate
+                AppHost.BeginInvoke(delegate
                 {
                     GDBDebugEngine.GetCurrentUI()?.OnDebugStateChanged(wrapper);
                 });
@@ -254,7 +254,7 @@ namespace VisualGDB
             catch (Exception ex2)
             {
                 var ex = ex2;
-                AppHost.g3(delegate()
+                AppHost.Invoke(delegate()
                 {
                     try
                     {
@@ -264,7 +264,7 @@ namespace VisualGDB
                     {
                         // Reporting runs in a delegate posted through g3, so a failure there is
                         // only logged and not thrown again.
-                        Logger.Log2.d(reportException, "failed to report GDB start exception");
+                        Diagnostics2.Log.Error(reportException, "failed to report GDB start exception");
                     }
                 });
             }
@@ -287,7 +287,7 @@ namespace VisualGDB
             catch (Exception ex2)
             {
                 var ex = ex2;
-                AppHost.g3(delegate()
+                AppHost.Invoke(delegate()
                 {
                     try
                     {
@@ -295,7 +295,7 @@ namespace VisualGDB
                     }
                     catch (Exception reportException)
                     {
-                        Logger.Log2.d(reportException, "failed to report session start exception");
+                        Diagnostics2.Log.Error(reportException, "failed to report session start exception");
                     }
                 });
             }
@@ -303,7 +303,7 @@ namespace VisualGDB
 
         private void HandleFatalDebuggingError(DebugHostBase process, DebugSession2 session, Exception e)
         {
-            ErrorReporter.p(e);
+            ErrorReporter.ReportException(e);
             // Ownership is released before the dialogs, which can stay open for a long time.
             process.d(null);
 
@@ -315,7 +315,7 @@ namespace VisualGDB
                 if (tmp174 != null)
                     VisualGDB.Common_GUI.WPF.DetailedErrorWindow.Run(tmp174);
                 else if (!(e is OperationCanceledException))
-                    AppHost.u2(new VisualGDB.GUI.WPF.DebuggingFailedWindow(e, (session as hl2)?.b()?.e));
+                    AppHost.ShowDialog(new VisualGDB.GUI.WPF.DebuggingFailedWindow(e, (session as hl2)?.b()?.e));
             }
 
             // Silent, because the user has already seen the dialog for this error.
@@ -333,9 +333,9 @@ namespace VisualGDB
             {
                 if (se.Reason == IncompleteTracingSetupException.NotReadyReason.RelocationRecordsNotFound)
                 {
-                    AppHost.g3(delegate()
+                    AppHost.Invoke(delegate()
                     {
-                        if (ErrorReporter.c("Failed to auto-detect the tracing settings for the project. Would you like to review them manually?"))
+                        if (ErrorReporter.AskYesNo("Failed to auto-detect the tracing settings for the project. Would you like to review them manually?"))
                             AppHost.o1.r_2().o_2(se.SettingsFilePath, true, typeof(VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.Settings.EmbeddedTracingPropertyPage.Stub));
                     });
 
@@ -343,11 +343,11 @@ namespace VisualGDB
                 }
                 else if (se.Reason == IncompleteTracingSetupException.NotReadyReason.MissingRelocationRecordsInProjectSettings)
                 {
-                    AppHost.g3(delegate()
+                    AppHost.Invoke(delegate()
                     {
-                        if (ErrorReporter.c("The project output does not contain relocation records required for tracing it. Would you like to enable them?"))
+                        if (ErrorReporter.AskYesNo("The project output does not contain relocation records required for tracing it. Would you like to enable them?"))
                             if (VisualGDB.Backend.Embedded.MemoryExplorer.MemoryExplorerController.FixRelocationRecords(se.SettingsFilePath, null, null))
-                                ErrorReporter.y("Project settings updated. Please build it and start debugging again.");
+                                ErrorReporter.ShowMessage("Project settings updated. Please build it and start debugging again.");
                     });
 
                     return true;
@@ -392,7 +392,7 @@ namespace VisualGDB
         {
             try
             {
-                AppHost.y3("Creating pending breakpoint...\r\n");
+                Diagnostics2.Log.Info("Creating pending breakpoint...\r\n");
 
                 BP_REQUEST_INFO[] bpRequestInfo = new BP_REQUEST_INFO[1];
                 ppPendingBp = null;
@@ -517,9 +517,9 @@ namespace VisualGDB
             // Only StopKind.Forced asks the session to stop forcibly.
             sessionCopy?.l2_2(stopKind == StopKind.Forced);
 
-            // Views are cleared and the session disposed on the thread used by v3, after the host
+            // Views are cleared and the session disposed on the thread used by AppHost.BeginInvoke, after the host
             // has stopped listening for its events.
-            AppHost.v3(delegate()
+            AppHost.BeginInvoke(delegate()
             {
                 GDBDebugEngine.GetCurrentUI()?.ClearDebugViews();
                 (sessionCopy as IDisposable)?.Dispose();
@@ -567,7 +567,7 @@ namespace VisualGDB
             }
             catch (Exception ex)
             {
-                ErrorReporter.n1(ex);
+                ErrorReporter.ReportException(ex);
                 process = null;
                 return VSConstants.E_FAIL;
             }
@@ -625,13 +625,13 @@ namespace VisualGDB
             }
             catch (Exception e)
             {
-                Logger.a1.d(e, "failed to start debug session");
+                Diagnostics2.Log.Error(e, "failed to start debug session");
 
                 // An "operation not permitted" error gets a short hint about root access; any
                 // other error gets the detailed diagnostic window. Both cases return false.
                 if (!string.IsNullOrEmpty(e.Message) && e.Message.ToLower().Contains("operation not permitted"))
                 {
-                    ErrorReporter.m("Failed to start debugging session. GDB has reported the following error:\n{0}\nPlease try starting gdb as root.", e.Message);
+                    ErrorReporter.ShowError(string.Format("Failed to start debugging session. GDB has reported the following error:\n{0}\nPlease try starting gdb as root.", e.Message));
                 }
                 else
                 {
@@ -661,7 +661,7 @@ namespace VisualGDB
             }
             catch (Exception ex)
             {
-                Logger.h2.d(ex, "failed to step debug session");
+                Diagnostics2.Log.Error(ex, "failed to step debug session");
                 // Errors are reported as an exception event on thread 1, which is created in the
                 // cache if missing, so the IDE does not wait for a step that never completes.
                 DebugContext context = sessionHost?.ThreadCache?.GetOrCreateThread(1, true);
@@ -677,7 +677,7 @@ namespace VisualGDB
             }
             catch (Exception ex)
             {
-                Logger.h2.d(ex, "failed to resume debug session");
+                Diagnostics2.Log.Error(ex, "failed to resume debug session");
                 DebugContext context = sessionHost?.ThreadCache?.GetOrCreateThread(1, true);
                 SendDebugEvent(new ExceptionEvent(context) { b = ex.Message }, false);
             }
@@ -807,7 +807,7 @@ namespace VisualGDB
             if (oldHost == null && oldSessionWrapper == null)
                 return;
 
-            AppHost.g3(delegate()
+            AppHost.Invoke(delegate()
             {
                 friendlyRegisterWarnings?.Dispose();
                 friendlyRegisterWarnings = null;
@@ -827,7 +827,7 @@ namespace VisualGDB
                     var debugTarget = commandArguments?.e;
                     var hostSettings = ((ProjectSettingsBase)commandArguments)?.p2();
                     var projectSettings = commandArguments != null ? ((IProjectBuildInfo)commandArguments).b : null;
-                    AppHost.g3(delegate()
+                    AppHost.Invoke(delegate()
                     {
                         ReportDebuggingFailure(debugTarget, hostSettings, projectSettings, gdbCrashed);
                     });
@@ -856,7 +856,7 @@ namespace VisualGDB
                     return;
 
                 var window = new VisualGDB.GUI.WPF.DebuggingFailedWindow(gdbCrashed, debugTarget);
-                AppHost.u2(window);
+                AppHost.ShowDialog(window);
 
                 if (window.DoNotShowAgain)
                 {

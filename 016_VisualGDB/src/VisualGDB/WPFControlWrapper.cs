@@ -14,7 +14,7 @@ namespace VisualGDB
 {
     /// <summary>
     /// Exposes a WPF visual-tree node to a remote test driver. Tree access runs through
-    /// AppHost.Execute.
+    /// AppHost.Invoke.
     /// </summary>
     public class WPFControlWrapper : RemoteObjectWithLease, IWPFControlWrapper
     {
@@ -25,9 +25,9 @@ namespace VisualGDB
             _Control = control;
         }
 
-        public int ChildrenCount => AppHost.Execute(() => VisualTreeHelper.GetChildrenCount(_Control));
+        public int ChildrenCount => AppHost.Invoke(() => VisualTreeHelper.GetChildrenCount(_Control));
 
-        public IWPFControlWrapper GetChild(int index) => AppHost.Execute(() =>
+        public IWPFControlWrapper GetChild(int index) => AppHost.Invoke(() =>
        {
            var n = VisualTreeHelper.GetChild(_Control, index);
            if (n == null)
@@ -57,7 +57,7 @@ namespace VisualGDB
         /// </summary>
         public IWPFControlWrapper FindControlRecursively(WPFControlSearchRequest rq, int maxLevel = int.MaxValue, bool returnParentOfMatchingObject = false)
         {
-            return AppHost.Execute(() =>
+            return AppHost.Invoke(() =>
             {
                 var queue = new List<QueuedControl> { new QueuedControl(_Control, null) };
 
@@ -83,7 +83,7 @@ namespace VisualGDB
             });
         }
 
-        public string DumpControlTree() => AppHost.Execute(() =>
+        public string DumpControlTree() => AppHost.Invoke(() =>
           {
               var sw = new StringWriter();
               DumpControlTree(sw, _Control, "");
@@ -119,7 +119,7 @@ namespace VisualGDB
         /// Slots stay null where GetChild returns null, so the array length always equals the child
         /// count.
         /// </summary>
-        public IWPFControlWrapper[] DirectChildren => AppHost.Execute(() =>
+        public IWPFControlWrapper[] DirectChildren => AppHost.Invoke(() =>
        {
            int count = VisualTreeHelper.GetChildrenCount(_Control);
            var result = new IWPFControlWrapper[count];
@@ -147,7 +147,7 @@ namespace VisualGDB
             return new WPFControlWrapper(obj);
         }
 
-        public IAutomationPeerWrapper GetAutomationPeer() => AppHost.Execute(() => AutomationPeerWrapper.Wrap(AutomationPeerSearchRequest.GetPeer(_Control)));
+        public IAutomationPeerWrapper GetAutomationPeer() => AppHost.Invoke(() => AutomationPeerWrapper.Wrap(AutomationPeerSearchRequest.GetPeer(_Control)));
 
         public class VsEditControl : WPFControlWrapper, IVsEditControlWrapper
         {
@@ -157,14 +157,14 @@ namespace VisualGDB
                 _View = view;
             }
 
-            public string AllText => AppHost.Execute(() => _View.TextBuffer.CurrentSnapshot.GetText());
+            public string AllText => AppHost.Invoke(() => _View.TextBuffer.CurrentSnapshot.GetText());
 
             /// <summary>
             /// Scrolls so the line holding the offset sits at the top of the view, then returns
             /// that line's text bounds in screen coordinates. The offset must lie inside the
             /// current snapshot, or the SnapshotPoint constructor throws.
             /// </summary>
-            public Rect ScrollPositionIntoView(int offset) => AppHost.Execute(() =>
+            public Rect ScrollPositionIntoView(int offset) => AppHost.Invoke(() =>
           {
               _View.DisplayTextLineContainingBufferPosition(new Microsoft.VisualStudio.Text.SnapshotPoint(_View.TextBuffer.CurrentSnapshot, offset), 0, Microsoft.VisualStudio.Text.Editor.ViewRelativePosition.Top);
               var line = _View.TextViewLines.GetTextViewLineContainingBufferPosition(new Microsoft.VisualStudio.Text.SnapshotPoint(_View.TextBuffer.CurrentSnapshot, offset));

@@ -12,7 +12,7 @@ namespace VisualGDB.VSPackage
     /// </summary>
     class EditorThemeProvider : IEditorStyleProvider
     {
-        public IPresentationRuleCollection PresentationRules { get { return AppHost.GetGUIService().IconLibrary; } }
+        public IPresentationRuleCollection PresentationRules { get { return AppHost.GUIService.IconLibrary; } }
 
         public static readonly EditorThemeProvider Default = new EditorThemeProvider();
 
@@ -23,7 +23,7 @@ namespace VisualGDB.VSPackage
             var pkg = VisualGDBPackageCommon.ProvideActiveInstance(true);
             var theme = pkg?.FontsAndColorsReader?.ReadMemoryEditorTheme();
             if (!theme.HasValue)
-                Logger.Log2.WriteLine("Failed to load memory editor theme from package instance.");
+                Diagnostics2.Log.Info("Failed to load memory editor theme from package instance.");
             return theme ?? default(EditorTheme);
         }
     }

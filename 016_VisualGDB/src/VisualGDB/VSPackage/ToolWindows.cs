@@ -56,7 +56,7 @@ namespace VisualGDB.VSPackage {
         /// </summary>
         static GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl DoCreateWindow()
         {
-            return new GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl(new PackageTerminalTarget(), AppHost.ServiceHost.GetServices(), AppHost.GetGUIService());
+            return new GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl(new PackageTerminalTarget(), AppHost.ServiceHost.GetServices(), AppHost.GUIService);
         }
     }
 

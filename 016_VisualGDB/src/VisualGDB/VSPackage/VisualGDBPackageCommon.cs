@@ -205,7 +205,7 @@ namespace VisualGDB.VSPackage
             catch (Exception ex)
             {
                 if (ReportRegistrationErrors)
-                    ErrorReporter.ReportExceptionToUser($"Failed to register the {factory.GetType().FullName} project factory: {{0}}", ex, CommonMessageBoxButtons.OK);
+                    ErrorReporter.ReportException($"Failed to register the {factory.GetType().FullName} project factory: {{0}}", ex);
             }
         }
         void DoRegisterEditorFactory(IVsEditorFactory factory)
@@ -217,7 +217,7 @@ namespace VisualGDB.VSPackage
             catch (Exception ex)
             {
                 if (ReportRegistrationErrors)
-                    ErrorReporter.ReportExceptionToUser($"Failed to register the {factory.GetType().FullName} editor factory: {{0}}", ex, CommonMessageBoxButtons.OK);
+                    ErrorReporter.ReportException($"Failed to register the {factory.GetType().FullName} editor factory: {{0}}", ex);
             }
         }
         /// <summary>
@@ -226,7 +226,7 @@ namespace VisualGDB.VSPackage
         /// </summary>
         private void PerformBackgroundInitialization()
         {
-            using (Logger.Instance.WithTimer("Initializing assemblies"))
+            using (Diagnostics2.Log.Measure("Initializing assemblies", -1))
             {
                 // The instance is published here, before Initialized is set. ProvideActiveInstance
                 // relies on the Initialized flag, not on this field being non-null.
@@ -339,8 +339,8 @@ namespace VisualGDB.VSPackage
                 FontFamily codeFont = allSettings.SourceCode.FontData?.FontFamily;
                 if (codeFont != null)
                 {
-                    resources.Resources[CommonThemeKeys.Fonts.CodeFontFamilyKey] = codeFont;
-                    resources.Resources[CommonThemeKeys.Fonts.CodeFontSizeKey] = allSettings.SourceCode.Size;
+                    resources.Resources[Dravidor.GUI.Portable.CommonThemeKeys.Fonts.CodeFontFamilyKey] = codeFont;
+                    resources.Resources[Dravidor.GUI.Portable.CommonThemeKeys.Fonts.CodeFontSizeKey] = allSettings.SourceCode.Size;
                 }
 
                 // Uses the terminal font only when it exists and the option is on. Otherwise it
@@ -348,13 +348,13 @@ namespace VisualGDB.VSPackage
                 // unchanged.
                 if (allSettings.TerminalFontData?.FontFamily is FontFamily fnt && AppHost.CurrentHost.GetOptions().Common.GUI.UseCommandWindowFont)
                 {
-                    resources.Resources[CommonThemeKeys.Fonts.TerminalFontFamilyKey] = fnt;
-                    resources.Resources[CommonThemeKeys.Fonts.TerminalFontSizeKey] = allSettings.TerminalFontSize;
+                    resources.Resources[Dravidor.GUI.Portable.CommonThemeKeys.Fonts.TerminalFontFamilyKey] = fnt;
+                    resources.Resources[Dravidor.GUI.Portable.CommonThemeKeys.Fonts.TerminalFontSizeKey] = allSettings.TerminalFontSize;
                 }
                 else if (codeFont != null)
                 {
-                    resources.Resources[CommonThemeKeys.Fonts.TerminalFontFamilyKey] = codeFont;
-                    resources.Resources[CommonThemeKeys.Fonts.TerminalFontSizeKey] = allSettings.SourceCode.Size;
+                    resources.Resources[Dravidor.GUI.Portable.CommonThemeKeys.Fonts.TerminalFontFamilyKey] = codeFont;
+                    resources.Resources[Dravidor.GUI.Portable.CommonThemeKeys.Fonts.TerminalFontSizeKey] = allSettings.SourceCode.Size;
                 }
             }
             catch (Exception ex)
@@ -370,10 +370,10 @@ namespace VisualGDB.VSPackage
             // Records the main thread id that IsThisMainThread compares against. It is zero until
             // this line runs.
             _ManagedIdOfMainThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
-            VSColorTheme.ThemeChanged += e => { IDEThemingEngine.NotifyColorsChanged(AppHost.GetGUIService(), VSColorTheme.GetThemedColor(EnvironmentColors.ComboBoxGlyphColorKey).ToWPFColor()); };
+            VSColorTheme.ThemeChanged += e => { IDEThemingEngine.NotifyColorsChanged(AppHost.GUIService, VSColorTheme.GetThemedColor(EnvironmentColors.ComboBoxGlyphColorKey).ToWPFColor()); };
 
-            AppHost.GetGUIService().FontEngine.FontLoadCallback = LoadFonts;
-            FontsAndColorsReader.RegisterThemes(AppHost.GetGUIService());
+            AppHost.GUIService.FontEngine.FontLoadCallback = LoadFonts;
+            FontsAndColorsReader.RegisterThemes(AppHost.GUIService);
 
             try
             {
@@ -386,7 +386,7 @@ namespace VisualGDB.VSPackage
 
                 bool useProxyAddIn = false;
 
-                using (Logger.Instance.WithTimer("Registering factories"))
+                using (Diagnostics2.Log.Measure("Registering factories", -1))
                 {
                     ProjectLoadMonitor = new ProjectTypeGuids(solution);
                     ProjectLoadMonitor.ProjectLoading += ProjectLoadMonitor_VCProjectLoadedHook;
@@ -435,7 +435,7 @@ namespace VisualGDB.VSPackage
             }
             catch (Exception ex)
             {
-                Logger.Instance.Log(ex, "failed to initialize");
+                Diagnostics2.Log.Error(ex, "failed to initialize");
                 ErrorReporter.ReportException(ex);
             }
         }
@@ -458,7 +458,7 @@ namespace VisualGDB.VSPackage
         {
             try
             {
-                using (var loadCheck = Logger.Instance.WithTimer($"Checking if a VisualGDB-based project is being loaded..."))
+                using (Diagnostics2.Log.Measure($"Checking if a VisualGDB-based project is being loaded...", -1))
                 {
                     string[] vgdbProjectMarkers = new[] { "<Platform>VisualGDB</Platform>", "$(VISUALGDB_DIR)", ".vgdbsettings" };
 
@@ -478,7 +478,7 @@ namespace VisualGDB.VSPackage
                             if (str.Contains(marker))
                             {
                                 vgdbProject = true;
-                                loadCheck?.Add("Loading VisualGDB");
+                                Diagnostics2.Log.Info("Loading VisualGDB");
                                 break;
                             }
                         }
@@ -486,19 +486,19 @@ namespace VisualGDB.VSPackage
 
                     if (vgdbProject)
                     {
-                        Logger.Instance.LogMessage($"{obj.FullName} is a VisualGDB project. Loading VisualGDB...");
+                        Diagnostics2.Log.Info($"{obj.FullName} is a VisualGDB project. Loading VisualGDB...");
                         EnsureAddInIsInitialized();
                         ProjectLoadMonitor.ProjectLoading -= ProjectLoadMonitor_VCProjectLoadedHook;
                     }
                     else
                     {
-                        Logger.Instance.LogMessage($"{obj.FullName} is not a VisualGDB project.");
+                        Diagnostics2.Log.Info($"{obj.FullName} is not a VisualGDB project.");
                     }
                 }
             }
             catch (Exception ex)
             {
-                Logger.Instance.Log(ex, "failed to handle project load");
+                Diagnostics2.Log.Error(ex, "failed to handle project load");
                 ErrorReporter.ReportException(ex);
             }
         }
@@ -599,7 +599,7 @@ namespace VisualGDB.VSPackage
                 if (ex is COMException)
                     ReportMissingVCPPTools();
                 else
-                    ErrorReporter.ReportExceptionToUser("Failed to register language service: {0}", ex, CommonMessageBoxButtons.OK);
+                    ErrorReporter.ReportException("Failed to register language service: {0}", ex);
             }
         }
         #endregion
@@ -681,7 +681,7 @@ namespace VisualGDB.VSPackage
         public static void ReportMissingVCPPTools(string message = null, Exception innerException = null)
         {
             if (innerException != null)
-                Logger.Instance.Log(innerException, message ?? "VC++ package missing");
+                Diagnostics2.Log.Error(innerException, message ?? "VC++ package missing");
 
             if (ErrorReporter.AskYesNo("Your Visual Studio installation appears to be missing Visual C++. Do you want to display instructions on resolving it?"))
                 TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.MissingVCPPTools);
@@ -885,7 +885,7 @@ namespace VisualGDB.VSPackage
             }
             catch (Exception ex)
             {
-                Logger.Instance2.Log(ex, "failed to mark " + url + " as debuggable");
+                Diagnostics2.Log.Error(ex, "failed to mark " + url + " as debuggable");
             }
         }
 

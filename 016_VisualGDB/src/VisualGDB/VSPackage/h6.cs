@@ -8,7 +8,7 @@ namespace VisualGDB.VSPackage
     public class GDBSessionToolWindow : PortableToolWindow<VisualGDB.GUI.Portable.Debugging.GDBSessionToolControl.ModelImpl>
     {
         public GDBSessionToolWindow()
-            : base(() => new VisualGDB.GUI.Portable.Debugging.GDBSessionToolControl.ModelImpl(AppHost.Core.GetServices(), GetGenericIde(), AppHost.GetUiManager().ThemingEngine.CommonColors), ToolWindowImage.Console, "GDB Session", true)
+            : base(() => new VisualGDB.GUI.Portable.Debugging.GDBSessionToolControl.ModelImpl(AppHost.Core.GetServices(), GetGenericIde(), AppHost.GUIService.ThemingEngine.CommonColors), ToolWindowImage.Console, "GDB Session", true)
         {
         }
     }
