@@ -19,6 +19,8 @@ internal static class EditionChecker
 		LinuxDynamicAnalysis,
 		WindowsProjects,
 		EmbeddedProjects,
+		RefactorScript,
+		CustomShortcutsInQuickSelector,
 	}
 
 	/// <summary>

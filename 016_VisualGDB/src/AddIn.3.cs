@@ -171,7 +171,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		// The coverage viewer is shown only when the project's debug settings support coverage and
 		// the edition gate allows AdvancedAnalysis. In every other case, including null settings,
 		// the window is disabled.
-		if (StartupProjectWithCoverage.IsCoverageSupportedByProjectType(initializer.coverageProject?.Debug) && EditionGate.a(EditionGate.Feature.AdvancedAnalysis, false))
+		if (StartupProjectWithCoverage.IsCoverageSupportedByProjectType(initializer.coverageProject?.Debug) && EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 		{
 			Diagnostics2.Log.Info("showing coverage report viewer...");
 			CodeCoverageWindow.ActivateWithReason(CodeCoverageActivationReason.Default, initializer.InitializeCoverageReports);
@@ -263,7 +263,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			}
 			// A tracing session is attached only when the debug settings allow it and
 			// AdvancedAnalysis is enabled. Otherwise passing nulls detaches any earlier session.
-			if ((ProjectFileHelper.g<iq>(debugSettings, true)?.a_2(debugSettings) ?? false) && EditionGate.a(EditionGate.Feature.AdvancedAnalysis, false))
+			if ((ProjectFileHelper.g<iq>(debugSettings, true)?.a_2(debugSettings) ?? false) && EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 				toolCommands.AttachProjectSession(initializer.coverageProject, projectInfo);
 			else
 				toolCommands.AttachProjectSession(null, null);

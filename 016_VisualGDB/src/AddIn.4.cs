@@ -127,7 +127,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public void ActivateTraceView(TraceSession session)
 		{
-			if (EditionGate.IsFeatureAllowed(EditionGate.Feature.CustomEdition, false) && session != null)
+			if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false) && session != null)
 			{
 				if (session.GetHost() != this)
 					session.SetHost(this);
@@ -468,7 +468,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public override void Execute()
 		{
-			if (!EditionGate.IsFeatureAllowed(EditionGate.Feature.Android, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Android, false))
 			{
 				ErrorReporter.ShowMessage("Your edition of VisualGDB does not support Android projects!");
 				return;
@@ -576,7 +576,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public override void Execute()
 		{
-			if (!EditionGate.IsFeatureAllowed(EditionGate.Feature.Android, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Android, false))
 			{
 				ErrorReporter.ShowMessage("Your edition of VisualGDB does not support Android projects.");
 				return;
@@ -643,7 +643,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public override void Execute()
 		{
-			if (!EditionGate.IsFeatureAllowed(EditionGate.Feature.Android, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Android, false))
 			{
 				ErrorReporter.ShowMessage("Your edition of VisualGDB does not support Android projects.");
 				return;
@@ -670,7 +670,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public override void Execute()
 		{
-			if (!EditionGate.IsFeatureAllowed(EditionGate.Feature.Android, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Android, false))
 			{
 				ErrorReporter.ShowMessage("Your edition of VisualGDB does not support Android projects.");
 				return;
@@ -699,7 +699,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		{
 			try
 			{
-				if (!EditionGate.IsFeatureAllowed(EditionGate.Feature.Android, false))
+				if (!EditionChecker.IsAvailable(EditionChecker.Edition.Android, false))
 				{
 					ErrorReporter.ShowMessage("Your edition of VisualGDB does not support Android projects!");
 					return;
@@ -758,7 +758,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		{
 			var gpi = instance;
 
-			if (!EditionGate.IsFeatureAllowed(EditionGate.Feature.CustomEdition, false))
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 			{
 				ErrorReporter.ShowMessage("This feature requires a Custom edition of VisualGDB");
 				return;
@@ -820,7 +820,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				return;
 			}
 
-			if (EditionGate.IsFeatureAllowed(EditionGate.Feature.CustomEdition, false))
+			if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 				launchOptions.IntegrationTestFileToRecord = actualTestSettingsFile;
 
 			gpi.LaunchGDBWithLaunchOptions(launchOptions, false);

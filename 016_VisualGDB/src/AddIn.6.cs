@@ -342,7 +342,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             {
                 // Checked again on Execute because the command may be invoked while Enabled is
                 // stale.
-                if (!EditionGate.IsAvailable(EditionGate.Feature.ProjectTemplateExport, false))
+                if (!EditionChecker.IsAvailable(EditionChecker.Edition.ProjectTemplates, false))
                     throw new Exception("This feature requires the Custom edition or higher");
 
                 if (!SaveUnsavedProjects(Instance.Dte2))
@@ -366,7 +366,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             {
                 // The command can never be enabled without the edition feature, whatever value the
                 // caller sets.
-                base.Enabled = value && EditionGate.IsAvailable(EditionGate.Feature.ProjectTemplateExport, false);
+                base.Enabled = value && EditionChecker.IsAvailable(EditionChecker.Edition.ProjectTemplates, false);
             }
         }
     }

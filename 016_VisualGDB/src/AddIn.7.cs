@@ -518,7 +518,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             if (context != null && session?.GetExpressionEvaluator() != null)
             {
                 var embedded = session?.Settings?.Subsystem as EmbeddedSubsystem;
-                if (embedded != null && EditionGate.IsAvailable(EditionGate.Feature.Custom, false))
+                if (embedded != null && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                 {
                     var backend = new RealTimeWatchBackend(session, embedded);
                     addIn.RealTimeWatchWindow.ActivateWithReason(
@@ -532,7 +532,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         internal bool ActivateIntegrationTests(CommandContext context, CommandArguments arguments, CommandResult session)
         {
-            if (EditionGate.IsAvailable(EditionGate.Feature.Custom, false))
+            if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 var testRun = session?.GetTestRun() as IntegrationTestRun;
                 if (testRun != null)
@@ -548,7 +548,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         internal bool ActivateChronometer(CommandContext context, CommandArguments arguments, CommandResult session)
         {
-            if (EditionGate.IsAvailable(EditionGate.Feature.Custom, false))
+            if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 var embedded = session?.Settings.Subsystem as EmbeddedSubsystem;
                 if (embedded != null && embedded.GetTimestampManager() != null)
@@ -562,7 +562,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         internal bool ActivateHardwareTracing(CommandContext context, CommandArguments arguments, CommandResult session)
         {
-            if (EditionGate.IsAvailable(EditionGate.Feature.Custom, false))
+            if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 var embedded = session?.Settings.Subsystem as EmbeddedSubsystem;
                 if (embedded != null && embedded.GetTracingClient() != null)
@@ -695,7 +695,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         internal bool ActivatePioDebugger(CommandContext context, CommandArguments arguments, CommandResult session)
         {
-            if (EditionGate.IsAvailable(EditionGate.Feature.Custom, false))
+            if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 ProjectSubsystemSettingsBase subsystemSettings;
                 // Without a session, the subsystem settings are null, so the PIO debugger window

@@ -30,7 +30,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             try
             {
-                if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+                if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                     throw new Exception("Your edition of VisualGDB does not support custom project features.");
 
                 EnvDTE.Project project;
@@ -183,7 +183,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         protected override bool IsVisible(object contextObj, ref bool enabled)
         {
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                 return false;
 
             try
@@ -402,7 +402,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             AppHost.Services.GetAddIn()?.EnsureOutputPaneAccess();
 
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 ErrorReporter.ShowError("You need to upgrade to the Custom Edition to use this feature");
                 return;
@@ -443,7 +443,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             AppHost.Services.GetAddIn()?.EnsureOutputPaneAccess();
 
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 ErrorReporter.ShowError("You need to upgrade to the Custom Edition to use this feature");
                 return;
@@ -534,8 +534,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
         public override void Execute()
         {
             // Either the Custom or the Ultimate edition enables APK debugging.
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false) &&
-                        !EditionGate.IsFeatureIncluded(EditionGate.Feature.Ultimate, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false) &&
+                        !EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false))
             {
                 ErrorReporter.ShowError("You need to upgrade to the Ultimate Edition to use this feature!");
                 return;
@@ -580,7 +580,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             AppHost.Services.GetAddIn()?.EnsureOutputPaneAccess();
 
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 ErrorReporter.ShowError("You need to upgrade to the Custom Edition to use this feature");
                 return;
@@ -692,7 +692,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public override void Execute()
         {
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 ErrorReporter.ShowError("This feature requires the Custom edition or higher!");
                 return;
@@ -712,7 +712,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public override void Execute()
         {
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Advanced, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
             {
                 ErrorReporter.ShowError("Your product license to does not support this feature!");
                 return;
@@ -730,7 +730,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public override void Execute()
         {
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 ErrorReporter.ShowError("You need to upgrade to the Custom Edition to use this feature");
                 return;
@@ -882,8 +882,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public override void Execute()
         {
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Linux, false) &&
-                        !EditionGate.IsFeatureIncluded(EditionGate.Feature.Embedded, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Linux, false) &&
+                        !EditionChecker.IsAvailable(EditionChecker.Edition.Embedded, false))
             {
                 ErrorReporter.ShowError("Your product license to does not support this feature!");
                 return;

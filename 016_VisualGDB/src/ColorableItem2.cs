@@ -12,14 +12,14 @@ public struct ColorableItem2
     public readonly ColorRole BackgroundRole;
     public readonly Color ForegroundColor;
     public readonly Color BackgroundColor;
-    public readonly ColorStyle Style;
+    public readonly ColorFontStyle Style;
     public readonly string Tooltip;
     public readonly string Alias;
 
     public ColorableItem2(
     string _name, string _category, ColorRole _enumOfItem, ColorRole _enumOfBack,
     Color _colorOfItem, Color _colorOfBack,
-    ColorStyle _defaultFlags,
+    ColorFontStyle _defaultFlags,
     string _toolTip = null,
     string _alias = null,
     string _whatsThis = null)
@@ -45,7 +45,7 @@ public struct ColorableItem2
         BackgroundRole = _enumOfBack;
         ForegroundColor = Color.Empty;
         BackgroundColor = Color.Empty;
-        Style = ColorStyle.Default;
+        Style = ColorFontStyle.Normal;
         Tooltip = _description;
         Alias = null;
     }

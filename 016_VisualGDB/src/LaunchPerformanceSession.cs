@@ -36,7 +36,7 @@ partial class AddIn
         /// </summary>
         public void DoExecute(Project prj)
         {
-            if (!EditionGate.IsAvailable(EditionGate.Feature.CustomEdition, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 ErrorReporter.ShowMessage("Profiling is only supported in Custom and Ultimate editions of VisualGDB");
                 return;
@@ -99,7 +99,7 @@ partial class AddIn
 
                     // The edition is checked again; if it fails, options.ProfilingSettings keeps
                     // whatever LaunchOptionsResolver produced and newSettings is not applied.
-                    if (EditionGate.IsAvailable(EditionGate.Feature.CustomEdition, false))
+                    if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                     {
                         options.ProfilingSettings = newSettings;
                         options.ProfilingSettings.SessionFileDirectory = ProfilingHelpers.GetDefaultSessionStorageFolder(iprj);

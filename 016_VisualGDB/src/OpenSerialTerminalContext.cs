@@ -52,7 +52,7 @@ partial class AddIn
         protected override bool IsVisible(object contextObj, ref bool enabled)
         {
             // Both enabled and visible depend on the Custom edition check.
-            return enabled = EditionGate.IsAvailable(EditionGate.Feature.CustomEdition, false);
+            return enabled = EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
         }
     }
 }

@@ -178,7 +178,7 @@ public enum ExpansionCommand
 /// Bold | Italic is 3; Normal is the absence of both bits.
 /// </summary>
 [Flags]
-public enum ColorStyle
+public enum ColorFontStyle
 {
     Normal = 0,
     Bold = 1,

@@ -194,7 +194,7 @@ class ShortcutCommandProvider
 	/// </summary>
 	public IEnumerable<IShortcutCommand> GetShortcuts(bool withoutShortcutFilter = false)
 	{
-		if (!EditionGate.a(EditionGate.Feature.CustomShortcutsInQuickSelector, false))
+		if (!EditionChecker.IsAvailable(EditionChecker.Edition.CustomShortcutsInQuickSelector, false))
 			yield break;
 
 		ProjectScopeFilter scopeFilter = AppHost.o1.w_2().Common.GUI.CustomShortcutScope;
@@ -263,7 +263,7 @@ class ShortcutCommandProvider
 	public CommandBase[] GetCommandsForScope(ProjectScopeFilter scopeFilter, out DynamicCommandItem defaultCommand)
 	{
 		defaultCommand = null;
-		if (!EditionGate.a(EditionGate.Feature.CustomShortcutsInQuickSelector, false))
+		if (!EditionChecker.IsAvailable(EditionChecker.Edition.CustomShortcutsInQuickSelector, false))
 			return new CommandBase[0];
 		// Returns nothing for AllProjects scope when the selected hierarchy is a Clang CodeSense
 		// host.

@@ -34,7 +34,7 @@ namespace CyraTecImpl.CMake
             return null;
         }
 
-        private void RegisterColor(CMakeTokenColor color, string name, ColorRole foreground, ColorRole background, ColorStyle fontFlags = ColorStyle.Normal, string sourceVsColor = null, System.Drawing.Color fullForeColor = default(System.Drawing.Color), System.Drawing.Color fullBackColor = default(System.Drawing.Color))
+        private void RegisterColor(CMakeTokenColor color, string name, ColorRole foreground, ColorRole background, ColorFontStyle fontFlags = ColorFontStyle.Normal, string sourceVsColor = null, System.Drawing.Color fullForeColor = default(System.Drawing.Color), System.Drawing.Color fullBackColor = default(System.Drawing.Color))
         {
             // The colour enum values start at 1, so they map to array slots shifted down by one.
             _ColorableItems[(int)color - 1] = new ColorableItem2(name, name, foreground, background, fullForeColor, fullBackColor, fontFlags, sourceVsColor, null, null);
@@ -55,8 +55,8 @@ namespace CyraTecImpl.CMake
             RegisterColor(CMakeTokenColor.String, "String", ColorRole.Maroon, ColorRole.UserTextBackground);
 
             System.Drawing.Color bg = isDarkTheme ? System.Drawing.Color.FromArgb(0x59, 0x59, 0x3b) : System.Drawing.Color.FromArgb(0xfd, 0xfb, 0xac);
-            RegisterColor(CMakeTokenColor.VariableReference, "CMake Variable Reference", ColorRole.PlainTextForeground, ColorRole.Yellow, ColorStyle.Normal, null, System.Drawing.Color.Empty, bg);
-            RegisterColor(CMakeTokenColor.VariableReferenceInString, "CMake Variable Reference in Literal", ColorRole.Maroon, ColorRole.Yellow, ColorStyle.Bold, null, System.Drawing.Color.Empty, bg);
+            RegisterColor(CMakeTokenColor.VariableReference, "CMake Variable Reference", ColorRole.PlainTextForeground, ColorRole.Yellow, ColorFontStyle.Normal, null, System.Drawing.Color.Empty, bg);
+            RegisterColor(CMakeTokenColor.VariableReferenceInString, "CMake Variable Reference in Literal", ColorRole.Maroon, ColorRole.Yellow, ColorFontStyle.Bold, null, System.Drawing.Color.Empty, bg);
         }
 
         public IParser Parser { get { return _Parser; } }

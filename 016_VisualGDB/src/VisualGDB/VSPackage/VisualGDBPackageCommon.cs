@@ -277,7 +277,7 @@ namespace VisualGDB.VSPackage
         }
         private class IntelliSenseFeatures : EngineFeatures
         {
-            public bool EnableRefactorScript => EditionGate.IsFeatureEnabled(EditionGate.Feature.RefactorScript, false);
+            public bool EnableRefactorScript => EditionChecker.IsAvailable(EditionChecker.Edition.RefactorScript, false);
         }
 
         private CppLanguageServiceObject _CppLanguageService;
