@@ -11,6 +11,17 @@ using Microsoft.Win32;
 public static partial class AppHost
 {
 	/// <summary>
+	/// The host that runs actions in this process: set by the program's start (the command-line
+	/// runner, a GUI host, the IDE package) and replaced for the lifetime of nested hosts.
+	/// </summary>
+	public static ProjectWizardComponent ActionRunner { get; set; }
+
+	/// <summary>
+	/// The folder that the user chose last in a file or folder dialog of the program.
+	/// </summary>
+	public static string LastPath { get; set; }
+
+	/// <summary>
 	/// The folder of the program's own assemblies, ending with a separator.
 	/// </summary>
 	public static string InstallDirectory
@@ -65,6 +76,11 @@ public static partial class AppHost
 			return proxy;
 		}
 	}
+
+	/// <summary>
+	/// Finds programs in PATH (and the platform's other program folders) for the whole program.
+	/// </summary>
+	public static readonly ToolchainLocator ShellEnvironment = new ToolchainLocator();
 
 	const string RegistryRoot = @"Software\Dravidor\VisualGDB";
 

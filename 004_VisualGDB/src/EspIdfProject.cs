@@ -543,14 +543,14 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
             queryCommand = context.g3.i(queryCommand, true);
 
             this.cya?.g_2("Querying code model....", false, queryCommand);
-            var executor = new ActionExecutor(queryCommand, listener, null, RunOptions.c.d, null);
+            var executor = new RunOptions(queryCommand, listener, null, RunOptions.Flags.NoWindow, null);
             // These three pseudo lines are injected ahead of the make output, so the parser knows
             // the temporary and normal build folders and the SDK root before any real line
             // arrives.
             listener.LineReceived(executor, SwitchState.On, "VisualGDB: TemporaryBuildDir=" + remoteDir + "/CodeSenseDir");
             listener.LineReceived(executor, SwitchState.On, "VisualGDB: NormalBuildDir=" + toolchain.ProjectDir + "/" + toolchain.BuildDirName);
             listener.LineReceived(executor, SwitchState.On, "VisualGDB: ESPIDFRoot=" + toolchain.SdkPathValue);
-            executor.i();
+            executor.Start();
             return new CommandRunnerBase(executor);
         }
 
@@ -1012,7 +1012,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
                 case CommonDialogResult.Cancel:
                     return;
                 case CommonDialogResult.Yes:
-                    AppHost.ActionRunner.CsvService.j2_2.l(new Action(this.ProgramFlash));
+                    AppHost.ActionRunner.ActiveSession.j2_2.l(new Action(this.ProgramFlash));
                     return;
             }
         }
@@ -1026,7 +1026,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
         {
             // The scope from i1_2 is held for the whole flash run and disposed even when the run
             // throws.
-            using (AppHost.ActionRunner.CsvService?.i1_2(null))
+            using (AppHost.ActionRunner.ActiveSession?.i1_2(null))
             {
                 var provider = ProjectContext?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
                 var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));

@@ -25,7 +25,7 @@ internal class NatvisExpressionResolver
             int idx = rawValue.IndexOf('"');
             if(idx == -1)
             {
-                ExpressionValue.Integral intVal = ExpressionEvaluatorHelper.b(rawValue, null, 4) as ExpressionValue.Integral;
+                ExpressionValue.Integral intVal = ExpressionEvaluatorHelper.ChangeType(rawValue, null, 4) as ExpressionValue.Integral;
                 if (intVal != null)
                 {
                     string str = conv(intVal.Value, format.Contains("u") ? BasicStringFormat.UTF8 : BasicStringFormat.Native);
@@ -43,7 +43,7 @@ internal class NatvisExpressionResolver
                 // string literal is dropped.
                 rawValue = rawValue.Substring(idx);
                 if(format == "su")
-                    try { rawValue = KeyValueSplitter.d1(rawValue); } catch { }
+                    try { rawValue = KeyValueSplitter.Unescape8BitChars(rawValue); } catch { }
                 return rawValue;
             }
         }
@@ -523,7 +523,7 @@ internal class NatvisExpressionResolver
                 // '(' or '*' at the start may be left alone when the debug setting treats
                 // bracketed expressions as casts.
                 bool patchBareIdentifiers = !isPrevTokenDot && tok.Type == Lexer2.TokenType.Identifier && !isPrevTokenIdentifier && str.Length > 0 && str.Length > 0 && !char.IsDigit(str[0]) && isInsideStaticCast < 0 &&
-                                                        (!isInsideParentheses || !isWaitingToken || !AppHost.ActionRunner.m1.Common.Debug.TreatBracketedNatvisExpressionsAsCast);
+                                                        (!isInsideParentheses || !isWaitingToken || !AppHost.ActionRunner.Settings.Common.Debug.TreatBracketedNatvisExpressionsAsCast);
 
                 if (str != "(" && str != "*")
                     isWaitingToken = false;

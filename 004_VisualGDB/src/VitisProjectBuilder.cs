@@ -25,7 +25,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 
 		internal void OnLogMessage(GdbStreamKind kind, GdbEventTarget target, string text, bool flag, System.DateTime time)
 		{
-			context.d1(text, (ZalmeZa.Building.OutputLineType)((kind != GdbStreamKind.f) ? 4 : 5));
+			context.ReportLine(text, (ZalmeZa.Building.OutputLineType)((kind != GdbStreamKind.f) ? 4 : 5));
 		}
 	}
 
@@ -45,13 +45,13 @@ class VitisProjectBuilder : ProjectBuildBase2
 			this.path = path;
 			try
 			{
-				this.context.d1("Preserving " + path + "...", ZalmeZa.Building.OutputLineType.Raw);
+				this.context.ReportLine("Preserving " + path + "...", ZalmeZa.Building.OutputLineType.Raw);
 				content = System.IO.File.ReadAllBytes(path);
 				timestamp = System.IO.File.GetLastWriteTime(path);
 			}
 			catch (System.Exception ex)
 			{
-				this.context.d1(ex.Message, ZalmeZa.Building.OutputLineType.Error);
+				this.context.ReportLine(ex.Message, ZalmeZa.Building.OutputLineType.Error);
 			}
 		}
 
@@ -63,14 +63,14 @@ class VitisProjectBuilder : ProjectBuildBase2
 				// up-to-date checks still see the original file.
 				if (System.IO.File.GetLastWriteTime(path) != timestamp)
 				{
-					context.d1("Restoring " + path + "...", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine("Restoring " + path + "...", ZalmeZa.Building.OutputLineType.Raw);
 					System.IO.File.WriteAllBytes(path, content);
 					System.IO.File.SetLastWriteTime(path, timestamp);
 				}
 			}
 			catch (System.Exception ex)
 			{
-				context.d1(ex.Message, ZalmeZa.Building.OutputLineType.Error);
+				context.ReportLine(ex.Message, ZalmeZa.Building.OutputLineType.Error);
 			}
 		}
 	}
@@ -91,7 +91,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisProjectIDEInfo info = ((ProjectContext4)context)?.IdeInfo?.ProjectSpecificInfo as VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisProjectIDEInfo;
 		if (info?.Project == null)
 		{
-			context.d1("Xilinx Vitis projects cannot be built via the command-line interface", ZalmeZa.Building.OutputLineType.Error);
+			context.ReportLine("Xilinx Vitis projects cannot be built via the command-line interface", ZalmeZa.Building.OutputLineType.Error);
 			return false;
 		}
 		if (info.Workspace == null)
@@ -110,7 +110,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		}
 		catch (System.Exception ex)
 		{
-			context.d1(ex.Message, ZalmeZa.Building.OutputLineType.Error);
+			context.ReportLine(ex.Message, ZalmeZa.Building.OutputLineType.Error);
 			VitisException vitisException = ex as VitisException;
 			if (vitisException != null)
 			{
@@ -128,7 +128,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				}
 				if (workspaceLocked)
 				{
-					context.d1("The current workspace might be open in another instance of Vitis. Please try closing all Vitis processes (eclipse.exe) and try again.", ZalmeZa.Building.OutputLineType.Error);
+					context.ReportLine("The current workspace might be open in another instance of Vitis. Please try closing all Vitis processes (eclipse.exe) and try again.", ZalmeZa.Building.OutputLineType.Error);
 				}
 			}
 			return false;
@@ -243,7 +243,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		// Narrowing to the startup app applies only when the workspace has no library apps.
 		if (entry == null && controller.f.BuildStartupAppOnly && workspace.Apps.FirstOrDefault(app => app.IsLibrary) == null)
 		{
-			string startupAppPath = context.g3.a_2_2_2_2_2("$(SelectedVitisAppPath)");
+			string startupAppPath = context.BuildEnv.ExpandVariables("$(SelectedVitisAppPath)");
 			var startupApp = workspace.Apps.FirstOrDefault(app => NativePath.IsSamePath(app.FullPath, startupAppPath));
 			if (startupApp != null)
 			{
@@ -305,7 +305,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				if (XilinxSubsystemController.m(context, artifact, settingsTime, out var changeReason) != default(UpToDateStatus))
 				{
 					rebuildRequired = librariesChanged = true;
-					context.d1(artifact.j + " needs rebuilding due to " + changeReason + ". Launching a long rebuild via XSCT...", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine(artifact.j + " needs rebuilding due to " + changeReason + ". Launching a long rebuild via XSCT...", ZalmeZa.Building.OutputLineType.Raw);
 					break;
 				}
 			}
@@ -324,7 +324,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 					UpToDateStatus status = XilinxSubsystemController.m(context, appArtifact, settingsTime, out var changeReason);
 					if (status == UpToDateStatus.b)
 					{
-						context.d1(app.Name + " needs Makefile regeneration due to " + changeReason,
+						context.ReportLine(app.Name + " needs Makefile regeneration due to " + changeReason,
 							ZalmeZa.Building.OutputLineType.Raw);
 						if (loadedApps == null)
 						{
@@ -367,12 +367,12 @@ class VitisProjectBuilder : ProjectBuildBase2
 
 				if (loadedApps?.Contains(app.Name) == false)
 				{
-					context.d1(app.Name + " is not loaded by XSCT. Skipping...", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine(app.Name + " is not loaded by XSCT. Skipping...", ZalmeZa.Building.OutputLineType.Raw);
 					continue;
 				}
 				try
 				{
-					workspaceModel.l1.c(app.Name, context.g3.a_2_2_2_2_2("$(ConfigurationName)"));
+					workspaceModel.l1.c(app.Name, context.BuildEnv.ExpandVariables("$(ConfigurationName)"));
 				}
 				catch
 				{
@@ -424,7 +424,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				string placeholderFile;
 				if (!rebuildPlatform && (ContainsPlaceholders(app, workspaceModel.d1, out placeholderFile) | reloadFailed))
 				{
-					context.d1(placeholderFile + " contains placeholders. The " + platform.Name + " platform will be regenerated.", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine(placeholderFile + " contains placeholders. The " + platform.Name + " platform will be regenerated.", ZalmeZa.Building.OutputLineType.Raw);
 					rebuildPlatform = true;
 				}
 				if (rebuildPlatform)
@@ -488,7 +488,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 			{
 				if (!app.IsLibrary && librariesChanged && appArtifact.f != null)
 				{
-					context.d1("Re-linking " + appArtifact.f + " due to updated libraries", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine("Re-linking " + appArtifact.f + " due to updated libraries", ZalmeZa.Building.OutputLineType.Raw);
 					// Deleting the linked output forces make to relink it.
 					Cleaner.DeleteFileIfExists(appArtifact.f);
 				}
@@ -525,7 +525,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 			}
 		}
 
-		context.d1("Building up-to-date file database...", ZalmeZa.Building.OutputLineType.Raw);
+		context.ReportLine("Building up-to-date file database...", ZalmeZa.Building.OutputLineType.Raw);
 		ElapsedTimer updateTimer = new ElapsedTimer();
 		if (rebuildRequired)
 		{
@@ -537,19 +537,19 @@ class VitisProjectBuilder : ProjectBuildBase2
 			}
 			updatedTargets += artifacts.Count;
 		}
-		context.d1(string.Format("Updated dependency database from {0} targets in {1:f0} msec", updatedTargets, updateTimer.ElapsedMilliseconds), ZalmeZa.Building.OutputLineType.Raw);
+		context.ReportLine(string.Format("Updated dependency database from {0} targets in {1:f0} msec", updatedTargets, updateTimer.ElapsedMilliseconds), ZalmeZa.Building.OutputLineType.Raw);
 	}
 
 	private void BuildSystemProject(IWorkspaceModel workspaceModel, ParsedVitisWorkspace.ParsedSystem system, EventWaitHandle cancelEvent)
 	{
 		// Output goes to a subdirectory named after the configuration, next to the system project
 		// file.
-		string outputDirectory = Path.Combine(Path.GetDirectoryName(system.ProjectFile), context.g3.a_2_2_2_2_2("$(ConfigurationName)"));
+		string outputDirectory = Path.Combine(Path.GetDirectoryName(system.ProjectFile), context.BuildEnv.ExpandVariables("$(ConfigurationName)"));
 		Directory.CreateDirectory(outputDirectory);
 		ParsedVitisWorkspace.ParsedSystemConfiguration configuration = system.ActiveConfiguration ?? throw new System.Exception("Failed to locate current configuration for " + system.Name);
 		VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisBuildSubsystemSettings.SystemProjectSettings systemSettings = controller.f.SystemProjects?.FirstOrDefault(settings => settings.SystemName == system.Name);
-		string platformFile = context.g3.a_2_2_2_2_2(systemSettings?.PlatformFileOverride) ?? system.PlatformFile;
-		string bifFile = context.g3.a_2_2_2_2_2(systemSettings?.BIFFile) ?? Path.Combine(outputDirectory, "system.bif");
+		string platformFile = context.BuildEnv.ExpandVariables(systemSettings?.PlatformFileOverride) ?? system.PlatformFile;
+		string bifFile = context.BuildEnv.ExpandVariables(systemSettings?.BIFFile) ?? Path.Combine(outputDirectory, "system.bif");
 		// The BIF file is generated only when missing, unless settings demand regeneration every
 		// time.
 		if (!File.Exists(bifFile) || controller.f.AlwaysRebuildBIFFiles)
@@ -595,7 +595,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		}
 		{
 			string arguments = "--xpfm \"" + platformFile.WithForwardSlashes() + "\" --sys_config " + system.SysConfig + " --bif \"" + bifFile.WithForwardSlashes() + "\" ";
-			string bitstreamFile = context.g3.a_2_2_2_2_2("$(FPGABitstreamFile)");
+			string bitstreamFile = context.BuildEnv.ExpandVariables("$(FPGABitstreamFile)");
 			if (!string.IsNullOrEmpty(bitstreamFile) && File.Exists(bitstreamFile))
 			{
 				arguments += "--bitstream \"" + bitstreamFile + "\" ";
@@ -676,7 +676,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 					newLines.Insert(i = i + 1, "");
 					newLines.Insert(i = i + 1, rules.BSPRebuildTarget + ":");
 					File.WriteAllLines(makefile, newLines.ToArray());
-					context.d1("Patched " + makefile + " to avoid unnecessary rebuilds", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine("Patched " + makefile + " to avoid unnecessary rebuilds", ZalmeZa.Building.OutputLineType.Raw);
 					return;
 				}
 			}
@@ -787,7 +787,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		// second query is not caught and propagates.
 		if (activeApps.Count == 0 && expectApps)
 		{
-			context.d1("XSCT reported no active apps. Trying to re-import the workspace...", ZalmeZa.Building.OutputLineType.Raw);
+			context.ReportLine("XSCT reported no active apps. Trying to re-import the workspace...", ZalmeZa.Building.OutputLineType.Raw);
 			workspaceModel.d(context.n4);
 			activeApps = workspaceModel.l1.o(cancelEvent).ToHashSet<string>(null);
 		}

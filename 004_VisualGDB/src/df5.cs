@@ -100,7 +100,7 @@ public class LocationResolver
 				if (log != null)
 				{
 					log.WriteLine(string.Format("{0}\t[location list entry for 0x{1:x8}-0x{2:x8} <{3}-byte program>]", prefix, list.c, list.i, list.b));
-					Disassembler.m(list.h, Unit.p1, ((ElfBase)Image).i).k(log, prefix + "\t\t");
+					Disassembler.m(list.h, Unit.p1, ((ElfBase)Image).IsBigEndian).k(log, prefix + "\t\t");
 				}
 
 				if (list.d(pc))
@@ -142,7 +142,7 @@ public class LocationResolver
 			{
 				if (log != null)
 					log.WriteLine(prefix + "Running a DWARF program...");
-				locator = Disassembler.m(program, Unit.p1, ((ElfBase)Image).i).d();
+				locator = Disassembler.m(program, Unit.p1, ((ElfBase)Image).IsBigEndian).d();
 			}
 		}
 		else if (location is DebugInfo.DieAttributes.AttributeValue.SingleLocationAttribute locationProgram)
@@ -150,10 +150,10 @@ public class LocationResolver
 			if (log != null)
 			{
 				log.WriteLine(prefix + _functionName + "::" + variableName + " has a single location program:");
-				Disassembler.m(locationProgram.e, Unit.p1, ((ElfBase)Image).i).k(log, prefix + "\t");
+				Disassembler.m(locationProgram.e, Unit.p1, ((ElfBase)Image).IsBigEndian).k(log, prefix + "\t");
 			}
 
-			locator = Disassembler.m(locationProgram.e, Unit.p1, ((ElfBase)Image).i).d();
+			locator = Disassembler.m(locationProgram.e, Unit.p1, ((ElfBase)Image).IsBigEndian).d();
 		}
 
 		DebugFrame.LocationBuilder result = new DebugFrame.LocationBuilder();
@@ -176,7 +176,7 @@ public class LocationResolver
 			else if (_dwarf_frame != null)
 			{
 				result.k(DebugFrame.LocationBuilder.LocationKind.c);
-				if (((Disassembler.m(_dwarf_frame, Unit.p1, ((ElfBase)Image).i).d()) as DwarfExpression.TranslatableExpression)?.b_2_2_2_2(result) != true)
+				if (((Disassembler.m(_dwarf_frame, Unit.p1, ((ElfBase)Image).IsBigEndian).d()) as DwarfExpression.TranslatableExpression)?.b_2_2_2_2(result) != true)
 					return null;
 			}
 			else
@@ -190,10 +190,10 @@ public class LocationResolver
 		{
 			if (log != null)
 				log.WriteLine(string.Format("{0}Resolving CFA @0x{1:x8}...", prefix, pc));
-			ElfBase.ElfSectionStream section = Image.y2(".debug_frame", false);
+			ElfBase.ElfSectionStream section = Image.OpenSectionStream(".debug_frame", false);
 			if (section == null)
 				return null;
-			CallFrameReader parser = new CallFrameReader(Disassembler, section, Unit.p1.b, ((ElfBase)Image).i);
+			CallFrameReader parser = new CallFrameReader(Disassembler, section, Unit.p1.b, ((ElfBase)Image).IsBigEndian);
 			int n = FDEList?.u1?.BinarySearchForLowerBound(pc, (v, v2) => v.b.CompareTo(v2)) ?? -1;
 			// The lower-bound search may land before the last FDE starting at or below the PC, so
 			// step forward to the closest one.
@@ -248,7 +248,7 @@ public class LocationResolver
 					cie.d_2_2_2(log, prefix + "\t");
 				}
 
-				CallFrameReader.CfiRow state = CallFrameReader.l(Disassembler, cie, fde, ((ElfBase)Image).i, pc);
+				CallFrameReader.CfiRow state = CallFrameReader.l(Disassembler, cie, fde, ((ElfBase)Image).IsBigEndian, pc);
 				if (state.a == null)
 					return null;
 
@@ -299,7 +299,7 @@ public class RangeListReader : RangeReaderBase
 		ulong baseOffset = 0;
 
 		// Reads entries until the stream ends or an end-of-list entry is met.
-		while (!a.i)
+		while (!a.IsAtEnd)
 		{
 			if (a.Read(entryBuffer, 0, entryBuffer.Length) != entryBuffer.Length)
 				throw new Exception("Failed to read ranges stream at offset " + a.Position);

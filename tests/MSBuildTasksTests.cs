@@ -1,0 +1,273 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using FenteRel;
+using VisualGDB;
+using Xunit;
+
+/// <summary>
+/// Builds MSBuildTasks/Project.proj, whose UsingTask lines name the built core, in a project
+/// directory of its own. Mono's xbuild runs it: the .NET MSBuild of this machine runs a .NET
+/// Framework task assembly only in a task host that Linux does not have.
+/// </summary>
+public class MSBuildTasksTests : IDisposable
+{
+    const string Prefix = "x86_64-linux-gnu-";
+
+    readonly string _Dir = Path.Combine(Path.GetTempPath(), "msbuildtasks-" + Path.GetRandomFileName());
+    readonly string _SettingsFile;
+
+    public MSBuildTasksTests()
+    {
+        Directory.CreateDirectory(_Dir);
+        foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MSBuildTasks")))
+            File.Copy(file, Path.Combine(_Dir, Path.GetFileName(file)));
+        _SettingsFile = Path.Combine(_Dir, "Project-Debug.vgdbsettings");
+        new VisualGDBProjectSettings2 { ConfigurationName = "Debug" }.SaveAsOrThrow(_SettingsFile, true);
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_Dir, true); } catch { }
+    }
+
+    static string Run(string exe, string args, string directory, out int exitCode)
+    {
+        var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = directory };
+        using (var p = Process.Start(psi))
+        {
+            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            exitCode = p.ExitCode;
+            return output;
+        }
+    }
+
+    string Build(string targets, out bool succeeded, params string[] properties)
+    {
+        string args = "/nologo /v:normal Project.proj /t:" + targets + " /p:CoreAssembly=" + typeof(VisualGDB.MSBuild.BuildHelper).Assembly.Location;
+        foreach (var property in properties)
+            args += " /p:" + property;
+        string output = Run("xbuild", args, _Dir, out int exitCode);
+        succeeded = exitCode == 0;
+        return output;
+    }
+
+    string Build(string targets, params string[] properties)
+    {
+        string output = Build(targets, out bool succeeded, properties);
+        Assert.True(succeeded, output);
+        return output;
+    }
+
+    string Compile(string name, string text)
+    {
+        Directory.CreateDirectory(Path.Combine(_Dir, "obj"));
+        File.WriteAllText(Path.Combine(_Dir, name + ".c"), text);
+        string obj = Path.Combine(_Dir, "obj", name + ".o");
+        Run("gcc", "-c -o " + obj + " " + name + ".c", _Dir, out int exitCode);
+        Assert.Equal(0, exitCode);
+        return obj;
+    }
+
+    string ArchiverToolPath()
+    {
+        // A local tool is named <prefix><name>.exe, as in the toolchains of the build machines.
+        string dir = Path.Combine(_Dir, "toolchain");
+        Directory.CreateDirectory(dir);
+        Run("ln", "-s /usr/bin/" + Prefix + "ar " + Path.Combine(dir, Prefix + "ar.exe"), _Dir, out _);
+        return "ArchiverToolPath=" + dir;
+    }
+
+    [Fact]
+    public void ResourceHeaderDeclaresEachEmbeddedFile()
+    {
+        Directory.CreateDirectory(Path.Combine(_Dir, "res"));
+        File.WriteAllText(Path.Combine(_Dir, "res", "logo.png"), "png");
+        File.WriteAllText(Path.Combine(_Dir, "res", "font-8x8.bin"), "bin");
+
+        Build("ResourceHeader");
+
+        string text = File.ReadAllText(Path.Combine(_Dir, "gen", "resources.h"));
+        Assert.Contains("extern const char _binary_logo_png_start[];", text);
+        Assert.Contains("extern const char _binary_logo_png_end[];", text);
+        Assert.Contains("extern const char _binary_font_8x8_bin_start[];", text);
+    }
+
+    [Fact]
+    public void ResourceHeaderNewerThanItsSourcesIsLeftAsItIs()
+    {
+        Directory.CreateDirectory(Path.Combine(_Dir, "res"));
+        Directory.CreateDirectory(Path.Combine(_Dir, "gen"));
+        string resource = Path.Combine(_Dir, "res", "logo.png"), header = Path.Combine(_Dir, "gen", "resources.h");
+        File.WriteAllText(resource, "png");
+        File.WriteAllText(header, "// kept");
+        File.SetLastWriteTime(resource, DateTime.Now.AddMinutes(-5));
+
+        Build("ResourceHeader");
+        Assert.Equal("// kept", File.ReadAllText(header));
+
+        File.SetLastWriteTime(resource, DateTime.Now.AddMinutes(5));
+        Build("ResourceHeader");
+        Assert.Contains("_binary_logo_png_start", File.ReadAllText(header));
+    }
+
+    [Fact]
+    public void GCCLinkLinksTheObjectsWithTheToolchainsDriver()
+    {
+        Compile("main", "#include <stdio.h>\n#include <math.h>\nint main(int c, char **v) { printf(\"linked %d\\n\", (int)sqrt(c * 16.0)); return 0; }\n");
+
+        string log = Build("Link", "Libraries=m");
+
+        Assert.Contains("Linking Debug/app...", log);
+        Assert.Equal("-o Debug/app  obj/main.o -lm", File.ReadAllText(Path.Combine(_Dir, "Debug", "app.link.rsp")));
+        Assert.Equal("linked 4\n", Run(Path.Combine(_Dir, "Debug", "app"), "", _Dir, out int exitCode));
+        Assert.Equal(0, exitCode);
+    }
+
+    [Fact]
+    public void GCCLinkRelinksOnlyWhenTheFlagsOrAnInputChange()
+    {
+        string obj = Compile("main", "int main() { return 0; }\n");
+        string app = Path.Combine(_Dir, "Debug", "app");
+        Build("Link");
+        var linked = DateTime.Now.AddMinutes(-10);
+        File.SetLastWriteTime(app, linked);
+        File.SetLastWriteTime(obj, linked.AddMinutes(-1));
+
+        Build("Link");
+        Assert.Equal(linked, File.GetLastWriteTime(app));
+
+        Build("Link", "LinkerOptions=-s");
+        Assert.NotEqual(linked, File.GetLastWriteTime(app));
+
+        File.SetLastWriteTime(app, linked);
+        File.SetLastWriteTime(obj, linked.AddMinutes(1));
+        Build("Link", "LinkerOptions=-s");
+        Assert.NotEqual(linked, File.GetLastWriteTime(app));
+    }
+
+    [Fact]
+    public void LinkerErrorsReachTheBuildLogAsErrors()
+    {
+        Compile("main", "void missing_function(void);\nint main() { missing_function(); return 0; }\n");
+
+        string log = Build("Link", out bool succeeded);
+
+        Assert.False(succeeded);
+        Assert.Contains(log.Split('\n'), l => l.Contains("error") && l.Contains("undefined reference to `missing_function'"));
+        Assert.False(File.Exists(Path.Combine(_Dir, "Debug", "app")));
+    }
+
+    [Fact]
+    public void TheUpToDateDatabaseHoldsTheExtraDependenciesAndTheLink()
+    {
+        string obj = Compile("main", "int main() { return 0; }\n");
+        string database = Path.Combine(_Dir, "Debug", "Project.vgdbdeps");
+
+        Build("FastUpToDateCheck", "FastUpToDateCheckDatabaseFile=Debug/Project.vgdbdeps");
+        var initial = new FastDependencyDatabase(database);
+        Assert.True(initial.IsValid);
+        Assert.Equal(new[] { _SettingsFile }, initial.AllData.Select(kv => kv.Key));
+
+        Build("Link", "FastUpToDateCheckDatabaseFile=Debug/Project.vgdbdeps");
+
+        // What the fast up-to-date check of part 001 reads back.
+        var db = new FastDependencyDatabase(database);
+        Assert.True(db.IsValid);
+        Assert.Equal(FastDependencyDatabase.DependencyRecordSource.Linker, db.PresentSourcesAndFlags);
+        var records = db.AllData.ToDictionary(kv => kv.Key, kv => kv.Value);
+        Assert.Equal(new[] { _SettingsFile, Path.Combine(_Dir, "Debug", "app"), obj }.OrderBy(p => p), records.Keys.OrderBy(p => p));
+        foreach (var kv in records)
+            Assert.Equal(File.GetLastWriteTime(kv.Key), kv.Value);
+    }
+
+    [Fact]
+    public void TheRemoteBuildMakefileBuildsTheProjectWithMake()
+    {
+        Compile("main", "int main() { return 3; }\n");
+
+        Build("RemoteBuild");
+        Assert.False(File.Exists(Path.Combine(_Dir, "Debug", "app")));
+
+        // The build machine runs the makefile in the project's directory, as here.
+        string log = Run("make", "-f Debug/Project.msbuild-mak", _Dir, out int exitCode);
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Linking Debug/app...", log);
+        Run(Path.Combine(_Dir, "Debug", "app"), "", _Dir, out exitCode);
+        Assert.Equal(3, exitCode);
+    }
+
+    [Fact]
+    public void TheRemoteBuildNinjaFileBuildsTheProjectWithNinja()
+    {
+        Compile("main", "int main() { return 3; }\n");
+
+        Build("RemoteBuild", "RemoteBuildTool=Ninja");
+
+        string log = Run("ninja", "-f Debug/Project.msbuild-ninja", _Dir, out int exitCode);
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Linking Debug/app...", log);
+        Assert.True(File.Exists(Path.Combine(_Dir, "Debug", "app")));
+    }
+
+    [Fact]
+    public void GenericGNUToolRunsItsCommandTemplateOverTheSources()
+    {
+        Compile("a", "int a(void) { return 1; }\n");
+        Compile("b", "int b(void) { return 2; }\n");
+
+        Build("Archive", ArchiverToolPath());
+
+        Assert.Equal("rcs libutil.a obj/a.o obj/b.o", File.ReadAllText(Path.Combine(_Dir, "libutil.ar.rsp")));
+        Assert.Equal("a.o\nb.o\n", Run("/usr/bin/" + Prefix + "ar", "t libutil.a", _Dir, out int exitCode));
+    }
+
+    [Fact]
+    public void GenericGNUToolNeedsAnOutputForEachSourceWhenRepeated()
+    {
+        Compile("a", "int a(void) { return 1; }\n");
+        Compile("b", "int b(void) { return 2; }\n");
+
+        string log = Build("Archive", out bool succeeded, ArchiverToolPath(), "RepeatForEachSource=true");
+
+        Assert.False(succeeded);
+        Assert.Contains("Mismatching lengths of source/output lists", log);
+    }
+
+    [Fact]
+    public void TheLocalBuildScriptGetsEachCommandOfTheBuild()
+    {
+        Compile("main", "int main() { return 0; }\n");
+
+        Build("LocalBuildScript;Link;Archive", ArchiverToolPath(), "LocalBuildScript=build.bat");
+
+        Assert.Equal(new[]
+        {
+            "@echo off",
+            "REM Run this file to build the project outside of the IDE.",
+            "REM WARNING: if using a different machine, copy the .rsp files together with this script.",
+            "echo Linking Debug/app...",
+            "/usr/bin/" + Prefix + "g++ @Debug/app.link.rsp || exit 1",
+            Path.Combine(_Dir, "toolchain", Prefix + "ar.exe") + " @libutil.ar.rsp || exit 1",
+        }, File.ReadAllLines(Path.Combine(_Dir, "build.bat")));
+    }
+
+    [Fact]
+    public void ObjectDirectoriesAreListedOncePerFolder()
+    {
+        string log = Build("ObjectDirectories");
+
+        var directories = log.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("Object directory: ")).Select(l => l.Substring(18));
+        Assert.Equal(new[] { "obj", "obj/drivers", "out" }, directories.OrderBy(d => d));
+    }
+
+    [Fact]
+    public void ExpandedCommandLinesCarryEveryFlagOfTheSource()
+    {
+        string log = Build("IntelliSense");
+
+        Assert.Contains("Command line of src/main.c: -I" + Path.Combine(_Dir, "inc") + ";-I/usr/include/extra;-DFOO=1;-DBAR;-O2;-g;-Wall;-Wextra;-std=gnu11", log);
+    }
+}
