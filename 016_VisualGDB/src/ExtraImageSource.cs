@@ -21,11 +21,11 @@ internal interface ExtraImageSource : IDisposable, ILanguageServiceExtensions
 
     ISourceFile CreateSourceFileExtension(IEditorDocument document);
 
-    EngineLogger DebugLogger { get; }
+    ILogger DebugLogger { get; }
 
     bool SupportsExtendedCompletionInterfaces { get; }
 
-    void OnWrapperAttached(VisualGdbLanguageService wrapper);
+    void OnWrapperAttached(IServiceHost wrapper);
 
     ExtraImageEnum[] ExtraImageEnumsForImageList { get; }
 
@@ -77,27 +77,31 @@ public interface IImageListProvider
 
 public interface ICodeMapBackend
 {
-    CodeMapModel Model { get; }
+    NodeActivationHandler ActivationHandler { get; }
 
     ICodeMapCommand[] Commands { get; }
 
-    Guid CommandGroup { get; }
+    Guid CommandSetGuid { get; }
 
-    int PrimaryCommandId { get; }
+    int CommandId { get; }
 
-    int SecondaryCommandId { get; }
+    int MenuId { get; }
 
-    bool IsAvailable { get; }
+    bool AlwaysShowBackup { get; }
 
     event Action<string> StatusChanged;
 }
 
+/// <summary>
+/// The comment delimiters of a language, as the editor's comment format takes them:
+/// UseLineComments tells whether LineStart is used for commenting out lines.
+/// </summary>
 public struct CommentSettings
 {
-    public string LineComment;
-    public string BlockCommentStart;
-    public string BlockCommentEnd;
-    public bool PreferBlockComments;
+    public string LineStart;
+    public string BlockStart;
+    public string BlockEnd;
+    public bool UseLineComments;
 }
 
 /// <summary>

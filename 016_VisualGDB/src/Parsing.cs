@@ -9,7 +9,7 @@ using ZalmeZa.Editor.Coordinates;
 
 public interface IParser
 {
-    ParseResult CreateParser(IParseRequest request, bool background);
+    ParseResult Parse(IParseRequest request, bool background);
 }
 
 public interface IParseRequest
@@ -58,7 +58,7 @@ public interface ITextBuffer2
 
 public interface ISourceFile : IDisposable
 {
-    void RequestCompletion(EditorSession session, CompletionTrigger trigger, CompletionCallback callback);
+    void RequestCompletion(EditorSession session, SourceChange trigger, CompletionCallback callback);
 
     void OnSnippetCharTyped(ISourceFileEditorWithSnippets editor, char ch);
 
@@ -186,34 +186,34 @@ public enum ColorFontStyle
 }
 
 /// <summary>
-/// Several names share a value (Black/Automatic 0, White/Background 1, Maroon/Accent 2,
-/// SystemTextBackground/SystemBackground 17); ToString and Enum.GetName may return either name for
-/// such a value.
+/// The editor's colour indexes, value for value: Automatic and Background are the user text
+/// foreground and background (0 and 1, which the system text colours share), the fixed colours
+/// run from Black (2) to Cyan (17); Accent shares Maroon's value.
 /// </summary>
 public enum ColorRole
 {
-    Black = 0,
     Automatic = 0,
-    White = 1,
+    SystemTextForeground = 0,
     Background = 1,
-    Maroon = 2,
-    Accent = 2,
-    DarkGreen = 3,
-    Brown = 4,
-    DarkBlue = 5,
-    Purple = 6,
-    Aquamarine = 7,
-    LightGray = 8,
-    DarkGray = 9,
-    Blue = 10,
-    LightGreen = 11,
+    SystemTextBackground = 1,
+    SystemBackground = 1,
+    Black = 2,
+    White = 3,
+    Maroon = 4,
+    Accent = 4,
+    DarkGreen = 5,
+    Brown = 6,
+    DarkBlue = 7,
+    Purple = 8,
+    Aquamarine = 9,
+    LightGray = 10,
+    DarkGray = 11,
     Red = 12,
-    Cyan = 13,
-    Magenta = 14,
-    Yellow = 15,
-    SystemTextForeground = 16,
-    SystemTextBackground = 17,
-    SystemBackground = 17,
+    LightGreen = 13,
+    Yellow = 14,
+    Blue = 15,
+    Magenta = 16,
+    Cyan = 17,
     SelectionForeground = 18,
     SelectionBackground = 19,
     InactiveSelectionForeground = 20,
@@ -221,9 +221,6 @@ public enum ColorRole
     MarginBackground = 22,
     PlainTextForeground = 23,
     PlainTextBackground = 24,
-    /// <summary>
-    /// Equals the count of distinct values 0 through 24 above it.
-    /// </summary>
     PaletteSize = 25,
     ForbidCustomization = 26,
 }

@@ -1,0 +1,9 @@
+/// <summary>
+/// Why a range is being formatted.
+/// </summary>
+public enum FormatMode
+{
+    Selection,
+    Snippet,
+    AfterPaste,
+}

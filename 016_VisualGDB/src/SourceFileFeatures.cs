@@ -1,0 +1,6 @@
+/// <summary>
+/// Optional editor features that a source file extension offers.
+/// </summary>
+public interface SourceFileFeatures
+{
+}

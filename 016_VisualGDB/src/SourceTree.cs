@@ -1,0 +1,6 @@
+/// <summary>
+/// The language service's model of one source file; a parse request carries it.
+/// </summary>
+public interface SourceTree
+{
+}
