@@ -352,7 +352,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				if (dontAskAgain)
 				{
 					saveChoice?.Invoke(answer ? YesNoAsk.Yes : YesNoAsk.No);
-					AppHost.o1.w_2().Save();
+					AppHost.ActionRunner.Settings.Save();
 				}
 				return answer;
 		}
@@ -500,7 +500,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public static bool UseSeparateConsoles
 		{
-			get { return !AppHost.o1.w_2().Common.GUI.UseCombinedConsoleWindow; }
+			get { return !AppHost.ActionRunner.Settings.Common.GUI.UseCombinedConsoleWindow; }
 		}
 
 		/// <summary>

@@ -446,11 +446,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 			if (File.Exists(avdManagerEXE))
 			{
-				Process.Start(new ProcessStartInfo(avdManagerEXE) { EnvironmentVariables = { ["JAVA_HOME"] = AppHost.Instance.GetGlobalSettings().Android.Tools.JDKPath }, UseShellExecute = false });
+				Process.Start(new ProcessStartInfo(avdManagerEXE) { EnvironmentVariables = { ["JAVA_HOME"] = AppHost.ActionRunner.Settings.Android.Tools.JDKPath }, UseShellExecute = false });
 			}
 			else if (File.Exists(androidEXE))
 			{
-				Process.Start(new ProcessStartInfo() { FileName = androidEXE, Arguments = "avd", WorkingDirectory = Path.GetDirectoryName(androidEXE), EnvironmentVariables = { ["JAVA_HOME"] = AppHost.Instance.GetGlobalSettings().Android.Tools.JDKPath }, UseShellExecute = false, CreateNoWindow = true });
+				Process.Start(new ProcessStartInfo() { FileName = androidEXE, Arguments = "avd", WorkingDirectory = Path.GetDirectoryName(androidEXE), EnvironmentVariables = { ["JAVA_HOME"] = AppHost.ActionRunner.Settings.Android.Tools.JDKPath }, UseShellExecute = false, CreateNoWindow = true });
 			}
 			else if (ErrorReporter.AskYesNo("Android SDK path is not set correctly. Do you want to set it now?"))
 			{
@@ -599,13 +599,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		public AndroidDebugStartup(AddIn parent) : base(parent, CommandPlacement.BeforeCompile, true, NamedCommand.DebugAndroidAppStartup, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
 		{
-			Checked = AppHost.Instance.GetGlobalSettings().Android.Debug.DebugAppStartup;
+			Checked = AppHost.ActionRunner.Settings.Android.Debug.DebugAppStartup;
 		}
 
 		public override void Execute()
 		{
-			Checked = AppHost.Instance.GetGlobalSettings().Android.Debug.DebugAppStartup = !AppHost.Instance.GetGlobalSettings().Android.Debug.DebugAppStartup;
-			AppHost.Instance.GetGlobalSettings().Save();
+			Checked = AppHost.ActionRunner.Settings.Android.Debug.DebugAppStartup = !AppHost.ActionRunner.Settings.Android.Debug.DebugAppStartup;
+			AppHost.ActionRunner.Settings.Save();
 		}
 	}
 
@@ -613,13 +613,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		public AndroidDisableSourceQuery(AddIn parent) : base(parent, CommandPlacement.BeforeCompile, true, NamedCommand.DoNotQuerySourcePaths, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
 		{
-			Checked = AppHost.Instance.GetGlobalSettings().Android.Debug.DoNotQueryAllSourceFiles;
+			Checked = AppHost.ActionRunner.Settings.Android.Debug.DoNotQueryAllSourceFiles;
 		}
 
 		public override void Execute()
 		{
-			Checked = AppHost.Instance.GetGlobalSettings().Android.Debug.DoNotQueryAllSourceFiles = !AppHost.Instance.GetGlobalSettings().Android.Debug.DoNotQueryAllSourceFiles;
-			AppHost.Instance.GetGlobalSettings().Save();
+			Checked = AppHost.ActionRunner.Settings.Android.Debug.DoNotQueryAllSourceFiles = !AppHost.ActionRunner.Settings.Android.Debug.DoNotQueryAllSourceFiles;
+			AppHost.ActionRunner.Settings.Save();
 		}
 	}
 
@@ -627,13 +627,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		public AndroidDebugDeployed(AddIn parent) : base(parent, CommandPlacement.BeforeCompile, true, NamedCommand.DebugDeployedApp, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
 		{
-			Checked = AppHost.Instance.GetGlobalSettings().Android.Debug.DebugDeployedApp;
+			Checked = AppHost.ActionRunner.Settings.Android.Debug.DebugDeployedApp;
 		}
 
 		public override void Execute()
 		{
-			Checked = AppHost.Instance.GetGlobalSettings().Android.Debug.DebugDeployedApp = !AppHost.Instance.GetGlobalSettings().Android.Debug.DebugDeployedApp;
-			AppHost.Instance.GetGlobalSettings().Save();
+			Checked = AppHost.ActionRunner.Settings.Android.Debug.DebugDeployedApp = !AppHost.ActionRunner.Settings.Android.Debug.DebugDeployedApp;
+			AppHost.ActionRunner.Settings.Save();
 		}
 	}
 

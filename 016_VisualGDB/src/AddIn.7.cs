@@ -648,8 +648,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
             if (addIn.advancedBuildLogWindow.IsActivated || entry.Logs.Length != 1 || !entry.Logs[0].Summary.HasErrors && !entry.Logs[0].Summary.HasWarnings)
             {
                 // Legacy log mode never schedules the delayed page switch.
-                int reactivationTimeout = AppHost.Instance.GetSettings().AdvancedBuild.BuildWindowReactivationTimeout;
-                if (AppHost.Instance.GetSettings().AdvancedBuild.BuildLogMode == ProjectBuildLogMode.Legacy)
+                int reactivationTimeout = AppHost.ActionRunner.Settings.AdvancedBuild.BuildWindowReactivationTimeout;
+                if (AppHost.ActionRunner.Settings.AdvancedBuild.BuildLogMode == ProjectBuildLogMode.Legacy)
                     reactivationTimeout = 0;
 
                 bool activate = true;
@@ -687,8 +687,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             // Leaving combined mode is saved to settings before the separate consoles are
             // activated, so ActivateCombinedConsole returns false from then on.
-            AppHost.Instance.GetSettings().Common.GUI.UseCombinedConsoleWindow = false;
-            AppHost.Instance.GetSettings().Save();
+            AppHost.ActionRunner.Settings.Common.GUI.UseCombinedConsoleWindow = false;
+            AppHost.ActionRunner.Settings.Save();
             addIn.combinedConsoleWindow.DisableWindow();
             addIn.launchState.ActivateAll(ConsoleActivationReason.ModeChanged);
         }

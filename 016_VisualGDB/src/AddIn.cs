@@ -250,7 +250,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             Environment.SetEnvironmentVariable("VISUALGDB_PRE_DOTNET4", "1");
         }
         // A timeout of 0 disables the watchdog, and deadlockWatchdog stays null.
-        if (AppHost.o1.w_2().Common.Other.DeadlockCheckTimeout != 0)
+        if (AppHost.ActionRunner.Settings.Common.Other.DeadlockCheckTimeout != 0)
         {
             this.deadlockWatchdog = new DeadlockWatchdog();
         }
@@ -276,13 +276,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
         }
         this.c6();
-        AppHost.o1.w_2().UpdateVSEnvironment();
+        AppHost.ActionRunner.Settings.UpdateVSEnvironment();
         // The field is read through reflection by name. If the field is renamed or is not an int,
         // this line throws during construction.
-        DebugEvent2.e6 = (int)AppHost.o1.w_2().Common.Debug.GetType().GetField("MinimalPauseBetweenResumeAndBreakIn").GetValue(AppHost.o1.w_2().Common.Debug);
+        DebugEvent2.e6 = (int)AppHost.ActionRunner.Settings.Common.Debug.GetType().GetField("MinimalPauseBetweenResumeAndBreakIn").GetValue(AppHost.ActionRunner.Settings.Common.Debug);
         // The static flag keeps the launch patcher to one install per process, even if several
         // AddIn instances are created.
-        if (!AddIn.launchPatcherInstalled && this.Dte != null && AppHost.o1.w_2().Common.Debug.EnableLaunchPatcher)
+        if (!AddIn.launchPatcherInstalled && this.Dte != null && AppHost.ActionRunner.Settings.Common.Debug.EnableLaunchPatcher)
         {
             this.u();
             AddIn.launchPatcherInstalled = true;
@@ -306,7 +306,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             a11.a(activationKey);
         }
-        VisualGDBSettings visualGDBSettings = AppHost.o1.w_2();
+        VisualGDBSettings visualGDBSettings = AppHost.ActionRunner.Settings;
         if (visualGDBSettings.Common.Build.EnableInlineBuilder)
         {
             try

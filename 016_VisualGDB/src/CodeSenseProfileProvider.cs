@@ -100,7 +100,7 @@ public partial class CodeSenseProfileProvider
                 useClang = true;
                 break;
             default:
-                useClang = AppHost.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault;
+                useClang = AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault;
                 break;
         }
         if (!useClang)
@@ -179,7 +179,7 @@ public partial class CodeSenseProfileProvider
     {
         // The global option is checked first. The tests further down only look at the settings
         // file when this option is on.
-        if (!AppHost.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
+        if (!AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault)
         {
             return null;
         }
@@ -213,7 +213,7 @@ public partial class CodeSenseProfileProvider
                         return null;
                     }
                 }
-                else if (!AppHost.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
+                else if (!AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault)
                 {
                     return null;
                 }
@@ -226,7 +226,7 @@ public partial class CodeSenseProfileProvider
                     codeSenseProfile.DependenciesRelativeToProject[codeSenseProfile.DependenciesRelativeToProject.Length - 1] = Path.GetFileName(projectSettingsFileInfo.SettingsFile);
                 }
             }
-            else if (!AppHost.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
+            else if (!AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault)
             {
                 return null;
             }

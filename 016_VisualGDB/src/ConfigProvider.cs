@@ -398,7 +398,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 						// When special reporting is on and the project accepts the task itself,
 						// only the pane text is written. Otherwise the pane creates the task item
 						// from the location.
-						if (AppHost.o1.w_2().Common.GUI.SpecialErrorReportingForRemoteFiles && project.AddErrorTask(message.info, priority))
+						if (AppHost.ActionRunner.Settings.Common.GUI.SpecialErrorReportingForRemoteFiles && project.AddErrorTask(message.info, priority))
 							pane.OutputString(message.text);
 						else
 						{

@@ -226,7 +226,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 	{
 		// The size limit and excluded symbols come from global settings, but skipping well-known
 		// files comes from the preferences passed in.
-		var s = AppHost.o1.w_2();
+		var s = AppHost.ActionRunner.Settings;
 		// ExcludedSymbols is split on ';'. If it is null, IgnoredSymbolSpecifiers is null too.
 		return new CodeTrimmingSettings {SnippetSizeLimit = s.AI.CodeSizeLimitPerRequest,
 			IgnoredSymbolSpecifiers = s.AI.ExcludedSymbols?.Split(';'), IgnoreSymbolsFromSystemDirectories = ((IPreferencesSource<AIEditingPreferences>)ch).d_4().SkipWellKnownFiles

@@ -87,7 +87,7 @@ class DeadlockWatchdog : IDeadlockInfoProvider, IDisposable
 		// Polls at a quarter of the timeout, capped at one second. For example, a 2000 ms timeout
 		// gives 500 ms polls and a 10000 ms timeout gives 1000 ms. A timeout of zero or below
 		// gives 1000 ms.
-		int interval = AppHost.o1.w_2().Common.Other.DeadlockCheckTimeout / 4;
+		int interval = AppHost.ActionRunner.Settings.Common.Other.DeadlockCheckTimeout / 4;
 		return interval > 0 ? Math.Min(TimeoutIncrementMs, interval) : TimeoutIncrementMs;
 	}
 
@@ -96,17 +96,17 @@ class DeadlockWatchdog : IDeadlockInfoProvider, IDisposable
 		int locked = 0;
 		while (!disposalSignal.WaitOne(GetPollIntervalMs()))
 		{
-			if (AppHost.o1.w_2().Common.Other.DeadlockCheckTimeout == 0)
+			if (AppHost.ActionRunner.Settings.Common.Other.DeadlockCheckTimeout == 0)
 				continue;
 
-			if (lastActivityTime.e() > AppHost.o1.w_2().Common.Other.DeadlockCheckTimeout)
+			if (lastActivityTime.e() > AppHost.ActionRunner.Settings.Common.Other.DeadlockCheckTimeout)
 			{
 				// Needs two polls in a row over the timeout before reporting. After that, every
 				// further poll over the timeout reports again until activity resets the counter.
 				if (++locked >= 2)
 				{
 					var trace = GetUpdatedStackTrace();
-					if (trace != null && (!AppHost.o1.w_2().Common.Other.IgnoreDeadlocksWithNoDravidorFrames || ContainsDravidorCode(trace)))
+					if (trace != null && (!AppHost.ActionRunner.Settings.Common.Other.IgnoreDeadlocksWithNoDravidorFrames || ContainsDravidorCode(trace)))
 						using (var controller = new DeadlockReportWindow.Controller(trace, this))
 							AppHost.ShowDialog(new DeadlockReportWindow() { DataContext = controller });
 				}

@@ -48,7 +48,7 @@ partial class AddIn
                 using (var sharedContext = new CommandArguments(settings, AppHost.Instance.GetRuleDataCache(), options, updater, SharedContextPurpose.Deployment, ProjectSettingsBase.ContextFeatures.All))
                     sharedContext.DeployProjectRules();
                 // The confirmation appears only if every rule deployed without an exception.
-                ErrorReporter.ShowMessage("The project output(s) have been deployed.", ref AppHost.Instance.GetSettings().Common.Other.ConfirmTargetDeployment);
+                ErrorReporter.ShowMessage("The project output(s) have been deployed.", ref AppHost.ActionRunner.Settings.Common.Other.ConfirmTargetDeployment);
             }
             catch (Exception ex)
             {

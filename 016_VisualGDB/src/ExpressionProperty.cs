@@ -471,8 +471,8 @@ partial class ExpressionProperty : ComHelperBase,
 
     static ValueFormattingOptions GetFormattingOptions(uint radix)
     {
-        return new ValueFormattingOptions((int)radix, AppHost.o1.w_2().Common.Debug.Unescape8BitChars, AppHost.o1.w_2().Common.Debug.ShowHexAndDecValues,
-            AppHost.o1.w_2().Common.Debug.ValueGroupSeparator);
+        return new ValueFormattingOptions((int)radix, AppHost.ActionRunner.Settings.Common.Debug.Unescape8BitChars, AppHost.ActionRunner.Settings.Common.Debug.ShowHexAndDecValues,
+            AppHost.ActionRunner.Settings.Common.Debug.ValueGroupSeparator);
     }
 
     public int GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS fields, uint radix, uint timeout, IDebugReference2[] args, uint argCount, DEBUG_PROPERTY_INFO[] info)

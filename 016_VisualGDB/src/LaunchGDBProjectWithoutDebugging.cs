@@ -86,7 +86,7 @@ partial class AddIn
                     }
                     return 0;
                 }, "Programming target memory", default(ProgressWindowOptions), new[] { "Programming memory" });
-                ErrorReporter.ShowMessage("The device has been programmed successfully.", ref AppHost.Instance.GetSettings().Embedded.Other.ConfirmMemoryProgramming);
+                ErrorReporter.ShowMessage("The device has been programmed successfully.", ref AppHost.ActionRunner.Settings.Embedded.Other.ConfirmMemoryProgramming);
             }
             catch (EmbeddedDebugEngine.ConfigurationException ex)
             {

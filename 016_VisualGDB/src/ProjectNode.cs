@@ -163,7 +163,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
                             // The user may go on with a rename that source control rejected.
                             // Choosing to ignore further errors is saved in the settings, so later
                             // rejections skip the prompt.
-                            if (!AppHost.o1.w_2().Common.Other.IgnoreSourceControlRenamingErrors)
+                            if (!AppHost.ActionRunner.Settings.Common.Other.IgnoreSourceControlRenamingErrors)
                             {
                                 var ignoreFurtherErrors = false;
                                 if (!ErrorReporter.ShowError("Visual Studio's Source Control logic rejected renaming of " + Path.GetFileName(request.a()) + ". Do you want to proceed renaming it anyway?", "Ignore further source control errors", ref ignoreFurtherErrors, CommonMessageBoxImageType.Warning))
@@ -171,8 +171,8 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
                                 if (ignoreFurtherErrors)
                                 {
-                                    AppHost.o1.w_2().Common.Other.IgnoreSourceControlRenamingErrors = true;
-                                    AppHost.o1.w_2().Save();
+                                    AppHost.ActionRunner.Settings.Common.Other.IgnoreSourceControlRenamingErrors = true;
+                                    AppHost.ActionRunner.Settings.Save();
                                 }
                             }
                         }

@@ -96,7 +96,7 @@ class ShortcutCommandProvider
 				{
 					if (Entry.IsClosed)
 						return false;
-					if (!Entry.IsInScope(AppHost.o1.w_2().Common.GUI.CustomShortcutScope))
+					if (!Entry.IsInScope(AppHost.ActionRunner.Settings.Common.GUI.CustomShortcutScope))
 						return false;
 					var ctx = Entry.GetBuildContext(false);
 					// A command bound to an older build context is disabled, and the list is
@@ -137,7 +137,7 @@ class ShortcutCommandProvider
 		{
 			get
 			{
-				return context.IsInScope(AppHost.o1.w_2().Common.GUI.CustomShortcutScope);
+				return context.IsInScope(AppHost.ActionRunner.Settings.Common.GUI.CustomShortcutScope);
 			}
 		}
 
@@ -197,7 +197,7 @@ class ShortcutCommandProvider
 		if (!EditionChecker.IsAvailable(EditionChecker.Edition.CustomShortcutsInQuickSelector, false))
 			yield break;
 
-		ProjectScopeFilter scopeFilter = AppHost.o1.w_2().Common.GUI.CustomShortcutScope;
+		ProjectScopeFilter scopeFilter = AppHost.ActionRunner.Settings.Common.GUI.CustomShortcutScope;
 		if (withoutShortcutFilter)
 			scopeFilter = ProjectScopeFilter.AllProjects;
 
@@ -256,7 +256,7 @@ class ShortcutCommandProvider
 	{
 		get
 		{
-			return !tracker.GetContextsForScope(AppHost.o1.w_2().Common.GUI.CustomShortcutScope).IsNullOrEmpty();
+			return !tracker.GetContextsForScope(AppHost.ActionRunner.Settings.Common.GUI.CustomShortcutScope).IsNullOrEmpty();
 		}
 	}
 

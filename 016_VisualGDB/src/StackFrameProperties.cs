@@ -393,7 +393,7 @@ class StackFrameProperties : ComHelperBase, IDebugStackFrame2, IDebugExpressionC
 
 		string formatSpecifier = null;
 
-		if (AppHost.Instance.GetSettings().Common.Debug.SupportWatchFormatSpecifiers)
+		if (AppHost.ActionRunner.Settings.Common.Debug.SupportWatchFormatSpecifiers)
 		{
 			// Only the first comma counts. The text after it is treated as a format suffix only if
 			// it holds nothing but letters and spaces, so "a,x" splits but "f(a,b)" does not.

@@ -51,7 +51,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
         {
             // Any setting other than No (Yes or Ask) tries the startup project; any failure below
             // is logged and falls through to the default settings.
-            if (AppHost.Instance.GlobalSettings.Common.Debug.UseProjectSettingsWhenAttaching != VisualGDBSettings.YesNoAsk.No)
+            if (AppHost.ActionRunner.Settings.Common.Debug.UseProjectSettingsWhenAttaching != VisualGDBSettings.YesNoAsk.No)
             {
                 Diagnostics2.Log.Info("Checking if we can reuse startup project settings while attaching...");
                 DebugSessionBase solution = AppHost.Instance.Solution;
@@ -71,7 +71,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
                 if ((linuxProjectSettings.DeploymentHost ?? AppHost.Instance.HostManager.GetEffectiveHostSettings(linuxProjectSettings.BuildHost, true))?.HostName == ((CustomActionWithSingleHost)m_RDP.Action).RemoteHost.HostName)
                 {
                     bool reuse = false;
-                    switch (AppHost.Instance.GlobalSettings.Common.Debug.UseProjectSettingsWhenAttaching)
+                    switch (AppHost.ActionRunner.Settings.Common.Debug.UseProjectSettingsWhenAttaching)
                     {
                         case VisualGDBSettings.YesNoAsk.Yes:
                             reuse = true;
@@ -84,8 +84,8 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
                                 "Do not show this message again", ref dontAskAgain, CommonDialogResult.Yes, CommonDialogResult.No) == CommonDialogResult.Yes;
                             if (dontAskAgain)
                             {
-                                AppHost.Instance.GlobalSettings.Common.Debug.UseProjectSettingsWhenAttaching = reuse ? VisualGDBSettings.YesNoAsk.Yes : VisualGDBSettings.YesNoAsk.No;
-                                AppHost.Instance.GlobalSettings.Save();
+                                AppHost.ActionRunner.Settings.Common.Debug.UseProjectSettingsWhenAttaching = reuse ? VisualGDBSettings.YesNoAsk.Yes : VisualGDBSettings.YesNoAsk.No;
+                                AppHost.ActionRunner.Settings.Save();
                             }
                             break;
                     }

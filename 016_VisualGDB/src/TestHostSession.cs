@@ -190,7 +190,7 @@ partial class TestHostSession : DebugHostBase, ITestHost
         }
     }
 
-    private int TestProcessSetupTimeout => AppHost.Instance.GlobalSettings.Common.Test.TestProcessSetupTimeout;
+    private int TestProcessSetupTimeout => AppHost.ActionRunner.Settings.Common.Test.TestProcessSetupTimeout;
 
     public void BeginSession(ISessionCallback callback)
     {

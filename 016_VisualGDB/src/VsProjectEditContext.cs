@@ -152,7 +152,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
 
         // Going past the configured fast-import count of small changes switches to editing the XML
         // directly, because adding many items one by one through the project model is slow.
-        bool editFileDirectly = m_NumberOfSmallChanges > AppHost.o1.w_2().Common.GUI.FastFileImportThreshold;
+        bool editFileDirectly = m_NumberOfSmallChanges > AppHost.ActionRunner.Settings.Common.GUI.FastFileImportThreshold;
         // Any added or removed folder always forces direct editing, whatever the counts are.
         if (m_NumberOfChangedFolders != 0)
             editFileDirectly = true;
@@ -1015,9 +1015,9 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                 return;
 
             var extensions = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
-            foreach (var ext in (AppHost.o1.w_2().Common.Files.SourceExtensionsToImport ?? "").Split(';'))
+            foreach (var ext in (AppHost.ActionRunner.Settings.Common.Files.SourceExtensionsToImport ?? "").Split(';'))
                 extensions[ext] = true;
-            foreach (var ext in (AppHost.o1.w_2().Common.Files.HeaderExtensionsToImport ?? "").Split(';'))
+            foreach (var ext in (AppHost.ActionRunner.Settings.Common.Files.HeaderExtensionsToImport ?? "").Split(';'))
                 extensions[ext] = false;
 
             // A folder removal marks its filter, its subfilters and their files; they are removed

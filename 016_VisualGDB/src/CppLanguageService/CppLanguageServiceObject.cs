@@ -1069,7 +1069,7 @@ namespace CppLanguageService
 				if (!_SmartTagWarningShown)
 				{
 					_SmartTagWarningShown = true;
-					if (AppHost.Instance.GetSettings().Common.GUI.ShowMEFWarning)
+					if (AppHost.ActionRunner.Settings.Common.GUI.ShowMEFWarning)
 					{
 						var mb = new Dialogs.AdvancedMessageBox(AppHost.GUIService, "Cannot connect to the smart tag backend. Do you want to attempt fixing this by resetting the MEF cache?", "VisualGDB", Dialogs.CommonMessageBoxImageType.Warning, "Do not show this warning again", new[] {(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.Yes, (Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.No });
 						mb.SetDetailProvider("Read more about MEF cache issues", () => 
@@ -1080,8 +1080,8 @@ namespace CppLanguageService
 						AppHost.ShowDialog(mb);
 						if (mb.CheckBoxIsChecked)
 						{
-							AppHost.Instance.GetSettings().Common.GUI.ShowMEFWarning = false;
-							AppHost.Instance.GetSettings().Save();
+							AppHost.ActionRunner.Settings.Common.GUI.ShowMEFWarning = false;
+							AppHost.ActionRunner.Settings.Save();
 						}
 
 						// Button 0 is Yes; only then are the cached MEF component files deleted,

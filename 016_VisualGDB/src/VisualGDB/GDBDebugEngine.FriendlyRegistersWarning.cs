@@ -31,7 +31,7 @@ namespace VisualGDB
             {
                 // No timer is created once the user has turned the warning off, so the other
                 // members do nothing.
-                if (AppHost.o1.w_2().Common.Debug.ShowNoRegisterGroupsWarning)
+                if (AppHost.ActionRunner.Settings.Common.Debug.ShowNoRegisterGroupsWarning)
                 {
                     this.timer = new Timer();
                     this.timer.Interval = RegisterGroupsWarning.interval;
@@ -64,7 +64,7 @@ namespace VisualGDB
                     // The timer is stopped before the message, so the hint appears at most once
                     // for each timer.
                     timer?.Stop();
-                    ErrorReporter.ShowMessage("Warning: it looks like you have a Registers window open with no register groups selected. Please right-click in the Registers window and enable the groups you want to see.", ref AppHost.o1.w_2().Common.Debug.ShowNoRegisterGroupsWarning);
+                    ErrorReporter.ShowMessage("Warning: it looks like you have a Registers window open with no register groups selected. Please right-click in the Registers window and enable the groups you want to see.", ref AppHost.ActionRunner.Settings.Common.Debug.ShowNoRegisterGroupsWarning);
                 }
             }
 

@@ -68,7 +68,7 @@ namespace VisualGDB
                 {
                     // A suspension count above zero blocks updates, as does time since the last
                     // suspension ended below ThreadWindowWorkaroundDelay milliseconds.
-                    return timerSuspended == 0 && (DateTime.Now - previousTimerStopTime).TotalMilliseconds >= AppHost.o1.w_2().Common.Debug.ThreadWindowWorkaroundDelay;
+                    return timerSuspended == 0 && (DateTime.Now - previousTimerStopTime).TotalMilliseconds >= AppHost.ActionRunner.Settings.Common.Debug.ThreadWindowWorkaroundDelay;
                 }
             }
 

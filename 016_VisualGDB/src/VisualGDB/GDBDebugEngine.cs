@@ -849,7 +849,7 @@ namespace VisualGDB
         {
             // Each kind of failure has its own "do not show again" setting; the one chosen is
             // cleared and saved when the user ticks the box.
-            if (gdbCrashed ? AppHost.o1.w_2().Common.Debug.WarnIfGDBCrashes : AppHost.o1.w_2().Common.Debug.WarnIfNoBreakpointsAreHit)
+            if (gdbCrashed ? AppHost.ActionRunner.Settings.Common.Debug.WarnIfGDBCrashes : AppHost.ActionRunner.Settings.Common.Debug.WarnIfNoBreakpointsAreHit)
             {
                 // When n3 returns true, the dialog is not shown.
                 if (CommandResult.n3(debugTarget, hostSettings, projectSettings))
@@ -861,11 +861,11 @@ namespace VisualGDB
                 if (window.DoNotShowAgain)
                 {
                     if (gdbCrashed)
-                        AppHost.o1.w_2().Common.Debug.WarnIfGDBCrashes = false;
+                        AppHost.ActionRunner.Settings.Common.Debug.WarnIfGDBCrashes = false;
                     else
-                        AppHost.o1.w_2().Common.Debug.WarnIfNoBreakpointsAreHit = false;
+                        AppHost.ActionRunner.Settings.Common.Debug.WarnIfNoBreakpointsAreHit = false;
 
-                    AppHost.o1.w_2().Save();
+                    AppHost.ActionRunner.Settings.Save();
                 }
             }
         }

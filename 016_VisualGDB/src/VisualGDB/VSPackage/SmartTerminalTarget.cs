@@ -194,7 +194,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 
 		public GlobalSmartTerminalPreferences CurrentPreferences
 		{
-			get { return AppHost.Instance.GetGlobalSettings().SmartTerminal; }
+			get { return AppHost.ActionRunner.Settings.SmartTerminal; }
 		}
 
 		public int Priority
@@ -226,7 +226,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 		public void SaveIfModified()
 		{
 			if (_IsEditing)
-				AppHost.Instance.GetGlobalSettings().Save();
+				AppHost.ActionRunner.Settings.Save();
 			_IsEditing = false;
 		}
 	}

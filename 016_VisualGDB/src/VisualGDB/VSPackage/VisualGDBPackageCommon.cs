@@ -100,14 +100,14 @@ namespace VisualGDB.VSPackage
             {
                 // The value is stored in the shared host options rather than in this object. Every
                 // read goes back to the current host.
-                get => AppHost.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault;
+                get => AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault;
 
                 set
                 {
-                    AppHost.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault = value;
+                    AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault = value;
                     // Each assignment saves the options immediately. The setter does not raise
                     // ValueChanged; callers must invoke OnValueChanged themselves.
-                    AppHost.CurrentHost.GetOptions().Save();
+                    AppHost.ActionRunner.Settings.Save();
                 }
             }
 
@@ -261,7 +261,7 @@ namespace VisualGDB.VSPackage
 
                         // Text manager hooking happens only when the PatchTextManager option is
                         // on. It happens after delayed initialization.
-                        if (AppHost.CurrentHost.GetOptions().Common.CodingAssistance.PatchTextManager)
+                        if (AppHost.ActionRunner.Settings.Common.CodingAssistance.PatchTextManager)
                             DoHookTextManager(dte, obj);
                         // The service is stored only after its setup succeeds. A factory that
                         // throws leaves _CppLanguageService null.
@@ -346,7 +346,7 @@ namespace VisualGDB.VSPackage
                 // Uses the terminal font only when it exists and the option is on. Otherwise it
                 // falls back to the code font. If neither is available, the terminal keys are left
                 // unchanged.
-                if (allSettings.TerminalFontData?.FontFamily is FontFamily fnt && AppHost.CurrentHost.GetOptions().Common.GUI.UseCommandWindowFont)
+                if (allSettings.TerminalFontData?.FontFamily is FontFamily fnt && AppHost.ActionRunner.Settings.Common.GUI.UseCommandWindowFont)
                 {
                     resources.Resources[Dravidor.GUI.Portable.CommonThemeKeys.Fonts.TerminalFontFamilyKey] = fnt;
                     resources.Resources[Dravidor.GUI.Portable.CommonThemeKeys.Fonts.TerminalFontSizeKey] = allSettings.TerminalFontSize;
@@ -710,13 +710,13 @@ namespace VisualGDB.VSPackage
 
                     // The list is wrapped in ";" so only a whole entry matches. For example,
                     // "A;CppEngine" becomes ";A;CppEngine;", which contains ";CppEngine;".
-                    AppHost.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault = checkoutFeatures == "*" || (";" + checkoutFeatures + ";").Contains(";CppEngine;");
-                    AppHost.CurrentHost.GetOptions().Save();
+                    AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault = checkoutFeatures == "*" || (";" + checkoutFeatures + ";").Contains(";CppEngine;");
+                    AppHost.ActionRunner.Settings.Save();
                     key.SetValue("FeatureCheckoutComplete", 1);
                 }
 
                 string enabled = "";
-                bool engineEnabled = AppHost.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault;
+                bool engineEnabled = AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault;
                 // The welcome message may change engineEnabled. The option is saved below only if
                 // the value differs.
                 _CppLanguageService.ShowWelcomeMessageIfEnabled(ref engineEnabled, "VisualGDB");
@@ -725,10 +725,10 @@ namespace VisualGDB.VSPackage
 
                 key.SetValue("EnabledFeatures", enabled);
 
-                if (engineEnabled != AppHost.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
+                if (engineEnabled != AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault)
                 {
-                    AppHost.CurrentHost.GetOptions().Common.CodingAssistance.EnableClangIntelliSenseByDefault = engineEnabled;
-                    AppHost.CurrentHost.GetOptions().Save();
+                    AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault = engineEnabled;
+                    AppHost.ActionRunner.Settings.Save();
                 }
             }
         }
