@@ -6,7 +6,7 @@ public static class PackageActionLogger
 {
     public static string LogFilePath
     {
-        get { return Path.Combine(AppHost.InstallationDirectory, "PackageLog.xml"); }
+        get { return Path.Combine(AppHost.InstallDirectory, "PackageLog.xml"); }
     }
 
     /// <summary>

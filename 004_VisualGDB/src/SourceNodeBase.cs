@@ -531,6 +531,11 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
 
         public string Tooltip;
 
+        /// <summary>
+        /// Whether the files under this node belong to the project (rather than to a shared SDK).
+        /// </summary>
+        public bool OwnsLocalFiles;
+
         public ComponentEntry Location
         {
             get { return _Location; }

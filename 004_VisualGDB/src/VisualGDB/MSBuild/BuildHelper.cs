@@ -80,6 +80,16 @@ namespace VisualGDB.MSBuild
 		}
 
 		/// <summary>
+		/// Brings this computer's settings in step with the team's shared settings, when team
+		/// settings are enabled; the state of the last synchronization is saved.
+		/// </summary>
+		public static void SynchronizeTeamSettings()
+		{
+			using (var engine = new VisualGDB.Backend.TeamSettings.TeamSettingsEngine(true, null))
+				engine.Reload(false, VisualGDB.Backend.TeamSettings.TeamSettingsEngine.EngineMode.Automatic);
+		}
+
+		/// <summary>
 		/// A line printed by a tool: errors and warnings in it are recognized by the build message
 		/// parsers and reported as such; other lines pass as they are. The parser tracks the scope
 		/// of the file being built from the lines themselves, so fileScope adds nothing to it.

@@ -1,5 +1,3 @@
-using MeldeTia.Extensions;
-
 namespace Dravidor.GUI.Portable.Abstractions
 {
 	public static class PointerConstants
