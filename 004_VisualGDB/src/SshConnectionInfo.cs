@@ -74,6 +74,34 @@ public class SshConnectionInfo : IDisposable
 		return _Client.CreateCommand(commandText);
 	}
 
+	/// <summary>
+	/// Opens an interactive shell on a pseudo-terminal of the given type and size; the modes are
+	/// RFC 4254 terminal modes (none: the server's defaults).
+	/// </summary>
+	public ShellStream CreateShellStream(string terminalName, int columns, int lines, System.Collections.Generic.IDictionary<Renci.SshNet.Common.TerminalModes, uint> modes)
+	{
+		if (!IsConnected)
+			throw new Exception("Not connected to " + HostName);
+		return _Client.CreateShellStream(terminalName, (uint)columns, (uint)lines, 0, 0, 65536, modes);
+	}
+
+	/// <summary>
+	/// Sends an SSH keep-alive message; a broken connection throws.
+	/// </summary>
+	public void SendKeepAlive()
+	{
+		_Client.SendKeepAlive();
+	}
+
+	/// <summary>
+	/// Raised (on a background thread) when the connection fails after it was signed in.
+	/// </summary>
+	public event EventHandler<Renci.SshNet.Common.ExceptionEventArgs> ConnectionLost
+	{
+		add { _Client.ErrorOccurred += value; }
+		remove { _Client.ErrorOccurred -= value; }
+	}
+
 	SftpClient Sftp
 	{
 		get

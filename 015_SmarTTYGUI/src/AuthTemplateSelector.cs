@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using ManagedLibSSH2.Connections;
+using VisualTTY;
 
 namespace SmarTTY.GUI
 {

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Data;
 using System.Windows.Media;
 
-using ZalmeZa.Terminal.LowLevel;
+using VisualTTY.DeviceTerminal;
 
 namespace SmarTTY.GUI
 {

@@ -1,4 +1,4 @@
-using ManagedLibSSH2.Connections;
+using VisualTTY;
 
 using System.Windows;
 using System.Windows.Controls;

@@ -15,7 +15,7 @@ using System.Reflection;
 using Control = System.Windows.Controls.Control;
 using Button = System.Windows.Controls.Button;
 using Image = System.Windows.Controls.Image;
-using ColorWrapper = ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ColorWrapper;
+using ColorWrapper = VisualTTY.DeviceTerminal.DeviceTerminalSettings.ColorWrapper;
 
 namespace SmarTTY.GUI
 {

@@ -13,6 +13,7 @@ using SmarTTY.GUI.Backend;
 using Dravidor.GUI.Portable.Services;
 using ManagedLibSSH2.Settings;
 using VisualTTY;
+using SmarTTYTheme = ManagedLibSSH2.Settings.SmarTTYTheme;
 
 namespace SmarTTY.GUI
 {
@@ -29,7 +30,7 @@ namespace SmarTTY.GUI
 		public readonly MainWindowController Controller;
 		readonly InitialCommand _InitialCommand;
 
-		public MainWindow(PortableGUIService service, Session session, SSHConnectionSettings connectionSettings, string initialCommand = null, bool echoInitialCommand = false)
+		public MainWindow(PortableGUIService service, SSHSession session, SSHConnectionSettings connectionSettings, string initialCommand = null, bool echoInitialCommand = false)
 		{
 			// The theme dictionary is merged before InitializeComponent so resources it defines
 			// are present when the XAML loads.
@@ -37,7 +38,7 @@ namespace SmarTTY.GUI
 
 			InitializeComponent();
 
-			var prefs = ProtoGUIPreferences.Import();
+			var prefs = CommonGUIPreferences.Load();
 			// A failure to apply saved layout is ignored, and the window keeps the size given in
 			// XAML.
 			try
@@ -52,19 +53,19 @@ namespace SmarTTY.GUI
 
 			Controller.CloseNewConnectionPopup += () => NewConnectionPopup.IsOpen = false;
 			Controller.OnLastSessionClosed += Close;
-			var SC = Controller.AddSession(session, connectionSettings);
+			var SC = Controller.AddSession(session, connectionSettings, false);
 
 			// The intro dialog appears only when no initial command was given and no default mode
 			// is stored. If it is dismissed without a result, the mode stays NotSet and a regular
 			// page is created.
 			var mode = Controller.Settings.VirtualTerminal.DefaultMode;
-			if (_InitialCommand.Command == null && mode == VirtualTerminalMode.NotSet)
+			if (_InitialCommand.Command == null && mode == VisualTTY.VirtualTerminalMode.Ask)
 			{
 				var dlg = new VirtualTerminalIntroWindow(Controller.Settings);
 				var result = dlg.ShowDialog();
 				if (result.HasValue)
 				{
-					mode = result.Value ? VirtualTerminalMode.Virtual : VirtualTerminalMode.Regular;
+					mode = result.Value ? VisualTTY.VirtualTerminalMode.Enabled : VisualTTY.VirtualTerminalMode.Disabled;
 					if (dlg.cbRemember.IsChecked == true)
 					{
 						Controller.Settings.VirtualTerminal.DefaultMode = mode;
@@ -75,7 +76,7 @@ namespace SmarTTY.GUI
 
 			// Virtual mode is used only without an initial command, because only the regular page
 			// is passed the command to run.
-			if (_InitialCommand.Command == null && mode == VirtualTerminalMode.Virtual)
+			if (_InitialCommand.Command == null && mode == VisualTTY.VirtualTerminalMode.Enabled)
 				SC.CreateNewTerminalPage(true);
 			else
 				SC.CreateNewTerminalPage(false, _InitialCommand);
@@ -167,12 +168,12 @@ namespace SmarTTY.GUI
 			base.OnClosed(e);
 			// Preferences are written only when an import succeeds. The controller is disposed
 			// after its state has been exported.
-			var p = ProtoGUIPreferences.Import();
+			var p = CommonGUIPreferences.Load();
 			if (p != null)
 			{
 				Controller.ExportPreferences(p);
 				p.MainWindow.Save(this);
-				ProtoGUIPreferences.Export();
+				p.Save();
 			}
 
 			Controller.Dispose();
@@ -466,8 +467,8 @@ namespace SmarTTY.GUI
 				xferMenu.Visibility = Visibility.Visible;
 				// Cancel is offered if any selected transfer is still Waiting or Sending. Retry is
 				// offered if any selected transfer ended in Error.
-				cmdCancel.Visibility = transfers.FirstOrDefault(c => c.Status == TransferStatus.Waiting || c.Status == TransferStatus.Sending) != null ? Visibility.Visible : Visibility.Collapsed;
-				cmdRetry.Visibility = transfers.FirstOrDefault(c => c.Status == TransferStatus.Error) != null ? Visibility.Visible : Visibility.Collapsed;
+				cmdCancel.Visibility = transfers.FirstOrDefault(c => c.Status == TransferManager.TransferStatus.Pending || c.Status == TransferManager.TransferStatus.InProgress) != null ? Visibility.Visible : Visibility.Collapsed;
+				cmdRetry.Visibility = transfers.FirstOrDefault(c => c.Status == TransferManager.TransferStatus.Error) != null ? Visibility.Visible : Visibility.Collapsed;
 			}
 		}
 
@@ -519,7 +520,7 @@ namespace SmarTTY.GUI
 				ApplyTheme(window, Controller.Settings.Theme, ref window._ThemeDictionary);
 				if (window.ShowDialog() == true && window.CommandLine != null)
 				{
-					var editor = s.ActiveTab.EditorControl as CombinedTerminalControl;
+					var editor = s.ActiveTab.EditorControl as VirtualTerminalControl;
 					// The command is first typed into the current terminal. If the active tab is
 					// not a combined terminal, or it refuses the command, a new terminal page runs
 					// and echoes it.
@@ -535,7 +536,7 @@ namespace SmarTTY.GUI
 
 		protected override void OnPreviewKeyDown(KeyEventArgs e)
 		{
-			var intTerminal = Controller.ActiveSession?.ActiveTab?.EditorControl as PortableTerminalControl;
+			var intTerminal = Controller.ActiveSession?.ActiveTab?.EditorControl as VirtualTerminalControl;
 			if (intTerminal != null)
 			{
 				// WPF reports F10 as Key.System with SystemKey F10, which would normally activate

@@ -8,6 +8,7 @@ using ManagedLibSSH2.Connections;
 
 using Dravidor.GUI.Portable.Services;
 
+using VisualTTY;
 using VisualTTY.Backend;
 
 namespace SmarTTY.GUI

@@ -5,13 +5,13 @@ namespace SmarTTY.GUI
 	/// </summary>
 	public enum PackageTypeFilter
 	{
-		[WordsSource("All")]
+		[DisplayText("All")]
 		All,
 
-		[WordsSource("Installed packages")]
+		[DisplayText("Installed packages")]
 		Installed,
 
-		[WordsSource("Updates")]
+		[DisplayText("Updates")]
 		Updates
 	}
 }

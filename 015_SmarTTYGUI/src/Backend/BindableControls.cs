@@ -1,6 +1,7 @@
 using ManagedLibSSH2;
 using ManagedLibSSH2.Terminal;
 using System;
+using VisualTTY;
 using System.Windows.Controls;
 using System.Windows.Forms.Integration;
 using Control = System.Windows.Controls.Control;
@@ -33,27 +34,27 @@ namespace SmarTTY.GUI.Backend
 	public class NormalTabContext : ITabContext, IDisposable, System.ComponentModel.INotifyPropertyChanged, ICloseableElement
     {
 		private SessionWrapper _Session;
-		public readonly Terminal Terminal;
+		public readonly TerminalEmulatorControl Terminal;
 		private string _Title;
 		public TextSearcher Searcher { get; }
 		public FileExplorer FileExplorer { get; }
 
-        public NormalTabContext(SessionWrapper sessionWrapper, Terminal term)
+        public NormalTabContext(SessionWrapper sessionWrapper, TerminalEmulatorControl term)
         {
-			if (term is SSHTerminal)
-				FileExplorer = new FileExplorer((SSHTerminal)term) { IsVisible = sessionWrapper.VTSettings.ShowFileExplorer };
+			if (term is VirtualTerminalControl)
+				FileExplorer = new FileExplorer((VirtualTerminalControl)term) { IsVisible = sessionWrapper.VTSettings.ShowFileExplorer };
             _Session = sessionWrapper;
 			Terminal = term;
 			Control = new WinFormsHostWrapper() { Child = term };
 			Searcher = new TextSearcher(term);
-			Title = term.ScreenBuffer.FullTitle;
+			Title = term.TerminalModel.FullTitle;
 
 			// Binds the terminal to this tab's scrollbars, which are built by their field
 			// initializers before the constructor body runs.
 			term.SignalRefreshStatus(VerticalScrollBar, HorizontalScrollBar);
-			term.ScreenBuffer.TitleChanged += (s, e) =>
+			term.TerminalModel.TitleChanged += (s, e) =>
 			{
-				Title = term.ScreenBuffer.FullTitle;
+				Title = term.TerminalModel.FullTitle;
 			};
 		}
 
@@ -82,7 +83,7 @@ namespace SmarTTY.GUI.Backend
         {
             get
             {
-				if (Terminal is SSHTerminal)
+				if (Terminal is VirtualTerminalControl)
 					return IconType.VirtualTerminal;
 				else
 					return IconType.Terminal;
@@ -122,14 +123,14 @@ namespace SmarTTY.GUI.Backend
         /// before the new channel is attached, so output from the old session is not mixed with the
         /// new one.
         /// </summary>
-        public void OnSessionReconnected(Session session)
+        public void OnSessionReconnected(SSHSession session)
         {
 			var tag = Terminal.Tag as TerminalTag;
 			if (tag != null)
 			{
                 var newChannel = session.CreateShellOrCommand(null, "xterm");
 				newChannel.PtyAttachMode = PtyAttachMode.RequireAttach;
-        		Terminal.ScreenBuffer.Reset();
+        		Terminal.TerminalModel.Reset();
 				tag.Channel = newChannel;
 				Terminal.IsReadOnly = false;
 				_Session.AttachChannelToControl(Terminal, newChannel, false);

@@ -7,7 +7,7 @@ using System.Windows.Forms.Integration;
 using Control = System.Windows.Controls.Control;
 using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
-using VisualGDBUtils;
+using static VisualGDBUtils;
 using System.Windows.Forms;
 
 namespace SmarTTY.GUI.Backend
@@ -35,7 +35,7 @@ namespace SmarTTY.GUI.Backend
 
 
 			editor.SignalRefreshStatus(VerticalScrollBar, HorizontalScrollBar);
-			Title = FilePathUtils.FileNameFromPath(filePath);
+			Title = UnixPath.GetFileName(filePath);
 			FilePath = filePath;
         }
 
@@ -121,7 +121,7 @@ namespace SmarTTY.GUI.Backend
         {
         }
 
-        public void OnSessionReconnected(Session session)
+        public void OnSessionReconnected(SSHSession session)
         {
         }
 

@@ -34,7 +34,7 @@ namespace SmarTTY.GUI.Backend
 		IconType Icon { get; }
 		void FocusMainControl();
 		void OnSessionInactiveChanged(bool isInactive);
-		void OnSessionReconnected(Session session);
+		void OnSessionReconnected(SSHSession session);
 
 		TextSearcher Searcher { get; }
 

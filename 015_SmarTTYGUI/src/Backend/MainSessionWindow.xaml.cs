@@ -4,9 +4,9 @@ using System.Linq;
 using System.Windows.Controls.Primitives;
 using ManagedLibSSH2;
 using ManagedLibSSH2.Terminal;
-using VisualGDBUtils;
+using static VisualGDBUtils;
 using VisualTTY;
-using VisualTTY.VirtualTerminalPopupSummary;
+using static VisualTTY.VirtualTerminalPopupSummary;
 using Keys = System.Windows.Forms.Keys;
 
 namespace SmarTTY.GUI.Backend

@@ -22,6 +22,10 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using VisualTTY;
+using ManagedLibSSH2;
+using ManagedLibSSH2.Terminal;
+using ManagedLibSSH2.Terminal.Editors;
+using HeaderOrientation = ManagedLibSSH2.Settings.HeaderOrientation;
 using Window = System.Windows.Window;
 using KeyEventArgs = System.Windows.Forms.KeyEventArgs;
 using MouseEventArgs = System.Windows.Forms.MouseEventArgs;
@@ -326,7 +330,7 @@ namespace SmarTTY.GUI.Backend
 		{
 			try
 			{
-				this.MenuCommandHandlers.CreateNewEditorTab(ActiveSession, e.FileName, new Dravidor.Point(e.Line.GetValueOrDefault(), e.Column.GetValueOrDefault()));
+				this.MenuCommandHandlers.CreateNewEditorTab(ActiveSession, e.FileName, new BufferPoint(e.Line.GetValueOrDefault(), e.Column.GetValueOrDefault()));
 			}
 			catch (Exception ex)
 			{
@@ -374,7 +378,7 @@ namespace SmarTTY.GUI.Backend
 				trm.ColorPalette = Settings.PaletteOverride;
 		}
 
-		private void ApplyEditorSettings(EditorControl edit)
+		private void ApplyEditorSettings(Editor edit)
 		{
 			var colors = Settings.Editor.GetEffectiveColors(Settings.Theme);
 			edit.BackColor = colors.BackColor.ToWinformsColor();
@@ -412,7 +416,7 @@ namespace SmarTTY.GUI.Backend
 				ActiveSession?.OnCtrlReleased();
 		}
 
-		private void anyctl_CtrlTabPressed(Browser browser, bool bShift) => ActiveSession?.OnCtrlTabPressed(bShift);
+		private void anyctl_CtrlTabPressed(EditorControl browser, bool bShift) => ActiveSession?.OnCtrlTabPressed(bShift);
 
 		private void ctl_KeyDown(object sender, KeyEventArgs e)
 		{
@@ -590,7 +594,7 @@ namespace SmarTTY.GUI.Backend
 			get
 			{
 				if(ActiveSession?.ActiveTab is EditorTabContext et)
-					return "Save " + LinuxPath.GetFileName(et.FilePath);
+					return "Save " + UnixPath.GetFileName(et.FilePath);
 				return null;
 			}
 		}
@@ -919,7 +923,7 @@ namespace SmarTTY.GUI.Backend
 					string file = dlg.Show();
 					if (file != null)
 					{
-						session.LastUsedOpenDir = LinuxPath.GetDir(file);
+						session.LastUsedOpenDir = UnixPath.GetDirectoryName(file);
 						session.CurrentDirDuringLastOpen = initialDir;
 						CreateNewEditorTab(session, file);
 					}
@@ -930,7 +934,7 @@ namespace SmarTTY.GUI.Backend
 				}
 			}
 
-			public void CreateNewEditorTab(SessionWrapper session, string fn, Dravidor.Point initialLoc = default(Dravidor.Point))
+			public void CreateNewEditorTab(SessionWrapper session, string fn, BufferPoint initialLoc = default(BufferPoint))
 			{
 				// An editor already showing this file is reused and moved to the location. Errors
 				// while moving are ignored because the tab is already active.
@@ -939,12 +943,12 @@ namespace SmarTTY.GUI.Backend
 				{
 					try
 					{
-						matching.Editor.ShowLocation(initialLoc, Browser.SearchLocationFlags.ZeroBasedIndex);
+						matching.Editor.ShowLocation(initialLoc, EditorControl.SearchLocationFlags.ZeroBasedIndex);
 					}
 					catch { }
 					return;
 				}
-				var ctl = new EditorControl(session, fn, _Controller.Settings, initialLoc, MessageBoxes.Exception);
+				var ctl = new Editor(session, fn, _Controller.Settings, initialLoc, MessageBoxes.Exception);
 				ctl.SingleLineMode = false;
 				var editor = ctl;
 				editor.CtrlTabPressed = _Controller.anyctl_CtrlTabPressed;
@@ -952,14 +956,14 @@ namespace SmarTTY.GUI.Backend
 				editor.KeyDown += editor_KeyDown;
 				editor.MouseMove += _Controller.anyctl_MouseMove;
 				editor.UnsavedChangesIndicatorChanged += editor_UnsavedChanged;
-				editor.CloseRequested += (s, e) => session.CloseFirstMatchingPage(i => i.EditorControl == editor);
+				editor.CloseRequested += (s, e) => session.CloseFirstMatchingPage(i => i.EditorControl == editor, true);
 				_Controller.ApplyEditorSettings(editor);
 				// The Tag holds the tab context, which the title handler and the F3 search read
 				// back.
 				editor.Tag = session.AddNewFileEditorOrThrow(editor, fn);
 			}
 
-			private void editor_UnsavedChanged(EditorControl editor, bool newValue)
+			private void editor_UnsavedChanged(Editor editor, bool newValue)
 			{
 				var tabContext = editor.Tag as EditorTabContext;
 				if (tabContext != null)
@@ -968,7 +972,7 @@ namespace SmarTTY.GUI.Backend
 					// so "main.c *" becomes "main.c" and never "main.c * *". A name that itself
 					// ends in those characters loses them too.
 					var oldTitle = tabContext.Title.TrimEnd(' ', '*');
-					if (editor.IsDirty)
+					if (editor.IsModified)
 						tabContext.Title = oldTitle + " *";
 					else
 						tabContext.Title = oldTitle;
@@ -998,7 +1002,7 @@ namespace SmarTTY.GUI.Backend
 				else
 					if (!e.Control && !e.Alt && e.KeyCode == Keys.F3)
 				{
-					(((sender as Browser)?.Tag as EditorTabContext))?.Searcher?.Search(e.Shift);
+					(((sender as EditorControl)?.Tag as EditorTabContext))?.Searcher?.Search(e.Shift);
 				}
 			}
 
@@ -1355,7 +1359,7 @@ namespace SmarTTY.GUI.Backend
 					else
 					{
 						ProgressVisibility = Visibility.Visible;
-						if (session.TransferManager.IsPaused)
+						if (session.TransferManager.IsPaused())
 							Status1 = $"SCP: paused ({scpStatistics.TotalDone.GetFileSizeString()}/{scpStatistics.TotalSize.GetFileSizeString()})";
 						else
 						{

@@ -25,7 +25,7 @@ namespace SmarTTY.GUI.Backend
 
         }
 
-        public void OnSessionReconnected(ManagedLibSSH2.Session session)
+        public void OnSessionReconnected(ManagedLibSSH2.SSHSession session)
         {
         }
 

@@ -1,5 +1,9 @@
 using ManagedLibSSH2.Connections;
-using SmarTTY.GUI.ConnectionSelectionWindow;
+using static SmarTTY.GUI.ConnectionSelectionWindow;
+using ManagedLibSSH2;
+using ManagedLibSSH2.Terminal;
+using ManagedLibSSH2.Terminal.Editors;
+using VisualGDBExtensibility;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -39,7 +43,7 @@ namespace SmarTTY.GUI.Backend
 
         public SCPController SCPController { get; }
 
-        public SMTAppSession Session { get; private set; }
+        public SSHSession Session { get; private set; }
         public TransferManager TransferManager { get; private set; }
 
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
@@ -104,7 +108,7 @@ namespace SmarTTY.GUI.Backend
             }
         }
 
-        public SessionWrapper(MainWindowController controllerImpl, SMTAppSession session, SSHConnectionSettings connectionSettings)
+        public SessionWrapper(MainWindowController controllerImpl, SSHSession session, SSHConnectionSettings connectionSettings)
         {
             SCPController = new SCPController(this);
 
@@ -132,7 +136,7 @@ namespace SmarTTY.GUI.Backend
         /// manager are disposed, and existing tabs are rebound to the new session instead of being
         /// recreated.
         /// </summary>
-        void AttachNewSession(SMTAppSession session)
+        void AttachNewSession(SSHSession session)
         {
             if (session == Session)
                 return;
@@ -146,7 +150,7 @@ namespace SmarTTY.GUI.Backend
             session.ProvideForwardedX11Channel = _Controller.CreateX11Connection;
             // The handler runs off the UI thread, so the fixer is created through BeginInvoke.
             // Creating the fixer marks the wrapper inactive.
-            session.UserAuthenticationSucceeded += (s, e) =>
+            session.Disconnected += (s, e) =>
             {
                 _Controller.BeginInvoke((Action)(() =>
                 {
@@ -196,7 +200,7 @@ namespace SmarTTY.GUI.Backend
             }
         }
 
-        public void AttachChannelToControl(TerminalControl ctl, SSHChannel chn, bool isAutoLaunchedCommand)
+        public void AttachChannelToControl(TerminalEmulatorControl ctl, SSHChannel chn, bool isAutoLaunchedCommand)
         {
             TerminalTextDecoder reader = new TerminalTextDecoder();
 
@@ -234,7 +238,7 @@ namespace SmarTTY.GUI.Backend
             chn.SetActive(true);
             // The remote pty gets the emulator's current line and column count so output wraps the
             // same on both sides.
-            chn.SetTerminalSize(((TerminalEmulator)ctl.GetEmulator()).GetScreenSize().lines, ((TerminalEmulator)ctl.GetEmulator()).GetScreenSize().columns, 0, 0);
+            chn.SendWindowChange(ctl.TerminalModel.GetScreenSize().columns, ctl.TerminalModel.GetScreenSize().lines, 0, 0);
         }
 
         public EditorTabContext TryActivateEditorForFile(string fn)
@@ -256,7 +260,7 @@ namespace SmarTTY.GUI.Backend
         /// Errors while rendering received data are ignored so a failure in one chunk does not stop
         /// the channel's data handler.
         /// </summary>
-        void AppendText(TerminalControl ctl, string text, byte[] data, int offset, int length)
+        void AppendText(TerminalEmulatorControl ctl, string text, byte[] data, int offset, int length)
         {
             try
             {
@@ -312,7 +316,7 @@ namespace SmarTTY.GUI.Backend
                 return null;
         }
 
-        public void CloseTabPageForControl(TerminalControl ctl, bool autoInvoked = false)
+        public void CloseTabPageForControl(TerminalEmulatorControl ctl, bool autoInvoked = false)
         {
             if (autoInvoked && !_Controller.Settings.AutoCloseTabs)
                 return;
@@ -339,7 +343,7 @@ namespace SmarTTY.GUI.Backend
 
         public string TryExtractCurrentDir(ITabContext activeTab = null)
         {
-            TerminalControl ctl = ((activeTab ?? ActiveTab) as NormalTabContext)?.Terminal;
+            TerminalEmulatorControl ctl = ((activeTab ?? ActiveTab) as NormalTabContext)?.Terminal;
             if (ctl == null)
                 return null;
             return TerminalDirectoryHelper.TryExtractCurrentDir(ctl, Session, ref _CachedHomeDir);
@@ -500,7 +504,7 @@ namespace SmarTTY.GUI.Backend
                 // The counter keeps the ActiveTabIndex setter from firing a shortcut's handler
                 // while the tab is being inserted.
                 _TabUpdateInProgress++;
-                TerminalControl term = _Controller.CreateNewTerminal(this, command, virtualMode, initialDirForVirtualMode);
+                TerminalEmulatorControl term = _Controller.CreateNewTerminal(this, command, virtualMode, initialDirForVirtualMode);
 
                 var tab = new NormalTabContext(this, term);
                 // New pages are inserted before the first pseudo tab so the shortcuts stay at the
@@ -520,7 +524,7 @@ namespace SmarTTY.GUI.Backend
             }
         }
 
-        public EditorTabContext AddNewFileEditorOrThrow(FileEditor editor, string filePath)
+        public EditorTabContext AddNewFileEditorOrThrow(Editor editor, string filePath)
         {
             try
             {
@@ -677,7 +681,7 @@ namespace SmarTTY.GUI.Backend
             return this.Session.RunCommandAndGetOutput(command, true, null)?.ToArray();
         }
 
-        public SetenvSyntax SetenvSyntax => Session.SetenvSyntax;
+        public EnvironmentVariables SetenvSyntax => Session.SetenvSyntax;
     }
 
 }

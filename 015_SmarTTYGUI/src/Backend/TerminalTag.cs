@@ -8,7 +8,7 @@ namespace SmarTTY.GUI.Backend
     /// </summary>
     class TerminalTag
     {
-        public Channel Channel;
+        public SSHChannel Channel;
         public SessionWrapper Session;
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using ManagedLibSSH2;
 using ManagedLibSSH2.Terminal;
-using VisualGDBUtils;
+using static VisualGDBUtils;
 
 #pragma warning disable 67
 

@@ -121,7 +121,7 @@ namespace SmarTTY.GUI.Backend
         {
         }
 
-        public void Register(ManagedLibSSH2.Terminal.BufferBoundControlBase readonlyTextBrowser, System.Windows.Forms.DockStyle right)
+        public void Register(ManagedLibSSH2.Terminal.EditorControl readonlyTextBrowser, System.Windows.Forms.DockStyle right)
         {
         }
     }
