@@ -84,7 +84,7 @@ namespace SmarTTY.GUI.Backend
 				if (dir == "~" || dir.StartsWith("~/"))
 					dir = _Commands.GetHomeDirectory() + dir.Substring(1);
 				var entries = _Commands.ListDirectory(dir);
-				_CurrentDir = UnixPath.Normalize(dir);
+				_CurrentDir = UnixPath.NormalizePath(dir);
 				PathBox.Text = _CurrentDir.TrimEnd('/') + "/";
 				EntryList.Items.Clear();
 				foreach (var entry in entries)

@@ -245,7 +245,7 @@ namespace SmarTTY.GUI.Backend
         {
             // Normalizes the path so different spellings of the same remote path match an open
             // editor.
-            fn = UnixPath.Normalize(fn);
+            fn = UnixPath.NormalizePath(fn);
             for (int i = 0; i < Tabs.Count; i++)
                 if (Tabs[i] is EditorTabContext tab && tab.FilePath == fn)
                 {

@@ -203,7 +203,7 @@ namespace VisualTTY
 				dir = _CachedHomeDir + dir.Substring(1);
 			string filter = slash == -1 ? word : word.Substring(slash + 1);
 			int start = TerminalModel.CursorColumn - filter.Length;
-			ShowPopup(UnixPath.Normalize(dir), VirtualTerminalPopupIcon.None, a => a.GetDirectorySuggestions(UnixPath.Normalize(dir)), start);
+			ShowPopup(UnixPath.NormalizePath(dir), VirtualTerminalPopupIcon.None, a => a.GetDirectorySuggestions(UnixPath.NormalizePath(dir)), start);
 			_Popup?.SetFilter(filter);
 		}
 
@@ -278,7 +278,7 @@ namespace VisualTTY
 			}
 			FileOpenRequested?.Invoke(this, new FileOpenRequestedEventArgs
 			{
-				FileName = UnixPath.Normalize(file),
+				FileName = UnixPath.NormalizePath(file),
 				Line = m.Groups[2].Success ? int.Parse(m.Groups[2].Value) - 1 : (int?)null,
 				Column = m.Groups[3].Success ? int.Parse(m.Groups[3].Value) - 1 : (int?)null,
 			});

@@ -34,7 +34,7 @@ namespace ManagedLibSSH2.Terminal.Editors
 		public Editor(SessionWrapper session, string filePath, GlobalSettings settings, BufferPoint initialLocation, Action<Exception> errorHandler)
 		{
 			_Session = session;
-			FilePath = UnixPath.Normalize(filePath);
+			FilePath = UnixPath.NormalizePath(filePath);
 			_Settings = settings;
 			_ErrorHandler = errorHandler;
 			_Text.ReadOnly = true;
