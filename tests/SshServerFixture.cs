@@ -25,7 +25,7 @@ public class SshServerFixture : IDisposable
 		if (!File.Exists(sshd) || !File.Exists("/usr/bin/ssh-keygen"))
 			return;
 
-		Directory = Path.Combine(Path.GetTempPath(), "sshd-test-" + Process.GetCurrentProcess().Id);
+		Directory = Path.Combine(Path.GetTempPath(), "sshd-test-" + Process.GetCurrentProcess().Id + "-" + Path.GetRandomFileName());
 		System.IO.Directory.CreateDirectory(Directory);
 		System.IO.Directory.CreateDirectory("/run/sshd");
 		KeyFile = Path.Combine(Directory, "user_key");
