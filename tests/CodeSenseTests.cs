@@ -1,5 +1,6 @@
 using System.Linq;
 using Xunit;
+using ZalmeZa.Editor.Coordinates;
 
 public class CodeSenseTests
 {
@@ -187,6 +188,75 @@ public class CodeSenseTests
         {
             Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(CppProjectEngine.Settings.CppLanguageServiceSettingsLoader.RegistryPath, false);
         }
+    }
+
+    const string ConditionalSource =
+        "#include <stdio.h>\n" +
+        "#include \"config.h\"\n" +
+        "\n" +
+        "#if defined(USE_A)\n" +
+        "int f(void)\n" +
+        "{\n" +
+        "    return 1;\n" +
+        "}\n" +
+        "#else\n" +
+        "int f(void)\n" +
+        "{\n" +
+        "    return 2;\n" +
+        "}\n" +
+        "#endif\n";
+
+    static ConditionalTracker.ParseResult ParseConditionalSource(params string[] parsedTokens)
+    {
+        // The engine skipped the #if branch: the range runs from its '#' to the end of the #else line.
+        int skipStart = ConditionalSource.IndexOf("#if");
+        int skipEnd = ConditionalSource.IndexOf("#else") + "#else".Length;
+        var parsed = new DependencyReader.ParseResults
+        {
+            SkippedRanges = new[] { OutlineNodeKey.Create(skipStart, skipEnd) },
+            Tokens = parsedTokens.Select(t => new LineStatus { Offset = ConditionalSource.IndexOf(t) }).ToArray(),
+        };
+        var settings = new CppEngine.Outlining.StructuralParserSettings { IncludeGroupingThreshold = 2, DefineGroupingThreshold = 2 };
+        return ConditionalTracker.ParseBlocks("main.c", new SourceText(ConditionalSource), parsed, true, settings);
+    }
+
+    [Fact]
+    public void OutlineOfAFileWithConditionalBranchesMarksTheSkippedBranchInactive()
+    {
+        // The engine saw the condition on the #if line and the code of the #else branch.
+        var result = ParseConditionalSource("USE_A", "return 2");
+
+        // Lines 4..7 (the body of the #if branch) are hidden.
+        var run = Assert.Single(result.SkippedRanges);
+        Assert.Equal(4, run.Delta);
+        Assert.Equal(4, run.Count);
+
+        Assert.Equal(new[] { "#IncludeGroup", "#if", "f", "#else", "f" }, result.Blocks.Select(b => b.Kind).ToArray());
+        Assert.Equal("2 includes", result.Blocks[0].Summary.FullText);
+        var branches = result.Blocks.OfType<PreprocessorSyntaxNode.DirectiveNode>().ToArray();
+        Assert.True(branches[0].IsInContext);
+        Assert.False(branches[1].IsInContext);
+        Assert.Equal(new SourceRange(new SourceCoordinates(3, 0), new SourceCoordinates(7, 1)), branches[0].GetRange(HighlightStyle.Header));
+        Assert.Equal(12, branches[1].End.Coordinates.Line);
+
+        // A function body folds from after its signature to after its closing brace.
+        var body = (PreprocessorSyntaxNode.ConditionalGroupNode)result.Blocks[2];
+        Assert.Equal("f (void)", body.GetSummary(default(CodeOutline.LabelOptions)).FullText);
+        OutlineNode fold = body.CreateInfo(new DocumentHighlightContext(), c => c);
+        Assert.Equal("{...}", fold.collapsed);
+        Assert.Equal(new SourceRange(new SourceCoordinates(4, 11), new SourceCoordinates(7, 1)), fold.source_range);
+
+        Assert.Equal(new[] { "<stdio.h>", "\"config.h\"" }, result.Includes.Select(i => i.IncludePath).ToArray());
+    }
+
+    [Fact]
+    public void SkippedRangeHoldingAParsedTokenIsNotHidden()
+    {
+        // A token inside the body means the engine compiled that code, so the range is wrong.
+        var result = ParseConditionalSource("return 1");
+
+        Assert.Empty(result.SkippedRanges);
+        Assert.All(result.Blocks.OfType<PreprocessorSyntaxNode.DirectiveNode>(), b => Assert.False(b.IsInContext));
     }
 
     class Settings : Tokenizer.ITokenizerSettings

@@ -4,7 +4,10 @@ public static partial class ConditionalTracker
 {
     private partial class ConditionalDirectiveTracker : BlockStack<PreprocessorSyntaxNode.DirectiveNode>
     {
-        public ConditionalDirectiveTracker(IParseLogger logger) : base(logger)
+        private OutlineNodeKey _context;
+        private PendingConditional _pending;
+
+        public ConditionalDirectiveTracker(IOutlineLogger logger) : base(logger)
         {
         }
 
@@ -13,7 +16,7 @@ public static partial class ConditionalTracker
             _context = context;
         }
 
-        public bool HandleDirective(string keyword, PreprocessorSyntaxNode.DirectiveNode.DirectiveKind kind, Lexer2.Token[] tokens, TokenInfo start, TokenInfo end)
+        public bool HandleDirective(string keyword, PreprocessorSyntaxNode.DirectiveNode.DirectiveKind kind, Lexer2.Token[] tokens, SourceText.SourceLine start, SourceText.SourceLine end)
         {
             if (kind == PreprocessorSyntaxNode.DirectiveNode.DirectiveKind.IfDef || kind == PreprocessorSyntaxNode.DirectiveNode.DirectiveKind.IfNDef || kind == PreprocessorSyntaxNode.DirectiveNode.DirectiveKind.If)
             {
@@ -24,10 +27,10 @@ public static partial class ConditionalTracker
             if (kind == PreprocessorSyntaxNode.DirectiveNode.DirectiveKind.EndIf || kind == PreprocessorSyntaxNode.DirectiveNode.DirectiveKind.Elif || kind == PreprocessorSyntaxNode.DirectiveNode.DirectiveKind.Else)
             {
                 // Elif and Else close the open branch and then open a new one; EndIf only closes.
-                PreprocessorSyntaxNode.DirectiveNode node = CloseAt(NodePosition.At(end));
-                // A closed block is marked in context only when the context has depth and the
-                // block overlaps the context's offsets.
-                if (node != null && _context.Depth > 0 && node.StartOffset >= _context.StartOffset && start.Offset <= _context.EndOffset)
+                PreprocessorSyntaxNode.DirectiveNode node = CloseAt(SourcePoint.EndOfLine(end));
+                // A closed block is marked in context only when the context (the last skipped
+                // range) is not empty and the block overlaps the context's offsets.
+                if (node != null && _context.Length > 0 && node.StartOffset >= _context.StartOffset && start.ByteOffset <= _context.EndOffset)
                     node.IsInContext = true;
 
                 if (kind != PreprocessorSyntaxNode.DirectiveNode.DirectiveKind.EndIf)
@@ -38,7 +41,7 @@ public static partial class ConditionalTracker
             return false;
         }
 
-        private void StartGroup(PreprocessorSyntaxNode.DirectiveNode.DirectiveKind kind, string keyword, TokenInfo start, Lexer2.Token[] tokens)
+        private void StartGroup(PreprocessorSyntaxNode.DirectiveNode.DirectiveKind kind, string keyword, SourceText.SourceLine start, Lexer2.Token[] tokens)
         {
             PendingConditional pending = new PendingConditional(kind, keyword, start, tokens);
             // A directive that ends in a line continuation is held back until ContinueGroup sees
@@ -51,7 +54,7 @@ public static partial class ConditionalTracker
             _pending = pending;
         }
 
-        public bool ContinueGroup(TokenInfo token, Lexer2.Token[] tokens)
+        public bool ContinueGroup(SourceText.SourceLine token, Lexer2.Token[] tokens)
         {
             if (_pending == null)
                 return false;
@@ -67,9 +70,15 @@ public static partial class ConditionalTracker
 
         private partial class PendingConditional
         {
+            private readonly List<string> _parts;
+            private readonly PreprocessorSyntaxNode.DirectiveNode.DirectiveKind _kind;
+            private readonly string _keyword;
+            private readonly SourceText.SourceLine _start;
+            private SourceText.SourceLine _end;
+
             public bool IsPending { get; private set; }
 
-            public PendingConditional(PreprocessorSyntaxNode.DirectiveNode.DirectiveKind kind, string keyword, TokenInfo start, Lexer2.Token[] tokens)
+            public PendingConditional(PreprocessorSyntaxNode.DirectiveNode.DirectiveKind kind, string keyword, SourceText.SourceLine start, Lexer2.Token[] tokens)
             {
                 _parts = new List<string>();
                 _kind = kind;
@@ -79,10 +88,10 @@ public static partial class ConditionalTracker
                 {
                     // Token 0 is the keyword and is skipped. A trailing continuation marker sets
                     // the pending flag instead of being added as text.
-                    if (i == tokens.Length - 1 && tokens[i].IsLineContinuation(start.LineText))
+                    if (i == tokens.Length - 1 && tokens[i].IsLineContinuation(start.Text))
                         IsPending = true;
                     else
-                        _parts.Add(tokens[i].GetText(start.LineText));
+                        _parts.Add(tokens[i].GetText(start.Text));
                 }
             }
 
@@ -91,17 +100,17 @@ public static partial class ConditionalTracker
                 return new PreprocessorSyntaxNode.DirectiveNode(_kind, _keyword, _start, _end, string.Join(" ", _parts.ToArray()));
             }
 
-            public void Continue(TokenInfo token, Lexer2.Token[] tokens)
+            public void Continue(SourceText.SourceLine token, Lexer2.Token[] tokens)
             {
                 _end = token;
                 bool pending = false;
                 // Continuation lines have no keyword, so every token is kept, starting at index 0.
                 for (int i = 0; i < tokens.Length; i++)
                 {
-                    if (i == tokens.Length - 1 && tokens[i].IsLineContinuation(token.LineText))
+                    if (i == tokens.Length - 1 && tokens[i].IsLineContinuation(token.Text))
                         pending = true;
                     else
-                        _parts.Add(tokens[i].GetText(token.LineText));
+                        _parts.Add(tokens[i].GetText(token.Text));
                 }
                 IsPending = pending;
             }

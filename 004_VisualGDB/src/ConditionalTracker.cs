@@ -5,6 +5,7 @@ using System.Text;
 using CppEngine.Outlining;
 using MeldeTia.Tools;
 using ZalmeZa.Editor.Coordinates;
+using static PreprocessorSyntaxNode;
 
 public static partial class ConditionalTracker
 {
@@ -13,7 +14,7 @@ public static partial class ConditionalTracker
     /// block into one nested list. Returns default(ParseResult) when source is null, so every field
     /// of the result is null in that case.
     /// </summary>
-    public static ParseResult ParseBlocks(string fileName, SourceText source, DependencyReader.ParsedFile parsedFile, bool parseStatements, StructuralParserSettings settings, IOutlineLogger logger = null)
+    public static ParseResult ParseBlocks(string fileName, SourceText source, DependencyReader.ParseResults parsedFile, bool parseStatements, StructuralParserSettings settings, IOutlineLogger logger = null)
     {
         OutlineNodeKey[] skippedRanges = parsedFile.SkippedRanges;
         if (source == null)
@@ -106,10 +107,10 @@ public static partial class ConditionalTracker
         PreprocessorGroupTracker directiveGroups = new PreprocessorGroupTracker(settings.IncludeGroupingThreshold, settings.DefineGroupingThreshold, logger);
         CommentGroupTracker commentGroups = new CommentGroupTracker(settings.CommentGroupingRules);
 
-        SourceLine previousLine = default(SourceLine);
-        SourceLine lastLine = default(SourceLine);
+        SourceText.SourceLine previousLine = default(SourceText.SourceLine);
+        SourceText.SourceLine lastLine = default(SourceText.SourceLine);
 
-        foreach (SourceLine line in source.GetLines())
+        foreach (SourceText.SourceLine line in source.GetLines())
         {
             previousLine = lastLine;
             lastLine = line;
@@ -117,7 +118,7 @@ public static partial class ConditionalTracker
             string text = line.Text;
             Lexer2.Token[] tokens = lexer.Tokenize(text, ref lexerState, true);
 
-            logger?.Log(LogSeverity.Tokens, string.Format("Line #{0} got {1} tokens (+{2}): ", line.Index + 1, tokens.Length, lexerState) +
+            logger?.Log(LogSeverity.Tokens, string.Format("Line #{0} got {1} tokens (+{2}): ", line.Line + 1, tokens.Length, lexerState) +
                 string.Join(", ", DataExtensions.ArraySelect<Lexer2.Token, string>(tokens, t => string.Format("[{0} {1}]", t.Type, t.GetText(line.Text)))));
 
             // A block comment that is still open at the end of this line starts a multi-line
@@ -130,7 +131,7 @@ public static partial class ConditionalTracker
                 // If the closing line yields no tokens, the open comment is dropped without
                 // producing a block, but commentStart is still reset.
                 if (tokens.Length != 0)
-                    commentBlocks.Add(new PreprocessorSyntaxNode.CommentBlockNode(commentStart, new SourcePoint(line, tokens[0].End)));
+                    commentBlocks.Add(new PreprocessorSyntaxNode.CommentNode(commentStart, new SourcePoint(line, tokens[0].End)));
                 commentStart = SourcePoint.Empty;
             }
 
@@ -190,7 +191,7 @@ public static partial class ConditionalTracker
                             includePath = line.Text.Substring(tokens[firstArgument].Start, tokens[lastArgument].End - tokens[firstArgument].Start);
 
                         // An include with no argument tokens is still recorded, with a null path.
-                        includes.Add(new IncludeDirective(includePath, line.Index, line.Text.Length, line.StartOffset, line.EndOffset));
+                        includes.Add(new IncludeDirective(includePath, line.Line, line.Text.Length, line.ByteOffset, line.EndByteOffset));
                     }
                 }
             }
@@ -280,7 +281,7 @@ public static partial class ConditionalTracker
                             todoItems.Add(new TodoItem
                             {
                                 File = fileName,
-                                Position = new SourceCoordinates(line.Index, wordStart + comment.Start),
+                                Position = new SourceCoordinates(line.Line, wordStart + comment.Start),
                                 Text = commentText.Trim(' ', '\t', '*', '/')
                             });
                         }
@@ -294,13 +295,13 @@ public static partial class ConditionalTracker
                 // reaches beyond the end of this line opens a skip starting on the next line.
                 if (skipStartLine == -1)
                 {
-                    while (currentRange < skippedRanges.Length && skippedRanges[currentRange].StartOffset < line.EndOffset)
+                    while (currentRange < skippedRanges.Length && skippedRanges[currentRange].StartOffset < line.EndByteOffset)
                     {
-                        if (skippedRanges[currentRange].EndOffset < line.EndOffset)
+                        if (skippedRanges[currentRange].EndOffset < line.EndByteOffset)
                             currentRange++;
                         else
                         {
-                            skipStartLine = line.Index + 1;
+                            skipStartLine = line.Line + 1;
                             conditionals.SetContext(skippedRanges[currentRange]);
                             break;
                         }
@@ -308,10 +309,10 @@ public static partial class ConditionalTracker
                 }
 
                 // The open range is closed on the line where it ends; that line is not hidden,
-                // since AddSkippedRange treats line.Index as exclusive.
-                if (skipStartLine != -1 && currentRange < skippedRanges.Length && skippedRanges[currentRange].EndOffset < line.EndOffset)
+                // since AddSkippedRange treats line.Line as exclusive.
+                if (skipStartLine != -1 && currentRange < skippedRanges.Length && skippedRanges[currentRange].EndOffset < line.EndByteOffset)
                 {
-                    AddSkippedRange(skippedLines, skipStartLine, line.Index, ref lastSkippedEnd, logger);
+                    AddSkippedRange(skippedLines, skipStartLine, line.Line, ref lastSkippedEnd, logger);
                     skipStartLine = -1;
                     currentRange++;
                 }
@@ -321,7 +322,7 @@ public static partial class ConditionalTracker
         // A skipped range that is still open at the end of the file is closed at the last line;
         // that last line stays visible because the end is exclusive.
         if (skipStartLine != -1)
-            AddSkippedRange(skippedLines, skipStartLine, lastLine.Index, ref lastSkippedEnd, logger);
+            AddSkippedRange(skippedLines, skipStartLine, lastLine.Line, ref lastSkippedEnd, logger);
 
         // previousLine is the second-to-last line at this point, so open comment groups end one
         // line before the file's last line.
@@ -503,23 +504,23 @@ public static partial class ConditionalTracker
             {
                 bool startsAtStatement = false;
                 SourcePoint end = block.End;
-                // When the block does not end after its brace, the end moves one character so the
-                // override node takes in the brace.
-                if (!group.EndsAfterBrace)
+                // A block without a statement ends at its brace, not after it, so the end moves one
+                // character so the override node takes in the brace.
+                if (!group.HasInfo)
                     end = end.Offset(1);
 
                 SourcePoint start;
                 // The block's own statement start is preferred. The entity's start is used only
                 // when no statement was recorded.
-                if (group.StatementStart.IsValid)
+                if (group.HasInfo)
                 {
-                    start = group.StatementStart;
+                    start = group.Info.Location;
                     startsAtStatement = true;
                 }
                 else
-                    start = new SourcePoint(((SourceRange2)entity).Start, entity.Source.Text);
+                    start = new SourcePoint(((SourceRange2)entity).Start);
 
-                blocks[i] = new PreprocessorSyntaxNode.OverrideNode(start, end, entity, startsAtStatement);
+                blocks[i] = new PreprocessorSyntaxNode.BlockNode(start, end, entity, startsAtStatement);
             }
         }
     }
@@ -564,7 +565,7 @@ public static partial class ConditionalTracker
         public readonly int TextLength;
         public readonly int StartOffset;
         public readonly int EndOffset;
-        public IncludeAnnotation Annotation;
+        public CppProjectEngine.Annotations.ICodeAnnotation Annotation;
 
         public int StartLine
         {
@@ -668,7 +669,7 @@ public static partial class ConditionalTracker
             if (openBlocks.Count > 0)
             {
                 BlockTy block = openBlocks.Pop();
-                if (block.Accept(end))
+                if (block.TrySetEnd(end))
                 {
                     logger?.Log(LogSeverity.Blocks, string.Format("Completed {0}: {1} .. {2}", block.Kind, block.Start, block.End));
                     completed.Add(block);
@@ -704,27 +705,27 @@ public static partial class ConditionalTracker
         /// <summary>
         /// Labels outside any open brace block are ignored.
         /// </summary>
-        public void AddItem(ConditionalGroupNode.SwitchItem item)
+        public void AddItem(ConditionalGroupNode.InitializerEntry item)
         {
             ConditionalGroupNode block = CurrentBlock();
             if (block == null)
                 return;
-            if (block.Items == null)
-                block.Items = new List<ConditionalGroupNode.SwitchItem>();
-            block.Items.Add(item);
+            if (block.Entries == null)
+                block.Entries = new List<ConditionalGroupNode.InitializerEntry>();
+            block.Entries.Add(item);
         }
 
-        public void AddAccessLabel(SourcePoint start, SourcePoint end, string keyword, SourceLine previousLine)
+        public void AddAccessLabel(SourcePoint start, SourcePoint end, string keyword, SourceText.SourceLine previousLine)
         {
-            AddItem(new ConditionalGroupNode.AccessLabel(start, end, SourcePoint.EndOfLine(previousLine), keyword));
+            AddItem(new ConditionalGroupNode.LabelEntry(start, end, SourcePoint.EndOfLine(previousLine), keyword));
         }
 
-        public void AddDefaultLabel(SourcePoint start, SourcePoint end, SourceLine previousLine)
+        public void AddDefaultLabel(SourcePoint start, SourcePoint end, SourceText.SourceLine previousLine)
         {
-            AddItem(new ConditionalGroupNode.CaseLabel(start, end, SourcePoint.EndOfLine(previousLine), "default", null));
+            AddItem(new ConditionalGroupNode.PairEntry(start, end, SourcePoint.EndOfLine(previousLine), "default", null));
         }
 
-        public void AddCaseLabel(SourceLine line, Lexer2.Token[] tokens, int first, int last, SourceLine previousLine)
+        public void AddCaseLabel(SourceText.SourceLine line, Lexer2.Token[] tokens, int first, int last, SourceText.SourceLine previousLine)
         {
             // The label text runs from the first value token through the token just before the
             // colon.
@@ -732,33 +733,33 @@ public static partial class ConditionalTracker
             int start = 0;
             if (first > 0)
                 start = tokens[first - 1].Start;
-            AddItem(new ConditionalGroupNode.CaseLabel(new SourcePoint(line, start), new SourcePoint(line, tokens[last].End), SourcePoint.EndOfLine(previousLine), "case", label));
+            AddItem(new ConditionalGroupNode.PairEntry(new SourcePoint(line, start), new SourcePoint(line, tokens[last].End), SourcePoint.EndOfLine(previousLine), "case", label));
         }
 
         /// <summary>
         /// Each section runs from its label to the next label. The last section ends at the end of
         /// the line before the closing brace, while its coordinate end is the brace itself.
         /// </summary>
-        public void CloseSwitch(SourcePoint end, SourceLine previousLine)
+        public void CloseSwitch(SourcePoint end, SourceText.SourceLine previousLine)
         {
             ConditionalGroupNode block = CloseAt(end);
-            if (block?.Items != null && block.Items.Count > 0)
+            if (block?.Entries != null && block.Entries.Count > 0)
             {
-                for (int i = 0; i < block.Items.Count; i++)
+                for (int i = 0; i < block.Entries.Count; i++)
                 {
                     SourcePoint sectionEnd;
                     SourceCoordinates endCoordinates;
-                    if (i == block.Items.Count - 1)
+                    if (i == block.Entries.Count - 1)
                     {
                         sectionEnd = SourcePoint.EndOfLine(previousLine);
                         endCoordinates = end.Coordinates;
                     }
                     else
                     {
-                        sectionEnd = block.Items[i + 1].Position;
+                        sectionEnd = block.Entries[i + 1].End;
                         endCoordinates = sectionEnd.Coordinates;
                     }
-                    CompletedBlocks.Add(new PreprocessorSyntaxNode.CaseSectionNode(block.Items[i], sectionEnd, endCoordinates));
+                    CompletedBlocks.Add(new PreprocessorSyntaxNode.EntryNode(block.Entries[i], sectionEnd, endCoordinates));
                 }
             }
         }
@@ -785,18 +786,18 @@ public static partial class ConditionalTracker
             this.logger = logger;
         }
 
-        private void AppendToSignature(SourceLine line, Lexer2.Token token, string text)
+        private void AppendToSignature(SourceText.SourceLine line, Lexer2.Token token, string text)
         {
             // A space is added between tokens that were not adjacent on the same line. The first
             // appended token never gets one, because lastLine is reset to -1.
-            if (lastLine > 0 && (lastLine != line.Index || token.Start != lastEnd))
+            if (lastLine > 0 && (lastLine != line.Line || token.Start != lastEnd))
                 signature.Append(" ");
             signature.Append(text);
-            lastLine = line.Index;
+            lastLine = line.Line;
             lastEnd = token.End;
         }
 
-        public void Feed(SourceLine line, Lexer2.Token token)
+        public void Feed(SourceText.SourceLine line, Lexer2.Token token)
         {
             string text = token.GetText(line.Text);
             // "extern" reached while waiting for parameters moves to Other, so the branch below
@@ -924,7 +925,7 @@ public static partial class ConditionalTracker
         /// Returns a statement only when the state shows a '{' just opened a body or an extern
         /// block; otherwise null, and the block gets no statement.
         /// </summary>
-        public ConditionalGroupNode.Statement TakeStatement()
+        public ConditionalGroupNode.BlockInfo TakeStatement()
         {
             if (state == StatementState.Body)
             {
@@ -934,7 +935,7 @@ public static partial class ConditionalTracker
             if (state == StatementState.ExternBody)
             {
                 logger?.Log(LogSeverity.Statements, string.Format("Got extern at {0}", statementStart));
-                return new ConditionalGroupNode.ExternStatement(statementStart, linkage);
+                return new ConditionalGroupNode.ExternBlockInfo(statementStart, linkage);
             }
             return null;
         }
@@ -956,9 +957,9 @@ public static partial class ConditionalTracker
 
     public class PreprocessorGroupTracker
     {
-        private PreprocessorSyntaxNode.DirectiveGroupNode.GroupType? currentGroup;
-        private SourceLine groupStart;
-        private SourceLine groupEnd;
+        private PreprocessorSyntaxNode.GroupNode.GroupType? currentGroup;
+        private SourceText.SourceLine groupStart;
+        private SourceText.SourceLine groupEnd;
         private int groupCount;
         private int includeThreshold;
         private int defineThreshold;
@@ -979,7 +980,7 @@ public static partial class ConditionalTracker
         /// Groups consecutive #include or #define lines and tracks #define bodies continued over
         /// several lines. Lines holding only comments are ignored and do not break a group.
         /// </summary>
-        public void Track(SourceLine line, Lexer2.Token[] tokens)
+        public void Track(SourceText.SourceLine line, Lexer2.Token[] tokens)
         {
             if (DataExtensions.IsNullOrEmpty<Lexer2.Token>(tokens))
                 return;
@@ -994,8 +995,8 @@ public static partial class ConditionalTracker
             {
                 if (!continues)
                 {
-                    logger?.Log(LogSeverity.Defines, string.Format("Multi-line #define ended at line {0}", line.Index + 1));
-                    if (openDefine.Accept(SourcePoint.EndOfLine(line)))
+                    logger?.Log(LogSeverity.Defines, string.Format("Multi-line #define ended at line {0}", line.Line + 1));
+                    if (openDefine.TrySetEnd(SourcePoint.EndOfLine(line)))
                         MultiLineDefines.Add(openDefine);
                     Defines.Add(new DefineDirective(openDefine));
                     openDefine = null;
@@ -1012,11 +1013,11 @@ public static partial class ConditionalTracker
             }
 
             string directive = tokens[0].GetText(line.Text);
-            PreprocessorSyntaxNode.DirectiveGroupNode.GroupType groupType;
+            PreprocessorSyntaxNode.GroupNode.GroupType groupType;
             if (directive == "#include")
-                groupType = PreprocessorSyntaxNode.DirectiveGroupNode.GroupType.IncludeGroup;
+                groupType = PreprocessorSyntaxNode.GroupNode.GroupType.IncludeGroup;
             else if (directive == "#define")
-                groupType = PreprocessorSyntaxNode.DirectiveGroupNode.GroupType.DefineGroup;
+                groupType = PreprocessorSyntaxNode.GroupNode.GroupType.DefineGroup;
             else
             {
                 FlushGroup();
@@ -1036,7 +1037,7 @@ public static partial class ConditionalTracker
                 groupStart = groupEnd = line;
             }
 
-            if (groupType == PreprocessorSyntaxNode.DirectiveGroupNode.GroupType.DefineGroup && tokens.Length >= 2)
+            if (groupType == PreprocessorSyntaxNode.GroupNode.GroupType.DefineGroup && tokens.Length >= 2)
             {
                 string name = tokens[1].GetText(line.Text);
                 DefineFlags flags = DefineFlags.None;
@@ -1085,11 +1086,11 @@ public static partial class ConditionalTracker
                     // A multi-line define starts at its body; when the body index is out of range,
                     // it starts at the end of the name.
                     openDefine = new PreprocessorSyntaxNode.DefineNode(new SourcePoint(line, bodyStart >= 0 && bodyStart < tokens.Length ? tokens[bodyStart].Start : tokens[1].End), name, flags);
-                    logger?.Log(LogSeverity.Defines, string.Format("Multi-line #define starting at line {0}", groupStart.Index + 1));
+                    logger?.Log(LogSeverity.Defines, string.Format("Multi-line #define starting at line {0}", groupStart.Line + 1));
                     return;
                 }
 
-                Defines.Add(new DefineDirective(name, SourceRange.MakeSingleLine(line.Index, 0, line.Text.Length), flags));
+                Defines.Add(new DefineDirective(name, SourceRange.MakeSingleLine(line.Line, 0, line.Text.Length), flags));
             }
         }
 
@@ -1098,12 +1099,12 @@ public static partial class ConditionalTracker
             if (!currentGroup.HasValue)
                 return;
 
-            int threshold = currentGroup == PreprocessorSyntaxNode.DirectiveGroupNode.GroupType.IncludeGroup ? includeThreshold : defineThreshold;
+            int threshold = currentGroup == PreprocessorSyntaxNode.GroupNode.GroupType.IncludeGroup ? includeThreshold : defineThreshold;
             // Groups shorter than the threshold for their kind are discarded. The state is reset
             // either way.
             if (groupCount >= threshold)
             {
-                PreprocessorSyntaxNode.DirectiveGroupNode group = new PreprocessorSyntaxNode.DirectiveGroupNode(new SourcePoint(groupStart, 0), SourcePoint.EndOfLine(groupEnd), currentGroup.Value, groupCount);
+                PreprocessorSyntaxNode.GroupNode group = new PreprocessorSyntaxNode.GroupNode(new SourcePoint(groupStart, 0), SourcePoint.EndOfLine(groupEnd), currentGroup.Value, groupCount);
                 logger?.Log(LogSeverity.Defines, string.Format("Adding {0} at {1} .. {2}", currentGroup, group.Start, group.End));
                 Groups.Add(group);
             }
@@ -1124,7 +1125,7 @@ public static partial class ConditionalTracker
                 .ToArray();
         }
 
-        public void TrackComment(SourceLine line, SourceLine previousLine, string comment)
+        public void TrackComment(SourceText.SourceLine line, SourceText.SourceLine previousLine, string comment)
         {
             foreach (CommentGroupingRule rule in rules)
             {
@@ -1143,8 +1144,8 @@ public static partial class ConditionalTracker
                     group.MinLines = rule.MinLines;
                     // The previous group is emitted when this match is at least MinLines after the
                     // last one. It runs from that last comment to the line before this one.
-                    if (group.LastComment.Text != null && line.Index - group.LastComment.Index >= rule.MinLines)
-                        CommentGroups.Add(new PreprocessorSyntaxNode.CommentGroupNode(new SourcePoint(group.LastComment, 0), SourcePoint.EndOfLine(previousLine), rule.ID, group.GroupName));
+                    if (group.LastComment.Text != null && line.Line - group.LastComment.Line >= rule.MinLines)
+                        CommentGroups.Add(new PreprocessorSyntaxNode.TaggedCommentNode(new SourcePoint(group.LastComment, 0), SourcePoint.EndOfLine(previousLine), rule.ID, group.GroupName));
 
                     group.LastComment = line;
                     try
@@ -1163,7 +1164,7 @@ public static partial class ConditionalTracker
             }
         }
 
-        public void FlushGroups(SourceLine lastLine)
+        public void FlushGroups(SourceText.SourceLine lastLine)
         {
             if (lastLine.Text == null)
                 return;
@@ -1173,14 +1174,14 @@ public static partial class ConditionalTracker
                 CommentGroupState group = pair.Value;
                 // Each open group is emitted up to the given line when it spans at least MinLines,
                 // counting both ends, and when some comment matched.
-                if (lastLine.Index - group.LastComment.Index + 1 >= group.MinLines && group.LastComment.Text != null)
-                    CommentGroups.Add(new PreprocessorSyntaxNode.CommentGroupNode(new SourcePoint(group.LastComment, 0), SourcePoint.EndOfLine(lastLine), pair.Key, group.GroupName));
+                if (lastLine.Line - group.LastComment.Line + 1 >= group.MinLines && group.LastComment.Text != null)
+                    CommentGroups.Add(new PreprocessorSyntaxNode.TaggedCommentNode(new SourcePoint(group.LastComment, 0), SourcePoint.EndOfLine(lastLine), pair.Key, group.GroupName));
             }
         }
 
         private class CommentGroupState
         {
-            public SourceLine LastComment;
+            public SourceText.SourceLine LastComment;
             public string GroupName;
             internal int MinLines;
         }
@@ -1211,6 +1212,19 @@ public static partial class ConditionalTracker
         {
             return string.Format("[{0,2}] {1}", SourceIndex, Block);
         }
+    }
+
+    /// <summary>
+    /// The stage of the parser that writes a trace message to an IOutlineLogger.
+    /// </summary>
+    public enum LogSeverity
+    {
+        Tokens,
+        SkippedRanges,
+        Statements,
+        Blocks,
+        Defines,
+        Merging,
     }
 
     [Flags]

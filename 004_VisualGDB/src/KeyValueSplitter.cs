@@ -96,6 +96,15 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// The part of the text after the last separator; defaultValue when there is no separator.
+    /// </summary>
+    public static string AfterLast(string text, char separator, string defaultValue)
+    {
+        int index = text == null ? -1 : text.LastIndexOf(separator);
+        return index == -1 ? defaultValue : text.Substring(index + 1);
+    }
+
+    /// <summary>
     /// Splits a command line into its arguments at whitespace outside double quotes. Each
     /// argument keeps its quotes and backslashes as written; UnescapeArgument removes them.
     /// </summary>

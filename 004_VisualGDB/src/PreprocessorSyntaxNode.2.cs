@@ -4,6 +4,30 @@ public abstract partial class PreprocessorSyntaxNode
 {
     public partial class DirectiveNode : PreprocessorSyntaxNode
     {
+        public enum DirectiveKind
+        {
+            Other,
+            If,
+            IfDef,
+            IfNDef,
+            Elif,
+            Else,
+            EndIf,
+        }
+
+        public readonly DirectiveKind Directive;
+        /// <summary>
+        /// Byte offset of the directive's line in the file.
+        /// </summary>
+        public readonly int StartOffset;
+        /// <summary>
+        /// Set when the branch lies in a range that the preprocessor skipped, i.e. it is inactive.
+        /// </summary>
+        public bool IsInContext;
+        private readonly string _keyword;
+        private readonly string _text;
+        private readonly SourceCoordinates _start;
+
         public static DirectiveKind ParseKind(string keyword)
         {
             DirectiveKind kind;
@@ -34,17 +58,17 @@ public abstract partial class PreprocessorSyntaxNode
             return kind;
         }
 
-        public override bool Accept(NodePosition position)
+        public override bool TrySetEnd(SourcePoint position)
         {
             // Always returns true, so a directive accepts any position whatever the base decides.
-            base.Accept(position);
+            base.TrySetEnd(position);
             return true;
         }
 
-        public DirectiveNode(DirectiveKind kind, string keyword, TokenInfo start, TokenInfo end, string text) : base(NodePosition.After(end), NodePosition.Unknown)
+        public DirectiveNode(DirectiveKind kind, string keyword, SourceText.SourceLine start, SourceText.SourceLine end, string text) : base(SourcePoint.EndOfLine(end), SourcePoint.Empty)
         {
-            Kind = kind;
-            StartOffset = start.Offset;
+            Directive = kind;
+            StartOffset = start.ByteOffset;
             _keyword = keyword;
             // The range starts at column 0 of the directive line, so it takes in any leading
             // whitespace before '#'.
@@ -52,56 +76,59 @@ public abstract partial class PreprocessorSyntaxNode
             _text = text;
         }
 
-        public override Caption GetSummary(CodeOutline.LabelOptions options)
+        public override DisplayText GetSummary(CodeOutline.LabelOptions options)
         {
-            return new Caption(_keyword, _text);
+            return new DisplayText(_keyword, _text);
         }
 
-        public override SourceRange GetRange(RangeKind kind)
+        public override SourceRange GetRange(HighlightStyle kind)
         {
             // The default and header ranges start at the directive line; other kinds use the base
             // range.
-            if (kind == RangeKind.Default || kind == RangeKind.Header)
-                return new SourceRange(_start, Extent.End);
+            if (kind == HighlightStyle.Default || kind == HighlightStyle.Header)
+                return new SourceRange(_start, Range.ExclusiveEnd);
             return base.GetRange(kind);
         }
 
-        public override Caption Placeholder => new Caption("/* ... */", null);
+        public override DisplayText Summary => new DisplayText("/* ... */", null);
 
-        public override string DirectiveText => "#" + _keyword;
+        public override string Kind => "#" + _keyword;
     }
 
     public partial class ConditionalGroupNode : PreprocessorSyntaxNode
     {
-        public partial class ConditionalBranchNode : BranchNodeBase
+        public partial class ConditionalBranchNode : BlockInfo
         {
-            public ConditionalBranchNode(NodePosition position, string keyword, string condition) : base(position)
+            private readonly string _keyword;
+            private readonly string _condition;
+
+            public ConditionalBranchNode(SourcePoint position, string keyword, string condition) : base(position)
             {
                 _keyword = keyword;
                 _condition = condition;
             }
 
-            public override bool IsBranch => true;
+            public override bool HasBody => true;
 
-            public Caption Label
+            public DisplayText Label
             {
                 get
                 {
                     if (_keyword == "else")
-                        return new Caption(_keyword, null);
+                        return new DisplayText(_keyword, null);
                     // For class, struct, enum and union the condition holds a name, so it is shown
                     // without parentheses.
                     if (_keyword == "class" || _keyword == "struct" || _keyword == "enum" || _keyword == "union")
-                        return new Caption(_keyword, _condition);
-                    return new Caption(_keyword, "(" + _condition + ")");
+                        return new DisplayText(_keyword, _condition);
+                    return new DisplayText(_keyword, "(" + _condition + ")");
                 }
             }
 
-            public override Caption Footer => Label.WithSuffix("{ ... }");
+            public override DisplayText Summary => Label.WithDetail("{ ... }");
 
-            public override string Keyword => _keyword;
+            public override string Name => _keyword;
 
-            public override Caption GetLabel(CodeOutline.LabelOptions options)
+            public override DisplayText CreateSummary(CodeOutline.LabelOptions options)
             {
                 return Label;
             }

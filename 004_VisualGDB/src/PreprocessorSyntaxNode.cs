@@ -9,15 +9,15 @@ using System.Collections.Generic;
 /// </summary>
 public abstract partial class PreprocessorSyntaxNode
 {
-    public readonly FilePos Start;
-    public FilePos End;
+    public readonly SourcePoint Start;
+    public SourcePoint End;
     public abstract string Kind { get; }
 
     public virtual DisplayText Summary => new DisplayText("...");
 
     public virtual bool IsCollapsible => false;
 
-    public bool HasEnd => End.Valid;
+    public bool HasEnd => End.IsValid;
 
     public virtual bool IsIncluded(DocumentHighlightContext context) => false;
 
@@ -31,7 +31,7 @@ public abstract partial class PreprocessorSyntaxNode
         }
     }
 
-    public virtual bool TrySetEnd(FilePos pos)
+    public virtual bool TrySetEnd(SourcePoint pos)
     {
         End = pos;
         // Returns false when the end is on the same line as the start, or before it. The end is
@@ -43,9 +43,9 @@ public abstract partial class PreprocessorSyntaxNode
     /// Zero unless both ends are valid. An end before the start is clamped to zero rather than
     /// going negative.
     /// </summary>
-    public int LineCount => Start.Valid && End.Valid ? Math.Max(End.Coordinates.Line - Start.Coordinates.Line, 0) : 0;
+    public int LineCount => Start.IsValid && End.IsValid ? Math.Max(End.Coordinates.Line - Start.Coordinates.Line, 0) : 0;
 
-    public PreprocessorSyntaxNode(FilePos start, FilePos end)
+    public PreprocessorSyntaxNode(SourcePoint start, SourcePoint end)
     {
         Start = start;
         End = end;
@@ -58,7 +58,7 @@ public abstract partial class PreprocessorSyntaxNode
     public SourceRange Range => new SourceRange(Start.Coordinates, End.Coordinates);
     public virtual SourceRange GetRange(HighlightStyle hs) => Range;
 
-    public virtual DisplayText GetSummary(CodeOutline.LanguageItem language) => Summary;
+    public virtual DisplayText GetSummary(CodeOutline.LabelOptions language) => Summary;
 
     public virtual OutlineNode CreateInfo(DocumentHighlightContext context, Func<SourceCoordinates, SourceCoordinates> clipper)
     {
@@ -121,7 +121,7 @@ public abstract partial class PreprocessorSyntaxNode
         public readonly Entity Source;
         public bool IsFolded;
 
-        public BlockNode(FilePos start, FilePos end, Entity source, bool isFolded) : base(start, end)
+        public BlockNode(SourcePoint start, SourcePoint end, Entity source, bool isFolded) : base(start, end)
         {
             Source = source;
             IsFolded = isFolded;
@@ -152,7 +152,7 @@ public abstract partial class PreprocessorSyntaxNode
         /// <summary>
         /// Starts with an invalid end, so LineCount stays zero until TrySetEnd succeeds.
         /// </summary>
-        public RegionNode(FilePos start, string regionName) : base(start, FilePos.Invalid)
+        public RegionNode(SourcePoint start, string regionName) : base(start, SourcePoint.Empty)
         {
             RegionName = regionName;
         }
@@ -168,19 +168,19 @@ public abstract partial class PreprocessorSyntaxNode
     public partial class ConditionalGroupNode : PreprocessorSyntaxNode
     {
         private readonly SourceCoordinates foldStart;
-        public readonly FilePos Closer;
+        public readonly SourcePoint Closer;
         public readonly BlockInfo Info;
         public List<InitializerEntry> Entries;
 
         public override bool IsCollapsible => Info?.HasBody ?? false;
 
-        private FilePos realEnd = FilePos.Invalid;
+        private SourcePoint realEnd = SourcePoint.Empty;
 
         /// <summary>
         /// With Info, the node starts at the block's own location rather than at the opening
         /// position.
         /// </summary>
-        public ConditionalGroupNode(FilePos open, FilePos closer, BlockInfo info) : base(info != null ? info.Location : open, FilePos.Invalid)
+        public ConditionalGroupNode(SourcePoint open, SourcePoint closer, BlockInfo info) : base(info != null ? info.Location : open, SourcePoint.Empty)
         {
             Closer = closer;
             // The fold starts one character before the opening position. If that lands on a
@@ -210,13 +210,13 @@ public abstract partial class PreprocessorSyntaxNode
         }
 
         public bool HasInfo => Info != null;
-        public override bool TrySetEnd(FilePos pos)
+        public override bool TrySetEnd(SourcePoint pos)
         {
             // realEnd keeps the position as passed, for the fold range. Only the end given to the
-            // base, and so the line-count check, is moved by Add(1), and only when Info is set.
+            // base, and so the line-count check, is moved by Offset(1), and only when Info is set.
             realEnd = pos;
             if (HasInfo)
-                pos = pos.Add(1);
+                pos = pos.Offset(1);
 
             return base.TrySetEnd(pos);
         }
@@ -229,19 +229,19 @@ public abstract partial class PreprocessorSyntaxNode
         /// With no Info this gives a default DisplayText with null Text, unlike Summary, which
         /// falls back to "...".
         /// </summary>
-        public override DisplayText GetSummary(CodeOutline.LanguageItem language) => Info?.CreateSummary(language) ?? default(DisplayText);
+        public override DisplayText GetSummary(CodeOutline.LabelOptions language) => Info?.CreateSummary(language) ?? default(DisplayText);
 
         public abstract class BlockInfo
         {
-            public readonly FilePos Location;
+            public readonly SourcePoint Location;
 
             public abstract DisplayText Summary { get; }
 
             public abstract string Name { get; }
 
-            public abstract DisplayText CreateSummary(CodeOutline.LanguageItem language);
+            public abstract DisplayText CreateSummary(CodeOutline.LabelOptions language);
 
-            protected BlockInfo(FilePos location)
+            protected BlockInfo(SourcePoint location)
             {
                 Location = location;
             }
@@ -253,25 +253,25 @@ public abstract partial class PreprocessorSyntaxNode
         {
             public string ExternName;
 
-            public ExternBlockInfo(FilePos location, string externName)
+            public ExternBlockInfo(SourcePoint location, string externName)
                 : base(location) => ExternName = externName;
 
             public override DisplayText Summary => new DisplayText("extern " + ExternName + " { ... }");
 
             public override string Name => "extern";
 
-            public override DisplayText CreateSummary(CodeOutline.LanguageItem language) => new DisplayText("extern " + ExternName);
+            public override DisplayText CreateSummary(CodeOutline.LabelOptions language) => new DisplayText("extern " + ExternName);
         }
 
         public abstract class InitializerEntry
         {
-            public readonly FilePos Start;
-            public readonly FilePos Separator;
-            public readonly FilePos End;
+            public readonly SourcePoint Start;
+            public readonly SourcePoint Separator;
+            public readonly SourcePoint End;
 
             public abstract DisplayText Content { get; }
 
-            protected InitializerEntry(FilePos start, FilePos separator, FilePos end)
+            protected InitializerEntry(SourcePoint start, SourcePoint separator, SourcePoint end)
             {
                 Start = start;
                 Separator = separator;
@@ -291,7 +291,7 @@ public abstract partial class PreprocessorSyntaxNode
         {
             public readonly string Key;
 
-            public LabelEntry(FilePos start, FilePos separator, FilePos end, string key)
+            public LabelEntry(SourcePoint start, SourcePoint separator, SourcePoint end, string key)
                 : base(start, separator, end) => Key = key;
 
             public override DisplayText Content => new DisplayText(Key + ":");
@@ -302,7 +302,7 @@ public abstract partial class PreprocessorSyntaxNode
             public readonly string Key;
             public readonly string Value;
 
-            public PairEntry(FilePos start, FilePos separator, FilePos end, string key, string value)
+            public PairEntry(SourcePoint start, SourcePoint separator, SourcePoint end, string key, string value)
                 : base(start, separator, end)
             {
                 Key = key;
@@ -315,7 +315,7 @@ public abstract partial class PreprocessorSyntaxNode
 
     public class CommentNode : PreprocessorSyntaxNode
     {
-        public CommentNode(FilePos start, FilePos end) : base(start, end)
+        public CommentNode(SourcePoint start, SourcePoint end) : base(start, end)
         {
         }
 
@@ -334,7 +334,7 @@ public abstract partial class PreprocessorSyntaxNode
         /// <summary>
         /// An entry's node starts at its separator, not at the entry's start.
         /// </summary>
-        public EntryNode(ConditionalGroupNode.InitializerEntry entry, FilePos end, SourceCoordinates contentEnd) : base(entry.Separator, end)
+        public EntryNode(ConditionalGroupNode.InitializerEntry entry, SourcePoint end, SourceCoordinates contentEnd) : base(entry.Separator, end)
         {
             Entry = entry;
             this.contentEnd = contentEnd;
@@ -348,7 +348,7 @@ public abstract partial class PreprocessorSyntaxNode
 
         public bool IsContinuation => true;
 
-        public override DisplayText GetSummary(CodeOutline.LanguageItem language) => Entry.Content;
+        public override DisplayText GetSummary(CodeOutline.LabelOptions language) => Entry.Content;
 
         public override SourceRange GetRange(HighlightStyle hs)
         {
@@ -364,7 +364,7 @@ public abstract partial class PreprocessorSyntaxNode
         public readonly GroupType Kind2;
         public readonly int Count;
 
-        public GroupNode(FilePos start, FilePos end, GroupType kind, int count) : base(start, end)
+        public GroupNode(SourcePoint start, SourcePoint end, GroupType kind, int count) : base(start, end)
         {
             Kind2 = kind;
             Count = count;
@@ -394,7 +394,7 @@ public abstract partial class PreprocessorSyntaxNode
         public readonly string Tag;
         public readonly string Text;
 
-        public TaggedCommentNode(FilePos start, FilePos end, string tag, string text) : base(start, end)
+        public TaggedCommentNode(SourcePoint start, SourcePoint end, string tag, string text) : base(start, end)
         {
             Tag = tag;
             Text = text;
@@ -410,7 +410,7 @@ public abstract partial class PreprocessorSyntaxNode
         public readonly string Name;
         public readonly ConditionalTracker.DefineFlags Flags;
 
-        public DefineNode(FilePos start, string name, ConditionalTracker.DefineFlags flags) : base(start, FilePos.Invalid)
+        public DefineNode(SourcePoint start, string name, ConditionalTracker.DefineFlags flags) : base(start, SourcePoint.Empty)
         {
             Name = name;
             // Tagged is always added, whatever flags are passed.
@@ -421,6 +421,6 @@ public abstract partial class PreprocessorSyntaxNode
 
         public override string Kind => "#define." + Name;
 
-        public override DisplayText GetSummary(CodeOutline.LanguageItem language) => new DisplayText("#define", Name);
+        public override DisplayText GetSummary(CodeOutline.LabelOptions language) => new DisplayText("#define", Name);
     }
 }

@@ -258,8 +258,8 @@ public class SourceModel
 			{
 				// A block that can collapse or nest is split into the part before Header and the
 				// part after it. Empty pieces are removed below.
-				result.Add(OutlineNodeKey.Create(block.Declaration.Start, block.Header.Start));
-				result.Add(OutlineNodeKey.Create(block.Header.End, block.Declaration.End));
+				result.Add(OutlineNodeKey.Create(block.Declaration.StartOffset, block.Header.StartOffset));
+				result.Add(OutlineNodeKey.Create(block.Header.EndOffset, block.Declaration.EndOffset));
 				continue;
 			}
 			result.Add(block.Declaration);

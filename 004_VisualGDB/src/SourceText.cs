@@ -15,6 +15,7 @@ public class SourceText
 	{
 		int line = 0;
 		int start = 0;
+		int byteOffset = HasBom ? 3 : 0;
 		while (start < Text.Length)
 		{
 			int end = Text.IndexOf('\n', start);
@@ -22,7 +23,10 @@ public class SourceText
 				end = Text.Length;
 			else
 				end++;
-			yield return new SourceLine { Text = Text.Substring(start, end - start), Line = line, Offset = start };
+			string text = Text.Substring(start, end - start);
+			int byteLength = HasMultibyteChars ? Encoding.UTF8.GetByteCount(text) : text.Length;
+			yield return new SourceLine { Text = text, Line = line, Offset = start, ByteOffset = byteOffset, EndByteOffset = byteOffset + byteLength };
+			byteOffset += byteLength;
 			start = end;
 			line++;
 		}
@@ -68,10 +72,16 @@ public class SourceText
 		return charOffset;
 	}
 
+	/// <summary>
+	/// One line with its line break. Offset counts characters of Text; ByteOffset and EndByteOffset
+	/// count bytes of the file, as the parser's ranges and tokens do.
+	/// </summary>
 	public struct SourceLine
 	{
 		public string Text;
 		public int Line;
 		public int Offset;
+		public int ByteOffset;
+		public int EndByteOffset;
 	}
 }
