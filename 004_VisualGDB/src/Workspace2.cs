@@ -327,7 +327,7 @@ public class Workspace2 : ObservableBase, ResultSink
 
 	public void AddScopeFromNode(OutlineScope scope, ReferencedNodeQuotingMode mode)
 	{
-		var persistentScope = scope.f(mode, context.w2);
+		var persistentScope = scope.ToPersistentScope(mode, context.w2);
 		var key = persistentScope.ComputeKey();
 		// The primary scope is never also listed as an auxiliary item.
 		if (key == m_SelectedEditingScope?.ScopeKey)
@@ -341,7 +341,7 @@ public class Workspace2 : ObservableBase, ResultSink
 			return;
 		}
 
-		var item = new AuxiliaryScopeItem.PersistentScopeItem(this, persistentScope, scope.h);
+		var item = new AuxiliaryScopeItem.PersistentScopeItem(this, persistentScope, scope.Node);
 		m_AuxiliaryScopes[key] = item;
 		UpdateAuxiliaryScopeView();
 		NotifyScopeChanged(item, ScopeChangeKind.Added);
@@ -609,7 +609,7 @@ public class Workspace2 : ObservableBase, ResultSink
 			if (owner.context.p5)
 				_provider = new FallbackScopeConfigurator(owner.context);
 			else
-				_provider = source?.h?.CreateScopeEditor();
+				_provider = source?.Node?.CreateScopeEditor();
 		}
 
 		public ReferencedNodeQuotingMode QuotingMode
@@ -651,7 +651,7 @@ public class Workspace2 : ObservableBase, ResultSink
 		public VisitableNodeReference Node => _scope.Node;
 
 		public string Name => _scope.ToString() ?? "Loading...";
-		public object Icon => Source != null ? (Source.h?.Icon ?? (object)GeneralizedSymbolType.TextFile) : StatusReportType.Progress;
+		public object Icon => Source != null ? (Source.Node?.Icon ?? (object)GeneralizedSymbolType.TextFile) : StatusReportType.Progress;
 		public string SizeHint => null;
 		public EditingScopeItem(Workspace2 parent, PersistentScope scope)
 		{ _parent = parent; _scope = scope; }
@@ -659,7 +659,7 @@ public class Workspace2 : ObservableBase, ResultSink
 		public EditingScopeItem(Workspace2 parent, OutlineScope source)
 		{
 			_parent = parent;
-			_scope = source.f(null, 0);
+			_scope = source.ToPersistentScope(null, 0);
 			Source = source;
 		}
 

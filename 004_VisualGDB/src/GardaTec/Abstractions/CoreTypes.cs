@@ -1,10 +1,7 @@
-using ZalmeZa.Build;
 using ZalmeZa.Documents;
 using ZalmeZa.GUI;
-using MeldeTia.Serialization;
 using MeldeTia.Tools;
 using MeldeTia.Abstractions;
-using MeldeTia.Expressions;
 using Dravidor.GUI.Portable.Abstractions;
 
 namespace GardaTec.Abstractions

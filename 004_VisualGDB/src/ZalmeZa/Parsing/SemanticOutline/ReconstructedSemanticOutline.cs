@@ -1,13 +1,8 @@
 using System;
-using DravidorSemanticOutliner.CodeTrimming;
-using DravidorSemanticOutliner.SQLiteOutlines;
 using ZalmeZa.GUI;
 using System.Windows;
 using System.Windows.Controls;
-using ZalmeZa.WPF.CommonControls;
-using ZalmeZa.Core.Settings;
 using Dravidor;
-using DravidorSemanticOutliner.VSIX;
 
 
 

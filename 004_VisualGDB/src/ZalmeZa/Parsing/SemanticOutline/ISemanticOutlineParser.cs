@@ -1,0 +1,10 @@
+namespace ZalmeZa.Parsing.SemanticOutline
+{
+	/// <summary>
+	/// The parser that builds semantic outlines for one language; an outline names the parser
+	/// that made it.
+	/// </summary>
+	public interface ISemanticOutlineParser
+	{
+	}
+}
