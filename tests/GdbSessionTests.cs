@@ -3,12 +3,16 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using MeldeTia;
+using System.Linq;
+using VisualGDBExpressions;
 using Xunit;
 
 public class GdbSessionTests : IDisposable
 {
     const string Program = @"
 int counter;
+struct point { int x; int y; const char *name; };
+struct point origin = { 3, -4, ""origin"" };
 int add(int a, int b) { return a + b; }
 int main(void)
 {
@@ -36,6 +40,17 @@ int main(void)
         Directory.Delete(dir, true);
     }
 
+    /// <summary>
+    /// GDB runs through the program's own local process launcher, which hands its output lines to
+    /// the session.
+    /// </summary>
+    RunOptions StartGdb(ILineListener session)
+    {
+        var gdb = new RunOptions("gdb", "-q -nx --interpreter=mi2", dir, null, session, null, RunOptions.OutputFraming.Lines, null, null);
+        gdb.Start();
+        return gdb;
+    }
+
     static RegexPatterns GdbPatterns()
     {
         return new RegexPatterns
@@ -56,7 +71,7 @@ int main(void)
         var stopped = new ManualResetEvent(false);
         session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
 
-        using (var channel = new GdbProcessChannel(session, dir))
+        using (var channel = StartGdb(session))
         {
             Assert.True(session.AttachTransport(channel, true));
             Assert.True(session.VersionInfo.IsValid);
@@ -94,12 +109,12 @@ int main(void)
         var stopped = new ManualResetEvent(false);
         session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
 
-        using (var channel = new GdbProcessChannel(session, dir))
+        using (var channel = StartGdb(session))
         {
             Assert.True(session.AttachTransport(channel, true));
             Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
 
-            var breakpoint = session.Options.SetBreakpoint("prog.c", 6, null);
+            var breakpoint = session.Options.SetBreakpoint("prog.c", 8, null);
             Assert.NotNull(breakpoint);
             Assert.True(breakpoint.HasLocations);
 
@@ -152,59 +167,217 @@ int main(void)
         Assert.Null(partial.Results.GetValue("b"));
     }
 
-    /// <summary>
-    /// Runs GDB as a local process and hands its output lines to the session.
-    /// </summary>
-    class GdbProcessChannel : CommandChannel
+    [Fact]
+    public void EvaluatesStructIntoExpressionModel()
     {
-        readonly Process process;
+        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
+        ItemEventArgs stop = null;
+        var stopped = new ManualResetEvent(false);
+        session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
 
-        public GdbProcessChannel(ILineListener listener, string workDir)
+        using (var channel = StartGdb(session))
         {
-            process = Process.Start(new ProcessStartInfo("gdb", "-q -nx --interpreter=mi2")
-            {
-                WorkingDirectory = workDir,
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            });
-            new Thread(() =>
-            {
-                string line;
-                while ((line = process.StandardOutput.ReadLine()) != null)
-                    listener.LineReceived(this, SwitchState.On, line);
-                process.WaitForExit();
-                listener.SessionTerminated(this, process.ExitCode);
-            }) { IsBackground = true }.Start();
-            new Thread(() =>
-            {
-                string line;
-                while ((line = process.StandardError.ReadLine()) != null)
-                    listener.LineReceived(this, SwitchState.Off, line);
-            }) { IsBackground = true }.Start();
+            Assert.True(session.AttachTransport(channel, true));
+            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+            Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
+            string error;
+            Assert.True(session.Run(out error), error);
+            Assert.True(stopped.WaitOne(20000), "no stop reported");
+
+            var evaluator = new ProgramExpressionEvaluator(session, stop.ThreadId, 0);
+            Assert.Null(evaluator.CreateExpression("no_such_symbol"));
+
+            IExpression origin = evaluator.CreateExpression("origin");
+            Assert.Equal("struct point", origin.Type);
+            Assert.IsType<ExpressionValue.Composite>(origin.Value);
+            Assert.Equal(2 * 4 + session.PrimitiveTypes.PointerSize, origin.Size);
+
+            ExpressionChildRange range;
+            Assert.Equal(3, origin.Children.QueryChildrenCount(out range));
+            var members = origin.Children.QueryChildren(0, 3).Children;
+            Assert.Equal(new[] { "x", "y", "name" }, members.Select(m => m.ShortName));
+
+            var x = Assert.IsType<ExpressionValue.Integral>(members[0].Value);
+            Assert.Equal(3ul, x.Value);
+            Assert.Equal("(origin).x", members[0].TryGetFullName());
+            var y = Assert.IsType<ExpressionValue.Integral>(members[1].Value);
+            Assert.Equal(-4, y.SignedValue);
+            Assert.Equal("-4", y.ToString());
+            Assert.Equal("0xfffffffc", y.ToString(new ValueFormattingOptions(16, false)));
+
+            var name = members[2];
+            Assert.True(name.IsPointer);
+            Assert.True(name.HasRawStringValue);
+            Assert.Equal("origin", name.GetRawStringValue(name.Value));
+            ulong address = ((ExpressionValue.Integral)name.Value).Value;
+            Assert.Equal("origin", evaluator.ExamineMemoryAsString(address, BasicStringFormat.UTF8));
+
+            Assert.True(members[0].TrySetValue("7", out error), error);
+            Assert.Equal(7ul, ((ExpressionValue.Integral)members[0].Value).Value);
+            Assert.Equal(7ul, ((ExpressionValue.Integral)evaluator.EvaluateExpression("origin.x", "int")).Value);
+            Assert.False(members[1].TrySetValue("no_such_symbol", out error));
+            Assert.Contains("no_such_symbol", error);
         }
+    }
 
-        public bool IsAttached => !process.HasExited;
+    [Fact]
+    public void ReadsGdbValueTextAsTypedValues()
+    {
+        var int32 = new CTypeParser.TypeDescriptor.IntegerType { IsSigned = true, Size = 4 };
+        var minusOne = (ExpressionValue.Integral)ExpressionEvaluatorHelper.ChangeType("-1", int32, 8);
+        Assert.Equal(0xFFFFFFFFul, minusOne.Value);
+        Assert.Equal(-1, minusOne.SignedValue);
+        Assert.Null(ExpressionEvaluatorHelper.ChangeType("1.5", int32, 8));
+        Assert.Null(ExpressionEvaluatorHelper.ChangeType("true", int32, 8));
 
-        public void SendLine(string line)
+        var character = (ExpressionValue.Integral)ExpressionEvaluatorHelper.ChangeType("65 'A'", new CTypeParser.TypeDescriptor.CharType { Size = 1 }, 8);
+        Assert.Equal(65ul, character.Value);
+        Assert.Equal(" 'A'", character.Suffix);
+
+        // Without a type the text decides: a function pointer's type comes before its address, a
+        // structure is one bracketed summary.
+        var function = (ExpressionValue.Integral)ExpressionEvaluatorHelper.ChangeType("{int (int, int)} 0x401136 <add>", null, 8);
+        Assert.Equal(0x401136ul, function.Value);
+        Assert.Equal(" <add>", function.Suffix);
+        Assert.IsType<ExpressionValue.Composite>(ExpressionEvaluatorHelper.ChangeType("{x = 1, y = {a = 2}}", null, 8));
+        Assert.IsType<ExpressionValue.Custom>(ExpressionEvaluatorHelper.ChangeType("<optimized out>", null, 8));
+
+        var utf8 = new ExpressionValue.Custom("\"caf\\303\\251\"");
+        Assert.Equal("\"caf\u00e9\"", utf8.ToString(new ValueFormattingOptions(10, true)));
+        Assert.Equal("\"caf\\303\\251\"", utf8.ToString(new ValueFormattingOptions(10, false)));
+    }
+
+    [Fact]
+    public void ListsCallStackWithArgumentsAndLocals()
+    {
+        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
+        ItemEventArgs stop = null;
+        var stopped = new ManualResetEvent(false);
+        session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
+
+        using (var channel = StartGdb(session))
         {
-            process.StandardInput.WriteLine(line);
-            process.StandardInput.Flush();
+            Assert.True(session.AttachTransport(channel, true));
+            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+            Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
+            string error;
+            Assert.True(session.Run(out error), error);
+            Assert.True(stopped.WaitOne(20000), "no stop reported");
+
+            var frames = GdbStackFrame.ListFrames(session, stop.ThreadId);
+            Assert.Equal(new[] { "add", "main" }, frames.Select(f => f.FunctionName));
+            VisualGDBExtensibility.IStackFrame top = frames[0];
+            Assert.Equal(0, top.Level);
+            Assert.False(top.IsPseudoFrame);
+            Assert.Equal("prog.c", Path.GetFileName(top.FileAndLine.File.Path));
+            Assert.Equal(5, top.FileAndLine.OneBasedLine);
+            Assert.Equal("a = 20, b = 22", top.BuildArgumentsHint(true, true));
+            Assert.Equal("a, b", top.BuildArgumentsHint(true, false));
+            Assert.Equal("C++", top.GetLanguageNameAndGUID().Name);
+
+            var locals = top.GetLocals().Cast<IExpression>().ToDictionary(l => l.ShortName);
+            Assert.Equal(22ul, ((ExpressionValue.Integral)locals["b"].Value).Value);
+
+            var callerLocals = frames[1].GetLocals().Cast<IExpression>().ToList();
+            var sum = Assert.Single(callerLocals, l => l.ShortName == "sum");
+            Assert.Equal("int", sum.Type);
         }
+    }
 
-        public bool Interrupt() => false;
-        public void OnCommandFinished() { }
-        public void ReportProgress(string text) { }
-
-        public void Dispose()
+    [Fact]
+    public void ChangesSignalHandlingAndKeepsOnlyTheChanges()
+    {
+        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
+        using (var channel = StartGdb(session))
         {
-            if (!process.HasExited)
-            {
-                SendLine("-gdb-exit");
-                if (!process.WaitForExit(5000))
-                    process.Kill();
-            }
+            Assert.True(session.AttachTransport(channel, true));
+            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+
+            var signals = session.SignalController;
+            var sigint = Assert.Single(signals.GetSignalList(), s => s.Name == "SIGINT");
+            Assert.Equal(true, sigint.Stop);
+            Assert.Equal(false, sigint.Pass);
+            Assert.Equal("Interrupt", sigint.Description);
+
+            signals.RegisterSignalNames(new[] { new GdbSession.SignalInfo { Name = "SIGUSR1", Stop = false, Print = true } }, true);
+            var usr1 = Assert.Single(signals.GetSignalList(), s => s.Name == "SIGUSR1");
+            Assert.Equal(false, usr1.Stop);
+            var change = Assert.Single(signals.GetAppliedList(true));
+            Assert.Equal("SIGUSR1", change.Name);
+            Assert.Equal(false, change.Stop);
+            Assert.Null(change.Print);
+
+            // A change recorded without applying waits; setting a signal back to GDB's default
+            // drops its change.
+            signals.RegisterSignalNames(new[] { new GdbSession.SignalInfo { Name = "SIGALRM", Stop = true } }, false);
+            Assert.Equal(false, signals.GetSignalList().Single(s => s.Name == "SIGALRM").Stop);
+            Assert.Equal(new[] { "SIGUSR1" }, signals.GetAppliedList(false).Select(s => s.Name));
+            signals.RegisterSignalNames(new[] { new GdbSession.SignalInfo { Name = "SIGUSR1", Stop = true } }, true);
+            Assert.Equal(true, signals.GetSignalList().Single(s => s.Name == "SIGALRM").Stop);
+            Assert.Equal(true, signals.GetSignalList().Single(s => s.Name == "SIGUSR1").Stop);
+            Assert.Equal(new[] { "SIGALRM" }, signals.GetAppliedList(false).Select(s => s.Name));
+        }
+    }
+
+    [Fact]
+    public void ResolvesSymbolsAndLinesThroughConsoleCommands()
+    {
+        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
+        using (var channel = StartGdb(session))
+        {
+            Assert.True(session.AttachTransport(channel, true));
+            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+
+            ulong counter;
+            Assert.True(session.TryGetSymbolAddress("counter", out counter));
+            ulong expected;
+            Assert.True(KeyValueSplitter.ParseULong(session.EvaluateExpression("&counter").Split(' ')[0], out expected));
+            Assert.Equal(expected, counter);
+            Assert.False(session.TryGetSymbolAddress("no_such_symbol", out counter));
+
+            ulong start, end;
+            Assert.True(session.TryGetLineAddress("prog.c", 5, out start, out end));
+            Assert.True(end > start);
+            ulong symbolAddress;
+            Assert.Equal("add", session.GetSymbolName(start, out symbolAddress));
+            Assert.Equal("add", session.GetSymbolName(end - 1, out symbolAddress));
+        }
+    }
+
+    [Fact]
+    public void ReadsFrameModulesAndSectionsThroughConsoleCommands()
+    {
+        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
+        ItemEventArgs stop = null;
+        var stopped = new ManualResetEvent(false);
+        session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
+
+        using (var channel = StartGdb(session))
+        {
+            Assert.True(session.AttachTransport(channel, true));
+            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+            Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
+            string error;
+            Assert.True(session.Run(out error), error);
+            Assert.True(stopped.WaitOne(20000), "no stop reported");
+
+            GdbSession.StackFrame2 frame = session.GetFrame(stop.ThreadId, 0);
+            Assert.NotNull(frame);
+            Assert.True(frame.Cfa == frame.FrameAddress && frame.ReturnAddress != 0);
+            Assert.Contains(frame.Arguments, r => r.Name2 == "rip" || r.Name2 == "pc" || r.Name2 == "eip");
+
+            var inferior = Assert.Single(session.GetThreadIds());
+            Assert.True(inferior.IsDefault);
+            Assert.True(inferior.Pid > 0);
+
+            Assert.Equal("struct point", session.ResolveTypedefName("struct point"));
+
+            var main = session.GetInfoSections().First();
+            Assert.EndsWith("prog", main.File);
+            Assert.Contains(main.Sections, s => s.Name == ".text" && s.Address != 0);
+
+            var modules = session.ListModules();
+            Assert.Contains(modules, m => m.Name.StartsWith("libc.so") && m.IsLoaded && m.Size > 0);
         }
     }
 }

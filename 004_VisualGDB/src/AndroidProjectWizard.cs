@@ -204,7 +204,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
                 string buildGradleFile = Path.Combine(Path.Combine(gradleProjectDirectory, selections.ProjectPage.AppSubdirectory), "build.gradle");
                 if (File.Exists(buildGradleFile) && File.ReadAllText(buildGradleFile).Contains("productFlavors"))
                 {
-                    List<string> taskLines = AppHost.ActionRunner.RunWithProgress<List<string>>(reporter =>
+                    List<string> taskLines = AppHost.ActionRunner.RunItemized<List<string>>(reporter =>
                     {
                         ToolProcess gradleProcess = new ToolProcess(Path.Combine(gradleProjectDirectory, "gradlew.bat"), "tasks", gradleProjectDirectory, null, (source, line) => reporter.AppendLogLine(line), false);
                         return gradleProcess.RunAndCollectOutput(true, false);
@@ -469,11 +469,11 @@ public class AndroidProjectWizard : ProjectWizardBase2
                     {
                         // The file is rewritten only when the path differs from the configured SDK
                         // path.
-                        if (StringComparer.InvariantCulture.Compare(System.IO.Path.GetFullPath(detectedPath), System.IO.Path.GetFullPath(AppHost.ActionRunner.GlobalSettings.Android.Tools.SDKPath)) != 0)
+                        if (StringComparer.InvariantCulture.Compare(System.IO.Path.GetFullPath(detectedPath), System.IO.Path.GetFullPath(AppHost.ActionRunner.Settings.Android.Tools.SDKPath)) != 0)
                         {
                             // The configured SDK path is written back with backslashes doubled
                             // again, to match the properties file format.
-                            lines[i] = @"sdk.dir=" + AppHost.ActionRunner.GlobalSettings.Android.Tools.SDKPath.Replace(@"\", @"\\");
+                            lines[i] = @"sdk.dir=" + AppHost.ActionRunner.Settings.Android.Tools.SDKPath.Replace(@"\", @"\\");
                             File.WriteAllLines(localPropsFile, lines);
                         }
                     }
@@ -715,7 +715,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
         
         try
         {
-            using (ProjectConfiguration projectConfiguration = new ProjectConfiguration(settings, null, DebugInfoBuilder.GetPropertyEditingInfo(buildTarget, false), false, null, IProjectBuildContext.Default, null))
+            using (ProjectConfiguration projectConfiguration = new ProjectConfiguration(settings, null, DebugInfoBuilder.GetPropertyEditingInfo(buildTarget, false), false, null, ContextFlags.Default, null))
             {
                 IConfigurationContext configurationContext = new IConfigurationContext();
                 bool completed = false;
@@ -730,7 +730,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
                     CustomBuildSettings testFrameworkSettings = projectConfiguration.Subsystems.TestFramework as CustomBuildSettings;
                     if (testFrameworkSettings != null)
                         testFrameworkSettings.TestPlatformSettings = new ProjectBuildInfo() { PlatformID = selections.ModePage.TestFramework.ID, PropertyValueTable = testPlatform.ConfigurableProperties?.GetDefaultPropertyValues() };
-                    using (ProjectConfiguration testConfiguration = new ProjectConfiguration(projectConfiguration.ProjectSettings, projectConfiguration, DebugInfoBuilder.GetPropertyEditingInfo(buildTarget, false), false, null, IProjectBuildContext.Default, null))
+                    using (ProjectConfiguration testConfiguration = new ProjectConfiguration(projectConfiguration.ProjectSettings, projectConfiguration, DebugInfoBuilder.GetPropertyEditingInfo(buildTarget, false), false, null, ContextFlags.Default, null))
                     {
                         testConfiguration.Create(buildTarget, projectEditContext, null);
                         testConfiguration.ProjectSettings.SaveOrThrow();

@@ -55,7 +55,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
     public string ConnectionKey
     {
-        get { return AppHost.ActionRunner.w_2.GetConnectionKey(HostSettings); }
+        get { return AppHost.ActionRunner.Connections.GetConnectionKey(HostSettings); }
     }
 
     public bool UploadFiles(string targetDir, IEnumerable<FileMapping> files, IEnumerable<MemoryUploadedFile> contents, OutputLineHandler onLine = null, BoundsChangedHandler onProgress = null, TransferErrorHandler onError = null)
@@ -74,7 +74,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         if (host != null && !host.TestConnection())
         {
             runner.Dispose();
-            runner = AppHost.ActionRunner.w_2.Connect(runner.HostSettings, ConnectionMode.Generic, null);
+            runner = AppHost.ActionRunner.Connections.Connect(runner.HostSettings, ConnectionMode.Generic, null);
         }
     }
 
@@ -680,7 +680,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         {
             StreamWriter log = null;
             var filter = new TransferFilter(sshHost, errorHandler);
-            bool logTransfers = AppHost.ActionRunner.Themes.Common.SSH.LogDravidorSyncTransfers;
+            bool logTransfers = AppHost.ActionRunner.Settings.Common.SSH.LogDravidorSyncTransfers;
             if (logTransfers)
             {
                 Directory.CreateDirectory(request.Name);
@@ -696,7 +696,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
                     request.Policy |= SyncPolicy.a;
                 request.Context = new SyncContext() { b = settings.DisableTarTimestamps, a = settings.TimestampDelta };
                 SshConnectionInfo connection = sshHost.Connection;
-                FileTransfer transfer = AppHost.ActionRunner.w_2.i2;
+                FileTransfer transfer = AppHost.ActionRunner.Connections.i2;
                 transfer.y.b = logTransfers;
                 return transfer.b(connection, request, reporter, session, filter, log);
             }
@@ -734,7 +734,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
     public zs ListRemoteDirectory(string path, pv reporter = null, SyncPolicy policy = SyncPolicy.h, FileEntry3[] entries = null)
     {
-        FileTransfer transfer = AppHost.ActionRunner.w_2.i2;
+        FileTransfer transfer = AppHost.ActionRunner.Connections.i2;
         if (target is LocalFileSystem)
             return transfer.l(null, path, reporter, policy, entries);
 
@@ -770,7 +770,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
         List<string> warnings = new List<string>();
 
-        SyncTotals totals = AppHost.ActionRunner.g_2<SyncTotals>(new ItemizedAction<SyncTotals>(reporter =>
+        SyncTotals totals = AppHost.ActionRunner.RunItemized<SyncTotals>(new ItemizedAction<SyncTotals>(reporter =>
         {
             SyncTotals result = default(SyncTotals);
             for (int i = 0; i < requests.Length; i++)
@@ -833,14 +833,14 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         if (tracker.ClockSkewDetected)
         {
             if (runner != null)
-                runner.n_2("The target's clock might be out-of-sync with this computer's clock. Use the Tools->VisualGDB->SSH Host Manager->Host-wide Settings to configure the timestamp offset.", OutputLineType.Warning, null);
+                runner.LogMessage("The target's clock might be out-of-sync with this computer's clock. Use the Tools->VisualGDB->SSH Host Manager->Host-wide Settings to configure the timestamp offset.", OutputLineType.Warning, null);
 
             FileSystemHost sshHost = target as FileSystemHost;
             if (sshHost != null)
             {
                 f64.HostSettings settings = sshHost.t1;
                 if (runner != null)
-                    runner.n_2(string.Format("Current timestamp offset for {0} is {1} (generation={2}).", sshHost.Connection.HostName, settings.TimestampDelta, settings.SettingsGeneration), OutputLineType.Warning, null);
+                    runner.LogMessage(string.Format("Current timestamp offset for {0} is {1} (generation={2}).", sshHost.Connection.HostName, settings.TimestampDelta, settings.SettingsGeneration), OutputLineType.Warning, null);
             }
         }
         return new SyncResult(totals, tracker.WarningCount);
@@ -1210,7 +1210,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
     public class FileModeProvider : ry1
     {
-        private qk5.d executableExtensions = new qk5.d(AppHost.ActionRunner.Themes.Common.SSH.ExecutableExtensions?.Split(new char[] { ';' }));
+        private qk5.d executableExtensions = new qk5.d(AppHost.ActionRunner.Settings.Common.SSH.ExecutableExtensions?.Split(new char[] { ';' }));
 
         public int a(PathUtilities path)
         {
@@ -1284,7 +1284,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         public ProgressCancelTracker(ActionRunnerBase runner, Action<ProgressEventArgs> onProgress)
         {
             this.runner = runner;
-            cancelEvent = this.runner?.h_2();
+            cancelEvent = this.runner?.GetStopEvent();
             this.onProgress = onProgress;
         }
 
@@ -1316,7 +1316,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             }
             if (!isClockWarning)
                 WarningCount++;
-            runner?.n_2(e.b.ToString(), OutputLineType.Warning, null);
+            runner?.LogMessage(e.b.ToString(), OutputLineType.Warning, null);
         }
     }
 

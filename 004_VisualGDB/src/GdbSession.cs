@@ -25,6 +25,9 @@ public abstract partial class GdbSession : GdbDebugger
 
     protected GdbSession(RegexPatterns patterns, GDBController.GDBSettings settings) : base(patterns, settings)
     {
+        // Settings, not the argument: the base puts defaults in place of null settings.
+        if (!Settings.DisableSignals)
+            SignalController = new SignalTracker(this);
     }
 
     protected override void OnAttached()

@@ -100,7 +100,7 @@ static class LaunchSettingsFactory
         {
             // Other project files expect the Android project in a subdirectory under the project
             // directory.
-            ret.Project = new AndroidProjectSubsystemSettings { AndroidProjectPath = "$(ProjectDir)\\" + AppHost.ActionRunner.Instance.Android.Integration.VSAndroidDirectoryName };
+            ret.Project = new AndroidProjectSubsystemSettings { AndroidProjectPath = "$(ProjectDir)\\" + AppHost.ActionRunner.Settings.Android.Integration.VSAndroidDirectoryName };
             ret.Build = new VSAndroidBuildSubsystemSettings { IsDebugConfiguration = true };
         }
         ret.Debug = new VisualGDB.Android.AndroidDebugSubsystemSettings();
@@ -158,7 +158,7 @@ static class LaunchSettingsFactory
         else
         {
             // Locally, the toolchain is looked up by the preset's ToolchainID.
-            toolchain = AppHost.FrameworkCatalog.ToolchainResolver.FindByID(settings.RemoteHost, null, settings.ToolchainID, default(BSPEngine.ToolchainType), IProjectBuildContext.Default).ComputedToolchain;
+            toolchain = AppHost.FrameworkCatalog.ToolchainResolver.FindByID(settings.RemoteHost, null, settings.ToolchainID, default(BSPEngine.ToolchainType), ContextFlags.Default).ComputedToolchain;
         }
 
         ToolchainInfo toolchainInfo = ToolchainInfo.FromToolchain(toolchain, settings.RemoteHost);

@@ -1,0 +1,18 @@
+namespace VisualGDBExpressions
+{
+    /// <summary>
+    /// How a member is reached: its C++ access section, or a property getter.
+    /// </summary>
+    public enum AccessType
+    {
+        NA,
+        Public,
+        Protected,
+        Private,
+        Global,
+        /// <summary>
+        /// A property shown through its getter.
+        /// </summary>
+        Getter,
+    }
+}
