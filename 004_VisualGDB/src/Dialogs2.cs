@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using Dravidor.GUI.Portable.Dialogs;
 
 /// <summary>
 /// Helpers for reporting errors to the user.
@@ -32,5 +33,58 @@ public static class Dialogs2
 				sb.AppendLine().Append(scan.StackTrace);
 		}
 		return sb.ToString();
+	}
+
+	/// <summary>
+	/// Shows the exception to the user; a cancelled operation is not an error and is not shown.
+	/// Without a GUI (the command-line program) it goes to the log.
+	/// </summary>
+	public static void ShowException(Exception ex)
+	{
+		var service = AppHost.GUIService;
+		if (service != null)
+			service.ReportException(ex);
+		else if (!(ex is OperationCanceledException))
+			Diagnostics2.Log.Error(ex, "Operation failed");
+	}
+
+	public static void ShowError(Exception ex) => ShowException(ex);
+
+	public static void ShowError(string message) => Show(message, CommonMessageBoxImageType.Error);
+
+	public static void ShowWarning(string message) => Show(message, CommonMessageBoxImageType.Warning);
+
+	public static void ShowMessage(string message) => Show(message, CommonMessageBoxImageType.Info);
+
+	/// <summary>
+	/// Asks a yes/no question; true means Yes. Without a GUI nobody can answer, and the answer is No.
+	/// </summary>
+	public static bool AskYesNo(string question) => Ask(question, CommonMessageBoxImageType.Question);
+
+	/// <summary>
+	/// Asks the user to confirm an action that has a warning attached; true means Yes.
+	/// </summary>
+	public static bool Confirm(string question) => Ask(question, CommonMessageBoxImageType.Warning);
+
+	static void Show(string message, CommonMessageBoxImageType icon)
+	{
+		var service = AppHost.GUIService;
+		if (service != null)
+			service.MessageBoxes.Show(message, icon);
+		else if (icon == CommonMessageBoxImageType.Info)
+			Diagnostics2.Log.Info(message);
+		else
+			Diagnostics2.Log.Warning(message);
+	}
+
+	static bool Ask(string question, CommonMessageBoxImageType icon)
+	{
+		var service = AppHost.GUIService;
+		if (service == null)
+		{
+			Diagnostics2.Log.Warning(question);
+			return false;
+		}
+		return service.MessageBoxes.Ask(question, icon);
 	}
 }

@@ -4,7 +4,6 @@ using MeldeTia;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Windows;
-using VisualGDB.Backend.Embedded.MemoryExplorer;
 
 namespace VisualGDB.AutoTests
 {
@@ -38,7 +37,7 @@ namespace VisualGDB.AutoTests
 		string[] VerifyAssemblyIntegrity();
 		void StartHeaderDiscoveryBarTesting();
 		void StartDebugBarTesting();
-		HeaderDiscoveryStateSnapshot GetHeaderDiscoveryStateSnapshot();
+		CppProjectEngine.SourceBars.HeaderDiscoveryBarModel.HeaderDiscoveryStateSnapshot GetHeaderDiscoveryStateSnapshot();
 		void DisableSettingSuggestionPopupsUntilEndOfSession();
 		void SetEnvironmentVariable(string key, string value);
 		IRemoteControlledAdvancedProject LookupAdvancedProjectByFullName(string name);

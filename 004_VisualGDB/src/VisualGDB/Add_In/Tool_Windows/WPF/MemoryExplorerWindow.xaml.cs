@@ -17,7 +17,6 @@ using System.Timers;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using System.Web;
-using VisualGDB.Backend.Embedded.MemoryExplorer;
 using MeldeTia;
 using System.Windows.Automation.Peers;
 

@@ -1,3 +1,4 @@
+using ZalmeZa.FileFormats.TraceFiles;
 using System.Collections.Generic;
 using MeldeTia.Tools;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;

@@ -1,3 +1,4 @@
+using ZalmeZa.FileFormats.TraceFiles;
 using System;
 using System.ComponentModel;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;

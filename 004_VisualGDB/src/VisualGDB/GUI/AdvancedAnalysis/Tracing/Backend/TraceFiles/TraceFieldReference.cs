@@ -1,3 +1,4 @@
+using ZalmeZa.FileFormats.TraceFiles;
 using MeldeTia.Tools;
 using System;
 

@@ -1,0 +1,15 @@
+using System;
+
+namespace VisualGDB.ExternalProjectSubsystems
+{
+	/// <summary>
+	/// Settings that every advanced (SDK-driven) project mode stores in its project file: the
+	/// project's GUID and how the project tree groups sources.
+	/// </summary>
+	public abstract class AdvancedProjectModeSettingsBase
+	{
+		public Guid ProjectGUID;
+		public bool GroupSourcesByPaths;
+		public bool GroupSourcesByTypes;
+	}
+}
