@@ -47,7 +47,7 @@ namespace VisualGDB.Common_GUI.WPF
       get { return (IKernelModuleBuildContextProvider)GetValue(ProjectContextProviderProperty); }
       set { SetValue(ProjectContextProviderProperty, value); }
     }
-    private void BasicListEditor_EditValue(object sender, Dravidor.GUI.WPF.FilesAndLists.BasicListEditor.EditListEventArgs e)
+    private void BasicListEditor_EditValue(object sender, Dravidor.GUI.Portable.FilesAndLists.EditListEventArgs e)
     {
     }
 

@@ -16,7 +16,7 @@ namespace VisualGDB.WPF.LinuxKernel
         /// Raised by the list editor when an entry is edited; the edited value is left as the
         /// editor supplied it.
         /// </summary>
-        private void BasicListEditor_EditValue(object sender, BasicListEditor.EditListEventArgs e)
+        private void BasicListEditor_EditValue(object sender, Dravidor.GUI.Portable.FilesAndLists.EditListEventArgs e)
         {
         }
 
