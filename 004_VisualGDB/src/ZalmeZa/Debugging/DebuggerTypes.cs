@@ -5,19 +5,13 @@ using System;
 using System.Windows.Forms;
 using System.Windows;
 using System.Windows.Controls;
-using ZalmeZa.Logging;
 using ZalmeZa.Commands;
 using ZalmeZa.Building;
 using EnvDTE90;
 using ZalmeZa.Debugging.Tracing;
-using MeldeTia.Utils;
 using System.Diagnostics;
 using MeldeTia;
-using MeldeTia.Settings.Validation;
 using System.Xml.Serialization;
-using MeldeTia.Persistence;
-using MeldeTia.Win32;
-using ZalmeZa.Remote;
 
 namespace ZalmeZa.Debugging
 {

@@ -1,4 +1,3 @@
-using ZalmeZa.Interfaces;
 using ZalmeZa.Parsing.SemanticOutline;
 using ZalmeZa.Documents;
 

@@ -1,14 +1,8 @@
 using BSPEngine;
-using Dia;
 using Dravidor;
-using Dravidor.Parsing;
-using Dravidor.Search;
-using Dravidor.TypeLookup;
-using ZalmeZa.Core.Navigation;
 using ZalmeZa.Editor.Suggestions;
 using ZalmeZa.GUI;
 using ZalmeZa.Parsing.SemanticOutline;
-using ZalmeZa.WPF.CommonControls;
 using System.Collections.Immutable;
 using System.Drawing;
 using System.Management.Instrumentation;

@@ -1,6 +1,4 @@
-using SDT;
 using Dravidor;
-using ZalmeZa.Editor.Implementations;
 using ZalmeZa.GUI;
 using System;
 using System.Windows.Controls;
