@@ -31,7 +31,7 @@ internal class IarBspSynthesizer
 
     static string GetToolkitVersion(string toolchainDir)
     {
-        return KeyValueSplitter.GetLastPartOrDefault(toolchainDir, ' ', "1.0");
+        return KeyValueSplitter.AfterLast(toolchainDir, ' ', "1.0");
     }
 
     public static IEnumerable<IarPackageEntry> EnumerateDevicePackages(string toolchainDir)

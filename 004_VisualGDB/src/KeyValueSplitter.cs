@@ -98,7 +98,7 @@ public static class KeyValueSplitter
     /// <summary>
     /// The part of the text after the last separator; defaultValue when there is no separator.
     /// </summary>
-    public static string GetLastPartOrDefault(string text, char separator, string defaultValue)
+    public static string AfterLast(string text, char separator, string defaultValue)
     {
         int index = text == null ? -1 : text.LastIndexOf(separator);
         return index == -1 ? defaultValue : text.Substring(index + 1);
