@@ -470,6 +470,10 @@ public partial class ProjectModel2 : IIdentifiable
 		public ItemData ExternalOwner;
 
 		public LocationCollection Locations;
+		/// <summary>
+		/// What the project system keeps on the target between model updates (such as HostState).
+		/// </summary>
+		public object State;
 
 		public string UniqueID => "target:" + (RawModel.nameOnDisk ?? RawModel.name) + ":" + BuildDirectory;
 
