@@ -88,4 +88,23 @@ int main(void)
             Assert.Throws<Exception>(() => resolver.GetVariableLocation(main.Symbol.Function));
         }
     }
+
+    [Theory]
+    [InlineData("-gdwarf-4")]
+    [InlineData("-gdwarf-5")]
+    public void LineTableMapsCodeToSourceLines(string dwarfVersion)
+    {
+        Build(dwarfVersion);
+        using (var reader = new DwarfReader(Path.Combine(dir, "prog")))
+        {
+            var twice = reader.LoadSymbols(ResolverOptions.Default, false).Single(s => s.Name == "twice");
+            var unit = reader.LoadUnits(FileFlags.Read).Symbols.Single(u => u.Name == "prog.c");
+
+            // Rows count lines from 0: "return x * 2;" is the fifth line of the program.
+            var body = unit.LineProgram.Lines.Where(l => l.Address >= twice.Address && l.Address < twice.Address + twice.Size).ToArray();
+            Assert.Contains(body, l => l.Line == 4);
+            Assert.All(body, l => Assert.Equal("prog.c", Path.GetFileName(l.File.FullPath)));
+            Assert.DoesNotContain(body, l => l.Line == 9);
+        }
+    }
 }
