@@ -410,12 +410,12 @@ internal class CommandLineRunner
 				else if (lcase.StartsWith("/dumpsshkey:"))
 				{
 					string keyFile = arg.Substring(12);
-					pk1 keys = pk1.c;
+					SshKeyStore keys = SshKeyStore.Instance;
 					string keyComment = Environment.UserName + "@" + Environment.MachineName;
 					File.WriteAllLines(keyFile, new string[]
 					{
-						q41.a(keys.b(PublicKeyType.DSA, true), keyComment),
-						q41.a(keys.b(PublicKeyType.RSA, true), keyComment)
+						OpenSSHPublicKey.Format(keys.GetKey(PublicKeyType.DSA, true), keyComment),
+						OpenSSHPublicKey.Format(keys.GetKey(PublicKeyType.RSA, true), keyComment)
 					});
 					Console.WriteLine("Dumped SSH public key to " + keyFile);
 				}
@@ -723,7 +723,7 @@ internal class CommandLineRunner
 				// Stops at the entry point, and stops whose reason is listed in /skipstops:, are
 				// resumed on a separate thread so the handler returns first. Any other stop ends
 				// the wait below.
-				if (b1.g == GDBController.KnownStopReason.EntryPoint || (b1.a != null && skipStops != null && skipStops.Contains(b1.a)))
+				if (b1.Reason == GDBController.KnownStopReason.EntryPoint || (b1.Function != null && skipStops != null && skipStops.Contains(b1.Function)))
 				{
 					new Thread(() =>
 					{
@@ -733,7 +733,7 @@ internal class CommandLineRunner
 					return;
 				}
 
-				lastStop = b1.a;
+				lastStop = b1.Function;
 				stopped.Set();
 			});
 			chv.q.y1_2(false);
