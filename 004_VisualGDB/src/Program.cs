@@ -278,7 +278,7 @@ internal class CommandLineRunner
 					{
 						Console.WriteLine("Preparing a Vagrant VM...");
 						SSHConnectionSettings ssh = VagrantHelper.CreateConnectionSettings(vagrantVMIdentifier, null);
-						SshConnectionInfo client = TempFileCleaner.d(ssh);
+						SshConnectionInfo client = SshConnectionInfo.TryConnect(ssh);
 						// A failed connection waits for a key so the message stays visible, then
 						// exits with 0.
 						if (client == null)
@@ -710,7 +710,7 @@ internal class CommandLineRunner
 	{
 		var settings = VisualGDB.VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(Path.GetFullPath(cprojectFile)));
 		global::System.Console.WriteLine("Loading project...");
-		using (var q = new TempFileCleaner(true, true, true))
+		using (var q = new ConnectionPool(SshSettingsStore.Default))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
 		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
 		{
@@ -929,7 +929,7 @@ internal class CommandLineRunner
 	{
 		var settings = VisualGDB.VisualGDBProjectSettings2.Load(ideSettings);
 
-		using (var q = new TempFileCleaner(true, true, true))
+		using (var q = new ConnectionPool(SshSettingsStore.Default))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
 		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
 		{

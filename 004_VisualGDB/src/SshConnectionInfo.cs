@@ -64,6 +64,27 @@ public class SshConnectionInfo : IDisposable
 	}
 
 	/// <summary>
+	/// A signed-in connection to the host, or null (the reason goes to the log) when it cannot be
+	/// reached or refuses the sign-in.
+	/// </summary>
+	public static SshConnectionInfo TryConnect(SSHConnectionSettings settings)
+	{
+		var connection = new SshConnectionInfo(settings, null);
+		try
+		{
+			connection.Connect();
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.Log.Error(ex, "cannot connect to " + settings.HostName);
+			connection.Dispose();
+			return null;
+		}
+		settings.UpdateLastConnectionTime();
+		return connection;
+	}
+
+	/// <summary>
 	/// Starts a command on the host. Its output streams are read by the caller; disposing the
 	/// command closes its channel.
 	/// </summary>
