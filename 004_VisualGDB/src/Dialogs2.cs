@@ -1,5 +1,7 @@
 using System;
 using System.Text;
+using Dravidor.GUI.Portable.Dialogs;
+using Dravidor.GUI.Portable.Services;
 
 /// <summary>
 /// Helpers for reporting errors to the user.
@@ -32,5 +34,22 @@ public static class Dialogs2
 				sb.AppendLine().Append(scan.StackTrace);
 		}
 		return sb.ToString();
+	}
+
+	/// <summary>
+	/// Asks the user to confirm a step (Yes/No). Where nobody can answer (the command-line
+	/// program, or no GUI service), the question is logged and taken as confirmed, so that an
+	/// unattended run goes on.
+	/// </summary>
+	public static bool AskForConfirmationOrSwitchToUnattendedMode(string question)
+	{
+		var service = AppHost.GUIService;
+		if (AppHost.ActionRunner?.IsInteractive != true || service == null)
+		{
+			Diagnostics2.Log.Info(question + " - yes (unattended)");
+			return true;
+		}
+		var request = new AdvancedMessageBoxRequest(question, CommonMessageBoxButtons.YesNo, CommonMessageBoxImageType.Question);
+		return AppHost.Invoke(() => service.TryShowFallbackMessageBox(request)) == CommonDialogResult.Yes;
 	}
 }

@@ -212,6 +212,17 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// The text without one pair of surrounding double quotes (as a configuration file quotes a
+    /// path with spaces); the text as it is when it is not quoted. Backslashes stay as they are.
+    /// </summary>
+    public static string Unquote(string text)
+    {
+        if (text != null && text.Length >= 2 && text[0] == '"' && text[text.Length - 1] == '"')
+            return text.Substring(1, text.Length - 2);
+        return text;
+    }
+
+    /// <summary>
     /// Decodes the runs of octal escapes above 127 that GDB prints for non-ASCII bytes
     /// ("\303\251") as UTF-8, leaving the rest of the text and its quotes as they are. A run that
     /// is no valid UTF-8 stays escaped.

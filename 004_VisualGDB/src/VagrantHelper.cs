@@ -6,6 +6,8 @@ using System.IO;
 using Dravidor.GUI.Portable.Legacy;
 using System.Windows;
 using ManagedLibSSH2.Connections;
+using VisualTTY;
+using AuthType = VisualTTY.AuthType;
 using ZalmeZa.Commands;
 
 class VagrantHelper
@@ -193,7 +195,7 @@ class VagrantHelper
 					targets.Add(currentTarget = new SshHostConfig { Host = line.Substring(4).Trim() });
 				else if (line.StartsWith("  "))
 				{
-					var kv = KeyValueSplitter.ParseDefine(line.Trim(), ' ', null, null);
+					var kv = KeyValueSplitter.SplitAtNearestSeparator(line.Trim(), ' ', null, null);
 					if (kv.Key != null && kv.Value != null)
 						currentTarget.Options[kv.Key.Trim()] = kv.Value.Trim();
 				}
