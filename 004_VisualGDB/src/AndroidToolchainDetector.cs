@@ -15,7 +15,7 @@ public class AndroidToolchainDetector
     /// </summary>
     private VisualGDB.VisualGDBSettings CurrentVSGDBSettings
     {
-        get { return AppHost.ActionRunner.VSGDBSettings; }
+        get { return AppHost.ActionRunner.Settings; }
     }
 
 

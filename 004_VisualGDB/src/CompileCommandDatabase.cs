@@ -221,8 +221,8 @@ internal class CompileCommandDatabase
 				foreach(var t in tokens)
 					yield return new Token()
 					{
-						Kind = t.token,
-						Text = line.Substring(t.pos, t.len)
+						Kind = t.Type,
+						Text = line.Substring(t.Start, t.Length)
 					};
 			}
 			

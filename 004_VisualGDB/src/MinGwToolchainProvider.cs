@@ -114,7 +114,7 @@ internal class MinGwToolchainProvider : IToolchainProvider
         if (msysPath == null)
             msysPath = path + "\\msys\\1.0\\bin";
 
-        ToolchainDefinition def = new ToolchainDefinition(false) { Name = "MinGW", Location = path, GCC = ToolLocator.FindFile(binDir, "gcc.exe"), GXX = ToolLocator.FindFile(binDir, "g++.exe"), GDB = ToolLocator.FindFile(binDir, "gdb.exe"), AR = ToolLocator.FindFile(binDir, "ar.exe"), OBJCOPY = ToolLocator.FindFile(binDir, "objcopy.exe"), Make = GetMakeLocation(binDir),
+        ToolchainDefinition def = new ToolchainDefinition(false) { Name = "MinGW", Location = path, GCC = Cleaner.FindFileInDirectory(binDir, "gcc.exe", false), GXX = Cleaner.FindFileInDirectory(binDir, "g++.exe", false), GDB = Cleaner.FindFileInDirectory(binDir, "gdb.exe", false), AR = Cleaner.FindFileInDirectory(binDir, "ar.exe", false), OBJCOPY = Cleaner.FindFileInDirectory(binDir, "objcopy.exe", false), Make = GetMakeLocation(binDir),
             AdditionalPathDirectories = new string[] { path + "\\bin", msysPath} };
         // Maps the local MinGW root to "/mingw" so the debugger's Unix-style paths resolve to
         // local files.

@@ -805,7 +805,7 @@ internal class CommandLineRunner
 						result = false;
 					// With an attribute pattern, a test passes only if at least one of its
 					// attributes matches. A test with no attributes is filtered out.
-					if (options.AttributePattern != null && file.f?.FirstOrDefault(options.AttributePattern.IsMatch) == null)
+					if (options.AttributePattern != null && file.Attributes?.FirstOrDefault(options.AttributePattern.IsMatch) == null)
 						result = false;
 
 					if (Diagnostics4.VerboseLogging)
@@ -838,18 +838,18 @@ internal class CommandLineRunner
 					if (packet is VisualGDB.TestEngine.TestReportingProtocolReader.TestStartingPacket started)
 					{
 						// A test matches by ID and reference address, or by name. CallFrame is a
-						// struct, so when nothing matches the default value comes back and test.j
-						// is null.
-						var test = tests.FirstOrDefault(t => t.n(started.TestID, started.ReferenceAddress) || t.j == started.TestName);
-						if (test.j == null)
+						// struct, so when nothing matches the default value comes back and its
+						// TestID is null.
+						var test = tests.FirstOrDefault(t => t.Matches(started.TestID, started.ReferenceAddress) || t.TestID == started.TestName);
+						if (test.TestID == null)
 							throw new Exception(string.Format("Unexpected test reported (ID={0:x}, Name{1}, RefAddr={2:x})", started.TestID, started.TestName, started.ReferenceAddress.GetValueOrDefault()));
-						global::System.Console.WriteLine("Starting test " + test.b + "...");
+						global::System.Console.WriteLine("Starting test " + test.Name + "...");
 						if (report != null)
 							testReport = new VisualGDB.TestRunReport.TestRun()
 							{
-								TestID = test.j,
-								TestName = test.b,
-								TestLocation = string.Format("{0}:{1}", test.m, test.i)
+								TestID = test.TestID,
+								TestName = test.Name,
+								TestLocation = string.Format("{0}:{1}", test.FilePath, test.LineNumber)
 							};
 						info = test;
 						bestOutcome = VisualGDB.TestEngine.TestReportingProtocolReader.TestOutcome.Succeeded;
@@ -884,7 +884,7 @@ internal class CommandLineRunner
 					}
 					else if (packet is VisualGDB.TestEngine.TestReportingProtocolReader.TestEndedPacket)
 					{
-						global::System.Console.WriteLine(string.Format("{0} - {1}", info.b, bestOutcome));
+						global::System.Console.WriteLine(string.Format("{0} - {1}", info.Name, bestOutcome));
 						if (testReport != null)
 						{
 							testReport.Outcome = bestOutcome;
