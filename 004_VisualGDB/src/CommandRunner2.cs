@@ -1210,11 +1210,11 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
     public class FileModeProvider : ry1
     {
-        private qk5.d executableExtensions = new qk5.d(AppHost.ActionRunner.Settings.Common.SSH.ExecutableExtensions?.Split(new char[] { ';' }));
+        private HashSet<string> executableExtensions = new HashSet<string>(AppHost.ActionRunner.Settings.Common.SSH.ExecutableExtensions?.Split(new char[] { ';' }) ?? new string[0], StringComparer.InvariantCultureIgnoreCase);
 
         public int a(PathUtilities path)
         {
-            if (executableExtensions.fgv(PathUtil2.GetFullPathOrNull(path.a).TrimStart(new char[] { '.' })))
+            if (executableExtensions.Contains(Path.GetExtension(path.a).TrimStart(new char[] { '.' })))
                 return Convert.ToInt32("755", 8);
             return Convert.ToInt32("644", 8);
         }
@@ -1239,7 +1239,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
         public void LogInternalEvent(ed3 e)
         {
-            Diagnostics2.r(e);
+            Diagnostics2.Log.Info(e.ToString());
         }
 
         public void OnProgressUpdated(ProgressEventArgs e)
@@ -1290,7 +1290,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
 
         public void LogInternalEvent(ed3 e)
         {
-            Diagnostics2.r(e);
+            Diagnostics2.Log.Info(e.ToString());
         }
 
         public void OnProgressUpdated(ProgressEventArgs e)

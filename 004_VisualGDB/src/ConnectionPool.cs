@@ -22,6 +22,11 @@ public class ConnectionPool : IDisposable
 	public SshSettingsStore SshSettingsStore => _Store;
 
 	/// <summary>
+	/// Synchronizes directories with the pool's hosts.
+	/// </summary>
+	public readonly FileTransfer i2 = new FileTransfer();
+
+	/// <summary>
 	/// Tells runners of the same connection apart from others: "user@host" for a remote host, an
 	/// empty string for this computer.
 	/// </summary>

@@ -242,6 +242,11 @@ public class FileSystemHost : ConnectionTarget
 
 	public override string ToString() => Connection.ToString();
 
+	/// <summary>
+	/// The host-wide settings of this host (f64).
+	/// </summary>
+	public f64.HostSettings t1 => f64.Load(Connection.HostName);
+
 	public void Dispose()
 	{
 		if (_OwnsConnection)

@@ -1,10 +1,32 @@
 using System.IO;
 
 /// <summary>
-/// Converts between the paths the user gives and the full paths that file operations take.
+/// Converts between the paths the user gives and the full paths that file operations take. A
+/// value of it is a local file or directory that a synchronization handles: its full path (a) and
+/// the directory it is in (c; the directory itself for a directory).
 /// </summary>
-public static class PathUtilities
+public struct PathUtilities
 {
+	public string a;
+	public string c;
+
+	/// <summary>
+	/// The directory (as a full path).
+	/// </summary>
+	public static PathUtilities f(string directory)
+	{
+		string fullPath = Path.GetFullPath(directory);
+		return new PathUtilities { a = fullPath, c = fullPath };
+	}
+
+	/// <summary>
+	/// The file of that name in the directory.
+	/// </summary>
+	public static PathUtilities ForFile(PathUtilities directory, string name)
+	{
+		return new PathUtilities { a = Path.Combine(directory.a, name), c = directory.a };
+	}
+
 	/// <summary>
 	/// The full path that a file operation takes for a path the user gave.
 	/// </summary>

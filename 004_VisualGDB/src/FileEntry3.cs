@@ -1,0 +1,49 @@
+using System.Text.RegularExpressions;
+using BSPEngine;
+
+/// <summary>
+/// A rule that selects files of a synchronized directory by their path relative to it: a
+/// wildcard ("*.c", "src/*"), or with a '-' in front one that leaves the files it matches out.
+/// </summary>
+public struct FileEntry3
+{
+	public string Mask;
+
+	public FileEntry3(string mask)
+	{
+		Mask = mask;
+	}
+
+	/// <summary>
+	/// Whether the rules select the file. The last rule that matches decides; a file that no rule
+	/// matches is selected only when there is no including rule (so no rules select everything,
+	/// and exclusions alone leave out only what they match). Paths use '/' and the case of
+	/// letters does not matter.
+	/// </summary>
+	public static bool IsSelected(FileEntry3[] rules, string relativePath)
+	{
+		if (rules == null || rules.Length == 0)
+			return true;
+		string path = relativePath.Replace('\\', '/');
+		string name = path.Substring(path.LastIndexOf('/') + 1);
+		bool? decision = null;
+		bool anyInclusion = false;
+		foreach (var rule in rules)
+		{
+			string mask = (rule.Mask ?? "").Trim();
+			bool include = !mask.StartsWith("-");
+			if (!include)
+				mask = mask.Substring(1);
+			if (mask == "")
+				continue;
+			anyInclusion |= include;
+			Regex regex = WildcardHelper.WildcardToRegex(mask.Replace('\\', '/'), true);
+			// A mask without '/' applies to the file name; one with '/' to the whole path.
+			if (regex.IsMatch(mask.Contains("/") ? path : name))
+				decision = include;
+		}
+		return decision ?? !anyInclusion;
+	}
+
+	public override string ToString() => Mask;
+}

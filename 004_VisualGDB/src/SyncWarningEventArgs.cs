@@ -1,0 +1,9 @@
+/// <summary>
+/// A warning reported during a synchronization (see pv.OnWarning).
+/// </summary>
+public class SyncWarningEventArgs
+{
+	public SyncWarning b;
+
+	public override string ToString() => b?.ToString() ?? "";
+}

@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using BSPEngine;
+
+/// <summary>
+/// The host-wide settings of SSH hosts (SSH Host Manager, Host-wide Settings): one XML file per
+/// host in the program's data directory.
+/// </summary>
+public static class f64
+{
+	public class HostSettings
+	{
+		/// <summary>
+		/// The host's fast synchronization is not used: files are copied one by one.
+		/// </summary>
+		public bool DisableDravidorSync;
+		/// <summary>
+		/// Copied files keep the time of the copy instead of the source's modification time.
+		/// </summary>
+		public bool DisableTarTimestamps;
+		/// <summary>
+		/// Seconds to add to this computer's time to get the host's.
+		/// </summary>
+		public int TimestampDelta;
+		/// <summary>
+		/// Counts the saves of these settings (the tool that edits them raises it).
+		/// </summary>
+		public int SettingsGeneration;
+	}
+
+	public static string Directory => Path.Combine(AppHost.DataDirectory, "HostSettings");
+
+	static string GetFileName(string hostName)
+	{
+		foreach (char c in Path.GetInvalidFileNameChars())
+			hostName = hostName.Replace(c, '_');
+		return Path.Combine(Directory, hostName + ".xml");
+	}
+
+	/// <summary>
+	/// The settings of the host; the defaults when none are saved or they cannot be read.
+	/// </summary>
+	public static HostSettings Load(string hostName)
+	{
+		string file = GetFileName(hostName ?? "");
+		if (File.Exists(file))
+		{
+			try
+			{
+				return XmlTools.LoadObject<HostSettings>(file);
+			}
+			catch (Exception ex)
+			{
+				Diagnostics2.Log.Error(ex, "cannot read " + file);
+			}
+		}
+		return new HostSettings();
+	}
+}

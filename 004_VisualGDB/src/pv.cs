@@ -1,0 +1,14 @@
+/// <summary>
+/// Receives what a synchronization reports: its progress, its warnings and its internal events,
+/// and chooses the permissions of the files it copies.
+/// </summary>
+public interface pv
+{
+	ry1 FileModeManager { get; }
+	void LogInternalEvent(ed3 e);
+	/// <summary>
+	/// May throw OperationCanceledException to stop the synchronization.
+	/// </summary>
+	void OnProgressUpdated(ProgressEventArgs e);
+	void OnWarning(SyncWarningEventArgs e);
+}

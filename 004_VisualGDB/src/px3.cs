@@ -1,0 +1,10 @@
+/// <summary>
+/// Controls a running program: stops it (w), interrupts it (q; false when it cannot be) and sends
+/// it a line of input (l).
+/// </summary>
+public interface px3
+{
+	void w();
+	bool q();
+	void l(string line);
+}

@@ -1,0 +1,20 @@
+/// <summary>
+/// What a synchronization leaves out, and who handles its errors.
+/// </summary>
+public interface y1
+{
+	/// <summary>
+	/// The handler of files that fail to copy; null to only report them.
+	/// </summary>
+	fg e { get; }
+
+	/// <summary>
+	/// True for a file of the remote directory that is not copied to this computer.
+	/// </summary>
+	bool c_2(PathUtilities directory, string name);
+
+	/// <summary>
+	/// True for a file of the local directory that is not copied to the target.
+	/// </summary>
+	bool d_2(PathUtilities directory, string name);
+}
