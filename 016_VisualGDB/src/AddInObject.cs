@@ -30,7 +30,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             try
             {
-                if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+                if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                     throw new Exception("Your edition of VisualGDB does not support custom project features.");
 
                 EnvDTE.Project project;
@@ -158,7 +158,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportError(ex, true);
+                ErrorReporter.ReportException(ex);
             }
         }
 
@@ -183,7 +183,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         protected override bool IsVisible(object contextObj, ref bool enabled)
         {
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                 return false;
 
             try
@@ -236,7 +236,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowErrorMessage(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
 
@@ -382,7 +382,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportError(ex, true);
+                ErrorReporter.ReportException(ex);
             }
         }
 
@@ -402,9 +402,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             AppHost.Services.GetAddIn()?.EnsureOutputPaneAccess();
 
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
-                ErrorReporter.ShowErrorMessage("You need to upgrade to the Custom Edition to use this feature");
+                ErrorReporter.ShowError("You need to upgrade to the Custom Edition to use this feature");
                 return;
             }
 
@@ -443,9 +443,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             AppHost.Services.GetAddIn()?.EnsureOutputPaneAccess();
 
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
-                ErrorReporter.ShowErrorMessage("You need to upgrade to the Custom Edition to use this feature");
+                ErrorReporter.ShowError("You need to upgrade to the Custom Edition to use this feature");
                 return;
             }
 
@@ -534,10 +534,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
         public override void Execute()
         {
             // Either the Custom or the Ultimate edition enables APK debugging.
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false) &&
-                        !EditionGate.IsFeatureIncluded(EditionGate.Feature.Ultimate, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false) &&
+                        !EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false))
             {
-                ErrorReporter.ShowErrorMessage("You need to upgrade to the Ultimate Edition to use this feature!");
+                ErrorReporter.ShowError("You need to upgrade to the Ultimate Edition to use this feature!");
                 return;
             }
 
@@ -545,7 +545,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // stops quietly without a further error.
             if (!GDBSettingsObject.Instance.AndroidPathsAreCorrect())
             {
-                if (ErrorReporter.AskForConfirmation("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
+                if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
                 {
                     ((IActionCommand)new AndroidSetupPage()).ShowModalDialog();
                 }
@@ -580,9 +580,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             AppHost.Services.GetAddIn()?.EnsureOutputPaneAccess();
 
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
-                ErrorReporter.ShowErrorMessage("You need to upgrade to the Custom Edition to use this feature");
+                ErrorReporter.ShowError("You need to upgrade to the Custom Edition to use this feature");
                 return;
             }
 
@@ -692,9 +692,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public override void Execute()
         {
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
-                ErrorReporter.ShowErrorMessage("This feature requires the Custom edition or higher!");
+                ErrorReporter.ShowError("This feature requires the Custom edition or higher!");
                 return;
             }
 
@@ -712,9 +712,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public override void Execute()
         {
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Advanced, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
             {
-                ErrorReporter.ShowErrorMessage("Your product license to does not support this feature!");
+                ErrorReporter.ShowError("Your product license to does not support this feature!");
                 return;
             }
 
@@ -730,9 +730,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public override void Execute()
         {
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Custom, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
-                ErrorReporter.ShowErrorMessage("You need to upgrade to the Custom Edition to use this feature");
+                ErrorReporter.ShowError("You need to upgrade to the Custom Edition to use this feature");
                 return;
             }
 
@@ -759,7 +759,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ext)
             {
-                ErrorReporter.ShowErrorMessage(ext);
+                ErrorReporter.ReportException(ext);
             }
         }
 
@@ -820,7 +820,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowErrorMessage(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
     }
@@ -869,7 +869,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowErrorMessage(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
     }
@@ -882,10 +882,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public override void Execute()
         {
-            if (!EditionGate.IsFeatureIncluded(EditionGate.Feature.Linux, false) &&
-                        !EditionGate.IsFeatureIncluded(EditionGate.Feature.Embedded, false))
+            if (!EditionChecker.IsAvailable(EditionChecker.Edition.Linux, false) &&
+                        !EditionChecker.IsAvailable(EditionChecker.Edition.Embedded, false))
             {
-                ErrorReporter.ShowErrorMessage("Your product license to does not support this feature!");
+                ErrorReporter.ShowError("Your product license to does not support this feature!");
                 return;
             }
 
@@ -918,7 +918,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ShowErrorMessage(ex);
+                ErrorReporter.ReportException(ex);
             }
         }
 
@@ -944,7 +944,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportError(ex, true);
+                ErrorReporter.ReportException(ex);
             }
         }
     }
@@ -963,7 +963,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                ErrorReporter.ReportError(ex, true);
+                ErrorReporter.ReportException(ex);
             }
         }
     }
@@ -979,7 +979,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             owner = parent;
         }
         
-        public object[] ProgramArgumentSuggestions
+        public object[] Items
         {
             get
             {
@@ -1023,7 +1023,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        public object ProgramArguments
+        public object Current
         {
             get
             {
@@ -1083,7 +1083,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    ErrorReporter.ShowErrorMessage(ex);
+                    ErrorReporter.ReportException(ex);
                 }
             }
         }
@@ -1093,7 +1093,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return owner.solutionEventSink.GetActiveContext();
         }
 
-        public CommandState CurrentConfiguration
+        public CommandState State
         {
             get
             {

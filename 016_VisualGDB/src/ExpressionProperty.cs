@@ -249,7 +249,7 @@ partial class ExpressionProperty : ComHelperBase,
     {
         // Evaluation is already done when the property is built, so async evaluation only
         // schedules the completion event through the service locator.
-        AppHost.h1<int>(RaiseCompletionEvent);
+        AppHost.BeginInvoke(() => RaiseCompletionEvent());
         return 0;
     }
 
@@ -471,8 +471,8 @@ partial class ExpressionProperty : ComHelperBase,
 
     static ValueFormattingOptions GetFormattingOptions(uint radix)
     {
-        return new ValueFormattingOptions((int)radix, AppHost.o1.w_2().Common.Debug.Unescape8BitChars, AppHost.o1.w_2().Common.Debug.ShowHexAndDecValues,
-            AppHost.o1.w_2().Common.Debug.ValueGroupSeparator);
+        return new ValueFormattingOptions((int)radix, AppHost.ActionRunner.Settings.Common.Debug.Unescape8BitChars, AppHost.ActionRunner.Settings.Common.Debug.ShowHexAndDecValues,
+            AppHost.ActionRunner.Settings.Common.Debug.ValueGroupSeparator);
     }
 
     public int GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS fields, uint radix, uint timeout, IDebugReference2[] args, uint argCount, DEBUG_PROPERTY_INFO[] info)
@@ -637,7 +637,7 @@ partial class ExpressionProperty : ComHelperBase,
                 return property;
 
             if (propertyObject != null)
-                Logger.v.a("Unexpected type of VSPropertyObject: " + propertyObject.GetType().FullName);
+                Diagnostics2.Log.Info("Unexpected type of VSPropertyObject: " + propertyObject.GetType().FullName);
 
             return null;
         }

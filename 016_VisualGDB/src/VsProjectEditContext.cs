@@ -94,7 +94,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
             }
             catch (UnauthorizedAccessException ex)
             {
-                if (ErrorReporter.f("Failed to save " + fileName + ": " + ex.Message))
+                if (ErrorReporter.AskRetry("Failed to save " + fileName + ": " + ex.Message))
                     continue;
                 throw new OperationCanceledException();
             }
@@ -152,7 +152,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
 
         // Going past the configured fast-import count of small changes switches to editing the XML
         // directly, because adding many items one by one through the project model is slow.
-        bool editFileDirectly = m_NumberOfSmallChanges > AppHost.o1.w_2().Common.GUI.FastFileImportThreshold;
+        bool editFileDirectly = m_NumberOfSmallChanges > AppHost.ActionRunner.Settings.Common.GUI.FastFileImportThreshold;
         // Any added or removed folder always forces direct editing, whatever the counts are.
         if (m_NumberOfChangedFolders != 0)
             editFileDirectly = true;
@@ -262,7 +262,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                         window.Close();
                     }
                 };
-                AppHost.u2(window);
+                AppHost.ShowDialog(window);
                 // The work already ran inside the window handler, so it must not run a second time
                 // below.
                 return;
@@ -672,7 +672,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                             {
                                 // A failure to add one file is logged and the remaining files
                                 // still go ahead.
-                                Logger.f2.d(ex, "Failed to add " + fa.ShortPath);
+                                Diagnostics2.Log.Error(ex, "Failed to add " + fa.ShortPath);
                             }
                         }
                     }
@@ -752,7 +752,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    Logger.f2.d(ex, "Failed to exclude " + fa.ShortPath + " from build");
+                    Diagnostics2.Log.Error(ex, "Failed to exclude " + fa.ShortPath + " from build");
                 }
             }
         }
@@ -1015,9 +1015,9 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                 return;
 
             var extensions = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
-            foreach (var ext in (AppHost.o1.w_2().Common.Files.SourceExtensionsToImport ?? "").Split(';'))
+            foreach (var ext in (AppHost.ActionRunner.Settings.Common.Files.SourceExtensionsToImport ?? "").Split(';'))
                 extensions[ext] = true;
-            foreach (var ext in (AppHost.o1.w_2().Common.Files.HeaderExtensionsToImport ?? "").Split(';'))
+            foreach (var ext in (AppHost.ActionRunner.Settings.Common.Files.HeaderExtensionsToImport ?? "").Split(';'))
                 extensions[ext] = false;
 
             // A folder removal marks its filter, its subfilters and their files; they are removed
