@@ -5,9 +5,9 @@ public class PlaceholderType2 {
 public static class BuildLogSinkFactory {
     public static BuildLogContext CreateBuildLogSink(VisualGDB.AdvancedBuildLogSinkRequestType requestType, VisualGDB.VisualGDBProjectSettings2 settings, string logTitle = null) {
         ChannelOptions2 options = ChannelOptions2.None;
-        // Read is added only when the validator accepts the project; otherwise the options stay
-        // None.
-        if (ProjectValidator.d(settings?.Project)) {
+        // Read (the Memory Explorer link after a build) is added only for an embedded project;
+        // otherwise the options stay None.
+        if (ProjectKindDetector.IsEmbeddedProject(settings)) {
             options |= ChannelOptions2.Read;
         }
         // Null settings are tolerated: the file name, log mode and template file all become null.

@@ -9,5 +9,9 @@ namespace VisualGDB.Backend.Subsystems
         /// </summary>
         [XmlIgnore]
         public BuildSubsystemSettingsExtensionBase Extension;
+        /// <summary>
+        /// Which output windows show the project's build log.
+        /// </summary>
+        public ProjectBuildLogMode BuildLogMode;
     }
 }
