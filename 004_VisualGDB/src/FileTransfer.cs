@@ -69,6 +69,8 @@ public class FileTransfer
 			remoteDirectories.Add("");
 			ListRemote(connection, remoteRoot, "", true, remote, remoteDirectories, delta);
 		}
+		else if (!upload)
+			throw new DirectoryNotFoundException("Cannot synchronize " + remoteRoot + ": no such directory on " + connection.HostName);
 
 		var source = upload ? local : remote;
 		var target = upload ? remote : local;
@@ -108,9 +110,13 @@ public class FileTransfer
 					if (!remoteDirectories.Contains(relativeDirectory))
 					{
 						connection.CreateDirectory(remoteDirectory == "" ? "/" : remoteDirectory);
-						for (string dir = relativeDirectory; dir != "" && remoteDirectories.Add(dir); dir = dir.Contains("/") ? dir.Substring(0, dir.LastIndexOf('/')) : "")
+						// The directory and those above it that were missing now exist.
+						for (string dir = relativeDirectory; remoteDirectories.Add(dir); dir = dir.Contains("/") ? dir.Substring(0, dir.LastIndexOf('/')) : "")
+						{
 							totals.DirectoriesCreated++;
-						remoteDirectories.Add("");
+							if (dir == "")
+								break;
+						}
 					}
 					var fileRef = new PathUtilities { a = localPath, c = Path.GetDirectoryName(localPath) };
 					int? mode = reporter?.FileModeManager?.a(fileRef);
