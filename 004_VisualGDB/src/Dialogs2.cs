@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.GUI.Portable.Services;
 
 /// <summary>
 /// Helpers for reporting errors to the user.
@@ -96,13 +95,11 @@ public static class Dialogs2
 	/// </summary>
 	public static bool AskForConfirmationOrSwitchToUnattendedMode(string question)
 	{
-		var service = AppHost.GUIService;
-		if (AppHost.ActionRunner?.IsInteractive != true || service == null)
+		if (AppHost.ActionRunner?.IsInteractive != true || AppHost.GUIService == null)
 		{
 			Diagnostics2.Log.Info(question + " - yes (unattended)");
 			return true;
 		}
-		var request = new AdvancedMessageBoxRequest(question, CommonMessageBoxButtons.YesNo, CommonMessageBoxImageType.Question);
-		return AppHost.Invoke(() => service.TryShowFallbackMessageBox(request)) == CommonDialogResult.Yes;
+		return Ask(question, CommonMessageBoxImageType.Question);
 	}
 }
