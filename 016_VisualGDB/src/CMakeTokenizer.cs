@@ -59,13 +59,13 @@ class CMakeTokenizer : ITokenizer
                 case CMakeLexer.TokenType.LineComment:
                 case CMakeLexer.TokenType.BracketComment:
                 case CMakeLexer.TokenType.BracketCommentContinuation:
-                    outputTokens[i].Type = TokenKind.Comment;
+                    outputTokens[i].Type = TokenClass.Comment;
                     outputTokens[i].Color = (uint)CMakeLanguageService.CMakeTokenColor.Comment;
                     continue;
                 case CMakeLexer.TokenType.QuotedString:
                 case CMakeLexer.TokenType.QuotedStringContinuation:
                 case CMakeLexer.TokenType.BracketArgument:
-                    outputTokens[i].Type = TokenKind.Literal;
+                    outputTokens[i].Type = TokenClass.Literal;
                     outputTokens[i].Color = (uint)CMakeLanguageService.CMakeTokenColor.String;
                     continue;
                 case CMakeLexer.TokenType.Argument:
@@ -73,7 +73,7 @@ class CMakeTokenizer : ITokenizer
                     // and start member-select completion.
                     if (braceCounter == 0)
                     {
-                        outputTokens[i].Type = TokenKind.Keyword;
+                        outputTokens[i].Type = TokenClass.Keyword;
                         outputTokens[i].Color = (uint)CMakeLanguageService.CMakeTokenColor.Keyword;
                         outputTokens[i].Trigger = CommandStatus.MemberSelect;
                         continue;
@@ -87,7 +87,7 @@ class CMakeTokenizer : ITokenizer
                     outputTokens[i].Trigger |= CommandStatus.MatchBraces;
                     break;
                 case CMakeLexer.TokenType.VariableReference:
-                    outputTokens[i].Type = TokenKind.Text;
+                    outputTokens[i].Type = TokenClass.Text;
                     outputTokens[i].Color = (uint)CMakeLanguageService.CMakeTokenColor.VariableReference;
                     // Completion is triggered only by a one-character reference token, that is a
                     // freshly typed "$".
@@ -97,12 +97,12 @@ class CMakeTokenizer : ITokenizer
                 case CMakeLexer.TokenType.VariableReferenceInString:
                     if (tokens[i].Length() == 1)
                         outputTokens[i].Trigger = CommandStatus.MemberSelect;
-                    outputTokens[i].Type = TokenKind.Text;
+                    outputTokens[i].Type = TokenClass.Text;
                     outputTokens[i].Color = (uint)CMakeLanguageService.CMakeTokenColor.VariableReferenceInString;
                     continue;
             }
 
-            outputTokens[i].Type = TokenKind.Text;
+            outputTokens[i].Type = TokenClass.Text;
             outputTokens[i].Color = (uint)CMakeLanguageService.CMakeTokenColor.Text;
         }
         state = braceCounter | ((int)st << 24);

@@ -57,7 +57,7 @@ internal interface ContextBinding
 
 internal interface SessionFactoryBase
 {
-    IPopupSession CreatePopupSession(IVsTextView view, SourceCoordinates position);
+    IPopupSession GetPopupSession(IVsTextView view, SourceCoordinates position);
 }
 
 public interface IActivationProvider

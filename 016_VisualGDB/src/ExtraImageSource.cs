@@ -21,11 +21,11 @@ internal interface ExtraImageSource : IDisposable, ILanguageServiceExtensions
 
     ISourceFile CreateSourceFileExtension(IEditorDocument document);
 
-    ILogger DebugLogger { get; }
+    EngineLogger DebugLogger { get; }
 
     bool SupportsExtendedCompletionInterfaces { get; }
 
-    void OnWrapperAttached(IServiceHost wrapper);
+    void OnWrapperAttached(VisualGdbLanguageService wrapper);
 
     ExtraImageEnum[] ExtraImageEnumsForImageList { get; }
 

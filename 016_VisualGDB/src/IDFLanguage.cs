@@ -245,7 +245,7 @@ class PioLanguageService : ExtraImageSource, IDisposable, ILanguageServiceExtens
     }
 
     readonly IParser parser = new NullParser();
-    readonly CommentSettings commenter = new CommentSettings { LineCommentPrefix = ";", UseLineComments = true };
+    readonly CommentSettings commenter = new CommentSettings { LineStart = ";", UseLineComments = true };
     
     readonly ColorableItem2[] colorableItems = new ColorableItem2[]
         {

@@ -87,31 +87,31 @@ public static class TokenConversions
     /// </summary>
     /// <param name="BSPType">The engine token kind.</param>
     /// <returns></returns>
-    public static Microsoft.VisualStudio.Package.TokenType ToTokenType(TokenKind BSPType)
+    public static Microsoft.VisualStudio.Package.TokenType ToTokenType(TokenClass BSPType)
     {
         switch (BSPType)
         {
-            case TokenKind.Comment:
+            case TokenClass.Comment:
                 return Microsoft.VisualStudio.Package.TokenType.Comment;
-            case TokenKind.Delimiter:
+            case TokenClass.Delimiter:
                 return Microsoft.VisualStudio.Package.TokenType.Delimiter;
-            case TokenKind.Identifier:
+            case TokenClass.Identifier:
                 return Microsoft.VisualStudio.Package.TokenType.Identifier;
-            case TokenKind.Keyword:
+            case TokenClass.Keyword:
                 return Microsoft.VisualStudio.Package.TokenType.Keyword;
-            case TokenKind.LineComment:
+            case TokenClass.LineComment:
                 return Microsoft.VisualStudio.Package.TokenType.LineComment;
-            case TokenKind.Literal:
+            case TokenClass.Literal:
                 return Microsoft.VisualStudio.Package.TokenType.Literal;
-            case TokenKind.Operator:
+            case TokenClass.Operator:
                 return Microsoft.VisualStudio.Package.TokenType.Operator;
-            case TokenKind.String:
+            case TokenClass.String:
                 return Microsoft.VisualStudio.Package.TokenType.String;
-            case TokenKind.Text:
+            case TokenClass.Text:
                 return Microsoft.VisualStudio.Package.TokenType.Text;
-            case TokenKind.Unknown:
+            case TokenClass.Unknown:
                 return Microsoft.VisualStudio.Package.TokenType.Unknown;
-            case TokenKind.WhiteSpace:
+            case TokenClass.WhiteSpace:
                 return Microsoft.VisualStudio.Package.TokenType.WhiteSpace;
             default:
                 // Unknown token kinds fall back to Unknown instead of throwing.
@@ -124,34 +124,34 @@ public static class TokenConversions
     /// </summary>
     /// <param name="VSType">Type of the Visual Studio.</param>
     /// <returns></returns>
-    public static TokenKind ToTokenKind(Microsoft.VisualStudio.Package.TokenType VSType)
+    public static TokenClass ToTokenKind(Microsoft.VisualStudio.Package.TokenType VSType)
     {
         switch (VSType)
         {
             case Microsoft.VisualStudio.Package.TokenType.Comment:
-                return TokenKind.Comment;
+                return TokenClass.Comment;
             case Microsoft.VisualStudio.Package.TokenType.Delimiter:
-                return TokenKind.Delimiter;
+                return TokenClass.Delimiter;
             case Microsoft.VisualStudio.Package.TokenType.Identifier:
-                return TokenKind.Identifier;
+                return TokenClass.Identifier;
             case Microsoft.VisualStudio.Package.TokenType.Keyword:
-                return TokenKind.Keyword;
+                return TokenClass.Keyword;
             case Microsoft.VisualStudio.Package.TokenType.LineComment:
-                return TokenKind.LineComment;
+                return TokenClass.LineComment;
             case Microsoft.VisualStudio.Package.TokenType.Literal:
-                return TokenKind.Literal;
+                return TokenClass.Literal;
             case Microsoft.VisualStudio.Package.TokenType.Operator:
-                return TokenKind.Operator;
+                return TokenClass.Operator;
             case Microsoft.VisualStudio.Package.TokenType.String:
-                return TokenKind.String;
+                return TokenClass.String;
             case Microsoft.VisualStudio.Package.TokenType.Text:
-                return TokenKind.Text;
+                return TokenClass.Text;
             case Microsoft.VisualStudio.Package.TokenType.Unknown:
-                return TokenKind.Unknown;
+                return TokenClass.Unknown;
             case Microsoft.VisualStudio.Package.TokenType.WhiteSpace:
-                return TokenKind.WhiteSpace;
+                return TokenClass.WhiteSpace;
             default:
-                return TokenKind.Unknown;
+                return TokenClass.Unknown;
         }
     }
 

@@ -49,7 +49,7 @@ namespace CppLanguageService
 		public const string MacroReferenceColorableItem = "DravidorCppMacroRef";
 		public const string CppLanguageDisplayName = "C/C++ (gdb)";
 
-		readonly CommentSettings _Commenter = new CommentSettings { CommentToken = "//", BlockCommentSupported = true, BlockCommentStart = "/*", BlockCommentEnd = "*/" };
+		readonly CommentSettings _Commenter = new CommentSettings { LineStart = "//", UseLineComments = true, BlockStart = "/*", BlockEnd = "*/" };
 		readonly ColorableItem2[] _ColorableItems = new ColorableItem2[31];
 		readonly Thread _UIThread;
 

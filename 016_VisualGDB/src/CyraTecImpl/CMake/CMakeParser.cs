@@ -45,7 +45,7 @@ namespace CyraTecImpl.CMake
         public CMakeLanguageService(bool isDarkTheme)
         {
             _Parser = new CMakeParser(this);
-            _Commenter = new CommentSettings() { Prefix = "#", SupportsMultilineComments = true };
+            _Commenter = new CommentSettings() { LineStart = "#", UseLineComments = true };
             // The array length equals the number of colour enum values. Each value must be
             // registered, or its slot stays null.
             _ColorableItems = new ColorableItem2[Enum.GetValues(typeof(CMakeTokenColor)).Length];

@@ -1,0 +1,27 @@
+/// <summary>
+/// The dynamic item ranges of the package's command table: a dynamic command takes the ids from
+/// its own up to the next fixed id (ProjectScopedCommands ends where cmdidManageSourceCache
+/// starts, CustomShortcuts where AllCustomShortcuts starts, and so on), 258 ids for each.
+/// </summary>
+internal static class CommandRangeHelper
+{
+	const int DynamicRangeSize = 258;
+
+	/// <summary>
+	/// The number of ids in the range that starts at the command, or null for a command without a
+	/// dynamic range.
+	/// </summary>
+	public static int? GetItemCount(CommandGroup id)
+	{
+		switch (id)
+		{
+			case CommandGroup.ProjectScopedCommands:
+			case CommandGroup.CustomShortcuts:
+			case CommandGroup.AllCustomShortcuts:
+			case CommandGroup.ProjectCommands:
+				return DynamicRangeSize;
+			default:
+				return null;
+		}
+	}
+}
