@@ -92,7 +92,7 @@ public partial class ToolWindowHost<TControl>: ContentControl, IToolWindowBase, 
 	public void OnShownViaMenuCommand()
 	{
 		EnsureControlIsCreated();
-		InnerControl?.OnFocusStateChanged(SourceStateKind.Called);
+		InnerControl?.OnFocusStateChanged(FocusState.Focused);
 		GiveFocusAfterShowingViaCommand();
 	}
 
@@ -112,7 +112,7 @@ public partial class ToolWindowHost<TControl>: ContentControl, IToolWindowBase, 
 	public void OnToolWindowActivating()
 	{
 		EnsureControlIsCreated();
-		InnerControl?.OnFocusStateChanged(SourceStateKind.Called);
+		InnerControl?.OnFocusStateChanged(FocusState.Focused);
 	}
 
 	public void OnToolWindowVisibilityChanged(bool isVisible)
@@ -122,7 +122,7 @@ public partial class ToolWindowHost<TControl>: ContentControl, IToolWindowBase, 
 
 		// Hidden windows report Idle; a null inner control is possible only if creation was
 		// skipped while hidden.
-		InnerControl?.OnFocusStateChanged(isVisible ? SourceStateKind.Called : SourceStateKind.Idle);
+		InnerControl?.OnFocusStateChanged(isVisible ? FocusState.Focused : FocusState.Unfocused);
 
 		if (isVisible)
 			GiveFocusAfterShowingViaCommand();
