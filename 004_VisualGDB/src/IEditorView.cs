@@ -10,7 +10,7 @@ public interface IEditorView : IDisposable
     event Action CloseRequested;
 
     bool OnCompletionKeyIntercepted(LogLevel level);
-    aa OnCharacterIntercepted(char character);
+    CharacterInterceptResult OnCharacterIntercepted(char character);
     void OnCaretMoved(ZalmeZa.Editor.Coordinates.SourceCoordinates position);
 
     void RefilterCollection();

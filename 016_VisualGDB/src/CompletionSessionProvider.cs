@@ -21,7 +21,7 @@ internal class CompletionSessionProvider : SessionFactoryBase
     public class CompletionSession : IPopupSession
     {
         ISpaceReservationManager _spaceReservationManager;
-        CompletionPresenter _session;
+        IEditorView _session;
         ISpaceReservationAgent _spaceReservationAgent;
         IWpfTextView _textView;
         readonly CodeSource _codeSource;
@@ -50,7 +50,7 @@ internal class CompletionSessionProvider : SessionFactoryBase
             var taken = Interlocked.Exchange(ref _spaceReservationAgent, null);
             if (taken != null)
                 _spaceReservationManager.RemoveAgent(taken);
-            ActionDisposable.Release(ref _session);
+            ActionDisposable.DisposeAndClear(ref _session);
         }
 
         SourceCoordinates GetCaretPosition()
@@ -77,9 +77,9 @@ internal class CompletionSessionProvider : SessionFactoryBase
             if (_session == null)
                 return;
 
-            if(args.Info.Group == typeof(VSConstants.VSStd2KCmdID).GUID)
+            if(args.Info.Id == typeof(VSConstants.VSStd2KCmdID).GUID)
             {
-                VSConstants.VSStd2KCmdID cmd = (VSConstants.VSStd2KCmdID)args.Info.CommandId;
+                VSConstants.VSStd2KCmdID cmd = (VSConstants.VSStd2KCmdID)args.Info.Flags;
                 if (cmd == VSConstants.VSStd2KCmdID.CANCEL)
                 {
                     CloseSession();
@@ -90,22 +90,22 @@ internal class CompletionSessionProvider : SessionFactoryBase
                 {
                     // Navigation keys are always marked handled with state 0 while a popup is
                     // open, so the editor caret does not move.
-                    args.SetState(ProcessCompletionControlSymbol(CompletionKey.UpKey));
+                    args.SetState(ProcessCompletionControlSymbol(LogLevel.Low));
                     return;
                 }
                 else if (cmd == VSConstants.VSStd2KCmdID.DOWN)
                 {
-                    args.SetState(ProcessCompletionControlSymbol(CompletionKey.DownKey));
+                    args.SetState(ProcessCompletionControlSymbol(LogLevel.Normal));
                     return;
                 }
                 else if (cmd == VSConstants.VSStd2KCmdID.PAGEUP)
                 {
-                    args.SetState(ProcessCompletionControlSymbol(CompletionKey.PageUpKey));
+                    args.SetState(ProcessCompletionControlSymbol(LogLevel.High));
                     return;
                 }
                 else if (cmd == VSConstants.VSStd2KCmdID.PAGEDN)
                 {
-                    args.SetState(ProcessCompletionControlSymbol(CompletionKey.PageDownKey));
+                    args.SetState(ProcessCompletionControlSymbol(LogLevel.Critical));
                     return;
                 }
                 else if(cmd == VSConstants.VSStd2KCmdID.TYPECHAR)
@@ -114,7 +114,7 @@ internal class CompletionSessionProvider : SessionFactoryBase
                     // argument never breaks typing; the character is then simply not forwarded.
                     try
                     {
-                        char typedChar = System.Convert.ToChar(Marshal.GetObjectForNativeVariant(args.Info.InArg));
+                        char typedChar = System.Convert.ToChar(Marshal.GetObjectForNativeVariant(args.Info.OwnerHandle));
                         HandleCharacter(args, typedChar);
                     }
                     catch (Exception)
@@ -140,9 +140,9 @@ internal class CompletionSessionProvider : SessionFactoryBase
                     HandleCharacter(args, Zero);
                 }
             }
-            else if (args.Info.Group == typeof(VSConstants.VSStd97CmdID).GUID)
+            else if (args.Info.Id == typeof(VSConstants.VSStd97CmdID).GUID)
             {
-                VSConstants.VSStd97CmdID cmd = (VSConstants.VSStd97CmdID)args.Info.CommandId;
+                VSConstants.VSStd97CmdID cmd = (VSConstants.VSStd97CmdID)args.Info.Flags;
                 if (cmd == VSConstants.VSStd97CmdID.Undo || cmd == VSConstants.VSStd97CmdID.Redo)
                 {
                     HandleCharacter(args, Zero);
@@ -159,13 +159,13 @@ internal class CompletionSessionProvider : SessionFactoryBase
             CharacterInterceptState state = new CharacterInterceptState();
             state.Character = key;
             state.Session = this;
-            KeyResult inp = default(KeyResult);
+            CharacterInterceptResult inp = default(CharacterInterceptResult);
             // The zero character means there is no real keystroke, so the presenter is not asked
             // about it.
             if (state.Character != Zero)
-                inp = _session?.OnCharacterIntercepted(state.Character) ?? default(KeyResult);
+                inp = _session?.OnCharacterIntercepted(state.Character) ?? default(CharacterInterceptResult);
 
-            if (inp.Handled)
+            if (inp.SuppressInput)
             {
                 // State 0 marks the command as handled so the editor does not insert the character
                 // itself.
@@ -198,7 +198,7 @@ internal class CompletionSessionProvider : SessionFactoryBase
                 CloseSession();
         }
 
-        int ProcessCompletionControlSymbol(CompletionKey key)
+        int ProcessCompletionControlSymbol(LogLevel key)
         {
             _session?.OnCompletionKeyIntercepted(key);
             // Always reports the key as handled, whether or not a presenter was present.

@@ -276,9 +276,9 @@ class CompletionSetAdapter : CompletionSet
             return _NextTarget.Exec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
         }
 
-        public KeyResult ProcessTypedChar(string text, char ch, int index, bool suppressSelection, out bool committed)
+        public CharacterInterceptResult ProcessTypedChar(string text, char ch, int index, bool suppressSelection, out bool committed)
         {
-            KeyResult result = default(KeyResult);
+            CharacterInterceptResult result = default(CharacterInterceptResult);
             // Backspace never commits; it only narrows the list.
             if (ch != '\b')
             {
@@ -286,7 +286,7 @@ class CompletionSetAdapter : CompletionSet
                 // which the commit logic treats as no selection.
                 int selected = (index == -1 || suppressSelection) ? 0 : 1;
                 int hr = _Owner.OnCommit(text, index, selected, (ushort)ch, out string completion);
-                bool isCommitKey = KeyResult.IsCommitKey(ch);
+                bool isCommitKey = CharacterInterceptResult.IsCommitKey(ch);
                 // Commit keys close the popup even when OnCommit did not accept the commit.
                 if (hr == VSConstants.S_OK || isCommitKey)
                 {
@@ -294,7 +294,7 @@ class CompletionSetAdapter : CompletionSet
                     _Owner.Dismiss();
                     if (!string.IsNullOrEmpty(completion))
                         TextEditHelper.InsertText(editor, completion, false, false);
-                    result = KeyResult.Accept(ch, !suppressSelection);
+                    result = CharacterInterceptResult.Accept(ch, !suppressSelection);
                 }
             }
             committed = _Committed;

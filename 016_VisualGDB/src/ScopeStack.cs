@@ -104,7 +104,7 @@ internal class ScopeStack
 
 	public class ScopeInfo
 	{
-		public KeyResult Data;
+		public CharacterInterceptResult Data;
 
 		public char Tag;
 

@@ -262,12 +262,12 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             }
 
             /// <summary>
-            /// The key is swallowed only when the controller reports ShowCompletion; otherwise the
+            /// The key is swallowed only when the controller reports SuppressInput; otherwise the
             /// character is still typed into the document.
             /// </summary>
             private void ProcessTypedChar(KeyHandledEventArgs e, char ch)
             {
-                if (_Controller.OnCharacterIntercepted(ch).ShowCompletion)
+                if (_Controller.OnCharacterIntercepted(ch).SuppressInput)
                     e.Handled = true;
             }
 
