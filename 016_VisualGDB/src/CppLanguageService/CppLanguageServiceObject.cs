@@ -66,25 +66,25 @@ namespace CppLanguageService
 			// Token colors start at 1, so each color is stored at index (color - 1); for example
 			// color 1 goes to slot 0 of the 31-slot table.
 			_ColorableItems[(int) color - 1] = new ColorableItem2(name, name, foreground, background, Color.Empty, Color.Empty,
-				ColorStyle.Default, null, null, null);
+				ColorFontStyle.Normal, null, null, null);
 		}
 
 		/// <summary>
 		/// Merging colors name a Visual Studio semantic token format and may fall back to a backup
 		/// format when the first one is not defined.
 		/// </summary>
-		private void RegisterMergingCppColor(CppTokenColor color, string name, string displayName, ColorRole foreground = ColorRole.UserTextFg,
-			ColorRole background = ColorRole.UserTextBk, string backupColor = null)
+		private void RegisterMergingCppColor(CppTokenColor color, string name, string displayName, ColorRole foreground = ColorRole.Automatic,
+			ColorRole background = ColorRole.Background, string backupColor = null)
 		{
 			_ColorableItems[(int) color - 1] = new ColorableItem2(name, displayName, foreground, background, Color.Empty, Color.Empty,
-				ColorStyle.Default, name, backupColor, name);
+				ColorFontStyle.Normal, name, backupColor, name);
 		}
 
-		private void RegisterColor(CppTokenColor color, string name, string displayName, ColorRole foreground = ColorRole.UserTextFg,
-			ColorRole background = ColorRole.UserTextBk, string sourceVsColor = null, Color fullForeColor = default, Color fullBackColor = default)
+		private void RegisterColor(CppTokenColor color, string name, string displayName, ColorRole foreground = ColorRole.Automatic,
+			ColorRole background = ColorRole.Background, string sourceVsColor = null, Color fullForeColor = default, Color fullBackColor = default)
 		{
 			_ColorableItems[(int) color - 1] = new ColorableItem2(name, displayName, foreground, background, fullForeColor, fullBackColor,
-				ColorStyle.Default, sourceVsColor, null, null);
+				ColorFontStyle.Normal, sourceVsColor, null, null);
 		}
 
 		[DllImport("kernel32.dll", CharSet = CharSet.Auto)]
@@ -215,15 +215,15 @@ namespace CppLanguageService
 			ErrorImageListProvider = new ErrorImageProvider();
 			// Colors must be registered before the table is handed out through ColorableItems; any
 			// slot not registered stays null.
-			RegisterColor(CppTokenColor.Identifier, "Identifier", ColorRole.BrandedUI, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.Keyword, "Keyword", ColorRole.Keyword, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.PreprocessorKeyword, "Preprocessor Keyword", ColorRole.Keyword, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.XMLDocComment, "XML Doc Comment", ColorRole.Comment, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.Number, "Number", ColorRole.BrandedUI, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.Comment, "Comment", ColorRole.Comment, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.String, "String", ColorRole.String, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.Operator, "Operator", ColorRole.BrandedUI, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.ExcludedCode, "Excluded Code", ColorRole.UserTextDisabledFg, ColorRole.UserTextBk);
+			RegisterColor(CppTokenColor.Identifier, "Identifier", ColorRole.BrandedUI, ColorRole.Background);
+			RegisterColor(CppTokenColor.Keyword, "Keyword", ColorRole.Keyword, ColorRole.Background);
+			RegisterColor(CppTokenColor.PreprocessorKeyword, "Preprocessor Keyword", ColorRole.Keyword, ColorRole.Background);
+			RegisterColor(CppTokenColor.XMLDocComment, "XML Doc Comment", ColorRole.Comment, ColorRole.Background);
+			RegisterColor(CppTokenColor.Number, "Number", ColorRole.BrandedUI, ColorRole.Background);
+			RegisterColor(CppTokenColor.Comment, "Comment", ColorRole.Comment, ColorRole.Background);
+			RegisterColor(CppTokenColor.String, "String", ColorRole.String, ColorRole.Background);
+			RegisterColor(CppTokenColor.Operator, "Operator", ColorRole.BrandedUI, ColorRole.Background);
+			RegisterColor(CppTokenColor.ExcludedCode, "Excluded Code", ColorRole.UserTextDisabledFg, ColorRole.Background);
 			
 			RegisterMergingCppColor(CppTokenColor.ClassTemplate, "CppClassTemplateSemanticTokenFormat", "C++ Class Templates", ColorRole.UserType);
 			RegisterMergingCppColor(CppTokenColor.Enum, "CppEnumSemanticTokenFormat", "C++ Enumerators");
@@ -241,9 +241,9 @@ namespace CppLanguageService
 			RegisterMergingCppColor(CppTokenColor.StaticFunction, "CppStaticMemberFunctionSemanticTokenFormat", "C++ Static Member Functions", ColorRole.String);
 			RegisterMergingCppColor(CppTokenColor.Type, "CppTypeSemanticTokenFormat", "C++ User Types", ColorRole.UserType);
 			RegisterMergingCppColor(CppTokenColor.GlobalVariable, "CppGlobalVariableSemanticTokenFormat", "C++ Variables");
-			RegisterColor(CppTokenColor.Structor, "DravidorCppStructors", "C++ Constructors and Destructors", ColorRole.String, ColorRole.UserTextBk, "CppFunctionSemanticTokenFormat");
-			RegisterColor(CppTokenColor.TypeParam, "DravidorCppTypeParams", "C++ Template Type Parameters", ColorRole.UserType, ColorRole.UserTextBk, "CppParameterSemanticTokenFormat");
-			RegisterColor(CppTokenColor.ValueParam, "DravidorCppNonTypeParams", "C++ Template Non-Type Parameters", ColorRole.UserTextDisabledFg, ColorRole.UserTextBk, "CppParameterSemanticTokenFormat");
+			RegisterColor(CppTokenColor.Structor, "DravidorCppStructors", "C++ Constructors and Destructors", ColorRole.String, ColorRole.Background, "CppFunctionSemanticTokenFormat");
+			RegisterColor(CppTokenColor.TypeParam, "DravidorCppTypeParams", "C++ Template Type Parameters", ColorRole.UserType, ColorRole.Background, "CppParameterSemanticTokenFormat");
+			RegisterColor(CppTokenColor.ValueParam, "DravidorCppNonTypeParams", "C++ Template Non-Type Parameters", ColorRole.UserTextDisabledFg, ColorRole.Background, "CppParameterSemanticTokenFormat");
 			// The reference highlight colors give a full background so highlights show even
 			// without a themed role color.
 			RegisterColor(CppTokenColor.NormalRef, NormalReferenceColorableItem, "Code reference", ColorRole.BrandedUI, ColorRole.Highlight, fullBackColor:Color.FromArgb(253,251,172));

@@ -49,10 +49,10 @@ namespace CyraTecImpl.CMake
             // The array length equals the number of colour enum values. Each value must be
             // registered, or its slot stays null.
             _ColorableItems = new ColorableItem2[Enum.GetValues(typeof(CMakeTokenColor)).Length];
-            RegisterColor(CMakeTokenColor.Text, "Identifier", ColorRole.PlainTextForeground, ColorRole.UserTextBackground);
-            RegisterColor(CMakeTokenColor.Keyword, "Keyword", ColorRole.Blue, ColorRole.UserTextBackground);
-            RegisterColor(CMakeTokenColor.Comment, "Comment", ColorRole.DarkGreen, ColorRole.UserTextBackground);
-            RegisterColor(CMakeTokenColor.String, "String", ColorRole.Maroon, ColorRole.UserTextBackground);
+            RegisterColor(CMakeTokenColor.Text, "Identifier", ColorRole.PlainTextForeground, ColorRole.Background);
+            RegisterColor(CMakeTokenColor.Keyword, "Keyword", ColorRole.Blue, ColorRole.Background);
+            RegisterColor(CMakeTokenColor.Comment, "Comment", ColorRole.DarkGreen, ColorRole.Background);
+            RegisterColor(CMakeTokenColor.String, "String", ColorRole.Maroon, ColorRole.Background);
 
             System.Drawing.Color bg = isDarkTheme ? System.Drawing.Color.FromArgb(0x59, 0x59, 0x3b) : System.Drawing.Color.FromArgb(0xfd, 0xfb, 0xac);
             RegisterColor(CMakeTokenColor.VariableReference, "CMake Variable Reference", ColorRole.PlainTextForeground, ColorRole.Yellow, ColorFontStyle.Normal, null, System.Drawing.Color.Empty, bg);
