@@ -23,8 +23,8 @@ using VisualGDB.Backend.Subsystems.Build;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.GUI.Portable.ToolWindows;
-using VisualGDB.VisualGDBSettings;
-using VisualGDB.VisualGDBSettings.CommonSettings;
+using static VisualGDB.VisualGDBSettings;
+using static VisualGDB.VisualGDBSettings.CommonSettings;
 using VisualGDB.VSPackage;
 
 internal partial class AddIn : StartupProjectController, IDisposable
@@ -106,10 +106,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		package.CommandManager.RegisterProjectCommand(new GDBContextProjectProperties(this));
 		package.CommandManager.RegisterProjectCommand(new OpenSerialTerminalContext(this));
-		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, a.SshConsole, ve.Console, ProjectScopeFilter.StartupProject));
-		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, a.SshTerminal, ve.Terminal, ProjectScopeFilter.StartupProject));
-		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, CommandGroup.SshConsole, ve.Console, ProjectScopeFilter.CurrentProject));
-		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, CommandGroup.SshTerminal, ve.Terminal, ProjectScopeFilter.CurrentProject));
+		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, a.SshConsole, ve.Console, ProjectScopeFilter.ActiveProject));
+		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, a.SshTerminal, ve.Terminal, ProjectScopeFilter.ActiveProject));
+		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, CommandGroup.SshConsole, ve.Console, ProjectScopeFilter.SelectedProject));
+		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, CommandGroup.SshTerminal, ve.Terminal, ProjectScopeFilter.SelectedProject));
 		package.CommandManager.RegisterProjectCommand(new GDBContextViewLog(this));
 		package.CommandManager.RegisterProjectCommand(new ContextLaunchWithoutDebugging(this));
 		package.CommandManager.RegisterProjectCommand(new DebugCrashDump(this));

@@ -15,7 +15,7 @@ using VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch;
 using VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch;
 using VisualGDB.GUI.AdvancedAnalysis.LiveWatch;
 using VisualGDB.Interfaces.Plugins;
-using VisualGDB.VisualGDBSettings.CommonSettings;
+using static VisualGDB.VisualGDBSettings.CommonSettings;
 using VisualGDBExtensibility.LiveWatch;
 
 internal partial class AddIn : StartupProjectController, IDisposable
@@ -179,7 +179,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             get
             {
                 DynamicCommandItem defaultCommand;
-                return owner.sessionMonitor.GetCommandsForScope(scopedOnly ? ProjectScopeFilter.CurrentProject : ProjectScopeFilter.Global, out defaultCommand);
+                return owner.sessionMonitor.GetCommandsForScope(scopedOnly ? ProjectScopeFilter.SelectedProject : ProjectScopeFilter.AllProjects, out defaultCommand);
             }
         }
 
@@ -203,7 +203,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             get
             {
                 DynamicCommandItem defaultCommand;
-                return owner.sessionMonitor.GetCommandsForScope(ProjectScopeFilter.Global, out defaultCommand);
+                return owner.sessionMonitor.GetCommandsForScope(ProjectScopeFilter.AllProjects, out defaultCommand);
             }
         }
 
@@ -224,7 +224,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     if (selectedItem == null)
                     {
                         DynamicCommandItem defaultCommand;
-                        CommandBase[] commands = owner.sessionMonitor.GetCommandsForScope(ProjectScopeFilter.Global, out defaultCommand);
+                        CommandBase[] commands = owner.sessionMonitor.GetCommandsForScope(ProjectScopeFilter.AllProjects, out defaultCommand);
                         selectedItem = defaultCommand ?? commands?.FirstOrDefault();
                     }
 

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using ZalmeZa.Commands;
 using VisualGDB.Backend.Subsystems.Project;
-using VisualGDB.VisualGDBSettings.CommonSettings;
+using static VisualGDB.VisualGDBSettings.CommonSettings;
 
 partial class AddIn
 {

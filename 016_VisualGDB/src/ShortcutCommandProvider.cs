@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VisualGDB;
-using VisualGDB.VisualGDBSettings.CommonSettings;
+using static VisualGDB.VisualGDBSettings.CommonSettings;
 using VisualGDB.VSPackage;
 using VisualGDB.Common_GUI.WPF.Property_pages;
 using MeldeTia.Tools;

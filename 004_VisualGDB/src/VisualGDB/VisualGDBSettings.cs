@@ -48,6 +48,27 @@ namespace VisualGDB
 				SaveChanges,
 			}
 
+			/// <summary>
+			/// Which projects a project-wide command or list covers: every project of the solution,
+			/// the active (startup) project, or the one selected in the solution tree.
+			/// </summary>
+			public enum ProjectScopeFilter
+			{
+				AllProjects,
+				ActiveProject,
+				SelectedProject,
+			}
+
+			public class CodingAssistanceSettings
+			{
+				/// <summary>
+				/// Whether the C/C++ engine serves the projects; set at the first start from the
+				/// features that the installation checked out.
+				/// </summary>
+				public bool EnableClangIntelliSenseByDefault;
+				public bool PatchTextManager;
+			}
+
 			public class BuildSettings
 			{
 				public bool EnableInlineBuilder = true;
@@ -120,6 +141,10 @@ namespace VisualGDB
 				public bool UseBlackWhiteConsoleColorScheme;
 				public bool UseCombinedConsoleWindow = true;
 				public bool UseCommandWindowFont = true;
+				/// <summary>
+				/// The projects whose custom shortcuts the quick selector lists.
+				/// </summary>
+				public ProjectScopeFilter CustomShortcutScope;
 			}
 
 			public class OtherSettings
@@ -213,6 +238,7 @@ namespace VisualGDB
 			}
 
 			public BuildSettings Build = new BuildSettings();
+			public CodingAssistanceSettings CodingAssistance = new CodingAssistanceSettings();
 			public DebugSettings Debug = new DebugSettings();
 			public DirectorySettings Directories = new DirectorySettings();
 			public FileSettings Files = new FileSettings();
