@@ -121,7 +121,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 		{
 			string unused;
 			RemoteHostSettings host = RemoteHostSettings.TryParseURL("vgdb", targetID, out unused) ?? throw new Exception("Unknown target: " + targetID);
-			RemoteProcess connection = AppHost.Instance.GetConnectionManager().Connect(host, ConnectionPurpose.Terminal, null);
+			CommandRunner2 connection = AppHost.ActionRunner.Connections.Connect(host, ConnectionMode.Terminal, null);
 
 			if (connection.Target is ShellCommandTarget shellTarget)
 			{
@@ -182,7 +182,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 			throw new Exception("Invalid remote host: " + path.TargetID);
 
 		// The connection only lives for the duration of the remote dialog.
-		using (RemoteProcess connection = AppHost.Instance.GetConnectionManager().Connect(host, ConnectionPurpose.Default, null))
+		using (CommandRunner2 connection = AppHost.ActionRunner.Connections.Connect(host, ConnectionMode.Default, null))
 		{
 			return new DocumentPath(AppHost.ShowRemoteFileDialog(new RemoteFileBrowser(connection.FileAccess), null, path.FullPath, host.HostName, FileDialogType.Open, false), path.TargetID, null);
 		}
@@ -256,7 +256,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 		/// </summary>
 		public SmartTerminalSuggestion[] RunLookup(TerminalLookupRequest request)
 		{
-			using (RemoteProcess connection = AppHost.Instance.GetConnectionManager().Connect(_Host, ConnectionPurpose.Default, null))
+			using (CommandRunner2 connection = AppHost.ActionRunner.Connections.Connect(_Host, ConnectionMode.Default, null))
 			{
 				SuggestionComparer sorter = new SuggestionComparer();
 				List<SmartTerminalSuggestion> suggestions = new List<SmartTerminalSuggestion>();
@@ -390,12 +390,12 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 	private class TerminalSession : IPresentableTerminalSession, IDisposable
 	{
 		private readonly PackageTerminalTarget _Target;
-		private readonly RemoteProcess _Connection;
+		private readonly CommandRunner2 _Connection;
 		private ProcessTerminalSettings _Settings;
 		private TerminalCommandRequest _Request;
 		private readonly PseudoTerminal _Terminal;
 
-		public TerminalSession(PackageTerminalTarget target, RemoteProcess connection, ProcessTerminalSettings settings, TerminalCommandRequest request, PseudoTerminal terminal)
+		public TerminalSession(PackageTerminalTarget target, CommandRunner2 connection, ProcessTerminalSettings settings, TerminalCommandRequest request, PseudoTerminal terminal)
 		{
 			_Target = target;
 			_Connection = connection;
