@@ -62,7 +62,7 @@ internal class ClangFormatConfig {
             // A "- " line counts as an entry even without a colon, so plain list items are kept.
             bool elementIsListMember = line.Trim().StartsWith("-");
             if (elementIsListMember || colonPos != -1) {
-                string normalizedName = KeyValueSplitter.f2(line);
+                string normalizedName = Indentation.GetLeadingWhitespace(line);
                 if (parentBlockPrefix != null) {
                     // A path equal to the prefix is not a child either, so a sibling at the same
                     // indentation closes the block.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 
@@ -69,7 +70,7 @@ public class SymbolData
 
             public DocumentPath Path
             {
-                [Tracked]
+                [CompilerGenerated]
                 get { return path; }
                 set { path = value; }
             }
@@ -77,7 +78,7 @@ public class SymbolData
 
             public int[] Offsets
             {
-                [Tracked]
+                [CompilerGenerated]
                 get { return offsets; }
                 set { offsets = value; }
             }
@@ -85,13 +86,13 @@ public class SymbolData
 
             public SourceCoordinates[] Coordinates
             {
-                [Tracked]
+                [CompilerGenerated]
                 get { return coords; }
                 set { coords = value; }
             }
 
 
-            [Tracked]
+            [CompilerGenerated]
             public override string ToString()
             {
                 var sb = new System.Text.StringBuilder();
@@ -104,7 +105,7 @@ public class SymbolData
                 return sb.ToString();
             }
 
-            [Tracked]
+            [CompilerGenerated]
             private bool PrintMembers(System.Text.StringBuilder builder)
             {
                 builder.Append("Path = ");
@@ -130,7 +131,7 @@ public class SymbolData
                 return left.Equals(right);
             }
 
-            [Tracked]
+            [CompilerGenerated]
             public override int GetHashCode()
             {
                 // Must use the same four fields as Equals. The arithmetic wraps on overflow in the
@@ -138,13 +139,13 @@ public class SymbolData
                 return ((((EqualityComparer<DocumentPath>.Default.GetHashCode(path) * -1521134295 + EqualityComparer<int[]>.Default.GetHashCode(offsets)) * -1521134295 + EqualityComparer<SourceCoordinates[]>.Default.GetHashCode(coords)) * -1521134295 + EqualityComparer<SourceText>.Default.GetHashCode(ResolvedContents)));
             }
 
-            [Tracked]
+            [CompilerGenerated]
             public override bool Equals(object obj)
             {
                 return obj is SymbolLocation && Equals((SymbolLocation)obj);
             }
 
-            [Tracked]
+            [CompilerGenerated]
             public bool Equals(SymbolLocation other)
             {
                 // Arrays and the contents object are compared by reference, so two locations with
@@ -156,7 +157,7 @@ public class SymbolData
             /// <summary>
             /// Deconstructs matches so they can be assigned to new variables
             /// </summary>
-            [Tracked]
+            [CompilerGenerated]
             public void Deconstruct(out DocumentPath path, out int[] offsets, out SourceCoordinates[] coords)
             {
                 // ResolvedContents is not part of the deconstruction.

@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 public class Workspace2 : ObservableBase, ResultSink
 {
@@ -549,9 +550,9 @@ public class Workspace2 : ObservableBase, ResultSink
 	{
 		public ScopeWithNode(PersistentScope scope, RootedSemanticOutlineNode node) { Scope = scope; Node = node; }
 
-		public PersistentScope Scope { [Tracked] get; set; }
-		public RootedSemanticOutlineNode Node { [Tracked] get; set; }
-		[Tracked]
+		public PersistentScope Scope { [CompilerGenerated] get; set; }
+		public RootedSemanticOutlineNode Node { [CompilerGenerated] get; set; }
+		[CompilerGenerated]
 		public override string ToString()
 		{
 			var sb = new System.Text.StringBuilder();
@@ -562,7 +563,7 @@ public class Workspace2 : ObservableBase, ResultSink
 			sb.Append('}');
 			return sb.ToString();
 		}
-		[Tracked]
+		[CompilerGenerated]
 		private bool AppendMembers(System.Text.StringBuilder stringBuilder)
 		{
 			stringBuilder.Append("Scope = ");
@@ -573,20 +574,20 @@ public class Workspace2 : ObservableBase, ResultSink
 		}
 		public static bool operator ==(ScopeWithNode left, ScopeWithNode right) { return left.Equals(right); }
 		public static bool operator !=(ScopeWithNode left, ScopeWithNode right) { return !(left == right); }
-		[Tracked]
+		[CompilerGenerated]
 		public override int GetHashCode()
 		{
 			return EqualityComparer<PersistentScope>.Default.GetHashCode(Scope) * -1521134295 + EqualityComparer<RootedSemanticOutlineNode>.Default.GetHashCode(Node);
 		}
-		[Tracked]
+		[CompilerGenerated]
 		public override bool Equals(object obj) { return obj is ScopeWithNode && Equals((ScopeWithNode)obj); }
-		[Tracked]
+		[CompilerGenerated]
 		public bool Equals(ScopeWithNode other)
 		{
 			return EqualityComparer<PersistentScope>.Default.Equals(Scope, other.Scope) &&
 			EqualityComparer<RootedSemanticOutlineNode>.Default.Equals(Node, other.Node);
 		}
-		[Tracked]
+		[CompilerGenerated]
 		public void Deconstruct(out PersistentScope scope, out RootedSemanticOutlineNode node)
 		{
 			scope = this.Scope;

@@ -1,18 +1,13 @@
 using CppEngine;
-using CppEngine.Search;
-using CppProjectEngine.CodeAnalysis;
-using CppProjectEngine.CodeCompletion;
-using DriverToolLib.Commands;
-using MeldeTia.Cancellation;
 using MeldeTia.Text;
 using Dravidor.GUI.Portable.Filters;
-using MeldeTia.FilterDescriptions;
+using Dravidor.GUI.WPF.Controls.Specialized;
 using ZalmeZa.Editor.Coordinates;
-using ZalmeZa.Editor.Rendering;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Input;
+using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 
 namespace CppProjectEngine.CodeExplorer
 {
@@ -142,7 +137,7 @@ namespace CppProjectEngine.CodeExplorer
 
 	public interface ICodeExplorerFilterCollection
 	{
-		ICodeExplorerFilter[] Filters { get; }
+		ICategoryBasedFilter[] Filters { get; }
 		string Summary { get; }
 		ICommand[] GlobalCommands { get; }
 	}

@@ -1,5 +1,6 @@
 using CppProjectEngine;
 using VisualGDBExtensibility;
+using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using System.Security.Cryptography;
 
 namespace CppProjectEngine.CodeExplorer

@@ -1,6 +1,6 @@
 namespace CppProjectEngine.Interfaces
 {
-	public interface ICppProjectFrontend : IProjectFrontendBase
+	public interface ICppProjectFrontend : IProjectFrontend
 	{
 		IClangCodeSenseCompatibleProject AdvancedProject { get; }
 		/// <summary>

@@ -1,7 +1,5 @@
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Documents;
-using ZalmeZa.Composition;
-using OpenIndexer.Concerns.Locations;
 
 namespace CppProjectEngine.Interfaces
 {
