@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using MeldeTia.Tools;
 using ZalmeZa.Editor.Coordinates;
+using CppEngine.Statements;
 
 /// <summary>
 /// Splits one declaration into the shared type prefix (NameRange) and one DeclarationPart per

@@ -1,5 +1,6 @@
 using System;
 using ZalmeZa.CodeModel;
+using Dravidor.PropertyEngine;
 
 /// <summary>
 /// Thrown when the statement behind a target also defines other targets, so editing it
