@@ -220,6 +220,45 @@ public class CodeSenseTests
         return ConditionalTracker.ParseBlocks("main.c", new SourceText(ConditionalSource), parsed, true, settings);
     }
 
+    static dc1.a Scalar(string key, string value)
+    {
+        var entry = new dc1.a.b { c = value };
+        ((dc1.a)entry).c = key;
+        return entry;
+    }
+
+    [Fact]
+    public void ClangFormatFileNestsIndentedEntriesAndReportsWhatDiffersFromAReference()
+    {
+        var config = new ClangFormatConfig(new[] {
+            "---",
+            "BasedOnStyle: llvm",
+            "BraceWrapping:",
+            "  AfterClass: true",
+            "  AfterEnum: false # keep",
+            "ColumnLimit: 0",
+            "...",
+        });
+
+        dc1 document = config.ToDocument();
+        Assert.Equal(new[] { "BasedOnStyle", "BraceWrapping", "ColumnLimit" }, document.c.Select(e => e.c).ToArray());
+        var braces = Assert.IsType<dc1.a.d>(document.c[1]);
+        Assert.Equal(new[] { "AfterClass", "AfterEnum" }, braces.b.Select(e => e.c).ToArray());
+        Assert.Equal("false", ((dc1.a.b)braces.b[1]).c);
+
+        var reference = new dc1();
+        reference.c.Add(Scalar("BasedOnStyle", "llvm"));
+        reference.c.Add(new dc1.a.d { c = "BraceWrapping", b = new[] { Scalar("AfterClass", "false"), Scalar("AfterEnum", "false"), Scalar("AfterStruct", "true") } });
+        reference.c.Add(Scalar("IndentWidth", "4"));
+
+        var issues = config.Compare(reference);
+        Assert.Equal(new[] {
+            "Changed at line 3 :   AfterClass: false",
+            "Unchanged at line 4 :   AfterStruct: true",
+            "Missing at line 5 : ",
+            "Unchanged at line 5 : IndentWidth: 4" }, issues.Select(i => i.ToString()).ToArray());
+    }
+
     [Fact]
     public void OutlineOfAFileWithConditionalBranchesMarksTheSkippedBranchInactive()
     {
