@@ -1,15 +1,9 @@
 using System;
 using MeldeTia;
-using DependenciesDatabase;
 using ZalmeZa.Editor;
-using MeldeTia.AdvancedSettings;
 using System.CodeDom.Compiler;
-using ZalmeZa.Editor.LanguageSupport.CSharp;
 using System.Xml.Serialization;
-using ZalmeZa.Editor.LanguageSupport.CPP;
-using ZalmeZa.DriverManagement;
 using VisualGDBExtensibility;
-using static ZalmeZa.XmlExtensions;
 
 namespace CppEngine
 {
