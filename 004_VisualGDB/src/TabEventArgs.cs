@@ -1,4 +1,5 @@
 using System;
+using CollectionAction = System.Collections.Specialized.NotifyCollectionChangedAction;
 
 public abstract class ItemsEventArgs<TElement> : EventArgs
 {

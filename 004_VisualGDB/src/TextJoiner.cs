@@ -319,7 +319,7 @@ public class TextJoiner
 			if (tokens[0].Line != null)
 			{
 				var token = tokens[0].Token;
-				if (token.Position < tokens[0].Line.Text.Length && tokens[0].Line.Text[token.Position] == '(')
+				if (token.End < tokens[0].Line.Text.Length && tokens[0].Line.Text[token.End] == '(')
 					IsFunctionStyle = true;
 			}
 
