@@ -1,4 +1,5 @@
 using System;
+using BSPEngine;
 using System.Collections.Generic;
 using System.IO;
 using MeldeTia.Tools;
@@ -7,17 +8,17 @@ using MeldeTia.Tools;
 /// Keeps one XML file per item in Folder; load and save failures go to the optional error callback
 /// instead of throwing, except in TrySave without a handler.
 /// </summary>
-public class FileStore<T> where T : ConfigStore.SerializableObjectWithFileNameTracking
+public class FileStore<T> where T : XmlTools.SerializableObjectWithFileNameTracking
 {
     private readonly string extension;
 
     public readonly string Folder;
 
-    private readonly ErrorCallback consoleErrorHandler;
+    private readonly XmlTools.FileExceptionHandler consoleErrorHandler;
 
     private readonly Func<T, string> nameGetter;
 
-    public FileStore(string collectionDirectory, string fileExtension, Func<T, string> nameGetter, ErrorCallback consoleErrorHandler = null)
+    public FileStore(string collectionDirectory, string fileExtension, Func<T, string> nameGetter, XmlTools.FileExceptionHandler consoleErrorHandler = null)
     {
         Folder = collectionDirectory;
         this.extension = fileExtension;
@@ -25,17 +26,17 @@ public class FileStore<T> where T : ConfigStore.SerializableObjectWithFileNameTr
         this.nameGetter = nameGetter;
     }
 
-    ConfigStore.TimestampedItem<T> LoadEntry(string fileName)
+    XmlTools.ObjectWithTimestamp<T> LoadEntry(string fileName)
     {
         var ts = File.GetLastWriteTimeUtc(fileName);
-        var t = ConfigStore.LoadFile<T>(fileName);
+        var t = XmlTools.LoadObject<T>(fileName);
         t.SavedFileName = fileName;
-        return new ConfigStore.TimestampedItem<T>(t, ts);
+        return new XmlTools.ObjectWithTimestamp<T>(t, ts);
     }
 
-    public List<ConfigStore.TimestampedItem<T>> ReadAllEntries()
+    public List<XmlTools.ObjectWithTimestamp<T>> ReadAllEntries()
     {
-        var res = new List<ConfigStore.TimestampedItem<T>>();
+        var res = new List<XmlTools.ObjectWithTimestamp<T>>();
         try
         {
             Directory.CreateDirectory(this.Folder);
@@ -71,7 +72,7 @@ public class FileStore<T> where T : ConfigStore.SerializableObjectWithFileNameTr
 
         var res = new T[f.Count];
         for (int i = 0; i < res.Length; i++)
-            res[i] = f[i].First;
+            res[i] = f[i].Object;
         return res;
     }
     string GetFilePath(string name)
@@ -96,7 +97,7 @@ public class FileStore<T> where T : ConfigStore.SerializableObjectWithFileNameTr
             // the same file.
             if (item.SavedFileName == null)
                 item.SavedFileName = GetFilePath(nameGetter(item));
-            ConfigStore.SaveConfigurationFile(item, item.SavedFileName);
+            XmlTools.SaveObject(item, item.SavedFileName);
             return true;
         }
         catch (Exception ex) when (errorHandler != null)
@@ -113,7 +114,7 @@ public class FileStore<T> where T : ConfigStore.SerializableObjectWithFileNameTr
             var fileName =  GetFilePath(name);
             // Any failure, including a missing file, gives null.
             if(File.Exists(fileName))
-                return LoadEntry(fileName).First;
+                return LoadEntry(fileName).Object;
         }
         catch
         {

@@ -1,4 +1,5 @@
 using System;
+using BSPEngine;
 using System.Collections.Generic;
 using System.IO;
 using MeldeTia.Tools;
@@ -172,7 +173,7 @@ public class KeyedFileStore<TKey, TValue> where TValue : class, new()
         public void Add(TValue newValue)
         {
             Directory.CreateDirectory(this.parent.directory);
-            ConfigStore.SaveConfigurationFile(newValue, Key);
+            XmlTools.SaveObject(newValue, Key);
             value = newValue;
             this.timestamp = File.GetLastWriteTime(Key);
         }
@@ -189,7 +190,7 @@ public class KeyedFileStore<TKey, TValue> where TValue : class, new()
                 // load or save.
                 if(ts == this.timestamp && value != null)
                     return value;
-                value = ConfigStore.LoadFile<TValue>(Key);
+                value = XmlTools.LoadObject<TValue>(Key);
                 this.timestamp = ts;
                 return value;
             }

@@ -1,4 +1,5 @@
 using System;
+using BSPEngine;
 using System.IO;
 using System.Threading;
 
@@ -50,7 +51,7 @@ public abstract class FileBackedValue<_Type>
 
 			if (newTime != DateTime.MinValue)
 			{
-				ApplyValue(ConfigStore.Load<_Type>(path));
+				ApplyValue(XmlTools.LoadObject<_Type>(path));
 				lastWriteTime = File.GetLastWriteTime (path);
 			}
 			else
@@ -84,7 +85,7 @@ public abstract class FileBackedValue<_Type>
 				catch {}
 			}
 
-			ConfigStore.Save (CreateValue(), path);
+			XmlTools.SaveObject(CreateValue(), path);
 			// Storing our own write time keeps the next Load from reading back the file just
 			// saved.
 			lastWriteTime = File.GetLastWriteTime (path);
@@ -97,7 +98,7 @@ public abstract class FileBackedValue<_Type>
 	}
 }
 
-public class TrackedObjectStore<Ty> : FileStore<Ty> where Ty : ConfigStore.SerializableObjectWithFileNameTracking
+public class TrackedObjectStore<Ty> : FileStore<Ty> where Ty : XmlTools.SerializableObjectWithFileNameTracking
 {
 	public TrackedObjectStore (string relativePath, string name, Func<Ty, string> getName)
 		: base(Path.Combine(AppHost.DataDirectory, relativePath), name, getName, (string file, Exception ex) => Diagnostics2.Log.Error(ex, "failed to process" + file))

@@ -1,4 +1,5 @@
 using System;
+using BSPEngine;
 using System.IO;
 using System.Threading;
 using Type = System.Type;
@@ -146,7 +147,7 @@ public abstract class FileDataStore<TDataType> where TDataType : new()
                     try
                     {
                         if (_Chunk != null)
-                            ConfigStore.q(_Chunk, FilePath, new Type[0]);
+                            XmlTools.SaveObject(_Chunk, FilePath, new Type[0]);
                         break;
                     }
                     catch (IOException) when (retry < SaveChunkRetryCount)
@@ -201,7 +202,7 @@ public abstract class FileDataStore<TDataType> where TDataType : new()
 
                         var newChunk = func(baseChunk);
                         ixviro.Position = 0;
-                        ConfigStore.j<TDataType>(newChunk, ixviro, new Type[0]);
+                        XmlTools.SaveObjectToStream(newChunk, ixviro, new Type[0]);
                         // Truncates any leftover bytes when the new content is shorter than the
                         // old.
                         ixviro.SetLength(ixviro.Position);
