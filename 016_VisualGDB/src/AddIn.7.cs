@@ -99,19 +99,19 @@ internal partial class AddIn : StartupProjectController, IDisposable
                                                 }
                                                 catch (Exception ex)
                                                 {
-                                                    Logger.Log3.Exception(ex, "Failed to query project settings file location for a referenced project");
+                                                    Diagnostics2.Log.Error(ex, "Failed to query project settings file location for a referenced project");
                                                 }
                                             }
                                         }
                                         catch (Exception ex)
                                         {
-                                            Logger.Log3.Exception(ex, "Failed to query project references");
+                                            Diagnostics2.Log.Error(ex, "Failed to query project references");
                                         }
                                     }
                                 }
                                 catch (Exception ex)
                                 {
-                                    Logger.Log3.Exception(ex, "Failed to enumerate referenced projects");
+                                    Diagnostics2.Log.Error(ex, "Failed to enumerate referenced projects");
                                 }
 
                                 // From this point on, the list is walked through state -3, the
@@ -417,14 +417,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 var detailsCallback = new CodeExplorerDetailsCallback(InitializeCodeExplorerDetails);
                 if (args.Controller != null)
                 {
-                    Logger.Log2.Info("Enabling CodeExplorer command...");
+                    Diagnostics2.Log.Info("Enabling CodeExplorer command...");
                     // The details callback is created before activation and handed to Initialize,
                     // so the details pane can be shown or disabled from the controller later on.
                     addIn.codeExplorerWindow.ActivateWithReason(CodeExplorerActivationReason.Automatic, control => control.Initialize(args.Controller, detailsCallback));
                 }
                 else
                 {
-                    Logger.Log2.Info("Disabling CodeExplorer command...");
+                    Diagnostics2.Log.Info("Disabling CodeExplorer command...");
                     // Clearing the controller before disabling the window stops a control that
                     // stays open from pointing at a controller that has gone away.
                     CodeExplorerToolControl control = addIn.codeExplorerWindow.GetControl();
@@ -435,7 +435,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             catch (Exception ex)
             {
-                Logger.Log2.Exception(ex, "failed to update CodeExplorer");
+                Diagnostics2.Log.Error(ex, "failed to update CodeExplorer");
             }
         }
 
@@ -518,7 +518,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             if (context != null && session?.GetExpressionEvaluator() != null)
             {
                 var embedded = session?.Settings?.Subsystem as EmbeddedSubsystem;
-                if (embedded != null && EditionGate.IsAvailable(EditionGate.Feature.Custom, false))
+                if (embedded != null && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                 {
                     var backend = new RealTimeWatchBackend(session, embedded);
                     addIn.RealTimeWatchWindow.ActivateWithReason(
@@ -532,7 +532,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         internal bool ActivateIntegrationTests(CommandContext context, CommandArguments arguments, CommandResult session)
         {
-            if (EditionGate.IsAvailable(EditionGate.Feature.Custom, false))
+            if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 var testRun = session?.GetTestRun() as IntegrationTestRun;
                 if (testRun != null)
@@ -548,7 +548,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         internal bool ActivateChronometer(CommandContext context, CommandArguments arguments, CommandResult session)
         {
-            if (EditionGate.IsAvailable(EditionGate.Feature.Custom, false))
+            if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 var embedded = session?.Settings.Subsystem as EmbeddedSubsystem;
                 if (embedded != null && embedded.GetTimestampManager() != null)
@@ -562,7 +562,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         internal bool ActivateHardwareTracing(CommandContext context, CommandArguments arguments, CommandResult session)
         {
-            if (EditionGate.IsAvailable(EditionGate.Feature.Custom, false))
+            if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 var embedded = session?.Settings.Subsystem as EmbeddedSubsystem;
                 if (embedded != null && embedded.GetTracingClient() != null)
@@ -648,8 +648,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
             if (addIn.advancedBuildLogWindow.IsActivated || entry.Logs.Length != 1 || !entry.Logs[0].Summary.HasErrors && !entry.Logs[0].Summary.HasWarnings)
             {
                 // Legacy log mode never schedules the delayed page switch.
-                int reactivationTimeout = AppHost.Instance.GetSettings().AdvancedBuild.BuildWindowReactivationTimeout;
-                if (AppHost.Instance.GetSettings().AdvancedBuild.BuildLogMode == ProjectBuildLogMode.Legacy)
+                int reactivationTimeout = AppHost.ActionRunner.Settings.AdvancedBuild.BuildWindowReactivationTimeout;
+                if (AppHost.ActionRunner.Settings.AdvancedBuild.BuildLogMode == ProjectBuildLogMode.Legacy)
                     reactivationTimeout = 0;
 
                 bool activate = true;
@@ -687,15 +687,15 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             // Leaving combined mode is saved to settings before the separate consoles are
             // activated, so ActivateCombinedConsole returns false from then on.
-            AppHost.Instance.GetSettings().Common.GUI.UseCombinedConsoleWindow = false;
-            AppHost.Instance.GetSettings().Save();
+            AppHost.ActionRunner.Settings.Common.GUI.UseCombinedConsoleWindow = false;
+            AppHost.ActionRunner.Settings.Save();
             addIn.combinedConsoleWindow.DisableWindow();
             addIn.launchState.ActivateAll(ConsoleActivationReason.ModeChanged);
         }
 
         internal bool ActivatePioDebugger(CommandContext context, CommandArguments arguments, CommandResult session)
         {
-            if (EditionGate.IsAvailable(EditionGate.Feature.Custom, false))
+            if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
                 ProjectSubsystemSettingsBase subsystemSettings;
                 // Without a session, the subsystem settings are null, so the PIO debugger window
