@@ -1,0 +1,7 @@
+/// <summary>
+/// The text that an indexed position (IIndexedSource) belongs to; a TextDocument is its own
+/// source.
+/// </summary>
+public interface ISourceReference
+{
+}

@@ -1,0 +1,14 @@
+using ZalmeZa.Documents;
+
+/// <summary>
+/// The source files of a project, each with the flag that says whether it takes part in code
+/// sense; the code-sense engine reads it from any thread.
+/// </summary>
+public interface SourceFileSet
+{
+	int Count { get; }
+
+	SourceFileEntry[] EnumerateAllSourceFilesFromAnyThread();
+
+	bool ContainsFile(DocumentPath path, out bool isValid);
+}
