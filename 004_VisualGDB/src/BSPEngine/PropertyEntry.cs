@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace BSPEngine
 {
@@ -22,6 +23,18 @@ namespace BSPEngine
 		/// The value the property has until the user changes it; null when there is none.
 		/// </summary>
 		public abstract string GetDefaultValue();
+
+		/// <summary>
+		/// The texts a search in a property list looks through: name, ID and description.
+		/// </summary>
+		public List<string> GetSearchableFields()
+		{
+			var result = new List<string>();
+			foreach (var field in new[] { Name, UniqueID, Description })
+				if (field != null)
+					result.Add(field);
+			return result;
+		}
 
 		public override string ToString() => Name;
 

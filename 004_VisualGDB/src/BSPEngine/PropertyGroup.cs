@@ -12,6 +12,21 @@ namespace BSPEngine
 		public bool CollapsedByDefault;
 		public List<PropertyEntry> Properties = new List<PropertyEntry>();
 
+		public PropertyGroup()
+		{
+		}
+
+		/// <summary>
+		/// A group with the same name, ID and collapsed state as the original, without its
+		/// properties.
+		/// </summary>
+		public PropertyGroup(PropertyGroup original)
+		{
+			Name = original.Name;
+			UniqueID = original.UniqueID;
+			CollapsedByDefault = original.CollapsedByDefault;
+		}
+
 		public override string ToString() => Name;
 	}
 }

@@ -29,7 +29,7 @@ namespace VisualGDB.Backend.Qemu
 
             public static KeyValue Parse(string str)
                 {
-                var kv = KeyValueSplitter.ParseDefine(str, '=', str, null);
+                var kv = KeyValueSplitter.SplitAtNearestSeparator(str, '=', str, null);
                 return new KeyValue {Key = kv.Key, Value = kv.Value};
                 }
             }
@@ -53,7 +53,7 @@ namespace VisualGDB.Backend.Qemu
             public KeyValue[] ExtraOptions;
             public string ComputeCommandLineOption()
                 {  
-                var sb = new StringBuilder(@"-drive file=" + KeyValueSplitter.s(ImageFile.Replace('\\', '/')));
+                var sb = new StringBuilder(@"-drive file=" + KeyValueSplitter.Quote(ImageFile.Replace('\\', '/')));
                 if(ReadOnly)
                     sb.Append(",readonly=on");
                 if(SupportTrim)
@@ -147,7 +147,7 @@ namespace VisualGDB.Backend.Qemu
                     uint mask;
                     // An explicit "/prefix" wins, e.g. "/24" gives 0xFFFFFF00. Otherwise the mask
                     // depends on the address range.
-                    if(int.TryParse(KeyValueSplitter.l2(network, '/', null)?.TrimStart('/'), out var prefixLength))
+                    if(int.TryParse(KeyValueSplitter.AfterLast(network, '/', null)?.TrimStart('/'), out var prefixLength))
                         mask = uint.MaxValue << 32 - prefixLength;
                     else if((ip & 0x80000000u) == 0)
                         mask = 0xFF000000u;

@@ -19,6 +19,12 @@ namespace ZalmeZa.FileFormats.TraceFiles
 			LocationID = locationID;
 		}
 
+		/// <summary>
+		/// False for the default (empty) location, which stands for a tracepoint that no longer
+		/// exists.
+		/// </summary>
+		public bool IsValid => SourceID != null && LocationID != null;
+
 		public bool Equals(PersistentTracepointLocation other)
 		{
 			return SourceID == other.SourceID && Qualifier == other.Qualifier && LocationID == other.LocationID;

@@ -78,7 +78,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 				HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.BreakIn);
 			}
 			else
-				System.Diagnostics.Process.Start("http://support.example/KB/?ProblemID=frozen&command=" + KeyValueSplitter.Join(cmd, ' ', cmd));
+				System.Diagnostics.Process.Start("http://support.example/KB/?ProblemID=frozen&command=" + KeyValueSplitter.GetPrefix(cmd, ' ', cmd));
 		}
 
 		private void Yes_Click(object sender, RoutedEventArgs e)
