@@ -44,16 +44,15 @@ partial class AddIn
             }
             catch (Exception ex)
             {
-                // Errors go to ReportExceptionIfDebugging, not the ReportExceptionToUser used by
-                // the other commands.
-                ErrorReporter.ReportExceptionIfDebugging(ex, true);
+                // Errors are logged, not shown to the user as the other commands do.
+                Diagnostics2.Log.Error(ex, "failed to open a serial terminal");
             }
         }
 
         protected override bool IsVisible(object contextObj, ref bool enabled)
         {
             // Both enabled and visible depend on the Custom edition check.
-            return enabled = EditionGate.IsAvailable(EditionGate.Feature.CustomEdition, false);
+            return enabled = EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
         }
     }
 }
