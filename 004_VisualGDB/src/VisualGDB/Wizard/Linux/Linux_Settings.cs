@@ -1,4 +1,5 @@
 using ZalmeZa.Commands;
+using VisualGDB.Backend.Subsystems.Build.CMake;
 
 namespace VisualGDB.Wizard.Linux
 {

@@ -295,29 +295,29 @@ namespace VisualGDB.WPF.Wizards.Common
 
 					var result = new CMakeProjectSettings()
 					{
-						CMakeExePath = CMakeOverridden ? CMakeLocation : CMakeLocationDefault,
-						CustomEnvironment = ModifiedEnvirionment.FromSingleString(Environment),
-						DebugBuildDir = DebugSubdirectory,
-						DebugBuildType = DebugBuildType,
-						ReleaseBuildDir = ReleaseSubdirectory,
-						ReleaseBuildType = ReleaseBuildType,
-						TargetExecutablePath = SelectedTarget == SpecifyTargetLaterText ? null : SelectedTarget,
-						ExportBuildCommandLines = ExportBuildCommandLines,
-						RelativeSourceDir = rel,
+						CMakeExecutable = CMakeOverridden ? CMakeLocation : CMakeLocationDefault,
+						MakeCommandTemplateEnvironment = ModifiedEnvirionment.FromSingleString(Environment),
+						DebugBuildSettings = DebugSubdirectory,
+						DebugConfigurationType = DebugBuildType,
+						ReleaseBuildSettings = ReleaseSubdirectory,
+						ReleaseConfigurationType = ReleaseBuildType,
+						MainCMakeTarget = SelectedTarget == SpecifyTargetLaterText ? null : SelectedTarget,
+						ExportCompileCommands = ExportBuildCommandLines,
+						RelativeSourceDirectory = rel,
 					};
 					// With the CMake project subsystem, one build directory pattern serves both
 					// configurations and replaces the Debug/Release subdirectories.
 					if(_UseCMakeProjectSubsystem)
 					{
-						result.DebugBuildDir = result.ReleaseBuildDir = BuildSubdirectory;
-						result.ImportPresets = ImportPresets;
+						result.DebugBuildSettings = result.ReleaseBuildSettings = BuildSubdirectory;
+						result.LoadCMakePresets = ImportPresets;
 					}
 
 					if (ExistingToolchainFile)
 					{
 						// An empty file name with the option on means the default toolchain file.
 						if (string.IsNullOrEmpty(ToolchainFile))
-							result.UseDefaultToolchainFile = true;
+							result.DisableToolchainFile = true;
 						else
 						{
 							// The file is stored relative to SourceDirectory, with forward slashes
@@ -325,8 +325,8 @@ namespace VisualGDB.WPF.Wizards.Common
 							var absolute = NativePath.GetRelativePath2(SourceDirectory, ToolchainFile, false);
 							if (RemoteHostSettings.IsValid(_BuildHost))
 								absolute = absolute.Replace('\\', '/');
-							result.ReferenceExistingToolchainFile = absolute;
-							result.ParsedToolchain = _ParsedToolchain;
+							result.ExistingToolchainFile = absolute;
+							result.ToolchainOverride = _ParsedToolchain;
 						}
 					}
 					return result;
