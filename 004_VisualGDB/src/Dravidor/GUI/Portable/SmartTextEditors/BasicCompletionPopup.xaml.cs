@@ -1,5 +1,6 @@
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Tools;
+using Dravidor.GUI.WPF.SmartTextEditors;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
