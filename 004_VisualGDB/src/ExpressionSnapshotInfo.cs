@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using MeldeTia.Tools;
-using ZalmeZa.FileFormats.InstructionSetArchitecture;
 using ZalmeZa.FileFormats.TraceFiles;
 using ZalmeZa.Interfaces;
 using ZalmeZa.Tools;
