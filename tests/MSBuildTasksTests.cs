@@ -32,9 +32,11 @@ public class MSBuildTasksTests : IDisposable
         try { Directory.Delete(_Dir, true); } catch { }
     }
 
-    static string Run(string exe, string args, string directory, out int exitCode)
+    static string Run(string exe, string args, string directory, out int exitCode, string dataHome = null)
     {
         var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = directory };
+        if (dataHome != null)
+            psi.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
         using (var p = Process.Start(psi))
         {
             string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
@@ -44,12 +46,14 @@ public class MSBuildTasksTests : IDisposable
         }
     }
 
+    string _DataHome;
+
     string Build(string targets, out bool succeeded, params string[] properties)
     {
         string args = "/nologo /v:normal Project.proj /t:" + targets + " /p:CoreAssembly=" + typeof(VisualGDB.MSBuild.BuildHelper).Assembly.Location;
         foreach (var property in properties)
             args += " /p:" + property;
-        string output = Run("xbuild", args, _Dir, out int exitCode);
+        string output = Run("xbuild", args, _Dir, out int exitCode, _DataHome);
         succeeded = exitCode == 0;
         return output;
     }
@@ -269,5 +273,28 @@ public class MSBuildTasksTests : IDisposable
         string log = Build("IntelliSense");
 
         Assert.Contains("Command line of src/main.c: -I" + Path.Combine(_Dir, "inc") + ";-I/usr/include/extra;-DFOO=1;-DBAR;-O2;-g;-Wall;-Wextra;-std=gnu11", log);
+    }
+
+    [Fact]
+    public void TeamSynchronizationAddsTheSharedSSHHosts()
+    {
+        // The program's data folder (the user's local application data) is moved into the test
+        // folder for the build.
+        _DataHome = Path.Combine(_Dir, "data");
+        string dataDir = Path.Combine(_DataHome, "VisualGDB"), shared = Path.Combine(_Dir, "shared");
+        Directory.CreateDirectory(dataDir);
+        Directory.CreateDirectory(shared);
+        BSPEngine.XmlTools.SaveObject(new VisualGDB.Backend.TeamSettings.TeamSettingsState { Enabled = true, Location = shared }, Path.Combine(dataDir, "TeamSettingsState.xml"));
+        var team = new VisualGDB.Backend.TeamSettings.VisualGDBTeamSettings();
+        team.SharedConnections.Add(new VisualGDB.Backend.TeamSettings.VisualGDBTeamSettings.SharedSSHConnectionSettings { Settings = new VisualTTY.SSHConnectionSettings { HostName = "buildhost:2222", UserName = "builder" } });
+        BSPEngine.XmlTools.SaveObject(team, Path.Combine(shared, "TeamSettings.xml"));
+
+        Build("TeamSync");
+
+        var stored = new SshSettingsStore(Path.Combine(dataDir, "SSHKeys")).FindSSHSettingsForHost("buildhost", "builder");
+        Assert.NotNull(stored);
+        Assert.Equal("buildhost:2222", stored.HostName);
+        var state = BSPEngine.XmlTools.LoadObject<VisualGDB.Backend.TeamSettings.TeamSettingsState>(Path.Combine(dataDir, "TeamSettingsState.xml"));
+        Assert.Equal(File.GetLastWriteTimeUtc(Path.Combine(shared, "TeamSettings.xml")), state.Timestamp.ToUniversalTime());
     }
 }
