@@ -48,4 +48,31 @@ public class SshTerminalTests : IClassFixture<SshServerFixture>
             channel.Dispose();
         }
     }
+
+    [Fact]
+    public void CommandLineNamesTheConnection()
+    {
+        var direct = SmarTTY.GUI.SmarTTYCommandLine.Parse(new[] { "/ssh:builder@buildhost:2222" }).ResolveSettings(null);
+        Assert.Equal("builder", direct.UserName);
+        Assert.Equal("buildhost:2222", direct.HostName);
+
+        // A saved connection file with /host: goes to the other host; the file keeps its own.
+        string file = System.IO.Path.GetTempFileName();
+        try
+        {
+            BSPEngine.XmlTools.SaveObject(new VisualTTY.SSHConnectionSettings { HostName = "saved", UserName = "builder" }, file);
+            var moved = SmarTTY.GUI.SmarTTYCommandLine.Parse(new[] { "/ssh:\"" + file + "\"", "/HOST:other:22" }).ResolveSettings(null);
+            Assert.Equal("other:22", moved.HostName);
+            Assert.Equal("builder", moved.UserName);
+            Assert.Null(moved.FileName);
+            Assert.Equal("saved", BSPEngine.XmlTools.LoadObject<VisualTTY.SSHConnectionSettings>(file).HostName);
+        }
+        finally
+        {
+            System.IO.File.Delete(file);
+        }
+
+        Assert.Null(SmarTTY.GUI.SmarTTYCommandLine.Parse(new string[0]).ResolveSettings(null));
+        Assert.Throws<ArgumentException>(() => SmarTTY.GUI.SmarTTYCommandLine.Parse(new[] { "/telnet:host" }));
+    }
 }
