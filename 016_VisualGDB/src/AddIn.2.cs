@@ -174,15 +174,15 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		if (ConsoleWindowSet.UseSeparateConsoles)
 		{
 			if (programConsole)
-				launchState.ProgramConsole.ActivateConsole(ConsoleActivationReason.NewOutput);
+				launchState.ProgramConsole.ActivateConsole(ConsoleActivationReason.ConsoleChanged);
 			if (gdbServerConsole)
 			{
-				launchState.GdbServerConsole.ActivateConsole(ConsoleActivationReason.NewOutput);
+				launchState.GdbServerConsole.ActivateConsole(ConsoleActivationReason.ConsoleChanged);
 				return;
 			}
 		}
 		else if (programConsole | gdbServerConsole)
-			combinedConsoleWindow.ActivateWithReason(ConsoleActivationReason.NewOutput, null);
+			combinedConsoleWindow.ActivateWithReason(ConsoleActivationReason.ConsoleChanged, null);
 	}
 
 	public static bool AssumeAndroidIsEnabled

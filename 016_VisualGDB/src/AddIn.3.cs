@@ -469,7 +469,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					return;
 				}
 
-				ActivateWithReason(ConsoleActivationReason.NewOutput, console => console.s1(state.b, false, state.a));
+				ActivateWithReason(ConsoleActivationReason.ConsoleChanged, console => console.s1(state.b, false, state.a));
 			}
 		}
 

@@ -496,13 +496,13 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 		};
 
 		if (IsThisMainThread)
-			addIn.RealTimeWatchWindow.Post(RealTimeWatchActivationReason.VisualizeWatchCommandInvoked, toolControlCallback);
+			addIn.RealTimeWatchWindow.Post(RealTimeWatchActivationReason.WatchAdded, toolControlCallback);
 		else
 			AppHost.Invoke<int>(delegate
 			{
 				try
 				{
-					addIn.RealTimeWatchWindow.Post(RealTimeWatchActivationReason.VisualizeWatchCommandInvoked, toolControlCallback);
+					addIn.RealTimeWatchWindow.Post(RealTimeWatchActivationReason.WatchAdded, toolControlCallback);
 				}
 				catch (Exception ex)
 				{

@@ -161,7 +161,7 @@ namespace CppLanguageService
 		public static CppLanguageServiceObject ActiveService;
 		private EnvDTE.DebuggerEvents _DebuggerEventsInstance;
 		internal EngineLogManager LogManager => InnerService.LogManager;
-		public AIEngine AIEngine => _Package.Host.GetAddIn(false)?.aiEngine;
+		public AIEngine AIEngine => _Package.Host.GetServices(false)?.aiEngine;
 
 		public CppLanguageServiceObject(VisualGDBPackageCommon package, EnvDTE.DTE dte, bool outOfProcMode, StreamWriter globalLog, EngineFeatures features)
 		{
@@ -972,10 +972,10 @@ namespace CppLanguageService
 		{
 			get
 			{
-				var mode = _Package.Host.GetAddIn(false)?.guiDispatcher.GetToolWindowActivationMode(CodeExplorerActivationReason.Manual);
+				var mode = _Package.Host.GetServices(false)?.guiDispatcher.GetToolWindowActivationMode(CodeExplorerActivationReason.Manual);
 				return mode == ToolWindowActivationMode.Automatic || mode == ToolWindowActivationMode.Always;
 			}
-			set => _Package.Host.GetAddIn(false)?.guiDispatcher?.SetToolWindowActivationMode(CodeExplorerActivationReason.Manual, value ? ToolWindowActivationMode.Always : ToolWindowActivationMode.Disabled);
+			set => _Package.Host.GetServices(false)?.guiDispatcher?.SetToolWindowActivationMode(CodeExplorerActivationReason.Manual, value ? ToolWindowActivationMode.Always : ToolWindowActivationMode.Disabled);
 		}
 
 		public void DoNotShowCodeExplorerAtStartup()
