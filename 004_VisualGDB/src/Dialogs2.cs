@@ -87,4 +87,19 @@ public static class Dialogs2
 		}
 		return service.MessageBoxes.Ask(question, icon);
 	}
+
+	/// <summary>
+	/// Asks the user to confirm a step (Yes/No). Where nobody can answer (the command-line
+	/// program, or no GUI service), the question is logged and taken as confirmed, so that an
+	/// unattended run goes on.
+	/// </summary>
+	public static bool AskForConfirmationOrSwitchToUnattendedMode(string question)
+	{
+		if (AppHost.ActionRunner?.IsInteractive != true || AppHost.GUIService == null)
+		{
+			Diagnostics2.Log.Info(question + " - yes (unattended)");
+			return true;
+		}
+		return Ask(question, CommonMessageBoxImageType.Question);
+	}
 }
