@@ -278,7 +278,7 @@ internal class CommandLineRunner
 					{
 						Console.WriteLine("Preparing a Vagrant VM...");
 						SSHConnectionSettings ssh = VagrantHelper.CreateConnectionSettings(vagrantVMIdentifier, null);
-						SshConnectionInfo client = TempFileCleaner.d(ssh);
+						SshConnectionInfo client = SshConnectionInfo.TryConnect(ssh);
 						// A failed connection waits for a key so the message stays visible, then
 						// exits with 0.
 						if (client == null)
@@ -410,12 +410,12 @@ internal class CommandLineRunner
 				else if (lcase.StartsWith("/dumpsshkey:"))
 				{
 					string keyFile = arg.Substring(12);
-					pk1 keys = pk1.c;
+					SshKeyStore keys = SshKeyStore.Instance;
 					string keyComment = Environment.UserName + "@" + Environment.MachineName;
 					File.WriteAllLines(keyFile, new string[]
 					{
-						q41.a(keys.b(PublicKeyType.DSA, true), keyComment),
-						q41.a(keys.b(PublicKeyType.RSA, true), keyComment)
+						OpenSSHPublicKey.Format(keys.GetKey(PublicKeyType.DSA, true), keyComment),
+						OpenSSHPublicKey.Format(keys.GetKey(PublicKeyType.RSA, true), keyComment)
 					});
 					Console.WriteLine("Dumped SSH public key to " + keyFile);
 				}
@@ -710,7 +710,7 @@ internal class CommandLineRunner
 	{
 		var settings = VisualGDB.VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(Path.GetFullPath(cprojectFile)));
 		global::System.Console.WriteLine("Loading project...");
-		using (var q = new TempFileCleaner(true, true, true))
+		using (var q = new ConnectionPool(SshSettingsStore.Default))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
 		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
 		{
@@ -723,7 +723,7 @@ internal class CommandLineRunner
 				// Stops at the entry point, and stops whose reason is listed in /skipstops:, are
 				// resumed on a separate thread so the handler returns first. Any other stop ends
 				// the wait below.
-				if (b1.g == GDBController.KnownStopReason.EntryPoint || (b1.a != null && skipStops != null && skipStops.Contains(b1.a)))
+				if (b1.Reason == GDBController.KnownStopReason.EntryPoint || (b1.Function != null && skipStops != null && skipStops.Contains(b1.Function)))
 				{
 					new Thread(() =>
 					{
@@ -733,7 +733,7 @@ internal class CommandLineRunner
 					return;
 				}
 
-				lastStop = b1.a;
+				lastStop = b1.Function;
 				stopped.Set();
 			});
 			chv.q.y1_2(false);
@@ -805,7 +805,7 @@ internal class CommandLineRunner
 						result = false;
 					// With an attribute pattern, a test passes only if at least one of its
 					// attributes matches. A test with no attributes is filtered out.
-					if (options.AttributePattern != null && file.f?.FirstOrDefault(options.AttributePattern.IsMatch) == null)
+					if (options.AttributePattern != null && file.Attributes?.FirstOrDefault(options.AttributePattern.IsMatch) == null)
 						result = false;
 
 					if (Diagnostics4.VerboseLogging)
@@ -838,18 +838,18 @@ internal class CommandLineRunner
 					if (packet is VisualGDB.TestEngine.TestReportingProtocolReader.TestStartingPacket started)
 					{
 						// A test matches by ID and reference address, or by name. CallFrame is a
-						// struct, so when nothing matches the default value comes back and test.j
-						// is null.
-						var test = tests.FirstOrDefault(t => t.n(started.TestID, started.ReferenceAddress) || t.j == started.TestName);
-						if (test.j == null)
+						// struct, so when nothing matches the default value comes back and its
+						// TestID is null.
+						var test = tests.FirstOrDefault(t => t.Matches(started.TestID, started.ReferenceAddress) || t.TestID == started.TestName);
+						if (test.TestID == null)
 							throw new Exception(string.Format("Unexpected test reported (ID={0:x}, Name{1}, RefAddr={2:x})", started.TestID, started.TestName, started.ReferenceAddress.GetValueOrDefault()));
-						global::System.Console.WriteLine("Starting test " + test.b + "...");
+						global::System.Console.WriteLine("Starting test " + test.Name + "...");
 						if (report != null)
 							testReport = new VisualGDB.TestRunReport.TestRun()
 							{
-								TestID = test.j,
-								TestName = test.b,
-								TestLocation = string.Format("{0}:{1}", test.m, test.i)
+								TestID = test.TestID,
+								TestName = test.Name,
+								TestLocation = string.Format("{0}:{1}", test.FilePath, test.LineNumber)
 							};
 						info = test;
 						bestOutcome = VisualGDB.TestEngine.TestReportingProtocolReader.TestOutcome.Succeeded;
@@ -884,7 +884,7 @@ internal class CommandLineRunner
 					}
 					else if (packet is VisualGDB.TestEngine.TestReportingProtocolReader.TestEndedPacket)
 					{
-						global::System.Console.WriteLine(string.Format("{0} - {1}", info.b, bestOutcome));
+						global::System.Console.WriteLine(string.Format("{0} - {1}", info.Name, bestOutcome));
 						if (testReport != null)
 						{
 							testReport.Outcome = bestOutcome;
@@ -929,7 +929,7 @@ internal class CommandLineRunner
 	{
 		var settings = VisualGDB.VisualGDBProjectSettings2.Load(ideSettings);
 
-		using (var q = new TempFileCleaner(true, true, true))
+		using (var q = new ConnectionPool(SshSettingsStore.Default))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
 		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
 		{
