@@ -45,10 +45,10 @@ public class NamedPipeStream : Stream
 		// With offset 0 the caller's buffer is passed straight through; otherwise a temporary
 		// buffer is read and copied to the offset.
 		if (offset == 0)
-			return _Connection.c(buffer, count);
+			return _Connection.Read(buffer, count);
 
 		byte[] temp = new byte[count];
-		int read = _Connection.c(temp, count);
+		int read = _Connection.Read(temp, count);
 		Array.Copy(temp, 0, buffer, offset, read);
 		return read;
 	}
@@ -70,7 +70,7 @@ public class NamedPipeStream : Stream
 		{
 			int written;
 			if (offset == 0)
-				written = _Connection.b(buffer, count);
+				written = _Connection.Write(buffer, count);
 			else
 			{
 				if (temp == null)
@@ -78,7 +78,7 @@ public class NamedPipeStream : Stream
 				// Copies from the advanced offset after a partial write, so the leftover bytes are
 				// sent next.
 				Array.Copy(buffer, offset, temp, 0, count);
-				written = _Connection.b(temp, count);
+				written = _Connection.Write(temp, count);
 			}
 
 			// A zero-byte write is treated as failure; without this the loop would spin forever.
@@ -92,7 +92,7 @@ public class NamedPipeStream : Stream
 
 	public override void Close()
 	{
-		_Connection.a();
+		_Connection.Close();
 	}
 
 	protected override void Dispose(bool disposing)

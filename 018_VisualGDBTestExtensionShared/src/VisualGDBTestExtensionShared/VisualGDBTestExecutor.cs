@@ -26,7 +26,7 @@ namespace VisualGDBTestExtensionShared
         /// </summary>
         ManualResetEvent _CancelEvent = new ManualResetEvent(false);
         TestContainer _CurrentContext;
-        RemotePipe _RemoteCommunicationPipe;
+        PipeConnection _RemoteCommunicationPipe;
         /// <summary>
         /// Allows only one container per remote pipe; cleared only when a fresh pipe name arrives
         /// through shared memory.
@@ -466,8 +466,8 @@ namespace VisualGDBTestExtensionShared
         /// </summary>
         private class PipeStreamAdapter : VisualGDB.TestEngine.TestReportingProtocolReader.IBasicStream, IDisposable
         {
-            private RemotePipe _Pipe;
-            public PipeStreamAdapter(RemotePipe pipe)
+            private PipeConnection _Pipe;
+            public PipeStreamAdapter(PipeConnection pipe)
             {
                 _Pipe = pipe;
             }
