@@ -104,7 +104,7 @@ namespace VisualGDBTestExtensionShared
                 List<TestSet> sets = new List<TestSet>();
                 foreach (var group in tests.GroupBy(t => t.Source))
                 {
-                    // Keyed by FullyQualifiedName, which must match TestDescriptor.GetID() for
+                    // Keyed by FullyQualifiedName, which must match CallFrame.TestID for
                     // selection and start lookup to work; a duplicate name overrides the earlier
                     // case.
                     sets.Add(new TestSet { Source = group.Key, Tests = group.ToOverridingDictionary(t => t.FullyQualifiedName) });
@@ -230,7 +230,7 @@ namespace VisualGDBTestExtensionShared
                         if (selectedTests == null)
                             cont.SelectTestsForExecution(t => true);
                         else
-                            cont.SelectTestsForExecution(t => selectedTests.ContainsKey(t.GetID()));
+                            cont.SelectTestsForExecution(t => selectedTests.ContainsKey(t.TestID));
 
                         LogVerboseIfEnabled(frameworkHandle, "Starting test result streaming....");
 
@@ -246,10 +246,10 @@ namespace VisualGDBTestExtensionShared
 
         }
 
-        private void ReportTestResults(string testContainer, TestContainer ctx, TestReportingProtocolReader.IBasicStream stream, Dictionary<string, TestCase> selectedTests, List<TestDescriptor> tests, IFrameworkHandle frameworkHandle)
+        private void ReportTestResults(string testContainer, TestContainer ctx, TestReportingProtocolReader.IBasicStream stream, Dictionary<string, TestCase> selectedTests, List<CallFrame> tests, IFrameworkHandle frameworkHandle)
         {
             LogVerboseIfEnabled(frameworkHandle, $"ReportTestResults({testContainer})");
-            TestDescriptor currentTest = default(TestDescriptor);
+            CallFrame currentTest = default(CallFrame);
             TestResult result = null;
             // Outcome values are compared by order below, so Passed < Skipped < Failed must hold
             // for escalation to work.
@@ -258,7 +258,7 @@ namespace VisualGDBTestExtensionShared
 
             // Tests still waiting to start; whatever is left when the stream ends is reported as
             // never started.
-            HashSet<TestDescriptor> queuedTests = tests.EnsureNotNull().Where(t => selectedTests?.ContainsKey(t.GetID()) ?? true).ToHashSet();
+            HashSet<CallFrame> queuedTests = tests.EnsureNotNull().Where(t => selectedTests?.ContainsKey(t.TestID) ?? true).ToHashSet();
 
             TestReportingProtocolReader r = new TestReportingProtocolReader();
             while (true)
@@ -278,7 +278,7 @@ namespace VisualGDBTestExtensionShared
                     {
                         queuedTests.Remove(currentTest);
                         ReportTestCompletion(frameworkHandle, outcome, failureDetails, currentTest, result);
-                        currentTest = default(TestDescriptor);
+                        currentTest = default(CallFrame);
                         result = null;
                     }
                     if (queuedTests.Count > 0)
@@ -310,9 +310,9 @@ namespace VisualGDBTestExtensionShared
                 {
                     LogVerboseIfEnabled(frameworkHandle, $"Processing test start packet...");
                     // Matches by ID and address first, falling back to the name; a default
-                    // descriptor with a null name means nothing matched.
-                    TestDescriptor testCase = tests.FirstOrDefault(t => t.IsMatchingTestID(spkt.TestID, spkt.ReferenceAddress) || t.TestName == spkt.TestName);
-                    if (testCase.TestName == null)
+                    // test with a null TestID means nothing matched.
+                    CallFrame testCase = tests.FirstOrDefault(t => t.Matches(spkt.TestID, spkt.ReferenceAddress) || t.TestID == spkt.TestName);
+                    if (testCase.TestID == null)
                         throw new Exception($"Started unexpected test: {spkt}");
 
                     TestCase tc;
@@ -320,8 +320,8 @@ namespace VisualGDBTestExtensionShared
                     // a test outside it is treated as an error.
                     if (selectedTests != null)
                     {
-                        if (!selectedTests.TryGetValue(testCase.GetID(), out tc))
-                            throw new Exception($"Started unexpected test: {testCase.TestName}");
+                        if (!selectedTests.TryGetValue(testCase.TestID, out tc))
+                            throw new Exception($"Started unexpected test: {testCase.TestID}");
                     }
                     else
                         tc = TestTestDiscoverer.VisualGDBTestDiscoverer.BuildTestCase(testContainer, ctx, testCase);
@@ -398,7 +398,7 @@ namespace VisualGDBTestExtensionShared
                     {
                         queuedTests.Remove(currentTest);
                         ReportTestCompletion(frameworkHandle, outcome, failureDetails, currentTest, result);
-                        currentTest = default(TestDescriptor);
+                        currentTest = default(CallFrame);
                         result = null;
                     }
                 }
@@ -406,9 +406,9 @@ namespace VisualGDBTestExtensionShared
             }
         }
 
-        private void ReportTestCompletion(IFrameworkHandle frameworkHandle, TestReportingProtocolReader.TestOutcome outcome, List<TestReportingProtocolReader.TestFailedPacket.TestObject> failureDetails, TestDescriptor currentTest, TestResult result)
+        private void ReportTestCompletion(IFrameworkHandle frameworkHandle, TestReportingProtocolReader.TestOutcome outcome, List<TestReportingProtocolReader.TestFailedPacket.TestObject> failureDetails, CallFrame currentTest, TestResult result)
         {
-            LogVerboseIfEnabled(frameworkHandle, $"ReportTestCompletion({currentTest.GetID()} => {outcome})");
+            LogVerboseIfEnabled(frameworkHandle, $"ReportTestCompletion({currentTest.TestID} => {outcome})");
 
             // Any failure detail overrides the message-derived outcome.
             if (failureDetails != null)
