@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 public class Workspace2 : ObservableBase, ResultSink
 {
@@ -327,7 +328,7 @@ public class Workspace2 : ObservableBase, ResultSink
 
 	public void AddScopeFromNode(OutlineScope scope, ReferencedNodeQuotingMode mode)
 	{
-		var persistentScope = scope.f(mode, context.w2);
+		var persistentScope = scope.ToPersistentScope(mode, context.w2);
 		var key = persistentScope.ComputeKey();
 		// The primary scope is never also listed as an auxiliary item.
 		if (key == m_SelectedEditingScope?.ScopeKey)
@@ -341,7 +342,7 @@ public class Workspace2 : ObservableBase, ResultSink
 			return;
 		}
 
-		var item = new AuxiliaryScopeItem.PersistentScopeItem(this, persistentScope, scope.h);
+		var item = new AuxiliaryScopeItem.PersistentScopeItem(this, persistentScope, scope.Node);
 		m_AuxiliaryScopes[key] = item;
 		UpdateAuxiliaryScopeView();
 		NotifyScopeChanged(item, ScopeChangeKind.Added);
@@ -549,9 +550,9 @@ public class Workspace2 : ObservableBase, ResultSink
 	{
 		public ScopeWithNode(PersistentScope scope, RootedSemanticOutlineNode node) { Scope = scope; Node = node; }
 
-		public PersistentScope Scope { [Tracked] get; set; }
-		public RootedSemanticOutlineNode Node { [Tracked] get; set; }
-		[Tracked]
+		public PersistentScope Scope { [CompilerGenerated] get; set; }
+		public RootedSemanticOutlineNode Node { [CompilerGenerated] get; set; }
+		[CompilerGenerated]
 		public override string ToString()
 		{
 			var sb = new System.Text.StringBuilder();
@@ -562,7 +563,7 @@ public class Workspace2 : ObservableBase, ResultSink
 			sb.Append('}');
 			return sb.ToString();
 		}
-		[Tracked]
+		[CompilerGenerated]
 		private bool AppendMembers(System.Text.StringBuilder stringBuilder)
 		{
 			stringBuilder.Append("Scope = ");
@@ -573,20 +574,20 @@ public class Workspace2 : ObservableBase, ResultSink
 		}
 		public static bool operator ==(ScopeWithNode left, ScopeWithNode right) { return left.Equals(right); }
 		public static bool operator !=(ScopeWithNode left, ScopeWithNode right) { return !(left == right); }
-		[Tracked]
+		[CompilerGenerated]
 		public override int GetHashCode()
 		{
 			return EqualityComparer<PersistentScope>.Default.GetHashCode(Scope) * -1521134295 + EqualityComparer<RootedSemanticOutlineNode>.Default.GetHashCode(Node);
 		}
-		[Tracked]
+		[CompilerGenerated]
 		public override bool Equals(object obj) { return obj is ScopeWithNode && Equals((ScopeWithNode)obj); }
-		[Tracked]
+		[CompilerGenerated]
 		public bool Equals(ScopeWithNode other)
 		{
 			return EqualityComparer<PersistentScope>.Default.Equals(Scope, other.Scope) &&
 			EqualityComparer<RootedSemanticOutlineNode>.Default.Equals(Node, other.Node);
 		}
-		[Tracked]
+		[CompilerGenerated]
 		public void Deconstruct(out PersistentScope scope, out RootedSemanticOutlineNode node)
 		{
 			scope = this.Scope;
@@ -609,7 +610,7 @@ public class Workspace2 : ObservableBase, ResultSink
 			if (owner.context.p5)
 				_provider = new FallbackScopeConfigurator(owner.context);
 			else
-				_provider = source?.h?.CreateScopeEditor();
+				_provider = source?.Node?.CreateScopeEditor();
 		}
 
 		public ReferencedNodeQuotingMode QuotingMode
@@ -651,7 +652,7 @@ public class Workspace2 : ObservableBase, ResultSink
 		public VisitableNodeReference Node => _scope.Node;
 
 		public string Name => _scope.ToString() ?? "Loading...";
-		public object Icon => Source != null ? (Source.h?.Icon ?? (object)GeneralizedSymbolType.TextFile) : StatusReportType.Progress;
+		public object Icon => Source != null ? (Source.Node?.Icon ?? (object)GeneralizedSymbolType.TextFile) : StatusReportType.Progress;
 		public string SizeHint => null;
 		public EditingScopeItem(Workspace2 parent, PersistentScope scope)
 		{ _parent = parent; _scope = scope; }
@@ -659,7 +660,7 @@ public class Workspace2 : ObservableBase, ResultSink
 		public EditingScopeItem(Workspace2 parent, OutlineScope source)
 		{
 			_parent = parent;
-			_scope = source.f(null, 0);
+			_scope = source.ToPersistentScope(null, 0);
 			Source = source;
 		}
 

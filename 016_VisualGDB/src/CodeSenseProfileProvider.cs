@@ -100,7 +100,7 @@ public partial class CodeSenseProfileProvider
                 useClang = true;
                 break;
             default:
-                useClang = AppHost.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault;
+                useClang = AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault;
                 break;
         }
         if (!useClang)
@@ -179,7 +179,7 @@ public partial class CodeSenseProfileProvider
     {
         // The global option is checked first. The tests further down only look at the settings
         // file when this option is on.
-        if (!AppHost.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
+        if (!AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault)
         {
             return null;
         }
@@ -213,7 +213,7 @@ public partial class CodeSenseProfileProvider
                         return null;
                     }
                 }
-                else if (!AppHost.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
+                else if (!AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault)
                 {
                     return null;
                 }
@@ -226,7 +226,7 @@ public partial class CodeSenseProfileProvider
                     codeSenseProfile.DependenciesRelativeToProject[codeSenseProfile.DependenciesRelativeToProject.Length - 1] = Path.GetFileName(projectSettingsFileInfo.SettingsFile);
                 }
             }
-            else if (!AppHost.o1.w_2().Common.CodingAssistance.EnableClangIntelliSenseByDefault)
+            else if (!AppHost.ActionRunner.Settings.Common.CodingAssistance.EnableClangIntelliSenseByDefault)
             {
                 return null;
             }
@@ -374,7 +374,7 @@ public partial class CodeSenseProfileProvider
             }
             catch (Exception ex)
             {
-                Logger.Log3.d(ex, "failed to create the remote file locator");
+                Diagnostics2.Log.Error(ex, "failed to create the remote file locator");
                 return null;
             }
         }
@@ -394,7 +394,7 @@ public partial class CodeSenseProfileProvider
             }
             catch (Exception ex)
             {
-                Logger.Log3.d(ex, "failed to load automatic fix database");
+                Diagnostics2.Log.Error(ex, "failed to load automatic fix database");
             }
         }
 
@@ -521,7 +521,7 @@ public partial class CodeSenseProfileProvider
                 cg1 editor = new cg1(file, template);
                 editor.a[entry.Name] = entry.Value;
                 editor.c();
-                ErrorReporter.y("Successfully updated " + Path.GetFileName(file) + ". Please save all files to apply the changes.");
+                ErrorReporter.ShowMessage("Successfully updated " + Path.GetFileName(file) + ". Please save all files to apply the changes.");
             }
         }
 

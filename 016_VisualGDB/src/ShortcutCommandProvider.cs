@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VisualGDB;
-using VisualGDB.VisualGDBSettings.CommonSettings;
+using static VisualGDB.VisualGDBSettings.CommonSettings;
 using VisualGDB.VSPackage;
 using VisualGDB.Common_GUI.WPF.Property_pages;
 using MeldeTia.Tools;
@@ -78,7 +78,7 @@ class ShortcutCommandProvider
 
 		public void Execute()
 		{
-			Logger.Log3.a(string.Format("Running custom shortcut #{0}...", index));
+			Diagnostics2.Log.Info(string.Format("Running custom shortcut #{0}...", index));
 			// Passes true here while CanExecute passes false, so the context may be created on
 			// execution but not while checking availability.
 			var ctx = Entry.GetBuildContext(true) ?? throw new Exception("Failed to obtain the project context for the action");
@@ -96,7 +96,7 @@ class ShortcutCommandProvider
 				{
 					if (Entry.IsClosed)
 						return false;
-					if (!Entry.IsInScope(AppHost.o1.w_2().Common.GUI.CustomShortcutScope))
+					if (!Entry.IsInScope(AppHost.ActionRunner.Settings.Common.GUI.CustomShortcutScope))
 						return false;
 					var ctx = Entry.GetBuildContext(false);
 					// A command bound to an older build context is disabled, and the list is
@@ -137,7 +137,7 @@ class ShortcutCommandProvider
 		{
 			get
 			{
-				return context.IsInScope(AppHost.o1.w_2().Common.GUI.CustomShortcutScope);
+				return context.IsInScope(AppHost.ActionRunner.Settings.Common.GUI.CustomShortcutScope);
 			}
 		}
 
@@ -178,7 +178,7 @@ class ShortcutCommandProvider
 			}
 			catch (Exception ex)
 			{
-				ErrorReporter.n1(ex);
+				ErrorReporter.ReportException(ex);
 			}
 		}
 
@@ -194,10 +194,10 @@ class ShortcutCommandProvider
 	/// </summary>
 	public IEnumerable<IShortcutCommand> GetShortcuts(bool withoutShortcutFilter = false)
 	{
-		if (!EditionGate.a(EditionGate.Feature.CustomShortcutsInQuickSelector, false))
+		if (!EditionChecker.IsAvailable(EditionChecker.Edition.CustomShortcutsInQuickSelector, false))
 			yield break;
 
-		ProjectScopeFilter scopeFilter = AppHost.o1.w_2().Common.GUI.CustomShortcutScope;
+		ProjectScopeFilter scopeFilter = AppHost.ActionRunner.Settings.Common.GUI.CustomShortcutScope;
 		if (withoutShortcutFilter)
 			scopeFilter = ProjectScopeFilter.AllProjects;
 
@@ -221,7 +221,7 @@ class ShortcutCommandProvider
 			}
 			catch (Exception ex)
 			{
-				Logger.Log2.d(ex, "failed to query custom shortcuts for project");
+				Diagnostics2.Log.Error(ex, "failed to query custom shortcuts for project");
 			}
 
 			if (ctx == null || count <= 0)
@@ -237,7 +237,7 @@ class ShortcutCommandProvider
 				}
 				catch (Exception ex)
 				{
-					Logger.Log2.d(ex, "failed to create a custom shortcuts #" + i.ToString());
+					Diagnostics2.Log.Error(ex, "failed to create a custom shortcuts #" + i.ToString());
 				}
 
 				if (command != null)
@@ -256,14 +256,14 @@ class ShortcutCommandProvider
 	{
 		get
 		{
-			return !tracker.GetContextsForScope(AppHost.o1.w_2().Common.GUI.CustomShortcutScope).IsNullOrEmpty();
+			return !tracker.GetContextsForScope(AppHost.ActionRunner.Settings.Common.GUI.CustomShortcutScope).IsNullOrEmpty();
 		}
 	}
 
 	public CommandBase[] GetCommandsForScope(ProjectScopeFilter scopeFilter, out DynamicCommandItem defaultCommand)
 	{
 		defaultCommand = null;
-		if (!EditionGate.a(EditionGate.Feature.CustomShortcutsInQuickSelector, false))
+		if (!EditionChecker.IsAvailable(EditionChecker.Edition.CustomShortcutsInQuickSelector, false))
 			return new CommandBase[0];
 		// Returns nothing for AllProjects scope when the selected hierarchy is a Clang CodeSense
 		// host.

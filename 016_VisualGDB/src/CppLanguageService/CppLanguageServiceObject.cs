@@ -49,7 +49,7 @@ namespace CppLanguageService
 		public const string MacroReferenceColorableItem = "DravidorCppMacroRef";
 		public const string CppLanguageDisplayName = "C/C++ (gdb)";
 
-		readonly CommentSettings _Commenter = new CommentSettings { CommentToken = "//", BlockCommentSupported = true, BlockCommentStart = "/*", BlockCommentEnd = "*/" };
+		readonly CommentSettings _Commenter = new CommentSettings { LineStart = "//", UseLineComments = true, BlockStart = "/*", BlockEnd = "*/" };
 		readonly ColorableItem2[] _ColorableItems = new ColorableItem2[31];
 		readonly Thread _UIThread;
 
@@ -66,25 +66,25 @@ namespace CppLanguageService
 			// Token colors start at 1, so each color is stored at index (color - 1); for example
 			// color 1 goes to slot 0 of the 31-slot table.
 			_ColorableItems[(int) color - 1] = new ColorableItem2(name, name, foreground, background, Color.Empty, Color.Empty,
-				ColorStyle.Default, null, null, null);
+				ColorFontStyle.Normal, null, null, null);
 		}
 
 		/// <summary>
 		/// Merging colors name a Visual Studio semantic token format and may fall back to a backup
 		/// format when the first one is not defined.
 		/// </summary>
-		private void RegisterMergingCppColor(CppTokenColor color, string name, string displayName, ColorRole foreground = ColorRole.UserTextFg,
-			ColorRole background = ColorRole.UserTextBk, string backupColor = null)
+		private void RegisterMergingCppColor(CppTokenColor color, string name, string displayName, ColorRole foreground = ColorRole.Automatic,
+			ColorRole background = ColorRole.Background, string backupColor = null)
 		{
 			_ColorableItems[(int) color - 1] = new ColorableItem2(name, displayName, foreground, background, Color.Empty, Color.Empty,
-				ColorStyle.Default, name, backupColor, name);
+				ColorFontStyle.Normal, name, backupColor, name);
 		}
 
-		private void RegisterColor(CppTokenColor color, string name, string displayName, ColorRole foreground = ColorRole.UserTextFg,
-			ColorRole background = ColorRole.UserTextBk, string sourceVsColor = null, Color fullForeColor = default, Color fullBackColor = default)
+		private void RegisterColor(CppTokenColor color, string name, string displayName, ColorRole foreground = ColorRole.Automatic,
+			ColorRole background = ColorRole.Background, string sourceVsColor = null, Color fullForeColor = default, Color fullBackColor = default)
 		{
 			_ColorableItems[(int) color - 1] = new ColorableItem2(name, displayName, foreground, background, fullForeColor, fullBackColor,
-				ColorStyle.Default, sourceVsColor, null, null);
+				ColorFontStyle.Normal, sourceVsColor, null, null);
 		}
 
 		[DllImport("kernel32.dll", CharSet = CharSet.Auto)]
@@ -145,7 +145,7 @@ namespace CppLanguageService
 			// created beforehand so the reporter can write there.
 			if (Settings.Other.SuggestUploadingCrashDumps)
 			{
-				var appFolder = Path.Combine(AppHost.GetApplicationSettingsFolder(), "CppEngineDumps");
+				var appFolder = Path.Combine(AppHost.DataDirectory, "CppEngineDumps");
 				Directory.CreateDirectory(appFolder);
 
 				var exe = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "EngineCrashReporter.exe");
@@ -161,7 +161,7 @@ namespace CppLanguageService
 		public static CppLanguageServiceObject ActiveService;
 		private EnvDTE.DebuggerEvents _DebuggerEventsInstance;
 		internal EngineLogManager LogManager => InnerService.LogManager;
-		public AIEngine AIEngine => _Package.Host.GetAddIn(false)?.aiEngine;
+		public AIEngine AIEngine => _Package.Host.GetServices(false)?.aiEngine;
 
 		public CppLanguageServiceObject(VisualGDBPackageCommon package, EnvDTE.DTE dte, bool outOfProcMode, StreamWriter globalLog, EngineFeatures features)
 		{
@@ -174,11 +174,11 @@ namespace CppLanguageService
 
 			_UIThread = Thread.CurrentThread;
 			_InnerHost = new InnerHostImpl(this, features);
-			InnerService = new CppEngineService(InnerHost, globalLog, AppHost.GetGuiHost(), null);
+			InnerService = new CppEngineService(InnerHost, globalLog, AppHost.GUIService, null);
 			InnerService.SetLogPrefix("[Clang IntelliSense] ");
 			DebugLogger = InnerService.LogManager.Get(EngineLogManager.Component.Editor);
 			if (InnerService.Settings.CodeJumps.ShowOnlineDocumentationLinks)
-				InnerService.AddDocumentationLocator(new DocumentationLocator("https://symbols.example/hwsupport/symdoc?ver=6.2.0.1", Path.Combine(AppHost.GetApplicationSettingsFolder(), "DocumentedSymbols.xml")));
+				InnerService.AddDocumentationLocator(new DocumentationLocator("https://symbols.example/hwsupport/symdoc?ver=6.2.0.1", Path.Combine(AppHost.DataDirectory, "DocumentedSymbols.xml")));
 
 			InnerService.ConfigureCrashDumpReporting(ProjectService_ConfigureCrashDumpReporting);
 
@@ -215,15 +215,15 @@ namespace CppLanguageService
 			ErrorImageListProvider = new ErrorImageProvider();
 			// Colors must be registered before the table is handed out through ColorableItems; any
 			// slot not registered stays null.
-			RegisterColor(CppTokenColor.Identifier, "Identifier", ColorRole.BrandedUI, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.Keyword, "Keyword", ColorRole.Keyword, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.PreprocessorKeyword, "Preprocessor Keyword", ColorRole.Keyword, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.XMLDocComment, "XML Doc Comment", ColorRole.Comment, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.Number, "Number", ColorRole.BrandedUI, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.Comment, "Comment", ColorRole.Comment, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.String, "String", ColorRole.String, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.Operator, "Operator", ColorRole.BrandedUI, ColorRole.UserTextBk);
-			RegisterColor(CppTokenColor.ExcludedCode, "Excluded Code", ColorRole.UserTextDisabledFg, ColorRole.UserTextBk);
+			RegisterColor(CppTokenColor.Identifier, "Identifier", ColorRole.BrandedUI, ColorRole.Background);
+			RegisterColor(CppTokenColor.Keyword, "Keyword", ColorRole.Keyword, ColorRole.Background);
+			RegisterColor(CppTokenColor.PreprocessorKeyword, "Preprocessor Keyword", ColorRole.Keyword, ColorRole.Background);
+			RegisterColor(CppTokenColor.XMLDocComment, "XML Doc Comment", ColorRole.Comment, ColorRole.Background);
+			RegisterColor(CppTokenColor.Number, "Number", ColorRole.BrandedUI, ColorRole.Background);
+			RegisterColor(CppTokenColor.Comment, "Comment", ColorRole.Comment, ColorRole.Background);
+			RegisterColor(CppTokenColor.String, "String", ColorRole.String, ColorRole.Background);
+			RegisterColor(CppTokenColor.Operator, "Operator", ColorRole.BrandedUI, ColorRole.Background);
+			RegisterColor(CppTokenColor.ExcludedCode, "Excluded Code", ColorRole.UserTextDisabledFg, ColorRole.Background);
 			
 			RegisterMergingCppColor(CppTokenColor.ClassTemplate, "CppClassTemplateSemanticTokenFormat", "C++ Class Templates", ColorRole.UserType);
 			RegisterMergingCppColor(CppTokenColor.Enum, "CppEnumSemanticTokenFormat", "C++ Enumerators");
@@ -241,9 +241,9 @@ namespace CppLanguageService
 			RegisterMergingCppColor(CppTokenColor.StaticFunction, "CppStaticMemberFunctionSemanticTokenFormat", "C++ Static Member Functions", ColorRole.String);
 			RegisterMergingCppColor(CppTokenColor.Type, "CppTypeSemanticTokenFormat", "C++ User Types", ColorRole.UserType);
 			RegisterMergingCppColor(CppTokenColor.GlobalVariable, "CppGlobalVariableSemanticTokenFormat", "C++ Variables");
-			RegisterColor(CppTokenColor.Structor, "DravidorCppStructors", "C++ Constructors and Destructors", ColorRole.String, ColorRole.UserTextBk, "CppFunctionSemanticTokenFormat");
-			RegisterColor(CppTokenColor.TypeParam, "DravidorCppTypeParams", "C++ Template Type Parameters", ColorRole.UserType, ColorRole.UserTextBk, "CppParameterSemanticTokenFormat");
-			RegisterColor(CppTokenColor.ValueParam, "DravidorCppNonTypeParams", "C++ Template Non-Type Parameters", ColorRole.UserTextDisabledFg, ColorRole.UserTextBk, "CppParameterSemanticTokenFormat");
+			RegisterColor(CppTokenColor.Structor, "DravidorCppStructors", "C++ Constructors and Destructors", ColorRole.String, ColorRole.Background, "CppFunctionSemanticTokenFormat");
+			RegisterColor(CppTokenColor.TypeParam, "DravidorCppTypeParams", "C++ Template Type Parameters", ColorRole.UserType, ColorRole.Background, "CppParameterSemanticTokenFormat");
+			RegisterColor(CppTokenColor.ValueParam, "DravidorCppNonTypeParams", "C++ Template Non-Type Parameters", ColorRole.UserTextDisabledFg, ColorRole.Background, "CppParameterSemanticTokenFormat");
 			// The reference highlight colors give a full background so highlights show even
 			// without a themed role color.
 			RegisterColor(CppTokenColor.NormalRef, NormalReferenceColorableItem, "Code reference", ColorRole.BrandedUI, ColorRole.Highlight, fullBackColor:Color.FromArgb(253,251,172));
@@ -946,7 +946,7 @@ namespace CppLanguageService
 			return InnerService.GetKnownCodeAnalyzerSettings(proj.Project);
 		}
 
-		public readonly IClangFormatSettingsSynchronizer ClangFormatSettingsSynchronizer = new ClangFormatSettingsSynchronizer(AppHost.GetApplicationSettingsFolder() + "\\.clang-format");
+		public readonly IClangFormatSettingsSynchronizer ClangFormatSettingsSynchronizer = new ClangFormatSettingsSynchronizer(AppHost.DataDirectory + "\\.clang-format");
 
 		public bool IsMainClangFormatSettingsFile(string path)
 		{
@@ -972,10 +972,10 @@ namespace CppLanguageService
 		{
 			get
 			{
-				var mode = _Package.Host.GetAddIn(false)?.guiDispatcher.GetToolWindowActivationMode(CodeExplorerActivationReason.Manual);
+				var mode = _Package.Host.GetServices(false)?.guiDispatcher.GetToolWindowActivationMode(CodeExplorerActivationReason.Manual);
 				return mode == ToolWindowActivationMode.Automatic || mode == ToolWindowActivationMode.Always;
 			}
-			set => _Package.Host.GetAddIn(false)?.guiDispatcher?.SetToolWindowActivationMode(CodeExplorerActivationReason.Manual, value ? ToolWindowActivationMode.Always : ToolWindowActivationMode.Disabled);
+			set => _Package.Host.GetServices(false)?.guiDispatcher?.SetToolWindowActivationMode(CodeExplorerActivationReason.Manual, value ? ToolWindowActivationMode.Always : ToolWindowActivationMode.Disabled);
 		}
 
 		public void DoNotShowCodeExplorerAtStartup()
@@ -1069,9 +1069,9 @@ namespace CppLanguageService
 				if (!_SmartTagWarningShown)
 				{
 					_SmartTagWarningShown = true;
-					if (AppHost.Instance.GetSettings().Common.GUI.ShowMEFWarning)
+					if (AppHost.ActionRunner.Settings.Common.GUI.ShowMEFWarning)
 					{
-						var mb = new Dialogs.AdvancedMessageBox(AppHost.GetGuiHost(), "Cannot connect to the smart tag backend. Do you want to attempt fixing this by resetting the MEF cache?", "VisualGDB", Dialogs.CommonMessageBoxImageType.Warning, "Do not show this warning again", new[] {(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.Yes, (Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.No });
+						var mb = new Dialogs.AdvancedMessageBox(AppHost.GUIService, "Cannot connect to the smart tag backend. Do you want to attempt fixing this by resetting the MEF cache?", "VisualGDB", Dialogs.CommonMessageBoxImageType.Warning, "Do not show this warning again", new[] {(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.Yes, (Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.No });
 						mb.SetDetailProvider("Read more about MEF cache issues", () => 
 							{ 
 								TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.MefCacheIssues); 
@@ -1080,8 +1080,8 @@ namespace CppLanguageService
 						AppHost.ShowDialog(mb);
 						if (mb.CheckBoxIsChecked)
 						{
-							AppHost.Instance.GetSettings().Common.GUI.ShowMEFWarning = false;
-							AppHost.Instance.GetSettings().Save();
+							AppHost.ActionRunner.Settings.Common.GUI.ShowMEFWarning = false;
+							AppHost.ActionRunner.Settings.Save();
 						}
 
 						// Button 0 is Yes; only then are the cached MEF component files deleted,
@@ -1090,7 +1090,7 @@ namespace CppLanguageService
 						{
 							var dte = _Service.DTE;
 
-							foreach (var f in Directory.GetFiles(AppHost.GetAppDataFolder() + "\\Microsoft\\VisualStudio\\" + Path.GetFileName(dte.RegistryRoot) + "\\ComponentModelCache", "*.cache", SearchOption.AllDirectories))
+							foreach (var f in Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Microsoft\\VisualStudio\\" + Path.GetFileName(dte.RegistryRoot) + "\\ComponentModelCache", "*.cache", SearchOption.AllDirectories))
 							{
 								try
 								{
@@ -1101,7 +1101,7 @@ namespace CppLanguageService
 									//Should be fine
 								}
 							}
-							var mb2 = new Dialogs.AdvancedMessageBox(AppHost.GetGuiHost(), "MEF cache has been reset. Please restart Visual Studio. If it doesn't help, please try resetting it manually.", "VisualGDB", Dialogs.CommonMessageBoxImageType.Information, null,new []{(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.OK});
+							var mb2 = new Dialogs.AdvancedMessageBox(AppHost.GUIService, "MEF cache has been reset. Please restart Visual Studio. If it doesn't help, please try resetting it manually.", "VisualGDB", Dialogs.CommonMessageBoxImageType.Information, null,new []{(Dialogs.AdvancedMessageBox.ButtonDescription)Dialogs.CommonDialogResult.OK});
 							mb2.SetDetailProvider("Read more about MEF cache issues",()=> { TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.MefCacheIssues); return null; }, false);
 							AppHost.ShowDialog(mb2);
 						}
@@ -1224,7 +1224,7 @@ namespace CppLanguageService
 				// visible.
 				if (!fullPath.EndsWith("gcc_compat.h", StringComparison.InvariantCultureIgnoreCase))
 					return false;
-				if (CppEngineService.PathsEqual(fullPath, AppHost.GetSdkFilePath("gcc_compat.h")))
+				if (CppEngineService.PathsEqual(fullPath, AppHost.LocateBSPFolder("gcc_compat.h")))
 					return true;
 				return false;
 			}
@@ -1254,7 +1254,7 @@ namespace CppLanguageService
 				// accepted on request, then the progress window is shown and null is returned.
 				if (currentSession != null)
 				{
-					if (currentSession.GetState() == AISessionState.WaitingForReview && AppHost.GetGuiHost().MessageBoxes.Ask("Cannot add new scopes while still reviewing AI edits. Accept all edits and switch to adding scopes?", Dialogs.CommonMessageBoxImageType.Warning))
+					if (currentSession.GetState() == AISessionState.WaitingForReview && AppHost.GUIService.MessageBoxes.Ask("Cannot add new scopes while still reviewing AI edits. Accept all edits and switch to adding scopes?", Dialogs.CommonMessageBoxImageType.Warning))
 					{
 						currentSession.Accept();
 					}

@@ -34,7 +34,7 @@ namespace CyraTecImpl.CMake
             return null;
         }
 
-        private void RegisterColor(CMakeTokenColor color, string name, ColorRole foreground, ColorRole background, ColorStyle fontFlags = ColorStyle.Normal, string sourceVsColor = null, System.Drawing.Color fullForeColor = default(System.Drawing.Color), System.Drawing.Color fullBackColor = default(System.Drawing.Color))
+        private void RegisterColor(CMakeTokenColor color, string name, ColorRole foreground, ColorRole background, ColorFontStyle fontFlags = ColorFontStyle.Normal, string sourceVsColor = null, System.Drawing.Color fullForeColor = default(System.Drawing.Color), System.Drawing.Color fullBackColor = default(System.Drawing.Color))
         {
             // The colour enum values start at 1, so they map to array slots shifted down by one.
             _ColorableItems[(int)color - 1] = new ColorableItem2(name, name, foreground, background, fullForeColor, fullBackColor, fontFlags, sourceVsColor, null, null);
@@ -45,18 +45,18 @@ namespace CyraTecImpl.CMake
         public CMakeLanguageService(bool isDarkTheme)
         {
             _Parser = new CMakeParser(this);
-            _Commenter = new CommentSettings() { Prefix = "#", SupportsMultilineComments = true };
+            _Commenter = new CommentSettings() { LineStart = "#", UseLineComments = true };
             // The array length equals the number of colour enum values. Each value must be
             // registered, or its slot stays null.
             _ColorableItems = new ColorableItem2[Enum.GetValues(typeof(CMakeTokenColor)).Length];
-            RegisterColor(CMakeTokenColor.Text, "Identifier", ColorRole.PlainTextForeground, ColorRole.UserTextBackground);
-            RegisterColor(CMakeTokenColor.Keyword, "Keyword", ColorRole.Blue, ColorRole.UserTextBackground);
-            RegisterColor(CMakeTokenColor.Comment, "Comment", ColorRole.DarkGreen, ColorRole.UserTextBackground);
-            RegisterColor(CMakeTokenColor.String, "String", ColorRole.Maroon, ColorRole.UserTextBackground);
+            RegisterColor(CMakeTokenColor.Text, "Identifier", ColorRole.PlainTextForeground, ColorRole.Background);
+            RegisterColor(CMakeTokenColor.Keyword, "Keyword", ColorRole.Blue, ColorRole.Background);
+            RegisterColor(CMakeTokenColor.Comment, "Comment", ColorRole.DarkGreen, ColorRole.Background);
+            RegisterColor(CMakeTokenColor.String, "String", ColorRole.Maroon, ColorRole.Background);
 
             System.Drawing.Color bg = isDarkTheme ? System.Drawing.Color.FromArgb(0x59, 0x59, 0x3b) : System.Drawing.Color.FromArgb(0xfd, 0xfb, 0xac);
-            RegisterColor(CMakeTokenColor.VariableReference, "CMake Variable Reference", ColorRole.PlainTextForeground, ColorRole.Yellow, ColorStyle.Normal, null, System.Drawing.Color.Empty, bg);
-            RegisterColor(CMakeTokenColor.VariableReferenceInString, "CMake Variable Reference in Literal", ColorRole.Maroon, ColorRole.Yellow, ColorStyle.Bold, null, System.Drawing.Color.Empty, bg);
+            RegisterColor(CMakeTokenColor.VariableReference, "CMake Variable Reference", ColorRole.PlainTextForeground, ColorRole.Yellow, ColorFontStyle.Normal, null, System.Drawing.Color.Empty, bg);
+            RegisterColor(CMakeTokenColor.VariableReferenceInString, "CMake Variable Reference in Literal", ColorRole.Maroon, ColorRole.Yellow, ColorFontStyle.Bold, null, System.Drawing.Color.Empty, bg);
         }
 
         public IParser Parser { get { return _Parser; } }
