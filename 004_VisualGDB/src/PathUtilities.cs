@@ -20,14 +20,6 @@ public struct PathUtilities
 	}
 
 	/// <summary>
-	/// The file of that name in the directory.
-	/// </summary>
-	public static PathUtilities ForFile(PathUtilities directory, string name)
-	{
-		return new PathUtilities { a = Path.Combine(directory.a, name), c = directory.a };
-	}
-
-	/// <summary>
 	/// The full path that a file operation takes for a path the user gave.
 	/// </summary>
 	public static string ToPath(string path)
