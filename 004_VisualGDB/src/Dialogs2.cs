@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Dravidor.GUI.Portable.Dialogs;
+using Dravidor.GUI.Portable.Services;
 
 /// <summary>
 /// Helpers for reporting errors to the user.
@@ -68,12 +69,73 @@ public static class Dialogs2
 	/// </summary>
 	public static bool Confirm(string question) => Ask(question, CommonMessageBoxImageType.Warning);
 
+	public static void ShowInfo(string message) => ShowMessage(message);
+
+	/// <summary>
+	/// Shows the message only while <paramref name="showAgain"/> is set; the user can turn it off
+	/// ("Do not show this again"), which clears it.
+	/// </summary>
+	public static void ShowInfo(string message, ref bool showAgain)
+	{
+		if (!showAgain)
+			return;
+		var service = AppHost.GUIService;
+		if (service == null)
+		{
+			ShowMessage(message);
+			return;
+		}
+		var doNotShowAgain = new AdvancedMessageBoxCheckBoxContext("Do not show this again", false);
+		service.MessageBoxes.Show(new AdvancedMessageBoxRequest(message, CommonMessageBoxButtons.OK, CommonMessageBoxImageType.Info), doNotShowAgain);
+		if (doNotShowAgain.IsChecked)
+			showAgain = false;
+	}
+
+	public static void ShowInformation(string format, params object[] args) => ShowMessage(string.Format(format, args));
+
+	/// <summary>
+	/// The error with the output of the command that failed below it.
+	/// </summary>
+	public static void ShowError(string message, IEnumerable<string> log)
+	{
+		var lines = log?.ToArray();
+		ShowError(lines == null || lines.Length == 0 ? message : message + Environment.NewLine + Environment.NewLine + string.Join(Environment.NewLine, lines));
+	}
+
+	/// <summary>
+	/// Reports a failed operation to the user; with <paramref name="ignoreCancellation"/>, an
+	/// operation that the user canceled somewhere below is not reported either.
+	/// </summary>
+	public static void ReportException(Exception ex, bool ignoreCancellation = false)
+	{
+		if (ignoreCancellation && GetInnermostException(ex) is OperationCanceledException)
+			return;
+		ShowException(ex);
+	}
+
+	public static void ReportError(Exception ex, bool ignoreCancellation = false) => ReportException(ex, ignoreCancellation);
+
+	public static bool AskQuestion(string question) => Ask(question, CommonMessageBoxImageType.Question);
+
+	/// <summary>
+	/// A question whose Yes deletes or overwrites the user's data: it is shown as a warning.
+	/// </summary>
+	public static bool ConfirmPotentialDataLoss(string question) => Ask(question, CommonMessageBoxImageType.Warning);
+
+	public static bool AskWarning(string format, params object[] args) => Ask(string.Format(format, args), CommonMessageBoxImageType.Warning);
+
 	static void Show(string message, CommonMessageBoxImageType icon)
 	{
 		var service = AppHost.GUIService;
 		if (service != null)
+		{
 			service.MessageBoxes.Show(message, icon);
-		else if (icon == CommonMessageBoxImageType.Info)
+			return;
+		}
+		// Without a GUI (the command-line program) the message goes to the action runner's
+		// output as well, so that the user sees it.
+		AppHost.ActionRunner?.Log(message);
+		if (icon == CommonMessageBoxImageType.Info)
 			Diagnostics2.Log.Info(message);
 		else
 			Diagnostics2.Log.Warning(message);
@@ -104,117 +166,4 @@ public static class Dialogs2
 		}
 		return Ask(question, CommonMessageBoxImageType.Question);
 	}
-
-	/// <summary>
-	/// The message boxes of the GUI service, or null where nobody can answer them (the
-	/// command-line program, or no GUI service).
-	/// </summary>
-	static PortableMessageBoxes MessageBoxes => AppHost.ActionRunner?.IsInteractive == true ? AppHost.GUIService?.MessageBoxes : null;
-
-	/// <summary>
-	/// Shows a message box and returns the button that closed it. Where nobody can answer, the
-	/// message goes to the action runner's output (the console) and to the log, and the answer is
-	/// <paramref name="unattendedAnswer"/>.
-	/// </summary>
-	static CommonDialogResult Show(string message, CommonMessageBoxButtons buttons, CommonMessageBoxImageType icon, CommonDialogResult unattendedAnswer)
-	{
-		var boxes = MessageBoxes;
-		if (boxes != null)
-			return boxes.Show(new AdvancedMessageBoxRequest(message, buttons, icon), null);
-
-		string prefix = icon == CommonMessageBoxImageType.Error ? "Error: " : icon == CommonMessageBoxImageType.Warning ? "Warning: " : "";
-		if (AppHost.ActionRunner != null)
-			AppHost.ActionRunner.Log(prefix + message);
-		Diagnostics2.Log.Info(prefix + message + (buttons == CommonMessageBoxButtons.OK ? "" : " - " + unattendedAnswer + " (unattended)"));
-		return unattendedAnswer;
-	}
-
-	/// <summary>
-	/// A question nobody can answer is answered No.
-	/// </summary>
-	static bool Ask(string question, CommonMessageBoxImageType icon)
-	{
-		return Show(question, CommonMessageBoxButtons.YesNo, icon, CommonDialogResult.No) == CommonDialogResult.Yes;
-	}
-
-	public static void ShowMessage(string message) => Show(message, CommonMessageBoxButtons.OK, CommonMessageBoxImageType.Info, CommonDialogResult.OK);
-
-	public static void ShowInfo(string message) => ShowMessage(message);
-
-	/// <summary>
-	/// Shows the message only while <paramref name="showAgain"/> is set; the user can turn it off
-	/// ("Do not show this again"), which clears it.
-	/// </summary>
-	public static void ShowInfo(string message, ref bool showAgain)
-	{
-		if (!showAgain)
-			return;
-		var boxes = MessageBoxes;
-		if (boxes == null)
-		{
-			ShowMessage(message);
-			return;
-		}
-		var doNotShowAgain = new AdvancedMessageBoxCheckBoxContext("Do not show this again", false);
-		boxes.Show(new AdvancedMessageBoxRequest(message, CommonMessageBoxButtons.OK, CommonMessageBoxImageType.Info), doNotShowAgain);
-		if (doNotShowAgain.IsChecked)
-			showAgain = false;
-	}
-
-	public static void ShowInformation(string format, params object[] args) => ShowMessage(string.Format(format, args));
-
-	public static void ShowWarning(string message) => Show(message, CommonMessageBoxButtons.OK, CommonMessageBoxImageType.Warning, CommonDialogResult.OK);
-
-	public static void ShowError(string message) => Show(message, CommonMessageBoxButtons.OK, CommonMessageBoxImageType.Error, CommonDialogResult.OK);
-
-	/// <summary>
-	/// The error with the output of the command that failed below it.
-	/// </summary>
-	public static void ShowError(string message, IEnumerable<string> log)
-	{
-		var lines = log?.ToArray();
-		ShowError(lines == null || lines.Length == 0 ? message : message + Environment.NewLine + Environment.NewLine + string.Join(Environment.NewLine, lines));
-	}
-
-	/// <summary>
-	/// The exception's message (the whole chain in the log).
-	/// </summary>
-	public static void ShowException(Exception ex)
-	{
-		Diagnostics2.Log.Error(ex, GetExceptionText(ex, true));
-		var boxes = MessageBoxes;
-		if (boxes != null)
-			boxes.ShowException(ex);
-		else
-			ShowError(ex.Message);
-	}
-
-	/// <summary>
-	/// Reports a failed operation to the user; with <paramref name="ignoreCancellation"/>, an
-	/// operation that the user canceled is not reported.
-	/// </summary>
-	public static void ReportException(Exception ex, bool ignoreCancellation = false)
-	{
-		if (ignoreCancellation && GetInnermostException(ex) is OperationCanceledException)
-		{
-			Diagnostics2.Log.Info("Canceled: " + ex.Message);
-			return;
-		}
-		ShowException(ex);
-	}
-
-	public static void ReportError(Exception ex, bool ignoreCancellation = false) => ReportException(ex, ignoreCancellation);
-
-	public static bool AskYesNo(string question) => Ask(question, CommonMessageBoxImageType.Question);
-
-	public static bool AskQuestion(string question) => Ask(question, CommonMessageBoxImageType.Question);
-
-	public static bool Confirm(string question) => Ask(question, CommonMessageBoxImageType.Question);
-
-	/// <summary>
-	/// A question whose Yes deletes or overwrites the user's data: it is shown as a warning.
-	/// </summary>
-	public static bool ConfirmPotentialDataLoss(string question) => Ask(question, CommonMessageBoxImageType.Warning);
-
-	public static bool AskWarning(string format, params object[] args) => Ask(string.Format(format, args), CommonMessageBoxImageType.Warning);
 }
