@@ -33,6 +33,16 @@ public class ActionDisposable : IDisposable
     }
 
     /// <summary>
+    /// Takes the array out of the reference (leaving null) and disposes every item of it that is
+    /// not null.
+    /// </summary>
+    public static void DisposeAllAndClear<T>(ref T[] items) where T : IDisposable
+    {
+        T[] value = System.Threading.Interlocked.Exchange(ref items, null);
+        DisposeAll(value);
+    }
+
+    /// <summary>
     /// Disposes the object the reference holds, if any, and sets the reference to null first, so
     /// no other reader sees an object being disposed.
     /// </summary>

@@ -175,7 +175,7 @@ public class BackgroundJobRunner
         var guiJobs = jobs.Where(j => j.Job.NeedsGUIThreadCompletion).ToArray();
         if (guiJobs.Length != 0)
         {
-            scheduler.BeginInvoke(() =>
+            scheduler.InvokeAsync(() =>
             {
                 foreach (var j in guiJobs)
                     j.Job.CompleteFromGUIThread();
@@ -217,7 +217,7 @@ public class BackgroundJobRunner
 
                     if (runningItem?.Job.NeedsGUIThreadCompletion ?? false)
                     {
-                        scheduler.BeginInvoke(() =>
+                        scheduler.InvokeAsync(() =>
                         {
                             // GUI-completing jobs are disposed on the UI thread after completion,
                             // not here.
