@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Xunit;
 
 public class CoreUtilitiesTests : IDisposable
@@ -104,5 +106,101 @@ public class CoreUtilitiesTests : IDisposable
         Assert.Equal("      ", Indentation.MergeIndentation("    ", "\t\t", "  ", new IndentOptions(4, false)));
         Assert.Equal("\t  ", Indentation.MergeIndentation("    ", "\t\t", "  ", new IndentOptions(4, true)));
         Assert.Equal("  \t", Indentation.MergeIndentation("\t", "\t\t", "  ", new IndentOptions(4, false)));
+    }
+
+    public class StoredPreset : BSPEngine.XmlTools.SerializableObjectWithFileNameTracking
+    {
+        public string Name;
+        public int Value;
+    }
+
+    [Fact]
+    public void FileStoreKeepsOneFilePerItemAndListsTheNewestFirst()
+    {
+        var errors = new System.Collections.Generic.List<string>();
+        var store = new FileStore<StoredPreset>(_Dir, ".xml", p => p.Name, (file, ex) => errors.Add(file));
+
+        var older = new StoredPreset { Name = "board.v1/debug", Value = 1 };
+        Assert.True(store.TrySave(older, null));
+        Assert.Equal(Path.Combine(_Dir, "board_v1_debug.xml"), older.SavedFileName);
+        Assert.True(store.TrySave(new StoredPreset { Name = "release", Value = 2 }, null));
+        File.SetLastWriteTimeUtc(older.SavedFileName, DateTime.UtcNow.AddHours(-1));
+        File.WriteAllText(Path.Combine(_Dir, "broken.xml"), "<StoredPreset><Value>x");
+
+        var all = store.GetAll();
+
+        Assert.Equal(new[] { "release", "board.v1/debug" }, all.Select(p => p.Name).ToArray());
+        Assert.Equal(1, all[1].Value);
+        Assert.Equal(new[] { Path.Combine(_Dir, "broken.xml") }, errors);
+        Assert.Equal(2, store.TryLoad("release").Value);
+        Assert.Null(store.TryLoad("missing"));
+    }
+
+    class BlockingJob : IWorkItem
+    {
+        public readonly ManualResetEvent Started = new ManualResetEvent(false);
+        public readonly ManualResetEvent Disposed = new ManualResetEvent(false);
+        public bool SawCancel;
+        readonly bool _WaitForCancel;
+
+        public BlockingJob(bool waitForCancel) => _WaitForCancel = waitForCancel;
+
+        public bool NeedsGUIThreadCompletion => false;
+
+        public void Run(IWorkProcessor processor)
+        {
+            Started.Set();
+            if (!_WaitForCancel)
+                return;
+            var deadline = DateTime.Now.AddSeconds(10);
+            while (!processor.IsReady && DateTime.Now < deadline)
+                Thread.Sleep(10);
+            SawCancel = processor.IsReady;
+        }
+
+        public void CompleteFromGUIThread() => throw new InvalidOperationException();
+
+        public void Dispose() => Disposed.Set();
+    }
+
+    [Fact]
+    public void BackgroundJobRunnerCancelsAReplacedJobAndSkipsWhileBusy()
+    {
+        var runner = new BackgroundJobRunner(null, ex => throw ex);
+        var first = new BlockingJob(true);
+        Assert.True(runner.Submit(first));
+        Assert.True(first.Started.WaitOne(10000));
+
+        var skipped = new BlockingJob(false);
+        Assert.False(runner.Submit(skipped, BackgroundJobRunner.JobStartMode.Skip));
+        Assert.True(skipped.Disposed.WaitOne(0));
+        Assert.False(skipped.Started.WaitOne(0));
+
+        var second = new BlockingJob(false);
+        Assert.True(runner.Submit(second, BackgroundJobRunner.JobStartMode.Replace));
+
+        Assert.True(second.Disposed.WaitOne(10000));
+        Assert.True(first.Disposed.WaitOne(10000));
+        Assert.True(first.SawCancel);
+        Assert.True(second.Started.WaitOne(0));
+    }
+
+    [Fact]
+    public void VarintsTakeSevenBitsAByteAndSignExtendOnRequest()
+    {
+        var data = new MeldeTia.Collections.CompactArray<byte>(2, 4, 3);
+        data.WriteVarint(300, false);
+        data.WriteVarint(-1, true);
+        data.WriteVarint(-200, true);
+        var bytes = data.ToArray();
+
+        Assert.Equal(new byte[] { 0xAC, 0x02, 0x7F }, bytes.Take(3).ToArray());
+        int ptr = 0;
+        Assert.Equal(300L, bytes.ReadVarint(ref ptr, false));
+        Assert.Equal(-1L, bytes.ReadVarint(ref ptr, true));
+        Assert.Equal(-200L, bytes.ReadVarint(ref ptr, true));
+        Assert.Equal(bytes.Length, ptr);
+        // A last byte with its continuation bit set runs past the end of the buffer.
+        Assert.Throws<Exception>(() => { int start = 0; new byte[] { 0x80 }.ReadVarint(ref start, false); });
     }
 }
