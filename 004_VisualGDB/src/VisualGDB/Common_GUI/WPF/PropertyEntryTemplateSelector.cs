@@ -57,7 +57,7 @@ namespace VisualGDB.Common_GUI.WPF
             foreach (PropertyEntry.Enumerated.Suggestion v in e.SuggestionList)
                 TotalLength += (v.ToString() ?? "").Length + 4;
 
-            return TotalLength < AppHost.Toolchain2.j_2.Common.GUI.HorizontalListBoxThreshold;
+            return TotalLength < AppHost.ActionRunner.Settings.Common.GUI.HorizontalListBoxThreshold;
         }
     }
 }

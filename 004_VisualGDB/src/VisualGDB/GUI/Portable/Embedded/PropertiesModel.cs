@@ -1,6 +1,7 @@
 using System;
 using VisualGDBExtensibility;
 using VisualGDB.GUI.Portable;
+using Suggestion = BSPEngine.PropertyEntry.Enumerated.Suggestion;
 
 namespace VisualGDB.GUI.Portable.Embedded
 {
