@@ -39,7 +39,10 @@ public class MSBuildTasksTests : IDisposable
             psi.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
         using (var p = Process.Start(psi))
         {
-            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            // Both pipes are read at once: a tool that fills one while the other is read would
+            // otherwise wait for ever.
+            var errors = p.StandardError.ReadToEndAsync();
+            string output = p.StandardOutput.ReadToEnd() + errors.Result;
             p.WaitForExit();
             exitCode = p.ExitCode;
             return output;
