@@ -584,7 +584,7 @@ internal class CommandLineRunner
 					if (string.IsNullOrEmpty(testOptions.OutputPath))
 						Console.WriteLine("Hint: use /output:<file name> or /vsoutput:<file name> to produce a structured XML test run report.");
 					UnitTestTargetInfo cinfo = null;
-					var info = ProjectBuilder.l(new ProjectBuilder.ProjectLaunchInfo() { SettingsFile = settingsFile, BuildSettings = customLaunchInfo });
+					var info = ProjectBuilder.GetDebuggingInfo(new ProjectBuilder.ProjectLaunchInfo() { SettingsFile = settingsFile, BuildSettings = customLaunchInfo });
 					// A relative /targetpath: is resolved against the current directory before it
 					// is used as a CMake target.
 					if (PathUtil2.IsRelative(customLaunchInfo.TargetPath))

@@ -31,4 +31,20 @@ internal class ProjectBuilder
 		public string SettingsFile;
 		public BuildSettings BuildSettings;
 	}
+
+	/// <summary>
+	/// What the IDE would pass on about the project when it is debugged, made from the command
+	/// line: the selected configuration, platform and target (each null where not given; a
+	/// relative target path is taken from the current directory).
+	/// </summary>
+	public static VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging GetDebuggingInfo(ProjectLaunchInfo launchInfo)
+	{
+		var settings = launchInfo.BuildSettings ?? new BuildSettings();
+		return new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging
+		{
+			ConfigurationNameOverride = settings.Configuration,
+			ExplicitPlatformName = settings.Platform,
+			TargetPath = settings.TargetPath == null ? null : System.IO.Path.GetFullPath(settings.TargetPath),
+		};
+	}
 }
