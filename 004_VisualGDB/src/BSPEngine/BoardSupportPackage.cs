@@ -19,11 +19,21 @@ namespace BSPEngine
 		/// </summary>
 		public string FirstCompatibleVersion;
 		/// <summary>
+		/// The name of the folder that a project's copy of the package's sources goes to.
+		/// </summary>
+		public string BSPSourceFolderName;
+		/// <summary>
+		/// The make file that was generated for the device of a package put together for one
+		/// project; null for a package read from its folder.
+		/// </summary>
+		public string GeneratedMakFileName;
+		/// <summary>
 		/// The oldest BSP engine that can load the package.
 		/// </summary>
 		public string MinimumEngineVersion;
 		public MCUFamily[] MCUFamilies;
 		public MCU[] SupportedMCUs;
+		public EmbeddedFramework[] Frameworks;
 		/// <summary>
 		/// Folders of the package's sample projects, and of the samples that its tests build.
 		/// </summary>
