@@ -203,4 +203,29 @@ public class CoreUtilitiesTests : IDisposable
         // A last byte with its continuation bit set runs past the end of the buffer.
         Assert.Throws<Exception>(() => { int start = 0; new byte[] { 0x80 }.ReadVarint(ref start, false); });
     }
+
+    [Fact]
+    public void TextEditorSplitsALineAroundInsertedLinesAndJoinsItBackOnDelete()
+    {
+        var editor = new TextEditor();
+        editor.LoadText("int main()\r\n{\r\n}\n");
+
+        var end = editor.InsertText(new TextDocument.TextPosition(4, 0), "a;\nint b;\nint ");
+
+        Assert.Equal(new[] { "int a;", "int b;", "int main()", "{", "}", "" }, editor.ToArray());
+        Assert.Equal(2, end.Line);
+        Assert.Equal(4, end.Column);
+        Assert.Equal("\n", editor.GetLineWithEnding(0));
+        Assert.Equal("\r\n", editor.GetLineWithEnding(2));
+
+        // Deleting from (0,4) to (2,4) the way the undoable editor does: trim both ends, drop the
+        // lines between, then join the two ends.
+        Assert.Equal("a;", editor.ReplaceInLine(0, 4, -1, "", TextDocument.LineEnding.CarriageReturnLineFeed));
+        editor.ReplaceInLine(2, 0, 4, "", TextDocument.LineEnding.CarriageReturnLineFeed);
+        editor.RemoveLines(1, 1);
+        ((ILineRefresher)editor).RefreshLine(0);
+
+        Assert.Equal(new[] { "int main()", "{", "}", "" }, editor.ToArray());
+        Assert.Equal("\r\n", editor.GetLineWithEnding(0));
+    }
 }
