@@ -22,11 +22,6 @@ public interface IColorMappable
     object PresenterCache { get; set; }
 }
 
-internal interface INodeProcessor : IDisposable
-{
-    void Process(PropertyPageList pages);
-}
-
 public interface IBinaryDecoder
 {
     IFileReader ReadHeader();
@@ -46,27 +41,6 @@ public enum ContentKind
     Kind4 = 4
 }
 
-public interface IResourceProvider
-{
-    /// <summary>
-    /// includeAll defaults to false when omitted.
-    /// </summary>
-    IEnumerable<BuildTarget3> GetEntries(bool includeAll = default(bool));
-    je4 Resolve(ConfigurationIdentifier configuration);
-    string Title { get; }
-    /// <summary>
-    /// The result comes back through matched instead of a return value, so callers must read it
-    /// after the call.
-    /// </summary>
-    void TryMatch(ConfigurationIdentifier configuration, BuildTarget3 target, bool exact, out bool matched);
-    void Publish(string name, IEnumerable<string> values, bool replace);
-    gu2 Find(string name);
-    void Subscribe(Action callback);
-    bool Validate(string[] first, string[] second, string[] third, string[] fourth);
-    ConfigurationIdentifier[] Items { get; }
-    string Name { get; }
-}
-
 /// <summary>
 /// Generic over the sender so handlers receive a typed source without casting.
 /// </summary>
@@ -78,64 +52,6 @@ public interface ICoordinateResolver
     string Format(object value);
     object[] Split(object value);
     ZalmeZa.Editor.Coordinates.SourceCoordinates Locate(object value);
-}
-
-public interface IDocumentSource
-{
-    ki3 Document { get; }
-    void Refresh();
-    CharPosition Snapshot();
-    event ArgsEventHandler<IDocumentSource, gm2> Changed;
-}
-
-public interface IQueryBuilder : IDocumentServices
-{
-    string BuildText(FileLocation location);
-    void Filter(Func<AnalysisResult, bool> predicate);
-    /// <summary>
-    /// force defaults to false when omitted.
-    /// </summary>
-    void Append(FileLocation location, bool force = default(bool));
-    string Label { get; }
-    IEditorState Compile(FileLocation location);
-}
-
-public interface IConnectionScope : ISessionHost, IDisposable
-{
-    IConfigurable Session { get; }
-    void Close();
-}
-
-public interface IValidator : IItemIndex, IDisposable
-{
-    bool IsValid(CommandOptions options);
-    ParseContext2 Describe();
-    bool CanApply(ISourceRangeProvider provider);
-    bool CanRemove(ISourceRangeProvider provider);
-}
-
-/// <summary>
-/// Only ComponentReference types can be statements; the factory turns text into a list typed by
-/// both parameters.
-/// </summary>
-public interface IStatementFactory<_Statement, _NewStatementArgs> where _Statement : ComponentReference
-{
-    IStatementList<_Statement, _NewStatementArgs> CreateStatement(string text);
-}
-
-/// <summary>
-/// Changes are announced through INotifyPropertyChanged, and entries are exposed as an asynchronous
-/// operation instead of a ready collection.
-/// </summary>
-public interface IObservableStore<Ty> : xv, System.ComponentModel.INotifyPropertyChanged
-{
-    IAsyncOperation<Ty> Entries { get; }
-}
-
-public interface IDescriptorMapper
-{
-    VariableModel.VariableSpec[] FindCodes(string name);
-    string GetName(VariableModel.VariableSpec spec);
 }
 
 public enum Priority2

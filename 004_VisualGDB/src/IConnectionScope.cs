@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using MeldeTia;
+
+public interface IConnectionScope : ISessionHost, IDisposable
+{
+    IConfigurable Session { get; }
+    void Close();
+}
