@@ -52,14 +52,3 @@ public struct HexDump
     }
 }
 
-public static class NullableCompareExtensions
-{
-    public static int? TryCompare(this TextEditorBase editor, IInstructionNode start, IInstructionNode end)
-    {
-        // Without an editor there is nothing to compare against, so the result is null.
-        if (editor == null)
-            return null;
-
-        return editor.GetSpan(new CharPosition(start, null, 0), new CharPosition(end, null, 0));
-    }
-}

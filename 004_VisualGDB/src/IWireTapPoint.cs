@@ -6,12 +6,3 @@ using ZalmeZa.FileFormats.TraceFiles;
 /// </summary>
 public delegate IRemoteFileSource NameResolver(string first, string second);
 
-public interface ITracepointProvider
-{
-    SourceLine Context { get; }
-    string Label { get; }
-
-    PersistentTracepointLocation Tracepoint { get; }
-
-    TracepointNode Build();
-}

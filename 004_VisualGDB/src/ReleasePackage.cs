@@ -103,18 +103,3 @@ class ReleasePackage : BuildToolItem
 	}
 }
 
-public struct RepoRef
-{
-	public string Owner, Name;
-
-	public RepoRef(string owner, string name)
-	{
-		Owner = owner;
-		Name = name;
-	}
-
-	public override string ToString()
-	{
-		return Name;
-	}
-}

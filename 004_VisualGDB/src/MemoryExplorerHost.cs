@@ -1,0 +1,8 @@
+using System;
+using System.Linq;
+
+public class MemoryExplorerHost : ToolWindowHostBase
+{
+public VisualGDB.Backend.Embedded.MemoryExplorer.MemoryExplorerController MemoryExplorer = new VisualGDB.Backend.Embedded.MemoryExplorer.MemoryExplorerController();
+internal MemoryExplorerBackend BackendHelper = new MemoryExplorerBackend();
+}
