@@ -39,7 +39,7 @@ namespace VisualGDB.Common_GUI.WPF
             }
             catch (Exception ex)
             {
-                DialogService.ReportException(ex);
+                Dialogs2.ShowException(ex);
             }
         }
 

@@ -66,7 +66,7 @@ namespace VisualGDB.WPF.Embedded
 				{
 					case VisualGDBSettings.YesNoAsk.Ask:
 
-						if (!DialogService.Confirm($"The selected ESP-IDF checkout requires a Python environment in {pyEnvDir}. Would you like to create it automatically?"))
+						if (!Dialogs2.Confirm($"The selected ESP-IDF checkout requires a Python environment in {pyEnvDir}. Would you like to create it automatically?"))
 							throw new OperationCanceledException();
 						break;
 					case VisualGDBSettings.YesNoAsk.No:
@@ -139,7 +139,7 @@ namespace VisualGDB.WPF.Embedded
 				switch (installIfMissing)
 				{
 					case VisualGDBSettings.YesNoAsk.Ask:
-						if (!DialogService.Confirm($"The selected ESP-IDF checkout does not have a virtual Python environment. Would you like to create it automatically?"))
+						if (!Dialogs2.Confirm($"The selected ESP-IDF checkout does not have a virtual Python environment. Would you like to create it automatically?"))
 							throw new OperationCanceledException();
 						break;
 					case VisualGDBSettings.YesNoAsk.No:

@@ -401,7 +401,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			}
 			catch (Exception ex)
 			{
-				DialogService.HandleError(ex);
+				Dialogs2.ShowException(ex);
 			}
 		}
 
@@ -413,7 +413,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			}
 			catch (Exception ex)
 			{
-				DialogService.HandleError(ex);
+				Dialogs2.ShowException(ex);
 			}
 		}
 
@@ -428,7 +428,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			}
 			catch (Exception ex)
 			{
-				DialogService.HandleError(ex);
+				Dialogs2.ShowException(ex);
 			}
 		}
 
@@ -447,7 +447,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			}
 			catch (Exception ex)
 			{
-				DialogService.HandleError(ex);
+				Dialogs2.ShowException(ex);
 			}
 		}
 
@@ -459,7 +459,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			}
 			catch (Exception ex)
 			{
-				DialogService.HandleError(ex);
+				Dialogs2.ShowException(ex);
 			}
 		}
 	}

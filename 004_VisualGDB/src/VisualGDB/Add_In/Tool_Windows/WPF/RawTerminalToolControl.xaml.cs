@@ -50,7 +50,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		private void _Controller_Exception(object sender, DeviceTerminalController.ExceptionEventArgs e)
 		{
-			DialogService.ShowError(e.Exception);
+			Dialogs2.ShowError(e.Exception);
 			e.Handled = true;
 		}
 
@@ -487,7 +487,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			try { AuxiliaryController.ResetTarget(); }
 			catch (Exception ex)
 			{
-				DialogService.ShowError(ex);
+				Dialogs2.ShowError(ex);
 			}
 		}
 

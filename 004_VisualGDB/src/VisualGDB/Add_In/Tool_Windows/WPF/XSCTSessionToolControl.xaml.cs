@@ -108,7 +108,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				}
 				catch (Exception ex)
 				{
-					DialogService.HandleError(ex);
+					Dialogs2.ShowException(ex);
 				}
 			}
 
@@ -120,7 +120,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				}
 				catch (Exception ex)
 				{
-					DialogService.HandleError(ex);
+					Dialogs2.ShowException(ex);
 				}
 			}
 		}

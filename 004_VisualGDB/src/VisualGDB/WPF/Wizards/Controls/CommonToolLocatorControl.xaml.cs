@@ -136,7 +136,7 @@ namespace VisualGDB.WPF.Wizards.Controls
 				}
 				catch (Exception ex)
 				{
-					DialogService.ShowErrorMessage(ex);
+					Dialogs2.ShowException(ex);
 				}
 			}
 
