@@ -13,6 +13,7 @@ using BSPEngine;
 using Dravidor.GUI.Portable.Dialogs;
 using ZalmeZa;
 using Dravidor.GUI.Portable.FilesAndLists;
+using Dravidor.GUI.WPF.FilesAndLists;
 using MeldeTia.Tools;
 using Dravidor.ProjectSystems.CMake;
 using CppProjectEngine.Reconstructed;

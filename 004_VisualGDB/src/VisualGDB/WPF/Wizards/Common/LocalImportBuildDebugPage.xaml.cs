@@ -1,5 +1,6 @@
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.FilesAndLists;
+using Dravidor.GUI.WPF.FilesAndLists;
 using System;
 using System.IO;
 using System.Windows;

@@ -7,6 +7,7 @@ using System.Windows.Shapes;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Wizard.Linux;
 using Dravidor.GUI.Portable.FilesAndLists;
+using Dravidor.GUI.WPF.FilesAndLists;
 using MeldeTia.Tools;
 
 namespace VisualGDB.WPF.Wizards.Linux

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Wizard.Linux;
 using Dravidor.GUI.Portable.FilesAndLists;
+using Dravidor.GUI.WPF.FilesAndLists;
 
 namespace VisualGDB.WPF.Wizards.Linux
 {
