@@ -141,4 +141,30 @@ public class CMakeProjectTests : IDisposable
         // The SDK extension is the effective one.
         Assert.Equal("2.5.0", Assert.IsType<CMakeBuildSubsystemSettings.NRFConnectSettings>(mode.EffectiveExtension).SDKVersion);
     }
+
+    [Fact]
+    public void SourcePathsMapBetweenTheLocalAndTheTargetSideThroughTheProjectAndToolchainMappings()
+    {
+        var env = new BuildLogSink();
+        env.SetVariableValue("ProjectDir", "C:\\Projects\\App");
+        var project = new VisualGDBProjectHelpers.SourceDirMapping();
+        project.Directories.Add(new VisualGDBProjectHelpers.SourceDirMappingEntry { LocalDir = "$(ProjectDir)", RemoteDir = "/home/user/App" });
+        project.Directories.Add(new VisualGDBProjectHelpers.SourceDirMappingEntry { LocalDir = "$(ProjectDir)\\lib", RemoteDir = "/opt/lib" });
+        var toolchain = new VisualGDBProjectHelpers.SourceDirMapping { PathStyle = VisualGDBProjectHelpers.GDBPathStyle.RemoteUnix };
+        var mapping = project.CombineWithBase(toolchain);
+
+        Assert.Equal(VisualGDBProjectHelpers.GDBPathStyle.RemoteUnix, mapping.PathStyle);
+        Assert.Equal("/home/user/App/src/main.cpp", mapping.LocalSourcePathToGDBSourcePath("c:\\projects\\app\\src\\main.cpp", env, true));
+        // The longest local directory that holds the path wins.
+        Assert.Equal("/opt/lib/x.c", mapping.LocalSourcePathToGDBSourcePath("C:\\Projects\\App\\lib\\x.c", env, true));
+        Assert.Null(mapping.LocalSourcePathToGDBSourcePath("D:\\Other\\y.c", env, false));
+        Assert.Equal(Path.Combine("C:\\Projects\\App", "src" + Path.DirectorySeparatorChar + "main.cpp"), mapping.GDBSourcePathToLocalSourcePath("/home/user/App/src/main.cpp", env, true, false));
+        // Remote paths tell names apart by case; an unmapped remote path has no local file.
+        Assert.Null(mapping.GDBSourcePathToLocalSourcePath("/home/user/APP/src/main.cpp", env, true, false));
+
+        var mingw = new VisualGDBProjectHelpers.SourceDirMapping { PathStyle = VisualGDBProjectHelpers.GDBPathStyle.MinGWSingleLetterFolder };
+        Assert.Null(mingw.LocalSourcePathToGDBSourcePath("C:\\work\\a.c", env, true));
+        Assert.Equal("/c/work/a.c", mingw.LocalSourcePathToGDBSourcePath("C:\\work\\a.c", env, false));
+        Assert.Equal("c:/work/a.c", mingw.GDBSourcePathToLocalSourcePath("/c/work/a.c", env, false, false));
+    }
 }
