@@ -9,7 +9,7 @@ public class BooleanEditor : CheckBox, IPropertyEditor
 {
 	protected readonly BSPEngine.PropertyEntry.Boolean booleanEntry;
 
-	public PropertyEntry Entry { get { return booleanEntry; } }
+	public PropertyEntry Property { get { return booleanEntry; } }
 
 	public BooleanEditor(PropertyEntry.Boolean entry, EventHandler handler)
 	{
@@ -24,7 +24,7 @@ public class BooleanEditor : CheckBox, IPropertyEditor
 		CheckedChanged += handler;
 	}
 
-	public bool TrySetValue(string value)
+	public bool TrySelectValue(string value)
 	{
 		// The true mapping is tested first, so when both mapped values are empty, an empty input
 		// checks the box.
