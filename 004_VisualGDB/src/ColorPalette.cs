@@ -1,6 +1,4 @@
 using System.Windows.Media;
-using Profiling = AppHost.ActionRunner.Settings.Common.Profiling;
-using Tracing = AppHost.ActionRunner.Settings.Tracing;
 
 /// <summary>
 /// Every colour is built from a fresh value on each access, so opacity settings read from Profiling
@@ -8,6 +6,9 @@ using Tracing = AppHost.ActionRunner.Settings.Tracing;
 /// </summary>
 public static class ColorPalette
 {
+    static VisualGDB.VisualGDBSettings.CommonSettings.ProfilingSettings Profiling => AppHost.ActionRunner.Settings.Common.Profiling;
+    static VisualGDB.VisualGDBSettings.TracingSettings Tracing => AppHost.ActionRunner.Settings.Tracing;
+
     /// <summary>
     /// The int alpha is cast to byte, so values outside 0..255 wrap rather than clamp; 256 becomes
     /// 0 and 300 becomes 44.

@@ -177,6 +177,7 @@ namespace VisualGDB
 				/// </summary>
 				public int DelayBeforeValgrindVgdb;
 				public bool KeepRawValgrindReports;
+				public int CodeCoverageHighlightOpacity = 100;
 				public int LiveCodeCoverageMaxOpacity = 128;
 				public int LiveCodeCoverageMinOpacity = 32;
 			}
@@ -347,6 +348,7 @@ namespace VisualGDB
 		public class TracingSettings
 		{
 			public bool DeleteExportedTracepoints;
+			public int ViewedTracepointHighlightOpacity = 100;
 			public bool ExpandLocalsByDefault;
 			public bool MarkTracepointsFavoriteOnAdd;
 			public bool OpenReportsAfterSessions = true;
