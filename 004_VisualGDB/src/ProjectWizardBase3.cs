@@ -50,7 +50,7 @@ public abstract class ProjectWizardBase3<_State> : IProjectWizard where _State :
         // prompts the user or touches the disk.
         if (!EditionChecker.IsAvailable(EditionChecker.Edition.EmbeddedProjects, false))
         {
-            Dialogs2.ShowErrorMessage("Your edition of VisualGDB does not support embedded projects.");
+            Dialogs2.ShowError("Your edition of VisualGDB does not support embedded projects.");
             throw new OperationCanceledException();
         }
         host.ProvideGlobalComponent<ProjectWizardComponent>();
