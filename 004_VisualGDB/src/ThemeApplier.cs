@@ -1,4 +1,5 @@
 using Dravidor.GUI.Portable;
+using CommonThemeKeys = Dravidor.GUI.Portable.CommonThemeKeys;
 
 public static class ThemeApplier
 {
