@@ -22,8 +22,8 @@ public struct AISheetSet
     {
         // RecoverFromCorruption lets a damaged sheet file be read with recovery instead of
         // stopping the load of the other sheets.
-        Guidelines = ConfigStore.v<AIGuidelineSheet>(Path.Combine(path, GuidelinesFileName), ReadOptions.RecoverFromCorruption);
-        Techniques = ConfigStore.v<AITechniqueSheet>(Path.Combine(path, TechniquesFileName), ReadOptions.RecoverFromCorruption);
-        EditTemplates = ConfigStore.v<AIQuickEditTemplateSheet>(Path.Combine(path, EditTemplatesFileName), ReadOptions.RecoverFromCorruption);
+        Guidelines = new SerializedFileStore<AIGuidelineSheet>(Path.Combine(path, GuidelinesFileName), ReadOptions.RecoverFromCorruption);
+        Techniques = new SerializedFileStore<AITechniqueSheet>(Path.Combine(path, TechniquesFileName), ReadOptions.RecoverFromCorruption);
+        EditTemplates = new SerializedFileStore<AIQuickEditTemplateSheet>(Path.Combine(path, EditTemplatesFileName), ReadOptions.RecoverFromCorruption);
     }
 }
