@@ -653,7 +653,7 @@ internal class AIEditSession : SessionBase
 
     public void SaveSession(string path)
     {
-        ConfigStore.Save(ToSavedSession(), path, new Type[0]);
+        BSPEngine.XmlTools.SaveObject(ToSavedSession(), path, new Type[0]);
     }
 
     public void RefreshLastStep()
@@ -789,7 +789,7 @@ internal class AIEditSession : SessionBase
             var transcript = new SavedAISession { Steps = _Steps.ToArray(), Kind = sessionKind }.WithPathTransformation(new SessionPathRemapper(root).Rebase);
             var transcriptName = "session.xml";
             Directory.CreateDirectory(dir);
-            ConfigStore.Save(transcript, Path.Combine(dir, transcriptName), new Type[0]);
+            BSPEngine.XmlTools.SaveObject(transcript, Path.Combine(dir, transcriptName), new Type[0]);
             ti.RegisterTutorial(new AttachedTutorial { RootPath = dir, TranscriptLocation = new GitLFSFileReference { RepositoryPath = "dravidor.ai", FileRelativePath = transcriptName } });
         }
     }

@@ -34,7 +34,7 @@ public class SettingsStore
 			return;
 		try
 		{
-			var settings = ConfigStore.LoadObject<LowLevelTerminalSettingsCollection>(_FilePath, new Type[0]);
+			var settings = BSPEngine.XmlTools.LoadObject<LowLevelTerminalSettingsCollection>(_FilePath, new Type[0]);
 			if (settings != null)
 			{
 				_Settings = settings.ToDictionary();
@@ -59,7 +59,7 @@ public class SettingsStore
 			// held here win on key collisions.
 			Dictionary<string, Serial> result = null;
 			if (File.Exists(_FilePath))
-				result = ConfigStore.LoadObject<LowLevelTerminalSettingsCollection>(_FilePath, new Type[0])?.ToDictionary();
+				result = BSPEngine.XmlTools.LoadObject<LowLevelTerminalSettingsCollection>(_FilePath, new Type[0])?.ToDictionary();
 			if (result == null)
 				result = new Dictionary<string, Serial>();
 
@@ -68,7 +68,7 @@ public class SettingsStore
 
 			LowLevelTerminalSettingsCollection coll = new LowLevelTerminalSettingsCollection() { SerialPorts = result.Values.ToArray() };
 
-			ConfigStore.SaveObject(coll, _FilePath, new Type[0]);
+			BSPEngine.XmlTools.SaveObject(coll, _FilePath, new Type[0]);
 			// Recording the time of our own write keeps the next ReloadIfNecessary from re-reading
 			// what was just saved.
 			_LastWriteTime = File.GetLastWriteTime(_FilePath);

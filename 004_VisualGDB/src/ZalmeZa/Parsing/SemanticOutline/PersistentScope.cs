@@ -34,6 +34,16 @@ namespace ZalmeZa.Parsing.SemanticOutline
 
 		public bool IsEntireFile => !Node.IsValid;
 
+		/// <summary>
+		/// The same scope in the file that the translator gives for its file.
+		/// </summary>
+		public PersistentScope WithPathTransformation(System.Func<DocumentPath, DocumentPath> translator)
+		{
+			var rv = this;
+			rv.FilePath = translator(FilePath);
+			return rv;
+		}
+
 		public DiscoveredSymbol ComputeKey()
 		{
 			return new DiscoveredSymbol(FilePath, Node);

@@ -1,0 +1,27 @@
+using System.Xml.Serialization;
+
+namespace ZalmeZa.Parsing.SemanticOutline
+{
+	/// <summary>
+	/// How the edits that a model proposes for a file are merged into it: FallbackDiff and
+	/// InteractiveDiff merge them as a diff (InteractiveDiff lets the user review each change),
+	/// AnnotatingSlicer quotes the sources with annotations; none merges them chunk by chunk.
+	/// </summary>
+	[XmlInclude(typeof(FallbackDiff))]
+	[XmlInclude(typeof(InteractiveDiff))]
+	[XmlInclude(typeof(AnnotatingSlicer))]
+	public abstract class CodeMergingStrategy
+	{
+		public class FallbackDiff : CodeMergingStrategy
+		{
+		}
+
+		public class InteractiveDiff : CodeMergingStrategy
+		{
+		}
+
+		public class AnnotatingSlicer : CodeMergingStrategy
+		{
+		}
+	}
+}
