@@ -2,16 +2,11 @@ using System;
 using System.IO;
 using System.Management;
 using MeldeTia.Tools;
-using MeldeTia.ToolResources;
 using MeldeTia;
-using MeldeTia.Expressions;
 using ZalmeZa;
 using ZalmeZa.Commands;
 using Activator = System.Activator;
-using Dravidor.GUI.Windows;
-using Dravidor.GUI.Embedded;
 using Microsoft.Win32;
-using Dravidor.Integration.Deployment.Embedded;
 using Dravidor.GUI.Portable.Legacy;
 using ZalmeZa.Building;
 using Dravidor.GUI.Portable;
@@ -44,7 +39,7 @@ internal static class MbedCommands
 
 	public static void InstallMbedPackages(this PythonEnvironment python)
 	{
-		python.InstallPackages("mbed-cli", "Failed to install mbed packages", HelpTopic.MbedPython);
+		python.InstallPackages("mbed-cli", "Failed to install mbed packages", HelpTopics.HelpTopic.MbedPython);
 	}
 
 	internal static string GetMbedScriptPath(string pythonLocation)
