@@ -37,6 +37,13 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 	public string DefaultBaseDirectory => Path.Combine(PathUtil.SharedDataDirectory, ".pico-sdk");
 
 	/// <summary>
+	/// The location setup dialog resets the base directory to this one.
+	/// </summary>
+	public string SDKsDirectory => DefaultBaseDirectory;
+
+	public string SDKSetupDialogTitle => "PicoSDK Location";
+
+	/// <summary>
 	/// Storing null when the value equals the default keeps the setting following the default
 	/// directory.
 	/// </summary>
