@@ -224,7 +224,7 @@ namespace VendorSDKManager.GUI
             {
                 try
                 {
-                    LoadSDKDetails(e.Data as SDKNode);
+                    LoadSDKDetails(e.CurrentValue as SDKNode);
                 }
                 catch (Exception)
                 {

@@ -92,7 +92,7 @@ namespace VendorSDKManager.GUI
                 // Only example nodes update the target folder, so selecting a folder keeps the
                 // previous target. For example, a sample path ending in "blink" with suffix
                 // "_test" gives BasePath\blink_test.
-                if(e.NewValue is ExampleNode n)
+                if(e.CurrentValue is ExampleNode n)
                 {
                     try
                     {
