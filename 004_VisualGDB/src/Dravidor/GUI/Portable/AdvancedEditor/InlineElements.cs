@@ -296,8 +296,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		protected override void OnMouseDown(MouseButtonEventArgs e)
 		{
 			base.OnMouseDown(e);
-			// Only a left-button press opens the menu, and only for MenuItemSource content.
-			if (e.GetPointerUpdateKind() == PointerUpdateKind.LeftButtonPressed && _Content is MenuItemSource c)
+			// Only a left-button press opens the menu, and only for MenuModel content.
+			if (e.GetPointerUpdateKind() == PointerUpdateKind.LeftButtonPressed && _Content is MenuModel c)
 			{
 				var menu = DynamicContextMenuItem.WrapMenu(c, PortableGUIService.LocateOnce(this, false));
 				menu.PlacementTarget = this;

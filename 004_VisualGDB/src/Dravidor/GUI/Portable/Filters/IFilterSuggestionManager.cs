@@ -1,6 +1,11 @@
+using System.ComponentModel;
+
 namespace Dravidor.GUI.Portable.Filters
 {
-	public interface IFilterSuggestionManager
+	/// <summary>
+	/// Derives from INotifyPropertyChanged, so a filter box can follow changes to the suggestions.
+	/// </summary>
+	public interface IFilterSuggestionManager : INotifyPropertyChanged
 	{
 		/// <summary>
 		/// The time in 1/10 s after which an unchanged filter is added to the suggestions; -1

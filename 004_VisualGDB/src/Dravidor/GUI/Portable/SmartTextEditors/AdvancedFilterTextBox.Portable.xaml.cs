@@ -1,7 +1,7 @@
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.AttachedProperties;
 using Dravidor.GUI.Portable.Filters;
-using Dravidor.GUI.Portable.SelectedDebugConfiguration;
+using IAutoStretchingToolBarControl = Dravidor.GUI.WPF.SmartTextEditors.IAutoStretchingToolBarControl;
 using Dravidor.GUI.Portable.Tools;
 using System;
 using System.ComponentModel;
