@@ -1,4 +1,5 @@
 using Dravidor.GUI.Portable.Abstractions;
+using Dravidor.GUI.WPF.FilesAndLists;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
