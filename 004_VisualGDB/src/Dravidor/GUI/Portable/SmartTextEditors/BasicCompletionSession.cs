@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Threading;
+using Dravidor.GUI.WPF.SmartTextEditors;
 
 namespace Dravidor.GUI.Portable.SmartTextEditors
 {
