@@ -705,10 +705,10 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         CommandRunnerBase wslRunner = target as CommandRunnerBase;
         if (wslRunner != null)
         {
-            string source = request.Source == ProfileSource.c ? request.Name : wslRunner.Distro.s(request.Path);
+            string source = request.Source == ProfileSource.c ? request.Name : wslRunner.Distro.LinuxToWindowsPath(request.Path);
             if (source == null)
                 throw new Exception("Invalid LXSS path: " + request.Path);
-            string destination = request.Source == default(ProfileSource) ? request.Name : wslRunner.Distro.s(request.Path);
+            string destination = request.Source == default(ProfileSource) ? request.Name : wslRunner.Distro.LinuxToWindowsPath(request.Path);
             if (destination == null)
                 throw new Exception("Invalid LXSS path: " + request.Path);
             Directory.CreateDirectory(destination);
@@ -741,7 +741,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
         CommandRunnerBase wslRunner = target as CommandRunnerBase;
         if (wslRunner != null)
         {
-            string translatedPath = wslRunner.Distro.s(path) ?? throw new Exception("Invalid LXSS path: " + path);
+            string translatedPath = wslRunner.Distro.LinuxToWindowsPath(path) ?? throw new Exception("Invalid LXSS path: " + path);
             return transfer.l(null, translatedPath, reporter, policy, entries);
         }
 

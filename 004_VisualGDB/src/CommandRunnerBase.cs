@@ -243,7 +243,7 @@ internal abstract class CommandRunnerBase : ShellCommandBuilder, ConnectionTarge
 		// Flag 1 requests a terminal. PtyMarker is recognized by the shell session in place of a
 		// real command.
 		CommandSessionBase session = CreatePipeProcess(target, PtyMarker, null, null, null, (VisualGDBExtensibility.CommandFlags)1);
-		using (var context = new VisualGDB.Common_GUI.ConditionWaitContext
+		using (var context = new VisualGDB.Common_GUI.WPF.ConditionWaitContext
 		{
 			Text = "Waiting for the virtual console...",
 			TimeLimit = 5000,
@@ -367,6 +367,20 @@ internal abstract class CommandRunnerBase : ShellCommandBuilder, ConnectionTarge
 
 		public void WriteLine(string text) => WriteBytes(Encoding.UTF8.GetBytes(text + "\n"));
 
+		public void SendLine(string line) => WriteLine(line);
+
+		public bool Interrupt() => SendInterrupt();
+
+		public bool IsAttached => IsRunning;
+
+		public void OnCommandFinished()
+		{
+		}
+
+		public void ReportProgress(string text)
+		{
+		}
+
 		protected void OnDataReceived(byte[] data, int count, bool isError)
 		{
 			// Each stream has its own decoder, so decoding state is kept per stream.
@@ -447,7 +461,7 @@ internal abstract class CommandRunnerBase : ShellCommandBuilder, ConnectionTarge
 			if (SudoToken == null)
 				return;
 
-			using (var context = new VisualGDB.Common_GUI.ConditionWaitContext
+			using (var context = new VisualGDB.Common_GUI.WPF.ConditionWaitContext
 			{
 				Text = "Waiting for sudo prompt...",
 				TimeLimit = 5000,
@@ -478,12 +492,12 @@ internal abstract class CommandRunnerBase : ShellCommandBuilder, ConnectionTarge
 				if (password == null)
 					AppHost.Invoke(() =>
 					{
-						if (!VisualGDB.WPF.PasswordRequestWindow.AskForPassword(new ManagedLibSSH2.Connections.SSHConnectionSettings { UserName = Environment.UserName, HostName = "Linux Subsystem" }, ref password, false, null))
+						if (!VisualGDB.WPF.PasswordRequestWindow.AskForPassword(new VisualTTY.SSHConnectionSettings { UserName = Environment.UserName, HostName = "Linux Subsystem" }, ref password, false, null))
 							throw new OperationCanceledException();
 					});
 				WriteText(password + "\n");
 
-				using (var context = new VisualGDB.Common_GUI.ConditionWaitContext
+				using (var context = new VisualGDB.Common_GUI.WPF.ConditionWaitContext
 				{
 					Text = "Waiting for sudo confirmation...",
 					TimeLimit = 5000,

@@ -3,8 +3,59 @@ using System.IO;
 
 public partial class DeviceChannel : IDisposable
 {
+    /// <summary>
+    /// The session the channel belongs to and its native LIBSSH2_CHANNEL handle.
+    /// </summary>
+    internal readonly FileSystemProvider _transport;
+    internal IntPtr dct;
+
+    /// <summary>
+    /// The channel's stdin writer, stdout reader and stderr reader.
+    /// </summary>
+    public DeviceChannelStream k1;
+    public DeviceChannelStream y;
+    public DeviceChannelStream l;
+
+    internal DeviceChannel(FileSystemProvider transport, IntPtr handle)
+    {
+        _transport = transport;
+        dct = handle;
+    }
+
+    /// <summary>
+    /// Waits for data on the stream (0: stdout, 1: stderr) and reads it: the byte count, 0 at
+    /// EOF, or a negative libssh2 error.
+    /// </summary>
+    protected virtual int ReadExtended(int streamId, byte[] buffer, int offset, int count)
+    {
+        return _transport.ReadStream(dct, streamId, buffer, offset, count);
+    }
+
+    internal void FlushChannel(int streamId)
+    {
+        int result = _transport.RunBlocking(() => Libssh2Native.libssh2_channel_flush_ex(dct, streamId));
+        if (result < 0)
+            throw new Libssh2Error(result);
+    }
+
+    /// <summary>
+    /// Closes the channel and frees its native handle.
+    /// </summary>
+    public virtual void Dispose()
+    {
+        if (dct == IntPtr.Zero)
+            return;
+        _transport.RunBlocking(() => Libssh2Native.libssh2_channel_close(dct));
+        _transport.FreeChannel(ref dct);
+    }
+
     public partial class DeviceChannelStream : Stream
     {
+        private readonly DeviceChannel _owner;
+        private readonly int _channel;
+        private readonly bool _isWriteStream;
+        private bool _readFully;
+
         public DeviceChannelStream(DeviceChannel owner, int channel, bool isWriteStream)
         {
             _owner = owner;
@@ -57,7 +108,7 @@ public partial class DeviceChannel : IDisposable
                 int done = 0;
                 while (done < count)
                 {
-                    int read = _owner.ReadChannel(_channel, buffer, offset + done, count - done);
+                    int read = _owner.ReadExtended(_channel, buffer, offset + done, count - done);
                     if (read <= 0)
                     {
                         if (done != 0)
@@ -68,13 +119,13 @@ public partial class DeviceChannel : IDisposable
                 }
                 return done;
             }
-            return _owner.ReadChannel(_channel, buffer, offset, count);
+            return _owner.ReadExtended(_channel, buffer, offset, count);
         }
 
         public override void Write(byte[] buffer, int offset, int count)
         {
             // Writes go straight to the transport and skip the owner's channel helpers.
-            _owner._transport.WriteChannel(_owner._connectionHandle, _channel, buffer, offset, count);
+            _owner._transport.WriteChannel(_owner.dct, _channel, buffer, offset, count);
         }
     }
 }

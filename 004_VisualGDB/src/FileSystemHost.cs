@@ -247,6 +247,13 @@ public class FileSystemHost : ConnectionTarget
 	/// </summary>
 	public f64.HostSettings t1 => f64.Load(Connection.HostName);
 
+	/// <summary>
+	/// The extra configuration data that a synchronization sends over its channel before it starts
+	/// the command (SyncSession): an SSH host has none, its sync tool gets all it needs on the
+	/// command line.
+	/// </summary>
+	public IRecordSink z(string command) => null;
+
 	public void Dispose()
 	{
 		if (_OwnsConnection)

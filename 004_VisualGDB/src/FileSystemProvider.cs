@@ -11,4 +11,23 @@ public partial class FileSystemProvider
 	{
 		return syntax == EnvironmentVariables.CShell ? "env LANG=C " : "LANG=C ";
 	}
+
+	/// <summary>
+	/// A line of a shell script that sets and exports one variable: "export NAME="value"" for POSIX
+	/// shells, "setenv NAME "value"" for csh. The value is double-quoted, so references to other
+	/// variables ($PATH) still expand.
+	/// </summary>
+	public static string FormatVariableAssignment(EnvironmentVariables syntax, string name, string value)
+	{
+		string quoted = "\"" + (value ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("`", "\\`") + "\"";
+		return syntax == EnvironmentVariables.CShell ? "setenv " + name + " " + quoted : "export " + name + "=" + quoted;
+	}
+
+	/// <summary>
+	/// The assignment as a statement that a command line can start with ("export NAME="value"; ").
+	/// </summary>
+	public static string FormatAssignment(EnvironmentVariables syntax, string name, string value)
+	{
+		return FormatVariableAssignment(syntax, name, value) + "; ";
+	}
 }

@@ -57,7 +57,7 @@ public class PasswordProtector
     }
 }
 
-public class RemoteCopier
+public partial class RemoteCopier
 {
     /// <summary>
     /// The temp directory is a remote path; it is joined with "/" and holds the retry list for tar
@@ -72,17 +72,6 @@ public class RemoteCopier
     FileSystemProvider m_Session;
     byte[] m_TransferData;
     string m_TempDirectory;
-
-    public enum ProgressKind
-    {
-        Listing,
-        Transferring,
-        Completed,
-        Finished,
-        Failed
-    };
-
-    public delegate void ProgressHandler(ProgressInfo progressInfo);
 
     public delegate bool FileFilter(string path);
 
@@ -942,26 +931,6 @@ public class RemoteCopier
         internal void Clear()
         {
             m_Data = new byte[0];
-        }
-    }
-
-    public struct ProgressInfo
-    {
-        public readonly ProgressKind Kind;
-        public readonly string Path;
-        public readonly int Files;
-        public readonly int Directories;
-        public readonly long Transferred;
-        public readonly long Total;
-
-        public ProgressInfo(ProgressKind kind, string path, int files, int directories, long transferred, long total)
-        {
-            Kind = kind;
-            Path = path;
-            Files = files;
-            Directories = directories;
-            Transferred = transferred;
-            Total = total;
         }
     }
 }

@@ -28,7 +28,7 @@ public class ShellChannel : DeviceChannel, IChannelReader, IChannelCore
   public int ReadData(byte[] buffer, int offset, int count, out bool isExtended)
   {
     int streamId;
-    int result = Libssh2Native.y1(this.dct, 1, 0, buffer, offset, count, out streamId);
+    int result = this._transport.ReadAnyStream(this.dct, 1, 0, buffer, offset, count, out streamId);
     isExtended = streamId == 1;
     return result;
   }
@@ -48,26 +48,26 @@ public class ShellChannel : DeviceChannel, IChannelReader, IChannelCore
     this.TerminalMode = mode;
     // Every channel request above must happen before this call, because the command starts the
     // remote process.
-    provider.s4(this.dct, command);
+    provider.ExecCommand(this.dct, command);
     this.k1 = new DeviceChannel.DeviceChannelStream(this, 0, true);
     this.y = new DeviceChannel.DeviceChannelStream(this, 0, false);
     this.l = new DeviceChannel.DeviceChannelStream(this, 1, false);
   }
   private int RequestX11Forwarding(int screenNumber)
   {
-    return Libssh2Native.p(new FileSystemProvider.LIBSSH2Action<int>(() => Libssh2Api.Bindings.o(this.dct, 0, null, null, screenNumber)), -1);
+    return this._transport.RunBlocking(new FileSystemProvider.LIBSSH2Action<int>(() => Libssh2Api.Bindings.o(this.dct, 0, null, null, screenNumber)), -1);
   }
   private void RequestPty(int columns, int rows, string termType = "ansi", string modes = null, int pixelWidth = 0, int pixelHeight = 0)
   {
-    Libssh2Native.p1();
-    int num = Libssh2Native.p(new FileSystemProvider.LIBSSH2Action<int>(() => Libssh2Api.Bindings.s1(this.dct, termType, termType.Length, modes, modes == null ? 0 : modes.Length, columns, rows, pixelWidth, pixelHeight)), -1);
+    this._transport.WaitBeforePtyRequest();
+    int num = this._transport.RunBlocking(new FileSystemProvider.LIBSSH2Action<int>(() => Libssh2Api.Bindings.s1(this.dct, termType, termType.Length, modes, modes == null ? 0 : modes.Length, columns, rows, pixelWidth, pixelHeight)), -1);
     if (num != 0)
       throw new PtyRequestException(new Libssh2Error(num));
-    Libssh2Native.y3();
+    this._transport.OnPtyRequested();
   }
   public void ResizePty(int columns, int rows, int pixelWidth = 0, int pixelHeight = 0)
   {
-    int num = Libssh2Native.p(new FileSystemProvider.LIBSSH2Action<int>(() => Libssh2Api.Bindings.j1(this.dct, columns, rows, pixelWidth, pixelHeight)), -1);
+    int num = this._transport.RunBlocking(new FileSystemProvider.LIBSSH2Action<int>(() => Libssh2Api.Bindings.j1(this.dct, columns, rows, pixelWidth, pixelHeight)), -1);
     if (num != 0)
       throw new Libssh2Error(num);
   }
@@ -86,12 +86,12 @@ public class ShellChannel : DeviceChannel, IChannelReader, IChannelCore
           return;
         if (value)
         {
-          this.pollHandle = Libssh2Native.l1(this);
+          this.pollHandle = this._transport.AddReader(this);
           started = true;
         }
         else
         {
-          Libssh2Native.n1(this.pollHandle);
+          this._transport.RemoveReader(this.pollHandle);
           this.pollHandle = null;
         }
       }
@@ -102,7 +102,7 @@ public class ShellChannel : DeviceChannel, IChannelReader, IChannelCore
       bool disconnected = false;
       int totalSize = 0;
       // One drain right after opening picks up output that arrived before polling was registered.
-      Libssh2Native.p4(new FileSystemProvider.LIBSSH2Action<int>(() =>
+      this._transport.RunBlocking(new FileSystemProvider.LIBSSH2Action<int>(() =>
       {
         ((IChannelReader) this).a_2(ref buffer, ref disconnected, ref totalSize, null);
         return 0;
@@ -114,7 +114,7 @@ public class ShellChannel : DeviceChannel, IChannelReader, IChannelCore
     int num;
     do
     {
-      num = Libssh2Native.o1(this.dct, 0, buffer);
+      num = this._transport.TryReadStream(this.dct, 0, buffer);
       // A result of -43 marks the link as disconnected. The loop still exits, since the value is
       // not positive.
       if (num == -43)
@@ -140,7 +140,7 @@ public class ShellChannel : DeviceChannel, IChannelReader, IChannelCore
     {
       do
       {
-        num = Libssh2Native.o1(this.dct, 1, buffer);
+        num = this._transport.TryReadStream(this.dct, 1, buffer);
         if (num > 0)
           processed += num;
         if (num >= 0 && this.DataReceived != null)
@@ -196,7 +196,7 @@ public class ShellChannel : DeviceChannel, IChannelReader, IChannelCore
   }
   private void LogClosed()
   {
-    Libssh2Native.o4?.a_2(string.Format("SSH [{0}] closed after {1:f0} msec", this.channelId, (DateTime.Now - this.openTime).TotalMilliseconds), Constants.a);
+    this._transport.Logger?.Log(string.Format("SSH [{0}] closed after {1:f0} msec", this.channelId, (DateTime.Now - this.openTime).TotalMilliseconds), Constants.Debug);
   }
   public ChannelOptions TerminalMode
   {
@@ -213,7 +213,7 @@ public class ShellChannel : DeviceChannel, IChannelReader, IChannelCore
         // The mode is stored before the native call. If that call fails, the field already holds
         // the new value.
         this.mode = value;
-        int num = Libssh2Native.p(new FileSystemProvider.LIBSSH2Action<int>(() => Libssh2Api.Bindings.z(this.dct, (int) value)), -1);
+        int num = this._transport.RunBlocking(new FileSystemProvider.LIBSSH2Action<int>(() => Libssh2Api.Bindings.z(this.dct, (int) value)), -1);
         if (num != 0)
           throw new Libssh2Error(num);
       }
@@ -250,7 +250,7 @@ public class ShellChannel : DeviceChannel, IChannelReader, IChannelCore
     int num;
     do
     {
-      num = Libssh2Native.y1(this.dct, 1, 0, buffer, offset, count, out readStream);
+      num = this._transport.ReadAnyStream(this.dct, 1, 0, buffer, offset, count, out readStream);
       if (num > 0 && readStream == 1 && this.DataReceived != null)
         this.DataReceived(this, buffer, offset, num, readStream);
     }

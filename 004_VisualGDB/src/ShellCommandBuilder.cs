@@ -25,7 +25,7 @@ internal class ShellCommandBuilder
 		foreach (var record in environment?.Records ?? new List<ZalmeZa.Commands.ModifiedEnvirionment.Record>())
 			exports.Append(FileSystemProvider.FormatAssignment(variables, record.VariableName, record.Value));
 
-		ChannelOptions mode = ChannelOptions.Default;
+		ChannelOptions mode = ChannelOptions.Normal;
 		if (exports.Length > 0)
 			commandLine = exports.ToString() + commandLine;
 
@@ -34,7 +34,7 @@ internal class ShellCommandBuilder
 		{
 			passwordToken = Guid.NewGuid().ToString();
 			commandLine = WrapWithSudo(passwordToken, commandLine);
-			mode = ChannelOptions.SudoPrompt;
+			mode = ChannelOptions.Merge;
 		}
 
 		// This is added after the wrap, so stty runs outside sudo and before the password prompt.

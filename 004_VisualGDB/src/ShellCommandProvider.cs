@@ -10,20 +10,16 @@ class ShellCommandProvider : CommandRunnerBase
 {
 	public ShellCommandProvider(ExecutionContext context) : base(context) { }
 
-	protected override CommandRunnerBase.CommandSessionBase CreateLocalAction(DeviceTarget target, string command, string arguments, string workingDirectory, ExpandedEnvironment environment, CommandFlags flags)
+	protected override CommandRunnerBase.CommandSessionBase CreatePipeProcess(DeviceTarget target, string command, string arguments, string workingDirectory, ExpandedEnvironment environment, CommandFlags flags)
 	{
 		var action = new CommandLineAction { Command = command, Arguments = arguments, WorkingDirectory = workingDirectory, Environment = environment };
-		var session = new ShellCommandSession(Context, action, flags, target, false);
-		session.Start();
-		return session;
+		return new ShellCommandSession(Distro, action, flags, target, false);
 	}
 
-	protected override CommandRunnerBase.CommandSessionBase CreateRemoteAction(ILineListener listener, string command, string arguments, string workingDirectory, ExpandedEnvironment environment, CommandFlags flags)
+	protected override CommandRunnerBase.CommandSessionBase CreateLineProcess(ILineListener listener, string command, string arguments, string workingDirectory, ExpandedEnvironment environment, CommandFlags flags)
 	{
 		var action = new CommandLineAction { Command = command, Arguments = arguments, WorkingDirectory = workingDirectory, Environment = environment };
-		var session = new ShellCommandSession(Context, action, flags, listener, false);
-		session.Start();
-		return session;
+		return new ShellCommandSession(Distro, action, flags, listener, false);
 	}
 
 	public static void WriteEnvironmentScript(string commandLine, string workingDirectory, ModifiedEnvirionment environment, CommandFlags flags, string scriptFile, out string sudoCookie)
@@ -74,7 +70,7 @@ class ShellCommandProvider : CommandRunnerBase
 		public ShellCommandSession(ExecutionContext context, CommandLineAction action, CommandFlags flags, DeviceTarget target, bool sendSudoIfStreamingRaw = false) : base(context, action, flags, target, sendSudoIfStreamingRaw) { }
 		public ShellCommandSession(ExecutionContext context, CommandLineAction action, CommandFlags flags, CommandRunnerBase.CommandSessionTarget target, bool sendSudoIfStreamingRaw = false) : base(context, action, flags, target, sendSudoIfStreamingRaw) { }
 
-		public override bool IsExited => _Process.HasExited;
+		public override bool IsRunning => !_Process.HasExited;
 
 		public override void Dispose()
 		{
@@ -105,12 +101,23 @@ class ShellCommandProvider : CommandRunnerBase
 			{ }
 		}
 
-		public override void WaitForCompletion()
+		public override void WaitForExit()
 		{
 			JoinOutputThreads();
 		}
 
-		public override void WriteInput(byte[] data, int length = -1)
+		public override void Terminate()
+		{
+			try
+			{
+				if (!_Process.HasExited)
+					_Process.Kill();
+			}
+			catch
+			{ }
+		}
+
+		public override void WriteBytes(byte[] data, int length = -1)
 		{
 			// A negative length means the whole buffer.
 			if (length < 0)
@@ -120,19 +127,19 @@ class ShellCommandProvider : CommandRunnerBase
 			stream.Flush();
 		}
 
-		protected override void StartProcess(CommandLineAction action, CommandFlags flags, bool useRawStream)
+		protected override void InitializeProcess(CommandLineAction action, CommandFlags flags, bool useRawStream)
 		{
 			if (action.Command != "<makepty>")
 			{
 				_SudoFile = AppHost.GetTempFileName();
-				ShellCommandProvider.WriteEnvironmentScript(action.CommandLine, action.WorkingDirectory, action.Environment, flags, _SudoFile, out SudoCookie);
+				ShellCommandProvider.WriteEnvironmentScript(action.CommandLine, action.WorkingDirectory, action.Environment, flags, _SudoFile, out SudoToken);
 			}
 
 
 			// Sudo and pty sessions need raw line handling so the prompt and the done marker can
 			// be spotted in the byte stream before line splitting.
-			if (action.Command == "<makepty>" || SudoCookie != null)
-				PrepareForRawLineHandling();
+			if (action.Command == "<makepty>" || SudoToken != null)
+				EnableCapture();
 
 			_StdOut = new Thread(StdOutThread);
 			Process process = new Process();
@@ -147,8 +154,8 @@ class ShellCommandProvider : CommandRunnerBase
 				// The script path is escaped and quoted so a temp path with spaces stays one
 				// argument.
 				params1 = shell + " \"" + ShellLauncher.EscapeSpacesAndOtherSpecialSymbolsForProcessLaunch(_SudoFile) + "\"";
-				if(SudoCookie != null)
-					params1 = "sudo -S -p VisualGDB_SudoPassword_" + SudoCookie + " " + params1;
+				if(SudoToken != null)
+					params1 = "sudo -S -p VisualGDB_SudoPassword_" + SudoToken + " " + params1;
 			}
 			process.StartInfo = ShellLauncher.CreateStartInfo(params1);
 			
@@ -177,9 +184,9 @@ class ShellCommandProvider : CommandRunnerBase
 					// Zero bytes means the pipe closed, which ends this reader.
 					if (read <= 0)
 						break;
-					ProcessIncomingData(buf, read, useStdError);
+					OnDataReceived(buf, read, useStdError);
 				}
-				OnStandardOutputStreamClosed();
+				FlushPartialLines();
 			}
 			catch (Exception)
 			{ }
@@ -198,9 +205,9 @@ class ShellCommandProvider : CommandRunnerBase
 					{	}
 					try
 					{
-						SessionListener?.SessionTerminated(this, code);
-						RawLineHandling?.PipeClosed(code);
-						SessionRemoved?.Invoke(code);
+						LineListener?.SessionTerminated(this, code);
+						PipeReceiver?.PipeClosed(code);
+						OutputSink?.OnExit(code);
 					}
 					catch
 					{	}
@@ -208,7 +215,7 @@ class ShellCommandProvider : CommandRunnerBase
 			}
 		}
 
-		public override void JoinOutputThreads()
+		public void JoinOutputThreads()
 		{
 			_StdOut.Join();
 			_StdErr?.Join();

@@ -5,7 +5,7 @@ using System.IO;
 
 public class SshChannelStream : Stream
 {
-	protected SshSession _Session;
+	protected FileSystemProvider _Session;
 	protected IntPtr _Channel;
 	bool _ForReading;
 	long _Length;
@@ -13,7 +13,7 @@ public class SshChannelStream : Stream
 	bool _ReadPartially;
 	bool _CloseRequested;
 
-	public SshChannelStream(SshSession session, IntPtr channel, bool forReading, long length)
+	public SshChannelStream(FileSystemProvider session, IntPtr channel, bool forReading, long length)
 	{
 		_Session = session;
 		_Channel = channel;
@@ -80,7 +80,7 @@ public class SshChannelStream : Stream
 		int done = 0;
 		while (done < count)
 		{
-			int read = _Session.j3(_Channel, 0, buffer, offset + done, count - done);
+			int read = _Session.ReadStream(_Channel, 0, buffer, offset + done, count - done);
 			if (read > 0)
 				Interlocked.Add(ref _Transferred, read);
 
@@ -103,7 +103,7 @@ public class SshChannelStream : Stream
 		if (_ForReading)
 			throw new NotSupportedException();
 
-		_Session.f4(_Channel, 0, buffer, offset, count);
+		_Session.WriteChannel(_Channel, 0, buffer, offset, count);
 		Interlocked.Add(ref _Transferred, count);
 	}
 
@@ -113,11 +113,11 @@ public class SshChannelStream : Stream
 		if (!_CloseRequested)
 		{
 			_CloseRequested = true;
-			_Session.z2(new SshSession.LIBSSH2Action<int>(CloseChannel));
+			_Session.RunBlocking(new FileSystemProvider.LIBSSH2Action<int>(CloseChannel));
 		}
 
 		if (_Channel != IntPtr.Zero)
-			_Session.u2(ref _Channel);
+			_Session.FreeChannel(ref _Channel);
 	}
 
 	public override void Close()
@@ -144,6 +144,14 @@ public partial class SshShellChannel : SshChannelStream, IChannelReader, IChanne
 	object _ReaderRegistration;
 	bool _EofReported;
 
+	/// <summary>
+	/// A channel whose output is read until EOF, as a stream or through DataReceived while IsReading.
+	/// </summary>
+	public SshShellChannel(FileSystemProvider session, IntPtr channel)
+		: base(session, channel, true, long.MaxValue)
+	{
+	}
+
 	public bool IsReading
 	{
 		get { return _ReaderRegistration != null; }
@@ -156,11 +164,11 @@ public partial class SshShellChannel : SshChannelStream, IChannelReader, IChanne
 
 				if (value)
 				{
-					_ReaderRegistration = _Session.a4(this);
+					_ReaderRegistration = _Session.AddReader(this);
 					return;
 				}
 
-				_Session.e3(_ReaderRegistration);
+				_Session.RemoveReader(_ReaderRegistration);
 				_ReaderRegistration = null;
 			}
 		}
@@ -168,7 +176,7 @@ public partial class SshShellChannel : SshChannelStream, IChannelReader, IChanne
 
 	void IChannelReader.a_2(ref byte[] buffer, ref bool connectionLost, ref int eventCount, List<ThreadStart> deferredActions)
 	{
-		int read = _Session.r3(_Channel, 0, buffer);
+		int read = _Session.TryReadStream(_Channel, 0, buffer);
 		// -43 from the read is treated as a lost connection; the data callback still runs for a
 		// zero result.
 		if (read == -43)
@@ -212,7 +220,7 @@ public partial class SshShellChannel : SshChannelStream, IChannelReader, IChanne
 		IsReading = false;
 	}
 
-	public event DataReceivedHandler DataReceived;
+	public event BufferReceivedCallback DataReceived;
 
 	public event ChannelClosedHandler Closed;
 

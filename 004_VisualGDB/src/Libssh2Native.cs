@@ -1,0 +1,43 @@
+using System;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// P/Invoke binding to the native libssh2 library (libssh2.so.1 on Linux through the dllmap in
+/// VisualGDBCore.dll.config, libssh2.dll on Windows). Calls on a session in non-blocking mode
+/// return LIBSSH2_ERROR_EAGAIN until they can complete; FileSystemProvider.RunBlocking repeats them.
+/// </summary>
+public static class Libssh2Native
+{
+	internal const string LibraryName = "libssh2";
+
+	public const int LIBSSH2_ERROR_SOCKET_RECV = -43;
+	public const int LIBSSH2_ERROR_EAGAIN = -37;
+	public const int LIBSSH2_ERROR_TIMEOUT = -9;
+
+	public const int LIBSSH2_SESSION_BLOCK_INBOUND = 1;
+	public const int LIBSSH2_SESSION_BLOCK_OUTBOUND = 2;
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_channel_close(IntPtr channel);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_channel_eof(IntPtr channel);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_channel_free(IntPtr channel);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_channel_flush_ex(IntPtr channel, int streamid);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern unsafe IntPtr libssh2_channel_read_ex(IntPtr channel, int stream_id, byte* buf, UIntPtr buflen);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern unsafe IntPtr libssh2_channel_write_ex(IntPtr channel, int stream_id, byte* buf, UIntPtr buflen);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_channel_process_startup(IntPtr channel, [MarshalAs(UnmanagedType.LPStr)] string request, uint request_len, [MarshalAs(UnmanagedType.LPStr)] string message, uint message_len);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_session_block_directions(IntPtr session);
+}
