@@ -46,6 +46,27 @@ public class CommandRunnerTests
         Assert.Equal(new[] { "oops" }, collector.Errors);
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void LinuxSubsystemTargetRunsACommandInItsDirectoryAndEnvironment(bool optimizedInterface)
+    {
+        // Where the program runs on Linux, the WSL runners start their shell scripts in the local shell.
+        var distro = new ExecutionContext("Debian");
+        CommandRunnerBase target = optimizedInterface ? (CommandRunnerBase)new ShellCommandProvider(distro) : new MultiShellCommandProvider(distro);
+        var environment = new ExpandedEnvironment();
+        environment.Records.Add(new ModifiedEnvirionment.Record("GREETING", "hello \"there\""));
+
+        var collector = new Collector();
+        string directory = Path.GetFullPath(Path.GetTempPath()).TrimEnd('/');
+        using (var channel = target.StartProcess(collector, "echo", "$GREETING; pwd; echo oops 1>&2; exit 3", directory, environment, CommandFlags.None))
+            Assert.True(collector.Done.WaitOne(20000));
+
+        Assert.Equal(3, collector.ExitCode);
+        Assert.Equal(new[] { "hello \"there\"", directory }, collector.Output);
+        Assert.Equal(new[] { "oops" }, collector.Errors);
+    }
+
     [Fact]
     public void LocalProcessTakesInputAndStopsOnInterrupt()
     {
