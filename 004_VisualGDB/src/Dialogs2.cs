@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using Dravidor.GUI.Portable.Dialogs;
+using Dravidor.GUI.Portable.Services;
 
 /// <summary>
 /// Helpers for reporting errors to the user.
@@ -66,12 +69,73 @@ public static class Dialogs2
 	/// </summary>
 	public static bool Confirm(string question) => Ask(question, CommonMessageBoxImageType.Warning);
 
+	public static void ShowInfo(string message) => ShowMessage(message);
+
+	/// <summary>
+	/// Shows the message only while <paramref name="showAgain"/> is set; the user can turn it off
+	/// ("Do not show this again"), which clears it.
+	/// </summary>
+	public static void ShowInfo(string message, ref bool showAgain)
+	{
+		if (!showAgain)
+			return;
+		var service = AppHost.GUIService;
+		if (service == null)
+		{
+			ShowMessage(message);
+			return;
+		}
+		var doNotShowAgain = new AdvancedMessageBoxCheckBoxContext("Do not show this again", false);
+		service.MessageBoxes.Show(new AdvancedMessageBoxRequest(message, CommonMessageBoxButtons.OK, CommonMessageBoxImageType.Info), doNotShowAgain);
+		if (doNotShowAgain.IsChecked)
+			showAgain = false;
+	}
+
+	public static void ShowInformation(string format, params object[] args) => ShowMessage(string.Format(format, args));
+
+	/// <summary>
+	/// The error with the output of the command that failed below it.
+	/// </summary>
+	public static void ShowError(string message, IEnumerable<string> log)
+	{
+		var lines = log?.ToArray();
+		ShowError(lines == null || lines.Length == 0 ? message : message + Environment.NewLine + Environment.NewLine + string.Join(Environment.NewLine, lines));
+	}
+
+	/// <summary>
+	/// Reports a failed operation to the user; with <paramref name="ignoreCancellation"/>, an
+	/// operation that the user canceled somewhere below is not reported either.
+	/// </summary>
+	public static void ReportException(Exception ex, bool ignoreCancellation = false)
+	{
+		if (ignoreCancellation && GetInnermostException(ex) is OperationCanceledException)
+			return;
+		ShowException(ex);
+	}
+
+	public static void ReportError(Exception ex, bool ignoreCancellation = false) => ReportException(ex, ignoreCancellation);
+
+	public static bool AskQuestion(string question) => Ask(question, CommonMessageBoxImageType.Question);
+
+	/// <summary>
+	/// A question whose Yes deletes or overwrites the user's data: it is shown as a warning.
+	/// </summary>
+	public static bool ConfirmPotentialDataLoss(string question) => Ask(question, CommonMessageBoxImageType.Warning);
+
+	public static bool AskWarning(string format, params object[] args) => Ask(string.Format(format, args), CommonMessageBoxImageType.Warning);
+
 	static void Show(string message, CommonMessageBoxImageType icon)
 	{
 		var service = AppHost.GUIService;
 		if (service != null)
+		{
 			service.MessageBoxes.Show(message, icon);
-		else if (icon == CommonMessageBoxImageType.Info)
+			return;
+		}
+		// Without a GUI (the command-line program) the message goes to the action runner's
+		// output as well, so that the user sees it.
+		AppHost.ActionRunner?.Log(message);
+		if (icon == CommonMessageBoxImageType.Info)
 			Diagnostics2.Log.Info(message);
 		else
 			Diagnostics2.Log.Warning(message);
