@@ -199,6 +199,9 @@ class ShellCommandProvider : CommandRunnerBase
 					int code = -1;
 					try
 					{
+						// The output pipe can close before the process is reaped; ExitCode is
+						// readable only after that.
+						_Process.WaitForExit();
 						ExitCode = code = _Process.ExitCode;
 					}
 					catch
