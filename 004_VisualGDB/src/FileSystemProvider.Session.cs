@@ -244,11 +244,31 @@ public partial class FileSystemProvider
 			lock (sessionLock)
 			{
 				foreach (IChannelReader reader in current)
-					reader.a_2(ref buffer, ref disconnected, ref processed, deferred);
+				{
+					try
+					{
+						reader.a_2(ref buffer, ref disconnected, ref processed, deferred);
+					}
+					catch (Exception ex)
+					{
+						// One failing channel is dropped from the poll; the others are still read.
+						Logger?.LogException(ex, "SSH channel poll");
+						RemoveReader(reader);
+					}
+				}
 			}
 			// Notifications run outside the session lock, so their handlers may use the session.
 			foreach (ThreadStart action in deferred)
-				action();
+			{
+				try
+				{
+					action();
+				}
+				catch (Exception ex)
+				{
+					Logger?.LogException(ex, "SSH channel notification");
+				}
+			}
 
 			if (disconnected)
 			{
