@@ -39,6 +39,16 @@ public partial class DeviceChannel : IDisposable
     }
 
     /// <summary>
+    /// Tells the remote command that no more input follows (EOF on its stdin).
+    /// </summary>
+    public void SendEof()
+    {
+        int result = _transport.RunBlocking(() => Libssh2Native.libssh2_channel_send_eof(dct));
+        if (result < 0)
+            throw new Libssh2Error(result);
+    }
+
+    /// <summary>
     /// Closes the channel and frees its native handle.
     /// </summary>
     public virtual void Dispose()

@@ -89,6 +89,33 @@ public partial class FileSystemProvider
 		}
 	}
 
+	int lastChannelId;
+
+	/// <summary>
+	/// Opens a session channel and starts the command on it (the user's shell for a null command),
+	/// in a terminal of the given type unless that is null, with the given handling of stderr.
+	/// </summary>
+	public ShellChannel OpenChannel(string command, string terminalType, ChannelOptions mode)
+	{
+		IntPtr handle = IntPtr.Zero;
+		int result = RunBlocking(() =>
+		{
+			handle = Libssh2Native.libssh2_channel_open_ex(sessionHandle, "session", 7, Libssh2Native.LIBSSH2_CHANNEL_WINDOW_DEFAULT, Libssh2Native.LIBSSH2_CHANNEL_PACKET_DEFAULT, IntPtr.Zero, 0);
+			return handle != IntPtr.Zero ? 0 : Libssh2Native.libssh2_session_last_errno(sessionHandle);
+		});
+		if (result != 0)
+			throw new Libssh2Error(result);
+		try
+		{
+			return new ShellChannel(this, handle, command, terminalType, false, mode, Interlocked.Increment(ref lastChannelId));
+		}
+		catch
+		{
+			FreeChannel(ref handle);
+			throw;
+		}
+	}
+
 	/// <summary>
 	/// Starts the command on a newly opened channel; a null command starts the user's shell.
 	/// </summary>

@@ -27,6 +27,9 @@ public static class Libssh2Native
 	public static extern int libssh2_channel_free(IntPtr channel);
 
 	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_channel_send_eof(IntPtr channel);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
 	public static extern int libssh2_channel_flush_ex(IntPtr channel, int streamid);
 
 	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
@@ -40,4 +43,13 @@ public static class Libssh2Native
 
 	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
 	public static extern int libssh2_session_block_directions(IntPtr session);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern IntPtr libssh2_channel_open_ex(IntPtr session, [MarshalAs(UnmanagedType.LPStr)] string channel_type, uint channel_type_len, uint window_size, uint packet_size, IntPtr message, uint message_len);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_session_last_errno(IntPtr session);
+
+	public const uint LIBSSH2_CHANNEL_WINDOW_DEFAULT = 2 * 1024 * 1024;
+	public const uint LIBSSH2_CHANNEL_PACKET_DEFAULT = 32768;
 }

@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
+using Xunit;
+
+/// <summary>
+/// The native SSH channel (ShellChannel over libssh2) against an sshd on a loopback port. The test
+/// opens and signs in the libssh2 session itself, as the program's session would.
+/// </summary>
+public class SshChannelTests : IClassFixture<SshServerFixture>
+{
+	readonly SshServerFixture server;
+
+	public SshChannelTests(SshServerFixture server)
+	{
+		this.server = server;
+	}
+
+	const string Library = "libssh2.so.1";
+
+	[DllImport(Library)] static extern int libssh2_init(int flags);
+	[DllImport(Library)] static extern IntPtr libssh2_session_init_ex(IntPtr alloc, IntPtr free, IntPtr realloc, IntPtr data);
+	[DllImport(Library)] static extern int libssh2_session_handshake(IntPtr session, int socket);
+	[DllImport(Library)] static extern int libssh2_userauth_publickey_fromfile_ex(IntPtr session, string userName, uint userNameLength, string publicKey, string privateKey, string passphrase);
+	[DllImport(Library)] static extern void libssh2_session_set_blocking(IntPtr session, int blocking);
+
+	[DllImport(Library)] static extern int libssh2_session_free(IntPtr session);
+
+	FileSystemProvider Connect(out Socket socket)
+	{
+		Assert.True(server.Available, "sshd (openssh-server) is needed for the SSH tests");
+		Assert.Equal(0, libssh2_init(0));
+		// sshd may refuse connections for a moment after the fixture's probe connection left
+		// without signing in; the handshake is tried again then.
+		for (int attempt = 0; ; attempt++)
+		{
+			socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			socket.Connect(IPAddress.Loopback, server.Port);
+			IntPtr session = libssh2_session_init_ex(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+			int result = libssh2_session_handshake(session, (int)socket.Handle);
+			if (result != 0 && attempt < 20)
+			{
+				libssh2_session_free(session);
+				socket.Dispose();
+				System.Threading.Thread.Sleep(250);
+				continue;
+			}
+			Assert.Equal(0, result);
+			string user = Environment.UserName;
+			Assert.Equal(0, libssh2_userauth_publickey_fromfile_ex(session, user, (uint)user.Length, server.KeyFile + ".pub", server.KeyFile, ""));
+			libssh2_session_set_blocking(session, 0);
+			return new FileSystemProvider(session, socket);
+		}
+	}
+
+	static string ReadAll(Stream stream)
+	{
+		var result = new MemoryStream();
+		byte[] buffer = new byte[4096];
+		int done;
+		while ((done = stream.Read(buffer, 0, buffer.Length)) > 0)
+			result.Write(buffer, 0, done);
+		Assert.Equal(0, done);
+		return Encoding.UTF8.GetString(result.ToArray());
+	}
+
+	[Fact]
+	public void ChannelRunsACommandAndKeepsItsOutputAndErrorsApart()
+	{
+		var session = Connect(out Socket socket);
+		using (socket)
+		{
+			using (ShellChannel channel = session.OpenChannel("cat; echo oops 1>&2", null, ChannelOptions.Normal))
+			{
+				byte[] input = Encoding.UTF8.GetBytes("hello\n");
+				channel.k1.Write(input, 0, input.Length);
+				channel.SendEof();
+				Assert.Equal("hello\n", ReadAll(channel.y));
+				Assert.Equal("oops\n", ReadAll(channel.l));
+			}
+		}
+	}
+
+	[Fact]
+	public void ChannelWithATerminalRunsTheCommandOnAPseudoTerminal()
+	{
+		var session = Connect(out Socket socket);
+		using (socket)
+		{
+			using (ShellChannel channel = session.OpenChannel("tty; echo $TERM; stty size", "xterm", ChannelOptions.Normal))
+			{
+				string[] lines = ReadAll(channel.y).Replace("\r", "").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+				Assert.StartsWith("/dev/pts/", lines[0]);
+				Assert.Equal("xterm", lines[1]);
+				Assert.Equal("25 80", lines[2]);
+			}
+		}
+	}
+}
