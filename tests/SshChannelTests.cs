@@ -99,4 +99,37 @@ public class SshChannelTests : IClassFixture<SshServerFixture>
 			}
 		}
 	}
+
+	[Fact]
+	public void PolledChannelDeliversItsOutputThenReportsEofAndCloseOnce()
+	{
+		var session = Connect(out Socket socket);
+		using (socket)
+		using (ShellChannel channel = session.OpenChannel("echo hi; echo err 1>&2", null, ChannelOptions.Normal))
+		{
+			var stdout = new StringBuilder();
+			var stderr = new StringBuilder();
+			int eofCount = 0, closedCount = 0;
+			var closed = new System.Threading.ManualResetEvent(false);
+			channel.DataReceived += (sender, buffer, offset, count, stream) =>
+			{
+				lock (stdout)
+					(stream == 0 ? stdout : stderr).Append(Encoding.UTF8.GetString(buffer, offset, count));
+			};
+			channel.EofReceived += sender => eofCount++;
+			channel.Closed += sender =>
+			{
+				closedCount++;
+				closed.Set();
+			};
+			channel.IsOpen = true;
+			Assert.True(closed.WaitOne(20000));
+			channel.Dispose();
+
+			Assert.Equal("hi\n", stdout.ToString());
+			Assert.Equal("err\n", stderr.ToString());
+			Assert.Equal(1, eofCount);
+			Assert.Equal(1, closedCount);
+		}
+	}
 }
