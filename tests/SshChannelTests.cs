@@ -40,7 +40,12 @@ public class SshChannelTests : IClassFixture<SshServerFixture>
 			socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			socket.Connect(IPAddress.Loopback, server.Port);
 			IntPtr session = libssh2_session_init_ex(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
-			int result = libssh2_session_handshake(session, (int)socket.Handle);
+			// Non-blocking from the start: the session's RunBlocking waits for the socket itself,
+			// where libssh2's own wait would end on the runtime's signals.
+			libssh2_session_set_blocking(session, 0);
+			var provider = new FileSystemProvider(session, socket);
+			int fd = (int)socket.Handle;
+			int result = provider.RunBlocking(() => libssh2_session_handshake(session, fd), 10000);
 			if (result != 0 && attempt < 20)
 			{
 				libssh2_session_free(session);
@@ -50,9 +55,8 @@ public class SshChannelTests : IClassFixture<SshServerFixture>
 			}
 			Assert.Equal(0, result);
 			string user = Environment.UserName;
-			Assert.Equal(0, libssh2_userauth_publickey_fromfile_ex(session, user, (uint)user.Length, server.KeyFile + ".pub", server.KeyFile, ""));
-			libssh2_session_set_blocking(session, 0);
-			return new FileSystemProvider(session, socket);
+			Assert.Equal(0, provider.RunBlocking(() => libssh2_userauth_publickey_fromfile_ex(session, user, (uint)user.Length, server.KeyFile + ".pub", server.KeyFile, ""), 10000));
+			return provider;
 		}
 	}
 

@@ -66,10 +66,11 @@ class MultiShellCommandProvider : CommandRunnerBase
 			process.StartInfo.RedirectStandardError = true;
 			process.Start();
 			_Process = process;
-			_StdOut = new Thread(() => ReadStream(false));
+			// The stdout reader joins the stderr reader when it ends, so that one is started first.
 			_StdErr = new Thread(() => ReadStream(true));
-			_StdOut.Start();
+			_StdOut = new Thread(() => ReadStream(false));
 			_StdErr.Start();
+			_StdOut.Start();
 		}
 
 		void ReadStream(bool isError)

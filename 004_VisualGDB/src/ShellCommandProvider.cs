@@ -167,8 +167,10 @@ class ShellCommandProvider : CommandRunnerBase
 			// as they run.
 			_Process = process;
 			_StdErr = new Thread(StdErrThread);
-			_StdOut.Start();
+			// The stdout reader waits for the stderr reader before it reports the end, so that one
+			// is started first.
 			_StdErr?.Start();
+			_StdOut.Start();
 		}
 
 		private void ProcessStreamThread(bool useStdError)
@@ -196,6 +198,8 @@ class ShellCommandProvider : CommandRunnerBase
 				// exit notice; the code stays -1 if the exit code cannot be read.
 				if (!useStdError)
 				{
+					// The end is reported after the last stderr output too.
+					_StdErr?.Join();
 					int code = -1;
 					try
 					{
