@@ -27,7 +27,7 @@ internal class NullTerminal : TransportBase, CommandArgs2, IDisposable
 
 	public void TerminateProgram()
 	{
-		OnDisconnected( default( int? ) );
+		ReportExit( default( int? ) );
 	}
 
     public bool SendBreak()
@@ -70,7 +70,7 @@ internal class NullTerminal : TransportBase, CommandArgs2, IDisposable
 	public void Disconnect( string data )
 	{
 		// Final output is forwarded before Closed fires, so listeners see it first.
-		PassDateToMonitorSession( data, false );
+		ReportOutput( data, false );
 		// Null when nobody subscribed.
 		m_disconnectedEvent?.Invoke(this, EventArgs.Empty);
 	}

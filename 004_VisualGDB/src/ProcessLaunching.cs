@@ -30,13 +30,13 @@ internal class ProcessLaunching
 			// prepends the command.
 			if (Executable == null)
 			{
-				Arguments = sa2.a(action.Arguments?.Trim() ?? "", true);
+				Arguments = KeyValueSplitter.SplitArguments(action.Arguments?.Trim() ?? "").Select(KeyValueSplitter.UnescapeArgument).ToArray();
 				Executable = Arguments.FirstOrDefault();
 			}
 			else if (trimmedArguments == "")
 				Arguments = new[] { action.Command };
 			else
-				Arguments = new[] { action.Command }.Concat(sa2.a(action.Arguments?.Trim() ?? "", true)).ToArray();
+				Arguments = new[] { action.Command }.Concat(KeyValueSplitter.SplitArguments(action.Arguments?.Trim() ?? "").Select(KeyValueSplitter.UnescapeArgument)).ToArray();
 
 			WorkingDirectory = action.WorkingDirectory ?? "/";
 			Environment = action.Environment?.Records?.Select(r => r.ToString()).ToList() ?? new List<string>();

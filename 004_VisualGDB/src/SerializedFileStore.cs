@@ -27,11 +27,11 @@ public class SerializedFileStore<TDataType> : FileDataStore<TDataType>, IValueHo
 
     protected override TDataType ReadData(Stream ixviro)
     {
-        return ConfigStore.x<TDataType>(ixviro, new Type[0]);
+        return BSPEngine.XmlTools.LoadObjectFromStream<TDataType>(ixviro, new Type[0]);
     }
 
     protected override void WriteData(Stream ixviro, TDataType chunk)
     {
-        ConfigStore.j<TDataType>(chunk, ixviro, new Type[0]);
+        BSPEngine.XmlTools.SaveObjectToStream(chunk, ixviro, new Type[0]);
     }
 }
