@@ -15,8 +15,8 @@ public class TerminalConnectionFactory : IEndpointContent {
 		return _handlerFactory();
 	}
 
-	public static IEndpointContent Create(ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings prototype, IEndpointHost hostResolver = null) {
-		var serialSettings = prototype as ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Serial;
+	public static IEndpointContent Create(VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings prototype, IEndpointHost hostResolver = null) {
+		var serialSettings = prototype as VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial;
 		if (serialSettings != null) {
 			// The COM port name is expanded once, when the factory is created, so every serial
 			// session it makes uses that same name.
@@ -24,7 +24,7 @@ public class TerminalConnectionFactory : IEndpointContent {
 			return new TerminalConnectionFactory(() => new SerialConnection(comPortName, serialSettings.AdvancedSettings));
 		}
 
-		var tcpSettings = prototype as ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Tcp;
+		var tcpSettings = prototype as VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Tcp;
 		if (tcpSettings != null) {
 			return new TerminalConnectionFactory(() => new TcpTerminalConnection(tcpSettings, hostResolver));
 		}
@@ -34,7 +34,7 @@ public class TerminalConnectionFactory : IEndpointContent {
 }
 
 class TcpTerminalConnection : ISerialSession, IDisposable {
-	private ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Tcp _settings;
+	private VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Tcp _settings;
 	private readonly IEndpointHost _expander;
 	/// <summary>
 	/// Each connection object owns a single TcpClient; once Close or Dispose has been called, it
@@ -42,7 +42,7 @@ class TcpTerminalConnection : ISerialSession, IDisposable {
 	/// </summary>
 	private TcpClient _Socket = new TcpClient();
 
-	public TcpTerminalConnection(ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Tcp settings, IEndpointHost expander) {
+	public TcpTerminalConnection(VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Tcp settings, IEndpointHost expander) {
 		_settings = settings;
 		_expander = expander;
 	}

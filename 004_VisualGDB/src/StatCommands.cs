@@ -21,6 +21,17 @@ public class StatCommands
         PrintFind,
     }
 
+    /// <summary>
+    /// The kind of a listed entry, from the type bits of its mode; other kinds (sockets, devices) stay Unknown.
+    /// </summary>
+    public enum FileType
+    {
+        Unknown,
+        File,
+        Directory,
+        SymbolicLink,
+    }
+
     public delegate IEnumerable<string> CommandRunner(string command);
 
     private readonly ShellFlavor m_Flavor;
@@ -79,7 +90,7 @@ public class StatCommands
     {
         string L = followSymLinks ? "L" : "";
         string LArg = followSymLinks ? "-L" : "";
-        string prefix = FileSystemProvider.GetEnvironmentPrefix(m_Environment);
+        string prefix = FileSystemProvider.AttachEnvironmentVariables(m_Environment);
         string escapedFolder = EscapeForDoubleQuotes(folder);
 
         switch (m_Flavor)

@@ -9,7 +9,7 @@ public partial class TerminalEndpoints : SearchResultsBase, ITerminalEndpointLis
 	{
 		public string PortName;
 
-		public ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings PortSettings;
+		public VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings PortSettings;
 
 		public override string Name => PortName;
 
@@ -33,7 +33,7 @@ public partial class TerminalEndpoints : SearchResultsBase, ITerminalEndpointLis
 		/// </summary>
 		public override ISettingsPanelProvider SettingsPanel => new SettingsPanelProvider(CreateSettingsPanel);
 
-		public SerialEndpoint(EndpointContext context, string portName, ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings portSettings)
+		public SerialEndpoint(EndpointContext context, string portName, VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings portSettings)
 			: base(context)
 		{
 			PortName = portName;
@@ -77,7 +77,7 @@ public partial class TerminalEndpoints : SearchResultsBase, ITerminalEndpointLis
 	}
 	private partial class TcpEndpoint : EndpointBase
 	{
-		public TcpEndpoint(ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Tcp b, EndpointContext a)
+		public TcpEndpoint(VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Tcp b, EndpointContext a)
 			: base(a)
 		{
 			tcpSettings = b;

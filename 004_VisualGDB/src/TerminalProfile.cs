@@ -1,6 +1,7 @@
 using MeldeTia.Tasks;
 using Dravidor.ObjectSystem.Keyboard;
 using ZalmeZa.Terminal.LowLevel;
+using VisualTTY.DeviceTerminal;
 using System;
 
 public struct TerminalProfile

@@ -1,3 +1,5 @@
+using ManagedLibSSH2.Settings;
+
 namespace VisualTTY
 {
 	/// <summary>
@@ -32,7 +34,7 @@ namespace VisualTTY
 		{
 			get
 			{
-				if (_Settings.Theme == ColorThemeType.Dark)
+				if (_Settings.Theme == ManagedLibSSH2.Settings.SmarTTYTheme.Dark)
 					return _Settings.Editor.DarkColors;
 				else
 					return _Settings.Editor.LightColors;
