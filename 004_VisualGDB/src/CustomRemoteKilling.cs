@@ -31,9 +31,9 @@ internal static class ProcessTerminator
         bool bResult;
 
         if (pr != null)
-            bResult = ((IGuiThreadInvoker)pr).InvokeGUIAction<bool>(() => Dialogs2.Ask("{0} cannot be overwritten because it's already running ({1}). Do you want to try terminating it?", new object[] { localImageName, descr }));
+            bResult = ((IGuiThreadInvoker)pr).InvokeGUIAction<bool>(() => Dialogs2.AskWarning("{0} cannot be overwritten because it's already running ({1}). Do you want to try terminating it?", new object[] { localImageName, descr }));
         else
-            bResult = Dialogs2.Ask("{0} cannot be overwritten because it's already running ({1}). Do you want to try terminating it?", new object[] { localImageName, descr });
+            bResult = Dialogs2.AskWarning("{0} cannot be overwritten because it's already running ({1}). Do you want to try terminating it?", new object[] { localImageName, descr });
 
         if (!bResult)
             return false;
@@ -49,7 +49,7 @@ internal static class ProcessTerminator
                 //Some sort of GDB proxy may be used, so we need to kill the real process
                 var res = ops.RunCommand("pstree", "-psAl " + pid, null, null, -1, CommandFlags.None, null);
 
-                string str = res.CompleteStdOut;
+                string str = res.OutputLines == null ? null : string.Join("\n", res.OutputLines);
                 if (str != null)
                 {
                     var regex = new Regex(remoteImagePathRegex + @"\(([0-9]+)\)-");
@@ -92,7 +92,7 @@ internal static class ProcessTerminator
 
         var toolRes = ops.RunCommand("pidof", "'" + EscapeForSingleQuotes(linuxImageName) + "'", null, null, -1, CommandFlags.None, null);
 
-        var output = toolRes.CompleteStdOutLines;
+        var output = toolRes.OutputLines;
         if (output != null)
             foreach (var line in output)
                 if (line != null)
@@ -109,7 +109,7 @@ internal static class ProcessTerminator
         {
             toolRes = ops.RunCommand("pgrep", $"'(^|/){EscapeForSingleQuotes(linuxImageName)}'", null, null, -1, CommandFlags.None, null);
 
-            output = toolRes.CompleteStdOutLines;
+            output = toolRes.OutputLines;
             if (output != null)
                 foreach (var line in output)
                 {
@@ -167,7 +167,7 @@ internal class ExcludedRemoteDirStore
         try
         {
             if (ZalmeZa.Commands.RemoteHostSettings.IsValid(dest))
-                _Key = AppHost.CreateRegistryKey("Wizards\\Linux\\ExcludedRemoteDirs\\" + dest.HostName, true);
+                _Key = AppHost.OpenRegistryKey("Wizards\\Linux\\ExcludedRemoteDirs\\" + dest.HostName, true);
         }
         catch { }
     }
