@@ -20,7 +20,7 @@ public partial class PackageDescription	// CMSIS package parser
 	{
 		FullPath = Path.GetFullPath(sourcePath);
 		string localAppData = Path.GetFullPath(tc.Directory);
-		string appData = AppHost.p;
+		string appData = AppHost.LocalAppDataDirectory;
 
 		// The trailing separator keeps a sibling folder whose name merely starts with the same
 		// text from matching. Paths under neither root stay absolute, with forward slashes.

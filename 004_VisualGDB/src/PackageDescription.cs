@@ -459,7 +459,7 @@ public partial class PackageDescription	// CMSIS package parser
 					{
 						if(sel.AttributeValue != null)
 						{
-							if (VersionComparer.a(val, sel.AttributeValue, false) >= 0)
+							if (VersionComparer.Compare(val, sel.AttributeValue, false) >= 0)
 								continue;
 							else
 								return false;
