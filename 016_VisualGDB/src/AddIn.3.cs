@@ -174,7 +174,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		if (StartupProjectWithCoverage.IsCoverageSupportedByProjectType(initializer.coverageProject?.Debug) && EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 		{
 			Diagnostics2.Log.Info("showing coverage report viewer...");
-			CodeCoverageWindow.ActivateWithReason(CodeCoverageActivationReason.Default, initializer.InitializeCoverageReports);
+			CodeCoverageWindow.ActivateWithReason(CodeCoverageActivationReason.ProjectLoaded, initializer.InitializeCoverageReports);
 		}
 		else
 		{
@@ -185,7 +185,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		try
 		{
 			if (ProjectKindDetector.IsEmbeddedProject(initializer.coverageProject))
-				MemoryExplorerWindow.ActivateWithReason(MemoryExplorerActivationReason.Default, initializer.SetMonitoredProject);
+				MemoryExplorerWindow.ActivateWithReason(MemoryExplorerActivationReason.ProjectLoaded, initializer.SetMonitoredProject);
 			else
 				MemoryExplorerWindow.DisableWindow();
 		}
@@ -227,7 +227,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				catch
 				{
 				}
-				ProfilingReportsWindow.ActivateWithReason(hasReports ? ProjectReportsActivationReason.ReportsFound : ProjectReportsActivationReason.Default, ReloadProjectList);
+				ProfilingReportsWindow.ActivateWithReason(hasReports ? ProjectReportsActivationReason.ProjectLoadedWithReports : ProjectReportsActivationReason.ProjectLoadedWithoutReports, ReloadProjectList);
 			}
 			else
 			{
@@ -479,7 +479,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		public void ActivateConsole(ConsoleActivationReason reason)
 		{
 			if (pendingState.b != null)
-				ActivateWindow(WritePendingOutput, ToolWindowActivationMode.Default);
+				ActivateWindow(WritePendingOutput, ToolWindowActivationMode.Implicit);
 		}
 
 		private void WritePendingOutput(ConsoleModel console)
@@ -739,7 +739,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 								message.e = ParsedBuildMessageType.Warning;
 								break;
 							case VSTASKPRIORITY.TP_LOW:
-								message.e = ParsedBuildMessageType.Message;
+								message.e = ParsedBuildMessageType.Note;
 								break;
 						}
 						messages.Add(message);
@@ -859,16 +859,16 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			switch (applier.view.a)
 			{
 				case bq2.Background:
-					mode = ToolWindowActivationMode.Default;
+					mode = ToolWindowActivationMode.Implicit;
 					break;
 				case bq2.Show:
-					mode = ToolWindowActivationMode.Show;
+					mode = ToolWindowActivationMode.Explicit;
 					break;
 				case bq2.Activate:
-					mode = ToolWindowActivationMode.Activate;
+					mode = ToolWindowActivationMode.EnsureVisible;
 					break;
 				default:
-					mode = ToolWindowActivationMode.Default;
+					mode = ToolWindowActivationMode.Implicit;
 					break;
 			}
 

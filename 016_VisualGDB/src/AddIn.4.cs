@@ -60,11 +60,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (viewingSession != null)
 			{
 				if (viewingSession is LiveTraceSession)
-					Owner.tracepointListWindow.ActivateWithReason(SoftwareTracingActivationReason.LiveTracingStarted, (TracePointsToolControl ctl) => ctl.Initialize(viewingSession));
+					Owner.tracepointListWindow.ActivateWithReason(SoftwareTracingActivationReason.SessionStarted, (TracePointsToolControl ctl) => ctl.Initialize(viewingSession));
 				else
-					Owner.tracepointListWindow.ActivateWithReason(SoftwareTracingActivationReason.TraceReplayStarted, (TracePointsToolControl ctl) => ctl.Initialize(viewingSession));
+					Owner.tracepointListWindow.ActivateWithReason(SoftwareTracingActivationReason.SessionStarted, (TracePointsToolControl ctl) => ctl.Initialize(viewingSession));
 
-				Owner.traceDataWindow.ActivateWithReason(SoftwareTracingActivationReason.TraceDataAvailable, (TraceDataToolControl ctl) => ctl.Initialize(viewingSession));
+				Owner.traceDataWindow.ActivateWithReason(SoftwareTracingActivationReason.TraceDataWindow, (TraceDataToolControl ctl) => ctl.Initialize(viewingSession));
 			}
 			else
 			{
@@ -658,7 +658,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					return;
 			}
 
-			try { Instance.logCatWindow.ActivateWindow((LogCatModel c) => AndroidLauncher.StartLogCat(c), ToolWindowActivationMode.LetFocusGo); }
+			try { Instance.logCatWindow.ActivateWindow((LogCatModel c) => AndroidLauncher.StartLogCat(c), ToolWindowActivationMode.EnsureVisible); }
 			catch (OperationCanceledException) { }
 			catch (Exception e) { ErrorReporter.ReportException(e); }
 		}
@@ -685,7 +685,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					return;
 			}
 
-			try { Instance.AndroidFileManagerWindow.ActivateWindow((FileManagerModel c) => c.Refresh(), ToolWindowActivationMode.Normal); }
+			try { Instance.AndroidFileManagerWindow.ActivateWindow((FileManagerModel c) => c.Refresh(), ToolWindowActivationMode.Implicit); }
 			catch (OperationCanceledException) { }
 			catch (Exception e) { ErrorReporter.ReportException(e); }
 		}

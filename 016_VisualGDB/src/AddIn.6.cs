@@ -299,7 +299,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public override void Execute()
         {
-            Instance.cppEngineStatusWindow.ActivateWindow((ClangIntellISenseDiagnosticsToolControl control) => control.UpdateDataContext(), ToolWindowActivationMode.Activate);
+            Instance.cppEngineStatusWindow.ActivateWindow((ClangIntellISenseDiagnosticsToolControl control) => control.UpdateDataContext(), ToolWindowActivationMode.Explicit);
         }
     }
 
@@ -312,7 +312,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public override void Execute()
         {
-            Instance.diagnosticsWindow.ActivateWindow(null, ToolWindowActivationMode.Activate);
+            Instance.diagnosticsWindow.ActivateWindow(null, ToolWindowActivationMode.Explicit);
         }
     }
 
@@ -397,7 +397,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             {
                 // Index -1 and the default scalar type are passed when adding from the editor
                 // cursor.
-                _AddIn.visualWatchWindow.ActivateWithReason(VisualWatchActivationReason.AddExpression,
+                _AddIn.visualWatchWindow.ActivateWithReason(VisualWatchActivationReason.WatchAdded,
                     (VisualWatchToolControl w) => w.Controller.AddVisualWatch(expr, -1, default(ScalarVariableType)));
             }
         }
@@ -425,7 +425,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             string expr = Editor.GetExpressionUnderCursor(obj);
             if (expr != null)
             {
-                _AddIn.liveWatchWindow.ActivateWithReason(LiveWatchActivationReason.AddExpression, (LiveWatchToolControl w) =>
+                _AddIn.liveWatchWindow.ActivateWithReason(LiveWatchActivationReason.LiveWatchAdded, (LiveWatchToolControl w) =>
                 {
                     // Errors are reported inside the callback because it runs after window
                     // activation, outside the caller's stack.

@@ -420,7 +420,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     Diagnostics2.Log.Info("Enabling CodeExplorer command...");
                     // The details callback is created before activation and handed to Initialize,
                     // so the details pane can be shown or disabled from the controller later on.
-                    addIn.codeExplorerWindow.ActivateWithReason(CodeExplorerActivationReason.Automatic, control => control.Initialize(args.Controller, detailsCallback));
+                    addIn.codeExplorerWindow.ActivateWithReason(CodeExplorerActivationReason.ProjectLoaded, control => control.Initialize(args.Controller, detailsCallback));
                 }
                 else
                 {
@@ -455,7 +455,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // Synchronous activation makes the callback run before this method returns, so
             // lensControl has been set. It can still be null if activation does not invoke the
             // callback.
-            addIn.PreprocessorLensWindow.ActivateWindow(host => lensControl = host.LensControl, ToolWindowActivationMode.Synchronous);
+            addIn.PreprocessorLensWindow.ActivateWindow(host => lensControl = host.LensControl, ToolWindowActivationMode.Explicit);
             return lensControl;
         }
 
@@ -468,7 +468,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             if (session != null)
             {
-                addIn.gdbSessionWindow.ActivateWithReason(GDBSessionActivationReason.SessionStarted, host => host.InnerControl.SetSessionWrapperFromGUIThread(session));
+                addIn.gdbSessionWindow.ActivateWithReason(GDBSessionActivationReason.SessionStarting, host => host.InnerControl.SetSessionWrapperFromGUIThread(session));
                 return true;
             }
             return false;
@@ -493,7 +493,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                             adbClient.StartLogCat((ILogCatTarget)logCat, androidContext.GetDevice());
                         }
                         logCat.SetTargetProcess(androidContext.GetProcessId());
-                    }, ToolWindowActivationMode.Normal);
+                    }, ToolWindowActivationMode.Implicit);
                 }
                 // Posted to the GUI synchronisation context so the Android windows update on the
                 // UI thread, after the current activation work has finished.
@@ -507,7 +507,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             if (session != null && context != null && session.Settings.Subsystem is EmbeddedSubsystem)
             {
-                addIn.embeddedRegistersWindow.ActivateWithReason(HardwareRegistersActivationReason.SessionStarted, null);
+                addIn.embeddedRegistersWindow.ActivateWithReason(HardwareRegistersActivationReason.SessionStarting, null);
                 return true;
             }
             return false;
@@ -522,7 +522,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 {
                     var backend = new RealTimeWatchBackend(session, embedded);
                     addIn.RealTimeWatchWindow.ActivateWithReason(
-                        backend.RealTimeWatchEnabled ? RealTimeWatchActivationReason.RealTimeWatchEnabled : RealTimeWatchActivationReason.RealTimeWatchDisabled,
+                        backend.RealTimeWatchEnabled ? RealTimeWatchActivationReason.CompatibleSessionStarted : RealTimeWatchActivationReason.IncompatibleSessionStarted,
                         control => control.OnSessionStarted((IRealTimeWatchBackend)backend));
                     return true;
                 }
@@ -536,9 +536,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
             {
                 var testRun = session?.GetTestRun() as IntegrationTestRun;
                 if (testRun != null)
-                    addIn.integrationTestWindow.ActivateWithReason(IntegrationTestActivationReason.TestRunStarted, control => control.OnSessionStarted(testRun));
+                    addIn.integrationTestWindow.ActivateWithReason(IntegrationTestActivationReason.PlaybackSessionStarted, control => control.OnSessionStarted(testRun));
                 else if (session?.TestFramework != null)
-                    addIn.integrationTestWindow.ActivateWithReason(IntegrationTestActivationReason.DebugSessionStarted, control => control.OnSessionStarted(session.TestFramework, (session.Settings.Subsystem as EmbeddedSubsystem)?.GetTimestampManager()));
+                    addIn.integrationTestWindow.ActivateWithReason(IntegrationTestActivationReason.RecordingSessionStarted, control => control.OnSessionStarted(session.TestFramework, (session.Settings.Subsystem as EmbeddedSubsystem)?.GetTimestampManager()));
                 else
                     addIn.integrationTestWindow.DisableWindow();
                 return true;
@@ -593,7 +593,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                         session?.GetDeviceSettings(),
                         session.GetBSP()?.ProjectInfo?.RawTerminalResetSequence,
                         (TerminalOptions)((ProjectSettingsBase)session?.Settings)?.TerminalSettings);
-                    addIn.RawTerminalWindow.ActivateWithReason(RawTerminalActivationReason.SessionStarted, host => host.InnerControl?.Initialize((ITerminalSettings)settingsBundle));
+                    addIn.RawTerminalWindow.ActivateWithReason(RawTerminalActivationReason.SessionStarting, host => host.InnerControl?.Initialize((ITerminalSettings)settingsBundle));
                     return true;
                 }
             }
@@ -649,7 +649,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             {
                 // Legacy log mode never schedules the delayed page switch.
                 int reactivationTimeout = AppHost.ActionRunner.Settings.AdvancedBuild.BuildWindowReactivationTimeout;
-                if (AppHost.ActionRunner.Settings.AdvancedBuild.BuildLogMode == ProjectBuildLogMode.Legacy)
+                if (AppHost.ActionRunner.Settings.AdvancedBuild.BuildLogMode == ProjectBuildLogMode.Regular)
                     reactivationTimeout = 0;
 
                 bool activate = true;
@@ -674,7 +674,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // handlers.
             if (ConsoleWindowSet.UseSeparateConsoles)
                 return false;
-            addIn.combinedConsoleWindow.ActivateWithReason(ConsoleActivationReason.SessionStarted, ConfigureCombinedConsole);
+            addIn.combinedConsoleWindow.ActivateWithReason(ConsoleActivationReason.DebugSessionStarted, ConfigureCombinedConsole);
             return true;
         }
 
@@ -690,7 +690,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             AppHost.ActionRunner.Settings.Common.GUI.UseCombinedConsoleWindow = false;
             AppHost.ActionRunner.Settings.Save();
             addIn.combinedConsoleWindow.DisableWindow();
-            addIn.launchState.ActivateAll(ConsoleActivationReason.ModeChanged);
+            addIn.launchState.ActivateAll(ConsoleActivationReason.MultiWindowModeChanged);
         }
 
         internal bool ActivatePioDebugger(CommandContext context, CommandArguments arguments, CommandResult session)

@@ -41,13 +41,13 @@ internal interface DynamicCommandItem
 
 internal interface ControllerBase
 {
-    void Initialize();
+    void ShowExistingWindow();
 
-    bool TryExecute(CommandContext context, CommandArguments arguments, CommandResult result);
+    bool QueryCommandStatus(CommandContext context, CommandArguments arguments, CommandResult result);
 
-    void Activate();
+    void DisableWindow();
 
-    void Deactivate();
+    void Suspend();
 }
 
 internal interface ContextBinding

@@ -66,7 +66,7 @@ internal class DebugSessionHandler : IDebugSessionHandler
 		_addIn.StepOverInterruptsCommand.SessionWrapper = null;
 		_addIn.RestartDeviceCommand.SessionWrapper = null;
 		foreach (ControllerBase item in _addIn.ToolItems)
-			item.OnSessionEnded();
+			item.Suspend();
 
 		_addIn.AddVisualWatchCommand.Available = false;
 		_addIn.AddLiveVariableCommand.Available = false;
@@ -75,7 +75,7 @@ internal class DebugSessionHandler : IDebugSessionHandler
 
 	public void ClearDebugViews()
 	{
-		_addIn.cmakeDebuggerWindow.Deactivate();
+		_addIn.cmakeDebuggerWindow.Disable();
 	}
 
 	private void AttachCallStack(CommandResult result, CommandContext context)
@@ -122,13 +122,13 @@ internal class DebugSessionHandler : IDebugSessionHandler
 			{
 				// A controller that throws or declines is cleared, so no window keeps data from an
 				// earlier session.
-				attached = item.TryAttachSession(context, arguments, result);
+				attached = item.QueryCommandStatus(context, arguments, result);
 			}
 			catch
 			{
 			}
 			if (!attached)
-				item.ClearView();
+				item.DisableWindow();
 		}
 
 		_package.RaisePortableDebugEvent(new StateChangedArgs.FrameChangedArgs(testSession?.CurrentFrame));
@@ -189,7 +189,7 @@ internal class DebugSessionHandler : IDebugSessionHandler
 			{
 				try
 				{
-					item.ClearView();
+					item.DisableWindow();
 				}
 				catch
 				{
@@ -203,9 +203,9 @@ internal class DebugSessionHandler : IDebugSessionHandler
 		TestSession testSession = session as TestSession;
 		if (testSession != null)
 		{
-			_addIn.gdbSessionWindow.Activate(GDBSessionActivationReason.SessionStarting, host => host.InnerControl?.OnSessionStarting(testSession));
+			_addIn.gdbSessionWindow.ActivateWithReason(GDBSessionActivationReason.SessionStarting, host => host.InnerControl?.OnSessionStarting(testSession));
 			foreach (ControllerBase item in _addIn.ToolItems)
-				item.OnSessionStarting();
+				item.ShowExistingWindow();
 
 			// The call stack is attached only once the session reports it is ready, because a
 			// context is needed first.
@@ -218,8 +218,8 @@ internal class DebugSessionHandler : IDebugSessionHandler
 			if (cmakeSession != null)
 			{
 				// A CMake session replaces the GDB session window with the CMake debugger window.
-				_addIn.gdbSessionWindow.Deactivate();
-				_addIn.cmakeDebuggerWindow.Activate(CMakeDebuggerActivationReason.SessionStarted, control => control.SetSession(cmakeSession));
+				_addIn.gdbSessionWindow.Disable();
+				_addIn.cmakeDebuggerWindow.ActivateWithReason(CMakeDebuggerActivationReason.SessionStarted, control => control.SetSession(cmakeSession));
 			}
 		}
 

@@ -32,7 +32,7 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
             Command = new ActivationCommand(Show, dte, menuCommandID.Value, supportsDevelopment);
             // Starts disabled. It is enabled on the first successful activation or through Enable.
             Command.Enabled = false;
-            dte.CommandManager.Add(Command);
+            dte.CommandManager.RegisterItem(Command);
         }
     }
 
@@ -53,7 +53,7 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
         return ActivateWindow(controlInitializer, activationService.GetActivationMode(reason));
     }
 
-    public TControlClass ActivateWindow(Action<TControlClass> controlInitializer = null, ToolWindowActivationMode activationMode = ToolWindowActivationMode.Activate)
+    public TControlClass ActivateWindow(Action<TControlClass> controlInitializer = null, ToolWindowActivationMode activationMode = ToolWindowActivationMode.Implicit)
     {
         if (Frame == null)
             Frame = GetWindowInternal(true, false);
@@ -65,19 +65,19 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
         // once.
         var savedInitializer = Interlocked.Exchange(ref Frame.DeferredAction, null);
         var shell = (IVsWindowFrame)Frame.Frame;
-        if (activationMode == ToolWindowActivationMode.ActivateAndDoNotFocus)
+        if (activationMode == ToolWindowActivationMode.EnsureVisible)
         {
             if (!Frame.IsContentVisible)
                 shell.ShowNoActivate();
         }
-        else if (activationMode == ToolWindowActivationMode.Show)
+        else if (activationMode == ToolWindowActivationMode.Explicit)
             shell.Show();
         else if (Frame.IsDormant)
         {
             // For a dormant window activated for the keyboard, the initializer is stored and
             // nothing is shown yet. The control callbacks below are skipped until DeferredAction
             // is cleared.
-            if (activationMode == ToolWindowActivationMode.ActivateFocusForKeyboard)
+            if (activationMode == ToolWindowActivationMode.Delayed)
                 Frame.DeferredAction = controlInitializer;
             else
                 shell.ShowNoActivate();
@@ -97,7 +97,7 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
                 typedActivatable.ActivateRequested += (reason) => this.ActivateWithReason(reason);
             else if (control is IActivationProvider activationProvider)
             {
-                if (activationProvider.GetUnderlying() is IActivationSource<TActivationReasonEnum> innerTypedActivatable)
+                if (activationProvider.GetValue() is IActivationSource<TActivationReasonEnum> innerTypedActivatable)
                     innerTypedActivatable.ActivateRequested += (reason) => this.ActivateWithReason(reason);
             }
         }
@@ -124,7 +124,7 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
 
     public TControlClass ShowWindow(Action<TControlClass> controlInitializer, bool focusOnControl)
     {
-        return ActivateWindow(controlInitializer, focusOnControl ? ToolWindowActivationMode.Show : ToolWindowActivationMode.Activate);
+        return ActivateWindow(controlInitializer, focusOnControl ? ToolWindowActivationMode.Explicit : ToolWindowActivationMode.Implicit);
     }
 
     public void ExecuteOnControl(Action<TControlClass> updater)
@@ -264,12 +264,15 @@ class ToolWindowController<TControlClass, TWindowClass, TActivationReasonEnum> :
         readonly ThreadStart handler;
 
         public ActivationCommand(ThreadStart handler, VisualGDBPackageCommon package, CommandGroup commandID, bool supportsDevelopment)
-            : base(package, new CommandID(typeof(CommandGroup).GUID, (int)commandID), supportsDevelopment ? "{F1536EF8-92EC-443C-9ED7-FDADF150DA82}" : "{ADFC4E61-0397-11D1-9F4E-00A0C911004F}")
+            : base(commandID, supportsDevelopment ? "{F1536EF8-92EC-443C-9ED7-FDADF150DA82}" : "{ADFC4E61-0397-11D1-9F4E-00A0C911004F}")
         {
             this.handler = handler;
         }
 
-        public override void Execute()
+        // The window command always shows; whether it can be used is its Enabled state.
+        protected override bool UpdateState() => true;
+
+        protected override void Invoke()
         {
             handler?.Invoke();
         }

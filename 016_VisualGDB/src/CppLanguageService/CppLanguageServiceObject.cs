@@ -972,10 +972,10 @@ namespace CppLanguageService
 		{
 			get
 			{
-				var mode = _Package.Host.GetServices(false)?.guiDispatcher.GetToolWindowActivationMode(CodeExplorerActivationReason.Manual);
-				return mode == ToolWindowActivationMode.Automatic || mode == ToolWindowActivationMode.Always;
+				var mode = _Package.Host.GetServices(false)?.guiDispatcher.GetActivationMode(CodeExplorerActivationReason.ProjectLoaded);
+				return mode == ToolWindowActivationMode.Implicit || mode == ToolWindowActivationMode.Explicit;
 			}
-			set => _Package.Host.GetServices(false)?.guiDispatcher?.SetToolWindowActivationMode(CodeExplorerActivationReason.Manual, value ? ToolWindowActivationMode.Always : ToolWindowActivationMode.Disabled);
+			set => _Package.Host.GetServices(false)?.guiDispatcher?.SetActivationMode(CodeExplorerActivationReason.ProjectLoaded, value ? ToolWindowActivationMode.Implicit : ToolWindowActivationMode.Delayed);
 		}
 
 		public void DoNotShowCodeExplorerAtStartup()
