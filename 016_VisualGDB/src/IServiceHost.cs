@@ -15,7 +15,7 @@ internal interface IServiceHost
 
     string ResolveDocumentPath(IVsTextLines buffer);
 
-    void ApplyErrorListSettings(ParseFlags flags);
+    void ApplyErrorListSettings(ErrorListSettings settings);
 
     /// <summary>
     /// Omitting the last two arguments opens the file activated and not in preview.

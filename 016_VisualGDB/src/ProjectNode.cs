@@ -1114,7 +1114,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         }
     }
 
-    private class BuildMessageTask : Task, IVsErrorItem
+    private class BuildMessageTask : TaskListItem, IVsErrorItem
     {
         private readonly BuildMessage message;
         private readonly ProjectNode project;

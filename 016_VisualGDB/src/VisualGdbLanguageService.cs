@@ -1121,7 +1121,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
                     break;
                 case ParseSeverity.Warning:
                     category = TaskErrorCategory.Warning;
-                    markerType = MARKERTYPE.MARKER_COMPILER_WARNING;
+                    markerType = MARKERTYPE.MARKER_WARNING;
                     break;
                 default:
                     category = TaskErrorCategory.Error;
@@ -1348,7 +1348,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
         }
     }
 
-    private class CommentTask : Microsoft.VisualStudio.Shell.Task
+    private class CommentTask : Microsoft.VisualStudio.Shell.TaskListItem
     {
         public readonly string Message;
         private readonly VisualGdbLanguageService _Owner;
