@@ -203,7 +203,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
     }
 
-    public AddIn(EnvDTE.DTE dte, VisualGDBPackageCommon package, GlobalPackageComponent globalComponent) : base(dte, package)
+    public AddIn(EnvDTE.DTE dte, VisualGDBPackageCommon package, ProjectWizardComponent globalComponent) : base(dte, package)
     {
         this.toolItems = new List<ControllerBase>();
         this.projectLoadHandler = new BuildLogEvents();

@@ -6,7 +6,7 @@ using System.Windows.Interop;
 
 public abstract class SettingsOptionsPageBase : OptionsDialogPage
 {
-    protected override CppProjectEngine.Interfaces.IReflectableSettings SettingsProvider => AppHost.GlobalComponent.GetSettings();
+    protected override CppProjectEngine.Interfaces.IReflectableSettings SettingsProvider => AppHost.ActionRunner.GetSettings();
 }
 
 public abstract class CppLanguageServiceOptionsPageBase : OptionsDialogPage
@@ -19,7 +19,7 @@ public abstract class CppLanguageServiceOptionsPageBase : OptionsDialogPage
     {
         get
         {
-            AppHost.GlobalComponent.GetIde()?.EnsureLanguageServiceLoaded();
+            AppHost.ActionRunner.GetIde()?.EnsureLanguageServiceLoaded();
             if (CppLanguageService.CppLanguageServiceObject.ActiveService == null)
                 throw new Exception("CppLanguageService not active");
             return CppLanguageService.CppLanguageServiceObject.ActiveService.Settings;

@@ -171,8 +171,8 @@ public class ProjectWizardBase : IWizardContext
         {
             // Only the global package component is served; any other type yields default, which is
             // null for reference types.
-            if (typeof(TComponent) == typeof(GlobalPackageComponent))
-                return (TComponent)(object)AppHost.GlobalComponent;
+            if (typeof(TComponent) == typeof(ProjectWizardComponent))
+                return (TComponent)(object)AppHost.ActionRunner;
             return default(TComponent);
         }
 
@@ -182,7 +182,7 @@ public class ProjectWizardBase : IWizardContext
             string pathToOpen = fileToOpen.FullPath;
             // An unset DocumentPath gives a null FullPath, so no document is opened.
             if (pathToOpen != null)
-                AppHost.GlobalComponent.GetIde().OpenDocument(pathToOpen, -1, -1, OpenDocumentFlags.None);
+                AppHost.ActionRunner.GetIde().OpenDocument(pathToOpen, -1, -1, OpenDocumentFlags.None);
         }
     }
 }
@@ -280,7 +280,7 @@ public class DteWizard<_WizardClass> : ProjectWizardBase, IDTWizard, IWizardCont
 
             addIn.RefreshState();
             ClearSaveAsRequirement();
-            if (AppHost.GlobalComponent.HasPendingErrorReports())
+            if (AppHost.ActionRunner.HasPendingErrorReports())
                 ErrorReporter.ShowPendingReports();
 
             retval = wizardResult.wizardResultSuccess;

@@ -14,7 +14,7 @@ using VisualGDB.VSPackage;
 /// Hosts services shared by the package: settings, SSH sessions, timers, deferred startup actions
 /// and exception logs.
 /// </summary>
-internal class ServiceHost : GlobalPackageComponent, IDisposable
+internal class ServiceHost : ProjectWizardComponent, IDisposable
 {
 	private readonly VisualGDBPackageCommon _package;
 	private System.Windows.Forms.Timer _cleanupTimer;

@@ -71,7 +71,7 @@ namespace VisualGDB.VSPackage {
         {
             // Null when either there is no IDE component or the IDE has no engine yet; both cases
             // hit the throw below.
-            var engine = AppHost.GlobalComponent.GetIde()?.GetAIEngine();
+            var engine = AppHost.ActionRunner.GetIde()?.GetAIEngine();
             if (engine == null)
                 throw new Exception("AI engine has not been initialized");
 

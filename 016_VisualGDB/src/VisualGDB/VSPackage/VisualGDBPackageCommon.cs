@@ -399,8 +399,8 @@ namespace VisualGDB.VSPackage
                     var pkgConfig = new ServiceHost.Size2(15, VSYear);
 
                     // The previous host is saved so Dispose can restore it.
-                    _FallbackHost = AppHost.CurrentHost;
-                    AppHost.CurrentHost = Host = new ServiceHost(this, pkgConfig, new ProductionIPCServiceFactory());
+                    _FallbackHost = AppHost.ActionRunner;
+                    AppHost.ActionRunner = Host = new ServiceHost(this, pkgConfig, new ProductionIPCServiceFactory());
 
                     if (Host.IsGuiTesting)
                     {
@@ -446,7 +446,7 @@ namespace VisualGDB.VSPackage
         }
 
         internal MenuCommandManager CommandManager { get; private set; }
-        GlobalPackageComponent _FallbackHost;
+        ProjectWizardComponent _FallbackHost;
         internal ProjectTypeGuids ProjectLoadMonitor { get; private set; }
         internal ServiceHost Host { get; private set; }
 
@@ -626,7 +626,7 @@ namespace VisualGDB.VSPackage
             CommandManager?.Dispose();
             ProjectLoadMonitor?.Dispose();
 
-            AppHost.CurrentHost = _FallbackHost;
+            AppHost.ActionRunner = _FallbackHost;
             Host?.Dispose();
             base.Dispose(disposing);
         }
