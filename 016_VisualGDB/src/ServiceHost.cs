@@ -24,6 +24,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	private readonly IInvoker _uiInvoker;
 	private int _sessionId;
 	private readonly SessionFactory2 _sshManager;
+	private readonly ConnectionPool _connections = new ConnectionPool(SshSettingsStore.Default);
 	private AddIn _addIn;
 	private ReentrancyGuard _initGuard;
 	private TimerScheduler _timers;
@@ -312,6 +313,24 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		Changed?.Invoke(this, EventArgs.Empty);
 		_addIn?.Dispose();
 		Timers?.Dispose();
+		_connections.Dispose();
+	}
+
+	/// <summary>
+	/// The IDE can ask its user, so actions run through this host are interactive.
+	/// </summary>
+	public bool IsInteractive => true;
+
+	public ConnectionPool Connections => _connections;
+
+	public void Log(string msg)
+	{
+		Diagnostics2.Log.Info(msg);
+	}
+
+	public void LogError(Exception ex, string diagnosticMessage)
+	{
+		Diagnostics2.Log.Error(ex, diagnosticMessage);
 	}
 
 	public IChannel GetChannel(ChannelKey key)
