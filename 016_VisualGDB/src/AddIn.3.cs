@@ -82,12 +82,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		package.CommandManager.RegisterItem(new LaunchPerformanceSession(this, vsVersion));
 		package.CommandManager.RegisterItem(new RecordIntegrationTest(this));
 
-		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandSet.ArduinoLibraries, DisableWindow));
-		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandSet.ArduinoUpload, SaveAllAndRunArduinoProject));
-		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandSet.ArduinoSerialMonitor, StopProjectWindow));
-		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandSet.EspIdfMenuConfig, CloseReportWindow));
-		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandSet.EspIdfFlash, SaveAllAndRunEspIdfProject));
-		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandSet.EspIdfMonitor, CloseReportControl));
+		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandGroup.ArduinoLibraries, DisableWindow));
+		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandGroup.ArduinoUpload, SaveAllAndRunArduinoProject));
+		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandGroup.ArduinoSerialMonitor, StopProjectWindow));
+		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandGroup.EspIdfMenuConfig, CloseReportWindow));
+		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandGroup.EspIdfFlash, SaveAllAndRunEspIdfProject));
+		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandGroup.EspIdfMonitor, CloseReportControl));
 
 		package.CommandManager.RegisterItem(new ShowCppEngineStatus(this));
 		package.CommandManager.RegisterItem(new ShowDiagnosticsConsole(this));

@@ -36,7 +36,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public BaseMenuCommandSet Create()
         {
-            return new BaseMenuCommandSet(this, CommandSet.ProgramArgumentsCombo, CommandSet.ProgramArgumentsComboList);
+            return new BaseMenuCommandSet(this, CommandGroup.ProgramArgumentsCombo, CommandGroup.ProgramArgumentsComboList);
         }
     }
 
@@ -134,7 +134,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public SingleMenuCommandSet CreateCommand()
         {
-            return new SingleMenuCommandSet(this, CommandSet.CustomShortcutCombo, CommandSet.CustomShortcutComboList, CommandSet.CustomShortcutRun);
+            return new SingleMenuCommandSet(this, CommandGroup.CustomShortcutCombo, CommandGroup.CustomShortcutComboList, CommandGroup.CustomShortcutRun);
         }
     }
 
@@ -286,7 +286,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public SingleMenuCommandSet CreateCommand()
         {
-            return new SingleMenuCommandSet(this, CommandSet.ProjectShortcutCombo, CommandSet.ProjectShortcutComboList, CommandSet.ProjectShortcutRun);
+            return new SingleMenuCommandSet(this, CommandGroup.ProjectShortcutCombo, CommandGroup.ProjectShortcutComboList, CommandGroup.ProjectShortcutRun);
         }
     }
 

@@ -3,7 +3,7 @@ partial class AddIn
     private class GDBStartupProjectProperties : CommandBase3
     {
         public GDBStartupProjectProperties(AddIn parent) :
-             base(parent, CommandBase3.VisibilityRule.VisualGDBProject, false, CommandSet.StartupProjectProperties, "{F1536EF8-92EC-443C-9ED7-FDADF150DA82}")
+             base(parent, CommandBase3.VisibilityRule.VisualGDBProject, false, CommandGroup.StartupProjectProperties, "{F1536EF8-92EC-443C-9ED7-FDADF150DA82}")
         {
             DynamicStartupProject = true;
         }
