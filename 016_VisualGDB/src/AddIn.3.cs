@@ -82,12 +82,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		package.CommandManager.RegisterItem(new LaunchPerformanceSession(this, vsVersion));
 		package.CommandManager.RegisterItem(new RecordIntegrationTest(this));
 
-		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandGroup.ArduinoLibraries, DisableWindow));
+		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandGroup.ArduinoLibraries, CommandLambdaCache.Instance2.DisableWindow));
 		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandGroup.ArduinoUpload, SaveAllAndRunArduinoProject));
-		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandGroup.ArduinoSerialMonitor, StopProjectWindow));
-		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandGroup.EspIdfMenuConfig, CloseReportWindow));
+		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandGroup.ArduinoSerialMonitor, CommandLambdaCache.Instance2.StopProjectWindow));
+		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandGroup.EspIdfMenuConfig, CommandLambdaCache.Instance2.CloseReportWindow));
 		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandGroup.EspIdfFlash, SaveAllAndRunEspIdfProject));
-		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandGroup.EspIdfMonitor, CloseReportControl));
+		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandGroup.EspIdfMonitor, CommandLambdaCache.Instance2.CloseReportControl));
 
 		package.CommandManager.RegisterItem(new ShowCppEngineStatus(this));
 		package.CommandManager.RegisterItem(new ShowDiagnosticsConsole(this));
@@ -96,10 +96,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		package.CommandManager.RegisterItem(new OpenCSVFile(this));
 		package.CommandManager.RegisterItem(new ManageQemuVMs(this));
 
-		package.CommandManager.RegisterAction(this, CommandGroup.ShowToolWindow, RunToolWindow);
-		package.CommandManager.RegisterAction(this, CommandGroup.ResetAddIn, ResetAddIn);
-		package.CommandManager.RegisterAction(this, CommandGroup.ReloadAddIns, ReloadAddInList);
-		package.CommandManager.RegisterAction(this, CommandGroup.StartAddIn, StartAddIn);
+		package.CommandManager.RegisterAction(this, CommandGroup.ShowToolWindow, CommandLambdaCache.Instance2.RunToolWindow);
+		package.CommandManager.RegisterAction(this, CommandGroup.ResetAddIn, CommandLambdaCache.Instance2.ResetAddIn);
+		package.CommandManager.RegisterAction(this, CommandGroup.ReloadAddIns, CommandLambdaCache.Instance2.ReloadAddInList);
+		package.CommandManager.RegisterAction(this, CommandGroup.StartAddIn, CommandLambdaCache.Instance2.StartAddIn);
 	}
 
 	private void RegisterContextCommands(VisualGDBPackageCommon package)
@@ -227,7 +227,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				catch
 				{
 				}
-				ProfilingReportsWindow.ActivateWithReason(hasReports ? ProjectReportsActivationReason.ProjectLoadedWithReports : ProjectReportsActivationReason.ProjectLoadedWithoutReports, ReloadProjectList);
+				ProfilingReportsWindow.ActivateWithReason(hasReports ? ProjectReportsActivationReason.ProjectLoadedWithReports : ProjectReportsActivationReason.ProjectLoadedWithoutReports, CommandLambdaCache.Instance2.ReloadProjectList);
 			}
 			else
 			{

@@ -5,7 +5,7 @@ partial class AddIn
     ///  </summary>
     public partial class ArduinoCommand : CommandBase3
     {
-        public ArduinoCommand(AddIn parent, CommandSet id, System.Action<ArduinoProject> action)
+        public ArduinoCommand(AddIn parent, CommandGroup id, System.Action<ArduinoProject> action)
             : base(parent, CommandBase3.VisibilityRule.SpecificProjectKind, false, id, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
         {
             // Set so the command tracks whichever project is the startup project when it runs, not

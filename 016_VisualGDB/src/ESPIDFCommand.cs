@@ -7,7 +7,7 @@ partial class AddIn
     {
         private readonly System.Action<EspIdfProject> _Action;
 
-        public ESPIDFCommand(AddIn parent, CommandSet id, System.Action<EspIdfProject> action)
+        public ESPIDFCommand(AddIn parent, CommandGroup id, System.Action<EspIdfProject> action)
             : base(parent, CommandBase3.VisibilityRule.SpecificProjectKind, false, id, "{D0E4DEEC-1B53-4CDA-8559-D454583AD23B}")
         {
             _Action = action;

@@ -17,14 +17,14 @@ internal class BaseMenuCommandSet
     readonly protected OleMenuCommand listCommand;
     readonly Dictionary<string, object> _Candidates = new Dictionary<string, object>();
 
-    public BaseMenuCommandSet(CommandHost ctl, CommandSet selectionCommandId, CommandSet listCommandId)
+    public BaseMenuCommandSet(CommandHost ctl, CommandGroup selectionCommandId, CommandGroup listCommandId)
     {
         _Controller = ctl;
-        selectionCommand = new OleMenuCommand(OnActivateMenuCommand, new CommandID(typeof(CommandSet).GUID, (int)selectionCommandId));
+        selectionCommand = new OleMenuCommand(OnActivateMenuCommand, new CommandID(typeof(CommandGroup).GUID, (int)selectionCommandId));
         // "$" lets the selection command receive an argument from the dropdown.
         selectionCommand.ParametersDescription = "$";
         listCommand = new OleMenuCommand(OnListMenuCommand,
-            new CommandID(typeof(CommandSet).GUID, (int) listCommandId));
+            new CommandID(typeof(CommandGroup).GUID, (int) listCommandId));
 
         UpdateEnabled();
         _Controller.Changed += OnAvailabilityParametersChanged;
@@ -119,10 +119,10 @@ internal class SingleMenuCommandSet : BaseMenuCommandSet
     readonly MenuCommand reloadCommand;
     readonly MenuHost _Controller;
     
-    public SingleMenuCommandSet(MenuHost ctl, CommandSet selectionCommandId, CommandSet listCommandId, CommandSet reloadCommandId) : base(ctl, selectionCommandId, listCommandId)
+    public SingleMenuCommandSet(MenuHost ctl, CommandGroup selectionCommandId, CommandGroup listCommandId, CommandGroup reloadCommandId) : base(ctl, selectionCommandId, listCommandId)
     {
         this._Controller = ctl;
-        this.reloadCommand = new MenuCommand(OnReloadCommand, new CommandID(typeof(CommandSet).GUID, (int)reloadCommandId));
+        this.reloadCommand = new MenuCommand(OnReloadCommand, new CommandID(typeof(CommandGroup).GUID, (int)reloadCommandId));
         this.UpdateEnabled();
         // Reload availability has its own event, separate from the selection command's.
         _Controller.ReloadAvailabilityChanged += OnAvailabilityParametersChanged;
