@@ -41,6 +41,40 @@ internal partial class AddIn : StartupProjectController, IDisposable
     {
         private sealed partial class ProjectEnumerator : IEnumerable<IProjectInfo>, IEnumerator<IProjectInfo>
         {
+            int referenceIndex;
+            IProjectInfo current;
+            readonly int managedThreadId;
+            bool disposed;
+            public bool IncludeAll;
+            EnvProjectWrapper owner;
+            List<IProjectInfo>.Enumerator listEnumerator;
+            IEnumerator enumerator;
+
+            public ProjectEnumerator(int state)
+            {
+                referenceIndex = state;
+                managedThreadId = Environment.CurrentManagedThreadId;
+            }
+
+            /// <summary>
+            /// Releases the enumerator of the source that the state is walking: the project list
+            /// (-3, or 1 after yielding from it) or the VSLangProj references (-4, or 2).
+            /// </summary>
+            void IDisposable.Dispose()
+            {
+                switch (referenceIndex)
+                {
+                    case -3:
+                    case 1:
+                        DisposeProjectsEnumerator();
+                        break;
+                    case -4:
+                    case 2:
+                        DisposeReferencesEnumerator();
+                        break;
+                }
+            }
+
             /// <summary>
             /// Hand-written state machine in iterator form. referenceIndex holds the state: -2
             /// means created but not yet handed out, 0 means fresh, 1 means yielding from the
