@@ -516,7 +516,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 						}
 
 						VisualGDBProjectSettings2 dbpSettings = ProjectFileHelper.LoadProjectSettings(LaunchSettings.GetSettingsFile(af));
-						settings = new CommandArguments(dbpSettings, AppHost.Instance.GetSystemStatus(), new GDBSessionLaunchOptions(LaunchSettingsFactory.CreateProjectInfo(Instance.GetDebugProjectInfo(dteProj, true), dbpSettings)), null, DebugFlags.None, ProjectSettingsBase.SettingsPurpose.Android);
+						settings = new CommandArguments(dbpSettings, AppHost.Instance.GetSystemStatus(), new GDBSessionLaunchOptions(LaunchSettingsFactory.CreateProjectInfo(Instance.WrapProject(dteProj, true), dbpSettings)), null, DebugFlags.None, ProjectSettingsBase.SettingsPurpose.Android);
 					}
 
 					androidLauncher = new AndroidLauncher(settings, true);
@@ -739,7 +739,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public static void DoDebugStartupProject(AddIn Instance)
 		{
-			try { Instance.LaunchGDBWithLaunchOptions(LaunchOptionsResolver.GetLaunchOptions(Instance, null, null), false); }
+			try { Instance.launchGDBPlatformsDebuggerHost(LaunchOptionsResolver.GetLaunchOptions(Instance, null, null), false); }
 			catch (Exception e) { ErrorReporter.ReportException(e); }
 		}
 	}
@@ -823,7 +823,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 				launchOptions.IntegrationTestFileToRecord = actualTestSettingsFile;
 
-			gpi.LaunchGDBWithLaunchOptions(launchOptions, false);
+			gpi.launchGDBPlatformsDebuggerHost(launchOptions, false);
 		}
 	}
 

@@ -129,7 +129,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                                                     // Each referenced project gets its own try block, so
                                                     // one project whose settings location cannot be
                                                     // resolved does not stop the others.
-                                                    projects.Add(owner.addIn.GetReferencedProjectFromProject(project, true));
+                                                    projects.Add(owner.addIn.WrapProject(project, true));
                                                 }
                                                 catch (Exception ex)
                                                 {

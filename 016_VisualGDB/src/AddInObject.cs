@@ -378,7 +378,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 // error instead of a crash on the next line.
                 var options = LaunchOptionsResolver.GetLaunchOptions(Instance, (EnvDTE.Project)obj, null) ?? throw new NullReferenceException("Could not get launch options for the project");
                 options.DebuggedDumpFile = file;
-                Instance.LaunchDebuggerOrDebugViews(options, false);
+                Instance.launchGDBPlatformsDebuggerHost(options, false);
             }
             catch (Exception ex)
             {
@@ -425,7 +425,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // disk.
             QuickDebugPreset.LastUsedPreset = preset;
 
-            Instance.LaunchDebuggerOrDebugViews(new VisualGDB.GDBSessionLaunchOptions()
+            Instance.launchGDBPlatformsDebuggerHost(new VisualGDB.GDBSessionLaunchOptions()
             {
                 QuickDebugPreset = preset, 
                 PresetFileName = preset.SavedFileName
@@ -563,7 +563,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
             if (customAPKRunWindow.ShouldSavePreset())
                 preset.Save();
-            Instance.LaunchDebuggerOrDebugViews(new VisualGDB.GDBSessionLaunchOptions()
+            Instance.launchGDBPlatformsDebuggerHost(new VisualGDB.GDBSessionLaunchOptions()
             {
                 AndroidQuickDebugPreset = preset
             }, false);

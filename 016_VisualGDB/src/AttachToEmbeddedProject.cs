@@ -27,7 +27,7 @@ partial class AddIn
                 // Attaching to a running target instead of starting a fresh session is requested
                 // only through this start mode.
                 options.SpecialStartMode = DebugSessionStartMode.AttachEmbedded;
-                instance.LaunchGDBDebuggerForOptions(options, false);
+                instance.launchGDBPlatformsDebuggerHost(options, false);
             }
             catch (Exception ex)
             {

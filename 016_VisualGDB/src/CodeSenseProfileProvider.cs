@@ -35,7 +35,7 @@ public partial class CodeSenseProfileProvider
         // GetServices(false) returning null means the add-in could not be created, so this throws
         // instead of returning no selection.
         var services = this.host.GetServices(false) ?? throw new Exception("Failed to create add-in instance");
-        IProjectInfo projectInfo = services.o4(project, true);
+        IProjectInfo projectInfo = services.WrapProject(project, true);
         ConfigurationBase configuration = projectInfo.k_2(ConfigurationKey.a(configurationName), true);
         IVCConfiguration vcConfiguration = configuration.g_2();
         ProfileSelection selection = new ProfileSelection();

@@ -18,7 +18,7 @@ partial class AddIn
         {
             try
             {
-                MSBuildConversion.ConvertProjectFolder(Instance.GetProject((Project)obj, true));
+                MSBuildConversion.ConvertProjectFolder(Instance.WrapProject((Project)obj, true));
             }
             catch (Exception ex)
             {

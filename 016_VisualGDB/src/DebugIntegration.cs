@@ -294,7 +294,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 		var prj = ProjectLocator.FindProjectByFullPath(addIn.Dte2, path);
 		if (prj == null)
 			return null;
-		return addIn.GetProjectInfo(prj, true);
+		return addIn.WrapProject(prj, true);
 	}
 
 	public IProjectInfo GetRequiredProject(string name)
@@ -302,7 +302,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 		var prj = ProjectLocator.FindProjectByName(addIn.Dte2, name);
 		if (prj == null)
 			throw new Exception("No project in the solution corresponds to " + name);
-		return addIn.GetProjectInfo(prj, true);
+		return addIn.WrapProject(prj, true);
 	}
 
 	/// <summary>

@@ -44,7 +44,7 @@ partial class AddIn
                 // The name is read before ReleaseProject below, after which the project object may
                 // no longer be used.
                 string name = prj.FullName;
-                var wnd = new VisualGDB.Common_GUI.WPF.ProjectPropertiesWindow3(addIn.GetProject(prj, true), pageTypeToSelect);
+                var wnd = new VisualGDB.Common_GUI.WPF.ProjectPropertiesWindow3(addIn.WrapProject(prj, true), pageTypeToSelect);
                 AppHost.ShowDialog(wnd);
                 // Cached session and language service settings are dropped only if the user tried
                 // to save, so later sessions read the new settings.

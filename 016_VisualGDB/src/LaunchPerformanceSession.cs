@@ -52,7 +52,7 @@ partial class AddIn
             // command stops here.
             if (!options.MainSettingsFile.SettingsFileExists) { ErrorReporter.ShowMessage("Cannot determine VisualGDB settings file for the startup project"); return; }
 
-            var iprj = Instance.GetProject(prj, true);
+            var iprj = Instance.WrapProject(prj, true);
             string sessionDir;
             LanlaLixSettings newSettings = null;
             using (var settings = iprj.OpenSettings(false))
@@ -110,7 +110,7 @@ partial class AddIn
                     if (newSettings.Linux?.Mode == LinuxProfilingMode.OnDeviceWithAutoDownload)
                         CommonProfilingCommands.ProfileOnDeviceAndDownload(settings.GetSettings(), options);
                     else
-                        Instance.LaunchGDBDebuggerForOptions(options, false);
+                        Instance.launchGDBPlatformsDebuggerHost(options, false);
 
                 }
                 catch (Exception ex)

@@ -21,7 +21,7 @@ partial class AddIn
             {
                 // Settings are opened with true here, unlike other commands, because a newly
                 // chosen port may be saved back below.
-                using (var settings = _Instance.GetProject(obj as Project ?? throw new Exception("Not a project object"), true).OpenSettings(true))
+                using (var settings = _Instance.WrapProject(obj as Project ?? throw new Exception("Not a project object"), true).OpenSettings(true))
                 {
                     DeviceTerminalSettingsEx mode = settings.GetSettings().DeviceTerminalSettings;
                     VisualGDBProjectSettings2 associated = settings.GetSettings();

@@ -101,7 +101,7 @@ internal class ProjectContextTracker : IDisposable
 
                 // Without a core project, project info is taken through the DTE automation object.
                 if (projectInfo == null && ErrorHandler.Succeeded(Hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out var extObject)) && extObject is EnvDTE.Project dteProject)
-                    projectInfo = tracker._Controller.GetProjectInfo(dteProject, true);
+                    projectInfo = tracker._Controller.WrapProject(dteProject, true);
 
                 // Remembers which alias table version this context was built against.
                 lastAliasUpdateTime = AppHost.Instance.GetGDBAliasManager().Aliases.GetTimestamp();

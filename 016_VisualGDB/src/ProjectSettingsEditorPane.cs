@@ -39,7 +39,7 @@ internal class ProjectSettingsEditorPane : DocumentDataPane
 		if (location.Project == null)
 			throw new Exception("No project in the current solution corresponds to " + fileName + ". Cannot edit settings visually.");
 			
-		projectInfo = package.EnsureAddInIsInitialized(false).o4(location.Project, true);
+		projectInfo = package.EnsureAddInIsInitialized(false).WrapProject(location.Project, true);
 		
 		var configuration = projectInfo.k_2(new ConfigurationKey(location.Configuration.ConfigurationName, location.Configuration.PlatformName), true);
 		control.Model = new VisualGDB.Common_GUI.Configuration_editors.ProjectPropertiesEditModel(configuration, false, null, null, null);

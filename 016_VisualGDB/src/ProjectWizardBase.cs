@@ -95,7 +95,7 @@ public class ProjectWizardBase : IWizardContext
         projectAdded = true;
         if (addIn == null)
             throw new Exception("Missing add-in object");
-        return addIn.GetProjectInfo(project, true);
+        return addIn.WrapProject(project, true);
     }
 
     public IProjectInfo CreateProject(string projectName, string projectDirectory, ProjectTemplateOptions options)
@@ -103,7 +103,7 @@ public class ProjectWizardBase : IWizardContext
         IVCProject project = new VcProjectFactory().CreateProject(dte.Solution, projectName, projectDirectory, projectRoot, createSolution, options);
         if (project == null)
             throw new Exception("Failed to create a project using VS interfaces");
-        return addIn.GetProjectInfo((Project)project.Object, true);
+        return addIn.WrapProject((Project)project.Object, true);
     }
 
     public static int BuildFlags
