@@ -41,6 +41,40 @@ internal partial class AddIn : StartupProjectController, IDisposable
     {
         private sealed partial class ProjectEnumerator : IEnumerable<IProjectInfo>, IEnumerator<IProjectInfo>
         {
+            int referenceIndex;
+            IProjectInfo current;
+            readonly int managedThreadId;
+            bool disposed;
+            public bool IncludeAll;
+            EnvProjectWrapper owner;
+            List<IProjectInfo>.Enumerator listEnumerator;
+            IEnumerator enumerator;
+
+            public ProjectEnumerator(int state)
+            {
+                referenceIndex = state;
+                managedThreadId = Environment.CurrentManagedThreadId;
+            }
+
+            /// <summary>
+            /// Releases the enumerator of the source that the state is walking: the project list
+            /// (-3, or 1 after yielding from it) or the VSLangProj references (-4, or 2).
+            /// </summary>
+            void IDisposable.Dispose()
+            {
+                switch (referenceIndex)
+                {
+                    case -3:
+                    case 1:
+                        DisposeProjectsEnumerator();
+                        break;
+                    case -4:
+                    case 2:
+                        DisposeReferencesEnumerator();
+                        break;
+                }
+            }
+
             /// <summary>
             /// Hand-written state machine in iterator form. referenceIndex holds the state: -2
             /// means created but not yet handed out, 0 means fresh, 1 means yielding from the
@@ -95,7 +129,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                                                     // Each referenced project gets its own try block, so
                                                     // one project whose settings location cannot be
                                                     // resolved does not stop the others.
-                                                    projects.Add(owner.addIn.GetReferencedProjectFromProject(project, true));
+                                                    projects.Add(owner.addIn.WrapProject(project, true));
                                                 }
                                                 catch (Exception ex)
                                                 {
@@ -420,7 +454,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     Diagnostics2.Log.Info("Enabling CodeExplorer command...");
                     // The details callback is created before activation and handed to Initialize,
                     // so the details pane can be shown or disabled from the controller later on.
-                    addIn.codeExplorerWindow.ActivateWithReason(CodeExplorerActivationReason.Automatic, control => control.Initialize(args.Controller, detailsCallback));
+                    addIn.codeExplorerWindow.ActivateWithReason(CodeExplorerActivationReason.ProjectLoaded, control => control.Initialize(args.Controller, detailsCallback));
                 }
                 else
                 {
@@ -455,7 +489,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // Synchronous activation makes the callback run before this method returns, so
             // lensControl has been set. It can still be null if activation does not invoke the
             // callback.
-            addIn.PreprocessorLensWindow.ActivateWindow(host => lensControl = host.LensControl, ToolWindowActivationMode.Synchronous);
+            addIn.PreprocessorLensWindow.ActivateWindow(host => lensControl = host.LensControl, ToolWindowActivationMode.Explicit);
             return lensControl;
         }
 
@@ -468,7 +502,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             if (session != null)
             {
-                addIn.gdbSessionWindow.ActivateWithReason(GDBSessionActivationReason.SessionStarted, host => host.InnerControl.SetSessionWrapperFromGUIThread(session));
+                addIn.gdbSessionWindow.ActivateWithReason(GDBSessionActivationReason.SessionStarting, host => host.InnerControl.SetSessionWrapperFromGUIThread(session));
                 return true;
             }
             return false;
@@ -493,7 +527,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                             adbClient.StartLogCat((ILogCatTarget)logCat, androidContext.GetDevice());
                         }
                         logCat.SetTargetProcess(androidContext.GetProcessId());
-                    }, ToolWindowActivationMode.Normal);
+                    }, ToolWindowActivationMode.Implicit);
                 }
                 // Posted to the GUI synchronisation context so the Android windows update on the
                 // UI thread, after the current activation work has finished.
@@ -507,7 +541,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             if (session != null && context != null && session.Settings.Subsystem is EmbeddedSubsystem)
             {
-                addIn.embeddedRegistersWindow.ActivateWithReason(HardwareRegistersActivationReason.SessionStarted, null);
+                addIn.embeddedRegistersWindow.ActivateWithReason(HardwareRegistersActivationReason.SessionStarting, null);
                 return true;
             }
             return false;
@@ -522,7 +556,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 {
                     var backend = new RealTimeWatchBackend(session, embedded);
                     addIn.RealTimeWatchWindow.ActivateWithReason(
-                        backend.RealTimeWatchEnabled ? RealTimeWatchActivationReason.RealTimeWatchEnabled : RealTimeWatchActivationReason.RealTimeWatchDisabled,
+                        backend.RealTimeWatchEnabled ? RealTimeWatchActivationReason.CompatibleSessionStarted : RealTimeWatchActivationReason.IncompatibleSessionStarted,
                         control => control.OnSessionStarted((IRealTimeWatchBackend)backend));
                     return true;
                 }
@@ -536,9 +570,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
             {
                 var testRun = session?.GetTestRun() as IntegrationTestRun;
                 if (testRun != null)
-                    addIn.integrationTestWindow.ActivateWithReason(IntegrationTestActivationReason.TestRunStarted, control => control.OnSessionStarted(testRun));
+                    addIn.integrationTestWindow.ActivateWithReason(IntegrationTestActivationReason.PlaybackSessionStarted, control => control.OnSessionStarted(testRun));
                 else if (session?.TestFramework != null)
-                    addIn.integrationTestWindow.ActivateWithReason(IntegrationTestActivationReason.DebugSessionStarted, control => control.OnSessionStarted(session.TestFramework, (session.Settings.Subsystem as EmbeddedSubsystem)?.GetTimestampManager()));
+                    addIn.integrationTestWindow.ActivateWithReason(IntegrationTestActivationReason.RecordingSessionStarted, control => control.OnSessionStarted(session.TestFramework, (session.Settings.Subsystem as EmbeddedSubsystem)?.GetTimestampManager()));
                 else
                     addIn.integrationTestWindow.DisableWindow();
                 return true;
@@ -593,7 +627,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                         session?.GetDeviceSettings(),
                         session.GetBSP()?.ProjectInfo?.RawTerminalResetSequence,
                         (TerminalOptions)((ProjectSettingsBase)session?.Settings)?.TerminalSettings);
-                    addIn.RawTerminalWindow.ActivateWithReason(RawTerminalActivationReason.SessionStarted, host => host.InnerControl?.Initialize((ITerminalSettings)settingsBundle));
+                    addIn.RawTerminalWindow.ActivateWithReason(RawTerminalActivationReason.SessionStarting, host => host.InnerControl?.Initialize((ITerminalSettings)settingsBundle));
                     return true;
                 }
             }
@@ -649,7 +683,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             {
                 // Legacy log mode never schedules the delayed page switch.
                 int reactivationTimeout = AppHost.ActionRunner.Settings.AdvancedBuild.BuildWindowReactivationTimeout;
-                if (AppHost.ActionRunner.Settings.AdvancedBuild.BuildLogMode == ProjectBuildLogMode.Legacy)
+                if (AppHost.ActionRunner.Settings.AdvancedBuild.BuildLogMode == ProjectBuildLogMode.Regular)
                     reactivationTimeout = 0;
 
                 bool activate = true;
@@ -674,7 +708,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // handlers.
             if (ConsoleWindowSet.UseSeparateConsoles)
                 return false;
-            addIn.combinedConsoleWindow.ActivateWithReason(ConsoleActivationReason.SessionStarted, ConfigureCombinedConsole);
+            addIn.combinedConsoleWindow.ActivateWithReason(ConsoleActivationReason.DebugSessionStarted, ConfigureCombinedConsole);
             return true;
         }
 
@@ -690,7 +724,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             AppHost.ActionRunner.Settings.Common.GUI.UseCombinedConsoleWindow = false;
             AppHost.ActionRunner.Settings.Save();
             addIn.combinedConsoleWindow.DisableWindow();
-            addIn.launchState.ActivateAll(ConsoleActivationReason.ModeChanged);
+            addIn.launchState.ActivateAll(ConsoleActivationReason.MultiWindowModeChanged);
         }
 
         internal bool ActivatePioDebugger(CommandContext context, CommandArguments arguments, CommandResult session)

@@ -95,7 +95,7 @@ public class ProjectWizardBase : IWizardContext
         projectAdded = true;
         if (addIn == null)
             throw new Exception("Missing add-in object");
-        return addIn.GetProjectInfo(project, true);
+        return addIn.WrapProject(project, true);
     }
 
     public IProjectInfo CreateProject(string projectName, string projectDirectory, ProjectTemplateOptions options)
@@ -103,7 +103,7 @@ public class ProjectWizardBase : IWizardContext
         IVCProject project = new VcProjectFactory().CreateProject(dte.Solution, projectName, projectDirectory, projectRoot, createSolution, options);
         if (project == null)
             throw new Exception("Failed to create a project using VS interfaces");
-        return addIn.GetProjectInfo((Project)project.Object, true);
+        return addIn.WrapProject((Project)project.Object, true);
     }
 
     public static int BuildFlags
@@ -171,8 +171,8 @@ public class ProjectWizardBase : IWizardContext
         {
             // Only the global package component is served; any other type yields default, which is
             // null for reference types.
-            if (typeof(TComponent) == typeof(GlobalPackageComponent))
-                return (TComponent)(object)AppHost.GlobalComponent;
+            if (typeof(TComponent) == typeof(ProjectWizardComponent))
+                return (TComponent)(object)AppHost.ActionRunner;
             return default(TComponent);
         }
 
@@ -182,7 +182,7 @@ public class ProjectWizardBase : IWizardContext
             string pathToOpen = fileToOpen.FullPath;
             // An unset DocumentPath gives a null FullPath, so no document is opened.
             if (pathToOpen != null)
-                AppHost.GlobalComponent.GetIde().OpenDocument(pathToOpen, -1, -1, OpenDocumentFlags.None);
+                AppHost.ActionRunner.GetIde().OpenDocument(pathToOpen, -1, -1, OpenDocumentFlags.None);
         }
     }
 }
@@ -280,7 +280,7 @@ public class DteWizard<_WizardClass> : ProjectWizardBase, IDTWizard, IWizardCont
 
             addIn.RefreshState();
             ClearSaveAsRequirement();
-            if (AppHost.GlobalComponent.HasPendingErrorReports())
+            if (AppHost.ActionRunner.HasPendingErrorReports())
                 ErrorReporter.ShowPendingReports();
 
             retval = wizardResult.wizardResultSuccess;
