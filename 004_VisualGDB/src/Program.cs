@@ -12,7 +12,6 @@ using ManagedLibSSH2.Connections;
 using MeldeTia;
 using ZalmeZa.Building;
 using MeldeTia.Tools;
-using Dravidor.ProjectSystems.BaseTypes;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Settings;
@@ -338,7 +337,7 @@ internal class CommandLineRunner
 				{
 					using (new GuiWindowScope(new GuiServiceHost()))
 					{
-						VisualGDB.WPF.Qemu.QemuVMListWindow.Run(AppSettingsHost.v.h, null);
+						VisualGDB.WPF.Qemu.QemuVMListWindow.Run(AppSettingsHost.Instance.Settings, null);
 					}
 				}
 				else if (lcase.StartsWith("/dumpsettings:"))
@@ -521,13 +520,13 @@ internal class CommandLineRunner
 
 		if (speedTestUnitTests)
 		{
-			var parser = new om1();
+			var parser = new DecoverParser();
 			if (Diagnostics4.VerboseLogging)
 				parser.d += new Action<string>(Console.WriteLine);
 			// Uses only arguments that do not start with a slash. The first one is required and is
 			// passed separately from the rest.
 			var args2 = args.Where(d => !d.StartsWith("/")).ToArray();
-			var rx = parser.k(args2[0], args2.Skip(1).ToArray(), x61.b | x61.a);
+			var rx = parser.k(args2[0], args2.Skip(1).ToArray(), DecoverParser.Options.b | DecoverParser.Options.a);
 			global::System.Console.WriteLine(rx.ToString());
 			return 0;
 		}
@@ -712,13 +711,13 @@ internal class CommandLineRunner
 		global::System.Console.WriteLine("Loading project...");
 		using (var q = new ConnectionPool(SshSettingsStore.Default))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
-		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
+		using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
 		{
 			string lastStop = null;
 			var stopped = new ManualResetEvent(false);
 
 			chv.q.a4(new DebugCustomizationSettings(), false);
-			chv.q.f_4.p9 += new ItemSelectedHandler((session, b1) =>
+			chv.q.f_4.StopReceived += new ItemSelectedHandler((session, b1) =>
 			{
 				// Stops at the entry point, and stops whose reason is listed in /skipstops:, are
 				// resumed on a separate thread so the handler returns first. Any other stop ends
@@ -728,7 +727,7 @@ internal class CommandLineRunner
 					new Thread(() =>
 					{
 						string dummy;
-						chv.q.f_4.b4(out dummy);
+						chv.q.f_4.TryContinue(out dummy);
 					}).Start();
 					return;
 				}
@@ -747,9 +746,11 @@ internal class CommandLineRunner
 
 			bool hasErrors = false;
 
-			foreach (TracepointGroup c in (traceSession as ITraceViewingSession).Tracepoints.AllTracepoints)
+			// The trace lists its tracepoints itself while the trace viewing session
+			// (ITraceViewingSession, ILiveTracepoint) is not in the build.
+			foreach (TracepointGroup c in traceSession.AllTracepoints)
 			{
-				var ex = c.i_2.Error;
+				var ex = c.Error;
 				if (ex != null)
 				{
 					global::System.Console.WriteLine("*** TRACEPOINT ERROR @" + c.u + ": " + ex.Message + "***");
@@ -779,9 +780,9 @@ internal class CommandLineRunner
 	static void RunUnitTests(string settingsFile, TestFilterOptions options, IDELevelProjectInfoForDebugging ideInfo, UnitTestTargetInfo customTargetInfo)
 	{
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogContext.Default, null, null))
-		using (var session = k1.c(settingsFile, log, ideInfo, customTargetInfo))
+		using (var session = TestContainer.CreateForTestContainer(settingsFile, log, ideInfo, customTargetInfo))
 		{
-			List<CallFrame> tests = session?.p1();
+			List<CallFrame> tests = session?.DiscoverTests();
 			// Both a null session and an empty test list end the run without error.
 			if (tests == null || tests.Count == 0)
 			{
@@ -793,15 +794,15 @@ internal class CommandLineRunner
 			{
 				global::System.Console.WriteLine("Discovered the following tests:");
 				foreach (var t in tests)
-					global::System.Console.WriteLine(t.p + t.o);
+					global::System.Console.WriteLine(t.TestID);
 				return;
 			}
 
 			if (options.TestNamePattern != null || options.AttributePattern != null)
-				session.f1 += new k1.FrameFilter(file =>
+				session.SelectTestsForExecution(new TestContainer.FrameFilter(file =>
 				{
 					bool result = true;
-					if (options.TestNamePattern?.IsMatch(file.p) == false)
+					if (options.TestNamePattern?.IsMatch(file.TestID) == false)
 						result = false;
 					// With an attribute pattern, a test passes only if at least one of its
 					// attributes matches. A test with no attributes is filtered out.
@@ -809,10 +810,10 @@ internal class CommandLineRunner
 						result = false;
 
 					if (Diagnostics4.VerboseLogging)
-						global::System.Console.WriteLine(file.p + " " + (result ? "matches" : "doesn't match") + string.Format(" {0}/{1}", options.TestNamePattern, options.AttributePattern));
+						global::System.Console.WriteLine(file.TestID + " " + (result ? "matches" : "doesn't match") + string.Format(" {0}/{1}", options.TestNamePattern, options.AttributePattern));
 
 					return result;
-				});
+				}));
 
 			global::System.Console.WriteLine(string.Format("Discovered {0} tests. Starting a test session...", tests.Count));
 
@@ -825,7 +826,7 @@ internal class CommandLineRunner
 			if (options.OutputPath != null)
 				report = new VisualGDB.TestRunReport() { Name = global::System.IO.Path.GetFileNameWithoutExtension(settingsFile) };
 
-			using (var stream = session.z(log))
+			using (var stream = session.OpenStreamingPipe(log))
 			{
 				var reader = new VisualGDB.TestEngine.TestReportingProtocolReader();
 				VisualGDB.TestRunReport.TestRun testReport = null;
@@ -917,8 +918,8 @@ internal class CommandLineRunner
 					else report.ToMSTestReport().Save(options.OutputPath);
 				}
 
-				session.d1();
-				session.a2?.h1_2();
+				session.BuildCoverageReport();
+				session.StopIfRunning();
 			}
 
 			global::System.Console.WriteLine("Finished running tests.");
@@ -931,7 +932,7 @@ internal class CommandLineRunner
 
 		using (var q = new ConnectionPool(SshSettingsStore.Default))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
-		using (var chv = new ProjectContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
+		using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
 		{
 			chv.d1(null);
 		}
