@@ -746,11 +746,9 @@ internal class CommandLineRunner
 
 			bool hasErrors = false;
 
-			// The trace lists its tracepoints itself while the trace viewing session
-			// (ITraceViewingSession, ILiveTracepoint) is not in the build.
-			foreach (TracepointGroup c in traceSession.AllTracepoints)
+			foreach (TracepointGroup c in (traceSession as ITraceViewingSession).Tracepoints.AllTracepoints)
 			{
-				var ex = c.Error;
+				var ex = c.i_2.Error;
 				if (ex != null)
 				{
 					global::System.Console.WriteLine("*** TRACEPOINT ERROR @" + c.u + ": " + ex.Message + "***");

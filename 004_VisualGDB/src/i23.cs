@@ -1,7 +1,6 @@
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
-
 /// <summary>
-/// The trace that a debug session records while its tracepoints fire.
+/// The trace that a debug session records while its tracepoints fire; at run time it is also the
+/// trace viewing session (ITraceViewingSession) that lists them.
 /// </summary>
 internal interface i23
 {
@@ -9,9 +8,4 @@ internal interface i23
 	/// Returns when the trace reader has processed all the data that the target has sent so far.
 	/// </summary>
 	void h1_2();
-
-	/// <summary>
-	/// The tracepoints of the trace, with the error that setting each one gave.
-	/// </summary>
-	TracepointGroup[] AllTracepoints { get; }
 }

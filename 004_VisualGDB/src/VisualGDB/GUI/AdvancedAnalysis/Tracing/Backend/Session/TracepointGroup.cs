@@ -1,4 +1,4 @@
-using System;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 {
@@ -8,9 +8,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 	public interface TracepointGroup
 	{
 		/// <summary>
-		/// The error that setting the tracepoint on the target gave; null where it was set.
+		/// The tracepoint as it stands on the target: its state, event count and the error that
+		/// setting it gave.
 		/// </summary>
-		Exception Error { get; }
+		ILiveTracepoint i_2 { get; }
 
 		/// <summary>
 		/// Where the tracepoint stands, as shown to the user.
