@@ -111,7 +111,7 @@ namespace VisualGDB.WPF.Wizards.Common
 
 		private void FileSelector_MapPath(object sender, Dravidor.GUI.WPF.FilesAndLists.MapPathEventArgs e)
 		{
-			if (e.Direction == Dravidor.GUI.WPF.FilesAndLists.PathMapDirection.ConvertVirtualToShown)
+			if (e.Direction == Dravidor.GUI.WPF.FilesAndLists.PathMapDirection.BrowseToTextBox)
 			{
 				try
 				{
