@@ -82,12 +82,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		package.CommandManager.RegisterItem(new LaunchPerformanceSession(this, vsVersion));
 		package.CommandManager.RegisterItem(new RecordIntegrationTest(this));
 
-		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandSet.ArduinoLibraries, DisableWindow));
-		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandSet.ArduinoUpload, SaveAllAndRunArduinoProject));
-		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandSet.ArduinoSerialMonitor, StopProjectWindow));
-		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandSet.EspIdfMenuConfig, CloseReportWindow));
-		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandSet.EspIdfFlash, SaveAllAndRunEspIdfProject));
-		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandSet.EspIdfMonitor, CloseReportControl));
+		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandGroup.ArduinoLibraries, CommandLambdaCache.Instance2.DisableWindow));
+		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandGroup.ArduinoUpload, SaveAllAndRunArduinoProject));
+		package.CommandManager.RegisterItem(new ArduinoCommand(this, CommandGroup.ArduinoSerialMonitor, CommandLambdaCache.Instance2.StopProjectWindow));
+		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandGroup.EspIdfMenuConfig, CommandLambdaCache.Instance2.CloseReportWindow));
+		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandGroup.EspIdfFlash, SaveAllAndRunEspIdfProject));
+		package.CommandManager.RegisterItem(new ESPIDFCommand(this, CommandGroup.EspIdfMonitor, CommandLambdaCache.Instance2.CloseReportControl));
 
 		package.CommandManager.RegisterItem(new ShowCppEngineStatus(this));
 		package.CommandManager.RegisterItem(new ShowDiagnosticsConsole(this));
@@ -96,10 +96,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		package.CommandManager.RegisterItem(new OpenCSVFile(this));
 		package.CommandManager.RegisterItem(new ManageQemuVMs(this));
 
-		package.CommandManager.RegisterAction(this, CommandGroup.ShowToolWindow, RunToolWindow);
-		package.CommandManager.RegisterAction(this, CommandGroup.ResetAddIn, ResetAddIn);
-		package.CommandManager.RegisterAction(this, CommandGroup.ReloadAddIns, ReloadAddInList);
-		package.CommandManager.RegisterAction(this, CommandGroup.StartAddIn, StartAddIn);
+		package.CommandManager.RegisterAction(this, CommandGroup.ShowToolWindow, CommandLambdaCache.Instance2.RunToolWindow);
+		package.CommandManager.RegisterAction(this, CommandGroup.ResetAddIn, CommandLambdaCache.Instance2.ResetAddIn);
+		package.CommandManager.RegisterAction(this, CommandGroup.ReloadAddIns, CommandLambdaCache.Instance2.ReloadAddInList);
+		package.CommandManager.RegisterAction(this, CommandGroup.StartAddIn, CommandLambdaCache.Instance2.StartAddIn);
 	}
 
 	private void RegisterContextCommands(VisualGDBPackageCommon package)
@@ -174,7 +174,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		if (StartupProjectWithCoverage.IsCoverageSupportedByProjectType(initializer.coverageProject?.Debug) && EditionChecker.IsAvailable(EditionChecker.Edition.AdvancedAnalysis, false))
 		{
 			Diagnostics2.Log.Info("showing coverage report viewer...");
-			CodeCoverageWindow.ActivateWithReason(CodeCoverageActivationReason.Default, initializer.InitializeCoverageReports);
+			CodeCoverageWindow.ActivateWithReason(CodeCoverageActivationReason.ProjectLoaded, initializer.InitializeCoverageReports);
 		}
 		else
 		{
@@ -185,7 +185,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		try
 		{
 			if (ProjectKindDetector.IsEmbeddedProject(initializer.coverageProject))
-				MemoryExplorerWindow.ActivateWithReason(MemoryExplorerActivationReason.Default, initializer.SetMonitoredProject);
+				MemoryExplorerWindow.ActivateWithReason(MemoryExplorerActivationReason.ProjectLoaded, initializer.SetMonitoredProject);
 			else
 				MemoryExplorerWindow.DisableWindow();
 		}
@@ -227,7 +227,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				catch
 				{
 				}
-				ProfilingReportsWindow.ActivateWithReason(hasReports ? ProjectReportsActivationReason.ReportsFound : ProjectReportsActivationReason.Default, ReloadProjectList);
+				ProfilingReportsWindow.ActivateWithReason(hasReports ? ProjectReportsActivationReason.ProjectLoadedWithReports : ProjectReportsActivationReason.ProjectLoadedWithoutReports, CommandLambdaCache.Instance2.ReloadProjectList);
 			}
 			else
 			{
@@ -479,7 +479,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		public void ActivateConsole(ConsoleActivationReason reason)
 		{
 			if (pendingState.b != null)
-				ActivateWindow(WritePendingOutput, ToolWindowActivationMode.Default);
+				ActivateWindow(WritePendingOutput, ToolWindowActivationMode.Implicit);
 		}
 
 		private void WritePendingOutput(ConsoleModel console)
@@ -739,7 +739,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 								message.e = ParsedBuildMessageType.Warning;
 								break;
 							case VSTASKPRIORITY.TP_LOW:
-								message.e = ParsedBuildMessageType.Message;
+								message.e = ParsedBuildMessageType.Note;
 								break;
 						}
 						messages.Add(message);
@@ -859,16 +859,16 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			switch (applier.view.a)
 			{
 				case bq2.Background:
-					mode = ToolWindowActivationMode.Default;
+					mode = ToolWindowActivationMode.Implicit;
 					break;
 				case bq2.Show:
-					mode = ToolWindowActivationMode.Show;
+					mode = ToolWindowActivationMode.Explicit;
 					break;
 				case bq2.Activate:
-					mode = ToolWindowActivationMode.Activate;
+					mode = ToolWindowActivationMode.EnsureVisible;
 					break;
 				default:
-					mode = ToolWindowActivationMode.Default;
+					mode = ToolWindowActivationMode.Implicit;
 					break;
 			}
 
