@@ -97,7 +97,7 @@ public class CodeModelAdjuster
         {
             try
             {
-                var loadedCache = ConfigStore.Load<ImplicitFlagCache>(cacheFile, new Type[0]);
+                var loadedCache = BSPEngine.XmlTools.LoadObject<ImplicitFlagCache>(cacheFile, new Type[0]);
                 // The disk cache is reused only when it was made for the same gcc, g++ and
                 // toolchain hint; any load failure just means every key gets queried again.
                 if (loadedCache.GCC == relatedPaths.GCC && loadedCache.GXX == relatedPaths.GXX && loadedCache.ToolchainHint == relatedPaths.ToolchainHint && loadedCache.CachedFlags != null)
@@ -131,7 +131,7 @@ public class CodeModelAdjuster
                 Directory.CreateDirectory(relatedPaths.CacheDirectory);
                 // Writes every entry, not only new ones, so the file always mirrors the whole map
                 // for this toolchain.
-                ConfigStore.Save(new ImplicitFlagCache { GCC = relatedPaths.GCC, GXX = relatedPaths.GXX, CachedFlags = implicitFlagCacheMap.Select(kv => new ImplicitFlagCache.Entry { Key = kv.Key, Specs = kv.Value.Specs }).ToArray(), ToolchainHint = relatedPaths.ToolchainHint }, cacheFile, new Type[0]);
+                BSPEngine.XmlTools.SaveObject(new ImplicitFlagCache { GCC = relatedPaths.GCC, GXX = relatedPaths.GXX, CachedFlags = implicitFlagCacheMap.Select(kv => new ImplicitFlagCache.Entry { Key = kv.Key, Specs = kv.Value.Specs }).ToArray(), ToolchainHint = relatedPaths.ToolchainHint }, cacheFile, new Type[0]);
             }
             catch (Exception ex)
             {

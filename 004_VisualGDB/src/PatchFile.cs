@@ -14,7 +14,7 @@ public class PatchFile : DocumentBase
 		// A bare file name yields an empty directory, so creation is skipped.
 		if (!string.IsNullOrEmpty(dir))
 			Directory.CreateDirectory(dir);
-		ConfigStore.q(this, path, new Type[0]);
+		BSPEngine.XmlTools.SaveObject(this, path, new Type[0]);
 	}
 
 	public override string ToString()

@@ -191,7 +191,7 @@ public class ScanManager : ScanServiceBase, IDisposable
 			string tagFile = Path.Combine(folder, "Tags.xml");
 			SavedTagCollection savedTags = null;
 			if (File.Exists(tagFile))
-				savedTags = ConfigStore.r<SavedTagCollection>(tagFile, new Type[0]);
+				savedTags = BSPEngine.XmlTools.LoadObject<SavedTagCollection>(tagFile, new Type[0]);
 
 			// A saved scanner list that differs from the current one, or a missing one, discards
 			// both caches and leads to a full rescan.
@@ -262,7 +262,7 @@ public class ScanManager : ScanServiceBase, IDisposable
 			try
 			{
 				Directory.CreateDirectory(folder);
-				ConfigStore.q(coll, tagFile, new Type[0]);
+				BSPEngine.XmlTools.SaveObject(coll, tagFile, new Type[0]);
 				File.WriteAllBytes(Path.Combine(folder, "timestamps.cache"), SerializeTimestamps(timestamps));
 			}
 			catch (Exception ex)

@@ -37,7 +37,7 @@ public static class TraceFileWriter
             // closing mem, which is still read afterwards.
             using (var gzip = new System.IO.Compression.GZipStream(mem, System.IO.Compression.CompressionMode.Compress, true))
             {
-                ConfigStore.j(state, gzip, new Type[0]);
+                BSPEngine.XmlTools.SaveObjectToStream(state, gzip, new Type[0]);
             }
 
             bytes = mem.ToArray();
