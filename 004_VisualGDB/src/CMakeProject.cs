@@ -22,6 +22,7 @@ using VisualGDB.GUI.WPF;
 using VisualGDB.ProjectEngine;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDBProjectHelpers;
+using IHighLevelHeaderDiscoveryTip = CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip;
 
 internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut, z9, ls2<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, GalleRio.CppEngine.IBuildSettingsAccesor, b2, ma2, yu
 {

@@ -11,6 +11,8 @@ using System.IO;
 using ZalmeZa;
 using System.Windows.Forms;
 using MeldeTia.Tools;
+using IRemoteFSServerStatisticsObject = CppProjectEngine.Interfaces.IRemoteFSServerStatisticsObject;
+using IRemoteFSServerStatisticsProvider = CppProjectEngine.Interfaces.IRemoteFSServerStatisticsProvider;
 
 partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 {

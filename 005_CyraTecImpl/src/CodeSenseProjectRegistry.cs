@@ -12,6 +12,8 @@ using Microsoft.VisualStudio.Shell;
 using System.Windows.Forms;
 using MeldeTia.Tools;
 using System.Threading;
+using IMultiProjectInformationProvider = CppProjectEngine.Interfaces.IMultiProjectInformationProvider;
+using IProjectSettingsAccessor = CppProjectEngine.Interfaces.IProjectSettingsAccessor;
 
 /// <summary>
 /// Tracks the C/C++ projects of the open solution and the code sense sessions created for them

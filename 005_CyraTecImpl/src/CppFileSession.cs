@@ -16,6 +16,8 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using VisualGDB.Backend.AdvancedAnalysis;
+using IHighLevelHeaderDiscoveryTip = CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip;
+using ITopSourceBarModel = CppProjectEngine.Interfaces.ITopSourceBarModel;
 using KeywordKind = CharClassifier.KeywordKind;
 using LineToken = SourceRangeHelper.LineToken;
 using TokenizedLines = SourceRangeHelper.TokenizedLines;

@@ -9,6 +9,7 @@ using MeldeTia.Tools;
 using GalleRio;
 using GalleRio.CppEngine;
 using VisualGDB;
+using ITopSourceBarModel = CppProjectEngine.Interfaces.ITopSourceBarModel;
 
 class SymbolIncludeResolver : INode
 	{

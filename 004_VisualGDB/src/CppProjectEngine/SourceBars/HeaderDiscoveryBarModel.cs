@@ -6,6 +6,10 @@ using System.Linq;
 using CppProjectEngine.Interfaces;
 using MeldeTia.Tools;
 using GalleRio.CppEngine;
+using HeaderDiscoveryCancelMode = CppProjectEngine.Interfaces.HeaderDiscoveryCancelMode;
+using HeaderDiscoveryMode = CppProjectEngine.Interfaces.HeaderDiscoveryMode;
+using HeaderDiscoveryViewMode = CppProjectEngine.Interfaces.HeaderDiscoveryViewMode;
+using IRemoteFileLocator = CppProjectEngine.Interfaces.IRemoteFileLocator;
 namespace CppProjectEngine.SourceBars
 {
 	/// <summary>

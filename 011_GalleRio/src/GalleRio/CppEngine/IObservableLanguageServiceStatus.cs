@@ -1,3 +1,5 @@
+using CppProjectEngine.Interfaces;
+
 namespace GalleRio.CppEngine
 {
 	[System.Reflection.Obfuscation(Exclude = true)]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Controls;
 using System.Windows;
+using CppProjectEngine.Interfaces;
 
 namespace GalleRio.CppEngine
 {

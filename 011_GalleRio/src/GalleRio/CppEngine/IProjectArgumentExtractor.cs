@@ -1,3 +1,5 @@
+using CppProjectEngine.Interfaces;
+
 namespace GalleRio.CppEngine
 {
 	public interface IProjectArgumentExtractor
