@@ -31,7 +31,7 @@ public class CodeModelAdjuster
     {
         RawGCCSpecs GetSpecs(ImplicitFlagCache.GCCArgumentsKey key, Toolchain2 tools, int attempts);
         string ResolvePath(string file, bool absolutePathOnly);
-        void RegisterFiles(IEnumerable<string> files, CodingAssistanceSetupProgressObject progress);
+        void RegisterFiles(IEnumerable<string> files, GalleRio.CppEngine.IntelliSenseSetupProgressObject progress);
     }
 
     public struct AdjustmentRequest
@@ -39,12 +39,12 @@ public class CodeModelAdjuster
         public readonly ICompilerSpecsSource Provider;
         public readonly ProfileRelatedPaths Paths;
         public readonly bool SaveCache;
-        public readonly CodingAssistanceSetupProgressObject Progress;
+        public readonly GalleRio.CppEngine.IntelliSenseSetupProgressObject Progress;
         public readonly ProjectModel Project;
         public readonly CodeSenseProfile Profile;
         public readonly Func<string, bool> FileFilter;
 
-        public AdjustmentRequest(ICompilerSpecsSource provider, ProfileRelatedPaths paths, ProjectModel project, CodeSenseProfile profile, bool saveCache, Func<string, bool> fileFilter, CodingAssistanceSetupProgressObject progress = null)
+        public AdjustmentRequest(ICompilerSpecsSource provider, ProfileRelatedPaths paths, ProjectModel project, CodeSenseProfile profile, bool saveCache, Func<string, bool> fileFilter, GalleRio.CppEngine.IntelliSenseSetupProgressObject progress = null)
         {
             Provider = provider;
             Paths = paths;

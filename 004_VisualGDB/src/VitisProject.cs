@@ -904,7 +904,7 @@ internal partial class VitisProject : ProjectBase, IXilinxProject, IStartupAppPr
 			return new ManagedToolchain(new LoadedToolchain(source, toolchain, false)).Evaluate(null, default(ToolchainEvaluationOptions));
 		}
 
-		public CodeModelResult BuildCodeModel(CFLAGSFilters filters, SourceFileCollector collector, Dictionary<string, bool> extensions, CodingAssistanceSetupProgressObject progress, CodeSenseProfile profile)
+		public CodeModelResult BuildCodeModel(CFLAGSFilters filters, SourceFileCollector collector, Dictionary<string, bool> extensions, GalleRio.CppEngine.IntelliSenseSetupProgressObject progress, CodeSenseProfile profile)
 		{
 			progress?.UpdateProgress("Building code model...", -1d);
 			var result = new CodeModelResult

@@ -1012,7 +1012,7 @@ internal partial class XilinxVitisProject : EmbeddedProjectBase, IXilinxAppRunti
 			return new ManagedToolchain(new LoadedToolchain(source, definition, false)).Evaluate(null, default(ToolchainEvaluationOptions));
 		}
 
-		public CodeModelDefinition BuildCodeModel(CodeModelContext context, ProjectFileCollection collection, Dictionary<string, bool> extensions, CodingAssistanceSetupProgressObject progress)
+		public CodeModelDefinition BuildCodeModel(CodeModelContext context, ProjectFileCollection collection, Dictionary<string, bool> extensions, GalleRio.CppEngine.IntelliSenseSetupProgressObject progress)
 		{
 			progress?.UpdateProgress("Building code model...", -1d);
 			var result = new CodeModelDefinition()

@@ -963,7 +963,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             return new ManagedToolchain(new LoadedToolchain(source, definition, false)).Evaluate(null, default(EvaluationContext2));
         }
 
-        public ProjectModel BuildCodeModel(ClangFlagFilter filter, SourceFileList files, Dictionary<string, bool> extensions, CodingAssistanceSetupProgressObject progress)
+        public ProjectModel BuildCodeModel(ClangFlagFilter filter, SourceFileList files, Dictionary<string, bool> extensions, GalleRio.CppEngine.IntelliSenseSetupProgressObject progress)
         {
             progress?.UpdateProgress("Building code model...", -1d);
             var model = new ProjectModel

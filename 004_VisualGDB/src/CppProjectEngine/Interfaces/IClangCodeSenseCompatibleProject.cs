@@ -20,8 +20,8 @@ namespace CppProjectEngine.Interfaces
 		SourceFileList GetAllSourceFiles(bool includeDiscoveredHeaders);
 		CodeSenseProfile BuildInitialCodeSenseProfile();
 		event EventHandler<ConfigurationInvalidatedProjectArgs> CodingAssistanceConfigurationChanged;
-		CodingAssistanceSetupProgressObject CodingAssistanceSetupStatus { get; }
-		event Action<CodingAssistanceSetupProgressObject> BackgroundSetupStatusUpdated;
+		IntelliSenseSetupProgressObject CodingAssistanceSetupStatus { get; }
+		event Action<IntelliSenseSetupProgressObject> BackgroundSetupStatusUpdated;
 		void CheckForChanges(bool foundHighLevelChanges);
 		IToolchainProvider2 RemoteFSAccessor { get; }
 		object TryCollectIDELevelInfo();

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using ZalmeZa.Editor.Coordinates;
-using Dravidor.Presentables.DependencyGraphs;
 using ZalmeZa.Documents;
 using Microsoft.Win32;
 using GalleRio.CppEngine;
@@ -22,7 +21,7 @@ namespace CppProjectEngine.Interfaces
 		event EventHandler<BackgroundRepairCompleteEventArgs> BackgroundRepairCompleted;
 
 		string DiscoveryStatus { get; }
-		CodingAssistanceSetupProgressObject RepairStatus { get; }
+		IntelliSenseSetupProgressObject RepairStatus { get; }
 		DiscoveredRemoteFilesSummary DiscoveredFiles { get; }
 		RemoteFileLocatorHint Hint { get; }
 	}

@@ -25,7 +25,7 @@ namespace CppProjectEngine.SourceBars
 		private bool _Disposed;
 		private bool _RemoteFileLocatorCreated;
 		private DiscoveredHeaderDirectoryAddContext[] _CachedDirectoryAddContexts;
-		private CodingAssistanceSetupProgressObject _RepairStatus;
+		private IntelliSenseSetupProgressObject _RepairStatus;
 		private RemoteFileLocatorHint _RemoteFileLocatorHint;
 		private IHighLevelHeaderDiscoveryTip _HighLevelTip;
 		private string _StatusText;
@@ -754,7 +754,7 @@ namespace CppProjectEngine.SourceBars
 			remoteFileLocator.RepairSelectedItems(checkedItems);
 		}
 
-		public CodingAssistanceSetupProgressObject RepairStatus
+		public IntelliSenseSetupProgressObject RepairStatus
 		{
 			get
 			{

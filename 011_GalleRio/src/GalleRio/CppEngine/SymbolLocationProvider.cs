@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
+using CppProjectEngine.Interfaces;
 
 namespace GalleRio.CppEngine
 {
