@@ -18,6 +18,8 @@ using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Core.CMakeClient;
 using IHighLevelHeaderDiscoveryTip = CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip;
 using ITopSourceBarModel = CppProjectEngine.Interfaces.ITopSourceBarModel;
+using IBuildSettingsAccesor = CppProjectEngine.Interfaces.IBuildSettingsAccesor;
+using ExistingFileReattachingMode = CppProjectEngine.Interfaces.ExistingFileReattachingMode;
 
 internal partial class CMakeProject : b21, yh2, u61, IDisposable, s6, j3, y2, wi2<o8.BuildTarget>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
 {

@@ -23,8 +23,9 @@ using VisualGDB.ProjectEngine;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDBProjectHelpers;
 using IHighLevelHeaderDiscoveryTip = CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip;
+using ExistingFileReattachingMode = CppProjectEngine.Interfaces.ExistingFileReattachingMode;
 
-internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut, z9, ls2<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, GalleRio.CppEngine.IBuildSettingsAccesor, b2, ma2, yu
+internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut, z9, ls2<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu
 {
 
     internal static rq CreateProjectInstance(IconCatalog a, VisualGDB.VisualGDBProjectSettings2 b)

@@ -13,12 +13,15 @@ using System.Windows.Forms;
 using MeldeTia.Tools;
 using IRemoteFSServerStatisticsObject = CppProjectEngine.Interfaces.IRemoteFSServerStatisticsObject;
 using IRemoteFSServerStatisticsProvider = CppProjectEngine.Interfaces.IRemoteFSServerStatisticsProvider;
+using CompilerFlagChunkForCodeSense = CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense;
+using CompilerFlagsForCodeSense = CppProjectEngine.Interfaces.CompilerFlagsForCodeSense;
+using HeaderDiscoveryMode = CppProjectEngine.Interfaces.HeaderDiscoveryMode;
 
 partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 {
 	private readonly string cacheDirectory;
-	GalleRio.CppEngine.CompilerFlagChunkForCodeSense cFlags, cxxFlags;
-	Dictionary<string, GalleRio.CppEngine.CompilerFlagsForCodeSense> perFileFlags;
+	CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense cFlags, cxxFlags;
+	Dictionary<string, CppProjectEngine.Interfaces.CompilerFlagsForCodeSense> perFileFlags;
 	readonly ClangIntelliSenseService service;
 	readonly string[] downloadablePackageRoots;
 
@@ -76,9 +79,9 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		return path;
 	}
 
-	private static Dictionary<string, GalleRio.CppEngine.CompilerFlagsForCodeSense> BuildPerFileFlags(string projectDir, GalleRio.CppEngine.CodeSenseProfile profile)
+	private static Dictionary<string, CppProjectEngine.Interfaces.CompilerFlagsForCodeSense> BuildPerFileFlags(string projectDir, GalleRio.CppEngine.CodeSenseProfile profile)
 	{
-		var r = new Dictionary<string, GalleRio.CppEngine.CompilerFlagsForCodeSense>(StringComparer.InvariantCultureIgnoreCase);
+		var r = new Dictionary<string, CppProjectEngine.Interfaces.CompilerFlagsForCodeSense>(StringComparer.InvariantCultureIgnoreCase);
 
 		if (profile != null && profile.PerFileConfigurations != null)
 			foreach (var cfg in profile.PerFileConfigurations)
@@ -539,7 +542,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 		{
 			var hr = settings.DiscoverySettings ?? new HeaderDiscoverySettings();
-			if (this.DiscoveryMode != GalleRio.CppEngine.HeaderDiscoveryMode.NoHeaderDiscovery && service.Settings.Other.EnableHeaderDiscovery)
+			if (this.DiscoveryMode != CppProjectEngine.Interfaces.HeaderDiscoveryMode.NoHeaderDiscovery && service.Settings.Other.EnableHeaderDiscovery)
 			{
 				var sv = new List<string>();
 				if (hr.SearchInProjectDir)
@@ -776,7 +779,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 		}
 	}
 
-	public void ReplaceFlagChunk(GalleRio.CppEngine.CompilerFlagChunkForCodeSense newCFlags, GalleRio.CppEngine.CompilerFlagChunkForCodeSense newCxxFlags)
+	public void ReplaceFlagChunk(CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense newCFlags, CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense newCxxFlags)
 	{
 		backend?.Invoke<int>(delegate(SourceFileUtils x)
 		{

@@ -14,6 +14,9 @@ using MeldeTia.Tools;
 using System.Threading;
 using IMultiProjectInformationProvider = CppProjectEngine.Interfaces.IMultiProjectInformationProvider;
 using IProjectSettingsAccessor = CppProjectEngine.Interfaces.IProjectSettingsAccessor;
+using ICFLAGSDisplayer = CppProjectEngine.Interfaces.ICFLAGSDisplayer;
+using CompilerFlagsForCodeSense = CppProjectEngine.Interfaces.CompilerFlagsForCodeSense;
+using ExistingFileReattachingMode = CppProjectEngine.Interfaces.ExistingFileReattachingMode;
 
 /// <summary>
 /// Tracks the C/C++ projects of the open solution and the code sense sessions created for them
@@ -1351,7 +1354,7 @@ internal class CodeSenseProjectRegistry : IDisposable, IVsUpdateSolutionEvents ,
 
 	}
 
-	public GalleRio.CppEngine.IProjectSettingsAccessor GetProjectSettingsAccessor(string projectPath)
+	public CppProjectEngine.Interfaces.IProjectSettingsAccessor GetProjectSettingsAccessor(string projectPath)
 	{
 		ProjectWrapperBase project;
 		lock (_EngineProjects)

@@ -18,6 +18,7 @@ using System.Windows.Forms;
 using VisualGDB.Backend.AdvancedAnalysis;
 using IHighLevelHeaderDiscoveryTip = CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip;
 using ITopSourceBarModel = CppProjectEngine.Interfaces.ITopSourceBarModel;
+using IDeclarationSearchBarModel = CppProjectEngine.Interfaces.IDeclarationSearchBarModel;
 using KeywordKind = CharClassifier.KeywordKind;
 using LineToken = SourceRangeHelper.LineToken;
 using TokenizedLines = SourceRangeHelper.TokenizedLines;

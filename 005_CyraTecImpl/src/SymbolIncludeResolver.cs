@@ -10,6 +10,8 @@ using GalleRio;
 using GalleRio.CppEngine;
 using VisualGDB;
 using ITopSourceBarModel = CppProjectEngine.Interfaces.ITopSourceBarModel;
+using DeclarationSearchState = CppProjectEngine.Interfaces.DeclarationSearchState;
+using IDeclarationSearchBarModel = CppProjectEngine.Interfaces.IDeclarationSearchBarModel;
 
 class SymbolIncludeResolver : INode
 	{

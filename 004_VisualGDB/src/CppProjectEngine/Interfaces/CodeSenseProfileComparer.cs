@@ -12,19 +12,19 @@ namespace CppProjectEngine.Interfaces
     /// </summary>
     public static class CodeSenseProfileComparer
     {
-        public static List<KeyValuePair<string, GalleRio.CppEngine.CompilerFlagsForCodeSense>> ComputePendingFileUpdates(
+        public static List<KeyValuePair<string, CompilerFlagsForCodeSense>> ComputePendingFileUpdates(
             string projectDir,
             CodeSenseProfile oldProfile,
             CodeSenseProfile newProfile)
         {
             // Keys ignore case, so paths differing only in letter case count as the same file.
-            Dictionary<string, GalleRio.CppEngine.CompilerFlagsForCodeSense> filesToRemove = new Dictionary<string, GalleRio.CppEngine.CompilerFlagsForCodeSense>(StringComparer.InvariantCultureIgnoreCase);
+            Dictionary<string, CompilerFlagsForCodeSense> filesToRemove = new Dictionary<string, CompilerFlagsForCodeSense>(StringComparer.InvariantCultureIgnoreCase);
 
             // A null old profile leaves this empty, so every file in the new profile is reported.
             foreach (CodeSenseProfile.PerFileConfiguration file in oldProfile?.PerFileConfigurations ?? new CodeSenseProfile.PerFileConfiguration[0])
                 filesToRemove[file.FilePathRelativeToProject] = file.CompilerArgumentsOverride;
 
-            List<KeyValuePair<string, GalleRio.CppEngine.CompilerFlagsForCodeSense>> rv = new List<KeyValuePair<string, GalleRio.CppEngine.CompilerFlagsForCodeSense>>();
+            List<KeyValuePair<string, CompilerFlagsForCodeSense>> rv = new List<KeyValuePair<string, CompilerFlagsForCodeSense>>();
 
             foreach (CodeSenseProfile.PerFileConfiguration file in newProfile.PerFileConfigurations ?? new CodeSenseProfile.PerFileConfiguration[0])
             {
@@ -37,7 +37,7 @@ namespace CppProjectEngine.Interfaces
                     else
                         fullFileName = Path.GetFullPath(Path.Combine(projectDir, file.FilePathRelativeToProject));
 
-                    rv.Add(new KeyValuePair<string, GalleRio.CppEngine.CompilerFlagsForCodeSense>(fullFileName, file.CompilerArgumentsOverride));
+                    rv.Add(new KeyValuePair<string, CompilerFlagsForCodeSense>(fullFileName, file.CompilerArgumentsOverride));
                 }
 
                 // A null value marks the old entry as matched, so the final loop does not report
@@ -48,7 +48,7 @@ namespace CppProjectEngine.Interfaces
             foreach (var file in filesToRemove)
             {
                 if (file.Value != null)
-                    rv.Add(new KeyValuePair<string, GalleRio.CppEngine.CompilerFlagsForCodeSense>(Path.Combine(projectDir, file.Key), null));
+                    rv.Add(new KeyValuePair<string, CompilerFlagsForCodeSense>(Path.Combine(projectDir, file.Key), null));
             }
 
             return rv;
