@@ -16,6 +16,7 @@ using IRemoteFSServerStatisticsProvider = CppProjectEngine.Interfaces.IRemoteFSS
 using CompilerFlagChunkForCodeSense = CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense;
 using CompilerFlagsForCodeSense = CppProjectEngine.Interfaces.CompilerFlagsForCodeSense;
 using HeaderDiscoveryMode = CppProjectEngine.Interfaces.HeaderDiscoveryMode;
+using CppCodeFormattingEngine = CppProjectEngine.Settings.CppCodeFormattingEngine;
 
 partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 {

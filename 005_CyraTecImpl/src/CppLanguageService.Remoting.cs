@@ -8,6 +8,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using ZalmeZa;
 using GalleRio.CppEngine;
 using CppLanguageService;
+using FormattingEngineSettingsSnapshot = CppProjectEngine.Interfaces.FormattingEngineSettingsSnapshot;
 
 partial class ClangIntelliSenseService
 {

@@ -80,4 +80,14 @@ namespace GalleRio.CppEngine
     /// </summary>
     void DisplayFlags(string[] flags);
   }
+
+  [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
+  public enum CppCodeFormattingEngine { DravidorFormat, ClangFormat }
+
+  public struct FormattingEngineSettingsSnapshot
+  {
+    public CppCodeFormattingEngine DefaultFormattingEngine;
+    public bool CheckForClangFormatFiles;
+    public bool SynchronizeVSSettings;
+  }
 }

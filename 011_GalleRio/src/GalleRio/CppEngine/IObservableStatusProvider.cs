@@ -48,16 +48,6 @@ namespace GalleRio.CppEngine
     void DoNotShowCodeExplorerAtStartup();
   }
 
-  [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
-  public enum CppCodeFormattingEngine { DravidorFormat, ClangFormat }
-
-  public struct FormattingEngineSettingsSnapshot
-  {
-    public CppCodeFormattingEngine DefaultFormattingEngine;
-    public bool CheckForClangFormatFiles;
-    public bool SynchronizeVSSettings;
-  }
-
   public interface IGlobalTopBarModelProvider
   {
     ITopSourceBarModel TryGetModelForSourceFile(string fullPath);
