@@ -19,7 +19,7 @@ public class CMakeSnapshotExporter
 		SourceEntry[] entries = ConfigEnumerator.Enumerate(args[1]);
 		string toolchainDir = args[4];
 		CppEngine.ClangEngineTuningInfo tuningInfo = CppEngine.ClangEngineTuningInfo.Load(null);
-		ClangFlagFilter flagFilter = new ClangFlagFilter(tuningInfo.RelevantCFLAGS, tuningInfo.RelevantCFLAGSWithArg, tuningInfo.RelevantCFLAGPrefixes, tuningInfo.LanguageStandardSubstitutions, tuningInfo);
+		CppProjectEngine.Settings.CFLAGSFilters flagFilter = new CppProjectEngine.Settings.CFLAGSFilters(tuningInfo.RelevantCFLAGS, tuningInfo.RelevantCFLAGSWithArg, tuningInfo.RelevantCFLAGPrefixes, tuningInfo.LanguageStandardSubstitutions, tuningInfo);
 		int number = 0;
 
 		foreach (SourceEntry entry in entries)

@@ -67,7 +67,7 @@ internal class CompileCommandDatabase
 			}
 		}
 		
-		public CodeModelEntry BuildCommandLine(Func<string, string> mapper, ClangFlagFilter filter)
+		public CodeModelEntry BuildCommandLine(Func<string, string> mapper, CppProjectEngine.Settings.CFLAGSFilters filter)
 		{
 			CodeModelEntry entry = new CodeModelEntry(filter);
 			

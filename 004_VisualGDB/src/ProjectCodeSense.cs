@@ -452,7 +452,7 @@ public partial class ProjectCodeSense : IDisposable
         {
             using (logger.LongTask(string.Format("Reporting {0} + {1} extra sources to Clang engine...", _SourceFiles?.Count ?? 0, rdmList?.Count ?? 0), -1, ScopeOptions.Default))
             {
-                ClangFlagFilter filter = _FlagFactory.CreateFilter();
+                CppProjectEngine.Settings.CFLAGSFilters filter = _FlagFactory.CreateFilter();
                 ProjectDataCodec.Codec sources = new ProjectDataCodec.Codec();
 
                 foreach (var file in _SourceFiles?.EnumerateAllSourceFilesFromAnyThread() ?? new SourceFileEntry[0])

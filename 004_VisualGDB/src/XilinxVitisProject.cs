@@ -963,7 +963,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             return new ManagedToolchain(new LoadedToolchain(source, definition, false)).Evaluate(null, default(EvaluationContext2));
         }
 
-        public ProjectModel BuildCodeModel(ClangFlagFilter filter, SourceFileList files, Dictionary<string, bool> extensions, GalleRio.CppEngine.IntelliSenseSetupProgressObject progress)
+        public ProjectModel BuildCodeModel(CppProjectEngine.Settings.CFLAGSFilters filter, SourceFileList files, Dictionary<string, bool> extensions, GalleRio.CppEngine.IntelliSenseSetupProgressObject progress)
         {
             progress?.UpdateProgress("Building code model...", -1d);
             var model = new ProjectModel
@@ -1040,7 +1040,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             return model;
         }
 
-        private static CodeModelValue CreateEntry(ParsedTarget target, ClangFlagFilter filter, ProjectModel model, ToolchainInfo toolchain, SourceFileList files)
+        private static CodeModelValue CreateEntry(ParsedTarget target, CppProjectEngine.Settings.CFLAGSFilters filter, ProjectModel model, ToolchainInfo toolchain, SourceFileList files)
         {
             var entry = new CodeModelValue(filter) { Toolchain = toolchain };
             var fileConfiguration = entry.GetConfiguration();

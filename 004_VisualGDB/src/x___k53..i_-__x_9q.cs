@@ -41,7 +41,7 @@ internal class EspIdfCheckoutBuilder
                        select mcu.ID.ToLower()).ToArray<string>();
         }
         ClangEngineTuningInfo tuningInfo = ClangEngineTuningInfo.Load(null);
-        ClangFlagFilter flagFilter = new ClangFlagFilter(tuningInfo.RelevantCFLAGS, tuningInfo.RelevantCFLAGSWithArg, tuningInfo.RelevantCFLAGPrefixes, tuningInfo.LanguageStandardSubstitutions, tuningInfo);
+        CppProjectEngine.Settings.CFLAGSFilters flagFilter = new CppProjectEngine.Settings.CFLAGSFilters(tuningInfo.RelevantCFLAGS, tuningInfo.RelevantCFLAGSWithArg, tuningInfo.RelevantCFLAGPrefixes, tuningInfo.LanguageStandardSubstitutions, tuningInfo);
         int counter = 0;
         foreach (SourceEntry entry in entries)
         {

@@ -15,7 +15,7 @@ namespace CppProjectEngine.Interfaces
 		/// <summary>
 		/// supportedExtensions is a Dictionary, so each extension appears once, mapped to a bool.
 		/// </summary>
-		void Initialize(ClangFlagFilter filters, Dictionary<string, bool> supportedExtensions);
+		void Initialize(CppProjectEngine.Settings.CFLAGSFilters filters, Dictionary<string, bool> supportedExtensions);
 		string GetCodeDatabaseDirectory(string solutionDir, string suggestedDirectoryName);
 		SourceFileList GetAllSourceFiles(bool includeDiscoveredHeaders);
 		CodeSenseProfile BuildInitialCodeSenseProfile();
