@@ -60,11 +60,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (viewingSession != null)
 			{
 				if (viewingSession is LiveTraceSession)
-					Owner.tracepointListWindow.ActivateWithReason(SoftwareTracingActivationReason.LiveTracingStarted, (TracePointsToolControl ctl) => ctl.Initialize(viewingSession));
+					Owner.tracepointListWindow.ActivateWithReason(SoftwareTracingActivationReason.SessionStarted, (TracePointsToolControl ctl) => ctl.Initialize(viewingSession));
 				else
-					Owner.tracepointListWindow.ActivateWithReason(SoftwareTracingActivationReason.TraceReplayStarted, (TracePointsToolControl ctl) => ctl.Initialize(viewingSession));
+					Owner.tracepointListWindow.ActivateWithReason(SoftwareTracingActivationReason.SessionStarted, (TracePointsToolControl ctl) => ctl.Initialize(viewingSession));
 
-				Owner.traceDataWindow.ActivateWithReason(SoftwareTracingActivationReason.TraceDataAvailable, (TraceDataToolControl ctl) => ctl.Initialize(viewingSession));
+				Owner.traceDataWindow.ActivateWithReason(SoftwareTracingActivationReason.TraceDataWindow, (TraceDataToolControl ctl) => ctl.Initialize(viewingSession));
 			}
 			else
 			{
@@ -516,7 +516,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 						}
 
 						VisualGDBProjectSettings2 dbpSettings = ProjectFileHelper.LoadProjectSettings(LaunchSettings.GetSettingsFile(af));
-						settings = new CommandArguments(dbpSettings, AppHost.Instance.GetSystemStatus(), new GDBSessionLaunchOptions(LaunchSettingsFactory.CreateProjectInfo(Instance.GetDebugProjectInfo(dteProj, true), dbpSettings)), null, DebugFlags.None, ProjectSettingsBase.SettingsPurpose.Android);
+						settings = new CommandArguments(dbpSettings, AppHost.Instance.GetSystemStatus(), new GDBSessionLaunchOptions(LaunchSettingsFactory.CreateProjectInfo(Instance.WrapProject(dteProj, true), dbpSettings)), null, DebugFlags.None, ProjectSettingsBase.SettingsPurpose.Android);
 					}
 
 					androidLauncher = new AndroidLauncher(settings, true);
@@ -658,7 +658,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					return;
 			}
 
-			try { Instance.logCatWindow.ActivateWindow((LogCatModel c) => AndroidLauncher.StartLogCat(c), ToolWindowActivationMode.LetFocusGo); }
+			try { Instance.logCatWindow.ActivateWindow((LogCatModel c) => AndroidLauncher.StartLogCat(c), ToolWindowActivationMode.EnsureVisible); }
 			catch (OperationCanceledException) { }
 			catch (Exception e) { ErrorReporter.ReportException(e); }
 		}
@@ -685,7 +685,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					return;
 			}
 
-			try { Instance.AndroidFileManagerWindow.ActivateWindow((FileManagerModel c) => c.Refresh(), ToolWindowActivationMode.Normal); }
+			try { Instance.AndroidFileManagerWindow.ActivateWindow((FileManagerModel c) => c.Refresh(), ToolWindowActivationMode.Implicit); }
 			catch (OperationCanceledException) { }
 			catch (Exception e) { ErrorReporter.ReportException(e); }
 		}
@@ -739,7 +739,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public static void DoDebugStartupProject(AddIn Instance)
 		{
-			try { Instance.LaunchGDBWithLaunchOptions(LaunchOptionsResolver.GetLaunchOptions(Instance, null, null), false); }
+			try { Instance.launchGDBPlatformsDebuggerHost(LaunchOptionsResolver.GetLaunchOptions(Instance, null, null), false); }
 			catch (Exception e) { ErrorReporter.ReportException(e); }
 		}
 	}
@@ -823,7 +823,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
 				launchOptions.IntegrationTestFileToRecord = actualTestSettingsFile;
 
-			gpi.LaunchGDBWithLaunchOptions(launchOptions, false);
+			gpi.launchGDBPlatformsDebuggerHost(launchOptions, false);
 		}
 	}
 

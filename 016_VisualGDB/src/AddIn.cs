@@ -37,10 +37,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
     private ToolWindowPane2<CombinedOutputToolControl.ControllerImpl, CombinedConsoleToolWindow, ConsoleActivationReason> combinedConsoleWindow;
     internal ToolWindowPane2<GDBSessionToolControl.ModelImpl, GDBSessionToolWindow, GDBSessionActivationReason> gdbSessionWindow;
     internal ToolWindowController<SshChannelModel, SSHChannelToolWindow, SSHConsoleActivationReason> sshChannelWindow;
-    private ToolWindowController<DiagnosticsToolControl, DiagnosticsToolWindow, pk> diagnosticsWindow;
+    private ToolWindowController<DiagnosticsToolControl, DiagnosticsToolWindow, NoActivationReason> diagnosticsWindow;
     internal ToolWindowPane2<HardwareRegistersToolControl.ControllerImpl, EmbeddedRegistersToolWindow, HardwareRegistersActivationReason> embeddedRegistersWindow;
-    private ToolWindowController<LogCatModel, LogCatToolWindow, pk> logCatWindow;
-    private ToolWindowController<FileManagerModel, AndroidFileManagerToolWindow, pk> AndroidFileManagerWindow;
+    private ToolWindowController<LogCatModel, LogCatToolWindow, NoActivationReason> logCatWindow;
+    private ToolWindowController<FileManagerModel, AndroidFileManagerToolWindow, NoActivationReason> AndroidFileManagerWindow;
     internal ToolWindowPane2<LowLevelTerminalToolControl.ModelImpl, RawTerminalToolWindow, RawTerminalActivationReason> RawTerminalWindow;
     internal ToolWindowController<MemoryExplorerToolControl, MemoryExplorerToolWindow, MemoryExplorerActivationReason> MemoryExplorerWindow;
     private ToolWindowController<ProfilerModel, ProfilerToolWindow, ProfilerActivationReason> profilerWindow;
@@ -50,23 +50,23 @@ internal partial class AddIn : StartupProjectController, IDisposable
     internal ToolWindowController<CoverageReportsToolControl, CodeCoverageToolWindow, CodeCoverageActivationReason> CodeCoverageWindow;
     internal ToolWindowController<LiveTracingToolControl, LiveTracingToolWindow, HardwareTracingActivationReason> liveTracingWindow;
     internal ToolWindowController<CMakeDebugToolControl, CMakeDebuggerToolWindow, CMakeDebuggerActivationReason> cmakeDebuggerWindow;
-    internal ToolWindowPane2<XSCTSessionToolControl.ControllerImpl, XSCTSessionToolWindow, pk> xsctSessionWindow;
+    internal ToolWindowPane2<XSCTSessionToolControl.ControllerImpl, XSCTSessionToolWindow, NoActivationReason> xsctSessionWindow;
     internal ToolWindowController<PIODebuggerToolControl, PIODebuggerToolWindow, PIODebuggerActivationReason> pioDebuggerWindow;
     internal ToolWindowController<ProjectReportsToolControl, ProfilingReportsToolWindow, ProjectReportsActivationReason> ProfilingReportsWindow;
     internal ToolWindowController<VisualWatchToolControl, VisualWatchToolWindow, VisualWatchActivationReason> visualWatchWindow;
     internal ToolWindowController<LiveWatchToolControl, LiveWatchToolWindow, LiveWatchActivationReason> liveWatchWindow;
-    internal ToolWindowController<AdvancedBuildLogToolControl, AdvancedBuildLogToolWindow, pk> advancedBuildLogWindow;
+    internal ToolWindowController<AdvancedBuildLogToolControl, AdvancedBuildLogToolWindow, NoActivationReason> advancedBuildLogWindow;
     internal ToolWindowController<CodeExplorerToolControl, CodeExplorerToolWindow, CodeExplorerActivationReason> codeExplorerWindow;
-    private ToolWindowController<CodeExplorerDetailsToolControl, CodeExplorerDetailsToolWindow, pk> codeExplorerDetailsWindow;
-    private ToolWindowController<ClangIntellISenseDiagnosticsToolControl, CppEngineStatusToolWindow, pk> cppEngineStatusWindow;
+    private ToolWindowController<CodeExplorerDetailsToolControl, CodeExplorerDetailsToolWindow, NoActivationReason> codeExplorerDetailsWindow;
+    private ToolWindowController<ClangIntellISenseDiagnosticsToolControl, CppEngineStatusToolWindow, NoActivationReason> cppEngineStatusWindow;
     internal ToolWindowPane2<GardaTec.Search.SymbolResultsToolWindow.ModelImpl, FindSymbolResultsToolWindow, tb3.ActivationReason> findSymbolResultsWindow;
-    private ToolWindowController<PreprocessorLensHost, PreprocessorLensToolWindow, pk> PreprocessorLensWindow;
+    private ToolWindowController<PreprocessorLensHost, PreprocessorLensToolWindow, NoActivationReason> PreprocessorLensWindow;
     internal ToolWindowController<TracePointsToolControl, TracepointListWindow, SoftwareTracingActivationReason> tracepointListWindow;
     internal ToolWindowController<TraceDataToolControl, TraceDataWindow, SoftwareTracingActivationReason> traceDataWindow;
-    internal ToolWindowPane2<GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl, SmartTerminalToolWindowObject, pk> smartTerminalWindow;
-    internal ToolWindowPane2<AdvancedLinearSessionWindow.ModelImpl, AISessionToolWindowObject, pk> aiSessionWindow;
-    internal ToolWindowPane2<ContextFineTuningWindow.ModelImpl, AIContextToolWindowObject, pk> aiContextWindow;
-    internal ToolWindowPane2<ObroVex.GUI.ToolWindows.AIDiagnosticsToolWindow.ViewModel, AIDiagnosticsToolWindowObject, pk> aiDiagnosticsWindow;
+    internal ToolWindowPane2<GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl, SmartTerminalToolWindowObject, NoActivationReason> smartTerminalWindow;
+    internal ToolWindowPane2<AdvancedLinearSessionWindow.ModelImpl, AISessionToolWindowObject, NoActivationReason> aiSessionWindow;
+    internal ToolWindowPane2<ContextFineTuningWindow.ModelImpl, AIContextToolWindowObject, NoActivationReason> aiContextWindow;
+    internal ToolWindowPane2<ObroVex.GUI.ToolWindows.AIDiagnosticsToolWindow.ViewModel, AIDiagnosticsToolWindowObject, NoActivationReason> aiDiagnosticsWindow;
     private List<ControllerBase> toolItems;
     private CommandBase3 AndroidLogCommand;
     private SynchronizationContext guiSyncContext;
@@ -203,7 +203,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
     }
 
-    public AddIn(EnvDTE.DTE dte, VisualGDBPackageCommon package, GlobalPackageComponent globalComponent) : base(dte, package)
+    public AddIn(EnvDTE.DTE dte, VisualGDBPackageCommon package, ProjectWizardComponent globalComponent) : base(dte, package)
     {
         this.toolItems = new List<ControllerBase>();
         this.projectLoadHandler = new BuildLogEvents();
