@@ -9,6 +9,9 @@ using MeldeTia.Tools;
 using GalleRio;
 using GalleRio.CppEngine;
 using VisualGDB;
+using ITopSourceBarModel = CppProjectEngine.Interfaces.ITopSourceBarModel;
+using DeclarationSearchState = CppProjectEngine.Interfaces.DeclarationSearchState;
+using IDeclarationSearchBarModel = CppProjectEngine.Interfaces.IDeclarationSearchBarModel;
 
 class SymbolIncludeResolver : INode
 	{

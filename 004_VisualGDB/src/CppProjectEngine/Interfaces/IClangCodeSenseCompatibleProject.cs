@@ -15,13 +15,13 @@ namespace CppProjectEngine.Interfaces
 		/// <summary>
 		/// supportedExtensions is a Dictionary, so each extension appears once, mapped to a bool.
 		/// </summary>
-		void Initialize(ClangFlagFilter filters, Dictionary<string, bool> supportedExtensions);
+		void Initialize(CppProjectEngine.Settings.CFLAGSFilters filters, Dictionary<string, bool> supportedExtensions);
 		string GetCodeDatabaseDirectory(string solutionDir, string suggestedDirectoryName);
 		SourceFileList GetAllSourceFiles(bool includeDiscoveredHeaders);
 		CodeSenseProfile BuildInitialCodeSenseProfile();
 		event EventHandler<ConfigurationInvalidatedProjectArgs> CodingAssistanceConfigurationChanged;
-		CodingAssistanceSetupProgressObject CodingAssistanceSetupStatus { get; }
-		event Action<CodingAssistanceSetupProgressObject> BackgroundSetupStatusUpdated;
+		IntelliSenseSetupProgressObject CodingAssistanceSetupStatus { get; }
+		event Action<IntelliSenseSetupProgressObject> BackgroundSetupStatusUpdated;
 		void CheckForChanges(bool foundHighLevelChanges);
 		IToolchainProvider2 RemoteFSAccessor { get; }
 		object TryCollectIDELevelInfo();

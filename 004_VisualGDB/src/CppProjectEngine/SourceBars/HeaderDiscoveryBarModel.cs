@@ -6,6 +6,10 @@ using System.Linq;
 using CppProjectEngine.Interfaces;
 using MeldeTia.Tools;
 using GalleRio.CppEngine;
+using HeaderDiscoveryCancelMode = CppProjectEngine.Interfaces.HeaderDiscoveryCancelMode;
+using HeaderDiscoveryMode = CppProjectEngine.Interfaces.HeaderDiscoveryMode;
+using HeaderDiscoveryViewMode = CppProjectEngine.Interfaces.HeaderDiscoveryViewMode;
+using IRemoteFileLocator = CppProjectEngine.Interfaces.IRemoteFileLocator;
 namespace CppProjectEngine.SourceBars
 {
 	/// <summary>
@@ -21,7 +25,7 @@ namespace CppProjectEngine.SourceBars
 		private bool _Disposed;
 		private bool _RemoteFileLocatorCreated;
 		private DiscoveredHeaderDirectoryAddContext[] _CachedDirectoryAddContexts;
-		private CodingAssistanceSetupProgressObject _RepairStatus;
+		private IntelliSenseSetupProgressObject _RepairStatus;
 		private RemoteFileLocatorHint _RemoteFileLocatorHint;
 		private IHighLevelHeaderDiscoveryTip _HighLevelTip;
 		private string _StatusText;
@@ -750,7 +754,7 @@ namespace CppProjectEngine.SourceBars
 			remoteFileLocator.RepairSelectedItems(checkedItems);
 		}
 
-		public CodingAssistanceSetupProgressObject RepairStatus
+		public IntelliSenseSetupProgressObject RepairStatus
 		{
 			get
 			{
