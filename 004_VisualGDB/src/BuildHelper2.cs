@@ -36,7 +36,7 @@ class BuildHelper2
             // The stub name is reduced to its file name, so any directory part is dropped here but
             // kept in the remote path.
             string executable = Path.Combine(Path.GetTempPath(), Path.GetFileName(stubForDownloader)) + GetArtifactExtensionForRemoteFS(wantDLL, true);
-            if (!req.Exists(executable))
+            if (!req.FileExists(executable))
                 CompileSource(req, sourceFile, executable, compilerArgs, gccVersionAction);
             return executable;
         }
@@ -45,8 +45,8 @@ class BuildHelper2
 
         // An existing stub on the target is returned as is, so a changed source is not rebuilt
         // until the stub is removed.
-        string normalizedStubPath = fs.TargetDirectory + "/" + stubForDownloader + GetArtifactExtensionForRemoteFS(wantDLL, false);
-        if (fs.Exists(normalizedStubPath))
+        string normalizedStubPath = fs.WorkingDirectory + "/" + stubForDownloader + GetArtifactExtensionForRemoteFS(wantDLL, false);
+        if (fs.FileExists(normalizedStubPath))
             return normalizedStubPath;
 
         if ((engine != null) && p.WantCompileOnTarget)
@@ -55,9 +55,9 @@ class BuildHelper2
 
             // A remote build host writes a uniquely named file into its own target directory so
             // concurrent builds do not collide.
-            if (!req.IsLocalhost)
+            if (!req.IsLocal)
             {
-                localPath = req.TargetDirectory + "/" + Guid.NewGuid() + ".so";
+                localPath = req.WorkingDirectory + "/" + Guid.NewGuid() + ".so";
             }
             else
             {
@@ -72,27 +72,27 @@ class BuildHelper2
             {
                 CompileSource(req, sourceFile, localPath, compilerArgs, gccVersionAction);
 
-                if (!req.IsLocalhost)
+                if (!req.IsLocal)
                 {
                     // The artifact is brought to this machine first because the target and the
                     // build host can be reached through different runners.
                     remotePath = AppHost.GetTempFileName();
-                    if (!req.Download(localPath, remotePath, out _, null))
+                    if (!req.TryDownloadFile(localPath, remotePath, out _, null))
                         throw new Exception("Failed to download " + remotePath + " to " + localPath);
                 }
 
-                if (!fs.Upload(normalizedStubPath, remotePath, null))
+                if (!fs.UploadFile(normalizedStubPath, remotePath, null))
                     throw new Exception("Failed to upload " + remotePath + " to " + normalizedStubPath);
 
                 // Uploaded files are made executable explicitly before being run on the target.
-                fs.Exec("chmod", "+x " + normalizedStubPath, null, null, -1, CommandFlags.None, null);
+                fs.RunCommand("chmod", "+x " + normalizedStubPath, null, null, -1, CommandFlags.None, null);
                 return normalizedStubPath;
             }
             finally
             {
                 // Runs even when the build or copy throws, so no temporary artifact is left on the
                 // build host or here.
-                req.DeleteFile(localPath);
+                req.TryRemoveFile(localPath);
                 if ((remotePath != localPath) && System.IO.File.Exists(remotePath))
                     System.IO.File.Delete(remotePath);
             }
@@ -137,11 +137,11 @@ class BuildHelper2
     public static string CompileSource(CommandRunner2 fs, string sourceFileName, string targetFileName, string customCode, CommandLineAction gccVersionAction)
     {
         string sourceFileOnFS = sourceFileName;
-        if (!fs.IsLocalhost)
+        if (!fs.IsLocal)
         {
-            sourceFileOnFS = fs.TargetDirectory + "/" + Path.GetFileName(sourceFileName);
+            sourceFileOnFS = fs.WorkingDirectory + "/" + Path.GetFileName(sourceFileName);
 
-            if (!fs.Upload(sourceFileOnFS, sourceFileName, null))
+            if (!fs.UploadFile(sourceFileOnFS, sourceFileName, null))
                 throw new Exception("Failed to upload " + sourceFileName + " to " + sourceFileOnFS);
         }
         // Cloned so that appending the source and output does not change the caller's shared
@@ -152,15 +152,15 @@ class BuildHelper2
         {
             gccVersionAction.AppendArguments($"\"{sourceFileOnFS}\" -o \"{targetFileName}\" {customCode}");
 
-            if (!fs.Exec(gccVersionAction.Command, gccVersionAction.Arguments, gccVersionAction.WorkingDirectory, gccVersionAction.Environment, -1, CommandFlags.None, null).Success)
+            if (!fs.RunCommand(gccVersionAction.Command, gccVersionAction.Arguments, gccVersionAction.WorkingDirectory, gccVersionAction.Environment, -1, CommandFlags.None, null).Success)
                 throw new Exception("Failed to build " + sourceFileOnFS);
         }
         finally
         {
             // The uploaded source copy is removed from a remote host whether or not the build
             // succeeded.
-            if (!fs.IsLocalhost)
-                fs.DeleteFile(sourceFileOnFS);
+            if (!fs.IsLocal)
+                fs.TryRemoveFile(sourceFileOnFS);
         }
 
         return targetFileName;

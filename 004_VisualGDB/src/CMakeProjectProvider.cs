@@ -260,7 +260,7 @@ class CMakeProjectProvider : IBuildConfiguration
 			ToolchainInfo toolchainInfo, ToolFlags flags, IGuiThreadInvoker invoker)
 		{
 			// Package checks only run on a local debug runner.
-			if (debugRunner != null && !debugRunner.IsRemote)
+			if (debugRunner != null && debugRunner.IsLocal)
 			{
 				var extra = new[]
 				{
@@ -275,16 +275,16 @@ class CMakeProjectProvider : IBuildConfiguration
 			string source = null;
 			if (!string.IsNullOrEmpty(_global.UserCMakePath))
 				source = _global.UserCMakePath;
-			else if (debugRunner != null && !debugRunner.IsRemote)
+			else if (debugRunner != null && debugRunner.IsLocal)
 			{
-				if (!debugRunner.ExecuteProgramLineAndCheckCode("cmake", "--version", null, null, -1, CommandFlags.None, null).Success)
+				if (!debugRunner.RunCommand("cmake", "--version", null, null, -1, CommandFlags.None, null).Success)
 				{
-					var root = debugRunner.ExecuteProgramLineAndCheckCode("echo", "${CMAKE_ROOT}", null, null, -1, CommandFlags.None, null).Output;
+					var root = debugRunner.RunCommand("echo", "${CMAKE_ROOT}", null, null, -1, CommandFlags.None, null).OutputLines;
 					if (!string.IsNullOrEmpty(root))
 					{
 						var guess = root + "/../../bin/cmake";
 
-						if (debugRunner.ExecuteProgramLineAndCheckCode(guess, "--version", null, null, -1, CommandFlags.None, null).Success)
+						if (debugRunner.RunCommand(guess, "--version", null, null, -1, CommandFlags.None, null).Success)
 							source = guess;
 					}
 

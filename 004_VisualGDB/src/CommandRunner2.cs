@@ -466,6 +466,26 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
     }
 
     /// <summary>
+    /// Removes the directory with everything in it; a failure is swallowed like in TryRemoveFile.
+    /// </summary>
+    public bool DeleteDirectoryNow(string path)
+    {
+        try
+        {
+            if (IsLocal)
+            {
+                Directory.Delete(path, true);
+                return true;
+            }
+            return RunCommand("rm", "-rf '" + path.Replace("'", "'\\''") + "'", null, null, -1, CommandFlags.None, null).Success;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Three-way result. True when the lookup of fileName passes the check. False when it fails but
     /// looking up "which" itself passes. Null when both fail, since then the absence of fileName
     /// cannot be told apart from a missing or broken "which".

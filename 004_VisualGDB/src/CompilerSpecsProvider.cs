@@ -95,7 +95,7 @@ public class CompilerSpecsProvider
 		try
 		{
 			CommandResult2 output;
-			using(var tmp = CommandRunner2.Create())
+			using(var tmp = CommandRunner2.CreateLocal())
 			{
 				gcc = PathUtil.PrepareWindowsPath(gcc);
 				if(Platform2.IsPrimaryPlatform)
@@ -106,7 +106,7 @@ public class CompilerSpecsProvider
 					// exits rather than waiting on the console.
 					var fullCmd = string.Format("/c type nul | {0} {1}", gcc, finalArgs);
 					Diagnostics2.Log.Info("Testing local gcc directly cmd " + fullCmd);
-					output = tmp.ExecuteShellCommand("cmd", fullCmd, null, environment, 10000, CommandFlags.None, null);
+					output = tmp.RunCommand("cmd", fullCmd, null, environment, 10000, CommandFlags.None, null);
 				}
 				else
 				{
@@ -117,7 +117,7 @@ public class CompilerSpecsProvider
 					var fullCmd = string.Format(@"-c ""echo | {0} {1}""", gcc, finalArgs);
 					Diagnostics2.Log.Info("Testing local gcc directly: " + fullCmd);
 					// Falls back to sh when SHELL is unset.
-					output = tmp.ExecuteShellCommand(Environment.GetEnvironmentVariable("SHELL") ?? "sh", fullCmd, null, environment, 10000, CommandFlags.None, null);
+					output = tmp.RunCommand(Environment.GetEnvironmentVariable("SHELL") ?? "sh", fullCmd, null, environment, 10000, CommandFlags.None, null);
 				}
 
 				Diagnostics2.Log.Info(string.Format("GCC test exited with code {0}", output.ExitCode));
@@ -159,7 +159,7 @@ public class CompilerSpecsProvider
 
 		var gcc = gccPath ?? Toolchain.BuildPathForExternalTool(KnownToolchainTool.GCC, true);
 		var environment = Toolchain.GetEnvironment();
-		var execResult = tool.ExecuteShellCommand(gcc, args, workingDirectory, environment, timeout, CommandFlags.None, new OutputLineHandler(progress.Log));
+		var execResult = tool.RunCommand(gcc, args, workingDirectory, environment, timeout, CommandFlags.None, new OutputLineHandler(progress.Log));
 
 		lines = execResult.StdErr?.ToArray();
 		retCode = execResult.ExitCode;
@@ -253,7 +253,7 @@ public class CompilerSpecsProvider
 					if(resolvedPath != null && !Directory.Exists(resolvedPath))
 					{
 						Diagnostics2.Log.Info("GCC reported an LXSS include path that is unreadable from the Windows side: " + ret.RawIncludeDirs[i] + ". Trying to resolve it with readlink...");
-						var readlink = Executor.ExecuteShellCommand("readlink", "-f \"" + ret.RawIncludeDirs[i] + "\"", null, null, -1, CommandFlags.None, null);
+						var readlink = Executor.RunCommand("readlink", "-f \"" + ret.RawIncludeDirs[i] + "\"", null, null, -1, CommandFlags.None, null);
 						string fixedPath = readlink.OnlyMeaningfullStdOutLine;
 						if(fixedPath != null)
 						{
@@ -365,7 +365,7 @@ public class CompilerSpecsProvider
 			if(ToolVersionProbe.GetMakeVersion(Executor, makePath, environment, new OutputLineHandler(logger.Log), false) == null)
 			{
 				// Falls back to -V MAKE_VERSION when the usual make version probe fails.
-				var tmp = Executor.ExecuteShellCommand(makePath, "-V MAKE_VERSION", null, environment, 10000, CommandFlags.None, null);
+				var tmp = Executor.RunCommand(makePath, "-V MAKE_VERSION", null, environment, 10000, CommandFlags.None, null);
 				if(tmp.OnlyMeaningfullStdOutLine != null)
 					new ToolProbeResult() { Version = tmp.OnlyMeaningfullStdOutLine };
 				else
@@ -550,7 +550,7 @@ public class CompilerSpecsProvider
 		// Each line of the input file is used as COMMONFLAGS and probed in C mode, and its result
 		// is written back as -I and -D tokens joined by ';'.
 		var tool = (AppHost.FrameworkCatalog.ToolchainResolver.AllToolchains.FirstOrDefault(x => PathUtilities2.ArePathsEqual(x.Location, llvmPath)) ?? throw new Exception("No toolchain is registered in " + llvmPath)).Evaluate(null, new EvaluationContext2(TransportType.None));
-		var reader = new CompilerSpecsProvider(CommandRunner2.Create(), new BuildLogSink(), tool, new ToolFlags() { COMMONFLAGS = inputFile }, false);
+		var reader = new CompilerSpecsProvider(CommandRunner2.CreateLocal(), new BuildLogSink(), tool, new ToolFlags() { COMMONFLAGS = inputFile }, false);
 		var result = reader.GetRawGccSpecs("c");
 		return KeyValueSplitter.Join(";", result.RawIncludeDirs.Select(n => "-I" + n).Concat(result.PreprocessorMacros.Select(n => $"-D{n}")));
 	}

@@ -105,7 +105,7 @@ internal static class EnvironmentValidator
 			interactive = ParseEnvOutput(start, end, accumulator.Output.Split('\n'));
 		}
 
-		List<string> autoLines = runner.RunUtilityCommand("echo", string.Format("{0} && env && echo {1}", start, end), null, null, -1, CommandFlags.None, null).Output;
+		List<string> autoLines = runner.RunCommand("echo", string.Format("{0} && env && echo {1}", start, end), null, null, -1, CommandFlags.None, null).OutputLines;
 		Dictionary<string, string> auto = ParseEnvOutput(start, end, autoLines);
 
 		Dictionary<string, bool> ignore = ArrayComparer.ToDictionary<string, bool>((AppHost.ActionRunner.Settings.Common.SSH.IgnoredMismatchingEnvironmentVariables ?? "").Split(';'), null);

@@ -854,7 +854,7 @@ internal class LibraryResolver
                 script.Append(string.Format("objdump -t -T {0}\n", QuoteForShell(queries[i].symbol.ToString())));
             }
 
-            string scriptPath = runner.CreateTemporaryScript(Guid.NewGuid().ToString(), script.ToString(), false);
+            string scriptPath = runner.UploadTextFile(Guid.NewGuid().ToString(), script.ToString(), false);
             try
             {
                 using (var parser = new ObjdumpOutputParser(writer, queries, demangler, SetStatus))
@@ -862,7 +862,7 @@ internal class LibraryResolver
                     var action = new CommandLineAction();
                     action.Command = "sh";
                     action.Arguments = scriptPath;
-                    using (var channel = runner.StartCommand(parser, action, CommandFlags.RedirectOutput))
+                    using (var channel = runner.StartProcessFromAction(parser, action, CommandFlags.RedirectOutput))
                     {
                         // WaitAny returns 1 when cancellation was requested, and then the remote
                         // command is stopped.
@@ -873,7 +873,7 @@ internal class LibraryResolver
             }
             finally
             {
-                runner.DeleteFile(scriptPath);
+                runner.TryRemoveFile(scriptPath);
             }
         }
 

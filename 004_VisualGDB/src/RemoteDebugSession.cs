@@ -87,14 +87,14 @@ class RemoteDebugSession : LaunchGDBSessionBase, ILaunchGDBSession, INodeProcess
 			// The first two characters form the subdirectory, e.g. build ID "ab12cd" maps to
 			// /usr/lib/debug/.build-id/ab/12cd.debug.
 			string path = $"/usr/lib/debug/.build-id/{buildID.Substring(0, 2) + "/" + buildID.Substring(2)}.debug";
-			if (mgr.TargetPathExists(path))
+			if (mgr.FileExists(path))
 				return path;
 		}
 
 		// Fallback mirrors the executable's directory under /usr/lib/debug and is returned even
 		// when it does not exist on the target.
 		string path2 = $"/usr/lib/debug{PathUtil2.ParentDirectory(outputExePath)}/{arch.BinaryName}";
-		mgr.TargetPathExists(path2);
+		mgr.FileExists(path2);
 		return path2;
 	}
 

@@ -30,15 +30,15 @@ class ToolVersionProbe
 		}
 
 		var action = new CommandLineAction() { Command = fileName, Arguments = parameter, Environment = env };
-		var cr = launcher.RunSync(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, 10000, CommandFlags.None, cbFull);
+		var cr = launcher.RunCommand(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, 10000, CommandFlags.None, cbFull);
 		// A nonzero exit code is tolerated when versionMayBeUnknown is set, so the output is still
 		// scanned.
-		if (cr.m_ExitCode != 0 && !versionMayBeUnknown)
+		if (cr.ExitCode != 0 && !versionMayBeUnknown)
 		{
 			if (!throwOnError)
 				return null;
 
-			throw new BuildCommandException(action, launcher.Type, "Failed to launch " + PathUtil2.ToFullPath(fileName), lines.ToArray(), cr.m_ExitCode);
+			throw new BuildCommandException(action, launcher.Type, "Failed to launch " + PathUtil2.ToFullPath(fileName), lines.ToArray(), cr.ExitCode);
 		}
 
 		ToolProbeResult res = new ToolProbeResult();
@@ -74,7 +74,7 @@ class ToolVersionProbe
 			if (!throwOnError)
 				return null;
 
-			throw new BuildCommandException(action, launcher.Type, "Failed to launch " + PathUtil2.ToFullPath(fileName), lines.ToArray(), cr.m_ExitCode,
+			throw new BuildCommandException(action, launcher.Type, "Failed to launch " + PathUtil2.ToFullPath(fileName), lines.ToArray(), cr.ExitCode,
 				new BuildErrorEntry("(version regex)", versionRegex.ToString(), true));
 		}
 

@@ -165,7 +165,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 	{
 		List<string> qmakeOutput = null;
 		string fullTempLocation;
-		if(session.IsLocalSession)
+		if(session.IsLocal)
 		{
 			fullTempLocation = Path.Combine(Path.GetDirectoryName(makefile), "VisualGDBQtMakefileTesting");
 			if (!Directory.Exists(fullTempLocation))
@@ -176,61 +176,61 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 		}
 		else
 			fullTempLocation = session.SystemDrive + "/VisualGDB/VisualGDBQtMakefileTesting";
-		CommandRunner2 localSession = CommandRunner2.GetLocal();
+		CommandRunner2 localSession = CommandRunner2.CreateLocal();
 		// The include line and the echo rule must match the directory qmake writes to and the
 		// target name passed to make below.
 		string makefileTestingText = string.Format("include {0}/Makefile\n{1}:\n\t@echo {2}$(DEFINES) $(INCPATH) $(LIBS) $(CFLAGS) $(CXXFLAGS) $(LFLAGS)", fullTempLocation, "testVisualGDBflags", "ALLFLAGS=");
 
-		if (!session.CreateTemporaryFileNow("", new FileMapping[] { new FileMapping(fullTempLocation + "/" + Path.GetFileName(makefile), makefile), new FileMapping(fullTempLocation + "/" + Path.GetFileName(testProFile), testProFile) }, null, null, null, null))
+		if (!session.UploadFiles("", new FileMapping[] { new FileMapping(fullTempLocation + "/" + Path.GetFileName(makefile), makefile), new FileMapping(fullTempLocation + "/" + Path.GetFileName(testProFile), testProFile) }, null, null, null, null))
 		{
 			// Every early exit removes the scratch directory and the local makefile, so no test
 			// files are left behind.
 			session.DeleteDirectoryNow(fullTempLocation);
-			localSession.DeleteFileNow(makefile);
+			localSession.TryRemoveFile(makefile);
 			return null;
 		}
-		string fullTmpMakeFile = session.WriteAllTextToTempFile("VisualGDBQtTestMakefile", makefileTestingText, true);
+		string fullTmpMakeFile = session.UploadTextFile("VisualGDBQtTestMakefile", makefileTestingText, true);
 		if(fullTmpMakeFile == null)
 		{
 			session.DeleteDirectoryNow(fullTempLocation);
-			localSession.DeleteFileNow(makefile);
+			localSession.TryRemoveFile(makefile);
 			return null;
 		}
 
 		qmakeCommand.WorkingDirectory = fullTempLocation;
 		qmakeOutput = new List<string>();
-		CommandResult2 qmakeResult = session.RunTool(qmakeCommand.Command, qmakeCommand.Arguments, qmakeCommand.WorkingDirectory, qmakeCommand.Environment, -1, CommandFlags.None, delegate(string s, OutputLineType lineType) { qmakeOutput.Add(s); });
+		CommandResult2 qmakeResult = session.RunCommand(qmakeCommand.Command, qmakeCommand.Arguments, qmakeCommand.WorkingDirectory, qmakeCommand.Environment, -1, CommandFlags.None, delegate(string s, OutputLineType lineType) { qmakeOutput.Add(s); });
 		if (qmakeResult.ExitCode != 0)
 		{
-			session.DeleteFileNow(fullTmpMakeFile);
+			session.TryRemoveFile(fullTmpMakeFile);
 			session.DeleteDirectoryNow(fullTempLocation);
-			localSession.DeleteFileNow(makefile);
+			localSession.TryRemoveFile(makefile);
 			throw new BuildCommandException(qmakeCommand, session.CurrentComputer, "Failed building temporary makefile", qmakeOutput.ToArray(), qmakeResult.ExitCode, new BuildErrorEntry[0]);
 		}
-		if (session.IsLocalSession)
+		if (session.IsLocal)
 		{
-			string testMakefilePath = NativePath.GetShortPath(Path.Combine(session.Host.ExecutableSearchPath, "VisualGDBQtTestMakefile"));
+			string testMakefilePath = NativePath.GetShortPath(Path.Combine(session.WorkingDirectory, "VisualGDBQtTestMakefile"));
 			// Locally the target is added to the template's own arguments; remotely they are
 			// replaced by the target.
 			makeCommandTemplate.AppendArguments(string.Format("-f {0} {1}", testMakefilePath, "testVisualGDBflags"));
 		}
 		else
-			makeCommandTemplate.Arguments = string.Format("-f {0} {1}", session.Host.ExecutableSearchPath + "/VisualGDBQtTestMakefile", "testVisualGDBflags");
+			makeCommandTemplate.Arguments = string.Format("-f {0} {1}", session.WorkingDirectory + "/VisualGDBQtTestMakefile", "testVisualGDBflags");
 
 		BuildLogSink makeMerger = new BuildLogSink();
 		makeCommandTemplate = makeMerger.Merge(makeCommandTemplate, true);
 		// Falls back to the temp directory when the template's working directory is missing on the
 		// target machine.
 		if (!session.FileExists(makeCommandTemplate.WorkingDirectory))
-			makeCommandTemplate.WorkingDirectory = session.Host.ExecutableSearchPath;
-		CommandResult2 result = session.RunTool(makeCommandTemplate.Command, makeCommandTemplate.Arguments, makeCommandTemplate.WorkingDirectory, makeCommandTemplate.Environment, -1, CommandFlags.None, null);
-		if (!result.Successful)
-			throw new BuildCommandException(makeCommandTemplate, session.CurrentComputer, "Failed building temporary makefile", result.Output?.ToArray(), result.ExitCode, new BuildErrorEntry[0]);
+			makeCommandTemplate.WorkingDirectory = session.WorkingDirectory;
+		CommandResult2 result = session.RunCommand(makeCommandTemplate.Command, makeCommandTemplate.Arguments, makeCommandTemplate.WorkingDirectory, makeCommandTemplate.Environment, -1, CommandFlags.None, null);
+		if (!result.Success)
+			throw new BuildCommandException(makeCommandTemplate, session.CurrentComputer, "Failed building temporary makefile", result.OutputLines?.ToArray(), result.ExitCode, new BuildErrorEntry[0]);
 		// Cleanup runs only after make succeeds; when make throws, these files stay in place.
-		session.DeleteFileNow(fullTmpMakeFile);
+		session.TryRemoveFile(fullTmpMakeFile);
 		session.DeleteDirectoryNow(fullTempLocation);
-		localSession.DeleteFileNow(makefile);
-		List<string> output = result.Output;
+		localSession.TryRemoveFile(makefile);
+		List<string> output = result.OutputLines;
 		if (output.Count != 1 || !output[0].StartsWith("ALLFLAGS="))
 			return null;
 		return new ToolFlags()
