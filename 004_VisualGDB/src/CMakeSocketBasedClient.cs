@@ -116,7 +116,7 @@ public class RemoteCMakeServerSession : CMakeServerSession
 	}
 	internal override CommandChannel StartChannel(CommandLineAction action)
 	{
-		return ssh.CreateProcessSession(this, action, CommandFlags.DoNotUseCmdExe | CommandFlags.ForceConnectionSharing);
+		return ssh.StartProcessFromAction(this, action, CommandFlags.DoNotUseCmdExe | CommandFlags.ForceConnectionSharing);
 	}
 	/// <summary>
 	/// The connection is disposed only after the base class has aborted and disposed both channels

@@ -41,7 +41,7 @@ public class FileToolchainImporter : BasicToolchainProviderBase, IMultiStepToolc
 		{
 			if (isRemote)
 			{
-				using (CommandRunner2 target = AppHost.ActionRunner.Default.QuerySession(settings, ConnectionMode.Generic, null))
+				using (CommandRunner2 target = AppHost.ActionRunner.Connections.Connect(settings, ConnectionMode.Generic, null))
 					fileName = AppHost.ShellBrowseFile(new NameResolver(target.StartInteractiveProcessSimple), null, null, settings.HostName, FileDialogType.Open, false);
 
 				if (fileName == null)

@@ -143,7 +143,7 @@ internal class LibraryResolver
     {
         foreach (var target in m_KnownTargets.Values)
         {
-            using (var runner = ActionRunner.Connections.CreateRunner(target.host, RunnerMode.Lightweight, null))
+            using (var runner = ActionRunner.Connections.Connect(target.host, ConnectionMode.Lightweight, null))
             {
                 foreach (var e in target.libraries.Values)
                 {
@@ -308,7 +308,7 @@ internal class LibraryResolver
     {
         try
         {
-            using (var runner = ActionRunner.Connections.CreateRunner(host, RunnerMode.Lightweight, null))
+            using (var runner = ActionRunner.Connections.Connect(host, ConnectionMode.Lightweight, null))
             {
                 var gs = new GccSpecsQuery(runner, null, environment, toolchain, new ToolFlags(), null, null, null, null, true, null);
                 RawGCCSpecs result = gs.QuerySpecs("c++");
@@ -748,7 +748,7 @@ internal class LibraryResolver
                             if (d.link != null)
                                 continue;
 
-                            using (var runner = ActionRunner.Connections.CreateRunner(m_Host, RunnerMode.Lightweight, null))
+                            using (var runner = ActionRunner.Connections.Connect(m_Host, ConnectionMode.Lightweight, null))
                             {
                                 var hostInfo = parent.m_Cache.RemoteDirectoryCache.GetOrInsertNew(m_Host?.HostName ?? "");
                                 Status = new StatusReport("Listing " + d.path + "...", -1);
@@ -813,7 +813,7 @@ internal class LibraryResolver
                     {
                         using (var writer = new StreamWriter(symbolFile.Path))
                         {
-                            using (var runner = ActionRunner.Connections.CreateRunner(m_Host, RunnerMode.Lightweight, null))
+                            using (var runner = ActionRunner.Connections.Connect(m_Host, ConnectionMode.Lightweight, null))
                             {
                                 if (runner.IsLocal)
                                     AnalyzeLocally(entries, demangler, writer);

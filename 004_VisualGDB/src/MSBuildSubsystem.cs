@@ -557,7 +557,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 			// current values.
 			if (!_variableValues.IsLocal)
 			{
-				var toolchainInfo = _toolchain.Evaluate(null, new EvaluationContext2(_variableValues));
+				var toolchainInfo = _toolchain.Evaluate(null, new EvaluationContext2(_variableValues.HostSettings?.Transport ?? default(ZalmeZa.Commands.TransportType)));
 				string compilerPath = toolchainInfo.GetToolPath(KnownToolchainTool.GCC, false);
 				// The compiler is Clang when the GCC tool path ends in clang or clang++; a missing
 				// path counts as GCC.

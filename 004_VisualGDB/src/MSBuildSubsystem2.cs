@@ -69,7 +69,7 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
         throw new Exception("No remote path corresponds to " + makeFileName + ". Please check your source file transfer settings and path mapping settings.");
       this.daw.y.o("mkdir", "-p \"" + PathUtil2.ParentDirectory(RemoteMakeFile) + "\"", null, null, -1, CommandFlags.None, null);
       CommandResult2 T = this.daw.y.o("md5sum", "\"" + RemoteMakeFile + "\"", null, null, -1, CommandFlags.None, null);
-      List<string> CheckSums = T.a;
+      List<string> CheckSums = T.OutputLines;
       bool exists = false;
       if (CheckSums != null)
       {

@@ -264,7 +264,7 @@ public class MinGwProjectWizard : ProjectWizardBase2
 			{
 				var replacements = new BuildConfigurationOptions()
 				{
-					Updater = new MSBuildSubsystem.ConfigurationUpdater(state.SelectedToolchain, CommandRunner2.CreateDefault(), null, new BuildLogSink(), false, false) { RenameTarget = true },
+					Updater = new MSBuildSubsystem.ConfigurationUpdater(state.SelectedToolchain, CommandRunner2.CreateLocal(), null, new BuildLogSink(), false, false) { RenameTarget = true },
 					LanguageStandard = state.CLanguageStandardFlags?.MSBuildOption,
 				};
 				SetupMSBuild(proj, creator, (vcConfig, isDebug) => CreateProjectSettingsFromState(state, creator, null, isDebug, projectDirectory, projectFileName, referenceBuildFile), ctx, replacements, true, new ProjectEntry[0]);

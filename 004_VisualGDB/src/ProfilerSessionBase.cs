@@ -64,10 +64,10 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         // The log is a FIFO rather than a file, so the "cat" started later streams it while
         // Valgrind writes. It must exist before Valgrind starts, because Valgrind opens it by this
         // path.
-        if(!Launch.context.RunCommand("mkfifo", "\"" + WorkDirectory + "/" + LogFileName + "\"", null, null, -1, default(CommandFlags), null).d)
+        if(!Launch.context.RunCommand("mkfifo", "\"" + WorkDirectory + "/" + LogFileName + "\"", null, null, -1, default(CommandFlags), null).Success)
             throw new Exception("Failed to a FIFO for valgrind log in " + WorkDirectory);
 
-        Connection = AppHost.ActionRunner.Connections.y1(Launch.context.HostSettings, ConnectionMode.c, null);
+        Connection = AppHost.ActionRunner.Connections.Connect(Launch.context.HostSettings, ConnectionMode.Command, null);
         DebugSubsystem = context;
         }
 

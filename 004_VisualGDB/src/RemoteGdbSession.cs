@@ -563,7 +563,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         while ((DateTime.Now - start).TotalSeconds < 10)
         {
             CommandResult2 result = runner.RunCommand("cat", workingDir + "/" + scriptName + ".tty", null, null, -1, CommandFlags.None, null);
-            List<string> lines = result.Lines;
+            List<string> lines = result.OutputLines;
             // If the terminal has already exited, the wait ends at once with an error on the
             // console.
             if (!terminal.IsRunning)

@@ -65,7 +65,7 @@ public class SshChannelToolControl : TerminalHostBase
 			return (ZalmeZa.Commands.RemoteHostSettings.AreEqual(HostSettings, settings));
 		}
 
-		public string DisplayName { get { return AppHost.ActionRunner.RemoteHosts.GetUserName(this.HostSettings) + "@" + this.HostSettings.HostName; } }
+		public string DisplayName { get { return AppHost.ActionRunner.Connections.GetUserName(this.HostSettings) + "@" + this.HostSettings.HostName; } }
 
 		public void Dispose()
 		{
@@ -80,9 +80,9 @@ public class SshChannelToolControl : TerminalHostBase
 			if (m_Session != null)
 				return m_Session;
 
-			CommandRunner2 helper = AppHost.ActionRunner.RemoteHosts.Connect(this.HostSettings, ConnectionPurpose.Terminal, null) ?? throw new Exception("Failed to connect to target");
-			m_Session = (helper.Transport as FileSystemHost)?.Session ?? throw new Exception("Failed to obtain the SSH session");
-			m_LogFile = (helper.Transport as FileSystemHost)?.LogFile?.FileName;
+			CommandRunner2 helper = AppHost.ActionRunner.Connections.Connect(this.HostSettings, ConnectionMode.Terminal, null) ?? throw new Exception("Failed to connect to target");
+			m_Session = (helper.target as FileSystemHost)?.Connection ?? throw new Exception("Failed to obtain the SSH session");
+			m_LogFile = (helper.target as FileSystemHost)?.LogFile?.FileName;
 			m_Helper = helper;
 			m_Session.Disconnected += OnDisconnected;
 			return m_Session;
