@@ -143,6 +143,15 @@ public static partial class AppHost
 			action();
 	}
 
+	public static void BeginInvoke(Action action, DispatchPriority priority)
+	{
+		var service = GUIService;
+		if (service != null)
+			service.Invoker.BeginInvoke(action, priority);
+		else
+			action();
+	}
+
 	/// <summary>
 	/// Shows the window modally on the UI thread, owned by the GUI service's windows when there is
 	/// one.

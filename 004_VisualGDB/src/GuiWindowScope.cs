@@ -3,7 +3,8 @@ using System.Windows;
 
 /// <summary>
 /// Runs a window of the command-line program (/pkgmgr, /about, /qemu, ...): for its lifetime a
-/// GUI host is the action runner, and a WPF application exists for the windows to run in.
+/// GUI host is the action runner, and a WPF application and a GUI service exist for the windows
+/// to run in.
 /// </summary>
 internal sealed class GuiWindowScope : IDisposable
 {
@@ -14,6 +15,8 @@ internal sealed class GuiWindowScope : IDisposable
 		_Host = host;
 		if (Application.Current == null)
 			new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+		if (AppHost.GUIService == null)
+			new Dravidor.GUI.WPF.GUIService("VisualGDB", typeof(GuiWindowScope).Assembly, null);
 	}
 
 	/// <summary>

@@ -17,7 +17,7 @@ public class PortableCrossThreadInvoker : UiDispatcher
 		_Dispatcher.BeginInvoke(aWhat, ToDispatcherPriority(priority));
 	}
 
-	static DispatcherPriority ToDispatcherPriority(DispatchPriority priority)
+	internal static DispatcherPriority ToDispatcherPriority(DispatchPriority priority)
 	{
 		switch (priority)
 		{

@@ -20,6 +20,7 @@ namespace VisualGDB.Common_GUI.WPF
 		public ItemizedProgressWindow()
 		{
 			InitializeComponent();
+			Progress.ExpandedOrCollapsed += ItemizedProgressControl_ExpandedOrCollapsed;
 			Title = "VisualGDB";
 			Loaded += ItemizedProgressWindow_Loaded;
 		}
@@ -53,16 +54,16 @@ namespace VisualGDB.Common_GUI.WPF
 						try
 						{
 							result = action(ctx);
-							ToolchainRegistry.UiDispatcher.Invoker.BeginInvoke(new Action(() =>
+							AppHost.BeginInvoke(new Action(() =>
 								{
 									if(frm.IsVisible)
 										frm.Close();
-								}), DispatchPriorities.Normal);
+								}), DispatchPriority.Normal);
 						}
 						catch (Exception ex)
 						{
 							ctx.OnExceptionCaught(ex);
-							ToolchainRegistry.UiDispatcher.Invoker.BeginInvoke(new Action(() =>
+							AppHost.BeginInvoke(new Action(() =>
 								{
 									// Set on the UI thread, so it is visible once ShowModal
 									// returns. Cancellation is not rethrown by default, and the
@@ -84,12 +85,12 @@ namespace VisualGDB.Common_GUI.WPF
 									}
 									if (!rethrowException && frm.IsVisible)
 										frm.Close();
-								}), DispatchPriorities.Normal);
+								}), DispatchPriority.Normal);
 						}
 					});
 				th.SetApartmentState(ApartmentState.STA);
 				th.Start();
-				ToolchainRegistry.ShowModal(frm);
+				AppHost.ShowDialog(frm);
 				// Abort is checked first, so an aborted job always surfaces as cancellation.
 				if (ctx.IsAborted) throw new OperationCanceledException();
 				if(interceptedException!=null)
@@ -104,16 +105,16 @@ namespace VisualGDB.Common_GUI.WPF
 			SizeToContent = SizeToContent.Manual;
 			if (e.Expanded)
 			{
-				ToolchainRegistry.UiDispatcher.Invoker.BeginInvoke(new Action(() =>
+				AppHost.BeginInvoke(new Action(() =>
 					{
 						Height = Progress.RecommendedHeight;
-					}), DispatchPriorities.Delayed); //A hack for some reason WPF renders regular control sizing
+					}), DispatchPriority.Background); //A hack for some reason WPF renders regular control sizing
 			}
 			else
-				ToolchainRegistry.UiDispatcher.Invoker.BeginInvoke(new Action(() =>
+				AppHost.BeginInvoke(new Action(() =>
 				{
 					SizeToContent = SizeToContent.Height;
-				}), DispatchPriorities.Normal);
+				}), DispatchPriority.Normal);
 		}
 	}
 }

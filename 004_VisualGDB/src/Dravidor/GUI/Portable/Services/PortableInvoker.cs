@@ -38,5 +38,7 @@ namespace Dravidor.GUI.Portable.Services
 		/// Queues the action on the UI thread and returns without waiting.
 		/// </summary>
 		public void BeginInvoke(Action action) => _Dispatcher.BeginInvoke(action);
+
+		public void BeginInvoke(Action action, DispatchPriority priority) => _Dispatcher.BeginInvoke(action, PortableCrossThreadInvoker.ToDispatcherPriority(priority));
 	}
 }
