@@ -131,7 +131,7 @@ class CommandCompletionProvider : IBasicCompletionProvider
 						m_Suggestions = null;
 					EmptyText = reason ?? k_SuggestionFilteringEmptyText;
 					result = UpdateFilteredSuggestions();
-					m_Dispatcher.BeginInvoke(() =>
+					m_Dispatcher.InvokeAsync(() =>
 					{
 						try
 						{

@@ -62,7 +62,7 @@ internal class PathFixSuggestionProvider : SuggestionProviderBase, IResultResolv
 
         // The release is deferred to the UI dispatcher at background priority rather than done
         // inline.
-        AppHost.ActionRunner.UiDispatcher.BeginInvoke(() => subscription.Dispose(), DispatchPriority.Background);
+        AppHost.BeginInvoke(() => subscription.Dispose(), DispatchPriority.Background);
     }
 
     private void HideSuggestions(bool dismissed)
