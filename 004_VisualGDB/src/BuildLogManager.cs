@@ -216,7 +216,7 @@ public class BuildLogManager
         }
         else
         {
-            _ThreadInvoker.Invoke(() =>
+            _ThreadInvoker.InvokeAsync(() =>
             {
                 try
                 {

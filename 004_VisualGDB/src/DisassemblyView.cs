@@ -855,7 +855,7 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 					// posted at background priority instead of being done during that call.
 					if (m_LoadDepth > 0)
 					{
-						m_Dispatcher.BeginInvoke(() => m_View.m_Host.Invalidate(false), DispatchPriority.Background);
+						m_Dispatcher.InvokeAsync(() => m_View.m_Host.Invalidate(false), DispatchPriority.Background);
 						return;
 					}
 					m_View.m_Host.Invalidate(false);

@@ -105,7 +105,7 @@ namespace GardaTec.Terminal
 					}
 
 					var result = _Lookup.RunLookup(new TerminalLookupRequest(new DocumentPath(dir, _CurrentDirectory.TargetID, null), env, ctx, flags));
-					_Invoker.Invoke(() =>
+					_Invoker.InvokeAsync(() =>
 					{
 						// The model creates a WPF control, so it is built inside the UI-thread
 						// callback.

@@ -129,7 +129,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 			private void Drv_DriverEvent(object session, DriverEventArgs args)
 			{
 				State = args.State;
-				_Invoker.Invoke(() =>
+				_Invoker.InvokeAsync(() =>
 				{
 					PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(State)));
 					PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(DriverStateText)));
@@ -307,7 +307,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 					var update = new ParsedUpdate() { Text = response.Value, URL = response.Key };
 					// FoundUpdate is set through the invoker, so its change notification reaches
 					// the bindings from the invoker's context rather than this thread.
-					_Invoker.Invoke(() => FoundUpdate = update, DispatchPriority.Normal);
+					_Invoker.InvokeAsync(() => FoundUpdate = update, DispatchPriority.Normal);
 				}
 				catch
 				{
