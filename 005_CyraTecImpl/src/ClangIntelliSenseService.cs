@@ -1150,7 +1150,7 @@ public partial class ClangIntelliSenseService : ILanguageHost, IDisposable, ICod
 		}
 	}
 
-	IObservableLanguageServiceStatus ICppLanguageService.ObservableStatus => EngineStatus;
+	CppProjectEngine.Interfaces.IObservableLanguageServiceStatus ICppLanguageService.ObservableStatus => EngineStatus;
 
 	/// <summary>
 	/// The setting names do not line up with the field names: anchor holds MinDelayAfterTyping, end

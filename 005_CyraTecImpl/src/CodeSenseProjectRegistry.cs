@@ -1218,7 +1218,7 @@ internal class CodeSenseProjectRegistry : IDisposable, IVsUpdateSolutionEvents ,
 			if (!_EngineProjects.TryGetValue(path, out var active))
 				return null;
 
-			var snapshot = new ProjectSnapshot((IObservableLanguageServiceStatus)status, (ICFLAGSDisplayer)cpp);
+			var snapshot = new ProjectSnapshot((CppProjectEngine.Interfaces.IObservableLanguageServiceStatus)status, (ICFLAGSDisplayer)cpp);
 			var profile = active.Profile;
 			if (profile == null)
 				return null;
