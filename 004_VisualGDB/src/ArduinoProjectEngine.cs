@@ -113,7 +113,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
         }
         catch (Exception ex)
         {
-            Dialogs2.ReportError(ex, true);
+            Dialogs2.ReportException(ex, true);
         }
     }
 
@@ -177,7 +177,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
         }
         catch (Exception ex)
         {
-            Dialogs2.ReportError(ex, true);
+            Dialogs2.ReportException(ex, true);
         }
     }
 

@@ -113,15 +113,6 @@ public static class Dialogs2
 		ShowException(ex);
 	}
 
-	public static void ReportError(Exception ex, bool ignoreCancellation = false) => ReportException(ex, ignoreCancellation);
-
-	public static bool AskQuestion(string question) => Ask(question, CommonMessageBoxImageType.Question);
-
-	/// <summary>
-	/// A question whose Yes deletes or overwrites the user's data: it is shown as a warning.
-	/// </summary>
-	public static bool ConfirmPotentialDataLoss(string question) => Ask(question, CommonMessageBoxImageType.Warning);
-
 	public static bool AskWarning(string format, params object[] args) => Ask(string.Format(format, args), CommonMessageBoxImageType.Warning);
 
 	static void Show(string message, CommonMessageBoxImageType icon)

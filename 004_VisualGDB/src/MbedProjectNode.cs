@@ -140,7 +140,7 @@ partial class MbedProjectNode : ComponentModelBase
 		}
 		catch (Exception ex)
 		{
-			Dialogs2.ReportError(ex);
+			Dialogs2.ReportException(ex);
 		}
 	}
 
@@ -309,7 +309,7 @@ partial class MbedProjectNode : ComponentModelBase
 		}
 		catch (Exception ex)
 		{
-			Dialogs2.ReportError(ex);
+			Dialogs2.ReportException(ex);
 		}
 	}
 
@@ -327,7 +327,7 @@ partial class MbedProjectNode : ComponentModelBase
 		}
 		catch (Exception ex)
 		{
-			Dialogs2.ReportError(ex);
+			Dialogs2.ReportException(ex);
 		}
 	}
 

@@ -13,7 +13,7 @@ class MessageBoxService : IBasicGUIService
 	/// Exclamation or Hand falls back to a question dialog.
 	/// </summary>
 	public bool Prompt(string message, MessageBoxIcon icon = MessageBoxIcon.Question)
-		{ return AppHost.Invoke(() => { if (icon == MessageBoxIcon.Question) return Dialogs2.AskQuestion(message); else if (icon == MessageBoxIcon.Exclamation) return Dialogs2.AskWarning("{0}", message); else if (icon == MessageBoxIcon.Hand) return Dialogs2.AskError(message); else return Dialogs2.AskQuestion(message); }); }
+		{ return AppHost.Invoke(() => { if (icon == MessageBoxIcon.Question) return Dialogs2.AskYesNo(message); else if (icon == MessageBoxIcon.Exclamation) return Dialogs2.AskWarning("{0}", message); else if (icon == MessageBoxIcon.Hand) return Dialogs2.AskError(message); else return Dialogs2.AskYesNo(message); }); }
 
 	/// <summary>
 	/// Question shows an information box here, because a report has no answer to collect; unmatched
@@ -30,7 +30,7 @@ class MessageBoxService : IBasicGUIService
 	/// Information, gets a question dialog.
 	/// </summary>
 	public bool PromptPortable(string message, SimplifiedMessageBoxIcon icon = SimplifiedMessageBoxIcon.Question)
-		{ return AppHost.Invoke(() => { switch (icon) { case SimplifiedMessageBoxIcon.Question: return Dialogs2.AskQuestion(message); case SimplifiedMessageBoxIcon.Warning: return Dialogs2.AskWarning("{0}", message); case SimplifiedMessageBoxIcon.Error: return Dialogs2.AskError(message); } return Dialogs2.AskQuestion(message); }); }
+		{ return AppHost.Invoke(() => { switch (icon) { case SimplifiedMessageBoxIcon.Question: return Dialogs2.AskYesNo(message); case SimplifiedMessageBoxIcon.Warning: return Dialogs2.AskWarning("{0}", message); case SimplifiedMessageBoxIcon.Error: return Dialogs2.AskError(message); } return Dialogs2.AskYesNo(message); }); }
 
 	/// <summary>
 	/// Message is passed as a "{0}" argument where the call takes a format string, so braces in the

@@ -208,7 +208,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         }
         catch (Exception ex)
         {
-            Dialogs2.ReportError(ex);
+            Dialogs2.ReportException(ex);
         }
     }
 

@@ -168,10 +168,10 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 			}
 
 			sb.AppendLine("The platform and projects will be physically deleted from the disk.");
-			if (!Dialogs2.ConfirmPotentialDataLoss(sb.ToString()))
+			if (!Dialogs2.Confirm(sb.ToString()))
 				throw new OperationCanceledException();
 		}
-		else if (!Dialogs2.ConfirmPotentialDataLoss($"Do you want to delete the {platformDir} directory?"))
+		else if (!Dialogs2.Confirm($"Do you want to delete the {platformDir} directory?"))
 			throw new OperationCanceledException();
 
 		// Applications are deleted before their system and systems before the platform, so nothing
@@ -286,10 +286,10 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 			}
 
 			sb.AppendLine("The domain BSP and projects will be physically deleted from the disk.");
-			if (!Dialogs2.ConfirmPotentialDataLoss(sb.ToString()))
+			if (!Dialogs2.Confirm(sb.ToString()))
 				throw new OperationCanceledException();
 		}
-		else if (!Dialogs2.ConfirmPotentialDataLoss($"Do you want to delete the {domain.Name} domain?"))
+		else if (!Dialogs2.Confirm($"Do you want to delete the {domain.Name} domain?"))
 			throw new OperationCanceledException();
 
 		svc.ExecuteWithProgress(reporter =>
@@ -329,7 +329,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 
 	static void DeleteApp(IWorkspaceModel svc, ParsedVitisWorkspace ws, ParsedVitisWorkspace.ParsedApp app)
 	{
-		if (!Dialogs2.ConfirmPotentialDataLoss($"Do you want to delete the {app.Name} app?"))
+		if (!Dialogs2.Confirm($"Do you want to delete the {app.Name} app?"))
 			throw new OperationCanceledException();
 
 		svc.ExecuteWithProgress(reporter =>
@@ -342,7 +342,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 	static void DeletePlatformApp(IWorkspaceModel svc, ParsedVitisWorkspace ws, SystemNode app)
 	{
 		// Only one confirmation covers the system and every application it contains.
-		if (!Dialogs2.ConfirmPotentialDataLoss($"Do you want to delete the '{app.SystemName}' system and all applications it contains?"))
+		if (!Dialogs2.Confirm($"Do you want to delete the '{app.SystemName}' system and all applications it contains?"))
 			throw new OperationCanceledException();
 
 		svc.ExecuteWithProgress(reporter =>

@@ -756,7 +756,7 @@ class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgProvider, I
 							(ProjectConfiguration.Provider.projectNode.HostProject as IPropertyPageOwner).ShowPropertyPage(null, true);
 					}
 					else
-						Dialogs2.ReportError(error);
+						Dialogs2.ReportException(error);
 				}
 
 				foreach (var c in builder.Sinks)

@@ -417,7 +417,7 @@ internal partial class DebuggerBridge : ComponentBase, IDisposable
 			}
 			catch (Exception ex)
 			{
-				Dialogs2.ReportError(ex);
+				Dialogs2.ReportException(ex);
 			}
 		};
 
@@ -434,7 +434,7 @@ internal partial class DebuggerBridge : ComponentBase, IDisposable
 				}
 				catch (Exception ex)
 				{
-					Dialogs2.ReportError(ex);
+					Dialogs2.ReportException(ex);
 				}
 				return 0;
 			});
@@ -474,7 +474,7 @@ internal partial class DebuggerBridge : ComponentBase, IDisposable
 		}
 		catch (Exception ex)
 		{
-			Dialogs2.ReportError(ex);
+			Dialogs2.ReportException(ex);
 		}
 	}
 

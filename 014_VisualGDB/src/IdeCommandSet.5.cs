@@ -272,7 +272,7 @@ internal partial class IdeCommandSet : CommandBase, IDisposable
             }
             catch (Exception ex)
             {
-                Dialogs2.ReportError(ex);
+                Dialogs2.ReportException(ex);
 
                 // A cancelled run keeps terminalSettings, so the device terminal still opens after
                 // the user aborts. Any other failure clears it and shows the failure window

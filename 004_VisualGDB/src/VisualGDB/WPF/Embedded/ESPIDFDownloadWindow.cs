@@ -400,7 +400,7 @@ namespace VisualGDB.WPF.Embedded
 				}
 				catch (Exception ex)
 				{
-					Dialogs2.ReportError(ex, true);
+					Dialogs2.ReportException(ex, true);
 				}
 			}
 		}

@@ -751,7 +751,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 					return;
 				}
 
-				if (Dialogs2.AskQuestion($"Found {report.Mismatches.Length} differences between the project output and the actual memory contents of the device. This could be normal if the firmware already started running. Do you want to review the differences?"))
+				if (Dialogs2.AskYesNo($"Found {report.Mismatches.Length} differences between the project output and the actual memory contents of the device. This could be normal if the firmware already started running. Do you want to review the differences?"))
 				{
 					AppHost.ShowDialog(new MemoryComparisonWindow(report, AppHost.ActionRunner.ActiveSession.FindAnyDebugSessionWrapper()));
 				}
