@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 /// <summary>
 /// The build variables of a project or a tool run, referenced as $(Name) in paths and command
 /// lines.
@@ -10,4 +12,9 @@ public interface BuildEnvironment
 	/// </summary>
 	string ExpandVariables(string text);
 	void SetVariableValue(string name, string value);
+
+	/// <summary>
+	/// The variables that are set, by name.
+	/// </summary>
+	Dictionary<string, string> BuiltinSubstitutionVariables { get; }
 }

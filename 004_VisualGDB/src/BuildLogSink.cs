@@ -22,6 +22,8 @@ public class BuildLogSink : BuildEnvironment
 		_Variables[name] = value;
 	}
 
+	public Dictionary<string, string> BuiltinSubstitutionVariables => _Variables;
+
 	public void UnsetVariableValue(string name)
 	{
 		_Variables.Remove(name);

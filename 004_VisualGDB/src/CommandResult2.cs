@@ -13,16 +13,48 @@ public class CommandResult2
 	public readonly CommandLineAction Action;
 	public readonly int ExitCode;
 	public readonly List<string> OutputLines;
+	/// <summary>
+	/// The lines of the error stream alone (also at the end of OutputLines); null where the
+	/// command gave no output.
+	/// </summary>
+	public readonly List<string> StdErr;
 
-	public CommandResult2(RemoteHostSettings host, CommandLineAction action, int exitCode, List<string> outputLines)
+	public CommandResult2(RemoteHostSettings host, CommandLineAction action, int exitCode, List<string> outputLines, List<string> stdErr = null)
 	{
 		Host = host;
 		Action = action;
 		ExitCode = exitCode;
 		OutputLines = outputLines;
+		StdErr = stdErr;
 	}
 
 	public bool Success => ExitCode == 0 && OutputLines != null;
+
+	/// <summary>
+	/// The one non-empty line that the command printed to its standard output, trimmed; null when
+	/// it printed none or several.
+	/// </summary>
+	public string OnlyMeaningfullStdOutLine
+	{
+		get
+		{
+			if (OutputLines == null)
+				return null;
+			// OutputLines ends with the error lines; only the lines before them are standard output.
+			int stdOutCount = OutputLines.Count - (StdErr?.Count ?? 0);
+			string found = null;
+			for (int i = 0; i < stdOutCount; i++)
+			{
+				var line = OutputLines[i]?.Trim();
+				if (string.IsNullOrEmpty(line))
+					continue;
+				if (found != null)
+					return null;
+				found = line;
+			}
+			return found;
+		}
+	}
 
 	/// <summary>
 	/// Throws, with the command, the machine, the exit code and the output, unless the command

@@ -187,7 +187,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             // Error lines follow all output lines; the two streams are not interleaved in their
             // order of arrival.
             collector.AppendErrorLines(lines);
-            return new CommandResult2(HostSettings, action, exitCode, lines);
+            return new CommandResult2(HostSettings, action, exitCode, lines, new List<string>(collector.ErrorLines));
         }
     }
 
@@ -327,6 +327,15 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
     public bool IsLocal
     {
         get { return target is LocalFileSystem; }
+    }
+
+    /// <summary>
+    /// Whether commands run as native Windows programs (locally on Windows), where the Unix tools
+    /// (cp, rm) are missing; false for remote, WSL and local Unix machines.
+    /// </summary>
+    public bool IsWindowsNative
+    {
+        get { return IsLocal && Platform2.IsPrimaryPlatform; }
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using BSPEngine;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Legacy;
+using CppProjectEngine.Reconstructed;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using System;
 using System.Collections.Generic;
@@ -54,7 +55,7 @@ public class CompilerSpecsProvider
 
 	protected virtual string[] ExtractSpecsFromArgs(string args)
 	{
-		return RunCompilerProbe(ToolFlags, Toolchain?.BuildPathForExternalTool(KnownToolchainTool.GCC, true), args, Toolchain.GetEnvironment());
+		return RunCompilerProbe(ToolFlags, Toolchain?.GetToolPath(KnownToolchainTool.GCC, true), args, Toolchain.GetEnvironment());
 	}
 
 	public static string[] RunCompilerProbe(ToolFlags Config, string gcc, string args, ModifiedEnvirionment environment)
@@ -97,7 +98,7 @@ public class CompilerSpecsProvider
 			CommandResult2 output;
 			using(var tmp = CommandRunner2.CreateLocal())
 			{
-				gcc = PathUtil.PrepareWindowsPath(gcc);
+				gcc = PathUtil.ToNativePath(gcc);
 				if(Platform2.IsPrimaryPlatform)
 				{
 					if(gcc.Contains(" "))
@@ -124,7 +125,7 @@ public class CompilerSpecsProvider
 			}
 
 			if(!output.Success)
-				throw new BuildCommandException(output.Summary, null, "Failed to extract compiler specs", output.StdErr?.ToArray(), output.ExitCode, new BuildErrorEntry[0]);
+				throw new BuildCommandException(output.Action, output.Host, "Failed to extract compiler specs", output.StdErr?.ToArray(), output.ExitCode, new BuildErrorEntry[0]);
 
 
 			// The specs are read from stderr, not stdout; a null stderr yields a null result
@@ -157,7 +158,7 @@ public class CompilerSpecsProvider
 			args = "\"@" + argsFile.Replace('\\', '/') + "\"";
 		}
 
-		var gcc = gccPath ?? Toolchain.BuildPathForExternalTool(KnownToolchainTool.GCC, true);
+		var gcc = gccPath ?? Toolchain.GetToolPath(KnownToolchainTool.GCC, true);
 		var environment = Toolchain.GetEnvironment();
 		var execResult = tool.RunCommand(gcc, args, workingDirectory, environment, timeout, CommandFlags.None, new OutputLineHandler(progress.Log));
 
@@ -171,7 +172,7 @@ public class CompilerSpecsProvider
 		}
 
 		if(!execResult.Success)
-			return new BuildCommandException(execResult.Summary, tool.ExpandMacros, "Failed to run GCC", lines, retCode, new[] { responseFile });
+			return new BuildCommandException(execResult.Action, tool.HostSettings, "Failed to run GCC", lines, retCode, new[] { responseFile });
 		return null;
 	}
 
@@ -221,20 +222,20 @@ public class CompilerSpecsProvider
 			var rc = KnownDataFiles.ARMCCProfile.GetBuiltinFlags().Split(' ');
 			// Only tokens starting with -D and -I are kept; $(ToolchainDir) in include paths is
 			// replaced with the toolchain location.
-			return new RawGCCSpecs() { PreprocessorMacros = rc.Where(m => m.StartsWith("-D")).Select(n => CodeModelEntry.PreprocessorMacro.FromAEqualsBForm(n.Substring(2), false)).ToList(), RawIncludeDirs = rc.Where(n => n.StartsWith("-I")).Select(n => n.Substring(2).Replace("$(ToolchainDir)", Toolchain.Location)).ToList() };
+			return new RawGCCSpecs() { PreprocessorMacros = rc.Where(m => m.StartsWith("-D")).Select(n => CodeModelEntry.PreprocessorMacro.FromAEqualsBForm(n.Substring(2), false)).ToList(), RawIncludeDirs = rc.Where(n => n.StartsWith("-I")).Select(n => n.Substring(2).Replace("$(ToolchainDir)", Toolchain.ToolchainDirectory)).ToList() };
 		}
 
 		var ret = GccSpecsReader.ReadRawGccSpecs(new CommandInvoker(ExtractSpecsFromArgs), longNameMode, additionalArgs);
 
 		if(Toolchain?.Subtype == ToolchainSubtype.IAR)
 		{
-			foreach(var set in KnownDataFiles.IARRules.Value.LookupRulesets(Toolchain.Location, false))
+			foreach(var set in KnownDataFiles.IARRules.Value.LookupRulesets(Toolchain.ToolchainDirectory, false))
 			{
 				foreach(var item in set.ImplicitIncludeDirs.EnsureNotNull())
 				{
 					// Implied IAR include directories are relative to the toolchain location and
 					// are added only if they exist.
-					string fullPath = Path.Combine(Toolchain.Location, item);
+					string fullPath = Path.Combine(Toolchain.ToolchainDirectory, item);
 					if(Directory.Exists(fullPath))
 						ret.RawIncludeDirs.Add(fullPath);
 				}
@@ -242,14 +243,14 @@ public class CompilerSpecsProvider
 		}
 
 		//Fixing LXSS inconsistencies
-		if(Executor?.Implementation is CommandRunnerBase bash)
+		if(Executor?.target is CommandRunnerBase bash)
 			if(ret?.RawIncludeDirs != null)
 				for(int i = 0; i < ret.RawIncludeDirs.Count; i++)
 				{
 					// Include paths reported inside a Linux environment may be symlinks that do
 					// not map to a readable Windows directory; readlink -f is used to resolve them
 					// to a real path.
-					string resolvedPath = bash.PathMapper.ExpandPath(ret.RawIncludeDirs[i]);
+					string resolvedPath = bash.ToWindowsPath(ret.RawIncludeDirs[i]);
 					if(resolvedPath != null && !Directory.Exists(resolvedPath))
 					{
 						Diagnostics2.Log.Info("GCC reported an LXSS include path that is unreadable from the Windows side: " + ret.RawIncludeDirs[i] + ". Trying to resolve it with readlink...");
@@ -258,7 +259,7 @@ public class CompilerSpecsProvider
 						if(fixedPath != null)
 						{
 							Diagnostics2.Log.Info("Path resolved to " + fixedPath + ". Validating...");
-							resolvedPath = bash.PathMapper.ExpandPath(fixedPath);
+							resolvedPath = bash.ToWindowsPath(fixedPath);
 							if(resolvedPath != null && Directory.Exists(resolvedPath))
 							{
 								Diagnostics2.Log.Info("Resolved path successfully mapped to " + resolvedPath + ".");
@@ -321,7 +322,7 @@ public class CompilerSpecsProvider
 		progress.ThrowIfCanceled = true;
 		ToolProbeResult gccRecord = null;
 		var logger = new ProgressBridge(progress);
-		var gccPath = Toolchain.BuildPathForExternalTool(KnownToolchainTool.GCC, false);
+		var gccPath = Toolchain.GetToolPath(KnownToolchainTool.GCC, false);
 		if(gccPath != null)
 		{
 			gccRecord = ToolVersionProbe.GetCompilerVersion(Executor, gccPath, environment, new OutputLineHandler(logger.Log), !UseCheckForPrototypes);
@@ -330,7 +331,7 @@ public class CompilerSpecsProvider
 		else
 			progress.SkipCurrentTask();
 
-		var gxxPath = Toolchain.BuildPathForExternalTool(KnownToolchainTool.GXX, false);
+		var gxxPath = Toolchain.GetToolPath(KnownToolchainTool.GXX, false);
 		if(gxxPath != null)
 		{
 			var gxxInfo = ToolVersionProbe.GetCompilerVersion(Executor, gxxPath, environment, new OutputLineHandler(logger.Log), !UseCheckForPrototypes);
@@ -346,7 +347,7 @@ public class CompilerSpecsProvider
 
 		ToolProbeResult gdbInfo = null;
 		string id = null;
-		var gdbPath = Toolchain.BuildPathForExternalTool(KnownToolchainTool.GDB, false);
+		var gdbPath = Toolchain.GetToolPath(KnownToolchainTool.GDB, false);
 		if(gdbPath != null)
 		{
 			// An alternative GDB is probed by the ID found in variables instead of its binary
@@ -359,7 +360,7 @@ public class CompilerSpecsProvider
 		else
 			progress.SkipCurrentTask();
 
-		var makePath = Toolchain.BuildPathForExternalTool(KnownToolchainTool.Make, false);
+		var makePath = Toolchain.GetToolPath(KnownToolchainTool.Make, false);
 		if(makePath != null)
 		{
 			if(ToolVersionProbe.GetMakeVersion(Executor, makePath, environment, new OutputLineHandler(logger.Log), false) == null)
@@ -501,7 +502,7 @@ public class CompilerSpecsProvider
 			_ReturnType result = null;
 			try
 			{
-				result = AppHost.ActionRunner.ExecuteCustomOperation(action, "VisualGDB is testing the selected toolchain", ErrorHandler.ToolchainErrorLookup, customItems);
+				result = AppHost.ActionRunner.RunItemized(action, "VisualGDB is testing the selected toolchain", DetailedErrorWindow.ToolchainExceptionHandler, customItems);
 				if(result == null)
 					throw new Exception("No additional information available. Please contact support@vendor.example");
 				var parsedError = false;
@@ -534,7 +535,7 @@ public class CompilerSpecsProvider
 	{
 		System.Console.WriteLine("Loading toolchain list...");
 		string[] patchSetFlags = File.ReadAllLines(inputFile);
-		if(AppHost.FrameworkCatalog.ToolchainResolver.AllToolchains.FirstOrDefault(x => PathUtilities2.ArePathsEqual(x.Location, llvmPath)) == null)
+		if(AppHost.FrameworkCatalog.ToolchainResolver.AllToolchains.FirstOrDefault(x => PathUtil.PathsEqual(x.Location, llvmPath)) == null)
 			throw new Exception("No toolchain is registered in " + llvmPath);
 
 		for(int i = 0; i < patchSetFlags.Length; i++)
@@ -549,9 +550,9 @@ public class CompilerSpecsProvider
 	{
 		// Each line of the input file is used as COMMONFLAGS and probed in C mode, and its result
 		// is written back as -I and -D tokens joined by ';'.
-		var tool = (AppHost.FrameworkCatalog.ToolchainResolver.AllToolchains.FirstOrDefault(x => PathUtilities2.ArePathsEqual(x.Location, llvmPath)) ?? throw new Exception("No toolchain is registered in " + llvmPath)).Evaluate(null, new EvaluationContext2(TransportType.None));
+		var tool = (AppHost.FrameworkCatalog.ToolchainResolver.AllToolchains.FirstOrDefault(x => PathUtil.PathsEqual(x.Location, llvmPath)) ?? throw new Exception("No toolchain is registered in " + llvmPath)).Evaluate(null, new EvaluationContext2(TransportType.None));
 		var reader = new CompilerSpecsProvider(CommandRunner2.CreateLocal(), new BuildLogSink(), tool, new ToolFlags() { COMMONFLAGS = inputFile }, false);
 		var result = reader.GetRawGccSpecs("c");
-		return KeyValueSplitter.Join(";", result.RawIncludeDirs.Select(n => "-I" + n).Concat(result.PreprocessorMacros.Select(n => $"-D{n}")));
+		return string.Join(";", result.RawIncludeDirs.Select(n => "-I" + n).Concat(result.PreprocessorMacros.Select(n => $"-D{n}")));
 	}
 }

@@ -154,16 +154,16 @@ public class ConfigurationResult : CompilerSpecsProvider, System.IDisposable
     {
         ModifiedEnvirionment environment = this.Toolchain.GetEnvironment();
         var bridge = new ProgressBridge(reporter);
-        var compilerResult = ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.GCC, true), environment, null, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion.PrimaryIndex, new OutputLineHandler(bridge.a), true, "", false, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMFallbackProductID);
+        var compilerResult = ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.GCC, true), environment, null, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion.PrimaryIndex, new OutputLineHandler(bridge.Log), true, "", false, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMFallbackProductID);
         if (compilerResult == null)
             throw new Exception("Failed to query ARMCC version");
         reporter.ReportTaskCompletion(true);
         // The target ID is fixed rather than taken from the toolchain.
-        compilerResult.a = "arm-none-eabi";
+        compilerResult.Target = "arm-none-eabi";
 
         // Here the linker's version is matched on group 2, and only success matters. Its result is
         // not kept.
-        if (ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.EffectiveLD, true), environment, null, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion, 2, new OutputLineHandler(bridge.a), true, "", false, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMFallbackProductID) == null)
+        if (ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.EffectiveLD, true), environment, null, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion, 2, new OutputLineHandler(bridge.Log), true, "", false, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMFallbackProductID) == null)
             throw new Exception("Failed to query LD version");
         reporter.ReportTaskCompletion(true);
 
@@ -178,16 +178,16 @@ public class ConfigurationResult : CompilerSpecsProvider, System.IDisposable
         var bridge = new ProgressBridge(reporter);
         var versionRegex = RegularExpressionCollection.Instance.BuildMessages.IAR.IARToolProductVersion;
 
-        var compilerResult = ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.GCC, true), environment, null, versionRegex, versionRegex.PrimaryIndex, new OutputLineHandler(bridge.a), true, "", false, null);
+        var compilerResult = ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.GCC, true), environment, null, versionRegex, versionRegex.PrimaryIndex, new OutputLineHandler(bridge.Log), true, "", false, null);
         if (compilerResult == null)
             throw new Exception("Failed to query IAR compiler version");
         reporter.ReportTaskCompletion(true);
-        compilerResult.a = this.Toolchain.GnuTargetId;
+        compilerResult.Target = this.Toolchain.GnuTargetId;
 
-        var linkerResult = ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.EffectiveLD, true), environment, null, versionRegex, versionRegex.PrimaryIndex, new OutputLineHandler(bridge.a), true, "", false, null);
+        var linkerResult = ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.EffectiveLD, true), environment, null, versionRegex, versionRegex.PrimaryIndex, new OutputLineHandler(bridge.Log), true, "", false, null);
         if (linkerResult == null)
             throw new Exception("Failed to query IAR linker version");
-        linkerResult.a = this.Toolchain.GnuTargetId;
+        linkerResult.Target = this.Toolchain.GnuTargetId;
 
         reporter.ReportTaskCompletion(true);
 
@@ -200,16 +200,16 @@ public class ConfigurationResult : CompilerSpecsProvider, System.IDisposable
         var bridge = new ProgressBridge(reporter);
         var versionRegex = RegularExpressionCollection.Instance.BuildMessages.CXSTM8.CosmicToolVersion;
 
-        var compilerResult = ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.GCC, true), environment, null, versionRegex, versionRegex.PrimaryIndex, new OutputLineHandler(bridge.a), true, "-vers", true, null);
+        var compilerResult = ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.GCC, true), environment, null, versionRegex, versionRegex.PrimaryIndex, new OutputLineHandler(bridge.Log), true, "-vers", true, null);
         if (compilerResult == null)
             throw new Exception("Failed to query CXSTM8 compiler version");
         reporter.ReportTaskCompletion(true);
-        compilerResult.a = this.Toolchain.GnuTargetId;
+        compilerResult.Target = this.Toolchain.GnuTargetId;
 
-        var linkerResult = ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.EffectiveLD, true), environment, null, versionRegex, versionRegex.PrimaryIndex, new OutputLineHandler(bridge.a), true, "-vers", true, null);
+        var linkerResult = ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.EffectiveLD, true), environment, null, versionRegex, versionRegex.PrimaryIndex, new OutputLineHandler(bridge.Log), true, "-vers", true, null);
         if (linkerResult == null)
             throw new Exception("Failed to query CXSTM8 linker version");
-        linkerResult.a = this.Toolchain.GnuTargetId;
+        linkerResult.Target = this.Toolchain.GnuTargetId;
 
         reporter.ReportTaskCompletion(true);
 
@@ -221,14 +221,14 @@ public class ConfigurationResult : CompilerSpecsProvider, System.IDisposable
         ModifiedEnvirionment environment = this.Toolchain.GetEnvironment();
         var bridge = new ProgressBridge(reporter);
         // The compiler is queried with an explicit target so that it prints its version.
-        var compilerResult = ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.GCC, true), environment, null, RegularExpressionCollection.Instance.BuildMessages.Keil.ARMClangProductVersion, 2, new OutputLineHandler(bridge.a), true, "--version --target=arm-none-eabi", false, null);
+        var compilerResult = ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.GCC, true), environment, null, RegularExpressionCollection.Instance.BuildMessages.Keil.ARMClangProductVersion, 2, new OutputLineHandler(bridge.Log), true, "--version --target=arm-none-eabi", false, null);
 
         if (compilerResult == null)
             throw new Exception("Failed to query ARMCC version");
         reporter.ReportTaskCompletion(true);
-        compilerResult.a = "arm-none-eabi";
+        compilerResult.Target = "arm-none-eabi";
 
-        if (ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.EffectiveLD, true), environment, null, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion.PrimaryIndex, new OutputLineHandler(bridge.a), true, "", false, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMFallbackProductID) == null)
+        if (ToolVersionProbe.RunAndMatchVersion(Executor, Toolchain.GetToolPath(KnownToolchainTool.EffectiveLD, true), environment, null, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion.PrimaryIndex, new OutputLineHandler(bridge.Log), true, "", false, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMFallbackProductID) == null)
             throw new Exception("Failed to query LD version");
         reporter.ReportTaskCompletion(true);
         var result = new ProbeState { GccResult = compilerResult };

@@ -1,6 +1,8 @@
 using System;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
+using CppProjectEngine.Reconstructed;
+using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 
 public static class GccSpecsReader
 {

@@ -83,8 +83,8 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         {
             var manager = new cp2(sshEngine.HostSettings, AppHost.ActionRunner.Connections);
             string installedVersion;
-            if(!manager.e(GdbSettings.c, out installedVersion) && Dialogs2.o1("The target Linux machine is missing the 'valgrind' package required for profiling. Do you want to install it automatically?"))
-                manager.l(new TestableLinuxPackage[] { GdbSettings.c }, null);
+            if(!manager.e(GdbSettings.ValgrindPackage, out installedVersion) && Dialogs2.o1("The target Linux machine is missing the 'valgrind' package required for profiling. Do you want to install it automatically?"))
+                manager.l(new TestableLinuxPackage[] { GdbSettings.ValgrindPackage }, null);
         });
         return "valgrind";
         }

@@ -26,7 +26,7 @@ class ToolVersionProbe
 		if (handler != null)
 		{
 			cbFull += handler;
-			handler(fileName + " " + parameter, OutputLineType.Raw);
+			handler(fileName + " " + parameter, ZalmeZa.Building.OutputLineType.Raw);
 		}
 
 		var action = new CommandLineAction() { Command = fileName, Arguments = parameter, Environment = env };
@@ -38,7 +38,7 @@ class ToolVersionProbe
 			if (!throwOnError)
 				return null;
 
-			throw new BuildCommandException(action, launcher.Type, "Failed to launch " + PathUtil2.ToFullPath(fileName), lines.ToArray(), cr.ExitCode);
+			throw new BuildCommandException(action, launcher.HostSettings, "Failed to launch " + PathUtil2.ToFullPath(fileName), lines.ToArray(), cr.ExitCode);
 		}
 
 		ToolProbeResult res = new ToolProbeResult();
@@ -49,7 +49,7 @@ class ToolVersionProbe
 			var m = versionRegex.Match(line);
 			// Later matches overwrite earlier ones, so the last matching line wins.
 			if (m.Success)
-				res.version = m.Groups[resultsIndex].ToString();
+				res.Version = m.Groups[resultsIndex].ToString();
 
 			if (targetRegex != null)
 			{
@@ -57,7 +57,7 @@ class ToolVersionProbe
 				// The target is always taken from group 1, unlike the version, which uses
 				// resultsIndex.
 				if (m.Success)
-					res.target = m.Groups[1].ToString();
+					res.Target = m.Groups[1].ToString();
 			}
 
 			if (reSucknessMarker != null && reSucknessMarker.IsMatch(line))
@@ -66,15 +66,15 @@ class ToolVersionProbe
 
 		// A tool that prints no version but matches the marker pattern is reported as "Unknown"
 		// rather than failing.
-		if (res.version == null && sucknessDetected)
-			res.version = "Unknown";
+		if (res.Version == null && sucknessDetected)
+			res.Version = "Unknown";
 
-		if (res.version == null)
+		if (res.Version == null)
 		{
 			if (!throwOnError)
 				return null;
 
-			throw new BuildCommandException(action, launcher.Type, "Failed to launch " + PathUtil2.ToFullPath(fileName), lines.ToArray(), cr.ExitCode,
+			throw new BuildCommandException(action, launcher.HostSettings, "Failed to launch " + PathUtil2.ToFullPath(fileName), lines.ToArray(), cr.ExitCode,
 				new BuildErrorEntry("(version regex)", versionRegex.ToString(), true));
 		}
 

@@ -4,7 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Xml.Serialization;
-using static VisualGDBExtensibility.Constants;
+using static Dravidor.ProjectSystems.CodeModel.Reconstructed.CodeModelEntry;
 
 namespace CppProjectEngine.Reconstructed
 {

@@ -14,6 +14,29 @@ namespace VisualGDB.Backend
 	{
 		public const string FileName = "RegularExpressions.xml";
 
+		public GDBRegexes GDB = new GDBRegexes();
+		public ToolchainTesterRegexes ToolchainTester = new ToolchainTesterRegexes();
+
+		public class GDBRegexes
+		{
+			/// <summary>
+			/// Commands whose arguments depend on the target, so that GDB cannot complete them.
+			/// </summary>
+			public string[] NonCompletableCommands;
+		}
+
+		/// <summary>
+		/// Read from the output of "tool -v": the version in group 2, the target in group 1.
+		/// </summary>
+		public class ToolchainTesterRegexes
+		{
+			public SerializableRegex GCCVersion;
+			public SerializableRegex GCCTarget;
+			public SerializableRegex GDBVersion;
+			public SerializableRegex GDBTarget;
+			public SerializableRegex GNUMakeVersion;
+		}
+
 		static RegularExpressionCollection _Instance;
 		static readonly object _Lock = new object();
 

@@ -1,0 +1,41 @@
+namespace Dravidor.ProjectSystems.CodeModel.Reconstructed
+{
+	/// <summary>
+	/// An entry of a project's code model: what the code-sense engine must know to parse its
+	/// sources (the preprocessor macros among it).
+	/// </summary>
+	public class CodeModelEntry
+	{
+		/// <summary>
+		/// A macro defined on the command line or built into the compiler: Key is the name,
+		/// Value the text it stands for (empty for a macro defined without one).
+		/// </summary>
+		public class PreprocessorMacro
+		{
+			public string Key;
+			public string Value;
+
+			/// <summary>
+			/// Reads a definition as written after -D: "A=B" defines A as B, a bare "A" defines A
+			/// with no value. Where spaceSeparates is set, "A B" (a definition as a build tool
+			/// reports it) also defines A as B.
+			/// </summary>
+			public static PreprocessorMacro FromAEqualsBForm(string definition, bool spaceSeparates)
+			{
+				if (definition == null)
+					return null;
+				int separator = definition.IndexOf('=');
+				if (separator == -1 && spaceSeparates)
+					separator = definition.IndexOf(' ');
+				if (separator == -1)
+					return new PreprocessorMacro { Key = definition.Trim(), Value = "" };
+				return new PreprocessorMacro { Key = definition.Substring(0, separator).Trim(), Value = definition.Substring(separator + 1) };
+			}
+
+			/// <summary>
+			/// The definition as written after -D ("A=B", or "A" when the value is empty).
+			/// </summary>
+			public override string ToString() => string.IsNullOrEmpty(Value) ? Key : Key + "=" + Value;
+		}
+	}
+}
