@@ -34,6 +34,11 @@ public static partial class AppHost
 		/// </summary>
 		public virtual TeamSettingsEngine TeamSettings => null;
 
+		/// <summary>
+		/// The console has no user-interface thread: dispatched code runs at once.
+		/// </summary>
+		public UiDispatcher UiDispatcher { get; } = new SynchronousDispatcher(null);
+
 		public _ResultType RunItemized<_ResultType>(ItemizedAction<_ResultType> action, string friendlyActionName, ErrorHandler preparator, params string[] topCategoryNames)
 		{
 			Log(friendlyActionName + "...");

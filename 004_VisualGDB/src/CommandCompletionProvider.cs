@@ -1,11 +1,8 @@
 using MeldeTia;
-using MeldeTia.IO;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.SmartTextEditors;
 using Dravidor.GUI.WPF.SmartTextEditors;
-using Dravidor.Tools.GDBSession;
-using Dravidor.Tools.GDBSession.Common;
 using System;
 using System.Linq;
 using System.Threading;

@@ -48,6 +48,10 @@ public class GuiServiceHost : ProjectWizardComponent, System.IDisposable
     {
         get { return m_cache; }
     }
+    public UiDispatcher UiDispatcher
+    {
+        get { return m_Invoker; }
+    }
     public SettingsFileFilter ActiveSession
     {
         get

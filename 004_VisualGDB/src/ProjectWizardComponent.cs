@@ -24,6 +24,11 @@ public partial interface ProjectWizardComponent
 	TeamSettingsEngine TeamSettings { get; }
 
 	/// <summary>
+	/// Runs code on the thread of the host's user interface (inline where the host has none).
+	/// </summary>
+	UiDispatcher UiDispatcher { get; }
+
+	/// <summary>
 	/// Runs an operation of several tasks (topCategoryNames, in order), showing its progress.
 	/// An exception of the operation goes to the error handler, if any, and reaches the caller
 	/// unless the handler marks it handled.

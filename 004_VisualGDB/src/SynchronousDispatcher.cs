@@ -7,6 +7,8 @@ using System.ComponentModel.Design;
 /// </summary>
 public class SynchronousDispatcher : UiDispatcher
 {
+    readonly ILogger e;
+
     public SynchronousDispatcher(ILogger env)
     {
         this.e = env;

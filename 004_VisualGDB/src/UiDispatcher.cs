@@ -23,4 +23,10 @@ public abstract class UiDispatcher
 	/// Runs the function on the GUI thread and waits for its result.
 	/// </summary>
 	public T InvokeSync<T>(Func<T> func) => (T)Invoke(() => func());
+
+	/// <summary>
+	/// A timer that calls the handler on the dispatcher's thread every interval milliseconds (once
+	/// unless repeat is set); null where the dispatcher cannot run timers.
+	/// </summary>
+	public virtual ITimer CreateTimer(double interval, EventHandler handler, bool repeat) => null;
 }
