@@ -1,8 +1,233 @@
+using System;
+using System.IO;
+using System.Linq;
+using VisualGDB;
+using VisualGDB.Backend.Subsystems.Build.CMake;
+using VisualGDB.Backend.Subsystems.Build.Make;
+using VisualGDB.Builder;
+using VisualGDBExtensibility;
+using ZalmeZa.Building;
+using ZalmeZa.Commands;
+
 /// <summary>
-/// Builds, rebuilds or cleans a project for the command-line program (VisualGdbBuildRunner).
+/// Builds, rebuilds or cleans a project for the command-line program (VisualGdbBuildRunner): runs
+/// the project's make or CMake through a command runner and reads their output through a build log
+/// parser, which hands each line to the sink.
 /// </summary>
-internal class ProjectBuilder
+internal class ProjectBuilder : IDisposable
 {
+	readonly VisualGDBProjectSettings2 _Settings;
+	readonly ProjectLaunchInfo _LaunchInfo;
+	readonly IFormattedBuildLogLineSink _Sink;
+	readonly BuildMode _Mode;
+	readonly ContextFlags _Flags;
+	readonly ConnectionPool _Connections;
+	/// <summary>
+	/// Set when the builder opened its own connections (a build outside the IDE): they close with
+	/// the builder.
+	/// </summary>
+	readonly ConnectionPool _OwnConnections;
+
+	/// <summary>
+	/// An inline build runs inside the IDE and shares its connections to remote hosts; any other
+	/// build opens its own and closes them when it is disposed.
+	/// </summary>
+	public ProjectBuilder(VisualGDBProjectSettings2 settings, ProjectLaunchInfo launchInfo, IFormattedBuildLogLineSink sink, BuildMode mode, ContextFlags flags, bool inlineBuild)
+	{
+		_Settings = settings ?? throw new ArgumentNullException(nameof(settings));
+		_LaunchInfo = launchInfo ?? new ProjectLaunchInfo { SettingsFile = settings.SavedFileName };
+		_Sink = sink;
+		_Mode = mode;
+		_Flags = flags;
+		if (inlineBuild && AppHost.ActionRunner != null)
+			_Connections = AppHost.ActionRunner.Connections;
+		else
+			_Connections = _OwnConnections = new ConnectionPool(SshSettingsStore.Default);
+	}
+
+	public void Dispose()
+	{
+		_OwnConnections?.Dispose();
+	}
+
+	/// <summary>
+	/// Builds (BuildOnly, MSBuild), cleans (CleanOnly, MSBuildClean) or cleans and builds
+	/// (RebuildOnly) the project in the configuration the command line selected. The project
+	/// settings hold no pre- or post-build steps, so PreBuild and PostBuild have nothing to run.
+	/// Returns false when a tool fails; the log says why.
+	/// </summary>
+	public bool Build(BuildMode mode)
+	{
+		var logContext = new BuildLogContext(GetRequestType(mode), default(ChannelOptions2), Path.GetFileName(_LaunchInfo.SettingsFile ?? _Settings.SavedFileName), _LaunchInfo.ProjectFile ?? _Settings.SavedFileName, _Settings.Build?.BuildLogMode, _Settings.BuildMessageTemplateFile);
+		using (var log = new BuildLogParser(_Sink, logContext, null, null))
+		using (var context = new PathSegments(_Settings, _Connections, log, PathSegments.ContextKind.Default, _Flags, GetDebuggingInfo(_LaunchInfo)))
+		{
+			bool clean = mode == BuildMode.CleanOnly || mode == BuildMode.MSBuildClean || mode == BuildMode.RebuildOnly;
+			bool build = mode == BuildMode.BuildOnly || mode == BuildMode.MSBuild || mode == BuildMode.RebuildOnly;
+			if (!clean && !build)
+			{
+				if (mode == BuildMode.PreBuild || mode == BuildMode.PostBuild)
+					return true;
+				throw new ArgumentException("Unsupported build mode: " + mode);
+			}
+
+			var buildSettings = context.Configuration.Build;
+			if (buildSettings is MakeBuildSubsystemSettings make)
+				return RunMake(context, make, clean, build);
+			if (buildSettings is CMakeBuildSubsystemSettings cmake)
+				return RunCMake(context, cmake, clean, build);
+			throw new Exception(string.Format("{0} uses a build subsystem ({1}) that cannot be built from the command line", _LaunchInfo.SettingsFile ?? _Settings.SavedFileName, buildSettings?.GetType().Name ?? "none"));
+		}
+	}
+
+	static AdvancedBuildLogSinkRequestType GetRequestType(BuildMode mode)
+	{
+		switch (mode)
+		{
+			case BuildMode.CleanOnly:
+			case BuildMode.MSBuildClean:
+				return AdvancedBuildLogSinkRequestType.Clean;
+			case BuildMode.RebuildOnly:
+				return AdvancedBuildLogSinkRequestType.Rebuild;
+			default:
+				return AdvancedBuildLogSinkRequestType.Build;
+		}
+	}
+
+	/// <summary>
+	/// make runs in the Makefile's directory with CONFIG set to the configuration, so that the
+	/// Makefile reads that configuration's flags file; "clean" is the Makefile's clean target.
+	/// </summary>
+	bool RunMake(PathSegments context, MakeBuildSubsystemSettings settings, bool clean, bool build)
+	{
+		string makefile = Path.Combine(context.ProjectDirectory, (settings.MakeFilePathRelativeToSourceDir ?? "Makefile").Replace('\\', '/'));
+		CommandLineAction template = settings.MakeCommandTemplate?.Clone() ?? new CommandLineAction { Command = "make" };
+		template.WorkingDirectory = template.WorkingDirectory == null ? Path.GetDirectoryName(makefile) : context.BuildEnv.ExpandVariables(template.WorkingDirectory);
+		template.AppendArguments("-f \"" + Path.GetFileName(makefile) + "\"");
+		if (!string.IsNullOrEmpty(settings.MakeConfigurationName))
+			template.AppendArguments("CONFIG=" + settings.MakeConfigurationName);
+
+		CommandRunner2 runner = context.GetCommandRunner(template.RemoteHost, false);
+		if (clean)
+		{
+			var cleanAction = template.Clone();
+			cleanAction.AppendArguments("clean");
+			if (!RunTool(context, runner, cleanAction))
+				return false;
+		}
+		return !build || RunTool(context, runner, template);
+	}
+
+	/// <summary>
+	/// CMake configures the binary directory when it has no cache yet, then builds it with the
+	/// project's make command or "cmake --build"; cleaning runs the "clean" target of a configured
+	/// directory (an unconfigured one has nothing to clean).
+	/// </summary>
+	bool RunCMake(PathSegments context, CMakeBuildSubsystemSettings settings, bool clean, bool build)
+	{
+		string sourceDir = context.ProjectDirectory;
+		if (!string.IsNullOrEmpty(settings.RelativeSourceDirectory))
+			sourceDir = Path.GetFullPath(Path.Combine(sourceDir, settings.RelativeSourceDirectory.Replace('\\', '/')));
+		string binaryDir = context.BuildEnv.ExpandVariables(settings.BinaryDirectory ?? "build/$(ConfigurationName)").Replace('\\', '/');
+		binaryDir = Path.GetFullPath(Path.Combine(context.ProjectDirectory, binaryDir));
+
+		CommandLineAction cmake = settings.CMakeCommand?.Clone() ?? new CommandLineAction { Command = "cmake" };
+		if (string.IsNullOrEmpty(cmake.Command))
+			cmake.Command = "cmake";
+		CommandRunner2 runner = context.GetCommandRunner(cmake.RemoteHost, false);
+		bool configured = runner.FileExists(binaryDir + "/CMakeCache.txt");
+
+		if (clean && configured)
+		{
+			var cleanAction = CreateCMakeBuildCommand(settings, cmake, binaryDir);
+			cleanAction.AppendArguments(settings.MakeCommandTemplate != null ? "clean" : "--target clean");
+			if (!RunTool(context, runner, cleanAction))
+				return false;
+		}
+		if (!build)
+			return true;
+
+		if (!configured)
+		{
+			runner.TryCreateDirectory(binaryDir);
+			var configure = cmake.Clone();
+			configure.WorkingDirectory = binaryDir;
+			configure.AppendArguments("\"" + sourceDir + "\"");
+			string generator = settings.CMakeMakefileType ?? AppHost.ActionRunner?.Settings?.CMake?.DefaultCMakeGenerator;
+			if (!string.IsNullOrEmpty(generator))
+				configure.AppendArguments("-G \"" + generator + "\"");
+			configure.AppendArguments("-DCMAKE_BUILD_TYPE=" + GetBuildTypeName(settings, context.IdeInfo?.ConfigurationNameOverride));
+			if (settings.ExportCompileCommands)
+				configure.AppendArguments("-DCMAKE_EXPORT_COMPILE_COMMANDS=ON");
+			// Colored output is turned off for generators other than Ninja.
+			if (generator != "Ninja")
+				configure.AppendArguments("-DCMAKE_COLOR_MAKEFILE=OFF");
+			if (settings.ExtraPrefixDirectories?.Length > 0)
+				configure.AppendArguments("\"-DCMAKE_PREFIX_PATH=" + string.Join(";", settings.ExtraPrefixDirectories).Replace('\\', '/') + "\"");
+			if (settings.ExtraModuleDirectories?.Length > 0)
+				configure.AppendArguments("\"-DCMAKE_MODULE_PATH=" + string.Join(";", settings.ExtraModuleDirectories).Replace('\\', '/') + "\"");
+			foreach (var v in settings.ExtraConfigurationVariables ?? new string[0])
+				if (!string.IsNullOrEmpty(v))
+					configure.AppendArguments("\"-D" + v + "\"");
+			if (!RunTool(context, runner, configure))
+				return false;
+		}
+
+		return RunTool(context, runner, CreateCMakeBuildCommand(settings, cmake, binaryDir));
+	}
+
+	static CommandLineAction CreateCMakeBuildCommand(CMakeBuildSubsystemSettings settings, CommandLineAction cmake, string binaryDir)
+	{
+		CommandLineAction action;
+		if (settings.MakeCommandTemplate != null && !string.IsNullOrEmpty(settings.MakeCommandTemplate.Command))
+			action = settings.MakeCommandTemplate.Clone();
+		else
+		{
+			action = cmake.Clone();
+			action.Arguments = null;
+			action.AppendArguments("--build \"" + binaryDir + "\"");
+		}
+		action.WorkingDirectory = binaryDir;
+		return action;
+	}
+
+	/// <summary>
+	/// The CMAKE_BUILD_TYPE: the configuration type of the settings; in the advanced project mode
+	/// the selected configuration's name, cased as the settings say.
+	/// </summary>
+	static string GetBuildTypeName(CMakeBuildSubsystemSettings settings, string configurationName)
+	{
+		var modeSettings = settings.ProjectModeSettings;
+		if (modeSettings == null || configurationName == null)
+			return settings.ConfigurationType.ToString();
+		switch (modeSettings.ConfigurationNameCase)
+		{
+			case CMakeBuildSubsystemSettings.ConfigurationTypeCase.Upper:
+				return configurationName.ToUpperInvariant();
+			case CMakeBuildSubsystemSettings.ConfigurationTypeCase.Lower:
+				return configurationName.ToLowerInvariant();
+			default:
+				return configurationName;
+		}
+	}
+
+	/// <summary>
+	/// Reports the command line, then each line of its output (standard error as errors) to the
+	/// log; false when the tool cannot start or exits with an error.
+	/// </summary>
+	static bool RunTool(PathSegments context, CommandRunner2 runner, CommandLineAction action)
+	{
+		context.ReportCommand(action.CommandLine, OutputLineType.Raw, action);
+		var result = runner.RunCommand(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, -1, CommandFlags.None, (line, type) => context.Output?.LogMessage(line, type, action));
+		if (result.Success)
+			return true;
+		if (result.OutputLines == null)
+			context.ReportLine(string.Format("Cannot run {0} in {1}", action.Command, action.WorkingDirectory), OutputLineType.Error);
+		else
+			context.ReportLine(string.Format("{0} exited with code {1}", action.Command, result.ExitCode), OutputLineType.Error);
+		return false;
+	}
+
 	/// <summary>
 	/// What the command line says about the build beyond the project itself (/config:,
 	/// /platform:, /solution:, /generatedmakefile:, /targetpath:, /cancelevent:).
