@@ -96,4 +96,22 @@ public class ProjectBuildTests
         Assert.Contains("CMAKE_BUILD_TYPE:STRING=Debug", File.ReadAllLines(Path.Combine(dir, "build", "Debug", "CMakeCache.txt")));
         Assert.True(File.Exists(Path.Combine(dir, "build", "Debug", "build.ninja")));
     }
+
+    [Fact]
+    public void InlineBuildRunsInTheIdeProcessAndSendsTheLogBack()
+    {
+        string dir = CreateDirectory();
+        string settingsFile = CreateMakeProject(dir, "int main() { return 0; }\n");
+        var sink = new Sink();
+
+        using (new InlineBuilder())
+        {
+            var runner = new VisualGdbBuildRunner(System.Diagnostics.Process.GetCurrentProcess().Id, false, sink);
+            Assert.True(runner.BuildProject(settingsFile, BuildMode.BuildOnly, new ProjectBuilder.BuildSettings { Configuration = "Debug" }), string.Join("\n", sink.Lines));
+        }
+
+        Assert.True(File.Exists(Path.Combine(dir, "Debug", "app")));
+        Assert.DoesNotContain(sink.Lines, l => l.StartsWith("Inline build failed"));
+        Assert.Contains(sink.Lines, l => l.Contains("gcc") && l.Contains("main.c"));
+    }
 }
