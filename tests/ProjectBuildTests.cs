@@ -114,4 +114,18 @@ public class ProjectBuildTests
         Assert.DoesNotContain(sink.Lines, l => l.StartsWith("Inline build failed"));
         Assert.Contains(sink.Lines, l => l.Contains("gcc") && l.Contains("main.c"));
     }
+
+    [Fact]
+    public void MakeCommandTemplateGetsTheProjectVariables()
+    {
+        string dir = CreateDirectory();
+        string settingsFile = CreateMakeProject(dir, "int main() { return 0; }\n");
+        var settings = VisualGDBProjectSettings2.Load(settingsFile);
+        ((MakeBuildSubsystemSettings)settings.Build).MakeCommandTemplate = new ZalmeZa.Commands.CommandLineAction { Command = "make", Arguments = "TARGETNAME=app-$(ConfigurationName)", WorkingDirectory = "$(SourceDir)" };
+        settings.SaveOrThrow();
+        var sink = new Sink();
+
+        Assert.True(Build(settingsFile, BuildMode.BuildOnly, sink), string.Join("\n", sink.Lines));
+        Assert.True(File.Exists(Path.Combine(dir, "Debug", "app-Debug")));
+    }
 }

@@ -71,6 +71,10 @@ internal class ProjectBuilder : IDisposable
 				throw new ArgumentException("Unsupported build mode: " + mode);
 			}
 
+			// The sources of a project built here are in its directory.
+			if (context.BuildEnv.ExpandVariables("$(SourceDir)") == "$(SourceDir)")
+				context.BuildEnv.SetVariableValue("SourceDir", context.ProjectDirectory);
+
 			var buildSettings = context.Configuration.Build;
 			if (buildSettings is MakeBuildSubsystemSettings make)
 				return RunMake(context, make, clean, build);
@@ -212,11 +216,14 @@ internal class ProjectBuilder : IDisposable
 	}
 
 	/// <summary>
-	/// Reports the command line, then each line of its output (standard error as errors) to the
-	/// log; false when the tool cannot start or exits with an error.
+	/// Expands the project's $(variables) in the command, reports the command line, then each line
+	/// of its output to the log; false when the tool cannot start or exits with an error.
 	/// </summary>
 	static bool RunTool(PathSegments context, CommandRunner2 runner, CommandLineAction action)
 	{
+		action.Command = context.BuildEnv.ExpandVariables(action.Command);
+		action.Arguments = context.BuildEnv.ExpandVariables(action.Arguments);
+		action.WorkingDirectory = context.BuildEnv.ExpandVariables(action.WorkingDirectory);
 		context.ReportCommand(action.CommandLine, OutputLineType.Raw, action);
 		var result = runner.RunCommand(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, -1, CommandFlags.None, (line, type) => context.Output?.LogMessage(line, type, action));
 		if (result.Success)
