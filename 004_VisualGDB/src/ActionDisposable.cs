@@ -51,4 +51,14 @@ public class ActionDisposable : IDisposable
         T value = System.Threading.Interlocked.Exchange(ref obj, null);
         (value as IDisposable)?.Dispose();
     }
+
+    /// <summary>
+    /// Puts the new object into the reference and disposes the one it held before, if any.
+    /// </summary>
+    public static void DisposeAndReplace<T>(ref T obj, T newValue) where T : class
+    {
+        T value = System.Threading.Interlocked.Exchange(ref obj, newValue);
+        if (!ReferenceEquals(value, newValue))
+            (value as IDisposable)?.Dispose();
+    }
 }

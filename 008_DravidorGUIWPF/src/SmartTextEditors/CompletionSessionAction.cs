@@ -9,5 +9,9 @@ namespace Dravidor.GUI.WPF.SmartTextEditors
         Commit, //Commit text
         Cancel, //Close completion session
         CommitAndMaybeReopen,
+        /// <summary>
+        /// Close the session, then try to start a new one at the caret.
+        /// </summary>
+        CancelAndMaybeReopen,
     }
 }

@@ -1,6 +1,7 @@
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Services;
+using ZalmeZa.Building;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -32,7 +33,7 @@ namespace GardaTec.Build
 				}
 				catch (System.Exception ex)
 				{
-					this.ReportException(ex);
+					PortableGUIService.ReportException(this, ex);
 				}
 		}
 	}

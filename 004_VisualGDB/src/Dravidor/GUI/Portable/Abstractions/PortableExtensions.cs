@@ -84,6 +84,17 @@ namespace Dravidor.GUI.Portable.Abstractions
 
 		public static IDisposable MonitorVisibility(this UIElement element, Action<bool> handler) => PortableSimpleControl.MonitorVisibility(element, handler);
 
+		/// <summary>
+		/// Calls the handler with true when the element itself gets keyboard focus and with false
+		/// when it loses it (focus on a child does not count); disposing stops the calls.
+		/// </summary>
+		public static IDisposable MonitorDirectFocus(this UIElement element, Action<bool> handler)
+		{
+			DependencyPropertyChangedEventHandler onChanged = (s, e) => handler((bool)e.NewValue);
+			element.IsKeyboardFocusedChanged += onChanged;
+			return new ActionDisposable(() => element.IsKeyboardFocusedChanged -= onChanged);
+		}
+
 		public static IDisposable PushTranslateTransform(this DrawingContext ctx, double x, double y)
 		{
 			ctx.PushTransform(new TranslateTransform(x, y));

@@ -36,7 +36,7 @@ namespace Dravidor.GUI.Portable.Abstractions
 			return modifiers;
 		}
 
-		public static KeyHandledEventArgs.KeyDownEventArgs TranslateKeyEvent(KeyEventArgs e)
+		public static KeyHandledEventArgs.KeyDownEventArgs TranslateKeyEvent(this KeyEventArgs e)
 		{
 			var k = e.Key;
 

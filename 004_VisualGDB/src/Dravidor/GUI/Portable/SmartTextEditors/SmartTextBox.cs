@@ -1,12 +1,10 @@
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.RuleBased;
-using Dravidor.GUI.Portable.Controls.WPF.TextBoxes;
+using Dravidor.GUI.WPF.SmartTextEditors;
 using Dravidor.GUI.Portable.Tools;
-using Dravidor.ObjectSystem.ObservableObjectTracking;
-using Dravidor.ObjectSystem.PropertyValidation;
 using System;
 using System.Linq;
-using Dravidor.GUI.Portable.Containers;
+using Dravidor.GUI.WPF.FilesAndLists;
 using Dravidor.GUI.Portable.FilesAndLists;
 using Dravidor.ObjectSystem.Keyboard;
 using System.Windows;
@@ -230,7 +228,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 			// when popups are disabled.
 			if (!e.Handled)
 			{
-				PreviewEditKeyEventArgs args = new PreviewEditKeyEventArgs() { Key = e.TranslateKeyEvent().Key };
+				PreviewEditKeyEventArgs args = new PreviewEditKeyEventArgs() { Key = e.TranslateKeyEvent().Code };
 				PreviewEditKeyDown?.Invoke(this, args);
 				if (args.Handled)
 					e.Handled = true;

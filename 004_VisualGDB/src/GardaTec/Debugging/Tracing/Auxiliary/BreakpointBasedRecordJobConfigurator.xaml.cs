@@ -18,7 +18,7 @@ namespace GardaTec.Debugging.Tracing.Auxiliary
 		/// </summary>
 		public static readonly StyledProperty<ZalmeZa.Debugging.BasicBreakpointConfiguration.RecordingJob> JobProperty = PortablePropertyFactory<ZalmeZa.Debugging.BasicBreakpointConfiguration.RecordingJob>.Register<BreakpointBasedRecordJobConfigurator>(nameof(Job), null, PortablePropertyFlags.IsTwoWay);
 		public ConfiguratorModel Model { get; }
-		readonly RecursionGuard _RecursionBreaker = new RecursionGuard();
+		readonly RecursionBreaker _RecursionBreaker = new RecursionBreaker();
 		/// <summary>
 		/// Hosts a ConfiguratorModel that maps the job's independent flags onto a
 		/// checkbox-plus-mode layout, and keeps Job, RecordedDepth and the model in sync in all
@@ -65,9 +65,9 @@ namespace GardaTec.Debugging.Tracing.Auxiliary
 				// Setting RecordedDepth below raises OnPropertyChanged again, and ApplyJob fires
 				// model change events; the guard makes those nested calls skip their body, so an
 				// incoming Job is not immediately replaced by a rebuilt copy.
-				using (var scope = _RecursionBreaker.Lock())
+				using (var scope = _RecursionBreaker.EnsureNotRunningAlready())
 				{
-					if (scope.IsFirstEntry)
+					if (scope.Proceed)
 					{
 						Model.ApplyJob(Job);
 						RecordedDepth = Model.RecordedDepth;
@@ -76,9 +76,9 @@ namespace GardaTec.Debugging.Tracing.Auxiliary
 			}
 			else if (RecordedDepthProperty.MatchesProperty(e.Property))
 			{
-				using (var scope = _RecursionBreaker.Lock())
+				using (var scope = _RecursionBreaker.EnsureNotRunningAlready())
 				{
-					if (scope.IsFirstEntry)
+					if (scope.Proceed)
 					{
 						// If the depth already matches, the model raises no event, yet Job is
 						// still rebuilt here.
@@ -95,9 +95,9 @@ namespace GardaTec.Debugging.Tracing.Auxiliary
 		/// </summary>
 		void OnModelPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 		{
-			using (var scope = _RecursionBreaker.Lock())
+			using (var scope = _RecursionBreaker.EnsureNotRunningAlready())
 			{
-				if (scope.IsFirstEntry)
+				if (scope.Proceed)
 				{
 					if (e.PropertyName == nameof(ConfiguratorModel.RecordedDepth))
 					{

@@ -175,7 +175,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 			}
 			catch(Exception ex)
 			{
-				this.ReportException(ex);
+				PortableGUIService.ReportException(this, ex);
 			}
 		}
 
@@ -190,7 +190,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 			}
 			catch (Exception ex)
 			{
-				this.ReportException(ex);
+				PortableGUIService.ReportException(this, ex);
 			}
 		}
 
@@ -303,14 +303,14 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 				InvalidateMeasure();
 			LayoutPassCompleted?.Invoke(this, new LayoutPassCompletedEventArgs(summary.PresentedItems?.Select(x => x.Item).ToArray()));
 		}
-		private RecursionGuard _SelectionPropagationMonitor = new RecursionGuard();
+		private RecursionBreaker _SelectionPropagationMonitor = new RecursionBreaker();
 		/// <summary>
 		/// SelectedItem is set inside the guard, so the property-change handler sees a nested scope
 		/// and does not send the change back to the adapter.
 		/// </summary>
 		void PropagateSelectedItem(object item)
 		{
-			using(_SelectionPropagationMonitor.Enter())
+			using(_SelectionPropagationMonitor.EnsureNotRunningAlready())
 				if (item != SelectedItem)
 					SelectedItem = item;
 		}
@@ -376,9 +376,9 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 			{
 				// Only an outside assignment (the producer scope) asks the adapter to locate and
 				// select the item.
-				using (var scope = _SelectionPropagationMonitor.Enter())
+				using (var scope = _SelectionPropagationMonitor.EnsureNotRunningAlready())
 				{
-					if (!scope.IsProducer)
+					if (!scope.Proceed)
 						return;
 					if (!(_VirtualItemsSource is VirtualItemsSourceAdapter adapter))
 						return;

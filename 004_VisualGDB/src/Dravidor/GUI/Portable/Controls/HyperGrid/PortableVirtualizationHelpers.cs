@@ -332,7 +332,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 				if (updateStart)
 				{
 					if (iter is Iterator impl)
-						ActionDisposable.f(ref _StartingItem, impl.DoStartTracking(VirtualItemTrackingMode.KeepPosition, "TrackingSetToggle"));
+						ActionDisposable.DisposeAndReplace(ref _StartingItem, impl.DoStartTracking(VirtualItemTrackingMode.KeepPosition, "TrackingSetToggle"));
 				}
 				return result;
 			}
@@ -357,7 +357,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 						_Items.Add(item);
 				}
 				if (updateStart)
-					ActionDisposable.f(ref _StartingItem, impl.DoStartTracking(VirtualItemTrackingMode.KeepPosition, "TrackingSetRange"));
+					ActionDisposable.DisposeAndReplace(ref _StartingItem, impl.DoStartTracking(VirtualItemTrackingMode.KeepPosition, "TrackingSetRange"));
 			}
 
 			public bool ContainsItem(ITemporaryVirtualItemWalker iter) => iter?.Item != null && _Items.Contains(iter.Item);

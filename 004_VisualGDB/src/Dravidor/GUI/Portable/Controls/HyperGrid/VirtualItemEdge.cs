@@ -1,0 +1,8 @@
+namespace Dravidor.GUI.Portable.Controls.HyperGrid
+{
+	public enum VirtualItemEdge
+	{
+		Start,
+		End,
+	}
+}
