@@ -77,7 +77,7 @@ namespace MeldeTia.Tools
 			return new HashSet<T>(items.EnsureNotNull(), comparer ?? EqualityComparer<T>.Default);
 		}
 
-		public static HashSet<T> ToHashSet2<T>(this IEnumerable<T> items, IEqualityComparer<T> comparer)
+		public static HashSet<T> ToHashSet2<T>(this IEnumerable<T> items, IEqualityComparer<T> comparer = null)
 		{
 			return ToHashSet(items, comparer);
 		}

@@ -16,6 +16,9 @@ namespace Dravidor.GUI.Portable.Abstractions
 		/// </summary>
 		public Rect Bounds => new Rect(RenderSize);
 
+		protected double GetActualWidth() => ActualWidth;
+		protected double GetActualHeight() => ActualHeight;
+
 		/// <summary>
 		/// Calls the handler with the new state each time the element is shown or hidden, until
 		/// the returned object is disposed.

@@ -929,7 +929,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 				
 				layoutContext?.Complete();
 				var presentedArray = presentedItems.ToArray();
-				foreach (var deletedItem in needToUnpresent ?? oldPresentedItems.Values)
+				foreach (var deletedItem in (IEnumerable<HyperGridBoxItem>)needToUnpresent ?? oldPresentedItems.Values)
 				{
 					// Focus moves to the box before the focused container leaves the tree, so
 					// keyboard focus stays inside the control.
@@ -1499,7 +1499,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 				else if (e.Kind == ScrollBarActions.WheelMinus)
 					PanViewport(-e.Delta/40);
 				else if(e.Kind == ScrollBarActions.WheelPlus)
-					PanViewport(e.Delta);
+					PanViewport(e.Delta/40);
 				else
 					return;
 				e.Handled = true;
