@@ -2,6 +2,7 @@ using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
 using Dravidor.GUI.Portable.Controls.RuleBased;
 using Dravidor.GUI.Portable.FilesAndLists;
+using Dravidor.GUI.WPF.FilesAndLists;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.Portable.Tools;
 using Dravidor.ObjectSystem.Keyboard;
@@ -116,7 +117,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 			{
 				// Deferred at Background priority so the parent item can handle the same click and
 				// become selected first; BeginEdit ignores requests while the item is unselected.
-				new PortableCrossThreadInvoker().BeginInvoke(new Action(BeginDelayedEdit), DispatchPriority.Background);
+				new PortableCrossThreadInvoker().InvokeAsync(new Action(BeginDelayedEdit), DispatchPriority.Background);
 			}
 		}
 
@@ -356,7 +357,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 					return;
 				}
 
-				var hbox = GUITools.FindVisualParent<HyperGridBox>(_ParentItem);
+				var hbox = GUITools.FindVisualParent<HyperListBox>(_ParentItem);
 				if (hbox != null)
 				{
 					hbox.MoveSelection(args.ListBoxIndexDelta);

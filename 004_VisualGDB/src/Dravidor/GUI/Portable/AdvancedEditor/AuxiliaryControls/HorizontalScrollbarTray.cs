@@ -1,6 +1,5 @@
 using Dravidor.GUI.WPF.Controls.ComboBoxes;
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.GUI.Portable.AdvancedEditor.AdvancedOverlay;
 using Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls;
 using Dravidor.GUI.WPF.AttachedProperties;
 using Dravidor.GUI.Portable.Controls.RuleBased;
