@@ -31,7 +31,7 @@ public class AdornmentTaggerProvider : IViewTaggerProvider, IVsTrackProjectDocum
 		}
 	}
 
-	public ITagger<T> CreateTagger<T>(ITextView textView, ITextBuffer buffer) where T : ITag
+	public ITagger<T> CreateTagger<T>(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer buffer) where T : ITag
 
 	{
 		OverLineTagger result = null;

@@ -37,7 +37,7 @@ public class ChangesetAdornmentProvider : IViewTaggerProvider
 	public const string PresenterName = "VisualGDBChangeset Presenter";
 	private PreferencesBase<AIEngineVSHost.ChangeReviewPreferences> d;
 	internal PreferencesBase<AIEngineVSHost.ChangeReviewPreferences> ReviewPreferences { get => d; set => d = value; }
-	public ITagger<T> CreateTagger<T>(ITextView textView, ITextBuffer buffer) where T : ITag
+	public ITagger<T> CreateTagger<T>(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer buffer) where T : ITag
 	{
 		if (!(textView is IWpfTextView view) || buffer == null)
 			return null;

@@ -25,7 +25,7 @@ using AIEngineVSHost;
 class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornmentTag>, IDisposable
 {
 	IWpfTextView view;
-	ITextBuffer buffer;
+	Microsoft.VisualStudio.Text.ITextBuffer buffer;
 	readonly ChangesetAdornmentProvider provider;
 	readonly ISpaceReservationManager spaceReservationManager;
 	readonly IAdornmentLayer adornmentLayer;
@@ -49,7 +49,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 		}
 	}
 
-	public ChangesetTagger(IWpfTextView view, ITextBuffer buffer, ChangesetAdornmentProvider provider) : base()
+	public ChangesetTagger(IWpfTextView view, Microsoft.VisualStudio.Text.ITextBuffer buffer, ChangesetAdornmentProvider provider) : base()
 	{
 		this.view = view;
 		this.buffer = buffer;

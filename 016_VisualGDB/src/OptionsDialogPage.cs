@@ -35,16 +35,16 @@ public abstract partial class OptionsDialogPage : DialogPage
 				FieldInfo settingsField = SettingsField;
 				var descriptors = new List<PropertyDescriptor>();
 
-				foreach (FieldInfo field in settingsField.FieldType.GetFields())
+				foreach (FieldInfo @field in settingsField.FieldType.GetFields())
 				{
-					if (field.IsStatic || provider.ShouldSkipReflectingField(field))
+					if (@field.IsStatic || provider.ShouldSkipReflectingField(@field))
 						continue;
 
 					// Non-enum structs from the settings assembly or the formatting assembly are
 					// flattened into their subfields, with both parent fields as the path.
-					if (ReflectSubFields && ShouldExpand(field.FieldType, settingsField.FieldType))
+					if (ReflectSubFields && ShouldExpand(@field.FieldType, settingsField.FieldType))
 					{
-						foreach (FieldInfo subField in field.FieldType.GetFields())
+						foreach (FieldInfo subField in @field.FieldType.GetFields())
 						{
 							if (subField.IsStatic || provider.ShouldSkipReflectingField(subField))
 								continue;
@@ -54,7 +54,7 @@ public abstract partial class OptionsDialogPage : DialogPage
 							// the build.
 							try
 							{
-								AddDescriptor(descriptors, FieldDescriptor.Create(this, subField, provider, new[] { settingsField, field }, field, defaults));
+								AddDescriptor(descriptors, FieldDescriptor.Create(this, subField, provider, new[] { settingsField, @field }, @field, defaults));
 							}
 							catch (Exception ex)
 							{
@@ -63,13 +63,13 @@ public abstract partial class OptionsDialogPage : DialogPage
 						}
 					}
 					else
-						AddDescriptor(descriptors, FieldDescriptor.Create(this, field, provider, new[] { settingsField }, null, defaults));
+						AddDescriptor(descriptors, FieldDescriptor.Create(this, @field, provider, new[] { settingsField }, null, defaults));
 				}
 
 				// The provider is attached to this instance only, and only when there are
 				// properties to show.
 				if (descriptors.Count > 0)
-					TypeDescriptor.AddProvider(new PropertyListProvider(descriptors), this);
+					System.ComponentModel.TypeDescriptor.AddProvider(new PropertyListProvider(descriptors), this);
 
 				loaded = true;
 			}

@@ -21,7 +21,7 @@ class OverLineTagger : ITagger<InterLineAdornmentTag>
 {
 	public const string DisassemblyContentType = "Disassembly";
 
-	private ITextBuffer buffer;
+	private Microsoft.VisualStudio.Text.ITextBuffer buffer;
 	ITextView textView;
 	ServiceHub _serviceHub;
 	AnnotationSource _annotationSource;
@@ -62,7 +62,7 @@ class OverLineTagger : ITagger<InterLineAdornmentTag>
 
 	private Dictionary<OverLineAnnotatable, OverLineTagger.OverLineEntry> _layers = new Dictionary<OverLineAnnotatable, OverLineEntry>();
 
-	internal OverLineTagger(ITextView textView, ITextBuffer buffer )
+	internal OverLineTagger(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer buffer )
 	{
 		this.textView = textView;
 		this.buffer = buffer;

@@ -22,7 +22,7 @@ class PeekableQuickInfoSourceProvider : IQuickInfoSourceProvider
 		public bool IsMouseOverAggregated => false;
 	}
 
-	public IQuickInfoSource TryCreateQuickInfoSource(ITextBuffer textBuffer)
+	public IQuickInfoSource TryCreateQuickInfoSource(Microsoft.VisualStudio.Text.ITextBuffer textBuffer)
 	{
 
 		try

@@ -3,7 +3,7 @@ using Microsoft.VisualStudio.Text.Editor;
 
 class RefactorTaggerFactory
 {
-	public static object Create(ITextView view, ITextBuffer buffer)
+	public static object Create(ITextView view, Microsoft.VisualStudio.Text.ITextBuffer buffer)
 	{
 		var source = SmartTagSource.TryCreateFor(view, buffer);
 		// No tagger when no smart tag source exists for this view.

@@ -23,7 +23,7 @@ public class NavigableSymbolSourceProvider : INavigableSymbolSourceProvider
     {
     }
 
-    public INavigableSymbolSource TryCreateNavigableSymbolSource(ITextView textView, ITextBuffer textBuffer)
+    public INavigableSymbolSource TryCreateNavigableSymbolSource(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer textBuffer)
     {
         try
         {
@@ -53,9 +53,9 @@ public class NavigableSymbolSourceProvider : INavigableSymbolSourceProvider
 class NavigableSymbolSource : INavigableSymbolSource
 {
     readonly IVsTextView VsTextView;
-    ITextBuffer _subjectBuffer;
+    Microsoft.VisualStudio.Text.ITextBuffer _subjectBuffer;
 
-    public NavigableSymbolSource(IVsTextView vsTextView, ITextBuffer textBuffer)
+    public NavigableSymbolSource(IVsTextView vsTextView, Microsoft.VisualStudio.Text.ITextBuffer textBuffer)
     {
         VsTextView = vsTextView;
         _subjectBuffer = textBuffer;

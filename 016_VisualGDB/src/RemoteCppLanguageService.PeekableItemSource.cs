@@ -17,7 +17,7 @@ public partial class PeekableItemSourceProvider : IPeekableItemSourceProvider
 	/// Creates a peek source only for buffers of this content type that carry a CodeSource in their
 	/// properties; every other case returns null.
 	/// </summary>
-	public IPeekableItemSource TryCreatePeekableItemSource(ITextBuffer textBuffer)
+	public IPeekableItemSource TryCreatePeekableItemSource(Microsoft.VisualStudio.Text.ITextBuffer textBuffer)
 	{
 		try
 		{
@@ -52,9 +52,9 @@ public partial class PeekableItemSourceProvider : IPeekableItemSourceProvider
 partial class PeekableItemSource : IPeekableItemSource
 {
 	private CodeSource _model;
-	readonly ITextBuffer _subjectBuffer;
+	readonly Microsoft.VisualStudio.Text.ITextBuffer _subjectBuffer;
 
-	public PeekableItemSource(CodeSource language, ITextBuffer textBuffer, IPeekResultFactory peekResultFactory)
+	public PeekableItemSource(CodeSource language, Microsoft.VisualStudio.Text.ITextBuffer textBuffer, IPeekResultFactory peekResultFactory)
 	{
 		_model = language;
 		_subjectBuffer = textBuffer;

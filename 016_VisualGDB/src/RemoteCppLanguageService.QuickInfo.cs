@@ -14,7 +14,7 @@ class QuickInfoSource : IQuickInfoSource
 {
 	IQuickInfoBroker _QuickInfoBroker;
 	CodeSource model;
-	ITextBuffer _subjectBuffer;
+	Microsoft.VisualStudio.Text.ITextBuffer _subjectBuffer;
 
 	/// <summary>
 	/// Captured at construction so background results are marshalled back to the thread that
@@ -22,7 +22,7 @@ class QuickInfoSource : IQuickInfoSource
 	/// </summary>
 	Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
 
-	public QuickInfoSource(CodeSource model, ITextBuffer subjectBuffer, IQuickInfoBroker quickInfoBroker)
+	public QuickInfoSource(CodeSource model, Microsoft.VisualStudio.Text.ITextBuffer subjectBuffer, IQuickInfoBroker quickInfoBroker)
 	{
 		this.model = model;
 		_QuickInfoBroker = quickInfoBroker;

@@ -11,7 +11,7 @@ using Microsoft.VisualStudio.Text.Tagging;
 [Name("VisualGDB rename smart tag provider")]
 public class RenameHighlightTaggerProvider : IViewTaggerProvider
 {
-	public ITagger<T> CreateTagger<T>(ITextView view, ITextBuffer buffer) where T : ITag
+	public ITagger<T> CreateTagger<T>(ITextView view, Microsoft.VisualStudio.Text.ITextBuffer buffer) where T : ITag
 	{
 		try
 		{

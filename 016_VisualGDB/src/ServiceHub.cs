@@ -112,7 +112,7 @@ public class ServiceHub
 		return result;
 	}
 
-	public static ServiceHub GetOrCreate(ITextView view, ITextBuffer buffer)
+	public static ServiceHub GetOrCreate(ITextView view, Microsoft.VisualStudio.Text.ITextBuffer buffer)
 	{
 		if (buffer.Properties.ContainsProperty(typeof(ServiceHub)))
 		{

@@ -11,7 +11,7 @@ using System.Reflection;
 [Name("VisualGDB suggested action provider")]
 public class SuggestedActionsSourceProvider : ISuggestedActionsSourceProvider
 {
-	public ISuggestedActionsSource CreateSuggestedActionsSource(ITextView textView, ITextBuffer textBuffer)
+	public ISuggestedActionsSource CreateSuggestedActionsSource(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer textBuffer)
 	{
 		try
 		{
@@ -37,7 +37,7 @@ public class SuggestedActionsSourceProvider : ISuggestedActionsSourceProvider
 
 class SuggestedActionsFactory
 {
-	public static string GetFilePath(ITextBuffer textBuffer)
+	public static string GetFilePath(Microsoft.VisualStudio.Text.ITextBuffer textBuffer)
 	{
 		try
 		{
@@ -51,7 +51,7 @@ class SuggestedActionsFactory
 		return "(unknown file)";
 	}
 
-	public static object CreateActionsSource(ITextView textView, ITextBuffer textBuffer)
+	public static object CreateActionsSource(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer textBuffer)
 	{
 		var reference = SmartTagSource.TryCreateFor(textView, textBuffer);
 		Diagnostics2.Log.Info("Creating a SuggestedActionsProvider for " + GetFilePath(textBuffer) + "...");
