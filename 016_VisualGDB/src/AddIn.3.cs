@@ -434,7 +434,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		/// Program console requests also clear the build pane and show it. The cached state is
 		/// reset before the lookup, so a null result leaves nothing pending.
 		/// </summary>
-		private bool HandleStateChanged(CommandContext context, CommandArguments args, CommandResult result)
+		private bool HandleStateChanged(SessionContext context, ActivationContext args, GdbCompletionHost result)
 		{
 			if (consoleKind == hc4.j.Program)
 				owner.ConsoleFocusService.ClearAndShowBuildPane();

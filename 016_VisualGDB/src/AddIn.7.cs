@@ -498,7 +498,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         /// its tool window for this session. Several of them also return true when they disable
         /// their window, as long as the feature is available.
         /// </summary>
-        internal bool ActivateGdbSession(CommandContext context, CommandArguments arguments, CommandResult session)
+        internal bool ActivateGdbSession(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
         {
             if (session != null)
             {
@@ -508,7 +508,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateLiveTracing(CommandContext context, CommandArguments arguments, CommandResult session)
+        internal bool ActivateLiveTracing(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
         {
             var androidContext = context as AndroidDebugContext;
             if (androidContext != null && arguments != null && arguments.Target is AndroidLaunchSettings)
@@ -537,7 +537,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateHardwareRegisters(CommandContext context, CommandArguments arguments, CommandResult session)
+        internal bool ActivateHardwareRegisters(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
         {
             if (session != null && context != null && session.Settings.Subsystem is EmbeddedSubsystem)
             {
@@ -547,7 +547,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateRealTimeWatch(CommandContext context, CommandArguments arguments, CommandResult session)
+        internal bool ActivateRealTimeWatch(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
         {
             if (context != null && session?.GetExpressionEvaluator() != null)
             {
@@ -564,7 +564,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateIntegrationTests(CommandContext context, CommandArguments arguments, CommandResult session)
+        internal bool ActivateIntegrationTests(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
         {
             if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
@@ -580,7 +580,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateChronometer(CommandContext context, CommandArguments arguments, CommandResult session)
+        internal bool ActivateChronometer(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
         {
             if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
@@ -594,7 +594,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateHardwareTracing(CommandContext context, CommandArguments arguments, CommandResult session)
+        internal bool ActivateHardwareTracing(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
         {
             if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
@@ -608,7 +608,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateRawTerminal(CommandContext context, CommandArguments arguments, CommandResult session)
+        internal bool ActivateRawTerminal(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
         {
             if (session?.GetDeviceSettings()?.DeviceTerminalSettings != null)
             {
@@ -634,7 +634,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateProfiler(CommandContext context, CommandArguments arguments, CommandResult session)
+        internal bool ActivateProfiler(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
         {
             // A profiler is shown either for embedded subsystems with a profiler backend or for
             // subsystems that expose the profiler extension.
@@ -647,7 +647,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal bool ActivateSshConsole(CommandContext context, CommandArguments arguments, CommandResult session)
+        internal bool ActivateSshConsole(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
         {
             if (session == null)
                 return false;
@@ -702,7 +702,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
         }
 
-        internal bool ActivateCombinedConsole(CommandContext context, CommandArguments arguments, CommandResult session)
+        internal bool ActivateCombinedConsole(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
         {
             // With separate consoles, returning false leaves activation to the individual console
             // handlers.
@@ -727,7 +727,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             addIn.launchState.ActivateAll(ConsoleActivationReason.MultiWindowModeChanged);
         }
 
-        internal bool ActivatePioDebugger(CommandContext context, CommandArguments arguments, CommandResult session)
+        internal bool ActivatePioDebugger(SessionContext context, ActivationContext arguments, GdbCompletionHost session)
         {
             if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
@@ -751,7 +751,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
     private sealed class IProjectContext
     {
-        public CommandResult liveWatchTarget;
+        public GdbCompletionHost liveWatchTarget;
 
         internal void InitializeLiveWatch(LiveWatchToolControl control)
         {
@@ -761,7 +761,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
     private sealed class VisualWatchInitializer
     {
-        public CommandResult visualWatchTarget;
+        public GdbCompletionHost visualWatchTarget;
 
         internal void InitializeVisualWatch(VisualWatchToolControl control)
         {

@@ -1,5 +1,6 @@
 using System;
 using VisualGDB;
+using VisualGDB.Backend.Subsystems.Project;
 
 /// <summary>
 /// A main-menu or toolbar command of the add-in. MenuCommandManager registers it; IsSupported is

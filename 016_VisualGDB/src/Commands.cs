@@ -43,7 +43,7 @@ internal interface ControllerBase
 {
     void ShowExistingWindow();
 
-    bool QueryCommandStatus(CommandContext context, CommandArguments arguments, CommandResult result);
+    bool QueryCommandStatus(SessionContext context, ActivationContext arguments, GdbCompletionHost result);
 
     void DisableWindow();
 

@@ -48,7 +48,7 @@ internal class DebugSessionHandler : IDebugSessionHandler
 		_addIn.embeddedRegistersWindow?.RunIfCreated(host => host.InnerControl?.ResetCacheAndUpdateView());
 	}
 
-	private void OnSessionClosed(CommandResult result)
+	private void OnSessionClosed(GdbCompletionHost result)
 	{
 		// Recorded before the session is dropped, because OnEnterDesignMode later needs to know
 		// whether a terminal existed.
@@ -78,7 +78,7 @@ internal class DebugSessionHandler : IDebugSessionHandler
 		_addIn.cmakeDebuggerWindow.Disable();
 	}
 
-	private void AttachCallStack(CommandResult result, CommandContext context)
+	private void AttachCallStack(GdbCompletionHost result, SessionContext context)
 	{
 		AppHost.Invoke(() => (AppHost.Host.GetDebugIntegration()?.GetCallStackWindow() as DebugStackWindow)?.Control?.DebugStack?.AttachGDBSession(result));
 	}
@@ -97,12 +97,12 @@ internal class DebugSessionHandler : IDebugSessionHandler
 	public void OnDebugStateChanged(DebugSession2 session)
 	{
 		TestSession testSession = session as TestSession;
-		CommandResult result = testSession?.Result;
+		GdbCompletionHost result = testSession?.Result;
 		CurrentSession = testSession;
 		SessionChanged?.Invoke();
 
-		CommandContext context = result?.GetCommandContext();
-		CommandArguments arguments = result?.Arguments;
+		SessionContext context = result?.GetCommandContext();
+		ActivationContext arguments = result?.Arguments;
 		var memoryAccessor = result?.GetMemoryAccessor();
 
 		// Up to four memory windows (instances 0 to 3) are updated; instances not yet created are

@@ -2,7 +2,7 @@ partial class AddIn
 {
     internal class RestartEmbeddedDevice : ContextCommandBase
     {
-        public CommandResult SessionWrapper;
+        public GdbCompletionHost SessionWrapper;
         private AddIn Instance;
         public RestartEmbeddedDevice(AddIn parent) : base(parent.Package, ContextCommandId.RestartEmbeddedDevice)
         {

@@ -4,7 +4,7 @@ partial class AddIn
 {
     internal class StepOverInterrupts : ContextCommandBase
     {
-        private CommandResult _SessionWrapper;
+        private GdbCompletionHost _SessionWrapper;
         private AddIn Instance;
         public StepOverInterrupts(AddIn parent) : base(parent.Package, ContextCommandId.StepOverInterrupts)
         {
@@ -16,7 +16,7 @@ partial class AddIn
         /// Moves the change handler to the new wrapper and syncs Checked at once; a null wrapper
         /// leaves the command unchecked.
         /// </summary>
-        public CommandResult SessionWrapper { get { return _SessionWrapper; } set { var cur = _SessionWrapper; if (cur != null) cur.StepOverInterruptsChanged -= Value_StepOverInterruptsChanged; _SessionWrapper = value; if (value != null) value.StepOverInterruptsChanged += Value_StepOverInterruptsChanged; Value_StepOverInterruptsChanged(null, null); } }
+        public GdbCompletionHost SessionWrapper { get { return _SessionWrapper; } set { var cur = _SessionWrapper; if (cur != null) cur.StepOverInterruptsChanged -= Value_StepOverInterruptsChanged; _SessionWrapper = value; if (value != null) value.StepOverInterruptsChanged += Value_StepOverInterruptsChanged; Value_StepOverInterruptsChanged(null, null); } }
         private void Value_StepOverInterruptsChanged(object sender, EventArgs e)
         {
             Checked = SessionWrapper?.StepOverInterrupts == true;
@@ -26,7 +26,7 @@ partial class AddIn
         {
             // Does nothing when there is no session; otherwise the session flag and the check mark
             // flip together.
-            if (SessionWrapper is CommandResult w)
+            if (SessionWrapper is GdbCompletionHost w)
                 w.StepOverInterrupts = Checked = !w.StepOverInterrupts;
         }
 

@@ -1,0 +1,9 @@
+/// <summary>
+/// The IDE's wrapper of one running GDB debug session. When a session starts or changes state,
+/// the tool windows (GDB session, registers, real-time watch, profiler, terminals) are handed
+/// this wrapper to attach to it; commands that act on the running session (step over
+/// interrupts, restart device) hold it while it lasts.
+/// </summary>
+public class GdbCompletionHost
+{
+}

@@ -1,0 +1,21 @@
+using System.Xml.Serialization;
+
+namespace VisualGDB.Backend.Subsystems.Project
+{
+    /// <summary>
+    /// Settings of an embedded project (EmbeddedProjectSubsystemDescriptor,
+    /// "com.visualgdb.project.embedded"): the file with the device profile (BSP, MCU, toolchain)
+    /// and the project's memory-map and build-variable choices. Paths may hold build variables;
+    /// the build expands them relative to the project directory.
+    /// </summary>
+    [XmlType("com.visualgdb.project.embedded")]
+    public class EmbeddedProjectSubsystemSettings : ProjectSubsystemSettingsBase
+    {
+        public string EmbeddedProfileFile;
+        public string MainSourceDirectory;
+        public string MemoryMapOverride;
+        public string LinkerScriptIncludeSearchPath;
+        public bool ExportAdvancedBuildVariables;
+        public bool TroubleshootGeneratedConfigurationFiles;
+    }
+}

@@ -1,0 +1,17 @@
+using System.Xml.Serialization;
+using ZalmeZa.Commands;
+
+namespace VisualGDB.Backend.Subsystems.Project
+{
+    /// <summary>
+    /// Settings of a Linux project (LinuxProjectSubsystemFactory, "com.visualgdb.project.linux"):
+    /// the machine that builds it and, when it differs, the machine that runs it. A null
+    /// DeploymentHost means the program runs on the build host.
+    /// </summary>
+    [XmlType("com.visualgdb.project.linux")]
+    public class LinuxProjectSubsystemSettings : ProjectSubsystemSettingsBase
+    {
+        public RemoteHostSettings BuildHost;
+        public RemoteHostSettings DeploymentHost;
+    }
+}
