@@ -48,6 +48,31 @@ public class ProjectSettingsTests
     }
 
     [Fact]
+    public void LinuxProjectIsStoredUnderItsSubsystemName()
+    {
+        string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".vgdbsettings");
+        try
+        {
+            var settings = new VisualGDBProjectSettings2
+            {
+                Project = new LinuxProjectSubsystemSettings { BuildHost = new ZalmeZa.Commands.RemoteHostSettings { HostName = "build", UserName = "dev" } },
+            };
+            settings.SaveAsOrThrow(file, true);
+            Assert.Contains("com.visualgdb.project.linux", File.ReadAllText(file));
+
+            var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(file));
+            var linux = Assert.IsType<LinuxProjectSubsystemSettings>(loaded.Project);
+            Assert.Equal("build", linux.BuildHost.HostName);
+            Assert.Equal("dev", linux.BuildHost.UserName);
+            Assert.Null(linux.DeploymentHost);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
     public void SaveWithoutFileNameThrowsAndTrySaveReportsIt()
     {
         var settings = new VisualGDBProjectSettings2();
