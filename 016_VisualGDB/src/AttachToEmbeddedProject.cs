@@ -26,7 +26,7 @@ partial class AddIn
                 var options = LaunchOptionsResolver.GetLaunchOptions(instance, prj, null);
                 // Attaching to a running target instead of starting a fresh session is requested
                 // only through this start mode.
-                options.SpecialStartMode = DebugSessionStartMode.AttachEmbedded;
+                options.SpecialStartMode = DebugSessionStartMode.Attach;
                 instance.launchGDBPlatformsDebuggerHost(options, false);
             }
             catch (Exception ex)

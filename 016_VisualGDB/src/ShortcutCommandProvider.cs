@@ -173,7 +173,7 @@ class ShortcutCommandProvider
 			{
 				var options = LaunchOptionsResolver.GetLaunchOptions(addIn, context.Project, commandName);
 				if (setup.EmbeddedAttach)
-					options.SpecialStartMode = ZalmeZa.Debugging.DebugSessionStartMode.AttachImmediately;
+					options.SpecialStartMode = ZalmeZa.Debugging.DebugSessionStartMode.Attach;
 				addIn.n2(options, false);
 			}
 			catch (Exception ex)

@@ -239,7 +239,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
             {
                 foreach (ContextBinding item in value)
                 {
-                    item.c_2 = fActive != 0;
+                    item.IsEnabled = fActive != 0;
                 }
             }
         }
@@ -338,17 +338,17 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
             // Commands hidden by preview or tier rules are still registered below, but with m
             // cleared, and they stay out of items. ApplyProjectSettings therefore never turns them
             // back on.
-            if (command.b && !previewCommandsEnabled)
+            if (command.RequiresAndroid && !previewCommandsEnabled)
             {
-                command.m = false;
+                command.IsSupported = false;
             }
-            else if (command.c == CommandBase3.abr.c && !lowerTierEnabled)
+            else if (command.Category == CommandBase3.abr.c && !lowerTierEnabled)
             {
-                command.m = false;
+                command.IsSupported = false;
             }
-            else if (command.c == CommandBase3.abr.j && !higherTierEnabled)
+            else if (command.Category == CommandBase3.abr.j && !higherTierEnabled)
             {
-                command.m = false;
+                command.IsSupported = false;
             }
             else
             {
@@ -383,7 +383,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
             // transitions.
             if (monitorSelection.IsCmdUIContextActive(pdwCmdUICookie, out var pfActive) >= 0)
             {
-                binding.c_2 = pfActive != 0;
+                binding.IsEnabled = pfActive != 0;
             }
         }
     }
@@ -435,7 +435,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
             }
             foreach (ProjectSettingsListener item2 in projectSettingsListeners)
             {
-                item2.a(settings);
+                item2.ApplySettings(settings);
             }
         }
         catch (Exception ex)
