@@ -11,7 +11,7 @@ using VisualGDB.VSPackage;
 /// pane registered for the given file extension.
 /// </summary>
 public abstract class EditorPaneProvider<TControl> : EditorFactoryBase
-where TControl : System.Windows.UIElement, IEditorControl, new()
+where TControl : System.Windows.UIElement, GalleRio.GUI.IViewerPaneControl, new()
 {
 	private string fileExtension;
 	

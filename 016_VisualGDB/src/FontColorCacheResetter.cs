@@ -150,10 +150,10 @@ internal class FontColorCacheResetter
 
 			foreach (var host in hosts)
 			{
-				if (host != null && host.Language != null && host.Language.ColorableItems != null)
+				if (host != null && host.Configuration2 != null && host.Configuration2.ColorableItems != null)
 				{
-					log.Add("    Found language service: " + host.Language.Name);
-					items.AddRange(host.Language.ColorableItems);
+					log.Add("    Found language service: " + host.Configuration2.Name);
+					items.AddRange(host.Configuration2.ColorableItems);
 					// Only the last non-null host matters here; it just gates the keyword colour
 					// check.
 					lastHost = host;
@@ -166,7 +166,7 @@ internal class FontColorCacheResetter
 				try
 				{
 					object lastKnownColor = key.GetValue("LastKnownThemedKeywordColor");
-					var keywordColor = package.FontsAndColorsReader.GetColor(new Guid("{e0187991-b458-4f7e-8ca9-42c9a573b56c}"), "Keyword", false);
+					var keywordColor = package.FontsAndColorsReader.GetWpfThemedColor(new Guid("{e0187991-b458-4f7e-8ca9-42c9a573b56c}"), "Keyword", false);
 					int keywordArgb = WPFTools.ToWinformsColor(keywordColor, null).ToArgb();
 
 					// A missing or non-int stored value counts as changed, so the first run always

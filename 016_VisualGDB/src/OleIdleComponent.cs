@@ -33,7 +33,7 @@ internal class OleIdleComponent : IOleComponent, IDisposable
 		lock (_Components)
 		{
 			// Keyed by language type, so a second host for the same language replaces the first.
-			_Components[host.Language.GetType()] = host;
+			_Components[host.Configuration2.GetType()] = host;
 		}
 	}
 

@@ -6,7 +6,6 @@ using Dravidor.GUI.Portable.AttachedProperties;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using VisualGDB.WPF.EDPViewer;
 using GalleRio.GUI;
 
 public partial class ToolWindowHost<TControl>: ContentControl, IToolWindowBase, IActivationProvider where TControl: IPortableToolWindow
@@ -41,7 +40,7 @@ public partial class ToolWindowHost<TControl>: ContentControl, IToolWindowBase, 
 		_ControlFactory = controlFactory;
 		// Closing the window once the service host reports a change; subscribed before the inner
 		// control exists so the event is never missed.
-		if (zy.o1 is ServiceHost migration)
+		if (AppHost.ActionRunner is ServiceHost migration)
 			migration.Changed += HandleMigrationCompleted;
 		EnsureControlIsCreated();
 	}
@@ -78,13 +77,13 @@ public partial class ToolWindowHost<TControl>: ContentControl, IToolWindowBase, 
 		{
 			// Theming runs before the style fallback, and the fallback applies only when no
 			// explicit Style was set.
-			zy.c().ThemingEngine.ThemeControl(uiControl);
-			zy.c().Install(uiControl);
+			AppHost.GUIService.ThemingEngine.ThemeControl(uiControl);
+			AppHost.GUIService.Install(uiControl);
 			if (uiControl.Style == null)
 				uiControl.Style = uiControl.TryFindResource("ThemedToolControl") as Style;
 
 			// Marks this control as the target that FocusOnPrimaryTarget looks for.
-			AdvancedFocusManager.SetAdvancedFocusRole(uiControl, AdvancedFocusRole.PrimaryControl);
+			AdvancedFocusManager.SetAdvancedFocusRole(uiControl, AdvancedFocusRole.FocusInitiator);
 			Content = uiControl;
 		}
 	}
@@ -103,9 +102,9 @@ public partial class ToolWindowHost<TControl>: ContentControl, IToolWindowBase, 
 		{
 			// Deferred at low priority so focus is set after the window has finished showing and
 			// layout has run.
-			zy.c().Invoker.BeginInvokeAsync(
+			AppHost.BeginInvoke(
 				() => AdvancedFocusManager.FocusOnPrimaryTarget(ctrl),
-				LowPriorityCommandTarget.PriorityLowPlus);
+				DispatchPriority.Background);
 		}
 	}
 
@@ -139,6 +138,26 @@ public partial class ToolWindowHost<TControl>: ContentControl, IToolWindowBase, 
 	public object GetInnerControl()
 	{
 		return InnerControl;
+	}
+
+	object IActivationProvider.GetValue() => GetInnerControl();
+
+	/// <summary>
+	/// Releases the inner control (disposing it when it is disposable) and stops following the
+	/// service host; showing the window again creates a new inner control.
+	/// </summary>
+	public void OnToolWindowClosed()
+	{
+		if (AppHost.ActionRunner is ServiceHost migration)
+			migration.Changed -= HandleMigrationCompleted;
+
+		var control = InnerControl;
+		if (control == null)
+			return;
+		control.TitleChanged -= OnInnerTitleChanged;
+		InnerControl = default(TControl);
+		Content = null;
+		(control as IDisposable)?.Dispose();
 	}
 
 	private void HandleMigrationCompleted(object sender, EventArgs e)

@@ -12,7 +12,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI
     /// <summary>
     /// Interaction logic for InteractiveGraphViewerControl.xaml
     /// </summary>
-    public partial class InteractiveGraphViewerControl : UserControl, IControllableUserControl
+    public partial class InteractiveGraphViewerControl : UserControl, GalleRio.GUI.IViewerPaneControl
     {
         public ControllerImpl Controller { get; }
         public InteractiveGraphViewerControl()
