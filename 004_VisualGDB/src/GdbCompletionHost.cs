@@ -6,4 +6,13 @@
 /// </summary>
 public class GdbCompletionHost
 {
+	/// <summary>
+	/// The GDB session that the wrapper stands for.
+	/// </summary>
+	public readonly GdbSession2 Session;
+
+	public GdbCompletionHost(GdbSession2 session)
+	{
+		Session = session;
+	}
 }
