@@ -13,26 +13,20 @@ public class CommandResult2
 	public readonly CommandLineAction Action;
 	public readonly int ExitCode;
 	public readonly List<string> OutputLines;
-	/// <summary>
-	/// The lines of the error stream alone (also at the end of OutputLines); null where the
-	/// command gave no output.
-	/// </summary>
-	public readonly List<string> StdErr;
 
-	public CommandResult2(RemoteHostSettings host, CommandLineAction action, int exitCode, List<string> outputLines, List<string> stdErr = null)
+	public CommandResult2(RemoteHostSettings host, CommandLineAction action, int exitCode, List<string> outputLines)
 	{
 		Host = host;
 		Action = action;
 		ExitCode = exitCode;
 		OutputLines = outputLines;
-		StdErr = stdErr;
 	}
 
 	public bool Success => ExitCode == 0 && OutputLines != null;
 
 	/// <summary>
-	/// The one non-empty line that the command printed to its standard output, trimmed; null when
-	/// it printed none or several.
+	/// The one non-empty line that the command printed, trimmed; null when it printed none or
+	/// several.
 	/// </summary>
 	public string OnlyMeaningfullStdOutLine
 	{
@@ -40,12 +34,10 @@ public class CommandResult2
 		{
 			if (OutputLines == null)
 				return null;
-			// OutputLines ends with the error lines; only the lines before them are standard output.
-			int stdOutCount = OutputLines.Count - (StdErr?.Count ?? 0);
 			string found = null;
-			for (int i = 0; i < stdOutCount; i++)
+			foreach (var rawLine in OutputLines)
 			{
-				var line = OutputLines[i]?.Trim();
+				var line = rawLine?.Trim();
 				if (string.IsNullOrEmpty(line))
 					continue;
 				if (found != null)

@@ -187,7 +187,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             // Error lines follow all output lines; the two streams are not interleaved in their
             // order of arrival.
             collector.AppendErrorLines(lines);
-            return new CommandResult2(HostSettings, action, exitCode, lines, new List<string>(collector.ErrorLines));
+            return new CommandResult2(HostSettings, action, exitCode, lines);
         }
     }
 

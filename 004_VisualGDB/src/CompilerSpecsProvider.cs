@@ -125,12 +125,12 @@ public class CompilerSpecsProvider
 			}
 
 			if(!output.Success)
-				throw new BuildCommandException(output.Action, output.Host, "Failed to extract compiler specs", output.StdErr?.ToArray(), output.ExitCode, new BuildErrorEntry[0]);
+				throw new BuildCommandException(output.Action, output.Host, "Failed to extract compiler specs", output.OutputLines?.ToArray(), output.ExitCode, new BuildErrorEntry[0]);
 
 
-			// The specs are read from stderr, not stdout; a null stderr yields a null result
-			// rather than an empty array.
-			return output.StdErr?.ToArray();
+			// The macros come on the standard output and the search paths on the error stream;
+			// the specs are read from both.
+			return output.OutputLines?.ToArray();
 		}
 		finally
 		{
@@ -162,7 +162,7 @@ public class CompilerSpecsProvider
 		var environment = Toolchain.GetEnvironment();
 		var execResult = tool.RunCommand(gcc, args, workingDirectory, environment, timeout, CommandFlags.None, new OutputLineHandler(progress.Log));
 
-		lines = execResult.StdErr?.ToArray();
+		lines = execResult.OutputLines?.ToArray();
 		retCode = execResult.ExitCode;
 
 		if(argsFile != null)
