@@ -5,6 +5,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Dravidor.GUI.WPF;
+using Dravidor.GUI.Portable.Tools;
 
 namespace VisualGDB.WPF.Adornments
 {
@@ -109,7 +110,7 @@ namespace VisualGDB.WPF.Adornments
 			}
 			catch(Exception ex)
 			{
-				Logger.r(ex);
+				Dialogs2.ReportException(ex);
 			}
 		}
 	}

@@ -63,7 +63,8 @@ namespace VisualGDB.WPF.Controls
 				var firstItem = Controller.Suggestions.FirstOrDefault();
 				// A newly attached history shows its most recent entry.
 				if (firstItem != null)
-					DependencyPropertyHelper.SetIfChanged(this, TextProperty, firstItem, ValueSetOptions.Default);
+					if (!Equals(GetValue(TextProperty), firstItem))
+						SetCurrentValue(TextProperty, firstItem);
 			}
 		}
 		#endregion
@@ -146,7 +147,7 @@ namespace VisualGDB.WPF.Controls
 			}
             catch(Exception ex)
             {
-            	ex.Report();
+            	Dialogs2.ReportException(ex);
             }
 		}
 
