@@ -10,6 +10,8 @@ namespace BSPEngine
 		public ulong Size;
 		public MCUMemoryFlags Flags;
 
+		public bool ContainsAddress(ulong address) => address >= Address && address < Address + Size;
+
 		public override string ToString()
 		{
 			return string.Format("{0}: 0x{1:x} + 0x{2:x}", Name, Address, Size);

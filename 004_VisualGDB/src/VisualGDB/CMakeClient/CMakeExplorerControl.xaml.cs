@@ -24,7 +24,7 @@ namespace VisualGDB.CMakeClient
 	/// Values are implicit, so None is 0, CMake is 1 and File_CPP is 5. Inserting or reordering
 	/// members shifts every later value, so new members go after Renesas.
 	/// </summary>
-	[ProjectItemIcon("Project Items/CMake")]
+	[MeldeTia.Settings.IconEnum("Project Items/CMake")]
 	public enum CMakeImageIndex
 	{
 		None,

@@ -18,9 +18,9 @@ namespace VisualGDB.Common_GUI.WPF
 
         [XmlIgnore] public string Directory;
 
-        internal IEnumerable<GeneratedFile> Expand(AddNewProjectItemWindow.RunResult result)
+        internal IEnumerable<QueuedFile> Expand(AddNewProjectItemWindow.RunResult result)
         {
-            var targetName = PathFormatter.MakeCIdentifier(result.FinalName);
+            var targetName = NativePath.SanitizeName(result.FinalName, NativePath.SanitizeOptions.Identifier);
             // Null template arrays count as empty, so a template with neither array yields no
             // files.
             return SourceFileTemplates.EnsureNotNull().Concat(ExtraFileTemplates.EnsureNotNull()).ArraySelect(
@@ -35,8 +35,24 @@ namespace VisualGDB.Common_GUI.WPF
                     // Every "$$TARGETNAME$$" in both the file name and the contents becomes the C
                     // identifier form of the final name.
                     var res = File.ReadAllText(path);
-                    return new GeneratedFile(f.Replace("$$TARGETNAME$$", targetName), res.Replace("$$TARGETNAME$$", targetName));
+                    return new QueuedFile(f.Replace("$$TARGETNAME$$", targetName), res.Replace("$$TARGETNAME$$", targetName));
                 });
+        }
+
+        /// <summary>
+        /// A file to create for a new item: its name (relative to the item's location) and its
+        /// text.
+        /// </summary>
+        public class QueuedFile
+        {
+            public readonly string Name;
+            public readonly string Contents;
+
+            public QueuedFile(string name, string contents)
+            {
+                Name = name;
+                Contents = contents;
+            }
         }
     }
 }

@@ -58,12 +58,12 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Controls
 				var enclosingMemory = mcu?.ExpandedMCU?.GetEffectiveMemoryMap()?.Memories?.FirstOrDefault(m => m.ContainsAddress(loc.Start));
 
 				var ranges = new System.Collections.Generic.List<Range>();
-				var sections = elf.Sections.OrderBy(s => s.Header.Address).ToArray();
+				var sections = elf.Sections.OrderBy(s => s.Header.SHAddr).ToArray();
 
 				if (enclosingMemory != null)
 				{
 					TotalExtents = new Range(enclosingMemory.Address, enclosingMemory.Size, enclosingMemory.Name, RangeKind.Memory);
-					ranges.AddRange(sections.Where(s => enclosingMemory.ContainsAddress(s.Header.Address)).Select(s => new Range(s.Header.Address, s.Header.Size, s.Name, RangeKind.NormalSection)));
+					ranges.AddRange(sections.Where(s => enclosingMemory.ContainsAddress(s.Header.SHAddr)).Select(s => new Range(s.Header.SHAddr, s.Header.SHSize, s.Name, RangeKind.NormalSection)));
 				}
 				else
 				{
@@ -89,18 +89,18 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Controls
 					if (iStart < sections.Length)
 					{
 						for (; iStart > 0; iStart--)
-							if ((long)(sections[iStart].Header.Address - sections[iStart - 1].EndOffset) > SectionGapBytes)
+							if ((long)(sections[iStart].Header.SHAddr - sections[iStart - 1].EndOffset) > SectionGapBytes)
 								break;
 						var s = iStart;
 
 						iStart++;
 						while (iStart < sections.Length)
-							if ((long)(sections[iStart].Header.Address - sections[iStart - 1].EndOffset) > SectionGapBytes)
+							if ((long)(sections[iStart].Header.SHAddr - sections[iStart - 1].EndOffset) > SectionGapBytes)
 								break;
 							else
 								iStart++;
 
-						ranges.AddRange(sections.Skip(s).Take(iStart - 1 - s).Select(rs => new Range(rs.Header.Address, rs.Header.Size, rs.Name, RangeKind.NormalSection)));
+						ranges.AddRange(sections.Skip(s).Take(iStart - 1 - s).Select(rs => new Range(rs.Header.SHAddr, rs.Header.SHSize, rs.Name, RangeKind.NormalSection)));
 					}
 				}
 
