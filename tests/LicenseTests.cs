@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -13,5 +14,18 @@ public class LicenseTests
 
         Assert.Equal(expected, new MachineFingerprint().Fingerprint);
         Assert.Equal(expected, new SeatFingerprint().Fingerprint);
+    }
+
+    [Fact]
+    public void ActivationRepliesRegisterNothing()
+    {
+        // The trial that a reply announces ends again when its key block cannot be verified.
+        LicenseExpiry.ExpirationDate = DateTime.Now.AddDays(30);
+        Assert.Throws<Exception>(() => KeyHolder.p.g(new byte[128]));
+        Assert.False(LicenseExpiry.IsTrialValid);
+
+        Assert.Throws<Exception>(() => LicenseManager.Instance.z(new byte[64]));
+        Assert.False(LicenseManager.Instance.IsRegistered);
+        Assert.False(EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false));
     }
 }

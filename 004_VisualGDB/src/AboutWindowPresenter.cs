@@ -223,6 +223,6 @@ break;
 /// </summary>
 public static void ShowAbout()
 {
-AppHost.ShowWindow(new AboutWindowPresenter().AWin);
+AppHost.ShowDialog(new AboutWindowPresenter().AWin);
 }
 }

@@ -34,6 +34,11 @@ public static partial class AppHost
 		/// </summary>
 		public virtual TeamSettingsEngine TeamSettings => null;
 
+		/// <summary>
+		/// The command-line program has no IDE solution open.
+		/// </summary>
+		public SettingsFileFilter ActiveSession => null;
+
 		public _ResultType RunItemized<_ResultType>(ItemizedAction<_ResultType> action, string friendlyActionName, ErrorHandler preparator, params string[] topCategoryNames)
 		{
 			Log(friendlyActionName + "...");

@@ -87,7 +87,7 @@ class LicenseChecker
         object t = null;
         // The licence data object is found by the types of its first five fields, not by name. Its
         // fourth and fifth fields receive the two key parts before the reply is delivered.
-        foreach (var v in typeof(LicenseDataBlock).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+        foreach (var v in typeof(LicenseManager).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
         {
             var l = v.FieldType;
             FieldInfo[] r = l.GetFields();
@@ -125,9 +125,9 @@ class LicenseChecker
             uint c = 70144;
             int j = 16384;
             string name = NativePath.SanitizeName("VisualGDB_" + Environment.UserName + "_", NativePath.SanitizeOptions.Identifier);
-            using (var handle = NativeSharedMemory.CreateFileMapping(new IntPtr(-1), IntPtr.Zero, PageReadWrite, 0, c, name))
+            using (var handle = NativeFileMapping.CreateFileMapping(new IntPtr(-1), IntPtr.Zero, PageReadWrite, 0, c, name))
             {
-                IntPtr pointer = NativeSharedMemory.MapViewOfFile(handle, FileMapReadWrite, 0, 0, UIntPtr.Zero);
+                IntPtr pointer = NativeFileMapping.MapViewOfFile(handle, FileMapReadWrite, 0, 0, UIntPtr.Zero);
                 if (pointer == IntPtr.Zero)
                     throw new Exception("Failed to communicate to the session server");
                 try
@@ -175,7 +175,7 @@ class LicenseChecker
                 }
                 finally
                 {
-                    NativeSharedMemory.UnmapViewOfFile(pointer);
+                    NativeFileMapping.UnmapViewOfFile(pointer);
                 }
             }
         }
@@ -355,14 +355,5 @@ class MessageDisplay
                 break;
         }
         AppHost.GUIService.MessageBoxes.Show(key.Substring(1), y);
-    }
-}
-
-class LicenseStateInitializer
-{
-    public LicenseStateInitializer()
-    {
-        var q = System.Reflection.Assembly.GetExecutingAssembly().GetType(string.Format("{0:x}", ConstantsHolder.g + 77), throwOnError: false);
-        q.GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)[0].SetValue(null, typeof(KeyHolder).FullName + "|" + typeof(LicenseManager).FullName);
     }
 }

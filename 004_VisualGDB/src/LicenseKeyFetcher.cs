@@ -30,7 +30,7 @@ internal class LicenseKeyFetcher
 
         // Command-line mode waits with no timeout and shows no window, so a stalled download
         // blocks here.
-        if (AppHost.ActionRunner.IsCommandLineMode)
+        if (!AppHost.ActionRunner.IsInteractive)
         {
             Console.WriteLine("Fetching key...");
             thr.Join();
@@ -40,10 +40,10 @@ internal class LicenseKeyFetcher
         // The window is shown if the thread outlives the timeout or finishes without a result.
         if (!thr.Join(timeout) || controller.Result == null)
         {
-            AppHost.EnterMutexFreeMode(new KeyFetchWindow(controller));
+            AppHost.Invoke(() => AppHost.ShowDialog(new KeyFetchWindow(controller)));
         }
 
-        RegistryKey CUKey = AppHost.GetCUDataKey(true);
+        RegistryKey CUKey = AppHost.OpenRegistryKey(true);
 
         // Features are saved only when the user data key opened and the controller reported some.
         if (CUKey != null && controller.CheckoutFeatures != null)

@@ -24,6 +24,11 @@ public partial interface ProjectWizardComponent
 	TeamSettingsEngine TeamSettings { get; }
 
 	/// <summary>
+	/// The solution that the IDE has open; null in hosts outside the IDE.
+	/// </summary>
+	SettingsFileFilter ActiveSession { get; }
+
+	/// <summary>
 	/// Runs an operation of several tasks (topCategoryNames, in order), showing its progress.
 	/// An exception of the operation goes to the error handler, if any, and reaches the caller
 	/// unless the handler marks it handled.

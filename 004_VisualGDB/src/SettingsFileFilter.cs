@@ -5,4 +5,8 @@
 /// </summary>
 public interface SettingsFileFilter
 {
+	/// <summary>
+	/// Runs the work that the IDE has queued for the open solution.
+	/// </summary>
+	void Run();
 }
