@@ -13,7 +13,7 @@ using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Legacy;
 using Dravidor.GUI.Portable.Services;
-using Dravidor.GUI.Portable.Text;
+using Dravidor.GUI.WPF.Text;
 using Dravidor.GUI.WPF.Dialogs;
 using VisualGDB.Backend.Packages;
 using VisualGDB.Backend.TeamSettings;
@@ -98,7 +98,7 @@ internal class PackageInstaller
                 else if (signature[0] == 80 && signature[1] == 75)
                     StreamWrappers.ExtractZip(stream, context);
                 else if (signature[0] == 66 && signature[1] == 90 && signature[2] == 104 && signature[3] == 57)
-                    StreamWrappers.ExtractWithTool(stream, context, ReporterExtensions.ToSimpleReporter(reporter), AppHost.GetBundledToolPath("bzip2.exe"), "-c -d", true);
+                    StreamWrappers.ExtractWithTool(stream, context, ReporterExtensions.ToSimpleReporter(reporter), AppHost.LocateBSPFolder("bzip2.exe"), "-c -d", true);
                 else if (signature[0] == 88 && signature[1] == 88 && signature[2] == 65 && signature[3] == 68 || signature[0] == 253 && signature[1] == 55 && signature[2] == 122 && signature[3] == 88)
                 {
                     stream.Seek(0L, SeekOrigin.Begin);
@@ -112,12 +112,12 @@ internal class PackageInstaller
                             process = new Process();
                             if (Platform2.IsPrimaryPlatform)
                             {
-                                process.StartInfo.FileName = AppHost.GetBundledToolPath("xzdec.exe");
+                                process.StartInfo.FileName = AppHost.LocateBSPFolder("xzdec.exe");
                                 process.StartInfo.Arguments = "\"" + packagePath + "\"";
                             }
                             else
                             {
-                                process.StartInfo.FileName = AppHost.ToolLocator.FindExecutable("xz", false);
+                                process.StartInfo.FileName = AppHost.ShellEnvironment.FindExecutable("xz", false);
                                 process.StartInfo.Arguments = "-d -c \"" + packagePath + "\" - ";
                             }
                             process.StartInfo.RedirectStandardError = true;
@@ -134,7 +134,7 @@ internal class PackageInstaller
                         extractor.WarningReported += warning => log.AppendLine(warning.Message, default(System.Windows.Media.Color));
                         extractor.ResolvingInstallPath += (AdvancedPackageSummary summary, ref string path) => CheckInstallPath(locator, reporter, summary, ref path);
                         AdvancedPackageSummary extractedSummary = extractor.Extract();
-                        if (extractedSummary.Type == AdvancedPackageType.AuxiliaryTool)
+                        if (extractedSummary.Type == AdvancedPackageType.Auxiliary)
                             new DownloadablePackageCatalog.AuxiliaryToolPackageSummary(extractedSummary).CreateSummaryFile(extractor.InstallDirectory);
                     }
                     finally
@@ -240,10 +240,10 @@ internal class PackageInstaller
 
         if (Platform2.CurrentPlatform == SessionState.Started)
         {
-            var finder = new Cleaner.FileLookup(directory);
+            var finder = new Cleaner.FileIndex(directory);
             foreach (string fileName in fileNames)
             {
-                string actualPath = finder.Find(fileName, true);
+                string actualPath = finder.FindFile(fileName, true);
                 if (actualPath != null)
                     File.Move(actualPath, Path.Combine(directory, fileName));
             }
@@ -291,7 +291,7 @@ internal class PackageInstaller
                         string sampleFile = Path.Combine(exampleDirectory, "sample.xml");
                         if (!File.Exists(sampleFile))
                         {
-                            string foundFile = Cleaner.FindFile(exampleDirectory, "sample.xml", true);
+                            string foundFile = Cleaner.FindFileInDirectory(exampleDirectory, "sample.xml", true);
                             if (foundFile != null)
                             {
                                 File.Move(foundFile, sampleFile);
@@ -559,7 +559,7 @@ internal class PackageInstaller
                 if (Directory.Exists(targetDirectory))
                 {
                     reporter?.ReportTaskProgress(-1L, -1L, null);
-                    RunWithRetry(() => Cleaner.DeleteDirectory(targetDirectory, TempDirectory, true), reporter);
+                    RunWithRetry(() => Cleaner.DeleteToTrash(targetDirectory, TempDirectory, true), reporter);
                 }
                 reporter?.ReportTaskCompletion(true);
             }
@@ -610,7 +610,7 @@ internal class PackageInstaller
             {
                 try
                 {
-                    Cleaner.DeleteDirectory(targetDirectory, TempDirectory, true);
+                    Cleaner.DeleteToTrash(targetDirectory, TempDirectory, true);
                 }
                 catch
                 {
@@ -766,7 +766,7 @@ internal class PackageInstaller
 
     public static void CleanupPackageFolder(string directory)
     {
-        Cleaner.DeleteDirectory(directory, TempDirectory, false);
+        Cleaner.DeleteToTrash(directory, TempDirectory, false);
     }
 
     private static bool? IsNonEmptyDirectory(string directory)
@@ -931,7 +931,7 @@ internal class PackageInstaller
                 if (Directory.Exists(targetDirectory))
                 {
                     reporter?.ReportTaskProgress(-1L, -1L, null);
-                    RunWithRetry(() => Cleaner.DeleteDirectory(targetDirectory, TempDirectory, true), reporter);
+                    RunWithRetry(() => Cleaner.DeleteToTrash(targetDirectory, TempDirectory, true), reporter);
                 }
                 if (reporter != null)
                     reporter.ReportTaskCompletion(true);
@@ -1276,7 +1276,7 @@ internal class PackageInstaller
                 return;
             }
 
-            object result = AppHost.InvokeWithPriority<object>(() => ShowPathWarningDialog(e), AppHost.DispatchPriority.Normal);
+            object result = AppHost.Invoke<object>(() => ShowPathWarningDialog(e));
             if (result == null)
                 throw new OperationCanceledException();
             if ((CommonDialogResult)result == CommonDialogResult.Abort)
@@ -1387,7 +1387,7 @@ internal class PackageInstaller
                 return string.Format("{0}\\{1}", AppHost.FrameworkCatalog.Paths.EFPBase, summary.InstallationSubfolder);
             if (summary.Type == AdvancedPackageType.TestFramework)
                 return string.Format("{0}\\{1}", AppHost.TestFrameworksDirectory, summary.ID);
-            if (summary.Type == AdvancedPackageType.AuxiliaryTool)
+            if (summary.Type == AdvancedPackageType.Auxiliary)
                 return GetAuxiliaryInstallDirectory(summary.ID, summary.Version);
             throw new ArgumentException("Invalid package type");
         }
