@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Specialized;
-using System.Net;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
@@ -49,32 +48,27 @@ namespace VisualGDB.WPF.Licensing
 		}
 
 		/// <summary>
-		/// One activation request: the URL, whose {0} and {1} take the seat ID (algCookie) and the
-		/// key ID (type), is posted the form fields, or else the input bytes; the reply bytes are the
-		/// result.
+		/// One activation request to the activation server. This build has no connection to that
+		/// server (a stand-in that always refuses): the request ends at once with no reply and an
+		/// error that says so, so no reply can register a licence or start a trial.
 		/// </summary>
 		public class ControllerImpl
 		{
-			readonly string _Url;
-			readonly NameValueCollection _Fields;
-			readonly byte[] _Input;
-			WebClient _Client;
+			readonly string _Host;
 			volatile bool _Completed;
 
 			public ControllerImpl(string domain, NameValueCollection fields, string algCookie, string type, byte[] input)
 			{
-				_Url = string.Format(domain, algCookie, type);
-				_Fields = fields;
-				_Input = input;
+				_Host = Uri.TryCreate(domain, UriKind.Absolute, out var uri) ? uri.Host : domain;
 			}
 
 			/// <summary>
-			/// The reply; null while none has arrived or when the request failed.
+			/// The reply; always null here.
 			/// </summary>
 			public byte[] Result { get; private set; }
 
 			/// <summary>
-			/// The features that the server checked out with the reply (its CheckoutFeatures header).
+			/// The features that a reply checked out; none without a reply.
 			/// </summary>
 			public string CheckoutFeatures { get; private set; }
 
@@ -91,35 +85,12 @@ namespace VisualGDB.WPF.Licensing
 
 			void Fetch()
 			{
-				try
-				{
-					using (var client = AppHost.CreateWebClient())
-					{
-						_Client = client;
-						byte[] reply = _Fields != null ? client.UploadValues(_Url, _Fields) : client.UploadData(_Url, _Input ?? new byte[0]);
-						CheckoutFeatures = client.ResponseHeaders?["CheckoutFeatures"];
-						Result = reply;
-					}
-				}
-				catch (Exception ex)
-				{
-					Error = ex;
-				}
-				finally
-				{
-					_Completed = true;
-				}
+				Error = new Exception("Product activation is not available in this build; " + _Host + " is not contacted.");
+				_Completed = true;
 			}
 
 			public void Cancel()
 			{
-				try
-				{
-					_Client?.CancelAsync();
-				}
-				catch
-				{
-				}
 			}
 		}
 	}
