@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 public static partial class AppHost
 {
@@ -9,4 +10,14 @@ public static partial class AppHost
 	public static event Action PackageCatalogChanged;
 
 	public static void y2() => PackageCatalogChanged?.Invoke();
+
+	/// <summary>
+	/// Where the auxiliary tools (CMake, XMing, ccache, ...) are installed, one folder each.
+	/// </summary>
+	public static string ToolsDirectory => Path.Combine(DataDirectory, "Tools");
+
+	/// <summary>
+	/// Where test framework packages are installed (TESTFW_BASE), one folder per framework ID.
+	/// </summary>
+	public static string TestFrameworksDirectory => Path.Combine(DataDirectory, "TestFrameworks");
 }

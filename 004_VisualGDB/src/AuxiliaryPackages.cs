@@ -1347,7 +1347,7 @@ internal class PackageInstaller
                 LoadedBSP bsp = LoadedBSP.Load(new BSPSummary(extractedDirectory), null, default(LoadedBSP.BSPSource));
                 if (bsp == null)
                     throw new Exception("Invalid board support package");
-                return AppHost.FrameworkCatalog.GetBSPDirectory(bsp, false);
+                return AppHost.FrameworkCatalog.GetInstallPath(bsp, false);
             }
 
             if (m_Kind == PackageKind.EmbeddedDebug)
@@ -1355,7 +1355,7 @@ internal class PackageInstaller
                 EmbeddedDebugPackage edp = XmlTools.LoadObject<EmbeddedDebugPackage>(Path.Combine(extractedDirectory, "EDP.xml"), PropertyEntry.EntryTypes);
                 if (edp == null)
                     throw new Exception("Invalid debug package");
-                return string.Format("{0}\\EmbeddedDebugPackages\\{1}", AppHost.FrameworkCatalog.RootDirectory, edp.PackageID);
+                return string.Format("{0}\\EmbeddedDebugPackages\\{1}", AppHost.FrameworkCatalog.SdkBaseDirectory, edp.PackageID);
             }
 
             if (m_Kind == PackageKind.EmbeddedFramework)
@@ -1363,7 +1363,7 @@ internal class PackageInstaller
                 EmbeddedFrameworkPackage efp = XmlTools.LoadObject<EmbeddedFrameworkPackage>(Path.Combine(extractedDirectory, "EFP.xml"), PropertyEntry.EntryTypes);
                 if (efp == null)
                     throw new Exception("Invalid framework package");
-                return string.Format("{0}\\{1}", AppHost.FrameworkCatalog.Paths.EFPBase, efp.DirectoryName);
+                return string.Format("{0}\\{1}", AppHost.FrameworkCatalog.Directories.EFPBase, efp.DirectoryName);
             }
 
             if (m_Kind == PackageKind.TestFramework)
@@ -1380,11 +1380,11 @@ internal class PackageInstaller
         public string GetAdvancedInstallPath(AdvancedPackageSummary summary)
         {
             if (summary.Type == AdvancedPackageType.BSP)
-                return AppHost.FrameworkCatalog.GetBSPDirectoryForPackage(summary, false);
+                return AppHost.FrameworkCatalog.GetAdvancedPackagePath(summary, false);
             if (summary.Type == AdvancedPackageType.EDP)
-                return string.Format("{0}\\EmbeddedDebugPackages\\{1}", AppHost.FrameworkCatalog.RootDirectory, summary.ID);
+                return string.Format("{0}\\EmbeddedDebugPackages\\{1}", AppHost.FrameworkCatalog.SdkBaseDirectory, summary.ID);
             if (summary.Type == AdvancedPackageType.EFP)
-                return string.Format("{0}\\{1}", AppHost.FrameworkCatalog.Paths.EFPBase, summary.InstallationSubfolder);
+                return string.Format("{0}\\{1}", AppHost.FrameworkCatalog.Directories.EFPBase, summary.InstallationSubfolder);
             if (summary.Type == AdvancedPackageType.TestFramework)
                 return string.Format("{0}\\{1}", AppHost.TestFrameworksDirectory, summary.ID);
             if (summary.Type == AdvancedPackageType.Auxiliary)

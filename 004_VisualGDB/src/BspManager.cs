@@ -59,7 +59,7 @@ internal class BspManager : IDisposable
 		// A registry override is used only when it is non-empty; otherwise the base falls back to
 		// the host default, so an empty registry value never clears the base directory.
 		if (Directories.Base == null)
-			Directories.Base = AppHost.l1;
+			Directories.Base = AppHost.DataDirectory;
 
 		try
 		{
@@ -78,7 +78,7 @@ internal class BspManager : IDisposable
 		// The EFP base defaults to a subdirectory of the SDK base. That is why the base directory
 		// must be resolved first.
 		Directories.EFPBase = Directories.EFPBase ?? Path.Combine(SdkBaseDirectory, "EmbeddedEFPs");
-		Directories.TestFWBase = AppHost.p1;
+		Directories.TestFWBase = AppHost.TestFrameworksDirectory;
 
 
 		Toolchains = new HostResolver();
@@ -202,7 +202,7 @@ internal class BspManager : IDisposable
 		{
 			var writer = new IndentedStringWriter();
 			writer.WriteLine("set (EFP_BASE \"" + Directories.EFPBase.WithForwardSlashes() + "\")");
-			writer.WriteLine("set (TESTFW_BASE \"" + AppHost.p1.WithForwardSlashes() + "\")");
+			writer.WriteLine("set (TESTFW_BASE \"" + AppHost.TestFrameworksDirectory.WithForwardSlashes() + "\")");
 			writer.WriteLine("");
 			writer.WriteLine("function(visualgdb_instantiate_external_frameworks)");
 			writer.Indent();
@@ -262,7 +262,7 @@ internal class BspManager : IDisposable
 		writer.WriteLine("<PropertyGroup>");
 		writer.Indent();
 		writer.WriteLine("<EFP_BASE>" + Directories.EFPBase + "</EFP_BASE>");
-		writer.WriteLine("<TESTFW_BASE_LOCAL>" + AppHost.p1 + "</TESTFW_BASE_LOCAL>");
+		writer.WriteLine("<TESTFW_BASE_LOCAL>" + AppHost.TestFrameworksDirectory + "</TESTFW_BASE_LOCAL>");
 		// This default uses the local path. The conditional entries below override it per remote
 		// build host.
 		writer.WriteLine("<TESTFW_BASE>$(TESTFW_BASE_LOCAL)</TESTFW_BASE>");
@@ -273,7 +273,7 @@ internal class BspManager : IDisposable
 		writer.Indent();
 		foreach (ExecutionContext host in AppHost.k2.r(true))
 		{
-			string remotePath = host.u(AppHost.p1);
+			string remotePath = host.u(AppHost.TestFrameworksDirectory);
 			// Hosts for which no remote path is returned get no override and keep the local
 			// default.
 			if (remotePath != null)
@@ -826,7 +826,7 @@ internal class BspManager : IDisposable
 	public class HostSettings : IExtractionHost
 	{
 		public string ExtractorDirectory => Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-		public FileDownloader Downloader => AppHost.w2;
+		public FileDownloader Downloader => AppHost.Downloader;
 		public int DownloadThreadLimit => 5;
 
 		public Dravidor.GUI.Portable.Services.PortableGUIService GUIService => AppHost.GUIService;
@@ -967,7 +967,7 @@ internal class BspManager : IDisposable
 		var result = new List<IExternalProjectImporter>();
 		try
 		{
-			foreach (var file in Directory.GetFiles(AppHost.w3("ProjectImporters"), "*.dll"))
+			foreach (var file in Directory.GetFiles(AppHost.LocateBSPFolder("ProjectImporters"), "*.dll"))
 			{
 				try
 				{
@@ -1179,13 +1179,13 @@ internal class BspManager : IDisposable
 		{
 			// When only the test framework is needed, the path is converted through
 			// ExecutionContext instead of just having its slashes flipped.
-			env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE", ExecutionContext.f(AppHost.p1)));
+			env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE", ExecutionContext.f(AppHost.TestFrameworksDirectory)));
 			return;
 		}
 
 		env.Records.Add(new ModifiedEnvirionment.Record("EFP_BASE", AppHost.g1.Directories.EFPBase.WithForwardSlashes()));
-		env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE", AppHost.p1.WithForwardSlashes()));
-		env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE_LOCAL", AppHost.p1.WithForwardSlashes()));
+		env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE", AppHost.TestFrameworksDirectory.WithForwardSlashes()));
+		env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE_LOCAL", AppHost.TestFrameworksDirectory.WithForwardSlashes()));
 	}
 
 	private class EspressifPathProvider : LocationSettings
