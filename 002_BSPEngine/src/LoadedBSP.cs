@@ -50,8 +50,36 @@ namespace BSPEngine
         }
 
         /// <summary>
-        /// A loaded package made from a description that was put together here (from another
-        /// vendor's device files) rather than read from a package folder.
+        /// How the package was found: in the package tree, or by the FindBSP.props file of a
+        /// project's own folder.
+        /// </summary>
+        public enum BSPSource
+        {
+            PackageTree,
+            FindBSPPropsInLocalDirectory,
+        }
+
+        public BSPSource Source;
+
+        /// <summary>
+        /// Loads the package of a folder for a toolchain; null when the folder holds no BSP.xml. A
+        /// description that cannot be read throws.
+        /// </summary>
+        public static LoadedBSP Load(BSPSummary summary, LoadedToolchain toolchain, BSPSource source = BSPSource.PackageTree)
+        {
+            if (!File.Exists(Path.Combine(summary.Directory, PackageFileName)))
+                return null;
+            var bsp = LoadBSPObject(summary.Directory);
+            if (bsp == null)
+                return null;
+            var result = SynthesizeForToolchain(toolchain, summary.Directory, bsp);
+            result.Source = source;
+            return result;
+        }
+
+        /// <summary>
+        /// A loaded package made from a description: one read from a package folder (Load), or
+        /// one put together here from another vendor's device files.
         /// </summary>
         public static LoadedBSP SynthesizeForToolchain(LoadedToolchain toolchain, string directory, BoardSupportPackage bsp)
         {
