@@ -39,6 +39,11 @@ public static partial class AppHost
 		/// </summary>
 		public UiDispatcher UiDispatcher { get; } = new SynchronousDispatcher(null);
 
+		/// <summary>
+		/// The command-line program has no IDE solution open.
+		/// </summary>
+		public SettingsFileFilter ActiveSession => null;
+
 		public _ResultType RunItemized<_ResultType>(ItemizedAction<_ResultType> action, string friendlyActionName, ErrorHandler preparator, params string[] topCategoryNames)
 		{
 			Log(friendlyActionName + "...");
