@@ -136,4 +136,18 @@ public class SshChannelTests : IClassFixture<SshServerFixture>
 			Assert.Equal(1, closedCount);
 		}
 	}
+
+	[Fact]
+	public void ConnectionOpensChannelsOnItsOwnNativeSessionSignedInWithItsKey()
+	{
+		Assert.True(server.Available, "sshd (openssh-server) is needed for the SSH tests");
+		using (var connection = new SshConnectionInfo(server.CreateSettings(), null))
+		{
+			using (ShellChannel channel = connection.OpenChannel("echo $USER", null, ChannelOptions.Normal))
+				Assert.Equal(Environment.UserName + "\n", ReadAll(channel.y));
+			// The second channel runs on the same session.
+			using (ShellChannel channel = connection.OpenChannel("echo again", "xterm", ChannelOptions.Normal))
+				Assert.Equal("again\r\n", ReadAll(channel.y));
+		}
+	}
 }

@@ -623,4 +623,15 @@ public static class ArrayComparer
 		cList.Insert(iInsertPosition, cValue);
 		return cValue;
 	}
+
+	/// <summary>
+	/// A set of keys as a dictionary (each key maps to the default value); repeated keys count once.
+	/// </summary>
+	public static Dictionary<TKey, TValue> ToDictionary<TKey, TValue>(IEnumerable<TKey> keys, IEqualityComparer<TKey> comparer)
+	{
+		var result = new Dictionary<TKey, TValue>(comparer ?? EqualityComparer<TKey>.Default);
+		foreach (TKey key in keys)
+			result[key] = default(TValue);
+		return result;
+	}
 }

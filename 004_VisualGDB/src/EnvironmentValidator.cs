@@ -69,7 +69,7 @@ internal static class EnvironmentValidator
 
 		Dictionary<string, string> interactive;
 
-		using (ShellChannel reader = connection.ExecInteractiveShell(null, "xterm", ChannelOptions.None))
+		using (ShellChannel reader = connection.OpenChannel(null, "xterm", ChannelOptions.Normal))
 		using (var accumulator = new ShellOutputCollector(end))
 		{
 			reader.DataReceived += new BufferReceivedCallback(accumulator.OnDataReceived);
@@ -81,7 +81,7 @@ internal static class EnvironmentValidator
 			// may drop input typed before its prompt appears.
 			for (int trial = 0; trial < 3; trial++)
 			{
-				reader.Stdin.Write(InteractiveCommandData, 0, InteractiveCommandData.Length);
+				reader.k1.Write(InteractiveCommandData, 0, InteractiveCommandData.Length);
 				if (accumulator.WaitForMarker(timeout))
 					break;
 			}
@@ -92,7 +92,7 @@ internal static class EnvironmentValidator
 			{
 				// Byte 3 (Ctrl+C) interrupts whatever is still running in the remote shell before
 				// the timeout is reported.
-				reader.Stdin.Write(new byte[] { 3 }, 0, 1);
+				reader.k1.Write(new byte[] { 3 }, 0, 1);
 				Diagnostics2.Log.Info("Environment validation failed");
 				Diagnostics2.Log.Info("Environment validation command line: " + InteractiveCommand.TrimEnd());
 				string accumulatedOutput = accumulator.Output ?? "";

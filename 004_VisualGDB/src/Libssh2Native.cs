@@ -50,6 +50,33 @@ public static class Libssh2Native
 	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
 	public static extern int libssh2_session_last_errno(IntPtr session);
 
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_init(int flags);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern IntPtr libssh2_session_init_ex(IntPtr alloc, IntPtr free, IntPtr realloc, IntPtr abstractData);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern void libssh2_session_set_blocking(IntPtr session, int blocking);
+
+	/// <summary>The socket is an int on POSIX and a SOCKET (pointer-sized) on Windows.</summary>
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_session_handshake(IntPtr session, IntPtr socket);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_userauth_password_ex(IntPtr session, [MarshalAs(UnmanagedType.LPStr)] string username, uint username_len, [MarshalAs(UnmanagedType.LPStr)] string password, uint password_len, IntPtr passwd_change_cb);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_userauth_publickey_fromfile_ex(IntPtr session, [MarshalAs(UnmanagedType.LPStr)] string username, uint username_len, [MarshalAs(UnmanagedType.LPStr)] string publickey, [MarshalAs(UnmanagedType.LPStr)] string privatekey, [MarshalAs(UnmanagedType.LPStr)] string passphrase);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_session_disconnect_ex(IntPtr session, int reason, [MarshalAs(UnmanagedType.LPStr)] string description, [MarshalAs(UnmanagedType.LPStr)] string lang);
+
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	public static extern int libssh2_session_free(IntPtr session);
+
+	public const int SSH_DISCONNECT_BY_APPLICATION = 11;
+
 	public const uint LIBSSH2_CHANNEL_WINDOW_DEFAULT = 2 * 1024 * 1024;
 	public const uint LIBSSH2_CHANNEL_PACKET_DEFAULT = 32768;
 }

@@ -10,7 +10,7 @@ public static class SessionLauncher
 		return Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Dravidor\SmarTTY\Settings");
 	}
 
-	public static string ResolveSessionHost(TerminalEmulator target, FileSystemProvider cm, ref string currentShellDir)
+	public static string ResolveSessionHost(TerminalEmulator target, SshConnectionInfo cm, ref string currentShellDir)
 	{
 		HostSession session = (object)target as HostSession;
 		if (session != null)
@@ -65,15 +65,15 @@ public static class SessionLauncher
 		return result;
 	}
 
-	public static void ReadPassword(FileSystemProvider cm, ref string currentShellDir)
+	public static void ReadPassword(SshConnectionInfo cm, ref string currentShellDir)
 	{
 		// The remote query runs only while the cached value is null; any failure leaves it null.
 		if (currentShellDir == null)
 			try
 			{
-				using (ShellChannel process = cm.StartShellProcess("pwd", null, ChannelOptions.RedirectToNamedPipe))
+				using (ShellChannel process = cm.OpenChannel("pwd", null, ChannelOptions.Normal))
 				{
-					using (StreamReader reader = new StreamReader((Stream)process.Stream))
+					using (StreamReader reader = new StreamReader(process.y))
 						currentShellDir = reader.ReadLine();
 				}
 			}

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net.Sockets;
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
 using VisualTTY;
@@ -7,6 +8,8 @@ using VisualTTY;
 /// <summary>
 /// One signed-in SSH connection to a host described by <see cref="SSHConnectionSettings"/>: commands
 /// run over its exec channels and files move over its SFTP channel, which is opened on first use.
+/// Interactive channels (<see cref="ShellChannel"/>) come from a second, native session to the same
+/// host, port and user, signed in the same way, that is also opened on first use.
 /// </summary>
 public class SshConnectionInfo : IDisposable
 {
@@ -18,6 +21,16 @@ public class SshConnectionInfo : IDisposable
 	readonly object _SftpLock = new object();
 	SftpClient _Sftp;
 	bool _Disposed;
+	readonly string _Host;
+	readonly int _Port;
+	readonly string _Password;
+	readonly string _KeyFile;
+	readonly object _ChannelLock = new object();
+	FileSystemProvider _ChannelSession;
+	IntPtr _NativeSession;
+	Socket _NativeSocket;
+	static readonly object _InitLock = new object();
+	static bool _NativeInitialized;
 
 	/// <summary>
 	/// The settings' host name may carry a port ("host:2222"). The password signs in with the
@@ -32,6 +45,9 @@ public class SshConnectionInfo : IDisposable
 		if (idx != -1 && !int.TryParse(settings.HostName.Substring(idx + 1), out port))
 			throw new Exception("Invalid port number in " + settings.HostName);
 
+		_Host = host;
+		_Port = port;
+		_Password = password;
 		AuthenticationMethod method;
 		if (settings.AuthenticationType == AuthType.Password)
 			method = new PasswordAuthenticationMethod(settings.UserName, password ?? "");
@@ -40,6 +56,7 @@ public class SshConnectionInfo : IDisposable
 			string keyFile = settings.ExplicitKeyFile;
 			if (string.IsNullOrEmpty(keyFile))
 				keyFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "id_rsa");
+			_KeyFile = keyFile;
 			var key = string.IsNullOrEmpty(password) ? new PrivateKeyFile(keyFile) : new PrivateKeyFile(keyFile, password);
 			method = new PrivateKeyAuthenticationMethod(settings.UserName, key);
 		}
@@ -223,6 +240,92 @@ public class SshConnectionInfo : IDisposable
 		return Sftp.ListDirectory(remotePath);
 	}
 
+	/// <summary>
+	/// The native session that interactive channels run on: connected, signed in and set
+	/// non-blocking on first use; a refused sign-in throws.
+	/// </summary>
+	public FileSystemProvider ChannelSession
+	{
+		get
+		{
+			lock (_ChannelLock)
+			{
+				if (_Disposed)
+					throw new ObjectDisposedException(HostName);
+				if (_ChannelSession == null)
+					_ChannelSession = OpenChannelSession();
+				return _ChannelSession;
+			}
+		}
+	}
+
+	FileSystemProvider OpenChannelSession()
+	{
+		lock (_InitLock)
+		{
+			if (!_NativeInitialized)
+			{
+				int initResult = Libssh2Native.libssh2_init(0);
+				if (initResult != 0)
+					throw new Libssh2Error(initResult);
+				_NativeInitialized = true;
+			}
+		}
+
+		var client = new TcpClient();
+		client.Connect(_Host, _Port);
+		Socket socket = client.Client;
+		IntPtr session = Libssh2Native.libssh2_session_init_ex(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+		if (session == IntPtr.Zero)
+		{
+			socket.Dispose();
+			throw new Exception("Cannot create an SSH session for " + HostName);
+		}
+		// Non-blocking from the start: RunBlocking waits for the socket itself.
+		Libssh2Native.libssh2_session_set_blocking(session, 0);
+		var provider = new FileSystemProvider(session, socket);
+		try
+		{
+			IntPtr handle = socket.Handle;
+			int result = provider.RunBlocking(() => Libssh2Native.libssh2_session_handshake(session, handle), (int)_ConnectionInfo.Timeout.TotalMilliseconds);
+			if (result != 0)
+				throw new Libssh2Error(result);
+
+			string user = Settings.UserName ?? "";
+			uint userLength = (uint)System.Text.Encoding.UTF8.GetByteCount(user);
+			if (Settings.AuthenticationType == AuthType.Password)
+			{
+				string password = _Password ?? "";
+				result = provider.RunBlocking(() => Libssh2Native.libssh2_userauth_password_ex(session, user, userLength, password, (uint)System.Text.Encoding.UTF8.GetByteCount(password), IntPtr.Zero));
+			}
+			else
+			{
+				string publicKey = File.Exists(_KeyFile + ".pub") ? _KeyFile + ".pub" : null;
+				result = provider.RunBlocking(() => Libssh2Native.libssh2_userauth_publickey_fromfile_ex(session, user, userLength, publicKey, _KeyFile, _Password ?? ""));
+			}
+			if (result != 0)
+				throw new Libssh2Error(result);
+		}
+		catch
+		{
+			provider.RunBlocking(() => Libssh2Native.libssh2_session_free(session), 1000);
+			socket.Dispose();
+			throw;
+		}
+		_NativeSession = session;
+		_NativeSocket = socket;
+		return provider;
+	}
+
+	/// <summary>
+	/// Opens a channel on the native session and starts the command on it (the user's shell for a
+	/// null command), in a terminal of the given type unless that is null.
+	/// </summary>
+	public ShellChannel OpenChannel(string command, string terminalType, ChannelOptions mode)
+	{
+		return ChannelSession.OpenChannel(command, terminalType, mode);
+	}
+
 	public override string ToString() => Settings.DisplayName;
 
 	public void Dispose()
@@ -232,6 +335,17 @@ public class SshConnectionInfo : IDisposable
 		_Disposed = true;
 		lock (_SftpLock)
 			_Sftp?.Dispose();
+		lock (_ChannelLock)
+		{
+			if (_ChannelSession != null)
+			{
+				IntPtr session = _NativeSession;
+				_ChannelSession.RunBlocking(() => Libssh2Native.libssh2_session_disconnect_ex(session, Libssh2Native.SSH_DISCONNECT_BY_APPLICATION, "closed", ""), 1000);
+				_ChannelSession.RunBlocking(() => Libssh2Native.libssh2_session_free(session), 1000);
+				_NativeSocket.Dispose();
+				_ChannelSession = null;
+			}
+		}
 		_Client.Dispose();
 	}
 }
