@@ -150,4 +150,34 @@ public class SshChannelTests : IClassFixture<SshServerFixture>
 				Assert.Equal("again\r\n", ReadAll(channel.y));
 		}
 	}
+
+	[Fact]
+	public void ClosedChannelGivesTheExitCodeOfItsCommand()
+	{
+		Assert.True(server.Available, "sshd (openssh-server) is needed for the SSH tests");
+		using (var connection = new SshConnectionInfo(server.CreateSettings(), null))
+		using (ShellChannel channel = connection.OpenChannel("echo done; exit 3", null, ChannelOptions.Merge))
+		{
+			var closed = new System.Threading.ManualResetEvent(false);
+			channel.Closed += sender => closed.Set();
+			channel.IsOpen = true;
+			Assert.True(closed.WaitOne(20000));
+			Assert.Equal(3, channel.Available);
+		}
+	}
+
+	[Fact]
+	public void RunCommandGivesTheOutputLinesAndNullForAFailedCheckedCommand()
+	{
+		Assert.True(server.Available, "sshd (openssh-server) is needed for the SSH tests");
+		using (var connection = new SshConnectionInfo(server.CreateSettings(), null))
+		{
+			connection.Connect();
+			Assert.Equal(new[] { "one", "two" }, connection.RunCommand("printf 'one\\ntwo\\n'", true, null));
+			var errors = new System.Collections.Generic.List<string>();
+			Assert.Null(connection.RunCommand("echo missing 1>&2; false", true, (line, type) => errors.Add(line)));
+			Assert.Equal(new[] { "missing" }, errors);
+			Assert.Empty(connection.RunCommand("false", false, null));
+		}
+	}
 }

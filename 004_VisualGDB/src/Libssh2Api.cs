@@ -34,15 +34,9 @@ public static class Libssh2Api
 		[DllImport(Libssh2Native.LibraryName, EntryPoint = "libssh2_channel_handle_extended_data2", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int z(IntPtr channel, int ignoreMode);
 
-		[DllImport(Libssh2Native.LibraryName, CallingConvention = CallingConvention.Cdecl)]
-		static extern UIntPtr libssh2_channel_window_read_ex(IntPtr channel, out UIntPtr readAvail, IntPtr windowSizeInitial);
-
-		/// <summary>The number of bytes received on the channel and not read yet
-		/// (libssh2_channel_window_read_ex).</summary>
-		public static int t1(IntPtr channel)
-		{
-			libssh2_channel_window_read_ex(channel, out UIntPtr available, IntPtr.Zero);
-			return (int)available.ToUInt64();
-		}
+		/// <summary>libssh2_channel_get_exit_status: the exit code of the channel's command once it
+		/// has ended (0 before the server has sent it).</summary>
+		[DllImport(Libssh2Native.LibraryName, EntryPoint = "libssh2_channel_get_exit_status", CallingConvention = CallingConvention.Cdecl)]
+		public static extern int t1(IntPtr channel);
 	}
 }

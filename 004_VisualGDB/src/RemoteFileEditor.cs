@@ -178,7 +178,7 @@ public class RemoteFileEditor : ControlBase3 {
             // in the unprivileged shell.
             string sudoCmd = "sudo sh -c " + QuoteShellArgument(cmd);
 
-            ShellChannel ss = m_Connection.Session.RunCommandInteractively(sudoCmd, "xterm", ChannelOptions.Default);
+            ShellChannel ss = m_Connection.Session.RunCommandInteractively(sudoCmd, "xterm", ChannelOptions.Normal);
             using (var conv = new ShellCommandScope(ss, sudoCmd))
                 conv.Run();
             
@@ -187,7 +187,7 @@ public class RemoteFileEditor : ControlBase3 {
             {
                 // Sends Ctrl-C (0x03) to the terminal. A write failure is ignored so the channel
                 // still gets closed.
-                ss.StandardInput.Write(new byte[] { 0x03 }, 0, 1);
+                ss.k1.Write(new byte[] { 0x03 }, 0, 1);
             }
             catch { }
 

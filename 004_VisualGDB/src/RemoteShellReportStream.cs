@@ -21,7 +21,7 @@ class RemoteShellReportStream : TimestampGatedStream
 	public RemoteShellReportStream(SshConnectionInfo ssh, string pipeName, string testTimestampVariableName) : base(testTimestampVariableName)
 	{
 		// Output before the echoed marker line comes from the remote shell and is discarded.
-		_SSHProcess = ssh.g3("echo " + _Marker + " && cat \"" + pipeName + "\"", null, ChannelOptions.d);
+		_SSHProcess = ssh.OpenChannel("echo " + _Marker + " && cat \"" + pipeName + "\"", null, ChannelOptions.Merge);
 		_SSHProcess.DataReceived += new BufferReceivedCallback(_SSHProcess_OutputDataReceived);
 		_SSHProcess.IsOpen = true;
 		Diagnostics2.Log.Info("Waiting for '" + _Marker +"' to appear on the remote test status pipe...");

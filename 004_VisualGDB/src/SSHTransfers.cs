@@ -63,13 +63,13 @@ public partial class RemoteCopier
     /// The temp directory is a remote path; it is joined with "/" and holds the retry list for tar
     /// downloads.
     /// </summary>
-    public RemoteCopier(FileSystemProvider session, string tempDirectory = "/tmp")
+    public RemoteCopier(SshConnectionInfo session, string tempDirectory = "/tmp")
     {
         m_Session= session;
         m_TempDirectory = tempDirectory;
     }
 
-    FileSystemProvider m_Session;
+    SshConnectionInfo m_Session;
     byte[] m_TransferData;
     string m_TempDirectory;
 
@@ -141,7 +141,7 @@ public partial class RemoteCopier
 
         List<string> outFiles;
 
-        using (ShellChannel exec = m_Session.g3(command, null, ChannelOptions.a))
+        using (ShellChannel exec = m_Session.OpenChannel(command, null, ChannelOptions.Normal))
         {
             Directory.CreateDirectory(localDirectory);
             exec.DataReceived += output.Write;
@@ -188,7 +188,7 @@ public partial class RemoteCopier
                         // Flush before using resendStream.Length, since the writer buffers and the
                         // length would otherwise be short.
                         wr.Flush();
-                        using (DestinationStream fd = m_Session.r4(tempFile, resendStream.Length, default(DateTime), null))
+                        using (DestinationStream fd = m_Session.CreateFileTransferStream(tempFile, resendStream.Length, default(DateTime), null))
                             fd.Write(resendStream.GetBuffer(), 0, (int) resendStream.Length);
                     }
                 }
@@ -196,7 +196,7 @@ public partial class RemoteCopier
 
                 command = TarCommands.TarListFilesCommand(remoteDirectory, true, tempFile, staticFilter);
 
-                using (ShellChannel exec = m_Session.g3(command, null, ChannelOptions.a))
+                using (ShellChannel exec = m_Session.OpenChannel(command, null, ChannelOptions.Normal))
                 {
                     exec.DataReceived += output.Write;
                     exec.ReadStdErr = true;
@@ -214,7 +214,7 @@ public partial class RemoteCopier
 
             // The list file is removed after the retry loop, whether or not the retry succeeded in
             // extracting everything.
-            m_Session.g2(string.Format("rm \"{0}\"", EscapeShellArgument(tempFile)), false, null);
+            m_Session.RunCommand(string.Format("rm \"{0}\"", EscapeShellArgument(tempFile)), false, null);
         }
 
 
@@ -234,7 +234,7 @@ public partial class RemoteCopier
         // -F appends a type marker ("/" directory, "*" executable, "@" link, "=" socket, "|" FIFO,
         // ">" door), which the loop below strips or uses to skip the entry. -A leaves out "." and
         // "..".
-        List<string> lines = m_Session.g2("ls -1ALF \"" + EscapeShellArgument(remoteDirectory) + "\"", true, null);
+        List<string> lines = m_Session.RunCommand("ls -1ALF \"" + EscapeShellArgument(remoteDirectory) + "\"", true, null);
         if (lines == null)
         {
             if (Log != null)
@@ -328,7 +328,7 @@ public partial class RemoteCopier
                 return;
         }
 
-        using (var ifd = m_Session.y(remoteFile))
+        using (var ifd = m_Session.OpenSFTPStream(remoteFile))
         using (FileStream localStream = File.Create(localFile))
         {
             ifd.r = true;
@@ -406,7 +406,7 @@ public partial class RemoteCopier
         // Skips summary lines made of one word and a number, such as "total 48".
         Regex timeRegex = new Regex(@"^[a-zA-Z]+ [0-9]+$");
 
-        using (ShellChannel exec = m_Session.g3(dirCommand, null, ChannelOptions.a))
+        using (ShellChannel exec = m_Session.OpenChannel(dirCommand, null, ChannelOptions.Normal))
         {
             exec.DataReceived += output.Write;
             exec.ReadStdErr = true;
@@ -562,7 +562,7 @@ public partial class RemoteCopier
     {
         // A SessionFactory channel takes priority over the session's own.
         using (ShellChannel exec = SessionFactory?.Invoke(command) ??
-                                   m_Session.g3(command, null, ChannelOptions.d))
+                                   m_Session.OpenChannel(command, null, ChannelOptions.Merge))
         {
             // Output is drained to the end before reading Available, which is returned as the
             // command's result.
@@ -614,7 +614,7 @@ public partial class RemoteCopier
 
         // Plain mkdir without -p, so the parent must exist. Upload creates the root first; errors
         // here are not checked.
-        m_Session.g2("mkdir \"" + EscapeShellArgument(remoteDirectory) + "\"", true, null);
+        m_Session.RunCommand("mkdir \"" + EscapeShellArgument(remoteDirectory) + "\"", true, null);
         List<string> subDirList = new List<string>();
         foreach (FileEntry entry in entries)
         {
@@ -648,7 +648,7 @@ public partial class RemoteCopier
     {
         // The test command's output is compared to null. A non-null result is treated as "the
         // remote file exists".
-        if (Skipping != null && m_Session.g2("test -f '" + EscapeSingleQuoted(remoteFile) + "'", true, null) != null)
+        if (Skipping != null && m_Session.RunCommand("test -f '" + EscapeSingleQuoted(remoteFile) + "'", true, null) != null)
         {
             bool bSkip = false;
             Skipping(remoteFile, ref bSkip);
@@ -657,7 +657,7 @@ public partial class RemoteCopier
         }
 
         using (FileStream localStream = File.Open(localFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-        using (var ofd = m_Session.r4(remoteFile, localStream.Length, default(DateTime), null))
+        using (var ofd = m_Session.CreateFileTransferStream(remoteFile, localStream.Length, default(DateTime), null))
         {
             TransferStream(localStream, ofd, ref fileCount, ref totalBytes, localFile);
         }
@@ -676,7 +676,7 @@ public partial class RemoteCopier
         long totalBytes = 0;
 
         using (ShellChannel exec = SessionFactory?.Invoke(command) ??
-                                   m_Session.g3(command, null, ChannelOptions.a))
+                                   m_Session.OpenChannel(command, null, ChannelOptions.Normal))
         {
             exec.DataReceived += output.Write;
             exec.ReadStdErr = true;
@@ -787,13 +787,13 @@ public partial class RemoteCopier
         OutputBuffer output= new OutputBuffer();
         bool failed = false;
 
-        using (ShellChannel execFrom = fromSession.g3(fromCommand, null, ChannelOptions.a))
+        using (ShellChannel execFrom = fromSession.g3(fromCommand, null, ChannelOptions.Normal))
         {
             execFrom.DataReceived += output.Write;
             execFrom.ReadStdErr = true;
             execFrom.y.i = true;
 
-            using (ShellChannel execTo = toSession.g3(toCommand, null, ChannelOptions.a))
+            using (ShellChannel execTo = toSession.g3(toCommand, null, ChannelOptions.Normal))
             {
                 execTo.DataReceived += output.Write;
                 execTo.ReadStdErr = true;

@@ -191,7 +191,7 @@ public class SshChannelToolControl : TerminalHostBase
 			if (s != null && m_Channel != null)
 			{
 				var bytes = Encoding.UTF8.GetBytes(s);
-				m_Channel.ChannelInput.Write(bytes, 0, bytes.Length);
+				m_Channel.k1.Write(bytes, 0, bytes.Length);
 			}
 		}
 
@@ -199,7 +199,7 @@ public class SshChannelToolControl : TerminalHostBase
 		{
 			try
 			{
-				m_Channel = GetSession().OpenChannel(null, "xterm", ChannelOptions.AllocatePty);
+				m_Channel = GetSession().OpenChannel(null, "xterm", ChannelOptions.Normal);
 			}
 			catch (Exception ex)
 			{
@@ -216,7 +216,7 @@ public class SshChannelToolControl : TerminalHostBase
 		{
 			try
 			{
-				_Channel?.ChannelInput.Write(data, 0, data.Length);
+				_Channel?.k1.Write(data, 0, data.Length);
 			}
 			catch { }
 		}
@@ -532,7 +532,7 @@ public class SshChannelToolControl : TerminalHostBase
 
 	private IRemoteFileSource OpenRemoteFile(string hostName, string port)
 	{
-		ShellChannel channel = _HostState.GetSession().OpenChannel(hostName + " " + port, null, ChannelOptions.None);
+		ShellChannel channel = _HostState.GetSession().OpenChannel(hostName + " " + port, null, ChannelOptions.Normal);
 		if (channel != null)
 			return new ChannelFileSource(channel);
 		return null;

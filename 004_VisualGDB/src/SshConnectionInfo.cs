@@ -113,6 +113,34 @@ public class SshConnectionInfo : IDisposable
 	}
 
 	/// <summary>
+	/// Runs a command to its end and returns the lines of its output. With checkExitCode, a command
+	/// that exits with a non-zero code gives null. Lines of its error output go to the handler when
+	/// one is given.
+	/// </summary>
+	public System.Collections.Generic.List<string> RunCommand(string commandText, bool checkExitCode, OutputLineHandler errorLineHandler)
+	{
+		using (SshCommand command = CreateCommand(commandText))
+		{
+			string output = command.Execute();
+			if (errorLineHandler != null)
+				foreach (string line in SplitLines(command.Error))
+					errorLineHandler(line, ZalmeZa.Building.OutputLineType.RawStderr);
+			if (checkExitCode && command.ExitStatus != 0)
+				return null;
+			return SplitLines(output);
+		}
+	}
+
+	static System.Collections.Generic.List<string> SplitLines(string text)
+	{
+		var lines = new System.Collections.Generic.List<string>((text ?? "").Replace("\r\n", "\n").Split('\n'));
+		// The text ends with a newline; it starts no further line.
+		if (lines.Count > 0 && lines[lines.Count - 1] == "")
+			lines.RemoveAt(lines.Count - 1);
+		return lines;
+	}
+
+	/// <summary>
 	/// Opens an interactive shell on a pseudo-terminal of the given type and size; the modes are
 	/// RFC 4254 terminal modes (none: the server's defaults).
 	/// </summary>

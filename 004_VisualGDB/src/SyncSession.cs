@@ -30,7 +30,7 @@ internal class SyncSession : IDisposable, ISyncSession
         // has one, replaces the command as the session name.
         if ((settings.Policy & SyncPolicy.UseExtraConfigurationData) != 0)
             extraData = (extraDataProvider != null) ? extraDataProvider.GetExtraData(this.command) : null;
-        this.remote = this.host.BeginSession((extraData != null ? extraData.Title : null) ?? this.command, null, ChannelOptions.None);
+        this.remote = this.host.OpenChannel((extraData != null ? extraData.Title : null) ?? this.command, null, ChannelOptions.Normal);
         if (extraData != null)
             extraData.Apply(this.remote, this.command);
         // Stderr reading is turned on before the handshake so warnings from the remote are
@@ -65,7 +65,7 @@ internal class SyncSession : IDisposable, ISyncSession
             List<byte> initialData = new List<byte>();
             initialData.AddRange(new byte[] { 2 });
             PutCountedString(initialData, settings.Path);
-            remote.Input.Write(initialData.ToArray(), 0, initialData.Count);
+            remote.k1.Write(initialData.ToArray(), 0, initialData.Count);
             remoteReady = true;
         }
 
@@ -203,9 +203,9 @@ internal class SyncSession : IDisposable, ISyncSession
         int bufferSize = this.Session.BufferSize;
         // Wire order is the buffer size, then the byte length of the ID list, then the IDs, each
         // as a little-endian Int32.
-        remote.Input.Write(BitConverter.GetBytes(bufferSize), 0, 4);
-        remote.Input.Write(BitConverter.GetBytes(remoteSyncData.Count), 0, 4);
-        remote.Input.Write(remoteSyncData.ToArray(), 0, remoteSyncData.Count);
+        remote.k1.Write(BitConverter.GetBytes(bufferSize), 0, 4);
+        remote.k1.Write(BitConverter.GetBytes(remoteSyncData.Count), 0, 4);
+        remote.k1.Write(remoteSyncData.ToArray(), 0, remoteSyncData.Count);
         return new TransferReader(remote, bufferSize);
     }
 
@@ -251,7 +251,7 @@ internal class SyncSession : IDisposable, ISyncSession
             FileFilterToCommand(commandBuffer, f);
         foreach (var f in settings.Outputs ?? FileEntry3.defaultFilters)
             FileFilterToCommand(commandBuffer, f);
-        remote.Input.Write(commandBuffer.ToArray(), 0, commandBuffer.Count);
+        remote.k1.Write(commandBuffer.ToArray(), 0, commandBuffer.Count);
     }
 
     private static void FileFilterToCommand(List<byte> buf, FileEntry3 filter)

@@ -55,21 +55,21 @@ internal class TarSyncEngine: SyncEngineBase
         var sentFileHashes = new FileMetadata[files.Count];
         // The extract command runs against this path, so it has to exist before the channel opens.
         // A null result means the command failed.
-        if(this.remoteConnection.ExecuteAndCheckExitCode("mkdir -p \"" + EscapeForShell(this.settings.Path) + "\"", true, null) == null)
+        if(this.remoteConnection.RunCommand("mkdir -p \"" + EscapeForShell(this.settings.Path) + "\"", true, null) == null)
             throw new Exception("Failed to create " + this.settings.Path);
         TarPayload c;
         using (ShellChannel cs = this.remoteConnection.OpenChannel(
             fileTransferred?.Title ?? tarCommand, 
-            null, ChannelOptions.None))
+            null, ChannelOptions.Normal))
         {
             if (fileTransferred != null)
                 fileTransferred.Apply(cs,"Outgoing file transfers");
             OutputWatcher cs2 = new OutputWatcher(this, cs);
             cs.IsOpen = true;
             cs2.LineReceived += this.OnStdErrLine;
-            c = QuickSyncWriteFilesToTarStream(new QuickSyncOutStream(), cs.StdIn, actions, files, ref updateStats, sentFileHashes, cancel);
+            c = QuickSyncWriteFilesToTarStream(new QuickSyncOutStream(), cs.k1, actions, files, ref updateStats, sentFileHashes, cancel);
             // Two 512-byte zero blocks end a tar archive.
-            cs.StdIn.Write(new byte[1024], 0, 1024);
+            cs.k1.Write(new byte[1024], 0, 1024);
             cs.SendEof();
             ((DeviceChannel)cs).SetBlocking(-1);
             // Files are marked synced only if tar printed nothing on stderr and no unread output
