@@ -74,6 +74,16 @@ public partial class DeviceChannel : IDisposable
         }
 
         /// <summary>
+        /// When set, a read waits until the whole count has arrived (or the stream ends), as a
+        /// reader of fixed-size records such as tar blocks needs.
+        /// </summary>
+        public bool ReadFully
+        {
+            get { return _readFully; }
+            set { _readFully = value; }
+        }
+
+        /// <summary>
         /// Each instance goes in one direction only; the flag chosen at construction decides
         /// whether it reads or writes.
         /// </summary>

@@ -146,7 +146,7 @@ public partial class RemoteCopier
             Directory.CreateDirectory(localDirectory);
             exec.DataReceived += output.Write;
             exec.ReadStdErr = true;
-            exec.y.i = true;
+            exec.y.ReadFully = true;
             ExtractionContext context = new ExtractionContext(localDirectory, null, null, null) { k = true };
             a24 tar = new a24(exec.y, context) { o = true };
             if (Skipping != null)
@@ -200,7 +200,7 @@ public partial class RemoteCopier
                 {
                     exec.DataReceived += output.Write;
                     exec.ReadStdErr = true;
-                    exec.y.i = true;
+                    exec.y.ReadFully = true;
                     ExtractionContext retryContext = new ExtractionContext(localDirectory, null, null, null) { k = true };
                     a24 tar = new a24(exec.y, retryContext) { o = bAppendSkippedCallback, j = new a24.f(RetriedFileCallback) };
                     List<IImportItem> additionalItems = tar.t(false);
@@ -331,7 +331,7 @@ public partial class RemoteCopier
         using (var ifd = m_Session.OpenSFTPStream(remoteFile))
         using (FileStream localStream = File.Create(localFile))
         {
-            ifd.r = true;
+            ifd.ReadFully = true;
             TransferStream(ifd, localStream, ref fileCount, ref totalBytes, localFile);            
         }
     }
@@ -572,7 +572,7 @@ public partial class RemoteCopier
                 }
 
             int result = exec.Available;
-            exec.o();
+            exec.SendEof();
             return result;
         }
     }
@@ -680,12 +680,12 @@ public partial class RemoteCopier
         {
             exec.DataReceived += output.Write;
             exec.ReadStdErr = true;
-            exec.y.i = true;
+            exec.y.ReadFully = true;
             RecursiveUpload2(new qk5(staticFilter), exec.y, localDirectory, "", ref fileCount, ref totalBytes, filter, endBlock);
             // The closing two zero blocks are written after all entries and before the channel is
             // closed.
             exec.k1.Write(endBlock, 0, 1024);
-            exec.a();
+            exec.SendEof();
         }
         SendOutputToGUI(output);
     }
@@ -776,28 +776,28 @@ public partial class RemoteCopier
         public DateTime Modified;
     }
 
-    public static long CopyBetweenConnections(FileSystemProvider fromSession, string fromRemoteDir, FileSystemProvider toSession, string toRemoteDir, PairHandler<object, string> messageCallback)
+    public static long CopyBetweenConnections(SshConnectionInfo fromSession, string fromRemoteDir, SshConnectionInfo toSession, string toRemoteDir, PairHandler<object, string> messageCallback)
     {
         string fromCommand = TarCommands.TarCreateCommand(fromRemoteDir, false, "*", null);
         string toCommand = TarCommands.TarExtractCommand(toRemoteDir, false);
 
         long ret = 0;
-        toSession.g2(string.Format("mkdir -p \"{0}\"", EscapeShellArgument(toRemoteDir)), false, null);
+        toSession.RunCommand(string.Format("mkdir -p \"{0}\"", EscapeShellArgument(toRemoteDir)), false, null);
 
         OutputBuffer output= new OutputBuffer();
         bool failed = false;
 
-        using (ShellChannel execFrom = fromSession.g3(fromCommand, null, ChannelOptions.Normal))
+        using (ShellChannel execFrom = fromSession.OpenChannel(fromCommand, null, ChannelOptions.Normal))
         {
             execFrom.DataReceived += output.Write;
             execFrom.ReadStdErr = true;
-            execFrom.y.i = true;
+            execFrom.y.ReadFully = true;
 
-            using (ShellChannel execTo = toSession.g3(toCommand, null, ChannelOptions.Normal))
+            using (ShellChannel execTo = toSession.OpenChannel(toCommand, null, ChannelOptions.Normal))
             {
                 execTo.DataReceived += output.Write;
                 execTo.ReadStdErr = true;
-                execTo.y.i = true;
+                execTo.y.ReadFully = true;
 
                 byte[] buffer = new byte[1048576];
             
@@ -810,7 +810,7 @@ public partial class RemoteCopier
                     ret += nread;
                 }
 
-                execTo.a();
+                execTo.SendEof();
             }
             // Only the source side's status is checked. A failure on the extracting side shows up
             // only in the relayed messages.
