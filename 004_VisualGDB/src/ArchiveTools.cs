@@ -8,4 +8,9 @@ public static class ArchiveTools
 	/// setting it to null or "" skips the entry. archivePath is the entry's name in the archive.
 	/// </summary>
 	public delegate void ExtractionFilter(string archivePath, ref string relativePath);
+
+	/// <summary>
+	/// Asked before an existing file is overwritten; setting skip keeps it.
+	/// </summary>
+	public delegate void OverwriteHandler(string path, ref bool skip);
 }

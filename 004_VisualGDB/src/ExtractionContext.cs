@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 /// <summary>
@@ -19,6 +20,18 @@ public class ExtractionContext
 	/// Lines for the log of the operation (skipped entries).
 	/// </summary>
 	public event Action<string> LogLine;
+
+	/// <summary>
+	/// A file that cannot be written is logged and recorded in FailedEntries instead of ending the
+	/// extraction (RemoteCopier fetches those again).
+	/// </summary>
+	public bool CollectFailures;
+	public readonly List<string> FailedEntries = new List<string>();
+
+	/// <summary>
+	/// Asked before an existing file is overwritten.
+	/// </summary>
+	public event ArchiveTools.OverwriteHandler Overwriting;
 
 	public ExtractionContext(string targetDirectory, ArchiveTools.ExtractionFilter filter, EventHandler<FileExtractEventArgs> pathTooLong, Action<long, long> progress)
 	{
@@ -113,6 +126,97 @@ public class ExtractionContext
 	public void ReportProgress(long done, long total)
 	{
 		_Progress?.Invoke(done, total);
+	}
+
+	/// <summary>
+	/// Whether an existing file is kept because an Overwriting handler said so.
+	/// </summary>
+	public bool ShouldKeepExisting(string path)
+	{
+		bool skip = false;
+		Overwriting?.Invoke(path, ref skip);
+		return skip;
+	}
+
+	/// <summary>
+	/// An entry that could not be written: recorded with CollectFailures, thrown otherwise.
+	/// </summary>
+	public void ReportFailed(string entryName, Exception ex)
+	{
+		if (!CollectFailures)
+			throw ex;
+		LogLine?.Invoke("Cannot extract " + entryName + ": " + ex.Message);
+		FailedEntries.Add(entryName);
+	}
+
+	/// <summary>
+	/// Resolves the links of an archive once its files are in place: the target of a hard link, or
+	/// of a symbolic link that points to a file extracted here, is copied to the link's path
+	/// (resolved gets each such name). remoteDirectory is the directory the archive was made of,
+	/// so absolute link targets inside it count too. The links that cannot be resolved so and the
+	/// entries that failed are returned, as their names in the archive, to be fetched again.
+	/// </summary>
+	public void ResolveLinks(List<IImportItem> links, out List<string> unresolved, string remoteDirectory, Action<string> resolved)
+	{
+		unresolved = new List<string>(FailedEntries);
+		string root = remoteDirectory == null ? null : remoteDirectory.TrimEnd('/') + "/";
+		foreach (IImportItem link in links)
+		{
+			string target = link.LinkTarget;
+			if (!link.IsHardLink)
+			{
+				if (target.StartsWith("/"))
+					target = root != null && target.StartsWith(root) ? target.Substring(root.Length) : null;
+				else
+				{
+					int slash = link.Name.LastIndexOf('/');
+					target = slash == -1 ? target : link.Name.Substring(0, slash + 1) + target;
+				}
+				target = NormalizeEntryName(target);
+			}
+
+			string path = MapEntry(link.Name);
+			if (path == null)
+				continue;
+			string source = target == null ? null : MapEntry(target);
+			try
+			{
+				if (source == null || !File.Exists(source))
+					throw new FileNotFoundException("the link target " + link.LinkTarget + " is not a file of the archive");
+				Directory.CreateDirectory(Path.GetDirectoryName(path));
+				File.Copy(source, path, true);
+				resolved?.Invoke(link.Name);
+			}
+			catch (Exception ex)
+			{
+				LogLine?.Invoke("Cannot create " + link.Name + ": " + ex.Message);
+				unresolved.Add(link.Name);
+			}
+		}
+	}
+
+	/// <summary>
+	/// "a/./b/../c" as "a/c"; null when the path climbs out of the archive.
+	/// </summary>
+	static string NormalizeEntryName(string name)
+	{
+		if (name == null)
+			return null;
+		var parts = new List<string>();
+		foreach (string part in name.Split('/'))
+		{
+			if (part == "" || part == ".")
+				continue;
+			if (part == "..")
+			{
+				if (parts.Count == 0)
+					return null;
+				parts.RemoveAt(parts.Count - 1);
+			}
+			else
+				parts.Add(part);
+		}
+		return string.Join("/", parts);
 	}
 
 	/// <summary>

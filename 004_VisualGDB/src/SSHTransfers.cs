@@ -147,16 +147,16 @@ public partial class RemoteCopier
             exec.DataReceived += output.Write;
             exec.ReadStdErr = true;
             exec.y.ReadFully = true;
-            ExtractionContext context = new ExtractionContext(localDirectory, null, null, null) { k = true };
+            ExtractionContext context = new ExtractionContext(localDirectory, null, null, null) { CollectFailures = true };
             a24 tar = new a24(exec.y, context) { o = true };
             if (Skipping != null)
-                context.m += Skipping;
-            context.y += DevOutput;
+                context.Overwriting += Skipping;
+            context.LogLine += DevOutput;
             tar.j = new a24.f(DownloadedFileCallback);
             // Reading the archive into items comes before the extraction pass, and statistics are
             // gathered only after extraction, so the order of these three calls matters.
             List<IImportItem> items = tar.t(false);
-            context.c_2_2(items, out outFiles, remoteDirectory, OnFileExtracted);
+            context.ResolveLinks(items, out outFiles, remoteDirectory, OnFileExtracted);
             tar.e(stat);
             SendOutputToGUI(output);
         }
@@ -201,10 +201,10 @@ public partial class RemoteCopier
                     exec.DataReceived += output.Write;
                     exec.ReadStdErr = true;
                     exec.y.ReadFully = true;
-                    ExtractionContext retryContext = new ExtractionContext(localDirectory, null, null, null) { k = true };
+                    ExtractionContext retryContext = new ExtractionContext(localDirectory, null, null, null) { CollectFailures = true };
                     a24 tar = new a24(exec.y, retryContext) { o = bAppendSkippedCallback, j = new a24.f(RetriedFileCallback) };
                     List<IImportItem> additionalItems = tar.t(false);
-                    retryContext.c_2_2(additionalItems, out outFiles, remoteDirectory, OnRetriedFileExtracted);
+                    retryContext.ResolveLinks(additionalItems, out outFiles, remoteDirectory, OnRetriedFileExtracted);
                     tar.e(stat);
                     SendOutputToGUI(output);
                 }
@@ -314,7 +314,7 @@ public partial class RemoteCopier
         }
     }
 
-    public event ArchiveTools.e Skipping;
+    public event ArchiveTools.OverwriteHandler Skipping;
 
     public void DownloadFile(string remoteFile, ref int fileCount, ref long totalBytes, string localFile)
     {
