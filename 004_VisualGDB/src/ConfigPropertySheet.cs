@@ -42,7 +42,7 @@ public partial class ConfigPropertySheet : ObservablePropertySheet
 
 	private partial class EnumSettingNode : SinglePropertyNode<string>, IPresentableEnumSetting, IPresentableSetting3Unthreaded, IPresentableSetting2Unthreaded, IPresentableSettingNode2, IPresentableTreeNodeWithHighlightBlocks, IPresentableTreeNode, IPresentableTreeNodeWithToolTip
 	{
-		public EnumChoice[] Values
+		public SettingOption[] Values
 		{
 			get
 			{
@@ -52,12 +52,12 @@ public partial class ConfigPropertySheet : ObservablePropertySheet
 			}
 		}
 
-		public virtual EnumChoice SelectedValue
+		public virtual SettingOption SelectedValue
 		{
 			get
 			{
 				EnsureValues();
-				EnumChoice k = selectedValue;
+				SettingOption k = selectedValue;
 				if (k == null)
 				{
 					// With no explicit selection, the stored value is looked up by name, and a
@@ -93,13 +93,13 @@ public partial class ConfigPropertySheet : ObservablePropertySheet
 		{
 			if (values == null)
 			{
-				List<EnumChoice> list = new List<EnumChoice>();
+				List<SettingOption> list = new List<SettingOption>();
 				// Null Values give an empty list. With duplicate names, both stay in the list, but
 				// the name lookup keeps the later one.
 				SettingDefinitions.EnumValue[] array = property.Values ?? new SettingDefinitions.EnumValue[0];
 				foreach (SettingDefinitions.EnumValue enumValue in array)
 				{
-					EnumChoice item = (valuesByName[enumValue.Name ?? ""] = new EnumChoice(enumValue.Name, enumValue.ToString()));
+					SettingOption item = (valuesByName[enumValue.Name ?? ""] = new SettingOption(enumValue.Name, enumValue.ToString()));
 					list.Add(item);
 				}
 				values = list.ToArray();
@@ -138,7 +138,7 @@ public partial class ConfigPropertySheet : ObservablePropertySheet
 			}
 		}
 
-		public override EnumChoice SelectedValue
+		public override SettingOption SelectedValue
 		{
 			get
 			{

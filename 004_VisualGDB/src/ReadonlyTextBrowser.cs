@@ -649,13 +649,13 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
      // directly.
      if (this.ScrollFromTop)
       {
-       this.verticalScrollBar.Limits = new ScrollLimits() { c = Math.Max(possibleVOffset, 0), d = this.visibleLines };
-       this.horizontalScrollBar.Limits = new ScrollLimits() { c = this.maxLineWidth, d = this.visibleColumns };
+       this.verticalScrollBar.Limits = new ScrollLimits() { Maximum = Math.Max(possibleVOffset, 0), LargeChange = this.visibleLines };
+       this.horizontalScrollBar.Limits = new ScrollLimits() { Maximum = this.maxLineWidth, LargeChange = this.visibleColumns };
       }
      else
       {
-       this.verticalScrollBar.Limits = new ScrollLimits() { c = Math.Max(possibleVOffset - this.visibleLines + 1, 0), d = this.visibleLines };
-       this.horizontalScrollBar.Limits = new ScrollLimits() { c = Math.Max(this.maxLineWidth - this.visibleColumns + 1, 0), d = this.visibleColumns };
+       this.verticalScrollBar.Limits = new ScrollLimits() { Maximum = Math.Max(possibleVOffset - this.visibleLines + 1, 0), LargeChange = this.visibleLines };
+       this.horizontalScrollBar.Limits = new ScrollLimits() { Maximum = Math.Max(this.maxLineWidth - this.visibleColumns + 1, 0), LargeChange = this.visibleColumns };
       }
      // Scrolling may go one column past the longest line. With maxLineWidth 120 and 80 visible
      // columns, the largest offset is 42.
@@ -2128,13 +2128,13 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
     {
      // With ScrollFromTop, the top value stops a page before the end. With Maximum 100 and
      // LargeChange 20, the limit is 81.
-     max = Math.Max(h.Maximum - d.d + 1, 0);
+     max = Math.Max(h.Maximum - d.LargeChange + 1, 0);
     }
    int value = h.Value + s;
    if (value > max)
     value = max;
-   if (value < d.b)
-    value = d.b;
+   if (value < d.Minimum)
+    value = d.Minimum;
    h.Value = value;
    InvalidateView();
    base.OnMouseWheel(e);
@@ -2395,13 +2395,13 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
     {
      get
       {
-       return new ScrollLimits() { b = this.scrollBar.Minimum, c = this.scrollBar.Maximum, d = this.scrollBar.LargeChange };
+       return new ScrollLimits() { Minimum = this.scrollBar.Minimum, Maximum = this.scrollBar.Maximum, LargeChange = this.scrollBar.LargeChange };
       }
      set
       {
-       this.scrollBar.Minimum = value.b;
-       this.scrollBar.Maximum = value.c;
-       this.scrollBar.LargeChange = value.d;
+       this.scrollBar.Minimum = value.Minimum;
+       this.scrollBar.Maximum = value.Maximum;
+       this.scrollBar.LargeChange = value.LargeChange;
       }
     }
    public int Width

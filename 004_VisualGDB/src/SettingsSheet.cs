@@ -38,10 +38,10 @@ public partial class SettingsSheet : ObservablePropertySheet
         {
             if (m_ValueVariants != null)
                 return;
-            List<NumericEnumValuePair> variants = new List<NumericEnumValuePair>();
+            List<SettingOption> variants = new List<SettingOption>();
             foreach (VariableModel.VariableSpec ev in _setting.Children ?? new VariableModel.VariableSpec[0])
             {
-                NumericEnumValuePair nev = new NumericEnumValuePair(ev.Name, ev.ToString());
+                SettingOption nev = new SettingOption(ev.Name, ev.ToString());
                 // A null name is keyed as "", which matches the Value ?? "" lookup in
                 // SelectedValue.
                 m_ValueVariantsDictionary[ev.Name ?? ""] = nev;
@@ -50,9 +50,9 @@ public partial class SettingsSheet : ObservablePropertySheet
             m_ValueVariants = variants.ToArray();
         }
 
-        public NumericEnumValuePair[] Values { get { EnsureValuesExist(); return m_ValueVariants; } }
+        public SettingOption[] Values { get { EnsureValuesExist(); return m_ValueVariants; } }
 
-        public virtual NumericEnumValuePair SelectedValue
+        public virtual SettingOption SelectedValue
         {
             get
             {
@@ -105,7 +105,7 @@ public partial class SettingsSheet : ObservablePropertySheet
             }
         }
 
-        public override NumericEnumValuePair SelectedValue
+        public override SettingOption SelectedValue
         {
             get => base.SelectedValue;
 
