@@ -65,6 +65,7 @@ namespace Dravidor.GUI.Portable.Abstractions
 		public static bool IsRightButtonDown(this MouseEventArgs e, FrameworkElement control) => e.RightButton == MouseButtonState.Pressed;
 
 		public static void AddPreviewKeyDown(this UIElement element, KeyEventHandler handler) => element.PreviewKeyDown += handler;
+		public static void RemovePreviewKeyDown(this UIElement element, KeyEventHandler handler) => element.PreviewKeyDown -= handler;
 
 		public static bool IsMouseOverPortable(this IInputElement control) => control.IsMouseOver;
 		public static Point WithX(this Point point, double x) => new Point(x, point.Y);

@@ -10,6 +10,7 @@ using System.Windows.Shapes;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Tools;
 using Dravidor.GUI.Portable.SmartTextEditors;
+using Dravidor.GUI.WPF.FilesAndLists;
 using System.ComponentModel;
 using Dravidor.ObjectSystem.Keyboard;
 

@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -16,6 +17,11 @@ namespace Dravidor.GUI.Portable.Controls.RuleBased
             ContentTemplateSelector = new SimpleRuleBasedSelector(this);
         }
 
+        /// <summary>
+        /// Asked before the rules; a template that a handler sets wins over them.
+        /// </summary>
+        public event EventHandler<SelectManualTemplateEventArgs> SelectManualTemplate;
+
         class SimpleRuleBasedSelector : DataTemplateSelector
         {
             RuleBasedContentControl _Presenter;
@@ -26,6 +32,10 @@ namespace Dravidor.GUI.Portable.Controls.RuleBased
 
             public override DataTemplate SelectTemplate(object item, DependencyObject container)
             {
+                var manual = new SelectManualTemplateEventArgs(item);
+                _Presenter.SelectManualTemplate?.Invoke(_Presenter, manual);
+                if (manual.Template != null)
+                    return manual.Template;
                 // Templates are tried in collection order and the first match wins, so specific
                 // templates must come before general ones.
                 foreach(var t in _Presenter.DataTemplates)
