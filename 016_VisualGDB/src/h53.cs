@@ -295,7 +295,7 @@ public class LazyControlToolWindow<_ControlClass> : ControlToolWindowBase<_Contr
 		// If the package host accepts EnsureControlCreated for the main thread, a placeholder is
 		// returned now and swapped for the control later. Otherwise the control is built
 		// synchronously. With no active package or host this takes the synchronous path.
-		if (VisualGDBPackageCommon.ProvideActiveInstance()?.Host?.RunOnMainThread(EnsureControlCreated) ?? false)
+		if (VisualGDBPackageCommon.ProvideActiveInstance()?.Host?.TryDeferAction(EnsureControlCreated) ?? false)
 		{
 			var host = new ContentControl();
 			host.Content = new ToolWindowPlaceholder(OnRenderingPlaceholder);
@@ -399,6 +399,17 @@ public class FrameworkControlToolWindow<_ControlClass>
 public partial class PortableToolWindow<_ControlClass> : LazyControlToolWindow<ToolWindowHost<_ControlClass>> where _ControlClass : IPortableToolWindow
 {
 	private readonly bool m_EnableKeyboardPreview;
+
+	/// <summary>
+	/// The window hosts the model that createModel returns in a ToolWindowHost, built when the
+	/// window's control is first needed. With enableKeyboardPreview the model sees the window's
+	/// key presses before the IDE.
+	/// </summary>
+	public PortableToolWindow(Func<_ControlClass> createModel, ToolWindowImage imageIndex, string caption, bool enableKeyboardPreview)
+		: base(() => new ToolWindowHost<_ControlClass>(createModel), imageIndex, caption, false)
+	{
+		m_EnableKeyboardPreview = enableKeyboardPreview;
+	}
 
 	protected static IGenericIDEWithGUI GetGenericIde()
 	{
