@@ -14,7 +14,7 @@ partial class AddIn
         /// <summary>
         /// Returns true when the item has a non-blank "Filter" property value.
         /// </summary>
-        private bool IsTopLevelFilter(ProjectItem folder, bool defaultValue = true)
+        private bool IsTopLevelFilter(EnvDTE.ProjectItem folder, bool defaultValue = true)
         {
             try
             {

@@ -46,6 +46,11 @@ internal abstract class CommandBase3 : CommandBase2
 	public readonly bool RequiresAndroid;
 	public bool IsSupported = true;
 	public bool ShowInToolbar = true;
+	/// <summary>
+	/// Set by commands that act on whichever project is the startup project when they run,
+	/// rather than on a project fixed when they were created.
+	/// </summary>
+	public bool DynamicStartupProject;
 	private bool m_VisibleForProject = true;
 
 	protected CommandBase3(AddIn parent, CommandPlacement placement, bool requiresAndroid, Enum id, string contextGuid)

@@ -9,9 +9,17 @@ using Microsoft.VisualStudio.Debugger.Interop;
 
 internal partial class MessageEvent : ProgramScopedSyncEvent, IDebugMessageEvent2
 {
+    private readonly string m_message;
+
     public MessageEvent(IDebugProgram2 program)
         : base(program)
     {
+    }
+
+    public MessageEvent(IDebugProgram2 program, string message)
+        : base(program)
+    {
+        m_message = message;
     }
 
     public override Type EventInterface { get { return typeof(IDebugMessageEvent2); } }

@@ -15,7 +15,7 @@ namespace VisualGDB
             IDebugEventCallback2 callback;
             readonly GDBDebugEngine engine;
             bool isEventQueued;
-            py2 queuedEvent;
+            DebugEngineCallback queuedEvent;
             object syncEventSending = new object();
             object syncQueue = new object();
             Queue<ImmediateEvent> nonLastEvents = new Queue<ImmediateEvent>();
@@ -34,7 +34,7 @@ namespace VisualGDB
             public void DispatchNext()
             {
                 ImmediateEvent nonLastEvent = null;
-                py2 eventToSend = null;
+                DebugEngineCallback eventToSend = null;
 
                 lock (this.syncQueue)
                 {
@@ -105,7 +105,7 @@ namespace VisualGDB
                 return SendEvent(n, synchronous);
             }
 
-            public bool Enqueue(py2 evt, params ImmediateEvent[] relatedEvents)
+            public bool Enqueue(DebugEngineCallback evt, params ImmediateEvent[] relatedEvents)
             {
                 // With no related events there is nothing to wait for, so the continuation runs at
                 // once on the calling thread.

@@ -590,7 +590,7 @@ namespace VisualGDB
             return eventProcessor.Send(evt, synchronous);
         }
 
-        internal bool EnqueueEvent(py2 continuation, params ImmediateEvent[] relatedEvents)
+        internal bool EnqueueEvent(DebugEngineCallback continuation, params ImmediateEvent[] relatedEvents)
         {
             return eventProcessor.Enqueue(continuation, relatedEvents);
         }

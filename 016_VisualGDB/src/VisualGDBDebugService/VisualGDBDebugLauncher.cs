@@ -35,7 +35,7 @@ namespace VisualGDBDebugService
 
 			// The engine and port supplier GUIDs and the options string all come from the same
 			// call, so they stay consistent with each other.
-			var engineOptions = AddIn.GenerateLaunchSettings(fullPath, platform, out Guid debugEngineGuid, out Guid portSupplierGuid);
+			var engineOptions = AddIn.GetLaunchOptionsXml(fullPath, platform, out Guid debugEngineGuid, out Guid portSupplierGuid);
 
 			IDebugLaunchSettings info = new DebugLaunchSettings(debugEngineGuid, portSupplierGuid, engineOptions, launchOptions);
 			// Always exactly one launch target.

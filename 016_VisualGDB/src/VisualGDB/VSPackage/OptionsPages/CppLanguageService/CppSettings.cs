@@ -1,5 +1,4 @@
 using Microsoft.VisualStudio.Shell;
-using Dravidor.GUI.Portable.Controls.ExpandableGenericSettings;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
