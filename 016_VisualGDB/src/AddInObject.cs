@@ -232,7 +232,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 if (!File.Exists(logFile))
                     throw new Exception(logFile + " does not exist.");
 
-                AppHost.Services.GetAddIn()?.ShowDocument(logFile, -1, -1, OpenDocumentFlags.None);
+                (AppHost.ActionRunner as ServiceHost)?.GetServices()?.ShowDocument(logFile, -1, -1, OpenDocumentFlags.None);
             }
             catch (Exception ex)
             {
@@ -400,7 +400,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            AppHost.Services.GetAddIn()?.EnsureOutputPaneAccess();
+            (AppHost.ActionRunner as ServiceHost)?.GetServices()?.EnsureOutputPaneAccess();
 
             if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
@@ -441,7 +441,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            AppHost.Services.GetAddIn()?.EnsureOutputPaneAccess();
+            (AppHost.ActionRunner as ServiceHost)?.GetServices()?.EnsureOutputPaneAccess();
 
             if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
@@ -486,7 +486,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 throw;
             }
 
-            AppHost.Services.GetAddIn().StartDebugSession(options, false);
+            ((ServiceHost)AppHost.ActionRunner).GetServices().StartDebugSession(options, false);
         }
 
         /// <summary>
@@ -500,7 +500,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             public CommandClient(RemoteProcess target)
             {
                 _Target = target;
-                _Stream = AppHost.Services.GetAddIn().GetOutputPane(PaneKind.General, true);
+                _Stream = ((ServiceHost)AppHost.ActionRunner).GetServices().GetOutputPane(PaneKind.General, true);
             }
             public void LineReceived(IRemoteSession sender, IOutputStreamController stream, string line)
             {
@@ -578,7 +578,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            AppHost.Services.GetAddIn()?.EnsureOutputPaneAccess();
+            (AppHost.ActionRunner as ServiceHost)?.GetServices()?.EnsureOutputPaneAccess();
 
             if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
             {
@@ -588,7 +588,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
             var options = LaunchOptionsResolver.GetLaunchOptions(Instance, null, null);
             options.HighLevelParameters = new VisualGDB.GDBSessionLaunchOptions.TraceDebugParameters();
-            AppHost.Services.GetAddIn().StartDebugSession(options, false);
+            ((ServiceHost)AppHost.ActionRunner).GetServices().StartDebugSession(options, false);
         }
     }
     private class AboutVisualGDB : CommandBase3
