@@ -63,13 +63,13 @@ public partial class RemoteCopier
     /// The temp directory is a remote path; it is joined with "/" and holds the retry list for tar
     /// downloads.
     /// </summary>
-    public RemoteCopier(FileSystemProvider session, string tempDirectory = "/tmp")
+    public RemoteCopier(SshConnectionInfo session, string tempDirectory = "/tmp")
     {
         m_Session= session;
         m_TempDirectory = tempDirectory;
     }
 
-    FileSystemProvider m_Session;
+    SshConnectionInfo m_Session;
     byte[] m_TransferData;
     string m_TempDirectory;
 
@@ -141,22 +141,22 @@ public partial class RemoteCopier
 
         List<string> outFiles;
 
-        using (ShellChannel exec = m_Session.g3(command, null, ChannelOptions.a))
+        using (ShellChannel exec = m_Session.OpenChannel(command, null, ChannelOptions.Normal))
         {
             Directory.CreateDirectory(localDirectory);
             exec.DataReceived += output.Write;
             exec.ReadStdErr = true;
-            exec.y.i = true;
-            ExtractionContext context = new ExtractionContext(localDirectory, null, null, null) { k = true };
+            exec.y.ReadFully = true;
+            ExtractionContext context = new ExtractionContext(localDirectory, null, null, null) { CollectFailures = true };
             a24 tar = new a24(exec.y, context) { o = true };
             if (Skipping != null)
-                context.m += Skipping;
-            context.y += DevOutput;
+                context.Overwriting += Skipping;
+            context.LogLine += DevOutput;
             tar.j = new a24.f(DownloadedFileCallback);
             // Reading the archive into items comes before the extraction pass, and statistics are
             // gathered only after extraction, so the order of these three calls matters.
             List<IImportItem> items = tar.t(false);
-            context.c_2_2(items, out outFiles, remoteDirectory, OnFileExtracted);
+            context.ResolveLinks(items, out outFiles, remoteDirectory, OnFileExtracted);
             tar.e(stat);
             SendOutputToGUI(output);
         }
@@ -188,7 +188,7 @@ public partial class RemoteCopier
                         // Flush before using resendStream.Length, since the writer buffers and the
                         // length would otherwise be short.
                         wr.Flush();
-                        using (DestinationStream fd = m_Session.r4(tempFile, resendStream.Length, default(DateTime), null))
+                        using (DestinationStream fd = m_Session.CreateFileTransferStream(tempFile, resendStream.Length, default(DateTime), null))
                             fd.Write(resendStream.GetBuffer(), 0, (int) resendStream.Length);
                     }
                 }
@@ -196,15 +196,15 @@ public partial class RemoteCopier
 
                 command = TarCommands.TarListFilesCommand(remoteDirectory, true, tempFile, staticFilter);
 
-                using (ShellChannel exec = m_Session.g3(command, null, ChannelOptions.a))
+                using (ShellChannel exec = m_Session.OpenChannel(command, null, ChannelOptions.Normal))
                 {
                     exec.DataReceived += output.Write;
                     exec.ReadStdErr = true;
-                    exec.y.i = true;
-                    ExtractionContext retryContext = new ExtractionContext(localDirectory, null, null, null) { k = true };
+                    exec.y.ReadFully = true;
+                    ExtractionContext retryContext = new ExtractionContext(localDirectory, null, null, null) { CollectFailures = true };
                     a24 tar = new a24(exec.y, retryContext) { o = bAppendSkippedCallback, j = new a24.f(RetriedFileCallback) };
                     List<IImportItem> additionalItems = tar.t(false);
-                    retryContext.c_2_2(additionalItems, out outFiles, remoteDirectory, OnRetriedFileExtracted);
+                    retryContext.ResolveLinks(additionalItems, out outFiles, remoteDirectory, OnRetriedFileExtracted);
                     tar.e(stat);
                     SendOutputToGUI(output);
                 }
@@ -214,7 +214,7 @@ public partial class RemoteCopier
 
             // The list file is removed after the retry loop, whether or not the retry succeeded in
             // extracting everything.
-            m_Session.g2(string.Format("rm \"{0}\"", EscapeShellArgument(tempFile)), false, null);
+            m_Session.RunCommand(string.Format("rm \"{0}\"", EscapeShellArgument(tempFile)), false, null);
         }
 
 
@@ -234,7 +234,7 @@ public partial class RemoteCopier
         // -F appends a type marker ("/" directory, "*" executable, "@" link, "=" socket, "|" FIFO,
         // ">" door), which the loop below strips or uses to skip the entry. -A leaves out "." and
         // "..".
-        List<string> lines = m_Session.g2("ls -1ALF \"" + EscapeShellArgument(remoteDirectory) + "\"", true, null);
+        List<string> lines = m_Session.RunCommand("ls -1ALF \"" + EscapeShellArgument(remoteDirectory) + "\"", true, null);
         if (lines == null)
         {
             if (Log != null)
@@ -314,7 +314,7 @@ public partial class RemoteCopier
         }
     }
 
-    public event ArchiveTools.e Skipping;
+    public event ArchiveTools.OverwriteHandler Skipping;
 
     public void DownloadFile(string remoteFile, ref int fileCount, ref long totalBytes, string localFile)
     {
@@ -328,10 +328,10 @@ public partial class RemoteCopier
                 return;
         }
 
-        using (var ifd = m_Session.y(remoteFile))
+        using (var ifd = m_Session.OpenSFTPStream(remoteFile))
         using (FileStream localStream = File.Create(localFile))
         {
-            ifd.r = true;
+            ifd.ReadFully = true;
             TransferStream(ifd, localStream, ref fileCount, ref totalBytes, localFile);            
         }
     }
@@ -406,7 +406,7 @@ public partial class RemoteCopier
         // Skips summary lines made of one word and a number, such as "total 48".
         Regex timeRegex = new Regex(@"^[a-zA-Z]+ [0-9]+$");
 
-        using (ShellChannel exec = m_Session.g3(dirCommand, null, ChannelOptions.a))
+        using (ShellChannel exec = m_Session.OpenChannel(dirCommand, null, ChannelOptions.Normal))
         {
             exec.DataReceived += output.Write;
             exec.ReadStdErr = true;
@@ -562,7 +562,7 @@ public partial class RemoteCopier
     {
         // A SessionFactory channel takes priority over the session's own.
         using (ShellChannel exec = SessionFactory?.Invoke(command) ??
-                                   m_Session.g3(command, null, ChannelOptions.d))
+                                   m_Session.OpenChannel(command, null, ChannelOptions.Merge))
         {
             // Output is drained to the end before reading Available, which is returned as the
             // command's result.
@@ -572,7 +572,7 @@ public partial class RemoteCopier
                 }
 
             int result = exec.Available;
-            exec.o();
+            exec.SendEof();
             return result;
         }
     }
@@ -614,7 +614,7 @@ public partial class RemoteCopier
 
         // Plain mkdir without -p, so the parent must exist. Upload creates the root first; errors
         // here are not checked.
-        m_Session.g2("mkdir \"" + EscapeShellArgument(remoteDirectory) + "\"", true, null);
+        m_Session.RunCommand("mkdir \"" + EscapeShellArgument(remoteDirectory) + "\"", true, null);
         List<string> subDirList = new List<string>();
         foreach (FileEntry entry in entries)
         {
@@ -648,7 +648,7 @@ public partial class RemoteCopier
     {
         // The test command's output is compared to null. A non-null result is treated as "the
         // remote file exists".
-        if (Skipping != null && m_Session.g2("test -f '" + EscapeSingleQuoted(remoteFile) + "'", true, null) != null)
+        if (Skipping != null && m_Session.RunCommand("test -f '" + EscapeSingleQuoted(remoteFile) + "'", true, null) != null)
         {
             bool bSkip = false;
             Skipping(remoteFile, ref bSkip);
@@ -657,7 +657,7 @@ public partial class RemoteCopier
         }
 
         using (FileStream localStream = File.Open(localFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-        using (var ofd = m_Session.r4(remoteFile, localStream.Length, default(DateTime), null))
+        using (var ofd = m_Session.CreateFileTransferStream(remoteFile, localStream.Length, default(DateTime), null))
         {
             TransferStream(localStream, ofd, ref fileCount, ref totalBytes, localFile);
         }
@@ -676,16 +676,16 @@ public partial class RemoteCopier
         long totalBytes = 0;
 
         using (ShellChannel exec = SessionFactory?.Invoke(command) ??
-                                   m_Session.g3(command, null, ChannelOptions.a))
+                                   m_Session.OpenChannel(command, null, ChannelOptions.Normal))
         {
             exec.DataReceived += output.Write;
             exec.ReadStdErr = true;
-            exec.y.i = true;
+            exec.y.ReadFully = true;
             RecursiveUpload2(new qk5(staticFilter), exec.y, localDirectory, "", ref fileCount, ref totalBytes, filter, endBlock);
             // The closing two zero blocks are written after all entries and before the channel is
             // closed.
             exec.k1.Write(endBlock, 0, 1024);
-            exec.a();
+            exec.SendEof();
         }
         SendOutputToGUI(output);
     }
@@ -776,28 +776,28 @@ public partial class RemoteCopier
         public DateTime Modified;
     }
 
-    public static long CopyBetweenConnections(FileSystemProvider fromSession, string fromRemoteDir, FileSystemProvider toSession, string toRemoteDir, PairHandler<object, string> messageCallback)
+    public static long CopyBetweenConnections(SshConnectionInfo fromSession, string fromRemoteDir, SshConnectionInfo toSession, string toRemoteDir, PairHandler<object, string> messageCallback)
     {
         string fromCommand = TarCommands.TarCreateCommand(fromRemoteDir, false, "*", null);
         string toCommand = TarCommands.TarExtractCommand(toRemoteDir, false);
 
         long ret = 0;
-        toSession.g2(string.Format("mkdir -p \"{0}\"", EscapeShellArgument(toRemoteDir)), false, null);
+        toSession.RunCommand(string.Format("mkdir -p \"{0}\"", EscapeShellArgument(toRemoteDir)), false, null);
 
         OutputBuffer output= new OutputBuffer();
         bool failed = false;
 
-        using (ShellChannel execFrom = fromSession.g3(fromCommand, null, ChannelOptions.a))
+        using (ShellChannel execFrom = fromSession.OpenChannel(fromCommand, null, ChannelOptions.Normal))
         {
             execFrom.DataReceived += output.Write;
             execFrom.ReadStdErr = true;
-            execFrom.y.i = true;
+            execFrom.y.ReadFully = true;
 
-            using (ShellChannel execTo = toSession.g3(toCommand, null, ChannelOptions.a))
+            using (ShellChannel execTo = toSession.OpenChannel(toCommand, null, ChannelOptions.Normal))
             {
                 execTo.DataReceived += output.Write;
                 execTo.ReadStdErr = true;
-                execTo.y.i = true;
+                execTo.y.ReadFully = true;
 
                 byte[] buffer = new byte[1048576];
             
@@ -810,7 +810,7 @@ public partial class RemoteCopier
                     ret += nread;
                 }
 
-                execTo.a();
+                execTo.SendEof();
             }
             // Only the source side's status is checked. A failure on the extracting side shows up
             // only in the relayed messages.
