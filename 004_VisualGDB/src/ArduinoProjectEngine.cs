@@ -583,7 +583,7 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
     public static ArduinoProjectIDEInfo CreateProjectIdeInfo(Dictionary<string, string> properties, ToolchainInfo toolchain)
     {
         var info = new ArduinoProjectIDEInfo { ArduinoVariables = PropertyDictionary.MakePropertyDictionary(properties) };
-        ArduinoVariableNames names = KnownDataFiles.ArduinoDeviceIdRules.Data.VariableNames;
+        ArduinoVariableNames names = KnownDataFiles.ArduinoDeviceIdRules.Value.VariableNames;
         int.TryParse(properties.GetOrDefault(names.MaximumUploadSize), out info.FLASHSize);
         int.TryParse(properties.GetOrDefault(names.MaximumUploadDataSize), out info.RAMSize);
 

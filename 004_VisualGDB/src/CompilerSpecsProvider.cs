@@ -11,7 +11,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using ZalmeZa.Commands;
-using VisualGDB.Backend.IARRules;
+using static VisualGDB.Backend.IARRules;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDBExtensibility;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using VisualGDB.Backend.IARRules;
+using static VisualGDB.Backend.IARRules;
 using System.Text.RegularExpressions;
 using System.Globalization;
 using MeldeTia.Tools;

@@ -13,7 +13,7 @@ public static class BuildSettingsConverter
     /// <summary>
     /// Looked up on every access, so each conversion reads the current known-standards table.
     /// </summary>
-    static CLanguageStandard[] CStandards => KnownDataFiles.LanguageStandards.Standards;
+    static CLanguageStandard[] CStandards => KnownDataFiles.LanguageStandards.Value;
 
     /// <summary>
     /// Converts imported project settings to a list of MSBuild properties

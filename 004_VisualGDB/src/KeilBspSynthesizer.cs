@@ -171,7 +171,7 @@ class KeilBspSynthesizer
 					flags.Options[kv.Key] = kv.Value;
 
 		// When no known CPU type matches the core and FPU, CPUType stays null.
-		var type = KnownDataFiles.KeilCPUTypes.Types.FirstOrDefault(x => x.PackCore == cpu.Core && x.MatchesFPU(cpu.Fpu));
+		var type = KnownDataFiles.KeilCPUTypes.Value.FirstOrDefault(x => x.PackCore == cpu.Core && x.MatchesFPU(cpu.Fpu));
 
 		var memory = new List<MCUMemory>();
 		// The device's memories come before the subfamily's, so the IROM1/IRAM1 lookups below pick

@@ -8,6 +8,7 @@ using VisualGDB.Backend.AdvancedProjectHelpers;
 using VisualGDB.TestEngine;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 using VendorSDKManager.BSPBased;
+using VisualGDB.Wizard.Windows;
 
 public static class KnownDataFiles
 {

@@ -18,7 +18,7 @@ public class LocateToolchainProvider : BasicToolchainProviderBase
         // Keyed by validity-file name ignoring case, so the chosen file maps back to its
         // prototype; a later toolchain with the same file name replaces an earlier one.
         Dictionary<string, Toolchain> validationMap = new Dictionary<string, Toolchain>(StringComparer.InvariantCultureIgnoreCase);
-        foreach (var tc in KnownDataFiles.KnownToolchainsWin32.a().OfType<Toolchain>())
+        foreach (var tc in KnownDataFiles.KnownToolchainsWin32.Load().OfType<Toolchain>())
         {
             if (tc.Subtype == default(ToolchainSubtype) || tc.ValidityTestFile == null)
                 continue;

@@ -153,7 +153,7 @@ public class TraceableFunctionProvider : TraceableBase, ITraceableSource, ITrace
 	{
 		if (m_RegisterMapsInitialized)
 			return;
-		var platform = KnownDataFiles.TraceablePlatforms.Platforms.FirstOrDefault(p => p.ELFMachineID == aMachineType);
+		var platform = KnownDataFiles.TraceablePlatforms.Value.FirstOrDefault(p => p.ELFMachineID == aMachineType);
 		// An unknown machine ID throws before the initialized flag is set, so the next call looks
 		// it up again.
 		if (platform == null)

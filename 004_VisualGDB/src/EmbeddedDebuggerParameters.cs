@@ -1,0 +1,6 @@
+/// <summary>
+/// The settings of the embedded debugger (EmbeddedDebugger.xml).
+/// </summary>
+public class EmbeddedDebuggerParameters
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// The settings of the profiler sessions (ProfilerConfiguration.xml).
+/// </summary>
+public class ProfilerConfiguration
+{
+}

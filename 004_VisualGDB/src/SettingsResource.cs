@@ -1,0 +1,26 @@
+using System.IO;
+using BSPEngine;
+
+/// <summary>
+/// A data file of settings that may change while the program runs: each Load reads it again. A
+/// missing file gives null.
+/// </summary>
+public class SettingsResource<_Ty> : ResourcePath
+{
+	public SettingsResource(string fileName)
+		: base(fileName)
+	{
+	}
+
+	public _Ty Load()
+	{
+		if (!File.Exists(FullPath))
+			return default(_Ty);
+		return XmlTools.LoadObject<_Ty>(FullPath);
+	}
+
+	protected override void WriteDefaultContents(string path)
+	{
+		XmlTools.SaveObject(XmlResource<_Ty>.CreateDefault(typeof(_Ty)), path);
+	}
+}

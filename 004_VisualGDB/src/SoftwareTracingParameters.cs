@@ -1,0 +1,6 @@
+/// <summary>
+/// The settings of software tracing (SoftwareTracing.xml).
+/// </summary>
+public class SoftwareTracingParameters
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// The rules of the debugger's "step into specific" command (StepIntoSpecific.xml).
+/// </summary>
+public class StepIntoSpecificRules
+{
+}

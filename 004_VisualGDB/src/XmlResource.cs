@@ -1,0 +1,31 @@
+using System;
+using BSPEngine;
+
+/// <summary>
+/// A data file that holds one serialized object; it is read on first use and kept. A missing
+/// file gives null.
+/// </summary>
+public class XmlResource<_Ty> : ResourcePath, IValueHolder<_Ty>
+{
+	readonly Lazy<_Ty> _Value;
+
+	public XmlResource(string fileName)
+		: base(fileName)
+	{
+		_Value = new Lazy<_Ty>(() => System.IO.File.Exists(FullPath) ? XmlTools.LoadObject<_Ty>(FullPath) : default(_Ty));
+	}
+
+	public _Ty Value => _Value.Value;
+
+	protected override void WriteDefaultContents(string path)
+	{
+		XmlTools.SaveObject(CreateDefault(typeof(_Ty)), path);
+	}
+
+	internal static object CreateDefault(Type type)
+	{
+		if (type.IsArray)
+			return Array.CreateInstance(type.GetElementType(), 0);
+		return Activator.CreateInstance(type);
+	}
+}
