@@ -1,0 +1,4 @@
+public static partial class AppHost
+{
+	public static readonly FrameworkCatalog FrameworkCatalog = new FrameworkCatalog();
+}
