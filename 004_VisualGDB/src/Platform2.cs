@@ -3,9 +3,10 @@ using System;
 public static class Platform2
 {
     /// <summary>
-    /// Always Unknown, so IsPrimaryPlatform is true and paths compare case-insensitively.
+    /// Unknown on Windows (the primary platform: .exe tools, cmd, paths compared without case);
+    /// Started on a Unix system, where tools have no extension and paths compare with case.
     /// </summary>
-    private static SessionState DetectPlatform() => SessionState.Unknown;
+    private static SessionState DetectPlatform() => Environment.OSVersion.Platform == PlatformID.Unix ? SessionState.Started : SessionState.Unknown;
 
     public static bool IsPortable => false;
 
