@@ -259,7 +259,7 @@ public class FlashPatchCommand
 		const int timeOut = 3000;
 		byte[] backedUpArea = null;
 
-		using (_Debugger.BeginExclusiveAccess(false))
+		using (_Debugger.TryAcquireSession(false))
 		{
 			try
 			{
@@ -278,7 +278,7 @@ public class FlashPatchCommand
 						if (origValue != KeyValueSplitter.TryParseNumber(r.NewValue))
 						{
 							originalRegisterValues[r.GDBExpression] = origValueString;
-							if (_Debugger.SetVariableValue(r.GDBExpression, r.NewValue ?? throw new Exception("Pre-step register " + r.Name + " did not have a new value"))?.Success != true)
+							if (_Debugger.SetGdbVariable(r.GDBExpression, r.NewValue ?? throw new Exception("Pre-step register " + r.Name + " did not have a new value"))?.Succeeded != true)
 								throw new Exception("Failed to set $" + r.Name + " to " + r.NewValue);
 						}
 					}
@@ -289,7 +289,7 @@ public class FlashPatchCommand
 					progressReporter?.AppendLogLine("Stepping one instruction to flush pending interrupts...");
 					using (var wh = _Debugger.BeginWaitingForBreak())
 					{
-						_Debugger.FormatValue(GdbDebugger.StepKind.StepInstruction, -1, false, out var resumeReason);
+						_Debugger.Step(GdbDebugger.StepKind.StepInstruction, -1, false, out var resumeReason);
 						if (!wh.WaitOne(timeOut))
 							throw new TimeoutException("Stepping into an interrupt handler never completed");
 					}
@@ -334,7 +334,7 @@ public class FlashPatchCommand
 						originalRegisterValues[r.GDBExpression] = origValueString;
 						if (r.NewValue != null)
 						{
-							if (_Debugger.SetVariableValue(r.GDBExpression, r.NewValue)?.Success != true)
+							if (_Debugger.SetGdbVariable(r.GDBExpression, r.NewValue)?.Succeeded != true)
 								throw new Exception("Failed to set $" + r.Name + " to " + r.NewValue);
 						}
 					}
@@ -347,7 +347,7 @@ public class FlashPatchCommand
 				FlashCommandRequest[] requests;
 				// The ELF file may fail to open (null). Pages are then read entirely from the
 				// target.
-				using (ElfBase elf = TryOpenElf(_Debugger.ReadTargetInfo().ExecutablePath))
+				using (ElfBase elf = TryOpenElf(_Debugger.ReadTargetInfo().symEntryPoint))
 				{
 					requests = BatchRunner.BuildRequests(spans, elf, _Injector);
 					if (extraRequests != null)
@@ -402,7 +402,7 @@ public class FlashPatchCommand
 				// Restoration ignores individual failures so that every saved register is
 				// attempted.
 				foreach (var r in originalRegisterValues)
-					_Debugger.SetVariableValue(r.Key, r.Value);
+					_Debugger.SetGdbVariable(r.Key, r.Value);
 
 				if (backedUpArea != null)
 					_Injector.WriteMemory(_PatcherLoaderInfo.LoadAddress, backedUpArea);
@@ -1161,21 +1161,21 @@ public class FlashPatchCommand
 			EventHandler<DebuggerStopEventArgs> onDebuggerEvent = (sender, e) =>
 			{
 				if (!thread.IsAlive && !completed)
-					e.Abort();
+					e.StopWaiting = true;
 				e.Handled = true;
 			};
 
 			string result;
 			try
 			{
-				session.DebuggerStopped += onDebuggerEvent;
+				session.WaitRequested += onDebuggerEvent;
 				// This blocks while the helper runs on the target. The feeder thread fills the
 				// ring buffer meanwhile.
 				result = session.EvaluateExpression(string.Format("((int (*)(void *))0x{0:x8})(0x{1:x8})", _EntryPoint, _ControlBlockAddress), -1, -1, true);
 			}
 			finally
 			{
-				session.DebuggerStopped -= onDebuggerEvent;
+				session.WaitRequested -= onDebuggerEvent;
 				// Clearing this lets the feeder's wait loops exit once the helper has returned.
 				_Running = false;
 				if (!thread.Join(_Timeout))

@@ -209,6 +209,33 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// The number at the start of a value as GDB prints it ("0x20001000", "(void *) 0x20001000",
+    /// "0x08000123 <main+4>", "-5"): hexadecimal with 0x or decimal, a negative one in two's
+    /// complement; null when the value starts with no number.
+    /// </summary>
+    public static ulong? TryParseNumber(string text)
+    {
+        if (text == null)
+            return null;
+        text = text.Trim();
+        if (text.StartsWith("("))
+        {
+            int end = text.IndexOf(')');
+            if (end == -1)
+                return null;
+            text = text.Substring(end + 1).Trim();
+        }
+        int space = text.IndexOfAny(new[] { ' ', '\t' });
+        if (space != -1)
+            text = text.Substring(0, space);
+        if (ParseULong(text, out var value))
+            return value;
+        if (long.TryParse(text, out var signedValue))
+            return unchecked((ulong)signedValue);
+        return null;
+    }
+
+    /// <summary>
     /// Splits "key=value" at the first separator. Without a separator the pair is (keyIfMissing,
     /// valueIfMissing).
     /// </summary>

@@ -14,16 +14,6 @@ using System.Xml.Serialization;
 using VisualGDB.Backend.Embedded;
 
 /// <summary>
-/// Exception indicating that a value did not match any known FLASH page.
-/// </summary>
-public class FlashPageNotFoundException : Exception
-{
-	public FlashPageNotFoundException(ulong ID) : base(string.Format("0x{0:x8} did not match any known FLASH page", ID))
-	{
-	}
-}
-
-/// <summary>
 /// This class contains the functionality that does actual launching and testing of the FLASH patcher.
 /// </summary>
 public class FlashPatcherTester
