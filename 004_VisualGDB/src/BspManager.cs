@@ -735,7 +735,7 @@ internal class BspManager : IDisposable
 			var candidates = bsps.Where(x => x.ID == bspID).ToList();
 			// Sorting is descending (y before x), so the first candidate is the newest version,
 			// for example 2.1 before 1.9.
-			candidates.Sort((x, y) => VersionComparer.a(y.Version, x.Version, false));
+			candidates.Sort((x, y) => VersionComparer.Compare(y.Version, x.Version, false));
 			dir = candidates.FirstOrDefault();
 		}
 		else
@@ -775,7 +775,7 @@ internal class BspManager : IDisposable
 			if (string.IsNullOrEmpty(version))
 			{
 				var candidates = list.Where(x => x.ID == id).ToList();
-				candidates.Sort((x, y) => VersionComparer.a(y.Version, x.Version, false));
+				candidates.Sort((x, y) => VersionComparer.Compare(y.Version, x.Version, false));
 				candidate = candidates.FirstOrDefault();
 			}
 			else
@@ -1121,11 +1121,11 @@ internal class BspManager : IDisposable
 
 	public string ComputeInstallPath(string targetSubdirectory, string packageID, string version, bool ignoreMultipleVersions = false)
 	{
-		string path = PathUtil.d1(new string[] { SdkBaseDirectory, EmbeddedBSPs, targetSubdirectory, packageID });
+		string path = NativePath.CombineAll(new string[] { SdkBaseDirectory, EmbeddedBSPs, targetSubdirectory, packageID });
 		// In a multi-version directory each version sits in its own subdirectory, for example
 		// ...\pkg\1.2.
 		if (!ignoreMultipleVersions && IsMultiVersionDirectory(path))
-			path = PathUtil.b1(path, version, PathSemanticsFlags.Default);
+			path = NativePath.CombineAll(path, version);
 		return path;
 	}
 
@@ -1212,7 +1212,7 @@ internal class BspManager : IDisposable
 		{
 			if (x.ID != y.ID)
 				return x.ID.CompareTo(y.ID);
-			return VersionComparer.a(x.Version, y.Version, false);
+			return VersionComparer.Compare(x.Version, y.Version, false);
 		}
 	}
 
@@ -1222,7 +1222,7 @@ internal class BspManager : IDisposable
 		{
 			if (a.BSP.PackageID != b.BSP.PackageID)
 				return a.BSP.PackageID.CompareTo(b.BSP.PackageID);
-			return VersionComparer.a(a.BSP.PackageVersion, b.BSP.PackageVersion, false);
+			return VersionComparer.Compare(a.BSP.PackageVersion, b.BSP.PackageVersion, false);
 		}
 	}
 }
