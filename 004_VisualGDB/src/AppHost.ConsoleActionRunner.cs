@@ -35,6 +35,11 @@ public static partial class AppHost
 		public virtual TeamSettingsEngine TeamSettings => null;
 
 		/// <summary>
+		/// The console has no user-interface thread: dispatched code runs at once.
+		/// </summary>
+		public UiDispatcher UiDispatcher { get; } = new SynchronousDispatcher(null);
+
+		/// <summary>
 		/// The command-line program has no IDE solution open.
 		/// </summary>
 		public SettingsFileFilter ActiveSession => null;

@@ -24,6 +24,11 @@ public partial interface ProjectWizardComponent
 	TeamSettingsEngine TeamSettings { get; }
 
 	/// <summary>
+	/// Runs code on the thread of the host's user interface (inline where the host has none).
+	/// </summary>
+	UiDispatcher UiDispatcher { get; }
+
+	/// <summary>
 	/// The solution that the IDE has open; null in hosts outside the IDE.
 	/// </summary>
 	SettingsFileFilter ActiveSession { get; }

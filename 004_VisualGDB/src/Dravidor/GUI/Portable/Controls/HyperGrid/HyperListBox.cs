@@ -175,7 +175,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 			}
 			catch(Exception ex)
 			{
-				this.ReportException(ex);
+				PortableGUIService.ReportException(this, ex);
 			}
 		}
 
@@ -190,7 +190,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 			}
 			catch (Exception ex)
 			{
-				this.ReportException(ex);
+				PortableGUIService.ReportException(this, ex);
 			}
 		}
 
@@ -303,14 +303,14 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 				InvalidateMeasure();
 			LayoutPassCompleted?.Invoke(this, new LayoutPassCompletedEventArgs(summary.PresentedItems?.Select(x => x.Item).ToArray()));
 		}
-		private RecursionGuard _SelectionPropagationMonitor = new RecursionGuard();
+		private RecursionBreaker _SelectionPropagationMonitor = new RecursionBreaker();
 		/// <summary>
 		/// SelectedItem is set inside the guard, so the property-change handler sees a nested scope
 		/// and does not send the change back to the adapter.
 		/// </summary>
 		void PropagateSelectedItem(object item)
 		{
-			using(_SelectionPropagationMonitor.Enter())
+			using(_SelectionPropagationMonitor.EnsureNotRunningAlready())
 				if (item != SelectedItem)
 					SelectedItem = item;
 		}
@@ -376,9 +376,9 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 			{
 				// Only an outside assignment (the producer scope) asks the adapter to locate and
 				// select the item.
-				using (var scope = _SelectionPropagationMonitor.Enter())
+				using (var scope = _SelectionPropagationMonitor.EnsureNotRunningAlready())
 				{
-					if (!scope.IsProducer)
+					if (!scope.Proceed)
 						return;
 					if (!(_VirtualItemsSource is VirtualItemsSourceAdapter adapter))
 						return;
@@ -929,7 +929,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 				
 				layoutContext?.Complete();
 				var presentedArray = presentedItems.ToArray();
-				foreach (var deletedItem in needToUnpresent ?? oldPresentedItems.Values)
+				foreach (var deletedItem in (IEnumerable<HyperGridBoxItem>)needToUnpresent ?? oldPresentedItems.Values)
 				{
 					// Focus moves to the box before the focused container leaves the tree, so
 					// keyboard focus stays inside the control.
@@ -1499,7 +1499,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 				else if (e.Kind == ScrollBarActions.WheelMinus)
 					PanViewport(-e.Delta/40);
 				else if(e.Kind == ScrollBarActions.WheelPlus)
-					PanViewport(e.Delta);
+					PanViewport(e.Delta/40);
 				else
 					return;
 				e.Handled = true;
