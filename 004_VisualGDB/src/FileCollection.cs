@@ -207,7 +207,7 @@ public class FileCollection
             {
                 // Cleanup failures are swallowed so they cannot replace an exception thrown from
                 // the try block.
-                Cleaner.f(workDirectory, null, false);
+                Cleaner.DeleteToTrash(workDirectory, null, false);
             }
             catch
             {
