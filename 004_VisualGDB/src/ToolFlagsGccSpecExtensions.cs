@@ -1,4 +1,6 @@
 using BSPEngine;
+using CppProjectEngine.Reconstructed;
+using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using Microsoft.Win32;
 using System;
 using System.Management;
