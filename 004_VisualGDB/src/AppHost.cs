@@ -34,6 +34,22 @@ public static partial class AppHost
 	}
 
 	/// <summary>
+	/// The function's result, or the default value when it throws (the exception goes to the log).
+	/// </summary>
+	public static T SafeInvoke<T>(Func<T> function)
+	{
+		try
+		{
+			return function();
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.Log.Error(ex, "unhandled exception");
+			return default(T);
+		}
+	}
+
+	/// <summary>
 	/// A folder of content that ships with the program (RTOS profiles, live watch plug-ins, FLASH
 	/// patchers), beside its assemblies.
 	/// </summary>

@@ -7,12 +7,7 @@ using ZalmeZa.Commands;
 using System.Threading;
 using System.Windows.Forms;
 using ZalmeZa;
-using Dravidor.GUI.Windows;
-using MeldeTia.ToolResources;
-using MeldeTia.Expressions;
 using Dravidor.GUI.Portable.Legacy;
-using Dravidor.GUI.Embedded;
-using MeldeTia.Exceptions;
 
 internal class ProgramRunner
 {
@@ -65,23 +60,23 @@ internal class ProgramRunner
 			outputLines.Add(line);
 			if (line != null)
 				onOutputLine?.Invoke(line, reporter);
-			lineSink?.WriteLine(line);
+			lineSink?.WriteMessage(line);
 		}, false);
 
 		reporter.AppendLogLine(action.CommandLine);
-		using (var executor = new ActionExecutor(action, listener, ProjectContext4.GetDefaultDirectory(false), true, null, true))
+		using (var executor = new RunOptions(action, listener, null, RunOptions.Flags.UseJobObject | RunOptions.Flags.NoWindow, null))
 		{
 			// The abort handler is added on every run and never removed, so aborting can reach
 			// executors of earlier steps.
-			reporter.Aborted += () => executor.Abort();
+			reporter.Aborted += () => executor.KillAndWait();
 			executor.Start();
-			listener.Completed.WaitOne();
+			listener.finishedEvent.WaitOne();
 		}
 
-		return new ActionResult { Lines = outputLines.ToArray(), ExitCode = listener.ExitCode };
+		return new ActionResult { Lines = outputLines.ToArray(), ExitCode = listener.exitCode };
 	}
 
-	public static void InstallPackages(IEnumerable<ActionStep> actions, string title, string actionName, bool activateOutputPane = true, Action<string, IItemizedProgressReporter> outputCallback = null, HelpTopic? failureLevel = null)
+	public static void InstallPackages(IEnumerable<ActionStep> actions, string title, string actionName, bool activateOutputPane = true, Action<string, IItemizedProgressReporter> outputCallback = null, HelpTopics.HelpTopic? failureLevel = null)
 	{
 		ILineSink outputSink = null;
 		if (activateOutputPane)
@@ -93,7 +88,7 @@ internal class ProgramRunner
 			actions.ArraySelect(step => step.Name));
 	}
 
-	static int RunActions(IItemizedProgressReporter reporter, IEnumerable<ActionStep> actions, Action<string, IItemizedProgressReporter> outputCallback, ILineSink outputSink, string actionName, HelpTopic? failureLevel)
+	static int RunActions(IItemizedProgressReporter reporter, IEnumerable<ActionStep> actions, Action<string, IItemizedProgressReporter> outputCallback, ILineSink outputSink, string actionName, HelpTopics.HelpTopic? failureLevel)
 	{
 		foreach (var action in actions)
 		{
@@ -128,7 +123,7 @@ internal class ProgramRunner
 				{
 					reporter.ReportTaskCompletion(false);
 					reporter.ReportTaskProgress(0, 1, null);
-					throw new ActionFailedException(action.Command, null, actionName, result.Lines, result.ExitCode, failureLevel);
+					throw new OperationCancelledMarker(action.Command, null, actionName, result.Lines, result.ExitCode, failureLevel);
 				}
 			}
 
@@ -139,7 +134,7 @@ internal class ProgramRunner
 		return 0;
 	}
 
-	public static string[] ExecuteAndCaptureOutput(CommandLineAction action, string title, string label, HelpTopic? failureLevel = null)
+	public static string[] ExecuteAndCaptureOutput(CommandLineAction action, string title, string label, HelpTopics.HelpTopic? failureLevel = null)
 	{
 		return AppHost.ActionRunner.RunItemized<string[]>(reporter => RunAndCollectOutput(action, reporter, label, failureLevel),
 			title,
@@ -147,7 +142,7 @@ internal class ProgramRunner
 			new[] { title });
 	}
 
-	static string[] RunAndCollectOutput(CommandLineAction action, IItemizedProgressReporter reporter, string label, HelpTopic? failureLevel = null)
+	static string[] RunAndCollectOutput(CommandLineAction action, IItemizedProgressReporter reporter, string label, HelpTopics.HelpTopic? failureLevel = null)
 	{
 		if (action.Environment == null)
 			action.Environment = new ModifiedEnvirionment();
@@ -158,7 +153,7 @@ internal class ProgramRunner
 		var collector = new OutputCollector(reporter);
 		reporter.AppendLogLine(action.ToString());
 		reporter.ReportTaskProgress(-1, -1, null);
-		Diagnostics2.Tracer.LogCommand(action, null);
+		Diagnostics2.Log.Info(action.ToString());
 
 		var executor = new RunOptions(action, collector, null, RunOptions.Flags.Default, null);
 		executor.Start();
@@ -178,7 +173,7 @@ internal class ProgramRunner
 		if (collector.ExitCode != 0)
 		{
 			reporter.ReportTaskCompletion(false);
-			throw new ActionFailedException(action, null, label, collector.GetCapturedLines(), collector.ExitCode ?? -1, failureLevel);
+			throw new OperationCancelledMarker(action, null, label, collector.GetCapturedLines(), collector.ExitCode ?? -1, failureLevel);
 		}
 
 		reporter.ReportTaskCompletion(true);

@@ -9,4 +9,10 @@ public interface SettingsFileFilter
 	/// Runs the work that the IDE has queued for the open solution.
 	/// </summary>
 	void Run();
+
+	/// <summary>
+	/// An output pane of the IDE for the lines of an operation, shown (brought to the front when
+	/// activate is set) with its nodes expanded or collapsed as given.
+	/// </summary>
+	ILineSink CreateOutputSink(NodeExpansionMode expansion, bool activate);
 }
