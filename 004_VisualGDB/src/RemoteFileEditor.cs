@@ -6,8 +6,8 @@ using System.Threading;
 using ManagedLibSSH2;
 using ManagedLibSSH2.Settings;
 
-public class RemoteFileEditor : ControlBase3 {
-    private ConnectionHost m_Connection;
+public class RemoteFileEditor : UndoableEditor {
+    private SshConnectionInfo m_Connection;
     public readonly string FilePath;
     private readonly TextDocument.TextPosition m_InitialPosition;
     private Thread myThread;
@@ -43,7 +43,7 @@ public class RemoteFileEditor : ControlBase3 {
         try
         {
             string fileContents = "";
-            using (SourceStream fs = m_Connection.Session.OpenAsTextFile(FilePath))
+            using (SourceStream fs = m_Connection.OpenSFTPStream(FilePath))
             {
                 ChannelDecoder enc = new ChannelDecoder();
                 // The read buffer is 1 << 16 = 65536 bytes.
@@ -53,7 +53,7 @@ public class RemoteFileEditor : ControlBase3 {
                     int count = fs.Read(buf, 0, buf.Length);
                     if (count <= 0)
                         break;
-                    fileContents += enc.GetString(buf, 0, count);
+                    fileContents += enc.Decode(buf, 0, count);
                     // Each chunk posts a full reload of everything read so far, so the text grows
                     // on screen as it arrives. The delegate captures the variable, not its value,
                     // so it may show text appended after it was queued.
@@ -159,13 +159,13 @@ public class RemoteFileEditor : ControlBase3 {
             byte[] data = Encoding.UTF8.GetBytes(txt);
             // The text goes to a temporary file first. The cat redirection below then writes it
             // into the existing target file in place.
-            using (DestinationStream fs = m_Connection.Session.CreateFile(tempFileName, data.Length, default(DateTime), null))
+            using (DestinationStream fs = m_Connection.CreateFileTransferStream(tempFileName, data.Length, default(DateTime), null))
                 fs.Write(data, 0, data.Length);
 
             string cmd = string.Format("cat {0} > {1}", QuoteShellArgument(tempFileName), QuoteShellArgument(FilePath));
 
             // A non-null result counts as success. Null leads to the sudo offer.
-            if (m_Connection.Session.RunCommand(cmd, true, null) != null)
+            if (m_Connection.RunCommand(cmd, true, null) != null)
             {
                 Modified = false;
                 return;
@@ -178,7 +178,7 @@ public class RemoteFileEditor : ControlBase3 {
             // in the unprivileged shell.
             string sudoCmd = "sudo sh -c " + QuoteShellArgument(cmd);
 
-            ShellChannel ss = m_Connection.Session.RunCommandInteractively(sudoCmd, "xterm", ChannelOptions.Normal);
+            ShellChannel ss = m_Connection.OpenChannel(sudoCmd, "xterm", ChannelOptions.Normal);
             using (var conv = new ShellCommandScope(ss, sudoCmd))
                 conv.Run();
             
@@ -200,7 +200,7 @@ public class RemoteFileEditor : ControlBase3 {
         finally
         {
             // Runs on every path, including cancel and failure. Its result is not checked.
-            m_Connection.Session.RunCommand("rm " + QuoteShellArgument(tempFileName), true, null);
+            m_Connection.RunCommand("rm " + QuoteShellArgument(tempFileName), true, null);
         }
     }
 
@@ -214,7 +214,7 @@ public class RemoteFileEditor : ControlBase3 {
     /// Loading starts on a background thread at construction, with notifications suppressed until
     /// the full text arrives.
     /// </summary>
-    public RemoteFileEditor(ConnectionHost conn, string fileName, GlobalSettings settings, TextDocument.TextPosition initialPosition, Action<Exception> errorHandler = null) : this()
+    public RemoteFileEditor(SshConnectionInfo conn, string fileName, GlobalSettings settings, TextDocument.TextPosition initialPosition, Action<Exception> errorHandler = null) : this()
     {
         m_Connection = conn;
         FilePath = fileName;
