@@ -642,7 +642,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         {
             string value = Context.Macros.ExpandMacros(v.Value);
             var syntax = (conn.target as FileSystemHost)?.Connection?.VariableSyntax;
-            envToExport.Append(FileSystemProvider.FormatExport(syntax.GetValueOrDefault(), v.VariableName, value));
+            envToExport.Append(FileSystemProvider.FormatAssignment(syntax.GetValueOrDefault(), v.VariableName, value));
         }
 
         // Resulting prefix: the export statements, then "cd "<dir>" && " when a working directory

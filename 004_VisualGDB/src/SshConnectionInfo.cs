@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
@@ -138,6 +139,25 @@ public class SshConnectionInfo : IDisposable
 		if (lines.Count > 0 && lines[lines.Count - 1] == "")
 			lines.RemoveAt(lines.Count - 1);
 		return lines;
+	}
+
+	EnvironmentVariables? _VariableSyntax;
+
+	/// <summary>
+	/// How the user's login shell on the host sets variables: csh and tcsh with setenv, the other
+	/// shells with export. Asked once, on first use.
+	/// </summary>
+	public EnvironmentVariables VariableSyntax
+	{
+		get
+		{
+			if (!_VariableSyntax.HasValue)
+			{
+				string shell = RunCommand("echo $SHELL", false, null)?.FirstOrDefault()?.Trim();
+				_VariableSyntax = shell != null && shell.EndsWith("csh") ? EnvironmentVariables.CShell : EnvironmentVariables.Default;
+			}
+			return _VariableSyntax.Value;
+		}
 	}
 
 	/// <summary>

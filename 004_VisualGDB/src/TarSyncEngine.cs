@@ -47,7 +47,7 @@ internal class TarSyncEngine: SyncEngineBase
     /// </summary>
     public override void SendFiles(List<SyncItem> actions, List<PathUtilities> files, ref SyncTotals updateStats, ISyncCancellationHandler cancel)
     {
-        string tarCommand = FileSystemProvider.GetCommandPrefix(this.remoteConnection.ShellType) + RemoteCopier.TarCommands.TarExtractCommand(this.settings.Path, this.settings.Context.UseSudo);
+        string tarCommand = FileSystemProvider.AttachEnvironmentVariables(this.remoteConnection.VariableSyntax) + RemoteCopier.TarCommands.TarExtractCommand(this.settings.Path, this.settings.Context.UseSudo);
 
         IRecordSink fileTransferred = 
             (this.settings.Policy & SyncPolicy.LogTransferredFiles) != 0
