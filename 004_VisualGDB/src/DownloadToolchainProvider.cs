@@ -22,7 +22,7 @@ public class DownloadToolchainProvider : BasicToolchainProviderBase
     /// </summary>
     public override ToolchainKey Run()
     {
-        AppHost.d3(new PackageManagerWindow(null, FixedPackageFilter.Toolchains, _type));
+        AppHost.ShowDialog(new PackageManagerWindow(null, FixedPackageFilter.Toolchains, _type));
         return default(ToolchainKey);
     }
 }

@@ -84,7 +84,7 @@ public class SshChannelToolControl : TerminalHostBase
 			m_Session = (helper.target as FileSystemHost)?.Connection ?? throw new Exception("Failed to obtain the SSH session");
 			m_LogFile = (helper.target as FileSystemHost)?.LogFile?.FileName;
 			m_Helper = helper;
-			m_Session.Disconnected += OnDisconnected;
+			m_Session.ConnectionLost += OnDisconnected;
 			return m_Session;
 		}
 
@@ -106,7 +106,7 @@ public class SshChannelToolControl : TerminalHostBase
 		{
 			SshConnectionInfo session = m_Session;
 			if (session != null)
-				session.Disconnected -= OnDisconnected;
+				session.ConnectionLost -= OnDisconnected;
 
 			if (!KeepOpen)
 			{
