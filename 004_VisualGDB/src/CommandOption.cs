@@ -231,7 +231,7 @@ public abstract partial class CommandOption
                 string k = kv.Key;
                 // A single filter of the form "on/off" splits into the values for Yes and No;
                 // without '/' only the key is set.
-                var pair = KeyValueSplitter.ParseDefine(k, '/', k, null);
+                var pair = KeyValueSplitter.SplitAtNearestSeparator(k, '/', k, null);
                 if (pair.Value == null)
                 {
                     if (ValueProvider != null)

@@ -316,7 +316,7 @@ class FileByFileSyncEngine : QuickSyncEngine
 				case SynchronizationActionType.CreateRemoteSymlink:
 					// A symlink action packs the link path and its target into one string split at
 					// '\n'; a record missing either part stops the whole script.
-					KeyValuePair<string, string> symlinkRecord = KeyValueSplitter.ParseDefine(effectiveCmd.RemoteFileRelativePath, '\n', null, null);
+					KeyValuePair<string, string> symlinkRecord = KeyValueSplitter.SplitAtNearestSeparator(effectiveCmd.RemoteFileRelativePath, '\n', null, null);
 					string encodedSymlinkFile = PathUtil2.ToFullPath(symlinkRecord.Key);
 
 					if (symlinkRecord.Key == null || symlinkRecord.Value == null)

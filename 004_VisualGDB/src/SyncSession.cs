@@ -135,7 +135,7 @@ internal class SyncSession : IDisposable, ISyncSession
                     case QuickSyncPlan.ActionType.DeleteTargetDirectoryRecursively: inputFiles.WriteAction(ActionCode.DeleteTargetDirectoryRecursively, file.path); break;
                     case QuickSyncPlan.ActionType.CreateRemoteSymlink:
                         {
-                            var symlink = KeyValueSplitter.ParseDefine(file.path, '\n', null, null);
+                            var symlink = KeyValueSplitter.SplitAtNearestSeparator(file.path, '\n', null, null);
                             // Symlink actions hold the link name and target joined by a newline; a
                             // missing half throws and aborts the whole list.
                             if (symlink.Key == null || symlink.Value == null)

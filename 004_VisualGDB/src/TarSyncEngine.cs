@@ -190,7 +190,7 @@ internal class TarSyncEngine: SyncEngineBase
                         break;
                     case SyncQueue.ActionType.CreateRemoteSymlink:
                         // fullPath holds the link name and the target separated by a newline.
-                        KeyValuePair<string, string> symlinkTarget = KeyValueSplitter.ParseDefine(queuedAction.fullPath, '\n', null, null);
+                        KeyValuePair<string, string> symlinkTarget = KeyValueSplitter.SplitAtNearestSeparator(queuedAction.fullPath, '\n', null, null);
                         string symlinkName = PathUtil2.ToFullPath(symlinkTarget.Key);
                         if(symlinkTarget.Key == null || symlinkTarget.Value == null)
                             throw new Exception("Invalid queued symlink: " + queuedAction.fullPath);
