@@ -180,4 +180,16 @@ public class SshChannelTests : IClassFixture<SshServerFixture>
 			Assert.Empty(connection.RunCommand("false", false, null));
 		}
 	}
+
+	[Fact]
+	public void AChannelLeftOpenIsDisposedSafelyAfterItsConnection()
+	{
+		Assert.True(server.Available, "sshd (openssh-server) is needed for the SSH tests");
+		var connection = new SshConnectionInfo(server.CreateSettings(), null);
+		ShellChannel channel = connection.OpenChannel("sleep 30", null, ChannelOptions.Normal);
+		channel.IsOpen = true;
+		connection.Dispose();
+		channel.Dispose();
+		Assert.Throws<ObjectDisposedException>(() => connection.OpenChannel("true", null, ChannelOptions.Normal));
+	}
 }

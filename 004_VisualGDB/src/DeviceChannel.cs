@@ -55,6 +55,12 @@ public partial class DeviceChannel : IDisposable
     {
         if (dct == IntPtr.Zero)
             return;
+        // The session freed its channels with itself.
+        if (_transport.IsClosed)
+        {
+            dct = IntPtr.Zero;
+            return;
+        }
         _transport.RunBlocking(() => Libssh2Native.libssh2_channel_close(dct));
         _transport.FreeChannel(ref dct);
     }

@@ -18,6 +18,7 @@ public partial class FileSystemProvider
 	readonly List<IChannelReader> readers = new List<IChannelReader>();
 	Thread pollThread;
 	DateTime lastPtyRequest;
+	bool closed;
 
 	/// <summary>
 	/// Where channel events are logged; null logs nothing.
@@ -40,6 +41,29 @@ public partial class FileSystemProvider
 	}
 
 	/// <summary>
+	/// Whether the owner has freed the native session (see Close).
+	/// </summary>
+	public bool IsClosed => closed;
+
+	/// <summary>
+	/// Ends the session: runs the owner's freeing of the native session under the session lock, and
+	/// from then on no call reaches the session, the poll thread ends and channels that are
+	/// disposed later leave their handles alone.
+	/// </summary>
+	public void Close(Action freeSession)
+	{
+		lock (sessionLock)
+		{
+			if (closed)
+				return;
+			closed = true;
+			freeSession();
+		}
+		lock (readers)
+			readers.Clear();
+	}
+
+	/// <summary>
 	/// Runs a native call under the session lock, again each time it returns LIBSSH2_ERROR_EAGAIN
 	/// after waiting until the socket is ready in the direction libssh2 waits for. A timeout of -1
 	/// waits without limit; on timeout LIBSSH2_ERROR_TIMEOUT is returned.
@@ -53,6 +77,8 @@ public partial class FileSystemProvider
 			int directions;
 			lock (sessionLock)
 			{
+				if (closed)
+					throw new ObjectDisposedException("SSH session");
 				result = action();
 				directions = result == Libssh2Native.LIBSSH2_ERROR_EAGAIN ? Libssh2Native.libssh2_session_block_directions(sessionHandle) : 0;
 			}
@@ -134,8 +160,12 @@ public partial class FileSystemProvider
 	public unsafe int TryReadStream(IntPtr channel, int streamId, byte[] buffer)
 	{
 		lock (sessionLock)
+		{
+			if (closed)
+				throw new ObjectDisposedException("SSH session");
 			fixed (byte* p = buffer)
 				return (int)Libssh2Native.libssh2_channel_read_ex(channel, streamId, p, (UIntPtr)buffer.Length).ToInt64();
+		}
 	}
 
 	/// <summary>
@@ -270,6 +300,8 @@ public partial class FileSystemProvider
 			List<ThreadStart> deferred = new List<ThreadStart>();
 			lock (sessionLock)
 			{
+				if (closed)
+					return;
 				foreach (IChannelReader reader in current)
 				{
 					try

@@ -388,8 +388,14 @@ public class SshConnectionInfo : IDisposable
 			if (_ChannelSession != null)
 			{
 				IntPtr session = _NativeSession;
-				_ChannelSession.RunBlocking(() => Libssh2Native.libssh2_session_disconnect_ex(session, Libssh2Native.SSH_DISCONNECT_BY_APPLICATION, "closed", ""), 1000);
-				_ChannelSession.RunBlocking(() => Libssh2Native.libssh2_session_free(session), 1000);
+				var provider = _ChannelSession;
+				provider.Close(() =>
+				{
+					// Blocking again, so that the goodbye and the freeing complete in one call each.
+					Libssh2Native.libssh2_session_set_blocking(session, 1);
+					Libssh2Native.libssh2_session_disconnect_ex(session, Libssh2Native.SSH_DISCONNECT_BY_APPLICATION, "closed", "");
+					Libssh2Native.libssh2_session_free(session);
+				});
 				_NativeSocket.Dispose();
 				_ChannelSession = null;
 			}
