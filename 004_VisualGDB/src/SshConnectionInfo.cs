@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
@@ -138,6 +139,25 @@ public class SshConnectionInfo : IDisposable
 		if (lines.Count > 0 && lines[lines.Count - 1] == "")
 			lines.RemoveAt(lines.Count - 1);
 		return lines;
+	}
+
+	EnvironmentVariables? _VariableSyntax;
+
+	/// <summary>
+	/// How the user's login shell on the host sets variables: csh and tcsh with setenv, the other
+	/// shells with export. Asked once, on first use.
+	/// </summary>
+	public EnvironmentVariables VariableSyntax
+	{
+		get
+		{
+			if (!_VariableSyntax.HasValue)
+			{
+				string shell = RunCommand("echo $SHELL", false, null)?.FirstOrDefault()?.Trim();
+				_VariableSyntax = shell != null && shell.EndsWith("csh") ? EnvironmentVariables.CShell : EnvironmentVariables.Default;
+			}
+			return _VariableSyntax.Value;
+		}
 	}
 
 	/// <summary>
@@ -368,8 +388,14 @@ public class SshConnectionInfo : IDisposable
 			if (_ChannelSession != null)
 			{
 				IntPtr session = _NativeSession;
-				_ChannelSession.RunBlocking(() => Libssh2Native.libssh2_session_disconnect_ex(session, Libssh2Native.SSH_DISCONNECT_BY_APPLICATION, "closed", ""), 1000);
-				_ChannelSession.RunBlocking(() => Libssh2Native.libssh2_session_free(session), 1000);
+				var provider = _ChannelSession;
+				provider.Close(() =>
+				{
+					// Blocking again, so that the goodbye and the freeing complete in one call each.
+					Libssh2Native.libssh2_session_set_blocking(session, 1);
+					Libssh2Native.libssh2_session_disconnect_ex(session, Libssh2Native.SSH_DISCONNECT_BY_APPLICATION, "closed", "");
+					Libssh2Native.libssh2_session_free(session);
+				});
 				_NativeSocket.Dispose();
 				_ChannelSession = null;
 			}
