@@ -1,9 +1,9 @@
 public abstract class ContextForwarder<TContext>
 	: IContextSource<TContext>
 {
-	private readonly MessageRouter _Source_;
+	private readonly ComponentContext _Source_;
 
-	public MessageRouter Source
+	public ComponentContext Source
 	{
 		get
 		{
@@ -11,16 +11,16 @@ public abstract class ContextForwarder<TContext>
 		}
 	}
 
-	public ContextForwarder(MessageRouter source)
+	public ContextForwarder(ComponentContext source)
 	{
 		_Source_ = source;
 	}
 
 	/// <summary>
-	/// Passes the text and style unchanged to the router given at construction.
+	/// Passes the text and style unchanged to the tool call given at construction, as its reply.
 	/// </summary>
 	public void Forward(string a, OutputStyle e)
 	{
-		Source.f_2_2(a, e);
+		Source.FillFromResult(a, e);
 	}
 }

@@ -3,5 +3,5 @@
 /// </summary>
 public interface IContextSource<TContext>
 {
-	MessageRouter Source { get; }
+	ComponentContext Source { get; }
 }

@@ -318,7 +318,7 @@ public static class DebuggerRequests
 	{
 		public string SessionKey;
 		public int ThreadId;
-		public InstrumentBreakRequest(MessageRouter router) : base(router)
+		public InstrumentBreakRequest(ComponentContext router) : base(router)
 		{ }
 	}
 
@@ -332,7 +332,7 @@ public static class DebuggerRequests
 		[SymbolName("Thread index in thread table. For 'current thread', use -1 and don't query all threads.")]
 		public int ThreadIndex;
 
-		public ThreadIndexRequest(MessageRouter router) : base(router)
+		public ThreadIndexRequest(ComponentContext router) : base(router)
 		{}
 	}
 
@@ -340,7 +340,7 @@ public static class DebuggerRequests
 	[SymbolName("Returns all threads. Only use when need information about threads other than the thread that caused the stop.")]
 	public class AllThreadsRequest : ContextForwarder<ItemDescriptor>
 	{
-		public AllThreadsRequest(MessageRouter router) : base(router)
+		public AllThreadsRequest(ComponentContext router) : base(router)
 		{
 			ci5.a("Impl this");
 		}
@@ -358,7 +358,7 @@ public static class DebuggerRequests
 		[SymbolName("Zero-based frame index. Optional.")]
 		public int FrameIndex;
 
-		public EvaluateRequest(MessageRouter router) : base(router)
+		public EvaluateRequest(ComponentContext router) : base(router)
 		{ }
 	}
 
@@ -367,7 +367,7 @@ public static class DebuggerRequests
 	{
 		public int ThreadCount;
 
-		public ThreadCountRequest(MessageRouter router) : base(router)
+		public ThreadCountRequest(ComponentContext router) : base(router)
 		{}
 	}
 
@@ -376,7 +376,7 @@ public static class DebuggerRequests
 	{
 		public int ThreadId;
 
-		public InstrumentRemoveRequest(MessageRouter router) : base(router)
+		public InstrumentRemoveRequest(ComponentContext router) : base(router)
 		{}
 	}
 
@@ -432,7 +432,7 @@ public static class DebuggerRequests
 			serializer.Visit<ItemDescriptor>(this);
 		}
 
-		public StepRequest(MessageRouter router) : base(router)
+		public StepRequest(ComponentContext router) : base(router)
 		{ }
 
 		/// <summary>
@@ -480,7 +480,7 @@ public static class SourceRequests
 		[SymbolName("Entire line contents up to the end of the token. Only needed if the same line has multiple tokens with the same value. E.g. for 'node->next = next', disambiguation can be 'node->next' or 'node->next = next'")]
 		public string Context;
 
-		public SymbolDefinitionRequest(MessageRouter router) : base(router)
+		public SymbolDefinitionRequest(ComponentContext router) : base(router)
 		{}
 
 		/// <summary>
@@ -515,7 +515,7 @@ public static class SourceRequests
 
 		public int LineNumber;
 
-		public FunctionSourceRequest(MessageRouter router) : base(router)
+		public FunctionSourceRequest(ComponentContext router) : base(router)
 		{}
 	}
 
@@ -524,7 +524,7 @@ public static class SourceRequests
 	{
 		public string FileName;
 
-		public FileContentsRequest(MessageRouter router) : base(router)
+		public FileContentsRequest(ComponentContext router) : base(router)
 		{}
 	}
 }

@@ -191,7 +191,7 @@ public class ToolRegistry
         {
             // Arguments may come as an already-parsed dictionary or as a JSON string; a string is
             // parsed here, and anything else leaves dict null.
-            var jsonArgs = contextArgs.h?.TryLookupByPath("function.arguments");
+            var jsonArgs = contextArgs.Data?.TryLookupByPath("function.arguments");
 
             Dictionary dict = jsonArgs as Dictionary;
             JSONObject.String s1 = jsonArgs as JSONObject.String;
@@ -266,7 +266,7 @@ public class ToolRegistry
 
         public IContextSource<TContext> CreateTarget<TContext>(ComponentContext context, Func<ComponentContext, object> creator)
         {
-            var jsonArgs = context.h?.TryLookupByPath("function.arguments");
+            var jsonArgs = context.Data?.TryLookupByPath("function.arguments");
 
             // Unlike the method path, a missing or unparseable argument object is not an error
             // here; every field simply gets its default.
@@ -434,7 +434,7 @@ public class ToolRegistry
         private readonly object[] arguments;
         private readonly ComponentContext context;
 
-        public MessageRouter Source => context;
+        public ComponentContext Source => context;
         public MethodInvoker(IComponent<TContext> target, MethodInfo m, object[] args, ComponentContext context)
         { this.target = target; method = m; arguments = args; this.context = context; }
         public void Process(TContext contextInstance)
@@ -447,8 +447,8 @@ public class ToolRegistry
             Array.Copy(arguments, 0, a, 1, arguments.Length);
             // The string a tool method returns becomes the reply; any exception from the call is
             // turned into a reply text wrapped in asterisks instead of escaping.
-            try { context.i = (string)method.Invoke(target, a); }
-            catch (Exception e) { context.i = "***" + e.Message + "***"; }
+            try { context.Response = (string)method.Invoke(target, a); }
+            catch (Exception e) { context.Response = "***" + e.Message + "***"; }
         }
     }
 
@@ -486,10 +486,10 @@ public class ToolRegistry
 
         private static string GetPrefix(ICustomAttributeProvider member)
         {
-            // The qu1 attribute's value a, when non-empty, becomes a prefix joined with an
+            // The Instrument attribute's prefix, when non-empty, becomes a prefix joined with an
             // underscore; a null or empty value adds nothing.
-            object attrObj = member.GetCustomAttributes(typeof(qu1), false)?.FirstOrDefault();
-            string raw = ((qu1)attrObj)?.a;
+            object attrObj = member.GetCustomAttributes(typeof(InstrumentAttribute), false)?.FirstOrDefault();
+            string raw = ((InstrumentAttribute)attrObj)?.Prefix;
             if (!string.IsNullOrEmpty(raw))
                 return raw + "_";
             return raw ?? "";
@@ -531,7 +531,7 @@ public class ToolRegistry
 
                 string methodPrefix = GetPrefix(m);
                 string methodName = GetToolName(m.Name);
-                // Example: a qu1 value "math" on the type, none on the method, and a method Add
+                // Example: an Instrument prefix "math" on the type, none on the method, and a method Add
                 // give the tool name "math_Add".
                 string name = implPrefix + methodPrefix + methodName;
                 string description = GetDescription(m);
@@ -586,11 +586,11 @@ public class ToolRegistry
             {
                 // Returning null means "not mine", so the composite resolver goes on to the next
                 // one.
-                if (context.j == null)
+                if (context.FunctionName == null)
                     return null;
 
                 MethodTool tool;
-                if (!toolsByName.TryGetValue(context.j, out tool))
+                if (!toolsByName.TryGetValue(context.FunctionName, out tool))
                     return null;
 
                 return tool.CreateInvoker(target, context);
@@ -624,8 +624,8 @@ public class ToolRegistry
 
         private static string GetPrefix(ICustomAttributeProvider member)
         {
-            object attrObj = member.GetCustomAttributes(typeof(qu1), false)?.FirstOrDefault();
-            string raw = ((qu1)attrObj)?.a;
+            object attrObj = member.GetCustomAttributes(typeof(InstrumentAttribute), false)?.FirstOrDefault();
+            string raw = ((InstrumentAttribute)attrObj)?.Prefix;
             if (!string.IsNullOrEmpty(raw))
                 return raw + "_";
             return raw ?? "";
@@ -682,11 +682,11 @@ public class ToolRegistry
 
             public IContextSource<TContext> CreateContext(ComponentContext context)
             {
-                if (context.j == null)
+                if (context.FunctionName == null)
                     return null;
 
                 // A field tool answers only to its own name, compared ignoring case.
-                if (!string.Equals(context.j, tool.Name, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(context.FunctionName, tool.Name, StringComparison.OrdinalIgnoreCase))
                     return null;
 
                 return tool.CreateTarget<TContext>(context, creator);
