@@ -1,4 +1,3 @@
-using Dravidor.GUI.Portable.AdvancedEditor.Services;
 using System.Windows;
 
 namespace Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations
