@@ -12,7 +12,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
         TracepointGroup[] AllTracepoints { get; }
         event EventHandler TracepointsChanged;
         TracepointFolder RootTracepointFolder { get; }
-        IEnumerable<TracepointCustomizationRecord> AllCustomizationRecords { get; }
+        IEnumerable<TraceViewingPreferences.TracepointCustomizationRecord> AllCustomizationRecords { get; }
         /// <summary>
         /// Overrides a group's displayed name.
         /// </summary>

@@ -14,17 +14,17 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
         bool CanNavigate { get; }
         void Navigate(NavigationMode mode, NavigationDirection direction);
         string CurrentEventLabel { get; }
-        TracepointHandle[] SelectedTracepoints { get; }
+        TracepointGroup[] SelectedTracepoints { get; }
         ITraceEvent[] SelectedEvents { get; }
         bool SelectedTracepointsHaveNoEvents { get; }
-        void SetSelectedTracepoints(SelectionReason reason, EventSelectionReason eventSelectionReason, params TracepointHandle[] tracepoints);
+        void SetSelectedTracepoints(SelectionReason reason, EventSelectionReason eventSelectionReason, params TracepointGroup[] tracepoints);
         /// <summary>
         /// The flag lets callers tell an empty selection apart from a case where the selected
         /// tracepoints have no events.
         /// </summary>
         void SetSelectedEvents(EventSelectionReason reason, bool selectedTracepointsHaveNoEvents, params ITraceEvent[] events);
         event EventHandler<SelectedTracepointsChangedArgs> SelectedTracepointsChanged;
-        event EventHandler<SelectedEventsChangedArgs> SelectedEventsChanged;
+        event EventHandler<NavigatorSelectionEventArgs> SelectedEventsChanged;
         EventListView AttachedEventList { get; set; }
         event EventHandler AttachedEventListChanged;
     }

@@ -7,7 +7,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles
 {
 	public interface ILiveTracepoint : ITracepointBase
 	{
-		TracepointHandle Tracepoint { get; }
+		TracepointGroup Tracepoint { get; }
 
 		Exception Error { get; }
 
@@ -20,7 +20,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles
 
 	public interface IStoredPhysicalTracepoint
 	{
-		TracepointHandle LogicalTracepoint { get; }
+		TracepointGroup LogicalTracepoint { get; }
 
 		SchemaNode[] Schema { get; }
 

@@ -1,0 +1,6 @@
+/// <summary>
+/// Resolves addresses in recorded trace data to symbols.
+/// </summary>
+public interface SymbolResolver
+{
+}

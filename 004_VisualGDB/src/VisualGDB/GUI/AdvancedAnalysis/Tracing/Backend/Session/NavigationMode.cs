@@ -1,0 +1,7 @@
+namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
+{
+	public enum NavigationMode
+	{
+		Default,
+	}
+}

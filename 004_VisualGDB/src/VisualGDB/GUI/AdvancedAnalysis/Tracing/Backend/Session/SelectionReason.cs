@@ -1,0 +1,10 @@
+namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
+{
+	/// <summary>
+	/// Why the selected tracepoints changed.
+	/// </summary>
+	public enum SelectionReason
+	{
+		UserSelection,
+	}
+}

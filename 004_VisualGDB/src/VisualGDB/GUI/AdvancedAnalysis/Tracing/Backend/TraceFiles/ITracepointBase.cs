@@ -1,0 +1,10 @@
+namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles
+{
+	/// <summary>
+	/// What live and recorded tracepoints have in common: the name shown to the user.
+	/// </summary>
+	public interface ITracepointBase
+	{
+		string UserFriendlyName { get; }
+	}
+}

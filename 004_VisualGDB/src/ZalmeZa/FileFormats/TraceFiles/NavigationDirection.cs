@@ -1,0 +1,8 @@
+namespace ZalmeZa.FileFormats.TraceFiles
+{
+	public enum NavigationDirection
+	{
+		Forward,
+		Backward,
+	}
+}
