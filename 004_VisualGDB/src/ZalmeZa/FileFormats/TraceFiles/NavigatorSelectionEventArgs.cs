@@ -1,5 +1,4 @@
 using System;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
 
 namespace ZalmeZa.FileFormats.TraceFiles
 {

@@ -1,4 +1,4 @@
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
+using ZalmeZa.FileFormats.TraceFiles;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 {

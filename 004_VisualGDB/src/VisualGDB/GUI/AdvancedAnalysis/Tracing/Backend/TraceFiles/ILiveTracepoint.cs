@@ -3,7 +3,7 @@ using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 using VisualGDBExtensibility;
 using ZalmeZa.FileFormats.TraceFiles;
 
-namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles
+namespace ZalmeZa.FileFormats.TraceFiles
 {
 	public interface ILiveTracepoint : ITracepointBase
 	{

@@ -1,4 +1,4 @@
-namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles
+namespace ZalmeZa.FileFormats.TraceFiles
 {
 	/// <summary>
 	/// What live and recorded tracepoints have in common: the name shown to the user.
