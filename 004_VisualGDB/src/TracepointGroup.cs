@@ -1,0 +1,18 @@
+using ZalmeZa.FileFormats.TraceFiles;
+
+/// <summary>
+/// A tracepoint of a trace session, as its tracepoint collection lists it.
+/// </summary>
+public interface TracepointGroup
+{
+	/// <summary>
+	/// The tracepoint as it stands on the target: its state, event count and the error that
+	/// setting it gave.
+	/// </summary>
+	ILiveTracepoint i_2 { get; }
+
+	/// <summary>
+	/// Where the tracepoint stands, as shown to the user.
+	/// </summary>
+	string u { get; }
+}
