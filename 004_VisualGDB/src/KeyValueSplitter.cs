@@ -96,6 +96,15 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// The part of the text before the last separator; defaultValue when there is no separator.
+    /// </summary>
+    public static string SubstringBeforeLast(string text, char separator, string defaultValue)
+    {
+        int index = text == null ? -1 : text.LastIndexOf(separator);
+        return index == -1 ? defaultValue : text.Substring(0, index);
+    }
+
+    /// <summary>
     /// The part of the text after the last separator; defaultValue when there is no separator.
     /// </summary>
     public static string AfterLast(string text, char separator, string defaultValue)

@@ -89,7 +89,7 @@ internal static class ProjectKindDetector
 			if (project == null)
 				return ProjectStatus.None;
 
-			ProjectSettingsFileInfo settingsFile = LaunchSettings.LocateSettingsFile(ProjectLocator.GetLaunchSettings(project, false, null));
+			ProjectSettingsFileInfo settingsFile = LaunchSettings.ToSettingsFileInfo(ProjectLocator.GetLaunchSettings(project, false, null));
 			// Without a settings file the project can still be an Android packaging or platform
 			// project.
 			if (!settingsFile.SettingsFileExists)

@@ -20,7 +20,7 @@ internal class ProjectLocator
 	/// </summary>
 	static Project FindSubProject(Project p, string uniqueName)
 	{
-		foreach (ProjectItem item in p.ProjectItems)
+		foreach (EnvDTE.ProjectItem item in p.ProjectItems)
 		{
 			if (item.Object is Project)
 			{
@@ -170,7 +170,7 @@ internal class ProjectLocator
 			if (configurationName != null)
 			{
 				// The name is expected as "Configuration|Platform" and is split at the separator.
-				activePair = AddressParser.Split2(configurationName, '|', null, null);
+				activePair = KeyValueSplitter.SplitAtNearestSeparator(configurationName, '|', null, null);
 				activeConfigurationName = activePair.Key;
 				activePlatformName = activePair.Value;
 			}
@@ -262,7 +262,7 @@ internal class ProjectLocator
 			if (settingsFile?.EndsWith(".vgdbsettings", StringComparison.InvariantCultureIgnoreCase) != true)
 			{
 				Diagnostics2.Log.Info("Project output is not a settings file (" + settingsFile + "). Guessing settings file path from project name.");
-				string withoutExtension = AddressParser.Split(project.FullName, '.', null);
+				string withoutExtension = KeyValueSplitter.SubstringBeforeLast(project.FullName, '.', null);
 				if (withoutExtension == null)
 					throw new Exception("Project full path (" + project.FullName + ") contains no extension");
 
@@ -280,7 +280,7 @@ internal class ProjectLocator
 
     public static SolutionContext FindActiveSolutionContext(SolutionConfiguration sc, Project project)
 	{
-		ActivityTracking.Logger logger = null;
+		ILogger logger = null;
 
 		try
 		{
@@ -341,7 +341,7 @@ internal class ProjectLocator
 		return null;
 	}
 
-	public static Project FindProjectRecursive(DTE context, Project p, ProjectPredicate<bool, Project> predicate)
+	public static Project FindProjectRecursive(DTE context, Project p, Func<Project, bool> predicate)
 	{
 		// Exceptions from the predicate count as no match, and the search goes on.
 		try
@@ -356,7 +356,7 @@ internal class ProjectLocator
 		// Only solution folders are descended into; ordinary projects' items are not searched.
 		if (p.Kind.Equals(SolutionFolderKind, StringComparison.OrdinalIgnoreCase))
 		{
-			foreach (ProjectItem item in p.ProjectItems)
+			foreach (EnvDTE.ProjectItem item in p.ProjectItems)
 			{
 				if (item.Object is Project)
 				{
