@@ -10,6 +10,7 @@ using MeldeTia.Tools;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using ProjectItem = EnvDTE.ProjectItem;
 
 /// <summary>
 /// An implementation of the EnvDTE/Project interface that calls into VisualGDB's internal project objects.
@@ -20,6 +21,7 @@ public partial class ProjectAutomation : EnvDTE.Project, ISupportVSProperties
 	private DTE _dte;
 	private ProjectItemsCollection _projects;
 	private ConfigurationManager _configManager;
+	private readonly ProjectNode impl;
 	internal ProjectAutomation(DTE dte, ProjectNode impl)
 	{
 		DTE = dte;

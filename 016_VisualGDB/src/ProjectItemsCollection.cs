@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Project = EnvDTE.Project;
+using ProjectItem = EnvDTE.ProjectItem;
 using MeldeTia.Tools;
 
 /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using VisualGDB.Interfaces.Plugins;
 using Microsoft.VisualStudio.VCProjectEngine;
 using EnvDTE;
+using ProjectItem = EnvDTE.ProjectItem;
 
 class VCProjectAdapter : VisualGDB.Interfaces.Plugins.IVCProject
 {
