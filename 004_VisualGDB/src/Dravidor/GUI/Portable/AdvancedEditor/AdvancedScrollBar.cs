@@ -1,6 +1,8 @@
 using System;
+using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
 
 namespace Dravidor.GUI.Portable.AdvancedEditor
 {
@@ -75,6 +77,19 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				}
 			}
 			e.Handled = true;
+		}
+
+		/// <summary>
+		/// Draws one overlay block (ScrollBarHighlightBlock) into the given rectangle.
+		/// </summary>
+		public static void DrawOverlayBlock(DrawingContext drawingContext, Rect rect, ScrollBarBlockAttributes attributes)
+		{
+			if (attributes.Brush == null || rect.Width <= 0 || rect.Height <= 0)
+				return;
+			if (attributes.Outline)
+				drawingContext.DrawRectangle(null, new Pen(attributes.Brush, 1), new Rect(rect.X + 0.5, rect.Y + 0.5, Math.Max(0, rect.Width - 1), Math.Max(0, rect.Height - 1)));
+			else
+				drawingContext.DrawRectangle(attributes.Brush, null, rect);
 		}
 	}
 }
