@@ -25,6 +25,30 @@ public class CommandResult2
 	public bool Success => ExitCode == 0 && OutputLines != null;
 
 	/// <summary>
+	/// The one non-empty line that the command printed, trimmed; null when it printed none or
+	/// several.
+	/// </summary>
+	public string OnlyMeaningfullStdOutLine
+	{
+		get
+		{
+			if (OutputLines == null)
+				return null;
+			string found = null;
+			foreach (var rawLine in OutputLines)
+			{
+				var line = rawLine?.Trim();
+				if (string.IsNullOrEmpty(line))
+					continue;
+				if (found != null)
+					return null;
+				found = line;
+			}
+			return found;
+		}
+	}
+
+	/// <summary>
 	/// Throws, with the command, the machine, the exit code and the output, unless the command
 	/// succeeded.
 	/// </summary>

@@ -330,6 +330,15 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
     }
 
     /// <summary>
+    /// Whether commands run as native Windows programs (locally on Windows), where the Unix tools
+    /// (cp, rm) are missing; false for remote, WSL and local Unix machines.
+    /// </summary>
+    public bool IsWindowsNative
+    {
+        get { return IsLocal && Platform2.IsPrimaryPlatform; }
+    }
+
+    /// <summary>
     /// Local lookups read this process's environment. Remote lookups run "echo $NAME" once per name
     /// and cache the answer for the life of this runner.
     /// </summary>

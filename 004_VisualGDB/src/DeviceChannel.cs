@@ -55,6 +55,12 @@ public partial class DeviceChannel : IDisposable
     {
         if (dct == IntPtr.Zero)
             return;
+        // The session freed its channels with itself.
+        if (_transport.IsClosed)
+        {
+            dct = IntPtr.Zero;
+            return;
+        }
         _transport.RunBlocking(() => Libssh2Native.libssh2_channel_close(dct));
         _transport.FreeChannel(ref dct);
     }
@@ -71,6 +77,16 @@ public partial class DeviceChannel : IDisposable
             _owner = owner;
             _channel = channel;
             _isWriteStream = isWriteStream;
+        }
+
+        /// <summary>
+        /// When set, a read waits until the whole count has arrived (or the stream ends), as a
+        /// reader of fixed-size records such as tar blocks needs.
+        /// </summary>
+        public bool ReadFully
+        {
+            get { return _readFully; }
+            set { _readFully = value; }
         }
 
         /// <summary>

@@ -87,7 +87,7 @@ class LicenseChecker
         object t = null;
         // The licence data object is found by the types of its first five fields, not by name. Its
         // fourth and fifth fields receive the two key parts before the reply is delivered.
-        foreach (var v in typeof(LicenseDataBlock).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+        foreach (var v in typeof(LicenseManager).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
         {
             var l = v.FieldType;
             FieldInfo[] r = l.GetFields();
@@ -125,9 +125,9 @@ class LicenseChecker
             uint c = 70144;
             int j = 16384;
             string name = NativePath.SanitizeName("VisualGDB_" + Environment.UserName + "_", NativePath.SanitizeOptions.Identifier);
-            using (var handle = NativeSharedMemory.CreateFileMapping(new IntPtr(-1), IntPtr.Zero, PageReadWrite, 0, c, name))
+            using (var handle = NativeFileMapping.CreateFileMapping(new IntPtr(-1), IntPtr.Zero, PageReadWrite, 0, c, name))
             {
-                IntPtr pointer = NativeSharedMemory.MapViewOfFile(handle, FileMapReadWrite, 0, 0, UIntPtr.Zero);
+                IntPtr pointer = NativeFileMapping.MapViewOfFile(handle, FileMapReadWrite, 0, 0, UIntPtr.Zero);
                 if (pointer == IntPtr.Zero)
                     throw new Exception("Failed to communicate to the session server");
                 try
@@ -175,7 +175,7 @@ class LicenseChecker
                 }
                 finally
                 {
-                    NativeSharedMemory.UnmapViewOfFile(pointer);
+                    NativeFileMapping.UnmapViewOfFile(pointer);
                 }
             }
         }
@@ -332,50 +332,6 @@ class LicenseChecker
     }
 }
 
-class MachineFingerprint
-{
-    static string Prefix { get { return new string(new char[] { 's', 'r', 'v', ':', '/', '/' }); } }
-
-    public readonly byte[] Fingerprint = new byte[20];
-    public MachineFingerprint()
-    {
-        try
-        {
-            object i = typeof(HashSource).GetConstructors()[0].Invoke(new object[0]);
-            FieldInfo f = typeof(HashSource).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)[0];
-            MethodInfo n = null;
-            foreach (var m in f.FieldType.GetMethods(BindingFlags.Public | BindingFlags.DeclaredOnly | BindingFlags.Instance))
-                n = m;
-            var u = n.Invoke(f.GetValue(i), new object[0]);
-            this.Fingerprint = new SHA1CryptoServiceProvider().ComputeHash(Encoding.UTF8.GetBytes(Prefix + u.ToString()));
-        }
-        catch
-        {
-        }
-    }
-}
-
-class SeatFingerprint
-{
-    public readonly byte[] Fingerprint = new byte[20];
-    public SeatFingerprint()
-    {
-        try
-        {
-            object i = typeof(HashSource).GetConstructors()[0].Invoke(new object[0]);
-            FieldInfo f = typeof(HashSource).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)[0];
-            MethodInfo n = null;
-            foreach (var m in f.FieldType.GetMethods(BindingFlags.Public | BindingFlags.DeclaredOnly | BindingFlags.Instance))
-                n = m;
-            var u = n.Invoke(f.GetValue(i), new object[0]);
-            this.Fingerprint = new SHA1CryptoServiceProvider().ComputeHash(Encoding.UTF8.GetBytes("srv://" + u.ToString()));
-        }
-        catch
-        {
-        }
-    }
-}
-
 class MessageDisplay
 {
     public static void ShowMessage(string key)
@@ -399,14 +355,5 @@ class MessageDisplay
                 break;
         }
         AppHost.GUIService.MessageBoxes.Show(key.Substring(1), y);
-    }
-}
-
-class LicenseStateInitializer
-{
-    public LicenseStateInitializer()
-    {
-        var q = System.Reflection.Assembly.GetExecutingAssembly().GetType(string.Format("{0:x}", ConstantsHolder.g + 77), throwOnError: false);
-        q.GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)[0].SetValue(null, typeof(KeyHolder).FullName + "|" + typeof(LicenseManager).FullName);
     }
 }

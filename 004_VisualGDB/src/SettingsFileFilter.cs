@@ -5,4 +5,14 @@
 /// </summary>
 public interface SettingsFileFilter
 {
+	/// <summary>
+	/// Runs the work that the IDE has queued for the open solution.
+	/// </summary>
+	void Run();
+
+	/// <summary>
+	/// An output pane of the IDE for the lines of an operation, shown (brought to the front when
+	/// activate is set) with its nodes expanded or collapsed as given.
+	/// </summary>
+	ILineSink CreateOutputSink(NodeExpansionMode expansion, bool activate);
 }

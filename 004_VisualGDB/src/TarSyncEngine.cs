@@ -47,7 +47,7 @@ internal class TarSyncEngine: SyncEngineBase
     /// </summary>
     public override void SendFiles(List<SyncItem> actions, List<PathUtilities> files, ref SyncTotals updateStats, ISyncCancellationHandler cancel)
     {
-        string tarCommand = FileSystemProvider.GetCommandPrefix(this.remoteConnection.ShellType) + RemoteCopier.TarCommands.TarExtractCommand(this.settings.Path, this.settings.Context.UseSudo);
+        string tarCommand = FileSystemProvider.AttachEnvironmentVariables(this.remoteConnection.VariableSyntax) + RemoteCopier.TarCommands.TarExtractCommand(this.settings.Path, this.settings.Context.UseSudo);
 
         IRecordSink fileTransferred = 
             (this.settings.Policy & SyncPolicy.LogTransferredFiles) != 0
@@ -55,21 +55,21 @@ internal class TarSyncEngine: SyncEngineBase
         var sentFileHashes = new FileMetadata[files.Count];
         // The extract command runs against this path, so it has to exist before the channel opens.
         // A null result means the command failed.
-        if(this.remoteConnection.ExecuteAndCheckExitCode("mkdir -p \"" + EscapeForShell(this.settings.Path) + "\"", true, null) == null)
+        if(this.remoteConnection.RunCommand("mkdir -p \"" + EscapeForShell(this.settings.Path) + "\"", true, null) == null)
             throw new Exception("Failed to create " + this.settings.Path);
         TarPayload c;
         using (ShellChannel cs = this.remoteConnection.OpenChannel(
             fileTransferred?.Title ?? tarCommand, 
-            null, ChannelOptions.None))
+            null, ChannelOptions.Normal))
         {
             if (fileTransferred != null)
                 fileTransferred.Apply(cs,"Outgoing file transfers");
             OutputWatcher cs2 = new OutputWatcher(this, cs);
             cs.IsOpen = true;
             cs2.LineReceived += this.OnStdErrLine;
-            c = QuickSyncWriteFilesToTarStream(new QuickSyncOutStream(), cs.StdIn, actions, files, ref updateStats, sentFileHashes, cancel);
+            c = QuickSyncWriteFilesToTarStream(new QuickSyncOutStream(), cs.k1, actions, files, ref updateStats, sentFileHashes, cancel);
             // Two 512-byte zero blocks end a tar archive.
-            cs.StdIn.Write(new byte[1024], 0, 1024);
+            cs.k1.Write(new byte[1024], 0, 1024);
             cs.SendEof();
             ((DeviceChannel)cs).SetBlocking(-1);
             // Files are marked synced only if tar printed nothing on stderr and no unread output
@@ -190,7 +190,7 @@ internal class TarSyncEngine: SyncEngineBase
                         break;
                     case SyncQueue.ActionType.CreateRemoteSymlink:
                         // fullPath holds the link name and the target separated by a newline.
-                        KeyValuePair<string, string> symlinkTarget = KeyValueSplitter.ParseDefine(queuedAction.fullPath, '\n', null, null);
+                        KeyValuePair<string, string> symlinkTarget = KeyValueSplitter.SplitAtNearestSeparator(queuedAction.fullPath, '\n', null, null);
                         string symlinkName = PathUtil2.ToFullPath(symlinkTarget.Key);
                         if(symlinkTarget.Key == null || symlinkTarget.Value == null)
                             throw new Exception("Invalid queued symlink: " + queuedAction.fullPath);
