@@ -30,7 +30,6 @@ public partial class GdbSession2 : GdbSession
 		public void Dispose()
 		{
 			_Session.StopReceived -= OnStopReceived;
-			_Stopped.Close();
 		}
 	}
 }

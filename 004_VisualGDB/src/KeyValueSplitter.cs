@@ -220,7 +220,15 @@ public static class KeyValueSplitter
         text = text.Trim();
         if (text.StartsWith("("))
         {
-            int end = text.IndexOf(')');
+            // The type in parentheses may hold parentheses of its own: "(void (*)(void)) 0x8000".
+            int depth = 0, end = -1;
+            for (int i = 0; i < text.Length && end == -1; i++)
+            {
+                if (text[i] == '(')
+                    depth++;
+                else if (text[i] == ')' && --depth == 0)
+                    end = i;
+            }
             if (end == -1)
                 return null;
             text = text.Substring(end + 1).Trim();
