@@ -3,7 +3,7 @@ using BSPEngine;
 
 /// <summary>
 /// A data file of settings that may change while the program runs: each Load reads it again. A
-/// missing file gives null.
+/// missing file gives the empty default, as for <see cref="XmlResource{_Ty}"/>.
 /// </summary>
 public class SettingsResource<_Ty> : ResourcePath
 {
@@ -15,7 +15,7 @@ public class SettingsResource<_Ty> : ResourcePath
 	public _Ty Load()
 	{
 		if (!File.Exists(FullPath))
-			return default(_Ty);
+			return (_Ty)XmlResource<_Ty>.CreateDefault(typeof(_Ty));
 		return XmlTools.LoadObject<_Ty>(FullPath);
 	}
 

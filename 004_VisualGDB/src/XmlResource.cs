@@ -3,7 +3,7 @@ using BSPEngine;
 
 /// <summary>
 /// A data file that holds one serialized object; it is read on first use and kept. A missing
-/// file gives null.
+/// file gives the empty default (an object with no settings, an empty list).
 /// </summary>
 public class XmlResource<_Ty> : ResourcePath, IValueHolder<_Ty>
 {
@@ -12,7 +12,7 @@ public class XmlResource<_Ty> : ResourcePath, IValueHolder<_Ty>
 	public XmlResource(string fileName)
 		: base(fileName)
 	{
-		_Value = new Lazy<_Ty>(() => System.IO.File.Exists(FullPath) ? XmlTools.LoadObject<_Ty>(FullPath) : default(_Ty));
+		_Value = new Lazy<_Ty>(() => System.IO.File.Exists(FullPath) ? XmlTools.LoadObject<_Ty>(FullPath) : (_Ty)CreateDefault(typeof(_Ty)));
 	}
 
 	public _Ty Value => _Value.Value;
