@@ -237,7 +237,7 @@ public class ConfigurationResult : CompilerSpecsProvider, System.IDisposable
         {
             // Merging changes this instance's flags, so any later spec query also uses the sysroot
             // settings.
-            this.ToolFlags = this.ToolFlags.Merge(this.Toolchain.SysrootConfig.g);
+            this.ToolFlags = this.ToolFlags.Merge(this.Toolchain.SysrootConfig.CompilationFlags);
 
             for (int attempt = 0; (attempt < 3) && (result.RawSpecs == null); attempt++)
                 result.RawSpecs = this.GetRawGccSpecs("c++");
