@@ -40,10 +40,10 @@ public static class RemotePathHelpers
         var settings = RemoteHostSettings.TryParseURL("vgdb", path.TargetID, out actualPath);
         if (settings != null)
         {
-            // Linux-subsystem hosts map the path through the variable resolver and throw when it
-            // returns null. Other hosts prefix the URL qualifier.
+            // Linux-subsystem hosts (the default distribution) map the Windows path to its path
+            // there and throw when it has none. Other hosts prefix the URL qualifier.
             if (settings.Transport == TransportType.LinuxSubsystem)
-                return AppHost.ExpressionServices.VGVariableResolver(settings, HostKinds.PlatformKind.BuildHostToTarget).Translate(path.FullPath) ?? throw new Exception("Failed to translate "+path.FullPath);
+                return AppHost.k2.f().WindowsToLinuxPath(path.FullPath) ?? throw new Exception("Failed to translate "+path.FullPath);
             else
                 return settings.GetURLQualifier("vgdb")+"/"+path.FullPath;
         }
