@@ -293,7 +293,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 				}
 				else
 				{
-					SshConnectionInfo sshConnection = (connectionTarget as FileSystemHost)?.w1;
+					SshConnectionInfo sshConnection = (connectionTarget as FileSystemHost)?.Connection;
 					if (sshConnection == null)
 						throw new Exception("Pipe-based test reporting only supported on SSH-based Linux targets");
 					_receiverStream = _TestReportBuilder = new RemoteShellReportStream(sshConnection, PipeName, pipeChannel.PipeTimestampVariableName);
