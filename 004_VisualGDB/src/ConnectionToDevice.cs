@@ -15,12 +15,12 @@ public class TerminalConnectionFactory : IEndpointContent {
 		return _handlerFactory();
 	}
 
-	public static IEndpointContent Create(VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings prototype, IEndpointHost hostResolver = null) {
+	public static IEndpointContent Create(VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings prototype, IVariableExpander hostResolver = null) {
 		var serialSettings = prototype as VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial;
 		if (serialSettings != null) {
 			// The COM port name is expanded once, when the factory is created, so every serial
 			// session it makes uses that same name.
-			var comPortName = hostResolver?._Expand(serialSettings.ComPortName) ?? serialSettings.ComPortName;
+			var comPortName = hostResolver?.ExpandVariables(serialSettings.ComPortName) ?? serialSettings.ComPortName;
 			return new TerminalConnectionFactory(() => new SerialConnection(comPortName, serialSettings.AdvancedSettings));
 		}
 
@@ -35,14 +35,14 @@ public class TerminalConnectionFactory : IEndpointContent {
 
 class TcpTerminalConnection : ISerialSession, IDisposable {
 	private VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Tcp _settings;
-	private readonly IEndpointHost _expander;
+	private readonly IVariableExpander _expander;
 	/// <summary>
 	/// Each connection object owns a single TcpClient; once Close or Dispose has been called, it
 	/// cannot connect again.
 	/// </summary>
 	private TcpClient _Socket = new TcpClient();
 
-	public TcpTerminalConnection(VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Tcp settings, IEndpointHost expander) {
+	public TcpTerminalConnection(VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Tcp settings, IVariableExpander expander) {
 		_settings = settings;
 		_expander = expander;
 	}
@@ -51,7 +51,7 @@ class TcpTerminalConnection : ISerialSession, IDisposable {
 	/// Macros are expanded again on every read, so the connect call, the progress message and the
 	/// endpoint text each see the expansion result at the time they run.
 	/// </summary>
-	private string _HostName => _expander?._Expand(_settings.Host) ?? _settings.Host;
+	private string _HostName => _expander?.ExpandVariables(_settings.Host) ?? _settings.Host;
 
 	public string ConnectionMessage => string.Concat("Connecting to ", _HostName, ":", _settings.Port.ToString(), "...");
 

@@ -3,9 +3,9 @@ using System;
 /// <summary>
 /// Returns every value unexpanded.
 /// </summary>
-public class PassThroughVariableResolver : IEndpointHost
+public class PassThroughVariableResolver : BSPEngine.IVariableExpander
 {
-    public string ExpandValue(String a)
+    public string ExpandVariables(String a)
     {
         return a;
     }

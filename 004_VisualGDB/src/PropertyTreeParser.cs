@@ -84,7 +84,7 @@ public class PropertyTreeParser : ParserBase
 
 	Regex nameRegex = new Regex("(.*)\\[(.*)\\]");
     readonly string[] separators = { ":", "->", "=" };
-    public PropertyTreeParser(HashSet<string> names, IEndpointHost host, bool option = false) : base(names, host, option)
+    public PropertyTreeParser(HashSet<string> names, BSPEngine.IVariableExpander host, bool option = false) : base(names, host, option)
     {
     }
     bool HasSeparator(string text)

@@ -7,7 +7,7 @@ using MeldeTia.Tools;
 
 public class StatementDefinitionParser : ParserBase
 {
-	public StatementDefinitionParser(HashSet<string> usedStatementTypes, IEndpointHost endpointHost, bool requireExpressionIndentation = false)
+	public StatementDefinitionParser(HashSet<string> usedStatementTypes, BSPEngine.IVariableExpander endpointHost, bool requireExpressionIndentation = false)
 		: base(usedStatementTypes, endpointHost, requireExpressionIndentation)
 	{
 	}
@@ -254,7 +254,7 @@ public class StatementDefinitionParser : ParserBase
 		return tokens;
 	}
 
-	public static StatementRouter<CMakeStatement, BuildRequest> CreateStatementTable(string code, IEndpointHost endpointHost, HashSet<string> usedStatementTypes)
+	public static StatementRouter<CMakeStatement, BuildRequest> CreateStatementTable(string code, BSPEngine.IVariableExpander endpointHost, HashSet<string> usedStatementTypes)
 	{
 		var parser = new StatementDefinitionParser(usedStatementTypes, endpointHost, false);
 		var definitions = parser.ParseStatements(code);

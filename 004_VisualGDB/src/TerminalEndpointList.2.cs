@@ -10,7 +10,7 @@ public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsPro
     {
         DeviceTerminalSettings.ConnectionSettings.Tcp _tcp;
 
-        public TcpEndpoint(DeviceTerminalSettings.ConnectionSettings.Tcp t, IEndpointHost host) : base(host)
+        public TcpEndpoint(DeviceTerminalSettings.ConnectionSettings.Tcp t, BSPEngine.IVariableExpander host) : base(host)
         {
             _tcp = t;
         }

@@ -12,7 +12,7 @@ public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsPro
     DeviceTerminalSettings deviceSettings;
     VisualGDBProjectSettings2 projectSettings;
     string terminalTitle;
-    readonly IEndpointHost endpointHost;
+    readonly IVariableExpander endpointHost;
     readonly PortableTimer portRefreshTimer;
 
     readonly Dictionary<string, SerialEndpoint> serialEndpoints = new Dictionary<string, SerialEndpoint>(StringComparer.OrdinalIgnoreCase);
@@ -37,7 +37,7 @@ public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsPro
         remote?.ReloadRemoteSettingsNow();
     }   
 
-    public TerminalEndpointList(DeviceTerminalSettings currentSettings, VisualGDBProjectSettings2 projectSettings, string lowLevelLineFormat, IEndpointHost host)
+    public TerminalEndpointList(DeviceTerminalSettings currentSettings, VisualGDBProjectSettings2 projectSettings, string lowLevelLineFormat, IVariableExpander host)
     {
         deviceSettings = currentSettings;
         this.projectSettings = projectSettings;
@@ -469,7 +469,7 @@ public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsPro
 
     private abstract class EndpointBase : ObservableBase, ITerminalEndpoint
     {
-        protected readonly IEndpointHost endpointHost;
+        protected readonly IVariableExpander endpointHost;
         string detail1Value;
         string detail2Value;
 
@@ -478,7 +478,7 @@ public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsPro
         public abstract IEndpointContent Content { get; }
         public abstract bool IsSameEndpoint(ITerminalEndpoint ep);
 
-        public EndpointBase(IEndpointHost host)
+        public EndpointBase(IVariableExpander host)
         {
             endpointHost = host;
         }
@@ -521,7 +521,7 @@ public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsPro
 
         readonly string portName;
 
-        public SerialEndpoint(IEndpointHost host, string name, DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings advancedSettings) : base(host)
+        public SerialEndpoint(IVariableExpander host, string name, DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings advancedSettings) : base(host)
         {
             this.portName = name;
             this.portAdvancedSettings = advancedSettings;
