@@ -10,7 +10,6 @@ using MeldeTia.Tools;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
-using ProjectItem = EnvDTE.ProjectItem;
 
 /// <summary>
 /// An implementation of the EnvDTE/Project interface that calls into VisualGDB's internal project objects.
@@ -90,7 +89,7 @@ public partial class ProjectAutomation : EnvDTE.Project, ISupportVSProperties
 	/// </summary>
 	public ConfigurationManager ConfigurationManager => AppHost.Invoke<ConfigurationManager>(GetConfigManager);
 	public Globals Globals => null;
-	public ProjectItem ParentProjectItem => null;
+	public EnvDTE.ProjectItem ParentProjectItem => null;
 	public CodeModel CodeModel => null;
 
 	public object get_Extender(string ExtenderName)

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Project = EnvDTE.Project;
-using ProjectItem = EnvDTE.ProjectItem;
 using MeldeTia.Tools;
 
 /// <summary>
@@ -15,7 +14,7 @@ class ProjectItemsCollection : ProjectItems
 	private ProjectAutomation _project;
 	private readonly ProjectItem2 _file;
 	private readonly object _parent;
-	private ProjectItem[] _projects;
+	private EnvDTE.ProjectItem[] _projects;
 
 	public ProjectItemsCollection(ProjectAutomation project, ProjectItem2 file, object parent)
 	{
@@ -24,7 +23,7 @@ class ProjectItemsCollection : ProjectItems
 		_parent = parent;
 	}
 
-	private ProjectItem[] Projects
+	private EnvDTE.ProjectItem[] Projects
 	{
 		get
 		{
@@ -38,22 +37,22 @@ class ProjectItemsCollection : ProjectItems
 	/// DTE indexes are 1-based: Item(1) returns the first child. Index 0 or above the count throws
 	/// IndexOutOfRange.
 	/// </summary>
-	public ProjectItem Item(object index)
+	public EnvDTE.ProjectItem Item(object index)
 	{
 		return Projects[System.Convert.ToInt32(index) - 1];
 	}
 
 	public IEnumerator GetEnumerator() => Projects.GetEnumerator();
 
-	public ProjectItem AddFromFile(string FileName) { throw new System.NotImplementedException(); }
+	public EnvDTE.ProjectItem AddFromFile(string FileName) { throw new System.NotImplementedException(); }
 
-	public ProjectItem AddFromTemplate(string FileName, string Name) { throw new System.NotImplementedException(); }
+	public EnvDTE.ProjectItem AddFromTemplate(string FileName, string Name) { throw new System.NotImplementedException(); }
 
-	public ProjectItem AddFromDirectory(string Directory) { throw new System.NotImplementedException(); }
+	public EnvDTE.ProjectItem AddFromDirectory(string Directory) { throw new System.NotImplementedException(); }
 
-	public ProjectItem AddFolder(string Name, string Kind = EnvDTE.Constants.vsProjectItemKindPhysicalFolder) { throw new System.NotImplementedException(); }
+	public EnvDTE.ProjectItem AddFolder(string Name, string Kind = EnvDTE.Constants.vsProjectItemKindPhysicalFolder) { throw new System.NotImplementedException(); }
 
-	public ProjectItem AddFromFileCopy(string FilePath) { throw new System.NotImplementedException(); }
+	public EnvDTE.ProjectItem AddFromFileCopy(string FilePath) { throw new System.NotImplementedException(); }
 
 	public object Parent => _parent;
 

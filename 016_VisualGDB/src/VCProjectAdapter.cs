@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using VisualGDB.Interfaces.Plugins;
 using Microsoft.VisualStudio.VCProjectEngine;
 using EnvDTE;
-using ProjectItem = EnvDTE.ProjectItem;
 
 class VCProjectAdapter : VisualGDB.Interfaces.Plugins.IVCProject
 {
@@ -354,7 +353,7 @@ class VCProjectAdapter : VisualGDB.Interfaces.Plugins.IVCProject
         }
     }
 
-    public IProjectFolder GetFilterFolder(ProjectItem item)
+    public IProjectFolder GetFilterFolder(EnvDTE.ProjectItem item)
     {
         // Null is returned both for a missing item and for an item that is not a VC filter.
         if (item == null)
