@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MeldeTia.Tools;
+using RefactorScript;
 
 /// <summary>
 /// Catalogue of script files with one extension, gathered from registered search roots and cached
@@ -163,12 +164,12 @@ public class FileCollection
                 dumper = new();
                 // Parse messages must be captured while parsing, so the dumper is attached before
                 // the parse call.
-                parser.p += dumper.OnMessage;
+                parser.MessageReported += dumper.OnMessage;
             }
 
-            var units = parser.e();
-            var mainUnit = SourceParser.g(units);
-            var arguments = new List<DataValue2>() { DataValue2.ListValue.b(values) };
+            var units = parser.Parse();
+            var mainUnit = SourceParser.FindMainUnit(units);
+            var arguments = new List<DataValue2>() { new DataValue2.ListValue(values) };
 
             // Extra arguments are parsed as expressions, evaluated in a context with no units, and
             // appended after the entity list; "-" or empty means none.
@@ -176,25 +177,25 @@ public class FileCollection
             {
                 var extraMessages = new MessageSink();
                 var extraContext = new EvalContext(new FileSourceProvider(), extraMessages);
-                var evaluationContext = extraContext.c(new SourceUnit[] { });
-                foreach (var node in SourceParser.c1(extraArgs, extraMessages))
+                var evaluationContext = extraContext.CreateContext(new SourceUnit[] { });
+                foreach (var node in SourceParser.ParseExpressions(extraArgs, extraMessages))
                 {
-                    var value = node.b_2_2_2_2_2_2_2(extraContext, evaluationContext);
+                    var value = node.Evaluate(extraContext, evaluationContext);
                     arguments.Add(value);
                 }
             }
 
             var evalContext = new EvalContext(new FileSourceProvider(), messages);
-            evalContext.d(mainUnit, null, evalContext.c(units), arguments.ToArray());
+            evalContext.Run(mainUnit, null, evalContext.CreateContext(units), arguments.ToArray());
 
-            foreach (var diagnostic in messages.f)
-                log.Invoke(diagnostic.c());
+            foreach (var diagnostic in messages.Messages)
+                log.Invoke(diagnostic.Format());
 
             // Any diagnostic, not only errors, aborts before the output file is written.
-            if (messages.f.Length != 0)
+            if (messages.Messages.Length != 0)
                 throw new Exception("Found errors while running the script");
 
-            var output = evalContext.e();
+            var output = evalContext.GetOutput();
 
             File.WriteAllText(outputFile, output);
             // The token dump is written after the output because it lexes the output file too.
@@ -277,15 +278,15 @@ public class FileCollection
                     return;
 
                 var parser = new SourceParser(File.ReadAllLines(FilePath), null);
-                var unit = SourceParser.g(parser.e());
+                var unit = SourceParser.FindMainUnit(parser.Parse());
                 // The description is the first text comment inside the Description block, or null.
-                Description = (unit.d("Description")?.b?.FirstOrDefault() as CommentNode.TextComment)?.fju;
-                var suggestFor = unit.d("SuggestFor");
+                Description = (unit.FindBlock("Description")?.Nodes?.FirstOrDefault() as CommentNode.TextComment)?.Text;
+                var suggestFor = unit.FindBlock("SuggestFor");
 
                 // Without a SuggestFor block, flags from earlier loads are kept as they were.
                 if (suggestFor != null)
                 {
-                    var tags = suggestFor.b.OfType<CommentNode.TagNode>().ArraySelect(tag => tag.a);
+                    var tags = suggestFor.Nodes.OfType<CommentNode.TagNode>().ArraySelect(tag => tag.Tag);
                     for (var i = 0; i < suggestedKinds.Length; i++)
                     {
                         var kindTags = GetKindTags((SymbolKind) i);
@@ -335,7 +336,7 @@ public class FileCollection
     {
         public void OnMessage(object sender, ParseMessage message)
         {
-            this.messages.Add($"{message.b} " + string.Join(" ", message.a.ArraySelect(argument => argument.d())));
+            this.messages.Add($"{message.Kind} " + string.Join(" ", message.Arguments.ArraySelect(argument => argument.Describe())));
         }
 
         public void WriteTokens(string scriptFile, string sourceFile, string outputFile, ProjectContext3 context)
