@@ -149,6 +149,17 @@ namespace BSPEngine
         /// <summary>
         /// A device of the BSP with its inherited settings expanded.
         /// </summary>
+        /// <summary>
+        /// An installed framework package (EFP.xml) and its folder.
+        /// </summary>
+        public class LoadedEFP
+        {
+            public string Directory;
+            public EmbeddedFrameworkPackage Package;
+
+            public override string ToString() => Package?.PackageID ?? Directory;
+        }
+
         public class LoadedMCU
         {
             public MCU ExpandedMCU;

@@ -22,7 +22,7 @@ internal class BspManager : IDisposable
 	/// </summary>
 	public readonly BSPEngine.SystemDirectories Directories;
 
-	public HostResolver Toolchains;
+	public ToolchainResolver Toolchains;
 
 	public EspIdfLocations SdkManager;
 
@@ -81,7 +81,7 @@ internal class BspManager : IDisposable
 		Directories.TestFWBase = AppHost.TestFrameworksDirectory;
 
 
-		Toolchains = new HostResolver();
+		Toolchains = new ToolchainResolver();
 		// Any failure while scanning the tree is swallowed, so a broken package directory leaves
 		// the manager partly populated instead of failing construction.
 		try
@@ -120,19 +120,19 @@ internal class BspManager : IDisposable
 				fileList.SummaryEntries.Add(new BspPathEntry { Id = bsp.ID, Version = bsp.Version, Directory = bsp.Directory.WithForwardSlashes() });
 		// Keil packs can be reported by more than one Keil toolchain; the set keeps each pack to a
 		// single entry. IAR devices are not de-duplicated.
-		HashSet<KeilBspSynthesizer.a> knownPacks = new HashSet<KeilBspSynthesizer.a>();
-		foreach (var tc in Toolchains.m)
+		HashSet<KeilBspSynthesizer.PackEntry> knownPacks = new HashSet<KeilBspSynthesizer.PackEntry>();
+		foreach (var tc in Toolchains.AllToolchains)
 			switch (GetSubtype(tc?.BSPToolchain))
 			{
 				case ToolchainSubtype.KeilMDK_ARM:
 				case ToolchainSubtype.KeilMDK_8051:
-					foreach (var pack in KeilBspSynthesizer.f(tc.Location))
+					foreach (var pack in KeilBspSynthesizer.ScanPackEntries(tc.Location))
 						if (knownPacks.Add(pack))
-							fileList.ToolchainEntries.Add(new BspPathEntry { Id = pack.etp.ToString(), Version = pack.c, Directory = pack.b.WithForwardSlashes() });
+							fileList.ToolchainEntries.Add(new BspPathEntry { Id = pack.Id.ToString(), Version = pack.Version, Directory = pack.Path.WithForwardSlashes() });
 					break;
 				case ToolchainSubtype.IAR:
-					foreach (var dev in IarBspSynthesizer.k(tc.Location))
-						fileList.ToolchainEntries.Add(new BspPathEntry { Id = dev.c.ToString(), Version = dev.b, Directory = dev.a.WithForwardSlashes() });
+					foreach (var dev in IarBspSynthesizer.EnumerateDevicePackages(tc.Location))
+						fileList.ToolchainEntries.Add(new BspPathEntry { Id = dev.Id.ToString(), Version = dev.Version, Directory = dev.Directory.WithForwardSlashes() });
 					break;
 			}
 		return fileList;
@@ -402,7 +402,7 @@ internal class BspManager : IDisposable
 		{
 			var converter = new KeilBspSynthesizer();
 			using (Diagnostics2.Log.Measure("Synthesizing BSPs from Keil packs", -1))
-				return converter.t(loadedToolchain);
+				return converter.LoadBspsForToolchain(loadedToolchain);
 		}
 		else if (loadedToolchain.Toolchain.Subtype == ToolchainSubtype.IAR)
 		{
@@ -411,13 +411,13 @@ internal class BspManager : IDisposable
 			// that fails, it falls back to synthesizing the full list.
 			if (!string.IsNullOrEmpty(idHint))
 			{
-				var singleBsp = converter.p(loadedToolchain, idHint);
+				var singleBsp = converter.LoadBspForId(loadedToolchain, idHint);
 				if (singleBsp != null)
 					return new List<LoadedBSP> { singleBsp };
 			}
 
 			using (Diagnostics2.Log.Measure("Synthesizing BSPs from IAR device lists", -1))
-				return converter.i(loadedToolchain);
+				return converter.LoadPackagesForToolchain(loadedToolchain);
 		}
 
 		// The compatible target ID is tried only when the primary GNU target has no list.
@@ -703,12 +703,12 @@ internal class BspManager : IDisposable
 				if(systoolchain == ToolchainSubtype.KeilMDK_ARM || systoolchain == ToolchainSubtype.KeilMDK_8051)
 				{
 					var reverseConverter = new KeilBspSynthesizer();
-					synthesized = reverseConverter.e(b, bspID, version);
+					synthesized = reverseConverter.FindBsp(b, bspID, version);
 				}
 				else if(systoolchain == ToolchainSubtype.IAR)
 				{
 					var reverseConverter = new IarBspSynthesizer(b.Directory);
-					synthesized = reverseConverter.p(b, bspID);
+					synthesized = reverseConverter.LoadBspForId(b, bspID);
 				}
 				if (synthesized != null)
 					m_SynthesizedBSPsForToolchains[hash] = synthesized;

@@ -30,6 +30,12 @@ namespace BSPEngine
 		public PropertyList ConfigurableProperties;
 
 		/// <summary>
+		/// The installed package the framework was loaded from; null for a framework of a BSP.
+		/// </summary>
+		[System.Xml.Serialization.XmlIgnore]
+		public LoadedBSP.LoadedEFP RelatedEFP;
+
+		/// <summary>
 		/// The ID that a project's list of referenced frameworks holds for this one.
 		/// </summary>
 		public string IDForReferenceList => ClassID ?? ID;

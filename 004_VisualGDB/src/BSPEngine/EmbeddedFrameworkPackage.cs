@@ -8,5 +8,11 @@ namespace BSPEngine
 		public string PackageID;
 		public string PackageDescription;
 		public string PackageVersion;
+		/// <summary>
+		/// A regular expression over the GNU targets of the toolchains the package serves; null for
+		/// every toolchain.
+		/// </summary>
+		public string GNUTargetFilter;
+		public EmbeddedFramework[] Frameworks;
 	}
 }
