@@ -44,6 +44,16 @@ internal class PackageInstaller
         SelfExtracting = 1,
     }
 
+    /// <summary>
+    /// Which path of an auxiliary tool a setting holds or a caller wants: the tool's executable
+    /// or the folder it is installed in.
+    /// </summary>
+    public enum PathMode
+    {
+        Executable,
+        Directory,
+    }
+
     public delegate void FileReadyCallback(string path);
 
     public interface IAuxiliaryPackage
@@ -156,9 +166,9 @@ internal class PackageInstaller
             if (File.Exists(Path.Combine(targetDirectory, "BSP.xml")))
                 BspFileProcessor.Process(null, targetDirectory, false);
             if (File.Exists(Path.Combine(targetDirectory, "EFP.xml")))
-                FrameworkFileChecks.CheckFrameworkPackage(null, targetDirectory, false);
+                FrameworkFileChecks.b(null, targetDirectory, false);
             if (File.Exists(Path.Combine(targetDirectory, "TestFramework.xml")))
-                FrameworkFileChecks.CheckTestFramework(null, targetDirectory, false);
+                FrameworkFileChecks.a(null, targetDirectory, false);
 
             if (locator != null && !isAdvancedPackage)
             {

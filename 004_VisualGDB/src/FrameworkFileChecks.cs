@@ -17,4 +17,14 @@ internal static class FrameworkFileChecks
 		// does not hold.
 		throw new NotSupportedException("Cannot regenerate the CMake files for " + (package?.PackageID ?? path) + ": this build has no CMake rule generator for framework packages");
 	}
+
+	/// <summary>
+	/// Writes the CMake rules for the test framework (or, without one, for the one installed at
+	/// path); with force, also where they exist already.
+	/// </summary>
+	public static void a(VisualGDB.TestEngine.TestFrameworkDefinition framework, string path, bool force)
+	{
+		// Generated from the same CMake templates as the framework packages' rules.
+		throw new NotSupportedException("Cannot regenerate the CMake files for " + (framework?.ID ?? path) + ": this build has no CMake rule generator for test frameworks");
+	}
 }

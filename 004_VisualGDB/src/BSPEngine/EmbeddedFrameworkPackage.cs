@@ -9,6 +9,10 @@ namespace BSPEngine
 		public string PackageDescription;
 		public string PackageVersion;
 		/// <summary>
+		/// The name of the package's folder under the EFP base directory.
+		/// </summary>
+		public string DirectoryName;
+		/// <summary>
 		/// A regular expression over the GNU targets of the toolchains the package serves; null for
 		/// every toolchain.
 		/// </summary>

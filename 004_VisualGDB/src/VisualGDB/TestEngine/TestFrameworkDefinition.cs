@@ -6,5 +6,7 @@ namespace VisualGDB.TestEngine
 	/// </summary>
 	public class TestFrameworkDefinition
 	{
+		public string ID;
+		public string Name;
 	}
 }
