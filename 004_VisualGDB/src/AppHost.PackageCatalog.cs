@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using BSPEngine;
+using VisualGDB.TestEngine;
 
 public static partial class AppHost
 {
@@ -20,4 +23,34 @@ public static partial class AppHost
 	/// Where test framework packages are installed (TESTFW_BASE), one folder per framework ID.
 	/// </summary>
 	public static string TestFrameworksDirectory => Path.Combine(DataDirectory, "TestFrameworks");
+
+	/// <summary>
+	/// The test frameworks installed under TestFrameworksDirectory (a folder each, with its
+	/// TestFramework.xml), each with its folder. Read from disk on each call, so that a framework
+	/// installed a moment ago is found.
+	/// </summary>
+	public static List<KeyValuePair<TestFrameworkDefinition, string>> InstalledTestFrameworks()
+	{
+		var result = new List<KeyValuePair<TestFrameworkDefinition, string>>();
+		if (!Directory.Exists(TestFrameworksDirectory))
+			return result;
+
+		foreach (var dir in Directory.GetDirectories(TestFrameworksDirectory))
+		{
+			string file = Path.Combine(dir, "TestFramework.xml");
+			if (!File.Exists(file))
+				continue;
+			try
+			{
+				var framework = XmlTools.LoadObject<TestFrameworkDefinition>(file, PropertyEntry.EntryTypes);
+				if (framework != null)
+					result.Add(new KeyValuePair<TestFrameworkDefinition, string>(framework, dir));
+			}
+			catch (Exception ex)
+			{
+				Diagnostics2.Log.Error(ex, "failed to load " + file);
+			}
+		}
+		return result;
+	}
 }

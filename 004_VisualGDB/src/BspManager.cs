@@ -231,7 +231,7 @@ internal class BspManager : IDisposable
 			// The test frameworks form one if/elseif chain. The closing endif is written only when
 			// at least one branch was opened, so an empty set yields an empty function body.
 			bool first = true;
-			foreach (var kv in AppHost.s1())
+			foreach (var kv in AppHost.InstalledTestFrameworks())
 			{
 				string keyword = first ? "if" : "elseif";
 				first = false;
@@ -273,7 +273,7 @@ internal class BspManager : IDisposable
 		writer.Indent();
 		foreach (ExecutionContext host in AppHost.k2.r(true))
 		{
-			string remotePath = host.u(AppHost.TestFrameworksDirectory);
+			string remotePath = host.WindowsToLinuxPath(AppHost.TestFrameworksDirectory);
 			// Hosts for which no remote path is returned get no override and keep the local
 			// default.
 			if (remotePath != null)
@@ -617,7 +617,7 @@ internal class BspManager : IDisposable
 	{
 		if (toolchain == null)
 			return false;
-		switch(toolchain.p)
+		switch(toolchain.Subtype)
 		{
 			case ToolchainSubtype.KeilMDK_ARM:
 			case ToolchainSubtype.KeilMDK_8051:
@@ -755,7 +755,7 @@ internal class BspManager : IDisposable
 	{
 		foreach (var e in m_EmbeddedEFPs)
 			FrameworkFileChecks.b(e.Package, e.Directory, true);
-		foreach (var e in AppHost.s1())
+		foreach (var e in AppHost.InstalledTestFrameworks())
 			FrameworkFileChecks.a(e.Key, e.Value, true);
 	}
 
@@ -1179,11 +1179,11 @@ internal class BspManager : IDisposable
 		{
 			// When only the test framework is needed, the path is converted through
 			// ExecutionContext instead of just having its slashes flipped.
-			env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE", ExecutionContext.f(AppHost.TestFrameworksDirectory)));
+			env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE", AppHost.k2.f().WindowsToLinuxPath(AppHost.TestFrameworksDirectory)));
 			return;
 		}
 
-		env.Records.Add(new ModifiedEnvirionment.Record("EFP_BASE", AppHost.g1.Directories.EFPBase.WithForwardSlashes()));
+		env.Records.Add(new ModifiedEnvirionment.Record("EFP_BASE", AppHost.FrameworkCatalog.Directories.EFPBase.WithForwardSlashes()));
 		env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE", AppHost.TestFrameworksDirectory.WithForwardSlashes()));
 		env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE_LOCAL", AppHost.TestFrameworksDirectory.WithForwardSlashes()));
 	}

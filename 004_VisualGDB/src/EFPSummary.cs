@@ -11,6 +11,11 @@ internal class EFPSummary
 	public readonly EmbeddedFrameworkPackage Package;
 	public readonly Regex GNUTargetFilter;
 
+	/// <summary>
+	/// The package's ID.
+	/// </summary>
+	public string ID => Package?.PackageID;
+
 	public EFPSummary(string directory, EmbeddedFrameworkPackage package)
 	{
 		Directory = directory;

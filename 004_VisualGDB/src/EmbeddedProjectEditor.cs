@@ -820,7 +820,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 		if (fw == null)
 		{
-			var whd = AppHost.s1().FirstOrDefault(v => v.Key.ID == "com.dravidor.unittest.tinyembtest");
+			var whd = AppHost.InstalledTestFrameworks().FirstOrDefault(v => v.Key.ID == "com.dravidor.unittest.tinyembtest");
 			fw = whd.Key;
 			if (fw == null)
 			{
@@ -831,7 +831,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 				var vis = pac.ToInstallationJob();
 				PackageInstaller.InstallPackages(new[] { vis }.ToList(), false);
-				whd = AppHost.s1().FirstOrDefault(v => v.Key.ID == "com.dravidor.unittest.tinyembtest");
+				whd = AppHost.InstalledTestFrameworks().FirstOrDefault(v => v.Key.ID == "com.dravidor.unittest.tinyembtest");
 				fw = whd.Key ?? throw new Exception("Failed to download TinyEmbeddedTest");
 			}
 
