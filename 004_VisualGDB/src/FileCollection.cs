@@ -359,10 +359,10 @@ public class FileCollection
                     var lineNumber = 0;
                     foreach (var line in File.ReadAllLines(file))
                     {
-                        var tokens = lexer.a(line, ref state, true);
+                        var tokens = lexer.Tokenize(line, ref state, true);
                         // Each line is written as its zero-based number, then one type:value:value
                         // triple per token.
-                        writer.WriteLine($"{lineNumber++} " + string.Join(" ", tokens.ArraySelect(token => $"{(int) token.e}:{token.b}:{token.d}")));
+                        writer.WriteLine($"{lineNumber++} " + string.Join(" ", tokens.ArraySelect(token => $"{(int) token.Type}:{token.Start}:{token.Length}")));
                     }
                 }
             }

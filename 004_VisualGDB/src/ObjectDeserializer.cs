@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
+using RefactorScript;
 
 /// <summary>
 /// Decodes the binary symbol dump: a file-name table, then named top-level values, each a tagged
