@@ -177,16 +177,4 @@ namespace VisualGDB.WPF.Wizards.Controls
 	{
 		public List<ICommonToolCheck> Checks;
 	}
-
-	public class CommonToolAction
-	{
-		public string Name { get; set; }
-		public readonly Action Handler;
-
-		public CommonToolAction(string name, Action handler)
-		{
-			Name = name;
-			Handler = handler;
-		}
-	}
 }
