@@ -18,16 +18,4 @@ namespace VirtualMachineController.Interfaces
 	{
 		public SerializableRegex NetworkInterfaceName;
 	}
-
-	/// <summary>
-	/// Stopped is the first member, so it is the value of an unset state field.
-	/// </summary>
-	public enum VirtualMachineState
-	{
-		Stopped,
-		Starting,
-		Running,
-		Failed,
-		Paused
-	}
 }
