@@ -47,7 +47,7 @@ internal class TarSyncEngine: SyncEngineBase
     /// </summary>
     public override void SendFiles(List<SyncItem> actions, List<PathUtilities> files, ref SyncTotals updateStats, ISyncCancellationHandler cancel)
     {
-        string tarCommand = FileSystemProvider.GetCommandPrefix(this.remoteConnection.ShellType) + RemoteCopier.TarCommands.TarExtractCommand(this.settings.Path, this.settings.Context.UseSudo);
+        string tarCommand = FileSystemProvider.AttachEnvironmentVariables(this.remoteConnection.VariableSyntax) + RemoteCopier.TarCommands.TarExtractCommand(this.settings.Path, this.settings.Context.UseSudo);
 
         IRecordSink fileTransferred = 
             (this.settings.Policy & SyncPolicy.LogTransferredFiles) != 0
@@ -190,7 +190,7 @@ internal class TarSyncEngine: SyncEngineBase
                         break;
                     case SyncQueue.ActionType.CreateRemoteSymlink:
                         // fullPath holds the link name and the target separated by a newline.
-                        KeyValuePair<string, string> symlinkTarget = KeyValueSplitter.ParseDefine(queuedAction.fullPath, '\n', null, null);
+                        KeyValuePair<string, string> symlinkTarget = KeyValueSplitter.SplitAtNearestSeparator(queuedAction.fullPath, '\n', null, null);
                         string symlinkName = PathUtil2.ToFullPath(symlinkTarget.Key);
                         if(symlinkTarget.Key == null || symlinkTarget.Value == null)
                             throw new Exception("Invalid queued symlink: " + queuedAction.fullPath);
