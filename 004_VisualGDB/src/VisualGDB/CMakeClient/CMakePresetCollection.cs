@@ -218,7 +218,7 @@ namespace VisualGDB.CMakeClient
 				{
 					_Dictionary = new JSONObject.Dictionary();
 
-					var schema = KnownDataFiles.CMakeData.SupportedSchemas.Presets;
+					var schema = KnownDataFiles.CMakeData.Value.Presets;
 
 					var cmakeVer = schema.DefaultCMakeVersion?.Split('.');
 

@@ -689,7 +689,7 @@ namespace VisualGDB.WPF.CMake
 				// normal entry.
 				if (e is CMakePresetSchema.PresetEntry.Dictionary edict && edict.Role == CMakePresetSchema.SpecialEntryRole.CacheVariableList)
 				{
-					foreach (var sca in KnownDataFiles.CMakeData.Schema.Presets.SpecialCacheVariables.EnsureNotNull())
+					foreach (var sca in KnownDataFiles.CMakeData.Value.Presets.SpecialCacheVariables.EnsureNotNull())
 						list.Insert(specialIndex++, new DerivedEntry(this, sca, property, item));
 				}
 				list.Add(item);
