@@ -304,4 +304,34 @@ public class CodeSenseTests
         public string OpenBrackets { get { return "([{"; } }
         public string CloseBrackets { get { return ")]}"; } }
     }
+
+    [Fact]
+    public void ClangTargetIsPickedFromTheMacrosOfTheTuningFile()
+    {
+        string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid().ToString());
+        System.IO.Directory.CreateDirectory(dir);
+        try
+        {
+            var info = new CppEngine.ClangEngineTuningInfo
+            {
+                KnownTargets = new[]
+                {
+                    new CppEngine.ClangEngineTuningInfo.KnownTarget { ID = "arm", ExpectedMacros = new[] { "__arm__", "__thumb__" } },
+                    new CppEngine.ClangEngineTuningInfo.KnownTarget { ID = "x86_64", ExpectedMacros = new[] { "__x86_64__" },
+                        AdditionalFlags = new[] { new CppEngine.ClangEngineTuningInfo.AdditionalFlag { Flag = "-m64" } } },
+                }
+            };
+            BSPEngine.XmlTools.SaveObject(info, System.IO.Path.Combine(dir, CppEngine.ClangEngineTuningInfo.FileName));
+            System.Func<string[], string[]> flags = names => ClangTargetFlags.BuildTargetFlags(dir,
+                names.Select(n => new Dravidor.ProjectSystems.CodeModel.Reconstructed.CodeModelEntry.PreprocessorMacro { Key = n })).ToArray();
+
+            Assert.Equal(new[] { "--target=x86_64-pc-win32", "-m64" }, flags(new[] { "__arm__", "_WIN32", "__x86_64__" }));
+            Assert.Equal(new[] { "--target=arm" }, flags(new[] { "__thumb__", "__arm__" }));
+            Assert.Empty(flags(new[] { "__thumb__" }));
+        }
+        finally
+        {
+            System.IO.Directory.Delete(dir, true);
+        }
+    }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using CppEngine;
 using MeldeTia.Tools;
+using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 
 public class ClangTargetFlags
 {
