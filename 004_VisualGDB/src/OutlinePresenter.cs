@@ -23,7 +23,7 @@ public class OutlinePresenter : IDisposable
 
     public readonly PersistentExpansionManager rowTable = new PersistentExpansionManager();
     readonly RowSourceStore<OutlinePresenter, OutlineNodesEventArgs, RowItem> _RowSource = new RowSourceStore<OutlinePresenter, OutlineNodesEventArgs, RowItem>();
-    RecursionGuard _SuppressOutlineSelectionUpdate = new RecursionGuard();
+    RecursionBreaker _SuppressOutlineSelectionUpdate = new RecursionBreaker();
 
     IExpansionScope _LastPresentableOutlineContext;
     HighlightScope _ThreeWayMergeContext;
@@ -44,8 +44,11 @@ public class OutlinePresenter : IDisposable
     void OnCaretMoved(SourceCoordinates coords)
     {
         // Skips caret changes raised by SetCaret.
-        if (_SuppressOutlineSelectionUpdate.e)
-            return;
+        using (var guard = _SuppressOutlineSelectionUpdate.EnsureNotRunningAlready())
+        {
+            if (!guard.Proceed)
+                return;
+        }
         _LastCoordinates = coords;
         UpdateSelection(coords);
     }
@@ -261,7 +264,7 @@ public class OutlinePresenter : IDisposable
     {
         // The caret is set under the guard so OnCaretMoved ignores the echo and the selection is
         // not recomputed from this call.
-        using (_SuppressOutlineSelectionUpdate.d())
+        using (_SuppressOutlineSelectionUpdate.EnsureNotRunningAlready())
             _documentManager.d_2 = coords;
         CaretMoved?.Invoke(this, EventArgs.Empty);
     }
