@@ -17,7 +17,7 @@ namespace CppProjectEngine.Interfaces
 		/// </summary>
 		void Initialize(CppProjectEngine.Settings.CFLAGSFilters filters, Dictionary<string, bool> supportedExtensions);
 		string GetCodeDatabaseDirectory(string solutionDir, string suggestedDirectoryName);
-		SourceFileList GetAllSourceFiles(bool includeDiscoveredHeaders);
+		SourceFileSet GetAllSourceFiles(bool includeDiscoveredHeaders);
 		CodeSenseProfile BuildInitialCodeSenseProfile();
 		event EventHandler<ConfigurationInvalidatedProjectArgs> CodingAssistanceConfigurationChanged;
 		IntelliSenseSetupProgressObject CodingAssistanceSetupStatus { get; }
