@@ -98,7 +98,7 @@ public class ProjectWizardBase : IWizardContext
         return addIn.WrapProject(project, true);
     }
 
-    public IProjectInfo CreateProject(string projectName, string projectDirectory, ProjectTemplateOptions options)
+    public IProjectInfo CreateProject(string projectName, string projectDirectory, PlaceholderType2 options)
     {
         IVCProject project = new VcProjectFactory().CreateProject(dte.Solution, projectName, projectDirectory, projectRoot, createSolution, options);
         if (project == null)

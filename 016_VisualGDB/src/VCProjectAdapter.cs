@@ -44,15 +44,15 @@ class VCProjectAdapter : VisualGDB.Interfaces.Plugins.IVCProject
 
     public IMakeConfiguration AddMakeConfiguration(IMakeConfiguration template, string configurationName)
     {
-        using (ActivityTracking.Logger logger = Logger.Log3.k())
         {
+            Diagnostics2.DiagnosticLog logger = Diagnostics2.Log;
             if (logger != null)
-                logger.a("Adding configuration "+configurationName+"...");
+                logger.Info("Adding configuration "+configurationName+"...");
 
             project.AddConfiguration(configurationName);
         
             if (logger != null)
-                logger.a("Searching for matching configuration objects...");
+                logger.Info("Searching for matching configuration objects...");
 
             List<VCConfiguration> matchingConfigurations = new List<VCConfiguration>();
             foreach (VCConfiguration configuration in (IVCCollection)project.Configurations)
@@ -62,7 +62,7 @@ class VCProjectAdapter : VisualGDB.Interfaces.Plugins.IVCProject
                     if (configuration.ConfigurationName == configurationName)
                     {
                         if (logger != null)
-                            logger.a(string.Format("Found {0}, type={1}...", configuration.Name, configuration.ConfigurationType));
+                            logger.Info(string.Format("Found {0}, type={1}...", configuration.Name, configuration.ConfigurationType));
 
                         // The type is first set to application so the ConfigurationGeneral rule
                         // can be written, and only then switched to typeUnknown, which this
@@ -85,12 +85,12 @@ class VCProjectAdapter : VisualGDB.Interfaces.Plugins.IVCProject
                         configuration.ConfigurationType = ConfigurationTypes.typeUnknown;
 
                         if (logger != null)
-                            logger.a("Set type to 'NMake'");
+                            logger.Info("Set type to 'NMake'");
 
                         VCNMakeTool nmakeTool = (VCNMakeTool)((IVCCollection)configuration.Tools).Item("VCNMakeTool");
 
                         if (logger != null)
-                            logger.a("NMake tool "+(nmakeTool != null ? "found" : "NOT FOUND"));
+                            logger.Info("NMake tool "+(nmakeTool != null ? "found" : "NOT FOUND"));
 
                         matchingConfigurations.Add(configuration);
                     }
@@ -101,7 +101,7 @@ class VCProjectAdapter : VisualGDB.Interfaces.Plugins.IVCProject
             }
 
             if (logger != null)
-                logger.a(string.Format("Found {0} matching configurations.", matchingConfigurations.Count));
+                logger.Info(string.Format("Found {0} matching configurations.", matchingConfigurations.Count));
 
             // AddConfiguration can create one configuration per platform, all with the same name;
             // only the first match is wrapped with the template, the others are still switched to

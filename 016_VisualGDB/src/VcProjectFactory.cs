@@ -14,7 +14,7 @@ using VisualGDB.VSPackage;
 /// Builds Visual C++ projects from a template file, adds the three default filters and wraps the
 /// result in a VCProjectAdapter.
 /// </summary>
-public class VcProjectFactory : xo3
+public class VcProjectFactory : ProjectProviderBase
 {
 	public string ProjectExtension
 	{
@@ -36,19 +36,21 @@ public class VcProjectFactory : xo3
 		return vCFilter;
 	}
 
-	public IVCProject CreateProject(Solution solution, string destination, string projectName, string vsInstallDir, bool exclusive, ProjectTemplateOptions options)
+	public IVCProject CreateProject(Solution solution, string destination, string projectName, string vsInstallDir, bool exclusive, PlaceholderType2 options)
 	{
 		// The template path is resolved in order: product template (when options are given), NMake
 		// template, then the Visual Studio default template, then a copy beside this assembly.
 		string text = null;
 		bool flag = false;
+		// The templates are named after the IDE's major version: the DTE version before its first dot.
+		string ideVersion = solution.DTE.Version.Split('.')[0];
 		if (options != null)
 		{
-			text = Path.Combine(Path.GetDirectoryName(AppHost.InstallDirectory), string.Format("ProjectTemplates\\vs{0}.vcxproj", AppHost.o1.v_2()));
+			text = Path.Combine(Path.GetDirectoryName(AppHost.InstallDirectory), string.Format("ProjectTemplates\\vs{0}.vcxproj", ideVersion));
 		}
 		else
 		{
-			string text2 = Path.Combine(Path.GetDirectoryName(AppHost.InstallDirectory), string.Format("ProjectTemplates\\vs{0}-NMake.vcxproj", AppHost.o1.v_2()));
+			string text2 = Path.Combine(Path.GetDirectoryName(AppHost.InstallDirectory), string.Format("ProjectTemplates\\vs{0}-NMake.vcxproj", ideVersion));
 			if (File.Exists(text2))
 			{
 				text = text2;
