@@ -8,5 +8,15 @@ namespace BSPEngine
 		public string PackageID;
 		public string PackageDescription;
 		public string PackageVersion;
+		/// <summary>
+		/// The name of the package's folder under the EFP base directory.
+		/// </summary>
+		public string DirectoryName;
+		/// <summary>
+		/// A regular expression over the GNU targets of the toolchains the package serves; null for
+		/// every toolchain.
+		/// </summary>
+		public string GNUTargetFilter;
+		public EmbeddedFramework[] Frameworks;
 	}
 }
