@@ -115,6 +115,25 @@ public static class Dialogs2
 
 	public static bool AskWarning(string format, params object[] args) => Ask(string.Format(format, args), CommonMessageBoxImageType.Warning);
 
+	public static bool AskError(string question) => Ask(question, CommonMessageBoxImageType.Error);
+
+	public static void ShowError(string format, params object[] args) => ShowError(string.Format(format, args));
+
+	/// <summary>
+	/// Shows the message with Abort, Retry and Ignore and returns the button chosen. Without a GUI
+	/// nobody can choose, the message is logged and the answer is Abort.
+	/// </summary>
+	public static CommonDialogResult ShowAbortRetryIgnore(string message)
+	{
+		var service = AppHost.GUIService;
+		if (service == null)
+		{
+			Diagnostics2.Log.Warning(message);
+			return CommonDialogResult.Abort;
+		}
+		return service.MessageBoxes.Show(new AdvancedMessageBoxRequest(message, CommonMessageBoxButtons.AbortRetryIgnore, CommonMessageBoxImageType.Warning), null);
+	}
+
 	static void Show(string message, CommonMessageBoxImageType icon)
 	{
 		var service = AppHost.GUIService;

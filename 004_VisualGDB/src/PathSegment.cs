@@ -1,5 +1,10 @@
 public abstract partial class PathSegment
 {
+	/// <summary>
+	/// The segment as it is written after the path before it.
+	/// </summary>
+	public abstract string Text { get; }
+
 	public class DotSegment : PathSegment
 	{
 		readonly string Name;
