@@ -7,6 +7,8 @@ using System.Runtime.InteropServices;
 using System.IO;
 using Dravidor.GUI;
 
+using TextPosition = TextDocument.TextPosition;
+
 public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
   {
  private int tabSize = 4;
@@ -302,11 +304,11 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
   {
    get
     {
-     return this.caret.v;
+     return this.caret.OverwriteMode;
     }
    set
     {
-     this.caret.v = value;
+     this.caret.OverwriteMode = value;
     }
   }
  public bool ColumnMode
@@ -317,13 +319,13 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
     }
    set
     {
-     this.columnMode = this.caret.k_2 = value;
+     this.columnMode = this.caret.ForceVisible = value;
     }
   }
 
  public void ForceCaretVisible()
   {
-   this.caret.k_2 = true;
+   this.caret.ForceVisible = true;
   }
  public bool SelectionDisabled
   {
@@ -690,7 +692,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
    int vOffset;
    if (!this.TryGetVisibleRow(this.CursorPosition, out vOffset))
     {
-     this.caret.w();
+     this.caret.Hide();
      return;
     }
    int horzOffset = 0;
@@ -717,9 +719,9 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
     }
    Point pt = Point.Round(this.GetPointAt(vOffset, this.CursorPosition.Line));
    pt.Offset(horzOffset, 0);
-   this.caret.g_2(pt);
+   this.caret.SetPosition(pt);
    if (!this.caretHidden)
-    this.caret.g1();
+    this.caret.Show();
   }
  /// <summary>
  /// The out value is the cursor's visual column, and is valid only when true is returned.
@@ -1600,9 +1602,9 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
         }
        if (fu.Line == sc.Line && this.lineSlots[i].LineIndex == fu.Line && this.lineSlots[i].VirtualLine != null)
         break;
-       if (highlightStyle.b != null)
+       if (highlightStyle.Foreground != null)
         for (int j = Math.Max(hs, gl); j < Math.Min(ib, gz + 1); j++)
-         markup[i, j - gl] = highlightStyle.b;
+         markup[i, j - gl] = highlightStyle.Foreground;
        int hg = (int)this.RoundToInt(this.GetColumnX(hs));
        int hr = (int)this.RoundToInt(this.GetColumnX(ib));
        // In a multi-line range, a row where the range has zero width still gets a
@@ -1620,26 +1622,26 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
          hr = hv;
         }
        int hf = (int)this.RoundToInt(this.GetRowY(i));
-       if (highlightStyle.c != null)
-        g.FillRectangle(highlightStyle.c, hg, hf, hr - hg, this.charSize.Height);
-       if (highlightStyle.a != null)
+       if (highlightStyle.Background != null)
+        g.FillRectangle(highlightStyle.Background, hg, hf, hr - hg, this.charSize.Height);
+       if (highlightStyle.Border != null)
         {
          if (gn == fu.Line)
-          g.DrawLine(highlightStyle.a, hg, hf, hr, hf);
+          g.DrawLine(highlightStyle.Border, hg, hf, hr, hf);
          else
           {
            // hu and hv are the previous row's left and right edges. The horizontal steps between
            // rows are drawn only where the edges differ, which outlines the whole range as one
            // shape.
            if (hu != hg)
-            g.DrawLine(highlightStyle.a, hg, hf, hu, hf);
+            g.DrawLine(highlightStyle.Border, hg, hf, hu, hf);
            if (hv != hr)
-            g.DrawLine(highlightStyle.a, hr, hf, hv, hf);
+            g.DrawLine(highlightStyle.Border, hr, hf, hv, hf);
           }
          if (gn == sc.Line)
-          g.DrawLine(highlightStyle.a, hg, hf + this.charSize.Height, hr, hf + this.charSize.Height);
-         g.DrawLine(highlightStyle.a, hg, hf, hg, hf + this.charSize.Height);
-         g.DrawLine(highlightStyle.a, hr, hf, hr, hf + this.charSize.Height);
+          g.DrawLine(highlightStyle.Border, hg, hf + this.charSize.Height, hr, hf + this.charSize.Height);
+         g.DrawLine(highlightStyle.Border, hg, hf, hg, hf + this.charSize.Height);
+         g.DrawLine(highlightStyle.Border, hr, hf, hr, hf + this.charSize.Height);
         }
        hu = hg;
        hv = hr;
@@ -1988,7 +1990,7 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
     }
    base.OnPaint(e);
   }
- public override string e
+ public override string Text
   {
    get
     {
@@ -2030,15 +2032,15 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
    var bl = (sender as IDockableSlider);
    OnScroll(new ScrollEventArgs(ScrollEventType.ThumbTrack, bl.Value, (bl == horizontalScrollBar) ? ScrollOrientation.HorizontalScroll : ScrollOrientation.VerticalScroll));
   }
- public override System.Drawing.Font r3
+ public override System.Drawing.Font Font
   {
    get
     {
-     return this.Font;
+     return base.Font;
     }
    set
     {
-     this.Font = value;
+     base.Font = value;
     }
   }
  /// <summary>
@@ -2561,11 +2563,11 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
    base.OnFontChanged(e);
    this.RecalculateLayout();
    this.UpdateCaret();
-   if (this.caret != null && this.caret.a_2)
+   if (this.caret != null && this.caret.IsShown)
     {
-     this.caret.w();
+     this.caret.Hide();
      if (!this.caretHidden)
-      this.caret.g1();
+      this.caret.Show();
     }
   }
 
@@ -2584,9 +2586,9 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
     {
      this.caretHidden = value;
      if (value)
-      this.caret.w();
+      this.caret.Hide();
      else
-      this.caret.g1();
+      this.caret.Show();
     }
   }
  /// <summary>

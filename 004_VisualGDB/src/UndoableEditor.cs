@@ -5,7 +5,7 @@ using System.ComponentModel;
 using TextPosition = TextDocument.TextPosition;
 using LineEnding = TextDocument.LineEnding;
 
-public class UndoableEditor : EditorControl
+public class UndoableEditor : ReadonlyTextBrowser
 {
     private bool m_modified;
     private IContainer m_components;
