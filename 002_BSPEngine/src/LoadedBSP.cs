@@ -167,6 +167,37 @@ namespace BSPEngine
         }
 
         /// <summary>
+        /// A debug method as an installed embedded debug package (EDP.xml) offers it, with the
+        /// package and the folder it came from.
+        /// </summary>
+        public class LoadedDebugMethod
+        {
+            public readonly DebugMethod Method;
+            public readonly EmbeddedDebugPackage Package;
+            public readonly string Directory;
+
+            public LoadedDebugMethod(DebugMethod method, EmbeddedDebugPackage package, string directory)
+            {
+                Method = method;
+                Package = package;
+                Directory = directory;
+            }
+
+            /// <summary>
+            /// Reads the package description and adds each method it offers to the list.
+            /// </summary>
+            public static void LoadMethodsFromPackage(string directory, string packageFile, List<LoadedDebugMethod> result)
+            {
+                var package = XmlTools.LoadObject<EmbeddedDebugPackage>(packageFile);
+                foreach (var method in package?.SupportedDebugMethods ?? new DebugMethod[0])
+                    if (method != null)
+                        result.Add(new LoadedDebugMethod(method, package, directory));
+            }
+
+            public override string ToString() => Method?.ToString() ?? Directory;
+        }
+
+        /// <summary>
         /// A device together with the values that the project chose for its properties.
         /// </summary>
         public class ConfiguredMCU

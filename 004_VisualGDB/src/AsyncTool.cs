@@ -5,7 +5,7 @@ using ZalmeZa.Commands;
 /// A program started on this computer whose output the user can see in a console: everything it
 /// prints is kept (AllText) and also handed to the listener, if one is given.
 /// </summary>
-public class AsyncTool : TransportBase, CommandArgs2, ILineListener, IDisposable
+public class AsyncTool : TransportBase, CommandArgs2, BSPEngine.IExternalToolInstance, ILineListener, IDisposable
 {
 	readonly RunOptions _Process;
 	readonly ILineListener _Listener;

@@ -16,6 +16,20 @@ public class CommandResult
     }
 
     /// <summary>
+    /// The class of the result record ("^done", "^connected", "^error", ...), null when no record came.
+    /// </summary>
+    public string ResultClass
+    {
+        get
+        {
+            if (ResultLine == null)
+                return null;
+            int comma = ResultLine.IndexOf(',');
+            return comma < 0 ? ResultLine : ResultLine.Substring(0, comma);
+        }
+    }
+
+    /// <summary>
     /// The message of an "^error" record, null for any other record.
     /// </summary>
     public string ErrorMessage

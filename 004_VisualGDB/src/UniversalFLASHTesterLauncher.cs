@@ -135,10 +135,10 @@ public class FlashPatcherTester
 							var TesterFLASHPath = Path.Combine(m_WorkDir, "UniversalFLASHTester");
 
 							WriteStatusLine("Starting GDB...");
-							var LaunchGDB = CommandRunner2.Instance.CreateStartupRequest(GDB, Setup.GDBExecutable, "--interpreter mi \"" + TesterFLASHPath.Replace('\\', '/') + "\"", null, null, (CommandFlags)3);
-							GDB.OnHandleCommandCompleted += OnGDBCmdCompleted;
-							GDB.OnAsyncRecordReceived += OnGDBRecord;
-							GDB.Start(LaunchGDB, false);
+							var LaunchGDB = CommandRunner2.CreateLocal().StartSessionProcess(GDB, Setup.GDBExecutable, "--interpreter mi \"" + TesterFLASHPath.Replace('\\', '/') + "\"", null, null, (CommandFlags)3);
+							GDB.LogWritten += OnGDBCmdCompleted;
+							GDB.RawLineReceived += OnGDBRecord;
+							GDB.AttachTransport(LaunchGDB, false);
 							bool ThumbBitInPC = true, TryQuickTest = true;
 
 							LiveMemoryRegisterAccessor LowAccessor = new LiveMemoryRegisterAccessor(LMAEvaluator);
@@ -150,7 +150,7 @@ public class FlashPatcherTester
 
 							// Only the "^connected" result class counts as success. A null
 							// response also throws.
-							if (GDB.SendGDBCommand(string.Format("-target-select remote :{0}", GDBStub.LocalGDBEndpoint), default(CommandOptions2))?.ResultClass != "^connected")
+							if (GDB.ExecuteMi(string.Format("-target-select remote :{0}", GDBStub.LocalGDBEndpoint), default(CommandOptions2))?.ResultClass != "^connected")
 								throw new Exception("Failed to connect to target");
 
 							WriteStatusLine("Probing target..");
@@ -315,7 +315,7 @@ public class FlashPatcherTester
 								{
 									// Replaces the tester symbols with the patcher module's, so
 									// FlashPatchCommand resolves the patcher's own functions.
-									GDB.ExecuteCommand("symbol-file " + PathInTestDir.Replace('\\', '/'));
+									GDB.ExecuteUserInput("symbol-file " + PathInTestDir.Replace('\\', '/'));
 
 									var FLASHPatcherInstance = new FlashPatchCommand(GDB, Patcher.BaseDirectory, new FLASHPatcherSettings(), PatchedFLASH, ThumbBitInPC, PCRegisterLogic, null);
 
@@ -326,7 +326,7 @@ public class FlashPatcherTester
 
 									// Runs the erase and zero-write commands built above. The
 									// sampled reads then expect all-zero buffers.
-									FLASHPatcherInstance.ExecuteFLASHTestCommands(Commands);
+									FLASHPatcherInstance.RunExtraRequests(Commands);
 
 									AlignedIORequest[] RequestsArray = Requests.ToArray();
 
@@ -360,7 +360,7 @@ public class FlashPatcherTester
 
 											WriteStatusLine(string.Format("Verifying page #{0}/{1}...", ++CurrSector, Pages.Length));
 
-											FLASHPatcherInstance.ExecuteFLASHTestCommands(new FlashPatchCommand.FlashCommandRequest.ErasePageRequest[] { new FlashPatchCommand.FlashCommandRequest.ErasePageRequest(Bank.ID, Page.ID, 1) });
+											FLASHPatcherInstance.RunExtraRequests(new FlashPatchCommand.FlashCommandRequest.ErasePageRequest[] { new FlashPatchCommand.FlashCommandRequest.ErasePageRequest(Bank.ID, Page.ID, 1) });
 
 											//Expect the erased value in this page
 											byte[] PageContents = new byte[Page.Size];
@@ -410,7 +410,7 @@ public class FlashPatcherTester
 											Random.NextBytes(PageContents);
 											PageContents.CopyTo(ExpectedPageData, (int)(Page.Start - Start));
 
-											FLASHPatcherInstance.ExecuteFLASHTestCommands(new FlashPatchCommand.FlashCommandRequest.WritePageRequest[] { new FlashPatchCommand.FlashCommandRequest.WritePageRequest(Page.Bank.ID, Page.Start, PageContents) });
+											FLASHPatcherInstance.RunExtraRequests(new FlashPatchCommand.FlashCommandRequest.WritePageRequest[] { new FlashPatchCommand.FlashCommandRequest.WritePageRequest(Page.Bank.ID, Page.Start, PageContents) });
 
 											VerifyMemory(LMAEvaluator, RequestsArray, ExpectedPageData, Start, Page, MemoryExpectation.Programmed);
 
@@ -438,7 +438,7 @@ public class FlashPatcherTester
 				{
 					// Runs on success and on failure, so a per-target log is always written.
 					// LastException is null when the run succeeded.
-					SaveGDBLog(TargetName, LastException, (GDBStub.Tool as CapturedOutputTool)?.AllText);
+					SaveGDBLog(TargetName, LastException, (GDBStub.Tool as CommandArgs2)?.AllText);
 					(GDBStub.Tool as CommandArgs2)?.TerminateProgram();
 					(GDBStub.Tool as CommandArgs2)?.Dispose();
 				}
@@ -452,7 +452,7 @@ public class FlashPatcherTester
 	private void OnGDBCmdCompleted(ResponseSession Session, GdbEventTarget Target, GdbStreamKind Kind, string Command, object Context, DateTime time)
 	{
 		// Only async records and captured console output are kept. Other completions are ignored.
-		if (Kind == GdbStreamKind.AsyncRecord || Kind == GdbStreamKind.ConsoleOutputCapture)
+		if (Kind == GdbStreamKind.AsyncExec || Kind == GdbStreamKind.Console)
 			AllGDBMessages.Add(Command);
 	}
 
@@ -591,7 +591,7 @@ internal static class GdbCommandExtensions
 	public static void ExecuteOrThrow(this GdbSession2 GDB, string Command)
 	{
 		// A null response counts as a failure, the same as an unsuccessful one.
-		if (GDB.SendGDBCommand(Command, default(CommandOptions2))?.Success != true)
+		if (GDB.ExecuteMi(Command, default(CommandOptions2))?.Succeeded != true)
 			throw new Exception("Command failed: " + Command);
 	}
 }

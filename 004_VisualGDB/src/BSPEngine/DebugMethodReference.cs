@@ -1,3 +1,6 @@
+using System.Xml;
+using System.Xml.Serialization;
+
 namespace BSPEngine
 {
 	/// <summary>
@@ -7,5 +10,12 @@ namespace BSPEngine
 	public struct DebugMethodReference
 	{
 		public string ID;
+
+		/// <summary>
+		/// The settings chosen for the method, as written (a key/value list, or an object named by
+		/// its xsi:type); null when none were chosen.
+		/// </summary>
+		[XmlAnyElement("Configuration")]
+		public XmlElement Configuration;
 	}
 }

@@ -6,5 +6,9 @@ namespace BSPEngine
 	/// </summary>
 	public interface IFLASHPatcher
 	{
+		/// <summary>
+		/// Identifies the connected device by reading its ID registers and describes its FLASH.
+		/// </summary>
+		IProbedTarget Probe(ILowLevelRegisterAccessor accessor);
 	}
 }

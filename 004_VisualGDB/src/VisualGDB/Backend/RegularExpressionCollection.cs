@@ -23,6 +23,48 @@ namespace VisualGDB.Backend
 			/// Commands whose arguments depend on the target, so that GDB cannot complete them.
 			/// </summary>
 			public string[] NonCompletableCommands;
+
+			/// <summary>
+			/// The expressions a GDB session reads its output with (see RegexPatterns for the groups).
+			/// </summary>
+			public SerializableRegex GDBVersion;
+			public SerializableRegex LLDBVersion;
+			public SerializableRegex LLDBMIVersion;
+			public SerializableRegex ContextCheck;
+			public SerializableRegex ConsolePrompt;
+			public SerializableRegex TargetEntryPoint;
+			public SerializableRegex TargetEntryPointAddress;
+			public SerializableRegex TargetProcessID;
+			public SerializableRegex DisassemblyFunctionHeader;
+			public SerializableRegex DisassemblyInstructionLine;
+		}
+
+		/// <summary>
+		/// The name of the folder beside the core where .gdbworkaround files override the built-in
+		/// workaround database.
+		/// </summary>
+		public const string GDBWorkaroundFolder = "GDBWorkarounds";
+
+		/// <summary>
+		/// The expressions of the collection's GDB section, as a GDB session takes them.
+		/// </summary>
+		public static RegexPatterns BuildGDBSessionProfile()
+		{
+			var gdb = Instance.GDB ?? new GDBRegexes();
+			return new RegexPatterns
+			{
+				LldbVersionRegex = gdb.GDBVersion,
+				LldbVersionAltRegex = gdb.LLDBMIVersion,
+				GdbVersionRegex = gdb.LLDBVersion,
+				ContextCheckRegex = gdb.ContextCheck,
+				ConsolePrefixRegex = gdb.ConsolePrompt,
+				regexTargetEntryPoint = gdb.TargetEntryPoint,
+				regexTargetEntryPointAddr = gdb.TargetEntryPointAddress,
+				regexTargetProcessID = gdb.TargetProcessID,
+				FunctionHeader = gdb.DisassemblyFunctionHeader,
+				InstructionLine = gdb.DisassemblyInstructionLine,
+				WorkaroundDirectory = Path.Combine(AppHost.InstallDirectory, GDBWorkaroundFolder),
+			};
 		}
 
 		/// <summary>
