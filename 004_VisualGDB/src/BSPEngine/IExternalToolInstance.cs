@@ -11,5 +11,7 @@ namespace BSPEngine
 		/// All output the program has printed so far.
 		/// </summary>
 		string AllText { get; }
+
+		void TerminateProgram();
 	}
 }
