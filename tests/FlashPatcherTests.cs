@@ -67,4 +67,14 @@ public class FlashPatcherTests
             channel.Dispose();
         }
     }
+
+    /// <summary>
+    /// Debug method plug-ins name the BSP engine's own assembly, which is compiled into the core.
+    /// </summary>
+    [Fact]
+    public void PluginReferencesToTheEngineFindTheCore()
+    {
+        LoadedBSP.LoadedDebugMethod.InstallAssemblyResolver();
+        Assert.Same(typeof(LoadedBSP).Assembly, System.Reflection.Assembly.Load("BSPEngine, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null"));
+    }
 }

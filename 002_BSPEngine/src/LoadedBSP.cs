@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 
 namespace BSPEngine
 {
@@ -195,6 +197,33 @@ namespace BSPEngine
             }
 
             public override string ToString() => Method?.ToString() ?? Directory;
+
+            static bool _ResolverInstalled;
+
+            /// <summary>
+            /// Lets plug-in assemblies (debug methods, project importers) that were built against
+            /// the BSP engine's own assembly find it, and the assemblies already loaded, by their
+            /// simple names: the engine is compiled into the core here. Installed once.
+            /// </summary>
+            public static void InstallAssemblyResolver()
+            {
+                lock (typeof(LoadedDebugMethod))
+                {
+                    if (_ResolverInstalled)
+                        return;
+                    _ResolverInstalled = true;
+                }
+                AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
+                {
+                    string name = new AssemblyName(args.Name).Name;
+                    if (string.Equals(name, "BSPEngine", StringComparison.OrdinalIgnoreCase))
+                        return typeof(LoadedBSP).Assembly;
+                    foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+                        if (string.Equals(asm.GetName().Name, name, StringComparison.OrdinalIgnoreCase))
+                            return asm;
+                    return null;
+                };
+            }
         }
 
         /// <summary>
