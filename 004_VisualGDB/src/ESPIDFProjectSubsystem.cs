@@ -26,7 +26,7 @@ class ESPIDFProjectSubsystem : IProjectSubsystem, IConverterInfo, ISettingsResol
         return new ESPIDFProjectSubsystemSettings();
     }
 
-    public ISubsystem CreateInstance(ProjectContext4 context, ContextFlags buildContext)
+    public ISubsystem CreateSubsystem(ProjectContext4 context, ContextFlags buildContext)
     {
         return new CheckoutLocator(context, buildContext);
     }

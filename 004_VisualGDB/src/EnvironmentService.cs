@@ -162,7 +162,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 	/// then a name derived from CMakeLists.txt. An empty result makes ResolveDebugTarget ask the
 	/// user.
 	/// </summary>
-	public string GetDebugTarget(ISubsystem subsystem, BuildEnvironment env, SourceDirMapping mapping, IDELevelProjectInfoForBuilding ideInfo)
+	public string GetBuildOutputPath(ISubsystem subsystem, BuildEnvironment env, SourceDirMapping mapping, IDELevelProjectInfoForBuilding ideInfo)
 	{
 		if (ideInfo?.CMakeInfo != null)
 			return "$(SelectedCMakeTarget)";
@@ -197,7 +197,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 
 	public void ResolveDebugTarget(BuildEnvironment env, SourceDirMapping mapping, IDELevelProjectInfoForBuilding ideInfo, ref string selectedFile, out bool shouldRetry)
 	{
-		if (string.IsNullOrEmpty(GetDebugTarget(projectBackend, env, mapping, ideInfo)))
+		if (string.IsNullOrEmpty(GetBuildOutputPath(projectBackend, env, mapping, ideInfo)))
 		{
 			string cfgDir = env.ExpandStringWithMacros("$(BuildDir)");
 			ChooserForm f = new ChooserForm(env.FormatTitle(projectBackend.TargetPlatform), selectedFile != null, null, cfgDir);
@@ -233,7 +233,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 			}
 			cmakeSettings.ExplicitDebugTarget = relPath;
 			// The chosen path is stored as ExplicitDebugTarget, so the caller's retry finds it
-			// through GetDebugTarget and does not show the dialog again.
+			// through GetBuildOutputPath and does not show the dialog again.
 			shouldRetry = true;
 			return;
 		}

@@ -100,7 +100,7 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
 
         // This check only covers the makefile; a missing flags file is reported by GetRawMakeVars
         // when parseMakeVars runs.
-        string makeFile = ResolveMakePath(projInfo.ProjectPath, Settings.MakeFilePathRelativeToSourceDir, targetIndependentConfig);
+        string makeFile = ResolveMakePath(projInfo.MainSourceDirectoryExpression, Settings.MakeFilePathRelativeToSourceDir, targetIndependentConfig);
         if (!File.Exists(makeFile))
             throw new Exception("Missing makefile: " + makeFile);
 
@@ -108,7 +108,7 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
         // The cached build directory is "$(BuildDir)/" + build dir var + "/" + source dir var,
         // e.g. "$(BuildDir)/build/src" when the flags file sets the build dir to "build" and the
         // makefile sets the source dir to "src".
-        string buildDir = "$(BuildDir)/" + parseMakeVars(projInfo.ProjectPath, targetIndependentConfig, out linkerScriptVar);
+        string buildDir = "$(BuildDir)/" + parseMakeVars(projInfo.MainSourceDirectoryExpression, targetIndependentConfig, out linkerScriptVar);
         BuildInfo.BuildDir = buildDir;
 
         // When the flags file has no LINKER_SCRIPT, LinkerScript stays null and
@@ -121,7 +121,7 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
         BuildInfo.Valid = true;
     }
 
-    public void CheckIncrementalBuild(BuildEnvironment resolver, SourceDirMapping mapper, IDELevelProjectInfoForBuilding info, ref string outputDir, out bool forceSlowIncremental)
+    public void ResolveDebugTarget(BuildEnvironment resolver, SourceDirMapping mapper, IDELevelProjectInfoForBuilding info, ref string outputDir, out bool forceSlowIncremental)
     {
         forceSlowIncremental = false;
     }
@@ -161,7 +161,7 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
         try
         {
             Makefile makeVars, makeFlags;
-            GetRawMakeVars(projectInfo.ProjectPath, info.TargetIndependentConfiguration, out makeVars, out makeFlags);
+            GetRawMakeVars(projectInfo.MainSourceDirectoryExpression, info.TargetIndependentConfiguration, out makeVars, out makeFlags);
 
             ToolFlagsExtendedLinkerGroups flags = makeFlags.ReadToolFlags();
             string outputDir = null;

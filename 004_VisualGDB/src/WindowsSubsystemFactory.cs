@@ -3,7 +3,7 @@ using VisualGDB.Backend.Subsystems.Project;
 
 class WindowsSubsystemFactory : IProjectSubsystem, IConverterInfo
 {
-	public ISubsystem CreateProject(ProjectContext4 backend, ContextFlags context)
+	public ISubsystem CreateSubsystem(ProjectContext4 backend, ContextFlags context)
 	{
 		// The 'as' cast yields null for any other settings type, which is rejected below instead
 		// of building a project with null settings.

@@ -102,11 +102,11 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 	/// The result is computed once and cached for the life of this object, so later changes to the
 	/// settings or the makefile are not seen.
 	/// </summary>
-	public string ResolveBuildOutputPath(ISubsystem computer, BuildEnvironment stubObject, VisualGDBProjectHelpers.SourceDirMapping mapping, IDELevelProjectInfoForBuilding additionalData)
+	public string GetBuildOutputPath(ISubsystem computer, BuildEnvironment stubObject, VisualGDBProjectHelpers.SourceDirMapping mapping, IDELevelProjectInfoForBuilding additionalData)
 	{
 		if (buildOutput == null)
 		{
-			string makefile = QMakeCommandRunner.ResolvePath(computer.OperationalSourceRoot, Settings.MakeFilePathRelativeToSourceDir, stubObject);
+			string makefile = QMakeCommandRunner.ResolvePath(computer.MainSourceDirectoryExpression, Settings.MakeFilePathRelativeToSourceDir, stubObject);
 			if (!File.Exists(makefile))
 				throw new Exception("Missing makefile: " + makefile);
 			string output = "$(BuildDir)/" + CombineBuildPaths(makefile, Settings.MakeConfigurationName);
@@ -120,7 +120,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 		defaultPages.Add(new QMakeBuildPropertyPage.Stub());
 	}
 
-	public void SetNoRebuildNeeded(BuildEnvironment stubObject, VisualGDBProjectHelpers.SourceDirMapping mapping, IDELevelProjectInfoForBuilding additionalData, ref string failureReason, out bool successful)
+	public void ResolveDebugTarget(BuildEnvironment stubObject, VisualGDBProjectHelpers.SourceDirMapping mapping, IDELevelProjectInfoForBuilding additionalData, ref string failureReason, out bool successful)
 	{
 		// Always reports failure, so the build is never skipped.
 		successful = false;
@@ -135,7 +135,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 	{
 	}
 
-	public virtual ToolchainKey Toolchain
+	public virtual ToolchainKey ToolchainKey
 	{
 		get
 		{

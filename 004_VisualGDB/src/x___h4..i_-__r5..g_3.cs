@@ -13,7 +13,7 @@ internal abstract class ProjectBase : BuildSubsystemBase, INodeProcessor, IDispo
 
     private readonly ToolchainKey _toolchainKey;
 
-    public abstract string ComputeOutputPath(ISubsystem subsystem, BuildEnvironment environment, SourceDirMapping sourceDirMapping, IDELevelProjectInfoForBuilding ideLevelInfoForBuilding);
+    public abstract string GetBuildOutputPath(ISubsystem subsystem, BuildEnvironment environment, SourceDirMapping sourceDirMapping, IDELevelProjectInfoForBuilding ideLevelInfoForBuilding);
 
     public abstract IBuildSubsystemSupport CreateBuildSteps(PathSegments segments);
 
@@ -41,7 +41,7 @@ internal abstract class ProjectBase : BuildSubsystemBase, INodeProcessor, IDispo
         }
     }
 
-    public virtual ToolchainKey Key
+    public virtual ToolchainKey ToolchainKey
     {
         get
         {
@@ -62,7 +62,7 @@ internal abstract class ProjectBase : BuildSubsystemBase, INodeProcessor, IDispo
     /// Reports the path as not handled and leaves it unchanged, so callers fall back to their own
     /// resolution.
     /// </summary>
-    public void TryResolve(BuildEnvironment environment, SourceDirMapping sourceDirMapping, IDELevelProjectInfoForBuilding ideLevelInfoForBuilding, ref string path, out bool handled)
+    public void ResolveDebugTarget(BuildEnvironment environment, SourceDirMapping sourceDirMapping, IDELevelProjectInfoForBuilding ideLevelInfoForBuilding, ref string path, out bool handled)
     { 
         handled = false;
     }

@@ -37,7 +37,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         g4.a(pages);
     }
 
-    public string ProjectDir
+    public string MainSourceDirectoryExpression
     {
         get
         {
@@ -58,7 +58,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         }
     }
 
-    public ZalmeZa.Commands.RemoteHostSettings RemoteHost
+    public ZalmeZa.Commands.RemoteHostSettings RemoteHostSettings
     {
         get
         {
@@ -66,7 +66,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         }
     }
 
-    public ZalmeZa.Commands.RemoteHostSettings FallbackRemoteHost
+    public ZalmeZa.Commands.RemoteHostSettings SecondaryRemoteHostSettings
     {
         get
         {

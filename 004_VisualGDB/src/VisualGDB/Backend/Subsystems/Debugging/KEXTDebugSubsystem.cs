@@ -110,8 +110,8 @@ class KextDebugSession : IDebugCustomizationService, IDisposable
 
 	public void ApplySettings(VisualGDB.Backend.Subsystems.Settings.DebugCustomizationSettings debugCustomization, bool shouldProgramFlash)
 	{
-		debugConnection = vcConfig.GetSSHConnection(subsystem.DebugHost, false);
-		pipeConnection = vcConfig.GetSSHConnection(subsystem.PipeHost, false);
+		debugConnection = vcConfig.GetSSHConnection(subsystem.SecondaryRemoteHostSettings, false);
+		pipeConnection = vcConfig.GetSSHConnection(subsystem.RemoteHostSettings, false);
 
 		string target;
 		IPAddress ip;
@@ -127,7 +127,7 @@ class KextDebugSession : IDebugCustomizationService, IDisposable
 			}
 			catch (SocketException)
 			{
-				throw new Exception("Cannot resolve IP for " + subsystem.DebugHost.HostName);
+				throw new Exception("Cannot resolve IP for " + subsystem.SecondaryRemoteHostSettings.HostName);
 			}
 			catch
 			{

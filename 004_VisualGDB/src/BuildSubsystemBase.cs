@@ -1,0 +1,29 @@
+using System;
+using BSPEngine;
+using VisualGDB.Backend.Subsystems;
+using VisualGDBProjectHelpers;
+
+/// <summary>
+/// The build subsystem of a loaded project (make, CMake, QMake, ...), made by its plug-in
+/// (IPathResolver2) for the project subsystem: the toolchain it builds with and where the built
+/// program is.
+/// </summary>
+internal interface BuildSubsystemBase : IDisposable
+{
+	/// <summary>
+	/// The toolchain that the build settings name.
+	/// </summary>
+	ToolchainKey ToolchainKey { get; }
+
+	/// <summary>
+	/// The path of the built program (the one that is debugged), with the project's variables
+	/// left for the caller to expand; null or empty when the build subsystem does not know it.
+	/// </summary>
+	string GetBuildOutputPath(ISubsystem subsystem, BuildEnvironment environment, SourceDirMapping mapping, IDELevelProjectInfoForBuilding ideInfo);
+
+	/// <summary>
+	/// Lets the build subsystem supply the program to debug when GetBuildOutputPath gives none
+	/// (outputPath holds the one chosen so far); retry asks the caller to look again.
+	/// </summary>
+	void ResolveDebugTarget(BuildEnvironment environment, SourceDirMapping mapping, IDELevelProjectInfoForBuilding ideInfo, ref string outputPath, out bool retry);
+}

@@ -1,0 +1,27 @@
+using System;
+using ZalmeZa.Commands;
+
+/// <summary>
+/// The project subsystem of a loaded project (Linux, Windows, embedded, ...), made by its
+/// IProjectSubsystem from the project settings: where the project's sources are and which hosts
+/// build and run it. The build subsystems (BuildSubsystemBase) work through it.
+/// </summary>
+internal interface ISubsystem : IDisposable
+{
+	/// <summary>
+	/// The main source directory as an expression over the project's variables, such as
+	/// "$(ProjectDir)" or "$(ProjectDir)\src"; the build subsystems resolve their files against it.
+	/// </summary>
+	string MainSourceDirectoryExpression { get; }
+
+	/// <summary>
+	/// The host that builds the project; null when it is built on this machine.
+	/// </summary>
+	RemoteHostSettings RemoteHostSettings { get; }
+
+	/// <summary>
+	/// The host that runs the project when it is not the build host; null when the build host
+	/// runs it.
+	/// </summary>
+	RemoteHostSettings SecondaryRemoteHostSettings { get; }
+}

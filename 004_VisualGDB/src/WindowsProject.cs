@@ -1,0 +1,24 @@
+using System;
+using VisualGDB.Backend.Subsystems.Project;
+using ZalmeZa.Commands;
+
+/// <summary>
+/// The subsystem of a project built and run on this Windows machine (WindowsSubsystemFactory): no
+/// remote hosts, and the sources in the project directory.
+/// </summary>
+internal class WindowsProject : ISubsystem
+{
+	public WindowsProject(ProjectContext4 context, WindowsProjectSubsystemSettings settings)
+	{
+	}
+
+	public string MainSourceDirectoryExpression => "$(ProjectDir)";
+
+	public RemoteHostSettings RemoteHostSettings => null;
+
+	public RemoteHostSettings SecondaryRemoteHostSettings => null;
+
+	public void Dispose()
+	{
+	}
+}
