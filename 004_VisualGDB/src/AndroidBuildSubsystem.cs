@@ -487,7 +487,7 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
     public void Dispose()
     {
     }
-    public bool IsEnabled
+    public bool ShouldUpdateSources
     {
         get
         {

@@ -26,4 +26,9 @@ internal interface BuildSubsystemBase : IDisposable
 	/// (outputPath holds the one chosen so far); retry asks the caller to look again.
 	/// </summary>
 	void ResolveDebugTarget(BuildEnvironment environment, SourceDirMapping mapping, IDELevelProjectInfoForBuilding ideInfo, ref string outputPath, out bool retry);
+
+	/// <summary>
+	/// What builds and cleans the project in the given context.
+	/// </summary>
+	IBuildSubsystemSupport CreateBuildSteps(PathSegments context);
 }

@@ -16,12 +16,12 @@ internal class DummyBuildSubsystem : BuildActionBase, IBuildSubsystemSupport, ID
 	/// <summary>
 	/// Always reports completion at once, so callers never block, even when cancel is false.
 	/// </summary>
-	public bool TryWait(bool cancel, EventWaitHandle waitHandle)
+	public bool Build(bool rebuild, EventWaitHandle cancelEvent)
 	{
 		return true;
 	}
 
-	public bool IsSignaled(EventWaitHandle waitHandle)
+	public bool Clean(EventWaitHandle cancelEvent)
 	{
 		return true;
 	}
@@ -30,12 +30,12 @@ internal class DummyBuildSubsystem : BuildActionBase, IBuildSubsystemSupport, ID
 	{
 	}
 
-	public bool SupportsParallelBuild => false;
+	public bool ShouldUpdateSources => false;
 
 	/// <summary>
 	/// Returns null, so no makefile is ever updated.
 	/// </summary>
-	public IMakeFileUpdater CreateMakefileUpdater(string makefile)
+	public IMakeFileUpdater CreateMakeFileUpdater(string makefile)
 	{
 		return null;
 	}

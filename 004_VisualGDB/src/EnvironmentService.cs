@@ -181,7 +181,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 			return string.Format("$(BuildDir)/{0}/{1}", cmakeSettings.BinaryDirectory, name);
 	}
 
-	public IBuildSubsystemSupport CreateCommandBuilder(PathSegments project)
+	public IBuildSubsystemSupport CreateBuildSteps(PathSegments project)
 	{
 		// When Android settings exist, the Android helper supplies the command builder instead of
 		// the CMake one.

@@ -33,27 +33,27 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
           Arguments = " /t:clean";
         System.Diagnostics.ProcessStartInfo StartInfo = new System.Diagnostics.ProcessStartInfo();
         StartInfo.FileName = "msbuild.exe";
-        StartInfo.Arguments = System.IO.Path.Combine(((ProjectContext4)this.daw).ProjectDirectory, this.settings.ProjectFile) + " /property:Platform=" + PlatformName + " /property:Configuration=" + ((ProjectContext4)this.daw).ProjectSettings.ConfigurationName + Arguments;
+        StartInfo.Arguments = System.IO.Path.Combine(((ProjectContext4)this.currentEnvironment).ProjectDirectory, this.settings.ProjectFile) + " /property:Platform=" + PlatformName + " /property:Configuration=" + ((ProjectContext4)this.currentEnvironment).ProjectSettings.ConfigurationName + Arguments;
         StartInfo.UseShellExecute = false;
         System.Diagnostics.Process process = System.Diagnostics.Process.Start(StartInfo);
         if (Diagnostics4.VerboseLogging)
-           this.daw.d1(process.StartInfo.FileName + " " + process.StartInfo.Arguments, ZalmeZa.Building.OutputLineType.Raw);
+           this.currentEnvironment.ReportLine(process.StartInfo.FileName + " " + process.StartInfo.Arguments, ZalmeZa.Building.OutputLineType.Raw);
         process.WaitForExit();
         // This blocks until MSBuild exits, and only exit code 0 counts as success.
         return process.ExitCode == 0;
       }
       catch (Exception e)
       {
-        daw.d1("Failed to start MSBuild.exe: " + e.Message + ". Ensure that MSBuild is in your PATH.", ZalmeZa.Building.OutputLineType.Error);
+        currentEnvironment.ReportLine("Failed to start MSBuild.exe: " + e.Message + ". Ensure that MSBuild is in your PATH.", ZalmeZa.Building.OutputLineType.Error);
         return false;
       }
     }
 
     public bool RunRemoteMakefile(string makeFileName, string baseDirectory, string generator)
     {
-      if (!this.daw.z4)
+      if (!this.currentEnvironment.z4)
       {
-        this.daw.d1("Trying to perform remote build on a non-remote VisualGDB Project. Please disable the 'Remote Build' setting in VS Project Properties.", OutputLineType.Warning);
+        this.currentEnvironment.ReportLine("Trying to perform remote build on a non-remote VisualGDB Project. Please disable the 'Remote Build' setting in VS Project Properties.", OutputLineType.Warning);
         // A non-remote project only gets a warning, and the call still reports success so the
         // build does not fail.
         return true;
@@ -64,11 +64,11 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
         makeFileName = System.IO.Path.Combine(baseDirectory, makeFileName);
       if (string.IsNullOrEmpty(makeFileName) || !System.IO.File.Exists(makeFileName))
         throw new Exception("Generated makefile (" + makeFileName + ") does not exist. Please check your Visual Studio Project Properties.");
-      string RemoteMakeFile = this.daw.h.LocalSourcePathToGDBSourcePath(makeFileName, this.daw.g3, true);
+      string RemoteMakeFile = this.currentEnvironment.h.LocalSourcePathToGDBSourcePath(makeFileName, this.currentEnvironment.g3, true);
       if (RemoteMakeFile == null)
         throw new Exception("No remote path corresponds to " + makeFileName + ". Please check your source file transfer settings and path mapping settings.");
-      this.daw.y.o("mkdir", "-p \"" + PathUtil2.ParentDirectory(RemoteMakeFile) + "\"", null, null, -1, CommandFlags.None, null);
-      CommandResult2 T = this.daw.y.o("md5sum", "\"" + RemoteMakeFile + "\"", null, null, -1, CommandFlags.None, null);
+      this.currentEnvironment.y.o("mkdir", "-p \"" + PathUtil2.ParentDirectory(RemoteMakeFile) + "\"", null, null, -1, CommandFlags.None, null);
+      CommandResult2 T = this.currentEnvironment.y.o("md5sum", "\"" + RemoteMakeFile + "\"", null, null, -1, CommandFlags.None, null);
       List<string> CheckSums = T.OutputLines;
       bool exists = false;
       if (CheckSums != null)
@@ -90,13 +90,13 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
       }
       if (!exists)
       {
-        this.daw.y.o("mkdir", "-p \"" + PathUtil2.ParentDirectory(RemoteMakeFile) + "\"", null, null, -1, CommandFlags.None, null);
+        this.currentEnvironment.y.o("mkdir", "-p \"" + PathUtil2.ParentDirectory(RemoteMakeFile) + "\"", null, null, -1, CommandFlags.None, null);
         Diagnostics2.Log.Info("Uploading generated " + makeFileName + " to " + RemoteMakeFile + "...");
-        if (!this.daw.y.n2(RemoteMakeFile, makeFileName, new OutputLineHandler(this.daw.d1)))
+        if (!this.currentEnvironment.y.n2(RemoteMakeFile, makeFileName, new OutputLineHandler(this.currentEnvironment.ReportLine)))
           throw new Exception("Failed to upload " + makeFileName + " to " + RemoteMakeFile);
       }
       {
-        string wd = this.daw.h.LocalSourcePathToGDBSourcePath(baseDirectory, this.daw.g3, true);
+        string wd = this.currentEnvironment.h.LocalSourcePathToGDBSourcePath(baseDirectory, this.currentEnvironment.g3, true);
         if (string.IsNullOrEmpty(wd))
             throw new Exception("No remote path corresponds to " + baseDirectory + ". Please check your source file transfer settings and path mapping settings.");
         // The tool runs in the mapped baseDirectory, so the makefile is passed relative to it,
@@ -113,7 +113,7 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
                 Command = this.settings.MakeCommand ?? (CMake ? "ninja" : "make"),
                 Arguments = "-f \"" + makeFileRelative + "\"",
                 WorkingDirectory = wd,
-                Environment = ModifiedEnvirionment.Merge(this.daw.m2?.f(), this.settings.RemoteBuildEnvironment, true),
+                Environment = ModifiedEnvirionment.Merge(this.currentEnvironment.m2?.f(), this.settings.RemoteBuildEnvironment, true),
                 RemoteHost = RemoteHostSettings.BuildMachineShortcut
             };
             // A count of 0 or 1 adds no -j. For example, 4 gives " -j4".
@@ -125,7 +125,7 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
             // This flag is never added for ninja.
             if (this.settings.SuppressDirectoryChangeMessages && !CMake)
                 action.Arguments += " --no-print-directory";
-            return daw.o(action, BuildMessages2.b, this.settings.BuildAsRoot ? CommandFlags.AsRoot : CommandFlags.None, true);
+            return currentEnvironment.o(action, BuildMessages2.b, this.settings.BuildAsRoot ? CommandFlags.AsRoot : CommandFlags.None, true);
         }
       }
         
@@ -135,17 +135,17 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
     {
       if (!System.IO.Path.IsPathRooted(makeFileName))
         makeFileName = System.IO.Path.Combine(baseDirectory, makeFileName);
-      string RemoteMakeFile = this.daw.h.LocalSourcePathToGDBSourcePath(makeFileName, this.daw.g3, true);
+      string RemoteMakeFile = this.currentEnvironment.h.LocalSourcePathToGDBSourcePath(makeFileName, this.currentEnvironment.g3, true);
       if (RemoteMakeFile == null)
         throw new Exception("No remote path corresponds to " + makeFileName + ". Please check your source file transfer settings and path mapping settings.");
-      string RemotePath = this.daw.h1;
+      string RemotePath = this.currentEnvironment.h1;
       string RemoteDir = PathUtil2.ParentDirectory(RemoteMakeFile);
       // This deletes the whole directory holding the remote makefile, not just the makefile.
-      this.daw.o(new CommandLineAction() { Command = "rm", Arguments = "-rf \"" + RemoteDir + "\"", RemoteHost = RemoteHostSettings.BuildMachineShortcut }, BuildMessages2.b, CommandFlags.None, true);
+      this.currentEnvironment.o(new CommandLineAction() { Command = "rm", Arguments = "-rf \"" + RemoteDir + "\"", RemoteHost = RemoteHostSettings.BuildMachineShortcut }, BuildMessages2.b, CommandFlags.None, true);
       // The file at h1 is removed separately only when it lies outside RemoteDir, which the rm -rf
       // above already deleted. A null h1 makes the comparison false, so nothing extra is removed.
       if (RemotePath?.StartsWith(RemoteDir + "/") == false)
-        this.daw.o(new CommandLineAction() { Command = "rm", Arguments = "-f \"" + RemotePath + "\"", RemoteHost = RemoteHostSettings.BuildMachineShortcut }, BuildMessages2.b, CommandFlags.None, true);
+        this.currentEnvironment.o(new CommandLineAction() { Command = "rm", Arguments = "-f \"" + RemotePath + "\"", RemoteHost = RemoteHostSettings.BuildMachineShortcut }, BuildMessages2.b, CommandFlags.None, true);
       return true;
     }
 
@@ -163,12 +163,12 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
     {
     }
 
-    public IMakeFileUpdater GetMakeFileUpdater(string path)
+    public IMakeFileUpdater CreateMakeFileUpdater(string path)
     {
       return null;
     }
 
 
-    public bool IsSupported { get { return true; } }
+    public bool ShouldUpdateSources { get { return true; } }
 
 }

@@ -34,7 +34,7 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
     {
     }
 
-    public virtual IBuildSubsystemSupport CreateBuildStep(PathSegments segments)
+    public virtual IBuildSubsystemSupport CreateBuildSteps(PathSegments segments)
     {
         return new MakeBuildSupport(segments, Settings);
     }

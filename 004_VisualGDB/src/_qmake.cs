@@ -56,7 +56,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 	{
 	}
 
-	public IBuildSubsystemSupport CreateBuildTask(PathSegments caller)
+	public IBuildSubsystemSupport CreateBuildSteps(PathSegments caller)
 	{
 		return new QMakeBuildRunner(caller, Settings, this);
 	}
@@ -259,7 +259,7 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 	/// Runs qmake and then make in $(BuildDir), stopping at the first failure. Extra qmake
 	/// arguments are appended to the shared settings command, so each call adds them again.
 	/// </summary>
-	public bool RunQMakeBuild(bool addRemoteCommands, EventWaitHandle cancelEvent)
+	public bool Build(bool addRemoteCommands, EventWaitHandle cancelEvent)
 	{
 		if (settings.QMakeAdditionalArguments != null)
 			settings.QMakeCommand.AppendArguments(settings.QMakeAdditionalArguments);
@@ -322,7 +322,7 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 	/// <summary>
 	/// Removes the configured build directory with rm -rf over SSH, or rmdir /s /q locally.
 	/// </summary>
-	public bool CleanBuildDirectory(EventWaitHandle cancelEvent)
+	public bool Clean(EventWaitHandle cancelEvent)
 	{
 		CommandLineAction deleteCommand;
 		if (currentEnvironment.IsRemoteSSHConnection)
@@ -356,7 +356,7 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 		}
 	}
 
-	public IMakeFileUpdater CreateFileUpdater(string fileName)
+	public IMakeFileUpdater CreateMakeFileUpdater(string fileName)
 	{
 		return new GeneratedFilesUpdaters.GeneratedFilesUpdater(fileName, settings.GeneratedFilesFolder);
 	}
