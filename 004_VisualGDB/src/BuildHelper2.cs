@@ -18,8 +18,8 @@ class BuildHelper2
     public static string BuildExecutable(PathSegments p, string stubForDownloader, string sourceFileName, string compilerArgs, bool wantDLL)
     {
         CommandLineAction gccVersionAction = new CommandLineAction {Command = "gcc"};
-        ToolchainInfo engine = p.ToolchainEngine;
-        string gccVersionCommandLine = engine.GetFullPathForTool(KnownToolchainTool.GCC, false);
+        ToolchainInfo engine = p.Toolchain;
+        string gccVersionCommandLine = engine.GetToolPath(KnownToolchainTool.GCC, false);
         if (gccVersionCommandLine != null)
             gccVersionAction = ParseCommand(engine, gccVersionCommandLine);
 
@@ -108,7 +108,7 @@ class BuildHelper2
     {
         // A null command line becomes an empty command rather than throwing.
         value = value ?? "";
-        CommandLineAction rs = new CommandLineAction {WorkingDirectory = wd, Environment = engine.GetConfiguredEnvironment()};
+        CommandLineAction rs = new CommandLineAction {WorkingDirectory = wd, Environment = engine.GetFullEnvironment()};
 
         // Splits on the first space only, e.g. "gcc -m32 -O2" gives Command "gcc" and Arguments
         // "-m32 -O2"; a path containing spaces would be split wrongly.
