@@ -96,6 +96,15 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// The part of the text before the last separator; defaultValue when there is no separator.
+    /// </summary>
+    public static string SubstringBeforeLast(string text, char separator, string defaultValue)
+    {
+        int index = text == null ? -1 : text.LastIndexOf(separator);
+        return index == -1 ? defaultValue : text.Substring(0, index);
+    }
+
+    /// <summary>
     /// The part of the text after the last separator; defaultValue when there is no separator.
     /// </summary>
     public static string AfterLast(string text, char separator, string defaultValue)
@@ -220,7 +229,15 @@ public static class KeyValueSplitter
         text = text.Trim();
         if (text.StartsWith("("))
         {
-            int end = text.IndexOf(')');
+            // The type in parentheses may hold parentheses of its own: "(void (*)(void)) 0x8000".
+            int depth = 0, end = -1;
+            for (int i = 0; i < text.Length && end == -1; i++)
+            {
+                if (text[i] == '(')
+                    depth++;
+                else if (text[i] == ')' && --depth == 0)
+                    end = i;
+            }
             if (end == -1)
                 return null;
             text = text.Substring(end + 1).Trim();
