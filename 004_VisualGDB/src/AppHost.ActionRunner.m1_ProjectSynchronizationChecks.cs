@@ -57,7 +57,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 
 		// Projects without the stub keep one imported profile in the embedded profile, resolved
 		// against the directory of the project file.
-		var desc2 = CheckProjectValidity(ep.ImportedProject, Path.GetDirectoryName(context.Source.ProjectFile));
+		var desc2 = CheckProjectValidity(ep.ImportedProject, Path.GetDirectoryName(context.Source.ProjectFilePath));
 		if (desc2 != null)
 			context.Bind(new object(), MessageKind.Warning, new ImportedProjectChangedPrompt(desc2), MessageOptions.Default);
 

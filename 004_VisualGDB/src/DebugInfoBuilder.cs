@@ -142,8 +142,8 @@ public class DebugInfoBuilder
 		{
 			return null;
 		}
-		string platform = project.ActivePlatform;
-		IVCConfiguration ret = project.UnderlyingProject?.Configurations?.FirstOrDefault((IVCConfiguration c) => c.NameIncludingPlatform == platform);
+		string platform = project.ActiveConfiguration;
+		IVCConfiguration ret = project.VCProject?.Configurations?.FirstOrDefault((IVCConfiguration c) => c.NameIncludingPlatform == platform);
 		if (ret != null && !ret.IsMakefileConfiguration && ret.PlatformName == "VisualGDB")
 		{
 			string targetPath = ret.ExpandMacros("$(TargetPath)");
@@ -160,7 +160,7 @@ public class DebugInfoBuilder
 				// A relative script path is taken relative to the project file's directory.
 				if (!Path.IsPathRooted(linkerScript))
 				{
-					linkerScript = Path.Combine(Path.GetDirectoryName(project.FileName), linkerScript);
+					linkerScript = Path.Combine(Path.GetDirectoryName(project.ProjectFilePath), linkerScript);
 				}
 			}
 			catch

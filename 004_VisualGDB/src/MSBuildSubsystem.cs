@@ -259,9 +259,9 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 		if (resetSolutionSpecificFiles)
 		{
 			var cfg = config.NameIncludingPlatform;
-			project.SaveProject();
+			project.Save();
 			// May yield null if the saved project no longer has a configuration with this name.
-			config = project.Project.Configurations.FirstOrDefault(c => c.NameIncludingPlatform == cfg);
+			config = project.VCProject.Configurations.FirstOrDefault(c => c.NameIncludingPlatform == cfg);
 		}
 		updater.UpdateRemoteBuild(project, config);
 	}

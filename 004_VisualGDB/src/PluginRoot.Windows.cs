@@ -243,7 +243,7 @@ public class MinGwProjectWizard : ProjectWizardBase2
 
 		var proj = ctx.CreateProject(projectDirectory, projectFileName, null);
 		SetupProject(ctx, state, proj, projectDirectory, projectFileName);
-		return proj.CreatedProject;
+		return proj.VCProject;
 	}
 
 	private void SetupProject(IProjectWizard2 ctx, WindowsWizardState state, BuildTarget3 proj, string projectDirectory, string projectFileName)

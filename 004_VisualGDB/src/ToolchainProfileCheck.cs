@@ -20,7 +20,7 @@ class ToolchainProfileCheck : IResolver2
         if (pr == null)
             return CheckOutcome.Skipped;
 
-        var cfg = pr.Project.Configurations.FirstOrDefault(c => c.NameIncludingPlatform == pr.ConfigurationName);
+        var cfg = pr.VCProject.Configurations.FirstOrDefault(c => c.NameIncludingPlatform == pr.ActiveConfiguration);
         if (cfg != null)
         {
             // Six macros are joined with '|' and split back, so any expanded value containing '|'
@@ -144,8 +144,8 @@ class ToolchainProfileCheck : IResolver2
                 return;
 
             var host = context.ConfigurationHost;
-            string configurationName = context?.Source?.ConfigurationName;
-            IVCConfiguration cfg = context?.Source?.Project.Configurations.FirstOrDefault(c => c.NameIncludingPlatform == configurationName);
+            string configurationName = context?.Source?.ActiveConfiguration;
+            IVCConfiguration cfg = context?.Source?.VCProject.Configurations.FirstOrDefault(c => c.NameIncludingPlatform == configurationName);
             if (host == null || cfg == null)
                 return;
 
