@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 
 namespace BSPEngine
 {
@@ -149,10 +151,79 @@ namespace BSPEngine
         /// <summary>
         /// A device of the BSP with its inherited settings expanded.
         /// </summary>
+        /// <summary>
+        /// An installed framework package (EFP.xml) and its folder.
+        /// </summary>
+        public class LoadedEFP
+        {
+            public string Directory;
+            public EmbeddedFrameworkPackage Package;
+
+            public override string ToString() => Package?.PackageID ?? Directory;
+        }
+
         public class LoadedMCU
         {
             public MCU ExpandedMCU;
             public LoadedBSP BSP;
+        }
+
+        /// <summary>
+        /// A debug method as an installed embedded debug package (EDP.xml) offers it, with the
+        /// package and the folder it came from.
+        /// </summary>
+        public class LoadedDebugMethod
+        {
+            public readonly DebugMethod Method;
+            public readonly EmbeddedDebugPackage Package;
+            public readonly string Directory;
+
+            public LoadedDebugMethod(DebugMethod method, EmbeddedDebugPackage package, string directory)
+            {
+                Method = method;
+                Package = package;
+                Directory = directory;
+            }
+
+            /// <summary>
+            /// Reads the package description and adds each method it offers to the list.
+            /// </summary>
+            public static void LoadMethodsFromPackage(string directory, string packageFile, List<LoadedDebugMethod> result)
+            {
+                var package = XmlTools.LoadObject<EmbeddedDebugPackage>(packageFile);
+                foreach (var method in package?.SupportedDebugMethods ?? new DebugMethod[0])
+                    if (method != null)
+                        result.Add(new LoadedDebugMethod(method, package, directory));
+            }
+
+            public override string ToString() => Method?.ToString() ?? Directory;
+
+            static bool _ResolverInstalled;
+
+            /// <summary>
+            /// Lets plug-in assemblies (debug methods, project importers) that were built against
+            /// the BSP engine's own assembly find it, and the assemblies already loaded, by their
+            /// simple names: the engine is compiled into the core here. Installed once.
+            /// </summary>
+            public static void InstallAssemblyResolver()
+            {
+                lock (typeof(LoadedDebugMethod))
+                {
+                    if (_ResolverInstalled)
+                        return;
+                    _ResolverInstalled = true;
+                }
+                AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
+                {
+                    string name = new AssemblyName(args.Name).Name;
+                    if (string.Equals(name, "BSPEngine", StringComparison.OrdinalIgnoreCase))
+                        return typeof(LoadedBSP).Assembly;
+                    foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+                        if (string.Equals(asm.GetName().Name, name, StringComparison.OrdinalIgnoreCase))
+                            return asm;
+                    return null;
+                };
+            }
         }
 
         /// <summary>

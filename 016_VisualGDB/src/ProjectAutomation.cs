@@ -20,6 +20,7 @@ public partial class ProjectAutomation : EnvDTE.Project, ISupportVSProperties
 	private DTE _dte;
 	private ProjectItemsCollection _projects;
 	private ConfigurationManager _configManager;
+	private readonly ProjectNode impl;
 	internal ProjectAutomation(DTE dte, ProjectNode impl)
 	{
 		DTE = dte;
@@ -88,7 +89,7 @@ public partial class ProjectAutomation : EnvDTE.Project, ISupportVSProperties
 	/// </summary>
 	public ConfigurationManager ConfigurationManager => AppHost.Invoke<ConfigurationManager>(GetConfigManager);
 	public Globals Globals => null;
-	public ProjectItem ParentProjectItem => null;
+	public EnvDTE.ProjectItem ParentProjectItem => null;
 	public CodeModel CodeModel => null;
 
 	public object get_Extender(string ExtenderName)
