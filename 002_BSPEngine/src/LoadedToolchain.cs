@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 
 namespace BSPEngine
 {
@@ -78,6 +79,30 @@ namespace BSPEngine
 			if (string.IsNullOrEmpty(Toolchain.BinaryDirectory))
 				return new[] { DirectoryReferenceForCommandTemplates };
 			return new[] { DirectoryReferenceForCommandTemplates + "\\" + Toolchain.BinaryDirectory };
+		}
+
+		LoadedBSP[] _BuiltInBSPs;
+
+		/// <summary>
+		/// The BSPs shipped inside the toolchain's directory (a subdirectory holding a BSP.xml, e.g.
+		/// esp32-bsp), loaded for this toolchain on first use and kept.
+		/// </summary>
+		public LoadedBSP[] LoadBuiltInBSPs()
+		{
+			lock (this)
+			{
+				if (_BuiltInBSPs == null)
+				{
+					if (Directory == null || !System.IO.Directory.Exists(Directory))
+						_BuiltInBSPs = new LoadedBSP[0];
+					else
+						_BuiltInBSPs = System.IO.Directory.GetDirectories(Directory)
+							.Select(dir => LoadedBSP.Load(new BSPSummary(dir), this))
+							.Where(bsp => bsp != null)
+							.ToArray();
+				}
+				return _BuiltInBSPs;
+			}
 		}
 
 		public override string ToString() => Toolchain + " in " + Directory;

@@ -101,7 +101,7 @@ internal class BspManager : IDisposable
 		// writers read those lists and would otherwise emit empty lookups.
 		if (regenerateFiles)
 		{
-			Toolchains.f1();
+			Toolchains.UpdateToolchainPropsFile();
 			// The same enumeration feeds both the MSBuild and CMake files, so both resolve the
 			// same ID/version pairs to the same directories.
 			var fileList = EnumerateBSPsInDirectoryTree();
@@ -211,7 +211,7 @@ internal class BspManager : IDisposable
 				// Null framework IDs are dropped, so the OR condition lists only real IDs. If a
 				// package has no IDs at all, the condition is "if()".
 				var ids = efp.Package.Frameworks.EnsureNotNull().Select(fw => fw.ID).WhereNotNull();
-				string condition = string.Join(" OR ", ids.Select(id => "(" + o05.a(id) + ")").ToArray());
+				string condition = string.Join(" OR ", ids.Select(id => "(" + ConditionCompiler.DefinedFramework(id) + ")").ToArray());
 				// The same include block is emitted once per framework in the package, so a
 				// package with N frameworks writes N identical blocks.
 				foreach (var fw in efp.Package.Frameworks.EnsureNotNull())

@@ -30,4 +30,27 @@ public class ToolchainResolver
 			}
 		}
 	}
+
+	/// <summary>
+	/// Writes FindToolchain.props, which sets ToolchainDir from the project's ToolchainID and
+	/// ToolchainVersion (an empty version matches any version of that ID).
+	/// </summary>
+	public void UpdateToolchainPropsFile()
+	{
+		var writer = new IndentedStringWriter();
+		writer.WriteLine("<Project ToolsVersion=\"4.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">");
+		writer.Indent();
+		writer.WriteLine("<PropertyGroup Condition=\"'$(ToolchainID)' != ''\">");
+		writer.Indent();
+		foreach (var tc in AllToolchains.Where(t => t.BSPToolchain != null && t.Location != null))
+		{
+			var key = tc.Key;
+			writer.WriteLine("<ToolchainDir Condition=\"('$(ToolchainID)' == '" + key.ID + "') and (('$(ToolchainVersion)' == '" + key.Version + "') or ('$(ToolchainVersion)' == ''))\">" + tc.Location.WithForwardSlashes() + "</ToolchainDir>");
+		}
+		writer.Unindent();
+		writer.WriteLine("</PropertyGroup>");
+		writer.Unindent();
+		writer.WriteLine("</Project>");
+		writer.WriteFileIfChanged("FindToolchain.props");
+	}
 }
