@@ -15,6 +15,14 @@ public class XmlResource<_Ty> : ResourcePath, IValueHolder<_Ty>
 		_Value = new Lazy<_Ty>(() => System.IO.File.Exists(FullPath) ? XmlTools.LoadObject<_Ty>(FullPath) : (_Ty)CreateDefault(typeof(_Ty)));
 	}
 
+	/// <summary>
+	/// A file in a subdirectory, given as its path components (e.g. "Android", "AndroidEABIs.xml").
+	/// </summary>
+	public XmlResource(string[] pathComponents)
+		: this(System.IO.Path.Combine(pathComponents))
+	{
+	}
+
 	public _Ty Value => _Value.Value;
 
 	protected override void WriteDefaultContents(string path)
