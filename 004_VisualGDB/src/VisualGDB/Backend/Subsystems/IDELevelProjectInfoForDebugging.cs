@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using BSPEngine;
 
 namespace VisualGDB.Backend.Subsystems
@@ -18,5 +19,19 @@ namespace VisualGDB.Backend.Subsystems
 		public PropertyDictionary ExtraProjectVariables;
 		public SpecificIDEInfoBase ProjectSpecificInfo;
 		public TracingParameterSet TracingParameters;
+		public string SolutionFile;
+		public string[] AllNatvisFiles;
+		/// <summary>
+		/// Built files that are deployed with the program; with FirstDependentArtifactIsPrimaryTarget
+		/// the first one is the program itself.
+		/// </summary>
+		public List<DependentArtifact> DependentArtifacts = new List<DependentArtifact>();
+		public bool FirstDependentArtifactIsPrimaryTarget;
+		public CodeCoverageInfo[] CodeCoverage;
+		/// <summary>
+		/// Set when the coverage of the main project is already in CodeCoverage, so the debugger
+		/// does not ask its build system again.
+		/// </summary>
+		public bool CodeCoverageForMainProjectQueried;
 	}
 }
