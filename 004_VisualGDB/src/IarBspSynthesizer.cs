@@ -72,7 +72,7 @@ internal class IarBspSynthesizer
                 bsp = XmlTools.LoadObject<BoardSupportPackage>(cachePath);
                 // A cached BSP written by another engine version or toolkit version is discarded
                 // and rebuilt.
-                if(bsp.MinimumEngineVersion != ProductInfo.BSPEngineVersion || bsp.PackageVersion != version)
+                if(bsp.MinimumEngineVersion != VisualGDBVersion.Constants.EngineVersion || bsp.PackageVersion != version)
                     bsp = null;
             }
         }
@@ -139,7 +139,7 @@ internal class IarBspSynthesizer
 
         // Stamping the current engine version here is what lets the check on reload accept this
         // cache entry.
-        return new BoardSupportPackage() { PackageID = family.ToString(), PackageVersion = version, MCUFamilies = new MCUFamily[] { }, SupportedMCUs = mcus.ToArray(), MinimumEngineVersion = ProductInfo.BSPEngineVersion };
+        return new BoardSupportPackage() { PackageID = family.ToString(), PackageVersion = version, MCUFamilies = new MCUFamily[] { }, SupportedMCUs = mcus.ToArray(), MinimumEngineVersion = VisualGDBVersion.Constants.EngineVersion };
     }
     
     /// <summary>
