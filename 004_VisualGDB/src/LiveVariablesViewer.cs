@@ -594,6 +594,6 @@ class LiveVariablesViewer : ThemableGraphViewer
 
 	private static string FormatValue(double d)
 	{
-		return FormatterFactory.s(d);
+		return FormatterFactory.FormatNumber(d);
 	}
 }

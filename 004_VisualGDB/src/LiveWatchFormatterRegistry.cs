@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using MeldeTia.Tools;
 using VisualGDBExtensibility.LiveWatch;
 
@@ -23,7 +24,7 @@ internal class LiveWatchFormatterRegistry
             ScalarVariableType.SignedInteger8,
             ScalarVariableType.UnsignedInteger8,
             ScalarVariableType.Bool8
-        }.ArraySelect<ScalarVariableType, ILiveWatchFormatter>(GetSimpleFormatter).AppendSlow<ILiveWatchFormatter>(new HexAsciiFormatter());
+        }.ArraySelect<ScalarVariableType, ILiveWatchFormatter>(GetSimpleFormatter).AppendSlow<ILiveWatchFormatter>(new HexAsciiFormatter()).ToArray();
         m_DefaultFormatters[2] = new ScalarVariableType[3]
         {
             ScalarVariableType.SignedInteger16,

@@ -84,7 +84,7 @@ class LiveWatchPlotter:ObservableBase, IPlottingController,ChartHost
 
   void FormatValueLabel (object sender, double value, ref string label)
   {
-    label = FormatterFactory.s (value);
+    label = FormatterFactory.FormatNumber (value);
   }
 
   void OnViewerDoubleClick (GraphView sender, ViewerMouseEventArgs e)
