@@ -29,7 +29,7 @@ internal static class IdentifierUtil
 		return StringComparer.InvariantCultureIgnoreCase.Compare(left, right) == 0;
 	}
 
-	public static string FormatIdentifier(string name, string prefix, CppLanguageService.CppLanguageServiceSettings.IdentifierCase identifierCase, bool stripPrefix)
+	public static string FormatIdentifier(string name, string prefix, CppProjectEngine.Settings.CppLanguageServiceSettings.IdentifierCase identifierCase, bool stripPrefix)
 	{
 		if (stripPrefix)
 			name = StripPrefix(name);
@@ -37,9 +37,9 @@ internal static class IdentifierUtil
 		// Casing changes only the first character; the prefix is added after casing.
 		if (name.Length > 0)
 		{
-			if (identifierCase == CppLanguageService.CppLanguageServiceSettings.IdentifierCase.PascalCase)
+			if (identifierCase == CppProjectEngine.Settings.CppLanguageServiceSettings.IdentifierCase.Uppercase)
 				name = char.ToUpper(name[0]).ToString() + name.Substring(1);
-			else if (identifierCase == CppLanguageService.CppLanguageServiceSettings.IdentifierCase.CamelCase)
+			else if (identifierCase == CppProjectEngine.Settings.CppLanguageServiceSettings.IdentifierCase.Lowercase)
 				name = char.ToLower(name[0]).ToString() + name.Substring(1);
 		}
 
