@@ -656,7 +656,7 @@ internal class CppSourceEditor : ISourceFile, IDisposable
         return Context.f4(buffer, span, flags, out resultSpan);
     }
 
-    public Guid LanguageId => typeof(EmptyServiceMarker).GUID;
+    public Guid LanguageId => typeof(ToolWindowMarker).GUID;
 
     public IFileEncodingManager EncodingManager
     {
