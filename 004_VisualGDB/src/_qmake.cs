@@ -56,7 +56,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 	{
 	}
 
-	public IBuildSubsystemSupport CreateBuildTask(PathSegments caller)
+	public IBuildSubsystemSupport CreateBuildSteps(PathSegments caller)
 	{
 		return new QMakeBuildRunner(caller, Settings, this);
 	}
@@ -102,11 +102,11 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 	/// The result is computed once and cached for the life of this object, so later changes to the
 	/// settings or the makefile are not seen.
 	/// </summary>
-	public string ResolveBuildOutputPath(ISubsystem computer, BuildEnvironment stubObject, VisualGDBProjectHelpers.SourceDirMapping mapping, IDELevelProjectInfoForBuilding additionalData)
+	public string GetBuildOutputPath(ISubsystem computer, BuildEnvironment stubObject, VisualGDBProjectHelpers.SourceDirMapping mapping, IDELevelProjectInfoForBuilding additionalData)
 	{
 		if (buildOutput == null)
 		{
-			string makefile = QMakeCommandRunner.ResolvePath(computer.OperationalSourceRoot, Settings.MakeFilePathRelativeToSourceDir, stubObject);
+			string makefile = QMakeCommandRunner.ResolvePath(computer.MainSourceDirectoryExpression, Settings.MakeFilePathRelativeToSourceDir, stubObject);
 			if (!File.Exists(makefile))
 				throw new Exception("Missing makefile: " + makefile);
 			string output = "$(BuildDir)/" + CombineBuildPaths(makefile, Settings.MakeConfigurationName);
@@ -120,7 +120,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 		defaultPages.Add(new QMakeBuildPropertyPage.Stub());
 	}
 
-	public void SetNoRebuildNeeded(BuildEnvironment stubObject, VisualGDBProjectHelpers.SourceDirMapping mapping, IDELevelProjectInfoForBuilding additionalData, ref string failureReason, out bool successful)
+	public void ResolveDebugTarget(BuildEnvironment stubObject, VisualGDBProjectHelpers.SourceDirMapping mapping, IDELevelProjectInfoForBuilding additionalData, ref string failureReason, out bool successful)
 	{
 		// Always reports failure, so the build is never skipped.
 		successful = false;
@@ -135,7 +135,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 	{
 	}
 
-	public virtual ToolchainKey Toolchain
+	public virtual ToolchainKey ToolchainKey
 	{
 		get
 		{
@@ -259,7 +259,7 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 	/// Runs qmake and then make in $(BuildDir), stopping at the first failure. Extra qmake
 	/// arguments are appended to the shared settings command, so each call adds them again.
 	/// </summary>
-	public bool RunQMakeBuild(bool addRemoteCommands, EventWaitHandle cancelEvent)
+	public bool Build(bool addRemoteCommands, EventWaitHandle cancelEvent)
 	{
 		if (settings.QMakeAdditionalArguments != null)
 			settings.QMakeCommand.AppendArguments(settings.QMakeAdditionalArguments);
@@ -322,7 +322,7 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 	/// <summary>
 	/// Removes the configured build directory with rm -rf over SSH, or rmdir /s /q locally.
 	/// </summary>
-	public bool CleanBuildDirectory(EventWaitHandle cancelEvent)
+	public bool Clean(EventWaitHandle cancelEvent)
 	{
 		CommandLineAction deleteCommand;
 		if (currentEnvironment.IsRemoteSSHConnection)
@@ -356,7 +356,7 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 		}
 	}
 
-	public IMakeFileUpdater CreateFileUpdater(string fileName)
+	public IMakeFileUpdater CreateMakeFileUpdater(string fileName)
 	{
 		return new GeneratedFilesUpdaters.GeneratedFilesUpdater(fileName, settings.GeneratedFilesFolder);
 	}
