@@ -488,11 +488,11 @@ public class MakefileDocument
 		/// <param name="text">Конечная строка, строка или куча строк, объединённых в одну символом переноса</param>
 		/// <param name="start">Первый индекс строки в линии</param>
 		/// <returns>Последний индекс строки в линии</returns>
-		public static int ReadLogicalLine(int startindex, ILineContext context, ref string text, out int start)
+		public static int ReadLogicalLine(int startindex, ITextBuffer2 context, ref string text, out int start)
 		{
 			int end = startindex;
 			start = startindex;
-			int lng = context.Length;
+			int lng = context.LineCount;
 			int lineLength;
 			string lineTrim = text;
 			string origLineTrim = text;
@@ -504,17 +504,17 @@ public class MakefileDocument
 				flag = true;
 				startindex--;
 
-				lineLength = context.GetOffset(startindex);
+				lineLength = context.GetLineLength(startindex);
 
-				lineTrim = context.GetFragment(TextSpan2.Create(startindex, 0, lineLength));
+				lineTrim = context.GetRangeText(ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(startindex, 0, lineLength));
 			}
 			if (flag)
 			{
 				start = startindex + 1;
 
-				lineLength = context.GetOffset(start);
+				lineLength = context.GetLineLength(start);
 
-				lineTrim = context.GetFragment(TextSpan2.Create(start, 0, lineLength));
+				lineTrim = context.GetRangeText(ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(start, 0, lineLength));
 
 				end = start;
 			}
@@ -542,8 +542,8 @@ public class MakefileDocument
 				}
 				end++;
 
-				lineLength = context.GetOffset(end);
-				lineTrim = context.GetFragment(TextSpan2.Create(end, 0, lineLength));
+				lineLength = context.GetLineLength(end);
+				lineTrim = context.GetRangeText(ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(end, 0, lineLength));
 			}
 
 			if (text.EndsWith("\\") && !lineTrim.EndsWith("\\"))

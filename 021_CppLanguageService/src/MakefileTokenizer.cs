@@ -35,7 +35,7 @@ public class MakefileTokenizer : ITokenizer
 		CloseBrace = 11,
 	}
 
-	protected MakefileDocument.MakefileLine ParseLine(ILineContext scanner, string document, int line)
+	protected MakefileDocument.MakefileLine ParseLine(ITextBuffer2 scanner, string document, int line)
 	{
 		if (line >= 0)
 		{
@@ -192,7 +192,7 @@ public class MakefileTokenizer : ITokenizer
 		return token;
 	}
 
-	protected TokenMatch FindTokenAt(ILineContext scanner, string document, int line, int index)
+	protected TokenMatch FindTokenAt(ITextBuffer2 scanner, string document, int line, int index)
 	{
 		// Returns null when index lies past the end of the line, including on an empty line.
 		if (document.Length - 1 < index)
@@ -200,7 +200,7 @@ public class MakefileTokenizer : ITokenizer
 		return ClassifyPosition(ParseLine(scanner, document, line), line, index);
 	}
 
-	private LexerToken GetToken(ILineContext scanner, string document, int index)
+	private LexerToken GetToken(ITextBuffer2 scanner, string document, int index)
 	{
 		// The line number is -1, so no cache or multi-line context is used and each call parses
 		// only this physical line.
@@ -281,12 +281,12 @@ public class MakefileTokenizer : ITokenizer
 		return info;
 	}
 
-	public IEnumerable<LexerToken> TokenizeLine(ILineContext scanner, string document, ref int state, ISourceFile sourceFile)
+	public IEnumerable<LexerToken> TokenizeLine(ITextBuffer2 scanner, string document, ref int state, ISourceFile sourceFile)
 	{
 		return Tokenize(scanner, document);
 	}
 
-	public IEnumerable<LexerToken> Tokenize(ILineContext scanner, string document)
+	public IEnumerable<LexerToken> Tokenize(ITextBuffer2 scanner, string document)
 	{
 		// Each token begins one character after the end of the previous one. End is clamped to at
 		// least the start, so the loop always moves forward.
