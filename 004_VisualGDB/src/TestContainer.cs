@@ -50,5 +50,11 @@ public abstract class TestContainer : IDisposable
 
 	public abstract void StopIfRunning();
 
+	/// <summary>
+	/// Saves the state of the running test session (where the tests stopped) to the file; false
+	/// when there is no session to save.
+	/// </summary>
+	public abstract bool DumpRunningSessionToFile(string file);
+
 	public abstract void Dispose();
 }
