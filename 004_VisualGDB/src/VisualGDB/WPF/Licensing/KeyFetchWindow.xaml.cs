@@ -1,3 +1,5 @@
+// Stand-in for the activation server (KeyFetchWindow.ControllerImpl): this build has no connection
+// to it, and every activation request is refused (see the README's Stand-ins).
 using System;
 using System.Collections.Specialized;
 using System.Threading;
