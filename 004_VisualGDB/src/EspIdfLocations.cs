@@ -858,7 +858,7 @@ public class EspIdfLocations : BuildCommand
 			{
 			}
 
-			public override string ToString() => Kind.Name + " " + Version + " at " + Location;
+			public override string ToString() => Repo.Name + " " + Version + " at " + Location;
 		}
 
 		public class ConstraintsEntry : ListingEntry
@@ -868,7 +868,7 @@ public class EspIdfLocations : BuildCommand
 			{
 			}
 
-			public override string ToString() => Kind.Name + " " + Version + " at " + Location;
+			public override string ToString() => Repo.Name + " " + Version + " at " + Location;
 		}
 
 		public class PythonEnvEntry : ListingEntry
@@ -878,7 +878,7 @@ public class EspIdfLocations : BuildCommand
 			{
 			}
 
-			public override string ToString() => Kind.Name + " " + Version + " at " + Location;
+			public override string ToString() => Repo.Name + " " + Version + " at " + Location;
 		}
 
 		public class SvdEntry : ListingEntry
@@ -888,7 +888,7 @@ public class EspIdfLocations : BuildCommand
 			{
 			}
 
-			public override string ToString() => Kind.Name + " " + Version + " at " + Location;
+			public override string ToString() => Repo.Name + " " + Version + " at " + Location;
 		}
 	}
 
