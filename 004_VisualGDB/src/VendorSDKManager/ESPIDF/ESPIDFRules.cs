@@ -1,0 +1,34 @@
+using MeldeTia;
+
+namespace VendorSDKManager.ESPIDF
+{
+	/// <summary>
+	/// The ESP-IDF rules file (ESPIDF.xml): the Python-side tools each IDF version needs and where the
+	/// requirement files, the SVD files, Git and the OpenOCD scripts are found.
+	/// </summary>
+	public class ESPIDFRules
+	{
+		public ESPIDFTool[] Tools;
+		public string ConstraintFileURL;
+		public string SVDRepositoryURL;
+		public string RelativeGitPath;
+		public SerializableRegex IDFVersionEnv;
+		public SDKVersionDetector VersionDetection;
+		public string[] DeviceEnumerationDirectories;
+		public string OpenOCDSearchPath;
+
+		public class ESPIDFTool
+		{
+			public string Type;
+			public bool WindowsOnly;
+			public ESPIDFToolVersion[] Versions;
+		}
+
+		public class ESPIDFToolVersion
+		{
+			public string Version;
+			public string URL;
+			public string MinimumIDFVersion;
+		}
+	}
+}
