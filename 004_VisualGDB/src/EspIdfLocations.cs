@@ -46,8 +46,8 @@ public class EspIdfLocations : BuildCommand
 	{
 		SDKNoun = "IDF/ADF",
 		IntroLine = "Below is the overview of ESP-IDF checkouts and Espressif tools found on your system. With default settings, the same tools will be used by the Espressif VS Code extension:",
-		ReferencesPageTitle = "ESP-IDF/ADF List",
-		OptionsPageTitle = "Espressif Tool List",
+		SDKListCaption = "ESP-IDF/ADF List",
+		ToolListCaption = "Espressif Tool List",
 		LocationListLabel = "Espressif tool/SDK locations:"
 	};
 

@@ -64,8 +64,8 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 	{
 		SDKNoun = "PicoSDK",
 		IntroLine = "Below is the overview of PicoSDK checkouts and tools found on your system.",
-		SDKListLabel = "PicoSDKs",
-		ToolListLabel = "PicoSDK Tools",
+		SDKListCaption = "PicoSDKs",
+		ToolListCaption = "PicoSDK Tools",
 		LocationListLabel = "Directory for PicoSDKs and tools:",
 	};
 
