@@ -14,7 +14,7 @@ public class AndroidPlatformCatalog
         try
         {
             // A null result is turned into an exception so both failures show the same message.
-            _platforms = AndroidResourcePaths.AndroidPlatformsResource.a();
+            _platforms = AndroidResourcePaths.AndroidPlatformsResource.Load();
             if (_platforms == null)
                 throw new Exception();
         }
@@ -22,7 +22,7 @@ public class AndroidPlatformCatalog
         {
             // After a failure the catalog stays empty, so lookups return 0 and no platforms are
             // listed.
-            Dialogs2.l1("Cannot load " + AndroidResourcePaths.AndroidPlatformsResource.c + ". Please check your installation.");
+            Dialogs2.ShowError("Cannot load " + AndroidResourcePaths.AndroidPlatformsResource.FileName + ". Please check your installation.");
         }
     }
 

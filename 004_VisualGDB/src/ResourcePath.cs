@@ -13,6 +13,11 @@ public class ResourcePath
 		FileName = fileName;
 	}
 
+	public ResourcePath(string[] pathComponents)
+		: this(Path.Combine(pathComponents))
+	{
+	}
+
 	public string FullPath => Path.Combine(AppHost.InstallDirectory, FileName);
 
 	/// <summary>

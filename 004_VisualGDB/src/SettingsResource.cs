@@ -12,6 +12,11 @@ public class SettingsResource<_Ty> : ResourcePath
 	{
 	}
 
+	public SettingsResource(string[] pathComponents)
+		: this(Path.Combine(pathComponents))
+	{
+	}
+
 	public _Ty Load()
 	{
 		if (!File.Exists(FullPath))
