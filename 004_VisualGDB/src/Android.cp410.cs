@@ -25,12 +25,12 @@ internal class ApkInspector
 	private void ReadLibraries(string apkFile, string aaptPath)
 	{
 		ProcessRunner2 runner = new ProcessRunner2(aaptPath, string.Format("l \"{0}\"", apkFile), null, null, null, false);
-		System.Collections.Generic.List<string> list = runner.i(false, false);
+		System.Collections.Generic.List<string> list = runner.ReadOutputLines(false, false);
 		if (list == null)
 		{
 			throw new System.Exception("Failed to dump APK contents with AAPT");
 		}
-		if (runner.b != 0)
+		if (runner.ExitCode != 0)
 		{
 			throw new System.Exception("Failed to dump APK contents with AAPT: " + string.Join("\n", list.ToArray()));
 		}
@@ -77,12 +77,12 @@ internal class ApkInspector
 	private void ReadManifest(string apkFile, string aaptPath)
 	{
 		ProcessRunner2 runner = new ProcessRunner2(aaptPath, string.Format("d xmltree \"{0}\" AndroidManifest.xml", apkFile), null, null, null, false);
-		System.Collections.Generic.List<string> list = runner.i(false, false);
+		System.Collections.Generic.List<string> list = runner.ReadOutputLines(false, false);
 		if (list == null)
 		{
 			throw new System.Exception("Failed to dump APK contents with AAPT");
 		}
-		if (runner.b != 0)
+		if (runner.ExitCode != 0)
 		{
 			throw new System.Exception("Failed to dump APK contents with AAPT: " + string.Join("\n", list.ToArray()));
 		}

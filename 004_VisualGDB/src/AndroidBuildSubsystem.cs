@@ -417,8 +417,8 @@ internal class AndroidBuildSubsystem : NdkBuildSubsystemBase, IBuildSubsystemSup
         // Keytool is used only to read the key's signature algorithm so that the same one can be
         // passed to jarsigner.
         string keyToolCommand = string.Format("-list -alias {0} -keystore \"{1}\" -storepass {2} -v", QuoteArgument(passwordForm.KeyAlias), keystorePath, QuoteArgument(passwordForm.StorePassword));
-        ProcessRunner keyToolExecuter = new ProcessRunner(keyToolPath, keyToolCommand, System.IO.Path.GetDirectoryName(keyToolPath), null, null, false);
-        System.Collections.Generic.List<string> keyToolOutput = keyToolExecuter.RunAndReadOutput(false, false);
+        ProcessRunner2 keyToolExecuter = new ProcessRunner2(keyToolPath, keyToolCommand, System.IO.Path.GetDirectoryName(keyToolPath), null, null, false);
+        System.Collections.Generic.List<string> keyToolOutput = keyToolExecuter.ReadOutputLines(false, false);
         if (keyToolExecuter.ExitCode == 0 && keyToolOutput != null)
         {
             foreach (string line in keyToolOutput)

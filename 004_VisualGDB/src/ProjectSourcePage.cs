@@ -420,7 +420,7 @@ internal class ProjectSourcePage : SourcePageBase
         {
             ProcessRunner2 runner = new ProcessRunner2(NdkTools.NdkBuildPath, "DUMP_LOCAL_SRC_FILES",
                 (string)obj, null, null, true);
-            var output = runner.i(true, false);
+            var output = runner.ReadOutputLines(true, false);
 
             if (output != null && output.Count > 0)
             {
