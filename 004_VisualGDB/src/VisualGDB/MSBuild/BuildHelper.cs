@@ -168,33 +168,7 @@ namespace VisualGDB.MSBuild
 			if (text == null || !text.Contains("$$"))
 				return text;
 
-			var variables = PropertyDictionary.ReadPropertyDictionary(_ProjectInfo?.ExtraProjectVariables);
-			var sb = new StringBuilder();
-			int pos = 0;
-			while (pos < text.Length)
-			{
-				int start = text.IndexOf("$$", pos, StringComparison.Ordinal);
-				int end = start == -1 ? -1 : text.IndexOf("$$", start + 2, StringComparison.Ordinal);
-				if (end == -1)
-					break;
-
-				string name = text.Substring(start + 2, end - start - 2);
-				sb.Append(text, pos, start - pos);
-				if (variables.TryGetValue(name, out var value))
-				{
-					sb.Append(value);
-					pos = end + 2;
-				}
-				else
-				{
-					// The closing "$$" may open the next reference, so only the opening one is
-					// passed over.
-					sb.Append("$$");
-					pos = start + 2;
-				}
-			}
-			sb.Append(text, pos, text.Length - pos);
-			return sb.ToString();
+			return BSPEngine.VariableHelper.ExpandVariables(text, PropertyDictionary.ReadPropertyDictionary(_ProjectInfo?.ExtraProjectVariables));
 		}
 
 		public static string ProductVersionString => PortableGUIService.ProductVersionString;

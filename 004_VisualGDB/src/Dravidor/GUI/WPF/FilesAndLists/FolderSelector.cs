@@ -10,7 +10,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 	/// there is none), and MapPath lets the owner rewrite the path on its way between the text box
 	/// and the dialog.
 	/// </summary>
-	public class FolderSelector : UserControl
+	public class FolderSelector : PathSelectorBase
 	{
 		public static readonly DependencyProperty FolderPathProperty = DependencyProperty.Register(nameof(FolderPath), typeof(string), typeof(FolderSelector),
 			new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
@@ -21,29 +21,9 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 			set => SetValue(FolderPathProperty, value);
 		}
 
-		public event EventHandler<MapPathEventArgs> MapPath;
+		public FolderSelector() : base(nameof(FolderPath)) { }
 
-		public FolderSelector()
-		{
-			var text = new TextBox { VerticalContentAlignment = VerticalAlignment.Center };
-			text.SetBinding(TextBox.TextProperty, new System.Windows.Data.Binding(nameof(FolderPath)) { Source = this, Mode = System.Windows.Data.BindingMode.TwoWay, UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged });
-			var browse = new Button { Content = "...", MinWidth = 25, Margin = new Thickness(3, 0, 0, 0) };
-			browse.Click += Browse_Click;
-			DockPanel.SetDock(browse, Dock.Right);
-			var panel = new DockPanel();
-			panel.Children.Add(browse);
-			panel.Children.Add(text);
-			Content = panel;
-		}
-
-		string Map(string path, PathMapDirection direction)
-		{
-			var args = new MapPathEventArgs { Path = path, Direction = direction };
-			MapPath?.Invoke(this, args);
-			return args.Path;
-		}
-
-		void Browse_Click(object sender, RoutedEventArgs e)
+		protected override void Browse()
 		{
 			var accessor = TryFindResource(ModelTransformerKeys.DefaultFSAccessor) as IFSAccessor ?? LocalFSAccessor.Instance;
 			var request = new FolderBrowseRequest(this, "Select a folder") { InitialValue = Map(FolderPath, PathMapDirection.TextBoxToBrowse), ShowNewFolderButton = true };
