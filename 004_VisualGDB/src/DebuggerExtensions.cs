@@ -7,7 +7,7 @@ public static class DebuggerExtensions
 	/// </summary>
 	public static int GetFrameLine(this DebugSession2 d, int threadId)
 	{
-		DapResponseBodies.StackTraceResponseBody stackTrace = d.c(new DapRequestArguments.ThreadReference() { ThreadId = threadId, ThreadIdHint = 1 });
+		DapResponseBodies.StackTraceResponseBody stackTrace = d.QueryStackTrace(new DapRequestArguments.ThreadReference() { ThreadId = threadId, ThreadIdHint = 1 });
 		if (stackTrace.StackFrames.IsNullOrEmpty())
 			throw new System.Exception("No stack frames returned");
 		return stackTrace.StackFrames[0].Id;
@@ -17,7 +17,7 @@ public static class DebuggerExtensions
 	/// </summary>
 	public static int GetFrameAddress(this DebugSession2 d, int threadId)
 	{
-		DapResponseBodies.StackTraceResponseBody stackTrace = d.c(new DapRequestArguments.ThreadReference() { ThreadId = threadId, ThreadIdHint = 1 });
+		DapResponseBodies.StackTraceResponseBody stackTrace = d.QueryStackTrace(new DapRequestArguments.ThreadReference() { ThreadId = threadId, ThreadIdHint = 1 });
 		if (stackTrace.StackFrames.IsNullOrEmpty())
 			throw new System.Exception("No stack frames returned");
 		return stackTrace.StackFrames[0].Line;
@@ -25,11 +25,11 @@ public static class DebuggerExtensions
 	public static string Evaluate(this DebugSession2 d, string expression, int frameId)
 	{
 		// The expression is evaluated in the "repl" context of the given frame.
-		return d.u(new DapRequestArguments.EvaluateArguments() { Expression = expression, FrameId = frameId, Context = "repl" }).gda;
+		return d.EvaluateExpression(new DapRequestArguments.EvaluateArguments() { Expression = expression, FrameId = frameId, Context = "repl" }).Result;
 	}
 	public static void Step(this DebugSession2 d, bool synchronous, int? threadId = null)
 	{
-		d.w(new DapRequestArguments.ThreadArguments() { ThreadId = threadId }, synchronous);
+		d.StepOver(new DapRequestArguments.ThreadArguments() { ThreadId = threadId }, synchronous);
 	}
 	/// <summary>
 	/// When alwaysFetchAll is true this passes restart arguments; otherwise it passes disconnect
@@ -38,8 +38,8 @@ public static class DebuggerExtensions
 	public static void Resume(this DebugSession2 d, bool alwaysFetchAll, bool ignoreErrorCodes = false)
 	{
 		if (alwaysFetchAll)
-			d.k(default(DapRequestArguments.RestartArguments), ignoreErrorCodes);
+			d.Terminate(default(DapRequestArguments.RestartArguments), ignoreErrorCodes);
 		else
-			d.d(new DapRequestArguments.DisconnectArguments() { TerminateDebuggee = false }, ignoreErrorCodes);
+			d.Disconnect(new DapRequestArguments.DisconnectArguments() { TerminateDebuggee = false }, ignoreErrorCodes);
 	}
 }
