@@ -27,7 +27,7 @@ public static class PackageHelpers
 		// Keyed case-insensitively by install path, with uninstalled items under "", so a later
 		// item with the same path replaces an earlier one.
 		var badRules = DataExtensions.ToOverridingDictionary<string, BuildToolItem>(client.GetItems(true), r => r.GetInstalledVersion()?.InstallPath ?? "", StringComparer.OrdinalIgnoreCase);
-		foreach (IGuiServiceClient otherVersion in command.d1_2())
+		foreach (IGuiServiceClient otherVersion in command.GetAllSDKs())
 		{
 			if (otherVersion.DisplayName != client.DisplayName)
 			{
@@ -46,7 +46,7 @@ public static class PackageHelpers
 		{
 			// Skips the "" key for uninstalled items and any path that the z check matches against
 			// the client's display name.
-			if (rule.Key != "" && !PathUtil.z(rule.Key, client.DisplayName, PathSemanticsFlags.Default))
+			if (rule.Key != "" && !PathUtil.IsSameOrContainedIn(rule.Key, client.DisplayName, PathSemanticsFlags.Default))
 				dirty.Add(rule.Key);
 		}
 

@@ -98,6 +98,24 @@ public static class PathUtil
 	}
 
 	/// <summary>
+	/// Whether path is the directory itself or lies under it.
+	/// </summary>
+	public static bool IsSameOrContainedIn(string path, string directory, PathSemanticsFlags flags)
+	{
+		if (path == null || directory == null)
+			return false;
+		var parts = SplitComponents(path);
+		var dirParts = SplitComponents(directory);
+		if (parts.Count < dirParts.Count)
+			return false;
+		var comparison = GetComparison(directory, flags);
+		for (int i = 0; i < dirParts.Count; i++)
+			if (!string.Equals(parts[i], dirParts[i], comparison))
+				return false;
+		return true;
+	}
+
+	/// <summary>
 	/// Turns every slash into the separator of the running system.
 	/// </summary>
 	public static string ToNativePath(string path)

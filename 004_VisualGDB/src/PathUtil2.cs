@@ -40,6 +40,17 @@ public static class PathUtil2
 	public static string GetFullPathOrNull(string path) => PathUtil.GetFullPathOrNull(path);
 
 	/// <summary>
+	/// The last part of a path or URL, after its last slash or backslash ("https://host/a/b.zip"
+	/// gives "b.zip").
+	/// </summary>
+	public static string Normalize(string path)
+	{
+		if (path == null)
+			return null;
+		return path.Substring(path.LastIndexOfAny(new[] { '/', '\\' }) + 1);
+	}
+
+	/// <summary>
 	/// Only '/' counts as a separator here; backslash paths pass through with their dots
 	/// unresolved.
 	/// </summary>

@@ -14,12 +14,12 @@ class ReleasePackage : BuildToolItem
 	readonly string _tag;
 	readonly IInstallable[] _installs;
 
-	public RepoRef Repo
+	public RepoRef Identity
 	{
 		get { return _repo; }
 	}
 
-	public string Tag
+	public string ToolRoot
 	{
 		get { return _tag; }
 	}
@@ -38,13 +38,13 @@ class ReleasePackage : BuildToolItem
 		_installs = items.Select(i => new InstalledVersion(this, i)).ToArray();
 		// The common-prefix folder becomes an extra first entry only when no item already has that
 		// name and the folder exists under the tag path.
-		if (commonPrefix != null && !_installs.Any(f => f.Name == commonPrefix) && System.IO.Directory.Exists(System.IO.Path.Combine(tag, commonPrefix)))
+		if (commonPrefix != null && !_installs.Any(f => f.Version == commonPrefix) && System.IO.Directory.Exists(System.IO.Path.Combine(tag, commonPrefix)))
 			_installs = MeldeTia.Tools.DataExtensions.PrependSlow<IInstallable>(Installs, new InstalledVersion(this, commonPrefix)).ToArray();
 	}
 
 	public override string ToString()
 	{
-		return Repo.ToString();
+		return Identity.ToString();
 	}
 
 	/// <summary>
@@ -55,7 +55,7 @@ class ReleasePackage : BuildToolItem
 	{
 		// Each item is saved under its asset name and extracted into a folder derived from its
 		// download URL.
-		DownloadItem[] items = assets.Select(a => new DownloadItem(host, repo.Name, a.b) { v = System.IO.Path.Combine(downloadDirectory, a.b), g = a.a.browser_download_url, m = System.IO.Path.Combine(extractDirectory, PathUtil2.Normalize(a.a.browser_download_url)), u = true, b = prerelease }).ToArray();
+		DownloadItem[] items = assets.Select(a => new DownloadItem(host, repo.Name, a.Version) { TargetDirectory = System.IO.Path.Combine(downloadDirectory, a.Version), Url = a.Asset.browser_download_url, CachedFilePath = System.IO.Path.Combine(extractDirectory, PathUtil2.Normalize(a.Asset.browser_download_url)), ExtractArchive = true, StripContainerDirs = prerelease }).ToArray();
 		return new ReleasePackage(host, repo, downloadDirectory, items, commonPrefix);
 	}
 
@@ -70,8 +70,8 @@ class ReleasePackage : BuildToolItem
 		{
 			_owner = owner;
 			_item = item;
-			_name = _item.a;
-			string localPath = System.IO.Path.Combine(owner.Tag, Name);
+			_name = _item.Version;
+			string localPath = System.IO.Path.Combine(owner.ToolRoot, Version);
 			// The install path stays null when the folder is absent, which marks the entry as not
 			// installed.
 			if (System.IO.Directory.Exists(localPath))
@@ -83,10 +83,10 @@ class ReleasePackage : BuildToolItem
 			_owner = owner;
 			_name = name;
 			// Set without checking the folder, so this entry always counts as installed.
-			_installPath = System.IO.Path.Combine(owner.Tag, Name);
+			_installPath = System.IO.Path.Combine(owner.ToolRoot, Version);
 		}
 
-		public string Name
+		public string Version
 		{
 			get { return _name; }
 		}

@@ -40,6 +40,14 @@ namespace MeldeTia.Tools
 		}
 
 		/// <summary>
+		/// The count with the noun, plural unless the count is 1 ("1 package", "3 packages").
+		/// </summary>
+		public static string Pluralize(this int count, string noun)
+		{
+			return count + " " + (count == 1 ? noun : noun + "s");
+		}
+
+		/// <summary>
 		/// The text holds something besides white space.
 		/// </summary>
 		public static bool IsNonTrivial(this string text)

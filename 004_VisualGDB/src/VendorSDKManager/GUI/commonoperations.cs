@@ -77,7 +77,7 @@ namespace VendorSDKManager.GUI
             // that order.
             jobs = jobs.OrderBy(j => j.Priority).ToArray();
 
-            return service.CommonDialogs.RunItemizedBackgroundTask(ItemsBuilder.CreateFromSequence("Installing ESP-IDF tools", jobs.SelectMany(j => j.ProgressItems)), ctx =>
+            return service.CommonDialogs.RunItemizedBackgroundTask(ItemsBuilder.Create("Installing ESP-IDF tools", jobs.SelectMany(j => j.ProgressItems)), ctx =>
             {
                 int successCount = 0;
                 int failureCount = 0;
@@ -154,7 +154,7 @@ namespace VendorSDKManager.GUI
         {
             BuildToolItem[] missingDeps = PackageHelpers.FilterNotInstalled(deps);
             if (!missingDeps.IsNullOrEmpty())
-                InstallPackagesWithGUI(missingDeps.ArraySelect(d => d.EnabledPlatforms[0].ToInstallationPack()), service).ThrowIfFailed();
+                InstallPackagesWithGUI(missingDeps.ArraySelect(d => d.Installs[0].GetAsset()), service).ThrowIfFailed();
         }
     }
 }

@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Linq;
+using Dravidor.GUI.Portable.Legacy;
 using Microsoft.Win32;
 
 namespace Dravidor.GUI.Portable.Services
@@ -64,6 +67,28 @@ namespace Dravidor.GUI.Portable.Services
 					return dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK ? dlg.SelectedPath : null;
 				}
 			});
+		}
+
+		/// <summary>
+		/// Runs the action in the background through the action runner, which shows the task's
+		/// stages while it runs; the result holds the action's value or the error it ended with.
+		/// The delay (milliseconds before the progress window appears) is left to the runner.
+		/// </summary>
+		public OperationResult2<T> RunItemizedBackgroundTask<T>(ItemsBuilder task, Func<ProgressContext, T> action, int delay)
+		{
+			try
+			{
+				T result = AppHost.ActionRunner.RunItemized<T>(reporter => action(new ProgressContext(reporter, task.Items)), task.Title, default(ErrorHandler), task.Items.Select(i => i.Title).ToArray());
+				return new OperationResult2<T>(result, null);
+			}
+			catch (OperationCanceledException ex)
+			{
+				return new OperationResult2<T>(default(T), ex, true);
+			}
+			catch (Exception ex)
+			{
+				return new OperationResult2<T>(default(T), ex);
+			}
 		}
 	}
 }
