@@ -51,7 +51,7 @@ public class EspIdfLocations : BuildCommand
 		LocationListLabel = "Espressif tool/SDK locations:"
 	};
 
-	public string BaseDirectoryUri => Cleaner.EnsureTrailingCharacter(EffectiveBaseDirectory, true);
+	public string BaseDirectoryUri => Cleaner.DescribeDriveSpace(EffectiveBaseDirectory, true);
 
 	/// <summary>
 	/// Returns null for null input. Leading non-digit characters are dropped before truncation.
@@ -81,7 +81,7 @@ public class EspIdfLocations : BuildCommand
 		var python = GetCompatibleTools(idfVersion)?.FirstOrDefault(t => t.Identity.Name == "idf-python");
 		if (python == null)
 			throw new Exception("Could not find Python compatible with " + idfVersion);
-		return python.Items[0].Version;
+		return python.Installs[0].Version;
 	}
 
 	public BuildToolItem[] GetCompatibleTools(string idfVersion)
@@ -98,7 +98,7 @@ public class EspIdfLocations : BuildCommand
 			// Versions are scanned newest first after the reverse, which assumes the rules list
 			// them oldest first; the first one whose minimum IDF version is at or below the
 			// checkout's version wins and the scan stops.
-			foreach (var ver in tool.Versions?.Reverse() ?? new ESPIDFRules.ESPIDFToolVersion[0])
+			foreach (var ver in tool.Versions?.AsEnumerable().Reverse() ?? new ESPIDFRules.ESPIDFToolVersion[0])
 			{
 				// A null IDF version or a tool version with no minimum accepts the newest entry,
 				// so callers without a checkout still get one version of every tool.
@@ -150,7 +150,7 @@ public class EspIdfLocations : BuildCommand
 
 	public string LocationsSummary => EffectiveBaseDirectory + " + " + CheckoutRoot;
 
-	public UiDispatcher Invoker => GuiContext.GUIService.Invoker;
+	public PortableInvoker Invoker => GuiContext.GUIService.Invoker;
 
 	public class ToolsDefinitionCache
 	{
@@ -203,12 +203,12 @@ public class EspIdfLocations : BuildCommand
 						var t = new InstallItems.ToolItem(Parent, tool, normalizedDir);
 						var installed = PackageHelpers.GetInstalledVersion(t);
 						if (installed != null)
-							AddPaths(addedEntries, tool, installed.ExistingPath);
+							AddPaths(addedEntries, tool, installed.InstallPath);
 
 						foreach (var kv in tool.export_vars)
 						{
 							if (kv.Key != null)
-								vars[kv.Key] = kv.Value?.Replace("${TOOL_PATH}", installed?.ExistingPath ?? "");
+								vars[kv.Key] = kv.Value?.Replace("${TOOL_PATH}", installed?.InstallPath ?? "");
 						}
 					}
 					catch (Exception)
@@ -301,8 +301,8 @@ public class EspIdfLocations : BuildCommand
 			else
 				env.Variables.Set("IDF_PATH", idfPath);
 
-			env.BuildVariables.Set("ESP_PLATFORM", "1");
-			env.BuildVariables.Set("CCACHE_ENABLE", "0");
+			env.AdditionalParameters.Set("ESP_PLATFORM", "1");
+			env.AdditionalParameters.Set("CCACHE_ENABLE", "0");
 
 			// Export paths come from the checkout's own tools file, while Python and Git come from
 			// the rules, chosen by the checkout's detected version.
@@ -314,7 +314,7 @@ public class EspIdfLocations : BuildCommand
 			if (git == null)
 				throw new Exception("Missing Git definition");
 
-			string pythonVersion = python.Items[0].Version;
+			string pythonVersion = python.Installs[0].Version;
 			// The environment folder name must match the one PythonEnvItem installs into, for
 			// example IDF 5.1 with Python 3.11 gives "idf5.1_py3.11_env".
 			string envName = InstallItems.PythonEnvItem.PythonEnvName(idfVersion, pythonVersion);
@@ -327,7 +327,7 @@ public class EspIdfLocations : BuildCommand
 			env.Variables.Set("IDF_PYTHON_ENV_PATH", envPath);
 
 			if (exports.Paths != null && exports.Paths.Length != 0)
-				env.ExtraPaths.AddRange(exports.Paths);
+				env.AdditionalPaths.AddRange(exports.Paths);
 
 			if (Description != null)
 			{
@@ -338,8 +338,8 @@ public class EspIdfLocations : BuildCommand
 
 			// The Python environment's Scripts folder and the Git folder go on the path after the
 			// exported tool paths.
-			env.ExtraPaths.Add(envPath + "/Scripts");
-			env.ExtraPaths.Add(Path.GetDirectoryName(gitExe));
+			env.AdditionalPaths.Add(envPath + "/Scripts");
+			env.AdditionalPaths.Add(Path.GetDirectoryName(gitExe));
 
 			// Exported variables are applied last, so they override any variable set earlier in
 			// this method with the same name.
@@ -370,7 +370,7 @@ public class EspIdfLocations : BuildCommand
 			if (sample.OriginalPath != null)
 			{
 				Directory.CreateDirectory(sample.TargetPath);
-				Cleaner.CopyDirectory(sample.OriginalPath, sample.TargetPath, null);
+				Cleaner.CopyDirectoryTree(sample.OriginalPath, sample.TargetPath, null);
 
 				var env = BuildEnvironment();
 				StringBuilder script = new StringBuilder();
@@ -396,7 +396,7 @@ public class EspIdfLocations : BuildCommand
 				var job = new ProgressItem("Building project");
 				Func<ProgressContext, bool> build = progress =>
 				{
-					using (job.Start())
+					using (job.CreateStatusTracker())
 					{
 						ExtractorRunner.Run(new ExtractorDirectory(parent.GuiContext.ExtractorDirectory),
 							new LaunchSpec(scriptFile, new DocumentPath(sample.TargetPath, null, default(bool?)), (ModifiedEnvirionment)null),
@@ -407,7 +407,7 @@ public class EspIdfLocations : BuildCommand
 
 				// The question about opening the folder is asked only after the background build
 				// returns true.
-				if (gui.CommonDialogs.RunItemizedBackgroundTask<bool>(ItemsBuilder.Create("Building project", new ProgressItem[] { job }), build, 100).Result &&
+				if (gui.CommonDialogs.RunItemizedBackgroundTask<bool>(ItemsBuilder.Create("Building project", new ProgressItem[] { job }), build, 100).Value &&
 					gui.MessageBoxes.Ask("The project has been built successfully!\nThe build command line got saved into " + scriptFile + ".\nOpen the project directory now?", CommonMessageBoxImageType.Question))
 				{
 					CommonOperations.OpenDirectory(sample.TargetPath);
@@ -428,7 +428,7 @@ public class EspIdfLocations : BuildCommand
 		}
 	}
 
-	public IGuiServiceClient[] ListCheckouts()
+	public IGuiServiceClient[] GetAllSDKs()
 	{
 		return EnumerateKnownESPSDKs();
 	}
@@ -826,7 +826,7 @@ public class EspIdfLocations : BuildCommand
 		{
 			// Each rule is split at a slash into a subfolder and a folder search pattern; the
 			// first rule whose subfolder exists at the root or under "esp-idf" decides the result.
-			var kv = KeyValueSplitter.SplitComponents(dir, '/', null, null);
+			var kv = KeyValueSplitter.SplitAtNearestSeparator(dir, '/', null, null);
 			var full = Path.Combine(p, kv.Key);
 			if (Directory.Exists(full))
 				return Directory.GetDirectories(full, kv.Value).Select(d => Path.GetFileName(d).ToUpper()).ToArray();
@@ -922,25 +922,26 @@ public class EspIdfLocations : BuildCommand
 
 			public RepoRef Identity => new RepoRef("tool", tool.Type);
 
-			public IInstallable[] Items => new IInstallable[] { this };
+			public IInstallable[] Installs => new IInstallable[] { this };
 
 			public string Version => toolVersion.Version;
 
-			public string ExistingPath => existingPath;
+			string IInstallable.InstallPath => existingPath;
 
 			public string ToolRoot => typeDirectory;
 
-			public Asset CreateDownload()
+			public Asset GetAsset()
 			{
-				var download = new ToolDownload(parent.GuiContext, tool.Type)
+				var download = new DownloadItem(parent.GuiContext, tool.Type)
 				{
 					TargetDirectory = InstallPath,
+					ExtractArchive = true,
 					Url = toolVersion.URL?.Replace("${VERSION}", toolVersion.Version),
 					WarnIfSameSizeTargetExists = true,
 				};
 
 				if (download.Url != null)
-					download.CachedFilePath = Path.Combine(parent.EffectiveBaseDirectory, "dist/" + PathUtil2.ToFullPath(download.Url));
+					download.CachedFilePath = Path.Combine(parent.EffectiveBaseDirectory, "dist/" + PathUtil2.Normalize(download.Url));
 				return download;
 			}
 		}
@@ -981,7 +982,7 @@ public class EspIdfLocations : BuildCommand
 
 			public RepoRef Identity => new RepoRef("tool", Tool.name);
 
-			public IInstallable[] Items => versions.ToArray();
+			public IInstallable[] Installs => versions.ToArray();
 
 			private class ToolVersionItem : IInstallable
 			{
@@ -1001,14 +1002,15 @@ public class EspIdfLocations : BuildCommand
 
 				public string Version => toolVersion.name;
 
-				public string ExistingPath => existingPath;
+				public string InstallPath => existingPath;
 
-				public Asset CreateDownload()
+				public Asset GetAsset()
 				{
 					var spec = toolVersion.EffectiveSpecifier;
-					var download = new ToolDownload(parent.owner.GuiContext, parent.Tool.name)
+					var download = new DownloadItem(parent.owner.GuiContext, parent.Tool.name)
 					{
 						TargetDirectory = installPath,
+						ExtractArchive = true,
 						Sha256 = spec != null ? spec.sha256 : null,
 						Url = spec != null ? spec.url : null,
 						Size = spec != null ? spec.size : 0L,
@@ -1016,7 +1018,7 @@ public class EspIdfLocations : BuildCommand
 					};
 
 					if (download.Url != null)
-						download.CachedFilePath = Path.Combine(Path.GetDirectoryName(parent.installPath), "dist/" + PathUtil2.ToFullPath(download.Url));
+						download.CachedFilePath = Path.Combine(Path.GetDirectoryName(parent.installPath), "dist/" + PathUtil2.Normalize(download.Url));
 					return download;
 				}
 			}
@@ -1037,22 +1039,22 @@ public class EspIdfLocations : BuildCommand
 				toolRoot = this.parent.EffectiveBaseDirectory;
 				version = NormalizeVersion(idfVersion);
 				constraintsUrl = parent.Rules.Value.ConstraintFileURL.Replace("{VERSION}", Version);
-				localFile = Path.Combine(ToolRoot, PathUtil2.ToFullPath(constraintsUrl));
+				localFile = Path.Combine(ToolRoot, PathUtil2.Normalize(constraintsUrl));
 				if (File.Exists(localFile))
 					existingPath = localFile;
 			}
 
 			public string Version => version;
 
-			public string ExistingPath => existingPath;
+			public string InstallPath => existingPath;
 
 			public RepoRef Identity => new RepoRef("constraints", "Constraints Files");
 
-			public IInstallable[] Items => new IInstallable[] { this };
+			public IInstallable[] Installs => new IInstallable[] { this };
 
 			public string ToolRoot => toolRoot;
 
-			public Asset CreateDownload()
+			public Asset GetAsset()
 			{
 				return new RequirementsDownload(parent.GuiContext, "Python requirements for ESP-IDF " + Version, constraintsUrl, localFile);
 			}
@@ -1075,7 +1077,7 @@ public class EspIdfLocations : BuildCommand
 				this.idfPath = idfPath;
 				this.python = python;
 				envRoot = Path.Combine(this.parent.EffectiveBaseDirectory, PythonEnvDirName);
-				string constraintsName = PathUtil2.ToFullPath(parent.Rules.Value.ConstraintFileURL.Replace("{VERSION}", NormalizeVersion(idfVersion)));
+				string constraintsName = PathUtil2.Normalize(parent.Rules.Value.ConstraintFileURL.Replace("{VERSION}", NormalizeVersion(idfVersion)));
 				constraintsFile = Path.Combine(this.parent.EffectiveBaseDirectory, constraintsName);
 				envName = PythonEnvName(idfVersion, python.Version);
 				envPath = Path.Combine(ToolRoot, Version);
@@ -1088,15 +1090,15 @@ public class EspIdfLocations : BuildCommand
 
 			public RepoRef Identity => new RepoRef(PythonEnvDirName, "Python Environments");
 
-			public IInstallable[] Items => new IInstallable[] { this };
+			public IInstallable[] Installs => new IInstallable[] { this };
 
 			public string ToolRoot => envRoot;
 
 			public string Version => envName;
 
-			public string ExistingPath => existingPath;
+			public string InstallPath => existingPath;
 
-			public Asset CreateDownload()
+			public Asset GetAsset()
 			{
 				var env = new ModifiedEnvirionment();
 				env.Set("PYTHONUNBUFFERED", "1");
@@ -1160,22 +1162,22 @@ public class EspIdfLocations : BuildCommand
 
 			public RepoRef Identity => new RepoRef(SvdDirName, "SVD Files");
 
-			public IInstallable[] Items => new IInstallable[] { this };
+			public IInstallable[] Installs => new IInstallable[] { this };
 
 			public string ToolRoot => svdRoot;
 
 			public string Version => branch;
 
-			public string ExistingPath => existingPath;
+			public string InstallPath => existingPath;
 
-			public Asset CreateDownload()
+			public Asset GetAsset()
 			{
 				return new SvdFetchAction("Fetching SVD files...", FetchSvdFiles);
 			}
 
 			private void FetchSvdFiles(ProgressContext progress)
 			{
-				parent.CreateGitCommand().Clone(parent.Rules.Value.SVDRepositoryURL, ToolRoot, null, false).Run(progress);
+				parent.CreateGitCommand().Clone(parent.Rules.Value.SVDRepositoryURL, ToolRoot, null, false).Execute(progress);
 			}
 		}
 	}

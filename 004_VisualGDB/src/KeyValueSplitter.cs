@@ -264,6 +264,14 @@ public static class KeyValueSplitter
         return new KeyValuePair<string, string>(text.Substring(0, index), text.Substring(index + 1));
     }
 
+    public static string ByteArrayToHexStringLowerCase(byte[] data)
+    {
+        var result = new System.Text.StringBuilder(data.Length * 2);
+        foreach (var b in data)
+            result.Append(b.ToString("x2"));
+        return result.ToString();
+    }
+
     /// <summary>
     /// The text without one pair of surrounding double quotes (as a configuration file quotes a
     /// path with spaces); the text as it is when it is not quoted. Backslashes stay as they are.

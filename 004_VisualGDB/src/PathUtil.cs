@@ -39,6 +39,14 @@ public static class PathUtil
 
 	public static string UserProfilePath => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
+	/// <summary>
+	/// Expands the %NAME% environment variable references of a path.
+	/// </summary>
+	public static string ExpandSimpleMacro(string path)
+	{
+		return path == null ? null : Environment.ExpandEnvironmentVariables(path);
+	}
+
 	public static string ToFullPath(string path)
 	{
 		return Path.GetFullPath(path);
