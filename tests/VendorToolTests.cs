@@ -73,4 +73,42 @@ public class VendorToolTests : IDisposable
 		Assert.Equal(installed, Package(zip).GetInstalledVersion().InstallPath);
 		Assert.Empty(PackageHelpers.FilterNotInstalled(new[] { Package(zip) }));
 	}
+
+	class Sdk : IGuiServiceClient
+	{
+		public string DisplayName { get; set; }
+		public BuildToolItem[] Tools;
+		public string Description => null;
+		public string Identifier => null;
+		public void Attach(PortableGUIService service) { }
+		public void Detach(PortableGUIService service) { }
+		public BuildToolItem[] GetItems(bool flag) => Tools;
+	}
+
+	class Manager : BuildCommand
+	{
+		public IGuiServiceClient[] Sdks;
+		public IGuiServiceClient[] GetAllSDKs() => Sdks;
+	}
+
+	BuildToolItem InstalledTool(string root, string name, string version)
+	{
+		Directory.CreateDirectory(Path.Combine(root, name, version));
+		return new ReleasePackage(new Host(), new RepoRef("tool", name), Path.Combine(root, name), new DownloadItem[0], version);
+	}
+
+	[Fact]
+	public void DeletingAnSdkOffersOnlyToolsNoOtherSdkUses()
+	{
+		string tools = Path.Combine(_Dir, "tools"), sdk1Dir = Path.Combine(_Dir, "sdk1");
+		var shared = InstalledTool(tools, "cmake", "3.28");
+		var own = InstalledTool(tools, "ninja", "1.12");
+		var inside = InstalledTool(sdk1Dir, "examples", "1.0");
+		var sdk1 = new Sdk { DisplayName = sdk1Dir, Tools = new[] { shared, own, inside } };
+		var sdk2 = new Sdk { DisplayName = Path.Combine(_Dir, "sdk2"), Tools = new[] { shared } };
+
+		var obsolete = PackageHelpers.GetObsoleteNames(sdk1, new Manager { Sdks = new IGuiServiceClient[] { sdk1, sdk2 } });
+
+		Assert.Equal(new[] { Path.Combine(tools, "ninja", "1.12") }, obsolete);
+	}
 }

@@ -5,7 +5,8 @@ using ZalmeZa.Commands;
 
 /// <summary>
 /// The environment in which an SDK's projects build: environment variables, directories to put
-/// before PATH, the CMake cache variables, and the Python environment the SDK's scripts run in.
+/// before PATH, the CMake cache variables and executable, and the Python environment the SDK's
+/// scripts run in.
 /// </summary>
 public class BuildEnvironment3
 {
@@ -13,6 +14,10 @@ public class BuildEnvironment3
 	public readonly ModifiedEnvirionment AdditionalParameters = new ModifiedEnvirionment();
 	public readonly List<string> AdditionalPaths = new List<string>();
 	public string PythonEnvironmentPath;
+	/// <summary>
+	/// The CMake executable to configure with; null takes the one on PATH.
+	/// </summary>
+	public string CMake;
 
 	/// <summary>
 	/// The variables, then PATH with the additional directories before the inherited value.

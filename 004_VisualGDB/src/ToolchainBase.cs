@@ -55,7 +55,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 	public ToolchainBase(IExtractionHost c, ProjectContext2 a, IValueHolder<PicoSDKRulesBase> b)
 	{
 		this.host = c;
-		githubClient = new GitHubClient(c.Downloader.CreateWebClient, null);
+		githubClient = new GitHubClient(c.Downloader.GetClient, null);
 		this.settings = a;
 		rulesProvider = b;
 	}
@@ -73,7 +73,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 
 	public SearchLocation[] Locations => new[] { new SearchLocation(BaseDirectory, "SDKs and tools") };
 
-	public UiDispatcher GuiInvoker => Context.GUIService.Invoker;
+	public PortableInvoker GuiInvoker => Context.GUIService.Invoker;
 
 	public IExtractionHost Context => host;
 
@@ -89,7 +89,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 		return Context.GUIService.ShowModelBasedWindow<bool>(model);
 	}
 
-	public IGuiServiceClient[] GetSdks()
+	public IGuiServiceClient[] GetAllSDKs()
 	{
 		IGuiServiceClient[] sdks = LoadSdks();
 		return sdks;
@@ -249,7 +249,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 			}
 			if (json == null)
 			{
-				json = Context.Downloader.CreateWebClient().DownloadString("https://sdkmirror.example/hwsupport/github/picosdk");
+				json = Context.Downloader.GetClient().DownloadString("https://sdkmirror.example/hwsupport/github/picosdk");
 
 				Directory.CreateDirectory(Path.GetDirectoryName(allReleasesFile));
 				File.WriteAllText(allReleasesFile, json);
@@ -278,7 +278,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 		var installed = PackageHelpers.GetInstalledVersion(item);
 		if (installed != null)
 		{
-			var exe = Path.Combine(installed.InstallDirectory, gitTool.MainExe);
+			var exe = Path.Combine(installed.InstallPath, gitTool.MainExe);
 			if (File.Exists(exe))
 				return new GitCommand(new ExtractorDirectory(Context.ExtractorDirectory), new LaunchSpec(exe, default(DocumentPath), null), null);
 		}
@@ -286,7 +286,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 		if (installIfMissing && Platform2.IsPrimaryPlatform)
 		{
 			var asset = item.Installs?.FirstOrDefault()?.GetAsset();
-			if (CommonOperations.InstallPackagesWithGUI(new[] { asset }, Context.GUIService).InstalledCount == 1)
+			if (CommonOperations.InstallPackagesWithGUI(new[] { asset }, Context.GUIService).Value == 1)
 				return ResolveGitCommand(false);
 		}
 
@@ -399,7 +399,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 
 			try
 			{
-				var text = Context.Downloader.CreateWebClient().DownloadString(url);
+				var text = Context.Downloader.GetClient().DownloadString(url);
 				Directory.CreateDirectory(Path.GetDirectoryName(cacheFile));
 				File.WriteAllText(cacheFile, text);
 				downloadCache[url] = text;
@@ -429,7 +429,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 				{
 					Url = url,
 					TargetDirectory = Path.Combine(toolDir, version),
-					ArchivePath = Path.Combine(BaseDirectory, ".dravidor/dist/" + PathUtil2.Normalize(url)),
+					CachedFilePath = Path.Combine(BaseDirectory, ".dravidor/dist/" + PathUtil2.Normalize(url)),
 					ExtractArchive = true,
 					OnUnpacked = onUnpacked,
 				}
@@ -525,7 +525,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 
 				StringBuilder command = new StringBuilder();
 
-				foreach (var e in commands.Variables)
+				foreach (var e in commands.Variables.Records)
 					command.AppendLine("set " + e.VariableName + "=" + e.Value);
 
 				command.AppendLine("cd /d \"" + sample.TargetPath + "\"");
@@ -544,14 +544,14 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 
 				var job = new ProgressItem("Building project");
 				if (gui.CommonDialogs.RunItemizedBackgroundTask(
-					ItemsBuilder.CreateLockStepJob("Building project", new[] { job }), p =>
+					ItemsBuilder.Create("Building project", new[] { job }), p =>
 				{
 					using (job.CreateStatusTracker())
 					{
-						ExtractorRunner.RunCommandWithConsoleOutput(new ExtractorDirectory(owner.Context.ExtractorDirectory), new LaunchSpec(cmd, new DocumentPath(sample.TargetPath, null, null), null), p, null, false, null);
+						ExtractorRunner.Run(new ExtractorDirectory(owner.Context.ExtractorDirectory), new LaunchSpec(cmd, new DocumentPath(sample.TargetPath, null, null), null), p, null, false, null);
 					}
 					return true;
-				}, 100).Success)
+				}, 100).IsSuccess)
 				if (gui.MessageBoxes.Ask("The project has been built successfully!\nThe build command line got saved into " + cmd + ".\nOpen the project directory now?", CommonMessageBoxImageType.Question))
 					CommonOperations.OpenDirectory(sample.TargetPath);
 			}
@@ -770,9 +770,9 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 				// RISC-V is recognised by the lowercase substring "riscv" in the platform, e.g.
 				// "rp2350-riscv".
 				bool isRiscV = platform?.Contains("riscv") ?? false;
-				var toolchain = PackageHelpers.GetInstalledVersion(items.FirstOrDefault(t => t.Repo.Owner == ToolKindName && t.Repo.Name == (isRiscV ? RiscVToolchainLabel : ArmToolchainLabel)));
+				var toolchain = PackageHelpers.GetInstalledVersion(items.FirstOrDefault(t => t.Identity.Owner == ToolKindName && t.Identity.Name == (isRiscV ? RiscVToolchainLabel : ArmToolchainLabel)));
 				if (toolchain != null)
-					env.AdditionalParameters.Set("PICO_TOOLCHAIN_PATH", toolchain.InstallDirectory);
+					env.AdditionalParameters.Set("PICO_TOOLCHAIN_PATH", toolchain.InstallPath);
 
 				if (isRiscV && toolchain != null)
 				{
@@ -807,7 +807,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 		{
 			if (toolsByDir.TryGetValue(dirName, out var tool))
 			{
-				var item = items.FirstOrDefault(t => t.Repo.Owner == ToolKindName && t.Repo.Name == dirName);
+				var item = items.FirstOrDefault(t => t.Identity.Owner == ToolKindName && t.Identity.Name == dirName);
 				// If a package item exists but is not installed, null is returned without scanning
 				// folders; the folder scan below runs only when no item exists.
 				if (item != null)
@@ -822,17 +822,17 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 							// "bin/cmake.exe" gives "<install>/bin".
 							if ((exe?.IndexOfAny(new[] { '/', '\\' }) ?? -1) >= 0)
 							{
-								var exeDir = Path.GetDirectoryName(Path.Combine(installed.InstallDirectory, exe));
+								var exeDir = Path.GetDirectoryName(Path.Combine(installed.InstallPath, exe));
 								if (Directory.Exists(exeDir))
 									return exeDir;
 								return null;
 							}
-							return installed.InstallDirectory;
+							return installed.InstallPath;
 						}
 
 						if (exe != null)
 						{
-							var fullPath = Path.Combine(installed.InstallDirectory, exe);
+							var fullPath = Path.Combine(installed.InstallPath, exe);
 							if (File.Exists(fullPath))
 								return fullPath;
 						}

@@ -309,11 +309,11 @@ namespace VendorSDKManager.GUI
                     {
                         // Results are merged into the existing type node for the same requirement,
                         // so installed versions and detected versions share one parent.
-                        var typedNode = ToolTree.Nodes.OfType<ToolTypeNode>().FirstOrDefault(t => t.Key.Equals(r.Requirement));
+                        var typedNode = ToolTree.Nodes.OfType<ToolTypeNode>().FirstOrDefault(t => t.Key.Equals(r.Identity));
                         if (typedNode == null)
-                            ToolTree.Nodes.Add(typedNode = new ToolTypeNode(this, r.Requirement, r.ReferenceDirectory));
+                            ToolTree.Nodes.Add(typedNode = new ToolTypeNode(this, r.Identity, r.ToolRoot));
 
-                        var firstSuitable = r.SuitableTools?.FirstOrDefault();
+                        var firstSuitable = r.Installs?.FirstOrDefault();
                         var matchedAfterInstall = PackageHelpers.GetInstalledVersion(r);
                         if (matchedAfterInstall != null)
                             typedNode.DisplayVersion(matchedAfterInstall, ToolStatus.Matched);
@@ -401,7 +401,7 @@ namespace VendorSDKManager.GUI
                     throw new Exception("Please select an SDK version first");
                 // Takes the first suitable tool for each unsatisfied requirement. Requirements
                 // that have no installable asset are dropped.
-                var packages = PackageHelpers.FilterNotInstalled(sdk.GetItems(PullOptionalPackages)).Select(x => x.SuitableTools.FirstOrDefault()?.GetAsset()).WhereNotNullArray();
+                var packages = PackageHelpers.FilterNotInstalled(sdk.GetItems(PullOptionalPackages)).Select(x => x.Installs.FirstOrDefault()?.GetAsset()).WhereNotNullArray();
 				var service = PortableGUIService.LocateOnce(Control, false);
 				if (packages.Length == 0)
 				{
@@ -477,7 +477,7 @@ namespace VendorSDKManager.GUI
                             deleteList.Add(knownLocation);
                     }
 
-					var packages = evaluationResult.Select(x => x.SuitableTools.FirstOrDefault()?.GetAsset()).WhereNotNullArray();
+					var packages = evaluationResult.Select(x => x.Installs.FirstOrDefault()?.GetAsset()).WhereNotNullArray();
 					var service = PortableGUIService.LocateOnce(Control, false);
                     if (!service.MessageBoxes.Ask("Thie will PERMANENTLY DELETE the following directories and will attempt to re-download them:\n\n" + 
                         string.Join("\n", deleteList.ArraySelect(d => " * " + d)) + "\n\nDo you want to proceed?", CommonMessageBoxImageType.Warning))
@@ -567,7 +567,7 @@ namespace VendorSDKManager.GUI
 				using (ToolTree.SuspendRefresh(false))
 				{
 					ToolTree.Nodes.Clear();
-					foreach (var group in tools.GroupBy(tool => tool.Requirement))
+					foreach (var group in tools.GroupBy(tool => tool.Identity))
 					{
 						// The type node's directory is the parent directory of the first tool in
 						// the group. For example, a tool at C:\tools\cmake\3.20 gives

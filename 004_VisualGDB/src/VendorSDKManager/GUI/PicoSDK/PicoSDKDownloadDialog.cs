@@ -115,7 +115,7 @@ namespace VendorSDKManager.GUI.PicoSDK
 
 						InstallDependencies(DestinationDir, ctx, placeholder);
 						return true;
-					}, 100).Result == true ? DestinationDir : null;
+					}, 100).Value == true ? DestinationDir : null;
 			}
 
 			private void InstallDependencies(string sdkDir, ProgressContext ctx, ProgressItem placeholder)
@@ -141,15 +141,15 @@ namespace VendorSDKManager.GUI.PicoSDK
 
 				// Only items not yet installed are downloaded, and for each one only its first
 				// package is used.
-				var assets = PackageHelpers.FilterNotInstalled(packages).ArraySelect(p => p.Packages[0].GetDownloadTask());
+				var assets = PackageHelpers.FilterNotInstalled(packages).ArraySelect(p => p.Installs[0].GetAsset());
 				// The download steps are known only after cloning, so they are attached under the
 				// placeholder stage that was created before the task started.
-				ctx.TaskInstance.AddSubTasks(placeholder, assets.SelectMany(j => j.Tasks).ToArray());
+				ctx.TaskInstance.AddSubTasks(placeholder, assets.SelectMany(j => j.ProgressItems).ToArray());
 				foreach (var asset in assets)
 				{
 					// A failed install only records an error status; the remaining packages are
 					// still installed and the method does not throw.
-					if (!asset.Install(ctx))
+					if (!asset.Installer(ctx))
 						ctx.TaskInstance.SetStatus(new StatusReport(StatusReportType.Error, "Could not install all packages", null));
 				}
 			}
@@ -176,7 +176,7 @@ namespace VendorSDKManager.GUI.PicoSDK
 
 			private void RefetchTags()
 			{
-				GitHubClient client = new GitHubClient(_Mgr.Context.Downloader.CreateWebClient, null);
+				GitHubClient client = new GitHubClient(_Mgr.Context.Downloader.GetClient, null);
 				TagFetchTask = _Service.Invoker.RunBackgroundTaskWithInvokedCompleter<PicoSDKTag[]>(ctx =>
 				{
 					var bundles = _Mgr.GetVersionBundles();
