@@ -3,5 +3,5 @@ public interface ITransformer : ICommandHandler
 	/// <summary>
 	/// outputs is an out parameter and must be assigned on every return path.
 	/// </summary>
-	void Transform(CommandArgs args, object context, ICommandHandler[] inputs, out ICommandHandler[] outputs);
+	void Transform(ICommandSource args, object context, ICommandHandler[] inputs, out ICommandHandler[] outputs);
 }

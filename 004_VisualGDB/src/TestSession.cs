@@ -357,19 +357,19 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 	}
 	
 	/// <summary>
-	/// The stop is shown as a signal with a failure message. A positive args.c is kept in Context
-	/// as Code; zero or less leaves Context cleared.
+	/// The stop is shown as a signal with a failure message. A positive args.ErrorCode is kept in
+	/// Context as Code; zero or less leaves Context cleared.
 	/// </summary>
 	void AbortExecutionAfterTestFailed(object sender, ItemEventArgs2 args)
 	{
-		ItemEventArgs meta = args.a.c();
+		ItemEventArgs meta = args.Hold.GetStopEvent();
 		meta.g = GDBController.KnownStopReason.SignalReceived;
 		meta.e = "The current test has reported a failure.\r\nPlease examine the call stack to understand what caused it.";
 		
-		if(args.c > 0)
-			Context = new ErrorContext { Code = args.c, Message = meta.a };
+		if(args.ErrorCode > 0)
+			Context = new ErrorContext { Code = args.ErrorCode, Message = meta.a };
 		
-		args.b = true;
+		args.StopProgram = true;
 	}
 
 	void OnInferiorStopped(ResponseSession session, ItemEventArgs meta)

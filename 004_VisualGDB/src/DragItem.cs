@@ -1,0 +1,8 @@
+/// <summary>
+/// A project-tree node that can be dragged; Data is the model object it stands for (a target, a
+/// source file, a BSP group...), which the drop target moves or copies.
+/// </summary>
+public interface DragItem
+{
+	object Data { get; }
+}
