@@ -32,6 +32,7 @@ namespace Dravidor.GUI.Portable.Services
 		public readonly PortableInvoker Invoker;
 		public readonly ThemingEngine ThemingEngine;
 		public readonly PortableIconLibrary IconLibrary = new PortableIconLibrary();
+		public readonly PortableGlyphLibrary GlyphLibrary = new PortableGlyphLibrary();
 		public readonly PortableMenuItemFactory MenuItemFactory;
 
 		/// <summary>
