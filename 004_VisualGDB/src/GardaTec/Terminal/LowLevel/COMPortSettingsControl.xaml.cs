@@ -4,7 +4,8 @@ using Dravidor;
 using System.Windows;
 using System.Windows.Controls;
 using Dravidor.GUI.Portable.Abstractions;
-using ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Serial;
+using System.IO.Ports;
+using static VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial;
 
 namespace GardaTec.Terminal.LowLevel
 {
