@@ -6,6 +6,6 @@ public class PropertyPageIconProvider : IconProviderBase
     {
         // Icons come from the layout tree file, with images looked up under the ProjectIcons
         // folder.
-        return new IconSet(AppHost.w3(IconTreePath), AppHost.k() + "/ProjectIcons/");
+        return new IconSet(AppHost.LocateBSPFolder(IconTreePath), AppHost.InstallDirectory + "/ProjectIcons/");
     }
 }

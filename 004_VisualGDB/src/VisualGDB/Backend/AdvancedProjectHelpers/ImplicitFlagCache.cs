@@ -73,10 +73,10 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		/// not be null, and it is copied into an array at once, so later changes to it are not
 		/// seen.
 		/// </summary>
-		public ImplicitFlagCache(ToolchainRecord toolchain, IEnumerable<KeyValuePair<GCCArgumentsKey, RawGCCSpecs>> fetchedSpecDict, ToolchainKey toolchainKey)
+		public ImplicitFlagCache(ToolchainInfo toolchain, IEnumerable<KeyValuePair<GCCArgumentsKey, RawGCCSpecs>> fetchedSpecDict, ToolchainKey toolchainKey)
 		{
-			GCC = toolchain?.Path(KnownToolchainTool.GCC, false);
-			GXX = toolchain?.Path(KnownToolchainTool.GXX, false);
+			GCC = toolchain?.GetToolPath(KnownToolchainTool.GCC, false);
+			GXX = toolchain?.GetToolPath(KnownToolchainTool.GXX, false);
 			CachedFlags = fetchedSpecDict.Select(kv => new Entry() { Key = kv.Key, Specs = kv.Value }).ToArray();
 			Toolchain = toolchainKey;
 		}

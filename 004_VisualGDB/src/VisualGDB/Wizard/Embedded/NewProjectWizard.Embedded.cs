@@ -9,7 +9,7 @@ namespace VisualGDB.Wizard.Embedded
 	public struct EmbeddedMCUSettings
 	{
 		public ManagedToolchain SelectedToolchain;
-		public ToolchainTestResult ToolchainTestResult;
+		public CompilerSpecsProvider.ToolchainTestResult ToolchainTestResult;
 		public BSPEngine.LoadedBSP.ConfiguredMCU SelectedMCU;
 		public ToolFlags ToolFlags;
 
