@@ -45,7 +45,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
 
         // The profiler is disposed before the context, so its temporary log file goes away while
         // the connection still exists.
-        using (ProjectContext launch = new ProjectContext(settings, AppHost.ActionRunner.Backend, options, null, LaunchMode.Default, PathSegments.ContextKind.Default))
+        using (DebugLaunchContext launch = new DebugLaunchContext(settings, AppHost.ActionRunner.Connections, options, null, LaunchMode.Default, PathSegments.ContextKind.Default))
         using (CallgrindProfiler prof = new CallgrindProfiler(launch, options.ProfilingSettings))
             prof.ShowProgress();
     }
@@ -56,7 +56,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
         _LocalLaunchPath?.Dispose();
     }
 
-    public CallgrindProfiler(ProjectContext context, LanlaLix.LanlaLixSettings settings) : base(context)
+    public CallgrindProfiler(DebugLaunchContext context, LanlaLix.LanlaLixSettings settings) : base(context)
     {
         // A command-runner target sees the local file system through a path mapper, so callgrind
         // can write straight into a local temporary file.

@@ -19,7 +19,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
     protected readonly string WorkDirectory;
     protected readonly string ValgrindPath;
     protected readonly CommandRunner2 Connection;
-    protected readonly ProjectContext DebugSubsystem;
+    protected readonly DebugLaunchContext DebugSubsystem;
 
     protected bh5 RemoteConsole;
     protected bh5 ValgrindConsole;
@@ -47,7 +47,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         private set { _IsStopping = value; }
         }
 
-    protected ProfilerSessionBase(ProjectContext context)
+    protected ProfilerSessionBase(DebugLaunchContext context)
         {
         var session = context.q as RemoteGdbSession;
         if(session == null)
@@ -179,7 +179,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
             Text = "Waiting for valgrind to initialize..."
             });
 
-        var projectContext = starter as ProjectContext;
+        var projectContext = starter as DebugLaunchContext;
         if(projectContext != null)
             {
             projectContext.a.n(GdbLogSink.LogSource.a, GdbLogSink.LogLevel.e, RemoteConsole, null);

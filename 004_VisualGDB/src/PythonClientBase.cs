@@ -24,8 +24,8 @@ public abstract partial class PythonClientBase
 
 		public override string PythonLocation
 		{
-			get { return SdkServices.Options.Global.Common.Tools.PythonLocationForESPIDF; }
-			set { SdkServices.Options.Global.Common.Tools.PythonLocationForESPIDF = value; }
+			get { return AppHost.ActionRunner.Settings.Common.Tools.PythonLocationForESPIDF; }
+			set { AppHost.ActionRunner.Settings.Common.Tools.PythonLocationForESPIDF = value; }
 		}
 
 		public EspIdfPythonClient(IDFCheckoutDatabase.SDKType? type, string version)

@@ -28,7 +28,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
     private DebugTipNotifier.SymbolLoader m_AddSymbolCommands;
     private readonly StepOverInterruptsContext SchedulerLockingCommands = KnownDataFiles.LinuxDebugger.Value.SchedulerLockingCommands;
 
-    public RemoteGdbSession(ProjectContext connection, RemoteDebugSubsystemSettings settings, GDBSessionLaunchOptions sessionLaunchOptions) : base(connection, settings, sessionLaunchOptions)
+    public RemoteGdbSession(DebugLaunchContext connection, RemoteDebugSubsystemSettings settings, GDBSessionLaunchOptions sessionLaunchOptions) : base(connection, settings, sessionLaunchOptions)
     {
         m_SessionLaunchOptions = sessionLaunchOptions;
         Settings = settings;
@@ -447,7 +447,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         return result.ToArray();
     }
 
-    private void _FixupCompilationPaths(ProjectContext conn, CodeCoverageInfo _)
+    private void _FixupCompilationPaths(DebugLaunchContext conn, CodeCoverageInfo _)
     {
         if (_ == null)
             return;
@@ -738,7 +738,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
     {
         private readonly RemoteGdbSession m_Session;
 
-        public LiveWatchFileCache(RemoteGdbSession session, ProjectContext context, GdbSession2 gdbSession) : base(session, context, gdbSession)
+        public LiveWatchFileCache(RemoteGdbSession session, DebugLaunchContext context, GdbSession2 gdbSession) : base(session, context, gdbSession)
         {
             m_Session = session;
         }

@@ -140,7 +140,7 @@ internal class ValgrindAnalyzer : ProfilerSessionBase
 
     readonly ManualResetEvent _RanAnyCommands = new ManualResetEvent(false);
 
-    public ValgrindAnalyzer(ProjectContext context, RemoteDebugSubsystemSettings.ValgrindDynamicAnalysisSettings settings) : base(context)
+    public ValgrindAnalyzer(DebugLaunchContext context, RemoteDebugSubsystemSettings.ValgrindDynamicAnalysisSettings settings) : base(context)
     {
         _TaskSettings = settings;
 
