@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace ZalmeZa.Commands
 {
@@ -117,6 +118,36 @@ namespace ZalmeZa.Commands
                 return null;
             path = remotePath;
             return result;
+        }
+
+        /// <summary>
+        /// Stores a host in a parameter dictionary as three entries under a common prefix
+        /// (prefix + "HostName", "UserName", "Transport"). An invalid or missing host stores
+        /// nothing, so the dictionary then stands for this computer.
+        /// </summary>
+        public static void Serialize(RemoteHostSettings host, Dictionary<string, string> dict, string prefix)
+        {
+            if (!IsValid(host))
+                return;
+            dict[prefix + "HostName"] = host.HostName ?? "";
+            dict[prefix + "UserName"] = host.UserName ?? "";
+            dict[prefix + "Transport"] = host.Transport.ToString();
+        }
+
+        /// <summary>
+        /// Reads a host stored by <see cref="Serialize"/>. Returns null (this computer) when the
+        /// entries are missing, name an unknown transport or do not make a valid host.
+        /// </summary>
+        public static RemoteHostSettings DeserializeRemoteHostMapping(Dictionary<string, string> dict, string prefix)
+        {
+            string transport, hostName, userName;
+            TransportType type;
+            if (dict == null || !dict.TryGetValue(prefix + "Transport", out transport) || !Enum.TryParse(transport, out type))
+                return null;
+            dict.TryGetValue(prefix + "HostName", out hostName);
+            dict.TryGetValue(prefix + "UserName", out userName);
+            var host = new RemoteHostSettings { HostName = hostName, UserName = string.IsNullOrEmpty(userName) ? null : userName, Transport = type };
+            return host.Valid ? host : null;
         }
 
         public override string ToString()

@@ -44,7 +44,7 @@ namespace VisualGDB.GUI.Portable.Debugging.SettingsEditors
 					// cleared on the action itself, not only left out of the result.
 					if(!CanChangeTarget && a != null)
 						a.RemoteHost = null;
-					RemoteHostSettings2.Serialize(a?.RemoteHost, dict, "com.visualgdb.dbgfallback.GDBStub.");
+					RemoteHostSettings.Serialize(a?.RemoteHost, dict, "com.visualgdb.dbgfallback.GDBStub.");
 					// A delay of "0" means no delay. The setter maps 0 back to HasStartupDelay =
 					// false.
 					if(HasStartupDelay)
@@ -91,7 +91,7 @@ namespace VisualGDB.GUI.Portable.Debugging.SettingsEditors
 					}
 
 					if (CanChangeTarget)
-						cmd.RemoteHost = RemoteHostSettings2.DeserializeRemoteHostMapping(value, "com.visualgdb.dbgfallback.GDBStub.");
+						cmd.RemoteHost = RemoteHostSettings.DeserializeRemoteHostMapping(value, "com.visualgdb.dbgfallback.GDBStub.");
 					EraseCommand.EffectiveValue = value.GetOrDefault("com.visualgdb.dbgfallback.GDBStubEraseCmd");
 					ProgramCommand.EffectiveValue = value.GetOrDefault("com.visualgdb.dbgfallback.GDBStubProgramCmd");
 					SendBreaksToStub = value.GetOrDefault("com.visualgdb.dbgfallback.SendBreaksToGDBStub") == "1";

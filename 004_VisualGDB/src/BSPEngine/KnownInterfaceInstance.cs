@@ -1,0 +1,17 @@
+namespace BSPEngine
+{
+	/// <summary>
+	/// A debug probe found on this computer through one of the interfaces a debug method supports.
+	/// </summary>
+	public class KnownInterfaceInstance
+	{
+		/// <summary>
+		/// The object the interface was registered with (UsbDeviceLocator.AddInterface).
+		/// </summary>
+		public object Context;
+		/// <summary>
+		/// The number of the COM port for a serial-port (CDC) probe; null for other probes.
+		/// </summary>
+		public int? COMPortNumber;
+	}
+}
