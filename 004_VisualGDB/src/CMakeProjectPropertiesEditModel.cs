@@ -3,7 +3,7 @@ using VisualGDB.Common_GUI.Configuration_editors;
 
 class CMakeProjectPropertiesEditModel : ProjectPropertiesEditModel
 {
-    public CMakeProjectPropertiesEditModel(IProjectDescriptor descriptor, bool isClonedConfiguration, ProjectEditContext context)
+    public CMakeProjectPropertiesEditModel(IProjectDescriptor descriptor, bool isClonedConfiguration, VsProjectEditContext context)
     : base(descriptor, isClonedConfiguration, context, null, null)
     {
         // Build-system changes are blocked for this editor.
@@ -40,8 +40,8 @@ class CMakeProjectPropertiesEditModel : ProjectPropertiesEditModel
         CMakeProjectModel w = ProjectModel;
         return new ProjectContext2()
         {
-            g = w.x,
-            f = w.w2
+            fallbackFileName = w.x,
+            ProjectSettings = w.w2
         };
     }
 

@@ -18,33 +18,33 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             IVCConfiguration config = (context != null) ? context.Configuration : null;
             // The null check on context above does not protect this line: a null context throws
             // here.
-            var projectFileDir = Path.GetDirectoryName(context.Target.l_2);
+            var projectFileDir = Path.GetDirectoryName(context.Target.ProjectFilePath);
 
             ProjectContext2 result = default(ProjectContext2);
             // The default path is the project file's directory plus "<project
             // name>-<configuration>.vgdbsettings", so a project "App.vcxproj" in configuration
             // "Debug" gives "App-Debug.vgdbsettings".
-            result.a = Path.Combine(Path.GetDirectoryName(context.Target.l_2), Path.GetFileNameWithoutExtension(context.Target.l_2) + "-" + context.Config.f + ".vgdbsettings");
+            result.defaultFileName = Path.Combine(Path.GetDirectoryName(context.Target.ProjectFilePath), Path.GetFileNameWithoutExtension(context.Target.ProjectFilePath) + "-" + context.Config.Name + ".vgdbsettings");
 
             // An .androidproj target builds its settings from launch options straight away and
             // never reads a settings file.
-            if (context.Target.l_2.EndsWith(".androidproj", StringComparison.InvariantCultureIgnoreCase))
+            if (context.Target.ProjectFilePath.EndsWith(".androidproj", StringComparison.InvariantCultureIgnoreCase))
             {
                 GDBSessionLaunchOptions options = new GDBSessionLaunchOptions();
-                options.ExternalAndroidProjectFile = context.Target.l_2;
-                result.f = LaunchSettingsFactory.CreateProjectSettings(options);
+                options.ExternalAndroidProjectFile = context.Target.ProjectFilePath;
+                result.ProjectSettings = LaunchSettingsFactory.CreateProjectSettings(options);
                 return result;
             }
 
-            if (context.Config.c == "Android")
+            if (context.Config.Platform == "Android")
             {
                 ProjectSettingsFileInfo info = context.Target.j_2(null);
                 if (!string.IsNullOrEmpty(info.SettingsFile))
                 {
-                    result.g = info.SettingsFile;
+                    result.fallbackFileName = info.SettingsFile;
                     if (!info.SettingsFileExists)
                     {
-                        result.f = ConfigurationLocator.CreateDefaultSettings();
+                        result.ProjectSettings = ConfigurationLocator.CreateDefaultSettings();
                         return result;
                     }
 
@@ -54,7 +54,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     if (filter.j3(info.SettingsFile, null) == LookupOutcome.d)
                         throw new OperationCanceledException();
 
-                    result.f = VisualGDB.VisualGDBProjectSettings2.Load(info);
+                    result.ProjectSettings = VisualGDB.VisualGDBProjectSettings2.Load(info);
                     return result;
                 }
             }
@@ -71,10 +71,10 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     else if (!Path.IsPathRooted(settings))
                         settings = Path.Combine(projectFileDir, settings);
 
-                    result.b = !w1(makeConfig);
-                    result.e = DataExtensions.IsNullOrEmpty(settings);
+                    result.isReadOnly = !w1(makeConfig);
+                    result.isNewProject = DataExtensions.IsNullOrEmpty(settings);
                     if (!string.IsNullOrEmpty(settings))
-                        result.a = settings;
+                        result.defaultFileName = settings;
                 }
                 else
                 {
@@ -86,22 +86,22 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                         if (!Path.IsPathRooted(settings))
                             settings = Path.Combine(projectFileDir, settings);
 
-                        result.g = settings;
+                        result.fallbackFileName = settings;
                         if (File.Exists(settings))
                         {
-                            result.f = VisualGDB.VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(settings, context.Target.l_2));
+                            result.ProjectSettings = VisualGDB.VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(settings, context.Target.ProjectFilePath));
                             return result;
                         }
                     }
                 }
             }
 
-            // A path stored in g takes precedence over the default path in a.
-            string settingsFile = result.g ?? result.a;
+            // A path stored in fallbackFileName takes precedence over defaultFileName.
+            string settingsFile = result.fallbackFileName ?? result.defaultFileName;
             if (File.Exists(settingsFile))
-                result.f = VisualGDB.VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(settingsFile, context.Target.l_2));
+                result.ProjectSettings = VisualGDB.VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(settingsFile, context.Target.ProjectFilePath));
             else
-                result.f = ConfigurationLocator.CreateDefaultSettings();
+                result.ProjectSettings = ConfigurationLocator.CreateDefaultSettings();
 
             return result;
         }

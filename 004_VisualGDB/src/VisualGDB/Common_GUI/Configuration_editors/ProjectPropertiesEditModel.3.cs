@@ -14,7 +14,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 		private SaveResult SaveProjectSettings(PageHolder page, EditScope scope)
 		{
 			SaveResult result = default(SaveResult);
-			VisualGDBProjectSettings2 settings = projectContext2.Settings;
+			VisualGDBProjectSettings2 settings = projectContext2.ProjectSettings;
 			// Captured before Export, since Export may change currentConfig.
 			string oldToolchainID = currentConfig.ToolchainID;
 			ExportResult exported = page.Export(currentConfig, settings);
@@ -43,7 +43,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
 					// Replaces the whole build settings block, so the configuration is rebuilt on
 					// the next line.
-					settings.Build = exported.SubsystemConverter.ConvertBuildSettings(newConfig, toolchainConfig.Target, toolchainConfig?.Configuration?.ConvertToMakefileConfiguration());
+					settings.Build = exported.SubsystemConverter.ConvertBuildSettings(newConfig, Configuration.Target, Configuration?.Configuration?.ConvertToMakefileConfiguration());
 					newConfig = new ProjectConfiguration(settings, newConfig, CollectIDELevelInfo(), false, null, ContextFlags.Default, debuggerSetup);
 				}
 

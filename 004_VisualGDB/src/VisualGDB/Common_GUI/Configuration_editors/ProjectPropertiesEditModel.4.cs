@@ -17,11 +17,11 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             SaveAttempted = true;
             bool recreatePages = false;
             SaveResult? saveResult = null;
-            VisualGDBProjectSettings2 settings = projectContext2.f;
+            VisualGDBProjectSettings2 settings = projectContext2.ProjectSettings;
             // An explicit file name wins; otherwise the first non-null of the saved name and the
             // two context paths is used.
             if (mainFileName == null)
-                mainFileName = settings.SavedFileName ?? projectContext2.g ?? projectContext2.a;
+                mainFileName = settings.SavedFileName ?? projectContext2.fallbackFileName ?? projectContext2.defaultFileName;
 
             if (currentConfig != null)
             {
@@ -38,7 +38,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
                 // Runs even when no page result was saved, so the toolchain is always applied to
                 // the current configuration.
-                currentConfig.n(toolchainConfig.g, toolchainConfig);
+                currentConfig.n(Configuration.g, Configuration);
 
                 if (saveResult.HasValue && saveResult.Value.a)
                 {
@@ -47,7 +47,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     buildRunner.h(null, t54.a);
                 }
 
-                buildRunner.k(toolchainConfig);
+                buildRunner.k(Configuration);
             }
 
             bool saveSettingsAtEnd = false;
@@ -75,7 +75,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
                 jc5 callbackResult = new jc5();
                 currentConfig = new ProjectConfiguration(settings, null, CollectIDELevelInfo(), false, null, ContextFlags.Default, debuggerSetup);
-                migrationCallback(toolchainConfig, currentConfig, callbackResult);
+                migrationCallback(Configuration, currentConfig, callbackResult);
 
                 SettingsFileFilter filter = AppHost.ActionRunner.ActiveSession;
                 if (filter != null)
@@ -90,7 +90,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     {
                         List<string> reloadedBackups;
                         currentConfig.d(buildRunner.b, out reloadedBackups);
-                        buildRunner.b.t(toolchainConfig);
+                        buildRunner.b.t(Configuration);
                     }
                     catch (Exception ex)
                     {

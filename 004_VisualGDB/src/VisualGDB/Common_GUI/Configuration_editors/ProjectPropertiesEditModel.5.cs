@@ -29,65 +29,65 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
 		private void UpdatePages(ProjectConfiguration configuration, EditScope scope)
 		{
-			if (l == null)
-				l = new ObservableCollection<IOnDemandPropertyPage>();
-			if (y == null)
-				y = new BuildRunner(l1);
+			if (onDemandPages == null)
+				onDemandPages = new ObservableCollection<IOnDemandPropertyPage>();
+			if (buildRunner == null)
+				buildRunner = new BuildRunner(Configuration);
 			if (configuration == null)
-				configuration = new ProjectConfiguration(m.ProjectSettings, o, CollectIDELevelInfo(), false, null, ContextFlags.Default, j1);
+				configuration = new ProjectConfiguration(projectContext2.ProjectSettings, currentConfig, CollectIDELevelInfo(), false, null, ContextFlags.Default, debuggerSetup);
 
-			o = configuration;
+			currentConfig = configuration;
 			// Stays true when the configuration has no build subsystem.
 			bool subsystemOption = true;
-			BuildSubsystemBase buildSubsystem = o.s4<BuildSubsystemBase>(false);
+			BuildSubsystemBase buildSubsystem = currentConfig.s4<BuildSubsystemBase>(false);
 			if (buildSubsystem != null)
 				subsystemOption = buildSubsystem.k_2;
 
-			List<PageHolder> pages = k1(o, y, l1, subsystemOption, j1);
+			List<PageHolder> pages = k1(currentConfig, buildRunner, Configuration, subsystemOption, debuggerSetup);
 			for (int i = 0; i < pages.Count; i++)
 			{
 				PageHolder page = pages[i];
 				// Pages are matched by position: index i in the new list can only take over state
 				// from index i in the old list.
-				if (l.Count <= i)
+				if (onDemandPages.Count <= i)
 				{
-					l.Add(page);
+					onDemandPages.Add(page);
 					continue;
 				}
 
-				PageHolder oldPage = l[i] as PageHolder;
+				PageHolder oldPage = onDemandPages[i] as PageHolder;
 				// Disposing the old holder after the transfer frees its page only if the page was
 				// not moved, because a successful transfer nulls the old holder's Page.
 				using (oldPage)
-					page.TransferStateFrom(oldPage, o, PageRoute);
+					page.TransferStateFrom(oldPage, currentConfig, PageRoute);
 
 				using (scope.d(oldPage, page))
-					l[i] = page;
+					onDemandPages[i] = page;
 			}
 
 			// If the new list is shorter, the extra entries at the end are removed.
-			while (l.Count > pages.Count)
-				l.RemoveAt(l.Count - 1);
+			while (onDemandPages.Count > pages.Count)
+				onDemandPages.RemoveAt(onDemandPages.Count - 1);
 		}
 
 		#region IDisposable Members
 
 		public void Dispose()
 		{
-			if (l == null)
+			if (onDemandPages == null)
 				return;
 
-			IOnDemandPropertyPage[] pages = l.ToArray();
+			IOnDemandPropertyPage[] pages = onDemandPages.ToArray();
 			// Pages are disposed from a snapshot, and an empty list is left in place, so a second
 			// Dispose call finds nothing to free.
-			l = new ObservableCollection<IOnDemandPropertyPage>();
+			onDemandPages = new ObservableCollection<IOnDemandPropertyPage>();
 			foreach (var p in pages)
 				(p as PageHolder)?.Dispose();
 		}
 
 		#endregion
 
-		private RouteEntry PageRoute => new RouteEntry { Destination = l1, Source = l1.Target };
+		private RouteEntry PageRoute => new RouteEntry { Destination = Configuration, Source = Configuration.Target };
 
 		private abstract partial class PageHolder : IDisposable, IOnDemandPropertyPage, INotifyPropertyChanged
 		{
@@ -160,7 +160,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
 			public virtual System.Windows.UIElement WPFControl { get { return host?.a; } }
 
-			public Enum Icon { get { return (VisualGDB.Backend.Subsystems.ProjectPropertyPageIcon)(Definition?.Icon ?? VisualGDB.Backend.Subsystems.ProjectPropertyPageIcon.info); } }
+			public Enum Icon { get { return (VisualGDB.Backend.Subsystems.ProjectPropertyPageIcon)(Definition?.Icon ?? VisualGDB.Backend.Subsystems.ProjectPropertyPageIcon.None); } }
 		}
 	}
 }

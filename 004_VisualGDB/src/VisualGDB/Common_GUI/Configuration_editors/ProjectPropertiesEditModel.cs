@@ -1,11 +1,63 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
+using System.Collections.ObjectModel;
 
 namespace VisualGDB.Common_GUI.Configuration_editors
 {
 	partial class ProjectPropertiesEditModel : INotifyPropertyChanged, IDisposable
 	{
+		#region Fields
+
+		/// <summary>
+		/// The pages in the order the page list gives them; a page holder creates its page on demand.
+		/// </summary>
+		ObservableCollection<IOnDemandPropertyPage> onDemandPages;
+		/// <summary>
+		/// The configuration the pages show. Applying a page rebuilds it from the edited settings.
+		/// </summary>
+		ProjectConfiguration currentConfig;
+		BuildRunner buildRunner;
+		/// <summary>
+		/// The settings being edited and the files they are read from and saved to.
+		/// </summary>
+		protected ProjectContext2 projectContext2;
+		AlternateDebuggerSetup debuggerSetup;
+		/// <summary>
+		/// The project configuration being edited: its project, configuration name and device.
+		/// </summary>
+		protected IProjectDescriptor Configuration;
+		protected VsProjectEditContext projectContext;
+		PageHolder currentPageHolder;
+		/// <summary>
+		/// Set while the open page holds edits that Save has to apply first.
+		/// </summary>
+		bool isReadOnly;
+		/// <summary>
+		/// Cleared by editors of projects whose build subsystem cannot be replaced.
+		/// </summary>
+		protected bool isSubsystemChangeAllowed = true;
+		bool _Unsaved;
+		IOnDemandPropertyPage _SelectedPage;
+
+		public event PropertyChangedEventHandler PropertyChanged;
+
+		public bool SaveAttempted { get; private set; }
+
+		public bool Unsaved
+		{
+			get { return _Unsaved; }
+			set { _Unsaved = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Unsaved))); }
+		}
+
+		public IOnDemandPropertyPage SelectedPage
+		{
+			get { return _SelectedPage; }
+			set { _SelectedPage = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectedPage))); }
+		}
+
+		#endregion
+
 		#region Public API
 
 		/// <summary>
@@ -16,7 +68,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 		{				
 			// OfType skips entries that are not PageHolder, and nulls too.
 			foreach (PageHolder model in onDemandPages.OfType<PageHolder>())
-				model.CreatePageIfMissing(currentConfig, new SettingsChangedHandler(ProjectQuery), this, requiredFeatures);
+				model.CreatePageIfMissing(currentConfig, new SettingsChangedHandler(ProjectQuery), this, PageRoute);
 		}
 
 		#endregion
