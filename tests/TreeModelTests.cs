@@ -107,4 +107,34 @@ public class TreeModelTests
         Assert.Null(cached);
         Assert.Null(NodeFlags.ResolveResult(ref cached, ProgressPhase.Build));
     }
+
+    [Fact]
+    public void TreeFilterBoxShowsMatchesAndTheirParents()
+    {
+        var uart = new Dravidor.GUI.WPF.TreeView.HighlightableTreeNode("uart.c");
+        var spi = new Dravidor.GUI.WPF.TreeView.HighlightableTreeNode("spi.c");
+        var drivers = new Dravidor.GUI.WPF.TreeView.HighlightableTreeNode("drivers");
+        drivers.Children.Add(uart);
+        drivers.Children.Add(spi);
+        var main = new Dravidor.GUI.WPF.TreeView.HighlightableTreeNode("main.c");
+        var app = new Dravidor.GUI.WPF.TreeView.HighlightableTreeNode("app");
+        app.Children.Add(main);
+        var tree = new Dravidor.GUI.Portable.Converters.LinearTreePresenterWithEvents();
+        tree.RootItems.Add(drivers);
+        tree.RootItems.Add(app);
+        var filter = new Dravidor.GUI.WPF.FilesAndLists.HighlightableTreeFilterController<Dravidor.GUI.WPF.TreeView.HighlightableTreeNode>(tree, System.ConsoleColor.Yellow);
+
+        filter.TextFilter = "UART";
+
+        // A matching leaf stays visible, and so does the folder that holds it.
+        Assert.False(uart.IsFilteredOut);
+        Assert.False(drivers.IsFilteredOut);
+        Assert.True(spi.IsFilteredOut);
+        Assert.True(app.IsFilteredOut);
+        Assert.True(main.IsFilteredOut);
+
+        filter.TextFilter = "";
+
+        Assert.All(tree.GetAllNodesRecursively(), n => Assert.False(n.IsFilteredOut));
+    }
 }

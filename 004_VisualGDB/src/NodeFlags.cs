@@ -50,7 +50,8 @@ public static class NodeFlags
 
     /// <summary>
     /// Connect hides the subtree, Start shows it, Deploy shows only this node with its descendants
-    /// hidden, and any other result defers to the children.
+    /// hidden, Finish shows this node and evaluates its children on their own, and any other
+    /// result defers to the children.
     /// </summary>
     public static bool EvaluateSubtree(GridItem item, Func<GridItem, ProgressPhase> evaluate, bool expandMatches = false)
     {
@@ -64,6 +65,11 @@ public static class NodeFlags
                 return true;
             case ProgressPhase.Deploy:
                 SetRecursive(item);
+                item.IsFilteredOut = false;
+                return true;
+            case ProgressPhase.Finish:
+                foreach (GridItem child in item.Children)
+                    EvaluateSubtree(child, evaluate, expandMatches);
                 item.IsFilteredOut = false;
                 return true;
             default:

@@ -5,21 +5,20 @@ using Dravidor.GUI.Portable.Converters;
 using Dravidor.GUI.WPF.TreeView;
 using MeldeTia.Tools;
 using System.Windows.Threading;
-using MeldeTia.Extensions;
 
 namespace Dravidor.GUI.WPF.FilesAndLists
 {
 	public partial class TreeFilterController<Ty> : AdvancedFilterControllerBase
 	{
 		protected readonly LinearTreePresenterWithEvents _Tree;
-		protected readonly Func<Ty, IAdvancedFilter, TreeNodeFilteringResult> _Predicate1;
-		protected readonly Func<Ty, TreeNodeFilteringResult> _Predicate2;
+		protected readonly Func<Ty, IAdvancedFilter, ProgressPhase> _Predicate1;
+		protected readonly Func<Ty, ProgressPhase> _Predicate2;
 
-		protected readonly Func<Ty, TreeNodeFilteringResult> _Predicate3;
-		protected readonly TreeNodeFilteringResult _DefaultFilterResult = TreeNodeFilteringResult.ShowWithAllDescendants;
+		protected readonly Func<Ty, ProgressPhase> _Predicate3;
+		protected readonly ProgressPhase _DefaultFilterResult = ProgressPhase.Start;
 		private readonly bool _SkipFirstDelegateWithNoFilter;
 
-		public TreeFilterController(LinearTreePresenterWithEvents tree, Func<Ty, IAdvancedFilter, TreeNodeFilteringResult> predicate1, Func<Ty, TreeNodeFilteringResult> predicate2 = null, bool skipFirstDelegateWithNoFilter = true, Func<Ty, TreeNodeFilteringResult> predicate3 = null) : base(null)
+		public TreeFilterController(LinearTreePresenterWithEvents tree, Func<Ty, IAdvancedFilter, ProgressPhase> predicate1, Func<Ty, ProgressPhase> predicate2 = null, bool skipFirstDelegateWithNoFilter = true, Func<Ty, ProgressPhase> predicate3 = null) : base(null)
 		{
 			_Dispatcher = Dispatcher.CurrentDispatcher;
 			_Tree = tree;
@@ -40,7 +39,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 				{
 					// An empty filter undoes the earlier auto-expansion and stops any pending
 					// timer, so no expansion runs after the filter is cleared.
-					Disposer.Dispose(ref _AutoExpandReverser);
+					ActionDisposable.DisposeAndClear(ref _AutoExpandReverser);
 					if (_AutoExpandTimer != null)
 					{
 						_AutoExpandTimer.IsEnabled = false;
@@ -69,7 +68,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 			if ((DateTime.Now - _LastRefilteringTime).TotalMilliseconds> AutoExpandTimeout)
 			{
 				if (ParsedFilter != null && _Predicate1 != null)
-					_AutoExpandReverser = _Tree.ExpandParentsOfMatchingNodes(ac => _Predicate1((Ty)(object)ac, ParsedFilter) != TreeNodeFilteringResult.Hide, _AutoExpandReverser);
+					_AutoExpandReverser = _Tree.ExpandParentsOfMatchingNodes(ac => _Predicate1((Ty)(object)ac, ParsedFilter) != ProgressPhase.Build, _AutoExpandReverser);
 				if (_AutoExpandTimer != null)
 				{
 					_AutoExpandTimer.IsEnabled = false;
@@ -102,7 +101,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 	{
 		Type _HighlightEnum;
 		int _HighlightType;
-		public HighlightableTreeFilterController(LinearTreePresenterWithEvents tree, object highlightType, Func<Ty, TreeNodeFilteringResult> predicate2 = null, Func<Ty, TreeNodeFilteringResult> predicate3 = null)
+		public HighlightableTreeFilterController(LinearTreePresenterWithEvents tree, object highlightType, Func<Ty, ProgressPhase> predicate2 = null, Func<Ty, ProgressPhase> predicate3 = null)
 			: base(tree,(n, f) => n.ApplyNameFilter(f), predicate2, true, predicate3)
 		{
 			_HighlightEnum = highlightType.GetType();

@@ -7,7 +7,7 @@ using Dravidor.GUI.WPF.Basics;
 
 namespace Dravidor.GUI.WPF.TreeView
 {
-    public class HighlightableTreeNode : SimpleTreeNode, INotifyPropertyChanged
+    public class HighlightableTreeNode : GridItem, INotifyPropertyChanged
     {
         ColoredTextBlockCollection _ColoredBlocks;
         bool _ColoredBlocksLoaded;
@@ -40,12 +40,12 @@ namespace Dravidor.GUI.WPF.TreeView
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }
 
-        public virtual TreeNodeFilteringResult ApplyNameFilter(AdvancedFilterControllerBase.IAdvancedFilter f)
+        public virtual ProgressPhase ApplyNameFilter(AdvancedFilterControllerBase.IAdvancedFilter f)
         {
             // With no filter every node is shown.
             if (f!=null && !f.MatchesString(Text))
-                return TreeNodeFilteringResult.Hide;
-            return TreeNodeFilteringResult.Show;
+                return ProgressPhase.Build;
+            return ProgressPhase.Finish;
         }
 
         internal void SetLastKnownFilter(AdvancedFilterControllerBase.IAdvancedFilter filter, Type highlightEnum, int highlightType)
