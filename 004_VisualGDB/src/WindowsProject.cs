@@ -8,7 +8,7 @@ using ZalmeZa.Commands;
 /// </summary>
 internal class WindowsProject : ISubsystem
 {
-	public WindowsProject(ProjectContext4 context, WindowsProjectSubsystemSettings settings)
+	public WindowsProject(ProjectContext4 context, VisualGDB.Backend.Subsystems.ProjectSubsystemSettingsBase settings)
 	{
 	}
 
