@@ -81,4 +81,25 @@ public class TestEngineTests
         byte[] packet = new TestReportingProtocolReader.TestMessagePacket(TestReportingProtocolReader.TestMessageSeverity.tmsInfo, "hello").Synthesize();
         Assert.Null(new TestReportingProtocolReader().ReadPacket(new TrickleStream(packet.Take(packet.Length - 1))));
     }
+
+    [Fact]
+    public void ReportOfALocalTestProgramArrivesOverItsPipe()
+    {
+        string pipeName = "s11-test-report-" + Guid.NewGuid().ToString("N");
+        byte[] packet = new TestReportingProtocolReader.TestMessagePacket(TestReportingProtocolReader.TestMessageSeverity.tmsInfo, "hello").Synthesize();
+        using (var stream = new LocalPipeReportStream(pipeName, null))
+        {
+            using (var program = new System.IO.Pipes.NamedPipeClientStream(".", pipeName, System.IO.Pipes.PipeDirection.Out))
+            {
+                program.Connect(10000);
+                program.Write(packet, 0, packet.Length);
+            }
+
+            var reader = new TestReportingProtocolReader();
+            var message = Assert.IsType<TestReportingProtocolReader.TestMessagePacket>(reader.ReadPacket(stream));
+            Assert.Equal("hello", message.Message);
+            // The program closed its end: the stream ends.
+            Assert.Null(reader.ReadPacket(stream));
+        }
+    }
 }

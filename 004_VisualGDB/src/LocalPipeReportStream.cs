@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.IO;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using VisualGDB.TestEngine;
@@ -10,12 +11,12 @@ using VisualGDBExtensibility;
 
 class LocalPipeReportStream : TimestampGatedStream
 {
-	PipeHandle _Pipe;
+	NamedPipeServerStream _Pipe;
 
 	public LocalPipeReportStream(string pipeName, string testTimestampVariableName)
 		: base(testTimestampVariableName)
 	{
-		_Pipe = PipeHandle.b(pipeName, lt.b1.d, false);
+		_Pipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 1);
 		new Thread(Worker).Start();
 	}
 
@@ -27,11 +28,11 @@ class LocalPipeReportStream : TimestampGatedStream
 	{
 		try
 		{
-			_Pipe.a();
+			_Pipe.WaitForConnection();
 			byte[] data = new byte[65536];
 			while(true)
 			{
-				int n = _Pipe.a(data, data.Length);
+				int n = _Pipe.Read(data, 0, data.Length);
 				if (n <= 0)
 					break;
 				AppendPacketData(data, 0, n);
@@ -57,7 +58,7 @@ class LocalPipeReportStream : TimestampGatedStream
 	{
 		try
 		{
-			_Pipe.b();
+			_Pipe.Dispose();
 		}
 		catch
 		{
