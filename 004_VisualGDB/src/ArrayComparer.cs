@@ -24,6 +24,18 @@ public static class ArrayComparer
 		}
 	}
 
+	/// <summary>
+	/// True when the set holds every one of the items (compared with comparer, or with their own
+	/// equality when it is null). A null set holds nothing.
+	/// </summary>
+	public static bool ContainsAllScreens<T>(T[] set, IEnumerable<T> items, IEqualityComparer<T> comparer)
+	{
+		if (set == null)
+			return false;
+		var known = new HashSet<T>(set, comparer ?? EqualityComparer<T>.Default);
+		return items.All(known.Contains);
+	}
+
 	public static TResult FirstOfType<TResult>(this System.Collections.IEnumerable c)
 	{
 		foreach (var v in c)

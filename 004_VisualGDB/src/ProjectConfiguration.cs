@@ -4,6 +4,8 @@ using Microsoft.Win32;
 using Dravidor;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.FilesAndLists;
+using Dravidor.GUI.WPF.FilesAndLists;
+using AutoPathTransformationTypes = Dravidor.GUI.WPF.FilesAndLists.AutoPathTransformationTypes;
 using Dravidor.ProjectSystems.CodeModel;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using GardaTec.Terminal;
@@ -930,7 +932,7 @@ class ProjectConfiguration:PathSegments
 				return;
 			}
 
-			if(a.Direction==PathDirection.FromUser)
+			if(a.Direction==PathMapDirection.BrowseToTextBox)
 			{
 				// A path the user picks on the target machine is stored relative to the category
 				// base. This is done only when the relative form is not rooted, which means the
@@ -1001,7 +1003,7 @@ class ProjectConfiguration:PathSegments
 		{
 			if(IsTargetMachine(a.Accessor)&& this.project.o3(PathCategories.a)!=null)
 			{
-				if(a.Direction==PathDirection.FromUser)
+				if(a.Direction==RelativePathTransformDirection.AbsoluteToRelative)
 				{
 					var v=NativePath.GetRelativePath2(this.project.o3(PathCategories.a),a.Path,false);
 					if(v!=null && !System.IO.Path.IsPathRooted(v))

@@ -7,7 +7,6 @@ using System.Windows.Interop;
 using VisualGDB.Common_GUI;
 using VisualGDB.Common_GUI.Tools;
 using MeldeTia.Tools;
-using MeldeTia.Tools.Logging;
 using System.Windows.Controls;
 
 internal class WindowLocationManager
