@@ -45,7 +45,10 @@ public class RemoteProcessTests
         imagePath = Path.Combine(directory, "s10sleeper" + Guid.NewGuid().ToString("N").Substring(0, 8));
         File.Copy("/bin/sleep", imagePath);
         var process = Process.Start(new ProcessStartInfo(imagePath, "60") { UseShellExecute = false });
-        System.Threading.Thread.Sleep(300);
+        // Wait until the child runs the copied image (not the starting runtime) before looking for it.
+        string cmdline = "/proc/" + process.Id + "/cmdline";
+        for (int i = 0; i < 100 && !(File.Exists(cmdline) && File.ReadAllText(cmdline).StartsWith(imagePath)); i++)
+            Thread.Sleep(50);
         return process;
     }
 
