@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using Serial = ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Serial;
+using Serial = VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial;
 
 /// <summary>
 /// Caches per-port serial settings from one XML file, reloading when the file's write time changes

@@ -127,6 +127,17 @@ namespace VisualTTY.DeviceTerminal
 					public Handshake FlowControl { get; set; }
 
 					public AdvancedSerialPortSettings Clone() => (AdvancedSerialPortSettings)MemberwiseClone();
+
+					public bool EqualsTo(AdvancedSerialPortSettings other) => other != null && BaudRate == other.BaudRate && DataBits == other.DataBits && StopBits == other.StopBits && Parity == other.Parity && FlowControl == other.FlowControl;
+
+					public void CopyTo(AdvancedSerialPortSettings target)
+					{
+						target.BaudRate = BaudRate;
+						target.DataBits = DataBits;
+						target.StopBits = StopBits;
+						target.Parity = Parity;
+						target.FlowControl = FlowControl;
+					}
 				};
 			}
 
