@@ -1,7 +1,6 @@
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.AdvancedEditor;
-using Dravidor.GUI.Portable.Presenters;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.Portable.Theming;
 using System;
@@ -71,7 +70,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                         // The wave is clipped to the segment's box. The final curve always runs
                         // past End, and this clip trims it.
                         context.PushClip(new RectangleGeometry(rc));
-                        var segments = new List<PathSegment>();
+                        var segments = new List<System.Windows.Media.PathSegment>();
                         // The wave swings between the bottom of the box and StepHeight above it.
                         // For example, lineHeight 16, stepHeight 3 and extraYOffset 1 give
                         // neutralY 17 and elevatedY 14.
