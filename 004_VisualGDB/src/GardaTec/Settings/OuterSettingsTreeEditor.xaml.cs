@@ -8,8 +8,6 @@ using Dravidor.GUI.Portable.Services;
 
 namespace GardaTec.Settings
 {
-	using Model;
-
 	public partial class OuterSettingsTreeEditor
 	{
 		public ModelImpl Model { get; }
@@ -120,9 +118,9 @@ namespace GardaTec.Settings
 						_CombinedPage = null;
 						PageTree.SelectedNode = _NormallySelectedPage;
 					}
-					SettingTree.Root.AdditionalFilter = value;
+					SettingTree.Root.FilterText = value;
 					var matches = _Collection?.ApplyMatchCounts(value);
-					PageTree.Root.AdditionalFilter = value;
+					PageTree.Root.FilterText = value;
 
 					if(_CombinedPage != null)
 					{
