@@ -5,26 +5,9 @@ using System.Runtime.CompilerServices;
 using System.Windows.Controls.Primitives;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.Basic;
-using ZalmeZa.Services;
-using ZalmeZa.ProjectServices;
-using GardaTec.Utilities;
-using DPIHelper;
-using Dravidor.GUI.Portable.Controls.Forms;
-using ZalmeZa.Models.BuildDrive;
 using Microsoft.Win32;
-using ZalmeZa.Services.Drive;
 using System.IO.Ports;
-using ZalmeZa.Services.DiscoveryDrive;
-using ZalmeZa.BuildServices.ToolchainInstaller;
-using ZalmeZa.ProjectFiles.Autodetection;
-using ZalmeZa.ProjectFiles;
-using ZalmeZa.ProjectFiles.ProjectFileFormatSupport;
 using System.Web;
-using ZalmeZa.ProjectServices.IDE;
-using GardaTec.Services;
-using GardaTec.Debugging.Snips;
-using GardaTec.Documents;
-using GardaTec.Controls.HexViewer;
 
 namespace GardaTec.Controls
 {
