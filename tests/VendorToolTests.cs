@@ -111,4 +111,49 @@ public class VendorToolTests : IDisposable
 
 		Assert.Equal(new[] { Path.Combine(tools, "ninja", "1.12") }, obsolete);
 	}
+
+	class Locations : LocationSettings
+	{
+		public string BaseDirectory { get; set; }
+		public string CheckoutRootDirectory { get; set; }
+		public void UpdateDirectories(string toolsDirectory, string sdkRootDirectory) { BaseDirectory = toolsDirectory; CheckoutRootDirectory = sdkRootDirectory; }
+	}
+
+	class Rules : IValueHolder<VendorSDKManager.ESPIDF.ESPIDFRules>
+	{
+		public VendorSDKManager.ESPIDF.ESPIDFRules Value { get; } = new VendorSDKManager.ESPIDF.ESPIDFRules
+		{
+			Tools = new[] { new VendorSDKManager.ESPIDF.ESPIDFRules.ESPIDFTool { Type = "idf-python", Versions = new[] { new VendorSDKManager.ESPIDF.ESPIDFRules.ESPIDFToolVersion { Version = "3.11.2" } } } },
+			VersionDetection = new VendorSDKManager.ESPIDF.SDKVersionDetector
+			{
+				RelativePaths = new[] { "tools/cmake/version.cmake" },
+				ComponentExpressions = new[] { new MeldeTia.SerializableRegex(@"IDF_VERSION_MAJOR (\d+)"), new MeldeTia.SerializableRegex(@"IDF_VERSION_MINOR (\d+)"), new MeldeTia.SerializableRegex(@"IDF_VERSION_PATCH (\d+)") },
+			},
+		};
+	}
+
+	string IdfCheckout(string dir, int minor)
+	{
+		Directory.CreateDirectory(Path.Combine(dir, "tools", "cmake"));
+		File.WriteAllText(Path.Combine(dir, "tools", "cmake", "version.cmake"), $"set(IDF_VERSION_MAJOR 5)\nset(IDF_VERSION_MINOR {minor})\nset(IDF_VERSION_PATCH 2)\n");
+		return dir;
+	}
+
+	[Fact]
+	public void RegisteredIdfCheckoutIsListedWithItsVersion()
+	{
+		var locations = new Locations { BaseDirectory = Path.Combine(_Dir, ".espressif"), CheckoutRootDirectory = Path.Combine(_Dir, "esp") };
+		Directory.CreateDirectory(locations.BaseDirectory);
+		File.WriteAllText(Path.Combine(locations.BaseDirectory, EspIdfLocations.IdfJsonFileName), "{}");
+		IdfCheckout(Path.Combine(_Dir, "esp", "v5.3", "esp-idf"), 3);
+		string local = IdfCheckout(Path.Combine(_Dir, "work", "my-idf"), 1);
+		var mgr = new EspIdfLocations(new Host(), locations, new Rules());
+
+		mgr.RegisterInstallation("esp-idf-", local);
+		mgr.RegisterInstallation("esp-idf-", local);
+
+		var sdks = mgr.GetAllSDKs();
+		Assert.Equal(new[] { Path.Combine(_Dir, "esp", "v5.3", "esp-idf"), local }, sdks.Select(s => s.DisplayName).ToArray());
+		Assert.Equal(new[] { "5.3.2", "5.1.2" }, sdks.Select(s => s.Description).ToArray());
+	}
 }

@@ -163,7 +163,7 @@ public static partial class AppHost
 	{
 		var service = GUIService;
 		if (service != null)
-			service.Invoker.BeginInvoke(action, priority);
+			service.Invoker.InvokeAsync(action, priority);
 		else
 			action();
 	}

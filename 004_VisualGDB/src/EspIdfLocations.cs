@@ -150,7 +150,7 @@ public class EspIdfLocations : BuildCommand
 
 	public string LocationsSummary => EffectiveBaseDirectory + " + " + CheckoutRoot;
 
-	public PortableInvoker Invoker => GuiContext.GUIService.Invoker;
+	public UiDispatcher Invoker => GuiContext.GUIService.Invoker;
 
 	public class ToolsDefinitionCache
 	{

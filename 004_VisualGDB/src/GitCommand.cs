@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 /// <summary>
 /// Git as a vendor tool manager runs it: the executable (bundled or the one on PATH) and the
@@ -30,6 +32,22 @@ public class GitCommand
 			args += " --single-branch";
 		args += " \"" + url + "\" \"" + targetDirectory + "\"";
 		return new GitCloneCommand(this, args);
+	}
+
+	/// <summary>
+	/// The tags of a remote repository (git ls-remote), newest version first.
+	/// </summary>
+	public string[] ListRemoteTags(string url)
+	{
+		var tags = new List<string>();
+		var spec = _Git.WithArguments("\"" + _Git.CommandText + "\" ls-remote --tags \"" + url + "\"", false);
+		ExtractorRunner.Run(_Directory, spec, null, line =>
+		{
+			int pos = line.IndexOf("refs/tags/");
+			if (pos >= 0 && !line.EndsWith("^{}"))
+				tags.Add(line.Substring(pos + "refs/tags/".Length).Trim());
+		}, false, null);
+		return tags.OrderByDescending(t => t.TrimStart('v'), new VersionComparer(false)).ToArray();
 	}
 
 	public class GitCloneCommand

@@ -73,7 +73,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 
 	public SearchLocation[] Locations => new[] { new SearchLocation(BaseDirectory, "SDKs and tools") };
 
-	public PortableInvoker GuiInvoker => Context.GUIService.Invoker;
+	public UiDispatcher GuiInvoker => Context.GUIService.Invoker;
 
 	public IExtractionHost Context => host;
 

@@ -4,7 +4,7 @@ using System;
 /// Runs code on the thread that owns a user interface; the GUI invokers and the inline one for
 /// hosts without a GUI derive from it.
 /// </summary>
-public abstract class UiDispatcher
+public abstract partial class UiDispatcher
 {
 	/// <summary>
 	/// Whether dispatched code runs at once on the calling thread.

@@ -159,7 +159,7 @@ namespace VendorSDKManager.GUI
 
                     ExampleNode blinkNode = null;
 
-                    using (ExampleTree.BeginUpdate())
+                    using (ExampleTree.SuspendRefresh())
                     {
                         // The tree is cleared before the empty check, so an empty result leaves no
                         // stale nodes.

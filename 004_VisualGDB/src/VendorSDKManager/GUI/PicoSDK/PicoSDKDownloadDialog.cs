@@ -186,7 +186,7 @@ namespace VendorSDKManager.GUI.PicoSDK
 				{
 					// The result may be null here; SetTags then falls back to an empty array.
 					SDKCollection.SetTags(r, _VersionHint);
-					t.SetCompletionStatus(null);
+					t.ReportCompletion(null);
 				}, new StatusReport("Loading tags...", -1));
 			}
 

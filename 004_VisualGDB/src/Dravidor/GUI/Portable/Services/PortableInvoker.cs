@@ -6,7 +6,7 @@ namespace Dravidor.GUI.Portable.Services
 	/// <summary>
 	/// Runs code on the UI thread of a GUI service.
 	/// </summary>
-	public class PortableInvoker
+	public class PortableInvoker : UiDispatcher
 	{
 		private readonly Dispatcher _Dispatcher;
 
@@ -39,6 +39,8 @@ namespace Dravidor.GUI.Portable.Services
 		/// </summary>
 		public void BeginInvoke(Action action) => _Dispatcher.BeginInvoke(action);
 
-		public void BeginInvoke(Action action, DispatchPriority priority) => _Dispatcher.BeginInvoke(action, PortableCrossThreadInvoker.ToDispatcherPriority(priority));
+		protected override void BeginInvoke(Action action, DispatchPriority priority) => _Dispatcher.BeginInvoke(action, PortableCrossThreadInvoker.ToDispatcherPriority(priority));
+
+		protected override object Invoke(Func<object> func) => Invoke<object>(func);
 	}
 }
