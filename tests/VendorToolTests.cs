@@ -156,4 +156,45 @@ public class VendorToolTests : IDisposable
 		Assert.Equal(new[] { Path.Combine(_Dir, "esp", "v5.3", "esp-idf"), local }, sdks.Select(s => s.DisplayName).ToArray());
 		Assert.Equal(new[] { "5.3.2", "5.1.2" }, sdks.Select(s => s.Description).ToArray());
 	}
+
+	class PicoBase : BaseDirectorySetting
+	{
+		public string BaseDirectory { get; set; }
+	}
+
+	class PicoRules : IValueHolder<VendorSDKManager.Backend.PicoSDK.PicoSDKRulesBase>
+	{
+		public VendorSDKManager.Backend.PicoSDK.PicoSDKRulesBase Value { get; } = new VendorSDKManager.Backend.PicoSDK.PicoSDKRulesBase
+		{
+			VersionDetection = new VendorSDKManager.ESPIDF.SDKVersionDetector
+			{
+				RelativePaths = new[] { "pico_sdk_version.cmake" },
+				ComponentExpressions = new[] { new MeldeTia.SerializableRegex(@"PICO_SDK_VERSION_MAJOR (\d+)"), new MeldeTia.SerializableRegex(@"PICO_SDK_VERSION_MINOR (\d+)") },
+			},
+		};
+	}
+
+	string PicoSdk(string dir, int minor)
+	{
+		Directory.CreateDirectory(dir);
+		File.WriteAllText(Path.Combine(dir, "pico_sdk_version.cmake"), $"set(PICO_SDK_VERSION_MAJOR 2)\nset(PICO_SDK_VERSION_MINOR {minor})\n");
+		return dir;
+	}
+
+	[Fact]
+	public void PicoSdksInTheBaseDirectoryAndLinkedOnesAreListed()
+	{
+		string baseDir = Path.Combine(_Dir, ".pico-sdk");
+		string own = PicoSdk(Path.Combine(baseDir, "sdk", "2.1"), 1);
+		string elsewhere = PicoSdk(Path.Combine(_Dir, "work", "pico-sdk"), 0);
+		File.WriteAllText(Path.Combine(baseDir, "sdk", "2.0.sdklink"), elsewhere);
+		Directory.CreateDirectory(Path.Combine(baseDir, "ninja", "1.12.1"));
+		var mgr = new ToolchainBase(new Host(), new PicoBase { BaseDirectory = baseDir }, new PicoRules());
+
+		var sdks = mgr.GetAllSDKs();
+
+		Assert.Equal(new[] { own, elsewhere }, sdks.Select(s => s.DisplayName).ToArray());
+		Assert.Equal(new[] { "2.1", "2.0" }, sdks.Select(s => s.Description).ToArray());
+		Assert.Equal(new[] { "ninja 1.12.1" }, mgr.GetTools().Select(t => t.Repo.Name + " " + t.Version).ToArray());
+	}
 }

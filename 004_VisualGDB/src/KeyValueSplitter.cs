@@ -264,6 +264,18 @@ public static class KeyValueSplitter
         return new KeyValuePair<string, string>(text.Substring(0, index), text.Substring(index + 1));
     }
 
+    /// <summary>
+    /// Splits "key=>value" at the first occurrence of the separator. Without it the pair is
+    /// (keyIfMissing, valueIfMissing).
+    /// </summary>
+    public static KeyValuePair<string, string> SplitByString(string text, string separator, string keyIfMissing, string valueIfMissing)
+    {
+        int index = text == null ? -1 : text.IndexOf(separator, System.StringComparison.Ordinal);
+        if (index == -1)
+            return new KeyValuePair<string, string>(keyIfMissing, valueIfMissing);
+        return new KeyValuePair<string, string>(text.Substring(0, index), text.Substring(index + separator.Length));
+    }
+
     public static string ByteArrayToHexStringLowerCase(byte[] data)
     {
         var result = new System.Text.StringBuilder(data.Length * 2);

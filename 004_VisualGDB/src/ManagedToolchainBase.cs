@@ -11,7 +11,7 @@ public abstract class ManagedToolchainBase : ToolchainBase
 	public abstract ManagedToolchain GetManagedToolchain();
 
 	protected ManagedToolchainBase(IExtractionHost sdkInstance,
-						  ProjectContext2 family,
+						  BaseDirectorySetting family,
 						  IValueHolder<PicoSDKRulesBase> preloadedData)
 						 : base(sdkInstance, family, preloadedData)
 	{
@@ -19,7 +19,7 @@ public abstract class ManagedToolchainBase : ToolchainBase
 
 	public void FindOpenOcdPaths(List<string> rv)
 	{
-		string oocdDir = Path.Combine(PackageDir, PreloadedData.Value.OpenOCDSubdirectory);
+		string oocdDir = Path.Combine(BaseDirectory, rulesProvider.Value.OpenOCDSubdirectory);
 		// A missing OpenOCD directory leaves the list unchanged rather than throwing.
 		if (!Directory.Exists(oocdDir)) return;
 

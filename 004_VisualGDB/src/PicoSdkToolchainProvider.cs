@@ -22,7 +22,7 @@ public partial class PicoSdkToolchainProvider : ManagedToolchainBase
 {
     public static PicoSdkToolchainProvider Instance => (PicoSdkToolchainProvider)AppHost.FrameworkCatalog.PicoSDKToolchain;
 
-    private class BaseDirectorySettings : ProjectContext2
+    private class BaseDirectorySettings : BaseDirectorySetting
     {
         public string BaseDirectory
         {

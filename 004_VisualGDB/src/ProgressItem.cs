@@ -11,6 +11,7 @@ public class ProgressItem
 
 	IItemizedProgressReporter _Reporter;
 	int _Index;
+	bool _IsPart;
 
 	public ProgressItem(string title)
 	{
@@ -21,6 +22,13 @@ public class ProgressItem
 	{
 		_Reporter = reporter;
 		_Index = index;
+	}
+
+	internal void BindAsPartOf(ProgressItem stage)
+	{
+		_Reporter = stage._Reporter;
+		_Index = stage._Index;
+		_IsPart = true;
 	}
 
 	public IItemizedProgressReporter Reporter => _Reporter;
@@ -34,6 +42,27 @@ public class ProgressItem
 		if (_Reporter != null)
 			_Reporter.CurrentStage = _Index;
 		return new StatusTracker(this);
+	}
+
+	/// <summary>
+	/// Runs the action as this stage. A failure marks the stage as failed and is thrown on; the
+	/// result is false when the user aborted the operation meanwhile.
+	/// </summary>
+	public bool DoOrThrow(Action action)
+	{
+		using (var tracker = CreateStatusTracker())
+		{
+			try
+			{
+				action();
+			}
+			catch
+			{
+				tracker.Fail();
+				throw;
+			}
+		}
+		return _Reporter == null || !_Reporter.IsAborted;
 	}
 
 	public class StatusTracker : IDisposable
@@ -57,7 +86,11 @@ public class ProgressItem
 				return;
 			_Disposed = true;
 			var reporter = _Item._Reporter;
-			if (reporter != null && reporter.CurrentStage == _Item._Index)
+			if (reporter == null || reporter.CurrentStage != _Item._Index)
+				return;
+			if (_Item._IsPart)
+				reporter.ReportTaskProgress(_Item.Title + (_Failed ? " failed" : " done"));
+			else
 				reporter.ReportTaskCompletion(!_Failed);
 		}
 	}

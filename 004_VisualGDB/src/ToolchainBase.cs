@@ -14,7 +14,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using VendorSDKManager.Backend.PicoSDK;
 using VendorSDKManager.GUI;
-using VendorSDKManager.GUI.TestProjectSelectionDialog;
+using static VendorSDKManager.GUI.TestProjectSelectionDialog;
 
 public class ToolchainBase : BuildCommand, SdkLocationSettings
 {
@@ -27,14 +27,14 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 	public const string RiscVToolchainLabel = "toolchain (RISC-V)";
 	public const string RiscVBoardId = "rp2350-riscv";
 
-	readonly ProjectContext2 settings;
+	readonly BaseDirectorySetting settings;
 	public readonly IValueHolder<PicoSDKRulesBase> rulesProvider;
 	EmbeddedSdkInfo[] cachedSdks;
 	readonly GitHubClient githubClient;
 	readonly IExtractionHost host;
 	bool cachedReleaseLoaded;
 
-	public string DefaultBaseDirectory => Path.Combine(PathUtil.SharedDataDirectory, ".pico-sdk");
+	public string DefaultBaseDirectory => Path.Combine(PathUtil.UserProfilePath, ".pico-sdk");
 
 	/// <summary>
 	/// The location setup dialog resets the base directory to this one.
@@ -52,7 +52,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 	readonly Dictionary<string, GithubRelease[]> releaseCache = new Dictionary<string, GithubRelease[]>();
 	readonly Dictionary<string, string> downloadCache = new Dictionary<string, string>();
 
-	public ToolchainBase(IExtractionHost c, ProjectContext2 a, IValueHolder<PicoSDKRulesBase> b)
+	public ToolchainBase(IExtractionHost c, BaseDirectorySetting a, IValueHolder<PicoSDKRulesBase> b)
 	{
 		this.host = c;
 		githubClient = new GitHubClient(c.Downloader.GetClient, null);
@@ -580,7 +580,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 					section = line.Substring(1, line.Length - 2);
 				else if (section != null)
 				{
-					var kv = KeyValueSplitter.SplitByChar(line, '=', null, null);
+					var kv = KeyValueSplitter.SplitAtNearestSeparator(line, '=', null, null);
 					if (kv.Key == platformKey)
 						result[section] = kv.Value;
 				}
@@ -778,7 +778,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 				{
 					// Only installed toolchains whose details mention RISCV_ZCB get the zcb/zcmp
 					// compiler variant.
-					if ((toolchain.Details?.Contains("RISCV_ZCB")).GetValueOrDefault())
+					if ((toolchain.Version?.Contains("RISCV_ZCB")).GetValueOrDefault())
 						env.AdditionalParameters.Set("PICO_COMPILER", "pico_riscv_gcc_zcb_zcmp");
 				}
 			}

@@ -55,6 +55,11 @@ namespace MeldeTia
 		}
 
 		/// <summary>
+		/// The group that holds the value the expression is used for (such as the version of a tag).
+		/// </summary>
+		public int PrimaryIndex;
+
+		/// <summary>
 		/// When set, the time of each match is added up in it.
 		/// </summary>
 		[XmlIgnore]

@@ -180,7 +180,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 				var fetchResult = _Service.CommonDialogs.RunItemizedBackgroundTask<bool>(task, (ProgressContext ctx) =>
 				{
 					var target = new ExtractorDirectory();
-					StageRunner.DoWork(stage, () =>
+					stage.DoOrThrow(() =>
 					{
 						string lastText = null;
 						var shell = new LaunchSpec($"\"{nrfutil}\" sdk-manager install \"{sdk.SDKVersion}\" --type \"{sdk.SDKType}\" --json", new DocumentPath(".", null, null), null);
@@ -208,7 +208,7 @@ namespace VendorSDKManager.GUI.NRFConnect
 					return true;
 				}, 100);
 
-				if (!fetchResult.Success)
+				if (!fetchResult.IsSuccess)
 					return null;
 
 				return sdk.SDKVersion;

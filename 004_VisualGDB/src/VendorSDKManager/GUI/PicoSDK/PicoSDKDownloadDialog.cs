@@ -13,6 +13,7 @@ using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Services;
 using VendorSDKManager.Backend;
 using VendorSDKManager.Backend.PicoSDK;
+using ZalmeZa.REST;
 
 namespace VendorSDKManager.GUI.PicoSDK
 {
