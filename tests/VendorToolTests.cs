@@ -89,6 +89,14 @@ public class VendorToolTests : IDisposable
 	{
 		public IGuiServiceClient[] Sdks;
 		public IGuiServiceClient[] GetAllSDKs() => Sdks;
+		public OverviewInfo Configuration => null;
+		public UiDispatcher GUIService => null;
+		public SearchLocation[] ToolSearchLocations => null;
+		public ListingEntry[] GetAllTools() => null;
+		public string ImportSDKFromLocalFolder() => null;
+		public string BrowseForOnlineSDK() => null;
+		public bool ConfigureToolSearchLocations(PortableGUIService gui) => false;
+		public bool IsDirectlyKnownVendorToolDirectory(string directory) => false;
 	}
 
 	BuildToolItem InstalledTool(string root, string name, string version)
@@ -195,6 +203,6 @@ public class VendorToolTests : IDisposable
 
 		Assert.Equal(new[] { own, elsewhere }, sdks.Select(s => s.DisplayName).ToArray());
 		Assert.Equal(new[] { "2.1", "2.0" }, sdks.Select(s => s.Description).ToArray());
-		Assert.Equal(new[] { "ninja 1.12.1" }, mgr.GetTools().Select(t => t.Repo.Name + " " + t.Version).ToArray());
+		Assert.Equal(new[] { "ninja 1.12.1" }, mgr.GetAllTools().Select(t => t.Repo.Name + " " + t.Version).ToArray());
 	}
 }

@@ -42,7 +42,7 @@ public class EspIdfLocations : BuildCommand
 		Rules = rules;
 	}
 
-	public OverviewInfo Overview => new OverviewInfo
+	public OverviewInfo Configuration => new OverviewInfo
 	{
 		SDKNoun = "IDF/ADF",
 		IntroLine = "Below is the overview of ESP-IDF checkouts and Espressif tools found on your system. With default settings, the same tools will be used by the Espressif VS Code extension:",
@@ -142,7 +142,7 @@ public class EspIdfLocations : BuildCommand
 		}
 	}
 
-	public SearchLocation[] SearchLocations => new SearchLocation[]
+	public SearchLocation[] ToolSearchLocations => new SearchLocation[]
 	{
 		new SearchLocation(CheckoutRoot, "IDF checkouts"),
 		new SearchLocation(EffectiveBaseDirectory, "IDF tools")
@@ -150,7 +150,7 @@ public class EspIdfLocations : BuildCommand
 
 	public string LocationsSummary => EffectiveBaseDirectory + " + " + CheckoutRoot;
 
-	public UiDispatcher Invoker => GuiContext.GUIService.Invoker;
+	public UiDispatcher GUIService => GuiContext.GUIService.Invoker;
 
 	public class ToolsDefinitionCache
 	{
@@ -572,7 +572,7 @@ public class EspIdfLocations : BuildCommand
 		}
 	}
 
-	public string ShowSelectionDialog()
+	public string BrowseForOnlineSDK()
 	{
 		ESPIDFSelectionDialog.ModelImpl model = new ESPIDFSelectionDialog.ModelImpl(this, null);
 		string result = GuiContext.GUIService.ShowModelBasedWindow<string>(model);
@@ -581,7 +581,7 @@ public class EspIdfLocations : BuildCommand
 		return result;
 	}
 
-	public string RegisterIdfFolder()
+	public string ImportSDKFromLocalFolder()
 	{
 		FileBrowseRequest request = new FileBrowseRequest(FileDialogType.Open, "Locate ESP-IDF", "CMakeLists.txt files|CMakeLists.txt");
 		string result = GuiContext.GUIService.CommonDialogs.ShowFileDialog(request);
@@ -599,7 +599,7 @@ public class EspIdfLocations : BuildCommand
 			return null;
 	}
 
-	public ListingEntry[] GetToolEntries()
+	public ListingEntry[] GetAllTools()
 	{
 		List<ListingEntry> ret = new List<ListingEntry>();
 		try
@@ -799,7 +799,7 @@ public class EspIdfLocations : BuildCommand
 		_knownSDKs = null;
 	}
 
-	public bool ShowLocationsSetup(PortableGUIService gui)
+	public bool ConfigureToolSearchLocations(PortableGUIService gui)
 	{
 		var model = new EspressifLocationsSetupDialog.ModelImpl(this);
 		return GuiContext.GUIService.ShowModelBasedWindow<bool>(model);
@@ -811,7 +811,7 @@ public class EspIdfLocations : BuildCommand
 		checkoutDir = defaultESPCheckoutDir;
 	}
 
-	public bool IsValidIdfPath(string toolPath)
+	public bool IsDirectlyKnownVendorToolDirectory(string toolPath)
 	{
 		// Only existing folders inside the effective data directory count as valid.
 		if (toolPath != null && Directory.Exists(toolPath) && PathUtil.IsSameOrContainedIn(toolPath, this.EffectiveBaseDirectory, PathSemanticsFlags.None))

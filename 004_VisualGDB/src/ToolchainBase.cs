@@ -60,7 +60,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 		rulesProvider = b;
 	}
 
-	public OverviewInfo OverviewInfo => new OverviewInfo()
+	public OverviewInfo Configuration => new OverviewInfo()
 	{
 		SDKNoun = "PicoSDK",
 		IntroLine = "Below is the overview of PicoSDK checkouts and tools found on your system.",
@@ -71,19 +71,19 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 
 	public string BaseDirectoryDisplay => Cleaner.DescribeDriveSpace(BaseDirectory, true);
 
-	public SearchLocation[] Locations => new[] { new SearchLocation(BaseDirectory, "SDKs and tools") };
+	public SearchLocation[] ToolSearchLocations => new[] { new SearchLocation(BaseDirectory, "SDKs and tools") };
 
-	public UiDispatcher GuiInvoker => Context.GUIService.Invoker;
+	public UiDispatcher GUIService => Context.GUIService.Invoker;
 
 	public IExtractionHost Context => host;
 
-	public bool IsValidLocation(string location)
+	public bool IsDirectlyKnownVendorToolDirectory(string location)
 	{
 		// Only the current base directory counts as a valid location.
 		return location != null && Directory.Exists(location) && PathUtil.PathsEqual(location, BaseDirectory, PathSemanticsFlags.None);
 	}
 
-	public bool ShowSetupDialog(PortableGUIService gui)
+	public bool ConfigureToolSearchLocations(PortableGUIService gui)
 	{
 		var model = new VendorSDKManager.GUI.SimpleSDKLocationSetupDialog.ModelImpl(this);
 		return Context.GUIService.ShowModelBasedWindow<bool>(model);
@@ -141,7 +141,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 		return result.ToArray();
 	}
 
-	public ListingEntry[] GetTools()
+	public ListingEntry[] GetAllTools()
 	{
 		var result = new List<ListingEntry>();
 		try
@@ -174,7 +174,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 		return result.ToArray();
 	}
 
-	public string RegisterExistingSdk()
+	public string ImportSDKFromLocalFolder()
 	{
 		var request = new FileBrowseRequest(FileDialogType.Open, "Locate PicoSDK", "pico_sdk_version.cmake|pico_sdk_version.cmake");
 		var dialog = Context.GUIService.CommonDialogs.ShowFileDialog(request);
@@ -471,7 +471,7 @@ public class ToolchainBase : BuildCommand, SdkLocationSettings
 		return sdk.GetPackagesFor(isFirstRun, piVSCodeReleaseForDownloads);
 	}
 
-	public string PromptDownload()
+	public string BrowseForOnlineSDK()
 	{
 		return DownloadSdk(null, null);
 	}

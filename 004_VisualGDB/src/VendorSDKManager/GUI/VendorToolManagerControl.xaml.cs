@@ -202,7 +202,7 @@ namespace VendorSDKManager.GUI
 				// GUI service is found, nothing is reported.
 				_Rescanner = new BackgroundJobRunner(mgr.GUIService, ex =>
 				{
-					ToolMgr.GUIService.RunOnGUIThread(
+					ToolMgr.GUIService.InvokeAsync(
 						() =>
 						{
 							PortableGUIService.LocateOnce(Control, false)?.ReportException(ex);
@@ -471,7 +471,7 @@ namespace VendorSDKManager.GUI
                     var evaluationResult = sdk.GetItems(PullOptionalPackages);
                     foreach(var item in evaluationResult)
                     {
-                        var knownLocation = PackageHelpers.GetInstalledVersion(item)?.FullPath;
+                        var knownLocation = PackageHelpers.GetInstalledVersion(item)?.InstallPath;
 
                         if (ToolMgr.IsDirectlyKnownVendorToolDirectory(knownLocation))
                             deleteList.Add(knownLocation);
@@ -567,7 +567,7 @@ namespace VendorSDKManager.GUI
 				using (ToolTree.SuspendRefresh(false))
 				{
 					ToolTree.Nodes.Clear();
-					foreach (var group in tools.GroupBy(tool => tool.Identity))
+					foreach (var group in tools.GroupBy(tool => tool.Repo))
 					{
 						// The type node's directory is the parent directory of the first tool in
 						// the group. For example, a tool at C:\tools\cmake\3.20 gives
