@@ -28,7 +28,7 @@ public class CMakeSnapshotExporter
 			Console.WriteLine(string.Format("{0} ({1}/{2})", entry.Name, number++, entries.Length));
 			string projectDir = Path.Combine(args[2], entry.Name);
 			Directory.CreateDirectory(projectDir);
-			CMakeConfigurator.GenerateProject(PicoSDKRules.Instance, entry.FilePath, projectDir, sdkDir, Path.GetFileName(entry.FilePath));
+			CMakeConfigurator.CopyWithRenaming(PicoSDKRules.Instance, entry.Path, projectDir, sdkDir, Path.GetFileName(entry.Path));
 
 			// Empty files under query tell the CMake File API which reply objects to write during
 			// configure.

@@ -35,7 +35,7 @@ internal class EspIdfCheckoutBuilder
         if (testAllTargets)
         {
             entries = (from entry in entries
-            	     where entry.b_2.EndsWith("\\blink")
+            	     where entry.Name.EndsWith("\\blink")
             	     select entry).ToArray<SourceEntry>();
             targets = (from mcu in XmlTools.LoadObject<BoardSupportPackage>(Path.Combine(toolchainDir, "esp32-bsp\\BSP.xml"), new Type[0]).SupportedMCUs
                        select mcu.ID.ToLower()).ToArray<string>();
@@ -49,20 +49,20 @@ internal class EspIdfCheckoutBuilder
             {
                 // counter grows once per sample and target pair but is shown against the sample
                 // count, so with 5 targets it can pass entries.Length.
-                Console.WriteLine(string.Format("{0} ({1}/{2})", entry.b_2, counter++, entries.Length));
+                Console.WriteLine(string.Format("{0} ({1}/{2})", entry.Name, counter++, entries.Length));
                 string projectDir;
                 if (testAllTargets)
                 {
                     // Targets get separate subfolders so builds of one sample for different
                     // devices do not overwrite each other.
-                    projectDir = Path.Combine(args[2], target + "\\" + entry.b_2);
+                    projectDir = Path.Combine(args[2], target + "\\" + entry.Name);
                 }
                 else
                 {
-                    projectDir = Path.Combine(args[2], entry.b_2);
+                    projectDir = Path.Combine(args[2], entry.Name);
                 }
                 Directory.CreateDirectory(projectDir);
-                Cleaner.v(entry.a_2, projectDir, null);
+                Cleaner.CopyDirectoryTree(entry.Path, projectDir, null);
                 // Empty query files ask CMake's file API to write cache, cmake-files and code
                 // model replies when configure runs.
                 string queryDir = Path.Combine(projectDir, "build\\.cmake\\api\\v1\\query");
