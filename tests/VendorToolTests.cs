@@ -131,7 +131,13 @@ public class VendorToolTests : IDisposable
 	{
 		public VendorSDKManager.ESPIDF.ESPIDFRules Value { get; } = new VendorSDKManager.ESPIDF.ESPIDFRules
 		{
-			Tools = new[] { new VendorSDKManager.ESPIDF.ESPIDFRules.ESPIDFTool { Type = "idf-python", Versions = new[] { new VendorSDKManager.ESPIDF.ESPIDFRules.ESPIDFToolVersion { Version = "3.11.2" } } } },
+			Tools = new[]
+			{
+				new VendorSDKManager.ESPIDF.ESPIDFRules.ESPIDFTool { Type = "idf-python", Versions = new[] { new VendorSDKManager.ESPIDF.ESPIDFRules.ESPIDFToolVersion { Version = "3.11.2" } } },
+				new VendorSDKManager.ESPIDF.ESPIDFRules.ESPIDFTool { Type = "idf-git", Versions = new[] { new VendorSDKManager.ESPIDF.ESPIDFRules.ESPIDFToolVersion { Version = "2.39.2" } } },
+			},
+			RelativeGitPath = "cmd/git.exe",
+			IDFVersionEnv = new MeldeTia.SerializableRegex(@"^(\d+\.\d+)"),
 			VersionDetection = new VendorSDKManager.ESPIDF.SDKVersionDetector
 			{
 				RelativePaths = new[] { "tools/cmake/version.cmake" },
@@ -204,5 +210,31 @@ public class VendorToolTests : IDisposable
 		Assert.Equal(new[] { own, elsewhere }, sdks.Select(s => s.DisplayName).ToArray());
 		Assert.Equal(new[] { "2.1", "2.0" }, sdks.Select(s => s.Description).ToArray());
 		Assert.Equal(new[] { "ninja 1.12.1" }, mgr.GetAllTools().Select(t => t.Repo.Name + " " + t.Version).ToArray());
+	}
+
+	[Fact]
+	public void IdfCheckoutBuildsWithItsToolsPythonEnvironmentAndGit()
+	{
+		string baseDir = Path.Combine(_Dir, ".espressif");
+		var mgr = new EspIdfLocations(new Host(), new Locations { BaseDirectory = baseDir, CheckoutRootDirectory = Path.Combine(_Dir, "esp") }, new Rules());
+		string idf = IdfCheckout(Path.Combine(_Dir, "esp", "v5.1", "esp-idf"), 1);
+		File.WriteAllText(Path.Combine(idf, "tools", "tools.json"), @"{ ""tools"": [ { ""name"": ""xtensa-esp-elf"", ""install"": ""always"",
+			""export_paths"": [ [ ""xtensa-esp-elf"", ""bin"" ] ], ""export_vars"": { ""XTENSA_HOME"": ""${TOOL_PATH}/xtensa-esp-elf"" },
+			""versions"": [ { ""name"": ""esp-13.2.0"", ""status"": ""recommended"" } ] } ] }");
+		string tool = Path.Combine(baseDir, "tools", "xtensa-esp-elf", "esp-13.2.0");
+		Directory.CreateDirectory(Path.Combine(tool, "xtensa-esp-elf", "bin"));
+
+		var env = ((EspIdfLocations.IdfCheckout)mgr.GetAllSDKs().Single()).BuildEnvironment();
+
+		var vars = env.Variables.Records.ToDictionary(r => r.VariableName, r => r.Value);
+		string pythonEnv = Path.Combine(baseDir, "python_env", "idf5.1_py3.11_env");
+		Assert.Equal(idf, vars["IDF_PATH"]);
+		Assert.Equal(Path.Combine(baseDir, "tools", "idf-python", "3.11.2"), vars["IDF_PYTHON_DIR"]);
+		Assert.Equal(pythonEnv, vars["IDF_PYTHON_ENV_PATH"]);
+		Assert.Equal("5.1", vars["ESP_IDF_VERSION"]);
+		Assert.Equal(tool + "/xtensa-esp-elf", vars["XTENSA_HOME"]);
+		string gitDir = Path.GetDirectoryName(Path.Combine(Path.Combine(baseDir, "tools", "idf-git", "2.39.2"), "cmd/git.exe"));
+		Assert.Equal(new[] { Path.Combine(tool, "xtensa-esp-elf" + Path.DirectorySeparatorChar + "bin"), pythonEnv + "/Scripts", gitDir }, env.AdditionalPaths.ToArray());
+		Assert.Equal(new[] { "ESP_PLATFORM=1", "CCACHE_ENABLE=0" }, env.AdditionalParameters.Records.Select(r => r.VariableName + "=" + r.Value).ToArray());
 	}
 }
