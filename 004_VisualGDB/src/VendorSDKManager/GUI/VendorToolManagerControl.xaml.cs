@@ -290,7 +290,7 @@ namespace VendorSDKManager.GUI
                         // Highest status first: Missing (3), then RecommendedUpgrade (2), Matched
                         // (1), None (0). Equal statuses sort by name, ignoring case. For example,
                         // a Missing "ninja" comes before a Matched "cmake".
-                        ToolTree.Nodes.SortElements((x, y) =>
+                        ToolTree.Nodes.Sort((x, y) =>
                         x.Status == y.Status ? StringComparer.OrdinalIgnoreCase.Compare(x.Name, y.Name) : (int)y.Status - (int)x.Status);
                     }
                 }
@@ -342,11 +342,11 @@ namespace VendorSDKManager.GUI
                 // beats all up to date. Install is enabled whenever anything is missing or
                 // upgradable.
                 if (missingCount > 0)
-                    status = new StatusReport(StatusReportType.Warning, ("Found " + KeyValueSplitter.FormatCount(missingCount, "missing requirement", KeyValueSplitter.LocalizationKey.Default)), null);
+                    status = new StatusReport(StatusReportType.Warning, ("Found " + missingCount.Pluralize("missing requirement")), null);
                 else if (upgradeCount > 0)
-                    status = new StatusReport(StatusReportType.Info, KeyValueSplitter.FormatCount(upgradeCount, "requirement", KeyValueSplitter.LocalizationKey.Default) + " can be updated", null);
+                    status = new StatusReport(StatusReportType.Info, upgradeCount.Pluralize("requirement") + " can be updated", null);
                 else
-                    status = new StatusReport(StatusReportType.Checkmark, ("All " + KeyValueSplitter.FormatCount(matchedCount, "requirement", KeyValueSplitter.LocalizationKey.Default)) + " are up-to-date", null);
+                    status = new StatusReport(StatusReportType.Checkmark, ("All " + matchedCount.Pluralize("requirement")) + " are up-to-date", null);
                 CanInstall = (upgradeCount > 0) || (missingCount > 0);
                 ToolCheckResult = status;
             }
@@ -381,11 +381,11 @@ namespace VendorSDKManager.GUI
                 long otherSize = 0;
                 if (totalSize > 0)
                     otherSize = totalSize - (sdkSize + toolSize);
-                SDKListLabel = Customization.SDKListCaption + " (" + KeyValueSplitter.FileSizeToString(sdkSize, true) + ")";
-                ToolListLabel = Customization.ToolListCaption + " (" + KeyValueSplitter.FileSizeToString(toolSize, true) + ")";
+                SDKListLabel = Customization.SDKListCaption + " (" + KeyValueSplitter.FormatSize(sdkSize, true) + ")";
+                ToolListLabel = Customization.ToolListCaption + " (" + KeyValueSplitter.FormatSize(toolSize, true) + ")";
                 var service = PortableGUIService.LocateOnce(Control, false);
-                string message = "Disk usage: " + KeyValueSplitter.FileSizeToString(sdkSize, true) +
-                    " by SDKs + " + KeyValueSplitter.FileSizeToString(toolSize, true) + " by tools + " + KeyValueSplitter.FileSizeToString(otherSize, true) + " by other files.";
+                string message = "Disk usage: " + KeyValueSplitter.FormatSize(sdkSize, true) +
+                    " by SDKs + " + KeyValueSplitter.FormatSize(toolSize, true) + " by tools + " + KeyValueSplitter.FormatSize(otherSize, true) + " by other files.";
                 // Free drive space is reported for the first search location only.
                 if (ToolMgr.ToolSearchLocations.Length > 0)
                     message += "\n" + Cleaner.DescribeDriveSpace(ToolMgr.ToolSearchLocations[0].Path, true);
@@ -417,7 +417,7 @@ namespace VendorSDKManager.GUI
 					if(ex != null)
 						service.ReportException(ex);
 					else
-						service.MessageBoxes.Show("Successfully installed " + KeyValueSplitter.FormatCount(result.Value, "package", KeyValueSplitter.LocalizationKey.Default), CommonMessageBoxImageType.Info);
+						service.MessageBoxes.Show("Successfully installed " + result.Value.Pluralize("package"), CommonMessageBoxImageType.Info);
 				}
 				Rescan();
 			}
@@ -488,7 +488,7 @@ namespace VendorSDKManager.GUI
 					var result = CommonOperations.InstallPackagesWithGUI(packages, service);
 					if (result.IsSuccess)
 					{
-						service.MessageBoxes.Show("Successfully reinstalled " + KeyValueSplitter.FormatCount(result.Value, "package", KeyValueSplitter.LocalizationKey.Default), CommonMessageBoxImageType.Info);
+						service.MessageBoxes.Show("Successfully reinstalled " + result.Value.Pluralize("package"), CommonMessageBoxImageType.Info);
 						return;
 					}
 					result.ThrowIfFailed();
@@ -503,7 +503,7 @@ namespace VendorSDKManager.GUI
             /// Run executes in the background. CompleteFromGUIThread then passes the collected data
             /// to RebuildNodes on the GUI thread, because NeedsGUIThreadCompletion is true.
             /// </summary>
-            private class RescanRequest : BackgroundRequest, IDisposable
+            private class RescanRequest : IWorkItem, IDisposable
 			{
 				private ModelImpl _ModelImpl;
 
@@ -521,7 +521,7 @@ namespace VendorSDKManager.GUI
 
 				}
 
-				public void Run(OperationContext ctx)
+				public void Run(IWorkProcessor ctx)
 				{
 					_SDKs = _ModelImpl.ToolMgr.GetAllSDKs();
 					_Tools = _ModelImpl.ToolMgr.GetAllTools();
@@ -537,7 +537,7 @@ namespace VendorSDKManager.GUI
 							if (tools.IsNullOrEmpty())
 								_ValidationResults[s] = new StatusReport(StatusReportType.Checkmark, "ready to use", null);
 							else
-								_ValidationResults[s] = new StatusReport(StatusReportType.Warning, KeyValueSplitter.FormatCount(tools.Length, "unsatisfied requirement", KeyValueSplitter.LocalizationKey.Default), null);
+								_ValidationResults[s] = new StatusReport(StatusReportType.Warning, tools.Length.Pluralize("unsatisfied requirement"), null);
 						}
 						catch (Exception ex)
 						{
@@ -572,10 +572,10 @@ namespace VendorSDKManager.GUI
 						// The type node's directory is the parent directory of the first tool in
 						// the group. For example, a tool at C:\tools\cmake\3.20 gives
 						// C:\tools\cmake.
-						var group0 = new ToolTypeNode(this, group.Key, Path.GetDirectoryName(group.First().FullPath));
+						var group0 = new ToolTypeNode(this, group.Key, Path.GetDirectoryName(group.First().Location));
 						ToolTree.Nodes.Add(group0);
 						foreach (var tool in group)
-							group0.ChildNodes.Add(new ToolVersionNode(this, tool.Version, group0) { FullPath = tool.FullPath });
+							group0.ChildNodes.Add(new ToolVersionNode(this, tool.Version, group0) { FullPath = tool.Location });
 					}
 
 					LoadSDKDetails(SDKTree.SelectedNode as SDKNode);
@@ -614,7 +614,7 @@ namespace VendorSDKManager.GUI
                         DiskUsage = specialMessage;
                         return;
                     }
-                    DiskUsage = KeyValueSplitter.FileSizeToString(sizeInBytes, true);
+                    DiskUsage = KeyValueSplitter.FormatSize(sizeInBytes, true);
                     LastKnownSize = sizeInBytes;
                 }
             }
@@ -693,7 +693,7 @@ namespace VendorSDKManager.GUI
                         DiskUsage = specialMessage;
                         return;
                     }
-                    DiskUsage = KeyValueSplitter.FileSizeToString(sizeInBytes, true);
+                    DiskUsage = KeyValueSplitter.FormatSize(sizeInBytes, true);
                     LastKnownSize = sizeInBytes;
                 }
             }
@@ -754,7 +754,7 @@ namespace VendorSDKManager.GUI
 				Missing
 			}
 
-            private class AnalyzeUsageRequest : BackgroundRequest, IDisposable
+            private class AnalyzeUsageRequest : IWorkItem, IDisposable
             {
                 private ModelImpl _ModelImpl;
                 AnalyzableNode[] _Nodes;
@@ -786,7 +786,7 @@ namespace VendorSDKManager.GUI
                     /// children. For example, versions of 200 MB and 300 MB give their type node
                     /// 500 MB.
                     /// </summary>
-                    public long AnalyzeUsageRecursively(OperationContext ctx)
+                    public long AnalyzeUsageRecursively(IWorkProcessor ctx)
                     {
                         long size = 0;
                         Node.ReportDiskUsage(0, "analyzing");
@@ -800,7 +800,7 @@ namespace VendorSDKManager.GUI
                             try
                             {
                                 if (Node.FullPath != null)
-                                    size = Cleaner.MeasureDirectory(Node.FullPath, ctx).BytesUsed;
+                                    size = Cleaner.MeasureDirectory(Node.FullPath, ctx).TotalBytes;
                             }
                             catch(OperationCanceledException)
                             {
@@ -842,7 +842,7 @@ namespace VendorSDKManager.GUI
                 {
                 }
 
-                public void Run(OperationContext ctx)
+                public void Run(IWorkProcessor ctx)
                 {
                     foreach ( var node in _Nodes)
                         node.AnalyzeUsageRecursively(ctx);
@@ -853,7 +853,7 @@ namespace VendorSDKManager.GUI
                         foreach(var dir in _BaseDirectories)
                         {
                             if (!string.IsNullOrEmpty(dir.Path) && Directory.Exists(dir.Path))
-                                _TotalBaseDirectoriesSize += Cleaner.MeasureDirectory(dir.Path, null).BytesUsed;
+                                _TotalBaseDirectoriesSize += Cleaner.MeasureDirectory(dir.Path, null).TotalBytes;
                         }
                     }
                     catch { }
