@@ -25,5 +25,31 @@ public static partial class AppHost
 					return new ExecutionContext(distro?.GetValue("DistributionName") as string);
 			}
 		}
+
+		/// <summary>
+		/// Every registered distribution; the default one only when <paramref name="includeDefault"/>
+		/// is set. Empty where the program runs on Linux.
+		/// </summary>
+		public static ExecutionContext[] GetDistributions(bool includeDefault)
+		{
+			var result = new System.Collections.Generic.List<ExecutionContext>();
+			using (var key = Environment.OSVersion.Platform == PlatformID.Win32NT ? Registry.CurrentUser.OpenSubKey(LxssKey, false) : null)
+			{
+				if (key == null)
+					return result.ToArray();
+				string defaultId = key.GetValue("DefaultDistribution") as string;
+				foreach (string id in key.GetSubKeyNames())
+				{
+					if (!includeDefault && id == defaultId)
+						continue;
+					using (var distro = key.OpenSubKey(id, false))
+					{
+						if (distro?.GetValue("DistributionName") is string name)
+							result.Add(new ExecutionContext(name));
+					}
+				}
+			}
+			return result.ToArray();
+		}
 	}
 }

@@ -417,7 +417,7 @@ internal class BspCMakeProject : CMakeProject
                                 if (framework.c == EmbeddedFrameworkType.BSP)
                                     framework.d = ii8.a?.BSP?.Frameworks?.FirstOrDefault(f => f.ClassID == framework.a || f.ID == framework.a);
                                 else if (framework.c == EmbeddedFrameworkType.EFP)
-                                    framework.d = AppHost.FrameworkCatalog.m1(framework.a);
+                                    framework.d = AppHost.FrameworkCatalog.FindEmbeddedFramework(framework.a);
 							}
 						}
                     }
@@ -671,7 +671,7 @@ internal class BspCMakeProject : CMakeProject
                 c.a = c.g?.BSP;
                 return;
             }
-			LoadedBSP loadedBsp = loadedBsps.GetOrInsert(d, key => AppHost.FrameworkCatalog.l(p, d.ID, d.Version));
+			LoadedBSP loadedBsp = loadedBsps.GetOrInsert(d, key => AppHost.FrameworkCatalog.FindBsp(p, d.ID, d.Version));
 			if (loadedBsp == null)
 				return;
 			c.a = loadedBsp;

@@ -50,7 +50,7 @@ internal class BspConfigurator
                 bsp.SystemVariables["SYS:TOOLCHAIN_BIN"] = Path.Combine(toolchain.Directory, tcBin);
         }
 
-        bsp.SystemVariables["SYS:EFP_BASE"] = AppHost.FrameworkCatalog.Instance.EFPBase;
+        bsp.SystemVariables["SYS:EFP_BASE"] = AppHost.FrameworkCatalog.Directories.EFPBase;
         bsp.SystemVariables["SYS:TESTFW_BASE"] = AppHost.TestFrameworkBase;
         bsp.BSP.GeneratedMakFileName = makFileName;
         return bsp;

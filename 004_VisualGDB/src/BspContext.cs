@@ -138,7 +138,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 			Profile = XmlTools.LoadObject<EmbeddedProfile>(profileFilePath);
 		}
 
-		_toolchain = TryLoadToolchain(() => AppHost.FrameworkCatalog.ToolchainResolver.GetToolchainByKey(null, model.ImportedProject, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.ARM_GNU, _customizationContext));
+		_toolchain = TryLoadToolchain(() => AppHost.FrameworkCatalog.Toolchains.GetToolchainByKey(null, model.ImportedProject, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.ARM_GNU, _customizationContext));
 		// While the project is loading, an unknown toolchain is tolerated so the project can still
 		// open. ToolchainInstance and _materializedToolchain then stay null. In every other
 		// context this throws.
@@ -617,7 +617,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		var catalog = new PackageCatalog();
 		bool installed = false;
 
-		if (!string.IsNullOrEmpty(toolchainID) && AppHost.FrameworkCatalog.ToolchainResolver.FindToolchain(toolchainID) == null)
+		if (!string.IsNullOrEmpty(toolchainID) && AppHost.FrameworkCatalog.Toolchains.FindToolchain(toolchainID) == null)
 		{
 			var toolchainPackage = catalog.Find<DownloadablePackageCatalog.ToolchainSummary>(toolchainID);
 			if (!Dialogs2.AskYesNo(string.Format("The {0} toolchain required for this template is missing. Download it?", toolchainID)))
@@ -630,7 +630,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 			installed = true;
 		}
 
-		LoadedToolchain toolchain = AppHost.FrameworkCatalog.ToolchainResolver.FindToolchain(toolchainID);
+		LoadedToolchain toolchain = AppHost.FrameworkCatalog.Toolchains.FindToolchain(toolchainID);
 		if (toolchainID == null)
 			throw new Exception("Missing toolchain: " + toolchainID);
 

@@ -271,13 +271,13 @@ internal class BspManager : IDisposable
 		writer.WriteLine("</PropertyGroup>");
 		writer.WriteLine("<PropertyGroup>");
 		writer.Indent();
-		foreach (ExecutionContext host in AppHost.k2.r(true))
+		foreach (ExecutionContext host in AppHost.k2.GetDistributions(true))
 		{
 			string remotePath = host.WindowsToLinuxPath(AppHost.TestFrameworksDirectory);
 			// Hosts for which no remote path is returned get no override and keep the local
 			// default.
 			if (remotePath != null)
-				writer.WriteLine(string.Format("<TESTFW_BASE Condition=\"'$(RemoteBuildHost)' == '{0}'\">{1}</TESTFW_BASE>", HostResolver.o1(host.k()), remotePath));
+				writer.WriteLine(string.Format("<TESTFW_BASE Condition=\"'$(RemoteBuildHost)' == '{0}'\">{1}</TESTFW_BASE>", host.Name, remotePath));
 		}
 		writer.Unindent();
 		writer.WriteLine("</PropertyGroup>");
@@ -815,12 +815,12 @@ internal class BspManager : IDisposable
 	/// <summary>
 	/// Lazily obtained object wrapping access to PicoSDK tools
 	/// </summary>
-	public ManagedToolchainBase PicoSdkTools => m_PicoSDKToolsManagr = m_PicoSDKToolsManagr ?? (AppHost.ActionRunner.r_2?.q() ?? throw new Exception("Failed to initialize the PicoSDK tools manager"));
+	public ManagedToolchainBase PicoSdkTools => m_PicoSDKToolsManagr = m_PicoSDKToolsManagr ?? (AppHost.ActionRunner.VendorTools?.CreatePicoSDKToolsManager() ?? throw new Exception("Failed to initialize the PicoSDK tools manager"));
 	ManagedToolchainBase m_PicoSDKToolsManagr;
 	/// <summary>
 	/// Lazily obtained object wrapping access to NRFConnect tools
 	/// </summary>
-	public NrfConnectManager NrfTools => m_NRFConnectManager = m_NRFConnectManager ?? (AppHost.ActionRunner.r_2?.e() ?? throw new Exception("Failed to initialize the NRFConnect tools manager"));
+	public NrfConnectManager NrfTools => m_NRFConnectManager = m_NRFConnectManager ?? (AppHost.ActionRunner.VendorTools?.CreateNRFConnectManager() ?? throw new Exception("Failed to initialize the NRFConnect tools manager"));
 	NrfConnectManager m_NRFConnectManager;
 
 	public class HostSettings : IExtractionHost
@@ -840,14 +840,14 @@ internal class BspManager : IDisposable
 		{
 			// Only this command type gets the PATH additions. The loop changes every PATH record
 			// present and adds none when there is no PATH record.
-			if (operation is o23)
+			if (operation is ManagedToolchainBase)
 			{
 				for (int i = 0; i < modifications.Length; i++)
 				{
 					if (modifications[i].VariableName == "PATH")
 					{
 						modifications[i].Value += ";" + AppHost.InstallDirectory;
-						var mak = CcacheOptions.b(CcacheOptions.c.c, CcacheOptions.LocateMode.a);
+						var mak = CcacheOptions.GetCMakePath(CcacheOptions.CMakeLocatorFlag.None, CcacheOptions.LocateMode.Prompt);
 						if (!string.IsNullOrEmpty(mak))
 							modifications[i].Value += ";" + Path.GetDirectoryName(mak);
 					}

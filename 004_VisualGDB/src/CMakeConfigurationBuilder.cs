@@ -378,7 +378,7 @@ class CMakeConfigurationBuilder
 
                     if (!string.IsNullOrEmpty(es.IDFCheckout.Version))
                     {
-                        var m = AppHost.FrameworkCatalog.EspIdf.Rules.ToolSettings.IDFVersionEnv.Match(es.IDFCheckout.Version);
+                        var m = AppHost.FrameworkCatalog.SdkManager.Rules.ToolSettings.IDFVersionEnv.Match(es.IDFCheckout.Version);
                         if (m.Success)
                             RuntimeEnv.Add(new CMakeVariable("ESP_IDF_VERSION", m.Groups[1].Value));
                     }
@@ -400,7 +400,7 @@ class CMakeConfigurationBuilder
                             {
                                 // Failures building the git path are ignored, leaving the
                                 // directory as found by the tool lookup.
-                                gitDir = Path.GetDirectoryName(Path.Combine(gitDir, AppHost.FrameworkCatalog.EspIdf.Rules.ToolSettings.RelativeGitPath));
+                                gitDir = Path.GetDirectoryName(Path.Combine(gitDir, AppHost.FrameworkCatalog.SdkManager.Rules.ToolSettings.RelativeGitPath));
                             }
                             catch
                             {
@@ -555,8 +555,8 @@ class CMakeConfigurationBuilder
                 action = new CommandLineAction { Command = "cmd", Arguments = "/c install.bat && export.bat && set > dravidor_env_cache.txt", WorkingDirectory = idfPath };
                 try
                 {
-                    string version = AppHost.FrameworkCatalog.EspIdf.DetectVersion(idfPath);
-                    var pythonTool = AppHost.FrameworkCatalog.EspIdf.GetCompatibleTools(version).FirstOrDefault(t => t.Info.Name == "idf-python");
+                    string version = AppHost.FrameworkCatalog.SdkManager.DetectVersion(idfPath);
+                    var pythonTool = AppHost.FrameworkCatalog.SdkManager.GetCompatibleTools(version).FirstOrDefault(t => t.Info.Name == "idf-python");
                     string pythonDir = pythonTool?.Installations?.FirstOrDefault(inst => inst.Location != null)?.Location;
                     if (pythonDir != null)
                         action.Environment = ModifiedEnvirionment.FromSingleString("PATH=" + pythonDir + ";%PATH%");

@@ -535,7 +535,7 @@ public class CompilerSpecsProvider
 	{
 		System.Console.WriteLine("Loading toolchain list...");
 		string[] patchSetFlags = File.ReadAllLines(inputFile);
-		if(AppHost.FrameworkCatalog.ToolchainResolver.AllToolchains.FirstOrDefault(x => PathUtil.PathsEqual(x.Location, llvmPath)) == null)
+		if(AppHost.FrameworkCatalog.Toolchains.AllToolchains.FirstOrDefault(x => PathUtil.PathsEqual(x.Location, llvmPath)) == null)
 			throw new Exception("No toolchain is registered in " + llvmPath);
 
 		for(int i = 0; i < patchSetFlags.Length; i++)
@@ -550,7 +550,7 @@ public class CompilerSpecsProvider
 	{
 		// Each line of the input file is used as COMMONFLAGS and probed in C mode, and its result
 		// is written back as -I and -D tokens joined by ';'.
-		var tool = (AppHost.FrameworkCatalog.ToolchainResolver.AllToolchains.FirstOrDefault(x => PathUtil.PathsEqual(x.Location, llvmPath)) ?? throw new Exception("No toolchain is registered in " + llvmPath)).Evaluate(null, new EvaluationContext2(TransportType.None));
+		var tool = (AppHost.FrameworkCatalog.Toolchains.AllToolchains.FirstOrDefault(x => PathUtil.PathsEqual(x.Location, llvmPath)) ?? throw new Exception("No toolchain is registered in " + llvmPath)).Evaluate(null, new EvaluationContext2(TransportType.None));
 		var reader = new CompilerSpecsProvider(CommandRunner2.CreateLocal(), new BuildLogSink(), tool, new ToolFlags() { COMMONFLAGS = inputFile }, false);
 		var result = reader.GetRawGccSpecs("c");
 		return string.Join(";", result.RawIncludeDirs.Select(n => "-I" + n).Concat(result.PreprocessorMacros.Select(n => $"-D{n}")));

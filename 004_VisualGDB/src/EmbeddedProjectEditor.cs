@@ -658,7 +658,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 		if (mcu?.BSP?.Toolchain != null)
 		{
-			foreach (var u in AppHost.FrameworkCatalog.x2(mcu.BSP.Toolchain))
+			foreach (var u in AppHost.FrameworkCatalog.EnumerateEmbeddedFrameworks(mcu.BSP.Toolchain))
 				all[u.ID] = all[u.ClassID ?? ""] = u;
 		}
 

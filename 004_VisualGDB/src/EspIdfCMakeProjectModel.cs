@@ -222,7 +222,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			return sdk;
 
 		if (dby?.d != null)
-			return yf4.a(AppHost.FrameworkCatalog.k1);
+			return yf4.a(AppHost.FrameworkCatalog.SdkManager);
 
 		return null;
 	}
@@ -438,9 +438,9 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 						// The first regex group is the image name. The build and program targets
 						// of one SPIFFS image share a single entry in result.f, created on first
 						// use.
-						if ((match = AppHost.FrameworkCatalog.k1.x.a_2.SPIFFSBuildTarget.Match(name)).Success)
+						if ((match = AppHost.FrameworkCatalog.SdkManager.x.a_2.SPIFFSBuildTarget.Match(name)).Success)
 							DataExtensions.GetOrInsertNew(result.f, match.Groups[1].Value).b = target;
-						else if ((match = AppHost.FrameworkCatalog.k1.x.a_2.SPIFFSProgramTarget.Match(name)).Success)
+						else if ((match = AppHost.FrameworkCatalog.SdkManager.x.a_2.SPIFFSProgramTarget.Match(name)).Success)
 							DataExtensions.GetOrInsertNew(result.f, match.Groups[1].Value).a = target;
 					}
 				}

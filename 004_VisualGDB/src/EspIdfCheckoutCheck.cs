@@ -49,7 +49,7 @@ class EspIdfCheckoutCheck : IResolver2
 		{
 			// Dependencies are queried only when the toolchain provider is EspIdfSdk; other
 			// toolchains get no dependency prompt.
-			BuildToolItem[] deps = PackageHelpers.FilterNotInstalled(AppHost.FrameworkCatalog.Instance.GetDependencies(dir, false));
+			BuildToolItem[] deps = PackageHelpers.FilterNotInstalled(AppHost.FrameworkCatalog.SdkManager.GetDependencies(dir, false));
 			// A null result from the filter counts as nothing missing, so no prompt is shown in
 			// that case.
 			if(dir == null || (deps != null && deps.Length > 0))
@@ -106,7 +106,7 @@ class EspIdfCheckoutCheck : IResolver2
 				{
 					// The dialog opens with the project's version preselected, and a null result
 					// means the user cancelled without choosing a version.
-					ESPIDFSelectionDialog.ModelImpl model = new ESPIDFSelectionDialog.ModelImpl(AppHost.FrameworkCatalog.Instance, checkout.Version);
+					ESPIDFSelectionDialog.ModelImpl model = new ESPIDFSelectionDialog.ModelImpl(AppHost.FrameworkCatalog.SdkManager, checkout.Version);
 					string version = AppHost.Shell.ShowModelBasedWindow<string>(model);
 					if(version != null)
 					{
@@ -181,7 +181,7 @@ class EspIdfCheckoutCheck : IResolver2
 			// Installation runs only when the user picks the affirmative answer, and any other
 			// selection just closes the prompt.
 			if(selectedOption is YesNoOption && ((YesNoOption)selectedOption).ShouldApply)
-				AppHost.FrameworkCatalog.Instance.InstallDependencies(AppHost.Shell, dependenciesDirectory);
+				AppHost.FrameworkCatalog.SdkManager.InstallDependencies(AppHost.Shell, dependenciesDirectory);
 			decision.Finish(PromptResult.Cancel);
 		}
 	}

@@ -177,9 +177,9 @@ public class FileToolchainImporter : BasicToolchainProviderBase, IMultiStepToolc
 
 			var settings = AppHost.ActionRunner.Default.MakeCopy(parent.HostSettings, true);
 			if (ZalmeZa.Commands.RemoteHostSettings.IsValid(settings))
-				ctc.Toolchain.UniqueID = AppHost.FrameworkCatalog.ToolchainResolver.GetGenericGUID(PathUtil2.ToFullPath(Location.Secondary.TrimEnd('/')).TrimEnd('-'), settings);
+				ctc.Toolchain.UniqueID = AppHost.FrameworkCatalog.Toolchains.GetGenericGUID(PathUtil2.ToFullPath(Location.Secondary.TrimEnd('/')).TrimEnd('-'), settings);
 			else
-				ctc.Toolchain.UniqueID = AppHost.FrameworkCatalog.ToolchainResolver.GetGenericGUID(ctc.Name, settings);
+				ctc.Toolchain.UniqueID = AppHost.FrameworkCatalog.Toolchains.GetGenericGUID(ctc.Name, settings);
 
 			Toolchain = new ImportedCustomToolchainContainer(ctc, this.settings, Location, true);
 		}

@@ -11,7 +11,7 @@ using VisualGDBExpressions;
 /// Installs itself as the process-wide action runner on construction and restores the previous one
 /// on disposal.
 /// </summary>
-public class GuiServiceHost : ProjectWizardComponent, System.IDisposable
+public partial class GuiServiceHost : ProjectWizardComponent, System.IDisposable
 {
     private readonly ConnectionPool m_cache = new ConnectionPool(SshSettingsStore.Default);
     protected readonly System.Windows.Threading.Dispatcher dispatcher;

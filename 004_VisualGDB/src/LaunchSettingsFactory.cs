@@ -158,7 +158,7 @@ static class LaunchSettingsFactory
         else
         {
             // Locally, the toolchain is looked up by the preset's ToolchainID.
-            toolchain = AppHost.FrameworkCatalog.ToolchainResolver.FindByID(settings.RemoteHost, null, settings.ToolchainID, default(BSPEngine.ToolchainType), ContextFlags.Default).ComputedToolchain;
+            toolchain = AppHost.FrameworkCatalog.Toolchains.FindByID(settings.RemoteHost, null, settings.ToolchainID, default(BSPEngine.ToolchainType), ContextFlags.Default).ComputedToolchain;
         }
 
         ToolchainInfo toolchainInfo = ToolchainInfo.FromToolchain(toolchain, settings.RemoteHost);

@@ -159,7 +159,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		if (handle.ExternalFrameworks != null)
 		{
 			var libraries = new Dictionary<string, CodeModel2.ItemTreeNode>();
-			string[] frameworkDirs = Directory.GetDirectories(AppHost.FrameworkCatalog.Instance.EFPBase);
+			string[] frameworkDirs = Directory.GetDirectories(AppHost.FrameworkCatalog.Directories.EFPBase);
 			// This assumes result is non-null whenever the project has external frameworks.
 			var folder = result.Folder;
 			foreach (string dir in frameworkDirs)

@@ -79,7 +79,7 @@ static partial class NrfConnectSdk
 
         if (testingPackage)
         {
-            var manager = AppHost.FrameworkCatalog.t;
+            var manager = AppHost.FrameworkCatalog.NrfTools;
             try
             {
                 return new SdkLocation(manager.u(desiredVersion));
@@ -252,7 +252,7 @@ static partial class NrfConnectSdk
             {
                 if (originalVersion != null)
                 {
-                    var manager = AppHost.FrameworkCatalog.t;
+                    var manager = AppHost.FrameworkCatalog.NrfTools;
 
                     try
                     {

@@ -106,8 +106,8 @@ static class PicoSdkManager
         {
             try
             {
-                var dir = AppHost.FrameworkCatalog.PicoSDKToolchain.VisualGDBBaseDir;
-                foreach (ToolchainBase.EmbeddedSdkInfo i in AppHost.FrameworkCatalog.PicoSDKToolchain.EmbeddedSdkList)
+                var dir = AppHost.FrameworkCatalog.PicoSdkTools.VisualGDBBaseDir;
+                foreach (ToolchainBase.EmbeddedSdkInfo i in AppHost.FrameworkCatalog.PicoSdkTools.EmbeddedSdkList)
                     rs.Add(new SDKItem(i, dir));
             }
             catch (Exception ex)

@@ -20,7 +20,7 @@ using VisualGDBExtensibility.DeveloperToolsProject;
 
 public partial class PicoSdkToolchainProvider : ManagedToolchainBase
 {
-    public static PicoSdkToolchainProvider Instance => (PicoSdkToolchainProvider)AppHost.FrameworkCatalog.PicoSDKToolchain;
+    public static PicoSdkToolchainProvider Instance => (PicoSdkToolchainProvider)AppHost.FrameworkCatalog.PicoSdkTools;
 
     private class BaseDirectorySettings : BaseDirectorySetting
     {

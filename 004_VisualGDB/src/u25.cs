@@ -17,7 +17,7 @@ internal class ToolchainRepairCheck : IResolver2
 			// raised.
 			foreach (var config in ((ProjectContext4)settings).ProjectSettings.Configurations ?? new List<VisualGDB.VisualGDBConfiguration>())
 				if (config.ProjectSettingsOverride == null)
-					if (config.BuildSettingsOverride is VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain creatorConfig && AppHost.FrameworkCatalog.ToolchainResolver.LocateToolchain(settings.RemoteHost, null, creatorConfig.ToolchainID, default(BSPEngine.ToolchainType), ContextFlags.None) == null)
+					if (config.BuildSettingsOverride is VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain creatorConfig && AppHost.FrameworkCatalog.Toolchains.LocateToolchain(settings.RemoteHost, null, creatorConfig.ToolchainID, default(BSPEngine.ToolchainType), ContextFlags.None) == null)
 					{
 						var info = new ToolchainTarget(creatorConfig.ToolchainID, settings.RemoteHost, settings.ToolchainType);
 						ctx.Bind(info, MessageKind.Warning, new MissingToolchainAction(info, creatorConfig), MessageOptions.None);
@@ -106,7 +106,7 @@ internal class ToolchainRepairCheck : IResolver2
 			// for on that host.
 			ctx.SubstituteHost(ref host);
 
-			var sub = AppHost.FrameworkCatalog.ToolchainResolver.FindToolchain(info.Key, host, info.Kind, null);
+			var sub = AppHost.FrameworkCatalog.Toolchains.FindToolchain(info.Key, host, info.Kind, null);
 			return ToolchainChoice.Create(info.Key, sub);
 		}
 
@@ -134,7 +134,7 @@ internal class ToolchainRepairCheck : IResolver2
 				key = new BSPEngine.ToolchainKey(items.PackageID, BSPEngine.ToolchainVersion.TryParse(items.PackageVersion));
             }
             else
-                key = AppHost.FrameworkCatalog.ToolchainResolver.FindToolchain(info.Key, info.Host, info.Kind, null);
+                key = AppHost.FrameworkCatalog.Toolchains.FindToolchain(info.Key, info.Host, info.Kind, null);
 
             // If the resolved key equals the original, the project is left untouched and only
             // marked resolved.

@@ -20,7 +20,7 @@ internal class EspIdfCheckoutBuilder
     public static int Main(string[] args)
     {
         string toolchainDir = args[1];
-        ManagedToolchain managedToolchain = (from toolchain in AppHost.FrameworkCatalog.ToolchainResolver.m
+        ManagedToolchain managedToolchain = (from toolchain in AppHost.FrameworkCatalog.Toolchains.m
                       where StringComparer.OrdinalIgnoreCase.Compare(toolchain.Location, toolchainDir) == 0
                       select toolchain).FirstOrDefault<ManagedToolchain>() ?? throw new Exception("No toolchain for " + toolchainDir);
         string[] targets = new string[]

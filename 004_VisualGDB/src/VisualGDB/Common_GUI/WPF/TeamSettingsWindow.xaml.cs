@@ -607,7 +607,7 @@ namespace VisualGDB.Common_GUI.WPF
                         var dict = new Dictionary<string, PerHostInfo>();
                         foreach (var info in AppHost.ActionRunner.Stores.HostDirectoryResolver.GetAllHostSettings())
                             dict.GetOrInsertNew(info.HostName).RelatedSettings = info;
-                        foreach(var kv in AppHost.FrameworkCatalog.ToolchainResolver.GetToolchainsByHost())
+                        foreach(var kv in AppHost.FrameworkCatalog.Toolchains.GetToolchainsByHost())
                             dict.GetOrInsertNew(kv.Key.HostName).Toolchains = kv.Value;
                         foreach (var kv in dict)
                             kv.Value.HostName = kv.Key;
@@ -912,7 +912,7 @@ namespace VisualGDB.Common_GUI.WPF
 
                     protected override HashSet<SharedPackageID> GetInstalledPackageIDs()
                     {
-                        return AppHost.FrameworkCatalog.ToolchainResolver.AllToolchains.Where(t => t.BSPToolchain != null).Select(TeamSettingsEngine.GetPackageIDFull).ToHashSet();
+                        return AppHost.FrameworkCatalog.Toolchains.AllToolchains.Where(t => t.BSPToolchain != null).Select(TeamSettingsEngine.GetPackageIDFull).ToHashSet();
                     }
 
                     protected override string FormatVersion(DownloadablePackageCatalog.ToolchainSummary item)

@@ -71,14 +71,14 @@ namespace VisualGDB.WPF.Wizards.Linux
 					BuildOnLinux = true;
 					BuildComputer = template.ProjectSettings.BuildHost;
 
-					var remoteType = AppHost.FrameworkCatalog.ToolchainResolver.CreateToolchainByID(template.ProjectSettings.BuildHost, null, template.ToolchainID, ToolchainType.Quoted, ContextFlags.Default);
+					var remoteType = AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(template.ProjectSettings.BuildHost, null, template.ToolchainID, ToolchainType.Quoted, ContextFlags.Default);
 					_RemoteToolchainController?.SelectSpecificToolchain(remoteType);
 				}
 				else
 				{
 					BuildOnWindows = true;
 
-					var toolchainType = AppHost.FrameworkCatalog.ToolchainResolver.CreateToolchainByID(template.ProjectSettings.BuildHost, null, template.ToolchainID, ToolchainType.Quoted, ContextFlags.Default);
+					var toolchainType = AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(template.ProjectSettings.BuildHost, null, template.ToolchainID, ToolchainType.Quoted, ContextFlags.Default);
 					// A null toolchain is skipped, keeping the current cross toolchain selection.
 					if (toolchainType != null)
 						CrossToolchainController?.SelectSpecificToolchain(toolchainType);

@@ -1,0 +1,27 @@
+/// <summary>
+/// Finds the build tools that the program installs on demand (CMake), asking the user, failing or
+/// downloading them when they are missing, as the caller chooses.
+/// </summary>
+public static class CcacheOptions
+{
+	public enum LocateMode
+	{
+		/// <summary>
+		/// An interactive session asks whether to download the tool or browse for it; otherwise
+		/// the tool is downloaded.
+		/// </summary>
+		Prompt,
+		ThrowIfMissing,
+		DownloadAutomatically,
+	}
+
+	public enum CMakeLocatorFlag
+	{
+		None,
+	}
+
+	/// <summary>
+	/// The full path of cmake.exe.
+	/// </summary>
+	public static string GetCMakePath(CMakeLocatorFlag flags, LocateMode mode) => PackageInstaller.AuxiliaryPackages.CMake.LocateOrInstall(mode);
+}

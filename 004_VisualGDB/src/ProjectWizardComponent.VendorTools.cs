@@ -1,0 +1,7 @@
+public partial interface ProjectWizardComponent
+{
+	/// <summary>
+	/// The managers of vendor SDKs and tools; null where the host offers none.
+	/// </summary>
+	IVendorToolsProvider VendorTools { get; }
+}
