@@ -11,7 +11,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 /// Maps a Visual Studio project and its settings file to a ProjectStatus; every entry point
 /// tolerates null settings.
 /// </summary>
-internal static class ProjectKindDetector
+internal static partial class ProjectKindDetector
 {
 	public static bool TryGetAndroidProjectKind(EnvDTE.Project project, out ProjectStatus kind)
 	{
@@ -40,41 +40,6 @@ internal static class ProjectKindDetector
 
 		kind = ProjectStatus.None;
 		return false;
-	}
-
-	public static bool IsEmbeddedProject(VisualGDBProjectSettings2 settings)
-	{
-		// Both the built-in and the external embedded subsystem settings count as embedded; null
-		// settings yield false.
-		if (!(settings?.Project is EmbeddedProjectSubsystemSettings))
-			return settings?.Project is ExternalEmbeddedProjectSubsystemSettings;
-		return true;
-	}
-
-	public static bool IsArduinoProject(VisualGDBProjectSettings2 settings)
-	{
-		return settings?.Project is ArduinoProjectSubsystemSettings;
-	}
-
-	public static bool IsEspIdfProject(VisualGDBProjectSettings2 settings)
-	{
-		return settings?.Project is ESPIDFProjectSubsystemSettings;
-	}
-
-	public static bool IsLinuxBasedProject(VisualGDBProjectSettings2 settings)
-	{
-		// Embedded projects are treated as Linux-based too, so this is true for embedded and for
-		// Linux subsystem settings.
-		if (!IsEmbeddedProject(settings))
-			return settings?.Project is LinuxProjectSubsystemSettings;
-		return true;
-	}
-
-	internal static bool HasCMakeProjectMode(VisualGDBProjectSettings2 settings)
-	{
-		CMakeBuildSubsystemSettings cmakeSettings = settings?.Build as CMakeBuildSubsystemSettings;
-		// CMake alone is not enough: ProjectModeSettings must also be present.
-		return cmakeSettings != null && cmakeSettings.ProjectModeSettings != null;
 	}
 
 	/// <summary>
