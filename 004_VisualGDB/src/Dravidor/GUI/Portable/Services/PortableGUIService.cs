@@ -71,13 +71,21 @@ namespace Dravidor.GUI.Portable.Services
 		/// </summary>
 		public static PortableGUIService LocateOnce(DependencyObject element, bool throwIfNotFound = true)
 		{
-			var service = _Instance;
+			var service = element?.GetValue(ServiceProperty) as PortableGUIService ?? _Instance;
 			if (service == null && throwIfNotFound)
 				throw new InvalidOperationException("No GUI service has been created");
 			return service;
 		}
 
 		public void LogLine(string line) => OutputDebugLine?.Invoke(line);
+
+		static readonly DependencyProperty ServiceProperty = DependencyProperty.RegisterAttached("Service", typeof(PortableGUIService), typeof(PortableGUIService), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
+
+		/// <summary>
+		/// Puts an element that the host shows outside this service's windows (an editor margin, a
+		/// tool window, a popup) under this service; its children inherit it, so LocateOnce finds it.
+		/// </summary>
+		public void Install(FrameworkElement element) => element.SetValue(ServiceProperty, this);
 
 		#region Exceptions
 		/// <summary>
