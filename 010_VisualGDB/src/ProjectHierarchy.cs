@@ -85,7 +85,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	private string _caption;
 	private bool _fileChangesIgnored;
 	public readonly DocumentManager documentTracker;
-	private DropData _activeDragOperation;
+	private ProjectReferenceResolver _activeDragOperation;
 	private IVsUIHierWinClipboardHelper _clipboardHelper;
 	private uint _clipboardHelperEventsHandle;
 
@@ -1365,7 +1365,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		// The clipboard data is built from the shell selection. nodeObjects only decides which
 		// items get the cut highlight.
 		DataObject dataObject = PrepareNodeDragAndDropObject(out _);
-		ErrorHandler.ThrowOnFailure(GlobalMemory.OleSetClipboard(dataObject));
+		ErrorHandler.ThrowOnFailure(NativeMemory.OleSetClipboard(dataObject));
 		if (cut)
 		{
 			GetClipboardHelper().Cut((IDataObject)dataObject);
@@ -1397,21 +1397,21 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 		IDataObject dataObject;
 
-		GlobalMemory.OleGetClipboard(out dataObject);
+		NativeMemory.OleGetClipboard(out dataObject);
 		if (dataObject == null)
 			return;
 
-		var dropData = DropData.FromDataObject(dataObject, GetService2<SVsSolution, IVsSolution>());
+		var dropData = ProjectReferenceResolver.Create(dataObject, GetService2<SVsSolution, IVsSolution>());
 		DropEffect operations = GetDragAndDropTargetOperationMask(dropData, target.ItemId);
 		if (operations == 0)
 			return;
 
 		// The clipboard helper learns of the paste before the target receives the sources.
 		GetClipboardHelper().Paste(dataObject, (uint) operations);
-		if (dropData.Entries != null)
+		if (dropData.References != null)
 		{
 			EnsureDropSourcesResolved(dropData);
-			((DropTarget) target.Node).AcceptDrop(dropData.Sources.OfType<DropSource>(), operations);
+			((DropTarget) target.Node).AcceptDrop(dropData.Candidates.OfType<DropSource>(), operations);
 		}
 	}
 
@@ -1513,8 +1513,8 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			return null;
 
 		var dataObject = new DataObject();
-		dataObject.AddStringFormat(ClipboardFormat.ProjectItems, projectReferences, true);
-		dataObject.AddStringFormat(ClipboardFormat.ProjectPath, new StringBuilder(RootNode.GetCanonicalName().Path), true);
+		dataObject.AddStringFormat(NativeMemory.ProjectItemsFormat, projectReferences, true);
+		dataObject.AddStringFormat(NativeMemory.ProjectPathFormat, new StringBuilder(RootNode.GetCanonicalName().Path), true);
 		return dataObject;
 	}
 
@@ -1533,14 +1533,14 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	#endregion
 
 	#region IVsHierarchyDropDataTarget interface definition
-	private void EnsureDropSourcesResolved(DropData data)
+	private void EnsureDropSourcesResolved(ProjectReferenceResolver data)
 	{
-		if (data.Sources == null)
+		if (data.Candidates == null)
 		{
-			// Sources are resolved once per DropData. Entries from other hierarchies, unknown ids
-			// and nodes that are not DropSource are left out, so Sources can be shorter than
-			// Entries.
-			data.Sources = data.Entries
+			// Candidates are resolved once per drop. References from other hierarchies, unknown ids
+			// and nodes that are not DropSource are left out, so Candidates can be shorter than
+			// References.
+			data.Candidates = data.References
 				.Where(e => e.Hierarchy is ProjectHierarchy)
 				.Select(e => ((ProjectHierarchy) e.Hierarchy).TryGetByID(e.ItemId, false))
 				.Select(n => n?.Node as DropSource)
@@ -1549,14 +1549,14 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		}
 	}
 
-	private DropEffect GetDragAndDropTargetOperationMask(DropData data, uint itemid)
+	private DropEffect GetDragAndDropTargetOperationMask(ProjectReferenceResolver data, uint itemid)
 	{
-		if (data.Entries != null)
+		if (data.References != null)
 		{
 			if (GetNodeById(itemid, false) is DropTarget target)
 			{
 				EnsureDropSourcesResolved(data);
-				return target.QueryDrop(data.Sources.OfType<DropSource>());
+				return target.QueryDrop(data.Candidates.OfType<DropSource>());
 			}
 		}
 		return DropEffect.None;
@@ -1564,7 +1564,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	public int DragEnter(IDataObject pDataObject, uint grfKeyState, uint itemid, ref uint pdwEffect)
 	{
-		var ourDataObject = DropData.FromDataObject(pDataObject, GetService2<SVsSolution, IVsSolution>());
+		var ourDataObject = ProjectReferenceResolver.Create(pDataObject, GetService2<SVsSolution, IVsSolution>());
 		var effects = GetDragAndDropTargetOperationMask(ourDataObject, itemid);
 		// The data is stored for DragOver only when this item can accept it.
 		if (effects != 0)
@@ -1596,13 +1596,13 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			_activeDragOperation = null;
 			// The data is read again from pDataObject, and the effect the shell chose is passed on
 			// unchanged. Anything other than an accepted drop onto a DropTarget returns E_FAIL.
-			var ourDataObject = DropData.FromDataObject(pDataObject, GetService2<SVsSolution, IVsSolution>());
-			if (ourDataObject.Entries != null)
+			var ourDataObject = ProjectReferenceResolver.Create(pDataObject, GetService2<SVsSolution, IVsSolution>());
+			if (ourDataObject.References != null)
 			{
 				if (GetNodeById(itemid, false) is DropTarget target)
 				{
 					EnsureDropSourcesResolved(ourDataObject);
-					target.AcceptDrop(ourDataObject.Sources.OfType<DropSource>(), (DropEffect) pdwEffect);
+					target.AcceptDrop(ourDataObject.Candidates.OfType<DropSource>(), (DropEffect) pdwEffect);
 					return ResultSuccess;
 				}
 			}

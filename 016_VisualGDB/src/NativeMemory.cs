@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.OLE.Interop;
 
 /// <summary>
@@ -72,4 +75,94 @@ internal static class NativeMemory
 			tymed = (uint)TYMED.TYMED_HGLOBAL,
 		};
 	}
+
+	static ushort _ProjectItemsFormat, _StorageItemsFormat, _ProjectPathFormat;
+
+	/// <summary>
+	/// The shell's format for project items moved between hierarchies as project references.
+	/// </summary>
+	internal static ushort ProjectItemsFormat => RegisterFormat(ref _ProjectItemsFormat, "CF_VSREFPROJECTITEMS");
+
+	/// <summary>
+	/// The shell's format for project items moved between hierarchies as file paths.
+	/// </summary>
+	internal static ushort StorageItemsFormat => RegisterFormat(ref _StorageItemsFormat, "CF_VSSTGPROJECTITEMS");
+
+	/// <summary>
+	/// The path of the project that the moved items come from.
+	/// </summary>
+	internal static ushort ProjectPathFormat => RegisterFormat(ref _ProjectPathFormat, "CF_PROJECTHIERARCHY_PROJECTPATH");
+
+	static ushort RegisterFormat(ref ushort format, string name)
+	{
+		if (format == 0)
+			format = (ushort)RegisterClipboardFormat(name);
+		return format;
+	}
+
+	/// <summary>
+	/// Reads the strings that a data object holds in the given format, in the layout that
+	/// DataObject.AddStringFormat writes (a DROPFILES header, then NUL-separated strings ended by
+	/// an empty one). Returns an empty list when the object lacks the format.
+	/// </summary>
+	internal static List<string> ReadStringList(ushort format, IDataObject dataObject)
+	{
+		var result = new List<string>();
+		FORMATETC[] formats = { CreateFormatEtc(format) };
+		if (dataObject == null || dataObject.QueryGetData(formats) != VSConstants.S_OK)
+			return result;
+
+		STGMEDIUM[] medium = new STGMEDIUM[1];
+		dataObject.GetData(formats, medium);
+		if (medium[0].unionmember == IntPtr.Zero)
+			return result;
+
+		try
+		{
+			IntPtr locked = NativeGlobalMemory.GlobalLock(medium[0].unionmember);
+			try
+			{
+				DropFilesHeader header = Marshal.PtrToStructure<DropFilesHeader>(locked);
+				bool wide = header.WideChars != 0;
+				IntPtr text = new IntPtr((long)locked + header.FilesOffset);
+				for (;;)
+				{
+					string entry = wide ? Marshal.PtrToStringUni(text) : Marshal.PtrToStringAnsi(text);
+					if (string.IsNullOrEmpty(entry))
+						break;
+					result.Add(entry);
+					text = new IntPtr((long)text + (entry.Length + 1) * (wide ? 2 : 1));
+				}
+			}
+			finally
+			{
+				NativeGlobalMemory.GlobalUnLock(medium[0].unionmember);
+			}
+		}
+		finally
+		{
+			ReleaseStgMedium(ref medium[0]);
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// The project that the items of a drag or clipboard object come from, or null.
+	/// </summary>
+	internal static string GetProjectFileName(IDataObject dataObject)
+	{
+		return ReadStringList(ProjectPathFormat, dataObject).FirstOrDefault();
+	}
+
+	[DllImport("ole32.dll")]
+	internal static extern int OleSetClipboard(IDataObject dataObject);
+
+	[DllImport("ole32.dll")]
+	internal static extern int OleGetClipboard(out IDataObject dataObject);
+
+	[DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+	static extern uint RegisterClipboardFormat(string format);
+
+	[DllImport("ole32.dll")]
+	static extern void ReleaseStgMedium(ref STGMEDIUM medium);
 }
