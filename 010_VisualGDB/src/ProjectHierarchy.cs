@@ -84,7 +84,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	private readonly Type[] _standardCommandDefinitionTypes;
 	private string _caption;
 	private bool _fileChangesIgnored;
-	public readonly DocumentManager documentTracker;
+	public readonly ItemOpener documentTracker;
 	private ProjectReferenceResolver _activeDragOperation;
 	private IVsUIHierWinClipboardHelper _clipboardHelper;
 	private uint _clipboardHelperEventsHandle;
@@ -121,10 +121,10 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	public ProjectHierarchy(HierarchyNode rootNode, IconSet icons, Guid projectGuid, Type[] commandSetTypes, VisualGDBPackageCommon package)
 	{
 		this.package = package;
-		// The site is set before DocumentManager is created, because the manager is given
+		// The site is set before ItemOpener is created, because the manager is given
 		// siteProvider.
 		SetSite((IOleServiceProvider)((System.IServiceProvider)package).GetService(typeof(IOleServiceProvider)));
-		documentTracker = new DocumentManager(siteProvider, this, package);
+		documentTracker = new ItemOpener(siteProvider, this, package);
 		if (icons != null)
 		{
 			// The image list is built once per icon set and cached on that set. IconIndex values
@@ -350,7 +350,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			sink.OnInvalidateItems(RootItemId);
 	}
 
-	protected ProjectBrowseObject RootHierarchyItem
+	protected ProjectConfigurationNode RootHierarchyItem
 	{
 		get
 		{
@@ -765,7 +765,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			node.IsLoaded = true;
 			BrowseObject browseObject = node.Node.GetBrowseObject();
 			if (browseObject != null)
-				node.Context = new ProjectBrowseObject(new HierarchyNode2 { Hierarchy = this, ItemId = node.ItemId }, browseObject);
+				node.Context = new ProjectConfigurationNode(new HierarchyNode2 { Hierarchy = this, ItemId = node.ItemId }, browseObject);
 		}
 	}
 	#endregion
@@ -1180,9 +1180,9 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 						if (itemId != RootItemId)
 						{
 							if (name.Kind == ItemKind2.File && name.IsValid() && File.Exists(node.Node.GetCanonicalName().Path))
-								documentTracker.OpenItem(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), DocumentManager.OpenMode.Default, true, default(Guid), null);
+								documentTracker.OpenItem(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), ItemOpener.OpenMode.Default, true, default(Guid), null);
 							else if (name.Kind == ItemKind2.Virtual && ProjectProvider != null)
-								documentTracker.OpenItem(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), DocumentManager.OpenMode.Default, true, default(Guid), null);
+								documentTracker.OpenItem(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), ItemOpener.OpenMode.Default, true, default(Guid), null);
 						}
 					}
 					break;
@@ -1640,7 +1640,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		private HierarchyNode _node;
 		public readonly uint ItemId;
 		public readonly HierarchyItem Parent2;
-		public ProjectBrowseObject Context;
+		public ProjectConfigurationNode Context;
 		public bool IsLoaded;
 		public int Handle;
 

@@ -46,9 +46,9 @@ public class ItemOpener : IDisposable
     Microsoft.VisualStudio.OLE.Interop.IServiceProvider ServiceProvider;
     VisualGDBPackageCommon PackageInstance;
     ServiceProvider ServiceProviderObject;
-    BaseProjectNode HostedProject;
+    ProjectHierarchy HostedProject;
 
-    public ItemOpener(Microsoft.VisualStudio.OLE.Interop.IServiceProvider ServiceProvider, BaseProjectNode HostedProject, VisualGDBPackageCommon PackageInstance)
+    public ItemOpener(Microsoft.VisualStudio.OLE.Interop.IServiceProvider ServiceProvider, ProjectHierarchy HostedProject, VisualGDBPackageCommon PackageInstance)
     {
         this.ServiceProvider = ServiceProvider;
         this.PackageInstance = PackageInstance;
@@ -401,7 +401,7 @@ public class ItemOpener : IDisposable
     }
 
 
-    internal void CloseDocumentElement(string Project, BaseProjectNode VSProject, IVsSolution Solution)
+    internal void CloseDocumentElement(string Project, ProjectHierarchy VSProject, IVsSolution Solution)
     {
         using (DocumentDataHolder Pointer = new DocumentDataHolder())
         {

@@ -64,7 +64,7 @@ public partial class ProjectAutomation : EnvDTE.Project, ISupportVSProperties
 		get
 		{
 			if (_projects == null)
-				_projects = new ProjectItemsCollection(this, ((BaseProjectNode)impl).RootItem, this);
+				_projects = new ProjectItemsCollection(this, ((ProjectHierarchy)impl).RootItem, this);
 			return _projects;
 		}
 	}

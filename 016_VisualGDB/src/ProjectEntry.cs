@@ -5,10 +5,10 @@ using Microsoft.VisualStudio;
 
 public struct ProjectEntry
 {
-	public BaseProjectNode Owner;
+	public ProjectHierarchy Owner;
 	public uint Index;
 
-	public ProjectEntry(BaseProjectNode owner, uint index)
+	public ProjectEntry(ProjectHierarchy owner, uint index)
 	{
 		Owner = owner;
 		Index = index;

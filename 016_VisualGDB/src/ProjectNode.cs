@@ -23,7 +23,7 @@ using System.Threading;
 using OLE = Microsoft.VisualStudio.OLE.Interop;
 
 [ComVisible(true)]
-internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCfgProvider, IClangCodeSenseCompatibleProjectHost, IPersistFileFormat, ss2, IVsSccProject2, ii2, IVsProject3,
+internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetCfgProvider, IClangCodeSenseCompatibleProjectHost, IPersistFileFormat, ss2, IVsSccProject2, ii2, IVsProject3,
     lo4
 {
     private StatusBarElement statusBarElement;
@@ -87,7 +87,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
             if (status != null)
             {
-                IVsUIShell cd2 = w1<SVsUIShell, IVsUIShell>();
+                IVsUIShell cd2 = GetService2<SVsUIShell, IVsUIShell>();
                 if (cd2 == null)
                     throw new Exception("Missing UI shell service");
 
@@ -129,7 +129,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
     {
         try
         {
-            IVsTrackProjectDocuments2 tracker = w1<SVsTrackProjectDocuments, IVsTrackProjectDocuments2>();
+            IVsTrackProjectDocuments2 tracker = GetService2<SVsTrackProjectDocuments, IVsTrackProjectDocuments2>();
             if (tracker == null)
                 return null;
 
@@ -220,7 +220,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         try
         {
             if (tracker == null)
-                tracker = w1<SVsTrackProjectDocuments, IVsTrackProjectDocuments2>();
+                tracker = GetService2<SVsTrackProjectDocuments, IVsTrackProjectDocuments2>();
 
             if (tracker != null)
             {
@@ -255,7 +255,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     private void StartBuild(object sender, BuildParameters request)
     {
-        IVsSolutionBuildManager2 buildManager = w1<SVsSolutionBuildManager, IVsSolutionBuildManager2>();
+        IVsSolutionBuildManager2 buildManager = GetService2<SVsSolutionBuildManager, IVsSolutionBuildManager2>();
         VSSOLNBUILDUPDATEFLAGS vSSOLNBUILDUPDATEFLAGS = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_NONE;
         switch (request.b)
         {
@@ -369,7 +369,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         switch (propId)
         {
             case __VSHPROPID.VSHPROPID_ExtObject:
-                return new ProjectAutomation(w1<EnvDTE.DTE, EnvDTE.DTE>(), this);
+                return new ProjectAutomation(GetService2<EnvDTE.DTE, EnvDTE.DTE>(), this);
             case __VSHPROPID.VSHPROPID_BrowseObject:
                 return q2;
             case __VSHPROPID.VSHPROPID_Caption:
@@ -392,7 +392,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         pitemid = 0u;
         try
         {
-            BaseProjectNode.j2(ref pszMkDocument);
+            NormalizeUncPath(ref pszMkDocument);
             if (ErrorHandler.Succeeded(ParseCanonicalName(pszMkDocument, out pitemid)))
             {
                 pfFound = 1;
@@ -405,7 +405,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
             if (j2.t2()?.r(pszMkDocument) ?? false)
             {
                 pfFound = 1;
-                pitemid = e1(new DocumentRef(pszMkDocument, DocumentKind.Remote));
+                pitemid = GetOrAddItemId(new DocumentRef(pszMkDocument, DocumentKind.Remote));
 
                 if (pdwPriority != null && pdwPriority.Length != 0)
                     pdwPriority[0] = VSDOCUMENTPRIORITY.DP_NonMember;
@@ -418,7 +418,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
             if (pendingActiveDocument.d == pszMkDocument)
             {
                 pfFound = 1;
-                pitemid = e1(pendingActiveDocument);
+                pitemid = GetOrAddItemId(pendingActiveDocument);
                 return 0;
             }
 
@@ -519,7 +519,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         int result = base.SetSite(psp);
         if (psp != null)
         {
-            IVsSolutionBuildManager iVsSolutionBuildManager = w1<SVsSolutionBuildManager, IVsSolutionBuildManager>();
+            IVsSolutionBuildManager iVsSolutionBuildManager = GetService2<SVsSolutionBuildManager, IVsSolutionBuildManager>();
             if (iVsSolutionBuildManager != null)
             {
                 solutionUpdateListener = new SolutionUpdateListener(iVsSolutionBuildManager);
@@ -653,7 +653,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
     public int RemoveItem(uint grfFlags, uint itemid, out int Cancel)
     {
         Cancel = 0;
-        return BaseProjectNode.b2;
+        return ProjectHierarchy.b2;
     }
 
     public int ReopenItem(uint itemid, ref Guid rguidEditorType, string pszPhysicalView, ref Guid rguidLogicalView, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
@@ -767,7 +767,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
                 if (value)
                     sccManagerRequested = true;
 
-                sccManager = w1<SVsSccManager, IVsSccManager2>();
+                sccManager = GetService2<SVsSccManager, IVsSccManager2>();
             }
             catch (Exception ex)
             {
@@ -848,7 +848,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         if (name == null)
         {
             item = 0;
-            return BaseProjectNode.b2;
+            return ProjectHierarchy.b2;
         }
 
         // An existing item wins. Otherwise an item is created on demand, unless creation is
@@ -863,11 +863,11 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
             // Local paths are always accepted. Remote paths are accepted only if the remote access
             // manager recognises them.
             if (!isRemote || (j2.t2()?.r(name) ?? false))
-                item = e1(new DocumentRef(name, isRemote ? DocumentKind.Remote : DocumentKind.Local));
+                item = GetOrAddItemId(new DocumentRef(name, isRemote ? DocumentKind.Remote : DocumentKind.Local));
         }
 
         if (item == 0)
-            return BaseProjectNode.b2;
+            return ProjectHierarchy.b2;
 
         return 0;
     }
@@ -910,7 +910,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     public void SetAsStartupProject()
     {
-        IVsSolutionBuildManager buildManager = w1<SVsSolutionBuildManager, IVsSolutionBuildManager>();
+        IVsSolutionBuildManager buildManager = GetService2<SVsSolutionBuildManager, IVsSolutionBuildManager>();
         if (ErrorHandler.Succeeded(buildManager.get_StartupProject(out var ppHierProject)) && ppHierProject != this && ErrorReporter.AskYesNo(
             "Do you also want to set " + FileExtensionHelper.f(j2.y()) + " as a startup project on the solution level?"))
             ErrorHandler.ThrowOnFailure(buildManager.set_StartupProject(this));
@@ -927,11 +927,11 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
     private DocumentTracker.OpenDocument2 OpenTextDocument(DocumentRef document, bool OpenReadOnly)
     {
         DocumentPath documentPath = ToDocumentPath(document);
-        // IsDocumentInProject may already create the item. The extra e1 call covers the case where
-        // it was not found.
+        // IsDocumentInProject may already create the item. The extra GetOrAddItemId call covers the
+        // case where it was not found.
         ErrorHandler.ThrowOnFailure(IsDocumentInProject(documentPath.FullPath, out var pfFound, new VSDOCUMENTPRIORITY[1], out var pitemid));
         if (pfFound == 0)
-            pitemid = e1(document);
+            pitemid = GetOrAddItemId(document);
 
         Guid LOGICAL_VIEW = default(Guid);
         ErrorHandler.ThrowOnFailure(OpenItemCore(pitemid, ref LOGICAL_VIEW, IntPtr.Zero, OpenReadOnly ? ItemOpener.w.a : ItemOpener.w.b, out IVsWindowFrame ppWindowFrame));
@@ -997,7 +997,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     private string GetSolutionFilePath()
     {
-        ErrorHandler.ThrowOnFailure(w1<SVsSolution, IVsSolution>().GetSolutionInfo(out string solutionDirectory, out string solutionFile, out string _));
+        ErrorHandler.ThrowOnFailure(GetService2<SVsSolution, IVsSolution>().GetSolutionInfo(out string solutionDirectory, out string solutionFile, out string _));
         return Path.Combine(solutionDirectory, solutionFile);
     }
 
@@ -1010,7 +1010,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
             this.project = project;
         }
 
-        public PageSource PageSource => ((BaseProjectNode)this.project).k2?.a;
+        public PageSource PageSource => ((ProjectHierarchy)this.project).k2?.a;
     }
 
     private class StatusBarElement : IVsUIWpfElement, IVsUIElement, IDisposable

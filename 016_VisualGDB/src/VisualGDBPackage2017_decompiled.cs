@@ -299,11 +299,11 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
                 {
                     hierarchy.GetProperty(itemId, -2027, out ppvar);
                 }
-                // When the hierarchy gives no object for the item, a BaseProjectNode selection is
+                // When the hierarchy gives no object for the item, a ProjectHierarchy selection is
                 // wrapped with its item ID. Otherwise the result may be null.
                 if (ppvar == null)
                 {
-                    BaseProjectNode node = hierarchy as BaseProjectNode;
+                    ProjectHierarchy node = hierarchy as ProjectHierarchy;
                     if (node != null)
                     {
                         return new ProjectEntry(node, itemId);

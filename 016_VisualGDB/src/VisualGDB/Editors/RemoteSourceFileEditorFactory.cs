@@ -103,7 +103,7 @@ namespace VisualGDB.Editors
 			{
 				// Remote access comes from the project hierarchy, so files outside such a project
 				// cannot be opened here.
-				var accessMgr = ((pvHier as BaseProjectNode)?.t as IRemoteFileAccessManager);
+				var accessMgr = ((pvHier as ProjectHierarchy)?.t as IRemoteFileAccessManager);
 				
 				if (accessMgr == null)
 					throw new Exception("RemoteSourceFileEditorFactory requires an instance of IRemoteFileAccessManager");
