@@ -765,7 +765,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			node.IsLoaded = true;
 			BrowseObject browseObject = node.Node.GetBrowseObject();
 			if (browseObject != null)
-				node.Context = new ProjectConfigurationNode(new HierarchyNode2 { Hierarchy = this, ItemId = node.ItemId }, browseObject);
+				node.Context = new ProjectConfigurationNode(new HierarchyNode2 { Owner = this, Index = node.ItemId }, browseObject);
 		}
 	}
 	#endregion

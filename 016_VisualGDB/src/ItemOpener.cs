@@ -175,7 +175,7 @@ public class ItemOpener : IDisposable
         NoActivate = 1,
     }
 
-    public IVsWindowFrame OpenDocument(ProjectEntry Session, DocumentRef FileID, WindowShowMode Behavior = WindowShowMode.Activate, bool MarkAsNew = true, 
+    public IVsWindowFrame OpenDocument(HierarchyNode2 Session, DocumentRef FileID, WindowShowMode Behavior = WindowShowMode.Activate, bool MarkAsNew = true, 
         Guid AssociatedView = default(Guid), EditorOptions Editor = null)
     {
         IVsUIShellOpenDocument3 OpenDocumentShell3 = this.OpenDocumentShell as IVsUIShellOpenDocument3;

@@ -16,12 +16,12 @@ using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 [ComVisible(true)]
 public class ProjectConfigurationNode : ObjectDescriptor, ISpecifyPropertyPages, IVsGetCfgProvider, IVsSpecifyProjectDesignerPages, EnvDTE80.IInternalExtenderProvider, IVsBrowseObject, IManagedPropertyHost
 {
-	private readonly ProjectEntry _node;
+	private readonly HierarchyNode2 _node;
 	public readonly PageSource PageSource;
 
 	private ConfigProvider _configurationProvider;
 
-	internal ProjectConfigurationNode(ProjectEntry node, PageSource pageSource) : base(pageSource.GetOwner())
+	internal ProjectConfigurationNode(HierarchyNode2 node, PageSource pageSource) : base(pageSource.GetOwner())
 	{
 		_node = node;
 		PageSource = pageSource;

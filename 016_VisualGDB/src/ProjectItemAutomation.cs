@@ -32,7 +32,7 @@ internal class ProjectItemAutomation : EnvDTE.ProjectItem
 	public Window Open(string ViewKind = EnvDTE.Constants.vsViewKindPrimary)
 	{
 		var project = (ProjectNode)ContainingProject.Object;
-		var window = project.ProjectItemOpenHandler.Open(new ProjectEntry(project, ((ProjectHierarchy)project).GetIDFromFile(_file)), _file.GetFilePath(), ItemOpener.LogicalViews.Primary, false, new System.Guid(ViewKind.Trim('{', '}')), null);
+		var window = project.ProjectItemOpenHandler.Open(new HierarchyNode2(project, ((ProjectHierarchy)project).GetIDFromFile(_file)), _file.GetFilePath(), ItemOpener.LogicalViews.Primary, false, new System.Guid(ViewKind.Trim('{', '}')), null);
 		return Microsoft.VisualStudio.Shell.VsShellUtilities.GetWindowObject(window);
 	}
 

@@ -452,7 +452,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             DocumentRef document = r(itemId);
             if (document.d != null)
             {
-                ppWindowFrame = e.c(new ProjectEntry(this, itemId), document, showBehavior, false, LOGICAL_VIEW, find);
+                ppWindowFrame = e.c(new HierarchyNode2(this, itemId), document, showBehavior, false, LOGICAL_VIEW, find);
                 return 0;
             }
 
@@ -468,7 +468,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             return -2147024809;
         }
 
-        ppWindowFrame = e.c(new ProjectEntry(this, itemId), itemDocument, showBehavior, false, LOGICAL_VIEW, find);
+        ppWindowFrame = e.c(new HierarchyNode2(this, itemId), itemDocument, showBehavior, false, LOGICAL_VIEW, find);
         return 0;
     }
 
@@ -494,11 +494,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         return 0;
     }
 
-    public override ProjectEntry ItemCreateContext
+    public override HierarchyNode2 ItemCreateContext
     {
         get
         {
-            return new ProjectEntry
+            return new HierarchyNode2
             {
                 Owner = this,
                 Index = b3

@@ -306,7 +306,7 @@ internal class MenuCommandManager : IVsSelectionEvents, IDisposable
                     ProjectHierarchy node = hierarchy as ProjectHierarchy;
                     if (node != null)
                     {
-                        return new ProjectEntry(node, itemId);
+                        return new HierarchyNode2(node, itemId);
                     }
                 }
                 return ppvar;

@@ -760,7 +760,7 @@ namespace VisualGDB.VSPackage
 
             if (contextObj is ProjectItem sel)
                 path = sel.get_FileNames(0);
-            else if (contextObj is ProjectEntry entry)
+            else if (contextObj is HierarchyNode2 entry)
                 entry.Owner.GetCanonicalName(entry.Index, out path);
 
             if (path == null)
