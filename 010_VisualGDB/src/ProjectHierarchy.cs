@@ -135,7 +135,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				imageList = new System.Windows.Forms.ImageList { ColorDepth = System.Windows.Forms.ColorDepth.Depth32Bit };
 				foreach (FieldInfo field in icons.IconType.GetFields(BindingFlags.Static | BindingFlags.Public))
 				{
-					PortableImageSource image = ExtensibilityHelper.GetEnvironment().IconLibrary.ResolveIcon(field.GetValue(null));
+					PortableImageSource image = AppHost.GUIService.IconLibrary.ResolveIcon(field.GetValue(null));
 					imageList.Images.Add(ToBitmap(image));
 				}
 				icons.SetCachedImageList(imageList);
@@ -246,7 +246,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			}
 			catch (Exception ex)
 			{
-				Log.Default.LogException(ex, "Failed to update ItemID for an open document");
+				Diagnostics2.Log.Error(ex, "Failed to update ItemID for an open document");
 			}
 		}
 	}
@@ -497,9 +497,9 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					guid = typeof(VisualGDBPackage).GUID;
 					return ResultNotImplemented;
 			}
-			// Unhandled properties throw NotSupportedError, and its HResult becomes the return
-			// value.
-			throw new NotSupportedError();
+			// Unhandled properties throw UnimplementedException, and its HResult becomes the
+			// return value.
+			throw new UnimplementedException();
 		}
 		catch (Exception ex)
 		{
@@ -535,7 +535,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		// Setting the project id GUID is accepted and ignored. Any other property throws.
 		if (propid == (int)__VSHPROPID.VSHPROPID_ProjectIDGuid)
 			return ResultSuccess;
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	protected virtual VsStateIcon GetStateIcon(HierarchyNode node) => VsStateIcon.STATEICON_NOSTATEICON;
@@ -647,7 +647,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					}
 					catch (Exception ex)
 					{
-						ErrorLog.LogException(ex);
+						Diagnostics2.Log.Error(ex, "failed to create the browse object");
 						pvar = null;
 					}
 					return pvar != null ? ResultSuccess : ResultFailure;
@@ -692,8 +692,8 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				case __VSHPROPID.VSHPROPID_ExtObject:
 					// Automation objects are returned only when enabled in settings. Otherwise the
 					// query ends in DISP_E_MEMBERNOTFOUND.
-					if (!ExtensibilityHelper.Host.GetSettings().Common.Other.EnableAutomationForAdvancedProjects)
-						Log.Diagnostics.WriteLine("VS queried automation object for " + n.GetDisplayName() + ", but the automation interfaces are disabled via VisualGDB settings");
+					if (!AppHost.ActionRunner.Settings.Common.Other.EnableAutomationForAdvancedProjects)
+						Diagnostics2.Log.Info("VS queried automation object for " + n.GetDisplayName() + ", but the automation interfaces are disabled via VisualGDB settings");
 					else
 					{
 						pvar = new ProjectItemAdapter(this, node, GetService2<EnvDTE.DTE, EnvDTE.DTE>());
@@ -775,18 +775,18 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	{
 		if (range == typeof(VSConstants.VSStd97CmdID).GUID)
 		{
-			// The result lines up with ids, and unknown ids give null entries. Std97 and Std2K ids
-			// go through CommandIdMapper, and other groups use the tables built in the
-			// constructor.
+			// The result lines up with ids. Std97 and Std2K ids go through CommandMap (unknown ones
+			// give StandardCommand.None); other groups use the tables built in the constructor
+			// (unknown ones give null entries).
 			if (ids == null)
 				return null;
-			return ids.ArraySelect(id => (object) CommandIdMapper.FromStd97((VSConstants.VSStd97CmdID) id));
+			return ids.ArraySelect(id => (object) CommandMap.MapStd97((VSConstants.VSStd97CmdID) id));
 		}
 		if (range == typeof(VSConstants.VSStd2KCmdID).GUID)
 		{
 			if (ids == null)
 				return null;
-			return ids.ArraySelect(id => (object) CommandIdMapper.FromStd2K((VSConstants.VSStd2KCmdID) id));
+			return ids.ArraySelect(id => (object) CommandMap.MapStd2K((VSConstants.VSStd2KCmdID) id));
 		}
 		var commands = _commandTables.GetOrDefault(range);
 
@@ -880,7 +880,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			case __VSHPROPID.VSHPROPID_EditLabel:
 				HierarchyItem node = TryGetByID(itemid, true);
 				if (!(node.Node is EditableNode editable))
-					throw new NotSupportedError();
+					throw new UnimplementedException();
 				// An EditableNode that cannot rename still reports success. Nodes that are not
 				// EditableNode throw.
 				if (editable.CanRename())
@@ -908,7 +908,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				_caption = var as string;
 				return ResultSuccess;
 		}
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	protected void RaiseIconChanged(uint itemId, VsStateIcon icon, uint flags)
@@ -1003,7 +1003,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	public int Unused0()
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	public int AdviseHierarchyEvents(IVsHierarchyEvents eventSink, out uint cookie)
@@ -1018,22 +1018,22 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	public int Unused1()
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	public int Unused2()
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	public int Unused3()
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	public int Unused4()
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	public int QueryStatusCommand(uint itemid, ref Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, IntPtr pCmdText)
@@ -1264,12 +1264,12 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	public int IsItemReloadable(uint itemId, out int pfReloadable)
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	public int ReloadItem(uint itemId, uint reloadFlags)
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	protected bool FileChangesIgnored
@@ -1609,7 +1609,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		}
 		catch (Exception ex)
 		{
-			ErrorLog.LogException(ex);
+			Diagnostics2.Log.Error(ex, "failed to drop the items");
 		}
 
 		return ResultFailure;
@@ -2070,7 +2070,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				}
 				catch (Exception ex)
 				{
-					ErrorLog.ShowException(ex, true);
+					ErrorReporter.ReportException(ex);
 				}
 				return ResultSuccess;
 			}
@@ -2129,7 +2129,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					}
 					catch (Exception ex)
 					{
-						ErrorLog.ShowException(ex, true);
+						ErrorReporter.ReportException(ex);
 					}
 					handlers.Remove(handler);
 				}

@@ -11,65 +11,65 @@ internal class UnimplementedException : NotImplementedException
 }
 
 /// <summary>
-/// Maps shell command ids to CommandId. Any id not listed maps to CommandId.None.
+/// Maps shell command ids to StandardCommand. Any id not listed maps to StandardCommand.None.
 /// </summary>
 internal static class CommandMap
 {
-	public static CommandId MapStd2K(VSConstants.VSStd2KCmdID id)
+	public static StandardCommand MapStd2K(VSConstants.VSStd2KCmdID id)
 	{
-		CommandId result;
+		StandardCommand result;
 		switch (id)
 		{
 			case VSConstants.VSStd2KCmdID.COMPILE:
-				result = CommandId.Compile;
+				result = StandardCommand.Compile;
 				break;
 			case VSConstants.VSStd2KCmdID.PROJSTARTDEBUG:
-				result = CommandId.StartDebugging;
+				result = StandardCommand.StartDebugging;
 				break;
 			case VSConstants.VSStd2KCmdID.PROJSTEPINTO:
-				result = CommandId.StepInto;
+				result = StandardCommand.StepInto;
 				break;
 			default:
-				result = CommandId.None;
+				result = StandardCommand.None;
 				break;
 		}
 		return result;
 	}
 
-	public static CommandId MapStd97(VSConstants.VSStd97CmdID id)
+	public static StandardCommand MapStd97(VSConstants.VSStd97CmdID id)
 	{
-		CommandId result;
+		StandardCommand result;
 		switch (id)
 		{
 			case VSConstants.VSStd97CmdID.AddExistingItem:
-				result = CommandId.AddExistingItem;
+				result = StandardCommand.AddExistingItem;
 				break;
 			case VSConstants.VSStd97CmdID.AddNewItem:
-				result = CommandId.AddNewItem;
+				result = StandardCommand.AddNewItem;
 				break;
 			case VSConstants.VSStd97CmdID.Copy:
-				result = CommandId.Copy;
+				result = StandardCommand.Copy;
 				break;
 			case VSConstants.VSStd97CmdID.Cut:
-				result = CommandId.Cut;
+				result = StandardCommand.Cut;
 				break;
 			case VSConstants.VSStd97CmdID.GotoDefn:
-				result = CommandId.GoToDefinition;
+				result = StandardCommand.GoToDefinition;
 				break;
 			case VSConstants.VSStd97CmdID.NewFolder:
-				result = CommandId.NewFolder;
+				result = StandardCommand.NewFolder;
 				break;
 			case VSConstants.VSStd97CmdID.Paste:
-				result = CommandId.Paste;
+				result = StandardCommand.Paste;
 				break;
 			case VSConstants.VSStd97CmdID.PropSheetOrProperties:
-				result = CommandId.Properties;
+				result = StandardCommand.Properties;
 				break;
 			case VSConstants.VSStd97CmdID.Rename:
-				result = CommandId.Rename;
+				result = StandardCommand.Rename;
 				break;
 			default:
-				result = CommandId.None;
+				result = StandardCommand.None;
 				break;
 		}
 		return result;
