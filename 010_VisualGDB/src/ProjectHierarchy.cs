@@ -238,11 +238,11 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				continue;
 			try
 			{
-				string path = PathHelper2.NormalizePath(d.Path);
+				string path = PathHelper2.NormalizePath(d.FilePath);
 				if (_pathToNode.TryGetValue(path, out var list) && list.Count > 0)
-					documentTracker.UpdateItemId(d, list.First().ItemId);
+					documentTracker.MoveDocument(d, list.First().ItemId);
 				else
-					documentTracker.UpdateItemId(d, NilItemId);
+					documentTracker.MoveDocument(d, NilItemId);
 			}
 			catch (Exception ex)
 			{
@@ -801,7 +801,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		int menuIntId = 0;
 
 		if ((nodes?.Count ?? 0) < 1)
-			return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+			return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 
 		// The menu is chosen as follows. If the root is selected, the project menu is used. If all
 		// nodes share one custom menu, that menu is used. If none has a custom menu, the folder
@@ -811,7 +811,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			menuIntId = ProjectNodeMenuId;
 		else
 		{
-			var ranges = nodes.Select(n => (object) n.Node.GetCommandHandler()?.GetContextMenu() ?? 0)
+			var ranges = nodes.Select(n => (object) n.Node.GetCommandHandler()?.CommandGroupId ?? 0)
 				.Distinct().ToArray();
 
 			if (ranges.Length == 1)
@@ -1083,7 +1083,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 						// The node's handler decides the rest. False hides the command, true
 						// enables it, and null leaves it unhandled. If nothing in the batch was
 						// handled, OLECMDERR_E_NOTSUPPORTED is returned.
-						bool? state = node.GetCommandHandler()?.QueryStatus(defObject);
+						bool? state = node.GetCommandHandler()?.QueryCommandState(defObject);
 						if (state.HasValue)
 						{
 							if (!state.Value)
@@ -1098,7 +1098,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			if (supported)
 				return ResultSuccess;
 		}
-		return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+		return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 	}
 
 	protected void ExpandProjectNode(uint itemId, bool bold)
@@ -1180,9 +1180,9 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 						if (itemId != RootItemId)
 						{
 							if (name.Kind == ItemKind2.File && name.IsValid() && File.Exists(node.Node.GetCanonicalName().Path))
-								documentTracker.OpenItem(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), ItemOpener.OpenMode.Default, true, default(Guid), null);
+								documentTracker.OpenDocument(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), ItemOpener.WindowShowMode.Activate, true, default(Guid), null);
 							else if (name.Kind == ItemKind2.Virtual && ProjectProvider != null)
-								documentTracker.OpenItem(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), ItemOpener.OpenMode.Default, true, default(Guid), null);
+								documentTracker.OpenDocument(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), ItemOpener.WindowShowMode.Activate, true, default(Guid), null);
 						}
 					}
 					break;
@@ -1199,7 +1199,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				StandardPaste(GetSelectedNodes());
 		}
 
-		return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+		return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 	}
 
 	public int IsItemDirty(uint itemid, IntPtr punkDocData, out int pfDirty)
@@ -1329,7 +1329,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			{
 				// The open document is closed first. Whether the file itself is deleted follows
 				// the DeleteFromStorage bit. Cancelling maps to E_ABORT.
-				documentTracker.CloseDocument(n.GetCanonicalName().Path, this, GetService2<SVsSolution, IVsSolution>());
+				documentTracker.CloseDocumentElement(n.GetCanonicalName().Path, this, GetService2<SVsSolution, IVsSolution>());
 				(n as EditableNode)?.Delete((dwDelItemOp & (uint)__VSDELETEITEMOPERATION.DELITEMOP_DeleteFromStorage) != 0);
 			}
 
@@ -1924,7 +1924,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		public EnvDTE.Project ContainingProject => _project;
 	}
 
-	private class CommandTarget : IOleCommandTarget, ContextMenuHost
+	private class CommandTarget : IOleCommandTarget, ICommandSource
 	{
 		private readonly List<HierarchyItem> _items;
 		private readonly ProjectHierarchy _hierarchy;
@@ -2011,7 +2011,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					{
 						// Items whose handler answers null are ignored. Any false hides the
 						// command for the whole selection, and otherwise it is enabled.
-						bool?[] states = _items.Select(item => item.Node.GetCommandHandler()?.QueryStatus(command))
+						bool?[] states = _items.Select(item => item.Node.GetCommandHandler()?.QueryCommandState(command))
 							.Distinct()
 							.Where(state => state.HasValue)
 							.ToArray();
@@ -2029,7 +2029,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 			if (supported)
 				return ResultSuccess;
-			return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+			return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 		}
 
 		private DynamicCommand[] GetDynamicCommands(object source)
@@ -2065,7 +2065,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					// returned.
 					DynamicCommand dynamicCommand = GetDynamicCommands(entry.Source)?.TryGet((int)(nCmdID - entry.FirstCommandId));
 					if (dynamicCommand == null)
-						return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+						return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 					dynamicCommand.Execute();
 				}
 				catch (Exception ex)
@@ -2095,29 +2095,29 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 				// Only items whose handler reports the command as enabled take part. A null or
 				// false answer leaves the item out.
-				var handlers = new List<CommandHandler>();
+				var handlers = new List<ICommandHandler>();
 				foreach (var item in _items)
 				{
-					CommandHandler handler = item.Node.GetCommandHandler();
-					bool enabled = handler != null && handler.QueryStatus(command).GetValueOrDefault();
+					ICommandHandler handler = item.Node.GetCommandHandler();
+					bool enabled = handler != null && handler.QueryCommandState(command).GetValueOrDefault();
 					if (enabled)
 						handlers.Add(item.Node.GetCommandHandler());
 				}
 
 				bool anyHandlers = handlers.Count > 0;
-				CommandHandler[] processedHandlers = null;
-				// A MultiItemCommandHandler may run the command for several handlers at once and
+				ICommandHandler[] processedHandlers = null;
+				// An ITransformer may run the command for several handlers at once and
 				// list them in processedHandlers. Those are dropped from the queue, and if the
 				// current handler was among them it is not run again on its own.
 				while (handlers.Count > 0)
 				{
-					CommandHandler handler = handlers.First();
+					ICommandHandler handler = handlers.First();
 					try
 					{
 						bool done = false;
-						if (handler is MultiItemCommandHandler multiItemHandler)
+						if (handler is ITransformer multiItemHandler)
 						{
-							multiItemHandler.ExecuteForMultiple(this, command, handlers.ToArray(), ref processedHandlers);
+							multiItemHandler.Transform(this, command, handlers.ToArray(), out processedHandlers);
 							if (!processedHandlers.IsNullOrEmpty())
 							{
 								handlers = handlers.Except(processedHandlers).ToList();
@@ -2125,7 +2125,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 							}
 						}
 						if (!done)
-							handler.Execute(this, command);
+							handler.ExecuteCommand(this, command);
 					}
 					catch (Exception ex)
 					{
@@ -2139,7 +2139,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				if (anyHandlers)
 					return ResultSuccess;
 			}
-			return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+			return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 		}
 	}
 }
