@@ -55,7 +55,7 @@ namespace CppProjectEngine.Interfaces
 		void SetStatusBarText(string text);
 		void InvalidateLanguageServiceStateForProject(string fullPath);
 		bool ShouldHideHeaderFromIncludeTree(string fullPath);
-		CodeSenseFeatures Features { get; }
+		EngineFeatures Features { get; }
 		string CustomEngineHostExecutable { get; }
 
 		/// <summary>
