@@ -57,20 +57,20 @@ public partial class ProjectAutomation : EnvDTE.Project, ISupportVSProperties
 
 	public DTE DTE { get => _dte; private set => _dte = value; }
 
-	public string Kind => impl.Kind.ToString();
+	public string Kind => impl.projectGuid.ToString();
 
 	public ProjectItems ProjectItems
 	{
 		get
 		{
 			if (_projects == null)
-				_projects = new ProjectItemsCollection(this, ((ProjectHierarchy)impl).RootItem, this);
+				_projects = new ProjectItemsCollection(this, ((ProjectHierarchy)impl).RootNode, this);
 			return _projects;
 		}
 	}
 
 	public Properties Properties => null;
-	public string UniqueName => impl.GetUniqueName();
+	public string UniqueName => impl.GetCurrentProjectName();
 
 	public object Object => impl;
 
@@ -109,7 +109,7 @@ public partial class ProjectAutomation : EnvDTE.Project, ISupportVSProperties
 	{
 		if (_configManager == null)
 		{
-			var impl = this.impl.GetInterface<EnvDTE.IVsExtensibility, IVsExtensibility3>();
+			var impl = this.impl.GetService2<EnvDTE.IVsExtensibility, IVsExtensibility3>();
 
 			if (impl == null)
 				throw new InvalidOperationException();
