@@ -11,9 +11,9 @@ using Window = EnvDTE.Window;
 internal class ProjectItemAutomation : EnvDTE.ProjectItem
 {
 	EnvDTE.ProjectItems _projects;
-	private readonly ProjectItem2 _file;
+	private readonly HierarchyNode _file;
 	private EnvDTE.Project _project;
-	public ProjectItemAutomation(ProjectAutomation project, ProjectItem2 file, EnvDTE.ProjectItems projects)
+	public ProjectItemAutomation(ProjectAutomation project, HierarchyNode file, EnvDTE.ProjectItems projects)
 	{
 		_file = file;
 		Collection = projects;

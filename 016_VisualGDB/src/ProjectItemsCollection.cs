@@ -12,11 +12,11 @@ using MeldeTia.Tools;
 class ProjectItemsCollection : ProjectItems
 {
 	private ProjectAutomation _project;
-	private readonly ProjectItem2 _file;
+	private readonly HierarchyNode _file;
 	private readonly object _parent;
 	private EnvDTE.ProjectItem[] _projects;
 
-	public ProjectItemsCollection(ProjectAutomation project, ProjectItem2 file, object parent)
+	public ProjectItemsCollection(ProjectAutomation project, HierarchyNode file, object parent)
 	{
 		_project = project;
 		_file = file;

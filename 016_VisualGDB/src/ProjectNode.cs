@@ -345,7 +345,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         base.w(j2.u1());
     }
 
-    protected override Type ProjectObjectType
+    protected override Type ProjectType
     {
         get
         {
@@ -364,7 +364,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         return base.GetGuidProperty(itemid, propid, out pguid);
     }
 
-    protected override object x_2_2(__VSHPROPID propId)
+    protected override object GetCustomProperty(__VSHPROPID propId)
     {
         switch (propId)
         {
@@ -436,7 +436,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         // Tries the project item first, then the bare document reference. E_INVALIDARG when
         // neither has a path.
-        return (pbstrMkDocument = this.k(itemid, false)?.e_4().d) != null || (pbstrMkDocument = r(itemid).d) != null ? 0 : -2147024809;
+        return (pbstrMkDocument = GetNodeById(itemid, false)?.GetCanonicalName().d) != null || (pbstrMkDocument = r(itemid).d) != null ? 0 : -2147024809;
     }
 
     public int OpenItem(uint itemid, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
@@ -444,15 +444,15 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         return OpenItemCore(itemid, ref LOGICAL_VIEW, punkDocDataExisting, ItemOpener.w.b, out ppWindowFrame);
     }
 
-    internal int OpenItemCore(uint itemId, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, ItemOpener.w showBehavior, out IVsWindowFrame ppWindowFrame, ItemOpener.h find = null)
+    internal int OpenItemCore(uint itemId, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, ItemOpener.w showBehavior, out IVsWindowFrame ppWindowFrame, ItemOpener.EditorOptions find = null)
     {
-        ProjectItem2 zi = this.k(itemId, false);
+        HierarchyNode zi = GetNodeById(itemId, false);
         if (zi == null)
         {
             DocumentRef document = r(itemId);
             if (document.d != null)
             {
-                ppWindowFrame = e.c(new HierarchyNode2(this, itemId), document, showBehavior, false, LOGICAL_VIEW, find);
+                ppWindowFrame = documentTracker.OpenDocument(new HierarchyNode2(this, itemId), document, showBehavior, false, LOGICAL_VIEW, find);
                 return 0;
             }
 
@@ -468,7 +468,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             return -2147024809;
         }
 
-        ppWindowFrame = e.c(new HierarchyNode2(this, itemId), itemDocument, showBehavior, false, LOGICAL_VIEW, find);
+        ppWindowFrame = documentTracker.OpenDocument(new HierarchyNode2(this, itemId), itemDocument, showBehavior, false, LOGICAL_VIEW, find);
         return 0;
     }
 
@@ -494,7 +494,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         return 0;
     }
 
-    public override HierarchyNode2 ItemCreateContext
+    public override HierarchyNode2 ActiveItemReference
     {
         get
         {
@@ -559,7 +559,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public int GetClassID(out Guid pClassID)
     {
-        pClassID = base.t1;
+        pClassID = projectGuid;
         return 0;
     }
 
@@ -664,12 +664,12 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             return 0;
         }
 
-        ItemOpener.h find = null;
+        ItemOpener.EditorOptions find = null;
         if (rguidEditorType != default(Guid) || pszPhysicalView != null)
-            find = new ItemOpener.h
+            find = new ItemOpener.EditorOptions
             {
-                a = rguidEditorType,
-                c = pszPhysicalView
+                EditorType = rguidEditorType,
+                PhysicalView = pszPhysicalView
             };
 
         return OpenItemCore(itemid, ref rguidLogicalView, punkDocDataExisting, ItemOpener.w.b, out ppWindowFrame, find);
@@ -682,16 +682,16 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public n9 p1_2(DocumentRef document)
     {
-        return t1.b(ToDocumentPath(document), () => e.s(document.d) ? null : ReadDocumentText(document), () => e.s(document.d));
+        return t1.b(ToDocumentPath(document), () => documentTracker.IsOpen(document.d) ? null : ReadDocumentText(document), () => documentTracker.IsOpen(document.d));
     }
 
     public string ReadDocumentText(DocumentRef document)
     {
         try
         {
-            // Text held by e.q is preferred. Any exception there is swallowed and the file is read
-            // instead.
-            string text = e.q(document);
+            // Text held by the document tracker is preferred. Any exception there is swallowed and
+            // the file is read instead.
+            string text = documentTracker.ReadDocumentText(document);
             if (text != null)
                 return text;
         }
@@ -714,16 +714,16 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         }
     }
 
-    public void ForEachDocument(Func<ProjectItem2, bool> func)
+    public void ForEachDocument(Func<HierarchyNode, bool> func)
     {
-        // A null func selects every open entry. The ToArray snapshot is needed because e.l can
-        // change e.t while the loop runs.
-        foreach (var pair in e.t.Select(entry => new ContextItemPair<ItemOpener.e, ProjectItem2>(entry, k(entry.b, false)))
+        // A null func selects every open entry. The ToArray snapshot is needed because saving can
+        // change the open documents while the loop runs.
+        foreach (var pair in documentTracker.OpenDocuments.Select(entry => new ContextItemPair<ItemOpener.DocumentEntry, HierarchyNode>(entry, GetNodeById(entry.ItemId, false)))
             .Where(candidate => func == null || (candidate.Item != null && func(candidate.Item))).ToArray())
         {
-            // Entries whose a is zero are skipped.
-            if (pair.Context.a != 0)
-                e.l(this, pair.Context);
+            // Entries without a document cookie are skipped.
+            if (pair.Context.Cookie != 0)
+                documentTracker.SaveDocument(this, pair.Context);
         }
     }
 
@@ -778,7 +778,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         return sccManager;
     }
 
-    protected override VsStateIcon j1_2_2(ProjectItem2 i2)
+    protected override VsStateIcon GetStateIcon(HierarchyNode i2)
     {
         IVsSccManager2 manager = GetSccManager(true);
         if (manager == null)
@@ -821,7 +821,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public int GetSccFiles(uint itemid, CALPOLESTR[] pCalpolestrFiles, CADWORD[] pCadwordFlags)
     {
-        DocumentRef? document = this.k(itemid, false)?.e_4();
+        DocumentRef? document = GetNodeById(itemid, false)?.GetCanonicalName();
         if (document.HasValue && document.GetValueOrDefault().c == DocumentKind.Local)
         {
             // The CoTaskMem blocks handed out here are owned by the caller. Non-local or unknown
@@ -879,11 +879,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public int OpenItemWithSpecific(uint itemid, uint dwPriority, ref Guid rguidEditorType, string pszPhysicalView, ref Guid rguidLogicalView, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
     {
-        return OpenItemCore(itemid, ref rguidLogicalView, punkDocDataExisting, ItemOpener.w.b, out ppWindowFrame, new ItemOpener.h
+        return OpenItemCore(itemid, ref rguidLogicalView, punkDocDataExisting, ItemOpener.w.b, out ppWindowFrame, new ItemOpener.EditorOptions
         {
-            b = dwPriority,
-            a = rguidEditorType,
-            c = pszPhysicalView
+            Flags = dwPriority,
+            EditorType = rguidEditorType,
+            PhysicalView = pszPhysicalView
         });
     }
 
