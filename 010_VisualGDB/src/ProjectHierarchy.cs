@@ -102,7 +102,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	/// </summary>
 	uint _itemIdCounter = 1;
 	readonly Dictionary<Guid, Dictionary<uint, object>> _commandTables = new Dictionary<Guid, Dictionary<uint, object>>();
-	readonly Dictionary<uint, ItemName> _extendedItemIdMap = new Dictionary<uint, ItemName>();
+	readonly Dictionary<uint, DocumentRef> _extendedItemIdMap = new Dictionary<uint, DocumentRef>();
 	readonly Dictionary<string, uint> _extendedItemMapByPath = new Dictionary<string, uint>();
 	/// <summary>
 	/// Keeps the parent id of each removed item, so VSHPROPID_Parent can still be answered after
@@ -214,7 +214,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			item.Handle = handle;
 	}
 
-	public uint GetOrAddItemId(ItemName name)
+	public uint GetOrAddItemId(DocumentRef name)
 	{
 		if (_extendedItemMapByPath.TryGetValue(name.Path, out var existing))
 			return existing;
@@ -225,7 +225,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		return id;
 	}
 
-	protected ItemName GetItemName(uint id) => _extendedItemIdMap.GetOrDefault(id);
+	protected DocumentRef GetItemName(uint id) => _extendedItemIdMap.GetOrDefault(id);
 
 	void UpdateItemIDs()
 	{
@@ -739,7 +739,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		return null;
 	}
 
-	private object GetIntegratedExtendedNodeProperty(uint itemId, ItemName name, __VSHPROPID propId)
+	private object GetIntegratedExtendedNodeProperty(uint itemId, DocumentRef name, __VSHPROPID propId)
 	{
 		switch (propId)
 		{
@@ -946,7 +946,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		return ResultSuccess;
 	}
 
-	protected void ExpandAndActivate(ItemName item, bool rename)
+	protected void ExpandAndActivate(DocumentRef item, bool rename)
 	{
 		if (_pathToNode.TryGetValue(PathHelper2.NormalizePath(item.Path), out var nodes) && nodes.Count > 0)
 		{
@@ -1176,7 +1176,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					// set.
 					if (node != null && (node.Node as ObservableNode)?.HandlesActivation() != true)
 					{
-						ItemName name = node.Node?.GetCanonicalName() ?? default(ItemName);
+						DocumentRef name = node.Node?.GetCanonicalName() ?? default(DocumentRef);
 						if (itemId != RootItemId)
 						{
 							if (name.Kind == ItemKind2.File && name.IsValid() && File.Exists(node.Node.GetCanonicalName().Path))
@@ -1245,11 +1245,11 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		}
 
 		HierarchyItem fileNode = TryGetByID(itemid, false);
-		ItemName path;
+		DocumentRef path;
 		if (fileNode != null)
 			path = fileNode.Node.GetCanonicalName();
 		else if (!_extendedItemIdMap.TryGetValue(itemid, out path))
-			path = default(ItemName);
+			path = default(DocumentRef);
 
 		// silentSaveAsName is passed on in every mode. The path comes from the live item, else
 		// from a GetOrAddItemId item, else it is the default.
@@ -1257,7 +1257,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		return ResultSuccess;
 	}
 
-	protected virtual void OnPathChanged(uint previousId, HierarchyNode node, ItemName path, string changedCanonicalPath)
+	protected virtual void OnPathChanged(uint previousId, HierarchyNode node, DocumentRef path, string changedCanonicalPath)
 	{
 		(node as EditableNode)?.OnSavedAs(changedCanonicalPath);
 	}
@@ -1768,7 +1768,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 		private string GetPhysicalPath()
 		{
-			ItemName name = _item.Node.GetCanonicalName();
+			DocumentRef name = _item.Node.GetCanonicalName();
 			if (name.Kind == ItemKind2.File && name.IsValid())
 				return name.Path;
 			return null;
