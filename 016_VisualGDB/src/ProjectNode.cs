@@ -460,7 +460,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             return -2147024809;
         }
 
-        DocumentRef itemDocument = zi.e_4();
+        DocumentRef itemDocument = zi.GetCanonicalName();
         // Only local and remote documents can be opened. Any other kind gives E_INVALIDARG.
         if (itemDocument.c != DocumentKind.Local && itemDocument.c != DocumentKind.Remote)
         {
