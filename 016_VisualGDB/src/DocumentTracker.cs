@@ -413,14 +413,14 @@ public class DocumentTracker : DocumentSourceBase, IDisposable
 
 		public DocumentInfo GetDocumentInfo(uint cookie)
 		{
-			using (var docData = new ComObjectPointer())
+			using (var docData = new DocumentDataHolder())
 			{
 				// On failure a default DocumentInfo with a null Moniker is returned; callers use
 				// the null moniker as the "not found" signal.
-				if (ErrorHandler.Failed(_table.GetDocumentInfo(cookie, out var flags, out var readLocks, out var editLocks, out var moniker, out var hierarchy, out var itemId, out docData.Pointer)))
+				if (ErrorHandler.Failed(_table.GetDocumentInfo(cookie, out var flags, out var readLocks, out var editLocks, out var moniker, out var hierarchy, out var itemId, out docData.Handle)))
 					return default(DocumentInfo);
 
-				return new DocumentInfo(moniker, cookie, Marshal.GetObjectForIUnknown(docData.Pointer), hierarchy, itemId);
+				return new DocumentInfo(moniker, cookie, Marshal.GetObjectForIUnknown(docData.Handle), hierarchy, itemId);
 			}
 		}
 
