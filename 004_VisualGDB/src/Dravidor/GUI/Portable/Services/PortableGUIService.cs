@@ -72,7 +72,7 @@ namespace Dravidor.GUI.Portable.Services
 		/// </summary>
 		public static PortableGUIService LocateOnce(DependencyObject element, bool throwIfNotFound = true)
 		{
-			var service = element?.GetValue(ServiceProperty) as PortableGUIService ?? _Instance;
+			var service = (element != null ? InstalledService.Get(element) : null) ?? _Instance;
 			if (service == null && throwIfNotFound)
 				throw new InvalidOperationException("No GUI service has been created");
 			return service;
@@ -80,13 +80,22 @@ namespace Dravidor.GUI.Portable.Services
 
 		public void LogLine(string line) => OutputDebugLine?.Invoke(line);
 
-		static readonly DependencyProperty ServiceProperty = DependencyProperty.RegisterAttached("Service", typeof(PortableGUIService), typeof(PortableGUIService), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
-
 		/// <summary>
 		/// Puts an element that the host shows outside this service's windows (an editor margin, a
 		/// tool window, a popup) under this service; its children inherit it, so LocateOnce finds it.
 		/// </summary>
-		public void Install(FrameworkElement element) => element.SetValue(ServiceProperty, this);
+		public void Install(FrameworkElement element) => element.SetValue(InstalledService.Property, this);
+
+		/// <summary>
+		/// The inherited property that Install sets. It is registered on first use only, so that
+		/// code which never hands in an element (the command-line program) needs no WPF framework.
+		/// </summary>
+		static class InstalledService
+		{
+			public static readonly DependencyProperty Property = DependencyProperty.RegisterAttached("Service", typeof(PortableGUIService), typeof(PortableGUIService), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
+
+			public static PortableGUIService Get(DependencyObject element) => element.GetValue(Property) as PortableGUIService;
+		}
 
 		#region Exceptions
 		/// <summary>
