@@ -293,7 +293,7 @@ public class CppSession : DisposableBase {
 
 			// Callers pass zero-based positions; the engine takes one-based ones, so line 0,
 			// column 4 is sent as 1, 5.
-			using (CppSession.ReleaseGuard<vt4> p2 = Guard(p.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, null, null, (ErrorCode)0, qualifiedSymbol))) {
+			using (CppSession.ReleaseGuard<vt4> p2 = Guard(p.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, null, null, 0, qualifiedSymbol))) {
 				if (p2 == null) {
 					return null;
 				}
@@ -307,7 +307,7 @@ public class CppSession : DisposableBase {
 				// The reported count is clamped to the entries actually copied, so a consumer
 				// never indexes past the buffers.
 				count = System.Math.Min(count, available);
-				w15 type = default(w15);
+				CompletionContextInfo type = default(CompletionContextInfo);
 				p2.Value.c_2(out type.b, out type.d, out type.c, out type.a);
 				CompletionMetadata metadata;
 				p2.Value.a_2(out metadata);
@@ -369,7 +369,7 @@ public class CppSession : DisposableBase {
 				return null;
 			}
 
-			using (CppSession.ReleaseGuard<vt4> fileWithDetail = Guard(cpp.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, prefix, sourceContents, (ErrorCode)prefixBytes, exportSymbolName))) {
+			using (CppSession.ReleaseGuard<vt4> fileWithDetail = Guard(cpp.Value.f_2(file, line + 1, column + 1, (CompletionFlags)detail, prefix, sourceContents, prefixBytes, exportSymbolName))) {
 				if (fileWithDetail == null) {
 					return null;
 				}
@@ -420,7 +420,7 @@ public class CppSession : DisposableBase {
 			}
 
 			// Bit 1024 is always added to the caller's detail flags for range queries.
-			using (CppSession.ReleaseGuard<vt4> fileWithDetail = Guard(cpp.Value.f_2(fileName, line + 1, column + 1, (CompletionFlags)(detail | 1024), qualifiedSymbol, null, (ErrorCode)0, diskPath))) {
+			using (CppSession.ReleaseGuard<vt4> fileWithDetail = Guard(cpp.Value.f_2(fileName, line + 1, column + 1, (CompletionFlags)(detail | 1024), qualifiedSymbol, null, 0, diskPath))) {
 				if (fileWithDetail == null) {
 					return default(CppSession.SymbolRange);
 				}
@@ -597,7 +597,7 @@ public class CppSession : DisposableBase {
 				flags |= CompletionFlags.r;
 			}
 
-			using (CppSession.ReleaseGuard<vt4> p2 = Guard(p.Value.f_2(file, line + 1, column + 1, flags, null, null, (ErrorCode)0, qualifiedSymbol))) {
+			using (CppSession.ReleaseGuard<vt4> p2 = Guard(p.Value.f_2(file, line + 1, column + 1, flags, null, null, 0, qualifiedSymbol))) {
 				if (p2 == null) {
 					return default(SymbolQuery);
 				}
@@ -701,8 +701,8 @@ public class CppSession : DisposableBase {
 		}
 	}
 
-	public b03 GetInfo() {
-		b03 info;
+	public SessionInfo GetInfo() {
+		SessionInfo info;
 		this.engine.b_2(out info);
 		return info;
 	}
@@ -1015,10 +1015,10 @@ public class CppSession : DisposableBase {
 	/// The private setter is used only here, so after this call ForceRecheck stays true for the
 	/// session.
 	/// </summary>
-	public jc1 CreateCache(string filesDir) {
+	public FileSymbolCache CreateCache(string filesDir) {
 		this.ForceRecheck = true;
 		System.IO.Directory.CreateDirectory(filesDir);
-		return new jc1(this, this.engine.k1(filesDir));
+		return new FileSymbolCache(this, this.engine.k1(filesDir));
 	}
 
 	internal class ReleaseGuard<_Type> : System.IDisposable where _Type : class {
@@ -1036,9 +1036,9 @@ public class CppSession : DisposableBase {
 	}
 
 	protected class EventRelay : System.IDisposable {
-		private s53 store;
+		private ParseEventStore store;
 
-		public EventRelay(s53 store) {
+		public EventRelay(ParseEventStore store) {
 			this.store = store;
 		}
 

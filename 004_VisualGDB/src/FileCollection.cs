@@ -111,7 +111,7 @@ public class FileCollection
         var flagsFile = args[2];
         var outputFile = args[3];
         var extraArgs = args[4];
-        var names = args.Skip(5).ArraySelect(name => KeyValueSplitter.d1(name));
+        var names = args.Skip(5).ArraySelect(name => KeyValueSplitter.UnescapeArgument(name));
         ExecuteScript(workDirectory, scriptFile, Path.GetFullPath(sourceFile), flagsFile, outputFile, extraArgs, names, log, dumpTokens);
     }
 
@@ -138,8 +138,8 @@ public class FileCollection
                 outputFile = Path.ChangeExtension(sourceFile, ".out");
             Directory.CreateDirectory(workDirectory);
 
-            using var context = new ProjectContext3(DefaultSettings.c);
-            using var session = context.q(workDirectory, flags, flags, null, false);
+            using var context = new EngineFactory(EngineFactory.HostMode.Standalone);
+            using var session = context.CreateSession(workDirectory, flags, flags, null, false);
             var file = session.RegisterFile(sourceFile);
             var entities = session.GetIncludeFiles(file, sourceFile, names);
             // Stops before any script runs when no entity matches the names.
@@ -339,7 +339,7 @@ public class FileCollection
             this.messages.Add($"{message.Kind} " + string.Join(" ", message.Arguments.ArraySelect(argument => argument.Describe())));
         }
 
-        public void WriteTokens(string scriptFile, string sourceFile, string outputFile, ProjectContext3 context)
+        public void WriteTokens(string scriptFile, string sourceFile, string outputFile, EngineFactory context)
         {
             var options = new LexerOptions().a;
             var lexer = new Lexer(options);

@@ -36,12 +36,99 @@ public class Localizer
 		if (symbol?.Segments == null || symbol.Segments.Length == 0)
 			return null;
 
-		string name = (flags & MemberFlags.OmitScope) != 0 ? symbol.Segments[symbol.Segments.Length - 1].Name : string.Join("::", symbol.Segments.Select(s => s.Name));
+		var segments = (flags & MemberFlags.OmitTemplateArguments) != 0 ? symbol.Segments.Select(s => WithoutTemplateArguments(s.Name)) : symbol.Segments.Select(s => s.Name);
+		string name = (flags & MemberFlags.OmitScope) != 0 ? segments.Last() : string.Join("::", segments);
 		if ((flags & MemberFlags.OmitParameters) == 0 && symbol.Parameters != null)
 			name += "(" + symbol.Parameters + ")";
 		if ((flags & MemberFlags.OmitReturnType) == 0 && !string.IsNullOrEmpty(symbol.ReturnType))
 			name = symbol.ReturnType + " " + name;
 		return name;
+	}
+
+	/// <summary>
+	/// Parses a qualified name such as "ns::A<int>::f(int, char)": the scopes are split at the
+	/// "::" that stand outside brackets, and a trailing parenthesized list gives the parameters.
+	/// A null name gives null.
+	/// </summary>
+	public static Localizer t(string name)
+	{
+		if (name == null)
+			return null;
+		string parameters = null;
+		int end = name.Length;
+		if (name.EndsWith(")"))
+		{
+			int depth = 0;
+			for (int i = name.Length - 1; i >= 0; i--)
+			{
+				if (name[i] == ')')
+					depth++;
+				else if (name[i] == '(' && --depth == 0)
+				{
+					// A name that is only a parenthesized text, such as "(anonymous)", has no
+					// parameters.
+					if (i > 0)
+					{
+						parameters = name.Substring(i + 1, name.Length - i - 2);
+						end = i;
+					}
+					break;
+				}
+			}
+		}
+
+		var segments = new System.Collections.Generic.List<Segment>();
+		int nesting = 0, start = 0;
+		for (int i = 0; i < end; i++)
+		{
+			char c = name[i];
+			if (c == '<' || c == '(' || c == '[')
+				nesting++;
+			else if ((c == '>' || c == ')' || c == ']') && nesting > 0)
+				nesting--;
+			else if (c == ':' && nesting == 0 && i + 1 < end && name[i + 1] == ':')
+			{
+				segments.Add(new Segment(name.Substring(start, i - start)));
+				start = i + 2;
+				i++;
+			}
+		}
+		segments.Add(new Segment(name.Substring(start, end - start)));
+		return new Localizer(segments.ToArray(), null, parameters);
+	}
+
+	/// <summary>
+	/// Parses a qualified name and describes it again with the given flags.
+	/// </summary>
+	public static string i(string name, MemberFlags flags)
+	{
+		return Describe(t(name), flags);
+	}
+
+	/// <summary>
+	/// The same as i: parses a qualified name and describes it again with the given flags.
+	/// </summary>
+	public static string Format(string name, MemberFlags flags)
+	{
+		return i(name, flags);
+	}
+
+	/// <summary>
+	/// This name, described with the given flags.
+	/// </summary>
+	public string q(MemberFlags flags)
+	{
+		return Describe(this, flags);
+	}
+
+	static string WithoutTemplateArguments(string segment)
+	{
+		int open = segment.IndexOf('<');
+		// "operator<" and the like keep their text: only a bracket that closes at the end of the
+		// segment holds template arguments.
+		if (open <= 0 || !segment.EndsWith(">") || segment.StartsWith("operator"))
+			return segment;
+		return segment.Substring(0, open);
 	}
 
 	public override string ToString()

@@ -59,11 +59,11 @@ public static class ObjectDeserializer
         visited.Add(value);
         if (value is DataValue2.ListValue list)
         {
-            for (var i = 0; i < list.a.Length; i++)
+            for (var i = 0; i < list.Items.Length; i++)
             {
-                if (list.a[i] is DataValue2.ReferenceValue reference && values.TryGetValue(reference.g, out var target))
-                    list.a[i] = reference.a(target);
-                ResolveReferences(list.a[i], values, visited);
+                if (list.Items[i] is DataValue2.ReferenceValue reference && values.TryGetValue(reference.g, out var target))
+                    list.Items[i] = reference.a(target);
+                ResolveReferences(list.Items[i], values, visited);
             }
         }
         else if (value is DataValue2.ObjectValue obj)
@@ -131,7 +131,7 @@ public static class ObjectDeserializer
             // one parsed name.
             if (property.Key == "$FQN")
             {
-                var fqn = (property.Value as DataValue2.StringValue)?.g;
+                var fqn = (property.Value as DataValue2.StringValue)?.Value;
                 if (fqn == null)
                     throw new Exception("Object FQN is not a string");
 

@@ -1,5 +1,6 @@
 // Stand-in for the RefactorScript interpreter (its parser and evaluator), which is not part of
-// this tree. It holds only the members that FileCollection (/refactor and /longselftest) calls.
+// this tree. It holds only the members that FileCollection (/refactor and /longselftest) and
+// ObjectDeserializer (the values that the code-sense engine exports for a script) call.
 // Parsing and evaluating refuse with a NotSupportedException that says so, so that a script run
 // stops with that message instead of crashing; FileCollection's own catalogue of script files
 // keeps its logic and records the refusal as the script's LoadError.
@@ -102,6 +103,89 @@ namespace RefactorScript
 			public ListValue(DataValue2[] items)
 			{
 				Items = items;
+			}
+		}
+
+		public class StringValue : DataValue2
+		{
+			public readonly string Value;
+
+			public StringValue(string value)
+			{
+				Value = value;
+			}
+		}
+
+		/// <summary>
+		/// A number; a truth value is 1 or 0.
+		/// </summary>
+		public class BoolValue : DataValue2
+		{
+			public readonly int Value;
+
+			public BoolValue(int value)
+			{
+				Value = value;
+			}
+		}
+
+		/// <summary>
+		/// A position in a source file (a symbol's declaration), with the index of the entity there
+		/// or -1.
+		/// </summary>
+		public class SymbolValue : DataValue2
+		{
+			public readonly string File;
+			public readonly int Position;
+			public readonly int Index;
+
+			public SymbolValue(string file, int position, int index)
+			{
+				File = file;
+				Position = position;
+				Index = index;
+			}
+		}
+
+		/// <summary>
+		/// A value that names another top-level value by its key (g).
+		/// </summary>
+		public class ReferenceValue : DataValue2
+		{
+			public readonly string g;
+
+			public ReferenceValue(string key)
+			{
+				g = key;
+			}
+
+			/// <summary>
+			/// The value this reference stands for, once it is found.
+			/// </summary>
+			public DataValue2 a(DataValue2 target) => target;
+		}
+
+		/// <summary>
+		/// An object with a name (c), the names of its types, and named properties (a_4).
+		/// </summary>
+		public class ObjectValue : DataValue2
+		{
+			public string c;
+			public readonly string[] TypeNames;
+			readonly Dictionary<string, DataValue2> _Properties = new Dictionary<string, DataValue2>();
+
+			public ObjectValue(string name, string[] typeNames)
+			{
+				c = name;
+				TypeNames = typeNames;
+			}
+
+			public IEnumerable<KeyValuePair<string, DataValue2>> a_4 => _Properties;
+
+			public DataValue2 this[string key]
+			{
+				get => _Properties.TryGetValue(key, out var value) ? value : null;
+				set => _Properties[key] = value;
 			}
 		}
 	}

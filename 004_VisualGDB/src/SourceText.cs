@@ -53,6 +53,60 @@ public class SourceText
 		HasMultibyteChars = Bytes.Length != Text.Length;
 	}
 
+	/// <summary>
+	/// Loads a source file; a file that does not exist gives null.
+	/// </summary>
+	public static SourceText h(string path)
+	{
+		if (!System.IO.File.Exists(path))
+			return null;
+		return new SourceText(System.IO.File.ReadAllBytes(path));
+	}
+
+	/// <summary>
+	/// The character offset in Text of a byte offset in the file.
+	/// </summary>
+	public int ToCharOffset(int byteOffset)
+	{
+		if (HasBom)
+			byteOffset -= 3;
+		if (byteOffset <= 0)
+			return 0;
+		if (!HasMultibyteChars)
+			return System.Math.Min(byteOffset, Text.Length);
+		int bomLength = HasBom ? 3 : 0;
+		if (byteOffset >= Bytes.Length - bomLength)
+			return Text.Length;
+		return Encoding.UTF8.GetCharCount(Bytes, bomLength, byteOffset);
+	}
+
+	/// <summary>
+	/// The text of an engine range given in byte offsets. As in clang, the end is the start of the
+	/// range's last token, so the token found there by the lexer is taken in whole.
+	/// </summary>
+	public string o(int start, int end, Lexer lexer)
+	{
+		int from = ToCharOffset(start);
+		int to = ToCharOffset(end);
+		if (to < from)
+			return "";
+		int lineStart = Text.LastIndexOf('\n', System.Math.Max(to - 1, 0)) + 1;
+		if (to == 0)
+			lineStart = 0;
+		int lineEnd = Text.IndexOf('\n', to);
+		if (lineEnd == -1)
+			lineEnd = Text.Length;
+		var state = Lexer2.TokenType.Whitespace;
+		var tokens = lexer.Tokenize(Text.Substring(lineStart, lineEnd - lineStart), ref state, false);
+		foreach (var token in tokens)
+			if (token.Start == to - lineStart)
+			{
+				to = lineStart + token.End;
+				break;
+			}
+		return Text.Substring(from, to - from);
+	}
+
 	public bool HasBom
 	{
 		get { return Bytes.Length >= 3 && Bytes[0] == 239 && Bytes[1] == 187 && Bytes[2] == 191; }

@@ -68,4 +68,29 @@ public enum SymbolKind
 	f1,
 	//Translation unit
 	g1,
+
+	// The names that other callers give the same kinds.
+	Class = c1,
+	Struct = c,
+	ClassTemplate = s,
+	Function = w,
+	Method = e,
+	Constructor = q,
+	StaticFunction = y,
+	StaticMethod = a,
+	VirtualMethod = b1,
+	PureVirtualMethod = g,
+	Variable = f1,
+	Field = m,
+	EnumConstant = i,
+	FunctionTemplate = x,
+
+	// Kinds that only those callers name.
+	Union = 33,
+	StructTemplate,
+	Destructor,
+	OverrideMethod,
+	MethodTemplate,
+	Operator,
+	ConversionOperator,
 }

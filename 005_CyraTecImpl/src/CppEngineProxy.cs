@@ -14,7 +14,7 @@ public class CppEngineProxy : MarshalByRefObject, IDisposable
 {
 	public const string ObjectUri = "CppEngineProxy";
 
-	readonly NativeEngine m_Engine = new NativeEngine();
+	readonly ClangEngine.NativeEngine m_Engine = new ClangEngine.NativeEngine();
 	readonly List<string> m_ProjectNames = new List<string>();
 
 	/// <summary>
@@ -44,7 +44,7 @@ public class CppEngineProxy : MarshalByRefObject, IDisposable
 
 	public EngineInfo GetEngineInfo() => new EngineInfo
 	{
-		Version = NativeEngine.Version,
+		Version = ClangEngine.NativeEngine.Version,
 		ProcessId = Process.GetCurrentProcess().Id,
 		Is64Bit = Environment.Is64BitProcess,
 	};
@@ -82,7 +82,7 @@ public class CppEngineProxy : MarshalByRefObject, IDisposable
 
 	public byte[] SaveState()
 	{
-		var state = new PersistedEngineState { EngineVersion = NativeEngine.Version };
+		var state = new PersistedEngineState { EngineVersion = ClangEngine.NativeEngine.Version };
 		lock (m_ProjectNames)
 			state.ProjectNames = m_ProjectNames.ToArray();
 		using (var stream = new MemoryStream())
@@ -103,9 +103,9 @@ public class CppEngineProxy : MarshalByRefObject, IDisposable
 	/// </summary>
 	public KeyValuePair<string, string>[] GetBuiltinFormattingStyles()
 	{
-		var result = new KeyValuePair<string, string>[NativeEngine.BuiltinStyles.Length];
+		var result = new KeyValuePair<string, string>[ClangEngine.NativeEngine.BuiltinStyles.Length];
 		for (int i = 0; i < result.Length; i++)
-			result[i] = new KeyValuePair<string, string>(NativeEngine.BuiltinStyles[i], NativeEngine.GetStyleConfiguration(NativeEngine.BuiltinStyles[i]));
+			result[i] = new KeyValuePair<string, string>(ClangEngine.NativeEngine.BuiltinStyles[i], ClangEngine.NativeEngine.GetStyleConfiguration(ClangEngine.NativeEngine.BuiltinStyles[i]));
 		return result;
 	}
 

@@ -10,10 +10,10 @@ using ClangEngine;
 /// </summary>
 public class RemoteTextBuffer : RemoteObjectWithLease
 {
-	readonly NativeEngine m_Engine;
+	readonly ClangEngine.NativeEngine m_Engine;
 	string m_Configuration;
 
-	internal RemoteTextBuffer(NativeEngine engine)
+	internal RemoteTextBuffer(ClangEngine.NativeEngine engine)
 	{
 		m_Engine = engine;
 	}

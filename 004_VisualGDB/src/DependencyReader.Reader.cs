@@ -1,0 +1,40 @@
+using System;
+
+public partial class DependencyReader : IDisposable
+{
+	IncludeGraphHandle _Graph;
+
+	/// <summary>
+	/// Takes ownership of the graph: Dispose releases it.
+	/// </summary>
+	public DependencyReader(CppSession session, IncludeGraphHandle graph, DependencyFlags flags)
+	{
+		_Graph = graph;
+	}
+
+	/// <summary>
+	/// The include graph the reader reads; a caller may borrow it while the reader lives.
+	/// </summary>
+	public IncludeGraphHandle p => _Graph;
+
+	/// <summary>
+	/// Where the symbol under the cursor is declared and defined; null when the graph is gone or
+	/// has no data for it.
+	/// </summary>
+	public CppSession.DependencyData s(SymbolInfo cursor, string file, bool isMainFile, int futureProofingControl)
+	{
+		if (_Graph == null)
+			return null;
+		int length;
+		byte[] data = _Graph.n(cursor, file, isMainFile, futureProofingControl, out length);
+		if (data == null)
+			return null;
+		return new CppSession.DependencyData(data, Math.Min(length, data.Length));
+	}
+
+	public void Dispose()
+	{
+		r26.a(_Graph, true);
+		_Graph = null;
+	}
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// The native engine's option lists (see CppSession.SetFileOptions).
+/// </summary>
+public enum ej4
+{
+	Defines = 0,
+	InputFiles = 1,
+	SubroutinesAndLabels = 2,
+}

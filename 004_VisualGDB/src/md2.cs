@@ -1,0 +1,12 @@
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// What a finished parse reports about itself (CppSession.TranslationUnitResult.GetMetadata).
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+public struct md2
+{
+	public int ParsedFiles;
+	public int CachedFiles;
+	public int Errors;
+}

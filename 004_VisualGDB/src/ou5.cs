@@ -1,0 +1,8 @@
+/// <summary>
+/// Where the native engine keeps a file's contents (see CppSession.SetFileType).
+/// </summary>
+public enum ou5
+{
+	Memory = 0,
+	Disk = 1,
+}
