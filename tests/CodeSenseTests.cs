@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
 using System.Linq;
 using Xunit;
 using ZalmeZa.Editor.Coordinates;
@@ -333,5 +336,102 @@ public class CodeSenseTests
         {
             System.IO.Directory.Delete(dir, true);
         }
+    }
+
+    static void PutInt(List<byte> data, int value) => data.AddRange(BitConverter.GetBytes(value));
+
+    static void PutString(List<byte> data, string value)
+    {
+        var bytes = Encoding.UTF8.GetBytes(value);
+        PutInt(data, bytes.Length);
+        data.AddRange(bytes);
+    }
+
+    [Fact]
+    public void ExportedEntityValuesComeBackInTheOrderOfTheNamesWithTheirNamesSplitOut()
+    {
+        var data = new List<byte>();
+        PutInt(data, 1);                        // file table: one file
+        PutInt(data, 0); PutString(data, "main.cpp");
+        PutInt(data, 2);                        // two top-level values
+        PutString(data, "ns::A<int>::f(int, char)");
+        data.Add(6);                            // object
+        PutInt(data, 1); PutString(data, "Function");
+        PutInt(data, 2);                        // two properties
+        PutString(data, "$FQN"); data.Add(2); PutString(data, "ns::A<int>::f(int, char)");
+        PutString(data, "Declaration"); data.Add(3); PutInt(data, 0); PutInt(data, 120);
+        PutString(data, "counter");
+        data.Add(5); PutInt(data, 1);           // a list holding a reference to the first value
+        PutString(data, "0"); data.Add(7); PutString(data, "ns::A<int>::f(int, char)");
+
+        var values = ObjectDeserializer.ReadArrayByNames(data.ToArray(), new[] { "counter", "missing", "ns::A<int>::f(int, char)" });
+
+        var function = Assert.IsType<RefactorScript.DataValue2.ObjectValue>(values[2]);
+        Assert.Equal("ns::A::f", ((RefactorScript.DataValue2.StringValue)function["QualifiedName"]).Value);
+        Assert.Equal("ns::A<int>::f(int, char)", ((RefactorScript.DataValue2.StringValue)function["UniqueName"]).Value);
+        Assert.Equal("f", ((RefactorScript.DataValue2.StringValue)function["ShortName"]).Value);
+        Assert.Equal("f", function.c);
+        var declaration = Assert.IsType<RefactorScript.DataValue2.SymbolValue>(function["Declaration"]);
+        Assert.Equal("main.cpp", declaration.File);
+        Assert.Equal(120, declaration.Position);
+        Assert.Null(values[1]);
+        Assert.Same(function, Assert.IsType<RefactorScript.DataValue2.ListValue>(values[0]).Items.Single());
+    }
+
+    [Fact]
+    public void IncludeDataStopsAtTheFirstTruncatedRecord()
+    {
+        var data = new List<byte>();
+        PutInt(data, 7);                        // version
+        PutString(data, "a.h");
+        PutInt(data, 2);
+        PutInt(data, 10); data.Add(0x11);
+        PutInt(data, 42); data.Add(0x20);
+        PutString(data, "b.h");
+        PutInt(data, 3);                        // claims three entries, holds one
+        PutInt(data, 5); data.Add(0);
+
+        var parsed = new CppSession.DependencyData(data.ToArray(), data.Count);
+        var includes = parsed.ParseIncludes();
+
+        Assert.Equal(7u, parsed.Version);
+        Assert.Equal(new[] { "a.h: +10", "a.h: +42" }, includes.Select(i => i.ToString()).ToArray());
+        Assert.True(includes[0].IsMarked);
+        Assert.True(includes[0].IsResolved);
+        Assert.False(includes[1].IsMarked);
+        Assert.Equal(uint.MaxValue, new CppSession.DependencyData(new byte[2], 2).Version);
+    }
+
+    [Fact]
+    public void SourceRangeEndingAtTheLastTokenTakesThatTokenWhole()
+    {
+        string text = "// \u00e9t\u00e9\nint counter = 0;\nint total(int a, int b) { return a + b; }\n";
+        var bytes = new List<byte> { 0xEF, 0xBB, 0xBF };
+        bytes.AddRange(Encoding.UTF8.GetBytes(text));
+        var source = new SourceText(bytes.ToArray());
+        int line = text.IndexOf("int total");
+        // As clang gives it: the start of "int" and the start of the closing brace, in bytes of the
+        // file (BOM and the two-byte letters included).
+        int start = source.ToByteOffset(line);
+        int end = source.ToByteOffset(text.IndexOf('}'));
+
+        Assert.Equal("int total(int a, int b) { return a + b; }", source.o(start, end, new Lexer(null)));
+        Assert.Equal("counter", source.o(source.ToByteOffset(text.IndexOf("counter")), source.ToByteOffset(text.IndexOf("counter")), new Lexer(null)));
+    }
+
+    [Fact]
+    public void QualifiedNamesSplitAtScopesOutsideBrackets()
+    {
+        var name = Localizer.t("std::map<int, std::string>::find(const int &)");
+        Assert.Equal(new[] { "std", "map<int, std::string>", "find" }, name.Segments.Select(s => s.Name).ToArray());
+        Assert.Equal("std::map::find", name.q(MemberFlags.d | MemberFlags.i));
+
+        name = Localizer.t("ns::Outer::operator<(const Outer &)");
+        Assert.Equal(new[] { "ns", "Outer", "operator<" }, name.Segments.Select(s => s.Name).ToArray());
+        Assert.Equal("const Outer &", name.Parameters);
+        Assert.Equal("operator<", name.q(MemberFlags.g));
+        Assert.Equal("ns::Outer::operator<", name.q(MemberFlags.d | MemberFlags.i | MemberFlags.b));
+        Assert.Equal("Outer<T>::f", Localizer.i("Outer<T>::f(T)", MemberFlags.d));
+        Assert.Equal("Outer::f(T)", Localizer.i("Outer<T>::f(T)", MemberFlags.i));
     }
 }
