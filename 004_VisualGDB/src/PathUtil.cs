@@ -39,6 +39,14 @@ public static class PathUtil
 
 	public static string UserProfilePath => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
+	/// <summary>
+	/// Expands the %NAME% environment variable references of a path.
+	/// </summary>
+	public static string ExpandSimpleMacro(string path)
+	{
+		return path == null ? null : Environment.ExpandEnvironmentVariables(path);
+	}
+
 	public static string ToFullPath(string path)
 	{
 		return Path.GetFullPath(path);
@@ -93,6 +101,24 @@ public static class PathUtil
 		var comparison = GetComparison(path1, flags);
 		for (int i = 0; i < c1.Count; i++)
 			if (!string.Equals(c1[i], c2[i], comparison))
+				return false;
+		return true;
+	}
+
+	/// <summary>
+	/// Whether path is the directory itself or lies under it.
+	/// </summary>
+	public static bool IsSameOrContainedIn(string path, string directory, PathSemanticsFlags flags)
+	{
+		if (path == null || directory == null)
+			return false;
+		var parts = SplitComponents(path);
+		var dirParts = SplitComponents(directory);
+		if (parts.Count < dirParts.Count)
+			return false;
+		var comparison = GetComparison(directory, flags);
+		for (int i = 0; i < dirParts.Count; i++)
+			if (!string.Equals(parts[i], dirParts[i], comparison))
 				return false;
 		return true;
 	}
