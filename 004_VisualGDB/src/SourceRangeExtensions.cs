@@ -71,7 +71,7 @@ public static class SourceRangeExtensions
         }
         catch (Exception ex)
         {
-            diagnotics?.ReportException(ex, "while trying to compute completion filter", ProbeOptions.None);
+            diagnotics?.LogException(ex, "while trying to compute completion filter", ProbeOptions.None);
             // Any failure yields an empty filter; filterRange may already hold the query-to-caret
             // range at that point.
             return "";
