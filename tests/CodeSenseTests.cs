@@ -434,4 +434,31 @@ public class CodeSenseTests
         Assert.Equal("Outer<T>::f", Localizer.i("Outer<T>::f(T)", MemberFlags.d));
         Assert.Equal("Outer::f(T)", Localizer.i("Outer<T>::f(T)", MemberFlags.i));
     }
+
+    [Fact]
+    public void SymbolIndexTablesReadBackWhatWasWrittenAndRejectPartialEntries()
+    {
+        var values = new MeldeTia.Collections.CompactArray<int>(2, 3, 2);
+        values.Add(7);
+        values.Add(-1);
+        values.Add(1 << 20);
+        var stream = new System.IO.MemoryStream();
+        var writer = new System.IO.BinaryWriter(stream);
+        TableSerializer.WriteIntArray(writer, values);
+        TableSerializer.WriteRawTable(writer, new RawTable(3, new byte[] { 1, 2, 3, 4, 5 }));
+        // A table of 4-byte entries whose length is 6 bytes.
+        TableSerializer.WriteTable(writer, new byte[6], 4);
+        writer.Flush();
+        stream.Position = 0;
+        var reader = new System.IO.BinaryReader(stream);
+
+        var table = TableSerializer.ReadTable(reader);
+        var raw = TableSerializer.ReadRawTable(reader);
+        var ex = Assert.Throws<Exception>(() => TableSerializer.ReadTable(reader));
+
+        Assert.Equal(new[] { 7, -1, 1 << 20 }, Enumerable.Range(0, table.Length).Select(i => table[i]).ToArray());
+        Assert.Equal(3, raw.c);
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, raw.a());
+        Assert.Equal("Inconsistent table length: 6/4", ex.Message);
+    }
 }
