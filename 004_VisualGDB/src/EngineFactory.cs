@@ -36,6 +36,9 @@ public class EngineFactory : IDisposable
 		return (NativeEngine)ClangEngine.CodeSenseEngine.Create(mainContentsCacheDirectory, sysIncludeFolders ?? new string[0], userIncludeFolders ?? new string[0], preamble);
 	}
 
+	/// <summary>
+	/// The factory holds nothing of its own: each session releases the engine it was given.
+	/// </summary>
 	public void Dispose()
 	{
 	}
