@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using Dravidor.Editor.DataModel;
 
 namespace CppProjectEngine.Interfaces
 {
