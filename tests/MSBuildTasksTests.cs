@@ -300,4 +300,61 @@ public class MSBuildTasksTests : IDisposable
         var state = BSPEngine.XmlTools.LoadObject<VisualGDB.Backend.TeamSettings.TeamSettingsState>(Path.Combine(dataDir, "TeamSettingsState.xml"));
         Assert.Equal(File.GetLastWriteTimeUtc(Path.Combine(shared, "TeamSettings.xml")), state.Timestamp.ToUniversalTime());
     }
+    /// <summary>
+    /// An embedded-style program linked by gcc at Debug/app: its code at a FLASH address, its
+    /// data at a RAM address. Returns the total size of its allocated sections at or above
+    /// the RAM address, as readelf lists them.
+    /// </summary>
+    ulong LinkEmbeddedProgram()
+    {
+        Directory.CreateDirectory(Path.Combine(_Dir, "Debug"));
+        File.WriteAllText(Path.Combine(_Dir, "prog.c"), "int counter = 5;\nchar buffer[1000];\nint main(void) { buffer[0] = 1; return counter; }\nvoid _start(void) { main(); for (;;) ; }\n");
+        Run("gcc", "-O0 -nostdlib -static -fno-pie -no-pie -Wl,--build-id=none -Wl,-Ttext=0x08000000 -Wl,-Tdata=0x20000000 -o Debug/app prog.c", _Dir, out int exitCode);
+        Assert.Equal(0, exitCode);
+
+        ulong ram = 0;
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(Run("readelf", "-SW Debug/app", _Dir, out _), @"\]\s+(\S+)\s+\S+\s+([0-9a-f]+)\s+[0-9a-f]+\s+([0-9a-f]+)\s+[0-9a-f]+\s+(\S*A\S*)\s"))
+            if (Convert.ToUInt64(m.Groups[2].Value, 16) >= 0x20000000)
+                ram += Convert.ToUInt64(m.Groups[3].Value, 16);
+        return ram;
+    }
+
+    [Fact]
+    public void CompleteEmbeddedBuildReportsTheUseOfEachMemoryOfTheLinkerScript()
+    {
+        ulong ram = LinkEmbeddedProgram();
+        File.WriteAllText(Path.Combine(_Dir, "layout.ld"), "RAM_SIZE = 32K;\nMEMORY\n{\n  FLASH (rx) : ORIGIN = 0x08000000, LENGTH = 64K /* main FLASH */\n  RAM (rwx) : ORIGIN = 0x20000000, LENGTH = RAM_SIZE\n  CCMRAM (rw) : ORIGIN = 0x10000000, LENGTH = 0x2000\n}\n");
+
+        string log = Build("CompleteEmbeddedBuild", "EffectiveLinkerScript=layout.ld", "OutputMemoryUtilization=true");
+
+        Assert.Matches(@"FLASH:\s+[1-9]\d* of\s+65536 bytes used", log);
+        Assert.Matches(@"RAM:\s+" + ram + @" of\s+32768 bytes used", log);
+        Assert.Matches(@"CCMRAM:\s+0 of\s+8192 bytes used \(0\.0%\)", log);
+        Assert.DoesNotContain("guessed", log);
+    }
+
+    [Fact]
+    public void OutputMemoryUtilizationGuessesFlashAndRamWithoutALinkerScript()
+    {
+        ulong ram = LinkEmbeddedProgram();
+
+        string log = Build("MemoryUtilization");
+
+        Assert.Contains("Memory utilization of app (memory regions guessed from the section addresses):", log);
+        Assert.Matches(@"RAM:\s+" + ram + @" of\s+\d+ bytes used", log);
+    }
+
+    [Fact]
+    public void ExternalMemoryInitializationFilesHoldTheDataLoadedOutsideTheStartMemory()
+    {
+        LinkEmbeddedProgram();
+
+        Build("CompleteEmbeddedBuild", "GenerateExternalMemoryInitializationFiles=true");
+
+        // The program starts from FLASH, which the debugger programs from the ELF file; the
+        // initialized data is loaded at its RAM address.
+        Assert.False(File.Exists(Path.Combine(_Dir, "Debug", "app-FLASH.bin")));
+        byte[] image = File.ReadAllBytes(Path.Combine(_Dir, "Debug", "app-RAM.bin"));
+        Assert.Equal(new byte[] { 5, 0, 0, 0 }, image.Take(4).ToArray());
+    }
 }

@@ -62,11 +62,13 @@ public class MemoryReportBuilder
             {
                 switch (section.MemoryType)
                 {
-                    // A RAM section also widens the flash range through its load address. A
-                    // section with no load address adds nothing to flash.
+                    // A RAM section loaded from elsewhere also widens the flash range through its
+                    // load address. A section with no load address, or loaded where it runs,
+                    // adds nothing to flash.
                     case ElfBase.ImageSection.SectionKind.Ram:
                         ram.IncludeSection(section);
-                        flash.IncludeSection(section, true);
+                        if (section.LoadAddress != section.Address)
+                            flash.IncludeSection(section, true);
                         break;
                     case ElfBase.ImageSection.SectionKind.Flash:
                     // Sections outside both known ranges still widen the guessed flash range.

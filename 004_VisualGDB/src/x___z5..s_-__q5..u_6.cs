@@ -231,7 +231,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
             {
                 throw new FileNotFoundException("Missing " + linkerScriptInfo);
             }
-            return ns3.b(linkerScriptInfo.Path, linkerScriptInfo.SearchPath, new OutputLineHandler(segments.ReportLine));
+            return LinkerScriptMemoryMap.Load(linkerScriptInfo.Path, linkerScriptInfo.SearchPath);
         }
         catch (Exception e)
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using BSPEngine;
 using Dravidor.GUI.Portable.Services;
@@ -190,6 +191,83 @@ namespace VisualGDB.MSBuild
 		public void StoreDiagnosticLine(string line)
 		{
 			Diagnostics2.Log.Info(line);
+		}
+
+		/// <summary>
+		/// Reports how much of each memory the built program takes, one line per memory: the
+		/// memories that the linker script declares in its MEMORY blocks, or, without a script,
+		/// FLASH and RAM as the sections' addresses suggest.
+		/// </summary>
+		public void OutputMemoryUtilization(string targetPath, string linkerScript)
+		{
+			MCUMemory[] memories = null;
+			if (!string.IsNullOrEmpty(linkerScript) && File.Exists(linkerScript))
+				memories = LinkerScriptMemoryMap.Load(linkerScript, null).Memories;
+
+			var report = MemoryReportBuilder.BuildMemoryReport(targetPath, null, memories);
+			SendSyntheticLineToAdvancedSink("Memory utilization of " + Path.GetFileName(targetPath) + (report.ContainsGuessedMemoryAddresses ? " (memory regions guessed from the section addresses):" : ":"), OutputLineType.Info, null);
+			foreach (var memory in report.Memories)
+			{
+				if (memory.HideFromNormalView)
+					continue;
+				string line;
+				if (memory.Total == 0)
+					line = string.Format("  {0,-12} {1,10} bytes", memory.MemoryName + ":", memory.Used);
+				else
+					line = string.Format("  {0,-12} {1,10} of {2,10} bytes used ({3:F1}%)", memory.MemoryName + ":", memory.Used, memory.Total, memory.Used * 100.0 / memory.Total);
+				SendSyntheticLineToAdvancedSink(line, OutputLineType.Info, null);
+			}
+		}
+
+		/// <summary>
+		/// Writes the initial contents of each memory that the program loads data into, other
+		/// than the memory it starts from (which the debugger programs from the ELF file itself),
+		/// into "&lt;target&gt;-&lt;memory&gt;.bin": a raw image from the lowest to the highest loaded
+		/// byte of that memory, gaps filled with 0xFF as in erased FLASH. The memories are FLASH and
+		/// RAM as the sections' addresses suggest. Returns the files written.
+		/// </summary>
+		public string[] GenerateMemoryInitializationFiles(string targetPath)
+		{
+			var report = MemoryReportBuilder.BuildMemoryReport(targetPath, null, null);
+			var written = new List<string>();
+			using (var elf = new ElfBase(targetPath, null, null))
+			{
+				var startMemory = report.Memories.FirstOrDefault(m => m.Sections.Any(s => s.Address <= elf.EntryPoint && elf.EntryPoint < s.Address + s.Size));
+				foreach (var memory in report.Memories)
+				{
+					if (memory == startMemory)
+						continue;
+
+					var blocks = new List<KeyValuePair<ulong, byte[]>>();
+					foreach (var record in memory.Sections)
+					{
+						var section = elf.Sections.FirstOrDefault(s => s.Name == record.Name && s.IsAllocated);
+						if (section == null || !section.HasContents || section.Size == 0)
+							continue;
+						// A section that runs here but is loaded elsewhere is copied here by the
+						// program's startup code, not by the loader.
+						if (!record.IsLoadView && section.LoadAddress.HasValue && section.LoadAddress.Value != section.Address)
+							continue;
+						blocks.Add(new KeyValuePair<ulong, byte[]>(record.Address, elf.ReadSectionData(section)));
+					}
+					if (blocks.Count == 0)
+						continue;
+
+					ulong start = blocks.Min(b => b.Key);
+					ulong end = blocks.Max(b => b.Key + (ulong)b.Value.Length);
+					var image = new byte[end - start];
+					for (int i = 0; i < image.Length; i++)
+						image[i] = 0xFF;
+					foreach (var block in blocks)
+						Array.Copy(block.Value, 0, image, (long)(block.Key - start), block.Value.Length);
+
+					string file = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(targetPath)), Path.GetFileNameWithoutExtension(targetPath) + "-" + memory.MemoryName + ".bin");
+					File.WriteAllBytes(file, image);
+					SendSyntheticLineToAdvancedSink(string.Format("Initial contents of {0} (0x{1:x8}-0x{2:x8}) written to {3}", memory.MemoryName, start, end, file), OutputLineType.Info, null);
+					written.Add(file);
+				}
+			}
+			return written.ToArray();
 		}
 
 		/// <summary>

@@ -26,7 +26,7 @@ namespace Dravidor.build.tasks.shared
             {
                 // Disposing the helper ends its use of the log adapter before Execute returns.
                 using (var helper = new BuildHelper(VisualGDBSettingsFile, ProjectName, Dravidor.Build.Tasks.InitializeBuiltProjectContext.GetCachedInfoForProject(VisualGDBSettingsFile), new Dravidor.Build.Tasks.BuildLogOutputAdapter(Log, Dravidor.Build.Tasks.MessageQueueingMode.None), MSBuildActionType.Default, null))
-                    helper.OutputCPUUtilization(TargetPath);
+                    helper.OutputMemoryUtilization(TargetPath, null);
                 return true;
             }
             catch (Exception e)
