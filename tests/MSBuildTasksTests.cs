@@ -357,4 +357,42 @@ public class MSBuildTasksTests : IDisposable
         byte[] image = File.ReadAllBytes(Path.Combine(_Dir, "Debug", "app-RAM.bin"));
         Assert.Equal(new byte[] { 5, 0, 0, 0 }, image.Take(4).ToArray());
     }
+    /// <summary>
+    /// A project that make builds into Debug/app, with its settings file.
+    /// </summary>
+    string CreateMakeProject(string source)
+    {
+        File.WriteAllText(Path.Combine(_Dir, "main.c"), source);
+        File.WriteAllText(Path.Combine(_Dir, "Makefile"), "Debug/app: main.c\n\tmkdir -p Debug\n\tgcc main.c -o $@\n\nclean:\n\trm -rf Debug\n");
+        string settingsFile = Path.Combine(_Dir, "make-Debug.vgdbsettings");
+        new VisualGDBProjectSettings2 { ConfigurationName = "Debug", Build = new VisualGDB.Backend.Subsystems.Build.Make.MakeBuildSubsystemSettings { MakeFilePathRelativeToSourceDir = "Makefile" } }.SaveAsOrThrow(settingsFile, true);
+        return "LaunchSettingsFile=" + settingsFile;
+    }
+
+    [Fact]
+    public void LaunchVisualGDBBuildsAndCleansTheProject()
+    {
+        string settings = CreateMakeProject("int main() { return 0; }\n");
+
+        string log = Build("Launch", "Action=Build", settings);
+        Assert.Contains("gcc main.c -o Debug/app", log);
+        Assert.True(File.Exists(Path.Combine(_Dir, "Debug", "app")));
+
+        Build("Launch", "Action=Clean", settings);
+        Assert.False(Directory.Exists(Path.Combine(_Dir, "Debug")));
+    }
+
+    [Fact]
+    public void AFailedLaunchReportsTheErrorAndMarksTheUpToDateDatabaseFailed()
+    {
+        string settings = CreateMakeProject("int main() { return undefined_name; }\n");
+        Build("FastUpToDateCheck", "FastUpToDateCheckDatabaseFile=Project.vgdbdeps");
+
+        string log = Build("Launch", out bool succeeded, "Action=Build", settings, "FastUpToDateCheckDatabaseFile=Project.vgdbdeps");
+
+        Assert.False(succeeded);
+        Assert.Matches(@"main\.c\(1,\d+\): error\b.*undefined_name", log);
+        var db = new FastDependencyDatabase(Path.Combine(_Dir, "Project.vgdbdeps"));
+        Assert.Equal(FastDependencyDatabase.DependencyRecordSource.HasErrors | FastDependencyDatabase.DependencyRecordSource.IsIncomplete, db.PresentSourcesAndFlags & (FastDependencyDatabase.DependencyRecordSource.HasErrors | FastDependencyDatabase.DependencyRecordSource.IsIncomplete));
+    }
 }

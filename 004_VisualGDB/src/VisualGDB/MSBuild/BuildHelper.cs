@@ -194,6 +194,52 @@ namespace VisualGDB.MSBuild
 		}
 
 		/// <summary>
+		/// Runs the build action of a project as the command-line program does for /msbuild
+		/// ("Build") and /msbuild-clean ("Clean"): the project's build subsystem builds or cleans
+		/// it, and the lines of its tools reach the sink, parsed into errors and warnings. The
+		/// generated makefile, the target, the solution and the cancel event go with the build
+		/// settings. A failed build throws once its errors are in the log.
+		/// </summary>
+		public static void LaunchBuildAction(string action, string settingsFile, string generatedMakefile, string targetPath, string solutionPath, string projectPath, string cancelEventName, ISimpleFormattedBuildLogLineSink sink, string remoteBuildTool)
+		{
+			VisualGDBExtensibility.BuildMode mode;
+			switch ((action ?? "").ToLowerInvariant())
+			{
+				case "build":
+					mode = VisualGDBExtensibility.BuildMode.MSBuild;
+					break;
+				case "clean":
+					mode = VisualGDBExtensibility.BuildMode.MSBuildClean;
+					break;
+				default:
+					throw new BuildFailedException("Unsupported build action: " + action);
+			}
+
+			if (string.IsNullOrEmpty(settingsFile) || !File.Exists(settingsFile))
+				throw new BuildFailedException("Missing project settings file: " + settingsFile);
+
+			var launchInfo = new ProjectBuilder.ProjectLaunchInfo
+			{
+				ProjectFile = string.IsNullOrEmpty(projectPath) ? null : projectPath,
+				SettingsFile = Path.GetFullPath(settingsFile),
+				BuildSettings = new ProjectBuilder.BuildSettings
+				{
+					GeneratedMakefile = generatedMakefile,
+					TargetPath = targetPath,
+					SolutionPath = solutionPath,
+					CancelEvent = cancelEventName,
+				}
+			};
+
+			var projectSettings = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(launchInfo.SettingsFile, launchInfo.ProjectFile));
+			using (var builder = new ProjectBuilder(projectSettings, launchInfo, new SinkAdapter(sink), mode, 0, false))
+			{
+				if (!builder.Build(mode))
+					throw new BuildFailedException(string.Format("{0} failed for {1}", action, Path.GetFileName(settingsFile)));
+			}
+		}
+
+		/// <summary>
 		/// Reports how much of each memory the built program takes, one line per memory: the
 		/// memories that the linker script declares in its MEMORY blocks, or, without a script,
 		/// FLASH and RAM as the sections' addresses suggest.
