@@ -84,8 +84,8 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	private readonly Type[] _standardCommandDefinitionTypes;
 	private string _caption;
 	private bool _fileChangesIgnored;
-	public readonly DocumentManager documentTracker;
-	private DropData _activeDragOperation;
+	public readonly ItemOpener documentTracker;
+	private ProjectReferenceResolver _activeDragOperation;
 	private IVsUIHierWinClipboardHelper _clipboardHelper;
 	private uint _clipboardHelperEventsHandle;
 
@@ -102,7 +102,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	/// </summary>
 	uint _itemIdCounter = 1;
 	readonly Dictionary<Guid, Dictionary<uint, object>> _commandTables = new Dictionary<Guid, Dictionary<uint, object>>();
-	readonly Dictionary<uint, ItemName> _extendedItemIdMap = new Dictionary<uint, ItemName>();
+	readonly Dictionary<uint, DocumentRef> _extendedItemIdMap = new Dictionary<uint, DocumentRef>();
 	readonly Dictionary<string, uint> _extendedItemMapByPath = new Dictionary<string, uint>();
 	/// <summary>
 	/// Keeps the parent id of each removed item, so VSHPROPID_Parent can still be answered after
@@ -121,10 +121,10 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	public ProjectHierarchy(HierarchyNode rootNode, IconSet icons, Guid projectGuid, Type[] commandSetTypes, VisualGDBPackageCommon package)
 	{
 		this.package = package;
-		// The site is set before DocumentManager is created, because the manager is given
+		// The site is set before ItemOpener is created, because the manager is given
 		// siteProvider.
 		SetSite((IOleServiceProvider)((System.IServiceProvider)package).GetService(typeof(IOleServiceProvider)));
-		documentTracker = new DocumentManager(siteProvider, this, package);
+		documentTracker = new ItemOpener(siteProvider, this, package);
 		if (icons != null)
 		{
 			// The image list is built once per icon set and cached on that set. IconIndex values
@@ -135,7 +135,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				imageList = new System.Windows.Forms.ImageList { ColorDepth = System.Windows.Forms.ColorDepth.Depth32Bit };
 				foreach (FieldInfo field in icons.IconType.GetFields(BindingFlags.Static | BindingFlags.Public))
 				{
-					PortableImageSource image = ExtensibilityHelper.GetEnvironment().IconLibrary.ResolveIcon(field.GetValue(null));
+					PortableImageSource image = AppHost.GUIService.IconLibrary.ResolveIcon(field.GetValue(null));
 					imageList.Images.Add(ToBitmap(image));
 				}
 				icons.SetCachedImageList(imageList);
@@ -214,7 +214,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			item.Handle = handle;
 	}
 
-	public uint GetOrAddItemId(ItemName name)
+	public uint GetOrAddItemId(DocumentRef name)
 	{
 		if (_extendedItemMapByPath.TryGetValue(name.Path, out var existing))
 			return existing;
@@ -225,7 +225,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		return id;
 	}
 
-	protected ItemName GetItemName(uint id) => _extendedItemIdMap.GetOrDefault(id);
+	protected DocumentRef GetItemName(uint id) => _extendedItemIdMap.GetOrDefault(id);
 
 	void UpdateItemIDs()
 	{
@@ -238,15 +238,15 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				continue;
 			try
 			{
-				string path = PathHelper2.NormalizePath(d.Path);
+				string path = PathHelper2.NormalizePath(d.FilePath);
 				if (_pathToNode.TryGetValue(path, out var list) && list.Count > 0)
-					documentTracker.UpdateItemId(d, list.First().ItemId);
+					documentTracker.MoveDocument(d, list.First().ItemId);
 				else
-					documentTracker.UpdateItemId(d, NilItemId);
+					documentTracker.MoveDocument(d, NilItemId);
 			}
 			catch (Exception ex)
 			{
-				Log.Default.LogException(ex, "Failed to update ItemID for an open document");
+				Diagnostics2.Log.Error(ex, "Failed to update ItemID for an open document");
 			}
 		}
 	}
@@ -350,7 +350,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			sink.OnInvalidateItems(RootItemId);
 	}
 
-	protected ProjectBrowseObject RootHierarchyItem
+	protected ProjectConfigurationNode RootHierarchyItem
 	{
 		get
 		{
@@ -497,9 +497,9 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					guid = typeof(VisualGDBPackage).GUID;
 					return ResultNotImplemented;
 			}
-			// Unhandled properties throw NotSupportedError, and its HResult becomes the return
-			// value.
-			throw new NotSupportedError();
+			// Unhandled properties throw UnimplementedException, and its HResult becomes the
+			// return value.
+			throw new UnimplementedException();
 		}
 		catch (Exception ex)
 		{
@@ -535,7 +535,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		// Setting the project id GUID is accepted and ignored. Any other property throws.
 		if (propid == (int)__VSHPROPID.VSHPROPID_ProjectIDGuid)
 			return ResultSuccess;
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	protected virtual VsStateIcon GetStateIcon(HierarchyNode node) => VsStateIcon.STATEICON_NOSTATEICON;
@@ -647,7 +647,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					}
 					catch (Exception ex)
 					{
-						ErrorLog.LogException(ex);
+						Diagnostics2.Log.Error(ex, "failed to create the browse object");
 						pvar = null;
 					}
 					return pvar != null ? ResultSuccess : ResultFailure;
@@ -692,8 +692,8 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				case __VSHPROPID.VSHPROPID_ExtObject:
 					// Automation objects are returned only when enabled in settings. Otherwise the
 					// query ends in DISP_E_MEMBERNOTFOUND.
-					if (!ExtensibilityHelper.Host.GetSettings().Common.Other.EnableAutomationForAdvancedProjects)
-						Log.Diagnostics.WriteLine("VS queried automation object for " + n.GetDisplayName() + ", but the automation interfaces are disabled via VisualGDB settings");
+					if (!AppHost.ActionRunner.Settings.Common.Other.EnableAutomationForAdvancedProjects)
+						Diagnostics2.Log.Info("VS queried automation object for " + n.GetDisplayName() + ", but the automation interfaces are disabled via VisualGDB settings");
 					else
 					{
 						pvar = new ProjectItemAdapter(this, node, GetService2<EnvDTE.DTE, EnvDTE.DTE>());
@@ -739,7 +739,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		return null;
 	}
 
-	private object GetIntegratedExtendedNodeProperty(uint itemId, ItemName name, __VSHPROPID propId)
+	private object GetIntegratedExtendedNodeProperty(uint itemId, DocumentRef name, __VSHPROPID propId)
 	{
 		switch (propId)
 		{
@@ -765,7 +765,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			node.IsLoaded = true;
 			BrowseObject browseObject = node.Node.GetBrowseObject();
 			if (browseObject != null)
-				node.Context = new ProjectBrowseObject(new HierarchyNode2 { Hierarchy = this, ItemId = node.ItemId }, browseObject);
+				node.Context = new ProjectConfigurationNode(new HierarchyNode2 { Owner = this, Index = node.ItemId }, browseObject);
 		}
 	}
 	#endregion
@@ -775,18 +775,18 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	{
 		if (range == typeof(VSConstants.VSStd97CmdID).GUID)
 		{
-			// The result lines up with ids, and unknown ids give null entries. Std97 and Std2K ids
-			// go through CommandIdMapper, and other groups use the tables built in the
-			// constructor.
+			// The result lines up with ids. Std97 and Std2K ids go through CommandMap (unknown ones
+			// give StandardCommand.None); other groups use the tables built in the constructor
+			// (unknown ones give null entries).
 			if (ids == null)
 				return null;
-			return ids.ArraySelect(id => (object) CommandIdMapper.FromStd97((VSConstants.VSStd97CmdID) id));
+			return ids.ArraySelect(id => (object) CommandMap.MapStd97((VSConstants.VSStd97CmdID) id));
 		}
 		if (range == typeof(VSConstants.VSStd2KCmdID).GUID)
 		{
 			if (ids == null)
 				return null;
-			return ids.ArraySelect(id => (object) CommandIdMapper.FromStd2K((VSConstants.VSStd2KCmdID) id));
+			return ids.ArraySelect(id => (object) CommandMap.MapStd2K((VSConstants.VSStd2KCmdID) id));
 		}
 		var commands = _commandTables.GetOrDefault(range);
 
@@ -801,7 +801,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		int menuIntId = 0;
 
 		if ((nodes?.Count ?? 0) < 1)
-			return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+			return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 
 		// The menu is chosen as follows. If the root is selected, the project menu is used. If all
 		// nodes share one custom menu, that menu is used. If none has a custom menu, the folder
@@ -811,7 +811,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			menuIntId = ProjectNodeMenuId;
 		else
 		{
-			var ranges = nodes.Select(n => (object) n.Node.GetCommandHandler()?.GetContextMenu() ?? 0)
+			var ranges = nodes.Select(n => (object) n.Node.GetCommandHandler()?.CommandGroupId ?? 0)
 				.Distinct().ToArray();
 
 			if (ranges.Length == 1)
@@ -880,7 +880,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			case __VSHPROPID.VSHPROPID_EditLabel:
 				HierarchyItem node = TryGetByID(itemid, true);
 				if (!(node.Node is EditableNode editable))
-					throw new NotSupportedError();
+					throw new UnimplementedException();
 				// An EditableNode that cannot rename still reports success. Nodes that are not
 				// EditableNode throw.
 				if (editable.CanRename())
@@ -908,7 +908,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				_caption = var as string;
 				return ResultSuccess;
 		}
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	protected void RaiseIconChanged(uint itemId, VsStateIcon icon, uint flags)
@@ -946,7 +946,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		return ResultSuccess;
 	}
 
-	protected void ExpandAndActivate(ItemName item, bool rename)
+	protected void ExpandAndActivate(DocumentRef item, bool rename)
 	{
 		if (_pathToNode.TryGetValue(PathHelper2.NormalizePath(item.Path), out var nodes) && nodes.Count > 0)
 		{
@@ -1003,7 +1003,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	public int Unused0()
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	public int AdviseHierarchyEvents(IVsHierarchyEvents eventSink, out uint cookie)
@@ -1018,22 +1018,22 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	public int Unused1()
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	public int Unused2()
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	public int Unused3()
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	public int Unused4()
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	public int QueryStatusCommand(uint itemid, ref Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, IntPtr pCmdText)
@@ -1083,7 +1083,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 						// The node's handler decides the rest. False hides the command, true
 						// enables it, and null leaves it unhandled. If nothing in the batch was
 						// handled, OLECMDERR_E_NOTSUPPORTED is returned.
-						bool? state = node.GetCommandHandler()?.QueryStatus(defObject);
+						bool? state = node.GetCommandHandler()?.QueryCommandState(defObject);
 						if (state.HasValue)
 						{
 							if (!state.Value)
@@ -1098,7 +1098,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			if (supported)
 				return ResultSuccess;
 		}
-		return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+		return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 	}
 
 	protected void ExpandProjectNode(uint itemId, bool bold)
@@ -1176,13 +1176,13 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					// set.
 					if (node != null && (node.Node as ObservableNode)?.HandlesActivation() != true)
 					{
-						ItemName name = node.Node?.GetCanonicalName() ?? default(ItemName);
+						DocumentRef name = node.Node?.GetCanonicalName() ?? default(DocumentRef);
 						if (itemId != RootItemId)
 						{
 							if (name.Kind == ItemKind2.File && name.IsValid() && File.Exists(node.Node.GetCanonicalName().Path))
-								documentTracker.OpenItem(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), DocumentManager.OpenMode.Default, true, default(Guid), null);
+								documentTracker.OpenDocument(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), ItemOpener.WindowShowMode.Activate, true, default(Guid), null);
 							else if (name.Kind == ItemKind2.Virtual && ProjectProvider != null)
-								documentTracker.OpenItem(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), DocumentManager.OpenMode.Default, true, default(Guid), null);
+								documentTracker.OpenDocument(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), ItemOpener.WindowShowMode.Activate, true, default(Guid), null);
 						}
 					}
 					break;
@@ -1199,7 +1199,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				StandardPaste(GetSelectedNodes());
 		}
 
-		return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+		return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 	}
 
 	public int IsItemDirty(uint itemid, IntPtr punkDocData, out int pfDirty)
@@ -1245,11 +1245,11 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		}
 
 		HierarchyItem fileNode = TryGetByID(itemid, false);
-		ItemName path;
+		DocumentRef path;
 		if (fileNode != null)
 			path = fileNode.Node.GetCanonicalName();
 		else if (!_extendedItemIdMap.TryGetValue(itemid, out path))
-			path = default(ItemName);
+			path = default(DocumentRef);
 
 		// silentSaveAsName is passed on in every mode. The path comes from the live item, else
 		// from a GetOrAddItemId item, else it is the default.
@@ -1257,19 +1257,19 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		return ResultSuccess;
 	}
 
-	protected virtual void OnPathChanged(uint previousId, HierarchyNode node, ItemName path, string changedCanonicalPath)
+	protected virtual void OnPathChanged(uint previousId, HierarchyNode node, DocumentRef path, string changedCanonicalPath)
 	{
 		(node as EditableNode)?.OnSavedAs(changedCanonicalPath);
 	}
 
 	public int IsItemReloadable(uint itemId, out int pfReloadable)
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	public int ReloadItem(uint itemId, uint reloadFlags)
 	{
-		throw new NotSupportedError();
+		throw new UnimplementedException();
 	}
 
 	protected bool FileChangesIgnored
@@ -1329,7 +1329,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			{
 				// The open document is closed first. Whether the file itself is deleted follows
 				// the DeleteFromStorage bit. Cancelling maps to E_ABORT.
-				documentTracker.CloseDocument(n.GetCanonicalName().Path, this, GetService2<SVsSolution, IVsSolution>());
+				documentTracker.CloseDocumentElement(n.GetCanonicalName().Path, this, GetService2<SVsSolution, IVsSolution>());
 				(n as EditableNode)?.Delete((dwDelItemOp & (uint)__VSDELETEITEMOPERATION.DELITEMOP_DeleteFromStorage) != 0);
 			}
 
@@ -1365,7 +1365,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		// The clipboard data is built from the shell selection. nodeObjects only decides which
 		// items get the cut highlight.
 		DataObject dataObject = PrepareNodeDragAndDropObject(out _);
-		ErrorHandler.ThrowOnFailure(GlobalMemory.OleSetClipboard(dataObject));
+		ErrorHandler.ThrowOnFailure(NativeMemory.OleSetClipboard(dataObject));
 		if (cut)
 		{
 			GetClipboardHelper().Cut((IDataObject)dataObject);
@@ -1397,21 +1397,21 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 		IDataObject dataObject;
 
-		GlobalMemory.OleGetClipboard(out dataObject);
+		NativeMemory.OleGetClipboard(out dataObject);
 		if (dataObject == null)
 			return;
 
-		var dropData = DropData.FromDataObject(dataObject, GetService2<SVsSolution, IVsSolution>());
+		var dropData = ProjectReferenceResolver.Create(dataObject, GetService2<SVsSolution, IVsSolution>());
 		DropEffect operations = GetDragAndDropTargetOperationMask(dropData, target.ItemId);
 		if (operations == 0)
 			return;
 
 		// The clipboard helper learns of the paste before the target receives the sources.
 		GetClipboardHelper().Paste(dataObject, (uint) operations);
-		if (dropData.Entries != null)
+		if (dropData.References != null)
 		{
 			EnsureDropSourcesResolved(dropData);
-			((DropTarget) target.Node).AcceptDrop(dropData.Sources.OfType<DropSource>(), operations);
+			((DropTarget) target.Node).AcceptDrop(dropData.Candidates.OfType<DropSource>(), operations);
 		}
 	}
 
@@ -1513,8 +1513,8 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			return null;
 
 		var dataObject = new DataObject();
-		dataObject.AddStringFormat(ClipboardFormat.ProjectItems, projectReferences, true);
-		dataObject.AddStringFormat(ClipboardFormat.ProjectPath, new StringBuilder(RootNode.GetCanonicalName().Path), true);
+		dataObject.AddStringFormat(NativeMemory.ProjectItemsFormat, projectReferences, true);
+		dataObject.AddStringFormat(NativeMemory.ProjectPathFormat, new StringBuilder(RootNode.GetCanonicalName().Path), true);
 		return dataObject;
 	}
 
@@ -1533,14 +1533,14 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	#endregion
 
 	#region IVsHierarchyDropDataTarget interface definition
-	private void EnsureDropSourcesResolved(DropData data)
+	private void EnsureDropSourcesResolved(ProjectReferenceResolver data)
 	{
-		if (data.Sources == null)
+		if (data.Candidates == null)
 		{
-			// Sources are resolved once per DropData. Entries from other hierarchies, unknown ids
-			// and nodes that are not DropSource are left out, so Sources can be shorter than
-			// Entries.
-			data.Sources = data.Entries
+			// Candidates are resolved once per drop. References from other hierarchies, unknown ids
+			// and nodes that are not DropSource are left out, so Candidates can be shorter than
+			// References.
+			data.Candidates = data.References
 				.Where(e => e.Hierarchy is ProjectHierarchy)
 				.Select(e => ((ProjectHierarchy) e.Hierarchy).TryGetByID(e.ItemId, false))
 				.Select(n => n?.Node as DropSource)
@@ -1549,14 +1549,14 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		}
 	}
 
-	private DropEffect GetDragAndDropTargetOperationMask(DropData data, uint itemid)
+	private DropEffect GetDragAndDropTargetOperationMask(ProjectReferenceResolver data, uint itemid)
 	{
-		if (data.Entries != null)
+		if (data.References != null)
 		{
 			if (GetNodeById(itemid, false) is DropTarget target)
 			{
 				EnsureDropSourcesResolved(data);
-				return target.QueryDrop(data.Sources.OfType<DropSource>());
+				return target.QueryDrop(data.Candidates.OfType<DropSource>());
 			}
 		}
 		return DropEffect.None;
@@ -1564,7 +1564,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	public int DragEnter(IDataObject pDataObject, uint grfKeyState, uint itemid, ref uint pdwEffect)
 	{
-		var ourDataObject = DropData.FromDataObject(pDataObject, GetService2<SVsSolution, IVsSolution>());
+		var ourDataObject = ProjectReferenceResolver.Create(pDataObject, GetService2<SVsSolution, IVsSolution>());
 		var effects = GetDragAndDropTargetOperationMask(ourDataObject, itemid);
 		// The data is stored for DragOver only when this item can accept it.
 		if (effects != 0)
@@ -1596,20 +1596,20 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			_activeDragOperation = null;
 			// The data is read again from pDataObject, and the effect the shell chose is passed on
 			// unchanged. Anything other than an accepted drop onto a DropTarget returns E_FAIL.
-			var ourDataObject = DropData.FromDataObject(pDataObject, GetService2<SVsSolution, IVsSolution>());
-			if (ourDataObject.Entries != null)
+			var ourDataObject = ProjectReferenceResolver.Create(pDataObject, GetService2<SVsSolution, IVsSolution>());
+			if (ourDataObject.References != null)
 			{
 				if (GetNodeById(itemid, false) is DropTarget target)
 				{
 					EnsureDropSourcesResolved(ourDataObject);
-					target.AcceptDrop(ourDataObject.Sources.OfType<DropSource>(), (DropEffect) pdwEffect);
+					target.AcceptDrop(ourDataObject.Candidates.OfType<DropSource>(), (DropEffect) pdwEffect);
 					return ResultSuccess;
 				}
 			}
 		}
 		catch (Exception ex)
 		{
-			ErrorLog.LogException(ex);
+			Diagnostics2.Log.Error(ex, "failed to drop the items");
 		}
 
 		return ResultFailure;
@@ -1640,7 +1640,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		private HierarchyNode _node;
 		public readonly uint ItemId;
 		public readonly HierarchyItem Parent2;
-		public ProjectBrowseObject Context;
+		public ProjectConfigurationNode Context;
 		public bool IsLoaded;
 		public int Handle;
 
@@ -1768,7 +1768,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 		private string GetPhysicalPath()
 		{
-			ItemName name = _item.Node.GetCanonicalName();
+			DocumentRef name = _item.Node.GetCanonicalName();
 			if (name.Kind == ItemKind2.File && name.IsValid())
 				return name.Path;
 			return null;
@@ -1924,7 +1924,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		public EnvDTE.Project ContainingProject => _project;
 	}
 
-	private class CommandTarget : IOleCommandTarget, ContextMenuHost
+	private class CommandTarget : IOleCommandTarget, ICommandSource
 	{
 		private readonly List<HierarchyItem> _items;
 		private readonly ProjectHierarchy _hierarchy;
@@ -2011,7 +2011,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					{
 						// Items whose handler answers null are ignored. Any false hides the
 						// command for the whole selection, and otherwise it is enabled.
-						bool?[] states = _items.Select(item => item.Node.GetCommandHandler()?.QueryStatus(command))
+						bool?[] states = _items.Select(item => item.Node.GetCommandHandler()?.QueryCommandState(command))
 							.Distinct()
 							.Where(state => state.HasValue)
 							.ToArray();
@@ -2029,7 +2029,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 			if (supported)
 				return ResultSuccess;
-			return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+			return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 		}
 
 		private DynamicCommand[] GetDynamicCommands(object source)
@@ -2065,12 +2065,12 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					// returned.
 					DynamicCommand dynamicCommand = GetDynamicCommands(entry.Source)?.TryGet((int)(nCmdID - entry.FirstCommandId));
 					if (dynamicCommand == null)
-						return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+						return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 					dynamicCommand.Execute();
 				}
 				catch (Exception ex)
 				{
-					ErrorLog.ShowException(ex, true);
+					ErrorReporter.ReportException(ex);
 				}
 				return ResultSuccess;
 			}
@@ -2095,29 +2095,29 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 				// Only items whose handler reports the command as enabled take part. A null or
 				// false answer leaves the item out.
-				var handlers = new List<CommandHandler>();
+				var handlers = new List<ICommandHandler>();
 				foreach (var item in _items)
 				{
-					CommandHandler handler = item.Node.GetCommandHandler();
-					bool enabled = handler != null && handler.QueryStatus(command).GetValueOrDefault();
+					ICommandHandler handler = item.Node.GetCommandHandler();
+					bool enabled = handler != null && handler.QueryCommandState(command).GetValueOrDefault();
 					if (enabled)
 						handlers.Add(item.Node.GetCommandHandler());
 				}
 
 				bool anyHandlers = handlers.Count > 0;
-				CommandHandler[] processedHandlers = null;
-				// A MultiItemCommandHandler may run the command for several handlers at once and
+				ICommandHandler[] processedHandlers = null;
+				// An ITransformer may run the command for several handlers at once and
 				// list them in processedHandlers. Those are dropped from the queue, and if the
 				// current handler was among them it is not run again on its own.
 				while (handlers.Count > 0)
 				{
-					CommandHandler handler = handlers.First();
+					ICommandHandler handler = handlers.First();
 					try
 					{
 						bool done = false;
-						if (handler is MultiItemCommandHandler multiItemHandler)
+						if (handler is ITransformer multiItemHandler)
 						{
-							multiItemHandler.ExecuteForMultiple(this, command, handlers.ToArray(), ref processedHandlers);
+							multiItemHandler.Transform(this, command, handlers.ToArray(), out processedHandlers);
 							if (!processedHandlers.IsNullOrEmpty())
 							{
 								handlers = handlers.Except(processedHandlers).ToList();
@@ -2125,11 +2125,11 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 							}
 						}
 						if (!done)
-							handler.Execute(this, command);
+							handler.ExecuteCommand(this, command);
 					}
 					catch (Exception ex)
 					{
-						ErrorLog.ShowException(ex, true);
+						ErrorReporter.ReportException(ex);
 					}
 					handlers.Remove(handler);
 				}
@@ -2139,7 +2139,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				if (anyHandlers)
 					return ResultSuccess;
 			}
-			return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+			return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 		}
 	}
 }
