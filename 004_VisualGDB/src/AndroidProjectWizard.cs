@@ -14,7 +14,7 @@ using VisualGDB.Backend.Subsystems.Build;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Interfaces.Plugins;
-using VisualGDB.TestEngine.TestFrameworkDefinition;
+using static VisualGDB.TestEngine.TestFrameworkDefinition;
 using VisualGDBProjectHelpers;
 
 /// <summary>

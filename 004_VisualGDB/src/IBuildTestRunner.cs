@@ -7,5 +7,5 @@ using VisualGDB.TestEngine;
 /// </summary>
 internal interface IBuildTestRunner : ISubsystem, INodeProcessor, IDisposable
 {
-	ISnapshotSource CreateTestRun(ProjectContext context, TestFrameworkDefinition.TestPlatform platform, IEnumerable<CallFrame> frames);
+	ISnapshotSource CreateTestRun(DebugLaunchContext context, TestFrameworkDefinition.TestPlatform platform, IEnumerable<CallFrame> frames);
 }

@@ -4,7 +4,7 @@ using System.Linq;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 using VisualGDB.TestEngine;
-using VisualGDB.TestEngine.TestFrameworkDefinition;
+using static VisualGDB.TestEngine.TestFrameworkDefinition;
 
 /// <summary>
 /// Builds a greentea test runner for an mbed project and exposes it as a snapshot source whose
@@ -13,19 +13,19 @@ using VisualGDB.TestEngine.TestFrameworkDefinition;
 class ProjectTestRunnerFactory : ISnapshotSource
 {
     DebuggableTestSet m_converter;
-    ProjectContext m_segment;
+    DebugLaunchContext m_segment;
     TestPlatform m_platform;
     GreenteaTestRunner m_executor;
     Action<int> m_processStarted;
 
-    public ProjectTestRunnerFactory(DebuggableTestSet converter, ProjectContext segment, TestPlatform platform)
+    public ProjectTestRunnerFactory(DebuggableTestSet converter, DebugLaunchContext segment, TestPlatform platform)
     {
         m_converter = converter;
         m_segment = segment;
         m_platform = platform;
     }
 
-    public static ProjectTestRunnerFactory Create(ProjectContext segment, TestPlatform platform, IEnumerable<CallFrame> requestedTestCases)
+    public static ProjectTestRunnerFactory Create(DebugLaunchContext segment, TestPlatform platform, IEnumerable<CallFrame> requestedTestCases)
     {
         if (platform.TestSelection is VisualGDB.TestEngine.GreenteaTestSelection)
         { 

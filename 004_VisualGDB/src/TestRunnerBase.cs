@@ -4,8 +4,8 @@ internal abstract class TestRunnerBase : System.IDisposable {
     protected readonly CallFrame[] Handlers;
     private System.Exception error;
     public TestRunnerBase.ErrorContext Context;
-    protected readonly ProjectContext Session;
-    private k1.FrameFilter filter;
+    protected readonly DebugLaunchContext Session;
+    private TestContainer.FrameFilter filter;
     public abstract void ReportFailure(GdbSession2 session, ResponseSession.DebugThread thread, string message, int skipFrames, bool fatal);
     public abstract void Execute();
     public abstract VisualGDB.TestEngine.TestReportingProtocolReader.IBasicStream OpenStream();
@@ -14,7 +14,7 @@ internal abstract class TestRunnerBase : System.IDisposable {
     /// Starts the watchdog thread before any subclass constructor body has run, so an override of
     /// Tick may be called on a partly constructed object.
     /// </summary>
-    public TestRunnerBase(ProjectContext session, int timeout, System.Collections.Generic.IEnumerable<CallFrame> handlers) {
+    public TestRunnerBase(DebugLaunchContext session, int timeout, System.Collections.Generic.IEnumerable<CallFrame> handlers) {
         Session = session;
         this.timeout = timeout;
         Handlers = System.Linq.Enumerable.ToArray(handlers);
@@ -101,24 +101,24 @@ internal abstract class TestRunnerBase : System.IDisposable {
             }
         }
     }
-    public event k1.FrameFilter FilterChanged {
+    public event TestContainer.FrameFilter FilterChanged {
         add {
-            k1.FrameFilter current = this.filter;
-            k1.FrameFilter previous;
+            TestContainer.FrameFilter current = this.filter;
+            TestContainer.FrameFilter previous;
             do {
                 previous = current;
-                k1.FrameFilter combined = (k1.FrameFilter)System.Delegate.Combine(previous, value);
+                TestContainer.FrameFilter combined = (TestContainer.FrameFilter)System.Delegate.Combine(previous, value);
                 // Lock-free add: retries until no other thread replaced the filter between the
                 // read and the swap.
                 current = System.Threading.Interlocked.CompareExchange(ref this.filter, combined, previous);
             } while (current != previous);
         }
         remove {
-            k1.FrameFilter current = this.filter;
-            k1.FrameFilter previous;
+            TestContainer.FrameFilter current = this.filter;
+            TestContainer.FrameFilter previous;
             do {
                 previous = current;
-                k1.FrameFilter combined = (k1.FrameFilter)System.Delegate.Remove(previous, value);
+                TestContainer.FrameFilter combined = (TestContainer.FrameFilter)System.Delegate.Remove(previous, value);
                 current = System.Threading.Interlocked.CompareExchange(ref this.filter, combined, previous);
             } while (current != previous);
         }

@@ -46,7 +46,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		return null;
 	}
 
-	public TestSession(ProjectContext context, TestFrameworkSettings testConfiguration, IEnumerable<CallFrame> tests, bool allowTestRestart)
+	public TestSession(DebugLaunchContext context, TestFrameworkSettings testConfiguration, IEnumerable<CallFrame> tests, bool allowTestRestart)
 		: base(context, GetTestTimeout(testConfiguration) ?? 0, tests)
 	{
 		_TestPlatform = testConfiguration.a;
