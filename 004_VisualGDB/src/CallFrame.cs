@@ -10,6 +10,11 @@ public struct CallFrame
 	/// The unique ID of the test; null in default(CallFrame), which stands for no test.
 	/// </summary>
 	public string TestID;
+	/// <summary>
+	/// Another ID the test framework gives the test (the one an argument-based test selection may
+	/// pass to the program); null where it has none.
+	/// </summary>
+	public string SecondaryID;
 	public string Name;
 	/// <summary>
 	/// The test suite (test group) the test belongs to; null for a test outside any suite.

@@ -77,29 +77,29 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			// for each test before its template is expanded.
 			string argString = string.Join(argumentBasedTestSelection.PerTestArgumentSeparator ?? " ", Handlers.Where(IsAccepted).Select(t => 
 			{
-				replacer.a("TestID", t.j);
-				replacer.a("TestAddress", string.Format("0x{0:x}", t.g));
+				replacer.SetVariableValue("TestID", t.TestID);
+				replacer.SetVariableValue("TestAddress", string.Format("0x{0:x}", t.ReferenceAddress));
 				if (argumentBasedTestSelection.TestIDRegex != null)
 				{
 					string id;
-					// SecondaryID falls back to j when a test has no secondary ID.
-					if(argumentBasedTestSelection.IDType == TestIDType.SecondaryID && t.c != null)
-						id = t.c;
+					// SecondaryID falls back to TestID when a test has no secondary ID.
+					if(argumentBasedTestSelection.IDType == TestIDType.SecondaryID && t.SecondaryID != null)
+						id = t.SecondaryID;
 					else
-						id = t.j;
+						id = t.TestID;
 					var match = argumentBasedTestSelection.TestIDRegex.Match(id);
 					if (match.Success)
 						for (int i = 0; i < match.Groups.Length; i++)
-							replacer.a(i.ToString(), match.Groups[i].Value);
+							replacer.SetVariableValue(i.ToString(), match.Groups[i].Value);
 				}
-				return replacer.a_2_2_2_2_2(argumentBasedTestSelection.PerTestArgumentTemplate);
+				return replacer.ExpandVariables(argumentBasedTestSelection.PerTestArgumentTemplate);
 			}).ToArray());
 			// Set only after every per-test expansion, so only the global template can use
 			// PerTestArguments.
-			replacer.a("PerTestArguments", argString);
+			replacer.SetVariableValue("PerTestArguments", argString);
 
 			var debUISettings = directDebugSettings.LaunchGDBSettings as GDBLaunchParametersNewInstance;
-			var cmdLine = replacer.a_2_2_2_2_2(argumentBasedTestSelection.GlobalArgumentTemplate) ?? "";
+			var cmdLine = replacer.ExpandVariables(argumentBasedTestSelection.GlobalArgumentTemplate) ?? "";
 				
 			// A response file is used only when a format is given, the limit is positive, the line
 			// exceeds it and the target is remote. With a limit of 8000 and a 9000-character line,
@@ -199,20 +199,20 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			if (helperBP == null)
 				throw new Exception("Failed to create a breakpoint at " + hbs.HookedEntry + ": " + error);
 
-			// A fresh marker object identifies this breakpoint. Only stops whose e is this exact
+			// A fresh marker object identifies this breakpoint. Only stops whose Extra is this exact
 			// object are handled below.
 			helperBP.p_2 = new object();
 			((ResponseSession)Session.q.f_4).StopPreparing += (session, stop) =>
 			{
-				if (stop.b == 0 && stop.e == helperBP.p_2)
+				if (stop.Reason == GDBController.KnownStopReason.Breakpoint && stop.Extra == helperBP.p_2)
 				{
 					// The handle is taken on the event thread and disposed only after
 					// OnExamineTestSchedule returns on the worker thread.
-					CompletionHandle handle = stop.g.b_2(true);
+					CompletionHandle handle = stop.Session.CreateHold(true);
 					new Thread(() =>
 					{
 						using (handle)
-							OnExamineTestSchedule(stop.c, hbs);
+							OnExamineTestSchedule(stop.Thread, hbs);
 					}).Start();
 				}
 			};
@@ -258,13 +258,13 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 					helperBP.p_2 = new object();
 					((ResponseSession)Session.q.f_4).StopPreparing += (session, stop) =>
 					{
-						if (stop.b == 0 && stop.e == helperBP.p_2)
+						if (stop.Reason == GDBController.KnownStopReason.Breakpoint && stop.Extra == helperBP.p_2)
 						{
-							CompletionHandle handle = stop.g.b_2(true);
+							CompletionHandle handle = stop.Session.CreateHold(true);
 							new Thread(() =>
 							{
 								using (handle)
-									SendSocketName(target, hookChannel, stop.c);
+									SendSocketName(target, hookChannel, stop.Thread);
 							}).Start();
 						}
 					};
@@ -363,8 +363,8 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 	void AbortExecutionAfterTestFailed(object sender, ItemEventArgs2 args)
 	{
 		ItemEventArgs meta = args.Hold.GetStopEvent();
-		meta.g = GDBController.KnownStopReason.SignalReceived;
-		meta.e = "The current test has reported a failure.\r\nPlease examine the call stack to understand what caused it.";
+		meta.Reason = GDBController.KnownStopReason.SignalReceived;
+		meta.Description = "The current test has reported a failure.\r\nPlease examine the call stack to understand what caused it.";
 		
 		if(args.ErrorCode > 0)
 			Context = new ErrorContext { Code = args.ErrorCode, Message = meta.a };
@@ -374,7 +374,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 
 	void OnInferiorStopped(ResponseSession session, ItemEventArgs meta)
 	{
-		if (meta.g == GDBController.KnownStopReason.Exited)
+		if (meta.Reason == GDBController.KnownStopReason.Exited)
 			_TestReportBuilder.CompleteReport(ReportStage.ProgramExited, null);
 	}
 
@@ -404,16 +404,16 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 	{
 		Context = default(ErrorContext);
 
-		if (stop.b != 0)
+		if (stop.Reason != GDBController.KnownStopReason.Breakpoint)
 		{
 			Exception error = Error;
 			if (error != null)
 			{
-				using (CompletionHandle handle = stop.g.b_2(false))
+				using (CompletionHandle handle = stop.Session.CreateHold(false))
 				{
-					var reason = handle.c();
-					reason.g = GDBController.KnownStopReason.SignalReceived;
-					reason.e = error.Message;
+					var reason = handle.GetStopEvent();
+					reason.Reason = GDBController.KnownStopReason.SignalReceived;
+					reason.Description = error.Message;
 				}
 
 				// When resuming is allowed, the pending error is consumed here so it is not
@@ -426,12 +426,12 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			}
 		}
 
-		if (stop.b == 0)
+		if (stop.Reason == GDBController.KnownStopReason.Breakpoint)
 		{
-			var hook = stop.e as TestHook;
+			var hook = stop.Extra as TestHook;
 			if (hook != null)
 			{
-				CompletionHandle handle = stop.g.b_2(false);
+				CompletionHandle handle = stop.Session.CreateHold(false);
 				new Thread(() => RunHook(session, stop, hook, handle)).Start();
 			}
 		}
@@ -444,7 +444,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 	{
 		using (handle)
 		{
-			var status = ApplyTestHook((GdbSession2)session, stop.c, hook);
+			var status = ApplyTestHook((GdbSession2)session, stop.Thread, hook);
 			switch (status)
 			{
 				case TestHookResult.Continue:
@@ -464,9 +464,9 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 						handle.b_2();
 						break;
 					}
-					var am = handle.c();
-					am.g = GDBController.KnownStopReason.SignalReceived;
-					am.e = "The current test has reported a failure.\r\nPlease examine the call stack to understand what caused it.";
+					var am = handle.GetStopEvent();
+					am.Reason = GDBController.KnownStopReason.SignalReceived;
+					am.Description = "The current test has reported a failure.\r\nPlease examine the call stack to understand what caused it.";
 					if (hook.SkippedFrames > 0)
 						Context = new ErrorContext { Code = hook.SkippedFrames, Message = am.a };
 					break;
@@ -596,15 +596,15 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 				CallFrame testEntry;
 				bool remove = false;
 
-				// A non-empty expanded name is matched against j. Otherwise the entry's address is
-				// matched against g.
+				// A non-empty expanded name is matched against TestID. Otherwise the entry's address is
+				// matched against ReferenceAddress.
 				if (!string.IsNullOrEmpty(name))
-					testEntry = Handlers.FirstOrDefault(t => t.j == name);
+					testEntry = Handlers.FirstOrDefault(t => t.TestID == name);
 				else
-					testEntry = Handlers.FirstOrDefault(t => t.g == addr);
-				// A lookup with no match yields an entry with a null j, which marks the test as
+					testEntry = Handlers.FirstOrDefault(t => t.ReferenceAddress == addr);
+				// A lookup with no match yields an entry with a null TestID, which marks the test as
 				// unrecognised.
-				if (testEntry.j == null)
+				if (testEntry.TestID == null)
 				{
 					_TestReportBuilder?.WriteMessage(TestReportingProtocolReader.TestMessageSeverity.tmsWarning, string.Format("Skipping unrecognized test at address 0x{0:x}", addr));
 					remove = true;
