@@ -53,4 +53,20 @@ public static partial class AppHost
 		}
 		return result;
 	}
+
+	/// <summary>
+	/// The installed test framework with the given ID and its folder; null (and no folder) when it
+	/// is not installed.
+	/// </summary>
+	public static TestFrameworkDefinition FindTestFramework(string id, out string directory)
+	{
+		foreach (var framework in InstalledTestFrameworks())
+			if (framework.Key.ID == id)
+			{
+				directory = framework.Value;
+				return framework.Key;
+			}
+		directory = null;
+		return null;
+	}
 }

@@ -945,7 +945,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		else
 			result.Properties = PropertyDictionary.ReadPropertyDictionary(Profile.TestFrameworkProperties);
 
-		result.Configuration = TestFrameworkSettings.CreateConfiguration(framework, ToolchainType.ARM_GNU);
+		result.Configuration = TestFrameworkSettings.CreateConfiguration(framework, ToolchainType.Embedded);
 		return result;
 	}
 

@@ -567,7 +567,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 			if (projectContext.ProjectSettings.TestFrameworkSubdirectory == null)
 				throw new Exception("Internal error: test framework subdir undefined");
 
-			string oldPrefix = variables["SYS:TESTFW_BASE"] + "/" + testFramework.Framework.ID;
+			string oldPrefix = variables["SYS:TESTFW_BASE"] + "/" + testFramework.Definition.ID;
 			paths = paths.Select(p => p.Replace(oldPrefix, projectContext.ProjectSettings.TestFrameworkSubdirectory));
 		}
 		return paths;

@@ -186,7 +186,7 @@ class CMakeProjectProvider : IBuildConfiguration
 	{
 		if (RemoteHostSettings.IsValid(remoteHost))
 		{
-			string packagesDir = env["SYS:TESTFW_BASE"] + '/' + testFramework.Framework.ID;
+			string packagesDir = env["SYS:TESTFW_BASE"] + '/' + testFramework.Definition.ID;
 			files = files.Select(f => f.Replace(packagesDir, "TestFramework"));
 		}
 		return files;

@@ -320,8 +320,8 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		{
 			if (!project.SkipTestFramework)
 				testFramework = project.TestFramework;
-			if (testFramework != null && testFramework.Framework?.ID != null)
-				id = id + "|testfw=" + testFramework.Framework.ID;
+			if (testFramework != null && testFramework.Definition?.ID != null)
+				id = id + "|testfw=" + testFramework.Definition.ID;
 		}
 		catch
 		{

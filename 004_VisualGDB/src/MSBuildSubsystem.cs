@@ -195,18 +195,18 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 		{
 			// With tests disabled the file is still written, holding only a comment, so the
 			// imported property list stays present.
-			if (projectTestConfig?.Descriptor == null)
+			if (projectTestConfig?.Configuration == null)
 				writer.WriteComments(new[] { "Unit tests were disabled for this project via VisualGDB Project Properties" });
 			else
 			{
 				var vars = AppHost.GetVariables(AppHost.VariableScopes.System);
 				writer.BeginPropertyGroup();
-				var frameworkPath = vars["SYS:TESTFW_BASE"] + "/" + projectTestConfig.Framework.ID;
+				var frameworkPath = vars["SYS:TESTFW_BASE"] + "/" + projectTestConfig.Definition.ID;
 				writer.SetProperty("TestFrameworkPath", frameworkPath);
 				writer.SetProperty("TestFrameworkSubdirectory", prefixedTestDir);
 				writer.EndPropertyGroup();
 				var flags = new ToolFlags();
-				if (projectTestConfig.Descriptor.AdditionalIncludeDirs != null)
+				if (projectTestConfig.Configuration.AdditionalIncludeDirs != null)
 				{
 					var dirs = projectTestConfig.GetIncludeDirs(vars);
 					// Include paths are mapped through the unit-test host when there is one;
@@ -224,10 +224,10 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 					}
 					flags.IncludeDirectories = dirs.ToArray();
 				}
-				if (projectTestConfig.Descriptor.AdditionalPreprocessorMacros != null)
-					flags.PreprocessorMacros = projectTestConfig.Descriptor.AdditionalPreprocessorMacros.Select(d => VariableHelper.ExpandVariables(d, vars, projectTestConfig.VariableDefaults)).ToArray();
-				if (projectTestConfig.Descriptor.AdditionalLibraries != null)
-					flags.AdditionalLibraries = projectTestConfig.Descriptor.AdditionalLibraries.Select(d => VariableHelper.ExpandVariables(d, vars, projectTestConfig.VariableDefaults)).ToArray();
+				if (projectTestConfig.Configuration.AdditionalPreprocessorMacros != null)
+					flags.PreprocessorMacros = projectTestConfig.Configuration.AdditionalPreprocessorMacros.Select(d => VariableHelper.ExpandVariables(d, vars, projectTestConfig.VariableDefaults)).ToArray();
+				if (projectTestConfig.Configuration.AdditionalLibraries != null)
+					flags.AdditionalLibraries = projectTestConfig.Configuration.AdditionalLibraries.Select(d => VariableHelper.ExpandVariables(d, vars, projectTestConfig.VariableDefaults)).ToArray();
 				writer.WriteToolFlags(flags);
 			}
 		}

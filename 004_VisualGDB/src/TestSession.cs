@@ -27,19 +27,20 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 	ISnapshotSource _ConfiguredSubsystemInterrupter;
 
 	/// <summary>
-	/// The per-configuration value in f takes precedence over the platform default property.
+	/// The project's value in Properties takes precedence over the platform default property.
 	/// Seconds become milliseconds, so "30" gives 30000. Null means neither value parsed as an
 	/// integer, and the constructor turns that into 0.
 	/// </summary>
 	static int? GetTestTimeout(TestFrameworkSettings testConfiguration)
 	{
 		string timeoutString = null;
-		if (testConfiguration?.f?.TryGetValue("com.dravidor.testsettings.timeout", out timeoutString) == true && int.TryParse(timeoutString, out int timeout))
+		int timeout;
+		if (testConfiguration?.Properties?.TryGetValue("com.dravidor.testsettings.timeout", out timeoutString) == true && int.TryParse(timeoutString, out timeout))
 			return timeout * 1000;
 
-		if (testConfiguration?.a?.ConfigurableProperties != null)
+		if (testConfiguration?.Configuration?.ConfigurableProperties != null)
 		{
-			if(testConfiguration.a.ConfigurableProperties.GetDefaultPropertyValues().TryGetValue("com.dravidor.testsettings.timeout", out timeoutString) && int.TryParse(timeoutString, out timeout))
+			if(testConfiguration.Configuration.ConfigurableProperties.GetDefaultPropertyValues().TryGetValue("com.dravidor.testsettings.timeout", out timeoutString) && int.TryParse(timeoutString, out timeout))
 				return timeout * 1000;
 		}
 
@@ -49,7 +50,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 	public TestSession(DebugLaunchContext context, TestFrameworkSettings testConfiguration, IEnumerable<CallFrame> tests, bool allowTestRestart)
 		: base(context, GetTestTimeout(testConfiguration) ?? 0, tests)
 	{
-		_TestPlatform = testConfiguration.a;
+		_TestPlatform = testConfiguration.Configuration;
 		_AllowTestResume = allowTestRestart;
 	}
 	
@@ -135,7 +136,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			if (_TestPlatform.TestReportChannel is TestReportChannelBase.LocalSocketTestChannelWithEnv || _TestPlatform.TestReportChannel is TestReportChannelBase.LocalSocketTestChannelWithHook)
 			{
 				PipeName = Guid.NewGuid().ToString();
-				if (Session.r4 != ToolchainType.Android && Session.r4 != ToolchainType.AndroidNDK)
+				if (Session.r4 != ToolchainType.AndroidApp && Session.r4 != ToolchainType.AndroidTool)
 					throw new Exception("Socket-based test reporting is only supported on Android");
 			}
 			else if (ctrl?.IsLocal ?? true)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using BSPEngine;
 
 namespace VisualGDB.TestEngine
@@ -16,6 +17,9 @@ namespace VisualGDB.TestEngine
 		/// </summary>
 		public TestPlatform Common;
 		public TestPlatform Embedded;
+		public TestPlatform Linux;
+		public TestPlatform Windows;
+		public TestPlatform Android;
 
 		/// <summary>
 		/// How the tests of one kind of target are built, selected and reported.
@@ -24,11 +28,46 @@ namespace VisualGDB.TestEngine
 		{
 			public string[] IncludeLines;
 			public string[] InitializationLines;
+			public string[] AdditionalIncludeDirs;
+			public string[] AdditionalPreprocessorMacros;
+			public string[] AdditionalLibraries;
 			public TestFrameworkSample[] Samples;
 			public PropertyList ConfigurableProperties;
 			public TestSelectionModeBase TestSelection;
 			public TestReportChannelBase TestReportChannel;
 			public TestHook[] TestHooks;
+
+			/// <summary>
+			/// The settings of a platform over the common ones: lists are joined (the common
+			/// entries first), the platform's own selection, channel and properties win where set.
+			/// </summary>
+			public static TestPlatform Merge(TestPlatform common, TestPlatform platform)
+			{
+				if (common == null)
+					return platform;
+				return new TestPlatform
+				{
+					IncludeLines = Join(common.IncludeLines, platform.IncludeLines),
+					InitializationLines = Join(common.InitializationLines, platform.InitializationLines),
+					AdditionalIncludeDirs = Join(common.AdditionalIncludeDirs, platform.AdditionalIncludeDirs),
+					AdditionalPreprocessorMacros = Join(common.AdditionalPreprocessorMacros, platform.AdditionalPreprocessorMacros),
+					AdditionalLibraries = Join(common.AdditionalLibraries, platform.AdditionalLibraries),
+					Samples = Join(common.Samples, platform.Samples),
+					TestHooks = Join(common.TestHooks, platform.TestHooks),
+					ConfigurableProperties = platform.ConfigurableProperties ?? common.ConfigurableProperties,
+					TestSelection = platform.TestSelection ?? common.TestSelection,
+					TestReportChannel = platform.TestReportChannel ?? common.TestReportChannel,
+				};
+			}
+
+			static T[] Join<T>(T[] first, T[] second)
+			{
+				if (first == null)
+					return second;
+				if (second == null)
+					return first;
+				return first.Concat(second).ToArray();
+			}
 		}
 
 		public class TestFrameworkSample

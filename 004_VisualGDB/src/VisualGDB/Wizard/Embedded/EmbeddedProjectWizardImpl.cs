@@ -877,7 +877,7 @@ namespace VisualGDB.Wizard.Embedded
                 }
             }
 
-            completion.TestPlatform = TestFrameworkRelatedDefine.Combine(state.TestFrameworkObject, ToolchainType.Embedded);
+            completion.TestPlatform = TestFrameworkSettings.CreateConfiguration(state.TestFrameworkObject, ToolchainType.Embedded);
             // Test platform include directories and macros are added last, after the framework
             // ones.
             if (completion.TestPlatform != null)
