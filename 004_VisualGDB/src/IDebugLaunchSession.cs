@@ -15,7 +15,7 @@ internal interface IDebugLaunchSession
 	/// <summary>
 	/// The GDB session; its stops and resumes drive the program.
 	/// </summary>
-	ResponseSession f_4 { get; }
+	GdbSession2 f_4 { get; }
 
 	/// <summary>
 	/// Lets the program run; with waitForEnd, returns only when the session has ended.

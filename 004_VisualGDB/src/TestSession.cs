@@ -148,7 +148,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			{
 				PipeName = ctrl.WorkingDirectory + "/" + Guid.NewGuid().ToString();
 				var res = ctrl.RunCommand("mkfifo", "\"" + PipeName + "\"", null, null, -1, CommandFlags.None, null);
-				if (!res.d)
+				if (!res.Success)
 					throw new Exception("Failed to create a temporary pipe for reading the test reports");
 			}
 
@@ -676,9 +676,9 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			{
 				var ctrl = Session.f2 ?? ((PathSegments)Session).y;
 				if(PipeName != null)
-					ctrl.TryCreateDirectory(PipeName);
+					ctrl.TryRemoveFile(PipeName);
 				if (_ResponseFile != null)
-					ctrl.TryCreateDirectory(_ResponseFile);
+					ctrl.TryRemoveFile(_ResponseFile);
 			}
 			catch
 			{
