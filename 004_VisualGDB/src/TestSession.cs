@@ -200,12 +200,12 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			if (helperBP == null)
 				throw new Exception("Failed to create a breakpoint at " + hbs.HookedEntry + ": " + error);
 
-			// A fresh marker object identifies this breakpoint. Only stops whose Extra is this exact
-			// object are handled below.
-			helperBP.p_2 = new object();
+			// A fresh marker object identifies this breakpoint. Only stops at a breakpoint whose Tag
+			// is this exact object are handled below.
+			helperBP.Tag = new object();
 			((ResponseSession)Session.q.f_4).StopPreparing += (session, stop) =>
 			{
-				if (stop.Reason == GDBController.KnownStopReason.Breakpoint && stop.Extra == helperBP.p_2)
+				if (stop.Reason == GDBController.KnownStopReason.Breakpoint && (stop.Extra as GdbSession2.BreakpointManager.Breakpoint2)?.Tag == helperBP.Tag)
 				{
 					// The handle is taken on the event thread and disposed only after
 					// OnExamineTestSchedule returns on the worker thread.
@@ -256,10 +256,10 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 					if (helperBP == null)
 						throw new Exception("Failed to create a breakpoint at " + hookChannel.ChannelSelectionHook + ": " + error);
 
-					helperBP.p_2 = new object();
+					helperBP.Tag = new object();
 					((ResponseSession)Session.q.f_4).StopPreparing += (session, stop) =>
 					{
-						if (stop.Reason == GDBController.KnownStopReason.Breakpoint && stop.Extra == helperBP.p_2)
+						if (stop.Reason == GDBController.KnownStopReason.Breakpoint && (stop.Extra as GdbSession2.BreakpointManager.Breakpoint2)?.Tag == helperBP.Tag)
 						{
 							CompletionHandle handle = stop.Session.CreateHold(true);
 							new Thread(() =>
@@ -322,7 +322,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			throw new Exception("Unknown or undefined test report channel");
 
 		// A hook that cannot be set fails the run only if it is Required. The hook itself goes
-		// into p_2 so OnExamineHook can recognise it by type.
+		// into the breakpoint's Tag so OnExamineHook can recognise it by type.
 		if (_TestPlatform.TestHooks != null)
 		{
 			foreach(var hook in _TestPlatform.TestHooks)
@@ -335,7 +335,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 						throw new Exception("Failed to create a breakpoint at " + hook.Expression + ": " + error);
 				}
 				else
-					helperBP.p_2 = hook;
+					helperBP.Tag = hook;
 			}
 			((ResponseSession)Session.q.f_4).StopPreparing += OnExamineHook;
 		}
@@ -368,7 +368,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		meta.Description = "The current test has reported a failure.\r\nPlease examine the call stack to understand what caused it.";
 		
 		if(args.ErrorCode > 0)
-			Context = new ErrorContext { Code = args.ErrorCode, Message = meta.a };
+			Context = new ErrorContext { Code = args.ErrorCode, Message = meta.Description };
 		
 		args.StopProgram = true;
 	}
@@ -429,7 +429,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 
 		if (stop.Reason == GDBController.KnownStopReason.Breakpoint)
 		{
-			var hook = stop.Extra as TestHook;
+			var hook = (stop.Extra as GdbSession2.BreakpointManager.Breakpoint2)?.Tag as TestHook;
 			if (hook != null)
 			{
 				CompletionHandle handle = stop.Session.CreateHold(false);
@@ -469,7 +469,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 					am.Reason = GDBController.KnownStopReason.SignalReceived;
 					am.Description = "The current test has reported a failure.\r\nPlease examine the call stack to understand what caused it.";
 					if (hook.SkippedFrames > 0)
-						Context = new ErrorContext { Code = hook.SkippedFrames, Message = am.a };
+						Context = new ErrorContext { Code = hook.SkippedFrames, Message = am.Description };
 					break;
 				default:
 					handle.b_2();
@@ -559,7 +559,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			if (!GDBController.GDBWorkaroundDatabase.ParseAddr(Session.q.f_4.EvaluateInRegister(stdSelection.TestCountExpression, frame, 0, false), out testCount))
 				throw new Exception("Cannot query scheduled test count");
 
-			int pointerSize = Session.q.f_4.PrimitiveTypes.h;
+			int pointerSize = Session.q.f_4.PrimitiveTypes.PointerSize;
 			
 			ulong arrayAddress;
 			if (!GDBController.GDBWorkaroundDatabase.ParseAddr(Session.q.f_4.EvaluateInRegister(stdSelection.AddressOfTestArrayExpression, frame, 0, false), out arrayAddress))
