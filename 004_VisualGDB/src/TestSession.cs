@@ -121,7 +121,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			// any other setup is rejected.
 			if (debUISettings != null)
 				debUISettings.ProgramArguments = cmdLine;
-			else if (directDebugSettings is VisualGDB.Android.AndroidDebugSubsystemSettings androidLaunchParameters)
+			else if (directDebugSettings is VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings androidLaunchParameters)
 				androidLaunchParameters.StandaloneExeSettings.CommandLineArguments = cmdLine;
 			else
 				throw new Exception("Argument-based test selection only works with projects configured to launch a new instance");
@@ -159,7 +159,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 
                 if (directDebugSettings.LaunchGDBSettings is GDBLaunchParametersNewInstance debUISettings)
 					debUISettings.ProgramEnvironment += "|" + envChannel.EnvironmentVariableName + "=" + PipeName;
-				else if (directDebugSettings is VisualGDB.Android.AndroidDebugSubsystemSettings androidLaunchParameters)
+				else if (directDebugSettings is VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings androidLaunchParameters)
 				{
 					if (androidLaunchParameters.StandaloneExeSettings.Environment == null)
 						androidLaunchParameters.StandaloneExeSettings.Environment = new ModifiedEnvirionment();
