@@ -46,9 +46,9 @@ public class ItemOpener : IDisposable
     Microsoft.VisualStudio.OLE.Interop.IServiceProvider ServiceProvider;
     VisualGDBPackageCommon PackageInstance;
     ServiceProvider ServiceProviderObject;
-    BaseProjectNode HostedProject;
+    ProjectHierarchy HostedProject;
 
-    public ItemOpener(Microsoft.VisualStudio.OLE.Interop.IServiceProvider ServiceProvider, BaseProjectNode HostedProject, VisualGDBPackageCommon PackageInstance)
+    public ItemOpener(Microsoft.VisualStudio.OLE.Interop.IServiceProvider ServiceProvider, ProjectHierarchy HostedProject, VisualGDBPackageCommon PackageInstance)
     {
         this.ServiceProvider = ServiceProvider;
         this.PackageInstance = PackageInstance;
@@ -175,7 +175,7 @@ public class ItemOpener : IDisposable
         NoActivate = 1,
     }
 
-    public IVsWindowFrame OpenDocument(ProjectEntry Session, DocumentRef FileID, WindowShowMode Behavior = WindowShowMode.Activate, bool MarkAsNew = true, 
+    public IVsWindowFrame OpenDocument(HierarchyNode2 Session, DocumentRef FileID, WindowShowMode Behavior = WindowShowMode.Activate, bool MarkAsNew = true, 
         Guid AssociatedView = default(Guid), EditorOptions Editor = null)
     {
         IVsUIShellOpenDocument3 OpenDocumentShell3 = this.OpenDocumentShell as IVsUIShellOpenDocument3;
@@ -401,7 +401,7 @@ public class ItemOpener : IDisposable
     }
 
 
-    internal void CloseDocumentElement(string Project, BaseProjectNode VSProject, IVsSolution Solution)
+    internal void CloseDocumentElement(string Project, ProjectHierarchy VSProject, IVsSolution Solution)
     {
         using (DocumentDataHolder Pointer = new DocumentDataHolder())
         {

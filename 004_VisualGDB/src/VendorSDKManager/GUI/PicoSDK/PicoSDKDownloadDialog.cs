@@ -13,6 +13,7 @@ using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Services;
 using VendorSDKManager.Backend;
 using VendorSDKManager.Backend.PicoSDK;
+using ZalmeZa.REST;
 
 namespace VendorSDKManager.GUI.PicoSDK
 {
@@ -186,7 +187,7 @@ namespace VendorSDKManager.GUI.PicoSDK
 				{
 					// The result may be null here; SetTags then falls back to an empty array.
 					SDKCollection.SetTags(r, _VersionHint);
-					t.SetCompletionStatus(null);
+					t.ReportCompletion(null);
 				}, new StatusReport("Loading tags...", -1));
 			}
 
