@@ -133,7 +133,7 @@ internal class ArduinoSketchNode : SourceItemNode
 			return base.GetCommandState(command);
 		}
 
-		public override void ExecuteCommand(CommandArgs args, object command)
+		public override void ExecuteCommand(ICommandSource args, object command)
 		{
 			if (command is CommandId && (CommandId)command == CommandId.a)
 			{

@@ -84,7 +84,7 @@ internal class BspProjectNode : FileItemBase, ITargetHolder<ProjectModel2.Projec
 
         public object ItemTag => CommandId.BspContextMenu;
 
-        public void ExecuteCommand(CommandArgs args, object command)
+        public void ExecuteCommand(ICommandSource args, object command)
         {
             if (command is CommandId id)
             {

@@ -178,7 +178,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 			return base.GetCommandState(command);
 		}
 
-		public override void ExecuteCommand(CommandArgs args, object command)
+		public override void ExecuteCommand(ICommandSource args, object command)
 		{
 			if (command is CommandId id)
 			{
@@ -275,7 +275,7 @@ internal class ComponentGroupItem : FolderItemBase<ComponentInfo>
 
 		public object Kind => CommandId2.ComponentGroup;
 
-		public void ExecuteCommand(CommandArgs args, object command)
+		public void ExecuteCommand(ICommandSource args, object command)
 		{
 			if (command is CommandGroup group)
 			{

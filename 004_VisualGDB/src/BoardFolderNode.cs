@@ -59,7 +59,7 @@ internal class BoardFolderNode : FolderNode<CMakeProject, CMakeImageIndex, Proje
             return base.QueryCommandState(command);
         }
 
-        public override void ExecuteCommand(CommandArgs args, object command)
+        public override void ExecuteCommand(ICommandSource args, object command)
         {
             // The copy is handled here and returns early, so the base handler never sees this
             // command.

@@ -77,7 +77,7 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 
 		public object SelectedValue => null;
 
-		public void ExecuteCommand(CommandArgs args, object command)
+		public void ExecuteCommand(ICommandSource args, object command)
 		{
 			if (command is CommandGroup group)
 			{

@@ -86,7 +86,7 @@ class ReferencesFolderItem : FolderItemBase<ProjectModel2.CMakeSource>, ICommand
 
     public object DefaultCommand => CommandId.ReferencesMenu;
 
-    public void HandleCommand(CommandArgs args, object commandID)
+    public void HandleCommand(ICommandSource args, object commandID)
     {
         // Only AddReference is handled here; CanExecuteCommand answers null for everything else so
         // other handlers can decide.
@@ -161,7 +161,7 @@ class AddItemsFolderItem : FolderItemBase<ItemFolder>, ICommandHandler, IFolderA
         return null;
     }
 
-    public void HandleCommand(CommandArgs args, object commandID)
+    public void HandleCommand(ICommandSource args, object commandID)
     {
         if (commandID is CommandGroup cmd)
         {

@@ -340,7 +340,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
 
         public override object ItemTag => null;
 
-        public override void ExecuteCommand(CommandArgs args, object command)
+        public override void ExecuteCommand(ICommandSource args, object command)
         {
             if (command is CommandId id)
             {

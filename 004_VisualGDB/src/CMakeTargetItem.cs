@@ -895,7 +895,7 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
             return base.GetCommandState(command);
         }
 
-        public override void ExecuteCommand(CommandArgs args, object command)
+        public override void ExecuteCommand(ICommandSource args, object command)
         {
             CMakeProject cmakeProject = dbu;
             if (command is CommandId id)

@@ -350,7 +350,7 @@ internal abstract class BackendItemNode<BackendItemType> : BrowseObjectHost<Xili
         return base.GetCheckState(command);
     }
 
-    protected override void SetCheckState(CommandArgs args, object command) {
+    protected override void SetCheckState(ICommandSource args, object command) {
         if (command is CommandGroup && (CommandGroup)command == CommandGroup.k) {
             project.e1.u((IIdentifiable)dbo);
             return;

@@ -224,7 +224,7 @@ internal class CMakeGroupNode : TreeNodeBase2
 
         public object Tag => CommandId.m1;
 
-        public void ExecuteCommand(CommandArgs args, object command)
+        public void ExecuteCommand(ICommandSource args, object command)
         {
             if (command is CommandId id)
             {

@@ -174,7 +174,7 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
             return AppHost.GUIService.CommonDialogs.ShowMultiFileDialog(new MultiFileBrowseRequest("Select Files To Copy", "All Files|*.*", null));
         }
 
-        public virtual void ExecuteCommand(CommandArgs Arg1, object Arg2)
+        public virtual void ExecuteCommand(ICommandSource Arg1, object Arg2)
         {
             if (Arg2 is CommandId2)
             {

@@ -112,7 +112,7 @@ class FolderNode2 : FolderNode<BuildSystemBase, ExternalProjectImages.ExternalPr
             return base.QueryCommandState(key);
         }
 
-        public override void ExecuteCommand(CommandArgs args, object key)
+        public override void ExecuteCommand(ICommandSource args, object key)
         {
             if (key is CommandId2)
             {

@@ -49,7 +49,7 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 		return base.GetCheckState(id);
 	}
 
-	protected override void SetCheckState(CommandArgs owner, object id)
+	protected override void SetCheckState(ICommandSource owner, object id)
 	{
 		var commandId = id as CommandId2?;
 		if (commandId != null)

@@ -57,7 +57,7 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
                 return CommandId2.Libraries;
             }
         }
-        public void Execute(CommandArgs dh, object dg)
+        public void Execute(ICommandSource dh, object dg)
         {
             // Commands arrive either as a CommandGroup or as a CommandId2; any other value, or any
             // other member of these, is silently ignored.

@@ -115,7 +115,7 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 			return base.GetCommandState(command);
 		}
 
-		public override void ExecuteCommand(CommandArgs args, object command)
+		public override void ExecuteCommand(ICommandSource args, object command)
 		{
 			if (command is CommandId id)
 			{

@@ -63,7 +63,7 @@ class MainSketchNode : ProjectItemNode, DragItem
         /// </summary>
         public object ParentHandler => null;
 
-        public void ExecuteCommand(CommandArgs args, object key)
+        public void ExecuteCommand(ICommandSource args, object key)
         {
             if (key is CommandId2)
             {

@@ -124,7 +124,7 @@ class MbedLibraryNode : SourceItemNode, IBrowsable
 			return base.GetCommandState(command);
 		}
 
-		public override void ExecuteCommand(CommandArgs args, object command)
+		public override void ExecuteCommand(ICommandSource args, object command)
 		{
 			if (command is CommandId2 id && id == CommandId2.ChangeLibraryVersion)
 			{

@@ -99,7 +99,7 @@ class MbedSourceFolderNode : SourceItemNode
 			return base.GetCommandState(command);
 		}
 
-		public override void ExecuteCommand(CommandArgs args, object command)
+		public override void ExecuteCommand(ICommandSource args, object command)
 		{
 			if (command is CommandId2 id)
 			{

@@ -114,7 +114,7 @@ internal class MbedTestItem : SourceItemNode, IBrowsable
             return base.GetCommandState(command);
         }
 
-        public override void ExecuteCommand(CommandArgs args, object command)
+        public override void ExecuteCommand(ICommandSource args, object command)
         {
             if (command is CommandId2)
             {
@@ -130,7 +130,7 @@ internal class MbedTestItem : SourceItemNode, IBrowsable
             base.ExecuteCommand(args, command);
         }
 
-        public void Transform(CommandArgs args, object command, ICommandHandler[] handlers, out ICommandHandler[] result)
+        public void Transform(ICommandSource args, object command, ICommandHandler[] handlers, out ICommandHandler[] result)
         {
             result = null;
             if (!(command is CommandId2))

@@ -287,7 +287,7 @@ class PartitionItem : FileItemBase, IBrowsable, DragItem, ISymbolMapper
 
 		public object CommandGroupId => CommandId.PartitionMenu;
 
-		public virtual void ExecuteCommand(CommandArgs args, object command)
+		public virtual void ExecuteCommand(ICommandSource args, object command)
 		{
 			if (command is CommandId)
 			{

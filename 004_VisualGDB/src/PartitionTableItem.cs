@@ -235,7 +235,7 @@ partial class PartitionTableItem : FileItemBase
 
 		public object CommandGroupId => CommandId.PartitionTableMenu;
 
-		public void ExecuteCommand(CommandArgs args, object command)
+		public void ExecuteCommand(ICommandSource args, object command)
 		{
 			if (command is CommandId)
 			{

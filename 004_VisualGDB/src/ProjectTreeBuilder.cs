@@ -97,7 +97,7 @@ internal class ProjectTreeBuilder : ProjectItem2
             return base.CanExecuteCommand(command);
         }
 
-        public override void ExecuteCommand(CommandArgs args, object command)
+        public override void ExecuteCommand(ICommandSource args, object command)
         {
             if (command is CommandId id)
             {

@@ -53,7 +53,7 @@ internal class RaspberryPiFolder : ProjectItem2
             return base.CanExecuteCommand(a);
         }
 
-        public override void ExecuteCommand(CommandArgs a, object b)
+        public override void ExecuteCommand(ICommandSource a, object b)
         {
             if (b is CommandId2)
             {

@@ -72,7 +72,7 @@ class RemoveIncludesCommand : SourceItemNode, IBrowsable
             return base.GetCommandState(key);
         }
 
-        public override void ExecuteCommand(CommandArgs args, object key)
+        public override void ExecuteCommand(ICommandSource args, object key)
         {
             if (key is CommandGroup)
             {

@@ -149,7 +149,7 @@ internal partial class SourceFilterFolder : FileItemBase, IBrowsable, IFolderAct
 			return base.CanExecuteCommand(command);
 		}
 
-		public override void ExecuteCommand(CommandArgs args, object command)
+		public override void ExecuteCommand(ICommandSource args, object command)
 		{
 			if (command is CommandId id && id == CommandId.AddFilter)
 			{
@@ -182,7 +182,7 @@ internal class ProjectItemCreator : ServiceProvider<CMakeProject>, ICommandHandl
 
 	public virtual object ItemTag => null;
 
-	public virtual void ExecuteCommand(CommandArgs args, object command)
+	public virtual void ExecuteCommand(ICommandSource args, object command)
 	{
 		if (command is CommandGroup group && group == CommandGroup.AddNewItem)
 		{

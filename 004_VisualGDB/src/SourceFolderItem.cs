@@ -96,7 +96,7 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 
 	protected virtual VirtualSourceFolder SourceFolder => null;
 
-	public virtual void ExecuteCommand(CommandArgs args, object command)
+	public virtual void ExecuteCommand(ICommandSource args, object command)
 	{
 		if (command is CommandGroup group)
 		{

@@ -209,7 +209,7 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  }
  protected class SourceItemCommands : ValueEditorNode, ICommandTarget, ICommandHandler
  {
- public override void ExecuteCommand(CommandArgs args, object command)
+ public override void ExecuteCommand(ICommandSource args, object command)
  {
  if (command is CommandId2 id)
  {

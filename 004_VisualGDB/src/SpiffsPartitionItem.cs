@@ -102,7 +102,7 @@ partial class SpiffsPartitionItem : PartitionItem, IFolderOwner
 		/// Folder commands take precedence; partition read/write is only reached for commands the
 		/// folder handler does not enable.
 		/// </summary>
-		public override void ExecuteCommand(CommandArgs args, object command)
+		public override void ExecuteCommand(ICommandSource args, object command)
 		{
 			if (folderCommands.QueryCommandState(command).GetValueOrDefault())
 			{

@@ -175,7 +175,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			return base.GetCommandState(command);
 		}
 
-		public override void ExecuteCommand(CommandArgs args, object command)
+		public override void ExecuteCommand(ICommandSource args, object command)
 		{
 			if (command is CommandId2 command2)
 			{

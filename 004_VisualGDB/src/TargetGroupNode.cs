@@ -62,7 +62,7 @@ internal class TargetGroupNode : FolderItemBase<ResourceReference>
 
         public object DisplayValue => CommandId2.TargetNode;
 
-        public void ExecuteCommand(CommandArgs args, object command)
+        public void ExecuteCommand(ICommandSource args, object command)
         {
             // Nothing happens when the edit manager is not a ZephyrTarget.
             if (command is CommandGroup group && group == CommandGroup.AddLibrary)

@@ -83,13 +83,13 @@ internal class TestFileItem : ProjectNodeBase
         /// A single node runs the same enable path as a multi-selection, with itself as the only
         /// handler.
         /// </summary>
-        public void ExecuteCommand(CommandArgs args, object command)
+        public void ExecuteCommand(ICommandSource args, object command)
         {
             ICommandHandler[] unused;
             Transform(args, command, new ICommandHandler[] { this }, out unused);
         }
 
-        public void Transform(CommandArgs args, object command, ICommandHandler[] handlers, out ICommandHandler[] result)
+        public void Transform(ICommandSource args, object command, ICommandHandler[] handlers, out ICommandHandler[] result)
         {
             result = null;
             // Only command g is handled; it sets every selected provider's test case to Enabled,

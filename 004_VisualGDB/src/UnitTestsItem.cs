@@ -90,7 +90,7 @@ internal class UnitTestsItem : FileItemBase
 			return null;
 		}
 
-		public void ExecuteCommand(CommandArgs args, object command)
+		public void ExecuteCommand(ICommandSource args, object command)
 		{
 			if (command is CommandId id)
 			{
@@ -122,7 +122,7 @@ internal class UnitTestsItem : FileItemBase
 			}
 		}
 
-		public void Transform(CommandArgs args, object command, ICommandHandler[] handlers, out ICommandHandler[] handled)
+		public void Transform(ICommandSource args, object command, ICommandHandler[] handlers, out ICommandHandler[] handled)
 		{
 			handled = null;
 			if (command is CommandId id && id == CommandId.EnableUnitTests)

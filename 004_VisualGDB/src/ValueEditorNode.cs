@@ -24,7 +24,7 @@ class ValueEditorNode : CommandHandlerBase<BuildSystemBase, BuildTarget2>
         return base.GetCommandState(obj);
     }
 
-    public override void ExecuteCommand(CommandArgs args, object value)
+    public override void ExecuteCommand(ICommandSource args, object value)
     {
         if (value is CommandGroup)
         {

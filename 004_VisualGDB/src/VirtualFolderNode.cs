@@ -182,7 +182,7 @@ internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetT
 			get { return _Item.VirtualFolder; }
 		}
 
-		override public void ExecuteCommand(CommandArgs args, object id)
+		override public void ExecuteCommand(ICommandSource args, object id)
 		{
 			if (id is CommandId2)
 			{

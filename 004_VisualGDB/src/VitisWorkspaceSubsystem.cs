@@ -95,7 +95,7 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 		return base.GetCheckState(id);
 	}
 
-	protected override void SetCheckState(CommandArgs owner, object id)
+	protected override void SetCheckState(ICommandSource owner, object id)
 	{
 		var commandId = id as CommandId2?;
 		if(commandId != null)
@@ -265,7 +265,7 @@ internal class SpecialAppTarget : TargetItemBase<SpecialApp>, IProjectTarget
 		return base.GetCheckState(id);
 	}
 
-	protected override void SetCheckState(CommandArgs owner, object id)
+	protected override void SetCheckState(ICommandSource owner, object id)
 	{
 		var commandId = id as CommandId2?;
 		if (commandId != null)

@@ -70,7 +70,7 @@ internal class DomainItem : BackendItemNode<Domain>, IExplorerNode, ISubsystemGr
         return base.GetCheckState(commandId);
     }
 
-    protected override void SetCheckState(CommandArgs b, object a)
+    protected override void SetCheckState(ICommandSource b, object a)
     {
         if (a is CommandId2 cmd)
         {
@@ -165,7 +165,7 @@ internal class SystemProjectItem : BackendItemNode<SystemNode>
         return base.GetCheckState(commandId);
     }
 
-    protected override void SetCheckState(CommandArgs b, object a)
+    protected override void SetCheckState(ICommandSource b, object a)
     {
         if (a is CommandId2 cmd)
         {

@@ -26,7 +26,7 @@ internal class VitisWorkspaceItem : BackendItemNode<ParsedVitisWorkspace>
         Title = Path.GetFileNameWithoutExtension(((CMakeProjectModel)Project).ProjectFile);
     }
 
-    protected override void SetCheckState(CommandArgs args, object command)
+    protected override void SetCheckState(ICommandSource args, object command)
     {
         if (command is CommandId2)
         {
@@ -239,7 +239,7 @@ internal class VitisPlatformItem : BackendItemNode<ParsedPlatform>
         return base.GetCheckState(command);
     }
 
-    protected override void SetCheckState(CommandArgs args, object command)
+    protected override void SetCheckState(ICommandSource args, object command)
     {
         if (command is CommandId2)
         {

@@ -48,7 +48,7 @@ internal class f91 : ProjectSettingsBase<FileGroupNode>
             }
         }
 
-        public void HandleAction(CommandArgs args, object action)
+        public void HandleAction(ICommandSource args, object action)
         {
             if (action is CommandGroup)
             {

@@ -223,7 +223,7 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
 
   public object DefaultCommand => CommandId.OpenResource;
 
-  public void ExecuteCommand(CommandArgs args, object command)
+  public void ExecuteCommand(ICommandSource args, object command)
   {
    if (command is CommandId id)
    {

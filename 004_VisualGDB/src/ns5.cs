@@ -123,7 +123,7 @@ internal partial class EmbeddedTargetItem : CMakeTargetItem
    return base.GetCommandState(command);
   }
 
-  public override void ExecuteCommand(CommandArgs args, object command)
+  public override void ExecuteCommand(ICommandSource args, object command)
   {
    if (command is CommandId id)
    {
@@ -351,7 +351,7 @@ internal class FrameworkTargetItem : EmbeddedTargetItem
    return null;
   }
 
-  public override void ExecuteCommand(CommandArgs args, object command)
+  public override void ExecuteCommand(ICommandSource args, object command)
   {
    if (command is CommandId id)
    {
@@ -472,7 +472,7 @@ internal class PackageTargetItem : EmbeddedTargetItem
    return null;
   }
 
-  public override void ExecuteCommand(CommandArgs args, object command)
+  public override void ExecuteCommand(ICommandSource args, object command)
   {
    if (command is CommandId id)
    {
