@@ -105,7 +105,7 @@ internal class ArduinoSketchNode : SourceItemNode
 	class CommandHandler : SourceItemNode.SourceItemCommands
 	{
 		public CommandHandler(ArduinoProject project, BuildTarget2 target)
-			: base(project, target, default(CommandId2?))
+			: base(project, target, default(ProjectTreeCommand?))
 		{
 			a = project;
 		}
@@ -116,16 +116,16 @@ internal class ArduinoSketchNode : SourceItemNode
 			if (command is CommandId && (CommandId)command == CommandId.a)
 				return true;
 
-			if (command is CommandId2)
+			if (command is ProjectTreeCommand)
 			{
 				// These three commands are always enabled. They handle programming, the device
-				// terminal and code model h, and all other commands fall through to the base
+				// terminal and the configuration log, and all other commands fall through to the base
 				// class.
-				switch ((CommandId2)command)
+				switch ((ProjectTreeCommand)command)
 				{
-					case CommandId2.i:
-					case CommandId2.b1:
-					case CommandId2.z:
+					case ProjectTreeCommand.ProgramFlash:
+					case ProjectTreeCommand.OpenSerialTerminal:
+					case ProjectTreeCommand.ShowConfigurationLog:
 						return true;
 				}
 			}
@@ -141,19 +141,19 @@ internal class ArduinoSketchNode : SourceItemNode
 				return;
 			}
 
-			if (command is CommandId2)
+			if (command is ProjectTreeCommand)
 			{
-				switch ((CommandId2)command)
+				switch ((ProjectTreeCommand)command)
 				{
-					case CommandId2.i:
+					case ProjectTreeCommand.ProgramFlash:
 						a.ProgramWithPrompt(true);
 						return;
 
-					case CommandId2.b1:
+					case ProjectTreeCommand.OpenSerialTerminal:
 						a.OpenDeviceTerminal();
 						return;
 
-					case CommandId2.z:
+					case ProjectTreeCommand.ShowConfigurationLog:
 						a.CodeModelSource.h();
 						return;
 				}

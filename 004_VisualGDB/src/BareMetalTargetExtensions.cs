@@ -172,7 +172,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 						return cmakeProject.BuildStatus.Mode == NodeMode.Ready;
 				}
 			}
-			else if (command is CommandId2 command2)
+			else if (command is ProjectTreeCommand command2)
 				return ((EspIdfCMakeProjectModel)mainItem.project).CanExecuteCommand(command2, null);
 
 			return base.GetCommandState(command);
@@ -209,7 +209,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 						return;
 				}
 			}
-			else if (command is CommandId2 command2)
+			else if (command is ProjectTreeCommand command2)
 			{
 				((EspIdfCMakeProjectModel)mainItem.project).ExecuteCommand(command2, null);
 				return;
@@ -273,7 +273,7 @@ internal class ComponentGroupItem : FolderItemBase<ComponentInfo>
 			this.owner = owner;
 		}
 
-		public object Kind => CommandId2.ComponentGroup;
+		public object Kind => ProjectTreeCommand.ComponentGroup;
 
 		public void ExecuteCommand(ICommandSource args, object command)
 		{
@@ -285,9 +285,9 @@ internal class ComponentGroupItem : FolderItemBase<ComponentInfo>
 					return;
 				}
 			}
-			else if (command is CommandId2 command2)
+			else if (command is ProjectTreeCommand command2)
 			{
-				if (command2 == CommandId2.AddComponent)
+				if (command2 == ProjectTreeCommand.AddComponent)
 					(owner.project.EditManager as EspIdfProject3)?.AddComponent(EspIdfProject3.AddKind.NewComponent);
 			}
 		}
@@ -305,9 +305,9 @@ internal class ComponentGroupItem : FolderItemBase<ComponentInfo>
 					return false;
 				}
 			}
-			else if (command is CommandId2 command2)
+			else if (command is ProjectTreeCommand command2)
 			{
-				if (command2 == CommandId2.AddComponent)
+				if (command2 == ProjectTreeCommand.AddComponent)
 					return true;
 			}
 

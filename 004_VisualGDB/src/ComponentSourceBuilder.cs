@@ -343,15 +343,15 @@ class WicedProject : EmbeddedProjectBase
         return false;
     }
 
-    public override bool? GetCapability(CommandId2 command, BuildTarget2 target, string externalSourcePath)
+    public override bool? GetCapability(ProjectTreeCommand command, BuildTarget2 target, string externalSourcePath)
     {
         // Download and makefile-query commands are offered only for the ELF image target.
-        if (command == CommandId2.ConfigureFile || command == CommandId2.ProcessIncludedProjects)
+        if (command == ProjectTreeCommand.ConfigureFile || command == ProjectTreeCommand.ProcessIncludedProjects)
             return target is ElfBuildTarget;
         return base.GetCapability(command, target, externalSourcePath);
     }
 
-    public override void ExecuteCommand(CommandId2 command, BuildTarget2 target, string externalSourcePath)
+    public override void ExecuteCommand(ProjectTreeCommand command, BuildTarget2 target, string externalSourcePath)
     {
         WicedBuildSubsystem subsystem = BuildSystem?.GetService<WicedBuildSubsystem>(false);
         if (subsystem == null)
@@ -360,10 +360,10 @@ class WicedProject : EmbeddedProjectBase
 
         switch (command)
         {
-            case CommandId2.ConfigureFile:
+            case ProjectTreeCommand.ConfigureFile:
                 RunDownload();
                 break;
-            case CommandId2.ProcessIncludedProjects:
+            case ProjectTreeCommand.ProcessIncludedProjects:
                 QueryBuilder.Append(GetBrowseSettings(environment.MakefilePath).GetLocation(), false);
                 break;
             default:
@@ -685,7 +685,7 @@ class BrowseItemNode : SourceItemNode
             Commands = new SourceItemNode.SourceItemCommands(project, target, null);
             return;
         }
-        Commands = new ValueEditorNode(project, target, null, CommandId2.Properties);
+        Commands = new ValueEditorNode(project, target, null, ProjectTreeCommand.Properties);
     }
 
     protected override IIdentifiable[] GetExtraNodes()

@@ -599,40 +599,40 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		return dby.h.LocalSourcePathToGDBSourcePath(sourcePath, dby.g3, false);
 	}
 
-	public bool? CanExecuteCommand(CommandId2 command, CMakeTargetItem item)
+	public bool? CanExecuteCommand(ProjectTreeCommand command, CMakeTargetItem item)
 	{
 		switch (command)
 		{
 			// Flash and erase are available only at project level, not for a selected target.
-			case CommandId2.i:
-			case CommandId2.o:
+			case ProjectTreeCommand.ProgramFlash:
+			case ProjectTreeCommand.EraseFlash:
 				return item == null;
-			case CommandId2.q:
-			case CommandId2.k1:
-			case CommandId2.v1:
-			case CommandId2.e2:
+			case ProjectTreeCommand.OpenSmartTerminal:
+			case ProjectTreeCommand.OpenComponentMakefile:
+			case ProjectTreeCommand.LaunchMenuconfig:
+			case ProjectTreeCommand.LaunchMonitor:
 				return true;
-			case CommandId2.s1:
+			case ProjectTreeCommand.OpenSerialTerminal:
 				return dbw.DeviceTerminalSettings != null && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
 			default:
 				return false;
 		}
 	}
 
-	public void ExecuteCommand(CommandId2 command, CMakeTargetItem item)
+	public void ExecuteCommand(ProjectTreeCommand command, CMakeTargetItem item)
 	{
 		switch (command)
 		{
-			case CommandId2.q:
+			case ProjectTreeCommand.OpenSmartTerminal:
 				OpenIdfTerminal(null).GoToFolder(new DocumentPath(dby.c, null, default(bool?)));
 				break;
-			case CommandId2.v1:
+			case ProjectTreeCommand.LaunchMenuconfig:
 				OpenIdfTerminal("menuconfig");
 				break;
-			case CommandId2.e2:
+			case ProjectTreeCommand.LaunchMonitor:
 				OpenIdfTerminal(EsptoolArguments + " monitor");
 				break;
-			case CommandId2.i:
+			case ProjectTreeCommand.ProgramFlash:
 				// Flashing goes through idf.py in a raw terminal only when requested. Otherwise
 				// the CMake "flash" target is built.
 				if (_settings.UseRawTerminalForFLASHProgramming)
@@ -640,10 +640,10 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				else
 					OnValue(true);
 				break;
-			case CommandId2.o:
+			case ProjectTreeCommand.EraseFlash:
 				OpenIdfTerminal(EsptoolArguments + " erase-flash");
 				break;
-			case CommandId2.k1:
+			case ProjectTreeCommand.OpenComponentMakefile:
 				{
 					IQueryBuilder queryBuilder = ((CMakeProjectModel)this).k5;
 					ProjectModel2.ProjectTarget target = item?.Target ?? ProjectInfo?.b;
@@ -652,7 +652,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 					queryBuilder.Append(h1(target?.b1 + "/CMakeLists.txt").d(), false);
 				}
 				break;
-			case CommandId2.s1:
+			case ProjectTreeCommand.OpenSerialTerminal:
 				Complete();
 				break;
 		}

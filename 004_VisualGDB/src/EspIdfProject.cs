@@ -906,14 +906,14 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
         return false;
     }
 
-    public override bool? GetCapability( CommandId2 command, BuildTarget2 target, string subPath )
+    public override bool? GetCapability( ProjectTreeCommand command, BuildTarget2 target, string subPath )
     {
         switch (command)
         {
-            case CommandId2.n1:
-            case CommandId2.q:
+            case ProjectTreeCommand.OpenMapFile:
+            case ProjectTreeCommand.OpenSmartTerminal:
                 return true;
-            case CommandId2.i:
+            case ProjectTreeCommand.ProgramFlash:
                 if (target is zf5 && subPath == null)
                 {
                     return true;
@@ -921,19 +921,19 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
 
                 break;
 
-            case CommandId2.s1:
+            case ProjectTreeCommand.OpenSerialTerminal:
                 return dbw.DeviceTerminalSettings != null && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
 
-            case CommandId2.k1:
+            case ProjectTreeCommand.OpenComponentMakefile:
                 return target is mo1;
-            case CommandId2.x1:
+            case ProjectTreeCommand.RescanFolder:
                 return false;
         }
 
         return base.GetCapability(command, target, subPath);
     }
 
-    public override void ExecuteCommand( CommandId2 command, BuildTarget2 target, string subPath )
+    public override void ExecuteCommand( ProjectTreeCommand command, BuildTarget2 target, string subPath )
     {
         var provider = ProjectContext?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
         var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
@@ -953,13 +953,13 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
 
         switch (command)
         {
-            case CommandId2.q:
+            case ProjectTreeCommand.OpenSmartTerminal:
                 toolchain.LaunchShell(path);
                 return;
-            case CommandId2.i:
+            case ProjectTreeCommand.ProgramFlash:
                 this.OnValue(false);
                 return;
-            case CommandId2.k1:
+            case ProjectTreeCommand.OpenComponentMakefile:
                 var componentMakefile = (target as mo1)?.b.f?.g("component.mk");
                 if (componentMakefile == null)
                 {
@@ -969,17 +969,17 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
                 var browseSettings = this.h1(componentMakefile);
                 this.k5.o1_2(browseSettings.d(), false);
                 return;
-            case CommandId2.n1:
+            case ProjectTreeCommand.OpenMapFile:
                 var mapDir = Path.Combine(ProjectContext.c, toolchain.BuildDirName);
                 var mapFile = Directory.GetFiles(mapDir, "*.map").FirstOrDefault() ?? throw new Exception("No map files in " + mapDir + ". Please build your project first.");
                 this.k5.o1_2(new FileLocation(mapFile, ItemType2.d), false);
                 return;
 
-            case CommandId2.s1:
+            case ProjectTreeCommand.OpenSerialTerminal:
                 this.Complete();
                 return;
 
-            case CommandId2.x1:
+            case ProjectTreeCommand.RescanFolder:
                 this.headerDiscovery.OnItemsChanged(target);
                 return;
         }

@@ -25,7 +25,7 @@ internal partial class EspIdfProject2 : SourceItemNode, IBrowsable
         if (IsComponentTarget)
             Commands = new SourceItemNode.SourceItemCommands(coi, node, null);
         else
-            Commands = new ValueEditorNode(coi, node, null, CommandId2.Properties);
+            Commands = new ValueEditorNode(coi, node, null, ProjectTreeCommand.Properties);
     }
 
     public override bool IsLink => IsComponentTarget;

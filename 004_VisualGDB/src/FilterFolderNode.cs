@@ -13,7 +13,7 @@ class FilterFolderNode : SourceFilterNode<BuildSystemBase, ExternalProjectImages
         // Mirrors the plain folder node but gives the command editor no name.
         if (description.Target != null)
         {
-            var editor = new ValueEditorNode(project, description.Target, null, default(CommandId2?));
+            var editor = new ValueEditorNode(project, description.Target, null, default(ProjectTreeCommand?));
             Commands = editor;
             Parent = editor;
             return;

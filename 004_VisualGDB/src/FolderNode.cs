@@ -152,7 +152,7 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
             _Item = item;
         }
 
-        public object CommandSet => CommandId2.FolderCommands;
+        public object CommandSet => ProjectTreeCommand.FolderCommands;
 
         protected virtual string PromptNewFilePath(out string contents)
         {
@@ -176,15 +176,15 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
 
         public virtual void ExecuteCommand(ICommandSource Arg1, object Arg2)
         {
-            if (Arg2 is CommandId2)
+            if (Arg2 is ProjectTreeCommand)
             {
-                var commandId = (CommandId2)Arg2;
+                var commandId = (ProjectTreeCommand)Arg2;
                 switch (commandId)
                 {
-                    case CommandId2.Refresh:
+                    case ProjectTreeCommand.Refresh:
                         _Item.Refresh();
                         return;
-                    case CommandId2.CreateFolder:
+                    case ProjectTreeCommand.CreateFolder:
                         string folder = AppHost.GUIService.CommonDialogs.AskForString("Enter Folder Name", "Please enter the name of the folder to create", "New Folder", "Name:", null);
                         // If the dialog is cancelled, the code breaks out of the switch and
                         // nothing is created.
@@ -255,13 +255,13 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
 
         public virtual bool? QueryCommandState(object Arg1)
         {
-            if (Arg1 is CommandId2)
+            if (Arg1 is ProjectTreeCommand)
             {
-                switch ((CommandId2)Arg1)
+                switch ((ProjectTreeCommand)Arg1)
                 {
-                    case CommandId2.Refresh:
+                    case ProjectTreeCommand.Refresh:
                         return true;
-                    case CommandId2.CreateFolder:
+                    case ProjectTreeCommand.CreateFolder:
                         return _Item.HasNoHost;
                     default:
                         return false;
@@ -282,7 +282,7 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
                 }
             }
 
-            // Returning null means the argument is neither a CommandId2 nor a CommandGroup, so
+            // Returning null means the argument is neither a ProjectTreeCommand nor a CommandGroup, so
             // this handler gives no answer about its state.
             return null;
 

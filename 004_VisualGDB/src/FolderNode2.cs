@@ -100,12 +100,12 @@ class FolderNode2 : FolderNode<BuildSystemBase, ExternalProjectImages.ExternalPr
 
         public override bool? QueryCommandState(object key)
         {
-            if (key is CommandId2)
+            if (key is ProjectTreeCommand)
             {
-                CommandId2 id = (CommandId2)key;
+                ProjectTreeCommand id = (ProjectTreeCommand)key;
 
                 // Build Image is always enabled on this folder.
-                if (id == CommandId2.BuildImage)
+                if (id == ProjectTreeCommand.BuildImage)
                     return true;
             }
 
@@ -114,11 +114,11 @@ class FolderNode2 : FolderNode<BuildSystemBase, ExternalProjectImages.ExternalPr
 
         public override void ExecuteCommand(ICommandSource args, object key)
         {
-            if (key is CommandId2)
+            if (key is ProjectTreeCommand)
             {
-                CommandId2 id = (CommandId2)key;
+                ProjectTreeCommand id = (ProjectTreeCommand)key;
 
-                if (id == CommandId2.BuildImage)
+                if (id == ProjectTreeCommand.BuildImage)
                 {
                     ((ArduinoProject)folder.project).UpdateSpiffsImage(folder.Source.Descriptor);
                     // Returns early so the base handler does not also process Build Image.

@@ -29,14 +29,14 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 	/// </summary>
 	public string ImportedDebuggableCpu => ParsedVitisWorkspace.TranslateCPUInstanceToDebuggableCPUName(Item.App.CPUName);
 
-	public override object AppKind => CommandId2.OpenWithDefault;
+	public override object AppKind => ProjectTreeCommand.OpenWithDefault;
 
 	protected override bool? GetCheckState(object id)
 	{
-		var commandId = id as CommandId2?;
+		var commandId = id as ProjectTreeCommand?;
 		if (commandId != null)
 		{
-			if (commandId.Value == CommandId2.SetAsStartupProject)
+			if (commandId.Value == ProjectTreeCommand.SetAsStartupProject)
 				return true;
 		}
 		else if (id is CommandGroup)
@@ -51,10 +51,10 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 
 	protected override void SetCheckState(ICommandSource owner, object id)
 	{
-		var commandId = id as CommandId2?;
+		var commandId = id as ProjectTreeCommand?;
 		if (commandId != null)
 		{
-			if (commandId.Value == CommandId2.SetAsStartupProject)
+			if (commandId.Value == ProjectTreeCommand.SetAsStartupProject)
 			{
 				Repository.SelectStartupApplication(this);
 				return;

@@ -54,12 +54,12 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
         {
             get
             {
-                return CommandId2.Libraries;
+                return ProjectTreeCommand.Libraries;
             }
         }
         public void Execute(ICommandSource dh, object dg)
         {
-            // Commands arrive either as a CommandGroup or as a CommandId2; any other value, or any
+            // Commands arrive either as a CommandGroup or as a ProjectTreeCommand; any other value, or any
             // other member of these, is silently ignored.
             if (dg is CommandGroup)
             {
@@ -70,10 +70,10 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
                     return;
                 }
             }
-            else if (dg is CommandId2)
+            else if (dg is ProjectTreeCommand)
             {
-                var mq = (CommandId2)dg;
-                if (mq == CommandId2.UpdateLibraries)
+                var mq = (ProjectTreeCommand)dg;
+                if (mq == ProjectTreeCommand.UpdateLibraries)
                 {
                     ((MbedProjectSubsystem)(object)owner.Subsystem).CodeModel.UpdateLibraries();
                     return;
@@ -90,10 +90,10 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
                     return true;
                 }
             }
-            else if (dg is CommandId2)
+            else if (dg is ProjectTreeCommand)
             {
-                var mq = (CommandId2)dg;
-                if (mq == CommandId2.UpdateLibraries)
+                var mq = (ProjectTreeCommand)dg;
+                if (mq == ProjectTreeCommand.UpdateLibraries)
                 {
                     return true;
                 }

@@ -145,7 +145,7 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 						return;
 				}
 			}
-			else if (command is CommandId2)
+			else if (command is ProjectTreeCommand)
 				return;
 
 			base.ExecuteCommand(args, command);

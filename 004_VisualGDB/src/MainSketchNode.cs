@@ -65,24 +65,24 @@ class MainSketchNode : ProjectItemNode, DragItem
 
         public void ExecuteCommand(ICommandSource args, object key)
         {
-            if (key is CommandId2)
+            if (key is ProjectTreeCommand)
             {
-                CommandId2 id = (CommandId2)key;
+                ProjectTreeCommand id = (ProjectTreeCommand)key;
 
-                if (id == CommandId2.SetAsMainSketch && !node.isMainSketch)
+                if (id == ProjectTreeCommand.SetAsMainSketch && !node.isMainSketch)
                     (node.project as ArduinoProject)?.SetMainSketch(node.Node.DisplayName);
             }
         }
 
         public bool? GetCommandState(object key)
         {
-            if (key is CommandId2)
+            if (key is ProjectTreeCommand)
             {
-                CommandId2 id = (CommandId2)key;
+                ProjectTreeCommand id = (ProjectTreeCommand)key;
 
                 // Null means the command is left to other handlers, not disabled; the main sketch
                 // never offers Set As Main Sketch.
-                if (id == CommandId2.SetAsMainSketch && !node.isMainSketch)
+                if (id == ProjectTreeCommand.SetAsMainSketch && !node.isMainSketch)
                     return true;
             }
 

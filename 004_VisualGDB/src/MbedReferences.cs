@@ -110,7 +110,7 @@ class MbedLibraryNode : SourceItemNode, IBrowsable
 		private readonly MbedLibraryItem m_Item;
 
 		public LibraryNodeProperties(MbedProjectSubsystem subsystem, MbedLibraryItem item)
-			: base(subsystem, item, default(CommandId2?))
+			: base(subsystem, item, default(ProjectTreeCommand?))
 		{
 			m_Subsystem = subsystem;
 			m_Item = item;
@@ -118,7 +118,7 @@ class MbedLibraryNode : SourceItemNode, IBrowsable
 
 		public override bool? GetCommandState(object command)
 		{
-			if (command is CommandId2 id && id == CommandId2.ChangeLibraryVersion)
+			if (command is ProjectTreeCommand id && id == ProjectTreeCommand.ChangeLibraryVersion)
 				return true;
 
 			return base.GetCommandState(command);
@@ -126,7 +126,7 @@ class MbedLibraryNode : SourceItemNode, IBrowsable
 
 		public override void ExecuteCommand(ICommandSource args, object command)
 		{
-			if (command is CommandId2 id && id == CommandId2.ChangeLibraryVersion)
+			if (command is ProjectTreeCommand id && id == ProjectTreeCommand.ChangeLibraryVersion)
 			{
 				// A payload that is not a LibrarySource raises an error instead of passing null
 				// on.

@@ -74,7 +74,7 @@ class MbedSourceFolderNode : SourceItemNode
 		private readonly MbedTarget m_Target;
 
 		public SourceNodeProperties(MbedProjectSubsystem subsystem, MbedTarget target)
-			: base(subsystem, target, default(CommandId2?))
+			: base(subsystem, target, default(ProjectTreeCommand?))
 		{
 			m_Subsystem = subsystem;
 			m_Target = target;
@@ -82,15 +82,15 @@ class MbedSourceFolderNode : SourceItemNode
 
 		public override bool? GetCommandState(object command)
 		{
-			if (command is CommandId2 id)
+			if (command is ProjectTreeCommand id)
 			{
 				switch (id)
 				{
-					case CommandId2.CloneTarget:
+					case ProjectTreeCommand.CloneTarget:
 						// Cloning is enabled only for targets that have a name, because
 						// CloneMbedTarget needs it.
 						return m_Target?.TargetName != null;
-					case CommandId2.ManagePlatforms:
+					case ProjectTreeCommand.ManagePlatforms:
 						// Platform management is always available from this node.
 						return true;
 				}
@@ -101,14 +101,14 @@ class MbedSourceFolderNode : SourceItemNode
 
 		public override void ExecuteCommand(ICommandSource args, object command)
 		{
-			if (command is CommandId2 id)
+			if (command is ProjectTreeCommand id)
 			{
 				switch (id)
 				{
-					case CommandId2.CloneTarget:
+					case ProjectTreeCommand.CloneTarget:
 						m_Subsystem.CloneMbedTarget(m_Target.TargetName, m_Target.TargetPath);
 						return;
-					case CommandId2.ManagePlatforms:
+					case ProjectTreeCommand.ManagePlatforms:
 						m_Subsystem.CodeModel.ManageMbedPlatforms();
 						return;
 				}

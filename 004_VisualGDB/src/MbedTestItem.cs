@@ -95,7 +95,7 @@ internal class MbedTestItem : SourceItemNode, IBrowsable
         MbedTestCase ITestCaseProvider.TestCase => TestCaseInfo;
 
         public MbedTestCaseItem(MbedProjectSubsystem project, ProjectFileNode file)
-            : base(project, file, CommandId2.j1)
+            : base(project, file, ProjectTreeCommand.TestRunMenu)
         {
             _Project = project;
             _File = file;
@@ -103,12 +103,12 @@ internal class MbedTestItem : SourceItemNode, IBrowsable
 
         public override bool? GetCommandState(object command)
         {
-            if (command is CommandId2)
+            if (command is ProjectTreeCommand)
             {
-                CommandId2 id = (CommandId2)command;
+                ProjectTreeCommand id = (ProjectTreeCommand)command;
                 // These four commands are always enabled for a test node; everything else is left
                 // to the base handler.
-                if (id == CommandId2.c1 || id == CommandId2.p || id == CommandId2.i1 || id == CommandId2.h1)
+                if (id == ProjectTreeCommand.DebugSelectedTest || id == ProjectTreeCommand.DisableSelectedTests || id == ProjectTreeCommand.RunSelectedTestsInTerminal || id == ProjectTreeCommand.BuildSelectedTests)
                     return true;
             }
             return base.GetCommandState(command);
@@ -116,10 +116,10 @@ internal class MbedTestItem : SourceItemNode, IBrowsable
 
         public override void ExecuteCommand(ICommandSource args, object command)
         {
-            if (command is CommandId2)
+            if (command is ProjectTreeCommand)
             {
-                CommandId2 id = (CommandId2)command;
-                if (id == CommandId2.c1)
+                ProjectTreeCommand id = (ProjectTreeCommand)command;
+                if (id == ProjectTreeCommand.DebugSelectedTest)
                 {
                     // Opens the test source file by its full path; the command goes no further to
                     // the base handler.
@@ -133,11 +133,11 @@ internal class MbedTestItem : SourceItemNode, IBrowsable
         public void Transform(ICommandSource args, object command, ICommandHandler[] handlers, out ICommandHandler[] result)
         {
             result = null;
-            if (!(command is CommandId2))
+            if (!(command is ProjectTreeCommand))
                 return;
 
-            CommandId2 id = (CommandId2)command;
-            if (id == CommandId2.p)
+            ProjectTreeCommand id = (ProjectTreeCommand)command;
+            if (id == ProjectTreeCommand.DisableSelectedTests)
             {
                 // Every selected node that supplies a test case is disabled in one call, and the
                 // returned providers report which handlers took the command.
@@ -147,16 +147,16 @@ internal class MbedTestItem : SourceItemNode, IBrowsable
                 return;
             }
 
-            if (id != CommandId2.i1 && id != CommandId2.h1)
+            if (id != ProjectTreeCommand.RunSelectedTestsInTerminal && id != ProjectTreeCommand.BuildSelectedTests)
                 return;
 
             // Only MbedTestCaseItem handlers are built, so other providers in a mixed selection
             // are left out of the build and of the result.
             MbedTestCaseItem[] items = handlers.OfType<MbedTestCaseItem>().ToArray();
             // Both commands take the same path and differ only in the build mode cast from the
-            // number, i1 giving 2 and h1 giving 1.
+            // number: running in a terminal gives 2 and building alone gives 1.
             _Project.BuildUnitTests(DataExtensions.ArraySelect(items, i => i.TestCaseInfo),
-                (MbedUnitTestBuildContext.UnitTestMode)(id == CommandId2.i1 ? 2 : 1));
+                (MbedUnitTestBuildContext.UnitTestMode)(id == ProjectTreeCommand.RunSelectedTestsInTerminal ? 2 : 1));
             result = items;
         }
     }

@@ -1,7 +1,7 @@
 /// <summary>
 /// This holds every context and toolbar menu as a static MenuItem tree. Each MenuItem carries a
 /// Text caption, an optional IconPath and a Command. The Command may come from CommandId,
-/// KernelCommand, CommandId2, ContextKind or SelectionKind.
+/// KernelCommand, ProjectTreeCommand, ContextKind or SelectionKind.
 /// </summary>
 internal static class MenuCatalog
 {
@@ -43,7 +43,7 @@ internal static class MenuCatalog
 	/// <summary>
 	/// The argument is typed as object because menu items carry commands from several enum types. A
 	/// boxed value matches only its own enum type, so equal numbers in CommandId, KernelCommand and
-	/// CommandId2 do not collide. The method returns null for a null argument, for any other type
+	/// ProjectTreeCommand do not collide. The method returns null for a null argument, for any other type
 	/// (including ContextKind, SelectionKind or a plain int), and for enum members without a case.
 	/// It never returns ProjectMenu, FileContextMenu, FileTerminalMenu, AddMenu or DebugMenu, since
 	/// no command maps to them. A new submenu field is reachable here only once a matching case is
@@ -98,33 +98,33 @@ internal static class MenuCatalog
 		// Each case returns the field as it is at the moment of the call. Before the static
 		// constructor has finished, no caller can reach this method, so the fields are always
 		// assigned here.
-		if (command is CommandId2)
+		if (command is ProjectTreeCommand)
 		{
-			switch ((CommandId2)command)
+			switch ((ProjectTreeCommand)command)
 			{
-				case CommandId2.ProjectActionMenu:
+				case ProjectTreeCommand.ProjectActionMenu:
 					return ProjectActionMenu;
-				case CommandId2.TerminalMenu:
+				case ProjectTreeCommand.TerminalMenu:
 					return TerminalMenu;
-				case CommandId2.ModuleMenu:
+				case ProjectTreeCommand.ModuleMenu:
 					return ModuleMenu;
-				case CommandId2.LibraryMenu:
+				case ProjectTreeCommand.LibraryMenu:
 					return LibraryMenu;
-				case CommandId2.UnitTestMenu:
+				case ProjectTreeCommand.UnitTestMenu:
 					return UnitTestMenu;
-				case CommandId2.TestRunMenu:
+				case ProjectTreeCommand.TestRunMenu:
 					return TestRunMenu;
-				case CommandId2.TestEnableMenu:
+				case ProjectTreeCommand.TestEnableMenu:
 					return TestEnableMenu;
-				case CommandId2.FolderMenu:
+				case ProjectTreeCommand.FolderMenu:
 					return FolderMenu;
-				case CommandId2.PlatformMenu:
+				case ProjectTreeCommand.PlatformMenu:
 					return PlatformMenu;
-				case CommandId2.BuildMenu:
+				case ProjectTreeCommand.BuildMenu:
 					return BuildMenu;
-				case CommandId2.SystemProjectMenu:
+				case ProjectTreeCommand.SystemProjectMenu:
 					return SystemProjectMenu;
-				case CommandId2.BspMenu:
+				case ProjectTreeCommand.BspMenu:
 					return BspMenu;
 			}
 		}
@@ -144,8 +144,8 @@ internal static class MenuCatalog
 	{
 		// This is a top-level list, so it has no Text of its own. It mixes items from five command
 		// types. Captions repeat across types, for example "C_ancel Project Initialization" for
-		// both KernelCommand and CommandId2, and "_Open Serial Terminal" for SelectionKind and
-		// CommandId2. These are distinct commands, told apart only by the enum type of Command.
+		// both KernelCommand and ProjectTreeCommand, and "_Open Serial Terminal" for SelectionKind and
+		// ProjectTreeCommand. These are distinct commands, told apart only by the enum type of Command.
 		// Items with no IconPath appear without an icon.
 		ProjectMenu = new MenuItem
 		{
@@ -174,18 +174,18 @@ internal static class MenuCatalog
 				new MenuItem { Text = "Open a new _SSH Window", IconPath = "Icons/CMake/terminal16.png", Command = KernelCommand.OpenSshWindow },
 				new MenuItem { Text = "_Advanced Kernel Project", Command = KernelCommand.AdvancedSettings },
 				new MenuItem { Text = "_Virtual Machine", Command = KernelCommand.VirtualMachine },
-				new MenuItem { Text = "C_ancel Project Initialization", IconPath = "Icons/CMake/cancel.png", Command = CommandId2.CancelInitialization },
-				new MenuItem { Text = "_Reload Project", IconPath = "Icons/CMake/refresh16.png", Command = CommandId2.ReloadProject },
-				new MenuItem { Text = "Configure Vitis BSP(s)", IconPath = "Icons/new/configure.png", Command = CommandId2.ConfigureVitisBsps },
-				new MenuItem { Text = "Target a Custom Board", IconPath = "Icons/09_chip.png", Command = CommandId2.TargetCustomBoard },
-				new MenuItem { Text = "Open Smart Terminal", IconPath = "Icons/CMake/terminal16.png", Command = CommandId2.OpenSmartTerminal },
-				new MenuItem { Text = "_Program FLASH Memory", IconPath = "Icons/09_chip.png", Command = CommandId2.ProgramFlash },
-				new MenuItem { Text = "_Erase FLASH Memory", IconPath = "Icons/09_chip.png", Command = CommandId2.EraseFlash },
-				new MenuItem { Text = "Launch ESP-IDF Menuconfig", IconPath = "Icons/new/configure.png", Command = CommandId2.LaunchMenuconfig },
-				new MenuItem { Text = "Launch ESP-IDF Monitor", IconPath = "Icons/CMake/terminal16.png", Command = CommandId2.LaunchMonitor },
-				new MenuItem { Text = "_Open Serial Terminal", IconPath = "Icons/16_comport.png", Command = CommandId2.OpenSerialTerminal },
-				new MenuItem { Text = "Open Map File", IconPath = "Icons/new/file16.png", Command = CommandId2.OpenMapFile },
-				new MenuItem { Text = "Open _Raw Terminal", IconPath = "Icons/16_comport.png", Command = CommandId2.OpenRawTerminal }
+				new MenuItem { Text = "C_ancel Project Initialization", IconPath = "Icons/CMake/cancel.png", Command = ProjectTreeCommand.CancelInitialization },
+				new MenuItem { Text = "_Reload Project", IconPath = "Icons/CMake/refresh16.png", Command = ProjectTreeCommand.ReloadProject },
+				new MenuItem { Text = "Configure Vitis BSP(s)", IconPath = "Icons/new/configure.png", Command = ProjectTreeCommand.ConfigureVitisBsps },
+				new MenuItem { Text = "Target a Custom Board", IconPath = "Icons/09_chip.png", Command = ProjectTreeCommand.TargetCustomBoard },
+				new MenuItem { Text = "Open Smart Terminal", IconPath = "Icons/CMake/terminal16.png", Command = ProjectTreeCommand.OpenSmartTerminal },
+				new MenuItem { Text = "_Program FLASH Memory", IconPath = "Icons/09_chip.png", Command = ProjectTreeCommand.ProgramFlash },
+				new MenuItem { Text = "_Erase FLASH Memory", IconPath = "Icons/09_chip.png", Command = ProjectTreeCommand.EraseFlash },
+				new MenuItem { Text = "Launch ESP-IDF Menuconfig", IconPath = "Icons/new/configure.png", Command = ProjectTreeCommand.LaunchMenuconfig },
+				new MenuItem { Text = "Launch ESP-IDF Monitor", IconPath = "Icons/CMake/terminal16.png", Command = ProjectTreeCommand.LaunchMonitor },
+				new MenuItem { Text = "_Open Serial Terminal", IconPath = "Icons/16_comport.png", Command = ProjectTreeCommand.OpenSerialTerminal },
+				new MenuItem { Text = "Open Map File", IconPath = "Icons/new/file16.png", Command = ProjectTreeCommand.OpenMapFile },
+				new MenuItem { Text = "Open _Raw Terminal", IconPath = "Icons/16_comport.png", Command = ProjectTreeCommand.OpenRawTerminal }
 			}
 		};
 
@@ -205,9 +205,9 @@ internal static class MenuCatalog
 				new MenuItem { Text = "Copy To Project Directory", IconPath = "Icons/new/CopyItem_16x.png", Command = CommandId.CopyToProjectDirectory },
 				new MenuItem { Text = "_Open Related Makefile", IconPath = "Icons/kernel/document_16xLG.png", Command = KernelCommand.OpenRelatedMakefile },
 				new MenuItem { Text = "Open Terminal Here", IconPath = "Icons/CMake/terminal16.png", Command = KernelCommand.OpenTerminalHere },
-				new MenuItem { Text = "Open Smart Terminal", IconPath = "Icons/CMake/terminal16.png", Command = CommandId2.OpenSmartTerminal },
-				new MenuItem { Text = "Change Library Version", Command = CommandId2.ChangeLibraryVersion },
-				new MenuItem { Text = "Set as Main Sketch File", IconPath = "Icons/new/current_pc.png", Command = CommandId2.SetAsMainSketch }
+				new MenuItem { Text = "Open Smart Terminal", IconPath = "Icons/CMake/terminal16.png", Command = ProjectTreeCommand.OpenSmartTerminal },
+				new MenuItem { Text = "Change Library Version", Command = ProjectTreeCommand.ChangeLibraryVersion },
+				new MenuItem { Text = "Set as Main Sketch File", IconPath = "Icons/new/current_pc.png", Command = ProjectTreeCommand.SetAsMainSketch }
 			}
 		};
 
@@ -219,7 +219,7 @@ internal static class MenuCatalog
 			{
 				new MenuItem { Text = "_Open Related Makefile", IconPath = "Icons/kernel/document_16xLG.png", Command = KernelCommand.OpenRelatedMakefile },
 				new MenuItem { Text = "Open Terminal Here", IconPath = "Icons/CMake/terminal16.png", Command = KernelCommand.OpenTerminalHere },
-				new MenuItem { Text = "Open Smart Terminal", IconPath = "Icons/CMake/terminal16.png", Command = CommandId2.OpenSmartTerminal }
+				new MenuItem { Text = "Open Smart Terminal", IconPath = "Icons/CMake/terminal16.png", Command = ProjectTreeCommand.OpenSmartTerminal }
 			}
 		};
 
@@ -244,13 +244,13 @@ internal static class MenuCatalog
 				new MenuItem { Text = "Import folder recursively", IconPath = "Icons/18_import_folder.png", Command = SelectionKind.ImportFolderRecursively },
 				new MenuItem { Text = "Pin Folder for Dragging Files", IconPath = "Icons/CMake/AddFolder.png", Command = SelectionKind.PinFolderForDragging },
 				new MenuItem { Text = "Match Sources against Physical Files", IconPath = "Icons/CMake/sync.png", Command = SelectionKind.MatchSources },
-				new MenuItem { Text = "Add Virtual Source Folder", IconPath = "Icons/CMake/NewVirtualFolder.png", Command = CommandId2.AddVirtualSourceFolder },
-				new MenuItem { Text = "Create New Folder", IconPath = "Icons/CMake/NewVirtualFolder.png", Command = CommandId2.CreateNewFolder },
-				new MenuItem { Text = "Add CMake Source Group", IconPath = "Icons/CMake/NewCMakeVirtualFolder.png", Command = CommandId2.AddCMakeSourceGroup },
-				new MenuItem { Text = "Manage _Arduino Boards", IconPath = "Icons/new/arduino16.png", Command = CommandId2.ManageArduinoBoards },
-				new MenuItem { Text = "Manage _mbed Boards", IconPath = "Icons/09_chip.png", Command = CommandId2.ManageMbedBoards },
-				new MenuItem { Text = "Reference Online _mbed Library", IconPath = "Icons/CMake/reference.png", Command = CommandId2.ReferenceOnlineMbedLibrary },
-				new MenuItem { Text = "Reference ESP32 Arduino Core", IconPath = "Icons/new/arduino16.png", Command = CommandId2.ReferenceEsp32ArduinoCore }
+				new MenuItem { Text = "Add Virtual Source Folder", IconPath = "Icons/CMake/NewVirtualFolder.png", Command = ProjectTreeCommand.AddVirtualSourceFolder },
+				new MenuItem { Text = "Create New Folder", IconPath = "Icons/CMake/NewVirtualFolder.png", Command = ProjectTreeCommand.CreateNewFolder },
+				new MenuItem { Text = "Add CMake Source Group", IconPath = "Icons/CMake/NewCMakeVirtualFolder.png", Command = ProjectTreeCommand.AddCMakeSourceGroup },
+				new MenuItem { Text = "Manage _Arduino Boards", IconPath = "Icons/new/arduino16.png", Command = ProjectTreeCommand.ManageArduinoBoards },
+				new MenuItem { Text = "Manage _mbed Boards", IconPath = "Icons/09_chip.png", Command = ProjectTreeCommand.ManageMbedBoards },
+				new MenuItem { Text = "Reference Online _mbed Library", IconPath = "Icons/CMake/reference.png", Command = ProjectTreeCommand.ReferenceOnlineMbedLibrary },
+				new MenuItem { Text = "Reference ESP32 Arduino Core", IconPath = "Icons/new/arduino16.png", Command = ProjectTreeCommand.ReferenceEsp32ArduinoCore }
 			}
 		};
 
@@ -421,16 +421,16 @@ internal static class MenuCatalog
 		{
 			Children = new MenuItem[]
 			{
-				new MenuItem { Text = "Show _View Configuration Log", IconPath = "Icons/CMake/log.png", Command = CommandId2.ShowConfigurationLog },
-				new MenuItem { Text = "C_ancel Project Initialization", IconPath = "Icons/CMake/cancel.png", Command = CommandId2.CancelInitialization },
-				new MenuItem { Text = "_Reload Project", IconPath = "Icons/CMake/refresh16.png", Command = CommandId2.ReloadProject },
-				new MenuItem { Text = "_Program FLASH Memory", IconPath = "Icons/09_chip.png", Command = CommandId2.ProgramFlash },
-				new MenuItem { Text = "_Erase FLASH Memory", IconPath = "Icons/09_chip.png", Command = CommandId2.EraseFlash },
-				new MenuItem { Text = "Open Smart Terminal", IconPath = "Icons/CMake/terminal16.png", Command = CommandId2.OpenSmartTerminal }
+				new MenuItem { Text = "Show _View Configuration Log", IconPath = "Icons/CMake/log.png", Command = ProjectTreeCommand.ShowConfigurationLog },
+				new MenuItem { Text = "C_ancel Project Initialization", IconPath = "Icons/CMake/cancel.png", Command = ProjectTreeCommand.CancelInitialization },
+				new MenuItem { Text = "_Reload Project", IconPath = "Icons/CMake/refresh16.png", Command = ProjectTreeCommand.ReloadProject },
+				new MenuItem { Text = "_Program FLASH Memory", IconPath = "Icons/09_chip.png", Command = ProjectTreeCommand.ProgramFlash },
+				new MenuItem { Text = "_Erase FLASH Memory", IconPath = "Icons/09_chip.png", Command = ProjectTreeCommand.EraseFlash },
+				new MenuItem { Text = "Open Smart Terminal", IconPath = "Icons/CMake/terminal16.png", Command = ProjectTreeCommand.OpenSmartTerminal }
 			}
 		};
 
-		// The first child is the shared AddMenu. "Debug Target Properties" here uses CommandId2,
+		// The first child is the shared AddMenu. "Debug Target Properties" here uses ProjectTreeCommand,
 		// not the CommandId member used in ComponentMenu, so the same caption runs a command from
 		// a different type.
 		TerminalMenu = new MenuItem
@@ -438,9 +438,9 @@ internal static class MenuCatalog
 			Children = new MenuItem[]
 			{
 				AddMenu,
-				new MenuItem { Text = "Open Smart Terminal", IconPath = "Icons/CMake/terminal16.png", Command = CommandId2.OpenSmartTerminal },
-				new MenuItem { Text = "Open component Makefile", IconPath = "Icons/new/file16.png", Command = CommandId2.OpenComponentMakefile },
-				new MenuItem { Text = "Debug Target Properties", Command = CommandId2.DebugTargetProperties }
+				new MenuItem { Text = "Open Smart Terminal", IconPath = "Icons/CMake/terminal16.png", Command = ProjectTreeCommand.OpenSmartTerminal },
+				new MenuItem { Text = "Open component Makefile", IconPath = "Icons/new/file16.png", Command = ProjectTreeCommand.OpenComponentMakefile },
+				new MenuItem { Text = "Debug Target Properties", Command = ProjectTreeCommand.DebugTargetProperties }
 			}
 		};
 
@@ -458,8 +458,8 @@ internal static class MenuCatalog
 		{
 			Children = new MenuItem[]
 			{
-				new MenuItem { Text = "Add a new Mbed Test Binary", Command = CommandId2.AddMbedTestBinary },
-				new MenuItem { Text = "Enable Building of Unit Tests", Command = CommandId2.EnableUnitTests }
+				new MenuItem { Text = "Add a new Mbed Test Binary", Command = ProjectTreeCommand.AddMbedTestBinary },
+				new MenuItem { Text = "Enable Building of Unit Tests", Command = ProjectTreeCommand.EnableUnitTests }
 			}
 		};
 
@@ -468,10 +468,10 @@ internal static class MenuCatalog
 			Children = new MenuItem[]
 			{
 				AddMenu,
-				new MenuItem { Text = "Disable Selected Test(s)", Command = CommandId2.DisableSelectedTests },
-				new MenuItem { Text = "Build Selected Test(s)", IconPath = "Icons/CMake/build16.png", Command = CommandId2.BuildSelectedTests },
-				new MenuItem { Text = "Run Selected Test(s) in Terminal", IconPath = "Icons/new/test16.png", Command = CommandId2.RunSelectedTestsInTerminal },
-				new MenuItem { Text = "Debug Selected Test Case", IconPath = "Icons/CMake/PlayHS.png", Command = CommandId2.DebugSelectedTest }
+				new MenuItem { Text = "Disable Selected Test(s)", Command = ProjectTreeCommand.DisableSelectedTests },
+				new MenuItem { Text = "Build Selected Test(s)", IconPath = "Icons/CMake/build16.png", Command = ProjectTreeCommand.BuildSelectedTests },
+				new MenuItem { Text = "Run Selected Test(s) in Terminal", IconPath = "Icons/new/test16.png", Command = ProjectTreeCommand.RunSelectedTestsInTerminal },
+				new MenuItem { Text = "Debug Selected Test Case", IconPath = "Icons/CMake/PlayHS.png", Command = ProjectTreeCommand.DebugSelectedTest }
 			}
 		};
 
@@ -479,7 +479,7 @@ internal static class MenuCatalog
 		{
 			Children = new MenuItem[]
 			{
-				new MenuItem { Text = "Enable Selected Test(s)", Command = CommandId2.EnableSelectedTests }
+				new MenuItem { Text = "Enable Selected Test(s)", Command = ProjectTreeCommand.EnableSelectedTests }
 			}
 		};
 
@@ -488,8 +488,8 @@ internal static class MenuCatalog
 			Children = new MenuItem[]
 			{
 				AddMenu,
-				new MenuItem { Text = "_Rescan Folder", IconPath = "Icons/CMake/refresh16.png", Command = CommandId2.RescanFolder },
-				new MenuItem { Text = "_Program FLASH Memory", IconPath = "Icons/09_chip.png", Command = CommandId2.ProgramFolderFlash }
+				new MenuItem { Text = "_Rescan Folder", IconPath = "Icons/CMake/refresh16.png", Command = ProjectTreeCommand.RescanFolder },
+				new MenuItem { Text = "_Program FLASH Memory", IconPath = "Icons/09_chip.png", Command = ProjectTreeCommand.ProgramFolderFlash }
 			}
 		};
 
@@ -498,29 +498,29 @@ internal static class MenuCatalog
 			Children = new MenuItem[]
 			{
 				AddMenu,
-				new MenuItem { Text = "Rebuild Platform with XSCT", IconPath = "Icons/CMake/build16.png", Command = CommandId2.RebuildPlatform },
-				new MenuItem { Text = "Restore Platform Folder", IconPath = "Icons/CMake/build16red.png", Command = CommandId2.RestorePlatformFolder },
-				new MenuItem { Text = "Clean Platform with XSCT", Command = CommandId2.CleanPlatform },
-				new MenuItem { Text = "Load Bitstream into FPGA", IconPath = "Icons/09_chip.png", Command = CommandId2.LoadBitstream },
-				new MenuItem { Text = "Configure Vitis BSP(s)", IconPath = "Icons/new/configure.png", Command = CommandId2.ConfigureVitisBsps },
-				new MenuItem { Text = "Regenerate all BSPs", IconPath = "Icons/CMake/refresh16red.png", Command = CommandId2.RegenerateAllBsps }
+				new MenuItem { Text = "Rebuild Platform with XSCT", IconPath = "Icons/CMake/build16.png", Command = ProjectTreeCommand.RebuildPlatform },
+				new MenuItem { Text = "Restore Platform Folder", IconPath = "Icons/CMake/build16red.png", Command = ProjectTreeCommand.RestorePlatformFolder },
+				new MenuItem { Text = "Clean Platform with XSCT", Command = ProjectTreeCommand.CleanPlatform },
+				new MenuItem { Text = "Load Bitstream into FPGA", IconPath = "Icons/09_chip.png", Command = ProjectTreeCommand.LoadBitstream },
+				new MenuItem { Text = "Configure Vitis BSP(s)", IconPath = "Icons/new/configure.png", Command = ProjectTreeCommand.ConfigureVitisBsps },
+				new MenuItem { Text = "Regenerate all BSPs", IconPath = "Icons/CMake/refresh16red.png", Command = ProjectTreeCommand.RegenerateAllBsps }
 			}
 		};
 
 		// DebugMenu is shared with ComponentMenu. "Configure Vitis BSP(s)" with
-		// CommandId2.ConfigureVitisBsps also appears in ProjectMenu, PlatformMenu and BspMenu as
+		// ProjectTreeCommand.ConfigureVitisBsps also appears in ProjectMenu, PlatformMenu and BspMenu as
 		// separate instances.
 		BuildMenu = new MenuItem
 		{
 			Children = new MenuItem[]
 			{
-				new MenuItem { Text = "Build", IconPath = "Icons/CMake/build16.png", Command = CommandId2.Build },
-				new MenuItem { Text = "Clean", Command = CommandId2.Clean },
-				new MenuItem { Text = "Configure Vitis BSP(s)", IconPath = "Icons/new/configure.png", Command = CommandId2.ConfigureVitisBsps },
-				new MenuItem { Text = "Set as Startup Target", Command = CommandId2.SetAsStartupTarget },
+				new MenuItem { Text = "Build", IconPath = "Icons/CMake/build16.png", Command = ProjectTreeCommand.Build },
+				new MenuItem { Text = "Clean", Command = ProjectTreeCommand.Clean },
+				new MenuItem { Text = "Configure Vitis BSP(s)", IconPath = "Icons/new/configure.png", Command = ProjectTreeCommand.ConfigureVitisBsps },
+				new MenuItem { Text = "Set as Startup Target", Command = ProjectTreeCommand.SetAsStartupTarget },
 				DebugMenu,
-				new MenuItem { Text = "Pin a resource folder", IconPath = "Icons/CMake/ResourceFolderClosed.png", Command = CommandId2.PinResourceFolder },
-				new MenuItem { Text = "Manage References", IconPath = "Icons/CMake/reference.png", Command = CommandId2.ManageReferences }
+				new MenuItem { Text = "Pin a resource folder", IconPath = "Icons/CMake/ResourceFolderClosed.png", Command = ProjectTreeCommand.PinResourceFolder },
+				new MenuItem { Text = "Manage References", IconPath = "Icons/CMake/reference.png", Command = ProjectTreeCommand.ManageReferences }
 			}
 		};
 
@@ -529,9 +529,9 @@ internal static class MenuCatalog
 			Children = new MenuItem[]
 			{
 				AddMenu,
-				new MenuItem { Text = "Build System Project", IconPath = "Icons/CMake/build16.png", Command = CommandId2.BuildSystemProject },
-				new MenuItem { Text = "Clean System Project", Command = CommandId2.CleanSystemProject },
-				new MenuItem { Text = "Generate SD Card Image", IconPath = "Icons/new/sdcard16.png", Command = CommandId2.GenerateSdCardImage }
+				new MenuItem { Text = "Build System Project", IconPath = "Icons/CMake/build16.png", Command = ProjectTreeCommand.BuildSystemProject },
+				new MenuItem { Text = "Clean System Project", Command = ProjectTreeCommand.CleanSystemProject },
+				new MenuItem { Text = "Generate SD Card Image", IconPath = "Icons/new/sdcard16.png", Command = ProjectTreeCommand.GenerateSdCardImage }
 			}
 		};
 
@@ -539,9 +539,9 @@ internal static class MenuCatalog
 		{
 			Children = new MenuItem[]
 			{
-				new MenuItem { Text = "Configure Vitis BSP(s)", IconPath = "Icons/new/configure.png", Command = CommandId2.ConfigureVitisBsps },
-				new MenuItem { Text = "Import an externally built Application", IconPath = "Icons/New/open16.png", Command = CommandId2.ImportApplication },
-				new MenuItem { Text = "Regenerate BSP", IconPath = "Icons/CMake/refresh16.png", Command = CommandId2.RegenerateBsp }
+				new MenuItem { Text = "Configure Vitis BSP(s)", IconPath = "Icons/new/configure.png", Command = ProjectTreeCommand.ConfigureVitisBsps },
+				new MenuItem { Text = "Import an externally built Application", IconPath = "Icons/New/open16.png", Command = ProjectTreeCommand.ImportApplication },
+				new MenuItem { Text = "Regenerate BSP", IconPath = "Icons/CMake/refresh16.png", Command = ProjectTreeCommand.RegenerateBsp }
 			}
 		};
 	}

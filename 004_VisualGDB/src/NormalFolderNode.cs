@@ -58,7 +58,7 @@ class NormalFolderNode : TreeItemBase<BuildSystemBase, ExternalProjectImages.Ext
         // parent; without one, both are cleared.
         if (description.Target != null)
         {
-            var editor = new ValueEditorNode(project, description.Target, description.LastSegment, default(CommandId2?));
+            var editor = new ValueEditorNode(project, description.Target, description.LastSegment, default(ProjectTreeCommand?));
             Commands = editor;
             Parent = editor;
             return;

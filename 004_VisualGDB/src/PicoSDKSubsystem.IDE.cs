@@ -230,22 +230,22 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         return base.CreateTopSourceBarModel(ParsedData);
     }
 
-    public bool? CanRunCommand(CommandId2 command, CMakeTargetItem item)
+    public bool? CanRunCommand(ProjectTreeCommand command, CMakeTargetItem item)
     {
-        if (command == CommandId2.FlashUF2 || command == CommandId2.OpenPicotool)
+        if (command == ProjectTreeCommand.FlashUF2 || command == ProjectTreeCommand.OpenPicotool)
             return true;
 
         return null;
     }
 
-    public void ExecuteCommand(CommandId2 Command, CMakeTargetItem item)
+    public void ExecuteCommand(ProjectTreeCommand Command, CMakeTargetItem item)
     {
         switch (Command)
         {
-            case CommandId2.FlashUF2:
+            case ProjectTreeCommand.FlashUF2:
                 FlashUF2();
                 break;
-            case CommandId2.OpenPicotool:
+            case ProjectTreeCommand.OpenPicotool:
                 OpenPicoTool();
                 break;
         }

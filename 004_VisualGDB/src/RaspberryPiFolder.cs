@@ -43,10 +43,10 @@ internal class RaspberryPiFolder : ProjectItem2
 
         public override bool? CanExecuteCommand(object a)
         {
-            if (a is CommandId2)
+            if (a is ProjectTreeCommand)
             {
-                CommandId2 af = (CommandId2)a;
-                // Every CommandId2 goes to the SDK subsystem, which decides availability; other
+                ProjectTreeCommand af = (ProjectTreeCommand)a;
+                // Every ProjectTreeCommand goes to the SDK subsystem, which decides availability; other
                 // command types use the base handler.
                 return ((PicoSDKProjectSubsystem)(object)dbu).CanRunCommand(af, null);
             }
@@ -55,9 +55,9 @@ internal class RaspberryPiFolder : ProjectItem2
 
         public override void ExecuteCommand(ICommandSource a, object b)
         {
-            if (b is CommandId2)
+            if (b is ProjectTreeCommand)
             {
-                CommandId2 af = (CommandId2)b;
+                ProjectTreeCommand af = (ProjectTreeCommand)b;
                 ((PicoSDKProjectSubsystem)(object)dbu).ExecuteCommand(af, null);
                 return;
             }

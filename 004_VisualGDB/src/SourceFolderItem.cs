@@ -182,11 +182,11 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 					}
 			}
 		}
-		else if (command is CommandId2 id)
+		else if (command is ProjectTreeCommand id)
 		{
-			if (id == CommandId2.AddIncludeFolder)
+			if (id == ProjectTreeCommand.AddIncludeFolder)
 				Project.AddSpecialFolder(Target, CMakeProjectModel.SpecialFolderKind.Include, null, LastOperation);
-			else if (id == CommandId2.AddSourceFolder)
+			else if (id == ProjectTreeCommand.AddSourceFolder)
 				Project.AddSpecialFolder(Target, CMakeProjectModel.SpecialFolderKind.Source, null, LastOperation);
 		}
 		else if (command is SelectionKind selection)
@@ -237,11 +237,11 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 					return Project.CanModifyTarget(Target);
 			}
 		}
-		else if (command is CommandId2 id)
+		else if (command is ProjectTreeCommand id)
 		{
-			if (id == CommandId2.AddIncludeFolder)
+			if (id == ProjectTreeCommand.AddIncludeFolder)
 				return Project.CanAddSpecialFolder(Target, CMakeProjectModel.SpecialFolderKind.Include, out _, false);
-			if (id == CommandId2.AddSourceFolder)
+			if (id == ProjectTreeCommand.AddSourceFolder)
 				return Project.CanAddSpecialFolder(Target, CMakeProjectModel.SpecialFolderKind.Source, out _, false);
 		}
 		else if (command is SelectionKind selection)

@@ -211,14 +211,14 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  {
  public override void ExecuteCommand(ICommandSource args, object command)
  {
- if (command is CommandId2 id)
+ if (command is ProjectTreeCommand id)
  {
  switch (id)
  {
- case CommandId2.e:
+ case ProjectTreeCommand.CancelInitialization:
  CommandServiceRegistry.a_16_2_2_2_2();
  return;
- case CommandId2.h2:
+ case ProjectTreeCommand.ReloadProject:
  CommandServiceRegistry.z(true);
  return;
  }
@@ -257,14 +257,14 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  }
  public override bool? GetCommandState(object command)
  {
- if (command is CommandId2 id)
+ if (command is ProjectTreeCommand id)
  {
  switch (id)
  {
- case CommandId2.e:
+ case ProjectTreeCommand.CancelInitialization:
  // The two commands are mutually exclusive: exactly one is enabled for the current mode.
  return CommandServiceRegistry.c_4.b==NodeMode.e;
- case CommandId2.h2:
+ case ProjectTreeCommand.ReloadProject:
  return CommandServiceRegistry.c_4.b!=NodeMode.e;
  }
  }
@@ -287,7 +287,7 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  }
  return base.GetCommandState(command);
  }
- public SourceItemCommands(BuildSystemBase buildSystem, BuildTarget2 item, CommandId2? command = null) : base(buildSystem, item, null, command)
+ public SourceItemCommands(BuildSystemBase buildSystem, BuildTarget2 item, ProjectTreeCommand? command = null) : base(buildSystem, item, null, command)
  {
  }
  }

@@ -149,7 +149,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 
 		public override bool? GetCommandState(object command)
 		{
-			if (command is CommandId2 command2)
+			if (command is ProjectTreeCommand command2)
 				return Model.CanExecuteCommand(command2, item);
 
 			if (command is CommandId id)
@@ -177,7 +177,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 
 		public override void ExecuteCommand(ICommandSource args, object command)
 		{
-			if (command is CommandId2 command2)
+			if (command is ProjectTreeCommand command2)
 			{
 				((EspIdfCMakeProjectModel)item.project).ExecuteCommand(command2, item);
 				return;
@@ -200,7 +200,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			}
 
 			// Every CommandId also reaches the base handler after any handling above. Only
-			// CommandId2 returns early.
+			// ProjectTreeCommand returns early.
 			base.ExecuteCommand(args, command);
 		}
 	}

@@ -60,7 +60,7 @@ internal class TargetGroupNode : FolderItemBase<ResourceReference>
             this.owner = owner;
         }
 
-        public object DisplayValue => CommandId2.TargetNode;
+        public object DisplayValue => ProjectTreeCommand.TargetNode;
 
         public void ExecuteCommand(ICommandSource args, object command)
         {

@@ -54,7 +54,7 @@ internal class TestFileItem : ProjectNodeBase
         {
             get
             {
-                return CommandId2.j;
+                return ProjectTreeCommand.TestEnableMenu;
             }
         }
 
@@ -74,7 +74,7 @@ internal class TestFileItem : ProjectNodeBase
 
         public bool? GetCommandState(object command)
         {
-            if (command is CommandId2 && (CommandId2)command == CommandId2.g)
+            if (command is ProjectTreeCommand && (ProjectTreeCommand)command == ProjectTreeCommand.EnableSelectedTests)
                 return true;
             return null;
         }
@@ -92,9 +92,9 @@ internal class TestFileItem : ProjectNodeBase
         public void Transform(ICommandSource args, object command, ICommandHandler[] handlers, out ICommandHandler[] result)
         {
             result = null;
-            // Only command g is handled; it sets every selected provider's test case to Enabled,
+            // Only EnableSelectedTests is handled; it sets every selected provider's test case to Enabled,
             // and result lists them.
-            if (command is CommandId2 && (CommandId2)command == CommandId2.g)
+            if (command is ProjectTreeCommand && (ProjectTreeCommand)command == ProjectTreeCommand.EnableSelectedTests)
             {
                 ITestCaseProvider[] providers = handlers.OfType<ITestCaseProvider>().ToArray();
                 _Project.SetTestCaseStates(DataExtensions.ArraySelect(providers, p => p.TestCase), MbedTestCaseState.Enabled);

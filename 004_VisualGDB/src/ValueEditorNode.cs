@@ -3,7 +3,7 @@
 /// </summary>
 class ValueEditorNode : CommandHandlerBase<BuildSystemBase, BuildTarget2>
 {
-    public ValueEditorNode(BuildSystemBase owner, BuildTarget2 target, string name = null, CommandId2? commandId = null) : base(owner, target, name)
+    public ValueEditorNode(BuildSystemBase owner, BuildTarget2 target, string name = null, ProjectTreeCommand? commandId = null) : base(owner, target, name)
     {
         // Without a command id, the base class keeps its own command value.
         if (commandId.HasValue)
@@ -19,8 +19,8 @@ class ValueEditorNode : CommandHandlerBase<BuildSystemBase, BuildTarget2>
             if ((CommandGroup)obj == CommandGroup.Primary)
                 return true;
         }
-        else if (obj is CommandId2)
-            return CommandServiceRegistry.QueryState((CommandId2)obj, SelectionService, Context);
+        else if (obj is ProjectTreeCommand)
+            return CommandServiceRegistry.QueryState((ProjectTreeCommand)obj, SelectionService, Context);
         return base.GetCommandState(obj);
     }
 
@@ -33,8 +33,8 @@ class ValueEditorNode : CommandHandlerBase<BuildSystemBase, BuildTarget2>
             if ((CommandGroup)value == CommandGroup.Primary)
                 CommandServiceRegistry.Default.Run(SelectionService, CommandServiceRegistry.GetScope(Project), Context);
         }
-        else if (value is CommandId2)
-            CommandServiceRegistry.Execute((CommandId2)value, SelectionService, Context);
+        else if (value is ProjectTreeCommand)
+            CommandServiceRegistry.Execute((ProjectTreeCommand)value, SelectionService, Context);
         base.ExecuteCommand(args, value);
     }
 }

@@ -157,17 +157,17 @@ internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetT
 
 		override public bool? GetCommandState(object id)
 		{
-			if (id is CommandId2)
+			if (id is ProjectTreeCommand)
 			{
-				CommandId2 cmd = (CommandId2)id;
-				if (cmd == CommandId2.ClearColors)
+				ProjectTreeCommand cmd = (ProjectTreeCommand)id;
+				if (cmd == ProjectTreeCommand.ClearColors)
 				{
 					VirtualSourceFolder matchedFolder;
 					// Enabled only when the target has colored folders and this folder is colored
 					// itself.
 					return CommandServiceRegistry.FindRecursiveMatchingFolders(Target, CMakeProjectModel.FolderColor.Colored, out matchedFolder, false) && _Item.FolderObject.Folder.Type == CMakeProjectModel.FolderColor.Colored;
 				}
-				if (cmd == CommandId2.ClearColorsGray)
+				if (cmd == ProjectTreeCommand.ClearColorsGray)
 				{
 					VirtualSourceFolder matchedFolder;
 					return CommandServiceRegistry.FindRecursiveMatchingFolders(Target, CMakeProjectModel.FolderColor.Gray, out matchedFolder, false) && _Item.FolderObject.Folder.Type == CMakeProjectModel.FolderColor.Gray;
@@ -184,15 +184,15 @@ internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetT
 
 		override public void ExecuteCommand(ICommandSource args, object id)
 		{
-			if (id is CommandId2)
+			if (id is ProjectTreeCommand)
 			{
-				CommandId2 cmd = (CommandId2)id;
-				if (cmd == CommandId2.ClearColors)
+				ProjectTreeCommand cmd = (ProjectTreeCommand)id;
+				if (cmd == ProjectTreeCommand.ClearColors)
 				{
 					CommandServiceRegistry.ClearRecursiveColors(Target, CMakeProjectModel.FolderColor.Colored, _Item.VirtualFolder, null);
 					return;
 				}
-				if (cmd == CommandId2.ClearColorsGray)
+				if (cmd == ProjectTreeCommand.ClearColorsGray)
 				{
 					CommandServiceRegistry.ClearRecursiveColors(Target, CMakeProjectModel.FolderColor.Gray, _Item.VirtualFolder, null);
 					return;

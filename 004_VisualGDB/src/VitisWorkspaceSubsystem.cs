@@ -46,7 +46,7 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 		}
 	}
 
-	public override object AppKind => CommandId2.OpenWithDefault;
+	public override object AppKind => ProjectTreeCommand.OpenWithDefault;
 
 	/// <summary>
 	/// Returning null from this method hides a command, true enables it, and any other case falls
@@ -54,24 +54,24 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 	/// </summary>
 	protected override bool? GetCheckState(object id)
 	{
-		var commandId = id as CommandId2?;
+		var commandId = id as ProjectTreeCommand?;
 		if(commandId != null)
 		{
 			switch(commandId.Value)
 			{
-				case CommandId2.ConfigureBSP:
-				case CommandId2.Build:
-				case CommandId2.Rebuild:
+				case ProjectTreeCommand.ConfigureBsp:
+				case ProjectTreeCommand.Build:
+				case ProjectTreeCommand.Rebuild:
 					// Build, rebuild and BSP configuration stay enabled unless the runtime reports
 					// itself locked. A missing CsvService counts as unlocked, because null !=
 					// true.
 					return AppHost.ActionRunner.ActiveSession?.RuntimeLocked != true;
-				case CommandId2.GenericQuickOpenCommand:
+				case ProjectTreeCommand.GenericQuickOpenCommand:
 					return true;
 				// A library cannot be started or opened as a folder, so these two commands are
 				// enabled only for non-library apps.
-				case CommandId2.SetAsStartupProject:
-				case CommandId2.OpenContainingFolder:
+				case ProjectTreeCommand.SetAsStartupProject:
+				case ProjectTreeCommand.OpenContainingFolder:
 					return !Item.IsLibrary;
 			}
 		}
@@ -97,22 +97,22 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 
 	protected override void SetCheckState(ICommandSource owner, object id)
 	{
-		var commandId = id as CommandId2?;
+		var commandId = id as ProjectTreeCommand?;
 		if(commandId != null)
 		{
 			switch(commandId.Value)
 			{
-				case CommandId2.Build:
+				case ProjectTreeCommand.Build:
 					// The second argument separates Build (false) from Rebuild (true). Both queue
 					// only this one app as the template.
 					Repository.QueueBuildRequest(new ProjectEntry.TemplateEntry { Templates = new IIdentifiable[] { Item } }, false, false);
 					return;
 
-				case CommandId2.Rebuild:
+				case ProjectTreeCommand.Rebuild:
 					Repository.QueueBuildRequest(new ProjectEntry.TemplateEntry { Templates = new IIdentifiable[] { Item } }, true, false);
 					return;
 
-				case CommandId2.SetAsStartupProject:
+				case ProjectTreeCommand.SetAsStartupProject:
 					Repository.SelectStartupApplication(this);
 					return;
 
@@ -120,7 +120,7 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 				// domain. The domain is matched by the mapping's DomainName across all domain
 				// groups. Any missing link throws with the app name, so the BSP is never
 				// configured against a guessed domain.
-				case CommandId2.ConfigureBSP:
+				case ProjectTreeCommand.ConfigureBsp:
 				{
 					var ws = Item.ContainingWorkspace;
 					var platform = ws?.TryLookupPlatformForApp(Item);
@@ -141,11 +141,11 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 					return;
 				}
 
-				case CommandId2.OpenContainingFolder:
+				case ProjectTreeCommand.OpenContainingFolder:
 					Repository.Navigator.OpenContainingFolder(this);
 					return;
 
-				case CommandId2.GenericQuickOpenCommand:
+				case ProjectTreeCommand.GenericQuickOpenCommand:
 					Repository.Navigator.QuickOpen(Item.Name);
 					return;
 			}
@@ -242,17 +242,17 @@ internal class SpecialAppTarget : TargetItemBase<SpecialApp>, IProjectTarget
 		return new BrowseObjectImpl(this).Annotate(kLocation, "Special Application");
 	}
 
-	public override object AppKind => CommandId2.OpenWithDefault;
+	public override object AppKind => ProjectTreeCommand.OpenWithDefault;
 
 	/// <summary>
 	/// Starting this app is always allowed. Run and Debug are enabled unless the runtime is locked.
 	/// </summary>
 	protected override bool? GetCheckState(object id)
 	{
-		var commandId = id as CommandId2?;
+		var commandId = id as ProjectTreeCommand?;
 		if (commandId != null)
 		{
-			if (commandId.Value == CommandId2.SetAsStartupProject)
+			if (commandId.Value == ProjectTreeCommand.SetAsStartupProject)
 				return true;
 		}
 		else if (id is CommandGroup)
@@ -267,10 +267,10 @@ internal class SpecialAppTarget : TargetItemBase<SpecialApp>, IProjectTarget
 
 	protected override void SetCheckState(ICommandSource owner, object id)
 	{
-		var commandId = id as CommandId2?;
+		var commandId = id as ProjectTreeCommand?;
 		if (commandId != null)
 		{
-			if (commandId.Value == CommandId2.SetAsStartupProject)
+			if (commandId.Value == ProjectTreeCommand.SetAsStartupProject)
 			{
 				Repository.SelectStartupApplication(this);
 				return;

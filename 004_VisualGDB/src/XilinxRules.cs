@@ -48,20 +48,20 @@ internal class DomainItem : BackendItemNode<Domain>, IExplorerNode, ISubsystemGr
         return result.Concat(arr ?? new BSPLibrary[0]);
     }
 
-    public override object ItemKind => CommandId2.Domain;
+    public override object ItemKind => ProjectTreeCommand.Domain;
 
     public string Subtitle => null;
 
     protected override Nullable<bool> GetCheckState(object commandId)
     {
-        if (commandId is CommandId2 cmd)
+        if (commandId is ProjectTreeCommand cmd)
         {
             switch (cmd)
             {
-                case CommandId2.EditBSP:
+                case ProjectTreeCommand.EditBSP:
                     return true;
-                case CommandId2.SelectBSP:
-                case CommandId2.RegenerateBSP:
+                case ProjectTreeCommand.SelectBSP:
+                case ProjectTreeCommand.RegenerateBsp:
                     // Selecting or regenerating a BSP is allowed only when the domain has one and
                     // the CSV service is not busy. A missing service counts as not busy.
                     return Object?.BSP != null && AppHost.ActionRunner.ActiveSession?.IsBusy != true;
@@ -72,17 +72,17 @@ internal class DomainItem : BackendItemNode<Domain>, IExplorerNode, ISubsystemGr
 
     protected override void SetCheckState(ICommandSource b, object a)
     {
-        if (a is CommandId2 cmd)
+        if (a is ProjectTreeCommand cmd)
         {
             switch (cmd)
             {
-                case CommandId2.EditBSP:
+                case ProjectTreeCommand.EditBSP:
                     GUI.EditBSPSettings(null, Object.ContainingPlatform?.Name, Object);
                     return;
-                case CommandId2.SelectBSP:
+                case ProjectTreeCommand.SelectBSP:
                     GUI.ConfigureBsp(() => new ISelectableXilinxBSPScope[] { new XilinxBSPConfigurationContext(GUI.XsctInstance, Object.MakeDescriptor(), false) });
                     return;
-                case CommandId2.RegenerateBSP:
+                case ProjectTreeCommand.RegenerateBsp:
                     GUI.RegenerateBsp(Object);
                     return;
             }
@@ -146,17 +146,17 @@ internal class SystemProjectItem : BackendItemNode<SystemNode>
         return item.Apps;
     }
 
-    public override object ItemKind => CommandId2.SystemProject;
+    public override object ItemKind => ProjectTreeCommand.SystemProject;
 
     protected override Nullable<bool> GetCheckState(object commandId)
     {
-        if (commandId is CommandId2 cmd)
+        if (commandId is ProjectTreeCommand cmd)
         {
             switch (cmd)
             {
-                case CommandId2.BuildSystem:
-                case CommandId2.RebuildSystem:
-                case CommandId2.CleanSystem:
+                case ProjectTreeCommand.BuildSystem:
+                case ProjectTreeCommand.RebuildSystem:
+                case ProjectTreeCommand.CleanSystem:
                     // Build, rebuild and clean are disabled while the CSV service is busy, so a
                     // second system build cannot be queued on top of a running one.
                     return AppHost.ActionRunner.ActiveSession?.IsBusy != true;
@@ -167,19 +167,19 @@ internal class SystemProjectItem : BackendItemNode<SystemNode>
 
     protected override void SetCheckState(ICommandSource b, object a)
     {
-        if (a is CommandId2 cmd)
+        if (a is ProjectTreeCommand cmd)
         {
             switch (cmd)
             {
-                case CommandId2.BuildSystem:
+                case ProjectTreeCommand.BuildSystem:
                     // Build, rebuild and clean differ only in the two flags passed here and in
                     // IsLocked, which only rebuild sets.
                     GUI.QueueBuildRequest(new ProjectEntry.ListEntry { Items = new[] { Object.SystemName } }, false, false);
                     return;
-                case CommandId2.RebuildSystem:
+                case ProjectTreeCommand.RebuildSystem:
                     GUI.QueueBuildRequest(new ProjectEntry.ListEntry { Items = new[] { Object.SystemName }, IsLocked = true }, false, true);
                     return;
-                case CommandId2.CleanSystem:
+                case ProjectTreeCommand.CleanSystem:
                     GUI.QueueBuildRequest(new ProjectEntry.ListEntry { Items = new[] { Object.SystemName } }, true, true);
                     return;
             }

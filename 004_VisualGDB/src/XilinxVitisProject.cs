@@ -227,7 +227,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         get { return vitisSettings.ProjectModeSettings.ProjectGUID; }
     }
 
-    public Type[] SupportedTypes => new Type[] { typeof(CommandId2), typeof(CommandId) };
+    public Type[] SupportedTypes => new Type[] { typeof(ProjectTreeCommand), typeof(CommandId) };
 
     public IEmbeddedFileSetProvider HostSettings => host.EmbeddedRoots;
 

@@ -28,14 +28,14 @@ internal class VitisWorkspaceItem : BackendItemNode<ParsedVitisWorkspace>
 
     protected override void SetCheckState(ICommandSource args, object command)
     {
-        if (command is CommandId2)
+        if (command is ProjectTreeCommand)
         {
-            switch ((CommandId2)command)
+            switch ((ProjectTreeCommand)command)
             {
-                case CommandId2.ReloadProject:
+                case ProjectTreeCommand.ReloadProject:
                     Project.RebuildProject(XilinxVitisProject.RebuildFlags.Reparse | XilinxVitisProject.RebuildFlags.Reload);
                     return;
-                case CommandId2.ConfigureBsp:
+                case ProjectTreeCommand.ConfigureBsp:
                     // The scope lookup is passed as a delegate, so it runs only when configuring
                     // starts and uses the workspace current at that time.
                     Project.ConfigureBsp(GetBspScopes);
@@ -48,12 +48,12 @@ internal class VitisWorkspaceItem : BackendItemNode<ParsedVitisWorkspace>
 
     protected override bool? GetCheckState(object command)
     {
-        if (command is CommandId2)
+        if (command is ProjectTreeCommand)
         {
-            CommandId2 id = (CommandId2)command;
+            ProjectTreeCommand id = (ProjectTreeCommand)command;
             // Reload and BSP configuration stay enabled at the workspace level with no busy check,
             // unlike the platform's build commands.
-            if (id == CommandId2.ReloadProject || id == CommandId2.ConfigureBsp)
+            if (id == ProjectTreeCommand.ReloadProject || id == ProjectTreeCommand.ConfigureBsp)
                 return true;
         }
 
@@ -214,24 +214,24 @@ internal class VitisPlatformItem : BackendItemNode<ParsedPlatform>
 
     public override object DefaultCommandKey
     {
-        get { return CommandId2.ShowProperties; }
+        get { return ProjectTreeCommand.ShowProperties; }
     }
 
     protected override bool? GetCheckState(object command)
     {
-        if (command is CommandId2)
+        if (command is ProjectTreeCommand)
         {
-            switch ((CommandId2)command)
+            switch ((ProjectTreeCommand)command)
             {
-                case CommandId2.Build:
-                case CommandId2.Rebuild:
-                case CommandId2.Clean:
-                case CommandId2.ConfigureBsp:
-                case CommandId2.RegenerateBsp:
+                case ProjectTreeCommand.Build:
+                case ProjectTreeCommand.Rebuild:
+                case ProjectTreeCommand.Clean:
+                case ProjectTreeCommand.ConfigureBsp:
+                case ProjectTreeCommand.RegenerateBsp:
                     // Build, clean and BSP commands are disabled while the service is busy; a
                     // missing service counts as not busy, so they stay enabled.
                     return AppHost.ActionRunner.ActiveSession?.IsBusy != true;
-                case CommandId2.ProgramFpga:
+                case ProjectTreeCommand.ProgramFpga:
                     return true;
             }
         }
@@ -241,29 +241,29 @@ internal class VitisPlatformItem : BackendItemNode<ParsedPlatform>
 
     protected override void SetCheckState(ICommandSource args, object command)
     {
-        if (command is CommandId2)
+        if (command is ProjectTreeCommand)
         {
-            CommandId2 id = (CommandId2)command;
+            ProjectTreeCommand id = (ProjectTreeCommand)command;
             switch (id)
             {
-                case CommandId2.Build:
-                case CommandId2.Rebuild:
+                case ProjectTreeCommand.Build:
+                case ProjectTreeCommand.Rebuild:
                     // Build and Rebuild share one request; the IsEnabled flag is true only for
                     // Rebuild.
-                    Project.QueueBuildRequest(new ProjectEntry.TextEntry { Text = Source.Name, IsEnabled = id == CommandId2.Rebuild }, false, true);
+                    Project.QueueBuildRequest(new ProjectEntry.TextEntry { Text = Source.Name, IsEnabled = id == ProjectTreeCommand.Rebuild }, false, true);
                     return;
-                case CommandId2.Clean:
+                case ProjectTreeCommand.Clean:
                     // Clean passes true as the first flag where Build passes false; the entry
                     // carries no IsEnabled value.
                     Project.QueueBuildRequest(new ProjectEntry.TextEntry { Text = Source.Name }, true, true);
                     return;
-                case CommandId2.ProgramFpga:
+                case ProjectTreeCommand.ProgramFpga:
                     Project.ShowProgramFpgaDialog(Source);
                     return;
-                case CommandId2.ConfigureBsp:
+                case ProjectTreeCommand.ConfigureBsp:
                     Project.ConfigureBsp(GetBspScopes);
                     return;
-                case CommandId2.RegenerateBsp:
+                case ProjectTreeCommand.RegenerateBsp:
                     // Regeneration overwrites edits to drivers, libraries and Makefiles in this
                     // platform's BSPs, so it runs only after the user confirms.
                     if (Dialogs2.Confirm("This will overwrite any changes to drivers, libraries or Makefiles in the BSPs generated for this platform. Proceed?"))

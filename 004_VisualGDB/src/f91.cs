@@ -44,7 +44,7 @@ internal class f91 : ProjectSettingsBase<FileGroupNode>
         {
             get
             {
-                return CommandId2.Libraries;
+                return ProjectTreeCommand.Libraries;
             }
         }
 
