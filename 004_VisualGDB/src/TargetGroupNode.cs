@@ -60,9 +60,9 @@ internal class TargetGroupNode : FolderItemBase<ResourceReference>
             this.owner = owner;
         }
 
-        public object DisplayValue => CommandId2.TargetNode;
+        public object DisplayValue => ProjectTreeCommand.TargetNode;
 
-        public void ExecuteCommand(CommandArgs args, object command)
+        public void ExecuteCommand(ICommandSource args, object command)
         {
             // Nothing happens when the edit manager is not a ZephyrTarget.
             if (command is CommandGroup group && group == CommandGroup.AddLibrary)

@@ -27,29 +27,30 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 	ISnapshotSource _ConfiguredSubsystemInterrupter;
 
 	/// <summary>
-	/// The per-configuration value in f takes precedence over the platform default property.
+	/// The project's value in Properties takes precedence over the platform default property.
 	/// Seconds become milliseconds, so "30" gives 30000. Null means neither value parsed as an
 	/// integer, and the constructor turns that into 0.
 	/// </summary>
 	static int? GetTestTimeout(TestFrameworkSettings testConfiguration)
 	{
 		string timeoutString = null;
-		if (testConfiguration?.f?.TryGetValue("com.dravidor.testsettings.timeout", out timeoutString) == true && int.TryParse(timeoutString, out int timeout))
+		int timeout;
+		if (testConfiguration?.Properties?.TryGetValue("com.dravidor.testsettings.timeout", out timeoutString) == true && int.TryParse(timeoutString, out timeout))
 			return timeout * 1000;
 
-		if (testConfiguration?.a?.ConfigurableProperties != null)
+		if (testConfiguration?.Configuration?.ConfigurableProperties != null)
 		{
-			if(testConfiguration.a.ConfigurableProperties.GetDefaultPropertyValues().TryGetValue("com.dravidor.testsettings.timeout", out timeoutString) && int.TryParse(timeoutString, out timeout))
+			if(testConfiguration.Configuration.ConfigurableProperties.GetDefaultPropertyValues().TryGetValue("com.dravidor.testsettings.timeout", out timeoutString) && int.TryParse(timeoutString, out timeout))
 				return timeout * 1000;
 		}
 
 		return null;
 	}
 
-	public TestSession(ProjectContext context, TestFrameworkSettings testConfiguration, IEnumerable<CallFrame> tests, bool allowTestRestart)
+	public TestSession(DebugLaunchContext context, TestFrameworkSettings testConfiguration, IEnumerable<CallFrame> tests, bool allowTestRestart)
 		: base(context, GetTestTimeout(testConfiguration) ?? 0, tests)
 	{
-		_TestPlatform = testConfiguration.a;
+		_TestPlatform = testConfiguration.Configuration;
 		_AllowTestResume = allowTestRestart;
 	}
 	
@@ -77,29 +78,29 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			// for each test before its template is expanded.
 			string argString = string.Join(argumentBasedTestSelection.PerTestArgumentSeparator ?? " ", Handlers.Where(IsAccepted).Select(t => 
 			{
-				replacer.a("TestID", t.j);
-				replacer.a("TestAddress", string.Format("0x{0:x}", t.g));
+				replacer.SetVariableValue("TestID", t.TestID);
+				replacer.SetVariableValue("TestAddress", string.Format("0x{0:x}", t.ReferenceAddress));
 				if (argumentBasedTestSelection.TestIDRegex != null)
 				{
 					string id;
-					// SecondaryID falls back to j when a test has no secondary ID.
-					if(argumentBasedTestSelection.IDType == TestIDType.SecondaryID && t.c != null)
-						id = t.c;
+					// SecondaryID falls back to TestID when a test has no secondary ID.
+					if(argumentBasedTestSelection.IDType == TestIDType.SecondaryID && t.SecondaryID != null)
+						id = t.SecondaryID;
 					else
-						id = t.j;
+						id = t.TestID;
 					var match = argumentBasedTestSelection.TestIDRegex.Match(id);
 					if (match.Success)
 						for (int i = 0; i < match.Groups.Length; i++)
-							replacer.a(i.ToString(), match.Groups[i].Value);
+							replacer.SetVariableValue(i.ToString(), match.Groups[i].Value);
 				}
-				return replacer.a_2_2_2_2_2(argumentBasedTestSelection.PerTestArgumentTemplate);
+				return replacer.ExpandVariables(argumentBasedTestSelection.PerTestArgumentTemplate);
 			}).ToArray());
 			// Set only after every per-test expansion, so only the global template can use
 			// PerTestArguments.
-			replacer.a("PerTestArguments", argString);
+			replacer.SetVariableValue("PerTestArguments", argString);
 
 			var debUISettings = directDebugSettings.LaunchGDBSettings as GDBLaunchParametersNewInstance;
-			var cmdLine = replacer.a_2_2_2_2_2(argumentBasedTestSelection.GlobalArgumentTemplate) ?? "";
+			var cmdLine = replacer.ExpandVariables(argumentBasedTestSelection.GlobalArgumentTemplate) ?? "";
 				
 			// A response file is used only when a format is given, the limit is positive, the line
 			// exceeds it and the target is remote. With a limit of 8000 and a 9000-character line,
@@ -120,7 +121,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			// any other setup is rejected.
 			if (debUISettings != null)
 				debUISettings.ProgramArguments = cmdLine;
-			else if (directDebugSettings is VisualGDB.Android.AndroidDebugSubsystemSettings androidLaunchParameters)
+			else if (directDebugSettings is VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings androidLaunchParameters)
 				androidLaunchParameters.StandaloneExeSettings.CommandLineArguments = cmdLine;
 			else
 				throw new Exception("Argument-based test selection only works with projects configured to launch a new instance");
@@ -135,7 +136,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			if (_TestPlatform.TestReportChannel is TestReportChannelBase.LocalSocketTestChannelWithEnv || _TestPlatform.TestReportChannel is TestReportChannelBase.LocalSocketTestChannelWithHook)
 			{
 				PipeName = Guid.NewGuid().ToString();
-				if (Session.r4 != ToolchainType.Android && Session.r4 != ToolchainType.AndroidNDK)
+				if (Session.r4 != ToolchainType.AndroidApp && Session.r4 != ToolchainType.AndroidTool)
 					throw new Exception("Socket-based test reporting is only supported on Android");
 			}
 			else if (ctrl?.IsLocal ?? true)
@@ -147,7 +148,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			{
 				PipeName = ctrl.WorkingDirectory + "/" + Guid.NewGuid().ToString();
 				var res = ctrl.RunCommand("mkfifo", "\"" + PipeName + "\"", null, null, -1, CommandFlags.None, null);
-				if (!res.d)
+				if (!res.Success)
 					throw new Exception("Failed to create a temporary pipe for reading the test reports");
 			}
 
@@ -158,7 +159,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 
                 if (directDebugSettings.LaunchGDBSettings is GDBLaunchParametersNewInstance debUISettings)
 					debUISettings.ProgramEnvironment += "|" + envChannel.EnvironmentVariableName + "=" + PipeName;
-				else if (directDebugSettings is VisualGDB.Android.AndroidDebugSubsystemSettings androidLaunchParameters)
+				else if (directDebugSettings is VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings androidLaunchParameters)
 				{
 					if (androidLaunchParameters.StandaloneExeSettings.Environment == null)
 						androidLaunchParameters.StandaloneExeSettings.Environment = new ModifiedEnvirionment();
@@ -199,20 +200,20 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			if (helperBP == null)
 				throw new Exception("Failed to create a breakpoint at " + hbs.HookedEntry + ": " + error);
 
-			// A fresh marker object identifies this breakpoint. Only stops whose e is this exact
-			// object are handled below.
-			helperBP.p_2 = new object();
+			// A fresh marker object identifies this breakpoint. Only stops at a breakpoint whose Tag
+			// is this exact object are handled below.
+			helperBP.Tag = new object();
 			((ResponseSession)Session.q.f_4).StopPreparing += (session, stop) =>
 			{
-				if (stop.b == 0 && stop.e == helperBP.p_2)
+				if (stop.Reason == GDBController.KnownStopReason.Breakpoint && (stop.Extra as GdbSession2.BreakpointManager.Breakpoint2)?.Tag == helperBP.Tag)
 				{
 					// The handle is taken on the event thread and disposed only after
 					// OnExamineTestSchedule returns on the worker thread.
-					CompletionHandle handle = stop.g.b_2(true);
+					CompletionHandle handle = stop.Session.CreateHold(true);
 					new Thread(() =>
 					{
 						using (handle)
-							OnExamineTestSchedule(stop.c, hbs);
+							OnExamineTestSchedule(stop.Thread, hbs);
 					}).Start();
 				}
 			};
@@ -255,16 +256,16 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 					if (helperBP == null)
 						throw new Exception("Failed to create a breakpoint at " + hookChannel.ChannelSelectionHook + ": " + error);
 
-					helperBP.p_2 = new object();
+					helperBP.Tag = new object();
 					((ResponseSession)Session.q.f_4).StopPreparing += (session, stop) =>
 					{
-						if (stop.b == 0 && stop.e == helperBP.p_2)
+						if (stop.Reason == GDBController.KnownStopReason.Breakpoint && (stop.Extra as GdbSession2.BreakpointManager.Breakpoint2)?.Tag == helperBP.Tag)
 						{
-							CompletionHandle handle = stop.g.b_2(true);
+							CompletionHandle handle = stop.Session.CreateHold(true);
 							new Thread(() =>
 							{
 								using (handle)
-									SendSocketName(target, hookChannel, stop.c);
+									SendSocketName(target, hookChannel, stop.Thread);
 							}).Start();
 						}
 					};
@@ -321,7 +322,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			throw new Exception("Unknown or undefined test report channel");
 
 		// A hook that cannot be set fails the run only if it is Required. The hook itself goes
-		// into p_2 so OnExamineHook can recognise it by type.
+		// into the breakpoint's Tag so OnExamineHook can recognise it by type.
 		if (_TestPlatform.TestHooks != null)
 		{
 			foreach(var hook in _TestPlatform.TestHooks)
@@ -334,7 +335,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 						throw new Exception("Failed to create a breakpoint at " + hook.Expression + ": " + error);
 				}
 				else
-					helperBP.p_2 = hook;
+					helperBP.Tag = hook;
 			}
 			((ResponseSession)Session.q.f_4).StopPreparing += OnExamineHook;
 		}
@@ -363,18 +364,18 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 	void AbortExecutionAfterTestFailed(object sender, ItemEventArgs2 args)
 	{
 		ItemEventArgs meta = args.Hold.GetStopEvent();
-		meta.g = GDBController.KnownStopReason.SignalReceived;
-		meta.e = "The current test has reported a failure.\r\nPlease examine the call stack to understand what caused it.";
+		meta.Reason = GDBController.KnownStopReason.SignalReceived;
+		meta.Description = "The current test has reported a failure.\r\nPlease examine the call stack to understand what caused it.";
 		
 		if(args.ErrorCode > 0)
-			Context = new ErrorContext { Code = args.ErrorCode, Message = meta.a };
+			Context = new ErrorContext { Code = args.ErrorCode, Message = meta.Description };
 		
 		args.StopProgram = true;
 	}
 
 	void OnInferiorStopped(ResponseSession session, ItemEventArgs meta)
 	{
-		if (meta.g == GDBController.KnownStopReason.Exited)
+		if (meta.Reason == GDBController.KnownStopReason.Exited)
 			_TestReportBuilder.CompleteReport(ReportStage.ProgramExited, null);
 	}
 
@@ -404,16 +405,16 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 	{
 		Context = default(ErrorContext);
 
-		if (stop.b != 0)
+		if (stop.Reason != GDBController.KnownStopReason.Breakpoint)
 		{
 			Exception error = Error;
 			if (error != null)
 			{
-				using (CompletionHandle handle = stop.g.b_2(false))
+				using (CompletionHandle handle = stop.Session.CreateHold(false))
 				{
-					var reason = handle.c();
-					reason.g = GDBController.KnownStopReason.SignalReceived;
-					reason.e = error.Message;
+					var reason = handle.GetStopEvent();
+					reason.Reason = GDBController.KnownStopReason.SignalReceived;
+					reason.Description = error.Message;
 				}
 
 				// When resuming is allowed, the pending error is consumed here so it is not
@@ -426,12 +427,12 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			}
 		}
 
-		if (stop.b == 0)
+		if (stop.Reason == GDBController.KnownStopReason.Breakpoint)
 		{
-			var hook = stop.e as TestHook;
+			var hook = (stop.Extra as GdbSession2.BreakpointManager.Breakpoint2)?.Tag as TestHook;
 			if (hook != null)
 			{
-				CompletionHandle handle = stop.g.b_2(false);
+				CompletionHandle handle = stop.Session.CreateHold(false);
 				new Thread(() => RunHook(session, stop, hook, handle)).Start();
 			}
 		}
@@ -444,7 +445,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 	{
 		using (handle)
 		{
-			var status = ApplyTestHook((GdbSession2)session, stop.c, hook);
+			var status = ApplyTestHook((GdbSession2)session, stop.Thread, hook);
 			switch (status)
 			{
 				case TestHookResult.Continue:
@@ -464,11 +465,11 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 						handle.b_2();
 						break;
 					}
-					var am = handle.c();
-					am.g = GDBController.KnownStopReason.SignalReceived;
-					am.e = "The current test has reported a failure.\r\nPlease examine the call stack to understand what caused it.";
+					var am = handle.GetStopEvent();
+					am.Reason = GDBController.KnownStopReason.SignalReceived;
+					am.Description = "The current test has reported a failure.\r\nPlease examine the call stack to understand what caused it.";
 					if (hook.SkippedFrames > 0)
-						Context = new ErrorContext { Code = hook.SkippedFrames, Message = am.a };
+						Context = new ErrorContext { Code = hook.SkippedFrames, Message = am.Description };
 					break;
 				default:
 					handle.b_2();
@@ -558,7 +559,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			if (!GDBController.GDBWorkaroundDatabase.ParseAddr(Session.q.f_4.EvaluateInRegister(stdSelection.TestCountExpression, frame, 0, false), out testCount))
 				throw new Exception("Cannot query scheduled test count");
 
-			int pointerSize = Session.q.f_4.PrimitiveTypes.h;
+			int pointerSize = Session.q.f_4.PrimitiveTypes.PointerSize;
 			
 			ulong arrayAddress;
 			if (!GDBController.GDBWorkaroundDatabase.ParseAddr(Session.q.f_4.EvaluateInRegister(stdSelection.AddressOfTestArrayExpression, frame, 0, false), out arrayAddress))
@@ -596,15 +597,15 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 				CallFrame testEntry;
 				bool remove = false;
 
-				// A non-empty expanded name is matched against j. Otherwise the entry's address is
-				// matched against g.
+				// A non-empty expanded name is matched against TestID. Otherwise the entry's address is
+				// matched against ReferenceAddress.
 				if (!string.IsNullOrEmpty(name))
-					testEntry = Handlers.FirstOrDefault(t => t.j == name);
+					testEntry = Handlers.FirstOrDefault(t => t.TestID == name);
 				else
-					testEntry = Handlers.FirstOrDefault(t => t.g == addr);
-				// A lookup with no match yields an entry with a null j, which marks the test as
+					testEntry = Handlers.FirstOrDefault(t => t.ReferenceAddress == addr);
+				// A lookup with no match yields an entry with a null TestID, which marks the test as
 				// unrecognised.
-				if (testEntry.j == null)
+				if (testEntry.TestID == null)
 				{
 					_TestReportBuilder?.WriteMessage(TestReportingProtocolReader.TestMessageSeverity.tmsWarning, string.Format("Skipping unrecognized test at address 0x{0:x}", addr));
 					remove = true;
@@ -675,9 +676,9 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			{
 				var ctrl = Session.f2 ?? ((PathSegments)Session).y;
 				if(PipeName != null)
-					ctrl.TryCreateDirectory(PipeName);
+					ctrl.TryRemoveFile(PipeName);
 				if (_ResponseFile != null)
-					ctrl.TryCreateDirectory(_ResponseFile);
+					ctrl.TryRemoveFile(_ResponseFile);
 			}
 			catch
 			{

@@ -44,11 +44,11 @@ internal class f91 : ProjectSettingsBase<FileGroupNode>
         {
             get
             {
-                return CommandId2.Libraries;
+                return ProjectTreeCommand.Libraries;
             }
         }
 
-        public void HandleAction(CommandArgs args, object action)
+        public void HandleAction(ICommandSource args, object action)
         {
             if (action is CommandGroup)
             {
