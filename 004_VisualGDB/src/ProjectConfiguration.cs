@@ -32,6 +32,8 @@ using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Interfaces.Plugins;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
+using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
+using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
 
 class ProjectConfiguration:PathSegments
 {
@@ -199,7 +201,7 @@ class ProjectConfiguration:PathSegments
 		{
 			var g=f.Trim('\"');
 			if (PathUtil2.IsRelative(g))
-				e[System.IO.Path.Combine(n4,PathUtil.w(g))]=false;
+				e[System.IO.Path.Combine(n4,PathUtil.ToNativePath(g))]=false;
 			else
 				d[g]=false;
 		}
@@ -288,7 +290,7 @@ class ProjectConfiguration:PathSegments
 				{
 					// A relative directory that cannot be combined is dropped instead of aborting
 					// the whole update.
-					a.g.Add(System.IO.Path.Combine(n4,PathUtil.w(g)));
+					a.g.Add(System.IO.Path.Combine(n4,PathUtil.ToNativePath(g)));
 				}
 				catch
 				{
@@ -632,7 +634,7 @@ class ProjectConfiguration:PathSegments
 		{
 			// Entries missing either path are skipped with a warning. An empty build path is
 			// stored as ".".
-			if(d.BuildPath == null || d.CodingAssistancePath == null)
+			if(d.BuildPath == null || d.IntelliSensePath == null)
 			{
 				Diagnostics2.Log.Info("Warning: skipping an incomplete auto-detected directory");
 				continue;
@@ -644,7 +646,7 @@ class ProjectConfiguration:PathSegments
 					e=".";
 				v.Add(e);
 				if(iResult != null)
-					iResult.g?.Add(d.CodingAssistancePath);
+					iResult.g?.Add(d.IntelliSensePath);
 			}
 		}
 		// When a is false the debug subsystem's directory list is left unchanged, but the
@@ -688,7 +690,7 @@ class ProjectConfiguration:PathSegments
 				// back to the C flags. Null or empty flag arrays leave overrides unchanged.
 				var flags=perFile.FilePathRelativeToProject?.EndsWith(".c", StringComparison.InvariantCultureIgnoreCase)==false?ss2:ss;
 				if(flags!=null)
-					perFile.CompilerArgumentsOverride = perFile.CompilerArgumentsOverride.e(flags);
+					perFile.CompilerArgumentsOverride = perFile.CompilerArgumentsOverride.Concat(flags);
 			}
 		}
 	}
@@ -724,7 +726,7 @@ class ProjectConfiguration:PathSegments
 				foreach (var perFile in a.PerFileConfigurations)
 				{
 					if (perFile.CompilerArgumentsOverride != null)
-						perFile.CompilerArgumentsOverride = perFile.CompilerArgumentsOverride.e(extra);
+						perFile.CompilerArgumentsOverride = perFile.CompilerArgumentsOverride.Concat(extra);
 				}
 		}
 

@@ -31,6 +31,7 @@ namespace VisualGDB
 
 		public string ProjectExtension;
 		public CodeSenseSettings CodeSense;
+		public CodedTracepointSettings CodedTracepoints;
 		public DeviceTerminalSettings DeviceTerminalSettings;
 		public AlternateDebuggerSetup[] DebuggerSetups;
 		public string SelectedDebuggerSetupName;

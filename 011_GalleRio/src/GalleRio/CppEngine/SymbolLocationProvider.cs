@@ -83,6 +83,11 @@ namespace GalleRio.CppEngine
 
     public string[] DownloadablePackageRoots;
 
+    /// <summary>
+    /// Directories outside the project whose sources are scanned for coded tracepoints (full paths).
+    /// </summary>
+    public string[] AdditionalCodedTracepointDirectories;
+
     public bool SuppressClangMacros;
 
     [Serializable]
