@@ -30,4 +30,18 @@ public class BuildSubsystemTests
             Assert.Null(subsystem.SecondaryRemoteHostSettings);
         }
     }
+
+    [Fact]
+    public void ProjectSubsystemPluginIsFoundForItsSettings()
+    {
+        using (var context = CreateContext(new WindowsProjectSubsystemSettings()))
+        {
+            var plugin = ConfigurationLocator.Locate<IProjectSubsystem>(context.Configuration.Project, true);
+            Assert.Equal("com.visualgdb.project.windows", plugin.Name);
+            Assert.Equal("$(ProjectDir)", plugin.CreateSubsystem(context, ContextFlags.None).MainSourceDirectoryExpression);
+        }
+
+        Assert.Null(ConfigurationLocator.Locate<IProjectSubsystem>(new VisualGDB.Backend.Subsystems.Build.Make.MakeBuildSubsystemSettings(), false));
+        Assert.Throws<Exception>(() => ConfigurationLocator.Locate<IProjectSubsystem>(null, true));
+    }
 }

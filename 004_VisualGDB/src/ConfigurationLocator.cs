@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using VisualGDB;
 
 /// <summary>
@@ -18,5 +22,68 @@ internal static class ConfigurationLocator
 	{
 		var build = settings?.Build;
 		return build is VisualGDB.Backend.Subsystems.Build.Make.MakeBuildSubsystemSettings || build is VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings;
+	}
+
+	static readonly Dictionary<Type, object[]> _Plugins = new Dictionary<Type, object[]>();
+
+	/// <summary>
+	/// The subsystem plug-in of the kind _Ty (IProjectSubsystem for the project settings,
+	/// IPathResolver2 for the build settings, and so on) that handles the given subsystem settings:
+	/// the one whose SupportedTypes holds their type. Without one (or without settings) the result
+	/// is null, or an exception when throwIfMissing is set.
+	/// </summary>
+	public static _Ty Locate<_Ty>(object settings, bool throwIfMissing) where _Ty : class
+	{
+		if (settings != null)
+			foreach (var plugin in GetPlugins(typeof(_Ty)))
+				if (((IConverterInfo)plugin).SupportedTypes?.Any(t => t != null && t.IsInstanceOfType(settings)) == true)
+					return (_Ty)plugin;
+
+		if (throwIfMissing)
+			throw new Exception(settings == null ? "Missing subsystem settings" : "No subsystem plugin supports " + settings.GetType().Name);
+		return null;
+	}
+
+	static bool IsPlugin(Type type, Type kind)
+	{
+		try
+		{
+			return type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters && kind.IsAssignableFrom(type) && typeof(IConverterInfo).IsAssignableFrom(type)
+				&& type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null;
+		}
+		catch (TypeLoadException)
+		{
+			// A class whose fields name types missing on this machine (screens where WPF is absent) is no plug-in.
+			return false;
+		}
+	}
+
+	/// <summary>
+	/// One instance of each plug-in class of the core that is of the given kind.
+	/// </summary>
+	static object[] GetPlugins(Type kind)
+	{
+		lock (_Plugins)
+		{
+			if (!_Plugins.TryGetValue(kind, out var plugins))
+			{
+				Type[] allTypes;
+				try
+				{
+					allTypes = typeof(ConfigurationLocator).Assembly.GetTypes();
+				}
+				catch (ReflectionTypeLoadException ex)
+				{
+					allTypes = ex.Types.Where(t => t != null).ToArray();
+				}
+
+				plugins = allTypes
+					.Where(t => IsPlugin(t, kind))
+					.Select(t => Activator.CreateInstance(t, true))
+					.ToArray();
+				_Plugins[kind] = plugins;
+			}
+			return plugins;
+		}
 	}
 }
