@@ -58,7 +58,7 @@ internal class DebugSettingsUpdater<SettingsType> : ExtremeOperationPrivateMetad
 
 internal class AndroidDebugSubsystemFactory : DebugSettings, IConverterInfo
 {
-    public IDebugSubsystem CreateSession(ProjectContext4 _callbacks, ISubsystem method, BuildSubsystemBase environmentSetup)
+    public DebugSubsystemBase CreateSubsystem(ProjectContext4 _callbacks, ISubsystem method, BuildSubsystemBase environmentSetup)
     {
         var androidSettings = _callbacks.Configuration.Debug as AndroidDebugSubsystemSettings;
         // Only Android debug settings can drive this session.

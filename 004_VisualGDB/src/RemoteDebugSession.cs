@@ -10,7 +10,7 @@ using VisualGDB.GUI.Portable.PropertyPages.Debugging;
 using VisualGDBExpressions;
 using VisualGDBProjectHelpers;
 
-class RemoteDebugSession : LaunchGDBSessionBase, ILaunchGDBSession, INodeProcessor, IDisposable
+class RemoteDebugSession : LaunchGDBSessionBase, DebugSubsystemBase, INodeProcessor, IDisposable
 {
 	RemoteDebugSubsystemSettings _Settings;
 

@@ -14,7 +14,7 @@ using VisualGDBProjectHelpers;
 /// </summary>
 class RemoteDebugSubsystem : DebugSettings, IConverterInfo, IProjectInfoSink
 {
-	public ILaunchGDBSession CreateDebugSession(ProjectContext4 context, ISubsystem subsystem, BuildSubsystemBase buildSubsystem)
+	public DebugSubsystemBase CreateSubsystem(ProjectContext4 context, ISubsystem subsystem, BuildSubsystemBase buildSubsystem)
 	{
 		// Any other settings type means the project was configured for a different subsystem, so
 		// creation fails outright.
