@@ -5,7 +5,7 @@ class BspSessionHandler : EmbeddedMemoryContext
     {
     }
 
-    public override object GetState()
+    public override object CreateState()
     {
         return new BspSessionState();
     }
@@ -14,7 +14,7 @@ class BspSessionHandler : EmbeddedMemoryContext
     /// Acts only when the state object is a BspSessionState whose a field is set; any other state
     /// passed in is ignored.
     /// </summary>
-    public override void OnConfigure(BuildManager manager, object state)
+    public override void ApplyState(BuildManager manager, object state)
     {
         var sessionState = state as BspSessionState;
         if (sessionState?.a != null)

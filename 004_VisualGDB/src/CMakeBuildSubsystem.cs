@@ -26,7 +26,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 	private CMakeOverrides overrides;
 
 	public bool UsesDefaultSettings => false;
-	public ManagedToolchain OverrideToolchain
+	public ManagedToolchain Toolchain
 	{
 		get { return overrides?.Toolchain; }
 	}
@@ -211,7 +211,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 	/// A missing target stays Executable. Any command other than add_executable (case-insensitive)
 	/// that is not a shared library counts as a static library.
 	/// </summary>
-	public CompilerInfo CreateBuildTarget()
+	public CompilerInfo GetCompilerInfo()
 	{
 		var provider = new CMakeProjectProvider(projectContext.ProjectDirectory, null, null, false);
 
@@ -230,12 +230,12 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 		return new CMakeTargetCompilerInfo(provider, cmakeSettings, main, projectContext.SolutionConfiguration.ConfigurationName, projectContext.ProjectDirectory);
 	}
 
-	public object CreateSettingsObject()
+	public object CreateState()
 	{
 		return new CMakeOverrides();
 	}
 
-	public void LoadSettings(BuildManager manager, object settings)
+	public void ApplyState(BuildManager manager, object settings)
 	{
 		CMakeOverrides data = SettingsCaster.Cast<CMakeOverrides>(settings);
 		manager.AddFiles(data.AddedFiles);
@@ -332,7 +332,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 		}
 	}
 
-	public BuildState CreateBuildFlagsContext()
+	public BuildState GetDefaultBuildState()
 	{
 		return BuildState.Create(ParseCMakeFlags(), new[] { BuildDirectory });
 	}
@@ -433,7 +433,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 		}
 	}
 
-	public BuildSettingsTemplate CreateSettingsTemplate(BuildConfig packager, TemplateOptions provider)
+	public BuildSettingsTemplate CreateBuildSettings(BuildConfig packager, TemplateOptions provider)
 	{
 		var flags = ProjectValidator.NormalizePaths(ParseCMakeFlags());
 		// Only linker scripts inside the project tree (relative, not starting with "..") are
@@ -472,7 +472,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 
 	public bool IsAvailable => isAvailable;
 
-	public void AddCompilerFlags(IEnumerable<string> includeSources, ref object extraData)
+	public void AddBuildFlagValues(IEnumerable<string> includeSources, ref object extraData)
 	{
 		// Incoming paths are converted to ${CMAKE_SYSROOT} form so they compare equal to the
 		// stored ones. Only exact string matches are skipped as duplicates.
@@ -486,7 +486,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 		(extraData as CMakeOverrides).CommonSettings = buildInfo.Toolchain;
 	}
 
-	public void ApplyFileOverride(BuildFlagDefinition definition, string root, ref object extraData)
+	public void AddBuildFlags(BuildFlagDefinition definition, string root, ref object extraData)
 	{
 		ProjectSettingsBundle bundle = definition.Settings;
 		var ced = extraData as CMakeOverrides;

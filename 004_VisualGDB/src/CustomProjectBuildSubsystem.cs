@@ -26,15 +26,15 @@ internal class CustomProjectBuildSubsystem : BuildSettingsProvider, IBuildSettin
 	/// </summary>
 	public bool ShowsFileSelection => _showsFileSelection;
 
-	public void PrepareFileList(IEnumerable<string> files, ref object state)
+	public void AddBuildFlagValues(IEnumerable<string> files, ref object state)
 	{
 	}
 
-	public void ResolveArgument(BuildFlagDefinition flag, string value, ref object state)
+	public void AddBuildFlags(BuildFlagDefinition flag, string value, ref object state)
 	{
 	}
 
-	public void ApplyBuildSettings(BuildManager manager, object settings)
+	public void ApplyState(BuildManager manager, object settings)
 	{
 		// The cast uses "as", so a settings object of another type gives null and the property
 		// access throws; callers must pass the object from CreateSettings.
@@ -48,7 +48,7 @@ internal class CustomProjectBuildSubsystem : BuildSettingsProvider, IBuildSettin
 			Dialogs2.ShowWarning("Custom projects do not automatically control which files are built. Please ensure that your project actually builds the test framework sources.");
 	}
 
-	public object CreateSettings()
+	public object CreateState()
 	{
 		return new CustomBuildSettings();
 	}
@@ -60,7 +60,7 @@ internal class CustomProjectBuildSubsystem : BuildSettingsProvider, IBuildSettin
 	/// <summary>
 	/// Carries the constructor's settings into every template, whatever the config or options.
 	/// </summary>
-	public BuildSettingsTemplate CreateBuildSettingsTemplate(BuildConfig config, TemplateOptions options) => new CustomBuildSettingsTemplate { OptionalCustomBuildSettings = _settings };
+	public BuildSettingsTemplate CreateBuildSettings(BuildConfig config, TemplateOptions options) => new CustomBuildSettingsTemplate { OptionalCustomBuildSettings = _settings };
 
 	public BuildState GetDefaultBuildState()
 	{
@@ -71,7 +71,7 @@ internal class CustomProjectBuildSubsystem : BuildSettingsProvider, IBuildSettin
 	{
 	}
 
-	public CompilerInfo GetOutputLayout()
+	public CompilerInfo GetCompilerInfo()
 	{
 		return null;
 	}

@@ -167,7 +167,7 @@ class EmbeddedDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
         return new ConfiguredDebugMethod(method, settings.DebugMethod, cd => new GdbStubDebugMethodController(cd));
     }
 
-    public TemplateOptions CreateTraceSession(ProjectConfiguration configuration, ITemplateProvider templateProvider, BuildSettingsProvider buildSettings, object controlData)
+    public TemplateOptions CreateDebugInfoProvider(ProjectConfiguration configuration, ITemplateProvider templateProvider, BuildSettingsProvider buildSettings, object controlData)
     {
         return null;
     }

@@ -36,25 +36,25 @@ class EspIdfEnvironmentSubsystem : BuildSettingsProvider, IBuildSettingsProvider
     public bool IsEnabled => true;
     public VisualGDB.Backend.NewToolchainEngine.ManagedToolchain Toolchain => null;
 
-    public void ApplyPaths(IEnumerable<string> names, ref object snapshot)
+    public void AddBuildFlagValues(IEnumerable<string> names, ref object snapshot)
     {
     }
 
-    public void ApplyBuildOption(BuildFlagDefinition flag, string value, ref object snapshot)
+    public void AddBuildFlags(BuildFlagDefinition flag, string value, ref object snapshot)
     {
     }
 
     /// <summary>
     /// Snapshots of any other type, or with no command, are ignored silently.
     /// </summary>
-    public void RestoreState(BuildManager manager, object snapshot)
+    public void ApplyState(BuildManager manager, object snapshot)
     {
         ProjectState state = snapshot as ProjectState;
         if (state?.a != null)
             m_CommandHandler.Handle(state.a);
     }
 
-    public object SaveState()
+    public object CreateState()
     {
         // Always a fresh state, so a later restore with it only acts if its a field gets set
         // elsewhere.
@@ -71,7 +71,7 @@ class EspIdfEnvironmentSubsystem : BuildSettingsProvider, IBuildSettingsProvider
         throw new NotSupportedException();
     }
 
-    public BuildState GetSettingsTemplate()
+    public BuildState GetDefaultBuildState()
     {
         return default(BuildState);
     }

@@ -50,8 +50,8 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 	public ManagedToolchain Toolchain => Settings?.Manager;
 	public virtual RawGCCSpecs ReadGccSpecs(ITemplateProvider specsInProject) => ReadGccSpecsForDefinition(specsInProject, null);
 	public RawGCCSpecs ReadGccSpecsForDefinition(ITemplateProvider specsInProject, ToolchainDefinition nearlyMatchingOfficialToolchain) => null;
-	public virtual CompilerInfo GetDefaultTemplate() => null;
-	public virtual object CreateSettingsObject() => new MSBuildSettings();
+	public virtual CompilerInfo GetCompilerInfo() => null;
+	public virtual object CreateState() => new MSBuildSettings();
 
 	public string GetLinkerScript(BuildManager config)
 	{
@@ -71,7 +71,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 		return null;
 	}
 
-	public void ApplyProjectSettings(BuildManager manager, object settingsObject)
+	public void ApplyState(BuildManager manager, object settingsObject)
 	{
 		var settings = SettingsCaster.Cast<MSBuildSettings>(settingsObject);
 		var activeConfiguration = manager.Target.ActiveConfiguration;
@@ -270,7 +270,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 	{
 	}
 
-	public BuildState CreateDefaultOptions() => default(BuildState);
+	public BuildState GetDefaultBuildState() => default(BuildState);
 
 	/// <summary>
 	/// Empty entries and %(...) inheritance references are dropped, so reading back a value written
@@ -279,7 +279,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 	/// </summary>
 	private static string[] SplitMSBuildList(string value) => value.Split(';').Where(s => s != "" && !s.StartsWith("%(")).ToArray();
 
-	public virtual BuildSettingsTemplate CreateBuildSettingsTemplate(BuildConfig dataset, TemplateOptions _)
+	public virtual BuildSettingsTemplate CreateBuildSettings(BuildConfig dataset, TemplateOptions _)
 	{
 		var result = new MSBuildSettingsTemplate();
 		var activeConfiguration = dataset.Target.ActiveConfiguration;
@@ -451,7 +451,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 	internal void SetRemoteHostSettings(ProjectConfiguration mk, RemoteHostSettings rhs)
 	{
 		if (mk.Data.BuildSystemPayload == null)
-			mk.Data.BuildSystemPayload = CreateSettingsObject();
+			mk.Data.BuildSystemPayload = CreateState();
 		var ds = mk.Data.BuildSystemPayload as MSBuildSettings;
 		// A payload from another build system is left unchanged.
 		if (ds == null)

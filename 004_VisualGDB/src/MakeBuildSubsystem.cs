@@ -151,7 +151,7 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
         }
     }
 
-    public virtual BuildSettingsProvider CreateMakeRunner(PathSegments m_2, ITemplateProvider templates, object env)
+    public virtual BuildSettingsProvider CreateRunner(PathSegments m_2, ITemplateProvider templates, object env)
     {
         return new MakeBuildProcess(m_2, this, Settings, env as IToolchainResolvedEnvironment);
     }

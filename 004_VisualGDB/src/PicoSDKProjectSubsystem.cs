@@ -139,7 +139,7 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
         lst.Add(new EmbeddedFrameworksPropertyPage.Stub());
     }
 
-    public override ITemplateProvider CreateMemoryContext(PathSegments project, object settings)
+    public override ITemplateProvider CreateProjectInstance(PathSegments project, object settings)
     {
         return new xp1(this, LoadConfiguredMcu(project, settings), project, settings);
     }

@@ -81,9 +81,9 @@ class ProjectConfiguration:PathSegments
 
 		// Creation order matters: the debug subsystem needs the build one, and the toolchain
 		// subsystem needs both.
-		buildSubsystem=b3.s_2_2_2_2_2_2_2_2_2_2(this,Settings.First);
-		debugSubsystem=a3.g_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(this,buildSubsystem,Settings.Second);
-		toolchainSubsystem=day.h_2(this,buildSubsystem,debugSubsystem,Settings.Third);
+		buildSubsystem=b3.CreateProjectInstance(this,Settings.First);
+		debugSubsystem=a3.CreateRunner(this,buildSubsystem,Settings.Second);
+		toolchainSubsystem=day.CreateDebugInfoProvider(this,buildSubsystem,debugSubsystem,Settings.Third);
 	}
 	public void ApplyRemoteHostSettings()
 	{
@@ -157,26 +157,26 @@ class ProjectConfiguration:PathSegments
 	/// </summary>
 	public void ApplyProjectEdit(BuildTarget3 b,IProjectEditContext a,IProjectDescriptor c)
 	{
-		var v=new BuildManager(){d=this,b=b,e=a,c=c?.Config.b};
+		var v=new BuildManager(){Context=this,Target=b,EditContext=a,Configuration=c?.Config.b};
 		if(this.Settings.First!=null)
 		{
-			this.buildSubsystem.b_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(v,this.Settings.First);
+			this.buildSubsystem.ApplyState(v,this.Settings.First);
 			this.Settings.First=null;
-			this.buildSubsystem=this.b3.s_2_2_2_2_2_2_2_2_2_2(this,this.Settings.First);
+			this.buildSubsystem=this.b3.CreateProjectInstance(this,this.Settings.First);
 		}
 		// The debug step is skipped when no debug subsystem exists, which leaves Settings.Second
 		// pending.
 		if(this.Settings.Second!=null && this.debugSubsystem!=null)
 		{
-			this.debugSubsystem.b_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(v,this.Settings.Second);
+			this.debugSubsystem.ApplyState(v,this.Settings.Second);
 			this.Settings.Second=null;
-			this.debugSubsystem=this.a3.g_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(this,buildSubsystem,this.Settings.Second);
+			this.debugSubsystem=this.a3.CreateRunner(this,buildSubsystem,this.Settings.Second);
 		}
 		if(this.Settings.Third!=null)
 		{
-			this.toolchainSubsystem.b_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(v,this.Settings.Third);
+			this.toolchainSubsystem.ApplyState(v,this.Settings.Third);
 			this.Settings.Third=null;
-			this.toolchainSubsystem=day.h_2(this,buildSubsystem,debugSubsystem,this.Settings.Third);
+			this.toolchainSubsystem=day.CreateDebugInfoProvider(this,buildSubsystem,debugSubsystem,this.Settings.Third);
 		}
 		SharedState.b();
 	}
@@ -344,15 +344,15 @@ class ProjectConfiguration:PathSegments
 	}
 	public void SelectToolchain(ToolchainSelectionHolder a)
 	{
-		var v=debugSubsystem.k_2?.Key??t2;
-		var d=debugSubsystem.k_2?.BSPToolchain??m2?.k1;
+		var v=debugSubsystem.Toolchain?.Key??t2;
+		var d=debugSubsystem.Toolchain?.BSPToolchain??m2?.k1;
 		b3.t_2(this,a,v,d);
 	}
-	public CompilerInfo CodeSenseSession=>debugSubsystem?.u_2_2_2_2_2_2_2_2_2_2_2();
+	public CompilerInfo CodeSenseSession=>debugSubsystem?.GetCompilerInfo();
 	
 	public void CleanupProjectFiles(IProjectEditContext a)
 	{
-		var v=debugSubsystem==null?null:debugSubsystem.u_2_2_2_2_2_2_2_2_2_2_2();
+		var v=debugSubsystem==null?null:debugSubsystem.GetCompilerInfo();
 		if(v != null && v.k)
 			v.m(a);
 		// Deletes the saved settings file when it exists.
@@ -532,7 +532,7 @@ class ProjectConfiguration:PathSegments
 		};
 		if(debugSubsystem!=null)
 		{
-			var state=debugSubsystem.p_2();
+			var state=debugSubsystem.GetDefaultBuildState();
 			if(state.b!=null)
 				profile.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(state.b.Split(' '),profile.DefaultCFLAGS);
 			if(state.a!=null)
@@ -652,12 +652,12 @@ class ProjectConfiguration:PathSegments
 		// When a is false the debug subsystem's directory list is left unchanged, but the
 		// configuration context is still saved.
 		if(a)
-			DebugSubsystem.h_2(v,ref Settings.Second);
+			DebugSubsystem.AddBuildFlagValues(v,ref Settings.Second);
 		iResult?.t(b);
 	}
 	public void AddSourceMapping(BuildFlagDefinition a,string b=null)
 	{
-		DebugSubsystem.m_2(a,b,ref Settings.Second);
+		DebugSubsystem.AddBuildFlags(a,b,ref Settings.Second);
 	}
 	public ProjectCreationContext CreateToolchainEditContext(string a)
 	{

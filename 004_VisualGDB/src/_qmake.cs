@@ -239,7 +239,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 		};
 	}
 
-	public BuildSettingsProvider CreateMakeFileUpdater(PathSegments caller, ITemplateProvider sequenceTracker, object additionalData)
+	public BuildSettingsProvider CreateRunner(PathSegments caller, ITemplateProvider sequenceTracker, object additionalData)
 	{
 		return new QMakeCommandRunner(caller, Settings, sequenceTracker, this, additionalData as BuildOwner);
 	}

@@ -49,11 +49,11 @@ internal class EmbeddedMemoryContext : oi, ITemplateProvider, IBuildSettingsProv
         }
     }
 
-    public virtual void OnConfigure(BuildManager manager, object context)
+    public virtual void ApplyState(BuildManager manager, object context)
     {
     }
 
-    public virtual object GetState()
+    public virtual object CreateState()
     {
         return null;
     }

@@ -122,7 +122,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
     /// <summary>
     /// Each call loads the configured device again and wraps it in a fresh context.
     /// </summary>
-    public virtual ITemplateProvider CreateMemoryContext(PathSegments segments, object toolchain)
+    public virtual ITemplateProvider CreateProjectInstance(PathSegments segments, object toolchain)
     {
         return new EmbeddedMemoryContext(this, LoadConfiguredMcu(segments, toolchain), segments);
     }

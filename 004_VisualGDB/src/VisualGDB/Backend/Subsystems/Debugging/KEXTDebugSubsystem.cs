@@ -77,7 +77,7 @@ class KextDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
 		PropertyPageGuard.Apply(pages);
 	}
 
-	public TemplateOptions ResolveLocation(ProjectConfiguration configuration, ITemplateProvider templateProvider, BuildSettingsProvider buildSettings, object context)
+	public TemplateOptions CreateDebugInfoProvider(ProjectConfiguration configuration, ITemplateProvider templateProvider, BuildSettingsProvider buildSettings, object context)
 	{
 		return null;
 	}

@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using VisualGDB.Backend.NewToolchainEngine;
+
+/// <summary>
+/// The build subsystem of one project configuration (ProjectConfiguration.DebugSubsystem), made by
+/// the project's BuildSubsystemBase for the project-level subsystem: the toolchain it builds with,
+/// and the build flags that the property pages and the include-directory discovery edit.
+/// </summary>
+internal interface BuildSettingsProvider : IBuildSettingsProvider
+{
+	ManagedToolchain Toolchain { get; }
+
+	CompilerInfo GetCompilerInfo();
+
+	BuildState GetDefaultBuildState();
+
+	BuildSettingsTemplate CreateBuildSettings(BuildConfig config, TemplateOptions options);
+
+	/// <summary>
+	/// Records values (such as discovered include directories) in the pending build settings,
+	/// creating them when state is null.
+	/// </summary>
+	void AddBuildFlagValues(IEnumerable<string> values, ref object state);
+
+	void AddBuildFlags(BuildFlagDefinition flag, string value, ref object state);
+}
