@@ -79,7 +79,7 @@ class ProjectConfiguration:PathSegments
 		b3.k_2(a1,h);
 		Shortcuts=new ShortcutList(d.CustomShortcuts,this,visualGDBDesignExtension);
 
-		// Creation order matters: the debug subsystem needs the build one, and the toolchain
+		// Creation order matters: the build subsystem needs the project one, and the debug
 		// subsystem needs both.
 		buildSubsystem=b3.CreateProjectInstance(this,Settings.First);
 		debugSubsystem=a3.CreateRunner(this,buildSubsystem,Settings.Second);
@@ -94,18 +94,19 @@ class ProjectConfiguration:PathSegments
 		}
 	}
 	/// <summary>
-	/// The three lookups use the same mapping: kind a is debug, b is toolchain and d is build. Any
-	/// other kind throws.
+	/// The three lookups take the same kinds: the project subsystem (b3, the configuration's
+	/// BuildSubsystem, plug-in r2), the build subsystem (a3, DebugSubsystem, x4) and the debug
+	/// subsystem (day, ToolchainSubsystem, daz). Any other kind throws.
 	/// </summary>
 	public INodeProcessor GetSubsystem(SubsystemKind a)
 	{
 		switch (a)
 		{
-		case SubsystemKind.a:
+		case SubsystemKind.Build:
 			return a3;
-		case SubsystemKind.b:
+		case SubsystemKind.Debug:
 			return day;
-		case SubsystemKind.d:
+		case SubsystemKind.Project:
 			return b3;
 		default:
 			throw new ArgumentException("Invalid subsystem type!");
@@ -115,11 +116,11 @@ class ProjectConfiguration:PathSegments
 	{
 		switch (a)
 		{
-		case SubsystemKind.a:
+		case SubsystemKind.Build:
 			return debugSubsystem;
-		case SubsystemKind.b:
+		case SubsystemKind.Debug:
 			return toolchainSubsystem;
-		case SubsystemKind.d:
+		case SubsystemKind.Project:
 			return buildSubsystem;
 		default:
 			throw new ArgumentException("Invalid subsystem type!");
@@ -129,11 +130,11 @@ class ProjectConfiguration:PathSegments
 	{
 		switch (a)
 		{
-		case SubsystemKind.a:
+		case SubsystemKind.Build:
 			return x4;
-		case SubsystemKind.b:
+		case SubsystemKind.Debug:
 			return daz;
-		case SubsystemKind.d:
+		case SubsystemKind.Project:
 			return r2;
 		default:
 			throw new ArgumentException("Invalid subsystem type!");
@@ -152,8 +153,8 @@ class ProjectConfiguration:PathSegments
 	}
 	/// <summary>
 	/// Each subsystem with pending settings applies them, clears them, and is then recreated from
-	/// the cleared settings. Build must run first because the debug and toolchain factories take
-	/// the build subsystem, and the toolchain factory also takes the debug one.
+	/// the cleared settings. The project subsystem goes first because the build and debug
+	/// subsystems are made for it, and the debug subsystem also for the build one.
 	/// </summary>
 	public void ApplyProjectEdit(BuildTarget3 b,IProjectEditContext a,IProjectDescriptor c)
 	{
@@ -164,7 +165,7 @@ class ProjectConfiguration:PathSegments
 			this.Settings.First=null;
 			this.buildSubsystem=this.b3.CreateProjectInstance(this,this.Settings.First);
 		}
-		// The debug step is skipped when no debug subsystem exists, which leaves Settings.Second
+		// The build step is skipped when no build subsystem exists, which leaves Settings.Second
 		// pending.
 		if(this.Settings.Second!=null && this.debugSubsystem!=null)
 		{
@@ -370,7 +371,7 @@ class ProjectConfiguration:PathSegments
 	public IPathResolver2 RemoteConfig=>x4;
 	public override void Dispose()
 	{
-		// The base is disposed before the debug subsystem.
+		// The base is disposed before the build subsystem.
 		base.Dispose();
 		debugSubsystem?.Dispose();
 	}
