@@ -76,7 +76,7 @@ class ProjectConfiguration:PathSegments
 			}
 		}
 
-		b3.k_2(a1,h);
+		b3.OnPrepare(a1,h);
 		Shortcuts=new ShortcutList(d.CustomShortcuts,this,visualGDBDesignExtension);
 
 		// Creation order matters: the build subsystem needs the project one, and the debug
@@ -347,7 +347,7 @@ class ProjectConfiguration:PathSegments
 	{
 		var v=debugSubsystem.Toolchain?.Key??t2;
 		var d=debugSubsystem.Toolchain?.BSPToolchain??m2?.k1;
-		b3.t_2(this,a,v,d);
+		b3.ConfigureToolchainTarget(this,a,v,d);
 	}
 	public CompilerInfo CodeSenseSession=>debugSubsystem?.GetCompilerInfo();
 	
@@ -362,11 +362,11 @@ class ProjectConfiguration:PathSegments
 	}
 	public IEnumerable<LaunchConfiguration> GetLaunchConfigurations()
 	{
-		return b3.j1_2(this);
+		return b3.GetEmptyItems(this);
 	}
 	public IEnumerable<ProjectTarget2> GetProjectTargets()
 	{
-		return b3.b1_2(this);
+		return b3.GetEmptyDescriptors(this);
 	}
 	public IPathResolver2 RemoteConfig=>x4;
 	public override void Dispose()
@@ -671,7 +671,7 @@ class ProjectConfiguration:PathSegments
 			ProjectPath=a,
 			ProjectSettings=((ProjectContext4)this).ProjectSettings,
 			Toolchain=v,
-			SourceHostSettings=b3.h_2,
+			SourceHostSettings=b3.RemoteHostSettings,
 			TargetHostSettings=base.c1,
 			Context=DebugSubsystem.e_2(),
 		};
@@ -776,7 +776,7 @@ class ProjectConfiguration:PathSegments
 			Name="Build directory",
 		});
 
-		var buildPath=BuildEnv.ExpandVariables(b3.f_2);
+		var buildPath=BuildEnv.ExpandVariables(b3.MainSourceDirectoryExpression);
 		var v2=RemotePathHelpers.CreateDocumentPath(b,buildPath);
 		// The source directory is listed only when it differs from the build directory. The
 		// project directory is compared with the source directory, not the build directory.
@@ -811,9 +811,9 @@ class ProjectConfiguration:PathSegments
 
 		{
 			if(b3 is TerminalArtifactProvider v5)
-				v5.d_2(this,a);
+				v5.AddProjectArtifacts(this,a);
 			if(a3 is TerminalArtifactProvider v6)
-				v6.d_2(this,a);
+				v6.AddProjectArtifacts(this,a);
 		}
 	}
 
