@@ -89,6 +89,14 @@ public class VendorToolTests : IDisposable
 	{
 		public IGuiServiceClient[] Sdks;
 		public IGuiServiceClient[] GetAllSDKs() => Sdks;
+		public OverviewInfo Configuration => null;
+		public UiDispatcher GUIService => null;
+		public SearchLocation[] ToolSearchLocations => null;
+		public ListingEntry[] GetAllTools() => null;
+		public string ImportSDKFromLocalFolder() => null;
+		public string BrowseForOnlineSDK() => null;
+		public bool ConfigureToolSearchLocations(PortableGUIService gui) => false;
+		public bool IsDirectlyKnownVendorToolDirectory(string directory) => false;
 	}
 
 	BuildToolItem InstalledTool(string root, string name, string version)
@@ -110,5 +118,123 @@ public class VendorToolTests : IDisposable
 		var obsolete = PackageHelpers.GetObsoleteNames(sdk1, new Manager { Sdks = new IGuiServiceClient[] { sdk1, sdk2 } });
 
 		Assert.Equal(new[] { Path.Combine(tools, "ninja", "1.12") }, obsolete);
+	}
+
+	class Locations : LocationSettings
+	{
+		public string BaseDirectory { get; set; }
+		public string CheckoutRootDirectory { get; set; }
+		public void UpdateDirectories(string toolsDirectory, string sdkRootDirectory) { BaseDirectory = toolsDirectory; CheckoutRootDirectory = sdkRootDirectory; }
+	}
+
+	class Rules : IValueHolder<VendorSDKManager.ESPIDF.ESPIDFRules>
+	{
+		public VendorSDKManager.ESPIDF.ESPIDFRules Value { get; } = new VendorSDKManager.ESPIDF.ESPIDFRules
+		{
+			Tools = new[]
+			{
+				new VendorSDKManager.ESPIDF.ESPIDFRules.ESPIDFTool { Type = "idf-python", Versions = new[] { new VendorSDKManager.ESPIDF.ESPIDFRules.ESPIDFToolVersion { Version = "3.11.2" } } },
+				new VendorSDKManager.ESPIDF.ESPIDFRules.ESPIDFTool { Type = "idf-git", Versions = new[] { new VendorSDKManager.ESPIDF.ESPIDFRules.ESPIDFToolVersion { Version = "2.39.2" } } },
+			},
+			RelativeGitPath = "cmd/git.exe",
+			IDFVersionEnv = new MeldeTia.SerializableRegex(@"^(\d+\.\d+)"),
+			VersionDetection = new VendorSDKManager.ESPIDF.SDKVersionDetector
+			{
+				RelativePaths = new[] { "tools/cmake/version.cmake" },
+				ComponentExpressions = new[] { new MeldeTia.SerializableRegex(@"IDF_VERSION_MAJOR (\d+)"), new MeldeTia.SerializableRegex(@"IDF_VERSION_MINOR (\d+)"), new MeldeTia.SerializableRegex(@"IDF_VERSION_PATCH (\d+)") },
+			},
+		};
+	}
+
+	string IdfCheckout(string dir, int minor)
+	{
+		Directory.CreateDirectory(Path.Combine(dir, "tools", "cmake"));
+		File.WriteAllText(Path.Combine(dir, "tools", "cmake", "version.cmake"), $"set(IDF_VERSION_MAJOR 5)\nset(IDF_VERSION_MINOR {minor})\nset(IDF_VERSION_PATCH 2)\n");
+		return dir;
+	}
+
+	[Fact]
+	public void RegisteredIdfCheckoutIsListedWithItsVersion()
+	{
+		var locations = new Locations { BaseDirectory = Path.Combine(_Dir, ".espressif"), CheckoutRootDirectory = Path.Combine(_Dir, "esp") };
+		Directory.CreateDirectory(locations.BaseDirectory);
+		File.WriteAllText(Path.Combine(locations.BaseDirectory, EspIdfLocations.IdfJsonFileName), "{}");
+		IdfCheckout(Path.Combine(_Dir, "esp", "v5.3", "esp-idf"), 3);
+		string local = IdfCheckout(Path.Combine(_Dir, "work", "my-idf"), 1);
+		var mgr = new EspIdfLocations(new Host(), locations, new Rules());
+
+		mgr.RegisterInstallation("esp-idf-", local);
+		mgr.RegisterInstallation("esp-idf-", local);
+
+		var sdks = mgr.GetAllSDKs();
+		Assert.Equal(new[] { Path.Combine(_Dir, "esp", "v5.3", "esp-idf"), local }, sdks.Select(s => s.DisplayName).ToArray());
+		Assert.Equal(new[] { "5.3.2", "5.1.2" }, sdks.Select(s => s.Description).ToArray());
+	}
+
+	class PicoBase : BaseDirectorySetting
+	{
+		public string BaseDirectory { get; set; }
+	}
+
+	class PicoRules : IValueHolder<VendorSDKManager.Backend.PicoSDK.PicoSDKRulesBase>
+	{
+		public VendorSDKManager.Backend.PicoSDK.PicoSDKRulesBase Value { get; } = new VendorSDKManager.Backend.PicoSDK.PicoSDKRulesBase
+		{
+			VersionDetection = new VendorSDKManager.ESPIDF.SDKVersionDetector
+			{
+				RelativePaths = new[] { "pico_sdk_version.cmake" },
+				ComponentExpressions = new[] { new MeldeTia.SerializableRegex(@"PICO_SDK_VERSION_MAJOR (\d+)"), new MeldeTia.SerializableRegex(@"PICO_SDK_VERSION_MINOR (\d+)") },
+			},
+		};
+	}
+
+	string PicoSdk(string dir, int minor)
+	{
+		Directory.CreateDirectory(dir);
+		File.WriteAllText(Path.Combine(dir, "pico_sdk_version.cmake"), $"set(PICO_SDK_VERSION_MAJOR 2)\nset(PICO_SDK_VERSION_MINOR {minor})\n");
+		return dir;
+	}
+
+	[Fact]
+	public void PicoSdksInTheBaseDirectoryAndLinkedOnesAreListed()
+	{
+		string baseDir = Path.Combine(_Dir, ".pico-sdk");
+		string own = PicoSdk(Path.Combine(baseDir, "sdk", "2.1"), 1);
+		string elsewhere = PicoSdk(Path.Combine(_Dir, "work", "pico-sdk"), 0);
+		File.WriteAllText(Path.Combine(baseDir, "sdk", "2.0.sdklink"), elsewhere);
+		Directory.CreateDirectory(Path.Combine(baseDir, "ninja", "1.12.1"));
+		var mgr = new ToolchainBase(new Host(), new PicoBase { BaseDirectory = baseDir }, new PicoRules());
+
+		var sdks = mgr.GetAllSDKs();
+
+		Assert.Equal(new[] { own, elsewhere }, sdks.Select(s => s.DisplayName).ToArray());
+		Assert.Equal(new[] { "2.1", "2.0" }, sdks.Select(s => s.Description).ToArray());
+		Assert.Equal(new[] { "ninja 1.12.1" }, mgr.GetAllTools().Select(t => t.Repo.Name + " " + t.Version).ToArray());
+	}
+
+	[Fact]
+	public void IdfCheckoutBuildsWithItsToolsPythonEnvironmentAndGit()
+	{
+		string baseDir = Path.Combine(_Dir, ".espressif");
+		var mgr = new EspIdfLocations(new Host(), new Locations { BaseDirectory = baseDir, CheckoutRootDirectory = Path.Combine(_Dir, "esp") }, new Rules());
+		string idf = IdfCheckout(Path.Combine(_Dir, "esp", "v5.1", "esp-idf"), 1);
+		File.WriteAllText(Path.Combine(idf, "tools", "tools.json"), @"{ ""tools"": [ { ""name"": ""xtensa-esp-elf"", ""install"": ""always"",
+			""export_paths"": [ [ ""xtensa-esp-elf"", ""bin"" ] ], ""export_vars"": { ""XTENSA_HOME"": ""${TOOL_PATH}/xtensa-esp-elf"" },
+			""versions"": [ { ""name"": ""esp-13.2.0"", ""status"": ""recommended"" } ] } ] }");
+		string tool = Path.Combine(baseDir, "tools", "xtensa-esp-elf", "esp-13.2.0");
+		Directory.CreateDirectory(Path.Combine(tool, "xtensa-esp-elf", "bin"));
+
+		var env = ((EspIdfLocations.IdfCheckout)mgr.GetAllSDKs().Single()).BuildEnvironment();
+
+		var vars = env.Variables.Records.ToDictionary(r => r.VariableName, r => r.Value);
+		string pythonEnv = Path.Combine(baseDir, "python_env", "idf5.1_py3.11_env");
+		Assert.Equal(idf, vars["IDF_PATH"]);
+		Assert.Equal(Path.Combine(baseDir, "tools", "idf-python", "3.11.2"), vars["IDF_PYTHON_DIR"]);
+		Assert.Equal(pythonEnv, vars["IDF_PYTHON_ENV_PATH"]);
+		Assert.Equal("5.1", vars["ESP_IDF_VERSION"]);
+		Assert.Equal(tool + "/xtensa-esp-elf", vars["XTENSA_HOME"]);
+		string gitDir = Path.GetDirectoryName(Path.Combine(Path.Combine(baseDir, "tools", "idf-git", "2.39.2"), "cmd/git.exe"));
+		Assert.Equal(new[] { Path.Combine(tool, "xtensa-esp-elf" + Path.DirectorySeparatorChar + "bin"), pythonEnv + "/Scripts", gitDir }, env.AdditionalPaths.ToArray());
+		Assert.Equal(new[] { "ESP_PLATFORM=1", "CCACHE_ENABLE=0" }, env.AdditionalParameters.Records.Select(r => r.VariableName + "=" + r.Value).ToArray());
 	}
 }

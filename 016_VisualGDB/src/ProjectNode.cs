@@ -23,7 +23,7 @@ using System.Threading;
 using OLE = Microsoft.VisualStudio.OLE.Interop;
 
 [ComVisible(true)]
-internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCfgProvider, IClangCodeSenseCompatibleProjectHost, IPersistFileFormat, ss2, IVsSccProject2, ii2, IVsProject3,
+internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetCfgProvider, IClangCodeSenseCompatibleProjectHost, IPersistFileFormat, ss2, IVsSccProject2, ii2, IVsProject3,
     lo4
 {
     private StatusBarElement statusBarElement;
@@ -87,7 +87,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
             if (status != null)
             {
-                IVsUIShell cd2 = w1<SVsUIShell, IVsUIShell>();
+                IVsUIShell cd2 = GetService2<SVsUIShell, IVsUIShell>();
                 if (cd2 == null)
                     throw new Exception("Missing UI shell service");
 
@@ -129,7 +129,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
     {
         try
         {
-            IVsTrackProjectDocuments2 tracker = w1<SVsTrackProjectDocuments, IVsTrackProjectDocuments2>();
+            IVsTrackProjectDocuments2 tracker = GetService2<SVsTrackProjectDocuments, IVsTrackProjectDocuments2>();
             if (tracker == null)
                 return null;
 
@@ -220,7 +220,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         try
         {
             if (tracker == null)
-                tracker = w1<SVsTrackProjectDocuments, IVsTrackProjectDocuments2>();
+                tracker = GetService2<SVsTrackProjectDocuments, IVsTrackProjectDocuments2>();
 
             if (tracker != null)
             {
@@ -255,7 +255,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     private void StartBuild(object sender, BuildParameters request)
     {
-        IVsSolutionBuildManager2 buildManager = w1<SVsSolutionBuildManager, IVsSolutionBuildManager2>();
+        IVsSolutionBuildManager2 buildManager = GetService2<SVsSolutionBuildManager, IVsSolutionBuildManager2>();
         VSSOLNBUILDUPDATEFLAGS vSSOLNBUILDUPDATEFLAGS = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_NONE;
         switch (request.b)
         {
@@ -345,7 +345,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         base.w(j2.u1());
     }
 
-    protected override Type ProjectObjectType
+    protected override Type ProjectType
     {
         get
         {
@@ -364,12 +364,12 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         return base.GetGuidProperty(itemid, propid, out pguid);
     }
 
-    protected override object x_2_2(__VSHPROPID propId)
+    protected override object GetCustomProperty(__VSHPROPID propId)
     {
         switch (propId)
         {
             case __VSHPROPID.VSHPROPID_ExtObject:
-                return new ProjectAutomation(w1<EnvDTE.DTE, EnvDTE.DTE>(), this);
+                return new ProjectAutomation(GetService2<EnvDTE.DTE, EnvDTE.DTE>(), this);
             case __VSHPROPID.VSHPROPID_BrowseObject:
                 return q2;
             case __VSHPROPID.VSHPROPID_Caption:
@@ -392,7 +392,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         pitemid = 0u;
         try
         {
-            BaseProjectNode.j2(ref pszMkDocument);
+            NormalizeUncPath(ref pszMkDocument);
             if (ErrorHandler.Succeeded(ParseCanonicalName(pszMkDocument, out pitemid)))
             {
                 pfFound = 1;
@@ -405,7 +405,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
             if (j2.t2()?.r(pszMkDocument) ?? false)
             {
                 pfFound = 1;
-                pitemid = e1(new DocumentRef(pszMkDocument, DocumentKind.Remote));
+                pitemid = GetOrAddItemId(new DocumentRef(pszMkDocument, DocumentKind.Remote));
 
                 if (pdwPriority != null && pdwPriority.Length != 0)
                     pdwPriority[0] = VSDOCUMENTPRIORITY.DP_NonMember;
@@ -418,7 +418,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
             if (pendingActiveDocument.d == pszMkDocument)
             {
                 pfFound = 1;
-                pitemid = e1(pendingActiveDocument);
+                pitemid = GetOrAddItemId(pendingActiveDocument);
                 return 0;
             }
 
@@ -436,7 +436,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
     {
         // Tries the project item first, then the bare document reference. E_INVALIDARG when
         // neither has a path.
-        return (pbstrMkDocument = this.k(itemid, false)?.e_4().d) != null || (pbstrMkDocument = r(itemid).d) != null ? 0 : -2147024809;
+        return (pbstrMkDocument = GetNodeById(itemid, false)?.GetCanonicalName().d) != null || (pbstrMkDocument = r(itemid).d) != null ? 0 : -2147024809;
     }
 
     public int OpenItem(uint itemid, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
@@ -444,15 +444,15 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         return OpenItemCore(itemid, ref LOGICAL_VIEW, punkDocDataExisting, ItemOpener.w.b, out ppWindowFrame);
     }
 
-    internal int OpenItemCore(uint itemId, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, ItemOpener.w showBehavior, out IVsWindowFrame ppWindowFrame, ItemOpener.h find = null)
+    internal int OpenItemCore(uint itemId, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, ItemOpener.w showBehavior, out IVsWindowFrame ppWindowFrame, ItemOpener.EditorOptions find = null)
     {
-        ProjectItem2 zi = this.k(itemId, false);
+        HierarchyNode zi = GetNodeById(itemId, false);
         if (zi == null)
         {
             DocumentRef document = r(itemId);
             if (document.d != null)
             {
-                ppWindowFrame = e.c(new ProjectEntry(this, itemId), document, showBehavior, false, LOGICAL_VIEW, find);
+                ppWindowFrame = documentTracker.OpenDocument(new HierarchyNode2(this, itemId), document, showBehavior, false, LOGICAL_VIEW, find);
                 return 0;
             }
 
@@ -460,7 +460,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
             return -2147024809;
         }
 
-        DocumentRef itemDocument = zi.e_4();
+        DocumentRef itemDocument = zi.GetCanonicalName();
         // Only local and remote documents can be opened. Any other kind gives E_INVALIDARG.
         if (itemDocument.c != DocumentKind.Local && itemDocument.c != DocumentKind.Remote)
         {
@@ -468,7 +468,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
             return -2147024809;
         }
 
-        ppWindowFrame = e.c(new ProjectEntry(this, itemId), itemDocument, showBehavior, false, LOGICAL_VIEW, find);
+        ppWindowFrame = documentTracker.OpenDocument(new HierarchyNode2(this, itemId), itemDocument, showBehavior, false, LOGICAL_VIEW, find);
         return 0;
     }
 
@@ -494,11 +494,11 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         return 0;
     }
 
-    public override ProjectEntry ItemCreateContext
+    public override HierarchyNode2 ActiveItemReference
     {
         get
         {
-            return new ProjectEntry
+            return new HierarchyNode2
             {
                 Owner = this,
                 Index = b3
@@ -519,7 +519,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         int result = base.SetSite(psp);
         if (psp != null)
         {
-            IVsSolutionBuildManager iVsSolutionBuildManager = w1<SVsSolutionBuildManager, IVsSolutionBuildManager>();
+            IVsSolutionBuildManager iVsSolutionBuildManager = GetService2<SVsSolutionBuildManager, IVsSolutionBuildManager>();
             if (iVsSolutionBuildManager != null)
             {
                 solutionUpdateListener = new SolutionUpdateListener(iVsSolutionBuildManager);
@@ -559,7 +559,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     public int GetClassID(out Guid pClassID)
     {
-        pClassID = base.t1;
+        pClassID = projectGuid;
         return 0;
     }
 
@@ -653,7 +653,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
     public int RemoveItem(uint grfFlags, uint itemid, out int Cancel)
     {
         Cancel = 0;
-        return BaseProjectNode.b2;
+        return ProjectHierarchy.b2;
     }
 
     public int ReopenItem(uint itemid, ref Guid rguidEditorType, string pszPhysicalView, ref Guid rguidLogicalView, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
@@ -664,12 +664,12 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
             return 0;
         }
 
-        ItemOpener.h find = null;
+        ItemOpener.EditorOptions find = null;
         if (rguidEditorType != default(Guid) || pszPhysicalView != null)
-            find = new ItemOpener.h
+            find = new ItemOpener.EditorOptions
             {
-                a = rguidEditorType,
-                c = pszPhysicalView
+                EditorType = rguidEditorType,
+                PhysicalView = pszPhysicalView
             };
 
         return OpenItemCore(itemid, ref rguidLogicalView, punkDocDataExisting, ItemOpener.w.b, out ppWindowFrame, find);
@@ -682,16 +682,16 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     public n9 p1_2(DocumentRef document)
     {
-        return t1.b(ToDocumentPath(document), () => e.s(document.d) ? null : ReadDocumentText(document), () => e.s(document.d));
+        return t1.b(ToDocumentPath(document), () => documentTracker.IsOpen(document.d) ? null : ReadDocumentText(document), () => documentTracker.IsOpen(document.d));
     }
 
     public string ReadDocumentText(DocumentRef document)
     {
         try
         {
-            // Text held by e.q is preferred. Any exception there is swallowed and the file is read
-            // instead.
-            string text = e.q(document);
+            // Text held by the document tracker is preferred. Any exception there is swallowed and
+            // the file is read instead.
+            string text = documentTracker.ReadDocumentText(document);
             if (text != null)
                 return text;
         }
@@ -714,16 +714,16 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         }
     }
 
-    public void ForEachDocument(Func<ProjectItem2, bool> func)
+    public void ForEachDocument(Func<HierarchyNode, bool> func)
     {
-        // A null func selects every open entry. The ToArray snapshot is needed because e.l can
-        // change e.t while the loop runs.
-        foreach (var pair in e.t.Select(entry => new ContextItemPair<ItemOpener.e, ProjectItem2>(entry, k(entry.b, false)))
+        // A null func selects every open entry. The ToArray snapshot is needed because saving can
+        // change the open documents while the loop runs.
+        foreach (var pair in documentTracker.OpenDocuments.Select(entry => new ContextItemPair<ItemOpener.DocumentEntry, HierarchyNode>(entry, GetNodeById(entry.ItemId, false)))
             .Where(candidate => func == null || (candidate.Item != null && func(candidate.Item))).ToArray())
         {
-            // Entries whose a is zero are skipped.
-            if (pair.Context.a != 0)
-                e.l(this, pair.Context);
+            // Entries without a document cookie are skipped.
+            if (pair.Context.Cookie != 0)
+                documentTracker.SaveDocument(this, pair.Context);
         }
     }
 
@@ -767,7 +767,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
                 if (value)
                     sccManagerRequested = true;
 
-                sccManager = w1<SVsSccManager, IVsSccManager2>();
+                sccManager = GetService2<SVsSccManager, IVsSccManager2>();
             }
             catch (Exception ex)
             {
@@ -778,7 +778,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         return sccManager;
     }
 
-    protected override VsStateIcon j1_2_2(ProjectItem2 i2)
+    protected override VsStateIcon GetStateIcon(HierarchyNode i2)
     {
         IVsSccManager2 manager = GetSccManager(true);
         if (manager == null)
@@ -821,7 +821,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     public int GetSccFiles(uint itemid, CALPOLESTR[] pCalpolestrFiles, CADWORD[] pCadwordFlags)
     {
-        DocumentRef? document = this.k(itemid, false)?.e_4();
+        DocumentRef? document = GetNodeById(itemid, false)?.GetCanonicalName();
         if (document.HasValue && document.GetValueOrDefault().c == DocumentKind.Local)
         {
             // The CoTaskMem blocks handed out here are owned by the caller. Non-local or unknown
@@ -848,7 +848,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
         if (name == null)
         {
             item = 0;
-            return BaseProjectNode.b2;
+            return ProjectHierarchy.b2;
         }
 
         // An existing item wins. Otherwise an item is created on demand, unless creation is
@@ -863,11 +863,11 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
             // Local paths are always accepted. Remote paths are accepted only if the remote access
             // manager recognises them.
             if (!isRemote || (j2.t2()?.r(name) ?? false))
-                item = e1(new DocumentRef(name, isRemote ? DocumentKind.Remote : DocumentKind.Local));
+                item = GetOrAddItemId(new DocumentRef(name, isRemote ? DocumentKind.Remote : DocumentKind.Local));
         }
 
         if (item == 0)
-            return BaseProjectNode.b2;
+            return ProjectHierarchy.b2;
 
         return 0;
     }
@@ -879,11 +879,11 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     public int OpenItemWithSpecific(uint itemid, uint dwPriority, ref Guid rguidEditorType, string pszPhysicalView, ref Guid rguidLogicalView, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
     {
-        return OpenItemCore(itemid, ref rguidLogicalView, punkDocDataExisting, ItemOpener.w.b, out ppWindowFrame, new ItemOpener.h
+        return OpenItemCore(itemid, ref rguidLogicalView, punkDocDataExisting, ItemOpener.w.b, out ppWindowFrame, new ItemOpener.EditorOptions
         {
-            b = dwPriority,
-            a = rguidEditorType,
-            c = pszPhysicalView
+            Flags = dwPriority,
+            EditorType = rguidEditorType,
+            PhysicalView = pszPhysicalView
         });
     }
 
@@ -910,7 +910,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     public void SetAsStartupProject()
     {
-        IVsSolutionBuildManager buildManager = w1<SVsSolutionBuildManager, IVsSolutionBuildManager>();
+        IVsSolutionBuildManager buildManager = GetService2<SVsSolutionBuildManager, IVsSolutionBuildManager>();
         if (ErrorHandler.Succeeded(buildManager.get_StartupProject(out var ppHierProject)) && ppHierProject != this && ErrorReporter.AskYesNo(
             "Do you also want to set " + FileExtensionHelper.f(j2.y()) + " as a startup project on the solution level?"))
             ErrorHandler.ThrowOnFailure(buildManager.set_StartupProject(this));
@@ -927,11 +927,11 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
     private DocumentTracker.OpenDocument2 OpenTextDocument(DocumentRef document, bool OpenReadOnly)
     {
         DocumentPath documentPath = ToDocumentPath(document);
-        // IsDocumentInProject may already create the item. The extra e1 call covers the case where
-        // it was not found.
+        // IsDocumentInProject may already create the item. The extra GetOrAddItemId call covers the
+        // case where it was not found.
         ErrorHandler.ThrowOnFailure(IsDocumentInProject(documentPath.FullPath, out var pfFound, new VSDOCUMENTPRIORITY[1], out var pitemid));
         if (pfFound == 0)
-            pitemid = e1(document);
+            pitemid = GetOrAddItemId(document);
 
         Guid LOGICAL_VIEW = default(Guid);
         ErrorHandler.ThrowOnFailure(OpenItemCore(pitemid, ref LOGICAL_VIEW, IntPtr.Zero, OpenReadOnly ? ItemOpener.w.a : ItemOpener.w.b, out IVsWindowFrame ppWindowFrame));
@@ -997,7 +997,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
 
     private string GetSolutionFilePath()
     {
-        ErrorHandler.ThrowOnFailure(w1<SVsSolution, IVsSolution>().GetSolutionInfo(out string solutionDirectory, out string solutionFile, out string _));
+        ErrorHandler.ThrowOnFailure(GetService2<SVsSolution, IVsSolution>().GetSolutionInfo(out string solutionDirectory, out string solutionFile, out string _));
         return Path.Combine(solutionDirectory, solutionFile);
     }
 
@@ -1010,7 +1010,7 @@ internal partial class ProjectNode : BaseProjectNode, IVsProject2, kb4, IVsGetCf
             this.project = project;
         }
 
-        public PageSource PageSource => ((BaseProjectNode)this.project).k2?.a;
+        public PageSource PageSource => ((ProjectHierarchy)this.project).k2?.a;
     }
 
     private class StatusBarElement : IVsUIWpfElement, IVsUIElement, IDisposable
