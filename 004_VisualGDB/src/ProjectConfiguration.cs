@@ -383,7 +383,7 @@ class ProjectConfiguration:PathSegments
 		var settings=IConfigurationContext.l(a, out var prefixFileName);
 		// Null settings throw; the rest of the method assumes settings is non-null.
 		if(settings==null)
-			throw new Exception("Cannot load IntelliSense settings for "+a.Target.l_2);
+			throw new Exception("Cannot load IntelliSense settings for "+a.Target.ProjectFilePath);
 		var c=ClangTargetFlags.BuildTargetFlags(AppHost.CacheRoot,settings?.h?.PreprocessorMacros);
 		var f=SourceMappingContext.h(this.b,true);
 
@@ -523,7 +523,7 @@ class ProjectConfiguration:PathSegments
 		// own space-separated flags over each one.
 		var flags=new CompilerFlagChunkForCodeSense(c);
 		var profile=new CodeSenseProfile(){
-			ProjectPath=a.Target.l_2,
+			ProjectPath=a.Target.ProjectFilePath,
 			ConfigurationAndPlatform=a.Config.b,
 			DefaultCFLAGS=flags,
 			DefaultCXXFLAGS=flags,
@@ -538,7 +538,7 @@ class ProjectConfiguration:PathSegments
 				profile.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(state.b.Split(' '),profile.DefaultCFLAGS);
 			if(state.a!=null)
 				profile.DefaultCXXFLAGS=new CompilerFlagChunkForCodeSense(state.a.Split(' '),profile.DefaultCXXFLAGS);
-			var projectDir=System.IO.Path.GetDirectoryName(a.Target.l_2);
+			var projectDir=System.IO.Path.GetDirectoryName(a.Target.ProjectFilePath);
 			profile.DependenciesRelativeToProject=ArrayComparer.SelectToArray<string,string>(state.d,p=>NativePath.GetRelativePath2(projectDir,p,false));
 		}
 		return profile;
@@ -750,7 +750,7 @@ class ProjectConfiguration:PathSegments
 	}
 	public static ProjectConfiguration FindProjectContext(UserControl a)
 	{
-		return (a.TryFindResource("DravidorProjectContextProvider") as ProjectContextProvider)?.GetMostRecentProjectContext() as ProjectConfiguration;
+		return (a.TryFindResource("DravidorProjectContextProvider") as IProjectContextProvider)?.GetMostRecentProjectContext();
 	}
 	public void SynchronizeSysroot(string a)
 	{

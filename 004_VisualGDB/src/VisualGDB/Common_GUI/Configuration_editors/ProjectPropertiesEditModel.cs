@@ -56,6 +56,12 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 			set { _SelectedPage = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectedPage))); }
 		}
 
+		/// <summary>
+		/// The configuration the pages show now; the editors inside the properties screen find it
+		/// through the screen (IProjectContextProvider).
+		/// </summary>
+		public ProjectConfiguration GetProjectContext() => currentConfig;
+
 		#endregion
 
 		#region Public API

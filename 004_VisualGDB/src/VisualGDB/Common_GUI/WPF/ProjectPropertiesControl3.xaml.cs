@@ -22,7 +22,7 @@ namespace VisualGDB.Common_GUI.WPF
 
         public bool CanCreateProjectContext { get { return Model != null; } }
 
-        public ProjectContext2 GetMostRecentProjectContext()
+        public ProjectConfiguration GetMostRecentProjectContext()
         {
             return Model?.GetProjectContext();
         }
