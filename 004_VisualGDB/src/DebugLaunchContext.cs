@@ -1,5 +1,6 @@
 using System;
 using VisualGDB;
+using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Settings;
 
 /// <summary>
@@ -34,10 +35,24 @@ internal class DebugLaunchContext : PathSegments
 		session.y1_2(true);
 	}
 
+	/// <summary>
+	/// A program started by GDB on this machine runs in a DebugSessionBase. Sessions on another
+	/// host (RemoteGdbSession), through a gdbserver or a debug method (embedded) are not in this
+	/// build yet.
+	/// </summary>
 	IDebugLaunchSession StartSession()
 	{
-		// Starting GDB for a project goes through the debug subsystems of its settings (local,
-		// remote, embedded), whose launchers this build does not hold yet.
+		var debug = Configuration.Debug as DirectDebugSubsystemSettingsBase;
+		var launch = debug?.LaunchGDBSettings as VisualGDBProjectHelpers.GDBLaunchParametersNewInstanceBase;
+		if (launch != null && !ZalmeZa.Commands.RemoteHostSettings.IsValid(launch.RemoteHostOverride) && !(launch is VisualGDBProjectHelpers.GDBLaunchParametersPython))
+			return new DebugSessionBase(this, debug, LaunchOptions);
 		throw new NotSupportedException("Cannot start a debug session for " + ProjectDirectory + ": this build has no GDB session launcher for the project's debug settings");
+	}
+
+	public override void Dispose()
+	{
+		(_Session as IDisposable)?.Dispose();
+		_Session = null;
+		base.Dispose();
 	}
 }

@@ -1,0 +1,110 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using VisualGDB;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDBProjectHelpers;
+using Xunit;
+
+public class DebugSessionTests : IDisposable
+{
+    const string Program = @"
+#include <stdio.h>
+int add(int a, int b) { return a + b; }
+int main(int argc, char **argv)
+{
+    int sum = add(20, 22);
+    FILE *f = fopen(argv[1], ""w"");
+    fprintf(f, ""%d"", sum);
+    fclose(f);
+    return 0;
+}
+";
+
+    readonly string dir = Path.Combine(Path.GetTempPath(), "dbgsession-" + Path.GetRandomFileName());
+
+    public DebugSessionTests()
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "run"));
+        File.WriteAllText(Path.Combine(dir, "prog.c"), Program);
+        var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
+        gcc.WaitForExit();
+        Assert.Equal(0, gcc.ExitCode);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(dir, true);
+    }
+
+    /// <summary>
+    /// The project as /launch loads it: a settings file whose debug settings start the program
+    /// with GDB on this machine.
+    /// </summary>
+    DebugLaunchContext LoadProject(string program)
+    {
+        var settings = new VisualGDBProjectSettings2
+        {
+            Debug = new RemoteDebugSubsystemSettings
+            {
+                LaunchGDBSettings = new GDBLaunchParametersNewInstance
+                {
+                    GDBExe = "gdb",
+                    DebuggedProgram = program,
+                    WorkingDirectory = "$(ProjectDir)/run",
+                    ProgramArguments = "result.txt",
+                },
+            },
+        };
+        string file = Path.Combine(dir, "prog.vgdbsettings");
+        settings.SaveAsOrThrow(file, true);
+        var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(file));
+        return new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(null), null, wp4.d, PathSegments.ContextKind.Default);
+    }
+
+    [Fact]
+    public void LaunchRunsProgramToItsEnd()
+    {
+        using (var context = LoadProject("$(ProjectDir)/prog"))
+            context.d1(null);
+
+        Assert.Equal("42", File.ReadAllText(Path.Combine(dir, "run", "result.txt")));
+    }
+
+    [Fact]
+    public void StopsAtBreakpointAndReadsFrame()
+    {
+        using (var context = LoadProject("$(ProjectDir)/prog"))
+        {
+            var launch = context.q;
+            launch.a4(null, false);
+            var session = (GdbSession2)launch.f_4;
+            ItemEventArgs stop = null;
+            var stopped = new ManualResetEvent(false);
+            session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
+            Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
+
+            launch.y1_2(false);
+            Assert.True(stopped.WaitOne(20000), "no stop reported");
+            Assert.Equal(GDBController.KnownStopReason.Breakpoint, stop.Reason);
+
+            CommandResult result = session.ExecuteMi("-stack-info-frame");
+            Assert.True(result.Succeeded, result.ErrorMessage);
+            var frame = (MiOutput.MiTuple)new MiOutput().Parse(result.ResultLine, true, true).Results.GetValue("frame");
+            Assert.Equal("add", frame.GetString("func"));
+            Assert.Equal(3, frame.GetInt("line", -1));
+            Assert.Equal("42", session.EvaluateExpression("a+b", stop.ThreadId, 0));
+        }
+    }
+
+    [Fact]
+    public void MissingProgramFailsToLoad()
+    {
+        using (var context = LoadProject("$(ProjectDir)/no-such-program"))
+        {
+            var error = Assert.Throws<Exception>(() => context.d1(null));
+            Assert.Contains("no-such-program", error.Message);
+        }
+    }
+}
