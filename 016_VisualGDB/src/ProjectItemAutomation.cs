@@ -11,9 +11,9 @@ using Window = EnvDTE.Window;
 internal class ProjectItemAutomation : EnvDTE.ProjectItem
 {
 	EnvDTE.ProjectItems _projects;
-	private readonly ProjectItem2 _file;
+	private readonly HierarchyNode _file;
 	private EnvDTE.Project _project;
-	public ProjectItemAutomation(ProjectAutomation project, ProjectItem2 file, EnvDTE.ProjectItems projects)
+	public ProjectItemAutomation(ProjectAutomation project, HierarchyNode file, EnvDTE.ProjectItems projects)
 	{
 		_file = file;
 		Collection = projects;
@@ -32,7 +32,7 @@ internal class ProjectItemAutomation : EnvDTE.ProjectItem
 	public Window Open(string ViewKind = EnvDTE.Constants.vsViewKindPrimary)
 	{
 		var project = (ProjectNode)ContainingProject.Object;
-		var window = project.ProjectItemOpenHandler.Open(new ProjectEntry(project, ((BaseProjectNode)project).GetIDFromFile(_file)), _file.GetFilePath(), ItemOpener.LogicalViews.Primary, false, new System.Guid(ViewKind.Trim('{', '}')), null);
+		var window = project.ProjectItemOpenHandler.Open(new HierarchyNode2(project, ((ProjectHierarchy)project).GetIDFromFile(_file)), _file.GetFilePath(), ItemOpener.LogicalViews.Primary, false, new System.Guid(ViewKind.Trim('{', '}')), null);
 		return Microsoft.VisualStudio.Shell.VsShellUtilities.GetWindowObject(window);
 	}
 
