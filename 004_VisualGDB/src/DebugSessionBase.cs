@@ -52,6 +52,25 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 		}
 	}
 
+	/// <summary>
+	/// The program whose environment ConfigureEnvironment sets: GDB itself (the program it starts
+	/// inherits it), the gdbserver that starts the program, or another command run for the session.
+	/// </summary>
+	public enum DebugTool
+	{
+		Generic,
+		GDB,
+		GDBServer,
+	}
+
+	/// <summary>
+	/// Adds what the session's settings ask for to the environment of a tool it starts; GDB on this
+	/// machine runs with the launch parameters' GDB environment alone.
+	/// </summary>
+	protected virtual void ConfigureEnvironment(DebugTool tool, CommandLineAction action)
+	{
+	}
+
 	public virtual StepOverInterruptsContext StepOverContext => null;
 
 	public virtual bool KeepConsoleAfterExit => false;
@@ -95,8 +114,10 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 		_Ended.Reset();
 
 		string workingDir = string.IsNullOrEmpty(parameters?.WorkingDirectory) ? Context.ProjectDirectory : Context.BuildEnv.ExpandVariables(parameters.WorkingDirectory);
-		Context.ReportCommand(gdb + " " + args, ZalmeZa.Building.OutputLineType.Info, null);
-		_GdbProcess = new RunOptions(gdb, args, workingDir, parameters?.GDBEnvironment, session, null, RunOptions.OutputFraming.Lines, null, null);
+		var action = new CommandLineAction { Command = gdb, Arguments = args, WorkingDirectory = workingDir, Environment = parameters?.GDBEnvironment };
+		ConfigureEnvironment(DebugTool.GDB, action);
+		Context.ReportCommand(action.CommandLine, ZalmeZa.Building.OutputLineType.Info, action);
+		_GdbProcess = new RunOptions(action, session, null, RunOptions.Flags.Default, null);
 		_GdbProcess.Start();
 		Session = session;
 		if (!session.AttachTransport(_GdbProcess, true) || !session.VersionInfo.IsValid)

@@ -127,7 +127,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
 
         if (Context.IsRemote)
         {
-            string oldSysroot = Session.ShowGdbSetting("sysroot");
+            string oldSysroot = Session.GetGdbSetting("sysroot");
             // gdb reports "target:" or an empty string when no host-side sysroot is in use, so
             // both count as unset and allow the toolchain sysroot to be applied below.
             if (oldSysroot == "target:" || oldSysroot == "")
@@ -150,7 +150,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
                             Session.ExecuteCommandFormat("-gdb-set sysroot " + abs, new object[0]);
                             // The value is re-read from gdb so the debug-file-directory prefix
                             // check below compares against gdb's own form of the path.
-                            oldSysroot = Session.ShowGdbSetting("sysroot");
+                            oldSysroot = Session.GetGdbSetting("sysroot");
                         }
                     }
                 }
