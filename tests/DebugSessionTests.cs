@@ -42,7 +42,7 @@ int main(int argc, char **argv)
     /// The project as /launch loads it: a settings file whose debug settings start the program
     /// with GDB on this machine.
     /// </summary>
-    DebugLaunchContext LoadProject(string program)
+    string SaveProject(string program)
     {
         var settings = new VisualGDBProjectSettings2
         {
@@ -59,15 +59,28 @@ int main(int argc, char **argv)
         };
         string file = Path.Combine(dir, "prog.vgdbsettings");
         settings.SaveAsOrThrow(file, true);
-        var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(file));
+        return file;
+    }
+
+    DebugLaunchContext LoadProject(string program)
+    {
+        var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(SaveProject(program)));
         return new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(null), null, wp4.d, PathSegments.ContextKind.Default);
     }
 
+    /// <summary>
+    /// /launch: the same objects as the command-line runner's DebugRun.
+    /// </summary>
     [Fact]
     public void LaunchRunsProgramToItsEnd()
     {
-        using (var context = LoadProject("$(ProjectDir)/prog"))
-            context.d1(null);
+        var settings = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(SaveProject("$(ProjectDir)/prog")));
+        using (var q = new ConnectionPool(SshSettingsStore.Default))
+        using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
+        using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(null), log, wp4.d, PathSegments.ContextKind.Default))
+        {
+            chv.d1(null);
+        }
 
         Assert.Equal("42", File.ReadAllText(Path.Combine(dir, "run", "result.txt")));
     }
