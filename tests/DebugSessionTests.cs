@@ -46,7 +46,7 @@ int main(int argc, char **argv)
     {
         var settings = new VisualGDBProjectSettings2
         {
-            Debug = new RemoteDebugSubsystemSettings
+            Debug = new LocalDebugSubsystemSettings
             {
                 LaunchGDBSettings = new GDBLaunchParametersNewInstance
                 {

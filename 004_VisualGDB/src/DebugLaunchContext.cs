@@ -36,16 +36,17 @@ internal class DebugLaunchContext : PathSegments
 	}
 
 	/// <summary>
-	/// A program started by GDB on this machine runs in a DebugSessionBase. Sessions on another
-	/// host (RemoteGdbSession), through a gdbserver or a debug method (embedded) are not in this
-	/// build yet.
+	/// A project whose debug settings run GDB on this machine (LocalDebugSubsystemSettings) gets a
+	/// DebugSessionBase. Linux projects (RemoteDebugSubsystemSettings: RemoteGdbSession, started
+	/// through RemoteDebugSession with its edition check), embedded and other sessions are not in
+	/// this build yet.
 	/// </summary>
 	IDebugLaunchSession StartSession()
 	{
-		var debug = Configuration.Debug as DirectDebugSubsystemSettingsBase;
-		var launch = debug?.LaunchGDBSettings as VisualGDBProjectHelpers.GDBLaunchParametersNewInstanceBase;
+		var local = Configuration.Debug as VisualGDB.Backend.Subsystems.Debugging.LocalDebugSubsystemSettings;
+		var launch = local?.LaunchGDBSettings as VisualGDBProjectHelpers.GDBLaunchParametersNewInstanceBase;
 		if (launch != null && !ZalmeZa.Commands.RemoteHostSettings.IsValid(launch.RemoteHostOverride) && !(launch is VisualGDBProjectHelpers.GDBLaunchParametersPython))
-			return new DebugSessionBase(this, debug, LaunchOptions);
+			return new DebugSessionBase(this, local, LaunchOptions);
 		throw new NotSupportedException("Cannot start a debug session for " + ProjectDirectory + ": this build has no GDB session launcher for the project's debug settings");
 	}
 

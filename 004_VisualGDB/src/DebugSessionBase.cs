@@ -12,8 +12,9 @@ using VisualGDBProjectHelpers;
 
 /// <summary>
 /// A GDB debug session of a project: starts GDB on this machine, hands its MI output to a
-/// GdbSession2, loads the program with its arguments and working directory and runs it. Sessions
-/// for other targets (remote hosts, gdbserver, profilers) override the steps they change.
+/// GdbSession2, loads the program with its arguments and working directory and runs it (the session
+/// of LocalDebugSubsystemSettings). Sessions for other targets (a Linux machine, gdbserver,
+/// profilers) override the steps they change.
 /// </summary>
 internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 {
