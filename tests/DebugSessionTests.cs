@@ -11,10 +11,14 @@ public class DebugSessionTests : IDisposable
 {
     const string Program = @"
 #include <stdio.h>
+#include <string.h>
 int add(int a, int b) { return a + b; }
+volatile int spin;
 int main(int argc, char **argv)
 {
     int sum = add(20, 22);
+    if (argc > 2 && !strcmp(argv[2], ""spin""))
+        while (!spin) ;
     FILE *f = fopen(argv[1], ""w"");
     fprintf(f, ""%d"", sum);
     fclose(f);
@@ -42,7 +46,7 @@ int main(int argc, char **argv)
     /// The project as /launch loads it: a settings file whose debug settings start the program
     /// with GDB on this machine.
     /// </summary>
-    string SaveProject(string program)
+    string SaveProject(string program, string arguments = "result.txt")
     {
         var settings = new VisualGDBProjectSettings2
         {
@@ -53,7 +57,7 @@ int main(int argc, char **argv)
                     GDBExe = "gdb",
                     DebuggedProgram = program,
                     WorkingDirectory = "$(ProjectDir)/run",
-                    ProgramArguments = "result.txt",
+                    ProgramArguments = arguments,
                 },
             },
         };
@@ -62,9 +66,9 @@ int main(int argc, char **argv)
         return file;
     }
 
-    DebugLaunchContext LoadProject(string program)
+    DebugLaunchContext LoadProject(string program, string arguments = "result.txt")
     {
-        var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(SaveProject(program)));
+        var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(SaveProject(program, arguments)));
         return new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(null), null, wp4.d, PathSegments.ContextKind.Default);
     }
 
@@ -106,8 +110,29 @@ int main(int argc, char **argv)
             Assert.True(result.Succeeded, result.ErrorMessage);
             var frame = (MiOutput.MiTuple)new MiOutput().Parse(result.ResultLine, true, true).Results.GetValue("frame");
             Assert.Equal("add", frame.GetString("func"));
-            Assert.Equal(3, frame.GetInt("line", -1));
+            Assert.Equal(4, frame.GetInt("line", -1));
             Assert.Equal("42", session.EvaluateExpression("a+b", stop.ThreadId, 0));
+        }
+    }
+
+    [Fact]
+    public void BreaksIntoRunningProgram()
+    {
+        using (var context = LoadProject("$(ProjectDir)/prog", "result.txt spin"))
+        {
+            var launch = context.q;
+            launch.a4(null, false);
+            var session = launch.f_4;
+            ItemEventArgs stop = null;
+            var stopped = new ManualResetEvent(false);
+            session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
+
+            launch.y1_2(false);
+            Thread.Sleep(500);
+            Assert.True(session.RequestBreakIn());
+            Assert.True(stopped.WaitOne(20000), "no stop after the break-in");
+            Assert.NotEqual(GDBController.KnownStopReason.Exited, stop.Reason);
+            Assert.Equal("main", stop.Function);
         }
     }
 

@@ -72,6 +72,14 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 	{
 	}
 
+	/// <summary>
+	/// How a running target is stopped (break-in, or a command sent while it runs).
+	/// </summary>
+	protected virtual IInterruptHandler CreateInterruptStrategy()
+	{
+		return new GdbInterruptHandler(Session);
+	}
+
 	public virtual StepOverInterruptsContext StepOverContext => null;
 
 	public virtual bool KeepConsoleAfterExit => false;
@@ -123,6 +131,7 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 		Session = session;
 		if (!session.AttachTransport(_GdbProcess, true) || !session.VersionInfo.IsValid)
 			throw new Exception("Cannot start " + gdb + ": it did not answer as a GDB with the machine interface");
+		session.SwapInterruptHandler(CreateInterruptStrategy());
 
 		RunStartupCommands(DebugSettings?.AdditionalStartupCommands?.GDBPreStartupCommands);
 		ConfigureDebugger();
