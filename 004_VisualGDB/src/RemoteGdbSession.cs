@@ -58,7 +58,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         if (!string.IsNullOrEmpty(Settings.LdLibraryPath))
             folders.AddRange(Context.Macros.ExpandMacros(Settings.LdLibraryPath).Split(';'));
 
-        var ide = Context.ProjectSettings as IDELevelProjectInfoForDebugging;
+        var ide = Context.IdeInfo;
         if (ide?.ExtraLibrariesForLDLibraryPath != null)
             foreach (var lib in ide.ExtraLibrariesForLDLibraryPath)
             {
@@ -96,7 +96,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         // The main target's folder comes first, followed by folders of dependent artifacts built
         // on the same build machine. Nulls and empty entries are dropped, and duplicates are
         // removed.
-        string[] paths = ((Context.ProjectSettings as IDELevelProjectInfoForDebugging)?.DependentArtifacts).EnsureNotNull().Where(x => x.IsSameBuildMachine(Context.BuildHost)).Select(x => MakeCanonicalNonEmptySourceFolder(x.BuildPath)).PrependSlow(MakeCanonicalNonEmptySourceFolder(timeSysroot)).ExceptNullOrEmpty().Distinct().ToArray();
+        string[] paths = (Context.IdeInfo?.DependentArtifacts).EnsureNotNull().Where(x => x.IsSameBuildMachine(Context.BuildHost)).Select(x => MakeCanonicalNonEmptySourceFolder(x.BuildPath)).PrependSlow(MakeCanonicalNonEmptySourceFolder(timeSysroot)).ExceptNullOrEmpty().Distinct().ToArray();
 
         if (paths.Length == 0)
             return;
@@ -159,7 +159,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
                     Diagnostics2.Log.Error(Exc, "Failed to set gdb's sysroot");
                 }
 
-            string newDebugSymbols = Session.ShowGdbSetting("debug-file-directory");
+            string newDebugSymbols = Session.GetGdbSetting("debug-file-directory");
             // The debug-file-directory is pointed at "<sysroot>/usr/lib/debug" only when gdb's
             // current value does not already start with the sysroot, compared case-insensitively.
             // For example, a sysroot of "C:\sysroot" gives "C:/sysroot/usr/lib/debug".
@@ -407,7 +407,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
 
         List<CoverageDirectorySet> result = new List<CoverageDirectorySet>();
 
-        foreach (var cc in ((Context.ProjectSettings as IDELevelProjectInfoForDebugging)?.CodeCoverage).EnsureNotNull())
+        foreach (var cc in (Context.IdeInfo?.CodeCoverage).EnsureNotNull())
             if (cc != null && cc.Directories.BuildTimeDirectoryOnBuildMachine != null)
             {
                 // Fixing up the paths can null the build-time directory, so it is checked again
@@ -419,7 +419,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
 
         // Coverage for the main project is added only when the project settings have not already
         // reported it.
-        if ((Context.ProjectSettings as IDELevelProjectInfoForDebugging)?.CodeCoverageForMainProjectQueried != true)
+        if (Context.IdeInfo?.CodeCoverageForMainProjectQueried != true)
         {
             var mainProject = Context.TryGetComponent<CoverageProvider>(false);
             if (mainProject != null)
@@ -481,7 +481,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         List<DependentArtifact> Artifacts = new List<DependentArtifact>();
         // The main executable goes first unless the first dependent artifact is already the
         // primary target.
-        if ((Context.ProjectSettings as IDELevelProjectInfoForDebugging)?.FirstDependentArtifactIsPrimaryTarget != true)
+        if (Context.IdeInfo?.FirstDependentArtifactIsPrimaryTarget != true)
             try
             {
                 Artifacts.Add(CreateMainExecutableArtifact(Context, LaunchSettings, Settings.DeploymentMode));
@@ -493,7 +493,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
                 throw new Exception(Exc.Message + " while trying to deploy your executable. Please check your project settings and rebuild the project.", Exc);
             }
 
-        Artifacts.AddRange(((Context.ProjectSettings as IDELevelProjectInfoForDebugging)?.DependentArtifacts).EnsureNotNull());
+        Artifacts.AddRange((Context.IdeInfo?.DependentArtifacts).EnsureNotNull());
         return Artifacts.ArraySelect(x => CreateTarget(x, strip)).WhereNotNull().ToList();
     }
 

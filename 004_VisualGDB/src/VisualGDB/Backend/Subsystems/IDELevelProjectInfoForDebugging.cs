@@ -22,6 +22,11 @@ namespace VisualGDB.Backend.Subsystems
 		public string SolutionFile;
 		public string[] AllNatvisFiles;
 		/// <summary>
+		/// Libraries the project links with from other projects: their folders go on the program's
+		/// LD_LIBRARY_PATH.
+		/// </summary>
+		public string[] ExtraLibrariesForLDLibraryPath;
+		/// <summary>
 		/// Built files that are deployed with the program; with FirstDependentArtifactIsPrimaryTarget
 		/// the first one is the program itself.
 		/// </summary>
