@@ -12,6 +12,7 @@ public class DebugSessionTests : IDisposable
     const string Program = @"
 #include <stdio.h>
 #include <string.h>
+#include <stdlib.h>
 int add(int a, int b) { return a + b; }
 volatile int spin;
 int main(int argc, char **argv)
@@ -20,7 +21,7 @@ int main(int argc, char **argv)
     if (argc > 2 && !strcmp(argv[2], ""spin""))
         while (!spin) ;
     FILE *f = fopen(argv[1], ""w"");
-    fprintf(f, ""%d"", sum);
+    fprintf(f, ""%d %s"", sum, getenv(""VGDB_GREETING""));
     fclose(f);
     return 0;
 }
@@ -58,6 +59,7 @@ int main(int argc, char **argv)
                     DebuggedProgram = program,
                     WorkingDirectory = "$(ProjectDir)/run",
                     ProgramArguments = arguments,
+                    ProgramEnvironment = "VGDB_GREETING=hello",
                 },
             },
         };
@@ -86,7 +88,7 @@ int main(int argc, char **argv)
             chv.d1(null);
         }
 
-        Assert.Equal("42", File.ReadAllText(Path.Combine(dir, "run", "result.txt")));
+        Assert.Equal("42 hello", File.ReadAllText(Path.Combine(dir, "run", "result.txt")));
     }
 
     [Fact]
@@ -110,7 +112,7 @@ int main(int argc, char **argv)
             Assert.True(result.Succeeded, result.ErrorMessage);
             var frame = (MiOutput.MiTuple)new MiOutput().Parse(result.ResultLine, true, true).Results.GetValue("frame");
             Assert.Equal("add", frame.GetString("func"));
-            Assert.Equal(4, frame.GetInt("line", -1));
+            Assert.Equal(5, frame.GetInt("line", -1));
             Assert.Equal("42", session.EvaluateExpression("a+b", stop.ThreadId, 0));
         }
     }

@@ -156,7 +156,7 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 			return;
 		foreach (var command in commands)
 		{
-			var result = Session.ExecuteCommandFormat(Context.BuildEnv.ExpandVariables(command));
+			var result = Session.ExecuteCommandFormat("{0}", Context.BuildEnv.ExpandVariables(command));
 			if (result != null && !result.Succeeded)
 				Context.ReportLine(command + ": " + result.ErrorMessage, ZalmeZa.Building.OutputLineType.Warning);
 		}
