@@ -29,9 +29,9 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
     bool Started;
     bool CleanupOnStop = true;
 
-    protected abstract string AdditionalOptions { get; }
+    protected abstract string ToolArguments { get; }
     protected abstract int GdbPort { get; }
-    protected abstract void ProcessCallgrindOutput();
+    protected abstract void ReadCallgrindOutput();
 
     GdbSession2 _GdbSession;
     protected GdbSession2 GdbSession
@@ -107,7 +107,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
 
         // The vgdb prefix points into the work directory so that the vgdb command built later with
         // the same prefix finds this Valgrind instance.
-        string cmdLine = "--log-file=\"" + WorkDirectory + "/" + LogFileName + "\" --vgdb-prefix=\"" + WorkDirectory + "\" " + AdditionalOptions;
+        string cmdLine = "--log-file=\"" + WorkDirectory + "/" + LogFileName + "\" --vgdb-prefix=\"" + WorkDirectory + "\" " + ToolArguments;
 
         // With --vgdb-error=0 Valgrind waits for a debugger before running the program.
         if(createGDBServer)
@@ -129,7 +129,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         if(errorReader is bh5 res1)
            res1.a_6 = commands.LogCommand;
 
-        // From here the wait thread owns cleanup, so StopProfiling no longer deletes the work
+        // From here the wait thread owns cleanup, so ReleaseWaiters no longer deletes the work
         // directory itself.
         new Thread(WaitForValgrindThread).Start();
         CleanupOnStop = false;
@@ -140,7 +140,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         {
         try
             {
-            ProcessCallgrindOutput();
+            ReadCallgrindOutput();
             }
         catch(Exception ex)
             {
@@ -211,7 +211,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         return action;
         }
 
-    public virtual void ConnectGdbTarget(GdbSession2 session, PathSegments starter)
+    public virtual void AttachHandlers(GdbSession2 session, PathSegments starter)
         {
         if(ValgrindProcess == null || RemoteConsole == null)
             throw new Exception("Cannot start profiling under debugger - Valgrind not running");
@@ -248,12 +248,12 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
             }
 
         if(SynchronousOnly)
-            StopProcesses();
+            DisposeResources();
         else
-            new Thread(StopProcesses).Start();
+            new Thread(DisposeResources).Start();
         }
 
-    protected virtual void StopProcesses()
+    protected virtual void DisposeResources()
         {
         try
             {
@@ -270,7 +270,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
     /// </summary>
     public void Dispose()
         {
-        new Thread(StopProfiling).Start();
+        new Thread(ReleaseWaiters).Start();
         }
 
     public void KillValgrindProcess()
@@ -285,7 +285,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
     /// <summary>
     /// Valgrind is killed whether or not the wait thread owns cleanup.
     /// </summary>
-    protected virtual void StopProfiling()
+    protected virtual void ReleaseWaiters()
         {
         IsStopping = true;
         if(CleanupOnStop)
