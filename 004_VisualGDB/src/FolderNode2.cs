@@ -100,25 +100,25 @@ class FolderNode2 : FolderNode<BuildSystemBase, ExternalProjectImages.ExternalPr
 
         public override bool? QueryCommandState(object key)
         {
-            if (key is CommandId2)
+            if (key is ProjectTreeCommand)
             {
-                CommandId2 id = (CommandId2)key;
+                ProjectTreeCommand id = (ProjectTreeCommand)key;
 
                 // Build Image is always enabled on this folder.
-                if (id == CommandId2.BuildImage)
+                if (id == ProjectTreeCommand.BuildImage)
                     return true;
             }
 
             return base.QueryCommandState(key);
         }
 
-        public override void ExecuteCommand(CommandArgs args, object key)
+        public override void ExecuteCommand(ICommandSource args, object key)
         {
-            if (key is CommandId2)
+            if (key is ProjectTreeCommand)
             {
-                CommandId2 id = (CommandId2)key;
+                ProjectTreeCommand id = (ProjectTreeCommand)key;
 
-                if (id == CommandId2.BuildImage)
+                if (id == ProjectTreeCommand.BuildImage)
                 {
                     ((ArduinoProject)folder.project).UpdateSpiffsImage(folder.Source.Descriptor);
                     // Returns early so the base handler does not also process Build Image.

@@ -54,7 +54,7 @@ internal class TestFileItem : ProjectNodeBase
         {
             get
             {
-                return CommandId2.j;
+                return ProjectTreeCommand.TestEnableMenu;
             }
         }
 
@@ -74,7 +74,7 @@ internal class TestFileItem : ProjectNodeBase
 
         public bool? GetCommandState(object command)
         {
-            if (command is CommandId2 && (CommandId2)command == CommandId2.g)
+            if (command is ProjectTreeCommand && (ProjectTreeCommand)command == ProjectTreeCommand.EnableSelectedTests)
                 return true;
             return null;
         }
@@ -83,18 +83,18 @@ internal class TestFileItem : ProjectNodeBase
         /// A single node runs the same enable path as a multi-selection, with itself as the only
         /// handler.
         /// </summary>
-        public void ExecuteCommand(CommandArgs args, object command)
+        public void ExecuteCommand(ICommandSource args, object command)
         {
             ICommandHandler[] unused;
             Transform(args, command, new ICommandHandler[] { this }, out unused);
         }
 
-        public void Transform(CommandArgs args, object command, ICommandHandler[] handlers, out ICommandHandler[] result)
+        public void Transform(ICommandSource args, object command, ICommandHandler[] handlers, out ICommandHandler[] result)
         {
             result = null;
-            // Only command g is handled; it sets every selected provider's test case to Enabled,
+            // Only EnableSelectedTests is handled; it sets every selected provider's test case to Enabled,
             // and result lists them.
-            if (command is CommandId2 && (CommandId2)command == CommandId2.g)
+            if (command is ProjectTreeCommand && (ProjectTreeCommand)command == ProjectTreeCommand.EnableSelectedTests)
             {
                 ITestCaseProvider[] providers = handlers.OfType<ITestCaseProvider>().ToArray();
                 _Project.SetTestCaseStates(DataExtensions.ArraySelect(providers, p => p.TestCase), MbedTestCaseState.Enabled);

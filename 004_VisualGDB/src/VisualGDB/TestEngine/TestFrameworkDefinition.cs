@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.Linq;
+using BSPEngine;
+
 namespace VisualGDB.TestEngine
 {
 	/// <summary>
@@ -8,5 +12,86 @@ namespace VisualGDB.TestEngine
 	{
 		public string ID;
 		public string Name;
+		/// <summary>
+		/// What every platform shares; a platform's own settings are merged after it.
+		/// </summary>
+		public TestPlatform Common;
+		public TestPlatform Embedded;
+		public TestPlatform Linux;
+		public TestPlatform Windows;
+		public TestPlatform Android;
+
+		/// <summary>
+		/// How the tests of one kind of target are built, selected and reported.
+		/// </summary>
+		public class TestPlatform
+		{
+			public string[] IncludeLines;
+			public string[] InitializationLines;
+			public string[] AdditionalIncludeDirs;
+			public string[] AdditionalPreprocessorMacros;
+			public string[] AdditionalLibraries;
+			public TestFrameworkSample[] Samples;
+			public PropertyList ConfigurableProperties;
+			public TestSelectionModeBase TestSelection;
+			public TestReportChannelBase TestReportChannel;
+			public TestHook[] TestHooks;
+
+			/// <summary>
+			/// The settings of a platform over the common ones: lists are joined (the common
+			/// entries first), the platform's own selection, channel and properties win where set.
+			/// </summary>
+			public static TestPlatform Merge(TestPlatform common, TestPlatform platform)
+			{
+				if (common == null)
+					return platform;
+				return new TestPlatform
+				{
+					IncludeLines = Join(common.IncludeLines, platform.IncludeLines),
+					InitializationLines = Join(common.InitializationLines, platform.InitializationLines),
+					AdditionalIncludeDirs = Join(common.AdditionalIncludeDirs, platform.AdditionalIncludeDirs),
+					AdditionalPreprocessorMacros = Join(common.AdditionalPreprocessorMacros, platform.AdditionalPreprocessorMacros),
+					AdditionalLibraries = Join(common.AdditionalLibraries, platform.AdditionalLibraries),
+					Samples = Join(common.Samples, platform.Samples),
+					TestHooks = Join(common.TestHooks, platform.TestHooks),
+					ConfigurableProperties = platform.ConfigurableProperties ?? common.ConfigurableProperties,
+					TestSelection = platform.TestSelection ?? common.TestSelection,
+					TestReportChannel = platform.TestReportChannel ?? common.TestReportChannel,
+				};
+			}
+
+			static T[] Join<T>(T[] first, T[] second)
+			{
+				if (first == null)
+					return second;
+				if (second == null)
+					return first;
+				return first.Concat(second).ToArray();
+			}
+		}
+
+		public class TestFrameworkSample
+		{
+			public string[] Files;
+		}
+
+		/// <summary>
+		/// The lines a test program's main file gets, merged from the platforms in order.
+		/// </summary>
+		public class TestPlatformBuild
+		{
+			public List<string> IncludeLines = new List<string>();
+			public List<string> InitializationLines = new List<string>();
+
+			public void MergeWith(TestPlatform platform)
+			{
+				if (platform == null)
+					return;
+				if (platform.IncludeLines != null)
+					IncludeLines.AddRange(platform.IncludeLines);
+				if (platform.InitializationLines != null)
+					InitializationLines.AddRange(platform.InitializationLines);
+			}
+		}
 	}
 }
