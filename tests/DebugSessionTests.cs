@@ -98,7 +98,7 @@ int main(int argc, char **argv)
         {
             var launch = context.q;
             launch.a4(null, false);
-            var session = (GdbSession2)launch.f_4;
+            var session = launch.f_4;
             ItemEventArgs stop = null;
             var stopped = new ManualResetEvent(false);
             session.StopReceived += (s, e) => { stop = e; stopped.Set(); };

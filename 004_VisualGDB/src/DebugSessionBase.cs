@@ -32,7 +32,7 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 		SessionLaunchOptions = options;
 	}
 
-	public ResponseSession f_4 => Session;
+	public GdbSession2 f_4 => Session;
 
 	/// <summary>
 	/// How the program is started: its file, arguments, working directory and the GDB to use.
