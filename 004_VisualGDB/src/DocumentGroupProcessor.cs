@@ -56,7 +56,7 @@ internal class DocumentGroupProcessor
             try
             {
                 SourceText text = group.Project.ReadSourceText(file);
-                (progress as BuildOptions)?.ReportProgress(new StatusReport("Analyzing " + PathUtil2.Normalize(file) + "...", -1d));
+                (progress as UiDispatcher.BackgroundTask)?.ReportProgress(new StatusReport("Analyzing " + PathUtil2.Normalize(file) + "...", -1d));
                 using (SharedResource session = group.Project.CreateParseSession(group.Tu, file, DependencyFlags.Full, text))
                 {
                     SourceModel.ReportReferencesFor(new DocumentPath(file, null, default(bool?)), session.GetTarget(), Convert(group.Results), text);

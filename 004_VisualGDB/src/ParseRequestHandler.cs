@@ -982,7 +982,7 @@ public class ParseRequestHandler : IParseRequestHandler
 			if (driveLetter != null)
 				suggestions = IncludePathCompletion.CollectItems(file.CodeSense.RemoteFileAccessor, null, null, file.CodeSense.Host, driveLetter);
 			else
-				suggestions = IncludePathCompletion.CollectItems(file.CodeSense.RemoteFileAccessor, paths, prefix, file.CodeSense.Host, useQuotes ? PathUtilities2.IsRemotePath(file.FilePath)
+				suggestions = IncludePathCompletion.CollectItems(file.CodeSense.RemoteFileAccessor, paths, prefix, file.CodeSense.Host, useQuotes ? PathUtilities2.IsUnixPath(file.FilePath)
 					? PathUtil2.ParentDirectory(file.FilePath)
 					: Path.GetDirectoryName(file.FilePath) : null);
 

@@ -4,7 +4,7 @@ public static class ProgressReporterFactory
 {
     private class GuiProgressReporter : IItemizedProgressReporter, IGuiThreadInvoker
     {
-        private BuildOptions _options;
+        private UiDispatcher.BackgroundTask _options;
         int _currentStage;
 
         bool _throwIfCanceled;
@@ -23,7 +23,7 @@ public static class ProgressReporterFactory
             }
         }
 
-        public GuiProgressReporter(BuildOptions options)
+        public GuiProgressReporter(UiDispatcher.BackgroundTask options)
         {
             this._options = options;
         }
@@ -112,7 +112,7 @@ public static class ProgressReporterFactory
         }
     }
 
-    public static IItemizedProgressReporter CreateReporter(BuildOptions options)
+    public static IItemizedProgressReporter CreateReporter(UiDispatcher.BackgroundTask options)
     {    return (new GuiProgressReporter(options));
     }
 }

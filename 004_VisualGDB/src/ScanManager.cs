@@ -56,7 +56,7 @@ public class ScanManager : ScanServiceBase, IDisposable
 		return Interlocked.Increment(ref m_ScanGeneration);
 	}
 
-	private ScanCompletionData ScanFiles(BuildOptions progress, ISourceSnapshot snapshot, int generation, HashSet<CanonicalDocumentPath> remainingTrackedFiles, bool forceFullRescan)
+	private ScanCompletionData ScanFiles(UiDispatcher.BackgroundTask progress, ISourceSnapshot snapshot, int generation, HashSet<CanonicalDocumentPath> remainingTrackedFiles, bool forceFullRescan)
 	{
 		// A forced full rescan forgets all timestamps, so every file is scanned again.
 		if (forceFullRescan)
@@ -127,7 +127,7 @@ public class ScanManager : ScanServiceBase, IDisposable
 		return new ScanCompletionData(anotherRescanPending, remainingTrackedFiles, timestampsSnapshot);
 	}
 
-	private void OnScanCompleted(BuildOptions progress, ScanCompletionData result, Exception error)
+	private void OnScanCompleted(UiDispatcher.BackgroundTask progress, ScanCompletionData result, Exception error)
 	{
 		m_RunningScan = null;
 		m_OutlineProvider.e(null, 0);

@@ -135,10 +135,10 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
             {
                 Source = item;
                 var path = item.FullPath;
-                // The description always starts with the full path; for remote paths (where k2 is
+                // The description always starts with the full path; for remote paths (where IsUnixPath is
                 // true) no file-system details or action are added.
                 _description = path + "\r\n";
-                if (!PathUtilities2.k2(path))
+                if (!PathUtilities2.IsUnixPath(path))
                 {
                     if (item.IsDirectory)
                     {
@@ -190,7 +190,7 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
             {
                 // Remote paths have no action; folders open only if they still exist, and files
                 // open in the editor through e1 when it is set.
-                if (!PathUtilities2.k2(Source.FullPath))
+                if (!PathUtilities2.IsUnixPath(Source.FullPath))
                     if (Source.IsDirectory)
                     {
                         if (Directory.Exists(Source.FullPath))
@@ -221,7 +221,7 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
         foreach (var extension in (pathContext.e5.CodeCompletion.ExcludedExtensionsForIncludeFileCompletion ?? "")
                  .Split(new[] {';'}))
             excludedExtensions.Add("." + extension.TrimStart('.'));
-        var remoteDirectory = directories?.FirstOrDefault(PathUtilities2.k2);
+        var remoteDirectory = directories?.FirstOrDefault(PathUtilities2.IsUnixPath);
         // Pass 0 searches the given directories and pass 1 only the fallback directory; items from
         // pass 1 are dimmed, and names already found in pass 0 are not added again.
         for (int pass = 0; pass < 2; pass++)
@@ -244,11 +244,11 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
             if (searchDirectories == null)
                 continue;
             if (!string.IsNullOrEmpty(relativePath))
-                searchDirectories = searchDirectories.Select(dir => string.IsNullOrEmpty(dir) || PathUtilities2.k2(dir) ? dir + "/" + relativePath : System.IO.Path.Combine(dir, relativePath)).ToArray();
+                searchDirectories = searchDirectories.Select(dir => string.IsNullOrEmpty(dir) || PathUtilities2.IsUnixPath(dir) ? dir + "/" + relativePath : System.IO.Path.Combine(dir, relativePath)).ToArray();
 
             System.Collections.Generic.Dictionary<string, SourceBundle> bundles = null;
             if (provider != null)
-                bundles = provider.ResolveArtifacts(searchDirectories.Where(PathUtilities2.k2).ToArray()).ToOverridingDictionary(bundle => bundle.b);
+                bundles = provider.ResolveArtifacts(searchDirectories.Where(PathUtilities2.IsUnixPath).ToArray()).ToOverridingDictionary(bundle => bundle.b);
 
             foreach (var directory in searchDirectories)
             {
@@ -257,7 +257,7 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
                     try
                     {
                         var fullDirectory = directory;
-                        if (!PathUtilities2.k2(directory))
+                        if (!PathUtilities2.IsUnixPath(directory))
                             fullDirectory = System.IO.Path.GetFullPath(directory);
 
                         // Directories are compared by full path ignoring case, so the same
@@ -274,7 +274,7 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
                     try
                     {
                         string[] files, subdirectories;
-                        if (PathUtilities2.k2(directory))
+                        if (PathUtilities2.IsUnixPath(directory))
                         {
                             var entries = bundles?.GetOrDefault(directory).a;
                             if (entries == null)

@@ -16,6 +16,7 @@ using System.Windows.Markup;
 using GalleRio.CppEngine;
 using GalleRio.IntelliSense;
 using System.Windows.Controls.Primitives;
+using Dravidor.GUI.WPF.Controls.ComboBoxes;
 
 namespace AlviVia
 {

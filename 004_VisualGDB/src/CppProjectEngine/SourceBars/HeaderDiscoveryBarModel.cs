@@ -501,7 +501,7 @@ namespace CppProjectEngine.SourceBars
 				SourceLine2? line = (lines != null) ? lines.FirstOrDefault<SourceLine2>() : (SourceLine2?)null;
 				if (line != null)
 				{
-					return new MissingHeaderFile.FileInclusionPoint(PathUtilities2.GetFileName(f.IncludingFile), line.Value.Line);
+					return new MissingHeaderFile.FileInclusionPoint(PathUtil2.Normalize(f.IncludingFile), line.Value.Line);
 				}
 			}
 			catch
