@@ -395,4 +395,50 @@ public class MSBuildTasksTests : IDisposable
         var db = new FastDependencyDatabase(Path.Combine(_Dir, "Project.vgdbdeps"));
         Assert.Equal(FastDependencyDatabase.DependencyRecordSource.HasErrors | FastDependencyDatabase.DependencyRecordSource.IsIncomplete, db.PresentSourcesAndFlags & (FastDependencyDatabase.DependencyRecordSource.HasErrors | FastDependencyDatabase.DependencyRecordSource.IsIncomplete));
     }
+
+    /// <summary>
+    /// A project that MSBuild builds for the product's platform, whose makefile MSBuild generated
+    /// into Debug; the build machine is this computer, which sees the sources where they are.
+    /// </summary>
+    string CreateMSBuildProject(string source)
+    {
+        File.WriteAllText(Path.Combine(_Dir, "main.c"), source);
+        File.WriteAllText(Path.Combine(_Dir, "Project.vcxproj"), "<Project DefaultTargets=\"Build\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">\n  <ItemGroup>\n    <ProjectConfiguration Include=\"Debug|VisualGDB\"><Configuration>Debug</Configuration><Platform>VisualGDB</Platform></ProjectConfiguration>\n    <ClCompile Include=\"main.c\" />\n  </ItemGroup>\n</Project>\n");
+        Directory.CreateDirectory(Path.Combine(_Dir, "Debug"));
+        File.WriteAllText(Path.Combine(_Dir, "Debug", "Project.msbuild-mak"), "all: Debug/app\n\nDebug/app: main.c\n\tgcc main.c -o $@\n");
+        string settingsFile = Path.Combine(_Dir, "msbuild-Debug.vgdbsettings");
+        var mapping = new VisualGDBProjectHelpers.SourceDirMapping();
+        mapping.Directories.Add(new VisualGDBProjectHelpers.SourceDirMappingEntry { LocalDir = _Dir, RemoteDir = _Dir });
+        new VisualGDBProjectSettings2
+        {
+            ConfigurationName = "Debug",
+            Project = new VisualGDB.Backend.Subsystems.Project.LinuxProjectSubsystemSettings { CustomSourceDirectories = mapping },
+            Build = new VisualGDB.Backend.Subsystems.Build.MSBuild.MSBuildSubsystemSettings { ProjectFile = "Project.vcxproj", PlatformName = "VisualGDB" },
+        }.SaveAsOrThrow(settingsFile, true);
+        return "LaunchSettingsFile=" + settingsFile;
+    }
+
+    [Fact]
+    public void LaunchVisualGDBRunsTheGeneratedMakefileOfAnMSBuildProjectAndCleansIt()
+    {
+        string settings = CreateMSBuildProject("int main() { return 0; }\n");
+
+        string log = Build("Launch", "Action=Build", settings, "GeneratedMakefile=Debug/Project.msbuild-mak", "RemoteBuildTool=Make");
+        Assert.Contains("gcc main.c -o Debug/app", log);
+        Assert.True(File.Exists(Path.Combine(_Dir, "Debug", "app")));
+
+        Build("Launch", "Action=Clean", settings, "GeneratedMakefile=Debug/Project.msbuild-mak", "RemoteBuildTool=Make");
+        Assert.False(Directory.Exists(Path.Combine(_Dir, "Debug")));
+    }
+
+    [Fact]
+    public void AnMSBuildProjectsCompilerErrorIsReported()
+    {
+        string settings = CreateMSBuildProject("int main() { return undefined_name; }\n");
+
+        string log = Build("Launch", out bool succeeded, "Action=Build", settings, "GeneratedMakefile=Debug/Project.msbuild-mak", "RemoteBuildTool=Make");
+
+        Assert.False(succeeded);
+        Assert.Matches(@"main\.c\(1,\d+\): error\b.*undefined_name", log);
+    }
 }

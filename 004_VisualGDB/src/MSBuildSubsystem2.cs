@@ -7,6 +7,7 @@ using System.Threading;
 using ZalmeZa.Building;
 using ZalmeZa.Commands;
 using VisualGDB.Backend.Subsystems.Build.MSBuild;
+using VisualGDB.Backend.Subsystems.Project;
 using VisualGDBExtensibility;
 
 class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
@@ -17,6 +18,14 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
     {
       this.settings = settings;
     }
+
+    /// <summary>
+    /// The project's build machine: a Linux project's build host; a host that is not set is this
+    /// computer.
+    /// </summary>
+    LinuxProjectSubsystemSettings RemoteProject => currentEnvironment.Configuration.Project as LinuxProjectSubsystemSettings;
+
+    CommandRunner2 BuildMachine => currentEnvironment.GetCommandRunner(RemoteProject?.BuildHost, false);
 
     protected virtual void ConfigureCommand(CommandLineAction action, bool flag)
     {
@@ -51,7 +60,7 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
 
     public bool RunRemoteMakefile(string makeFileName, string baseDirectory, string generator)
     {
-      if (!this.currentEnvironment.z4)
+      if (RemoteProject == null)
       {
         this.currentEnvironment.ReportLine("Trying to perform remote build on a non-remote VisualGDB Project. Please disable the 'Remote Build' setting in VS Project Properties.", OutputLineType.Warning);
         // A non-remote project only gets a warning, and the call still reports success so the
@@ -64,11 +73,12 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
         makeFileName = System.IO.Path.Combine(baseDirectory, makeFileName);
       if (string.IsNullOrEmpty(makeFileName) || !System.IO.File.Exists(makeFileName))
         throw new Exception("Generated makefile (" + makeFileName + ") does not exist. Please check your Visual Studio Project Properties.");
-      string RemoteMakeFile = this.currentEnvironment.h.LocalSourcePathToGDBSourcePath(makeFileName, this.currentEnvironment.g3, true);
+      string RemoteMakeFile = RemoteProject.CustomSourceDirectories.LocalSourcePathToGDBSourcePath(makeFileName, this.currentEnvironment.BuildEnv, true);
       if (RemoteMakeFile == null)
         throw new Exception("No remote path corresponds to " + makeFileName + ". Please check your source file transfer settings and path mapping settings.");
-      this.currentEnvironment.y.o("mkdir", "-p \"" + PathUtil2.ParentDirectory(RemoteMakeFile) + "\"", null, null, -1, CommandFlags.None, null);
-      CommandResult2 T = this.currentEnvironment.y.o("md5sum", "\"" + RemoteMakeFile + "\"", null, null, -1, CommandFlags.None, null);
+      CommandRunner2 runner = BuildMachine;
+      runner.RunCommand("mkdir", "-p \"" + PathUtil2.ParentDirectory(RemoteMakeFile) + "\"", null, null, -1, CommandFlags.None, null);
+      CommandResult2 T = runner.RunCommand("md5sum", "\"" + RemoteMakeFile + "\"", null, null, -1, CommandFlags.None, null);
       List<string> CheckSums = T.OutputLines;
       bool exists = false;
       if (CheckSums != null)
@@ -90,13 +100,13 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
       }
       if (!exists)
       {
-        this.currentEnvironment.y.o("mkdir", "-p \"" + PathUtil2.ParentDirectory(RemoteMakeFile) + "\"", null, null, -1, CommandFlags.None, null);
+        runner.RunCommand("mkdir", "-p \"" + PathUtil2.ParentDirectory(RemoteMakeFile) + "\"", null, null, -1, CommandFlags.None, null);
         Diagnostics2.Log.Info("Uploading generated " + makeFileName + " to " + RemoteMakeFile + "...");
-        if (!this.currentEnvironment.y.n2(RemoteMakeFile, makeFileName, new OutputLineHandler(this.currentEnvironment.ReportLine)))
+        if (!runner.UploadFile(RemoteMakeFile, makeFileName, new OutputLineHandler(this.currentEnvironment.ReportLine)))
           throw new Exception("Failed to upload " + makeFileName + " to " + RemoteMakeFile);
       }
       {
-        string wd = this.currentEnvironment.h.LocalSourcePathToGDBSourcePath(baseDirectory, this.currentEnvironment.g3, true);
+        string wd = RemoteProject.CustomSourceDirectories.LocalSourcePathToGDBSourcePath(baseDirectory, this.currentEnvironment.BuildEnv, true);
         if (string.IsNullOrEmpty(wd))
             throw new Exception("No remote path corresponds to " + baseDirectory + ". Please check your source file transfer settings and path mapping settings.");
         // The tool runs in the mapped baseDirectory, so the makefile is passed relative to it,
@@ -113,7 +123,7 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
                 Command = this.settings.MakeCommand ?? (CMake ? "ninja" : "make"),
                 Arguments = "-f \"" + makeFileRelative + "\"",
                 WorkingDirectory = wd,
-                Environment = ModifiedEnvirionment.Merge(this.currentEnvironment.m2?.f(), this.settings.RemoteBuildEnvironment, true),
+                Environment = this.settings.RemoteBuildEnvironment,
                 RemoteHost = RemoteHostSettings.BuildMachineShortcut
             };
             // A count of 0 or 1 adds no -j. For example, 4 gives " -j4".
@@ -125,7 +135,7 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
             // This flag is never added for ninja.
             if (this.settings.SuppressDirectoryChangeMessages && !CMake)
                 action.Arguments += " --no-print-directory";
-            return currentEnvironment.o(action, BuildMessages2.b, this.settings.BuildAsRoot ? CommandFlags.AsRoot : CommandFlags.None, true);
+            return ProjectBuilder.RunTool(currentEnvironment, runner, action, this.settings.BuildAsRoot ? CommandFlags.AsRoot : CommandFlags.None);
         }
       }
         
@@ -135,17 +145,20 @@ class MSBuildSubsystem2 : BuildActionBase, IBuildSubsystemSupport, IDisposable
     {
       if (!System.IO.Path.IsPathRooted(makeFileName))
         makeFileName = System.IO.Path.Combine(baseDirectory, makeFileName);
-      string RemoteMakeFile = this.currentEnvironment.h.LocalSourcePathToGDBSourcePath(makeFileName, this.currentEnvironment.g3, true);
+      var mapping = RemoteProject?.CustomSourceDirectories;
+      string RemoteMakeFile = mapping?.LocalSourcePathToGDBSourcePath(makeFileName, this.currentEnvironment.BuildEnv, true);
       if (RemoteMakeFile == null)
         throw new Exception("No remote path corresponds to " + makeFileName + ". Please check your source file transfer settings and path mapping settings.");
-      string RemotePath = this.currentEnvironment.h1;
+      // The remote copy of the target that the IDE selected.
+      string RemotePath = mapping.LocalSourcePathToGDBSourcePath(this.currentEnvironment.IdeInfo?.TargetPath, this.currentEnvironment.BuildEnv, true);
       string RemoteDir = PathUtil2.ParentDirectory(RemoteMakeFile);
+      CommandRunner2 runner = BuildMachine;
       // This deletes the whole directory holding the remote makefile, not just the makefile.
-      this.currentEnvironment.o(new CommandLineAction() { Command = "rm", Arguments = "-rf \"" + RemoteDir + "\"", RemoteHost = RemoteHostSettings.BuildMachineShortcut }, BuildMessages2.b, CommandFlags.None, true);
-      // The file at h1 is removed separately only when it lies outside RemoteDir, which the rm -rf
-      // above already deleted. A null h1 makes the comparison false, so nothing extra is removed.
+      ProjectBuilder.RunTool(this.currentEnvironment, runner, new CommandLineAction() { Command = "rm", Arguments = "-rf \"" + RemoteDir + "\"", RemoteHost = RemoteHostSettings.BuildMachineShortcut }, CommandFlags.None);
+      // The target is removed separately only when it lies outside RemoteDir, which the rm -rf
+      // above already deleted. A null target makes the comparison false, so nothing extra is removed.
       if (RemotePath?.StartsWith(RemoteDir + "/") == false)
-        this.currentEnvironment.o(new CommandLineAction() { Command = "rm", Arguments = "-f \"" + RemotePath + "\"", RemoteHost = RemoteHostSettings.BuildMachineShortcut }, BuildMessages2.b, CommandFlags.None, true);
+        ProjectBuilder.RunTool(this.currentEnvironment, runner, new CommandLineAction() { Command = "rm", Arguments = "-f \"" + RemotePath + "\"", RemoteHost = RemoteHostSettings.BuildMachineShortcut }, CommandFlags.None);
       return true;
     }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.Subsystems.Build.Make;
+using VisualGDB.Backend.Subsystems.Build.MSBuild;
 using VisualGDB.Builder;
 using VisualGDBExtensibility;
 using ZalmeZa.Building;
@@ -80,7 +81,28 @@ internal class ProjectBuilder : IDisposable
 				return RunMake(context, make, clean, build);
 			if (buildSettings is CMakeBuildSubsystemSettings cmake)
 				return RunCMake(context, cmake, clean, build);
+			if (buildSettings is MSBuildSubsystemSettings msbuild)
+				return RunMSBuild(context, msbuild, mode, clean);
 			throw new Exception(string.Format("{0} uses a build subsystem ({1}) that cannot be built from the command line", _LaunchInfo.SettingsFile ?? _Settings.SavedFileName, buildSettings?.GetType().Name ?? "none"));
+		}
+	}
+
+	/// <summary>
+	/// MSBuild itself builds such a project (/build, /clean); when MSBuild runs the tool
+	/// (/msbuild, /msbuild-clean), it hands over the makefile that it generated, which runs on the
+	/// build machine in the project file's directory, or whose directory is removed there.
+	/// </summary>
+	bool RunMSBuild(PathSegments context, MSBuildSubsystemSettings settings, BuildMode mode, bool clean)
+	{
+		using (var subsystem = new MSBuildSubsystem2(context, settings))
+		{
+			string makefile = _LaunchInfo.BuildSettings?.GeneratedMakefile;
+			if ((mode != BuildMode.MSBuild && mode != BuildMode.MSBuildClean) || string.IsNullOrEmpty(makefile))
+				return (!clean || subsystem.Clean(context.StopEvent)) && (mode == BuildMode.CleanOnly || mode == BuildMode.MSBuildClean || subsystem.Build(false, context.StopEvent));
+			string baseDirectory = _LaunchInfo.ProjectFile != null ? Path.GetDirectoryName(Path.GetFullPath(_LaunchInfo.ProjectFile)) : context.ProjectDirectory;
+			if (mode == BuildMode.MSBuildClean)
+				return subsystem.CleanRemoteDirectory(makefile, baseDirectory);
+			return subsystem.RunRemoteMakefile(makefile, baseDirectory, _LaunchInfo.BuildSettings.RemoteBuildTool);
 		}
 	}
 
@@ -219,13 +241,13 @@ internal class ProjectBuilder : IDisposable
 	/// Expands the project's $(variables) in the command, reports the command line, then each line
 	/// of its output to the log; false when the tool cannot start or exits with an error.
 	/// </summary>
-	static bool RunTool(PathSegments context, CommandRunner2 runner, CommandLineAction action)
+	internal static bool RunTool(PathSegments context, CommandRunner2 runner, CommandLineAction action, CommandFlags flags = CommandFlags.None)
 	{
 		action.Command = context.BuildEnv.ExpandVariables(action.Command);
 		action.Arguments = context.BuildEnv.ExpandVariables(action.Arguments);
 		action.WorkingDirectory = context.BuildEnv.ExpandVariables(action.WorkingDirectory);
 		context.ReportCommand(action.CommandLine, OutputLineType.Raw, action);
-		var result = runner.RunCommand(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, -1, CommandFlags.None, (line, type) => context.Output?.LogMessage(line, type, action));
+		var result = runner.RunCommand(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, -1, flags, (line, type) => context.Output?.LogMessage(line, type, action));
 		if (result.Success)
 			return true;
 		if (result.OutputLines == null)
@@ -247,6 +269,10 @@ internal class ProjectBuilder : IDisposable
 		public string CancelEvent;
 		public string Configuration;
 		public string GeneratedMakefile;
+		/// <summary>
+		/// The tool that runs the generated makefile ("Make" or "Ninja"; null for make).
+		/// </summary>
+		public string RemoteBuildTool;
 		public string TargetPath;
 		public string Platform;
 		public string WorkingDirectory;

@@ -228,6 +228,7 @@ namespace VisualGDB.MSBuild
 					TargetPath = targetPath,
 					SolutionPath = solutionPath,
 					CancelEvent = cancelEventName,
+					RemoteBuildTool = remoteBuildTool,
 				}
 			};
 
