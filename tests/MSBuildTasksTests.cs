@@ -400,7 +400,7 @@ public class MSBuildTasksTests : IDisposable
     /// A project that MSBuild builds for the product's platform, whose makefile MSBuild generated
     /// into Debug; the build machine is this computer, which sees the sources where they are.
     /// </summary>
-    string CreateMSBuildProject(string source)
+    string CreateMSBuildProject(string source, bool mapSources = true)
     {
         File.WriteAllText(Path.Combine(_Dir, "main.c"), source);
         File.WriteAllText(Path.Combine(_Dir, "Project.vcxproj"), "<Project DefaultTargets=\"Build\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">\n  <ItemGroup>\n    <ProjectConfiguration Include=\"Debug|VisualGDB\"><Configuration>Debug</Configuration><Platform>VisualGDB</Platform></ProjectConfiguration>\n    <ClCompile Include=\"main.c\" />\n  </ItemGroup>\n</Project>\n");
@@ -408,7 +408,8 @@ public class MSBuildTasksTests : IDisposable
         File.WriteAllText(Path.Combine(_Dir, "Debug", "Project.msbuild-mak"), "all: Debug/app\n\nDebug/app: main.c\n\tgcc main.c -o $@\n");
         string settingsFile = Path.Combine(_Dir, "msbuild-Debug.vgdbsettings");
         var mapping = new VisualGDBProjectHelpers.SourceDirMapping();
-        mapping.Directories.Add(new VisualGDBProjectHelpers.SourceDirMappingEntry { LocalDir = _Dir, RemoteDir = _Dir });
+        if (mapSources)
+            mapping.Directories.Add(new VisualGDBProjectHelpers.SourceDirMappingEntry { LocalDir = _Dir, RemoteDir = _Dir });
         new VisualGDBProjectSettings2
         {
             ConfigurationName = "Debug",
@@ -440,5 +441,17 @@ public class MSBuildTasksTests : IDisposable
 
         Assert.False(succeeded);
         Assert.Matches(@"main\.c\(1,\d+\): error\b.*undefined_name", log);
+    }
+
+    [Fact]
+    public void AnMSBuildProjectWithoutARemotePathForItsMakefileFails()
+    {
+        string settings = CreateMSBuildProject("int main() { return 0; }\n", false);
+
+        string log = Build("Launch", out bool succeeded, "Action=Build", settings, "GeneratedMakefile=Debug/Project.msbuild-mak", "RemoteBuildTool=Make");
+
+        Assert.False(succeeded);
+        Assert.Contains("No remote path corresponds to " + Path.Combine(_Dir, "Debug", "Project.msbuild-mak"), log);
+        Assert.False(File.Exists(Path.Combine(_Dir, "Debug", "app")));
     }
 }
