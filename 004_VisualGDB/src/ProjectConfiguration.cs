@@ -32,6 +32,8 @@ using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Interfaces.Plugins;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
+using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
+using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
 
 class ProjectConfiguration:PathSegments
 {
@@ -74,14 +76,14 @@ class ProjectConfiguration:PathSegments
 			}
 		}
 
-		b3.k_2(a1,h);
+		b3.OnPrepare(a1,h);
 		Shortcuts=new ShortcutList(d.CustomShortcuts,this,visualGDBDesignExtension);
 
-		// Creation order matters: the debug subsystem needs the build one, and the toolchain
+		// Creation order matters: the build subsystem needs the project one, and the debug
 		// subsystem needs both.
-		buildSubsystem=b3.s_2_2_2_2_2_2_2_2_2_2(this,Settings.First);
-		debugSubsystem=a3.g_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(this,buildSubsystem,Settings.Second);
-		toolchainSubsystem=day.h_2(this,buildSubsystem,debugSubsystem,Settings.Third);
+		buildSubsystem=b3.CreateProjectInstance(this,Settings.First);
+		debugSubsystem=a3.CreateRunner(this,buildSubsystem,Settings.Second);
+		toolchainSubsystem=day.CreateDebugInfoProvider(this,buildSubsystem,debugSubsystem,Settings.Third);
 	}
 	public void ApplyRemoteHostSettings()
 	{
@@ -92,18 +94,19 @@ class ProjectConfiguration:PathSegments
 		}
 	}
 	/// <summary>
-	/// The three lookups use the same mapping: kind a is debug, b is toolchain and d is build. Any
-	/// other kind throws.
+	/// The three lookups take the same kinds: the project subsystem (b3, the configuration's
+	/// BuildSubsystem, plug-in r2), the build subsystem (a3, DebugSubsystem, x4) and the debug
+	/// subsystem (day, ToolchainSubsystem, daz). Any other kind throws.
 	/// </summary>
 	public INodeProcessor GetSubsystem(SubsystemKind a)
 	{
 		switch (a)
 		{
-		case SubsystemKind.a:
+		case SubsystemKind.Build:
 			return a3;
-		case SubsystemKind.b:
+		case SubsystemKind.Debug:
 			return day;
-		case SubsystemKind.d:
+		case SubsystemKind.Project:
 			return b3;
 		default:
 			throw new ArgumentException("Invalid subsystem type!");
@@ -113,11 +116,11 @@ class ProjectConfiguration:PathSegments
 	{
 		switch (a)
 		{
-		case SubsystemKind.a:
+		case SubsystemKind.Build:
 			return debugSubsystem;
-		case SubsystemKind.b:
+		case SubsystemKind.Debug:
 			return toolchainSubsystem;
-		case SubsystemKind.d:
+		case SubsystemKind.Project:
 			return buildSubsystem;
 		default:
 			throw new ArgumentException("Invalid subsystem type!");
@@ -127,11 +130,11 @@ class ProjectConfiguration:PathSegments
 	{
 		switch (a)
 		{
-		case SubsystemKind.a:
+		case SubsystemKind.Build:
 			return x4;
-		case SubsystemKind.b:
+		case SubsystemKind.Debug:
 			return daz;
-		case SubsystemKind.d:
+		case SubsystemKind.Project:
 			return r2;
 		default:
 			throw new ArgumentException("Invalid subsystem type!");
@@ -150,31 +153,31 @@ class ProjectConfiguration:PathSegments
 	}
 	/// <summary>
 	/// Each subsystem with pending settings applies them, clears them, and is then recreated from
-	/// the cleared settings. Build must run first because the debug and toolchain factories take
-	/// the build subsystem, and the toolchain factory also takes the debug one.
+	/// the cleared settings. The project subsystem goes first because the build and debug
+	/// subsystems are made for it, and the debug subsystem also for the build one.
 	/// </summary>
 	public void ApplyProjectEdit(BuildTarget3 b,IProjectEditContext a,IProjectDescriptor c)
 	{
-		var v=new BuildManager(){d=this,b=b,e=a,c=c?.Config.b};
+		var v=new BuildManager(){Context=this,Target=b,EditContext=a,Configuration=c?.Config.b};
 		if(this.Settings.First!=null)
 		{
-			this.buildSubsystem.b_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(v,this.Settings.First);
+			this.buildSubsystem.ApplyState(v,this.Settings.First);
 			this.Settings.First=null;
-			this.buildSubsystem=this.b3.s_2_2_2_2_2_2_2_2_2_2(this,this.Settings.First);
+			this.buildSubsystem=this.b3.CreateProjectInstance(this,this.Settings.First);
 		}
-		// The debug step is skipped when no debug subsystem exists, which leaves Settings.Second
+		// The build step is skipped when no build subsystem exists, which leaves Settings.Second
 		// pending.
 		if(this.Settings.Second!=null && this.debugSubsystem!=null)
 		{
-			this.debugSubsystem.b_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(v,this.Settings.Second);
+			this.debugSubsystem.ApplyState(v,this.Settings.Second);
 			this.Settings.Second=null;
-			this.debugSubsystem=this.a3.g_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(this,buildSubsystem,this.Settings.Second);
+			this.debugSubsystem=this.a3.CreateRunner(this,buildSubsystem,this.Settings.Second);
 		}
 		if(this.Settings.Third!=null)
 		{
-			this.toolchainSubsystem.b_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2(v,this.Settings.Third);
+			this.toolchainSubsystem.ApplyState(v,this.Settings.Third);
 			this.Settings.Third=null;
-			this.toolchainSubsystem=day.h_2(this,buildSubsystem,debugSubsystem,this.Settings.Third);
+			this.toolchainSubsystem=day.CreateDebugInfoProvider(this,buildSubsystem,debugSubsystem,this.Settings.Third);
 		}
 		SharedState.b();
 	}
@@ -199,7 +202,7 @@ class ProjectConfiguration:PathSegments
 		{
 			var g=f.Trim('\"');
 			if (PathUtil2.IsRelative(g))
-				e[System.IO.Path.Combine(n4,PathUtil.w(g))]=false;
+				e[System.IO.Path.Combine(n4,PathUtil.ToNativePath(g))]=false;
 			else
 				d[g]=false;
 		}
@@ -288,7 +291,7 @@ class ProjectConfiguration:PathSegments
 				{
 					// A relative directory that cannot be combined is dropped instead of aborting
 					// the whole update.
-					a.g.Add(System.IO.Path.Combine(n4,PathUtil.w(g)));
+					a.g.Add(System.IO.Path.Combine(n4,PathUtil.ToNativePath(g)));
 				}
 				catch
 				{
@@ -342,15 +345,15 @@ class ProjectConfiguration:PathSegments
 	}
 	public void SelectToolchain(ToolchainSelectionHolder a)
 	{
-		var v=debugSubsystem.k_2?.Key??t2;
-		var d=debugSubsystem.k_2?.BSPToolchain??m2?.k1;
-		b3.t_2(this,a,v,d);
+		var v=debugSubsystem.Toolchain?.Key??t2;
+		var d=debugSubsystem.Toolchain?.BSPToolchain??m2?.k1;
+		b3.ConfigureToolchainTarget(this,a,v,d);
 	}
-	public CompilerInfo CodeSenseSession=>debugSubsystem?.u_2_2_2_2_2_2_2_2_2_2_2();
+	public CompilerInfo CodeSenseSession=>debugSubsystem?.GetCompilerInfo();
 	
 	public void CleanupProjectFiles(IProjectEditContext a)
 	{
-		var v=debugSubsystem==null?null:debugSubsystem.u_2_2_2_2_2_2_2_2_2_2_2();
+		var v=debugSubsystem==null?null:debugSubsystem.GetCompilerInfo();
 		if(v != null && v.k)
 			v.m(a);
 		// Deletes the saved settings file when it exists.
@@ -359,16 +362,16 @@ class ProjectConfiguration:PathSegments
 	}
 	public IEnumerable<LaunchConfiguration> GetLaunchConfigurations()
 	{
-		return b3.j1_2(this);
+		return b3.GetEmptyItems(this);
 	}
 	public IEnumerable<ProjectTarget2> GetProjectTargets()
 	{
-		return b3.b1_2(this);
+		return b3.GetEmptyDescriptors(this);
 	}
 	public IPathResolver2 RemoteConfig=>x4;
 	public override void Dispose()
 	{
-		// The base is disposed before the debug subsystem.
+		// The base is disposed before the build subsystem.
 		base.Dispose();
 		debugSubsystem?.Dispose();
 	}
@@ -380,7 +383,7 @@ class ProjectConfiguration:PathSegments
 		var settings=IConfigurationContext.l(a, out var prefixFileName);
 		// Null settings throw; the rest of the method assumes settings is non-null.
 		if(settings==null)
-			throw new Exception("Cannot load IntelliSense settings for "+a.Target.l_2);
+			throw new Exception("Cannot load IntelliSense settings for "+a.Target.ProjectFilePath);
 		var c=ClangTargetFlags.BuildTargetFlags(AppHost.CacheRoot,settings?.h?.PreprocessorMacros);
 		var f=SourceMappingContext.h(this.b,true);
 
@@ -520,7 +523,7 @@ class ProjectConfiguration:PathSegments
 		// own space-separated flags over each one.
 		var flags=new CompilerFlagChunkForCodeSense(c);
 		var profile=new CodeSenseProfile(){
-			ProjectPath=a.Target.l_2,
+			ProjectPath=a.Target.ProjectFilePath,
 			ConfigurationAndPlatform=a.Config.b,
 			DefaultCFLAGS=flags,
 			DefaultCXXFLAGS=flags,
@@ -530,12 +533,12 @@ class ProjectConfiguration:PathSegments
 		};
 		if(debugSubsystem!=null)
 		{
-			var state=debugSubsystem.p_2();
+			var state=debugSubsystem.GetDefaultBuildState();
 			if(state.b!=null)
 				profile.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(state.b.Split(' '),profile.DefaultCFLAGS);
 			if(state.a!=null)
 				profile.DefaultCXXFLAGS=new CompilerFlagChunkForCodeSense(state.a.Split(' '),profile.DefaultCXXFLAGS);
-			var projectDir=System.IO.Path.GetDirectoryName(a.Target.l_2);
+			var projectDir=System.IO.Path.GetDirectoryName(a.Target.ProjectFilePath);
 			profile.DependenciesRelativeToProject=ArrayComparer.SelectToArray<string,string>(state.d,p=>NativePath.GetRelativePath2(projectDir,p,false));
 		}
 		return profile;
@@ -632,7 +635,7 @@ class ProjectConfiguration:PathSegments
 		{
 			// Entries missing either path are skipped with a warning. An empty build path is
 			// stored as ".".
-			if(d.BuildPath == null || d.CodingAssistancePath == null)
+			if(d.BuildPath == null || d.IntelliSensePath == null)
 			{
 				Diagnostics2.Log.Info("Warning: skipping an incomplete auto-detected directory");
 				continue;
@@ -644,18 +647,18 @@ class ProjectConfiguration:PathSegments
 					e=".";
 				v.Add(e);
 				if(iResult != null)
-					iResult.g?.Add(d.CodingAssistancePath);
+					iResult.g?.Add(d.IntelliSensePath);
 			}
 		}
 		// When a is false the debug subsystem's directory list is left unchanged, but the
 		// configuration context is still saved.
 		if(a)
-			DebugSubsystem.h_2(v,ref Settings.Second);
+			DebugSubsystem.AddBuildFlagValues(v,ref Settings.Second);
 		iResult?.t(b);
 	}
 	public void AddSourceMapping(BuildFlagDefinition a,string b=null)
 	{
-		DebugSubsystem.m_2(a,b,ref Settings.Second);
+		DebugSubsystem.AddBuildFlags(a,b,ref Settings.Second);
 	}
 	public ProjectCreationContext CreateToolchainEditContext(string a)
 	{
@@ -668,7 +671,7 @@ class ProjectConfiguration:PathSegments
 			ProjectPath=a,
 			ProjectSettings=((ProjectContext4)this).ProjectSettings,
 			Toolchain=v,
-			SourceHostSettings=b3.h_2,
+			SourceHostSettings=b3.RemoteHostSettings,
 			TargetHostSettings=base.c1,
 			Context=DebugSubsystem.e_2(),
 		};
@@ -688,7 +691,7 @@ class ProjectConfiguration:PathSegments
 				// back to the C flags. Null or empty flag arrays leave overrides unchanged.
 				var flags=perFile.FilePathRelativeToProject?.EndsWith(".c", StringComparison.InvariantCultureIgnoreCase)==false?ss2:ss;
 				if(flags!=null)
-					perFile.CompilerArgumentsOverride = perFile.CompilerArgumentsOverride.e(flags);
+					perFile.CompilerArgumentsOverride = perFile.CompilerArgumentsOverride.Concat(flags);
 			}
 		}
 	}
@@ -724,7 +727,7 @@ class ProjectConfiguration:PathSegments
 				foreach (var perFile in a.PerFileConfigurations)
 				{
 					if (perFile.CompilerArgumentsOverride != null)
-						perFile.CompilerArgumentsOverride = perFile.CompilerArgumentsOverride.e(extra);
+						perFile.CompilerArgumentsOverride = perFile.CompilerArgumentsOverride.Concat(extra);
 				}
 		}
 
@@ -747,7 +750,7 @@ class ProjectConfiguration:PathSegments
 	}
 	public static ProjectConfiguration FindProjectContext(UserControl a)
 	{
-		return (a.TryFindResource("DravidorProjectContextProvider") as ProjectContextProvider)?.GetMostRecentProjectContext() as ProjectConfiguration;
+		return (a.TryFindResource("DravidorProjectContextProvider") as IProjectContextProvider)?.GetMostRecentProjectContext();
 	}
 	public void SynchronizeSysroot(string a)
 	{
@@ -773,7 +776,7 @@ class ProjectConfiguration:PathSegments
 			Name="Build directory",
 		});
 
-		var buildPath=BuildEnv.ExpandVariables(b3.f_2);
+		var buildPath=BuildEnv.ExpandVariables(b3.MainSourceDirectoryExpression);
 		var v2=RemotePathHelpers.CreateDocumentPath(b,buildPath);
 		// The source directory is listed only when it differs from the build directory. The
 		// project directory is compared with the source directory, not the build directory.
@@ -808,9 +811,9 @@ class ProjectConfiguration:PathSegments
 
 		{
 			if(b3 is TerminalArtifactProvider v5)
-				v5.d_2(this,a);
+				v5.AddProjectArtifacts(this,a);
 			if(a3 is TerminalArtifactProvider v6)
-				v6.d_2(this,a);
+				v6.AddProjectArtifacts(this,a);
 		}
 	}
 
