@@ -478,13 +478,13 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
     }
 
-    public bool ShowClipboardRing(Point ab, ThreadStart processNextEntry) => ServiceObject.ClipboardRing.i(ab.X, ab.Y, processNextEntry);
+    public bool ShowClipboardRing(Point ab, ThreadStart processNextEntry) => ServiceObject.ClipboardRing.ShowHistoryMenu(ab.X, ab.Y, processNextEntry);
 
     public void SetClipboardText(EditorSession filePath, object vs)
     {
         try
         {
-            ServiceObject.ClipboardRing.e(vs as string);
+            ServiceObject.ClipboardRing.RecordClipboard(vs as string);
         }
         catch
         {

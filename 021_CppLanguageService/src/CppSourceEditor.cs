@@ -597,14 +597,14 @@ internal class CppSourceEditor : ISourceFile, IDisposable
 
     public bool TryInvoke(Point point, ThreadStart callback)
     {
-        return Service.ClipboardRing.g(point.X, point.Y, callback);
+        return Service.ClipboardRing.ShowHistoryMenu(point.X, point.Y, callback);
     }
 
     public void SetContext(TextBuffer buffer, object data)
     {
         try
         {
-            Service.ClipboardRing.i(data as string);
+            Service.ClipboardRing.RecordClipboard(data as string);
         }
         catch
         {

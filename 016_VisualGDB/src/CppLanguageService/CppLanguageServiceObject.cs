@@ -55,7 +55,7 @@ namespace CppLanguageService
 
 		internal readonly ClangProjectManager ProjectManager;
 
-		internal readonly ClipboardRing ClipboardRing;
+		internal readonly ClipboardHistoryManager ClipboardRing;
 
 		public static bool DisabledGlobally;
 
@@ -182,7 +182,7 @@ namespace CppLanguageService
 
 			InnerService.ConfigureCrashDumpReporting(ProjectService_ConfigureCrashDumpReporting);
 
-			ClipboardRing = new ClipboardRing(this);
+			ClipboardRing = new ClipboardHistoryManager(this);
 			Status = new ObservableEngineStatus(this);
 			DTE = dte;
 			var versionString = DTE.Version;
