@@ -52,7 +52,7 @@ class ClipboardHistoryManager
 		if (!languageService.Settings.TypingAssist.TrackClipboardHistory)
 			return;
 
-		string previousClipboardText = ClipboardHelper.GetClipboardText(IntPtr.Zero);
+		string previousClipboardText = ClipboardHelper.GetText(IntPtr.Zero);
 		// Records the text being copied now, skipping it when it matches the clipboard or is
 		// empty, so the current clipboard content is then recorded last and ends up at the top of
 		// the history.
@@ -302,7 +302,7 @@ class ClipboardHistoryManager
 		// Falls back to plain text when no data object was captured or when OLE refuses the stored
 		// one.
 		if (entry.ClipboardData == null || ErrorHandler.Failed(OleSetClipboard(entry.ClipboardData)))
-			ClipboardHelper.SetClipboardText(IntPtr.Zero, entry.Text);
+			ClipboardHelper.SetText(IntPtr.Zero, entry.Text);
 		// Moves the chosen entry to the newest position, the same way a repeated copy does.
 		savedEntries.Remove(entry);
 		savedEntries.Add(entry);

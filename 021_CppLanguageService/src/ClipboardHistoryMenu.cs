@@ -242,7 +242,7 @@ class ClipboardHistoryMenu
 		if (!_Parent.Settings.TypingAssist.TrackClipboardHistory)
 			return;
 
-		string text = ClipboardNativeApi.a(IntPtr.Zero);
+		string text = ClipboardHelper.GetText(IntPtr.Zero);
 		if (newClipboardValue != text && !string.IsNullOrEmpty(newClipboardValue))
 			AddClipboardEntry(newClipboardValue, null);
 
@@ -363,7 +363,7 @@ class ClipboardHistoryMenu
 		// Restores the full data object when there is one. If not, or if setting it fails, only
 		// the text is placed on the clipboard.
 		if (entry.Data == null || ErrorHandler.Failed(OleSetClipboard(entry.Data)))
-			ClipboardNativeApi.b(IntPtr.Zero, entry.Text);
+			ClipboardHelper.SetText(IntPtr.Zero, entry.Text);
 
 		// Moves the chosen entry to the newest position before the paste runs.
 		_LastUsedLines.Remove(entry);

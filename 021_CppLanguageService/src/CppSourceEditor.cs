@@ -587,7 +587,7 @@ internal class CppSourceEditor : ISourceFile, IDisposable
         try
         {
             // Any failure gives null instead of raising an exception.
-            data = ClipboardNativeApi.a(IntPtr.Zero);
+            data = ClipboardHelper.GetText(IntPtr.Zero);
         }
         catch
         {
