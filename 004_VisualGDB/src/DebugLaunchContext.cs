@@ -1,5 +1,6 @@
 using System;
 using VisualGDB;
+using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Settings;
 
 /// <summary>
@@ -34,10 +35,25 @@ internal class DebugLaunchContext : PathSegments
 		session.y1_2(true);
 	}
 
+	/// <summary>
+	/// A project whose debug settings run GDB on this machine (LocalDebugSubsystemSettings) gets a
+	/// DebugSessionBase. Linux projects (RemoteDebugSubsystemSettings: RemoteGdbSession, started
+	/// through RemoteDebugSession with its edition check), embedded and other sessions are not in
+	/// this build yet.
+	/// </summary>
 	IDebugLaunchSession StartSession()
 	{
-		// Starting GDB for a project goes through the debug subsystems of its settings (local,
-		// remote, embedded), whose launchers this build does not hold yet.
+		var local = Configuration.Debug as VisualGDB.Backend.Subsystems.Debugging.LocalDebugSubsystemSettings;
+		var launch = local?.LaunchGDBSettings as VisualGDBProjectHelpers.GDBLaunchParametersNewInstanceBase;
+		if (launch != null && !ZalmeZa.Commands.RemoteHostSettings.IsValid(launch.RemoteHostOverride) && !(launch is VisualGDBProjectHelpers.GDBLaunchParametersPython))
+			return new DebugSessionBase(this, local, LaunchOptions);
 		throw new NotSupportedException("Cannot start a debug session for " + ProjectDirectory + ": this build has no GDB session launcher for the project's debug settings");
+	}
+
+	public override void Dispose()
+	{
+		(_Session as IDisposable)?.Dispose();
+		_Session = null;
+		base.Dispose();
 	}
 }
