@@ -6,6 +6,7 @@ using ZalmeZa.Debugging.Tracing;
 using System.ComponentModel;
 using Dravidor.GUI.Portable.Filters;
 using MeldeTia.Tools;
+using VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls;
 
 namespace GardaTec.Debugging.Tracing
 {

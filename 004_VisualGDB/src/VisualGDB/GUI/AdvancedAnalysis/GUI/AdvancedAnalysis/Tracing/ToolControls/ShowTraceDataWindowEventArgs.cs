@@ -7,10 +7,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 		public TracepointDataView? RequestedView;
 
 		/// <summary>
-		/// With a specific view the window is activated explicitly. Without one, the current
-		/// selection is kept.
+		/// With a specific view the window is activated explicitly. Without one, it is shown
+		/// without being brought to the front.
 		/// </summary>
-		public ShowTraceDataWindowEventArgs(TracepointDataView? requestedView) : base(ToolWindowKind.TraceData, requestedView != null ? ToolWindowActivationMode.Explicit : ToolWindowActivationMode.MaintainSelection)
+		public ShowTraceDataWindowEventArgs(TracepointDataView? requestedView) : base(ToolWindowKind.TraceData, requestedView != null ? ToolWindowActivationMode.Explicit : ToolWindowActivationMode.Implicit)
 		{
 			RequestedView = requestedView;
 		}

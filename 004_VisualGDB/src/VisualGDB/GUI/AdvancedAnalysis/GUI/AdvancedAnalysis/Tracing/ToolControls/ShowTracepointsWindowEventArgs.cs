@@ -13,10 +13,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 		/// <summary>
 		/// Null means no specific tracepoint is targeted.
 		/// </summary>
-		public TracepointHandle SelectedTracepoint;
+		public TracepointGroup SelectedTracepoint;
 		public EventSelectionReason EventSelectionReason;
 
-		public ShowTracepointsWindowEventArgs(TracepointListView? requestedView) : base(ToolWindowKind.Tracepoints, requestedView != null ? ToolWindowActivationMode.Explicit : ToolWindowActivationMode.MaintainSelection)
+		public ShowTracepointsWindowEventArgs(TracepointListView? requestedView) : base(ToolWindowKind.Tracepoints, requestedView != null ? ToolWindowActivationMode.Explicit : ToolWindowActivationMode.Implicit)
 		{
 			RequestedView = requestedView;
 		}
@@ -25,7 +25,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 		/// Asks for a particular event in the selected-events list, so activation is always
 		/// explicit.
 		/// </summary>
-		public ShowTracepointsWindowEventArgs(RequestedEventIndex requestedEvent, EventSelectionReason reason, TracepointHandle specificTracepoint = null) : base(ToolWindowKind.Tracepoints, ToolWindowActivationMode.Explicit)
+		public ShowTracepointsWindowEventArgs(RequestedEventIndex requestedEvent, EventSelectionReason reason, TracepointGroup specificTracepoint = null) : base(ToolWindowKind.Tracepoints, ToolWindowActivationMode.Explicit)
 		{
 			RequestedView = TracepointListView.SelectedEvents;
 			RequestedEvent = requestedEvent;
