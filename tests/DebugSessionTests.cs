@@ -1,0 +1,150 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using VisualGDB;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDBProjectHelpers;
+using Xunit;
+
+public class DebugSessionTests : IDisposable
+{
+    const string Program = @"
+#include <stdio.h>
+#include <string.h>
+#include <stdlib.h>
+int add(int a, int b) { return a + b; }
+volatile int spin;
+int main(int argc, char **argv)
+{
+    int sum = add(20, 22);
+    if (argc > 2 && !strcmp(argv[2], ""spin""))
+        while (!spin) ;
+    FILE *f = fopen(argv[1], ""w"");
+    fprintf(f, ""%d %s"", sum, getenv(""VGDB_GREETING""));
+    fclose(f);
+    return 0;
+}
+";
+
+    readonly string dir = Path.Combine(Path.GetTempPath(), "dbgsession-" + Path.GetRandomFileName());
+
+    public DebugSessionTests()
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "run"));
+        File.WriteAllText(Path.Combine(dir, "prog.c"), Program);
+        var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
+        gcc.WaitForExit();
+        Assert.Equal(0, gcc.ExitCode);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(dir, true);
+    }
+
+    /// <summary>
+    /// The project as /launch loads it: a settings file whose debug settings start the program
+    /// with GDB on this machine.
+    /// </summary>
+    string SaveProject(string program, string arguments = "result.txt")
+    {
+        var settings = new VisualGDBProjectSettings2
+        {
+            Debug = new LocalDebugSubsystemSettings
+            {
+                LaunchGDBSettings = new GDBLaunchParametersNewInstance
+                {
+                    GDBExe = "gdb",
+                    DebuggedProgram = program,
+                    WorkingDirectory = "$(ProjectDir)/run",
+                    ProgramArguments = arguments,
+                    ProgramEnvironment = "VGDB_GREETING=hello",
+                },
+            },
+        };
+        string file = Path.Combine(dir, "prog.vgdbsettings");
+        settings.SaveAsOrThrow(file, true);
+        return file;
+    }
+
+    DebugLaunchContext LoadProject(string program, string arguments = "result.txt")
+    {
+        var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(SaveProject(program, arguments)));
+        return new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(null), null, wp4.d, PathSegments.ContextKind.Default);
+    }
+
+    /// <summary>
+    /// /launch: the same objects as the command-line runner's DebugRun.
+    /// </summary>
+    [Fact]
+    public void LaunchRunsProgramToItsEnd()
+    {
+        var settings = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(SaveProject("$(ProjectDir)/prog")));
+        using (var q = new ConnectionPool(SshSettingsStore.Default))
+        using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
+        using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(null), log, wp4.d, PathSegments.ContextKind.Default))
+        {
+            chv.d1(null);
+        }
+
+        Assert.Equal("42 hello", File.ReadAllText(Path.Combine(dir, "run", "result.txt")));
+    }
+
+    [Fact]
+    public void StopsAtBreakpointAndReadsFrame()
+    {
+        using (var context = LoadProject("$(ProjectDir)/prog"))
+        {
+            var launch = context.q;
+            launch.a4(null, false);
+            var session = launch.f_4;
+            ItemEventArgs stop = null;
+            var stopped = new ManualResetEvent(false);
+            session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
+            Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
+
+            launch.y1_2(false);
+            Assert.True(stopped.WaitOne(20000), "no stop reported");
+            Assert.Equal(GDBController.KnownStopReason.Breakpoint, stop.Reason);
+
+            CommandResult result = session.ExecuteMi("-stack-info-frame");
+            Assert.True(result.Succeeded, result.ErrorMessage);
+            var frame = (MiOutput.MiTuple)new MiOutput().Parse(result.ResultLine, true, true).Results.GetValue("frame");
+            Assert.Equal("add", frame.GetString("func"));
+            Assert.Equal(5, frame.GetInt("line", -1));
+            Assert.Equal("42", session.EvaluateExpression("a+b", stop.ThreadId, 0));
+        }
+    }
+
+    [Fact]
+    public void BreaksIntoRunningProgram()
+    {
+        using (var context = LoadProject("$(ProjectDir)/prog", "result.txt spin"))
+        {
+            var launch = context.q;
+            launch.a4(null, false);
+            var session = launch.f_4;
+            ItemEventArgs stop = null;
+            var stopped = new ManualResetEvent(false);
+            session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
+
+            launch.y1_2(false);
+            Thread.Sleep(500);
+            Assert.True(session.RequestBreakIn());
+            Assert.True(stopped.WaitOne(20000), "no stop after the break-in");
+            Assert.NotEqual(GDBController.KnownStopReason.Exited, stop.Reason);
+            Assert.Equal("main", stop.Function);
+        }
+    }
+
+    [Fact]
+    public void MissingProgramFailsToLoad()
+    {
+        using (var context = LoadProject("$(ProjectDir)/no-such-program"))
+        {
+            var error = Assert.Throws<Exception>(() => context.d1(null));
+            Assert.Contains("no-such-program", error.Message);
+        }
+    }
+}
