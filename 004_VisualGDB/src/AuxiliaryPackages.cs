@@ -16,6 +16,7 @@ using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.WPF.Text;
 using Dravidor.GUI.WPF.Dialogs;
 using VisualGDB.Backend.Packages;
+using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 using VisualGDB.Backend.TeamSettings;
 using VisualGDB.TestEngine;
 
@@ -164,7 +165,7 @@ internal class PackageInstaller
 
             FixupExtractedFiles(targetDirectory, "BSP.xml", "EFP.xml", "TestFramework.xml");
             if (File.Exists(Path.Combine(targetDirectory, "BSP.xml")))
-                BspFileProcessor.Process(null, targetDirectory, false);
+                BspFileProcessor.UpdateBspFiles(null, targetDirectory, false);
             if (File.Exists(Path.Combine(targetDirectory, "EFP.xml")))
                 FrameworkFileChecks.b(null, targetDirectory, false);
             if (File.Exists(Path.Combine(targetDirectory, "TestFramework.xml")))

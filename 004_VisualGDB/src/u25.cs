@@ -169,11 +169,3 @@ internal class ToolchainRepairCheck : IResolver2
         }
     }
 }
-
-internal static class QemuPackage
-{
-    public static readonly PackageInstaller.AuxiliaryPackage Package = new PackageInstaller.AuxiliaryPackage(PackageInstaller.AuxiliaryPackageType.qemu, "qemu", "qemu-system-x86_64.exe", () => AppSettingsHost.Instance.Settings.Tools.ToolDirectory, d => AppSettingsHost.Instance.Settings.Tools.ToolDirectory = d, PathMode.Default)
-	{
-		DisplayName = "QEMU"
-	};
-}

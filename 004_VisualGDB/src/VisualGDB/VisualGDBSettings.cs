@@ -163,6 +163,10 @@ namespace VisualGDB
 				public ProxyExportMode ProxyVariable = ProxyExportMode.Both;
 				public YesNoAsk RebuildMissingToolchainProfiles = YesNoAsk.Ask;
 				public bool ShowProductUpdates = true;
+				/// <summary>
+				/// URL or file path of the package catalog; none: the catalog is empty.
+				/// </summary>
+				public string PackageCatalogLocation;
 			}
 
 			public class OutputSettings

@@ -9,6 +9,20 @@ namespace VisualGDB.Backend.Packages
 		public string PackageID;
 		public string PackageVersion;
 
+		public TrackablePackageActionSummary()
+		{
+		}
+
+		/// <summary>
+		/// Names a catalog package; packageID, where given, replaces the catalog's ID.
+		/// </summary>
+		public TrackablePackageActionSummary(DownloadablePackageCatalog.PackageSummary summary, string packageID)
+		{
+			PackageType = summary?.GetType().Name;
+			PackageID = packageID ?? summary?.PackageID;
+			PackageVersion = summary?.PackageVersion;
+		}
+
 		public override string ToString() => PackageVersion == null ? PackageID : PackageID + " " + PackageVersion;
 	}
 }

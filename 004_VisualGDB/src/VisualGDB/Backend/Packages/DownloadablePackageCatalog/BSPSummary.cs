@@ -1,0 +1,6 @@
+namespace VisualGDB.Backend.Packages.DownloadablePackageCatalog
+{
+	public class BSPSummary : PackageSummary
+	{
+	}
+}
