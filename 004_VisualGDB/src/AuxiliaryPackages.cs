@@ -84,7 +84,9 @@ internal class PackageInstaller
         if (!File.Exists(packagePath))
             throw new Exception(packagePath + " does not exist!");
 
-        var log = new FastColorizedLog();
+        // Made on the first warning only: its lines hold WPF colours, which a console run without
+        // WPF cannot load.
+        FastColorizedLog log = null;
         try
         {
             reporter?.AppendLogLine("Creating " + targetDirectory + "...");
@@ -142,7 +144,7 @@ internal class PackageInstaller
 
                         isAdvancedPackage = true;
                         var extractor = new PackageExtractor(source, targetDirectory, reporter);
-                        extractor.WarningReported += warning => log.AppendLine(warning.Message, default(System.Windows.Media.Color));
+                        extractor.WarningReported += warning => (log ?? (log = new FastColorizedLog())).AppendLine(warning.Message, default(System.Windows.Media.Color));
                         extractor.ResolvingInstallPath += (AdvancedPackageSummary summary, ref string path) => CheckInstallPath(locator, reporter, summary, ref path);
                         AdvancedPackageSummary extractedSummary = extractor.Extract();
                         if (extractedSummary.Type == AdvancedPackageType.Auxiliary)
@@ -184,7 +186,7 @@ internal class PackageInstaller
                 }
             }
 
-            if (log.LineCount > 0 && AppHost.ActionRunner.IsInteractive)
+            if (log != null && log.LineCount > 0 && AppHost.ActionRunner.IsInteractive)
                 AppHost.BeginInvoke(() => LogViewWindow.Run(log, "Found the following warnings while installing the package:"));
         }
         catch

@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using BSPEngine;
+using VisualGDB;
+using VisualGDB.Backend.Packages.DownloadablePackageCatalog;
+using Xunit;
+
+/// <summary>
+/// PackageInstaller: installing a package file given on the command line (.vgdbxbsp) and the
+/// package catalog that the tool installs come from.
+/// </summary>
+public class PackageInstallerTests
+{
+	class Sink : ILineSink
+	{
+		public void WriteMessage(string line) { }
+		public void OnFinished() { }
+	}
+
+	static string NewTempDirectory()
+	{
+		string dir = Path.Combine(Path.GetTempPath(), "pkgtest-" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		return dir;
+	}
+
+	[Fact]
+	public void BspArchiveIsInstalledWhereBspManagerFindsIt()
+	{
+		string dataHome = NewTempDirectory();
+		string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+		var previousRunner = AppHost.ActionRunner;
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(new Sink(), new VisualGDBSettings());
+		try
+		{
+			Directory.CreateDirectory(AppHost.DataDirectory);
+			string source = NewTempDirectory();
+			XmlTools.SaveObject(new BoardSupportPackage { PackageID = "com.test.bsp", PackageVersion = "1.2", PackageDescription = "Test BSP", GNUTargetID = "arm-eabi" }, Path.Combine(source, "BSP.xml"));
+			string archive = Path.Combine(NewTempDirectory(), "test.vgdbxbsp");
+			ZipFile.CreateFromDirectory(source, archive);
+
+			PackageInstaller.InstallPackageFromTemp(archive, PackageInstaller.PackageKind.Bsp);
+
+			var bsp = new BspManager(false).FindExtendedBsp("com.test.bsp", "1.2");
+			Assert.NotNull(bsp);
+			Assert.True(File.Exists(Path.Combine(bsp.Directory, "BSP.xml")));
+			Assert.StartsWith(Path.Combine(AppHost.DataDirectory, BspManager.EmbeddedBSPs), bsp.Directory);
+		}
+		finally
+		{
+			AppHost.ActionRunner = previousRunner;
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+		}
+	}
+
+	[Fact]
+	public void FileOfUnknownFormatIsRefusedAndItsFolderRemoved()
+	{
+		string file = Path.Combine(NewTempDirectory(), "broken.vgdbxbsp");
+		File.WriteAllText(file, "not a package");
+		string target = Path.Combine(NewTempDirectory(), "target");
+
+		var error = Assert.Throws<Exception>(() => PackageInstaller.InstallPackageFile(file, target, true));
+		Assert.Equal("Unknown package file signature", error.Message);
+		Assert.False(Directory.Exists(target));
+	}
+
+	[Fact]
+	public void CatalogIsReadFromTheConfiguredFileAndEmptyWithoutOne()
+	{
+		string dataHome = NewTempDirectory();
+		string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+		var previousRunner = AppHost.ActionRunner;
+		var settings = new VisualGDBSettings();
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(new Sink(), settings);
+		try
+		{
+			Assert.Empty(PackageCatalogProvider.GetCatalog(true, PackageCatalogProvider.CatalogSource.Cached).Packages);
+
+			string catalogFile = Path.Combine(NewTempDirectory(), "catalog.xml");
+			XmlTools.SaveObject(new PackageList { Packages = new List<PackageSummary> { new AuxiliaryToolPackageSummary { PackageID = "cmake", PackageVersion = "3.28", URLs = new[] { "file:///cmake.zip" } } } }, catalogFile);
+			settings.Common.Other.PackageCatalogLocation = catalogFile;
+
+			var package = Assert.IsType<AuxiliaryToolPackageSummary>(Assert.Single(PackageCatalogProvider.GetCatalog(false, PackageCatalogProvider.CatalogSource.Cached).Packages));
+			Assert.Equal("cmake", package.PackageID);
+			Assert.Equal("file:///cmake.zip", Assert.Single(package.ToInstallationJob("/x").Urls).URL);
+		}
+		finally
+		{
+			AppHost.ActionRunner = previousRunner;
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+		}
+	}
+}
