@@ -1342,8 +1342,8 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
 
                     var input = new CodeModel2.InputInfo()
                     {
-                        Source = sketchFile,
-                        SourceFile = new CodeModel2.SourceFileInfo(sketchFile, sketchFile.GetRelatedItem(sketchFile.RelativePath + ".o"), new[] { "-include", contextFile }.Concat((mainInvocation?.Arguments).EnsureNotNull()))
+                        Entry = sketchFile,
+                        Source = new CodeModel2.SourceFileInfo(sketchFile, sketchFile.GetRelatedItem(sketchFile.RelativePath + ".o"), new[] { "-include", contextFile }.Concat((mainInvocation?.Arguments).EnsureNotNull()))
                     };
 
                     Diagnostics2.Log.Info(string.Format("Attaching {0} to {1}...", contextFile, sketchFile));
@@ -1379,8 +1379,8 @@ internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDis
             var target = new CodeModel2.ItemTreeNode { IsLibrary = true };
             target.Inputs = library.Invocations?.Select(inv => new CodeModel2.InputInfo
             {
-                Source = libraryFolder.GetItem(inv.InputFile),
-                SourceFile = new CodeModel2.SourceFileInfo(libraryFolder.GetItem(StripQuotes(inv.InputFile)), libraryFolder.GetItem(StripQuotes(inv.ObjectFile)), inv.Arguments.EnsureNotNull())
+                Entry = libraryFolder.GetItem(inv.InputFile),
+                Source = new CodeModel2.SourceFileInfo(libraryFolder.GetItem(StripQuotes(inv.InputFile)), libraryFolder.GetItem(StripQuotes(inv.ObjectFile)), inv.Arguments.EnsureNotNull())
             }).ToList() ?? new List<CodeModel2.InputInfo>();
             target.Extension = new FileItem { IsCore = isCore, Library = library, Files = headers.ToArray() };
 

@@ -283,7 +283,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
                             {
                                 // Whole directories are recorded non-recursively, so adding or
                                 // removing a file next to an input also invalidates the snapshot.
-                                writer.j(Path.GetDirectoryName(this.owner.h1(input.a.h.k).q), false);
+                                writer.j(Path.GetDirectoryName(this.owner.h1(input.Source.Entry.FullPath).q), false);
                             }
 
                             if (node.ger is kd5 component)
@@ -556,7 +556,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
 
         private string GetInputDirectory(CodeModel2.InputInfo input)
         {
-            return Path.GetDirectoryName(this.owner.h1(input.a.h.k).q);
+            return Path.GetDirectoryName(this.owner.h1(input.Source.Entry.FullPath).q);
         }
 
         private string ConvertToGdbPath(string path)
@@ -586,32 +586,32 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
 
             internal bool IsNotStaticLibrary(CodeModel2.ItemTreeNode node)
             {
-                return !node.c;
+                return !node.IsStaticLibrary;
             }
 
             internal bool IsBootloaderTarget(CodeModel2.ItemTreeNode node)
             {
-                return PathUtil2.Canonicalize(node.e.k).ToLower() == "bootloader";
+                return PathUtil2.Canonicalize(node.Entry.FullPath).ToLower() == "bootloader";
             }
 
             internal bool IsElfTarget(CodeModel2.ItemTreeNode node)
             {
-                return node.e.k.EndsWith(".elf", StringComparison.InvariantCultureIgnoreCase);
+                return node.Entry.FullPath.EndsWith(".elf", StringComparison.InvariantCultureIgnoreCase);
             }
 
             internal bool IsLibmainTarget(CodeModel2.ItemTreeNode node)
             {
-                return PathUtil2.Canonicalize(node.e.k) == "libmain";
+                return PathUtil2.Canonicalize(node.Entry.FullPath) == "libmain";
             }
 
             internal bool IsLibmainArchive(CodeModel2.ItemTreeNode node)
             {
-                return PathUtil2.Canonicalize(node.e.k) == "libmain";
+                return PathUtil2.Canonicalize(node.Entry.FullPath) == "libmain";
             }
 
             internal bool IsPrimaryComponent(CodeModel2.ItemTreeNode node)
             {
-                return (node.ger as kd5)?.a ?? false;
+                return (node.Model as kd5)?.a ?? false;
             }
         }
 
@@ -668,7 +668,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
 
         internal string GetHeaderDirectory(CodeModel2.SourceFileInfo file)
         {
-            return PathUtil2.ParentDirectory(file.h.j);
+            return PathUtil2.ParentDirectory(file.Entry.FullPath);
         }
 
         internal bool IsSdkConfigHeader(CppProjectEngine.Interfaces.MissingHeaderFile file)

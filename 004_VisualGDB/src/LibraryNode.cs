@@ -8,7 +8,7 @@ internal class LibraryNode : BuildTarget2
 	{
 		// The tree item must carry a FileItem extension; otherwise construction fails with an
 		// exception.
-		Extension = item.ExtensionObject as FileItem;
+		Extension = item.Extension as FileItem;
 		if (Extension == null)
 			throw new Exception("Failed to locate the library extension object");
 
