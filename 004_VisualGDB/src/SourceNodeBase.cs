@@ -261,7 +261,7 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
             // Items with no path, or whose remaining path has no folder segment at this depth, get
             // the empty key and stay at this level as leaves; the last segment is the file itself,
             // so it is never used as a group key.
-            string[] parts = (i as IPathProvider)?.a_6?.m();
+            string[] parts = (i as IPathProvider)?.Location?.RelativePath.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts == null || depth >= parts.Length - 1)
                 return "";
             return parts[depth];
@@ -281,7 +281,7 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
     private static IEnumerable<IIdentifiable> SortItems(IEnumerable<IIdentifiable> items, bool sort)
     {
         if (sort)
-            return items.OrderBy(i => (i as IOrderedItem)?.c_2 ?? 0).ThenBy(i =>
+            return items.OrderBy(i => (i as IOrderedItem)?.Line ?? 0).ThenBy(i =>
             {
                 if (i == null || i.UniqueID == null)
                     return "";
@@ -305,11 +305,11 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
     {
         // The first non-null path among the items decides the root; if none has one, the items are
         // returned flat and unsorted.
-        var root = items.OfType<IPathProvider>().Select(p => p.a_6).FirstOrDefault(p => p != null);
+        var root = items.OfType<IPathProvider>().Select(p => p.Location).FirstOrDefault(p => p != null);
         if (root == null)
             return items.ToArray();
 
-        root = root.r.c("");
+        root = root.Root.CreateEntry("");
         if (extraPaths != null)
             items = items.Concat(extraPaths.Select(p => (IIdentifiable)new PlaceholderNode(p)).ToArray());
 
@@ -477,7 +477,7 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
             private set { _SourcePath = value; }
         }
 
-        ComponentEntry IPathProvider.a_6 => SourcePath;
+        ComponentEntry IPathProvider.Location => SourcePath;
 
         public string DisplayName => SourcePath.k;
 
@@ -610,7 +610,7 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
 
         public ComponentEntry Path => _Path;
 
-        ComponentEntry IPathProvider.a_6 => _Path;
+        ComponentEntry IPathProvider.Location => _Path;
 
         public string UniqueID => _Path.k;
     }

@@ -8,6 +8,8 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		public class SourceFileCategory
 		{
 			public string FilterName;
+			public int Priority;
+			public string Extensions;
 		}
 	}
 }
