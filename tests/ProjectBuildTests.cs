@@ -27,7 +27,7 @@ public class ProjectBuildTests
         return dir;
     }
 
-    static string CreateMakeProject(string dir, string source)
+    internal static string CreateMakeProject(string dir, string source)
     {
         File.WriteAllText(Path.Combine(dir, "main.c"), source);
         File.WriteAllText(Path.Combine(dir, "debug.mak"), "BINARYDIR := Debug\nCFLAGS := -g -O0\n");

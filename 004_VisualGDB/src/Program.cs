@@ -293,53 +293,15 @@ internal class CommandLineRunner
 					}
 				}
 				else if (lcase == "/pkgmgr")
-				{
-					using (var co = new GuiWindowScope(new GuiServiceHost()))
-					{
-						var wnd = new VisualGDB.GUI.WPF.PackageManagerWindow(null,
-							VisualGDB.Interfaces.Plugins.FixedPackageFilter.None, 0);
-						co.ShowWindow(wnd);
-						AppHost.y2();
-					}
-				}
+					ShowPackageManager();
 				else if (lcase == "/livewatch")
-				{
-					using (var co = new GuiWindowScope(new GuiServiceHost()))
-					{
-						VisualGDB.MSBuild.BuildHelper.EnsureRelevantAssembliesAreLoaded(false);
-						if (!EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false))
-						{
-							Console.WriteLine("This feature requires the Ultimate edition of VisualGDB");
-							return 1;
-						}
-
-						var wnd = new VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch.Standalone.StandaloneLiveWatchWindow(AppHost.GUIService, args);
-						co.ShowWindow(wnd);
-						return 0;
-					}
-				}
+					return ShowLiveWatch(args);
 				else if (lcase == "/about")
-				{
-					using (new GuiWindowScope(new GuiServiceHost()))
-					{
-						AboutWindowPresenter.ShowAbout();
-					}
-				}
+					ShowAbout();
 				else if (lcase == "/intro")
-				{
-					using (new GuiWindowScope(new GuiServiceHost()))
-					{
-						bool unused = false;
-						d63.b(ref unused);
-					}
-				}
+					ShowIntro();
 				else if (lcase == "/qemu")
-				{
-					using (new GuiWindowScope(new GuiServiceHost()))
-					{
-						VisualGDB.WPF.Qemu.QemuVMListWindow.Run(AppSettingsHost.Instance.Settings, null);
-					}
-				}
+					ShowQemuVMList();
 				else if (lcase.StartsWith("/dumpsettings:"))
 				{
 					VisualGDB.Builder.SettingsDumper.DumpSettingsSchema(lcase.Substring(lcase.IndexOf(':') + 1));
@@ -669,6 +631,61 @@ internal class CommandLineRunner
 			PauseBeforeExit();
 
 		return 0;
+	}
+
+	// The WPF windows of /pkgmgr, /livewatch, /about, /intro and /qemu are opened from methods of
+	// their own, so RunMain compiles without loading WPF where there is none (Mono).
+	static void ShowPackageManager()
+	{
+		using (var co = new GuiWindowScope(new GuiServiceHost()))
+		{
+			var wnd = new VisualGDB.GUI.WPF.PackageManagerWindow(null,
+				VisualGDB.Interfaces.Plugins.FixedPackageFilter.None, 0);
+			co.ShowWindow(wnd);
+			AppHost.y2();
+		}
+	}
+
+	static int ShowLiveWatch(string[] args)
+	{
+		using (var co = new GuiWindowScope(new GuiServiceHost()))
+		{
+			VisualGDB.MSBuild.BuildHelper.EnsureRelevantAssembliesAreLoaded(false);
+			if (!EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false))
+			{
+				Console.WriteLine("This feature requires the Ultimate edition of VisualGDB");
+				return 1;
+			}
+
+			var wnd = new VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch.Standalone.StandaloneLiveWatchWindow(AppHost.GUIService, args);
+			co.ShowWindow(wnd);
+			return 0;
+		}
+	}
+
+	static void ShowAbout()
+	{
+		using (new GuiWindowScope(new GuiServiceHost()))
+		{
+			AboutWindowPresenter.ShowAbout();
+		}
+	}
+
+	static void ShowIntro()
+	{
+		using (new GuiWindowScope(new GuiServiceHost()))
+		{
+			bool unused = false;
+			d63.b(ref unused);
+		}
+	}
+
+	static void ShowQemuVMList()
+	{
+		using (new GuiWindowScope(new GuiServiceHost()))
+		{
+			VisualGDB.WPF.Qemu.QemuVMListWindow.Run(AppSettingsHost.Instance.Settings, null);
+		}
 	}
 
 	private static void SetCMakeExtraParameters(IDELevelProjectInfoForDebugging tmp, string xpath)

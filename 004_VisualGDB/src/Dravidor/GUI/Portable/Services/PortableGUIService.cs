@@ -151,7 +151,8 @@ namespace Dravidor.GUI.Portable.Services
 
 		#region Windows
 		private readonly List<WindowWrapper> _OpenWindows = new List<WindowWrapper>();
-		private readonly ConditionalWeakTable<Window, WindowWrapper> _Wrappers = new ConditionalWeakTable<Window, WindowWrapper>();
+		// Keyed by object so that the class loads where WPF is missing (the command line under Mono).
+		private readonly ConditionalWeakTable<object, WindowWrapper> _Wrappers = new ConditionalWeakTable<object, WindowWrapper>();
 
 		internal void RegisterOpenWindow(WindowWrapper wrapper)
 		{
@@ -166,7 +167,7 @@ namespace Dravidor.GUI.Portable.Services
 				_OpenWindows.Remove(wrapper);
 		}
 
-		protected WindowWrapper ProvideWindowMonitor(Window window) => _Wrappers.GetValue(window, CreateWindowWrapper);
+		protected WindowWrapper ProvideWindowMonitor(Window window) => _Wrappers.GetValue(window, w => CreateWindowWrapper((Window)w));
 
 		protected virtual WindowWrapper CreateWindowWrapper(Window window) => new WindowWrapper(this, window);
 

@@ -1,0 +1,89 @@
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+/// <summary>
+/// The program as it starts: part 009's launcher run under Mono, one switch family each.
+/// </summary>
+public class LauncherTests
+{
+    static (int ExitCode, string Output) Run(string workingDirectory, params string[] args)
+    {
+        string launcher = Path.Combine(Path.GetDirectoryName(typeof(LauncherTests).Assembly.Location), "Launcher.exe");
+        var info = new ProcessStartInfo("mono", "\"" + launcher + "\" " + string.Join(" ", args))
+        {
+            WorkingDirectory = workingDirectory,
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardInput = true,
+        };
+        using (var process = Process.Start(info))
+        {
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output);
+        }
+    }
+
+    static string CreateDirectory()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "launcher-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public void WithNoArgumentsItPrintsUsageAndFails()
+    {
+        var (exitCode, output) = Run(CreateDirectory());
+        Assert.Equal(1, exitCode);
+        Assert.Contains("Usage: Launcher.exe [/build | /rebuild | /clean] <file.vgdbsettings>", output);
+    }
+
+    [Fact]
+    public void ResourceHeaderSwitchWritesTheSymbols()
+    {
+        string dir = CreateDirectory();
+        var (exitCode, _) = Run(dir, "/resourcehdr", "res.h", "IDI_MAIN;IDS_TITLE");
+        Assert.Equal(0, exitCode);
+        string header = File.ReadAllText(Path.Combine(dir, "res.h"));
+        Assert.Contains("IDI_MAIN", header);
+        Assert.Contains("IDS_TITLE", header);
+    }
+
+    [Fact]
+    public void ScanLogSwitchProfilesTheBuildLog()
+    {
+        string dir = CreateDirectory();
+        File.WriteAllLines(Path.Combine(dir, "build.log"), new[] { "main.c:3:5: error: 'x' undeclared", "make: *** [all] Error 1" });
+        var (exitCode, output) = Run(dir, "/scanlog", "build.log");
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Scanned 2 lines", output);
+    }
+
+    [Fact]
+    public void SettingsSchemaIsDumped()
+    {
+        string dir = CreateDirectory();
+        var (exitCode, _) = Run(dir, "/dumpsettings:schema.xml");
+        Assert.Equal(0, exitCode);
+        Assert.True(new FileInfo(Path.Combine(dir, "schema.xml")).Length > 0);
+    }
+
+    [Fact]
+    public void GuardedSwitchRefusesWithoutALicence()
+    {
+        var (exitCode, _) = Run(CreateDirectory(), "/teamsync");
+        Assert.Equal(1, exitCode);
+    }
+
+    [Fact]
+    public void BuildSwitchBuildsAMakeProject()
+    {
+        string dir = CreateDirectory();
+        string settingsFile = ProjectBuildTests.CreateMakeProject(dir, "int main() { return 0; }\n");
+        var (exitCode, output) = Run(dir, "/build", "/config:Debug", Path.GetFileName(settingsFile));
+        Assert.True(exitCode == 0, output);
+        Assert.True(File.Exists(Path.Combine(dir, "Debug", "app")));
+    }
+}
