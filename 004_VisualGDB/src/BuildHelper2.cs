@@ -31,7 +31,7 @@ class BuildHelper2
 
         // Without any remote connection the helper is built once into the local temp folder and
         // reused while that file exists.
-        if (!RemoteHostSettings.IsValid(p.RemoteHostSettings) && !RemoteHostSettings.IsValid(p.DownloadConnectionOverride))
+        if (!RemoteHostSettings.IsValid(p.BuildHost) && !RemoteHostSettings.IsValid(p.DownloadConnectionOverride))
         {
             // The stub name is reduced to its file name, so any directory part is dropped here but
             // kept in the remote path.

@@ -189,12 +189,12 @@ public class DebugInfoBuilder
 		DependentArtifact dependentArtifact = new DependentArtifact
 		{
 			BuildHost = item.BuildHost,
-			DeploymentHost = item.DeploymentHost,
-			BuildPath = item.BuildTimePath,
+			DeploymentHost = item.TargetHost,
+			BuildPath = item.MainOutput,
 			DeploymentPath = item.DeploymentPath,
-			DeploymentCondition = (item.Settings.Debug as RemoteDebugSubsystemSettings)?.DeploymentMode,
-			MachineToRunGDBServer = item.GDBServerMachine,
-			ShortProjectName = item.ItemName,
+			DeploymentCondition = (item.Configuration.Debug as RemoteDebugSubsystemSettings)?.DeploymentMode,
+			MachineToRunGDBServer = item.DebugHost,
+			ShortProjectName = item.ShortProjectName,
 			ContainsDebugSymbols = true
 		};
 		if (string.IsNullOrEmpty(dependentArtifact.BuildPath))

@@ -76,7 +76,7 @@ class ProjectConfiguration:PathSegments
 			}
 		}
 
-		b3.OnPrepare(a1,h);
+		b3.OnPrepare(a1,CurrentSourceDirMapping);
 		Shortcuts=new ShortcutList(d.CustomShortcuts,this,visualGDBDesignExtension);
 
 		// Creation order matters: the build subsystem needs the project one, and the debug
@@ -87,10 +87,10 @@ class ProjectConfiguration:PathSegments
 	}
 	public void ApplyRemoteHostSettings()
 	{
-		if(RemoteHostSettings.IsValid(b))
+		if(RemoteHostSettings.IsValid(BuildHost))
 		{
-			h.Directories.RemoveAll(v=>v.Source==VisualGDBProjectHelpers.SourceDirMappingEntry.MappingSource.SourceCache);
-			new SourceMappingContext().b(b,h);
+			CurrentSourceDirMapping.Directories.RemoveAll(v=>v.Source==VisualGDBProjectHelpers.SourceDirMappingEntry.MappingSource.SourceCache);
+			new SourceMappingContext().b(BuildHost,CurrentSourceDirMapping);
 		}
 	}
 	/// <summary>
@@ -216,7 +216,7 @@ class ProjectConfiguration:PathSegments
 			if(c && converter!=null)
 				j=converter.c(h[i]);
 			else
-				j=base.h.LocalSourcePathToGDBSourcePath(h[i],BuildEnv,false);
+				j=CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(h[i],BuildEnv,false);
 			if(j!=null && d.ContainsKey(j))
 			{
 				// The post-decrement keeps i on the element that slid into the removed slot.
@@ -263,7 +263,7 @@ class ProjectConfiguration:PathSegments
 		var c=ExtractUserEntries(a?.g,a?.h?.RawIncludeDirs,false);
 		var d=ExtractUserEntries(a?.p,a?.h?.ForcedIncludeFiles,true);
 		a.h = v;
-		if(this.z4)
+		if(IsRemote)
 		{
 			var e=new List<string>();
 			var f=new List<string>();
@@ -282,7 +282,7 @@ class ProjectConfiguration:PathSegments
 			if (a.g?.FirstOrDefault(s=>s.StartsWith(RemoteUriPrefix))!=null)
 				a.g=f.Select(s=>RemoteUriPrefix+s).ToList();
 			else
-				a.g=(new SourceMappingContext()).q(this.b,f,SourceMappingContext.MappingMode2.a,h,BuildEnv,null,false);
+				a.g=(new SourceMappingContext()).q(BuildHost,f,SourceMappingContext.MappingMode2.a,CurrentSourceDirMapping,BuildEnv,null,false);
 			if (a.g == null)
 				a.g = new();
 			foreach (var g in e)
@@ -305,7 +305,7 @@ class ProjectConfiguration:PathSegments
 				{
 					try
 					{
-						var p = z4 ? g.g(base.y,ff,false) : h.GDBSourcePathToLocalSourcePath(ff, BuildEnv, false, false);
+						var p = IsRemote ? g.g(BuildRunner,ff,false) : CurrentSourceDirMapping.GDBSourcePathToLocalSourcePath(ff, BuildEnv, false, false);
 						if (p != null)
 							a.p.Add(p);
 					}
@@ -318,7 +318,7 @@ class ProjectConfiguration:PathSegments
 			a.p.AddRange(d);
 		}
 		else
-			a.g=VisualGDB.Wizard.Toolchains.ToolchainDefinition.MapDetectedIncludeDirs(h,v,((ProjectContext4)this).ProjectDirectory,null);
+			a.g=VisualGDB.Wizard.Toolchains.ToolchainDefinition.MapDetectedIncludeDirs(CurrentSourceDirMapping,v,((ProjectContext4)this).ProjectDirectory,null);
 
 		if(!(b3 is ManagedSubsystem))
 		{

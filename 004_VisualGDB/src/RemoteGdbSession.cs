@@ -56,13 +56,13 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
 
         List<string> folders = new List<string>();
         if (!string.IsNullOrEmpty(Settings.LdLibraryPath))
-            folders.AddRange(Context.Macros.ExpandMacros(Settings.LdLibraryPath).Split(';'));
+            folders.AddRange(Context.BuildEnv.ExpandVariables(Settings.LdLibraryPath).Split(';'));
 
         var ide = Context.IdeInfo;
         if (ide?.ExtraLibrariesForLDLibraryPath != null)
             foreach (var lib in ide.ExtraLibrariesForLDLibraryPath)
             {
-                var folder = PathUtil2.ParentDirectory(Context.Macros.ExpandMacros(lib));
+                var folder = PathUtil2.ParentDirectory(Context.BuildEnv.ExpandVariables(lib));
                 // Each parent folder is added once. List.IndexOf compares case-sensitively, so
                 // folders differing only in case are both kept.
                 if (folders.IndexOf(folder) == -1)
@@ -92,7 +92,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         if (!Context.IsRemote)
             return;
 
-        string timeSysroot = Context.Macros.ExpandMacros("$(TargetPath)");
+        string timeSysroot = Context.BuildEnv.ExpandVariables("$(TargetPath)");
         // The main target's folder comes first, followed by folders of dependent artifacts built
         // on the same build machine. Nulls and empty entries are dropped, and duplicates are
         // removed.
@@ -189,7 +189,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
 
             if (Settings.IndexDebugSymbols)
             {
-                var indexDir = Context.Macros.ExpandMacros(Settings.SymbolIndexDirectory ?? RemoteDebugSession.GetSymbolCacheDirectory(Context.IsRemote)).Replace('\\', '/');
+                var indexDir = Context.BuildEnv.ExpandVariables(Settings.SymbolIndexDirectory ?? RemoteDebugSession.GetSymbolCacheDirectory(Context.IsRemote)).Replace('\\', '/');
 
                 // The cache directory is set before the index cache is switched on.
                 Session.ExecuteMi("-gdb-set index-cache directory " + indexDir, default(CommandOptions2));
@@ -247,7 +247,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
             Context.WriteToOutputPane("Launching custom terminal", OutputLineType.Info);
             Context.WriteToOutputPane(Settings.CustomTerminalProgram.ToString(), OutputLineType.Info);
 
-            string terminalProgram = Context.Macros.ExpandMacros(Settings.CustomTerminalProgram);
+            string terminalProgram = Context.BuildEnv.ExpandVariables(Settings.CustomTerminalProgram);
 
             preferredTTY = LaunchX11Terminal(backend, preferredSettings, terminalProgram, env);
             if (preferredTTY != null)
@@ -440,9 +440,9 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
             if (overriden.BuildTimeDirectory != null && overriden.RuntimeDirectory != null)
                 result.Add(new CoverageDirectorySet
                 {
-                    BuildTimeDirectoryOnBuildMachine = Context.Macros.ExpandMacros(overriden.BuildTimeDirectory),
-                    RunTimeDirectoryOnTarget = Context.Macros.ExpandMacros(overriden.RuntimeDirectory),
-                    BaseDirectoryOnWindowsMachine = Context.Macros.ExpandMacros(overriden.BaseDirectory)
+                    BuildTimeDirectoryOnBuildMachine = Context.BuildEnv.ExpandVariables(overriden.BuildTimeDirectory),
+                    RunTimeDirectoryOnTarget = Context.BuildEnv.ExpandVariables(overriden.RuntimeDirectory),
+                    BaseDirectoryOnWindowsMachine = Context.BuildEnv.ExpandVariables(overriden.BaseDirectory)
                 });
         return result.ToArray();
     }
@@ -613,18 +613,18 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         {
             var debuggedProgram = ((GDBLaunchParametersPython)dbg).DebuggedProgram;
             if (Context.IsRemote && Context != null)
-                debuggedProgram = Context.PathMapper.MapToTarget(Context.Macros.ExpandMacros(debuggedProgram), Context.Macros);
+                debuggedProgram = Context.PathMapper.MapToTarget(Context.BuildEnv.ExpandVariables(debuggedProgram), Context.Macros);
 
-            execCmd = Context.Macros.ExpandMacros(((GDBLaunchParametersPython)dbg).PythonExecutable + " " + debuggedProgram);
+            execCmd = Context.BuildEnv.ExpandVariables(((GDBLaunchParametersPython)dbg).PythonExecutable + " " + debuggedProgram);
         }
         else
-            execCmd = Context.Macros.ExpandMacros(Context.IsRemote ? Context.DeploymentPath : Context.MainOutput);
+            execCmd = Context.BuildEnv.ExpandVariables(Context.IsRemote ? Context.DeploymentPath : Context.MainOutput);
 
         if (!string.IsNullOrEmpty(dbg?.WorkingDirectory))
-            newDir = $"cd \"{Context.Macros.ExpandMacros(dbg.WorkingDirectory)}\" && ";
+            newDir = $"cd \"{Context.BuildEnv.ExpandVariables(dbg.WorkingDirectory)}\" && ";
 
         if (!string.IsNullOrEmpty(dbg?.ProgramArguments))
-            execCmd = execCmd + " " + Context.Macros.ExpandMacros(dbg.ProgramArguments);
+            execCmd = execCmd + " " + Context.BuildEnv.ExpandVariables(dbg.ProgramArguments);
 
         var ownerSettings = Context.HostManager.Hosts.Find(conn.HostSettings.HostName);
         var gdbEnv = new CommandLineAction
@@ -640,7 +640,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         // Host environment records are exported first, followed by the program's own records.
         foreach (var v in ArrayComparer.ChainSequences(new IEnumerable<ModifiedEnvirionment.Record>[] { ownerSettings.Environment?.Records, gdbEnv.Environment?.Records }))
         {
-            string value = Context.Macros.ExpandMacros(v.Value);
+            string value = Context.BuildEnv.ExpandVariables(v.Value);
             var syntax = (conn.target as FileSystemHost)?.Connection?.VariableSyntax;
             envToExport.Append(FileSystemProvider.FormatAssignment(syntax.GetValueOrDefault(), v.VariableName, value));
         }
@@ -672,7 +672,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
             // A configured gcov override wins over the toolchain's gcov. With neither available,
             // an exception is thrown.
             if (!string.IsNullOrEmpty(Settings.CodeCoverage.GCovExecutableOverride))
-                gcov = Context.Macros.ExpandMacros(Settings.CodeCoverage.GCovExecutableOverride);
+                gcov = Context.BuildEnv.ExpandVariables(Settings.CodeCoverage.GCovExecutableOverride);
             else
             {
                 string found = Context.Toolchain?.GetToolPath(KnownToolchainTool.GCOV, true);
@@ -681,7 +681,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
                 gcov = found;
             }
 
-            var Generator = new CoverageReportGenerator(TargetRunner?.HostSettings, AuxiliaryRunner?.HostSettings, CoverageTracker, gcov, Context.Macros.ExpandMacros(Settings.CodeCoverage.CoverageReportDirectory), Context.Project.SavedFileName);
+            var Generator = new CoverageReportGenerator(TargetRunner?.HostSettings, AuxiliaryRunner?.HostSettings, CoverageTracker, gcov, Context.BuildEnv.ExpandVariables(Settings.CodeCoverage.CoverageReportDirectory), Context.Project.SavedFileName);
             if (Terminate)
                 Generator.GenerateAndStop();
             else

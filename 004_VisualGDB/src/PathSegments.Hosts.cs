@@ -1,0 +1,101 @@
+using System.IO;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.Backend.Subsystems.Project;
+using VisualGDBProjectHelpers;
+using ZalmeZa.Commands;
+
+/// <summary>
+/// The machines that build, run and debug the project, and where its program lies on them, as
+/// the project's settings for the active configuration give them.
+/// </summary>
+internal partial class PathSegments
+{
+	LinuxProjectSubsystemSettings LinuxProject => Configuration.Project as LinuxProjectSubsystemSettings;
+
+	/// <summary>
+	/// The machine that builds the project: a Linux project's build host; null when the project is
+	/// built on this computer.
+	/// </summary>
+	public RemoteHostSettings BuildHost => LinuxProject?.BuildHost;
+
+	/// <summary>
+	/// The machine that the program is deployed to and runs on: a Linux project's deployment host,
+	/// or its build host when no other host is set.
+	/// </summary>
+	public RemoteHostSettings TargetHost => LinuxProject?.DeploymentHost ?? BuildHost;
+
+	/// <summary>
+	/// The machine that runs GDB: the host that the debug settings name instead of the target, or
+	/// the target otherwise.
+	/// </summary>
+	public RemoteHostSettings DebugHost
+	{
+		get
+		{
+			RemoteHostSettings host = (Configuration.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings?.RemoteHostOverride;
+			return RemoteHostSettings.IsValid(host) ? host : TargetHost;
+		}
+	}
+
+	/// <summary>
+	/// True when the project is built on another machine.
+	/// </summary>
+	public bool IsRemote => RemoteHostSettings.IsValid(BuildHost);
+
+	/// <summary>
+	/// True when the build machine takes Unix paths: a remote host, or this computer when it is not
+	/// Windows.
+	/// </summary>
+	public bool IsUnixHost => IsRemote || !Platform2.IsPrimaryPlatform;
+
+	SourceDirMapping _SourceDirMapping;
+
+	/// <summary>
+	/// How the directories of this computer map to those of the build machine: the mapping of the
+	/// project settings for the active configuration. It is the context's own copy: the
+	/// subsystems add the entries they find to it.
+	/// </summary>
+	public SourceDirMapping CurrentSourceDirMapping => _SourceDirMapping ?? (_SourceDirMapping = Configuration.Project?.CustomSourceDirectories ?? new SourceDirMapping());
+
+	/// <summary>
+	/// The program that the build makes ($(TargetPath)), as the build machine sees it: a remote
+	/// build's copy is found through the project's source directory mapping. Null when the IDE gave
+	/// no target or the mapping has no directory for it.
+	/// </summary>
+	public string MainOutput
+	{
+		get
+		{
+			string path = IdeInfo?.TargetPath;
+			if (path == null || !IsRemote)
+				return path;
+			return CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(path, BuildEnv, true);
+		}
+	}
+
+	/// <summary>
+	/// Where the program runs from on the target: the deployment path of the debug settings, with
+	/// the project's variables expanded, or the program where the build made it.
+	/// </summary>
+	public string DeploymentPath
+	{
+		get
+		{
+			string path = (Configuration.Debug as RemoteDebugSubsystemSettings)?.DeploymentTargetPath;
+			if (string.IsNullOrEmpty(path))
+				return MainOutput;
+			return BuildEnv.ExpandVariables(path);
+		}
+	}
+
+	/// <summary>
+	/// The project's name as its settings file gives it, for messages.
+	/// </summary>
+	public string ShortProjectName => Path.GetFileNameWithoutExtension(ProjectSettings.SavedFileName);
+
+	/// <summary>
+	/// Runs commands on the build host; null when the project is built on this computer.
+	/// </summary>
+	public CommandRunner2 BuildRunner => IsRemote ? GetCommandRunner(BuildHost, false) : null;
+}
