@@ -599,7 +599,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 				{
 					try
 					{
-						mountPoints = AppHost.ActionRunner.Remote.MountPointResolver.GetMountPoints(context.RemoteHost.HostName);
+						mountPoints = AppHost.ActionRunner.Remote.MountPointResolver.GetMountPoints(context.BuildHost.HostName);
 					}
 					catch
 					{

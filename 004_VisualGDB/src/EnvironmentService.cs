@@ -344,7 +344,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 			return;
 		}
 
-		RemoteHostSettings remoteHost = project.RemoteHost;
+		RemoteHostSettings remoteHost = project.BuildHost;
 		TransportType transport = remoteHost == null ? default(TransportType) : remoteHost.Transport;
 		CMakeConfigurationFactory.WriteToolchainFile(localFile, managedToolchain, project.ToolchainType, transport, cmakeSettings.CMakeSystemName, project.SkipTestFramework, testFramework);
 		// The id is written after the toolchain file, so an exception while writing the toolchain
@@ -400,7 +400,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		foreach (var rec in buildEnv)
 			if (rec.VariableName == "PATH")
 			{
-				if (!RemoteHostSettings.IsValid(project.RemoteHost))
+				if (!RemoteHostSettings.IsValid(project.BuildHost))
 					rec.Value = rec.Value + ";" + cmakeDir;
 				else
 					rec.Value = rec.Value + ":" + cmakeDir;
@@ -417,7 +417,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		{
 			Name = "Configure project",
 			CommandLine = configure.CommandLine,
-			Directory = RemotePathHelpers.CreateDocumentPath(project.RemoteHost, configure.WorkingDirectory),
+			Directory = RemotePathHelpers.CreateDocumentPath(project.BuildHost, configure.WorkingDirectory),
 			Icon = ProjectLevelSmartTerminalContext.BuildArtifactIcon.Build,
 			Environment = configure.Environment
 		});
@@ -428,7 +428,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		{
 			Name = "Build project",
 			CommandLine = build.CommandLine,
-			Directory = RemotePathHelpers.CreateDocumentPath(project.RemoteHost, build.WorkingDirectory),
+			Directory = RemotePathHelpers.CreateDocumentPath(project.BuildHost, build.WorkingDirectory),
 			Icon = ProjectLevelSmartTerminalContext.BuildArtifactIcon.Build,
 			Environment = build.Environment
 		});

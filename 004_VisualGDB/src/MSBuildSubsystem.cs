@@ -133,7 +133,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 		if (((CustomBuildSettings)settings).TestFramework != null)
 		{
 			manager.SetTestFramework(((CustomBuildSettings)settings).TestFramework);
-			WriteTestFrameworkFiles(ProjectContext.TestFramework, manager.Target.ProjectFilePath, config, ProjectContext.RemoteHost, ((ProjectContext4)ProjectContext).TestSettings?.TestFrameworkSubdirectory);
+			WriteTestFrameworkFiles(ProjectContext.TestFramework, manager.Target.ProjectFilePath, config, ProjectContext.BuildHost, ((ProjectContext4)ProjectContext).TestSettings?.TestFrameworkSubdirectory);
 		}
 
 		if (settings.DefaultRemoteHostSettings != null)

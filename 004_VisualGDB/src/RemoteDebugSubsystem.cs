@@ -61,7 +61,7 @@ class RemoteDebugSubsystem : DebugSettings, IConverterInfo, IProjectInfoSink
 					{
 						// Each transfer is pointed at the dependency's own remote host before
 						// being handed to the debugger.
-						dir.TransferAction.RemoteHost = proj.RemoteHost;
+						dir.TransferAction.RemoteHost = proj.BuildHost;
 						debugInfo.SynchronizedDirectoriesFromReferences.Add(dir);
 					}
 			}

@@ -272,13 +272,13 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 
 				newProjectContext.RegisterPathServices((WPFControl as UserControl).Resources, null, true);
 				// Building is treated as local when the build host settings are not valid.
-				BuildOnWindows = !RemoteHostSettings.IsValid(newProjectContext.BuildHostSettings);
+				BuildOnWindows = !RemoteHostSettings.IsValid(newProjectContext.BuildHost);
 				NeedsDeployment = newProjectContext.NeedsDeployment;
-				DebugLayout = new SessionLayout(newProjectContext.BuildHostSettings, newProjectContext.ResolvedDebugHostSettings, false);
+				DebugLayout = new SessionLayout(newProjectContext.BuildHost, newProjectContext.DebugHost, false);
 				// Lists each distinct user name once, in build-then-debug order. For example,
 				// build "root" and debug "dev" give "root/dev", and "root" on both hosts gives
 				// "root".
-				var users = new[] { newProjectContext.BuildHostSettings, newProjectContext.ResolvedDebugHostSettings }.Select(x => x.UserName).Distinct();
+				var users = new[] { newProjectContext.BuildHost, newProjectContext.DebugHost }.Select(x => x.UserName).Distinct();
 				UserName = string.Join("/", users);
 				DeploymentSourcePath = newProjectContext.ProjectSourceDirectory;
 				// A null ProjectInfo counts as not an advanced CMake project.
