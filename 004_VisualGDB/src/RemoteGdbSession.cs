@@ -178,7 +178,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
             if (!loadAllSymbols)
                 Session.PromptHandler = new SharedLibrarySymbolFilter(Settings.SharedLibrarySymbols);
 
-            m_AddSymbolCommands = (AppHost.ActionRunner.ActiveSession?.ActiveHost as MemoryExplorerHost)?.BackendHelper?.CreateSymbolLoader(Context.Project.SavedFileName, !loadAllSymbols);
+            m_AddSymbolCommands = (AppHost.ActionRunner.ActiveSession?.ActiveHost as MemoryExplorerHost)?.BackendHelper?.CreateSymbolLoader(Context.ProjectSettings.SavedFileName, !loadAllSymbols);
 
             if (m_AddSymbolCommands != null)
             {
@@ -244,8 +244,8 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
 
         if (!string.IsNullOrEmpty(Settings.CustomTerminalProgram))
         {
-            Context.WriteToOutputPane("Launching custom terminal", OutputLineType.Info);
-            Context.WriteToOutputPane(Settings.CustomTerminalProgram.ToString(), OutputLineType.Info);
+            Context.ReportLine("Launching custom terminal", OutputLineType.Info);
+            Context.ReportLine(Settings.CustomTerminalProgram.ToString(), OutputLineType.Info);
 
             string terminalProgram = Context.BuildEnv.ExpandVariables(Settings.CustomTerminalProgram);
 
@@ -598,7 +598,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
     public LaunchCommand BuildLaunchCommand()
     {
         PerformInitializationSteps();
-        var conn = Context.ConnectTo(Context.DebugHost, false);
+        var conn = Context.GetCommandRunner(Context.DebugHost, false);
         if (conn == null)
             throw new Exception("Cannot connect to remote host");
 
@@ -613,7 +613,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         {
             var debuggedProgram = ((GDBLaunchParametersPython)dbg).DebuggedProgram;
             if (Context.IsRemote && Context != null)
-                debuggedProgram = Context.PathMapper.MapToTarget(Context.BuildEnv.ExpandVariables(debuggedProgram), Context.Macros);
+                debuggedProgram = Context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(Context.BuildEnv.ExpandVariables(debuggedProgram), Context.BuildEnv, false);
 
             execCmd = Context.BuildEnv.ExpandVariables(((GDBLaunchParametersPython)dbg).PythonExecutable + " " + debuggedProgram);
         }
@@ -681,7 +681,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
                 gcov = found;
             }
 
-            var Generator = new CoverageReportGenerator(TargetRunner?.HostSettings, AuxiliaryRunner?.HostSettings, CoverageTracker, gcov, Context.BuildEnv.ExpandVariables(Settings.CodeCoverage.CoverageReportDirectory), Context.Project.SavedFileName);
+            var Generator = new CoverageReportGenerator(TargetRunner?.HostSettings, AuxiliaryRunner?.HostSettings, CoverageTracker, gcov, Context.BuildEnv.ExpandVariables(Settings.CodeCoverage.CoverageReportDirectory), Context.ProjectSettings.SavedFileName);
             if (Terminate)
                 Generator.GenerateAndStop();
             else
