@@ -197,10 +197,10 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 			return null;
 		var buildSettings = ParseCMakeFlags();
 
-		CommandRunner2 runner = projectContext.LocalProject ? null : projectContext.CommandRunner;
+		CommandRunner2 runner = projectContext.BuildRunner;
 		string workingDirectory = runner == null ? "/tmp" : runner.WorkingDirectory;
 
-		var query = new ConfigureOptions(projectContext.Settings, runner, projectContext.RemoteSessionOptions, toolchain, buildSettings, workingDirectory, projectContext.VirtualizationRequest, null, null, projectContext.LocalProject);
+		var query = new ConfigureOptions(projectContext.Settings, runner, projectContext.RemoteSessionOptions, toolchain, buildSettings, workingDirectory, projectContext.VirtualizationRequest, null, null, !projectContext.IsRemote);
 		RawGCCSpecs result = buildEngine.ReadGccSpecs(query);
 		// The entries are already in marker form, and mapping them again leaves them unchanged.
 		result?.AppendRelativeIncludeDirsFromList(buildSettings.IncludeDirectories?.Select(ToSysrootMarker));

@@ -219,8 +219,8 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
             throw new Exception("Cannot start profiling under debugger - Valgrind console not being read");
 
         // With a valid host GDB connects to host:port. Otherwise the host is left empty.
-        if(RemoteHostSettings.IsValid(starter.y3))
-            session.ka(string.Format("-target-select remote {0}:{1}", starter.y3.HostName, GdbPort), default(CommandOptions2));
+        if(RemoteHostSettings.IsValid(starter.TargetHost))
+            session.ka(string.Format("-target-select remote {0}:{1}", starter.TargetHost.HostName, GdbPort), default(CommandOptions2));
         else
             session.ka(string.Format("-target-select remote :{0}", GdbPort), default(CommandOptions2));
         GdbSession = session;

@@ -407,7 +407,7 @@ class ProjectConfiguration:PathSegments
 		if (d.Count>0)
 		{
 			var g=new SourceMappingContext();
-			e.AddRange(g.q(this.b,d,SourceMappingContext.MappingMode2.a,base.h,BuildEnv,null,false).EnsureNotNull());
+			e.AddRange(g.q(BuildHost,d,SourceMappingContext.MappingMode2.a,CurrentSourceDirMapping,BuildEnv,null,false).EnsureNotNull());
 		}
 		foreach (var q in e)
 		{
@@ -672,7 +672,7 @@ class ProjectConfiguration:PathSegments
 			ProjectSettings=((ProjectContext4)this).ProjectSettings,
 			Toolchain=v,
 			SourceHostSettings=b3.RemoteHostSettings,
-			TargetHostSettings=base.c1,
+			TargetHostSettings=TargetHost,
 			Context=DebugSubsystem.e_2(),
 		};
 	}

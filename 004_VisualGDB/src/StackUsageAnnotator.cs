@@ -403,9 +403,9 @@ internal class StackUsageAnnotator : IAnnotationProvider2, IAnnotationBase
 			// lookups in GetAnnotations.
 			if (path?.StartsWith("/") == true && _configuration != null)
 			{
-				var resolved = ((PathSegments)_configuration).h
+				var resolved = ((PathSegments)_configuration).CurrentSourceDirMapping
 					.GDBSourcePathToLocalSourcePath(PathUtil2.NormalizePath(path),
-						_configuration.g3, false, false);
+						_configuration.BuildEnv, false, false);
 
 				if (resolved != null && System.IO.File.Exists(resolved))
 					path = resolved;

@@ -294,7 +294,7 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 				string localDir = currentEnvironment.CurrentBackend.GDBSourcePathToLocalSourcePath(remoteDir, currentEnvironment.CurrentSourceDirMapping, true, true);
 				if (localDir == null)
 					throw new Exception("Failed to find a local directory " + remoteDir);
-				currentEnvironment.LogMessage("Downloading generated headers from " + remoteDir + "...", OutputLineType.Raw);
+				currentEnvironment.ReportLine("Downloading generated headers from " + remoteDir + "...", OutputLineType.Raw);
 				Directory.CreateDirectory(localDir);
 				QuickSyncRequest request = new QuickSyncRequest() { Source = ProfileSource.Remote, Path = remoteDir, Name = localDir, Outputs = FileEntry3.CreateMasks(new string[] { "*.c", "*.cpp", "*.h" }, false) };
 				currentEnvironment.CurrentUploader.SyncFiles(new QuickSyncRequest[] { request }, currentEnvironment.CreateCancellation(), null, DownloadOptions.Flags.Overwrite, null);
@@ -313,7 +313,7 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 			}
 			catch (Exception ex)
 			{
-				currentEnvironment.LogMessage("Failed to download generated header files: " + ex.Message, OutputLineType.Warning);
+				currentEnvironment.ReportLine("Failed to download generated header files: " + ex.Message, OutputLineType.Warning);
 			}
 		}
 		return true;
