@@ -75,4 +75,15 @@ public class ProjectContextTests
             Assert.Equal(target, context.DeploymentPath);
         }
     }
+
+    [Fact]
+    public void TheProjectSubsystemIsMadeFromTheProjectSettings()
+    {
+        using (var context = CreateContext(new WindowsProjectSubsystemSettings(), null, null))
+        {
+            Assert.IsType<WindowsProject>(context.GetSubsystem<ISubsystem>(true));
+            Assert.Null(context.GetSubsystem<BuildSubsystemBase>(false));
+            Assert.Throws<System.Exception>(() => context.GetSubsystem<DebugSubsystemBase>(true));
+        }
+    }
 }

@@ -40,7 +40,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		if (Platform2.IsPrimaryPlatform && segments.d == null)
 			return null;
 
-		var cmakeSettings = segments.s4<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
+		var cmakeSettings = segments.GetSubsystem<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
 
 		var ESPIDFSettings = cmakeSettings.a.ProjectModeSettings?.EffectiveExtension as
 			CMakeBuildSubsystemSettings.ESPIDFSettings;

@@ -477,7 +477,7 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 	protected override void LoadMbedSettings(PathSegments a, BuildEnvironment2 b)
 	{
 		base.LoadMbedSettings(a, b);
-		var mcuProvider = a.s4<MbedService>(true);
+		var mcuProvider = a.GetSubsystem<MbedService>(true);
 
 		this.b1 = mcuProvider.m(a, true);
 	}

@@ -1,0 +1,39 @@
+using System;
+
+/// <summary>
+/// The project's subsystems, made on first use from the settings of the active configuration by
+/// the plug-ins that handle them: the project subsystem, the build subsystem on it, and the debug
+/// subsystem on both. A kind whose settings are missing has no subsystem.
+/// </summary>
+internal partial class PathSegments
+{
+	ISubsystem _ProjectSubsystem;
+	BuildSubsystemBase _BuildSubsystem;
+	DebugSubsystemBase _DebugSubsystem;
+
+	ISubsystem ProjectSubsystem => _ProjectSubsystem ?? (_ProjectSubsystem = ConfigurationLocator.Locate<IProjectSubsystem>(Configuration.Project, false)?.CreateSubsystem(this, Flags));
+
+	BuildSubsystemBase BuildSubsystemInstance => _BuildSubsystem ?? (_BuildSubsystem = ConfigurationLocator.Locate<IPathResolver2>(Configuration.Build, false)?.Resolve(this, ProjectSubsystem));
+
+	DebugSubsystemBase DebugSubsystemInstance => _DebugSubsystem ?? (_DebugSubsystem = ConfigurationLocator.Locate<DebugSettings>(Configuration.Debug, false)?.CreateSubsystem(this, ProjectSubsystem, BuildSubsystemInstance));
+
+	/// <summary>
+	/// The first of the project, build and debug subsystems that is a _Ty; the later ones are made
+	/// only when the earlier ones are not. Without one, null, or an exception with throwIfMissing.
+	/// </summary>
+	public _Ty GetSubsystem<_Ty>(bool throwIfMissing) where _Ty : class
+	{
+		_Ty result = ProjectSubsystem as _Ty ?? BuildSubsystemInstance as _Ty ?? DebugSubsystemInstance as _Ty;
+		if (result == null && throwIfMissing)
+			throw new Exception("The project has no " + typeof(_Ty).Name + " subsystem");
+		return result;
+	}
+
+	public override void Dispose()
+	{
+		(_DebugSubsystem as IDisposable)?.Dispose();
+		(_BuildSubsystem as IDisposable)?.Dispose();
+		_ProjectSubsystem?.Dispose();
+		base.Dispose();
+	}
+}
