@@ -590,7 +590,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 
 		public string ResolvePath(string path)
 		{
-			string result = context.SourceMapper.GDBSourcePathToLocalSourcePath(path, context.RemoteSessionOptions, context.IsRemote, false);
+			string result = context.CurrentSourceDirMapping.GDBSourcePathToLocalSourcePath(path, context.BuildEnv, context.IsRemote, false);
 			if (result == null && context.IsRemote)
 			{
 				// The mount table is fetched on first need. A failed fetch leaves it null, so the

@@ -135,8 +135,8 @@ class CMakeConfigurationBuilder
         {
             if (m_Properties.Toolchain?.PathMode == PathMode2.Cygwin)
             {
-                sourceDirectory = m_Properties.CommandMapping.LocalSourcePathToGDBSourcePath(sourceDirectory, m_Properties.GDBCommands, false) ?? sourceDirectory;
-                LocalRootDirectory = m_Properties.CommandMapping.LocalSourcePathToGDBSourcePath(Path.GetFullPath(LocalRootDirectory), m_Properties.GDBCommands, false) ?? LocalRootDirectory;
+                sourceDirectory = m_Properties.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(sourceDirectory, m_Properties.GDBCommands, false) ?? sourceDirectory;
+                LocalRootDirectory = m_Properties.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(Path.GetFullPath(LocalRootDirectory), m_Properties.GDBCommands, false) ?? LocalRootDirectory;
             }
         }
 
@@ -208,7 +208,7 @@ class CMakeConfigurationBuilder
         if (m_Properties.IsARM && ((ProjectContext4)m_Properties).ActiveConfiguration != null && m_Properties.BuildHost == null)
             AllEnv.Add(new CMakeVariable("PLATFORM", ((ProjectContext4)m_Properties).ActiveConfiguration.ExplicitPlatformName));
 
-        var bspContext = m_Properties.GetService<BspContext>();
+        var bspContext = m_Properties.GetSubsystem<BspContext>(false);
 
         if (bspContext != null)
         {
@@ -273,7 +273,7 @@ class CMakeConfigurationBuilder
             cacheVariables.Add(new CMakeVariable("SDKCONFIG_DEFAULTS", sdkConfig + ".defaults"));
         }
 
-        m_Properties.GetService<ExtensionHooks>()?.AdjustCacheVariables(m_Properties, cacheVariables, runtimeVariables);
+        m_Properties.GetSubsystem<ExtensionHooks>(false)?.AdjustCacheVariables(m_Properties, cacheVariables, runtimeVariables);
 
         var nrfExtension = ((ProjectContext4)m_Properties).BuildSubsystem.MergedSettings.Extension as NRFConnectCMakeBuildSubsystemSettingsExtension;
         if (nrfExtension != null && !string.IsNullOrEmpty(nrfExtension.ConfigurationFile))
@@ -509,7 +509,7 @@ class CMakeConfigurationBuilder
         }
 
         var setupContext = new ToolchainSetupContext { Project = m_Properties, Settings = m_Settings, Extension = settings, CacheVariables = AllEnv, RuntimeVariables = RuntimeEnv, SetupEnvironment = setupCommandExecutor, LocalSourcesDirectory = localSourcesDirectory };
-        m_Properties.GetService<ExtensionHooks>()?.AdjustBootstrappingVariables(setupContext);
+        m_Properties.GetSubsystem<ExtensionHooks>(false)?.AdjustBootstrappingVariables(setupContext);
         setupCommandExecutor = setupContext.SetupEnvironment;
         writeRuntimeEnvironment = setupContext.WriteRuntimeEnvironment;
         return toolchainFile;

@@ -132,7 +132,7 @@ class EmbeddedDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
             method = BspRegistry.SystemBSP.FindDebugMethodByID(settings.DebugMethod.ID);
         if (method == null)
         {
-            var provider = resourceManager.GetService<DebugSessionProvider>();
+            var provider = resourceManager.GetSubsystem<DebugSessionProvider>(false);
             if (provider != null)
                 method = provider.FindDebugMethodByID(settings.DebugMethod);
         }

@@ -232,7 +232,7 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
 
     public virtual string GetLinkerScriptPath(PathSegments buildconfig)
     {
-        UpdateRawMakeVars(buildconfig.GetComponent<ISubsystem>(), buildconfig.TargetIndependentConfiguration);
+        UpdateRawMakeVars(buildconfig.GetSubsystem<ISubsystem>(true), buildconfig.TargetIndependentConfiguration);
         return BuildInfo.LinkerScript;
     }
 }

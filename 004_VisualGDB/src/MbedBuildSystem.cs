@@ -24,7 +24,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		buildProgress = subsystem;
 		this.deployBeforeBuild = deployBeforeBuild;
 		this.scanTests = scanTests;
-		mbedService = context.GetService<MbedService>(true);
+		mbedService = context.GetSubsystem<MbedService>(true);
 	}
 
 	private void SaveSettingsToSnapshot(BuildSystemBase.SnapshotWriter writer)

@@ -421,7 +421,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         // reported it.
         if (Context.IdeInfo?.CodeCoverageForMainProjectQueried != true)
         {
-            var mainProject = Context.TryGetComponent<CoverageProvider>(false);
+            var mainProject = Context.GetSubsystem<CoverageProvider>(false);
             if (mainProject != null)
             {
                 var root = mainProject.GetCoverageInfo(Context);
