@@ -200,7 +200,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 		CommandRunner2 runner = projectContext.BuildRunner;
 		string workingDirectory = runner == null ? "/tmp" : runner.WorkingDirectory;
 
-		var query = new ConfigureOptions(projectContext.Settings, runner, projectContext.RemoteSessionOptions, toolchain, buildSettings, workingDirectory, projectContext.VirtualizationRequest, null, null, !projectContext.IsRemote);
+		var query = new ConfigureOptions(projectContext.Configuration, runner, projectContext.BuildEnv, toolchain, buildSettings, workingDirectory, projectContext.VirtualizationRequest, null, null, !projectContext.IsRemote);
 		RawGCCSpecs result = buildEngine.ReadGccSpecs(query);
 		// The entries are already in marker form, and mapping them again leaves them unchanged.
 		result?.AppendRelativeIncludeDirsFromList(buildSettings.IncludeDirectories?.Select(ToSysrootMarker));
@@ -227,7 +227,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 					main = ProjectTargetType.StaticLibrary;
 			}
 		}
-		return new CMakeTargetCompilerInfo(provider, cmakeSettings, main, projectContext.SolutionConfiguration.ConfigurationName, projectContext.ProjectDirectory);
+		return new CMakeTargetCompilerInfo(provider, cmakeSettings, main, projectContext.Configuration.ConfigurationName, projectContext.ProjectDirectory);
 	}
 
 	public object CreateState()
@@ -268,7 +268,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 				// recorded below.
 				if (!EnvironmentService.IsSandboxed(projectContext))
 				{
-					string toolchainFileName = CMakeConfigurationFactory.GetToolchainFileName(projectContext.SolutionConfiguration.ConfigurationName, projectContext.ImportedProject?.CMakeInfo != null);
+					string toolchainFileName = CMakeConfigurationFactory.GetToolchainFileName(projectContext.Configuration.ConfigurationName, projectContext.ImportedProject?.CMakeInfo != null);
 					string toolchainFile = Path.Combine(manager.Context.ProjectDirectory, toolchainFileName);
 					IProjectEditContext projEditCtx = manager.EditContext;
 					// The file is removed from the sources first, so rewriting it does not add a
