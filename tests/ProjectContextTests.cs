@@ -31,6 +31,7 @@ public class ProjectContextTests
         using (var context = CreateContext(project, new RemoteDebugSubsystemSettings(), Path.Combine(ProjectDir, "build", "app")))
         {
             Assert.True(context.IsRemote);
+            Assert.True(context.IsRemoteSSHConnection);
             Assert.True(context.IsUnixHost);
             Assert.Equal(buildHost.HostName, context.TargetHost.HostName);
             Assert.Equal(buildHost.HostName, context.DebugHost.HostName);
@@ -84,6 +85,17 @@ public class ProjectContextTests
             Assert.IsType<WindowsProject>(context.GetSubsystem<ISubsystem>(true));
             Assert.Null(context.GetSubsystem<BuildSubsystemBase>(false));
             Assert.Throws<System.Exception>(() => context.GetSubsystem<DebugSubsystemBase>(true));
+        }
+    }
+
+    [Fact]
+    public void ALinuxSubsystemBuildHostIsRemoteButNotReachedOverSsh()
+    {
+        var project = new LinuxProjectSubsystemSettings { BuildHost = new RemoteHostSettings { Transport = TransportType.LinuxSubsystem } };
+        using (var context = CreateContext(project, null, null))
+        {
+            Assert.True(context.IsRemote);
+            Assert.False(context.IsRemoteSSHConnection);
         }
     }
 }

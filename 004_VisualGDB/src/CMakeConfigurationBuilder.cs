@@ -101,24 +101,24 @@ class CMakeConfigurationBuilder
         string explicitPrefix = m_Settings.PrefixOnBuildMachine;
         // On SSH sessions with an optional deployment prefix but no explicit prefix, installs are
         // staged under the local root so they can be deployed to that prefix afterwards.
-        if (explicitPrefix == null && m_Properties.IsSSHSession && !string.IsNullOrEmpty(m_Settings.OptionalDeploymentPrefix))
+        if (explicitPrefix == null && m_Properties.IsRemoteSSHConnection && !string.IsNullOrEmpty(m_Settings.OptionalDeploymentPrefix))
             explicitPrefix = LocalRootDirectory + "/install";
 
         if (!string.IsNullOrEmpty(explicitPrefix))
         {
             // Unix paths always end with exactly one '/'; other paths only have backslashes turned
             // into forward slashes.
-            if (m_Properties.IsUnixCommands)
+            if (m_Properties.IsUnixHost)
                 explicitPrefix = explicitPrefix.TrimEnd(new char[] { '/' }) + '/';
             else
                 explicitPrefix = explicitPrefix.Replace('\\', '/');
 
             // Over SSH the explicit prefix becomes the staging prefix, leaving
             // CMAKE_INSTALL_PREFIX for the deployment prefix set below.
-            AllEnv.Add(new CMakeVariable(m_Properties.IsSSHSession ? "CMAKE_STAGING_PREFIX" : "CMAKE_INSTALL_PREFIX", explicitPrefix));
+            AllEnv.Add(new CMakeVariable(m_Properties.IsRemoteSSHConnection ? "CMAKE_STAGING_PREFIX" : "CMAKE_INSTALL_PREFIX", explicitPrefix));
         }
 
-        if (m_Properties.IsSSHSession)
+        if (m_Properties.IsRemoteSSHConnection)
         {
             string optionalPrefix = m_Settings.OptionalDeploymentPrefix;
 
@@ -131,7 +131,7 @@ class CMakeConfigurationBuilder
 
         // Cygwin toolchains need source and root directories in their own path form; if mapping
         // fails, the original path is kept.
-        if (!m_Properties.IsUnixCommands)
+        if (!m_Properties.IsUnixHost)
         {
             if (m_Properties.Toolchain?.PathMode == PathMode2.Cygwin)
             {
@@ -176,7 +176,7 @@ class CMakeConfigurationBuilder
         if (m_Settings.ExtraModuleDirectories?.Length > 0)
         {
             string separator;
-            if (m_Properties.IsUnixCommands)
+            if (m_Properties.IsUnixHost)
                 separator = ":";
             else
                 separator = ";";
@@ -187,7 +187,7 @@ class CMakeConfigurationBuilder
         if (m_Settings.ExtraPrefixDirectories?.Length > 0)
         {
             string separator;
-            if (m_Properties.IsUnixCommands)
+            if (m_Properties.IsUnixHost)
                 separator = ":";
             else
                 separator = ";";
@@ -621,7 +621,7 @@ class CMakeConfigurationBuilder
     /// </summary>
     private string GetMakePath()
     {
-        if (!m_Properties.IsUnixCommands)
+        if (!m_Properties.IsUnixHost)
         {
             var toolchain = m_Properties.Toolchain;
             if (toolchain != null && toolchain.PathMode == PathMode2.Cygwin)

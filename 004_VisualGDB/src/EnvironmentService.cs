@@ -104,7 +104,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		var toolchain = project?.Toolchain;
 		if (toolchain != null)
 		{
-			if (!project.IsDirectSsh && toolchain.Host == PathMode2.Native)
+			if (!project.IsRemoteSSHConnection && toolchain.Host == PathMode2.Native)
 				cmd.Environment = ModifiedEnvirionment.Merge(new ModifiedEnvirionment(new string[] { "PATH", string.Format("{0}\\bin;{0}\\usr\\bin;%PATH%", toolchain.NormalizedRoot) }), cmd.Environment, true);
 
 			cmd.Environment = ModifiedEnvirionment.Merge(toolchain.GetFullEnvironment(), cmd.Environment, true);
@@ -288,7 +288,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 	{
 		if (!cmakeSettings.ExportCompileCommands)
 			return null;
-		if (project.IsDirectSsh)
+		if (project.IsRemoteSSHConnection)
 			return Path.Combine(((ProjectContext4)project).ProjectDirectory, CompileCommandsFileName);
 		return project.BuildEnv.ExpandVariables("$(BuildDir)/" + cmakeSettings.BinaryDirectory + "/compile_commands.json");
 	}
@@ -310,7 +310,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		string localFile = toolchainFile;
 		// For direct SSH, toolchainFile is the remote path, and a local copy is kept in the
 		// project directory for comparison and upload.
-		if (project.IsDirectSsh)
+		if (project.IsRemoteSSHConnection)
 			localFile = Path.Combine(((ProjectContext4)project).ProjectDirectory, ToolchainFileName);
 
 		ToolchainKey key = project.ToolchainKey;
@@ -334,7 +334,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		// Regeneration is skipped only when the toolchain file and its .id file both exist and the
 		// .id text equals the current id. For direct SSH, forceUpload always rebuilds the file so
 		// the upload check below runs again.
-		if (File.Exists(localFile) && !(project.IsDirectSsh && forceUpload) && File.Exists(idFile) && File.ReadAllText(idFile) == id)
+		if (File.Exists(localFile) && !(project.IsRemoteSSHConnection && forceUpload) && File.Exists(idFile) && File.ReadAllText(idFile) == id)
 			return;
 
 		var managedToolchain = project.Toolchain?.Identity as ManagedToolchain;
@@ -353,7 +353,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 
 		// The upload is attempted only when the remote content differs from the new local file.
 		// Only an explicit "no" from QueryUploadPermission skips it; a null answer still uploads.
-		if (project.IsDirectSsh && project.FileTransfer.ReadAllText(toolchainFile) != File.ReadAllText(localFile))
+		if (project.IsRemoteSSHConnection && project.FileTransfer.ReadAllText(toolchainFile) != File.ReadAllText(localFile))
 		{
 			bool? upload = project.QueryUploadPermission();
 			if (upload != false && !project.FileTransfer.UploadFile(toolchainFile, localFile, null))

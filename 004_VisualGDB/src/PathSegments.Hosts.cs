@@ -44,6 +44,12 @@ internal partial class PathSegments
 	public bool IsRemote => RemoteHostSettings.IsValid(BuildHost);
 
 	/// <summary>
+	/// True when the build host is reached over SSH: its files are not this computer's, and are
+	/// copied to and from it.
+	/// </summary>
+	public bool IsRemoteSSHConnection => IsRemote && BuildHost.Transport == TransportType.SSH;
+
+	/// <summary>
 	/// True when the build machine takes Unix paths: a remote host, or this computer when it is not
 	/// Windows.
 	/// </summary>
