@@ -101,24 +101,24 @@ class CMakeConfigurationBuilder
         string explicitPrefix = m_Settings.PrefixOnBuildMachine;
         // On SSH sessions with an optional deployment prefix but no explicit prefix, installs are
         // staged under the local root so they can be deployed to that prefix afterwards.
-        if (explicitPrefix == null && m_Properties.IsSSHSession && !string.IsNullOrEmpty(m_Settings.OptionalDeploymentPrefix))
+        if (explicitPrefix == null && m_Properties.IsRemoteSSHConnection && !string.IsNullOrEmpty(m_Settings.OptionalDeploymentPrefix))
             explicitPrefix = LocalRootDirectory + "/install";
 
         if (!string.IsNullOrEmpty(explicitPrefix))
         {
             // Unix paths always end with exactly one '/'; other paths only have backslashes turned
             // into forward slashes.
-            if (m_Properties.IsUnixCommands)
+            if (m_Properties.IsUnixHost)
                 explicitPrefix = explicitPrefix.TrimEnd(new char[] { '/' }) + '/';
             else
                 explicitPrefix = explicitPrefix.Replace('\\', '/');
 
             // Over SSH the explicit prefix becomes the staging prefix, leaving
             // CMAKE_INSTALL_PREFIX for the deployment prefix set below.
-            AllEnv.Add(new CMakeVariable(m_Properties.IsSSHSession ? "CMAKE_STAGING_PREFIX" : "CMAKE_INSTALL_PREFIX", explicitPrefix));
+            AllEnv.Add(new CMakeVariable(m_Properties.IsRemoteSSHConnection ? "CMAKE_STAGING_PREFIX" : "CMAKE_INSTALL_PREFIX", explicitPrefix));
         }
 
-        if (m_Properties.IsSSHSession)
+        if (m_Properties.IsRemoteSSHConnection)
         {
             string optionalPrefix = m_Settings.OptionalDeploymentPrefix;
 
@@ -131,12 +131,12 @@ class CMakeConfigurationBuilder
 
         // Cygwin toolchains need source and root directories in their own path form; if mapping
         // fails, the original path is kept.
-        if (!m_Properties.IsUnixCommands)
+        if (!m_Properties.IsUnixHost)
         {
             if (m_Properties.Toolchain?.PathMode == PathMode2.Cygwin)
             {
-                sourceDirectory = m_Properties.CommandMapping.LocalSourcePathToGDBSourcePath(sourceDirectory, m_Properties.GDBCommands, false) ?? sourceDirectory;
-                LocalRootDirectory = m_Properties.CommandMapping.LocalSourcePathToGDBSourcePath(Path.GetFullPath(LocalRootDirectory), m_Properties.GDBCommands, false) ?? LocalRootDirectory;
+                sourceDirectory = m_Properties.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(sourceDirectory, m_Properties.GDBCommands, false) ?? sourceDirectory;
+                LocalRootDirectory = m_Properties.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(Path.GetFullPath(LocalRootDirectory), m_Properties.GDBCommands, false) ?? LocalRootDirectory;
             }
         }
 
@@ -176,7 +176,7 @@ class CMakeConfigurationBuilder
         if (m_Settings.ExtraModuleDirectories?.Length > 0)
         {
             string separator;
-            if (m_Properties.IsUnixCommands)
+            if (m_Properties.IsUnixHost)
                 separator = ":";
             else
                 separator = ";";
@@ -187,7 +187,7 @@ class CMakeConfigurationBuilder
         if (m_Settings.ExtraPrefixDirectories?.Length > 0)
         {
             string separator;
-            if (m_Properties.IsUnixCommands)
+            if (m_Properties.IsUnixHost)
                 separator = ":";
             else
                 separator = ";";
@@ -208,7 +208,7 @@ class CMakeConfigurationBuilder
         if (m_Properties.IsARM && ((ProjectContext4)m_Properties).ActiveConfiguration != null && m_Properties.BuildHost == null)
             AllEnv.Add(new CMakeVariable("PLATFORM", ((ProjectContext4)m_Properties).ActiveConfiguration.ExplicitPlatformName));
 
-        var bspContext = m_Properties.GetService<BspContext>();
+        var bspContext = m_Properties.GetSubsystem<BspContext>(false);
 
         if (bspContext != null)
         {
@@ -273,7 +273,7 @@ class CMakeConfigurationBuilder
             cacheVariables.Add(new CMakeVariable("SDKCONFIG_DEFAULTS", sdkConfig + ".defaults"));
         }
 
-        m_Properties.GetService<ExtensionHooks>()?.AdjustCacheVariables(m_Properties, cacheVariables, runtimeVariables);
+        m_Properties.GetSubsystem<ExtensionHooks>(false)?.AdjustCacheVariables(m_Properties, cacheVariables, runtimeVariables);
 
         var nrfExtension = ((ProjectContext4)m_Properties).BuildSubsystem.MergedSettings.Extension as NRFConnectCMakeBuildSubsystemSettingsExtension;
         if (nrfExtension != null && !string.IsNullOrEmpty(nrfExtension.ConfigurationFile))
@@ -509,7 +509,7 @@ class CMakeConfigurationBuilder
         }
 
         var setupContext = new ToolchainSetupContext { Project = m_Properties, Settings = m_Settings, Extension = settings, CacheVariables = AllEnv, RuntimeVariables = RuntimeEnv, SetupEnvironment = setupCommandExecutor, LocalSourcesDirectory = localSourcesDirectory };
-        m_Properties.GetService<ExtensionHooks>()?.AdjustBootstrappingVariables(setupContext);
+        m_Properties.GetSubsystem<ExtensionHooks>(false)?.AdjustBootstrappingVariables(setupContext);
         setupCommandExecutor = setupContext.SetupEnvironment;
         writeRuntimeEnvironment = setupContext.WriteRuntimeEnvironment;
         return toolchainFile;
@@ -621,7 +621,7 @@ class CMakeConfigurationBuilder
     /// </summary>
     private string GetMakePath()
     {
-        if (!m_Properties.IsUnixCommands)
+        if (!m_Properties.IsUnixHost)
         {
             var toolchain = m_Properties.Toolchain;
             if (toolchain != null && toolchain.PathMode == PathMode2.Cygwin)
