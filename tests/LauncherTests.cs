@@ -9,11 +9,8 @@ using Xunit;
 public class LauncherTests
 {
     static (int ExitCode, string Output) Run(string workingDirectory, params string[] args)
-        => RunFrom(Path.GetDirectoryName(typeof(LauncherTests).Assembly.Location), workingDirectory, args);
-
-    static (int ExitCode, string Output) RunFrom(string installDirectory, string workingDirectory, params string[] args)
     {
-        string launcher = Path.Combine(installDirectory, "Launcher.exe");
+        string launcher = Path.Combine(Path.GetDirectoryName(typeof(LauncherTests).Assembly.Location), "Launcher.exe");
         var info = new ProcessStartInfo("mono", "\"" + launcher + "\" " + string.Join(" ", args))
         {
             WorkingDirectory = workingDirectory,
@@ -94,21 +91,11 @@ public class LauncherTests
     [Fact]
     public void ExpandToolchainFlagsProbesTheRegisteredGcc()
     {
-        // The known toolchain list is read from beside the program's assemblies, so the launcher
-        // runs from a copy; its detection rule finds gcc on PATH and strips "bin" (/usr/bin/gcc -> /usr).
-        string installDir = CreateDirectory();
-        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(typeof(LauncherTests).Assembly.Location)))
-            File.Copy(file, Path.Combine(installDir, Path.GetFileName(file)));
-        File.WriteAllText(Path.Combine(installDir, "KnownToolchains-Portable.xml"),
-            "<ArrayOfToolchainLoader xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">" +
-            "<ToolchainLoader xsi:type=\"Toolchain\"><ToolchainID>host-gcc</ToolchainID><ToolchainName>Host GCC</ToolchainName>" +
-            "<AutoDetectionRules><ToolchainDetectionRule><ExecutableName>gcc</ExecutableName><PathStrip>1</PathStrip></ToolchainDetectionRule></AutoDetectionRules>" +
-            "<ToolchainType>Linux</ToolchainType><Prefix></Prefix><BinaryDirectory>bin</BinaryDirectory></ToolchainLoader></ArrayOfToolchainLoader>");
+        // KnownToolchains-Portable.xml beside the core finds gcc on PATH (/usr/bin/gcc gives /usr).
         string dir = CreateDirectory();
         File.WriteAllLines(Path.Combine(dir, "flags.txt"), new[] { "-DFOO=1" });
 
-        var (exitCode, output) = RunFrom(installDir, dir, "/ExpandToolchainFlags", "flags.txt", "/usr");
-        Directory.Delete(installDir, true);
+        var (exitCode, output) = Run(dir, "/ExpandToolchainFlags", "flags.txt", "/usr");
         Assert.True(exitCode == 0, output);
         var tokens = File.ReadAllLines(Path.Combine(dir, "ExpandedCFLAGS.txt")).Single().Split(';');
         Assert.Contains("-DFOO=1", tokens);
