@@ -18,7 +18,7 @@ internal class CCacheEnvironment
     }
 
     public static string CreateEnvironment(List<ModifiedEnvirionment.Record> environment, string toolchainRootDir, 
-        CCacheOptions flags = CCacheOptions.None, CcacheOptions.LocateMode locateMode = CcacheOptions.LocateMode.Default)
+        CCacheOptions flags = CCacheOptions.None, CcacheOptions.LocateMode locateMode = CcacheOptions.LocateMode.Prompt)
     {
         // Debug output is enabled by either the caller's flag or the global setting; both paths
         // add the same record.
@@ -55,7 +55,7 @@ internal class CCacheEnvironment
             foreach(var item in AppHost.ActionRunner.Settings.CCache.ExtraCCacheEnvironment.Split(';'))
                 environment.Add(ModifiedEnvirionment.Record.FromString(item));
 
-        return PackageInstaller.AuxiliaryPackages.CCache.Locate(locateMode);
+        return PackageInstaller.AuxiliaryPackages.CCache.LocateOrInstall(locateMode);
     }
 
     public static void PrintStatistics(PathSegments buildLog, DateTime CCacheStart, string dir)

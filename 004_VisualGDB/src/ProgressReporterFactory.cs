@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using Dravidor.GUI.Portable.Legacy;
 public static class ProgressReporterFactory
 {
     private class GuiProgressReporter : IItemizedProgressReporter, IGuiThreadInvoker
@@ -68,7 +69,7 @@ public static class ProgressReporterFactory
             }
 
             // A fraction of -1.0 sends the text with no numeric progress.
-            this._options.ReportStatus(new StatusReport(text, -1.0));
+            this._options.ReportProgress(new StatusReport(text, -1.0));
         }
 
         public void ReportTaskProgress(long done, long total, string text = null)
@@ -82,7 +83,7 @@ public static class ProgressReporterFactory
             {
                 // Only a proper fraction is reported, so the value stays in [0, 1); done 3 of
                 // total 4 gives 0.75, while done equal to total or a zero total sends nothing.
-                this._options.ReportStatus(new StatusReport(text, (double)done / (double)total));
+                this._options.ReportProgress(new StatusReport(text, (double)done / (double)total));
             }
         }
 

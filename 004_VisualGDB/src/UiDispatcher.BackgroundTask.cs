@@ -24,6 +24,8 @@ public abstract partial class UiDispatcher
 
 		public event PropertyChangedEventHandler PropertyChanged;
 
+		public UiDispatcher GuiInvoker => _Dispatcher;
+
 		public bool IsRunning => _IsRunning;
 
 		public StatusReport StatusMessage => _StatusMessage;
