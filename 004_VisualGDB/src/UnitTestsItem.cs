@@ -63,7 +63,7 @@ internal class UnitTestsItem : FileItemBase
 		private readonly EspIdfCMakeProjectModel model;
 		private readonly TestSubsystem test;
 
-		public object Kind => CommandId.UnitTests;
+		public object CommandGroupId => CommandId.UnitTests;
 
 		public UnitTestCommands(EspIdfCMakeProjectModel model, TestSubsystem test)
 		{
@@ -71,7 +71,7 @@ internal class UnitTestsItem : FileItemBase
 			this.test = test;
 		}
 
-		public bool? GetCommandState(object command)
+		public bool? QueryCommandState(object command)
 		{
 			if (command is CommandId id)
 			{

@@ -7,7 +7,7 @@ using System.ComponentModel;
 /// Exposes the global coding-assistance settings to the options UI. Property changes go straight
 /// into the live settings object and are persisted only when Save is called.
 /// </summary>
-class CodingAssistanceSettingsModel : ObservableModelBase, IGlobalCodingAssistanceSettingsModel, INotifyPropertyChanged
+class CodingAssistanceSettingsModel : ObservableBase, IGlobalCodingAssistanceSettingsModel, INotifyPropertyChanged
 {
     private CppLanguageServiceObject _Service;
     private CppLanguageServiceSettings Settings => _Service.Settings;
