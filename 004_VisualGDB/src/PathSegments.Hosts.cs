@@ -1,4 +1,7 @@
+using BSPEngine;
 using System.IO;
+using System.Linq;
+using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Project;
@@ -104,4 +107,28 @@ internal partial class PathSegments
 	/// Runs commands on the build host; null when the project is built on this computer.
 	/// </summary>
 	public CommandRunner2 BuildRunner => IsRemote ? GetCommandRunner(BuildHost, false) : null;
+
+	ToolchainInfo _Toolchain;
+
+	/// <summary>
+	/// The toolchain that the project is built with: the one of this machine whose ID is the
+	/// build settings' ToolchainID (an empty version matches any version), evaluated with the
+	/// project's variables for the build machine. Null when the build settings name none or no
+	/// such toolchain is found.
+	/// </summary>
+	public ToolchainInfo Toolchain
+	{
+		get
+		{
+			if (_Toolchain == null)
+			{
+				ToolchainKey key = (Configuration.Build as BuildSubsystemSettingsWithToolchain)?.ToolchainID ?? default(ToolchainKey);
+				if (string.IsNullOrEmpty(key.ID))
+					return null;
+				ManagedToolchain found = AppHost.FrameworkCatalog.Toolchains.AllToolchains.FirstOrDefault(t => t.UniqueID == key.ID && (string.IsNullOrEmpty(key.Version) || t.Key.Version == key.Version));
+				_Toolchain = found?.Evaluate(BuildEnv, new EvaluationContext2(IsRemote ? BuildHost.Transport : default(TransportType)));
+			}
+			return _Toolchain;
+		}
+	}
 }
