@@ -140,7 +140,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
 
                     if (lookup != null)
                     {
-                        var sysroot = lookup.SysrootConfig.Path;
+                        var sysroot = lookup.SysrootConfig.SysrootPath;
 
                         if (sysroot != null && lookup.SysrootConfig.IsOnBuildMachine)
                         {
@@ -285,7 +285,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
             // user answers yes, the session is cancelled. If the user answers no, the path is used
             // anyway.
             if (string.IsNullOrEmpty(preferredTTY) || preferredTTY.Contains(" ") || !preferredTTY.StartsWith("/dev"))
-                if (Dialogs2.AskYesNo("Warning: suspicious Pseudo-TTY path detected: {0}. This can be caused by incorrectly configured SSHD server. Do you want to see instructions on fixing it?", new object[] { preferredTTY }))
+                if (Dialogs2.AskYesNo(string.Format("Warning: suspicious Pseudo-TTY path detected: {0}. This can be caused by incorrectly configured SSHD server. Do you want to see instructions on fixing it?", preferredTTY)))
                 {
                     Process.Start("http://support.example/KB/?ProblemID=motd");
                     throw new OperationCanceledException();
