@@ -133,7 +133,7 @@ class CMakeConfigurationBuilder
         // fails, the original path is kept.
         if (!m_Properties.IsUnixHost)
         {
-            if (m_Properties.Toolchain?.PathMode == PathMode2.Cygwin)
+            if (m_Properties.Toolchain?.Host == PathMode2.Cygwin)
             {
                 sourceDirectory = m_Properties.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(sourceDirectory, m_Properties.GDBCommands, false) ?? sourceDirectory;
                 LocalRootDirectory = m_Properties.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(Path.GetFullPath(LocalRootDirectory), m_Properties.GDBCommands, false) ?? LocalRootDirectory;
@@ -214,7 +214,7 @@ class CMakeConfigurationBuilder
         {
             AllEnv.Add(new CMakeVariable("LOCALAPPDATA", AppHost.LocalAppDataDirectory.Replace('\\', '/')));
 
-            if (m_Properties.Toolchain?.ToolchainSubtype == ToolchainSubtype.ARMCLang && bspContext.BSP is ArmToolchainSettings ntcs)
+            if (m_Properties.Toolchain?.Subtype == ToolchainSubtype.ARMCLang && bspContext.BSP is ArmToolchainSettings ntcs)
                 if (!string.IsNullOrEmpty(ntcs.ARMClangProcessor))
                     AllEnv.Add(new CMakeVariable("CMAKE_SYSTEM_PROCESSOR", ntcs.ARMClangProcessor));
 
@@ -624,7 +624,7 @@ class CMakeConfigurationBuilder
         if (!m_Properties.IsUnixHost)
         {
             var toolchain = m_Properties.Toolchain;
-            if (toolchain != null && toolchain.PathMode == PathMode2.Cygwin)
+            if (toolchain != null && toolchain.Host == PathMode2.Cygwin)
             {
                 CommandLineAction makeCommand = m_Properties.GDBCommands.ExpandCommandTemplate(m_Settings.MakeCommandTemplate, true);
                 if (string.IsNullOrEmpty(makeCommand?.Command))
