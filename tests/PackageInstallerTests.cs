@@ -11,6 +11,8 @@ using Xunit;
 /// PackageInstaller: installing a package file given on the command line (.vgdbxbsp) and the
 /// package catalog that the tool installs come from.
 /// </summary>
+// These tests set the process-wide action runner and data folder, so they do not run side by side.
+[Collection("AppHost")]
 public class PackageInstallerTests
 {
 	class Sink : ILineSink

@@ -8,6 +8,8 @@ using ZalmeZa.Commands;
 /// ProgramRunner: the installation steps that the SDK and package setups run (git clones, pip
 /// installs) under the console action runner.
 /// </summary>
+// These tests set the process-wide action runner and data folder, so they do not run side by side.
+[Collection("AppHost")]
 public class ProgramRunnerTests
 {
 	class Sink : ILineSink

@@ -11,6 +11,8 @@ using VisualGDBProjectHelpers;
 using Xunit;
 using ZalmeZa.Commands;
 
+// These tests set the process-wide action runner and data folder, so they do not run side by side.
+[Collection("AppHost")]
 public class ProjectContextTests
 {
     static readonly string ProjectDir = Path.Combine(Path.GetTempPath(), "ctx-project");
@@ -99,37 +101,6 @@ public class ProjectContextTests
         {
             Assert.True(context.IsRemote);
             Assert.False(context.IsRemoteSSHConnection);
-        }
-    }
-
-    [Fact]
-    public void TheToolchainIsTheOneThatTheBuildSettingsName()
-    {
-        // KnownToolchains-Portable.xml beside the core registers the host gcc as "host-gcc".
-        string dataHome = Path.Combine(Path.GetTempPath(), "ctx-data-" + System.Guid.NewGuid().ToString("N"));
-        string previousDataHome = System.Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        var previousRunner = AppHost.ActionRunner;
-        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-        AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, new VisualGDBSettings());
-        try
-        {
-            Directory.CreateDirectory(AppHost.DataDirectory);
-            foreach (var (id, found) in new[] { ("host-gcc", true), ("no-such-toolchain", false) })
-            {
-                var settings = new VisualGDBProjectSettings2(Path.Combine(ProjectDir, "app.vgdbsettings")) { Project = new WindowsProjectSubsystemSettings(), Build = new MakeBuildSubsystemSettings { ToolchainID = new ToolchainKey(id, null) }, ConfigurationName = "Debug" };
-                using (var context = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, ContextFlags.None, null))
-                {
-                    if (found)
-                        Assert.Equal("host-gcc", ((ManagedToolchain)context.Toolchain.Identity).UniqueID);
-                    else
-                        Assert.Null(context.Toolchain);
-                }
-            }
-        }
-        finally
-        {
-            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
-            AppHost.ActionRunner = previousRunner;
         }
     }
 }

@@ -12,6 +12,8 @@ using ZalmeZa.REST;
 /// The vendor tool download layer: tool releases that an SDK needs, installed from their download
 /// (a local file URL here) through the action runner.
 /// </summary>
+// These tests set the process-wide action runner and data folder, so they do not run side by side.
+[Collection("AppHost")]
 public class VendorToolTests : IDisposable
 {
 	readonly string _Dir = Path.Combine(Path.GetTempPath(), "bsp-tools-" + Guid.NewGuid().ToString("N"));
