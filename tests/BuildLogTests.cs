@@ -8,7 +8,7 @@ using ZalmeZa.Parsing.BuildLog;
 
 public class BuildLogTests
 {
-    class Events : IBuildEvents
+    internal class Events : IBuildEvents
     {
         public readonly List<BuildMessage> Messages = new List<BuildMessage>();
         public readonly List<LogLine> Lines = new List<LogLine>();

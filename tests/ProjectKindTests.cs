@@ -11,25 +11,6 @@ using ZalmeZa.Parsing.BuildLog;
 
 public class ProjectKindTests
 {
-    class Events : IBuildEvents
-    {
-        public readonly List<BuildMessage> Messages = new List<BuildMessage>();
-
-        class Pending : IPendingMessage
-        {
-            readonly Events _Owner;
-            public Pending(Events owner) { _Owner = owner; }
-            public void Complete(BuildMessage message, int status) => _Owner.Messages.Add(message);
-            public void Cancel() { }
-        }
-
-        public IPendingMessage CreatePendingMessage(ILifetimeHandle scope) => new Pending(this);
-        public ILifetimeHandle CreateBuildScope(LinkerCommand command) => null;
-        public void StoreLogLine(LogLine line) { }
-        public void Reset() { }
-        public void OnBuildCompleted(VirtualProjectBuildType buildType, bool succeeded) { }
-    }
-
     static string SaveSettings(string dir, ProjectSubsystemSettingsBase project)
     {
         // The name that the IDE guesses for a project's settings: <project>-<configuration>.vgdbsettings.
@@ -51,7 +32,7 @@ public class ProjectKindTests
             var context = BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null);
             Assert.Equal(ChannelOptions2.Read, context.Options);
 
-            var events = new Events();
+            var events = new BuildLogTests.Events();
             using (var parser = new BuildLogParser(null, context, null, events))
                 parser.ParseAndFormatBuildLogLine("src/main.c:4:2: error: 'x' undeclared", OutputLineType.Raw, null);
 
