@@ -147,4 +147,51 @@ int main(int argc, char **argv)
             Assert.Contains("no-such-program", error.Message);
         }
     }
+    /// <summary>
+    /// Symbols of shared libraries loaded only for those that the session's symbol filter
+    /// (PromptHandler) accepts, as Linux sessions set it from the project's symbol settings.
+    /// </summary>
+    class LibraryFilter : IPromptHandler
+    {
+        public readonly System.Collections.Generic.List<string> Asked = new System.Collections.Generic.List<string>();
+
+        public bool ShouldLoadSymbols(string libraryPath)
+        {
+            lock (Asked)
+                Asked.Add(libraryPath);
+            return libraryPath.Contains("libvgdbt");
+        }
+    }
+
+    [Fact]
+    public void LoadsSymbolsOfLibrariesThatTheFilterAccepts()
+    {
+        File.WriteAllText(Path.Combine(dir, "lib.c"), "int lib_value = 7;\nint lib_get(void) { return lib_value; }\n");
+        File.WriteAllText(Path.Combine(dir, "libprog.c"), "int lib_get(void);\nint add(int a, int b) { return a + b; }\nint main() { return add(lib_get(), 1) == 8 ? 0 : 1; }\n");
+        foreach (var args in new[] { "-g -shared -fPIC -o libvgdbt.so lib.c", "-g -O0 -o libprog libprog.c -L. -lvgdbt -Wl,-rpath," + dir })
+        {
+            var gcc = Process.Start(new ProcessStartInfo("gcc", args) { WorkingDirectory = dir, UseShellExecute = false });
+            gcc.WaitForExit();
+            Assert.Equal(0, gcc.ExitCode);
+        }
+
+        using (var context = LoadProject("$(ProjectDir)/libprog"))
+        {
+            var launch = context.q;
+            launch.a4(null, false);
+            var session = launch.f_4;
+            var filter = new LibraryFilter();
+            session.PromptHandler = filter;
+            ItemEventArgs stop = null;
+            var stopped = new ManualResetEvent(false);
+            session.StopReceived += (s, e) => { if (e.Reason == GDBController.KnownStopReason.Breakpoint) { stop = e; stopped.Set(); } };
+            Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
+
+            launch.y1_2(false);
+            Assert.True(stopped.WaitOne(20000), "no stop at the breakpoint");
+            lock (filter.Asked)
+                Assert.Contains(filter.Asked, p => p.EndsWith("/libvgdbt.so"));
+            Assert.Equal("7", session.EvaluateExpression("lib_value", stop.ThreadId, 0));
+        }
+    }
 }

@@ -220,7 +220,7 @@ public partial class GdbSession2 : GdbSession
             using (handle)
             {
                 NotifyBreakpointsUpdated(handle);
-                var filter = Owner.SymbolLoadFilter;
+                var filter = Owner.PromptHandler;
                 if (filter != null && updates != null)
                 {
                     foreach (BreakpointUpdate library in updates)

@@ -14,4 +14,5 @@ public interface IFileTransferer : ISshConnection
 	/// Removes the file; throws on failure.
 	/// </summary>
 	void DeleteFile(string path);
+	RemoteFileInfo GetFileInfo(string path);
 }

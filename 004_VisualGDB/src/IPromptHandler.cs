@@ -4,4 +4,9 @@
 /// </summary>
 public interface IPromptHandler
 {
+    /// <summary>
+    /// Whether the symbols of the shared library just loaded (its path as GDB reports it) are
+    /// loaded.
+    /// </summary>
+    bool ShouldLoadSymbols(string libraryPath);
 }

@@ -18,6 +18,8 @@ public class LocalHost : IFileTransferer
 
 	public void DeleteFile(string path) => File.Delete(path);
 
+	public RemoteFileInfo GetFileInfo(string path) => new RemoteFileInfo { ModifiedTime = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue };
+
 	public void RunScriptFile(string path, Action<string, SwitchState> onLine)
 	{
 		bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;

@@ -4,5 +4,5 @@ using System.Linq;
 public class MemoryExplorerHost : ToolWindowHostBase
 {
 public VisualGDB.Backend.Embedded.MemoryExplorer.MemoryExplorerController MemoryExplorer = new VisualGDB.Backend.Embedded.MemoryExplorer.MemoryExplorerController();
-internal MemoryExplorerBackend BackendHelper = new MemoryExplorerBackend();
+internal DebugTipNotifier BackendHelper = new DebugTipNotifier();
 }

@@ -25,6 +25,18 @@ public class RemoteFileController : IFileTransferer
 
 	public void DeleteFile(string path) => _Runner.RunCommandChecked("rm", "-f " + Quote(path));
 
+	/// <summary>
+	/// The modification time comes from stat (seconds since 1970, UTC).
+	/// </summary>
+	public RemoteFileInfo GetFileInfo(string path)
+	{
+		var result = _Runner.RunCommand("stat", "-c %Y " + Quote(path));
+		long seconds;
+		if (result.ExitCode != 0 || result.OutputLines == null || result.OutputLines.Count == 0 || !long.TryParse(result.OutputLines[0].Trim(), out seconds))
+			return new RemoteFileInfo { ModifiedTime = DateTime.MinValue };
+		return new RemoteFileInfo { ModifiedTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds) };
+	}
+
 	public void RunScriptFile(string path, Action<string, SwitchState> onLine)
 	{
 		var output = _Runner.RunCommand("sh", Quote(path), null, null, -1, CommandFlags.None, (line, type) => onLine?.Invoke(line, type == OutputLineType.Error ? SwitchState.Off : SwitchState.On));

@@ -313,13 +313,13 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
             try
             {
                 var buildFS = Context.BuildRunner;
-                if (buildFS.DirectoryExists(transfer.SourceFilePath))
+                if (buildFS.FileExists(transfer.SourceFilePath))
                 {
                     // The stripped copy sits next to the original with a "-stripped" suffix, e.g.
                     // "/build/app" gives "/build/app-stripped". objcopy reruns only when the copy
                     // is missing or not newer than the original.
                     var strippedPath = transfer.SourceFilePath + "-stripped";
-                    if (!buildFS.DirectoryExists(strippedPath) || buildFS.controller.GetFileInfo(strippedPath).ModifiedTime <= buildFS.controller.GetFileInfo(transfer.SourceFilePath).ModifiedTime)
+                    if (!buildFS.FileExists(strippedPath) || buildFS.controller.GetFileInfo(strippedPath).ModifiedTime <= buildFS.controller.GetFileInfo(transfer.SourceFilePath).ModifiedTime)
                     {
                         try
                         {
@@ -368,7 +368,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         }
 
         // Macros are expanded only after every skip check has passed.
-        transfer = Context.Macros.ExpandFileTransfer(transfer);
+        transfer = transfer.ExpandVariables(Context.BuildEnv);
 
         return new DeploymentModel.DeploymentTarget(a.ShortProjectName)
         {
@@ -458,12 +458,12 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         {
             if (_.BuildTimeDirectoryIsLocal)
             {
-                _.Directories.AlternativeNoteFileDirectoryOnBuildMachine = conn.PathMapper.MapToTarget(_.Directories.BaseDirectoryOnWindowsMachine, Context.Macros);
-                _.Directories.BuildTimeDirectoryOnBuildMachine = conn.PathMapper.MapToTarget(_.Directories.BuildTimeDirectoryOnBuildMachine, Context.Macros);
+                _.Directories.AlternativeNoteFileDirectoryOnBuildMachine = conn.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(_.Directories.BaseDirectoryOnWindowsMachine, Context.BuildEnv, false);
+                _.Directories.BuildTimeDirectoryOnBuildMachine = conn.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(_.Directories.BuildTimeDirectoryOnBuildMachine, Context.BuildEnv, false);
             }
         }
         else if (!_.BuildTimeDirectoryIsLocal)
-            _.Directories.BuildTimeDirectoryOnBuildMachine = conn.PathMapper.MapToHost(_.Directories.BuildTimeDirectoryOnBuildMachine, null, Context.Macros, DebugSession3.PathKind.Absolute);
+            _.Directories.BuildTimeDirectoryOnBuildMachine = conn.CurrentSourceDirMapping.GDBSourcePathToLocalSourcePath(_.Directories.BuildTimeDirectoryOnBuildMachine, Context.BuildEnv, true, false);
     }
 
     public DeploymentModel.DeployedItemSummary[] GetDeployedItems()
@@ -626,7 +626,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         if (!string.IsNullOrEmpty(dbg?.ProgramArguments))
             execCmd = execCmd + " " + Context.BuildEnv.ExpandVariables(dbg.ProgramArguments);
 
-        var ownerSettings = Context.HostManager.Hosts.Find(conn.HostSettings.HostName);
+        var ownerSettings = f64.Load(conn.HostSettings.HostName);
         var gdbEnv = new CommandLineAction
         {
             Command = "", Environment = ModifiedEnvirionment.FromSingleString(dbg?.ProgramEnvironment)
@@ -755,7 +755,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
                 var buildRunner = m_Session.Context.BuildRunner;
                 string localPath = Path.Combine(m_Session.Context.DataDirectory + "/LiveWatchCache", PathUtil2.ToFullPath(path));
                 Directory.CreateDirectory(Path.GetDirectoryName(localPath));
-                if (!buildRunner.target.DownloadFile(path, localPath, out string error, null))
+                if (!buildRunner.target.TryCopyFromLinux(path, localPath, out string error, null))
                     throw new Exception(error);
                 return localPath;
             }

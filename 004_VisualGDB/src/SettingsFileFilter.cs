@@ -15,4 +15,10 @@ public interface SettingsFileFilter
 	/// activate is set) with its nodes expanded or collapsed as given.
 	/// </summary>
 	ILineSink CreateOutputSink(NodeExpansionMode expansion, bool activate);
+
+	/// <summary>
+	/// The host of the session's tool window that is in front (for example the memory explorer);
+	/// null when none is.
+	/// </summary>
+	ToolWindowHostBase ActiveHost { get; }
 }

@@ -531,6 +531,12 @@ public struct ToolchainFlags
     public string? CommonFlags => CompilationFlags?.COMMONFLAGS;
 
     /// <summary>
+    /// The toolchain has a sysroot of its own: a copy of the target's files that lies with the
+    /// toolchain on the machine that builds the program (and runs GDB there).
+    /// </summary>
+    public bool IsOnBuildMachine => SysrootPath != null;
+
+    /// <summary>
     /// An empty relative sysroot is stored as null, so it counts as unspecified.
     /// </summary>
     public ToolchainFlags(LoadedToolchain? toolchain, string? toolchainDirectory)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using BSPEngine;
+using ZalmeZa.Commands;
 
 /// <summary>
 /// The host-wide settings of SSH hosts (SSH Host Manager, Host-wide Settings): one XML file per
@@ -26,6 +27,15 @@ public static class f64
 		/// Counts the saves of these settings (the tool that edits them raises it).
 		/// </summary>
 		public int SettingsGeneration;
+		/// <summary>
+		/// Variables set for every program that is started on the host (a program's own
+		/// environment comes after them).
+		/// </summary>
+		public ModifiedEnvirionment Environment;
+		/// <summary>
+		/// The valgrind that profiling runs on the host; null for "valgrind" from the PATH.
+		/// </summary>
+		public string ValgrindExecutable;
 	}
 
 	public static string Directory => Path.Combine(AppHost.DataDirectory, "HostSettings");

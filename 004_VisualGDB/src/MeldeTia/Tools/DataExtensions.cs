@@ -219,6 +219,11 @@ namespace MeldeTia.Tools
 			return new[] { item }.Concat(items.EnsureNotNull());
 		}
 
+		public static IEnumerable<string> ExceptNullOrEmpty(this IEnumerable<string> items)
+		{
+			return items.EnsureNotNull().Where(x => !string.IsNullOrEmpty(x));
+		}
+
 		//Returns the index of the first item that matches, or null when none does
 		public static int? IndexOf<T>(this IEnumerable<T> items, Func<T, bool> predicate)
 		{

@@ -1,0 +1,12 @@
+using System;
+
+/// <summary>
+/// What a file system tells of one file (IFileTransferer.GetFileInfo).
+/// </summary>
+public struct RemoteFileInfo
+{
+	/// <summary>
+	/// When the file was last written (UTC); DateTime.MinValue when the file does not exist.
+	/// </summary>
+	public DateTime ModifiedTime;
+}
