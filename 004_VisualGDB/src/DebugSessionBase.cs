@@ -22,7 +22,8 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 	protected readonly DebugSubsystemSettingsBase DebugSettings;
 	protected readonly GDBSessionLaunchOptions SessionLaunchOptions;
 	protected GdbSession2 Session;
-	RunOptions _GdbProcess;
+	CommandChannel _GdbProcess;
+	CommandRunner2 _TargetRunner, _GdbRunner;
 	readonly ManualResetEvent _Ended = new ManualResetEvent(false);
 
 	public DebugSessionBase(DebugLaunchContext context, DebugSubsystemSettingsBase settings, GDBSessionLaunchOptions options)
@@ -80,6 +81,87 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 		return new GdbInterruptHandler(Session);
 	}
 
+	/// <summary>
+	/// A gdbserver that a session started for its program: its settings and its console.
+	/// </summary>
+	public class GdbServerInstance
+	{
+		public VisualGDBProjectHelpers.CommonGDBServerSettings ServerSettings;
+		public CommandArgs2 ServerProcess;
+	}
+
+	/// <summary>
+	/// The gdbserver that runs the program; null while GDB starts the program itself (as every
+	/// session of this build does).
+	/// </summary>
+	protected GdbServerInstance GdbServer;
+
+	/// <summary>
+	/// Runs commands on the machine that the program runs on: the project's target host, or this
+	/// computer.
+	/// </summary>
+	protected CommandRunner2 TargetRunner => _TargetRunner ?? (_TargetRunner = Context.GetCommandRunner(Context.TargetHost, false));
+
+	/// <summary>
+	/// Runs commands on the machine that runs GDB: the host that the debug settings name, else the
+	/// target host, else this computer.
+	/// </summary>
+	protected CommandRunner2 GdbRunner => _GdbRunner ?? (_GdbRunner = Context.GetCommandRunner(Context.DebugHost, false));
+
+	/// <summary>
+	/// The console of the debugged program (SetupTerminal sets it); null while the program writes
+	/// to GDB's own console.
+	/// </summary>
+	protected CommandArgs2 ProgramConsole { get; private set; }
+
+	/// <summary>
+	/// Makes the console the debugged program's: the previous one is closed. The level tells what
+	/// the console's lines are in the session log.
+	/// </summary>
+	protected void SetInferiorTerminal(CommandArgs2 console, GdbLogSink.LogLevel level)
+	{
+		if (ProgramConsole != null && ProgramConsole != console)
+			ProgramConsole.Dispose();
+		ProgramConsole = console;
+	}
+
+	/// <summary>
+	/// Gives the program a console of its own (a terminal on the machine that runs it) once GDB
+	/// has started, before the program is loaded; env is the environment of a terminal program
+	/// started for it. Here the program writes to GDB's console.
+	/// </summary>
+	protected virtual void SetupTerminal(CommandRunner2 runner, ModifiedEnvirionment env)
+	{
+	}
+
+	/// <summary>
+	/// How the program is started under a gdbserver (the gdbserver of the launch parameters).
+	/// </summary>
+	protected DeploymentModel.LaunchSettings LaunchSettings => new DeploymentModel.LaunchSettings(LaunchParameters, Context.BuildEnv);
+
+	/// <summary>
+	/// The built files that are copied to the machines they run on before the program starts
+	/// (stripped of their debug symbols where the settings ask for it and strip is not set); null
+	/// when nothing is copied, as for a program debugged where it was built.
+	/// </summary>
+	protected virtual List<DeploymentModel.DeploymentTarget> CollectDeployedArtifacts(bool strip = false)
+	{
+		return null;
+	}
+
+	/// <summary>
+	/// Copies every file of CollectDeployedArtifacts to where it runs.
+	/// </summary>
+	protected void DeployAllArtifacts()
+	{
+		var targets = CollectDeployedArtifacts(false);
+		if (targets == null)
+			return;
+		foreach (var target in targets)
+			if (target.Condition != VisualGDB.Backend.Subsystems.Debugging.RemoteDebugSubsystemSettings.DeploymentCondition.Never)
+				target.Deploy(Context);
+	}
+
 	public virtual StepOverInterruptsContext StepOverContext => null;
 
 	public virtual bool KeepConsoleAfterExit => false;
@@ -126,8 +208,14 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 		var action = new CommandLineAction { Command = gdb, Arguments = args, WorkingDirectory = workingDir, Environment = parameters?.GDBEnvironment };
 		ConfigureEnvironment(DebugTool.GDB, action);
 		Context.ReportCommand(action.CommandLine, ZalmeZa.Building.OutputLineType.Info, action);
-		_GdbProcess = new RunOptions(action, session, null, RunOptions.Flags.Default, null);
-		_GdbProcess.Start();
+		if (GdbRunner.IsLocal)
+		{
+			var process = new RunOptions(action, session, null, RunOptions.Flags.Default, null);
+			process.Start();
+			_GdbProcess = process;
+		}
+		else
+			_GdbProcess = GdbRunner.StartSessionProcessFromAction(session, action);
 		Session = session;
 		if (!session.AttachTransport(_GdbProcess, true) || !session.VersionInfo.IsValid)
 			throw new Exception("Cannot start " + gdb + ": it did not answer as a GDB with the machine interface");
@@ -135,6 +223,7 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 
 		RunStartupCommands(DebugSettings?.AdditionalStartupCommands?.GDBPreStartupCommands);
 		ConfigureDebugger();
+		SetupTerminal(GdbRunner, action.Environment);
 
 		string program = DebuggedProgram;
 		var loaded = session.ExecuteMi("-file-exec-and-symbols " + QuoteArgument(program));
@@ -195,6 +284,8 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 			Session = null;
 		}
 		_GdbProcess = null;
+		if (!KeepConsoleAfterExit)
+			SetInferiorTerminal(null, GdbLogSink.LogLevel.Program);
 	}
 
 	public virtual void Dispose()

@@ -328,7 +328,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
                                 throw new Exception("Missing objcopy");
 
                             string objCopyPath = objcopyPath;
-                            if (!buildFS.RunCommand(objCopyPath, "--strip-debug \"" + transfer.SourceFilePath + "\" \"" + strippedPath + "\"", null, Context.Toolchain.GetEnvironment(), -1, CommandFlags.None, (line, type) => Diagnostics2.Log.Info(line)).Succeeded)
+                            if (!buildFS.RunCommand(objCopyPath, "--strip-debug \"" + transfer.SourceFilePath + "\" \"" + strippedPath + "\"", null, Context.Toolchain.GetEnvironment(), -1, CommandFlags.None, (line, type) => Diagnostics2.Log.Info(line)).Success)
                                 throw new Exception("Failed to strip debug symbols. Objcopy failed.");
                         }
                         catch
@@ -753,7 +753,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
             if (m_Session.GdbRunner?.IsLocal == false)
             {
                 var buildRunner = m_Session.Context.BuildRunner;
-                string localPath = Path.Combine(m_Session.Context.DataDirectory + "/LiveWatchCache", PathUtil2.ToFullPath(path));
+                string localPath = Path.Combine(AppHost.DataDirectory + "/LiveWatchCache", PathUtil2.ToFullPath(path));
                 Directory.CreateDirectory(Path.GetDirectoryName(localPath));
                 if (!buildRunner.target.TryCopyFromLinux(path, localPath, out string error, null))
                     throw new Exception(error);
