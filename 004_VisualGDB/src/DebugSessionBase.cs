@@ -162,6 +162,46 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 				target.Deploy(Context);
 	}
 
+	/// <summary>
+	/// What is asked for when the program is started without the debugger.
+	/// </summary>
+	public class LaunchRequest
+	{
+		/// <summary>
+		/// The machine that runs the program's gdbserver; not set for this computer.
+		/// </summary>
+		public ZalmeZa.Commands.RemoteHostSettings RemotePath;
+		/// <summary>
+		/// A running process to attach to instead of starting the program.
+		/// </summary>
+		public int? PythonPyCAttachPID;
+	}
+
+	/// <summary>
+	/// Starts the program without the debugger, with the arguments, working directory and
+	/// environment of the launch parameters, in a console of its own on this computer.
+	/// </summary>
+	public virtual void RunLaunchCommand(LaunchRequest request)
+	{
+		var parameters = LaunchParameters;
+		var environment = new ModifiedEnvirionment();
+		foreach (var record in ModifiedEnvirionment.FromSingleString(parameters?.ProgramEnvironment)?.Records ?? new List<ModifiedEnvirionment.Record>())
+			environment.Set(record.VariableName, Context.BuildEnv.ExpandVariables(record.Value));
+		var action = new CommandLineAction
+		{
+			Command = DebuggedProgram,
+			Arguments = string.IsNullOrEmpty(parameters?.ProgramArguments) ? null : Context.BuildEnv.ExpandVariables(parameters.ProgramArguments),
+			WorkingDirectory = string.IsNullOrEmpty(parameters?.WorkingDirectory) ? Context.ProjectDirectory : Context.BuildEnv.ExpandVariables(parameters.WorkingDirectory),
+			Environment = environment,
+		};
+		ConfigureEnvironment(DebugTool.Generic, action);
+		Context.ReportCommand(action.CommandLine, ZalmeZa.Building.OutputLineType.Info, action);
+		bool startupError;
+		var program = new AsyncTool(action, System.IO.Path.GetFileName(action.Command), null, false, out startupError, false, false, null);
+		if (startupError)
+			throw new Exception(program.AllText.Trim());
+	}
+
 	public virtual StepOverInterruptsContext StepOverContext => null;
 
 	public virtual bool KeepConsoleAfterExit => false;
