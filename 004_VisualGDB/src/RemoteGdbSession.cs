@@ -424,7 +424,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
             var mainProject = Context.GetSubsystem<CoverageProvider>(false);
             if (mainProject != null)
             {
-                var root = mainProject.GetCoverageInfo(Context);
+                var root = mainProject.GetCodeCoverageInfo(Context);
                 _FixupCompilationPaths(conn, root);
                 if (root != null)
                 {

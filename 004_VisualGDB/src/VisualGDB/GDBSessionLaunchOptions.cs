@@ -30,6 +30,10 @@ namespace VisualGDB
 		public string IntegrationTestFileToRecord;
 		public CMakeDebuggerEndpoint CMakeEndpoint;
 		/// <summary>
+		/// The profiling session to run the program in; null to debug it.
+		/// </summary>
+		public LanlaLix.LanlaLixSettings ProfilingSettings;
+		/// <summary>
 		/// A session that debugs something other than the program itself (CMake scripts, a trace).
 		/// </summary>
 		public HighLevelDebugParameters HighLevelParameters;
