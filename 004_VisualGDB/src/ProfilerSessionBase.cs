@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using ZalmeZa.Commands;
 using VisualGDB.Common_GUI;
+using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Linux_Packages;
 using VisualGDBExtensibility;
 
@@ -89,7 +90,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         return "valgrind";
         }
 
-    protected bool IsValgrindRunning { get { return ValgrindProcess?.s_2 ?? false; } }
+    protected bool IsValgrindRunning { get { return ValgrindProcess?.IsRunning ?? false; } }
 
     protected struct CommandPair
         {
@@ -171,7 +172,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
 
         // IsValgrindReady also returns true once either console stops, so this wait ends early on
         // failure as well as on success.
-        AppHost.c(new ConditionWaitContext
+        AppHost.WaitFor(new ConditionWaitContext
             {
             IsCompleted = IsValgrindReady,
             TimeLimit = 10000,
@@ -220,9 +221,9 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
 
         // With a valid host GDB connects to host:port. Otherwise the host is left empty.
         if(RemoteHostSettings.IsValid(starter.TargetHost))
-            session.ka(string.Format("-target-select remote {0}:{1}", starter.TargetHost.HostName, GdbPort), default(CommandOptions2));
+            session.ExecuteMi(string.Format("-target-select remote {0}:{1}", starter.TargetHost.HostName, GdbPort), default(CommandOptions2));
         else
-            session.ka(string.Format("-target-select remote :{0}", GdbPort), default(CommandOptions2));
+            session.ExecuteMi(string.Format("-target-select remote :{0}", GdbPort), default(CommandOptions2));
         GdbSession = session;
         }
 

@@ -19,7 +19,7 @@ internal class ValgrindAnalyzer : ProfilerSessionBase
     {
         base.AttachHandlers(session, segments);
         session.CommandSent += OnInferiorStopped;
-        session.TargetStopped += GetMemcheckMessage;
+        session.StopPrepared += GetMemcheckMessage;
         OutputMonitor.OutputReceived += ProcessValgrindOutput;
     }
 
@@ -29,11 +29,11 @@ internal class ValgrindAnalyzer : ProfilerSessionBase
     /// </summary>
     private void GetMemcheckMessage(ResponseSession session, StopContext context)
     {
-        if (context.Reason == GDBController.KnownStopReason.SignalReceived && context.Details?.Get("signal-name")?.ParseConstantString() == "SIGTRAP")
+        if (context.Reason == GDBController.KnownStopReason.SignalReceived && context.Notification?.GetValue("signal-name")?.AsString() == "SIGTRAP")
         {
             string message = this.DequeueOutput(500);
             if (message != null)
-                context.AdditionalMessage = message;
+                context.Description = message;
         }
     }
 
@@ -133,7 +133,7 @@ internal class ValgrindAnalyzer : ProfilerSessionBase
         _RanAnyCommands.WaitOne();
     }
 
-    private void OnInferiorStopped(ResponseSession session)
+    private void OnInferiorStopped(ResponseSession session, string text, ICommandSource data)
     {
         _RanAnyCommands.Set();
     }
