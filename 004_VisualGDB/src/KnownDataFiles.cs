@@ -87,6 +87,11 @@ public static class KnownDataFiles
 
 	public static readonly XmlResource<TestFrameworkDefinition> ESPIDFTestFramework = new XmlResource<TestFrameworkDefinition>("ESPIDFTestFramework.xml");
 
+	/// <summary>
+	/// The framework of test programs that run on this machine (projects debugged with GDB here).
+	/// </summary>
+	public static readonly XmlResource<TestFrameworkDefinition> HostTestFramework = new XmlResource<TestFrameworkDefinition>("HostTestFramework.xml");
+
 	public static readonly XmlResource<KnownHeaderCollection> KnownHeaders = new XmlResource<KnownHeaderCollection>("KnownHeaders.xml");
 
 	public static readonly XmlResource<ProfilerConfiguration> ProfilerConfiguration = new XmlResource<ProfilerConfiguration>("ProfilerConfiguration.xml");

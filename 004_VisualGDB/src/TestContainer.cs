@@ -24,9 +24,7 @@ public abstract class TestContainer : IDisposable
 	{
 		if (!File.Exists(file))
 			throw new FileNotFoundException("Test container not found: " + file, file);
-		// The tests run in a debug session of the program (TestSession), which needs the GDB
-		// session launcher; neither is in this build yet.
-		throw new NotSupportedException("Cannot run the tests of " + file + ": this build has no test session (TestSession) and no GDB session launcher");
+		return ProjectTestContainer.Create(file, log, ideInfo, customTarget);
 	}
 
 	public abstract void SetLogCallback(Action<string> callback);

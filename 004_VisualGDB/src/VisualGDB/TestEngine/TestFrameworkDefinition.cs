@@ -36,6 +36,12 @@ namespace VisualGDB.TestEngine
 			public TestSelectionModeBase TestSelection;
 			public TestReportChannelBase TestReportChannel;
 			public TestHook[] TestHooks;
+			/// <summary>
+			/// How the tests are found in the built program: each function symbol whose name
+			/// matches is a test; the group "name" gives the test's name (else the whole symbol),
+			/// the group "suite" its suite.
+			/// </summary>
+			public string TestSymbolRegex;
 
 			/// <summary>
 			/// The settings of a platform over the common ones: lists are joined (the common
@@ -57,6 +63,7 @@ namespace VisualGDB.TestEngine
 					ConfigurableProperties = platform.ConfigurableProperties ?? common.ConfigurableProperties,
 					TestSelection = platform.TestSelection ?? common.TestSelection,
 					TestReportChannel = platform.TestReportChannel ?? common.TestReportChannel,
+					TestSymbolRegex = platform.TestSymbolRegex ?? common.TestSymbolRegex,
 				};
 			}
 
