@@ -192,7 +192,7 @@ int main(int argc, char **argv)
 }
 ";
 
-    static void CreateTestProject(string dir)
+    internal static void CreateTestProject(string dir)
     {
         File.WriteAllText(Path.Combine(dir, "tests.c"), TestProgram);
         var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o tests tests.c") { WorkingDirectory = dir, UseShellExecute = false });
@@ -231,6 +231,8 @@ int main(int argc, char **argv)
         var report = BSPEngine.XmlTools.LoadObject<VisualGDB.TestRunReport>(Path.Combine(dir, "report.xml"));
         Assert.Equal(new[] { "Addition", "Subtraction" }, report.TestRuns.Select(r => r.TestID));
         Assert.Equal("5 - 3 is not 3", report.TestRuns[1].Details.Single().ToString());
+        int line = TestProgram.Split('\n').ToList().FindIndex(l => l.StartsWith("void test_Addition")) + 1;
+        Assert.Equal(Path.Combine(dir, "tests.c") + ":" + line, report.TestRuns[0].TestLocation);
 
         (exitCode, output) = Run(dir, "/runtests", "/targetpath:tests", "/testregex:^Add", "tests.vgdbsettings");
         Assert.True(exitCode == 0, output);

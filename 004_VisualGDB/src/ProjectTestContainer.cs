@@ -58,7 +58,10 @@ class ProjectTestContainer : TestContainer
 			throw new Exception("The test framework " + definition.ID + " does not support this machine");
 		}
 
-		_TargetPath = customTarget?.RawPath ?? _Context.BuildEnv.ExpandVariables(string.IsNullOrEmpty(launch.DebuggedProgram) ? "$(TargetPath)" : launch.DebuggedProgram);
+		// The chosen target (of a project with several) is the program that the session runs.
+		if (customTarget?.RawPath != null)
+			_Context.BuildEnv.SetVariableValue("TargetPath", customTarget.RawPath);
+		_TargetPath = _Context.BuildEnv.ExpandVariables(string.IsNullOrEmpty(launch.DebuggedProgram) ? "$(TargetPath)" : launch.DebuggedProgram);
 	}
 
 	/// <summary>
@@ -125,6 +128,22 @@ class ProjectTestContainer : TestContainer
 				NumericID = (uint)result.Count + 1,
 				ReferenceAddress = symbol.Address,
 			});
+		}
+
+		// Where each test is defined: the first line of its code in the program's line table.
+		using (var reader = new DwarfReader(_TargetPath))
+		{
+			var lines = reader.BuildSymbols(SymbolSource.ElfSymbols, FileFlags.Read, ResolverOptions.Default).UnitList.Symbols.SelectMany(u => u.LineProgram?.Lines ?? new LineInfoDecoder.LineEntry[0]).Where(l => l.HasFile).ToLookup(l => l.Address);
+			for (int i = 0; i < result.Count; i++)
+			{
+				var line = lines[result[i].ReferenceAddress.Value].FirstOrDefault();
+				if (!line.HasFile)
+					continue;
+				var test = result[i];
+				test.FilePath = line.File.FullPath;
+				test.LineNumber = line.Line;
+				result[i] = test;
+			}
 		}
 
 		Report(string.Format("Found {0} tests in {1}", result.Count, _TargetPath));
