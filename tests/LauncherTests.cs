@@ -192,7 +192,7 @@ int main(int argc, char **argv)
 }
 ";
 
-    internal static void CreateTestProject(string dir)
+    static void CreateTestProject(string dir)
     {
         File.WriteAllText(Path.Combine(dir, "tests.c"), TestProgram);
         var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o tests tests.c") { WorkingDirectory = dir, UseShellExecute = false });
@@ -209,34 +209,16 @@ int main(int argc, char **argv)
     }
 
     [Fact]
-    public void ListTestsSwitchListsTheTestsOfTheProgram()
+    public void TestSwitchesRefuseWithoutALicence()
     {
         string dir = CreateDirectory();
         CreateTestProject(dir);
-        var (exitCode, output) = Run(dir, "/listtests", "/targetpath:tests", "tests.vgdbsettings");
-        Assert.True(exitCode == 0, output);
-        var lines = output.Split('\n').Select(l => l.Trim()).ToArray();
-        Assert.Equal(new[] { "Addition", "Subtraction" }, lines.SkipWhile(l => l != "Discovered the following tests:").Skip(1).Take(2));
-    }
-
-    [Fact]
-    public void RunTestsSwitchRunsTheChosenTestsAndSavesTheReport()
-    {
-        string dir = CreateDirectory();
-        CreateTestProject(dir);
-        var (exitCode, output) = Run(dir, "/runtests", "/targetpath:tests", "/output:report.xml", "tests.vgdbsettings");
-        Assert.True(exitCode == 0, output);
-        Assert.Contains("Addition - Passed", output);
-        Assert.Contains("Subtraction - Failed", output);
-        var report = BSPEngine.XmlTools.LoadObject<VisualGDB.TestRunReport>(Path.Combine(dir, "report.xml"));
-        Assert.Equal(new[] { "Addition", "Subtraction" }, report.TestRuns.Select(r => r.TestID));
-        Assert.Equal("5 - 3 is not 3", report.TestRuns[1].Details.Single().ToString());
-        int line = TestProgram.Split('\n').ToList().FindIndex(l => l.StartsWith("void test_Addition")) + 1;
-        Assert.Equal(Path.Combine(dir, "tests.c") + ":" + line, report.TestRuns[0].TestLocation);
-
-        (exitCode, output) = Run(dir, "/runtests", "/targetpath:tests", "/testregex:^Add", "tests.vgdbsettings");
-        Assert.True(exitCode == 0, output);
-        Assert.Contains("Addition - Passed", output);
-        Assert.DoesNotContain("Subtraction", output.Substring(output.IndexOf("Starting a test session")));
+        foreach (var mode in new[] { "/listtests", "/runtests" })
+        {
+            var (exitCode, output) = Run(dir, mode, "/targetpath:tests", "/output:report.xml", "tests.vgdbsettings");
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Your edition does not support unit test frameworks (Custom)", output);
+        }
+        Assert.False(File.Exists(Path.Combine(dir, "report.xml")));
     }
 }

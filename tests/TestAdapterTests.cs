@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Text;
 using MeldeTia.Tools;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Adapter;
 using Microsoft.VisualStudio.TestPlatform.ObjectModel.Logging;
-using VisualGDB.Backend.Subsystems;
 using VisualGDBTestExtensionShared;
 using Xunit;
 
@@ -59,24 +57,5 @@ public class TestAdapterTests
             Assert.All(block.ReadData(0, block.LengthInBytes), b => Assert.Equal(0, b));
         }
         File.Delete(Path.Combine(Path.GetTempPath(), name + ".shm"));
-    }
-
-    [Fact]
-    public void TestsOfAContainerAreRunAndRecorded()
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "adapter-" + Path.GetRandomFileName());
-        Directory.CreateDirectory(dir);
-        LauncherTests.CreateTestProject(dir);
-        string source = Path.Combine(dir, "tests.vgdbtestcontainer");
-        BSPEngine.XmlTools.SaveObject(new VisualGDBTestContainer
-        {
-            SettingsFile = Path.Combine(dir, "tests.vgdbsettings"),
-            Target = new UnitTestTargetInfo { RawPath = Path.Combine(dir, "tests") },
-        }, source);
-        var handle = new RecordingHandle();
-
-        new VisualGDBTestExecutor().RunTests(new[] { source }, null, handle);
-
-        Assert.Equal(new[] { ("Addition", TestOutcome.Passed), ("Subtraction", TestOutcome.Failed) }, handle.Results.Select(r => (r.TestCase.FullyQualifiedName, r.Outcome)));
     }
 }

@@ -16,7 +16,8 @@ using static VisualGDB.TestEngine.TestSelectionModeBase;
 /// The tests of a project whose program runs on this machine under GDB (LocalDebugSubsystemSettings):
 /// found in the program's symbols by the host test framework (HostTestFramework.xml), run in a
 /// debug session of the project with the chosen tests on the command line, their reports read
-/// from a pipe that the program finds in its environment.
+/// from a pipe that the program finds in its environment. Like every test framework, it needs the
+/// Custom edition.
 /// </summary>
 class ProjectTestContainer : TestContainer
 {
@@ -70,6 +71,11 @@ class ProjectTestContainer : TestContainer
 	/// </summary>
 	internal static TestContainer Create(string file, BuildLogParser log, IDELevelProjectInfoForDebugging ideInfo, UnitTestTargetInfo customTarget)
 	{
+		// A test framework needs the Custom edition, as for the frameworks that projects configure
+		// (BspContext.CreateTestFramework).
+		if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
+			throw new Exception("Your edition does not support unit test frameworks (" + EditionChecker.Edition.Custom + ")");
+
 		string settingsFile = file;
 		if (file.EndsWith(".vgdbtestcontainer", StringComparison.InvariantCultureIgnoreCase))
 		{
