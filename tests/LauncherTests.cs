@@ -103,98 +103,9 @@ public class LauncherTests
         Assert.Contains(tokens, t => t.StartsWith("-D__GNUC__="));
     }
 
-    /// <summary>
-    /// A test program as the host test framework finds and runs it: test_* functions, the chosen
-    /// tests named on its command line, its reports sent to the socket named in TEST_REPORT_PIPE.
-    /// </summary>
-    const string TestProgram = @"#include <stdint.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/socket.h>
-#include <sys/un.h>
-#include <unistd.h>
-
-static int report = -1;
-
-static void send_packet(unsigned char *body, int len)
-{
-    unsigned char header = (unsigned char)len;
-    write(report, &header, 1);
-    write(report, body, len);
-}
-
-static int put_string(unsigned char *p, const char *s)
-{
-    uint32_t len = strlen(s);
-    memcpy(p, &len, 4);
-    memcpy(p + 4, s, len);
-    return 4 + len;
-}
-
-static void report_started(const char *name)
-{
-    unsigned char body[200] = { 1 };
-    /* Test number 0 and no address: the test is known by its name. */
-    send_packet(body, 1 + 4 + 1 + 8 + put_string(body + 14, name));
-}
-
-static void report_message(const char *text)
-{
-    unsigned char body[200] = { 3, 0 };
-    send_packet(body, 2 + put_string(body + 2, text));
-}
-
-static void report_failure(const char *summary)
-{
-    unsigned char body[200] = { 4, 1, 0, 0, 0, 1 };
-    send_packet(body, 6 + put_string(body + 6, summary));
-}
-
-static void report_ended(void)
-{
-    unsigned char body[1] = { 2 };
-    send_packet(body, 1);
-}
-
-void test_Addition(void)
-{
-    report_message(""2 + 2 = 4"");
-}
-
-void test_Subtraction(void)
-{
-    if (5 - 3 != 3)
-        report_failure(""5 - 3 is not 3"");
-}
-
-static const struct { const char *name; void (*run)(void); } tests[] = {
-    { ""Addition"", test_Addition },
-    { ""Subtraction"", test_Subtraction },
-};
-
-int main(int argc, char **argv)
-{
-    struct sockaddr_un address = { AF_UNIX };
-    strncpy(address.sun_path, getenv(""TEST_REPORT_PIPE""), sizeof(address.sun_path) - 1);
-    report = socket(AF_UNIX, SOCK_STREAM, 0);
-    if (connect(report, (struct sockaddr *)&address, sizeof(address)))
-        return 1;
-    for (int i = 1; i < argc; i++)
-        for (unsigned j = 0; j < sizeof(tests) / sizeof(tests[0]); j++)
-            if (!strcmp(argv[i], tests[j].name))
-            {
-                report_started(tests[j].name);
-                tests[j].run();
-                report_ended();
-            }
-    close(report);
-    return 0;
-}
-";
-
     static void CreateTestProject(string dir)
     {
-        File.WriteAllText(Path.Combine(dir, "tests.c"), TestProgram);
+        File.WriteAllText(Path.Combine(dir, "tests.c"), "void test_Addition(void) { }\nint main(void) { return 0; }\n");
         var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o tests tests.c") { WorkingDirectory = dir, UseShellExecute = false });
         gcc.WaitForExit();
         Assert.Equal(0, gcc.ExitCode);
