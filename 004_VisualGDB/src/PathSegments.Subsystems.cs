@@ -11,11 +11,20 @@ internal partial class PathSegments
 	BuildSubsystemBase _BuildSubsystem;
 	DebugSubsystemBase _DebugSubsystem;
 
-	ISubsystem ProjectSubsystem => _ProjectSubsystem ?? (_ProjectSubsystem = ConfigurationLocator.Locate<IProjectSubsystem>(Configuration.Project, false)?.CreateSubsystem(this, Flags));
+	/// <summary>
+	/// The plug-ins that handle the configuration's project, build and debug settings.
+	/// </summary>
+	protected IProjectSubsystem ProjectSubsystemPlugin => ConfigurationLocator.Locate<IProjectSubsystem>(Configuration.Project, false);
 
-	BuildSubsystemBase BuildSubsystemInstance => _BuildSubsystem ?? (_BuildSubsystem = ConfigurationLocator.Locate<IPathResolver2>(Configuration.Build, false)?.Resolve(this, ProjectSubsystem));
+	protected IPathResolver2 BuildSubsystemPlugin => ConfigurationLocator.Locate<IPathResolver2>(Configuration.Build, false);
 
-	DebugSubsystemBase DebugSubsystemInstance => _DebugSubsystem ?? (_DebugSubsystem = ConfigurationLocator.Locate<DebugSettings>(Configuration.Debug, false)?.CreateSubsystem(this, ProjectSubsystem, BuildSubsystemInstance));
+	protected DebugSettings DebugSubsystemPlugin => ConfigurationLocator.Locate<DebugSettings>(Configuration.Debug, false);
+
+	protected ISubsystem ProjectSubsystem => _ProjectSubsystem ?? (_ProjectSubsystem = ProjectSubsystemPlugin?.CreateSubsystem(this, Flags));
+
+	protected BuildSubsystemBase BuildSubsystemInstance => _BuildSubsystem ?? (_BuildSubsystem = BuildSubsystemPlugin?.Resolve(this, ProjectSubsystem));
+
+	protected DebugSubsystemBase DebugSubsystemInstance => _DebugSubsystem ?? (_DebugSubsystem = DebugSubsystemPlugin?.CreateSubsystem(this, ProjectSubsystem, BuildSubsystemInstance));
 
 	/// <summary>
 	/// The first of the project, build and debug subsystems that is a _Ty; the later ones are made

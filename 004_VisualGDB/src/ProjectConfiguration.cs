@@ -76,14 +76,14 @@ class ProjectConfiguration:PathSegments
 			}
 		}
 
-		b3.OnPrepare(a1,CurrentSourceDirMapping);
+		ProjectSubsystem.OnPrepare(a1,CurrentSourceDirMapping);
 		Shortcuts=new ShortcutList(d.CustomShortcuts,this,visualGDBDesignExtension);
 
 		// Creation order matters: the build subsystem needs the project one, and the debug
 		// subsystem needs both.
-		buildSubsystem=b3.CreateProjectInstance(this,Settings.First);
-		debugSubsystem=a3.CreateRunner(this,buildSubsystem,Settings.Second);
-		toolchainSubsystem=day.CreateDebugInfoProvider(this,buildSubsystem,debugSubsystem,Settings.Third);
+		buildSubsystem=ProjectSubsystem.CreateProjectInstance(this,Settings.First);
+		debugSubsystem=BuildSubsystemInstance.CreateRunner(this,buildSubsystem,Settings.Second);
+		toolchainSubsystem=DebugSubsystemInstance.CreateDebugInfoProvider(this,buildSubsystem,debugSubsystem,Settings.Third);
 	}
 	public void ApplyRemoteHostSettings()
 	{
@@ -94,20 +94,21 @@ class ProjectConfiguration:PathSegments
 		}
 	}
 	/// <summary>
-	/// The three lookups take the same kinds: the project subsystem (b3, the configuration's
-	/// BuildSubsystem, plug-in r2), the build subsystem (a3, DebugSubsystem, x4) and the debug
-	/// subsystem (day, ToolchainSubsystem, daz). Any other kind throws.
+	/// The three lookups take the same kinds: the project subsystem (ProjectSubsystem, the
+	/// configuration's BuildSubsystem, ProjectSubsystemPlugin), the build subsystem
+	/// (BuildSubsystemInstance, DebugSubsystem, BuildSubsystemPlugin) and the debug subsystem
+	/// (DebugSubsystemInstance, ToolchainSubsystem, DebugSubsystemPlugin). Any other kind throws.
 	/// </summary>
 	public INodeProcessor GetSubsystem(SubsystemKind a)
 	{
 		switch (a)
 		{
 		case SubsystemKind.Build:
-			return a3;
+			return BuildSubsystemInstance;
 		case SubsystemKind.Debug:
-			return day;
+			return DebugSubsystemInstance;
 		case SubsystemKind.Project:
-			return b3;
+			return ProjectSubsystem;
 		default:
 			throw new ArgumentException("Invalid subsystem type!");
 		}
@@ -131,18 +132,18 @@ class ProjectConfiguration:PathSegments
 		switch (a)
 		{
 		case SubsystemKind.Build:
-			return x4;
+			return BuildSubsystemPlugin;
 		case SubsystemKind.Debug:
-			return daz;
+			return DebugSubsystemPlugin;
 		case SubsystemKind.Project:
-			return r2;
+			return ProjectSubsystemPlugin;
 		default:
 			throw new ArgumentException("Invalid subsystem type!");
 		}
 	}
 	public _Type GetSubsystemAs<_Type>() where _Type : class, DebugSubsystemBase
 	{
-		return day as _Type;
+		return DebugSubsystemInstance as _Type;
 	}
 	public const string RemoteUriPrefix = "vgdb://remote";
 	public const string TargetMachineKey = "TargetMachine";
@@ -163,7 +164,7 @@ class ProjectConfiguration:PathSegments
 		{
 			this.buildSubsystem.ApplyState(v,this.Settings.First);
 			this.Settings.First=null;
-			this.buildSubsystem=this.b3.CreateProjectInstance(this,this.Settings.First);
+			this.buildSubsystem=this.ProjectSubsystem.CreateProjectInstance(this,this.Settings.First);
 		}
 		// The build step is skipped when no build subsystem exists, which leaves Settings.Second
 		// pending.
@@ -171,13 +172,13 @@ class ProjectConfiguration:PathSegments
 		{
 			this.debugSubsystem.ApplyState(v,this.Settings.Second);
 			this.Settings.Second=null;
-			this.debugSubsystem=this.a3.CreateRunner(this,buildSubsystem,this.Settings.Second);
+			this.debugSubsystem=this.BuildSubsystemInstance.CreateRunner(this,buildSubsystem,this.Settings.Second);
 		}
 		if(this.Settings.Third!=null)
 		{
 			this.toolchainSubsystem.ApplyState(v,this.Settings.Third);
 			this.Settings.Third=null;
-			this.toolchainSubsystem=day.CreateDebugInfoProvider(this,buildSubsystem,debugSubsystem,this.Settings.Third);
+			this.toolchainSubsystem=DebugSubsystemInstance.CreateDebugInfoProvider(this,buildSubsystem,debugSubsystem,this.Settings.Third);
 		}
 		SharedState.b();
 	}
@@ -195,14 +196,14 @@ class ProjectConfiguration:PathSegments
 			return new (b);
 		var d=new Dictionary<string,bool> (VirtualSourceFolder.PathComparer.Instance);
 		var e=new Dictionary<string,bool> (VirtualSourceFolder.PathComparer.Instance);
-		// Quotes are trimmed first. Relative entries of a are resolved against n4 and compared
-		// with the raw entries of b. Absolute ones are compared with the mapped form of each entry
+		// Quotes are trimmed first. Relative entries of a are resolved against ProjectDirectory
+		// and compared with the raw entries of b. Absolute ones are compared with the mapped form of each entry
 		// of b, from the converter or from the source mappings.
 		foreach(var f in a)
 		{
 			var g=f.Trim('\"');
 			if (PathUtil2.IsRelative(g))
-				e[System.IO.Path.Combine(n4,PathUtil.ToNativePath(g))]=false;
+				e[System.IO.Path.Combine(ProjectDirectory,PathUtil.ToNativePath(g))]=false;
 			else
 				d[g]=false;
 		}
@@ -291,7 +292,7 @@ class ProjectConfiguration:PathSegments
 				{
 					// A relative directory that cannot be combined is dropped instead of aborting
 					// the whole update.
-					a.g.Add(System.IO.Path.Combine(n4,PathUtil.ToNativePath(g)));
+					a.g.Add(System.IO.Path.Combine(ProjectDirectory,PathUtil.ToNativePath(g)));
 				}
 				catch
 				{
@@ -320,7 +321,7 @@ class ProjectConfiguration:PathSegments
 		else
 			a.g=VisualGDB.Wizard.Toolchains.ToolchainDefinition.MapDetectedIncludeDirs(CurrentSourceDirMapping,v,((ProjectContext4)this).ProjectDirectory,null);
 
-		if(!(b3 is ManagedSubsystem))
+		if(!(ProjectSubsystem is ManagedSubsystem))
 		{
 			// Entries under the test framework base are removed from the user list and the
 			// framework's own directories are appended, so these are not duplicated on every
@@ -347,28 +348,28 @@ class ProjectConfiguration:PathSegments
 	{
 		var v=debugSubsystem.Toolchain?.Key??t2;
 		var d=debugSubsystem.Toolchain?.BSPToolchain??m2?.k1;
-		b3.ConfigureToolchainTarget(this,a,v,d);
+		ProjectSubsystem.ConfigureToolchainTarget(this,a,v,d);
 	}
 	public CompilerInfo CodeSenseSession=>debugSubsystem?.GetCompilerInfo();
 	
 	public void CleanupProjectFiles(IProjectEditContext a)
 	{
 		var v=debugSubsystem==null?null:debugSubsystem.GetCompilerInfo();
-		if(v != null && v.k)
-			v.m(a);
+		if(v != null && v.SupportsRemove)
+			v.RemoveConfigurationFile(a);
 		// Deletes the saved settings file when it exists.
 		if (!string.IsNullOrEmpty(((ProjectContext4)this).ProjectSettings.SavedFileName) && System.IO.File.Exists(((ProjectContext4)this).ProjectSettings.SavedFileName))
 			System.IO.File.Delete(((ProjectContext4)this).ProjectSettings.SavedFileName);
 	}
 	public IEnumerable<LaunchConfiguration> GetLaunchConfigurations()
 	{
-		return b3.GetEmptyItems(this);
+		return ProjectSubsystem.GetEmptyItems(this);
 	}
 	public IEnumerable<ProjectTarget2> GetProjectTargets()
 	{
-		return b3.GetEmptyDescriptors(this);
+		return ProjectSubsystem.GetEmptyDescriptors(this);
 	}
-	public IPathResolver2 RemoteConfig=>x4;
+	public IPathResolver2 RemoteConfig=>BuildSubsystemPlugin;
 	public override void Dispose()
 	{
 		// The base is disposed before the build subsystem.
@@ -385,7 +386,7 @@ class ProjectConfiguration:PathSegments
 		if(settings==null)
 			throw new Exception("Cannot load IntelliSense settings for "+a.Target.ProjectFilePath);
 		var c=ClangTargetFlags.BuildTargetFlags(AppHost.CacheRoot,settings?.h?.PreprocessorMacros);
-		var f=SourceMappingContext.h(this.b,true);
+		var f=SourceMappingContext.h(BuildHost,true);
 
 		var d=new List<string>();
 		var e=new List<string>();
@@ -534,12 +535,12 @@ class ProjectConfiguration:PathSegments
 		if(debugSubsystem!=null)
 		{
 			var state=debugSubsystem.GetDefaultBuildState();
-			if(state.b!=null)
-				profile.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(state.b.Split(' '),profile.DefaultCFLAGS);
-			if(state.a!=null)
-				profile.DefaultCXXFLAGS=new CompilerFlagChunkForCodeSense(state.a.Split(' '),profile.DefaultCXXFLAGS);
+			if(state.CFLAGS!=null)
+				profile.DefaultCFLAGS=new CompilerFlagChunkForCodeSense(state.CFLAGS.Split(' '),profile.DefaultCFLAGS);
+			if(state.CXXFLAGS!=null)
+				profile.DefaultCXXFLAGS=new CompilerFlagChunkForCodeSense(state.CXXFLAGS.Split(' '),profile.DefaultCXXFLAGS);
 			var projectDir=System.IO.Path.GetDirectoryName(a.Target.ProjectFilePath);
-			profile.DependenciesRelativeToProject=ArrayComparer.SelectToArray<string,string>(state.d,p=>NativePath.GetRelativePath2(projectDir,p,false));
+			profile.DependenciesRelativeToProject=ArrayComparer.SelectToArray<string,string>(state.Dependencies,p=>NativePath.GetRelativePath2(projectDir,p,false));
 		}
 		return profile;
 	}
@@ -595,7 +596,7 @@ class ProjectConfiguration:PathSegments
 		if(NativePath.ArePathsEqual(fullPath,AppHost.p))
 			isSelectorPath=true;
 
-		if (NativePath.ArePathsEqual(fullPath, toolchainDir) && !(b3 is OtherSubsystem))
+		if (NativePath.ArePathsEqual(fullPath, toolchainDir) && !(ProjectSubsystem is OtherSubsystem))
 		{
 			var toolchainPath = "$(ToolchainDir)" + fullPath.Substring(PathUtil.c(toolchainDir).Length);
 			if(z1(out var sysroot) && NativePath.ArePathsEqual(fullPath,sysroot))
@@ -613,7 +614,7 @@ class ProjectConfiguration:PathSegments
 		}
 		else
 		{
-			var mapped = h.LocalSourcePathToGDBSourcePath(fullPath, BuildEnv, z4);
+			var mapped = CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(fullPath, BuildEnv, z4);
 
 			// A path that no source mapping covers is returned as Invalid, with no
 			// coding-assistance path.
@@ -671,7 +672,7 @@ class ProjectConfiguration:PathSegments
 			ProjectPath=a,
 			ProjectSettings=((ProjectContext4)this).ProjectSettings,
 			Toolchain=v,
-			SourceHostSettings=b3.RemoteHostSettings,
+			SourceHostSettings=ProjectSubsystem.RemoteHostSettings,
 			TargetHostSettings=TargetHost,
 			Context=DebugSubsystem.e_2(),
 		};
@@ -706,7 +707,7 @@ class ProjectConfiguration:PathSegments
 		ApplyPerFileFlags(a,((ProjectContext4)this).ProjectSettings.CodeSense.CFLAGS?.Split(' '),((ProjectContext4)this).ProjectSettings.CodeSense.CXXFLAGS?.Split(' '));
 
 		a.Settings=((ProjectContext4)this).ProjectSettings.CodeSense.ExtraSettings;
-		a.DownloadablePackageRoots=new [] {(b3 as ManagedSubsystem)?.b_2(),AppHost.FrameworkCatalog?.Directories.EFPBase,AppHost.FrameworkCatalog?.Directories.TestFWBase}.WhereNotNull().ToArray();
+		a.DownloadablePackageRoots=new [] {(ProjectSubsystem as ManagedSubsystem)?.b_2(),AppHost.FrameworkCatalog?.Directories.EFPBase,AppHost.FrameworkCatalog?.Directories.TestFWBase}.WhereNotNull().ToArray();
 
 		try
 		{
@@ -731,7 +732,7 @@ class ProjectConfiguration:PathSegments
 				}
 		}
 
-		if (b3 is ManagedSubsystem)
+		if (ProjectSubsystem is ManagedSubsystem)
 			a.Settings.ShowVariableSizes=true;
 	}
 
@@ -744,8 +745,8 @@ class ProjectConfiguration:PathSegments
 		if(BuildEnv is BuildLogSink v)
 			a[ModelTransformerKeys.DefaultCompletionProvider]=new PathCompletionProvider(v);
 		if(c) {
-			HostSettingsPersister.b(a,this.b, null);
-			HostSettingsPersister.b(a,g2, TargetMachineKey);
+			HostSettingsPersister.b(a,BuildHost, null);
+			HostSettingsPersister.b(a,TargetHost, TargetMachineKey);
 		}
 	}
 	public static ProjectConfiguration FindProjectContext(UserControl a)
@@ -763,12 +764,12 @@ class ProjectConfiguration:PathSegments
 			SysrootSynchronizationWindow.Run(a,v0,v1,true);
 		}
 		else
-			SysrootSynchronizationWindow.Run(a,y3,"/",true);
+			SysrootSynchronizationWindow.Run(a,TargetHost,"/",true);
 	}
 
 	public void CollectBuildArtifacts(List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact> a)
 	{
-		var v=RemotePathHelpers.CreateDocumentPath(b,base.c);
+		var v=RemotePathHelpers.CreateDocumentPath(BuildHost,base.c);
 		a.Add(new ProjectLevelSmartTerminalContext.NamedDirectory()
 		{
 			Icon=ProjectLevelSmartTerminalContext.BuildArtifactIcon.Build,
@@ -776,21 +777,21 @@ class ProjectConfiguration:PathSegments
 			Name="Build directory",
 		});
 
-		var buildPath=BuildEnv.ExpandVariables(b3.MainSourceDirectoryExpression);
-		var v2=RemotePathHelpers.CreateDocumentPath(b,buildPath);
+		var buildPath=BuildEnv.ExpandVariables(ProjectSubsystem.MainSourceDirectoryExpression);
+		var v2=RemotePathHelpers.CreateDocumentPath(BuildHost,buildPath);
 		// The source directory is listed only when it differs from the build directory. The
 		// project directory is compared with the source directory, not the build directory.
 		if(v2.IsValid && v2!=v)
 			a.Add(new ProjectLevelSmartTerminalContext.NamedDirectory()
 			{
-				Icon=RemoteHostSettings.IsValid(b)?ProjectLevelSmartTerminalContext.BuildArtifactIcon.HardDrive:ProjectLevelSmartTerminalContext.BuildArtifactIcon.SourceCode,
+				Icon=RemoteHostSettings.IsValid(BuildHost)?ProjectLevelSmartTerminalContext.BuildArtifactIcon.HardDrive:ProjectLevelSmartTerminalContext.BuildArtifactIcon.SourceCode,
 				Path=v2,
 				Name="Source directory",
 			});
 
-		if(y3!=null)
+		if(TargetHost!=null)
 		{
-			var v3=RemotePathHelpers.CreateDocumentPath(y3,PathUtil2.ParentDirectory(this.v2));
+			var v3=RemotePathHelpers.CreateDocumentPath(TargetHost,PathUtil2.ParentDirectory(DeploymentPath));
 			if(v3.IsValid)
 				a.Add(new ProjectLevelSmartTerminalContext.NamedDirectory()
 				{
@@ -810,9 +811,9 @@ class ProjectConfiguration:PathSegments
 			});
 
 		{
-			if(b3 is TerminalArtifactProvider v5)
+			if(ProjectSubsystem is TerminalArtifactProvider v5)
 				v5.AddProjectArtifacts(this,a);
-			if(a3 is TerminalArtifactProvider v6)
+			if(BuildSubsystemInstance is TerminalArtifactProvider v6)
 				v6.AddProjectArtifacts(this,a);
 		}
 	}
@@ -925,7 +926,7 @@ class ProjectConfiguration:PathSegments
 
 		bool IsTargetMachine(IFSAccessor a)
 		{
-			return RemoteHostSettings.AreEqual((a as HostSettingsPersister)?.c,this.project.b);
+			return RemoteHostSettings.AreEqual((a as HostSettingsPersister)?.c,this.project.BuildHost);
 		}
 
 		public void MapPath(MapPathEventArgs a)

@@ -1,0 +1,14 @@
+using VisualGDB.Interfaces.Plugins;
+
+/// <summary>
+/// What a subsystem applies its edited settings to (IBuildSettingsProvider.ApplyState): the
+/// project context, the project file, the open edit of the project's file list, and the
+/// configuration ("Name|Platform") being edited; a null configuration stands for the active one.
+/// </summary>
+internal class BuildManager
+{
+	public PathSegments Context;
+	public BuildTarget3 Target;
+	public IProjectEditContext EditContext;
+	public string Configuration;
+}
