@@ -24,6 +24,25 @@ public static partial class AppHost
 	/// </summary>
 	public static string TestFrameworksDirectory => Path.Combine(DataDirectory, "TestFrameworks");
 
+	public enum VariableScope
+	{
+		System,
+	}
+
+	/// <summary>
+	/// The variables that the program defines for a scope. System: where the embedded framework
+	/// packages and the test frameworks are installed (SYS:EFP_BASE, SYS:TESTFW_BASE), as package
+	/// files and project settings name them.
+	/// </summary>
+	public static Dictionary<string, string> GetVariables(VariableScope scope)
+	{
+		return new Dictionary<string, string>
+		{
+			["SYS:EFP_BASE"] = FrameworkCatalog.Directories.EFPBase,
+			["SYS:TESTFW_BASE"] = FrameworkCatalog.Directories.TestFWBase,
+		};
+	}
+
 	/// <summary>
 	/// The test frameworks installed under TestFrameworksDirectory (a folder each, with its
 	/// TestFramework.xml), each with its folder. Read from disk on each call, so that a framework

@@ -17,6 +17,11 @@ public struct ConfigurationIdentifier
 	}
 
 	/// <summary>
+	/// The "Name|Platform" form that project files key their configurations with.
+	/// </summary>
+	public string NameIncludingPlatform => Name + "|" + Platform;
+
+	/// <summary>
 	/// True when both parts agree, ignoring case as configuration names do; a null part on either
 	/// side matches any value.
 	/// </summary>

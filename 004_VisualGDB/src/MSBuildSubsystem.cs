@@ -199,7 +199,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 				writer.WriteComments(new[] { "Unit tests were disabled for this project via VisualGDB Project Properties" });
 			else
 			{
-				var vars = AppHost.GetVariables(AppHost.VariableScopes.System);
+				var vars = AppHost.GetVariables(AppHost.VariableScope.System);
 				writer.BeginPropertyGroup();
 				var frameworkPath = vars["SYS:TESTFW_BASE"] + "/" + projectTestConfig.Definition.ID;
 				writer.SetProperty("TestFrameworkPath", frameworkPath);

@@ -159,7 +159,7 @@ class ProjectConfiguration:PathSegments
 	/// </summary>
 	public void ApplyProjectEdit(BuildTarget3 b,IProjectEditContext a,IProjectDescriptor c)
 	{
-		var v=new BuildManager(){Context=this,Target=b,EditContext=a,Configuration=c?.Config.b};
+		var v=new BuildManager(){Context=this,Target=b,EditContext=a,Configuration=c?.Config.NameIncludingPlatform};
 		if(this.Settings.First!=null)
 		{
 			this.buildSubsystem.ApplyState(v,this.Settings.First);
@@ -180,7 +180,7 @@ class ProjectConfiguration:PathSegments
 			this.Settings.Third=null;
 			this.toolchainSubsystem=DebugSubsystemInstance.CreateDebugInfoProvider(this,buildSubsystem,debugSubsystem,this.Settings.Third);
 		}
-		SharedState.b();
+		SharedState.Clear();
 	}
 	/// <summary>
 	/// Returns the entries of b that were not produced from the earlier detected list a. If any
@@ -326,7 +326,7 @@ class ProjectConfiguration:PathSegments
 			// Entries under the test framework base are removed from the user list and the
 			// framework's own directories are appended, so these are not duplicated on every
 			// update.
-			var f=AppHost.r(AppHost.h1.a);
+			var f=AppHost.GetVariables(AppHost.VariableScope.System);
 			var g=f["SYS:TESTFW_BASE"];
 			for(var i=0;i<c.Count;i++)
 			{
@@ -334,10 +334,10 @@ class ProjectConfiguration:PathSegments
 					c.RemoveAt(i--);
 			}
 			var h=a1;
-			if(h?.a?.AdditionalIncludeDirs != null)
-				c.AddRange(h.k(f));
-			if(h?.a?.AdditionalPreprocessorMacros != null && a!=null)
-				a.h?.PreprocessorMacros?.AddRange(h.c(f));
+			if(h?.Configuration?.AdditionalIncludeDirs != null)
+				c.AddRange(h.GetIncludeDirs(f));
+			if(h?.Configuration?.AdditionalPreprocessorMacros != null && a!=null)
+				a.h?.PreprocessorMacros?.AddRange(h.GetPreprocessorMacros(f));
 		}
 
 
@@ -509,7 +509,7 @@ class ProjectConfiguration:PathSegments
 		try
 		{
 			// gcc_compat.h is included after every other forced include.
-			var v4=AppHost.w3("gcc_compat.h");
+			var v4=AppHost.LocateBSPFolder("gcc_compat.h");
 			if (File.Exists(v4))
 			{
 				c.Add("-include");
@@ -525,7 +525,7 @@ class ProjectConfiguration:PathSegments
 		var flags=new CompilerFlagChunkForCodeSense(c);
 		var profile=new CodeSenseProfile(){
 			ProjectPath=a.Target.ProjectFilePath,
-			ConfigurationAndPlatform=a.Config.b,
+			ConfigurationAndPlatform=a.Config.NameIncludingPlatform,
 			DefaultCFLAGS=flags,
 			DefaultCXXFLAGS=flags,
 			Timestamp=v,

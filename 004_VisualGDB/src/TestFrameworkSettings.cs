@@ -41,6 +41,15 @@ public class TestFrameworkSettings
 	}
 
 	/// <summary>
+	/// The framework's preprocessor macros with the variables expanded.
+	/// </summary>
+	public IEnumerable<string> GetPreprocessorMacros(Dictionary<string, string> variables)
+	{
+		var defaults = VariableDefaults;
+		return (Configuration?.AdditionalPreprocessorMacros ?? new string[0]).Select(d => VariableHelper.ExpandVariables(d, variables, defaults)).ToArray();
+	}
+
+	/// <summary>
 	/// The framework's settings for one kind of target: its common settings with those of the
 	/// target's platform merged over them; null when the framework does not support the platform.
 	/// </summary>
