@@ -134,7 +134,7 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  if (ShouldGroup(filter))
  filter.Items = GroupChildren(filter.Items.OfType<SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode>()).Concat(filter.Items.Where(node => !(node is SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode))).ToList();
  else if (project.t1.GroupSourcesByPaths)
- filter.Items = ResolveItems(project.t1.GroupSourcesByPaths, folder, filter.Items, this.SourceItem, SortOptions.b, target.q, null).ToList();
+ filter.Items = ResolveItems(project.t1.GroupSourcesByPaths, folder, filter.Items, this.SourceItem, SortOptions.Default, target.q, null).ToList();
  }
  // Extra nodes come first, then filters ordered by priority.
  UpdateChildrenRecursively2(GetExtraNodes().Concat(filters.Values.OrderBy(x=>x.Priority).Cast<IIdentifiable>()));
@@ -147,7 +147,7 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  nodes = GroupChildren(files);
  else
  {
- nodes = ResolveItems(project.t1.GroupSourcesByPaths, folder, files, this.SourceItem, SortOptions.b, target.q, null);
+ nodes = ResolveItems(project.t1.GroupSourcesByPaths, folder, files, this.SourceItem, SortOptions.Default, target.q, null);
  }
  UpdateChildrenRecursively2(GetExtraNodes().Concat(nodes));
  }

@@ -60,9 +60,9 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
     /// </summary>
     public object Tag { get { return _Tag; } set { _Tag = value; } }
 
-    public virtual FileLocation Value2 => Path2.d();
+    public virtual FileLocation Value2 => Path2.GetLocation();
 
-    public string Label => ShortName ?? Path2.l();
+    public string Label => ShortName ?? Path2.Name;
 
     public BrowseSettings Path2
     {
@@ -252,9 +252,9 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
     private static IIdentifiable[] BuildHierarchy(ComponentEntry root, IEnumerable<IIdentifiable> items, int depth, _TargetType target, SortOptions sortOptions, IItemProvider provider)
     {
         var allItems = items.ToArray();
-        // Grouping is case-sensitive only when no item's UniqueID passes PathUtil.k; one such item
+        // Grouping is case-sensitive only when every item's UniqueID is a Unix path; one other item
         // makes the whole level ignore case.
-        var caseSensitive = allItems.FirstOrDefault(i => PathUtil.k(i.UniqueID)) == null;
+        var caseSensitive = allItems.FirstOrDefault(i => PathUtil.GetPathComparer(i.UniqueID) == StringComparison.OrdinalIgnoreCase) == null;
 
         var groups = allItems.GroupBy(i =>
         {
@@ -267,14 +267,14 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
             return parts[depth];
         }, caseSensitive ? StringComparer.InvariantCulture : StringComparer.InvariantCultureIgnoreCase).ToArray();
 
-        if (sortOptions.c)
+        if (sortOptions.Sort)
             groups = groups.OrderBy(g => g.Key?.ToLower() ?? "", UnderscorePrefixComparer.Default).ToArray();
 
         // Folder groups come first and file items after them; placeholders are dropped here, since
         // they exist only to make their folder group appear.
         return groups.Where(g => g.Key != "")
-            .Select(g => (IIdentifiable)new GroupNode(root, g.Key, BuildHierarchy(root.t(g.Key), g, depth + 1, target, sortOptions, provider), target, sortOptions.a, provider))
-            .Concat(SortItems(groups.Where(g => g.Key == "").SelectMany(g => g).Where(i => !(i is PlaceholderNode)).Cast<IIdentifiable>(), sortOptions.c))
+            .Select(g => (IIdentifiable)new GroupNode(root, g.Key, BuildHierarchy(root.t(g.Key), g, depth + 1, target, sortOptions, provider), target, sortOptions.MergeSingleFolders, provider))
+            .Concat(SortItems(groups.Where(g => g.Key == "").SelectMany(g => g).Where(i => !(i is PlaceholderNode)).Cast<IIdentifiable>(), sortOptions.Sort))
             .ToArray();
     }
 
@@ -298,7 +298,7 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
 
     public static IIdentifiable[] CreateNodes(IEnumerable<IIdentifiable> items, _TargetType target, HashSet<ComponentEntry> extraPaths = null, IItemProvider provider = null)
     {
-        return CreateNodesSorted(items, target, SortOptions.b, extraPaths, provider);
+        return CreateNodesSorted(items, target, SortOptions.Default, extraPaths, provider);
     }
 
     public static IIdentifiable[] CreateNodesSorted(IEnumerable<IIdentifiable> items, _TargetType target, SortOptions sortOptions, HashSet<ComponentEntry> extraPaths = null, IItemProvider provider = null)
@@ -328,7 +328,7 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
 
     protected IEnumerable<IIdentifiable> GetFilteredItems(bool createHierarchy, string path, IEnumerable<IIdentifiable> items, _TargetType target, HashSet<ComponentEntry> extraPaths = null)
     {
-        var sortOptions = SortOptions.b;
+        var sortOptions = SortOptions.Default;
         return ResolveItems(createHierarchy, new FolderInfo(path, PathKind.c), items, target, sortOptions, extraPaths, null);
     }
 
@@ -342,7 +342,7 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
             // When all files sit at a single level and no extra folders are asked for, the folder
             // nesting adds nothing, so the flat sorted list is returned.
             if (CountItems(nodes) == 1 && (extraPaths == null || extraPaths.Count == 0))
-                return SortItems(items, sortOptions.c);
+                return SortItems(items, sortOptions.Sort);
 
             // A single top-level group is unwrapped only in subclasses that turn
             // CollapseSingleGroup on.
@@ -352,7 +352,7 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
             return nodes;
         }
 
-        return SortItems(items, sortOptions.c);
+        return SortItems(items, sortOptions.Sort);
     }
 
     private AnalysisResult CreateChild(IIdentifiable item)
@@ -405,7 +405,7 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
             if (target != null)
                 _IdPrefix = "tdir:" + target.FullPath + ":";
             else if (provider != null)
-                _IdPrefix = provider.u + "/";
+                _IdPrefix = provider.FolderPath + "/";
             else
                 _IdPrefix = "dir:";
 
@@ -585,7 +585,7 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
         public bool Validate(string name, bool flag)
         {
             // With no resolver set, every name is accepted.
-            return Resolver?.j(this, name, flag) ?? true;
+            return Resolver?.ShouldInclude(this, name, flag) ?? true;
         }
 
         public void AddSegment(string segment)
@@ -593,7 +593,7 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
             Location = Location.i(segment);
         }
 
-        public string UniqueID => Resolver?.k(this) ?? Location.k;
+        public string UniqueID => Resolver?.GetOutputPath(this) ?? Location.k;
     }
 
     /// <summary>
@@ -639,7 +639,7 @@ internal abstract class SourceFilterNode<_ProjectType, _IconIndexType, _TargetTy
     public SourceFilterNode(_ProjectType project, FilterDefinition filter, IProjectAnalyzer<_ProjectType> analyzer, _IconIndexType icon, _IconIndexType overlayIcon)
         : base(project, analyzer, true)
     {
-        Style = DefaultFolderKind.b;
+        Style = DefaultFolderKind.Filter;
         ShortName = filter.FilterName;
         string prefix = "vfilter://";
         _TargetType target = filter.Target;

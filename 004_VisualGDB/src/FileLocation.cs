@@ -1,0 +1,14 @@
+/// <summary>
+/// The file that a project tree node stands for, as the editor opens it.
+/// </summary>
+public class FileLocation
+{
+	public readonly string Path;
+
+	public FileLocation(string path)
+	{
+		Path = path;
+	}
+
+	public override string ToString() => Path;
+}
