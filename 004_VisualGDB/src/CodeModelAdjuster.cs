@@ -6,6 +6,7 @@ using System.IO;
 using Dravidor.ProjectSystems.BaseTypes;
 using MeldeTia.Tools;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
+using GalleRio.CppEngine;
 
 /// <summary>
 /// Turns a project's raw per-file compiler arguments into code-assistance settings: implicit
@@ -313,10 +314,10 @@ public class CodeModelAdjuster
     /// </summary>
     public class FileFlagCollector
     {
-        private Dictionary<CompilerArguments, int> _UseCounts = new Dictionary<CompilerArguments, int>();
-        private Dictionary<string, CompilerArguments> _ArgumentsByFile = new Dictionary<string, CompilerArguments>();
+        private Dictionary<CompilerFlagsForCodeSense, int> _UseCounts = new Dictionary<CompilerFlagsForCodeSense, int>();
+        private Dictionary<string, CompilerFlagsForCodeSense> _ArgumentsByFile = new Dictionary<string, CompilerFlagsForCodeSense>();
 
-        public void AddFile(string file, CompilerArguments arguments)
+        public void AddFile(string file, CompilerFlagsForCodeSense arguments)
         {
             int count;
             _UseCounts.TryGetValue(arguments, out count);
@@ -326,7 +327,7 @@ public class CodeModelAdjuster
 
         public void Resolve(out CompilerFlagChunkForCodeSense defaultFlags, List<CodeSenseProfile.PerFileConfiguration> perFileConfigurations)
         {
-            var mostUsed = default(KeyValuePair<CompilerArguments, int>);
+            var mostUsed = default(KeyValuePair<CompilerFlagsForCodeSense, int>);
             foreach (var kv in _UseCounts)
             {
                 // Strict comparison keeps the first set met on a tie; with no files the key stays

@@ -21,4 +21,9 @@ public class PathUtilities2
 			return PathUtil2.NormalizePath(path);
 		return Path.GetFullPath(path);
 	}
+
+	/// <summary>
+	/// A line of the code-sense host's diagnostic log (the program's internal log).
+	/// </summary>
+	public void LogMessage(string text) => Diagnostics2.Log.Info(text);
 }

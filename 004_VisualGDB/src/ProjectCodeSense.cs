@@ -13,13 +13,15 @@ using MeldeTia.Tools;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
+using GalleRio.CppEngine;
+using Dravidor.LanguageServices.Interfaces;
 
 /// <summary>
 /// Backend for a VisualGDB-managed C++ project
 /// </summary>
 public partial class ProjectCodeSense : IDisposable
 {
-    Dictionary<string, CompilerArguments> _SpecificFileConfigurations;
+    Dictionary<string, CompilerFlagsForCodeSense> _SpecificFileConfigurations;
     CompilerFlagChunkForCodeSense _CFlags;
     CompilerFlagChunkForCodeSense _CXXFlags;
     public readonly PathUtilities2 Host;
@@ -197,9 +199,9 @@ public partial class ProjectCodeSense : IDisposable
     /// Unix-style paths are kept as given, and Windows paths are joined to the project directory
     /// and normalized.
     /// </summary>
-    private static Dictionary<string, CompilerArguments> PrepareFileConfigurations(string projectDirectory, CodeSenseProfile profile)
+    private static Dictionary<string, CompilerFlagsForCodeSense> PrepareFileConfigurations(string projectDirectory, CodeSenseProfile profile)
     {
-        Dictionary<string, CompilerArguments> result = new Dictionary<string, CompilerArguments>(StringComparer.InvariantCultureIgnoreCase);
+        Dictionary<string, CompilerFlagsForCodeSense> result = new Dictionary<string, CompilerFlagsForCodeSense>(StringComparer.InvariantCultureIgnoreCase);
         if (profile != null && profile.PerFileConfigurations != null)
             foreach (var cfg in profile.PerFileConfigurations)
             {
@@ -208,10 +210,9 @@ public partial class ProjectCodeSense : IDisposable
                     string file = cfg.FilePathRelativeToProject;
                     if (!PathUtilities2.IsUnixPath(file))
                         file = PathUtilities2.NormalizePath(Path.Combine(projectDirectory, cfg.FilePathRelativeToProject));
-                    // Only overrides whose IsMutable is false are stored; null overrides and
-                    // mutable ones are skipped. A malformed entry is skipped without affecting the
-                    // others.
-                    if (cfg.CompilerArgumentsOverride?.IsMutable == false)
+                    // Only non-empty overrides are stored; null and empty ones are skipped. A
+                    // malformed entry is skipped without affecting the others.
+                    if (cfg.CompilerArgumentsOverride?.IsEmpty == false)
                         result[file] = cfg.CompilerArgumentsOverride;
                 }
                 catch { }
@@ -324,15 +325,15 @@ public partial class ProjectCodeSense : IDisposable
         }
     }
 
-    List<KeyValuePair<string, CompilerArguments>> LoadExternalSourceFiles()
+    List<KeyValuePair<string, CompilerFlagsForCodeSense>> LoadExternalSourceFiles()
     {
-        List<KeyValuePair<string, CompilerArguments>> rdmList = null;
+        List<KeyValuePair<string, CompilerFlagsForCodeSense>> rdmList = null;
         foreach (var listFile in _ExternalSourceSetFiles.EnsureNotNull())
         {
             try
             {
                 if (rdmList == null)
-                    rdmList = new List<KeyValuePair<string, CompilerArguments>>();
+                    rdmList = new List<KeyValuePair<string, CompilerFlagsForCodeSense>>();
                 if (_ExternalSourceFiles == null)
                     _ExternalSourceFiles = new LocalSourceFileCollection();
                 string relativeDir = Path.GetDirectoryName(listFile);
@@ -363,19 +364,19 @@ public partial class ProjectCodeSense : IDisposable
                         // them; "path|+flags" adds flags on top of the C or C++ defaults, chosen
                         // by the ".c" suffix.
                         int index = line.IndexOf('|');
-                        KeyValuePair<string, CompilerArguments> rdm;
+                        KeyValuePair<string, CompilerFlagsForCodeSense> rdm;
                         if (index == -1)
-                            rdm = new KeyValuePair<string, CompilerArguments>(MakeFullPath(relativeDir, line, isUnix), null);
+                            rdm = new KeyValuePair<string, CompilerFlagsForCodeSense>(MakeFullPath(relativeDir, line, isUnix), null);
                         else if (line.Length > index + 1 && line[index + 1] == '+')
                         {
                             string fn = MakeFullPath(relativeDir, line.Substring(0, index), isUnix);
                             CompilerFlagChunkForCodeSense baseArgs = fn.EndsWith(".c", StringComparison.CurrentCultureIgnoreCase) ? _CFlags : _CXXFlags;
                             // index + 2 skips both the '|' and the '+'. For example, "a.c|+-DX"
                             // gives extra flags "-DX" layered on _CFlags.
-                            rdm = new KeyValuePair<string, CompilerArguments>(fn, new CompilerFlagChunkForCodeSense(line.Substring(index + 2).Replace("$(ProjectDir)", relativeDir).Split(' '), baseArgs).ToFlagCollection());
+                            rdm = new KeyValuePair<string, CompilerFlagsForCodeSense>(fn, new CompilerFlagChunkForCodeSense(line.Substring(index + 2).Replace("$(ProjectDir)", relativeDir).Split(' '), baseArgs).ToFlagCollection());
                         }
                         else
-                            rdm = new KeyValuePair<string, CompilerArguments>(MakeFullPath(relativeDir, line.Substring(0, index), isUnix), new CompilerFlagChunkForCodeSense(line.Substring(index + 1).Replace("$(ProjectDir)", relativeDir).Split(' ')).ToFlagCollection());
+                            rdm = new KeyValuePair<string, CompilerFlagsForCodeSense>(MakeFullPath(relativeDir, line.Substring(0, index), isUnix), new CompilerFlagChunkForCodeSense(line.Substring(index + 1).Replace("$(ProjectDir)", relativeDir).Split(' ')).ToFlagCollection());
 
                         rdmList.Add(rdm);
                         // Each listed file is also recorded as external so CreateSession and
@@ -467,7 +468,7 @@ public partial class ProjectCodeSense : IDisposable
                     // same file twice with conflicting arguments.
                     if (rdmList == null || _ExternalSourceFiles == null || !_ExternalSourceFiles.ContainsFile(pair.Path, out isExternal))
                     {
-                        CompilerArguments flagsToUse = null;
+                        CompilerFlagsForCodeSense flagsToUse = null;
                         // A file with no per-file override leaves flagsToUse null, and
                         // PrepareArguments then derives the arguments from the C or C++ defaults
                         // chosen by the ".c" suffix.
@@ -982,7 +983,7 @@ public partial class ProjectCodeSense : IDisposable
     /// <summary>
     /// Tells the backend the compiler flags to be used for some of the source files
     /// </summary>
-    public void UpdateCompilerArguments(List<KeyValuePair<string, CompilerArguments>> configsToUpdate)
+    public void UpdateCompilerArguments(List<KeyValuePair<string, CompilerFlagsForCodeSense>> configsToUpdate)
     {
         if (configsToUpdate == null)
             return;

@@ -142,9 +142,9 @@ public class TokenSignature
 						if (tok.Line != null)
 						{
 							if (tok.Line.Offset == 0)
-								location = new SourceCoordinates(sourceLocation.Line, sourceLocation.CharOffset + tok.Token.Offset);
+								location = new SourceCoordinates(sourceLocation.Line, sourceLocation.CharOffset + tok.Token.Start);
 							else
-								location = new SourceCoordinates(sourceLocation.Line +  tok.Line.Offset, tok.Token.Offset);
+								location = new SourceCoordinates(sourceLocation.Line +  tok.Line.Offset, tok.Token.Start);
 						}
 
 						if (tok.Value == declrName)
@@ -176,7 +176,7 @@ public class TokenSignature
 	{
 		// The constructor opens the first line with the indentation, and NewLine stores it at
 		// once, so the first returned line holds only the indentation.
-		var snippet = new SignatureWriter(p.Scheme, currentFileContext.sourceFormatting.Formatting.Indentation.EnableParenthesisBasedIndentation, indentation);
+		var snippet = new SignatureWriter(p.Prefix, currentFileContext.sourceFormatting.Formatting.Indentation.EnableParenthesisBasedIndentation, indentation);
 		snippet.NewLine();
 
 		foreach (var ch in Parts)

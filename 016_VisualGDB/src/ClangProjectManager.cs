@@ -13,6 +13,7 @@ using VisualGDB.Interfaces.Plugins;
 using MeldeTia.Tools;
 using ZalmeZa.Documents;
 using CppProjectEngine.Interfaces;
+using GalleRio.CppEngine;
 
 /// <summary>
 /// Keeps one wrapper per loaded C/C++ project, keyed by project file path without regard to case,

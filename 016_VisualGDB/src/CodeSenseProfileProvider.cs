@@ -11,6 +11,7 @@ using VisualGDB.Backend.AdvancedBuildLogs.Repair;
 using VisualGDB.Backend.KnownHeaderCollection;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Interfaces.Plugins;
+using GalleRio.CppEngine;
 
 public partial class CodeSenseProfileProvider
 {

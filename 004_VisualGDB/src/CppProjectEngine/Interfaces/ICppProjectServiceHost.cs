@@ -6,6 +6,7 @@ using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 using Dravidor.Editor.DataModel;
 using Dravidor.GUI.Portable.Abstractions;
+using Dravidor.LanguageServices.Interfaces;
 
 namespace CppProjectEngine.Interfaces
 {
