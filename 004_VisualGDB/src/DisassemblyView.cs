@@ -70,7 +70,7 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 		m_Scroller = new ViewportScroller(this);
 	}
 
-	public IScrollable Scrolling
+	public override IScrollable Viewport
 	{
 		get { return m_Scroller; }
 	}
@@ -85,10 +85,10 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 		get { return m_Options; }
 	}
 
-	public Nullable<int> CompareLocations(CharPosition anchor1, CharPosition anchor2)
+	public override Nullable<int> CompareLocations(CharPosition anchor1, CharPosition anchor2)
 	{
-		DisassemblyLine l1 = anchor1.Anchor as DisassemblyLine;
-		DisassemblyLine l2 = anchor2.Anchor as DisassemblyLine;
+		DisassemblyLine l1 = anchor1.Line as DisassemblyLine;
+		DisassemblyLine l2 = anchor2.Line as DisassemblyLine;
 		if (l1 == null || l2 == null)
 			return null;
 
@@ -101,20 +101,20 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 			return d;
 
 		// Without attached elements, offsets are positions in the same line text.
-		if (anchor1.AttachedElement == null && anchor2.AttachedElement == null)
+		if (anchor1.Element == null && anchor2.Element == null)
 			return anchor1.Offset - anchor2.Offset;
 
-		return LineModel.CompareColumns(anchor1, anchor2, l1, l2);
+		return LineModel.CompareTokens(anchor1, anchor2, l1, l2);
 	}
 
 	public ILocator CreateLocator(CharPosition position)
 	{
-		var item = position.Anchor as LineModel.CollectionItem;
-		if (item != null && position.AttachedElement != null)
+		var item = position.Line as LineModel.CollectionItem;
+		if (item != null && position.Element != null)
 		{
 			// The locator keeps the operand index, so the same position can be found on another
 			// line with the same token layout.
-			int index = item.Operands().IndexOf(position.AttachedElement);
+			int index = item.Operands().IndexOf(position.Element);
 			if (index >= 0)
 				return new LineIndexLocator(index);
 		}
@@ -136,7 +136,7 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 		return LineModel.EnumerateNodes(start, layout, first, last);
 	}
 
-	public IEnumerable<IInstructionNode> EnumerateInstructions(IInstructionNode start, int offset, int direction, bool includeBoundary)
+	public override IEnumerable<IInstructionNode> EnumerateLines(IInstructionNode start, int offset, int direction, bool includeBoundary)
 	{
 		var line = DisassemblyLine.AsLine(start) ?? m_Loader.CurrentLine;
 		// Moves offset lines from the start first; running out of lines ends the sequence,
@@ -169,6 +169,11 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 		}
 	}
 
+	public override IEnumerable<LineElement> RenderLine(IInstructionNode line, LineElement start, int offset, int step)
+	{
+		return LineModel.EnumerateParents(line, start, offset, step);
+	}
+
 	internal void OnStateChanged(SelectionState state)
 	{
 		m_Loader.Load(state);
@@ -184,8 +189,8 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 		if (!range.IsValid)
 			return;
 
-		var first = DisassemblyLine.AsLine(range.Start.Anchor);
-		var last = DisassemblyLine.AsLine(range.End.Anchor);
+		var first = DisassemblyLine.AsLine(range.Start.Line);
+		var last = DisassemblyLine.AsLine(range.End.Line);
 		if (first == null || last == null || first.cache != last.cache)
 			return;
 
@@ -218,10 +223,10 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 
 	public static string GetSymbolAt(CharPosition position)
 	{
-		var line = position.Anchor as DisassemblyLine;
+		var line = position.Line as DisassemblyLine;
 		if (line != null)
 		{
-			var column = position.AttachedElement as LineModel.ColumnNode;
+			var column = position.Element as LineModel.ColumnNode;
 			if (column != null && column.Range.Start >= 0)
 			{
 				// The column start plus the offset in the column gives the index in the line text.
@@ -254,12 +259,12 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 			get { return MaxScrollValue; }
 		}
 
-		public bool IsReset
+		public bool IsAtStart
 		{
 			get { return m_Offset == 0d; }
 		}
 
-		public double Offset
+		public double Position
 		{
 			get { return m_Offset; }
 			set
@@ -270,7 +275,7 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 			}
 		}
 
-		public IInstructionNode CurrentLine
+		public IInstructionNode FirstVisibleLine
 		{
 			get { return m_View.m_Loader.CurrentLine; }
 		}

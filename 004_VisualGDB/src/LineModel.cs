@@ -52,7 +52,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		/// position is truncated to an index. A position at or past Count, which MoveBy allows,
 		/// gives the last line.
 		/// </summary>
-		public IInstructionNode CurrentLine
+		public IInstructionNode FirstVisibleLine
 		{
 			get
 			{
@@ -92,7 +92,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			}
 		}
 
-		public bool AtEnd
+		public bool IsAtStart
 		{
 			get
 			{
@@ -101,7 +101,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			}
 		}
 
-		double IScrollable.k
+		double IScrollable.Position
 		{
 			get
 			{
@@ -181,7 +181,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		{
 			if (pendingLine == null)
 			{
-				pendingLine = CurrentLine;
+				pendingLine = FirstVisibleLine;
 			}
 		}
 	}
@@ -216,7 +216,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			}
 		}
 
-		public LinePresenterBase Annotation
+		public LinePresenterBase Presenter
 		{
 			get
 			{
@@ -737,7 +737,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 
 		public kj Flags => site.Owner?.Flags ?? kj.c;
 
-		public IPresenterHolder Style
+		public IPresenterHolder ExtensionData
 		{
 			get
 			{
@@ -1451,7 +1451,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 
 	private System.Collections.Generic.List<AugmentationSet> augmentationSets = new System.Collections.Generic.List<AugmentationSet>();
 
-	public IScrollable Cursor => cursor;
+	public override IScrollable Viewport => cursor;
 
 	public LogicalModel<LineStatus2> Highlights => highlights;
 
@@ -1570,7 +1570,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 	/// Applies pending cursor moves first. The index is start's visual or logical index plus
 	/// offset. With clampToEnds, a start beyond an end yields only that end line.
 	/// </summary>
-	public System.Collections.Generic.IEnumerable<IInstructionNode> EnumerateLines(IInstructionNode start, int offset, int step, bool clampToEnds)
+	public override System.Collections.Generic.IEnumerable<IInstructionNode> EnumerateLines(IInstructionNode start, int offset, int step, bool clampToEnds)
 	{
 		cursor.Resolve();
 		IItemCollection visible = GetVisibleLines();
@@ -1629,17 +1629,17 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		}
 	}
 
-	public System.Collections.Generic.IEnumerable<LineElement> EnumerateCandidates(IInstructionNode line, LineElement start, int offset, int step)
+	public override System.Collections.Generic.IEnumerable<LineElement> RenderLine(IInstructionNode line, LineElement start, int offset, int step)
 	{
 		return EnumerateParents(line, start, offset, step);
 	}
 
-	public int? ComparePositions(CharPosition first, CharPosition second)
+	public override int? CompareLocations(CharPosition first, CharPosition second)
 	{
 		// Makes sure visual indices are current before comparing.
 		GetVisibleLines();
-		CollectionItem firstLine = first.c as CollectionItem;
-		CollectionItem secondLine = second.c as CollectionItem;
+		CollectionItem firstLine = first.Line as CollectionItem;
+		CollectionItem secondLine = second.Line as CollectionItem;
 		if (firstLine == null || secondLine == null)
 		{
 			return null;
@@ -1648,9 +1648,9 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		{
 			return firstLine.GetIndexIn(this) - secondLine.GetIndexIn(this);
 		}
-		if (first.e == null && second.e == null)
+		if (first.Element == null && second.Element == null)
 		{
-			return first.d - second.d;
+			return first.Offset - second.Offset;
 		}
 		return CompareTokens(first, second, firstLine, secondLine);
 	}
@@ -1659,16 +1659,16 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 	{
 		System.Collections.Generic.IList<TokenMark> firstElements = firstLine.GetElements();
 		System.Collections.Generic.IList<TokenMark> secondElements = secondLine.GetElements();
-		ColumnNode firstNode = first.e as ColumnNode ?? firstElements.FirstOrDefault() as ColumnNode;
-		ColumnNode secondNode = second.e as ColumnNode ?? secondElements.FirstOrDefault() as ColumnNode;
+		ColumnNode firstNode = first.Element as ColumnNode ?? firstElements.FirstOrDefault() as ColumnNode;
+		ColumnNode secondNode = second.Element as ColumnNode ?? secondElements.FirstOrDefault() as ColumnNode;
 		if (firstNode == null || secondNode == null)
 		{
 			return null;
 		}
 		int firstIndex = firstElements.IndexOf(firstNode);
 		int secondIndex = secondElements.IndexOf(secondNode);
-		int firstOffset = first.d;
-		int secondOffset = second.d;
+		int firstOffset = first.Offset;
+		int secondOffset = second.Offset;
 		// An offset of 0 is moved to the end of the previous element, so "end of element k" and
 		// "start of element k+1" compare equal. Example: index 2 with offset 0 becomes index 1
 		// with an offset equal to that element's Length.
@@ -1689,50 +1689,50 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 
 	public ILocator CreateResolver(CharPosition a)
 	{
-		System.Collections.Generic.IList<TokenMark> elements = (a.c as CollectionItem)?.GetElements();
-		ColumnNode node = a.e as ColumnNode ?? elements?.FirstOrDefault() as ColumnNode;
+		System.Collections.Generic.IList<TokenMark> elements = (a.Line as CollectionItem)?.GetElements();
+		ColumnNode node = a.Element as ColumnNode ?? elements?.FirstOrDefault() as ColumnNode;
 		if (node == null)
 		{
 			return new PositionResolver(0);
 		}
 		if (node is TextElement)
 		{
-			return new PositionResolver(node.StartColumn + a.d);
+			return new PositionResolver(node.StartColumn + a.Offset);
 		}
 		// Inverse of PositionResolver. A non-text element is either before it (offset 0) or after
 		// it (any positive offset).
-		return new PositionResolver(a.d > 0 ? node.EndColumn : node.StartColumn);
+		return new PositionResolver(a.Offset > 0 ? node.EndColumn : node.StartColumn);
 	}
 
 	public SourceCoordinates GetSourceCoordinates(CharPosition a)
 	{
 		// Elements owned by an sa4 line have no source position.
-		if ((a.e as ColumnNode)?.Site.Owner is sa4)
+		if ((a.Element as ColumnNode)?.Site.Owner is sa4)
 		{
 			return SourceCoordinates.Invalid;
 		}
-		if (a.c != null && (a.c.Flags & (kj.Hidden | kj.Collapsed)) != 0)
+		if (a.Line != null && (a.Line.Flags & (kj.Hidden | kj.Collapsed)) != 0)
 		{
 			return SourceCoordinates.Invalid;
 		}
-		if (a.e == null && a.c is CollectionItem line)
+		if (a.Element == null && a.Line is CollectionItem line)
 		{
 			return new SourceCoordinates(line.LineNumber, 0);
 		}
-		if (a.e is lt2 located)
+		if (a.Element is lt2 located)
 		{
-			return located.ToSourceCoordinates(a.d);
+			return located.ToSourceCoordinates(a.Offset);
 		}
 		// For a cy marker, walks from its neighbour in the marker's direction to the first element
 		// that can be located.
-		if (a.e is cy marker && a.c != null)
+		if (a.Element is cy marker && a.Line != null)
 		{
 			int step = marker.a_4 == LineElement.a.a ? 1 : -1;
-			foreach (LineElement candidate in EnumerateCandidates(a.c, a.e, step, step))
+			foreach (LineElement candidate in RenderLine(a.Line, a.Element, step, step))
 			{
 				if (!(candidate is cy) && candidate is lt2 candidateLocated)
 				{
-					return candidateLocated.ToSourceCoordinates(a.d);
+					return candidateLocated.ToSourceCoordinates(a.Offset);
 				}
 			}
 			return SourceCoordinates.Invalid;

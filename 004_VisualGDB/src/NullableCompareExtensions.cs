@@ -13,6 +13,6 @@ public static class NullableCompareExtensions
         if (editor == null)
             return null;
 
-        return editor.GetSpan(new CharPosition(start, null, 0), new CharPosition(end, null, 0));
+        return editor.CompareLocations(new CharPosition(start, null, 0), new CharPosition(end, null, 0));
     }
 }

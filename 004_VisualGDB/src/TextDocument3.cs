@@ -38,18 +38,18 @@ public class TextDocument3 : IEditableDocument, IKeywordHighlightingEditor
 		{
 			// A caret inside a fixed token, or at its end when a formatter follows it, is moved to
 			// the token start so it never lands inside the token.
-			if (position.Element is ConstantSparseTokenBate dq && position.StringIndex > 0)
+			if (position.Element is ConstantSparseTokenBate dq && position.Offset > 0)
 			{
-				if (position.StringIndex != dq.EndOffset || TokenQueries.ProcessFormatters(position.Document, dq, 1, 1).Any())
-					position = new CharPosition(position.Document, position.Element, 0);
+				if (position.Offset != dq.EndOffset || LineModel.EnumerateParents(position.Line, dq, 1, 1).Any())
+					position = new CharPosition(position.Line, position.Element, 0);
 			}
 			else if (position.Element is OppositeBracketTokenSymbolBulk)
 			{
 				// A caret on an opposite-bracket token jumps to the first fixed token after it,
 				// when one exists; otherwise the position is kept.
-				var token = LineModel.TailorTokens(position.Document, position.Element, 1, 1)?.OfType<ConstantSparseTokenBate>()?.FirstOrDefault();
+				var token = LineModel.EnumerateParents(position.Line, position.Element, 1, 1)?.OfType<ConstantSparseTokenBate>()?.FirstOrDefault();
 				if (token != null)
-					position = new CharPosition(position.Document, token, 0);
+					position = new CharPosition(position.Line, token, 0);
 			}
 
 			base.GoToVisualPosition(uiContext, position, fixXBeforeAction, forward, keepSelection);
@@ -59,7 +59,7 @@ public class TextDocument3 : IEditableDocument, IKeywordHighlightingEditor
 		{
 			// At a token's end the caret moves to offset 0 of the next leaf on the right, so
 			// typing goes into that element instead of extending this one.
-			if (vq.StringIndex == vq.Element?.EndOffset)
+			if (vq.Offset == vq.Element?.EndOffset)
 			{
 				ILocator du2 = null;
 				var l0 = FindAdjacentLeafElementEx(RelativePositionType.Right, vq, ref du2, false);
@@ -68,17 +68,17 @@ public class TextDocument3 : IEditableDocument, IKeywordHighlightingEditor
 				if (l0.Element == vq.Element)
 					return vq;
 
-				return new CharPosition(l0.Document, l0.Element, 0);
+				return new CharPosition(l0.Line, l0.Element, 0);
 			}
 
 			if (vq.Element == null)
 			{
 				// An empty position on a line maps to the first token of that line; on a line with
 				// no tokens the element stays null.
-				if (vq.Document is LineModel.CollectionItem mx)
+				if (vq.Line is LineModel.CollectionItem mx)
 				{
 					var jc = mx.GetTokens()?.FirstOrDefault();
-					return new CharPosition(vq.Document, jc, 0);
+					return new CharPosition(vq.Line, jc, 0);
 				}
 			}
 
@@ -109,18 +109,18 @@ public class TextDocument3 : IEditableDocument, IKeywordHighlightingEditor
 		public void ProcessTypedText(ILogWriter uiContext, string text)
 		{
 			var position = _Owner._Renderer.VirtualActiveCaretPosition;
-			if ((position.Element as SparseTokenBase) is var token && token != null && position.StringIndex == token.EndOffset)
+			if ((position.Element as SparseTokenBase) is var token && token != null && position.Offset == token.EndOffset)
 			{
 				// When nothing follows the token at its end, one zero byte is written first,
 				// giving the typed text an element of its own.
-				if (!_Owner._SyntaxHighlighter.ProcessFormatters(position.Document, token, 1, 1).Any() && !_Owner._SyntaxHighlighter.TailorTokenVariations(position.Document, 1, 1, false).Any())
+				if (!_Owner._SyntaxHighlighter.RenderLine(position.Line, token, 1, 1).Any() && !_Owner._SyntaxHighlighter.EnumerateLines(position.Line, 1, 1, false).Any())
 				{
 					_Owner._Renderer.Write(new byte[1]);
 				}
 			}
 			else if (position.Element == null)
 			{
-				if (position.Document is LineModel.CollectionItem mx)
+				if (position.Line is LineModel.CollectionItem mx)
 				{
 					// An empty line also gets one zero byte before text is inserted.
 					if (mx.GetTokens()?.Count == 0)

@@ -441,9 +441,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                         // A point above the top of the line it resolved to means the pointer is
                         // above the text, so scroll up. Scrolling down requires the point to be
                         // both below that line and below the area's bounds.
-                        if (coords.Line?.AttachedPresenter is LinePresenter presenter && pos.Y < presenter.InlinePresenter.RelativeY)
+                        if (coords.Line?.Presenter is LinePresenter presenter && pos.Y < presenter.InlinePresenter.RelativeY)
                             AutoScrollDelta = -1;
-                        else if (coords.Line?.AttachedPresenter is LinePresenter presenter2 && pos.Y > presenter2.InlinePresenter.RelativeY + presenter2.Height && pos.Y > Bounds.Height)
+                        else if (coords.Line?.Presenter is LinePresenter presenter2 && pos.Y > presenter2.InlinePresenter.RelativeY + presenter2.Height && pos.Y > Bounds.Height)
                             AutoScrollDelta = 1;
                         else
                             AutoScrollDelta = 0;

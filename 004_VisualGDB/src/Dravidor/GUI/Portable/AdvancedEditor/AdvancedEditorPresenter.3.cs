@@ -206,7 +206,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 			public void DetachFromLine()
 			{
-				Line.AttachedPresenter = null;
+				Line.Presenter = null;
 				InlinePresenter.CleanupElementsOutsideGeneration(null);
 			}
 
@@ -239,7 +239,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				/// A holder is broken once the element's SecondaryData points elsewhere, either
 				/// detached or taken over by a newer holder.
 				/// </summary>
-				public override bool IsBroken => Element.SecondaryData != this;
+				public override bool IsBroken => Element.ExtensionData != this;
 
 				public LineElementPresenterHolder(LinePresenter line, LineElement element, ILineElementPresenter presenter, int themeGeneration) : base(presenter)
 				{
@@ -252,8 +252,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				{
 					// Clears only its own reference, so a newer holder already stored on the
 					// element survives.
-					if (Element.SecondaryData == this)
-						Element.SecondaryData = null;
+					if (Element.ExtensionData == this)
+						Element.ExtensionData = null;
 				}
 
 				internal void OnInvalidatedExternally(ExternalInvalidationReason reason)
@@ -563,7 +563,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 			internal DocumentLayoutPass.CaretSummary ComputeCaretLocation(CharPosition caretPos, LayoutPassClip lineClip)
 			{
-				var inlinePosition = StructuredPositionToPixels(caretPos.Element, caretPos.ColumnOffset);
+				var inlinePosition = StructuredPositionToPixels(caretPos.Element, caretPos.Offset);
 				var location = inlinePosition.AsVector;
 				var delta = new Vector(InlinePresenter.RelativeX, InlinePresenter.RelativeY) + location;
 

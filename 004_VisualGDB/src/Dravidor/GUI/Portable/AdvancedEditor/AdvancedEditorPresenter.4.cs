@@ -362,7 +362,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 					int maxWidth = lp.DoLayout(this, leftClip, _LayoutGeneration, lctx, lpos);
 					// The caret is only attached while no auto-scroll is in progress. If both
 					// halves match the caret line, the alternate side is attached last and wins.
-					if(_Editor.IsSameLine(fullViewLine, caretPos.LineNumber) && _Editor._TextArea.AutoScrollDelta == 0)
+					if(_Editor.IsSameLine(fullViewLine, caretPos.Line) && _Editor._TextArea.AutoScrollDelta == 0)
 						summary.AttachCaretSummary(lp.ComputeCaretLocation(caretPos, leftClip));
 
 					if(altViewLine != null)
@@ -382,7 +382,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 						lp.LinkedPresenter = rp;
 						rp.LinkedPresenter = lp;
 
-						if(_Editor.IsSameLine(altViewLine, caretPos.LineNumber) && _Editor._TextArea.AutoScrollDelta == 0)
+						if(_Editor.IsSameLine(altViewLine, caretPos.Line) && _Editor._TextArea.AutoScrollDelta == 0)
 							summary.AttachCaretSummary(rp.ComputeCaretLocation(caretPos, rightClip));
 					}
 

@@ -407,7 +407,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 		private void _VerticalScrollBar_FilterScrollBarAction(object sender, ScrollBarActionEventArgs e)
 		{
-			if (_View?.ElementSource is IAnchorable v)
+			if (_View?.Viewport is IAnchorable v)
 				v.HandleScrollBarFilter(e);
 		}
 
