@@ -102,4 +102,16 @@ public class LauncherTests
         Assert.Contains("-I/usr/include", tokens);
         Assert.Contains(tokens, t => t.StartsWith("-D__GNUC__="));
     }
+
+    [Fact]
+    public void TraceSwitchRunsTheProgramAndReportsTracepointErrors()
+    {
+        string dir = CreateDirectory();
+        var (settingsFile, set) = TraceSessionTests.CreateTracedProject(dir);
+        var (exitCode, output) = Run(dir, "/trace", "/traceconfig:" + set, Path.GetFileName(settingsFile));
+        Assert.True(exitCode == 0, output);
+        Assert.Contains("Stopped in", output);
+        Assert.Contains("*** TRACEPOINT ERROR @nosuch.c:3: No source file named nosuch.c.***", output);
+        Assert.DoesNotContain("TRACEPOINT ERROR @" + Path.Combine(dir, "prog.c"), output);
+    }
 }

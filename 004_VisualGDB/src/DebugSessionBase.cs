@@ -9,14 +9,16 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Settings;
 using VisualGDBProjectHelpers;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 
 /// <summary>
 /// A GDB debug session of a project: starts GDB on this machine, hands its MI output to a
 /// GdbSession2, loads the program with its arguments and working directory and runs it (the session
 /// of LocalDebugSubsystemSettings). Sessions for other targets (a Linux machine, gdbserver,
-/// profilers) override the steps they change.
+/// profilers) override the steps they change. A launch with tracing parameters also records the
+/// trace of its tracepoints (t2).
 /// </summary>
-internal class DebugSessionBase : IDebugLaunchSession, IDisposable
+internal class DebugSessionBase : da5, IDisposable
 {
 	protected readonly DebugLaunchContext Context;
 	protected readonly DebugSubsystemSettingsBase DebugSettings;
@@ -24,6 +26,7 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 	protected GdbSession2 Session;
 	RunOptions _GdbProcess;
 	readonly ManualResetEvent _Ended = new ManualResetEvent(false);
+	TraceViewingSession _Trace;
 
 	public DebugSessionBase(DebugLaunchContext context, DebugSubsystemSettingsBase settings, GDBSessionLaunchOptions options)
 	{
@@ -33,6 +36,8 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 	}
 
 	public GdbSession2 f_4 => Session;
+
+	public i23 t2 => _Trace;
 
 	/// <summary>
 	/// How the program is started: its file, arguments, working directory and the GDB to use.
@@ -148,6 +153,15 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 			session.ExecuteCommandFormat("set environment {0}={1}", record.VariableName, Context.BuildEnv.ExpandVariables(record.Value));
 
 		RunStartupCommands(DebugSettings?.AdditionalStartupCommands?.GDBStartupCommands);
+
+		var tracing = SessionLaunchOptions?.ProjectInfo?.TracingParameters;
+		if (tracing != null)
+		{
+			if (tracing.ReportFile != null || tracing.ExportedDescription != null)
+				Context.ReportLine("The trace report is not written: this build has no writer for binary trace reports", ZalmeZa.Building.OutputLineType.Warning);
+			_Trace = new TraceViewingSession(session, tracing);
+			_Trace.Start();
+		}
 	}
 
 	void RunStartupCommands(string[] commands)
@@ -186,6 +200,8 @@ internal class DebugSessionBase : IDebugLaunchSession, IDisposable
 
 	void StopGdb()
 	{
+		_Trace?.Dispose();
+		_Trace = null;
 		if (Session != null)
 		{
 			if (!Session.GdbExited)

@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BSPEngine;
+using MeldeTia.Tools;
+using VisualGDB.Backend.Subsystems;
+using ZalmeZa.Debugging.Tracing;
+using ZalmeZa.FileFormats.TraceFiles;
+
+namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
+{
+	/// <summary>
+	/// The trace that a GDB debug session records (/trace, a debug run with tracing parameters): the
+	/// enabled tracepoints of the exported tracepoint set are set in GDB as dynamic printf points
+	/// that print a tagged line with the values of their traced items and let the program go on;
+	/// the session reads those lines from GDB's console stream and counts them as events of their
+	/// tracepoint. A tracepoint that GDB cannot set keeps GDB's error.
+	/// </summary>
+	internal class TraceViewingSession : i23, ITraceViewingSession, ITraceSessionStopper
+	{
+		const string EventTag = "trace:";
+
+		readonly GdbSession2 _Session;
+		readonly TracingParameterSet _Parameters;
+		readonly List<LiveTracepoint> _Tracepoints = new List<LiveTracepoint>();
+		readonly Dictionary<PersistentTracepointLocation, string> _NameOverrides = new Dictionary<PersistentTracepointLocation, string>();
+		readonly TraceViewingPreferences.TracepointCustomizationRecord[] _Customization;
+		readonly TracepointFolder _RootFolder = new TracepointFolder();
+		readonly object _Lock = new object();
+		string _PendingOutput = "";
+		bool _Recording;
+
+		public event EventHandler TracingStarted;
+		public event EventHandler TracepointsChanged;
+
+		public TraceViewingSession(GdbSession2 session, TracingParameterSet parameters)
+		{
+			_Session = session;
+			_Parameters = parameters;
+			ExportedTracepointSet set = parameters.FileName == null ? null : XmlTools.LoadObject<ExportedTracepointSet>(parameters.FileName);
+			_Customization = set?.Customization ?? new TraceViewingPreferences.TracepointCustomizationRecord[0];
+			foreach (var record in _Customization)
+				if (record.NameOverride != null)
+					_NameOverrides[record.Location] = record.NameOverride;
+			foreach (var record in set?.Tracepoints.EnsureNotNull() ?? new PersistentTracepointCollection.TracepointRecord[0])
+				if (record?.Tracepoint.State == TracepointState.Enabled)
+					_Tracepoints.Add(new LiveTracepoint(this, _Tracepoints.Count, record));
+		}
+
+		/// <summary>
+		/// Sets the tracepoints in GDB and starts reading their events. Called once the program is
+		/// loaded and before it runs.
+		/// </summary>
+		public void Start()
+		{
+			_Session.RawLineReceived += OnRawLineReceived;
+			_Recording = true;
+			foreach (var tracepoint in _Tracepoints)
+				tracepoint.Set();
+			TracepointsChanged?.Invoke(this, EventArgs.Empty);
+			TracingStarted?.Invoke(this, EventArgs.Empty);
+		}
+
+		public void StopSession()
+		{
+			_Recording = false;
+			_Session.RawLineReceived -= OnRawLineReceived;
+		}
+
+		/// <summary>
+		/// GDB prints the lines of a dynamic printf before the records that follow them, and the
+		/// answer to a command after everything printed before it; so once a command has been
+		/// answered, every event sent so far has been counted.
+		/// </summary>
+		public void h1_2()
+		{
+			if (_Recording && !_Session.GdbExited)
+				_Session.ExecuteMi("-list-features");
+		}
+
+		void OnRawLineReceived(ResponseSession context, GdbEventTarget target, GdbStreamKind kind, string line, object sender, DateTime time)
+		{
+			if (!_Recording || line == null || !line.StartsWith("~"))
+				return;
+
+			// One printed line may come in several console records; events are whole lines.
+			string[] lines;
+			lock (_Lock)
+			{
+				_PendingOutput += KeyValueSplitter.Unescape(line.Substring(1));
+				int end = _PendingOutput.LastIndexOf('\n');
+				if (end < 0)
+					return;
+				lines = _PendingOutput.Substring(0, end).Split('\n');
+				_PendingOutput = _PendingOutput.Substring(end + 1);
+			}
+
+			foreach (var text in lines)
+			{
+				if (!text.StartsWith(EventTag))
+					continue;
+				string[] fields = text.Substring(EventTag.Length).Split('\t');
+				int index;
+				if (int.TryParse(fields[0], out index) && index >= 0 && index < _Tracepoints.Count)
+					_Tracepoints[index].RecordEvent(fields.Skip(1).ToArray());
+			}
+		}
+
+		public string TraceFilePath => _Parameters.ReportFile;
+
+		public ITracepointCollection Tracepoints => new TracepointList(this);
+
+		/// <summary>
+		/// The events of this session are counted per tracepoint and keep their values there; no
+		/// ITraceEvent (an event of a stored trace file) belongs to it.
+		/// </summary>
+		public StructuredTraceData LoadEventData(ITraceEvent firstEvent)
+		{
+			throw new ArgumentException("The event does not belong to this trace session", nameof(firstEvent));
+		}
+
+		public ITraceSessionStopper Stopper => this;
+
+		/// <summary>
+		/// A session recorded through GDB's console has no tool windows: no annotations in the
+		/// editor, no data views, no tracepoint editing, no event navigation and no memory view.
+		/// </summary>
+		public ITraceAnnotationManager AnnotationManager => null;
+		public ITraceDataViewManager ViewManager => null;
+		public ITracepointEditController EditController => null;
+		public ITraceEventNavigator Navigator => null;
+		public IMemoryReader DataAnnotator => null;
+
+		public void Dispose()
+		{
+			StopSession();
+		}
+
+		class TracepointList : ITracepointCollection
+		{
+			readonly TraceViewingSession _Owner;
+
+			public TracepointList(TraceViewingSession owner)
+			{
+				_Owner = owner;
+			}
+
+			public TracepointGroup[] AllTracepoints => _Owner._Tracepoints.ToArray();
+
+			public event EventHandler TracepointsChanged
+			{
+				add => _Owner.TracepointsChanged += value;
+				remove => _Owner.TracepointsChanged -= value;
+			}
+
+			public TracepointFolder RootTracepointFolder => _Owner._RootFolder;
+
+			public IEnumerable<TraceViewingPreferences.TracepointCustomizationRecord> AllCustomizationRecords => _Owner._Customization;
+
+			public void SetTracepointNameOverride(TracepointGroup tracepoint, string value)
+			{
+				var location = ((LiveTracepoint)tracepoint).Record.Tracepoint.Location;
+				lock (_Owner._NameOverrides)
+				{
+					if (string.IsNullOrEmpty(value))
+						_Owner._NameOverrides.Remove(location);
+					else
+						_Owner._NameOverrides[location] = value;
+				}
+			}
+
+			public string GetTracepointNameOverride(PersistentTracepointLocation tracepoint)
+			{
+				lock (_Owner._NameOverrides)
+					return _Owner._NameOverrides.GetOrDefault(tracepoint);
+			}
+		}
+
+		/// <summary>
+		/// A tracepoint of the set as it stands in GDB, with the events recorded for it.
+		/// </summary>
+		internal class LiveTracepoint : TracepointGroup, ILiveTracepoint
+		{
+			readonly TraceViewingSession _Owner;
+			readonly int _Index;
+			public readonly PersistentTracepointCollection.TracepointRecord Record;
+			readonly List<string[]> _Events = new List<string[]>();
+			DateTime _LastEventTime;
+
+			public LiveTracepoint(TraceViewingSession owner, int index, PersistentTracepointCollection.TracepointRecord record)
+			{
+				_Owner = owner;
+				_Index = index;
+				Record = record;
+			}
+
+			/// <summary>
+			/// The traced items that the tracepoint records, in the order of its configuration.
+			/// </summary>
+			public string[] TracedItems => Record.Tracepoint.Configuration.EnsureNotNull().Where(s => s != null && s.Mode != VariableTraceMode.None && !string.IsNullOrEmpty(s.ID)).Select(s => s.ID).ToArray();
+
+			public void Set()
+			{
+				var cache = Record.Cache;
+				if (string.IsNullOrEmpty(cache.FileName))
+				{
+					Error = new Exception("The '" + Record.Tracepoint.Location + "' could not be resolved: the tracepoint set gives no source line for it");
+					return;
+				}
+
+				// Each value is printed as a string by GDB's $_as_string, so an item of any type can
+				// be recorded; every argument is quoted, so an expression may hold spaces.
+				string format = EventTag + _Index + string.Concat(TracedItems.Select(item => "\t" + item.Replace("%", "%%") + "=%s")) + "\n";
+				string arguments = string.Concat(TracedItems.Select(item => " " + Quote("$_as_string(" + item + ")")));
+				var result = _Owner._Session.ExecuteMi("-dprintf-insert " + Quote(cache.FileName + ":" + cache.Line) + " " + Quote(format) + arguments);
+				if (result == null || !result.Succeeded)
+					Error = new Exception(result?.ErrorMessage ?? "GDB did not answer");
+			}
+
+			static string Quote(string text) => "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\t", "\\t").Replace("\n", "\\n") + "\"";
+
+			public void RecordEvent(string[] values)
+			{
+				lock (_Events)
+				{
+					_Events.Add(values);
+					_LastEventTime = DateTime.Now;
+				}
+			}
+
+			/// <summary>
+			/// The values of each recorded event, as "item=value" in the order of TracedItems.
+			/// </summary>
+			public string[][] RecordedEvents
+			{
+				get
+				{
+					lock (_Events)
+						return _Events.ToArray();
+				}
+			}
+
+			public ILiveTracepoint i_2 => this;
+
+			public TracepointGroup Tracepoint => this;
+
+			public Exception Error { get; private set; }
+
+			public TracepointState CurrentState => Record.Tracepoint.State;
+
+			public int EventCount
+			{
+				get
+				{
+					lock (_Events)
+						return _Events.Count;
+				}
+			}
+
+			public DateTime LastEventTime
+			{
+				get
+				{
+					lock (_Events)
+						return _LastEventTime;
+				}
+			}
+
+			public string UserFriendlyName => _Owner.Tracepoints.GetTracepointNameOverride(Record.Tracepoint.Location) ?? Record.Cache.UserFriendlyName;
+
+			/// <summary>
+			/// The tracepoint's name, else its source line, else its ID.
+			/// </summary>
+			public string u => UserFriendlyName ?? (string.IsNullOrEmpty(Record.Cache.FileName) ? Record.Tracepoint.Location.LocationID : Record.Cache.FileName + ":" + Record.Cache.Line);
+		}
+	}
+}

@@ -1,0 +1,117 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BSPEngine;
+using VisualGDB;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
+using VisualGDBProjectHelpers;
+using Xunit;
+using ZalmeZa.FileFormats.TraceFiles;
+
+/// <summary>
+/// The trace that a debug run records (/trace): the tracepoints of an exported set set through
+/// GDB, their events counted with the values of their traced items.
+/// </summary>
+public class TraceSessionTests : IDisposable
+{
+    const string Program = @"
+int counter;
+void tick(int n)
+{
+    counter += n;
+}
+int main()
+{
+    for (int i = 0; i < 3; i++)
+        tick(i);
+    return 0;
+}
+";
+
+    readonly string dir = Path.Combine(Path.GetTempPath(), "trace-" + Path.GetRandomFileName());
+
+    public TraceSessionTests()
+    {
+        Directory.CreateDirectory(dir);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(dir, true);
+    }
+
+    static PersistentTracepointCollection.TracepointRecord Tracepoint(string id, string file, int line, params string[] tracedItems)
+    {
+        return new PersistentTracepointCollection.TracepointRecord
+        {
+            Tracepoint = new PersistentTracepoint(new PersistentTracepointLocation("source", null, id), TracepointState.Enabled,
+                tracedItems.Select(item => new TraceSettings { ID = item, Mode = VariableTraceMode.Shallow }).ToArray()),
+            Cache = new CachedTracepointInfo { FileName = file, Line = line },
+        };
+    }
+
+    /// <summary>
+    /// Builds the program with Debian's gcc and writes a project that runs it with GDB on this
+    /// machine and a tracepoint set with one tracepoint in tick() and one in a file that does not
+    /// exist. Returns the settings file and the set.
+    /// </summary>
+    public static (string SettingsFile, string TracepointSet) CreateTracedProject(string dir)
+    {
+        File.WriteAllText(Path.Combine(dir, "prog.c"), Program);
+        var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
+        gcc.WaitForExit();
+        Assert.Equal(0, gcc.ExitCode);
+
+        var settings = new VisualGDBProjectSettings2
+        {
+            Debug = new LocalDebugSubsystemSettings
+            {
+                LaunchGDBSettings = new GDBLaunchParametersNewInstance { GDBExe = "gdb", DebuggedProgram = "$(ProjectDir)/prog" },
+            },
+        };
+        string settingsFile = Path.Combine(dir, "prog.vgdbsettings");
+        settings.SaveAsOrThrow(settingsFile, true);
+
+        string set = Path.Combine(dir, "tracepoints.xml");
+        XmlTools.SaveObject(new ExportedTracepointSet
+        {
+            Name = "ticks",
+            Tracepoints = new[] { Tracepoint("tick", Path.Combine(dir, "prog.c"), 5, "n", "counter"), Tracepoint("missing", "nosuch.c", 3) },
+        }, set);
+        return (settingsFile, set);
+    }
+
+    [Fact]
+    public void RecordsEachHitWithItsValues()
+    {
+        var (settingsFile, set) = CreateTracedProject(dir);
+        var settings = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(settingsFile));
+        var info = new IDELevelProjectInfoForDebugging { TracingParameters = new TracingParameterSet { FileName = set } };
+        using (var context = new DebugLaunchContext(settings, null, new GDBSessionLaunchOptions(info), null, wp4.d, PathSegments.ContextKind.Default))
+        {
+            var launch = context.q;
+            launch.a4(null, false);
+            var exited = new ManualResetEvent(false);
+            launch.f_4.StopReceived += (s, e) => { if (e.Reason == GDBController.KnownStopReason.Exited) exited.Set(); };
+            launch.y1_2(false);
+            Assert.True(exited.WaitOne(20000), "the program did not end");
+
+            var trace = (ITraceViewingSession)((da5)launch).t2;
+            ((i23)trace).h1_2();
+            var tracepoints = trace.Tracepoints.AllTracepoints;
+            var tick = (TraceViewingSession.LiveTracepoint)tracepoints[0];
+            Assert.Null(tick.i_2.Error);
+            Assert.Equal(3, tick.i_2.EventCount);
+            Assert.Equal(new[] { "n=0", "counter=0" }, tick.RecordedEvents[0]);
+            Assert.Equal(new[] { "n=2", "counter=1" }, tick.RecordedEvents[2]);
+
+            Assert.Contains("nosuch.c", tracepoints[1].i_2.Error.Message);
+            Assert.Equal(0, tracepoints[1].i_2.EventCount);
+        }
+    }
+}
