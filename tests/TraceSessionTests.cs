@@ -45,20 +45,20 @@ int main()
         Directory.Delete(dir, true);
     }
 
-    static PersistentTracepointCollection.TracepointRecord Tracepoint(string id, string file, int line, params string[] tracedItems)
+    static PersistentTracepointCollection.TracepointRecord Tracepoint(string id, string file, int line, TracepointState state = TracepointState.Enabled, string[] tracedItems = null)
     {
         return new PersistentTracepointCollection.TracepointRecord
         {
-            Tracepoint = new PersistentTracepoint(new PersistentTracepointLocation("source", null, id), TracepointState.Enabled,
-                tracedItems.Select(item => new TraceSettings { ID = item, Mode = VariableTraceMode.Shallow }).ToArray()),
+            Tracepoint = new PersistentTracepoint(new PersistentTracepointLocation("source", null, id), state,
+                tracedItems?.Select(item => new TraceSettings { ID = item, Mode = VariableTraceMode.Shallow }).ToArray()),
             Cache = new CachedTracepointInfo { FileName = file, Line = line },
         };
     }
 
     /// <summary>
     /// Builds the program with Debian's gcc and writes a project that runs it with GDB on this
-    /// machine and a tracepoint set with one tracepoint in tick() and one in a file that does not
-    /// exist. Returns the settings file and the set.
+    /// machine and a tracepoint set with one tracepoint in tick(), one in a file that does not
+    /// exist, one with no source line and a disabled one. Returns the settings file and the set.
     /// </summary>
     public static (string SettingsFile, string TracepointSet) CreateTracedProject(string dir)
     {
@@ -81,7 +81,7 @@ int main()
         XmlTools.SaveObject(new ExportedTracepointSet
         {
             Name = "ticks",
-            Tracepoints = new[] { Tracepoint("tick", Path.Combine(dir, "prog.c"), 5, "n", "counter"), Tracepoint("missing", "nosuch.c", 3) },
+            Tracepoints = new[] { Tracepoint("tick", Path.Combine(dir, "prog.c"), 5, tracedItems: new[] { "n", "counter" }), Tracepoint("missing", "nosuch.c", 3), Tracepoint("unresolved", null, 0), Tracepoint("disabled", Path.Combine(dir, "prog.c"), 10, TracepointState.Disabled) },
         }, set);
         return (settingsFile, set);
     }
@@ -112,6 +112,9 @@ int main()
 
             Assert.Contains("nosuch.c", tracepoints[1].i_2.Error.Message);
             Assert.Equal(0, tracepoints[1].i_2.EventCount);
+            // A tracepoint with no source line is not set; a disabled one is not listed.
+            Assert.Contains("could not be resolved", tracepoints[2].i_2.Error.Message);
+            Assert.Equal(3, tracepoints.Length);
         }
     }
 }

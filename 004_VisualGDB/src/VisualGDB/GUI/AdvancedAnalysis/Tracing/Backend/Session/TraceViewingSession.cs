@@ -197,7 +197,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 			/// <summary>
 			/// The traced items that the tracepoint records, in the order of its configuration.
 			/// </summary>
-			public string[] TracedItems => Record.Tracepoint.Configuration.EnsureNotNull().Where(s => s != null && s.Mode != VariableTraceMode.None && !string.IsNullOrEmpty(s.ID)).Select(s => s.ID).ToArray();
+			string[] TracedItems => Record.Tracepoint.Configuration.EnsureNotNull().Where(s => s != null && s.Mode != VariableTraceMode.None && !string.IsNullOrEmpty(s.ID)).Select(s => s.ID).ToArray();
 
 			public void Set()
 			{
