@@ -11,8 +11,10 @@ internal static class XMLTraceReport
 	{
 		if (!File.Exists(reportFile))
 			throw new FileNotFoundException("Trace report not found: " + reportFile, reportFile);
-		// The layout of the binary report is defined by the tracing session's report writer,
-		// which this build does not hold; converting without it would produce a wrong file.
+		// TraceFileWriter writes only the report's frame (the data size, the index block, the title
+		// and the compressed view state); the event records (RawTraceEvent) are written and read by
+		// the trace file class that this build does not hold, and the XML report's layout is named
+		// nowhere; converting without them would produce a wrong file.
 		throw new NotSupportedException("Cannot convert " + reportFile + " to " + xmlFile + ": this build has no reader for binary trace reports (the tracing session's report format is missing)");
 	}
 }
