@@ -103,7 +103,6 @@ public class LauncherTests
         Assert.Contains(tokens, t => t.StartsWith("-D__GNUC__="));
     }
 
-<<<<<<< HEAD
     /// <summary>
     /// A test program as the host test framework finds and runs it: test_* functions, the chosen
     /// tests named on its command line, its reports sent to the socket named in TEST_REPORT_PIPE.
@@ -221,7 +220,8 @@ int main(int argc, char **argv)
             Assert.Contains("Your edition does not support unit test frameworks (Custom)", output);
         }
         Assert.False(File.Exists(Path.Combine(dir, "report.xml")));
-=======
+    }
+
     [Fact]
     public void TraceSwitchRunsTheProgramAndReportsTracepointErrors()
     {
@@ -232,6 +232,5 @@ int main(int argc, char **argv)
         Assert.Contains("Stopped in", output);
         Assert.Contains("*** TRACEPOINT ERROR @nosuch.c:3: No source file named nosuch.c.***", output);
         Assert.DoesNotContain("TRACEPOINT ERROR @" + Path.Combine(dir, "prog.c"), output);
->>>>>>> trace
     }
 }
