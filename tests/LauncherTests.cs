@@ -132,4 +132,16 @@ public class LauncherTests
         }
         Assert.False(File.Exists(Path.Combine(dir, "report.xml")));
     }
+
+    [Fact]
+    public void TraceSwitchRunsTheProgramAndReportsTracepointErrors()
+    {
+        string dir = CreateDirectory();
+        var (settingsFile, set) = TraceSessionTests.CreateTracedProject(dir);
+        var (exitCode, output) = Run(dir, "/trace", "/traceconfig:" + set, Path.GetFileName(settingsFile));
+        Assert.True(exitCode == 0, output);
+        Assert.Contains("Stopped in", output);
+        Assert.Contains("*** TRACEPOINT ERROR @nosuch.c:3: No source file named nosuch.c.***", output);
+        Assert.DoesNotContain("TRACEPOINT ERROR @" + Path.Combine(dir, "prog.c"), output);
+    }
 }
