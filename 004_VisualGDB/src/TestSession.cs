@@ -136,7 +136,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			if (_TestPlatform.TestReportChannel is TestReportChannelBase.LocalSocketTestChannelWithEnv || _TestPlatform.TestReportChannel is TestReportChannelBase.LocalSocketTestChannelWithHook)
 			{
 				PipeName = Guid.NewGuid().ToString();
-				if (Session.r4 != ToolchainType.AndroidApp && Session.r4 != ToolchainType.AndroidTool)
+				if (Session.ToolchainType != ToolchainType.AndroidApp && Session.ToolchainType != ToolchainType.AndroidTool)
 					throw new Exception("Socket-based test reporting is only supported on Android");
 			}
 			else if (ctrl?.IsLocal ?? true)
@@ -171,7 +171,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		}
 
 		// May be null. OpenStream then requires a recognised selection mode and report channel.
-		_ConfiguredSubsystemInterrupter = Session.b1<IBuildTestRunner>()?.CreateTestRun(Session, _TestPlatform, Handlers.Where(IsAccepted));
+		_ConfiguredSubsystemInterrupter = Session.GetSubsystem<IBuildTestRunner>(false)?.CreateTestRun(Session, _TestPlatform, Handlers.Where(IsAccepted));
 	}
 
 	public override void PollSession()
@@ -313,7 +313,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		{
 			if (!(_TestPlatform.TestSelection is ESPIDFTestSelection espSelection))
 				throw new Exception("Greentea test reporting can only be used with greentea test selector");
-			var greenteaReceiver = new GreenteaReportChannel(Session.q.f_4, Session, espSelection, espChannel, Handlers, new TestFilters.FrameFilter(IsAccepted));
+			var greenteaReceiver = new GreenteaReportChannel(Session.q.f_4, Session, espSelection, espChannel, Handlers, new TestContainer.FrameFilter(IsAccepted));
 			if (_AllowTestResume)
 				greenteaReceiver.u += AbortExecutionAfterTestFailed;
 			_receiverStream = greenteaReceiver;
