@@ -23,7 +23,6 @@ class ProjectTestContainer : TestContainer
 {
 	readonly DebugLaunchContext _Context;
 	readonly ConnectionPool _Connections;
-	readonly BuildLogParser _Log;
 	readonly IDELevelProjectInfoForDebugging _IdeInfo;
 	readonly TestFrameworkSettings _Framework;
 	readonly string _TargetPath;
@@ -35,7 +34,6 @@ class ProjectTestContainer : TestContainer
 
 	ProjectTestContainer(VisualGDBProjectSettings2 settings, BuildLogParser log, IDELevelProjectInfoForDebugging ideInfo, UnitTestTargetInfo customTarget)
 	{
-		_Log = log;
 		_IdeInfo = ideInfo;
 		_Connections = new ConnectionPool(SshSettingsStore.Default);
 		_Context = new DebugLaunchContext(settings, _Connections, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default);
