@@ -905,7 +905,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 	    {
 		    Model = model;
 		    InitializeComponent();
-		    if ((AppHost.ActionRunner.ActiveSession?.MainLoader as MemoryExplorerHost)?.BackendHelper is DebugTipNotifier notifier)
+		    if ((AppHost.ActionRunner.ActiveSession?.ActiveHost as MemoryExplorerHost)?.BackendHelper is DebugTipNotifier notifier)
 			    notifier.StatusMessageChanged += (t) => Model.DebugTip = t;
 	    }
 
