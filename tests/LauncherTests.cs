@@ -112,6 +112,6 @@ public class LauncherTests
         Assert.True(exitCode == 0, output);
         Assert.Contains("Stopped in", output);
         Assert.Contains("*** TRACEPOINT ERROR @nosuch.c:3: No source file named nosuch.c.***", output);
-        Assert.DoesNotContain("TRACEPOINT ERROR @" + Path.Combine(dir, "prog.c"), output);
+        Assert.DoesNotContain("TRACEPOINT ERROR @" + Path.Combine(dir, "prog.c") + ":5", output);
     }
 }

@@ -58,7 +58,7 @@ int main()
     /// <summary>
     /// Builds the program with Debian's gcc and writes a project that runs it with GDB on this
     /// machine and a tracepoint set with one tracepoint in tick(), one in a file that does not
-    /// exist, one with no source line and a disabled one. Returns the settings file and the set.
+    /// exist, one with no source line, one whose traced item does not exist and a disabled one. Returns the settings file and the set.
     /// </summary>
     public static (string SettingsFile, string TracepointSet) CreateTracedProject(string dir)
     {
@@ -81,7 +81,7 @@ int main()
         XmlTools.SaveObject(new ExportedTracepointSet
         {
             Name = "ticks",
-            Tracepoints = new[] { Tracepoint("tick", Path.Combine(dir, "prog.c"), 5, tracedItems: new[] { "n", "counter" }), Tracepoint("missing", "nosuch.c", 3), Tracepoint("unresolved", null, 0), Tracepoint("disabled", Path.Combine(dir, "prog.c"), 10, TracepointState.Disabled) },
+            Tracepoints = new[] { Tracepoint("tick", Path.Combine(dir, "prog.c"), 5, tracedItems: new[] { "n", "counter" }), Tracepoint("missing", "nosuch.c", 3), Tracepoint("unresolved", null, 0), Tracepoint("unknown item", Path.Combine(dir, "prog.c"), 10, tracedItems: new[] { "nosuch" }), Tracepoint("disabled", Path.Combine(dir, "prog.c"), 10, TracepointState.Disabled) },
         }, set);
         return (settingsFile, set);
     }
@@ -114,7 +114,10 @@ int main()
             Assert.Equal(0, tracepoints[1].i_2.EventCount);
             // A tracepoint with no source line is not set; a disabled one is not listed.
             Assert.Contains("could not be resolved", tracepoints[2].i_2.Error.Message);
-            Assert.Equal(3, tracepoints.Length);
+            // An item that does not exist at the location is refused when the point is set, so it
+            // cannot stop the program at a hit.
+            Assert.Equal("No symbol \"nosuch\" in current context.", tracepoints[3].i_2.Error?.Message);
+            Assert.Equal(4, tracepoints.Length);
         }
     }
 }

@@ -209,10 +209,14 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 				}
 
 				// Each value is printed as a string by GDB's $_as_string, so an item of any type can
-				// be recorded; every argument is quoted, so an expression may hold spaces.
+				// be recorded; every argument is quoted, so an expression may hold spaces. The items
+				// also make the point's condition (always true): GDB reads a condition in the scope of
+				// the location when the point is set, so an item that does not exist there is refused
+				// now, instead of stopping the program at the first hit without a stop record.
 				string format = EventTag + _Index + string.Concat(TracedItems.Select(item => "\t" + item.Replace("%", "%%") + "=%s")) + "\n";
 				string arguments = string.Concat(TracedItems.Select(item => " " + Quote("$_as_string(" + item + ")")));
-				var result = _Owner._Session.ExecuteMi("-dprintf-insert " + Quote(cache.FileName + ":" + cache.Line) + " " + Quote(format) + arguments);
+				string condition = TracedItems.Length == 0 ? "" : "-c " + Quote("(" + string.Concat(TracedItems.Select(item => "(" + item + "), ")) + "1)") + " ";
+				var result = _Owner._Session.ExecuteMi("-dprintf-insert " + condition + Quote(cache.FileName + ":" + cache.Line) + " " + Quote(format) + arguments);
 				if (result == null || !result.Succeeded)
 					Error = new Exception(result?.ErrorMessage ?? "GDB did not answer");
 			}
