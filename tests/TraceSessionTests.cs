@@ -20,7 +20,7 @@ using ZalmeZa.FileFormats.TraceFiles;
 public class TraceSessionTests : IDisposable
 {
     const string Program = @"
-int counter;
+int counter, *ptr;
 void tick(int n)
 {
     counter += n;
@@ -81,7 +81,7 @@ int main()
         XmlTools.SaveObject(new ExportedTracepointSet
         {
             Name = "ticks",
-            Tracepoints = new[] { Tracepoint("tick", Path.Combine(dir, "prog.c"), 5, tracedItems: new[] { "n", "counter" }), Tracepoint("missing", "nosuch.c", 3), Tracepoint("unresolved", null, 0), Tracepoint("unknown item", Path.Combine(dir, "prog.c"), 10, tracedItems: new[] { "nosuch" }), Tracepoint("disabled", Path.Combine(dir, "prog.c"), 10, TracepointState.Disabled) },
+            Tracepoints = new[] { Tracepoint("tick", Path.Combine(dir, "prog.c"), 5, tracedItems: new[] { "n", "counter", "*ptr" }), Tracepoint("missing", "nosuch.c", 3), Tracepoint("unresolved", null, 0), Tracepoint("unknown item", Path.Combine(dir, "prog.c"), 10, tracedItems: new[] { "nosuch" }), Tracepoint("disabled", Path.Combine(dir, "prog.c"), 10, TracepointState.Disabled) },
         }, set);
         return (settingsFile, set);
     }
@@ -107,8 +107,9 @@ int main()
             var tick = (TraceViewingSession.LiveTracepoint)tracepoints[0];
             Assert.Null(tick.i_2.Error);
             Assert.Equal(3, tick.i_2.EventCount);
-            Assert.Equal(new[] { "n=0", "counter=0" }, tick.RecordedEvents[0]);
-            Assert.Equal(new[] { "n=2", "counter=1" }, tick.RecordedEvents[2]);
+            // A value that cannot be read is recorded as its error; the program goes on.
+            Assert.Equal(new[] { "n=0", "counter=0", "*ptr=<Cannot access memory at address 0x0>" }, tick.RecordedEvents[0]);
+            Assert.Equal(new[] { "n=2", "counter=1", "*ptr=<Cannot access memory at address 0x0>" }, tick.RecordedEvents[2]);
 
             Assert.Contains("nosuch.c", tracepoints[1].i_2.Error.Message);
             Assert.Equal(0, tracepoints[1].i_2.EventCount);

@@ -20,6 +20,13 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 	{
 		const string EventTag = "trace:";
 
+		/// <summary>
+		/// GDB's $_trace_value("expression"): the expression's value as text, evaluated where the
+		/// program stands, or the error in angle brackets; a value that cannot be read (an invalid
+		/// pointer) is recorded as its error instead of stopping the program at the hit.
+		/// </summary>
+		const string ValueFunction = "python exec(\"class TraceValue(gdb.Function):\\n  def __init__(self):\\n    super(TraceValue, self).__init__('_trace_value')\\n  def invoke(self, expression):\\n    try:\\n      return str(gdb.parse_and_eval(expression.string()))\\n    except Exception as e:\\n      return '<' + str(e) + '>'\\nTraceValue()\")";
+
 		readonly GdbSession2 _Session;
 		readonly TracingParameterSet _Parameters;
 		readonly List<LiveTracepoint> _Tracepoints = new List<LiveTracepoint>();
@@ -55,8 +62,15 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 		{
 			_Session.RawLineReceived += OnRawLineReceived;
 			_Recording = true;
+			string valueError = null;
+			if (_Tracepoints.Any(t => t.TracedItems.Length > 0))
+			{
+				var result = _Session.ExecuteCommandFormat("{0}", ValueFunction);
+				if (result == null || !result.Succeeded)
+					valueError = "GDB cannot record traced items: " + (result?.ErrorMessage ?? "it did not answer");
+			}
 			foreach (var tracepoint in _Tracepoints)
-				tracepoint.Set();
+				tracepoint.Set(valueError);
 			TracepointsChanged?.Invoke(this, EventArgs.Empty);
 			TracingStarted?.Invoke(this, EventArgs.Empty);
 		}
@@ -197,9 +211,9 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 			/// <summary>
 			/// The traced items that the tracepoint records, in the order of its configuration.
 			/// </summary>
-			string[] TracedItems => Record.Tracepoint.Configuration.EnsureNotNull().Where(s => s != null && s.Mode != VariableTraceMode.None && !string.IsNullOrEmpty(s.ID)).Select(s => s.ID).ToArray();
+			public string[] TracedItems => Record.Tracepoint.Configuration.EnsureNotNull().Where(s => s != null && s.Mode != VariableTraceMode.None && !string.IsNullOrEmpty(s.ID)).Select(s => s.ID).ToArray();
 
-			public void Set()
+			public void Set(string valueError)
 			{
 				var cache = Record.Cache;
 				if (string.IsNullOrEmpty(cache.FileName))
@@ -207,14 +221,19 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 					Error = new Exception("The '" + Record.Tracepoint.Location + "' could not be resolved: the tracepoint set gives no source line for it");
 					return;
 				}
+				if (valueError != null && TracedItems.Length > 0)
+				{
+					Error = new Exception(valueError);
+					return;
+				}
 
-				// Each value is printed as a string by GDB's $_as_string, so an item of any type can
-				// be recorded; every argument is quoted, so an expression may hold spaces. The items
+				// Each value is printed as text by $_trace_value, so an item of any type can be
+				// recorded; every argument is quoted, so an expression may hold spaces. The items
 				// also make the point's condition (always true): GDB reads a condition in the scope of
 				// the location when the point is set, so an item that does not exist there is refused
 				// now, instead of stopping the program at the first hit without a stop record.
 				string format = EventTag + _Index + string.Concat(TracedItems.Select(item => "\t" + item.Replace("%", "%%") + "=%s")) + "\n";
-				string arguments = string.Concat(TracedItems.Select(item => " " + Quote("$_as_string(" + item + ")")));
+				string arguments = string.Concat(TracedItems.Select(item => " " + Quote("$_trace_value(" + Quote(item) + ")")));
 				string condition = TracedItems.Length == 0 ? "" : "-c " + Quote("(" + string.Concat(TracedItems.Select(item => "(" + item + "), ")) + "1)") + " ";
 				var result = _Owner._Session.ExecuteMi("-dprintf-insert " + condition + Quote(cache.FileName + ":" + cache.Line) + " " + Quote(format) + arguments);
 				if (result == null || !result.Succeeded)
