@@ -14,7 +14,9 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 	/// enabled tracepoints of the exported tracepoint set are set in GDB as dynamic printf points
 	/// that print a tagged line with the values of their traced items and let the program go on;
 	/// the session reads those lines from GDB's console stream and counts them as events of their
-	/// tracepoint. A tracepoint that GDB cannot set keeps GDB's error.
+	/// tracepoint. A tracepoint that GDB cannot set keeps GDB's error. Without an exported set
+	/// (/traceconfig:) nothing is traced: the project's own tracepoint store (TracepointCache) is
+	/// not in this build.
 	/// </summary>
 	internal class TraceViewingSession : i23, ITraceViewingSession, ITraceSessionStopper
 	{
