@@ -9,6 +9,7 @@ using BSPEngine;
 using VisualGDB.Backend.Packages;
 using VisualGDB.Backend.Subsystems.Debugging;
 using Dravidor.GUI.Portable.Dialogs;
+using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 
 internal class EmbeddedPackageCheck : IResolver2 {
 	public CheckOutcome Resolve(IDataSourceContext context) {

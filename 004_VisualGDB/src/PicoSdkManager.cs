@@ -10,6 +10,7 @@ using VisualGDB.Backend.Packages;
 using VisualGDB.Integration.RaspberryPi.Project;
 using VisualGDB.Integration.RaspberryPi.Tools;
 using VisualGDB.Resources.Utils;
+using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 
 /// <summary>
 /// Tracks SDK copies for the board: bundled ones from the toolchain, plus checkouts recorded in

@@ -4,6 +4,7 @@ using VisualGDB.Backend.ProjectLoadChecks;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Integration.RaspberryPi.Subsystems;
 using VisualGDB.Integration.RaspberryPi.Tools;
+using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 
 internal partial class PicoSdkProjectCheck : IResolver2
 {

@@ -5,6 +5,7 @@ using VisualGDB.Backend;
 using VisualGDB.Backend.Packages;
 using VisualGDB.Backend.ProjectLoadChecks;
 using VisualGDB.Interfaces.Plugins;
+using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 
 class TestFrameworkCheck : IResolver2
 {

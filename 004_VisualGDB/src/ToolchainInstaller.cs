@@ -5,6 +5,7 @@ using MeldeTia.Tasks;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.Portable.Dialogs;
 using VisualGDB.Backend.Packages;
+using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 
 
 public class ToolchainInstaller : ObservableBase

@@ -21,6 +21,7 @@ using VisualGDB.TestEngine;
 using VisualGDB.Wizard.Toolchains;
 using VisualTTY;
 using static MeldeTia.Tools.DataExtensions;
+using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 
 namespace VisualGDB.Common_GUI.WPF
 {

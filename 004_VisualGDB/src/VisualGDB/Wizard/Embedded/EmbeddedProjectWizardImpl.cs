@@ -19,6 +19,7 @@ namespace VisualGDB.Wizard.Embedded
     using VisualGDB.Wizard.Linux;
     using VisualGDB.Wizard.Windows;
     using VSVersionAdapter;
+    using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 
     [ComVisible(true)]
     [Guid("42FCD847-A4F3-4E6F-AF81-22508CE5A751")]

@@ -16,6 +16,7 @@ using VisualGDB.GUI.Portable.Embedded;
 using PropertyList = BSPEngine.PropertyList;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Services;
+using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 
 namespace VisualGDB.WPF.Wizards.Embedded
 {
