@@ -550,7 +550,7 @@ class ProjectConfiguration:PathSegments
 	}
 	public TemplateExport ExportTemplate(BuildTarget3 a,string b)
 	{
-		var v=new BuildConfig(){a=a};
+		var v=new BuildConfig(){Target=a};
 		// Throws when there is no build subsystem or when it cannot produce a template.
 		if(buildSubsystem==null)
 			throw new Exception("This type of project cannot be exported to a template");
