@@ -232,7 +232,7 @@ class AndroidNdkProject : CMakeProject
         {
             Diagnostics2.Log.Info("Locating Android GCC/clang from CMake...");
 
-            var conf = configuration.Variables.ExpandVariables("$(CMakeConfigurationDir)");
+            var conf = configuration.BuildEnv.ExpandVariables("$(CMakeConfigurationDir)");
             Diagnostics2.Log.Info($"Configuration directory: {conf}");
             // The config directory comes from a variable expansion that may fail, and all compiler
             // and target discovery below scans it.

@@ -732,9 +732,9 @@ public class AndroidProjectWizard : ProjectWizardBase2
                         testFrameworkSettings.TestPlatformSettings = new ProjectBuildInfo() { PlatformID = selections.ModePage.TestFramework.ID, PropertyValueTable = testPlatform.ConfigurableProperties?.GetDefaultPropertyValues() };
                     using (ProjectConfiguration testConfiguration = new ProjectConfiguration(projectConfiguration.ProjectSettings, projectConfiguration, DebugInfoBuilder.GetPropertyEditingInfo(buildTarget, false), false, null, ContextFlags.Default, null))
                     {
-                        testConfiguration.Create(buildTarget, projectEditContext, null);
+                        testConfiguration.ApplyProjectEdit(buildTarget, projectEditContext, null);
                         testConfiguration.ProjectSettings.SaveOrThrow();
-                        testConfiguration.GenerateConfiguration(configurationContext, out files);
+                        testConfiguration.ApplyIncludeSettings(configurationContext, out files);
                         configurationContext.ApplyTo(buildTarget, targetConfiguration);
                         completed = true;
                     }
@@ -744,7 +744,7 @@ public class AndroidProjectWizard : ProjectWizardBase2
                 // applied a configuration.
                 if (!completed)
                 {
-                    projectConfiguration.GenerateConfiguration(configurationContext, out files);
+                    projectConfiguration.ApplyIncludeSettings(configurationContext, out files);
                     configurationContext.ApplyTo(buildTarget, targetConfiguration);
                 }
             }

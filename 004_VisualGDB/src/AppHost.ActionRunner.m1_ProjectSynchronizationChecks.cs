@@ -271,7 +271,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 				toolchain.Flags = flags;
 				configuration.Settings.Toolchain = toolchain;
 				var configurationContext = IConfigurationContext.Create(cfg);
-				configuration.Apply(configurationContext, out List<string> errors);
+				configuration.ApplyIncludeSettings(configurationContext, out List<string> errors);
 				configurationContext.Save(cfg);
 			}
 			configuration.Save(embedded, cfg);
@@ -339,7 +339,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			{
 				// Sync uses the old profile as the baseline for what came from the previous
 				// import. The profile must be replaced only after Sync, at the line below.
-				Sync((upd.Processor as LicenseDataBlock).GlobalExecutableMacros, projectDir, project, embedded.ImportedProject, replacement, true);
+				Sync((upd.BuildSubsystem as LicenseDataBlock).GlobalExecutableMacros, projectDir, project, embedded.ImportedProject, replacement, true);
 				Diagnostics2.Log.Info("Project synchronization completed");
 			}
 
@@ -414,7 +414,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			var native = ctx.NativeProjectAccessor;
 			using (var upd = new ProjectConfiguration(((ProjectContext4)native).ProjectSettings, null, ((ProjectContext4)native).IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
 			{
-				var synchronizer = new CMakeImportSynchronizer((upd.Processor as LicenseDataBlock).GlobalExecutableMacros,
+				var synchronizer = new CMakeImportSynchronizer((upd.BuildSubsystem as LicenseDataBlock).GlobalExecutableMacros,
 					_Descriptor.FullPath, _Descriptor.InclusionPath, _Descriptor.Profile, replacement,
 					cmake);
 				synchronizer.Synchronize();

@@ -47,7 +47,7 @@ class FrameworkFixProvider
 	{
 		using (var configuration = new ProjectConfiguration(context.ProjectSettings, null, context.IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
 		{
-			var projectInfo = configuration.j as oi;
+			var projectInfo = configuration.BuildSubsystem as oi;
 			var properties = projectInfo.a_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2() as eo;
 			(projectInfo as LicenseDataBlock)?.a1(properties as sz1, null);
 
@@ -69,13 +69,13 @@ class FrameworkFixProvider
 				IDs = (projectInfo.b_6?.IDs).EnsureNotNull().Concat(frameworks).Distinct().ToArray(),
 				Config = PropertyDictionary.MakePropertyDictionary(settings)
 			};
-			configuration.c.b = properties;
+			configuration.Settings.First = properties;
 
 			// A second configuration is built from the modified one before calling n, so the
 			// target is regenerated from the updated properties.
 			using (var updatedConfiguration = new ProjectConfiguration(configuration.ProjectSettings, configuration, configuration.IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
 			{
-				updatedConfiguration.n(target, null);
+				updatedConfiguration.EditProject(target, null);
 			}
 		}
 	}

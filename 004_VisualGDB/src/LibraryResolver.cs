@@ -595,7 +595,7 @@ internal class LibraryResolver
             var projectContext = (ProjectContext4)m_Query.errors.Context;
             using (var configuration = new ProjectConfiguration(projectContext.ProjectSettings, m_Query.errors.Context, projectContext.IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
             {
-                configuration.Run(target, null);
+                configuration.EditProject(target, null);
             }
         }
     }

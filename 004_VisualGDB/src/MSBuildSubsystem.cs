@@ -450,9 +450,9 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 
 	internal void SetRemoteHostSettings(ProjectConfiguration mk, RemoteHostSettings rhs)
 	{
-		if (mk.Data.BuildSystemPayload == null)
-			mk.Data.BuildSystemPayload = CreateState();
-		var ds = mk.Data.BuildSystemPayload as MSBuildSettings;
+		if (mk.Settings.Second == null)
+			mk.Settings.Second = CreateState();
+		var ds = mk.Settings.Second as MSBuildSettings;
 		// A payload from another build system is left unchanged.
 		if (ds == null)
 			return;

@@ -32,13 +32,13 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                         using (var scope = new EditScope(this))
                             saveResult = SaveProjectSettings(currentPageHolder, scope);
                     }
-                    else if (!currentConfig.c.a)
+                    else if (!currentConfig.Settings.IsEmpty)
                         recreatePages = true;
                 }
 
                 // Runs even when no page result was saved, so the toolchain is always applied to
                 // the current configuration.
-                currentConfig.n(Configuration.g, Configuration);
+                currentConfig.EditProject(Configuration.g, Configuration);
 
                 if (saveResult.HasValue && saveResult.Value.a)
                 {
@@ -70,7 +70,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             {
                 // A pending change that could not be committed would be lost when the
                 // configuration is rebuilt below, so the save stops here.
-                if (currentConfig != null && currentConfig.c != null && !currentConfig.c.a)
+                if (currentConfig != null && currentConfig.Settings != null && !currentConfig.Settings.IsEmpty)
                     throw new Exception("Internal error: cannot commit some of the pending changes. Please re-open the properties dialog.");
 
                 jc5 callbackResult = new jc5();

@@ -39,7 +39,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 			currentConfig = configuration;
 			// Stays true when the configuration has no build subsystem.
 			bool subsystemOption = true;
-			BuildSubsystemBase buildSubsystem = currentConfig.s4<BuildSubsystemBase>(false);
+			BuildSubsystemBase buildSubsystem = currentConfig.GetSubsystem<BuildSubsystemBase>(false);
 			if (buildSubsystem != null)
 				subsystemOption = buildSubsystem.k_2;
 

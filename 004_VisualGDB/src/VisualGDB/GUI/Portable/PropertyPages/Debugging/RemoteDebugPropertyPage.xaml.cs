@@ -282,7 +282,7 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 				UserName = string.Join("/", users);
 				DeploymentSourcePath = newProjectContext.ProjectSourceDirectory;
 				// A null ProjectInfo counts as not an advanced CMake project.
-				IsAdvancedCMakeProject = newProjectContext.ProjectInfo?.CMakeInfo != null;
+				IsAdvancedCMakeProject = newProjectContext.IdeInfo?.CMakeInfo != null;
 				return true;
 			}
 
