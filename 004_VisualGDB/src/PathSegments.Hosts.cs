@@ -108,6 +108,11 @@ internal partial class PathSegments
 	/// </summary>
 	public CommandRunner2 BuildRunner => IsRemote ? GetCommandRunner(BuildHost, false) : null;
 
+	/// <summary>
+	/// The toolchain that the build settings name; default when they name none.
+	/// </summary>
+	public ToolchainKey ToolchainID => (Configuration.Build as BuildSubsystemSettingsWithToolchain)?.ToolchainID ?? default(ToolchainKey);
+
 	ToolchainInfo _Toolchain;
 
 	/// <summary>
@@ -122,7 +127,7 @@ internal partial class PathSegments
 		{
 			if (_Toolchain == null)
 			{
-				ToolchainKey key = (Configuration.Build as BuildSubsystemSettingsWithToolchain)?.ToolchainID ?? default(ToolchainKey);
+				ToolchainKey key = ToolchainID;
 				if (string.IsNullOrEmpty(key.ID))
 					return null;
 				ManagedToolchain found = AppHost.FrameworkCatalog.Toolchains.AllToolchains.FirstOrDefault(t => t.UniqueID == key.ID && (string.IsNullOrEmpty(key.Version) || t.Key.Version == key.Version));

@@ -346,8 +346,8 @@ class ProjectConfiguration:PathSegments
 	}
 	public void SelectToolchain(ToolchainSelectionHolder a)
 	{
-		var v=debugSubsystem.Toolchain?.Key??t2;
-		var d=debugSubsystem.Toolchain?.BSPToolchain??m2?.k1;
+		var v=debugSubsystem.Toolchain?.Key??ToolchainID;
+		var d=debugSubsystem.Toolchain?.BSPToolchain??Toolchain?.ToolchainBinding;
 		ProjectSubsystem.ConfigureToolchainTarget(this,a,v,d);
 	}
 	public CompilerInfo CodeSenseSession=>debugSubsystem?.GetCompilerInfo();
@@ -663,7 +663,7 @@ class ProjectConfiguration:PathSegments
 	}
 	public ProjectCreationContext CreateToolchainEditContext(string a)
 	{
-		var v = m2?.e1 as ManagedToolchain;
+		var v = Toolchain?.Identity as ManagedToolchain;
 		// Only a ManagedToolchain can be edited; any other toolchain throws.
 		if(v==null)
 			throw new Exception("Failed to load toolchain referenced in "+((ProjectContext4)this).ProjectSettings?.SavedFileName+". Please check your settings.");

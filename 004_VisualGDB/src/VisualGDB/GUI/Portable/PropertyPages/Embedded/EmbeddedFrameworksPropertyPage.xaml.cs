@@ -82,14 +82,14 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Embedded
                 // Fills in the toolchain only when the BSP has none, so an existing toolchain is
                 // never overwritten.
                 if (mcu?.BSP != null && (mcu.BSP.Toolchain == null))
-                    mcu.BSP.Toolchain = _Context?.ProjectConfiguration?.Toolchain;
+                    mcu.BSP.Toolchain = _Context?.Toolchain?.ToolchainBinding;
 
                 ExcludeDefaultValues = _Context?.ExcludeEntireFilesWithDefaultConfiguration ?? false;
                 MCU = mcu;
                 Configuration = _Tool?.FrameworkSettings;
 
                 // Needs a context, so TryUpdateProjectContext must have succeeded before import.
-                var settings = (_Context.ProjectSpecificSettings as EmbeddedProjectSubsystemSettings);
+                var settings = (_Context.Configuration.Project as EmbeddedProjectSubsystemSettings);
                 TroubleshootGeneratedConfigurationFiles = (settings?.TroubleshootGeneratedConfigurationFiles) ?? false;
                 // True only when at least one BSP framework declares generated configuration
                 // files; false when the MCU, BSP or framework list is missing.
@@ -106,7 +106,7 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Embedded
                 // are rebuilt against the new configuration.
                 ectx.InvalidateToolchainDependentSettings();
 
-                var settings = (_Context.ProjectSpecificSettings as EmbeddedProjectSubsystemSettings);
+                var settings = (_Context.Configuration.Project as EmbeddedProjectSubsystemSettings);
                 // Projects whose settings are not EmbeddedProjectSubsystemSettings keep no
                 // troubleshooting flag, so it is dropped.
                 if (settings != null)
