@@ -56,7 +56,7 @@ internal class PathMappingPropertyPage : IComponentHost2 {
     public bool TryUpdateProjectContext(ProjectConfiguration context, RouteEntry project) {
         // A null context leaves toolchain null and skips resource registration.
         toolchain = context?.Toolchain;
-        HostSettingsPersister.ApplyVisualGDBDialogResourceOverrides(control.Resources, context?.GUIContext, null);
+        HostSettingsPersister.ApplyToResources(control.Resources, context?.BuildHost, null);
         context?.RegisterPathServices(control.Resources, null, false);
         return true;
     }

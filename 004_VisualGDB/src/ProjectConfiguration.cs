@@ -745,8 +745,8 @@ class ProjectConfiguration:PathSegments
 		if(BuildEnv is BuildLogSink v)
 			a[ModelTransformerKeys.DefaultCompletionProvider]=new PathCompletionProvider(v);
 		if(c) {
-			HostSettingsPersister.b(a,BuildHost, null);
-			HostSettingsPersister.b(a,TargetHost, TargetMachineKey);
+			HostSettingsPersister.ApplyToResources(a,BuildHost, null);
+			HostSettingsPersister.ApplyToResources(a,TargetHost, TargetMachineKey);
 		}
 	}
 	public static ProjectConfiguration FindProjectContext(UserControl a)

@@ -62,7 +62,7 @@ namespace VisualGDB.WPF.CMake
 				// Build host, source directory and path transformer go into the dialog's
 				// resources, so child editors resolve relative paths against the source directory
 				// on that host.
-				HostSettingsPersister.SetBuildHost(dlg.Resources, _BuildHost, null);
+				HostSettingsPersister.ApplyToResources(dlg.Resources, _BuildHost, null);
 				FixedPersistentDirectoryManager.Register(dlg.Resources, _SourceDirectory);
 				dlg.Resources[ModelTransformerKeys.DefaultPathTransformer] = new ResolveRelativePathToAbsolute(_SourceDirectory, true);
 				return dlg;

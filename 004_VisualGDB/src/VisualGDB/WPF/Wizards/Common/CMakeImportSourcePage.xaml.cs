@@ -61,7 +61,7 @@ namespace VisualGDB.WPF.Wizards.Common
 
 			public void Initialize(ToolchainDefinition toolchain, string projectDir, RemoteHostSettings buildHost, RemoteHostSettings deployHost, string deployDir, string mainSourceDirectory = null, bool useCmakeProjectSubsystem = false)
 			{
-				HostSettingsPersister.AssignResources(_Control.Resources, buildHost, null);
+				HostSettingsPersister.ApplyToResources(_Control.Resources, buildHost, null);
 				_ProjectDir = projectDir;
 				_UseLocalCMake = false;
 				_DeployDir = deployDir;

@@ -62,7 +62,7 @@ namespace VisualGDB.WPF.Wizards.Linux
                         // Setting this path re-enters this method through its own case and
                         // re-checks the inputs.
                         RemoteDeploymentPath = GetDeploymentDirIfEnabled(DeploymentComputer, RemoteDeploymentPath);
-                        HostSettingsPersister.Store(_Control.Resources, DeploymentComputer, "RemoteDeploymentHost");
+                        HostSettingsPersister.ApplyToResources(_Control.Resources, DeploymentComputer, "RemoteDeploymentHost");
                         break;
                     case nameof(CrossDeploymentComputer):
                         UpdateDebuggingScheme();
@@ -75,7 +75,7 @@ namespace VisualGDB.WPF.Wizards.Linux
                         if (crossComputer != null && crossComputer.HostName != null)
                             autoTest = _AutoTestKey.GetInt(crossComputer.HostName, 1) != 0;
                         AutoTestSettings = autoTest;
-                        HostSettingsPersister.Store(_Control.Resources, CrossDeploymentComputer, "CrossDeploymentHost");
+                        HostSettingsPersister.ApplyToResources(_Control.Resources, CrossDeploymentComputer, "CrossDeploymentHost");
                         break;
                     case nameof(CrossDeploymentTarget):
                     case nameof(RemoteDeploymentPath):

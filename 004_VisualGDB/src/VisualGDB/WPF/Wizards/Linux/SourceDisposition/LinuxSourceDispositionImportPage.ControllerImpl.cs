@@ -92,7 +92,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 						_LocalSourceDirectory = localSourceDirOverride;
 					_RemoteHost = host;
 					OnPropertyChanged("HostName");
-					HostSettingsPersister.ReloadResources((Control as System.Windows.FrameworkElement).Resources, host, null);
+					HostSettingsPersister.ApplyToResources((Control as System.Windows.FrameworkElement).Resources, host, null);
 					LinuxSourceDirectory = remoteSourceDir;
 
 					string wslDistribution, wslMountPoint, winMountPoint;
