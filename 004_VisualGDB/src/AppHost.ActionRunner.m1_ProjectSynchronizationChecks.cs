@@ -302,7 +302,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			});
 		}
 
-		public virtual void HandlePromptAnswer(RepairContext ctx, object optionData)
+		public virtual void ApplyResolution(RepairContext ctx, object optionData)
 		{
 			// Any answer that is not a known option is handled as Apply.
 			PromptChoice res = optionData is OptionItem<PromptChoice> option ? option.Value : PromptChoice.Apply;
@@ -322,7 +322,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			if (res == PromptChoice.DisableChecks)
 			{
 				bsp.ProjectSettings.SkipImportedProjectChecks = true;
-				ctx.ReloadProject(PromptResult.SettingsChanged);
+				ctx.SetResult(PromptResult.SettingsChanged);
 				return;
 			}
 
@@ -397,13 +397,13 @@ internal class ImportedProjectSynchronizer : IResolver2
 			_Descriptor = descriptor;
 		}
 
-		public override void HandlePromptAnswer(RepairContext ctx, object optionData)
+		public override void ApplyResolution(RepairContext ctx, object optionData)
 		{
 			// Skip and DisableChecks take the shared path in the base class. Apply, and any
 			// unknown answer, re-import through CMake.
 			if (optionData is OptionItem<PromptChoice> option && option.Value != PromptChoice.Apply)
 			{
-				base.HandlePromptAnswer(ctx, optionData);
+				base.ApplyResolution(ctx, optionData);
 				return;
 			}
 
@@ -427,7 +427,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			BSPEngine.XmlTools.SaveObject(ImportedProjectConverter.CreateProfile(projectDir, replacement),
 				ImportedProjectFiles.GetProfileLocation(_Descriptor.FullPath, _Descriptor.InclusionPath));
 			Diagnostics2.Log.Info("Finished updating the project");
-			ctx.NotifyCompleted(PromptResult.Updated);
+			ctx.SetResult(PromptResult.Updated);
 		}
 	}
 

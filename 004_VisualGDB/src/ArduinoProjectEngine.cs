@@ -27,7 +27,7 @@ using VisualGDB.ExternalProjectSubsystems;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 using VisualGDB.Wizard.Toolchains;
 
-internal partial class ArduinoProject : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, IArduinoProjectHooks, IProjectWithNoHeaderDiscovery
+internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, IArduinoProjectHooks, IProjectWithNoHeaderDiscovery
 {
     readonly Dictionary<string, ArduinoDependencyCollection.Dependency> dependencyCache;
     readonly ArduinoProjectSubsystemSettings arduinoSettings;

@@ -74,7 +74,7 @@ class AdditionalOutputsGroup : GroupItemBase<ProjectModel2.OutputList>
     {
         // The URI carries the target id, so each target's outputs group gets its own identity; a
         // missing target gives an empty id segment.
-        ItemUri = new CMakeUri("cmake://" + item.Target?.Id + "/outputs");
+        ItemUri = new BrowseSettings("cmake://" + item.Target?.Id + "/outputs");
     }
 
     protected override string GetCaption(ProjectModel2.OutputList folder) => folder.Target?.Info.name;
@@ -90,7 +90,7 @@ class ReferencesGroup : GroupItemBase<ProjectModel2.CMakeSource>, CommandTarget
 {
     public ReferencesGroup(CMakeProject p, ProjectModel2.CMakeSource folder) : base(p, "References", IconCatalog.ImageIndex.Reference, IconCatalog.ImageIndex.Reference, folder)
     {
-        ItemUri = new CMakeUri("cmake://" + folder.Target?.Id + "/references");
+        ItemUri = new BrowseSettings("cmake://" + folder.Target?.Id + "/references");
         CommandHandler = this;
     }
 
@@ -143,7 +143,7 @@ class NatvisFilesGroup : GroupItemBase<CMakeProject.SettingsFileSource>, Command
     {
         EditHandler = this;
         CommandHandler = this;
-        ItemUri = new CMakeUri("cmake://natvis_files");
+        ItemUri = new BrowseSettings("cmake://natvis_files");
     }
 
     protected override string GetCaption(CMakeProject.SettingsFileSource folder) => Project.DisplaySettings?.GroupCaption;
@@ -169,11 +169,11 @@ class NatvisFilesGroup : GroupItemBase<CMakeProject.SettingsFileSource>, Command
             case FolderCommand.AddNewItem:
                 // The new file is proposed in the project file's directory and created with an
                 // empty AutoVisualizer document.
-                AddProjectItem(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Run(new[] { new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item { Name = "Debugger Visualization File", FileNameBase = "natvis.natvis", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.GenericFile } }, Path.GetDirectoryName(((ProjectRoot)Project).ProjectFile), this));
+                AddProjectItem(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Run(new[] { new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item { Name = "Debugger Visualization File", FileNameBase = "natvis.natvis", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.GenericFile } }, Path.GetDirectoryName(((CMakeProjectModel)Project).ProjectFile), this));
                 break;
 
             case FolderCommand.AddExistingItem:
-                var r = new Microsoft.Win32.OpenFileDialog() { Filter = "Natvis files (*.natvis)|*.natvis", InitialDirectory = Path.GetDirectoryName(((ProjectRoot)Project).ProjectFile), Title = "Add Natvis files", Multiselect = true };
+                var r = new Microsoft.Win32.OpenFileDialog() { Filter = "Natvis files (*.natvis)|*.natvis", InitialDirectory = Path.GetDirectoryName(((CMakeProjectModel)Project).ProjectFile), Title = "Add Natvis files", Multiselect = true };
                 if (r.ShowDialog() == true)
                     AddFiles(r.FileNames);
                 break;
@@ -182,7 +182,7 @@ class NatvisFilesGroup : GroupItemBase<CMakeProject.SettingsFileSource>, Command
 
     private void AddFiles(string[] fileNames)
     {
-        var projDir = Path.GetDirectoryName(((ProjectRoot)Project).ProjectFile);
+        var projDir = Path.GetDirectoryName(((CMakeProjectModel)Project).ProjectFile);
         // Paths are stored relative to the project directory; ones already in the list are skipped
         // so the same file is not added twice.
         Item.Files.AddRange(fileNames.Select(f => RelativePathHelper.GetRelativePath(projDir, f, false)).Where(f => !Item.Files.Contains(f)));
@@ -239,7 +239,7 @@ class NatvisFilesGroup : GroupItemBase<CMakeProject.SettingsFileSource>, Command
                 Project.SetExtraFiles(Item);
                 // Old and new paths are resolved against the base directory and normalized so
                 // callers can match them to on-disk files.
-                return new ProjectItemResult() { OldPath = CMakeUri.Normalize(Item.BaseDirectory.Resolve(old)), NewPath = CMakeUri.Normalize(Item.BaseDirectory.Resolve(oldLeaf)) };
+                return new ProjectItemResult() { OldPath = BrowseSettings.Normalize(Item.BaseDirectory.Resolve(old)), NewPath = BrowseSettings.Normalize(Item.BaseDirectory.Resolve(oldLeaf)) };
             }
         }
 
@@ -259,7 +259,7 @@ class NatvisFilesGroup : GroupItemBase<CMakeProject.SettingsFileSource>, Command
 
     public string BrowseForFolder(string currentValue)
     {
-        return ((ProjectRoot)Project).BrowseForPath(new CMakeUri(currentValue, currentValue, false)).Path;
+        return ((CMakeProjectModel)Project).BrowseForPath(new BrowseSettings(currentValue, currentValue, false)).Path;
     }
 
     public bool CanAcceptDrop(object file)
@@ -272,7 +272,7 @@ class CMakeFilesGroup : GroupItemBase<CMakeFilesList>
 {
     public CMakeFilesGroup(CMakeProject p, CMakeFilesList files) : base(p, "CMake Files", IconCatalog.ImageIndex.Folder_CMake_Closed, IconCatalog.ImageIndex.Folder_CMake_Open, files)
     {
-        ItemUri = new CMakeUri("cmake://cmake_files");
+        ItemUri = new BrowseSettings("cmake://cmake_files");
     }
 
     protected override string GetCaption(CMakeFilesList files) => Project.DisplaySettings?.GroupCaption;
@@ -306,7 +306,7 @@ class ResourceDirectoryItem : GroupItemBase<ProjectModel2.ResourceDirectory>, IR
 {
     public ResourceDirectoryItem(CMakeProject p, ProjectModel2.ResourceDirectory directory) : base(p, directory.Reference?.Name, IconCatalog.ImageIndex.Folder_Resource_Closed, IconCatalog.ImageIndex.Folder_Resource_Open, directory)
     {
-        ItemUri = new CMakeUri(directory.UniqueID);
+        ItemUri = new BrowseSettings(directory.UniqueID);
     }
 
     public override bool Matches(object newItem)
@@ -440,7 +440,7 @@ class LoadingPackageItem : ProjectItemBase
 {
     public LoadingPackageItem(CMakeProject p, LoadingPackage item) : base(p, false)
     {
-        ItemUri = new CMakeUri(item.UniqueID);
+        ItemUri = new BrowseSettings(item.UniqueID);
         Caption = item.Name + " (loading...)";
         Icon = IconCatalog.ImageIndex.Package;
     }

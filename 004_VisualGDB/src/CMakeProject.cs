@@ -25,7 +25,7 @@ using VisualGDBProjectHelpers;
 using IHighLevelHeaderDiscoveryTip = CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip;
 using ExistingFileReattachingMode = CppProjectEngine.Interfaces.ExistingFileReattachingMode;
 
-internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut, z9, ls2<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu
+internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, cy2, ut, z9, ls2<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu
 {
 
     internal static rq CreateProjectInstance(IconCatalog a, VisualGDB.VisualGDBProjectSettings2 b)
@@ -345,7 +345,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
 
         // The project is up to date only when every file in the dependency database still has its
         // recorded write time; any missing file, bad database or mismatch means outdated.
-        var markerFile = Path.Combine(k1, ProjectRoot.f3);
+        var markerFile = Path.Combine(k1, CMakeProjectModel.f3);
         if (!File.Exists(markerFile))
             return false;
 
@@ -1056,7 +1056,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
         return startup;
     }
 
-    public void ShowSourceFile(CMakeUri b, bool a = false)
+    public void ShowSourceFile(BrowseSettings b, bool a = false)
     {
         this.u2(b.e(), a);
     }
@@ -1222,7 +1222,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings ProjectItemSettings { get => w2.ProjectItemSettings; set => w2.ProjectItemSettings = value; }
     public ItemFactory SourceFileSettings { get => i2; protected set => i2 = value; }
 
-    public override CMakeUri ActiveTargetInfo => this.p2(this.l2);
+    public override BrowseSettings ActiveTargetInfo => this.p2(this.l2);
 
     #region Parsing cache file
 
@@ -1887,7 +1887,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
         return result;
     }
 
-    public bool SourceFileExists(CMakeUri a)
+    public bool SourceFileExists(BrowseSettings a)
     {
         if (a.f == PathComparison.c || bqf == null)
             return File.Exists(a.i);
@@ -2084,7 +2084,7 @@ internal partial class CMakeProject : ProjectRoot, my1, rq, IDisposable, cy2, ut
     {
         public ColoredTextBlock[] Text => this.a;
 
-        public SymbolFindResultNode(op2 b, CMakeUri a, string c)
+        public SymbolFindResultNode(op2 b, BrowseSettings a, string c)
         {
             this.b = b;
             this.c = a;

@@ -34,7 +34,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 
 	public CMakeProjectItem(CMakeProject project, ProjectModel2 model) : base(project, true)
 	{
-		n1 = new CMakeUri(((ProjectRoot)project).b_2, ((ProjectRoot)project).b_2, false);
+		n1 = new BrowseSettings(((CMakeProjectModel)project).b_2, ((CMakeProjectModel)project).b_2, false);
 		z = ItemStates.b;
 		a_2 = IconCatalog.ImageIndex.CMake;
 		// Goes through the setter so the caption and icon are initialised together with the flag.
@@ -153,7 +153,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 		private readonly CMakeProjectItem _Item;
 
 		public string FullPath
-			=> ((ProjectRoot)_Item.s1).b_2;
+			=> ((CMakeProjectModel)_Item.s1).b_2;
 
 		public StartupTarget StartupTarget
 			=> _Item.s1.z4;
@@ -168,7 +168,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 
 	private class ProjectCommandHandler : ProjectCommandTarget
 	{
-		public ProjectCommandHandler(CMakeProject project) : base(project, default(CMakeUri))
+		public ProjectCommandHandler(CMakeProject project) : base(project, default(BrowseSettings))
 		{
 		}
 
@@ -202,7 +202,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 						bqb.ProjectModeSettings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder { Name = "New Virtual Folder" });
 						bqb.o2();
 						bqb.ScheduleReload(false);
-						bqb.ShowSourceFile(new CMakeUri("vfolder://New Virtual Folder"), true);
+						bqb.ShowSourceFile(new BrowseSettings("vfolder://New Virtual Folder"), true);
 						break;
 					case CommandId.e:
 						bqb.m1.a(null);

@@ -27,11 +27,11 @@ internal partial class CMakeTargetNode : ProjectItemBase, jn1, ISelectable, ISel
 
 	public CMakeTargetNode(CMakeProject project, ProjectModel2.ProjectTarget target, bool skipRefresh = false) : base(project, true)
 	{
-		// Falls back to CMakeUri.h when the target path does not resolve (c is null), so n1 is
+		// Falls back to BrowseSettings.h when the target path does not resolve (c is null), so n1 is
 		// never left without a value.
 		this.n1 = project.p2(target.f_2);
 		if (this.n1.c == null)
-			this.n1 = CMakeUri.h;
+			this.n1 = BrowseSettings.h;
 		_TargetType = target.p.type;
 		base.z = ItemStates.f;
 		switch (_TargetType ?? "")

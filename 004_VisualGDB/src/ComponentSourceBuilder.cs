@@ -150,7 +150,7 @@ class ComponentSourceBuilder : ComponentModelBase
     }
 }
 
-class WicedProject : EmbeddedProjectBase
+class WicedProject : BuildSystemBase
 {
     private readonly WICEDProjectSubsystemSettings projectSettings;
     private readonly ConfigurationCollection2 configurationList;
@@ -403,7 +403,7 @@ class WicedProject : EmbeddedProjectBase
         return info;
     }
 
-    public class QuickUpToDateChecker : EmbeddedProjectBase.QuickCheckBase
+    public class QuickUpToDateChecker : BuildSystemBase.QuickCheckBase
     {
         public QuickUpToDateChecker(PathSegments buildSystem) : base(buildSystem)
         {
@@ -524,7 +524,7 @@ class WicedProject : EmbeddedProjectBase
 
                         // Any file that is not a source file counts as a header here, so makefiles
                         // and other files in these folders are listed too.
-                        component.Components = directories.SelectMany(dir => EmbeddedProjectBase.EnumerateFiles(dir, "*", searchOption)).Where(f => !CMakeProjectModel.IsSourceFile(f)).Select(f => project.ToGdbSourcePath(f)).Select(f => component.Folder.GetEntry(f)).ToArray();
+                        component.Components = directories.SelectMany(dir => BuildSystemBase.EnumerateFiles(dir, "*", searchOption)).Where(f => !CMakeProjectModel.IsSourceFile(f)).Select(f => project.ToGdbSourcePath(f)).Select(f => component.Folder.GetEntry(f)).ToArray();
                         Diagnostics2.Log.Info(string.Format("Found {0} header files for {1}:  ", component.Components.Length, PathUtil2.ToFullPath(target.FullPath)) + string.Join("; ", component.Components.Select(h => h.FullPath).ToArray()));
                     }
                     catch (Exception ex)
@@ -629,7 +629,7 @@ class WicedProject : EmbeddedProjectBase
 
             // Every .mk and *opts file under the build directory is captured before make runs, so
             // that the query build cannot leave changed build settings behind.
-            var snapshots = Directory.GetFiles(environment.BuildDirectory, "*", SearchOption.AllDirectories).Where(f => f.EndsWith(".mk", StringComparison.InvariantCultureIgnoreCase) || f.EndsWith("opts", StringComparison.InvariantCultureIgnoreCase)).Select(f => new EmbeddedProjectBase.FileSnapshot(f)).ToArray();
+            var snapshots = Directory.GetFiles(environment.BuildDirectory, "*", SearchOption.AllDirectories).Where(f => f.EndsWith(".mk", StringComparison.InvariantCultureIgnoreCase) || f.EndsWith("opts", StringComparison.InvariantCultureIgnoreCase)).Select(f => new BuildSystemBase.FileSnapshot(f)).ToArray();
             CodeModelQueryOperation operation = new CodeModelQueryOperation(listener, snapshots);
             operation.AddCommand(environment.GetMakeCommand(1, subsystem.Settings.ExtraMakeArgs, null, true, true), "Querying code model");
             operation.Start();
@@ -638,9 +638,9 @@ class WicedProject : EmbeddedProjectBase
 
         private class CodeModelQueryOperation : ProjectBuildBase.CommandSession
         {
-            private readonly EmbeddedProjectBase.FileSnapshot[] snapshots;
+            private readonly BuildSystemBase.FileSnapshot[] snapshots;
 
-            public CodeModelQueryOperation(ILineListener listener, EmbeddedProjectBase.FileSnapshot[] snapshots) : base(listener)
+            public CodeModelQueryOperation(ILineListener listener, BuildSystemBase.FileSnapshot[] snapshots) : base(listener)
             {
                 this.snapshots = snapshots;
             }
@@ -650,7 +650,7 @@ class WicedProject : EmbeddedProjectBase
                 base.OnFinished(channel, exitCode);
                 // Snapshots are restored after the base handler has run, whatever the exit code,
                 // so a failed query still puts the captured files back.
-                foreach (EmbeddedProjectBase.FileSnapshot snapshot in snapshots)
+                foreach (BuildSystemBase.FileSnapshot snapshot in snapshots)
                 {
                     snapshot.Restore();
                 }

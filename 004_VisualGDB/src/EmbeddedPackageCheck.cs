@@ -258,7 +258,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 						resBsp.downloadRequested = true;
 						prc.u(resBsp.downloadSummary);
 					}
-					prc.g(PromptResult.d | PromptResult.a);
+					prc.SetResult(PromptResult.d | PromptResult.a);
 				} else if (resBsp.foundPackage != null) {
 					var bsp = resBsp.foundPackage;
 					// A full reset is forced when the project's version is older than the first
@@ -270,9 +270,9 @@ internal class EmbeddedPackageCheck : IResolver2 {
 						forceReset = true;
 					ep.r(bsp, prc.e, true);
 					if (forceReset)
-						prc.g(PromptResult.c);
+						prc.SetResult(PromptResult.c);
 					if (bd.q)
-						prc.g(PromptResult.a);
+						prc.SetResult(PromptResult.a);
 				}
 			}
 		}
@@ -306,7 +306,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 		public void ApplyResolution(RepairContext prc, object res) {
 			// Only an explicit "no" answer skips the install. Any other result, including null,
 			// queues the download.
-			if (res is YesNoOption d && !d.b)
+			if (res is YesNoOption d && !d.Value)
 				return;
 			prc.u(description);
 		}
@@ -332,7 +332,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 		public void ApplyResolution(RepairContext prc, object res) {
 			// true makes the rules file be generated even if one already exists.
 			copyAction(package, path, true);
-			prc.g(PromptResult.d | PromptResult.a);
+			prc.SetResult(PromptResult.d | PromptResult.a);
 		}
 	}
 	/// <summary>

@@ -325,7 +325,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
                 // The prerequisite check can set the suppression flag itself, so it is not
                 // repeated once dismissed. Its failures are shown to the user but do not abort
                 // building the model.
-                if (IsUnitTestBuild && CachedInfo != null && ((ProjectRoot)this).Options.AllowCheckingRequiredIDFPackages && !espIdfSettings.SuppressTestPrerequisiteChecks)
+                if (IsUnitTestBuild && CachedInfo != null && ((CMakeProjectModel)this).Options.AllowCheckingRequiredIDFPackages && !espIdfSettings.SuppressTestPrerequisiteChecks)
                     EspIdfTestPrerequisites.Check(this, out espIdfSettings.SuppressTestPrerequisiteChecks);
             }
             catch (Exception ex)
@@ -409,7 +409,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
                 BuildFlashTarget(true);
                 break;
             case GlobalSubsystemFunctionality.OpenMainCMakeFile:
-                var fileService = ((ProjectRoot)this).FileService;
+                var fileService = ((CMakeProjectModel)this).FileService;
                 // With no node selected, the startup component's CMakeLists.txt is opened.
                 var toOpen = node?.Model ?? CurrentModel?.Startup;
                 fileService.OpenExternalDocument(ResolveLocalFile(toOpen?.SourceDirectory + "/CMakeLists.txt").GetFullPath(), false);

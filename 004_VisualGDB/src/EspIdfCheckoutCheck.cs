@@ -93,12 +93,12 @@ class EspIdfCheckoutCheck : IResolver2
 		public string Title { get { return "Missing SDK Checkout"; } }
 		public ProjectRepairPrompt Prompt { get; }
 
-		public void HandleSelection(RepairContext decision, object allOptions)
+		public void ApplyResolution(RepairContext decision, object allOptions)
 		{
 			if(allOptions is RetargetOption)
 			{
 				ApplySelectedCheckout(decision, ((RetargetOption)allOptions).Checkout);
-				decision.ApplyOption(PromptResult.OK);
+				decision.SetResult(PromptResult.OK);
 			}
 			else if(allOptions is InstallOption)
 			{
@@ -113,14 +113,14 @@ class EspIdfCheckoutCheck : IResolver2
 						// The ESP-ADF flag is passed so that the lookup returns a checkout of the
 						// same SDK type as the missing one.
 						ApplySelectedCheckout(decision, EspIdfSdk.FindCheckout(version, checkout.Type == IDFCheckoutDatabase.SDKType.ESPADF));
-						decision.ApplyOption(PromptResult.OK);
+						decision.SetResult(PromptResult.OK);
 					}
 				}
 				else
 					AppHost.ShowDialog(new ESPIDFDownloadWindow(IdfInfo.FromToolchain(toolchain), checkout.Type, checkout.Version));
 			}
 			// This runs after every branch, including the ones that already applied OK.
-			decision.Finish(PromptResult.Cancel);
+			decision.SetResult(PromptResult.Cancel);
 		}
 		
 		/// <summary>
@@ -176,13 +176,13 @@ class EspIdfCheckoutCheck : IResolver2
 		public string Title { get; }
 		public ProjectRepairPrompt Prompt { get { return prompt; } }
 
-		public void HandleResult(RepairContext decision, object selectedOption)
+		public void ApplyResolution(RepairContext decision, object selectedOption)
 		{
 			// Installation runs only when the user picks the affirmative answer, and any other
 			// selection just closes the prompt.
-			if(selectedOption is YesNoOption && ((YesNoOption)selectedOption).ShouldApply)
+			if(selectedOption is YesNoOption && ((YesNoOption)selectedOption).Value)
 				AppHost.FrameworkCatalog.SdkManager.InstallDependencies(AppHost.Shell, dependenciesDirectory);
-			decision.Finish(PromptResult.Cancel);
+			decision.SetResult(PromptResult.Cancel);
 		}
 	}
 

@@ -22,9 +22,9 @@ using Dravidor.GUI.Portable.Dialogs;
 using GardaTec.Dialogs;
 using VisualGDB.Backend.Subsystems;
 
-internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor, IHighLevelHeaderDiscoveryTipProvider, INullableSink
+internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor, IHighLevelHeaderDiscoveryTipProvider, INullableSink
 {
-    public class ProjectStateTracker : EmbeddedProjectBase.QuickCheckBase
+    public class ProjectStateTracker : BuildSystemBase.QuickCheckBase
     {
         public ProjectStateTracker(PathSegments context)
             :   base(context)
@@ -631,7 +631,7 @@ internal class EspIdfProject : EmbeddedProjectBase, IAdvancedProjectWithHeaderDi
 
             internal IEnumerable<string> EnumerateHeaders(string directory)
             {
-                return EmbeddedProjectBase.e(directory, "*", this.searchOption);
+                return BuildSystemBase.EnumerateFiles(directory, "*", this.searchOption);
             }
         }
     }

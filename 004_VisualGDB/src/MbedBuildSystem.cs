@@ -230,7 +230,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 				var testFolder = new FolderInfo(entry.TestCase.FullPath ?? target.BaseFolder.Path, PathKind.Absolute);
 				entry.Node.Source = new FileReferenceSource(testFolder)
 				{
-					HeaderFiles = EmbeddedProjectBase.EnumerateFilesSafe(entry.TestCase.FullPath, "*", SearchOption.AllDirectories)
+					HeaderFiles = BuildSystemBase.EnumerateFiles(entry.TestCase.FullPath, "*", SearchOption.AllDirectories)
 						.Where(CMakeProjectModel.IsSourceFile)
 						.ArraySelect(f => testFolder.GetEntry(f))
 				};

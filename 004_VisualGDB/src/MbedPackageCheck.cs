@@ -46,14 +46,14 @@ partial class MbedPackageCheck : IResolver2
 
         public string Title { get { return string.IsNullOrEmpty(Package?.RootPath) ? "Missing Python" : "Missing mbed Scripts"; } }
 
-        public ProjectRepairPrompt RepairPrompt { get { return m_promptCache; } }
+        public ProjectRepairPrompt Prompt { get { return m_promptCache; } }
 
-        public void Repair(RepairContext context, object option)
+        public void ApplyResolution(RepairContext context, object option)
         {
             var answer = option as YesNoOption;
             // Only an explicit "no" aborts; a missing or non-yes/no option proceeds with the
             // install.
-            if (answer != null && !answer.Yes)
+            if (answer != null && !answer.Value)
                 return;
 
             // Downloads Python only when no environment was found at check time.

@@ -17,7 +17,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 using VisualGDB.WPF.Embedded;
 
 
-class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, IProjectWithNoHeaderDiscovery
+class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, IProjectWithNoHeaderDiscovery
 {
 	private MbedProjectSubsystemSettings projectSettings;
 	private MbedPlatformConfigurations platformConfigurations;
@@ -681,7 +681,7 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 		}
 	}
 
-	public class MbedUpToDateChecker : EmbeddedProjectBase.QuickCheckBase
+	public class MbedUpToDateChecker : BuildSystemBase.QuickCheckBase
 	{
 		public MbedUpToDateChecker(PathSegments txTarget)
 		: base(txTarget)

@@ -20,7 +20,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 
 	CMakeBuildSubsystemSettings.NRFConnectSettings m_Settings;
 	string m_BuildDirectory;
-	EmbeddedProjectBase.FileBackup[] m_OverwrittenFiles;
+	CMakeProjectModel.FileSnapshot[] m_OverwrittenFiles;
 	IHighLevelHeaderDiscoveryTip m_SysCallAssistantTip;
 
 	static NRFConnectCMakeProject()
@@ -172,7 +172,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		base.OnBeforeBuild(configuration, environment);
 		m_BuildDirectory = configuration.BuildDirectory;
 		m_OverwrittenFiles = AppHost.FrameworkCatalog.Current.VendorRules.NRFConnectRules.ExcessivelyOverwrittenFiles
-			.Select(f => new EmbeddedProjectBase.FileBackup(Path.Combine(configuration.BuildDirectory, f)))
+			.Select(f => new CMakeProjectModel.FileSnapshot(Path.Combine(configuration.BuildDirectory, f)))
 			.ToArray();
 	}
 

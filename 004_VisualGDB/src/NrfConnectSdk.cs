@@ -179,16 +179,16 @@ static partial class NrfConnectSdk
 
         public ProjectRepairPrompt Prompt => prompt;
 
-        public void HandleRepairRequest(RepairContext context, object parameter)
+        public void ApplyResolution(RepairContext context, object parameter)
         {
             var option = parameter as YesNoOption;
             // Only an explicit "no" answer is ignored; a null or non-yes/no parameter still
             // installs.
-            if (option != null && !option.b)
+            if (option != null && !option.Value)
                 return;
 
             PythonLocator.Instance.DownloadPython(toolchain);
-            context.g(PromptResult.a);
+            context.SetResult(PromptResult.a);
         }
         #endregion ProjectRepairPrompt
     }
@@ -214,14 +214,14 @@ static partial class NrfConnectSdk
 
         public ProjectRepairPrompt Prompt => prompt;
 
-        public void HandleRepairRequest(RepairContext context, object parameter)
+        public void ApplyResolution(RepairContext context, object parameter)
         {
             var option = parameter as YesNoOption;
-            if (option != null && !option.b)
+            if (option != null && !option.Value)
                 return;
 
             NrfConnectSdk.GetOrInstallSdk(version, testingPackage, InstallMode.Reinstall);
-            context.g(PromptResult.a);
+            context.SetResult(PromptResult.a);
         }
         #endregion ProjectRepairPrompt
 

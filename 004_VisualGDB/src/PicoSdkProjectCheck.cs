@@ -78,13 +78,13 @@ internal partial class PicoSdkProjectCheck : IResolver2
 				"Install", "Ignore");
 		}
 
-		public override string Title => "Missing Pico SDK " + this.reference.Version;
-		public override ProjectRepairPrompt Prompt => prompt;
+		public string Title => "Missing Pico SDK " + this.reference.Version;
+		public ProjectRepairPrompt Prompt => prompt;
 
-		public override void ApplyRepair(RepairContext status, object option)
+		public void ApplyResolution(RepairContext status, object option)
 		{
 			// Any option other than a declined YesNoOption proceeds with the install.
-			if (option is YesNoOption choice && !choice.Confirmed)
+			if (option is YesNoOption choice && !choice.Value)
 				return;
 
 			// Manual source is not handled here and still reports completion with a reload.
@@ -120,7 +120,7 @@ internal partial class PicoSdkProjectCheck : IResolver2
 
 	private partial class MissingBuildToolsPrompt : RepairPromptBase
 	{
-		public override string Title => "Missing Pico Build Tools";
+		public string Title => "Missing Pico Build Tools";
 
 		readonly BuildToolItem[] requiredComponents;
 		readonly ProjectRepairPrompt prompt;
@@ -131,11 +131,11 @@ internal partial class PicoSdkProjectCheck : IResolver2
 			requiredComponents = fallbackBuildTools;
 		}
 
-		public override ProjectRepairPrompt Prompt => prompt;
+		public ProjectRepairPrompt Prompt => prompt;
 
-		public override void ApplyRepair(RepairContext status, object option)
+		public void ApplyResolution(RepairContext status, object option)
 		{
-			if (option is YesNoOption choice && !choice.Confirmed)
+			if (option is YesNoOption choice && !choice.Value)
 				return;
 
 			// A null list means the tools come through the package path, where passing true

@@ -8,44 +8,6 @@ using BSPEngine;
 using VisualGDB.Backend.ProjectLoadChecks;
 using System.Windows;
 
-#region Options
-
-internal class OptionItem<T> : ProjectRepairPrompt.IOption
-{
-    public readonly T Value;
-    public readonly string Label;
-
-    public OptionItem(T value, string label)
-    {
-        Value = value;
-        Label = label;
-    }
-
-    public override string ToString()
-    {
-        return Label;
-    }
-}
-
-internal class YesNoOption : OptionItem<bool>
-{
-    public YesNoOption(bool b, string title) :
-        base(b, title)
-    {
-    }
-
-    public static ProjectRepairPrompt.IOption[] CreateOptions(string YesAction, string NoAction)
-    {
-        return new ProjectRepairPrompt.IOption[]
-        {
-            new YesNoOption(true, YesAction),
-            new YesNoOption(false, NoAction)
-        };
-    }
-}
-
-#endregion Options
-
 internal class ArduinoPackageRepairCheck : IResolver2
 {
     public CheckOutcome Resolve(IDataSourceContext output)
@@ -185,7 +147,7 @@ internal class ArduinoPackageRepairCheck : IResolver2
             }
         }
 
-        public void Execute(RepairContext projectLoadCheckInfo, object action)
+        public void ApplyResolution(RepairContext projectLoadCheckInfo, object action)
         {
             // With no match the prompt has no install action, so nothing is queued and no reload
             // is requested.
@@ -216,7 +178,7 @@ internal class ArduinoPackageRepairCheck : IResolver2
             }
         }
 
-        public void Execute(RepairContext projectLoadCheckInfo, object action)
+        public void ApplyResolution(RepairContext projectLoadCheckInfo, object action)
         {
             YesNoOption option = action as YesNoOption;
 

@@ -11,7 +11,7 @@ internal class ProjectSettingsItem : ProjectItemBase
 		// Falls back to a default URI when the source directory cannot be resolved.
 		if (n1.c == null)
 		{
-			n1 = CMakeUri.h;
+			n1 = BrowseSettings.h;
 		}
 
 		f2 = descriptor.e;

@@ -98,9 +98,9 @@ class ToolchainProfileCheck : IResolver2
 
     private class InconsistentConfigurationCheck : RepairPromptBase
     {
-        public override string Title { get; } = "Inconsistent Configuration Type";
+        public string Title { get; } = "Inconsistent Configuration Type";
 
-        public override ProjectRepairPrompt Prompt { get; }
+        public ProjectRepairPrompt Prompt { get; }
 
         public InconsistentConfigurationCheck()
         {
@@ -110,7 +110,7 @@ class ToolchainProfileCheck : IResolver2
             this.Prompt = new ProjectRepairPrompt.Simple(ProjectRepairPromptIcon.Warning, text);
         }
 
-        public override void HandleRepair(RepairContext context, object state)
+        public void ApplyResolution(RepairContext context, object state)
         {
         }
     }
@@ -118,9 +118,9 @@ class ToolchainProfileCheck : IResolver2
 
     private class MissingToolchainProfileCheck : RepairPromptBase
     {
-        public override string Title { get; } = "Missing Toolchain Profile";
+        public string Title { get; } = "Missing Toolchain Profile";
 
-        public override ProjectRepairPrompt Prompt { get; }
+        public ProjectRepairPrompt Prompt { get; }
 
         public MissingToolchainProfileCheck(ToolchainInfo expectedCandidate)
         {
@@ -135,12 +135,12 @@ class ToolchainProfileCheck : IResolver2
             }
         }
 
-        public override void HandleRepair(RepairContext context, object state)
+        public void ApplyResolution(RepairContext context, object state)
         {
             var option = state as YesNoOption;
             // A missing option, as with no prompt, is treated as consent; only an explicit "No"
             // stops the repair.
-            if (option != null && !option.IsYes)
+            if (option != null && !option.Value)
                 return;
 
             var host = context.ConfigurationHost;

@@ -21,7 +21,7 @@ class ESPIDFCodeModelManager : CodeModelBase
 		public ProjectModel.Node Node;
 		public IDFComponentRecord Record;
 		public string RelativeDirectory;
-		public CMakeUri Makefile;
+		public BrowseSettings Makefile;
 	}
 
 	public void AddComponent(TargetFolder target, bool isFile)
@@ -123,12 +123,12 @@ class ESPIDFCodeModelManager : CodeModelBase
 		BSP.RaiseConfigurationFilebaseChangedEvent(true);
 	}
 
-	public MakefileVariableEdit GetMakefileVariable(CMakeUri makefile, string name, string comment = null, MakefileSyntax.AssignmentType type = MakefileSyntax.AssignmentType.Default, PropertyOperations operations = PropertyOperations.Default)
+	public MakefileVariableEdit GetMakefileVariable(BrowseSettings makefile, string name, string comment = null, MakefileSyntax.AssignmentType type = MakefileSyntax.AssignmentType.Default, PropertyOperations operations = PropertyOperations.Default)
 	{
 		return LoadMakefile(makefile).EditPropertyForModification(name, type, true, comment, operations);
 	}
 
-	public Makefile LoadMakefile(CMakeUri makefile)
+	public Makefile LoadMakefile(BrowseSettings makefile)
 	{
 		return m_FileCache.Load(makefile);
 	}

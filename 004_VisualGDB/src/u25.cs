@@ -162,10 +162,10 @@ internal class ToolchainRepairCheck : IResolver2
                     }
                 }
 
-                ctx.ReportChange(PromptResult.Modified);
+                ctx.SetResult(PromptResult.Modified);
             }
 
-            ctx.Complete(PromptResult.Resolved);
+            ctx.SetResult(PromptResult.Resolved);
         }
     }
 }

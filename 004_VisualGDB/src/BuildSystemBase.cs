@@ -1,0 +1,38 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+/// <summary>
+/// The base of the embedded projects (Arduino, WICED, ESP-IDF, Mbed) whose code model is read from
+/// a build of the project.
+/// </summary>
+internal abstract class BuildSystemBase : CMakeProjectModel
+{
+	/// <summary>
+	/// The files under a directory that match the pattern. A missing directory gives no files, and
+	/// a subdirectory that cannot be read is skipped instead of failing the whole search.
+	/// </summary>
+	public static IEnumerable<string> EnumerateFiles(string directory, string pattern, SearchOption searchOption)
+	{
+		if (string.IsNullOrEmpty(directory) || !Directory.Exists(directory))
+			yield break;
+
+		string[] files, subdirectories = new string[0];
+		try
+		{
+			files = Directory.GetFiles(directory, pattern);
+			if (searchOption == SearchOption.AllDirectories)
+				subdirectories = Directory.GetDirectories(directory);
+		}
+		catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
+		{
+			yield break;
+		}
+
+		foreach (string file in files)
+			yield return file;
+		foreach (string subdirectory in subdirectories)
+			foreach (string file in EnumerateFiles(subdirectory, pattern, searchOption))
+				yield return file;
+	}
+}

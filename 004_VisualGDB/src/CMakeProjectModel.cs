@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Linq;
+
+/// <summary>
+/// The base of every project model that the project tree, the build and the project-load checks
+/// work on (CMake projects, Vitis workspaces, and through BuildSystemBase the embedded projects
+/// that read their code model from a build).
+/// </summary>
+internal abstract class CMakeProjectModel
+{
+	static readonly string[] SourceFileExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".s", ".asm" };
+
+	static readonly string[] HeaderFileExtensions = { ".h", ".hpp", ".hh", ".hxx", ".h++", ".inl", ".tcc" };
+
+	static bool HasExtension(string path, string[] extensions)
+	{
+		string extension = Path.GetExtension(path ?? "");
+		return extensions.Any(e => string.Equals(e, extension, StringComparison.OrdinalIgnoreCase));
+	}
+
+	/// <summary>
+	/// A file that the compiler builds (C, C++ or assembly); headers are not source files.
+	/// </summary>
+	public static bool IsSourceFile(string path) => HasExtension(path, SourceFileExtensions);
+
+	public static bool IsHeaderFile(string path) => HasExtension(path, HeaderFileExtensions);
+
+	/// <summary>
+	/// The contents of a file taken before a build step that may overwrite it; Restore puts them
+	/// back (with the old time stamp, so that make does not see the file as changed). A file that
+	/// did not exist when the snapshot was taken is left as it is.
+	/// </summary>
+	public class FileSnapshot
+	{
+		public readonly string FullPath;
+
+		readonly byte[] _Contents;
+
+		readonly DateTime _LastWriteTimeUtc;
+
+		public FileSnapshot(string fullPath)
+		{
+			FullPath = fullPath;
+			if (File.Exists(fullPath))
+			{
+				_Contents = File.ReadAllBytes(fullPath);
+				_LastWriteTimeUtc = File.GetLastWriteTimeUtc(fullPath);
+			}
+		}
+
+		public void Restore()
+		{
+			if (_Contents == null)
+				return;
+			if (File.Exists(FullPath) && File.ReadAllBytes(FullPath).SequenceEqual(_Contents))
+				return;
+			File.WriteAllBytes(FullPath, _Contents);
+			File.SetLastWriteTimeUtc(FullPath, _LastWriteTimeUtc);
+		}
+	}
+}
