@@ -9,6 +9,17 @@ using System.IO;
 internal abstract class BuildSystemBase : CMakeProjectModel
 {
 	/// <summary>
+	/// The text shown while the code model is read from the build.
+	/// </summary>
+	protected abstract string QueryingStatusText { get; }
+
+	/// <summary>
+	/// The tree node for an item of the project tree (a target, a folder group, a file); the
+	/// serializer is passed on to the nodes so that they make their children the same way.
+	/// </summary>
+	public abstract AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer);
+
+	/// <summary>
 	/// The files under a directory that match the pattern. A missing directory gives no files, and
 	/// a subdirectory that cannot be read is skipped instead of failing the whole search.
 	/// </summary>
