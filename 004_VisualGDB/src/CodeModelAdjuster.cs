@@ -7,6 +7,8 @@ using Dravidor.ProjectSystems.BaseTypes;
 using MeldeTia.Tools;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using GalleRio.CppEngine;
+using VisualGDB.Backend.AdvancedProjectHelpers;
+using CppProjectEngine.Reconstructed;
 
 /// <summary>
 /// Turns a project's raw per-file compiler arguments into code-assistance settings: implicit
@@ -136,7 +138,7 @@ public class CodeModelAdjuster
             }
             catch (Exception ex)
             {
-                _Logger?.ReportWarning(ex, "Failed to save the extracted implicit compiler flags", ProbeOptions.None);
+                _Logger?.LogException(ex, "Failed to save the extracted implicit compiler flags", ProbeOptions.None);
             }
         }
 

@@ -64,15 +64,15 @@ public static class CodeReferenceExtensions
   /// </summary>
   public static ColoredTextBlockCollection SplitLineHighlight(this SourceLine2 line, ColoredTextBlock prefix, CodeReferenceHighlightKind highlightKind)
   {
-    if (string.IsNullOrEmpty(line.j))
+    if (string.IsNullOrEmpty(line.Text))
       return new ColoredTextBlockCollection(typeof (CodeReferenceHighlightKind), prefix);
 
     // An out-of-range offset or length becomes an empty highlight at 0, so the whole trimmed line
     // lands in the last block.
-    if (line.f < 0 || line.f >= line.j.Length || line.f + line.g > line.j.Length)
+    if (line.Column < 0 || line.Column >= line.Text.Length || line.Column + line.Length > line.Text.Length)
     {
-      line.f = 0;
-      line.g = 0;
+      line.Column = 0;
+      line.Length = 0;
     }
 
     // Substring throws if the offset lies inside the leading whitespace (negative start) or the
@@ -80,25 +80,25 @@ public static class CodeReferenceExtensions
     // unhighlighted text.
     try
     {
-      string s = line.j.Trim();
+      string s = line.Text.Trim();
       // The line is trimmed before display, so the column is shifted left by the leading
       // whitespace. For example, with four leading spaces and offset 6, the highlight starts at 2
       // in the trimmed text.
-      int num = line.f - (line.j.Length - line.j.TrimStart().Length);
+      int num = line.Column - (line.Text.Length - line.Text.TrimStart().Length);
 
       return new ColoredTextBlockCollection(typeof (CodeReferenceHighlightKind), new ColoredTextBlock[]
       {
         prefix,
         new ColoredTextBlock(s.Substring(0, num)),
-        new ColoredTextBlock(s.Substring(num, line.g), (int) highlightKind),
-        new ColoredTextBlock(s.Substring(num + line.g))
+        new ColoredTextBlock(s.Substring(num, line.Length), (int) highlightKind),
+        new ColoredTextBlock(s.Substring(num + line.Length))
       });
     }
     catch
     {
       return new ColoredTextBlockCollection(typeof (CodeReferenceHighlightKind), new string[]
       {
-        prefix.Text + ": " + line.j
+        prefix.Text + ": " + line.Text
       });
     }
   }

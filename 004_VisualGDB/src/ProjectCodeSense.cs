@@ -144,7 +144,7 @@ public partial class ProjectCodeSense : IDisposable
             }
             catch (Exception ex)
             {
-                logger.ReportException(ex, "while trying to insert Arduino function prototypes", ProbeOptions.None);
+                logger.LogException(ex, "while trying to insert Arduino function prototypes", ProbeOptions.None);
             }
         }
 
@@ -389,7 +389,7 @@ public partial class ProjectCodeSense : IDisposable
             {
                 // A list file that cannot be read is logged and skipped; entries already added
                 // from earlier lines of the same file are kept.
-                logger.ReportException(ex, "while trying to load source file list from " + listFile, ProbeOptions.None);
+                logger.LogException(ex, "while trying to load source file list from " + listFile, ProbeOptions.None);
             }
         }
 
@@ -446,12 +446,12 @@ public partial class ProjectCodeSense : IDisposable
         // tables are present; with any table missing, every source is reported one by one.
         if (_PrebuiltDataBlock?.ArgumentTable != null && _PrebuiltDataBlock?.Data != null && _PrebuiltDataBlock?.StringTable != null)
         {
-            using (logger.LongTask("Reporting pre-built source configuration block to Clang engine...", -1, ScopeOptions.Default))
+            using (logger.BeginOperation("Reporting pre-built source configuration block to Clang engine...", -1, ScopeOptions.Default))
                 res.Compile(new CppSession.CompilationBuffers { Metadata = _PrebuiltDataBlock.ArgumentTable, Symbols = _PrebuiltDataBlock.StringTable, Contents = _PrebuiltDataBlock.Data });
         }
         else
         {
-            using (logger.LongTask(string.Format("Reporting {0} + {1} extra sources to Clang engine...", _SourceFiles?.Count ?? 0, rdmList?.Count ?? 0), -1, ScopeOptions.Default))
+            using (logger.BeginOperation(string.Format("Reporting {0} + {1} extra sources to Clang engine...", _SourceFiles?.Count ?? 0, rdmList?.Count ?? 0), -1, ScopeOptions.Default))
             {
                 CppProjectEngine.Settings.CFLAGSFilters filter = _FlagFactory.CreateFilter();
                 ProjectDataCodec.Codec sources = new ProjectDataCodec.Codec();
@@ -483,13 +483,13 @@ public partial class ProjectCodeSense : IDisposable
 
                 if (rdmList != null)
                 {
-                    logger.ReportProgress(string.Format("Adding {0} external source files from {1} external files", rdmList.Count, _ExternalSourceSetFiles?.Count ?? 0), Constants.Minor);
+                    logger.Log(string.Format("Adding {0} external source files from {1} external files", rdmList.Count, _ExternalSourceSetFiles?.Count ?? 0), Constants.Minor);
                     foreach (var fileToAdd in rdmList)
                         sources.WriteEntry(fileToAdd.Key, fileToAdd.Value);
                 }
 
                 CacheStatistics preReport = res.Compile(sources.ToTables());
-                logger.ReportProgress("Code model submitted to Clang engine: " + preReport.ToString(), Constants.Minor);
+                logger.Log("Code model submitted to Clang engine: " + preReport.ToString(), Constants.Minor);
             }
         }
 
@@ -543,7 +543,7 @@ public partial class ProjectCodeSense : IDisposable
     /// </summary>
     public PathUtilities2.FormattingResult GetFormattingSettings(string fullPath)
     {
-        using (logger.LongTask("Determining code formatting settings for " + fullPath, -1, ScopeOptions.Default))
+        using (logger.BeginOperation("Determining code formatting settings for " + fullPath, -1, ScopeOptions.Default))
         {
             bool effectiveCheckHint = _ProjectSettings.CheckForClangFormatFiles ?? Host.Settings.FormattingEngine.CheckForClangFormatFiles;
             CppCodeFormattingEngine effectiveEngineHint = _ProjectSettings.FormattingEngine ?? Host.Settings.FormattingEngine.DefaultFormattingEngine;
@@ -575,7 +575,7 @@ public partial class ProjectCodeSense : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    logger.ReportException(ex, "while trying to locate .clang-format file for " + fullPath, ProbeOptions.None);
+                    logger.LogException(ex, "while trying to locate .clang-format file for " + fullPath, ProbeOptions.None);
                 }
 
             // When no .clang-format is found and the effective engine is not ClangFormat, the
@@ -593,7 +593,7 @@ public partial class ProjectCodeSense : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    logger.ReportException(ex, "while trying to check the explicit .clang-format file for " + fullPath, ProbeOptions.None);
+                    logger.LogException(ex, "while trying to check the explicit .clang-format file for " + fullPath, ProbeOptions.None);
                 }
 
             if (configFile == null)
@@ -607,7 +607,7 @@ public partial class ProjectCodeSense : IDisposable
             }
             catch (Exception ex)
             {
-                logger.ReportException(ex, "while trying load " + configFile, ProbeOptions.None);
+                logger.LogException(ex, "while trying load " + configFile, ProbeOptions.None);
                 // A read failure returns the path together with the exception so the caller can
                 // report which file was unreadable.
                 return new PathUtilities2.FormattingResult(configFile, ex);
@@ -845,7 +845,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            headerDiscoveryLogger.ReportException(ex, "while trying to retry header discovery", ProbeOptions.None);
+            headerDiscoveryLogger.LogException(ex, "while trying to retry header discovery", ProbeOptions.None);
         }
     }
 
@@ -897,7 +897,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            headerDiscoveryLogger.ReportException(ex, "while trying to cancel header search", ProbeOptions.None);
+            headerDiscoveryLogger.LogException(ex, "while trying to cancel header search", ProbeOptions.None);
         }
     }
 
@@ -909,7 +909,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            headerDiscoveryLogger.ReportException(ex, "while trying to update ignored header list", ProbeOptions.None);
+            headerDiscoveryLogger.LogException(ex, "while trying to update ignored header list", ProbeOptions.None);
         }
     }
 
@@ -921,7 +921,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            headerDiscoveryLogger.ReportException(ex, "while trying to add a new header discovery directory", ProbeOptions.None);
+            headerDiscoveryLogger.LogException(ex, "while trying to add a new header discovery directory", ProbeOptions.None);
         }
     }
 
@@ -933,7 +933,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to report TU change", ProbeOptions.None);
+            logger.LogException(ex, "while trying to report TU change", ProbeOptions.None);
         }
     }
 
@@ -956,7 +956,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to handle project flag changes for " + ProjectPath, ProbeOptions.None);
+            logger.LogException(ex, "while trying to handle project flag changes for " + ProjectPath, ProbeOptions.None);
         }
     }
 
@@ -1008,7 +1008,7 @@ public partial class ProjectCodeSense : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    logger.ReportException(ex, "while trying to update arguments for " + source.Key, ProbeOptions.None);
+                    logger.LogException(ex, "while trying to update arguments for " + source.Key, ProbeOptions.None);
                 }
 
             // Editors of the updated files are reparsed later at background priority; the path
@@ -1022,7 +1022,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to update arguments", ProbeOptions.None);
+            logger.LogException(ex, "while trying to update arguments", ProbeOptions.None);
         }
     }
 
@@ -1046,7 +1046,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to attach a new file to a project", ProbeOptions.None);
+            logger.LogException(ex, "while trying to attach a new file to a project", ProbeOptions.None);
         }
     }
 
@@ -1064,7 +1064,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to remove a file from a project", ProbeOptions.None);
+            logger.LogException(ex, "while trying to remove a file from a project", ProbeOptions.None);
         }
     }
 
@@ -1375,7 +1375,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to check " + path + " for inconsistent line endings", ProbeOptions.None);
+            logger.LogException(ex, "while trying to check " + path + " for inconsistent line endings", ProbeOptions.None);
         }
 
         lock (_ActiveContentProviders)
@@ -1492,14 +1492,14 @@ public partial class ProjectCodeSense : IDisposable
     public void OnSourceFileClosed(FileHandle handle, EditorContext file)
     {
         string path = file.FilePath;
-        logger.ReportProgress("Closed source file: " + path, Constants.Minor);
+        logger.Log("Closed source file: " + path, Constants.Minor);
         try
         {
             OnSourceFileChanged(file, false);
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to handle source file close event", ProbeOptions.None);
+            logger.LogException(ex, "while trying to handle source file close event", ProbeOptions.None);
         }
 
         lock (_ActiveContentProviders)
@@ -1561,10 +1561,10 @@ public partial class ProjectCodeSense : IDisposable
             return default(DependencyReader.ParseResults);
 
         DependencyReader.ParseResults results;
-        using (logger.LongTask("Exporting parse results", -1, ScopeOptions.Default))
+        using (logger.BeginOperation("Exporting parse results", -1, ScopeOptions.Default))
             results = reader.Export(path);
 
-        logger.ReportProgress(string.Format("Checked {0}: {1} error records", path, results.Errors?.Length ?? 0), Constants.Minor);
+        logger.Log(string.Format("Checked {0}: {1} error records", path, results.Errors?.Length ?? 0), Constants.Minor);
         return results;
     }
 
@@ -1572,13 +1572,13 @@ public partial class ProjectCodeSense : IDisposable
     {
         try
         {
-            logger.ReportProgress("Active document changed to " + file.FilePath, Constants.Minor);
+            logger.Log("Active document changed to " + file.FilePath, Constants.Minor);
             FlushUnsavedContents();
             _Session.Invalidate(file.Handle);
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to handle source file activation event", ProbeOptions.None);
+            logger.LogException(ex, "while trying to handle source file activation event", ProbeOptions.None);
         }
     }
 
@@ -1727,7 +1727,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to get advanced RDB data block", ProbeOptions.None);
+            logger.LogException(ex, "while trying to get advanced RDB data block", ProbeOptions.None);
             throw;
         }
     }
@@ -1995,7 +1995,7 @@ public partial class ProjectCodeSense : IDisposable
             }
             catch (Exception ex)
             {
-                preprocessorLogger.ReportException(ex, "while trying to parse the definition of " + macroName, ProbeOptions.None);
+                preprocessorLogger.LogException(ex, "while trying to parse the definition of " + macroName, ProbeOptions.None);
                 return null;
             }
         });
@@ -2017,7 +2017,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to parse " + file, ProbeOptions.None);
+            logger.LogException(ex, "while trying to parse " + file, ProbeOptions.None);
             return null;
         }
         finally
@@ -2284,12 +2284,12 @@ public partial class ProjectCodeSense : IDisposable
             if (_PreprocessRequestId != requestId || _Disposing)
                 return;
             PreprocessSelection(handle, path, context, range, null);
-        }, ex => preprocessorLogger.ReportException(ex, "while trying to preprocess selected text", ProbeOptions.None), default(PreprocessingJobKey));
+        }, ex => preprocessorLogger.LogException(ex, "while trying to preprocess selected text", ProbeOptions.None), default(PreprocessingJobKey));
     }
 
     public void PreprocessSelection(FileHandle handle, string path, EditorContext context, SourceRange range, FileLocation location = null)
     {
-        using (preprocessorLogger.LongTask("Preprocessing selection", -1, ScopeOptions.Default))
+        using (preprocessorLogger.BeginOperation("Preprocessing selection", -1, ScopeOptions.Default))
         {
             SourceText text = ReadSourceText(path);
             LexerExtensions.TokenInfo[] result;
@@ -2304,7 +2304,7 @@ public partial class ProjectCodeSense : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    preprocessorLogger.ReportException(ex, "while trying to display preprocessing result", ProbeOptions.None);
+                    preprocessorLogger.LogException(ex, "while trying to display preprocessing result", ProbeOptions.None);
                 }
             });
         }
@@ -2334,7 +2334,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to lookup a TU for " + document.Path.ToString(), ProbeOptions.None);
+            logger.LogException(ex, "while trying to lookup a TU for " + document.Path.ToString(), ProbeOptions.None);
         }
 
         if (locator == null)

@@ -90,6 +90,13 @@ namespace GalleRio.CppEngine
 
     public bool SuppressClangMacros;
 
+    /// <summary>
+    /// The project's BSP and primary target (ProjectCodeSense.ProjectType).
+    /// </summary>
+    public ProjectTypeSummary TypeSummary;
+
+    public string[] WellKnownIncludeDirectories;
+
     [Serializable]
     public class CodeSenseDataBlock
     {
