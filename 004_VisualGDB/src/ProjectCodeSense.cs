@@ -43,7 +43,7 @@ public partial class ProjectCodeSense : IDisposable
     PrototypeInjectionLocator.InjectionPoint _PrototypeInjection;
     SourceFileSet _SourceFiles;
     public readonly string projectDirectory;
-    LocalSourceFileCollection _ExternalSourceFiles;
+    SourceFileRegistry _ExternalSourceFiles;
     readonly List<string> _ExternalSourceSetFiles;
     readonly CodeSenseProfile.CodeSenseDataBlock _PrebuiltDataBlock;
     CompilerFlagFactory _FlagFactory;
@@ -222,7 +222,7 @@ public partial class ProjectCodeSense : IDisposable
     }
 
     public string ProjectPath => _ProjectPath;
-    public string ProjectDirectory => PathUtil.GetParentDirectory(ProjectPath);
+    public string ProjectDirectory => Path.GetDirectoryName(ProjectPath);
 
     public string[] DefaultCxxFlags => _CXXFlags?.Flags;
     public bool SupportsLightweightReferenceAnalysis => _ProjectSettings.SupportLightweightReferenceAnalysis;
@@ -335,7 +335,7 @@ public partial class ProjectCodeSense : IDisposable
                 if (rdmList == null)
                     rdmList = new List<KeyValuePair<string, CompilerFlagsForCodeSense>>();
                 if (_ExternalSourceFiles == null)
-                    _ExternalSourceFiles = new LocalSourceFileCollection();
+                    _ExternalSourceFiles = new SourceFileRegistry();
                 string relativeDir = Path.GetDirectoryName(listFile);
 
                 // isUnix stays false until a "basedir=" line appears, so relative entries before
@@ -381,7 +381,7 @@ public partial class ProjectCodeSense : IDisposable
                         rdmList.Add(rdm);
                         // Each listed file is also recorded as external so CreateSession and
                         // IsFileInProject can recognize it.
-                        _ExternalSourceFiles.Add(rdm.Key, true);
+                        _ExternalSourceFiles.SetFile(new DocumentPath(rdm.Key), true);
                     }
                 }
             }
@@ -533,7 +533,7 @@ public partial class ProjectCodeSense : IDisposable
 
     bool IsCodeSenseableFile(string fn)
     {
-        return Host.IsCodeSenseableExtension("." + KeyValueSplitter.GetLastPart(fn, '.', null));
+        return Host.IsCodeSenseableExtension("." + KeyValueSplitter.AfterLast(fn, '.', null));
     }
 
     /// <summary>
@@ -1004,7 +1004,7 @@ public partial class ProjectCodeSense : IDisposable
                     // arguments too.
                     _SpecificFileConfigurations[normalizedFilename] = args;
                     if (!_Session.SetFileDependencies(normalizedFilename, args?.Arguments))
-                        LoggerExtensions.LogWarning(logger, "Cannot update arguments for " + normalizedFilename + ": file not in project");
+                        logger.Log("Cannot update arguments for " + normalizedFilename + ": file not in project", Constants.Warning);
                 }
                 catch (Exception ex)
                 {
@@ -1153,7 +1153,7 @@ public partial class ProjectCodeSense : IDisposable
         bool cached = false;
         TranslationUnitLocator locator = _Session.FindTranslationUnit(new LookupRequest(path, hint) { Lightweight = !allowParsing });
         locator.TryGetResult(100, out result, out cached);
-        if (!result.IsValid && locator.IsRunning)
+        if (!result.i && locator.IsRunning)
         {
             int timeout = 100;
             if (Host.ShowLookupProgress)
@@ -1417,7 +1417,7 @@ public partial class ProjectCodeSense : IDisposable
 
     public string[] GetCompletionTriggers(FileHandle handle, char typedChar)
     {
-        if (!handle.IsValid)
+        if (!handle.i)
             return null;
         return _Session.GetEntries(handle, typedChar);
     }
@@ -1540,7 +1540,7 @@ public partial class ProjectCodeSense : IDisposable
             FileHandle actualHandle = handle;
             bool temporaryHandle = false;
             // When there is no session, reader stays null and default results are returned.
-            if (!actualHandle.IsValid)
+            if (!actualHandle.i)
             {
                 actualHandle = _Session.RefreshUnit(path, default(FileHandle), null);
                 temporaryHandle = true;

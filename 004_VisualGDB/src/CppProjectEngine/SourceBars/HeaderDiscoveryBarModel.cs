@@ -6,7 +6,6 @@ using System.Linq;
 using CppProjectEngine.Interfaces;
 using MeldeTia.Tools;
 using GalleRio.CppEngine;
-using GalleRio.IntelliSense;
 using HeaderDiscoveryCancelMode = CppProjectEngine.Interfaces.HeaderDiscoveryCancelMode;
 using HeaderDiscoveryMode = CppProjectEngine.Interfaces.HeaderDiscoveryMode;
 using HeaderDiscoveryViewMode = CppProjectEngine.Interfaces.HeaderDiscoveryViewMode;
