@@ -13,7 +13,9 @@ using VisualGDB.Interfaces.Plugins;
 using MeldeTia.Tools;
 using ZalmeZa.Documents;
 using CppProjectEngine.Interfaces;
-using GalleRio.CppEngine;
+using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
+using HeaderDiscoverySettings = GalleRio.CppEngine.HeaderDiscoverySettings;
+using ConfigurationInvalidatedProjectArgs = GalleRio.CppEngine.ConfigurationInvalidatedProjectArgs;
 
 /// <summary>
 /// Keeps one wrapper per loaded C/C++ project, keyed by project file path without regard to case,

@@ -11,7 +11,9 @@ using VisualGDB.Backend.AdvancedBuildLogs.Repair;
 using VisualGDB.Backend.KnownHeaderCollection;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Interfaces.Plugins;
-using GalleRio.CppEngine;
+using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
+using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
+using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
 
 public partial class CodeSenseProfileProvider
 {
