@@ -461,4 +461,56 @@ public class CodeSenseTests
         Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, raw.a());
         Assert.Equal("Inconsistent table length: 6/4", ex.Message);
     }
+
+    class LineBackend : EntryLogger.ILogBackend
+    {
+        public IEnumerable<string> LogLineFromArbitraryThread(EntryLogger.EntryType type, EntryLogger.Component component, string text, DateTime time, TimeSpan? duration, Exception exception)
+        {
+            return new[] { component + " " + type + ": " + text };
+        }
+        public IDisposable CreateParseTracker() => null;
+        public void ResetRelativeTime() { }
+    }
+
+    static string[] LogLines(Action<EntryLogger> write)
+    {
+        var stream = new System.IO.MemoryStream();
+        var writer = new System.IO.StreamWriter(stream);
+        var log = new EntryLogger(writer) { Backend = new LineBackend() };
+        write(log);
+        writer.Flush();
+        return Encoding.UTF8.GetString(stream.ToArray()).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+    }
+
+    [Fact]
+    public void CodeSenseLogWritesEachComponentsEntriesWithTheirKind()
+    {
+        var lines = LogLines(log =>
+        {
+            var backend = log.CreateScope(EntryLogger.Component.ProjectBackend);
+            backend.Log("Closed source file: main.c", Constants.Minor);
+            backend.Log("Cannot update arguments for main.c: file not in project", Constants.Warning);
+            backend.LogException(new System.IO.IOException("access denied"), "while trying load .clang-format");
+            backend.LogException(new OperationCanceledException(), "cancelled");
+        });
+        Assert.Equal(new[] {
+            "ProjectBackend Info: Closed source file: main.c",
+            "ProjectBackend Warning: Cannot update arguments for main.c: file not in project",
+            "ProjectBackend Exception: access denied while trying load .clang-format" }, lines);
+    }
+
+    [Fact]
+    public void EngineDiagnosticsAreLoggedByTheirSeverity()
+    {
+        var lines = LogLines(log =>
+        {
+            log.LogDiagnostic(new EngineMessage.Diagnostic { Severity = 0, Text = "main.c:3: unknown type name 'foo'" });
+            log.LogDiagnostic(new EngineMessage.Diagnostic { Severity = 1, Text = "unused variable 'x'" });
+            log.LogDiagnostic(new EngineMessage.Diagnostic { Severity = 2, Text = "indexing done" });
+        });
+        Assert.Equal(new[] {
+            "CodeDatabase Error: main.c:3: unknown type name 'foo'",
+            "CodeDatabase Warning: unused variable 'x'",
+            "CodeDatabase Info: indexing done" }, lines);
+    }
 }

@@ -191,16 +191,16 @@ public class EntryLogger
         return new ComponentLogger(component, this);
     }
 
-    public void LogDiagnostic(ox1.DiagnosticInfo diagnostic)
+    public void LogDiagnostic(EngineMessage.Diagnostic diagnostic)
     {
         EntryType type = EntryType.Info;
-        // Unset maps to Error, Horizontal maps to Warning, and every other value stays Info. The
+        // Severity 0 maps to Error, 1 maps to Warning, and every other value stays Info. The
         // diagnostic keeps its own timestamp.
-        switch (diagnostic.d)
+        switch (diagnostic.Severity)
         {
-            case LayoutMode.Unset: type = EntryType.Error; break;
-            case LayoutMode.Horizontal: type = EntryType.Warning; break;
+            case 0: type = EntryType.Error; break;
+            case 1: type = EntryType.Warning; break;
         }
-        WriteEntryAt(type, Component.CodeDatabase, diagnostic.c, diagnostic.a);
+        WriteEntryAt(type, Component.CodeDatabase, diagnostic.Text, diagnostic.Timestamp);
     }
 }
