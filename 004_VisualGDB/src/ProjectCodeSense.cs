@@ -13,6 +13,8 @@ using MeldeTia.Tools;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
+using SourceProvider = RefactorScript.SourceProvider;
+using DataValue2 = RefactorScript.DataValue2;
 using GalleRio.CppEngine;
 using Dravidor.LanguageServices.Interfaces;
 
@@ -1634,7 +1636,7 @@ public partial class ProjectCodeSense : IDisposable
 
         var file = ReadSourceText(fullPath);
         int line = 0;
-        offset = file.ToTextOffset(offset);
+        offset = file.ToCharOffset(offset);
         int lineStart = 0;
         while (lineStart < file.Text.Length)
         {
@@ -1670,8 +1672,9 @@ public partial class ProjectCodeSense : IDisposable
         int index = 0, rangeIndex = 0;
 
         characters = (int[])characters.Clone();
-        if (file.IsUtf16)
-            ByteOrderHelper.ConvertUtf16Offsets(file.RawData, characters);
+        if (file.HasMultibyteChars)
+            for (int i = 0; i < characters.Length; i++)
+                characters[i] = file.ToCharOffset(characters[i]);
 
         int lineStart = 0;
         while (lineStart < file.Text.Length)
@@ -1991,7 +1994,7 @@ public partial class ProjectCodeSense : IDisposable
                 }
 
                 resource.Owner.AdjustOffset(definition.File, ref definition.Line, entry.Key);
-                return joiner.ExpandMacro(entry.Value, entry.Key.ToTextOffset(definition.Line), macroName);
+                return joiner.ExpandMacro(entry.Value, entry.Key.ToCharOffset(definition.Line), macroName);
             }
             catch (Exception ex)
             {
@@ -2087,7 +2090,7 @@ public partial class ProjectCodeSense : IDisposable
 
                     case CppLanguageServiceSettings.PreprocessorMacroTipMode.MacroDefinition:
                         SourceText definitionText = ReadSourceText(macro.Entity.File);
-                        int definitionOffset = definitionText.ToTextOffset(macro.Entity.Offset);
+                        int definitionOffset = definitionText.ToCharOffset(macro.Entity.Offset);
                         StringBuilder definition = new StringBuilder();
                         bool found = false;
                         foreach (SourceText.SourceLine line in definitionText.GetLines())
@@ -2543,12 +2546,12 @@ public partial class ProjectCodeSense : IDisposable
             _Project = project;
         }
 
-        public string GetTokenText(string file, int line, int character)
+        public string ReadSource(string file, int start, int end)
         {
             SourceText text = _Cache.GetOrInsert(file ?? throw new Exception("Unspecified source file"), LoadFile);
             if (text == null)
                 throw new Exception("Failed to load " + file);
-            return text.GetTokenText(line, character, _Lexer);
+            return text.o(start, end, _Lexer);
         }
 
         private SourceText LoadFile(string file)
