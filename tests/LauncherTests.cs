@@ -102,4 +102,46 @@ public class LauncherTests
         Assert.Contains("-I/usr/include", tokens);
         Assert.Contains(tokens, t => t.StartsWith("-D__GNUC__="));
     }
+
+    static void CreateTestProject(string dir)
+    {
+        File.WriteAllText(Path.Combine(dir, "tests.c"), "void test_Addition(void) { }\nint main(void) { return 0; }\n");
+        var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o tests tests.c") { WorkingDirectory = dir, UseShellExecute = false });
+        gcc.WaitForExit();
+        Assert.Equal(0, gcc.ExitCode);
+        var settings = new VisualGDB.VisualGDBProjectSettings2
+        {
+            Debug = new VisualGDB.Backend.Subsystems.Debugging.LocalDebugSubsystemSettings
+            {
+                LaunchGDBSettings = new VisualGDBProjectHelpers.GDBLaunchParametersNewInstance { GDBExe = "gdb" },
+            },
+        };
+        settings.SaveAsOrThrow(Path.Combine(dir, "tests.vgdbsettings"), true);
+    }
+
+    [Fact]
+    public void TestSwitchesRefuseWithoutALicence()
+    {
+        string dir = CreateDirectory();
+        CreateTestProject(dir);
+        foreach (var mode in new[] { "/listtests", "/runtests" })
+        {
+            var (exitCode, output) = Run(dir, mode, "/targetpath:tests", "/output:report.xml", "tests.vgdbsettings");
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Your edition does not support unit test frameworks (Custom)", output);
+        }
+        Assert.False(File.Exists(Path.Combine(dir, "report.xml")));
+    }
+
+    [Fact]
+    public void TraceSwitchRunsTheProgramAndReportsTracepointErrors()
+    {
+        string dir = CreateDirectory();
+        var (settingsFile, set) = TraceSessionTests.CreateTracedProject(dir);
+        var (exitCode, output) = Run(dir, "/trace", "/traceconfig:" + set, Path.GetFileName(settingsFile));
+        Assert.True(exitCode == 0, output);
+        Assert.Contains("Stopped in", output);
+        Assert.Contains("*** TRACEPOINT ERROR @nosuch.c:3: No source file named nosuch.c.***", output);
+        Assert.DoesNotContain("TRACEPOINT ERROR @" + Path.Combine(dir, "prog.c"), output);
+    }
 }
