@@ -24,13 +24,6 @@ public interface ITracepointCache
     VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session.CachedTracepointInfo GetTracepointInfo(ZalmeZa.FileFormats.TraceFiles.PersistentTracepointLocation location);
 }
 
-public enum ThreadPriority : int
-{
-    None = 0,
-    Low = 1,
-    High = 2,
-}
-
 public enum ConnectionKind : int
 {
     Default = 0,

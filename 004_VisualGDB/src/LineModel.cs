@@ -249,13 +249,13 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		}
 
 		/// <summary>
-		/// Folded lines resolve against their block's elements. With OffsetSide.b an offset on a
-		/// boundary belongs to the token it ends, and with OffsetSide.a to the token it starts.
+		/// Folded lines resolve against their block's elements. With OffsetSide.End an offset on a
+		/// boundary belongs to the token it ends, and with OffsetSide.Start to the token it starts.
 		/// Example: for tokens of length 3 and 4 at offset 3, side b gives the first token at 3 and
 		/// side a gives the second at 0. An offset past the end gives the last token at its length,
 		/// and an empty line gives a null token at 0.
 		/// </summary>
-		public CharPosition GetTokenAt(int a, OffsetSide b = OffsetSide.b)
+		public CharPosition GetTokenAt(int a, OffsetSide b = OffsetSide.End)
 		{
 			CollectionItem m = Owner ?? this;
 			System.Collections.Generic.IList<TokenMark> list = m.GetElements();
@@ -267,7 +267,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			for (int i = 0; i < list.Count; i++)
 			{
 				TokenMark ni = list[i];
-				if (b == OffsetSide.a && num >= a)
+				if (b == OffsetSide.Start && num >= a)
 				{
 					return new CharPosition(m, ni, a - num);
 				}
@@ -278,7 +278,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 					return new CharPosition(m, ni, a - num);
 				}
 				num += ni.Length;
-				if (b == OffsetSide.b && num >= a)
+				if (b == OffsetSide.End && num >= a)
 				{
 					return new CharPosition(m, ni, a - (num - ni.Length));
 				}
@@ -345,7 +345,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		{
 			get
 			{
-				return LineStatus2.e;
+				return LineStatus2.None;
 			}
 		}
 
@@ -461,7 +461,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 				// ResetCache or Expand.
 				if (!cachedHighlight.HasValue)
 				{
-					LineStatus2 oh = LineStatus2.e;
+					LineStatus2 oh = LineStatus2.None;
 					foreach (CollectionItem item in members)
 					{
 						if (item.Highlight > oh)
@@ -1745,7 +1745,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		GetVisibleLines();
 		if (a.Line >= 0 && a.Line < lines.Count)
 		{
-			return lines[a.Line]?.GetTokenAt(a.CharOffset, OffsetSide.b) ?? default(CharPosition);
+			return lines[a.Line]?.GetTokenAt(a.CharOffset, OffsetSide.End) ?? default(CharPosition);
 		}
 		return default(CharPosition);
 	}

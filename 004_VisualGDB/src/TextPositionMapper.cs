@@ -22,11 +22,11 @@ public class TextPositionMapper
     {
         int len = 0;
 
-        lock (repository.cs_RepositoryAccessLock)
+        lock (repository.TextLock)
         {
             // Offsets are summed from each line's own text length, so any line terminators count
             // only insofar as a line's Text includes them.
-            for (int i = 0, n = repository.LineCount; i < n; i++)
+            for (int i = 0, n = repository.NumberOfLines; i < n; i++)
             {
                 TextLine line = repository.GetLine(i);
                 string lineText = line.Text;
@@ -56,9 +56,9 @@ public class TextPositionMapper
     {
         int len = 0;
 
-        lock (repository.cs_RepositoryAccessLock)
+        lock (repository.TextLock)
         {
-            for (int i = 0, n = repository.LineCount; i < n; i++)
+            for (int i = 0, n = repository.NumberOfLines; i < n; i++)
             {
                 TextLine line = repository.GetLine(i);
                 string lineText = line.Text;

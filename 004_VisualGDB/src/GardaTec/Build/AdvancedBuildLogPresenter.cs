@@ -299,15 +299,15 @@ namespace GardaTec.Build
                         return null;
 
                     List<BackgroundHighlightPresenter.BackgroundSegment> lst = new List<BackgroundHighlightPresenter.BackgroundSegment>();
-                    if(_Searcher.GetSearchMatchesForLine(line.LineIndex, out var data))
+                    if(_Searcher.GetSearchMatchesForLine(line.LineNumber, out var data))
                     {
                         Brush br = null;
                         foreach(var d in data.EnsureNotNull())
                         {
-                            var lnPosition = ctx.Line.GetPositionFromCharacterIndex(d.StartOffset, OffsetSide.Trailing);
-                            var xlead = (int)ctx.StructuredPositionToPixels(lnPosition.InterlineCharacterIndex, lnPosition.VisualTrailingEdge).X;
-                            var lnPositionEnd = ctx.Line.GetPositionFromCharacterIndex(d.StartOffset + d.Length, OffsetSide.Trailing);
-                            var xEnd = (int)ctx.StructuredPositionToPixels(lnPosition.InterlineCharacterIndex, lnPositionEnd.VisualTrailingEdge).X;
+                            var lnPosition = ctx.Line.GetTokenAt(d.StartOffset, OffsetSide.End);
+                            var xlead = (int)ctx.StructuredPositionToPixels(lnPosition.Element, lnPosition.Offset).X;
+                            var lnPositionEnd = ctx.Line.GetTokenAt(d.StartOffset + d.Length, OffsetSide.End);
+                            var xEnd = (int)ctx.StructuredPositionToPixels(lnPosition.Element, lnPositionEnd.Offset).X;
                             // Matches with a negative edge or no positive width are skipped; for
                             // example, xlead 40 and xEnd 40 add nothing.
                             if (xlead >= 0 && xEnd >= 0 && xEnd > xlead)
@@ -324,7 +324,7 @@ namespace GardaTec.Build
                         var existingTgtPresenter = existingPresenter as BackgroundHighlightPresenter;
                         // An existing presenter is reused when it holds an equal segment list over
                         // the same area, which avoids recreating its visuals.
-                        if (existingTgtPresenter!=null && existingTgtPresenter.Items.SequenceEqual(lst) && existingTgtPresenter.IsValueEqualsTo(area))
+                        if (existingTgtPresenter!=null && existingTgtPresenter.Blocks.SequenceEqual(lst) && existingTgtPresenter.TryReuseExistingElement(area))
                             return existingPresenter;
                         return new BackgroundHighlightPresenter(ctx.BelowSelectionHighlightLayer, area, lst);
                     }
@@ -476,7 +476,7 @@ namespace GardaTec.Build
                 // build message are shaded.
                 if (_Document?.IsLoaded != true)
                     return null;
-                var lineRec = TryGetLineInfo(line.LineIndex);
+                var lineRec = TryGetLineInfo(line.LineNumber);
                 if (lineRec.BuildMessage != null) 
                     return GetBackgroundBrush(lineRec);
                 return null;

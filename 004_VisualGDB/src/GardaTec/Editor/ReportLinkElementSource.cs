@@ -77,15 +77,15 @@ namespace GardaTec.Editor
 
 				foreach (var r in refs.EnsureNotNull())
 				{
-					var start = ctx.Line.TryConvertAbsoluteOffsetToTextPosition(r.Start.Position.CharOffset, OffsetSide.Start);
-					var end = ctx.Line.TryConvertAbsoluteOffsetToTextPosition(r.End.Position.CharOffset, OffsetSide.End);
+					var start = ctx.Line.GetTokenAt(r.Start.Position.CharOffset, OffsetSide.Start);
+					var end = ctx.Line.GetTokenAt(r.End.Position.CharOffset, OffsetSide.End);
 					// Ranges whose offsets cannot be mapped into this line are skipped rather than
 					// failing the whole line.
 					if (!start.IsValid || !end.IsValid)
 						continue;
 
-					var startInLine = ctx.StructuredPositionToPixels(start.RelativeOffset, start.MergedLineIndex);
-					var endInLine = ctx.StructuredPositionToPixels(end.RelativeOffset, end.MergedLineIndex);
+					var startInLine = ctx.StructuredPositionToPixels(start.Element, start.Offset);
+					var endInLine = ctx.StructuredPositionToPixels(end.Element, end.Offset);
 
 					// A range whose ends fall on different wrapped sub-lines has no single
 					// rectangle, so it gets no link.

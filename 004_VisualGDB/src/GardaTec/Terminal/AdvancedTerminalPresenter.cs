@@ -123,7 +123,7 @@ namespace GardaTec.Terminal
 			{
 				if (ctx.Line is DocumentLine dl)
 				{
-					var attrs = _Terminal._Adapter.GetAttributesForDocumentLine(dl.RegularLineNumber);
+					var attrs = _Terminal._Adapter.GetAttributesForDocumentLine(dl.LineNumber);
 					// A line with no recorded receive time (default DateTime) gets no label.
 					if(attrs.ReceiveTime == default)
 						return null;

@@ -139,7 +139,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 {
                     if (ol.Line == language.Line)
                     {
-                        var inline = ol.StructuredPositionToPixels(language.AbsoluteCharacterIndex, language.VisualColumn);
+                        var inline = ol.StructuredPositionToPixels(language.Element, language.Offset);
                         // TopMargin is added so the point lands on the text inside the line, not
                         // at the top of its presenter.
                         return new System.Windows.Point(ol.InlinePresenter.RelativeX + inline.X, ol.InlinePresenter.RelativeY + ol.TopMargin + inline.Y);

@@ -8,6 +8,10 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 	/// </summary>
 	public interface ILineLayoutBuildingContext
 	{
+		IInstructionNode Line { get; }
+
+		ThreadPriority ViewMode { get; }
+
 		ILineRelatedElementDestination InteractiveControlsLayer { get; }
 		ILineRelatedElementDestination BelowSelectionHighlightLayer { get; }
 		ILineRelatedElementDestination DebuggerHighlightsLayer { get; }
@@ -25,5 +29,11 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		ILayoutRebuildingRequestor Rebuilder { get; }
 
 		bool IsOutOfActiveArea(double x);
+
+		/// <summary>
+		/// Where a position (an element of the line and an offset in it) is drawn in the line. Valid
+		/// once the inline elements have been positioned.
+		/// </summary>
+		InLinePosition StructuredPositionToPixels(LineElement fragment, int columnOffset);
 	}
 }

@@ -118,7 +118,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                     if (_State == State.NotStarted && ctx.Line == _Range.Start.Line)
                     {
                         _State = State.Started;
-                        start = ctx.StructuredPositionToPixels(_Range.Start.LengthInChars, _Range.Start.DeltaWithinLine);
+                        start = ctx.StructuredPositionToPixels(_Range.Start.Element, _Range.Start.Offset);
                     }
                     else if (_State == State.Started)
                     {
@@ -133,7 +133,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                     // reaches Ended.
                     if (ctx.Line == _Range.End.Line && _AutoScrollDelta <= 0)
                     {
-                        end = ctx.StructuredPositionToPixels(_Range.End.LengthInChars, _Range.End.DeltaWithinLine);
+                        end = ctx.StructuredPositionToPixels(_Range.End.Element, _Range.End.Offset);
                         _State = State.Ended;
                     }
                     else

@@ -65,6 +65,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
         /// <summary>
         /// A null line or text produces no element.
         /// </summary>
-        protected override string GetLineText(ILineLayoutBuildingContext ctx) => ctx.Line?.TextLineNumberText;
+        protected override string GetLineText(ILineLayoutBuildingContext ctx) => ctx.Line?.DisplayNumber;
     }
 }

@@ -114,7 +114,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
 					// repeated entries of one type keep that type. Two differing types give
 					// Failed, which draws the combined symbol; for example Starting plus Running
 					// gives Failed.
-					var diffs = ctx.Line?.GetMetadata(true)?.OfType<DiffEntry>();
+					var diffs = ctx.Line?.GetSpans(true)?.OfType<DiffEntry>();
 					BuildPhase status = BuildPhase.Idle;
 					foreach(var d in diffs.EnsureNotNull())
 					{
@@ -149,7 +149,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
 				else
 				{
 					// None means no rectangle is drawn for this line.
-					LineStatus2 status = ctx.Line.BackgroundStatusBarColor;
+					LineStatus2 status = ctx.Line.Highlight;
 					if (status == LineStatus2.None)
 						return null;
 
@@ -263,7 +263,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
 			if(!ShowDiffStatus)  //We don't know what to do with side bar, so we have no tooltips
 				return;
 
-			var diffs = matchedLine?.GetMetadata(true)?.OfType<DiffEntry>()?.ToArray();
+			var diffs = matchedLine?.GetSpans(true)?.OfType<DiffEntry>()?.ToArray();
 			// Only a line with exactly one diff entry gets a tooltip; lines with mixed entries get
 			// none.
 			if(diffs == null || diffs.Length != 1)

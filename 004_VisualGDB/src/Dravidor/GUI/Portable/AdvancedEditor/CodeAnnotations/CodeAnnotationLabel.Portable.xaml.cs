@@ -420,7 +420,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations
                 public ILineElementPresenter CreateLineRelatedElement(ILineLayoutBuildingContext ctx, ILineElementPresenter existingPresenter)
                 {
                     // A line without annotation tags gets no presenter.
-                    var tags = ctx.Line.GetElements(false)?.OfType<AnnotationTag>().ToArray();
+                    var tags = ctx.Line.GetSpans(false)?.OfType<AnnotationTag>().ToArray();
                     if (tags.IsNullOrEmpty())
                         return null;
 
