@@ -9,10 +9,7 @@ using System.Windows.Forms;
 using VisualGDB;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.VSPackage;
-using VisualGDB.VSPackage.Native;
 using System.Runtime.Remoting;
-using MeldeTia.Threading;
-using VisualGDB.Common_GUI.WPF.Property_pages.GDBEnginePropertiesPage;
 
 /// <summary>
 /// Flags a hung UI thread. A WinForms timer refreshes the activity time only while the UI message
@@ -21,9 +18,9 @@ using VisualGDB.Common_GUI.WPF.Property_pages.GDBEnginePropertiesPage;
 class DeadlockWatchdog : IDeadlockInfoProvider, IDisposable
 {
 	System.Windows.Forms.Timer timer;
-	public fp3 LastActivityTime { get => lastActivityTime; }
+	public ElapsedTimer LastActivityTime { get => lastActivityTime; }
 
-	fp3 lastActivityTime = new fp3();
+	ElapsedTimer lastActivityTime = new ElapsedTimer();
 	ManualResetEvent disposalSignal = new ManualResetEvent(false);
 	Thread monitorThread;
 
@@ -38,7 +35,7 @@ class DeadlockWatchdog : IDeadlockInfoProvider, IDisposable
 		ui = Thread.CurrentThread;
 		timer = new System.Windows.Forms.Timer();
 		timer.Interval = 5000;
-		timer.Tick += (a, b) => lastActivityTime = new fp3();
+		timer.Tick += (a, b) => lastActivityTime = new ElapsedTimer();
 		timer.Enabled = true;
 		monitorThread = new Thread(Monitor) { ApartmentState = ApartmentState.STA };
 		monitorThread.Start();
@@ -99,7 +96,7 @@ class DeadlockWatchdog : IDeadlockInfoProvider, IDisposable
 			if (AppHost.ActionRunner.Settings.Common.Other.DeadlockCheckTimeout == 0)
 				continue;
 
-			if (lastActivityTime.e() > AppHost.ActionRunner.Settings.Common.Other.DeadlockCheckTimeout)
+			if (lastActivityTime.ElapsedMilliseconds > AppHost.ActionRunner.Settings.Common.Other.DeadlockCheckTimeout)
 			{
 				// Needs two polls in a row over the timeout before reporting. After that, every
 				// further poll over the timeout reports again until activity resets the counter.
@@ -107,8 +104,9 @@ class DeadlockWatchdog : IDeadlockInfoProvider, IDisposable
 				{
 					var trace = GetUpdatedStackTrace();
 					if (trace != null && (!AppHost.ActionRunner.Settings.Common.Other.IgnoreDeadlocksWithNoDravidorFrames || ContainsDravidorCode(trace)))
+						// Shown on this thread: the UI thread is the one that does not respond.
 						using (var controller = new DeadlockReportWindow.Controller(trace, this))
-							AppHost.ShowDialog(new DeadlockReportWindow() { DataContext = controller });
+							new DeadlockReportWindow() { DataContext = controller }.ShowDialog();
 				}
 			}
 			else
