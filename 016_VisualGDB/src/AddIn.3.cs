@@ -26,6 +26,7 @@ using VisualGDB.GUI.Portable.ToolWindows;
 using static VisualGDB.VisualGDBSettings;
 using static VisualGDB.VisualGDBSettings.CommonSettings;
 using VisualGDB.VSPackage;
+using VisualGDB.Backend.Subsystems;
 
 internal partial class AddIn : StartupProjectController, IDisposable
 {

@@ -34,6 +34,7 @@ using VisualGDB.Integration.RaspberryPi.Subsystems;
 using VisualGDB.Interfaces.Plugins;
 using VisualGDB.WPF.Adornments;
 using VisualGDB.WPF.IntegrationTests;
+using VisualTTY.DeviceTerminal;
 
 internal partial class AddIn : StartupProjectController, IDisposable
 {

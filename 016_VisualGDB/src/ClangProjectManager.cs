@@ -13,6 +13,10 @@ using VisualGDB.Interfaces.Plugins;
 using MeldeTia.Tools;
 using ZalmeZa.Documents;
 using CppProjectEngine.Interfaces;
+using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
+using ConfigurationInvalidatedProjectArgs = GalleRio.CppEngine.ConfigurationInvalidatedProjectArgs;
+using HeaderDiscoverySettings = GalleRio.CppEngine.HeaderDiscoverySettings;
+using ProjectSnapshot = GalleRio.CppEngine.ProjectSnapshot;
 
 /// <summary>
 /// Keeps one wrapper per loaded C/C++ project, keyed by project file path without regard to case,

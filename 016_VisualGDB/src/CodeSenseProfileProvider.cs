@@ -11,6 +11,11 @@ using VisualGDB.Backend.AdvancedBuildLogs.Repair;
 using VisualGDB.Backend.KnownHeaderCollection;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Interfaces.Plugins;
+using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
+using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
+using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
+using MissingSymbolFix = GalleRio.CppEngine.MissingSymbolFix;
+using SuggestedConfigurationChange = GalleRio.CppEngine.SuggestedConfigurationChange;
 
 public partial class CodeSenseProfileProvider
 {

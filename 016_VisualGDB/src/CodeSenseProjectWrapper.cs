@@ -3,6 +3,8 @@ using CppProjectEngine.Interfaces;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using System;
 using System.Collections.Generic;
+using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
+using PerProjectCodeSenseSettings = GalleRio.CppEngine.PerProjectCodeSenseSettings;
 
 /// <summary>
 /// Wraps one project's analysis backend, which is created in the constructor and owned by this

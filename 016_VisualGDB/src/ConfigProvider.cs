@@ -10,6 +10,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 using ZalmeZa.Building;
 using ZalmeZa.Parsing.BuildLog;
 using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
+using VisualGDB.Builder;
 
 [ComVisible(true)]
 internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgProvider, IVsExtensibleObject

@@ -3,6 +3,7 @@ using System.ComponentModel.Design;
 using System.Windows.Forms;
 
 using Microsoft.VisualStudio.Debugger.Interop;
+using VisualGDB;
 
 /// <summary>
 /// Base for debugger events sent to the IDE; the attribute value sets how each event is dispatched,

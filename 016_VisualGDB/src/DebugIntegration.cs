@@ -32,6 +32,9 @@ using VisualGDB.GUI.Portable.Debugging;
 using VisualGDB.VSPackage;
 using VisualGDB.VSPackage.OptionsPages;
 using VisualGDBExtensibility.LiveWatch;
+using CppProjectEngine.Annotations;
+using Dravidor.GUI.WPF;
+using VisualTTY.DeviceTerminal;
 
 internal partial class DebugIntegration : DebugSessionBase, IDisposable
 {

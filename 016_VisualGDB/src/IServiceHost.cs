@@ -2,6 +2,7 @@ using System;
 using CppProjectEngine.Interfaces;
 using Microsoft.VisualStudio.TextManager.Interop;
 using ZalmeZa.Editor.Coordinates;
+using Dravidor.LanguageServices.Interfaces;
 
 internal interface IServiceHost
 {

@@ -2,6 +2,7 @@ using System;
 using ZalmeZa.Terminal.LowLevel;
 using VisualGDB;
 using VisualGDB.GUI.WPF;
+using VisualTTY.DeviceTerminal;
 
 partial class AddIn
 {

@@ -1,6 +1,7 @@
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Debugger.Interop;
 using System;
+using VisualGDB;
 
 // Reports that a breakpoint was bound to the debugee
 class MultiBreakpointBoundEvent : ImmediateProgramEvent, IDebugBreakpointBoundEvent2

@@ -3,6 +3,7 @@ using EnvDTE;
 using ZalmeZa.Terminal.LowLevel;
 using VisualGDB;
 using VisualGDB.Common_GUI.WPF;
+using VisualTTY.DeviceTerminal;
 
 partial class AddIn
 {

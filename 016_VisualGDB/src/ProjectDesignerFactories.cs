@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio;
 using VisualGDB.GUI.Portable.Common;
+using VisualGDB.Common_GUI.Configuration_editors;
 
 internal class ProjectDesignerFactoryBase : EditorFactoryBase
 {

@@ -5,6 +5,8 @@ using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.VCProjectEngine;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using VisualGDB;
+using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
+using PerProjectCodeSenseSettings = GalleRio.CppEngine.PerProjectCodeSenseSettings;
 
 internal interface ProjectNodeBase : IProjectInfo, IProjectNode
 {

@@ -21,6 +21,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using OLE = Microsoft.VisualStudio.OLE.Interop;
+using VisualGDB.Backend.Subsystems.Build.CMake;
 
 [ComVisible(true)]
 internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetCfgProvider, IClangCodeSenseCompatibleProjectHost, IPersistFileFormat, ss2, IVsSccProject2, ii2, IVsProject3,

@@ -8,6 +8,7 @@ using GardaTec.Dialogs;
 using GardaTec.Abstractions;
 using EnvDTE;
 using VisualGDB.VSPackage;
+using VisualGDB.Common_GUI.WPF;
 
 internal static class ProjectWizardHelper
 {

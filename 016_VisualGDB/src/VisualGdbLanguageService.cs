@@ -14,6 +14,7 @@ using MeldeTia.Tools;
 using Dravidor.ObjectSystem.Keyboard;
 using ZalmeZa.Editor.Coordinates;
 using VisualGDB.VSPackage;
+using Dravidor.LanguageServices.Interfaces;
 
 internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImmediateStatementCompletion, IVsImmediateStatementCompletion2
 {

@@ -38,6 +38,7 @@ using VisualGDB.WPF.IntelliSense;
 using VisualGDB.WPF.SourceBars;
 using Color = System.Drawing.Color;
 using Dialogs = Dravidor.GUI.Portable.Dialogs;
+using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
 
 namespace CppLanguageService
 {

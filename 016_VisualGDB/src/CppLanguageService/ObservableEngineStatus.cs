@@ -7,6 +7,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Windows.Media;
+using ProjectSnapshot = GalleRio.CppEngine.ProjectSnapshot;
 
 namespace CppLanguageService
 {
