@@ -70,23 +70,6 @@ public struct EditorFlags
     public bool IsDirty;
 }
 
-internal enum CommandId
-{
-    /// <summary>
-    /// Command ids run consecutively from 32768 to 32777; keep them distinct when adding entries.
-    /// </summary>
-    Cut = 32768,
-    Copy = 32769,
-    Paste = 32770,
-    Undo = 32771,
-    Redo = 32772,
-    Find = 32773,
-    Replace = 32774,
-    GoToLine = 32775,
-    SelectAll = 32776,
-    Comment = 32777
-}
-
 public interface ILineContext
 {
     object Tag { get; }
