@@ -79,7 +79,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		package.CommandManager.RegisterItem(new AndroidCompatCenter(this));
 
 		int vsVersion;
-		int.TryParse(AddressParser.w1(Dte.Version, '.', null), out vsVersion);
+		int.TryParse(KeyValueSplitter.GetPrefix(Dte.Version, '.', null), out vsVersion);
 		package.CommandManager.RegisterItem(new LaunchPerformanceSession(this, vsVersion));
 		package.CommandManager.RegisterItem(new RecordIntegrationTest(this));
 

@@ -215,7 +215,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         int vsMajorVersion;
         // Only the part of the DTE version before the first '.' is parsed. If parsing fails,
         // vsMajorVersion stays 0 and the version-gated setup further down is skipped.
-        int.TryParse(AddressParser.w1(this.Dte.Version, '.', null), out vsMajorVersion);
+        int.TryParse(KeyValueSplitter.GetPrefix(this.Dte.Version, '.', null), out vsMajorVersion);
         // Without the solution build manager the build hook cannot be created, so construction
         // fails here.
         IVsSolutionBuildManager buildManager = package.GetService<SVsSolutionBuildManager, IVsSolutionBuildManager>() ?? throw new Exception("Could not get solution build manager");

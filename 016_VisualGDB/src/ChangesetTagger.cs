@@ -838,8 +838,8 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 
 					// The common prefix is computed over all lines in the window, so the popup
 					// trims the same indentation from every line and keeps the columns aligned.
-					var originalPrefix = qu.a(AddressParser.s(diffs.Select(diff => diff.e(parseResult, true)), false));
-					var modifiedPrefix = qu.a(AddressParser.s(diffs.Select(diff => diff.e(parseResult, false)), false));
+					var originalPrefix = qu.a(KeyValueSplitter.GetCommonPrefix(diffs.Select(diff => diff.e(parseResult, true)), false));
+					var modifiedPrefix = qu.a(KeyValueSplitter.GetCommonPrefix(diffs.Select(diff => diff.e(parseResult, false)), false));
 					foreach (var diff in diffs)
 					{
 						var originalText = diff.e(parseResult, true);

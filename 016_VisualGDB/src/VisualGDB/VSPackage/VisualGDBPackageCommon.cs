@@ -758,8 +758,8 @@ namespace VisualGDB.VSPackage
         {
             string path = null;
 
-            if (contextObj is ProjectItem sel)
-                path = sel.get_FileNames(0);
+            if (contextObj is EnvDTE.ProjectItem sel)
+                path = sel.FileNames[0];
             else if (contextObj is HierarchyNode2 entry)
                 entry.Owner.GetCanonicalName(entry.Index, out path);
 
@@ -871,7 +871,7 @@ namespace VisualGDB.VSPackage
         /// </summary>
         public void EnsureURLIsDebuggable(string url)
         {
-            string type = AddressParser.SplitBefore(url, ':', null);
+            string type = KeyValueSplitter.GetPrefix(url, ':', null);
             if (type == null)
                 return;
 
