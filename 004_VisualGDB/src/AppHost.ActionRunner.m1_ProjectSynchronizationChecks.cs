@@ -271,7 +271,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 				toolchain.Flags = flags;
 				configuration.Settings.Toolchain = toolchain;
 				var configurationContext = IConfigurationContext.Create(cfg);
-				configuration.Apply(configurationContext, out List<string> errors);
+				configuration.ApplyIncludeSettings(configurationContext, out List<string> errors);
 				configurationContext.Save(cfg);
 			}
 			configuration.Save(embedded, cfg);
@@ -302,7 +302,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			});
 		}
 
-		public virtual void HandlePromptAnswer(RepairContext ctx, object optionData)
+		public virtual void ApplyResolution(RepairContext ctx, object optionData)
 		{
 			// Any answer that is not a known option is handled as Apply.
 			PromptChoice res = optionData is OptionItem<PromptChoice> option ? option.Value : PromptChoice.Apply;
@@ -322,7 +322,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			if (res == PromptChoice.DisableChecks)
 			{
 				bsp.ProjectSettings.SkipImportedProjectChecks = true;
-				ctx.ReloadProject(PromptResult.SettingsChanged);
+				ctx.SetResult(PromptResult.SettingsChanged);
 				return;
 			}
 
@@ -339,7 +339,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			{
 				// Sync uses the old profile as the baseline for what came from the previous
 				// import. The profile must be replaced only after Sync, at the line below.
-				Sync((upd.Processor as LicenseDataBlock).GlobalExecutableMacros, projectDir, project, embedded.ImportedProject, replacement, true);
+				Sync((upd.BuildSubsystem as LicenseDataBlock).GlobalExecutableMacros, projectDir, project, embedded.ImportedProject, replacement, true);
 				Diagnostics2.Log.Info("Project synchronization completed");
 			}
 
@@ -397,13 +397,13 @@ internal class ImportedProjectSynchronizer : IResolver2
 			_Descriptor = descriptor;
 		}
 
-		public override void HandlePromptAnswer(RepairContext ctx, object optionData)
+		public override void ApplyResolution(RepairContext ctx, object optionData)
 		{
 			// Skip and DisableChecks take the shared path in the base class. Apply, and any
 			// unknown answer, re-import through CMake.
 			if (optionData is OptionItem<PromptChoice> option && option.Value != PromptChoice.Apply)
 			{
-				base.HandlePromptAnswer(ctx, optionData);
+				base.ApplyResolution(ctx, optionData);
 				return;
 			}
 
@@ -414,7 +414,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			var native = ctx.NativeProjectAccessor;
 			using (var upd = new ProjectConfiguration(((ProjectContext4)native).ProjectSettings, null, ((ProjectContext4)native).IdeInfo as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.Default, null))
 			{
-				var synchronizer = new CMakeImportSynchronizer((upd.Processor as LicenseDataBlock).GlobalExecutableMacros,
+				var synchronizer = new CMakeImportSynchronizer((upd.BuildSubsystem as LicenseDataBlock).GlobalExecutableMacros,
 					_Descriptor.FullPath, _Descriptor.InclusionPath, _Descriptor.Profile, replacement,
 					cmake);
 				synchronizer.Synchronize();
@@ -427,7 +427,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			BSPEngine.XmlTools.SaveObject(ImportedProjectConverter.CreateProfile(projectDir, replacement),
 				ImportedProjectFiles.GetProfileLocation(_Descriptor.FullPath, _Descriptor.InclusionPath));
 			Diagnostics2.Log.Info("Finished updating the project");
-			ctx.NotifyCompleted(PromptResult.Updated);
+			ctx.SetResult(PromptResult.Updated);
 		}
 	}
 
