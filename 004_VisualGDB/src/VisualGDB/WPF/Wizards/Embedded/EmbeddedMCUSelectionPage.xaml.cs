@@ -108,7 +108,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
                     // If the template's toolchain ID and version are not found,
                     // ToolchainController is not assigned on this path.
                     if (toolchainInfo != null)
-                        ToolchainController = new ToolchainSelectionController(new ToolchainFilter(ToolchainType.GNU_ARM, null), ToolchainSelectionDefaults.GetToolchainRequest(toolchainInfo.Key));
+                        ToolchainController = new ToolchainSelectionController(new ToolchainFilter(ToolchainType.GNU_ARM, null), ToolchainSelectionDefaults.FromKey(toolchainInfo.Key));
                         
                     // An in-place BSP has no device list, so the device is taken from the template
                     // as a manual MCU and the page is marked as a standalone template.
