@@ -707,7 +707,7 @@ class ProjectConfiguration:PathSegments
 		ApplyPerFileFlags(a,((ProjectContext4)this).ProjectSettings.CodeSense.CFLAGS?.Split(' '),((ProjectContext4)this).ProjectSettings.CodeSense.CXXFLAGS?.Split(' '));
 
 		a.Settings=((ProjectContext4)this).ProjectSettings.CodeSense.ExtraSettings;
-		a.DownloadablePackageRoots=new [] {(ProjectSubsystem as ManagedSubsystem)?.b_2(),AppHost.FrameworkCatalog?.Directories.EFPBase,AppHost.FrameworkCatalog?.Directories.TestFWBase}.WhereNotNull().ToArray();
+		a.DownloadablePackageRoots=new [] {(ProjectSubsystem as ManagedSubsystem)?.GetBspDirectory(),AppHost.FrameworkCatalog?.Directories.EFPBase,AppHost.FrameworkCatalog?.Directories.TestFWBase}.WhereNotNull().ToArray();
 
 		try
 		{
