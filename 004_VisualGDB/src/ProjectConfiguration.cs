@@ -546,7 +546,7 @@ class ProjectConfiguration:PathSegments
 	}
 	internal void UpdateCodeSense(CodeSenseProfile a,ICppLanguageService b)
 	{
-		(debugSubsystem as CodeSenseHandler)?.b1(a,b);
+		(debugSubsystem as CodeSenseHandler)?.ImportCMakeFlags(a,b);
 	}
 	public TemplateExport ExportTemplate(BuildTarget3 a,string b)
 	{
