@@ -369,7 +369,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             throw new Exception("CMake Edit Manager should only be used from the GUI thread");
     }
 
-    public void AddSource(ProjectTarget target, SourceKind kind)
+    public void AddSource(ProjectTarget target, SourceChangeKind kind)
     {
         // Only marks the target's defining statement as touched. No source is added to the list
         // here.
@@ -456,7 +456,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// Adds files to the target's source list. Files already listed, or already added since the
     /// last save, are skipped. Headers may be left out depending on the header discovery mode.
     /// </summary>
-    public virtual void AddSourceFolders(ProjectTarget target, ComponentEntry[] entries, SourceAdditionTarget additionTarget, VirtualSourceFolder folder, SourceAdditionOptions options = SourceAdditionOptions.None)
+    public virtual void AddSourceFolders(ProjectTarget target, ComponentEntry[] entries, ChangeBatch additionTarget, VirtualSourceFolder folder, SourceAdditionOptions options = SourceAdditionOptions.None)
     {
         TargetRecord record = GetSourcesProperty(ref target, out IRegistry sources);
         List<SourceFileLocation> locations = new List<SourceFileLocation>();

@@ -567,8 +567,8 @@ internal class BspCMakeProject : CMakeProject
 		if (!Dialogs2.o1(a.SourcePath.b + " will be copied to " + targetDir + " and added directly to " + tg.y.name + " so that you can edit it." + overwriteWarning + "\r\nThe original file will be excluded from building. Proceed?"))
 			throw new OperationCanceledException();
 		System.IO.File.Copy(a.DisplayName, targetFile, true);
-		using (u1 c = new u1())
-			ProjectView.AddSourceFolders(tg, new ComponentEntry[] { new FolderInfo(tg.b1, PathKind.a).c(a.SourcePath.b) }, c, null, in5.a);
+		using (ChangeBatch c = new ChangeBatch())
+			ProjectView.AddSourceFolders(tg, new ComponentEntry[] { new FolderInfo(tg.b1, PathKind.a).c(a.SourcePath.b) }, c, null, SourceAdditionOptions.Default);
 		AppHost.ActionRunner.ActiveSession.l3(targetFile, -1, -1, CsvOpenMode.c);
 	}
 

@@ -561,7 +561,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	}
 
 
-	public override void AddSourceFolders(ProjectModel2.ProjectTarget target, ComponentEntry[] entries, u1 options, VirtualSourceFolder folder, in5 mode = in5.a)
+	public override void AddSourceFolders(ProjectModel2.ProjectTarget target, ComponentEntry[] entries, ChangeBatch options, VirtualSourceFolder folder, SourceAdditionOptions mode = SourceAdditionOptions.Default)
 	{
 		if (target.n1 is FrameworkKinds.PackageData fw)
 		{

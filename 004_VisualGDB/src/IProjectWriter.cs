@@ -2,9 +2,9 @@ using VisualGDB.Backend.AdvancedProjectHelpers;
 
 internal interface IProjectWriter<TargetType>
 {
-	void AddSource(TargetType target, SourceItem source);
+	void AddSource(TargetType target, SourceChangeKind source);
 	/// <summary>
-	/// Options default to FolderAddOptions.Default when omitted.
+	/// Options default to SourceAdditionOptions.Default when omitted.
 	/// </summary>
-	void AddSourceFolders(TargetType target, ComponentEntry[] entries, FolderLayout layout, VirtualSourceFolder folder, FolderAddOptions options = FolderAddOptions.Default);
+	void AddSourceFolders(TargetType target, ComponentEntry[] entries, ChangeBatch layout, VirtualSourceFolder folder, SourceAdditionOptions options = SourceAdditionOptions.Default);
 }

@@ -115,7 +115,7 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 							suppression = Project.SuppressChangeNotifications(Priority3.Low, newFiles);
 						using (suppression)
 						using (var batch = new ChangeBatch())
-							Project.Matcher.AddSourceFolders(Target, newEntries, batch, SourceFolder, AddMode.Default);
+							Project.Matcher.AddSourceFolders(Target, newEntries, batch, SourceFolder, SourceAdditionOptions.Default);
 						break;
 					}
 				case CommandGroup.AddNewItem:
@@ -174,7 +174,7 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 							using (var batch = new ChangeBatch())
 							{
 								Project.CreateFile(location, file.Name, file.Contents, true, false);
-								Project.Matcher.AddSourceFolders(Target, new ComponentEntry[] { folder.CreateEntry(fullPath) }, batch, SourceFolder, AddMode.Default);
+								Project.Matcher.AddSourceFolders(Target, new ComponentEntry[] { folder.CreateEntry(fullPath) }, batch, SourceFolder, SourceAdditionOptions.Default);
 								Project.DocumentManager.OpenDocument(filePath.GetDocumentPath(), false);
 							}
 						}
@@ -204,7 +204,7 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 					suppression = Project.SuppressChangeNotifications(Priority3.Low, files);
 				using (suppression)
 				using (var batch = new ChangeBatch())
-					Project.Matcher.AddSourceFolders(Target, entries, batch, SourceFolder, AddMode.Default);
+					Project.Matcher.AddSourceFolders(Target, entries, batch, SourceFolder, SourceAdditionOptions.Default);
 			}
 			else if (selection == SelectionKind.AddDraggableFolder)
 			{
