@@ -42,6 +42,18 @@ public class SourceTreeTests
 		Assert.Equal(new[] { "/proj/lib/core/x.c" }, lib.Items.Select(n => n.UniqueID));
 	}
 
+	[Fact]
+	public void EmptyExtraFolderIsShownWithoutItsPlaceholder()
+	{
+		var files = new IIdentifiable[] { File("main.c") };
+		var extra = new System.Collections.Generic.HashSet<ComponentEntry> { Root.CreateEntry("docs") };
+
+		var nodes = SourceNodeBase<object, Icon, Target>.CreateNodes(files, null, extra);
+
+		Assert.Equal(new[] { "dir:/proj/docs", "/proj/main.c" }, nodes.Select(n => n.UniqueID));
+		Assert.Empty(((SourceNodeBase<object, Icon, Target>.GroupNode)nodes[0]).Items);
+	}
+
 	class FolderItem : TreeItemBase<object, Icon, Target>
 	{
 		public FolderItem(SourceNodeBase<object, Icon, Target>.GroupNode group, Analyzer analyzer)
