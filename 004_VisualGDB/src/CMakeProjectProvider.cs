@@ -155,7 +155,7 @@ class CMakeProjectProvider : IBuildConfiguration
 					if (mainTarget != null)
 					{
 						// Only source files and Qt .ui files are listed in the main target.
-						var sources = writer.Files.Select(f => f.ExpandedFullPath).Where(f => CMakeProjectModel.IsSourceFileName(f) || Path.GetExtension(f).ToLower() == ".ui").ToList();
+						var sources = writer.Files.Select(f => f.ExpandedFullPath).Where(f => CMakeProjectModel.IsSourceFile(f) || Path.GetExtension(f).ToLower() == ".ui").ToList();
 						
 						file.UpdateSourceFiles(mainTarget, sources);
 						file.WriteTargetSettings(mainTarget, cflags, cxxflags);

@@ -134,9 +134,9 @@ public class EmbeddedProjectWizard : IProjectWizard, IImportingProjectWizard
 
             // Files that are neither source nor header are not added to either category.
             foreach (var f in files.CreatedFiles.EnsureNotNull())
-                if (CMakeProjectModel.IsSourcePath(f))
+                if (CMakeProjectModel.IsSourceFile(f))
                     projectData.CategorizedFolders.Sources.AddFile(f, null, false);
-                else if (CMakeProjectModel.IsHeaderPath(f))
+                else if (CMakeProjectModel.IsHeaderFile(f))
                     projectData.CategorizedFolders.Headers.AddFile(f, null, false);
 
 

@@ -674,7 +674,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 			if (name == "mbed_app.json" || name == "mbed_lib.json" || name.EndsWith(".lib") || name.EndsWith(".bld") || name == ".mbedignore")
 				return BuildSystemBase.FileType.Makefile;
 
-			if (CMakeProjectModel.IsSourceFile(fullName) || CMakeProjectModel.d5(fullName))
+			if (CMakeProjectModel.IsSourceFile(fullName) || CMakeProjectModel.IsHeaderFile(fullName))
 				return BuildSystemBase.FileType.Source;
 
 			return BuildSystemBase.FileType.Other;
