@@ -20,6 +20,25 @@ internal abstract class BuildSystemBase : CMakeProjectModel
 	public abstract AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer);
 
 	/// <summary>
+	/// What a file is to the quick up-to-date check of a project: a file the compiler builds, a
+	/// build script (makefile, build settings), or anything else.
+	/// </summary>
+	public enum FileType
+	{
+		Source,
+		Makefile,
+		Other,
+	}
+
+	/// <summary>
+	/// Sorts the files of a project into FileType kinds, by the rules of one kind of project.
+	/// </summary>
+	public interface FileClassifier
+	{
+		FileType Classify(string path);
+	}
+
+	/// <summary>
 	/// The files under a directory that match the pattern. A missing directory gives no files, and
 	/// a subdirectory that cannot be read is skipped instead of failing the whole search.
 	/// </summary>
