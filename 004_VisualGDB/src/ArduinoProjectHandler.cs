@@ -30,7 +30,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 {
 	private static bool IsSourceFile(string fileName)
 	{
-		string extension = PathUtil2.GetFullPathOrNull(fileName).ToLower();
+		string extension = Path.GetExtension(fileName).ToLower();
 		return extension == ".c" || extension == ".cxx" || extension == ".cpp";
 	}
 
