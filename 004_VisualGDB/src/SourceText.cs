@@ -107,6 +107,31 @@ public class SourceText
 		return Text.Substring(from, to - from);
 	}
 
+	/// <summary>
+	/// The offset in Text where a zero-based line starts; a line past the last one starts at the
+	/// end of the text.
+	/// </summary>
+	public int GetLineOffset(int line)
+	{
+		int offset = 0;
+		for (int i = 0; i < line; i++)
+		{
+			int next = Text.IndexOf('\n', offset);
+			if (next == -1)
+				return Text.Length;
+			offset = next + 1;
+		}
+		return offset;
+	}
+
+	/// <summary>
+	/// The byte offset in the file of a line and column, as the engine counts offsets.
+	/// </summary>
+	public int GetOffset(ZalmeZa.Editor.Coordinates.SourceCoordinates position)
+	{
+		return ToByteOffset(GetLineOffset(position.Line) + position.CharOffset);
+	}
+
 	public bool HasBom
 	{
 		get { return Bytes.Length >= 3 && Bytes[0] == 239 && Bytes[1] == 187 && Bytes[2] == 191; }
