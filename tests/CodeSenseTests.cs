@@ -513,4 +513,26 @@ public class CodeSenseTests
             "CodeDatabase Warning: unused variable 'x'",
             "CodeDatabase Info: indexing done" }, lines);
     }
+
+    [Fact]
+    public void SourceConfigurationTablesListTheFilesAndWriteEqualFlagSetsOnce()
+    {
+        var codec = new ProjectDataCodec.Codec();
+        codec.WriteEntry("/src/main.c", new CppProjectEngine.Interfaces.CompilerFlagsForCodeSense(new CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense(new[] { "-DDEBUG", "-Iinc" })));
+        codec.WriteEntry("/src/util.c", new CppProjectEngine.Interfaces.CompilerFlagsForCodeSense(
+            new CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense(new[] { "-DDEBUG", "-Iinc" }),
+            new CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense(new[] { "-O2" })));
+        codec.WriteEntry("/src/gen.c", null);
+        var tables = codec.ToTables();
+
+        // main.c: name, 1 set, set offset; util.c: name, 2 sets, set offsets; gen.c: name, 0 sets.
+        var entries = Enumerable.Range(0, tables.Contents.Length / 4).Select(i => BitConverter.ToInt32(tables.Contents, i * 4)).ToArray();
+        Assert.Equal(9, entries.Length);
+        Assert.Equal(new[] { 1, 2, 0 }, new[] { entries[1], entries[4], entries[8] });
+        Assert.Equal(entries[2], entries[5]);
+        Assert.NotEqual(entries[5], entries[6]);
+
+        var files = ProjectDataCodec.Codec.ReadSourceFiles(tables.Contents, tables.Symbols);
+        Assert.Equal(new[] { "/src/gen.c", "/src/main.c", "/src/util.c" }, files.EnumerateAllSourceFilesFromAnyThread().Select(f => f.Path.FullPath).OrderBy(f => f, StringComparer.Ordinal).ToArray());
+    }
 }

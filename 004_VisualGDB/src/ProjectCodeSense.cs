@@ -315,9 +315,9 @@ public partial class ProjectCodeSense : IDisposable
 
         // Configure has already been called when this PCH check runs, so a missing PCH file only
         // skips SetWorkingDirectory and reports the error.
-        if (_ProjectSettings.CodingAssistanceOnlyPCH.IsNullOrEmpty() == false)
+        if (_ProjectSettings.IntelliSenseOnlyPCH.IsNullOrEmpty() == false)
         {
-            var pchFile = Path.Combine(Path.GetDirectoryName(ProjectPath), _ProjectSettings.CodingAssistanceOnlyPCH);
+            var pchFile = Path.Combine(Path.GetDirectoryName(ProjectPath), _ProjectSettings.IntelliSenseOnlyPCH);
             if (!File.Exists(pchFile))
             {
                 Host.ReportMessage("Coding Assistance-only PCH file (" + pchFile + ") does not exist", EntryLogger.EntryType.Error);
@@ -1726,7 +1726,7 @@ public partial class ProjectCodeSense : IDisposable
             byte[] result = _Session.GetDependencyData(handle, fullPath, flags, force);
             if (result == null)
                 throw new Exception("Cannot fetch extended RDB data block - no further information available");
-            return Document2.FromBytes(result);
+            return Document2.y(result);
         }
         catch (Exception ex)
         {

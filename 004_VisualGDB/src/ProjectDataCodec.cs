@@ -4,6 +4,7 @@ using System.Text;
 using MeldeTia.Tools;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using CppProjectEngine.Interfaces;
+using ZalmeZa.Documents;
 
 public class ProjectDataCodec
 {
@@ -68,7 +69,7 @@ public class ProjectDataCodec
         /// An entry is the name offset, the chunk count, then one chunk offset per chunk, all as
         /// 4-byte integers. Null arguments give a count of zero.
         /// </summary>
-        public void WriteEntry(string fileName, CompilerArguments args)
+        public void WriteEntry(string fileName, CompilerFlagsForCodeSense args)
         {
             Entries.AddRange(BitConverter.GetBytes(AddString(fileName)));
             if (args == null)
@@ -77,8 +78,8 @@ public class ProjectDataCodec
                 return;
             }
 
-            Entries.AddRange(BitConverter.GetBytes(args.Chunks.Length));
-            foreach (CompilerFlagChunkForCodeSense chunk in args.Chunks)
+            Entries.AddRange(BitConverter.GetBytes(args.Sets.Length));
+            foreach (CompilerFlagChunkForCodeSense chunk in args.Sets)
                 Entries.AddRange(BitConverter.GetBytes(AddFlagChunk(chunk)));
         }
 
@@ -97,9 +98,9 @@ public class ProjectDataCodec
         /// offsets. Example: name 5, count 2 uses four ints, so the next entry starts at int index
         /// 4.
         /// </summary>
-        public static SourceFileList ReadSourceFiles(byte[] entries, byte[] strings)
+        public static SourceFileRegistry ReadSourceFiles(byte[] entries, byte[] strings)
         {
-            LocalSourceFileCollection result = new LocalSourceFileCollection();
+            SourceFileRegistry result = new SourceFileRegistry();
             if (entries == null || strings == null)
                 return result;
 
@@ -123,7 +124,7 @@ public class ProjectDataCodec
                             break;
                     }
 
-                    result.Add(Encoding.UTF8.GetString(strings, nameOffset, length), true);
+                    result.SetFile(new DocumentPath(Encoding.UTF8.GetString(strings, nameOffset, length)), true);
                     if (chunkCount < 0)
                         break;
                     index += chunkCount;
