@@ -9,6 +9,12 @@ public abstract class TextEditorBase
 	public abstract IScrollable Viewport { get; }
 
 	/// <summary>
+	/// How the view splits a selection between its panes; null when it shows selections as they
+	/// are.
+	/// </summary>
+	public virtual ISelectionStyle Style => null;
+
+	/// <summary>
 	/// Negative when first comes before second, 0 when both are the same place, null when they
 	/// cannot be compared (a position outside this view).
 	/// </summary>

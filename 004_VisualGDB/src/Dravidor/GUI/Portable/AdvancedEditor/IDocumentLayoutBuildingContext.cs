@@ -1,3 +1,5 @@
+using System.Windows.Media;
+
 namespace Dravidor.GUI.Portable.AdvancedEditor
 {
 	/// <summary>
@@ -8,5 +10,15 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		int AutoScrollDelta { get; }
 		bool WrapLines { get; }
 		bool HasLineLinkedOverlay { get; }
+
+		CopyRange SelectionRange { get; }
+		AdvancedEditorTheme Theme { get; }
+		AdvancedEditorThemeOverrides ThemeOverrides { get; }
+		TextEditorBase View { get; }
+
+		/// <summary>
+		/// The brush the editor paints a token type with; null when it has none.
+		/// </summary>
+		Brush TryGetBrushForTokenType(IColorMappable tokenType);
 	}
 }
