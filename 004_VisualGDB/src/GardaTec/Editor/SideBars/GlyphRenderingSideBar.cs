@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.GUI.Portable.Abstractions.WPF;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.Portable.Theming;

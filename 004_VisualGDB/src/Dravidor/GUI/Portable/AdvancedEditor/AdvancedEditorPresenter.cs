@@ -36,6 +36,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		private Dravidor.GUI.Portable.Abstractions.PortableGlyphFactory
 			_GlyphFactory;
 
+		public Dravidor.GUI.Portable.Abstractions.PortableGlyphFactory GlyphFactory => _GlyphFactory ?? (_GlyphFactory = new Dravidor.GUI.Portable.Abstractions.PortableGlyphFactory(this));
+
 		private Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorPresenter.CaretPresenter
 			_Caret;
 

@@ -1,7 +1,5 @@
 using System;
 using System.Windows;
-using Dravidor.GUI.Portable.AdvancedEditor.Geometry;
-using Dravidor.GUI.Portable.Presenters;
 using Dravidor.GUI.Portable.Theming;
 
 namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls

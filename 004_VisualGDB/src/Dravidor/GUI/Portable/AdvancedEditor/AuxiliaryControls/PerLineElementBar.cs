@@ -2,8 +2,6 @@ using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Abstractions;
 using System.Windows;
 using System.Windows.Media;
-using Dravidor.GUI.Portable.AdvancedEditor.Geometry;
-using Dravidor.GUI.Portable.Presenters;
 using Dravidor.GUI.Portable.Theming;
 
 namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
