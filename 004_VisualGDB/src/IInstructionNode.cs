@@ -31,4 +31,6 @@ public interface IInstructionNode
 	/// into it.
 	/// </summary>
 	System.Collections.Generic.IEnumerable<LineElement2> GetSpans(bool all);
+
+	TextFragmentFlags Flags { get; }
 }

@@ -200,7 +200,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 
 		private MeldeTia.Collections.CompactArray<LineElement2> slots;
 
-		private kj flags;
+		private TextFragmentFlags flags;
 
 		public abstract System.Collections.Generic.IList<TokenMark> GetElements();
 
@@ -349,7 +349,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			}
 		}
 
-		public kj Flags
+		public TextFragmentFlags Flags
 		{
 			get
 			{
@@ -361,7 +361,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			}
 		}
 
-		internal void AddFlags(kj a)
+		internal void AddFlags(TextFragmentFlags a)
 		{
 			Flags |= a;
 		}
@@ -735,7 +735,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 
 		public string Text => text;
 
-		public kj Flags => site.Owner?.Flags ?? kj.c;
+		public TextFragmentFlags Flags => site.Owner?.Flags ?? TextFragmentFlags.None;
 
 		public IPresenterHolder ExtensionData
 		{
@@ -1711,7 +1711,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		{
 			return SourceCoordinates.Invalid;
 		}
-		if (a.Line != null && (a.Line.Flags & (kj.Hidden | kj.Collapsed)) != 0)
+		if (a.Line != null && (a.Line.Flags & (TextFragmentFlags.Hidden | TextFragmentFlags.Collapsed)) != 0)
 		{
 			return SourceCoordinates.Invalid;
 		}
