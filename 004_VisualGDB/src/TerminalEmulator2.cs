@@ -798,7 +798,7 @@ public class TerminalEmulator2 : SessionInfo
         base.HandleMouse(inputEvent);
         if (mouseMode == MouseTrackingMode.Off)
             return;
-        inputEvent.e = true;
+        inputEvent.Handled = true;
         if (inputEvent is InputEvents.MouseButtonEvent)
             HandleMouseButton((InputEvents.MouseButtonEvent)inputEvent);
         else if (inputEvent is InputEvents.MouseMoveEvent)
@@ -810,19 +810,19 @@ public class TerminalEmulator2 : SessionInfo
     void HandleMouseButton(InputEvents.MouseButtonEvent buttonEvent)
     {
         int button;
-        if (buttonEvent.b)
+        if (buttonEvent.IsRelease)
             button = NoButton;
         else
         {
-            switch (buttonEvent.a)
+            switch (buttonEvent.Button)
             {
-                case InputEvents.MouseButton2.Left2:
+                case MouseButton2.Left2:
                     button = 0;
                     break;
-                case InputEvents.MouseButton2.Middle2:
+                case MouseButton2.Middle2:
                     button = 1;
                     break;
-                case InputEvents.MouseButton2.Right2:
+                case MouseButton2.Right2:
                     button = 2;
                     break;
                 default:
@@ -833,7 +833,7 @@ public class TerminalEmulator2 : SessionInfo
         switch (mouseMode)
         {
             case MouseTrackingMode.X10:
-                if (buttonEvent.b)
+                if (buttonEvent.IsRelease)
                     return;
                 break;
 
@@ -841,13 +841,13 @@ public class TerminalEmulator2 : SessionInfo
             case MouseTrackingMode.Highlight:
             case MouseTrackingMode.ButtonEvent:
             case MouseTrackingMode.AnyEvent:
-                button |= buttonEvent.m;
+                button |= buttonEvent.ModifierFlags;
                 break;
 
             default:
                 return;
         }
-        SendMouseReport(button, buttonEvent.n.a, buttonEvent.n.c);
+        SendMouseReport(button, buttonEvent.Position.Column, buttonEvent.Position.Line);
     }
 
     void HandleMouseMove(InputEvents.MouseMoveEvent moveEvent)
@@ -859,18 +859,18 @@ public class TerminalEmulator2 : SessionInfo
             case MouseTrackingMode.AnyEvent:
                 if (mouseMode == MouseTrackingMode.ButtonEvent && button == NoButton)
                     return;
-                if (LineCursor.d(moveEvent.n, lastMousePosition))
+                if (moveEvent.Position == lastMousePosition)
                     return;
-                lastMousePosition = moveEvent.n;
-                SendMouseReport(button + 32, moveEvent.n.a, moveEvent.n.c);
+                lastMousePosition = moveEvent.Position;
+                SendMouseReport(button + 32, moveEvent.Position.Column, moveEvent.Position.Line);
                 break;
         }
     }
 
     void HandleMouseWheel(InputEvents.MouseWheelEvent wheelEvent)
     {
-        var position = wheelEvent.n;
-        int button = 64 + (wheelEvent.a <= 0 ? 1 : 0);
+        var position = wheelEvent.Position;
+        int button = 64 + (wheelEvent.Delta <= 0 ? 1 : 0);
         switch (mouseMode)
         {
             case MouseTrackingMode.Normal:
@@ -882,8 +882,8 @@ public class TerminalEmulator2 : SessionInfo
             default:
                 return;
         }
-        button |= wheelEvent.m;
-        SendMouseReport(button, position.a, position.c);
+        button |= wheelEvent.ModifierFlags;
+        SendMouseReport(button, position.Column, position.Line);
     }
 
     protected bool SendBytes(byte[] data, ChannelDataArgs args)

@@ -262,22 +262,22 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			switch (e.GetPointerUpdateKind())
 			{
 				case PointerUpdateKind.LeftButtonPressed:
-					arg = new InputEvents.MouseButtonEvent(GetTerminalCoordinates(e.GetPosition(_TextArea)), InputEvents.MouseButton2.Left2, LastKnownKeyModifiers, false);
+					arg = new InputEvents.MouseButtonEvent(GetTerminalCoordinates(e.GetPosition(_TextArea)), MouseButton2.Left2, LastKnownKeyModifiers, false);
 					break;
 				case PointerUpdateKind.LeftButtonReleased:
-					arg = new InputEvents.MouseButtonEvent(GetTerminalCoordinates(e.GetPosition(_TextArea)), InputEvents.MouseButton2.Left2, LastKnownKeyModifiers, true);
+					arg = new InputEvents.MouseButtonEvent(GetTerminalCoordinates(e.GetPosition(_TextArea)), MouseButton2.Left2, LastKnownKeyModifiers, true);
 					break;
 				case PointerUpdateKind.RightButtonPressed:
-					arg = new InputEvents.MouseButtonEvent(GetTerminalCoordinates(e.GetPosition(_TextArea)), InputEvents.MouseButton2.Right2, LastKnownKeyModifiers, false);
+					arg = new InputEvents.MouseButtonEvent(GetTerminalCoordinates(e.GetPosition(_TextArea)), MouseButton2.Right2, LastKnownKeyModifiers, false);
 					break;
 				case PointerUpdateKind.RightButtonReleased:
-					arg = new InputEvents.MouseButtonEvent(GetTerminalCoordinates(e.GetPosition(_TextArea)), InputEvents.MouseButton2.Right2, LastKnownKeyModifiers, true);
+					arg = new InputEvents.MouseButtonEvent(GetTerminalCoordinates(e.GetPosition(_TextArea)), MouseButton2.Right2, LastKnownKeyModifiers, true);
 					break;
 				case PointerUpdateKind.MiddleButtonPressed:
-					arg = new InputEvents.MouseButtonEvent(GetTerminalCoordinates(e.GetPosition(_TextArea)), InputEvents.MouseButton2.Middle2, LastKnownKeyModifiers, false);
+					arg = new InputEvents.MouseButtonEvent(GetTerminalCoordinates(e.GetPosition(_TextArea)), MouseButton2.Middle2, LastKnownKeyModifiers, false);
 					break;
 				case PointerUpdateKind.MiddleButtonReleased:
-					arg = new InputEvents.MouseButtonEvent(GetTerminalCoordinates(e.GetPosition(_TextArea)), InputEvents.MouseButton2.Middle2, LastKnownKeyModifiers, true);
+					arg = new InputEvents.MouseButtonEvent(GetTerminalCoordinates(e.GetPosition(_TextArea)), MouseButton2.Middle2, LastKnownKeyModifiers, true);
 					break;
 				default:
 					arg = null;
