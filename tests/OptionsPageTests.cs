@@ -38,5 +38,11 @@ public class OptionsPageTests
         property.SetValue(page, edited);
         Assert.Equal(edited, page.Settings.Indexing.GlobalCache.MaxParseThreads);
         Assert.True(property.ShouldSerializeValue(page));
+
+        // Enum settings are shown and typed in by the texts of their [DisplayText] attributes.
+        var scope = TypeDescriptor.GetProperties(page)["Search.FindReferencesScope"];
+        Assert.Equal("Entire solution", scope.Converter.ConvertToString(scope.GetValue(page)));
+        scope.SetValue(page, scope.Converter.ConvertFromString("Current project only"));
+        Assert.Equal(CppLanguageServiceSettings.ProjectSearchMode.CurrentProject, page.Settings.Indexing.Search.FindReferencesScope);
     }
 }
