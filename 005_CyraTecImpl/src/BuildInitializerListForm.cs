@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using CppLanguageService;
+using CppProjectEngine.Settings;
 
 /// <summary>
 /// Each row of the table is one constructor argument, routed to assign an own field, pass to a base

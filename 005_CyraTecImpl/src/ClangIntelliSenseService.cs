@@ -23,6 +23,7 @@ using VisualGDB.Common_GUI.WPF;
 using CppLanguageService;
 using ITopSourceBarModel = CppProjectEngine.Interfaces.ITopSourceBarModel;
 using ICFLAGSDisplayer = CppProjectEngine.Interfaces.ICFLAGSDisplayer;
+using CppLanguageServiceSettings = CppProjectEngine.Settings.CppLanguageServiceSettings;
 
 [Guid("F92A9961-F535-4F5C-A350-3C929D33C8F8")]
 public partial class ClangIntelliSenseService : ILanguageHost, IDisposable, ICodeSenseFactory, IVsExpansionEvents, ICppLanguageService, ICFLAGSDisplayer

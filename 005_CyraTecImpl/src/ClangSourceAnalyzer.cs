@@ -8,6 +8,9 @@ using ZalmeZa;
 using GalleRio;
 using GalleRio.GUI;
 using VisualGDB.Backend.Annotations.Public;
+using CppProjectEngine.Annotations;
+using CppProjectEngine.Settings;
+using ZalmeZa.Editor.Coordinates;
 
 internal class ClangSourceAnalyzer : IDisposable
 {

@@ -5,6 +5,8 @@ using System.Linq;
 using ZalmeZa;
 using MeldeTia.Tools;
 using VisualGDB.Backend.Annotations.Public;
+using CppProjectEngine.Annotations;
+using ZalmeZa.Editor.Coordinates;
 
 /// <summary>
 /// Merges annotations from every annotation source plus the analyzer context for one file session.

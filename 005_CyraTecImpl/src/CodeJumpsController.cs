@@ -10,6 +10,7 @@ using GalleRio.CppEngine;
 using GalleRio.CppEngine.CodeJumps;
 using GalleRio.IntelliSense;
 using VisualGDB;
+using Dravidor.GUI.WPF.Basics;
 
 public class CodeJumpsController
 {

@@ -17,6 +17,7 @@ using CompilerFlagChunkForCodeSense = CppProjectEngine.Interfaces.CompilerFlagCh
 using CompilerFlagsForCodeSense = CppProjectEngine.Interfaces.CompilerFlagsForCodeSense;
 using HeaderDiscoveryMode = CppProjectEngine.Interfaces.HeaderDiscoveryMode;
 using CppCodeFormattingEngine = CppProjectEngine.Settings.CppCodeFormattingEngine;
+using ZalmeZa.Editor.Coordinates;
 
 partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 {

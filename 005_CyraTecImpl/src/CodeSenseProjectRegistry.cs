@@ -17,6 +17,7 @@ using IProjectSettingsAccessor = CppProjectEngine.Interfaces.IProjectSettingsAcc
 using ICFLAGSDisplayer = CppProjectEngine.Interfaces.ICFLAGSDisplayer;
 using CompilerFlagsForCodeSense = CppProjectEngine.Interfaces.CompilerFlagsForCodeSense;
 using ExistingFileReattachingMode = CppProjectEngine.Interfaces.ExistingFileReattachingMode;
+using CppProjectEngine.Settings;
 
 /// <summary>
 /// Tracks the C/C++ projects of the open solution and the code sense sessions created for them

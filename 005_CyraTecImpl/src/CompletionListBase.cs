@@ -10,6 +10,7 @@ using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Shell;
 using System.Linq;
 using MeldeTia.Tools;
+using ZalmeZa.Editor.Coordinates;
 
 public abstract class CompletionListBase : ICompletionSource, IDisposable
 {

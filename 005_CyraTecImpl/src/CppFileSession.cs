@@ -22,6 +22,8 @@ using IDeclarationSearchBarModel = CppProjectEngine.Interfaces.IDeclarationSearc
 using KeywordKind = CharClassifier.KeywordKind;
 using LineToken = SourceRangeHelper.LineToken;
 using TokenizedLines = SourceRangeHelper.TokenizedLines;
+using CppProjectEngine.Interfaces;
+using ZalmeZa.Editor.Coordinates;
 
 /// <summary>
 /// Per-file editing session. It holds the project context that compiles this file (MasterUnit), the

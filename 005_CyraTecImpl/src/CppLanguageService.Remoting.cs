@@ -9,6 +9,7 @@ using ZalmeZa;
 using GalleRio.CppEngine;
 using CppLanguageService;
 using FormattingEngineSettingsSnapshot = CppProjectEngine.Interfaces.FormattingEngineSettingsSnapshot;
+using ZalmeZa.Editor.Coordinates;
 
 partial class ClangIntelliSenseService
 {

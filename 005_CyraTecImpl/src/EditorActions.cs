@@ -6,6 +6,7 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.TextManager.Interop;
 
 using ZalmeZa;
+using ZalmeZa.Editor.Coordinates;
 
 /// <summary>
 /// Completion list over a fixed set of items that lets a CommitRequested subscriber veto or reshape

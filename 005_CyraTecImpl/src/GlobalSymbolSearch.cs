@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CppLanguageService;
+using CppProjectEngine.Settings;
 
 /// <summary>
 /// Runs one symbol search over the current project, then over fallback projects chosen by the

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Microsoft.VisualStudio.TextManager.Interop;
 using ZalmeZa;
 using CppEngine.Statements;
+using ZalmeZa.Editor.Coordinates;
 
 class IndentationEngine
 {

@@ -2,6 +2,7 @@ using CppLanguageService;
 using GalleRio.CppEngine;
 using VisualGDB.WPF.IntelliSense;
 using CppCodeFormattingEngine = CppProjectEngine.Settings.CppCodeFormattingEngine;
+using CppProjectEngine.Settings;
 
 /// <summary>
 /// Connects the settings page to CppLanguageServiceSettings. Changes are kept in memory until Save

@@ -2,6 +2,7 @@ using System;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.TextManager.Interop;
 using ZalmeZa;
+using ZalmeZa.Editor.Coordinates;
 
 /// <summary>
 /// Base for the create-from-usage quick fixes; Matches re-analyzes the usage against the current

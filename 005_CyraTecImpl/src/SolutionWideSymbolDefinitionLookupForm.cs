@@ -11,6 +11,7 @@ using GalleRio.CppEngine;
 using MeldeTia.Tools;
 using VisualGDB;
 using VisualGDB.Common_GUI.WPF;
+using Dravidor.GUI.WPF.Basics;
 
 
 class GlobalSymbolLookup : IGlobalSymbolLookup, IDisposable, INotifyPropertyChanged

@@ -12,6 +12,7 @@ using VisualGDB;
 using ITopSourceBarModel = CppProjectEngine.Interfaces.ITopSourceBarModel;
 using DeclarationSearchState = CppProjectEngine.Interfaces.DeclarationSearchState;
 using IDeclarationSearchBarModel = CppProjectEngine.Interfaces.IDeclarationSearchBarModel;
+using Dravidor.GUI.WPF.Basics;
 
 class SymbolIncludeResolver : INode
 	{

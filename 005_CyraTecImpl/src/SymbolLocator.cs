@@ -4,6 +4,7 @@ using System.Text;
 using ZalmeZa;
 using GalleRio;
 using Microsoft.VisualStudio.TextManager.Interop;
+using ZalmeZa.Editor.Coordinates;
 
 /// <summary>
 /// Maps cursor positions in one source file to lexer tokens and macro definitions built once from

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using ZalmeZa;
+using ZalmeZa.Editor.Coordinates;
 
 /// <summary>
 /// Proposes a free function or method named after the called identifier, using argument types

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Reflection;
 using CyraTec;
+using ZalmeZa.Editor.Coordinates;
 
 partial class CompletionSource : CompletionSourceBase
 {

@@ -13,6 +13,8 @@ using System.Windows.Threading;
 using VisualGDB;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using VisualGDBExtensibility;
+using CppProjectEngine.CodeExplorer;
+using Dravidor.GUI.WPF.Basics;
 
 namespace CppLanguageService
 {

@@ -9,6 +9,7 @@ using System.Runtime.CompilerServices;
 using VisualGDB.WPF.Adornments;
 using CompilerFlagChunkForCodeSense = CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense;
 using CompilerFlagsForCodeSense = CppProjectEngine.Interfaces.CompilerFlagsForCodeSense;
+using ZalmeZa.Editor.Coordinates;
 
 
 /// <summary>
