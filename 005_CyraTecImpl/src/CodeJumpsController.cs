@@ -11,6 +11,7 @@ using GalleRio.CppEngine.CodeJumps;
 using GalleRio.IntelliSense;
 using VisualGDB;
 using Dravidor.GUI.WPF.Basics;
+using CppProjectEngine.Settings;
 
 public class CodeJumpsController
 {

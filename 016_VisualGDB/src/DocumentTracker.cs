@@ -11,6 +11,7 @@ using MeldeTia.Tools;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 using VisualGDB.VSPackage;
+using ZalmeZa.Editor.Interfaces;
 
 public class DocumentTracker : DocumentSourceBase, IDisposable
 {
