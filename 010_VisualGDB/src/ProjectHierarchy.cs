@@ -1179,9 +1179,9 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 						DocumentRef name = node.Node?.GetCanonicalName() ?? default(DocumentRef);
 						if (itemId != RootItemId)
 						{
-							if (name.Kind == ItemKind2.File && name.IsValid() && File.Exists(node.Node.GetCanonicalName().Path))
+							if (name.Kind == DocumentKind.Local && name.IsValid() && File.Exists(node.Node.GetCanonicalName().Path))
 								documentTracker.OpenDocument(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), ItemOpener.WindowShowMode.Activate, true, default(Guid), null);
-							else if (name.Kind == ItemKind2.Virtual && ProjectProvider != null)
+							else if (name.Kind == DocumentKind.Virtual && ProjectProvider != null)
 								documentTracker.OpenDocument(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), ItemOpener.WindowShowMode.Activate, true, default(Guid), null);
 						}
 					}
@@ -1769,7 +1769,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		private string GetPhysicalPath()
 		{
 			DocumentRef name = _item.Node.GetCanonicalName();
-			if (name.Kind == ItemKind2.File && name.IsValid())
+			if (name.Kind == DocumentKind.Local && name.IsValid())
 				return name.Path;
 			return null;
 		}

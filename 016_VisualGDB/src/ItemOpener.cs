@@ -139,7 +139,7 @@ public class ItemOpener : IDisposable
             IVsHierarchy ParentHierarchy;
             uint ItemInDocument, Cookie;
 
-            ErrorHandler.ThrowOnFailure(RunningDocumentTable.FindAndLockDocument((uint)_VSRDTFLAGS.RDT_NoLock, DocID.FilePath, out ParentHierarchy, out ItemInDocument, out Pointer.Handle, out Cookie));
+            ErrorHandler.ThrowOnFailure(RunningDocumentTable.FindAndLockDocument((uint)_VSRDTFLAGS.RDT_NoLock, DocID.Path, out ParentHierarchy, out ItemInDocument, out Pointer.Handle, out Cookie));
             // A zero handle means no document data is registered for the file.
             if (Pointer.Handle == IntPtr.Zero)
                 return null;
@@ -165,7 +165,7 @@ public class ItemOpener : IDisposable
 
             string Text;
             ErrorHandler.ThrowOnFailure(Lines.GetLineText(0, 0, LineCount - 1, LastLineLength, out Text));
-            return Text ?? throw new Exception("Failed to fetch contents for " + DocID.FilePath);
+            return Text ?? throw new Exception("Failed to fetch contents for " + DocID.Path);
         }
     }
 
@@ -198,7 +198,7 @@ public class ItemOpener : IDisposable
 
                 // The existing document data, zero if the file is not open, is passed to the
                 // editor calls below so an open buffer is reused.
-                ErrorHandler.ThrowOnFailure(RunningDocumentTable.FindAndLockDocument((uint)_VSRDTFLAGS.RDT_NoLock, FileID.FilePath, out ParentHierarchy, out ItemInDocument, out Pointer.Handle, out Cookie));
+                ErrorHandler.ThrowOnFailure(RunningDocumentTable.FindAndLockDocument((uint)_VSRDTFLAGS.RDT_NoLock, FileID.Path, out ParentHierarchy, out ItemInDocument, out Pointer.Handle, out Cookie));
 
                 IVsWindowFrame OpenedFrame;
                 string TabTitle;
@@ -210,29 +210,29 @@ public class ItemOpener : IDisposable
                     int IsOpenFlag;
                     uint[] OpenItemID = new uint[1];
                     IVsUIHierarchy OpenHierarchy;
-                    if (ErrorHandler.Succeeded(OpenDocumentShell.IsDocumentOpen((IVsUIHierarchy)Session.Owner, Session.Index, FileID.FilePath, ref AssociatedView, (uint)__VSIDOFLAGS.IDO_IgnoreLogicalView,
+                    if (ErrorHandler.Succeeded(OpenDocumentShell.IsDocumentOpen((IVsUIHierarchy)Session.Owner, Session.Index, FileID.Path, ref AssociatedView, (uint)__VSIDOFLAGS.IDO_IgnoreLogicalView,
                         out OpenHierarchy, OpenItemID, out OpenedFrame, out IsOpenFlag)) && IsOpenFlag != 0 && OpenedFrame != null)
                         return OpenedFrame;
                 }
 
-                if (FileID.Type == DocumentKind.LocalCopy)
+                if (FileID.Kind == DocumentKind.LocalCopy)
                 {
                     // Local copies use the standard or requested editor. Every other kind goes
                     // through the remote source editor factory with default flags.
-                    TabTitle = System.IO.Path.GetFileName(FileID.FilePath);
+                    TabTitle = System.IO.Path.GetFileName(FileID.Path);
 
                     if(Editor != null)
-                        ErrorHandler.ThrowOnFailure(OpenDocumentShell.OpenSpecificEditor(Editor.Flags, FileID.FilePath, ref Editor.EditorType,
+                        ErrorHandler.ThrowOnFailure(OpenDocumentShell.OpenSpecificEditor(Editor.Flags, FileID.Path, ref Editor.EditorType,
                             Editor.PhysicalView, ref AssociatedView, TabTitle, (IVsUIHierarchy)Session.Owner, Session.Index, Pointer.Handle, ServiceProvider, out OpenedFrame));
                     else
-                        ErrorHandler.ThrowOnFailure(OpenDocumentShell.OpenStandardEditor((uint)__VSOSEFLAGS.OSE_ChooseBestStdEditor, FileID.FilePath, ref AssociatedView, TabTitle, 
+                        ErrorHandler.ThrowOnFailure(OpenDocumentShell.OpenStandardEditor((uint)__VSOSEFLAGS.OSE_ChooseBestStdEditor, FileID.Path, ref AssociatedView, TabTitle, 
                             (IVsUIHierarchy)Session.Owner, Session.Index, Pointer.Handle, ServiceProvider, out OpenedFrame));
                 }
                 else
                 {
                     var ViewGuid = typeof(VisualGDB.Editors.RemoteSourceFileEditorFactory).GUID;
-                    TabTitle = FileExtensionHelper.GetFileName(FileID.FilePath);
-                    ErrorHandler.ThrowOnFailure(OpenDocumentShell.OpenSpecificEditor((uint)0, FileID.FilePath, ref ViewGuid, null, ref AssociatedView, TabTitle,
+                    TabTitle = FileExtensionHelper.GetFileName(FileID.Path);
+                    ErrorHandler.ThrowOnFailure(OpenDocumentShell.OpenSpecificEditor((uint)0, FileID.Path, ref ViewGuid, null, ref AssociatedView, TabTitle,
                         (IVsUIHierarchy)Session.Owner, Session.Index, Pointer.Handle, ServiceProvider, out OpenedFrame));
                 }
 
@@ -241,9 +241,9 @@ public class ItemOpener : IDisposable
                     object PersistLongValue;
                     int IntValue;
 
-                    if (FileID.Type == DocumentKind.CMake)
+                    if (FileID.Kind == DocumentKind.CMake)
                     {
-                        string Name = FileExtensionHelper.GetFileName(FileID.FilePath);
+                        string Name = FileExtensionHelper.GetFileName(FileID.Path);
                         Guid? NewLanguageGUID = null;
                         // The name match is case-insensitive for ".cmake" but exact for
                         // "CMakeLists.txt". The ".ino" check runs afterwards and wins if both

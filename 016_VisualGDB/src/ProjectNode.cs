@@ -416,7 +416,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
             // This matches only while SetActiveDocument is inside its open call, because it resets
             // the field in its finally block.
-            if (pendingActiveDocument.d == pszMkDocument)
+            if (pendingActiveDocument.Path == pszMkDocument)
             {
                 pfFound = 1;
                 pitemid = GetOrAddItemId(pendingActiveDocument);
@@ -451,7 +451,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         if (zi == null)
         {
             DocumentRef document = r(itemId);
-            if (document.d != null)
+            if (document.Path != null)
             {
                 ppWindowFrame = documentTracker.OpenDocument(new HierarchyNode2(this, itemId), document, showBehavior, false, LOGICAL_VIEW, find);
                 return 0;
@@ -463,7 +463,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
         DocumentRef itemDocument = zi.GetCanonicalName();
         // Only local and remote documents can be opened. Any other kind gives E_INVALIDARG.
-        if (itemDocument.c != DocumentKind.Local && itemDocument.c != DocumentKind.Remote)
+        if (itemDocument.Kind != DocumentKind.Local && itemDocument.Kind != DocumentKind.Remote)
         {
             ppWindowFrame = null;
             return -2147024809;
@@ -683,7 +683,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public n9 p1_2(DocumentRef document)
     {
-        return t1.b(ToDocumentPath(document), () => documentTracker.IsOpen(document.d) ? null : ReadDocumentText(document), () => documentTracker.IsOpen(document.d));
+        return t1.b(ToDocumentPath(document), () => documentTracker.IsOpen(document.Path) ? null : ReadDocumentText(document), () => documentTracker.IsOpen(document.Path));
     }
 
     public string ReadDocumentText(DocumentRef document)
@@ -700,17 +700,17 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         {
         }
 
-        if (document.c == DocumentKind.Local)
-            return File.ReadAllText(document.d);
+        if (document.Kind == DocumentKind.Local)
+            return File.ReadAllText(document.Path);
 
         if (RemoteFileAccessManager == null)
-            throw new Exception("No remote file access manager to read " + document.d);
+            throw new Exception("No remote file access manager to read " + document.Path);
 
         // A remote file is downloaded to the path in r2.a and read from there. r2 is disposed
         // after the read.
         using (AppHost.r2 r2 = AppHost.m1())
         {
-            RemoteFileAccessManager.i(document.d, r2.a);
+            RemoteFileAccessManager.i(document.Path, r2.a);
             return File.ReadAllText(r2.a);
         }
     }
@@ -741,7 +741,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                 pendingActiveDocument = file;
 
             //根据传进来的文件路径打开一个Window
-            DocumentOpener.OpenDocumentAtSpan(w2, file.d, null);
+            DocumentOpener.OpenDocumentAtSpan(w2, file.Path, null);
         }
         finally
         {
@@ -787,15 +787,15 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
         DocumentRef file = i2.e_4();
         // Only local files get source-control glyphs. Remote files always show no state icon.
-        if (file.c != DocumentKind.Local)
+        if (file.Kind != DocumentKind.Local)
             return VsStateIcon.STATEICON_NOSTATEICON;
 
         // The parent directory is reported to source control before the glyph query.
-        this.ReportDirectoryToScc(file.d);
+        this.ReportDirectoryToScc(file.Path);
         i2.n_2();
         VsStateIcon[] array = new VsStateIcon[1];
         uint[] array2 = new uint[1];
-        if (ErrorHandler.Succeeded(manager.GetSccGlyph(1, new string[1] { file.d }, array, array2)))
+        if (ErrorHandler.Succeeded(manager.GetSccGlyph(1, new string[1] { file.Path }, array, array2)))
             return array[0];
 
         return VsStateIcon.STATEICON_NOSTATEICON;
@@ -823,11 +823,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     public int GetSccFiles(uint itemid, CALPOLESTR[] pCalpolestrFiles, CADWORD[] pCadwordFlags)
     {
         DocumentRef? document = GetNodeById(itemid, false)?.GetCanonicalName();
-        if (document.HasValue && document.GetValueOrDefault().c == DocumentKind.Local)
+        if (document.HasValue && document.GetValueOrDefault().Kind == DocumentKind.Local)
         {
             // The CoTaskMem blocks handed out here are owned by the caller. Non-local or unknown
             // items get an empty list.
-            pCalpolestrFiles[0] = CalStringMarshaller.ToCalPolyString(new string[1] { document.Value.d });
+            pCalpolestrFiles[0] = CalStringMarshaller.ToCalPolyString(new string[1] { document.Value.Path });
             pCadwordFlags[0] = CalStringMarshaller.ToCalDword(new tagVsSccFilesFlags[1]);
         }
         else
@@ -919,10 +919,10 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     internal static DocumentPath ToDocumentPath(DocumentRef document)
     {
-        if (document.c == DocumentKind.Local)
-            return new DocumentPath(document.d, null, false);
+        if (document.Kind == DocumentKind.Local)
+            return new DocumentPath(document.Path, null, false);
 
-        return new DocumentPath(document.d, null, true);
+        return new DocumentPath(document.Path, null, true);
     }
 
     private DocumentTracker.OpenDocument2 OpenTextDocument(DocumentRef document, bool OpenReadOnly)
@@ -954,7 +954,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         // document manager lookup.
         uint itemid = Convert.ToUInt32(pvar);
         // A null here means the open-document event did not reach the document manager.
-        return n3.DocumentManager.FindByCookie(itemid) ?? throw new Exception(document.d + " did not raise the document opened event");
+        return n3.DocumentManager.FindByCookie(itemid) ?? throw new Exception(document.Path + " did not raise the document opened event");
     }
 
     /// <summary>
