@@ -343,7 +343,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // Runs the design-time target and maps each item's path to native form. An empty
             // target output yields an empty array.
             return Configuration.BuildDesignTimeTargets(new[] { "GetAnnotatedIntelliSenseDirectories" })
-                .GetTargetOutput("GetAnnotatedIntelliSenseDirectories").Items.Select(i => FileExtensionHelper.ToNativePath(i.RelativePath)).ToArray();
+                .GetTargetOutput("GetAnnotatedIntelliSenseDirectories").Items.Select(i => PathUtil.ToNativePath(i.RelativePath)).ToArray();
         }
 
         public void RemoveConfiguration()

@@ -1125,7 +1125,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 					try
 					{
 						if (session.document is var document && document != null)
-							return FileExtensionHelper.g(document.FilePath);
+							return NativePath.GetFileName(document.FilePath);
 					}
 					catch
 					{

@@ -89,7 +89,7 @@ internal class CodeContext2 : VisualGDB.ComHelperBase, IDebugCodeContext2, IDebu
 	{
 		// Without an explicit name, a label like "main.c:42" is built from the file name and the
 		// one-based line.
-		pbstrName = location.OptionalName ?? string.Format("{0}:{1}", FileExtensionHelper.ExtractFileName(location.Location.File.Path), location.Location.OneBasedLine);
+		pbstrName = location.OptionalName ?? string.Format("{0}:{1}", NativePath.GetFileName(location.Location.File.Path), location.Location.OneBasedLine);
 		return VSConstants.S_OK;
 	}
 

@@ -231,7 +231,7 @@ public class ItemOpener : IDisposable
                 else
                 {
                     var ViewGuid = typeof(VisualGDB.Editors.RemoteSourceFileEditorFactory).GUID;
-                    TabTitle = FileExtensionHelper.GetFileName(FileID.Path);
+                    TabTitle = NativePath.GetFileName(FileID.Path);
                     ErrorHandler.ThrowOnFailure(OpenDocumentShell.OpenSpecificEditor((uint)0, FileID.Path, ref ViewGuid, null, ref AssociatedView, TabTitle,
                         (IVsUIHierarchy)Session.Owner, Session.Index, Pointer.Handle, ServiceProvider, out OpenedFrame));
                 }
@@ -243,7 +243,7 @@ public class ItemOpener : IDisposable
 
                     if (FileID.Kind == DocumentKind.CMake)
                     {
-                        string Name = FileExtensionHelper.GetFileName(FileID.Path);
+                        string Name = NativePath.GetFileName(FileID.Path);
                         Guid? NewLanguageGUID = null;
                         // The name match is case-insensitive for ".cmake" but exact for
                         // "CMakeLists.txt". The ".ino" check runs afterwards and wins if both

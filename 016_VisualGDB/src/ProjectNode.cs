@@ -213,7 +213,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         if (path == null)
             return;
 
-        string text = FileExtensionHelper.l(path);
+        string text = Path.GetDirectoryName(path);
         if (text == null || reportedDirectories.Contains(text))
             return;
 
@@ -913,7 +913,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         IVsSolutionBuildManager buildManager = GetService2<SVsSolutionBuildManager, IVsSolutionBuildManager>();
         if (ErrorHandler.Succeeded(buildManager.get_StartupProject(out var ppHierProject)) && ppHierProject != this && ErrorReporter.AskYesNo(
-            "Do you also want to set " + FileExtensionHelper.f(j2.y()) + " as a startup project on the solution level?"))
+            "Do you also want to set " + Path.GetFileNameWithoutExtension(j2.y()) + " as a startup project on the solution level?"))
             ErrorHandler.ThrowOnFailure(buildManager.set_StartupProject(this));
     }
 

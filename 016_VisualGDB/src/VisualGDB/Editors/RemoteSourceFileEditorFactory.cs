@@ -191,7 +191,7 @@ namespace VisualGDB.Editors
 				{
 					// The temporary file keeps the remote file's extension so the buffer picks a
 					// matching language service.
-					_TemporaryFile = Path.ChangeExtension(AppHost.GetTempFileName(), FileExtensionHelper.k(pszMkDocument));
+					_TemporaryFile = Path.ChangeExtension(AppHost.GetTempFileName(), Path.GetExtension(pszMkDocument));
 					_AccessMgr.i(pszMkDocument, _TemporaryFile);
 					ErrorHandler.ThrowOnFailure((Buffer as Microsoft.VisualStudio.Shell.Interop.IVsPersistDocData).LoadDocData(_TemporaryFile));
 					(Buffer as IVsDocDataFileChangeControl).IgnoreFileChanges(1);

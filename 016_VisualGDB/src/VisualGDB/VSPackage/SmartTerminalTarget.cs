@@ -95,7 +95,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 			return new DocumentPath(Path.GetFullPath(path.FullPath), path.TargetID, null);
 		}
 
-		return new DocumentPath(FileExtensionHelper.NormalizeUnixPath(path.FullPath), path.TargetID, null);
+		return new DocumentPath(UnixPath.NormalizePath(path.FullPath), path.TargetID, null);
 	}
 
 	public void OpenFileInEditor(DocumentPath path, SourceCoordinates? coordinates = null)
