@@ -361,7 +361,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
     private sealed class CommandLambdaCache
     {
-        public static ArrayHelpers.Transform<IProjectFile, string> projectFileNameSelector;
+        public static ArrayComparer.PredicateFunc<IProjectFile, string> projectFileNameSelector;
         public static Action<ArduinoProject> projectReloadAction;
         public static Action<ArduinoProject> projectUnloadAction;
         public static Action<EspIdfProject> reportSaveAction;

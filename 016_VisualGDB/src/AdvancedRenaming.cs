@@ -84,7 +84,7 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
 
     public int GetRootChangesList(out object ppRootList)
     {
-        IPreviewItem[] arr = ArrayHelpers.SelectToArray<RenameContext.ReferenceSource, IPreviewItem>(m_RR.Results.ToArray(), ToAafElement);
+        IPreviewItem[] arr = ArrayComparer.SelectToArray<RenameContext.ReferenceSource, IPreviewItem>(m_RR.Results.ToArray(), ToAafElement);
         arr = FlattenSingleGroup(arr);
         ppRootList = new PreviewChangesList(arr, ImageList.RawHandle);
         return VSConstants.S_OK;
@@ -638,9 +638,9 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
                 // lists all of its entries, including the mismatches that are flagged with a
                 // warning icon.
                 if (m_Mode == ReferenceGroupKind.Declaration || m_Mode == ReferenceGroupKind.Reference)
-                    return ArrayHelpers.ToArrayOf(ArrayHelpers.WhereSelect<RenameContext.ReferenceEntry, ReferenceItem>(m_File.Value, CreateItem, x => !x.IsNameMismatch));
+                    return ArrayComparer.ToArrayCopy(ArrayComparer.SelectWhereLazy<RenameContext.ReferenceEntry, ReferenceItem>(m_File.Value, CreateItem, x => !x.IsNameMismatch));
 
-                return ArrayHelpers.SelectToArray<RenameContext.ReferenceEntry, ReferenceItem>(m_File.Value.ToArray(), CreateItem);
+                return ArrayComparer.SelectToArray<RenameContext.ReferenceEntry, ReferenceItem>(m_File.Value.ToArray(), CreateItem);
             }
         }
 
@@ -683,8 +683,8 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
             return _VSTREESTATECHANGEREFRESH.TSCR_NONE;
         }
 
-        public IPreviewItem[] Children => ArrayHelpers.SelectToArray<KeyValuePair<string, List<RenameContext.ReferenceEntry>>, FileItem>(
-            ArrayHelpers.ToArrayOf<KeyValuePair<string, List<RenameContext.ReferenceEntry>>>(m_Source.Files), CreateFileItem);
+        public IPreviewItem[] Children => ArrayComparer.SelectToArray<KeyValuePair<string, List<RenameContext.ReferenceEntry>>, FileItem>(
+            ArrayComparer.ToArrayCopy<KeyValuePair<string, List<RenameContext.ReferenceEntry>>>(m_Source.Files), CreateFileItem);
 
         FileItem CreateFileItem(KeyValuePair<string, List<RenameContext.ReferenceEntry>> file)
         {

@@ -1181,7 +1181,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			if (Backend.UpdateSettings(newProfile.Settings))
 				PendingReattach = new ReattachRequest(ReattachReason.ProjectSettingsUpdated, newProfile, files);
 
-			if (!ArrayHelpers.ContentsEqual<string>(newProfile.ExternalSourceSetFiles, Profile.ExternalSourceSetFiles, null))
+			if (!ArrayComparer.ArraysEqual<string>(newProfile.ExternalSourceSetFiles, Profile.ExternalSourceSetFiles, null))
 				PendingReattach = new ReattachRequest(ReattachReason.ExternalSourcesUpdated, newProfile, files);
 
 			var updates = CodeSenseProfileComparer.ComputePendingFileUpdates(Path.GetDirectoryName(projectPath), Profile, newProfile);

@@ -250,7 +250,7 @@ internal class ReferenceSearchBase
         {
             ReferenceSearch.QuerySpec spec = default(ReferenceSearch.QuerySpec);
             spec.Kind = SearchKind.Relations;
-            spec.Nodes = ArrayHelpers.SelectToArray<CodeNode, EntityModel.RelationQueryNode>(nodes, CodeMapCommandProvider.BuildNodeInfo);
+            spec.Nodes = ArrayComparer.SelectToArray<CodeNode, EntityModel.RelationQueryNode>(nodes, CodeMapCommandProvider.BuildNodeInfo);
             ReferenceSearch.Query query = spec.CreateQuery(null);
             ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindReferencesScope, SearchPurpose.FindReferences, new ReferenceSearch.Query[] { query });
             activeSearch = search;
@@ -483,7 +483,7 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
             NodeKind[] kinds = NodeKinds;
             foreach (CodeNode node in context.GetSelectedNodes())
             {
-                if (node.GetLanguageServiceGuid() != typeof(CppLanguageServiceObject).GUID || !ArrayHelpers.Contains<NodeKind>(kinds, node.GetKind()))
+                if (node.GetLanguageServiceGuid() != typeof(CppLanguageServiceObject).GUID || !ArrayComparer.ContainsValue<NodeKind>(kinds, node.GetKind()))
                     continue;
 
                 CodeSenseProjectWrapper project = provider.service.ProjectManager.GetActiveNonClosingEngine() as CodeSenseProjectWrapper;
@@ -536,9 +536,9 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
                         // Finds the graph-local key of the selected entity by matching its global
                         // ID; if none matches, the default pair has a null GlobalID and this node
                         // is skipped.
-                        KeyValuePair<uint, CallGraph.Entity> entry = ArrayHelpers.FirstOrDefault<KeyValuePair<uint, CallGraph.Entity>>(
+                        KeyValuePair<uint, CallGraph.Entity> entry = ArrayComparer.FirstOrDefaultWhere<KeyValuePair<uint, CallGraph.Entity>>(
                             graph.Entities,
-                            new ArrayHelpers.Transform<KeyValuePair<uint, CallGraph.Entity>, bool>(p => p.Value.GlobalID == target.ID),
+                            new ArrayComparer.PredicateFunc<KeyValuePair<uint, CallGraph.Entity>, bool>(p => p.Value.GlobalID == target.ID),
                             default(KeyValuePair<uint, CallGraph.Entity>));
                         if (entry.Value.GlobalID == null)
                             break;

@@ -443,7 +443,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 {
                     var query = new ReferenceSearch.h();
                     query.d = SearchKind.Relations;
-                    query.a = ArrayHelpers.SelectToArray<CodeNode, om1.h3>(nodes, node => CodeMapCommandProvider.BuildNodeInfo(node));
+                    query.a = ArrayComparer.SelectToArray<CodeNode, om1.h3>(nodes, node => CodeMapCommandProvider.BuildNodeInfo(node));
                     var request = query.c(null);
                     var search = new ReferenceSearch(EditorContext.f, ServiceObject.Settings.Indexing.Search.FindReferencesScope, dq2.g, new ReferenceSearch.o[] { request });
                     z85.c(search, ec.b(entities[0].Entity));

@@ -241,7 +241,7 @@ class SolutionConfigurationHelper
         {
             var remainingConfigurations = new List<SolutionConfiguration2>();
             var platformsToRemove = new Dictionary<string, bool>();
-            foreach (SolutionConfiguration2 conf in ArrayHelpers.ToArrayOf(ArrayHelpers.CastItems<SolutionConfiguration2>(dte.Solution.SolutionBuild.SolutionConfigurations)))
+            foreach (SolutionConfiguration2 conf in ArrayComparer.ToArrayCopy(ArrayComparer.CastSequence<SolutionConfiguration2>(dte.Solution.SolutionBuild.SolutionConfigurations)))
             {
                 if (!shouldRemove(conf.PlatformName))
                     remainingConfigurations.Add(conf);
