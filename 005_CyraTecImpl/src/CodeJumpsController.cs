@@ -10,6 +10,8 @@ using GalleRio.CppEngine;
 using GalleRio.CppEngine.CodeJumps;
 using GalleRio.IntelliSense;
 using VisualGDB;
+using Dravidor.GUI.WPF.Basics;
+using CppProjectEngine.Settings;
 
 public class CodeJumpsController
 {
