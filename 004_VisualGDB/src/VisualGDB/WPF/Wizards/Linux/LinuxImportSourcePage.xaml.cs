@@ -5,6 +5,7 @@ using VisualGDB.Wizard.Linux;
 using Dravidor.GUI.Portable.Dialogs;
 using ZalmeZa.Commands;
 using Dravidor.GUI.Portable.FilesAndLists;
+using Dravidor.GUI.WPF.FilesAndLists;
 
 namespace VisualGDB.WPF.Wizards.Linux
 {
