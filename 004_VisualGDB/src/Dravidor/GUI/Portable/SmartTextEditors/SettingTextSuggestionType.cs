@@ -6,5 +6,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
         EnvVariable,
         File,
         Folder,
+        StaticVariable,
+        DynamicVariable,
     }
 }

@@ -1,0 +1,8 @@
+namespace Dravidor.GUI.Portable.SmartTextEditors
+{
+	public enum SettingKind
+	{
+		StaticVariable,
+		DynamicVariable,
+	}
+}
