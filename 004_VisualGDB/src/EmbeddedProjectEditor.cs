@@ -451,7 +451,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 				throw new Exception("Failed to locate target extension");
 
 			using (var p = new ProjectConfiguration(((CMakeProjectModel)project).w2, null, source, false, null, ContextFlags.Default))
-				(p.j as LicenseDataBlock).h1(null, args.CopyFiles, args.BSPSubdirectory, project);
+				(p.BuildSubsystem as LicenseDataBlock).h1(null, args.CopyFiles, args.BSPSubdirectory, project);
 			project.ReloadConfigurationState();
 
 
@@ -561,7 +561,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 	}
 
 
-	public override void AddSourceFolders(ProjectModel2.ProjectTarget target, ComponentEntry[] entries, u1 options, VirtualSourceFolder folder, in5 mode = in5.a)
+	public override void AddSourceFolders(ProjectModel2.ProjectTarget target, ComponentEntry[] entries, ChangeBatch options, VirtualSourceFolder folder, SourceAdditionOptions mode = SourceAdditionOptions.Default)
 	{
 		if (target.n1 is FrameworkKinds.PackageData fw)
 		{

@@ -13,7 +13,9 @@ using VisualGDB.Interfaces.Plugins;
 using MeldeTia.Tools;
 using ZalmeZa.Documents;
 using CppProjectEngine.Interfaces;
-using GalleRio.CppEngine;
+using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
+using HeaderDiscoverySettings = GalleRio.CppEngine.HeaderDiscoverySettings;
+using ConfigurationInvalidatedProjectArgs = GalleRio.CppEngine.ConfigurationInvalidatedProjectArgs;
 
 /// <summary>
 /// Keeps one wrapper per loaded C/C++ project, keyed by project file path without regard to case,
@@ -1181,7 +1183,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			if (Backend.UpdateSettings(newProfile.Settings))
 				PendingReattach = new ReattachRequest(ReattachReason.ProjectSettingsUpdated, newProfile, files);
 
-			if (!ArrayHelpers.ContentsEqual<string>(newProfile.ExternalSourceSetFiles, Profile.ExternalSourceSetFiles, null))
+			if (!ArrayComparer.ArraysEqual<string>(newProfile.ExternalSourceSetFiles, Profile.ExternalSourceSetFiles, null))
 				PendingReattach = new ReattachRequest(ReattachReason.ExternalSourcesUpdated, newProfile, files);
 
 			var updates = CodeSenseProfileComparer.ComputePendingFileUpdates(Path.GetDirectoryName(projectPath), Profile, newProfile);
