@@ -5,6 +5,7 @@ using System.Text;
 using VisualGDB;
 using VisualGDBExpressions;
 using Microsoft.VisualStudio.Debugger.Interop;
+using static Microsoft.VisualStudio.VSConstants;
 
 partial class ExpressionProperty : ComHelperBase,
     Microsoft.VisualStudio.Debugger.Interop.IDebugExpression2,
