@@ -461,4 +461,78 @@ public class CodeSenseTests
         Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, raw.a());
         Assert.Equal("Inconsistent table length: 6/4", ex.Message);
     }
+
+    class LineBackend : EntryLogger.ILogBackend
+    {
+        public IEnumerable<string> LogLineFromArbitraryThread(EntryLogger.EntryType type, EntryLogger.Component component, string text, DateTime time, TimeSpan? duration, Exception exception)
+        {
+            return new[] { component + " " + type + ": " + text };
+        }
+        public IDisposable CreateParseTracker() => null;
+        public void ResetRelativeTime() { }
+    }
+
+    static string[] LogLines(Action<EntryLogger> write)
+    {
+        var stream = new System.IO.MemoryStream();
+        var writer = new System.IO.StreamWriter(stream);
+        var log = new EntryLogger(writer) { Backend = new LineBackend() };
+        write(log);
+        writer.Flush();
+        return Encoding.UTF8.GetString(stream.ToArray()).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+    }
+
+    [Fact]
+    public void CodeSenseLogWritesEachComponentsEntriesWithTheirKind()
+    {
+        var lines = LogLines(log =>
+        {
+            var backend = log.CreateScope(EntryLogger.Component.ProjectBackend);
+            backend.Log("Closed source file: main.c", Constants.Minor);
+            backend.Log("Cannot update arguments for main.c: file not in project", Constants.Warning);
+            backend.LogException(new System.IO.IOException("access denied"), "while trying load .clang-format");
+            backend.LogException(new OperationCanceledException(), "cancelled");
+        });
+        Assert.Equal(new[] {
+            "ProjectBackend Info: Closed source file: main.c",
+            "ProjectBackend Warning: Cannot update arguments for main.c: file not in project",
+            "ProjectBackend Exception: access denied while trying load .clang-format" }, lines);
+    }
+
+    [Fact]
+    public void EngineDiagnosticsAreLoggedByTheirSeverity()
+    {
+        var lines = LogLines(log =>
+        {
+            log.LogDiagnostic(new EngineMessage.Diagnostic { Severity = 0, Text = "main.c:3: unknown type name 'foo'" });
+            log.LogDiagnostic(new EngineMessage.Diagnostic { Severity = 1, Text = "unused variable 'x'" });
+            log.LogDiagnostic(new EngineMessage.Diagnostic { Severity = 2, Text = "indexing done" });
+        });
+        Assert.Equal(new[] {
+            "CodeDatabase Error: main.c:3: unknown type name 'foo'",
+            "CodeDatabase Warning: unused variable 'x'",
+            "CodeDatabase Info: indexing done" }, lines);
+    }
+
+    [Fact]
+    public void SourceConfigurationTablesListTheFilesAndWriteEqualFlagSetsOnce()
+    {
+        var codec = new ProjectDataCodec.Codec();
+        codec.WriteEntry("/src/main.c", new CppProjectEngine.Interfaces.CompilerFlagsForCodeSense(new CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense(new[] { "-DDEBUG", "-Iinc" })));
+        codec.WriteEntry("/src/util.c", new CppProjectEngine.Interfaces.CompilerFlagsForCodeSense(
+            new CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense(new[] { "-DDEBUG", "-Iinc" }),
+            new CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense(new[] { "-O2" })));
+        codec.WriteEntry("/src/gen.c", null);
+        var tables = codec.ToTables();
+
+        // main.c: name, 1 set, set offset; util.c: name, 2 sets, set offsets; gen.c: name, 0 sets.
+        var entries = Enumerable.Range(0, tables.Contents.Length / 4).Select(i => BitConverter.ToInt32(tables.Contents, i * 4)).ToArray();
+        Assert.Equal(9, entries.Length);
+        Assert.Equal(new[] { 1, 2, 0 }, new[] { entries[1], entries[4], entries[8] });
+        Assert.Equal(entries[2], entries[5]);
+        Assert.NotEqual(entries[5], entries[6]);
+
+        var files = ProjectDataCodec.Codec.ReadSourceFiles(tables.Contents, tables.Symbols);
+        Assert.Equal(new[] { "/src/gen.c", "/src/main.c", "/src/util.c" }, files.EnumerateAllSourceFilesFromAnyThread().Select(f => f.Path.FullPath).OrderBy(f => f, StringComparer.Ordinal).ToArray());
+    }
 }

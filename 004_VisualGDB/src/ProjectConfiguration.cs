@@ -346,8 +346,8 @@ class ProjectConfiguration:PathSegments
 	}
 	public void SelectToolchain(ToolchainSelectionHolder a)
 	{
-		var v=debugSubsystem.Toolchain?.Key??t2;
-		var d=debugSubsystem.Toolchain?.BSPToolchain??m2?.k1;
+		var v=debugSubsystem.Toolchain?.Key??ToolchainID;
+		var d=debugSubsystem.Toolchain?.BSPToolchain??Toolchain?.ToolchainBinding;
 		ProjectSubsystem.ConfigureToolchainTarget(this,a,v,d);
 	}
 	public CompilerInfo CodeSenseSession=>debugSubsystem?.GetCompilerInfo();
@@ -546,11 +546,11 @@ class ProjectConfiguration:PathSegments
 	}
 	internal void UpdateCodeSense(CodeSenseProfile a,ICppLanguageService b)
 	{
-		(debugSubsystem as CodeSenseHandler)?.b1(a,b);
+		(debugSubsystem as CodeSenseHandler)?.ImportCMakeFlags(a,b);
 	}
 	public TemplateExport ExportTemplate(BuildTarget3 a,string b)
 	{
-		var v=new BuildConfig(){a=a};
+		var v=new BuildConfig(){Target=a};
 		// Throws when there is no build subsystem or when it cannot produce a template.
 		if(buildSubsystem==null)
 			throw new Exception("This type of project cannot be exported to a template");
@@ -663,7 +663,7 @@ class ProjectConfiguration:PathSegments
 	}
 	public ProjectCreationContext CreateToolchainEditContext(string a)
 	{
-		var v = m2?.e1 as ManagedToolchain;
+		var v = Toolchain?.Identity as ManagedToolchain;
 		// Only a ManagedToolchain can be edited; any other toolchain throws.
 		if(v==null)
 			throw new Exception("Failed to load toolchain referenced in "+((ProjectContext4)this).ProjectSettings?.SavedFileName+". Please check your settings.");
@@ -707,7 +707,7 @@ class ProjectConfiguration:PathSegments
 		ApplyPerFileFlags(a,((ProjectContext4)this).ProjectSettings.CodeSense.CFLAGS?.Split(' '),((ProjectContext4)this).ProjectSettings.CodeSense.CXXFLAGS?.Split(' '));
 
 		a.Settings=((ProjectContext4)this).ProjectSettings.CodeSense.ExtraSettings;
-		a.DownloadablePackageRoots=new [] {(ProjectSubsystem as ManagedSubsystem)?.b_2(),AppHost.FrameworkCatalog?.Directories.EFPBase,AppHost.FrameworkCatalog?.Directories.TestFWBase}.WhereNotNull().ToArray();
+		a.DownloadablePackageRoots=new [] {(ProjectSubsystem as ManagedSubsystem)?.GetBspDirectory(),AppHost.FrameworkCatalog?.Directories.EFPBase,AppHost.FrameworkCatalog?.Directories.TestFWBase}.WhereNotNull().ToArray();
 
 		try
 		{
@@ -745,8 +745,8 @@ class ProjectConfiguration:PathSegments
 		if(BuildEnv is BuildLogSink v)
 			a[ModelTransformerKeys.DefaultCompletionProvider]=new PathCompletionProvider(v);
 		if(c) {
-			HostSettingsPersister.b(a,BuildHost, null);
-			HostSettingsPersister.b(a,TargetHost, TargetMachineKey);
+			HostSettingsPersister.ApplyToResources(a,BuildHost, null);
+			HostSettingsPersister.ApplyToResources(a,TargetHost, TargetMachineKey);
 		}
 	}
 	public static ProjectConfiguration FindProjectContext(UserControl a)

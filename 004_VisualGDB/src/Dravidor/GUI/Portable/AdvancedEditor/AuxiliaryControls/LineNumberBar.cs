@@ -1,7 +1,5 @@
 using System;
 using System.Windows;
-using Dravidor.GUI.Portable.AdvancedEditor.Geometry;
-using Dravidor.GUI.Portable.Presenters;
 using Dravidor.GUI.Portable.Theming;
 
 namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
@@ -65,6 +63,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
         /// <summary>
         /// A null line or text produces no element.
         /// </summary>
-        protected override string GetLineText(ILineLayoutBuildingContext ctx) => ctx.Line?.TextLineNumberText;
+        protected override string GetLineText(ILineLayoutBuildingContext ctx) => ctx.Line?.DisplayNumber;
     }
 }
