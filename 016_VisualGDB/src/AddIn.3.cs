@@ -284,7 +284,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		try
 		{
-			ProjectSettingsFileInfo settingsFile = LaunchSettings.a(ProjectLocator.GetLaunchSettings(project, true, null));
+			ProjectSettingsFileInfo settingsFile = LaunchSettings.ToSettingsFileInfo(ProjectLocator.GetLaunchSettings(project, true, null));
 			if (settingsFile.SettingsFileExists)
 				return new ProjectBuildContext(ProjectFileHelper.d(settingsFile), null, LaunchSettingsFactory.d(WrapProject(project, true), false), false, null, default(ContextFlags), null);
 		}

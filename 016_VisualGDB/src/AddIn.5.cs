@@ -37,7 +37,7 @@ partial class AddIn
                 if (prj is ProjectAutomation)
                     return true;
 
-                string fileName = ProjectLocator.GetLaunchSettings(prj, false, null).FileName;
+                string fileName = ProjectLocator.GetLaunchSettings(prj, false, null).settingsFilePath;
                 if (!string.IsNullOrEmpty(fileName) && File.Exists(fileName))
                     return true;
 

@@ -27,7 +27,7 @@ partial class AddIn
                 if (prj == null)
                     return false;
 
-                string fileName = ProjectLocator.GetLaunchSettings(prj, false, null).FileName;
+                string fileName = ProjectLocator.GetLaunchSettings(prj, false, null).settingsFilePath;
                 if (!string.IsNullOrEmpty(fileName) && System.IO.File.Exists(fileName))
                     return true;
 
