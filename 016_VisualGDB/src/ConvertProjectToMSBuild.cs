@@ -41,13 +41,13 @@ partial class AddIn
                 LaunchSettings info = ProjectLocator.GetLaunchSettings(prj, false, null);
                 // Projects whose architecture is already "VisualGDB" are hidden, since they need
                 // no conversion.
-                if (info.ArchitectureName == "VisualGDB")
+                if (info.platform == "VisualGDB")
                     return false;
                 // Visible only when the launch settings point to a .vgdbsettings file (any letter
                 // case) that exists on disk.
-                if (!string.IsNullOrEmpty(info.FileName) &&
-                      info.FileName.EndsWith(".vgdbsettings", StringComparison.InvariantCultureIgnoreCase)
-                    && File.Exists(info.FileName))
+                if (!string.IsNullOrEmpty(info.settingsFilePath) &&
+                      info.settingsFilePath.EndsWith(".vgdbsettings", StringComparison.InvariantCultureIgnoreCase)
+                    && File.Exists(info.settingsFilePath))
                     return true;
 
                 return false;
