@@ -442,10 +442,10 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public int OpenItem(uint itemid, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
     {
-        return OpenItemCore(itemid, ref LOGICAL_VIEW, punkDocDataExisting, ItemOpener.w.b, out ppWindowFrame);
+        return OpenItemCore(itemid, ref LOGICAL_VIEW, punkDocDataExisting, ItemOpener.WindowShowMode.Activate, out ppWindowFrame);
     }
 
-    internal int OpenItemCore(uint itemId, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, ItemOpener.w showBehavior, out IVsWindowFrame ppWindowFrame, ItemOpener.EditorOptions find = null)
+    internal int OpenItemCore(uint itemId, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, ItemOpener.WindowShowMode showBehavior, out IVsWindowFrame ppWindowFrame, ItemOpener.EditorOptions find = null)
     {
         HierarchyNode zi = GetNodeById(itemId, false);
         if (zi == null)
@@ -673,7 +673,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                 PhysicalView = pszPhysicalView
             };
 
-        return OpenItemCore(itemid, ref rguidLogicalView, punkDocDataExisting, ItemOpener.w.b, out ppWindowFrame, find);
+        return OpenItemCore(itemid, ref rguidLogicalView, punkDocDataExisting, ItemOpener.WindowShowMode.Activate, out ppWindowFrame, find);
     }
 
     public io m1_2(DocumentRef document, bool bDisableEditing)
@@ -880,7 +880,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public int OpenItemWithSpecific(uint itemid, uint dwPriority, ref Guid rguidEditorType, string pszPhysicalView, ref Guid rguidLogicalView, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
     {
-        return OpenItemCore(itemid, ref rguidLogicalView, punkDocDataExisting, ItemOpener.w.b, out ppWindowFrame, new ItemOpener.EditorOptions
+        return OpenItemCore(itemid, ref rguidLogicalView, punkDocDataExisting, ItemOpener.WindowShowMode.Activate, out ppWindowFrame, new ItemOpener.EditorOptions
         {
             Flags = dwPriority,
             EditorType = rguidEditorType,
@@ -935,7 +935,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             pitemid = GetOrAddItemId(document);
 
         Guid LOGICAL_VIEW = default(Guid);
-        ErrorHandler.ThrowOnFailure(OpenItemCore(pitemid, ref LOGICAL_VIEW, IntPtr.Zero, OpenReadOnly ? ItemOpener.w.a : ItemOpener.w.b, out IVsWindowFrame ppWindowFrame));
+        ErrorHandler.ThrowOnFailure(OpenItemCore(pitemid, ref LOGICAL_VIEW, IntPtr.Zero, OpenReadOnly ? ItemOpener.WindowShowMode.NoActivate : ItemOpener.WindowShowMode.Activate, out IVsWindowFrame ppWindowFrame));
         if (ppWindowFrame == null)
             throw new Exception($"Failed to open {documentPath} - empty frame");
 
