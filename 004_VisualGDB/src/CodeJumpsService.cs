@@ -29,8 +29,8 @@ public class CodeJumpsService
     bool searchPlaneRequested;
 
     public Func<CodeJumpContext, ICodeJumpsPopup> PopupFactory;
-    internal readonly CodeJumpPlane[] Planes;
-    CodeJumpPlane ActivePlane;
+    internal readonly ICodeJumpSearchPlane[] Planes;
+    ICodeJumpSearchPlane ActivePlane;
     internal readonly ReferencesPlane DefaultPlane;
     /// <summary>
     /// Incremented on each solution revision change and stamped on targets and requests.
@@ -83,15 +83,15 @@ public class CodeJumpsService
         ActivePlane = DefaultPlane;
         // Order matters because ResolvePlane takes the first match: quick info first, then
         // references, then one plane per reference kind.
-        CodeJumpPlane[] other = ReferenceKind.All.Select(i => new ReferenceKindPlane(i)).ToArray();
-        Planes = new CodeJumpPlane[] { new QuickInfoPlane(), DefaultPlane }.Concat(other).ToArray();
+        ICodeJumpSearchPlane[] other = ReferenceKind.All.Select(i => new ReferenceKindPlane(i)).ToArray();
+        Planes = new ICodeJumpSearchPlane[] { new QuickInfoPlane(), DefaultPlane }.Concat(other).ToArray();
     }
 
     /// <summary>
     /// Keeps the active plane when it can navigate the kind. Otherwise it takes the first plane of
     /// the same kind that can, and falls back to DefaultPlane even if that one cannot.
     /// </summary>
-    internal CodeJumpPlane ResolvePlane(SymbolKind kind, CodeJumpPlane activePlane)
+    internal ICodeJumpSearchPlane ResolvePlane(SymbolKind kind, ICodeJumpSearchPlane activePlane)
     {
         if (activePlane?.CanNavigate(kind) ?? false)
             return activePlane;
@@ -456,7 +456,7 @@ public class CodeJumpsService
                 return null;
             }
 
-            CodeJumpPlane searchPlane = plane as CodeJumpPlane;
+            ICodeJumpSearchPlane searchPlane = plane as ICodeJumpSearchPlane;
             // Changing ActivePlane here also changes the plane that labels in every editor use on
             // the next update.
             if (searchPlane != null)
@@ -516,7 +516,7 @@ public class CodeJumpsService
             labelPlane = primary.Plane2;
         }
 
-        public void RefreshLabel(CodeJumpPlane plane, int revision, bool searchRunning)
+        public void RefreshLabel(ICodeJumpSearchPlane plane, int revision, bool searchRunning)
         {
             plane = Owner.ResolvePlane(Position.Kind, plane);
             // A label built for another plane is discarded, so its count is never shown under the
@@ -551,7 +551,7 @@ public class CodeJumpsService
             }
         }
 
-        public void QueueSearch(AggregateSearch search, CodeJumpPlane plane, int revision)
+        public void QueueSearch(AggregateSearch search, ICodeJumpSearchPlane plane, int revision)
         {
             // Label updates skip targets whose label is current for this revision and not
             // outdated. Other searches queue only targets that have no result yet.
@@ -599,7 +599,7 @@ public class CodeJumpsService
         bool searchCompleted;
         MessageRecord message;
         FoundReferences references;
-        readonly CodeJumpPlane plane;
+        readonly ICodeJumpSearchPlane plane;
         FoundRelations relations;
 
         internal CodeJumpsSearch(ProjectCodeSense document, SymbolId position, CodeJumpsService owner)
@@ -874,10 +874,10 @@ public class CodeJumpsService
         /// Remembers the plane a request was made for, so results are labelled with it even if the
         /// active plane changes before they arrive.
         /// </summary>
-        public readonly CodeJumpPlane Plane2;
+        public readonly ICodeJumpSearchPlane Plane2;
         public readonly ProjectCodeSense Document;
 
-        public SearchRequest(ProjectCodeSense document, SymbolId position, CursorCategory category, int revision, CodeJumpPlane plane)
+        public SearchRequest(ProjectCodeSense document, SymbolId position, CursorCategory category, int revision, ICodeJumpSearchPlane plane)
             : base(new ReferenceSearch.Query() { Descriptor = position.Descriptor, Category = category }, null)
         {
             Revision = revision;

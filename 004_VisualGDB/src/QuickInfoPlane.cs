@@ -6,7 +6,7 @@ using CppProjectEngine.Interfaces;
 /// Quick-info pane: never navigable or enabled, and it yields an empty summary sentence whatever
 /// counts it is given.
 /// </summary>
-internal class QuickInfoPlane : ni2, ICodeJumpPlane
+internal class QuickInfoPlane : ICodeJumpSearchPlane, ICodeJumpPlane
 {
     public string Name
     {
@@ -45,7 +45,7 @@ internal class QuickInfoPlane : ni2, ICodeJumpPlane
     /// <summary>
     /// Always reports a different kind, even when compared with another quick-info pane.
     /// </summary>
-    public bool IsSameKind(ni2 other)
+    public bool IsSameKind(ICodeJumpSearchPlane other)
     {
         return false;
     }

@@ -6,7 +6,7 @@ using MeldeTia.Interfaces;
 using MeldeTia.Tools;
 using System.Linq;
 
-internal class ReferencesPlane : ni2, ICodeJumpPlane
+internal class ReferencesPlane : ICodeJumpSearchPlane, ICodeJumpPlane
 {
     public string Name
     {
@@ -60,7 +60,7 @@ internal class ReferencesPlane : ni2, ICodeJumpPlane
     /// <summary>
     /// Always reports a different kind, even when compared with another references pane.
     /// </summary>
-    public bool IsSameKind(ni2 other)
+    public bool IsSameKind(ICodeJumpSearchPlane other)
     {
         return false;
     }
