@@ -29,7 +29,7 @@ public struct EspressifToolchainInfo
 		return Path.Combine(EspressifCheckoutDirectory ?? ToolchainDir, checkout.Subdirectory);
 	}
 
-    EspressifToolchainInfo(ToolchainBase toolchain, LoadedToolchain bspToolchain, string location, bool isCygwin, VisualGDBProjectHelpers.SourceDirMapping sourceDirMapping)
+    EspressifToolchainInfo(FullToolchainInfo toolchain, LoadedToolchain bspToolchain, string location, bool isCygwin, VisualGDBProjectHelpers.SourceDirMapping sourceDirMapping)
     {
 			IsCygwin = false;
 			ToolchainDir = location;
@@ -58,13 +58,13 @@ public struct EspressifToolchainInfo
 			}
     }
 
-	public static EspressifToolchainInfo FromToolchain(ToolchainRecord toolchain)
+	public static EspressifToolchainInfo FromToolchain(ToolchainInfo toolchain)
 	{
 		if (toolchain == null)
 			return new EspressifToolchainInfo();
 		else
-			return new EspressifToolchainInfo(toolchain.BSPEngineToolchain, toolchain.BspToolchain,
-						toolchain.Location, toolchain.Kind == ToolchainKind.Cygwin, toolchain.SourceDirMapping);
+			return new EspressifToolchainInfo(toolchain.Identity, toolchain.ToolchainBinding,
+						toolchain.ToolchainDirectory, toolchain.Host == PathMode2.Cygwin, toolchain.SourceMapping);
 	}
 
 	public static EspressifToolchainInfo FromToolchain(ManagedToolchain toolchain)

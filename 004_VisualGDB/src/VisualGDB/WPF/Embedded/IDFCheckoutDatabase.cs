@@ -100,7 +100,7 @@ namespace VisualGDB.WPF.Embedded
 					if (toolchainDir == null || Subdirectory == null)
 						return false;
 
-					if (!File.Exists(PathHelper.Combine(new[] { toolchainDir, Subdirectory, "components\\adf_utils\\CMakeLists.txt" })))
+					if (!File.Exists(Path.Combine(toolchainDir, Subdirectory, "components\\adf_utils\\CMakeLists.txt")))
 						return false;
 
 					return true;
@@ -143,22 +143,22 @@ namespace VisualGDB.WPF.Embedded
 				try
 				{
 					var lst = new List<IDFCheckout>();
-					var rel = AppHost.RegistryInstance.CheckoutLocator;
-					foreach (var k in AppHost.RegistryInstance.CheckoutLocator.Releases)
+					var rel = AppHost.FrameworkCatalog.SdkManager;
+					foreach (var k in rel.Checkouts)
 					{
 						var checkout = new IDFCheckout
 						{
 							Type = SDKType.ESPIDF,
-							Subdirectory = PathFormatter.ConvertPathToSemanticallyEquivalent(rel.LocationFormat, k.Location, PathFormatter.PathStyle.PathStyleDefault, PathSemanticsFlags.Default),
-							Version = k.Version
+							Subdirectory = PathUtil.GetRelativePath(rel.CheckoutRoot, k.DisplayName, PathUtil.PathSemanticsOptions.Normalize, PathSemanticsFlags.Default),
+							Version = k.Description
 						};
 
-						if (k.IsADF)
+						if (k.IsAdf)
 						{
 							checkout.Type = SDKType.ESPADF;
 							// ADF entries use the folder name as their version; the bare "esp-adf"
 							// folder is labelled "latest".
-							checkout.Version = Path.GetFileName(k.Location);
+							checkout.Version = Path.GetFileName(k.DisplayName);
 							if (checkout.Version == "esp-adf")
 								checkout.Version = "latest";
 						}
