@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using VisualGDB.Backend.NewToolchainEngine;
+using VisualGDB.Backend.UserProjectTemplate;
 
 /// <summary>
 /// The build subsystem of one project configuration (ProjectConfiguration.DebugSubsystem), made by

@@ -1,0 +1,25 @@
+/// <summary>
+/// Flags to add to a project's build (ProjectConfiguration.AddSourceMapping hands them to the build
+/// subsystem): for now the linker's additional inputs, library directories and libraries, as the
+/// library resolver finds them.
+/// </summary>
+internal class BuildFlagDefinition
+{
+	public class LinkerFlags
+	{
+		public string[] Inputs;
+		public string[] Directories;
+		public string[] Libraries;
+	}
+
+	public readonly LinkerFlags Linker = new LinkerFlags();
+
+	public static BuildFlagDefinition ForLibraries(string[] inputs, string[] directories, string[] libraries)
+	{
+		var result = new BuildFlagDefinition();
+		result.Linker.Inputs = inputs;
+		result.Linker.Directories = directories;
+		result.Linker.Libraries = libraries;
+		return result;
+	}
+}
