@@ -18,6 +18,11 @@ internal interface BuildSettingsProvider : IBuildSettingsProvider
 	BuildSettingsTemplate CreateBuildSettings(BuildConfig config, TemplateOptions options);
 
 	/// <summary>
+	/// The flags the configuration builds with, for a new project or configuration made from it.
+	/// </summary>
+	ConfigurationExport GetToolFlagsInfo();
+
+	/// <summary>
 	/// Records values (such as discovered include directories) in the pending build settings,
 	/// creating them when state is null.
 	/// </summary>

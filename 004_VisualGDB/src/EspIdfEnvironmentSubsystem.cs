@@ -76,7 +76,7 @@ class EspIdfEnvironmentSubsystem : BuildSettingsProvider, IBuildSettingsProvider
         return default(BuildState);
     }
 
-    public ConfigurationExport GetBuildTemplate()
+    public ConfigurationExport GetToolFlagsInfo()
     {
         return default(ConfigurationExport);
     }

@@ -446,7 +446,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 		(payloadObj as MSBuildSettings).MSBuildFlags = LoadedBSP.Combine((payloadObj as MSBuildSettings).MSBuildFlags, update.SolutionSpecificFlags);
 	}
 
-	public ConfigurationExport ImportMSBuildConfiguration() => throw new NotSupportedException("Cannot convert an existing MSBuild configuration to MSBuild");
+	public ConfigurationExport GetToolFlagsInfo() => throw new NotSupportedException("Cannot convert an existing MSBuild configuration to MSBuild");
 
 	internal void SetRemoteHostSettings(ProjectConfiguration mk, RemoteHostSettings rhs)
 	{

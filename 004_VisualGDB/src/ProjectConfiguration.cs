@@ -674,7 +674,7 @@ class ProjectConfiguration:PathSegments
 			Toolchain=v,
 			SourceHostSettings=ProjectSubsystem.RemoteHostSettings,
 			TargetHostSettings=TargetHost,
-			Context=DebugSubsystem.e_2(),
+			Context=DebugSubsystem.GetToolFlagsInfo(),
 		};
 	}
 	public static void ApplyPerFileFlags(CodeSenseProfile c, string[] a, string[] b)
