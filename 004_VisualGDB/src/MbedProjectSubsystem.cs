@@ -17,7 +17,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 using VisualGDB.WPF.Embedded;
 
 
-class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, IProjectWithNoHeaderDiscovery
+class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, IProjectWithNoHeaderDiscovery
 {
 	private MbedProjectSubsystemSettings projectSettings;
 	private MbedPlatformConfigurations platformConfigurations;
@@ -674,14 +674,14 @@ class MbedProjectSubsystem : EmbeddedProjectBase, IHighLevelHeaderDiscoveryTipPr
 			if (name == "mbed_app.json" || name == "mbed_lib.json" || name.EndsWith(".lib") || name.EndsWith(".bld") || name == ".mbedignore")
 				return BuildSystemBase.FileType.Makefile;
 
-			if (CMakeProjectModel.IsSourceFile(fullName) || CMakeProjectModel.d5(fullName))
+			if (CMakeProjectModel.IsSourceFile(fullName) || CMakeProjectModel.IsHeaderFile(fullName))
 				return BuildSystemBase.FileType.Source;
 
 			return BuildSystemBase.FileType.Other;
 		}
 	}
 
-	public class MbedUpToDateChecker : EmbeddedProjectBase.QuickCheckBase
+	public class MbedUpToDateChecker : BuildSystemBase.QuickCheckBase
 	{
 		public MbedUpToDateChecker(PathSegments txTarget)
 		: base(txTarget)

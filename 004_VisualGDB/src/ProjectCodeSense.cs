@@ -13,6 +13,8 @@ using MeldeTia.Tools;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
+using SourceProvider = RefactorScript.SourceProvider;
+using DataValue2 = RefactorScript.DataValue2;
 using GalleRio.CppEngine;
 using Dravidor.LanguageServices.Interfaces;
 
@@ -43,7 +45,7 @@ public partial class ProjectCodeSense : IDisposable
     PrototypeInjectionLocator.InjectionPoint _PrototypeInjection;
     SourceFileSet _SourceFiles;
     public readonly string projectDirectory;
-    LocalSourceFileCollection _ExternalSourceFiles;
+    SourceFileRegistry _ExternalSourceFiles;
     readonly List<string> _ExternalSourceSetFiles;
     readonly CodeSenseProfile.CodeSenseDataBlock _PrebuiltDataBlock;
     CompilerFlagFactory _FlagFactory;
@@ -144,7 +146,7 @@ public partial class ProjectCodeSense : IDisposable
             }
             catch (Exception ex)
             {
-                logger.ReportException(ex, "while trying to insert Arduino function prototypes", ProbeOptions.None);
+                logger.LogException(ex, "while trying to insert Arduino function prototypes", ProbeOptions.None);
             }
         }
 
@@ -222,7 +224,7 @@ public partial class ProjectCodeSense : IDisposable
     }
 
     public string ProjectPath => _ProjectPath;
-    public string ProjectDirectory => PathUtil.GetParentDirectory(ProjectPath);
+    public string ProjectDirectory => Path.GetDirectoryName(ProjectPath);
 
     public string[] DefaultCxxFlags => _CXXFlags?.Flags;
     public bool SupportsLightweightReferenceAnalysis => _ProjectSettings.SupportLightweightReferenceAnalysis;
@@ -313,9 +315,9 @@ public partial class ProjectCodeSense : IDisposable
 
         // Configure has already been called when this PCH check runs, so a missing PCH file only
         // skips SetWorkingDirectory and reports the error.
-        if (_ProjectSettings.CodingAssistanceOnlyPCH.IsNullOrEmpty() == false)
+        if (_ProjectSettings.IntelliSenseOnlyPCH.IsNullOrEmpty() == false)
         {
-            var pchFile = Path.Combine(Path.GetDirectoryName(ProjectPath), _ProjectSettings.CodingAssistanceOnlyPCH);
+            var pchFile = Path.Combine(Path.GetDirectoryName(ProjectPath), _ProjectSettings.IntelliSenseOnlyPCH);
             if (!File.Exists(pchFile))
             {
                 Host.ReportMessage("Coding Assistance-only PCH file (" + pchFile + ") does not exist", EntryLogger.EntryType.Error);
@@ -335,7 +337,7 @@ public partial class ProjectCodeSense : IDisposable
                 if (rdmList == null)
                     rdmList = new List<KeyValuePair<string, CompilerFlagsForCodeSense>>();
                 if (_ExternalSourceFiles == null)
-                    _ExternalSourceFiles = new LocalSourceFileCollection();
+                    _ExternalSourceFiles = new SourceFileRegistry();
                 string relativeDir = Path.GetDirectoryName(listFile);
 
                 // isUnix stays false until a "basedir=" line appears, so relative entries before
@@ -381,7 +383,7 @@ public partial class ProjectCodeSense : IDisposable
                         rdmList.Add(rdm);
                         // Each listed file is also recorded as external so CreateSession and
                         // IsFileInProject can recognize it.
-                        _ExternalSourceFiles.Add(rdm.Key, true);
+                        _ExternalSourceFiles.SetFile(new DocumentPath(rdm.Key), true);
                     }
                 }
             }
@@ -389,7 +391,7 @@ public partial class ProjectCodeSense : IDisposable
             {
                 // A list file that cannot be read is logged and skipped; entries already added
                 // from earlier lines of the same file are kept.
-                logger.ReportException(ex, "while trying to load source file list from " + listFile, ProbeOptions.None);
+                logger.LogException(ex, "while trying to load source file list from " + listFile, ProbeOptions.None);
             }
         }
 
@@ -446,12 +448,12 @@ public partial class ProjectCodeSense : IDisposable
         // tables are present; with any table missing, every source is reported one by one.
         if (_PrebuiltDataBlock?.ArgumentTable != null && _PrebuiltDataBlock?.Data != null && _PrebuiltDataBlock?.StringTable != null)
         {
-            using (logger.LongTask("Reporting pre-built source configuration block to Clang engine...", -1, ScopeOptions.Default))
+            using (logger.BeginOperation("Reporting pre-built source configuration block to Clang engine...", -1, ScopeOptions.Default))
                 res.Compile(new CppSession.CompilationBuffers { Metadata = _PrebuiltDataBlock.ArgumentTable, Symbols = _PrebuiltDataBlock.StringTable, Contents = _PrebuiltDataBlock.Data });
         }
         else
         {
-            using (logger.LongTask(string.Format("Reporting {0} + {1} extra sources to Clang engine...", _SourceFiles?.Count ?? 0, rdmList?.Count ?? 0), -1, ScopeOptions.Default))
+            using (logger.BeginOperation(string.Format("Reporting {0} + {1} extra sources to Clang engine...", _SourceFiles?.Count ?? 0, rdmList?.Count ?? 0), -1, ScopeOptions.Default))
             {
                 CppProjectEngine.Settings.CFLAGSFilters filter = _FlagFactory.CreateFilter();
                 ProjectDataCodec.Codec sources = new ProjectDataCodec.Codec();
@@ -483,13 +485,13 @@ public partial class ProjectCodeSense : IDisposable
 
                 if (rdmList != null)
                 {
-                    logger.ReportProgress(string.Format("Adding {0} external source files from {1} external files", rdmList.Count, _ExternalSourceSetFiles?.Count ?? 0), Constants.Minor);
+                    logger.Log(string.Format("Adding {0} external source files from {1} external files", rdmList.Count, _ExternalSourceSetFiles?.Count ?? 0), Constants.Minor);
                     foreach (var fileToAdd in rdmList)
                         sources.WriteEntry(fileToAdd.Key, fileToAdd.Value);
                 }
 
                 CacheStatistics preReport = res.Compile(sources.ToTables());
-                logger.ReportProgress("Code model submitted to Clang engine: " + preReport.ToString(), Constants.Minor);
+                logger.Log("Code model submitted to Clang engine: " + preReport.ToString(), Constants.Minor);
             }
         }
 
@@ -533,7 +535,7 @@ public partial class ProjectCodeSense : IDisposable
 
     bool IsCodeSenseableFile(string fn)
     {
-        return Host.IsCodeSenseableExtension("." + KeyValueSplitter.GetLastPart(fn, '.', null));
+        return Host.IsCodeSenseableExtension("." + KeyValueSplitter.AfterLast(fn, '.', null));
     }
 
     /// <summary>
@@ -543,7 +545,7 @@ public partial class ProjectCodeSense : IDisposable
     /// </summary>
     public PathUtilities2.FormattingResult GetFormattingSettings(string fullPath)
     {
-        using (logger.LongTask("Determining code formatting settings for " + fullPath, -1, ScopeOptions.Default))
+        using (logger.BeginOperation("Determining code formatting settings for " + fullPath, -1, ScopeOptions.Default))
         {
             bool effectiveCheckHint = _ProjectSettings.CheckForClangFormatFiles ?? Host.Settings.FormattingEngine.CheckForClangFormatFiles;
             CppCodeFormattingEngine effectiveEngineHint = _ProjectSettings.FormattingEngine ?? Host.Settings.FormattingEngine.DefaultFormattingEngine;
@@ -575,7 +577,7 @@ public partial class ProjectCodeSense : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    logger.ReportException(ex, "while trying to locate .clang-format file for " + fullPath, ProbeOptions.None);
+                    logger.LogException(ex, "while trying to locate .clang-format file for " + fullPath, ProbeOptions.None);
                 }
 
             // When no .clang-format is found and the effective engine is not ClangFormat, the
@@ -593,7 +595,7 @@ public partial class ProjectCodeSense : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    logger.ReportException(ex, "while trying to check the explicit .clang-format file for " + fullPath, ProbeOptions.None);
+                    logger.LogException(ex, "while trying to check the explicit .clang-format file for " + fullPath, ProbeOptions.None);
                 }
 
             if (configFile == null)
@@ -607,7 +609,7 @@ public partial class ProjectCodeSense : IDisposable
             }
             catch (Exception ex)
             {
-                logger.ReportException(ex, "while trying load " + configFile, ProbeOptions.None);
+                logger.LogException(ex, "while trying load " + configFile, ProbeOptions.None);
                 // A read failure returns the path together with the exception so the caller can
                 // report which file was unreadable.
                 return new PathUtilities2.FormattingResult(configFile, ex);
@@ -845,7 +847,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            headerDiscoveryLogger.ReportException(ex, "while trying to retry header discovery", ProbeOptions.None);
+            headerDiscoveryLogger.LogException(ex, "while trying to retry header discovery", ProbeOptions.None);
         }
     }
 
@@ -897,7 +899,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            headerDiscoveryLogger.ReportException(ex, "while trying to cancel header search", ProbeOptions.None);
+            headerDiscoveryLogger.LogException(ex, "while trying to cancel header search", ProbeOptions.None);
         }
     }
 
@@ -909,7 +911,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            headerDiscoveryLogger.ReportException(ex, "while trying to update ignored header list", ProbeOptions.None);
+            headerDiscoveryLogger.LogException(ex, "while trying to update ignored header list", ProbeOptions.None);
         }
     }
 
@@ -921,7 +923,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            headerDiscoveryLogger.ReportException(ex, "while trying to add a new header discovery directory", ProbeOptions.None);
+            headerDiscoveryLogger.LogException(ex, "while trying to add a new header discovery directory", ProbeOptions.None);
         }
     }
 
@@ -933,7 +935,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to report TU change", ProbeOptions.None);
+            logger.LogException(ex, "while trying to report TU change", ProbeOptions.None);
         }
     }
 
@@ -956,7 +958,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to handle project flag changes for " + ProjectPath, ProbeOptions.None);
+            logger.LogException(ex, "while trying to handle project flag changes for " + ProjectPath, ProbeOptions.None);
         }
     }
 
@@ -1004,11 +1006,11 @@ public partial class ProjectCodeSense : IDisposable
                     // arguments too.
                     _SpecificFileConfigurations[normalizedFilename] = args;
                     if (!_Session.SetFileDependencies(normalizedFilename, args?.Arguments))
-                        LoggerExtensions.LogWarning(logger, "Cannot update arguments for " + normalizedFilename + ": file not in project");
+                        logger.Log("Cannot update arguments for " + normalizedFilename + ": file not in project", Constants.Warning);
                 }
                 catch (Exception ex)
                 {
-                    logger.ReportException(ex, "while trying to update arguments for " + source.Key, ProbeOptions.None);
+                    logger.LogException(ex, "while trying to update arguments for " + source.Key, ProbeOptions.None);
                 }
 
             // Editors of the updated files are reparsed later at background priority; the path
@@ -1022,7 +1024,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to update arguments", ProbeOptions.None);
+            logger.LogException(ex, "while trying to update arguments", ProbeOptions.None);
         }
     }
 
@@ -1046,7 +1048,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to attach a new file to a project", ProbeOptions.None);
+            logger.LogException(ex, "while trying to attach a new file to a project", ProbeOptions.None);
         }
     }
 
@@ -1064,7 +1066,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to remove a file from a project", ProbeOptions.None);
+            logger.LogException(ex, "while trying to remove a file from a project", ProbeOptions.None);
         }
     }
 
@@ -1153,7 +1155,7 @@ public partial class ProjectCodeSense : IDisposable
         bool cached = false;
         TranslationUnitLocator locator = _Session.FindTranslationUnit(new LookupRequest(path, hint) { Lightweight = !allowParsing });
         locator.TryGetResult(100, out result, out cached);
-        if (!result.IsValid && locator.IsRunning)
+        if (!result.i && locator.IsRunning)
         {
             int timeout = 100;
             if (Host.ShowLookupProgress)
@@ -1375,7 +1377,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to check " + path + " for inconsistent line endings", ProbeOptions.None);
+            logger.LogException(ex, "while trying to check " + path + " for inconsistent line endings", ProbeOptions.None);
         }
 
         lock (_ActiveContentProviders)
@@ -1417,7 +1419,7 @@ public partial class ProjectCodeSense : IDisposable
 
     public string[] GetCompletionTriggers(FileHandle handle, char typedChar)
     {
-        if (!handle.IsValid)
+        if (!handle.i)
             return null;
         return _Session.GetEntries(handle, typedChar);
     }
@@ -1492,14 +1494,14 @@ public partial class ProjectCodeSense : IDisposable
     public void OnSourceFileClosed(FileHandle handle, EditorContext file)
     {
         string path = file.FilePath;
-        logger.ReportProgress("Closed source file: " + path, Constants.Minor);
+        logger.Log("Closed source file: " + path, Constants.Minor);
         try
         {
             OnSourceFileChanged(file, false);
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to handle source file close event", ProbeOptions.None);
+            logger.LogException(ex, "while trying to handle source file close event", ProbeOptions.None);
         }
 
         lock (_ActiveContentProviders)
@@ -1540,7 +1542,7 @@ public partial class ProjectCodeSense : IDisposable
             FileHandle actualHandle = handle;
             bool temporaryHandle = false;
             // When there is no session, reader stays null and default results are returned.
-            if (!actualHandle.IsValid)
+            if (!actualHandle.i)
             {
                 actualHandle = _Session.RefreshUnit(path, default(FileHandle), null);
                 temporaryHandle = true;
@@ -1561,10 +1563,10 @@ public partial class ProjectCodeSense : IDisposable
             return default(DependencyReader.ParseResults);
 
         DependencyReader.ParseResults results;
-        using (logger.LongTask("Exporting parse results", -1, ScopeOptions.Default))
+        using (logger.BeginOperation("Exporting parse results", -1, ScopeOptions.Default))
             results = reader.Export(path);
 
-        logger.ReportProgress(string.Format("Checked {0}: {1} error records", path, results.Errors?.Length ?? 0), Constants.Minor);
+        logger.Log(string.Format("Checked {0}: {1} error records", path, results.Errors?.Length ?? 0), Constants.Minor);
         return results;
     }
 
@@ -1572,13 +1574,13 @@ public partial class ProjectCodeSense : IDisposable
     {
         try
         {
-            logger.ReportProgress("Active document changed to " + file.FilePath, Constants.Minor);
+            logger.Log("Active document changed to " + file.FilePath, Constants.Minor);
             FlushUnsavedContents();
             _Session.Invalidate(file.Handle);
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to handle source file activation event", ProbeOptions.None);
+            logger.LogException(ex, "while trying to handle source file activation event", ProbeOptions.None);
         }
     }
 
@@ -1634,7 +1636,7 @@ public partial class ProjectCodeSense : IDisposable
 
         var file = ReadSourceText(fullPath);
         int line = 0;
-        offset = file.ToTextOffset(offset);
+        offset = file.ToCharOffset(offset);
         int lineStart = 0;
         while (lineStart < file.Text.Length)
         {
@@ -1670,8 +1672,9 @@ public partial class ProjectCodeSense : IDisposable
         int index = 0, rangeIndex = 0;
 
         characters = (int[])characters.Clone();
-        if (file.IsUtf16)
-            ByteOrderHelper.ConvertUtf16Offsets(file.RawData, characters);
+        if (file.HasMultibyteChars)
+            for (int i = 0; i < characters.Length; i++)
+                characters[i] = file.ToCharOffset(characters[i]);
 
         int lineStart = 0;
         while (lineStart < file.Text.Length)
@@ -1723,11 +1726,11 @@ public partial class ProjectCodeSense : IDisposable
             byte[] result = _Session.GetDependencyData(handle, fullPath, flags, force);
             if (result == null)
                 throw new Exception("Cannot fetch extended RDB data block - no further information available");
-            return Document2.FromBytes(result);
+            return Document2.y(result);
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to get advanced RDB data block", ProbeOptions.None);
+            logger.LogException(ex, "while trying to get advanced RDB data block", ProbeOptions.None);
             throw;
         }
     }
@@ -1991,11 +1994,11 @@ public partial class ProjectCodeSense : IDisposable
                 }
 
                 resource.Owner.AdjustOffset(definition.File, ref definition.Line, entry.Key);
-                return joiner.ExpandMacro(entry.Value, entry.Key.ToTextOffset(definition.Line), macroName);
+                return joiner.ExpandMacro(entry.Value, entry.Key.ToCharOffset(definition.Line), macroName);
             }
             catch (Exception ex)
             {
-                preprocessorLogger.ReportException(ex, "while trying to parse the definition of " + macroName, ProbeOptions.None);
+                preprocessorLogger.LogException(ex, "while trying to parse the definition of " + macroName, ProbeOptions.None);
                 return null;
             }
         });
@@ -2017,7 +2020,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to parse " + file, ProbeOptions.None);
+            logger.LogException(ex, "while trying to parse " + file, ProbeOptions.None);
             return null;
         }
         finally
@@ -2087,7 +2090,7 @@ public partial class ProjectCodeSense : IDisposable
 
                     case CppLanguageServiceSettings.PreprocessorMacroTipMode.MacroDefinition:
                         SourceText definitionText = ReadSourceText(macro.Entity.File);
-                        int definitionOffset = definitionText.ToTextOffset(macro.Entity.Offset);
+                        int definitionOffset = definitionText.ToCharOffset(macro.Entity.Offset);
                         StringBuilder definition = new StringBuilder();
                         bool found = false;
                         foreach (SourceText.SourceLine line in definitionText.GetLines())
@@ -2284,12 +2287,12 @@ public partial class ProjectCodeSense : IDisposable
             if (_PreprocessRequestId != requestId || _Disposing)
                 return;
             PreprocessSelection(handle, path, context, range, null);
-        }, ex => preprocessorLogger.ReportException(ex, "while trying to preprocess selected text", ProbeOptions.None), default(PreprocessingJobKey));
+        }, ex => preprocessorLogger.LogException(ex, "while trying to preprocess selected text", ProbeOptions.None), default(PreprocessingJobKey));
     }
 
     public void PreprocessSelection(FileHandle handle, string path, EditorContext context, SourceRange range, FileLocation location = null)
     {
-        using (preprocessorLogger.LongTask("Preprocessing selection", -1, ScopeOptions.Default))
+        using (preprocessorLogger.BeginOperation("Preprocessing selection", -1, ScopeOptions.Default))
         {
             SourceText text = ReadSourceText(path);
             LexerExtensions.TokenInfo[] result;
@@ -2304,7 +2307,7 @@ public partial class ProjectCodeSense : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    preprocessorLogger.ReportException(ex, "while trying to display preprocessing result", ProbeOptions.None);
+                    preprocessorLogger.LogException(ex, "while trying to display preprocessing result", ProbeOptions.None);
                 }
             });
         }
@@ -2334,7 +2337,7 @@ public partial class ProjectCodeSense : IDisposable
         }
         catch (Exception ex)
         {
-            logger.ReportException(ex, "while trying to lookup a TU for " + document.Path.ToString(), ProbeOptions.None);
+            logger.LogException(ex, "while trying to lookup a TU for " + document.Path.ToString(), ProbeOptions.None);
         }
 
         if (locator == null)
@@ -2543,12 +2546,12 @@ public partial class ProjectCodeSense : IDisposable
             _Project = project;
         }
 
-        public string GetTokenText(string file, int line, int character)
+        public string ReadSource(string file, int start, int end)
         {
             SourceText text = _Cache.GetOrInsert(file ?? throw new Exception("Unspecified source file"), LoadFile);
             if (text == null)
                 throw new Exception("Failed to load " + file);
-            return text.GetTokenText(line, character, _Lexer);
+            return text.o(start, end, _Lexer);
         }
 
         private SourceText LoadFile(string file)
