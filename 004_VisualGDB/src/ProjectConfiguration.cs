@@ -926,7 +926,7 @@ class ProjectConfiguration:PathSegments
 
 		bool IsTargetMachine(IFSAccessor a)
 		{
-			return RemoteHostSettings.AreEqual((a as HostSettingsPersister)?.c,this.project.BuildHost);
+			return RemoteHostSettings.AreEqual((a as HostSettingsPersister)?.Host,this.project.BuildHost);
 		}
 
 		public void MapPath(MapPathEventArgs a)
