@@ -43,7 +43,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 if (saveResult.HasValue && saveResult.Value.a)
                 {
                     List<string> backupsToRestore;
-                    currentConfig.d(buildRunner.b, out backupsToRestore);
+                    currentConfig.ApplyIncludeSettings(buildRunner.b, out backupsToRestore);
                     buildRunner.h(null, t54.a);
                 }
 
@@ -89,7 +89,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     try
                     {
                         List<string> reloadedBackups;
-                        currentConfig.d(buildRunner.b, out reloadedBackups);
+                        currentConfig.ApplyIncludeSettings(buildRunner.b, out reloadedBackups);
                         buildRunner.b.t(Configuration);
                     }
                     catch (Exception ex)
