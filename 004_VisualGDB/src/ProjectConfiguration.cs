@@ -563,7 +563,7 @@ class ProjectConfiguration:PathSegments
 	{
 		// Remote URLs are made relative to this.c when c is set and y2 rejects the path. Otherwise
 		// the URL path is used as is.
-		if (PathSegments.o4(buildPath, out var codingAssistancePath))
+		if (PathSegments.TryParseRemoteUri(buildPath, out var codingAssistancePath))
 		{
 			if (this.c != null && !y2(codingAssistancePath))
 			{
