@@ -182,6 +182,26 @@ public static class PathUtil
 		return string.Join(separator.ToString(), result);
 	}
 
+	/// <summary>
+	/// Resolves path against baseDirectory into a full path, with "." and ".." folded and the
+	/// separators that the flags choose; a rooted path (or a missing base) leaves path unchanged.
+	/// </summary>
+	public static string MakeAbsolute(string baseDirectory, string path, PathSemanticsFlags flags)
+	{
+		if (path == null || string.IsNullOrEmpty(baseDirectory) || IsRooted(path))
+			return path;
+
+		var parts = SplitComponents(baseDirectory + "/" + path);
+		char separator = ChooseSeparator(PathSemanticsOptions.FullPath, flags, baseDirectory, path);
+		string root = "";
+		if (parts.Count > 0 && (parts[0] == "/" || parts[0] == "//"))
+		{
+			root = new string(separator, parts[0].Length);
+			parts.RemoveAt(0);
+		}
+		return root + string.Join(separator.ToString(), parts);
+	}
+
 	static char ChooseSeparator(PathSemanticsOptions options, PathSemanticsFlags flags, string path1, string path2)
 	{
 		if (options == PathSemanticsOptions.Windows)

@@ -712,7 +712,7 @@ class ProjectConfiguration:PathSegments
 		try
 		{
 			var v=new {root=((ProjectContext4)this).ProjectDirectory};
-			a.AdditionalCodedTracepointDirectories = ((ProjectContext4)this).ProjectSettings.CodedTracepoints?.ExtraDirectoriesToScan?.ArraySelect(c=>PathUtil.b1(v.root,c,MeldeTia.Tools.PathSemanticsFlags.Default));
+			a.AdditionalCodedTracepointDirectories = ((ProjectContext4)this).ProjectSettings.CodedTracepoints?.ExtraDirectoriesToScan?.ArraySelect(c=>PathUtil.MakeAbsolute(v.root,c,MeldeTia.Tools.PathSemanticsFlags.Default));
 		}
 		catch
 		{
