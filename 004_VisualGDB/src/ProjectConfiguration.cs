@@ -850,7 +850,7 @@ class ProjectConfiguration:PathSegments
 				{
 					var fn=AppHost.GetTempFileName();
 					v.Settings.SaveAsOrThrow(fn,false);
-					AppHost.ActionRunner.ActiveSession?.o2_2(new GDBSessionLaunchOptions(){MainSettingsFile=new ProjectSettingsFileInfo(fn)},false);
+					AppHost.ActionRunner.ActiveSession?.OpenGDBSession(new GDBSessionLaunchOptions(){MainSettingsFile=new ProjectSettingsFileInfo(fn)},false);
 					File.Delete(fn);
 				}
 			}
