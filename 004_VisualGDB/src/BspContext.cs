@@ -589,7 +589,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 
 	public void ConfigureToolchainTarget(PathSegments segments, ProjectConfiguration.ToolchainSelectionHolder holder, ToolchainKey key, LoadedToolchain toolchain)
 	{
-		holder.CreateController(new ToolchainFilter(ToolchainType.ARM_GNU, toolchain), ToolchainSelectionDefaults.FromKey(key));
+		holder.CreateController(new ToolchainFilter(ToolchainType.Embedded, toolchain), ToolchainSelectionDefaults.FromKey(key));
 	}
 
 	public IEnumerable<LaunchConfiguration> GetEmptyItems(PathSegments segments)

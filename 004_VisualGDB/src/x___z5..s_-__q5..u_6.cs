@@ -104,17 +104,17 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
     /// Binds the loaded toolchain as the main project toolchain, with selection defaults taken from
     /// the key.
     /// </summary>
-    public void RegisterToolchain(PathSegments segments, ProjectConfiguration.aov configuration, ToolchainKey toolchainKey, BSPEngine.LoadedToolchain loadedToolchain)
+    public void ConfigureToolchainTarget(PathSegments segments, ProjectConfiguration.ToolchainSelectionHolder configuration, ToolchainKey toolchainKey, BSPEngine.LoadedToolchain loadedToolchain)
     {
-        configuration.f(new ToolchainFilter(ToolchainType.MainProjectToolchain, loadedToolchain), ToolchainSelectionDefaults.b(toolchainKey));
+        configuration.CreateController(new ToolchainFilter(ToolchainType.Embedded, loadedToolchain), ToolchainSelectionDefaults.FromKey(toolchainKey));
     }
 
-    public System.Collections.Generic.IEnumerable<d64> GetFileTemplates(PathSegments segments)
+    public System.Collections.Generic.IEnumerable<LaunchConfiguration> GetEmptyItems(PathSegments segments)
     {
         return null;
     }
 
-    public System.Collections.Generic.IEnumerable<hk3> GetConfigurations(PathSegments segments)
+    public System.Collections.Generic.IEnumerable<ProjectTarget2> GetEmptyDescriptors(PathSegments segments)
     {
         return null;
     }
