@@ -11,6 +11,12 @@ internal interface BuildSettingsProvider : IBuildSettingsProvider
 {
 	ManagedToolchain Toolchain { get; }
 
+	/// <summary>
+	/// False when the configuration builds without a managed toolchain; its compiler's include
+	/// directories and macros are then not detected.
+	/// </summary>
+	bool SupportsManagedToolchain { get; }
+
 	CompilerInfo GetCompilerInfo();
 
 	BuildState GetDefaultBuildState();

@@ -190,7 +190,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 	/// Returns null when no toolchain is set. Local projects get no command runner and use "/tmp"
 	/// as the working directory.
 	/// </summary>
-	public RawGCCSpecs CreateCompilerSpecs(ITemplateProvider printer)
+	public RawGCCSpecs ReadGccSpecs(ITemplateProvider printer)
 	{
 		ToolchainInfo toolchain = projectContext.Toolchain;
 		if (toolchain == null)
@@ -470,7 +470,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 		}
 	}
 
-	public bool IsAvailable => isAvailable;
+	public bool SupportsManagedToolchain => isAvailable;
 
 	public void AddBuildFlagValues(IEnumerable<string> includeSources, ref object extraData)
 	{

@@ -19,6 +19,11 @@ internal class CustomProjectBuildSubsystem : BuildSettingsProvider, IBuildSettin
 
 	public ManagedToolchain Toolchain => null;
 
+	/// <summary>
+	/// A custom project has no toolchain whose compiler could be asked, so there are no specs.
+	/// </summary>
+	public CppProjectEngine.Reconstructed.RawGCCSpecs ReadGccSpecs(ITemplateProvider templates) => null;
+
 	public bool SupportsIncrementalBuild => false;
 
 	/// <summary>

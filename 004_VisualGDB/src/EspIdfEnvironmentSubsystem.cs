@@ -36,6 +36,13 @@ class EspIdfEnvironmentSubsystem : BuildSettingsProvider, IBuildSettingsProvider
     public bool IsEnabled => true;
     public VisualGDB.Backend.NewToolchainEngine.ManagedToolchain Toolchain => null;
 
+    public bool SupportsManagedToolchain => false;
+
+    /// <summary>
+    /// No managed toolchain, so there is no compiler to read specs from.
+    /// </summary>
+    public CppProjectEngine.Reconstructed.RawGCCSpecs ReadGccSpecs(ITemplateProvider templates) => null;
+
     public void AddBuildFlagValues(IEnumerable<string> names, ref object snapshot)
     {
     }

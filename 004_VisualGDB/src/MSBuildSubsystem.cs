@@ -21,6 +21,7 @@ using VisualGDB.Backend.UserProjectTemplate;
 using VisualGDB.Interfaces.Plugins;
 using BSPEngine;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
+using CppProjectEngine.Reconstructed;
 
 class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSettingsProvider, IDisposable, IProjectConfigurator
 {
@@ -428,7 +429,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 			storedProject.SetCustomPropertyValue("Ld", "LinkerScript", detectedFlags.LinkerScript ?? "");
 	}
 
-	public bool IsSupported => true;
+	public bool SupportsManagedToolchain => true;
 
 	public void AddBuildFlagValues(IEnumerable<string> orderedSourceFiles, ref object payloadObj)
 	{

@@ -254,9 +254,9 @@ class ProjectConfiguration:PathSegments
 	public void ApplyIncludeSettings(IConfigurationContext a,out List<string> b)
 	{
 		b=new ();
-		if(a == null || debugSubsystem==null || !debugSubsystem.d_2)
+		if(a == null || debugSubsystem==null || !debugSubsystem.SupportsManagedToolchain)
 			return;
-		var v=debugSubsystem.o_2_2_2_2_2_2_2_2_2_2_2(buildSubsystem);
+		var v=debugSubsystem.ReadGccSpecs(buildSubsystem);
 		if (v==null)
 			return;
 		// User entries must be extracted before a.h is overwritten on the next line, because they
