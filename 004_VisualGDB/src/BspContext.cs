@@ -486,7 +486,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 	{
 	}
 
-	public void OnSourceMappingChanged(TestFrameworkSettings testFramework, VisualGDBProjectHelpers.SourceDirMapping sourceDirMapping)
+	public void OnPrepare(TestFrameworkSettings testFramework, VisualGDBProjectHelpers.SourceDirMapping sourceDirMapping)
 	{
 	}
 

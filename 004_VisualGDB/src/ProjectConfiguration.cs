@@ -149,7 +149,7 @@ class ProjectConfiguration:PathSegments
 	public const string TargetMachineKey = "TargetMachine";
 	public void EditProject(BuildTarget3 b,IProjectDescriptor a=null)
 	{
-		using var v=b.z(null);
+		using var v=b.BeginEdit(null);
 		ApplyProjectEdit(b,v,a);
 	}
 	/// <summary>
