@@ -497,7 +497,7 @@ class ProjectConfiguration:PathSegments
 				var resolver=new IConfigurationContext.MacroPathResolver(((ProjectContext4)this).ProjectDirectory,a?.Configuration);
 				if(v0 && settings.h!=null)
 				{
-					AppHost.ActionRunner.ActiveSession?.z_2(prefixFileName);
+					AppHost.ActionRunner.ActiveSession?.OnBeforeSavingProfile(prefixFileName);
 					ProcessTerminator.MoveAsideFile(prefixFileName);
 					settings.h.SaveToVSHeaderFile(prefixFileName,p=>resolver.c(p,true),"__DRAVIDOR_CODESENSE__");
 				}

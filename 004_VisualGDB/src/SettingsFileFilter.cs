@@ -21,4 +21,16 @@ public interface SettingsFileFilter
 	/// null when none is.
 	/// </summary>
 	ToolWindowHostBase ActiveHost { get; }
+
+	/// <summary>
+	/// Called before the program rewrites a file on disk (a settings profile, a makefile, a
+	/// generated header), so that the IDE does not take the change for an outside edit.
+	/// </summary>
+	void OnBeforeSavingProfile(string path);
+
+	/// <summary>
+	/// Starts a GDB session from the given settings in the IDE; debugging is false for a launch
+	/// without the debugger.
+	/// </summary>
+	void OpenGDBSession(VisualGDB.GDBSessionLaunchOptions options, bool debugging);
 }

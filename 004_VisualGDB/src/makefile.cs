@@ -138,7 +138,7 @@ internal class Makefile
     /// </summary>
     public void SaveTo(string path)
     {
-        AppHost.ActionRunner.ActiveSession?.z_2(path);
+        AppHost.ActionRunner.ActiveSession?.OnBeforeSavingProfile(path);
         if (Diagnostics4.c && !string.IsNullOrEmpty(path) && File.Exists(path))
         {
             string backupPath = path + ".old";
