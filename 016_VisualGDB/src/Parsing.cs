@@ -43,19 +43,6 @@ public interface LineTokenizer : ITokenizer
     IEnumerable<NativeTokenInfo> TokenizeLineEx(ITextBuffer2 buffer, int lineNumber, string line, ref int state, ISourceFile sourceFile, bool incremental);
 }
 
-public interface ITextBuffer2
-{
-    object Content { get; }
-
-    string GetText();
-
-    int LineCount { get; }
-
-    int GetLineLength(int line);
-
-    string GetRangeText(SourceRange range);
-}
-
 public interface ISourceFile : IDisposable
 {
     void RequestCompletion(EditorSession session, SourceChange trigger, CompletionCallback callback);
