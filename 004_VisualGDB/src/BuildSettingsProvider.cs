@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using VisualGDB.Backend.NewToolchainEngine;
+using VisualGDB.Backend.UserProjectTemplate;
 
 /// <summary>
 /// The build subsystem of one project configuration (ProjectConfiguration.DebugSubsystem), made by
@@ -15,6 +16,11 @@ internal interface BuildSettingsProvider : IBuildSettingsProvider
 	BuildState GetDefaultBuildState();
 
 	BuildSettingsTemplate CreateBuildSettings(BuildConfig config, TemplateOptions options);
+
+	/// <summary>
+	/// The flags the configuration builds with, for a new project or configuration made from it.
+	/// </summary>
+	ConfigurationExport GetToolFlagsInfo();
 
 	/// <summary>
 	/// Records values (such as discovered include directories) in the pending build settings,
