@@ -674,7 +674,7 @@ class ProjectConfiguration:PathSegments
 			Toolchain=v,
 			SourceHostSettings=ProjectSubsystem.RemoteHostSettings,
 			TargetHostSettings=TargetHost,
-			Context=DebugSubsystem.e_2(),
+			Context=DebugSubsystem.GetToolFlagsInfo(),
 		};
 	}
 	public static void ApplyPerFileFlags(CodeSenseProfile c, string[] a, string[] b)
@@ -926,7 +926,7 @@ class ProjectConfiguration:PathSegments
 
 		bool IsTargetMachine(IFSAccessor a)
 		{
-			return RemoteHostSettings.AreEqual((a as HostSettingsPersister)?.c,this.project.BuildHost);
+			return RemoteHostSettings.AreEqual((a as HostSettingsPersister)?.Host,this.project.BuildHost);
 		}
 
 		public void MapPath(MapPathEventArgs a)
