@@ -37,6 +37,12 @@ namespace BSPEngine
         public List<LoadedMCU> MCUs = new List<LoadedMCU>();
 
         /// <summary>
+        /// The $$SYS:...$$ variables of the package's paths that the program sets for a package it
+        /// puts together (SYS:BSP_ROOT, SYS:BSP_ID, SYS:TOOLCHAIN_ROOT, ...).
+        /// </summary>
+        public Dictionary<string, string> SystemVariables = new Dictionary<string, string>();
+
+        /// <summary>
         /// The name of the description file in a package folder.
         /// </summary>
         public const string PackageFileName = "BSP.xml";
@@ -83,20 +89,20 @@ namespace BSPEngine
         /// A loaded package made from a description: one read from a package folder (Load), or
         /// one put together here from another vendor's device files.
         /// </summary>
-        public static LoadedBSP SynthesizeForToolchain(LoadedToolchain toolchain, string directory, BoardSupportPackage bsp)
+        public static LoadedBSP SynthesizeForToolchain(LoadedToolchain toolchain, string directory = null, BoardSupportPackage bsp = null)
         {
             var result = new LoadedBSP { Toolchain = toolchain, Directory = directory, BSP = bsp };
             var families = new Dictionary<string, MCUFamily>();
-            foreach (var family in bsp.MCUFamilies ?? new MCUFamily[0])
+            foreach (var family in bsp?.MCUFamilies ?? new MCUFamily[0])
                 if (family?.ID != null)
                     families[family.ID] = family;
 
-            foreach (var mcu in bsp.SupportedMCUs ?? new MCU[0])
+            foreach (var mcu in bsp?.SupportedMCUs ?? new MCU[0])
             {
                 MCUFamily family = null;
                 if (mcu.FamilyID != null)
                     families.TryGetValue(mcu.FamilyID, out family);
-                result.MCUs.Add(new LoadedMCU { BSP = result, ExpandedMCU = Expand(mcu, family) });
+                result.MCUs.Add(new LoadedMCU { BSP = result, ExpandedMCU = Expand(mcu, family), MCUDefinitionFile = mcu.MCUDefinitionFile });
             }
             return result;
         }
@@ -166,6 +172,11 @@ namespace BSPEngine
         {
             public MCU ExpandedMCU;
             public LoadedBSP BSP;
+
+            /// <summary>
+            /// The register definition file of the device (the MCU's MCUDefinitionFile).
+            /// </summary>
+            public string MCUDefinitionFile;
         }
 
         /// <summary>

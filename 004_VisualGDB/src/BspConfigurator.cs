@@ -1,5 +1,4 @@
 using BSPEngine;
-using Dravidor.ProjectSystems.BaseTypes;
 using System.IO;
 
 internal class BspConfigurator
@@ -51,7 +50,7 @@ internal class BspConfigurator
         }
 
         bsp.SystemVariables["SYS:EFP_BASE"] = AppHost.FrameworkCatalog.Directories.EFPBase;
-        bsp.SystemVariables["SYS:TESTFW_BASE"] = AppHost.TestFrameworkBase;
+        bsp.SystemVariables["SYS:TESTFW_BASE"] = AppHost.FrameworkCatalog.Directories.TestFWBase;
         bsp.BSP.GeneratedMakFileName = makFileName;
         return bsp;
     }

@@ -38,13 +38,13 @@ internal class TracepointTagScanner : ITagScanner
                     // leading token ends the scan of this line.
                     if (id == null)
                     {
-                        id = tokens[i].GetText(line.Line.TextSourceForTokens);
+                        id = tokens[i].GetText(line.Line.Text);
                         if (tokens[i].Type != Lexer2.TokenType.Identifier || !Tracepoint.IsTracepoint(id))
                             break;
                     }
                     else if (bracket == null)
                     {
-                        bracket = tokens[i].GetText(line.Line.TextSourceForTokens);
+                        bracket = tokens[i].GetText(line.Line.Text);
                         if (tokens[i].Type != Lexer2.TokenType.Bracket || bracket != "(")
                             break;
 
@@ -70,7 +70,7 @@ internal class TracepointTagScanner : ITagScanner
                         for (int j = i + 1; j < tokens.Length; j++)
                             if (tokens[j].Type != Lexer2.TokenType.Comment && tokens[j].Type != Lexer2.TokenType.Whitespace)
                             {
-                                string raw = tokens[j].GetText(line.Line.TextSourceForTokens);
+                                string raw = tokens[j].GetText(line.Line.Text);
                                 rawTokens.Add(raw);
                                 // Every comma counts, so a comma nested inside an argument also
                                 // advances argIndex.
@@ -84,7 +84,7 @@ internal class TracepointTagScanner : ITagScanner
 
                         results.Add(new TokenDerivedTag()
                         {
-                            ZeroBasedLineNumber = line.Line.ZeroBasedLineNumber,
+                            ZeroBasedLineNumber = line.Line.Offset,
                             Summary = string.Join("", rawTokens.ToArray()),
                             PrimaryState = stateName,
                             ExplicitName = tagName == null ? null : tagName.Trim('"'),

@@ -1,6 +1,5 @@
 using Dravidor;
 using System.Security.Cryptography;
-using ZalmeZa.Core.Settings;
 using System.Windows;
 using ZalmeZa.Tools;
 using BSPEngine;
