@@ -5,6 +5,7 @@ using MeldeTia.Tools;
 using System.Linq;
 using ZalmeZa.FileFormats;
 using System.IO;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
 
 public static class TraceFileWriter
 {
@@ -84,7 +85,7 @@ public static class TraceFileWriter
         // The context may write data after the header and grow size; if it changed, the size at
         // offset 0 is rewritten below.
         if (context != null)
-            context.a_2(stream, ref size, ref state.DataViews, ref state.SearchIndexes, ref state.IndexedFieldTable);
+            context.WriteIndexData(stream, ref size, ref state.DataViews, ref state.SearchIndexes, ref state.IndexedFieldTable);
 
         if (result.Size != size)
         {
