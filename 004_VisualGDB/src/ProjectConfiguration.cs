@@ -563,7 +563,7 @@ class ProjectConfiguration:PathSegments
 	{
 		// Remote URLs are made relative to this.c when c is set and y2 rejects the path. Otherwise
 		// the URL path is used as is.
-		if (PathSegments.o4(buildPath, out var codingAssistancePath))
+		if (PathSegments.TryParseRemoteUri(buildPath, out var codingAssistancePath))
 		{
 			if (this.c != null && !y2(codingAssistancePath))
 			{
@@ -712,7 +712,7 @@ class ProjectConfiguration:PathSegments
 		try
 		{
 			var v=new {root=((ProjectContext4)this).ProjectDirectory};
-			a.AdditionalCodedTracepointDirectories = ((ProjectContext4)this).ProjectSettings.CodedTracepoints?.ExtraDirectoriesToScan?.ArraySelect(c=>PathUtil.b1(v.root,c,MeldeTia.Tools.PathSemanticsFlags.Default));
+			a.AdditionalCodedTracepointDirectories = ((ProjectContext4)this).ProjectSettings.CodedTracepoints?.ExtraDirectoriesToScan?.ArraySelect(c=>PathUtil.MakeAbsolute(v.root,c,MeldeTia.Tools.PathSemanticsFlags.Default));
 		}
 		catch
 		{
@@ -850,7 +850,7 @@ class ProjectConfiguration:PathSegments
 				{
 					var fn=AppHost.GetTempFileName();
 					v.Settings.SaveAsOrThrow(fn,false);
-					AppHost.ActionRunner.ActiveSession?.o2_2(new GDBSessionLaunchOptions(){MainSettingsFile=new ProjectSettingsFileInfo(fn)},false);
+					AppHost.ActionRunner.ActiveSession?.OpenGDBSession(new GDBSessionLaunchOptions(){MainSettingsFile=new ProjectSettingsFileInfo(fn)},false);
 					File.Delete(fn);
 				}
 			}
