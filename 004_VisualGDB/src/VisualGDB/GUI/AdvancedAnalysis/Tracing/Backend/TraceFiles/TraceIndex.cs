@@ -2,6 +2,7 @@ using Dravidor;
 using MeldeTia.Tools;
 using System;
 using System.Xml.Serialization;
+using ZalmeZa.Debugging.Tracing;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles
 {
@@ -48,19 +49,6 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles
 		}
 	}
 
-	public enum TraceIndexViewModeKind
-	{
-		Normal,
-		Differential,
-		Time,
-	}
-
-	public struct TraceIndexViewMode
-	{
-		public TraceIndexViewModeKind Kind;
-		public long TimeDivider;
-	}
-
 	public class TraceIndex
 	{
 		public IndexedTraceFieldReference[] Fields;
@@ -98,12 +86,6 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles
 			ret.TraceIndexes = TraceIndexes?.ArraySelect(i => i.DeepClone());
 			return ret;
 		}
-	}
-
-	public enum TraceDataViewKind
-	{
-		Table,
-		Graph
 	}
 
 	public class TraceDataView : TraceIndexCollection
