@@ -1,0 +1,7 @@
+/// <summary>
+/// A statement that belongs to an indexed file or list.
+/// </summary>
+public interface ComponentReference
+{
+	IItemIndex Owner { get; }
+}
