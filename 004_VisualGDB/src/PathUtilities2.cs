@@ -6,6 +6,11 @@ using System.IO;
 public class PathUtilities2
 {
 	/// <summary>
+	/// The code-sense settings the host was made with (formatting, naming).
+	/// </summary>
+	public readonly CppProjectEngine.Settings.CppLanguageServiceSettings Settings;
+
+	/// <summary>
 	/// Files of a remote (Linux) machine go by their Unix paths ("/home/user/a.c"); local files
 	/// have a drive letter or are relative.
 	/// </summary>

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using ZalmeZa.Editor.Coordinates;
-using ZalmeZa.Miscellaneous;
-using ZalmeZa.CrossplatformIntegration.Serialization;
 using System.Collections;
 using CppProjectEngine.Settings;
 
@@ -176,7 +174,7 @@ public class TokenSignature
 	{
 		// The constructor opens the first line with the indentation, and NewLine stores it at
 		// once, so the first returned line holds only the indentation.
-		var snippet = new SignatureWriter(p.Prefix, currentFileContext.sourceFormatting.Formatting.Indentation.EnableParenthesisBasedIndentation, indentation);
+		var snippet = new SignatureWriter(p.Prefix, currentFileContext.Settings.Formatting.Indentation.EnableParenthesisBasedIndentation, indentation);
 		snippet.NewLine();
 
 		foreach (var ch in Parts)
