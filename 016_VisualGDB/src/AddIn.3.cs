@@ -538,10 +538,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		public CommandHandlers(AddIn owner)
 		{
 			this.owner = owner;
-			this.owner.Package.ProjectLoadMonitor.l_2 += ResetLoadState;
-			this.owner.Package.ProjectLoadMonitor.b_2 += OnLoadCompleted;
-			this.owner.Package.ProjectLoadMonitor.g += OnProjectLoading;
-			this.owner.Package.ProjectLoadMonitor.e += OnLoadedProjectHierarchy;
+			this.owner.Package.ProjectLoadMonitor.BuildFinished += ResetLoadState;
+			this.owner.Package.ProjectLoadMonitor.BuildStarted += OnLoadCompleted;
+			this.owner.Package.ProjectLoadMonitor.ProjectReady += OnProjectLoading;
+			this.owner.Package.ProjectLoadMonitor.HierarchyProjectOpened += OnLoadedProjectHierarchy;
 		}
 
 		private void OnLoadedProjectHierarchy(LoadedProject project)
@@ -586,10 +586,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public void Dispose()
 		{
-			owner.Package.ProjectLoadMonitor.l_2 -= ResetLoadState;
-			owner.Package.ProjectLoadMonitor.b_2 -= OnLoadCompleted;
-			owner.Package.ProjectLoadMonitor.g -= OnProjectLoading;
-			owner.Package.ProjectLoadMonitor.e -= OnLoadedProjectHierarchy;
+			owner.Package.ProjectLoadMonitor.BuildFinished -= ResetLoadState;
+			owner.Package.ProjectLoadMonitor.BuildStarted -= OnLoadCompleted;
+			owner.Package.ProjectLoadMonitor.ProjectReady -= OnProjectLoading;
+			owner.Package.ProjectLoadMonitor.HierarchyProjectOpened -= OnLoadedProjectHierarchy;
 		}
 	}
 

@@ -220,7 +220,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         // fails here.
         IVsSolutionBuildManager buildManager = package.GetService<SVsSolutionBuildManager, IVsSolutionBuildManager>() ?? throw new Exception("Could not get solution build manager");
         this.buildManagerHook = new BuildManagerHook(buildManager, this);
-        base.Package.ProjectLoadMonitor.l_2 += new Action(this.projectLoadHandler.g1);
+        base.Package.ProjectLoadMonitor.BuildFinished += new Action(this.projectLoadHandler.g1);
         this.ConsoleFocusService = new DebugIntegration(package, this, globalComponent);
         this.solutionEventSink = new ProjectContextTracker(this);
         this.sessionMonitor = new ShortcutCommandProvider(this.solutionEventSink, this);
@@ -348,7 +348,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             this.aiEngine = new AIEngine((IServices)AppHost.y2.d(), this.IdeGuiService, null, Path.Combine(AppHost.DataDirectory, "AIEngine"), this.aiHost, w74.VisualGDB);
             this.aiEngine.i2.k(new EvaluationProvider());
             AddIn.LoadServiceProfiles(this.aiEngine.i2, Path.Combine(AppHost.DataDirectory, "AIEngine"));
-            Package.ProjectLoadMonitor.l_2 += new Action(aiEngine.m1);
+            Package.ProjectLoadMonitor.BuildFinished += new Action(aiEngine.m1);
         }
         catch (Exception ex2)
         {

@@ -71,8 +71,8 @@ public class CppBuildErrorTracker : ErrorSourceBase
 		// any change session starts.
 		this.changesetAdorner.ReviewPreferences=((IDiagnostics)AppHost.k1()).b<AIEngineVSHost.ChangeReviewPreferences>();
 		this.cppService.ServiceWrapper.KeyPressRequested+=OnKeyPress;
-		vdb.ProjectLoadMonitor.b_2+=OnProjectLoadMonitorChanged;
-		vdb.ProjectLoadMonitor.l_2+=OnProjectLoadMonitorUpdated;
+		vdb.ProjectLoadMonitor.BuildStarted+=OnProjectLoadMonitorChanged;
+		vdb.ProjectLoadMonitor.BuildFinished+=OnProjectLoadMonitorUpdated;
 	}
 
 	private void OnKeyPress(object s, VisualGdbLanguageService.StatementKeyEventArgs e)
@@ -236,9 +236,9 @@ public class CppBuildErrorTracker : ErrorSourceBase
 	public void ReportState(ReviewState mode)
 	{
 		if (mode == ReviewState.PerEditBlock)
-			TelemetryReporter2.a(TelemetryReporter2.TelemetryEvent.ChangeReviewPerBlockEnabled);
+			TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.ChangeReviewPerBlockEnabled);
 		else
-			TelemetryReporter2.a(TelemetryReporter2.TelemetryEvent.ChangeReviewPerOperationEnabled);
+			TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.ChangeReviewPerOperationEnabled);
 	}
 
 	public ErrorAction[] GetActionableErrors(ScanOptions configuration,

@@ -365,12 +365,12 @@ internal class ProjectContextTracker : IDisposable
         
         mSolutionService = controller.Package.GetService<SVsSolution, IVsSolution>() ?? throw new Exception("Missing SVsSolution");
 
-        controller.Package.ProjectLoadMonitor.ProjectLoaded += OnProjectLoaded;
-        controller.Package.ProjectLoadMonitor.ProjectCoreRecached += OnDTEProjectCoreRecached;
-        controller.Package.ProjectLoadMonitor.SolutionProjectOpenedEx += OnSolutionProjectOpened;
-        controller.Package.ProjectLoadMonitor.SolutionProjectClosing += OnSolutionProjectClosing;
-        controller.Package.ProjectLoadMonitor.SolutionClosing += OnSolutionClosing;
-        controller.Package.ProjectLoadMonitor.ModificationsReverted += OnModificationsReverted;
+        controller.Package.ProjectLoadMonitor.HierarchyProjectOpened += OnProjectLoaded;
+        controller.Package.ProjectLoadMonitor.ProjectReady += OnDTEProjectCoreRecached;
+        controller.Package.ProjectLoadMonitor.HierarchyOpened += OnSolutionProjectOpened;
+        controller.Package.ProjectLoadMonitor.HierarchyClosed += OnSolutionProjectClosing;
+        controller.Package.ProjectLoadMonitor.BuildFinished += OnSolutionClosing;
+        controller.Package.ProjectLoadMonitor.BuildStarted += OnModificationsReverted;
         
         controller.StartupProjectChanged += OnHierarchyClosed;
     }

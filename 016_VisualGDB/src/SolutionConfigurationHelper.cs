@@ -216,7 +216,7 @@ class SolutionConfigurationHelper
         var entry = new SolutionFile.ProjectEntry() { Name = configuration, Parent = platformEntry };
         foreach (SolutionFile.ProjectRef project in sln.Projects)
         {
-            if (project.TypeGuid == ProjectTypeGuids.VisualCpp || project.TypeGuid == typeof(AdvancedProjectFactory).GUID)
+            if (project.TypeGuid == SolutionEventListener.ProjectTypeFilter || project.TypeGuid == typeof(AdvancedProjectFactory).GUID)
             {
                 entry[project.ProjectGuid] = new SolutionFile.ConfigMapping()
                 {

@@ -139,7 +139,7 @@ namespace CppLanguageService
 		internal VisualGDBPackageCommon.EngineEnabledProperty EnabledByDefault => _Package.CppLanguageServiceEnabledByDefault;
 
 		private readonly VisualGDBPackageCommon _Package;
-		public IProjectLoadMonitor ProjectLoadMonitor => _Package.ProjectLoadMonitor;
+		public IProjectEvents ProjectLoadMonitor => _Package.ProjectLoadMonitor;
 		private void ProjectService_ConfigureCrashDumpReporting(ICrashDumpReporter factory)
 		{
 			// Dump collection is configured only when the user opted in; the dump folder is

@@ -231,14 +231,14 @@ namespace VisualGDB.VSPackage
                 // The instance is published here, before Initialized is set. ProvideActiveInstance
                 // relies on the Initialized flag, not on this field being non-null.
                 _ActiveInstance = this;
-                AssemblyLoader.Register(typeof(VisualGDBPackageCommon).Assembly);
-                AssemblyLoader.Register(typeof(CoreAssemblyMarker).Assembly);
+                RegisterAssembly(typeof(VisualGDBPackageCommon).Assembly);
+                RegisterAssembly(typeof(CoreAssemblyMarker).Assembly);
                 ThemeKeys.Register(new ThemeKeyCatalog.BrushKeys(), VSYear);
-                AssemblyLoader.Preload("AlviVia.dll");
-                AssemblyLoader.Preload("MeldeTia.dll");
-                AssemblyLoader.Preload("BSPEngine.dll");
-                AssemblyLoader.Register(typeof(ICrashDumpReporter).Assembly);
-                AssemblyLoader.Register(typeof(DynamicToolboxTools).Assembly);
+                PreloadAssembly("AlviVia.dll");
+                PreloadAssembly("MeldeTia.dll");
+                PreloadAssembly("BSPEngine.dll");
+                RegisterAssembly(typeof(ICrashDumpReporter).Assembly);
+                RegisterAssembly(typeof(DynamicToolboxTools).Assembly);
                 var services = new List<LanguageServiceCreator>();
 
                 services.Add(new LanguageServiceCreator(typeof(CyraTecImpl.CMake.CMakeLanguageService), dte => new CyraTecImpl.CMake.CMakeLanguageService(DebugIntegration.IsDarkTheme())));
@@ -275,6 +275,14 @@ namespace VisualGDB.VSPackage
                 _CreatableLanguageServices = services;
             }
         }
+        /// <summary>
+        /// Lets the runtime find the package's assemblies by name when another assembly asks for
+        /// them (the IDE loads the package from its own folder, outside the probing path).
+        /// </summary>
+        static readonly AssemblyResolver2 _AssemblyResolver = new AssemblyResolver2();
+        static void RegisterAssembly(System.Reflection.Assembly assembly) => _AssemblyResolver.RegisterAssemblyDirectory(assembly.GetName().Name, assembly);
+        static void PreloadAssembly(string fileName) => _AssemblyResolver.RegisterAssemblyPath(Path.GetFileNameWithoutExtension(fileName), Path.GetDirectoryName(typeof(VisualGDBPackageCommon).Assembly.Location));
+
         private class IntelliSenseFeatures : EngineFeatures
         {
             public bool EnableRefactorScript => EditionChecker.IsAvailable(EditionChecker.Edition.RefactorScript, false);
@@ -388,8 +396,8 @@ namespace VisualGDB.VSPackage
 
                 using (Diagnostics2.Log.Measure("Registering factories", -1))
                 {
-                    ProjectLoadMonitor = new ProjectTypeGuids(solution);
-                    ProjectLoadMonitor.ProjectLoading += ProjectLoadMonitor_VCProjectLoadedHook;
+                    ProjectLoadMonitor = new SolutionEventListener(solution);
+                    ProjectLoadMonitor.ProjectOpened += ProjectLoadMonitor_VCProjectLoadedHook;
 
                     CommandManager = new MenuCommandManager(cs, sm, CodeCategoryTable.Entries);
                     CommandManager.CommandsChanged += () => { EnsureAddInIsInitialized(true); };
@@ -429,7 +437,7 @@ namespace VisualGDB.VSPackage
                 _Initialized = true;
                 AppHost.RunOutsideLock(() =>
                 {
-                    ProjectLoadMonitor.ActivateHooksIfNecessary();
+                    ProjectLoadMonitor.Initialize();
                     CommandManager.RefreshStartupProject();
                 });
             }
@@ -447,7 +455,7 @@ namespace VisualGDB.VSPackage
 
         internal MenuCommandManager CommandManager { get; private set; }
         ProjectWizardComponent _FallbackHost;
-        internal ProjectTypeGuids ProjectLoadMonitor { get; private set; }
+        internal SolutionEventListener ProjectLoadMonitor { get; private set; }
         internal ServiceHost Host { get; private set; }
 
         /// <summary>
@@ -488,7 +496,7 @@ namespace VisualGDB.VSPackage
                     {
                         Diagnostics2.Log.Info($"{obj.FullName} is a VisualGDB project. Loading VisualGDB...");
                         EnsureAddInIsInitialized();
-                        ProjectLoadMonitor.ProjectLoading -= ProjectLoadMonitor_VCProjectLoadedHook;
+                        ProjectLoadMonitor.ProjectOpened -= ProjectLoadMonitor_VCProjectLoadedHook;
                     }
                     else
                     {
