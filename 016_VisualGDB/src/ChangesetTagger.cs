@@ -43,7 +43,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				var package = VisualGDBPackageCommon.ProvideActiveInstance(true, null);
 				if (package == null)
 					return default;
-				fontTheme = package.FontsAndColorsReader.i();
+				fontTheme = package.FontsAndColorsReader.GetFontColorTheme();
 			}
 			return fontTheme.Value;
 		}
@@ -1520,8 +1520,8 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			// Trailing whitespace and line endings are removed so that each original line takes
 			// exactly one row of the joined text.
 			this.lines = lines.ArraySelect(line => line.TrimEnd());
-			typeface = tagger.EditorFont.s.f;
-			fontSize = tagger.EditorFont.s.d;
+			typeface = tagger.EditorFont.SourceCode.FontData;
+			fontSize = tagger.EditorFont.SourceCode.Size;
 			span = new SnapshotSpan(position, 0);
 			// The line height is rounded up so that the reserved space for several deleted lines
 			// never falls short of the text block height.
@@ -1537,7 +1537,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				Height = lineHeight * lines.Length,
 				Background = tagger.provider.presenterState.b(ki4.DeletedTextBackground),
 				TextDecorations = TextDecorations.Strikethrough,
-				Foreground = GUITools.ToBrush(tagger.EditorFont.s.c, 128),
+				Foreground = GUITools.ToBrush(tagger.EditorFont.SourceCode.NormalText, 128),
 				Text = string.Join("\n", lines),
 				FontFamily = typeface?.FontFamily,
 				FontSize = fontSize,
@@ -1560,15 +1560,15 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 		public IntraTextTagSpan(ChangesetTagger tagger, SnapshotPoint position, string text)
 		{
 			this.tagger = tagger;
-			var typeface = tagger.EditorFont.s.f;
+			var typeface = tagger.EditorFont.SourceCode.FontData;
 			var textBlock = new TextBlock()
 			{
 				Background = this.tagger.provider.presenterState.b(ki4.DeletedTextBackground),
 				TextDecorations = TextDecorations.Strikethrough,
-				Foreground = GUITools.ToBrush(this.tagger.EditorFont.s.c, 128),
+				Foreground = GUITools.ToBrush(this.tagger.EditorFont.SourceCode.NormalText, 128),
 				Text = text,
 				FontFamily = typeface?.FontFamily,
-				FontSize = tagger.EditorFont.s.d,
+				FontSize = tagger.EditorFont.SourceCode.Size,
 				FontWeight = typeface?.Weight ?? default,
 				FontStretch = typeface?.Stretch ?? default
 			};

@@ -142,11 +142,11 @@ public class VisualStudioColorProvider : ThemeProviderBase
 			{
 				var ci = new ColorableItemInfo[1];
 				if (ErrorHandler.Succeeded(store.GetItem("Keyword", ci)) && ci[0].bForegroundValid != 0)
-					theme.s.a = WPFTools.ToWPFColor(DecodeColor(ci[0].crForeground, storeId));
+					theme.SourceCode.Keyword = WPFTools.ToWPFColor(DecodeColor(ci[0].crForeground, storeId));
 				if (ErrorHandler.Succeeded(store.GetItem("String", ci)) && ci[0].bForegroundValid != 0)
-					theme.s.b = WPFTools.ToWPFColor(DecodeColor(ci[0].crForeground, storeId));
+					theme.SourceCode.String = WPFTools.ToWPFColor(DecodeColor(ci[0].crForeground, storeId));
 				if (ErrorHandler.Succeeded(store.GetItem("Comment", ci)) && ci[0].bForegroundValid != 0)
-					theme.s.g = WPFTools.ToWPFColor(DecodeColor(ci[0].crForeground, storeId));
+					theme.SourceCode.Comment = WPFTools.ToWPFColor(DecodeColor(ci[0].crForeground, storeId));
 			}
 			finally
 			{
@@ -163,16 +163,16 @@ public class VisualStudioColorProvider : ThemeProviderBase
 				if (ErrorHandler.Succeeded(store.GetItem("Plain Text", ci)))
 				{
 					if (ci[0].bForegroundValid != 0)
-						theme.s.c = WPFTools.ToWPFColor(DecodeColor(ci[0].crForeground, storeId));
+						theme.SourceCode.NormalText = WPFTools.ToWPFColor(DecodeColor(ci[0].crForeground, storeId));
 					if (ci[0].bBackgroundValid != 0)
-						theme.s.e = WPFTools.ToWPFColor(DecodeColor(ci[0].crBackground, storeId));
+						theme.SourceCode.TextEditorBackground = WPFTools.ToWPFColor(DecodeColor(ci[0].crBackground, storeId));
 				}
 				if (ErrorHandler.Succeeded(store.GetItem("Selected Text", ci)))
 				{
 					if (ci[0].bForegroundValid != 0)
-						theme.t = WPFTools.ToWPFColor(DecodeColor(ci[0].crForeground, storeId));
+						theme.SelectionForeground = WPFTools.ToWPFColor(DecodeColor(ci[0].crForeground, storeId));
 					if (ci[0].bBackgroundValid != 0)
-						theme.h = WPFTools.ToWPFColor(DecodeColor(ci[0].crBackground, storeId));
+						theme.SelectionBackground = WPFTools.ToWPFColor(DecodeColor(ci[0].crBackground, storeId));
 				}
 			}
 			finally
@@ -188,10 +188,10 @@ public class VisualStudioColorProvider : ThemeProviderBase
 			{
 				var ci = new ColorableItemInfo[1];
 				if (ErrorHandler.Succeeded(store.GetItem("urlformat", ci)) && ci[0].bForegroundValid != 0)
-					theme.v = WPFTools.ToWPFColor(DecodeColor(ci[0].crForeground, storeId));
+					theme.Link = WPFTools.ToWPFColor(DecodeColor(ci[0].crForeground, storeId));
 				// This is the font of the default category; if it is missing, it falls back to the
 				// environment font at the end of the method.
-				theme.s.f = store.GetFontInfo()?.ToTypeface(out theme.s.d);
+				theme.SourceCode.FontData = store.GetFontInfo()?.ToTypeface(out theme.SourceCode.Size);
 			}
 			finally
 			{
@@ -200,36 +200,36 @@ public class VisualStudioColorProvider : ThemeProviderBase
 		}
 
 		var environmentColors = new Guid("{624ed9c3-bdfd-41fa-96c3-7c824ea32e3d}");
-		theme.p = GetWpfThemedColor(environmentColors, "ToolWindowContentGrid", true);
-		theme.l = GetWpfThemedColor(environmentColors, "CommandShelfBackgroundGradientMiddle", true);
-		theme.m = GetWpfThemedColor(environmentColors, "ComboBoxText", true);
-		theme.n = GetWpfThemedColor(environmentColors, "ComboBoxBackground", true);
-		theme.f = GetWpfThemedColor(environmentColors, "ComboBoxBorder", true);
-		theme.b = GetWpfThemedColor(environmentColors, "ComboBoxGlyph", true);
-		theme.d = GetWpfThemedColor(environmentColors, "ComboBoxMouseDownBackground", true);
-		theme.k = GetWpfThemedColor(environmentColors, "ComboBoxMouseDownBorder", true);
-		theme.g = GetWpfThemedColor(environmentColors, "ComboBoxMouseOverBackgroundMiddle1", true);
-		theme.q = GetWpfThemedColor(environmentColors, "ComboBoxMouseOverBorder", true);
-		theme.e = GetWpfThemedColor(environmentColors, "ComboBoxMouseOverGlyph", true);
-		theme.c = GetWpfThemedColor(environmentColors, "ToolWindowBackground", true);
-		theme.r = GetWpfThemedColor(environmentColors, "ToolWindowText", true);
+		theme.Grid = GetWpfThemedColor(environmentColors, "ToolWindowContentGrid", true);
+		theme.ControlBackground = GetWpfThemedColor(environmentColors, "CommandShelfBackgroundGradientMiddle", true);
+		theme.ComboBoxText = GetWpfThemedColor(environmentColors, "ComboBoxText", true);
+		theme.ComboBoxBackground = GetWpfThemedColor(environmentColors, "ComboBoxBackground", true);
+		theme.ComboBoxBorder = GetWpfThemedColor(environmentColors, "ComboBoxBorder", true);
+		theme.ComboBoxGlyph = GetWpfThemedColor(environmentColors, "ComboBoxGlyph", true);
+		theme.ComboBoxMouseDownBackground = GetWpfThemedColor(environmentColors, "ComboBoxMouseDownBackground", true);
+		theme.ComboBoxMouseDownBorder = GetWpfThemedColor(environmentColors, "ComboBoxMouseDownBorder", true);
+		theme.ComboBoxMouseOverBackground = GetWpfThemedColor(environmentColors, "ComboBoxMouseOverBackgroundMiddle1", true);
+		theme.ComboBoxMouseOverBorder = GetWpfThemedColor(environmentColors, "ComboBoxMouseOverBorder", true);
+		theme.ComboBoxMouseOverGlyph = GetWpfThemedColor(environmentColors, "ComboBoxMouseOverGlyph", true);
+		theme.ToolWindowBackground = GetWpfThemedColor(environmentColors, "ToolWindowBackground", true);
+		theme.ToolWindowText = GetWpfThemedColor(environmentColors, "ToolWindowText", true);
 		// If the themed tool window text colour cannot be read, the system control text colour is
 		// used so the text is never drawn in an empty colour.
-		if (theme.r == default(System.Windows.Media.Color))
-			theme.r = WPFTools.ToWPFColor(System.Drawing.SystemColors.ControlText);
+		if (theme.ToolWindowText == default(System.Windows.Media.Color))
+			theme.ToolWindowText = WPFTools.ToWPFColor(System.Drawing.SystemColors.ControlText);
 
 		var popupColors = new Guid("{de7b1121-99a4-4708-aedf-15f40c9b332f}");
-		theme.w = GetWpfThemedColor(popupColors, "PopupHover", true);
-		theme.x = GetWpfThemedColor(popupColors, "Popup", true);
+		theme.AdvancedListItemSelectionBackground = GetWpfThemedColor(popupColors, "PopupHover", true);
+		theme.AdvancedListItemBackground = GetWpfThemedColor(popupColors, "Popup", true);
 		// The same Popup entry gives both colours: its background above and its foreground here.
-		theme.o = GetWpfThemedColor(popupColors, "Popup", false);
+		theme.AdvancedListItemForeground = GetWpfThemedColor(popupColors, "Popup", false);
 
 		var environmentFont = new Guid("{EE1BE240-4E81-4beb-8EEA-54322B6B1BF5}");
 		if (store != null && ErrorHandler.Succeeded(store.OpenCategory(ref environmentFont, ReadOnlyWithDefaults)))
 		{
 			try
 			{
-				theme.i = store.GetFontInfo()?.ToTypeface(out theme.j);
+				theme.TerminalFontData = store.GetFontInfo()?.ToTypeface(out theme.TerminalFontSize);
 			}
 			finally
 			{
@@ -237,8 +237,8 @@ public class VisualStudioColorProvider : ThemeProviderBase
 			}
 		}
 
-		if (theme.s.f == null)
-			theme.s.f = theme.i;
+		if (theme.SourceCode.FontData == null)
+			theme.SourceCode.FontData = theme.TerminalFontData;
 		return theme;
 	}
 
