@@ -232,7 +232,7 @@ namespace VisualGDB.VSPackage
                 // relies on the Initialized flag, not on this field being non-null.
                 _ActiveInstance = this;
                 RegisterAssembly(typeof(VisualGDBPackageCommon).Assembly);
-                RegisterAssembly(typeof(CoreAssemblyMarker).Assembly);
+                RegisterAssembly(typeof(AppHost).Assembly);
                 ThemeKeys.Register(new ThemeKeyCatalog.BrushKeys(), VSYear);
                 PreloadAssembly("AlviVia.dll");
                 PreloadAssembly("MeldeTia.dll");
