@@ -8,6 +8,25 @@ using System.Text;
 public static class KeyValueSplitter
 {
     /// <summary>
+    /// How FormatCount words the noun.
+    /// </summary>
+    public enum LocalizationKey
+    {
+        /// <summary>
+        /// The noun in the plural unless the count is 1.
+        /// </summary>
+        Plural,
+    }
+
+    /// <summary>
+    /// The count with its noun ("1 event", "3 events").
+    /// </summary>
+    public static string FormatCount(int count, string noun, LocalizationKey key)
+    {
+        return MeldeTia.Tools.DataExtensions.Pluralize(count, noun);
+    }
+
+    /// <summary>
     /// Turns a C string literal as GDB/MI prints it ("text\n" with its quotes) into its text. Text
     /// that does not start with a quote is returned unchanged; a missing closing quote ends the
     /// text at the end of the input.

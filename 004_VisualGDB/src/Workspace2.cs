@@ -80,7 +80,7 @@ public class Workspace2 : ObservableBase, ResultSink
 		string suffix = "";
 		int auxItems = ScopeItems.Count(i => i != null);
 		if (auxItems > 0)
-			suffix = suffix + " (+" + KeyValueSplitter.h2(auxItems, "additional item", KeyValueSplitter.LocalizationKey.b) + ")";
+			suffix = suffix + " (+" + KeyValueSplitter.FormatCount(auxItems, "additional item", KeyValueSplitter.LocalizationKey.Plural) + ")";
 		var m = PromptMetrics;
 		var size = m.TotalSizeText;
 		if (!string.IsNullOrEmpty(size))
@@ -313,9 +313,9 @@ public class Workspace2 : ObservableBase, ResultSink
 		int symbolCount = m_AuxiliaryScopes.Count;
 		var parts = new List<string>();
 		if (symbolCount > 0)
-			parts.Add(KeyValueSplitter.h2(symbolCount, "symbol", KeyValueSplitter.LocalizationKey.b));
+			parts.Add(KeyValueSplitter.FormatCount(symbolCount, "symbol", KeyValueSplitter.LocalizationKey.Plural));
 		if (guidelineCount > 0)
-			parts.Add(KeyValueSplitter.h2(guidelineCount, "guideline", KeyValueSplitter.LocalizationKey.b));
+			parts.Add(KeyValueSplitter.FormatCount(guidelineCount, "guideline", KeyValueSplitter.LocalizationKey.Plural));
 
 		if (parts.Count > 0)
 		{

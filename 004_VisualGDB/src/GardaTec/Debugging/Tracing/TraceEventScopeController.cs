@@ -130,7 +130,7 @@ namespace GardaTec.Debugging.Tracing
             if (hasInjectedEvent)
                 totalEventCount++;
 
-            string suffix = KeyValueSplitter.FormatPlural(filteredCount, "event", KeyValueSplitter.LocalizationKey.Default);
+            string suffix = KeyValueSplitter.FormatCount(filteredCount, "event", KeyValueSplitter.LocalizationKey.Plural);
 
             // Any scope after the first starts above 0 and shows only recent events, so a plain
             // "Last" count is shown instead of a fraction.
