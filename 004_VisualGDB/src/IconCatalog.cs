@@ -8,10 +8,10 @@ using ZalmeZa.Editor.Suggestions;
 /// </summary>
 public static class IconCatalog
 {
-    public static ImageProvider SpecialCategoryImages()
+    public static ExtraImageEnum SpecialCategoryImages()
     {
         // Any category without a case maps to null, so callers must handle a missing image.
-        return ImageProvider.d<SpecialCategoryIcon>(z => FromResource(z switch
+        return ExtraImageEnum.Create<SpecialCategoryIcon>(z => FromResource(z switch
         {
             SpecialCategoryIcon.File => CppEngine.Properties.Resources.file16,
             SpecialCategoryIcon.Folder => CppEngine.Properties.Resources.folder16,
@@ -29,11 +29,11 @@ public static class IconCatalog
         }));
     }
 
-    public static ImageProvider OverlayImages()
+    public static ExtraImageEnum OverlayImages()
     {
         // Only the flags c and d have an overlay; any other value, including combined flags,
         // yields null.
-        return ImageProvider.d<EnumFlags>(z => z switch
+        return ExtraImageEnum.Create<EnumFlags>(z => z switch
         {
             EnumFlags.c => CppEngine.Properties.Resources.protected_overlay,
             EnumFlags.d => CppEngine.Properties.Resources.lock_overlay,

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using VisualGDB;
 using VisualGDB.CMakeClient;
 using ZalmeZa;
-using ZalmeZa.CodeModel.CMake;
 
 /// <summary>
 /// Target item for Pico SDK CMake projects.

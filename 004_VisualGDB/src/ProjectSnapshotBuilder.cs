@@ -1,4 +1,5 @@
 using CppProjectEngine.Interfaces;
+using GalleRio.CppEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;

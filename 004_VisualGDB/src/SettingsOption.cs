@@ -22,7 +22,7 @@ public class SettingsOption : OptionItemBase
 	/// </summary>
 	public SettingsOption(string includeImportStatementNote, GeneralizedSymbolType icons, ISemanticOutlineNode currentNode = null)
 	{
-		var parentName = currentNode?.Name.PrimaryName;
+		var parentName = currentNode?.Name.Name;
 		if (parentName != null)
 		{
 			var icon = currentNode.Icon;

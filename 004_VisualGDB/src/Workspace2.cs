@@ -620,7 +620,7 @@ public class Workspace2 : ObservableBase, ResultSink
 				// The editor's mode is used only after it has raised a change. A null result keeps
 				// the previous mode.
 				if (_viewModelChanged && _editor != null)
-					_config = _editor.a_2() ?? _config;
+					_config = _editor.ToQuotingMode() ?? _config;
 				return _config;
 			}
 		}
@@ -629,7 +629,7 @@ public class Workspace2 : ObservableBase, ResultSink
 
 		IQuotingMode CreateEditor()
 		{
-			var editor = _provider?.a_2(_config, true);
+			var editor = _provider?.CreateQuotingMode(_config, true);
 			if (editor == null)
 				return null;
 			editor.PropertyChanged += _Editor_PropertyChanged;

@@ -31,12 +31,12 @@ internal class ImageListAdapter : CppProjectEngine.Interfaces.ILanguageServiceIm
         // and the key map, so its entry index always equals its position in imageList.
         foreach (ExtraImageEnum en in resolver.ExtraImageEnumsForImageList.EnsureNotNull())
         {
-            if (en.b != null)
+            if (en.EnumType != null)
             {
                 var keyToEntry = new System.Collections.Generic.Dictionary<object, ImageEntry>();
-                foreach (object val in System.Enum.GetValues(en.b))
+                foreach (object val in System.Enum.GetValues(en.EnumType))
                 {
-                    System.Drawing.Image img = en.c(val);
+                    System.Drawing.Image img = en.GetImage(val);
                     if (img != null)
                     {
                         var entry = new ImageListAdapter.ImageEntry(this, images.Count, img);
@@ -50,7 +50,7 @@ internal class ImageListAdapter : CppProjectEngine.Interfaces.ILanguageServiceIm
                 // Only enums that produced at least one image are registered; the lookup returns
                 // null for values that had no image.
                 if (keyToEntry.Count > 0)
-                    guiService.IconLibrary.RegisterHardcodedEnum(en.b, key =>
+                    guiService.IconLibrary.RegisterHardcodedEnum(en.EnumType, key =>
                     {
                         var entry = keyToEntry.GetOrDefault(key);
                         if (entry == null)

@@ -47,7 +47,7 @@ namespace ObroVex.GUI.RegexEditor
 		{
 			try
 			{
-				Model.AIEditModel.SubmitRequest();
+				Model.AIEditModel.RunAIEdit();
 			}
 			catch (Exception ex)
 			{
@@ -64,7 +64,7 @@ namespace ObroVex.GUI.RegexEditor
 				// returns for multi-line requests.
 				if (key.HasModifier(Dravidor.ObjectSystem.Keyboard.PortableKeyModifiers.Control) && key.Code == Dravidor.ObjectSystem.Keyboard.PortableKeyCode.Enter)
 				{
-					Model.AIEditModel.SubmitRequest();
+					Model.AIEditModel.RunAIEdit();
 				}
 			}
 			catch (Exception ex)
@@ -79,7 +79,7 @@ namespace ObroVex.GUI.RegexEditor
 			{
 				// back: true steps to an earlier request in the history; the forward button passes
 				// false.
-				Model.AIEditModel.NavigateHistory(back: true);
+				Model.AIEditModel.StepSelectedNode(true);
 			}
 			catch (Exception ex)
 			{
@@ -91,7 +91,7 @@ namespace ObroVex.GUI.RegexEditor
 		{
 			try
 			{
-				Model.AIEditModel.NavigateHistory(back: false);
+				Model.AIEditModel.StepSelectedNode(false);
 			}
 			catch (Exception ex)
 			{
@@ -115,7 +115,7 @@ namespace ObroVex.GUI.RegexEditor
 		{
 			try
 			{
-				Model.AIEditModel.StopTask();
+				Model.AIEditModel.CancelTask();
 			}
 			catch (Exception ex)
 			{
