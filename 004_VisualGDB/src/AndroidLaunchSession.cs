@@ -815,7 +815,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 			{
 				// Sorting is by string order, so the last entry is the lexically greatest matching
 				// directory name.
-				List<string> versions = new List<string>(Directory.GetDirectories(rootFolder, KeyValueSplitter.GetNamePrefix(toolchainFolderName, '-', null) + "-*"));
+				List<string> versions = new List<string>(Directory.GetDirectories(rootFolder, KeyValueSplitter.GetPrefix(toolchainFolderName, '-', null) + "-*"));
 				versions.Sort();
 				if (versions.Count != 0)
 				{
@@ -927,7 +927,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 			{
 				target.ExecuteCommandFormat("settings set target.exec-search-paths {0}", new object[]
 				{
-					KeyValueSplitter.Join(" ", searchPaths.Select((string path) => KeyValueSplitter.QuoteIfNeeded(path)))
+					string.Join(" ", searchPaths.Select((string path) => KeyValueSplitter.QuoteIfNeeded(path)))
 				});
 			}
 			else

@@ -317,7 +317,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 
 			for (int i = 0; i < lines.Count; i++)
 			{
-				KeyValuePair<string, string> property = KeyValueSplitter.ParseDefine(lines[i], '=', null, null);
+				KeyValuePair<string, string> property = KeyValueSplitter.SplitAtNearestSeparator(lines[i], '=', null, null);
 				string value;
 				// A matched key is rewritten in place and then dropped from newProperties. Only
 				// keys absent from the file are appended below.
@@ -421,7 +421,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 				{
 					foreach (string propertyLine in File.ReadAllLines(propertiesFile))
 					{
-						KeyValuePair<string, string> property = KeyValueSplitter.ParseDefine(propertyLine, '=', null, null);
+						KeyValuePair<string, string> property = KeyValueSplitter.SplitAtNearestSeparator(propertyLine, '=', null, null);
 						// The "includes" key is matched case-insensitively. If it appears more
 						// than once, the last occurrence wins.
 						if (property.Key?.Trim()?.ToLower() == "includes")

@@ -566,7 +566,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		{
 			// Takes the value after "=" of the first "-mcpu=" token in the CPU type's ClangFlags.
 			// "-mcpu=cortex-m4 -mthumb" yields "cortex-m4".
-			eprofile.ARMClangProcessor = KeyValueSplitter.GetValue(KnownDataFiles.KeilCPUTypes.Value?.FirstOrDefault(c => c.ID == keilCPUType)?.ClangFlags?.Split(' ')
+			eprofile.ARMClangProcessor = KeyValueSplitter.ExtractValue(KnownDataFiles.KeilCPUTypes.Value?.FirstOrDefault(c => c.ID == keilCPUType)?.ClangFlags?.Split(' ')
 				?.FirstOrDefault(c => c.StartsWith("-mcpu=")), '=', null);
 		}
 	}

@@ -310,7 +310,7 @@ class CMakeConfigurationBuilder
         // Fallback for names containing no known type: only the text before the first space
         // becomes the build type.
         if (exactMatch == null)
-            exactMatch = KeyValueSplitter.ParseDefine(name, ' ', name, null).Key;
+            exactMatch = KeyValueSplitter.SplitAtNearestSeparator(name, ' ', name, null).Key;
 
         switch (caseSetting)
         {

@@ -59,7 +59,7 @@ public static class BspFlagsBuilder
             return null;
         // Unlike the C/C++/assembler flags, linker and Keil flags go through the argument splitter
         // and are normalized; an empty or null input gives null, not an empty array.
-        return DataExtensions.ArraySelect<string, string>(KeyValueSplitter.SplitArguments(rawValue), KeyValueSplitter.NormalizeArgument);
+        return DataExtensions.ArraySelect<string, string>(KeyValueSplitter.SplitArguments(rawValue), KeyValueSplitter.UnescapeArgument);
     }
 
     /// <summary>

@@ -635,7 +635,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 			cfgProp = GetTargetProperties(lib).f("bsp.frameworks.configuration", true);
 		}
 
-		var vals = PropertyExtensions.GetList(cfgProp).Select(s => KeyValueSplitter.ParseDefine(s, '=', s, "")).ToOverridingDictionary(t => t.Key, t => t.Value);
+		var vals = PropertyExtensions.GetList(cfgProp).Select(s => KeyValueSplitter.SplitAtNearestSeparator(s, '=', s, "")).ToOverridingDictionary(t => t.Key, t => t.Value);
 		var res = VisualGDB.Common_GUI.WPF.Embedded.Classic.EditFrameworkPropertiesWindow.Run(fw, vals);
 		if (res != null)
 			PropertyExtensions.SetList(cfgProp, res.Select(v => $"{v.Key}={v.Value}").ToArray());

@@ -264,7 +264,7 @@ internal class EmbeddedTraceClient : ObservableBase, IDisposable, IEmbeddedCodeC
                         continue;
                     }
                     System.DateTime start = System.DateTime.Now;
-                    ulong? debugAddress = KeyValueSplitter.ParseAddress(this.DebugAddress);
+                    ulong? debugAddress = KeyValueSplitter.TryParseNumber(this.DebugAddress);
                     foreach (CodeSection sec in this.allSections)
                     {
                         InstructionStatisticsType flags = InstructionStatisticsType.Exec;

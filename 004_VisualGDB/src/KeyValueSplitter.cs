@@ -133,6 +133,38 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// The part of the text after the first separator ("KEY=value" gives value; "signal SIGINT"
+    /// gives SIGINT); defaultValue when there is no separator.
+    /// </summary>
+    public static string ExtractValue(string text, char separator, string defaultValue)
+    {
+        int index = text == null ? -1 : text.IndexOf(separator);
+        return index == -1 ? defaultValue : text.Substring(index + 1);
+    }
+
+    /// <summary>
+    /// The spaces and tabs that start the line ("" when there are none).
+    /// </summary>
+    public static string GetLeadingWhitespace(string line)
+    {
+        int length = 0;
+        while (length < line.Length && (line[length] == ' ' || line[length] == '\t'))
+            length++;
+        return line.Substring(0, length);
+    }
+
+    /// <summary>
+    /// The text in double quotes when it holds white space, so that it stays one argument of a
+    /// command line; otherwise the text as it is.
+    /// </summary>
+    public static string QuoteIfNeeded(string text)
+    {
+        if (text != null && text.IndexOfAny(new[] { ' ', '\t' }) != -1)
+            return "\"" + text + "\"";
+        return text;
+    }
+
+    /// <summary>
     /// Splits a command line into its arguments at whitespace outside double quotes. Each
     /// argument keeps its quotes and backslashes as written; UnescapeArgument removes them.
     /// </summary>
@@ -220,6 +252,64 @@ public static class KeyValueSplitter
     public static string Quote(string text)
     {
         return "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+    }
+
+    /// <summary>
+    /// Reads a size as FormatSize writes it without the unit: a number (hexadecimal with 0x or
+    /// decimal) with an optional K, M or G suffix for kilo-, mega- or gigabytes ("64K", "1M",
+    /// "0x100000"); null when the text is no such size.
+    /// </summary>
+    public static ulong? ParseSize(string text)
+    {
+        if (text == null)
+            return null;
+        text = text.Trim();
+        ulong multiplier = 1;
+        if (text.Length > 0 && !text.StartsWith("0x", System.StringComparison.OrdinalIgnoreCase))
+        {
+            switch (char.ToUpperInvariant(text[text.Length - 1]))
+            {
+                case 'K': multiplier = 1024; break;
+                case 'M': multiplier = 1024 * 1024; break;
+                case 'G': multiplier = 1024 * 1024 * 1024; break;
+            }
+            if (multiplier != 1)
+                text = text.Substring(0, text.Length - 1).Trim();
+        }
+        if (!ParseULong(text, out var value) || value > ulong.MaxValue / multiplier)
+            return null;
+        return value * multiplier;
+    }
+
+    /// <summary>
+    /// Parses an unsigned 32-bit number, hexadecimal with a 0x prefix or decimal; null when the
+    /// text is no such number.
+    /// </summary>
+    public static uint? TryParseUInt(string text)
+    {
+        if (!ParseULong(text, out var value) || value > uint.MaxValue)
+            return null;
+        return (uint)value;
+    }
+
+    /// <summary>
+    /// The bytes written in hexadecimal, two digits a byte, white space between them allowed
+    /// ("01 02 ff" or "0102FF").
+    /// </summary>
+    public static byte[] ParseHex(string text)
+    {
+        var digits = new StringBuilder();
+        foreach (char c in text)
+        {
+            if (!char.IsWhiteSpace(c))
+                digits.Append(c);
+        }
+        if (digits.Length % 2 != 0)
+            throw new System.FormatException("Odd number of hexadecimal digits: " + text);
+        byte[] result = new byte[digits.Length / 2];
+        for (int i = 0; i < result.Length; i++)
+            result[i] = byte.Parse(digits.ToString(i * 2, 2), NumberStyles.HexNumber);
+        return result;
     }
 
     /// <summary>

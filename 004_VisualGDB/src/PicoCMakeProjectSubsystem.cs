@@ -46,7 +46,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 						{
 							// The text after "-D" is split at the first '='; e.g. "-DFOO=1" gives
 							// FOO -> "1". A later duplicate key overwrites an earlier one.
-							var pair = KeyValueSplitter.ParseDefine(define.Substring(2), '=', define.Substring(2), "");
+							var pair = KeyValueSplitter.SplitAtNearestSeparator(define.Substring(2), '=', define.Substring(2), "");
 							result[pair.Key] = pair.Value;
 						}
 					}

@@ -114,7 +114,7 @@ public partial class SerialConnection : IConnectionTarget, ISerialSession, IDisp
                         // text is read as hex bytes.
                         if (what.StartsWith("\""))
                         {
-                            what = KeyValueSplitter.FromQuotedSource(what);
+                            what = KeyValueSplitter.Unescape(what);
                             data = Encoding.ASCII.GetBytes(what);
                         }
                         else

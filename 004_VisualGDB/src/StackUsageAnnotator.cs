@@ -295,7 +295,7 @@ internal class StackUsageAnnotator : IAnnotationProvider2, IAnnotationBase
 
 		public FrameworkElement CreateInstance()
 		{
-			string str = KeyValueSplitter.f1((long) _function.Address, true);
+			string str = KeyValueSplitter.FormatSize((long) _function.Address, true);
 
 			if (_function.MemoryName != null && _owner._hasMultipleMemories)
 				str += " in " + _function.MemoryName;

@@ -73,7 +73,7 @@ public class StatementDefinitionParser : ParserBase
 						dependencies.Add(new StatementSelector.PathStatementSelector(dep.Substring(5).Trim()));
 					else
 					{
-						var kv = KeyValueSplitter.ParseDefine(dep, '.', dep, null);
+						var kv = KeyValueSplitter.SplitAtNearestSeparator(dep, '.', dep, null);
 						var types2 = SplitPathAlternatives(kv.Key);
 						// "X.file" selects files by path type, "refs.Y" matches all statements of
 						// the kinds in Y, and any other entry selects statements by name.
@@ -125,7 +125,7 @@ public class StatementDefinitionParser : ParserBase
 				string insert = fields.GetOrDefault("insert");
 				if (insert != null)
 				{
-					var kv = KeyValueSplitter.ParseDefine(insert, ' ', insert, null);
+					var kv = KeyValueSplitter.SplitAtNearestSeparator(insert, ' ', insert, null);
 					switch (kv.Key?.ToLower())
 					{
 						case "error":
@@ -216,7 +216,7 @@ public class StatementDefinitionParser : ParserBase
 					throw new ParserSetting("Array 'subformat' component should be the last one", backtrace);
 				if (token.StartsWith("%"))
 				{
-					var kw = KeyValueSplitter.ParseDefine(token, '=', token, null);
+					var kw = KeyValueSplitter.SplitAtNearestSeparator(token, '=', token, null);
 					var item = new SubformatComponent
 					{
 						Name = kw.Key.TrimStart(new char[] { '%' })

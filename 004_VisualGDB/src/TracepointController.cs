@@ -121,7 +121,7 @@ public class TracepointController : ObservableBase, IObservableTracingController
 				if (seconds > 1 && count > 0)
 				{
 					var perSec = (count - s.Bytes) / seconds;
-					speed = ", " + KeyValueSplitter.f1(count, true) + " total, " + KeyValueSplitter.f1((long) perSec, true) + "/sec";
+					speed = ", " + KeyValueSplitter.FormatSize(count, true) + " total, " + KeyValueSplitter.FormatSize((long) perSec, true) + "/sec";
 				}
 			}
 			// Every call adds a sample, so the window is only as dense as the status polling.

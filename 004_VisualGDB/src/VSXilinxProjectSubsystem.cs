@@ -65,7 +65,7 @@ class AppSourcesFolder : FolderNode<XilinxVitisProject, ExternalProjectImages.Ex
                     // Splits the relative path at the first backslash; a null key means no
                     // backslash, so the entry is a file directly in this folder, while a key such
                     // as "src" for "src\\a.c" becomes a subfolder.
-                    var projectSubpath = KeyValueSplitter.ParseDefine(NativePath.GetRelativePath2(projectDir, fullPath, false), '\\', null, null);
+                    var projectSubpath = KeyValueSplitter.SplitAtNearestSeparator(NativePath.GetRelativePath2(projectDir, fullPath, false), '\\', null, null);
 
                     if (projectSubpath.Key == null)
                     {
@@ -122,7 +122,7 @@ class AppSourcesFolder : FolderNode<XilinxVitisProject, ExternalProjectImages.Ex
                         var relativePath = i.Substring(projectDir.Length + 1).TrimStart(new char[] { '\\' });
                         // With no backslash left, the whole relative path is used as the key, so
                         // only the first segment under this folder becomes a child directory.
-                        var splitPath = KeyValueSplitter.ParseDefine(relativePath, '\\', relativePath, null);
+                        var splitPath = KeyValueSplitter.SplitAtNearestSeparator(relativePath, '\\', relativePath, null);
                         var dir = splitPath.Key;
                         if (!string.IsNullOrEmpty(dir))
                             addedDirs.Add(dir);

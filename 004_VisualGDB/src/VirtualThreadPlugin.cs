@@ -134,12 +134,12 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 			CoreThread me = th as CoreThread;
 			// Backups only ever hold default-core registers, so other cores are read directly.
 			if (me != null && IsMultiCore && me.CoreNumber != _CoreIds[0])
-				return KeyValueSplitter.ParseOptionalInteger(_Connection.EvaluateExpression("$pc", me.CoreNumber, -1, true));
+				return KeyValueSplitter.TryParseNumber(_Connection.EvaluateExpression("$pc", me.CoreNumber, -1, true));
 
 			// No overrides are active, so the live registers belong to the executing code.
 			// Otherwise the backup holds its real PC.
 			if (_GdbMonitorRegisterBackups.Count == 0)
-				return KeyValueSplitter.ParseOptionalInteger(_Connection.EvaluateExpression("$pc", IsMultiCore ? _CoreIds[0] : -1, -1, true));
+				return KeyValueSplitter.TryParseNumber(_Connection.EvaluateExpression("$pc", IsMultiCore ? _CoreIds[0] : -1, -1, true));
 
 			if (!_GdbMonitorRegisterBackups.TryGetValue("pc", out var val))
 				if (!_GdbMonitorRegisterBackups.TryGetValue("r15", out val))
@@ -341,7 +341,7 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 
 		GdbSession.StripRepeats(ref str);
 		if (str.StartsWith("\"") && str.EndsWith("\""))
-			return KeyValueSplitter.UnescapeGdbExpression(str);
+			return KeyValueSplitter.Unescape(str);
 
 		var expr = ExpressionEvaluatorHelper.Parse(str, new CTypeParser.TypeDescriptor.PointerType(), _Connection.PrimitiveTypes.ProcessingSettings) as VisualGDBExpressions.ExpressionValue.Integral;
 		
@@ -355,10 +355,10 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 			int idx = expr.Suffix.IndexOf(">");
 			// With no closing '>', the whole suffix is used.
 			if (idx != -1)
-				return KeyValueSplitter.UnescapeGdbExpression(expr.Suffix.Substring(idx + 1).Trim());
+				return KeyValueSplitter.Unescape(expr.Suffix.Substring(idx + 1).Trim());
 		}
 
-		return KeyValueSplitter.UnescapeGdbExpression(expr.Suffix.Trim());
+		return KeyValueSplitter.Unescape(expr.Suffix.Trim());
 	}
 
 	public SimpleInstruction[] DisassembleMemory(string expression, int wordCount)

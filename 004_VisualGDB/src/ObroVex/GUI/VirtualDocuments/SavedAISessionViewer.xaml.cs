@@ -174,7 +174,7 @@ namespace ObroVex.GUI.VirtualDocuments
 										// input run.
 										var nextLine = msgLines.TryGet(i + 1);
 										bool isNextLineCode = nextLine != null && nextLine.StartsWith("```");
-										if (!KeyValueSplitter.IsNullOrWhiteSpace(lineText) && !isNextLineCode)
+										if (!string.IsNullOrWhiteSpace(lineText) && !isNextLineCode)
 											isUserInputLine = true;
 
 										if (isUserInputLine)

@@ -223,7 +223,7 @@ namespace VisualGDB.WPF.CMake
 
 						foreach (var e in value ?? new string[0])
 						{
-							var pair = KeyValueSplitter.ParseDefine(e, '=', null, null);
+							var pair = KeyValueSplitter.SplitAtNearestSeparator(e, '=', null, null);
 							if (pair.Value != null)
 							{
 								d.Contents[pair.Key] = new JSONObject.String { Value = pair.Value };

@@ -301,7 +301,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 				{
 					var helper = AppHost.CreateWebDownloader();
 					string url = $"https://updates.example/checkupdate?ver={ProductInfo.Version}&vsver={hack}";
-					var response = KeyValueSplitter.ParseDefine(helper.DownloadString(url), '|', null, null);
+					var response = KeyValueSplitter.SplitAtNearestSeparator(helper.DownloadString(url), '|', null, null);
 					if (!Uri.TryCreate(response.Key, UriKind.Absolute, out var updateUri) || (updateUri.Scheme != Uri.UriSchemeHttps && updateUri.Scheme != Uri.UriSchemeHttp))
 						return;
 					var update = new ParsedUpdate() { Text = response.Value, URL = response.Key };
@@ -488,7 +488,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 				var wr = _SessionWrapper;
 				if (wr != null)
 				{
-					var replacedWith = KeyValueSplitter.FirstWord(line, ' ', null);
+					var replacedWith = KeyValueSplitter.GetPrefix(line, ' ', null);
 					// Abbreviations of "signal" from three to six letters count as a signal
 					// command. "sig 11" and "signa SIGINT" match; "si 11" (too short) and
 					// "signals" (too long) do not. The signal is queued on the session rather than
@@ -496,7 +496,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 					if (replacedWith != null && replacedWith.Length >= 3 && replacedWith.Length <= 6 && replacedWith == "signal".Substring(0, replacedWith.Length))
 					{
 						//This is a signal command.
-						var newSignal = KeyValueSplitter.SecondWord(line, ' ', null);
+						var newSignal = KeyValueSplitter.ExtractValue(line, ' ', null);
 						wr.Session.QueueSignal(newSignal);
 						AppHost.ActionRunner.ActiveSession?.SetLastResumeCommand("-exec-continue", false);
 						return;
