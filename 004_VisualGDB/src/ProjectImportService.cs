@@ -30,7 +30,7 @@ class ProjectImportService : IProjectImportService
 		BuildLogSink expander = new BuildLogSink();
 		foreach (var kv in dictionary)
 		{
-			expander.AddVariable(kv.Key, kv.Value);
+			expander.SetVariableValue(kv.Key, kv.Value);
 		}
 		return new VariableExpanderWrapper(expander);
   	}
@@ -55,6 +55,6 @@ class ProjectImportService : IProjectImportService
 	{
 		private readonly BuildLogSink expander;
 		public VariableExpanderWrapper(BuildLogSink expander) { this.expander = expander; }
-		public string ExpandVariables(string text) { return expander.Expand(text); }
+		public string ExpandVariables(string text) { return expander.ExpandVariables(text); }
 	}
 }

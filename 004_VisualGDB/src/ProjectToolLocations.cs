@@ -7,7 +7,7 @@ public static class ProjectToolLocations
 {
     public static Microsoft.Win32.RegistryKey OpenImporterSettingsKey(IReconfigurableProjectImporter i)
     {
-        return AppHost.x2(@"Settings\EmbeddedProjectConfigurators\" + i.UniqueID, true);
+        return AppHost.OpenRegistryKey(@"Settings\EmbeddedProjectConfigurators\" + i.UniqueID, true);
     }
 
     public static Dictionary<string, string> GetToolLocations(IReconfigurableProjectImporter i)
