@@ -203,6 +203,58 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// One argument of a command line typed in a terminal: where it starts and ends in the line
+    /// (end exclusive) and its text as written, quotes and escapes included.
+    /// </summary>
+    public struct CommandChunk
+    {
+        public readonly int index;
+        public readonly int end;
+        public readonly string parsedToken;
+
+        public CommandChunk(int index, int end, string parsedToken)
+        {
+            this.index = index;
+            this.end = end;
+            this.parsedToken = parsedToken;
+        }
+    }
+
+    /// <summary>
+    /// Splits a terminal command line into its arguments at white space outside double quotes.
+    /// Where the shell takes backslash escapes (supportsEscapedSlashes), a backslash keeps the
+    /// next character in the argument ("a\ b" is one argument).
+    /// </summary>
+    public static System.Collections.Generic.List<CommandChunk> ParseCommandLine(string line, bool supportsEscapedSlashes)
+    {
+        var result = new System.Collections.Generic.List<CommandChunk>();
+        int start = -1;
+        bool inQuotes = false;
+        for (int i = 0; i < line.Length; i++)
+        {
+            char c = line[i];
+            if (start == -1)
+            {
+                if (char.IsWhiteSpace(c))
+                    continue;
+                start = i;
+            }
+            if (c == '\\' && supportsEscapedSlashes && i + 1 < line.Length)
+                i++;
+            else if (c == '"')
+                inQuotes = !inQuotes;
+            else if (char.IsWhiteSpace(c) && !inQuotes)
+            {
+                result.Add(new CommandChunk(start, i, line.Substring(start, i - start)));
+                start = -1;
+            }
+        }
+        if (start != -1)
+            result.Add(new CommandChunk(start, line.Length, line.Substring(start)));
+        return result;
+    }
+
+    /// <summary>
     /// Turns one argument as SplitArguments gives it into its value: quotes are dropped and \"
     /// becomes a quote ("a b" gives a b; x=\"1\" gives x="1").
     /// </summary>
