@@ -27,15 +27,15 @@ class PicoSdkFolderNode : FolderItem
             {
                 // This folder is the source directory of the Pico SDK
                 ShortName = "Pico SDK";
-                ((SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>)this).IconIndex = CMakeImageIndex.Pico_SdkSource_Folder;
-                overlayIconIndex = CMakeImageIndex.Pico_SdkSource_Folder;
+                IconIndex = CMakeImageIndex.RaspberryPi;
+                overlayIconIndex = CMakeImageIndex.RaspberryPi;
             }
             else
             {
                 // The default branch resets name and icons so a node reused for another folder
                 // does not keep the SDK label.
                 ShortName = s.Name;
-                ((SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>)this).IconIndex = CMakeImageIndex.Folder_Normal_Closed;
+                IconIndex = CMakeImageIndex.Folder_Normal_Closed;
                 overlayIconIndex = CMakeImageIndex.Folder_Normal_Open;
             }
         }
