@@ -22,7 +22,7 @@ namespace GardaTec.Search
 	/// <summary>
 	/// Interaction logic for SearchResultsToolWindow.xaml
 	/// </summary>
-	public class SearchResultsToolWindow : UserControl, System.Windows.Markup.IComponentConnector
+	public partial class SearchResultsToolWindow : UserControl
 	{
 		public SearchResultsToolWindow.ModelImpl Model { get; }
 
@@ -284,51 +284,6 @@ namespace GardaTec.Search
 			{
 				_AttachedMultiSearch?.AbortSearch();
 			}
-		}
-
-		/// <summary>
-		/// InitializeComponent
-		/// </summary>
-		[System.Diagnostics.DebuggerNonUserCode]
-		[System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-		public void InitializeComponent()
-		{
-			if (_contentLoaded)
-			{
-				return;
-			}
-			_contentLoaded = true;
-			System.Uri resourceLocater = new System.Uri("/VisualGDBCore;component/search/searchresultstoolwindow.xaml", System.UriKind.Relative);
-
-			System.Windows.Application.LoadComponent(this, resourceLocater);
-		}
-
-		private bool _contentLoaded;
-
-		/// <summary>
-		/// Connect
-		/// </summary>
-		[System.Diagnostics.DebuggerNonUserCode]
-		[System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-		void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-				case 1:
-				((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.Stop_Click);
-				return;
-				case 2:
-				((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.Refresh_Click);
-				return;
-				case 3:
-				((Dravidor.GUI.Portable.Controls.Trees.GridTreeView)(target)).MouseDoubleClick += new System.Windows.Input.MouseButtonEventHandler(this.TreeView_DoubleClick);
-				return;
-				case 4:
-				((System.Windows.Controls.MenuItem)(target)).Click += new System.Windows.RoutedEventHandler(this.GoToMatch_Click);
-				return;
-			}
-			this._contentLoaded = true;
 		}
 	}
 }

@@ -6,6 +6,7 @@ using VisualGDB.Common_GUI.WPF;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.FilesAndLists;
+using Dravidor.GUI.WPF.FilesAndLists;
 using VisualGDB.Core.CMakeClient;
 
 namespace VisualGDB.WPF.CMake
@@ -32,7 +33,7 @@ namespace VisualGDB.WPF.CMake
 		public static ResourceDirectoryReference Run(RemoteHostSettings buildHost, string sourceDirectory)
 		{
 			var model = new ModelImpl(buildHost, sourceDirectory);
-			return AppHost.DialogHelper.ShowModelBasedWindow<ResourceDirectoryReference>(model);
+			return AppHost.GUIService.ShowModelBasedWindow<ResourceDirectoryReference>(model);
 		}
 
 		public class ModelImpl : IModalViewModelWithResult<ResourceDirectoryReference>
