@@ -21,4 +21,9 @@ public interface SettingsFileFilter
 	/// null when none is.
 	/// </summary>
 	ToolWindowHostBase ActiveHost { get; }
+
+	/// <summary>
+	/// The settings of the open solution; null when the IDE has none for it.
+	/// </summary>
+	ISolutionSettings SolutionSettings { get; }
 }

@@ -41,12 +41,12 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
             {
                 PersistentTracepointCollection.TracepointRecord _Tracepoint;
                 public string UserFriendlyName { get; }
-                public TracepointWrapper(PersistentTracepointCollection.TracepointRecord t, Dictionary<ZalmeZa.FileFormats.TraceFiles.PersistentTracepointLocation, TracepointCustomizationRecord> customizationDict)
+                public TracepointWrapper(PersistentTracepointCollection.TracepointRecord t, Dictionary<ZalmeZa.FileFormats.TraceFiles.PersistentTracepointLocation, TraceViewingPreferences.TracepointCustomizationRecord> customizationDict)
                 {
                     _Tracepoint = t;
                     // A name override from the customization record takes precedence over the
                     // cached name.
-                    UserFriendlyName = customizationDict.GetOrDefault(t.Tracepoint.Location)?.NameOverride ?? t.Cache.UserFriendlyName;
+                    UserFriendlyName = customizationDict.GetOrDefault(t.Tracepoint.Location).NameOverride ?? t.Cache.UserFriendlyName;
                 }
                 public override string ToString() => UserFriendlyName;
             }
@@ -130,7 +130,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
             }
             catch(Exception ex)
             {
-                Dialogs2.HandleError(ex, true);
+                Dialogs2.ReportException(ex, true);
                 // Any failure, including declining the overwrite, keeps the dialog open so the
                 // user can change the name or scope.
                 e.Cancel = true;
