@@ -8,6 +8,25 @@ using System.Text;
 public static class KeyValueSplitter
 {
     /// <summary>
+    /// How FormatCount words the noun.
+    /// </summary>
+    public enum LocalizationKey
+    {
+        /// <summary>
+        /// The noun in the plural unless the count is 1.
+        /// </summary>
+        Plural,
+    }
+
+    /// <summary>
+    /// The count with its noun ("1 event", "3 events").
+    /// </summary>
+    public static string FormatCount(int count, string noun, LocalizationKey key)
+    {
+        return MeldeTia.Tools.DataExtensions.Pluralize(count, noun);
+    }
+
+    /// <summary>
     /// Turns a C string literal as GDB/MI prints it ("text\n" with its quotes) into its text. Text
     /// that does not start with a quote is returned unchanged; a missing closing quote ends the
     /// text at the end of the input.
@@ -114,6 +133,38 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// The part of the text after the first separator ("KEY=value" gives value; "signal SIGINT"
+    /// gives SIGINT); defaultValue when there is no separator.
+    /// </summary>
+    public static string ExtractValue(string text, char separator, string defaultValue)
+    {
+        int index = text == null ? -1 : text.IndexOf(separator);
+        return index == -1 ? defaultValue : text.Substring(index + 1);
+    }
+
+    /// <summary>
+    /// The spaces and tabs that start the line ("" when there are none).
+    /// </summary>
+    public static string GetLeadingWhitespace(string line)
+    {
+        int length = 0;
+        while (length < line.Length && (line[length] == ' ' || line[length] == '\t'))
+            length++;
+        return line.Substring(0, length);
+    }
+
+    /// <summary>
+    /// The text in double quotes when it holds white space, so that it stays one argument of a
+    /// command line; otherwise the text as it is.
+    /// </summary>
+    public static string QuoteIfNeeded(string text)
+    {
+        if (text != null && text.IndexOfAny(new[] { ' ', '\t' }) != -1)
+            return "\"" + text + "\"";
+        return text;
+    }
+
+    /// <summary>
     /// Splits a command line into its arguments at whitespace outside double quotes. Each
     /// argument keeps its quotes and backslashes as written; UnescapeArgument removes them.
     /// </summary>
@@ -148,6 +199,58 @@ public static class KeyValueSplitter
         }
         if (inArgument)
             result.Add(current.ToString());
+        return result;
+    }
+
+    /// <summary>
+    /// One argument of a command line typed in a terminal: where it starts and ends in the line
+    /// (end exclusive) and its text as written, quotes and escapes included.
+    /// </summary>
+    public struct CommandChunk
+    {
+        public readonly int index;
+        public readonly int end;
+        public readonly string parsedToken;
+
+        public CommandChunk(int index, int end, string parsedToken)
+        {
+            this.index = index;
+            this.end = end;
+            this.parsedToken = parsedToken;
+        }
+    }
+
+    /// <summary>
+    /// Splits a terminal command line into its arguments at white space outside double quotes.
+    /// Where the shell takes backslash escapes (supportsEscapedSlashes), a backslash keeps the
+    /// next character in the argument ("a\ b" is one argument).
+    /// </summary>
+    public static System.Collections.Generic.List<CommandChunk> ParseCommandLine(string line, bool supportsEscapedSlashes)
+    {
+        var result = new System.Collections.Generic.List<CommandChunk>();
+        int start = -1;
+        bool inQuotes = false;
+        for (int i = 0; i < line.Length; i++)
+        {
+            char c = line[i];
+            if (start == -1)
+            {
+                if (char.IsWhiteSpace(c))
+                    continue;
+                start = i;
+            }
+            if (c == '\\' && supportsEscapedSlashes && i + 1 < line.Length)
+                i++;
+            else if (c == '"')
+                inQuotes = !inQuotes;
+            else if (char.IsWhiteSpace(c) && !inQuotes)
+            {
+                result.Add(new CommandChunk(start, i, line.Substring(start, i - start)));
+                start = -1;
+            }
+        }
+        if (start != -1)
+            result.Add(new CommandChunk(start, line.Length, line.Substring(start)));
         return result;
     }
 
@@ -201,6 +304,64 @@ public static class KeyValueSplitter
     public static string Quote(string text)
     {
         return "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+    }
+
+    /// <summary>
+    /// Reads a size as FormatSize writes it without the unit: a number (hexadecimal with 0x or
+    /// decimal) with an optional K, M or G suffix for kilo-, mega- or gigabytes ("64K", "1M",
+    /// "0x100000"); null when the text is no such size.
+    /// </summary>
+    public static ulong? ParseSize(string text)
+    {
+        if (text == null)
+            return null;
+        text = text.Trim();
+        ulong multiplier = 1;
+        if (text.Length > 0 && !text.StartsWith("0x", System.StringComparison.OrdinalIgnoreCase))
+        {
+            switch (char.ToUpperInvariant(text[text.Length - 1]))
+            {
+                case 'K': multiplier = 1024; break;
+                case 'M': multiplier = 1024 * 1024; break;
+                case 'G': multiplier = 1024 * 1024 * 1024; break;
+            }
+            if (multiplier != 1)
+                text = text.Substring(0, text.Length - 1).Trim();
+        }
+        if (!ParseULong(text, out var value) || value > ulong.MaxValue / multiplier)
+            return null;
+        return value * multiplier;
+    }
+
+    /// <summary>
+    /// Parses an unsigned 32-bit number, hexadecimal with a 0x prefix or decimal; null when the
+    /// text is no such number.
+    /// </summary>
+    public static uint? TryParseUInt(string text)
+    {
+        if (!ParseULong(text, out var value) || value > uint.MaxValue)
+            return null;
+        return (uint)value;
+    }
+
+    /// <summary>
+    /// The bytes written in hexadecimal, two digits a byte, white space between them allowed
+    /// ("01 02 ff" or "0102FF").
+    /// </summary>
+    public static byte[] ParseHex(string text)
+    {
+        var digits = new StringBuilder();
+        foreach (char c in text)
+        {
+            if (!char.IsWhiteSpace(c))
+                digits.Append(c);
+        }
+        if (digits.Length % 2 != 0)
+            throw new System.FormatException("Odd number of hexadecimal digits: " + text);
+        byte[] result = new byte[digits.Length / 2];
+        for (int i = 0; i < result.Length; i++)
+            result[i] = byte.Parse(digits.ToString(i * 2, 2), NumberStyles.HexNumber);
+        return result;
     }
 
     /// <summary>
