@@ -33,4 +33,9 @@ public interface SettingsFileFilter
 	/// without the debugger.
 	/// </summary>
 	void OpenGDBSession(VisualGDB.GDBSessionLaunchOptions options, bool debugging);
+
+	/// <summary>
+	/// The settings of the open solution; null when the IDE has none for it.
+	/// </summary>
+	ISolutionSettings SolutionSettings { get; }
 }
