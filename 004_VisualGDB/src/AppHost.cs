@@ -178,6 +178,18 @@ public static partial class AppHost
 	}
 
 	/// <summary>
+	/// Lets the user pick a file on the computer that the runner is connected to, starting in
+	/// initialDir with initialValue in the path box; null when cancelled. A save dialog takes the
+	/// path typed into the box.
+	/// </summary>
+	public static string ShowRemoteFileDialog(CommandRunner2 runner, string initialValue, string initialDir, string hostName, FileDialogType type)
+	{
+		string title = (type == FileDialogType.Save ? "Save a file" : "Select a file") + " on " + (hostName ?? runner.HostName);
+		var dlg = new RemoteBrowseDialog(runner, title, initialDir, initialValue, null, false);
+		return ShowDialog(dlg) == true ? dlg.SelectedPath : null;
+	}
+
+	/// <summary>
 	/// Creates an empty temporary file and returns its path; the caller deletes it.
 	/// </summary>
 	public static string GetTempFileName()

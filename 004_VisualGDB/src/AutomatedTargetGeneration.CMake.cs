@@ -160,7 +160,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         {
             using (CommandRunner2 runner = AppHost.ActionRunner.Instance.Connect(m_Project.RemoteHost, ConnectionPurpose.FileBrowsing, null))
             {
-                selectedFile = AppHost.ShowRemoteFileDialog(new NameResolver(runner.Session), null, directory.Path, m_Project.RemoteHost.HostName, FileDialogType.Open, false);
+                selectedFile = AppHost.ShowRemoteFileDialog(runner, null, directory.Path, m_Project.RemoteHost.HostName, FileDialogType.Open);
                 if (selectedFile == null)
                     throw new OperationCanceledException();
             }

@@ -182,36 +182,36 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 				CommandId id = (CommandId)command;
 				switch (id)
 				{
-					case CommandId.d1:
+					case CommandId.ReloadCMakeProject:
 						bqb.CompleteLoad(false);
 						break;
-					case CommandId.o:
+					case CommandId.CleanAndReconfigureCMake:
 						bqb.CompleteLoad(true);
 						break;
-					case CommandId.w:
-					case CommandId.i:
-						bqb.StartDebugSession(id == CommandId.i, null);
+					case CommandId.LaunchCMakeDebugger:
+					case CommandId.CleanAndLaunchCMakeDebugger:
+						bqb.StartDebugSession(id == CommandId.CleanAndLaunchCMakeDebugger, null);
 						break;
-					case CommandId.d:
+					case CommandId.Build:
 						bqb.BuildTarget(null, VirtualProjectBuildType.Build, true, false);
 						break;
-					case CommandId.h:
+					case CommandId.CancelCMakeInitialization:
 						bqb.Stop();
 						break;
-					case CommandId.j:
+					case CommandId.AddVirtualTargetFolder:
 						bqb.ProjectModeSettings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder { Name = "New Virtual Folder" });
 						bqb.o2();
 						bqb.ScheduleReload(false);
 						bqb.ShowSourceFile(new BrowseSettings("vfolder://New Virtual Folder"), true);
 						break;
-					case CommandId.e:
+					case CommandId.ReferenceCMakeFolder:
 						bqb.m1.a(null);
 						break;
-					case CommandId.b1:
-					case CommandId.z:
+					case CommandId.AddModuleDirectory:
+					case CommandId.AddPrefixDirectory:
 						bqb.AddReferenceDirectory(id);
 						break;
-					case CommandId.y:
+					case CommandId.AddDebugOnlyTarget:
 						bqb.SelectDebugExecutable();
 						break;
 				}
@@ -235,24 +235,24 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 			{
 				switch ((CommandId)command)
 				{
-					case CommandId.d1:
-					case CommandId.w:
-					case CommandId.i:
+					case CommandId.ReloadCMakeProject:
+					case CommandId.LaunchCMakeDebugger:
+					case CommandId.CleanAndLaunchCMakeDebugger:
 						// Build state decides what is enabled: reload and debug are off while in
 						// state d, and stop is on only in d. Full reload needs state a, and build
 						// needs state b.
 						return bqb.q_2.c != BuildState.d;
-					case CommandId.o:
+					case CommandId.CleanAndReconfigureCMake:
 						return bqb.q_2.c == BuildState.a;
-					case CommandId.h:
+					case CommandId.CancelCMakeInitialization:
 						return bqb.q_2.c == BuildState.d;
-					case CommandId.j:
-					case CommandId.e:
-					case CommandId.b1:
-					case CommandId.z:
-					case CommandId.y:
+					case CommandId.AddVirtualTargetFolder:
+					case CommandId.ReferenceCMakeFolder:
+					case CommandId.AddModuleDirectory:
+					case CommandId.AddPrefixDirectory:
+					case CommandId.AddDebugOnlyTarget:
 						return true;
-					case CommandId.d:
+					case CommandId.Build:
 						return bqb.q_2.c == BuildState.b;
 				}
 			}

@@ -538,7 +538,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		// fallback.
 		PythonEnvironment python = configuration.m ?? PythonLocator.Instance.FindEnvironment(new PythonClientSubsystem.IdfCheckoutSource(_settings.IDFCheckout)) ?? throw new Exception("Missing Python");
 
-		if (command == CommandId.v2)
+		if (command == CommandId.ReadPartition)
 		{
 			string fileName = AppHost.GUIService.CommonDialogs.ShowFileDialog(new FileBrowseRequest(FileDialogType.Save, "Save Partition Contents", "Binary Files|*.bin"));
 			// A cancelled dialog aborts without touching the device.

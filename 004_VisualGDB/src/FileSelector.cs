@@ -320,7 +320,7 @@ public class FileSelector : ControlBase2
 				// falls through to the local dialogs.
 				if (!string.IsNullOrEmpty(ak?.HostName))
 				{
-					a = AppHost.DisplayRemoteFileDialog(a, ak, this.InitialDirectory, this.dialogType);
+					a = new HostSettingsPersister(ak).BrowseFile(new FileBrowseRequest { Type = this.dialogType, InitialDir = this.InitialDirectory, InitialValue = a });
 				}
 				else
 				{

@@ -97,9 +97,9 @@ internal class SourceFileItem : ProjectItemBase2<CMakeProject, IconCatalog.Image
 			else if (command is CommandId)
 			{
 				CommandId id = (CommandId)command;
-				if (id == CommandId.x)
+				if (id == CommandId.PreprocessFile)
 					item.s1.BuildSourceFile(item.l2.c, SingleFileBuildMode.Preprocess);
-				else if (id == CommandId.s)
+				else if (id == CommandId.AssembleFile)
 					item.s1.BuildSourceFile(item.l2.c, SingleFileBuildMode.Assemble);
 			}
 		}
@@ -109,9 +109,9 @@ internal class SourceFileItem : ProjectItemBase2<CMakeProject, IconCatalog.Image
 			if (command is CommandId)
 			{
 				CommandId id = (CommandId)command;
-				if (id == CommandId.x)
+				if (id == CommandId.PreprocessFile)
 					return item.s1.CanBuildSourceFile(item.l2.c, SingleFileBuildMode.Preprocess);
-				if (id == CommandId.s)
+				if (id == CommandId.AssembleFile)
 					return item.s1.CanBuildSourceFile(item.l2.c, SingleFileBuildMode.Assemble);
 				// Null tells the caller this handler does not decide the command's status.
 				return null;

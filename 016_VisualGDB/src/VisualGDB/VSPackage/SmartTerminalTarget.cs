@@ -184,7 +184,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 		// The connection only lives for the duration of the remote dialog.
 		using (CommandRunner2 connection = AppHost.ActionRunner.Connections.Connect(host, ConnectionMode.Default, null))
 		{
-			return new DocumentPath(AppHost.ShowRemoteFileDialog(new RemoteFileBrowser(connection.FileAccess), null, path.FullPath, host.HostName, FileDialogType.Open, false), path.TargetID, null);
+			return new DocumentPath(AppHost.ShowRemoteFileDialog(connection, null, path.FullPath, host.HostName, FileDialogType.Open), path.TargetID, null);
 		}
 	}
 
