@@ -49,7 +49,7 @@ internal class CodeMapCommandProvider : ICodeMapBackend
         {
             // Only the first node that belongs to this language service is navigated to; nodes
             // from other services are skipped, and false tells the host nothing was handled.
-            if (node.GetLanguageServiceGuid() == typeof(CppLanguageServiceObject).GUID)
+            if (node.LanguageId == typeof(CppLanguageServiceObject).GUID)
             {
                 CodeSenseProjectWrapper project = service.ProjectManager.GetActiveNonClosingEngine() as CodeSenseProjectWrapper;
                 if (project == null) return false;
@@ -101,11 +101,11 @@ internal class CodeMapCommandProvider : ICodeMapBackend
         // "???" is the placeholder GetOrCreateNode stores for a named entity with an empty name.
         // It still counts as named here (hasName is computed first) but is passed on as a null
         // name, so the key round-trips to the same entity.
-        string name = node.GetSymbolName();
+        string name = node.QueryPath;
         bool hasName = !string.IsNullOrEmpty(name);
         if (name == "???") name = null;
 
-        return new EntityModel.EntityKey(node.GetId(), hasName, name);
+        return new EntityModel.EntityKey(node.NodeId, hasName, name);
     }
 
     internal static CodeNode GetOrCreateNode(CodeMapContext context, EntityModel.EntityKey key, NodeKind kind, bool stripScope)
@@ -125,17 +125,17 @@ internal class CodeMapCommandProvider : ICodeMapBackend
             {
                 // With scope stripping the short name is shown and the qualified name is kept as
                 // the full name.
-                node.SetDisplayName(SymbolNameParser.StripScope(key.ID, NameFormat.Unqualified));
-                node.SetFullName(key.GetDisplayName());
+                node.Label = SymbolNameParser.StripScope(key.ID, NameFormat.Unqualified);
+                node.Description = key.GetDisplayName();
             }
             else
-                node.SetDisplayName(key.GetDisplayName());
+                node.Label = key.GetDisplayName();
 
-            node.SetKind(kind);
+            node.NodeCategory = kind;
             // An empty symbol name would make ToNodeKey treat the node as unnamed, so "???" is
             // stored to keep HasName true.
             if (key.HasName)
-                node.SetSymbolName(string.IsNullOrEmpty(key.Name) ? "???" : key.Name);
+                node.QueryPath = string.IsNullOrEmpty(key.Name) ? "???" : key.Name;
         }
         return node;
     }
@@ -144,7 +144,7 @@ internal class CodeMapCommandProvider : ICodeMapBackend
     {
         EntityModel.EntityKey key = ToNodeKey(node);
         EntityModel.RelationQueryNode info = new EntityModel.RelationQueryNode { HasName = key.HasName, ID = key.ID };
-        NodeKind kind = node.GetKind();
+        NodeKind kind = node.NodeCategory;
         // Functions ask for call, override and data-use edges and types for inheritance edges; any
         // other kind leaves Kinds at its default.
         if (kind == NodeKind.Function)
@@ -329,7 +329,7 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
                 CodeNode node = nodes[i];
                 // Selected nodes from other language services, or of a kind this command does not
                 // accept, are ignored.
-                if (node.GetLanguageServiceGuid() != typeof(CppLanguageServiceObject).GUID || node.GetKind() != sourceKind)
+                if (node.LanguageId != typeof(CppLanguageServiceObject).GUID || node.NodeCategory != sourceKind)
                     continue;
 
                 ReferenceSearch.QuerySpec spec = default(ReferenceSearch.QuerySpec);
@@ -358,7 +358,7 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
                             provider.service.BeginInvoke(new ThreadStart(delegate
                             {
                                 promptShown.Set();
-                                proceed = MessageBox.Show("Found " + query.Results.Length.ToString() + " results for '" + node.GetDisplayName() + "'. Displaying all of them may take a long time. Do you want to proceed?", "Clang IntelliSense", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes;
+                                proceed = MessageBox.Show("Found " + query.Results.Length.ToString() + " results for '" + node.Label + "'. Displaying all of them may take a long time. Do you want to proceed?", "Clang IntelliSense", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes;
                                 dismissed.Set();
                             }));
                             // If the prompt has not started within 5 seconds, the results are
@@ -483,7 +483,7 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
             NodeKind[] kinds = NodeKinds;
             foreach (CodeNode node in context.GetSelectedNodes())
             {
-                if (node.GetLanguageServiceGuid() != typeof(CppLanguageServiceObject).GUID || !ArrayComparer.ContainsValue<NodeKind>(kinds, node.GetKind()))
+                if (node.LanguageId != typeof(CppLanguageServiceObject).GUID || !ArrayComparer.ContainsValue<NodeKind>(kinds, node.NodeCategory))
                     continue;
 
                 CodeSenseProjectWrapper project = provider.service.ProjectManager.GetActiveNonClosingEngine() as CodeSenseProjectWrapper;
