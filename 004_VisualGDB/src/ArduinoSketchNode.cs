@@ -112,8 +112,8 @@ internal class ArduinoSketchNode : SourceItemNode
 
 		public override bool? GetCommandState(object command)
 		{
-			// CommandId.a is always reported as enabled and refreshes the code model.
-			if (command is CommandId && (CommandId)command == CommandId.a)
+			// CommandId.Refresh is always reported as enabled and refreshes the code model.
+			if (command is CommandId && (CommandId)command == CommandId.Refresh)
 				return true;
 
 			if (command is ProjectTreeCommand)
@@ -135,7 +135,7 @@ internal class ArduinoSketchNode : SourceItemNode
 
 		public override void ExecuteCommand(ICommandSource args, object command)
 		{
-			if (command is CommandId && (CommandId)command == CommandId.a)
+			if (command is CommandId && (CommandId)command == CommandId.Refresh)
 			{
 				a.CodeModelSource.e();
 				return;

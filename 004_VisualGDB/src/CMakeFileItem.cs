@@ -88,16 +88,16 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 			{
 				switch (id)
 				{
-					case CommandId.h:
+					case CommandId.AssembleFile:
 						owner.project.StartSingleFileBuild(owner.Value2.d, SingleFileBuildMode.Assemble);
 						return;
-					case CommandId.j1:
+					case CommandId.PreprocessFile:
 						owner.project.StartSingleFileBuild(owner.Value2.d, SingleFileBuildMode.Preprocess);
 						return;
-					case CommandId.q:
+					case CommandId.IncludeInBuild:
 						owner.project.l.q2(owner.c, true);
 						return;
-					case CommandId.k1:
+					case CommandId.ExcludeFromBuild:
 						owner.project.l.q2(owner.c, false);
 						return;
 					case CommandId.t2:
@@ -131,17 +131,17 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 			{
 				switch (id)
 				{
-					case CommandId.h:
+					case CommandId.AssembleFile:
 						return IsEditable && owner.project.TryBuildSingleFile(owner.Value2.d, SingleFileBuildMode.Assemble);
-					case CommandId.j1:
+					case CommandId.PreprocessFile:
 						return IsEditable && owner.project.TryBuildSingleFile(owner.Value2.d, SingleFileBuildMode.Preprocess);
-					case CommandId.q:
+					case CommandId.IncludeInBuild:
 						// Include is offered only while the Read option is unset and exclude only
 						// while it is set, so at most one of the two is enabled.
 						return IsEditable && owner.c != null && !owner.c.HasOption(Permissions.Read);
 					case CommandId.t2:
 						return IsEditable && owner.c?.HasOption(Permissions.Read) == false && owner.project.CanExecuteOperation(owner.c);
-					case CommandId.k1:
+					case CommandId.ExcludeFromBuild:
 						return IsEditable && owner.c != null && owner.c.HasOption(Permissions.Read);
 					case CommandId.o2:
 						return IsEditable && (owner.c?.HasOption(Permissions.Write) ?? false) && owner.project.l.y_2_2(owner.c.Owner, false, owner.c.DisplayName);

@@ -116,7 +116,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             dir = Path.GetDirectoryName(dlg.FileName).Replace('\\', '/');
         }
 
-        if (a == CommandId.z)
+        if (a == CommandId.AddPrefixDirectory)
             CMakeSettings.ExtraPrefixDirectories = CMakeSettings.ExtraPrefixDirectories.EnsureNotNull().AppendSlow(dir).ToArray();
         else
             CMakeSettings.ExtraModuleDirectories = CMakeSettings.ExtraModuleDirectories.EnsureNotNull().AppendSlow(dir).ToArray();

@@ -346,36 +346,36 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
             {
                 switch (id)
                 {
-                    case CommandId.z:
+                    case CommandId.ReloadCMakeProject:
                         dbu.ResetProjectState(false);
                         break;
-                    case CommandId.r2:
+                    case CommandId.CleanAndReconfigureCMake:
                         dbu.ResetProjectState(true);
                         break;
-                    case CommandId.h2:
-                    case CommandId.s1:
-                        dbu.LaunchDebugSession(id == CommandId.s1, null);
+                    case CommandId.LaunchCMakeDebugger:
+                    case CommandId.CleanAndLaunchCMakeDebugger:
+                        dbu.LaunchDebugSession(id == CommandId.CleanAndLaunchCMakeDebugger, null);
                         break;
-                    case CommandId.l1:
+                    case CommandId.Build:
                         dbu.BuildTarget(null, VirtualProjectBuildType.Build, true, false, false);
                         break;
-                    case CommandId.s2:
+                    case CommandId.CancelCMakeInitialization:
                         dbu.CancelRunningBuild();
                         break;
-                    case CommandId.w2:
+                    case CommandId.AddVirtualTargetFolder:
                         dbu.ProjectModeSettings.VirtualFolders.Add(new VirtualProjectItemFolder { Name = "New Virtual Folder" });
                         dbu.SaveAndRefresh();
                         dbu.ReloadProject(false);
                         dbu.ReloadFromFile(new BrowseSettings("vfolder://New Virtual Folder"), true);
                         break;
-                    case CommandId.w1:
+                    case CommandId.ReferenceCMakeFolder:
                         dbu.l.AddReferenceToCMakeDirectory(null);
                         break;
                     case CommandId.p1:
                     case CommandId.n1:
                         dbu.AddCMakeDirectory(id);
                         break;
-                    case CommandId.l:
+                    case CommandId.AddDebugOnlyTarget:
                         dbu.AddDebugOnlyTarget();
                         break;
                 }
@@ -409,21 +409,21 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
             {
                 switch (id)
                 {
-                    case CommandId.z:
-                    case CommandId.h2:
-                    case CommandId.s1:
+                    case CommandId.ReloadCMakeProject:
+                    case CommandId.LaunchCMakeDebugger:
+                    case CommandId.CleanAndLaunchCMakeDebugger:
                         return dbu.c_4.b != NodeMode.e;
-                    case CommandId.r2:
+                    case CommandId.CleanAndReconfigureCMake:
                         return dbu.c_4.b == NodeMode.c;
-                    case CommandId.s2:
+                    case CommandId.CancelCMakeInitialization:
                         return dbu.c_4.b == NodeMode.e;
-                    case CommandId.w2:
-                    case CommandId.w1:
+                    case CommandId.AddVirtualTargetFolder:
+                    case CommandId.ReferenceCMakeFolder:
                     case CommandId.p1:
                     case CommandId.n1:
-                    case CommandId.l:
+                    case CommandId.AddDebugOnlyTarget:
                         return true;
-                    case CommandId.l1:
+                    case CommandId.Build:
                         return dbu.c_4.b == NodeMode.d;
                 }
             }

@@ -862,7 +862,7 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
                 {
                     case CommandId.w:
                         return _Item.IsExecutable;
-                    case CommandId.w1:
+                    case CommandId.ReferenceCMakeFolder:
                     case CommandId.a:
                         return true;
                     case CommandId.j:
@@ -870,10 +870,10 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
                         return dbu.j3 != null;
                     case CommandId.f2:
                     case CommandId.m:
-                    case CommandId.y:
-                    case CommandId.e:
+                    case CommandId.CleanTarget:
+                    case CommandId.AddResourceDirectory:
                         return true;
-                    case CommandId.g2:
+                    case CommandId.StepIntoTargetDefinition:
                         return true;
                     case CommandId.o2:
                         return dbu.l.IsSourceIgnored(dbv, false, null);
@@ -908,7 +908,7 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
                     case CommandId.a:
                         dbu.l.ManageTargetReferences(dbv);
                         break;
-                    case CommandId.w1:
+                    case CommandId.ReferenceCMakeFolder:
                         dbu.l.AddReferenceToCMakeDirectory(dbv);
                         break;
                     case CommandId.j:
@@ -920,16 +920,16 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
                     case CommandId.m:
                         dbu.BuildTarget(dbv, VirtualProjectBuildType.Build, true, false, false);
                         break;
-                    case CommandId.y:
+                    case CommandId.CleanTarget:
                         dbu.BuildTarget(dbv, VirtualProjectBuildType.Clean, false, false, false);
                         break;
-                    case CommandId.e:
+                    case CommandId.AddResourceDirectory:
                         dbu.l.AddResourceDirectory(_Item.Target);
                         break;
                     case CommandId.k:
                         dbu.l.OnTargetSelected(_Item.Target);
                         break;
-                    case CommandId.g2:
+                    case CommandId.StepIntoTargetDefinition:
                         dbu.LaunchDebugSession(false, _Item.Target);
                         break;
                     case CommandId.c2:

@@ -230,20 +230,20 @@ internal class CMakeGroupNode : TreeNodeBase2
             {
                 switch (id)
                 {
-                    case CommandId.s2:
+                    case CommandId.CancelCMakeInitialization:
                         _Project.CancelRunningBuild();
                         return;
-                    case CommandId.z:
+                    case CommandId.ReloadCMakeProject:
                         _Project.t3(CMakeProject.d6.c, null);
                         return;
-                    case CommandId.r2:
+                    case CommandId.CleanAndReconfigureCMake:
                         _Project.t3(CMakeProject.d6.f, null);
                         return;
-                    case CommandId.h2:
-                    case CommandId.s1:
-                        _Project.LaunchDebugSession(id == CommandId.s1, null);
+                    case CommandId.LaunchCMakeDebugger:
+                    case CommandId.CleanAndLaunchCMakeDebugger:
+                        _Project.LaunchDebugSession(id == CommandId.CleanAndLaunchCMakeDebugger, null);
                         return;
-                    case CommandId.p:
+                    case CommandId.CollapseAll:
                         // Null-conditional calls allow the service, or the scope it returns, to be
                         // absent.
                         AppHost.ActionRunner.ActiveSession?.k1_2(NodeExpansionMode.Collapsed, true)?.Dispose();
@@ -258,15 +258,15 @@ internal class CMakeGroupNode : TreeNodeBase2
             {
                 switch (id)
                 {
-                    case CommandId.s2:
+                    case CommandId.CancelCMakeInitialization:
                         return _Project.c_4.b == NodeMode.e;
-                    case CommandId.p:
+                    case CommandId.CollapseAll:
                         return true;
-                    case CommandId.z:
-                    case CommandId.h2:
-                    case CommandId.s1:
+                    case CommandId.ReloadCMakeProject:
+                    case CommandId.LaunchCMakeDebugger:
+                    case CommandId.CleanAndLaunchCMakeDebugger:
                         return _Project.c_4.b != NodeMode.e;
-                    case CommandId.r2:
+                    case CommandId.CleanAndReconfigureCMake:
                         return _Project.c_4.b == NodeMode.c;
                 }
             }
