@@ -11,6 +11,7 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 using VisualGDBExtensibility;
+using VisualGDB.WPF.Embedded;
 using CMakeVariable = CMakeConfiguration.CMakeVariable;
 
 class CMakeConfigurationBuilder
@@ -350,7 +351,7 @@ class CMakeConfigurationBuilder
                 RuntimeEnv.Add(new CMakeVariable("IDF_PATH", idfPath));
             }
 
-            IdfInfo idfInfo = IdfInfo.FromToolchain(m_Properties?.Toolchain);
+            EspressifToolchainInfo idfInfo = EspressifToolchainInfo.FromToolchain(m_Properties?.Toolchain);
             if (!string.IsNullOrEmpty(idfInfo.ComponentsRoot))
             {
                 RuntimeEnv.Add(new CMakeVariable("DRAVIDOR_COMPONENTS_DIR", Path.Combine(idfInfo.ComponentsRoot, IdfNames.ToFolderName(idfInfo.Name)).Replace('\\', '/')));
@@ -365,7 +366,7 @@ class CMakeConfigurationBuilder
                 if (Platform2.CurrentPlatform == SessionState.Stopped)
                     AddPathVariable(RuntimeEnv, "/opt/homebrew/bin");
             }
-            else if (idfInfo.IsEspIdf)
+            else if (idfInfo.IsESP32)
             {
                 AllEnv.Add(new CMakeVariable("ESP_PLATFORM", "1"));
                 AllEnv.Add(new CMakeVariable("CCACHE_ENABLE", es.UseCCache ? "1" : "0"));

@@ -376,7 +376,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
                 // nodes.
                 return node == null;
             case GlobalSubsystemFunctionality.OpenSdkConfiguration:
-                var espInfo = new EspressifToolchainInfo(Context?.Toolchain);
+                var espInfo = EspressifToolchainInfo.FromToolchain(Context?.Toolchain);
                 if (espInfo.UsesStandAloneTools)
                     return false;
 

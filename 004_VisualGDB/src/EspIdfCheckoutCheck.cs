@@ -117,7 +117,7 @@ class EspIdfCheckoutCheck : IResolver2
 					}
 				}
 				else
-					AppHost.ShowDialog(new ESPIDFDownloadWindow(IdfInfo.FromToolchain(toolchain), checkout.Type, checkout.Version));
+					AppHost.ShowDialog(new ESPIDFDownloadWindow(EspressifToolchainInfo.FromToolchain(toolchain), checkout.Type, checkout.Version));
 			}
 			// This runs after every branch, including the ones that already applied OK.
 			decision.SetResult(PromptResult.Cancel);

@@ -100,7 +100,7 @@ partial class EspIdfComponentManager : ImportedFilesManager
 				// The parent directory may not exist yet when the fallback "components" path was
 				// chosen, and git clones into it.
 				Directory.CreateDirectory(anyComponentDir);
-				EspressifVersionSpec.RunGitWithRetries(IDFCheckoutSelector.BuildGitAction(new EspressifToolchainInfo(Context.DetectedESPIDFToolchain ?? throw new Exception("No toolchain")), anyComponentDir, "clone --recursive https://github.com/espressif/arduino-esp32.git arduino"), "Cloning Arduino Core", "Failed to clone Arduino core. Check git output.", null);
+				EspressifVersionSpec.RunGitWithRetries(IDFCheckoutSelector.BuildGitAction(EspressifToolchainInfo.FromToolchain(Context.DetectedESPIDFToolchain ?? throw new Exception("No toolchain")), anyComponentDir, "clone --recursive https://github.com/espressif/arduino-esp32.git arduino"), "Cloning Arduino Core", "Failed to clone Arduino core. Check git output.", null);
 				if (UserPrompts.Confirm("ESP32 Arduino core cloned and referenced successfully. Do you want to view the instructions on integrating it into the project?"))
 					VgEmbeddedExternalLinks.OpenLink(VgEmbeddedExternalLinks.KnownLink.ArduinoCoreIntegration);
 				path = ToRelativePath(Context.ResolvePath(root.BaseDirectory).FullPath, arduinoPath);

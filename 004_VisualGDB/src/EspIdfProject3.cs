@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Linq;
 using VisualGDB.Common_GUI.WPF;
+using VisualGDB.WPF.Embedded;
 using Path = System.IO.Path;
 
 internal partial class EspIdfProject3 : CMakeEditManager
@@ -99,7 +100,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 
 				System.IO.Directory.CreateDirectory(defaultDir);
 
-				var gitCmd = GitCommandBuilder.Create(IdfInfo.LocateGit(Project.ModelSubsystem ?? throw new System.Exception("No toolchain")), defaultDir, "clone --recursive https://github.com/espressif/arduino-esp32.git arduino");
+				var gitCmd = GitCommandBuilder.Create(EspressifToolchainInfo.FromToolchain(Project.ModelSubsystem ?? throw new System.Exception("No toolchain")), defaultDir, "clone --recursive https://github.com/espressif/arduino-esp32.git arduino");
 				ProgramRunner.ExecuteAndCaptureOutput(gitCmd, "Cloning Arduino Core", "Failed to clone Arduino core. Check git output.", null);
 				if (Dialogs2.ShowQuestionBox("ESP32 Arduino core cloned and referenced successfully. Do you want to view the instructions on integrating it into the project?"))
 					HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.Esp32ArduinoComponent);

@@ -10,6 +10,7 @@ using Dravidor.ProjectSystems.CMake.Session;
 using ZalmeZa.Commands;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
+using VisualGDB.WPF.Embedded;
 
 internal class EspIdfCheckoutBuilder
 {
@@ -125,7 +126,7 @@ internal class EspIdfCheckoutBuilder
         string gitDir = Path.GetDirectoryName(GitPathLocator.c(GitPathLocator.a.b));
         PythonClientSubsystem.IdfCheckoutSource checkoutSource = new PythonClientSubsystem.IdfCheckoutSource(checkout);
         PythonEnvironment python = PythonLocator.Instance.EnsurePython(checkoutSource);
-        IdfInfo idfInfo = IdfInfo.j(toolchain);
+        EspressifToolchainInfo idfInfo = EspressifToolchainInfo.FromToolchain(toolchain);
         string idfPath = Path.Combine(toolchain.Location, checkout.Subdirectory);
         PythonEnvironment pythonEnvironment = GitCommandBuilder.e(idfInfo, idfPath, YesNoAsk.Ask, checkoutSource, false);
         startInfo.EnvironmentVariables["IDF_GIT_DIR"] = gitDir;

@@ -21,7 +21,7 @@ namespace VisualGDB.WPF.Embedded
 	public partial class ESPIDFDownloadWindow : Window
 	{
 		public readonly ControllerImpl Controller;
-		public ESPIDFDownloadWindow(IdfInfo context, IDFCheckoutDatabase.SDKType typeFilter, string defaultCheckoutVersion = null)
+		public ESPIDFDownloadWindow(EspressifToolchainInfo context, IDFCheckoutDatabase.SDKType typeFilter, string defaultCheckoutVersion = null)
 		{
 			InitializeComponent();
 			this.DataContext = Controller = new ControllerImpl(context, typeFilter, defaultCheckoutVersion);
@@ -46,7 +46,7 @@ namespace VisualGDB.WPF.Embedded
 				Commit,
 			}
 
-			private IdfInfo _Context;
+			private EspressifToolchainInfo _Context;
 			private IDFCheckoutDatabase.SDKType _SDKType;
 			private IDFCheckoutMode _CheckoutMode;
 			private string _CompatibleIDFVersions;
@@ -76,7 +76,7 @@ namespace VisualGDB.WPF.Embedded
 
 			public IDFCheckoutDatabase.SDKType[] SDKTypes { get; }
 
-			public ControllerImpl(IdfInfo context, IDFCheckoutDatabase.SDKType typeFilter, string defaultCheckoutVersion)
+			public ControllerImpl(EspressifToolchainInfo context, IDFCheckoutDatabase.SDKType typeFilter, string defaultCheckoutVersion)
 			{
 				_Context = context;
 				var filePath = Path.Combine(_Context.VisualGDBUserDataDirectory, "CompatibleIDFVersions.txt");
@@ -87,7 +87,7 @@ namespace VisualGDB.WPF.Embedded
 
 				// SDKTypes is set only when typeFilter is Any on an ESP-capable context; otherwise
 				// it stays null.
-				if(!context.SupportsEspSpecificFeatures)
+				if(!context.IsESP32)
 				{
 					_SDKType = IDFCheckoutDatabase.SDKType.RTOS_SDK;
 				}
@@ -347,12 +347,12 @@ namespace VisualGDB.WPF.Embedded
 						strictCompatibility = Tag.StartsWith("release/v3");
 					}
 
-					if(_SDKType == IDFCheckoutDatabase.SDKType.ESPIDF && _Context.ToolchainVersion != null)
+					if(_SDKType == IDFCheckoutDatabase.SDKType.ESPIDF && _Context.GCCVersion != null)
 					{
 						int compatible;
 						// Takes the major version, e.g. "8.2.0" gives 8. An unparseable value
 						// leaves 0 and triggers the warning.
-						int.TryParse(_Context.ToolchainVersion.Split('.').FirstOrDefault(), out compatible);
+						int.TryParse(_Context.GCCVersion.Split('.').FirstOrDefault(), out compatible);
 						string warning = null;
 						if (strictCompatibility)
 						{

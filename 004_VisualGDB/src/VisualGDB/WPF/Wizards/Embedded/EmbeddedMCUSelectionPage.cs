@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using Dravidor.GUI.Portable.Dialogs;
 using VisualGDB.GUI.Portable.Embedded;
 using VisualGDB.Common_GUI.WPF;
+using VisualGDB.WPF.Embedded;
 
 namespace VisualGDB.WPF.Wizards.Embedded
 {
@@ -30,7 +31,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 					if (mcu == null)
 						throw new Exception("Please select an MCU to continue.");
 
-					if (_SelectedToolchain?.BSPToolchain?.Toolchain?.ToolchainID == "com.visualgdb.xtensa-esp32-elf" && IdfInfo.Detect(_SelectedToolchain).RequiresCMake)
+					if (_SelectedToolchain?.BSPToolchain?.Toolchain?.ToolchainID == "com.visualgdb.xtensa-esp32-elf" && EspressifToolchainInfo.FromToolchain(_SelectedToolchain).SupportsCMake)
 						throw new Exception("This toolchain only supports CMake-based projects. Please use the ESP-IDF Project Wizard instead.");
 
 					// The subsystem is switched here, before the CMake and MSBuild steps below, so
