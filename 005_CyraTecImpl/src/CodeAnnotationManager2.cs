@@ -76,7 +76,7 @@ internal class CodeAnnotationManager2 : ManagerBase
                     // null unless the anchor demands Cx locations.
                     l.Locator = null;
 
-                    var allAnnotationsForSource = (willUse.Document as AnnotationSource)?.GetAllAnnotationsForSourceFile(session.FilePath) ?? default(CodeAnnotationSet);
+                    var allAnnotationsForSource = (willUse.Document as IAnnotationProvider2)?.GetAnnotations(session.FilePath) ?? default(CodeAnnotationSet);
                     var anns = allAnnotationsForSource.Records?.ToList();
                     if ((anns?.Count ?? 0) > 0)
                     {
