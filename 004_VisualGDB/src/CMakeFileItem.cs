@@ -100,19 +100,19 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 					case CommandId.ExcludeFromBuild:
 						owner.project.l.q2(owner.c, false);
 						return;
-					case CommandId.t2:
+					case CommandId.CopyToProjectDirectory:
 						// The operation runs first, then the file is included, so inclusion sees
 						// the operation's result.
 						owner.project.ApplyOperation(owner.c);
 						owner.project.l.q2(owner.c, true);
 						return;
-					case CommandId.o2:
+					case CommandId.DisableCodeCoverage:
 						owner.project.l.f2_2_2(owner.c.Owner, false, owner.c.DisplayName);
 						return;
-					case CommandId.c2:
+					case CommandId.EnableCodeCoverage:
 						owner.project.l.f2_2_2(owner.c.Owner, true, owner.c.DisplayName);
 						return;
-					case CommandId.b2:
+					case CommandId.LocateInSmartTerminal:
 						AppHost.ActionRunner.ActiveSession.q_2(owner.project.RemoteHost, new ShellInputArgs.c(PathUtil2.ParentDirectory(owner.c.DisplayName)), null);
 						return;
 				}
@@ -139,17 +139,17 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 						// Include is offered only while the Read option is unset and exclude only
 						// while it is set, so at most one of the two is enabled.
 						return IsEditable && owner.c != null && !owner.c.HasOption(Permissions.Read);
-					case CommandId.t2:
+					case CommandId.CopyToProjectDirectory:
 						return IsEditable && owner.c?.HasOption(Permissions.Read) == false && owner.project.CanExecuteOperation(owner.c);
 					case CommandId.ExcludeFromBuild:
 						return IsEditable && owner.c != null && owner.c.HasOption(Permissions.Read);
-					case CommandId.o2:
+					case CommandId.DisableCodeCoverage:
 						return IsEditable && (owner.c?.HasOption(Permissions.Write) ?? false) && owner.project.l.y_2_2(owner.c.Owner, false, owner.c.DisplayName);
-					case CommandId.c2:
+					case CommandId.EnableCodeCoverage:
 						// Both this and the previous case query availability with false, even
 						// though this command executes with true.
 						return IsEditable && owner.c?.HasOption(Permissions.Write) == false && owner.project.l.y_2_2(owner.c.Owner, false, owner.c.DisplayName);
-					case CommandId.b2:
+					case CommandId.LocateInSmartTerminal:
 						// Opening the folder on the build machine is always available, even for
 						// non-editable files.
 						return true;

@@ -192,7 +192,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 					case CommandId.CleanAndLaunchCMakeDebugger:
 						bqb.StartDebugSession(id == CommandId.CleanAndLaunchCMakeDebugger, null);
 						break;
-					case CommandId.Build:
+					case CommandId.InstallAllTargets:
 						bqb.BuildTarget(null, VirtualProjectBuildType.Build, true, false);
 						break;
 					case CommandId.CancelCMakeInitialization:
@@ -252,7 +252,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 					case CommandId.AddPrefixDirectory:
 					case CommandId.AddDebugOnlyTarget:
 						return true;
-					case CommandId.Build:
+					case CommandId.InstallAllTargets:
 						return bqb.q_2.c == BuildState.b;
 				}
 			}

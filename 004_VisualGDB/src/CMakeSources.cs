@@ -356,7 +356,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                     case CommandId.CleanAndLaunchCMakeDebugger:
                         dbu.LaunchDebugSession(id == CommandId.CleanAndLaunchCMakeDebugger, null);
                         break;
-                    case CommandId.Build:
+                    case CommandId.InstallAllTargets:
                         dbu.BuildTarget(null, VirtualProjectBuildType.Build, true, false, false);
                         break;
                     case CommandId.CancelCMakeInitialization:
@@ -423,7 +423,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                     case CommandId.n1:
                     case CommandId.AddDebugOnlyTarget:
                         return true;
-                    case CommandId.Build:
+                    case CommandId.InstallAllTargets:
                         return dbu.c_4.b == NodeMode.d;
                 }
             }

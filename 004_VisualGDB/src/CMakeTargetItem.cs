@@ -851,7 +851,7 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
             : base(item.project, item.Target, null)
         {
             _Item = item;
-            b_4_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2 = CommandId.f;
+            b_4_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2 = CommandId.ComponentMenu;
         }
 
         public override bool? GetCommandState(object command)
@@ -860,16 +860,16 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
             {
                 switch (id)
                 {
-                    case CommandId.w:
+                    case CommandId.SetAsStartupTarget:
                         return _Item.IsExecutable;
                     case CommandId.ReferenceCMakeFolder:
                     case CommandId.a:
                         return true;
-                    case CommandId.j:
+                    case CommandId.OpenTerminalHere:
                         // This command is enabled only when the project value checked here is set.
                         return dbu.j3 != null;
-                    case CommandId.f2:
-                    case CommandId.m:
+                    case CommandId.BuildTargets:
+                    case CommandId.InstallTargets:
                     case CommandId.CleanTarget:
                     case CommandId.AddResourceDirectory:
                         return true;
@@ -902,7 +902,7 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
             {
                 switch (id)
                 {
-                    case CommandId.w:
+                    case CommandId.SetAsStartupTarget:
                         cmakeProject.SaveAndRefresh(_Item);
                         break;
                     case CommandId.a:
@@ -911,13 +911,13 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
                     case CommandId.ReferenceCMakeFolder:
                         dbu.l.AddReferenceToCMakeDirectory(dbv);
                         break;
-                    case CommandId.j:
+                    case CommandId.OpenTerminalHere:
                         AppHost.ActionRunner.ActiveSession.q_2(dbu.RemoteHost, new ShellInputArgs.c(dbv.b1), null);
                         break;
-                    case CommandId.f2:
+                    case CommandId.BuildTargets:
                         dbu.BuildTarget(dbv, VirtualProjectBuildType.Build, false, false, false);
                         break;
-                    case CommandId.m:
+                    case CommandId.InstallTargets:
                         dbu.BuildTarget(dbv, VirtualProjectBuildType.Build, true, false, false);
                         break;
                     case CommandId.CleanTarget:
