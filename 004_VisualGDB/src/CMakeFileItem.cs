@@ -88,31 +88,31 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 			{
 				switch (id)
 				{
-					case CommandId.h:
+					case CommandId.AssembleFile:
 						owner.project.StartSingleFileBuild(owner.Value2.d, SingleFileBuildMode.Assemble);
 						return;
-					case CommandId.j1:
+					case CommandId.PreprocessFile:
 						owner.project.StartSingleFileBuild(owner.Value2.d, SingleFileBuildMode.Preprocess);
 						return;
-					case CommandId.q:
+					case CommandId.IncludeInBuild:
 						owner.project.l.q2(owner.c, true);
 						return;
-					case CommandId.k1:
+					case CommandId.ExcludeFromBuild:
 						owner.project.l.q2(owner.c, false);
 						return;
-					case CommandId.t2:
+					case CommandId.CopyToProjectDirectory:
 						// The operation runs first, then the file is included, so inclusion sees
 						// the operation's result.
 						owner.project.ApplyOperation(owner.c);
 						owner.project.l.q2(owner.c, true);
 						return;
-					case CommandId.o2:
+					case CommandId.DisableCodeCoverage:
 						owner.project.l.f2_2_2(owner.c.Owner, false, owner.c.DisplayName);
 						return;
-					case CommandId.c2:
+					case CommandId.EnableCodeCoverage:
 						owner.project.l.f2_2_2(owner.c.Owner, true, owner.c.DisplayName);
 						return;
-					case CommandId.b2:
+					case CommandId.LocateInSmartTerminal:
 						AppHost.ActionRunner.ActiveSession.q_2(owner.project.RemoteHost, new ShellInputArgs.c(PathUtil2.ParentDirectory(owner.c.DisplayName)), null);
 						return;
 				}
@@ -131,25 +131,25 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 			{
 				switch (id)
 				{
-					case CommandId.h:
+					case CommandId.AssembleFile:
 						return IsEditable && owner.project.TryBuildSingleFile(owner.Value2.d, SingleFileBuildMode.Assemble);
-					case CommandId.j1:
+					case CommandId.PreprocessFile:
 						return IsEditable && owner.project.TryBuildSingleFile(owner.Value2.d, SingleFileBuildMode.Preprocess);
-					case CommandId.q:
+					case CommandId.IncludeInBuild:
 						// Include is offered only while the Read option is unset and exclude only
 						// while it is set, so at most one of the two is enabled.
 						return IsEditable && owner.c != null && !owner.c.HasOption(Permissions.Read);
-					case CommandId.t2:
+					case CommandId.CopyToProjectDirectory:
 						return IsEditable && owner.c?.HasOption(Permissions.Read) == false && owner.project.CanExecuteOperation(owner.c);
-					case CommandId.k1:
+					case CommandId.ExcludeFromBuild:
 						return IsEditable && owner.c != null && owner.c.HasOption(Permissions.Read);
-					case CommandId.o2:
+					case CommandId.DisableCodeCoverage:
 						return IsEditable && (owner.c?.HasOption(Permissions.Write) ?? false) && owner.project.l.y_2_2(owner.c.Owner, false, owner.c.DisplayName);
-					case CommandId.c2:
+					case CommandId.EnableCodeCoverage:
 						// Both this and the previous case query availability with false, even
 						// though this command executes with true.
 						return IsEditable && owner.c?.HasOption(Permissions.Write) == false && owner.project.l.y_2_2(owner.c.Owner, false, owner.c.DisplayName);
-					case CommandId.b2:
+					case CommandId.LocateInSmartTerminal:
 						// Opening the folder on the build machine is always available, even for
 						// non-editable files.
 						return true;
