@@ -1,4 +1,3 @@
-using ClangFormatCpp11;
 using Dravidor.GUI.WPF;
 using System;
 using System.Collections.Generic;
@@ -223,11 +222,11 @@ class ClipboardHistoryManager
 		if (savedEntries.Count < 2)	//Do not show empty history
 			return false;
 
-		var theme = ((ThemeService) languageService.ServiceWrapper.CurrentTheme).GetColors();
+		var theme = ((VisualStudioColorProvider) languageService.ServiceWrapper.FontsAndColors).GetThemeColors();
 
 		HistoryMenu menu = new HistoryMenu(refreshMenu);
-		menu.BackColor = theme.ToolBarBackground.ToWinformsColor();
-		menu.ForeColor = theme.ToolBarForeground.ToWinformsColor();
+		menu.BackColor = theme.ListItemBackground.ToWinformsColor();
+		menu.ForeColor = theme.ListItemForeground.ToWinformsColor();
 		menu.Renderer = new HistoryMenuRenderer(theme);
 
 		// Walks from newest to oldest, capped at the configured number of menu lines.
@@ -270,10 +269,10 @@ class ClipboardHistoryManager
 		if(menu == null)
 			return;
 
-		using(ClipboardHistoryDialog w = new ClipboardHistoryDialog(savedEntries))
+		using(ClipboardRingForm w = new ClipboardRingForm(savedEntries))
 		{
 			if (w.ShowDialog() == DialogResult.OK)
-				LoadMenuItem(menu, w.SelectedItem);
+				LoadMenuItem(menu, w.SelectedEntry);
 		}
 	}
 
@@ -319,8 +318,8 @@ class ClipboardHistoryManager
 
 	class HistoryMenuRenderer : ToolStripProfessionalRenderer
 	{
-		ThemeService.ThemeColors theme;
-		public HistoryMenuRenderer(ThemeService.ThemeColors theme)
+		VisualStudioColorProvider.ThemeColors theme;
+		public HistoryMenuRenderer(VisualStudioColorProvider.ThemeColors theme)
 		{
 			this.theme = theme;
 		}
@@ -330,7 +329,7 @@ class ClipboardHistoryManager
 			if (e.Item.Selected)
 			{
 
-				using (var brush = new System.Drawing.SolidBrush(theme.HighlightingBackground.ToWinformsColor()))
+				using (var brush = new System.Drawing.SolidBrush(theme.ListItemSelectedBackground.ToWinformsColor()))
 					e.Graphics.FillRectangle(brush, e.Item.ContentRectangle);
 			}
 			else
@@ -343,7 +342,7 @@ class ClipboardHistoryManager
 
 		protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e)
 		{
-			e.Item.ForeColor = (e.Item.Selected ? theme.HighlightedMenuText : theme.ToolBarForeground).ToWinformsColor();
+			e.Item.ForeColor = (e.Item.Selected ? theme.ListItemSelectedForeground : theme.ListItemForeground).ToWinformsColor();
 			base.OnRenderItemText(e);
 		}
 	}

@@ -26,17 +26,17 @@ using System.Windows.Controls;
 
 internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionItemManager, IAsyncCompletionCommitManager
 {
-    private EngineClient engine;
+    private CodeSource engine;
     private Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService editorAdapters;
 
     public class CompletionPresenter : ICompletionPresenter, IDisposable
     {
         readonly Microsoft.VisualStudio.Text.Editor.ITextView textView;
-        readonly EngineClient engine;
+        readonly CodeSource engine;
         private Microsoft.VisualStudio.Text.Editor.ISpaceReservationManager reservationManager;
         private Microsoft.VisualStudio.Text.Editor.ISpaceReservationAgent popupAgent;
 
-        public CompletionPresenter(Microsoft.VisualStudio.Text.Editor.ITextView textView, EngineClient engine, ITextBuffer b, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService x)
+        public CompletionPresenter(Microsoft.VisualStudio.Text.Editor.ITextView textView, CodeSource engine, ITextBuffer b, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService x)
         {
             this.textView = textView;
             this.engine = engine;
@@ -87,7 +87,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         }
     }
 
-    public CodeCompletionSource(EngineClient parser, ITextBuffer tb, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService x)
+    public CodeCompletionSource(CodeSource parser, ITextBuffer tb, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService x)
     {
         engine = parser;
         editorAdapters = x;
@@ -282,7 +282,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
     }
 
 
-    private class CompletionSession : EngineClient.y1
+    private class CompletionSession : CodeSource.y1
     {
         public readonly SuggestionSession sessionData;
         public readonly TextViewAdapter textViewAdapter;
@@ -290,7 +290,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         public readonly ICategoryFilterButton[] filterButtons;
         private readonly Dictionary<string, ICategoryFilterButton> filtersByName;
         public CompletionPoint triggerPosition;
-        private EngineClient engine;
+        private CodeSource engine;
         private IDisposable topLevelBarSuppression;
         public readonly SessionSettings settings;
         public readonly SourceCoordinates caretCoordinates;
@@ -305,7 +305,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
         private bool isActive = true;
 
-        public CompletionSession(IAsyncCompletionSession session, SuggestionSession sessionData, CompletionPoint coords, EngineClient engine, LanguageService languageService, TextViewAdapter adapter, SessionSettings settings, SourceCoordinates caretCoordinates)
+        public CompletionSession(IAsyncCompletionSession session, SuggestionSession sessionData, CompletionPoint coords, CodeSource engine, LanguageService languageService, TextViewAdapter adapter, SessionSettings settings, SourceCoordinates caretCoordinates)
         {
             completionSession = session;
             this.sessionData = sessionData;
@@ -408,9 +408,9 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
     private class TextViewAdapter : gt2, mg, iq1, i54, l14, wf5
     {
         private ITextView textView;
-        private readonly EngineClient engine;
+        private readonly CodeSource engine;
 
-        public TextViewAdapter(ITextView textView, EngineClient engine)
+        public TextViewAdapter(ITextView textView, CodeSource engine)
         {
             this.textView = textView;
             this.engine = engine;

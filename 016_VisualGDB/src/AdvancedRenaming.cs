@@ -730,7 +730,7 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
 
 class ClipboardRingForm : DialogBase
 {
-    ClipboardRing.ClipboardEntry selectedEntry;
+    ClipboardHistoryManager.ClipboardEntry selectedEntry;
     private System.ComponentModel.IContainer components = null;
     Label label1;
     Label label2;
@@ -738,10 +738,10 @@ class ClipboardRingForm : DialogBase
     ListView listView1;
     ColumnHeader columnHeader1;
     ColumnHeader columnHeader2;
-    List<ClipboardRing.ClipboardEntry> allItems = new List<ClipboardRing.ClipboardEntry>();
-    List<ClipboardRing.ClipboardEntry.ClipboardEntryView> displayedItems = new List<ClipboardRing.ClipboardEntry.ClipboardEntryView>();
+    List<ClipboardHistoryManager.ClipboardEntry> allItems = new List<ClipboardHistoryManager.ClipboardEntry>();
+    List<ClipboardHistoryManager.ClipboardEntry.SearchResult> displayedItems = new List<ClipboardHistoryManager.ClipboardEntry.SearchResult>();
 
-    public ClipboardRingForm(List<ClipboardRing.ClipboardEntry> items)
+    public ClipboardRingForm(List<ClipboardHistoryManager.ClipboardEntry> items)
     {
         InitializeComponent();
 
@@ -750,7 +750,7 @@ class ClipboardRingForm : DialogBase
         for (int i = items.Count - 1; i >= 0; i--)
             allItems.Add(items[i]);
 
-        // A null filter is passed so that TryMatch can return every entry at startup.
+        // A null filter is passed so that FindMatch can return every entry at startup.
         DisplayItemsFuzzy(null);
     }
 
@@ -763,9 +763,9 @@ class ClipboardRingForm : DialogBase
     private void DisplayItemsFuzzy(string filter)
     {
         displayedItems.Clear();
-        foreach (ClipboardRing.ClipboardEntry item in allItems)
+        foreach (ClipboardHistoryManager.ClipboardEntry item in allItems)
         {
-            ClipboardRing.ClipboardEntry.ClipboardEntryView match = item.TryMatch(filter);
+            ClipboardHistoryManager.ClipboardEntry.SearchResult match = item.FindMatch(filter);
             if (match != null)
                 displayedItems.Add(match);
         }
@@ -785,8 +785,8 @@ class ClipboardRingForm : DialogBase
         // Such requests get no item.
         if (e.ItemIndex < 0 || e.ItemIndex >= displayedItems.Count)
             return;
-        ListViewItem Item = new ListViewItem(displayedItems[e.ItemIndex].DisplayText);
-        Item.SubItems.Add(displayedItems[e.ItemIndex].Entry.LastUsedText);
+        ListViewItem Item = new ListViewItem(displayedItems[e.ItemIndex].Preview);
+        Item.SubItems.Add(displayedItems[e.ItemIndex].Entry.TimeAgo);
         e.Item = Item;
     }
 
@@ -817,7 +817,7 @@ class ClipboardRingForm : DialogBase
         base.OnAccept(sender, e);
     }
 
-    public ClipboardRing.ClipboardEntry SelectedEntry { get { return selectedEntry; } }
+    public ClipboardHistoryManager.ClipboardEntry SelectedEntry { get { return selectedEntry; } }
 
     protected override void Dispose(bool disposing)
     {
