@@ -20,7 +20,7 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
 		_TargetPath = targetPath;
 	}
 
-	public void SynchronizeSettings(IndentationSettings bspSettings, CppProjectEngine.Settings.CppLanguageServiceSettings langSettings)
+	public void SynchronizeSettings(EditorPreferences bspSettings, CppProjectEngine.Settings.CppLanguageServiceSettings langSettings)
 	{
 		try
 		{
@@ -123,7 +123,7 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
     /// </summary>
     public struct ClangFormatOptions
     {
-        public readonly IndentationSettings indentation;
+        public readonly EditorPreferences indentation;
 
         public bool indentBraces;
 
@@ -131,7 +131,7 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
 
         public NewLineOptions newLines;
 
-        public ClangFormatOptions(IndentationSettings bspSettings, CppProjectEngine.Settings.CppLanguageServiceSettings languageServiceSettings)
+        public ClangFormatOptions(EditorPreferences bspSettings, CppProjectEngine.Settings.CppLanguageServiceSettings languageServiceSettings)
         {
             this = default(ClangFormatOptions);
             this.indentation = bspSettings;
@@ -150,14 +150,14 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
         }
 
         /// <summary>
-        /// No maps to false and Yes maps to true. Any other mode maps to null, which Set(bool?)
+        /// Remove maps to false and Add maps to true. Any other mode maps to null, which Set(bool?)
         /// treats as "true" only when the file does not already have that key.
         /// </summary>
         private static bool? GetBraceWrappingSetting(CppEngine.Statements.StatementFormattingSettings.NewLineMode mode)
         {
-            if (mode != CppEngine.Statements.StatementFormattingSettings.NewLineMode.No)
+            if (mode != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove)
             {
-                if (mode == CppEngine.Statements.StatementFormattingSettings.NewLineMode.Yes)
+                if (mode == CppEngine.Statements.StatementFormattingSettings.NewLineMode.Add)
                 {
                     return true;
                 }
@@ -176,11 +176,11 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
             // ContinuationIndentWidth, IndentWidth and TabWidth. TabWidth uses TabWidth instead.
             // With TabWidth 4 and IndentWidth 2, the result is TabWidth: 4 and the other three
             // keys at 2.
-            Set(dictionary, "TabWidth", indentation.TabWidth.ToString());
-            Set(dictionary, "ConstructorInitializerIndentWidth", indentation.IndentWidth.ToString());
-            Set(dictionary, "ContinuationIndentWidth", indentation.IndentWidth.ToString());
-            Set(dictionary, "IndentWidth", indentation.IndentWidth.ToString());
-            Set(dictionary, "UseTab", indentation.IndentWithTabs ? "Always" : "Never");
+            Set(dictionary, "TabWidth", indentation.TabSize.ToString());
+            Set(dictionary, "ConstructorInitializerIndentWidth", indentation.IndentSize.ToString());
+            Set(dictionary, "ContinuationIndentWidth", indentation.IndentSize.ToString());
+            Set(dictionary, "IndentWidth", indentation.IndentSize.ToString());
+            Set(dictionary, "UseTab", indentation.InsertTabs ? "Always" : "Never");
             Set(dictionary, "NamespaceIndentation", indentNamespaceContents ? "All" : "None");
             // force keeps an existing scalar BreakBeforeBraces value and only adds "Custom" when
             // the key is missing or is not a scalar.

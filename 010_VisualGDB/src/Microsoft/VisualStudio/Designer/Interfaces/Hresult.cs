@@ -46,7 +46,7 @@ public interface IValueProvider
 
 public struct EditorPreferences
 {
-	public bool ShowTabs;
+	public bool InsertTabs;
 	public int TabSize;
 	public int IndentSize;
 }
