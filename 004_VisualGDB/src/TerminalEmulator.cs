@@ -4,11 +4,9 @@ using System.Windows.Forms;
 using ManagedLibSSH2;
 using ManagedLibSSH2.Settings;
 using ObjectSystemTypes;
-using ObjectSystemTypes.TextView.Native;
 using System.IO;
 using System.Threading;
 using System.ComponentModel;
-using ObjectSystemTypes.TextView;
 using System.Media;
 using Dravidor.ObjectSystem.Keyboard;
 using System.Runtime.InteropServices;
@@ -58,7 +56,7 @@ public class TerminalEmulator : TerminalColorBase, IGenericWindow
     /// The bell may be requested from a non-UI thread. When UiInvoker is set, Invoke blocks the
     /// caller until the sound finishes, because PlaySync is synchronous.
     /// </summary>
-    protected override void OnBellRequested()
+    protected override void RingBell()
     {
         if (UiInvoker == null)
             PlayBell();
@@ -84,19 +82,19 @@ public class TerminalEmulator : TerminalColorBase, IGenericWindow
         screenChangedSubscribers(this, visibleColumns, visibleLines, UiInvoker);
     }
 
-    public TextViewElement Emulator { get { return (TextViewElement)base.Doc; } }
+    public TerminalEmulator2 Emulator { get { return (TerminalEmulator2)View; } }
 
     public TerminalEmulator()
     {
         InitializeComponent();
         base.ShowScrollbars = false;
-        Emulator.Sink = new TerminalInputSender(this);
-        Emulator.RequestClearSelection += new EventHandler(Doc_RequestClearSelection);
+        Emulator.TerminalInput = new TerminalInputSender(this);
+        Emulator.ResetRequested += new EventHandler(Doc_RequestClearSelection);
     }
 
-    protected override SessionInfo CreateConnection(TextLayoutCapabilities ActualCapabilities)
+    protected override SessionInfo CreateView(ITerminalHost host)
     {
-        return new TextViewElement(ActualCapabilities);
+        return new TerminalEmulator2(host);
     }
 
     /// <summary>
@@ -201,8 +199,9 @@ public class TerminalEmulator : TerminalColorBase, IGenericWindow
     }
 
     /// <summary>
-    /// Unlisted keys map to None. Both ShiftKey and LShiftKey map to LeftShift, and ControlKey and
-    /// LControlKey map to LeftCtrl, because the generic code does not say which side was pressed.
+    /// Unlisted keys map to None. Both ShiftKey and LShiftKey map to LeftShift, ControlKey and
+    /// LControlKey map to LeftCtrl, and Menu (Alt) maps to LeftAlt, because the generic code does
+    /// not say which side was pressed.
     /// </summary>
     private static PortableKeyCode MapKeyCode(Keys code)
     {
@@ -217,7 +216,7 @@ public class TerminalEmulator : TerminalColorBase, IGenericWindow
             case Keys.Return:return PortableKeyCode.Enter;
             case Keys.ShiftKey:return PortableKeyCode.LeftShift;
             case Keys.ControlKey:return PortableKeyCode.LeftCtrl;
-            case Keys.Menu:return PortableKeyCode.MediaMenu;
+            case Keys.Menu:return PortableKeyCode.LeftAlt;
             case Keys.Pause:return PortableKeyCode.Pause;
             case Keys.Capital:return PortableKeyCode.CapsLock;
             case Keys.Escape:return PortableKeyCode.Escape;
@@ -386,7 +385,7 @@ public class TerminalEmulator : TerminalColorBase, IGenericWindow
             if (args.Shift)
                 mod |= PortableKeyModifiers.Shift;
 
-            if (Emulator.OnKeyDown(pc, ExtendedKey, mod))
+            if (Emulator.SendKey(pc, ExtendedKey, mod))
             {
                 args.SuppressKeyPress = true;
                 return;
@@ -471,7 +470,7 @@ public class TerminalEmulator : TerminalColorBase, IGenericWindow
     {
         if ((Control.ModifierKeys & Keys.Alt) != Keys.Alt && Preferences != null && Preferences.EmulateDirectionKeysWithMouseWheel)
         {
-            if (Emulator.OnKeyDown(e.Delta > 0 ? PortableKeyCode.Up : PortableKeyCode.Down, false, PortableKeyModifiers.None))
+            if (Emulator.SendKey(e.Delta > 0 ? PortableKeyCode.Up : PortableKeyCode.Down, false, PortableKeyModifiers.None))
                 return;
         }
         base.OnMouseWheel(e);
@@ -549,7 +548,7 @@ public class TerminalEmulator : TerminalColorBase, IGenericWindow
         }
 
         if (locStr != null)
-            Emulator.HandleTerminalData(locStr);
+            Emulator.Write(locStr);
     }
 
     /// <summary>

@@ -77,6 +77,19 @@ namespace ManagedLibSSH2.Settings
 		public bool UseCtrlShortcuts = true;
 		public bool InterceptCtrlClipboardShortcuts;
 		public bool ShowMinimalisticModeWarning = true;
+		public bool ShowCtrlInsertWarnings = true;
+		/// <summary>
+		/// Shift+PageUp/PageDown scroll the terminal's history instead of going to the session.
+		/// </summary>
+		public bool ShiftPageXXToScroll = true;
+		/// <summary>
+		/// Alt+letter goes to the session as ESC followed by the letter.
+		/// </summary>
+		public bool SendAltPlusLetterToSession = true;
+		/// <summary>
+		/// The mouse wheel sends Up/Down keys to the session (Alt+wheel still scrolls).
+		/// </summary>
+		public bool EmulateDirectionKeysWithMouseWheel;
 
 		public string DefaultDownloadDirectory;
 		public string DefaultUploadDirectory = "~";
