@@ -6,11 +6,12 @@ using System.Windows.Forms;
 using ZalmeZa.Terminal;
 using ZalmeZa.Editor.Coordinates;
 using Dravidor.GUI.Portable.Abstractions;
+using TextPosition = TextDocument.TextPosition;
 
 /// <summary>
 /// Windows Forms terminal emulator control
 /// </summary>
-public class TerminalColorBase : EditorControlBase2
+public class TerminalColorBase : ReadonlyTextBrowser
 {
 	public readonly SessionInfo View;
 	EmulatorHost host;
@@ -194,7 +195,7 @@ public class TerminalColorBase : EditorControlBase2
 		{
 			// The session sees the click first. If it handles it, there is no selection, copy or
 			// paste.
-			MouseButtonEvent args = new MouseButtonEvent(PointToPosition(e.Location), GetMouseButton(e), PortableKeyboard.GetCurrentKeyModifiers(), true);
+			InputEvents.MouseButtonEvent args = new InputEvents.MouseButtonEvent(PointToPosition(e.Location), GetMouseButton(e), PortableKeyboard.GetCurrentKeyModifiers(), true);
 			View.OnMouseEvent(args);
 			if (args.Handled)
 				return;
@@ -210,7 +211,7 @@ public class TerminalColorBase : EditorControlBase2
 	{
 		if (TextBounds.Contains(e.Location))
 		{
-			var args = new MouseButtonEvent(PointToPosition(e.Location), GetMouseButton(e), PortableKeyboard.GetCurrentKeyModifiers(), false);
+			var args = new InputEvents.MouseButtonEvent(PointToPosition(e.Location), GetMouseButton(e), PortableKeyboard.GetCurrentKeyModifiers(), false);
 			View.OnMouseEvent(args);
 			if (args.Handled)
 				return;
@@ -227,7 +228,7 @@ public class TerminalColorBase : EditorControlBase2
 	{
 		if (TextBounds.Contains(e.Location))
 		{
-			var args = new MouseMoveEvent(PointToPosition(e.Location), PortableKeyboard.GetCurrentKeyModifiers());
+			var args = new InputEvents.MouseMoveEvent(PointToPosition(e.Location), PortableKeyboard.GetCurrentKeyModifiers());
 			View.OnMouseEvent(args);
 			if (args.Handled)
 				return;
@@ -239,7 +240,7 @@ public class TerminalColorBase : EditorControlBase2
 	{
 		if (TextBounds.Contains(e.Location))
 		{
-			var args = new MouseWheelEvent(PointToPosition(e.Location), PortableKeyboard.GetCurrentKeyModifiers(), e.Delta);
+			var args = new InputEvents.MouseWheelEvent(PointToPosition(e.Location), PortableKeyboard.GetCurrentKeyModifiers(), e.Delta);
 			View.OnMouseEvent(args);
 			if (args.Handled)
 				return;
@@ -272,13 +273,13 @@ public class TerminalColorBase : EditorControlBase2
 	}
 	#endregion
 
-	protected override string GetTextBetween(TextPosition a, TextPosition b) { return base.lineSlots.GetTextBetween(a, b, new LineEndingSelector(View.FileNameMapping)); }
+	protected override string GetTextBetween(TextPosition a, TextPosition b) { return base.Document.GetTextBetween(a, b, new TextDocument.LineEndingSelector(View.FileNameMapping)); }
 	public void Backspace()
 	{
-		if (base.lineSlots.Index == 0)
+		if (base.Document.Index == 0)
 			return;
 
-		SetSecondaryCursor(new TextPosition(base.lineSlots.GetLineText(base.lineSlots.Index - 1).Length, base.lineSlots.Index - 1));
+		SetSecondaryCursor(new TextPosition(base.Document.GetLineText(base.Document.Index - 1).Length, base.Document.Index - 1));
 		SetSelection(true, new TextPosition(0, 0));
 	}
 	protected override void Dispose(bool disposing)
@@ -303,7 +304,7 @@ public class TerminalColorBase : EditorControlBase2
 		this.LayoutSuspended = true;
 		this.HorizontalScrollVisible = false;
 		this.Name = "TerminalEmulatorControl";
-		base.highlightBinary = true;
+		this.HighlightBinary = true;
 		this.ResumeLayout(false);
 	}
 	#endregion
