@@ -6,6 +6,8 @@ using System.Xml.Serialization;
 using BSPEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.Backend.Subsystems.Settings;
+using VisualGDBProjectHelpers;
 using VisualTTY.DeviceTerminal;
 
 namespace VisualGDB
@@ -36,6 +38,7 @@ namespace VisualGDB
 		public AlternateDebuggerSetup[] DebuggerSetups;
 		public string SelectedDebuggerSetupName;
 		public string BuildMessageTemplateFile;
+		public CustomShortcutSettings CustomShortcuts;
 		/// <summary>
 		/// Program arguments used before, the most recent first.
 		/// </summary>
@@ -70,6 +73,7 @@ namespace VisualGDB
 					{
 						typeof(ProjectSubsystemSettingsBase), typeof(BuildSubsystemSettingsBase), typeof(DebugSubsystemSettingsBase),
 						typeof(ProjectSubsystemSettingsExtensionBase), typeof(BuildSubsystemSettingsExtensionBase), typeof(DebugSubsystemSettingsExtensionBase),
+						typeof(CustomActionBase),
 					};
 
 					Type[] allTypes;
