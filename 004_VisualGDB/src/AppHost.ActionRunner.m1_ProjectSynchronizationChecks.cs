@@ -270,7 +270,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 				OverrideToolFlags(ref flags, oldFlags, newFlags);
 				toolchain.Flags = flags;
 				configuration.Settings.Toolchain = toolchain;
-				var configurationContext = IConfigurationContext.Create(cfg);
+				var configurationContext = IConfigurationContext.Load(cfg);
 				configuration.ApplyIncludeSettings(configurationContext, out List<string> errors);
 				configurationContext.Save(cfg);
 			}

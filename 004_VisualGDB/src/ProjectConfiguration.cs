@@ -259,11 +259,11 @@ class ProjectConfiguration:PathSegments
 		var v=debugSubsystem.ReadGccSpecs(buildSubsystem);
 		if (v==null)
 			return;
-		// User entries must be extracted before a.h is overwritten on the next line, because they
-		// are compared with the previously detected lists held in a.h.
-		var c=ExtractUserEntries(a?.g,a?.h?.RawIncludeDirs,false);
-		var d=ExtractUserEntries(a?.p,a?.h?.ForcedIncludeFiles,true);
-		a.h = v;
+		// User entries must be extracted before a.DetectedSpecs is overwritten on the next line, because they
+		// are compared with the previously detected lists held in a.DetectedSpecs.
+		var c=ExtractUserEntries(a?.IncludeDirs,a?.DetectedSpecs?.RawIncludeDirs,false);
+		var d=ExtractUserEntries(a?.ForcedIncludes,a?.DetectedSpecs?.ForcedIncludeFiles,true);
+		a.DetectedSpecs = v;
 		if(IsRemote)
 		{
 			var e=new List<string>();
@@ -280,25 +280,25 @@ class ProjectConfiguration:PathSegments
 			}
 			// If any existing entry already used the remote prefix, absolute directories keep that
 			// form instead of being mapped to local paths.
-			if (a.g?.FirstOrDefault(s=>s.StartsWith(RemoteUriPrefix))!=null)
-				a.g=f.Select(s=>RemoteUriPrefix+s).ToList();
+			if (a.IncludeDirs?.FirstOrDefault(s=>s.StartsWith(RemoteUriPrefix))!=null)
+				a.IncludeDirs=f.Select(s=>RemoteUriPrefix+s).ToList();
 			else
-				a.g=(new SourceMappingContext()).q(BuildHost,f,SourceMappingContext.MappingMode2.a,CurrentSourceDirMapping,BuildEnv,null,false);
-			if (a.g == null)
-				a.g = new();
+				a.IncludeDirs=(new SourceMappingContext()).q(BuildHost,f,SourceMappingContext.MappingMode2.a,CurrentSourceDirMapping,BuildEnv,null,false);
+			if (a.IncludeDirs == null)
+				a.IncludeDirs = new();
 			foreach (var g in e)
 			{
 				try
 				{
 					// A relative directory that cannot be combined is dropped instead of aborting
 					// the whole update.
-					a.g.Add(System.IO.Path.Combine(ProjectDirectory,PathUtil.ToNativePath(g)));
+					a.IncludeDirs.Add(System.IO.Path.Combine(ProjectDirectory,PathUtil.ToNativePath(g)));
 				}
 				catch
 				{
 				}
 			}
-			a.p=new();
+			a.ForcedIncludes=new();
 			if (v.ForcedIncludeFiles!=null && v.ForcedIncludeFiles.Count>0)
 			{
 				var g=new GdbPathConverter();
@@ -308,7 +308,7 @@ class ProjectConfiguration:PathSegments
 					{
 						var p = IsRemote ? g.g(BuildRunner,ff,false) : CurrentSourceDirMapping.GDBSourcePathToLocalSourcePath(ff, BuildEnv, false, false);
 						if (p != null)
-							a.p.Add(p);
+							a.ForcedIncludes.Add(p);
 					}
 					catch
 					{
@@ -316,10 +316,10 @@ class ProjectConfiguration:PathSegments
 				}
 
 			}
-			a.p.AddRange(d);
+			a.ForcedIncludes.AddRange(d);
 		}
 		else
-			a.g=VisualGDB.Wizard.Toolchains.ToolchainDefinition.MapDetectedIncludeDirs(CurrentSourceDirMapping,v,((ProjectContext4)this).ProjectDirectory,null);
+			a.IncludeDirs=VisualGDB.Wizard.Toolchains.ToolchainDefinition.MapDetectedIncludeDirs(CurrentSourceDirMapping,v,((ProjectContext4)this).ProjectDirectory,null);
 
 		if(!(ProjectSubsystem is ManagedSubsystem))
 		{
@@ -337,12 +337,12 @@ class ProjectConfiguration:PathSegments
 			if(h?.Configuration?.AdditionalIncludeDirs != null)
 				c.AddRange(h.GetIncludeDirs(f));
 			if(h?.Configuration?.AdditionalPreprocessorMacros != null && a!=null)
-				a.h?.PreprocessorMacros?.AddRange(h.GetPreprocessorMacros(f));
+				a.DetectedSpecs?.PreprocessorMacros?.AddRange(h.GetPreprocessorMacros(f));
 		}
 
 
 		// User-added directories go after the detected ones.
-		a.g.AddRange(c);
+		a.IncludeDirs.AddRange(c);
 	}
 	public void SelectToolchain(ToolchainSelectionHolder a)
 	{
@@ -381,16 +381,16 @@ class ProjectConfiguration:PathSegments
 		// The timestamp is taken before the flags are gathered, so it marks the start of the
 		// build.
 		var v=DateTime.Now;
-		var settings=IConfigurationContext.l(a, out var prefixFileName);
+		var settings=IConfigurationContext.Load(a, out var prefixFileName);
 		// Null settings throw; the rest of the method assumes settings is non-null.
 		if(settings==null)
 			throw new Exception("Cannot load IntelliSense settings for "+a.Target.ProjectFilePath);
-		var c=ClangTargetFlags.BuildTargetFlags(AppHost.CacheRoot,settings?.h?.PreprocessorMacros);
+		var c=ClangTargetFlags.BuildTargetFlags(AppHost.CacheRoot,settings?.DetectedSpecs?.PreprocessorMacros);
 		var f=SourceMappingContext.h(BuildHost,true);
 
 		var d=new List<string>();
 		var e=new List<string>();
-		foreach (var g in settings.g.EnsureNotNull())
+		foreach (var g in settings.IncludeDirs.EnsureNotNull())
 		{
 			try
 			{
@@ -436,9 +436,9 @@ class ProjectConfiguration:PathSegments
 			{
 			}
 		}
-		if(settings.r!=null)
+		if(settings.Macros!=null)
 		{
-			foreach (var g in settings.r)
+			foreach (var g in settings.Macros)
 			{
 				var h=BuildEnv.ExpandVariables(g.Value);
 				// An empty value produces a bare define. Example: FOO=1 gives -DFOO=1, FOO=""
@@ -447,9 +447,9 @@ class ProjectConfiguration:PathSegments
 				c.Add($"-D{BuildEnv.ExpandVariables(g.Key)}{q}");
 			}
 		}
-		if(settings.p!=null)
+		if(settings.ForcedIncludes!=null)
 		{
-			foreach (var g in settings.p)
+			foreach (var g in settings.ForcedIncludes)
 			{
 				try
 				{
@@ -486,7 +486,7 @@ class ProjectConfiguration:PathSegments
 							break;
 						if(line.Trim().StartsWith("#if"))
 						{
-							if(line.Contains("__DRAVIDOR_CODESENSE__"))
+							if(line.Contains(IConfigurationContext.CodeSenseMacro))
 								break;
 							v0 = true;
 							break;
@@ -495,11 +495,11 @@ class ProjectConfiguration:PathSegments
 					}
 				}
 				var resolver=new IConfigurationContext.MacroPathResolver(((ProjectContext4)this).ProjectDirectory,a?.Configuration);
-				if(v0 && settings.h!=null)
+				if(v0 && settings.DetectedSpecs!=null)
 				{
 					AppHost.ActionRunner.ActiveSession?.OnBeforeSavingProfile(prefixFileName);
 					ProcessTerminator.MoveAsideFile(prefixFileName);
-					settings.h.SaveToVSHeaderFile(prefixFileName,p=>resolver.c(p,true),"__DRAVIDOR_CODESENSE__");
+					settings.DetectedSpecs.SaveToVSHeaderFile(prefixFileName,p=>resolver.Translate(p,true),IConfigurationContext.CodeSenseMacro);
 				}
 			}
 		}
@@ -631,7 +631,7 @@ class ProjectConfiguration:PathSegments
 		var iResult=default(IConfigurationContext);
 		// Coding-assistance paths are written back only for make configurations.
 		if(b.Configuration is IMakeConfiguration)
-			iResult=IConfigurationContext.e(b);
+			iResult=IConfigurationContext.Load(b);
 		foreach(var d in c)
 		{
 			// Entries missing either path are skipped with a warning. An empty build path is
@@ -648,14 +648,14 @@ class ProjectConfiguration:PathSegments
 					e=".";
 				v.Add(e);
 				if(iResult != null)
-					iResult.g?.Add(d.IntelliSensePath);
+					iResult.IncludeDirs?.Add(d.IntelliSensePath);
 			}
 		}
 		// When a is false the debug subsystem's directory list is left unchanged, but the
 		// configuration context is still saved.
 		if(a)
 			DebugSubsystem.AddBuildFlagValues(v,ref Settings.Second);
-		iResult?.t(b);
+		iResult?.Save(b);
 	}
 	public void AddSourceMapping(BuildFlagDefinition a,string b=null)
 	{
