@@ -964,7 +964,7 @@ class ProjectConfiguration:PathSegments
 				if(a.IsSubstitutionAllowed(AutoPathTransformationTypes.SubstituteVariables))
 				{
 					// Related variable names arrive as one string separated by '|'.
-					var v=this.project.BuildEnv.d1_2_2_2(a.Path,a.RelatedVariableNames==null?new string[0]:a.RelatedVariableNames.Split('|'));
+					var v=this.project.BuildEnv.SubstituteVariables(a.Path,a.RelatedVariableNames==null?new string[0]:a.RelatedVariableNames.Split('|'));
 					if(v!=null)
 					{
 						a.Path=v;

@@ -1,0 +1,33 @@
+using System;
+
+/// <summary>
+/// Puts build variables back into paths that the user picked (the reverse of ExpandVariables).
+/// </summary>
+public static class BuildEnvironmentExtensions
+{
+	/// <summary>
+	/// Rewrites a path that equals, or lies under, the value of one of the named variables as
+	/// $(Name) followed by the rest of the path; the first name (in the given order) whose value
+	/// matches wins, with case ignored. Returns null when no variable matches. Example: with
+	/// ProjectDir = "C:\Proj", "C:\Proj\src\a.c" becomes "$(ProjectDir)\src\a.c".
+	/// </summary>
+	public static string SubstituteVariables(this BuildEnvironment env, string path, string[] variableNames)
+	{
+		if (string.IsNullOrEmpty(path) || variableNames == null)
+			return null;
+		foreach (var name in variableNames)
+		{
+			if (string.IsNullOrEmpty(name))
+				continue;
+			var value = env.ExpandVariables("$(" + name + ")");
+			if (string.IsNullOrEmpty(value) || value.Contains("$("))
+				continue;
+			value = value.TrimEnd('\\', '/');
+			if (value == "" || !path.StartsWith(value, StringComparison.InvariantCultureIgnoreCase))
+				continue;
+			if (path.Length == value.Length || path[value.Length] == '\\' || path[value.Length] == '/')
+				return "$(" + name + ")" + path.Substring(value.Length);
+		}
+		return null;
+	}
+}
