@@ -576,7 +576,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		if (options.AdditionalTargetPreparation != null)
 			throw new Exception("Internal error: embedded toolchain tester does not support additional target preparation.");
 
-		using (var tester = new ConfigurationResult(options.Toolchain, options.Flags, extraFlags, options.WorkingDirectory, options.Environment, mcu, options.Reporter))
+		using (var tester = new ConfigurationResult(options.Toolchain, options.Flags, extraFlags, options.WorkingDirectory, options.Environment, mcu, options.SkipLinking))
 		{
 			// An explicit language runs a single spec query. Auto runs the full detection and
 			// combines the results.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using CppProjectEngine.Reconstructed;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.UserProjectTemplate;
 
@@ -16,6 +17,12 @@ internal interface BuildSettingsProvider : IBuildSettingsProvider
 	/// directories and macros are then not detected.
 	/// </summary>
 	bool SupportsManagedToolchain { get; }
+
+	/// <summary>
+	/// The include directories, forced includes and macros of the configuration's compiler, read
+	/// through the project subsystem; null when the configuration has no toolchain.
+	/// </summary>
+	RawGCCSpecs ReadGccSpecs(ITemplateProvider templates);
 
 	CompilerInfo GetCompilerInfo();
 

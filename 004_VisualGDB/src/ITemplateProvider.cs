@@ -1,4 +1,5 @@
 using CppProjectEngine.Reconstructed;
+using VisualGDB.Backend.UserProjectTemplate;
 
 /// <summary>
 /// The project subsystem of one project configuration (ProjectConfiguration.BuildSubsystem), made by

@@ -614,7 +614,7 @@ class ProjectConfiguration:PathSegments
 		}
 		else
 		{
-			var mapped = CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(fullPath, BuildEnv, z4);
+			var mapped = CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(fullPath, BuildEnv, IsRemote);
 
 			// A path that no source mapping covers is returned as Invalid, with no
 			// coding-assistance path.
@@ -953,9 +953,9 @@ class ProjectConfiguration:PathSegments
 					}
 				}
 
-				// Sysroot and source-mapping substitution apply only when z4 is off. Variable
+				// Sysroot and source-mapping substitution apply only to projects built on this computer. Variable
 				// substitution may still replace the result afterwards.
-				if(!this.project.z4 && a.IsSubstitutionAllowed(AutoPathTransformationTypes.SubstituteSysroot))
+				if(!this.project.IsRemote && a.IsSubstitutionAllowed(AutoPathTransformationTypes.SubstituteSysroot))
 				{
 					if(sysrootResolver?.TryRelativizePath(ref a.Path,false)==true)
 						return;
@@ -994,7 +994,7 @@ class ProjectConfiguration:PathSegments
 				catch
 				{
 				}
-				if(!this.project.z4 && a.IsSubstitutionAllowed(AutoPathTransformationTypes.SubstituteSysroot))
+				if(!this.project.IsRemote && a.IsSubstitutionAllowed(AutoPathTransformationTypes.SubstituteSysroot))
 				{
 					if(sysrootResolver?.TryResolvePath(ref a.Path)==true)
 						return;
