@@ -31,4 +31,15 @@ internal interface BuildSubsystemBase : IDisposable
 	/// What builds and cleans the project in the given context.
 	/// </summary>
 	IBuildSubsystemSupport CreateBuildSteps(PathSegments context);
+
+	/// <summary>
+	/// The build subsystem of one project configuration, made for its project subsystem
+	/// (ProjectConfiguration.DebugSubsystem); settings are the pending build settings, or null.
+	/// </summary>
+	BuildSettingsProvider CreateRunner(PathSegments context, ITemplateProvider projectSubsystem, object settings);
+
+	/// <summary>
+	/// Adds the directories that paths of the registry's category are relative to.
+	/// </summary>
+	void RegisterBuildDirectories(BuildDirectoryRegistry registry);
 }

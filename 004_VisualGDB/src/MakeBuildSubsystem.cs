@@ -126,9 +126,9 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
         forceSlowIncremental = false;
     }
 
-    public void AddBuildDirectoryMacro(BuildDirectoryRegistry registry)
+    public void RegisterBuildDirectories(BuildDirectoryRegistry registry)
     {
-        registry.AddDirectory("$(BuildDir)", false);
+        registry.Add("$(BuildDir)", false);
     }
 
     public void PrepareBuild(BuildStepInfo step, PathSegments segments)

@@ -38,6 +38,24 @@ internal partial class PathSegments
 		return result;
 	}
 
+	/// <summary>
+	/// The first directory that the build subsystem registers for the category, with the project's
+	/// variables expanded; null without a build subsystem, a registered directory, or a value for
+	/// each of its variables.
+	/// </summary>
+	public string GetBuildDirectory(PathCategories category, IPathTranslator translator = null)
+	{
+		var build = BuildSubsystemInstance;
+		if (build == null)
+			return null;
+		var registry = new BuildDirectoryRegistry(category, translator);
+		build.RegisterBuildDirectories(registry);
+		if (registry.Directories.Count == 0)
+			return null;
+		var directory = BuildEnv.ExpandVariables(registry.Directories[0]);
+		return directory == null || directory.Contains("$(") ? null : directory;
+	}
+
 	public override void Dispose()
 	{
 		(_DebugSubsystem as IDisposable)?.Dispose();

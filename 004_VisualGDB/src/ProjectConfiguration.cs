@@ -941,9 +941,9 @@ class ProjectConfiguration:PathSegments
 				// A path the user picks on the target machine is stored relative to the category
 				// base. This is done only when the relative form is not rooted, which means the
 				// path lies under that base. An empty result becomes ".".
-				if(a.UseRelativePath && IsTargetMachine(a.TargetMachineAccessor)&& this.project.o3(PathCategories.UserPaths)!=null)
+				if(a.UseRelativePath && IsTargetMachine(a.TargetMachineAccessor)&& this.project.GetBuildDirectory(PathCategories.UserPaths)!=null)
 				{
-					var v=NativePath.GetRelativePath2(this.project.o3(PathCategories.UserPaths),a.Path,false);
+					var v=NativePath.GetRelativePath2(this.project.GetBuildDirectory(PathCategories.UserPaths),a.Path,false);
 					if(v!=null && !System.IO.Path.IsPathRooted(v))
 					{
 						a.Path=v.Replace('\\','/');
@@ -980,14 +980,14 @@ class ProjectConfiguration:PathSegments
 					a.Path=this.project.BuildEnv.ExpandVariables(a.Path);
 				try
 				{
-					if(IsTargetMachine(a.TargetMachineAccessor) && this.project.o3(PathCategories.UserPaths)!=null && PathUtil2.IsRelative(a.Path))
+					if(IsTargetMachine(a.TargetMachineAccessor) && this.project.GetBuildDirectory(PathCategories.UserPaths)!=null && PathUtil2.IsRelative(a.Path))
 					{
 						// Paths from the host settings accessor are normalized in the remote
 						// style. Others are resolved with the local file system rules.
 						if(a.TargetMachineAccessor is HostSettingsPersister)
-							a.Path=PathUtil2.NormalizePath(PathUtil2.Combine(this.project.o3(PathCategories.UserPaths),a.Path));
+							a.Path=PathUtil2.NormalizePath(PathUtil2.Combine(this.project.GetBuildDirectory(PathCategories.UserPaths),a.Path));
 						else
-							a.Path=System.IO.Path.GetFullPath(System.IO.Path.Combine(this.project.o3(PathCategories.UserPaths),a.Path));
+							a.Path=System.IO.Path.GetFullPath(System.IO.Path.Combine(this.project.GetBuildDirectory(PathCategories.UserPaths),a.Path));
 						return;
 					}
 				}
@@ -1005,11 +1005,11 @@ class ProjectConfiguration:PathSegments
 
 		public void RebasePath(RebasePathEventArgs a)
 		{
-			if(IsTargetMachine(a.Accessor)&& this.project.o3(PathCategories.UserPaths)!=null)
+			if(IsTargetMachine(a.Accessor)&& this.project.GetBuildDirectory(PathCategories.UserPaths)!=null)
 			{
 				if(a.Direction==RelativePathTransformDirection.AbsoluteToRelative)
 				{
-					var v=NativePath.GetRelativePath2(this.project.o3(PathCategories.UserPaths),a.Path,false);
+					var v=NativePath.GetRelativePath2(this.project.GetBuildDirectory(PathCategories.UserPaths),a.Path,false);
 					if(v!=null && !System.IO.Path.IsPathRooted(v))
 					{
 						a.Path=v.Replace('\\','/');
@@ -1025,9 +1025,9 @@ class ProjectConfiguration:PathSegments
 					if(PathUtil2.IsRelative(a.Path) && !a.Path.StartsWith("="))
 					{
 						if(a.Accessor is HostSettingsPersister)
-							a.Path=PathUtil2.NormalizePath(PathUtil2.Combine(this.project.o3(PathCategories.UserPaths),a.Path));
+							a.Path=PathUtil2.NormalizePath(PathUtil2.Combine(this.project.GetBuildDirectory(PathCategories.UserPaths),a.Path));
 						else
-							a.Path=System.IO.Path.GetFullPath(System.IO.Path.Combine(this.project.o3(PathCategories.UserPaths),a.Path));
+							a.Path=System.IO.Path.GetFullPath(System.IO.Path.Combine(this.project.GetBuildDirectory(PathCategories.UserPaths),a.Path));
 						return;
 					}
 				}

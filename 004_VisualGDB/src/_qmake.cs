@@ -126,7 +126,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 		successful = false;
 	}
 
-	public void RegisterBuildDirectory(BuildDirectoryRegistry registry)
+	public void RegisterBuildDirectories(BuildDirectoryRegistry registry)
 	{
 		registry.Add("$(BuildDir)", false);
 	}

@@ -71,9 +71,9 @@ internal abstract class ProjectBase : BuildSubsystemBase, INodeProcessor, IDispo
     /// Registers $(BuildDir) for every project of this type; overrides that replace this must
     /// register it themselves if they still need it.
     /// </summary>
-    public virtual void AddDefaultMacros(BuildDirectoryRegistry registry)
+    public virtual void RegisterBuildDirectories(BuildDirectoryRegistry registry)
     {
-        registry.e("$(BuildDir)", false);
+        registry.Add("$(BuildDir)", false);
     }
 
     public virtual void OnBuildCompleted(BuildStepInfo info, PathSegments segments)
