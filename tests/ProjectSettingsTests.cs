@@ -107,4 +107,31 @@ public class ProjectSettingsTests
         Assert.NotSame(settings.Project, none.Project);
         Assert.Null(settings.Project.Extension);
     }
+    [Fact]
+    public void CustomShortcutsKeepTheirActionKinds()
+    {
+        string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".vgdbsettings");
+        try
+        {
+            var shortcut = new VisualGDBProjectHelpers.NamedCustomActionList { Name = "Deploy" };
+            shortcut.List.Add(new ZalmeZa.Commands.CommandLineAction { Command = "make", Arguments = "install", SkipWhenRunningCommandList = true });
+            shortcut.List.Add(new VisualGDBProjectHelpers.DelayAction { DelayTimeInMilliseconds = 500 });
+            var settings = new VisualGDBProjectSettings2 { CustomShortcuts = new VisualGDB.Backend.Subsystems.Settings.CustomShortcutSettings() };
+            settings.CustomShortcuts.Shortcuts.Add(shortcut);
+            settings.SaveAsOrThrow(file, true);
+
+            var loaded = VisualGDBProjectSettings2.Load(file);
+            var list = Assert.Single(loaded.CustomShortcuts.Shortcuts);
+            Assert.Equal("Deploy", list.GetName());
+            var command = Assert.IsType<ZalmeZa.Commands.CommandLineAction>(list.List[0]);
+            Assert.Equal("make install", command.CommandLine);
+            Assert.True(command.SkipWhenRunningCommandList);
+            Assert.Equal(500, Assert.IsType<VisualGDBProjectHelpers.DelayAction>(list.List[1]).DelayTimeInMilliseconds);
+            Assert.True(loaded.CustomShortcuts.ShowMessageAfterExecuting);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
 }

@@ -114,25 +114,25 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
   public void RunAction(CustomActionBase action)
   {
     if(action is SetVariableFromCommandAction sv1)
-      RunSetVariableFromCommandAction(CurrentEnvironment.j(sv1, true));
+      RunSetVariableFromCommandAction((SetVariableFromCommandAction)sv1.ExpandVariables(CurrentEnvironment, true));
     else if(action is SetVariableFromExpression sv2)
-      RunSetVariableFromExpressionAction(CurrentEnvironment.b1(sv2));
+      RunSetVariableFromExpressionAction(sv2.ExpandVariables(CurrentEnvironment));
     else if(action is CommandLineAction ac1)
-      RunCommandLine(CurrentEnvironment.i(ac1, true), 0);
+      RunCommandLine(ac1.ExpandVariables(CurrentEnvironment, true), 0);
     else if(action is SourceTransferAction st)
       RunSourceTransferAction(CurrentEnvironment.c(st));
     else if(action is CreateTarballAction ta)
-      RunCreateTarballAction(CurrentEnvironment.t(ta));
+      RunCreateTarballAction(ta.ExpandVariables(CurrentEnvironment));
     else if(action is FileTransferAction fa)
-      RunFileTransferAction(CurrentEnvironment.v(fa));
+      RunFileTransferAction(fa.ExpandVariables(CurrentEnvironment));
     else if(action is DirectoryTransferAction da)
-      RunDirectoryTransferAction(CurrentEnvironment.a1(da));
+      RunDirectoryTransferAction(da.ExpandVariables(CurrentEnvironment));
     else if(action is SetVariableFromFileAction rv)
-      RunSetVariableFromFileAction(CurrentEnvironment.l(rv));
+      RunSetVariableFromFileAction(rv.ExpandVariables(CurrentEnvironment));
     else if(action is DelayAction ds)
-      RunDelayAction(CurrentEnvironment.g(ds));
+      RunDelayAction(ds.ExpandVariables(CurrentEnvironment));
     else if(action is ScriptAction sa)
-      RunScriptAction(CurrentEnvironment.c1(sa));
+      RunScriptAction(sa.ExpandVariables(CurrentEnvironment));
     else if(action is ExternalActionListReference lr)
     {
       // Failures in a referenced list are logged as warnings and never rethrown, so the outer list
@@ -174,13 +174,13 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       // Android action types not listed here do nothing. The same goes for unmatched non-Android
       // types in the chain above.
       if(action is AndroidCommandLineAction cma)
-        RunAndroidCommandLineAction(CurrentEnvironment.b(cma, true));
+        RunAndroidCommandLineAction(cma.ExpandVariables(CurrentEnvironment, true));
       else if(action is AndroidSourceTransferAction sta)
-        RunAndroidSourceTransferAction(CurrentEnvironment.y(sta));
+        RunAndroidSourceTransferAction(sta.ExpandVariables(CurrentEnvironment));
       else if(action is AndroidFileTransferAction fta)
-        RunAndroidFileTransferAction(CurrentEnvironment.w(fta));
+        RunAndroidFileTransferAction(fta.ExpandVariables(CurrentEnvironment));
       else if(action is AndroidDirectoryTransferAction dir)
-        RunAndroidDirectoryTransferAction(CurrentEnvironment.a(dir));
+        RunAndroidDirectoryTransferAction(dir.ExpandVariables(CurrentEnvironment));
     }
   }
 
@@ -465,7 +465,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     if(src != null)
       return ug2.b(src.controller, srcPath);
     else
-      return ug2.b(LocalHost.a, srcPath);
+      return ug2.b(LocalHost.Instance, srcPath);
   }
 
   void RunFileTransferAction(VisualGDBProjectHelpers.FileTransferAction action)
@@ -574,7 +574,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       if(dstHost != null)
         dstHost.controller.d_2(action.DestinationFilePath, srcDiff.b);
       else
-        LocalHost.a.d_2(action.DestinationFilePath, srcDiff.b);
+        LocalHost.Instance.d_2(action.DestinationFilePath, srcDiff.b);
     }
   }
 

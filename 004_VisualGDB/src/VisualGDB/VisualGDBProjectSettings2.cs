@@ -7,7 +7,6 @@ using BSPEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Settings;
-using VisualGDBProjectHelpers;
 using VisualTTY.DeviceTerminal;
 
 namespace VisualGDB
@@ -73,7 +72,6 @@ namespace VisualGDB
 					{
 						typeof(ProjectSubsystemSettingsBase), typeof(BuildSubsystemSettingsBase), typeof(DebugSubsystemSettingsBase),
 						typeof(ProjectSubsystemSettingsExtensionBase), typeof(BuildSubsystemSettingsExtensionBase), typeof(DebugSubsystemSettingsExtensionBase),
-						typeof(CustomActionBase),
 					};
 
 					Type[] allTypes;

@@ -7,7 +7,7 @@ namespace VisualGDBProjectHelpers
 	/// One file copied from one machine to another (a custom action of the project, or a built file
 	/// deployed to the machine it runs on). A host that is not set is this computer.
 	/// </summary>
-	public class FileTransferAction
+	public class FileTransferAction : CustomActionBase
 	{
 		public RemoteHostSettings SourceHost;
 		public string SourceFilePath;
@@ -25,7 +25,7 @@ namespace VisualGDBProjectHelpers
 		{
 			return new FileTransferAction
 			{
-				SourceHost = SourceHost, SourceFilePath = env.ExpandVariables(SourceFilePath), DestinationHost = DestinationHost, DestinationFilePath = env.ExpandVariables(DestinationFilePath), OverwriteTrigger = OverwriteTrigger
+				SourceHost = SourceHost, SourceFilePath = env.ExpandVariables(SourceFilePath), DestinationHost = DestinationHost, DestinationFilePath = env.ExpandVariables(DestinationFilePath), OverwriteTrigger = OverwriteTrigger, SkipWhenRunningCommandList = SkipWhenRunningCommandList
 			};
 		}
 	}

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
+using VisualGDBProjectHelpers;
 
 namespace ZalmeZa.Commands
 {
@@ -7,7 +8,7 @@ namespace ZalmeZa.Commands
     /// A command to run: the program, its arguments, the directory and environment to run it in,
     /// and the machine that runs it (none for this computer).
     /// </summary>
-    public class CommandLineAction
+    public class CommandLineAction : CustomActionBase
     {
         public string Command;
         public string Arguments;
@@ -42,6 +43,22 @@ namespace ZalmeZa.Commands
         {
             var result = (CommandLineAction)MemberwiseClone();
             result.Environment = Environment?.Clone();
+            return result;
+        }
+
+        /// <summary>
+        /// A copy (of the same kind) with the project's variables expanded in the program, the
+        /// arguments and the directory; with expandEnvironment also in the environment's values.
+        /// </summary>
+        public CommandLineAction ExpandVariables(BuildEnvironment env, bool expandEnvironment)
+        {
+            var result = Clone();
+            result.Command = env.ExpandVariables(Command);
+            result.Arguments = env.ExpandVariables(Arguments);
+            result.WorkingDirectory = env.ExpandVariables(WorkingDirectory);
+            if (expandEnvironment && result.Environment != null)
+                foreach (var rec in result.Environment.Records)
+                    rec.Value = env.ExpandVariables(rec.Value);
             return result;
         }
 
