@@ -12,6 +12,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using VisualGDB.Common_GUI;
+using VisualGDB.Common_GUI.WPF;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
 
@@ -30,7 +31,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     _allowDisabledActionLists = allowDisabledActionLists;
 
     if(expansionMode.HasValue)
-      _lineSink = AppHost.n<ILineSink>(() => AppHost.ActionRunner.ActiveSession?.k1_2(expansionMode.Value, true));
+      _lineSink = AppHost.Invoke<ILineSink>(() => AppHost.ActionRunner.ActiveSession?.CreateOutputSink(expansionMode.Value, true));
 
     if(progress != null)
     {
@@ -48,7 +49,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
 
   public void Dispose()
   {
-    _lineSink?.Dispose();
+    _lineSink?.OnFinished();
   }
 
   BuildEnvironment CurrentEnvironment => _ctx.BuildEnv;
@@ -77,7 +78,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     }
 
     _progress?.AppendLogLine(str);
-    _lineSink?.a_2(str);
+    _lineSink?.WriteMessage(str);
   }
 
   /// <summary>
@@ -192,7 +193,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     if(host == null)
       throw new Exception($"Error: no host specified for the following action: {action}");
 
-    var output = host.RunCommand(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, 60000, 0, null).e;
+    var output = host.RunCommand(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, 60000, 0, null).OutputLines;
     var v = output == null ? null : VisualGDBProjectHelpers.SetVariableFromCommandAction.ParseOutput(action.RegularExpression, output.ToArray());
 
     if(v != null)
@@ -301,7 +302,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     finally
     {
       // Runs even when the command fails or is cancelled.
-      host.controller.h_2(tmpFile);
+      host.controller.DeleteFile(tmpFile);
     }
   }
 
@@ -316,7 +317,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
 
     var req = action.ToQuickSyncRequest(null);
     var report = host.SyncDirectoriesReported(new QuickSyncRequest[] { req }, this, _ctx.i1, DownloadOptions.g.c, null);
-    AppendLogLine(report.a.ToString(), OutputLineType.Info);
+    AppendLogLine(report.ToString(), OutputLineType.Info);
   }
 
   void RunDirectoryTransferAction(VisualGDBProjectHelpers.DirectoryTransferAction action)
@@ -337,7 +338,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     };
 
     var report = host.SyncDirectoriesReported(new QuickSyncRequest[] { req }, this, _ctx.i1, DownloadOptions.g.c, ReportSyncProgress);
-    AppendLogLine(report.a.ToString(), OutputLineType.Info);
+    AppendLogLine(report.ToString(), OutputLineType.Info);
   }
 
   void RunSetVariableFromFileAction(VisualGDBProjectHelpers.SetVariableFromFileAction action)
@@ -409,13 +410,13 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       if(n == 1)
       {
         AppendLogLine("Sending Ctrl-C...\n", OutputLineType.Info);
-        session.h_2();
+        session.Interrupt();
         ctrlCSent = true;
         // Ctrl-C is resent every 3 seconds until the process reports termination. A process that
         // ignores it keeps this loop running.
         while(!receiver.finishedEvent.WaitOne(3 * 1000))
         {
-          if(session.h_2())
+          if(session.Interrupt())
             AppendLogLine("Build is still running. Retrying Ctrl-C...\n", OutputLineType.Warning);
           else
             AppendLogLine("Failed to send Ctrl-C to the target\n", OutputLineType.Warning);
@@ -428,13 +429,13 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
         // second, with any exception swallowed. This way a stuck session cannot block the caller.
         var interrupter = new Thread(() =>
         {
-          try { session.e_2_2_2_2_2_2_2_2_2(); } catch { }
+          try { session.OnCommandFinished(); } catch { }
         });
         interrupter.Start();
         interrupter.Join(1000);
       }
       else
-        session.e_2_2_2_2_2_2_2_2_2();
+        session.OnCommandFinished();
 
       // A missing exit code is stored as -1 by ProcessSignal, so it is also treated as a failure
       // here.
@@ -841,9 +842,9 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
         {
           try
           {
-            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.u2("Running custom action list..."));
+            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.SetStatusText("Running custom action list..."));
             RunActionList(null, actionList.List);
-            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.u2(null));
+            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.SetStatusText(null));
           }
           catch(Exception ex)
           {

@@ -146,7 +146,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         catch(Exception ex)
             {
             Diagnostics2.Log.Error(ex, "failed to process callgrind output");
-            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.u2("Profiling failed: " + ex.Message));
+            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.SetStatusText("Profiling failed: " + ex.Message));
             }
         finally
             {

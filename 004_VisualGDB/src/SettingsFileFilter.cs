@@ -35,6 +35,11 @@ public interface SettingsFileFilter
 	void OpenGDBSession(VisualGDB.GDBSessionLaunchOptions options, bool debugging);
 
 	/// <summary>
+	/// Shows the text in the IDE's status bar; null clears it.
+	/// </summary>
+	void SetStatusText(string text);
+
+	/// <summary>
 	/// The settings of the open solution; null when the IDE has none for it.
 	/// </summary>
 	ISolutionSettings SolutionSettings { get; }
