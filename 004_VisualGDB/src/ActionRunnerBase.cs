@@ -18,4 +18,8 @@ public interface ActionRunnerBase
 	/// Set when the user stops the operation; null when it cannot be stopped.
 	/// </summary>
 	EventWaitHandle GetStopEvent();
+	/// <summary>
+	/// Reports that a build of the given kind has ended, and whether it succeeded.
+	/// </summary>
+	void SetBuildType(VirtualProjectBuildType buildType, bool succeeded);
 }

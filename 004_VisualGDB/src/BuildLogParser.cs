@@ -179,6 +179,11 @@ public class BuildLogParser : ActionRunnerBase, IDisposable
 	/// </summary>
 	public System.Threading.EventWaitHandle GetStopEvent() => null;
 
+	public void SetBuildType(VirtualProjectBuildType buildType, bool succeeded)
+	{
+		_Events?.OnBuildCompleted(buildType, succeeded);
+	}
+
 	/// <summary>
 	/// Ends the message that is still open, as the end of the output ends it.
 	/// </summary>
