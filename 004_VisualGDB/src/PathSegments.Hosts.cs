@@ -136,4 +136,21 @@ internal partial class PathSegments
 			return _Toolchain;
 		}
 	}
+
+	/// <summary>
+	/// The sysroot directory of the project's toolchain (the configured one, or the one its gcc
+	/// reports); false when there is no toolchain or it has no sysroot.
+	/// </summary>
+	public bool TryGetSysroot(out string sysroot)
+	{
+		sysroot = null;
+		try
+		{
+			sysroot = Toolchain?.GetSysroot();
+		}
+		catch
+		{
+		}
+		return !string.IsNullOrEmpty(sysroot);
+	}
 }

@@ -598,8 +598,8 @@ class ProjectConfiguration:PathSegments
 
 		if (NativePath.ArePathsEqual(fullPath, toolchainDir) && !(ProjectSubsystem is OtherSubsystem))
 		{
-			var toolchainPath = "$(ToolchainDir)" + fullPath.Substring(PathUtil.c(toolchainDir).Length);
-			if(z1(out var sysroot) && NativePath.ArePathsEqual(fullPath,sysroot))
+			var toolchainPath = "$(ToolchainDir)" + fullPath.Substring(toolchainDir.TrimEnd('\\', '/').Length);
+			if(TryGetSysroot(out var sysroot) && NativePath.ArePathsEqual(fullPath,sysroot))
 			{
 				var rel2=NativePath.GetRelativePath2(sysroot,fullPath,false);
 				if (rel2!=null)
