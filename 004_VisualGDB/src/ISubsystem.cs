@@ -24,4 +24,10 @@ internal interface ISubsystem : IDisposable
 	/// runs it.
 	/// </summary>
 	RemoteHostSettings SecondaryRemoteHostSettings { get; }
+
+	/// <summary>
+	/// Called when a configuration of the project is loaded (ProjectConfiguration), with the
+	/// project's test framework (null for none) and its source directory mapping.
+	/// </summary>
+	void OnPrepare(TestFrameworkSettings testFramework, VisualGDBProjectHelpers.SourceDirMapping sourceDirMapping);
 }

@@ -18,6 +18,13 @@ internal class WindowsProject : ISubsystem
 
 	public RemoteHostSettings SecondaryRemoteHostSettings => null;
 
+	/// <summary>
+	/// Nothing to prepare: the sources stay where they are.
+	/// </summary>
+	public void OnPrepare(TestFrameworkSettings testFramework, VisualGDBProjectHelpers.SourceDirMapping sourceDirMapping)
+	{
+	}
+
 	public void Dispose()
 	{
 	}
