@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Xml.Serialization;
+using CppProjectEngine.Reconstructed;
 using BSPEngine;
 using VisualGDBProjectHelpers;
 
@@ -78,5 +81,34 @@ namespace VisualGDB.Wizard.Toolchains
 		}
 
 		public override string ToString() => Name ?? UniqueID;
+
+		/// <summary>
+		/// The include directories that the toolchain reported (specs.RawIncludeDirs, in the form its
+		/// gcc prints them), as directories of this computer: an absolute one through the
+		/// toolchain's source directory mapping (e.g. a MinGW or Cygwin "/usr/include"), a
+		/// relative one under projectDir (kept relative without one). A directory that cannot be
+		/// mapped is kept as it was reported.
+		/// </summary>
+		public static List<string> MapDetectedIncludeDirs(SourceDirMapping mapping, RawGCCSpecs specs, string projectDir, BuildEnvironment env)
+		{
+			var result = new List<string>();
+			if (specs?.RawIncludeDirs == null)
+				return result;
+			foreach (var dir in specs.RawIncludeDirs)
+			{
+				if (string.IsNullOrEmpty(dir))
+					continue;
+				string mapped;
+				if (dir.StartsWith("/") || Path.IsPathRooted(dir))
+					mapped = mapping?.GDBSourcePathToLocalSourcePath(dir, env, false, false) ?? dir;
+				else if (projectDir != null)
+					mapped = Path.GetFullPath(Path.Combine(projectDir, dir.Replace('/', Path.DirectorySeparatorChar)));
+				else
+					mapped = dir;
+				if (!result.Contains(mapped))
+					result.Add(mapped);
+			}
+			return result;
+		}
 	}
 }
