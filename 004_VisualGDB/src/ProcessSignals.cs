@@ -12,7 +12,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using VisualGDB.Common_GUI;
-using VisualGDB.Common_GUI.WPF;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
 
@@ -239,7 +238,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     if(!string.IsNullOrEmpty(action.Label))
     {
       var pr = AppHost.ActionRunner.f1_2()?.h3;
-      using(var ctx = new ConditionWaitContext
+      using(var ctx = new VisualGDB.Common_GUI.WPF.ConditionWaitContext
       {
         Text = action.Label,
         TimeLimit = action.DelayTimeInMilliseconds,
