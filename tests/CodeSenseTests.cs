@@ -535,4 +535,37 @@ public class CodeSenseTests
         var files = ProjectDataCodec.Codec.ReadSourceFiles(tables.Contents, tables.Symbols);
         Assert.Equal(new[] { "/src/gen.c", "/src/main.c", "/src/util.c" }, files.EnumerateAllSourceFilesFromAnyThread().Select(f => f.Path.FullPath).OrderBy(f => f, StringComparer.Ordinal).ToArray());
     }
+
+    [Fact]
+    public void CommentTaskCacheRewrittenShorterInPlaceReadsBackOnlyTheNewEntries()
+    {
+        // The project's task scan rewrites CommentTasks.dat with File.OpenWrite, which keeps the
+        // old bytes behind a shorter payload.
+        string path = System.IO.Path.GetTempFileName();
+        try
+        {
+            var when = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+            var old = Enumerable.Range(0, 3).Select(i => new Dravidor.LanguageServices.Interfaces.CommentBasedTaskCollection { FilePath = "/src/old" + i + ".c", Timestamp = when }).ToArray();
+            old[0].Tasks.Add(new Dravidor.LanguageServices.Interfaces.CommentBasedTaskCollection.Task { Text = "TODO: a very long text that makes the old file longer", Line = 1, Character = 2 });
+            using (var fs = System.IO.File.OpenWrite(path))
+                Dravidor.LanguageServices.Interfaces.CommentBasedTaskCollection.Serialize(old, new System.IO.BinaryWriter(fs));
+
+            var current = new Dravidor.LanguageServices.Interfaces.CommentBasedTaskCollection { FilePath = "/src/main.c", Timestamp = when };
+            current.Tasks.Add(new Dravidor.LanguageServices.Interfaces.CommentBasedTaskCollection.Task { Text = "FIXME", Line = 7, Character = 4 });
+            using (var fs = System.IO.File.OpenWrite(path))
+                Dravidor.LanguageServices.Interfaces.CommentBasedTaskCollection.Serialize(new[] { current }, new System.IO.BinaryWriter(fs));
+
+            List<Dravidor.LanguageServices.Interfaces.CommentBasedTaskCollection> read;
+            using (var fs = System.IO.File.OpenRead(path))
+                read = Dravidor.LanguageServices.Interfaces.CommentBasedTaskCollection.DeserializeAll(new System.IO.BinaryReader(fs));
+            var only = Assert.Single(read);
+            Assert.Equal("/src/main.c", only.FilePath);
+            Assert.Equal(when, only.Timestamp);
+            Assert.Equal("FIXME@7:4", string.Join(",", only.Tasks.Select(t => t.Text + "@" + t.Line + ":" + t.Character)));
+        }
+        finally
+        {
+            System.IO.File.Delete(path);
+        }
+    }
 }

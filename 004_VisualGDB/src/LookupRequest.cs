@@ -42,4 +42,18 @@ public struct LookupRequest
 	/// The search runs on the caller's thread instead of a worker thread.
 	/// </summary>
 	public bool i;
+
+	/// <summary>
+	/// A request for a unit including path; hint is the last active unit (g).
+	/// </summary>
+	public LookupRequest(string path, FileHandle hint) : this()
+	{
+		e = path;
+		g = hint;
+	}
+
+	/// <summary>
+	/// The file a unit must include (e).
+	/// </summary>
+	public string FilePath => e;
 }
