@@ -568,4 +568,20 @@ public class CodeSenseTests
             System.IO.File.Delete(path);
         }
     }
+
+    [Fact]
+    public void FlagsReachingTheEngineKeepOnlyRelevantFlagsWithTheirArgumentsAndFilesWithoutFlagsTakeTheDefaults()
+    {
+        var filter = new CppProjectEngine.Settings.CFLAGSFilters(new[] { "-ffreestanding" }, new[] { "-include" }, new[] { "-I", "-D", "-std=" },
+            new[] { new CppEngine.LanguageStandardSubstitutionRule { OldStandardYear = "2a", NewStandardYear = "20" } });
+        var factory = new CppProjectEngine.Settings.CompilerFlagFactory(null);
+        factory.Prepare(new CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense(new[] { "-DC_FILE", "-O2" }), true, filter);
+        factory.Prepare(new CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense(new[] { "-DCPP_FILE", "-fno-rtti" }), false, filter);
+
+        var own = new CppProjectEngine.Interfaces.CompilerFlagsForCodeSense(new CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense(
+            new[] { "-Iinc", "-mcpu=cortex-m4", "-include", "cfg.h", "-std=c++2a", "-Wall", "-ffreestanding", "-DX=1" }));
+        Assert.Equal(new[] { "-Iinc", "-include", "cfg.h", "-std=c++20", "-ffreestanding", "-DX=1" }, factory.PrepareArguments(own, false, filter).AllFlags);
+        Assert.Equal(new[] { "-DC_FILE" }, factory.PrepareArguments(null, true, filter).AllFlags);
+        Assert.Equal(new[] { "-DCPP_FILE" }, factory.PrepareArguments(null, false, filter).AllFlags);
+    }
 }

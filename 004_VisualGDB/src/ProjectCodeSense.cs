@@ -1005,7 +1005,7 @@ public partial class ProjectCodeSense : IDisposable
                     // The stored override persists, so a later session rebuild uses these
                     // arguments too.
                     _SpecificFileConfigurations[normalizedFilename] = args;
-                    if (!_Session.SetFileDependencies(normalizedFilename, args?.Arguments))
+                    if (!_Session.SetFileDependencies(normalizedFilename, args?.AllFlags))
                         logger.Log("Cannot update arguments for " + normalizedFilename + ": file not in project", Constants.Warning);
                 }
                 catch (Exception ex)
@@ -2035,7 +2035,7 @@ public partial class ProjectCodeSense : IDisposable
         if (Host.Settings.CodeCompletion.PreprocessorMacroTipMode != CppLanguageServiceSettings.PreprocessorMacroTipMode.TargetEntityDescription && !string.IsNullOrEmpty(tokenString))
         {
             EntityReferences macro = references?.FirstOrDefault(r => r.IsMacro && r.Entity.Name == tokenString);
-            if (!string.IsNullOrEmpty(macro?.Entity.File))
+            if (!string.IsNullOrEmpty(macro?.Entity.FilePath))
             {
                 SourceText text = ReadSourceText(file);
                 switch (Host.Settings.CodeCompletion.PreprocessorMacroTipMode)
@@ -2089,7 +2089,7 @@ public partial class ProjectCodeSense : IDisposable
                         break;
 
                     case CppLanguageServiceSettings.PreprocessorMacroTipMode.MacroDefinition:
-                        SourceText definitionText = ReadSourceText(macro.Entity.File);
+                        SourceText definitionText = ReadSourceText(macro.Entity.FilePath);
                         int definitionOffset = definitionText.ToCharOffset(macro.Entity.Offset);
                         StringBuilder definition = new StringBuilder();
                         bool found = false;
