@@ -344,7 +344,7 @@ public abstract class CppLanguageService : LanguageServiceBase, IProjectSession,
                 // partial text.
                 if (tokens == null)
                     return null;
-                return TextJoiner.Join(tokens, asUnsafe);
+                return TextJoiner.CombineTokens(tokens, asUnsafe);
                 }
             }
 

@@ -1944,7 +1944,7 @@ public partial class ProjectCodeSense : IDisposable
     /// </summary>
     public LexerExtensions.TokenInfo[] PreprocessRange(SharedResource resource, string file, SourceText text, SourceRange range, FileLocation location, bool expandAll = false)
     {
-        TextJoiner.Document document = new TextJoiner.Document(file, text.Text);
+        TextJoiner.SourceText document = new TextJoiner.SourceText(file, text.Text);
         TextJoiner joiner = new TextJoiner();
         int start, end;
         if (range.IsValid)
@@ -1959,9 +1959,9 @@ public partial class ProjectCodeSense : IDisposable
             end = text.Text.Length;
         }
 
-        List<LexerExtensions.TokenInfo> tokens = joiner.Expand(document, start, end, expandAll, true);
-        var loadedFiles = new Dictionary<string, KeyValuePair<SourceText, TextJoiner.Document>>();
-        return joiner.Resolve(tokens.ToArray(), (macroName, lineText) =>
+        List<LexerExtensions.TokenInfo> tokens = joiner.ParseMacroCall(document, start, end, expandAll, true);
+        var loadedFiles = new Dictionary<string, KeyValuePair<SourceText, TextJoiner.SourceText>>();
+        return joiner.ExpandMacros(tokens.ToArray(), (macroName, lineText) =>
         {
             FileLocation current = location;
             if (current != null && current.file != null)
@@ -1985,16 +1985,16 @@ public partial class ProjectCodeSense : IDisposable
 
             try
             {
-                KeyValuePair<SourceText, TextJoiner.Document> entry;
+                KeyValuePair<SourceText, TextJoiner.SourceText> entry;
                 if (!loadedFiles.TryGetValue(definition.File, out entry))
                 {
                     SourceText definitionText = ReadSourceText(definition.File);
-                    entry = new KeyValuePair<SourceText, TextJoiner.Document>(definitionText, new TextJoiner.Document(definition.File, definitionText.Text));
+                    entry = new KeyValuePair<SourceText, TextJoiner.SourceText>(definitionText, new TextJoiner.SourceText(definition.File, definitionText.Text));
                     loadedFiles[definition.File] = entry;
                 }
 
                 resource.Owner.AdjustOffset(definition.File, ref definition.Line, entry.Key);
-                return joiner.ExpandMacro(entry.Value, entry.Key.ToCharOffset(definition.Line), macroName);
+                return joiner.ParseMacroDefinition(entry.Value, entry.Key.ToCharOffset(definition.Line), macroName);
             }
             catch (Exception ex)
             {
@@ -2044,7 +2044,7 @@ public partial class ProjectCodeSense : IDisposable
                         SourceRange lineRange = new SourceRange(new SourceCoordinates(position.Line, 0), new SourceCoordinates(position.Line, 0));
                         LexerExtensions.TokenInfo[] tokens = PreprocessRange(resource, file, text, lineRange, null, false);
                         if (tokens != null && tokens.Length != 0)
-                            return TooltipBuilder.TooltipResult.FromText(TextJoiner.Join(tokens, false));
+                            return TooltipBuilder.TooltipResult.FromText(TextJoiner.CombineTokens(tokens, false));
                         break;
 
                     case CppLanguageServiceSettings.PreprocessorMacroTipMode.PreprocessedValue:
