@@ -656,7 +656,7 @@ public class CppSession : DisposableBase {
 			}
 
 			using (DependencyReader reader = new DependencyReader(this, p.Value.r(flags, 0, null), DependencyFlags.m)) {
-				return reader.s(cursor, file, isMainFile, futureProofingControl);
+				return reader.CollectReferences(cursor, file, isMainFile, futureProofingControl);
 			}
 		}
 	}

@@ -3,13 +3,24 @@ using System;
 public partial class DependencyReader : IDisposable
 {
 	IncludeGraphHandle _Graph;
+	readonly CppSession _Session;
 
 	/// <summary>
 	/// Takes ownership of the graph: Dispose releases it.
 	/// </summary>
 	public DependencyReader(CppSession session, IncludeGraphHandle graph, DependencyFlags flags)
 	{
+		_Session = session;
 		_Graph = graph;
+	}
+
+	/// <summary>
+	/// The graph is still there and still the current one of its engine (the parse it holds is not
+	/// outdated).
+	/// </summary>
+	public bool IsValid()
+	{
+		return _Graph != null && _Session != null && _Session.IsCurrent(_Graph);
 	}
 
 	/// <summary>
@@ -21,7 +32,7 @@ public partial class DependencyReader : IDisposable
 	/// Where the symbol under the cursor is declared and defined; null when the graph is gone or
 	/// has no data for it.
 	/// </summary>
-	public CppSession.DependencyData s(SymbolInfo cursor, string file, bool isMainFile, int futureProofingControl)
+	public CppSession.DependencyData CollectReferences(SymbolInfo cursor, string file, bool isMainFile, int futureProofingControl)
 	{
 		if (_Graph == null)
 			return null;

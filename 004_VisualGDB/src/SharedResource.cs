@@ -133,7 +133,7 @@ public class SharedResource : IDisposable
 
         public EntityReferences FindReferences(SymbolInfo entity, string queryText, bool requiresUniqueEntityList, FindOptions options)
         {
-            var obj = _Target?.GetTarget()?.Query(entity, queryText, requiresUniqueEntityList, (int)options);
+            var obj = _Target?.GetTarget()?.CollectReferences(entity, queryText, requiresUniqueEntityList, (int)options);
             if (obj == null)
                 return null;
             return new EntityReferences(entity, obj.Version) { References = obj.ParseIncludes() };
