@@ -584,4 +584,33 @@ public class CodeSenseTests
         Assert.Equal(new[] { "-DC_FILE" }, factory.PrepareArguments(null, true, filter).AllFlags);
         Assert.Equal(new[] { "-DCPP_FILE" }, factory.PrepareArguments(null, false, filter).AllFlags);
     }
+
+    class LineTokens : SyntaxSessions.SourceText
+    {
+        readonly string _Line;
+        public readonly IEnumerable<SyntaxSessions.ScanToken> Tokens;
+
+        public LineTokens(string line)
+        {
+            _Line = line;
+            var state = Lexer2.TokenType.Whitespace;
+            Tokens = new Lexer2(null, null, false).Tokenize(line, ref state, 0).Select(t => new SyntaxSessions.ScanToken { Line = 0, Token = t }).ToArray();
+        }
+
+        public string GetText(SyntaxSessions.ScanToken token) => token.Token.GetText(_Line);
+    }
+
+    [Fact]
+    public void CallChainBeforeTheCaretIsReadBackwardsToItsStartAndNestedCallsAreNotTakenAsText()
+    {
+        // Completion after "." or "->" takes the expression before it (ProjectCodeSense.GetCompletions).
+        var line = new LineTokens("x = obj.items[2].");
+        var chain = CallChainParser.ExtractCallChain(line, line.Tokens.Reverse(), true);
+        Assert.Equal("obj.items[2]", chain.GetText());
+        Assert.Equal(new SourceRange(new SourceCoordinates(0, 4), new SourceCoordinates(0, 16)), chain.GetRange());
+
+        var nested = new LineTokens("f(g(x))->");
+        Assert.Null(CallChainParser.ExtractCallChain(nested, nested.Tokens.Reverse(), true).GetText());
+        Assert.Equal("f(g(x))", CallChainParser.ExtractCallChain(nested, nested.Tokens.Reverse(), true).GetText(false));
+    }
 }

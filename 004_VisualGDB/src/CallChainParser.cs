@@ -74,7 +74,7 @@ public static class CallChainParser
 		ChainPart res;
 		SyntaxSessions.ScanToken token;
 		if (
-			(enumerator.Current.Token.TokenType == Lexer2.TokenType.Identifier || (enumerator.Current.Token.TokenType == Lexer2.TokenType.Keyword && source.GetText(enumerator.Current) == "this")))
+			(enumerator.Current.Token.Type == Lexer2.TokenType.Identifier || (enumerator.Current.Token.Type == Lexer2.TokenType.Keyword && source.GetText(enumerator.Current) == "this")))
 		{
 			res = new ChainPart();
 			token = enumerator.Current;
@@ -88,7 +88,7 @@ public static class CallChainParser
 			// A member-access operator just before an identifier (tokens run backwards) merges
 			// into the same part; OverrideStart keeps the identifier's own start, so LastPartStart
 			// points at the name, not the operator.
-			if (!done && enumerator.Current.Token.TokenType == Lexer2.TokenType.Operator)
+			if (!done && enumerator.Current.Token.Type == Lexer2.TokenType.Operator)
 			{
 				string name = source.GetText(enumerator.Current);
 				if (name == "." || name == "->" || name == "::")
@@ -104,7 +104,7 @@ public static class CallChainParser
 			return r;
 		}
 
-		if (enumerator.Current.Token.TokenType == Lexer2.TokenType.Bracket)
+		if (enumerator.Current.Token.Type == Lexer2.TokenType.Bracket)
 		{
 			string bracket = source.GetText(enumerator.Current);
 			string openingBracket;
@@ -142,7 +142,7 @@ public static class CallChainParser
 
 				// An identifier read right after "(" going backwards is the name of a nested call,
 				// e.g. "f(g(x))" marks the outer part, so GetText rejects it by default.
-				if (needsClosing && enumerator.Current.Token.TokenType == Lexer2.TokenType.Identifier)
+				if (needsClosing && enumerator.Current.Token.Type == Lexer2.TokenType.Identifier)
 					containsCall = true;
 
 				string text = source.GetText(enumerator.Current);
@@ -186,13 +186,13 @@ public static class CallChainParser
 				if (!enumerator.MoveNext())
 					return null;
 
-				if ((enumerator.Current.Token.TokenType == Lexer2.TokenType.Keyword && enumerator.Current.Token.TokenClass == Lexer2.TokenClass.Keyword && source.GetText(enumerator.Current) == "this"))
+				if ((enumerator.Current.Token.Type == Lexer2.TokenType.Keyword && source.GetText(enumerator.Current) == "this"))
 					break;
 
-				if (enumerator.Current.Token.TokenType == Lexer2.TokenType.Identifier)
+				if (enumerator.Current.Token.Type == Lexer2.TokenType.Identifier)
 					break;
 
-				if (allowArrays && enumerator.Current.Token.TokenType == Lexer2.TokenType.Bracket)
+				if (allowArrays && enumerator.Current.Token.Type == Lexer2.TokenType.Bracket)
 					break;
 			}
 

@@ -1,0 +1,7 @@
+/// <summary>
+/// An expression that code sense parsed out of the source around a position (a call chain,
+/// a declaration).
+/// </summary>
+public abstract class ExpressionBase
+{
+}
