@@ -24,7 +24,7 @@ internal class ArduinoSketchNode : SourceItemNode
 	{
 		List<IIdentifiable> nodes = new List<IIdentifiable>();
 
-		ProjectAnalysisResult analysis = SourceItem.a;
+		ProjectAnalysisResult analysis = SourceItem.Context;
 
 		ProjectNodeContext openEmbedded = (object)analysis as ProjectNodeContext;
 		// Every child node below needs the analysis to be a ProjectNodeContext; any other result,
@@ -37,7 +37,7 @@ internal class ArduinoSketchNode : SourceItemNode
 			// Libraries whose ger is not a FileItem, or whose b flag is set, are left out. The
 			// rest are sorted by name, with a missing name sorting as an empty string, so those
 			// come first.
-			var libraries = (from library in SourceItem.a.c.f.Values
+			var libraries = (from library in SourceItem.Context.CodeModel.Targets.Values
 							 let ger = (object)library.ger as FileItem
 							 where ger != null && !ger.b
 							 orderby ger.c?.Name ?? ""

@@ -158,12 +158,12 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
     /// </summary>
     protected override string GetItemPath(BuildTarget2 target)
     {
-        return (target as ExecutableTarget)?.Assignment?.Node?.FullPath ?? target?.FullPath;
+        return (target as ElfBuildTarget)?.ModelInfo?.Node?.FullPath ?? target?.FullPath;
     }
 
     private static CodeModel2.ItemTreeNode FindGroup(BuildTarget2 target)
     {
-        return (target as ExecutableTarget)?.Assignment?.Node ?? (target as ComponentNode)?.Node;
+        return (target as ElfBuildTarget)?.ModelInfo?.Node ?? (target as ComponentTarget)?.Node;
     }
 
     internal class ComponentInfo
@@ -340,10 +340,10 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         if (IsRefreshInProgress)
             throw new Exception("The code model project is currently being refreshed and cannot be edited");
 
-        var rootDir = targetNode.Root ?? throw new Exception("Unknown root source directory for target: " + targetNode.FullPath);
+        var rootDir = targetNode.Folder ?? throw new Exception("Unknown root source directory for target: " + targetNode.FullPath);
         // This holds the directories that contain the target's existing subfolder entries. Files
         // outside them are "orphaned", meaning no source dir covers them yet.
-        HashSet<string> existingDirs = targetNode.Subfolders.EnsureNotNull().Select(x => _Project.GetEntry(x.Entry.FullPath).FullPath).Select(x => Path.GetDirectoryName(x)).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+        HashSet<string> existingDirs = targetNode.SourceFiles.EnsureNotNull().Select(x => _Project.GetEntry(x.Entry.FullPath).FullPath).Select(x => Path.GetDirectoryName(x)).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
 
         var orphanedSources = files.Where(x => existingDirs.Contains(Path.GetDirectoryName(x.FullPath)) == false).Select(x => x.FullPath).ToArray();
         IEnumerable<string> filesToUse;

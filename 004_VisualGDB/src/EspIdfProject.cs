@@ -275,9 +275,9 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
                 foreach (var result in results)
                 {
-                    if (result.c?.f != null)
+                    if (result.CodeModel?.Targets != null)
                     {
-                        foreach (var node in result.c.f.Values)
+                        foreach (var node in result.CodeModel.Targets.Values)
                         {
                             foreach (var input in node.a)
                             {
@@ -365,7 +365,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 model.g = new string[] { this.owner.h1(model.c?.ToString() + "/components").q };
             }
 
-            foreach (var node in ((ProjectAnalysisResult)model).c.f.Values)
+            foreach (var node in ((ProjectAnalysisResult)model).CodeModel.Targets.Values)
             {
                 var mapper = new ComponentFileMapper();
                 mapper.component = node.ger as kd5;
@@ -418,13 +418,13 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 }
             }
 
-            Diagnostics2.Log.Info(string.Format("ESP-IDF code model: found {0} targets: ", ((ProjectAnalysisResult)model).c.f.Count));
-            foreach (var entry in ((ProjectAnalysisResult)model).c.f)
+            Diagnostics2.Log.Info(string.Format("ESP-IDF code model: found {0} targets: ", ((ProjectAnalysisResult)model).CodeModel.Targets.Count));
+            foreach (var entry in ((ProjectAnalysisResult)model).CodeModel.Targets)
             {
                 Diagnostics2.Log.Info(string.Format("    {0}: {1} inputs, IsStaticLibrary={2}", entry.Value.e, entry.Value.a?.Count, entry.Value.c));
             }
 
-            var executables = ((ProjectAnalysisResult)model).c.f.Values.Where(ModelFilters.Instance2.IsNotStaticLibrary).ToArray();
+            var executables = ((ProjectAnalysisResult)model).CodeModel.Targets.Values.Where(ModelFilters.Instance2.IsNotStaticLibrary).ToArray();
             // The bootloader is an executable too, but it must never be picked as the primary
             // target. It is left out of the candidate list here.
             var bootloader = executables.FirstOrDefault(ModelFilters.Instance2.IsBootloaderTarget);
@@ -479,7 +479,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 // The Makefile and sdkconfig are attached to the primary target as project-level
                 // files, matching the two files tracked in the snapshot.
                 primary.e = new ComponentEntry[] { projectFolder.c("Makefile"), projectFolder.c(toolchain.SdkConfigName) };
-                primary.d = primary.d.Concat(((ProjectAnalysisResult)model).c.f.Values.Where(ModelFilters.Instance2.IsPrimaryComponent)).ToArray();
+                primary.d = primary.d.Concat(((ProjectAnalysisResult)model).CodeModel.Targets.Values.Where(ModelFilters.Instance2.IsPrimaryComponent)).ToArray();
                 model.f = primary.a?.a.FirstOrDefault().a?.h;
             }
             else
@@ -663,7 +663,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         internal bool HasBuildOutput(ProjectAnalysisResult result)
         {
-            return result.e != null;
+            return result.PrimaryTarget != null;
         }
 
         internal string GetHeaderDirectory(CodeModel2.SourceFileInfo file)
@@ -751,9 +751,9 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
             foreach (var result in this.cyg.EnsureNotNull())
             {
-                if (result.c?.f != null)
+                if (result.CodeModel?.Targets != null)
                 {
-                    foreach (var node in result.c.f.Values)
+                    foreach (var node in result.CodeModel.Targets.Values)
                     {
                         if (node.ger is kd5 component)
                         {
@@ -809,7 +809,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         // Only results that carry a primary executable count. When none has one, the method throws
         // rather than building a target model from nothing.
         var result = results.FirstOrDefault(Filters2.Instance2.HasBuildOutput) ?? throw new Exception("ESP-IDF code model did not report any ELF targets");
-        return zf5.g(result, result.e, false);
+        return zf5.g(result, result.PrimaryTarget, false);
     }
 
     override protected SourceItemNode CreateTargetNode( BuildTarget2 target )
@@ -860,13 +860,13 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
     override public string ResolvePath( BuildTarget2 target, string relativePath, bool useSourceDirectory )
     {
-        var baseDir = target.h.b;
+        var baseDir = target.Folder.Path;
 
         if (useSourceDirectory)
         {
             // The source directory is used only when every file in the target shares one parent
             // folder. Otherwise the path falls back to the target's base folder.
-            var directories = target.n.Select(Filters2.Instance2.GetHeaderDirectory).Distinct().ToArray();
+            var directories = target.SourceFiles.Select(Filters2.Instance2.GetHeaderDirectory).Distinct().ToArray();
             if (directories.Length == 1)
             {
                 baseDir = directories[0];
@@ -937,7 +937,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
     {
         var provider = ProjectContext?.s4<SettingsProvider>(false) ?? throw new Exception("Failed to determine build environment");
         var toolchain = provider.d(ProjectContext ?? throw new Exception("No valid project context"));
-        var path = target?.h?.b;
+        var path = target?.Folder?.Path;
 
         if (path != null && subPath != null)
         {

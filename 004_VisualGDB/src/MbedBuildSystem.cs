@@ -133,12 +133,12 @@ partial class MbedBuildSystem : ProjectBuildBase
 		string relativeDumpDir = NativePath.GetRelativePath2(project.ProjectDir, frameworkPath, false);
 		var result = new ProjectTreeReader(reader, handle).Read(relativeBuildDir, relativeDumpDir, frameworkPath);
 
-		if (result?.CodeModel?.Items != null)
+		if (result?.CodeModel?.Targets != null)
 		{
 			// Items is keyed by Location. Nodes are first copied out, then re-inserted under their
 			// rewritten locations, because the keys change while iterating.
-			var nodes = result.CodeModel.Items.Values.ToArray();
-			result.CodeModel.Items = new Dictionary<ComponentEntry, CodeModel2.ItemTreeNode>();
+			var nodes = result.CodeModel.Targets.Values.ToArray();
+			result.CodeModel.Targets = new Dictionary<ComponentEntry, CodeModel2.ItemTreeNode>();
 			foreach (var node in nodes)
 			{
 				// Paths recorded under the dump folder are mapped onto the build folder. For
@@ -146,11 +146,11 @@ partial class MbedBuildSystem : ProjectBuildBase
 				// "obj\fw\x.o" becomes "build\x.o".
 				if (node.Location.RelativePath.StartsWith(relativeDumpDir + "\\"))
 					node.Location = new ComponentEntry(node.Location.Root, relativeBuildDir + node.Location.RelativePath.Substring(relativeDumpDir.Length));
-				result.CodeModel.Items[node.Location] = node;
+				result.CodeModel.Targets[node.Location] = node;
 			}
 		}
 
-		if (result?.CodeModel?.Items != null)
+		if (result?.CodeModel?.Targets != null)
 		{
 			DiscoverHeaderFiles(result.CodeModel, result.Folder);
 			ExtractLibraryReferences(project, result.CodeModel, result.Folder, handle.LibraryPath);
@@ -196,7 +196,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		LibrarySourceBase mainLibrary = null;
 		// Only the first LibraryBuildData becomes the fallback owner for tests. Libraries without
 		// a base folder can't be matched by path.
-		foreach (var node in result.CodeModel.Items.Values)
+		foreach (var node in result.CodeModel.Targets.Values)
 		{
 			if (node.Source is LibraryBuildData buildData && mainLibrary == null)
 				mainLibrary = buildData;
@@ -204,7 +204,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 				librarySources.Add(librarySource);
 		}
 
-		foreach (var node in testModel.Items.Values)
+		foreach (var node in testModel.Targets.Values)
 		{
 			if (node.Location.RelativePath.StartsWith(relativeDumpDir + "\\"))
 				node.Location = new ComponentEntry(node.Location.Root, relativeBuildDir + node.Location.RelativePath.Substring(relativeDumpDir.Length));

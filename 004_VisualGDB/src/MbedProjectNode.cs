@@ -20,7 +20,7 @@ partial class MbedProjectNode : ComponentModelBase
 	{
 		RequireConfigured();
 
-		var rootDir = (target.TreeNode.Payload as LibrarySourceBase)?.RootDirectory ?? throw new Exception("Unknown root source directory for target");
+		var rootDir = (target.Node?.Source as LibrarySourceBase)?.RootDirectory ?? throw new Exception("Unknown root source directory for target");
 		string checkoutDir = GetNodePath(target);
 
 		List<ComponentEntry> checkedOut = new List<ComponentEntry>(), outsideCheckedOut = new List<ComponentEntry>(), mbedIgnored = new List<ComponentEntry>();
@@ -218,9 +218,9 @@ partial class MbedProjectNode : ComponentModelBase
 	{
 		foreach (var result in results.EnsureNotNull())
 		{
-			foreach (var item in (result.Tree?.Items).EnsureNotNull())
+			foreach (var item in (result.CodeModel?.Targets).EnsureNotNull())
 			{
-				if (item.Value.Payload is LibraryBuildData data)
+				if (item.Value.Source is LibraryBuildData data)
 				{
 					// This hides libraries whose removal command is still running, so they vanish
 					// from the tree before mbed has finished.
@@ -358,7 +358,7 @@ partial class MbedProjectNode : ComponentModelBase
 	public void AddTest(BuildTarget2 target)
 	{
 		RequireConfigured();
-		var rootLibraryDir = Path.Combine(target?.Location?.Directory ?? Subsystem.ProjectPaths.ProjectDirectory, "TESTS");
+		var rootLibraryDir = Path.Combine(target?.Folder?.Path ?? Subsystem.ProjectPaths.ProjectDirectory, "TESTS");
 
 		string currentGroupName = null;
 		if (Directory.Exists(rootLibraryDir))

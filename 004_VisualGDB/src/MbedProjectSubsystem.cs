@@ -148,7 +148,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 			// component matches, not a longer name that starts with the same text.
 			var targetMarker = "\\TARGET_" + b1.i + "\\";
 			var targetsFound = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
-			foreach (var kv in selectedTargetStuff.c.f.EnsureNotNull())
+			foreach (var kv in selectedTargetStuff.CodeModel.Targets.EnsureNotNull())
 				foreach (var cm in kv.Value.a)
 				{
 					if (cm.a?.h == null) continue;
@@ -177,7 +177,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 			}
 		}
 
-		return new l53(selectedTargetStuff, selectedTargetStuff.e, targetDirectory, b1.h);
+		return new l53(selectedTargetStuff, selectedTargetStuff.PrimaryTarget, targetDirectory, b1.h);
 	}
 
 	public void CloneMbedTarget(string current, string projectDir)
@@ -330,7 +330,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				var sourceFile = path.e.a.FirstOrDefault().a;
 				if (sourceFile == null)
 				{
-					sourceFile = ((ProjectAnalysisResult)path).c.f.EnsureNotNull()
+					sourceFile = ((ProjectAnalysisResult)path).CodeModel.Targets.EnsureNotNull()
 						.Select(kv => kv.Value.a == null ? null : kv.Value.a.FirstOrDefault().a)
 						.WhereNotNull()
 						.FirstOrDefault();
@@ -350,7 +350,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				var memories = mems.Values.ArrayWhere(m => m.Address != ulong.MaxValue && m.Size != 0);
 
 				var tests = new List<BuiltTestBinary>();
-				foreach (var node in (((ProjectAnalysisResult)path).c?.f?.Values).EnsureNotNull())
+				foreach (var node in (((ProjectAnalysisResult)path).CodeModel?.Targets?.Values).EnsureNotNull())
 				{
 					if (node.ger is LibrarySourceBase lib && lib.a != null)
 					{

@@ -37,7 +37,7 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  set
  {
  // Clearing the error restores the target's own icon rather than a fixed default.
- IconIndex = value ? ExternalProjectImages.ExternalProjectImageIndex.Error : SourceItem.j;
+ IconIndex = value ? ExternalProjectImages.ExternalProjectImageIndex.Error : SourceItem.ImageIndex;
  hasError = value;
  }
  }
@@ -64,7 +64,7 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  }
  itemType= item.GetType();
  Style= DefaultFolderKind.a;
- IconIndex= item.j;
+ IconIndex= item.ImageIndex;
  // With deferUpdate set, children are built later by an explicit CanShowItem call.
  if (!deferUpdate)
  CanShowItem(item);
@@ -93,7 +93,7 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  if (this.SourceItem?.FullPath!=null && this.SourceItem.FullPath!=target.FullPath)
  return false;
  this.SourceItem=target;
- this.ShortName = target.p ?? PathUtil2.Canonicalize(target.FullPath);
+ this.ShortName = target.DisplayName ?? PathUtil2.Canonicalize(target.FullPath);
  BrowseSettings settings;
  if (!isStandalone)
  {
@@ -104,10 +104,10 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  return false;
  }
  // Null collections are treated as empty, so a target without sources yields an empty tree.
- var files = target.n.EnsureNotNull()
- .Select(file => new SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode(file.h.g(target.h), this.SourceItem, Permissions.None))
- .Concat(target.l.EnsureNotNull()
- .Select(entry => new SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode(entry.g(target.h), this.SourceItem, Permissions.None)))
+ var files = target.SourceFiles.EnsureNotNull()
+ .Select(file => new SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode(file.Entry.MakeRelativeTo(target.Folder), this.SourceItem, Permissions.None))
+ .Concat(target.HeaderFiles.EnsureNotNull()
+ .Select(entry => new SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode(entry.MakeRelativeTo(target.Folder), this.SourceItem, Permissions.None)))
  .ToArray();
  Dictionary<string, SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FilterDefinition> filters = new Dictionary<string, SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FilterDefinition>();
  var fallbackCategory = VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories.SourceFileCategory.MakeFallbackCategory(ExternalProjectImages.ExternalProjectImageIndex.File_Generic);
@@ -124,7 +124,7 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  filter.Items.Add(file);
  }
  // Falls back to the target's owner folder when the target has no folder of its own.
- FolderInfo folder = target.h ?? target.a.a;
+ FolderInfo folder = target.Folder ?? target.Context?.Folder;
  if (project.t1.GroupSourcesByTypes)
  {
  foreach (var filter in filters.Values)
@@ -134,7 +134,7 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  if (ShouldGroup(filter))
  filter.Items = GroupChildren(filter.Items.OfType<SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode>()).Concat(filter.Items.Where(node => !(node is SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode))).ToList();
  else if (project.t1.GroupSourcesByPaths)
- filter.Items = ResolveItems(project.t1.GroupSourcesByPaths, folder, filter.Items, this.SourceItem, SortOptions.Default, target.q, null).ToList();
+ filter.Items = ResolveItems(project.t1.GroupSourcesByPaths, folder, filter.Items, this.SourceItem, SortOptions.Default, target.ExtraFolders, null).ToList();
  }
  // Extra nodes come first, then filters ordered by priority.
  UpdateChildrenRecursively2(GetExtraNodes().Concat(filters.Values.OrderBy(x=>x.Priority).Cast<IIdentifiable>()));
@@ -147,7 +147,7 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  nodes = GroupChildren(files);
  else
  {
- nodes = ResolveItems(project.t1.GroupSourcesByPaths, folder, files, this.SourceItem, SortOptions.Default, target.q, null);
+ nodes = ResolveItems(project.t1.GroupSourcesByPaths, folder, files, this.SourceItem, SortOptions.Default, target.ExtraFolders, null);
  }
  UpdateChildrenRecursively2(GetExtraNodes().Concat(nodes));
  }
