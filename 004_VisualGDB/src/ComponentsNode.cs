@@ -7,8 +7,8 @@ internal class ComponentsNode : ProjectSettingsBase<FolderNodeSource>
 	{
 		// Suffix keeps this identity distinct from the folder's own path; with no folder the key
 		// is just ":components".
-		Identity = new BrowseSettings(source.a?.FullPath + ":components");
-		IsSelectable(source);
+		Path2 = new BrowseSettings(source.Target?.FullPath + ":components");
+		UpdateFilter(source);
 	}
 
 	protected override string GetLabel(FolderNodeSource source)
@@ -18,12 +18,12 @@ internal class ComponentsNode : ProjectSettingsBase<FolderNodeSource>
 
 	protected override IEnumerable<IIdentifiable> GetChildren(FolderNodeSource source)
 	{
-		// Unlike the identity above, this does not guard against a null source.a.
-		return source.a.h();
+		// Unlike the identity above, this does not guard against a null source.Target.
+		return source.Target.GetComponents();
 	}
 
-	public override bool IsSelectable(object obj)
+	public override bool UpdateFilter(object obj)
 	{
-		return base.IsSelectable(obj);
+		return base.UpdateFilter(obj);
 	}
 }

@@ -7,8 +7,8 @@ internal class SpecialTargetsNode : ProjectSettingsBase<SpecialTargetsSource>
 	{
 		// Suffix ":targets" separates this node from the folder and the components node sharing
 		// the same path.
-		Identity = new BrowseSettings(source.a?.FullPath + ":targets");
-		IsSelectable(source);
+		Path2 = new BrowseSettings(source.Target?.FullPath + ":targets");
+		UpdateFilter(source);
 	}
 
 	protected override string GetLabel(SpecialTargetsSource source)
@@ -19,11 +19,11 @@ internal class SpecialTargetsNode : ProjectSettingsBase<SpecialTargetsSource>
 
 	protected override IEnumerable<IIdentifiable> GetChildren(SpecialTargetsSource source)
 	{
-		return source.a.b();
+		return source.Target.GetSpecialTargets();
 	}
 
-	public override bool IsSelectable(object obj)
+	public override bool UpdateFilter(object obj)
 	{
-		return base.IsSelectable(obj);
+		return base.UpdateFilter(obj);
 	}
 }

@@ -1,0 +1,90 @@
+using System.Collections.ObjectModel;
+using System.Linq;
+using Xunit;
+
+public class EmbeddedProjectTreeTests
+{
+	static readonly FolderInfo Root = new FolderInfo("/proj", PathKind.Default);
+
+	/// <summary>
+	/// The project side of the tree: each target becomes a leaf labelled with its display name (or
+	/// file name), as an embedded project's CreateNodeFor hands out its target nodes.
+	/// </summary>
+	class Project : BuildSystemBase
+	{
+		protected override string QueryingStatusText => "Querying...";
+
+		public override AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer)
+		{
+			var target = (BuildTarget2)item;
+			return new Leaf(target.DisplayName ?? System.IO.Path.GetFileName(target.FullPath));
+		}
+	}
+
+	class Leaf : AnalysisResult
+	{
+		public Leaf(string label) { Label = label; }
+		public string Label { get; }
+		public EnumPair IconPair => default(EnumPair);
+		public ObservableCollection<AnalysisResult> Children2 => null;
+	}
+
+	static CodeModel2.ItemTreeNode Component(string name, params string[] sources)
+	{
+		var folder = new FolderInfo("/proj/" + name, PathKind.Default);
+		var node = new CodeModel2.ItemTreeNode { Output = Root.CreateEntry("build/" + name + ".a"), IsLibrary = true };
+		node.Source = new ComponentFolderItem { Folder = folder, DisplayName = name };
+		foreach (var source in sources)
+			node.Inputs.Add(new CodeModel2.InputInfo(new CodeModel2.SourceFileInfo(folder.CreateEntry(source), null, new string[0])));
+		return node;
+	}
+
+	static CodeModel2.ItemTreeNode Image(string name) => new CodeModel2.ItemTreeNode { Output = Root.CreateEntry("build/" + name) };
+
+	static ElfBuildTarget Build(out ElfRecord record)
+	{
+		var app = Component("app", "main.c");
+		record = new ElfRecord
+		{
+			Components = new[] { Component("drivers", "uart.c"), app, Component("network", "tcp.c") },
+			MainComponent = app,
+			Bootloader = Image("app.bootloader-x.elf"),
+			DctImages = new[] { Image("DCT.elf") },
+		};
+		var elf = Image("app.elf");
+		elf.Source = record;
+		elf.Inputs = null;
+		return ElfBuildTarget.Create(new ProjectAnalysisResult { Folder = Root, PrimaryTarget = elf }, elf);
+	}
+
+	[Fact]
+	public void ImageShowsItsMainComponentsSourcesAndFoldersForTheOtherComponentsAndImages()
+	{
+		var target = Build(out _);
+		var project = new Project();
+
+		var components = new ComponentsNode(project, new FolderNodeSource(target));
+		var targets = new SpecialTargetsNode(project, new SpecialTargetsSource(target));
+
+		Assert.Equal(new[] { "/proj/app/main.c" }, target.SourceFiles.Select(s => s.Entry.FullPath));
+		Assert.Equal("/proj/app", target.Folder.Path);
+		Assert.Equal("Components", components.Label);
+		Assert.Equal(new[] { "drivers", "network" }, ((AnalysisResult)components).Children2.Select(c => c.Label));
+		Assert.Equal("Targets", targets.Label);
+		Assert.Equal(new[] { "app.bootloader-x.elf", "DCT.elf" }, ((AnalysisResult)targets).Children2.Select(c => c.Label));
+	}
+
+	[Fact]
+	public void ComponentsFolderTakesTheModelReadAgainButNoOtherFolder()
+	{
+		var project = new Project();
+		var components = new ComponentsNode(project, new FolderNodeSource(Build(out _)));
+
+		var reread = Build(out var record);
+		record.Components = record.Components.Where(c => ((ComponentFolderItem)c.Source).DisplayName != "network").ToArray();
+
+		Assert.True(components.UpdateFilter(new FolderNodeSource(reread)));
+		Assert.Equal(new[] { "drivers" }, ((AnalysisResult)components).Children2.Select(c => c.Label));
+		Assert.False(components.UpdateFilter(new SpecialTargetsSource(reread)));
+	}
+}
