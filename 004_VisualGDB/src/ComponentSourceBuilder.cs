@@ -676,7 +676,7 @@ class BrowseItemNode : SourceItemNode
     {
         this.project = project;
         this.isProjectRoot = isProjectRoot;
-        CanShowItem(target);
+        UpdateFilter(target);
         // Only the project root shows its contents as one group and adds the component and
         // special-target folders.
         IsSingleGroup = isProjectRoot;

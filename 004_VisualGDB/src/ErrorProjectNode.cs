@@ -1,4 +1,4 @@
-internal class ErrorProjectNode : ProjectNodeBase
+internal class ErrorProjectNode : EmbeddedTreeNode
 {
 	private FolderNode3 _folder;
 

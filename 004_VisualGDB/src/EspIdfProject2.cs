@@ -20,7 +20,7 @@ internal partial class EspIdfProject2 : SourceItemNode, IBrowsable
     {
         m_ESPIDFCOI = coi;
         FIsComponentMode = forceComponentMode;
-        CanShowItem(node);
+        UpdateFilter(node);
         IsSingleGroup = forceComponentMode;
         if (IsComponentTarget)
             Commands = new SourceItemNode.SourceItemCommands(coi, node, null);

@@ -1,9 +1,9 @@
-class LoadingProjectNode : ProjectNodeBase
+class LoadingProjectNode : EmbeddedTreeNode
 {
  /// <summary>
  /// A placeholder node never accepts an item, so nothing can be shown under it while loading.
  /// </summary>
- public override bool CanShowItem(object item)
+ public override bool UpdateFilter(object item)
  {
  return false;
  }

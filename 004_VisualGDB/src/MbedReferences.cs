@@ -139,7 +139,7 @@ class MbedLibraryNode : SourceItemNode, IBrowsable
 	}
 }
 
-class MbedLoadingNode : ProjectNodeBase
+class MbedLoadingNode : EmbeddedTreeNode
 {
 	public MbedLoadingNode(MbedProjectSubsystem subsystem, MbedPackageInfo package)
 		: base(subsystem, false)
@@ -150,7 +150,7 @@ class MbedLoadingNode : ProjectNodeBase
 		IconIndex = ExternalProjectImages.ExternalProjectImageIndex.Package;
 	}
 
-	public override bool CanShowItem(object item)
+	public override bool UpdateFilter(object item)
 	{
 		// The placeholder node never shows any child items.
 		return false;

@@ -41,9 +41,9 @@ class MbedSourceFolderNode : SourceItemNode
 		}
 	}
 
-	public override bool CanShowItem(object item)
+	public override bool UpdateFilter(object item)
 	{
-		if (!base.CanShowItem(item))
+		if (!base.UpdateFilter(item))
 			return false;
 
 		return true;

@@ -13,7 +13,7 @@ class RemoveIncludesCommand : SourceItemNode, IBrowsable
         : base(project, library, false, true)
     {
         this.arduinoProject = project;
-        CanShowItem(library);
+        UpdateFilter(library);
         Commands = new LibraryCommandTarget(project, library);
     }
 

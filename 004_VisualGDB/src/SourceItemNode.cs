@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
 
-class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
+class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
 {
  public class BrowseObject
  {
@@ -67,7 +67,7 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  IconIndex= item.ImageIndex;
  // With deferUpdate set, children are built later by an explicit CanShowItem call.
  if (!deferUpdate)
- CanShowItem(item);
+ UpdateFilter(item);
  Commands= new SourceItemCommands(project,item);
  }
  protected virtual IIdentifiable[] GetExtraNodes()
@@ -85,7 +85,7 @@ class SourceItemNode : ProjectNodeBase, ITargetHolder<BuildTarget2>
  /// <summary>
  /// Accepts only a target with a path; once bound, the node refuses targets with a different path.
  /// </summary>
- public override bool CanShowItem(object obj)
+ public override bool UpdateFilter(object obj)
  {
  BuildTarget2 target = obj as BuildTarget2;
  if (target?.FullPath==null)

@@ -2,7 +2,7 @@ using System.Linq;
 using MeldeTia.Tools;
 using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 
-internal class TestFileItem : ProjectNodeBase
+internal class TestFileItem : EmbeddedTreeNode
 {
     public TestFileInfo CurrentState { get; private set; }
 
@@ -24,7 +24,7 @@ internal class TestFileItem : ProjectNodeBase
         g_2 = new TestFileItemState(project, info);
     }
 
-    public override bool CanShowItem(object item)
+    public override bool UpdateFilter(object item)
     {
         TestFileInfo info = item as TestFileInfo;
         if (info == null)
