@@ -85,7 +85,7 @@ public static class LoggerExtensions
     /// <summary>
     /// Returns null without dispatching when the sink has no Dispatcher.
     /// </summary>
-    public static LogTicket Dispatch(this ILogSink sink, LogMessage message, DispatchMode mode = DispatchMode.Default)
+    public static LogTicket Dispatch(this ILogSink sink, LogMessage message, LogDispatchMode mode = LogDispatchMode.Default)
     {
         return sink.Dispatcher?.Dispatch(sink, message, mode);
     }

@@ -1,0 +1,4 @@
+public enum LogDispatchMode
+{
+	Default,
+}
