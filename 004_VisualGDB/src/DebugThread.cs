@@ -1,0 +1,71 @@
+/// <summary>
+/// A thread of the debugged program at a stop, as the debugger's tool windows show it: GDB's id
+/// and name for it and where it is paused.
+/// </summary>
+public class DebugThread
+{
+	readonly DebugSessionModel _Model;
+	internal readonly GdbSession2 Session;
+
+	public ThreadID Id { get; }
+
+	/// <summary>
+	/// Null when GDB gave no location for the thread.
+	/// </summary>
+	public PausedLocation LocationInfo { get; }
+
+	internal DebugThread(DebugSessionModel model, GdbSession2 session, GdbDebugger.ThreadInfo info)
+	{
+		_Model = model;
+		Session = session;
+		Id = new ThreadID(info.Id, info.ThreadName ?? info.TargetId);
+		if (!string.IsNullOrEmpty(info.Location))
+			LocationInfo = new PausedLocation(info.Location);
+	}
+
+	/// <summary>
+	/// Makes this thread the one the debugger shows (and GDB evaluates in).
+	/// </summary>
+	public void Activate()
+	{
+		_Model.ActivateThread(this);
+	}
+
+	public override string ToString()
+	{
+		return Id.UserVisibleID + " " + Id.Name;
+	}
+
+	public struct ThreadID
+	{
+		/// <summary>
+		/// GDB's number of the thread.
+		/// </summary>
+		public readonly int Number;
+		/// <summary>
+		/// The thread's name, else the system's id of it (e.g. "Thread 0x7ffff7d85740 (LWP 1234)").
+		/// </summary>
+		public readonly string Name;
+
+		public ThreadID(int number, string name)
+		{
+			Number = number;
+			Name = name;
+		}
+
+		public string UserVisibleID => Number.ToString();
+	}
+
+	public class PausedLocation
+	{
+		/// <summary>
+		/// The function (with its library when GDB names one), else the address.
+		/// </summary>
+		public readonly string Summary;
+
+		public PausedLocation(string summary)
+		{
+			Summary = summary;
+		}
+	}
+}
