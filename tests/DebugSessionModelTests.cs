@@ -8,8 +8,8 @@ using MeldeTia;
 using Xunit;
 
 /// <summary>
-/// The IDE's debugger model over a GDB session of Debian's gdb: the threads of a stop, the thread
-/// the debugger shows, and expressions translated through it.
+/// The IDE's debugger model over a GDB session of Debian's gdb: the threads of a stop, their call
+/// stacks, the thread the debugger shows, and expressions translated through it.
 /// </summary>
 public class DebugSessionModelTests : IDisposable
 {
@@ -61,7 +61,7 @@ int main(void)
     }
 
     [Fact]
-    public void ListsThreadsOfAStopAndTranslatesExpressionsAtIt()
+    public void ListsThreadsAndFramesOfAStopAndTranslatesExpressionsAtIt()
     {
         var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
         var model = new DebugSessionModel();
@@ -91,6 +91,23 @@ int main(void)
             DebugThread main = stop.Threads.Single(t => t != worker);
             Assert.Equal("1", main.Id.UserVisibleID);
             Assert.Equal("prog", main.Id.Name);
+
+            // A view that needs the worker's frames asks for them; the stack view's filter works on
+            // their descriptions.
+            var framesLoaded = new ManualResetEvent(false);
+            ThreadInfoEventArgs loaded = null;
+            worker.InfoChanged += (s, e) => { loaded = e; framesLoaded.Set(); };
+            Assert.Null(worker.CallStack);
+            worker.RequestedFields |= AccessFlags.Enabled;
+            Assert.True(framesLoaded.WaitOne(20000), "no frames loaded");
+            Assert.Equal(ThreadInfoChangeFlags.CallStack, loaded.Fields);
+            DebugStackFrame top = worker.CallStack[0];
+            Assert.Equal("worker", top.FunctionName);
+            Assert.Equal(Path.Combine(dir, "prog.c") + ":7", top.File.ToString());
+            Assert.Equal("worker(arg = 0x7) Line 7", top.Description);
+            var wrapper = new GardaTec.Debugging.ToolWindows.PresentableStackFrameWrapper(top, null);
+            Assert.True(wrapper.ApplyFilter("WORK"));
+            Assert.False(wrapper.ApplyFilter("main"));
 
             // A macro is expanded as GDB knows it at the stop; an expression without one keeps
             // no translation.

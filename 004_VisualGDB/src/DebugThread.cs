@@ -1,11 +1,20 @@
+using System;
+using System.Linq;
+using System.Threading;
+
 /// <summary>
 /// A thread of the debugged program at a stop, as the debugger's tool windows show it: GDB's id
-/// and name for it and where it is paused.
+/// and name for it, where it is paused, and its call stack once a view asks for it through
+/// RequestedFields.
 /// </summary>
 public class DebugThread
 {
 	readonly DebugSessionModel _Model;
 	internal readonly GdbSession2 Session;
+	AccessFlags _RequestedFields;
+
+	public event EventHandler<ThreadInfoEventArgs> InfoChanged;
+	public event EventHandler<ThreadInfoEventArgs> InfoLoaded;
 
 	public ThreadID Id { get; }
 
@@ -21,6 +30,36 @@ public class DebugThread
 		Id = new ThreadID(info.Id, info.ThreadName ?? info.TargetId);
 		if (!string.IsNullOrEmpty(info.Location))
 			LocationInfo = new PausedLocation(info.Location);
+	}
+
+	/// <summary>
+	/// The frames of the thread, innermost first; null until they are requested and loaded, or when
+	/// GDB could not list them.
+	/// </summary>
+	public DebugStackFrame[] CallStack { get; private set; }
+
+	/// <summary>
+	/// What the views showing this thread need loaded: Enabled loads its call stack (once; a stop
+	/// makes new threads). Fields are only added by the views.
+	/// </summary>
+	public AccessFlags RequestedFields
+	{
+		get => _RequestedFields;
+		set
+		{
+			bool loadFrames = (value & AccessFlags.Enabled) != 0 && (_RequestedFields & AccessFlags.Enabled) == 0;
+			_RequestedFields = value;
+			if (loadFrames)
+				ThreadPool.QueueUserWorkItem(_ => LoadCallStack());
+		}
+	}
+
+	void LoadCallStack()
+	{
+		CallStack = Session.GetStackFrames(Id.Number, true, true)?.Select(f => new DebugStackFrame(Session, f)).ToArray();
+		var args = new ThreadInfoEventArgs(ThreadInfoChangeFlags.CallStack);
+		InfoChanged?.Invoke(this, args);
+		InfoLoaded?.Invoke(this, args);
 	}
 
 	/// <summary>
