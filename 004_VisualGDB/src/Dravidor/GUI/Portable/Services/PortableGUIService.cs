@@ -31,6 +31,7 @@ namespace Dravidor.GUI.Portable.Services
 		public readonly PortableCommonDialogs CommonDialogs;
 		public readonly PortableInvoker Invoker;
 		public readonly ThemingEngine ThemingEngine;
+		public readonly FontEngine FontEngine = new FontEngine();
 		public readonly PortableIconLibrary IconLibrary = new PortableIconLibrary();
 		public readonly PortableGlyphLibrary GlyphLibrary = new PortableGlyphLibrary();
 		public readonly PortableMenuItemFactory MenuItemFactory;
