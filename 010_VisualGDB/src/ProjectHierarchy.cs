@@ -95,7 +95,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	/// them.
 	/// </summary>
 	readonly Dictionary<string, HashSet<HierarchyItem>> _pathToNode = new Dictionary<string, HashSet<HierarchyItem>>(StringComparer.InvariantCultureIgnoreCase);
-	readonly EventSinkList<IVsHierarchyEvents> _eventSinks = new EventSinkList<IVsHierarchyEvents>();
+	readonly CallbackRegistry<IVsHierarchyEvents> _eventSinks = new CallbackRegistry<IVsHierarchyEvents>();
 	/// <summary>
 	/// Tree items and GetOrAddItemId draw ids from this one counter, so their id sets do not
 	/// overlap. Ids are not reused after removal.
@@ -305,7 +305,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 		if (propId != null)
 		{
-			foreach (var sink in _eventSinks.Sinks)
+			foreach (var sink in _eventSinks.Callbacks)
 				sink.OnPropertyChanged(node.ItemId, (int) propId.Value, 0);
 		}
 	}
@@ -346,7 +346,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		_rootItem.SetNode(root);
 		RegisterItem(_rootItem);
 
-		foreach (var sink in _eventSinks.Sinks)
+		foreach (var sink in _eventSinks.Callbacks)
 			sink.OnInvalidateItems(RootItemId);
 	}
 
@@ -390,7 +390,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		{
 			if (!(n.GetTag() is HierarchyItem node))
 				return false;
-			foreach (var sink in _eventSinks.Sinks)
+			foreach (var sink in _eventSinks.Callbacks)
 				sink.OnItemDeleted(node.ItemId);
 		}
 		return true;
@@ -421,7 +421,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					return false;
 				prevNodeId = prevNode.ItemId;
 			}
-			foreach (var sink in _eventSinks.Sinks)
+			foreach (var sink in _eventSinks.Callbacks)
 				sink.OnItemAdded(parent.ItemId, prevNodeId, node.ItemId);
 		}
 		return true;
@@ -447,7 +447,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				return;
 		}
 
-		foreach (var sink in _eventSinks.Sinks)
+		foreach (var sink in _eventSinks.Callbacks)
 			sink.OnInvalidateItems(parentNode.ItemId);
 	}
 
@@ -897,7 +897,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					// The browse object is rebuilt on the next request, and listeners are told it
 					// changed.
 					node.IsLoaded = false;
-					foreach (var sink in _eventSinks.Sinks)
+					foreach (var sink in _eventSinks.Callbacks)
 						sink.OnPropertyChanged(node.ItemId, (int)__VSHPROPID.VSHPROPID_BrowseObject, 0);
 				}
 				return ResultSuccess;
@@ -913,7 +913,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	protected void RaiseIconChanged(uint itemId, VsStateIcon icon, uint flags)
 	{
-		foreach (var sink in _eventSinks.Sinks)
+		foreach (var sink in _eventSinks.Callbacks)
 			sink.OnPropertyChanged(itemId, (int)__VSHPROPID.VSHPROPID_StateIconIndex, 0);
 	}
 
@@ -1391,7 +1391,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	{
 		// Pasting goes into the first selected node that accepts drops. With no clipboard data, or
 		// no allowed operation, nothing happens.
-		HierarchyItem target = nodeObjects.FirstOrDefault(n => n.Node is DropTarget);
+		HierarchyItem target = nodeObjects.FirstOrDefault(n => n.Node is ISymbolMapper);
 		if (target == null)
 			return;
 
@@ -1402,7 +1402,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			return;
 
 		var dropData = ProjectReferenceResolver.Create(dataObject, GetService2<SVsSolution, IVsSolution>());
-		DropEffect operations = GetDragAndDropTargetOperationMask(dropData, target.ItemId);
+		ModifierKeys2 operations = GetDragAndDropTargetOperationMask(dropData, target.ItemId);
 		if (operations == 0)
 			return;
 
@@ -1411,7 +1411,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		if (dropData.References != null)
 		{
 			EnsureDropSourcesResolved(dropData);
-			((DropTarget) target.Node).AcceptDrop(dropData.Candidates.OfType<DropSource>(), operations);
+			((ISymbolMapper) target.Node).MapSymbols(dropData.Candidates.OfType<DragItem>(), operations);
 		}
 	}
 
@@ -1455,19 +1455,19 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	private bool CanNodesBePasted(IEnumerable<HierarchyItem> nodes)
 	{
-		return nodes.FirstOrDefault(n => n.Node is DropTarget) != null;
+		return nodes.FirstOrDefault(n => n.Node is ISymbolMapper) != null;
 	}
 
 	private bool CanNodesBeCutOrCopied(IEnumerable<HierarchyItem> nodes)
 	{
-		var sources = new List<DropSource>();
+		var sources = new List<DragItem>();
 		foreach (var node in nodes)
 		{
-			if (node.Node is DropSource source)
+			if (node.Node is DragItem source)
 			{
 				// Each source's allowed effects are computed against the sources already accepted.
 				// One item with no allowed effect disables cut and copy for the whole selection.
-				// Nodes that are not DropSource are ignored, but at least one source is required.
+				// Nodes that are not DragItem are ignored, but at least one source is required.
 				if (source.GetAllowedEffects(sources) == 0)
 					return false;
 				sources.Add(source);
@@ -1478,21 +1478,21 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	#endregion
 
 	#region IVsHierarchyDropDataSource interface definition
-	private DataObject PrepareNodeDragAndDropObject(out DropEffect effects)
+	private DataObject PrepareNodeDragAndDropObject(out ModifierKeys2 effects)
 	{
 		var solution = GetService2<SVsSolution, IVsSolution>();
 		if (solution == null)
 			throw new Exception("Failed to locate the solution object");
 
 		var projectReferences = new StringBuilder();
-		effects = DropEffect.None;
-		var sources = new List<DropSource>();
+		effects = ModifierKeys2.None;
+		var sources = new List<DragItem>();
 		// The payload always comes from the shell's current selection. The loop stops at the first
 		// source with no allowed effect, and null is then returned. Otherwise effects ends up as
 		// the last source's answer.
 		foreach (var node in GetSelectedNodes())
 		{
-			if (node.Node is DropSource source)
+			if (node.Node is DragItem source)
 			{
 				effects = source.GetAllowedEffects(sources);
 				if (effects == 0)
@@ -1538,28 +1538,28 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		if (data.Candidates == null)
 		{
 			// Candidates are resolved once per drop. References from other hierarchies, unknown ids
-			// and nodes that are not DropSource are left out, so Candidates can be shorter than
+			// and nodes that are not DragItem are left out, so Candidates can be shorter than
 			// References.
 			data.Candidates = data.References
 				.Where(e => e.Hierarchy is ProjectHierarchy)
 				.Select(e => ((ProjectHierarchy) e.Hierarchy).TryGetByID(e.ItemId, false))
-				.Select(n => n?.Node as DropSource)
+				.Select(n => n?.Node as DragItem)
 				.Where(s => s != null)
 				.ToArray();
 		}
 	}
 
-	private DropEffect GetDragAndDropTargetOperationMask(ProjectReferenceResolver data, uint itemid)
+	private ModifierKeys2 GetDragAndDropTargetOperationMask(ProjectReferenceResolver data, uint itemid)
 	{
 		if (data.References != null)
 		{
-			if (GetNodeById(itemid, false) is DropTarget target)
+			if (GetNodeById(itemid, false) is ISymbolMapper target)
 			{
 				EnsureDropSourcesResolved(data);
-				return target.QueryDrop(data.Candidates.OfType<DropSource>());
+				return target.SelectSymbols(data.Candidates.OfType<DragItem>());
 			}
 		}
-		return DropEffect.None;
+		return ModifierKeys2.None;
 	}
 
 	public int DragEnter(IDataObject pDataObject, uint grfKeyState, uint itemid, ref uint pdwEffect)
@@ -1595,14 +1595,14 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		{
 			_activeDragOperation = null;
 			// The data is read again from pDataObject, and the effect the shell chose is passed on
-			// unchanged. Anything other than an accepted drop onto a DropTarget returns E_FAIL.
+			// unchanged. Anything other than an accepted drop onto an ISymbolMapper returns E_FAIL.
 			var ourDataObject = ProjectReferenceResolver.Create(pDataObject, GetService2<SVsSolution, IVsSolution>());
 			if (ourDataObject.References != null)
 			{
-				if (GetNodeById(itemid, false) is DropTarget target)
+				if (GetNodeById(itemid, false) is ISymbolMapper target)
 				{
 					EnsureDropSourcesResolved(ourDataObject);
-					target.AcceptDrop(ourDataObject.Candidates.OfType<DropSource>(), (DropEffect) pdwEffect);
+					target.MapSymbols(ourDataObject.Candidates.OfType<DragItem>(), (ModifierKeys2) pdwEffect);
 					return ResultSuccess;
 				}
 			}
