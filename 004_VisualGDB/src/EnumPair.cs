@@ -25,6 +25,14 @@ public struct EnumPair
 
 	public Enum Effective => Alternate ?? Primary;
 
+	/// <summary>
+	/// As icon indexes (the position of the value in its image list): Index is the closed icon,
+	/// GetOpenIndex the icon of an expanded folder, which is the closed one when no other is set.
+	/// </summary>
+	public int Index => Convert.ToInt32(Primary);
+
+	public int GetOpenIndex() => Convert.ToInt32(Effective);
+
 	public static EnumPair FromEnum(Enum Value)
 	{
 		return new EnumPair(Value, null);

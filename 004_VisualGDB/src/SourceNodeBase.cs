@@ -43,8 +43,6 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
 
     private IFolderActions _Parent;
 
-    private bool _IsBold;
-
     private readonly IProjectAnalyzer<_ProjectType> _Analyzer;
 
     public abstract bool UpdateFilter(object value);
@@ -81,7 +79,7 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
             }
 
             _ShortName = value;
-            PropertyChanged?.Invoke(this, nameof(ShortName));
+            OnPropertyChanged(nameof(ShortName));
         }
     }
 
@@ -110,11 +108,9 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
             }
 
             _IconIndex = value;
-            PropertyChanged?.Invoke(this, nameof(IconIndex));
+            OnPropertyChanged(nameof(IconIndex));
         }
     }
-
-    public event PropertyChangedHandler PropertyChanged;
 
     EnumPair AnalysisResult.IconPair { get { return EnumPair.Create<_IconIndexType>(IconIndex, overlayIconIndex); } }
 
@@ -122,21 +118,6 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
     {
         get { return _Commands; }
         protected set { _Commands = value; }
-    }
-
-    public bool IsBold
-    {
-        get => _IsBold;
-        set
-        {
-            if (value == _IsBold)
-            {
-                return;
-            }
-
-            _IsBold = value;
-            PropertyChanged?.Invoke(this, nameof(IsBold));
-        }
     }
 
     public IFolderActions Parent

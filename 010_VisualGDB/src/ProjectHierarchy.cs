@@ -116,9 +116,9 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	public abstract int ParseCanonicalName(string name, out uint itemId);
 	public abstract HierarchyNode2 ActiveItemReference { get; }
 
-	public HierarchyNode RootNode => _rootItem.Node;
+	public AnalysisResult RootNode => _rootItem.Node;
 
-	public ProjectHierarchy(HierarchyNode rootNode, IconSet icons, Guid projectGuid, Type[] commandSetTypes, VisualGDBPackageCommon package)
+	public ProjectHierarchy(AnalysisResult rootNode, IconSet icons, Guid projectGuid, Type[] commandSetTypes, VisualGDBPackageCommon package)
 	{
 		this.package = package;
 		// The site is set before ItemOpener is created, because the manager is given
@@ -265,35 +265,35 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				_pathToNode.GetOrInsertNew(PathHelper2.NormalizePath(sp)).Add(item);
 			// The node's tag points back to its item. GetItemId, the change handlers and
 			// UnregisterNode all rely on it.
-			item.Node.SetTag(item);
-			if (item.Node.GetChildren() != null)
+			item.Node.Tag = item;
+			if (item.Node.Children2 != null)
 			{
-				item.Node.GetChildren().CollectionChanged += item.HandleCollectionChanged;
+				item.Node.Children2.CollectionChanged += item.HandleCollectionChanged;
 				// Children get fresh ids in list order, depth first.
-				foreach (var c in item.Node.GetChildren())
+				foreach (var c in item.Node.Children2)
 					RegisterItem(new HierarchyItem(this, c, _itemIdCounter++, item));
 			}
-			if (item.Node is ObservableNode observableNode)
+			if (item.Node is BindableBase observableNode)
 			{
-				observableNode.AddPropertyChangedHandler(new PropertyChangedHandler(OnObservablePropertyChanged));
+				observableNode.PropertyChanged += OnObservablePropertyChanged;
 				// Bold nodes are shown bold as soon as they are registered, not only when the
 				// property later changes.
-				if (observableNode.IsBold())
-					ExpandProjectNode(item.ItemId, observableNode.IsBold());
+				if (observableNode.IsBold)
+					ExpandProjectNode(item.ItemId, observableNode.IsBold);
 			}
 		}
 	}
 
-	void OnObservablePropertyChanged(ObservableNode source, string property)
+	void OnObservablePropertyChanged(BindableBase source, string property)
 	{
-		if (!(((HierarchyNode)source).GetTag() is HierarchyItem node))
+		if (!(((AnalysisResult)source).Tag is HierarchyItem node))
 			return;
 
 		// IsBold switches bold display on or off. IconIndex and ShortName become hierarchy
 		// property changes. Any other property is ignored.
 		if (property == "IsBold")
 		{
-			ExpandProjectNode(node.ItemId, source.IsBold());
+			ExpandProjectNode(node.ItemId, source.IsBold);
 			return;
 		}
 
@@ -327,18 +327,18 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				if (list?.Count == 0)
 					_pathToNode.Remove(sp);
 			}
-			if (item.Node.GetChildren() != null)
+			if (item.Node.Children2 != null)
 			{
-				item.Node.GetChildren().CollectionChanged -= item.HandleCollectionChanged;
+				item.Node.Children2.CollectionChanged -= item.HandleCollectionChanged;
 				// Children are reached through their tags, and an untagged child is passed as null
 				// and skipped.
-				foreach (var c in item.Node.GetChildren())
-					UnregisterNode((HierarchyItem) c.GetTag());
+				foreach (var c in item.Node.Children2)
+					UnregisterNode((HierarchyItem) c.Tag);
 			}
 		}
 	}
 
-	protected void ReplaceRootNode(HierarchyNode root)
+	protected void ReplaceRootNode(AnalysisResult root)
 	{
 		// The root keeps its id across replacement. The old tree is unregistered first so its
 		// paths and handlers are dropped, and then the shell is told to reload from the root.
@@ -367,9 +367,9 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	{
 		if (e.OldItems != null)
 		{
-			foreach (var n in e.OldItems.OfType<HierarchyNode>())
+			foreach (var n in e.OldItems.OfType<AnalysisResult>())
 			{
-				if (n.GetTag() is HierarchyItem node)
+				if (n.Tag is HierarchyItem node)
 				{
 					_itemIdMap.Remove(node.ItemId);
 					UnregisterNode(node);
@@ -378,17 +378,17 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		}
 		if (e.NewItems != null)
 		{
-			foreach (var n in e.NewItems.OfType<HierarchyNode>())
+			foreach (var n in e.NewItems.OfType<AnalysisResult>())
 				RegisterItem(new HierarchyItem(this, n, _itemIdCounter++, parent));
 		}
 		OnNodesChanged(parent, e);
 	}
 
-	private bool TryShortNodeList(HierarchyNode[] nodes)
+	private bool TryShortNodeList(AnalysisResult[] nodes)
 	{
 		foreach (var n in nodes)
 		{
-			if (!(n.GetTag() is HierarchyItem node))
+			if (!(n.Tag is HierarchyItem node))
 				return false;
 			foreach (var sink in _eventSinks.Callbacks)
 				sink.OnItemDeleted(node.ItemId);
@@ -401,23 +401,23 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	/// already carry their item. Each one is reported after its previous sibling, or after
 	/// NilItemId at index 0. A node inserted at index 2 is reported after the item of child 1.
 	/// </summary>
-	private bool TryShortNodeListAdd(HierarchyItem parent, int startIdx, HierarchyNode[] nodes)
+	private bool TryShortNodeListAdd(HierarchyItem parent, int startIdx, AnalysisResult[] nodes)
 	{
 		int currentIdx = startIdx;
-		if (parent.Node.GetChildren() == null)
+		if (parent.Node.Children2 == null)
 			return false;
 		foreach (var n in nodes)
 		{
-			if (currentIdx >= parent.Node.GetChildren().Count)
+			if (currentIdx >= parent.Node.Children2.Count)
 				return false;
-			if (!(n.GetTag() is HierarchyItem node) || node != parent.Node.GetChildren()[currentIdx].GetTag())
+			if (!(n.Tag is HierarchyItem node) || node != parent.Node.Children2[currentIdx].Tag)
 				return false;
 			uint prevNodeId;
 			if (currentIdx == 0)
 				prevNodeId = NilItemId;
 			else
 			{
-				if (!(parent.Node.GetChildren()[currentIdx - 1].GetTag() is HierarchyItem prevNode))
+				if (!(parent.Node.Children2[currentIdx - 1].Tag is HierarchyItem prevNode))
 					return false;
 				prevNodeId = prevNode.ItemId;
 			}
@@ -436,13 +436,13 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	{
 		if (e.OldItems != null)
 		{
-			HierarchyNode[] nodes = e.OldItems.OfType<HierarchyNode>().ToArray();
+			AnalysisResult[] nodes = e.OldItems.OfType<AnalysisResult>().ToArray();
 			if (nodes.Length == e.OldItems.Count && TryShortNodeList(nodes))
 				return;
 		}
 		if (e.NewItems != null && e.NewStartingIndex != -1)
 		{
-			HierarchyNode[] nodes = e.NewItems.OfType<HierarchyNode>().ToArray();
+			AnalysisResult[] nodes = e.NewItems.OfType<AnalysisResult>().ToArray();
 			if (nodes.Length == e.NewItems.Count && TryShortNodeListAdd(parentNode, e.NewStartingIndex, nodes))
 				return;
 		}
@@ -459,7 +459,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		return node;
 	}
 
-	protected HierarchyNode GetNodeById(uint itemId, bool throwIfMissing = true) => TryGetByID(itemId, throwIfMissing)?.Node;
+	protected AnalysisResult GetNodeById(uint itemId, bool throwIfMissing = true) => TryGetByID(itemId, throwIfMissing)?.Node;
 
 	public virtual int GetGuidProperty(uint itemid, int propid, out Guid guid)
 	{
@@ -538,7 +538,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		throw new UnimplementedException();
 	}
 
-	protected virtual VsStateIcon GetStateIcon(HierarchyNode node) => VsStateIcon.STATEICON_NOSTATEICON;
+	protected virtual VsStateIcon GetStateIcon(AnalysisResult node) => VsStateIcon.STATEICON_NOSTATEICON;
 	protected virtual Type ProjectType => null;
 
 	public int GetProperty(uint itemId, int getPropId, out object pvar)
@@ -566,7 +566,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				return VSConstants.DISP_E_MEMBERNOTFOUND;
 			}
 
-			HierarchyNode n = node.Node;
+			AnalysisResult n = node.Node;
 			var propId = (__VSHPROPID) getPropId;
 
 			if (itemId == RootItemId)
@@ -593,26 +593,26 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				case __VSHPROPID.VSHPROPID_Name:
 				case __VSHPROPID.VSHPROPID_Caption:
 				case __VSHPROPID.VSHPROPID_SaveName:
-					pvar = n.GetDisplayName();
+					pvar = n.Label;
 					return ResultSuccess;
 
 				case __VSHPROPID.VSHPROPID_FirstChild:
-					if ((n.GetChildren()?.Count ?? 0) == 0)
+					if ((n.Children2?.Count ?? 0) == 0)
 						pvar = ConvertToPropertyValue(NilItemId);
 					else
-						pvar = ConvertToPropertyValue((n.GetChildren()[0].GetTag() as HierarchyItem).ItemId);
+						pvar = ConvertToPropertyValue((n.Children2[0].Tag as HierarchyItem).ItemId);
 					return ResultSuccess;
 
 				case __VSHPROPID.VSHPROPID_NextSibling:
-					if (node.Parent2?.Node?.GetChildren() == null)
+					if (node.Parent2?.Node?.Children2 == null)
 						pvar = ConvertToPropertyValue(NilItemId);
 					else
 					{
-						int idx = node.Parent2.Node.GetChildren().IndexOf(n);
-						if (idx == -1 || idx >= node.Parent2.Node.GetChildren().Count - 1)
+						int idx = node.Parent2.Node.Children2.IndexOf(n);
+						if (idx == -1 || idx >= node.Parent2.Node.Children2.Count - 1)
 							pvar = ConvertToPropertyValue(NilItemId);
 						else
-							pvar = ConvertToPropertyValue((node.Parent2.Node.GetChildren()[idx + 1].GetTag() as HierarchyItem).ItemId);
+							pvar = ConvertToPropertyValue((node.Parent2.Node.Children2[idx + 1].Tag as HierarchyItem).ItemId);
 					}
 					return ResultSuccess;
 
@@ -622,7 +622,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					return ResultSuccess;
 
 				case __VSHPROPID.VSHPROPID_Expandable:
-					pvar = n.GetChildren() != null;
+					pvar = n.Children2 != null;
 					return ResultSuccess;
 
 				case __VSHPROPID.VSHPROPID_IconImgList:
@@ -630,11 +630,11 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					return ResultSuccess;
 
 				case __VSHPROPID.VSHPROPID_IconIndex:
-					pvar = n.GetIcon().Index;
+					pvar = n.IconPair.Index;
 					return ResultSuccess;
 
 				case __VSHPROPID.VSHPROPID_OpenFolderIconIndex:
-					pvar = n.GetIcon().GetOpenIndex();
+					pvar = n.IconPair.GetOpenIndex();
 					return ResultSuccess;
 
 				case __VSHPROPID.VSHPROPID_BrowseObject:
@@ -657,7 +657,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					return ResultSuccess;
 
 				case __VSHPROPID.VSHPROPID_ExpandByDefault:
-					pvar = (n as ObservableNode)?.IsExpandedByDefault() ?? false;
+					pvar = (n as BindableBase)?.IsExpandedByDefault() ?? false;
 					return ResultSuccess;
 
 				case __VSHPROPID.VSHPROPID_HandlesOwnReload:
@@ -680,7 +680,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				case __VSHPROPID.VSHPROPID_EditLabel:
 					if (node.Node is EditableNode editable && editable.CanRename())
 					{
-						pvar = editable.GetEditLabel() ?? node.Node.GetDisplayName();
+						pvar = editable.GetEditLabel() ?? node.Node.Label;
 						return ResultSuccess;
 					}
 					break;
@@ -693,7 +693,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					// Automation objects are returned only when enabled in settings. Otherwise the
 					// query ends in DISP_E_MEMBERNOTFOUND.
 					if (!AppHost.ActionRunner.Settings.Common.Other.EnableAutomationForAdvancedProjects)
-						Diagnostics2.Log.Info("VS queried automation object for " + n.GetDisplayName() + ", but the automation interfaces are disabled via VisualGDB settings");
+						Diagnostics2.Log.Info("VS queried automation object for " + n.Label + ", but the automation interfaces are disabled via VisualGDB settings");
 					else
 					{
 						pvar = new ProjectItemAdapter(this, node, GetService2<EnvDTE.DTE, EnvDTE.DTE>());
@@ -763,7 +763,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			// The node is marked loaded before the call. A node with no browse object, or whose
 			// call throws, is not asked again until IsLoaded is reset by a rename or by SetNode.
 			node.IsLoaded = true;
-			BrowseObject browseObject = node.Node.GetBrowseObject();
+			BrowseNode browseObject = node.Node.CreateProperties();
 			if (browseObject != null)
 				node.Context = new ProjectConfigurationNode(new HierarchyNode2 { Owner = this, Index = node.ItemId }, browseObject);
 		}
@@ -811,7 +811,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			menuIntId = ProjectNodeMenuId;
 		else
 		{
-			var ranges = nodes.Select(n => (object) n.Node.GetCommandHandler()?.CommandGroupId ?? 0)
+			var ranges = nodes.Select(n => (object) n.Node.Commands?.CommandGroupId ?? 0)
 				.Distinct().ToArray();
 
 			if (ranges.Length == 1)
@@ -927,7 +927,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	public int GetCanonicalName(uint itemid, out string canonicalName)
 	{
-		HierarchyNode n = GetNodeById(itemid, false);
+		AnalysisResult n = GetNodeById(itemid, false);
 		if (n == null)
 		{
 			// Ids from GetOrAddItemId answer with their stored path.
@@ -1038,7 +1038,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	public int QueryStatusCommand(uint itemid, ref Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, IntPtr pCmdText)
 	{
-		HierarchyNode node = GetNodeById(itemid, false);
+		AnalysisResult node = GetNodeById(itemid, false);
 		if (node != null)
 		{
 			bool supported = false;
@@ -1083,7 +1083,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 						// The node's handler decides the rest. False hides the command, true
 						// enables it, and null leaves it unhandled. If nothing in the batch was
 						// handled, OLECMDERR_E_NOTSUPPORTED is returned.
-						bool? state = node.GetCommandHandler()?.QueryCommandState(defObject);
+						bool? state = node.Commands?.QueryCommandState(defObject);
 						if (state.HasValue)
 						{
 							if (!state.Value)
@@ -1174,7 +1174,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					// The root and nodes that handle activation themselves are skipped. Files open
 					// only when they exist on disk, and virtual items only when ProjectProvider is
 					// set.
-					if (node != null && (node.Node as ObservableNode)?.HandlesActivation() != true)
+					if (node != null && (node.Node as BindableBase)?.HandlesActivation() != true)
 					{
 						DocumentRef name = node.Node?.GetCanonicalName() ?? default(DocumentRef);
 						if (itemId != RootItemId)
@@ -1257,7 +1257,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		return ResultSuccess;
 	}
 
-	protected virtual void OnPathChanged(uint previousId, HierarchyNode node, DocumentRef path, string changedCanonicalPath)
+	protected virtual void OnPathChanged(uint previousId, AnalysisResult node, DocumentRef path, string changedCanonicalPath)
 	{
 		(node as EditableNode)?.OnSavedAs(changedCanonicalPath);
 	}
@@ -1307,7 +1307,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	public int QueryDeleteItem(uint dwDelItemOp, uint itemId, out int pfCanDelete)
 	{
-		HierarchyNode node = GetNodeById(itemId, true);
+		AnalysisResult node = GetNodeById(itemId, true);
 		pfCanDelete = 0;
 		var ops = ConvertDeleteOptions(dwDelItemOp);
 		// Deletion is offered when the node supports any requested operation, so nodes that are
@@ -1322,7 +1322,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	{
 		try
 		{
-			HierarchyNode n = GetNodeById(itemId, true);
+			AnalysisResult n = GetNodeById(itemId, true);
 			int supportedMask = (int?)(n as EditableNode)?.GetSupportedDeleteFlags() ?? 0;
 			DeleteFlags ops = ConvertDeleteOptions(dwDelItemOp);
 			if ((supportedMask & (int)ops) != 0)
@@ -1341,10 +1341,10 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 		}
 	}
 
-	public uint GetItemId(HierarchyNode node)
+	public uint GetItemId(AnalysisResult node)
 	{
 		// Valid only for registered nodes, since other nodes carry no item tag.
-		return ((HierarchyItem) node.GetTag()).ItemId;
+		return ((HierarchyItem) node.Tag).ItemId;
 	}
 	#endregion
 
@@ -1637,14 +1637,14 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	private class HierarchyItem
 	{
 		public readonly ProjectHierarchy Hierarchy;
-		private HierarchyNode _node;
+		private AnalysisResult _node;
 		public readonly uint ItemId;
 		public readonly HierarchyItem Parent2;
 		public ProjectConfigurationNode Context;
 		public bool IsLoaded;
 		public int Handle;
 
-		public HierarchyItem(ProjectHierarchy hierarchy, HierarchyNode node, uint id, HierarchyItem parent)
+		public HierarchyItem(ProjectHierarchy hierarchy, AnalysisResult node, uint id, HierarchyItem parent)
 		{
 			Hierarchy = hierarchy;
 			Node = node;
@@ -1652,13 +1652,13 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			Parent2 = parent;
 		}
 
-		public HierarchyNode Node
+		public AnalysisResult Node
 		{
 			get => _node;
 			private set => _node = value;
 		}
 
-		public void SetNode(HierarchyNode node)
+		public void SetNode(AnalysisResult node)
 		{
 			if (Node == node)
 				return;
@@ -1668,7 +1668,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			IsLoaded = false;
 		}
 
-		public override string ToString() => Node?.GetDisplayName();
+		public override string ToString() => Node?.Label;
 
 		internal void HandleCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) => Hierarchy.ChildrenChangedAffected(this, e);
 	}
@@ -1868,7 +1868,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 		public string Name
 		{
-			get => _item.Node.GetDisplayName();
+			get => _item.Node.Label;
 			set => throw new NotSupportedException();
 		}
 
@@ -2011,7 +2011,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					{
 						// Items whose handler answers null are ignored. Any false hides the
 						// command for the whole selection, and otherwise it is enabled.
-						bool?[] states = _items.Select(item => item.Node.GetCommandHandler()?.QueryCommandState(command))
+						bool?[] states = _items.Select(item => item.Node.Commands?.QueryCommandState(command))
 							.Distinct()
 							.Where(state => state.HasValue)
 							.ToArray();
@@ -2044,7 +2044,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				foreach (var item in _items)
 				{
 					if (result == null)
-						result = (item.Node.GetCommandHandler() as DynamicCommandProvider)?.GetCommands(source);
+						result = (item.Node.Commands as DynamicCommandProvider)?.GetCommands(source);
 					if (result != null)
 						break;
 				}
@@ -2098,10 +2098,10 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				var handlers = new List<ICommandHandler>();
 				foreach (var item in _items)
 				{
-					ICommandHandler handler = item.Node.GetCommandHandler();
+					ICommandHandler handler = item.Node.Commands;
 					bool enabled = handler != null && handler.QueryCommandState(command).GetValueOrDefault();
 					if (enabled)
-						handlers.Add(item.Node.GetCommandHandler());
+						handlers.Add(item.Node.Commands);
 				}
 
 				bool anyHandlers = handlers.Count > 0;
