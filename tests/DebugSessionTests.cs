@@ -97,14 +97,14 @@ int main(int argc, char **argv)
         using (var context = LoadProject("$(ProjectDir)/prog"))
         {
             var launch = context.q;
-            launch.a4(null, false);
-            var session = launch.f_4;
+            launch.ApplySettings(null, false);
+            var session = launch.Profile;
             ItemEventArgs stop = null;
             var stopped = new ManualResetEvent(false);
             session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
             Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
 
-            launch.y1_2(false);
+            launch.SetLogging(false);
             Assert.True(stopped.WaitOne(20000), "no stop reported");
             Assert.Equal(GDBController.KnownStopReason.Breakpoint, stop.Reason);
 
@@ -123,13 +123,13 @@ int main(int argc, char **argv)
         using (var context = LoadProject("$(ProjectDir)/prog", "result.txt spin"))
         {
             var launch = context.q;
-            launch.a4(null, false);
-            var session = launch.f_4;
+            launch.ApplySettings(null, false);
+            var session = launch.Profile;
             ItemEventArgs stop = null;
             var stopped = new ManualResetEvent(false);
             session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
 
-            launch.y1_2(false);
+            launch.SetLogging(false);
             Thread.Sleep(500);
             Assert.True(session.RequestBreakIn());
             Assert.True(stopped.WaitOne(20000), "no stop after the break-in");
@@ -178,8 +178,8 @@ int main(int argc, char **argv)
         using (var context = LoadProject("$(ProjectDir)/libprog"))
         {
             var launch = context.q;
-            launch.a4(null, false);
-            var session = launch.f_4;
+            launch.ApplySettings(null, false);
+            var session = launch.Profile;
             var filter = new LibraryFilter();
             session.PromptHandler = filter;
             ItemEventArgs stop = null;
@@ -187,7 +187,7 @@ int main(int argc, char **argv)
             session.StopReceived += (s, e) => { if (e.Reason == GDBController.KnownStopReason.Breakpoint) { stop = e; stopped.Set(); } };
             Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
 
-            launch.y1_2(false);
+            launch.SetLogging(false);
             Assert.True(stopped.WaitOne(20000), "no stop at the breakpoint");
             lock (filter.Asked)
                 Assert.Contains(filter.Asked, p => p.EndsWith("/libvgdbt.so"));

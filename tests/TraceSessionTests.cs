@@ -95,10 +95,10 @@ int main()
         using (var context = new DebugLaunchContext(settings, null, new GDBSessionLaunchOptions(info), null, wp4.d, PathSegments.ContextKind.Default))
         {
             var launch = context.q;
-            launch.a4(null, false);
+            launch.ApplySettings(null, false);
             var exited = new ManualResetEvent(false);
-            launch.f_4.StopReceived += (s, e) => { if (e.Reason == GDBController.KnownStopReason.Exited) exited.Set(); };
-            launch.y1_2(false);
+            launch.Profile.StopReceived += (s, e) => { if (e.Reason == GDBController.KnownStopReason.Exited) exited.Set(); };
+            launch.SetLogging(false);
             Assert.True(exited.WaitOne(20000), "the program did not end");
 
             var trace = (ITraceViewingSession)((da5)launch).t2;

@@ -11,7 +11,7 @@ internal class DebugLaunchContext : PathSegments
 {
 	public readonly GDBSessionLaunchOptions LaunchOptions;
 	public readonly wp4 Driver;
-	IDebugLaunchSession _Session;
+	IDebugCustomizationService _Session;
 
 	public DebugLaunchContext(VisualGDBProjectSettings2 settings, ConnectionPool connections, GDBSessionLaunchOptions options, ActionRunnerBase output, wp4 driver, ContextKind kind)
 		: base(settings, connections, output, kind, ContextFlags.Default, options?.ProjectInfo)
@@ -23,16 +23,16 @@ internal class DebugLaunchContext : PathSegments
 	/// <summary>
 	/// The debug session, started on first use.
 	/// </summary>
-	public IDebugLaunchSession q => _Session ?? (_Session = StartSession());
+	public IDebugCustomizationService q => _Session ?? (_Session = StartSession());
 
 	/// <summary>
 	/// Starts the session and runs the program until the session ends.
 	/// </summary>
 	public void d1(DebugCustomizationSettings customization)
 	{
-		IDebugLaunchSession session = q;
-		session.a4(customization ?? new DebugCustomizationSettings(), false);
-		session.y1_2(true);
+		IDebugCustomizationService session = q;
+		session.ApplySettings(customization ?? new DebugCustomizationSettings(), false);
+		session.SetLogging(true);
 	}
 
 	/// <summary>
@@ -41,7 +41,7 @@ internal class DebugLaunchContext : PathSegments
 	/// through RemoteDebugSession with its edition check), embedded and other sessions are not in
 	/// this build yet.
 	/// </summary>
-	IDebugLaunchSession StartSession()
+	IDebugCustomizationService StartSession()
 	{
 		var local = Configuration.Debug as VisualGDB.Backend.Subsystems.Debugging.LocalDebugSubsystemSettings;
 		var launch = local?.LaunchGDBSettings as VisualGDBProjectHelpers.GDBLaunchParametersNewInstanceBase;

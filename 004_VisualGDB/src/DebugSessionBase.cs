@@ -36,7 +36,45 @@ internal class DebugSessionBase : da5, IDisposable
 		SessionLaunchOptions = options;
 	}
 
-	public GdbSession2 f_4 => Session;
+	public GdbSession2 Profile => Session;
+
+	/// <summary>
+	/// Raised when the session has created its GDB session, before GDB starts.
+	/// </summary>
+	public event StateChangedHandler StateChanged;
+
+	public bool IsEnabled => false;
+
+	/// <summary>
+	/// Runs the commands of the machine that runs GDB.
+	/// </summary>
+	public CommandRunner2 Transport => GdbRunner;
+
+	public string ProfileName => null;
+
+	public StepOverInterruptsContext StepContext => StepOverContext;
+
+	public System.Collections.Generic.IEnumerable<IHighLevelLanguageEngine> GetEngines() => null;
+
+	/// <summary>
+	/// Starts the program without the debugger (RunLaunchCommand).
+	/// </summary>
+	public void LoadProfile(LaunchRequest profile)
+	{
+		RunLaunchCommand(profile);
+	}
+
+	/// <summary>
+	/// Detaches GDB from the program, which goes on running.
+	/// </summary>
+	public void Disconnect()
+	{
+		if (Session == null)
+			throw new InvalidOperationException("The debug session has not been started");
+		var result = Session.ExecuteMi("-target-detach");
+		if (!result.Succeeded)
+			throw new Exception("Detaching failed: " + result.ErrorMessage);
+	}
 
 	public i23 t2 => _Trace;
 
@@ -226,7 +264,7 @@ internal class DebugSessionBase : da5, IDisposable
 	/// Starts GDB (through sudo when the settings ask for it) and loads the program, stopped before
 	/// it runs. A restart starts a new GDB in place of the old one.
 	/// </summary>
-	public virtual void a4(DebugCustomizationSettings customization, bool restart)
+	public virtual void ApplySettings(DebugCustomizationSettings customization, bool restart)
 	{
 		if (Session != null)
 		{
@@ -248,6 +286,7 @@ internal class DebugSessionBase : da5, IDisposable
 		session.SessionEnded += s => _Ended.Set();
 		session.StopReceived += OnStopReceived;
 		_Ended.Reset();
+		StateChanged?.Invoke(session);
 
 		string workingDir = string.IsNullOrEmpty(parameters?.WorkingDirectory) ? Context.ProjectDirectory : Context.BuildEnv.ExpandVariables(parameters.WorkingDirectory);
 		var action = new CommandLineAction { Command = gdb, Arguments = args, WorkingDirectory = workingDir, Environment = parameters?.GDBEnvironment };
@@ -316,7 +355,7 @@ internal class DebugSessionBase : da5, IDisposable
 	/// <summary>
 	/// Runs the program; with waitForEnd, returns when it has exited or GDB has ended.
 	/// </summary>
-	public virtual void y1_2(bool waitForEnd)
+	public virtual void SetLogging(bool waitForEnd)
 	{
 		if (Session == null)
 			throw new InvalidOperationException("The debug session has not been started");

@@ -19,12 +19,8 @@ internal interface IDebugCustomizationService : IDisposable
 	GdbSession2 Profile { get; }
 	CommandRunner2 Transport { get; }
 	string ProfileName { get; }
-	void LoadProfile(CustomizationProfile profile);
+	void LoadProfile(DebugSessionBase.LaunchRequest profile);
 	void Disconnect();
 	IEnumerable<IHighLevelLanguageEngine> GetEngines();
-	/// <summary>
-	/// The result comes back through the out status rather than a return value.
-	/// </summary>
-	void ReadStatus(int first, int second, out uint status);
 	StepOverInterruptsContext StepContext { get; }
 }

@@ -733,8 +733,8 @@ internal class CommandLineRunner
 			string lastStop = null;
 			var stopped = new ManualResetEvent(false);
 
-			chv.q.a4(new DebugCustomizationSettings(), false);
-			chv.q.f_4.StopReceived += new ItemSelectedHandler((session, b1) =>
+			chv.q.ApplySettings(new DebugCustomizationSettings(), false);
+			chv.q.Profile.StopReceived += new ItemSelectedHandler((session, b1) =>
 			{
 				// Stops at the entry point, and stops whose reason is listed in /skipstops:, are
 				// resumed on a separate thread so the handler returns first. Any other stop ends
@@ -744,7 +744,7 @@ internal class CommandLineRunner
 					new Thread(() =>
 					{
 						string dummy;
-						chv.q.f_4.TryContinue(out dummy);
+						chv.q.Profile.TryContinue(out dummy);
 					}).Start();
 					return;
 				}
@@ -752,7 +752,7 @@ internal class CommandLineRunner
 				lastStop = b1.Function;
 				stopped.Set();
 			});
-			chv.q.y1_2(false);
+			chv.q.SetLogging(false);
 			// Blocks until the first stop that is not skipped. If none ever arrives, this call
 			// does not return.
 			stopped.WaitOne();

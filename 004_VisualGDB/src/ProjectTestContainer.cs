@@ -194,9 +194,9 @@ class ProjectTestContainer : TestContainer
 		Report("Running " + _CommandLine);
 		try
 		{
-			_Context.q.a4(new DebugCustomizationSettings(), false);
+			_Context.q.ApplySettings(new DebugCustomizationSettings(), false);
 			_Started = true;
-			_Context.q.y1_2(false);
+			_Context.q.SetLogging(false);
 		}
 		catch
 		{

@@ -177,7 +177,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 	public override void PollSession()
 	{
 		base.PollSession();
-		_TestReportBuilder?.CompleteReport(ReportStage.ProgramExited, Session?.q?.f_4);
+		_TestReportBuilder?.CompleteReport(ReportStage.ProgramExited, Session?.q?.Profile);
 	}
 
 	protected override void Tick()
@@ -196,14 +196,14 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		if (_TestPlatform.TestSelection is HookBasedTestSelection hbs)
 		{
 			string error;
-			var helperBP = Session.q.f_4.Options.TrySetBreakpoint(hbs.HookedEntry, out error, false, false);
+			var helperBP = Session.q.Profile.Options.TrySetBreakpoint(hbs.HookedEntry, out error, false, false);
 			if (helperBP == null)
 				throw new Exception("Failed to create a breakpoint at " + hbs.HookedEntry + ": " + error);
 
 			// A fresh marker object identifies this breakpoint. Only stops at a breakpoint whose Tag
 			// is this exact object are handled below.
 			helperBP.Tag = new object();
-			((ResponseSession)Session.q.f_4).StopPreparing += (session, stop) =>
+			((ResponseSession)Session.q.Profile).StopPreparing += (session, stop) =>
 			{
 				if (stop.Reason == GDBController.KnownStopReason.Breakpoint && (stop.Extra as GdbSession2.BreakpointManager.Breakpoint2)?.Tag == helperBP.Tag)
 				{
@@ -243,7 +243,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			if (_TestPlatform.TestReportChannel is TestReportChannelBase.LocalSocketTestChannelWithEnv
 				|| _TestPlatform.TestReportChannel is TestReportChannelBase.LocalSocketTestChannelWithHook)
 			{
-				var target = Session.q.f_4 as AndroidTarget;
+				var target = Session.q.Profile as AndroidTarget;
 				if (target == null)
 					throw new Exception("Local socket-based test reporting is only supported for Android projects");
 
@@ -252,12 +252,12 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 				if (channel is TestReportChannelBase.LocalSocketTestChannelWithHook hookChannel)
 				{
 					string error;
-					var helperBP = Session.q.f_4.Options.TrySetBreakpoint(hookChannel.ChannelSelectionHook, out error, false, false);
+					var helperBP = Session.q.Profile.Options.TrySetBreakpoint(hookChannel.ChannelSelectionHook, out error, false, false);
 					if (helperBP == null)
 						throw new Exception("Failed to create a breakpoint at " + hookChannel.ChannelSelectionHook + ": " + error);
 
 					helperBP.Tag = new object();
-					((ResponseSession)Session.q.f_4).StopPreparing += (session, stop) =>
+					((ResponseSession)Session.q.Profile).StopPreparing += (session, stop) =>
 					{
 						if (stop.Reason == GDBController.KnownStopReason.Breakpoint && (stop.Extra as GdbSession2.BreakpointManager.Breakpoint2)?.Tag == helperBP.Tag)
 						{
@@ -313,7 +313,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		{
 			if (!(_TestPlatform.TestSelection is ESPIDFTestSelection espSelection))
 				throw new Exception("Greentea test reporting can only be used with greentea test selector");
-			var greenteaReceiver = new GreenteaReportChannel(Session.q.f_4, Session, espSelection, espChannel, Handlers, new TestContainer.FrameFilter(IsAccepted));
+			var greenteaReceiver = new GreenteaReportChannel(Session.q.Profile, Session, espSelection, espChannel, Handlers, new TestContainer.FrameFilter(IsAccepted));
 			if (_AllowTestResume)
 				greenteaReceiver.u += AbortExecutionAfterTestFailed;
 			_receiverStream = greenteaReceiver;
@@ -328,7 +328,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			foreach(var hook in _TestPlatform.TestHooks)
 			{
 				string error;
-				var helperBP = Session.q.f_4.Options.TrySetBreakpoint(hook.Expression, out error, false, false);
+				var helperBP = Session.q.Profile.Options.TrySetBreakpoint(hook.Expression, out error, false, false);
 				if (helperBP == null)
 				{
 					if (hook.Required)
@@ -337,7 +337,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 				else
 					helperBP.Tag = hook;
 			}
-			((ResponseSession)Session.q.f_4).StopPreparing += OnExamineHook;
+			((ResponseSession)Session.q.Profile).StopPreparing += OnExamineHook;
 		}
 		
 		// Any data from the program refreshes LastActivity and clears Error, which restarts the
@@ -353,7 +353,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		_LogTarget = Session.a.a(GdbLogSink.LogSource.Primary).a ?? Session.a.a(GdbLogSink.LogSource.Secondary).a;
 		_LogTarget?.i(this);
 		Session.a.o += OnLogSourceChanged;
-		Session.q.f_4.StopReceived += OnInferiorStopped;
+		Session.q.Profile.StopReceived += OnInferiorStopped;
 		return _receiverStream;
 	}
 	
@@ -556,18 +556,18 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		try
 		{
 			ulong testCount;
-			if (!GDBController.GDBWorkaroundDatabase.ParseAddr(Session.q.f_4.EvaluateInRegister(stdSelection.TestCountExpression, frame, 0, false), out testCount))
+			if (!GDBController.GDBWorkaroundDatabase.ParseAddr(Session.q.Profile.EvaluateInRegister(stdSelection.TestCountExpression, frame, 0, false), out testCount))
 				throw new Exception("Cannot query scheduled test count");
 
-			int pointerSize = Session.q.f_4.PrimitiveTypes.PointerSize;
+			int pointerSize = Session.q.Profile.PrimitiveTypes.PointerSize;
 			
 			ulong arrayAddress;
-			if (!GDBController.GDBWorkaroundDatabase.ParseAddr(Session.q.f_4.EvaluateInRegister(stdSelection.AddressOfTestArrayExpression, frame, 0, false), out arrayAddress))
+			if (!GDBController.GDBWorkaroundDatabase.ParseAddr(Session.q.Profile.EvaluateInRegister(stdSelection.AddressOfTestArrayExpression, frame, 0, false), out arrayAddress))
 				throw new Exception("Cannot query scheduled test vector address");
 			
 			uint errCode;
 
-			var testVector = Session.q.f_4.ReadMemory(arrayAddress, (int)testCount * pointerSize, out errCode);
+			var testVector = Session.q.Profile.ReadMemory(arrayAddress, (int)testCount * pointerSize, out errCode);
 			
 			if (testVector == null || testVector.Length != (int)testCount * pointerSize || errCode != 0)
 				throw new Exception("Failed to read scheduled test vector");
@@ -621,7 +621,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 				}
 			}
 			
-			if (needsUpdating && !Session.q.f_4.WriteMemory(arrayAddress, testVector, (int)testCount * pointerSize))
+			if (needsUpdating && !Session.q.Profile.WriteMemory(arrayAddress, testVector, (int)testCount * pointerSize))
 				throw new Exception("Failed to update scheduled test vector");
 		}
 		catch (Exception ex)
@@ -643,7 +643,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		else if (s == "&")
 			return string.Format("0x{0:x}", addr);
 
-		var val = Session.q.f_4.EvaluateInRegister(s, frame, 0, false);
+		var val = Session.q.Profile.EvaluateInRegister(s, frame, 0, false);
 		if (val == null)
 			throw new Exception("Failed to compute test name - could not evaluate '" + s + "'");
 		

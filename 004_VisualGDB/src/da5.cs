@@ -1,7 +1,7 @@
 /// <summary>
 /// A debug session that records a trace (a /trace run or a tracing session of the IDE).
 /// </summary>
-internal interface da5 : IDebugLaunchSession
+internal interface da5 : IDebugCustomizationService
 {
 	/// <summary>
 	/// The trace that the session records.
