@@ -965,7 +965,7 @@ internal class AndroidLauncher
             gdbServerProcess = adb.StartGdbServer(remoteGdbServer, remotePort, "--attach " + targetProcess.ProcessId.ToString(), isRoot ? null : _APKFile.j, out attachProcess, false, options.UseLldb);
             if (gdbServerProcess == null)
                 throw new Exception("Cannot start gdbserver!");
-            _LogSink?.n(GdbLogSink.LogSource.b, GdbLogSink.LogLevel.h, gdbServerProcess, null);
+            _LogSink?.AddSource(GdbLogSink.LogSource.GdbServer, GdbLogSink.LogLevel.Info, gdbServerProcess, null);
         }
 
         progress.CompleteStage(LaunchStage.StartPortForwarding);
@@ -1854,7 +1854,7 @@ internal class AndroidLauncher
         AsyncTool gdbServer = adb.StartGdbServer(remoteGdbServer, remotePort, gdbServerArguments, options.UserId, out attachProcess, options.RunAsRoot, options.UseLldbServer);
         if (gdbServer == null)
             throw new Exception("Cannot start gdbserver!");
-        _LogSink?.n(GdbLogSink.LogSource.b, GdbLogSink.LogLevel.h, gdbServer, null);
+        _LogSink?.AddSource(GdbLogSink.LogSource.GdbServer, GdbLogSink.LogLevel.Info, gdbServer, null);
 
         // pid is still 0 only when a new process was launched. Its PID is then read from
         // gdbserver/lldb-server output. For example, "created; pid = 1234" followed by a newline

@@ -11,6 +11,10 @@ internal class DebugLaunchContext : PathSegments
 {
 	public readonly GDBSessionLaunchOptions LaunchOptions;
 	public readonly wp4 Driver;
+	/// <summary>
+	/// The consoles of the session's sources (GDB, the gdbserver, the program).
+	/// </summary>
+	public readonly GdbLogSink LogSink = new GdbLogSink();
 	IDebugCustomizationService _Session;
 
 	public DebugLaunchContext(VisualGDBProjectSettings2 settings, ConnectionPool connections, GDBSessionLaunchOptions options, ActionRunnerBase output, wp4 driver, ContextKind kind)

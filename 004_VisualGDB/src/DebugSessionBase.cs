@@ -166,6 +166,8 @@ internal class DebugSessionBase : da5, IDisposable
 		if (ProgramConsole != null && ProgramConsole != console)
 			ProgramConsole.Dispose();
 		ProgramConsole = console;
+		if (console != null)
+			Context.LogSink.AddSource(GdbLogSink.LogSource.Primary, level, console, null);
 	}
 
 	/// <summary>

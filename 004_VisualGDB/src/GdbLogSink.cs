@@ -1,6 +1,10 @@
+using System.Collections.Generic;
+using System.Threading;
+
 /// <summary>
 /// The log of a GDB session (what GDB, the gdbserver and the debugged program print), as the
-/// session's consoles feed it.
+/// session's consoles feed it: each source of the session registers its console here, and the
+/// session's windows and test runners read them back by source.
 /// </summary>
 public class GdbLogSink
 {
@@ -12,5 +16,48 @@ public class GdbLogSink
     {
         Info,
         Program,
+        Verbose,
+    }
+
+    /// <summary>
+    /// Where a console's lines come from: GDB itself, the gdbserver (or the analyzer acting as
+    /// one), and the program's own consoles (Primary first, Secondary where a session has two).
+    /// </summary>
+    public enum LogSource
+    {
+        Debugger,
+        GdbServer,
+        Primary,
+        Secondary,
+    }
+
+    /// <summary>
+    /// A registered console and what its lines are.
+    /// </summary>
+    public class Source
+    {
+        public CommandArgs2 Console;
+        public LogLevel Level;
+        public CancellationToken? Cancellation;
+    }
+
+    readonly Dictionary<LogSource, Source> _Sources = new Dictionary<LogSource, Source>();
+
+    /// <summary>
+    /// Registers the console of a source; a later console of the same source replaces it.
+    /// </summary>
+    public void AddSource(LogSource source, LogLevel level, CommandArgs2 console, CancellationToken? cancellation)
+    {
+        lock (_Sources)
+            _Sources[source] = new Source { Console = console, Level = level, Cancellation = cancellation };
+    }
+
+    /// <summary>
+    /// The console registered for the source; null when none is.
+    /// </summary>
+    public Source GetSource(LogSource source)
+    {
+        lock (_Sources)
+            return _Sources.TryGetValue(source, out var result) ? result : null;
     }
 }

@@ -841,9 +841,9 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
         {
           try
           {
-            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.u2("Running custom action list..."));
+            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.SetStatus("Running custom action list..."));
             RunActionList(null, actionList.List);
-            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.u2(null));
+            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.SetStatus(null));
           }
           catch(Exception ex)
           {

@@ -11,7 +11,7 @@ using VisualGDBExtensibility;
 /// subsystem. Each instance starts Valgrind at most once, and a background thread handles the
 /// output and the cleanup.
 /// </summary>
-internal abstract class ProfilerSessionBase : vj3, IDisposable
+internal abstract class ProfilerSessionBase : LocalAnalysisBackend, IDisposable
     {
     protected const string LogFileName = "valgrind.log";
 
@@ -58,7 +58,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         // concurrent sessions apart.
         WorkDirectory = Launch.context.WorkingDirectory + "/" + Guid.NewGuid();
 
-        if(!Launch.context.TryRunScriptFile(WorkDirectory, null))
+        if(!Launch.context.TryCreateDirectory(WorkDirectory))
             throw new Exception("Failed to create " + WorkDirectory);
         ValgrindPath = GetValgrindExecutable(Launch.context);
 
@@ -80,12 +80,12 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         if(!string.IsNullOrEmpty(settings))
             return settings;
 
-        AppHost.e(() =>
+        AppHost.Invoke(() =>
         {
-            var manager = new cp2(sshEngine.HostSettings, AppHost.ActionRunner.Connections);
+            var manager = new LinuxPackageManager(sshEngine.HostSettings, AppHost.ActionRunner.Connections);
             string installedVersion;
-            if(!manager.e(GdbSettings.ValgrindPackage, out installedVersion) && Dialogs2.o1("The target Linux machine is missing the 'valgrind' package required for profiling. Do you want to install it automatically?"))
-                manager.l(new TestableLinuxPackage[] { GdbSettings.ValgrindPackage }, null);
+            if(!manager.IsInstalled(GdbSettings.ValgrindPackage, out installedVersion) && Dialogs2.AskYesNo("The target Linux machine is missing the 'valgrind' package required for profiling. Do you want to install it automatically?"))
+                manager.Install(new TestableLinuxPackage[] { GdbSettings.ValgrindPackage }, null);
         });
         return "valgrind";
         }
@@ -146,7 +146,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         catch(Exception ex)
             {
             Diagnostics2.Log.Error(ex, "failed to process callgrind output");
-            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.u2("Profiling failed: " + ex.Message));
+            AppHost.Invoke(() => AppHost.ActionRunner.ActiveSession.SetStatus("Profiling failed: " + ex.Message));
             }
         finally
             {
@@ -183,8 +183,8 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         var projectContext = starter as DebugLaunchContext;
         if(projectContext != null)
             {
-            projectContext.a.n(GdbLogSink.LogSource.a, GdbLogSink.LogLevel.e, RemoteConsole, null);
-            projectContext.a.n(GdbLogSink.LogSource.b, GdbLogSink.LogLevel.e, ValgrindConsole, null);
+            projectContext.LogSink.AddSource(GdbLogSink.LogSource.Primary, GdbLogSink.LogLevel.Program, RemoteConsole, null);
+            projectContext.LogSink.AddSource(GdbLogSink.LogSource.GdbServer, GdbLogSink.LogLevel.Program, ValgrindConsole, null);
             }
 
         // A console that stopped during the wait means startup failed. Its text and exit code go
@@ -230,7 +230,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
     public void ReadGdbOutput(GdbSession2 session, PathSegments starter)
         {
         string output;
-        session.b4(out output);
+        session.TryContinue(out output);
         }
 
     /// <summary>
@@ -258,9 +258,9 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
         {
         try
             {
-            ValgrindProcess?.h_2();
+            ValgrindProcess?.SendInterrupt();
             ValgrindProcess?.Dispose();
-            LogProcess?.h_2();
+            LogProcess?.SendInterrupt();
             LogProcess?.Dispose();
             }
         catch {}
@@ -278,7 +278,7 @@ internal abstract class ProfilerSessionBase : vj3, IDisposable
     {
         try
         {
-            ValgrindProcess?.h_2();
+            ValgrindProcess?.SendInterrupt();
         }
         catch {}
     }

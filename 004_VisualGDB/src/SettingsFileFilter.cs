@@ -38,4 +38,9 @@ public interface SettingsFileFilter
 	/// The settings of the open solution; null when the IDE has none for it.
 	/// </summary>
 	ISolutionSettings SolutionSettings { get; }
+
+    /// <summary>
+    /// Shows the text in the host's status bar; null clears it.
+    /// </summary>
+    void SetStatus(string text);
 }

@@ -350,7 +350,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 
 		// Primary log output is preferred, with Secondary as fallback. Registration forwards log
 		// lines to LogMessage.
-		_LogTarget = Session.a.a(GdbLogSink.LogSource.Primary).a ?? Session.a.a(GdbLogSink.LogSource.Secondary).a;
+		_LogTarget = Session.LogSink.GetSource(GdbLogSink.LogSource.Primary)?.Console ?? Session.LogSink.GetSource(GdbLogSink.LogSource.Secondary)?.Console;
 		_LogTarget?.i(this);
 		Session.a.o += OnLogSourceChanged;
 		Session.q.Profile.StopReceived += OnInferiorStopped;
