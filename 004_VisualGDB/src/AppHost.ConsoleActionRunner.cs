@@ -44,6 +44,8 @@ public static partial class AppHost
 		/// </summary>
 		public SettingsFileFilter ActiveSession => null;
 
+		public ILiveWatchHost LiveWatch => null;
+
 		public _ResultType RunItemized<_ResultType>(ItemizedAction<_ResultType> action, string friendlyActionName, ErrorHandler preparator, params string[] topCategoryNames)
 		{
 			Log(friendlyActionName + "...");

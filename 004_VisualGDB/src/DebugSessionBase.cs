@@ -9,6 +9,7 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Settings;
 using VisualGDBProjectHelpers;
+using VisualGDBExtensibility;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 
 /// <summary>
@@ -247,6 +248,105 @@ internal class DebugSessionBase : da5, IDisposable
 			throw new Exception(program.AllText.Trim());
 	}
 
+	/// <summary>
+	/// The analyzer that runs the program under itself for this session (valgrind); null when GDB
+	/// starts the program itself.
+	/// </summary>
+	protected virtual LocalAnalysisBackend CreateProfiler()
+	{
+		return null;
+	}
+
+	LocalAnalysisBackend _Profiler;
+
+	/// <summary>
+	/// A second runner on the target for the session's helpers (the live-memory agent), so that
+	/// they do not wait behind the program's console.
+	/// </summary>
+	protected CommandRunner2 AuxiliaryRunner;
+
+	/// <summary>
+	/// The GDB session whose program the live-memory agent reads.
+	/// </summary>
+	protected GdbSession2 ProcessLauncherInternal => Session;
+
+	/// <summary>
+	/// The connection of the live-memory evaluator to the live-watch engine.
+	/// </summary>
+	protected IDisposable LiveMemoryEvaluator;
+
+	/// <summary>
+	/// The gcov data of this run, when the session collects coverage (GetCoverageDirectories).
+	/// </summary>
+	protected CoverageTracker CoverageTracker;
+
+	/// <summary>
+	/// Where the program writes its coverage data and where its build left the notes; null when
+	/// the session collects no coverage.
+	/// </summary>
+	public virtual VisualGDB.Backend.Subsystems.CoverageDirectorySet[] GetCoverageDirectories()
+	{
+		return null;
+	}
+
+	/// <summary>
+	/// The steps of every launch of the program, with the debugger or without it: coverage data
+	/// of earlier runs is cleared.
+	/// </summary>
+	protected void PerformInitializationSteps()
+	{
+		var directories = GetCoverageDirectories();
+		if (directories != null && directories.Length > 0)
+			CoverageTracker = new CoverageTracker(TargetRunner, directories);
+	}
+
+	/// <summary>
+	/// Prepares what the live-memory agent needs: the runner it runs on (AuxiliaryRunner, a second
+	/// connection to the target) and the environment of the program.
+	/// </summary>
+	protected virtual void InitializeLiveMemory(out ModifiedEnvirionment Env, out CommandRunner2 DebugConnection)
+	{
+		if (AuxiliaryRunner == null)
+			AuxiliaryRunner = AppHost.ActionRunner.Connections.Connect(Context.TargetHost, ConnectionMode.Command, null);
+		Env = ModifiedEnvirionment.FromSingleString(LaunchParameters?.ProgramEnvironment) ?? new ModifiedEnvirionment();
+		DebugConnection = AuxiliaryRunner;
+	}
+
+	/// <summary>
+	/// The files of the session as the live-watch engine reads them: here they are where GDB
+	/// sees them.
+	/// </summary>
+	public class SourceFileCache : ILiveWatchHost.IFileCache
+	{
+		protected readonly DebugSessionBase Owner;
+		protected readonly DebugLaunchContext Context;
+		protected readonly GdbSession2 Session;
+
+		public SourceFileCache(DebugSessionBase owner, DebugLaunchContext context, GdbSession2 session)
+		{
+			Owner = owner;
+			Context = context;
+			Session = session;
+		}
+
+		/// <summary>
+		/// A path on this computer of the file that GDB names.
+		/// </summary>
+		public virtual string CacheFile(string path, MeldeTia.OperationStatusReporter reporter)
+		{
+			return path;
+		}
+	}
+
+	/// <summary>
+	/// A live-watch session over the running program, from the IDE's live-watch engine.
+	/// </summary>
+	public virtual ILiveWatchSession CreateWatchProvider()
+	{
+		var engine = AppHost.ActionRunner.LiveWatch ?? throw new NotSupportedException("This host has no live-watch engine");
+		return engine.CreateSession(FileFlags.Write | FileFlags.Hidden, null, null, new SourceFileCache(this, Context, Session));
+	}
+
 	public virtual StepOverInterruptsContext StepOverContext => null;
 
 	public virtual bool KeepConsoleAfterExit => false;
@@ -275,6 +375,7 @@ internal class DebugSessionBase : da5, IDisposable
 			StopGdb();
 		}
 
+		PerformInitializationSteps();
 		var parameters = LaunchParameters;
 		string gdb = string.IsNullOrEmpty(parameters?.GDBExe) ? "gdb" : Context.BuildEnv.ExpandVariables(parameters.GDBExe);
 		string args = "--interpreter=mi2 -q -nx";
@@ -315,6 +416,18 @@ internal class DebugSessionBase : da5, IDisposable
 		var loaded = session.ExecuteMi("-file-exec-and-symbols " + QuoteArgument(program));
 		if (!loaded.Succeeded)
 			throw new Exception("Cannot load " + program + ": " + loaded.ErrorMessage);
+
+		_Profiler = CreateProfiler();
+		if (_Profiler != null)
+		{
+			// The analyzer starts the program stopped before its first instruction; its vgdb
+			// serves GDB in place of a gdbserver.
+			var vgdb = _Profiler.CreateVgdbCommand(Context.TargetHost, null, program, null, action.Environment, Context);
+			var console = new bh5 { d_4 = "vgdb" };
+			GdbServer = new GdbServerInstance { ServerProcess = console };
+			TargetRunner.StartPipedProcessFromAction(console, vgdb, CommandFlags.Asynchronous);
+			_Profiler.AttachHandlers(session, Context);
+		}
 		if (!string.IsNullOrEmpty(workingDir))
 			session.ExecuteMi("-environment-cd " + QuoteArgument(workingDir));
 		if (!string.IsNullOrEmpty(parameters?.ProgramArguments))
@@ -362,14 +475,22 @@ internal class DebugSessionBase : da5, IDisposable
 		if (Session == null)
 			throw new InvalidOperationException("The debug session has not been started");
 		string error;
-		if (!Session.Run(out error))
+		if (_Profiler != null)
+			_Profiler.ReadGdbOutput(Session, Context);
+		else if (!Session.Run(out error))
 			throw new Exception("Cannot start the program: " + error);
+		if (AppHost.ActionRunner?.LiveWatch != null)
+			InitializeLiveMemory(out _, out _);
 		if (waitForEnd)
 			_Ended.WaitOne();
 	}
 
 	void StopGdb()
 	{
+		_Profiler?.Dispose();
+		_Profiler = null;
+		LiveMemoryEvaluator?.Dispose();
+		LiveMemoryEvaluator = null;
 		_Trace?.Dispose();
 		_Trace = null;
 		if (Session != null)

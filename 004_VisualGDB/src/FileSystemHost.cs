@@ -24,6 +24,11 @@ public class FileSystemHost : ConnectionTarget
 	/// A host that owns its connection closes it when disposed; a shared one (from a connection
 	/// pool) leaves it open for the other users.
 	/// </summary>
+	/// <summary>
+	/// True for a host opened for a terminal (it owns a connection of its own).
+	/// </summary>
+	public bool Terminal => _OwnsConnection;
+
 	public FileSystemHost(SshConnectionInfo connection, bool ownsConnection)
 	{
 		Connection = connection ?? throw new ArgumentNullException("connection");

@@ -59,6 +59,11 @@ public partial class GuiServiceHost : ProjectWizardComponent, System.IDisposable
             return null;
         }
     }
+    /// <summary>
+    /// The GUI host outside the IDE has no live-watch engine.
+    /// </summary>
+    public ILiveWatchHost LiveWatch => null;
+
     public SettingsFileFilter CreateSession()
     {
         return null;
