@@ -56,6 +56,12 @@ public static partial class AppHost
 	public static string LocateBSPFolder(string subdir) => Path.Combine(InstallDirectory, subdir);
 
 	/// <summary>
+	/// A helper file that ships with the program beside its assemblies (sources of the agents it
+	/// builds on a target, converters).
+	/// </summary>
+	public static string GetHelperFilePath(string fileName) => Path.Combine(InstallDirectory, fileName);
+
+	/// <summary>
 	/// The machine's data folder for the program: downloaded SDKs, packs, toolchains and keys.
 	/// </summary>
 	public static string DataDirectory => Path.Combine(LocalAppDataDirectory, "VisualGDB");

@@ -2,7 +2,7 @@ using System.Linq;
 
 public class LiveMemoryAgent : BSPEngine.ILiveMemoryEvaluator3
 {
-	readonly ProjectContext generalDebugger;
+	readonly PathSegments generalDebugger;
 	readonly GdbSession2 session;
 	readonly CommandRunner2 remoteCommand;
 	readonly bool sudo;
@@ -14,7 +14,7 @@ public class LiveMemoryAgent : BSPEngine.ILiveMemoryEvaluator3
 	const string AgentName = "LiveMemoryAgent_v1";
 	readonly int[] supportedAccessSizes = new int[] { -1 };
 
-	internal LiveMemoryAgent(ProjectContext debugger, GdbSession2 session, CommandRunner2 remoteCommand, bool sudo)
+	internal LiveMemoryAgent(PathSegments debugger, GdbSession2 session, CommandRunner2 remoteCommand, bool sudo)
 	{
 		this.generalDebugger = debugger;
 		this.session = session;
@@ -162,11 +162,11 @@ public class LiveMemoryAgent : BSPEngine.ILiveMemoryEvaluator3
 		// and finally calling getpid() inside the debuggee.
 		int pid = this.pid;
 		if (pid <= 0)
-			pid = session.PID;
+			pid = session.ProcessId;
 
 		if (pid <= 0)
 		{
-			using (session.QueryFunctions(false))
+			using (session.TryAcquireSession(false))
 			{
 				var threads = session.GetThreadIds();
 
@@ -185,7 +185,7 @@ public class LiveMemoryAgent : BSPEngine.ILiveMemoryEvaluator3
 		if (generalDebugger != null)
 			executable = BuildHelper2.BuildExecutable(generalDebugger, AgentName, "LiveMemoryAgent.c", "-ggdb -O3", false);
 		else
-			executable = BuildHelper2.CompileSource(remoteCommand, AppHost.ReadTextResource("LiveMemoryAgent.c"), remoteCommand.WorkingDirectory + "/" + AgentName, "-ggdb -O3", new ZalmeZa.Commands.CommandLineAction { Command = "gcc" });
+			executable = BuildHelper2.CompileSource(remoteCommand, AppHost.GetHelperFilePath("LiveMemoryAgent.c"), remoteCommand.WorkingDirectory + "/" + AgentName, "-ggdb -O3", new ZalmeZa.Commands.CommandLineAction { Command = "gcc" });
 
 		var agentSession = new AgentSession();
 
@@ -195,12 +195,12 @@ public class LiveMemoryAgent : BSPEngine.ILiveMemoryEvaluator3
 
 		if (remoteCommand.IsLocal && !Platform2.IsPrimaryPlatform)
 		{
-			var r = new RunOptions(executable, $"{pid}", null, null, agentSession, null, RunOptions.ShellWrapperMode.AppendToSSHCommand, null, new NoOpProcessProbe());
-			r.EstablishConnection();
+			var r = new RunOptions(executable, $"{pid}", null, null, agentSession, null, RunOptions.OutputFraming.Lines, null, new NoOpProcessProbe());
+			r.Start();
 			agentSession.Channel = r;
 		}
 		else
-			agentSession.Channel = remoteCommand.target.StartMonitoredProcess(agentSession, executable, $"{pid}", null, null, options);
+			agentSession.Channel = remoteCommand.StartProcess(agentSession, executable, $"{pid}", null, null, options);
 
 		this.currentSession = agentSession;
 	}

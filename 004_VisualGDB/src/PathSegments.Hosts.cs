@@ -109,6 +109,23 @@ internal partial class PathSegments
 	public CommandRunner2 BuildRunner => IsRemote ? GetCommandRunner(BuildHost, false) : null;
 
 	/// <summary>
+	/// The machine that runs the helper tools built for the program (the live-memory agent) when
+	/// it is not the build machine: the target; null when they run where the project is built.
+	/// </summary>
+	public RemoteHostSettings DownloadConnectionOverride => RemoteHostSettings.IsValid(TargetHost) && !TargetHost.Equals(BuildHost) ? TargetHost : null;
+
+	/// <summary>
+	/// Runs commands on the machine of the helper tools: the target; null for this computer.
+	/// </summary>
+	public CommandRunner2 FileSystemForDownloadSupportTool => RemoteHostSettings.IsValid(TargetHost) ? GetCommandRunner(TargetHost, false) : null;
+
+	/// <summary>
+	/// A helper tool for the target is built on the build machine with the project's toolchain
+	/// and copied over when the two machines differ; otherwise it is compiled where it runs.
+	/// </summary>
+	public bool WantCompileOnTarget => DownloadConnectionOverride != null && RemoteHostSettings.IsValid(BuildHost);
+
+	/// <summary>
 	/// The toolchain that the build settings name; default when they name none.
 	/// </summary>
 	public ToolchainKey ToolchainID => (Configuration.Build as BuildSubsystemSettingsWithToolchain)?.ToolchainID ?? default(ToolchainKey);

@@ -20,7 +20,7 @@ internal class ValgrindAnalyzer : ProfilerSessionBase
         base.AttachHandlers(session, segments);
         session.CommandSent += OnInferiorStopped;
         session.StopPrepared += GetMemcheckMessage;
-        OutputMonitor.OutputReceived += ProcessValgrindOutput;
+        ValgrindConsole.OutputReceived += ProcessValgrindOutput;
     }
 
     /// <summary>

@@ -27,7 +27,16 @@ public class bh5 : TransportBase, CommandArgs2, DeviceTarget, IDisposable
 
 	public void PipeCreated(IPipedProcess pipe) => f = pipe;
 
-	public void TextReceived(string text, SwitchState stream) => ReportOutput(text, stream == SwitchState.Off);
+	/// <summary>
+	/// Raised with each piece of text that the process writes, as it arrives.
+	/// </summary>
+	public event Action<string, SwitchState> OutputReceived;
+
+	public void TextReceived(string text, SwitchState stream)
+	{
+		ReportOutput(text, stream == SwitchState.Off);
+		OutputReceived?.Invoke(text, stream);
+	}
 
 	public void PipeClosed(int? exitCode)
 	{
