@@ -27,6 +27,9 @@ public class EmbeddedProjectTreeTests
 		public string Label { get; }
 		public EnumPair IconPair => default(EnumPair);
 		public ObservableCollection<AnalysisResult> Children2 => null;
+		public object Tag { get; set; }
+		public ICommandHandler Commands => null;
+		public BrowseNode CreateProperties() => null;
 	}
 
 	static CodeModel2.ItemTreeNode Component(string name, params string[] sources)
