@@ -25,4 +25,40 @@ public static partial class SyntaxSessions
 		public SourceCoordinates Start => new SourceCoordinates(Line, Token.Start);
 		public SourceCoordinates End => new SourceCoordinates(Line, Token.End);
 	}
+
+	/// <summary>
+	/// The conditional directives that open, continue and close a preprocessor block; None for
+	/// any other directive.
+	/// </summary>
+	public enum DirectiveKind
+	{
+		None,
+		If,
+		Else,
+		EndIf,
+	}
+
+	/// <summary>
+	/// The kind of a directive token's text ("#if", "# ifdef", "#elif", "#endif", ...).
+	/// </summary>
+	public static DirectiveKind GetDirectiveKind(string directive)
+	{
+		string name = (directive ?? "").TrimStart('#', ' ', '\t').Trim();
+		switch (name)
+		{
+			case "if":
+			case "ifdef":
+			case "ifndef":
+				return DirectiveKind.If;
+			case "else":
+			case "elif":
+			case "elifdef":
+			case "elifndef":
+				return DirectiveKind.Else;
+			case "endif":
+				return DirectiveKind.EndIf;
+			default:
+				return DirectiveKind.None;
+		}
+	}
 }
