@@ -34,13 +34,13 @@ internal class ArduinoSketchNode : SourceItemNode
 			if (openEmbedded.d != null)
 				nodes.Add(new LibraryNode(openEmbedded, openEmbedded.d, true));
 
-			// Libraries whose ger is not a FileItem, or whose b flag is set, are left out. The
+			// Targets whose extension is not a FileItem, and the board's core, are left out. The
 			// rest are sorted by name, with a missing name sorting as an empty string, so those
 			// come first.
 			var libraries = (from library in SourceItem.Context.CodeModel.Targets.Values
-							 let ger = (object)library.ger as FileItem
-							 where ger != null && !ger.b
-							 orderby ger.c?.Name ?? ""
+							 let extension = library.Extension as FileItem
+							 where extension != null && !extension.IsCore
+							 orderby extension.Library?.Name ?? ""
 							 select new LibraryNode(openEmbedded, library, false)).ToArray();
 
 			nodes.Add(new FileGroupNode(libraries));

@@ -1,0 +1,60 @@
+namespace VisualGDB.ExternalProjectSubsystems.Embedded.Arduino
+{
+    /// <summary>
+    /// The code model of an Arduino sketch as the code-model query writes it (CodeModel.json in the
+    /// build directory): how the sketch, the core and each library were compiled, the linker
+    /// command line and the build properties of the board.
+    /// </summary>
+    public class ArduinoCodeModel
+    {
+        public Library Sketch;
+        public Library Core;
+        public Library[] Libraries;
+        public string LinkerCommandLine;
+        public KeyValue[] BuildProperties;
+
+        /// <summary>
+        /// One compiler run: the compiler, the file it compiled, the object file it wrote and its
+        /// arguments.
+        /// </summary>
+        public class GCCInvocation
+        {
+            public string GCC;
+            public string InputFile;
+            public string ObjectFile;
+            public string[] Arguments;
+        }
+
+        /// <summary>
+        /// Code compiled from one directory (the sketch, the board's core or a library), with the
+        /// archive it was packed into, if any.
+        /// </summary>
+        public class Library
+        {
+            public string Name;
+            public string SourceDirectory;
+            public string ArchiveFile;
+            /// <summary>
+            /// Where the library's library.properties file is (or would be).
+            /// </summary>
+            public string ExpectedPropertiesFile;
+            public GCCInvocation[] Invocations;
+        }
+
+        public class KeyValue
+        {
+            public string Key;
+            public string Value;
+        }
+
+        /// <summary>
+        /// A library as the sketch's #include lines refer to it: its folder and the folder that
+        /// holds its headers.
+        /// </summary>
+        public class BasicKnownLibrary
+        {
+            public string Folder;
+            public string SrcFolder;
+        }
+    }
+}
