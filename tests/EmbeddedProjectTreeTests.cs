@@ -14,6 +14,8 @@ public class EmbeddedProjectTreeTests
 	{
 		protected override string QueryingStatusText => "Querying...";
 
+		public override VisualGDB.ExternalProjectSubsystems.AdvancedProjectModeSettingsBase AdvancedModeSettings => null;
+
 		public override AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer)
 		{
 			var target = (BuildTarget2)item;

@@ -174,25 +174,25 @@ internal class ArduinoSketchNode : SourceItemNode
 
 		public bool GroupSourcesByTypes
 		{
-			get { return _Project.t1.GroupSourcesByTypes; }
+			get { return _Project.AdvancedModeSettings.GroupSourcesByTypes; }
 			set
 			{
 				// Returning early when the value is unchanged avoids a needless j5_2_2_2 call.
-				if (_Project.t1.GroupSourcesByTypes == value)
+				if (_Project.AdvancedModeSettings.GroupSourcesByTypes == value)
 					return;
-				_Project.t1.GroupSourcesByTypes = value;
+				_Project.AdvancedModeSettings.GroupSourcesByTypes = value;
 				_Project.j5_2_2_2();
 			}
 		}
 
 		public bool GroupSourcesByPaths
 		{
-			get { return _Project.t1.GroupSourcesByPaths; }
+			get { return _Project.AdvancedModeSettings.GroupSourcesByPaths; }
 			set
 			{
-				if (_Project.t1.GroupSourcesByPaths == value)
+				if (_Project.AdvancedModeSettings.GroupSourcesByPaths == value)
 					return;
-				_Project.t1.GroupSourcesByPaths = value;
+				_Project.AdvancedModeSettings.GroupSourcesByPaths = value;
 				_Project.j5_2_2_2();
 			}
 		}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using VisualGDB.ExternalProjectSubsystems;
 
 /// <summary>
 /// The base of the embedded projects (Arduino, WICED, ESP-IDF, Mbed) whose code model is read from
@@ -12,6 +13,11 @@ internal abstract class BuildSystemBase : CMakeProjectModel
 	/// The text shown while the code model is read from the build.
 	/// </summary>
 	protected abstract string QueryingStatusText { get; }
+
+	/// <summary>
+	/// The project mode settings stored in the project file (how the tree groups the sources).
+	/// </summary>
+	public abstract AdvancedProjectModeSettingsBase AdvancedModeSettings { get; }
 
 	/// <summary>
 	/// The tree node for an item of the project tree (a target, a folder group, a file); the

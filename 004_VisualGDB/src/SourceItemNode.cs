@@ -125,7 +125,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  }
  // Falls back to the target's owner folder when the target has no folder of its own.
  FolderInfo folder = target.Folder ?? target.Context?.Folder;
- if (project.t1.GroupSourcesByTypes)
+ if (project.AdvancedModeSettings.GroupSourcesByTypes)
  {
  foreach (var filter in filters.Values)
  {
@@ -133,8 +133,8 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  // grouped ones.
  if (ShouldGroup(filter))
  filter.Items = GroupChildren(filter.Items.OfType<SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode>()).Concat(filter.Items.Where(node => !(node is SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode))).ToList();
- else if (project.t1.GroupSourcesByPaths)
- filter.Items = ResolveItems(project.t1.GroupSourcesByPaths, folder, filter.Items, this.SourceItem, SortOptions.Default, target.ExtraFolders, null).ToList();
+ else if (project.AdvancedModeSettings.GroupSourcesByPaths)
+ filter.Items = ResolveItems(project.AdvancedModeSettings.GroupSourcesByPaths, folder, filter.Items, this.SourceItem, SortOptions.Default, target.ExtraFolders, null).ToList();
  }
  // Extra nodes come first, then filters ordered by priority.
  UpdateChildrenRecursively2(GetExtraNodes().Concat(filters.Values.OrderBy(x=>x.Priority).Cast<IIdentifiable>()));
@@ -147,7 +147,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  nodes = GroupChildren(files);
  else
  {
- nodes = ResolveItems(project.t1.GroupSourcesByPaths, folder, files, this.SourceItem, SortOptions.Default, target.ExtraFolders, null);
+ nodes = ResolveItems(project.AdvancedModeSettings.GroupSourcesByPaths, folder, files, this.SourceItem, SortOptions.Default, target.ExtraFolders, null);
  }
  UpdateChildrenRecursively2(GetExtraNodes().Concat(nodes));
  }
