@@ -1036,7 +1036,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 new ResponseFileExpander().ExpandResponseFiles(model);
 
                 var result = new ProjectNodeContext(model);
-                result.RootFolder = new FolderInfo(((ProjectContext4)Context).ProjectDirectory, PathKind.Default);
+                result.Folder = new FolderInfo(((ProjectContext4)Context).ProjectDirectory, PathKind.Default);
 
                 string outputFile = null;
                 List<string> linkerArgs = KeyValueSplitter.SplitArguments(model.LinkerCommandLine);
@@ -1107,9 +1107,9 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 {
                     LinkerArguments = linkerArgs.ToArray(),
                     IsLibrary = false,
-                    Output = result.RootFolder.GetItem(StripQuotes(outputFile)),
-                    Inputs = CreateSketchInputs(result.RootFolder, model.Sketch.Invocations.First(), model) ?? new List<CodeModel2.InputInfo>(),
-                    Extension = new SketchFileSet { Files = owner.ProjectModeSettings.OtherFiles.Select(f => result.RootFolder.GetItem(f)).ToArray() }
+                    Output = result.Folder.GetItem(StripQuotes(outputFile)),
+                    Inputs = CreateSketchInputs(result.Folder, model.Sketch.Invocations.First(), model) ?? new List<CodeModel2.InputInfo>(),
+                    Extension = new SketchFileSet { Files = owner.ProjectModeSettings.OtherFiles.Select(f => result.Folder.GetItem(f)).ToArray() }
                 };
 
                 // Invocations after the first are added only when their source exists under the
@@ -1118,11 +1118,11 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 {
                     try
                     {
-                        var source = result.RootFolder.GetItem(owner.ProjectModeSettings.SketchSubdirectory + "/" + PathUtil2.ToFullPath(invocation.InputFile));
+                        var source = result.Folder.GetItem(owner.ProjectModeSettings.SketchSubdirectory + "/" + PathUtil2.ToFullPath(invocation.InputFile));
                         if (!File.Exists(source.FullPath))
                             continue;
 
-                        var sourceFile = new CodeModel2.SourceFileInfo(source, result.RootFolder.GetItem(invocation.InputFile + ".o"), invocation.Arguments);
+                        var sourceFile = new CodeModel2.SourceFileInfo(source, result.Folder.GetItem(invocation.InputFile + ".o"), invocation.Arguments);
                         sketchTarget.Inputs.Add(new CodeModel2.InputInfo(sourceFile));
                     }
                     catch (Exception ex)
@@ -1230,7 +1230,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 // and extra files, so the project tree stays usable and the error, along with any
                 // outdated packages, can be shown in the top bar.
                 var errorResult = new ProjectNodeContext(null);
-                errorResult.RootFolder = new FolderInfo(((ProjectContext4)Context).ProjectDirectory, PathKind.Default);
+                errorResult.Folder = new FolderInfo(((ProjectContext4)Context).ProjectDirectory, PathKind.Default);
                 errorResult.Error = ex;
 
                 try
@@ -1249,9 +1249,9 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 {
                     LinkerArguments = new string[0],
                     IsLibrary = false,
-                    Output = errorResult.RootFolder.GetItem(GetDefaultOutputFile()),
-                    Inputs = CreateSketchInputs(errorResult.RootFolder, null, null) ?? new List<CodeModel2.InputInfo>(),
-                    Extension = new SketchFileSet { Files = owner.ProjectModeSettings.OtherFiles.Select(f => errorResult.RootFolder.GetItem(f)).ToArray() }
+                    Output = errorResult.Folder.GetItem(GetDefaultOutputFile()),
+                    Inputs = CreateSketchInputs(errorResult.Folder, null, null) ?? new List<CodeModel2.InputInfo>(),
+                    Extension = new SketchFileSet { Files = owner.ProjectModeSettings.OtherFiles.Select(f => errorResult.Folder.GetItem(f)).ToArray() }
                 };
 
                 errorResult.CodeModel = new CodeModel2();

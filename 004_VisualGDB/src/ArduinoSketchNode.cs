@@ -31,8 +31,8 @@ internal class ArduinoSketchNode : SourceItemNode
 		// including null, yields an empty list.
 		if (openEmbedded != null)
 		{
-			if (openEmbedded.d != null)
-				nodes.Add(new LibraryNode(openEmbedded, openEmbedded.d, true));
+			if (openEmbedded.CoreTarget != null)
+				nodes.Add(new LibraryNode(openEmbedded, openEmbedded.CoreTarget, true));
 
 			// Targets whose extension is not a FileItem, and the board's core, are left out. The
 			// rest are sorted by name, with a missing name sorting as an empty string, so those
@@ -45,8 +45,8 @@ internal class ArduinoSketchNode : SourceItemNode
 
 			nodes.Add(new FileGroupNode(libraries));
 
-			if (openEmbedded.h != null)
-				nodes.Add(new FolderNode3(openEmbedded.h));
+			if (openEmbedded.Error != null)
+				nodes.Add(new FolderNode3(openEmbedded.Error));
 
 			// A failure while building the SPIFFS image info is logged and skipped, so the other
 			// nodes are still shown.
