@@ -342,7 +342,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         string directory;
         // Sketch targets build in the sketch folder; libraries build in their own source
         // directory, falling back to the sketch folder.
-        if (target is NodeContext)
+        if (target is SketchTarget)
             directory = ProjectPaths.BaseDirectory;
         else if (target is LibraryNode library)
             directory = library.Extension?.Library?.SourceDirectory ?? ProjectPaths.BaseDirectory;
@@ -356,7 +356,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
     public override void AddNewItems(object context, List<AddNewProjectItemWindow.Item> items)
     {
-        if (context is NodeContext)
+        if (context is SketchTarget)
             items.Insert(0, new AddNewProjectItemWindow.Item { Name = "Arduino Sketch File", FileNameBase = "Sketch.ino", Type = AddNewProjectItemWindow.ItemType.ArduinoFile });
         base.AddNewItems(context, items);
     }
@@ -390,7 +390,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         if (context == null)
             throw new Exception("Invalid or missing Arduino target group");
 
-        return new NodeContext(context, context.PrimaryTarget ?? throw new Exception("Arduino code model is missing the primary target"), ProjectSettings.SavedFileName);
+        return new SketchTarget(context, context.PrimaryTarget ?? throw new Exception("Arduino code model is missing the primary target"), ProjectSettings.SavedFileName);
     }
 
     protected override bool IsComponentFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node)
@@ -436,7 +436,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
     protected override SourceItemNode CreateTargetNode(BuildTarget2 target)
     {
-        if (target is NodeContext context)
+        if (target is SketchTarget context)
             return new ArduinoSketchNode(this, context);
         return base.CreateTargetNode(target);
     }
@@ -486,7 +486,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     public override string GetDisplayPath(object item)
     {
         var file = item as SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode;
-        if (file != null && file.Owner is NodeContext)
+        if (file != null && file.Owner is SketchTarget)
             return new FolderInfo(ProjectPaths.SourceDirectory, PathKind.Default).GetItem(file.DisplayName).DisplayPath;
         return base.GetDisplayPath(item);
     }
@@ -551,7 +551,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
             return false;
         }
 
-        if (target is NodeContext)
+        if (target is SketchTarget)
         {
             folder = ProjectModeSettings.RootSketchFolder;
             return true;

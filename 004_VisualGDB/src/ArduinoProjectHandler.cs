@@ -39,7 +39,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		List<string> rejectedFiles = new List<string>();
 		List<ComponentEntry> addedFiles = new List<ComponentEntry>();
 
-		if (target is NodeContext)
+		if (target is SketchTarget)
 		{
 			Project.SaveSketchModel();
 			FolderInfo projectDirectory = new FolderInfo(Path.GetDirectoryName(Project.SketchFilePath), PathKind.Absolute);
@@ -143,7 +143,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 
 	protected override string GetProjectItemPath(BuildTarget2 target)
 	{
-		NodeContext sketch = target as NodeContext;
+		SketchTarget sketch = target as SketchTarget;
 		if (sketch != null)
 			return Path.GetFullPath(sketch.FullPath);
 
@@ -159,7 +159,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		if (!base.TryGetItemType(node, out kind))
 			return false;
 
-		if (node.Owner is NodeContext)
+		if (node.Owner is SketchTarget)
 			kind = IsSourceFile(node.DisplayName) ? IconKind.SourceFile : IconKind.OtherFile;
 		else if (node.Owner is LibraryNode)
 			kind = IconKind.SourceFile;
@@ -170,7 +170,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 	protected override void RenameProjectFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, string newName, bool force, out bool handled)
 	{
 		IItemOwner owner = node.Owner;
-		if (owner is NodeContext)
+		if (owner is SketchTarget)
 		{
 			FolderInfo projectDirectory = new FolderInfo(Path.GetDirectoryName(Project.SketchFilePath), PathKind.Absolute);
 			FolderInfo sketchDirectory = new FolderInfo(Project.Layout.SketchDirectory, PathKind.Absolute);

@@ -10,7 +10,7 @@ internal class ArduinoSketchNode : SourceItemNode
 	bool isInitialized;
 	CommandHandler commandHandler;
 
-	public ArduinoSketchNode(ArduinoProject project, NodeContext context)
+	public ArduinoSketchNode(ArduinoProject project, SketchTarget context)
 		: base(project, context, true, true)
 	{
 		arduinoProject = project;
