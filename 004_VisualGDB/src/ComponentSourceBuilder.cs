@@ -439,7 +439,7 @@ class WicedProject : BuildSystemBase
             }
         }
 
-        public DeviceInfo[] BuildConfigurations => configurations.ToArray();
+        public DeviceInfo[] Configurations => configurations.ToArray();
 
         public event EventHandler<SourceEventArgs> StatusChanged;
     }

@@ -48,7 +48,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             this.entries = this.owner.dbw.Configurations.Select(EntryFactory.Instance2.CreateEntry).ToList();
         }
 
-        public DeviceInfo[] Entries
+        public DeviceInfo[] Configurations
         {
             get
             {
@@ -76,7 +76,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             // already sees both lists holding the new configuration.
             this.owner.dbw.Configurations.Add(configuration);
             this.entries.Add(new ConfigurationEntry2(configuration));
-            this.StatusChanged?.Invoke(this, new SourceEventArgs() { Source = EventOwner.a, Message = matcher.targetName });
+            this.StatusChanged?.Invoke(this, new SourceEventArgs() { Source = EventOwner.Added, Message = matcher.targetName });
             ((CMakeProjectModel)this.owner).q();
         }
 
@@ -127,7 +127,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             }
 
             this.entries.RemoveAll(filter.MatchesEntryName);
-            this.StatusChanged?.Invoke(this, new SourceEventArgs() { Source = EventOwner.e, Message = filter.configName });
+            this.StatusChanged?.Invoke(this, new SourceEventArgs() { Source = EventOwner.Removed, Message = filter.configName });
             ((CMakeProjectModel)this.owner).q();
         }
 

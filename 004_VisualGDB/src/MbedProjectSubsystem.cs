@@ -602,7 +602,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 					configurationList.Remove(m);
 					project.dbw.Configurations.Remove(m.Configuration);
 					project.q();
-					StatusChanged?.Invoke(this, new SourceEventArgs { Message = m.ConfigurationKey, Source = EventOwner.e });
+					StatusChanged?.Invoke(this, new SourceEventArgs { Message = m.ConfigurationKey, Source = EventOwner.Removed });
 					removedConfigs.Add(m.ConfigurationIdentity);
 				}
 			}
@@ -611,7 +611,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		private void AddConfiguration(MbedPlatformConfiguration cfg, List<ConfigurationIdentifier> addedConfigs)
 		{
 			configurationList.Add(cfg);
-			StatusChanged?.Invoke(this, new SourceEventArgs { Message = cfg.ConfigurationKey, Source = EventOwner.a });
+			StatusChanged?.Invoke(this, new SourceEventArgs { Message = cfg.ConfigurationKey, Source = EventOwner.Added });
 			addedConfigs.Add(cfg.ConfigurationIdentity);
 		}
 
