@@ -72,7 +72,7 @@ public class EmbeddedProjectTreeTests
 		Assert.Equal("/proj/app", target.Folder.Path);
 		Assert.Equal("Components", components.Label);
 		Assert.Equal(new[] { "drivers", "network" }, ((AnalysisResult)components).Children2.Select(c => c.Label));
-		Assert.Equal("Targets", targets.Label);
+		Assert.Equal("Special Targets", targets.Label);
 		Assert.Equal(new[] { "app.bootloader-x.elf", "DCT.elf" }, ((AnalysisResult)targets).Children2.Select(c => c.Label));
 	}
 

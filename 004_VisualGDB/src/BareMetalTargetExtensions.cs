@@ -237,14 +237,14 @@ internal class ComponentGroupItem : FolderItemBase<ComponentInfo>
 		Commands = new ComponentCommandHandler(this);
 	}
 
-	protected override string GetGroupName(ComponentInfo info)
+	protected override string GetItemName(ComponentInfo info)
 	{
 		if (info.Type != VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake.TargetType.OtherTarget)
 			return "Components";
 		return "Targets";
 	}
 
-	protected override IEnumerable<IIdentifiable> GetChildEntries(ComponentInfo info)
+	protected override IEnumerable<IIdentifiable> GetChildren(ComponentInfo info)
 	{
 		// Labels come first, then visible targets. Null labels give no label nodes.
 		return info.Labels.EnsureNotNull()

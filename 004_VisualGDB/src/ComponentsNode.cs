@@ -11,7 +11,7 @@ internal class ComponentsNode : ProjectSettingsBase<FolderNodeSource>
 		UpdateFilter(source);
 	}
 
-	protected override string GetLabel(FolderNodeSource source)
+	protected override string GetItemName(FolderNodeSource source)
 	{
 		return "Components";
 	}

@@ -12,12 +12,12 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
 {
 	public LibrariesFolderNode(BuildSystemBase b, MbedProjectSettings a) : base(b, "Libraries", ExternalProjectImages.ExternalProjectImageIndex.Folder_Packages_Closed, ExternalProjectImages.ExternalProjectImageIndex.Folder_Packages_Open, a, true)
 	{
-        Identity = new BrowseSettings("mbed:libraries");
-        CanAccept(a);
+        Path2 = new BrowseSettings("mbed:libraries");
+        UpdateFilter(a);
 		CommandTarget = new LibraryCommands(this);
 	}
 
-    protected override string GetDisplayName(MbedProjectSettings a)
+    protected override string GetItemName(MbedProjectSettings a)
 	{
 		return "Libraries";
 	}
@@ -33,9 +33,9 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
         return implicit_libraries.Concat(BuildContext.LibraryData?.Libraries?.OrderBy(x => x.Definition.Name.ToLower()).Select(x => CreateLibraryNode(x))?.ToArray() ?? new IIdentifiable[0]).ToArray();
     }
 
-    public override bool CanAccept(object aa)
+    public override bool UpdateFilter(object aa)
     {
-        return base.CanAccept(aa);
+        return base.UpdateFilter(aa);
     }
 
     private LibraryNode CreateLibraryNode(CodeModel2.ItemTreeNode lib)

@@ -11,9 +11,10 @@ internal class SpecialTargetsNode : ProjectSettingsBase<SpecialTargetsSource>
 		UpdateFilter(source);
 	}
 
-	protected override string GetLabel(SpecialTargetsSource source)
+	protected override string GetItemName(SpecialTargetsSource source)
 	{
-		// Label differs from the "Special Targets" name passed to the base.
+		// The name that identifies the folder differs from the "Special Targets" label passed to the
+		// base.
 		return "Targets";
 	}
 

@@ -17,14 +17,14 @@ internal class TargetGroupNode : FolderItemBase<ResourceReference>
         Commands = new CommandTarget(this);
     }
 
-    protected override string GroupName(ResourceReference key)
+    protected override string GetItemName(ResourceReference key)
     {
         if (key.Type == TargetType.AuxiliaryTarget)
             return "Targets";
         return "Components";
     }
 
-    protected override IEnumerable<IIdentifiable> GetItems(ResourceReference reference)
+    protected override IEnumerable<IIdentifiable> GetChildren(ResourceReference reference)
     {
         // Components that the edit manager marks hidden are dropped. A target with no recorded
         // state stays visible.
@@ -35,8 +35,8 @@ internal class TargetGroupNode : FolderItemBase<ResourceReference>
 
         // Items can be regrouped by path only when there is a base directory. The grouping follows
         // the project's group-by-paths setting.
-        if (Item.BaseDirectory != null)
-            orderedNodes = GetFilteredItems(project.ProjectItemSettings.GroupTargetsByPaths, Item.BaseDirectory, orderedNodes, null, null);
+        if (UnderlyingObject.BaseDirectory != null)
+            orderedNodes = GetFilteredItems(project.ProjectItemSettings.GroupTargetsByPaths, UnderlyingObject.BaseDirectory, orderedNodes, null, null);
 
         return orderedNodes;
     }
@@ -76,7 +76,7 @@ internal class TargetGroupNode : FolderItemBase<ResourceReference>
             // Add Library is enabled only on app library targets. Returning null leaves every
             // other command to the default handling.
             if (command is CommandGroup group && group == CommandGroup.AddLibrary)
-                return owner.Item.Type == TargetType.AppLibrary;
+                return owner.UnderlyingObject.Type == TargetType.AppLibrary;
             return null;
         }
     }

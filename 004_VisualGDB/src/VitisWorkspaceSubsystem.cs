@@ -326,15 +326,15 @@ internal class SystemAppsFolder : FolderNodeBase<FolderModel, XilinxVitisProject
 {
 	public SystemAppsFolder(XilinxVitisProject repository, FolderModel folder, ProjectViewFactory factory) : base(repository, "System Apps", ExternalProjectImages.ExternalProjectImageIndex.Folder_Filter_Closed, ExternalProjectImages.ExternalProjectImageIndex.Folder_Filter_Open, factory, folder, false)
 	{
-		Identity = new BrowseSettings(folder.UniqueID);
+		Path2 = new BrowseSettings(folder.UniqueID);
 	}
 
-	protected override string GetFolderName(FolderModel folder)
+	protected override string GetItemName(FolderModel folder)
 	{
 		return "System Apps";
 	}
 
-	protected override IEnumerable<IIdentifiable> GetFolderChildren(FolderModel folder)
+	protected override IEnumerable<IIdentifiable> GetChildren(FolderModel folder)
 	{
 		return folder.Apps;
 	}

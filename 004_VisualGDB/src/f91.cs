@@ -11,11 +11,11 @@ internal class f91 : ProjectSettingsBase<FileGroupNode>
     {
         this.librariesUri = new BrowseSettings("arduino://libraries");
         // The result is discarded.
-        this.IsEnabled(node);
+        this.UpdateFilter(node);
         this.actionHandler = new ActionHandler(this);
     }
 
-    protected override string GetNodeName(FileGroupNode node)
+    protected override string GetItemName(FileGroupNode node)
     {
         return "Components";
     }
@@ -25,9 +25,9 @@ internal class f91 : ProjectSettingsBase<FileGroupNode>
         return NodeList.Empty;
     }
 
-    public override bool IsEnabled(object item)
+    public override bool UpdateFilter(object item)
     {
-        return base.IsEnabled(item);
+        return base.UpdateFilter(item);
     }
     
 
