@@ -1,11 +1,11 @@
 using System;
 
-public interface IDeviceStream : ITextBuffer, ILineProvider, IDisposable, IChangeNotifier3
+public interface IDeviceStream : Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer, ILineProvider, IDisposable, IChangeNotifier3
 {
 	/// <summary>
 	/// Version lets readers detect that the stream content has changed since their last read.
 	/// </summary>
 	int Version { get; }
 	void Write(byte[] data);
-	StreamHandle Open(string path);
+	FlagProcessResult Open(string path);
 }

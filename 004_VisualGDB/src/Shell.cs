@@ -32,13 +32,16 @@ public interface IBinaryDecoder
     string Decode(byte[] data, out IFileReader reader);
 }
 
+/// <summary>
+/// A document's line endings or indentation, as the editor's status tray offers to change them.
+/// </summary>
 public enum ContentKind
 {
-    Kind0 = 0,
-    Kind1 = 1,
-    Kind2 = 2,
-    Kind3 = 3,
-    Kind4 = 4
+    Unknown = 0,
+    CarriageReturnLineFeed = 1,
+    LineFeed = 2,
+    Tabs = 3,
+    Spaces = 4
 }
 
 /// <summary>

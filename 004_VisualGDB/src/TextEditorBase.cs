@@ -15,6 +15,12 @@ public abstract class TextEditorBase
 	public virtual ISelectionStyle Style => null;
 
 	/// <summary>
+	/// The split layout when the view shows two versions of its lines side by side; null when it
+	/// shows one.
+	/// </summary>
+	public virtual WordWrapMarginCache WordWrapMarginCache => null;
+
+	/// <summary>
 	/// Negative when first comes before second, 0 when both are the same place, null when they
 	/// cannot be compared (a position outside this view).
 	/// </summary>

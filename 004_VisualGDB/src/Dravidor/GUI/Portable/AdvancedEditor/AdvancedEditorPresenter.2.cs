@@ -465,7 +465,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             }
 
 
-            protected override void OnIsKeyboardFocusedChanged(EventArgs e)
+            protected override void OnIsKeyboardFocusedChanged(System.Windows.DependencyPropertyChangedEventArgs e)
             {
                 // The caret is shown, and its timer runs, only while this element has keyboard
                 // focus.

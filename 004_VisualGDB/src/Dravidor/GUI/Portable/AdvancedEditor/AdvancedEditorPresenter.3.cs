@@ -4,12 +4,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
-using MeldeTia.Editor;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls;
 using Dravidor.GUI.Portable.AttachedProperties;
-using Dravidor.WinAPI.WindowsCommon;
 
 namespace Dravidor.GUI.Portable.AdvancedEditor
 {

@@ -1,17 +1,9 @@
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls;
 using Dravidor.GUI.Portable.AttachedProperties;
-using Dravidor.GUI.Portable.AutoComplete;
-using Dravidor.GUI.Portable.Extensibility;
-using Dravidor.GUI.Portable.FindReplace;
-using Dravidor.GUI.Portable.GlyphRendering;
-using Dravidor.GUI.Portable.PopupNotifications;
 using Dravidor.GUI.Portable.Services;
-using Dravidor.GUI.Portable.Utils;
 using MeldeTia.Tools;
-using ZalmeZa.ACEService;
 using ZalmeZa.Editor.Coordinates;
-using ZalmeZa.Editor.Options;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -489,7 +481,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 						case TagMark ic:
 							fgBrush = _Line._Editor.DoComputeTokenBrush(ic.Color) ?? _Line._Editor.Foreground;
 							var svc = _Line._Editor._GUIServiceLocator.ServiceIfKnown ?? throw new Exception("Missing GUI service");
-							return new InjectedGlyphPresenter(_Line.InlinePresenter, _Line.BaseHeight, fgBrush, svc, ic.ChangeKind, ic.IsForReplacement, ic.CharacterCodepoint);
+							return new InjectedGlyphPresenter(_Line.InlinePresenter, _Line.BaseHeight, fgBrush, svc, ic.Glyph, ic.LeftMargin, ic.RightMargin);
 						case DropDownElement jck:
 							{
 								Brush icolor = _Line._Editor.Foreground;

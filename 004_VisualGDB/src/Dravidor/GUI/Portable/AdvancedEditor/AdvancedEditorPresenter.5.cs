@@ -14,24 +14,9 @@ using Dravidor.ObjectSystem.Keyboard;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.AttachedProperties;
-using Dravidor.GUI.Portable.Commands;
 using Dravidor.GUI.Portable.Tools;
 using ZalmeZa.Editor;
 using ZalmeZa.Editor.Coordinates;
-using ZalmeZa.Editor.DebuggerTips;
-using ZalmeZa.Editor.Declarations;
-using ZalmeZa.Editor.Intellisense;
-using ZalmeZa.Editor.ObjectTips;
-using ZalmeZa.Editor.Search;
-using ZalmeZa.Editor.StructuredText;
-using ZalmeZa.Editor.StructuredText.Styling;
-using ZalmeZa.Editor.StructuredText.Styling.Token;
-using Dravidor.GUI.Portable.Thread;
-using ZalmeZa.UIElements;
-using ZalmeZa.HotSpots;
-using Dravidor.ObjectSystem.Keyboard.Model;
-using VisualGDBCore.Editor.Intellisense;
-using ZalmeZa.Editor.StructuredText.HighlightingDatabases;
 
 namespace Dravidor.GUI.Portable.AdvancedEditor
 {
@@ -283,6 +268,14 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
             private ArgumentHintSession _Session;
             public const int ArgumentHintToCompletionPopupOffset = 1;
 
+            public ArgumentHintPopup(AdvancedEditorPresenter editor, ArgumentHintSession session, SourceCoordinates? specificCoordinates) : base(editor, specificCoordinates)
+            {
+                _Session = session;
+                Child = new AuxiliaryControls.ArgumentHintPopupPresenter(session);
+                _Session.Dismissed += _Session_Dismissed;
+                _Editor.PreviewPortableKeyboardEvent += _Editor_PreviewPortableKeyboardEvent;
+            }
+
             protected override void HandleOpened()
             {
                 base.HandleOpened();
@@ -332,6 +325,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
                 // Clears the editor's hint slot without checking that it still points to this
                 // popup, then aborts the session.
                 _Editor._ActiveHintPopup = null;
+                _Session.Dismissed -= _Session_Dismissed;
                 _Session.Abort();
                 _Editor.PreviewPortableKeyboardEvent -= _Editor_PreviewPortableKeyboardEvent;
             }

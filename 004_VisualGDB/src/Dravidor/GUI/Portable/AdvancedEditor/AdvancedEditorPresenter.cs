@@ -190,13 +190,13 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		/// is no document root, or the root did not handle the click.
 		/// </summary>
 		private bool
-			RaiseClickedWithModifiers(PortableKeyModifiers modifiers, System.Windows.Input.MouseEventArgs e, bool isUp)
+			RaiseClickedWithModifiers(PortableKeyModifiers modifiers, System.Windows.Input.MouseEventArgs e, bool isOnMouseUpInvocation = false)
 		{
 			var point = e.GetPosition(this);
 			var visual = PixelCoordinatesToVisualPosition(point);
 			if (!visual.IsValid)
 				return false;
-			var arg = new ClickArgs(modifiers, visual, isUp);
+			var arg = new ClickArgs(modifiers, visual, isOnMouseUpInvocation);
 			_Document?.Root?.HandleClickWithModifiers(arg);
 			if (!arg.Handled)
 				return false;
@@ -205,9 +205,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			return true;
 		}
 
-		void GoToVisualPosition(ILogWriter context, CharPosition pos, ThreadPriority viewMode, bool updateSelection, bool terminalSemantics)
+		void GoToVisualPosition(ILogWriter context, CharPosition pos, ThreadPriority viewMode, bool updateSelection, bool enableCaretsAtInvisibleCharacters)
 		{
-			_CommandTarget?.Selection.GoToVisualPosition(context, pos, viewMode, updateSelection, terminalSemantics);
+			_CommandTarget?.Selection.GoToVisualPosition(context, pos, viewMode, updateSelection, enableCaretsAtInvisibleCharacters);
 		}
 
 		void
@@ -385,7 +385,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			}
 
 			AddCustomElementSource(new Dravidor.GUI.Portable.AdvancedEditor.SelectionHighlightSource());
-			PreviewMouseWheel += HandlePreviewMouseWheel;
+			PreviewMouseWheel += (s, e) => HandlePreviewMouseWheel(s, new PointerWheelEventArgs(e));
 
 			Document = document;
 			OnDocumentChanged(document);
@@ -459,7 +459,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			foreach (var bar in _Bars)
 				bar.Control?.InvalidateVisual();
 			foreach (var child in Children)
-				child?.InvalidateVisual();
+				(child as UIElement)?.InvalidateVisual();
 		}
 
 		bool

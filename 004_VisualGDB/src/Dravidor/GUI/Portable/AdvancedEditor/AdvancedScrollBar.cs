@@ -12,8 +12,49 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 	/// and wheel steps are first offered to FilterScrollBarAction; when a handler marks one
 	/// handled, the bar does not take the step itself.
 	/// </summary>
-	public class AdvancedScrollBar : ScrollBar
+	public class AdvancedScrollBar : ScrollBar, IAdvancedEditorBar
 	{
+		/// <summary>
+		/// Scales a wheel step (in notches) into the bar's units.
+		/// </summary>
+		public delegate void ScrollDeltaFilter(ref double delta);
+
+		/// <summary>
+		/// With a filter, a wheel notch moves the bar by the filtered amount; without one, by three
+		/// small steps.
+		/// </summary>
+		public event ScrollDeltaFilter FilterScrollDelta;
+
+		IVisualScrollBarOverlayModel _LeftOverlay, _RightOverlay, _MidOverlay;
+		readonly ScrollBarTheme _OverlayTheme = new ScrollBarTheme();
+
+		/// <summary>
+		/// Blocks drawn in the left third of the track.
+		/// </summary>
+		public IVisualScrollBarOverlayModel LeftOverlay
+		{
+			get => _LeftOverlay;
+			set { _LeftOverlay = value; InvalidateVisual(); }
+		}
+
+		public IVisualScrollBarOverlayModel RightOverlay
+		{
+			get => _RightOverlay;
+			set { _RightOverlay = value; InvalidateVisual(); }
+		}
+
+		public IVisualScrollBarOverlayModel MidOverlay
+		{
+			get => _MidOverlay;
+			set { _MidOverlay = value; InvalidateVisual(); }
+		}
+
+		public FrameworkElement Control => this;
+
+		public PortableDirection Edge => Orientation == System.Windows.Controls.Orientation.Vertical ? PortableDirection.Right : PortableDirection.Bottom;
+
+		public int Order => 0;
+
 		public AdvancedScrollBar()
 		{
 			Minimum = 0;
@@ -67,8 +108,13 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			var kind = e.Delta > 0 ? ScrollBarActions.WheelMinus : ScrollBarActions.WheelPlus;
 			if (!OfferAction(kind, Math.Abs(e.Delta)))
 			{
-				// Unhandled, the bar moves three small steps per notch.
-				double step = SmallChange * 3 * e.Delta / Mouse.MouseWheelDeltaForOneLine;
+				// Unhandled, the bar moves three small steps per notch, or what the filter makes of
+				// the notches.
+				double step = (double)e.Delta / Mouse.MouseWheelDeltaForOneLine;
+				if (FilterScrollDelta != null)
+					FilterScrollDelta(ref step);
+				else
+					step *= SmallChange * 3;
 				double newValue = Math.Max(Minimum, Math.Min(Maximum, Value - step));
 				if (newValue != Value)
 				{
@@ -77,6 +123,35 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				}
 			}
 			e.Handled = true;
+		}
+
+		/// <summary>
+		/// The overlays go over the track (the bar minus its two square arrow buttons), side by side
+		/// across it: left, middle and right third.
+		/// </summary>
+		protected override void OnRender(DrawingContext drawingContext)
+		{
+			base.OnRender(drawingContext);
+			bool vertical = Orientation == System.Windows.Controls.Orientation.Vertical;
+			double across = vertical ? ActualWidth : ActualHeight;
+			double along = (vertical ? ActualHeight : ActualWidth) - 2 * across;
+			if (along <= 0 || across <= 0)
+				return;
+			int logicalSize = (int)Math.Ceiling(Maximum - Minimum + ViewportSize);
+			var overlays = new[] { _LeftOverlay, _MidOverlay, _RightOverlay };
+			for (int i = 0; i < overlays.Length; i++)
+			{
+				if (overlays[i] == null)
+					continue;
+				double third = across / 3;
+				foreach (var block in overlays[i].GetHighlightBlocks((int)along, logicalSize, _OverlayTheme))
+				{
+					var rect = vertical
+						? new Rect(third * i, across + block.Start, third, Math.Max(1, block.Length))
+						: new Rect(across + block.Start, third * i, Math.Max(1, block.Length), third);
+					DrawOverlayBlock(drawingContext, rect, block.Attributes);
+				}
+			}
 		}
 
 		/// <summary>

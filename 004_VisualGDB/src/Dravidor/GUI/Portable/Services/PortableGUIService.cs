@@ -97,6 +97,19 @@ namespace Dravidor.GUI.Portable.Services
 			public static PortableGUIService Get(DependencyObject element) => element.GetValue(Property) as PortableGUIService;
 		}
 
+		/// <summary>
+		/// The placement for a popup's custom placement callback at a point of the target in device
+		/// independent units: WPF reads the callback's points in device pixels, so the point is
+		/// scaled by the target's DPI first.
+		/// </summary>
+		public static System.Windows.Controls.Primitives.CustomPopupPlacement[] ComputePopupPlacement(Point position, FrameworkElement target, System.Windows.Controls.Primitives.PopupPrimaryAxis axis)
+		{
+			var toDevice = PresentationSource.FromVisual(target)?.CompositionTarget?.TransformToDevice;
+			if (toDevice.HasValue)
+				position = toDevice.Value.Transform(position);
+			return new[] { new System.Windows.Controls.Primitives.CustomPopupPlacement(position, axis) };
+		}
+
 		#region Exceptions
 		/// <summary>
 		/// Shows the exception to the user through the service of the sender. A cancelled

@@ -3,7 +3,6 @@ using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using System.Windows;
 using System.Windows.Controls;
-using Dravidor.GUI.Portable.Presenters;
 
 namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
 {

@@ -3,7 +3,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
 	/// <summary>
 	/// The bottom bar of the editor that holds its horizontal scroll bar.
 	/// </summary>
-	public interface IHorizontalScrollBarTray
+	public interface IHorizontalScrollBarTray : IAdvancedEditorBar
 	{
 		AdvancedScrollBar Bar { get; }
 

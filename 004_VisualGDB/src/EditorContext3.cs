@@ -1,0 +1,11 @@
+/// <summary>
+/// An editable editor document: its state, caret and text.
+/// </summary>
+public interface EditorContext3
+{
+	IDocumentSnapshot Snapshot { get; }
+
+	ILogicalSelection LogicalSelection { get; }
+
+	IDocumentStorage Storage { get; }
+}
