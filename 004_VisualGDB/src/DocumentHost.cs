@@ -64,5 +64,17 @@ public class DocumentHost
 			lock (_Services)
 				_Services[service.Name] = service;
 		}
+
+		/// <summary>
+		/// Only the service itself is removed, not a newer one made under the same name.
+		/// </summary>
+		internal void Remove(ServiceContainer service)
+		{
+			lock (_Services)
+			{
+				if (_Services.TryGetValue(service.Name, out var existing) && existing == service)
+					_Services.Remove(service.Name);
+			}
+		}
 	}
 }

@@ -96,7 +96,7 @@ namespace GardaTec.Settings
 			if (page != null)
 				_WrapperControl.Model.PageTree.SelectedNode = page;
 			else
-				_WrapperControl.Model.PageTree.SelectedNode = _WrapperControl.Model.PageTree.Items.FirstOrDefault(n => n.TopLevelPropertyNodes != null);
+				_WrapperControl.Model.PageTree.SelectedNode = _WrapperControl.Model.PageTree.Nodes.FirstOrDefault(n => n.TopLevelPropertyNodes != null);
 			_WrapperControl.Model.Collection.IsDirtyChanged += () => IsUnsavedChanged?.Invoke(this, System.EventArgs.Empty);
 			IsUnsavedChanged?.Invoke(this, EventArgs.Empty);
 		}
