@@ -9,8 +9,9 @@ using Xunit;
 
 /// <summary>
 /// The IDE's debugger model over a GDB session of Debian's gdb: the threads of a stop, their call
-/// stacks, the thread the debugger shows, and expressions translated through it.
+/// stacks, the thread the debugger shows, and expressions translated and completed through it.
 /// </summary>
+[Collection("AppHost")]
 public class DebugSessionModelTests : IDisposable
 {
     const string Program = @"
@@ -61,8 +62,10 @@ int main(void)
     }
 
     [Fact]
-    public void ListsThreadsAndFramesOfAStopAndTranslatesExpressionsAtIt()
+    public void ListsThreadsAndFramesOfAStopAndTranslatesAndCompletesExpressionsAtIt()
     {
+        var previousRunner = AppHost.ActionRunner;
+        AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, null);
         var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
         var model = new DebugSessionModel();
         model.Attach(session);
@@ -70,61 +73,82 @@ int main(void)
         var contextEvent = new AutoResetEvent(false);
         model.DebugContextEvent += (s, e) => { lock (events) events.Add(e); contextEvent.Set(); };
 
-        using (var gdb = new RunOptions("gdb", "-q -nx --interpreter=mi2", dir, null, session, null, RunOptions.OutputFraming.Lines, null, null))
+        try
         {
-            gdb.Start();
-            Assert.True(session.AttachTransport(gdb, true));
-            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
-            Assert.NotNull(session.Options.SetBreakpointByLocation("worker"));
-            Assert.Same(session, Assert.Single(model.InnerSessions));
+            using (var gdb = new RunOptions("gdb", "-q -nx --interpreter=mi2", dir, null, session, null, RunOptions.OutputFraming.Lines, null, null))
+            {
+                gdb.Start();
+                Assert.True(session.AttachTransport(gdb, true));
+                Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+                Assert.NotNull(session.Options.SetBreakpointByLocation("worker"));
+                Assert.IsAssignableFrom<IInnerDebugSessionModelWithExpressionCompletion>(Assert.Single(model.InnerSessions));
 
-            string error;
-            Assert.True(session.Run(out error), error);
-            Assert.True(WaitFor(events, contextEvent, e => e is FlagEventArgs.Empty2), "no stop reported");
+                string error;
+                Assert.True(session.Run(out error), error);
+                Assert.True(WaitFor(events, contextEvent, e => e is FlagEventArgs.Empty2), "no stop reported");
 
-            // Both threads are listed; the worker, which hit the breakpoint, is the current one.
-            IDebugStopModel stop = model.LastStopModel;
-            Assert.Equal(2, stop.Threads.Length);
-            DebugThread worker = stop.CurrentThread;
-            Assert.Equal("2", worker.Id.UserVisibleID);
-            Assert.Equal("worker", worker.LocationInfo.Summary);
-            DebugThread main = stop.Threads.Single(t => t != worker);
-            Assert.Equal("1", main.Id.UserVisibleID);
-            Assert.Equal("prog", main.Id.Name);
+                // Both threads are listed; the worker, which hit the breakpoint, is the current one.
+                IDebugStopModel stop = model.LastStopModel;
+                Assert.Equal(2, stop.Threads.Length);
+                DebugThread worker = stop.CurrentThread;
+                Assert.Equal("2", worker.Id.UserVisibleID);
+                Assert.Equal("worker", worker.LocationInfo.Summary);
+                DebugThread main = stop.Threads.Single(t => t != worker);
+                Assert.Equal("1", main.Id.UserVisibleID);
+                Assert.Equal("prog", main.Id.Name);
 
-            // A view that needs the worker's frames asks for them; the stack view's filter works on
-            // their descriptions.
-            var framesLoaded = new ManualResetEvent(false);
-            ThreadInfoEventArgs loaded = null;
-            worker.InfoChanged += (s, e) => { loaded = e; framesLoaded.Set(); };
-            Assert.Null(worker.CallStack);
-            worker.RequestedFields |= AccessFlags.Enabled;
-            Assert.True(framesLoaded.WaitOne(20000), "no frames loaded");
-            Assert.Equal(ThreadInfoChangeFlags.CallStack, loaded.Fields);
-            DebugStackFrame top = worker.CallStack[0];
-            Assert.Equal("worker", top.FunctionName);
-            Assert.Equal(Path.Combine(dir, "prog.c") + ":7", top.File.ToString());
-            Assert.Equal("worker(arg = 0x7) Line 7", top.Description);
-            var wrapper = new GardaTec.Debugging.ToolWindows.PresentableStackFrameWrapper(top, null);
-            Assert.True(wrapper.ApplyFilter("WORK"));
-            Assert.False(wrapper.ApplyFilter("main"));
+                // A view that needs the worker's frames asks for them; the stack view's filter works on
+                // their descriptions.
+                var framesLoaded = new ManualResetEvent(false);
+                ThreadInfoEventArgs loaded = null;
+                worker.InfoChanged += (s, e) => { loaded = e; framesLoaded.Set(); };
+                Assert.Null(worker.CallStack);
+                worker.RequestedFields |= AccessFlags.Enabled;
+                Assert.True(framesLoaded.WaitOne(20000), "no frames loaded");
+                Assert.Equal(ThreadInfoChangeFlags.CallStack, loaded.Fields);
+                DebugStackFrame top = worker.CallStack[0];
+                Assert.Equal("worker", top.FunctionName);
+                Assert.Equal(Path.Combine(dir, "prog.c") + ":7", top.File.ToString());
+                Assert.Equal("worker(arg = 0x7) Line 7", top.Description);
+                var wrapper = new GardaTec.Debugging.ToolWindows.PresentableStackFrameWrapper(top, null);
+                Assert.True(wrapper.ApplyFilter("WORK"));
+                Assert.False(wrapper.ApplyFilter("main"));
 
-            // A macro is expanded as GDB knows it at the stop; an expression without one keeps
-            // no translation.
-            LocalizedString square = LocalizedString.Translate("SQUARE(n)", model);
-            Assert.Equal("SQUARE(n)", square.Original);
-            Assert.Equal("((n) * (n))", square.Text);
-            Assert.Null(LocalizedString.Translate("n", model).Translation);
+                // A macro is expanded as GDB knows it at the stop; an expression without one keeps
+                // no translation.
+                LocalizedString square = LocalizedString.Translate("SQUARE(n)", model);
+                Assert.Equal("SQUARE(n)", square.Original);
+                Assert.Equal("((n) * (n))", square.Text);
+                Assert.Null(LocalizedString.Translate("n", model).Translation);
 
-            // Activating the main thread selects it in GDB too.
-            main.Activate();
-            Assert.Same(main, model.LastStopModel.CurrentThread);
-            Assert.Contains(events, e => e is FlagEventArgs.FlagChanged f && f.Flag);
-            Assert.Contains("current-thread-id=\"1\"", session.ExecuteMi("-thread-info").ResultLine);
+                // A watch expression's word is completed from the program's symbols through GDB.
+                int caret = 7;
+                var completion = GardaTec.Debugging.ToolWindows.ExpressionCompletionHelper.StartCompletionSession(true, model, false, null, "n + res", ref caret, 's');
+                Assert.NotNull(completion);
+                for (int i = 0; i < 100 && completion.FilteredSuggestions == null; i++)
+                    Thread.Sleep(100);
+                var suggestion = Assert.Single(completion.FilteredSuggestions, c => c.RawValue == "result");
+                string text = "n + res";
+                completion.Commit(ref text, ref caret, suggestion, '\t');
+                Assert.Equal("n + result", text);
+                Assert.Equal(10, caret);
+                caret = 3;
+                Assert.Null(GardaTec.Debugging.ToolWindows.ExpressionCompletionHelper.StartCompletionSession(true, model, false, null, "zzq", ref caret, 'q'));
 
-            // Resuming clears the context; the program's exit ends the stop model.
-            Assert.True(session.TryContinue(out error), error);
-            Assert.True(WaitFor(events, contextEvent, e => e is FlagEventArgs.Cleared && model.LastStopModel == null), "no exit reported");
+                // Activating the main thread selects it in GDB too.
+                main.Activate();
+                Assert.Same(main, model.LastStopModel.CurrentThread);
+                Assert.Contains(events, e => e is FlagEventArgs.FlagChanged f && f.Flag);
+                Assert.Contains("current-thread-id=\"1\"", session.ExecuteMi("-thread-info").ResultLine);
+
+                // Resuming clears the context; the program's exit ends the stop model.
+                Assert.True(session.TryContinue(out error), error);
+                Assert.True(WaitFor(events, contextEvent, e => e is FlagEventArgs.Cleared && model.LastStopModel == null), "no exit reported");
+            }
+        }
+        finally
+        {
+            AppHost.ActionRunner = previousRunner;
         }
     }
 

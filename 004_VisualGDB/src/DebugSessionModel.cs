@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using Dravidor.GUI.WPF.SmartTextEditors;
 
 /// <summary>
 /// The IDE's model of the debugger that its tool windows follow: the GDB sessions running under it
@@ -12,7 +13,7 @@ using System.Threading;
 public class DebugSessionModel
 {
 	readonly object _Lock = new object();
-	readonly List<GdbSession2> _Sessions = new List<GdbSession2>();
+	readonly List<GdbSessionModel> _Sessions = new List<GdbSessionModel>();
 	StopModel _LastStop;
 
 	public event EventHandler<FlagEventArgs> DebugContextEvent;
@@ -35,7 +36,7 @@ public class DebugSessionModel
 	public void Attach(GdbSession2 session)
 	{
 		lock (_Lock)
-			_Sessions.Add(session);
+			_Sessions.Add(new GdbSessionModel(session));
 		session.StopReceived += Session_StopReceived;
 		session.CommandSending += Session_CommandSending;
 		session.SessionEnded += Session_SessionEnded;
@@ -74,7 +75,7 @@ public class DebugSessionModel
 		gdb.CommandSending -= Session_CommandSending;
 		gdb.SessionEnded -= Session_SessionEnded;
 		lock (_Lock)
-			_Sessions.Remove(gdb);
+			_Sessions.RemoveAll(s => s.Session == gdb);
 		_LastStop = null;
 		DebugContextEvent?.Invoke(this, new FlagEventArgs.Cleared());
 	}
@@ -99,7 +100,7 @@ public class DebugSessionModel
 	/// </summary>
 	public string d(string expression)
 	{
-		foreach (GdbSession2 session in InnerSessions)
+		foreach (GdbSession2 session in InnerSessions.OfType<GdbSessionModel>().Select(s => s.Session))
 		{
 			string command = "macro expand " + expression;
 			CommandResult result = session.ExecuteMiCapturingOutput("-interpreter-exec console \"" + command.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
@@ -111,6 +112,24 @@ public class DebugSessionModel
 					return line.Substring(prefix.Length).TrimEnd('\r', '\n');
 		}
 		return null;
+	}
+
+	/// <summary>
+	/// A GDB session as one of the model's InnerSessions.
+	/// </summary>
+	class GdbSessionModel : IInnerDebugSessionModelWithExpressionCompletion
+	{
+		public readonly GdbSession2 Session;
+
+		public GdbSessionModel(GdbSession2 session)
+		{
+			Session = session;
+		}
+
+		public IBasicCompletionSession TryStartExpressionCompletionSession(ExpressionCompletionSessionRequest request)
+		{
+			return GdbExpressionCompletionSession.TryStart(Session, request.Text, request.CursorPosition);
+		}
 	}
 
 	class StopModel : IDebugStopModel

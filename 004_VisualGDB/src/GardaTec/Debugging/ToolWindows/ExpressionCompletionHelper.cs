@@ -2,6 +2,7 @@ namespace GardaTec.Debugging.ToolWindows
 {
 	using Dravidor.GUI.Portable.SmartTextEditors;
 	using System.Linq;
+	using Dravidor.GUI.WPF.SmartTextEditors;
 
 	public static class ExpressionCompletionHelper
 	{
