@@ -9,7 +9,8 @@ using Xunit;
 
 /// <summary>
 /// The IDE's debugger model over a GDB session of Debian's gdb: the threads of a stop, their call
-/// stacks, the thread the debugger shows, and expressions translated and completed through it.
+/// stacks (for the thread view and the stack view), the thread the debugger shows, and expressions
+/// translated and completed through it.
 /// </summary>
 [Collection("AppHost")]
 public class DebugSessionModelTests : IDisposable
@@ -82,6 +83,8 @@ int main(void)
                 Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
                 Assert.NotNull(session.Options.SetBreakpointByLocation("worker"));
                 Assert.IsAssignableFrom<IInnerDebugSessionModelWithExpressionCompletion>(Assert.Single(model.InnerSessions));
+                // The stack view is shown, without function arguments.
+                model.DebuggerRequests = WatchFlags.Hidden;
 
                 string error;
                 Assert.True(session.Run(out error), error);
@@ -96,6 +99,17 @@ int main(void)
                 DebugThread main = stop.Threads.Single(t => t != worker);
                 Assert.Equal("1", main.Id.UserVisibleID);
                 Assert.Equal("prog", main.Id.Name);
+
+                // The stack view's frames of the current thread come with the stop; asking for the
+                // function arguments lists them again with the arguments.
+                Assert.True(WaitUntil(() => worker.StackFrameLocationsAndFunctionArguments != null), "no stack view frames");
+                Assert.Equal("worker() Line 7", worker.StackFrameLocationsAndFunctionArguments[0].Description);
+                Assert.Null(worker.Status);
+                var stackLoaded = new ManualResetEvent(false);
+                worker.InfoLoaded += (s, e) => { if (e.Fields == ThreadInfoChangeFlags.StackLocationsAndVariables) stackLoaded.Set(); };
+                model.DebuggerRequests |= WatchFlags.Locked;
+                Assert.True(stackLoaded.WaitOne(20000), "no frames with arguments");
+                Assert.Equal("worker(arg = 0x7) Line 7", worker.StackFrameLocationsAndFunctionArguments[0].Description);
 
                 // A view that needs the worker's frames asks for them; the stack view's filter works on
                 // their descriptions.
@@ -125,8 +139,7 @@ int main(void)
                 int caret = 7;
                 var completion = GardaTec.Debugging.ToolWindows.ExpressionCompletionHelper.StartCompletionSession(true, model, false, null, "n + res", ref caret, 's');
                 Assert.NotNull(completion);
-                for (int i = 0; i < 100 && completion.FilteredSuggestions == null; i++)
-                    Thread.Sleep(100);
+                WaitUntil(() => completion.FilteredSuggestions != null);
                 var suggestion = Assert.Single(completion.FilteredSuggestions, c => c.RawValue == "result");
                 string text = "n + res";
                 completion.Commit(ref text, ref caret, suggestion, '\t');
@@ -140,6 +153,8 @@ int main(void)
                 Assert.Same(main, model.LastStopModel.CurrentThread);
                 Assert.Contains(events, e => e is FlagEventArgs.FlagChanged f && f.Flag);
                 Assert.Contains("current-thread-id=\"1\"", session.ExecuteMi("-thread-info").ResultLine);
+                Assert.True(WaitUntil(() => main.StackFrameLocationsAndFunctionArguments != null), "no stack view frames of the activated thread");
+                Assert.Contains(main.StackFrameLocationsAndFunctionArguments, f => f.FunctionName == "main");
 
                 // Resuming clears the context; the program's exit ends the stop model.
                 Assert.True(session.TryContinue(out error), error);
@@ -150,6 +165,13 @@ int main(void)
         {
             AppHost.ActionRunner = previousRunner;
         }
+    }
+
+    static bool WaitUntil(Func<bool> condition)
+    {
+        for (int i = 0; i < 200 && !condition(); i++)
+            Thread.Sleep(100);
+        return condition();
     }
 
     static bool WaitFor(List<FlagEventArgs> events, AutoResetEvent signal, Func<FlagEventArgs, bool> condition)

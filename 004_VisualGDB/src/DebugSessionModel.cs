@@ -15,6 +15,8 @@ public class DebugSessionModel
 	readonly object _Lock = new object();
 	readonly List<GdbSessionModel> _Sessions = new List<GdbSessionModel>();
 	StopModel _LastStop;
+	WatchFlags _DebuggerRequests;
+	bool _IsRunning;
 
 	public event EventHandler<FlagEventArgs> DebugContextEvent;
 
@@ -32,6 +34,32 @@ public class DebugSessionModel
 	/// show it as stale) and is null once the session ends.
 	/// </summary>
 	public IDebugStopModel LastStopModel => _LastStop;
+
+	/// <summary>
+	/// What the stack view asks for at each stop: Hidden loads the frames of the current thread
+	/// (DebugThread.StackFrameLocationsAndFunctionArguments), Locked lists them with their function
+	/// arguments, Selected unwinds them past main. A request added at a stop is served at once.
+	/// </summary>
+	public WatchFlags DebuggerRequests
+	{
+		get => _DebuggerRequests;
+		set
+		{
+			WatchFlags added = value & ~_DebuggerRequests;
+			_DebuggerRequests = value;
+			if ((added & StackViewRequests) != 0 && !_IsRunning)
+				LoadStackViewFrames(_LastStop?.CurrentThread);
+		}
+	}
+
+	const WatchFlags StackViewRequests = WatchFlags.Hidden | WatchFlags.Locked | WatchFlags.Selected;
+
+	void LoadStackViewFrames(DebugThread thread)
+	{
+		WatchFlags requests = _DebuggerRequests;
+		if (thread != null && (requests & WatchFlags.Hidden) != 0)
+			ThreadPool.QueueUserWorkItem(_ => thread.LoadStackViewFrames((requests & WatchFlags.Locked) != 0, (requests & WatchFlags.Selected) != 0));
+	}
 
 	public void Attach(GdbSession2 session)
 	{
@@ -51,6 +79,7 @@ public class DebugSessionModel
 
 	void ReportStop(GdbSession2 session, ItemEventArgs stop)
 	{
+		_IsRunning = false;
 		if (stop.Reason == GDBController.KnownStopReason.Exited)
 		{
 			_LastStop = null;
@@ -61,10 +90,12 @@ public class DebugSessionModel
 		DebugThread[] threads = session.GetThreads()?.Select(t => new DebugThread(this, session, t)).ToArray();
 		_LastStop = new StopModel(threads, threads?.FirstOrDefault(t => t.Id.Number == stop.ThreadId) ?? threads?.FirstOrDefault());
 		DebugContextEvent?.Invoke(this, new FlagEventArgs.Empty2());
+		LoadStackViewFrames(_LastStop.CurrentThread);
 	}
 
 	void Session_CommandSending(ResponseSession session, ExecutionState2 state)
 	{
+		_IsRunning = true;
 		DebugContextEvent?.Invoke(this, new FlagEventArgs.Cleared());
 	}
 
@@ -91,6 +122,7 @@ public class DebugSessionModel
 			throw new Exception(result?.ErrorMessage ?? "Failed to select thread " + thread);
 		stop.CurrentThread = thread;
 		DebugContextEvent?.Invoke(this, new FlagEventArgs.FlagChanged(true));
+		LoadStackViewFrames(thread);
 	}
 
 	/// <summary>

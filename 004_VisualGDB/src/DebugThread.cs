@@ -63,6 +63,28 @@ public class DebugThread
 	}
 
 	/// <summary>
+	/// The frames that the stack view shows, loaded at a stop while the view asks for them
+	/// (DebugSessionModel.DebuggerRequests); null until then, or when GDB could not list them.
+	/// </summary>
+	public DebugStackFrame[] StackFrameLocationsAndFunctionArguments { get; private set; }
+
+	/// <summary>
+	/// Why the stack view has no frames of this thread; null while nothing went wrong.
+	/// </summary>
+	public StatusReport Status { get; private set; }
+
+	internal void LoadStackViewFrames(bool withArguments, bool pastMain)
+	{
+		Session.ExecuteMi("-gdb-set backtrace past-main " + (pastMain ? "on" : "off"));
+		GdbDebugger.StackFrame2[] frames = Session.GetStackFrames(Id.Number, withArguments, withArguments);
+		StackFrameLocationsAndFunctionArguments = frames?.Select(f => new DebugStackFrame(Session, f)).ToArray();
+		Status = frames == null ? new StatusReport(MeldeTia.StatusReportType.Error, "GDB could not list the frames of thread " + Id.UserVisibleID) : null;
+		var args = new ThreadInfoEventArgs(ThreadInfoChangeFlags.StackLocationsAndVariables);
+		InfoChanged?.Invoke(this, args);
+		InfoLoaded?.Invoke(this, args);
+	}
+
+	/// <summary>
 	/// Makes this thread the one the debugger shows (and GDB evaluates in).
 	/// </summary>
 	public void Activate()

@@ -17,4 +17,8 @@ public enum ThreadInfoChangeFlags
 	/// Where it is paused (DebugThread.LocationInfo).
 	/// </summary>
 	PausedLocation = 4,
+	/// <summary>
+	/// The frames that the stack view shows (DebugThread.StackFrameLocationsAndFunctionArguments).
+	/// </summary>
+	StackLocationsAndVariables = 8,
 }

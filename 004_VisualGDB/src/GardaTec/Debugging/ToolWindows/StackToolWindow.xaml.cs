@@ -136,7 +136,7 @@ namespace GardaTec.Debugging.ToolWindows
 			{
 				// Only stack and variable loads change the frame list. Other thread information is
 				// ignored.
-				if ((e.InformationKind & ThreadInfoChangeFlags.StackLocationsAndVariables) != 0)
+				if ((e.Fields & ThreadInfoChangeFlags.StackLocationsAndVariables) != 0)
 					RebuildWrappers();
 			}
 
