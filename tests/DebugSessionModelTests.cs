@@ -69,6 +69,9 @@ int main(void)
         AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, null);
         var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
         var model = new DebugSessionModel();
+        var lifecycle = new List<SessionEventArgs>();
+        var sessionEnded = new ManualResetEvent(false);
+        model.DebugLifecycleEvent += (s, e) => { lifecycle.Add(e); if (e is SessionEventArgs.ResponseReceived) sessionEnded.Set(); };
         model.Attach(session);
         var events = new List<FlagEventArgs>();
         var contextEvent = new AutoResetEvent(false);
@@ -82,7 +85,10 @@ int main(void)
                 Assert.True(session.AttachTransport(gdb, true));
                 Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
                 Assert.NotNull(session.Options.SetBreakpointByLocation("worker"));
-                Assert.IsAssignableFrom<IInnerDebugSessionModelWithExpressionCompletion>(Assert.Single(model.InnerSessions));
+                InnerDebugSessionModel inner = Assert.Single(model.InnerSessions);
+                Assert.IsAssignableFrom<IInnerDebugSessionModelWithExpressionCompletion>(inner);
+                Assert.IsType<SessionEventArgs.Opened>(lifecycle[0]);
+                Assert.Same(inner, Assert.IsType<SessionEventArgs.RequestReceived>(lifecycle[1]).Request);
                 // The stack view is shown, without function arguments.
                 model.DebuggerRequests = WatchFlags.Hidden;
 
@@ -159,6 +165,12 @@ int main(void)
                 // Resuming clears the context; the program's exit ends the stop model.
                 Assert.True(session.TryContinue(out error), error);
                 Assert.True(WaitFor(events, contextEvent, e => e is FlagEventArgs.Cleared && model.LastStopModel == null), "no exit reported");
+
+                // GDB's end ends the session under the model.
+                session.ExecuteMi("-gdb-exit");
+                Assert.True(sessionEnded.WaitOne(20000), "no session end reported");
+                Assert.Same(inner, ((SessionEventArgs.ResponseReceived)lifecycle.Last()).Response);
+                Assert.Empty(model.InnerSessions);
             }
         }
         finally

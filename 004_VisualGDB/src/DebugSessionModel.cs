@@ -9,6 +9,8 @@ using Dravidor.GUI.WPF.SmartTextEditors;
 /// (InnerSessions), the state of the program at its last stop (LastStopModel) and the context
 /// events. DebugContextEvent reports Empty2 when a stop produced a new stop model, FlagChanged(true)
 /// when another thread was activated, and Cleared when the program resumes or its session ends.
+/// DebugLifecycleEvent reports Opened and RequestReceived when a session is attached, and
+/// ResponseReceived when it ends.
 /// </summary>
 public class DebugSessionModel
 {
@@ -19,8 +21,9 @@ public class DebugSessionModel
 	bool _IsRunning;
 
 	public event EventHandler<FlagEventArgs> DebugContextEvent;
+	public event EventHandler<SessionEventArgs> DebugLifecycleEvent;
 
-	public object[] InnerSessions
+	public InnerDebugSessionModel[] InnerSessions
 	{
 		get
 		{
@@ -63,11 +66,14 @@ public class DebugSessionModel
 
 	public void Attach(GdbSession2 session)
 	{
+		var inner = new GdbSessionModel(session);
 		lock (_Lock)
-			_Sessions.Add(new GdbSessionModel(session));
+			_Sessions.Add(inner);
 		session.StopReceived += Session_StopReceived;
 		session.CommandSending += Session_CommandSending;
 		session.SessionEnded += Session_SessionEnded;
+		DebugLifecycleEvent?.Invoke(this, new SessionEventArgs.Opened());
+		DebugLifecycleEvent?.Invoke(this, new SessionEventArgs.RequestReceived(inner));
 	}
 
 	void Session_StopReceived(ResponseSession session, ItemEventArgs stop)
@@ -105,10 +111,15 @@ public class DebugSessionModel
 		gdb.StopReceived -= Session_StopReceived;
 		gdb.CommandSending -= Session_CommandSending;
 		gdb.SessionEnded -= Session_SessionEnded;
+		GdbSessionModel inner;
 		lock (_Lock)
-			_Sessions.RemoveAll(s => s.Session == gdb);
+		{
+			inner = _Sessions.FirstOrDefault(s => s.Session == gdb);
+			_Sessions.Remove(inner);
+		}
 		_LastStop = null;
 		DebugContextEvent?.Invoke(this, new FlagEventArgs.Cleared());
+		DebugLifecycleEvent?.Invoke(this, new SessionEventArgs.ResponseReceived(inner));
 	}
 
 	internal void ActivateThread(DebugThread thread)

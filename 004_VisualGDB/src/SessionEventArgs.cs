@@ -35,8 +35,8 @@ public class SessionEventArgs : System.EventArgs
 
     public class ResponseReceived : SessionEventArgs
     {
-        public readonly pl4 Response;
-        public ResponseReceived(pl4 response)
+        public readonly InnerDebugSessionModel Response;
+        public ResponseReceived(InnerDebugSessionModel response)
         {
             this.Response = response;
         }
