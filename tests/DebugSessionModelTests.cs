@@ -62,121 +62,158 @@ int main(void)
         };
     }
 
-    [Fact]
-    public void ListsThreadsAndFramesOfAStopAndTranslatesAndCompletesExpressionsAtIt()
+    /// <summary>
+    /// The model over a GDB session stopped where the worker thread starts.
+    /// </summary>
+    class Stop
+    {
+        public DebugSessionModel Model;
+        public GdbSession2 Session;
+        public DebugThread Worker, Main;
+        public readonly List<FlagEventArgs> Events = new List<FlagEventArgs>();
+        public readonly AutoResetEvent ContextEvent = new AutoResetEvent(false);
+        public readonly List<SessionEventArgs> Lifecycle = new List<SessionEventArgs>();
+        public readonly ManualResetEvent SessionEnded = new ManualResetEvent(false);
+    }
+
+    void RunToWorker(WatchFlags stackViewRequests, Action<Stop> body)
     {
         var previousRunner = AppHost.ActionRunner;
         AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, null);
-        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
-        var model = new DebugSessionModel();
-        var lifecycle = new List<SessionEventArgs>();
-        var sessionEnded = new ManualResetEvent(false);
-        model.DebugLifecycleEvent += (s, e) => { lifecycle.Add(e); if (e is SessionEventArgs.ResponseReceived) sessionEnded.Set(); };
-        model.Attach(session);
-        var events = new List<FlagEventArgs>();
-        var contextEvent = new AutoResetEvent(false);
-        model.DebugContextEvent += (s, e) => { lock (events) events.Add(e); contextEvent.Set(); };
-
+        var stop = new Stop { Session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns()), Model = new DebugSessionModel() };
+        stop.Model.DebugLifecycleEvent += (s, e) => { stop.Lifecycle.Add(e); if (e is SessionEventArgs.ResponseReceived) stop.SessionEnded.Set(); };
+        stop.Model.DebugContextEvent += (s, e) => { lock (stop.Events) stop.Events.Add(e); stop.ContextEvent.Set(); };
+        stop.Model.Attach(stop.Session);
+        stop.Model.DebuggerRequests = stackViewRequests;
         try
         {
-            using (var gdb = new RunOptions("gdb", "-q -nx --interpreter=mi2", dir, null, session, null, RunOptions.OutputFraming.Lines, null, null))
+            using (var gdb = new RunOptions("gdb", "-q -nx --interpreter=mi2", dir, null, stop.Session, null, RunOptions.OutputFraming.Lines, null, null))
             {
                 gdb.Start();
-                Assert.True(session.AttachTransport(gdb, true));
-                Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
-                Assert.NotNull(session.Options.SetBreakpointByLocation("worker"));
-                InnerDebugSessionModel inner = Assert.Single(model.InnerSessions);
-                Assert.IsAssignableFrom<IInnerDebugSessionModelWithExpressionCompletion>(inner);
-                Assert.IsType<SessionEventArgs.Opened>(lifecycle[0]);
-                Assert.Same(inner, Assert.IsType<SessionEventArgs.RequestReceived>(lifecycle[1]).Request);
-                // The stack view is shown, without function arguments.
-                model.DebuggerRequests = WatchFlags.Hidden;
-
+                Assert.True(stop.Session.AttachTransport(gdb, true));
+                Assert.True(stop.Session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+                Assert.NotNull(stop.Session.Options.SetBreakpointByLocation("worker"));
                 string error;
-                Assert.True(session.Run(out error), error);
-                Assert.True(WaitFor(events, contextEvent, e => e is FlagEventArgs.Empty2), "no stop reported");
-
-                // Both threads are listed; the worker, which hit the breakpoint, is the current one.
-                IDebugStopModel stop = model.LastStopModel;
-                Assert.Equal(2, stop.Threads.Length);
-                DebugThread worker = stop.CurrentThread;
-                Assert.Equal("2", worker.Id.UserVisibleID);
-                Assert.Equal("worker", worker.LocationInfo.Summary);
-                DebugThread main = stop.Threads.Single(t => t != worker);
-                Assert.Equal("1", main.Id.UserVisibleID);
-                Assert.Equal("prog", main.Id.Name);
-
-                // The stack view's frames of the current thread come with the stop; asking for the
-                // function arguments lists them again with the arguments.
-                Assert.True(WaitUntil(() => worker.StackFrameLocationsAndFunctionArguments != null), "no stack view frames");
-                Assert.Equal("worker() Line 7", worker.StackFrameLocationsAndFunctionArguments[0].Description);
-                Assert.Null(worker.Status);
-                var stackLoaded = new ManualResetEvent(false);
-                worker.InfoLoaded += (s, e) => { if (e.Fields == ThreadInfoChangeFlags.StackLocationsAndVariables) stackLoaded.Set(); };
-                model.DebuggerRequests |= WatchFlags.Locked;
-                Assert.True(stackLoaded.WaitOne(20000), "no frames with arguments");
-                Assert.Equal("worker(arg = 0x7) Line 7", worker.StackFrameLocationsAndFunctionArguments[0].Description);
-
-                // A view that needs the worker's frames asks for them; the stack view's filter works on
-                // their descriptions.
-                var framesLoaded = new ManualResetEvent(false);
-                ThreadInfoEventArgs loaded = null;
-                worker.InfoChanged += (s, e) => { loaded = e; framesLoaded.Set(); };
-                Assert.Null(worker.CallStack);
-                worker.RequestedFields |= AccessFlags.Enabled;
-                Assert.True(framesLoaded.WaitOne(20000), "no frames loaded");
-                Assert.Equal(ThreadInfoChangeFlags.CallStack, loaded.Fields);
-                DebugStackFrame top = worker.CallStack[0];
-                Assert.Equal("worker", top.FunctionName);
-                Assert.Equal(Path.Combine(dir, "prog.c") + ":7", top.File.ToString());
-                Assert.Equal("worker(arg = 0x7) Line 7", top.Description);
-                var wrapper = new GardaTec.Debugging.ToolWindows.PresentableStackFrameWrapper(top, null);
-                Assert.True(wrapper.ApplyFilter("WORK"));
-                Assert.False(wrapper.ApplyFilter("main"));
-
-                // A macro is expanded as GDB knows it at the stop; an expression without one keeps
-                // no translation.
-                LocalizedString square = LocalizedString.Translate("SQUARE(n)", model);
-                Assert.Equal("SQUARE(n)", square.Original);
-                Assert.Equal("((n) * (n))", square.Text);
-                Assert.Null(LocalizedString.Translate("n", model).Translation);
-
-                // A watch expression's word is completed from the program's symbols through GDB.
-                int caret = 7;
-                var completion = GardaTec.Debugging.ToolWindows.ExpressionCompletionHelper.StartCompletionSession(true, model, false, null, "n + res", ref caret, 's');
-                Assert.NotNull(completion);
-                WaitUntil(() => completion.FilteredSuggestions != null);
-                var suggestion = Assert.Single(completion.FilteredSuggestions, c => c.RawValue == "result");
-                string text = "n + res";
-                completion.Commit(ref text, ref caret, suggestion, '\t');
-                Assert.Equal("n + result", text);
-                Assert.Equal(10, caret);
-                caret = 3;
-                Assert.Null(GardaTec.Debugging.ToolWindows.ExpressionCompletionHelper.StartCompletionSession(true, model, false, null, "zzq", ref caret, 'q'));
-
-                // Activating the main thread selects it in GDB too.
-                main.Activate();
-                Assert.Same(main, model.LastStopModel.CurrentThread);
-                Assert.Contains(events, e => e is FlagEventArgs.FlagChanged f && f.Flag);
-                Assert.Contains("current-thread-id=\"1\"", session.ExecuteMi("-thread-info").ResultLine);
-                Assert.True(WaitUntil(() => main.StackFrameLocationsAndFunctionArguments != null), "no stack view frames of the activated thread");
-                Assert.Contains(main.StackFrameLocationsAndFunctionArguments, f => f.FunctionName == "main");
-
-                // Resuming clears the context; the program's exit ends the stop model.
-                Assert.True(session.TryContinue(out error), error);
-                Assert.True(WaitFor(events, contextEvent, e => e is FlagEventArgs.Cleared && model.LastStopModel == null), "no exit reported");
-
-                // GDB's end ends the session under the model.
-                session.ExecuteMi("-gdb-exit");
-                Assert.True(sessionEnded.WaitOne(20000), "no session end reported");
-                Assert.Same(inner, ((SessionEventArgs.ResponseReceived)lifecycle.Last()).Response);
-                Assert.Empty(model.InnerSessions);
+                Assert.True(stop.Session.Run(out error), error);
+                Assert.True(WaitFor(stop.Events, stop.ContextEvent, e => e is FlagEventArgs.Empty2), "no stop reported");
+                stop.Worker = stop.Model.LastStopModel.CurrentThread;
+                stop.Main = stop.Model.LastStopModel.Threads.Single(t => t != stop.Worker);
+                body(stop);
             }
         }
         finally
         {
             AppHost.ActionRunner = previousRunner;
         }
+    }
+
+    [Fact]
+    public void ThreadViewListsTheThreadsOfAStopWithTheirFramesAndActivatesOne()
+    {
+        RunToWorker(WatchFlags.None, stop =>
+        {
+            // Both threads are listed; the worker, which hit the breakpoint, is the current one.
+            Assert.Equal(2, stop.Model.LastStopModel.Threads.Length);
+            Assert.Equal("2", stop.Worker.Id.UserVisibleID);
+            Assert.Equal("worker", stop.Worker.LocationInfo.Summary);
+            Assert.Equal("1", stop.Main.Id.UserVisibleID);
+            Assert.Equal("prog", stop.Main.Id.Name);
+
+            // The view asks for a thread's frames when it is expanded; the stack view's filter works
+            // on their descriptions.
+            var framesLoaded = new ManualResetEvent(false);
+            ThreadInfoEventArgs loaded = null;
+            stop.Worker.InfoChanged += (s, e) => { loaded = e; framesLoaded.Set(); };
+            Assert.Null(stop.Worker.CallStack);
+            stop.Worker.RequestedFields |= AccessFlags.Enabled;
+            Assert.True(framesLoaded.WaitOne(20000), "no frames loaded");
+            Assert.Equal(ThreadInfoChangeFlags.CallStack, loaded.Fields);
+            DebugStackFrame top = stop.Worker.CallStack[0];
+            Assert.Equal("worker", top.FunctionName);
+            Assert.Equal(Path.Combine(dir, "prog.c") + ":7", top.File.ToString());
+            Assert.Equal("worker(arg = 0x7) Line 7", top.Description);
+            var wrapper = new GardaTec.Debugging.ToolWindows.PresentableStackFrameWrapper(top, null);
+            Assert.True(wrapper.ApplyFilter("WORK"));
+            Assert.False(wrapper.ApplyFilter("main"));
+
+            // Activating the main thread selects it in GDB too.
+            stop.Main.Activate();
+            Assert.Same(stop.Main, stop.Model.LastStopModel.CurrentThread);
+            Assert.Contains(stop.Events, e => e is FlagEventArgs.FlagChanged f && f.Flag);
+            Assert.Contains("current-thread-id=\"1\"", stop.Session.ExecuteMi("-thread-info").ResultLine);
+        });
+    }
+
+    [Fact]
+    public void StackViewGetsTheFramesOfTheCurrentThreadAtEachStop()
+    {
+        RunToWorker(WatchFlags.Hidden, stop =>
+        {
+            // Without function arguments first; asking for them lists the frames again.
+            Assert.True(WaitUntil(() => stop.Worker.StackFrameLocationsAndFunctionArguments != null), "no stack view frames");
+            Assert.Equal("worker() Line 7", stop.Worker.StackFrameLocationsAndFunctionArguments[0].Description);
+            Assert.Null(stop.Worker.Status);
+            Assert.Null(stop.Main.StackFrameLocationsAndFunctionArguments);
+            var stackLoaded = new ManualResetEvent(false);
+            stop.Worker.InfoLoaded += (s, e) => { if (e.Fields == ThreadInfoChangeFlags.StackLocationsAndVariables) stackLoaded.Set(); };
+            stop.Model.DebuggerRequests |= WatchFlags.Locked;
+            Assert.True(stackLoaded.WaitOne(20000), "no frames with arguments");
+            Assert.Equal("worker(arg = 0x7) Line 7", stop.Worker.StackFrameLocationsAndFunctionArguments[0].Description);
+
+            // The thread activated next is the one shown.
+            stop.Main.Activate();
+            Assert.True(WaitUntil(() => stop.Main.StackFrameLocationsAndFunctionArguments != null), "no stack view frames of the activated thread");
+            Assert.Contains(stop.Main.StackFrameLocationsAndFunctionArguments, f => f.FunctionName == "main");
+        });
+    }
+
+    [Fact]
+    public void WatchExpressionsAreTranslatedAndCompletedAtAStop()
+    {
+        RunToWorker(WatchFlags.None, stop =>
+        {
+            // A macro is expanded as GDB knows it at the stop; an expression without one keeps no
+            // translation.
+            LocalizedString square = LocalizedString.Translate("SQUARE(n)", stop.Model);
+            Assert.Equal("SQUARE(n)", square.Original);
+            Assert.Equal("((n) * (n))", square.Text);
+            Assert.Null(LocalizedString.Translate("n", stop.Model).Translation);
+
+            // The word under the caret is completed from the program's symbols.
+            int caret = 7;
+            var completion = GardaTec.Debugging.ToolWindows.ExpressionCompletionHelper.StartCompletionSession(true, stop.Model, false, null, "n + res", ref caret, 's');
+            Assert.NotNull(completion);
+            WaitUntil(() => completion.FilteredSuggestions != null);
+            var suggestion = Assert.Single(completion.FilteredSuggestions, c => c.RawValue == "result");
+            string text = "n + res";
+            completion.Commit(ref text, ref caret, suggestion, '\t');
+            Assert.Equal("n + result", text);
+            Assert.Equal(10, caret);
+            caret = 3;
+            Assert.Null(GardaTec.Debugging.ToolWindows.ExpressionCompletionHelper.StartCompletionSession(true, stop.Model, false, null, "zzq", ref caret, 'q'));
+        });
+    }
+
+    [Fact]
+    public void ModelFollowsItsSessionFromAttachToEnd()
+    {
+        RunToWorker(WatchFlags.None, stop =>
+        {
+            InnerDebugSessionModel inner = Assert.Single(stop.Model.InnerSessions);
+            Assert.IsType<SessionEventArgs.Opened>(stop.Lifecycle[0]);
+            Assert.Same(inner, Assert.IsType<SessionEventArgs.RequestReceived>(stop.Lifecycle[1]).Request);
+
+            // Resuming clears the context; the program's exit ends the stop model.
+            string error;
+            Assert.True(stop.Session.TryContinue(out error), error);
+            Assert.True(WaitFor(stop.Events, stop.ContextEvent, e => e is FlagEventArgs.Cleared && stop.Model.LastStopModel == null), "no exit reported");
+
+            // GDB's end ends the session under the model.
+            stop.Session.ExecuteMi("-gdb-exit");
+            Assert.True(stop.SessionEnded.WaitOne(20000), "no session end reported");
+            Assert.Same(inner, ((SessionEventArgs.ResponseReceived)stop.Lifecycle.Last()).Response);
+            Assert.Empty(stop.Model.InnerSessions);
+        });
     }
 
     static bool WaitUntil(Func<bool> condition)
