@@ -76,7 +76,7 @@ int main(void)
         public readonly ManualResetEvent SessionEnded = new ManualResetEvent(false);
     }
 
-    void RunToWorker(WatchFlags stackViewRequests, Action<Stop> body)
+    void RunToWorker(WatchFlags stackViewRequests, Action<Stop> body, string breakAt = "worker")
     {
         var previousRunner = AppHost.ActionRunner;
         AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, null);
@@ -92,12 +92,15 @@ int main(void)
                 gdb.Start();
                 Assert.True(stop.Session.AttachTransport(gdb, true));
                 Assert.True(stop.Session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
-                Assert.NotNull(stop.Session.Options.SetBreakpointByLocation("worker"));
+                Assert.NotNull(stop.Session.Options.SetBreakpointByLocation(breakAt));
                 string error;
                 Assert.True(stop.Session.Run(out error), error);
                 Assert.True(WaitFor(stop.Events, stop.ContextEvent, e => e is FlagEventArgs.Empty2), "no stop reported");
-                stop.Worker = stop.Model.LastStopModel.CurrentThread;
-                stop.Main = stop.Model.LastStopModel.Threads.Single(t => t != stop.Worker);
+                if (breakAt == "worker")
+                {
+                    stop.Worker = stop.Model.LastStopModel.CurrentThread;
+                    stop.Main = stop.Model.LastStopModel.Threads.Single(t => t != stop.Worker);
+                }
                 body(stop);
             }
         }
@@ -142,6 +145,42 @@ int main(void)
             Assert.Contains(stop.Events, e => e is FlagEventArgs.FlagChanged f && f.Flag);
             Assert.Contains("current-thread-id=\"1\"", stop.Session.ExecuteMi("-thread-info").ResultLine);
         });
+    }
+
+    [Fact]
+    public void ThreadViewFollowsThreadsStartingAndExitingWhileTheProgramRuns()
+    {
+        RunToWorker(WatchFlags.None, stop =>
+        {
+            IDebugStopModel atMain = stop.Model.LastStopModel;
+            DebugThread main = Assert.Single(atMain.Threads);
+            var changes = new List<ItemsEventArgs<DebugThread>.ItemsReplacedEventArgs>();
+            atMain.ThreadsChanged += (s, e) => changes.Add((ItemsEventArgs<DebugThread>.ItemsReplacedEventArgs)e);
+            stop.Model.ContinuousExecutionRequests = WatchFlags.Modified;
+
+            // The worker starts while the program runs to its breakpoint.
+            Assert.NotNull(stop.Session.Options.SetBreakpointByLocation("worker"));
+            string error;
+            Assert.True(stop.Session.TryContinue(out error), error);
+            Assert.True(WaitFor(stop.Events, stop.ContextEvent, e => e is FlagEventArgs.Empty2), "no stop reported");
+            var started = Assert.Single(changes);
+            Assert.Null(started.OldItems);
+            Assert.Equal("2", Assert.Single(started.NewItems).Id.UserVisibleID);
+            Assert.Equal(new[] { main, started.NewItems[0] }, atMain.Threads);
+
+            // The worker exits, then the main thread, as the program runs on to its end.
+            IDebugStopModel atWorker = stop.Model.LastStopModel;
+            DebugThread worker = atWorker.CurrentThread;
+            var exits = new List<ItemsEventArgs<DebugThread>.ItemsReplacedEventArgs>();
+            atWorker.ThreadsChanged += (s, e) => exits.Add((ItemsEventArgs<DebugThread>.ItemsReplacedEventArgs)e);
+            Assert.True(stop.Session.TryContinue(out error), error);
+            Assert.True(WaitFor(stop.Events, stop.ContextEvent, e => e is FlagEventArgs.Cleared && stop.Model.LastStopModel == null), "no exit reported");
+            Assert.Equal(2, exits.Count);
+            Assert.Same(worker, Assert.Single(exits[0].OldItems));
+            Assert.Null(exits[0].NewItems);
+            Assert.Equal("1", Assert.Single(exits[1].OldItems).Id.UserVisibleID);
+            Assert.Empty(atWorker.Threads);
+        }, "main");
     }
 
     [Fact]

@@ -20,6 +20,13 @@ public class DebugSessionModel
 	WatchFlags _DebuggerRequests;
 	bool _IsRunning;
 
+	/// <summary>
+	/// What the thread view asks for while the program runs: Modified keeps the last stop's thread
+	/// list up to date as GDB reports threads starting and exiting (IDebugStopModel.ThreadsChanged).
+	/// Expanded asks for their locations, which GDB gives only at the next stop.
+	/// </summary>
+	public WatchFlags ContinuousExecutionRequests { get; set; }
+
 	public event EventHandler<FlagEventArgs> DebugContextEvent;
 	public event EventHandler<SessionEventArgs> DebugLifecycleEvent;
 
@@ -72,6 +79,8 @@ public class DebugSessionModel
 		session.StopReceived += Session_StopReceived;
 		session.CommandSending += Session_CommandSending;
 		session.SessionEnded += Session_SessionEnded;
+		session.ThreadCreated += Session_ThreadCreated;
+		session.ThreadExited += Session_ThreadExited;
 		DebugLifecycleEvent?.Invoke(this, new SessionEventArgs.Opened());
 		DebugLifecycleEvent?.Invoke(this, new SessionEventArgs.RequestReceived(inner));
 	}
@@ -111,6 +120,8 @@ public class DebugSessionModel
 		gdb.StopReceived -= Session_StopReceived;
 		gdb.CommandSending -= Session_CommandSending;
 		gdb.SessionEnded -= Session_SessionEnded;
+		gdb.ThreadCreated -= Session_ThreadCreated;
+		gdb.ThreadExited -= Session_ThreadExited;
 		GdbSessionModel inner;
 		lock (_Lock)
 		{
@@ -120,6 +131,24 @@ public class DebugSessionModel
 		_LastStop = null;
 		DebugContextEvent?.Invoke(this, new FlagEventArgs.Cleared());
 		DebugLifecycleEvent?.Invoke(this, new SessionEventArgs.ResponseReceived(inner));
+	}
+
+	void Session_ThreadCreated(ResponseSession session, int id, string groupId)
+	{
+		StopModel stop = _LastStop;
+		if (stop?.Threads != null && (ContinuousExecutionRequests & WatchFlags.Modified) != 0)
+			stop.ReplaceThreads(null, new[] { new DebugThread(this, (GdbSession2)session, new GdbDebugger.ThreadInfo { Id = id }) });
+	}
+
+	void Session_ThreadExited(ResponseSession session, int id, string groupId)
+	{
+		StopModel stop = _LastStop;
+		if (stop?.Threads != null && (ContinuousExecutionRequests & WatchFlags.Modified) != 0)
+		{
+			DebugThread[] exited = stop.Threads.Where(t => t.Id.Number == id).ToArray();
+			if (exited.Length > 0)
+				stop.ReplaceThreads(exited, null);
+		}
 	}
 
 	internal void ActivateThread(DebugThread thread)
@@ -177,8 +206,15 @@ public class DebugSessionModel
 
 	class StopModel : IDebugStopModel
 	{
-		public DebugThread[] Threads { get; }
+		public DebugThread[] Threads { get; private set; }
 		public DebugThread CurrentThread { get; set; }
+		public event EventHandler<ItemsEventArgs<DebugThread>> ThreadsChanged;
+
+		public void ReplaceThreads(DebugThread[] exited, DebugThread[] started)
+		{
+			Threads = Threads.Except(exited ?? new DebugThread[0]).Concat(started ?? new DebugThread[0]).ToArray();
+			ThreadsChanged?.Invoke(this, new ItemsEventArgs<DebugThread>.ItemsReplacedEventArgs(exited, started));
+		}
 
 		public StopModel(DebugThread[] threads, DebugThread currentThread)
 		{

@@ -9,4 +9,9 @@ public interface IDebugStopModel
 	/// </summary>
 	DebugThread[] Threads { get; }
 	DebugThread CurrentThread { get; }
+	/// <summary>
+	/// Threads that exited (OldItems) and started (NewItems) since the stop, while the thread view
+	/// follows the running program (DebugSessionModel.ContinuousExecutionRequests).
+	/// </summary>
+	event System.EventHandler<ItemsEventArgs<DebugThread>> ThreadsChanged;
 }

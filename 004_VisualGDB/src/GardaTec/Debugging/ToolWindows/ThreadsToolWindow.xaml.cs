@@ -257,16 +257,16 @@ namespace GardaTec.Debugging.ToolWindows
                 {
                     using (Tree.SuspendRefresh(false))
                     {
-                        if (a.OldItems != null)
-                            foreach (var t in a.OldItems)
+                        if (a.NewItems != null)
+                            foreach (var t in a.NewItems)
                             {
                                 var node = new ThreadNode(_StopModel, t, this);
                                 _ThreadNodes[t] = node;
                                 Tree.Nodes.Add(node);
                             }
 
-                        if (a.NewItems != null)
-                            foreach (var t in a.NewItems)
+                        if (a.OldItems != null)
+                            foreach (var t in a.OldItems)
                             {
                                 if (_ThreadNodes.TryGetValue(t, out var node))
                                 {
