@@ -1928,7 +1928,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	{
 		private readonly List<HierarchyItem> _items;
 		private readonly ProjectHierarchy _hierarchy;
-		private DynamicCommand[] _cachedCommands;
+		private DynamicCommandItem[] _cachedCommands;
 		private object _cachedCommandSource;
 
 		public CommandTarget(List<HierarchyItem> items, ProjectHierarchy hierarchy)
@@ -1974,14 +1974,14 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 						supported = true;
 					else if (command is CommandEntry entry)
 					{
-						DynamicCommand[] dynamicCommands = GetDynamicCommands(entry.Source);
+						DynamicCommandItem[] dynamicCommands = GetDynamicCommands(entry.Source);
 						prgCmds[cmd].cmdf = 0;
 						if (dynamicCommands != null && dynamicCommands.Length != 0)
 						{
 							// The dynamic command's position is the requested id minus the range's
 							// first id. Ids past the end of the provider's list stay supported but
 							// invisible.
-							DynamicCommand dynamicCommand = dynamicCommands.TryGet((int)(prgCmds[cmd].cmdID - entry.FirstCommandId));
+							DynamicCommandItem dynamicCommand = dynamicCommands.TryGet((int)(prgCmds[cmd].cmdID - entry.FirstCommandId));
 							if (dynamicCommand != null)
 							{
 								supported = true;
@@ -2032,9 +2032,9 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 		}
 
-		private DynamicCommand[] GetDynamicCommands(object source)
+		private DynamicCommandItem[] GetDynamicCommands(object source)
 		{
-			DynamicCommand[] result = null;
+			DynamicCommandItem[] result = null;
 			// Commands are cached per source by Equals, including a null result. The first item
 			// whose handler is a DynamicCommandProvider and returns a list supplies the commands.
 			if (_cachedCommandSource?.Equals(source) ?? false)
@@ -2063,7 +2063,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				{
 					// Failures in dynamic commands are shown to the user, and S_OK is still
 					// returned.
-					DynamicCommand dynamicCommand = GetDynamicCommands(entry.Source)?.TryGet((int)(nCmdID - entry.FirstCommandId));
+					DynamicCommandItem dynamicCommand = GetDynamicCommands(entry.Source)?.TryGet((int)(nCmdID - entry.FirstCommandId));
 					if (dynamicCommand == null)
 						return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 					dynamicCommand.Execute();
