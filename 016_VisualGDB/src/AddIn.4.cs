@@ -401,7 +401,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public override void Execute()
 		{
-			((IActionCommand)new AndroidSettingsForm()).Run();
+			((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
 		}
 	}
 
@@ -411,7 +411,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public override void Execute()
 		{
-			((IActionCommand)new AndroidFrameworksSelection()).Run();
+			((DpiAwareForm)new AndroidFrameworksSelection()).ShowDialogTracked();
 		}
 	}
 
@@ -421,7 +421,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public override void Execute()
 		{
-			((IActionCommand)new AndroidMatchingCompatCenterForm()).Run();
+			((DpiAwareForm)new AndroidMatchingCompatCenterForm()).ShowDialogTracked();
 		}
 	}
 
@@ -454,7 +454,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			}
 			else if (ErrorReporter.AskYesNo("Android SDK path is not set correctly. Do you want to set it now?"))
 			{
-				((IActionCommand)new AndroidSettingsForm()).Run();
+				((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
 			}
 		}
 	}
@@ -476,7 +476,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (!AndroidLocations.Default.ArePathsValid())
 			{
 				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
-					((IActionCommand)new AndroidSettingsForm()).Run();
+					((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
 
 				if (!AndroidLocations.Default.ArePathsValid())
 					return;
@@ -585,7 +585,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (!AndroidLocations.Default.ArePathsValid())
 			{
 				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
-					((IActionCommand)new AndroidSettingsForm()).Run();
+					((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
 
 				if (!AndroidLocations.Default.ArePathsValid())
 					return;
@@ -652,7 +652,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (!AndroidLocations.Default.ArePathsValid())
 			{
 				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
-					((IActionCommand)new AndroidSettingsForm()).Run();
+					((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
 
 				if (!AndroidLocations.Default.ArePathsValid())
 					return;
@@ -679,7 +679,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			if (!AndroidLocations.Default.ArePathsValid())
 			{
 				if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
-					((IActionCommand)new AndroidSettingsForm()).Run();
+					((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
 
 				if (!AndroidLocations.Default.ArePathsValid())
 					return;
@@ -708,7 +708,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				if (!AndroidLocations.Default.ArePathsValid())
 				{
 					if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
-						((IActionCommand)new AndroidSettingsForm()).Run();
+						((DpiAwareForm)new AndroidSettingsForm()).ShowDialogTracked();
 
 					if (!AndroidLocations.Default.ArePathsValid())
 						return;

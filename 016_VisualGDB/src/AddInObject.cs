@@ -547,14 +547,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
             {
                 if (ErrorReporter.AskYesNo("Android SDK/NDK paths are not set correctly. Do you want to set them now?"))
                 {
-                    ((IActionCommand)new AndroidSetupPage()).ShowModalDialog();
+                    ((DpiAwareForm)new AndroidSetupPage()).ShowDialogTracked();
                 }
                 if (!GDBSettingsObject.Instance.AndroidPathsAreCorrect())
                     return;
             }
 
             var customAPKRunWindow = new CustomApkWindow();
-            if (((IActionCommand)customAPKRunWindow).ShowModalDialog() != DialogResult.OK)
+            if (((DpiAwareForm)customAPKRunWindow).ShowDialogTracked() != DialogResult.OK)
                 return;
 
             var preset = customAPKRunWindow.GetPreset();
@@ -611,7 +611,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            ((IActionCommand)new RemoteSourceCacheWindow()).ShowModalDialog();
+            ((DpiAwareForm)new RemoteSourceCacheWindow()).ShowDialogTracked();
         }
     }
 
@@ -623,7 +623,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            ((IActionCommand)new GroupedSSHHostManagerWindow()).ShowModalDialog();
+            ((DpiAwareForm)new GroupedSSHHostManagerWindow()).ShowDialogTracked();
         }
     }
 
@@ -635,7 +635,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            ((IActionCommand)new GroupedSSHHostManagerWindow()).ShowModalDialog();
+            ((DpiAwareForm)new GroupedSSHHostManagerWindow()).ShowDialogTracked();
         }
     }
 
@@ -647,7 +647,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            ((IActionCommand)new RemoteSourceCacheWindow()).ShowModalDialog();
+            ((DpiAwareForm)new RemoteSourceCacheWindow()).ShowDialogTracked();
         }
     }
     private class ManageSharedFolders : CommandBase3
@@ -658,7 +658,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         }
         public override void Execute()
         {
-            ((IActionCommand)new SharedFoldersWindow()).ShowModalDialog();
+            ((DpiAwareForm)new SharedFoldersWindow()).ShowDialogTracked();
         }
     }
 

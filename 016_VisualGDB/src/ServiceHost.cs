@@ -49,7 +49,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		_storage = storage;
 		// Any cross-thread GUI access reported here is logged to a file under the user data
 		// directory.
-		IActionCommand.InvalidThreadHandler = OnInvalidThreadAccess;
+		DpiAwareForm.ApartmentStateWarning = OnInvalidThreadAccess;
 		_package = package;
 		Timers = new TimerScheduler(false, null);
 		_sshManager = new SessionFactory2(false, Settings.Common.Debug.EnableControllingTerminalWorkaround, false)

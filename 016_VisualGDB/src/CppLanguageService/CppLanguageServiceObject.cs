@@ -126,7 +126,7 @@ namespace CppLanguageService
 			{
 				using (var dlg = new EngineSelectionDialog(productName) { UseClangEngine = engineEnabled })
 				{
-					((IActionCommand)dlg).Execute();
+					((DpiAwareForm)dlg).ShowDialogTracked();
 					engineEnabled = dlg.UseClangEngine;
 					key?.SetValue("ShowVAXWarning", 0);
 				}

@@ -237,7 +237,7 @@ namespace VisualGDB
 
                 process.h = wrapper.k1_2();
                 if (this.engineInitializationDelay > 0)
-                    RunOnGDBSTAThread(delegate() { ((IActionCommand)new EngineInitForm(this.engineInitializationDelay)).m(); });
+                    RunOnGDBSTAThread(delegate() { ((DpiAwareForm)new EngineInitForm(this.engineInitializationDelay)).ShowDialogTracked(); });
 
                 RunOnGDBSTAThread(delegate() { SendDebugEvent(new EngineCreateEvent(this), false); });
 
@@ -645,7 +645,7 @@ namespace VisualGDB
                             summaryBuilder?.d() ?? new string[0],
                             "http://help.example/KB/startdiag.php",
                             Array.Empty<string>());
-                    ((IActionCommand)errMessage).m();
+                    ((DpiAwareForm)errMessage).ShowDialogTracked();
                     return false;
                 }
 
