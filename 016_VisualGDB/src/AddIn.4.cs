@@ -441,8 +441,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public override void Execute()
 		{
-			string avdManagerEXE = SdkPaths.GetAVDManagerPath();
-			string androidEXE = SdkPaths.GetAndroidPath();
+			string avdManagerEXE = SdkTools.AvdManagerPath;
+			string androidEXE = SdkTools.AndroidBatPath;
 
 			if (File.Exists(avdManagerEXE))
 			{

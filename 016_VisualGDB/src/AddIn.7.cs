@@ -523,7 +523,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                         // process changes.
                         if (logCat.GetDevice() == null || logCat.GetDevice().GetSerialNumber() != androidContext.GetDevice().GetSerialNumber())
                         {
-                            var adbClient = new AdbClient(SdkPaths.GetAdbPath(), (ManualResetEvent)null);
+                            var adbClient = new AdbClient(SdkTools.AdbPath, (ManualResetEvent)null);
                             adbClient.SelectDevice(androidContext.GetDevice());
                             adbClient.StartLogCat((ILogCatTarget)logCat, androidContext.GetDevice());
                         }
