@@ -150,7 +150,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		sshChannelWindow.QueryRequested += activators.ActivateSshConsole;
 		toolItems.Add(sshChannelWindow);
 
-		projectLoadHandler.SubscribeBuildLog(activators.ShowBuildLog);
+		projectLoadHandler.SummaryChanged += activators.ShowBuildLog;
 		// The launch-state consoles are registered before the combined console, so they precede it
 		// in toolItems.
 		launchState.RegisterConsoles(toolItems);

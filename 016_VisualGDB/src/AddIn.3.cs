@@ -615,7 +615,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public int UpdateSolution_Begin(ref int cancelUpdate)
 		{
-			owner.projectLoadHandler.n();
+			owner.projectLoadHandler.ResetSession();
 			return VSConstants.S_OK;
 		}
 
@@ -626,19 +626,19 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public int UpdateSolution_Done(int succeeded, int modified, int cancelCommand)
 		{
-			BuildLogEvents.d1 outcome;
+			BuildLogManager.BuildOutcome outcome;
 			// Cancellation takes precedence over success. A failed update with nothing modified
-			// counts as NotBuilt, not Failed.
+			// counts as Skipped, not Failed.
 			if (cancelCommand != 0)
-				outcome = BuildLogEvents.d1.Canceled;
+				outcome = BuildLogManager.BuildOutcome.Canceled;
 			else if (succeeded != 0)
-				outcome = BuildLogEvents.d1.Succeeded;
+				outcome = BuildLogManager.BuildOutcome.Succeeded;
 			else if (modified != 0)
-				outcome = BuildLogEvents.d1.Failed;
+				outcome = BuildLogManager.BuildOutcome.Failed;
 			else
-				outcome = BuildLogEvents.d1.NotBuilt;
+				outcome = BuildLogManager.BuildOutcome.Skipped;
 
-			owner.projectLoadHandler.o(outcome, new ErrorListTaskSource(owner.Package));
+			owner.projectLoadHandler.FinishSession(outcome, new ErrorListTaskSource(owner.Package));
 			return VSConstants.S_OK;
 		}
 
@@ -670,7 +670,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 			// Hierarchies without a canonical name are not reported.
 			if (projectName != null)
-				owner.projectLoadHandler.z(projectName, operation);
+				owner.projectLoadHandler.BeginProjectBuild(projectName, operation);
 			return VSConstants.S_OK;
 		}
 
@@ -681,11 +681,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				hierarchy.GetCanonicalName(VSConstants.VSITEMID_ROOT, out projectName);
 
 			if (projectName != null)
-				owner.projectLoadHandler.h(projectName, success != 0);
+				owner.projectLoadHandler.EndProjectBuild(projectName, success != 0);
 			return VSConstants.S_OK;
 		}
 
-		private class ErrorListTaskSource : d7
+		private class ErrorListTaskSource : IBuildCompletionDetails
 		{
 			private VisualGDBPackageCommon package;
 

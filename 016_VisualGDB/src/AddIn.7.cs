@@ -670,9 +670,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal void ShowBuildLog(object sender, BuildLogEvents.BuildLogEntry entry)
+        internal void ShowBuildLog(object sender, BuildLogManager.SummaryChangedEventArgs entry)
         {
-            if (DataExtensions.IsNullOrEmpty(entry.Logs))
+            if (DataExtensions.IsNullOrEmpty(entry.CategoryResults))
             {
                 addIn.advancedBuildLogWindow.DisableWindow();
                 return;
@@ -680,7 +680,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
             // Otherwise, meaning a window not yet active showing exactly one log with errors or
             // warnings, nothing is shown here.
-            if (addIn.advancedBuildLogWindow.IsActivated || entry.Logs.Length != 1 || !entry.Logs[0].Summary.HasErrors && !entry.Logs[0].Summary.HasWarnings)
+            if (addIn.advancedBuildLogWindow.IsActivated || entry.CategoryResults.Length != 1 || !entry.CategoryResults[0].Summary.HasErrors && !entry.CategoryResults[0].Summary.HasWarnings)
             {
                 // Legacy log mode never schedules the delayed page switch.
                 int reactivationTimeout = AppHost.ActionRunner.Settings.AdvancedBuild.BuildWindowReactivationTimeout;

@@ -71,7 +71,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
     private CommandBase3 AndroidLogCommand;
     private SynchronizationContext guiSyncContext;
     private BuildManagerHook buildManagerHook;
-    public readonly BuildLogEvents projectLoadHandler;
+    public readonly BuildLogManager projectLoadHandler;
     public readonly DebugIntegration ConsoleFocusService;
     public readonly ProjectContextTracker solutionEventSink;
     private readonly ShortcutCommandProvider sessionMonitor;
@@ -206,7 +206,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
     public AddIn(EnvDTE.DTE dte, VisualGDBPackageCommon package, ProjectWizardComponent globalComponent) : base(dte, package)
     {
         this.toolItems = new List<ControllerBase>();
-        this.projectLoadHandler = new BuildLogEvents();
+        this.projectLoadHandler = new BuildLogManager();
         // Activation is checked first but applied only near the end (see activationKey below),
         // after settings, fonts and language services are set up.
         string activationKey = this.CheckActivation();

@@ -300,13 +300,13 @@ public class CppBuildErrorTracker : ErrorSourceBase
 	}
 
 	BuildLog2 lastBuildReport;
-	public void OnBuildLogUpdated(BuildLogEvents.BuildLogEntry report)
+	public void OnBuildLogUpdated(BuildLogManager.SummaryChangedEventArgs report)
 	{
 		// Only build-category entries replace the stored log, and entries of other categories
 		// leave it unchanged.
-		if (report.d == BuildLogCategory.Build)
+		if (report.Category == BuildLogCategory.Build)
 		{
-			if (report.c is BuildLog2 vr)
+			if (report.Changed is BuildLog2 vr)
 				lastBuildReport = vr;
 		}
 	}
