@@ -22,6 +22,18 @@ public struct ConfigurationIdentifier
 	public string NameIncludingPlatform => Name + "|" + Platform;
 
 	/// <summary>
+	/// Reads the "Name|Platform" form back; a string without '|' names a base configuration (no
+	/// platform).
+	/// </summary>
+	public static ConfigurationIdentifier Parse(string nameIncludingPlatform)
+	{
+		int pos = nameIncludingPlatform.IndexOf('|');
+		if (pos == -1)
+			return new ConfigurationIdentifier(nameIncludingPlatform, null);
+		return new ConfigurationIdentifier(nameIncludingPlatform.Substring(0, pos), nameIncludingPlatform.Substring(pos + 1));
+	}
+
+	/// <summary>
 	/// True when both parts agree, ignoring case as configuration names do; a null part on either
 	/// side matches any value.
 	/// </summary>

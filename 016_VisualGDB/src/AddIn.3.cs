@@ -255,7 +255,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			{
 				try
 				{
-					ConfigurationKey key = projectInfo.r_2();
+					ConfigurationIdentifier key = projectInfo.r_2();
 					debugSettings = bc2.l(initializer.coverageProject, key.c, key.g, null).b;
 				}
 				catch

@@ -621,16 +621,16 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
         }
 
-        public ConfigurationKey ActiveConfiguration
+        public ConfigurationIdentifier ActiveConfiguration
         {
             get
             {
                 SolutionContext context = ProjectLocator.GetActiveContext(addIn.Dte, Project2);
                 // Returns the default key when the project has no active solution context.
                 if (context == null)
-                    return default(ConfigurationKey);
+                    return default(ConfigurationIdentifier);
 
-                return new ConfigurationKey(context.ConfigurationName, context.PlatformName);
+                return new ConfigurationIdentifier(context.ConfigurationName, context.PlatformName);
             }
         }
 
@@ -772,16 +772,16 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return new ProjectReloadScope(this);
         }
 
-        public ConfigurationBase GetConfiguration(ConfigurationKey config1, bool throwIfNotFound = true)
+        public ConfigurationBase GetConfiguration(ConfigurationIdentifier config1, bool throwIfNotFound = true)
         {
             // Existence is checked by full name, but the returned accessor gets no configuration
             // object, unlike those made by ToConfiguration.
-            var ConfigObj = VcProject.Configurations.FirstOrDefault(conf => conf.NameIncludingPlatform == config1.GetFullName());
+            var ConfigObj = VcProject.Configurations.FirstOrDefault(conf => conf.NameIncludingPlatform == config1.NameIncludingPlatform);
             if (ConfigObj == null)
             {
                 if (throwIfNotFound)
                 {
-                    throw new Exception(projectFullName + " does not contain a configuration called " + config1.GetFullName());
+                    throw new Exception(projectFullName + " does not contain a configuration called " + config1.NameIncludingPlatform);
                 }
 
                 return null;
@@ -809,7 +809,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         private ProjectConfigurationAccessor ToConfiguration(IVCConfiguration aConfig)
         {
-            return new ProjectConfigurationAccessor(this, ConfigurationKey.Parse(aConfig.NameIncludingPlatform), aConfig);
+            return new ProjectConfigurationAccessor(this, ConfigurationIdentifier.Parse(aConfig.NameIncludingPlatform), aConfig);
         }
 
         private bool IsMatchingConfiguration(IVCConfiguration aConfig)

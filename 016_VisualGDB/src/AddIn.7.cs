@@ -304,7 +304,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         private IVCConfiguration configuration;
         private EnvProjectWrapper owner;
 
-        public ProjectConfigurationAccessor(EnvProjectWrapper project, ConfigurationKey key, IVCConfiguration cachedConfiguration = null)
+        public ProjectConfigurationAccessor(EnvProjectWrapper project, ConfigurationIdentifier key, IVCConfiguration cachedConfiguration = null)
         {
             owner = project;
             configuration = cachedConfiguration;
@@ -332,7 +332,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public string SysrootSetting => Configuration.GetCustomPropertyValue("LinuxGeneral", "ExplicitSysroot", true);
 
-        public ConfigurationKey Store { get; private set; }
+        public ConfigurationIdentifier Store { get; private set; }
 
         public IProjectInfo Project4 => owner;
 
@@ -353,7 +353,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         private bool MatchesConfiguration(IVCConfiguration candidate)
         {
-            return candidate.NameIncludingPlatform == Store.GetConfigurationName();
+            return candidate.NameIncludingPlatform == Store.NameIncludingPlatform;
         }
     }
 

@@ -39,7 +39,7 @@ public partial class CodeSenseProfileProvider
         // instead of returning no selection.
         var services = this.host.GetServices(false) ?? throw new Exception("Failed to create add-in instance");
         IProjectInfo projectInfo = services.WrapProject(project, true);
-        ConfigurationBase configuration = projectInfo.k_2(ConfigurationKey.a(configurationName), true);
+        ConfigurationBase configuration = projectInfo.k_2(ConfigurationIdentifier.Parse(configurationName), true);
         IVCConfiguration vcConfiguration = configuration.g_2();
         ProfileSelection selection = new ProfileSelection();
         selection.Configuration = configuration;

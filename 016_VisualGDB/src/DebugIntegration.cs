@@ -1564,7 +1564,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 	{
 		private SolutionConfiguration configuration;
 
-		public ConfigurationKey Key => new ConfigurationKey(configuration.Name, (configuration as SolutionConfiguration2)?.PlatformName);
+		public ConfigurationIdentifier Key => new ConfigurationIdentifier(configuration.Name, (configuration as SolutionConfiguration2)?.PlatformName);
 
 		public SolutionConfigEntry(SolutionConfiguration configuration)
 		{
@@ -1889,18 +1889,18 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 
 		public string SolutionPath => Host.Dte2.Solution.FullName;
 
-		public ConfigurationKey[] Configurations => Host.Dte2.Solution.SolutionBuild.SolutionConfigurations.OfType<SolutionConfiguration2>().Select(c => new ConfigurationKey(c.Name, c.PlatformName)).ToArray();
+		public ConfigurationIdentifier[] Configurations => Host.Dte2.Solution.SolutionBuild.SolutionConfigurations.OfType<SolutionConfiguration2>().Select(c => new ConfigurationIdentifier(c.Name, c.PlatformName)).ToArray();
 
-		public SolutionConfigItem FindConfiguration(ConfigurationKey key)
+		public SolutionConfigItem FindConfiguration(ConfigurationIdentifier key)
 		{
 			try
 			{
 				// A key with neither configuration nor platform means the active configuration. A
 				// null platform matches any platform.
-				if (key.Platform == null && key.Configuration == null)
+				if (key.Platform == null && key.Name == null)
 					return new SolutionConfigEntry(Host.Dte2.Solution.SolutionBuild.ActiveConfiguration);
 
-				var match = Host.Dte2.Solution.SolutionBuild.SolutionConfigurations.OfType<SolutionConfiguration2>().FirstOrDefault(c => c.Name == key.Configuration && (key.Platform == null || c.PlatformName == key.Platform));
+				var match = Host.Dte2.Solution.SolutionBuild.SolutionConfigurations.OfType<SolutionConfiguration2>().FirstOrDefault(c => c.Name == key.Name && (key.Platform == null || c.PlatformName == key.Platform));
 				if (match == null)
 					return null;
 				return new SolutionConfigEntry(match);
@@ -1911,9 +1911,9 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 			}
 		}
 
-		public void ConfigureProject(ConfigurationKey key, IProjectInfo project, bool flag, out bool changed)
+		public void ConfigureProject(ConfigurationIdentifier key, IProjectInfo project, bool flag, out bool changed)
 		{
-			SolutionConfigurationHelper.ApplySolutionConfiguration(Host.Dte2.Solution, project, key.Configuration, key.Platform, flag, out changed);
+			SolutionConfigurationHelper.ApplySolutionConfiguration(Host.Dte2.Solution, project, key.Name, key.Platform, flag, out changed);
 		}
 
 		/// <summary>

@@ -41,7 +41,7 @@ internal class ProjectSettingsEditorPane : DocumentDataPane
 			
 		projectInfo = package.EnsureAddInIsInitialized(false).WrapProject(location.Project, true);
 		
-		var configuration = projectInfo.k_2(new ConfigurationKey(location.Configuration.ConfigurationName, location.Configuration.PlatformName), true);
+		var configuration = projectInfo.k_2(new ConfigurationIdentifier(location.Configuration.ConfigurationName, location.Configuration.PlatformName), true);
 		control.Model = new VisualGDB.Common_GUI.Configuration_editors.ProjectPropertiesEditModel(configuration, false, null, null, null);
 		
 		settingsFile = fileName;

@@ -61,13 +61,13 @@ class StartupProjectController
 		cppModeContextFlag = new UiContextCookie(mon, typeof(CppModeContext).GUID);
 	}
 
-	public ConfigurationKey GetActiveConfiguration()
+	public ConfigurationIdentifier GetActiveConfiguration()
 	{
 		var cfg = StartupProject?.ConfigurationManager?.ActiveConfiguration;
 		if (cfg == null)
-			return new ConfigurationKey();
+			return new ConfigurationIdentifier();
 
-		return new ConfigurationKey(cfg.ConfigurationName, cfg.PlatformName);
+		return new ConfigurationIdentifier(cfg.ConfigurationName, cfg.PlatformName);
 	}
 
 	/// <summary>
