@@ -836,12 +836,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		private AddIn Owner;
 		private ReplaySessionHandle replaySession;
-		private TraceSession activeView;
+		private VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session.ITraceSessionBase activeView;
 		public readonly TraceDocumentManager Context;
 		/// <summary>
 		/// Three slots hold trace sessions.
 		/// </summary>
-		private TraceSession[] viewSlots = new TraceSession[3];
+		private VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session.ITraceSessionBase[] viewSlots = new VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session.ITraceSessionBase[3];
 
 		public ToolCommandSet(AddIn owner)
 		{

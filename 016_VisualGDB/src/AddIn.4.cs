@@ -23,7 +23,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 {
 	internal partial class ToolCommandSet : ITracingGUIHost, IDisposable
 	{
-		public IReplaySessionHandle StartTraceViewingSession(TraceSession session)
+		public IReplaySessionHandle StartTraceViewingSession(ITraceSessionBase session)
 		{
 			replaySession?.Detach();
 			ActionDisposable.DisposeAndClear(ref replaySession);
@@ -32,7 +32,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			return replaySession = new ReplaySessionHandle(this, session);
 		}
 
-		private static void ApplySessionState(TraceSession session, bool active)
+		private static void ApplySessionState(ITraceSessionBase session, bool active)
 		{
 			var viewingSession = session as ITraceViewingSession;
 			if (viewingSession != null && viewingSession.AnnotationManager != null)
@@ -48,7 +48,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			}
 		}
 
-		private void UpdateActiveView(TraceSession session)
+		private void UpdateActiveView(ITraceSessionBase session)
 		{
 			if (session == activeView)
 				return;
@@ -78,12 +78,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			activeView = session;
 		}
 
-		private void SetViewSlot(ViewSlot slot, TraceSession session)
+		private void SetViewSlot(ViewSlot slot, ITraceSessionBase session)
 		{
 			try
 			{
 				int index = (int)slot;
-				TraceSession previous = viewSlots[index];
+				ITraceSessionBase previous = viewSlots[index];
 				if (previous == session)
 					return;
 
@@ -91,7 +91,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				if (IsOwnedSlot(slot))
 					ActionDisposable.DisposeAndClear(ref previous);
 
-				TraceSession newActive = null;
+				ITraceSessionBase newActive = null;
 				for (index = viewSlots.Length - 1; index >= 0 && newActive == null; index--)
 					newActive = viewSlots[index];
 
@@ -125,7 +125,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			ActionDisposable.DisposeAndClear(ref replaySession);
 		}
 
-		public void ActivateTraceView(TraceSession session)
+		public void ActivateTraceView(ITraceSessionBase session)
 		{
 			if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false) && session != null)
 			{
@@ -181,11 +181,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		private class ReplaySessionHandle : IReplaySessionHandle, IDisposable
 		{
 			private ToolCommandSet host;
-			private TraceSession viewSession;
+			private ITraceSessionBase viewSession;
 			private bool detached;
 			private bool isActive;
 
-			public ReplaySessionHandle(ToolCommandSet host, TraceSession viewSession)
+			public ReplaySessionHandle(ToolCommandSet host, ITraceSessionBase viewSession)
 			{
 				this.host = host;
 				this.viewSession = viewSession;

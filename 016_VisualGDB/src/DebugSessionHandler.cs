@@ -83,11 +83,11 @@ internal class DebugSessionHandler : IDebugSessionHandler
 		AppHost.Invoke(() => (AppHost.Host.GetDebugIntegration()?.GetCallStackWindow() as DebugStackWindow)?.Control?.DebugStack?.AttachGDBSession(result));
 	}
 
-	public void HandleExceptionEvent(TraceSession activation)
+	public void HandleExceptionEvent(VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session.ITraceSessionBase activation)
 	{
 		try
 		{
-			AppHost.Invoke(() => _addIn.toolCommands?.Activate(activation));
+			AppHost.Invoke(() => _addIn.toolCommands?.ActivateTraceView(activation));
 		}
 		catch
 		{

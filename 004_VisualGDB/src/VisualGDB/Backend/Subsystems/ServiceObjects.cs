@@ -19,7 +19,7 @@ namespace VisualGDB.Backend.Subsystems
 		/// <summary>
 		/// The returned handle ends the replay when disposed and raises Stopped.
 		/// </summary>
-		IReplaySessionHandle StartTraceViewingSession(TraceViewingSession session);
+		ZalmeZa.Debugging.Tracing.IReplaySessionHandle StartTraceViewingSession(VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session.ITraceSessionBase session);
 		void DisplayMemoryBlock(VisualGDB.Interfaces.Plugins.IViewableMemoryBlock block);
 		ITraceDataViewPresenter DisplayDataView(VisualGDB.Interfaces.Plugins.ITraceDataViewBase view);
 	}
