@@ -610,9 +610,9 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
             m_Mode = mode;
         }
 
-        public string DisplayText => Path.GetFileName(CppEngineService.HumanFriendlyTrimmedPath(m_File.Key));
+        public string DisplayText => Path.GetFileName(PathUtilities2.HumanFriendlyTrimmedPath(m_File.Key));
 
-        public string ToolTipText => CppEngineService.HumanFriendlyTrimmedPath(m_File.Key);
+        public string ToolTipText => PathUtilities2.HumanFriendlyTrimmedPath(m_File.Key);
 
         public int ImageIndex => m_Engine.m_Service.ServiceWrapper.m_IconHandler.GetIndexOfKnownImage(new ImageReference(SpecialCategoryIcon.File));
 

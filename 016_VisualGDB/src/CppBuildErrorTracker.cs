@@ -260,7 +260,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 			// at most once.
 			foreach (var file in cppService.InnerService.b5().SelectMany(p => p.v4()))
 			{
-				if (CppEngineService.m2(file.l, path.FullPath))
+				if (PathUtilities2.m2(file.l, path.FullPath))
 				{
 					if (BackgroundScanAction.CollectReferences(file).Length > 0)
 						rs.Add(backgroundScan);
@@ -377,7 +377,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 			using (var analysis = p.m3(false, false))
 			{
 				return (analysis?.a()?.b?.g2).EnsureNotNull()
-					.ArrayWhere(it => it.a.d == ReferenceKind.Errors && CppEngineService.m2(it.a.f, p.l))
+					.ArrayWhere(it => it.a.d == ReferenceKind.Errors && PathUtilities2.m2(it.a.f, p.l))
 					.ArraySelect(it => it.d());
 			}
 		}

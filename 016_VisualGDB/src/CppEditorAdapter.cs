@@ -355,7 +355,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     var s = j8.u(this.EditorContext, (ParseContext)filePath, ((EditorTextView)filePath).b_6());
                     // The resolved include path is opened if the engine recognizes it or if it
                     // exists on disk; otherwise the user gets a status bar hint.
-                    if (!string.IsNullOrEmpty(s) && (CppEngineService.j(s) || File.Exists(s)))
+                    if (!string.IsNullOrEmpty(s) && (PathUtilities2.j(s) || File.Exists(s)))
                         ServiceObject.ServiceWrapper.o_2(s, SourceRange.Invalid, true, false);
                     else
                     {

@@ -133,7 +133,7 @@ namespace CppLanguageService
 			}
 		}
 
-		public CppEngineService InnerService { get; }
+		public PathUtilities2 InnerService { get; }
 
 
 		internal VisualGDBPackageCommon.EngineEnabledProperty EnabledByDefault => _Package.CppLanguageServiceEnabledByDefault;
@@ -175,7 +175,7 @@ namespace CppLanguageService
 
 			_UIThread = Thread.CurrentThread;
 			_InnerHost = new InnerHostImpl(this, features);
-			InnerService = new CppEngineService(InnerHost, globalLog, AppHost.GUIService, null);
+			InnerService = new PathUtilities2(InnerHost, globalLog, AppHost.GUIService, null);
 			InnerService.SetLogPrefix("[Clang IntelliSense] ");
 			DebugLogger = InnerService.LogManager.Get(EngineLogManager.Component.Editor);
 			if (InnerService.Settings.CodeJumps.ShowOnlineDocumentationLinks)
@@ -952,7 +952,7 @@ namespace CppLanguageService
 		public bool IsMainClangFormatSettingsFile(string path)
 		{
 			// Neighbor paths are never treated as the main style file.
-			if (CppEngineService.IsNeighborPath(path))
+			if (PathUtilities2.IsNeighborPath(path))
 				return false;
 			try
 			{
@@ -1225,7 +1225,7 @@ namespace CppLanguageService
 				// visible.
 				if (!fullPath.EndsWith("gcc_compat.h", StringComparison.InvariantCultureIgnoreCase))
 					return false;
-				if (CppEngineService.PathsEqual(fullPath, AppHost.LocateBSPFolder("gcc_compat.h")))
+				if (PathUtilities2.PathsEqual(fullPath, AppHost.LocateBSPFolder("gcc_compat.h")))
 					return true;
 				return false;
 			}

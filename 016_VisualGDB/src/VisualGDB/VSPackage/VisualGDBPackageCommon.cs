@@ -161,9 +161,9 @@ namespace VisualGDB.VSPackage
                     // The result has the form of C++ extensions then C extensions, all joined by
                     // ";". For example, two C++ and one C extension give "a;b;c".
                     cppExtensions =
-                        string.Join(";", CppEngineService.CppExtensions) +
+                        string.Join(";", PathUtilities2.CppExtensions) +
                         ";" +
-                        string.Join(";", CppEngineService.CExtensions);
+                        string.Join(";", PathUtilities2.CExtensions);
                 }
 
                 TextManagerHook.GetInstance().Init(
