@@ -115,7 +115,7 @@ class CMakeCompletionSource : CompletionSourceBase, DeclarationInfo, SymbolSourc
 
     public CompletionResult GetCompletions(ParseContext context, SourceCoordinates position)
     {
-        List<ICompletionEntry> items = new List<ICompletionEntry>();
+        List<ILimitBase> items = new List<ILimitBase>();
         int recDepth = -1;
         if (_TokenIndexAfterPosition == -1)
             return default(CompletionResult);

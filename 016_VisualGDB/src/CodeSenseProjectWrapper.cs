@@ -88,7 +88,7 @@ internal class CodeSenseProjectWrapper : ICodeSenseBackend, IDisposable
                 }
                 else
                 {
-                    IEditorDocument editorDocument = document.GetEditorDocument();
+                    IDocumentHandle2 editorDocument = document.GetEditorDocument();
                     if (editorDocument != null && (editorDocument.GetBackendInfo() as SourceFileInfo)?.Backend != backend)
                     {
                         backend.Logger.LogMessage(string.Format("Recreating source backend for {0}", document.GetFile()), LogSeverity.Info);

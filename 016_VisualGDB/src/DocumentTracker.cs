@@ -464,7 +464,7 @@ public class DocumentTracker : DocumentSourceBase, IDisposable
 		readonly DocumentTracker _tracker;
 		public readonly IVsTextLines TextLines;
 		public readonly uint Cookie;
-		IEditorDocument _annotation;
+		IDocumentHandle2 _annotation;
 		readonly DocumentPropertyBag _properties;
 		TextLinesListener _textLinesListener;
 		readonly HashSet<IVsWindowFrame> _frames = new HashSet<IVsWindowFrame>();
@@ -556,7 +556,7 @@ public class DocumentTracker : DocumentSourceBase, IDisposable
 			Renamed?.Invoke(this, new FilePathEventArgs(oldPath, Path));
 		}
 
-		public IEditorDocument Annotation
+		public IDocumentHandle2 Annotation
 		{
 			get { return _annotation; }
 			set { _annotation = value; }

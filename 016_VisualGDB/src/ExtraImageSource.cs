@@ -19,7 +19,7 @@ internal interface ExtraImageSource : IDisposable, ILanguageServiceExtensions
 
     string FormatFilterList { get; }
 
-    ISourceFile CreateSourceFileExtension(IEditorDocument document);
+    ISourceFile CreateSourceFileExtension(IDocumentHandle2 document);
 
     EngineLogger DebugLogger { get; }
 

@@ -209,7 +209,7 @@ class PioLanguageService : ExtraImageSource, IDisposable, ILanguageServiceExtens
 
     public AdaptiveReparseOptions AdaptiveReparseSettings => default(AdaptiveReparseOptions);
 
-    public ISourceFile CreateSourceFileExtension(IEditorDocument document)
+    public ISourceFile CreateSourceFileExtension(IDocumentHandle2 document)
     {
         return null;
     }

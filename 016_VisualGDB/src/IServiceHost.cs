@@ -39,7 +39,7 @@ internal interface IServiceHost
 
     DocumentSourceBase DocumentManager { get; }
 
-    IEditorDocument[] LiveSources { get; }
+    IDocumentHandle2[] LiveSources { get; }
 }
 
 /// <summary>

@@ -10,7 +10,7 @@ using ZalmeZa.Editor.Coordinates;
 /// Tracks one open buffer: its colorizer, its code source, and the language extension that parses
 /// it.
 /// </summary>
-class SourceFile : IDisposable, IEditorDocument
+class SourceFile : IDisposable, IDocumentHandle2
 {
     public readonly IVsTextLines textLines;
     public readonly TextViewRegistry viewRegistry;

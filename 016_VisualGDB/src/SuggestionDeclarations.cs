@@ -49,17 +49,17 @@ class SuggestionDeclarations : Declarations
 
     public override string GetName(int dwIndex)
     {
-        return Collection.GetAllItems().TryGet<ICompletionEntry>(dwIndex)?.GetName();
+        return Collection.GetAllItems().TryGet<ILimitBase>(dwIndex)?.GetName();
     }
 
     public override int GetGlyph(int dwIndex)
     {
-        return _Provider.ImageList.GetIndexOfKnownImage(Collection.GetAllItems().TryGet<ICompletionEntry>(dwIndex)?.GetImage() ?? default(ImageReference));
+        return _Provider.ImageList.GetIndexOfKnownImage(Collection.GetAllItems().TryGet<ILimitBase>(dwIndex)?.GetImage() ?? default(ImageReference));
     }
 
     public override string GetDisplayText(int dwIndex)
     {
-        return Collection.GetAllItems().TryGet<ICompletionEntry>(dwIndex)?.GetDisplayText();
+        return Collection.GetAllItems().TryGet<ILimitBase>(dwIndex)?.GetDisplayText();
     }
 
     public override string GetDescription(int dwIndex)
@@ -144,7 +144,7 @@ class SuggestionDeclarations : Declarations
             _Collection = new SuggestionCollection(dataSource);
         }
         else
-            _Collection = new SuggestionCollection(new SegregatedSortedSuggestionCollection(new ICompletionEntry[0]), null, null);
+            _Collection = new SuggestionCollection(new SegregatedSortedSuggestionCollection(new ILimitBase[0]), null, null);
         return _Collection;
     }
 }

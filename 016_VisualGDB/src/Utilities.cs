@@ -351,7 +351,7 @@ public class MakefileCompletionSource : CompletionSourceBase
 
         Dictionary<string, bool> names = new Dictionary<string, bool>();
         CollectVariables(RootNode, Prefix, ref names);
-        List<ICompletionEntry> items = new List<ICompletionEntry>();
+        List<ILimitBase> items = new List<ILimitBase>();
         foreach (string name in names.Keys)
         {
             // Inserted text follows what was typed: the "$" is left out for the "$(" form or on VS

@@ -817,12 +817,12 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
 
     public DocumentTracker DocumentTracker => ParentPackage.DocumentManager;
 
-    public IEditorDocument[] LiveSources
+    public IDocumentHandle2[] LiveSources
     {
         get
         {
             // Returns a snapshot copy, so callers can enumerate it while _SourceTable changes.
-            IEditorDocument[] result = _SourceTable.Values.ToArray();
+            IDocumentHandle2[] result = _SourceTable.Values.ToArray();
             return result;
         }
     }

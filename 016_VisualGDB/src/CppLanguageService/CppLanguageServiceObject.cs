@@ -369,7 +369,7 @@ namespace CppLanguageService
 			return proj?.backend;
 		}
 
-		SourceFileInfo DoCreateSource(IEditorDocument context)
+		SourceFileInfo DoCreateSource(IDocumentHandle2 context)
 		{
 			if (context == null || context.GetPath().FullPath == null)
 				return null;
@@ -387,7 +387,7 @@ namespace CppLanguageService
 			return proj.AttachToSource(context,allowSecondary, overrides);
 		}
 
-		public ISourceFile CreateSourceFileExtension(IEditorDocument context)
+		public ISourceFile CreateSourceFileExtension(IDocumentHandle2 context)
 		{
 			var newfile = DoCreateSource(context);
 			if (newfile == null)
@@ -571,13 +571,13 @@ namespace CppLanguageService
 
 
 		readonly ManualResetEvent _CachedExpansionListLoaded = new ManualResetEvent(false);
-		List<ICompletionEntry> _CachedExpansionList;
+		List<ILimitBase> _CachedExpansionList;
 		IVsExpansionManager _ExpansionManager;
 		public readonly int VSVersion;
 
-		internal IEnumerable<ICompletionEntry> GetVsExpansionList()
+		internal IEnumerable<ILimitBase> GetVsExpansionList()
 		{
-			var items = new List<ICompletionEntry>();
+			var items = new List<ILimitBase>();
 			if (_CachedExpansionList == null)
 			{
 				var log = LogManager.Get(EngineLogManager.Component.UserInterface);
@@ -603,7 +603,7 @@ namespace CppLanguageService
 								return items;
 							textManager2.GetExpansionManager(out _ExpansionManager);
 							if (_ExpansionManager == null)
-								return new List<ICompletionEntry>();
+								return new List<ILimitBase>();
 							if (_ExpansionManager is IConnectionPointContainer container)
 							{
 								var vsExpansionEvents = typeof(IVsExpansionEvents).GUID;
@@ -663,14 +663,14 @@ namespace CppLanguageService
 
 			if (_CachedExpansionList == null)
 			{
-				return new ICompletionEntry[0];
+				return new ILimitBase[0];
 			}
 			else
 			{
 				return _CachedExpansionList;
 			}
 		}
-		public class SnippetSuggestion : CompletionItem, ISuggestionCommit, ICompletionEntry
+		public class SnippetSuggestion : CompletionItem, ISuggestionCommit, ILimitBase
 		{
 			readonly CppLanguageServiceObject _Service;
 			public VsExpansion Expansion;
@@ -993,7 +993,7 @@ namespace CppLanguageService
 		private class InnerHostImpl : VisualGDBServices, ICppProjectServiceHost, IProjectServiceHostFeatures
 		{
 			private readonly CppLanguageServiceObject _Service;
-			private ThemeMapping? _Theme;
+			private EditorTheme? _Theme;
 			public object ControlStyleDictionary { get; } = AppHost.LoadStyleDictionary();
 			public InnerHostImpl(CppLanguageServiceObject service, EngineFeatures features) : base(service._Package)
 			{
@@ -1002,7 +1002,7 @@ namespace CppLanguageService
 			}
 			public string ClangFormatSettingsFile => _Service.ClangFormatSettingsSynchronizer.SettingsFile;
 
-			public IEditorDocument[] ActiveSourceEditors => _Service.ServiceWrapper.LiveSources;
+			public IDocumentHandle2[] ActiveSourceEditors => _Service.ServiceWrapper.LiveSources;
 
 			public bool IsDebugging => _Service.IsDebugging;
 
@@ -1034,7 +1034,7 @@ namespace CppLanguageService
 				return (_Service.ProjectManager.FindBackend(file, null,null) as CodeSenseProjectWrapper)?.backend;
 			}
 
-			public ThemeMapping GetTheme()
+			public EditorTheme GetTheme()
 			{
 				// The theme is read once and cached; later theme changes are not picked up by this
 				// host.
@@ -1042,7 +1042,7 @@ namespace CppLanguageService
 				{
 					var sysColors = _Service.ServiceWrapper.FontsAndColors.GetFontColorTheme();
 					var textColors = _Service.ServiceWrapper.FontsAndColors.GetEditorTheme();
-					_Theme = new ThemeMapping
+					_Theme = new EditorTheme
 					{
 						SysColors = sysColors.SystemColors,
 						TextColors = new TextColorPair { Normal = textColors.GetNormalColor(), Selection = textColors.GetSelectionColor() }
@@ -1191,7 +1191,7 @@ namespace CppLanguageService
 			public string CustomEngineHostExecutable => null;
 			public void SynchronizeSettingsWithIDE() => _Service.SynchronizeSettingsWithVSSettings();
 
-			public IEnumerable<ICompletionEntry> GetCodeSnippetList()
+			public IEnumerable<ILimitBase> GetCodeSnippetList()
 			{
 				return _Service.GetVsExpansionList();
 			}
@@ -1237,7 +1237,7 @@ namespace CppLanguageService
 
 			public IClangCodeSenseCompatibleProject[] GetAllActiveAdvancedProjects() => _Service.ProjectManager.GetClangProjects();
 
-			public IInteractiveTextBox CreateStructuredEditButton(DocumentPath documentPath)
+			public StructuredEditButton CreateStructuredEditButton(DocumentPath documentPath)
 			{
 				var addin = _Service._Package.EnsureAddInIsInitialized(false);
 				return (addin?.aiEngine).CreateStructuredEditButton(documentPath);

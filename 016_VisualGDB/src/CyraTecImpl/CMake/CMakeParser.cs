@@ -85,7 +85,7 @@ namespace CyraTecImpl.CMake
             }
         }
 
-        public ISourceFile CreateSourceFileExtension(IEditorDocument context)
+        public ISourceFile CreateSourceFileExtension(IDocumentHandle2 context)
         {
             return null;
         }
