@@ -74,7 +74,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
         try
         {
-            LoadStatus status = j2.c_2().b;
+            Dravidor.GUI.WPF.Basics.BasicStatusMessage status = j2.c_2().b;
             // An existing bar is reused when there is a new status. A null status makes
             // TrySetStatus return false, so the bar is disposed below and no new one is made.
             if (statusBarElement != null && statusBarElement.TrySetStatus(status))
@@ -1016,11 +1016,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     private class StatusBarElement : IVsUIWpfElement, IVsUIElement, IDisposable
     {
-        private LoadStatus status;
+        private Dravidor.GUI.WPF.Basics.BasicStatusMessage status;
         private StatusOverlayTip element;
         private readonly Action<IVsUIElement> onDispose;
 
-        public StatusBarElement(LoadStatus status, Action<IVsUIElement> onDispose)
+        public StatusBarElement(Dravidor.GUI.WPF.Basics.BasicStatusMessage status, Action<IVsUIElement> onDispose)
         {
             this.status = status;
             this.onDispose = onDispose;
@@ -1074,7 +1074,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             onDispose?.Invoke(this);
         }
 
-        public bool TrySetStatus(LoadStatus newStatus)
+        public bool TrySetStatus(Dravidor.GUI.WPF.Basics.BasicStatusMessage newStatus)
         {
             // A null status is refused, so the caller drops this bar instead of showing an empty
             // one.

@@ -127,7 +127,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 			string directory = ExceptionDumpDir;
 			if (directory != null)
 			{
-				string details = LoadStatus.FormatException(ex, PortableGUIService.ProductVersionString);
+				string details = Dravidor.GUI.WPF.Basics.BasicStatusMessage.GenerateExceptionReport(ex, PortableGUIService.ProductVersionString);
 				// A named mutex serializes appends to Exceptions.txt across processes sharing the
 				// directory.
 				Mutex mutex = new Mutex(false, "{6DD93677-32FE-4E8C-BE54-DFDF4EB0B298}");
