@@ -19,11 +19,11 @@ using System.Collections;
 internal class ProjectItemsCollection : ProjectItems, IEnumerable
 {
 	private AutomationProject _Project;
-	private HierarchyNode _ProjectItem;
+	private AnalysisResult _ProjectItem;
 	private object _Parent;
 	private ProjectItem[] _ProjectItems;
 
-	public ProjectItemsCollection(AutomationProject Project, HierarchyNode ProjectItem, object Parent)
+	public ProjectItemsCollection(AutomationProject Project, AnalysisResult ProjectItem, object Parent)
 	{
 		_Project = Project;
 		_ProjectItem = ProjectItem;
@@ -39,7 +39,7 @@ internal class ProjectItemsCollection : ProjectItems, IEnumerable
 
 			// Children are read once on first access and cached, so items added or removed later
 			// are not reflected here.
-			_ProjectItems = _ProjectItem.EnumChildren().EnsureNotNull().Select(pin => (ProjectItem)new ProjectItemAdapter(_Project, pin, this)).Where(pi => pi != null).ToArray();
+			_ProjectItems = _ProjectItem.Children2.EnsureNotNull().Select(pin => (ProjectItem)new ProjectItemAdapter(_Project, pin, this)).Where(pi => pi != null).ToArray();
 			return _ProjectItems;
 		}
 	}
@@ -94,7 +94,7 @@ internal class ProjectItemsCollection : ProjectItems, IEnumerable
 		get
 		{
 			// A null child list counts as zero.
-			return _ProjectItem.EnumChildren()?.Count ?? 0;
+			return _ProjectItem.Children2?.Count ?? 0;
 		}
 	}
 

@@ -566,12 +566,12 @@ public class AutomationProject : EnvDTE.Project, ISupportVSProperties
 /// </summary>
 internal class ProjectItemAdapter : ProjectItem
 {
-	private readonly HierarchyNode _ProjectItem;
+	private readonly AnalysisResult _ProjectItem;
 	private ProjectItems _Collection;
 	private ProjectItemsCollection _ProjectItems;
 	private EnvDTE.Project _ContainingProject;
 
-	public ProjectItemAdapter(AutomationProject prj, HierarchyNode pin, ProjectItems pis)
+	public ProjectItemAdapter(AutomationProject prj, AnalysisResult pin, ProjectItems pis)
 	{
 		_ProjectItem = pin;
 		Collection = pis;
@@ -643,7 +643,7 @@ internal class ProjectItemAdapter : ProjectItem
 	{
 		get
 		{
-			return _ProjectItem.GetCaption();
+			return _ProjectItem.Label;
 		}
 		set
 		{

@@ -11,9 +11,9 @@ using Window = EnvDTE.Window;
 internal class ProjectItemAutomation : EnvDTE.ProjectItem
 {
 	EnvDTE.ProjectItems _projects;
-	private readonly HierarchyNode _file;
+	private readonly AnalysisResult _file;
 	private EnvDTE.Project _project;
-	public ProjectItemAutomation(ProjectAutomation project, HierarchyNode file, EnvDTE.ProjectItems projects)
+	public ProjectItemAutomation(ProjectAutomation project, AnalysisResult file, EnvDTE.ProjectItems projects)
 	{
 		_file = file;
 		Collection = projects;
@@ -68,7 +68,7 @@ internal class ProjectItemAutomation : EnvDTE.ProjectItem
 
 	public short FileCount => 1;
 
-	public string Name { get => _file.GetName(); set => throw new System.NotImplementedException(); }
+	public string Name { get => _file.Label; set => throw new System.NotImplementedException(); }
 	public EnvDTE.ProjectItems Collection { get => _projects; private set => _projects = value; }
 
 	public Properties Properties => throw new System.NotImplementedException();

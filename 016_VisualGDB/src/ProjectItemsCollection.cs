@@ -12,11 +12,11 @@ using MeldeTia.Tools;
 class ProjectItemsCollection : ProjectItems
 {
 	private ProjectAutomation _project;
-	private readonly HierarchyNode _file;
+	private readonly AnalysisResult _file;
 	private readonly object _parent;
 	private EnvDTE.ProjectItem[] _projects;
 
-	public ProjectItemsCollection(ProjectAutomation project, HierarchyNode file, object parent)
+	public ProjectItemsCollection(ProjectAutomation project, AnalysisResult file, object parent)
 	{
 		_project = project;
 		_file = file;
@@ -28,7 +28,7 @@ class ProjectItemsCollection : ProjectItems
 		get
 		{
 			if(_projects==null)
-				_projects = _file.GetChildren().EnsureNotNull().Select(p => new ProjectItemAutomation(_project, p, this)).Where(p=>p!=null).ToArray();
+				_projects = _file.Children2.EnsureNotNull().Select(p => new ProjectItemAutomation(_project, p, this)).Where(p=>p!=null).ToArray();
 			return _projects;
 		}
 	}
@@ -60,7 +60,7 @@ class ProjectItemsCollection : ProjectItems
 	/// Count reads the live children, so it can differ from the cached list that Item and
 	/// GetEnumerator use.
 	/// </summary>
-	public int Count => _file.GetChildren()?.Count ?? 0;
+	public int Count => _file.Children2?.Count ?? 0;
 
 	public DTE DTE => _project.DTE;
 

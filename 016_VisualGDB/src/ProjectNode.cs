@@ -447,7 +447,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     internal int OpenItemCore(uint itemId, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, ItemOpener.WindowShowMode showBehavior, out IVsWindowFrame ppWindowFrame, ItemOpener.EditorOptions find = null)
     {
-        HierarchyNode zi = GetNodeById(itemId, false);
+        AnalysisResult zi = GetNodeById(itemId, false);
         if (zi == null)
         {
             DocumentRef document = r(itemId);
@@ -715,11 +715,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         }
     }
 
-    public void ForEachDocument(Func<HierarchyNode, bool> func)
+    public void ForEachDocument(Func<AnalysisResult, bool> func)
     {
         // A null func selects every open entry. The ToArray snapshot is needed because saving can
         // change the open documents while the loop runs.
-        foreach (var pair in documentTracker.OpenDocuments.Select(entry => new ContextItemPair<ItemOpener.DocumentEntry, HierarchyNode>(entry, GetNodeById(entry.ItemId, false)))
+        foreach (var pair in documentTracker.OpenDocuments.Select(entry => new ContextItemPair<ItemOpener.DocumentEntry, AnalysisResult>(entry, GetNodeById(entry.ItemId, false)))
             .Where(candidate => func == null || (candidate.Item != null && func(candidate.Item))).ToArray())
         {
             // Entries without a document cookie are skipped.
@@ -779,7 +779,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         return sccManager;
     }
 
-    protected override VsStateIcon GetStateIcon(HierarchyNode i2)
+    protected override VsStateIcon GetStateIcon(AnalysisResult i2)
     {
         IVsSccManager2 manager = GetSccManager(true);
         if (manager == null)

@@ -588,14 +588,14 @@ namespace VisualGDB.AutoTests
 
 			private class NodeWrapper : MarshalByRefBase, IRemoteControlledProjectNode
 			{
-				private HierarchyNode _Item;
+				private AnalysisResult _Item;
 
-				public NodeWrapper(HierarchyNode rootItem)
+				public NodeWrapper(AnalysisResult rootItem)
 				{
 					_Item = rootItem;
 				}
 
-				public string Name => _Item.GetTitle();
+				public string Name => _Item.Label;
 				public string FullPath => _Item.GetLogicalItem().Path;
 
 				private class PropertyPageWrapper : MarshalByRefBase, IRemoteControlledPropertyPage
@@ -686,9 +686,9 @@ namespace VisualGDB.AutoTests
 					}
 				}
 
-				public int IconIndex => Convert.ToInt32(_Item.GetIcon().Index);
+				public int IconIndex => Convert.ToInt32(_Item.IconPair.Index);
 
-				public IRemoteControlledProjectNode[] Children => _Item.GetAllNodes().ArraySelect(n => new NodeWrapper(n));
+				public IRemoteControlledProjectNode[] Children => _Item.Children2.ArraySelect(n => new NodeWrapper(n));
 
 				public void ExecuteCommand(Guid typeGUID, int intValue, bool background)
 				{
@@ -716,7 +716,7 @@ namespace VisualGDB.AutoTests
 
 				public IRemoteControlledProjectNode TryGetChildByName(string name)
 				{
-					var child = _Item.GetAllNodes().FirstOrDefault(x => x.GetTitle() == name);
+					var child = _Item.Children2.FirstOrDefault(x => x.Label == name);
 					if (child == null)
 						return null;
 					return new NodeWrapper(child);
