@@ -1,60 +1,74 @@
 using System;
-using System.Collections.Generic;
-using BSPEngine;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>
-/// Reading target memory for live watches: neighbouring requests are read as one.
+/// The live-memory agent (LiveMemoryAgent with the LiveMemoryAgent.c it builds on the machine of
+/// the program) reading and writing a running program's memory.
 /// </summary>
-public class LiveMemoryTests
+public class LiveMemoryTests : IDisposable
 {
-    /// <summary>
-    /// Target memory in an array; a negative access size means any size can be read at once.
-    /// </summary>
-    class ArrayMemory : ILiveMemoryEvaluator
+    const string Program = @"
+#include <stdio.h>
+#include <unistd.h>
+volatile unsigned value = 0x12345678;
+int main()
+{
+    printf(""%p\n"", (void *)&value);
+    fflush(stdout);
+    while (value != 0xCAFEF00D)
+        usleep(10000);
+    return 0;
+}
+";
+
+    readonly string dir = Path.Combine(Path.GetTempPath(), "livemem-" + Path.GetRandomFileName());
+    Process program;
+
+    public LiveMemoryTests()
     {
-        public readonly byte[] Memory = new byte[256];
-        public readonly List<string> Reads = new List<string>();
-
-        public ArrayMemory()
-        {
-            for (int i = 0; i < Memory.Length; i++)
-                Memory[i] = (byte)i;
-        }
-
-        public int[] SupportedAccessSizes => new[] { 1, 2, 4, -1 };
-
-        public byte[] ReadMemory(ulong address, int size)
-        {
-            Reads.Add(string.Format("0x{0:x}+{1}", address, size));
-            var result = new byte[size];
-            Array.Copy(Memory, (int)address, result, 0, size);
-            return result;
-        }
-
-        public event LiveMemoryLineHandler LineTransferred { add { } remove { } }
-        public void Start() { }
-        public void WriteMemory(ulong address, byte[] value, int offset, int length) => Array.Copy(value, offset, Memory, (int)address, length);
-        public bool TryCauseBreak() => false;
-        public void Dispose() { }
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "prog.c"), Program);
+        var gcc = Process.Start(new ProcessStartInfo("gcc", "-O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
+        gcc.WaitForExit();
+        Assert.Equal(0, gcc.ExitCode);
     }
 
-    static AlignedIORequest Read(ulong address) => new AlignedIORequest { Address = address, WordSize = 4, WordCount = 1, Buffer = new byte[4], Direction = LiveMemoryIODirection.Read };
+    public void Dispose()
+    {
+        if (program != null && !program.HasExited)
+            program.Kill();
+        Directory.Delete(dir, true);
+    }
 
     [Fact]
-    public void NeighbouringReadsAreIssuedAsOne()
+    public void AgentReadsAndWritesTheMemoryOfARunningProgram()
     {
-        var memory = new ArrayMemory();
-        var requests = new[] { Read(0x14), Read(0x40), Read(0x10) };
+        program = Process.Start(new ProcessStartInfo(Path.Combine(dir, "prog")) { UseShellExecute = false, RedirectStandardOutput = true });
+        ulong address = Convert.ToUInt64(Regex.Replace(program.StandardOutput.ReadLine(), "^0x", ""), 16);
 
-        var totals = MemoryRequestCoalescer.ExecuteCoalesced(memory, requests, CoalesceOptions.Default);
+        using (var agent = new LiveMemoryAgent(CommandRunner2.CreateLocal(), false, program.Id))
+        {
+            agent.Start();
+            Assert.Equal(new byte[] { 0x78, 0x56, 0x34, 0x12 }, agent.ReadMemory(address, 4));
 
-        Assert.Equal(new[] { "0x10+8", "0x40+4" }, memory.Reads);
-        Assert.Equal(2, totals.RequestCount);
-        Assert.Equal(12, totals.ByteCount);
-        Assert.Equal(new byte[] { 0x14, 0x15, 0x16, 0x17 }, requests[0].Buffer);
-        Assert.Equal(new byte[] { 0x40, 0x41, 0x42, 0x43 }, requests[1].Buffer);
-        Assert.Equal(new byte[] { 0x10, 0x11, 0x12, 0x13 }, requests[2].Buffer);
-        Assert.All(requests, r => Assert.Equal(1u, r.WordsDone));
+            agent.WriteMemory(address, new byte[] { 0x0D, 0xF0, 0xFE, 0xCA }, 0, 4);
+            Assert.True(program.WaitForExit(10000), "the program did not see the written value");
+        }
+    }
+
+    [Fact]
+    public void AgentOfAProcessThatIsGoneReportsTheFailure()
+    {
+        var gone = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false });
+        gone.WaitForExit();
+        using (var agent = new LiveMemoryAgent(CommandRunner2.CreateLocal(), false, gone.Id))
+        {
+            agent.Start();
+            var error = Assert.ThrowsAny<Exception>(() => agent.ReadMemory(0x1000, 4));
+            Assert.Contains("ENOENT", error.Message);
+        }
     }
 }
