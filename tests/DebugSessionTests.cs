@@ -71,7 +71,7 @@ int main(int argc, char **argv)
     DebugLaunchContext LoadProject(string program, string arguments = "result.txt")
     {
         var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(SaveProject(program, arguments)));
-        return new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(null), null, wp4.d, PathSegments.ContextKind.Default);
+        return new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(null), null, LaunchMode.Default, PathSegments.ContextKind.Default);
     }
 
     /// <summary>
@@ -83,7 +83,7 @@ int main(int argc, char **argv)
         var settings = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(SaveProject("$(ProjectDir)/prog")));
         using (var q = new ConnectionPool(SshSettingsStore.Default))
         using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
-        using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(null), log, wp4.d, PathSegments.ContextKind.Default))
+        using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(null), log, LaunchMode.Default, PathSegments.ContextKind.Default))
         {
             chv.d1(null);
         }

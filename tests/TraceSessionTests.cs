@@ -92,7 +92,7 @@ int main()
         var (settingsFile, set) = CreateTracedProject(dir);
         var settings = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(settingsFile));
         var info = new IDELevelProjectInfoForDebugging { TracingParameters = new TracingParameterSet { FileName = set } };
-        using (var context = new DebugLaunchContext(settings, null, new GDBSessionLaunchOptions(info), null, wp4.d, PathSegments.ContextKind.Default))
+        using (var context = new DebugLaunchContext(settings, null, new GDBSessionLaunchOptions(info), null, LaunchMode.Default, PathSegments.ContextKind.Default))
         {
             var launch = context.q;
             launch.ApplySettings(null, false);

@@ -46,6 +46,8 @@ public static partial class AppHost
 
 		public ILiveWatchHost LiveWatch => null;
 
+		public IProjectReportViewer ReportViewer => null;
+
 		public _ResultType RunItemized<_ResultType>(ItemizedAction<_ResultType> action, string friendlyActionName, ErrorHandler preparator, params string[] topCategoryNames)
 		{
 			Log(friendlyActionName + "...");

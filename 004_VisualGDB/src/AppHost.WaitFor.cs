@@ -21,4 +21,13 @@ public static partial class AppHost
 		}
 		return true;
 	}
+
+	/// <summary>
+	/// Runs the work on a thread of its own while a wait window with the title and text shows; a
+	/// cancellable wait calls the cancel action when the user cancels. True when the work ended.
+	/// </summary>
+	public static bool RunWithProgress(ThreadStart work, string title, string text, bool cancellable, ThreadStart cancel)
+	{
+		return WaitFor(new OperationWaitContext { Operation = work, Title = title, Text = text, IsCancellable = cancellable, CancelHandler = cancel });
+	}
 }

@@ -9,7 +9,6 @@ using MeldeTia.Tools;
 using VisualGDBExtensibility;
 using VisualGDB;
 using VisualGDB.Backend;
-using VisualGDB.Backend.AdvancedProjectHelpers.VendorSDKs;
 
 internal partial class CallgrindProfiler : ProfilerSessionBase
 {
@@ -60,19 +59,19 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
     {
         // A command-runner target sees the local file system through a path mapper, so callgrind
         // can write straight into a local temporary file.
-        if (TargetConnection.Target is CommandRunnerBase runner)
+        if (Connection.target is CommandRunnerBase runner)
         {
             _LocalTarget = true;
             _LocalLaunchPath = AppHost.CreateTemporaryFile();
-            _CallgrindLog = runner.PathMapper.MapToTarget(_LocalLaunchPath.Path);
+            _CallgrindLog = runner.Distro.WindowsToLinuxPath(_LocalLaunchPath.Path);
         }
         else
         {
-            _CallgrindLog = RemoteDirectory + "/callgrind.out";
+            _CallgrindLog = WorkDirectory + "/callgrind.out";
             // Valgrind writes into the FIFO while a cat on the target streams it back; the FIFO
             // must exist before valgrind starts.
-            if (!TargetConnection.ExecuteCommand("mkfifo", "\"" + _CallgrindLog + "\"", null, null, -1, CommandFlags.None, null).Succeeded)
-                throw new Exception("Failed to a FIFO for callgrind log in " + RemoteDirectory);
+            if (!Connection.RunCommand("mkfifo", "\"" + _CallgrindLog + "\"", null, null, -1, CommandFlags.None, null).Success)
+                throw new Exception("Failed to a FIFO for callgrind log in " + WorkDirectory);
         }
 
         // The out-file path is quoted because the temporary or remote directory may contain
@@ -102,10 +101,10 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
             _ProfilingEnabled = value;
 
             // When no session exists, the using statement receives null and does nothing.
-            using (_GDBSession?.LockExecutionThread(false))
+            using (GdbSession?.TryAcquireSession(false))
             {
-                _GDBSession?.SendTextCommand("mon instrumentation " + (value ? "on" : "off"));
-                if (_GDBSession != null)
+                GdbSession?.ExecuteUserInput("mon instrumentation " + (value ? "on" : "off"));
+                if (GdbSession != null)
                     InstrumentationChanged?.Invoke(this, value);
             }
         }
@@ -160,7 +159,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
                             // keeps polling until the inferior exits or the session is stopped.
                             if (bytesRead == 0)
                             {
-                                if (_InferiorHasExited || _Stopped)
+                                if (!IsValgrindRunning || IsStopping)
                                     break;
                             }
                             else
@@ -189,20 +188,20 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
                         }
                     }
                 }
-                else if (TargetConnection.Target is FileSystemHost xssTarget)
+                else if (Connection.target is FileSystemHost xssTarget)
                 {
                     // Reading the FIFO with cat blocks until valgrind opens it for writing and
                     // ends when valgrind closes it.
-                    using (var stream = xssTarget.Environment.BeginExecution($"cat \"{valgrindLogPath}\"", null, ChannelOptions.PlainText))
+                    using (var stream = xssTarget.Connection.OpenChannel($"cat \"{valgrindLogPath}\"", null, ChannelOptions.Ignore))
                     {
                         while (!stream.EOFReached)
                         {
-                            int bytesRead = stream.OutputStream.Read(buffer, 0, buffer.Length);
+                            int bytesRead = stream.Stream.Read(buffer, 0, buffer.Length);
                             if (bytesRead <= 0)
                                 continue;
                             // If the session was stopped before any report data arrived, the read
                             // is abandoned without a converter or an error.
-                            if (_Stopped && !_ReportCameFlag)
+                            if (IsStopping && !_ReportCameFlag)
                                 return;
 
                             if (!_ReportCameFlag)
@@ -229,7 +228,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
                         }
 
                         string message = $"Valgrind reader process (attempt #{attempts}) exited with code {stream.Available}, valgrind process ";
-                        if (_InferiorHasExited)
+                        if (!IsValgrindRunning)
                             message += "has exited";
                         else message += "is still running";
                         message += ", ";
@@ -256,7 +255,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
             conversionProcess.WaitForExit();
             Diagnostics2.Log.Info("Profiler report converter exited with code " + conversionProcess.ExitCode);
             if (conversionProcess.ExitCode != 0)
-                AppHost.ActionRunner.ReportError("Failed to convert profiler report. Use View->Other Windows->VisualGDB Diagnostics Console to view details.");
+                Dialogs2.ShowError("Failed to convert profiler report. Use View->Other Windows->VisualGDB Diagnostics Console to view details.");
             AppHost.Invoke(new Action(this.OnProfilingReportReady));
         }
         finally
@@ -269,7 +268,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
     static CallgrindProfiler()
     {
         // The converter build is chosen to match the bitness of Windows.
-        _LanlaLixPath = AppHost.GetToolPath(PlatformInfo.Is64BitWindows() ? "valgrind2sprof64.exe" : "valgrind2sprof32.exe");
+        _LanlaLixPath = AppHost.GetHelperFilePath(Environment.Is64BitOperatingSystem ? "valgrind2sprof64.exe" : "valgrind2sprof32.exe");
     }
 
     static readonly string _LanlaLixPath;
@@ -317,8 +316,8 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
     public void ShowProgress()
     {
         VisualGDB.WPF.Profiler.LinuxProfilingProgressWindow progressWindow = new VisualGDB.WPF.Profiler.LinuxProfilingProgressWindow(this);
-        Process(progressWindow.ValgrindInstanceCallabcks, progressWindow.ValgrindLogReaderCallbacks, false);
-        AppHost.AddWindow(progressWindow);
+        StartValgrind(progressWindow.ValgrindInstanceCallabcks, progressWindow.ValgrindLogReaderCallbacks, false);
+        AppHost.ShowDialog(progressWindow);
     }
 
     /// <summary>
@@ -327,7 +326,7 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
     /// </summary>
     public AppHost.TemporaryFile CaptureSnapshot()
     {
-        if (_GDBSession == null)
+        if (GdbSession == null)
             throw new Exception("Cannot build a profiling state snapshot without an active session");
 
         AppHost.TemporaryFile snapshot = AppHost.CreateTemporaryFile();
@@ -337,18 +336,18 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
             {
                 // Holding the execution thread keeps other debugger commands from running between
                 // the two listings and the dump.
-                using (_GDBSession.LockExecutionThread(false))
+                using (GdbSession.TryAcquireSession(false))
                 {
-                    string[] filesBefore = DataExtensions.ArraySelect(((IRemoteFileSystem)TargetConnection.FileSystem).ListDirectory(RemoteDirectory, DirectoryListing.Flags.None), entry => entry.Name);
+                    string[] filesBefore = ListDumpDirectory();
                     if (filesBefore == null)
-                        throw new Exception("Failed to list " + RemoteDirectory);
+                        throw new Exception("Failed to list " + WorkDirectory);
 
-                    if (_GDBSession.SendTextCommand("monitor dump")?.Succeeded != true)
+                    if (GdbSession.ExecuteUserInput("monitor dump")?.Succeeded != true)
                         throw new Exception("Failed to dump valgrind state");
 
-                    string[] filesAfter = DataExtensions.ArraySelect(((IRemoteFileSystem)TargetConnection.FileSystem).ListDirectory(RemoteDirectory, DirectoryListing.Flags.None), entry => entry.Name);
+                    string[] filesAfter = ListDumpDirectory();
                     if (filesAfter == null)
-                        throw new Exception("Failed to list " + RemoteDirectory);
+                        throw new Exception("Failed to list " + WorkDirectory);
 
                     string[] newFiles = filesAfter.Except(filesBefore).Where(file => file.StartsWith(DumpFilePrefix)).ToArray();
                     // Zero or several new dump files are both errors, because the dump could not
@@ -357,12 +356,12 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
                     {
                         if (_LocalTarget)
                             throw new Exception("Live snapshots are not supported on LXSS targets yet");
-                        throw new Exception("Failed to locate the newly created dump file in " + RemoteDirectory);
+                        throw new Exception("Failed to locate the newly created dump file in " + WorkDirectory);
                     }
 
                     string error;
-                    if (!TargetConnection.DownloadFile(PathUtil2.Combine(RemoteDirectory, newFiles[0]), dumpFile.Path, out error, null))
-                        throw new Exception("Failed to fetch " + RemoteDirectory + "/" + newFiles[0] + ": " + error);
+                    if (!Connection.TryDownloadFile(PathUtil2.Combine(WorkDirectory, newFiles[0]), dumpFile.Path, out error, null))
+                        throw new Exception("Failed to fetch " + WorkDirectory + "/" + newFiles[0] + ": " + error);
 
                     Process converter = CreateLanlaLix(string.Format("\"{0}\"", dumpFile), snapshot.Path);
                     // Short conversions finish without a window; longer ones show a progress
@@ -404,12 +403,26 @@ internal partial class CallgrindProfiler : ProfilerSessionBase
         AppHost.ActionRunner?.ReportViewer?.OpenReport(new ProjectReportFileInfo(ProjectReportType.Profiling, _ProfilingReportPath, OriginalOptions.SessionName), true);
     }
 
+    /// <summary>
+    /// Valgrind's dumps are written beside the callgrind log, named after it with a number added.
+    /// </summary>
+    const string DumpFilePrefix = "callgrind.out.";
+
+    /// <summary>
+    /// The names of the files in the work directory; null when it cannot be listed.
+    /// </summary>
+    string[] ListDumpDirectory()
+    {
+        var result = Connection.RunCommand("ls", "-1 \"" + WorkDirectory + "\"", null, null, -1, CommandFlags.None, null);
+        return result.Success ? result.OutputLines.ToArray() : null;
+    }
+
     private void UnblockCallgrindFifo()
     {
         try
         {
             // The result and any exception are ignored; this only tries to wake a blocked reader.
-            TargetConnection.ExecuteCommand("echo", "> " + _CallgrindLog, null, null, -1, CommandFlags.None, null);
+            Connection.RunCommand("echo", "> " + _CallgrindLog, null, null, -1, CommandFlags.None, null);
         }
         catch
         {

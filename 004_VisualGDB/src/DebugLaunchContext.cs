@@ -10,14 +10,14 @@ using VisualGDB.Backend.Subsystems.Settings;
 internal class DebugLaunchContext : PathSegments
 {
 	public readonly GDBSessionLaunchOptions LaunchOptions;
-	public readonly wp4 Driver;
+	public readonly LaunchMode Driver;
 	/// <summary>
 	/// The consoles of the session's sources (GDB, the gdbserver, the program).
 	/// </summary>
 	public readonly GdbLogSink LogSink = new GdbLogSink();
 	IDebugCustomizationService _Session;
 
-	public DebugLaunchContext(VisualGDBProjectSettings2 settings, ConnectionPool connections, GDBSessionLaunchOptions options, ActionRunnerBase output, wp4 driver, ContextKind kind)
+	public DebugLaunchContext(VisualGDBProjectSettings2 settings, ConnectionPool connections, GDBSessionLaunchOptions options, ActionRunnerBase output, LaunchMode driver, ContextKind kind)
 		: base(settings, connections, output, kind, ContextFlags.Default, options?.ProjectInfo)
 	{
 		LaunchOptions = options;

@@ -64,6 +64,11 @@ public partial class GuiServiceHost : ProjectWizardComponent, System.IDisposable
     /// </summary>
     public ILiveWatchHost LiveWatch => null;
 
+    /// <summary>
+    /// The GUI host outside the IDE has no report viewer.
+    /// </summary>
+    public IProjectReportViewer ReportViewer => null;
+
     public SettingsFileFilter CreateSession()
     {
         return null;

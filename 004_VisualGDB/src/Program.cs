@@ -728,7 +728,7 @@ internal class CommandLineRunner
 		global::System.Console.WriteLine("Loading project...");
 		using (var q = new ConnectionPool(SshSettingsStore.Default))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
-		using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
+		using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, LaunchMode.Default, PathSegments.ContextKind.Default))
 		{
 			string lastStop = null;
 			var stopped = new ManualResetEvent(false);
@@ -947,7 +947,7 @@ internal class CommandLineRunner
 
 		using (var q = new ConnectionPool(SshSettingsStore.Default))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
-		using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
+		using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, LaunchMode.Default, PathSegments.ContextKind.Default))
 		{
 			chv.d1(null);
 		}

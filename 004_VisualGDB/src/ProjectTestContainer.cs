@@ -36,7 +36,7 @@ class ProjectTestContainer : TestContainer
 	{
 		_IdeInfo = ideInfo;
 		_Connections = new ConnectionPool(SshSettingsStore.Default);
-		_Context = new DebugLaunchContext(settings, _Connections, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default);
+		_Context = new DebugLaunchContext(settings, _Connections, new GDBSessionLaunchOptions(ideInfo), log, LaunchMode.Default, PathSegments.ContextKind.Default);
 
 		var launch = (_Context.Configuration.Debug as LocalDebugSubsystemSettings)?.LaunchGDBSettings as GDBLaunchParametersNewInstance;
 		if (launch == null || ZalmeZa.Commands.RemoteHostSettings.IsValid(launch.RemoteHostOverride))

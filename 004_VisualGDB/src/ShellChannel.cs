@@ -221,6 +221,10 @@ public class ShellChannel : DeviceChannel, IChannelReader, IChannelCore
   }
   public event BufferReceivedCallback DataReceived;
   public event ChannelClosedHandler EofReceived;
+  /// <summary>
+  /// True once the other side has sent EOF on the channel.
+  /// </summary>
+  public bool EOFReached => eofSignaled || Libssh2Api.Bindings.k1(this.dct) > 0;
   public event ChannelClosedHandler Closed;
   public int Available
   {
