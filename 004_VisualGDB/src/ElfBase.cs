@@ -13,6 +13,15 @@ using MeldeTia.Tools;
 /// </summary>
 public class ElfBase : IDisposable
 {
+	/// <summary>
+	/// What the debug symbols of a built binary are named after: the binary's file name, under
+	/// which /usr/lib/debug keeps its separate debug file.
+	/// </summary>
+	public class ArchInfo
+	{
+		public string BinaryName;
+	}
+
 	const uint SHT_SYMTAB = 2, SHT_RELA = 4, SHT_NOBITS = 8, SHT_REL = 9;
 	const ulong SHF_WRITE = 1, SHF_ALLOC = 2, SHF_EXECINSTR = 4;
 	const uint PT_LOAD = 1;

@@ -32,7 +32,7 @@ class RemoteDebugSession : LaunchGDBSessionBase, DebugSubsystemBase, INodeProces
 		return null;
 	}
 
-	public IDebugCustomizationService CreateLaunchSession(ProjectContext context, GDBSessionLaunchOptions options)
+	public IDebugCustomizationService CreateLaunchSession(DebugLaunchContext context, GDBSessionLaunchOptions options)
 	{
 		// Cancellation after the error dialog stops the launch without a second error report.
 		if (!EditionChecker.IsAvailable(EditionChecker.Edition.Linux, false))
@@ -42,7 +42,7 @@ class RemoteDebugSession : LaunchGDBSessionBase, DebugSubsystemBase, INodeProces
 		}
 
 		Telemetry.LogSuccess("dbgRemote");
-		return new RemoteGDBSession(context, _Settings, options);
+		return new RemoteGdbSession(context, _Settings, options);
 	}
 
 	public void Dispose()
