@@ -201,7 +201,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
             }
         }
 
-        public StartupTargetType StartupTarget
+        public IValueEditor StartupTarget
         {
             get
             {

@@ -678,7 +678,7 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
         private readonly CMakeTargetItem _Target;
         private CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings _Settings;
 
-        public StartupTargetType AdditionalVariables { get; private set; }
+        public IValueEditor AdditionalVariables { get; private set; }
 
         public TargetAdvancedSettingsObject(CMakeTargetItem targetItem)
         {
@@ -717,7 +717,7 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
             }
         }
 
-        private class VariablesPropertyImpl : StartupTargetType
+        private class VariablesPropertyImpl : IValueEditor
         {
             private readonly TargetAdvancedSettingsObject _Object;
 

@@ -516,4 +516,29 @@ public static class KeyValueSplitter
         }
         return true;
     }
+
+    /// <summary>
+    /// A member name made readable for a property grid: a space goes before each capital that
+    /// follows a lower-case letter or a digit, and underscores become spaces
+    /// ("DebugArguments" gives "Debug Arguments", "CMakeLocation" gives "CMake Location").
+    /// </summary>
+    public static string Beautify(string name)
+    {
+        if (string.IsNullOrEmpty(name))
+            return name;
+        var result = new StringBuilder(name.Length + 8);
+        for (int i = 0; i < name.Length; i++)
+        {
+            char c = name[i];
+            if (c == '_')
+            {
+                result.Append(' ');
+                continue;
+            }
+            if (i > 0 && char.IsUpper(c) && (char.IsLower(name[i - 1]) || char.IsDigit(name[i - 1])))
+                result.Append(' ');
+            result.Append(c);
+        }
+        return result.ToString();
+    }
 }

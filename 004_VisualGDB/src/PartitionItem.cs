@@ -243,13 +243,13 @@ class PartitionItem : FileItemBase, IBrowsable, DragItem, ISymbolMapper
 		}
 
 		[FormattingException("Type", null)]
-		public StartupTargetType Type
+		public IValueEditor Type
 		{
 			get { return Entry.Type; }
 		}
 
 		[FormattingException("Subtype", null)]
-		public StartupTargetType Subtype
+		public IValueEditor Subtype
 		{
 			get { return Entry.Subtype; }
 		}

@@ -150,10 +150,10 @@ public static class PropertyDescriptors
 		if (property.PropertyType.IsEnum && defaultValue == null)
 			defaultValue = Enum.GetValues(property.PropertyType).Cast<object>().FirstOrDefault();
 
-		// StartupTargetType is checked first so a type that is also bool, enum, int or string
+		// IValueEditor is checked first so a type that is also bool, enum, int or string
 		// still gets ValueDescriptor; it reads the current value once here rather than per access.
-		if (typeof(StartupTargetType).IsAssignableFrom(property.PropertyType))
-			container = new ValueDescriptor((StartupTargetType)property.GetValue(instance, null));
+		if (typeof(IValueEditor).IsAssignableFrom(property.PropertyType))
+			container = new ValueDescriptor((IValueEditor)property.GetValue(instance, null));
 		else if (property.PropertyType == typeof(bool))
 			container = new BoolDescriptor(property, instance, defaultValue);
 		else if (property.PropertyType.IsEnum)
@@ -242,14 +242,14 @@ public static class PropertyDescriptors
 		readonly PropertyInfo _property;
 		readonly object _instance;
 		readonly object _defaultValueSetterTarget;
-		readonly EnumConverter _converter;
+		readonly VisualGDB.Utils.EnumTypeConverter _converter;
 
 		public EnumDescriptor(PropertyInfo property, object instance, object defaultValueSetterTarget)
 		{
 			_property = property;
 			_instance = instance;
 			_defaultValueSetterTarget = defaultValueSetterTarget;
-			_converter = new EnumConverter(property.PropertyType);
+			_converter = new VisualGDB.Utils.EnumTypeConverter(property.PropertyType);
 		}
 
 		public string Description
@@ -334,9 +334,9 @@ public static class PropertyDescriptors
 
 	private class ValueDescriptor : VariableModel.IDescribed, VariableModel.IPropertyContainer
 	{
-		readonly StartupTargetType _prop;
+		readonly IValueEditor _prop;
 
-		public ValueDescriptor(StartupTargetType prop)
+		public ValueDescriptor(IValueEditor prop)
 		{
 			_prop = prop;
 		}

@@ -110,7 +110,7 @@ public abstract class TargetResolver<_TargetType, _LocationInfoType>
 		/// Reads its group's values only when loading starts, then releases the shared property
 		/// session.
 		/// </summary>
-		class DeferredItem : LazyLoadedItem, IPreLoadable, ICommitScopeFactory
+		class DeferredItem : IPropertyListProvider, IPreLoadable, ICommitScopeFactory
 		{
 			ResolutionSession _Session;
 			PropertyGroupDefinition _Group;

@@ -17,10 +17,10 @@ public static partial class VariableModel
 
         public VariableSpec(string name, string type, string prefix = null)
         {
-            // Names that contain a double quote go through KeyValueSplitter.d1. All other names,
+            // Names that contain a double quote go through KeyValueSplitter.Unescape. All other names,
             // including null, are stored unchanged.
             if (name != null && name.Contains("\""))
-                Name = KeyValueSplitter.d1(name);
+                Name = KeyValueSplitter.Unescape(name);
             else
                 Name = name;
             Prefix = prefix;
@@ -70,6 +70,14 @@ public static partial class VariableModel
         {
             return DataExtensions.ArraySelect<string, VariableSpec>(text.Split('|'), Parse);
         }
+    }
+
+    /// <summary>
+    /// Any property of a property set; what it holds is told by the interfaces below that it
+    /// implements (IDisplayable, IDescribed, IArrayHolder, IRegistry, ...).
+    /// </summary>
+    public interface IPropertyContainer
+    {
     }
 
     public interface IVariableSource

@@ -5,20 +5,20 @@ using System.Linq;
 
 internal static class EditorFactory
 {
-    public static IValueEditor CreateEditor(PropertyModel.PropertyDefinition def)
+    public static IValueEditor CreateEditor(VariableModel.ParsedValue def)
     {
-        switch (def.Source)
+        switch (def.Owner)
         {
             // Order matters: a source that is both a list and a simpler kind is handled by the
             // first case it matches, so list sources must stay ahead of the others.
-            case PropertyModel.IListValueSource list:
+            case VariableModel.IArrayHolder list:
                 return new ListValueEditor(list, def.Separator);
-            case PropertyModel.ISimpleValueSource simple:
+            case VariableModel.IRegistry simple:
                 // A simple value source is wrapped so it can be edited with the same list editor.
                 return new ListValueEditor(new ValueSourceAdapter(simple), def.Separator);
-            case PropertyModel.IChoiceSource choice:
+            case VariableModel.IDescribed choice:
                 return new ChoiceValueEditor(choice);
-            case PropertyModel.IValueSource value:
+            case VariableModel.IDisplayable value:
                 return new ReferenceValueEditor(value);
             default:
                 // A null editor makes the caller skip this property.
@@ -32,11 +32,11 @@ internal static class EditorFactory
     /// </summary>
     class ListValueEditor : IValueEditor
     {
-        readonly PropertyModel.IListValueSource _dd;
+        readonly VariableModel.IArrayHolder _dd;
         readonly char _sep;
         const string Edit = "<Edit...>";
 
-        public ListValueEditor(PropertyModel.IListValueSource dd, char separator)
+        public ListValueEditor(VariableModel.IArrayHolder dd, char separator)
         {
             _dd = dd;
             _sep = separator;
@@ -72,15 +72,15 @@ internal static class EditorFactory
         {
             string[] arr;
             if (current == ListText)
-                arr = _dd.Suggestions.EnsureNotNull().WhereNotNullArray();
+                arr = _dd.Items.EnsureNotNull().WhereNotNullArray();
             else
                 arr = current.Split(new[] { _sep }, StringSplitOptions.RemoveEmptyEntries);
 
             // Editing is delegated to the source when it can edit its own list; otherwise a plain
             // list window is shown, and cancelling keeps the old array.
-            var list = _dd as PropertyModel.IListEditable ?? (_dd as ValueSourceAdapter)?.GetListEditable();
+            var list = _dd as VariableModel.IProcessor ?? (_dd as ValueSourceAdapter)?.GetListEditable();
             if (list != null)
-                list.EditList(ref arr, _sep);
+                list.Process(ref arr, _sep);
             else
                 arr = VisualGDB.Common_GUI.WPF.ListEditWindow.RunForSimpleList("Edit List", arr, _sep) ?? arr;
 
@@ -99,7 +99,7 @@ internal static class EditorFactory
 
         public string ListText
         {
-            get => string.Join(new string(_sep, 1), _dd.Suggestions.EnsureNotNull().WhereNotNullArray());
+            get => string.Join(new string(_sep, 1), _dd.Items.EnsureNotNull().WhereNotNullArray());
             set
             {
                 if (value == null)
@@ -113,7 +113,7 @@ internal static class EditorFactory
                 else
                     values = value.SplitRemovingEmpty(new[] { _sep });
 
-                _dd.Suggestions = values;
+                _dd.Items = values;
             }
         }
 
@@ -131,31 +131,31 @@ internal static class EditorFactory
             // default {a, b}.
             var newArray = newStr?.Split(_sep) ?? new string[0];
 
-            var currArray = _dd.DefaultValue ?? new string[0];
+            var currArray = _dd.Labels ?? new string[0];
             return newArray.SequenceEqual(currArray);
         }
     }
 
     class ChoiceValueEditor : IValueEditor
     {
-        readonly PropertyModel.IChoiceSource _dd;
-        readonly Dictionary<string, PropertyModel.ChoiceItem> _valuesByText;
+        readonly VariableModel.IDescribed _dd;
+        readonly Dictionary<string, VariableModel.VariableSpec> _valuesByText;
 
-        public ChoiceValueEditor(PropertyModel.IChoiceSource dd)
+        public ChoiceValueEditor(VariableModel.IDescribed dd)
         {
             _dd = dd;
             // Maps option value text to its item; on duplicate values the later option wins, and
             // options with a null value are left out.
-            _valuesByText = _dd.Options.EnsureNotNull().Where(o => o.Value != null).ToOverridingDictionary(o => o.Value);
+            _valuesByText = _dd.Children.EnsureNotNull().Where(o => o.Name != null).ToOverridingDictionary(o => o.Name);
         }
 
-        public object[] SuggestedValues => _dd.Options.Cast<object>().ToArray();
+        public object[] SuggestedValues => _dd.Children.Cast<object>().ToArray();
 
         public object Value
         {
             get
             {
-                var val = _dd.Selection;
+                var val = _dd.Description;
                 if (val == null)
                     return null;
                 // Unknown text, which is possible when free text is allowed, is returned as a
@@ -166,32 +166,32 @@ internal static class EditorFactory
             }
             set
             {
-                if (value is PropertyModel.ChoiceItem dv)
-                    _dd.Selection = dv.Value;
+                if (value is VariableModel.VariableSpec dv)
+                    _dd.Description = dv.Name;
                 else
-                    _dd.Selection = value?.ToString();
+                    _dd.Description = value?.ToString();
             }
         }
 
-        public bool SupportsCustomValues => _dd.AllowFreeText;
+        public bool SupportsCustomValues => _dd.IsExpandable;
 
         public bool IsDefaultValue(object value)
         {
             // A null value on the selected item compares as "", so an option whose value is ""
             // counts as default.
-            if (value is PropertyModel.ChoiceItem dv)
-                return dv.Value == (_dd.SelectedItem.Value ?? "");
+            if (value is VariableModel.VariableSpec dv)
+                return dv.Name == (_dd.Parent.Name ?? "");
             if (value is string str)
-                return str == (_dd.SelectedItem.Value ?? "");
+                return str == (_dd.Parent.Name ?? "");
             return value == null;
         }
     }
 
     class ReferenceValueEditor : IValueEditor
     {
-        readonly PropertyModel.IValueSource _source;
+        readonly VariableModel.IDisplayable _source;
 
-        public ReferenceValueEditor(PropertyModel.IValueSource source)
+        public ReferenceValueEditor(VariableModel.IDisplayable source)
         {
             _source = source;
         }
@@ -200,9 +200,9 @@ internal static class EditorFactory
         {
             get
             {
-                if (_source is PropertyModel.IReferenceSource reference)
+                if (_source is VariableModel.IFormatter reference)
                 {
-                    string caption = reference.ReferenceCaption;
+                    string caption = reference.Template;
                     if (caption != null)
                         return new object[] { new ReferenceItem(this, reference, caption) };
                 }
@@ -213,24 +213,24 @@ internal static class EditorFactory
 
         public object Value
         {
-            get => _source.Value;
-            set => _source.Value = value?.ToString();
+            get => _source.Title;
+            set => _source.Title = value?.ToString();
         }
 
         public bool SupportsCustomValues => true;
 
         public bool IsDefaultValue(object value)
         {
-            return _source.DefaultValue == value?.ToString();
+            return _source.Summary == value?.ToString();
         }
 
         class ReferenceItem : IValueItem
         {
             readonly ReferenceValueEditor _owner;
-            readonly PropertyModel.IReferenceSource _reference;
+            readonly VariableModel.IFormatter _reference;
             readonly string _caption;
 
-            public ReferenceItem(ReferenceValueEditor owner, PropertyModel.IReferenceSource reference, string caption)
+            public ReferenceItem(ReferenceValueEditor owner, VariableModel.IFormatter reference, string caption)
             {
                 _owner = owner;
                 _reference = reference;
@@ -239,7 +239,7 @@ internal static class EditorFactory
 
             public string ResolveValue(string value)
             {
-                return _reference.ResolveReference(value);
+                return _reference.Format(value);
             }
 
             public override string ToString() => _caption;

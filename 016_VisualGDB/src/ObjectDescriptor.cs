@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using VisualGDB.Utils;
 using System.Linq;
 using MeldeTia;
-using VisualGDB.Debugger;
 
 public partial class ObjectDescriptor : ICustomTypeDescriptor
 {
@@ -46,8 +45,8 @@ public partial class ObjectDescriptor : ICustomTypeDescriptor
             if (property.PropertyType != typeof(int) && property.PropertyType != typeof(string) && property.PropertyType != typeof(bool) && !property.PropertyType.IsEnum && !typeof(IValueEditor).IsAssignableFrom(property.PropertyType))
                 return null;
 
-            AttributeBuilder.AttributeSet attributeSet = AttributeBuilder.ForMember(property);
-            List<Attribute> attributes = attributeSet.BuildAttributes(property);
+            PropertyDescriptors.PropertySummary attributeSet = PropertyDescriptors.GetSummary(property);
+            List<Attribute> attributes = attributeSet.GetAttributes(property);
             // Defaults are read from a separate object; without one the default is null.
             object defaultValue = defaults == null ? null : property.GetValue(defaults, new object[0]);
 
@@ -64,7 +63,7 @@ public partial class ObjectDescriptor : ICustomTypeDescriptor
             return m_property.GetValue(component, new object[0]);
         }
 
-        public override bool IsReadOnly2
+        public override bool IsReadOnly
         {
             // Properties without a setter are shown as read-only.
             get { return !m_property.CanWrite; }
@@ -78,6 +77,11 @@ public partial class ObjectDescriptor : ICustomTypeDescriptor
         protected override void SetRawValue(object value)
         {
             m_property.SetValue(component, value, new object[0]);
+        }
+
+        protected override bool IsDefaultRawValue(object value)
+        {
+            return Equals(value, m_defaultValue);
         }
     }
 
@@ -116,7 +120,7 @@ public partial class ObjectDescriptor : ICustomTypeDescriptor
                 // stored.
                 IValueItem item = value as IValueItem ?? m_converter.GetCachedItem(value.ToString());
                 if (item != null)
-                    value = item.Apply(GetValue(component)?.ToString());
+                    value = item.ResolveValue(GetValue(component)?.ToString());
             }
             base.SetValue(component, value);
         }

@@ -82,13 +82,6 @@ internal interface ICompilerFlagsCodeSense : IDisposable
     SourceTree[] SourceTrees { get; }
 }
 
-internal interface IManagedPropertyHost
-{
-    Microsoft.VisualStudio.OLE.Interop.IServiceProvider OleServiceProvider { get; }
-
-    object QueryService(Type serviceType);
-}
-
 /// <summary>
 /// All is -1, every bit set in an int, so All &amp; x equals x for any member, e.g. All &amp;
 /// Header is 16; without [Flags] combinations print as numbers.

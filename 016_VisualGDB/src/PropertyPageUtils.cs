@@ -55,7 +55,7 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
         {
             var browser = new Microsoft.VisualStudio.Shell.ServiceProvider(_IServiceProvider).GetService(typeof(IVSMDPropertyBrowser)) as IVSMDPropertyBrowser;
             _Grid = browser.CreatePropertyGrid();
-            _mainControl = Control.FromHandle(new IntPtr(_Grid.Handle));
+            _mainControl = Control.FromHandle(_Grid.Handle);
             if (_mainControl == null)
                 throw new Exception("Failed to get a WinFOrms control from a control handle returned by IVSMDPropertyBrowser");
         }
@@ -70,7 +70,7 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
         _Grid.GridSort = _PROPERTYGRIDSORT.PGSORT_CATEGORIZED | _PROPERTYGRIDSORT.PGSORT_ALPHABETICAL;
 
         // Reparents the native window as well, so that keyboard input reaches the grid.
-        SetParent(new IntPtr(_Grid.Handle), hWndParent);
+        SetParent(_Grid.Handle, hWndParent);
         RefreshSelection();
     }
 
@@ -89,8 +89,9 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
                     obj.PrepareLoad();
 
                 Marshal.Copy(ptrs, 0, pagePointer, ptrs.Length);
-                // The pointer is passed as a 32-bit value, as the grid interface requires.
-                _Grid.SetSelectedObjects(ptrs.Length, pagePointer.ToInt32());
+                // The grid interface of the SDK takes the pointers themselves (a 32-bit copy of
+                // the block's address would be cut short in a 64-bit IDE).
+                _Grid.SetSelectedObjects(ptrs.Length, ptrs);
                 _Grid.Refresh();
             }
             finally
@@ -130,7 +131,7 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
     /// </summary>
     public void SetObjects(uint cObjects, object[] pUnkList)
     {
-        _IServiceProvider = pUnkList?.OfType<IManagedPropertyHost>().FirstOrDefault()?.NativeHost;
+        _IServiceProvider = pUnkList?.OfType<IManagedPropertyHost>().FirstOrDefault()?.ServiceProvider;
 
         if (_IServiceProvider == null && pUnkList != null) 
             throw new Exception("Object editable with ManagedPropertyPage should implement IManagedBrowseObjectHost");
@@ -141,7 +142,7 @@ public class ManagedPropertyPage : IPropertyPage, IVsPropertyPage
         {
             var pageType = GetType();
             // Hosts that return no browse object for this page type are dropped.
-            _currentTargets = pUnkList.OfType<IManagedPropertyHost>().Select(o => o.GetPropertyBrowserObject(pageType)).Where(x => x != null).Select(Convert).ToArray();
+            _currentTargets = pUnkList.OfType<IManagedPropertyHost>().Select(o => o.GetService(pageType)).Where(x => x != null).Select(Convert).ToArray();
         }
         // New objects start clean; the setter reports the change to the site only when the state
         // actually changes.
@@ -297,7 +298,7 @@ public partial class ObjectDescriptor : ICustomTypeDescriptor
 
     public void PrepareLoad()
     {
-        (target as ILoadable)?.BeforeLoad();
+        (target as IPreLoadable)?.BeforeLoad();
     }
 
     void RaiseChanged(ObjectPropertyDescriptor descriptor, object component, object value)
@@ -346,7 +347,7 @@ public partial class ObjectDescriptor : ICustomTypeDescriptor
             // Descriptors are built once and cached, so the commit step sees the same objects that
             // hold the pending values.
             if (target is IPropertyListProvider provider)
-                properties = provider.GetDynamicProperties().EnsureNotNull().Select(d => EditablePropertyDescriptor.Create(this, d, provider)).WhereNotNullArray();
+                properties = provider.Options.EnsureNotNull().Select(d => EditablePropertyDescriptor.Create(this, d, provider)).WhereNotNullArray();
             else
                 properties = target.GetType().GetProperties().Select(CreateDescriptor).WhereNotNullArray();
         }
@@ -363,7 +364,7 @@ public partial class ObjectDescriptor : ICustomTypeDescriptor
         return this;
     }
 
-    public IDisposable BeginCommit() => (target as ICommitScopeProvider)?.CreateCommitScope();
+    public IDisposable BeginCommit() => (target as ICommitScopeFactory)?.CreateCommitScope();
 
     public void CommitChanges()
     {
@@ -553,9 +554,9 @@ public partial class ObjectDescriptor : ICustomTypeDescriptor
 
     private abstract class EditablePropertyDescriptor : ObjectPropertyDescriptor
     {
-        private readonly PropertyModel.IPropertySource source;
+        private readonly VariableModel.IPropertyContainer source;
 
-        public EditablePropertyDescriptor(ObjectDescriptor owner, object component, string name, Attribute[] attrs, PropertyModel.IPropertySource source)
+        public EditablePropertyDescriptor(ObjectDescriptor owner, object component, string name, Attribute[] attrs, VariableModel.IPropertyContainer source)
             : base(owner, component, name, attrs)
         {
             this.source = source;
@@ -565,14 +566,14 @@ public partial class ObjectDescriptor : ICustomTypeDescriptor
 
         public override Type PropertyType => typeof(string);
 
-        internal static ObjectPropertyDescriptor Create(ObjectDescriptor owner, PropertyModel.PropertyDefinition init, IPropertyListProvider provider)
+        internal static ObjectPropertyDescriptor Create(ObjectDescriptor owner, VariableModel.ParsedValue init, IPropertyListProvider provider)
         {
             string name = init.Name ?? "Unknown Property";
             List<Attribute> attrs = new List<Attribute>() { new DisplayNameAttribute(name), new DesignerSerializationVisibilityAttribute(DesignerSerializationVisibility.Visible) };
-            if (init.Description != null)
-                attrs.Add(new DescriptionAttribute(init.Description));
+            if (init.Text != null)
+                attrs.Add(new DescriptionAttribute(init.Text));
 
-            string xname = TextUtilities.MakeAlNum(name, TextUtilities.TextOptions.All);
+            string xname = NativePath.SanitizeName(name, NativePath.SanitizeOptions.Identifier);
 
             // A zero separator defaults to ';' and is written back into the definition before the
             // editor reads it.

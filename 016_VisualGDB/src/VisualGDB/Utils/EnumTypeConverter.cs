@@ -27,6 +27,11 @@ namespace VisualGDB.Utils
         /// </summary>
         public bool HasCustomNames => _Fields.Any(f => GetDisplayText(f) != null);
 
+        /// <summary>
+        /// The enum's members under the texts that ConvertTo gives them, for a list of choices.
+        /// </summary>
+        public VariableModel.VariableSpec[] SuggestedValues => GetStandardValues().Cast<object>().Select(v => new VariableModel.VariableSpec(ConvertToString(v), null, null)).ToArray();
+
         private static string GetDisplayText(FieldInfo field)
         {
             return (field.GetCustomAttributes(typeof(DisplayTextAttribute), false).FirstOrDefault() as DisplayTextAttribute)?.DisplayName;
