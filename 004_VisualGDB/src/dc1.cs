@@ -17,6 +17,16 @@ public class dc1
 		{
 			//The scalar value
 			public new string c;
+
+			public b()
+			{
+			}
+
+			public b(string key, string value)
+			{
+				base.c = key;
+				c = value;
+			}
 		}
 
 		public class d : a

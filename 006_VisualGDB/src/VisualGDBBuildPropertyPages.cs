@@ -48,65 +48,65 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
 				list = new string[3] { "#Generated from Visual Studio settings", "---", "..." }.ToList();
 			}
 
-			ClangFormatDocument configFile = new ClangFormatDocument(list.ToArray());
-			ClangFormatConfig group = configFile.GetYamlGroup();
+			ClangFormatConfig configFile = new ClangFormatConfig(list.ToArray());
+			dc1 group = configFile.ToDocument();
 			// Keys are matched without regard to case, so an existing "tabwidth" line is updated
 			// rather than duplicated as "TabWidth".
-			System.Collections.Generic.Dictionary<string, ClangFormatConfig.ConfigEntry> dictionary = group.Entries.ToOverridingDictionary((ClangFormatConfig.ConfigEntry e) => e.Key,
+			System.Collections.Generic.Dictionary<string, dc1.a> dictionary = group.c.ToOverridingDictionary((dc1.a e) => e.c,
 				System.StringComparer.InvariantCultureIgnoreCase);
 			clangFormatSettings.ApplyOptions(dictionary);
 			// Defaults are added only when the file has no BasedOnStyle. In that case ColumnLimit
 			// is set to "0" even if the file already has a ColumnLimit.
 			if (!dictionary.ContainsKey("BasedOnStyle"))
 			{
-				dictionary["BasedOnStyle"] = new ClangFormatConfig.ConfigEntry.ScalarEntry { Key = "BasedOnStyle", Value = "llvm" };
-				dictionary["ColumnLimit"] = new ClangFormatConfig.ConfigEntry.ScalarEntry { Key = "ColumnLimit", Value = "0" };
+				dictionary["BasedOnStyle"] = new dc1.a.b("BasedOnStyle", "llvm");
+				dictionary["ColumnLimit"] = new dc1.a.b("ColumnLimit", "0");
 			}
 
 			// Entries are written sorted by lower-cased key, so the output order stays stable no
 			// matter how the dictionary was filled.
-			group.Entries = dictionary.Values.OrderBy((ClangFormatConfig.ConfigEntry v) => v.Key.ToLower()).ToList();
-			ClangFormatDocument.TextEdit[] array = configFile.Rewrite(group);
+			group.c = dictionary.Values.OrderBy((dc1.a v) => v.c.ToLower()).ToList();
+			ClangFormatConfig.Issue[] array = configFile.Compare(group);
 			if (array.Length != 0)
 			{
 				// Edits are applied from the highest line index down, so every index refers to the
 				// original line numbering. Applying them in ascending order would shift later
 				// indexes after each insert or remove. Reverse runs before the stable sort, so
-				// edits on the same line with the same GetOrder value run in the reverse of the
-				// order Rewrite returned them.
-				ClangFormatDocument.TextEdit[] array2 = array.Reverse().OrderByDescending((ClangFormatDocument.TextEdit l) => l.FilteredLineIndex)
-					.ThenBy((ClangFormatDocument.TextEdit l) => l.GetOrder())
+				// edits on the same line with the same Priority run in the reverse of the
+				// order Compare returned them.
+				ClangFormatConfig.Issue[] array2 = Enumerable.Reverse(array).OrderByDescending((ClangFormatConfig.Issue l) => l.Line)
+					.ThenBy((ClangFormatConfig.Issue l) => l.Priority)
 					.ToArray();
-				// Tracks the last removed index, so that several Remove edits aimed at one line
+				// Tracks the last removed index, so that several Missing (remove) edits aimed at one line
 				// delete it only once. Without this, a second RemoveAt would delete the
 				// neighbouring line.
 				int num = -1;
-				ClangFormatDocument.TextEdit[] array3 = array2;
-				foreach (ClangFormatDocument.TextEdit edit in array3)
+				ClangFormatConfig.Issue[] array3 = array2;
+				foreach (ClangFormatConfig.Issue edit in array3)
 				{
 					switch (edit.Kind)
 					{
-					case ClangFormatDocument.EditKind.Remove:
-						if (num != edit.FilteredLineIndex)
+					case ClangFormatConfig.ChangeKind.Missing:
+						if (num != edit.Line)
 						{
-							list.RemoveAt(edit.FilteredLineIndex);
-							num = edit.FilteredLineIndex;
+							list.RemoveAt(edit.Line);
+							num = edit.Line;
 						}
 
 						break;
-					case ClangFormatDocument.EditKind.Modify:
-						list[edit.FilteredLineIndex] = edit.Line;
+					case ClangFormatConfig.ChangeKind.Changed:
+						list[edit.Line] = edit.Text;
 						break;
-					case ClangFormatDocument.EditKind.InsertAfter:
-						// InsertAfter places the new line at index + 1. Edits run from high to low
+					case ClangFormatConfig.ChangeKind.Unchanged:
+						// An insertion (Unchanged) places the new line at index + 1. Edits run from high to low
 						// index, so lines inserted this way do not move any edit still waiting to
 						// be applied.
-						list.Insert(edit.FilteredLineIndex + 1, edit.Line);
+						list.Insert(edit.Line + 1, edit.Text);
 						break;
 					}
 				}
 
-				// The file is rewritten only when Rewrite produced edits. Otherwise an existing
+				// The file is rewritten only when Compare produced edits. Otherwise an existing
 				// file is left untouched.
 				System.IO.File.WriteAllLines(_TargetPath, list.ToArray());
 			}
@@ -170,7 +170,7 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
             return null;
         }
 
-        public void ApplyOptions(System.Collections.Generic.Dictionary<string, ClangFormatConfig.ConfigEntry> dictionary)
+        public void ApplyOptions(System.Collections.Generic.Dictionary<string, dc1.a> dictionary)
         {
             // IndentWidth is written to four keys: ConstructorInitializerIndentWidth,
             // ContinuationIndentWidth, IndentWidth and TabWidth. TabWidth uses TabWidth instead.
@@ -185,20 +185,20 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
             // force keeps an existing scalar BreakBeforeBraces value and only adds "Custom" when
             // the key is missing or is not a scalar.
             Set(dictionary, "BreakBeforeBraces", "Custom", force: true);
-            ClangFormatConfig.ConfigEntry value;
-            ClangFormatConfig.ConfigEntry.BraceWrappingEntry braceWrapping;
+            dc1.a value;
+            dc1.a.d braceWrapping;
             // An existing BraceWrapping block is reused so that sub-keys not set here are
             // preserved. Any other kind of entry under that key is replaced.
-            if (dictionary.TryGetValue("BraceWrapping", out value) && value is ClangFormatConfig.ConfigEntry.BraceWrappingEntry sub)
+            if (dictionary.TryGetValue("BraceWrapping", out value) && value is dc1.a.d sub)
             {
                 braceWrapping = sub;
             }
             else
             {
-                braceWrapping = new ClangFormatConfig.ConfigEntry.BraceWrappingEntry { Key = "BraceWrapping" };
+                braceWrapping = new dc1.a.d { c = "BraceWrapping", b = new dc1.a[0] };
                 dictionary["BraceWrapping"] = braceWrapping;
             }
-            System.Collections.Generic.Dictionary<string, ClangFormatConfig.ConfigEntry> dictionary2 = braceWrapping.Entries.ToOverridingDictionary((ClangFormatConfig.ConfigEntry e) => e.Key,
+            System.Collections.Generic.Dictionary<string, dc1.a> dictionary2 = braceWrapping.b.ToOverridingDictionary((dc1.a e) => e.c,
 				System.StringComparer.InvariantCultureIgnoreCase);
             Set(dictionary2, "AfterControlStatement", newLines.controlBlocks);
             Set(dictionary2, "AfterClass", newLines.types);
@@ -211,10 +211,10 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
             Set(dictionary2, "BeforeCatch", newLines.catchOnNewLine);
             Set(dictionary2, "IndentBraces", indentBraces);
             // Sub-entries are written back sorted the same way as the top-level keys.
-            braceWrapping.Entries = dictionary2.Values.OrderBy((ClangFormatConfig.ConfigEntry v) => v.Key.ToLower()).ToArray();
+            braceWrapping.b = dictionary2.Values.OrderBy((dc1.a v) => v.c.ToLower()).ToArray();
         }
 
-        private void Set(System.Collections.Generic.Dictionary<string, ClangFormatConfig.ConfigEntry> dictionary, string key, bool? boolValue)
+        private void Set(System.Collections.Generic.Dictionary<string, dc1.a> dictionary, string key, bool? boolValue)
         {
             if (!boolValue.HasValue)
             {
@@ -226,20 +226,20 @@ internal class ClangFormatSettingsSynchronizer : CppLanguageService.CppLanguageS
             }
         }
 
-        private void Set(System.Collections.Generic.Dictionary<string, ClangFormatConfig.ConfigEntry> dictionary, string key, string value, bool force = false)
+        private void Set(System.Collections.Generic.Dictionary<string, dc1.a> dictionary, string key, string value, bool force = false)
         {
             // A non-scalar entry under the key is replaced by a scalar. An existing scalar is
             // overwritten unless force is set.
-            if (dictionary.TryGetValue(key, out var value2) && value2 is ClangFormatConfig.ConfigEntry.ScalarEntry atomic)
+            if (dictionary.TryGetValue(key, out var value2) && value2 is dc1.a.b atomic)
             {
                 if (!force)
                 {
-                    atomic.Value = value;
+                    atomic.c = value;
                 }
             }
             else
             {
-                dictionary[key] = new ClangFormatConfig.ConfigEntry.ScalarEntry { Key = key, Value = value };
+                dictionary[key] = new dc1.a.b(key, value);
             }
         }
 

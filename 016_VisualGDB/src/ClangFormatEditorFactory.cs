@@ -149,7 +149,7 @@ internal class ClangFormatFrame : DocumentDataPane, Microsoft.VisualStudio.TextM
             _control.Controller.ReparsePending = false;
             // Edits are applied from the bottom line upward, so a change on one line never shifts
             // the line numbers of edits still to come.
-            var diff = Enumerable.Reverse(new ClangFormatConfigurationFile(oldText).Compare(config)).OrderByDescending(x => x.Line).ThenBy(x => x.GetSortOrder()).ToArray();
+            var diff = Enumerable.Reverse(new ClangFormatConfig(oldText).Compare(config)).OrderByDescending(x => x.Line).ThenBy(x => x.Priority).ToArray();
 
             // Several deletes can target the same line; only the first removes it, so a later one
             // never takes out the next line.
@@ -157,14 +157,14 @@ internal class ClangFormatFrame : DocumentDataPane, Microsoft.VisualStudio.TextM
             var eol = TextLinesExtensions.GetLineEnding(_lines, 0);
             foreach (var d in diff)
             {
-                switch (d.Operation)
+                switch (d.Kind)
                 {
-                    case ClangFormatConfigurationFile.DiffType.Insert:
+                    case ClangFormatConfig.ChangeKind.Unchanged:
                         // An insert goes at the end of line d.Line, using the file's own line
                         // ending, so the new entry starts the next line.
-                        VsTextExtensions.ReplaceText(_lines, new SourceCoordinates(d.Line, oldText[d.Line].Length), new SourceCoordinates(d.Line, oldText[d.Line].Length), eol + d.NewLine);
+                        VsTextExtensions.ReplaceText(_lines, new SourceCoordinates(d.Line, oldText[d.Line].Length), new SourceCoordinates(d.Line, oldText[d.Line].Length), eol + d.Text);
                         break;
-                    case ClangFormatConfigurationFile.DiffType.Delete:
+                    case ClangFormatConfig.ChangeKind.Missing:
                         if (d.Line == lastDeletionLine)
                             continue;
                         // Deletes run from the start of this line to the start of the next, which
@@ -172,8 +172,8 @@ internal class ClangFormatFrame : DocumentDataPane, Microsoft.VisualStudio.TextM
                         VsTextExtensions.ReplaceText(_lines, new SourceCoordinates(d.Line, 0), new SourceCoordinates(d.Line + 1, 0), "");
                         lastDeletionLine = d.Line;
                         break;
-                    case ClangFormatConfigurationFile.DiffType.Update:
-                        VsTextExtensions.ReplaceText(_lines, new SourceCoordinates(d.Line, 0), new SourceCoordinates(d.Line, oldText[d.Line].Length), d.NewLine);
+                    case ClangFormatConfig.ChangeKind.Changed:
+                        VsTextExtensions.ReplaceText(_lines, new SourceCoordinates(d.Line, 0), new SourceCoordinates(d.Line, oldText[d.Line].Length), d.Text);
                         break;
                 }
             }
@@ -208,7 +208,7 @@ internal class ClangFormatFrame : DocumentDataPane, Microsoft.VisualStudio.TextM
             // Cleared before parsing, so text edits made while the parse runs raise the flag
             // again.
             _control.Controller.ReparsePending = false;
-            var config = new ClangFormatConfigurationFile(text).Parse();
+            var config = new ClangFormatConfig(text).ToDocument();
             _control.Controller.AttachConfigurationObject(config);
         }
         catch (Exception ex)
