@@ -36,7 +36,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         private Microsoft.VisualStudio.Text.Editor.ISpaceReservationManager reservationManager;
         private Microsoft.VisualStudio.Text.Editor.ISpaceReservationAgent popupAgent;
 
-        public CompletionPresenter(Microsoft.VisualStudio.Text.Editor.ITextView textView, CodeSource engine, ITextBuffer b, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService x)
+        public CompletionPresenter(Microsoft.VisualStudio.Text.Editor.ITextView textView, CodeSource engine, Microsoft.VisualStudio.Text.ITextBuffer b, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService x)
         {
             this.textView = textView;
             this.engine = engine;
@@ -87,7 +87,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         }
     }
 
-    public CodeCompletionSource(CodeSource parser, ITextBuffer tb, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService x)
+    public CodeCompletionSource(CodeSource parser, Microsoft.VisualStudio.Text.ITextBuffer tb, Microsoft.VisualStudio.Editor.IVsEditorAdaptersFactoryService x)
     {
         engine = parser;
         editorAdapters = x;
@@ -653,7 +653,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         }
     }
 
-    public CommitResult TryCommit(IAsyncCompletionSession session, ITextBuffer b, CompletionItem item, char typedChar, CancellationToken token)
+    public CommitResult TryCommit(IAsyncCompletionSession session, Microsoft.VisualStudio.Text.ITextBuffer b, CompletionItem item, char typedChar, CancellationToken token)
     {
         var ctx = CompletionSession.GetSession(session);
         // Commit is cancelled when nothing is selected, which leaves the typed text as it is.

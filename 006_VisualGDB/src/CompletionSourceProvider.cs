@@ -13,7 +13,6 @@ using Microsoft.VisualStudio.Language.StandardClassification;
 using Microsoft.VisualStudio.Editor;
 using Microsoft.VisualStudio.Text.Tagging;
 
-using CppProjectEngine.Parser;
 using ZalmeZa;
 
 /// <summary>
@@ -36,7 +35,7 @@ internal class CompletionSourceProvider : CompletionProviderBase<IAsyncCompletio
     /// <summary>
     /// Each call builds a new completion source bound to the engine client of this buffer.
     /// </summary>
-    protected override IAsyncCompletionSource CreateSource(ITextView textView, ITextBuffer textBuffer, CodeSource client)
+    protected override IAsyncCompletionSource CreateSource(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer textBuffer, CodeSource client)
     {
         return new CodeCompletionSource(client, textBuffer, m_VsEditorAdaptersFactoryService);
     }
@@ -55,7 +54,7 @@ internal class CompletionItemManagerProvider : CompletionProviderBase<IAsyncComp
     /// A new instance is returned here too, so the item manager is not the same object as the
     /// source.
     /// </summary>
-    protected override IAsyncCompletionItemManager CreateItemManager(ITextView textView, ITextBuffer textBuffer, CodeSource client)
+    protected override IAsyncCompletionItemManager CreateItemManager(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer textBuffer, CodeSource client)
     {
         return new CodeCompletionSource(client, textBuffer, m_VsEditorAdaptersFactoryService);
     }
@@ -73,7 +72,7 @@ internal class CompletionCommitManagerProvider : CompletionProviderBase<IAsyncCo
     /// <summary>
     /// The commit manager is another separate instance over the same client and buffer.
     /// </summary>
-    protected override IAsyncCompletionCommitManager CreateCommitManager(ITextView textView, ITextBuffer textBuffer, CodeSource client)
+    protected override IAsyncCompletionCommitManager CreateCommitManager(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer textBuffer, CodeSource client)
     {
         return new CodeCompletionSource(client, textBuffer, m_VsEditorAdaptersFactoryService);
     }
