@@ -355,7 +355,7 @@ internal class ConditionalMenuCommand : System.ComponentModel.Design.MenuCommand
         }
         catch (System.Exception ex)
         {
-            ErrorReporter.HandleException(ex, true);
+            ErrorReporter.ReportException(ex);
         }
     }
 
@@ -453,7 +453,7 @@ internal class PackageMenuCommand : OleMenuCommand, ICommandItem
     private void OnBeforeQueryStatus(object sender, System.EventArgs e)
     {
         bool enabled = Enabled;
-        object context = commonPackage.CommandManager.GetCommandContext();
+        object context = commonPackage.CommandManager.GetCurrentSelectionObject();
         Visible = IsVisible(context, ref enabled);
         Enabled = enabled;
     }
@@ -463,7 +463,7 @@ internal class PackageMenuCommand : OleMenuCommand, ICommandItem
         try
         {
             PackageMenuCommand command = (PackageMenuCommand)sender;
-            command.Execute(command.commonPackage.CommandManager.GetCommandContext());
+            command.Execute(command.commonPackage.CommandManager.GetCurrentSelectionObject());
         }
         catch (System.Exception ex)
         {
