@@ -98,7 +98,7 @@ public static class PropertyExtensions
     }
 
     /// <summary>
-    /// Registry entries are flattened to their f values.
+    /// Registry entries are flattened to their Label2 values.
     /// </summary>
     public static string[] GetList(this VariableModel.IPropertyContainer property)
     {
@@ -107,7 +107,7 @@ public static class PropertyExtensions
             case VariableModel.IArrayHolder t:
                 return t.Items;
             case VariableModel.IRegistry t:
-                return t.Entries.ArraySelect(v => v.f);
+                return t.Entries.ArraySelect(v => v.Label2);
             default:
                 throw new Exception(String.Format("{0} is not a list property", property));
         }
@@ -122,7 +122,7 @@ public static class PropertyExtensions
                 t.Items = t.Items.EnsureNotNull().Concat(items.EnsureNotNull()).ToArray();
                 break;
             case VariableModel.IRegistry t:
-                t.Load(t.Entries.Select(v => v.f).Concat(items.EnsureNotNull()).ToArray());
+                t.Load(t.Entries.Select(v => v.Label2).Concat(items.EnsureNotNull()).ToArray());
                 break;
             default:
                 throw new Exception(String.Format("{0} is not a list property", property));
@@ -139,7 +139,7 @@ public static class PropertyExtensions
                 break;
             case VariableModel.IRegistry t:
                 // Unlike the array case, a missing item throws.
-                var v = t.Entries.FirstOrDefault(v2 => v2.f == item) ?? throw new Exception("The property value does not contain '" + item + "'");
+                var v = t.Entries.FirstOrDefault(v2 => v2.Label2 == item) ?? throw new Exception("The property value does not contain '" + item + "'");
                 t.Contains(v);
                 break;
             default:
