@@ -126,3 +126,25 @@ public class PropertyPageTests
         Assert.True(choice.ShouldSerializeValue(page));
     }
 }
+
+public class PageRegistryTests
+{
+    [Fact]
+    public void EveryRegisteredPageIsKeyedByItsCategoryAndTitleAndHasItsComRegistration()
+    {
+        var registered = typeof(PageRegistry).GetCustomAttributes(typeof(Microsoft.VisualStudio.Shell.ProvideObjectAttribute), false)
+            .Cast<Microsoft.VisualStudio.Shell.ProvideObjectAttribute>().Select(a => a.ObjectType).ToList();
+
+        foreach (var entry in PageRegistry.PageTypesByName)
+        {
+            var page = (ManagedPropertyPage)Activator.CreateInstance(entry.Value);
+            var info = new Microsoft.VisualStudio.OLE.Interop.PROPPAGEINFO[1];
+            page.GetPageInfo(info);
+            page.CategoryTitle(0, out string category);
+
+            Assert.Equal(category == null ? info[0].pszTitle : category + "\\" + info[0].pszTitle, entry.Key);
+            Assert.Contains(entry.Value, registered);
+        }
+        Assert.Equal(PageRegistry.PageTypesByName.Count, registered.Distinct().Count());
+    }
+}
