@@ -170,7 +170,7 @@ public class DebugSessionModel
 	/// preprocessor macros in it as they are defined at the current location (the program carries
 	/// them when built with -g3). Null when no session translated it.
 	/// </summary>
-	public string d(string expression)
+	public string PreprocessExpression(string expression)
 	{
 		foreach (GdbSession2 session in InnerSessions.OfType<GdbSessionModel>().Select(s => s.Session))
 		{

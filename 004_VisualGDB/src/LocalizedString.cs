@@ -64,7 +64,7 @@ public struct LocalizedString
     {
         try
         {
-            string s = model.d(text);
+            string s = model.PreprocessExpression(text);
             return new LocalizedString(text, s);
         }
         catch
