@@ -207,6 +207,23 @@ int main(void)
     }
 
     [Fact]
+    public void MemoryViewReadsAndWritesTheProgramsMemory()
+    {
+        RunToWorker(WatchFlags.None, stop =>
+        {
+            IDebugMemoryAccessor memory = stop.Model.MemoryManager;
+            Assert.Equal(IntPtr.Size, ((IPageLoader)memory).MaxRetries);
+            var address = new ILoadRequest.DwordAddress(ulong.Parse(stop.Session.EvaluateExpression("(unsigned long)&result", stop.Worker.Id.Number, 0)));
+
+            Assert.Equal(4, memory.WriteMemoryAsync(address, BitConverter.GetBytes(1234), MemoryRequestKind.Memory).Result);
+            Assert.Equal("1234", stop.Session.EvaluateExpression("result", stop.Worker.Id.Number, 0));
+            Assert.Equal(BitConverter.GetBytes(1234), memory.ReadMemoryAsync(address, 4, MemoryRequestKind.Memory).Result.Buffer);
+            // Memory that is not mapped gives no bytes.
+            Assert.Null(memory.ReadMemoryAsync(new ILoadRequest.DwordAddress(0), 4, MemoryRequestKind.Memory).Result.Buffer);
+        });
+    }
+
+    [Fact]
     public void WatchExpressionsAreTranslatedAndCompletedAtAStop()
     {
         RunToWorker(WatchFlags.None, stop =>

@@ -46,6 +46,19 @@ public class DebugSessionModel
 	public IDebugStopModel LastStopModel => _LastStop;
 
 	/// <summary>
+	/// Reads and writes memory through the session of the last stop (else the first session); null
+	/// without a session.
+	/// </summary>
+	public IDebugMemoryAccessor MemoryManager
+	{
+		get
+		{
+			GdbSession2 session = _LastStop?.CurrentThread?.Session ?? InnerSessions.OfType<GdbSessionModel>().FirstOrDefault()?.Session;
+			return session == null ? null : new GdbMemoryAccessor(session);
+		}
+	}
+
+	/// <summary>
 	/// What the stack view asks for at each stop: Hidden loads the frames of the current thread
 	/// (DebugThread.StackFrameLocationsAndFunctionArguments), Locked lists them with their function
 	/// arguments, Selected unwinds them past main. A request added at a stop is served at once.
@@ -201,6 +214,37 @@ public class DebugSessionModel
 		public IBasicCompletionSession TryStartExpressionCompletionSession(ExpressionCompletionSessionRequest request)
 		{
 			return GdbExpressionCompletionSession.TryStart(Session, request.Text, request.CursorPosition);
+		}
+	}
+
+	/// <summary>
+	/// GDB reads and writes the memory at once (GDB answers nothing while the program runs, so the
+	/// reads then come back empty).
+	/// </summary>
+	class GdbMemoryAccessor : IDebugMemoryAccessor, IPageLoader
+	{
+		readonly GdbSession2 _Session;
+
+		public GdbMemoryAccessor(GdbSession2 session)
+		{
+			_Session = session;
+		}
+
+		public int MaxRetries => _Session.PrimitiveTypes.PointerSize;
+
+		static ulong GetAddress(ILoadRequest request)
+		{
+			return (request as ILoadRequest.DwordAddress)?.Address ?? throw new NotSupportedException("Cannot access memory at " + request);
+		}
+
+		public IAsyncOperation<MemoryReadResult> ReadMemoryAsync(ILoadRequest address, int size, MemoryRequestKind kind)
+		{
+			return new CompletedRunningTask<MemoryReadResult>(new MemoryReadResult(_Session.ReadMemory(GetAddress(address), size, out uint bytesRead)));
+		}
+
+		public IAsyncOperation<int> WriteMemoryAsync(ILoadRequest address, byte[] data, MemoryRequestKind kind)
+		{
+			return new CompletedRunningTask<int>(_Session.WriteMemory(GetAddress(address), data, data.Length) ? data.Length : 0);
 		}
 	}
 
