@@ -74,7 +74,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
         try
         {
-            LoadStatus status = j2.c_2().b;
+            Dravidor.GUI.WPF.Basics.BasicStatusMessage status = j2.c_2().b;
             // An existing bar is reused when there is a new status. A null status makes
             // TrySetStatus return false, so the bar is disposed below and no new one is made.
             if (statusBarElement != null && statusBarElement.TrySetStatus(status))
@@ -447,7 +447,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     internal int OpenItemCore(uint itemId, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, ItemOpener.WindowShowMode showBehavior, out IVsWindowFrame ppWindowFrame, ItemOpener.EditorOptions find = null)
     {
-        HierarchyNode zi = GetNodeById(itemId, false);
+        AnalysisResult zi = GetNodeById(itemId, false);
         if (zi == null)
         {
             DocumentRef document = r(itemId);
@@ -715,11 +715,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         }
     }
 
-    public void ForEachDocument(Func<HierarchyNode, bool> func)
+    public void ForEachDocument(Func<AnalysisResult, bool> func)
     {
         // A null func selects every open entry. The ToArray snapshot is needed because saving can
         // change the open documents while the loop runs.
-        foreach (var pair in documentTracker.OpenDocuments.Select(entry => new ContextItemPair<ItemOpener.DocumentEntry, HierarchyNode>(entry, GetNodeById(entry.ItemId, false)))
+        foreach (var pair in documentTracker.OpenDocuments.Select(entry => new ContextItemPair<ItemOpener.DocumentEntry, AnalysisResult>(entry, GetNodeById(entry.ItemId, false)))
             .Where(candidate => func == null || (candidate.Item != null && func(candidate.Item))).ToArray())
         {
             // Entries without a document cookie are skipped.
@@ -779,7 +779,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         return sccManager;
     }
 
-    protected override VsStateIcon GetStateIcon(HierarchyNode i2)
+    protected override VsStateIcon GetStateIcon(AnalysisResult i2)
     {
         IVsSccManager2 manager = GetSccManager(true);
         if (manager == null)
@@ -1016,11 +1016,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     private class StatusBarElement : IVsUIWpfElement, IVsUIElement, IDisposable
     {
-        private LoadStatus status;
+        private Dravidor.GUI.WPF.Basics.BasicStatusMessage status;
         private StatusOverlayTip element;
         private readonly Action<IVsUIElement> onDispose;
 
-        public StatusBarElement(LoadStatus status, Action<IVsUIElement> onDispose)
+        public StatusBarElement(Dravidor.GUI.WPF.Basics.BasicStatusMessage status, Action<IVsUIElement> onDispose)
         {
             this.status = status;
             this.onDispose = onDispose;
@@ -1074,7 +1074,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             onDispose?.Invoke(this);
         }
 
-        public bool TrySetStatus(LoadStatus newStatus)
+        public bool TrySetStatus(Dravidor.GUI.WPF.Basics.BasicStatusMessage newStatus)
         {
             // A null status is refused, so the caller drops this bar instead of showing an empty
             // one.
