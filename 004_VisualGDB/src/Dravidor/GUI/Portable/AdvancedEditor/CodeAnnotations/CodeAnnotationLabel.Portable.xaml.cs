@@ -1,6 +1,5 @@
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.GUI.Portable.AdvancedEditor.Services;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.ObjectSystem.Keyboard;
 using ZalmeZa.Editor.Interfaces;
