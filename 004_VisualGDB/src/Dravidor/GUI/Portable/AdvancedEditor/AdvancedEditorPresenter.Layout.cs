@@ -210,7 +210,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			if (AutoHideVScrollBar && _VerticalScrollBar != null)
 			{
 				bool show = pointerPosition.X >= _RightAutoHideBarTrigger;
-				if (_VerticalScrollBar.IsVisible != show)
+				if ((_VerticalScrollBar.Visibility == Visibility.Visible) != show)
 				{
 					_VerticalScrollBar.SetVisibilityPortable(show);
 					changed = true;
@@ -219,8 +219,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			if (AutoHideHScrollBar && _HorizontalScrollbarTray != null)
 			{
 				bool show = !_HideHorizontalScrollBar && pointerPosition.Y >= _BottomAutoHideBarTrigger;
+				changed |= (_HorizontalScrollbarTray.Control.Visibility == Visibility.Visible) != show;
 				_HorizontalScrollbarTray.ShouldShow = show;
-				changed |= _HorizontalScrollbarTray.Control.IsVisible != show;
 			}
 			if (changed)
 				InvalidateArrange();
@@ -284,7 +284,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			// A single-line editor is one line high (with its padding and bars).
 			if (IsSingleLine)
 			{
-				double bars = _Bars.Where(b => (b.Edge == PortableDirection.Top || b.Edge == PortableDirection.Bottom) && b.Control.IsVisible).Sum(b => b.Control.DesiredSize.Height);
+				double bars = _Bars.Where(b => (b.Edge == PortableDirection.Top || b.Edge == PortableDirection.Bottom) && b.Control.Visibility != Visibility.Collapsed).Sum(b => b.Control.DesiredSize.Height);
 				size.Height = GlyphFactory.LineHeight + Padding.Top + Padding.Bottom + bars;
 			}
 			if (double.IsInfinity(size.Width))
@@ -355,8 +355,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 					_MaxScrollX = summary.MaxScrollLimit;
 					_LinesRendered = summary.LinesRendered;
-					if (_View != null && _LogicalDocumentHeight == 0)
-						_LogicalDocumentHeight = _View.EnumerateLines(null, 0, 1, false).Count();
+					// The document may grow (a log, a terminal), so its length is counted again on
+					// each layout.
+					_LogicalDocumentHeight = _View?.EnumerateLines(null, 0, 1, false).Count() ?? 0;
 					if (_ScrollX > _MaxScrollX)
 						_ScrollX = _MaxScrollX;
 					UpdateScrollBars();
