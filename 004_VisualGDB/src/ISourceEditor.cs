@@ -1,4 +1,4 @@
-public interface ISourceEditor : EditorContext3, ITextBuffer, ILineProvider, System.IDisposable, IChangeNotifier3
+public interface ISourceEditor : EditorContext3, Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer, ILineProvider, System.IDisposable, IChangeNotifier3
 {
     void Initialize();
     /// <summary>

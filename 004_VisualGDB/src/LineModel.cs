@@ -717,7 +717,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 
 	internal abstract class ColumnNode : TokenMark, LineElement, lt2
 	{
-		protected readonly ITextBuffer document;
+		protected readonly Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer document;
 
 		private readonly string text;
 
@@ -775,7 +775,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 
 		public int EndColumn => StartColumn + Width;
 
-		public ColumnNode(ITextBuffer b, string a)
+		public ColumnNode(Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer b, string a)
 		{
 			document = b;
 			if (b is DocumentRenderer renderer)

@@ -55,7 +55,7 @@ public class RegexEditorViewModel : ObservableBase
 	private string _testSummary = "View regex matches";
 	private readonly NodeStore<ParsedMessageNode> _parsedMessageTree = new();
 
-	public ITextBuffer TestLines => _linesView;
+	public Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer TestLines => _linesView;
 
 	public string TestSummary
 	{

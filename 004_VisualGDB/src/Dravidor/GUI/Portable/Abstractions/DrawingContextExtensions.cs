@@ -16,5 +16,15 @@ namespace Dravidor.GUI.Portable.Abstractions
 				y = Math.Floor(y) + 0.5;
 			context.DrawLine(pen, new Point(x1, y), new Point(x2, y));
 		}
+
+		/// <summary>
+		/// A vertical line from y1 to y2 at x, snapped like DrawHorizontalLine.
+		/// </summary>
+		public static void DrawVerticalLine(this DrawingContext context, Pen pen, double x, double y1, double y2, bool snapToPixels = true)
+		{
+			if (snapToPixels)
+				x = Math.Floor(x) + 0.5;
+			context.DrawLine(pen, new Point(x, y1), new Point(x, y2));
+		}
 	}
 }
