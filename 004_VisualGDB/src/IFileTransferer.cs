@@ -1,3 +1,5 @@
+using System;
+
 /// <summary>
 /// The file system of a command target (this computer or a remote host), seen through paths of
 /// that target.
@@ -15,4 +17,9 @@ public interface IFileTransferer : ISshConnection
 	/// </summary>
 	void DeleteFile(string path);
 	RemoteFileInfo GetFileInfo(string path);
+	/// <summary>
+	/// Sets when the file was last written (UTC), as a copy keeps the time of its source; throws
+	/// on failure.
+	/// </summary>
+	void SetModifiedTime(string path, DateTime modifiedTime);
 }

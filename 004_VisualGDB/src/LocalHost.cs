@@ -18,7 +18,9 @@ public class LocalHost : IFileTransferer
 
 	public void DeleteFile(string path) => File.Delete(path);
 
-	public RemoteFileInfo GetFileInfo(string path) => new RemoteFileInfo { ModifiedTime = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue };
+	public RemoteFileInfo GetFileInfo(string path) => File.Exists(path) ? new RemoteFileInfo { ModifiedTime = File.GetLastWriteTimeUtc(path), Size = new FileInfo(path).Length } : new RemoteFileInfo { ModifiedTime = DateTime.MinValue };
+
+	public void SetModifiedTime(string path, DateTime modifiedTime) => File.SetLastWriteTimeUtc(path, modifiedTime);
 
 	public void RunScriptFile(string path, Action<string, SwitchState> onLine)
 	{

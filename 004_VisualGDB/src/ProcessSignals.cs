@@ -460,12 +460,12 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       AppendLogLine("Environment: " + (action.Environment == null ? "(empty)" : action.Environment.ToString()), OutputLineType.Raw);
   }
 
-  private static rd2.FileInfoCache GetDiff(CommandRunner2 src, string srcPath)
+  private static FileStamp GetDiff(CommandRunner2 src, string srcPath)
   {
     if(src != null)
-      return ug2.b(src.controller, srcPath);
+      return FileStamp.Read(src.controller, srcPath);
     else
-      return ug2.b(LocalHost.Instance, srcPath);
+      return FileStamp.Read(LocalHost.Instance, srcPath);
   }
 
   void RunFileTransferAction(VisualGDBProjectHelpers.FileTransferAction action)
@@ -502,7 +502,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
         AppendLogLine($"{action.DestinationFilePath} already exists. Skipping...", OutputLineType.Info);
         return;
       }
-      else if(action.OverwriteTrigger == QuickSyncOverwriteTrigger.Stat && srcDiff.a(dstDiff))
+      else if(action.OverwriteTrigger == QuickSyncOverwriteTrigger.Stat && srcDiff.Matches(dstDiff))
       {
         AppendLogLine($"{action.DestinationFilePath} matches {action.SourceFilePath}. Skipping...", OutputLineType.Info);
         return;
@@ -572,9 +572,9 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     if(srcDiff != null)
     {
       if(dstHost != null)
-        dstHost.controller.d_2(action.DestinationFilePath, srcDiff.b);
+        dstHost.controller.SetModifiedTime(action.DestinationFilePath, srcDiff.ModifiedTime);
       else
-        LocalHost.Instance.d_2(action.DestinationFilePath, srcDiff.b);
+        LocalHost.Instance.SetModifiedTime(action.DestinationFilePath, srcDiff.ModifiedTime);
     }
   }
 

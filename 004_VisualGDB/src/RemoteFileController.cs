@@ -25,16 +25,30 @@ public class RemoteFileController : IFileTransferer
 
 	public void DeleteFile(string path) => _Runner.RunCommandChecked("rm", "-f " + Quote(path));
 
+	static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
 	/// <summary>
-	/// The modification time comes from stat (seconds since 1970, UTC).
+	/// The modification time and size come from stat (seconds since 1970, UTC; bytes).
 	/// </summary>
 	public RemoteFileInfo GetFileInfo(string path)
 	{
-		var result = _Runner.RunCommand("stat", "-c %Y " + Quote(path));
-		long seconds;
-		if (result.ExitCode != 0 || result.OutputLines == null || result.OutputLines.Count == 0 || !long.TryParse(result.OutputLines[0].Trim(), out seconds))
+		var result = _Runner.RunCommand("stat", "-c '%Y %s' " + Quote(path));
+		long seconds, size = 0;
+		string[] fields = result.OutputLines != null && result.OutputLines.Count > 0 ? result.OutputLines[0].Trim().Split(' ') : new string[0];
+		if (result.ExitCode != 0 || fields.Length == 0 || !long.TryParse(fields[0], out seconds))
 			return new RemoteFileInfo { ModifiedTime = DateTime.MinValue };
-		return new RemoteFileInfo { ModifiedTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds) };
+		if (fields.Length > 1)
+			long.TryParse(fields[1], out size);
+		return new RemoteFileInfo { ModifiedTime = UnixEpoch.AddSeconds(seconds), Size = size };
+	}
+
+	/// <summary>
+	/// touch -d @seconds: the time is kept to the second, as stat reports it.
+	/// </summary>
+	public void SetModifiedTime(string path, DateTime modifiedTime)
+	{
+		long seconds = (long)(modifiedTime.ToUniversalTime() - UnixEpoch).TotalSeconds;
+		_Runner.RunCommandChecked("touch", "-m -d @" + seconds + " " + Quote(path));
 	}
 
 	public void RunScriptFile(string path, Action<string, SwitchState> onLine)

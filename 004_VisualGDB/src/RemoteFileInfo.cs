@@ -9,4 +9,8 @@ public struct RemoteFileInfo
 	/// When the file was last written (UTC); DateTime.MinValue when the file does not exist.
 	/// </summary>
 	public DateTime ModifiedTime;
+	/// <summary>
+	/// The length in bytes (0 when the file does not exist).
+	/// </summary>
+	public long Size;
 }
