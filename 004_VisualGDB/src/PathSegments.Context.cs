@@ -91,6 +91,14 @@ internal partial class PathSegments : ProjectContext4
 	/// </summary>
 	public EventWaitHandle StopEvent => Output?.GetStopEvent();
 
+	DownloadOptions _VolatileCache;
+
+	/// <summary>
+	/// Where uploads that use a local cache (QuickSyncOverwriteTrigger.LocalCache) remember what
+	/// they sent: one file for each pair of local and remote directories.
+	/// </summary>
+	public DownloadOptions VolatileCache => _VolatileCache ?? (_VolatileCache = new DownloadOptions(System.IO.Path.Combine(AppHost.CacheRoot, "SourceTransfers")));
+
 	/// <summary>
 	/// A command runner for the host: this computer when the host is not set, an SSH host through
 	/// the context's connections otherwise. A lightweight runner suits short commands.

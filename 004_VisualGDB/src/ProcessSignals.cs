@@ -120,7 +120,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     else if(action is CommandLineAction ac1)
       RunCommandLine(ac1.ExpandVariables(CurrentEnvironment, true), 0);
     else if(action is SourceTransferAction st)
-      RunSourceTransferAction(CurrentEnvironment.c(st));
+      RunSourceTransferAction(st.ExpandVariables(CurrentEnvironment));
     else if(action is CreateTarballAction ta)
       RunCreateTarballAction(ta.ExpandVariables(CurrentEnvironment));
     else if(action is FileTransferAction fa)
@@ -315,7 +315,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       throw new Exception($"Error: no host specified for the following action: {action}");
 
     var req = action.ToQuickSyncRequest(null);
-    var report = host.SyncDirectoriesReported(new QuickSyncRequest[] { req }, this, _ctx.i1, DownloadOptions.g.c, null);
+    var report = host.SyncDirectoriesReported(new QuickSyncRequest[] { req }, this, _ctx.VolatileCache, DownloadOptions.g.c, null);
     AppendLogLine(report.ToString(), OutputLineType.Info);
   }
 
@@ -336,7 +336,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       Trigger = ManagedLibSSH2.QuickSync.QuickSyncOverwriteTrigger.Always
     };
 
-    var report = host.SyncDirectoriesReported(new QuickSyncRequest[] { req }, this, _ctx.i1, DownloadOptions.g.c, ReportSyncProgress);
+    var report = host.SyncDirectoriesReported(new QuickSyncRequest[] { req }, this, _ctx.VolatileCache, DownloadOptions.g.c, ReportSyncProgress);
     AppendLogLine(report.ToString(), OutputLineType.Info);
   }
 

@@ -10,7 +10,7 @@ namespace VisualGDBProjectHelpers
 	/// are stored in XML, so every kind is named here.
 	/// </summary>
 	[XmlInclude(typeof(CommandLineAction)), XmlInclude(typeof(SetVariableFromCommandAction)), XmlInclude(typeof(SetVariableFromExpression)),
-	 XmlInclude(typeof(FileTransferAction)), XmlInclude(typeof(DirectoryTransferAction)), XmlInclude(typeof(CreateTarballAction)),
+	 XmlInclude(typeof(FileTransferAction)), XmlInclude(typeof(SourceTransferAction)), XmlInclude(typeof(DirectoryTransferAction)), XmlInclude(typeof(CreateTarballAction)),
 	 XmlInclude(typeof(SetVariableFromFileAction)), XmlInclude(typeof(DelayAction)), XmlInclude(typeof(ScriptAction)),
 	 XmlInclude(typeof(ExternalActionListReference)), XmlInclude(typeof(AndroidCommandLineAction)), XmlInclude(typeof(AndroidFileTransferAction)),
 	 XmlInclude(typeof(AndroidDirectoryTransferAction)), XmlInclude(typeof(AndroidSourceTransferAction))]
