@@ -591,9 +591,9 @@ class ProjectConfiguration:PathSegments
 		if (string.IsNullOrEmpty(rel))
 			rel=".";
 		bool isSelectorPath = false;
-		// The path equal to AppHost.p is never classified as project-relative, even when it lies
+		// The local application data directory itself is never classified as project-relative, even when it lies
 		// under the project.
-		if(NativePath.ArePathsEqual(fullPath,AppHost.p))
+		if(NativePath.ArePathsEqual(fullPath,AppHost.LocalAppDataDirectory))
 			isSelectorPath=true;
 
 		if (NativePath.ArePathsEqual(fullPath, toolchainDir) && !(ProjectSubsystem is OtherSubsystem))
