@@ -9,8 +9,10 @@ using Xunit;
 
 /// <summary>
 /// The IDE's debugger model over a GDB session of Debian's gdb: the threads of a stop, their call
-/// stacks, the thread the debugger shows, and expressions translated through it.
+/// stacks (for the thread view and the stack view), the thread the debugger shows, and expressions
+/// translated and completed through it.
 /// </summary>
+[Collection("AppHost")]
 public class DebugSessionModelTests : IDisposable
 {
     const string Program = @"
@@ -60,48 +62,76 @@ int main(void)
         };
     }
 
-    [Fact]
-    public void ListsThreadsAndFramesOfAStopAndTranslatesExpressionsAtIt()
+    /// <summary>
+    /// The model over a GDB session stopped where the worker thread starts.
+    /// </summary>
+    class Stop
     {
-        var session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns());
-        var model = new DebugSessionModel();
-        model.Attach(session);
-        var events = new List<FlagEventArgs>();
-        var contextEvent = new AutoResetEvent(false);
-        model.DebugContextEvent += (s, e) => { lock (events) events.Add(e); contextEvent.Set(); };
+        public DebugSessionModel Model;
+        public GdbSession2 Session;
+        public DebugThread Worker, Main;
+        public readonly List<FlagEventArgs> Events = new List<FlagEventArgs>();
+        public readonly AutoResetEvent ContextEvent = new AutoResetEvent(false);
+        public readonly List<SessionEventArgs> Lifecycle = new List<SessionEventArgs>();
+        public readonly ManualResetEvent SessionEnded = new ManualResetEvent(false);
+    }
 
-        using (var gdb = new RunOptions("gdb", "-q -nx --interpreter=mi2", dir, null, session, null, RunOptions.OutputFraming.Lines, null, null))
+    void RunToWorker(WatchFlags stackViewRequests, Action<Stop> body, string breakAt = "worker")
+    {
+        var previousRunner = AppHost.ActionRunner;
+        AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, null);
+        var stop = new Stop { Session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns()), Model = new DebugSessionModel() };
+        stop.Model.DebugLifecycleEvent += (s, e) => { stop.Lifecycle.Add(e); if (e is SessionEventArgs.ResponseReceived) stop.SessionEnded.Set(); };
+        stop.Model.DebugContextEvent += (s, e) => { lock (stop.Events) stop.Events.Add(e); stop.ContextEvent.Set(); };
+        stop.Model.Attach(stop.Session);
+        stop.Model.DebuggerRequests = stackViewRequests;
+        try
         {
-            gdb.Start();
-            Assert.True(session.AttachTransport(gdb, true));
-            Assert.True(session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
-            Assert.NotNull(session.Options.SetBreakpointByLocation("worker"));
-            Assert.Same(session, Assert.Single(model.InnerSessions));
+            using (var gdb = new RunOptions("gdb", "-q -nx --interpreter=mi2", dir, null, stop.Session, null, RunOptions.OutputFraming.Lines, null, null))
+            {
+                gdb.Start();
+                Assert.True(stop.Session.AttachTransport(gdb, true));
+                Assert.True(stop.Session.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+                Assert.NotNull(stop.Session.Options.SetBreakpointByLocation(breakAt));
+                string error;
+                Assert.True(stop.Session.Run(out error), error);
+                Assert.True(WaitFor(stop.Events, stop.ContextEvent, e => e is FlagEventArgs.Empty2), "no stop reported");
+                if (breakAt == "worker")
+                {
+                    stop.Worker = stop.Model.LastStopModel.CurrentThread;
+                    stop.Main = stop.Model.LastStopModel.Threads.Single(t => t != stop.Worker);
+                }
+                body(stop);
+            }
+        }
+        finally
+        {
+            AppHost.ActionRunner = previousRunner;
+        }
+    }
 
-            string error;
-            Assert.True(session.Run(out error), error);
-            Assert.True(WaitFor(events, contextEvent, e => e is FlagEventArgs.Empty2), "no stop reported");
-
+    [Fact]
+    public void ThreadViewListsTheThreadsOfAStopWithTheirFramesAndActivatesOne()
+    {
+        RunToWorker(WatchFlags.None, stop =>
+        {
             // Both threads are listed; the worker, which hit the breakpoint, is the current one.
-            IDebugStopModel stop = model.LastStopModel;
-            Assert.Equal(2, stop.Threads.Length);
-            DebugThread worker = stop.CurrentThread;
-            Assert.Equal("2", worker.Id.UserVisibleID);
-            Assert.Equal("worker", worker.LocationInfo.Summary);
-            DebugThread main = stop.Threads.Single(t => t != worker);
-            Assert.Equal("1", main.Id.UserVisibleID);
-            Assert.Equal("prog", main.Id.Name);
+            Assert.Equal(2, stop.Model.LastStopModel.Threads.Length);
+            Assert.Equal("2", stop.Worker.Id.UserVisibleID);
+            Assert.Equal("worker", stop.Worker.LocationInfo.Summary);
+            Assert.Equal("1", stop.Main.Id.UserVisibleID);
+            Assert.Equal("prog", stop.Main.Id.Name);
 
-            // A view that needs the worker's frames asks for them; the stack view's filter works on
-            // their descriptions.
+            // The view asks for a thread's frames when it is expanded; the stack view's filter works
+            // on their descriptions.
             var framesLoaded = new ManualResetEvent(false);
             ThreadInfoEventArgs loaded = null;
-            worker.InfoChanged += (s, e) => { loaded = e; framesLoaded.Set(); };
-            Assert.Null(worker.CallStack);
-            worker.RequestedFields |= AccessFlags.Enabled;
+            stop.Worker.InfoChanged += (s, e) => { loaded = e; framesLoaded.Set(); };
+            Assert.Null(stop.Worker.CallStack);
+            stop.Worker.RequestedFields |= AccessFlags.Enabled;
             Assert.True(framesLoaded.WaitOne(20000), "no frames loaded");
             Assert.Equal(ThreadInfoChangeFlags.CallStack, loaded.Fields);
-            DebugStackFrame top = worker.CallStack[0];
+            DebugStackFrame top = stop.Worker.CallStack[0];
             Assert.Equal("worker", top.FunctionName);
             Assert.Equal(Path.Combine(dir, "prog.c") + ":7", top.File.ToString());
             Assert.Equal("worker(arg = 0x7) Line 7", top.Description);
@@ -109,23 +139,127 @@ int main(void)
             Assert.True(wrapper.ApplyFilter("WORK"));
             Assert.False(wrapper.ApplyFilter("main"));
 
-            // A macro is expanded as GDB knows it at the stop; an expression without one keeps
-            // no translation.
-            LocalizedString square = LocalizedString.Translate("SQUARE(n)", model);
+            // Activating the main thread selects it in GDB too.
+            stop.Main.Activate();
+            Assert.Same(stop.Main, stop.Model.LastStopModel.CurrentThread);
+            Assert.Contains(stop.Events, e => e is FlagEventArgs.FlagChanged f && f.Flag);
+            Assert.Contains("current-thread-id=\"1\"", stop.Session.ExecuteMi("-thread-info").ResultLine);
+        });
+    }
+
+    [Fact]
+    public void ThreadViewFollowsThreadsStartingAndExitingWhileTheProgramRuns()
+    {
+        RunToWorker(WatchFlags.None, stop =>
+        {
+            IDebugStopModel atMain = stop.Model.LastStopModel;
+            DebugThread main = Assert.Single(atMain.Threads);
+            var changes = new List<ItemsEventArgs<DebugThread>.ItemsReplacedEventArgs>();
+            atMain.ThreadsChanged += (s, e) => changes.Add((ItemsEventArgs<DebugThread>.ItemsReplacedEventArgs)e);
+            stop.Model.ContinuousExecutionRequests = WatchFlags.Modified;
+
+            // The worker starts while the program runs to its breakpoint.
+            Assert.NotNull(stop.Session.Options.SetBreakpointByLocation("worker"));
+            string error;
+            Assert.True(stop.Session.TryContinue(out error), error);
+            Assert.True(WaitFor(stop.Events, stop.ContextEvent, e => e is FlagEventArgs.Empty2), "no stop reported");
+            var started = Assert.Single(changes);
+            Assert.Null(started.OldItems);
+            Assert.Equal("2", Assert.Single(started.NewItems).Id.UserVisibleID);
+            Assert.Equal(new[] { main, started.NewItems[0] }, atMain.Threads);
+
+            // The worker exits, then the main thread, as the program runs on to its end.
+            IDebugStopModel atWorker = stop.Model.LastStopModel;
+            DebugThread worker = atWorker.CurrentThread;
+            var exits = new List<ItemsEventArgs<DebugThread>.ItemsReplacedEventArgs>();
+            atWorker.ThreadsChanged += (s, e) => exits.Add((ItemsEventArgs<DebugThread>.ItemsReplacedEventArgs)e);
+            Assert.True(stop.Session.TryContinue(out error), error);
+            Assert.True(WaitFor(stop.Events, stop.ContextEvent, e => e is FlagEventArgs.Cleared && stop.Model.LastStopModel == null), "no exit reported");
+            Assert.Equal(2, exits.Count);
+            Assert.Same(worker, Assert.Single(exits[0].OldItems));
+            Assert.Null(exits[0].NewItems);
+            Assert.Equal("1", Assert.Single(exits[1].OldItems).Id.UserVisibleID);
+            Assert.Empty(atWorker.Threads);
+        }, "main");
+    }
+
+    [Fact]
+    public void StackViewGetsTheFramesOfTheCurrentThreadAtEachStop()
+    {
+        RunToWorker(WatchFlags.Hidden, stop =>
+        {
+            // Without function arguments first; asking for them lists the frames again.
+            Assert.True(WaitUntil(() => stop.Worker.StackFrameLocationsAndFunctionArguments != null), "no stack view frames");
+            Assert.Equal("worker() Line 7", stop.Worker.StackFrameLocationsAndFunctionArguments[0].Description);
+            Assert.Null(stop.Worker.Status);
+            Assert.Null(stop.Main.StackFrameLocationsAndFunctionArguments);
+            var stackLoaded = new ManualResetEvent(false);
+            stop.Worker.InfoLoaded += (s, e) => { if (e.Fields == ThreadInfoChangeFlags.StackLocationsAndVariables) stackLoaded.Set(); };
+            stop.Model.DebuggerRequests |= WatchFlags.Locked;
+            Assert.True(stackLoaded.WaitOne(20000), "no frames with arguments");
+            Assert.Equal("worker(arg = 0x7) Line 7", stop.Worker.StackFrameLocationsAndFunctionArguments[0].Description);
+
+            // The thread activated next is the one shown.
+            stop.Main.Activate();
+            Assert.True(WaitUntil(() => stop.Main.StackFrameLocationsAndFunctionArguments != null), "no stack view frames of the activated thread");
+            Assert.Contains(stop.Main.StackFrameLocationsAndFunctionArguments, f => f.FunctionName == "main");
+        });
+    }
+
+    [Fact]
+    public void WatchExpressionsAreTranslatedAndCompletedAtAStop()
+    {
+        RunToWorker(WatchFlags.None, stop =>
+        {
+            // A macro is expanded as GDB knows it at the stop; an expression without one keeps no
+            // translation.
+            LocalizedString square = LocalizedString.Translate("SQUARE(n)", stop.Model);
             Assert.Equal("SQUARE(n)", square.Original);
             Assert.Equal("((n) * (n))", square.Text);
-            Assert.Null(LocalizedString.Translate("n", model).Translation);
+            Assert.Null(LocalizedString.Translate("n", stop.Model).Translation);
 
-            // Activating the main thread selects it in GDB too.
-            main.Activate();
-            Assert.Same(main, model.LastStopModel.CurrentThread);
-            Assert.Contains(events, e => e is FlagEventArgs.FlagChanged f && f.Flag);
-            Assert.Contains("current-thread-id=\"1\"", session.ExecuteMi("-thread-info").ResultLine);
+            // The word under the caret is completed from the program's symbols.
+            int caret = 7;
+            var completion = GardaTec.Debugging.ToolWindows.ExpressionCompletionHelper.StartCompletionSession(true, stop.Model, false, null, "n + res", ref caret, 's');
+            Assert.NotNull(completion);
+            WaitUntil(() => completion.FilteredSuggestions != null);
+            var suggestion = Assert.Single(completion.FilteredSuggestions, c => c.RawValue == "result");
+            string text = "n + res";
+            completion.Commit(ref text, ref caret, suggestion, '\t');
+            Assert.Equal("n + result", text);
+            Assert.Equal(10, caret);
+            caret = 3;
+            Assert.Null(GardaTec.Debugging.ToolWindows.ExpressionCompletionHelper.StartCompletionSession(true, stop.Model, false, null, "zzq", ref caret, 'q'));
+        });
+    }
+
+    [Fact]
+    public void ModelFollowsItsSessionFromAttachToEnd()
+    {
+        RunToWorker(WatchFlags.None, stop =>
+        {
+            InnerDebugSessionModel inner = Assert.Single(stop.Model.InnerSessions);
+            Assert.IsType<SessionEventArgs.Opened>(stop.Lifecycle[0]);
+            Assert.Same(inner, Assert.IsType<SessionEventArgs.RequestReceived>(stop.Lifecycle[1]).Request);
 
             // Resuming clears the context; the program's exit ends the stop model.
-            Assert.True(session.TryContinue(out error), error);
-            Assert.True(WaitFor(events, contextEvent, e => e is FlagEventArgs.Cleared && model.LastStopModel == null), "no exit reported");
-        }
+            string error;
+            Assert.True(stop.Session.TryContinue(out error), error);
+            Assert.True(WaitFor(stop.Events, stop.ContextEvent, e => e is FlagEventArgs.Cleared && stop.Model.LastStopModel == null), "no exit reported");
+
+            // GDB's end ends the session under the model.
+            stop.Session.ExecuteMi("-gdb-exit");
+            Assert.True(stop.SessionEnded.WaitOne(20000), "no session end reported");
+            Assert.Same(inner, ((SessionEventArgs.ResponseReceived)stop.Lifecycle.Last()).Response);
+            Assert.Empty(stop.Model.InnerSessions);
+        });
+    }
+
+    static bool WaitUntil(Func<bool> condition)
+    {
+        for (int i = 0; i < 200 && !condition(); i++)
+            Thread.Sleep(100);
+        return condition();
     }
 
     static bool WaitFor(List<FlagEventArgs> events, AutoResetEvent signal, Func<FlagEventArgs, bool> condition)

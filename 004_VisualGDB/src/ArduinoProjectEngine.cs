@@ -342,7 +342,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         string directory;
         // Sketch targets build in the sketch folder; libraries build in their own source
         // directory, falling back to the sketch folder.
-        if (target is NodeContext)
+        if (target is SketchTarget)
             directory = ProjectPaths.BaseDirectory;
         else if (target is LibraryNode library)
             directory = library.Extension?.Library?.SourceDirectory ?? ProjectPaths.BaseDirectory;
@@ -356,7 +356,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
     public override void AddNewItems(object context, List<AddNewProjectItemWindow.Item> items)
     {
-        if (context is NodeContext)
+        if (context is SketchTarget)
             items.Insert(0, new AddNewProjectItemWindow.Item { Name = "Arduino Sketch File", FileNameBase = "Sketch.ino", Type = AddNewProjectItemWindow.ItemType.ArduinoFile });
         base.AddNewItems(context, items);
     }
@@ -390,7 +390,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         if (context == null)
             throw new Exception("Invalid or missing Arduino target group");
 
-        return new NodeContext(context, context.PrimaryTarget ?? throw new Exception("Arduino code model is missing the primary target"), ProjectSettings.SavedFileName);
+        return new SketchTarget(context, context.PrimaryTarget ?? throw new Exception("Arduino code model is missing the primary target"), ProjectSettings.SavedFileName);
     }
 
     protected override bool IsComponentFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node)
@@ -436,7 +436,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
     protected override SourceItemNode CreateTargetNode(BuildTarget2 target)
     {
-        if (target is NodeContext context)
+        if (target is SketchTarget context)
             return new ArduinoSketchNode(this, context);
         return base.CreateTargetNode(target);
     }
@@ -486,7 +486,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     public override string GetDisplayPath(object item)
     {
         var file = item as SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode;
-        if (file != null && file.Owner is NodeContext)
+        if (file != null && file.Owner is SketchTarget)
             return new FolderInfo(ProjectPaths.SourceDirectory, PathKind.Default).GetItem(file.DisplayName).DisplayPath;
         return base.GetDisplayPath(item);
     }
@@ -551,7 +551,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
             return false;
         }
 
-        if (target is NodeContext)
+        if (target is SketchTarget)
         {
             folder = ProjectModeSettings.RootSketchFolder;
             return true;
@@ -1036,7 +1036,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 new ResponseFileExpander().ExpandResponseFiles(model);
 
                 var result = new ProjectNodeContext(model);
-                result.RootFolder = new FolderInfo(((ProjectContext4)Context).ProjectDirectory, PathKind.Default);
+                result.Folder = new FolderInfo(((ProjectContext4)Context).ProjectDirectory, PathKind.Default);
 
                 string outputFile = null;
                 List<string> linkerArgs = KeyValueSplitter.SplitArguments(model.LinkerCommandLine);
@@ -1107,9 +1107,9 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 {
                     LinkerArguments = linkerArgs.ToArray(),
                     IsLibrary = false,
-                    Output = result.RootFolder.GetItem(StripQuotes(outputFile)),
-                    Inputs = CreateSketchInputs(result.RootFolder, model.Sketch.Invocations.First(), model) ?? new List<CodeModel2.InputInfo>(),
-                    Extension = new SketchFileSet { Files = owner.ProjectModeSettings.OtherFiles.Select(f => result.RootFolder.GetItem(f)).ToArray() }
+                    Output = result.Folder.GetItem(StripQuotes(outputFile)),
+                    Inputs = CreateSketchInputs(result.Folder, model.Sketch.Invocations.First(), model) ?? new List<CodeModel2.InputInfo>(),
+                    Extension = new SketchFileSet { Files = owner.ProjectModeSettings.OtherFiles.Select(f => result.Folder.GetItem(f)).ToArray() }
                 };
 
                 // Invocations after the first are added only when their source exists under the
@@ -1118,11 +1118,11 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 {
                     try
                     {
-                        var source = result.RootFolder.GetItem(owner.ProjectModeSettings.SketchSubdirectory + "/" + PathUtil2.ToFullPath(invocation.InputFile));
+                        var source = result.Folder.GetItem(owner.ProjectModeSettings.SketchSubdirectory + "/" + PathUtil2.ToFullPath(invocation.InputFile));
                         if (!File.Exists(source.FullPath))
                             continue;
 
-                        var sourceFile = new CodeModel2.SourceFileInfo(source, result.RootFolder.GetItem(invocation.InputFile + ".o"), invocation.Arguments);
+                        var sourceFile = new CodeModel2.SourceFileInfo(source, result.Folder.GetItem(invocation.InputFile + ".o"), invocation.Arguments);
                         sketchTarget.Inputs.Add(new CodeModel2.InputInfo(sourceFile));
                     }
                     catch (Exception ex)
@@ -1230,7 +1230,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 // and extra files, so the project tree stays usable and the error, along with any
                 // outdated packages, can be shown in the top bar.
                 var errorResult = new ProjectNodeContext(null);
-                errorResult.RootFolder = new FolderInfo(((ProjectContext4)Context).ProjectDirectory, PathKind.Default);
+                errorResult.Folder = new FolderInfo(((ProjectContext4)Context).ProjectDirectory, PathKind.Default);
                 errorResult.Error = ex;
 
                 try
@@ -1249,9 +1249,9 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                 {
                     LinkerArguments = new string[0],
                     IsLibrary = false,
-                    Output = errorResult.RootFolder.GetItem(GetDefaultOutputFile()),
-                    Inputs = CreateSketchInputs(errorResult.RootFolder, null, null) ?? new List<CodeModel2.InputInfo>(),
-                    Extension = new SketchFileSet { Files = owner.ProjectModeSettings.OtherFiles.Select(f => errorResult.RootFolder.GetItem(f)).ToArray() }
+                    Output = errorResult.Folder.GetItem(GetDefaultOutputFile()),
+                    Inputs = CreateSketchInputs(errorResult.Folder, null, null) ?? new List<CodeModel2.InputInfo>(),
+                    Extension = new SketchFileSet { Files = owner.ProjectModeSettings.OtherFiles.Select(f => errorResult.Folder.GetItem(f)).ToArray() }
                 };
 
                 errorResult.CodeModel = new CodeModel2();
