@@ -12,8 +12,21 @@ using ZalmeZa.Building;
 /// </summary>
 public class LocalFileSystem : ConnectionTarget
 {
+	/// <summary>
+	/// An action with no program is a shell command line (as an SSH host runs it): here it runs
+	/// under /bin/sh -c.
+	/// </summary>
+	static void ShellLineToCommand(ref string command, ref string arguments)
+	{
+		if (!string.IsNullOrEmpty(command) || string.IsNullOrEmpty(arguments))
+			return;
+		command = "/bin/sh";
+		arguments = "-c '" + arguments.Replace("'", "'\\''") + "'";
+	}
+
 	public CommandChannel StartProcess(ILineListener listener, string command, string arguments, string workingDirectory, ZalmeZa.Commands.ExpandedEnvironment environment, CommandFlags flags)
 	{
+		ShellLineToCommand(ref command, ref arguments);
 		var process = new RunOptions(command, arguments, workingDirectory, environment, listener, null, RunOptions.OutputFraming.Lines, null, null);
 		try
 		{
@@ -29,6 +42,7 @@ public class LocalFileSystem : ConnectionTarget
 
 	public IPipedProcess StartPipeProcess(DeviceTarget target, string command, string arguments, string workingDirectory, ZalmeZa.Commands.ExpandedEnvironment environment, CommandFlags flags)
 	{
+		ShellLineToCommand(ref command, ref arguments);
 		var process = new RunOptions(command, arguments, workingDirectory, environment, target, RunOptions.Flags.Default);
 		try
 		{

@@ -63,24 +63,25 @@ internal class ValgrindAnalyzer : ProfilerSessionBase
 
     /// <summary>
     /// Splits the analyzer output into messages at the vgdb "action on error" marker, removes the
-    /// "==pid==" prefixes and "Continuing" lines, and queues each message.
+    /// "==pid==" prefixes and "Continuing" lines, and queues each message. Lines end in "\n" or,
+    /// from a terminal, in "\r\n".
     /// </summary>
     private void ProcessValgrindOutput(string data, SwitchState state)
     {
         try
         {
-            _MessageBuilder.Append(data);
+            _MessageBuilder.Append(data).Replace("\r\n", "\n");
 
             for (; ; )
             {
                 string messages = _MessageBuilder.ToString();
-                int lastSep = messages.IndexOf("(action on error) vgdb me ... \r\n");
+                int lastSep = messages.IndexOf("(action on error) vgdb me ... \n");
                 if (lastSep == -1)
                     break;
 
                 // Only the consumed part is removed, so a partial message stays buffered until
                 // more output arrives.
-                _MessageBuilder.Remove(0, lastSep + "(action on error) vgdb me ... \r\n".Length);
+                _MessageBuilder.Remove(0, lastSep + "(action on error) vgdb me ... \n".Length);
 
                 string[] lines = messages.Substring(0, lastSep).Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 StringBuilder builder = new StringBuilder();
