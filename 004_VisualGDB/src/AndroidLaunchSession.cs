@@ -141,7 +141,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 
 	public bool IsEnabled => false;
 
-	public event TargetCreatedHandler StateChanged;
+	public event StateChangedHandler StateChanged;
 
 	public AndroidLaunchSession(PathSegments paths, AndroidDebugSubsystemSettings settings, GDBSessionLaunchOptions launchOptions, LaunchTarget target, ApkLocator apkLocator, string standaloneExecutable, int userId)
 		: base(paths)
@@ -976,7 +976,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		launcherClient = null;
 	}
 
-	public void LoadProfile(DebugProfile profile)
+	public void LoadProfile(DebugSessionBase.LaunchRequest profile)
 	{
 		if (!string.IsNullOrEmpty(standaloneExecutable))
 		{

@@ -106,7 +106,7 @@ class KextDebugSession : IDebugCustomizationService, IDisposable
 
 	public bool IsEnabled { get { return false; } }
 
-	public event GDBEngineHandler StateChanged;
+	public event StateChangedHandler StateChanged;
 
 	public void ApplySettings(VisualGDB.Backend.Subsystems.Settings.DebugCustomizationSettings debugCustomization, bool shouldProgramFlash)
 	{
