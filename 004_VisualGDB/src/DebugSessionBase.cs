@@ -410,24 +410,26 @@ internal class DebugSessionBase : da5, IDisposable
 
 		RunStartupCommands(DebugSettings?.AdditionalStartupCommands?.GDBPreStartupCommands);
 		ConfigureDebugger();
-		SetupTerminal(GdbRunner, action.Environment);
 
 		string program = DebuggedProgram;
-		var loaded = session.ExecuteMi("-file-exec-and-symbols " + QuoteArgument(program));
-		if (!loaded.Succeeded)
-			throw new Exception("Cannot load " + program + ": " + loaded.ErrorMessage);
-
 		_Profiler = CreateProfiler();
 		if (_Profiler != null)
 		{
-			// The analyzer starts the program stopped before its first instruction; its vgdb
-			// serves GDB in place of a gdbserver.
+			// The analyzer starts the program stopped before its first instruction, with a
+			// console of its own; its vgdb serves GDB in place of a gdbserver.
 			var vgdb = _Profiler.CreateVgdbCommand(Context.TargetHost, null, program, null, action.Environment, Context);
 			var console = new bh5 { d_4 = "vgdb" };
 			GdbServer = new GdbServerInstance { ServerProcess = console };
 			TargetRunner.StartPipedProcessFromAction(console, vgdb, CommandFlags.Asynchronous);
-			_Profiler.AttachHandlers(session, Context);
 		}
+		SetupTerminal(GdbRunner, action.Environment);
+
+		var loaded = session.ExecuteMi("-file-exec-and-symbols " + QuoteArgument(program));
+		if (!loaded.Succeeded)
+			throw new Exception("Cannot load " + program + ": " + loaded.ErrorMessage);
+
+		if (_Profiler != null)
+			_Profiler.AttachHandlers(session, Context);
 		if (!string.IsNullOrEmpty(workingDir))
 			session.ExecuteMi("-environment-cd " + QuoteArgument(workingDir));
 		if (!string.IsNullOrEmpty(parameters?.ProgramArguments))
@@ -489,6 +491,8 @@ internal class DebugSessionBase : da5, IDisposable
 	{
 		_Profiler?.Dispose();
 		_Profiler = null;
+		GdbServer?.ServerProcess?.Dispose();
+		GdbServer = null;
 		LiveMemoryEvaluator?.Dispose();
 		LiveMemoryEvaluator = null;
 		_Trace?.Dispose();
