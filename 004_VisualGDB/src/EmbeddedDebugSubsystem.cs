@@ -97,7 +97,7 @@ class EmbeddedDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
 
     public void Process(PropertyPageList pages)
     {
-        PropertyPageGuard.EnsureAllowed(pages);
+        PropertyPageGuard.AddDebugPages(pages);
 
         pages.Add(new VisualGDB.GUI.Portable.PropertyPages.Embedded.EmbeddedDebugPropertyPage.Stub());
         pages.Add(new VisualGDB.GUI.Portable.PropertyPages.Embedded.EmbeddedDebugPropertyPage2.Stub());

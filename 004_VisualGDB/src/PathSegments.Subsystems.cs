@@ -56,6 +56,12 @@ internal partial class PathSegments
 		return directory == null || directory.Contains("$(") ? null : directory;
 	}
 
+	/// <summary>
+	/// The build directory: the first directory that the build subsystem registers for the Build
+	/// category, expanded (see GetBuildDirectory); null when there is none.
+	/// </summary>
+	public string BuildDirectory => GetBuildDirectory(PathCategories.Build);
+
 	public override void Dispose()
 	{
 		(_DebugSubsystem as IDisposable)?.Dispose();

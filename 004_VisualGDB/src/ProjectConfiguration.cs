@@ -559,15 +559,24 @@ class ProjectConfiguration:PathSegments
 			throw new Exception("The current project type cannot be exported to a template");
 		return new (this,c,v,b);
 	}
+	/// <summary>
+	/// Whether path lies outside directory (a path relative to it would climb out with "..").
+	/// </summary>
+	static bool IsOutside(string directory,string path)
+	{
+		var v=PathUtil2.MakeRelative(directory,path,true);
+		return !PathUtil2.IsRelative(v) || v==".." || v.StartsWith("../");
+	}
 	public AutoDiscoveredDirectory DiscoverDirectory(string buildPath)
 	{
-		// Remote URLs are made relative to this.c when c is set and y2 rejects the path. Otherwise
-		// the URL path is used as is.
+		// Remote URLs under the build directory are made relative to it. Otherwise the URL path is
+		// used as is.
 		if (PathSegments.TryParseRemoteUri(buildPath, out var codingAssistancePath))
 		{
-			if (this.c != null && !y2(codingAssistancePath))
+			var buildDirectory=BuildDirectory;
+			if (buildDirectory != null && !IsOutside(buildDirectory,codingAssistancePath))
 			{
-				var localPath=PathUtil2.MakeRelative(this.c,codingAssistancePath,true);
+				var localPath=PathUtil2.MakeRelative(buildDirectory,codingAssistancePath,true);
 				return new AutoDiscoveredDirectory(AutoDiscoveredDirectoryType.RemoteURL,buildPath,null,localPath,codingAssistancePath);
 			}
 			else
@@ -769,7 +778,7 @@ class ProjectConfiguration:PathSegments
 
 	public void CollectBuildArtifacts(List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact> a)
 	{
-		var v=RemotePathHelpers.CreateDocumentPath(BuildHost,base.c);
+		var v=RemotePathHelpers.CreateDocumentPath(BuildHost,BuildDirectory);
 		a.Add(new ProjectLevelSmartTerminalContext.NamedDirectory()
 		{
 			Icon=ProjectLevelSmartTerminalContext.BuildArtifactIcon.Build,

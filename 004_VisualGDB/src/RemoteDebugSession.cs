@@ -57,7 +57,7 @@ class RemoteDebugSession : LaunchGDBSessionBase, DebugSubsystemBase, INodeProces
 
 	public void Process(PropertyPageList res)
 	{
-		Common.DefaultRenderRemoteDeployFeaturesOnly(res);
+		PropertyPageGuard.AddDebugPages(res);
 
 		res.Add(new VisualGDB.GUI.Portable.PropertyPages.Debugging.RemoteDebugPropertyPage.Stub());
 

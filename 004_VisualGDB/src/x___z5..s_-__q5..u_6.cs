@@ -34,7 +34,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
 
     public virtual void Process(PropertyPageList pages)
     {
-        g4.a(pages);
+        PropertyPageGuard.AddPages(pages);
     }
 
     public string MainSourceDirectoryExpression

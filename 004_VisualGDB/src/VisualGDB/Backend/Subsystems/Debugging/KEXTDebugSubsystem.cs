@@ -74,7 +74,7 @@ class KextDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
 
 	public void Process(PropertyPageList pages)
 	{
-		PropertyPageGuard.Apply(pages);
+		PropertyPageGuard.AddDebugPages(pages);
 	}
 
 	public TemplateOptions CreateDebugInfoProvider(ProjectConfiguration configuration, ITemplateProvider templateProvider, BuildSettingsProvider buildSettings, object context)
