@@ -30,4 +30,15 @@ public static class BuildEnvironmentExtensions
 		}
 		return null;
 	}
+
+	/// <summary>
+	/// The host with the variables in its host and user names expanded (a sysroot's host may be
+	/// given through the project's variables); null stays null.
+	/// </summary>
+	public static ZalmeZa.Commands.RemoteHostSettings ExpandVariables(this BuildEnvironment env, ZalmeZa.Commands.RemoteHostSettings host)
+	{
+		if (host == null)
+			return null;
+		return new ZalmeZa.Commands.RemoteHostSettings { HostName = host.HostName == null ? null : env.ExpandVariables(host.HostName), UserName = host.UserName == null ? null : env.ExpandVariables(host.UserName), Transport = host.Transport };
+	}
 }

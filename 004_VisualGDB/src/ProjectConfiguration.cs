@@ -66,9 +66,9 @@ class ProjectConfiguration:PathSegments
 		{
 			try
 			{
-				IVisualGDBExtensionFactory v=o1();
+				IVisualGDBExtensionFactory v=LoadExtensionFactory();
 				if(v!=null)
-					visualGDBDesignExtension=v.CreateDesignExtension(new b4(this));
+					visualGDBDesignExtension=v.CreateDesignExtension(new ExtensionHost(this));
 			}
 			catch (Exception ex)
 			{
@@ -76,7 +76,7 @@ class ProjectConfiguration:PathSegments
 			}
 		}
 
-		ProjectSubsystem.OnPrepare(a1,CurrentSourceDirMapping);
+		ProjectSubsystem.OnPrepare(TestFramework,CurrentSourceDirMapping);
 		Shortcuts=new ShortcutList(d.CustomShortcuts,this,visualGDBDesignExtension);
 
 		// Creation order matters: the build subsystem needs the project one, and the debug
@@ -85,12 +85,41 @@ class ProjectConfiguration:PathSegments
 		debugSubsystem=BuildSubsystemInstance.CreateRunner(this,buildSubsystem,Settings.Second);
 		toolchainSubsystem=DebugSubsystemInstance.CreateDebugInfoProvider(this,buildSubsystem,debugSubsystem,Settings.Third);
 	}
+	/// <summary>
+	/// The factory of the project's extension (ProjectSettings.ProjectExtension, an
+	/// assembly-qualified type name); null when the project names none. Extension code is loaded only
+	/// into an official build (EnsureOfficialVisualGDBBuild throws in any other).
+	/// </summary>
+	IVisualGDBExtensionFactory LoadExtensionFactory()
+	{
+		var name=((ProjectContext4)this).ProjectSettings.ProjectExtension;
+		if(string.IsNullOrEmpty(name))
+			return null;
+		EnsureOfficialVisualGDBBuild();
+		return (IVisualGDBExtensionFactory)Activator.CreateInstance(Type.GetType(name,true));
+	}
+	/// <summary>
+	/// The configuration handed to its project extension.
+	/// </summary>
+	class ExtensionHost:IVisualGDBExtensionHost
+	{
+		public readonly ProjectConfiguration Configuration;
+		public ExtensionHost(ProjectConfiguration a)
+		{
+			Configuration=a;
+		}
+	}
+	/// <summary>
+	/// The project's unit test framework, as its project subsystem selects it (with the pending
+	/// project settings, if any); null for none or a subsystem without test frameworks.
+	/// </summary>
+	public TestFrameworkSettings TestFramework=>(ProjectSubsystem as ITestFrameworkSource)?.CreateTestFramework(this,Settings.First,null);
 	public void ApplyRemoteHostSettings()
 	{
 		if(RemoteHostSettings.IsValid(BuildHost))
 		{
 			CurrentSourceDirMapping.Directories.RemoveAll(v=>v.Source==VisualGDBProjectHelpers.SourceDirMappingEntry.MappingSource.SourceCache);
-			new SourceMappingContext().b(BuildHost,CurrentSourceDirMapping);
+			new SourceMappingContext().AddCacheMapping(BuildHost,CurrentSourceDirMapping);
 		}
 	}
 	/// <summary>
@@ -215,7 +244,7 @@ class ProjectConfiguration:PathSegments
 		{
 			string j;
 			if(c && converter!=null)
-				j=converter.c(h[i]);
+				j=converter.ToRemotePath(h[i]);
 			else
 				j=CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(h[i],BuildEnv,false);
 			if(j!=null && d.ContainsKey(j))
@@ -283,7 +312,7 @@ class ProjectConfiguration:PathSegments
 			if (a.IncludeDirs?.FirstOrDefault(s=>s.StartsWith(RemoteUriPrefix))!=null)
 				a.IncludeDirs=f.Select(s=>RemoteUriPrefix+s).ToList();
 			else
-				a.IncludeDirs=(new SourceMappingContext()).q(BuildHost,f,SourceMappingContext.MappingMode2.a,CurrentSourceDirMapping,BuildEnv,null,false);
+				a.IncludeDirs=(new SourceMappingContext()).MapRemoteDirectories(BuildHost,f,CurrentSourceDirMapping,BuildEnv);
 			if (a.IncludeDirs == null)
 				a.IncludeDirs = new();
 			foreach (var g in e)
@@ -306,7 +335,7 @@ class ProjectConfiguration:PathSegments
 				{
 					try
 					{
-						var p = IsRemote ? g.g(BuildRunner,ff,false) : CurrentSourceDirMapping.GDBSourcePathToLocalSourcePath(ff, BuildEnv, false, false);
+						var p = IsRemote ? g.GetLocalCopy(BuildRunner,ff,false) : CurrentSourceDirMapping.GDBSourcePathToLocalSourcePath(ff, BuildEnv, false, false);
 						if (p != null)
 							a.ForcedIncludes.Add(p);
 					}
@@ -333,11 +362,11 @@ class ProjectConfiguration:PathSegments
 				if(c[i].StartsWith(g,StringComparison.InvariantCultureIgnoreCase))
 					c.RemoveAt(i--);
 			}
-			var h=a1;
+			var h=TestFramework;
 			if(h?.Configuration?.AdditionalIncludeDirs != null)
 				c.AddRange(h.GetIncludeDirs(f));
 			if(h?.Configuration?.AdditionalPreprocessorMacros != null && a!=null)
-				a.DetectedSpecs?.PreprocessorMacros?.AddRange(h.GetPreprocessorMacros(f));
+				a.DetectedSpecs?.PreprocessorMacros?.AddRange(h.GetPreprocessorMacros(f).Select(m=>CodeModelEntry.PreprocessorMacro.FromAEqualsBForm(m,false)));
 		}
 
 
@@ -386,7 +415,7 @@ class ProjectConfiguration:PathSegments
 		if(settings==null)
 			throw new Exception("Cannot load IntelliSense settings for "+a.Target.ProjectFilePath);
 		var c=ClangTargetFlags.BuildTargetFlags(AppHost.CacheRoot,settings?.DetectedSpecs?.PreprocessorMacros);
-		var f=SourceMappingContext.h(BuildHost,true);
+		var f=SourceMappingContext.GetCacheDirectory(BuildHost,true);
 
 		var d=new List<string>();
 		var e=new List<string>();
@@ -408,7 +437,7 @@ class ProjectConfiguration:PathSegments
 		if (d.Count>0)
 		{
 			var g=new SourceMappingContext();
-			e.AddRange(g.q(BuildHost,d,SourceMappingContext.MappingMode2.a,CurrentSourceDirMapping,BuildEnv,null,false).EnsureNotNull());
+			e.AddRange(g.MapRemoteDirectories(BuildHost,d,CurrentSourceDirMapping,BuildEnv).EnsureNotNull());
 		}
 		foreach (var q in e)
 		{
@@ -419,11 +448,11 @@ class ProjectConfiguration:PathSegments
 					g=System.IO.Path.GetFullPath(q);
 				else
 					g=System.IO.Path.GetFullPath(System.IO.Path.Combine(((ProjectContext4)this).ProjectDirectory,q));
-				// Directories that do not exist are silently left out. m3 decides between -isystem
-				// and -I for the existing ones.
+				// Directories that do not exist are silently left out. Copies of the build machine's
+				// directories in the source cache are system directories (-isystem), the others -I.
 				if(System.IO.Directory.Exists(g))
 				{
-					if(m3(g,f))
+					if(f!=null && !IsOutside(f,g))
 					{
 						c.Add("-isystem");
 						c.Add(g);
@@ -768,7 +797,7 @@ class ProjectConfiguration:PathSegments
 			&& buildSubsystem is ISysrootProvider v
 			&& v.Sysroot!=null)
 		{
-			var v0=BuildEnv.e(v.Sysroot.Host);
+			var v0=BuildEnv.ExpandVariables(v.Sysroot.Host);
 			var v1=BuildEnv.ExpandVariables(v.Sysroot.Path);
 			SysrootSynchronizationWindow.Run(a,v0,v1,true);
 		}

@@ -10,7 +10,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded;
 using VisualGDB.TestEngine;
 using VisualGDBProjectHelpers;
 
-internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, IDisposable
+internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, IDisposable, ITestFrameworkSource
 {
     /// <summary>
     /// Starts as the $(ProjectDir) macro, not an expanded path; subclasses may replace it through
@@ -253,7 +253,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         return expandedMCU.GetEffectiveMemoryMap();
     }
 
-    public virtual TestFrameworkSettings CreateTestRunner(PathSegments segments, object toolchain, TestFrameworkDefinition testFramework)
+    public virtual TestFrameworkSettings CreateTestFramework(PathSegments segments, object toolchain, TestFrameworkDefinition testFramework)
     {
         return null;
     }
