@@ -383,7 +383,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
 
             // This selection check also runs after the CommandId switch. When it matches, the base
             // handler is skipped.
-            if (command is SelectionKind selection && selection == SelectionKind.g)
+            if (command is ContextCommandId selection && selection == ContextCommandId.g)
             {
                 dbu.q1(null, false);
                 return;
@@ -392,9 +392,9 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
             base.ExecuteCommand(args, command);
         }
 
-        public MenuItem2[] GetCommandMenu(object context)
+        public DynamicCommandItem[] GetCommandMenu(object context)
         {
-            if (context is ContextKind kind && kind == ContextKind.x)
+            if (context is ContextKind kind && kind == ContextKind.AddCustomShortcuts)
                 return dbu.CreateDebuggerSetups(null);
             return null;
         }
@@ -428,7 +428,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                 }
             }
 
-            if (command is SelectionKind selection && selection == SelectionKind.g)
+            if (command is ContextCommandId selection && selection == ContextCommandId.g)
                 return true;
 
             return base.CanExecuteCommand(command);

@@ -960,11 +960,11 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
             base.ExecuteCommand(args, command);
         }
 
-        public MenuItem2[] a_2(object context)
+        public DynamicCommandItem[] a_2(object context)
         {
             // Debugger setups are offered only for the one context kind; every other context gets
             // no extra items.
-            if (context is ContextKind kind && kind == ContextKind.x)
+            if (context is ContextKind kind && kind == ContextKind.AddCustomShortcuts)
                 return dbu.CreateDebuggerSetups(_Item);
             return null;
         }

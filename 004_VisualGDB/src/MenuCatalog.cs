@@ -1,9 +1,9 @@
 /// <summary>
 /// This holds every context and toolbar menu as a static MenuItem tree. Each MenuItem carries a
 /// Text caption, an optional IconPath and a Command. The Command may come from CommandId,
-/// KernelCommand, ProjectTreeCommand, ContextKind or SelectionKind.
+/// KernelCommand, ProjectTreeCommand, ContextKind or ContextCommandId.
 /// </summary>
-internal static class MenuCatalog
+internal static partial class MenuCatalog
 {
 	/// <summary>
 	/// These fields are assigned only by the static constructor below. Reassigning one later
@@ -44,7 +44,7 @@ internal static class MenuCatalog
 	/// The argument is typed as object because menu items carry commands from several enum types. A
 	/// boxed value matches only its own enum type, so equal numbers in CommandId, KernelCommand and
 	/// ProjectTreeCommand do not collide. The method returns null for a null argument, for any other type
-	/// (including ContextKind, SelectionKind or a plain int), and for enum members without a case.
+	/// (including ContextKind, ContextCommandId or a plain int), and for enum members without a case.
 	/// It never returns ProjectMenu, FileContextMenu, FileTerminalMenu, AddMenu or DebugMenu, since
 	/// no command maps to them. A new submenu field is reachable here only once a matching case is
 	/// added.
@@ -144,7 +144,7 @@ internal static class MenuCatalog
 	{
 		// This is a top-level list, so it has no Text of its own. It mixes items from five command
 		// types. Captions repeat across types, for example "C_ancel Project Initialization" for
-		// both KernelCommand and ProjectTreeCommand, and "_Open Serial Terminal" for SelectionKind and
+		// both KernelCommand and ProjectTreeCommand, and "_Open Serial Terminal" for ContextCommandId and
 		// ProjectTreeCommand. These are distinct commands, told apart only by the enum type of Command.
 		// Items with no IconPath appear without an icon.
 		ProjectMenu = new MenuItem
@@ -160,13 +160,13 @@ internal static class MenuCatalog
 				new MenuItem { Text = "Clean and Launch CMake _Debugger", IconPath = "Icons/CMake/PlayHSRed.png", Command = CommandId.CleanAndLaunchCMakeDebugger },
 				new MenuItem { Text = "Add a _Simulation Platform", IconPath = "Icons/new/win16.png", Command = CommandId.AddSimulationPlatform },
 				new MenuItem { Text = "_Add VisualGDB Custom Shortcuts", Command = ContextKind.AddCustomShortcuts },
-				new MenuItem { Text = "_VisualGDB Project Properties", IconPath = "Icons/CMake/properties.png", Command = SelectionKind.ProjectProperties },
-				new MenuItem { Text = "Open SSH Console for Build Machine", IconPath = "Icons/TOOLWND/09_console.png", Command = SelectionKind.OpenBuildMachineConsole },
-				new MenuItem { Text = "Open SSH Console for Deployment Machine", IconPath = "Icons/TOOLWND/09_console.png", Command = SelectionKind.OpenDeploymentMachineConsole },
-				new MenuItem { Text = "View GDB Log from Last Session", IconPath = "Icons/Android/06_log.png", Command = SelectionKind.ViewGdbLog },
-				new MenuItem { Text = "_Program and Start Without Debugging", IconPath = "Icons/14_chip_launch.png", Command = SelectionKind.ProgramWithoutDebugging },
-				new MenuItem { Text = "_Convert Project to MSBuild", Command = SelectionKind.ConvertToMSBuild },
-				new MenuItem { Text = "_Open Serial Terminal", IconPath = "Icons/16_comport.png", Command = SelectionKind.OpenSerialTerminal },
+				new MenuItem { Text = "_VisualGDB Project Properties", IconPath = "Icons/CMake/properties.png", Command = ContextCommandId.ProjectProperties },
+				new MenuItem { Text = "Open SSH Console for Build Machine", IconPath = "Icons/TOOLWND/09_console.png", Command = ContextCommandId.OpenBuildMachineConsole },
+				new MenuItem { Text = "Open SSH Console for Deployment Machine", IconPath = "Icons/TOOLWND/09_console.png", Command = ContextCommandId.OpenDeploymentMachineConsole },
+				new MenuItem { Text = "View GDB Log from Last Session", IconPath = "Icons/Android/06_log.png", Command = ContextCommandId.ViewGdbLog },
+				new MenuItem { Text = "_Program and Start Without Debugging", IconPath = "Icons/14_chip_launch.png", Command = ContextCommandId.ProgramWithoutDebugging },
+				new MenuItem { Text = "_Convert Project to MSBuild", Command = ContextCommandId.ConvertToMSBuild },
+				new MenuItem { Text = "_Open Serial Terminal", IconPath = "Icons/16_comport.png", Command = ContextCommandId.OpenSerialTerminal },
 				new MenuItem { Text = "C_ancel Project Initialization", IconPath = "Icons/CMake/cancel.png", Command = KernelCommand.CancelInitialization },
 				new MenuItem { Text = "_Reload Kernel Project", IconPath = "Icons/CMake/refresh16.png", Command = KernelCommand.ReloadProject },
 				new MenuItem { Text = "_Rescan Kernel Release", IconPath = "Icons/cmake/refresh16.png", Command = KernelCommand.RescanKernelRelease },
@@ -241,9 +241,9 @@ internal static class MenuCatalog
 				new MenuItem { Text = "Add a Debug-only Target", IconPath = "Icons/CMake/debugterm16.png", Command = CommandId.AddDebugOnlyTarget },
 				new MenuItem { Text = "Add _Reference", IconPath = "Icons/CMake/reference.png", Command = CommandId.AddReference },
 				new MenuItem { Text = "Manage _NRFConnect Boards", IconPath = "Icons/09_chip.png", Command = CommandId.ManageNrfConnectBoards },
-				new MenuItem { Text = "Import folder recursively", IconPath = "Icons/18_import_folder.png", Command = SelectionKind.ImportFolderRecursively },
-				new MenuItem { Text = "Pin Folder for Dragging Files", IconPath = "Icons/CMake/AddFolder.png", Command = SelectionKind.PinFolderForDragging },
-				new MenuItem { Text = "Match Sources against Physical Files", IconPath = "Icons/CMake/sync.png", Command = SelectionKind.MatchSources },
+				new MenuItem { Text = "Import folder recursively", IconPath = "Icons/18_import_folder.png", Command = ContextCommandId.ImportFolderRecursively },
+				new MenuItem { Text = "Pin Folder for Dragging Files", IconPath = "Icons/CMake/AddFolder.png", Command = ContextCommandId.PinFolderForDragging },
+				new MenuItem { Text = "Match Sources against Physical Files", IconPath = "Icons/CMake/sync.png", Command = ContextCommandId.MatchSources },
 				new MenuItem { Text = "Add Virtual Source Folder", IconPath = "Icons/CMake/NewVirtualFolder.png", Command = ProjectTreeCommand.AddVirtualSourceFolder },
 				new MenuItem { Text = "Create New Folder", IconPath = "Icons/CMake/NewVirtualFolder.png", Command = ProjectTreeCommand.CreateNewFolder },
 				new MenuItem { Text = "Add CMake Source Group", IconPath = "Icons/CMake/NewCMakeVirtualFolder.png", Command = ProjectTreeCommand.AddCMakeSourceGroup },
@@ -262,7 +262,7 @@ internal static class MenuCatalog
 			Text = "Debug",
 			Children = new MenuItem[]
 			{
-				new MenuItem { Text = "Debug a _Crash Dump", IconPath = "Icons/new/bomb16.png", Command = SelectionKind.DebugCrashDump }
+				new MenuItem { Text = "Debug a _Crash Dump", IconPath = "Icons/new/bomb16.png", Command = ContextCommandId.DebugCrashDump }
 			}
 		};
 

@@ -189,9 +189,9 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 			else if (id == ProjectTreeCommand.AddSourceFolder)
 				Project.AddSpecialFolder(Target, CMakeProjectModel.SpecialFolderKind.Source, null, LastOperation);
 		}
-		else if (command is SelectionKind selection)
+		else if (command is ContextCommandId selection)
 		{
-			if (selection == SelectionKind.ImportFolder)
+			if (selection == ContextCommandId.ImportFolderRecursively)
 			{
 				Project.Matcher.AddSource(Target, SourceChangeKind.Manual);
 				string[] files = FolderImportWindow.Run((Project as IFolderImportHost)?.HostContext, RealRealStartingPath, null,
@@ -206,7 +206,7 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 				using (var batch = new ChangeBatch())
 					Project.Matcher.AddSourceFolders(Target, entries, batch, SourceFolder, SourceAdditionOptions.Default);
 			}
-			else if (selection == SelectionKind.AddDraggableFolder)
+			else if (selection == ContextCommandId.PinFolderForDragging)
 			{
 				string folderPath = AppHost.GUIService.CommonDialogs.ShowOpenFolderDialog("Add a draggable folder...", RealRealStartingPath);
 				// A cancelled folder dialog returns null and nothing is attached.
@@ -217,7 +217,7 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 					(Project.Matcher as ITargetAttachable<TargetType>)?.Attach(Target, entry);
 				}
 			}
-			else if (selection == SelectionKind.DetachFolder)
+			else if (selection == ContextCommandId.DetachFolder)
 				(Project.Matcher as ITargetAttachable<TargetType>)?.Detach(Target);
 		}
 	}
@@ -244,11 +244,11 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 			if (id == ProjectTreeCommand.AddSourceFolder)
 				return Project.CanAddSpecialFolder(Target, CMakeProjectModel.SpecialFolderKind.Source, out _, false);
 		}
-		else if (command is SelectionKind selection)
+		else if (command is ContextCommandId selection)
 		{
-			if (selection == SelectionKind.ImportFolder || selection == SelectionKind.DetachFolder)
+			if (selection == ContextCommandId.ImportFolderRecursively || selection == ContextCommandId.DetachFolder)
 				return Project.CanModifyTarget(Target) && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
-			if (selection == SelectionKind.AddDraggableFolder)
+			if (selection == ContextCommandId.PinFolderForDragging)
 				return Project.CanModifyTarget(Target) && Project.Matcher is ITargetAttachable<TargetType>;
 		}
 		return null;

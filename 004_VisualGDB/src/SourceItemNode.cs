@@ -223,9 +223,9 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  return;
  }
  }
- if (command is SelectionKind selection)
+ if (command is ContextCommandId selection)
  {
- if (selection==SelectionKind.g)
+ if (selection==ContextCommandId.g)
  {
  CommandServiceRegistry.q1();
  return;
@@ -246,11 +246,11 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  // Commands not handled above fall through to the base editor.
  base.ExecuteCommand(args, command);
  }
- public MenuItem2[] QueryCommands(object context)
+ public DynamicCommandItem[] QueryCommands(object context)
  {
  if (context is ContextKind kind)
  {
- if (kind==ContextKind.x)
+ if (kind==ContextKind.AddCustomShortcuts)
  return CommandServiceRegistry.c1();
  }
  return null;
@@ -268,9 +268,9 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  return CommandServiceRegistry.c_4.b!=NodeMode.e;
  }
  }
- if (command is SelectionKind selection)
+ if (command is ContextCommandId selection)
  {
- if (selection==SelectionKind.g)
+ if (selection==ContextCommandId.g)
  return true;
  }
  if (command is CommandGroup group)
