@@ -805,13 +805,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		}
 
 		/// <summary>
-		/// Always returns null. line and column are passed on unchanged, with -1 meaning no
-		/// position.
+		/// line and column are passed on unchanged, with -1 meaning no position; every file opens
+		/// the same way, whatever options say.
 		/// </summary>
-		public zu1 OpenFile(DocumentPath path, int line = -1, int column = -1, y5 options = null)
+		public void OpenFile(DocumentPath path, int line = -1, int column = -1, object options = null, bool activate = true)
 		{
-			AppHost.o1.r_2().OpenDocument(DocumentPathHelper.GetFullPath(path), line, column, OpenDocumentFlags.None);
-			return null;
+			AppHost.o1.r_2().OpenDocument(DocumentPathHelper.GetFullPath(path), line, column, activate ? OpenDocumentFlags.None : OpenDocumentFlags.NoActivate);
 		}
 
 		private Ty ShowToolWindow<Ty>(ToolWindowActivationFlags flags) where Ty : ToolWindowPane

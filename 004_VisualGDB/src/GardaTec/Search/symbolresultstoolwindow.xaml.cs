@@ -253,7 +253,7 @@ namespace GardaTec.Search
                 _Host = host;
                 _Control = new SymbolResultsToolWindow(this);
                 _IDE = ide;
-                _Preferences = ((IChunkFactory)_IDE.IDE.Preferences).CreateChunk<SymbolResultsToolWindowPreferences>();
+                _Preferences = ((IChunkFactory)_IDE.IDE.Services).CreateChunk<SymbolResultsToolWindowPreferences>();
                 host.ActiveIndexingOperationChanged += Publisher_ActiveIndexingOperationChanged;
                 // Called once by hand so status and polling are correct if an operation is already
                 // running.

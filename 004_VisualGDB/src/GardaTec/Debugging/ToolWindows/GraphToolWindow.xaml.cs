@@ -327,8 +327,8 @@ namespace GardaTec.Debugging.ToolWindows
             {
                 _Host = host;
                 RecordManager = recordManager;
-                _Preferences = ((IChunkFactory)host.IDE.Options).CreateChunk<DebuggerGraphPreferences>();
-                _LiveWatchPreferences = ((IChunkFactory)host.IDE.Options).CreateChunk<LiveWatchPreferences>();
+                _Preferences = ((IChunkFactory)host.IDE.Services).CreateChunk<DebuggerGraphPreferences>();
+                _LiveWatchPreferences = ((IChunkFactory)host.IDE.Services).CreateChunk<LiveWatchPreferences>();
                 // RecentTimeScopes must exist before any preset is loaded, because the Document
                 // setter calls RecentTimeScopes.SetDocument.
                 RecentTimeScopes = new RecentTimeScopeManager(host.GUIService, _Preferences);
@@ -337,7 +337,7 @@ namespace GardaTec.Debugging.ToolWindows
                 _Debugger.DebugLifecycleEvent += _Debugger_DebugLifecycleEvent;
                 _GUIService = host.GUIService;
                 _RequestAnotherWindow = requestAnotherWindow;
-                ExpressionPreferences = ((IChunkFactory)host.IDE.Options).CreateChunk<DebuggerExpressionPreferences>();
+                ExpressionPreferences = ((IChunkFactory)host.IDE.Services).CreateChunk<DebuggerExpressionPreferences>();
                 ExpressionSettings = host.IDE.LoadedUserSettings.CreateChunk<DebuggerExpressionSettings>();
                 GraphOverlays = new GraphOverlayHelper(new GraphHost(ExpressionSettings, ExpressionPreferences, _Preferences));
                 _Preferences.Changed += _Preferences_ValueChanged;

@@ -204,7 +204,7 @@ namespace GardaTec.Debugging.ToolWindows
 				GUI = gui;
 				_Locator = locator;
 				_Control = new StackToolWindow(this);
-				_Preferences = ((IChunkFactory)_Host.IDE.Settings).CreateChunk<ZalmeZa.Debugging.CallStackPreferences>();
+				_Preferences = ((IChunkFactory)_Host.IDE.Services).CreateChunk<ZalmeZa.Debugging.CallStackPreferences>();
 
 
 				Preferences = new PreferencesModel(_Preferences, this, _Host);

@@ -77,8 +77,8 @@ namespace GardaTec.Debugging.ToolWindows
             {
                 this._Host = host;
                 _Control = new ThreadsToolWindow(this);
-                _Preferences = ((IChunkFactory)_Host.IDE.GlobalPreferences).CreateChunk<ThreadViewPreferences>();
-                _StackPreferences = ((IChunkFactory)_Host.IDE.GlobalPreferences).CreateChunk<CallStackPreferences>();
+                _Preferences = ((IChunkFactory)_Host.IDE.Services).CreateChunk<ThreadViewPreferences>();
+                _StackPreferences = ((IChunkFactory)_Host.IDE.Services).CreateChunk<CallStackPreferences>();
                 Preferences = new PreferencesModel(_Preferences, this);
                 Tree.FilterSource = new SharedExpansionManager();
                 // Debugger and preference events are subscribed only while the control is visible.

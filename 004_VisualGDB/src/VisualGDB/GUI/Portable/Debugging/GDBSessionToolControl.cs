@@ -264,7 +264,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 
 				Progress = new Add_In.Tool_Windows.WPF.DockedProgressPresenterModel(_Invoker);
 				_Ide = ide;
-				_Ide.IDE.DebugEvents.DebugLifecycleEvent += _Ide_DebugLifecycleEvent;
+				_Ide.IDE.Debugger.DebugLifecycleEvent += _Ide_DebugLifecycleEvent;
 
 				new Thread(UpdateThreadBody).Start();
 			}
@@ -436,7 +436,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 			{
 				// Unsubscribing comes first. A failure to deactivate progress does not stop
 				// disposal or the Disposed event.
-				_Ide.IDE.DebugEvents.DebugLifecycleEvent -= _Ide_DebugLifecycleEvent;
+				_Ide.IDE.Debugger.DebugLifecycleEvent -= _Ide_DebugLifecycleEvent;
 				try
 				{
 					Progress.Deactivate();
