@@ -14,6 +14,8 @@ public class EmbeddedProjectTreeTests
 	{
 		protected override string QueryingStatusText => "Querying...";
 
+		public override VisualGDB.ExternalProjectSubsystems.AdvancedProjectModeSettingsBase AdvancedModeSettings => null;
+
 		public override AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer)
 		{
 			var target = (BuildTarget2)item;
@@ -73,7 +75,7 @@ public class EmbeddedProjectTreeTests
 		Assert.Equal("/proj/app", target.Folder.Path);
 		Assert.Equal("Components", components.Label);
 		Assert.Equal(new[] { "drivers", "network" }, ((AnalysisResult)components).Children2.Select(c => c.Label));
-		Assert.Equal("Targets", targets.Label);
+		Assert.Equal("Special Targets", targets.Label);
 		Assert.Equal(new[] { "app.bootloader-x.elf", "DCT.elf" }, ((AnalysisResult)targets).Children2.Select(c => c.Label));
 	}
 

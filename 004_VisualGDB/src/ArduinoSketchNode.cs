@@ -10,7 +10,7 @@ internal class ArduinoSketchNode : SourceItemNode
 	bool isInitialized;
 	CommandHandler commandHandler;
 
-	public ArduinoSketchNode(ArduinoProject project, NodeContext context)
+	public ArduinoSketchNode(ArduinoProject project, SketchTarget context)
 		: base(project, context, true, true)
 	{
 		arduinoProject = project;
@@ -31,22 +31,22 @@ internal class ArduinoSketchNode : SourceItemNode
 		// including null, yields an empty list.
 		if (openEmbedded != null)
 		{
-			if (openEmbedded.d != null)
-				nodes.Add(new LibraryNode(openEmbedded, openEmbedded.d, true));
+			if (openEmbedded.CoreTarget != null)
+				nodes.Add(new LibraryNode(openEmbedded, openEmbedded.CoreTarget, true));
 
-			// Libraries whose ger is not a FileItem, or whose b flag is set, are left out. The
+			// Targets whose extension is not a FileItem, and the board's core, are left out. The
 			// rest are sorted by name, with a missing name sorting as an empty string, so those
 			// come first.
 			var libraries = (from library in SourceItem.Context.CodeModel.Targets.Values
-							 let ger = (object)library.ger as FileItem
-							 where ger != null && !ger.b
-							 orderby ger.c?.Name ?? ""
+							 let extension = library.Extension as FileItem
+							 where extension != null && !extension.IsCore
+							 orderby extension.Library?.Name ?? ""
 							 select new LibraryNode(openEmbedded, library, false)).ToArray();
 
 			nodes.Add(new FileGroupNode(libraries));
 
-			if (openEmbedded.h != null)
-				nodes.Add(new FolderNode3(openEmbedded.h));
+			if (openEmbedded.Error != null)
+				nodes.Add(new FolderNode3(openEmbedded.Error));
 
 			// A failure while building the SPIFFS image info is logged and skipped, so the other
 			// nodes are still shown.
@@ -174,25 +174,25 @@ internal class ArduinoSketchNode : SourceItemNode
 
 		public bool GroupSourcesByTypes
 		{
-			get { return _Project.t1.GroupSourcesByTypes; }
+			get { return _Project.AdvancedModeSettings.GroupSourcesByTypes; }
 			set
 			{
 				// Returning early when the value is unchanged avoids a needless j5_2_2_2 call.
-				if (_Project.t1.GroupSourcesByTypes == value)
+				if (_Project.AdvancedModeSettings.GroupSourcesByTypes == value)
 					return;
-				_Project.t1.GroupSourcesByTypes = value;
+				_Project.AdvancedModeSettings.GroupSourcesByTypes = value;
 				_Project.j5_2_2_2();
 			}
 		}
 
 		public bool GroupSourcesByPaths
 		{
-			get { return _Project.t1.GroupSourcesByPaths; }
+			get { return _Project.AdvancedModeSettings.GroupSourcesByPaths; }
 			set
 			{
-				if (_Project.t1.GroupSourcesByPaths == value)
+				if (_Project.AdvancedModeSettings.GroupSourcesByPaths == value)
 					return;
-				_Project.t1.GroupSourcesByPaths = value;
+				_Project.AdvancedModeSettings.GroupSourcesByPaths = value;
 				_Project.j5_2_2_2();
 			}
 		}

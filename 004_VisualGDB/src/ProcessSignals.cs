@@ -30,7 +30,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     _allowDisabledActionLists = allowDisabledActionLists;
 
     if(expansionMode.HasValue)
-      _lineSink = AppHost.n<ILineSink>(() => AppHost.ActionRunner.ActiveSession?.k1_2(expansionMode.Value, true));
+      _lineSink = AppHost.Invoke<ILineSink>(() => AppHost.ActionRunner.ActiveSession?.CreateOutputSink(expansionMode.Value, true));
 
     if(progress != null)
     {
@@ -48,7 +48,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
 
   public void Dispose()
   {
-    _lineSink?.Dispose();
+    _lineSink?.OnFinished();
   }
 
   BuildEnvironment CurrentEnvironment => _ctx.BuildEnv;
@@ -77,7 +77,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     }
 
     _progress?.AppendLogLine(str);
-    _lineSink?.a_2(str);
+    _lineSink?.WriteMessage(str);
   }
 
   /// <summary>
@@ -114,25 +114,25 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
   public void RunAction(CustomActionBase action)
   {
     if(action is SetVariableFromCommandAction sv1)
-      RunSetVariableFromCommandAction(CurrentEnvironment.j(sv1, true));
+      RunSetVariableFromCommandAction((SetVariableFromCommandAction)sv1.ExpandVariables(CurrentEnvironment, true));
     else if(action is SetVariableFromExpression sv2)
-      RunSetVariableFromExpressionAction(CurrentEnvironment.b1(sv2));
+      RunSetVariableFromExpressionAction(sv2.ExpandVariables(CurrentEnvironment));
     else if(action is CommandLineAction ac1)
-      RunCommandLine(CurrentEnvironment.i(ac1, true), 0);
+      RunCommandLine(ac1.ExpandVariables(CurrentEnvironment, true), 0);
     else if(action is SourceTransferAction st)
-      RunSourceTransferAction(CurrentEnvironment.c(st));
+      RunSourceTransferAction(st.ExpandVariables(CurrentEnvironment));
     else if(action is CreateTarballAction ta)
-      RunCreateTarballAction(CurrentEnvironment.t(ta));
+      RunCreateTarballAction(ta.ExpandVariables(CurrentEnvironment));
     else if(action is FileTransferAction fa)
-      RunFileTransferAction(CurrentEnvironment.v(fa));
+      RunFileTransferAction(fa.ExpandVariables(CurrentEnvironment));
     else if(action is DirectoryTransferAction da)
-      RunDirectoryTransferAction(CurrentEnvironment.a1(da));
+      RunDirectoryTransferAction(da.ExpandVariables(CurrentEnvironment));
     else if(action is SetVariableFromFileAction rv)
-      RunSetVariableFromFileAction(CurrentEnvironment.l(rv));
+      RunSetVariableFromFileAction(rv.ExpandVariables(CurrentEnvironment));
     else if(action is DelayAction ds)
-      RunDelayAction(CurrentEnvironment.g(ds));
+      RunDelayAction(ds.ExpandVariables(CurrentEnvironment));
     else if(action is ScriptAction sa)
-      RunScriptAction(CurrentEnvironment.c1(sa));
+      RunScriptAction(sa.ExpandVariables(CurrentEnvironment));
     else if(action is ExternalActionListReference lr)
     {
       // Failures in a referenced list are logged as warnings and never rethrown, so the outer list
@@ -174,13 +174,13 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       // Android action types not listed here do nothing. The same goes for unmatched non-Android
       // types in the chain above.
       if(action is AndroidCommandLineAction cma)
-        RunAndroidCommandLineAction(CurrentEnvironment.b(cma, true));
+        RunAndroidCommandLineAction(cma.ExpandVariables(CurrentEnvironment, true));
       else if(action is AndroidSourceTransferAction sta)
-        RunAndroidSourceTransferAction(CurrentEnvironment.y(sta));
+        RunAndroidSourceTransferAction(sta.ExpandVariables(CurrentEnvironment));
       else if(action is AndroidFileTransferAction fta)
-        RunAndroidFileTransferAction(CurrentEnvironment.w(fta));
+        RunAndroidFileTransferAction(fta.ExpandVariables(CurrentEnvironment));
       else if(action is AndroidDirectoryTransferAction dir)
-        RunAndroidDirectoryTransferAction(CurrentEnvironment.a(dir));
+        RunAndroidDirectoryTransferAction(dir.ExpandVariables(CurrentEnvironment));
     }
   }
 
@@ -192,7 +192,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     if(host == null)
       throw new Exception($"Error: no host specified for the following action: {action}");
 
-    var output = host.RunCommand(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, 60000, 0, null).e;
+    var output = host.RunCommand(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, 60000, 0, null).OutputLines;
     var v = output == null ? null : VisualGDBProjectHelpers.SetVariableFromCommandAction.ParseOutput(action.RegularExpression, output.ToArray());
 
     if(v != null)
@@ -238,7 +238,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     if(!string.IsNullOrEmpty(action.Label))
     {
       var pr = AppHost.ActionRunner.f1_2()?.h3;
-      using(var ctx = new ConditionWaitContext
+      using(var ctx = new VisualGDB.Common_GUI.WPF.ConditionWaitContext
       {
         Text = action.Label,
         TimeLimit = action.DelayTimeInMilliseconds,
@@ -301,7 +301,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     finally
     {
       // Runs even when the command fails or is cancelled.
-      host.controller.h_2(tmpFile);
+      host.controller.DeleteFile(tmpFile);
     }
   }
 
@@ -315,8 +315,8 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       throw new Exception($"Error: no host specified for the following action: {action}");
 
     var req = action.ToQuickSyncRequest(null);
-    var report = host.SyncDirectoriesReported(new QuickSyncRequest[] { req }, this, _ctx.i1, DownloadOptions.g.c, null);
-    AppendLogLine(report.a.ToString(), OutputLineType.Info);
+    var report = host.SyncDirectoriesReported(new QuickSyncRequest[] { req }, this, _ctx.VolatileCache, DownloadOptions.g.c, null);
+    AppendLogLine(report.ToString(), OutputLineType.Info);
   }
 
   void RunDirectoryTransferAction(VisualGDBProjectHelpers.DirectoryTransferAction action)
@@ -336,8 +336,8 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       Trigger = ManagedLibSSH2.QuickSync.QuickSyncOverwriteTrigger.Always
     };
 
-    var report = host.SyncDirectoriesReported(new QuickSyncRequest[] { req }, this, _ctx.i1, DownloadOptions.g.c, ReportSyncProgress);
-    AppendLogLine(report.a.ToString(), OutputLineType.Info);
+    var report = host.SyncDirectoriesReported(new QuickSyncRequest[] { req }, this, _ctx.VolatileCache, DownloadOptions.g.c, ReportSyncProgress);
+    AppendLogLine(report.ToString(), OutputLineType.Info);
   }
 
   void RunSetVariableFromFileAction(VisualGDBProjectHelpers.SetVariableFromFileAction action)
@@ -409,13 +409,13 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       if(n == 1)
       {
         AppendLogLine("Sending Ctrl-C...\n", OutputLineType.Info);
-        session.h_2();
+        session.Interrupt();
         ctrlCSent = true;
         // Ctrl-C is resent every 3 seconds until the process reports termination. A process that
         // ignores it keeps this loop running.
         while(!receiver.finishedEvent.WaitOne(3 * 1000))
         {
-          if(session.h_2())
+          if(session.Interrupt())
             AppendLogLine("Build is still running. Retrying Ctrl-C...\n", OutputLineType.Warning);
           else
             AppendLogLine("Failed to send Ctrl-C to the target\n", OutputLineType.Warning);
@@ -428,13 +428,13 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
         // second, with any exception swallowed. This way a stuck session cannot block the caller.
         var interrupter = new Thread(() =>
         {
-          try { session.e_2_2_2_2_2_2_2_2_2(); } catch { }
+          try { session.OnCommandFinished(); } catch { }
         });
         interrupter.Start();
         interrupter.Join(1000);
       }
       else
-        session.e_2_2_2_2_2_2_2_2_2();
+        session.OnCommandFinished();
 
       // A missing exit code is stored as -1 by ProcessSignal, so it is also treated as a failure
       // here.
@@ -460,12 +460,12 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
       AppendLogLine("Environment: " + (action.Environment == null ? "(empty)" : action.Environment.ToString()), OutputLineType.Raw);
   }
 
-  private static rd2.FileInfoCache GetDiff(CommandRunner2 src, string srcPath)
+  private static FileStamp GetDiff(CommandRunner2 src, string srcPath)
   {
     if(src != null)
-      return ug2.b(src.controller, srcPath);
+      return FileStamp.Read(src.controller, srcPath);
     else
-      return ug2.b(LocalHost.a, srcPath);
+      return FileStamp.Read(LocalHost.Instance, srcPath);
   }
 
   void RunFileTransferAction(VisualGDBProjectHelpers.FileTransferAction action)
@@ -502,7 +502,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
         AppendLogLine($"{action.DestinationFilePath} already exists. Skipping...", OutputLineType.Info);
         return;
       }
-      else if(action.OverwriteTrigger == QuickSyncOverwriteTrigger.Stat && srcDiff.a(dstDiff))
+      else if(action.OverwriteTrigger == QuickSyncOverwriteTrigger.Stat && srcDiff.Matches(dstDiff))
       {
         AppendLogLine($"{action.DestinationFilePath} matches {action.SourceFilePath}. Skipping...", OutputLineType.Info);
         return;
@@ -572,9 +572,9 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     if(srcDiff != null)
     {
       if(dstHost != null)
-        dstHost.controller.d_2(action.DestinationFilePath, srcDiff.b);
+        dstHost.controller.SetModifiedTime(action.DestinationFilePath, srcDiff.ModifiedTime);
       else
-        LocalHost.a.d_2(action.DestinationFilePath, srcDiff.b);
+        LocalHost.Instance.SetModifiedTime(action.DestinationFilePath, srcDiff.ModifiedTime);
     }
   }
 

@@ -591,15 +591,15 @@ class ProjectConfiguration:PathSegments
 		if (string.IsNullOrEmpty(rel))
 			rel=".";
 		bool isSelectorPath = false;
-		// The path equal to AppHost.p is never classified as project-relative, even when it lies
+		// The local application data directory itself is never classified as project-relative, even when it lies
 		// under the project.
-		if(NativePath.ArePathsEqual(fullPath,AppHost.p))
+		if(NativePath.ArePathsEqual(fullPath,AppHost.LocalAppDataDirectory))
 			isSelectorPath=true;
 
 		if (NativePath.ArePathsEqual(fullPath, toolchainDir) && !(ProjectSubsystem is OtherSubsystem))
 		{
-			var toolchainPath = "$(ToolchainDir)" + fullPath.Substring(PathUtil.c(toolchainDir).Length);
-			if(z1(out var sysroot) && NativePath.ArePathsEqual(fullPath,sysroot))
+			var toolchainPath = "$(ToolchainDir)" + fullPath.Substring(toolchainDir.TrimEnd('\\', '/').Length);
+			if(TryGetSysroot(out var sysroot) && NativePath.ArePathsEqual(fullPath,sysroot))
 			{
 				var rel2=NativePath.GetRelativePath2(sysroot,fullPath,false);
 				if (rel2!=null)

@@ -304,7 +304,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         private IVCConfiguration configuration;
         private EnvProjectWrapper owner;
 
-        public ProjectConfigurationAccessor(EnvProjectWrapper project, ConfigurationKey key, IVCConfiguration cachedConfiguration = null)
+        public ProjectConfigurationAccessor(EnvProjectWrapper project, ConfigurationIdentifier key, IVCConfiguration cachedConfiguration = null)
         {
             owner = project;
             configuration = cachedConfiguration;
@@ -332,7 +332,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public string SysrootSetting => Configuration.GetCustomPropertyValue("LinuxGeneral", "ExplicitSysroot", true);
 
-        public ConfigurationKey Store { get; private set; }
+        public ConfigurationIdentifier Store { get; private set; }
 
         public IProjectInfo Project4 => owner;
 
@@ -353,7 +353,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         private bool MatchesConfiguration(IVCConfiguration candidate)
         {
-            return candidate.NameIncludingPlatform == Store.GetConfigurationName();
+            return candidate.NameIncludingPlatform == Store.NameIncludingPlatform;
         }
     }
 
@@ -523,7 +523,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                         // process changes.
                         if (logCat.GetDevice() == null || logCat.GetDevice().GetSerialNumber() != androidContext.GetDevice().GetSerialNumber())
                         {
-                            var adbClient = new AdbClient(SdkPaths.GetAdbPath(), (ManualResetEvent)null);
+                            var adbClient = new AdbClient(SdkTools.AdbPath, (ManualResetEvent)null);
                             adbClient.SelectDevice(androidContext.GetDevice());
                             adbClient.StartLogCat((ILogCatTarget)logCat, androidContext.GetDevice());
                         }
@@ -670,9 +670,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return false;
         }
 
-        internal void ShowBuildLog(object sender, BuildLogEvents.BuildLogEntry entry)
+        internal void ShowBuildLog(object sender, BuildLogManager.SummaryChangedEventArgs entry)
         {
-            if (DataExtensions.IsNullOrEmpty(entry.Logs))
+            if (DataExtensions.IsNullOrEmpty(entry.CategoryResults))
             {
                 addIn.advancedBuildLogWindow.DisableWindow();
                 return;
@@ -680,7 +680,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
             // Otherwise, meaning a window not yet active showing exactly one log with errors or
             // warnings, nothing is shown here.
-            if (addIn.advancedBuildLogWindow.IsActivated || entry.Logs.Length != 1 || !entry.Logs[0].Summary.HasErrors && !entry.Logs[0].Summary.HasWarnings)
+            if (addIn.advancedBuildLogWindow.IsActivated || entry.CategoryResults.Length != 1 || !entry.CategoryResults[0].Summary.HasErrors && !entry.CategoryResults[0].Summary.HasWarnings)
             {
                 // Legacy log mode never schedules the delayed page switch.
                 int reactivationTimeout = AppHost.ActionRunner.Settings.AdvancedBuild.BuildWindowReactivationTimeout;
