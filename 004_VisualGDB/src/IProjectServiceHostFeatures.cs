@@ -2,10 +2,12 @@
 /// The services that the IDE package offers the portable code (IGenericIDEWithGUI.IDE): Services
 /// is its registry of stored preferences, from which the tool windows take their preference
 /// chunks through IChunkFactory; Debugger is the IDE's debugger model, whose events and last stop
-/// the debugger tool windows follow.
+/// the debugger tool windows follow; Solution is the open solution (Source: its directory and
+/// file name, empty without one), which raises Changed when the solution or its projects change.
 /// </summary>
 public interface IProjectServiceHostFeatures
 {
+	IChangeSource Solution { get; }
 	IServiceRegistry Services { get; }
 	DebugSessionModel Debugger { get; }
 }

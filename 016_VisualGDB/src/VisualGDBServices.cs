@@ -21,12 +21,12 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 		_Package = package;
 	}
 
-	public void NotifyChanged(SolutionChangedArgs args)
+	public void NotifyChanged(ServerEventArgs args)
 	{
 		_Solution.OnSolutionChanged(args);
 	}
 
-	public ISolutionInfo Solution
+	public IChangeSource Solution
 	{
 		get { return _Solution; }
 	}
@@ -71,7 +71,7 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 		get { return _Package.PortableDebugger; }
 	}
 
-	private class SolutionPathProvider : ISolutionInfo
+	private class SolutionPathProvider : IChangeSource
 	{
 		private readonly EnvDTE.DTE _DTE;
 
@@ -80,28 +80,28 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 			_DTE = dte;
 		}
 
-		public SolutionPathInfo SolutionPath
+		public PathLocation Source
 		{
 			// DTE is read through the main thread, so this getter can be called from any thread.
-			get { return AppHost.Invoke<SolutionPathInfo>(GetSolutionPath); }
+			get { return AppHost.Invoke<PathLocation>(GetSolutionPath); }
 		}
 
-		public event ObservableEventHandler<ISolutionInfo, SolutionChangedArgs> SolutionChanged;
+		public event ArgsEventHandler<IChangeSource, ServerEventArgs> Changed;
 
-		public void OnSolutionChanged(SolutionChangedArgs args)
+		public void OnSolutionChanged(ServerEventArgs args)
 		{
-			SolutionChanged?.Invoke(this, args);
+			Changed?.Invoke(this, args);
 		}
 
-		private SolutionPathInfo GetSolutionPath()
+		private PathLocation GetSolutionPath()
 		{
 			string fullName = _DTE.Solution.FullName;
 			// With no solution open, the default value is returned instead of throwing on path
 			// parsing.
 			if (DataExtensions.IsNullOrEmpty(fullName))
-				return default(SolutionPathInfo);
+				return default(PathLocation);
 
-			return new SolutionPathInfo(Path.GetDirectoryName(fullName), Path.GetFileName(fullName));
+			return new PathLocation(Path.GetDirectoryName(fullName), Path.GetFileName(fullName));
 		}
 	}
 

@@ -252,7 +252,7 @@ namespace CppLanguageService
 			RegisterColor(CppTokenColor.MacroRef, MacroReferenceColorableItem, "Code reference (C/C++ macro)", ColorRole.BrandedUI, ColorRole.UserTextDisabledFg, fullBackColor: Color.FromArgb(212, 212, 212));
 
 			ProjectManager = new ClangProjectManager(this, DTE, new CodeSenseProfileProvider(package.Host), this);
-			ProjectManager.ProjectsChanged += delegate { _InnerHost.NotifyChanged(new SolutionChangedArgs.ProjectListChangedArgs()); };
+			ProjectManager.ProjectsChanged += delegate { _InnerHost.NotifyChanged(new ServerEventArgs.EmptyEventArgs()); };
 			// The most recently built service becomes the global active instance.
 			ActiveService = this;
 		}

@@ -333,7 +333,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 // The control must exist before the timer and the visibility monitor below, since
                 // both take it.
                 _Control = new TracepointListToolControl(this);
-                _Workspace = host.IDE.Workspace;
+                _Workspace = host.IDE.Solution;
                 _GUIService = host.GUIService;
                 _EventsOnlyFilter = new ShowWithEventsOnlyFilter(this);
 
