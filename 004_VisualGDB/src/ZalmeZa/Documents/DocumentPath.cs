@@ -28,6 +28,44 @@ namespace ZalmeZa.Documents
 
 		public bool IsLocal => TargetID == null;
 
+		/// <summary>
+		/// The last component of the path, after the last '/' or '\' (remote paths use '/', local
+		/// ones either); null without a path.
+		/// </summary>
+		public string FileName
+		{
+			get
+			{
+				if (FullPath == null)
+					return null;
+				return FullPath.Substring(FullPath.LastIndexOfAny(Separators) + 1);
+			}
+		}
+
+		/// <summary>
+		/// The file name's extension with its dot ("" without one; a leading dot starts no extension).
+		/// </summary>
+		public string Extension
+		{
+			get
+			{
+				string name = FileName;
+				int dot = name?.LastIndexOf('.') ?? -1;
+				return dot > 0 ? name.Substring(dot) : "";
+			}
+		}
+
+		public string NameWithoutExtension
+		{
+			get
+			{
+				string name = FileName;
+				return name?.Substring(0, name.Length - Extension.Length);
+			}
+		}
+
+		static readonly char[] Separators = { '/', '\\' };
+
 		bool CompareWithCase => IsCaseSensitive ?? (TargetID != null);
 
 		public bool Equals(DocumentPath other)
