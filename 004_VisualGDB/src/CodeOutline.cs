@@ -8,6 +8,8 @@ public partial class CodeOutline
 {
     public partial class SymbolOutlineItem : OutlineItem
     {
+        private readonly NavigationInfo.ScopeDeclaration _declaration;
+
         public SymbolOutlineItem(NavigationInfo.ScopeDeclaration declaration)
         {
             _declaration = declaration;
@@ -15,16 +17,16 @@ public partial class CodeOutline
 
         public override SourceRange Range => new SourceRange(_declaration.Location.Start, _declaration.Location.End);
 
-        public override PreprocessorSyntaxNode.Caption GetLabel(LabelOptions options, string suffix = null)
+        public override PreprocessorSyntaxNode.DisplayText GetLabel(LabelOptions options, string suffix = null)
         {
-            return new PreprocessorSyntaxNode.Caption(_declaration.FormatLabel(options.IncludeType, options.IncludeArguments, options.IncludeScope, suffix), null);
+            return new PreprocessorSyntaxNode.DisplayText(_declaration.FormatLabel(options.IncludeType, options.IncludeArguments, options.IncludeScope, suffix), null);
         }
 
         public override string LeafName
         {
             get
             {
-                Localizer scope = _declaration.Scope;
+                Localizer scope = _declaration.QualifiedName;
                 if (scope == null)
                     return null;
                 Localizer.Segment[] segments = scope.Segments;
@@ -39,7 +41,7 @@ public partial class CodeOutline
 
         public string GetRelativeName(Localizer relativeTo)
         {
-            Localizer scope = _declaration.Scope;
+            Localizer scope = _declaration.QualifiedName;
             // The last segment is the symbol itself, so a scope with fewer than two segments has
             // no parent to name.
             if (scope?.Segments == null || scope.Segments.Length < 2)
@@ -70,12 +72,15 @@ public partial class CodeOutline
             // Implicit declarations have no source location to open.
             if (_declaration.IsImplicit)
                 return null;
-            return new NavigationTarget(_declaration.File, _declaration.Scope).Navigate(step, done, MemberFlags.Any);
+            return new NavigationTarget(_declaration.File, _declaration.QualifiedName).Navigate(step, done, MemberFlags.Any);
         }
     }
 
     public partial class MethodGroupOutlineItem : OutlineItem
     {
+        private readonly string _groupName;
+        private readonly SourceRange _range;
+
         public MethodGroupOutlineItem(string groupName, List<OutlineItem> items, int first, int last)
         {
             _groupName = groupName;
@@ -86,9 +91,9 @@ public partial class CodeOutline
             _range = new SourceRange(items[first].Range.InclusiveStart, items[last].Range.ExclusiveEnd);
         }
 
-        public override PreprocessorSyntaxNode.Caption GetLabel(LabelOptions options, string suffix = null)
+        public override PreprocessorSyntaxNode.DisplayText GetLabel(LabelOptions options, string suffix = null)
         {
-            return new PreprocessorSyntaxNode.Caption(_groupName + " methods", null);
+            return new PreprocessorSyntaxNode.DisplayText(_groupName + " methods", null);
         }
 
         public override SourceRange Range => _range;
@@ -98,14 +103,16 @@ public partial class CodeOutline
 
     public partial class IncludeOutlineItem : OutlineItem
     {
+        private readonly ConditionalTracker.IncludeDirective _include;
+
         public IncludeOutlineItem(ConditionalTracker.IncludeDirective include)
         {
             _include = include;
         }
 
-        public override PreprocessorSyntaxNode.Caption GetLabel(LabelOptions options, string suffix = null)
+        public override PreprocessorSyntaxNode.DisplayText GetLabel(LabelOptions options, string suffix = null)
         {
-            return new PreprocessorSyntaxNode.Caption(_include.ToString(), null);
+            return new PreprocessorSyntaxNode.DisplayText(_include.ToString(), null);
         }
 
         /// <summary>
@@ -118,14 +125,16 @@ public partial class CodeOutline
 
     public partial class DefineOutlineItem : OutlineItem
     {
+        private readonly ConditionalTracker.DefineDirective _define;
+
         public DefineOutlineItem(ConditionalTracker.DefineDirective define)
         {
             _define = define;
         }
 
-        public override PreprocessorSyntaxNode.Caption GetLabel(LabelOptions options, string suffix = null)
+        public override PreprocessorSyntaxNode.DisplayText GetLabel(LabelOptions options, string suffix = null)
         {
-            return new PreprocessorSyntaxNode.Caption(_define.ToString(), null);
+            return new PreprocessorSyntaxNode.DisplayText(_define.ToString(), null);
         }
 
         public override SourceRange Range => _define.Range;
