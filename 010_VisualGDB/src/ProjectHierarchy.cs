@@ -494,7 +494,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 					break;
 
 				case __VSHPROPID2.VSHPROPID_AddItemTemplatesGuid:
-					guid = typeof(VisualGDBPackage).GUID;
+					guid = typeof(VisualGDB.VSPackage.VisualGDBPackage).GUID;
 					return ResultNotImplemented;
 			}
 			// Unhandled properties throw UnimplementedException, and its HResult becomes the
