@@ -2,22 +2,35 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using Dravidor.GUI.WPF.SmartTextEditors;
 
 /// <summary>
 /// The IDE's model of the debugger that its tool windows follow: the GDB sessions running under it
 /// (InnerSessions), the state of the program at its last stop (LastStopModel) and the context
 /// events. DebugContextEvent reports Empty2 when a stop produced a new stop model, FlagChanged(true)
 /// when another thread was activated, and Cleared when the program resumes or its session ends.
+/// DebugLifecycleEvent reports Opened and RequestReceived when a session is attached, and
+/// ResponseReceived when it ends.
 /// </summary>
 public class DebugSessionModel
 {
 	readonly object _Lock = new object();
-	readonly List<GdbSession2> _Sessions = new List<GdbSession2>();
+	readonly List<GdbSessionModel> _Sessions = new List<GdbSessionModel>();
 	StopModel _LastStop;
+	WatchFlags _DebuggerRequests;
+	bool _IsRunning;
+
+	/// <summary>
+	/// What the thread view asks for while the program runs: Modified keeps the last stop's thread
+	/// list up to date as GDB reports threads starting and exiting (IDebugStopModel.ThreadsChanged).
+	/// Expanded asks for their locations, which GDB gives only at the next stop.
+	/// </summary>
+	public WatchFlags ContinuousExecutionRequests { get; set; }
 
 	public event EventHandler<FlagEventArgs> DebugContextEvent;
+	public event EventHandler<SessionEventArgs> DebugLifecycleEvent;
 
-	public object[] InnerSessions
+	public InnerDebugSessionModel[] InnerSessions
 	{
 		get
 		{
@@ -32,13 +45,44 @@ public class DebugSessionModel
 	/// </summary>
 	public IDebugStopModel LastStopModel => _LastStop;
 
+	/// <summary>
+	/// What the stack view asks for at each stop: Hidden loads the frames of the current thread
+	/// (DebugThread.StackFrameLocationsAndFunctionArguments), Locked lists them with their function
+	/// arguments, Selected unwinds them past main. A request added at a stop is served at once.
+	/// </summary>
+	public WatchFlags DebuggerRequests
+	{
+		get => _DebuggerRequests;
+		set
+		{
+			WatchFlags added = value & ~_DebuggerRequests;
+			_DebuggerRequests = value;
+			if ((added & StackViewRequests) != 0 && !_IsRunning)
+				LoadStackViewFrames(_LastStop?.CurrentThread);
+		}
+	}
+
+	const WatchFlags StackViewRequests = WatchFlags.Hidden | WatchFlags.Locked | WatchFlags.Selected;
+
+	void LoadStackViewFrames(DebugThread thread)
+	{
+		WatchFlags requests = _DebuggerRequests;
+		if (thread != null && (requests & WatchFlags.Hidden) != 0)
+			ThreadPool.QueueUserWorkItem(_ => thread.LoadStackViewFrames((requests & WatchFlags.Locked) != 0, (requests & WatchFlags.Selected) != 0));
+	}
+
 	public void Attach(GdbSession2 session)
 	{
+		var inner = new GdbSessionModel(session);
 		lock (_Lock)
-			_Sessions.Add(session);
+			_Sessions.Add(inner);
 		session.StopReceived += Session_StopReceived;
 		session.CommandSending += Session_CommandSending;
 		session.SessionEnded += Session_SessionEnded;
+		session.ThreadCreated += Session_ThreadCreated;
+		session.ThreadExited += Session_ThreadExited;
+		DebugLifecycleEvent?.Invoke(this, new SessionEventArgs.Opened());
+		DebugLifecycleEvent?.Invoke(this, new SessionEventArgs.RequestReceived(inner));
 	}
 
 	void Session_StopReceived(ResponseSession session, ItemEventArgs stop)
@@ -50,6 +94,7 @@ public class DebugSessionModel
 
 	void ReportStop(GdbSession2 session, ItemEventArgs stop)
 	{
+		_IsRunning = false;
 		if (stop.Reason == GDBController.KnownStopReason.Exited)
 		{
 			_LastStop = null;
@@ -60,10 +105,12 @@ public class DebugSessionModel
 		DebugThread[] threads = session.GetThreads()?.Select(t => new DebugThread(this, session, t)).ToArray();
 		_LastStop = new StopModel(threads, threads?.FirstOrDefault(t => t.Id.Number == stop.ThreadId) ?? threads?.FirstOrDefault());
 		DebugContextEvent?.Invoke(this, new FlagEventArgs.Empty2());
+		LoadStackViewFrames(_LastStop.CurrentThread);
 	}
 
 	void Session_CommandSending(ResponseSession session, ExecutionState2 state)
 	{
+		_IsRunning = true;
 		DebugContextEvent?.Invoke(this, new FlagEventArgs.Cleared());
 	}
 
@@ -73,10 +120,35 @@ public class DebugSessionModel
 		gdb.StopReceived -= Session_StopReceived;
 		gdb.CommandSending -= Session_CommandSending;
 		gdb.SessionEnded -= Session_SessionEnded;
+		gdb.ThreadCreated -= Session_ThreadCreated;
+		gdb.ThreadExited -= Session_ThreadExited;
+		GdbSessionModel inner;
 		lock (_Lock)
-			_Sessions.Remove(gdb);
+		{
+			inner = _Sessions.FirstOrDefault(s => s.Session == gdb);
+			_Sessions.Remove(inner);
+		}
 		_LastStop = null;
 		DebugContextEvent?.Invoke(this, new FlagEventArgs.Cleared());
+		DebugLifecycleEvent?.Invoke(this, new SessionEventArgs.ResponseReceived(inner));
+	}
+
+	void Session_ThreadCreated(ResponseSession session, int id, string groupId)
+	{
+		StopModel stop = _LastStop;
+		if (stop?.Threads != null && (ContinuousExecutionRequests & WatchFlags.Modified) != 0)
+			stop.ReplaceThreads(null, new[] { new DebugThread(this, (GdbSession2)session, new GdbDebugger.ThreadInfo { Id = id }) });
+	}
+
+	void Session_ThreadExited(ResponseSession session, int id, string groupId)
+	{
+		StopModel stop = _LastStop;
+		if (stop?.Threads != null && (ContinuousExecutionRequests & WatchFlags.Modified) != 0)
+		{
+			DebugThread[] exited = stop.Threads.Where(t => t.Id.Number == id).ToArray();
+			if (exited.Length > 0)
+				stop.ReplaceThreads(exited, null);
+		}
 	}
 
 	internal void ActivateThread(DebugThread thread)
@@ -90,6 +162,7 @@ public class DebugSessionModel
 			throw new Exception(result?.ErrorMessage ?? "Failed to select thread " + thread);
 		stop.CurrentThread = thread;
 		DebugContextEvent?.Invoke(this, new FlagEventArgs.FlagChanged(true));
+		LoadStackViewFrames(thread);
 	}
 
 	/// <summary>
@@ -99,7 +172,7 @@ public class DebugSessionModel
 	/// </summary>
 	public string d(string expression)
 	{
-		foreach (GdbSession2 session in InnerSessions)
+		foreach (GdbSession2 session in InnerSessions.OfType<GdbSessionModel>().Select(s => s.Session))
 		{
 			string command = "macro expand " + expression;
 			CommandResult result = session.ExecuteMiCapturingOutput("-interpreter-exec console \"" + command.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
@@ -113,10 +186,35 @@ public class DebugSessionModel
 		return null;
 	}
 
+	/// <summary>
+	/// A GDB session as one of the model's InnerSessions.
+	/// </summary>
+	class GdbSessionModel : IInnerDebugSessionModelWithExpressionCompletion
+	{
+		public readonly GdbSession2 Session;
+
+		public GdbSessionModel(GdbSession2 session)
+		{
+			Session = session;
+		}
+
+		public IBasicCompletionSession TryStartExpressionCompletionSession(ExpressionCompletionSessionRequest request)
+		{
+			return GdbExpressionCompletionSession.TryStart(Session, request.Text, request.CursorPosition);
+		}
+	}
+
 	class StopModel : IDebugStopModel
 	{
-		public DebugThread[] Threads { get; }
+		public DebugThread[] Threads { get; private set; }
 		public DebugThread CurrentThread { get; set; }
+		public event EventHandler<ItemsEventArgs<DebugThread>> ThreadsChanged;
+
+		public void ReplaceThreads(DebugThread[] exited, DebugThread[] started)
+		{
+			Threads = Threads.Except(exited ?? new DebugThread[0]).Concat(started ?? new DebugThread[0]).ToArray();
+			ThreadsChanged?.Invoke(this, new ItemsEventArgs<DebugThread>.ItemsReplacedEventArgs(exited, started));
+		}
 
 		public StopModel(DebugThread[] threads, DebugThread currentThread)
 		{
