@@ -376,7 +376,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		ProjectNode node = project.Object as ProjectNode;
 		if (node != null)
 		{
-			LoadedProject loadedProject = node.j2;
+			LoadedProject loadedProject = node.BusinessObject;
 			u4 context = loadedProject?.s1();
 			IProjectInfo wrapped = context == null ? null : sb.a(context);
 			if (wrapped != null)

@@ -26,7 +26,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		// Built once and cached; OnConfigurationsChanged clears the cache so the next call
 		// rebuilds it from the configuration manager.
 		if (cfgs == null)
-			cfgs = project.j2.u().a_2().Select(source => new ProjectCfg(this, source)).ToArray();
+			cfgs = project.BusinessObject.u().a_2().Select(source => new ProjectCfg(this, source)).ToArray();
 		return cfgs;
 	}
 
@@ -39,7 +39,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 	{
 		this.project = project;
 		this.owner = owner;
-		ConfigManager manager = this.project.j2.u();
+		ConfigManager manager = this.project.BusinessObject.u();
 		if (manager == null)
 			throw new Exception("No configuration manager found for " + project);
 
@@ -102,7 +102,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 	/// </summary>
 	public int AddCfgsOfCfgName(string pszCfgName, string pszCloneCfgName, int fPrivate)
 	{
-		ConfigWriter writer = project.j2.u() as ConfigWriter;
+		ConfigWriter writer = project.BusinessObject.u() as ConfigWriter;
 		if (writer != null)
 		{
 			writer.g(pszCfgName, pszCloneCfgName);
@@ -114,7 +114,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 	public int DeleteCfgsOfCfgName(string pszCfgName)
 	{
 		// Same rule as adding: only a ConfigWriter manager can delete, otherwise E_FAIL.
-		ConfigWriter writer = project.j2.u() as ConfigWriter;
+		ConfigWriter writer = project.BusinessObject.u() as ConfigWriter;
 		if (writer != null)
 		{
 			writer.d(pszCfgName);
@@ -155,10 +155,10 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 			case __VSCFGPROPID.VSCFGPROPID_SupportsCfgAdd:
 				// Add and delete are advertised only when the manager implements ConfigWriter,
 				// matching AddCfgsOfCfgName and DeleteCfgsOfCfgName.
-				value = project.j2.u() is ConfigWriter;
+				value = project.BusinessObject.u() is ConfigWriter;
 				break;
 			case __VSCFGPROPID.VSCFGPROPID_SupportsCfgDelete:
-				value = project.j2.u() is ConfigWriter;
+				value = project.BusinessObject.u() is ConfigWriter;
 				break;
 			case __VSCFGPROPID.VSCFGPROPID_SupportsCfgRename:
 				value = false;
@@ -654,7 +654,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		public int DebugLaunch(uint grfLaunch)
 		{
 			__VSDBGLAUNCHFLAGS flags = (__VSDBGLAUNCHFLAGS)grfLaunch;
-			DebugLaunchProvider launcher = provider.project.j2 as DebugLaunchProvider;
+			DebugLaunchProvider launcher = provider.project.BusinessObject as DebugLaunchProvider;
 			if (launcher == null)
 				return VSConstants.E_FAIL;
 
@@ -670,13 +670,13 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		public int QueryDebugLaunch(uint grfLaunch, out int pfCanLaunch)
 		{
 			// Reports 0 when the project is not a DebugLaunchProvider.
-			pfCanLaunch = ((provider.project.j2 as DebugLaunchProvider)?.a_10(Source) ?? false) ? 1 : 0;
+			pfCanLaunch = ((provider.project.BusinessObject as DebugLaunchProvider)?.a_10(Source) ?? false) ? 1 : 0;
 			return VSConstants.S_OK;
 		}
 
 		public void NotifyUpdate()
 		{
-			provider.project.j2.c1_2(Source);
+			provider.project.BusinessObject.c1_2(Source);
 		}
 	}
 
@@ -708,7 +708,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 
 		private BuildRunner Runner
 		{
-			get { return cfg.provider.project.j2 as BuildRunner; }
+			get { return cfg.provider.project.BusinessObject as BuildRunner; }
 		}
 
 		private void BeginBuild(BuildRunner runner, VirtualProjectBuildType buildType, IVsOutputWindowPane pane)
@@ -735,7 +735,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 					if (error is ReviewPresetsException)
 					{
 						if (ErrorReporter.AskYesNo(error.Message + ".\r\nWould you like to review and configure the CMake presets for the current project?"))
-							(cfg.provider.project.j2 as PresetsService).s3(null, true);
+							(cfg.provider.project.BusinessObject as PresetsService).s3(null, true);
 					}
 					else
 						ErrorReporter.ReportException(error);

@@ -27,6 +27,11 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetCfgProvider, IClangCodeSenseCompatibleProjectHost, IPersistFileFormat, ss2, IVsSccProject2, ii2, IVsProject3,
     lo4
 {
+    /// <summary>
+    /// The project model that this IDE project shows (the add-in's LoadedProject: an Arduino, ESP-IDF,
+    /// CMake... project); the commands of the project menus cast it to the kind they act on.
+    /// </summary>
+    public readonly LoadedProject BusinessObject;
     private StatusBarElement statusBarElement;
     private SolutionUpdateListener solutionUpdateListener;
     private BuildParameters pendingBuildRequest;
@@ -60,7 +65,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         // Once set, this flag is never cleared here. While it is set, ParseCanonicalName stops
         // creating items on demand.
-        if (j2.c_2().d)
+        if (BusinessObject.c_2().d)
             itemCreationSuspended = true;
 
         // Calls from other threads are re-posted to the UI thread and return at once, so the
@@ -74,7 +79,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
         try
         {
-            Dravidor.GUI.WPF.Basics.BasicStatusMessage status = j2.c_2().b;
+            Dravidor.GUI.WPF.Basics.BasicStatusMessage status = BusinessObject.c_2().b;
             // An existing bar is reused when there is a new status. A null status makes
             // TrySetStatus return false, so the bar is disposed below and no new one is made.
             if (statusBarElement != null && statusBarElement.TrySetStatus(status))
@@ -291,11 +296,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public void SaveProjectElement()
     {
-        var itemId = e.u(j2.y());
+        var itemId = e.u(BusinessObject.y());
         IVsSolution iVsSolution = (IVsSolution)w2.GetService(typeof(SVsSolution));
         // If the solution refuses to save this element, the project file is saved directly.
         if (ErrorHandler.Failed(iVsSolution.SaveSolutionElement(0u, this, itemId)))
-            Save(j2.y(), 1, 0u);
+            Save(BusinessObject.y(), 1, 0u);
     }
 
     private static bool IsRemotePath(string path)
@@ -343,14 +348,14 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public void ReportProjectDirectory()
     {
-        base.w(j2.u1());
+        base.w(BusinessObject.u1());
     }
 
     protected override Type ProjectType
     {
         get
         {
-            return j2?.d1_2();
+            return BusinessObject?.d1_2();
         }
     }
 
@@ -358,7 +363,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         if (propid == -2059)
         {
-            pguid = j2.q_2();
+            pguid = BusinessObject.q_2();
             return 0;
         }
 
@@ -374,9 +379,9 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             case __VSHPROPID.VSHPROPID_BrowseObject:
                 return q2;
             case __VSHPROPID.VSHPROPID_Caption:
-                return Path.GetFileNameWithoutExtension(j2.y());
+                return Path.GetFileNameWithoutExtension(BusinessObject.y());
             case __VSHPROPID.VSHPROPID_ProjectDir:
-                return Path.GetDirectoryName(j2.y());
+                return Path.GetDirectoryName(BusinessObject.y());
             default:
                 return null;
         }
@@ -403,7 +408,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                 return 0;
             }
 
-            if (j2.t2()?.r(pszMkDocument) ?? false)
+            if (BusinessObject.t2()?.r(pszMkDocument) ?? false)
             {
                 pfFound = 1;
                 pitemid = GetOrAddItemId(new DocumentRef(pszMkDocument, DocumentKind.Remote));
@@ -429,7 +434,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         {
             // The trace runs in finally, so it also records calls that end in an exception.
             if (Logger.i.d_2())
-                Diagnostics2.Log.Info($"IsDocumentInProject(\"{j2.y()}\", \"{pszMkDocument}\") -> {pfFound}/{pdwPriority?.FirstOrDefault()}/{pitemid}");
+                Diagnostics2.Log.Info($"IsDocumentInProject(\"{BusinessObject.y()}\", \"{pszMkDocument}\") -> {pfFound}/{pdwPriority?.FirstOrDefault()}/{pitemid}");
         }
     }
 
@@ -511,7 +516,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         get
         {
-            return (j2 as IClangCodeSenseCompatibleProject) ?? (j2 as IClangCodeSenseCompatibleProjectHost)?.Project;
+            return (BusinessObject as IClangCodeSenseCompatibleProject) ?? (BusinessObject as IClangCodeSenseCompatibleProjectHost)?.Project;
         }
     }
 
@@ -536,7 +541,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     /// </summary>
     public override int Close()
     {
-        // The status bar is removed before j2 is disposed, and the error tasks are cleared before
+        // The status bar is removed before BusinessObject is disposed, and the error tasks are cleared before
         // the provider is disposed, so nothing stays in the shell after the base close.
         if (statusBarElement != null)
         {
@@ -544,7 +549,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             statusBarElement = null;
         }
 
-        ((IDisposable)j2).Dispose();
+        ((IDisposable)BusinessObject).Dispose();
         if (errorTaskProvider != null)
         {
             errorTaskProvider.SuspendRefresh();
@@ -564,9 +569,9 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         return 0;
     }
 
-    public bool IsPersistent => (j2 as lw1)?.b_6() ?? false;
+    public bool IsPersistent => (BusinessObject as lw1)?.b_6() ?? false;
 
-    public override IRemoteFileAccessManager RemoteFileAccessManager => j2.t2();
+    public override IRemoteFileAccessManager RemoteFileAccessManager => BusinessObject.t2();
 
     public string SolutionFilePath => AppHost.q(GetSolutionFilePath);
 
@@ -588,7 +593,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     /// </summary>
     public int Load(string pszFilename, uint grfMode, int fReadOnly)
     {
-        var lw1 = j2 as lw1;
+        var lw1 = BusinessObject as lw1;
         lw1?.d_4_2(pszFilename);
         // Source control registration needs the SCC data loaded from the file, so it must follow
         // the load call.
@@ -598,7 +603,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     private void RegisterWithSourceControl()
     {
-        SccInformation sccInfo = (j2 as bf2)?.f_6_2_2_2_2();
+        SccInformation sccInfo = (BusinessObject as bf2)?.f_6_2_2_2_2();
         // Registers at most once per instance. The flag is set only after RegisterSccProject
         // succeeds, so a failed attempt can be retried.
         if (sccInfo == null || sccRegistered)
@@ -625,7 +630,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     //真正的保存方法
     public int Save(string pszFilename, int fRemember, uint nFormatIndex)
     {
-        lw1 lw1 = j2 as lw1;
+        lw1 lw1 = BusinessObject as lw1;
         if (lw1 == null)
             return r2;
 
@@ -640,7 +645,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public int GetCurFile(out string ppszFilename, out uint pnFormatIndex)
     {
-        ppszFilename = j2.y();
+        ppszFilename = BusinessObject.y();
         pnFormatIndex = 0u;
         return 0;
     }
@@ -661,7 +666,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         if (itemid == b3)
         {
-            x1(j2.y(), 0u, ref rguidEditorType, pszPhysicalView, ref rguidLogicalView, punkDocDataExisting, out ppWindowFrame);
+            x1(BusinessObject.y(), 0u, ref rguidEditorType, pszPhysicalView, ref rguidLogicalView, punkDocDataExisting, out ppWindowFrame);
             return 0;
         }
 
@@ -804,7 +809,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     public int SetSccLocation(string pszProjectName, string pszAuxProjPath, string pszLocalPath, string pszProvider)
     {
         Diagnostics2.Log.Info("SetSccLocation(" + pszProjectName + ", " + pszAuxProjPath + ", " + pszLocalPath + ", " + pszProvider + ")");
-        bf2 sccProject = j2 as bf2;
+        bf2 sccProject = BusinessObject as bf2;
         if (sccProject != null)
         {
             SccInformation sccInfo = new SccInformation
@@ -863,7 +868,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             bool isRemote = IsRemotePath(name);
             // Local paths are always accepted. Remote paths are accepted only if the remote access
             // manager recognises them.
-            if (!isRemote || (j2.t2()?.r(name) ?? false))
+            if (!isRemote || (BusinessObject.t2()?.r(name) ?? false))
                 item = GetOrAddItemId(new DocumentRef(name, isRemote ? DocumentKind.Remote : DocumentKind.Local));
         }
 
@@ -913,7 +918,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         IVsSolutionBuildManager buildManager = GetService2<SVsSolutionBuildManager, IVsSolutionBuildManager>();
         if (ErrorHandler.Succeeded(buildManager.get_StartupProject(out var ppHierProject)) && ppHierProject != this && ErrorReporter.AskYesNo(
-            "Do you also want to set " + Path.GetFileNameWithoutExtension(j2.y()) + " as a startup project on the solution level?"))
+            "Do you also want to set " + Path.GetFileNameWithoutExtension(BusinessObject.y()) + " as a startup project on the solution level?"))
             ErrorHandler.ThrowOnFailure(buildManager.set_StartupProject(this));
     }
 
@@ -968,7 +973,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         }
         catch (Exception ex)
         {
-            Diagnostics2.Log.Error(ex, "failed to update the active project configuration for " + j2?.y());
+            Diagnostics2.Log.Error(ex, "failed to update the active project configuration for " + BusinessObject?.y());
         }
     }
 
