@@ -297,7 +297,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     public void SaveProjectElement()
     {
         var itemId = e.u(BusinessObject.y());
-        IVsSolution iVsSolution = (IVsSolution)w2.GetService(typeof(SVsSolution));
+        IVsSolution iVsSolution = (IVsSolution)serviceProvider.GetService(typeof(SVsSolution));
         // If the solution refuses to save this element, the project file is saved directly.
         if (ErrorHandler.Failed(iVsSolution.SaveSolutionElement(0u, this, itemId)))
             Save(BusinessObject.y(), 1, 0u);
@@ -318,7 +318,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             return false;
 
         if (errorTaskProvider == null)
-            errorTaskProvider = new TaskProvider(n3);
+            errorTaskProvider = new TaskProvider(package);
 
         errorTaskProvider.Tasks.Add(new UrlTask(this, message));
         return true;
@@ -507,7 +507,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             return new HierarchyNode2
             {
                 Owner = this,
-                Index = b3
+                Index = RootItemId
             };
         }
     }
@@ -559,7 +559,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             errorTaskProvider = null;
         }
 
-        t1.i(this, false);
+        package.EditableFileManager.RegisterProject(this, false);
         return base.Close();
     }
 
@@ -664,7 +664,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public int ReopenItem(uint itemid, ref Guid rguidEditorType, string pszPhysicalView, ref Guid rguidLogicalView, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
     {
-        if (itemid == b3)
+        if (itemid == RootItemId)
         {
             x1(BusinessObject.y(), 0u, ref rguidEditorType, pszPhysicalView, ref rguidLogicalView, punkDocDataExisting, out ppWindowFrame);
             return 0;
@@ -683,12 +683,12 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public io m1_2(DocumentRef document, bool bDisableEditing)
     {
-        return t1.a(ToDocumentPath(document), () => OpenTextDocument(document, bDisableEditing));
+        return package.EditableFileManager.GetDocument(ToDocumentPath(document), () => OpenTextDocument(document, bDisableEditing));
     }
 
     public n9 p1_2(DocumentRef document)
     {
-        return t1.b(ToDocumentPath(document), () => documentTracker.IsOpen(document.Path) ? null : ReadDocumentText(document), () => documentTracker.IsOpen(document.Path));
+        return package.EditableFileManager.GetEditableText(ToDocumentPath(document), () => documentTracker.IsOpen(document.Path) ? null : ReadDocumentText(document), () => documentTracker.IsOpen(document.Path));
     }
 
     public string ReadDocumentText(DocumentRef document)
@@ -746,7 +746,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                 pendingActiveDocument = file;
 
             //根据传进来的文件路径打开一个Window
-            DocumentOpener.OpenDocumentAtSpan(w2, file.Path, null);
+            DocumentOpener.OpenDocumentAtSpan(serviceProvider, file.Path, null);
         }
         finally
         {
@@ -959,7 +959,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         // document manager lookup.
         uint itemid = Convert.ToUInt32(pvar);
         // A null here means the open-document event did not reach the document manager.
-        return n3.DocumentManager.FindByCookie(itemid) ?? throw new Exception(document.Path + " did not raise the document opened event");
+        return package.DocumentManager.FindByCookie(itemid) ?? throw new Exception(document.Path + " did not raise the document opened event");
     }
 
     /// <summary>
@@ -993,7 +993,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         // A null paths array stores null rather than an empty array.
         CanonicalFilePaths = paths?.ArraySelect(CanonicalDocumentPath.Make);
-        t1.d();
+        package.EditableFileManager.RefreshFileAccess();
     }
 
     private void OnSaveRequested(object sender, EventArgs e)
@@ -1154,7 +1154,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
         protected override void OnNavigate(EventArgs e)
         {
-            DocumentOpener.OpenDocumentAtSpan(project.w2, message.l.c.FullPath, new TextSpan
+            DocumentOpener.OpenDocumentAtSpan(project.serviceProvider, message.l.c.FullPath, new TextSpan
             {
                 iStartLine = message.l.a.Line,
                 iEndLine = message.l.a.Line
