@@ -32,6 +32,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     /// CMake... project); the commands of the project menus cast it to the kind they act on.
     /// </summary>
     public readonly LoadedProject BusinessObject;
+    public readonly ConfigProvider ConfigProvider;
     private StatusBarElement statusBarElement;
     private SolutionUpdateListener solutionUpdateListener;
     private BuildParameters pendingBuildRequest;
@@ -377,7 +378,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             case __VSHPROPID.VSHPROPID_ExtObject:
                 return new ProjectAutomation(GetService2<EnvDTE.DTE, EnvDTE.DTE>(), this);
             case __VSHPROPID.VSHPROPID_BrowseObject:
-                return q2;
+                return ConfigProvider;
             case __VSHPROPID.VSHPROPID_Caption:
                 return Path.GetFileNameWithoutExtension(BusinessObject.y());
             case __VSHPROPID.VSHPROPID_ProjectDir:
@@ -496,7 +497,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public int GetCfgProvider(out IVsCfgProvider ppCfgProvider)
     {
-        ppCfgProvider = q2;
+        ppCfgProvider = ConfigProvider;
         return 0;
     }
 
@@ -632,7 +633,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         lw1 lw1 = BusinessObject as lw1;
         if (lw1 == null)
-            return r2;
+            return ResultNotImplemented;
 
         lw1.e_4(pszFilename, fRemember != 0);
         return 0;
@@ -711,12 +712,12 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         if (RemoteFileAccessManager == null)
             throw new Exception("No remote file access manager to read " + document.Path);
 
-        // A remote file is downloaded to the path in r2.a and read from there. r2 is disposed
+        // A remote file is downloaded to the path in r2.Path and read from there. r2 is disposed
         // after the read.
-        using (AppHost.r2 r2 = AppHost.m1())
+        using (AppHost.TemporaryFile r2 = AppHost.CreateTemporaryFile())
         {
-            RemoteFileAccessManager.i(document.Path, r2.a);
-            return File.ReadAllText(r2.a);
+            RemoteFileAccessManager.i(document.Path, r2.Path);
+            return File.ReadAllText(r2.Path);
         }
     }
 
@@ -846,7 +847,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public int GetSccSpecialFiles(uint itemid, string pszSccFile, CALPOLESTR[] pCalpolestrFiles, CADWORD[] pCadwordFlags)
     {
-        return r2;
+        return ResultNotImplemented;
     }
 
     public override int ParseCanonicalName(string name, out uint item)
