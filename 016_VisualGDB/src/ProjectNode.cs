@@ -33,6 +33,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     /// </summary>
     public readonly LoadedProject BusinessObject;
     public readonly ConfigProvider ConfigProvider;
+    /// <summary>
+    /// The thread that created the node and its dispatcher: calls from other threads are re-posted there.
+    /// </summary>
+    private readonly int dispatcherThreadId = Thread.CurrentThread.ManagedThreadId;
+    private readonly System.Windows.Threading.Dispatcher dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
     private StatusBarElement statusBarElement;
     private SolutionUpdateListener solutionUpdateListener;
     private BuildParameters pendingBuildRequest;
@@ -72,9 +77,9 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         // Calls from other threads are re-posted to the UI thread and return at once, so the
         // status bar is only touched on the UI thread. The suspend flag above is set before this
         // check, so it takes effect on the calling thread too.
-        if (o2 != Thread.CurrentThread.ManagedThreadId)
+        if (dispatcherThreadId != Thread.CurrentThread.ManagedThreadId)
         {
-            i1.BeginInvoke(new Action(ShowLoadStatus), new object[0]);
+            dispatcher.BeginInvoke(new Action(ShowLoadStatus), new object[0]);
             return;
         }
 
