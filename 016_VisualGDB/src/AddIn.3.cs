@@ -256,7 +256,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				try
 				{
 					ConfigurationIdentifier key = projectInfo.r_2();
-					debugSettings = bc2.l(initializer.coverageProject, key.c, key.g, null).b;
+					debugSettings = bc2.l(initializer.coverageProject, key.Name, key.Platform, null).b;
 				}
 				catch
 				{
