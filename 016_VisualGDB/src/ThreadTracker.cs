@@ -11,6 +11,8 @@ partial class ThreadTracker
 	private object m_Lock;
 
 	private Dictionary<int, DebugContext> m_Threads;
+	private Dictionary<string, DebugHostBase> m_Groups;
+	private DebugHostBase m_PrimaryProcess;
 
 	private readonly DebugSession2 m_Session;
 	private readonly VisualGDB.GDBDebugEngine m_Engine;
