@@ -10,6 +10,8 @@ public partial class CodeOutline
     {
         private readonly NavigationInfo.ScopeDeclaration _declaration;
 
+        public NavigationInfo.ScopeDeclaration Declaration => _declaration;
+
         public SymbolOutlineItem(NavigationInfo.ScopeDeclaration declaration)
         {
             _declaration = declaration;
@@ -126,6 +128,8 @@ public partial class CodeOutline
     public partial class DefineOutlineItem : OutlineItem
     {
         private readonly ConditionalTracker.DefineDirective _define;
+
+        public ConditionalTracker.DefineDirective Macro => _define;
 
         public DefineOutlineItem(ConditionalTracker.DefineDirective define)
         {

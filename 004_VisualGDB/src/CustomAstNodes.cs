@@ -14,8 +14,8 @@ public class OutlineNodeData : SemanticNodeBase, ISymbolNode, ISemanticOutlineNo
 		: base(context, item)
 	{
 		declaration = item.Declaration;
-		Icon = SymbolTypeExtensions.ToSymbolType(declaration.Kind);
-		Flags = SymbolKindExtensions.GetOutlineFlags(declaration.Kind).GetValueOrDefault();
+		Icon = SymbolTypeExtensions.ToSymbolType(declaration.EntityKind);
+		Flags = SymbolKindExtensions.GetOutlineFlags(declaration.EntityKind).GetValueOrDefault();
 	}
 
 	public override NodeQuote BuildQuote(QuoteContext context)
@@ -42,7 +42,7 @@ public class OutlineNodeData : SemanticNodeBase, ISymbolNode, ISemanticOutlineNo
 	{
 		get
 		{
-			return new LocalVisitableNodeName(null, declaration.GetDisplayName(MemberFlags.None, false, false, null), VisitableNameFlags.None, null);
+			return new LocalVisitableNodeName(null, declaration.FormatName(MemberFlags.None, false, false, null), VisitableNameFlags.None, null);
 		}
 	}
 
@@ -52,10 +52,10 @@ public class OutlineNodeData : SemanticNodeBase, ISymbolNode, ISemanticOutlineNo
 		{
 			// Checked in order, so a kind matching several predicates gets the first category that
 			// applies. For example, a callable kind reports Function even if it is also type-like.
-			SymbolKind kind = declaration.Kind;
+			SymbolKind kind = declaration.EntityKind;
 			if (kind == SymbolKind.Namespace)
 				return IndexableNameSubtype.Namespace;
-			if (kind == SymbolKind.EnumValue)
+			if (kind == SymbolKind.EnumConstant)
 				return IndexableNameSubtype.Constant;
 			if (SymbolKindExtensions.IsCallable(kind))
 				return IndexableNameSubtype.Function;

@@ -83,6 +83,7 @@ public enum SymbolKind
 	Variable = f1,
 	Field = m,
 	EnumConstant = i,
+	Namespace = e1,
 	FunctionTemplate = x,
 
 	// Kinds that only those callers name.
