@@ -196,7 +196,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
         IQueryBuilder builder = ((CMakeProjectModel)m_Project).QueryBuilder;
         BrowseSettings listFile = m_Project.MapPath(directory.Path + "/CMakeLists.txt");
-        ParseContext2 context = ((IDocumentServices)builder).OpenDocument(listFile.ToFileLocation(), true);
+        ParseContext2 context = ((IDocumentServices)builder).OpenDocument(listFile.GetLocation(), true);
         // CMake needs an explicit binary directory when the source directory lies outside the
         // current tree. A path starting with ".." gets a second argument for that.
         if (relativePath.StartsWith(".."))
@@ -663,7 +663,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         PathUtil2.NormalizePath(listFile.Path);
         StringComparer comparer;
         // Paths are compared without case only for Windows paths.
-        if (listFile.Kind == ItemType2.WindowsPath)
+        if (PathUtil.GetPathComparer(listFile.Path) == StringComparison.OrdinalIgnoreCase)
             comparer = StringComparer.InvariantCultureIgnoreCase;
         else
             comparer = StringComparer.InvariantCulture;
@@ -708,7 +708,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             if (!exists)
                 m_Project.CreateFile(directory, CMakeListsFileName, "", false, true);
 
-            ParseContext2 parentContext = ((IDocumentServices)((CMakeProjectModel)m_Project).QueryBuilder).OpenDocument(parentListFile.ToFileLocation(), false);
+            ParseContext2 parentContext = ((IDocumentServices)((CMakeProjectModel)m_Project).QueryBuilder).OpenDocument(parentListFile.GetLocation(), false);
             string relativePath = PathUtil2.MakeRelative(parentListFile.GetParent().Path, directory.Path, true);
             parentContext.AppendLines(new string[] { "", "add_subdirectory(" + relativePath + ")" });
         }
@@ -728,7 +728,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 firstFile = createdFile;
         }
 
-        ((IDocumentServices)((CMakeProjectModel)m_Project).QueryBuilder).OpenDocument(listFile.ToFileLocation(), false).AppendLines(new string[] { "", expander.ReplaceTargetSources(template) });
+        ((IDocumentServices)((CMakeProjectModel)m_Project).QueryBuilder).OpenDocument(listFile.GetLocation(), false).AppendLines(new string[] { "", expander.ReplaceTargetSources(template) });
         ((CMakeProjectModel)m_Project).QueryBuilder.Filter(null);
         if (firstFile != null && (options & LinkOptions.OpenFile) != 0)
             ((CMakeProjectModel)m_Project).QueryBuilder.Append(new FileLocation(firstFile), true);
@@ -1470,7 +1470,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         File.WriteAllText(listFile, "");
         IQueryBuilder builder = ((CMakeProjectModel)m_Project).QueryBuilder;
         BrowseSettings location = m_Project.MapPath(listFile);
-        ParseContext2 context = ((IDocumentServices)builder).OpenDocument(location.ToFileLocation(), true);
+        ParseContext2 context = ((IDocumentServices)builder).OpenDocument(location.GetLocation(), true);
         string[] sources = importResult.Contents.AllFilesRecursively.ArraySelect(x => NativePath.GetRelativePath2(importResult.FinalPath, x, false).Replace('\\', '/'));
         // Each distinct directory of the sources becomes an include directory.
         string[] includeDirs = sources.Select(x => PathUtil2.ParentDirectory(x)).Distinct().ToArray();

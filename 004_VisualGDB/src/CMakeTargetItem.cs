@@ -54,7 +54,7 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
         : base(Owner, true)
     {
         Path2 = Owner.h1(target.FullPath);
-        if (Path2.n == null)
+        if (Path2.Path == null)
             Path2 = BrowseSettings.k;
         Type = target.y.type;
 
@@ -124,7 +124,7 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
 
         // Target is stored before this check, so even a rejected update leaves the new target
         // object in place; only the child rebuild and naming are skipped.
-        if (!folder.o(target.FullPath) || target.y.type != Type || ignoreModelChanges)
+        if (!folder.Matches(target.FullPath) || target.y.type != Type || ignoreModelChanges)
             return false;
 
         var bob = CreateNode();
@@ -571,7 +571,7 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
         }
 
         [FormattingException("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
-        public string DebuggedApplication => _Target.Path2.n;
+        public string DebuggedApplication => _Target.Path2.Path;
 
         [FormattingException("Command Line Arguments", "Specifies the arguments to the target. They will be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
         public string DebugArguments
@@ -787,7 +787,7 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
         [FormattingException("Build Path", "Specifies the path to the target on the build machine.")]
         public string BuildPath
         {
-            get { return _Target.Path2.n; }
+            get { return _Target.Path2.Path; }
         }
 
         [FormattingException("Deployment Path", "Specifies the path where the target will be deployed.")]

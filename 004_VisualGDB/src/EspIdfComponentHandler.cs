@@ -222,7 +222,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         string relativeDescriptorDir = null;
         string mainDir = idfContext.MainDir;
 
-        if (orphaningSources.Length == 0 && File.Exists(idfContext.PropertiesFile.FullPath))
+        if (orphaningSources.Length == 0 && File.Exists(idfContext.PropertiesFile.Path))
         {
             relativeDescriptorDir = MakeRelativePath(_Project.GetEntry(mainDir).FullPath, _Project.GetEntry(descriptorDir).FullPath);
 
@@ -367,7 +367,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             var x = GetComponentInfo(targetNode);
             ((IDocumentServices)_Project.FileSystem).ModifyReferencedEntitiesDuringOrBeforeFileEventProcessing(x.PropertiesFile.GetStandardDescriptor(), false);
 
-            string componentDir = Path.GetDirectoryName(x.PropertiesFile.FullPath);
+            string componentDir = Path.GetDirectoryName(x.PropertiesFile.Path);
             var srcSubdirs = dirsWithOrphanedSources.Select(d => MakeRelativePath(componentDir, d)).ToArray();
 
             var varDef = GetMakefileVariable(x.PropertiesFile, "COMPONENT_SRCDIRS", null, Makefile.AssignmentOperator.Append, InsertPosition.Default);
@@ -441,7 +441,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
                 throw new Exception("Could not locate component path for " + node.FullPath);
 
             ParseResult settings = GetRuleSet(request, folder, out NodeHelper warning);
-            var entry = new TargetBacktraceEntry { RawFilePath = context2.PropertiesFile.AbsolutePath, LineNumber = 0 };
+            var entry = new TargetBacktraceEntry { RawFilePath = context2.PropertiesFile.Path, LineNumber = 0 };
             var state = new IRewriteLogger
             {
                 Backtrace = new TargetBacktraceEntry[] { entry },

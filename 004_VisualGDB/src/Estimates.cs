@@ -314,7 +314,7 @@ internal partial class GuidelineTreeRoot : SnippetTree {
 internal class ChildFolderNode : SourceNodeBase<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedTarget>.ContainerNode {
     private readonly PhysicalFolderReference folder;
 
-    public ChildFolderNode(XilinxVitisProject project, PhysicalFolderReference folder, IItemOwner owner) : base(new FolderInfo(project.ProjectLocation.q, PathKind.a).c(folder.RelativePath), null, owner) {
+    public ChildFolderNode(XilinxVitisProject project, PhysicalFolderReference folder, IItemOwner owner) : base(new FolderInfo(project.ProjectLocation.LocalPath, PathKind.a).c(folder.RelativePath), null, owner) {
         this.folder = folder;
     }
 

@@ -47,7 +47,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
         string oldPath = dbt.LastSegment.TrimEnd('/');
         var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(target, target, oldPath, PathUtil2.ReplaceFileName(oldPath, newName));
         project.l.ExecuteSourceOperation(operation);
-        Path2 = new BrowseSettings(PathUtil2.ReplaceFileName(Path2.n, newName), PathUtil2.ReplaceFileName(Path2.q, newName), Path2.j == ItemType2.b);
+        Path2 = new BrowseSettings(PathUtil2.ReplaceFileName(Path2.Path, newName), PathUtil2.ReplaceFileName(Path2.LocalPath, newName), Path2.IsRemote);
         this.ShortName = newName;
     }
 

@@ -21,7 +21,7 @@ abstract class FolderFileItem<ProjectType, IconIndexType, TargetType> : SourceNo
 		public BrowseObject(FolderFileItem<ProjectType, IconIndexType, TargetType> sourceFileItem) { _Item = sourceFileItem; }
 		public string Name => ((AnalysisResult)_Item).Label;
 		public string Type => "Source File";
-		public string FullPath => _Item.Path2.FullPath;
+		public string FullPath => _Item.Path2.Path;
 		public string LocalPath => _Item.Path2.LocalPath;
 		public string RelativePath => _Item.CurrentFileDescriptor?.FileExtension;
 	}
@@ -112,7 +112,7 @@ abstract class FolderFileItem<ProjectType, IconIndexType, TargetType> : SourceNo
 		if (deleteFile)
 		{
 			BrowseSettings path = project.GetAbsoluteLocalPath(CurrentFileDescriptor.DisplayName);
-			if (path.Kind == ItemType2.Local || project.RemoteFileSystem == null)
+			if (!path.IsRemote || project.RemoteFileSystem == null)
 			{
 				if (File.Exists(path.LocalPath))
 				{
@@ -134,7 +134,7 @@ abstract class FolderFileItem<ProjectType, IconIndexType, TargetType> : SourceNo
 		NodeResult result = RenameItem(CurrentFileDescriptor, newName);
 		// Local paths, and every path when there is no remote file system, are moved on disk here;
 		// the rest are moved through the remote file system.
-		if (result.OldPath.Kind == ItemType2.Local || project.RemoteFileSystem == null)
+		if (!result.OldPath.IsRemote || project.RemoteFileSystem == null)
 			File.Move(result.OldPath.LocalPath, result.NewPath.LocalPath);
 		else
 			project.RemoteFileSystem.MoveFile(result.OldPath.LocalPath, result.NewPath.LocalPath);

@@ -152,7 +152,7 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 							// The same name is combined twice: as text for the entry added to the
 							// target, and as a location for creating and opening the file.
 							string fullPath = result.Location + "/" + file.Name;
-							BrowseSettings filePath = location.Combine(file.Name);
+							BrowseSettings filePath = location.GetChild(file.Name);
 							FolderInfo folder;
 							if (Project.RemoteFileSystem == null)
 							{

@@ -59,7 +59,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  {
  Path2= buildSystem.h1(item.FullPath);
  // When the lookup yields no path, shared default settings are used instead.
- if (Path2.n==null)
+ if (Path2.Path==null)
  Path2=BrowseSettings.k;
  }
  itemType= item.GetType();
@@ -100,7 +100,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  settings = this.Path2;
  // A non-standalone node also rejects targets outside its browse path or of another runtime type
  // than the first target.
- if (!settings.o(target.FullPath) || target.GetType()!=itemType)
+ if (!settings.Matches(target.FullPath) || target.GetType()!=itemType)
  return false;
  }
  // Null collections are treated as empty, so a target without sources yields an empty tree.

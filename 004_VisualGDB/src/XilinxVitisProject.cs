@@ -135,7 +135,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
 
         ProjectMode.ExternalApplications.Add(new ExternallyBuiltXilinxApplication()
         {
-            RelativePath = NativePath.GetRelativePath2(ProjectLocation.WorkingFolder, path, false),
+            RelativePath = NativePath.GetRelativePath2(ProjectLocation.LocalPath, path, false),
             PlatformName = platform,
             CPUName = fallbackDomain.CPUName,
             ToolchainTarget = fallbackDomain.BSP?.ToolchainTarget ?? LookupCPUToolchainTarget(fallbackDomain.CPUName)
@@ -640,9 +640,9 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             var rtDir = Path.Combine(m_ConfigurationContext.StagingDirectory, "XSCT");
 
             if(m_XSCT == null)
-                m_XSCT = VitisToolchain.LocateOrPrompt(vitisSettings.VitisVersionHint)?.StartXsct(rtDir, ProjectLocation.WorkingFolder,  logPath, m_ConfigurationContext.StagingDirectory) ?? throw new Exception("Failed to launch XSCT");
+                m_XSCT = VitisToolchain.LocateOrPrompt(vitisSettings.VitisVersionHint)?.StartXsct(rtDir, ProjectLocation.LocalPath,  logPath, m_ConfigurationContext.StagingDirectory) ?? throw new Exception("Failed to launch XSCT");
 
-            m_WorkspaceLoader = new WorkspaceLoader(ProjectLocation.WorkingFolder, buildLog, m_ExistentialToken, BuildConfigurationSource);
+            m_WorkspaceLoader = new WorkspaceLoader(ProjectLocation.LocalPath, buildLog, m_ExistentialToken, BuildConfigurationSource);
             // The build log is disposed on every completion, but it is marked complete only when
             // parsing succeeded with a workspace. The handler may run on a worker thread, so
             // OnWorkspaceParsed is marshalled to the UI thread.
