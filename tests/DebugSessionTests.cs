@@ -71,7 +71,7 @@ int main(int argc, char **argv)
     DebugLaunchContext LoadProject(string program, string arguments = "result.txt")
     {
         var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(SaveProject(program, arguments)));
-        return new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(null), null, wp4.d, PathSegments.ContextKind.Default);
+        return new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(null), null, LaunchMode.Default, PathSegments.ContextKind.Default);
     }
 
     /// <summary>
@@ -83,7 +83,7 @@ int main(int argc, char **argv)
         var settings = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(SaveProject("$(ProjectDir)/prog")));
         using (var q = new ConnectionPool(SshSettingsStore.Default))
         using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
-        using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(null), log, wp4.d, PathSegments.ContextKind.Default))
+        using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(null), log, LaunchMode.Default, PathSegments.ContextKind.Default))
         {
             chv.d1(null);
         }
@@ -97,14 +97,14 @@ int main(int argc, char **argv)
         using (var context = LoadProject("$(ProjectDir)/prog"))
         {
             var launch = context.q;
-            launch.a4(null, false);
-            var session = launch.f_4;
+            launch.ApplySettings(null, false);
+            var session = launch.Profile;
             ItemEventArgs stop = null;
             var stopped = new ManualResetEvent(false);
             session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
             Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
 
-            launch.y1_2(false);
+            launch.SetLogging(false);
             Assert.True(stopped.WaitOne(20000), "no stop reported");
             Assert.Equal(GDBController.KnownStopReason.Breakpoint, stop.Reason);
 
@@ -123,13 +123,13 @@ int main(int argc, char **argv)
         using (var context = LoadProject("$(ProjectDir)/prog", "result.txt spin"))
         {
             var launch = context.q;
-            launch.a4(null, false);
-            var session = launch.f_4;
+            launch.ApplySettings(null, false);
+            var session = launch.Profile;
             ItemEventArgs stop = null;
             var stopped = new ManualResetEvent(false);
             session.StopReceived += (s, e) => { stop = e; stopped.Set(); };
 
-            launch.y1_2(false);
+            launch.SetLogging(false);
             Thread.Sleep(500);
             Assert.True(session.RequestBreakIn());
             Assert.True(stopped.WaitOne(20000), "no stop after the break-in");
@@ -178,8 +178,8 @@ int main(int argc, char **argv)
         using (var context = LoadProject("$(ProjectDir)/libprog"))
         {
             var launch = context.q;
-            launch.a4(null, false);
-            var session = launch.f_4;
+            launch.ApplySettings(null, false);
+            var session = launch.Profile;
             var filter = new LibraryFilter();
             session.PromptHandler = filter;
             ItemEventArgs stop = null;
@@ -187,7 +187,7 @@ int main(int argc, char **argv)
             session.StopReceived += (s, e) => { if (e.Reason == GDBController.KnownStopReason.Breakpoint) { stop = e; stopped.Set(); } };
             Assert.NotNull(session.Options.SetBreakpointByLocation("add"));
 
-            launch.y1_2(false);
+            launch.SetLogging(false);
             Assert.True(stopped.WaitOne(20000), "no stop at the breakpoint");
             lock (filter.Asked)
                 Assert.Contains(filter.Asked, p => p.EndsWith("/libvgdbt.so"));

@@ -44,6 +44,10 @@ public static partial class AppHost
 		/// </summary>
 		public SettingsFileFilter ActiveSession => null;
 
+		public ILiveWatchHost LiveWatch => null;
+
+		public IProjectReportViewer ReportViewer => null;
+
 		public _ResultType RunItemized<_ResultType>(ItemizedAction<_ResultType> action, string friendlyActionName, ErrorHandler preparator, params string[] topCategoryNames)
 		{
 			Log(friendlyActionName + "...");

@@ -728,13 +728,13 @@ internal class CommandLineRunner
 		global::System.Console.WriteLine("Loading project...");
 		using (var q = new ConnectionPool(SshSettingsStore.Default))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
-		using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
+		using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, LaunchMode.Default, PathSegments.ContextKind.Default))
 		{
 			string lastStop = null;
 			var stopped = new ManualResetEvent(false);
 
-			chv.q.a4(new DebugCustomizationSettings(), false);
-			chv.q.f_4.StopReceived += new ItemSelectedHandler((session, b1) =>
+			chv.q.ApplySettings(new DebugCustomizationSettings(), false);
+			chv.q.Profile.StopReceived += new ItemSelectedHandler((session, b1) =>
 			{
 				// Stops at the entry point, and stops whose reason is listed in /skipstops:, are
 				// resumed on a separate thread so the handler returns first. Any other stop ends
@@ -744,7 +744,7 @@ internal class CommandLineRunner
 					new Thread(() =>
 					{
 						string dummy;
-						chv.q.f_4.TryContinue(out dummy);
+						chv.q.Profile.TryContinue(out dummy);
 					}).Start();
 					return;
 				}
@@ -752,7 +752,7 @@ internal class CommandLineRunner
 				lastStop = b1.Function;
 				stopped.Set();
 			});
-			chv.q.y1_2(false);
+			chv.q.SetLogging(false);
 			// Blocks until the first stop that is not skipped. If none ever arrives, this call
 			// does not return.
 			stopped.WaitOne();
@@ -947,7 +947,7 @@ internal class CommandLineRunner
 
 		using (var q = new ConnectionPool(SshSettingsStore.Default))
 		using (var log = new BuildLogParser(new BuildLogSinks.ConsoleBuildLogSink(), BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Launch, settings, null), null, null))
-		using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default))
+		using (var chv = new DebugLaunchContext(settings, q, new GDBSessionLaunchOptions(ideInfo), log, LaunchMode.Default, PathSegments.ContextKind.Default))
 		{
 			chv.d1(null);
 		}

@@ -36,7 +36,7 @@ class ProjectTestContainer : TestContainer
 	{
 		_IdeInfo = ideInfo;
 		_Connections = new ConnectionPool(SshSettingsStore.Default);
-		_Context = new DebugLaunchContext(settings, _Connections, new GDBSessionLaunchOptions(ideInfo), log, wp4.d, PathSegments.ContextKind.Default);
+		_Context = new DebugLaunchContext(settings, _Connections, new GDBSessionLaunchOptions(ideInfo), log, LaunchMode.Default, PathSegments.ContextKind.Default);
 
 		var launch = (_Context.Configuration.Debug as LocalDebugSubsystemSettings)?.LaunchGDBSettings as GDBLaunchParametersNewInstance;
 		if (launch == null || ZalmeZa.Commands.RemoteHostSettings.IsValid(launch.RemoteHostOverride))
@@ -194,9 +194,9 @@ class ProjectTestContainer : TestContainer
 		Report("Running " + _CommandLine);
 		try
 		{
-			_Context.q.a4(new DebugCustomizationSettings(), false);
+			_Context.q.ApplySettings(new DebugCustomizationSettings(), false);
 			_Started = true;
-			_Context.q.y1_2(false);
+			_Context.q.SetLogging(false);
 		}
 		catch
 		{

@@ -6,6 +6,7 @@ using System.Xml.Serialization;
 using BSPEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.Backend.Subsystems.Settings;
 using VisualTTY.DeviceTerminal;
 
 namespace VisualGDB
@@ -36,6 +37,7 @@ namespace VisualGDB
 		public AlternateDebuggerSetup[] DebuggerSetups;
 		public string SelectedDebuggerSetupName;
 		public string BuildMessageTemplateFile;
+		public CustomShortcutSettings CustomShortcuts;
 		/// <summary>
 		/// Program arguments used before, the most recent first.
 		/// </summary>

@@ -31,6 +31,7 @@ namespace Dravidor.GUI.Portable.Services
 		public readonly PortableCommonDialogs CommonDialogs;
 		public readonly PortableInvoker Invoker;
 		public readonly ThemingEngine ThemingEngine;
+		public readonly FontEngine FontEngine = new FontEngine();
 		public readonly PortableIconLibrary IconLibrary = new PortableIconLibrary();
 		public readonly PortableGlyphLibrary GlyphLibrary = new PortableGlyphLibrary();
 		public readonly PortableMenuItemFactory MenuItemFactory;
@@ -95,6 +96,19 @@ namespace Dravidor.GUI.Portable.Services
 			public static readonly DependencyProperty Property = DependencyProperty.RegisterAttached("Service", typeof(PortableGUIService), typeof(PortableGUIService), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
 
 			public static PortableGUIService Get(DependencyObject element) => element.GetValue(Property) as PortableGUIService;
+		}
+
+		/// <summary>
+		/// The placement for a popup's custom placement callback at a point of the target in device
+		/// independent units: WPF reads the callback's points in device pixels, so the point is
+		/// scaled by the target's DPI first.
+		/// </summary>
+		public static System.Windows.Controls.Primitives.CustomPopupPlacement[] ComputePopupPlacement(Point position, FrameworkElement target, System.Windows.Controls.Primitives.PopupPrimaryAxis axis)
+		{
+			var toDevice = PresentationSource.FromVisual(target)?.CompositionTarget?.TransformToDevice;
+			if (toDevice.HasValue)
+				position = toDevice.Value.Transform(position);
+			return new[] { new System.Windows.Controls.Primitives.CustomPopupPlacement(position, axis) };
 		}
 
 		#region Exceptions
