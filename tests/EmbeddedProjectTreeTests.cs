@@ -16,6 +16,8 @@ public class EmbeddedProjectTreeTests
 
 		public override VisualGDB.ExternalProjectSubsystems.AdvancedProjectModeSettingsBase AdvancedModeSettings => null;
 
+		public override string MatchesTarget(BuildTarget2 target, string name, bool exactMatch) => null;
+
 		public override AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer)
 		{
 			var target = (BuildTarget2)item;

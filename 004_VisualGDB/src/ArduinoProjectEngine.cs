@@ -69,7 +69,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
         boardConfigurations = new BoardConfigurationList(this);
         configurationSource = boardConfigurations;
-        codeModelSource = new ArduinoProjectHandler(this);
+        codeModel = new ArduinoProjectHandler(this);
 
         // The registry flag is only set when it is absent, so an existing user choice is kept.
         // Registry failures are ignored.
@@ -218,7 +218,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
     public ArduinoProjectHandler CodeModelSource
     {
-        get { return (ArduinoProjectHandler)codeModelSource; }
+        get { return (ArduinoProjectHandler)codeModel; }
     }
 
     public static ToolchainInfo DetectToolchain(ArduinoCodeModel model, string projectDirectory)
@@ -337,7 +337,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         get { return arduinoSettings.ProjectModeSettings; }
     }
 
-    public override string ResolvePath(BuildTarget2 target, string subdirectory, bool flag)
+    public override string MatchesTarget(BuildTarget2 target, string subdirectory, bool flag)
     {
         string directory;
         // Sketch targets build in the sketch folder; libraries build in their own source

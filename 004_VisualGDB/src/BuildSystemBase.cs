@@ -7,7 +7,7 @@ using VisualGDB.ExternalProjectSubsystems;
 /// The base of the embedded projects (Arduino, WICED, ESP-IDF, Mbed) whose code model is read from
 /// a build of the project.
 /// </summary>
-internal abstract class BuildSystemBase : CMakeProjectModel
+internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<BuildTarget2>
 {
 	/// <summary>
 	/// The text shown while the code model is read from the build.
@@ -18,6 +18,21 @@ internal abstract class BuildSystemBase : CMakeProjectModel
 	/// The project mode settings stored in the project file (how the tree groups the sources).
 	/// </summary>
 	public abstract AdvancedProjectModeSettingsBase AdvancedModeSettings { get; }
+
+	/// <summary>
+	/// Edits the project's own files (makefiles, sketch settings) when sources are added to a
+	/// target; each kind of project sets its own.
+	/// </summary>
+	protected IProjectWriter<BuildTarget2> codeModel;
+
+	public IProjectWriter<BuildTarget2> Matcher => codeModel;
+
+	/// <summary>
+	/// The directory of the target that the given relative path is taken in (the path itself is
+	/// appended when given); with exactMatch, the directory where new files of the target are
+	/// written.
+	/// </summary>
+	public abstract string MatchesTarget(BuildTarget2 target, string name, bool exactMatch);
 
 	/// <summary>
 	/// The tree node for an item of the project tree (a target, a folder group, a file); the

@@ -315,7 +315,7 @@ class WicedProject : BuildSystemBase
         return base.IsUpToDate(isDebug, configuration);
     }
 
-    public override string ResolvePath(BuildTarget2 target, string fileName, bool mustBeWritable)
+    public override string MatchesTarget(BuildTarget2 target, string fileName, bool mustBeWritable)
     {
         string original = target.Folder.Path;
         // A writable output is placed next to the target's sources, but only when they all sit in

@@ -738,7 +738,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         this.configurationStore = new ConfigurationCollection2(this);
         this.configurationSource = this.configurationStore;
-        headerDiscovery = new EspIdfComponentHandler(this);
+        codeModel = new EspIdfComponentHandler(this);
     }
 
     override protected void ApplyBuildInfo( DeviceInfo configuration, IDELevelProjectInfoForBuilding info )
@@ -858,7 +858,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         return base.IsUpToDate(quickCheck, configuration);
     }
 
-    override public string ResolvePath( BuildTarget2 target, string relativePath, bool useSourceDirectory )
+    override public string MatchesTarget( BuildTarget2 target, string relativePath, bool useSourceDirectory )
     {
         var baseDir = target.Folder.Path;
 
@@ -980,7 +980,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 return;
 
             case ProjectTreeCommand.RescanFolder:
-                this.headerDiscovery.OnItemsChanged(target);
+                this.codeModel.OnItemsChanged(target);
                 return;
         }
 
@@ -1055,7 +1055,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         path = Path.GetFullPath(path);
 
-        var handler = (EspIdfComponentHandler)headerDiscovery;
+        var handler = (EspIdfComponentHandler)codeModel;
         // Components that fail to convert, or that have no discovery data, are skipped. The
         // component owning the given source file is preselected, compared as full paths without
         // regard to case.
@@ -1102,7 +1102,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             return;
         }
 
-        var handler = (EspIdfComponentHandler)headerDiscovery;
+        var handler = (EspIdfComponentHandler)codeModel;
         mapper.target = target.discovery;
         // Directories are appended to COMPONENT_PRIV_INCLUDEDIRS as paths relative to the
         // component and written with forward slashes, which is the form make expects.

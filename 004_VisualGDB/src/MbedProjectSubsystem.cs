@@ -61,7 +61,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		platformConfigurations = new MbedPlatformConfigurations(this);
 		u2 = platformConfigurations;
 
-		c_6 = new MbedProjectNode(this);
+		codeModel = new MbedProjectNode(this);
 	}
 
 	/// <summary>
@@ -85,7 +85,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		return sPath.Replace("\"", "");
 	}
 
-	public MbedProjectNode CodeModel => (MbedProjectNode)c_6;
+	public MbedProjectNode CodeModel => (MbedProjectNode)codeModel;
 
 	public override BrowseSettings ProjectPaths
 	{
@@ -100,7 +100,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 	public MbedProjectModeSettings MbedModeSettings => projectSettings.ProjectModeSettings;
 
-	public override string ResolvePath(BuildTarget2 c, string sSubPath, bool a)
+	public override string MatchesTarget(BuildTarget2 c, string sSubPath, bool a)
 	{
 		var dir = ProjectPaths.Path;
 		// A file node with a known path uses that path as the base instead of the project

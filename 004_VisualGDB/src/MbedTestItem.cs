@@ -45,7 +45,7 @@ internal class MbedTestItem : SourceItemNode, IBrowsable
     /// </summary>
     public override void RefreshTreeItem(bool force)
     {
-        ((MbedProjectNode)dbs.c_6).RemoveTest(HasError);
+        ((MbedProjectNode)dbs.Matcher).RemoveTest(HasError);
     }
 
     public class BrowseObjectImpl : SourceItemNode.BrowseObject
