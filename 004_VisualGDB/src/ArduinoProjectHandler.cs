@@ -34,7 +34,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		return extension == ".c" || extension == ".cxx" || extension == ".cpp";
 	}
 
-	public override void AddSourceFiles(BuildTarget2 target, ComponentEntry[] files, AddFilesContext context, VirtualSourceFolder virtualFolder, AddFilesFlags flags = AddFilesFlags.None)
+	public override void AddSourceFolders(BuildTarget2 target, ComponentEntry[] files, ChangeBatch context, VirtualSourceFolder virtualFolder, SourceAdditionOptions flags = SourceAdditionOptions.None)
 	{
 		List<string> rejectedFiles = new List<string>();
 		List<ComponentEntry> addedFiles = new List<ComponentEntry>();
@@ -122,7 +122,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		// flag.
 		Project.ApplySketchChanges();
 
-		if (rejectedFiles.Count > 0 && (flags & AddFilesFlags.Quiet) == 0)
+		if (rejectedFiles.Count > 0 && (flags & SourceAdditionOptions.DoNotOutputConfirmation) == 0)
 		{
 			Dialogs2.ShowWarning("The following files could not be added to the project:\r\n\t" + string.Join("\r\n\t", rejectedFiles.ToArray()) + "\r\nThe Arduino build system requires all sketches and sources to be in the same directory (" + Project.Layout.SketchDirectory + ").");
 		}

@@ -68,7 +68,7 @@ class ComponentSourceBuilder : ComponentModelBase
         return new ComponentInfo { Node = node, FolderItem = folderItem, Directory = directory, Settings = settings };
     }
 
-    public override void AddSourceFiles(BuildTarget2 target, ComponentEntry[] entries, SourceAddContext context, VirtualSourceFolder folder, AddFilesMode mode = AddFilesMode.Default)
+    public override void AddSourceFolders(BuildTarget2 target, ComponentEntry[] entries, ChangeBatch context, VirtualSourceFolder folder, SourceAdditionOptions mode = SourceAdditionOptions.Default)
     {
         BeginSourceUpdate();
         ComponentInfo info = GetComponentInfo(target);

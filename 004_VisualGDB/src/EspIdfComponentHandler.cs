@@ -335,7 +335,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         m_KnownProjectItems.Clear();
     }
 
-    public override void AddFiles(BuildTarget2 targetNode, ComponentEntry[] files, FileListContext context, VirtualSourceFolder root, SetFileListOptions options = SetFileListOptions.None)
+    public override void AddSourceFolders(BuildTarget2 targetNode, ComponentEntry[] files, ChangeBatch context, VirtualSourceFolder root, SourceAdditionOptions options = SourceAdditionOptions.None)
     {
         if (IsRefreshInProgress)
             throw new Exception("The code model project is currently being refreshed and cannot be edited");

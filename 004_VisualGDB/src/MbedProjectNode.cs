@@ -16,7 +16,7 @@ partial class MbedProjectNode : ComponentModelBase
 	/// Files are added through the mbed checkout on disk, and the tree is rebuilt by a rescan
 	/// rather than by editing it in place.
 	/// </summary>
-	public override void AddFiles(BuildTarget2 target, ComponentEntry[] files, SourceFileContext context, VirtualSourceFolder rootFolder, AddFileFlags flags = AddFileFlags.None)
+	public override void AddSourceFolders(BuildTarget2 target, ComponentEntry[] files, ChangeBatch context, VirtualSourceFolder rootFolder, SourceAdditionOptions flags = SourceAdditionOptions.None)
 	{
 		RequireConfigured();
 
