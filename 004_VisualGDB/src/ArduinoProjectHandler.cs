@@ -154,9 +154,9 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		return null;
 	}
 
-	public override bool TryGetItemType(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, out IconKind kind)
+	public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, out IconKind kind)
 	{
-		if (!base.TryGetItemType(node, out kind))
+		if (!base.TryGetItemState(node, out kind))
 			return false;
 
 		if (node.Owner is SketchTarget)
@@ -448,12 +448,12 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		Project.Editors.RefreshAnalysis(r => r.Location.Path?.ToLower() == mainSketch.Path.ToLower());
 	}
 
-	protected override ParseResult CreatePropertyEngine(ITargetHolder<BuildTarget2> holder, ComponentEntry entry, out NodeHelper helper)
+	protected override ParseResult GetPropertyRules(ITargetHolder<BuildTarget2> holder, ComponentEntry entry, out NodeHelper helper)
 	{
-		return LoadPropertyEngine<BuildTarget2, NodeHelper>(holder, entry, new string[] { "ARDUINO", "GCC" }, "Rules\\PropertyEngine\\Arduino\\project.prop", out helper);
+		return LoadPropertyRules<BuildTarget2, NodeHelper>(holder, entry, new string[] { "ARDUINO", "GCC" }, "Rules\\PropertyEngine\\Arduino\\project.prop", out helper);
 	}
 
-	protected override PropertySet CreateProjectRules(ITargetHolder<BuildTarget2> holder, ComponentEntry entry)
+	protected override PropertySet CreatePropertyPage(ITargetHolder<BuildTarget2> holder, ComponentEntry entry)
 	{
 		return CreateRules<ArduinoRules, ArduinoRules.Entry>(holder, entry, RuleSource, RuleContext);
 	}

@@ -73,7 +73,7 @@ class ComponentSourceBuilder : ComponentModelBase
         BeginSourceUpdate();
         ComponentInfo info = GetComponentInfo(target);
         SettingNode setting = GetSourceVariables(info.Settings, "$(NAME)_SOURCES", null, Makefile.AssignmentOperator.Simple, InsertPosition.Default);
-        string fullPath = GetFullPath(target);
+        string fullPath = GetProjectItemPath(target);
         // Entries already in $(NAME)_SOURCES, or that are not source files, are skipped, so adding
         // the same file twice does not duplicate it in the makefile.
         HashSet<string> existingSources = setting.Variables.GetValues().ToHashSet(null);
@@ -86,18 +86,18 @@ class ComponentSourceBuilder : ComponentModelBase
         _Host.ReloadSources();
     }
 
-    protected override void OnSourcesChanged(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode group, string oldPath, string newPath, ComponentEntry[] entries, bool recursive)
+    protected override void RenameProjectFolder(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode group, string oldPath, string newPath, ComponentEntry[] entries, bool recursive)
     {
     }
 
-    protected override string GetFullPath(BuildTarget2 target)
+    protected override string GetProjectItemPath(BuildTarget2 target)
     {
         return (target as ElfBuildTarget)?.ModelInfo?.Node?.FullPath ?? target?.FullPath;
     }
 
-    public override bool TryGetFlags(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, out IconKind options)
+    public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, out IconKind options)
     {
-        if (!base.TryGetFlags(file, out options))
+        if (!base.TryGetItemState(file, out options))
             return false;
 
         // Excluded files are also shown dimmed.
@@ -107,14 +107,14 @@ class ComponentSourceBuilder : ComponentModelBase
         return true;
     }
 
-    protected override void SetSourceState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, string realTextFileName, bool allConfigurations, out bool isComplete)
+    protected override void RenameProjectFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, string realTextFileName, bool allConfigurations, out bool isComplete)
     {
         isComplete = false;
         BeginSourceUpdate();
         BuildTarget2 target = file.Owner as BuildTarget2 ?? throw new Exception("Failed to locate the target");
         ComponentInfo info = GetComponentInfo(target);
         SettingNode setting = GetSourceVariables(info.Settings, "$(NAME)_SOURCES", null, Makefile.AssignmentOperator.Simple, InsertPosition.Default);
-        string fullPath = GetFullPath(target);
+        string fullPath = GetProjectItemPath(target);
         CodeModel2.ComponentEntry modelEntry = GetModelEntry(fullPath);
         ComponentEntry entry = target.Folder.GetEntry(file.FileExtension);
 

@@ -138,7 +138,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         }
 
         // Lets the container rebind its descriptors once the reload has rebuilt the tree.
-        FindContainer(GetItemPath(node)).RebindDescriptorsAfterProjectLoad = true;
+        FindContainer(GetProjectItemPath(node)).RebindDescriptorsAfterProjectLoad = true;
         _Project.SaveAndReloadProject(true);
     }
 
@@ -156,7 +156,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
     /// Executable targets are keyed by their assignment node path and fall back to the target's own
     /// path.
     /// </summary>
-    protected override string GetItemPath(BuildTarget2 target)
+    protected override string GetProjectItemPath(BuildTarget2 target)
     {
         return (target as ElfBuildTarget)?.ModelInfo?.Node?.FullPath ?? target?.FullPath;
     }
@@ -198,7 +198,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
     /// is deleted, and if it was the last input in its directory, the directory can also be dropped
     /// from COMPONENT_SRCDIRS.
     /// </summary>
-    protected override void RemoveItem(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode context, string physicalLocation, bool deletePhysically, out bool handled)
+    protected override void RenameProjectFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode context, string physicalLocation, bool deletePhysically, out bool handled)
     {
         if (physicalLocation != null)
         {
@@ -273,7 +273,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
     /// Moves or deletes a source directory, then rewrites COMPONENT_SRCDIRS to match. A null new
     /// location means deletion.
     /// </summary>
-    protected override void MoveItem(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode oldDirectoryDescriptor, string oldDirectoryRelative, string newDirectoryDescriptorRelative, ComponentEntry[] items, bool deletePhysically)
+    protected override void RenameProjectFolder(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode oldDirectoryDescriptor, string oldDirectoryRelative, string newDirectoryDescriptorRelative, ComponentEntry[] items, bool deletePhysically)
     {
         // A descriptor named ".." lies outside the component, so such directories cannot be moved
         // or deleted as a whole.
@@ -328,9 +328,9 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         return r;
     }
 
-    protected override void ResetState()
+    protected override void ResetCaches()
     {
-        base.ResetState();
+        base.ResetCaches();
         // Known items are only valid for one load, so they are cleared along with the base state.
         m_KnownProjectItems.Clear();
     }
@@ -378,7 +378,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         else
             filesToUse = files.Select(f => f.FullPath);
 
-        var rootDirRelative = GetItemPath(targetNode);
+        var rootDirRelative = GetProjectItemPath(targetNode);
         base.UpdateFileList(rootDirRelative, filesToUse.Select(f => rootDir.CreateEntry(_Project.GetRelativePath(f))));
 
         // A plain file add is saved and reloaded. When component.mk changed, pending batch
@@ -389,9 +389,9 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             _Project.FlushFileBatchOperationsAndRefresh();
     }
 
-    public override bool IsFileAllowed(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, out IconKind reason)
+    public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, out IconKind reason)
     {
-        if (!base.IsFileAllowed(node, out reason))
+        if (!base.TryGetItemState(node, out reason))
             return false;
         var lastPartLwr = PathUtil2.ToFullPath(node.DisplayName).ToLower();
 
@@ -410,7 +410,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
     /// Only the component itself has a rule set; folders get null. The parsed rules are cached
     /// until they are no longer valid.
     /// </summary>
-    protected override ParseResult GetRuleSet(ITargetHolder<BuildTarget2> request, ComponentEntry folder, out NodeHelper warning)
+    protected override ParseResult GetPropertyRules(ITargetHolder<BuildTarget2> request, ComponentEntry folder, out NodeHelper warning)
     {
         warning = null;
         if (folder != null)
@@ -426,12 +426,12 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         return m_CompilerOptionsProvider;
     }
 
-    protected override PropertySet GetStructuredProperties(ITargetHolder<BuildTarget2> request, ComponentEntry folder)
+    protected override PropertySet CreatePropertyPage(ITargetHolder<BuildTarget2> request, ComponentEntry folder)
     {
         if (folder != null)
             return null;
         var node = request.Value2;
-        var context = FindContainer(GetItemPath(node));
+        var context = FindContainer(GetProjectItemPath(node));
         // Structured properties are rebuilt only when missing or invalid. They fail if
         // component.mk does not exist.
         if ((context.StructuredProperties as PropertySet)?.IsValid() != true)
@@ -440,7 +440,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             if (!context2.PropertiesFile.Exists)
                 throw new Exception("Could not locate component path for " + node.FullPath);
 
-            ParseResult settings = GetRuleSet(request, folder, out NodeHelper warning);
+            ParseResult settings = GetPropertyRules(request, folder, out NodeHelper warning);
             var entry = new TargetBacktraceEntry { RawFilePath = context2.PropertiesFile.Path, LineNumber = 0 };
             var state = new IRewriteLogger
             {

@@ -21,7 +21,7 @@ partial class MbedProjectNode : ComponentModelBase
 		RequireConfigured();
 
 		var rootDir = (target.Node?.Source as LibrarySourceBase)?.RootDirectory ?? throw new Exception("Unknown root source directory for target");
-		string checkoutDir = GetNodePath(target);
+		string checkoutDir = GetProjectItemPath(target);
 
 		List<ComponentEntry> checkedOut = new List<ComponentEntry>(), outsideCheckedOut = new List<ComponentEntry>(), mbedIgnored = new List<ComponentEntry>();
 		foreach (var f in files)
@@ -80,7 +80,7 @@ partial class MbedProjectNode : ComponentModelBase
 		Subsystem.RequestRescan();
 	}
 
-	protected override void ApplyNodeRemoval(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode node, string packagesFolder, string newName, ComponentEntry[] entries, bool deleteFolder)
+	protected override void RenameProjectFolder(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode node, string packagesFolder, string newName, ComponentEntry[] entries, bool deleteFolder)
 	{
 		var dir = Subsystem.ResolveFolder(node.FilePath).FullPath;
 
@@ -144,12 +144,12 @@ partial class MbedProjectNode : ComponentModelBase
 		}
 	}
 
-	protected override string GetNodePath(BuildTarget2 a)
+	protected override string GetProjectItemPath(BuildTarget2 a)
 	{
 		return a?.FullPath;
 	}
 
-	protected override void DeleteOrIgnore(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, string newSegment, bool deleted, out bool handled)
+	protected override void RenameProjectFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, string newSegment, bool deleted, out bool handled)
 	{
 		// A new segment means the node is being renamed. When nothing is renamed or deleted, the
 		// file is excluded through .mbedignore.
@@ -214,7 +214,7 @@ partial class MbedProjectNode : ComponentModelBase
 		m_DeletedTests.Clear();
 	}
 
-	public override ProjectAnalysisResult[] ExcludeIgnoredSources(ProjectAnalysisResult[] results)
+	public override ProjectAnalysisResult[] ProcessItems(ProjectAnalysisResult[] results)
 	{
 		foreach (var result in results.EnsureNotNull())
 		{
@@ -238,7 +238,7 @@ partial class MbedProjectNode : ComponentModelBase
 			}
 		}
 
-		return base.ExcludeIgnoredSources(results);
+		return base.ProcessItems(results);
 	}
 
 	MbedPythonClient CreatePythonClient()
@@ -322,7 +322,7 @@ partial class MbedProjectNode : ComponentModelBase
 				return;
 
 			// The normalized URL is used as the pending-removal key, and it must match the library
-			// names used in ExcludeIgnoredSources.
+			// names used in ProcessItems.
 			RunConoleCommand(PathUtil2.Normalize(url), "add " + url, null);
 		}
 		catch (Exception ex)
@@ -397,7 +397,7 @@ partial class MbedProjectNode : ComponentModelBase
 		var fn = Path.Combine(newDir, result.BinaryName + ".cpp");
 		var sample = File.ReadAllText(AppHost.GetToolPath(@"ProjectTemplates\mbed\test.cpp"));
 		File.WriteAllText(fn, sample.Replace("$$TESTMETHODNAME$$", result.TestName));
-		GetLibraryModel(GetNodePath(target)).GetOrCreate<MbedTestGroup>().TestCaseNames.Add(result.TestName);
+		GetLibraryModel(GetProjectItemPath(target)).GetOrCreate<MbedTestGroup>().TestCaseNames.Add(result.TestName);
 		RequireEmbeddedConfigInstalled();
 		Subsystem.Reload(false, null);
 	}
