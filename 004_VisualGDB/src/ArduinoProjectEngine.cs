@@ -1025,7 +1025,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
             codeModelPath = ((ProjectContext4)Context).BuildDirectory + "\\CodeModel.json";
         }
 
-        protected override ProjectAnalysisResult[] GenerateCodeModel(IEnumerable<string> compilerOutput)
+        protected override ProjectAnalysisResult[] ParseCodeModel(IEnumerable<string> compilerOutput)
         {
             try
             {
@@ -1396,10 +1396,10 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
         /// <summary>
         /// Runs the external tool that writes CodeModel.json into the build directory;
-        /// GenerateCodeModel later reads that file. The build directory is created first so the
+        /// ParseCodeModel later reads that file. The build directory is created first so the
         /// tool can write there.
         /// </summary>
-        protected override ProjectBuildBase.BuildSession CreateBuildOperation(ILineListener listener)
+        protected override ProjectBuildBase.BuildSession StartCodeModelQuery(ILineListener listener)
         {
             Directory.CreateDirectory(((ProjectContext4)Context).BuildDirectory);
             CommandLineAction command = spiffsSettings.CreateCodeModelCommand(Context, codeModelPath, true);

@@ -488,7 +488,7 @@ class WicedProject : BuildSystemBase
             subsystem = project.BuildSystem.GetService<WicedBuildSubsystem>(false) ?? throw new Exception("Unexpected build subsystem for the advanced WICED project");
         }
 
-        protected override ProjectAnalysisResult[] BuildModelTargets(IEnumerable<string> builtFiles)
+        protected override ProjectAnalysisResult[] ParseCodeModel(IEnumerable<string> builtFiles)
         {
             WicedEnvironment environment = subsystem.GetEnvironment(TargetBuildSystem);
             LinkerInfo result = new WicedLogParser(environment.RootDirectory).Parse(builtFiles);
@@ -616,7 +616,7 @@ class WicedProject : BuildSystemBase
             return new LinkerInfo[] { result };
         }
 
-        protected override ProjectBuildBase.BuildSession PrepareOutput(ILineListener listener)
+        protected override ProjectBuildBase.BuildSession StartCodeModelQuery(ILineListener listener)
         {
             if (project.BuildSystem == null)
                 throw new Exception("Missing project context");

@@ -53,7 +53,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		writer.AddProjectFile(projectContext.ProjectSettings.SavedFileName);
 	}
 
-	protected override BuildResult BuildProjectSnapshot(ProjectAnalysisResult[] results, string snapshotFile)
+	protected override BuildResult BuildSnapshot(ProjectAnalysisResult[] results, string snapshotFile)
 	{
 		if (results == null)
 			return default(BuildResult);
@@ -116,7 +116,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		return default(BuildResult);
 	}
 
-	protected override ProjectAnalysisResult[] AnalyzeProjectStructure(IEnumerable<string> sourceFiles)
+	protected override ProjectAnalysisResult[] ParseCodeModel(IEnumerable<string> sourceFiles)
 	{
 		buildProgress.ReportProgress(this, new StatusReport("Analyzing project structure...", -1));
 		var project = ProjectContext ?? throw new Exception("Missing project context");
@@ -511,7 +511,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			File.WriteAllLines(fileName, keptLines);
 	}
 
-	protected override BuildSession CreateBuildSession(ILineListener output)
+	protected override BuildSession StartCodeModelQuery(ILineListener output)
 	{
 		var project = ProjectContext ?? throw new Exception("Missing project context");
 		var handle = project.GetService<MbedService>(true).OpenProject(project, true);
