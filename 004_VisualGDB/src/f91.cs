@@ -2,17 +2,17 @@ using System.Collections.Generic;
 
 
 /// <summary>
-/// Tree node for the project's referenced libraries, shown as a "Components" folder with the
-/// packages folder icons; it lists no children of its own.
+/// Tree node for the project's referenced libraries, shown as a "Referenced Libraries" folder with
+/// the packages folder icons; it lists the library targets of the group it stands for.
 /// </summary>
 internal class f91 : ProjectSettingsBase<FileGroupNode>
 {
     public f91(BuildSystemBase buildSystem, FileGroupNode node): base(buildSystem, "Referenced Libraries", ExternalProjectImages.ExternalProjectImageIndex.Folder_Packages_Closed, ExternalProjectImages.ExternalProjectImageIndex.Folder_Packages_Open, node, true)
     {
-        this.librariesUri = new BrowseSettings("arduino://libraries");
+        this.Path2 = new BrowseSettings("arduino://libraries");
         // The result is discarded.
         this.UpdateFilter(node);
-        this.actionHandler = new ActionHandler(this);
+        this.Commands = new ActionHandler(this);
     }
 
     protected override string GetItemName(FileGroupNode node)
@@ -22,7 +22,7 @@ internal class f91 : ProjectSettingsBase<FileGroupNode>
 
     protected override IEnumerable<IIdentifiable> GetChildren(FileGroupNode node)
     {
-        return NodeList.Empty;
+        return node.Libraries;
     }
 
     public override bool UpdateFilter(object item)
@@ -40,7 +40,7 @@ internal class f91 : ProjectSettingsBase<FileGroupNode>
             this.owner = owner;
         }
 
-        public object Image
+        public object CommandGroupId
         {
             get
             {
@@ -48,7 +48,7 @@ internal class f91 : ProjectSettingsBase<FileGroupNode>
             }
         }
 
-        public void HandleAction(ICommandSource args, object action)
+        public void ExecuteCommand(ICommandSource args, object action)
         {
             if (action is CommandGroup)
             {
@@ -57,16 +57,16 @@ internal class f91 : ProjectSettingsBase<FileGroupNode>
                 // without error.
                 if (group == CommandGroup.ReloadLibraries)
                 {
-                    ((ArduinoProject)(object)this.owner.Project).CodeModelSource.Reload();
+                    ((ArduinoProject)(object)this.owner.project).CodeModelSource.Reload();
                 }
                 else if (group == CommandGroup.RefreshLibraries)
                 {
-                    ((ArduinoProject)(object)this.owner.Project).CodeModelSource.Refresh();
+                    ((ArduinoProject)(object)this.owner.project).CodeModelSource.Refresh();
                 }
             }
         }
 
-        public bool? CanHandleAction(object action)
+        public bool? QueryCommandState(object action)
         {
             if (action is CommandGroup)
             {
