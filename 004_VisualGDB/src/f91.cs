@@ -5,9 +5,9 @@ using System.Collections.Generic;
 /// Tree node for the project's referenced libraries, shown as a "Referenced Libraries" folder with
 /// the packages folder icons; it lists the library targets of the group it stands for.
 /// </summary>
-internal class f91 : ProjectSettingsBase<FileGroupNode>
+internal class FileGroupHandler : ProjectSettingsBase<FileGroupNode>
 {
-    public f91(BuildSystemBase buildSystem, FileGroupNode node): base(buildSystem, "Referenced Libraries", ExternalProjectImages.ExternalProjectImageIndex.Folder_Packages_Closed, ExternalProjectImages.ExternalProjectImageIndex.Folder_Packages_Open, node, true)
+    public FileGroupHandler(BuildSystemBase buildSystem, FileGroupNode node): base(buildSystem, "Referenced Libraries", ExternalProjectImages.ExternalProjectImageIndex.Folder_Packages_Closed, ExternalProjectImages.ExternalProjectImageIndex.Folder_Packages_Open, node, true)
     {
         this.Path2 = new BrowseSettings("arduino://libraries");
         // The result is discarded.
@@ -33,9 +33,9 @@ internal class f91 : ProjectSettingsBase<FileGroupNode>
 
     private class ActionHandler: ICommandHandler
     {
-        private f91 owner;
+        private FileGroupHandler owner;
 
-        public ActionHandler(f91 owner)
+        public ActionHandler(FileGroupHandler owner)
         {
             this.owner = owner;
         }
