@@ -27,19 +27,19 @@ class MainSketchNode : ProjectItemNode, DragItem
         Commands = new MainSketchCommandTarget(this);
     }
 
-    object DragItem.Content => base.Node;
+    object DragItem.Data => CurrentFileDescriptor;
 
     public override bool UpdateFilter(object key)
     {
         // Rejects the update when the main sketch has changed since construction, so the node is
         // recreated with the right icon and state.
-        if (arduinoProject != null && arduinoProject.IsSameFile(arduinoProject.ProjectModeSettings.MainSketchFile, base.Node.DisplayName) != isMainSketch)
+        if (arduinoProject != null && arduinoProject.IsSameFile(arduinoProject.ProjectModeSettings.MainSketchFile, CurrentFileDescriptor.DisplayName) != isMainSketch)
             return false;
 
         return base.UpdateFilter(key);
     }
 
-    public ModifierKeys2 GetAggregateState(IEnumerable<DragItem> items)
+    public ModifierKeys2 GetAllowedEffects(IEnumerable<DragItem> items)
     {
         // Control applies only when every dragged item is a sketch node; a mixed selection returns
         // None.
@@ -61,7 +61,7 @@ class MainSketchNode : ProjectItemNode, DragItem
         /// <summary>
         /// No parent handler, so commands this target does not handle get no fallback.
         /// </summary>
-        public object ParentHandler => null;
+        public object CommandGroupId => null;
 
         public void ExecuteCommand(ICommandSource args, object key)
         {
@@ -70,11 +70,11 @@ class MainSketchNode : ProjectItemNode, DragItem
                 ProjectTreeCommand id = (ProjectTreeCommand)key;
 
                 if (id == ProjectTreeCommand.SetAsMainSketch && !node.isMainSketch)
-                    (node.project as ArduinoProject)?.SetMainSketch(node.Node.DisplayName);
+                    (node.project as ArduinoProject)?.SetMainSketch(node.CurrentFileDescriptor.DisplayName);
             }
         }
 
-        public bool? GetCommandState(object key)
+        public bool? QueryCommandState(object key)
         {
             if (key is ProjectTreeCommand)
             {
