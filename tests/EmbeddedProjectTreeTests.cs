@@ -18,6 +18,8 @@ public class EmbeddedProjectTreeTests
 
 		public override string MatchesTarget(BuildTarget2 target, string name, bool exactMatch) => null;
 
+		public override BrowseSettings ProjectLocation => new BrowseSettings("/proj", "/proj", false);
+
 		public override AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer)
 		{
 			var target = (BuildTarget2)item;

@@ -201,7 +201,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         {
             // Falls back to the first sketch file when no main sketch is set, and throws if the
             // project has no sketch files.
-            return Path.Combine(ProjectPaths.Path, ProjectModeSettings.MainSketchFile ?? ProjectModeSettings.GetAllSketchFiles().FirstOrDefault() ?? throw new Exception("The Arduino project contains no sketch files"));
+            return Path.Combine(ProjectLocation.Path, ProjectModeSettings.MainSketchFile ?? ProjectModeSettings.GetAllSketchFiles().FirstOrDefault() ?? throw new Exception("The Arduino project contains no sketch files"));
         }
     }
 
@@ -317,7 +317,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         }
     }
 
-    public override BrowseSettings ProjectPaths
+    public override BrowseSettings ProjectLocation
     {
         get
         {
@@ -343,9 +343,9 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         // Sketch targets build in the sketch folder; libraries build in their own source
         // directory, falling back to the sketch folder.
         if (target is SketchTarget)
-            directory = ProjectPaths.LocalPath;
+            directory = ProjectLocation.LocalPath;
         else if (target is LibraryNode library)
-            directory = library.Extension?.Library?.SourceDirectory ?? ProjectPaths.LocalPath;
+            directory = library.Extension?.Library?.SourceDirectory ?? ProjectLocation.LocalPath;
         else
             throw new NotSupportedException("Unexpected Arduino target type: " + target?.GetType()?.FullName);
 
@@ -450,7 +450,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     {
         try
         {
-            string sketchPath = Path.Combine(ProjectPaths.Path, sketchFile);
+            string sketchPath = Path.Combine(ProjectLocation.Path, sketchFile);
             // Full paths are compared case-sensitively, so paths differing only in letter case
             // count as different files. Invalid paths give false.
             return StringComparer.InvariantCulture.Compare(Path.GetFullPath(path), Path.GetFullPath(sketchPath)) == 0;
@@ -487,7 +487,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     {
         var file = item as SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode;
         if (file != null && file.Owner is SketchTarget)
-            return new FolderInfo(ProjectPaths.Path, PathKind.Default).GetItem(file.DisplayName).DisplayPath;
+            return new FolderInfo(ProjectLocation.Path, PathKind.Default).GetItem(file.DisplayName).DisplayPath;
         return base.GetDisplayPath(item);
     }
 

@@ -27,6 +27,11 @@ internal abstract class CMakeProjectModel
 	public static bool IsHeaderFile(string path) => HasExtension(path, HeaderFileExtensions);
 
 	/// <summary>
+	/// The project's directory (for an Arduino project, its sketch directory).
+	/// </summary>
+	public abstract BrowseSettings ProjectLocation { get; }
+
+	/// <summary>
 	/// The contents of a file taken before a build step that may overwrite it; Restore puts them
 	/// back (with the old time stamp, so that make does not see the file as changed). A file that
 	/// did not exist when the snapshot was taken is left as it is.

@@ -109,8 +109,8 @@ partial class MbedProjectNode : ComponentModelBase
 			// list holds only known platforms.
 			string[] oldSelectedPlatforms = Subsystem.Settings.Configurations.Select(c => (c.BuildSettingsExtension as MbedBuildSubsystemSettingsExtension)?.MCUName).WhereNotNull().ToArray();
 
-			string defaultRepository = PackagePaths.Expand((Subsystem?.Settings.Build as MbedBuildSubsystemSettings)?.SharedCheckout, Subsystem.ProjectPaths.ProjectDirectory, false);
-			var wnd = new EmbeddedPlatformsWindow(new MbedPlatformList(Subsystem.ProjectPaths.ProjectDirectory, defaultRepository, oldSelectedPlatforms));
+			string defaultRepository = PackagePaths.Expand((Subsystem?.Settings.Build as MbedBuildSubsystemSettings)?.SharedCheckout, Subsystem.ProjectLocation.LocalPath, false);
+			var wnd = new EmbeddedPlatformsWindow(new MbedPlatformList(Subsystem.ProjectLocation.LocalPath, defaultRepository, oldSelectedPlatforms));
 
 			if (AppHost.ShowDialog(wnd).GetValueOrDefault())
 			{
@@ -171,8 +171,8 @@ partial class MbedProjectNode : ComponentModelBase
 		// The project directory keeps its own .mbedignore, and any other path is written to the
 		// .mbedignore of its parent folder. Without this check the project root would be ignored
 		// from the folder above the project.
-		if (NativePath.ArePathsEqual(pathToIgnore, Subsystem.ProjectPaths.ProjectDirectory))
-			projectDir = Subsystem.ProjectPaths.ProjectDirectory;
+		if (NativePath.ArePathsEqual(pathToIgnore, Subsystem.ProjectLocation.LocalPath))
+			projectDir = Subsystem.ProjectLocation.LocalPath;
 		else
 			projectDir = Path.GetDirectoryName(pathToIgnore);
 
@@ -243,7 +243,7 @@ partial class MbedProjectNode : ComponentModelBase
 
 	MbedPythonClient CreatePythonClient()
 	{
-		return new MbedPythonClient(Subsystem.ToolSettings.PythonPath, Subsystem.ProjectPaths.ProjectDirectory);
+		return new MbedPythonClient(Subsystem.ToolSettings.PythonPath, Subsystem.ProjectLocation.LocalPath);
 	}
 
 	public void UpdateLibraryVersion(LibrarySource library)
@@ -263,7 +263,7 @@ partial class MbedProjectNode : ComponentModelBase
 		RequireEmbeddedConfigInstalled();
 
 		MbedCommands.StartMbedProcess(PythonLocator.Instance.EnsurePython(CreatePythonClient()),
-			"rm " + libraryName, Subsystem.ProjectPaths.ProjectDirectory, new CommandRunListener(this, libraryName, null));
+			"rm " + libraryName, Subsystem.ProjectLocation.LocalPath, new CommandRunListener(this, libraryName, null));
 	}
 
 	void RunConoleCommand(string name, string arguments, Action callback)
@@ -277,7 +277,7 @@ partial class MbedProjectNode : ComponentModelBase
 		if (arguments != null)
 		{
 			RequireEmbeddedConfigInstalled();
-			MbedCommands.StartMbedProcess(PythonLocator.Instance.EnsurePython(CreatePythonClient()), arguments, Subsystem.ProjectPaths.ProjectDirectory, new CommandRunListener(this, name, callback));
+			MbedCommands.StartMbedProcess(PythonLocator.Instance.EnsurePython(CreatePythonClient()), arguments, Subsystem.ProjectLocation.LocalPath, new CommandRunListener(this, name, callback));
 			return;
 		}
 
@@ -300,11 +300,11 @@ partial class MbedProjectNode : ComponentModelBase
 			if (name.Contains(" "))
 				throw new Exception("Library names cannot contain spaces");
 
-			if (Directory.Exists(Path.Combine(Subsystem.ProjectPaths.ProjectDirectory, name)))
+			if (Directory.Exists(Path.Combine(Subsystem.ProjectLocation.LocalPath, name)))
 				throw new Exception(name + " already exists");
 
 			RunConoleCommand(name, "new --library " + name, () =>
-				File.WriteAllText(Subsystem.ProjectPaths.ProjectDirectory + "\\" + name + "\\" + name + ".cpp", "//TODO: place your library code here")
+				File.WriteAllText(Subsystem.ProjectLocation.LocalPath + "\\" + name + "\\" + name + ".cpp", "//TODO: place your library code here")
 			);
 		}
 		catch (Exception ex)
@@ -358,7 +358,7 @@ partial class MbedProjectNode : ComponentModelBase
 	public void AddTest(BuildTarget2 target)
 	{
 		RequireConfigured();
-		var rootLibraryDir = Path.Combine(target?.Folder?.Path ?? Subsystem.ProjectPaths.ProjectDirectory, "TESTS");
+		var rootLibraryDir = Path.Combine(target?.Folder?.Path ?? Subsystem.ProjectLocation.LocalPath, "TESTS");
 
 		string currentGroupName = null;
 		if (Directory.Exists(rootLibraryDir))

@@ -87,7 +87,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 	public MbedProjectNode CodeModel => (MbedProjectNode)codeModel;
 
-	public override BrowseSettings ProjectPaths
+	public override BrowseSettings ProjectLocation
 	{
 		get
 		{
@@ -102,7 +102,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 	public override string MatchesTarget(BuildTarget2 c, string sSubPath, bool a)
 	{
-		var dir = ProjectPaths.Path;
+		var dir = ProjectLocation.Path;
 		// A file node with a known path uses that path as the base instead of the project
 		// directory.
 		if (c is ProjectFileNode f && f.b.b.FullPath != null)
@@ -531,7 +531,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 		// Restore is offered only when no source directory is set, the project dir exists, mbed-os
 		// is absent, and mbed-os.lib is present to restore from.
-		if (projectSettings.SourceDirectory == null && Directory.Exists(ProjectPaths.LocalPath) && !Directory.Exists((Path.Combine(ProjectPaths.LocalPath, @"mbed-os"))) && File.Exists(Path.Combine(ProjectPaths.LocalPath, @"mbed-os.lib")))
+		if (projectSettings.SourceDirectory == null && Directory.Exists(ProjectLocation.LocalPath) && !Directory.Exists((Path.Combine(ProjectLocation.LocalPath, @"mbed-os"))) && File.Exists(Path.Combine(ProjectLocation.LocalPath, @"mbed-os.lib")))
 			if (Dialogs2.f($"{PathUtil2.Canonicalize(x)} is missing the mbed OS checkout. Would you like to try restoring it using mbed tools?"))
 				z(false, new RestoreMbedOsRequest());
 	}

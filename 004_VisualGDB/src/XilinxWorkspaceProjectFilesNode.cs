@@ -109,7 +109,7 @@ internal class VitisWorkspaceItem : BackendItemNode<ParsedVitisWorkspace>
             // At root level every externally built app is listed regardless of its platform; the
             // platform node filters by platform name instead.
             foreach (ExternallyBuiltXilinxApplication app in Project.Settings.ProjectModeSettings.ExternalApplications)
-                result.Add(new ImportedAppModel(Project.ProjectLocation.BaseDirectory, app));
+                result.Add(new ImportedAppModel(Project.ProjectLocation.LocalPath, app));
         }
 
         return result;
@@ -205,7 +205,7 @@ internal class VitisPlatformItem : BackendItemNode<ParsedPlatform>
             {
                 // Imported apps are matched to this platform by exact, case-sensitive name.
                 if (app.PlatformName == platform.Name)
-                    result.Add(new ImportedAppModel(Project.ProjectLocation.BaseDirectory, app));
+                    result.Add(new ImportedAppModel(Project.ProjectLocation.LocalPath, app));
             }
         }
 
