@@ -12,6 +12,10 @@ public class EmbeddedProjectTreeTests
 	/// </summary>
 	class Project : BuildSystemBase
 	{
+		public Project() : base(null, null)
+		{
+		}
+
 		protected override string QueryingStatusText => "Querying...";
 
 		public override VisualGDB.ExternalProjectSubsystems.AdvancedProjectModeSettingsBase AdvancedModeSettings => null;

@@ -106,10 +106,10 @@ internal class BspCMakeProject : CMakeProject
 	{
 		try
 		{
-			var n = AddSimulationPlatformWindow.Run(dbw.Configurations.IsNullOrEmpty());
+			var n = AddSimulationPlatformWindow.Run(ProjectSettings.Configurations.IsNullOrEmpty());
 			if (n == null)
 				return;
-			List<VisualGDBConfiguration> cfg = dbw.Configurations ?? new List<VisualGDBConfiguration>();
+			List<VisualGDBConfiguration> cfg = ProjectSettings.Configurations ?? new List<VisualGDBConfiguration>();
 			if (cfg.FirstOrDefault(o => o.PlatformName == n.PlatformName) != null)
 				throw new Exception("'" + n.PlatformName + "' already exists.");
 			List<string> renames = new List<string>(), removals = new List<string>();
@@ -288,7 +288,7 @@ internal class BspCMakeProject : CMakeProject
     public string ToolchainName => dby?.m2?.l1;
 	public bool HasWindowsConfiguration => ((CMakeProjectModel)this).w2.Configurations?.FirstOrDefault(o => o.ProjectSettingsOverride is WindowsProjectSubsystemSettings) != null;
 
-	public bool HasImportedProjectProfile => (dbw?.Project as EmbeddedProjectSubsystemSettings)?.ImportedProjectProfile != null;
+	public bool HasImportedProjectProfile => (ProjectSettings?.Project as EmbeddedProjectSubsystemSettings)?.ImportedProjectProfile != null;
 
     /// <summary>
     /// Builds the model in two passes. The first pass attaches framework data to every target and
@@ -576,7 +576,7 @@ internal class BspCMakeProject : CMakeProject
     {
     	// Uses the startup target, or else the first target whose value is "EXECUTABLE".
     	pu primary = o2 ?? Targets.FirstOrDefault(o => o.b1 == "EXECUTABLE") ?? throw new Exception("Could not find the primary executable for the project");
-    	ManagedBSPConversionDialog.ModelImpl t = new ManagedBSPConversionDialog.ModelImpl(new BspConversion.BspConversionRequest(ActiveSourceDocument.q, primary, dbw, null));
+    	ManagedBSPConversionDialog.ModelImpl t = new ManagedBSPConversionDialog.ModelImpl(new BspConversion.BspConversionRequest(ActiveSourceDocument.q, primary, ProjectSettings, null));
         if (AppHost.GUIService.ShowModelBasedWindow<bool>(t))
         {
         	// Runs only when the dialog reports success. The project state is then reset so the

@@ -12,6 +12,17 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// <summary>
 	/// The text shown while the code model is read from the build.
 	/// </summary>
+	/// <summary>
+	/// The icons of the project tree.
+	/// </summary>
+	public readonly ExternalProjectImages Images;
+
+	protected BuildSystemBase(ExternalProjectImages images, VisualGDB.VisualGDBProjectSettings2 settings)
+		: base(settings)
+	{
+		Images = images;
+	}
+
 	protected abstract string QueryingStatusText { get; }
 
 	/// <summary>

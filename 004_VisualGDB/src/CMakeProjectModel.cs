@@ -9,6 +9,18 @@ using System.Linq;
 /// </summary>
 internal abstract class CMakeProjectModel
 {
+	/// <summary>
+	/// The project file's settings (SavedFileName is the project file).
+	/// </summary>
+	public readonly VisualGDB.VisualGDBProjectSettings2 ProjectSettings;
+
+	protected CMakeProjectModel(VisualGDB.VisualGDBProjectSettings2 settings)
+	{
+		ProjectSettings = settings;
+	}
+
+	public string ProjectFilePath => ProjectSettings?.SavedFileName;
+
 	static readonly string[] SourceFileExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".s", ".asm" };
 
 	static readonly string[] HeaderFileExtensions = { ".h", ".hpp", ".hh", ".hxx", ".h++", ".inl", ".tcc" };

@@ -159,9 +159,9 @@ class WicedProject : BuildSystemBase
 
     public WicedProject(ExternalProjectImages images, VisualGDBProjectSettings2 settings) : base(images, settings)
     {
-        projectSettings = Settings.Project as WICEDProjectSubsystemSettings;
+        projectSettings = ProjectSettings.Project as WICEDProjectSubsystemSettings;
         if (projectSettings == null)
-            throw new Exception(Settings.SavedFileName + " is not an WICED-based project");
+            throw new Exception(ProjectSettings.SavedFileName + " is not an WICED-based project");
 
         DropdownMenuItems = new WICEDDropdownMenuItemsHost(this);
 
@@ -172,7 +172,7 @@ class WicedProject : BuildSystemBase
             if (projectSettings.ProjectModeSettings == null)
                 projectSettings.ProjectModeSettings = new WICEDProjectModeSettings();
             projectSettings.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
-            Settings.SaveOrThrow();
+            ProjectSettings.SaveOrThrow();
         }
 
         // A project with no configurations gets the defaults for the CY8CKIT_062 board, which are
@@ -180,7 +180,7 @@ class WicedProject : BuildSystemBase
         if ((settings.Configurations?.Count ?? 0) == 0)
         {
             settings.Configurations = WicedBuildSubsystem.CreateConfigurations("CY8CKIT_062");
-            Settings.SaveOrThrow();
+            ProjectSettings.SaveOrThrow();
         }
 
         // The configuration list reads Settings.Configurations, so it must be created after the
@@ -428,7 +428,7 @@ class WicedProject : BuildSystemBase
             // Only one platform entry is used per platform name, so duplicates are dropped and
             // entries with no platform name are skipped. Each kept platform gives a Debug and a
             // Release configuration.
-            foreach (VisualGDBConfiguration configuration in this.project.Settings.Configurations)
+            foreach (VisualGDBConfiguration configuration in this.project.ProjectSettings.Configurations)
             {
                 if (configuration.PlatformName != null && !platforms.Contains(configuration.PlatformName))
                 {

@@ -613,7 +613,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			case ProjectTreeCommand.LaunchMonitor:
 				return true;
 			case ProjectTreeCommand.OpenSerialTerminal:
-				return dbw.DeviceTerminalSettings != null && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
+				return ProjectSettings.DeviceTerminalSettings != null && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
 			default:
 				return false;
 		}

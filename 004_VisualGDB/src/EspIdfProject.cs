@@ -45,7 +45,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         public ConfigurationCollection2(EspIdfProject owner)
         {
             this.owner = owner;
-            this.entries = this.owner.dbw.Configurations.Select(EntryFactory.Instance2.CreateEntry).ToList();
+            this.entries = this.owner.ProjectSettings.Configurations.Select(EntryFactory.Instance2.CreateEntry).ToList();
         }
 
         public DeviceInfo[] Configurations
@@ -74,7 +74,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             var configuration = new VisualGDBConfiguration() { Name = matcher.targetName, BuildSettingsExtension = new ESPIDFBuildSubsystemSettingsExtension() { OutputSubdirectory = "build/" + NativePath.SanitizeName(matcher.targetName, NativePath.SanitizeOptions.Default), SDKConfigFile = "sdkconfig-" + NativePath.SanitizeName(matcher.targetName.ToLower(), NativePath.SanitizeOptions.Default) } };
             // The settings list is updated before the cached entry list, so the event raised below
             // already sees both lists holding the new configuration.
-            this.owner.dbw.Configurations.Add(configuration);
+            this.owner.ProjectSettings.Configurations.Add(configuration);
             this.entries.Add(new ConfigurationEntry2(configuration));
             this.StatusChanged?.Invoke(this, new SourceEventArgs() { Source = EventOwner.Added, Message = matcher.targetName });
             ((CMakeProjectModel)this.owner).q();
@@ -87,10 +87,10 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
             // The matching configurations are captured before RemoveAll runs, because their
             // SDKConfigFile values are needed afterwards to delete the files on disk.
-            var removed = this.owner.dbw.Configurations.Where(filter.MatchesConfigName).ToArray();
+            var removed = this.owner.ProjectSettings.Configurations.Where(filter.MatchesConfigName).ToArray();
             // When nothing matches, the method returns early, so neither the cached entries nor
             // the listeners are touched for an unknown name.
-            if (this.owner.dbw.Configurations.RemoveAll(filter.MatchesConfigNameForRemoval) == 0)
+            if (this.owner.ProjectSettings.Configurations.RemoveAll(filter.MatchesConfigNameForRemoval) == 0)
             {
                 return;
             }
@@ -707,10 +707,10 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
     public EspIdfProject( ExternalProjectImages images, VisualGDB.VisualGDBProjectSettings2 settings )
         :  base( images, settings )
     {
-        this.espIdfSettings = dbw.Project as ESPIDFProjectSubsystemSettings;
+        this.espIdfSettings = ProjectSettings.Project as ESPIDFProjectSubsystemSettings;
         if (this.espIdfSettings == null)
         {
-            throw new Exception(dbw.SavedFileName + " is not an ESP-IDF-based project");
+            throw new Exception(ProjectSettings.SavedFileName + " is not an ESP-IDF-based project");
         }
 
         this.adapter = new o12(this);
@@ -725,7 +725,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             }
 
             this.espIdfSettings.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
-            dbw.SaveOrThrow();
+            ProjectSettings.SaveOrThrow();
         }
 
         // A project with no configurations is seeded with the defaults from SettingsProvider and
@@ -733,7 +733,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         if ((settings.Configurations?.Count ?? 0) == 0)
         {
             settings.Configurations = SettingsProvider.b();
-            dbw.SaveOrThrow();
+            ProjectSettings.SaveOrThrow();
         }
 
         this.configurationStore = new ConfigurationCollection2(this);
@@ -922,7 +922,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 break;
 
             case ProjectTreeCommand.OpenSerialTerminal:
-                return dbw.DeviceTerminalSettings != null && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
+                return ProjectSettings.DeviceTerminalSettings != null && EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false);
 
             case ProjectTreeCommand.OpenComponentMakefile:
                 return target is mo1;

@@ -27,7 +27,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 	public MbedProjectSubsystem(ExternalProjectImages accessor, VisualGDBProjectSettings2 savedData) : base(accessor, savedData)
 	{
-		projectSettings = (dbw.Project as MbedProjectSubsystemSettings) ?? throw new Exception($"{dbw.SavedFileName} is not an Mbed-based project");
+		projectSettings = (ProjectSettings.Project as MbedProjectSubsystemSettings) ?? throw new Exception($"{ProjectSettings.SavedFileName} is not an Mbed-based project");
 
 		y1 = new o12(this);
 
@@ -38,7 +38,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 			if (projectSettings.ProjectModeSettings == null)
 				projectSettings.ProjectModeSettings = new MbedProjectModeSettings();
 			projectSettings.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
-			dbw.SaveOrThrow();
+			ProjectSettings.SaveOrThrow();
 		}
 
 		// A project with no configurations gets the single default platform, so the configuration
@@ -46,7 +46,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		if ((savedData.Configurations?.Count ?? 0) == 0)
 		{
 			savedData.Configurations = MbedPlatformConfigurations.CreateDefaultConfigurations();
-			dbw.SaveOrThrow();
+			ProjectSettings.SaveOrThrow();
 		}
 
 		// Every configuration gets a settings extension before MbedPlatformConfigurations reads
@@ -55,7 +55,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		{
 			if (cfg.ProjectSettingsExtension == null)
 				cfg.ProjectSettingsExtension = new MbedProjectSubsystemSettingsExtension();
-			dbw.SaveOrThrow();
+			ProjectSettings.SaveOrThrow();
 		}
 
 		platformConfigurations = new MbedPlatformConfigurations(this);
@@ -550,7 +550,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 			// Several saved configurations can share a platform name, but each platform is
 			// expanded only once. Configurations without a platform name are skipped.
-			foreach (var c in this.project.dbw.Configurations)
+			foreach (var c in this.project.ProjectSettings.Configurations)
 				if (c.PlatformName != null && !seenConfigs.Contains(c.PlatformName))
 				{
 					seenConfigs.Add(c.PlatformName);
@@ -585,7 +585,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				BuildSettingsExtension = new MbedBuildSubsystemSettingsExtension { MCUName = newPlatform },
 				DebugSettingsOverride = new EmbeddedDebugSubsystemSettings(),
 			};
-			project.dbw.Configurations.Add(npi);
+			project.ProjectSettings.Configurations.Add(npi);
 			foreach (var cfg in EnumerateConfigurations(npi))
 				AddConfiguration(cfg, addedConfigs);
 			project.q();
@@ -600,7 +600,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				if (m.BuildSettings?.MCUName == mcuName)
 				{
 					configurationList.Remove(m);
-					project.dbw.Configurations.Remove(m.Configuration);
+					project.ProjectSettings.Configurations.Remove(m.Configuration);
 					project.q();
 					StatusChanged?.Invoke(this, new SourceEventArgs { Message = m.ConfigurationKey, Source = EventOwner.Removed });
 					removedConfigs.Add(m.ConfigurationIdentity);

@@ -240,7 +240,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     public override BrowseSettings ProjectLocation
     {
         get {
-            string baseDir = m_ConfigurationContext?.m_StagingDir ?? (Path.GetDirectoryName(SavedFilePath));
+            string baseDir = m_ConfigurationContext?.m_StagingDir ?? (Path.GetDirectoryName(ProjectFilePath));
             return new BrowseSettings(baseDir, baseDir, false);
         }
     }
@@ -280,7 +280,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             // rather than guessed as current.
             if (ParsedWorkspace == null || vitisVerInfo == null || cfg == null)
                 return false;
-            var lastModified  = File.GetLastWriteTime(SavedFilePath);
+            var lastModified  = File.GetLastWriteTime(ProjectFilePath);
             // When the build settings say targets should not be invalidated by settings changes,
             // the project file's write time is replaced with DateTime.MinValue, so no artifact can
             // be older than it and only the artifact's own inputs decide whether it is outdated.
@@ -408,7 +408,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         {
             Workspace = ParsedWorkspace,
             Project = this,
-            ProjectFilePath = SavedFilePath,
+            ProjectFilePath = ProjectFilePath,
             VitisVersion = vitisSettings.VitisVersionHint,
         };
 
@@ -444,7 +444,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     public void ResolveProjectRelativePath(ref string path)
     {
         if (!string.IsNullOrEmpty(path) && !Path.IsPathRooted(path))
-            path = Path.Combine(Path.GetDirectoryName(SavedFilePath), path);
+            path = Path.Combine(Path.GetDirectoryName(ProjectFilePath), path);
     }
 
     public void ShowProgramFpgaDialog(ParsedPlatform platform)
@@ -476,7 +476,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         // The bitstream is stored relative to the project file's folder.
         if (updateBitFile == true)
         {
-            vitisSettings.BitstreamFile = NativePath.GetRelativePath2(Path.GetDirectoryName(SavedFilePath), bitFile, false);
+            vitisSettings.BitstreamFile = NativePath.GetRelativePath2(Path.GetDirectoryName(ProjectFilePath), bitFile, false);
             OnCompleteEvent();
         }
 
@@ -619,7 +619,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             ActionDisposable.DisposeAndClear(ref m_WorkspaceLoader);
             ActionDisposable.DisposeAndClear(ref m_ConfigurationContext);
 
-            var logContext = BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, SavedFilePath);
+            var logContext = BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath);
             // ForceRegeneration adds the Write channel to the configure log.
             if ((type & CoderefreshInitializationType.ForceRegeneration) != 0)
                 logContext.Channels |= ChannelOptions2.Write;
@@ -629,7 +629,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
 
             string logPath = null;
             if(vitisSettings.LogXSCTCommunication)
-                logPath = Path.Combine(Path.GetDirectoryName(SavedFilePath), "XSCT.log");
+                logPath = Path.Combine(Path.GetDirectoryName(ProjectFilePath), "XSCT.log");
 
             // Only a refresh type that includes ReplaceWithNewCoder disposes the running XSCT. For
             // other refresh types the existing process and its state are kept, and a new one
