@@ -39,6 +39,12 @@ internal abstract class CMakeProjectModel
 	public static bool IsHeaderFile(string path) => HasExtension(path, HeaderFileExtensions);
 
 	/// <summary>
+	/// The filter of the dialog that adds files to the project: its source files, then its header
+	/// files ("Source Files|*.c;*.cpp;...|Header Files|*.h;...").
+	/// </summary>
+	public virtual string FileFilter => "Source Files|" + string.Join(";", SourceFileExtensions.Select(e => "*" + e)) + "|Header Files|" + string.Join(";", HeaderFileExtensions.Select(e => "*" + e));
+
+	/// <summary>
 	/// The project's directory (for an Arduino project, its sketch directory).
 	/// </summary>
 	public abstract BrowseSettings ProjectLocation { get; }
