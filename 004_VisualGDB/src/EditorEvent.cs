@@ -42,13 +42,18 @@ public class EditorEvent<TSender, TArgs> where TArgs : EventArgs
 			if (h.Value == HandlerOptions.WorkThread)
 				ThreadPool.QueueUserWorkItem(_ => handler(sender, args));
 			else
-			{
-				var dispatcher = System.Windows.Application.Current?.Dispatcher;
-				if (dispatcher == null || dispatcher.CheckAccess())
-					handler(sender, args);
-				else
-					dispatcher.BeginInvoke(handler, sender, args);
-			}
+				InvokeOnGuiThread(handler, sender, args);
 		}
+	}
+
+	// Kept apart from Raise: a method that names a WPF type cannot run without WPF (the command
+	// line under Mono), and an event with no GUI-thread handler never gets here.
+	static void InvokeOnGuiThread(ArgsEventHandler<TSender, TArgs> handler, TSender sender, TArgs args)
+	{
+		var dispatcher = System.Windows.Application.Current?.Dispatcher;
+		if (dispatcher == null || dispatcher.CheckAccess())
+			handler(sender, args);
+		else
+			dispatcher.BeginInvoke(handler, sender, args);
 	}
 }

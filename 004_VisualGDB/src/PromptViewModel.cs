@@ -16,7 +16,7 @@ public partial class PromptViewModel : PromptViewModelBase
     readonly ResultSink resultSink;
     readonly PromptDocumentHandle documentHandle;
     readonly AIChatView _engine;
-    PromptState promptData = new PromptState(null);
+    TextBuffer promptData = new TextBuffer(null);
     Dictionary<string, PromptBasedReference> allReferences = new Dictionary<string, PromptBasedReference>();
 
     /// <summary>

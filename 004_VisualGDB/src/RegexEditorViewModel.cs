@@ -21,7 +21,7 @@ using ObroVex.GUI.RegexEditor;
 public class RegexEditorViewModel : ObservableBase
 {
 	readonly DebugHost _mainModel;
-	readonly PromptState _linesModel;
+	readonly TextBuffer _linesModel;
 	readonly DocumentRenderer _linesView;
 	readonly Dictionary<string, RegularExpressionSchema> _schemasByName;
 	private readonly AIEditor _itemModel;
@@ -80,7 +80,7 @@ public class RegexEditorViewModel : ObservableBase
 		_itemModel = new AIEditor(this);
 		if (sheet.Items != null)
 			PopulateTree(sheet.Items, Tree.Nodes);
-		_linesModel = new PromptState(null);
+		_linesModel = new TextBuffer(null);
 		_linesView = new DocumentRenderer(lineProvider, _linesModel, false, null, null);
 		_linesModel.ContentChanged.Subscribe(OnTestLinesChanged, HandlerOptions.UIThread);
 
@@ -129,7 +129,7 @@ public class RegexEditorViewModel : ObservableBase
 
 		var parsedItem = FindParentFixedRuleSet(e.ActualNode);
 		if (parsedItem != null)
-			_linesModel.ModifyPage(ProgrammaticSource.Instance, new[] { DocumentRun.FromText(string.Join("\n", parsedItem.TestLines2 ?? new string[0]), ContentFormat.PlainText) });
+			_linesModel.SetContent(ProgrammaticSource.Instance, new[] { DocumentRun.FromText(string.Join("\n", parsedItem.TestLines2 ?? new string[0]), ContentFormat.PlainText) });
 
 		AIEditModel.SelectedNode = e.ActualNode as RuleNode;
 		if (e.ActualNode is RuleNode)
@@ -337,7 +337,7 @@ public class RegexEditorViewModel : ObservableBase
 
 	public void SetTestLines(string[] lines)
 	{
-		_linesModel.ModifyPage(ProgrammaticSource.Instance, new[] { DocumentRun.FromText(string.Join("\n", lines ?? new string[0]), ContentFormat.PlainText) });
+		_linesModel.SetContent(ProgrammaticSource.Instance, new[] { DocumentRun.FromText(string.Join("\n", lines ?? new string[0]), ContentFormat.PlainText) });
 		// Replaces the sample lines and starts an AI edit at once. RunAIEdit throws if no rule
 		// node or model is selected, or if a task is already running.
 		AIEditModel.AreAIControlsVisible = true;

@@ -21,14 +21,14 @@ namespace GardaTec.Terminal
 		public class ModelImpl : ObservableBase, IModalViewModelWithResult<string>
 		{
 			public DocumentRenderer CommandLineDocument { get; }
-			private PromptState _InnerDocument;
+			private TextBuffer _InnerDocument;
 
 			public ModelImpl(ILineProvider owner, string commandLine)
 			{
 				List<string> args = KeyValueSplitter.SplitArguments(commandLine);
 				// Each argument goes on its own line; CompleteOrThrow joins the lines back with
 				// single spaces and adds no quoting.
-				_InnerDocument = new PromptState(string.Join("\n", args.ToArray()));
+				_InnerDocument = new TextBuffer(string.Join("\n", args.ToArray()));
 				CommandLineDocument = new DocumentRenderer(owner, _InnerDocument, false, null, null);
 			}
 

@@ -37,7 +37,7 @@ namespace GardaTec.Debugging.FallbackDocuments
 			}
 
 			public DebugSessionModel2 InnerModel { get; }
-			PromptState _InnerDocument = new PromptState(null);
+			TextBuffer _InnerDocument = new TextBuffer(null);
 			public DocumentRenderer Document { get; }
 
 			SimpleNamedLog _SelectedLog;

@@ -400,7 +400,7 @@ namespace ObroVex.GUI.VirtualDocuments
 
 		public class SessionModel : ObservableBase
 		{
-			PromptState _RawDocument;
+			TextBuffer _RawDocument;
 			SessionBackend _Backend;
 			SavedStepNode _ShownStep;
 
@@ -421,7 +421,7 @@ namespace ObroVex.GUI.VirtualDocuments
 				if (session?.Steps == null)
 					return;
 
-				_RawDocument = new PromptState(null);
+				_RawDocument = new TextBuffer(null);
 				SessionDocument = new DocumentRenderer(null, _RawDocument, false, null, null);
 				
 				_Backend = new SessionBackend();
@@ -453,7 +453,7 @@ namespace ObroVex.GUI.VirtualDocuments
 					// CombinedLines, which StartingLineIndex depends on.
 					var sourceString = string.Join("\n", _Backend.CurrentLines.ArraySelect(l => l.Line));
 
-					_RawDocument.ReplaceData(null, new DocumentRun[] { DocumentRun.Create(sourceString, ContentFormat.Default) });
+					_RawDocument.SetContent(null, new DocumentRun[] { DocumentRun.FromText(sourceString, ContentFormat.Default) });
 					SessionDocument.InvalidateLayout();
 				}
 
@@ -461,8 +461,8 @@ namespace ObroVex.GUI.VirtualDocuments
 				{
 					if (Tree.SelectedNode is ArtifactNode artifact)
 						SessionDocument.View.CaretPosition = new SourceCoordinates(artifact.StartingLineIndex, 0);
-					else if (_RawDocument.LineCount > 0)
-						SessionDocument.View.CaretPosition = new SourceCoordinates(_RawDocument.LineCount - 1, 0);
+					else if (_RawDocument.NumberOfLines > 0)
+						SessionDocument.View.CaretPosition = new SourceCoordinates(_RawDocument.NumberOfLines - 1, 0);
 				}
 			}
 		}

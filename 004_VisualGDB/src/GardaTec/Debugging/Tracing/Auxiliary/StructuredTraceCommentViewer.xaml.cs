@@ -124,11 +124,11 @@ namespace GardaTec.Debugging.Tracing.Auxiliary
 				_DynamicTagProvider.RegisterComment(cm);
 				// The combined elements are joined with newlines into a single comment-formatted
 				// run.
-				_InnerDocument.Update(null, new DocumentRun[] { DocumentRun.FromText(string.Join("\n", cm.Elements.ArraySelect(l => l.Text)), ContentFormat.Comment) });
+				_InnerDocument.SetContent(null, new DocumentRun[] { DocumentRun.FromText(string.Join("\n", cm.Elements.ArraySelect(l => l.Text)), ContentFormat.Comment) });
 				Document = document;
 			}
 
-			readonly PromptState _InnerDocument = new PromptState(null);
+			readonly TextBuffer _InnerDocument = new TextBuffer(null);
 			AIReplyDocument.AIReplyTagProvider _DynamicTagProvider = new AIReplyDocument.AIReplyTagProvider();
 		}
 	}
