@@ -32,7 +32,7 @@ public partial class PromptViewModel : PromptViewModelBase
 
         // Every line edit bumps the revision and restarts the timer, so reference resolution waits
         // until typing has paused for the 200 ms interval.
-        PromptDocument.Buffer.LineChanged.Add(new ArgsEventHandler<TextBuffer, EditorEventArgs>(PromptDocument_LineChanged), ClosurePriority.NORMAL);
+        PromptDocument.Buffer.ContentChanged.Subscribe(PromptDocument_LineChanged, HandlerOptions.UIThread);
         documentHandle = PromptDocument.CreateHandle();
         PromptDocument.RegisterHandler(new TagHighlighter(this));
 
@@ -62,7 +62,7 @@ public partial class PromptViewModel : PromptViewModelBase
         // firing early.
         referenceCompletionTimer.Stop(); //Restart the resolution timer
         referenceCompletionTimer.Start();
-        if (e.Data is CharInfo charInfo && charInfo.Char.HasValue)
+        if (e.Source is CharInfo charInfo && charInfo.Char.HasValue)
             ProcessPromptCompletionCharacter(e, charInfo.Char.Value);
     }
 
