@@ -685,7 +685,7 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 			m_Index = index;
 		}
 
-		public CharPosition? TryGetInstruction(IInstructionNode node)
+		public CharPosition? Resolve(IInstructionNode node)
 		{
 			var item = node as LineModel.CollectionItem;
 			if (item != null)
