@@ -12,9 +12,17 @@ public class EmbeddedProjectTreeTests
 	/// </summary>
 	class Project : BuildSystemBase
 	{
+		public Project() : base(null, null)
+		{
+		}
+
 		protected override string QueryingStatusText => "Querying...";
 
 		public override VisualGDB.ExternalProjectSubsystems.AdvancedProjectModeSettingsBase AdvancedModeSettings => null;
+
+		public override string MatchesTarget(BuildTarget2 target, string name, bool exactMatch) => null;
+
+		public override BrowseSettings ProjectLocation => new BrowseSettings("/proj", "/proj", false);
 
 		public override AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer)
 		{

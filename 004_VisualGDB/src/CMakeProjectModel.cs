@@ -9,6 +9,18 @@ using System.Linq;
 /// </summary>
 internal abstract class CMakeProjectModel
 {
+	/// <summary>
+	/// The project file's settings (SavedFileName is the project file).
+	/// </summary>
+	public readonly VisualGDB.VisualGDBProjectSettings2 ProjectSettings;
+
+	protected CMakeProjectModel(VisualGDB.VisualGDBProjectSettings2 settings)
+	{
+		ProjectSettings = settings;
+	}
+
+	public string ProjectFilePath => ProjectSettings?.SavedFileName;
+
 	static readonly string[] SourceFileExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".s", ".asm" };
 
 	static readonly string[] HeaderFileExtensions = { ".h", ".hpp", ".hh", ".hxx", ".h++", ".inl", ".tcc" };
@@ -25,6 +37,17 @@ internal abstract class CMakeProjectModel
 	public static bool IsSourceFile(string path) => HasExtension(path, SourceFileExtensions);
 
 	public static bool IsHeaderFile(string path) => HasExtension(path, HeaderFileExtensions);
+
+	/// <summary>
+	/// The filter of the dialog that adds files to the project: its source files, then its header
+	/// files ("Source Files|*.c;*.cpp;...|Header Files|*.h;...").
+	/// </summary>
+	public virtual string FileFilter => "Source Files|" + string.Join(";", SourceFileExtensions.Select(e => "*" + e)) + "|Header Files|" + string.Join(";", HeaderFileExtensions.Select(e => "*" + e));
+
+	/// <summary>
+	/// The project's directory (for an Arduino project, its sketch directory).
+	/// </summary>
+	public abstract BrowseSettings ProjectLocation { get; }
 
 	/// <summary>
 	/// The contents of a file taken before a build step that may overwrite it; Restore puts them

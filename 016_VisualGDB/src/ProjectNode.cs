@@ -27,6 +27,17 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetCfgProvider, IClangCodeSenseCompatibleProjectHost, IPersistFileFormat, ss2, IVsSccProject2, ii2, IVsProject3,
     lo4
 {
+    /// <summary>
+    /// The project model that this IDE project shows (the add-in's LoadedProject: an Arduino, ESP-IDF,
+    /// CMake... project); the commands of the project menus cast it to the kind they act on.
+    /// </summary>
+    public readonly LoadedProject BusinessObject;
+    public readonly ConfigProvider ConfigProvider;
+    /// <summary>
+    /// The thread that created the node and its dispatcher: calls from other threads are re-posted there.
+    /// </summary>
+    private readonly int dispatcherThreadId = Thread.CurrentThread.ManagedThreadId;
+    private readonly System.Windows.Threading.Dispatcher dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
     private StatusBarElement statusBarElement;
     private SolutionUpdateListener solutionUpdateListener;
     private BuildParameters pendingBuildRequest;
@@ -60,21 +71,21 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         // Once set, this flag is never cleared here. While it is set, ParseCanonicalName stops
         // creating items on demand.
-        if (j2.c_2().d)
+        if (BusinessObject.c_2().d)
             itemCreationSuspended = true;
 
         // Calls from other threads are re-posted to the UI thread and return at once, so the
         // status bar is only touched on the UI thread. The suspend flag above is set before this
         // check, so it takes effect on the calling thread too.
-        if (o2 != Thread.CurrentThread.ManagedThreadId)
+        if (dispatcherThreadId != Thread.CurrentThread.ManagedThreadId)
         {
-            i1.BeginInvoke(new Action(ShowLoadStatus), new object[0]);
+            dispatcher.BeginInvoke(new Action(ShowLoadStatus), new object[0]);
             return;
         }
 
         try
         {
-            Dravidor.GUI.WPF.Basics.BasicStatusMessage status = j2.c_2().b;
+            Dravidor.GUI.WPF.Basics.BasicStatusMessage status = BusinessObject.c_2().b;
             // An existing bar is reused when there is a new status. A null status makes
             // TrySetStatus return false, so the bar is disposed below and no new one is made.
             if (statusBarElement != null && statusBarElement.TrySetStatus(status))
@@ -291,11 +302,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public void SaveProjectElement()
     {
-        var itemId = e.u(j2.y());
-        IVsSolution iVsSolution = (IVsSolution)w2.GetService(typeof(SVsSolution));
+        var itemId = e.u(BusinessObject.y());
+        IVsSolution iVsSolution = (IVsSolution)serviceProvider.GetService(typeof(SVsSolution));
         // If the solution refuses to save this element, the project file is saved directly.
         if (ErrorHandler.Failed(iVsSolution.SaveSolutionElement(0u, this, itemId)))
-            Save(j2.y(), 1, 0u);
+            Save(BusinessObject.y(), 1, 0u);
     }
 
     private static bool IsRemotePath(string path)
@@ -313,7 +324,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             return false;
 
         if (errorTaskProvider == null)
-            errorTaskProvider = new TaskProvider(n3);
+            errorTaskProvider = new TaskProvider(package);
 
         errorTaskProvider.Tasks.Add(new UrlTask(this, message));
         return true;
@@ -343,14 +354,14 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public void ReportProjectDirectory()
     {
-        base.w(j2.u1());
+        base.w(BusinessObject.u1());
     }
 
     protected override Type ProjectType
     {
         get
         {
-            return j2?.d1_2();
+            return BusinessObject?.d1_2();
         }
     }
 
@@ -358,7 +369,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         if (propid == -2059)
         {
-            pguid = j2.q_2();
+            pguid = BusinessObject.q_2();
             return 0;
         }
 
@@ -372,11 +383,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             case __VSHPROPID.VSHPROPID_ExtObject:
                 return new ProjectAutomation(GetService2<EnvDTE.DTE, EnvDTE.DTE>(), this);
             case __VSHPROPID.VSHPROPID_BrowseObject:
-                return q2;
+                return ConfigProvider;
             case __VSHPROPID.VSHPROPID_Caption:
-                return Path.GetFileNameWithoutExtension(j2.y());
+                return Path.GetFileNameWithoutExtension(BusinessObject.y());
             case __VSHPROPID.VSHPROPID_ProjectDir:
-                return Path.GetDirectoryName(j2.y());
+                return Path.GetDirectoryName(BusinessObject.y());
             default:
                 return null;
         }
@@ -403,7 +414,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                 return 0;
             }
 
-            if (j2.t2()?.r(pszMkDocument) ?? false)
+            if (BusinessObject.t2()?.r(pszMkDocument) ?? false)
             {
                 pfFound = 1;
                 pitemid = GetOrAddItemId(new DocumentRef(pszMkDocument, DocumentKind.Remote));
@@ -429,7 +440,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         {
             // The trace runs in finally, so it also records calls that end in an exception.
             if (Logger.i.d_2())
-                Diagnostics2.Log.Info($"IsDocumentInProject(\"{j2.y()}\", \"{pszMkDocument}\") -> {pfFound}/{pdwPriority?.FirstOrDefault()}/{pitemid}");
+                Diagnostics2.Log.Info($"IsDocumentInProject(\"{BusinessObject.y()}\", \"{pszMkDocument}\") -> {pfFound}/{pdwPriority?.FirstOrDefault()}/{pitemid}");
         }
     }
 
@@ -491,7 +502,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public int GetCfgProvider(out IVsCfgProvider ppCfgProvider)
     {
-        ppCfgProvider = q2;
+        ppCfgProvider = ConfigProvider;
         return 0;
     }
 
@@ -502,7 +513,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             return new HierarchyNode2
             {
                 Owner = this,
-                Index = b3
+                Index = RootItemId
             };
         }
     }
@@ -511,7 +522,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         get
         {
-            return (j2 as IClangCodeSenseCompatibleProject) ?? (j2 as IClangCodeSenseCompatibleProjectHost)?.Project;
+            return (BusinessObject as IClangCodeSenseCompatibleProject) ?? (BusinessObject as IClangCodeSenseCompatibleProjectHost)?.Project;
         }
     }
 
@@ -536,7 +547,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     /// </summary>
     public override int Close()
     {
-        // The status bar is removed before j2 is disposed, and the error tasks are cleared before
+        // The status bar is removed before BusinessObject is disposed, and the error tasks are cleared before
         // the provider is disposed, so nothing stays in the shell after the base close.
         if (statusBarElement != null)
         {
@@ -544,7 +555,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             statusBarElement = null;
         }
 
-        ((IDisposable)j2).Dispose();
+        ((IDisposable)BusinessObject).Dispose();
         if (errorTaskProvider != null)
         {
             errorTaskProvider.SuspendRefresh();
@@ -554,7 +565,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             errorTaskProvider = null;
         }
 
-        t1.i(this, false);
+        package.EditableFileManager.RegisterProject(this, false);
         return base.Close();
     }
 
@@ -564,9 +575,9 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         return 0;
     }
 
-    public bool IsPersistent => (j2 as lw1)?.b_6() ?? false;
+    public bool IsPersistent => (BusinessObject as lw1)?.b_6() ?? false;
 
-    public override IRemoteFileAccessManager RemoteFileAccessManager => j2.t2();
+    public override IRemoteFileAccessManager RemoteFileAccessManager => BusinessObject.t2();
 
     public string SolutionFilePath => AppHost.q(GetSolutionFilePath);
 
@@ -588,7 +599,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     /// </summary>
     public int Load(string pszFilename, uint grfMode, int fReadOnly)
     {
-        var lw1 = j2 as lw1;
+        var lw1 = BusinessObject as lw1;
         lw1?.d_4_2(pszFilename);
         // Source control registration needs the SCC data loaded from the file, so it must follow
         // the load call.
@@ -598,7 +609,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     private void RegisterWithSourceControl()
     {
-        SccInformation sccInfo = (j2 as bf2)?.f_6_2_2_2_2();
+        SccInformation sccInfo = (BusinessObject as bf2)?.f_6_2_2_2_2();
         // Registers at most once per instance. The flag is set only after RegisterSccProject
         // succeeds, so a failed attempt can be retried.
         if (sccInfo == null || sccRegistered)
@@ -625,9 +636,9 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     //真正的保存方法
     public int Save(string pszFilename, int fRemember, uint nFormatIndex)
     {
-        lw1 lw1 = j2 as lw1;
+        lw1 lw1 = BusinessObject as lw1;
         if (lw1 == null)
-            return r2;
+            return ResultNotImplemented;
 
         lw1.e_4(pszFilename, fRemember != 0);
         return 0;
@@ -640,7 +651,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public int GetCurFile(out string ppszFilename, out uint pnFormatIndex)
     {
-        ppszFilename = j2.y();
+        ppszFilename = BusinessObject.y();
         pnFormatIndex = 0u;
         return 0;
     }
@@ -659,9 +670,9 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public int ReopenItem(uint itemid, ref Guid rguidEditorType, string pszPhysicalView, ref Guid rguidLogicalView, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
     {
-        if (itemid == b3)
+        if (itemid == RootItemId)
         {
-            x1(j2.y(), 0u, ref rguidEditorType, pszPhysicalView, ref rguidLogicalView, punkDocDataExisting, out ppWindowFrame);
+            x1(BusinessObject.y(), 0u, ref rguidEditorType, pszPhysicalView, ref rguidLogicalView, punkDocDataExisting, out ppWindowFrame);
             return 0;
         }
 
@@ -678,12 +689,12 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public io m1_2(DocumentRef document, bool bDisableEditing)
     {
-        return t1.a(ToDocumentPath(document), () => OpenTextDocument(document, bDisableEditing));
+        return package.EditableFileManager.GetDocument(ToDocumentPath(document), () => OpenTextDocument(document, bDisableEditing));
     }
 
     public n9 p1_2(DocumentRef document)
     {
-        return t1.b(ToDocumentPath(document), () => documentTracker.IsOpen(document.Path) ? null : ReadDocumentText(document), () => documentTracker.IsOpen(document.Path));
+        return package.EditableFileManager.GetEditableText(ToDocumentPath(document), () => documentTracker.IsOpen(document.Path) ? null : ReadDocumentText(document), () => documentTracker.IsOpen(document.Path));
     }
 
     public string ReadDocumentText(DocumentRef document)
@@ -706,12 +717,12 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         if (RemoteFileAccessManager == null)
             throw new Exception("No remote file access manager to read " + document.Path);
 
-        // A remote file is downloaded to the path in r2.a and read from there. r2 is disposed
+        // A remote file is downloaded to the path in r2.Path and read from there. r2 is disposed
         // after the read.
-        using (AppHost.r2 r2 = AppHost.m1())
+        using (AppHost.TemporaryFile r2 = AppHost.CreateTemporaryFile())
         {
-            RemoteFileAccessManager.i(document.Path, r2.a);
-            return File.ReadAllText(r2.a);
+            RemoteFileAccessManager.i(document.Path, r2.Path);
+            return File.ReadAllText(r2.Path);
         }
     }
 
@@ -741,7 +752,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                 pendingActiveDocument = file;
 
             //根据传进来的文件路径打开一个Window
-            DocumentOpener.OpenDocumentAtSpan(w2, file.Path, null);
+            DocumentOpener.OpenDocumentAtSpan(serviceProvider, file.Path, null);
         }
         finally
         {
@@ -804,7 +815,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     public int SetSccLocation(string pszProjectName, string pszAuxProjPath, string pszLocalPath, string pszProvider)
     {
         Diagnostics2.Log.Info("SetSccLocation(" + pszProjectName + ", " + pszAuxProjPath + ", " + pszLocalPath + ", " + pszProvider + ")");
-        bf2 sccProject = j2 as bf2;
+        bf2 sccProject = BusinessObject as bf2;
         if (sccProject != null)
         {
             SccInformation sccInfo = new SccInformation
@@ -841,7 +852,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     public int GetSccSpecialFiles(uint itemid, string pszSccFile, CALPOLESTR[] pCalpolestrFiles, CADWORD[] pCadwordFlags)
     {
-        return r2;
+        return ResultNotImplemented;
     }
 
     public override int ParseCanonicalName(string name, out uint item)
@@ -863,7 +874,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             bool isRemote = IsRemotePath(name);
             // Local paths are always accepted. Remote paths are accepted only if the remote access
             // manager recognises them.
-            if (!isRemote || (j2.t2()?.r(name) ?? false))
+            if (!isRemote || (BusinessObject.t2()?.r(name) ?? false))
                 item = GetOrAddItemId(new DocumentRef(name, isRemote ? DocumentKind.Remote : DocumentKind.Local));
         }
 
@@ -913,7 +924,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         IVsSolutionBuildManager buildManager = GetService2<SVsSolutionBuildManager, IVsSolutionBuildManager>();
         if (ErrorHandler.Succeeded(buildManager.get_StartupProject(out var ppHierProject)) && ppHierProject != this && ErrorReporter.AskYesNo(
-            "Do you also want to set " + Path.GetFileNameWithoutExtension(j2.y()) + " as a startup project on the solution level?"))
+            "Do you also want to set " + Path.GetFileNameWithoutExtension(BusinessObject.y()) + " as a startup project on the solution level?"))
             ErrorHandler.ThrowOnFailure(buildManager.set_StartupProject(this));
     }
 
@@ -954,7 +965,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         // document manager lookup.
         uint itemid = Convert.ToUInt32(pvar);
         // A null here means the open-document event did not reach the document manager.
-        return n3.DocumentManager.FindByCookie(itemid) ?? throw new Exception(document.Path + " did not raise the document opened event");
+        return package.DocumentManager.FindByCookie(itemid) ?? throw new Exception(document.Path + " did not raise the document opened event");
     }
 
     /// <summary>
@@ -968,7 +979,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         }
         catch (Exception ex)
         {
-            Diagnostics2.Log.Error(ex, "failed to update the active project configuration for " + j2?.y());
+            Diagnostics2.Log.Error(ex, "failed to update the active project configuration for " + BusinessObject?.y());
         }
     }
 
@@ -988,7 +999,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         // A null paths array stores null rather than an empty array.
         CanonicalFilePaths = paths?.ArraySelect(CanonicalDocumentPath.Make);
-        t1.d();
+        package.EditableFileManager.RefreshFileAccess();
     }
 
     private void OnSaveRequested(object sender, EventArgs e)
@@ -1149,7 +1160,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
         protected override void OnNavigate(EventArgs e)
         {
-            DocumentOpener.OpenDocumentAtSpan(project.w2, message.l.c.FullPath, new TextSpan
+            DocumentOpener.OpenDocumentAtSpan(project.serviceProvider, message.l.c.FullPath, new TextSpan
             {
                 iStartLine = message.l.a.Line,
                 iEndLine = message.l.a.Line
