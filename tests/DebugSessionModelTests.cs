@@ -50,18 +50,6 @@ int main(void)
         Directory.Delete(dir, true);
     }
 
-    static RegexPatterns GdbPatterns()
-    {
-        return new RegexPatterns
-        {
-            LldbVersionRegex = new SerializableRegex(@"^GNU gdb (\([^)]*\) )?([0-9][0-9.]*)"),
-            LldbVersionAltRegex = new SerializableRegex(@"^(lldb-mi|lldb)-([0-9][0-9.]*)"),
-            GdbVersionRegex = new SerializableRegex(@"^lldb version ([0-9]+)\.([0-9]+)\.([0-9]+)"),
-            ContextCheckRegex = new SerializableRegex(@"^~""(Context check) ([^ ]+)"),
-            ConsolePrefixRegex = new SerializableRegex(@"^(.*\(y or n\) )$"),
-        };
-    }
-
     /// <summary>
     /// The model over a GDB session stopped where the worker thread starts.
     /// </summary>
@@ -80,7 +68,7 @@ int main(void)
     {
         var previousRunner = AppHost.ActionRunner;
         AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, null);
-        var stop = new Stop { Session = new GdbSession2(new GDBController.GDBSettings(), GdbPatterns()), Model = new DebugSessionModel() };
+        var stop = new Stop { Session = new GdbSession2(new GDBController.GDBSettings(), GdbSessionTests.GdbPatterns()), Model = new DebugSessionModel() };
         stop.Model.DebugLifecycleEvent += (s, e) => { stop.Lifecycle.Add(e); if (e is SessionEventArgs.ResponseReceived) stop.SessionEnded.Set(); };
         stop.Model.DebugContextEvent += (s, e) => { lock (stop.Events) stop.Events.Add(e); stop.ContextEvent.Set(); };
         stop.Model.Attach(stop.Session);

@@ -51,7 +51,7 @@ int main(void)
         return gdb;
     }
 
-    static RegexPatterns GdbPatterns()
+    internal static RegexPatterns GdbPatterns()
     {
         return new RegexPatterns
         {
