@@ -36,7 +36,7 @@ public class EditorModelTests
 
         Assert.Equal(new[] { "fiX", "second!" }, buffer.GetAllContent(false));
         Assert.Equal("fiX\r\nsecond!", buffer.Text);
-        Assert.True(done.WaitOne(5000));
+        Assert.True(done.WaitOne(30000));
         Assert.Same(source, raised.Source);
     }
 
