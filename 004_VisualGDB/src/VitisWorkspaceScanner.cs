@@ -41,14 +41,14 @@ class VitisWorkspaceScanner : IDisposable
 	/// </summary>
 	private void Log(string msg)
 	{
-		m_ProgressReporter?.Log(msg, false);
-		m_Logger?.LogMessage(msg);
+		m_ProgressReporter?.WriteLine(msg, false);
+		m_Logger?.WriteMessage(msg);
 	}
 
 	private void LogException(string prefix, Exception ex)
 	{
-		m_ProgressReporter?.Log(ex, prefix, false);
-		m_Logger?.LogMessage(prefix + ": " + ex.Message);
+		m_ProgressReporter?.ReportException(ex, prefix, false);
+		m_Logger?.WriteMessage(prefix + ": " + ex.Message);
 	}
 
 	void DoParseVitisWorkspace()
@@ -308,12 +308,12 @@ class VitisWorkspaceScanner : IDisposable
 	bool IsSystemConfigurationActive(ParsedVitisWorkspace.ParsedSystemConfiguration config)
 	{
 		// A null filter accepts nothing, which makes callers fall back to the first configuration.
-		return m_ConfigurationFilter?.IsSystemConfigurationActive(config) ?? false;
+		return m_ConfigurationFilter?.MatchesSystemConfiguration(config) ?? false;
 	}
 
 	bool IsAppConfigurationActive(ParsedVitisWorkspace.ParsedAppConfiguration config)
 	{
-		return m_ConfigurationFilter?.IsAppConfigurationActive(config) ?? false;
+		return m_ConfigurationFilter?.MatchesAppConfiguration(config) ?? false;
 	}
 
 	private ParsedVitisWorkspace.ParsedApp ParseApp(string projectFile, ParsedVitisWorkspace ws)
@@ -393,7 +393,7 @@ class VitisWorkspaceScanner : IDisposable
 					BuildSubdirectory = ctx.ExpandQuoted(buildPathAttribute?.Value)
 				};
 
-				foreach (XmlElement option in buildSystem.SelectElements("//option"))
+				foreach (XmlElement option in buildSystem.SelectElements(".//option"))
 				{
 					var super = option.GetAttribute("superClass");
 
