@@ -570,7 +570,7 @@ internal partial class VitisProject : ProjectBase, IXilinxProject, IStartupAppPr
 			if (m_XSCT == null)
 				m_XSCT = VitisInstallation.Find(m_XilinxDSProjectSubsystemSettings.VitisVersionHint).StartXsct(xsctDir, Location.Directory, log, BuildContext.BuildDirectory) ?? throw new Exception("Failed to launch XSCT");
 
-			m_WorkspaceLoader = new WorkspaceLoader(Location.Directory, logSink, m_SessionStorage, SelectedConfiguration);
+			m_WorkspaceLoader = new VitisWorkspaceScanner(Location.Directory, logSink, m_SessionStorage, SelectedConfiguration);
 			// Completion may arrive off the UI thread, so populating the workspace is marshalled
 			// to the main thread.
 			m_WorkspaceLoader.Completed += (ws, ex) =>
@@ -782,7 +782,7 @@ internal partial class VitisProject : ProjectBase, IXilinxProject, IStartupAppPr
 	Type m_SecondStageProjectType;
 	ConfigurationOption m_ActiveConfiguration;
 	INodeIdentity m_StartupApp;
-	WorkspaceLoader m_WorkspaceLoader;
+	VitisWorkspaceScanner m_WorkspaceLoader;
 	ParsedVitisWorkspace m_Workspace;
 	BspRegenerationTip m_UserReactionHandler;
 

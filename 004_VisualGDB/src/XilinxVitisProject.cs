@@ -642,11 +642,11 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             if(m_XSCT == null)
                 m_XSCT = VitisToolchain.LocateOrPrompt(vitisSettings.VitisVersionHint)?.StartXsct(rtDir, ProjectLocation.WorkingFolder,  logPath, m_ConfigurationContext.StagingDirectory) ?? throw new Exception("Failed to launch XSCT");
 
-            m_WorkspaceLoader = new WorkspaceLoader(ProjectLocation.WorkingFolder, buildLog, m_ExistentialToken, BuildConfigurationSource);
+            m_WorkspaceLoader = new VitisWorkspaceScanner(ProjectLocation.WorkingFolder, buildLog, m_ExistentialToken, BuildConfigurationSource);
             // The build log is disposed on every completion, but it is marked complete only when
             // parsing succeeded with a workspace. The handler may run on a worker thread, so
             // OnWorkspaceParsed is marshalled to the UI thread.
-            m_WorkspaceLoader.OnWorkspaceParsed += (workspace, error) =>
+            m_WorkspaceLoader.Completed += (workspace, error) =>
             {
                 if (error == null && workspace != null)
                     buildLog.Complete();
@@ -654,13 +654,15 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
                 AppHost.Invoke(() => OnWorkspaceParsed(workspace, error, false));
             };
 
-            m_WorkspaceLoader.ParseWorkspaceAsynchronously();
+            m_WorkspaceLoader.Start();
         }
         catch (Exception ex)
         {
             OnWorkspaceParsed(null, ex, false);
         }
     }
+
+    VitisWorkspaceScanner m_WorkspaceLoader;
 
     internal ParsedVitisWorkspace ParsedWorkspace { get; private set; }
 
