@@ -6,12 +6,12 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
 /// Maps each parsed workspace element to the tree node that displays it; the first type test that
 /// matches decides the node.
 /// </summary>
-internal class ProjectViewFactory
+internal class ProjectViewFactory : IProjectAnalyzer<XilinxVitisProject>
 {
 	/// <summary>
 	/// Returns null when item is none of the handled types, so callers must handle a missing view.
 	/// </summary>
-	public AnalysisResult CreateView(XilinxVitisProject project, IIdentifiable item)
+	public AnalysisResult Analyze(XilinxVitisProject project, IIdentifiable item)
 	{
 		ParsedVitisWorkspace workspace = item as ParsedVitisWorkspace;
 		if (workspace != null)

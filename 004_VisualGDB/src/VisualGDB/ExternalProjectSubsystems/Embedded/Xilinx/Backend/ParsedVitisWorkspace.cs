@@ -12,7 +12,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
     /// the system projects, the platforms with their domains and BSPs, and the platforms that the
     /// applications refer to from outside the workspace.
     /// </summary>
-    public class ParsedVitisWorkspace
+    public class ParsedVitisWorkspace : IIdentifiable
     {
         public string FullPath;
         public List<ParsedApp> Apps = new List<ParsedApp>();
@@ -20,6 +20,8 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         public List<ParsedPlatform> Platforms = new List<ParsedPlatform>();
         public List<BSPLibrary> Libraries = new List<BSPLibrary>();
         public List<ParsedExternalPlatform> ExternalPlatforms = new List<ParsedExternalPlatform>();
+
+        public string UniqueID => "workspace:" + FullPath;
 
         public IEnumerable<Domain> AllDomains => Platforms.SelectMany(p => p.DomainGroups ?? new DomainGroup[0]).SelectMany(g => g.Domains);
 
@@ -84,7 +86,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         /// Something built from sources under BaseDirectory: an application, a library of a BSP or
         /// an application built into a domain.
         /// </summary>
-        public class ParsedTarget
+        public class ParsedTarget : BuildTarget, IIdentifiable
         {
             public string BaseDirectory;
             public FolderSnapshot SourceFiles;
@@ -241,7 +243,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public string DomainName;
         }
 
-        public class ParsedPlatform
+        public class ParsedPlatform : IIdentifiable
         {
             public string Name;
             public string DeviceType;
@@ -249,18 +251,22 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public string XSAFile;
             public DomainGroup[] DomainGroups = new DomainGroup[0];
             public ParsedVitisWorkspace ContainingWorkspace;
+
+            public string UniqueID => "platform:" + (PlatformFile ?? Name);
         }
 
         /// <summary>
         /// The domains of a platform that run on one CPU.
         /// </summary>
-        public class DomainGroup
+        public class DomainGroup : IIdentifiable
         {
             public string CPUName;
             public List<Domain> Domains = new List<Domain>();
+
+            public string UniqueID => "cpu:" + CPUName;
         }
 
-        public class Domain
+        public class Domain : IIdentifiable
         {
             public string Name;
             public string CPUName;
@@ -271,6 +277,8 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public BSP BSP;
             public SpecialApp BuiltInApp;
             public ParsedPlatform ContainingPlatform;
+
+            public string UniqueID => "domain:" + Name;
         }
 
         /// <summary>
