@@ -256,7 +256,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				try
 				{
 					ConfigurationIdentifier key = projectInfo.r_2();
-					debugSettings = bc2.l(initializer.coverageProject, key.c, key.g, null).b;
+					debugSettings = bc2.l(initializer.coverageProject, key.Name, key.Platform, null).b;
 				}
 				catch
 				{
@@ -376,7 +376,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		ProjectNode node = project.Object as ProjectNode;
 		if (node != null)
 		{
-			LoadedProject loadedProject = node.j2;
+			LoadedProject loadedProject = node.BusinessObject;
 			u4 context = loadedProject?.s1();
 			IProjectInfo wrapped = context == null ? null : sb.a(context);
 			if (wrapped != null)
