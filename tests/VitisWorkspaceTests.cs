@@ -100,6 +100,10 @@ public class VitisWorkspaceTests : IDisposable
 		var domain = Assert.Single(group.Domains);
 		Assert.Equal("standalone", domain.OS);
 		Assert.Null(domain.BSP);
+
+		// The application and the system name the platform's exported .xpfm file.
+		Assert.Same(platform, ws.TryLookupPlatformForApp(app));
+		Assert.Same(platform, ws.TryLookupPlatformForSystem(system));
 	}
 
 	[Fact]

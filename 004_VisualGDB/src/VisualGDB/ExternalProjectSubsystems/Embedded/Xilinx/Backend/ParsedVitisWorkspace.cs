@@ -50,7 +50,9 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         }
 
         /// <summary>
-        /// The platform whose file the application names, or null.
+        /// The platform whose file the application names, or null. Applications and systems name
+        /// the platform's exported .xpfm file, which lies under the platform project's directory
+        /// (export/&lt;name&gt;/&lt;name&gt;.xpfm next to platform.spr).
         /// </summary>
         public ParsedPlatform TryLookupPlatformForApp(ParsedApp app) => TryLookupPlatformByFile(app?.Platform);
 
@@ -60,7 +62,9 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         {
             if (string.IsNullOrEmpty(platformFile))
                 return null;
-            return Platforms.FirstOrDefault(p => p.PlatformFile != null && string.Equals(Path.GetFullPath(p.PlatformFile), Path.GetFullPath(platformFile), StringComparison.OrdinalIgnoreCase));
+            var fullPath = Path.GetFullPath(platformFile);
+            return Platforms.FirstOrDefault(p => p.PlatformFile != null && string.Equals(Path.GetFullPath(p.PlatformFile), fullPath, StringComparison.OrdinalIgnoreCase)) ??
+                Platforms.FirstOrDefault(p => p.PlatformFile != null && fullPath.StartsWith(Path.GetDirectoryName(Path.GetFullPath(p.PlatformFile)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
