@@ -662,7 +662,18 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         }
     }
 
+    readonly ExternalProjectImages host;
+    readonly XilinxVitisProjectSubsystemSettings vitisSettings;
+    readonly VitisItemCommands changeTracker;
+    Type m_RecommendedSavedSettingsFormat;
+    IWorkspaceModel m_XSCT;
+    BuildConfiguration m_LastRequestedConfig;
+    PathSegments m_ConfigurationContext;
     VitisWorkspaceScanner m_WorkspaceLoader;
+    WorkspaceCodeModelProvider m_CodeModelProvider;
+    IProjectTarget m_StartupApp;
+    IProjectTarget[] m_AvailableApplications;
+    OnBoardingDiscoveryTip m_DiscoveryTip;
 
     internal ParsedVitisWorkspace ParsedWorkspace { get; private set; }
 
