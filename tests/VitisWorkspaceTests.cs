@@ -107,6 +107,28 @@ public class VitisWorkspaceTests : IDisposable
 	}
 
 	[Fact]
+	public void PlatformMetadataGivesTheBspIncludeDirectory()
+	{
+		MakeWorkspace();
+		const string sdx = " xmlns:sdx='http://www.xilinx.com/sdx'";
+		Write("plat/export/plat/plat.xpfm", "<sdx:platform" + sdx + "><sdx:softwarePlatforms><sdx:softwarePlatform sdx:path='sw' sdx:name='plat.spfm'/></sdx:softwarePlatforms>" +
+			"<sdx:hardwarePlatforms><sdx:hardwarePlatform sdx:path='hw' sdx:name='plat.xsa'/></sdx:hardwarePlatforms></sdx:platform>");
+		Write("plat/export/plat/sw/plat.spfm", "<sdx:platform" + sdx + "><sdx:systemConfigurations sdx:defaultConfiguration='plat'>" +
+			"<sdx:configuration sdx:name='plat' sdx:defaultProcessorGroup='standalone_domain'>" +
+			"<sdx:processorGroup sdx:name='standalone_domain' sdx:cpuInstance='ps7_cortexa9_0' sdx:cpuType='cortex-a9'>" +
+			"<sdx:os sdx:name='standalone' sdx:bspIncludePaths='standalone_domain/bspinclude/include'/></sdx:processorGroup></sdx:configuration></sdx:systemConfigurations></sdx:platform>");
+		Write("hello/.cproject", "<cproject><storageModule moduleId='org.eclipse.cdt.core.settings'>" +
+			CConfiguration("Debug", "debug", "DEBUG=1").Replace("${workspace_loc:/hello/src}", "${resolvePlatformFile:project=hello,fileType=bspInclude}") + "</storageModule></cproject>");
+
+		var ws = new VitisWorkspaceScanner(_Dir, null, new Sink(), null).Scan();
+
+		var metadata = Assert.Single(ws.ExternalPlatforms);
+		Assert.EndsWith("plat.xsa", Assert.Single(metadata.HardwareConfigurations).XSAFile);
+		var include = Assert.Single(ws.Apps[0].ActiveConfiguration.IncludeDirectories);
+		Assert.Equal(Path.GetFullPath(Path.Combine(_Dir, "plat/export/plat/sw/standalone_domain/bspinclude/include")), Path.GetFullPath(include));
+	}
+
+	[Fact]
 	public void BrokenProjectIsSkippedAndTheScanGoesOn()
 	{
 		MakeWorkspace();
