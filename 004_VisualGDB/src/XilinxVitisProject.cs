@@ -429,8 +429,8 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         var vitisVersionInfo = VitisToolchain.LocateInstallation(vitisSettings.VitisVersionHint);
         Dictionary<string, string> dic = new Dictionary<string, string>();
 
-        if (vitisVersionInfo != null && vitisVersionInfo.Installation.DirectoryPath != null)
-            dic["VITIS_ROOT"] = vitisVersionInfo.Installation.DirectoryPath.Replace('\\', '/');
+        if (vitisVersionInfo != null && vitisVersionInfo.Installation.Directory != null)
+            dic["VITIS_ROOT"] = vitisVersionInfo.Installation.Directory.Replace('\\', '/');
 
         // App build properties are collected after VITIS_ROOT is set, so the app can overwrite
         // that key.

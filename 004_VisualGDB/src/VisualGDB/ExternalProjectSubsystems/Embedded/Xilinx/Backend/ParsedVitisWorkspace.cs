@@ -45,7 +45,11 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
                 platform.ContainingWorkspace = this;
                 foreach (var group in platform.DomainGroups ?? new DomainGroup[0])
                     foreach (var domain in group.Domains)
+                    {
                         domain.ContainingPlatform = platform;
+                        if (domain.BuiltInApp != null)
+                            domain.BuiltInApp.ContainingDomain = domain;
+                    }
             }
         }
 
@@ -57,6 +61,21 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         public ParsedPlatform TryLookupPlatformForApp(ParsedApp app) => TryLookupPlatformByFile(app?.Platform);
 
         public ParsedPlatform TryLookupPlatformForSystem(ParsedSystem system) => TryLookupPlatformByFile(system?.PlatformFile);
+
+        /// <summary>
+        /// The toolchain (e.g. "arm-none-eabi") that builds an application: the one of the BSP of
+        /// the app's domain on its platform (same CPU, the same OS first), else the one the Vitis
+        /// rules give for the CPU.
+        /// </summary>
+        public string LookupToolchainForApp(ParsedApp app)
+        {
+            var domains = (TryLookupPlatformForApp(app)?.DomainGroups ?? new DomainGroup[0])
+                .SelectMany(g => g.Domains)
+                .Where(d => d.CPUName != null && (d.CPUName == app.CPU || d.CPUName == app.CPUInstance))
+                .ToArray();
+            var domain = domains.FirstOrDefault(d => d.OS == app.OS) ?? domains.FirstOrDefault();
+            return domain?.BSP?.ToolchainTarget ?? (app.CPU == null ? null : XilinxRules.Instance.CPURules?.FirstOrDefault(r => r.Regex.IsMatch(app.CPU))?.ToolchainTarget);
+        }
 
         ParsedPlatform TryLookupPlatformByFile(string platformFile)
         {
@@ -294,6 +313,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public string Name;
             public string OutputName;
             public string RawLinkerScript;
+            public Domain ContainingDomain;
 
             public override string LinkerScript => string.IsNullOrEmpty(RawLinkerScript) ? null : Path.GetFullPath(Path.Combine(BaseDirectory, RawLinkerScript));
         }
@@ -303,6 +323,23 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public string Root;
             public string Processor;
             public string CompilerExeName;
+
+            /// <summary>
+            /// The toolchain that the BSP's makefile names, as VitisToolchain names it: the compiler
+            /// without "-gcc" (e.g. "arm-none-eabi-gcc" gives "arm-none-eabi").
+            /// </summary>
+            public string ToolchainTarget
+            {
+                get
+                {
+                    var name = CompilerExeName;
+                    if (string.IsNullOrEmpty(name))
+                        return null;
+                    if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+                        name = name.Substring(0, name.Length - 4);
+                    return name.EndsWith("-gcc") ? name.Substring(0, name.Length - 4) : name;
+                }
+            }
             public BSPProcessorDirectory[] ProcessorDirectories = new BSPProcessorDirectory[0];
 
             /// <summary>
