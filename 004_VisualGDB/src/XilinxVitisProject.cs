@@ -429,8 +429,8 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         var vitisVersionInfo = VitisToolchain.LocateInstallation(vitisSettings.VitisVersionHint);
         Dictionary<string, string> dic = new Dictionary<string, string>();
 
-        if (vitisVersionInfo != null && vitisVersionInfo.Installation.DirectoryPath != null)
-            dic["VITIS_ROOT"] = vitisVersionInfo.Installation.DirectoryPath.Replace('\\', '/');
+        if (vitisVersionInfo != null && vitisVersionInfo.Installation.Directory != null)
+            dic["VITIS_ROOT"] = vitisVersionInfo.Installation.Directory.Replace('\\', '/');
 
         // App build properties are collected after VITIS_ROOT is set, so the app can overwrite
         // that key.
@@ -642,11 +642,11 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             if(m_XSCT == null)
                 m_XSCT = VitisToolchain.LocateOrPrompt(vitisSettings.VitisVersionHint)?.StartXsct(rtDir, ProjectLocation.LocalPath,  logPath, m_ConfigurationContext.StagingDirectory) ?? throw new Exception("Failed to launch XSCT");
 
-            m_WorkspaceLoader = new WorkspaceLoader(ProjectLocation.LocalPath, buildLog, m_ExistentialToken, BuildConfigurationSource);
+            m_WorkspaceLoader = new VitisWorkspaceScanner(ProjectLocation.LocalPath, buildLog, m_ExistentialToken, BuildConfigurationSource);
             // The build log is disposed on every completion, but it is marked complete only when
             // parsing succeeded with a workspace. The handler may run on a worker thread, so
             // OnWorkspaceParsed is marshalled to the UI thread.
-            m_WorkspaceLoader.OnWorkspaceParsed += (workspace, error) =>
+            m_WorkspaceLoader.Completed += (workspace, error) =>
             {
                 if (error == null && workspace != null)
                     buildLog.Complete();
@@ -654,13 +654,26 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
                 AppHost.Invoke(() => OnWorkspaceParsed(workspace, error, false));
             };
 
-            m_WorkspaceLoader.ParseWorkspaceAsynchronously();
+            m_WorkspaceLoader.Start();
         }
         catch (Exception ex)
         {
             OnWorkspaceParsed(null, ex, false);
         }
     }
+
+    readonly ExternalProjectImages host;
+    readonly XilinxVitisProjectSubsystemSettings vitisSettings;
+    readonly VitisItemCommands changeTracker;
+    Type m_RecommendedSavedSettingsFormat;
+    IWorkspaceModel m_XSCT;
+    BuildConfiguration m_LastRequestedConfig;
+    PathSegments m_ConfigurationContext;
+    VitisWorkspaceScanner m_WorkspaceLoader;
+    WorkspaceCodeModelProvider m_CodeModelProvider;
+    IProjectTarget m_StartupApp;
+    IProjectTarget[] m_AvailableApplications;
+    OnBoardingDiscoveryTip m_DiscoveryTip;
 
     internal ParsedVitisWorkspace ParsedWorkspace { get; private set; }
 
