@@ -21,11 +21,6 @@ public interface IValueStore<TValue>
     void Clear();
 }
 
-public interface ITerminalChannel
-{
-    bool SendTerminalInput(byte[] data, ChannelDataArgs args);
-}
-
 /// <summary>
 /// The GUID fixes this interface's COM identity, so changing it breaks callers bound to the old
 /// value.

@@ -6,7 +6,7 @@ using Dravidor.ObjectSystem.Keyboard;
 using ZalmeZa.Editor;
 using ZalmeZa.Editor.Coordinates;
 
-public class TerminalEmulator2 : SessionInfo
+public class TerminalEmulator2 : TerminalView
 {
     internal class EscapeSequenceLog : IDisposable
     {
@@ -21,13 +21,13 @@ public class TerminalEmulator2 : SessionInfo
         public void Dispose()
         {
             if (description != null)
-                owner.c1("[ESC] " + description);
+                owner.LogSequence("[ESC] " + description);
             else if (warning != null)
-                owner.c1("[ESC] WARNING: " + warning + " (" + note + " )");
+                owner.LogSequence("[ESC] WARNING: " + warning + " (" + note + " )");
             else if (note != null)
-                owner.c1(note);
+                owner.LogSequence(note);
             else
-                owner.c1("???");
+                owner.LogSequence("???");
         }
 
         internal void SetSequence(string sequence, int position)
@@ -125,44 +125,44 @@ public class TerminalEmulator2 : SessionInfo
         int start = 0;
         try
         {
-            j3();
+            BeginUpdate();
             for (int i = 0; i < text.Length; i++)
             {
                 if (text[i] < ' ')
                 {
-                    l(text.Substring(start, i - start), true);
+                    WriteText(text.Substring(start, i - start), true);
                     if (text[i] != 27)
-                        y1();
+                        ClearPendingWrap();
                     start = i + 1;
                     EscapeSequenceLog log = null;
                     switch (text[i])
                     {
                         case '\r':
-                            c1("<CR>");
-                            w2(-u2.a, 0, false);
+                            LogSequence("<CR>");
+                            MoveCursor(-Cursor.Column, 0, false);
                             continue;
 
                         case '\n':
-                            c1("<LF>");
-                            w2(0, 1, true);
+                            LogSequence("<LF>");
+                            MoveCursor(0, 1, true);
                             continue;
 
                         case '\t':
-                            c1("<TAB>");
-                            w2(n.e(u2.a, TabStopWidth), 0, false);
+                            LogSequence("<TAB>");
+                            MoveCursor(TabStops.GetDistanceToNext(Cursor.Column, TabStopWidth), 0, false);
                             continue;
 
                         case '\a':
-                            c1("<BEL>");
-                            k3.Beep();
+                            LogSequence("<BEL>");
+                            Host.Beep();
                             continue;
 
                         case '\b':
-                            c1("<BACK>");
-                            if (u2.a == 0)
-                                w2(k3.VisibleColumns - 1, -1, false);
+                            LogSequence("<BACK>");
+                            if (Cursor.Column == 0)
+                                MoveCursor(Host.VisibleColumns - 1, -1, false);
                             else
-                                w2(-1, 0, false);
+                                MoveCursor(-1, 0, false);
                             continue;
 
                         case '\x1B':
@@ -171,19 +171,19 @@ public class TerminalEmulator2 : SessionInfo
                             i += consumed - 1;
                             start += consumed - 1;
                             if (output != null)
-                                l(output, true);
+                                WriteText(output, true);
                             continue;
                     }
                     if (ShowControlCodes)
-                        l(string.Format("\\{0}", (int)text[i]), true);
+                        WriteText(string.Format("\\{0}", (int)text[i]), true);
                 }
             }
             if (start < text.Length)
-                l(text.Substring(start, text.Length - start), true);
+                WriteText(text.Substring(start, text.Length - start), true);
         }
         finally
         {
-            v2();
+            EndUpdate();
         }
     }
 
@@ -210,7 +210,7 @@ public class TerminalEmulator2 : SessionInfo
         switch (text[start + 1])
         {
             case ']': //OSC - ends with string terminator ST ('\\')
-                int end = SequenceScanner.d(text, start + 1, out int terminatorEnd);
+                int end = SequenceScanner.FindStringTerminator(text, start + 1, out int terminatorEnd);
                 if (end == -1)
                 {
                     if (log != null)
@@ -219,10 +219,10 @@ public class TerminalEmulator2 : SessionInfo
                     return pendingText.Length;
                 }
                 HandleOsc(text.Substring(start + 2, end - start - 2).Split(';'), log);
-                return terminatorEnd + 1;
+                return terminatorEnd - start + 1;
 
             case '[':
-                end = SequenceScanner.e(text, start + 2);
+                end = SequenceScanner.FindControlSequenceEnd(text, start + 2);
                 if (end == -1)
                 {
                     if (log != null)
@@ -267,19 +267,19 @@ public class TerminalEmulator2 : SessionInfo
             case '7':
                 if (log != null)
                     log.SetDescription("Save cursor");
-                savedCursor = u2;
+                savedCursor = Cursor;
                 return 2;
 
             case '8':
                 if (log != null)
                     log.SetDescription("Restore cursor");
-                u2 = savedCursor;
+                Cursor = savedCursor;
                 return 2;
 
             case 'H':
                 if (log != null)
                     log.SetDescription("Set tab");
-                n.d(u2.a);
+                TabStops.Set(Cursor.Column);
                 return 2;
 
             case 'c':
@@ -291,25 +291,25 @@ public class TerminalEmulator2 : SessionInfo
             case 'D':
                 if (log != null)
                     log.SetDescription("Remove lines");
-                if (s2 && u2.c == o)
-                    g(r, 1);
+                if (ScrollRegionSet && Cursor.Line == ScrollBottom)
+                    DeleteLines(ScrollTop, 1);
                 else
-                    w2(0, 1, true);
+                    MoveCursor(0, 1, true);
                 return 2;
 
             case 'M':
                 if (log != null)
                     log.SetDescription("Add lines");
-                if (u2.c == r)
-                    k2(r, 1, true);
+                if (Cursor.Line == ScrollTop)
+                    InsertLines(ScrollTop, 1, true);
                 else
-                    w2(0, -1, true);
+                    MoveCursor(0, -1, true);
                 return 2;
 
             case 'E':
                 if (log != null)
                     log.SetDescription("Got to next line");
-                w2(-u2.a, 1, true);
+                MoveCursor(-Cursor.Column, 1, true);
                 return 2;
 
             default:
@@ -334,7 +334,7 @@ public class TerminalEmulator2 : SessionInfo
         switch (command)
         {
             case '@':
-                c2(count, ' ');
+                InsertCharacters(count, ' ');
                 if (log != null)
                     log.SetDescription(string.Format("Insert char at {0}", count));
                 return true;
@@ -342,44 +342,44 @@ public class TerminalEmulator2 : SessionInfo
             case 'A':
                 if (log != null)
                     log.SetDescription(string.Format("Go up {0}", count));
-                w2(0, -count, false);
+                MoveCursor(0, -count, false);
                 return true;
 
             case 'B':
                 if (log != null)
                     log.SetDescription(string.Format("Go down {0}", count));
-                w2(0, count, false);
+                MoveCursor(0, count, false);
                 return true;
 
             case 'C':
                 if (log != null)
                     log.SetDescription(string.Format("Go left {0}", count));
-                w2(count, 0, false);
+                MoveCursor(count, 0, false);
                 return true;
 
             case 'D':
                 if (log != null)
                     log.SetDescription(string.Format("Go right {0}", count));
-                w2(-count, 0, false);
+                MoveCursor(-count, 0, false);
                 return true;
 
             case 'E': //Go to start of next line
                 if (log != null)
                     log.SetDescription(string.Format("Go to start of relative line {0}", count));
-                w2(-u2.a, count, false);
+                MoveCursor(-Cursor.Column, count, false);
                 return true;
 
             case 'F':
                 if (log != null)
                     log.SetDescription(string.Format("Go to start of relative line -{0}", count));
-                w2(-u2.a, -count, false);
+                MoveCursor(-Cursor.Column, -count, false);
                 return true;
 
             case 'G':
             case '`':
                 if (log != null)
                     log.SetDescription(string.Format("Set X= {0}", count));
-                u2 = new LineCursor(count - 1, u2.c);
+                Cursor = new LineCursor(count - 1, Cursor.Line);
                 return true;
 
             case 'H': //GOTOXY
@@ -388,87 +388,87 @@ public class TerminalEmulator2 : SessionInfo
                 if (log != null)
                     log.SetDescription(string.Format("GOTOXY {0}, {1}", position[1], position[0]));
                 var clip = ClipRegion;
-                if (clip.a && u2.c == clip.b - 1 && u2.a == clip.d && position[0] == clip.b && position[1] == 1)
-                    x1.d.j(u2.c);
-                u2 = new LineCursor(position[1] - 1, position[0] - 1);
+                if (clip.IsSet && Cursor.Line == clip.Bottom - 1 && Cursor.Column == clip.Right && position[0] == clip.Bottom && position[1] == 1)
+                    Buffer.Attributes.MarkWrapped(Buffer.WindowStart + Cursor.Line);
+                Cursor = new LineCursor(position[1] - 1, position[0] - 1);
                 return true;
             
             case 'd': //Set Y
                 if (log != null)
                     log.SetDescription(string.Format("Set Y= {0}", count));
-                u2 = new LineCursor(u2.a, count - 1);
+                Cursor = new LineCursor(Cursor.Column, count - 1);
                 return true;
 
             case 'I':
                 if (log != null)
                     log.SetDescription(string.Format("Go {0} tabs", count));
-                for (int i = 0, tabCount = Math.Min(count, k3.VisibleColumns); i < tabCount; i++) //Move tabs
-                    w2(n.e(u2.a, TabStopWidth), 0, false);
+                for (int i = 0, tabCount = Math.Min(count, Host.VisibleColumns); i < tabCount; i++) //Move tabs
+                    MoveCursor(TabStops.GetDistanceToNext(Cursor.Column, TabStopWidth), 0, false);
                 return true;
 
             case 'J':
                 if (log != null)
-                    log.SetDescription(string.Format("Erase terminal {0} @{1}", (EraseDisplayMode)value, u2));
+                    log.SetDescription(string.Format("Erase terminal {0} @{1}", (EraseDisplayMode)value, Cursor));
                 if (value >= 0 && value <= 2)
-                    o1((EraseDisplayMode)value);
-                t2();
+                    EraseDisplay((EraseDisplayMode)value);
+                InvalidateScreen();
                 return true;
 
             case 'K':
                 if (log != null)
-                    log.SetDescription(string.Format("Erase line {0} @{1} (WindowStart={2})", (EraseLineMode)value, u2, x1.b));
+                    log.SetDescription(string.Format("Erase line {0} @{1} (WindowStart={2})", (EraseLineMode)value, Cursor, Buffer.WindowStart));
                 if (value >= 0 && value <= 2)
-                    g1((EraseLineMode)value);
-                t2();
+                    EraseLine((EraseLineMode)value);
+                InvalidateScreen();
                 return true;
 
             case 'L':
                 if (log != null)
                     log.SetDescription(string.Format("Insert {0} lines", count));
-                k2(u2.c, count, true);
+                InsertLines(Cursor.Line, count, true);
                 return true;
 
             case 'M':
                 if (log != null)
                     log.SetDescription(string.Format("Remove {0} lines", count));
-                g(u2.c, count);
+                DeleteLines(Cursor.Line, count);
                 return true;
 
             case 'P': //vim (^O D in insert mode backspace)
                 if (log != null)
                     log.SetDescription(string.Format("Erase {0} chars", count));
-                a3(count);
+                DeleteCharacters(count);
                 return true;
 
             case 'S': //When scrolling terminal region
                 if (log != null)
                     log.SetDescription(string.Format("Remove {0} lines from clip region top", count));
-                g(r, count);
+                DeleteLines(ScrollTop, count);
                 return true;
 
             case 'T': //When scrolling terminal region
                 if (log != null)
                     log.SetDescription(string.Format("Insert {0} lines to clip region top", count));
-                k2(r, count, true);
+                InsertLines(ScrollTop, count, true);
                 return true;
 
             case 'X':
                 if (log != null)
                     log.SetDescription(string.Format("Pad {0} chars", count));
-                l(new string(' ', Math.Max(0, Math.Min(count, k3.VisibleColumns))), false);
+                WriteText(new string(' ', Math.Max(0, Math.Min(count, Host.VisibleColumns))), false);
                 return true;
 
             case 'Z':
                 if (log != null)
                     log.SetDescription(string.Format("Go {0} tabs back", count));
-                for (int i = 0, tabCount = Math.Min(count, k3.VisibleColumns); i < tabCount; i++) //Move tabs
-                    w2(-n.a(u2.a), 0, false);
+                for (int i = 0, tabCount = Math.Min(count, Host.VisibleColumns); i < tabCount; i++) //Move tabs
+                    MoveCursor(-TabStops.GetDistanceToPrevious(Cursor.Column, TabStopWidth), 0, false);
                 return true;
 
             case 'b':
                 if (log != null)
                     log.SetDescription("Clone char");
-                g2(count);
+                RepeatLastCharacter(count);
                 return true;
 
             case 'g':
@@ -477,10 +477,10 @@ public class TerminalEmulator2 : SessionInfo
                 switch (value)
                 {
                     case 0:
-                        n.c(u2.a);
+                        TabStops.Clear(Cursor.Column);
                         break;
                     case 3:
-                        n.b();
+                        TabStops.ClearAll();
                         break;
                 }
                 return true;
@@ -492,48 +492,48 @@ public class TerminalEmulator2 : SessionInfo
                     int.TryParse(args[i], out code);
 
                     if (code >= 30 && code <= 37)
-                        o2.g = (byte)(1 + (code - 30));
+                        CurrentAttributes.ForeColor = (byte)(1 + (code - 30));
                     else if (code >= 40 && code <= 47)
-                        o2.b = (byte)(1 + (code - 40));
+                        CurrentAttributes.BackColor = (byte)(1 + (code - 40));
                     else if (code == 0)//Reset
-                        o2 = default(CellAttributes);
+                        CurrentAttributes = default(CellAttributes);
                     else if (code == 1)//Bold
-                        o2.i = true;
+                        CurrentAttributes.AllowBrightColors = true;
                     else if (code == 21)//Turn off Bold
-                        o2.i = false;
+                        CurrentAttributes.AllowBrightColors = false;
                     else if (code == 7) //Inverse
-                        o2.d = true;
+                        CurrentAttributes.XORColors = true;
                     else if (code == 27) //Turn off inverse
-                        o2.d = false;
+                        CurrentAttributes.XORColors = false;
                     else if (code == 38 && i == 0 && args.Length == 3 && args[1] == "5") //Select fg color from xterm extended set
                     {
                         if (int.TryParse(args[2], out code))
-                            o2.g = (byte)(code + 1);
+                            CurrentAttributes.ForeColor = (byte)(code + 1);
                         i = args.Length - 1;
                     }
                     else if (code == 39) //Default forground
-                        o2.g = 0;
+                        CurrentAttributes.ForeColor = 0;
                     else if (code == 48 && i == 0 && args.Length == 3 && args[1] == "5") //Select bg color from xterm extended set
                     {
                         if (int.TryParse(args[2], out code))
-                            o2.b = (byte)(code + 1);
+                            CurrentAttributes.BackColor = (byte)(code + 1);
                         i = args.Length - 1;
                     }
                     else if (code == 49) //Default bg
-                        o2.b = 0;
+                        CurrentAttributes.BackColor = 0;
                     else if (code >= 90 && code <= 97)
                     {
-                        o2.g = (byte)(1 + (code - 90));
-                        o2.i = true;
+                        CurrentAttributes.ForeColor = (byte)(1 + (code - 90));
+                        CurrentAttributes.AllowBrightColors = true;
                     }
                     else if (code >= 100 && code <= 107)
                     {
-                        o2.b = (byte)(1 + (code - 100));
-                        o2.i = true;
+                        CurrentAttributes.BackColor = (byte)(1 + (code - 100));
+                        CurrentAttributes.AllowBrightColors = true;
                     }
                 }
                 if (log != null)
-                    log.SetDescription(string.Format("SGR: {0}", o2));
+                    log.SetDescription(string.Format("SGR: {0}", CurrentAttributes));
                 return true;
 
 
@@ -585,16 +585,16 @@ public class TerminalEmulator2 : SessionInfo
                         case 22:
                             if (titleStack == null)
                                 titleStack = new Stack<string>();
-                            titleStack.Push(h2);
+                            titleStack.Push(StatusText);
                             return true;
                         case 23:
                             if (titleStack?.Count > 0)
-                                h2 = titleStack.Pop();
+                                StatusText = titleStack.Pop();
                             return true;
                         case 8:
                             int lines, columns;
                             if (args.Length >= 3 && int.TryParse(args[1], out lines) && int.TryParse(args[2], out columns))
-                                if (columns != k3.VisibleColumns || lines != k3.VisibleLines)
+                                if (columns != Host.VisibleColumns || lines != Host.VisibleLines)
                                     ResizeTerminal(columns, lines);
                             return true;
                         default:
@@ -623,19 +623,19 @@ public class TerminalEmulator2 : SessionInfo
                         top = 0;
                     if (args.Length < 2 || !int.TryParse(args[1], out int bottom))
                         bottom = 0;
-                    if (top == 0 && bottom == k3.VisibleLines) //we get this at shell start
+                    if (top == 0 && bottom == Host.VisibleLines) //we get this at shell start
                         top = bottom = 0;
                     if (bottom == 0 || bottom <= top) //For Bash
                     {
                         if (log != null)
                             log.SetDescription("Reset clip region");
-                        r2();
+                        ResetScrollRegion();
                     }
                     else
                     {
                         if (log != null)
                             log.SetDescription(string.Format("Set clip region to {0}..{1}", top, bottom));
-                        g3(top - 1, bottom - 1);
+                        SetScrollRegion(top - 1, bottom - 1);
                     }
                 }
                 return true;
@@ -656,7 +656,7 @@ public class TerminalEmulator2 : SessionInfo
     void SetMode(int mode, bool isPrivate, bool enable, EscapeSequenceLog log)
     {
         if (log != null)
-            log.SetDescription(string.Format("Terminal feature: {0}", o2));
+            log.SetDescription(string.Format("Terminal feature: {0}", CurrentAttributes));
         if (isPrivate)
         {
             switch (mode)
@@ -666,12 +666,12 @@ public class TerminalEmulator2 : SessionInfo
                     return;
 
                 case 25:
-                    k3.HideCursor = !enable;
+                    Host.HideCursor = !enable;
                     return;
 
                 case 47:
                 case 1049:
-                    a2 = enable ? 1 : 0;
+                    ActiveBuffer = enable ? 1 : 0;
                     return;
 
                 case 2004:
@@ -695,7 +695,7 @@ public class TerminalEmulator2 : SessionInfo
             switch (mode)
             {
                 case 4:
-                    ddt = enable;
+                    InsertMode = enable;
                     return;
             }
         }
@@ -716,7 +716,7 @@ public class TerminalEmulator2 : SessionInfo
             case 0:
             case 1:
             case 2:
-                h2 = args[1];
+                StatusText = args[1];
                 return true;
 
             case 7: //cwd
@@ -766,7 +766,7 @@ public class TerminalEmulator2 : SessionInfo
             mouseMode = value;
             lastMousePosition = new LineCursor(-1, -1);
             if (value != MouseTrackingMode.Off)
-                mouseTrackingScope = k3.BeginTrackingMouse();
+                mouseTrackingScope = Host.BeginTrackingMouse();
         }
     }
     public ScrollRegion ClipRegion
@@ -790,7 +790,7 @@ public class TerminalEmulator2 : SessionInfo
         report[4] = EncodeCoordinate(column + 1);
         report[5] = EncodeCoordinate(line + 1);
 
-        SendBytes(report, ChannelDataArgs.a);
+        SendBytes(report, ChannelDataArgs.Exclusive);
     }
 
     public override void HandleMouse(InputEvents inputEvent)
@@ -901,7 +901,7 @@ public class TerminalEmulator2 : SessionInfo
 
     public bool SendKey(PortableKeyCode key, bool flag, PortableKeyModifiers modifiers)
     {
-        var sequence = keyEncoder.b_2(key, keypadApplicationMode, cursorKeysApplicationMode, flag);
+        var sequence = keyEncoder.Encode(key, keypadApplicationMode, cursorKeysApplicationMode, flag);
         if (sequence != null)
         {
             if (sequence.Length > 1)
@@ -924,7 +924,7 @@ public class TerminalEmulator2 : SessionInfo
                         sequence = sequence.Insert(sequence.Length - 1, ";" + modifierCode.ToString());
                 }
             }
-            if (SendBytes(System.Text.Encoding.UTF8.GetBytes(sequence), ChannelDataArgs.d))
+            if (SendBytes(System.Text.Encoding.UTF8.GetBytes(sequence), ChannelDataArgs.Typed))
                 return true;
         }
 
@@ -933,42 +933,42 @@ public class TerminalEmulator2 : SessionInfo
 
     public int AppendAndReset(string text)
     {
-        x1.a(text);
-        var lineCount = x1.g.LineCount;
-        u2 = new LineCursor();
+        Buffer.Append(text);
+        var lineCount = Buffer.Document.LineCount;
+        Cursor = new LineCursor();
         return lineCount;
     }
     
     public void ClearBuffer()
     {
-        x1.j();
+        Buffer.Clear();
     }
 
     public int InsertLine(string text, LineMarker marker)
     {
-        var buffer = x1;
-        var line = buffer.g.LineCount;
-        buffer.c(line, 1);
+        var buffer = Buffer;
+        var line = buffer.Document.LineCount;
+        buffer.InsertLines(line, 1);
         if (marker != null)
-            buffer.d.l(line, marker);
-        buffer.g.ReplaceLineSubstring(new SourceCoordinates(line, 0), 0, text);
-        u2 = new LineCursor(text.Length, line - buffer.b);
+            buffer.Attributes.SetMarker(line, marker);
+        buffer.Document.ReplaceLineSubstring(new SourceCoordinates(line, 0), 0, text);
+        Cursor = new LineCursor(text.Length, line - buffer.WindowStart);
         return line;
     }
 
     public TerminalLines GetBlocks(int firstLine, int maxLines = int.MaxValue)
     {
-        var buffer = x1;
-        var endLine = Math.Min(buffer.g.LineCount, firstLine + maxLines);
+        var buffer = Buffer;
+        var endLine = Math.Min(buffer.Document.LineCount, firstLine + maxLines);
         var blocks = new List<TerminalLines.TextBlock2>();
         var blockStart = firstLine;
         var blockLines = new List<string>();
         for (int line = firstLine; line < endLine; line++)
         {
-            var info = buffer.d.a_2(line);
-            var lineText = buffer.g.GetLine(line);
+            var info = buffer.Attributes.GetAttributes(line);
+            var lineText = buffer.Document.GetLine(line);
             blockLines.Add(lineText);
-            if (!info.c)
+            if (!info.IsWrapped)
             {
                 blocks.Add(new TerminalLines.TextBlock2(blockStart, blockLines.ToArray()));
                 blockLines.Clear();
@@ -982,14 +982,14 @@ public class TerminalEmulator2 : SessionInfo
 
     public void ReplaceLine(int line, LineMarker marker, string text)
     {
-        var buffer = x1;
-        if (line < 0 || line >= buffer.g.LineCount)
+        var buffer = Buffer;
+        if (line < 0 || line >= buffer.Document.LineCount)
             return;
-        if (buffer.d.a_2(line).ftg != marker)
+        if (buffer.Attributes.GetAttributes(line).Marker != marker)
             return;
-        buffer.g.ReplaceLineSubstring(new SourceCoordinates(line, 0), buffer.g.GetLine(line).Length, text);
-        int visibleLine = line - buffer.b;
-        if (visibleLine == u2.c)
-            u2 = new LineCursor(text.Length, visibleLine);
+        buffer.Document.ReplaceLineSubstring(new SourceCoordinates(line, 0), buffer.Document.GetLine(line).Length, text);
+        int visibleLine = line - buffer.WindowStart;
+        if (visibleLine == Cursor.Line)
+            Cursor = new LineCursor(text.Length, visibleLine);
     }
 }

@@ -1,0 +1,4 @@
+public interface ITerminalChannel
+{
+    bool SendTerminalInput(byte[] data, ChannelDataArgs args);
+}
