@@ -2549,6 +2549,64 @@ public class ReadonlyTextBrowser: DpiAwareControl, IEditorHost
       this.horizontalScrollBar.Visible = value;
     }
   }
+ /// <summary>
+ /// Shows or hides both scroll bars of the control.
+ /// </summary>
+ public bool ShowScrollbars
+  {
+   get
+    {
+     return this.verticalScrollBar.Visible || this.horizontalScrollBar.Visible;
+    }
+   set
+    {
+     this.verticalScrollBar.Visible = value;
+     this.horizontalScrollBar.Visible = value;
+    }
+  }
+ /// <summary>
+ /// The browser itself takes no typed or pasted text; an editing subclass says otherwise.
+ /// </summary>
+ protected virtual bool IsReadOnly
+  {
+   get
+    {
+     return true;
+    }
+  }
+ protected virtual string GetTextBetween(TextPosition a, TextPosition b)
+  {
+   return this.document.GetTextBetween(a, b);
+  }
+ /// <summary>
+ /// Puts the selected text on the clipboard; without keepSelection the selection is dropped.
+ /// </summary>
+ public void CopySelection(bool keepSelection)
+  {
+   if (!this.selectionActive || this.ActiveCursor == this.SelectionAnchor)
+    return;
+   ClipboardHelper.SetText(this.Handle, this.GetTextBetween(this.SelectionAnchor, this.ActiveCursor));
+   if (!keepSelection)
+    {
+     this.selectionActive = false;
+     this.OnSelectionChanged();
+     this.InvalidateView();
+    }
+  }
+ /// <summary>
+ /// Inserts the clipboard text at the cursor unless the browser is read-only.
+ /// </summary>
+ public virtual void PasteClipboard()
+  {
+   if (this.IsReadOnly)
+    return;
+   string text = ClipboardHelper.GetText(this.Handle);
+   if (string.IsNullOrEmpty(text))
+    return;
+   this.MoveCursorTo(this.document.InsertText(this.CursorPosition, text));
+   this.RecalculateLayout();
+   this.InvalidateView();
+  }
  public virtual void SetDocument(TextEditor newDocument)
   {
    this.document = newDocument;

@@ -16,7 +16,7 @@ public static class SessionLauncher
 		if (session != null)
 			return session.WorkingDirectory;
 
-		string currentPrompt = ((SessionInfo)target.Emulator).CurrentPrompt;
+		string currentPrompt = target.Emulator.StatusText;
 		if (currentPrompt == null)
 			return null;
 

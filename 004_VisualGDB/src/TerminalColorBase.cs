@@ -13,7 +13,7 @@ using TextPosition = TextDocument.TextPosition;
 /// </summary>
 public class TerminalColorBase : ReadonlyTextBrowser
 {
-	public readonly SessionInfo View;
+	public readonly TerminalView View;
 	EmulatorHost host;
 
 	protected virtual void RingBell(){}
@@ -40,7 +40,7 @@ public class TerminalColorBase : ReadonlyTextBrowser
 		LayoutSuspended = true;
 	}
 
-	protected virtual SessionInfo CreateView(ITerminalHost a) { return new SessionInfo(a); }
+	protected virtual TerminalView CreateView(ITerminalHost a) { return new TerminalView(a); }
 
 	public bool RenderEnabled
 	{
@@ -90,7 +90,7 @@ public class TerminalColorBase : ReadonlyTextBrowser
 	public Brush IndicatorBrush = Brushes.DarkGray;
 
 	public void SetColorScheme(TerminalColors a) { colorBrushes = new ColorBrushes(a); }
-	sv5.v6 CreateColorSpan(int x, int y, CellAttributes a)
+	ColorSpan CreateColorSpan(int x, int y, CellAttributes a)
 	{
 		Brush foreground;
 
@@ -196,7 +196,7 @@ public class TerminalColorBase : ReadonlyTextBrowser
 			// The session sees the click first. If it handles it, there is no selection, copy or
 			// paste.
 			InputEvents.MouseButtonEvent args = new InputEvents.MouseButtonEvent(PointToPosition(e.Location), GetMouseButton(e), PortableKeyboard.GetCurrentKeyModifiers(), true);
-			View.OnMouseEvent(args);
+			View.HandleMouse(args);
 			if (args.Handled)
 				return;
 		}
@@ -212,14 +212,14 @@ public class TerminalColorBase : ReadonlyTextBrowser
 		if (TextBounds.Contains(e.Location))
 		{
 			var args = new InputEvents.MouseButtonEvent(PointToPosition(e.Location), GetMouseButton(e), PortableKeyboard.GetCurrentKeyModifiers(), false);
-			View.OnMouseEvent(args);
+			View.HandleMouse(args);
 			if (args.Handled)
 				return;
 		}
 
 		// Pastes before base.OnMouseDown runs, and only when the session did not take the click.
 		if (e.Button == MouseButtons.Middle)
-			Paste();
+			PasteClipboard();
 
 		base.OnMouseDown(e);
 	}
@@ -229,7 +229,7 @@ public class TerminalColorBase : ReadonlyTextBrowser
 		if (TextBounds.Contains(e.Location))
 		{
 			var args = new InputEvents.MouseMoveEvent(PointToPosition(e.Location), PortableKeyboard.GetCurrentKeyModifiers());
-			View.OnMouseEvent(args);
+			View.HandleMouse(args);
 			if (args.Handled)
 				return;
 		}
@@ -241,7 +241,7 @@ public class TerminalColorBase : ReadonlyTextBrowser
 		if (TextBounds.Contains(e.Location))
 		{
 			var args = new InputEvents.MouseWheelEvent(PointToPosition(e.Location), PortableKeyboard.GetCurrentKeyModifiers(), e.Delta);
-			View.OnMouseEvent(args);
+			View.HandleMouse(args);
 			if (args.Handled)
 				return;
 		}
@@ -336,13 +336,13 @@ public class TerminalColorBase : ReadonlyTextBrowser
 		/// <summary>
 		/// Each flag is handled on its own, in the order invalidate, recalculate, reset.
 		/// </summary>
-		public void Update(UpdateFlags a)
+		public void Update(ITerminalHost.UpdateFlags a)
 		{
-			if ((a & UpdateFlags.Invalidate) != 0)
+			if ((a & ITerminalHost.UpdateFlags.Invalidate) != 0)
 				owner.InvalidateView();
-			if ((a & UpdateFlags.Recalculate) != 0)
+			if ((a & ITerminalHost.UpdateFlags.Recalculate) != 0)
 				owner.RecalculateLayout();
-			if ((a & UpdateFlags.Reset) != 0)
+			if ((a & ITerminalHost.UpdateFlags.Reset) != 0)
 				owner.ResetLayout();
 		}
 
@@ -398,7 +398,7 @@ public class TerminalColorBase : ReadonlyTextBrowser
 			public int LineCount { get { return Buffer.Index; } }
 
 			public void ReplaceLineSubstring(SourceCoordinates c, int rangeLength, string newText)
-			{ Buffer.Replace(c.Line, c.CharOffset, rangeLength, newText, LineEnding.CarriageReturnLineFeed); }
+			{ Buffer.ReplaceInLine(c.Line, c.CharOffset, rangeLength, newText, TextDocument.LineEnding.CarriageReturnLineFeed); }
 			public void RemoveLines(int a, int lineCount) { Buffer.RemoveLines(a, lineCount); }
 
 			public void InsertText(SourceCoordinates a, string newText)
@@ -409,7 +409,7 @@ public class TerminalColorBase : ReadonlyTextBrowser
 
 			public void ResetContent() { ((ILineRefresher)Buffer).Clear(); }
 			public string GetLine(int i) { return Buffer.GetLineText(i); }
-			public void AppendLine(string _line) { Buffer.AppendLine(_line); }
+			public void AppendLine(string _line) { Buffer.ReplaceInLine(Buffer.Index, 0, 0, _line, TextDocument.LineEnding.CarriageReturnLineFeed); }
 			public void Activate()
 			{
 				// Document is set before the buffer, so a redraw caused by the switch reads the

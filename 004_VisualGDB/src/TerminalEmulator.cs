@@ -10,6 +10,7 @@ using System.ComponentModel;
 using System.Media;
 using Dravidor.ObjectSystem.Keyboard;
 using System.Runtime.InteropServices;
+using ZalmeZa.Terminal;
 
 public class TerminalEmulator : TerminalColorBase, IGenericWindow
 {
@@ -92,7 +93,7 @@ public class TerminalEmulator : TerminalColorBase, IGenericWindow
         Emulator.ResetRequested += new EventHandler(Doc_RequestClearSelection);
     }
 
-    protected override SessionInfo CreateView(ITerminalHost host)
+    protected override TerminalView CreateView(ITerminalHost host)
     {
         return new TerminalEmulator2(host);
     }
@@ -176,7 +177,7 @@ public class TerminalEmulator : TerminalColorBase, IGenericWindow
                     Preferences.ShowCtrlInsertWarnings = false;
                     Preferences.Save();
                 }
-                ProcessClipboardCopyRequest(true);
+                CopySelection(true);
             }
             else if (Preferences != null && Preferences.ShiftPageXXToScroll && args.Shift && !args.Control && (args.KeyCode == Keys.Prior || args.KeyCode == Keys.Next))
             {
