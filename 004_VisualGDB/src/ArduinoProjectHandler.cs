@@ -34,7 +34,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		return extension == ".c" || extension == ".cxx" || extension == ".cpp";
 	}
 
-	public override void AddSourceFiles(BuildTarget2 target, ComponentEntry[] files, AddFilesContext context, VirtualSourceFolder virtualFolder, AddFilesFlags flags = AddFilesFlags.None)
+	public override void AddSourceFolders(BuildTarget2 target, ComponentEntry[] files, ChangeBatch context, VirtualSourceFolder virtualFolder, SourceAdditionOptions flags = SourceAdditionOptions.None)
 	{
 		List<string> rejectedFiles = new List<string>();
 		List<ComponentEntry> addedFiles = new List<ComponentEntry>();
@@ -122,7 +122,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		// flag.
 		Project.ApplySketchChanges();
 
-		if (rejectedFiles.Count > 0 && (flags & AddFilesFlags.Quiet) == 0)
+		if (rejectedFiles.Count > 0 && (flags & SourceAdditionOptions.DoNotOutputConfirmation) == 0)
 		{
 			Dialogs2.ShowWarning("The following files could not be added to the project:\r\n\t" + string.Join("\r\n\t", rejectedFiles.ToArray()) + "\r\nThe Arduino build system requires all sketches and sources to be in the same directory (" + Project.Layout.SketchDirectory + ").");
 		}
@@ -154,9 +154,9 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		return null;
 	}
 
-	public override bool TryGetItemType(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, out IconKind kind)
+	public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, out IconKind kind)
 	{
-		if (!base.TryGetItemType(node, out kind))
+		if (!base.TryGetItemState(node, out kind))
 			return false;
 
 		if (node.Owner is SketchTarget)
@@ -448,12 +448,12 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		Project.Editors.RefreshAnalysis(r => r.Location.Path?.ToLower() == mainSketch.Path.ToLower());
 	}
 
-	protected override ParseResult CreatePropertyEngine(ITargetHolder<BuildTarget2> holder, ComponentEntry entry, out NodeHelper helper)
+	protected override ParseResult GetPropertyRules(ITargetHolder<BuildTarget2> holder, ComponentEntry entry, out NodeHelper helper)
 	{
-		return LoadPropertyEngine<BuildTarget2, NodeHelper>(holder, entry, new string[] { "ARDUINO", "GCC" }, "Rules\\PropertyEngine\\Arduino\\project.prop", out helper);
+		return LoadPropertyRules<BuildTarget2, NodeHelper>(holder, entry, new string[] { "ARDUINO", "GCC" }, "Rules\\PropertyEngine\\Arduino\\project.prop", out helper);
 	}
 
-	protected override PropertySet CreateProjectRules(ITargetHolder<BuildTarget2> holder, ComponentEntry entry)
+	protected override PropertySet CreatePropertyPage(ITargetHolder<BuildTarget2> holder, ComponentEntry entry)
 	{
 		return CreateRules<ArduinoRules, ArduinoRules.Entry>(holder, entry, RuleSource, RuleContext);
 	}

@@ -16,12 +16,12 @@ partial class MbedProjectNode : ComponentModelBase
 	/// Files are added through the mbed checkout on disk, and the tree is rebuilt by a rescan
 	/// rather than by editing it in place.
 	/// </summary>
-	public override void AddFiles(BuildTarget2 target, ComponentEntry[] files, SourceFileContext context, VirtualSourceFolder rootFolder, AddFileFlags flags = AddFileFlags.None)
+	public override void AddSourceFolders(BuildTarget2 target, ComponentEntry[] files, ChangeBatch context, VirtualSourceFolder rootFolder, SourceAdditionOptions flags = SourceAdditionOptions.None)
 	{
 		RequireConfigured();
 
 		var rootDir = (target.Node?.Source as LibrarySourceBase)?.RootDirectory ?? throw new Exception("Unknown root source directory for target");
-		string checkoutDir = GetNodePath(target);
+		string checkoutDir = GetProjectItemPath(target);
 
 		List<ComponentEntry> checkedOut = new List<ComponentEntry>(), outsideCheckedOut = new List<ComponentEntry>(), mbedIgnored = new List<ComponentEntry>();
 		foreach (var f in files)
@@ -80,7 +80,7 @@ partial class MbedProjectNode : ComponentModelBase
 		Subsystem.RequestRescan();
 	}
 
-	protected override void ApplyNodeRemoval(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode node, string packagesFolder, string newName, ComponentEntry[] entries, bool deleteFolder)
+	protected override void RenameProjectFolder(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode node, string packagesFolder, string newName, ComponentEntry[] entries, bool deleteFolder)
 	{
 		var dir = Subsystem.ResolveFolder(node.FilePath).FullPath;
 
@@ -109,8 +109,8 @@ partial class MbedProjectNode : ComponentModelBase
 			// list holds only known platforms.
 			string[] oldSelectedPlatforms = Subsystem.Settings.Configurations.Select(c => (c.BuildSettingsExtension as MbedBuildSubsystemSettingsExtension)?.MCUName).WhereNotNull().ToArray();
 
-			string defaultRepository = PackagePaths.Expand((Subsystem?.Settings.Build as MbedBuildSubsystemSettings)?.SharedCheckout, Subsystem.ProjectPaths.ProjectDirectory, false);
-			var wnd = new EmbeddedPlatformsWindow(new MbedPlatformList(Subsystem.ProjectPaths.ProjectDirectory, defaultRepository, oldSelectedPlatforms));
+			string defaultRepository = PackagePaths.Expand((Subsystem?.Settings.Build as MbedBuildSubsystemSettings)?.SharedCheckout, Subsystem.ProjectLocation.LocalPath, false);
+			var wnd = new EmbeddedPlatformsWindow(new MbedPlatformList(Subsystem.ProjectLocation.LocalPath, defaultRepository, oldSelectedPlatforms));
 
 			if (AppHost.ShowDialog(wnd).GetValueOrDefault())
 			{
@@ -144,12 +144,12 @@ partial class MbedProjectNode : ComponentModelBase
 		}
 	}
 
-	protected override string GetNodePath(BuildTarget2 a)
+	protected override string GetProjectItemPath(BuildTarget2 a)
 	{
 		return a?.FullPath;
 	}
 
-	protected override void DeleteOrIgnore(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, string newSegment, bool deleted, out bool handled)
+	protected override void RenameProjectFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, string newSegment, bool deleted, out bool handled)
 	{
 		// A new segment means the node is being renamed. When nothing is renamed or deleted, the
 		// file is excluded through .mbedignore.
@@ -171,8 +171,8 @@ partial class MbedProjectNode : ComponentModelBase
 		// The project directory keeps its own .mbedignore, and any other path is written to the
 		// .mbedignore of its parent folder. Without this check the project root would be ignored
 		// from the folder above the project.
-		if (NativePath.ArePathsEqual(pathToIgnore, Subsystem.ProjectPaths.ProjectDirectory))
-			projectDir = Subsystem.ProjectPaths.ProjectDirectory;
+		if (NativePath.ArePathsEqual(pathToIgnore, Subsystem.ProjectLocation.LocalPath))
+			projectDir = Subsystem.ProjectLocation.LocalPath;
 		else
 			projectDir = Path.GetDirectoryName(pathToIgnore);
 
@@ -214,7 +214,7 @@ partial class MbedProjectNode : ComponentModelBase
 		m_DeletedTests.Clear();
 	}
 
-	public override ProjectAnalysisResult[] ExcludeIgnoredSources(ProjectAnalysisResult[] results)
+	public override ProjectAnalysisResult[] ProcessItems(ProjectAnalysisResult[] results)
 	{
 		foreach (var result in results.EnsureNotNull())
 		{
@@ -238,12 +238,12 @@ partial class MbedProjectNode : ComponentModelBase
 			}
 		}
 
-		return base.ExcludeIgnoredSources(results);
+		return base.ProcessItems(results);
 	}
 
 	MbedPythonClient CreatePythonClient()
 	{
-		return new MbedPythonClient(Subsystem.ToolSettings.PythonPath, Subsystem.ProjectPaths.ProjectDirectory);
+		return new MbedPythonClient(Subsystem.ToolSettings.PythonPath, Subsystem.ProjectLocation.LocalPath);
 	}
 
 	public void UpdateLibraryVersion(LibrarySource library)
@@ -263,7 +263,7 @@ partial class MbedProjectNode : ComponentModelBase
 		RequireEmbeddedConfigInstalled();
 
 		MbedCommands.StartMbedProcess(PythonLocator.Instance.EnsurePython(CreatePythonClient()),
-			"rm " + libraryName, Subsystem.ProjectPaths.ProjectDirectory, new CommandRunListener(this, libraryName, null));
+			"rm " + libraryName, Subsystem.ProjectLocation.LocalPath, new CommandRunListener(this, libraryName, null));
 	}
 
 	void RunConoleCommand(string name, string arguments, Action callback)
@@ -277,7 +277,7 @@ partial class MbedProjectNode : ComponentModelBase
 		if (arguments != null)
 		{
 			RequireEmbeddedConfigInstalled();
-			MbedCommands.StartMbedProcess(PythonLocator.Instance.EnsurePython(CreatePythonClient()), arguments, Subsystem.ProjectPaths.ProjectDirectory, new CommandRunListener(this, name, callback));
+			MbedCommands.StartMbedProcess(PythonLocator.Instance.EnsurePython(CreatePythonClient()), arguments, Subsystem.ProjectLocation.LocalPath, new CommandRunListener(this, name, callback));
 			return;
 		}
 
@@ -300,11 +300,11 @@ partial class MbedProjectNode : ComponentModelBase
 			if (name.Contains(" "))
 				throw new Exception("Library names cannot contain spaces");
 
-			if (Directory.Exists(Path.Combine(Subsystem.ProjectPaths.ProjectDirectory, name)))
+			if (Directory.Exists(Path.Combine(Subsystem.ProjectLocation.LocalPath, name)))
 				throw new Exception(name + " already exists");
 
 			RunConoleCommand(name, "new --library " + name, () =>
-				File.WriteAllText(Subsystem.ProjectPaths.ProjectDirectory + "\\" + name + "\\" + name + ".cpp", "//TODO: place your library code here")
+				File.WriteAllText(Subsystem.ProjectLocation.LocalPath + "\\" + name + "\\" + name + ".cpp", "//TODO: place your library code here")
 			);
 		}
 		catch (Exception ex)
@@ -322,7 +322,7 @@ partial class MbedProjectNode : ComponentModelBase
 				return;
 
 			// The normalized URL is used as the pending-removal key, and it must match the library
-			// names used in ExcludeIgnoredSources.
+			// names used in ProcessItems.
 			RunConoleCommand(PathUtil2.Normalize(url), "add " + url, null);
 		}
 		catch (Exception ex)
@@ -358,7 +358,7 @@ partial class MbedProjectNode : ComponentModelBase
 	public void AddTest(BuildTarget2 target)
 	{
 		RequireConfigured();
-		var rootLibraryDir = Path.Combine(target?.Folder?.Path ?? Subsystem.ProjectPaths.ProjectDirectory, "TESTS");
+		var rootLibraryDir = Path.Combine(target?.Folder?.Path ?? Subsystem.ProjectLocation.LocalPath, "TESTS");
 
 		string currentGroupName = null;
 		if (Directory.Exists(rootLibraryDir))
@@ -397,7 +397,7 @@ partial class MbedProjectNode : ComponentModelBase
 		var fn = Path.Combine(newDir, result.BinaryName + ".cpp");
 		var sample = File.ReadAllText(AppHost.GetToolPath(@"ProjectTemplates\mbed\test.cpp"));
 		File.WriteAllText(fn, sample.Replace("$$TESTMETHODNAME$$", result.TestName));
-		GetLibraryModel(GetNodePath(target)).GetOrCreate<MbedTestGroup>().TestCaseNames.Add(result.TestName);
+		GetLibraryModel(GetProjectItemPath(target)).GetOrCreate<MbedTestGroup>().TestCaseNames.Add(result.TestName);
 		RequireEmbeddedConfigInstalled();
 		Subsystem.Reload(false, null);
 	}

@@ -27,7 +27,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 	public MbedProjectSubsystem(ExternalProjectImages accessor, VisualGDBProjectSettings2 savedData) : base(accessor, savedData)
 	{
-		projectSettings = (dbw.Project as MbedProjectSubsystemSettings) ?? throw new Exception($"{dbw.SavedFileName} is not an Mbed-based project");
+		projectSettings = (ProjectSettings.Project as MbedProjectSubsystemSettings) ?? throw new Exception($"{ProjectSettings.SavedFileName} is not an Mbed-based project");
 
 		y1 = new o12(this);
 
@@ -38,7 +38,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 			if (projectSettings.ProjectModeSettings == null)
 				projectSettings.ProjectModeSettings = new MbedProjectModeSettings();
 			projectSettings.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
-			dbw.SaveOrThrow();
+			ProjectSettings.SaveOrThrow();
 		}
 
 		// A project with no configurations gets the single default platform, so the configuration
@@ -46,7 +46,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		if ((savedData.Configurations?.Count ?? 0) == 0)
 		{
 			savedData.Configurations = MbedPlatformConfigurations.CreateDefaultConfigurations();
-			dbw.SaveOrThrow();
+			ProjectSettings.SaveOrThrow();
 		}
 
 		// Every configuration gets a settings extension before MbedPlatformConfigurations reads
@@ -55,13 +55,13 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		{
 			if (cfg.ProjectSettingsExtension == null)
 				cfg.ProjectSettingsExtension = new MbedProjectSubsystemSettingsExtension();
-			dbw.SaveOrThrow();
+			ProjectSettings.SaveOrThrow();
 		}
 
 		platformConfigurations = new MbedPlatformConfigurations(this);
 		u2 = platformConfigurations;
 
-		c_6 = new MbedProjectNode(this);
+		codeModel = new MbedProjectNode(this);
 	}
 
 	/// <summary>
@@ -85,9 +85,9 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		return sPath.Replace("\"", "");
 	}
 
-	public MbedProjectNode CodeModel => (MbedProjectNode)c_6;
+	public MbedProjectNode CodeModel => (MbedProjectNode)codeModel;
 
-	public override BrowseSettings ProjectPaths
+	public override BrowseSettings ProjectLocation
 	{
 		get
 		{
@@ -100,9 +100,9 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 	public MbedProjectModeSettings MbedModeSettings => projectSettings.ProjectModeSettings;
 
-	public override string ResolvePath(BuildTarget2 c, string sSubPath, bool a)
+	public override string MatchesTarget(BuildTarget2 c, string sSubPath, bool a)
 	{
-		var dir = ProjectPaths.n;
+		var dir = ProjectLocation.Path;
 		// A file node with a known path uses that path as the base instead of the project
 		// directory.
 		if (c is ProjectFileNode f && f.b.b.FullPath != null)
@@ -531,7 +531,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 		// Restore is offered only when no source directory is set, the project dir exists, mbed-os
 		// is absent, and mbed-os.lib is present to restore from.
-		if (projectSettings.SourceDirectory == null && Directory.Exists(ProjectPaths.q) && !Directory.Exists((Path.Combine(ProjectPaths.q, @"mbed-os"))) && File.Exists(Path.Combine(ProjectPaths.q, @"mbed-os.lib")))
+		if (projectSettings.SourceDirectory == null && Directory.Exists(ProjectLocation.LocalPath) && !Directory.Exists((Path.Combine(ProjectLocation.LocalPath, @"mbed-os"))) && File.Exists(Path.Combine(ProjectLocation.LocalPath, @"mbed-os.lib")))
 			if (Dialogs2.f($"{PathUtil2.Canonicalize(x)} is missing the mbed OS checkout. Would you like to try restoring it using mbed tools?"))
 				z(false, new RestoreMbedOsRequest());
 	}
@@ -550,7 +550,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 			// Several saved configurations can share a platform name, but each platform is
 			// expanded only once. Configurations without a platform name are skipped.
-			foreach (var c in this.project.dbw.Configurations)
+			foreach (var c in this.project.ProjectSettings.Configurations)
 				if (c.PlatformName != null && !seenConfigs.Contains(c.PlatformName))
 				{
 					seenConfigs.Add(c.PlatformName);
@@ -585,7 +585,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				BuildSettingsExtension = new MbedBuildSubsystemSettingsExtension { MCUName = newPlatform },
 				DebugSettingsOverride = new EmbeddedDebugSubsystemSettings(),
 			};
-			project.dbw.Configurations.Add(npi);
+			project.ProjectSettings.Configurations.Add(npi);
 			foreach (var cfg in EnumerateConfigurations(npi))
 				AddConfiguration(cfg, addedConfigs);
 			project.q();
@@ -600,7 +600,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 				if (m.BuildSettings?.MCUName == mcuName)
 				{
 					configurationList.Remove(m);
-					project.dbw.Configurations.Remove(m.Configuration);
+					project.ProjectSettings.Configurations.Remove(m.Configuration);
 					project.q();
 					StatusChanged?.Invoke(this, new SourceEventArgs { Message = m.ConfigurationKey, Source = EventOwner.Removed });
 					removedConfigs.Add(m.ConfigurationIdentity);
