@@ -12,12 +12,13 @@ public class TerminalTests
         var host = new ScreenHost(80, 5);
         var terminal = new TerminalEmulator2(host);
 
-        terminal.Write("line1\r\nline2\r\nab\x1b[1;3HXY\x1b[3;1H\x1b[Kcd\x1b]0;user@box: ~/src\a");
+        // The text after the title sequence (OSC ... BEL) is written too.
+        terminal.Write("line1\r\nline2\r\nab\x1b[1;3HXY\x1b[3;1H\x1b[Kcd\x1b]0;user@box: ~/src\a!");
 
-        Assert.Equal(new[] { "liXY1", "line2", "cd" }, host.Lines());
-        Assert.Equal(new LineCursor(2, 2), terminal.Cursor);
+        Assert.Equal(new[] { "liXY1", "line2", "cd!" }, host.Lines());
+        Assert.Equal(new LineCursor(3, 2), terminal.Cursor);
         Assert.Equal("user@box: ~/src", terminal.StatusText);
-        Assert.Equal(new SourceCoordinates(2, 2), host.Caret);
+        Assert.Equal(new SourceCoordinates(2, 3), host.Caret);
         // An escape sequence split between two writes is kept until its end arrives.
         terminal.Write("\x1b[1");
         terminal.Write(";1Hz");
