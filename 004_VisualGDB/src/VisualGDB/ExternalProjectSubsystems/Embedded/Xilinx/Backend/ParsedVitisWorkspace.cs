@@ -12,7 +12,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
     /// the system projects, the platforms with their domains and BSPs, and the platforms that the
     /// applications refer to from outside the workspace.
     /// </summary>
-    public class ParsedVitisWorkspace
+    public class ParsedVitisWorkspace : IIdentifiable
     {
         public string FullPath;
         public List<ParsedApp> Apps = new List<ParsedApp>();
@@ -20,6 +20,8 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         public List<ParsedPlatform> Platforms = new List<ParsedPlatform>();
         public List<BSPLibrary> Libraries = new List<BSPLibrary>();
         public List<ParsedExternalPlatform> ExternalPlatforms = new List<ParsedExternalPlatform>();
+
+        public string UniqueID => "workspace:" + FullPath;
 
         public IEnumerable<Domain> AllDomains => Platforms.SelectMany(p => p.DomainGroups ?? new DomainGroup[0]).SelectMany(g => g.Domains);
 
@@ -43,22 +45,45 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
                 platform.ContainingWorkspace = this;
                 foreach (var group in platform.DomainGroups ?? new DomainGroup[0])
                     foreach (var domain in group.Domains)
+                    {
                         domain.ContainingPlatform = platform;
+                        if (domain.BuiltInApp != null)
+                            domain.BuiltInApp.ContainingDomain = domain;
+                    }
             }
         }
 
         /// <summary>
-        /// The platform whose file the application names, or null.
+        /// The platform whose file the application names, or null. Applications and systems name
+        /// the platform's exported .xpfm file, which lies under the platform project's directory
+        /// (export/&lt;name&gt;/&lt;name&gt;.xpfm next to platform.spr).
         /// </summary>
         public ParsedPlatform TryLookupPlatformForApp(ParsedApp app) => TryLookupPlatformByFile(app?.Platform);
 
         public ParsedPlatform TryLookupPlatformForSystem(ParsedSystem system) => TryLookupPlatformByFile(system?.PlatformFile);
 
+        /// <summary>
+        /// The toolchain (e.g. "arm-none-eabi") that builds an application: the one of the BSP of
+        /// the app's domain on its platform (same CPU, the same OS first), else the one the Vitis
+        /// rules give for the CPU.
+        /// </summary>
+        public string LookupToolchainForApp(ParsedApp app)
+        {
+            var domains = (TryLookupPlatformForApp(app)?.DomainGroups ?? new DomainGroup[0])
+                .SelectMany(g => g.Domains)
+                .Where(d => d.CPUName != null && (d.CPUName == app.CPU || d.CPUName == app.CPUInstance))
+                .ToArray();
+            var domain = domains.FirstOrDefault(d => d.OS == app.OS) ?? domains.FirstOrDefault();
+            return domain?.BSP?.ToolchainTarget ?? (app.CPU == null ? null : XilinxRules.Instance.CPURules?.FirstOrDefault(r => r.Regex.IsMatch(app.CPU))?.ToolchainTarget);
+        }
+
         ParsedPlatform TryLookupPlatformByFile(string platformFile)
         {
             if (string.IsNullOrEmpty(platformFile))
                 return null;
-            return Platforms.FirstOrDefault(p => p.PlatformFile != null && string.Equals(Path.GetFullPath(p.PlatformFile), Path.GetFullPath(platformFile), StringComparison.OrdinalIgnoreCase));
+            var fullPath = Path.GetFullPath(platformFile);
+            return Platforms.FirstOrDefault(p => p.PlatformFile != null && string.Equals(Path.GetFullPath(p.PlatformFile), fullPath, StringComparison.OrdinalIgnoreCase)) ??
+                Platforms.FirstOrDefault(p => p.PlatformFile != null && fullPath.StartsWith(Path.GetDirectoryName(Path.GetFullPath(p.PlatformFile)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -84,7 +109,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         /// Something built from sources under BaseDirectory: an application, a library of a BSP or
         /// an application built into a domain.
         /// </summary>
-        public class ParsedTarget
+        public class ParsedTarget : BuildTarget, IIdentifiable
         {
             public string BaseDirectory;
             public FolderSnapshot SourceFiles;
@@ -241,7 +266,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public string DomainName;
         }
 
-        public class ParsedPlatform
+        public class ParsedPlatform : IIdentifiable
         {
             public string Name;
             public string DeviceType;
@@ -249,18 +274,22 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public string XSAFile;
             public DomainGroup[] DomainGroups = new DomainGroup[0];
             public ParsedVitisWorkspace ContainingWorkspace;
+
+            public string UniqueID => "platform:" + (PlatformFile ?? Name);
         }
 
         /// <summary>
         /// The domains of a platform that run on one CPU.
         /// </summary>
-        public class DomainGroup
+        public class DomainGroup : IIdentifiable
         {
             public string CPUName;
             public List<Domain> Domains = new List<Domain>();
+
+            public string UniqueID => "cpu:" + CPUName;
         }
 
-        public class Domain
+        public class Domain : IIdentifiable
         {
             public string Name;
             public string CPUName;
@@ -271,6 +300,8 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public BSP BSP;
             public SpecialApp BuiltInApp;
             public ParsedPlatform ContainingPlatform;
+
+            public string UniqueID => "domain:" + Name;
         }
 
         /// <summary>
@@ -282,6 +313,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public string Name;
             public string OutputName;
             public string RawLinkerScript;
+            public Domain ContainingDomain;
 
             public override string LinkerScript => string.IsNullOrEmpty(RawLinkerScript) ? null : Path.GetFullPath(Path.Combine(BaseDirectory, RawLinkerScript));
         }
@@ -291,6 +323,23 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public string Root;
             public string Processor;
             public string CompilerExeName;
+
+            /// <summary>
+            /// The toolchain that the BSP's makefile names, as VitisToolchain names it: the compiler
+            /// without "-gcc" (e.g. "arm-none-eabi-gcc" gives "arm-none-eabi").
+            /// </summary>
+            public string ToolchainTarget
+            {
+                get
+                {
+                    var name = CompilerExeName;
+                    if (string.IsNullOrEmpty(name))
+                        return null;
+                    if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+                        name = name.Substring(0, name.Length - 4);
+                    return name.EndsWith("-gcc") ? name.Substring(0, name.Length - 4) : name;
+                }
+            }
             public BSPProcessorDirectory[] ProcessorDirectories = new BSPProcessorDirectory[0];
 
             /// <summary>
