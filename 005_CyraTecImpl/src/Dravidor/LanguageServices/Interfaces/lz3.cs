@@ -1011,13 +1011,6 @@ public enum SearchDirection
 	Forward,
 	Backward
 }
-public enum SpanKind
-{
-	Normal,
-	Comment,
-	Keyword,
-	Literal
-}
 public delegate void MessageHandler(string message);
 public interface IIdeHost
 {

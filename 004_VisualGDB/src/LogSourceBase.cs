@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+
+/// <summary>
+/// A log document: a subclass keeps its own records and appends their text with AppendLines. The
+/// text is held only once a viewer reads it (TotalLines is null until then); the first read calls
+/// Flush so that the records added before are shown.
+/// </summary>
+public abstract class LogSourceBase
+{
+	readonly ISettingWriter<LogSettings> _SettingWriter;
+	List<string> _Lines;
+
+	protected LogSourceBase(DocumentHost parent, ISettingWriter<LogSettings> settingWriter)
+	{
+		_SettingWriter = settingWriter;
+	}
+
+	/// <summary>
+	/// The number of text lines shown, or null while no viewer has read the text.
+	/// </summary>
+	public int? TotalLines
+	{
+		get
+		{
+			lock (this)
+				return _Lines?.Count;
+		}
+	}
+
+	/// <summary>
+	/// The text lines; the first read attaches the viewer and shows the lines added so far.
+	/// </summary>
+	public IReadOnlyList<string> Lines
+	{
+		get
+		{
+			lock (this)
+			{
+				if (_Lines == null)
+				{
+					_Lines = new List<string>();
+					Flush();
+				}
+				return _Lines.ToArray();
+			}
+		}
+	}
+
+	public abstract LogEntry GetLogLine(int i);
+
+	/// <summary>
+	/// The first line at or after <paramref name="first"/> that the source's own index finds for
+	/// the query, or -1 when it finds none.
+	/// </summary>
+	public abstract int GetLineIndex(SearchQuery query, int first);
+
+	public abstract int GetOffset(LogReference r);
+
+	public abstract IEnumerable<EnumSpan<SpanKind>> GetSpans();
+
+	/// <summary>
+	/// Appends the records not yet shown through AppendLines.
+	/// </summary>
+	protected abstract void Flush();
+
+	/// <summary>
+	/// Puts the lines at <paramref name="firstLine"/>; shown lines from there on are replaced.
+	/// </summary>
+	protected void AppendLines(int firstLine, IEnumerable<string> lines)
+	{
+		lock (this)
+		{
+			if (_Lines == null)
+				return;
+			if (firstLine < _Lines.Count)
+				_Lines.RemoveRange(firstLine, _Lines.Count - firstLine);
+			_Lines.AddRange(lines);
+		}
+	}
+
+	/// <summary>
+	/// The next line from <paramref name="first"/> on (backwards for a backward query) that holds
+	/// the text, wrapping around once; -1 when no line does. The source's own index is asked
+	/// first.
+	/// </summary>
+	public int FindLine(SearchQuery query, int first)
+	{
+		_SettingWriter?.Write(LogSettings.LastSearch, query.Text ?? "");
+		int found = GetLineIndex(query, first);
+		if (found >= 0)
+			return found;
+
+		var lines = Lines;
+		int count = lines.Count;
+		for (int i = 0; i < count; i++)
+		{
+			int line = query.Backward ? first - i : first + i;
+			line = ((line % count) + count) % count;
+			if (query.Match(lines[line]) >= 0)
+				return line;
+		}
+		return -1;
+	}
+}

@@ -1,0 +1,10 @@
+/// <summary>
+/// The kind of a highlighted span of text.
+/// </summary>
+public enum SpanKind
+{
+	Normal,
+	Comment,
+	Keyword,
+	Literal
+}
