@@ -17,11 +17,24 @@ public class LogDocumentTests
 		Assert.Equal(3, source.TotalLines);
 		Assert.Equal("Linking app", source.Lines.Last());
 
-		Assert.Equal(1, source.FindLine(new SearchQuery("ERROR", true, false), 0));
-		Assert.Equal(-1, source.FindLine(new SearchQuery("ERROR", false, false), 0));
-		// From the last line on, a forward search wraps around to the first match.
-		Assert.Equal(0, source.FindLine(new SearchQuery("main.c", false, false), 2));
-		Assert.Equal(1, source.FindLine(new SearchQuery("main.c", false, true), 2));
+		var search = source.Controller;
+		search.Search("ERROR", false, false);
+		Assert.Equal(-1, search.FoundLine);
+		search.Search("ERROR", false, true);
+		Assert.Equal(1, search.FoundLine);
+		Assert.True(search.GetSearchMatchesForLine(1, out var matches));
+		Assert.Equal(new[] { 10 }, matches.Select(m => m.StartOffset));
+		Assert.False(search.GetSearchMatchesForLine(0, out _));
+
+		// The same text again moves on from the found line and wraps around to the top.
+		search.Search("main.c", false, false);
+		Assert.Equal(1, search.FoundLine);
+		search.Search("main.c", false, false);
+		Assert.Equal(0, search.FoundLine);
+		search.Search("main.c", true, false);
+		Assert.Equal(1, search.FoundLine);
+		search.Search(null, false, false);
+		Assert.Equal(-1, search.FoundLine);
 
 		var entry = source.GetLogLine(1);
 		Assert.Equal("main.c:3: error: x undeclared", entry.Data.Text);

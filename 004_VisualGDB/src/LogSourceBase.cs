@@ -14,7 +14,13 @@ public abstract class LogSourceBase
 	protected LogSourceBase(DocumentHost parent, ISettingWriter<LogSettings> settingWriter)
 	{
 		_SettingWriter = settingWriter;
+		Controller = new LogDocumentSearcher(this);
 	}
+
+	/// <summary>
+	/// The document's search bar.
+	/// </summary>
+	public LogDocumentSearcher Controller { get; }
 
 	/// <summary>
 	/// The number of text lines shown, or null while no viewer has read the text.
@@ -42,7 +48,7 @@ public abstract class LogSourceBase
 					_Lines = new List<string>();
 					Flush();
 				}
-				return _Lines.ToArray();
+				return _Lines.AsReadOnly();
 			}
 		}
 	}

@@ -15,12 +15,12 @@ public class SearchQuery
 	}
 
 	/// <summary>
-	/// Where the text first occurs in the line, or -1.
+	/// Where the text first occurs in the line at or after <paramref name="start"/>, or -1.
 	/// </summary>
-	public int Match(string line)
+	public int Match(string line, int start = 0)
 	{
-		if (string.IsNullOrEmpty(Text) || line == null)
+		if (string.IsNullOrEmpty(Text) || line == null || start > line.Length)
 			return -1;
-		return line.IndexOf(Text, CaseInsensitive ? System.StringComparison.OrdinalIgnoreCase : System.StringComparison.Ordinal);
+		return line.IndexOf(Text, start, CaseInsensitive ? System.StringComparison.OrdinalIgnoreCase : System.StringComparison.Ordinal);
 	}
 }
