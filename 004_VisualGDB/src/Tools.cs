@@ -90,6 +90,11 @@ public abstract class LineSourceBase<TLine> : LogSourceBase
     protected readonly List<TLine> pendingNewLines = new List<TLine>();
     int flushedCount;
 
+    /// <summary>
+    /// Every line added so far, shown or not (subclasses read their records here).
+    /// </summary>
+    protected List<TLine> Items => pendingNewLines;
+
     public LineSourceBase(DocumentHost parent, ISettingWriter<LogSettings> settingWriter) :
         base(parent, settingWriter)
     {
