@@ -104,7 +104,7 @@ public class ScanManager : ScanServiceBase, IDisposable
 					filesWithTags++;
 					lock (m_PendingResults)
 						m_PendingResults.Add(new DocumentScanningResult(file.d, add.ToArray(), generation));
-					m_ResultThrottle.k(false);
+					m_ResultThrottle.KickOff(false);
 				}
 			}
 			catch (Exception ex)
@@ -115,7 +115,7 @@ public class ScanManager : ScanServiceBase, IDisposable
 		}
 
 		m_Logger?.a_2(string.Format("Scanned {0} files in {1} msec, {2} files contain tags", totalFiles, stopwatch.ElapsedMilliseconds, filesWithTags), Constants.a);
-		m_ResultThrottle.k(true);
+		m_ResultThrottle.KickOff(true);
 
 		// A copy is taken because a later scan mutates m_KnownTimestamps on a background thread,
 		// while SaveState writes the copy from the dispatcher.
@@ -217,7 +217,7 @@ public class ScanManager : ScanServiceBase, IDisposable
 				{
 					lock (m_PendingResults)
 						m_PendingResults.AddRange(results);
-					m_ResultThrottle.k(false);
+					m_ResultThrottle.KickOff(false);
 				}
 			}
 		}
@@ -409,7 +409,7 @@ public class ScanManager : ScanServiceBase, IDisposable
 		if (forceFullRescan)
 			m_ForceFullRescan = true;
 		Interlocked.Increment(ref m_PendingRescanRequests);
-		m_RescanThrottle.k(false);
+		m_RescanThrottle.KickOff(false);
 	}
 
 	private void StartRescan()

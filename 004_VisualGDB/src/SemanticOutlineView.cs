@@ -380,12 +380,12 @@ public class SemanticOutlineView : ObservableBase, IDisposable
                         // under it, so no entry is lost between the two.
                         lock (_accumulatedResults)
                             _accumulatedResults.Add(entry);
-                        _queue._onPulse.k(false);
+                        _queue._onPulse.KickOff(false);
                     }
                 };
                 var c = _handle.l(progress);
                 _searchResult = c;
-                _queue._onPulse.k(true);
+                _queue._onPulse.KickOff(true);
                 // A cancelled search never sets hasMoreResults, so its completion reports no
                 // status.
                 if (progress.e_2)

@@ -135,13 +135,13 @@ public static class SeriesSourceFactory
 					child.Changed += OnChildChanged;
 			}
 
-			_throttling.Notify(false);
+			_throttling.KickOff(false);
 		}
 
 		private void OnChildChanged(object sender, ValueChangedArgs e)
 		{
 			if (e.IsDirect)
-				_throttling.Notify(false);
+				_throttling.KickOff(false);
 		}
 
 		void DoReport()
