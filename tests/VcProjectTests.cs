@@ -41,4 +41,33 @@ public class VcProjectTests
 			File.Delete(file);
 		}
 	}
+
+	[Fact]
+	public void EditAddsFilesUnderFiltersAndRemovesFolders()
+	{
+		string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".vcxproj");
+		File.WriteAllText(file, ProjectText);
+		try
+		{
+			using (var edit = new BuildTarget3(file).BeginEdit(null))
+			{
+				edit.CategorizedFolders.Sources.AddFile("main.cpp");
+				edit.CategorizedFolders.Headers.AddFile("main.h");
+				edit.RootFolder.AddFolder("Java Source Files").AddFile(@"java\App.java");
+				Assert.True(edit.ContainsFileWithName("main.h"));
+				edit.RootFolder.RemoveSubfolderByName("Java Source Files");
+			}
+			string project = File.ReadAllText(file), filters = File.ReadAllText(file + ".filters");
+			Assert.Contains("<ClCompile Include=\"main.cpp\"", project);
+			Assert.Contains("<ClInclude Include=\"main.h\"", project);
+			Assert.DoesNotContain("App.java", project);
+			Assert.Contains("<Filter>Header Files</Filter>", filters);
+			Assert.DoesNotContain("Java Source Files", filters);
+		}
+		finally
+		{
+			File.Delete(file);
+			File.Delete(file + ".filters");
+		}
+	}
 }

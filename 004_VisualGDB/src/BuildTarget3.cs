@@ -169,4 +169,238 @@ public class BuildTarget3
 		Document.Save(ProjectFilePath);
 		_Modified = false;
 	}
+
+	/// <summary>
+	/// Opens an edit of the project's files (the .vcxproj items and the folders of its .filters
+	/// file); the edits are written when the context is disposed. The description names the edit
+	/// for the IDE's undo history and is not stored in the files.
+	/// </summary>
+	public virtual IProjectEditContext BeginEdit(string description)
+	{
+		return new EditContext(this);
+	}
+
+	string FiltersFilePath => ProjectFilePath + ".filters";
+
+	/// <summary>
+	/// Files are items of the project file whose Include is relative to the project directory;
+	/// folders are filters of the .filters file ("Source Files\sub"). Headers become ClInclude
+	/// items, C/C++/assembler sources ClCompile and anything else None, unless the caller names the
+	/// item type.
+	/// </summary>
+	class EditContext : IProjectEditContext
+	{
+		readonly BuildTarget3 _Target;
+		readonly XmlDocument _Filters;
+		readonly string _ProjectDir;
+		bool _FiltersModified;
+		ProjectPackageInformation? _PackageInformation;
+
+		public EditContext(BuildTarget3 target)
+		{
+			_Target = target;
+			FullProjectPath = target.ProjectFilePath;
+			_ProjectDir = Path.GetDirectoryName(FullProjectPath);
+			_Filters = new XmlDocument { PreserveWhitespace = true };
+			if (File.Exists(target.FiltersFilePath))
+				_Filters.Load(target.FiltersFilePath);
+			else
+				_Filters.AppendChild(_Filters.CreateElement("Project", MSBuildNamespace)).Attributes.Append(_Filters.CreateAttribute("ToolsVersion")).Value = "4.0";
+			RootFolder = new FolderContext(this, null);
+			CategorizedFolders = new GalleRio.SourceAndHeaderFolders(new FolderContext(this, "Source Files"), new FolderContext(this, "Header Files"));
+		}
+
+		public GalleRio.SourceAndHeaderFolders CategorizedFolders { get; }
+		public IProjectFolderEditContext RootFolder { get; }
+		public string FullProjectPath { get; }
+
+		public void AddFile(string relativePath) => RootFolder.AddFile(relativePath);
+
+		public bool ContainsFileWithName(string fileName) => Items(_Target.Document).Any(e => string.Equals(Path.GetFileName(e.GetAttribute("Include")), fileName, StringComparison.OrdinalIgnoreCase));
+
+		public void ReplaceFile(string oldRelativePath, string newRelativePath)
+		{
+			foreach (var doc in new[] { _Target.Document, _Filters })
+				foreach (var e in Items(doc).Where(e => string.Equals(e.GetAttribute("Include"), oldRelativePath, StringComparison.OrdinalIgnoreCase)))
+				{
+					e.SetAttribute("Include", newRelativePath);
+					Touch(doc);
+				}
+		}
+
+		/// <summary>
+		/// Stored as the project's properties (ToolchainID, BSP_ID, ...) when the edit ends; unset fields leave theirs.
+		/// </summary>
+		public void SetPackageInformation(ProjectPackageInformation info) => _PackageInformation = info;
+
+		/// <summary>
+		/// The edit writes the files directly in any case, so there is nothing to defer.
+		/// </summary>
+		public void RequestOfflineUpdate()
+		{
+		}
+
+		public void Dispose()
+		{
+			if (_PackageInformation is ProjectPackageInformation info)
+				foreach (var cfg in _Target.ConfigurationNames)
+					foreach (var f in typeof(ProjectPackageInformation).GetFields())
+						if (f.GetValue(info) is string value)
+							_Target.SetPropertyValue(cfg, f.Name, value);
+			_Target.Save();
+			if (_FiltersModified)
+				_Filters.Save(_Target.FiltersFilePath);
+		}
+
+		static IEnumerable<XmlElement> Items(XmlDocument doc) => doc.DocumentElement.ChildNodes.OfType<XmlElement>().Where(g => g.LocalName == "ItemGroup")
+			.SelectMany(g => g.ChildNodes.OfType<XmlElement>()).Where(e => e.HasAttribute("Include")).ToList();
+
+		void Touch(XmlDocument doc)
+		{
+			if (doc == _Filters)
+				_FiltersModified = true;
+			else
+				_Target._Modified = true;
+		}
+
+		static XmlElement AddItem(XmlDocument doc, string itemType, string include)
+		{
+			var group = doc.DocumentElement.ChildNodes.OfType<XmlElement>().FirstOrDefault(g => g.LocalName == "ItemGroup" && g.ChildNodes.OfType<XmlElement>().Any(e => e.LocalName == itemType));
+			if (group == null)
+				group = (XmlElement)doc.DocumentElement.AppendChild(doc.CreateElement("ItemGroup", MSBuildNamespace));
+			var item = (XmlElement)group.AppendChild(doc.CreateElement(itemType, MSBuildNamespace));
+			item.SetAttribute("Include", include);
+			return item;
+		}
+
+		static void AddChild(XmlElement parent, string name, string value, string configuration = null)
+		{
+			var e = (XmlElement)parent.AppendChild(parent.OwnerDocument.CreateElement(name, MSBuildNamespace));
+			if (configuration != null)
+				e.SetAttribute("Condition", MakeCondition(configuration));
+			e.InnerText = value;
+		}
+
+		static string GetItemType(string path)
+		{
+			switch (Path.GetExtension(path).ToLowerInvariant())
+			{
+			case ".h":
+			case ".hh":
+			case ".hpp":
+			case ".hxx":
+				return "ClInclude";
+			case ".c":
+			case ".cc":
+			case ".cpp":
+			case ".cxx":
+			case ".s":
+			case ".asm":
+				return "ClCompile";
+			default:
+				return "None";
+			}
+		}
+
+		internal void AddFile(string filter, string relativePath, string itemType, bool exclude, GalleRio.AdvancedFileConfiguration cfg)
+		{
+			RemoveFile(filter, relativePath);
+			itemType = itemType ?? GetItemType(relativePath);
+			var item = AddItem(_Target.Document, itemType, relativePath);
+			if (exclude)
+				AddChild(item, "ExcludedFromBuild", "true");
+			foreach (var setting in cfg?.Settings ?? new List<GalleRio.ConditionalSetting>())
+				AddChild(item, setting.SettingName, setting.SettingValue, setting.ConfigurationName);
+			Touch(_Target.Document);
+			if (filter != null)
+			{
+				EnsureFilter(filter);
+				AddChild(AddItem(_Filters, itemType, relativePath), "Filter", filter);
+				Touch(_Filters);
+			}
+		}
+
+		internal string MakeRelative(string fullPath) => NativePath.GetRelativePath2(_ProjectDir, fullPath, false) ?? fullPath;
+
+		void EnsureFilter(string filter)
+		{
+			int slash = filter.LastIndexOf('\\');
+			if (slash > 0)
+				EnsureFilter(filter.Substring(0, slash));
+			if (Items(_Filters).Any(e => e.LocalName == "Filter" && string.Equals(e.GetAttribute("Include"), filter, StringComparison.OrdinalIgnoreCase)))
+				return;
+			AddChild(AddItem(_Filters, "Filter", filter), "UniqueIdentifier", Guid.NewGuid().ToString("B"));
+		}
+
+		static string FilterOf(XmlElement filterItem) => filterItem.ChildNodes.OfType<XmlElement>().FirstOrDefault(c => c.LocalName == "Filter")?.InnerText;
+
+		/// <summary>
+		/// Removes the items of the folder (filter; null for the root) that match: with subfolders,
+		/// also those of the folders under it, and the filter entries of the folder and its subfolders.
+		/// </summary>
+		internal void RemoveItems(string filter, Func<string, bool> include, bool subfolders)
+		{
+			bool InFolder(string f) => string.Equals(f, filter, StringComparison.OrdinalIgnoreCase)
+				|| (subfolders && f != null && (filter == null || f.StartsWith(filter + "\\", StringComparison.OrdinalIgnoreCase)));
+
+			var removed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			foreach (var e in Items(_Filters))
+			{
+				bool match = e.LocalName == "Filter" ? subfolders && filter != null && InFolder(e.GetAttribute("Include"))
+					: InFolder(FilterOf(e)) && include(e.GetAttribute("Include"));
+				if (!match)
+					continue;
+				if (e.LocalName != "Filter")
+					removed.Add(e.GetAttribute("Include"));
+				e.ParentNode.RemoveChild(e);
+				Touch(_Filters);
+			}
+			var filtered = new HashSet<string>(Items(_Filters).Where(e => e.LocalName != "Filter").Select(e => e.GetAttribute("Include")), StringComparer.OrdinalIgnoreCase);
+			foreach (var e in Items(_Target.Document))
+			{
+				string name = e.GetAttribute("Include");
+				if (e.LocalName == "ProjectConfiguration" || !(removed.Contains(name) || (filter == null && !filtered.Contains(name) && include(name))))
+					continue;
+				e.ParentNode.RemoveChild(e);
+				Touch(_Target.Document);
+			}
+		}
+
+		void RemoveFile(string filter, string relativePath) => RemoveItems(filter, n => string.Equals(n, relativePath, StringComparison.OrdinalIgnoreCase), false);
+	}
+
+	class FolderContext : IProjectFolderEditContext, GalleRio.IProjectFolderEditContext
+	{
+		readonly EditContext _Edit;
+		readonly string _Filter;
+
+		public FolderContext(EditContext edit, string filter)
+		{
+			_Edit = edit;
+			_Filter = filter;
+		}
+
+		public void AddFile(string relativePath, string explicitItemType = null, bool excludeFromAllConfigurations = false) => _Edit.AddFile(_Filter, relativePath, explicitItemType, excludeFromAllConfigurations, null);
+
+		public void AddFileByFullPath(string fullPath, GalleRio.AdvancedFileConfiguration cfg = null) => _Edit.AddFile(_Filter, _Edit.MakeRelative(fullPath), null, false, cfg);
+
+		public IProjectFolderEditContext AddFolder(string folderName, string filter = null) => new FolderContext(_Edit, _Filter == null ? folderName : _Filter + "\\" + folderName);
+
+		GalleRio.IProjectFolderEditContext GalleRio.IProjectFolderEditContext.AddFolder(string folderName, string filter) => (FolderContext)AddFolder(folderName, filter);
+
+		public void RemoveFileByName(string relativePath) => _Edit.RemoveItems(_Filter, n => string.Equals(Path.GetFileName(n), Path.GetFileName(relativePath), StringComparison.OrdinalIgnoreCase), false);
+
+		public void RemoveSubfolderByName(string name) => _Edit.RemoveItems(_Filter == null ? name : _Filter + "\\" + name, n => true, true);
+
+		/// <summary>
+		/// The folder then holds exactly the given files (its subfolders stay); a path with project
+		/// variables is stored in its unexpanded form.
+		/// </summary>
+		public void ReplaceContents(GalleRio.FlexibleFileReference[] files)
+		{
+			_Edit.RemoveItems(_Filter, n => true, false);
+			foreach (var f in files)
+				_Edit.AddFile(_Filter, f.UnexpandedFormIfRelevant ?? _Edit.MakeRelative(f.ExpandedFullPath), null, false, f.AdditionalConfiguration);
+		}
+	}
 }

@@ -1,8 +1,7 @@
 /// <summary>
 /// The pending settings of a custom build (CustomProjectBuildSubsystem.CreateState, applied by its
-/// ApplyState): the build information to hand to the project (null leaves none).
+/// ApplyState; ProjectConfiguration.DesignSettings).
 /// </summary>
 internal class CustomBuildSettings
 {
-	public ProjectBuildInfo BuildInfo;
 }
