@@ -1,3 +1,5 @@
+using EventArgsHolder = System.EventArgs;
+
 internal class PathMappingPropertyPage : IComponentHost2 {
     public class PathMappingPageProvider : SettingsCaster.PropertyPageFactoryBase, IPropertyPageDescriptor {
         public int SortOrder {

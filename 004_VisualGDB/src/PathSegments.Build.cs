@@ -15,4 +15,14 @@ internal partial class PathSegments
 		if (!string.Equals(keyText, BuildInfo.StrongNameKey, StringComparison.OrdinalIgnoreCase))
 			throw new SecurityException("This is not an official build: plug-ins cannot be loaded");
 	}
+
+	/// <summary>
+	/// Custom action lists (the project's custom shortcuts and actions) run only with the Custom
+	/// edition, the same that ShortcutList requires for extension shortcuts; without it this throws.
+	/// </summary>
+	public void EnsureCustomEdition()
+	{
+		if (!EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
+			throw new Exception("Custom actions require the Custom edition or higher");
+	}
 }

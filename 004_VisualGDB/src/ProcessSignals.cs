@@ -674,6 +674,12 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
   /// includedFileMasks must not be null. selectedDirectories is honoured only when addSubdirs is
   /// true and the list is not empty. Otherwise localPath is scanned with addSubdirs as given.
   /// </summary>
+  /// <summary>
+  /// Marks a selected directory whose files are taken without its subfolders ("src/*"), as "*"
+  /// alone does for the root.
+  /// </summary>
+  const string ThisFolderOnlySuffix = "/*";
+
   protected void CollectFiles(string localPath, bool addSubdirs, List<string> includedFileMasks, List<string> selectedDirectories, out List<FileMapping> files, CommandRunner2.IErrorSink receiver, List<Regex> additionalExclusionMasks = null)
   {
     localPath = NativePath.GetExactCase(localPath);
@@ -688,10 +694,10 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     {
       foreach(var dir in selectedDirectories)
       {
-        // An entry ending with gn2.c has that suffix stripped and is scanned without subfolders.
-        // "*" scans only the root without subfolders. Any other entry is scanned recursively.
-        if(dir.EndsWith(gn2.c))
-          CommandRunner2.CollectFiles(Path.Combine(localPath, dir.Substring(0, dir.Length - gn2.c.Length)), includeMasks, files, localPath, false, receiver, additionalExclusionMasks);
+        // An entry ending with ThisFolderOnlySuffix has that suffix stripped and is scanned without
+        // subfolders. "*" scans only the root without subfolders. Any other entry is scanned recursively.
+        if(dir.EndsWith(ThisFolderOnlySuffix))
+          CommandRunner2.CollectFiles(Path.Combine(localPath, dir.Substring(0, dir.Length - ThisFolderOnlySuffix.Length)), includeMasks, files, localPath, false, receiver, additionalExclusionMasks);
         else if(dir == "*")
           CommandRunner2.CollectFiles(localPath, includeMasks, files, localPath, false, receiver, additionalExclusionMasks);
         else
@@ -824,7 +830,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     public CustomActionListRunner(PathSegments ctx, bool allowDisabledActionLists)
     {
       _ctx = ctx;
-      _ctx.a1();
+      _ctx.EnsureCustomEdition();
       _allowDisabledActionLists = allowDisabledActionLists;
     }
 

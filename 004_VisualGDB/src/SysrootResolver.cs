@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using VisualGDB.Backend.NewToolchainEngine;
 using BSPEngine;
 
 internal class SysrootResolver {
@@ -34,7 +36,7 @@ internal class SysrootResolver {
         try {
             _sysrootFolder = null;
 
-            string[] flags = _userProject.AllCompilerAndLinkerFlagsRelatedToSysroot;
+            string[] flags = _userProject.AllCompilerAndLinkerFlagsRelatedToSysroot?.ToArray();
             if (flags == null)
                 flags = new string[0];
             foreach (string f in flags) {
@@ -53,18 +55,18 @@ internal class SysrootResolver {
             ToolchainInfo ts = _userProject.SelectedToolchain;
             if (_sysrootFolder == null) {
                 if (ts != null && 
-                    ts.LoadedToolchain != null && 
-                    ts.LoadedToolchain.Toolchain != null && ts.LoadedToolchain.Toolchain.RelativeSysrootPath != null) {
-                    string folder = Path.Combine(ts.BaseFolder, ts.LoadedToolchain.Toolchain.RelativeSysrootPath);
+                    ts.ToolchainBinding != null && 
+                    ts.ToolchainBinding.Toolchain != null && ts.ToolchainBinding.Toolchain.RelativeSysrootPath != null) {
+                    string folder = Path.Combine(ts.ToolchainDirectory, ts.ToolchainBinding.Toolchain.RelativeSysrootPath);
                     if (Directory.Exists(folder))
                         _sysrootFolder = folder;
-                } else if (ts != null && ts.BaseFolder != null) { 
-                    string toolchainFile = Path.Combine(ts.BaseFolder, "toolchain.xml");
+                } else if (ts != null && ts.ToolchainDirectory != null) { 
+                    string toolchainFile = Path.Combine(ts.ToolchainDirectory, "toolchain.xml");
                     try {
                         if (File.Exists(toolchainFile)) {
                             string relativeSysrootPath = XmlTools.LoadObject<Toolchain>(toolchainFile, new Type[0]).RelativeSysrootPath;
-                            if (!String.IsNullOrEmpty(relativeSysrootPath) && Directory.Exists(Path.Combine(ts.BaseFolder, relativeSysrootPath)))
-                                _sysrootFolder = Path.Combine(ts.BaseFolder, relativeSysrootPath);
+                            if (!String.IsNullOrEmpty(relativeSysrootPath) && Directory.Exists(Path.Combine(ts.ToolchainDirectory, relativeSysrootPath)))
+                                _sysrootFolder = Path.Combine(ts.ToolchainDirectory, relativeSysrootPath);
                         }
                     } catch { }
                 }
@@ -72,7 +74,7 @@ internal class SysrootResolver {
             // With no selected toolchain this line throws, which is rethrown only when
             // throwOnErrors is set.
             if (_sysrootFolder == null)
-                _sysrootFolder = ts.GetCompilerFolder(false);
+                _sysrootFolder = Path.GetDirectoryName(ts.GetToolPath(KnownToolchainTool.GCC));
         
         } catch {
             if (throwOnErrors)
