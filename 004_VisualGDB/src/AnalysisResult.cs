@@ -24,4 +24,15 @@ public interface AnalysisResult
 	/// What the property grid shows for the node, or null when it has no properties.
 	/// </summary>
 	BrowseNode CreateProperties();
+
+	/// <summary>
+	/// The node's document as the IDE names it: its path, and whether it is a file on disk or a
+	/// node that stands for no file.
+	/// </summary>
+	DocumentRef GetCanonicalName();
+
+	/// <summary>
+	/// What kind of hierarchy item the IDE reports the node as.
+	/// </summary>
+	ItemType GetItemType();
 }

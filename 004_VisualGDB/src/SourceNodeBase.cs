@@ -132,6 +132,36 @@ internal abstract class SourceNodeBase<_ProjectType, _IconIndexType, _TargetType
     /// </summary>
     public virtual BrowseNode CreateProperties() => null;
 
+    /// <summary>
+    /// Pseudo-URL paths ("vfilter://...") stand for no file and are virtual documents.
+    /// </summary>
+    public DocumentRef GetCanonicalName()
+    {
+        string path = Path2.Path;
+        if (path == null)
+            return default(DocumentRef);
+        return new DocumentRef(path, path.Contains("://") ? DocumentKind.Virtual : DocumentKind.Local);
+    }
+
+    /// <summary>
+    /// Generated files (build outputs) are system items; filters and nodes without a style are
+    /// virtual folders.
+    /// </summary>
+    public ItemType GetItemType()
+    {
+        switch (Style)
+        {
+            case DefaultFolderKind.File:
+                return ItemType.File;
+            case DefaultFolderKind.Generated:
+                return ItemType.System;
+            case DefaultFolderKind.Folder:
+                return ItemType.Directory;
+            default:
+                return ItemType.VirtualDirectory;
+        }
+    }
+
     public virtual bool IsExpandable() => true;
 
     /// <summary>

@@ -238,7 +238,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				continue;
 			try
 			{
-				string path = PathHelper2.NormalizePath(d.FilePath);
+				string path = PathUtil2.NormalizePath(d.FilePath);
 				if (_pathToNode.TryGetValue(path, out var list) && list.Count > 0)
 					documentTracker.MoveDocument(d, list.First().ItemId);
 				else
@@ -262,7 +262,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 			_itemIdMap[item.ItemId] = item;
 			string sp = item.Node.GetCanonicalName().Path;
 			if (!string.IsNullOrEmpty(sp))
-				_pathToNode.GetOrInsertNew(PathHelper2.NormalizePath(sp)).Add(item);
+				_pathToNode.GetOrInsertNew(PathUtil2.NormalizePath(sp)).Add(item);
 			// The node's tag points back to its item. GetItemId, the change handlers and
 			// UnregisterNode all rely on it.
 			item.Node.Tag = item;
@@ -748,10 +748,10 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				// GetOrAddItemId item.
 				if (_caption != null)
 					return _caption;
-				return PathHelper.GetFileName2(name.Path?.Replace('\\', '/'));
+				return PathUtil2.Normalize(name.Path?.Replace('\\', '/'));
 			case __VSHPROPID.VSHPROPID_Name:
 			case __VSHPROPID.VSHPROPID_SaveName:
-				return PathHelper.GetFileName2(name.Path?.Replace('\\', '/'));
+				return PathUtil2.Normalize(name.Path?.Replace('\\', '/'));
 		}
 		return null;
 	}
@@ -948,7 +948,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 
 	protected void ExpandAndActivate(DocumentRef item, bool rename)
 	{
-		if (_pathToNode.TryGetValue(PathHelper2.NormalizePath(item.Path), out var nodes) && nodes.Count > 0)
+		if (_pathToNode.TryGetValue(PathUtil2.NormalizePath(item.Path), out var nodes) && nodes.Count > 0)
 		{
 			var projWindow = VsShellUtilities.GetUIHierarchyWindow((System.IServiceProvider)package, new Guid("3AE79031-E1BC-11D0-8F78-00A0C9110057"));	//HierarchyWindow
 			if (projWindow != null)

@@ -13,11 +13,11 @@ using global::System.Runtime.InteropServices;
 /// <summary>
 /// Code, memory and document context in one object, so GetDocumentContext returns itself.
 /// </summary>
-class SourceContext : MemoryContext, global::Microsoft.VisualStudio.Debugger.Interop.IDebugCodeContext2, global::Microsoft.VisualStudio.Debugger.Interop.IDebugMemoryContext2, global::Microsoft.VisualStudio.Debugger.Interop.IDebugDocumentContext2
+class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.Interop.IDebugCodeContext2, global::Microsoft.VisualStudio.Debugger.Interop.IDebugMemoryContext2, global::Microsoft.VisualStudio.Debugger.Interop.IDebugDocumentContext2
 {
     private IStackFrame frame;
-    private FrameLocation location;
-    public SourceContext(DebugSession session, ulong address, IStackFrame frame, MemoryContext parent = null, FrameLocation location = default(FrameLocation)) : base(session, address, parent)
+    private DefaultMarker location;
+    public CodeContext(DebugSession2 session, ulong address, IStackFrame frame, DebugMemoryContext parent = null, DefaultMarker location = default(DefaultMarker)) : base(session, address, parent)
     {
         this.frame = frame;
         this.location = location;
@@ -46,7 +46,7 @@ class SourceContext : MemoryContext, global::Microsoft.VisualStudio.Debugger.Int
     {
         if (this.location.d != 0)
             return;
-        this.location = new FrameLocation { d = this.address };
+        this.location = new DefaultMarker { d = this.address };
         // Frame data is used only when the frame sits exactly at this address. Otherwise the
         // function and source location come from the session's lookup.
         if (frame != null && frame.Address == this.address)
@@ -57,8 +57,8 @@ class SourceContext : MemoryContext, global::Microsoft.VisualStudio.Debugger.Int
         }
         else
         {
-            this.location.a = session.h_4()?.d_2(this.address) ?? default(FunctionSymbol);
-            this.location.e = session.h_4()?.a_4(this.address) ?? default(RawSourceLocation);
+            this.location.a = Session.h_4()?.d_2(this.address) ?? default(FunctionSymbol);
+            this.location.e = Session.h_4()?.a_4(this.address) ?? default(RawSourceLocation);
         }
     }
     public SourceRangeInfo GetResolvedRange()
@@ -67,7 +67,7 @@ class SourceContext : MemoryContext, global::Microsoft.VisualStudio.Debugger.Int
         if (!this.location.e.IsValid)
             return default(SourceRangeInfo);
         // Invalid source locations yield an empty range instead of being passed to the lookup.
-        return session.h_4().e_2(this.location.e);
+        return Session.h_4().e_2(this.location.e);
     }
     public int GetLanguageInfo(ref string languageName, ref Guid languageGuid)
     {
@@ -99,7 +99,7 @@ class SourceContext : MemoryContext, global::Microsoft.VisualStudio.Debugger.Int
         {
             case enum_GETNAME_TYPE.GN_NAME:
             case enum_GETNAME_TYPE.GN_FILENAME:
-                name = session?.x_2_2_2_2_2_2(this.location.e.File);
+                name = Session?.x_2_2_2_2_2_2(this.location.e.File);
                 // May null the name, which turns the result into 1.
                 this.ResolveMissingSourcePath(ref name);
                 if (name == null)
@@ -145,7 +145,7 @@ class SourceContext : MemoryContext, global::Microsoft.VisualStudio.Debugger.Int
             }
 
             path = this.location.e.File.Path;
-            (session as DebugSession2)?.r1(ref path);
+            Session?.r1(ref path);
         }
         catch (Exception ex)
         {
@@ -213,19 +213,19 @@ class SourceContext : MemoryContext, global::Microsoft.VisualStudio.Debugger.Int
         if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE) != 0)
         {
             flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE;
-            ao[0].bstrAddressAbsolute = session.h_4()?.g_2(address, 8) ?? "???";
+            ao[0].bstrAddressAbsolute = Session.h_4()?.g_2(address, 8) ?? "???";
         }
 
         if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET) != 0)
         {
             flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET;
-            ao[0].bstrAddressOffset = session.h_4()?.g_2(address, 8) ?? "???";
+            ao[0].bstrAddressOffset = Session.h_4()?.g_2(address, 8) ?? "???";
         }
 
         if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS) != 0)
         {
             flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS;
-            ao[0].bstrAddress = session.h_4()?.g_2(address, 8) ?? "???";
+            ao[0].bstrAddress = Session.h_4()?.g_2(address, 8) ?? "???";
         }
 
         ao[0].dwFields = flags2;
