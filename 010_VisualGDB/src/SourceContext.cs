@@ -30,7 +30,7 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
 
     public int EnumCodeContexts(out IEnumDebugCodeContexts2 contexts)
     {
-        contexts = new CodeContextEnumerator { b = this };
+        contexts = new CodeContextEnumerator { m_context = this };
         return 0;
     }
     public int GetDocument(out IDebugDocument2 document)

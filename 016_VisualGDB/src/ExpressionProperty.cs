@@ -320,7 +320,7 @@ partial class ExpressionProperty : ComHelperBase,
         // An integral value is taken directly as the address.
         if (u is ExpressionValue.Integral)
         {
-            memoryContext = new CodeContext(session, (u as ExpressionValue.Integral).Value, null, null) { i = this };
+            memoryContext = new CodeContext(session, (u as ExpressionValue.Integral).Value, null, null) { Frame = this };
             return 0;
         }
 
@@ -337,7 +337,7 @@ partial class ExpressionProperty : ComHelperBase,
                 ulong address;
                 if (end != -1 && GDBController.GDBWorkaroundDatabase.ParseAddr(text.Substring(start, end - start), out address))
                 {
-                    memoryContext = new CodeContext(session, address, null, null) { i = this };
+                    memoryContext = new CodeContext(session, address, null, null) { Frame = this };
                     return 0;
                 }
 

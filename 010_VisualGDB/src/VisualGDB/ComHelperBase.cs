@@ -90,9 +90,9 @@ namespace VisualGDB
         /// </summary>
         public class e<T, TEnum> : EnumeratorBase<T, TEnum> where T : class where TEnum : class
         {
-            public T b;
+            public T m_context;
 
-            protected override T[] Items => b == null ? new T[0] : new[] { b };
+            protected override T[] Items => m_context == null ? new T[0] : new[] { m_context };
         }
     }
 }
