@@ -32,6 +32,8 @@ public class EmbeddedProjectTreeTests
 		public object Tag { get; set; }
 		public ICommandHandler Commands => null;
 		public BrowseNode CreateProperties() => null;
+		public DocumentRef GetCanonicalName() => default(DocumentRef);
+		public ItemType GetItemType() => ItemType.File;
 	}
 
 	static CodeModel2.ItemTreeNode Component(string name, params string[] sources)

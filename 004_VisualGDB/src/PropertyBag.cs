@@ -14,4 +14,13 @@ public class PropertyBag : BrowseNode
 		Name = name;
 		Title = title;
 	}
+
+	/// <summary>
+	/// The property pages shown beside the grid, or null for none.
+	/// </summary>
+	public PropertyPageEntry[] Pages;
+
+	public override ObjectWrapper GetOwner() => new ObjectWrapper { TargetObject = BrowseObject, Name = Name, ClassName = Title };
+
+	public override PropertyPageEntry[] GetPages() => Pages;
 }

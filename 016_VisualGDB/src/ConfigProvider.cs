@@ -530,7 +530,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		public readonly ConfigProvider provider;
 		private BuildableCfg buildableCfg;
 		private PropertyPageEntry[] pages;
-		private PageSource pageSource;
+		private BrowseNode pageSource;
 
 		public ProjectCfg(ConfigProvider provider, ConfigSource source) : base(source)
 		{
@@ -624,7 +624,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 			PropertyPageEntry[] currentPages = pages;
 			if (currentPages == null)
 				return null;
-			return currentPages.FirstOrDefault(p => p.c == type).b;
+			return currentPages.FirstOrDefault(p => p.PageType == type).Page;
 		}
 
 		/// <summary>
@@ -633,12 +633,12 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		/// </summary>
 		private void UpdatePages()
 		{
-			PageSource source = provider.owner?.PageSource;
+			BrowseNode source = provider.owner?.PageSource;
 			if (pages == null || source != pageSource)
 			{
 				if (source != null)
 				{
-					pages = source.d_2(Source);
+					pages = source.GetConfigurationPages(Source);
 					pageSource = source;
 				}
 			}
@@ -648,7 +648,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		{
 			UpdatePages();
 			if ((pages?.Length ?? 0) > 0)
-				pPages[0] = Microsoft.VisualStudio.Shell.PackageUtilities.CreateCAUUIDFromGuidArray(pages.Select(p => p.c.GUID).ToArray());
+				pPages[0] = Microsoft.VisualStudio.Shell.PackageUtilities.CreateCAUUIDFromGuidArray(pages.Select(p => p.PageType.GUID).ToArray());
 		}
 
 		public int DebugLaunch(uint grfLaunch)
@@ -858,6 +858,6 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 
 	public interface IProviderOwner
 	{
-		PageSource PageSource { get; }
+		BrowseNode PageSource { get; }
 	}
 }

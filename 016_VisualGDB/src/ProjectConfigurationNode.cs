@@ -17,11 +17,11 @@ using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 public class ProjectConfigurationNode : ObjectDescriptor, ISpecifyPropertyPages, IVsGetCfgProvider, IVsSpecifyProjectDesignerPages, EnvDTE80.IInternalExtenderProvider, IVsBrowseObject, IManagedPropertyHost
 {
 	private readonly HierarchyNode2 _node;
-	public readonly PageSource PageSource;
+	public readonly BrowseNode PageSource;
 
 	private ConfigProvider _configurationProvider;
 
-	internal ProjectConfigurationNode(HierarchyNode2 node, PageSource pageSource) : base(pageSource.GetOwner())
+	internal ProjectConfigurationNode(HierarchyNode2 node, BrowseNode pageSource) : base(pageSource.GetOwner())
 	{
 		_node = node;
 		PageSource = pageSource;
@@ -288,9 +288,9 @@ public class ProjectConfigurationNode : ObjectDescriptor, ISpecifyPropertyPages,
 		class ConfigEntry : IVsCfg, ISpecifyPropertyPages, IManagedPropertyHost
 		{
 			private global::ConfigProvider.ProjectCfg _inner;
-			private PageSource _pageSource;
+			private BrowseNode _pageSource;
 			private PropertyPageEntry[] _PropertyPages;
-			public ConfigEntry(global::ConfigProvider.ProjectCfg inner, PageSource pageSource) { _inner = inner; _pageSource = pageSource; }
+			public ConfigEntry(global::ConfigProvider.ProjectCfg inner, BrowseNode pageSource) { _inner = inner; _pageSource = pageSource; }
 			public int get_DisplayName(out string pbstrDisplayName)
 			{
 				return _inner.get_DisplayName(out pbstrDisplayName);

@@ -1022,7 +1022,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             this.project = project;
         }
 
-        public PageSource PageSource => ((ProjectHierarchy)this.project).k2?.a;
+        public BrowseNode PageSource => this.project.RootHierarchyItem?.PageSource;
     }
 
     private class StatusBarElement : IVsUIWpfElement, IVsUIElement, IDisposable

@@ -600,7 +600,7 @@ namespace VisualGDB.AutoTests
 
 				private class PropertyPageWrapper : MarshalByRefBase, IRemoteControlledPropertyPage
 				{
-					public PropertyPageWrapper(PageInfo desc)
+					public PropertyPageWrapper(PropertyPageEntry desc)
 					{
 						var page = Activator.CreateInstance(desc.PageType) as Microsoft.VisualStudio.OLE.Interop.IPropertyPage;
 						if (page == null)
@@ -610,7 +610,7 @@ namespace VisualGDB.AutoTests
 						Name = arrInfo[0].pszTitle;
 						if (page is IVsPropertyPage vsPage)
 							vsPage.CategoryTitle(0, out _Category);
-						_Object = desc.Target;
+						_Object = desc.Page;
 					}
 					private string _Category;
 					private PropertyTarget _Object;
@@ -660,15 +660,15 @@ namespace VisualGDB.AutoTests
 
 				private class BrowseObjectWrapper : MarshalByRefBase, IRemoteControlledBrowseObject
 				{
-					private BrowseObject _Obj;
-					public BrowseObjectWrapper(BrowseObject obj)
+					private BrowseNode _Obj;
+					public BrowseObjectWrapper(BrowseNode obj)
 					{
 						_Obj = obj;
-						PropertyPages = obj.GetPropertyPages()?.ArraySelect(p => new PropertyPageWrapper(p));
+						PropertyPages = obj.GetPages()?.ArraySelect(p => new PropertyPageWrapper(p));
 					}
 					public IRemoteControlledPropertyPage[] PropertyPages { get; }
-					public string InstanceName => _Obj.GetCategoryName().InstanceName;
-					public string ClassName => _Obj.GetCategoryName().ClassName;
+					public string InstanceName => _Obj.GetOwner().Name;
+					public string ClassName => _Obj.GetOwner().ClassName;
 					public IRemoteControlledPropertyPage TryGetPage(string name, string category)
 					{
 						return PropertyPages.FirstOrDefault(p => p.Name == name && (p.Category == category || category == null));
@@ -679,7 +679,7 @@ namespace VisualGDB.AutoTests
 				{
 					get
 					{
-						var obj = _Item.GetBrowseObject_WithoutCache();
+						var obj = _Item.CreateProperties();
 						if (obj == null)
 							throw new Exception("No browse object");
 						return ExtensibilityHelper.RunOnUiReturning(() => new BrowseObjectWrapper(obj));
