@@ -112,7 +112,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	readonly HashSet<uint> _cutHighlightedItems = new HashSet<uint>();
 
 	protected abstract object GetCustomProperty(__VSHPROPID propId);
-	public abstract ProjectObject ProjectProvider { get; }
+	public abstract IRemoteFileAccessManager RemoteFileAccessManager { get; }
 	public abstract int ParseCanonicalName(string name, out uint itemId);
 	public abstract HierarchyNode2 ActiveItemReference { get; }
 
@@ -196,7 +196,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 	private void RegisterCommandRange<TCommand>(TCommand firstCommand)
 	{
 		// A missing range size gives a count of 0, so nothing is registered.
-		uint count = (uint)CommandRange.GetSize(firstCommand).GetValueOrDefault();
+		uint count = (uint)CommandRangeHelper.GetItemCount(firstCommand).GetValueOrDefault();
 		uint firstId = Convert.ToUInt32(firstCommand);
 		var entry = new CommandEntry { FirstCommandId = firstId, Source = firstCommand };
 		Dictionary<uint, object> table = _commandTables.GetOrInsertNew(typeof(TCommand).GUID);
@@ -1172,7 +1172,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 				case VSConstants.VsUIHierarchyWindowCmdIds.UIHWCMDID_DoubleClick:
 				case VSConstants.VsUIHierarchyWindowCmdIds.UIHWCMDID_EnterKey:
 					// The root and nodes that handle activation themselves are skipped. Files open
-					// only when they exist on disk, and virtual items only when ProjectProvider is
+					// only when they exist on disk, and virtual items only when RemoteFileAccessManager is
 					// set.
 					if (node != null && (node.Node as BindableBase)?.HandlesActivation() != true)
 					{
@@ -1181,7 +1181,7 @@ public abstract class ProjectHierarchy : IVsUIHierarchy, IVsHierarchy, IVsPersis
 						{
 							if (name.Kind == DocumentKind.Local && name.IsValid() && File.Exists(node.Node.GetCanonicalName().Path))
 								documentTracker.OpenDocument(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), ItemOpener.WindowShowMode.Activate, true, default(Guid), null);
-							else if (name.Kind == DocumentKind.Virtual && ProjectProvider != null)
+							else if (name.Kind == DocumentKind.Virtual && RemoteFileAccessManager != null)
 								documentTracker.OpenDocument(new HierarchyNode2(this, node.ItemId), node.Node.GetCanonicalName(), ItemOpener.WindowShowMode.Activate, true, default(Guid), null);
 						}
 					}

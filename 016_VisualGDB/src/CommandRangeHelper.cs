@@ -24,4 +24,17 @@ internal static class CommandRangeHelper
 				return null;
 		}
 	}
+
+	/// <summary>
+	/// The same for any command enum: the project tree's dynamic commands take the ids after
+	/// CommandId.DynamicCommandBase, one range of the same size.
+	/// </summary>
+	public static int? GetItemCount(object command)
+	{
+		if (command is CommandGroup group)
+			return GetItemCount(group);
+		if (command is CommandId id && id == CommandId.DynamicCommandBase)
+			return DynamicRangeSize;
+		return null;
+	}
 }

@@ -414,7 +414,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                 return 0;
             }
 
-            if (BusinessObject.t2()?.r(pszMkDocument) ?? false)
+            if (BusinessObject.t2()?.Handles(pszMkDocument) ?? false)
             {
                 pfFound = 1;
                 pitemid = GetOrAddItemId(new DocumentRef(pszMkDocument, DocumentKind.Remote));
@@ -721,7 +721,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         // after the read.
         using (AppHost.TemporaryFile r2 = AppHost.CreateTemporaryFile())
         {
-            RemoteFileAccessManager.i(document.Path, r2.Path);
+            RemoteFileAccessManager.DownloadFile(document.Path, r2.Path);
             return File.ReadAllText(r2.Path);
         }
     }

@@ -103,7 +103,7 @@ namespace VisualGDB.Editors
 			{
 				// Remote access comes from the project hierarchy, so files outside such a project
 				// cannot be opened here.
-				var accessMgr = ((pvHier as ProjectHierarchy)?.t as IRemoteFileAccessManager);
+				var accessMgr = (pvHier as ProjectHierarchy)?.RemoteFileAccessManager;
 				
 				if (accessMgr == null)
 					throw new Exception("RemoteSourceFileEditorFactory requires an instance of IRemoteFileAccessManager");
@@ -192,7 +192,7 @@ namespace VisualGDB.Editors
 					// The temporary file keeps the remote file's extension so the buffer picks a
 					// matching language service.
 					_TemporaryFile = Path.ChangeExtension(AppHost.GetTempFileName(), Path.GetExtension(pszMkDocument));
-					_AccessMgr.i(pszMkDocument, _TemporaryFile);
+					_AccessMgr.DownloadFile(pszMkDocument, _TemporaryFile);
 					ErrorHandler.ThrowOnFailure((Buffer as Microsoft.VisualStudio.Shell.Interop.IVsPersistDocData).LoadDocData(_TemporaryFile));
 					(Buffer as IVsDocDataFileChangeControl).IgnoreFileChanges(1);
 					var key = typeof(IRemoteFileAccessManager).GUID; 
@@ -231,7 +231,7 @@ namespace VisualGDB.Editors
 				if (ErrorHandler.Failed(result))
 					return result;
 					
-				_AccessMgr.y(_TemporaryFile, _FileURL);
+				_AccessMgr.UploadFile(_TemporaryFile, _FileURL);
 				return VSConstants.S_OK;
 			}
 
