@@ -320,7 +320,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         // Only remote files get tasks here. Returning false tells the caller the message was not
         // handled.
-        if (!IsRemotePath(message.l.c.FullPath))
+        if (!IsRemotePath(message.Location.sFile))
             return false;
 
         if (errorTaskProvider == null)
@@ -448,7 +448,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         // Tries the project item first, then the bare document reference. E_INVALIDARG when
         // neither has a path.
-        return (pbstrMkDocument = GetNodeById(itemid, false)?.GetCanonicalName().d) != null || (pbstrMkDocument = r(itemid).d) != null ? 0 : -2147024809;
+        return (pbstrMkDocument = GetNodeById(itemid, false)?.GetCanonicalName().Path) != null || (pbstrMkDocument = GetItemName(itemid).Path) != null ? 0 : -2147024809;
     }
 
     public int OpenItem(uint itemid, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
@@ -461,7 +461,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         AnalysisResult zi = GetNodeById(itemId, false);
         if (zi == null)
         {
-            DocumentRef document = r(itemId);
+            DocumentRef document = GetItemName(itemId);
             if (document.Path != null)
             {
                 ppWindowFrame = documentTracker.OpenDocument(new HierarchyNode2(this, itemId), document, showBehavior, false, LOGICAL_VIEW, find);
@@ -665,14 +665,14 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     public int RemoveItem(uint grfFlags, uint itemid, out int Cancel)
     {
         Cancel = 0;
-        return ProjectHierarchy.b2;
+        return ResultFailure;
     }
 
     public int ReopenItem(uint itemid, ref Guid rguidEditorType, string pszPhysicalView, ref Guid rguidLogicalView, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
     {
         if (itemid == RootItemId)
         {
-            x1(BusinessObject.y(), 0u, ref rguidEditorType, pszPhysicalView, ref rguidLogicalView, punkDocDataExisting, out ppWindowFrame);
+            OpenDocumentEditor(BusinessObject.y(), 0u, ref rguidEditorType, pszPhysicalView, ref rguidLogicalView, punkDocDataExisting, out ppWindowFrame);
             return 0;
         }
 
@@ -796,7 +796,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         if (manager == null)
             return VsStateIcon.STATEICON_NOSTATEICON;
 
-        DocumentRef file = i2.e_4();
+        DocumentRef file = i2.GetCanonicalName();
         // Only local files get source-control glyphs. Remote files always show no state icon.
         if (file.Kind != DocumentKind.Local)
             return VsStateIcon.STATEICON_NOSTATEICON;
@@ -860,12 +860,12 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         if (name == null)
         {
             item = 0;
-            return ProjectHierarchy.b2;
+            return ResultFailure;
         }
 
         // An existing item wins. Otherwise an item is created on demand, unless creation is
         // suspended.
-        item = j(name);
+        item = GetItemIdByPath(name);
         if (item != 0)
             return 0;
 
@@ -874,12 +874,12 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             bool isRemote = IsRemotePath(name);
             // Local paths are always accepted. Remote paths are accepted only if the remote access
             // manager recognises them.
-            if (!isRemote || (BusinessObject.t2()?.r(name) ?? false))
+            if (!isRemote || (BusinessObject.t2()?.Handles(name) ?? false))
                 item = GetOrAddItemId(new DocumentRef(name, isRemote ? DocumentKind.Remote : DocumentKind.Local));
         }
 
         if (item == 0)
-            return ProjectHierarchy.b2;
+            return ResultFailure;
 
         return 0;
     }
@@ -903,7 +903,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         // A transfer to the same path of an item the project already knows is a no-op. Every other
         // transfer is unsupported.
-        if (pszOldMkDocument == pszNewMkDocument && j(pszOldMkDocument) != 0u)
+        if (pszOldMkDocument == pszNewMkDocument && GetItemIdByPath(pszOldMkDocument) != 0u)
             return 0;
 
         Diagnostics2.Log.Info("Unsupported TransferItem(" + pszOldMkDocument + " => " + pszNewMkDocument + ")");
@@ -1136,16 +1136,16 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         {
             this.project = project;
             this.message = message;
-            base.Text = message.d;
-            base.Line = message.l.a.Line;
-            base.Document = message.l.c.FullPath;
+            base.Text = message.Message;
+            base.Line = message.Location.Line;
+            base.Document = message.Location.sFile;
             base.IsTextEditable = false;
             base.IsCheckedEditable = false;
             base.CanDelete = false;
             base.Category = TaskCategory.BuildCompile;
             // Messages other than errors and warnings keep the default priority, and their
             // category field keeps its default value.
-            switch (message.e)
+            switch (message.Type)
             {
                 case ParsedBuildMessageType.Error:
                     base.Priority = TaskPriority.High;
@@ -1160,10 +1160,10 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
         protected override void OnNavigate(EventArgs e)
         {
-            DocumentOpener.OpenDocumentAtSpan(project.serviceProvider, message.l.c.FullPath, new TextSpan
+            DocumentOpener.OpenDocumentAtSpan(project.serviceProvider, message.Location.sFile, new TextSpan
             {
-                iStartLine = message.l.a.Line,
-                iEndLine = message.l.a.Line
+                iStartLine = message.Location.Line,
+                iEndLine = message.Location.Line
             });
         }
 
