@@ -91,6 +91,25 @@ public static class Dialogs2
 			showAgain = false;
 	}
 
+	/// <summary>
+	/// Asks a yes/no question with a check box under it (such as "Ignore further errors"), whose
+	/// state is stored back into <paramref name="checkBoxValue"/>; true means Yes. Without a GUI
+	/// nobody can answer, and the answer is No.
+	/// </summary>
+	public static bool ConfirmWithCheckBox(string question, string checkBoxText, ref bool checkBoxValue, CommonMessageBoxImageType icon)
+	{
+		var service = AppHost.GUIService;
+		if (service == null)
+		{
+			Diagnostics2.Log.Warning(question);
+			return false;
+		}
+		var checkBox = new AdvancedMessageBoxCheckBoxContext(checkBoxText, checkBoxValue);
+		var result = service.MessageBoxes.Show(new AdvancedMessageBoxRequest(question, CommonMessageBoxButtons.YesNo, icon), checkBox);
+		checkBoxValue = checkBox.IsChecked;
+		return result == CommonDialogResult.Yes;
+	}
+
 	public static void ShowInformation(string format, params object[] args) => ShowMessage(string.Format(format, args));
 
 	/// <summary>

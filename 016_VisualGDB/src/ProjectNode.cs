@@ -178,7 +178,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                             if (!AppHost.ActionRunner.Settings.Common.Other.IgnoreSourceControlRenamingErrors)
                             {
                                 var ignoreFurtherErrors = false;
-                                if (!ErrorReporter.ShowError("Visual Studio's Source Control logic rejected renaming of " + Path.GetFileName(request.a()) + ". Do you want to proceed renaming it anyway?", "Ignore further source control errors", ref ignoreFurtherErrors, CommonMessageBoxImageType.Warning))
+                                if (!Dialogs2.ConfirmWithCheckBox("Visual Studio's Source Control logic rejected renaming of " + Path.GetFileName(request.a()) + ". Do you want to proceed renaming it anyway?", "Ignore further source control errors", ref ignoreFurtherErrors, CommonMessageBoxImageType.Warning))
                                     throw new OperationCanceledException("Source Control Logic does not allow renaming this file");
 
                                 if (ignoreFurtherErrors)
@@ -271,7 +271,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         VSSOLNBUILDUPDATEFLAGS vSSOLNBUILDUPDATEFLAGS = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_NONE;
         switch (request.b)
         {
-            case VirtualProjectBuildType.Compile:
+            case VirtualProjectBuildType.Build:
                 vSSOLNBUILDUPDATEFLAGS = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_BUILD;
                 break;
             case VirtualProjectBuildType.Clean:
@@ -575,15 +575,15 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         return 0;
     }
 
-    public bool IsPersistent => (BusinessObject as lw1)?.b_6() ?? false;
+    public bool IsPersistent => (BusinessObject as IVirtualProjectPathLoader)?.IsDirty() ?? false;
 
     public override IRemoteFileAccessManager RemoteFileAccessManager => BusinessObject.t2();
 
-    public string SolutionFilePath => AppHost.q(GetSolutionFilePath);
+    public string SolutionFilePath => AppHost.Invoke<string>(GetSolutionFilePath);
 
     int IPersistFileFormat.IsDirty(out int pfIsDirty)
     {
-        // Dirty state simply mirrors IsPersistent. A project that is not lw1 is never reported as
+        // Dirty state simply mirrors IsPersistent. A project that is not an IVirtualProjectPathLoader is never reported as
         // dirty.
         pfIsDirty = (IsPersistent ? 1 : 0);
         return 0;
@@ -599,8 +599,8 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     /// </summary>
     public int Load(string pszFilename, uint grfMode, int fReadOnly)
     {
-        var lw1 = BusinessObject as lw1;
-        lw1?.d_4_2(pszFilename);
+        var loader = BusinessObject as IVirtualProjectPathLoader;
+        loader?.PrepareToLoadFile(pszFilename);
         // Source control registration needs the SCC data loaded from the file, so it must follow
         // the load call.
         RegisterWithSourceControl();
@@ -609,7 +609,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     private void RegisterWithSourceControl()
     {
-        SccInformation sccInfo = (BusinessObject as bf2)?.f_6_2_2_2_2();
+        SccInformation sccInfo = (BusinessObject as ISourceControlledProject)?.GetSccInformation();
         // Registers at most once per instance. The flag is set only after RegisterSccProject
         // succeeds, so a failed attempt can be retried.
         if (sccInfo == null || sccRegistered)
@@ -636,11 +636,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     //真正的保存方法
     public int Save(string pszFilename, int fRemember, uint nFormatIndex)
     {
-        lw1 lw1 = BusinessObject as lw1;
-        if (lw1 == null)
+        IVirtualProjectPathLoader loader = BusinessObject as IVirtualProjectPathLoader;
+        if (loader == null)
             return ResultNotImplemented;
 
-        lw1.e_4(pszFilename, fRemember != 0);
+        loader.Save(pszFilename, fRemember != 0);
         return 0;
     }
 
@@ -815,7 +815,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     public int SetSccLocation(string pszProjectName, string pszAuxProjPath, string pszLocalPath, string pszProvider)
     {
         Diagnostics2.Log.Info("SetSccLocation(" + pszProjectName + ", " + pszAuxProjPath + ", " + pszLocalPath + ", " + pszProvider + ")");
-        bf2 sccProject = BusinessObject as bf2;
+        ISourceControlledProject sccProject = BusinessObject as ISourceControlledProject;
         if (sccProject != null)
         {
             SccInformation sccInfo = new SccInformation
@@ -825,7 +825,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                 LocalPath = pszLocalPath,
                 Provider = pszProvider
             };
-            sccProject.e_6_2_2_2_2(sccInfo);
+            sccProject.SetSccInformation(sccInfo);
         }
 
         return 0;
