@@ -137,7 +137,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     /// dispose it only after the file operation has run. It returns null when there is no tracker,
     /// no files, or an error other than a cancel.
     /// </summary>
-    private IDisposable BeginSccOperation(SccRequest request)
+    private IDisposable BeginSccOperation(OperationWithCustomAutosave request)
     {
         try
         {
@@ -145,32 +145,32 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             if (tracker == null)
                 return null;
 
-            if (request.f == null || request.f.Length == 0)
+            if (request.Files == null || request.Files.Length == 0)
                 return null;
 
-            int fileCount = request.f.Length;
+            int fileCount = request.Files.Length;
 
             // Parent directories are reported before the file query, so source control sees the
             // folder before its files.
-            foreach (string item in request.f)
+            foreach (string item in request.Files)
                 ReportDirectoryToScc(item, tracker);
 
-            switch (request.d)
+            switch (request.Operation)
             {
-                case SccFileOperation.Add:
+                case FileOperationKind.Add:
                     {
                         VSQUERYADDFILERESULTS[] array = new VSQUERYADDFILERESULTS[1];
                         // Only the first file's result is checked, even when several files are
                         // queried.
-                        if (ErrorHandler.Failed(tracker.OnQueryAddFiles(this, fileCount, request.f, new VSQUERYADDFILEFLAGS[fileCount], array, null)) || array[0] != 0)
+                        if (ErrorHandler.Failed(tracker.OnQueryAddFiles(this, fileCount, request.Files, new VSQUERYADDFILEFLAGS[fileCount], array, null)) || array[0] != 0)
                             throw new OperationCanceledException("Source Control Logic does not allow adding this file");
 
-                        return new ActionScope(() => tracker.OnAfterAddFiles(this, fileCount, request.f));
+                        return new ActionDisposable(() => tracker.OnAfterAddFiles(this, fileCount, request.Files));
                     }
-                case SccFileOperation.Rename:
+                case FileOperationKind.Rename:
                     {
                         int pfRenameCanRename;
-                        if (ErrorHandler.Failed(tracker.OnQueryRenameFile(this, request.a(), request.b, VSRENAMEFILEFLAGS.VSRENAMEFILEFLAGS_NoFlags, out pfRenameCanRename)) || pfRenameCanRename == 0)
+                        if (ErrorHandler.Failed(tracker.OnQueryRenameFile(this, request.OldFile(), request.NewFile, VSRENAMEFILEFLAGS.VSRENAMEFILEFLAGS_NoFlags, out pfRenameCanRename)) || pfRenameCanRename == 0)
                         {
                             // The user may go on with a rename that source control rejected.
                             // Choosing to ignore further errors is saved in the settings, so later
@@ -178,7 +178,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                             if (!AppHost.ActionRunner.Settings.Common.Other.IgnoreSourceControlRenamingErrors)
                             {
                                 var ignoreFurtherErrors = false;
-                                if (!Dialogs2.ConfirmWithCheckBox("Visual Studio's Source Control logic rejected renaming of " + Path.GetFileName(request.a()) + ". Do you want to proceed renaming it anyway?", "Ignore further source control errors", ref ignoreFurtherErrors, CommonMessageBoxImageType.Warning))
+                                if (!Dialogs2.ConfirmWithCheckBox("Visual Studio's Source Control logic rejected renaming of " + Path.GetFileName(request.OldFile()) + ". Do you want to proceed renaming it anyway?", "Ignore further source control errors", ref ignoreFurtherErrors, CommonMessageBoxImageType.Warning))
                                     throw new OperationCanceledException("Source Control Logic does not allow renaming this file");
 
                                 if (ignoreFurtherErrors)
@@ -189,15 +189,15 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                             }
                         }
 
-                        return new ActionScope(() => tracker.OnAfterRenameFile(this, request.a(), request.b, VSRENAMEFILEFLAGS.VSRENAMEFILEFLAGS_NoFlags));
+                        return new ActionDisposable(() => tracker.OnAfterRenameFile(this, request.OldFile(), request.NewFile, VSRENAMEFILEFLAGS.VSRENAMEFILEFLAGS_NoFlags));
                     }
-                case SccFileOperation.Remove:
+                case FileOperationKind.Remove:
                     {
                         VSQUERYREMOVEFILERESULTS[] array2 = new VSQUERYREMOVEFILERESULTS[1];
-                        if (ErrorHandler.Failed(tracker.OnQueryRemoveFiles(this, fileCount, request.f, new VSQUERYREMOVEFILEFLAGS[fileCount], array2, null)) || array2[0] != 0)
+                        if (ErrorHandler.Failed(tracker.OnQueryRemoveFiles(this, fileCount, request.Files, new VSQUERYREMOVEFILEFLAGS[fileCount], array2, null)) || array2[0] != 0)
                             throw new OperationCanceledException("Source Control Logic does not allow removing this file");
 
-                        return new ActionScope(() => tracker.OnAfterRemoveFiles(this, fileCount, request.f, new VSREMOVEFILEFLAGS[fileCount]));
+                        return new ActionDisposable(() => tracker.OnAfterRemoveFiles(this, fileCount, request.Files, new VSREMOVEFILEFLAGS[fileCount]));
                     }
             }
         }
