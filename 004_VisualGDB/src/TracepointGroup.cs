@@ -15,4 +15,14 @@ public interface TracepointGroup
 	/// Where the tracepoint stands, as shown to the user.
 	/// </summary>
 	string u { get; }
+
+	/// <summary>
+	/// Set by the user to leave the tracepoint's events out of the event lists.
+	/// </summary>
+	bool ShouldHideEvents { get; set; }
+
+	/// <summary>
+	/// The level that the tracepoint's definition gives it, or null.
+	/// </summary>
+	TracepointLevelName LevelString { get; }
 }

@@ -1,10 +1,9 @@
 #region Using Directives
-using Dravidor.GUI.Portable.Agnostic;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.GUI.Portable.Controls.Filters;
+using Dravidor.GUI.WPF.FilesAndLists;
 using Dravidor.GUI.Portable.Filters;
 using ZalmeZa.FileFormats.TraceFiles;
 #endregion
@@ -122,15 +121,19 @@ namespace GardaTec.Debugging.Tracing
 
 		public void InvalidateFilter()
 		{
-			_FilteredEvents = null;
-			_FilteredEventsIncludingTrailingEvent = null;
-			OnPropertyChanged(nameof(Events));
+			// The list views rebind to the new list; the preserver selects the same event again.
+			using (_Preserver?.BeginUpdateScope())
+			{
+				_FilteredEvents = null;
+				_FilteredEventsIncludingTrailingEvent = null;
+				OnPropertyChanged(nameof(Events));
+			}
 		}
 
 		private List<ITraceEvent> ApplyFilter()
 		{
 			// Taken before filtering and reported to the scope statistics.
-			var previousBatchCount = _Iterator.FileEventCount;
+			var previousBatchCount = _Iterator.TotalCount;
 			var newEvents = new List<ITraceEvent>();
 			var filter = FilterController.ParsedFilter;
 			ITraceEvent previousEvent = null;
@@ -212,7 +215,7 @@ namespace GardaTec.Debugging.Tracing
 			bool updated = false;
 			for (; ; )
 			{
-				var evt = _Iterator.ReadNext(NavigationDirection.Forward);
+				var evt = _Iterator.Step(NavigationDirection.Forward);
 				if (evt == null)
 					break;
 				_AllEvents.Add(evt);

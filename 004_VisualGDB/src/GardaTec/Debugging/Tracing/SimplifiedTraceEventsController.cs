@@ -5,6 +5,8 @@ using ZalmeZa.FileFormats.TraceFiles;
 using ZalmeZa.Debugging.Tracing;
 using System.ComponentModel;
 using Dravidor.GUI.Portable.Filters;
+using IFilterController = Dravidor.GUI.WPF.SmartTextEditors.IFilterController;
+using VisualGDB.Backend.Subsystems;
 using MeldeTia.Tools;
 using VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls;
 
@@ -210,7 +212,7 @@ namespace GardaTec.Debugging.Tracing
 		{
 			var location = events?.FirstOrDefault()?.Tracepoint?.SourceLocation;
 			if (location.GetValueOrDefault().IsValid)
-				Session?.GUIHost?.GoToLocation(location.Value, GoToMode.UserNavigation);
+				Session?.GUIHost?.GoToLocation(location.Value, GoToLocationMode.UserNavigation);
 		}
 
 		public void ApplyView(ShowTracepointsWindowEventArgs args)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GardaTec.Debugging.Tracing.ToolWindows;
 using ZalmeZa.FileFormats.TraceFiles;
 
 namespace GardaTec.Debugging.Tracing

@@ -1,4 +1,6 @@
+using VisualGDB.Backend.Subsystems;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
+using ZalmeZa.FileFormats.TraceFiles;
 
 namespace ZalmeZa.Debugging.Tracing
 {
@@ -11,5 +13,15 @@ namespace ZalmeZa.Debugging.Tracing
 		string TraceFilePath { get; }
 
 		ITraceEventNavigator Navigator { get; }
+
+		/// <summary>
+		/// The IDE that shows the session's windows, or null where there is none.
+		/// </summary>
+		ITracingGUIHost GUIHost { get; }
+
+		/// <summary>
+		/// A new iterator over all events of the session, in the order they were recorded.
+		/// </summary>
+		TraceEventIterator IterateAllEvents();
 	}
 }

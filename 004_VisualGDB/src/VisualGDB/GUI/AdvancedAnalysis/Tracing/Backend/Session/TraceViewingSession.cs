@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using BSPEngine;
 using MeldeTia.Tools;
 using VisualGDB.Backend.Subsystems;
@@ -32,6 +33,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 		readonly GdbSession2 _Session;
 		readonly TracingParameterSet _Parameters;
 		readonly List<LiveTracepoint> _Tracepoints = new List<LiveTracepoint>();
+		readonly List<RecordedEvent> _Events = new List<RecordedEvent>();
+		DateTime _StartTime;
 		readonly Dictionary<PersistentTracepointLocation, string> _NameOverrides = new Dictionary<PersistentTracepointLocation, string>();
 		readonly TraceViewingPreferences.TracepointCustomizationRecord[] _Customization;
 		readonly TracepointFolder _RootFolder = new TracepointFolder();
@@ -63,6 +66,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 		public void Start()
 		{
 			_Session.RawLineReceived += OnRawLineReceived;
+			_StartTime = DateTime.Now;
 			_Recording = true;
 			string valueError = null;
 			if (_Tracepoints.Any(t => t.TracedItems.Length > 0))
@@ -146,6 +150,84 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 		public ITracepointEditController EditController => null;
 		public ITraceEventNavigator Navigator => null;
 		public IMemoryReader DataAnnotator => null;
+		public ITracingGUIHost GUIHost => null;
+
+		public TraceEventIterator IterateAllEvents() => new EventIterator(this);
+
+		/// <summary>
+		/// Walks the events of all tracepoints in the order GDB printed them; events recorded after
+		/// the iterator reached the end are found by the next step forward.
+		/// </summary>
+		class EventIterator : TraceEventIterator
+		{
+			readonly TraceViewingSession _Owner;
+			int _Index = -1;
+
+			public EventIterator(TraceViewingSession owner)
+			{
+				_Owner = owner;
+			}
+
+			public int TotalCount
+			{
+				get
+				{
+					lock (_Owner._Events)
+						return _Owner._Events.Count;
+				}
+			}
+
+			public ITraceEvent Step(NavigationDirection direction)
+			{
+				lock (_Owner._Events)
+				{
+					int next = direction == NavigationDirection.Forward ? _Index + 1 : (_Index < 0 ? _Owner._Events.Count : _Index) - 1;
+					if (next < 0 || next >= _Owner._Events.Count)
+						return null;
+					_Index = next;
+					return _Owner._Events[next];
+				}
+			}
+		}
+
+		/// <summary>
+		/// One line that a tracepoint printed: its data is the "item=value" fields, tab-separated.
+		/// </summary>
+		class RecordedEvent : ITraceEvent
+		{
+			readonly LiveTracepoint _Tracepoint;
+			string _Name;
+
+			public RecordedEvent(LiveTracepoint tracepoint, int serialNumber, int localSerialNumber, TimeSpan timestamp, string[] values)
+			{
+				_Tracepoint = tracepoint;
+				SerialNumber = serialNumber;
+				LocalSerialNumber = localSerialNumber;
+				ProcessingTimestamp = timestamp;
+				Data = Encoding.UTF8.GetBytes(string.Join("\t", values));
+			}
+
+			public int SerialNumber { get; }
+			public int LocalSerialNumber { get; }
+			public IStoredPhysicalTracepoint Tracepoint => _Tracepoint;
+			public TimeSpan ProcessingTimestamp { get; }
+			public byte[] Data { get; }
+			public int DataSize => Data.Length;
+			public bool IsFavorite { get; set; }
+			public bool IsInjected => false;
+			public EventPresenterState PresenterState { get; } = new EventPresenterState();
+
+			/// <summary>
+			/// The name the user gave the event, else its tracepoint's name.
+			/// </summary>
+			public string UserFriendlyName
+			{
+				get => _Name ?? _Tracepoint.u;
+				set => _Name = value.NullIfEmpty();
+			}
+
+			public override string ToString() => "#" + SerialNumber;
+		}
 
 		public void Dispose()
 		{
@@ -195,7 +277,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 		/// <summary>
 		/// A tracepoint of the set as it stands in GDB, with the events recorded for it.
 		/// </summary>
-		internal class LiveTracepoint : TracepointGroup, ILiveTracepoint
+		internal class LiveTracepoint : TracepointGroup, ILiveTracepoint, IStoredPhysicalTracepoint
 		{
 			readonly TraceViewingSession _Owner;
 			readonly int _Index;
@@ -246,10 +328,14 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 
 			public void RecordEvent(string[] values)
 			{
-				lock (_Events)
+				lock (_Owner._Events)
 				{
-					_Events.Add(values);
-					_LastEventTime = DateTime.Now;
+					lock (_Events)
+					{
+						_Owner._Events.Add(new RecordedEvent(this, _Owner._Events.Count, _Events.Count, DateTime.Now - _Owner._StartTime, values));
+						_Events.Add(values);
+						_LastEventTime = DateTime.Now;
+					}
 				}
 			}
 
@@ -266,6 +352,38 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 			}
 
 			public ILiveTracepoint i_2 => this;
+
+			public bool ShouldHideEvents { get; set; }
+
+			/// <summary>
+			/// The tracepoint set gives its tracepoints no level.
+			/// </summary>
+			public TracepointLevelName LevelString => null;
+
+			public TracepointGroup LogicalTracepoint => this;
+
+			/// <summary>
+			/// The events hold their values as text, with no binary layout.
+			/// </summary>
+			public SchemaNode[] Schema => null;
+
+			public VisualGDBExtensibility.FileAndLine SourceLocation => string.IsNullOrEmpty(Record.Cache.FileName) ? default(VisualGDBExtensibility.FileAndLine) : new VisualGDBExtensibility.FileAndLine(Record.Cache.FileName, Record.Cache.Line - 1);
+
+			/// <summary>
+			/// The session reads the source file where it stands; it keeps no copy.
+			/// </summary>
+			public byte[] OriginalFileContents => null;
+
+			public long DataCollected
+			{
+				get
+				{
+					lock (_Owner._Events)
+						return _Owner._Events.Where(e => e.Tracepoint == this).Sum(e => (long)e.DataSize);
+				}
+			}
+
+			public Postprocessor[] Postprocessors => new Postprocessor[0];
 
 			public TracepointGroup Tracepoint => this;
 

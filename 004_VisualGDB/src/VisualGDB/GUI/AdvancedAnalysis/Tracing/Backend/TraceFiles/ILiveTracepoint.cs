@@ -61,6 +61,8 @@ namespace ZalmeZa.FileFormats.TraceFiles
 		bool IsInjected { get; }
 
 		string UserFriendlyName { get; set; }
+
+		EventPresenterState PresenterState { get; }
 	}
 
 }
