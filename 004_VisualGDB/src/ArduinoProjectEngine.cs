@@ -69,7 +69,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
         boardConfigurations = new BoardConfigurationList(this);
         configurationSource = boardConfigurations;
-        codeModelSource = new ArduinoProjectHandler(this);
+        codeModel = new ArduinoProjectHandler(this);
 
         // The registry flag is only set when it is absent, so an existing user choice is kept.
         // Registry failures are ignored.
@@ -201,7 +201,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         {
             // Falls back to the first sketch file when no main sketch is set, and throws if the
             // project has no sketch files.
-            return Path.Combine(ProjectPaths.SourceDirectory, ProjectModeSettings.MainSketchFile ?? ProjectModeSettings.GetAllSketchFiles().FirstOrDefault() ?? throw new Exception("The Arduino project contains no sketch files"));
+            return Path.Combine(ProjectLocation.Path, ProjectModeSettings.MainSketchFile ?? ProjectModeSettings.GetAllSketchFiles().FirstOrDefault() ?? throw new Exception("The Arduino project contains no sketch files"));
         }
     }
 
@@ -218,7 +218,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
     public ArduinoProjectHandler CodeModelSource
     {
-        get { return (ArduinoProjectHandler)codeModelSource; }
+        get { return (ArduinoProjectHandler)codeModel; }
     }
 
     public static ToolchainInfo DetectToolchain(ArduinoCodeModel model, string projectDirectory)
@@ -317,7 +317,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         }
     }
 
-    public override BrowseSettings ProjectPaths
+    public override BrowseSettings ProjectLocation
     {
         get
         {
@@ -337,15 +337,15 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         get { return arduinoSettings.ProjectModeSettings; }
     }
 
-    public override string ResolvePath(BuildTarget2 target, string subdirectory, bool flag)
+    public override string MatchesTarget(BuildTarget2 target, string subdirectory, bool flag)
     {
         string directory;
         // Sketch targets build in the sketch folder; libraries build in their own source
         // directory, falling back to the sketch folder.
         if (target is SketchTarget)
-            directory = ProjectPaths.BaseDirectory;
+            directory = ProjectLocation.LocalPath;
         else if (target is LibraryNode library)
-            directory = library.Extension?.Library?.SourceDirectory ?? ProjectPaths.BaseDirectory;
+            directory = library.Extension?.Library?.SourceDirectory ?? ProjectLocation.LocalPath;
         else
             throw new NotSupportedException("Unexpected Arduino target type: " + target?.GetType()?.FullName);
 
@@ -450,7 +450,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     {
         try
         {
-            string sketchPath = Path.Combine(ProjectPaths.SourceDirectory, sketchFile);
+            string sketchPath = Path.Combine(ProjectLocation.Path, sketchFile);
             // Full paths are compared case-sensitively, so paths differing only in letter case
             // count as different files. Invalid paths give false.
             return StringComparer.InvariantCulture.Compare(Path.GetFullPath(path), Path.GetFullPath(sketchPath)) == 0;
@@ -487,7 +487,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     {
         var file = item as SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode;
         if (file != null && file.Owner is SketchTarget)
-            return new FolderInfo(ProjectPaths.SourceDirectory, PathKind.Default).GetItem(file.DisplayName).DisplayPath;
+            return new FolderInfo(ProjectLocation.Path, PathKind.Default).GetItem(file.DisplayName).DisplayPath;
         return base.GetDisplayPath(item);
     }
 
@@ -1025,7 +1025,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
             codeModelPath = ((ProjectContext4)Context).BuildDirectory + "\\CodeModel.json";
         }
 
-        protected override ProjectAnalysisResult[] GenerateCodeModel(IEnumerable<string> compilerOutput)
+        protected override ProjectAnalysisResult[] ParseCodeModel(IEnumerable<string> compilerOutput)
         {
             try
             {
@@ -1396,10 +1396,10 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
 
         /// <summary>
         /// Runs the external tool that writes CodeModel.json into the build directory;
-        /// GenerateCodeModel later reads that file. The build directory is created first so the
+        /// ParseCodeModel later reads that file. The build directory is created first so the
         /// tool can write there.
         /// </summary>
-        protected override ProjectBuildBase.BuildSession CreateBuildOperation(ILineListener listener)
+        protected override ProjectBuildBase.BuildSession StartCodeModelQuery(ILineListener listener)
         {
             Directory.CreateDirectory(((ProjectContext4)Context).BuildDirectory);
             CommandLineAction command = spiffsSettings.CreateCodeModelCommand(Context, codeModelPath, true);

@@ -68,12 +68,12 @@ class ComponentSourceBuilder : ComponentModelBase
         return new ComponentInfo { Node = node, FolderItem = folderItem, Directory = directory, Settings = settings };
     }
 
-    public override void AddSourceFiles(BuildTarget2 target, ComponentEntry[] entries, SourceAddContext context, VirtualSourceFolder folder, AddFilesMode mode = AddFilesMode.Default)
+    public override void AddSourceFolders(BuildTarget2 target, ComponentEntry[] entries, ChangeBatch context, VirtualSourceFolder folder, SourceAdditionOptions mode = SourceAdditionOptions.Default)
     {
         BeginSourceUpdate();
         ComponentInfo info = GetComponentInfo(target);
         SettingNode setting = GetSourceVariables(info.Settings, "$(NAME)_SOURCES", null, Makefile.AssignmentOperator.Simple, InsertPosition.Default);
-        string fullPath = GetFullPath(target);
+        string fullPath = GetProjectItemPath(target);
         // Entries already in $(NAME)_SOURCES, or that are not source files, are skipped, so adding
         // the same file twice does not duplicate it in the makefile.
         HashSet<string> existingSources = setting.Variables.GetValues().ToHashSet(null);
@@ -86,18 +86,18 @@ class ComponentSourceBuilder : ComponentModelBase
         _Host.ReloadSources();
     }
 
-    protected override void OnSourcesChanged(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode group, string oldPath, string newPath, ComponentEntry[] entries, bool recursive)
+    protected override void RenameProjectFolder(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode group, string oldPath, string newPath, ComponentEntry[] entries, bool recursive)
     {
     }
 
-    protected override string GetFullPath(BuildTarget2 target)
+    protected override string GetProjectItemPath(BuildTarget2 target)
     {
         return (target as ElfBuildTarget)?.ModelInfo?.Node?.FullPath ?? target?.FullPath;
     }
 
-    public override bool TryGetFlags(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, out IconKind options)
+    public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, out IconKind options)
     {
-        if (!base.TryGetFlags(file, out options))
+        if (!base.TryGetItemState(file, out options))
             return false;
 
         // Excluded files are also shown dimmed.
@@ -107,14 +107,14 @@ class ComponentSourceBuilder : ComponentModelBase
         return true;
     }
 
-    protected override void SetSourceState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, string realTextFileName, bool allConfigurations, out bool isComplete)
+    protected override void RenameProjectFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, string realTextFileName, bool allConfigurations, out bool isComplete)
     {
         isComplete = false;
         BeginSourceUpdate();
         BuildTarget2 target = file.Owner as BuildTarget2 ?? throw new Exception("Failed to locate the target");
         ComponentInfo info = GetComponentInfo(target);
         SettingNode setting = GetSourceVariables(info.Settings, "$(NAME)_SOURCES", null, Makefile.AssignmentOperator.Simple, InsertPosition.Default);
-        string fullPath = GetFullPath(target);
+        string fullPath = GetProjectItemPath(target);
         CodeModel2.ComponentEntry modelEntry = GetModelEntry(fullPath);
         ComponentEntry entry = target.Folder.GetEntry(file.FileExtension);
 
@@ -159,9 +159,9 @@ class WicedProject : BuildSystemBase
 
     public WicedProject(ExternalProjectImages images, VisualGDBProjectSettings2 settings) : base(images, settings)
     {
-        projectSettings = Settings.Project as WICEDProjectSubsystemSettings;
+        projectSettings = ProjectSettings.Project as WICEDProjectSubsystemSettings;
         if (projectSettings == null)
-            throw new Exception(Settings.SavedFileName + " is not an WICED-based project");
+            throw new Exception(ProjectSettings.SavedFileName + " is not an WICED-based project");
 
         DropdownMenuItems = new WICEDDropdownMenuItemsHost(this);
 
@@ -172,7 +172,7 @@ class WicedProject : BuildSystemBase
             if (projectSettings.ProjectModeSettings == null)
                 projectSettings.ProjectModeSettings = new WICEDProjectModeSettings();
             projectSettings.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
-            Settings.SaveOrThrow();
+            ProjectSettings.SaveOrThrow();
         }
 
         // A project with no configurations gets the defaults for the CY8CKIT_062 board, which are
@@ -180,7 +180,7 @@ class WicedProject : BuildSystemBase
         if ((settings.Configurations?.Count ?? 0) == 0)
         {
             settings.Configurations = WicedBuildSubsystem.CreateConfigurations("CY8CKIT_062");
-            Settings.SaveOrThrow();
+            ProjectSettings.SaveOrThrow();
         }
 
         // The configuration list reads Settings.Configurations, so it must be created after the
@@ -315,7 +315,7 @@ class WicedProject : BuildSystemBase
         return base.IsUpToDate(isDebug, configuration);
     }
 
-    public override string ResolvePath(BuildTarget2 target, string fileName, bool mustBeWritable)
+    public override string MatchesTarget(BuildTarget2 target, string fileName, bool mustBeWritable)
     {
         string original = target.Folder.Path;
         // A writable output is placed next to the target's sources, but only when they all sit in
@@ -428,7 +428,7 @@ class WicedProject : BuildSystemBase
             // Only one platform entry is used per platform name, so duplicates are dropped and
             // entries with no platform name are skipped. Each kept platform gives a Debug and a
             // Release configuration.
-            foreach (VisualGDBConfiguration configuration in this.project.Settings.Configurations)
+            foreach (VisualGDBConfiguration configuration in this.project.ProjectSettings.Configurations)
             {
                 if (configuration.PlatformName != null && !platforms.Contains(configuration.PlatformName))
                 {
@@ -488,7 +488,7 @@ class WicedProject : BuildSystemBase
             subsystem = project.BuildSystem.GetService<WicedBuildSubsystem>(false) ?? throw new Exception("Unexpected build subsystem for the advanced WICED project");
         }
 
-        protected override ProjectAnalysisResult[] BuildModelTargets(IEnumerable<string> builtFiles)
+        protected override ProjectAnalysisResult[] ParseCodeModel(IEnumerable<string> builtFiles)
         {
             WicedEnvironment environment = subsystem.GetEnvironment(TargetBuildSystem);
             LinkerInfo result = new WicedLogParser(environment.RootDirectory).Parse(builtFiles);
@@ -616,7 +616,7 @@ class WicedProject : BuildSystemBase
             return new LinkerInfo[] { result };
         }
 
-        protected override ProjectBuildBase.BuildSession PrepareOutput(ILineListener listener)
+        protected override ProjectBuildBase.BuildSession StartCodeModelQuery(ILineListener listener)
         {
             if (project.BuildSystem == null)
                 throw new Exception("Missing project context");

@@ -59,7 +59,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  {
  Path2= buildSystem.h1(item.FullPath);
  // When the lookup yields no path, shared default settings are used instead.
- if (Path2.n==null)
+ if (Path2.Path==null)
  Path2=BrowseSettings.k;
  }
  itemType= item.GetType();
@@ -100,7 +100,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  settings = this.Path2;
  // A non-standalone node also rejects targets outside its browse path or of another runtime type
  // than the first target.
- if (!settings.o(target.FullPath) || target.GetType()!=itemType)
+ if (!settings.Matches(target.FullPath) || target.GetType()!=itemType)
  return false;
  }
  // Null collections are treated as empty, so a target without sources yields an empty tree.
@@ -223,9 +223,9 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  return;
  }
  }
- if (command is SelectionKind selection)
+ if (command is ContextCommandId selection)
  {
- if (selection==SelectionKind.g)
+ if (selection==ContextCommandId.g)
  {
  CommandServiceRegistry.q1();
  return;
@@ -246,11 +246,11 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  // Commands not handled above fall through to the base editor.
  base.ExecuteCommand(args, command);
  }
- public MenuItem2[] QueryCommands(object context)
+ public DynamicCommandItem[] QueryCommands(object context)
  {
  if (context is ContextKind kind)
  {
- if (kind==ContextKind.x)
+ if (kind==ContextKind.AddCustomShortcuts)
  return CommandServiceRegistry.c1();
  }
  return null;
@@ -268,9 +268,9 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  return CommandServiceRegistry.c_4.b!=NodeMode.e;
  }
  }
- if (command is SelectionKind selection)
+ if (command is ContextCommandId selection)
  {
- if (selection==SelectionKind.g)
+ if (selection==ContextCommandId.g)
  return true;
  }
  if (command is CommandGroup group)
