@@ -730,7 +730,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         // A null func selects every open entry. The ToArray snapshot is needed because saving can
         // change the open documents while the loop runs.
-        foreach (var pair in documentTracker.OpenDocuments.Select(entry => new ContextItemPair<ItemOpener.DocumentEntry, AnalysisResult>(entry, GetNodeById(entry.ItemId, false)))
+        foreach (var pair in documentTracker.OpenDocuments.Select(entry => new { Context = entry, Item = GetNodeById(entry.ItemId, false) })
             .Where(candidate => func == null || (candidate.Item != null && func(candidate.Item))).ToArray())
         {
             // Entries without a document cookie are skipped.
