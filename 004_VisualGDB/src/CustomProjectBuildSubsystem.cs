@@ -81,6 +81,11 @@ internal class CustomProjectBuildSubsystem : BuildSettingsProvider, IBuildSettin
 		return null;
 	}
 
+	/// <summary>
+	/// The user's own commands build a custom project, so there are no flags to take over.
+	/// </summary>
+	public ConfigurationExport GetToolFlagsInfo() => throw new NotSupportedException("Cannot convert a custom-build configuration: its build flags are not known");
+
 	public void OnBuildCompleted(object sender, BuildEventArgs e, ProjectBuildInfo info)
 	{
 	}

@@ -1,5 +1,5 @@
 using ZalmeZa.CodeModel;
-using VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
+using static VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
 using VisualGDB.CMakeClient;
 using FileNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode;
 using FilterDefinition = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FilterDefinition;

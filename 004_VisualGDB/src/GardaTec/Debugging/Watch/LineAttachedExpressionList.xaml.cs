@@ -3,7 +3,7 @@ using System.Windows.Controls;
 
 using Dravidor.GUI.Portable.Common;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
-using Dravidor.GUI.Portable.Controls.HyperGrid.HyperListBox;
+using static Dravidor.GUI.Portable.Controls.HyperGrid.HyperListBox;
 using Dravidor.GUI.Portable.Controls.HyperGrid.Tables;
 using Dravidor.GUI.Portable.Controls.Trees;
 using Dravidor.GUI.Portable.PropertyPages;
