@@ -137,7 +137,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     /// dispose it only after the file operation has run. It returns null when there is no tracker,
     /// no files, or an error other than a cancel.
     /// </summary>
-    private IDisposable BeginSccOperation(SccRequest request)
+    private IDisposable BeginSccOperation(OperationWithCustomAutosave request)
     {
         try
         {
@@ -145,32 +145,32 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             if (tracker == null)
                 return null;
 
-            if (request.f == null || request.f.Length == 0)
+            if (request.Files == null || request.Files.Length == 0)
                 return null;
 
-            int fileCount = request.f.Length;
+            int fileCount = request.Files.Length;
 
             // Parent directories are reported before the file query, so source control sees the
             // folder before its files.
-            foreach (string item in request.f)
+            foreach (string item in request.Files)
                 ReportDirectoryToScc(item, tracker);
 
-            switch (request.d)
+            switch (request.Operation)
             {
-                case SccFileOperation.Add:
+                case FileOperationKind.Add:
                     {
                         VSQUERYADDFILERESULTS[] array = new VSQUERYADDFILERESULTS[1];
                         // Only the first file's result is checked, even when several files are
                         // queried.
-                        if (ErrorHandler.Failed(tracker.OnQueryAddFiles(this, fileCount, request.f, new VSQUERYADDFILEFLAGS[fileCount], array, null)) || array[0] != 0)
+                        if (ErrorHandler.Failed(tracker.OnQueryAddFiles(this, fileCount, request.Files, new VSQUERYADDFILEFLAGS[fileCount], array, null)) || array[0] != 0)
                             throw new OperationCanceledException("Source Control Logic does not allow adding this file");
 
-                        return new ActionScope(() => tracker.OnAfterAddFiles(this, fileCount, request.f));
+                        return new ActionDisposable(() => tracker.OnAfterAddFiles(this, fileCount, request.Files));
                     }
-                case SccFileOperation.Rename:
+                case FileOperationKind.Rename:
                     {
                         int pfRenameCanRename;
-                        if (ErrorHandler.Failed(tracker.OnQueryRenameFile(this, request.a(), request.b, VSRENAMEFILEFLAGS.VSRENAMEFILEFLAGS_NoFlags, out pfRenameCanRename)) || pfRenameCanRename == 0)
+                        if (ErrorHandler.Failed(tracker.OnQueryRenameFile(this, request.OldFile(), request.NewFile, VSRENAMEFILEFLAGS.VSRENAMEFILEFLAGS_NoFlags, out pfRenameCanRename)) || pfRenameCanRename == 0)
                         {
                             // The user may go on with a rename that source control rejected.
                             // Choosing to ignore further errors is saved in the settings, so later
@@ -178,7 +178,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                             if (!AppHost.ActionRunner.Settings.Common.Other.IgnoreSourceControlRenamingErrors)
                             {
                                 var ignoreFurtherErrors = false;
-                                if (!ErrorReporter.ShowError("Visual Studio's Source Control logic rejected renaming of " + Path.GetFileName(request.a()) + ". Do you want to proceed renaming it anyway?", "Ignore further source control errors", ref ignoreFurtherErrors, CommonMessageBoxImageType.Warning))
+                                if (!Dialogs2.ConfirmWithCheckBox("Visual Studio's Source Control logic rejected renaming of " + Path.GetFileName(request.OldFile()) + ". Do you want to proceed renaming it anyway?", "Ignore further source control errors", ref ignoreFurtherErrors, CommonMessageBoxImageType.Warning))
                                     throw new OperationCanceledException("Source Control Logic does not allow renaming this file");
 
                                 if (ignoreFurtherErrors)
@@ -189,15 +189,15 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                             }
                         }
 
-                        return new ActionScope(() => tracker.OnAfterRenameFile(this, request.a(), request.b, VSRENAMEFILEFLAGS.VSRENAMEFILEFLAGS_NoFlags));
+                        return new ActionDisposable(() => tracker.OnAfterRenameFile(this, request.OldFile(), request.NewFile, VSRENAMEFILEFLAGS.VSRENAMEFILEFLAGS_NoFlags));
                     }
-                case SccFileOperation.Remove:
+                case FileOperationKind.Remove:
                     {
                         VSQUERYREMOVEFILERESULTS[] array2 = new VSQUERYREMOVEFILERESULTS[1];
-                        if (ErrorHandler.Failed(tracker.OnQueryRemoveFiles(this, fileCount, request.f, new VSQUERYREMOVEFILEFLAGS[fileCount], array2, null)) || array2[0] != 0)
+                        if (ErrorHandler.Failed(tracker.OnQueryRemoveFiles(this, fileCount, request.Files, new VSQUERYREMOVEFILEFLAGS[fileCount], array2, null)) || array2[0] != 0)
                             throw new OperationCanceledException("Source Control Logic does not allow removing this file");
 
-                        return new ActionScope(() => tracker.OnAfterRemoveFiles(this, fileCount, request.f, new VSREMOVEFILEFLAGS[fileCount]));
+                        return new ActionDisposable(() => tracker.OnAfterRemoveFiles(this, fileCount, request.Files, new VSREMOVEFILEFLAGS[fileCount]));
                     }
             }
         }
@@ -271,7 +271,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         VSSOLNBUILDUPDATEFLAGS vSSOLNBUILDUPDATEFLAGS = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_NONE;
         switch (request.b)
         {
-            case VirtualProjectBuildType.Compile:
+            case VirtualProjectBuildType.Build:
                 vSSOLNBUILDUPDATEFLAGS = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_BUILD;
                 break;
             case VirtualProjectBuildType.Clean:
@@ -320,7 +320,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         // Only remote files get tasks here. Returning false tells the caller the message was not
         // handled.
-        if (!IsRemotePath(message.l.c.FullPath))
+        if (!IsRemotePath(message.Location.sFile))
             return false;
 
         if (errorTaskProvider == null)
@@ -414,7 +414,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                 return 0;
             }
 
-            if (BusinessObject.t2()?.r(pszMkDocument) ?? false)
+            if (BusinessObject.t2()?.Handles(pszMkDocument) ?? false)
             {
                 pfFound = 1;
                 pitemid = GetOrAddItemId(new DocumentRef(pszMkDocument, DocumentKind.Remote));
@@ -448,7 +448,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         // Tries the project item first, then the bare document reference. E_INVALIDARG when
         // neither has a path.
-        return (pbstrMkDocument = GetNodeById(itemid, false)?.GetCanonicalName().d) != null || (pbstrMkDocument = r(itemid).d) != null ? 0 : -2147024809;
+        return (pbstrMkDocument = GetNodeById(itemid, false)?.GetCanonicalName().Path) != null || (pbstrMkDocument = GetItemName(itemid).Path) != null ? 0 : -2147024809;
     }
 
     public int OpenItem(uint itemid, ref Guid LOGICAL_VIEW, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
@@ -461,7 +461,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         AnalysisResult zi = GetNodeById(itemId, false);
         if (zi == null)
         {
-            DocumentRef document = r(itemId);
+            DocumentRef document = GetItemName(itemId);
             if (document.Path != null)
             {
                 ppWindowFrame = documentTracker.OpenDocument(new HierarchyNode2(this, itemId), document, showBehavior, false, LOGICAL_VIEW, find);
@@ -575,15 +575,15 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         return 0;
     }
 
-    public bool IsPersistent => (BusinessObject as lw1)?.b_6() ?? false;
+    public bool IsPersistent => (BusinessObject as IVirtualProjectPathLoader)?.IsDirty() ?? false;
 
     public override IRemoteFileAccessManager RemoteFileAccessManager => BusinessObject.t2();
 
-    public string SolutionFilePath => AppHost.q(GetSolutionFilePath);
+    public string SolutionFilePath => AppHost.Invoke<string>(GetSolutionFilePath);
 
     int IPersistFileFormat.IsDirty(out int pfIsDirty)
     {
-        // Dirty state simply mirrors IsPersistent. A project that is not lw1 is never reported as
+        // Dirty state simply mirrors IsPersistent. A project that is not an IVirtualProjectPathLoader is never reported as
         // dirty.
         pfIsDirty = (IsPersistent ? 1 : 0);
         return 0;
@@ -599,8 +599,8 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     /// </summary>
     public int Load(string pszFilename, uint grfMode, int fReadOnly)
     {
-        var lw1 = BusinessObject as lw1;
-        lw1?.d_4_2(pszFilename);
+        var loader = BusinessObject as IVirtualProjectPathLoader;
+        loader?.PrepareToLoadFile(pszFilename);
         // Source control registration needs the SCC data loaded from the file, so it must follow
         // the load call.
         RegisterWithSourceControl();
@@ -609,7 +609,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
     private void RegisterWithSourceControl()
     {
-        SccInformation sccInfo = (BusinessObject as bf2)?.f_6_2_2_2_2();
+        SccInformation sccInfo = (BusinessObject as ISourceControlledProject)?.GetSccInformation();
         // Registers at most once per instance. The flag is set only after RegisterSccProject
         // succeeds, so a failed attempt can be retried.
         if (sccInfo == null || sccRegistered)
@@ -636,11 +636,11 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     //真正的保存方法
     public int Save(string pszFilename, int fRemember, uint nFormatIndex)
     {
-        lw1 lw1 = BusinessObject as lw1;
-        if (lw1 == null)
+        IVirtualProjectPathLoader loader = BusinessObject as IVirtualProjectPathLoader;
+        if (loader == null)
             return ResultNotImplemented;
 
-        lw1.e_4(pszFilename, fRemember != 0);
+        loader.Save(pszFilename, fRemember != 0);
         return 0;
     }
 
@@ -665,14 +665,14 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     public int RemoveItem(uint grfFlags, uint itemid, out int Cancel)
     {
         Cancel = 0;
-        return ProjectHierarchy.b2;
+        return ResultFailure;
     }
 
     public int ReopenItem(uint itemid, ref Guid rguidEditorType, string pszPhysicalView, ref Guid rguidLogicalView, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
     {
         if (itemid == RootItemId)
         {
-            x1(BusinessObject.y(), 0u, ref rguidEditorType, pszPhysicalView, ref rguidLogicalView, punkDocDataExisting, out ppWindowFrame);
+            OpenDocumentEditor(BusinessObject.y(), 0u, ref rguidEditorType, pszPhysicalView, ref rguidLogicalView, punkDocDataExisting, out ppWindowFrame);
             return 0;
         }
 
@@ -721,7 +721,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         // after the read.
         using (AppHost.TemporaryFile r2 = AppHost.CreateTemporaryFile())
         {
-            RemoteFileAccessManager.i(document.Path, r2.Path);
+            RemoteFileAccessManager.DownloadFile(document.Path, r2.Path);
             return File.ReadAllText(r2.Path);
         }
     }
@@ -730,7 +730,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         // A null func selects every open entry. The ToArray snapshot is needed because saving can
         // change the open documents while the loop runs.
-        foreach (var pair in documentTracker.OpenDocuments.Select(entry => new ContextItemPair<ItemOpener.DocumentEntry, AnalysisResult>(entry, GetNodeById(entry.ItemId, false)))
+        foreach (var pair in documentTracker.OpenDocuments.Select(entry => new { Context = entry, Item = GetNodeById(entry.ItemId, false) })
             .Where(candidate => func == null || (candidate.Item != null && func(candidate.Item))).ToArray())
         {
             // Entries without a document cookie are skipped.
@@ -796,7 +796,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         if (manager == null)
             return VsStateIcon.STATEICON_NOSTATEICON;
 
-        DocumentRef file = i2.e_4();
+        DocumentRef file = i2.GetCanonicalName();
         // Only local files get source-control glyphs. Remote files always show no state icon.
         if (file.Kind != DocumentKind.Local)
             return VsStateIcon.STATEICON_NOSTATEICON;
@@ -815,7 +815,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     public int SetSccLocation(string pszProjectName, string pszAuxProjPath, string pszLocalPath, string pszProvider)
     {
         Diagnostics2.Log.Info("SetSccLocation(" + pszProjectName + ", " + pszAuxProjPath + ", " + pszLocalPath + ", " + pszProvider + ")");
-        bf2 sccProject = BusinessObject as bf2;
+        ISourceControlledProject sccProject = BusinessObject as ISourceControlledProject;
         if (sccProject != null)
         {
             SccInformation sccInfo = new SccInformation
@@ -825,7 +825,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
                 LocalPath = pszLocalPath,
                 Provider = pszProvider
             };
-            sccProject.e_6_2_2_2_2(sccInfo);
+            sccProject.SetSccInformation(sccInfo);
         }
 
         return 0;
@@ -860,12 +860,12 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         if (name == null)
         {
             item = 0;
-            return ProjectHierarchy.b2;
+            return ResultFailure;
         }
 
         // An existing item wins. Otherwise an item is created on demand, unless creation is
         // suspended.
-        item = j(name);
+        item = GetItemIdByPath(name);
         if (item != 0)
             return 0;
 
@@ -874,12 +874,12 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             bool isRemote = IsRemotePath(name);
             // Local paths are always accepted. Remote paths are accepted only if the remote access
             // manager recognises them.
-            if (!isRemote || (BusinessObject.t2()?.r(name) ?? false))
+            if (!isRemote || (BusinessObject.t2()?.Handles(name) ?? false))
                 item = GetOrAddItemId(new DocumentRef(name, isRemote ? DocumentKind.Remote : DocumentKind.Local));
         }
 
         if (item == 0)
-            return ProjectHierarchy.b2;
+            return ResultFailure;
 
         return 0;
     }
@@ -903,7 +903,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     {
         // A transfer to the same path of an item the project already knows is a no-op. Every other
         // transfer is unsupported.
-        if (pszOldMkDocument == pszNewMkDocument && j(pszOldMkDocument) != 0u)
+        if (pszOldMkDocument == pszNewMkDocument && GetItemIdByPath(pszOldMkDocument) != 0u)
             return 0;
 
         Diagnostics2.Log.Info("Unsupported TransferItem(" + pszOldMkDocument + " => " + pszNewMkDocument + ")");
@@ -1022,7 +1022,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
             this.project = project;
         }
 
-        public PageSource PageSource => ((ProjectHierarchy)this.project).k2?.a;
+        public BrowseNode PageSource => this.project.RootHierarchyItem?.PageSource;
     }
 
     private class StatusBarElement : IVsUIWpfElement, IVsUIElement, IDisposable
@@ -1136,16 +1136,16 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         {
             this.project = project;
             this.message = message;
-            base.Text = message.d;
-            base.Line = message.l.a.Line;
-            base.Document = message.l.c.FullPath;
+            base.Text = message.Message;
+            base.Line = message.Location.Line;
+            base.Document = message.Location.sFile;
             base.IsTextEditable = false;
             base.IsCheckedEditable = false;
             base.CanDelete = false;
             base.Category = TaskCategory.BuildCompile;
             // Messages other than errors and warnings keep the default priority, and their
             // category field keeps its default value.
-            switch (message.e)
+            switch (message.Type)
             {
                 case ParsedBuildMessageType.Error:
                     base.Priority = TaskPriority.High;
@@ -1160,10 +1160,10 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
 
         protected override void OnNavigate(EventArgs e)
         {
-            DocumentOpener.OpenDocumentAtSpan(project.serviceProvider, message.l.c.FullPath, new TextSpan
+            DocumentOpener.OpenDocumentAtSpan(project.serviceProvider, message.Location.sFile, new TextSpan
             {
-                iStartLine = message.l.a.Line,
-                iEndLine = message.l.a.Line
+                iStartLine = message.Location.Line,
+                iEndLine = message.Location.Line
             });
         }
 
