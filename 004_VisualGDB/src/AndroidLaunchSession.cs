@@ -578,7 +578,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 					HyperlinkTarget = "http://tools.example/KB/runas"
 				})
 				{
-					AppHost.ShowWaitDialog(launcherWait);
+					AppHost.WaitFor(launcherWait);
 				}
 				launchResult.Session.Close();
 				if (launchResult.Session.controlClient == null)
@@ -623,7 +623,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 				startupWait.TimeLimit = (settings.UseLLDB ? 5000 : 0);
 				using (ConditionWaitContext conditionWaitContext = startupWait)
 				{
-					AppHost.ShowWaitDialog(conditionWaitContext);
+					AppHost.WaitFor(conditionWaitContext);
 				}
 				if (settings.AdditionalGDBServerStartupDelay != 0)
 				{
@@ -633,7 +633,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 					delayWait.TimeLimit = settings.AdditionalGDBServerStartupDelay;
 					using (ConditionWaitContext conditionWaitContext2 = delayWait)
 					{
-						AppHost.ShowWaitDialog(conditionWaitContext2);
+						AppHost.WaitFor(conditionWaitContext2);
 					}
 				}
 			}

@@ -233,19 +233,20 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
   {
     AppendLogLine(action.ToString(), OutputLineType.Info);
 
-    // With a label, the delay is shown as a progress operation that also ends on abort. If that
-    // operation reports true, the sleep below is skipped.
+    // With a label, the delay is a wait that ends after the delay or on abort, and the sleep below
+    // is skipped.
     if(!string.IsNullOrEmpty(action.Label))
     {
-      var pr = AppHost.ActionRunner.f1_2()?.h3;
       using(var ctx = new VisualGDB.Common_GUI.WPF.ConditionWaitContext
       {
         Text = action.Label,
         TimeLimit = action.DelayTimeInMilliseconds,
         IsCompleted = IsProgressStop,
       })
-        if(pr?.RunIndefiniteProgressOp(ctx) ?? false)
-          return;
+      {
+        AppHost.WaitFor(ctx);
+        return;
+      }
     }
 
     // Waiting on the abort event lets a cancel end the delay early. Without such an event the full
@@ -376,7 +377,7 @@ internal class ProcessSignals : ActionRunnerBase, IDisposable
     {
       RunOptions.Flags psf = RunOptions.Flags.UseJobObject | RunOptions.Flags.NoWindow;
 
-      var psr = new RunOptions(action, receiver, _operationAbortedEvent == null ? null : ProjectContext4.s(true), psf, null);
+      var psr = new RunOptions(action, receiver, _operationAbortedEvent == null ? null : ProjectContext4.CreateSessionLogPath(true), psf, null);
 
       if((flags & CommandFlags.ElevateOnlyIfNeeded) == CommandFlags.ElevateOnlyIfNeeded)
         psr.ElevateIfNeeded();

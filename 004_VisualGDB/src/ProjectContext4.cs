@@ -94,6 +94,18 @@ public abstract class ProjectContext4 : IDisposable
 		return result;
 	}
 
+	/// <summary>
+	/// A new file for the log of one launched process, in the Logs folder under the local application
+	/// data (the folder is made when createDirectory is set). The name holds the time it was made.
+	/// </summary>
+	public static string CreateSessionLogPath(bool createDirectory)
+	{
+		string dir = Path.Combine(AppHost.LocalAppDataDirectory, "VisualGDB", "Logs");
+		if (createDirectory)
+			Directory.CreateDirectory(dir);
+		return Path.Combine(dir, string.Format("{0:yyyyMMdd-HHmmss}-{1}.log", DateTime.Now, Guid.NewGuid().ToString("N").Substring(0, 8)));
+	}
+
 	static XmlSerializer _Serializer;
 
 	static _Ty Clone<_Ty>(_Ty obj) where _Ty : class
