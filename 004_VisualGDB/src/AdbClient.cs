@@ -84,7 +84,7 @@ internal class AdbClient
 			handler += (sender, line) => progressPresenter(line, OutputLineType.Raw);
 
 		CurrentProcess = new CapturedProcess(AdbPath, args, Path.GetDirectoryName(AdbPath), null, handler, false);
-		AppHost.Trace("VisualGDB: " + AdbPath + " " + args);
+		Diagnostics2.Log.Info("VisualGDB: " + AdbPath + " " + args);
 
 		var result = new CommandResult();
 		result.StandardOutput = CurrentProcess.RunToCompletion(true, false);
@@ -165,7 +165,7 @@ internal class AdbClient
 			case 1:
 				return null;
 			default:
-				AppHost.ActionRunner.ReportWarning("Warning: VisualGDB cannot connect to Android emulator and query the names of running virtual devices. Please restart all virtual devices and try again.");
+				Dialogs2.ShowWarning("Warning: VisualGDB cannot connect to Android emulator and query the names of running virtual devices. Please restart all virtual devices and try again.");
 				return null;
 		}
 	}
@@ -362,7 +362,7 @@ internal class AdbClient
 
 	public RunOptions StartLogcat(ILineListener listener, Device device)
 	{
-		var window = listener as LogcatWindow;
+		var window = listener as LogcatControl;
 		if (window != null)
 		{
 			// A logcat window that is already showing this device is left alone, and null is
@@ -373,7 +373,7 @@ internal class AdbClient
 			// This branch shows that device must not be null, because Serial is read without a
 			// check.
 			RunOptions process = new LogcatProcess(AdbPath, device.Serial, listener);
-			window.ActiveProcess = process;
+			window.Session = process;
 			window.CurrentDevice = device;
 			process.Start();
 			return process;
@@ -520,7 +520,7 @@ internal class AdbClient
             return false;
         foreach (string v in res)
         {
-            if (v == targetName || PathUtilities.File(v) == targetName)
+            if (v == targetName || v.TrimEnd('\r') == targetName)
                 return true;
         }
 
@@ -533,7 +533,7 @@ internal class AdbClient
 		if (output == null)
 			return null;
 
-		return ArrayComparer.ConvertAll<string, string>(output, v => PathUtilities.File(v));
+		return Array.ConvertAll<string, string>(output, v => v.TrimEnd('\r'));
 	}
 
     public bool ChangeMode(string remoteFile, string permissions)
@@ -558,7 +558,7 @@ internal class AdbClient
 		return Execute(cmd, SelectedDevice);
 	}
 
-	public ProcessHandle StartGdbServer(string gdbServerPath, int port, string gdbServerParameters, string runAs, out ProcessHandle platformProcess, bool forceRootAccess = false, bool isLldb = false)
+	public AsyncTool StartGdbServer(string gdbServerPath, int port, string gdbServerParameters, string runAs, out AsyncTool platformProcess, bool forceRootAccess = false, bool isLldb = false)
 	{
 		string suffix = "{0}";
 		string suffix2 = "{0}";
@@ -594,7 +594,7 @@ internal class AdbClient
     /// Otherwise only the first command gets the elevated context. Double quotes become single
     /// quotes so they don't clash with the quotes around sh -c.
     /// </summary>
-    ProcessHandle MakeAdbCommand(string suffix, string suffix2, string prog)
+    AsyncTool MakeAdbCommand(string suffix, string suffix2, string prog)
     {
         string className;
         if (prog.Contains("&&") || prog.Contains("||") || prog.Contains(";"))
@@ -607,14 +607,15 @@ internal class AdbClient
         if (SelectedDevice != null)
             prog = "-s " + SelectedDevice.Serial + " " + prog;
 
-        AppHost.Trace("VisualGDB: " + this.AdbPath + " " + prog);
+        Diagnostics2.Log.Info("VisualGDB: " + this.AdbPath + " " + prog);
 
-        return new ProcessHandle(new ProcessStartInfo(this.AdbPath, prog), true, "Android gdbserver", false);
+        bool startupError;
+        return new AsyncTool(new CommandLineAction { Command = this.AdbPath, Arguments = prog }, "Android gdbserver", null, false, out startupError, true, true, null);
     }
 
 	public bool RunInEnvironment(string command, string args, string workingDir, ModifiedEnvirionment environment, string deviceSerial, OutputLineHandler progressPresenter = null)
 	{
-		var device = AdbDeviceFinder.GetBySerial(deviceSerial);
+		var device = AndroidLauncher.FindDeviceBySerial(deviceSerial);
 
 		string cmdExec = string.Format("{0} {1}", command, args);
 		if (!string.IsNullOrEmpty(workingDir))
@@ -645,7 +646,7 @@ internal class AdbClient
 			string marker = PathUtil2.ToFullPath(remoteFileName) + " -> ";
 			foreach (var line in lsRes.StandardOutput)
 			{
-				var txt = PathUtilities.File(line);
+				var txt = line.TrimEnd('\r');
 				var pos = txt.IndexOf(marker);
 				if (pos != -1)
 				{
@@ -688,7 +689,7 @@ internal class AdbClient
 
 	public bool PushFiles(List<FileMapping> files, string localBase, string remoteBase, string deviceSerial, OutputLineHandler progressPresenter = null)
 	{
-		var device = AdbDeviceFinder.GetBySerial(deviceSerial);
+		var device = AndroidLauncher.FindDeviceBySerial(deviceSerial);
 		bool ok = true;
 		foreach (var file in files)
 		{
@@ -735,7 +736,7 @@ internal class AdbClient
 		var prefix = "package:";
 		foreach (var line in res)
 		{
-			var trimmed = PathUtilities.File(line).Trim();
+			var trimmed = line.TrimEnd('\r').Trim();
 			if (line.StartsWith(prefix))
 			{
 				// Lines have the form "package:<apk path>=<package name>". The last '=' splits
@@ -773,7 +774,7 @@ internal class AdbClient
 
 		public static DeviceSession Open(string id = null)
 		{
-			var dev = AdbDeviceFinder.Find(null, id);
+			var dev = AndroidLauncher.FindDeviceBySerial(id);
 			if (dev != null)
 				return new DeviceSession(dev);
 			return null;
