@@ -248,7 +248,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 
 	private GdbSession2 Launch(LaunchDiagnostics.Report report, ref GdbServerSession serverSession)
 	{
-		AppHost.LogStatus("Launching Android project...");
+		Diagnostics2.Log.Info("Launching Android project...");
 		// A pending attach forces startup debugging and a relaunch of an already running app. The
 		// relaunch decision is written into the settings object itself.
 		bool flag = AppHost.ActionRunner.Settings.Android.Debug.DebugAppStartup || (Context.PendingAttach != null);
@@ -265,7 +265,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		// but not the startup activity.
 		if (androidQuickDebugPreset != null)
 		{
-			AppHost.LogStatus("Reading settings from a custom debug preset....");
+			Diagnostics2.Log.Info("Reading settings from a custom debug preset....");
 			launcher = new AndroidLauncher((AndroidQuickDebugPreset)settings.CustomDebugPreset, settings);
 			flag = androidQuickDebugPreset.DebugStartup;
 			flag2 = androidQuickDebugPreset.SkipDeployment;
@@ -273,12 +273,12 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		}
 		else if (settingsFileName == null && (!string.IsNullOrEmpty(projectPath)))
 		{
-			AppHost.LogStatus("Building settings from a vs-android project in " + projectPath + "...");
+			Diagnostics2.Log.Info("Building settings from a vs-android project in " + projectPath + "...");
 			launcher = new AndroidLauncher((object)null, Path.GetDirectoryName(projectPath));
 		}
 		else
 		{
-			AppHost.LogStatus("Using settings from a VisualGDB project settings file " + settingsFileName + "...");
+			Diagnostics2.Log.Info("Using settings from a VisualGDB project settings file " + settingsFileName + "...");
 			launcher = new AndroidLauncher(Context, !string.IsNullOrEmpty(standaloneExecutable));
 		}
 		// This must run before PrepareForDebugging or Deploy, because the tracker acts through the
@@ -470,18 +470,18 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		if (string.IsNullOrEmpty(action.Command))
 		{
 			string ndkGdb = QueryNdkGdb(launchResult.Abi);
-			AppHost.LogStatus("Looking up GDB...");
+			Diagnostics2.Log.Info("Looking up GDB...");
 			if (!string.IsNullOrEmpty(settings.ToolchainWithGDB))
 			{
-				AppHost.LogStatus("    Toolchain specified in project settings: " + settings.ToolchainWithGDB);
+				Diagnostics2.Log.Info("    Toolchain specified in project settings: " + settings.ToolchainWithGDB);
 			}
 			else if (preset != null && !string.IsNullOrEmpty(preset.ToolchainWithGDB))
 			{
-				AppHost.LogStatus("    Toolchain specified in preset settings: " + preset.ToolchainWithGDB);
+				Diagnostics2.Log.Info("    Toolchain specified in preset settings: " + preset.ToolchainWithGDB);
 			}
 			if (!string.IsNullOrEmpty(ndkGdb))
 			{
-				AppHost.LogStatus("    GDB reported by ndk-build: " + ndkGdb);
+				Diagnostics2.Log.Info("    GDB reported by ndk-build: " + ndkGdb);
 			}
 			ToolchainIndex toolchainIndex = new ToolchainIndex(AppHost.ActionRunner.Settings.Android.Tools.NDKPath);
 			string toolchainName = ((preset != null && !string.IsNullOrEmpty(preset.ToolchainWithGDB)) ? preset.ToolchainWithGDB : settings.ToolchainWithGDB);
@@ -493,7 +493,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 			}
 			else
 			{
-				AppHost.LogStatus("Found toolchain: " + toolchainDirectory);
+				Diagnostics2.Log.Info("Found toolchain: " + toolchainDirectory);
 				string gdbDirectory = null;
 				if (!string.IsNullOrEmpty(toolchainDirectory))
 				{
@@ -522,7 +522,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 					report.Errors.Add("**** " + ex.Message + " ****");
 					return null;
 				}
-				AppHost.LogStatus("Found GDB: " + action.Command);
+				Diagnostics2.Log.Info("Found GDB: " + action.Command);
 			}
 		}
 		if (launchResult.GdbSetupPath == null)

@@ -16,6 +16,9 @@ using VisualGDB;
 using VisualGDB.Add_In;
 using VisualGDB.Android;
 using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.Backend.Subsystems.Build;
+using AppProcessExecutableType = VisualGDB.Backend.Subsystems.Debugging.AppProcessExecutableType;
 
 internal class AndroidLauncher
 {
@@ -157,9 +160,9 @@ internal class AndroidLauncher
             if (d.Exception != null)
             {
                 if (d.IsEmulator)
-                    progress.progressReporter.QueueGUIAction(() => Dialogs2.o("Failed to retrieve device information for " + d.DisplayName + ". " + d.Exception.Message + ". Please ensure that your firewall is not blocking the port used by Android emulator."));
+                    ((IGuiThreadInvoker)progress.progressReporter).QueueGUIAction(() => Dialogs2.ShowWarning("Failed to retrieve device information for " + d.DisplayName + ". " + d.Exception.Message + ". Please ensure that your firewall is not blocking the port used by Android emulator."));
                 else
-                    progress.progressReporter.QueueGUIAction(() => Dialogs2.o("Failed to retrieve device information for " + d.DisplayName + ". " + d.Exception.Message + "."));
+                    ((IGuiThreadInvoker)progress.progressReporter).QueueGUIAction(() => Dialogs2.ShowWarning("Failed to retrieve device information for " + d.DisplayName + ". " + d.Exception.Message + "."));
             }
         }
 
@@ -184,7 +187,7 @@ internal class AndroidLauncher
         }
 
         bool newSetting = false;
-        AdbClient.Device chosen = progress.progressReporter.InvokeGUIAction(() => DeviceChooser.o(devices, out newSetting, project != null));
+        AdbClient.Device chosen = ((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => DeviceChooser.o(devices, out newSetting, project != null));
         if (chosen == null)
             throw new OperationCanceledException();
 
@@ -294,7 +297,7 @@ internal class AndroidLauncher
             else
             {
                 if (apkFilesToInstall.Count == 0)
-                    throw new g31("No APK files were found in the binary directory. Please build the project first.");
+                    throw new DebugSessionException("No APK files were found in the binary directory. Please build the project first.");
 
                 bool callback = true;
                 if (isDebugGradleBuild == TriState.True)
@@ -342,7 +345,7 @@ internal class AndroidLauncher
                     }
                 }
                 if (callback)
-                    apkName = progress.progressReporter.InvokeGUIAction(() => SelectApkForm.SelectApk(apkFilesToInstall));
+                    apkName = ((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => SelectApkForm.SelectApk(apkFilesToInstall));
             }
 
             if (apkName == null)
@@ -380,7 +383,7 @@ internal class AndroidLauncher
         // user declines, the certificate message below is thrown.
         if (error == "INSTALL_PARSE_FAILED_INCONSISTENT_CERTIFICATES")
         {
-            if (ignoreDuplicateSignatures || progress.progressReporter.InvokeGUIAction(() => Dialogs2.f("A package with the same name and a different certificate is already installed. Do you want VisualGDB to try removing the previous instance?")))
+            if (ignoreDuplicateSignatures || ((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => Dialogs2.AskYesNo("A package with the same name and a different certificate is already installed. Do you want VisualGDB to try removing the previous instance?")))
             {
                 if (!progress.device.Uninstall(_APKFile.j))
                     throw new Exception("APK Uninstallation failed");
@@ -389,9 +392,9 @@ internal class AndroidLauncher
             }
         }
         if (error == "INSTALL_FAILED_OLDER_SDK")
-            throw new g31("Cannot install the app. The Android version on your device/simulator is too old. Please select a different device/simulator.");
+            throw new DebugSessionException("Cannot install the app. The Android version on your device/simulator is too old. Please select a different device/simulator.");
         if (error == "INSTALL_PARSE_FAILED_INCONSISTENT_CERTIFICATES")
-            throw new g31("A package with the same name and a different certificate is already installed. Please remove the app from the device first.");
+            throw new DebugSessionException("A package with the same name and a different certificate is already installed. Please remove the app from the device first.");
         throw new Exception("APK Installation failed (" + error + ")");
     }
 
@@ -568,7 +571,7 @@ internal class AndroidLauncher
         // Non-debuggable packages are refused unless the caller allows them. Launcher mode
         // additionally needs the INTERNET permission.
         if (!_APKFile.m && !options.AllowNonDebuggable)
-            throw new g31("The AndroidManifest.xml file does not contain the \"debuggable\" attribute");
+            throw new DebugSessionException("The AndroidManifest.xml file does not contain the \"debuggable\" attribute");
 
         if (options.UseLauncher && !_APKFile.b("android.permission.INTERNET"))
             throw new Exception("The AndroidManifest.xml is missing the 'android.permission.INTERNET' permission required to launch gdbserver.");
@@ -633,7 +636,7 @@ internal class AndroidLauncher
                     continue;
                 }
 
-                DialogResult result = progress.progressReporter.InvokeGUIAction(() => MessageBox.Show("Failed to kill the following Android processes:\r\n" + string.Join("\r\n", ArrayComparer.SelectWhereToArray<AdbClient.ProcessInfo, string>(failedProcesses, p => string.Format("\t[{0}] {1}", p.ProcessId, p.Name), null)) + "\r\nIf nothing helps, please restart your device.", "VisualGDB", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Hand));
+                DialogResult result = ((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => MessageBox.Show("Failed to kill the following Android processes:\r\n" + string.Join("\r\n", ArrayComparer.SelectWhereToArray<AdbClient.ProcessInfo, string>(failedProcesses, p => string.Format("\t[{0}] {1}", p.ProcessId, p.Name), null)) + "\r\nIf nothing helps, please restart your device.", "VisualGDB", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Hand));
                 if (result == DialogResult.Abort)
                     throw new OperationCanceledException();
                 if (result == DialogResult.Retry)
@@ -712,12 +715,12 @@ internal class AndroidLauncher
             else
             {
                 bool requiresRunAs;
-                workaroundMode = _DetectLinkerWorkaround(progress.progressReporter, abi, sdkVersion, options.AbiResolver == null ? null : options.AbiResolver(abi), out requiresRunAs);
+                workaroundMode = _DetectLinkerWorkaround((IGuiThreadInvoker)progress.progressReporter, abi, sdkVersion, options.AbiResolver == null ? null : options.AbiResolver(abi), out requiresRunAs);
                 // Answering yes opens the help topic and cancels. Answering no continues without
                 // the run-as workaround.
                 if (requiresRunAs && !options.UseLauncher)
                 {
-                    if (progress.progressReporter.InvokeGUIAction(() => Dialogs2.o1("The current device requires a 'run-as' workaround that is not enabled in the project settings. Do you want to view instructions on enabling it?")))
+                    if (((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => Dialogs2.AskYesNo("The current device requires a 'run-as' workaround that is not enabled in the project settings. Do you want to view instructions on enabling it?")))
                     {
                         HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.RunAs);
                         throw new OperationCanceledException();
@@ -863,7 +866,7 @@ internal class AndroidLauncher
             if (adb.FileExists(options.CustomExecutable, null))
                 remoteGdbServer = options.CustomExecutable;
             else
-                throw new g31(options.CustomExecutable + " was not found.");
+                throw new DebugSessionException(options.CustomExecutable + " was not found.");
         }
         else if (!adb.FileExists(remoteGdbServer, null) && !adb.FileExists(remoteGdbServer, adb.SelectedDevice.Serial))
         {
@@ -872,7 +875,7 @@ internal class AndroidLauncher
                 if (adb.TryPushFile(localGdbServer, remoteGdbServer))
                 {
                     if (!adb.ChangeMode(remoteGdbServer, "777"))
-                        throw new g31(remoteGdbServer + " was not found and could not be installed manually. Please try deploying it yourself.");
+                        throw new DebugSessionException(remoteGdbServer + " was not found and could not be installed manually. Please try deploying it yourself.");
                 }
                 else
                 {
@@ -882,21 +885,21 @@ internal class AndroidLauncher
                     remoteGdbServer = appDirectory + "/" + gdbServerName;
                     string tempPath = "/data/local/tmp/" + gdbServerName;
                     if (!adb.TryPushFile(localGdbServer, tempPath))
-                        throw new g31("Failed to upload " + remoteGdbServer);
+                        throw new DebugSessionException("Failed to upload " + remoteGdbServer);
                     if (!adb.ChangeMode(tempPath, "777"))
-                        throw new g31(remoteGdbServer + " was not found and could not be installed manually. Please try deploying it yourself.");
+                        throw new DebugSessionException(remoteGdbServer + " was not found and could not be installed manually. Please try deploying it yourself.");
                     // A running instance with the same name is stopped before cp overwrites the
                     // file. The result of killall is not checked, since there may be nothing to
                     // kill.
                     adb.RunInEnvironment("run-as", _APKFile.j + " killall " + gdbServerName, null, null, adb.SelectedDevice.Serial, null);
                     if (!adb.RunInEnvironment("run-as", _APKFile.j + " cp " + tempPath + " " + remoteGdbServer, null, null, adb.SelectedDevice.Serial, null))
-                        throw new g31("Failed to copy " + tempPath + " to " + remoteGdbServer);
+                        throw new DebugSessionException("Failed to copy " + tempPath + " to " + remoteGdbServer);
                 }
             }
             // Final check after any upload attempt. The second lookup passes the package name to
             // FileExists.
             if (!adb.FileExists(remoteGdbServer, null) && !adb.FileExists(remoteGdbServer, _APKFile.j))
-                throw new g31(remoteGdbServer + " not found on device. Please ensure that you are building a debuggable APK package and rebuild it if needed.");
+                throw new DebugSessionException(remoteGdbServer + " not found on device. Please ensure that you are building a debuggable APK package and rebuild it if needed.");
         }
 
         // A port of 0 in the settings means 5039. With LLDB, a second pair 10 higher is forwarded
@@ -942,8 +945,8 @@ internal class AndroidLauncher
         if (targetProcess == null)
         {
             if (string.IsNullOrEmpty(processes.ServiceProcessName))
-                throw new g31(_APKFile.j + " has stopped running or has not initialized properly. Please try debugging the app again.");
-            throw new g31(_APKFile.j + " is not running the :" + processes.ServiceProcessName + " service process. Either start the service, or configure VisualGDB to attach to a different service");
+                throw new DebugSessionException(_APKFile.j + " has stopped running or has not initialized properly. Please try debugging the app again.");
+            throw new DebugSessionException(_APKFile.j + " is not running the :" + processes.ServiceProcessName + " service process. Either start the service, or configure VisualGDB to attach to a different service");
         }
 
         GdbServerLauncherClient launcherClient = null;
@@ -970,9 +973,9 @@ internal class AndroidLauncher
 
         progress.CompleteStage(LaunchStage.StartPortForwarding);
         if (!adb.ForwardTcpPort(localPort, remotePort))
-            throw new g31("Cannot start port forwarding. Please change TCP ports in Android project settings.");
+            throw new DebugSessionException("Cannot start port forwarding. Please change TCP ports in Android project settings.");
         if (options.UseLldb && !adb.ForwardTcpPort(localPort + PortOffset, remotePort + PortOffset))
-            throw new g31("Cannot start port forwarding. Please change TCP ports in Android project settings.");
+            throw new DebugSessionException("Cannot start port forwarding. Please change TCP ports in Android project settings.");
 
         ProcessTarget target = null;
         if (options.ShouldTrackTarget)
@@ -1083,7 +1086,7 @@ internal class AndroidLauncher
     /// </summary>
     private AndroidDebugSubsystemSettings.LinkerWorkaroundMode _DetectLinkerWorkaround(IGuiThreadInvoker gui, string abi, string sdkVersion, string toolchainName, out bool requiresRunAsFix)
     {
-        AppHost.e2("Detecting linker breakpoint workaround for toolchain " + sdkVersion + " on " + _PreferredDevice.DisplayName + "...");
+        Diagnostics2.Log.Info("Detecting linker breakpoint workaround for toolchain " + sdkVersion + " on " + _PreferredDevice.DisplayName + "...");
         DeviceCache cache = new DeviceCache(_PreferredDevice.Serial, abi, sdkVersion);
         DeviceCache.DeviceData.ToolchainRecord record = cache.GetToolchainRecord(toolchainName);
         AndroidPlatformCatalog catalog = new AndroidPlatformCatalog();
@@ -1096,13 +1099,13 @@ internal class AndroidLauncher
                 return AndroidDebugSubsystemSettings.LinkerWorkaroundMode.Disabled;
             }
 
-            if (!gui.InvokeGUIAction(() => Dialogs2.o1("The current device has not been tested with this toolchain (" + (toolchainName ?? "unknown") + "). Do you want to test it now?")))
+            if (!gui.InvokeGUIAction(() => Dialogs2.AskYesNo("The current device has not been tested with this toolchain (" + (toolchainName ?? "unknown") + "). Do you want to test it now?")))
             {
                 requiresRunAsFix = false;
                 return AndroidDebugSubsystemSettings.LinkerWorkaroundMode.Disabled;
             }
 
-            AppHost.e2("Testing toolchain compatibility...");
+            Diagnostics2.Log.Info("Testing toolchain compatibility...");
             ToolchainTests.ToolchainOptions testOptions = default(ToolchainTests.ToolchainOptions);
             testOptions.d = _PreferredDevice;
             testOptions.a = abi;
@@ -1161,7 +1164,7 @@ internal class AndroidLauncher
             {
                 gui.InvokeGUIAction(() =>
                 {
-                    Dialogs2.o("Failed to test the current toolchain with your device. Use Android->Device Compatibility Center to test various toolchains or specify the linker breakpoint workaround manually via VisualGDB Project Properties.");
+                    Dialogs2.ShowWarning("Failed to test the current toolchain with your device. Use Android->Device Compatibility Center to test various toolchains or specify the linker breakpoint workaround manually via VisualGDB Project Properties.");
                     return 0;
                 });
                 requiresRunAsFix = false;
@@ -1238,21 +1241,21 @@ internal class AndroidLauncher
     private void _CheckProjectABI(AdbClient adb, string deviceLibraryDir, bool skipGdbServerSearch, ref string abi, bool useLldb, out string gdbServerPath)
     {
         string libraryDir = _AltLibraryDirectory ?? string.Format("{0}\\libs", _ProjectDir);
-        AppHost.e2("Checking Android project ABI...");
-        AppHost.e2("Device ABI: " + abi);
-        AppHost.e2("Library directory: " + libraryDir);
+        Diagnostics2.Log.Info("Checking Android project ABI...");
+        Diagnostics2.Log.Info("Device ABI: " + abi);
+        Diagnostics2.Log.Info("Library directory: " + libraryDir);
         if (!Directory.Exists(libraryDir))
-            throw new g31(libraryDir + " does not exist!");
+            throw new DebugSessionException(libraryDir + " does not exist!");
         // Example: the device reports "arm64-v8a" but only "libs\arm64" exists, so abi becomes
         // "arm64".
         if (!Directory.Exists(Path.Combine(libraryDir, abi)))
         {
-            AppHost.e2("Missing " + Path.Combine(libraryDir, abi));
+            Diagnostics2.Log.Info("Missing " + Path.Combine(libraryDir, abi));
             foreach (string fallbackAbi in GetAbiFallbacks(abi, false))
             {
                 if (Directory.Exists(Path.Combine(libraryDir, fallbackAbi)))
                 {
-                    AppHost.e2("Substituting " + Path.Combine(libraryDir, fallbackAbi));
+                    Diagnostics2.Log.Info("Substituting " + Path.Combine(libraryDir, fallbackAbi));
                     abi = fallbackAbi;
                     break;
                 }
@@ -1276,7 +1279,7 @@ internal class AndroidLauncher
             foreach (string name in candidateNames)
             {
                 string path = abiDir + "\\" + name;
-                AppHost.e2("Checking for " + path + "...");
+                Diagnostics2.Log.Info("Checking for " + path + "...");
                 if (File.Exists(path))
                 {
                     found = true;
@@ -1293,12 +1296,12 @@ internal class AndroidLauncher
                 {
                     if (Directory.Exists(abiDir))
                         _OfferGDBServerInstallation(abiDir, abi, useLldb);
-                    throw new g31(abiDir + "\\gdbserver does not exist!");
+                    throw new DebugSessionException(abiDir + "\\gdbserver does not exist!");
                 }
                 // Otherwise the NDK copy is used directly. It may be null if the NDK has none for
                 // this ABI.
                 gdbServerPath = LocateGdbServer(abi, useLldb);
-                AppHost.e2("Auto-detected gdbserver/lldb-server path: " + gdbServerPath);
+                Diagnostics2.Log.Info("Auto-detected gdbserver/lldb-server path: " + gdbServerPath);
             }
         }
 
@@ -1425,7 +1428,7 @@ internal class AndroidLauncher
     private void _OfferGDBServerInstallation(string targetDir, string abi, bool useLldb)
     {
         string targetName = useLldb ? "lldbserver" : "gdbserver";
-        if (!AppHost.n<bool>(() => Dialogs2.f("Could not find " + targetName + " in " + targetDir + ". Do you want to try installing it automatically?")))
+        if (!AppHost.Invoke<bool>(() => Dialogs2.AskYesNo("Could not find " + targetName + " in " + targetDir + ". Do you want to try installing it automatically?")))
             return;
 
         try
@@ -1434,11 +1437,11 @@ internal class AndroidLauncher
             if (source != null)
             {
                 File.Copy(source, Path.Combine(targetDir, targetName));
-                AppHost.e(() => Dialogs2.e("The gdbserver has been copied to {0}.\nPLEASE BUILD YOUR PROJECT AGAIN NOW!!!\nBuilding the project is required to get gdbserver included into the APK file.", new object[] { targetDir }));
+                AppHost.Invoke(() => Dialogs2.ShowInformation("The gdbserver has been copied to {0}.\nPLEASE BUILD YOUR PROJECT AGAIN NOW!!!\nBuilding the project is required to get gdbserver included into the APK file.", new object[] { targetDir }));
                 throw new OperationCanceledException();
             }
 
-            AppHost.e(() => Dialogs2.l1("Cannot find " + targetName + " for " + abi + " in the NDK directory. Please copy it to " + targetDir + " manually and rebuild your project."));
+            AppHost.Invoke(() => Dialogs2.ShowError("Cannot find " + targetName + " for " + abi + " in the NDK directory. Please copy it to " + targetDir + " manually and rebuild your project."));
         }
         catch (OperationCanceledException)
         {
@@ -1446,7 +1449,7 @@ internal class AndroidLauncher
         }
         catch (Exception ex)
         {
-            AppHost.e(() => Dialogs2.ShowException(ex));
+            AppHost.Invoke(() => Dialogs2.ShowException(ex));
         }
     }
 
@@ -1496,7 +1499,7 @@ internal class AndroidLauncher
 
         if (result.AppProcess != null)
         {
-            AppHost.e2("Found existing app instance: PID = " + result.AppProcess.ProcessId.ToString());
+            Diagnostics2.Log.Info("Found existing app instance: PID = " + result.AppProcess.ProcessId.ToString());
             bool rememberDecision = false;
             if (options.ShouldTrackTarget)
             {
@@ -1516,7 +1519,7 @@ internal class AndroidLauncher
                 // Retry means relaunch and Ignore means attach. Any other answer abandons the
                 // launch. "Remember" stores the choice, including the chosen service process for
                 // attach.
-                DialogResult choice = progress.progressReporter.InvokeGUIAction(() => DebugDecisionPrompt.n(_APKFile.j, result.MainProcess != null, out rememberDecision, result.ServiceProcesses, out result.ServiceProcessName));
+                DialogResult choice = ((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => DebugDecisionPrompt.n(_APKFile.j, result.MainProcess != null, out rememberDecision, result.ServiceProcesses, out result.ServiceProcessName));
 
                 if (choice == DialogResult.Retry)
                 {
@@ -1546,7 +1549,7 @@ internal class AndroidLauncher
         {
             // No app instance, but a debug server is running. The user must confirm before that
             // session is replaced, unless relaunching is the saved decision.
-            if (!progress.progressReporter.InvokeGUIAction(() => Dialogs2.o1("Another native debug session is in progress. Starting a new session will terminate the other session. Do you want to continue?")))
+            if (!((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => Dialogs2.AskYesNo("Another native debug session is in progress. Starting a new session will terminate the other session. Do you want to continue?")))
                 return null;
         }
 
@@ -1691,10 +1694,10 @@ internal class AndroidLauncher
         if (abi == null)
         {
             abi = "armeabi";
-            AppHost.e2("Failed to detect device EABI. Defaulting to " + abi);
+            Diagnostics2.Log.Info("Failed to detect device EABI. Defaulting to " + abi);
         }
         else
-            AppHost.e2("Detected device EABI: " + abi);
+            Diagnostics2.Log.Info("Detected device EABI: " + abi);
         if (!string.IsNullOrEmpty(_AndroidSettings.EABIOverride))
         {
             abi = _AndroidSettings.EABIOverride;
@@ -1708,7 +1711,7 @@ internal class AndroidLauncher
             int deviceNdk = new AndroidPlatformCatalog().GetNdkVersion(apiLevel, false);
             // Warns when the device's NDK level is below the one the executable targets. Declining
             // cancels. An NdkVersion of 0 skips the check.
-            if (options.NdkVersion != 0 && deviceNdk < options.NdkVersion && !progress.progressReporter.InvokeGUIAction(() => Dialogs2.w("Warning: your executable is built for NDK {0}, while the device supports SDK {1}/NDK {2}. Your executable may not run. Ignore and continue?", new object[] { options.NdkVersion, apiLevel, deviceNdk })))
+            if (options.NdkVersion != 0 && deviceNdk < options.NdkVersion && !((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => Dialogs2.AskWarning("Warning: your executable is built for NDK {0}, while the device supports SDK {1}/NDK {2}. Your executable may not run. Ignore and continue?", new object[] { options.NdkVersion, apiLevel, deviceNdk })))
                 throw new OperationCanceledException();
         }
 
@@ -1723,7 +1726,7 @@ internal class AndroidLauncher
             if (options.UseLldbServer)
                 workaroundMode = AndroidDebugSubsystemSettings.LinkerWorkaroundMode.Disabled;
             else
-                workaroundMode = _DetectLinkerWorkaround(progress.progressReporter, abi, sdkVersion, options.StartupOverrides == null ? null : options.StartupOverrides(abi), out requiresRunAs);
+                workaroundMode = _DetectLinkerWorkaround((IGuiThreadInvoker)progress.progressReporter, abi, sdkVersion, options.StartupOverrides == null ? null : options.StartupOverrides(abi), out requiresRunAs);
         }
         if (workaroundMode != AndroidDebugSubsystemSettings.LinkerWorkaroundMode.Disabled)
         {
@@ -1744,14 +1747,14 @@ internal class AndroidLauncher
         if (!File.Exists(localExecutable))
         {
             bool found = false;
-            AppHost.e2("Warning: Could not find " + localExecutable + " in " + libDir + ".");
+            Diagnostics2.Log.Info("Warning: Could not find " + localExecutable + " in " + libDir + ".");
             foreach (string fallbackAbi in GetAbiFallbacks(abi, false))
             {
                 libDir = string.Format("{0}\\libs\\{1}", _ProjectDir, fallbackAbi);
                 localExecutable = Path.Combine(libDir, options.ExecutableName);
                 if (File.Exists(localExecutable))
                 {
-                    AppHost.e2(string.Format("Substituting {0} for {1}", fallbackAbi, abi));
+                    Diagnostics2.Log.Info(string.Format("Substituting {0} for {1}", fallbackAbi, abi));
                     found = true;
                     abi = fallbackAbi;
                     break;
@@ -1842,7 +1845,7 @@ internal class AndroidLauncher
             }
             if (pid == 0)
             {
-                OutputLine selected = progress.progressReporter.InvokeGUIAction(() => ProcessSourceFactory.r(new DeviceProcessProvider(adb)));
+                OutputLine selected = ((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => ProcessSourceFactory.r(new DeviceProcessProvider(adb)));
                 if (selected == null)
                     throw new OperationCanceledException();
                 pid = selected.b;
@@ -1890,7 +1893,7 @@ internal class AndroidLauncher
                 }
                 if ((DateTime.Now - startTime).TotalMilliseconds > 10000)
                 {
-                    AppHost.e2("Warning: cannot detect the PID of the launched Android tool");
+                    Diagnostics2.Log.Info("Warning: cannot detect the PID of the launched Android tool");
                     break;
                 }
                 Thread.Sleep(100);
@@ -1899,7 +1902,7 @@ internal class AndroidLauncher
 
         progress.CompleteStage(LaunchStage.StartPortForwarding);
         if (!adb.ForwardTcpPort(localPort, remotePort))
-            throw new g31("Cannot start port forwarding. Please change TCP ports in Android project settings.");
+            throw new DebugSessionException("Cannot start port forwarding. Please change TCP ports in Android project settings.");
 
         // Unlike app debugging, there is no alternate library directory here, and the sysroot is
         // not checked for existence.
@@ -1990,7 +1993,7 @@ internal class AndroidLauncher
         }
         else
         {
-            if (AppHost.n<bool>(() => Dialogs2.o1("Android SDK path is not set correctly. Do you want to set it now?")))
+            if (AppHost.Invoke<bool>(() => Dialogs2.AskYesNo("Android SDK path is not set correctly. Do you want to set it now?")))
             {
                 new ToolsInstaller().o();
             }
@@ -2124,7 +2127,7 @@ internal class AndroidLauncher
 
         private void WriteToLog(string text)
         {
-            AppHost.e2(text);
+            Diagnostics2.Log.Info(text);
         }
     }
 
