@@ -1839,7 +1839,7 @@ internal class AndroidLauncher
             if (options.StartMode == AndroidDebugSubsystemSettings.StandaloneExeDebugSettings.DebugStartMode.AttachAuto)
             {
                 string executableName = options.ExecutableName;
-                AdbClient.ProcessInfo[] matches = ArrayComparer.ToArrayCopy<AdbClient.ProcessInfo>(ArrayComparer.SelectWhereLazy<AdbClient.ProcessInfo, AdbClient.ProcessInfo>(adb.GetProcesses().ToArray(), p => p, p => PathUtil2.j(p.Name) == executableName));
+                AdbClient.ProcessInfo[] matches = ArrayComparer.ToArrayCopy<AdbClient.ProcessInfo>(ArrayComparer.SelectWhereLazy<AdbClient.ProcessInfo, AdbClient.ProcessInfo>(adb.GetProcesses().ToArray(), p => p, p => Path.GetFileName(p.Name) == executableName));
                 if (matches.Length == 1)
                     pid = matches[0].ProcessId;
             }
