@@ -385,7 +385,7 @@ internal class AndroidLauncher
         {
             if (ignoreDuplicateSignatures || ((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => Dialogs2.AskYesNo("A package with the same name and a different certificate is already installed. Do you want VisualGDB to try removing the previous instance?")))
             {
-                if (!progress.device.Uninstall(_APKFile.j))
+                if (!progress.device.Uninstall(_APKFile.PackageName))
                     throw new Exception("APK Uninstallation failed");
                 if (progress.device.Install(apkName, extraFlags, out error))
                     return null;
@@ -398,12 +398,12 @@ internal class AndroidLauncher
         throw new Exception("APK Installation failed (" + error + ")");
     }
 
-    public string PackageName { get { return _APKFile.j; } }
+    public string PackageName { get { return _APKFile.PackageName; } }
 
     private bool _UninstallApk(LaunchProgress progress)
     {
         progress.CompleteStage(LaunchStage.UninstallApp);
-        if (!progress.device.Uninstall(_APKFile.j))
+        if (!progress.device.Uninstall(_APKFile.PackageName))
             throw new Exception("APK Uninstallation failed");
         return true;
     }
@@ -411,7 +411,7 @@ internal class AndroidLauncher
     object _LaunchAppSimple(LaunchProgress progress, string mainActivity)
     {
         progress.CompleteStage(LaunchStage.LaunchApp);
-        if (!progress.device.StartActivity(_APKFile.j, !string.IsNullOrEmpty(mainActivity) ? mainActivity : _APKFile.d, false, null))
+        if (!progress.device.StartActivity(_APKFile.PackageName, !string.IsNullOrEmpty(mainActivity) ? mainActivity : _APKFile.MainActivity, false, null))
         {
             if (MainActivityLaunched != null)
                 MainActivityLaunched(_PreferredDevice.Serial, false);
@@ -570,10 +570,10 @@ internal class AndroidLauncher
 
         // Non-debuggable packages are refused unless the caller allows them. Launcher mode
         // additionally needs the INTERNET permission.
-        if (!_APKFile.m && !options.AllowNonDebuggable)
+        if (!_APKFile.IsDebuggable && !options.AllowNonDebuggable)
             throw new DebugSessionException("The AndroidManifest.xml file does not contain the \"debuggable\" attribute");
 
-        if (options.UseLauncher && !_APKFile.b("android.permission.INTERNET"))
+        if (options.UseLauncher && !_APKFile.UsesPermission("android.permission.INTERNET"))
             throw new Exception("The AndroidManifest.xml is missing the 'android.permission.INTERNET' permission required to launch gdbserver.");
 
         // The app is started when no instance is running, when a relaunch was chosen, or in
@@ -597,7 +597,7 @@ internal class AndroidLauncher
         // Launcher mode always stops the app, even when no process was found, so the app starts
         // fresh.
         if (options.UseLauncher)
-            adb.RunInEnvironment("am", "force-stop " + _APKFile.j, null, null, adb.SelectedDevice.Serial, null);
+            adb.RunInEnvironment("am", "force-stop " + _APKFile.PackageName, null, null, adb.SelectedDevice.Serial, null);
 
         if (processesToKill.Count == 0)
         {
@@ -611,9 +611,9 @@ internal class AndroidLauncher
             DateTime startTime = DateTime.Now;
             while (true)
             {
-                adb.RunInEnvironment("am", "force-stop " + _APKFile.j, null, null, adb.SelectedDevice.Serial, null);
+                adb.RunInEnvironment("am", "force-stop " + _APKFile.PackageName, null, null, adb.SelectedDevice.Serial, null);
                 foreach (var process in processesToKill)
-                    adb.KillProcess(process.ProcessId, isRoot ? null : _APKFile.j);
+                    adb.KillProcess(process.ProcessId, isRoot ? null : _APKFile.PackageName);
 
                 Dictionary<int, bool> killedPids = new Dictionary<int, bool>();
                 foreach (var process in processesToKill)
@@ -659,12 +659,12 @@ internal class AndroidLauncher
         // The default app directory is "/data/data/<package>". It is also used when querying the
         // device returns nothing.
         if (_AndroidSettings.UseDefaultInstallDir)
-            appDirectory = "/data/data/" + _APKFile.j;
+            appDirectory = "/data/data/" + _APKFile.PackageName;
         else
-            appDirectory = adb.GetWorkingDirectory(_APKFile.j);
+            appDirectory = adb.GetWorkingDirectory(_APKFile.PackageName);
 
         if (appDirectory == null)
-            appDirectory = "/data/data/" + _APKFile.j;
+            appDirectory = "/data/data/" + _APKFile.PackageName;
 
         progress.LogMessage("Using app directory: " + appDirectory);
 
@@ -750,7 +750,7 @@ internal class AndroidLauncher
         string[] libraryFiles = adb.ListFiles(deviceLibraryDir);
         if (!_ContainsSharedLibraries(libraryFiles))
         {
-            string apkPath = adb.GetPackagePath(_APKFile.j);
+            string apkPath = adb.GetPackagePath(_APKFile.PackageName);
             if (!string.IsNullOrEmpty(apkPath))
             {
                 progress.LogMessage("APK file path on device: " + apkPath);
@@ -846,10 +846,10 @@ internal class AndroidLauncher
             else if (!string.IsNullOrEmpty(options.StartupActivity))
                 activity = options.StartupActivity;
             else
-                activity = _APKFile.d;
+                activity = _APKFile.MainActivity;
 
             progress.CompleteStage(LaunchStage.LaunchApp);
-            if (!adb.StartActivity(_APKFile.j, activity, options.ShouldTrackTarget, options.ExtraArguments))
+            if (!adb.StartActivity(_APKFile.PackageName, activity, options.ShouldTrackTarget, options.ExtraArguments))
             {
                 if (MainActivityLaunched != null)
                     MainActivityLaunched(_PreferredDevice.Serial, false);
@@ -891,14 +891,14 @@ internal class AndroidLauncher
                     // A running instance with the same name is stopped before cp overwrites the
                     // file. The result of killall is not checked, since there may be nothing to
                     // kill.
-                    adb.RunInEnvironment("run-as", _APKFile.j + " killall " + gdbServerName, null, null, adb.SelectedDevice.Serial, null);
-                    if (!adb.RunInEnvironment("run-as", _APKFile.j + " cp " + tempPath + " " + remoteGdbServer, null, null, adb.SelectedDevice.Serial, null))
+                    adb.RunInEnvironment("run-as", _APKFile.PackageName + " killall " + gdbServerName, null, null, adb.SelectedDevice.Serial, null);
+                    if (!adb.RunInEnvironment("run-as", _APKFile.PackageName + " cp " + tempPath + " " + remoteGdbServer, null, null, adb.SelectedDevice.Serial, null))
                         throw new DebugSessionException("Failed to copy " + tempPath + " to " + remoteGdbServer);
                 }
             }
             // Final check after any upload attempt. The second lookup passes the package name to
             // FileExists.
-            if (!adb.FileExists(remoteGdbServer, null) && !adb.FileExists(remoteGdbServer, _APKFile.j))
+            if (!adb.FileExists(remoteGdbServer, null) && !adb.FileExists(remoteGdbServer, _APKFile.PackageName))
                 throw new DebugSessionException(remoteGdbServer + " not found on device. Please ensure that you are building a debuggable APK package and rebuild it if needed.");
         }
 
@@ -918,14 +918,14 @@ internal class AndroidLauncher
         {
             foreach (var process in adb.GetProcesses())
             {
-                if (process.Name.Contains(_APKFile.j))
+                if (process.Name.Contains(_APKFile.PackageName))
                 {
                     Diagnostics2.Log.Info(string.Format("Watching Android process #{0} ({1})", process.ProcessId, process.Name));
                     appPids.Add(process.ProcessId);
                     // The character right after the package name tells the processes apart.
                     // "com.x:svc" is service "svc" and is chosen only when that service was
                     // requested. A plain "com.x" is chosen only when no service was requested.
-                    int suffixIndex = process.Name.IndexOf(_APKFile.j) + _APKFile.j.Length;
+                    int suffixIndex = process.Name.IndexOf(_APKFile.PackageName) + _APKFile.PackageName.Length;
                     if (suffixIndex < process.Name.Length && process.Name[suffixIndex] == ':')
                     {
                         string serviceName = process.Name.Substring(suffixIndex + 1);
@@ -945,8 +945,8 @@ internal class AndroidLauncher
         if (targetProcess == null)
         {
             if (string.IsNullOrEmpty(processes.ServiceProcessName))
-                throw new DebugSessionException(_APKFile.j + " has stopped running or has not initialized properly. Please try debugging the app again.");
-            throw new DebugSessionException(_APKFile.j + " is not running the :" + processes.ServiceProcessName + " service process. Either start the service, or configure VisualGDB to attach to a different service");
+                throw new DebugSessionException(_APKFile.PackageName + " has stopped running or has not initialized properly. Please try debugging the app again.");
+            throw new DebugSessionException(_APKFile.PackageName + " is not running the :" + processes.ServiceProcessName + " service process. Either start the service, or configure VisualGDB to attach to a different service");
         }
 
         GdbServerLauncherClient launcherClient = null;
@@ -965,7 +965,7 @@ internal class AndroidLauncher
             progress.CompleteStage(LaunchStage.StartGdbServer);
             // As root, no user is passed. Otherwise the package name is, so gdbserver runs under
             // the app's identity.
-            gdbServerProcess = adb.StartGdbServer(remoteGdbServer, remotePort, "--attach " + targetProcess.ProcessId.ToString(), isRoot ? null : _APKFile.j, out attachProcess, false, options.UseLldb);
+            gdbServerProcess = adb.StartGdbServer(remoteGdbServer, remotePort, "--attach " + targetProcess.ProcessId.ToString(), isRoot ? null : _APKFile.PackageName, out attachProcess, false, options.UseLldb);
             if (gdbServerProcess == null)
                 throw new Exception("Cannot start gdbserver!");
             _LogSink?.AddSource(GdbLogSink.LogSource.GdbServer, GdbLogSink.LogLevel.Info, gdbServerProcess, null);
@@ -979,7 +979,7 @@ internal class AndroidLauncher
 
         ProcessTarget target = null;
         if (options.ShouldTrackTarget)
-            target = new ProcessTarget { Device = _PreferredDevice, PackageName = _APKFile.j, ProcessId = targetProcess.ProcessId };
+            target = new ProcessTarget { Device = _PreferredDevice, PackageName = _APKFile.PackageName, ProcessId = targetProcess.ProcessId };
 
         string setupScriptPath;
         string sysroot;
@@ -1018,7 +1018,7 @@ internal class AndroidLauncher
                 appProcessPath = alternatePath;
         }
 
-        Diagnostics2.Log.Info("Detected the following PIDs for " + _APKFile?.j + ": " + string.Join(", ", appPids.Select(pid => pid.ToString()).ToArray()));
+        Diagnostics2.Log.Info("Detected the following PIDs for " + _APKFile?.PackageName + ": " + string.Join(", ", appPids.Select(pid => pid.ToString()).ToArray()));
 
         return new LaunchResult
         {
@@ -1034,8 +1034,8 @@ internal class AndroidLauncher
             AttachProcess = attachProcess,
             ProcessTarget = target,
             Device = _PreferredDevice,
-            PackageName = _APKFile.j,
-            RunAsUser = _APKFile.j,
+            PackageName = _APKFile.PackageName,
+            RunAsUser = _APKFile.PackageName,
             ProcessId = targetProcess.ProcessId,
             ProcessIds = appPids,
             LinkerLibrary = linkerPatch,
@@ -1474,9 +1474,9 @@ internal class AndroidLauncher
             // exist, the last one listed is kept.
             if (process.Name.EndsWith("gdbserver"))
                 result.MainProcess = process;
-            else if (process.Name.Contains(_APKFile.j))
+            else if (process.Name.Contains(_APKFile.PackageName))
             {
-                int suffixIndex = process.Name.IndexOf(_APKFile.j) + _APKFile.j.Length;
+                int suffixIndex = process.Name.IndexOf(_APKFile.PackageName) + _APKFile.PackageName.Length;
                 if (suffixIndex < process.Name.Length && process.Name[suffixIndex] == ':')
                 {
                     string serviceName = process.Name.Substring(suffixIndex + 1);
@@ -1519,7 +1519,7 @@ internal class AndroidLauncher
                 // Retry means relaunch and Ignore means attach. Any other answer abandons the
                 // launch. "Remember" stores the choice, including the chosen service process for
                 // attach.
-                DialogResult choice = ((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => DebugDecisionPrompt.n(_APKFile.j, result.MainProcess != null, out rememberDecision, result.ServiceProcesses, out result.ServiceProcessName));
+                DialogResult choice = ((IGuiThreadInvoker)progress.progressReporter).InvokeGUIAction(() => DebugDecisionPrompt.n(_APKFile.PackageName, result.MainProcess != null, out rememberDecision, result.ServiceProcesses, out result.ServiceProcessName));
 
                 if (choice == DialogResult.Retry)
                 {

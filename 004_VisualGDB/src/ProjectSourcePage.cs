@@ -42,11 +42,11 @@ internal class ProjectSourcePage : SourcePageBase
             ManifestActivityReader manifestInfo = new ManifestActivityReader(manifestPath, false);
             manifestReader = manifestInfo;
             projectDirectory = Path.GetDirectoryName(manifestPath);
-            packageName = manifestInfo.j;
-            firstActivity = manifestInfo.d;
+            packageName = manifestInfo.PackageName;
+            firstActivity = manifestInfo.MainActivity;
             if (firstActivity == null)
                 firstActivity = "";
-            int sdkVersion = manifestInfo.r;
+            int sdkVersion = manifestInfo.MinSdkVersion;
             if (sdkVersion == 0)
                 sdkVersion = 3;
             platformTarget = string.Format("android-{0}", sdkVersion);
