@@ -32,19 +32,8 @@ public class TraceEventsTests : IDisposable
     [Fact]
     public void ListsAndFiltersTheEventsOfATracedRun()
     {
-        var (settingsFile, set) = TraceSessionTests.CreateTracedProject(dir);
-        var settings = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(settingsFile));
-        var info = new IDELevelProjectInfoForDebugging { TracingParameters = new TracingParameterSet { FileName = set } };
-        using (var context = new DebugLaunchContext(settings, null, new GDBSessionLaunchOptions(info), null, LaunchMode.Default, PathSegments.ContextKind.Default))
+        TraceSessionTests.RunTracedProgram(dir, trace =>
         {
-            var launch = context.q;
-            launch.ApplySettings(null, false);
-            var exited = new ManualResetEvent(false);
-            launch.Profile.StopReceived += (s, e) => { if (e.Reason == GDBController.KnownStopReason.Exited) exited.Set(); };
-            launch.SetLogging(false);
-            Assert.True(exited.WaitOne(20000), "the program did not end");
-            var trace = (ITraceViewingSession)((da5)launch).t2;
-            ((i23)trace).h1_2();
 
             var controller = new SimplifiedTraceEventsController();
             controller.SetSession(trace);
@@ -71,6 +60,6 @@ public class TraceEventsTests : IDisposable
             Assert.Empty(controller.EventList);
             controller.ScopeController.SelectedScope = controller.ScopeController.Scopes[0];
             Assert.Equal(3, controller.EventList.Count());
-        }
+        });
     }
 }

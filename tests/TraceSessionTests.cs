@@ -86,8 +86,10 @@ int main()
         return (settingsFile, set);
     }
 
-    [Fact]
-    public void RecordsEachHitWithItsValues()
+    /// <summary>
+    /// Runs the traced program to its end as /trace launches it, and hands its trace session to check.
+    /// </summary>
+    public static void RunTracedProgram(string dir, Action<ITraceViewingSession> check)
     {
         var (settingsFile, set) = CreateTracedProject(dir);
         var settings = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(settingsFile));
@@ -103,6 +105,15 @@ int main()
 
             var trace = (ITraceViewingSession)((da5)launch).t2;
             ((i23)trace).h1_2();
+            check(trace);
+        }
+    }
+
+    [Fact]
+    public void RecordsEachHitWithItsValues()
+    {
+        RunTracedProgram(dir, trace =>
+        {
             var tracepoints = trace.Tracepoints.AllTracepoints;
             var tick = (TraceViewingSession.LiveTracepoint)tracepoints[0];
             Assert.Null(tick.i_2.Error);
@@ -119,6 +130,6 @@ int main()
             // cannot stop the program at a hit.
             Assert.Equal("No symbol \"nosuch\" in current context.", tracepoints[3].i_2.Error?.Message);
             Assert.Equal(4, tracepoints.Length);
-        }
+        });
     }
 }
