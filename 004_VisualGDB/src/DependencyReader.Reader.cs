@@ -4,6 +4,7 @@ public partial class DependencyReader : IDisposable
 {
 	IncludeGraphHandle _Graph;
 	readonly CppSession _Session;
+	readonly DependencyFlags _Flags;
 
 	/// <summary>
 	/// Takes ownership of the graph: Dispose releases it.
@@ -12,6 +13,16 @@ public partial class DependencyReader : IDisposable
 	{
 		_Session = session;
 		_Graph = graph;
+		_Flags = flags;
+	}
+
+	/// <summary>
+	/// The entities of a file that the graph holds, exported with the blocks that the reader was
+	/// opened for (read by Document2); null when the graph is gone or the export fails.
+	/// </summary>
+	public byte[] GetEntityData(string path)
+	{
+		return _Graph?.f_2(path, _Flags, true);
 	}
 
 	/// <summary>

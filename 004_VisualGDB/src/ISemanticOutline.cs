@@ -22,4 +22,10 @@ public interface ISemanticOutline
 	LineStatus GetLineStatus(SourceCoordinates coordinates);
 
 	List<OutlineNode> GetOutlineNodes();
+
+	/// <summary>
+	/// The scopes and members that the navigation bar lists (NavigationInfo.CreateIndex of the
+	/// parsed file); null when the file's entity data could not be read.
+	/// </summary>
+	NavigationInfo.NavigationNode Navigation { get; }
 }

@@ -10,9 +10,25 @@ public class Localizer
 	{
 		public string Name;
 
+		/// <summary>
+		/// The keyword that the engine wrote before the name ("struct ", "union ", "enum ", "class "
+		/// for C tag types), with its trailing space; null for a plain name.
+		/// </summary>
+		public string Keyword;
+
+		static readonly string[] Keywords = { "struct ", "union ", "enum ", "class " };
+
 		public Segment(string name)
 		{
 			Name = name;
+			Keyword = null;
+			foreach (var keyword in Keywords)
+				if (name != null && name.StartsWith(keyword))
+				{
+					Keyword = keyword;
+					Name = name.Substring(keyword.Length);
+					break;
+				}
 		}
 	}
 
@@ -111,6 +127,17 @@ public class Localizer
 	public static string Format(string name, MemberFlags flags)
 	{
 		return i(name, flags);
+	}
+
+	/// <summary>
+	/// The scope that holds the symbol (its segments but the last, without parameters and return
+	/// type): for A::B::f, A::B. A name with one segment gives null.
+	/// </summary>
+	public Localizer GetScope()
+	{
+		if (Segments == null || Segments.Length < 2)
+			return null;
+		return new Localizer(Segments.Take(Segments.Length - 1).ToArray());
 	}
 
 	/// <summary>

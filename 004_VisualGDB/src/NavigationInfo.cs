@@ -4,6 +4,11 @@ using System.Linq;
 using System.Text;
 using MeldeTia.Tools;
 using ZalmeZa.Parsing.SemanticOutline;
+using EntityEntry = Document2.EntityEntry;
+using EntityRange = Document2.EntityIndex.EntityRange;
+using EntityDeclaration = Document2.EntityDeclaration;
+using MemberDetails = Document2.EntityDetails.MemberDetails;
+using MemberRelation = Document2.EntityDetails.MemberDetails.MemberRelation;
 
 public class NavigationInfo
 {
@@ -17,7 +22,7 @@ public class NavigationInfo
         {
             // Only the first root containing the offset is searched. Null is returned when no root
             // contains it.
-            if (scope.Entity.a(offset))
+            if (scope.Entity.Range.Contains(offset))
                 return scope.FindInnerScope(offset, skipHidden);
         }
         return null;
@@ -36,7 +41,7 @@ public class NavigationInfo
 
     public static NavigationInfo Create(DependencyReader reader, string path, SourceText source, bool translateAll = false)
     {
-        var document = Document2.y(reader.h(path, null));
+        var document = Document2.y(reader.GetEntityData(path));
         Segment2[] segments;
         var entities = RangeTranslation.TranslateRanges(document, source, null, out segments, false, translateAll);
         return new NavigationInfo(document, entities);
@@ -58,7 +63,7 @@ public class NavigationInfo
         // When no entities are passed in, every range in the document's t block is used.
         if (entities == null)
         {
-            foreach (EntityRange range in document.t.c)
+            foreach (EntityRange range in document.t.Ranges)
                 sorted.Add(new Entity(document, range));
         }
         else
@@ -67,7 +72,7 @@ public class NavigationInfo
         // Sorts by start offset, then by end offset, both ascending. The builder relies on start
         // order so that its stack always holds the scopes still open at the current offset.
         // Entities with equal starts end up adjacent and are handled as one group.
-        sorted.Sort((x, y) => x.b.g != y.b.g ? x.b.g.CompareTo(y.b.g) : x.b.jed.CompareTo(y.b.jed));
+        sorted.Sort((x, y) => x.Range.StartOffset != y.Range.StartOffset ? x.Range.StartOffset.CompareTo(y.Range.StartOffset) : x.Range.EndOffset.CompareTo(y.Range.EndOffset));
 
         var builder = new ScopeTreeBuilder(document);
         int groupStart = 0;
@@ -75,7 +80,7 @@ public class NavigationInfo
         // the groups (0,2), (2,1) and (3,2).
         for (int i = 1; i < sorted.Count; i++)
         {
-            if (sorted[i].b.g != sorted[groupStart].b.g)
+            if (sorted[i].Range.StartOffset != sorted[groupStart].Range.StartOffset)
             {
                 builder.AddGroup(sorted, groupStart, i - groupStart);
                 groupStart = i;
@@ -110,20 +115,20 @@ public class NavigationInfo
         /// The same value is also the key for lookups in the document entry table and in the
         /// relation map.
         /// </summary>
-        public uint RawFlags => Entity.b.b;
+        public uint RawFlags => Entity.Range.Address;
 
         /// <summary>
         /// The top two bits of RawFlags carry the access level.
         /// </summary>
-        public o31 AccessLevel => (o31)(RawFlags & 0xC0000000u);
+        public EntityAccess AccessLevel => (EntityAccess)(RawFlags & 0xC0000000u);
 
-        public SymbolKind EntityKind => Entity.j.b;
+        public SymbolKind EntityKind => Entity.Kind;
 
-        public int StartOffset => Entity.b.g;
+        public int StartOffset => Entity.Range.StartOffset;
 
-        public int EndOffset => Entity.b.jed;
+        public int EndOffset => Entity.Range.EndOffset;
 
-        public bool IsDeclared => Entity.b.j(ld1.c);
+        public bool IsDeclared => Entity.Range.Has(Document2.EntityIndex.RangeFlags.Declaration);
 
         public bool NeedsSemicolon
         {
@@ -131,7 +136,7 @@ public class NavigationInfo
             {
                 // Only declared entities take a semicolon, and even then not for the kinds listed
                 // below.
-                if (!Entity.b.j(ld1.c))
+                if (!IsDeclared)
                     return false;
 
                 switch (EntityKind)
@@ -152,7 +157,7 @@ public class NavigationInfo
         public ScopeDeclaration(Entity entity, ScopeDeclaration parent)
         {
             Entity = entity;
-            QualifiedName = new Localizer(entity.g.k);
+            QualifiedName = Localizer.t(entity.Entry.k);
             Parent = parent;
             // Roots get depth 0, and each child gets one more than its parent.
             Depth = 1 + (parent != null ? parent.Depth : -1);
@@ -163,10 +168,10 @@ public class NavigationInfo
         public string FormatName(MemberFlags flags = MemberFlags.f, bool hideScopePrefix = false, bool addKeywordPrefix = false, string commonScopePrefix = null)
         {
             // Lambdas get a fixed label before the name is even checked.
-            if (Entity.b.j(ld1.b))
+            if (Entity.Range.Has(Document2.EntityIndex.RangeFlags.Lambda))
                 return "(lambda)";
 
-            if (QualifiedName?.s == null)
+            if (QualifiedName?.Segments == null)
                 return null;
 
             if (hideScopePrefix)
@@ -181,37 +186,37 @@ public class NavigationInfo
                 if (commonScopePrefix != null)
                 {
                     string[] prefixComponents = commonScopePrefix.Split(new[] { "::" }, StringSplitOptions.None);
-                    for (commonPrefixSize = 0; commonPrefixSize < Math.Min(prefixComponents.Length, QualifiedName.s.Length); commonPrefixSize++)
-                        if (prefixComponents[commonPrefixSize] != QualifiedName.s[commonPrefixSize].j)
+                    for (commonPrefixSize = 0; commonPrefixSize < Math.Min(prefixComponents.Length, QualifiedName.Segments.Length); commonPrefixSize++)
+                        if (prefixComponents[commonPrefixSize] != QualifiedName.Segments[commonPrefixSize].Name)
                             break;
                 }
                 else if (Parent?.QualifiedName != null)
                 {
-                    for (commonPrefixSize = 0; commonPrefixSize < Math.Min(Parent.QualifiedName.s.Length, QualifiedName.s.Length); commonPrefixSize++)
-                        if (Parent.QualifiedName.s[commonPrefixSize].j != QualifiedName.s[commonPrefixSize].j)
+                    for (commonPrefixSize = 0; commonPrefixSize < Math.Min(Parent.QualifiedName.Segments.Length, QualifiedName.Segments.Length); commonPrefixSize++)
+                        if (Parent.QualifiedName.Segments[commonPrefixSize].Name != QualifiedName.Segments[commonPrefixSize].Name)
                             break;
                 }
 
                 if (commonPrefixSize > 0)
                 {
-                    var remainingPrefix = new Localizer.b[QualifiedName.s.Length - commonPrefixSize];
+                    var remainingPrefix = new Localizer.Segment[QualifiedName.Segments.Length - commonPrefixSize];
                     // When every component is shared nothing remains, and the full name is
                     // formatted below instead.
                     if (remainingPrefix.Length > 0)
                     {
                         for (int i = 0; i < remainingPrefix.Length; i++)
-                            remainingPrefix[i] = QualifiedName.s[commonPrefixSize + i];
+                            remainingPrefix[i] = QualifiedName.Segments[commonPrefixSize + i];
 
                         // This early return skips both the keyword prefix and the trailing
                         // semicolon.
-                        return Localizer.p(remainingPrefix, flags);
+                        return new Localizer(remainingPrefix, QualifiedName.ReturnType, QualifiedName.Parameters).q(flags);
                     }
                 }
             }
 
             var rv = QualifiedName.q(flags);
             if (addKeywordPrefix)
-                rv = (QualifiedName.s.LastOrDefault().o ?? SymbolKindExtensions.GetKeywordPrefix(EntityKind)) + rv;
+                rv = (QualifiedName.Segments.LastOrDefault().Keyword ?? SymbolKindExtensions.GetKeywordPrefix(EntityKind)) + rv;
 
             if (NeedsSemicolon)
                 rv += ";";
@@ -230,12 +235,12 @@ public class NavigationInfo
             {
                 // A hidden child is skipped together with its whole subtree, so the search stops
                 // at the visible ancestor.
-                if (skipHidden && child.AccessLevel == o31.f)
+                if (skipHidden && child.AccessLevel == EntityAccess.Hidden)
                     continue;
 
                 // The first child containing the offset wins. Later overlapping siblings are not
                 // tried.
-                if (child.Entity.a(offset))
+                if (child.Entity.Range.Contains(offset))
                     return child.FindInnerScope(offset, skipHidden);
             }
 
@@ -270,7 +275,7 @@ public class NavigationInfo
 
         public void AddEntity(Entity entity)
         {
-            PopClosedScopes(entity.b.g);
+            PopClosedScopes(entity.Range.StartOffset);
             var scope = new ScopeDeclaration(entity, Top);
             if (_Stack.Count > 0)
                 _Stack.Peek().Children.Add(scope);
@@ -310,7 +315,7 @@ public class NavigationInfo
                 .Where(c => c.Name != null && (uint)c.Location.b != 0u)
                 .GroupBy(c => c.Name.q(MemberFlags.d | MemberFlags.i))
                 .Select(SelectShortestName)
-                .ToDictionary(c => c.Record.b);
+                .ToDictionary(c => c.Record.Address);
 
             // If every entity of the group is filtered out, none of them reaches the tree.
             if (candidates.Count == 0)
@@ -328,7 +333,7 @@ public class NavigationInfo
             foreach (var candidate in candidates.Values.ToArray())
             {
                 var details = _Document.d1;
-                IEnumerable<MemberRelation> relations = details == null ? null : DataExtensions.EnsureNotNull<MemberRelation>(details.e(candidate.Record.b));
+                IEnumerable<MemberRelation> relations = details == null ? null : DataExtensions.EnsureNotNull<MemberRelation>(details.e(candidate.Record.Address));
 
                 foreach (var relation in relations)
                 {
@@ -343,11 +348,11 @@ public class NavigationInfo
 
             // All entities of the group share this start offset, so one pop serves the whole
             // group.
-            PopClosedScopes(entities[start].b.g);
+            PopClosedScopes(entities[start].Range.StartOffset);
 
             ScopeDeclaration deepest = null;
             // Top-level survivors become siblings under the current top, shortest range first.
-            foreach (var candidate in candidates.Values.OrderBy(c => c.Record.jed))
+            foreach (var candidate in candidates.Values.OrderBy(c => c.Record.EndOffset))
             {
                 var scope = CreateScope(candidate, Top, ref deepest);
                 if (_Stack.Count == 0)
@@ -373,7 +378,7 @@ public class NavigationInfo
             if (deepest == null || scope.Depth > deepest.Depth)
                 deepest = scope;
 
-            foreach (var dependent in candidate.Dependents.OrderBy(c => c.Record.jed))
+            foreach (var dependent in candidate.Dependents.OrderBy(c => c.Record.EndOffset))
                 scope.Children.Add(CreateScope(dependent, scope, ref deepest));
 
             return scope;
@@ -393,7 +398,7 @@ public class NavigationInfo
 
         private ScopeCandidate CreateCandidate(Entity entity)
         {
-            return new ScopeCandidate(_Document, entity, Localizer.t(_Document.w(entity.b.b).k), _Document.x(entity.b.b));
+            return new ScopeCandidate(_Document, entity, Localizer.t(_Document.w(entity.Range.Address).k), _Document.x(entity.Range.Address));
         }
 
         private class ScopeCandidate
@@ -403,7 +408,7 @@ public class NavigationInfo
             public EntityDeclaration Location;
             public Localizer Name;
 
-            public EntityRange Record => Entity.b;
+            public EntityRange Record => Entity.Range;
 
             public List<ScopeCandidate> Dependents = new List<ScopeCandidate>();
 
@@ -417,7 +422,7 @@ public class NavigationInfo
 
             public override string ToString()
             {
-                return _Document.w(Record.b).h;
+                return _Document.w(Record.Address).h;
             }
         }
     }
@@ -528,7 +533,7 @@ public class NavigationInfo
                     // Offsets index the raw UTF-8 bytes and the end is inclusive, hence the +1.
                     // Any failure, such as a range past the buffer, falls to the catch and leaves
                     // the label null.
-                    string text = Encoding.UTF8.GetString(_Source.b, scope.StartOffset, scope.EndOffset - scope.StartOffset + 1);
+                    string text = Encoding.UTF8.GetString(_Source.Bytes, scope.StartOffset, scope.EndOffset - scope.StartOffset + 1);
                     // Keeps only the head before the first ';' or '{'.
                     int end = text.IndexOfAny(new[] { ';', '{' });
                     if (end != -1)
@@ -544,8 +549,8 @@ public class NavigationInfo
                     {
                         if (token.Type != Lexer2.TokenType.Whitespace && token.Type != Lexer2.TokenType.Comment)
                         {
-                            string tokenText = text.Substring(token.b, token.a);
-                            if (token.b > 0 && char.IsWhiteSpace(text[token.b - 1]) && result.Length > 0)
+                            string tokenText = text.Substring(token.Start, token.Length);
+                            if (token.Start > 0 && char.IsWhiteSpace(text[token.Start - 1]) && result.Length > 0)
                                 result.Append(" ");
                             result.Append(tokenText);
                         }
@@ -580,7 +585,7 @@ public class NavigationInfo
                                 GetGroup(details.e, details.f, level, 0, 0, true).Entries.Add(CreateLeaf(scope, true));
                             else
                             {
-                                string name = scope.QualifiedName.o()?.q(MemberFlags.f);
+                                string name = scope.QualifiedName.GetScope()?.q(MemberFlags.f);
                                 if (name != null)
                                     GetNamedGroup(name, SymbolKind.c1).Entries.Add(CreateLeaf(scope, true));
                                 else

@@ -37,7 +37,7 @@ class NavigationViewConfiguration:IViewConfiguration
 		{
 			get
 			{
-				return _leaf.b.i;
+				return _leaf.Scope.StartOffset;
 			}
 		}
 
@@ -47,7 +47,7 @@ class NavigationViewConfiguration:IViewConfiguration
 		{
 			get
 			{
-				return SymbolTypeExtensions.ToSymbolType(_leaf.b.r);
+				return SymbolTypeExtensions.ToSymbolType(_leaf.Scope.EntityKind);
 			}
 		}
 
@@ -92,7 +92,7 @@ class NavigationViewConfiguration:IViewConfiguration
 
 			// Leaves are built once here and share the owner, so later flag changes only need to
 			// re-raise their Text.
-			Leaves = group.b.ArraySelect(i => new LeafEntryItem(i, owner, Snapshot));
+			Leaves = group.Entries.ArraySelect(i => new LeafEntryItem(i, owner, Snapshot));
 		}
 		public ILeafItem[] Leaves { get; private set; }
 
@@ -100,16 +100,16 @@ class NavigationViewConfiguration:IViewConfiguration
 		{
 			get
 			{
-				// A type-like group with e set shows PowerState.Off instead of its symbol type.
-				if (_group.e && SymbolKindExtensions.IsTypeLike(_group.g))
+				// A global type-like group shows PowerState.Off instead of its symbol type.
+				if (_group.IsGlobal && SymbolKindExtensions.IsTypeLike(_group.Kind))
 					return PowerState.Off;
-				return SymbolTypeExtensions.ToSymbolType(_group.g);
+				return SymbolTypeExtensions.ToSymbolType(_group.Kind);
 			}
 		}
 
 		public string Text
 		{
-			get { return _group.a; }
+			get { return _group.DisplayName; }
 		}
 
 		public object Tag
@@ -124,11 +124,11 @@ class NavigationViewConfiguration:IViewConfiguration
 		{
 			get
 			{
-				// f and d both zero is treated as having no target, so null is returned instead of
+				// Position and Length both zero is treated as having no target, so null is returned instead of
 				// offset 0.
-				if (_group.f == 0 && _group.d == 0)
+				if (_group.Position == 0 && _group.Length == 0)
 					return null;
-				return _group.f;
+				return _group.Position;
 			}
 		}
 	}
@@ -259,14 +259,14 @@ class NavigationViewConfiguration:IViewConfiguration
 
 	public CppLanguageServiceSettings LanguageSettings
 	{
-		get { return _systemMaster.e5; }
+		get { return _systemMaster.Settings; }
 	}
 
 	public IScopeItem[] CreateScopeItems(ISemanticOutline snapshot)
 	{
 		// Keeps the created scopes so a flag change can refresh their leaf text. Returns null when
 		// the snapshot or its outline is null.
-		return _templateScopes = snapshot?.h1?.d.ArraySelect(i => new ScopeGroupItem(i, this, snapshot));
+		return _templateScopes = snapshot?.Navigation?.Groups.ArraySelect(i => new ScopeGroupItem(i, this, snapshot));
 	}
 
 	/// <summary>
@@ -277,12 +277,12 @@ class NavigationViewConfiguration:IViewConfiguration
 
 		// With "as declared" on, the declared text wins over the other two flags; a leaf with no
 		// declared text falls through to the built text.
-		if (this._declaration.IsChecked && node.a != null)
-			return node.a;
+		if (this._declaration.IsChecked && node.Label != null)
+			return node.Label;
 
 		MemberFlags localOptions = MemberFlags.f;
 
-		if (node.c)
+		if (node.IsDeclaration)
 			localOptions |= MemberFlags.h;
 
 		// Each option is applied by adding a flag when it is off, so a cleared checkbox hides
@@ -293,7 +293,7 @@ class NavigationViewConfiguration:IViewConfiguration
 		if (!this._arguments.IsChecked)
 			localOptions |= MemberFlags.d;
 
-		return node.d.b(localOptions);
+		return node.Symbol.b(localOptions);
 	}
 
 	#endregion

@@ -152,6 +152,72 @@ public class SourceText
 	}
 
 	/// <summary>
+	/// A byte offset in the file with the value it belongs to.
+	/// </summary>
+	public struct Pair<TKey, TValue>
+	{
+		public readonly TKey Key;
+		public readonly TValue Value;
+
+		public Pair(TKey key, TValue value)
+		{
+			Key = key;
+			Value = value;
+		}
+	}
+
+	/// <summary>
+	/// Turns byte offsets of the file (as the engine gives them) into line/column points, each
+	/// with its value. Offsets whose value the predicate picks are range ends given, as in clang,
+	/// as the start of the range's last token: they are moved to the end of that token. Offsets
+	/// past the text fall on the end of the last line. The mode is passed on from the callers
+	/// (Disabled everywhere): no offset is treated otherwise under it.
+	/// </summary>
+	public List<KeyValuePair<SourcePoint, T>> TranslateOffsets<T>(List<Pair<int, T>> offsets, ToggleMode mode, System.Predicate<T> isTokenEnd)
+	{
+		var result = new List<KeyValuePair<SourcePoint, T>>();
+		if (offsets == null || offsets.Count == 0)
+			return result;
+
+		var order = new List<int>();
+		for (int i = 0; i < offsets.Count; i++)
+			order.Add(i);
+		order.Sort((x, y) => offsets[x].Key != offsets[y].Key ? offsets[x].Key.CompareTo(offsets[y].Key) : x.CompareTo(y));
+
+		var lines = new List<SourceLine>(GetLines());
+		if (lines.Count == 0)
+			lines.Add(new SourceLine { Text = "", ByteOffset = HasBom ? 3 : 0, EndByteOffset = HasBom ? 3 : 0 });
+		var points = new SourcePoint[offsets.Count];
+		Lexer lexer = null;
+		int lineIndex = 0;
+		foreach (int i in order)
+		{
+			int offset = offsets[i].Key;
+			while (lineIndex < lines.Count - 1 && offset >= lines[lineIndex].EndByteOffset)
+				lineIndex++;
+			SourceLine line = lines[lineIndex];
+			int byteColumn = System.Math.Max(0, System.Math.Min(offset, line.EndByteOffset) - line.ByteOffset);
+			int column = HasMultibyteChars ? Encoding.UTF8.GetCharCount(Bytes, line.ByteOffset, byteColumn) : byteColumn;
+			if (isTokenEnd != null && isTokenEnd(offsets[i].Value))
+			{
+				var state = Lexer2.TokenType.Whitespace;
+				lexer = lexer ?? new Lexer();
+				foreach (var token in lexer.Tokenize(line.Text, ref state, false))
+					if (token.Start == column)
+					{
+						column = token.End;
+						break;
+					}
+			}
+			points[i] = new SourcePoint(line, column);
+		}
+
+		for (int i = 0; i < offsets.Count; i++)
+			result.Add(new KeyValuePair<SourcePoint, T>(points[i], offsets[i].Value));
+		return result;
+	}
+
+	/// <summary>
 	/// One line with its line break. Offset counts characters of Text; ByteOffset and EndByteOffset
 	/// count bytes of the file, as the parser's ranges and tokens do.
 	/// </summary>

@@ -100,6 +100,11 @@ namespace ZalmeZa.Editor.Coordinates
 			return string.Format("({0}, {1})", Line + 1, CharOffset + 1);
 		}
 
+		/// <summary>
+		/// The position as a user reads it, line and column counted from 1: "12:5".
+		/// </summary>
+		public string OneBasedText => string.Format("{0}:{1}", Line + 1, CharOffset + 1);
+
 		public static bool operator ==(SourceCoordinates a, SourceCoordinates b) { return a.Equals(b); }
 		public static bool operator !=(SourceCoordinates a, SourceCoordinates b) { return !a.Equals(b); }
 		public static bool operator <(SourceCoordinates a, SourceCoordinates b) { return a.CompareTo(b) < 0; }
