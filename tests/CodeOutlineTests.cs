@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text;
 using Xunit;
 using ZalmeZa.Editor.Coordinates;
 
@@ -18,13 +15,6 @@ public class CodeOutlineTests
         "int ns::Point::Sum(int a,  int b) { return a + b; }\n" +
         "static void helper() { }\n" +
         "int main() { return 0; }\n";
-
-    class EntityRecord
-    {
-        public uint Id;
-        public string UniqueName, QualifiedName;
-        public SymbolKind Kind;
-    }
 
     /// <summary>
     /// The include graph of a parsed file as the engine hands it over: only the entity export is
@@ -49,86 +39,6 @@ public class CodeOutlineTests
         public byte[] n(SymbolInfo cursor, string file, bool isMainFile, int futureProofingControl, out int length) => throw new NotSupportedException();
     }
 
-    static void Write(BinaryWriter w, string s)
-    {
-        var bytes = Encoding.UTF8.GetBytes(s);
-        w.Write(bytes.Length);
-        w.Write(bytes);
-    }
-
-    /// <summary>
-    /// The engine's export of the file above: the entities, their ranges (byte offsets, the end
-    /// at the last token), their declarations and the members of the struct.
-    /// </summary>
-    static byte[] ExportEntities(bool withRanges)
-    {
-        var entities = new[] {
-            new EntityRecord { Id = 1, UniqueName = "ns", QualifiedName = "ns", Kind = SymbolKind.Namespace },
-            new EntityRecord { Id = 2, UniqueName = "ns::Point", QualifiedName = "ns::Point", Kind = SymbolKind.Struct },
-            new EntityRecord { Id = 3, UniqueName = "ns::Point::x", QualifiedName = "ns::Point::x", Kind = SymbolKind.Field },
-            new EntityRecord { Id = 4, UniqueName = "ns::Point::Sum(int, int)", QualifiedName = "ns::Point::Sum", Kind = SymbolKind.Method },
-            new EntityRecord { Id = 5, UniqueName = "helper()", QualifiedName = "helper", Kind = SymbolKind.StaticFunction },
-            new EntityRecord { Id = 6, UniqueName = "main()", QualifiedName = "main", Kind = SymbolKind.Function },
-        };
-        int sumDef = Source.IndexOf("int ns::"), helper = Source.IndexOf("static"), main = Source.IndexOf("int main"), sumDecl = Source.IndexOf("int Sum");
-        var ranges = new[] {
-            new { Id = 1u, Start = 0, End = Source.IndexOf("}\nint ns"), Flags = 0 },
-            new { Id = 2u, Start = Source.IndexOf("struct"), End = Source.IndexOf("};"), Flags = 0 },
-            new { Id = 3u, Start = Source.IndexOf("int x"), End = Source.IndexOf("x;"), Flags = 2 },
-            new { Id = 4u, Start = sumDecl, End = Source.IndexOf(")", sumDecl), Flags = 2 },
-            new { Id = 4u, Start = sumDef, End = Source.IndexOf("}", sumDef), Flags = 0 },
-            new { Id = 5u, Start = helper, End = Source.IndexOf("}", helper), Flags = 0 },
-            new { Id = 6u, Start = main, End = Source.IndexOf("}", main), Flags = 0 },
-        };
-
-        var stream = new MemoryStream();
-        var w = new BinaryWriter(stream);
-        w.Write(entities.Length);
-        foreach (var e in entities)
-        {
-            w.Write(e.Id);
-            Write(w, e.UniqueName);
-            Write(w, e.QualifiedName);
-            w.Write((int)e.Kind);
-        }
-        if (withRanges)
-        {
-            w.Write(ranges.Length);
-            foreach (var r in ranges)
-            {
-                w.Write(r.Id);
-                w.Write(r.Start);
-                w.Write(r.End);
-                w.Write(-1);
-                w.Write(-1);
-                w.Write(r.Flags);
-            }
-        }
-        else
-            w.Write(-1);
-
-        w.Write(entities.Length);
-        foreach (var e in entities)
-        {
-            w.Write(e.Id);
-            w.Write((int)e.Kind);
-            w.Write(e.Id == 2 ? 100 : -1);
-        }
-
-        // The syntax tree block: the struct's members.
-        w.Write(1);
-        w.Write(100);
-        w.Write(2);
-        w.Write((int)SymbolKind.Struct);
-        w.Write(2);
-        w.Write(3);
-        w.Write((int)SymbolKind.Field);
-        w.Write(4);
-        w.Write((int)SymbolKind.Method);
-        w.Flush();
-        return stream.ToArray();
-    }
-
     static NavigationInfo Parse(byte[] data, out ParsedGraph graph)
     {
         graph = new ParsedGraph { Data = data };
@@ -139,8 +49,9 @@ public class CodeOutlineTests
     [Fact]
     public void NavigationBarListsTheScopesAndMembersOfAParsedFile()
     {
+        // The engine's export of the file (its stand-in scans the declarations).
         ParsedGraph graph;
-        NavigationInfo info = Parse(ExportEntities(true), out graph);
+        NavigationInfo info = Parse(ClangEngine.EntityExport.Export(Source), out graph);
         Assert.Equal(NavigationInfo.DefaultFlags, graph.RequestedFlags);
 
         // The scope tree nests by range; the out-of-line definition is a root of its own.
@@ -150,6 +61,7 @@ public class CodeOutlineTests
         Assert.Equal(new[] { "ns::Point::x;", "ns::Point::Sum(int, int);" }, point.Children.Select(s => s.ToString()).ToArray());
         Assert.Equal("Sum(int, int)", point.Children[1].FormatName(MemberFlags.f, true));
         Assert.Equal(new SourceCoordinates(8, 0), info.RootScopes[3].Entity.Start);
+        Assert.Equal(new SourceCoordinates(8, 23), info.RootScopes[3].Entity.End);
 
         // The caret inside main's body is in main; inside the struct's field, in the field.
         Assert.Same(info.RootScopes[3], info.FindScope(Source.IndexOf("return 0"), true));
@@ -171,7 +83,8 @@ public class CodeOutlineTests
     [Fact]
     public void NavigationNeedsTheEntityRangeBlock()
     {
-        var ex = Assert.Throws<Exception>(() => new NavigationInfo(Document2.y(ExportEntities(false)), null));
+        // An export with no entities and no blocks.
+        var ex = Assert.Throws<Exception>(() => new NavigationInfo(Document2.y(BitConverter.GetBytes(0)), null));
         Assert.Equal("Missing entity range block", ex.Message);
     }
 }

@@ -72,7 +72,7 @@ public class Document2
 			public int StartOffset;
 
 			/// <summary>
-			/// The start of the last token of the range (inclusive), as clang reports ends.
+			/// The last byte of the range (inclusive).
 			/// </summary>
 			public int EndOffset;
 

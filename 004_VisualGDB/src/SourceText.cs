@@ -168,12 +168,12 @@ public class SourceText
 
 	/// <summary>
 	/// Turns byte offsets of the file (as the engine gives them) into line/column points, each
-	/// with its value. Offsets whose value the predicate picks are range ends given, as in clang,
-	/// as the start of the range's last token: they are moved to the end of that token. Offsets
-	/// past the text fall on the end of the last line. The mode is passed on from the callers
-	/// (Disabled everywhere): no offset is treated otherwise under it.
+	/// with its value. Offsets whose value the predicate picks are the last byte of a range
+	/// (inclusive ends): their point is after that character. Offsets past the text fall on the
+	/// end of the last line. The mode is passed on from the callers (Disabled everywhere): no
+	/// offset is treated otherwise under it.
 	/// </summary>
-	public List<KeyValuePair<SourcePoint, T>> TranslateOffsets<T>(List<Pair<int, T>> offsets, ToggleMode mode, System.Predicate<T> isTokenEnd)
+	public List<KeyValuePair<SourcePoint, T>> TranslateOffsets<T>(List<Pair<int, T>> offsets, ToggleMode mode, System.Predicate<T> isInclusiveEnd)
 	{
 		var result = new List<KeyValuePair<SourcePoint, T>>();
 		if (offsets == null || offsets.Count == 0)
@@ -188,7 +188,6 @@ public class SourceText
 		if (lines.Count == 0)
 			lines.Add(new SourceLine { Text = "", ByteOffset = HasBom ? 3 : 0, EndByteOffset = HasBom ? 3 : 0 });
 		var points = new SourcePoint[offsets.Count];
-		Lexer lexer = null;
 		int lineIndex = 0;
 		foreach (int i in order)
 		{
@@ -198,17 +197,8 @@ public class SourceText
 			SourceLine line = lines[lineIndex];
 			int byteColumn = System.Math.Max(0, System.Math.Min(offset, line.EndByteOffset) - line.ByteOffset);
 			int column = HasMultibyteChars ? Encoding.UTF8.GetCharCount(Bytes, line.ByteOffset, byteColumn) : byteColumn;
-			if (isTokenEnd != null && isTokenEnd(offsets[i].Value))
-			{
-				var state = Lexer2.TokenType.Whitespace;
-				lexer = lexer ?? new Lexer();
-				foreach (var token in lexer.Tokenize(line.Text, ref state, false))
-					if (token.Start == column)
-					{
-						column = token.End;
-						break;
-					}
-			}
+			if (isInclusiveEnd != null && isInclusiveEnd(offsets[i].Value) && column < line.Text.Length)
+				column++;
 			points[i] = new SourcePoint(line, column);
 		}
 
