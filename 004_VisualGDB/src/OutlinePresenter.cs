@@ -102,7 +102,7 @@ public class OutlinePresenter : IDisposable
     {
         // When a mapping exists and reports the caret cannot be mapped, the selection is left
         // unchanged rather than cleared.
-        if (((CoordinateConverter)_AdjustmentMappings)?.b_2(ref coords, false, SnapSupport.MappingMode.b) == false)
+        if (((CoordinateConverter)_AdjustmentMappings)?.b_2(ref coords, false, SnapSupport.MappingMode.Default) == false)
             return;
 
         // Selection is resolved only when something listens; with no listener and no handler,
@@ -361,7 +361,7 @@ public class OutlinePresenter : IDisposable
         _rowPresenter?.d_2(CollapseUnchanged ? _ActiveFilter : null);
     }
 
-    public SourceCoordinates MapCoordinates(SourceCoordinates coords, SnapSupport.MappingMode kind = SnapSupport.MappingMode.b)
+    public SourceCoordinates MapCoordinates(SourceCoordinates coords, SnapSupport.MappingMode kind = SnapSupport.MappingMode.Default)
     {
         // Invalid coordinates pass through unmapped.
         if (!coords.Valid)
