@@ -102,7 +102,7 @@ public class OutlinePresenter : IDisposable
     {
         // When a mapping exists and reports the caret cannot be mapped, the selection is left
         // unchanged rather than cleared.
-        if (((CoordinateConverter)_AdjustmentMappings)?.b_2(ref coords, false, SnapSupport.MappingMode.Default) == false)
+        if (((CoordinateConverter)_AdjustmentMappings)?.TryConvertCoordinate(ref coords, false, SnapSupport.MappingMode.Default) == false)
             return;
 
         // Selection is resolved only when something listens; with no listener and no handler,
@@ -125,13 +125,13 @@ public class OutlinePresenter : IDisposable
                         if (newExpanded == null)
                             newExpanded = n;
                         if (n != newExpanded)
-                            newSelection.b_2(n);
+                            newSelection.TrackNode(n);
                     }
 
                     // The primary node is kept in the new scope only if the previous caret scope
                     // already held it. This must run before the old scope is disposed below.
-                    if (_LastPresentableOutlineContext?.a_2(ctx.PrimaryNode) ?? false)
-                        newSelection.b_2(ctx.PrimaryNode);
+                    if (_LastPresentableOutlineContext?.IsTrackingNode(ctx.PrimaryNode) ?? false)
+                        newSelection.TrackNode(ctx.PrimaryNode);
 
                     // Only one caret scope is alive at a time; the previous one is disposed before
                     // the new one replaces it.
@@ -218,7 +218,7 @@ public class OutlinePresenter : IDisposable
             if (topLevelNodes is { Length: 1 } && !topLevelNodes[0].e_2)
                 topLevelNodes[0].SetIsExpandedFromGUIThread(true, ItemState.ExpansionMode);
 
-            _RowSource.a(this, new OutlineNodesEventArgs(topLevelNodes));
+            _RowSource.Raise(this, new OutlineNodesEventArgs(topLevelNodes));
             Nodes = topLevelNodes;
             // Custom ordering is true only when the nodes came from a filter pass.
             UsesCustomOrdering = filterPass != null;
@@ -332,9 +332,9 @@ public class OutlinePresenter : IDisposable
 
     public OutlineNodeState[] OutlineStates
     {
-        get => rowTable.StoredStates.ArraySelect(s => new OutlineNodeState() { ID = s.a, IsExpanded = s.b });
+        get => rowTable.StoredStates.ArraySelect(s => new OutlineNodeState() { ID = s.ID, IsExpanded = s.IsExpanded });
 
-        set => rowTable.StoredStates = value?.ArraySelect(s => new StoredExpansion() { a = s.ID, b = s.IsExpanded });
+        set => rowTable.StoredStates = value?.ArraySelect(s => new StoredExpansion() { ID = s.ID, IsExpanded = s.IsExpanded });
     }
 
     public bool UsesCustomOrdering { get; private set; }
@@ -367,7 +367,7 @@ public class OutlinePresenter : IDisposable
         if (!coords.Valid)
             return coords;
         if (_AdjustmentMappings != null)
-            coords = ((CoordinateConverter)_AdjustmentMappings).f_2(coords, kind, false, false);
+            coords = ((CoordinateConverter)_AdjustmentMappings).ConvertCoordinate(coords, kind, false, false);
         return coords;
     }
 
