@@ -63,7 +63,9 @@ namespace ClangEngine
 					for (int i = 0; i < text.Length; i++)
 						_ByteOffsets[i + 1] = _ByteOffsets[i] + Encoding.UTF8.GetByteCount(text.Substring(i, 1));
 				}
-				ParseScope(0, "", null, 0);
+				// A stray closing brace at the top does not end the file.
+				for (int i = 0; i < _Tokens.Count; )
+					i = ParseScope(i, "", null, 0) + 1;
 			}
 
 			int ToByteOffset(int charOffset) => _ByteOffsets == null ? charOffset : _ByteOffsets[charOffset];
@@ -221,7 +223,11 @@ namespace ClangEngine
 				}
 
 				string tag = At(i);
-				if ((tag == "struct" || tag == "class" || tag == "union" || tag == "enum") && TagHasBody(i))
+				bool isTag = tag == "struct" || tag == "class" || tag == "union" || tag == "enum";
+				// A forward declaration declares no entity of its own.
+				if (isTag && !isTypedef && At(i + 2) == ";")
+					return i + 3;
+				if (isTag && TagHasBody(i))
 				{
 					i = ParseTag(i, prefix, owner, access);
 					// The declarators after the body (`} s;`, `} Name;` of a typedef).
@@ -287,7 +293,7 @@ namespace ClangEngine
 				else
 				{
 					Entity entity;
-					if (!_Entities.TryGetValue(qualified, out entity))
+					if (!_Entities.TryGetValue(qualified, out entity) || entity.Members == null)
 						entity = Register(qualified, kind, access, owner);
 					close = ParseScope(open + 1, qualified + "::", entity, kind == Kind.Class ? PrivateBits : 0);
 					AddEntity(qualified, qualified, kind, access, i, Math.Min(close, _Tokens.Count - 1), false, owner);
@@ -355,7 +361,7 @@ namespace ClangEngine
 				for (int j = i; j < end; j++)
 				{
 					string t = At(j);
-					if (t == "(" && At(j + 1) == "*" && _Tokens[j + 2].IsIdentifier)
+					if (t == "(" && At(j + 1) == "*" && j + 2 < end && _Tokens[j + 2].IsIdentifier)
 					{
 						nameIndex = j + 2;
 						break;
