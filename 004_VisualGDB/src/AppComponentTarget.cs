@@ -22,9 +22,9 @@ class AppComponentTarget : CMakeTargetItem
 		models = models.Where(m => !(m is ProjectModel2.CMakeSource)).PrependSlow(createLibraryOutputModel()).WhereNotNull();
 	}
 
-	public override bool HasBacktrace => false;
+	public override bool CanRename() => false;
 
-	public override IconKind BacktraceState => IconKind.Unavailable;
+	public override DeleteFlags GetSupportedDeleteFlags() => DeleteFlags.None;
 
 	IIdentifiable createLibraryOutputModel()
 	{

@@ -154,15 +154,15 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		return null;
 	}
 
-	public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, out IconKind kind)
+	public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, out DeleteFlags kind)
 	{
 		if (!base.TryGetItemState(node, out kind))
 			return false;
 
 		if (node.Owner is SketchTarget)
-			kind = IsSourceFile(node.DisplayName) ? IconKind.SourceFile : IconKind.OtherFile;
+			kind = IsSourceFile(node.DisplayName) ? DeleteFlags.DeleteFromStorage : (DeleteFlags.RemoveFromProject | DeleteFlags.DeleteFromStorage);
 		else if (node.Owner is LibraryNode)
-			kind = IconKind.SourceFile;
+			kind = DeleteFlags.DeleteFromStorage;
 
 		return true;
 	}

@@ -33,11 +33,11 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 		UpdateFilter(config);
 	}
 
-	public override bool HasBacktrace => true;
+	public override bool CanRename() => true;
 
-	public override string DisplayName => Label;
+	public override string GetEditLabel() => Label;
 
-	public override void RenameTarget(string newName)
+	public override void Rename(string newName)
 	{
 		((EspIdfProject3)project.EditManager).AddToProjectStatement(newName);
 		ShortName = newName;

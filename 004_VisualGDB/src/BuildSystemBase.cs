@@ -52,6 +52,13 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	public abstract AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer);
 
 	/// <summary>
+	/// What the IDE may do to a plain folder of the project tree when the user deletes it: the
+	/// folders follow the build system's own layout, so by default they can be neither removed
+	/// nor deleted (nor renamed) from the tree.
+	/// </summary>
+	public virtual DeleteFlags GetFolderDeleteFlags() => DeleteFlags.None;
+
+	/// <summary>
 	/// What a file is to the quick up-to-date check of a project: a file the compiler builds, a
 	/// build script (makefile, build settings), or anything else.
 	/// </summary>

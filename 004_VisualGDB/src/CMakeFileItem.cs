@@ -27,9 +27,9 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 		return project.RenameSourceFile(node, newName);
 	}
 
-	public override void SetPath(string path)
+	public override void OnSavedAs(string path)
 	{
-		base.SetPath(path);
+		base.OnSavedAs(path);
 		// Only build-list files are sent to the build machine after a path change; other source
 		// files are just renamed locally.
 		if (h.f is CMakeListsFile)

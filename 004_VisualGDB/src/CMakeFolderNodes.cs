@@ -35,7 +35,7 @@ class VirtualSourceFolderItem : VirtualFolderNodeBase<CMakeProject, CMakeImageIn
         return ModifierKeys2.None;
     }
 
-    public override void RenameFolder(string name)
+    public override void Rename(string name)
     {
         var project = this.project;
         if (project != null)
@@ -49,7 +49,7 @@ class VirtualSourceFolderItem : VirtualFolderNodeBase<CMakeProject, CMakeImageIn
             }
         }
 
-        base.RenameFolder(name);
+        base.Rename(name);
     }
 
     public override void MapSymbols(IEnumerable<DragItem> items, ModifierKeys2 keys)

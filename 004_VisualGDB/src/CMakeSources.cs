@@ -11,7 +11,7 @@ using VisualGDB.CMakeClient;
 /// Tree node for one entry of a target's linked libraries. It can be shown in the property grid and
 /// removed through RemoveReference.
 /// </summary>
-internal class ReferenceItem : FileItemBase, IBrowsable
+internal class ReferenceItem : FileItemBase, EditableNode
 {
     private ProjectModel2.ReferenceEntry _DirectReference;
 
@@ -41,11 +41,11 @@ internal class ReferenceItem : FileItemBase, IBrowsable
 
     public override BrowseNode CreateProperties() => new PropertyBag(new BrowseObject(this), Label, "CMake Reference");
 
-    public virtual IconKind Kind => IconKind.e;
+    public virtual DeleteFlags GetSupportedDeleteFlags() => DeleteFlags.RemoveFromProject;
 
-    public string Label2 => null;
+    public string GetEditLabel() => null;
 
-    public bool IsContainer => false;
+    public bool CanRename() => false;
 
     public override bool UpdateFilter(object tag)
     {
@@ -84,7 +84,7 @@ internal class ReferenceItem : FileItemBase, IBrowsable
     /// Looks up the matching target_link_libraries() entry before asking the user, so a missing
     /// entry fails with an exception and no prompt appears.
     /// </summary>
-    public void RemoveReference(bool allowParentShift)
+    public void Delete(bool allowParentShift)
     {
         ProjectModel2.ReferenceEntry direct = _DirectReference;
         // d is the referenced target. Without it there is no name to match against the link
@@ -122,12 +122,12 @@ internal class ReferenceItem : FileItemBase, IBrowsable
         }
     }
 
-    public void SetPath(string newPath)
+    public void Rename(string newPath)
     {
         throw new NotSupportedException();
     }
 
-    public void OnPathChanged(string newPath)
+    public void OnSavedAs(string newPath)
     {
     }
 }

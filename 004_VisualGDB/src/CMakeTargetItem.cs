@@ -15,7 +15,7 @@ using VisualGDB.Common_GUI.WPF;
 using FileNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode;
 using FilterDefinition = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FilterDefinition;
 
-internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHolder<ProjectModel2.ProjectTarget>, ISymbolMapper, lr2, AnalysisResult, ch
+internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHolder<ProjectModel2.ProjectTarget>, ISymbolMapper, lr2, AnalysisResult, ch
 {
     private string Type;
     private bool ignoreModelChanges;
@@ -366,28 +366,25 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
         IsBold = modified;
     }
 
-    public virtual IconKind BacktraceState
+    public virtual DeleteFlags GetSupportedDeleteFlags()
     {
-        get
-        {
-            // Debug-only targets always report the second state; otherwise it depends on whether
-            // the first backtrace entry has a file path.
-            if (Target?.g == null && Target?.m1?.FirstOrDefault().RawFilePath == null)
-                return IconKind.d;
-            return IconKind.e;
-        }
+        // Debug-only targets and targets defined in a CMake file (the first backtrace entry has a
+        // file path) can be removed from the project; other targets cannot.
+        if (Target?.g == null && Target?.m1?.FirstOrDefault().RawFilePath == null)
+            return DeleteFlags.None;
+        return DeleteFlags.RemoveFromProject;
     }
 
-    public virtual bool HasBacktrace => Target?.m1?.FirstOrDefault().RawFilePath != null;
+    public virtual bool CanRename() => Target?.m1?.FirstOrDefault().RawFilePath != null;
 
-    public virtual string DisplayName => project.l.GetTargetName(Target);
+    public virtual string GetEditLabel() => project.l.GetTargetName(Target);
 
     ProjectModel2.ProjectTarget ITargetHolder<ProjectModel2.ProjectTarget>.Value2
     {
         get { return Target; }
     }
 
-    public virtual void ApplyBuildState(bool state)
+    public virtual void Delete(bool state)
     {
         // A debug-only target is removed by filtering it out of the settings by path and
         // reloading, not by editing CMake files.
@@ -402,12 +399,12 @@ internal class CMakeTargetItem : FileItemBase, IBrowsable, DragItem, ITargetHold
         project.l.RemoveTarget(Target, true);
     }
 
-    public virtual void RenameTarget(string newName)
+    public virtual void Rename(string newName)
     {
         project.l.RenameTarget(Target, newName);
     }
 
-    public void SetPath(string path)
+    public void OnSavedAs(string path)
     {
     }
 

@@ -95,14 +95,14 @@ class ComponentSourceBuilder : ComponentModelBase
         return (target as ElfBuildTarget)?.ModelInfo?.Node?.FullPath ?? target?.FullPath;
     }
 
-    public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, out IconKind options)
+    public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, out DeleteFlags options)
     {
         if (!base.TryGetItemState(file, out options))
             return false;
 
-        // Excluded files are also shown dimmed.
-        if ((options & IconKind.Excluded) != 0)
-            options |= IconKind.Dimmed;
+        // Files that can be removed from the project can also be deleted from the disk.
+        if ((options & DeleteFlags.RemoveFromProject) != 0)
+            options |= DeleteFlags.DeleteFromStorage;
 
         return true;
     }

@@ -389,7 +389,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             _Project.FlushFileBatchOperationsAndRefresh();
     }
 
-    public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, out IconKind reason)
+    public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, out DeleteFlags reason)
     {
         if (!base.TryGetItemState(node, out reason))
             return false;

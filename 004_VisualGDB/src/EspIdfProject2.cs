@@ -4,7 +4,7 @@ using System.Linq;
 using MeldeTia.Tools;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 
-internal partial class EspIdfProject2 : SourceItemNode, IBrowsable
+internal partial class EspIdfProject2 : SourceItemNode, EditableNode
 {
     /// <summary>
     /// Despite the name, this is the underlying ExecutableTarget.
@@ -28,29 +28,26 @@ internal partial class EspIdfProject2 : SourceItemNode, IBrowsable
             Commands = new ValueEditorNode(coi, node, null, ProjectTreeCommand.Properties);
     }
 
-    public override bool IsLink => IsComponentTarget;
-    public override string Caption
+    public override bool CanRename() => IsComponentTarget;
+    // Shows PROJECT_NAME from the primary Makefile. Any failure, or an empty value, falls back
+    // to Label.
+    public override string GetEditLabel()
     {
-        // Shows PROJECT_NAME from the primary Makefile. Any failure, or an empty value, falls back
-        // to Label so that the tree never throws while drawing.
-        get
+        try
         {
-            try
-            {
-                var mpi = HasError.Assignment?.MakefileDir ?? throw new Exception("Failed to locate the primary makefile for the current target");
-                var makefile = new Makefile(project.GetEntry(mpi.BaseDir).FullPath + "\\Makefile", (string[])null);
-                var name = makefile.GetValue("PROJECT_NAME", 0, -1);
-                if (!string.IsNullOrEmpty(name))
-                    return name;
-            }
-            catch
-            {
-            }
-            return Label;
+            var mpi = HasError.Assignment?.MakefileDir ?? throw new Exception("Failed to locate the primary makefile for the current target");
+            var makefile = new Makefile(project.GetEntry(mpi.BaseDir).FullPath + "\\Makefile", (string[])null);
+            var name = makefile.GetValue("PROJECT_NAME", 0, -1);
+            if (!string.IsNullOrEmpty(name))
+                return name;
         }
+        catch
+        {
+        }
+        return Label;
     }
 
-    public override void SetProjectName(string name)
+    public override void Rename(string name)
     {
         var mpi = HasError.Assignment?.MakefileDir ?? throw new Exception("Failed to locate the primary makefile for the current target");
         var makefile = project.GetEntry(mpi.BaseDir + "/Makefile");

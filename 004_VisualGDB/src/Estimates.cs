@@ -337,7 +337,7 @@ internal abstract class ParsedTargetNodeBase : SourceNodeBase<XilinxVitisProject
     }
 }
 
-internal abstract class BackendItemNode<BackendItemType> : BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedTarget, ProjectViewFactory, BackendItemType>, IBrowsable where BackendItemType : class, IIdentifiable {
+internal abstract class BackendItemNode<BackendItemType> : BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedTarget, ProjectViewFactory, BackendItemType>, EditableNode where BackendItemType : class, IIdentifiable {
     protected BackendItemNode(XilinxVitisProject project, BackendItemType item, bool b = true) : base(project, item, b) {
     }
 
@@ -358,38 +358,32 @@ internal abstract class BackendItemNode<BackendItemType> : BrowseObjectHost<Xili
         base.SetCheckState(args, command);
     }
 
-    public virtual IconKind CheckState {
-        get {
-            // The icon follows the project's state for this item.
+    public virtual DeleteFlags GetSupportedDeleteFlags() {
+            // Only items that the project's state lists can be removed.
             if (!project.e1.h((IIdentifiable)dbo)) {
-                return IconKind.d;
+                return DeleteFlags.None;
             }
-            return IconKind.e;
+            return DeleteFlags.RemoveFromProject;
         }
-    }
 
-    public string Description {
-        get {
+    public string GetEditLabel() {
             return null;
         }
-    }
 
-    public bool IsTemporary {
-        get {
+    public bool CanRename() {
             return false;
         }
-    }
 
-    public virtual void SetChecked(bool isChecked) {
+    public virtual void Delete(bool isChecked) {
         project.e1.w((IIdentifiable)dbo);
     }
 
-    public void SetName(string name) {
+    public void Rename(string name) {
         // Backend items cannot be renamed from the tree.
         throw new NotSupportedException();
     }
 
-    public virtual void OnNameChanged(string name) {
+    public virtual void OnSavedAs(string name) {
     }
 
     /// <summary>

@@ -9,28 +9,28 @@ using VisualGDB.CMakeClient;
 /// Folder node inside a target. It can be renamed, and files or subfolders dropped on it move into
 /// its target.
 /// </summary>
-internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>, IBrowsable, ISymbolMapper, DragItem
+internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>, EditableNode, ISymbolMapper, DragItem
 {
     public FolderItem(CMakeProject hostingProject, SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.GroupNode group, ProjectItemFactory factory)
         : base(hostingProject, group, factory, CMakeImageIndex.Folder_Normal_Closed, CMakeImageIndex.Folder_Normal_Open)
     {
     }
 
-    public IconKind Kind => IconKind.d;
+    public DeleteFlags GetSupportedDeleteFlags() => DeleteFlags.None;
 
-    public string Label3 => Label;
+    public string GetEditLabel() => Label;
 
     /// <summary>
     /// Items can be dropped only on e-style folders while j3 is null.
     /// </summary>
-    public bool CanMoveInto => Style == DefaultFolderKind.e && project.j3 == null;
+    public bool CanRename() => Style == DefaultFolderKind.e && project.j3 == null;
 
-    public void ToggleSelection(bool selected)
+    public void Delete(bool selected)
     {
         throw new NotSupportedException();
     }
 
-    public void OnPathChanged(string newPath)
+    public void OnSavedAs(string newPath)
     {
     }
 
@@ -151,7 +151,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
 
     public ModifierKeys2 QueryDragEffect(IEnumerable<DragItem> items)
     {
-        if (CanMoveInto)
+        if (CanRename())
             return ModifierKeys2.Control;
         return ModifierKeys2.None;
     }

@@ -10,7 +10,7 @@ using VisualGDB.Backend.AdvancedProjectHelpers;
 /// Tree node for a single source file; handles property display, opening .ui files, deletion and
 /// renaming.
 /// </summary>
-abstract class FolderFileItem<ProjectType, IconIndexType, TargetType> : SourceNodeBase<ProjectType, IconIndexType, TargetType>, IBrowsable
+abstract class FolderFileItem<ProjectType, IconIndexType, TargetType> : SourceNodeBase<ProjectType, IconIndexType, TargetType>, EditableNode
 	where ProjectType : CMakeProjectModel
 	where IconIndexType : Enum
 	where TargetType : BuildTarget
@@ -98,11 +98,11 @@ abstract class FolderFileItem<ProjectType, IconIndexType, TargetType> : SourceNo
 		return false;
 	}
 
-	public virtual IconKind Kind => HasApp ? IconKind.App : IconKind.File;
+	public virtual DeleteFlags GetSupportedDeleteFlags() => HasApp ? (DeleteFlags.RemoveFromProject | DeleteFlags.DeleteFromStorage) : DeleteFlags.None;
 
-	public bool HasAssociatedApp => HasApp;
+	public bool CanRename() => HasApp;
 
-	public string Tooltip => null;
+	public string GetEditLabel() => null;
 
 	public void Delete(bool deleteFile)
 	{
@@ -143,7 +143,7 @@ abstract class FolderFileItem<ProjectType, IconIndexType, TargetType> : SourceNo
 		Path2 = project.GetAbsoluteLocalPath(CurrentFileDescriptor.DisplayName);
 	}
 
-	public virtual void SetPath(string path)
+	public virtual void OnSavedAs(string path)
 	{
 	}
 }

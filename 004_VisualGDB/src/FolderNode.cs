@@ -4,7 +4,7 @@ using Dravidor.GUI;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.SearchableTreeView;
 
-class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>, IBrowsable, IFolderOwner
+class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>, EditableNode, IFolderOwner
     where _ProjectType : CMakeProjectModel
     where _IconIndexType : Enum
     where _TargetType : BuildTarget
@@ -12,14 +12,14 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
     protected ContainerNode Source { get; private set; }
 
     /// <summary>
-    /// A folder whose project has a host shows the remote icon, and one without a host shows the
-    /// local icon.
+    /// A folder of a project with a host cannot be deleted from the tree; one without a host can be
+    /// deleted from the disk.
     /// </summary>
-    public virtual IconKind DisplayState => !HasNoHost ? IconKind.RemoteFolder : IconKind.LocalFolder;
+    public virtual DeleteFlags GetSupportedDeleteFlags() => !HasNoHost ? DeleteFlags.None : DeleteFlags.DeleteFromStorage;
 
-    public string DisplayName => Label;
+    public string GetEditLabel() => Label;
 
-    public bool IsDetached => HasNoHost;
+    public bool CanRename() => HasNoHost;
 
     public bool HasNoHost => project.Host == null;
 
@@ -127,7 +127,7 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
         project.RefreshNode<_ProjectType, _IconIndexType, _TargetType>(Source, true);
     }
 
-    public void OnLabelChanged(string newLabel)
+    public void OnSavedAs(string newLabel)
     {
     }
 

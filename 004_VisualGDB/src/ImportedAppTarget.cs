@@ -111,14 +111,14 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 	}
 
 	/// <summary>
-	/// Shown as a radio button: checking one imported app makes it the active one.
+	/// An imported app can always be removed from the workspace.
 	/// </summary>
-	public override IconKind CheckState => IconKind.RadioButton;
+	public override DeleteFlags GetSupportedDeleteFlags() => DeleteFlags.RemoveFromProject;
 
 	/// <summary>
-	/// The selected argument is ignored, and every call switches to this app.
+	/// The deleteFromStorage argument is ignored.
 	/// </summary>
-	public override void SetChecked(bool selected)
+	public override void Delete(bool selected)
 	{
 		Repository.SwitchApplication(Item.App);
 	}

@@ -194,14 +194,14 @@ partial class MbedProjectNode : ComponentModelBase
 		File.WriteAllLines(mbedIgnoreFile, mbedIgnoreLines.ToArray());
 	}
 
-	public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, out IconKind kind)
+	public override bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node, out DeleteFlags kind)
 	{
 		if (!base.TryGetItemState(node, out kind))
 			return false;
 
-		// Every file node that the base class handles is shown as excludable, whatever kind the
-		// base class reported.
-		kind = IconKind.Excludable;
+		// Every file node that the base class handles can be removed from the project (and no
+		// more), whatever the base class reported.
+		kind = DeleteFlags.RemoveFromProject;
 		return true;
 	}
 

@@ -520,9 +520,9 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		w4(mbedMode);
 	}
 
-	public override IconKind GetBuildOutputKind()
+	public override DeleteFlags GetFolderDeleteFlags()
 	{
-		return IconKind.c;
+		return (DeleteFlags.RemoveFromProject | DeleteFlags.DeleteFromStorage);
 	}
 
 	protected override void OfferMbedOsRestore(Exception ex)

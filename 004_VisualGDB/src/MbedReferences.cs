@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using MeldeTia.Tools;
 
-class MbedLibraryNode : SourceItemNode, IBrowsable
+class MbedLibraryNode : SourceItemNode, EditableNode
 {
 	public LibrarySource Library
 	{
@@ -35,20 +35,16 @@ class MbedLibraryNode : SourceItemNode, IBrowsable
 		return new BrowseObjectImpl((MbedProjectSubsystem)project, this);
 	}
 
-	public override IconKind ItemKind
+	public override DeleteFlags GetSupportedDeleteFlags()
 	{
-		get
-		{
-			// Only libraries backed by a reference file can be removed. Libraries without one are
-			// shown as permanent.
-			if (Library?.ReferenceFile == null)
-				return IconKind.Permanent;
+		// Only libraries backed by a reference file can be removed. Libraries without one stay.
+		if (Library?.ReferenceFile == null)
+			return DeleteFlags.None;
 
-			return IconKind.Removable;
-		}
+		return (DeleteFlags.RemoveFromProject | DeleteFlags.DeleteFromStorage);
 	}
 
-	public override void RefreshTreeItem(bool deleteFiles)
+	public override void Delete(bool deleteFiles)
 	{
 		string referenceFile = Library?.ReferenceFile;
 		if (referenceFile == null)

@@ -5,7 +5,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 /// <summary>
 /// Tree node for one test source file; its command handler can disable, build or open the test.
 /// </summary>
-internal class MbedTestItem : SourceItemNode, IBrowsable
+internal class MbedTestItem : SourceItemNode, EditableNode
 {
     public ProjectFileNode HasError
     {
@@ -32,18 +32,15 @@ internal class MbedTestItem : SourceItemNode, IBrowsable
         return new BrowseObjectImpl((MbedProjectSubsystem)dbs, this);
     }
 
-    public override IconKind ItemKind
+    public override DeleteFlags GetSupportedDeleteFlags()
     {
-        get
-        {
-            return IconKind.b;
-        }
+        return DeleteFlags.RemoveFromProject;
     }
 
     /// <summary>
-    /// A refresh takes this file's test out of the project node instead of redrawing it.
+    /// Deleting the node takes this file's test out of the project node.
     /// </summary>
-    public override void RefreshTreeItem(bool force)
+    public override void Delete(bool force)
     {
         ((MbedProjectNode)dbs.Matcher).RemoveTest(HasError);
     }

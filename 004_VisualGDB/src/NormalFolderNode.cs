@@ -3,21 +3,21 @@ using MeldeTia.Tools;
 /// <summary>
 /// Tree node for a plain project folder, shown with the normal closed and open folder icons.
 /// </summary>
-class NormalFolderNode : TreeItemBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>, IBrowsable
+class NormalFolderNode : TreeItemBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>, EditableNode
 {
     public NormalFolderNode(BuildSystemBase owner, SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode description, NullSettingsSerializer serializer)
         : base(owner, description, serializer, ExternalProjectImages.ExternalProjectImageIndex.Folder_Normal_Closed, ExternalProjectImages.ExternalProjectImageIndex.Folder_Normal_Open)
     {
     }
 
-    public IconKind NodeKind => project.GetIconKind();
+    public DeleteFlags GetSupportedDeleteFlags() => project.GetFolderDeleteFlags();
 
-    public string DisplayName => Label;
+    public string GetEditLabel() => Label;
 
     /// <summary>
-    /// Any icon kind other than zero counts as having children.
+    /// A folder can be renamed when the project lets its folders be removed or deleted at all.
     /// </summary>
-    public bool HasChildren => project.GetIconKind() != 0;
+    public bool CanRename() => project.GetFolderDeleteFlags() != 0;
 
     public void Delete(bool b)
     {
@@ -25,14 +25,14 @@ class NormalFolderNode : TreeItemBase<BuildSystemBase, ExternalProjectImages.Ext
         DisposeAll(result);
     }
 
-    public void OnPathChanged(string path)
+    public void OnSavedAs(string path)
     { }
 
     /// <summary>
     /// The project is updated before the definition is renamed, and the node path is read from the
     /// result only after its resources are disposed.
     /// </summary>
-    public void RenameFolder(string folder)
+    public void Rename(string folder)
     {
         var result = project.Items.UpdateFolder(Definition, folder, false);
         Definition.Rename(folder);

@@ -8,7 +8,7 @@ using VisualGDB.CMakeClient;
 /// Tree node for one partition entry; also acts as a drag-and-drop target for reordering
 /// partitions.
 /// </summary>
-class PartitionItem : FileItemBase, IBrowsable, DragItem, ISymbolMapper
+class PartitionItem : FileItemBase, EditableNode, DragItem, ISymbolMapper
 {
 	public PartitionItem(EspIdfCMakeProjectModel project, PartitionTable.PartitionEntry entry, bool isPublic = false) : base(project, isPublic)
 	{
@@ -28,11 +28,11 @@ class PartitionItem : FileItemBase, IBrowsable, DragItem, ISymbolMapper
 	/// </summary>
 	readonly int sIndex;
 
-	public IconKind State => !Entry2.IsActive ? IconKind.Dimmed : IconKind.Normal;
+	public DeleteFlags GetSupportedDeleteFlags() => !Entry2.IsActive ? DeleteFlags.None : DeleteFlags.RemoveFromProject;
 
-	public string TargetName => Entry2.Record.dut ?? "";
+	public string GetEditLabel() => Entry2.Record.dut ?? "";
 
-	public bool IsEnabled => Entry2.IsActive;
+	public bool CanRename() => Entry2.IsActive;
 
 	public object Value => Entry2;
 
@@ -74,7 +74,7 @@ class PartitionItem : FileItemBase, IBrowsable, DragItem, ISymbolMapper
 	/// Does not delete a CSV line: it comments out the line of the Entry2.Index-th partition
 	/// record, counting only lines that parse as partitions.
 	/// </summary>
-	public virtual void RenumberPartition(bool deleteContents)
+	public virtual void Delete(bool deleteContents)
 	{
 		if (!Entry2.Table.IsLoaded)
 			throw new PartitionTable.PartitionNotLoadedException();
@@ -96,13 +96,13 @@ class PartitionItem : FileItemBase, IBrowsable, DragItem, ISymbolMapper
 		Entry2.Table.Update(csv.GetLines());
 	}
 
-	public virtual void SetName(string name)
+	public virtual void Rename(string name)
 	{
 		Entry2.SetName(name);
 		ShortName = name;
 	}
 
-	public void OnRefresh(string path)
+	public void OnSavedAs(string path)
 	{
 	}
 

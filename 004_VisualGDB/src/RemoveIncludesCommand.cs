@@ -5,7 +5,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 /// Tree node for a library folder; its tree action offers to strip the library's header includes
 /// from the sketch, and its command target opens the library settings.
 /// </summary>
-class RemoveIncludesCommand : SourceItemNode, IBrowsable
+class RemoveIncludesCommand : SourceItemNode, EditableNode
 {
     readonly ArduinoProject arduinoProject;
 
@@ -17,13 +17,13 @@ class RemoveIncludesCommand : SourceItemNode, IBrowsable
         Commands = new LibraryCommandTarget(project, library);
     }
 
-    public override IconKind ItemKind => IconKind.Library;
+    public override DeleteFlags GetSupportedDeleteFlags() => DeleteFlags.RemoveFromProject;
 
     /// <summary>
-    /// Despite the name, this runs the include removal after the user confirms; any failure is
+    /// Removing the library runs the include removal after the user confirms; any failure is
     /// shown in an error dialog rather than thrown.
     /// </summary>
-    public override void RefreshTreeItem(bool selectionContainsOtherKinds)
+    public override void Delete(bool selectionContainsOtherKinds)
     {
         try
         {

@@ -9,15 +9,15 @@ using MeldeTia.Tools;
 using GardaTec.Dialogs;
 using VisualGDB.CMakeClient;
 
-internal partial class SourceFilterFolder : FileItemBase, IBrowsable, IFolderActions, ISymbolMapper
+internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderActions, ISymbolMapper
 {
 	private VirtualFolderObject folder;
 
-	public IconKind ImageKind => IconKind.Folder;
+	public DeleteFlags GetSupportedDeleteFlags() => DeleteFlags.RemoveFromProject;
 
-	public string Hint => null;
+	public string GetEditLabel() => null;
 
-	public bool HasChildren => true;
+	public bool CanRename() => true;
 
 	public SourceFilterFolder(CMakeProject p, VirtualFolderObject folder)
 		: base(p, true)
@@ -66,9 +66,9 @@ internal partial class SourceFilterFolder : FileItemBase, IBrowsable, IFolderAct
 		project.ReloadProject(false);
 	}
 
-	public void RenameFolder(string newName) { ShortName = folder.Folder.Name = newName; Path2 = new BrowseSettings(folder.URL); project.MarkContentChange(); }
+	public void Rename(string newName) { ShortName = folder.Folder.Name = newName; Path2 = new BrowseSettings(folder.URL); project.MarkContentChange(); }
 
-	public void NotifyNameChanged(string newCommand)
+	public void OnSavedAs(string newCommand)
 	{
 	}
 

@@ -173,26 +173,24 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  NodeHelper helper;
  items.AddRange(project.c_6.e(this, null, out helper));
  }
- public virtual IconKind ItemKind
+ public virtual DeleteFlags GetSupportedDeleteFlags()
  {
- get
- {
- return IconKind.d;
+ return DeleteFlags.None;
  }
- }
- public virtual string Caption
- {
- get
+ public virtual string GetEditLabel()
  {
  return null;
  }
- }
- public virtual bool IsLink
- {
- get
+ public virtual bool CanRename()
  {
  return false;
  }
+ /// <summary>
+ /// Only nodes that report delete flags are deleted; the others refuse.
+ /// </summary>
+ public virtual void Delete(bool deleteFromStorage)
+ {
+ throw new System.NotSupportedException();
  }
  BuildTarget2 ITargetHolder<BuildTarget2>.Value2
  {
@@ -201,10 +199,10 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  return SourceItem;
  }
  }
- public virtual void SetProjectName(string name)
+ public virtual void Rename(string name)
  {
  }
- public virtual void OnNameChanged(string name)
+ public virtual void OnSavedAs(string name)
  {
  }
  protected class SourceItemCommands : ValueEditorNode, ICommandTarget, ICommandHandler

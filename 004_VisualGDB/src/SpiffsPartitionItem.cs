@@ -26,9 +26,9 @@ partial class SpiffsPartitionItem : PartitionItem, IFolderOwner
 	/// <summary>
 	/// Besides commenting out the CSV line, removes the image's target settings when present.
 	/// </summary>
-	public override void RenumberPartition(bool deleteContents)
+	public override void Delete(bool deleteContents)
 	{
-		base.RenumberPartition(deleteContents);
+		base.Delete(deleteContents);
 		if (buildProject.Settings != null)
 			project.PropertyStore.RemoveTarget(buildProject.Settings, false);
 	}
@@ -44,9 +44,9 @@ partial class SpiffsPartitionItem : PartitionItem, IFolderOwner
 		return Path.GetFullPath(Path.Combine(project.MatchesTarget(buildProject.Settings, null, false), source));
 	}
 
-	public override void SetName(string name)
+	public override void Rename(string name)
 	{
-		base.SetName(name);
+		base.Rename(name);
 		PropertyExtensions.SetString(project.PropertyStore.GetProperties(buildProject.Settings).GetProperty("target.name", true), name);
 	}
 

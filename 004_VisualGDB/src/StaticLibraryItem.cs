@@ -45,47 +45,43 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 		return true;
 	}
 
-	public override IconKind BacktraceState
+	public override DeleteFlags GetSupportedDeleteFlags()
 	{
-		get
+		// Only non-default static libraries can be removed (and their files deleted). Every other
+		// target reports None.
+		if (Target.Configuration.type != "STATIC_LIBRARY")
+			return DeleteFlags.None;
+
+		if (HostStateExtensions.IsDefaultMode(Target))
+			return DeleteFlags.None;
+
+		// A library whose binary is the IDF path or this assembly's directory stays. Any exception
+		// while resolving paths falls back to None.
+		try
 		{
-			// Only non-default static libraries can be flagged. Every other target reports
-			// Compatible.
-			if (Target.Configuration.type != "STATIC_LIBRARY")
-				return IconKind.Compatible;
-
-			if (HostStateExtensions.IsDefaultMode(Target))
-				return IconKind.Compatible;
-
-			// The binary counts as compatible only if its full path equals the IDF path or this
-			// assembly's directory. Any exception while resolving paths falls back to Compatible
-			// rather than flagging the node.
-			try
+			if (Target.BinaryFile != null)
 			{
-				if (Target.BinaryFile != null)
-				{
-					var file = Path.GetFullPath(Target.BinaryFile);
-					var idfPath = ((EspIdfCMakeProjectModel)project).ProjectInfo?.IdfPath;
-					if (idfPath != null && NativePath.ArePathsEqual(file, idfPath))
-						return IconKind.Compatible;
-					else if (NativePath.ArePathsEqual(file, Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location)))
-						return IconKind.Compatible;
-				}
-				return IconKind.NonCompatible;
+				var file = Path.GetFullPath(Target.BinaryFile);
+				var idfPath = ((EspIdfCMakeProjectModel)project).ProjectInfo?.IdfPath;
+				if (idfPath != null && NativePath.ArePathsEqual(file, idfPath))
+					return DeleteFlags.None;
+				else if (NativePath.ArePathsEqual(file, Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location)))
+					return DeleteFlags.None;
 			}
-			catch
-			{
-				return IconKind.Compatible;
-			}
+			return (DeleteFlags.RemoveFromProject | DeleteFlags.DeleteFromStorage);
+		}
+		catch
+		{
+			return DeleteFlags.None;
 		}
 	}
 
-	public override void ApplyBuildState(bool value)
+	public override void Delete(bool value)
 	{
 		(project.EditManager as EspIdfProject3)?.RemoveComponent(Target, value);
 	}
 
-	public override bool HasBacktrace => false;
+	public override bool CanRename() => false;
 
 	protected override void PrependExtraNodes(ref IEnumerable<IIdentifiable> nodes)
 	{

@@ -147,16 +147,13 @@ class AppSourcesFolder : FolderNode<XilinxVitisProject, ExternalProjectImages.Ex
         }
     }
 
-    public override IconKind DisplayState
+    public override DeleteFlags GetSupportedDeleteFlags()
     {
-        get
-        {
-            // A folder that maps a physical directory is shown with the linked icon.
-            if ((Source as ChildFolderNode)?.PhysicalFolder == null)
-                return base.DisplayState;
+        // A folder that maps a physical directory can also be removed from the project.
+        if ((Source as ChildFolderNode)?.PhysicalFolder == null)
+            return base.GetSupportedDeleteFlags();
 
-            return IconKind.Linked;
-        }
+        return (DeleteFlags.RemoveFromProject | DeleteFlags.DeleteFromStorage);
     }
 
     /// <summary>
@@ -276,20 +273,17 @@ class AppSourceItem : FolderFileItem<XilinxVitisProject, ExternalProjectImages.E
 
     protected override bool HasApp => Node?.Owner is VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp;
 
-    public override IconKind Kind
+    public override DeleteFlags GetSupportedDeleteFlags()
     {
-        get
+        if (Node?.Owner is VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp)
         {
-            if (Node?.Owner is VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp)
-            {
-                if (Node.Data is LinkedFileData)
-                    return IconKind.Linked;
+            if (Node.Data is LinkedFileData)
+                return DeleteFlags.RemoveFromProject;
 
-                return IconKind.ProjectFile;
-            }
-
-            return IconKind.None;
+            return DeleteFlags.DeleteFromStorage;
         }
+
+        return DeleteFlags.None;
     }
 
     protected override NodeResult RemoveItem(FileNode item, bool forceDelete)

@@ -5,7 +5,7 @@ using VisualGDB.Backend.AdvancedProjectHelpers;
 using System.Windows;
 
 //Target objects are backend objects that refer to virtual source folders in a project
-internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>, IBrowsable, IFolderActions, ISymbolMapper where _ProjectType : CMakeProjectModel, ITargetMatcher<_TargetType> where _IconIndexType : Enum where _TargetType : BuildTarget
+internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>, EditableNode, IFolderActions, ISymbolMapper where _ProjectType : CMakeProjectModel, ITargetMatcher<_TargetType> where _IconIndexType : Enum where _TargetType : BuildTarget
 {
 	public VirtualSourceFolder.BackendObject<_ProjectType, _IconIndexType, _TargetType> FolderObject { get; private set; }
 	public const string DefaultFilterName = "New Virtual Filter";
@@ -45,20 +45,14 @@ internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetT
 		return (new PropertyBag(new BrowseObject(this), Label, "Virtual Source Folder Properties"));
 	}
 
-	public IconKind NodeKind
-	{
-		get { return IconKind.VirtualFolder; }
-	}
+	public DeleteFlags GetSupportedDeleteFlags()
+	{ return DeleteFlags.RemoveFromProject; }
 
-	public string Description
-	{
-		get { return null; }
-	}
+	public string GetEditLabel()
+	{ return null; }
 
-	public bool IsExpandable2
-	{
-		get { return true; }
-	}
+	public bool CanRename()
+	{ return true; }
 
 	//Please call when this item has been deleted
 	public virtual void Delete(bool deletedDynamically)
@@ -74,7 +68,7 @@ internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetT
 	}
 
 	//Please call when this item has been renamed
-	public virtual void RenameFolder(string newName)
+	public virtual void Rename(string newName)
 	{
 		// Writes the new name to the backend folder and the displayed name in one step, then
 		// refreshes settings that depend on the ID.
@@ -119,7 +113,7 @@ internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetT
 		ProjectFileStore.RaiseBackendRecursiveSourceListChanged();
 	}
 
-	public void SetPath(string element)
+	public void OnSavedAs(string element)
 	{
 	}
 

@@ -42,14 +42,11 @@ internal class FrameworkReferenceItem : ReferenceItem
   return true;
  }
 
- public override IconKind Kind
+ public override DeleteFlags GetSupportedDeleteFlags()
  {
-  get
-  {
-   if (!isFrameworkReference)
-    return base.Kind;
-   return IconKind.FrameworkReference;
-  }
+  if (!isFrameworkReference)
+   return base.GetSupportedDeleteFlags();
+  return DeleteFlags.None;
  }
 
  private object HandlerSource => Reference.Target.Extension;
@@ -97,7 +94,7 @@ internal class FrameworkReferenceItem : ReferenceItem
  }
 }
 
-internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.ProjectTarget>, IBrowsable
+internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.ProjectTarget>, EditableNode
 {
  private ResourceEntry resource;
 
@@ -156,24 +153,21 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
   return false;
  }
 
- public IconKind ItemKind
+ public DeleteFlags GetSupportedDeleteFlags()
  {
-  get
-  {
-   if (OwnerNode == null)
-    return IconKind.Editable;
-   return IconKind.Fixed;
-  }
+  if (OwnerNode == null)
+   return (DeleteFlags.RemoveFromProject | DeleteFlags.DeleteFromStorage);
+  return DeleteFlags.RemoveFromProject;
  }
 
- public string ResourceName => Resource.Name;
- public bool IsUnlinked => OwnerNode == null;
+ public string GetEditLabel() => Resource.Name;
+ public bool CanRename() => OwnerNode == null;
 
  /// <summary>
  /// The resource is unlinked from the project before its file is deleted. When deleting is
  /// requested, a null Resource passes the first call but throws here.
  /// </summary>
- public void Remove(bool deleteFile)
+ public void Delete(bool deleteFile)
  {
   project.Services.RemoveResource(Resource?.LinkedTarget, false);
 
@@ -186,12 +180,12 @@ internal class EmbeddedResourceItem : FileItemBase, ITargetHolder<ProjectModel2.
   return false;
  }
 
- public void SetSection(string name)
+ public void Rename(string name)
  {
   project.Services.SetResourceSection(Resource?.LinkedTarget, name);
  }
 
- public void OnPathChanged(string name)
+ public void OnSavedAs(string name)
  {
  }
 

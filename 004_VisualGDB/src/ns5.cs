@@ -288,14 +288,14 @@ internal class FrameworkTargetItem : EmbeddedTargetItem
    children = children.Where(c => !(c is ProjectModel2.CMakeSource));
  }
 
- public override IconKind BacktraceState => IconKind.Fixed;
- public override bool HasBacktrace => false;
+ public override DeleteFlags GetSupportedDeleteFlags() => DeleteFlags.RemoveFromProject;
+ public override bool CanRename() => false;
 
  /// <summary>
- /// The enable argument is ignored: changing the build state always detaches the framework from the
+ /// The deleteFromStorage argument is ignored: deleting always detaches the framework from the
  /// target.
  /// </summary>
- public override void ApplyBuildState(bool enable)
+ public override void Delete(bool enable)
  {
   ProjectServices.ProjectView.DetachFramework(Target, framework);
  }
@@ -434,8 +434,8 @@ internal class PackageTargetItem : EmbeddedTargetItem
   return true;
  }
 
- public override IconKind BacktraceState => IconKind.Fixed;
- public override bool HasBacktrace => true;
+ public override DeleteFlags GetSupportedDeleteFlags() => DeleteFlags.RemoveFromProject;
+ public override bool CanRename() => true;
 
  protected class PackageCommandHandler : EmbeddedTargetItem.CommandHandler
  {

@@ -7,10 +7,10 @@ class ProjectItemNode : FolderFileItem<BuildSystemBase, ExternalProjectImages.Ex
     {
     }
 
-    public override void SetPath(string path)
+    public override void OnSavedAs(string path)
     {
         // The base path is updated before the project records the file's new path.
-        base.SetPath(path);
+        base.OnSavedAs(path);
         project.SetFilePath(File, path);
     }
 
@@ -18,21 +18,18 @@ class ProjectItemNode : FolderFileItem<BuildSystemBase, ExternalProjectImages.Ex
     {
         get
         {
-            IconKind kind;
-            return project.Items.TryGetIconKind(File, out kind);
+            DeleteFlags kind;
+            return project.Items.TryGetItemState(File, out kind);
         }
     }
 
-    public override IconKind Kind
+    public override DeleteFlags GetSupportedDeleteFlags()
     {
-        get
-        {
-            IconKind kind;
-            // Files the item list does not know fall back to the default icon kind.
-            if (!project.Items.TryGetIconKind(File, out kind))
-                return IconKind.Default;
-            return kind;
-        }
+        DeleteFlags kind;
+        // Files the item list does not know can be neither removed nor deleted.
+        if (!project.Items.TryGetItemState(File, out kind))
+            return DeleteFlags.None;
+        return kind;
     }
 
     protected override NodeResult RemoveItem(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, bool b)
