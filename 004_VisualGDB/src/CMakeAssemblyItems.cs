@@ -302,7 +302,7 @@ class CMakeFilesGroup : GroupItemBase<CMakeFilesList>
     public ProjectNode.FileNode[] GetItems() => CreateFileItems(Item);
 }
 
-class ResourceDirectoryItem : GroupItemBase<ProjectModel2.ResourceDirectory>, IRemovableItem
+class ResourceDirectoryItem : GroupItemBase<ProjectModel2.ResourceDirectory>, EditableNode
 {
     public ResourceDirectoryItem(CMakeProject p, ProjectModel2.ResourceDirectory directory) : base(p, directory.Reference?.Name, IconCatalog.ImageIndex.Folder_Resource_Closed, IconCatalog.ImageIndex.Folder_Resource_Open, directory)
     {
@@ -325,11 +325,11 @@ class ResourceDirectoryItem : GroupItemBase<ProjectModel2.ResourceDirectory>, IR
 
     public VisualGDB.Core.CMakeClient.ResourceDirectoryReference Directory => Item.Reference;
 
-    public ReferenceKind Kind => ReferenceKind.Other;
+    public DeleteFlags GetSupportedDeleteFlags() => DeleteFlags.RemoveFromProject;
 
-    public string Description => null;
+    public string GetEditLabel() => null;
 
-    public bool HasSubtree => false;
+    public bool CanRename() => false;
 
     protected override string GetCaption(ProjectModel2.ResourceDirectory directory) => directory.Reference.Name;
 
@@ -348,7 +348,7 @@ class ResourceDirectoryItem : GroupItemBase<ProjectModel2.ResourceDirectory>, IR
 
     public ProjectNode.FileNode[] GetItems() => CreateFileItems(Item);
 
-    public void RemoveDirectory(bool onlyForCurrentTarget)
+    public void Delete(bool onlyForCurrentTarget)
     {
         // Settings are looked up by target name, and an empty name is used when the item has no
         // target; the onlyForCurrentTarget flag is not used.
@@ -370,12 +370,12 @@ class ResourceDirectoryItem : GroupItemBase<ProjectModel2.ResourceDirectory>, IR
         Project.ScheduleReload(true);
     }
 
-    public void SetDisplayName(string newName)
+    public void Rename(string newName)
     {
         throw new NotSupportedException();
     }
 
-    public void SetDescriptionText(string message)
+    public void OnSavedAs(string message)
     {
     }
 
@@ -522,7 +522,7 @@ class TargetItem : TargetItemBase<CMakeProject, IconCatalog.ImageIndex, ProjectM
     }
 }
 
-class CMakeReferenceItem : ProjectItemBase, IRemovableItem
+class CMakeReferenceItem : ProjectItemBase, EditableNode
 {
     private readonly ProjectModel2.ReferenceEntry _Reference;
 
@@ -549,17 +549,17 @@ class CMakeReferenceItem : ProjectItemBase, IRemovableItem
 
     public override BrowseObjectProvider CreateProperties() => new PropertyContainer(new BrowseObject(this), PropertyHost, "CMake Reference");
 
-    public ReferenceKind Kind => ReferenceKind.Other;
+    public DeleteFlags GetSupportedDeleteFlags() => DeleteFlags.RemoveFromProject;
 
-    public string Description => null;
+    public string GetEditLabel() => null;
 
-    public bool HasSubtree => false;
+    public bool CanRename() => false;
 
     /// <summary>
     /// The onlyForCurrentTarget flag is not used; the reference is removed from the owning target's
     /// link statements.
     /// </summary>
-    public void RemoveReference(bool onlyForCurrentTarget)
+    public void Delete(bool onlyForCurrentTarget)
     {
         if (_Reference.ReferencedTarget == null)
             throw new Exception("Could not locate a target corresponding to " + _Reference.FullPath);
@@ -595,12 +595,12 @@ class CMakeReferenceItem : ProjectItemBase, IRemovableItem
         }
     }
 
-    public void SetDisplayName(string newName)
+    public void Rename(string newName)
     {
         throw new NotSupportedException();
     }
 
-    public void SetDescriptionText(string message)
+    public void OnSavedAs(string message)
     {
     }
 

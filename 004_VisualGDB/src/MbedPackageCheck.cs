@@ -27,6 +27,14 @@ partial class MbedPackageCheck : IResolver2
         return CheckOutcome.Done;
     }
 
+    /// <summary>
+    /// The key of the check's one report (missing Python or mbed-cli): the same for every load,
+    /// so that the report stands once.
+    /// </summary>
+    struct PromptKind
+    {
+    }
+
     class MissingPackagesRepair : RepairPromptBase
     {
         public readonly PythonEnvironment Package;
