@@ -26,6 +26,13 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	protected abstract string QueryingStatusText { get; }
 
 	/// <summary>
+	/// What the IDE may do to a plain folder of the project tree when the user deletes it: the
+	/// folders follow the build system's own layout, so by default they can be neither removed
+	/// nor deleted (nor renamed) from the tree.
+	/// </summary>
+	public virtual DeleteFlags GetFolderDeleteFlags() => DeleteFlags.None;
+
+	/// <summary>
 	/// The project mode settings stored in the project file (how the tree groups the sources).
 	/// </summary>
 	public abstract AdvancedProjectModeSettingsBase AdvancedModeSettings { get; }
@@ -50,13 +57,6 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// serializer is passed on to the nodes so that they make their children the same way.
 	/// </summary>
 	public abstract AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer);
-
-	/// <summary>
-	/// What the IDE may do to a plain folder of the project tree when the user deletes it: the
-	/// folders follow the build system's own layout, so by default they can be neither removed
-	/// nor deleted (nor renamed) from the tree.
-	/// </summary>
-	public virtual DeleteFlags GetFolderDeleteFlags() => DeleteFlags.None;
 
 	/// <summary>
 	/// What a file is to the quick up-to-date check of a project: a file the compiler builds, a
