@@ -21,7 +21,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
     public string GetEditLabel() => Label;
 
     /// <summary>
-    /// Items can be dropped only on e-style folders while j3 is null.
+    /// Only e-style folders can be renamed (and take dropped items), and only while j3 is null.
     /// </summary>
     public bool CanRename() => Style == DefaultFolderKind.e && project.j3 == null;
 
