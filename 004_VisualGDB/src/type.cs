@@ -1,5 +1,5 @@
 /// <summary>
-/// Tree node for a project file whose icon kind comes from the project's item list.
+/// Tree node for a project file whose delete flags come from the project's item list.
 /// </summary>
 class ProjectItemNode : FolderFileItem<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>
 {
