@@ -516,7 +516,7 @@ public partial class ProjectCodeSense : IDisposable
             res.SetSearchPaths(false, hs.IgnoredDirs, false);
         }
 
-        var tuningInfo = ClangEngineTuningInfo.Load(Host.Services?.ReferenceSearchSettings);
+        var tuningInfo = ClangEngineTuningInfo.Load(Host.Services?.ProductAppDataDirectory);
         res.SetFileOptions(tuningInfo.SmartPointers, tuningInfo.Allocators, tuningInfo.Deallocators);
 
         // With a remote file system, Shutdown is queued on the cache's task scheduler instead of
@@ -1015,7 +1015,7 @@ public partial class ProjectCodeSense : IDisposable
 
             // Editors of the updated files are reparsed later at background priority; the path
             // match does not consider case.
-            Host.Services.Dispatcher.Post(() =>
+            Host.Services.Dispatcher.InvokeAsync(() =>
             {
                 foreach (var session in ActiveFilesSnapshot)
                     if (updatedFiles.Contains(session.FilePath))
@@ -2048,7 +2048,7 @@ public partial class ProjectCodeSense : IDisposable
                         break;
 
                     case CppLanguageServiceSettings.PreprocessorMacroTipMode.PreprocessedValue:
-                        string value = Host.Services.Dispatcher.Invoke<string>(() =>
+                        string value = Host.Services.Dispatcher.InvokeSync<string>(() =>
                         {
                             SourceCoordinates invocationEnd = position.AddChars(tokenString.Length);
                             using (SyntaxSessions.ScanCursor cursor = context.CreateScanCursor(position.Line, position.CharOffset, document, text.Text.Split('\n')))
@@ -2287,7 +2287,7 @@ public partial class ProjectCodeSense : IDisposable
             if (_PreprocessRequestId != requestId || _Disposing)
                 return;
             PreprocessSelection(handle, path, context, range, null);
-        }, ex => preprocessorLogger.LogException(ex, "while trying to preprocess selected text", ProbeOptions.None), default(PreprocessingJobKey));
+        }, ex => preprocessorLogger.LogException(ex, "while trying to preprocess selected text", ProbeOptions.None));
     }
 
     public void PreprocessSelection(FileHandle handle, string path, EditorContext context, SourceRange range, FileLocation location = null)
@@ -2503,7 +2503,7 @@ public partial class ProjectCodeSense : IDisposable
         {
             try
             {
-                return Context.Project.Host.Services.Dispatcher.InvokeOnMainThread<string>(Context.Document.GetText);
+                return Context.Project.Host.Services.Dispatcher.InvokeSync<string>(Context.Document.GetText);
             }
             catch
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 /// <summary>
 /// Runs code on the thread that owns a user interface; the GUI invokers and the inline one for
@@ -23,6 +24,25 @@ public abstract partial class UiDispatcher
 	/// Runs the function on the GUI thread and waits for its result.
 	/// </summary>
 	public T InvokeSync<T>(Func<T> func) => (T)Invoke(() => func());
+
+	/// <summary>
+	/// Runs the action on a pool thread and returns at once; an exception that the action throws
+	/// goes to onError.
+	/// </summary>
+	public void RunInBackground(Action action, Action<Exception> onError)
+	{
+		ThreadPool.QueueUserWorkItem(_ =>
+		{
+			try
+			{
+				action();
+			}
+			catch (Exception ex)
+			{
+				onError?.Invoke(ex);
+			}
+		});
+	}
 
 	/// <summary>
 	/// A timer that calls the handler on the dispatcher's thread every interval milliseconds (once
