@@ -1605,9 +1605,9 @@ public partial class ProjectCodeSense : IDisposable
 
             foreach (SourceBundle bundle in _RemoteCache.Accessor.ResolveArtifacts(remoteDirectories))
             {
-                string match = bundle.Files?.FirstOrDefault(f => f.Name == nameOnly).Name;
+                string match = bundle.Entries?.FirstOrDefault(f => f.Name == nameOnly).Name;
                 if (match != null)
-                    return bundle.Path + "/" + nameOnly;
+                    return bundle.Label + "/" + nameOnly;
             }
         }
 

@@ -248,7 +248,7 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
 
             System.Collections.Generic.Dictionary<string, SourceBundle> bundles = null;
             if (provider != null)
-                bundles = provider.ResolveArtifacts(searchDirectories.Where(PathUtilities2.IsUnixPath).ToArray()).ToOverridingDictionary(bundle => bundle.b);
+                bundles = provider.ResolveArtifacts(searchDirectories.Where(PathUtilities2.IsUnixPath).ToArray()).ToOverridingDictionary(bundle => bundle.Label);
 
             foreach (var directory in searchDirectories)
             {
@@ -276,12 +276,12 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
                         string[] files, subdirectories;
                         if (PathUtilities2.IsUnixPath(directory))
                         {
-                            var entries = bundles?.GetOrDefault(directory).a;
+                            var entries = bundles?.GetOrDefault(directory).Entries;
                             if (entries == null)
                                 continue;
 
-                            files = entries.Where(x => !x.c && x.b != null).Select(x => directory + "/" + x.b).ToArray();
-                            subdirectories = entries.Where(x => x.c && x.b != null).Select(x => directory + "/" + x.b).ToArray();
+                            files = entries.Where(x => !x.IsDirectory && x.Name != null).Select(x => directory + "/" + x.Name).ToArray();
+                            subdirectories = entries.Where(x => x.IsDirectory && x.Name != null).Select(x => directory + "/" + x.Name).ToArray();
                         }
                         else
                         {
