@@ -1159,7 +1159,7 @@ public partial class ProjectCodeSense : IDisposable
         {
             int timeout = 100;
             if (Host.ShowLookupProgress)
-                TULookupProgressWindow.Show(path, locator);
+                HeaderLookupProgressForm.Show(path, locator);
             else
                 timeout = int.MaxValue;
             locator.TryGetResult(timeout, out result, out cached);
