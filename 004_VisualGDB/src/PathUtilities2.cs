@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 /// <summary>
@@ -31,4 +32,30 @@ public class PathUtilities2
 	/// A line of the code-sense host's diagnostic log (the program's internal log).
 	/// </summary>
 	public void LogMessage(string text) => Diagnostics2.Log.Info(text);
+
+	/// <summary>
+	/// The clang-format settings that apply to a file (ProjectCodeSense.GetFormattingSettings): the
+	/// text of the settings file found for it (empty when the file is missing) and its path, or the
+	/// error that kept the file from being read.
+	/// </summary>
+	public class FormattingResult
+	{
+		public readonly PathUtilities2 Host;
+		public readonly string Settings;
+		public readonly string ConfigFile;
+		public readonly Exception Error;
+
+		public FormattingResult(PathUtilities2 host, string settings, string configFile)
+		{
+			Host = host;
+			Settings = settings;
+			ConfigFile = configFile;
+		}
+
+		public FormattingResult(string configFile, Exception error)
+		{
+			ConfigFile = configFile;
+			Error = error;
+		}
+	}
 }

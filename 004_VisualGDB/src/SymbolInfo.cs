@@ -6,6 +6,10 @@ public struct SymbolInfo
 {
 	public string Name;
 	public string FilePath;
+	/// <summary>
+	/// Where the symbol is defined in FilePath, in bytes (a macro's #define line).
+	/// </summary>
+	public int Offset;
 	public SymbolKind Kind;
 	public ItemSize Size;
 
