@@ -2392,9 +2392,9 @@ public partial class ProjectCodeSense : IDisposable
             {
                 return _Backend._RemoteCache.CachedDirectories.Select(d => new CachedDirectorySnapshot
                 {
-                    Path = d.Contents.Path,
+                    Path = d.Contents.Label,
                     LastUpdateTime = d.LastUpdateTime,
-                    Files = d.Contents.Files?.Select(f => new CachedDirectorySnapshot.CachedFileSnapsnot
+                    Files = d.Contents.Entries?.Select(f => new CachedDirectorySnapshot.CachedFileSnapsnot
                     {
                         Name = f.Name,
                         Size = (long)f.Size,
