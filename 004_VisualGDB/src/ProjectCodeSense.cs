@@ -400,7 +400,7 @@ public partial class ProjectCodeSense : IDisposable
         return rdmList;
     }
 
-    CppSession CreateSession(ProjectContext3 context)
+    CppSession CreateSession(EngineFactory context)
     {
         var rdmList = LoadExternalSourceFiles();
 
