@@ -1018,7 +1018,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         readonly string codeModelPath;
 
         public ArduinoCodeModelBuilder(ArduinoProject owner, BuildEnvironment2 environment)
-            : base(owner.ProjectContext, owner.ProjectHost, environment, ((BuildSystemBase)owner).Options.Mode, null)
+            : base(owner.ProjectContext, environment)
         {
             this.owner = owner;
             spiffsSettings = owner.ProjectContext.GetSubsystem<ImageBuilder>(false) ?? throw new Exception("Unexpected build subsystem for the advanced Arduino project");

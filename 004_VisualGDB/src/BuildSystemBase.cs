@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using VisualGDB.ExternalProjectSubsystems;
 
 /// <summary>
@@ -68,6 +69,205 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	public interface FileClassifier
 	{
 		FileType Classify(string path);
+	}
+
+	/// <summary>
+	/// Why the code model is read again (a plain reload has none); a kind of project passes its
+	/// own subclass to have the query do more (RestoreMbedOsRequest).
+	/// </summary>
+	public class BuildRequest
+	{
+	}
+
+	/// <summary>
+	/// The canonical snapshot of what a code model was read from: settings, file contents and the
+	/// time stamps of the sources and build scripts (the classifier tells which files count) in the
+	/// given directories. Two snapshots of an unchanged project give the same text, so a saved
+	/// snapshot tells whether the model must be read again.
+	/// </summary>
+	public class SnapshotWriter
+	{
+		readonly FileClassifier _Classifier;
+		readonly List<string> _Records = new List<string>();
+
+		public SnapshotWriter(FileClassifier classifier)
+		{
+			_Classifier = classifier;
+		}
+
+		/// <summary>
+		/// Records an object by its XML form; null is recorded as such.
+		/// </summary>
+		public void AddObject(string name, object value)
+		{
+			_Records.Add("object " + name + " " + (value == null ? "null" : Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(BSPEngine.XmlTools.SaveObjectToString(value)))));
+		}
+
+		public void AddValue(string name, string value)
+		{
+			_Records.Add("value " + name + " " + (value == null ? "null" : Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value))));
+		}
+
+		/// <summary>
+		/// Records the contents of the file (a project file, whose settings the model depends on).
+		/// </summary>
+		public void AddProjectFile(string path)
+		{
+			_Records.Add("contents " + path + " " + (File.Exists(path) ? Convert.ToBase64String(File.ReadAllBytes(path)) : "missing"));
+		}
+
+		/// <summary>
+		/// Records the time stamp of one file, whatever its kind; a missing file is recorded as
+		/// missing.
+		/// </summary>
+		public void AddFile(string path)
+		{
+			_Records.Add("file " + path + " " + (File.Exists(path) ? File.GetLastWriteTimeUtc(path).Ticks.ToString() : "missing"));
+		}
+
+		/// <summary>
+		/// Records the sources and build scripts in the directory (and its subdirectories when
+		/// recursive) with their time stamps; files that the classifier calls Other are left out.
+		/// </summary>
+		public void AddDirectory(string directory, bool recursive)
+		{
+			if (!Directory.Exists(directory))
+			{
+				_Records.Add("directory " + directory + " missing");
+				return;
+			}
+
+			_Records.Add("directory " + directory);
+			foreach (string file in Directory.GetFiles(directory).OrderBy(f => f, StringComparer.InvariantCultureIgnoreCase))
+				if (_Classifier.Classify(file) != FileType.Other)
+					AddFile(file);
+			if (recursive)
+				foreach (string subdirectory in Directory.GetDirectories(directory).OrderBy(d => d, StringComparer.InvariantCultureIgnoreCase))
+					AddDirectory(subdirectory, true);
+		}
+
+		public override string ToString() => string.Join("\n", _Records);
+
+		public void Save(string snapshotFile)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(snapshotFile));
+			File.WriteAllText(snapshotFile, ToString());
+		}
+	}
+
+	/// <summary>
+	/// The quick up-to-date check of a project built by its own tools: after a build, CheckFiles
+	/// records the time stamps of the project's sources and build scripts (the classifier tells
+	/// which files count) in the build directory; IsUpToDate then tells whether none of them
+	/// changed and no new one appeared in their directories since.
+	/// </summary>
+	public class QuickCheckBase
+	{
+		const string ChecklistFileName = "UpToDateChecklist.db";
+
+		protected readonly PathSegments Context;
+
+		public QuickCheckBase(PathSegments context)
+		{
+			Context = context;
+		}
+
+		string ChecklistFile => Path.Combine(Context.BuildDirectory, ChecklistFileName);
+
+		/// <summary>
+		/// Records every file under the project directory that the classifier calls a source or a
+		/// build script, except those under the build directory, and the extra files. A record
+		/// that cannot be made completely is deleted, so that it never reports a build as up to
+		/// date.
+		/// </summary>
+		protected void CheckFiles(FileClassifier classifier, string buildDirectory, string[] extraFiles)
+		{
+			string checklistFile = ChecklistFile;
+			try
+			{
+				var checklist = new DependencyDatabaseBuilder(FenteRel.FastDependencyDatabase.DependencyRecordSource.Linker);
+				string skipped = string.IsNullOrEmpty(buildDirectory) ? null : Path.GetFullPath(buildDirectory).TrimEnd('\\', '/');
+				AddDirectory(checklist, classifier, ((ProjectContext4)Context).ProjectDirectory, skipped);
+				foreach (string file in extraFiles ?? new string[0])
+					checklist.AddFile(file, true, null);
+				Directory.CreateDirectory(Path.GetDirectoryName(checklistFile));
+				checklist.Save(checklistFile, false, true);
+			}
+			catch (Exception ex)
+			{
+				Diagnostics2.Log.Error(ex, "failed to record the files of the quick up-to-date check");
+				try
+				{
+					File.Delete(checklistFile);
+				}
+				catch
+				{
+				}
+			}
+		}
+
+		static void AddDirectory(DependencyDatabaseBuilder checklist, FileClassifier classifier, string directory, string skipped)
+		{
+			if (skipped != null && string.Equals(Path.GetFullPath(directory).TrimEnd('\\', '/'), skipped, StringComparison.InvariantCultureIgnoreCase))
+				return;
+
+			bool any = false;
+			foreach (string file in Directory.GetFiles(directory))
+			{
+				if (classifier.Classify(file) != FileType.Other)
+				{
+					checklist.AddFile(file, true, null);
+					any = true;
+				}
+			}
+			// A directory that holds sources is watched for new files too.
+			if (any)
+				checklist.AddSourceDirectory(directory);
+			foreach (string subdirectory in Directory.GetDirectories(directory))
+				AddDirectory(checklist, classifier, subdirectory, skipped);
+		}
+
+		/// <summary>
+		/// False when nothing was recorded, when a recorded file changed or vanished, or when a
+		/// watched directory holds a file that the record does not know.
+		/// </summary>
+		public bool IsUpToDate()
+		{
+			string checklistFile = ChecklistFile;
+			if (!File.Exists(checklistFile))
+				return false;
+
+			var database = new FenteRel.FastDependencyDatabase(checklistFile);
+			if (!database.IsValid)
+				return false;
+
+			var knownFiles = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
+			foreach (var record in database.AllData)
+			{
+				if (!File.Exists(record.Key) || File.GetLastWriteTime(record.Key) != record.Value)
+				{
+					Diagnostics2.Log.Info("Project is outdated due to " + record.Key);
+					return false;
+				}
+				knownFiles.Add(record.Key);
+			}
+
+			foreach (string directory in database.SourceDirectories)
+			{
+				if (!Directory.Exists(directory))
+					return false;
+				foreach (string file in Directory.GetFiles(directory))
+				{
+					if (!knownFiles.Contains(file))
+					{
+						Diagnostics2.Log.Info("Project is outdated due to new file: " + file);
+						return false;
+					}
+				}
+			}
+
+			return knownFiles.Count > 0;
+		}
 	}
 
 	/// <summary>

@@ -482,7 +482,7 @@ class WicedProject : BuildSystemBase
         private readonly WicedProject project;
         private readonly WicedBuildSubsystem subsystem;
 
-        public WicedCodeModelProvider(WicedProject project, BuildEnvironment2 environment) : base(project.BuildSystem, project.ProjectContext, environment, project.Images.Index, project.Options)
+        public WicedCodeModelProvider(WicedProject project, BuildEnvironment2 environment) : base(project.BuildSystem, environment)
         {
             this.project = project;
             subsystem = project.BuildSystem.GetService<WicedBuildSubsystem>(false) ?? throw new Exception("Unexpected build subsystem for the advanced WICED project");
@@ -490,7 +490,7 @@ class WicedProject : BuildSystemBase
 
         protected override ProjectAnalysisResult[] ParseCodeModel(IEnumerable<string> builtFiles)
         {
-            WicedEnvironment environment = subsystem.GetEnvironment(TargetBuildSystem);
+            WicedEnvironment environment = subsystem.GetEnvironment(Context);
             LinkerInfo result = new WicedLogParser(environment.RootDirectory).Parse(builtFiles);
             CodeModel2 model = result.Model;
             result.Toolchain = environment.GetToolchain();
@@ -621,7 +621,7 @@ class WicedProject : BuildSystemBase
             if (project.BuildSystem == null)
                 throw new Exception("Missing project context");
 
-            WicedEnvironment environment = subsystem.GetEnvironment(TargetBuildSystem);
+            WicedEnvironment environment = subsystem.GetEnvironment(Context);
             // The query build expects these output folders to exist; creating an existing folder
             // does nothing, so this is repeated safely on every query.
             foreach (string mandatoryFolder in new[] { "binary", "libraries" })

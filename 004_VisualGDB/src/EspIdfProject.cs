@@ -33,7 +33,8 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         public void RecordBuildState(EspIdfToolchain toolchain)
         {
-            this.d(new HeaderPathClassifier(), this.c.c + "\\" + toolchain.BuildDirName, new string[] { Path.Combine(this.c.c, "Makefile"), Path.Combine(this.c.c, toolchain.SdkConfigName) });
+            string projectDir = ((ProjectContext4)Context).ProjectDirectory;
+            CheckFiles(new HeaderPathClassifier(), projectDir + "\\" + toolchain.BuildDirName, new string[] { Path.Combine(projectDir, "Makefile"), Path.Combine(projectDir, toolchain.SdkConfigName) });
         }
     }
 
@@ -246,7 +247,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         private readonly SettingsProvider buildEnvironment;
 
         public EspIdfCodeModelProvider(EspIdfProject project, BuildEnvironment2 environment)
-        :  base( project.ProjectContext, project.ProjectHost, environment, ((BuildSystemBase)project).Options.Mode, null )
+        :  base( project.ProjectContext, environment )
         {
             this.owner = project;
             // Only the settings provider type fetched here is supported. Any other build subsystem
@@ -264,14 +265,14 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
             try
             {
-                var toolchain = this.buildEnvironment.d(this.cyb);
+                var toolchain = this.buildEnvironment.d(Context);
                 var writer = new BuildSystemBase.SnapshotWriter(new HeaderPathClassifier());
 
-                var projectDir = this.cyb.c;
+                var projectDir = ((ProjectContext4)Context).ProjectDirectory;
                 // The sdkconfig file and the top-level Makefile are always recorded, so editing
                 // either of them marks the snapshot stale even when no source file changed.
-                writer.d(Path.Combine(projectDir, toolchain.SdkConfigName));
-                writer.d(Path.Combine(projectDir, "Makefile"));
+                writer.AddFile(Path.Combine(projectDir, toolchain.SdkConfigName));
+                writer.AddFile(Path.Combine(projectDir, "Makefile"));
 
                 foreach (var result in results)
                 {
@@ -279,16 +280,16 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                     {
                         foreach (var node in result.CodeModel.Targets.Values)
                         {
-                            foreach (var input in node.a)
+                            foreach (var input in node.Inputs)
                             {
                                 // Whole directories are recorded non-recursively, so adding or
                                 // removing a file next to an input also invalidates the snapshot.
-                                writer.j(Path.GetDirectoryName(this.owner.h1(input.Source.Entry.FullPath).q), false);
+                                writer.AddDirectory(Path.GetDirectoryName(this.owner.h1(input.Source.Entry.FullPath).q), false);
                             }
 
-                            if (node.ger is kd5 component)
+                            if (node.Model is kd5 component)
                             {
-                                writer.j(this.owner.h1(component.f.b).q, false);
+                                writer.AddDirectory(this.owner.h1(component.f.b).q, false);
                             }
                         }
                     }
@@ -298,10 +299,10 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 // component.mk at any depth.
                 foreach (var makeFile in Directory.GetFiles(projectDir, "*.mk", SearchOption.AllDirectories))
                 {
-                    writer.d(makeFile);
+                    writer.AddFile(makeFile);
                 }
 
-                writer.b(snapshotFile);
+                writer.Save(snapshotFile);
                 return toolchain.GetPathEntry();
             }
             catch (Exception ex)
@@ -473,7 +474,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             {
                 primary.a = primary.d.EnsureNotNull().FirstOrDefault(ModelFilters.Instance2.IsLibmainArchive);
                 primary.b = bootloader;
-                var toolchain = this.buildEnvironment.d(this.cyb);
+                var toolchain = this.buildEnvironment.d(Context);
                 var projectFolder = new FolderInfo(this.owner.ToGdbPathChecked(toolchain.ProjectDir), PathKind.d);
                 primary.c = projectFolder;
                 // The Makefile and sdkconfig are attached to the primary target as project-level
@@ -495,7 +496,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             var context = this.owner.ProjectContext ?? throw new Exception("Missing project context");
             var remoteDir = context.h.LocalSourcePathToGDBSourcePath(((ProjectContext4)context).f, context.g3, false);
             var projectDir = context.c;
-            var toolchain = this.buildEnvironment.d(this.cyb);
+            var toolchain = this.buildEnvironment.d(Context);
             var sdkConfig = Path.Combine(projectDir, toolchain.SdkConfigName);
 
             CommandLineAction command;

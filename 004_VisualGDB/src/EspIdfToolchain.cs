@@ -101,7 +101,7 @@ internal struct EspIdfToolchain
     public ProjectBuildBase.BuildResult GetPathEntry()
     {
         // Both directories are joined with ';' as a Windows PATH fragment.
-        return new ProjectBuildBase.BuildResult() { a = InstallPath + ";" + SdkPathValue };
+        return new ProjectBuildBase.BuildResult() { PathEntry = InstallPath + ";" + SdkPathValue };
     }
 
     public void AddArtifacts(List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact> envs)

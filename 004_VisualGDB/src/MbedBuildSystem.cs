@@ -19,7 +19,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	private readonly MbedService mbedService;
 
 	public MbedBuildSystem(MbedProjectSubsystem subsystem, BuildEnvironment2 environment, PathSegments context, ProjectFileLocator locator, bool scanTests, bool deployBeforeBuild)
-		: base(context, locator, environment, subsystem.Configuration.Platform, subsystem.Options)
+		: base(context, environment)
 	{
 		buildProgress = subsystem;
 		this.deployBeforeBuild = deployBeforeBuild;
@@ -29,7 +29,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 
 	private void SaveSettingsToSnapshot(BuildSystemBase.SnapshotWriter writer)
 	{
-		var projectContext = (ProjectContext4)ProjectContext;
+		var projectContext = (ProjectContext4)Context;
 		if (projectContext.Configuration.Build is MbedBuildSubsystemSettings buildSettings &&
 			projectContext.Configuration.Project is MbedProjectSubsystemSettings projectSettings)
 		{
@@ -62,15 +62,15 @@ partial class MbedBuildSystem : ProjectBuildBase
 		{
 			var writer = new BuildSystemBase.SnapshotWriter(new MbedProjectSubsystem.MbedFileClassifier());
 			SaveSettingsToSnapshot(writer);
-			string projectDir = ProjectContext.ProjectDir;
+			string projectDir = Context.ProjectDir;
 			if (Directory.Exists(projectDir))
 			{
 				string buildSubdir = null;
 				string codeDBFolder = AppHost.ActionRunner.ActiveSession?.GetLanguageService()?.InnerService?.Settings.Indexing.Other.CodeDBFolderName;
 				// Only a build folder inside the project folder is excluded. Its first path
 				// segment under the project folder is the directory that gets skipped.
-				if (ProjectContext.BuildDir.StartsWith(projectDir + "\\", StringComparison.InvariantCultureIgnoreCase))
-					buildSubdir = KeyValueSplitter.GetPrefix(ProjectContext.BuildDir.Substring(projectDir.Length + 1), '\\', null);
+				if (Context.BuildDir.StartsWith(projectDir + "\\", StringComparison.InvariantCultureIgnoreCase))
+					buildSubdir = KeyValueSplitter.GetPrefix(Context.BuildDir.Substring(projectDir.Length + 1), '\\', null);
 
 				var excludedDirs = DataExtensions.ToHashSet(new string[] { buildSubdir, codeDBFolder, ".visualgdb" }.WhereNotNull(), StringComparer.InvariantCultureIgnoreCase);
 				foreach (string dir in Directory.GetDirectories(projectDir))
@@ -87,18 +87,18 @@ partial class MbedBuildSystem : ProjectBuildBase
 			if (results.FirstOrDefault() is ExternalDirectoryResult extraDir && !string.IsNullOrEmpty(extraDir.Directory) && Directory.Exists(extraDir.Directory))
 				writer.AddDirectory(extraDir.Directory, true);
 
-			writer.AddFile(ProjectContext.BuildDir + "\\DravidorFrameworks\\FrameworkProfile.xml");
-			writer.AddFile(ProjectContext.BuildDir + "\\AdditionalFlags.json");
-			writer.AddFile(ProjectContext.BuildDir + "\\PatchedProfile.json");
+			writer.AddFile(Context.BuildDir + "\\DravidorFrameworks\\FrameworkProfile.xml");
+			writer.AddFile(Context.BuildDir + "\\AdditionalFlags.json");
+			writer.AddFile(Context.BuildDir + "\\PatchedProfile.json");
 
-			var mbedSettings = ((ProjectContext4)ProjectContext).Subsystems.BuildSettings as MbedBuildSubsystemSettings;
+			var mbedSettings = ((ProjectContext4)Context).Subsystems.BuildSettings as MbedBuildSubsystemSettings;
 			// A null settings object or a null list gives an empty loop. An entry that fails to
 			// expand or resolve is skipped without affecting the others.
 			foreach (string dir in mbedSettings?.ExtraSourceDirectories.EnsureNotNull())
 			{
 				try
 				{
-					string fullDir = Path.Combine(ProjectContext.ProjectDir, ProjectContext.Variables.ExpandVariables(dir));
+					string fullDir = Path.Combine(Context.ProjectDir, Context.Variables.ExpandVariables(dir));
 					writer.AddDirectory(Path.GetFullPath(fullDir), true);
 				}
 				catch
@@ -119,7 +119,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	protected override ProjectAnalysisResult[] ParseCodeModel(IEnumerable<string> sourceFiles)
 	{
 		buildProgress.ReportProgress(this, new StatusReport("Analyzing project structure...", -1));
-		var project = ProjectContext ?? throw new Exception("Missing project context");
+		var project = Context ?? throw new Exception("Missing project context");
 		var handle = project.GetService<MbedService>(true).OpenProject(project, true);
 		string frameworkPath = Path.Combine(((ProjectContext4)project).BuildIntermediateDir, TargetFrameworkDirName);
 		string dumpResultsFile = Path.Combine(frameworkPath, SourceDirectoryBaseName);
@@ -513,7 +513,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 
 	protected override BuildSession StartCodeModelQuery(ILineListener output)
 	{
-		var project = ProjectContext ?? throw new Exception("Missing project context");
+		var project = Context ?? throw new Exception("Missing project context");
 		var handle = project.GetService<MbedService>(true).OpenProject(project, true);
 		string frameworkPath = Path.Combine(((ProjectContext4)project).BuildIntermediateDir, TargetFrameworkDirName);
 		Directory.CreateDirectory(frameworkPath);
@@ -591,7 +591,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 	private void ConfigureMbed(MbedService.MbedProjectHandle handle, string frameworkPath)
 	{
 		var printFeedback = new DeployHandler();
-		var command = handle.CreateCommand(frameworkPath, MbedService.CreateCommandEnvironment(ProjectContext.Toolchain), null, false);
+		var command = handle.CreateCommand(frameworkPath, MbedService.CreateCommandEnvironment(Context.Toolchain), null, false);
 		command.Arguments = "deploy";
 		var output = BuildConsole?.BeginCommandOutput(command, null);
 		try
@@ -600,7 +600,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			using (var proc = new RunOptions(command, printFeedback, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null))
 			{
 				proc.Start();
-				WaitHandle[] wh = new ManualResetEvent[] { printFeedback.Finished, m_CancellationProcessCancel }.WhereNotNullArray();
+				WaitHandle[] wh = new ManualResetEvent[] { printFeedback.Finished, CancelEvent }.WhereNotNullArray();
 				// Index 0 is the command's own finish signal. Any other index means cancellation,
 				// so the process is killed and the build aborts.
 				if (WaitHandle.WaitAny(wh) != 0)
@@ -629,7 +629,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			using (var proc = new RunOptions(testCommand, theCapture, ProjectContext4.GetCommandLineEncoding(false), RunOptions.Flags.Default, null))
 			{
 				proc.Start();
-				WaitHandle[] wh = new ManualResetEvent[] { theCapture.Finished, m_CancellationProcessCancel }.WhereNotNullArray();
+				WaitHandle[] wh = new ManualResetEvent[] { theCapture.Finished, CancelEvent }.WhereNotNullArray();
 				if (WaitHandle.WaitAny(wh) != 0)
 				{
 					proc.KillAndWait();
@@ -797,7 +797,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 		public void Dispose()
 		{
 			// Only servers that were queued are disposed, in queue order. The run in progress is
-			// stopped separately through StopCurrent.
+			// stopped separately through Stop.
 			foreach (var run in pendingRuns)
 				run.Server.Dispose();
 		}
@@ -839,7 +839,7 @@ partial class MbedBuildSystem : ProjectBuildBase
 			pendingRuns.Add(new QueuedRun(server, stepName));
 		}
 
-		public void StopCurrent()
+		public override void Stop()
 		{
 			currentRun?.Stop();
 		}

@@ -408,7 +408,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		try
 		{
 			if (ProjectContext != null)
-				return new MbedUpToDateChecker(ProjectContext).e();
+				return new MbedUpToDateChecker(ProjectContext).IsUpToDate();
 		}
 		catch (Exception ex)
 		{
