@@ -24,6 +24,10 @@ public class EmbeddedProjectTreeTests
 
 		public override BrowseSettings ProjectLocation => new BrowseSettings("/proj", "/proj", false);
 
+		protected override ProjectBuildBase CreateCodeModelBuilder(DeviceInfo configuration, BuildEnvironment2 environment, BuildRequest request) => null;
+
+		protected override BuildTarget2 CreateCodeModelTarget(ProjectAnalysisResult[] results) => null;
+
 		public override AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer)
 		{
 			var target = (BuildTarget2)item;

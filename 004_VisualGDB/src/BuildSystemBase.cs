@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using VisualGDB.Backend.Subsystems;
 using VisualGDB.ExternalProjectSubsystems;
 
 /// <summary>
@@ -51,6 +52,152 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// serializer is passed on to the nodes so that they make their children the same way.
 	/// </summary>
 	public abstract AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer);
+
+	/// <summary>
+	/// The context of the project as its code model was last read (its settings with the
+	/// configuration applied); null before the first read.
+	/// </summary>
+	public PathSegments ProjectContext { get; private set; }
+
+	/// <summary>
+	/// The configurations the project offers; each kind of project sets its own.
+	/// </summary>
+	protected ConfigurationSet configurationSource;
+
+	/// <summary>
+	/// What the last code-model query found (after the code-model editor's processing); null
+	/// before the first query ends.
+	/// </summary>
+	public ProjectAnalysisResult[] AnalysisResults { get; private set; }
+
+	/// <summary>
+	/// The target that the project tree shows, made from AnalysisResults.
+	/// </summary>
+	public BuildTarget2 CodeModelTarget { get; private set; }
+
+	readonly object _CodeModelLock = new object();
+	ProjectBuildBase _RunningQuery;
+	ProjectBuildBase.BuildResult _LastSnapshot;
+
+	public bool IsCodeModelUpdateInProgress
+	{
+		get
+		{
+			lock (_CodeModelLock)
+				return _RunningQuery != null;
+		}
+	}
+
+	/// <summary>
+	/// The query that reads the code model of the configuration; environment is the log of the
+	/// query (null when it runs without one).
+	/// </summary>
+	protected abstract ProjectBuildBase CreateCodeModelBuilder(DeviceInfo configuration, BuildEnvironment2 environment, BuildRequest request);
+
+	/// <summary>
+	/// The target of the project tree, from what the query found.
+	/// </summary>
+	protected abstract BuildTarget2 CreateCodeModelTarget(ProjectAnalysisResult[] results);
+
+	/// <summary>
+	/// Whether the last build is still current. Without a quick check of its own a project cannot
+	/// tell, so it is taken as outdated (and built before it is used).
+	/// </summary>
+	public virtual bool IsUpToDate(bool quickCheck, DeviceInfo configuration) => false;
+
+	/// <summary>
+	/// Fills what the IDE hands to the build and the debugger for the configuration: its names and
+	/// the file the code model's target builds; each kind of project adds its own.
+	/// </summary>
+	protected virtual void ApplyBuildInfo(DeviceInfo configuration, IDELevelProjectInfoForBuilding info)
+	{
+		info.ConfigurationNameOverride = configuration?.ImplicitConfigurationName;
+		info.ExplicitPlatformName = configuration?.ImplicitPlatformName;
+		string target = CodeModelTarget?.FullPath;
+		if (target != null)
+			info.TargetPath = target.Replace('\\', '/');
+	}
+
+	/// <summary>
+	/// Reads the code model again in the background (a query still running is cancelled). Without
+	/// clean, a query whose snapshot shows that nothing changed since the last one keeps the
+	/// model it has. The code model is read for the project's first configuration (the IDE's
+	/// configuration choice is not joined here yet).
+	/// </summary>
+	public void ReloadCodeModel(bool clean, BuildRequest request = null)
+	{
+		DeviceInfo configuration = configurationSource?.Configurations?.FirstOrDefault();
+		var info = new IDELevelProjectInfoForBuilding();
+		ApplyBuildInfo(configuration, info);
+		var context = new PathSegments(ProjectSettings, AppHost.ActionRunner?.Connections, null, PathSegments.ContextKind.Configuration, ContextFlags.Default, info, null);
+
+		ProjectBuildBase query;
+		ProjectAnalysisResult[] previous;
+		lock (_CodeModelLock)
+		{
+			_RunningQuery?.Cancel();
+			ProjectContext = context;
+			query = _RunningQuery = CreateCodeModelBuilder(configuration, null, request);
+			previous = clean ? null : AnalysisResults;
+		}
+
+		string snapshotFile = Path.Combine(context.BuildDirectory, CodeModelSnapshotFileName);
+		new System.Threading.Thread(() => RunCodeModelQuery(query, snapshotFile, previous)) { IsBackground = true, Name = "Code model query" }.Start();
+	}
+
+	const string CodeModelSnapshotFileName = "CodeModelSnapshot.txt";
+
+	void RunCodeModelQuery(ProjectBuildBase query, string snapshotFile, ProjectAnalysisResult[] previous)
+	{
+		try
+		{
+			ProjectAnalysisResult[] results;
+			ProjectBuildBase.BuildResult snapshot;
+			if (previous != null && query.IsSnapshotCurrent(previous, snapshotFile, _LastSnapshot))
+			{
+				results = previous;
+				snapshot = _LastSnapshot;
+			}
+			else
+				results = query.QueryCodeModel(snapshotFile, out snapshot);
+
+			BuildTarget2 target = results == null ? null : CreateCodeModelTarget(results);
+			lock (_CodeModelLock)
+			{
+				// A query that a newer one replaced leaves the model alone.
+				if (_RunningQuery != query)
+					return;
+				AnalysisResults = results;
+				CodeModelTarget = target;
+				_LastSnapshot = snapshot;
+				_RunningQuery = null;
+			}
+		}
+		catch (OperationCanceledException)
+		{
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.Log.Error(ex, "failed to read the code model of " + ProjectFilePath);
+			lock (_CodeModelLock)
+			{
+				if (_RunningQuery == query)
+					_RunningQuery = null;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Stops the running code-model query; the model read before stays.
+	/// </summary>
+	public void CancelCodeModelUpdate()
+	{
+		lock (_CodeModelLock)
+		{
+			_RunningQuery?.Cancel();
+			_RunningQuery = null;
+		}
+	}
 
 	/// <summary>
 	/// What a file is to the quick up-to-date check of a project: a file the compiler builds, a

@@ -193,7 +193,7 @@ class WicedProject : BuildSystemBase
     protected override void ApplyBuildInfo(DeviceInfo configuration, IDELevelProjectInfoForBuilding projectInfoForBuilding)
     {
         base.ApplyBuildInfo(configuration, projectInfoForBuilding);
-        var target = LastResults?.OfType<LinkerInfo>()?.FirstOrDefault();
+        var target = AnalysisResults?.OfType<LinkerInfo>()?.FirstOrDefault();
         if (target != null)
         {
             if (target.PrimaryTarget?.LinkerFlags != null)

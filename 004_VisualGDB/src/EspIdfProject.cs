@@ -848,7 +848,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 var tracker = new ProjectStateTracker(context);
                 // The quick check compares the recorded snapshot. If it throws, or there is no
                 // project context, the base class check is used instead.
-                return tracker.e();
+                return tracker.IsUpToDate();
             }
         }
         catch (Exception ex)

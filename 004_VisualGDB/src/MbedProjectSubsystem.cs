@@ -509,7 +509,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		}
 		q();
 		base.k();
-		z(false, null);
+		ReloadCodeModel(false, null);
 	}
 
 	public void BuildUnitTests(MbedTestCase[] tests, MbedUnitTestBuildContext.UnitTestMode mode)
@@ -533,7 +533,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		// is absent, and mbed-os.lib is present to restore from.
 		if (projectSettings.SourceDirectory == null && Directory.Exists(ProjectLocation.LocalPath) && !Directory.Exists((Path.Combine(ProjectLocation.LocalPath, @"mbed-os"))) && File.Exists(Path.Combine(ProjectLocation.LocalPath, @"mbed-os.lib")))
 			if (Dialogs2.f($"{PathUtil2.Canonicalize(x)} is missing the mbed OS checkout. Would you like to try restoring it using mbed tools?"))
-				z(false, new RestoreMbedOsRequest());
+				ReloadCodeModel(false, new RestoreMbedOsRequest());
 	}
 
 	public class MbedPlatformConfigurations : IStatusNotifier, ConfigurationSet

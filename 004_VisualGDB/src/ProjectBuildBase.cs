@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using ZalmeZa.Commands;
 
@@ -101,6 +102,29 @@ internal abstract class ProjectBuildBase
 
 			snapshot = snapshotFile == null ? default(BuildResult) : BuildSnapshot(results, snapshotFile);
 			return results;
+		}
+	}
+
+	/// <summary>
+	/// Whether a snapshot of the results taken now is the one saved in the snapshot file (with the
+	/// same tool directories): then nothing the model was read from has changed. A project that
+	/// writes no snapshot is never current.
+	/// </summary>
+	public bool IsSnapshotCurrent(ProjectAnalysisResult[] results, string snapshotFile, BuildResult saved)
+	{
+		if (results == null || !File.Exists(snapshotFile))
+			return false;
+
+		string current = snapshotFile + ".new";
+		try
+		{
+			BuildResult now = BuildSnapshot(results, current);
+			return now.PathEntry == saved.PathEntry && File.Exists(current) && File.ReadAllText(current) == File.ReadAllText(snapshotFile);
+		}
+		finally
+		{
+			if (File.Exists(current))
+				File.Delete(current);
 		}
 	}
 

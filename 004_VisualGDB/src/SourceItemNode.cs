@@ -216,10 +216,10 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  switch (id)
  {
  case ProjectTreeCommand.CancelInitialization:
- CommandServiceRegistry.a_16_2_2_2_2();
+ Project.CancelCodeModelUpdate();
  return;
  case ProjectTreeCommand.ReloadProject:
- CommandServiceRegistry.z(true);
+ Project.ReloadCodeModel(true);
  return;
  }
  }
@@ -263,9 +263,9 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  {
  case ProjectTreeCommand.CancelInitialization:
  // The two commands are mutually exclusive: exactly one is enabled for the current mode.
- return CommandServiceRegistry.c_4.b==NodeMode.e;
+ return Project.IsCodeModelUpdateInProgress;
  case ProjectTreeCommand.ReloadProject:
- return CommandServiceRegistry.c_4.b!=NodeMode.e;
+ return !Project.IsCodeModelUpdateInProgress;
  }
  }
  if (command is ContextCommandId selection)
