@@ -36,7 +36,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// Edits the project's own files (makefiles, sketch settings) when sources are added to a
 	/// target; each kind of project sets its own.
 	/// </summary>
-	protected IProjectWriter<BuildTarget2> codeModel;
+	protected ComponentModelBase codeModel;
 
 	public IProjectWriter<BuildTarget2> Matcher => codeModel;
 
@@ -159,7 +159,13 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 				snapshot = _LastSnapshot;
 			}
 			else
+			{
+				// The edits kept on the old model are in the build files that the query reads.
+				codeModel?.OnCodeModelReloading();
 				results = query.QueryCodeModel(snapshotFile, out snapshot);
+			}
+			if (codeModel != null)
+				results = codeModel.ProcessItems(results);
 
 			BuildTarget2 target = results == null ? null : CreateCodeModelTarget(results);
 			lock (_CodeModelLock)
@@ -184,6 +190,27 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 				if (_RunningQuery == query)
 					_RunningQuery = null;
 			}
+		}
+	}
+
+	/// <summary>
+	/// Shows the code-model editor's latest edits without a new query: the last results are
+	/// processed again and the tree's target is made anew from them.
+	/// </summary>
+	public void ReloadSources()
+	{
+		ProjectAnalysisResult[] results;
+		lock (_CodeModelLock)
+			results = AnalysisResults;
+		if (results == null)
+			return;
+		if (codeModel != null)
+			results = codeModel.ProcessItems(results);
+		BuildTarget2 target = CreateCodeModelTarget(results);
+		lock (_CodeModelLock)
+		{
+			AnalysisResults = results;
+			CodeModelTarget = target;
 		}
 	}
 

@@ -115,7 +115,7 @@ class ComponentSourceBuilder : ComponentModelBase
         ComponentInfo info = GetComponentInfo(target);
         SettingNode setting = GetSourceVariables(info.Settings, "$(NAME)_SOURCES", null, Makefile.AssignmentOperator.Simple, InsertPosition.Default);
         string fullPath = GetProjectItemPath(target);
-        CodeModel2.ComponentEntry modelEntry = GetModelEntry(fullPath);
+        TargetEdits modelEntry = GetModelEntry(fullPath);
         ComponentEntry entry = target.Folder.GetEntry(file.FileExtension);
 
         // A non-null name renames the entry everywhere it appears in the source list and records

@@ -379,7 +379,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             filesToUse = files.Select(f => f.FullPath);
 
         var rootDirRelative = GetProjectItemPath(targetNode);
-        base.UpdateFileList(rootDirRelative, filesToUse.Select(f => rootDir.CreateEntry(_Project.GetRelativePath(f))));
+        base.AddSourcesToModel(rootDirRelative, filesToUse.Select(f => rootDir.CreateEntry(_Project.GetRelativePath(f))));
 
         // A plain file add is saved and reloaded. When component.mk changed, pending batch
         // operations are flushed and the project refreshed instead.

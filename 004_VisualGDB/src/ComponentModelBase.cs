@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MeldeTia.Tools;
+using VisualGDB.Backend.AdvancedProjectHelpers;
+
+/// <summary>
+/// The code-model editor of an embedded project (Arduino, WICED, ESP-IDF, Mbed): edits the
+/// project's own build files (makefiles, sketch settings) when sources are added, renamed or
+/// removed in the project tree, and keeps those edits on the model that the last query read, so
+/// that the tree shows them before the next query reads them back from the build files.
+/// </summary>
+internal abstract class ComponentModelBase : IProjectWriter<BuildTarget2>, IDisposable
+{
+	readonly BuildSystemBase _Owner;
+
+	/// <summary>
+	/// The edits since the last query, by the full path of the target they were made to.
+	/// </summary>
+	readonly Dictionary<string, TargetEdits> _Edits = new Dictionary<string, TargetEdits>(StringComparer.InvariantCultureIgnoreCase);
+
+	protected ComponentModelBase(BuildSystemBase project)
+	{
+		_Owner = project;
+	}
+
+	/// <summary>
+	/// True while the project reads its code model: the build files must not be edited then.
+	/// </summary>
+	protected bool IsRefreshInProgress => _Owner.IsCodeModelUpdateInProgress;
+
+	/// <summary>
+	/// Nothing is recorded before sources are added to a target of a code-model project: its build
+	/// files are edited by AddSourceFolders itself.
+	/// </summary>
+	public virtual void AddSource(BuildTarget2 target, SourceChangeKind kind)
+	{
+	}
+
+	public abstract void AddSourceFolders(BuildTarget2 target, ComponentEntry[] entries, ChangeBatch batch, VirtualSourceFolder folder, SourceAdditionOptions options = SourceAdditionOptions.Default);
+
+	/// <summary>
+	/// The path under which the target's edits are kept (the target whose build file lists the
+	/// sources).
+	/// </summary>
+	protected abstract string GetProjectItemPath(BuildTarget2 target);
+
+	protected abstract void RenameProjectFolder(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.GroupNode group, string oldPath, string newPath, ComponentEntry[] entries, bool flag);
+
+	/// <summary>
+	/// Renames the file in the build files; a null name removes it.
+	/// </summary>
+	protected abstract void RenameProjectFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, string newName, bool flag, out bool handled);
+
+	/// <summary>
+	/// Starts an edit of the build files; refused while the code model is being read.
+	/// </summary>
+	protected void BeginSourceUpdate()
+	{
+		if (IsRefreshInProgress)
+			throw new Exception("The code model project is currently being refreshed and cannot be edited");
+	}
+
+	/// <summary>
+	/// The edits kept for the target with the given path (made on first use).
+	/// </summary>
+	protected TargetEdits GetModelEntry(string targetPath)
+	{
+		lock (_Edits)
+			return _Edits.GetOrInsertNew(targetPath ?? "");
+	}
+
+	/// <summary>
+	/// Records sources added to the target's build file, so that the model shows them.
+	/// </summary>
+	protected void AddSourcesToModel(string targetPath, IEnumerable<ComponentEntry> entries)
+	{
+		var edits = GetModelEntry(targetPath);
+		lock (_Edits)
+		{
+			foreach (var entry in entries)
+			{
+				edits.AddedSources.Add(entry);
+				edits.Overrides.Remove(entry.FullPath);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Applies the kept edits to what a query found: each edited target gets its added sources
+	/// (with the compiler arguments of its first source) and loses or renames the sources that
+	/// were removed or renamed. Applying them twice changes nothing more.
+	/// </summary>
+	public virtual ProjectAnalysisResult[] ProcessItems(ProjectAnalysisResult[] results)
+	{
+		lock (_Edits)
+		{
+			if (_Edits.Count == 0)
+				return results;
+
+			foreach (var result in results ?? new ProjectAnalysisResult[0])
+			{
+				foreach (var node in (result?.CodeModel?.Targets?.Values).EnsureNotNull())
+				{
+					if (node.FullPath == null || !_Edits.TryGetValue(node.FullPath, out var edits))
+						continue;
+					if (node.Inputs == null)
+						node.Inputs = new List<CodeModel2.InputInfo>();
+
+					for (int i = 0; i < node.Inputs.Count; i++)
+					{
+						var entry = node.Inputs[i].Entry ?? node.Inputs[i].Source?.Entry;
+						if (entry == null || !edits.Overrides.TryGetValue(entry.FullPath, out var replacement))
+							continue;
+						if (replacement.Replacement == null)
+							node.Inputs.RemoveAt(i--);
+						else
+						{
+							var source = node.Inputs[i].Source;
+							node.Inputs[i] = new CodeModel2.InputInfo(new CodeModel2.SourceFileInfo(replacement.Replacement, source?.ObjectFile, source?.Arguments ?? new string[0]));
+						}
+					}
+
+					string[] arguments = node.Inputs.FirstOrDefault()?.Source?.Arguments ?? new string[0];
+					foreach (var added in edits.AddedSources)
+					{
+						if (!node.Inputs.Any(input => string.Equals((input.Entry ?? input.Source?.Entry)?.FullPath, added.FullPath, StringComparison.InvariantCultureIgnoreCase)))
+							node.Inputs.Add(new CodeModel2.InputInfo(new CodeModel2.SourceFileInfo(added, null, arguments)));
+					}
+				}
+			}
+		}
+		return results;
+	}
+
+	/// <summary>
+	/// Forgets the kept edits: the next query reads them from the build files.
+	/// </summary>
+	protected virtual void ResetCaches()
+	{
+		lock (_Edits)
+			_Edits.Clear();
+	}
+
+	/// <summary>
+	/// Called by the project before it reads its code model again.
+	/// </summary>
+	internal void OnCodeModelReloading() => ResetCaches();
+
+	/// <summary>
+	/// Called when the items of a target changed outside the editor; the kept edits stay.
+	/// </summary>
+	public virtual void OnItemsChanged(BuildTarget2 target)
+	{
+	}
+
+	public virtual void Dispose()
+	{
+	}
+
+	/// <summary>
+	/// The edits made in the project tree to one target's sources since the last query: the
+	/// sources added, and the sources renamed (Replacement) or removed (Replacement null) by full
+	/// path.
+	/// </summary>
+	public class TargetEdits
+	{
+		public readonly List<ComponentEntry> AddedSources = new List<ComponentEntry>();
+		public readonly Dictionary<string, SourceOverride> Overrides = new Dictionary<string, SourceOverride>(StringComparer.InvariantCultureIgnoreCase);
+	}
+
+	public class SourceOverride
+	{
+		public ComponentEntry Replacement;
+	}
+}
