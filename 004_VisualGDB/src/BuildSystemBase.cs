@@ -100,6 +100,36 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	protected abstract BuildTarget2 CreateCodeModelTarget(ProjectAnalysisResult[] results);
 
 	/// <summary>
+	/// The browse settings of a file or folder that the code model names (a path as the build
+	/// tools report it, mapped back to this computer by the project's source directory mapping);
+	/// a null path gives the default (unset) settings.
+	/// </summary>
+	public BrowseSettings GetBrowseSettings(string path)
+	{
+		if (path == null)
+			return default(BrowseSettings);
+		PathSegments context = ProjectContext;
+		string localPath = context?.CurrentSourceDirMapping?.GDBSourcePathToLocalSourcePath(path, context.BuildEnv, false, false) ?? path;
+		return new BrowseSettings(localPath, localPath, false);
+	}
+
+	/// <summary>
+	/// Whether the project offers a tree command for the target (subPath: the folder under the
+	/// target's folder that the command was given on); null leaves the command to the default
+	/// handling.
+	/// </summary>
+	public virtual bool? GetCapability(ProjectTreeCommand command, BuildTarget2 target, string subPath) => null;
+
+	/// <summary>
+	/// Runs a tree command that the project offers for the target; each kind of project handles its
+	/// own, and a command that none handles is refused.
+	/// </summary>
+	public virtual void ExecuteCommand(ProjectTreeCommand command, BuildTarget2 target, string subPath)
+	{
+		throw new NotSupportedException(command + " is not supported for " + (target?.DisplayName ?? Path.GetFileName(target?.FullPath ?? ProjectFilePath ?? "")));
+	}
+
+	/// <summary>
 	/// Whether the last build is still current. Without a quick check of its own a project cannot
 	/// tell, so it is taken as outdated (and built before it is used).
 	/// </summary>

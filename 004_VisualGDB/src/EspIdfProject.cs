@@ -284,12 +284,12 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                             {
                                 // Whole directories are recorded non-recursively, so adding or
                                 // removing a file next to an input also invalidates the snapshot.
-                                writer.AddDirectory(Path.GetDirectoryName(this.owner.h1(input.Source.Entry.FullPath).q), false);
+                                writer.AddDirectory(Path.GetDirectoryName(this.owner.GetBrowseSettings(input.Source.Entry.FullPath).LocalPath), false);
                             }
 
                             if (node.Model is kd5 component)
                             {
-                                writer.AddDirectory(this.owner.h1(component.f.b).q, false);
+                                writer.AddDirectory(this.owner.GetBrowseSettings(component.f.b).LocalPath, false);
                             }
                         }
                     }
@@ -341,7 +341,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                         }
                         else
                         {
-                            directories[index] = this.owner.h1(directories[index]).q;
+                            directories[index] = this.owner.GetBrowseSettings(directories[index]).LocalPath;
                         }
                     }
 
@@ -363,7 +363,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             {
                 // The components folder beneath the reported root is exposed as the extra search
                 // location for this model.
-                model.g = new string[] { this.owner.h1(model.c?.ToString() + "/components").q };
+                model.g = new string[] { this.owner.GetBrowseSettings(model.c?.ToString() + "/components").LocalPath };
             }
 
             foreach (var node in ((ProjectAnalysisResult)model).CodeModel.Targets.Values)
@@ -386,7 +386,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                             {
                                 var enumerator = new HeaderFileEnumerator();
 
-                                var componentDir = this.owner.h1(mapper.component.f.b).q;
+                                var componentDir = this.owner.GetBrowseSettings(mapper.component.f.b).LocalPath;
                                 string[] searchDirs;
                                 // RootComponentDir mode scans the whole component tree
                                 // recursively. The other mode scans only the top level of each
@@ -557,7 +557,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         private string GetInputDirectory(CodeModel2.InputInfo input)
         {
-            return Path.GetDirectoryName(this.owner.h1(input.Source.Entry.FullPath).q);
+            return Path.GetDirectoryName(this.owner.GetBrowseSettings(input.Source.Entry.FullPath).LocalPath);
         }
 
         private string ConvertToGdbPath(string path)
@@ -689,7 +689,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         internal string ToRelativeIncludePath(AutoDiscoveredDirectory directory)
         {
-            return NativePath.GetRelativePath2(this.owner.h1(this.target.a).q, directory.OriginalDirectory, false).Replace('\\', '/');
+            return NativePath.GetRelativePath2(this.owner.GetBrowseSettings(this.target.a).LocalPath, directory.OriginalDirectory, false).Replace('\\', '/');
         }
     }
 
@@ -758,7 +758,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                     {
                         if (node.ger is kd5 component)
                         {
-                            directories.Add(this.h1(component.f.b).q);
+                            directories.Add(this.GetBrowseSettings(component.f.b).LocalPath);
                         }
                     }
                 }
@@ -967,7 +967,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                     throw new Exception("Failed to locate component.mk");
                 }
 
-                var browseSettings = this.h1(componentMakefile);
+                var browseSettings = this.GetBrowseSettings(componentMakefile);
                 this.k5.o1_2(browseSettings.d(), false);
                 return;
             case ProjectTreeCommand.OpenMapFile:
@@ -1073,7 +1073,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 var target = new AddContextTarget(componentInfo);
                 foreach (var input in entry.Value.a)
                 {
-                    var file = this.h1(input.a.h.k);
+                    var file = this.GetBrowseSettings(input.a.h.k);
                     if (System.StringComparer.InvariantCultureIgnoreCase.Compare(file.q, path) == 0)
                     {
                         selected = target;

@@ -82,6 +82,14 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 
 	}
 
+	/// <summary>
+	/// The node's context menu; folders of a target get the folder menu unless their node names
+	/// another.
+	/// </summary>
+	public object CommandGroupId { get; set; } = ProjectTreeCommand.FolderMenu;
+
+	bool? ICommandHandler.QueryCommandState(object command) => GetCommandState(command);
+
 	public string FileFilter => Project.FileFilter + "|All Files|*.*";
 
 

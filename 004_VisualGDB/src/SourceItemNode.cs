@@ -53,14 +53,14 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  // lookup and the path and type checks in CanShowItem.
  if (standalone)
  {
- Path2= new BrowseSettings(buildSystem.x,buildSystem.x);
+ Path2= buildSystem.ProjectLocation;
  }
  else
  {
- Path2= buildSystem.h1(item.FullPath);
+ Path2= buildSystem.GetBrowseSettings(item.FullPath);
  // When the lookup yields no path, shared default settings are used instead.
  if (Path2.Path==null)
- Path2=BrowseSettings.k;
+ Path2=default(BrowseSettings);
  }
  itemType= item.GetType();
  Style= DefaultFolderKind.a;

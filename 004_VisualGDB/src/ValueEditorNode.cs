@@ -7,7 +7,7 @@ class ValueEditorNode : CommandHandlerBase<BuildSystemBase, BuildTarget2>
     {
         // Without a command id, the base class keeps its own command value.
         if (commandId.HasValue)
-            CommandValue = commandId.Value;
+            CommandGroupId = commandId.Value;
     }
 
     public override bool? GetCommandState(object obj)
@@ -20,7 +20,7 @@ class ValueEditorNode : CommandHandlerBase<BuildSystemBase, BuildTarget2>
                 return true;
         }
         else if (obj is ProjectTreeCommand)
-            return CommandServiceRegistry.QueryState((ProjectTreeCommand)obj, SelectionService, Context);
+            return Project.GetCapability((ProjectTreeCommand)obj, Target, StartingPath);
         return base.GetCommandState(obj);
     }
 
@@ -34,7 +34,7 @@ class ValueEditorNode : CommandHandlerBase<BuildSystemBase, BuildTarget2>
                 CommandServiceRegistry.Default.Run(SelectionService, CommandServiceRegistry.GetScope(Project), Context);
         }
         else if (value is ProjectTreeCommand)
-            CommandServiceRegistry.Execute((ProjectTreeCommand)value, SelectionService, Context);
+            Project.ExecuteCommand((ProjectTreeCommand)value, Target, StartingPath);
         base.ExecuteCommand(args, value);
     }
 }
