@@ -33,7 +33,8 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         public void RecordBuildState(EspIdfToolchain toolchain)
         {
-            this.d(new HeaderPathClassifier(), this.c.c + "\\" + toolchain.BuildDirName, new string[] { Path.Combine(this.c.c, "Makefile"), Path.Combine(this.c.c, toolchain.SdkConfigName) });
+            string projectDir = ((ProjectContext4)Context).ProjectDirectory;
+            CheckFiles(new HeaderPathClassifier(), projectDir + "\\" + toolchain.BuildDirName, new string[] { Path.Combine(projectDir, "Makefile"), Path.Combine(projectDir, toolchain.SdkConfigName) });
         }
     }
 
@@ -246,7 +247,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
         private readonly SettingsProvider buildEnvironment;
 
         public EspIdfCodeModelProvider(EspIdfProject project, BuildEnvironment2 environment)
-        :  base( project.ProjectContext, project.ProjectHost, environment, ((BuildSystemBase)project).Options.Mode, null )
+        :  base( project.ProjectContext, environment )
         {
             this.owner = project;
             // Only the settings provider type fetched here is supported. Any other build subsystem
@@ -264,14 +265,14 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
             try
             {
-                var toolchain = this.buildEnvironment.d(this.cyb);
+                var toolchain = this.buildEnvironment.d(Context);
                 var writer = new BuildSystemBase.SnapshotWriter(new HeaderPathClassifier());
 
-                var projectDir = this.cyb.c;
+                var projectDir = ((ProjectContext4)Context).ProjectDirectory;
                 // The sdkconfig file and the top-level Makefile are always recorded, so editing
                 // either of them marks the snapshot stale even when no source file changed.
-                writer.d(Path.Combine(projectDir, toolchain.SdkConfigName));
-                writer.d(Path.Combine(projectDir, "Makefile"));
+                writer.AddFile(Path.Combine(projectDir, toolchain.SdkConfigName));
+                writer.AddFile(Path.Combine(projectDir, "Makefile"));
 
                 foreach (var result in results)
                 {
@@ -279,16 +280,16 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                     {
                         foreach (var node in result.CodeModel.Targets.Values)
                         {
-                            foreach (var input in node.a)
+                            foreach (var input in node.Inputs)
                             {
                                 // Whole directories are recorded non-recursively, so adding or
                                 // removing a file next to an input also invalidates the snapshot.
-                                writer.j(Path.GetDirectoryName(this.owner.h1(input.Source.Entry.FullPath).q), false);
+                                writer.AddDirectory(Path.GetDirectoryName(this.owner.GetBrowseSettings(input.Source.Entry.FullPath).LocalPath), false);
                             }
 
-                            if (node.ger is kd5 component)
+                            if (node.Model is kd5 component)
                             {
-                                writer.j(this.owner.h1(component.f.b).q, false);
+                                writer.AddDirectory(this.owner.GetBrowseSettings(component.f.b).LocalPath, false);
                             }
                         }
                     }
@@ -298,10 +299,10 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 // component.mk at any depth.
                 foreach (var makeFile in Directory.GetFiles(projectDir, "*.mk", SearchOption.AllDirectories))
                 {
-                    writer.d(makeFile);
+                    writer.AddFile(makeFile);
                 }
 
-                writer.b(snapshotFile);
+                writer.Save(snapshotFile);
                 return toolchain.GetPathEntry();
             }
             catch (Exception ex)
@@ -340,7 +341,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                         }
                         else
                         {
-                            directories[index] = this.owner.h1(directories[index]).q;
+                            directories[index] = this.owner.GetBrowseSettings(directories[index]).LocalPath;
                         }
                     }
 
@@ -362,7 +363,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             {
                 // The components folder beneath the reported root is exposed as the extra search
                 // location for this model.
-                model.g = new string[] { this.owner.h1(model.c?.ToString() + "/components").q };
+                model.g = new string[] { this.owner.GetBrowseSettings(model.c?.ToString() + "/components").LocalPath };
             }
 
             foreach (var node in ((ProjectAnalysisResult)model).CodeModel.Targets.Values)
@@ -385,7 +386,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                             {
                                 var enumerator = new HeaderFileEnumerator();
 
-                                var componentDir = this.owner.h1(mapper.component.f.b).q;
+                                var componentDir = this.owner.GetBrowseSettings(mapper.component.f.b).LocalPath;
                                 string[] searchDirs;
                                 // RootComponentDir mode scans the whole component tree
                                 // recursively. The other mode scans only the top level of each
@@ -473,7 +474,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             {
                 primary.a = primary.d.EnsureNotNull().FirstOrDefault(ModelFilters.Instance2.IsLibmainArchive);
                 primary.b = bootloader;
-                var toolchain = this.buildEnvironment.d(this.cyb);
+                var toolchain = this.buildEnvironment.d(Context);
                 var projectFolder = new FolderInfo(this.owner.ToGdbPathChecked(toolchain.ProjectDir), PathKind.d);
                 primary.c = projectFolder;
                 // The Makefile and sdkconfig are attached to the primary target as project-level
@@ -495,7 +496,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             var context = this.owner.ProjectContext ?? throw new Exception("Missing project context");
             var remoteDir = context.h.LocalSourcePathToGDBSourcePath(((ProjectContext4)context).f, context.g3, false);
             var projectDir = context.c;
-            var toolchain = this.buildEnvironment.d(this.cyb);
+            var toolchain = this.buildEnvironment.d(Context);
             var sdkConfig = Path.Combine(projectDir, toolchain.SdkConfigName);
 
             CommandLineAction command;
@@ -556,7 +557,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         private string GetInputDirectory(CodeModel2.InputInfo input)
         {
-            return Path.GetDirectoryName(this.owner.h1(input.Source.Entry.FullPath).q);
+            return Path.GetDirectoryName(this.owner.GetBrowseSettings(input.Source.Entry.FullPath).LocalPath);
         }
 
         private string ConvertToGdbPath(string path)
@@ -688,7 +689,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
 
         internal string ToRelativeIncludePath(AutoDiscoveredDirectory directory)
         {
-            return NativePath.GetRelativePath2(this.owner.h1(this.target.a).q, directory.OriginalDirectory, false).Replace('\\', '/');
+            return NativePath.GetRelativePath2(this.owner.GetBrowseSettings(this.target.a).LocalPath, directory.OriginalDirectory, false).Replace('\\', '/');
         }
     }
 
@@ -757,7 +758,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                     {
                         if (node.ger is kd5 component)
                         {
-                            directories.Add(this.h1(component.f.b).q);
+                            directories.Add(this.GetBrowseSettings(component.f.b).LocalPath);
                         }
                     }
                 }
@@ -847,7 +848,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 var tracker = new ProjectStateTracker(context);
                 // The quick check compares the recorded snapshot. If it throws, or there is no
                 // project context, the base class check is used instead.
-                return tracker.e();
+                return tracker.IsUpToDate();
             }
         }
         catch (Exception ex)
@@ -966,7 +967,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                     throw new Exception("Failed to locate component.mk");
                 }
 
-                var browseSettings = this.h1(componentMakefile);
+                var browseSettings = this.GetBrowseSettings(componentMakefile);
                 this.k5.o1_2(browseSettings.d(), false);
                 return;
             case ProjectTreeCommand.OpenMapFile:
@@ -1072,7 +1073,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
                 var target = new AddContextTarget(componentInfo);
                 foreach (var input in entry.Value.a)
                 {
-                    var file = this.h1(input.a.h.k);
+                    var file = this.GetBrowseSettings(input.a.h.k);
                     if (System.StringComparer.InvariantCultureIgnoreCase.Compare(file.q, path) == 0)
                     {
                         selected = target;

@@ -53,14 +53,14 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  // lookup and the path and type checks in CanShowItem.
  if (standalone)
  {
- Path2= new BrowseSettings(buildSystem.x,buildSystem.x);
+ Path2= buildSystem.ProjectLocation;
  }
  else
  {
- Path2= buildSystem.h1(item.FullPath);
+ Path2= buildSystem.GetBrowseSettings(item.FullPath);
  // When the lookup yields no path, shared default settings are used instead.
  if (Path2.Path==null)
- Path2=BrowseSettings.k;
+ Path2=default(BrowseSettings);
  }
  itemType= item.GetType();
  Style= DefaultFolderKind.a;
@@ -214,10 +214,10 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  switch (id)
  {
  case ProjectTreeCommand.CancelInitialization:
- CommandServiceRegistry.a_16_2_2_2_2();
+ Project.CancelCodeModelUpdate();
  return;
  case ProjectTreeCommand.ReloadProject:
- CommandServiceRegistry.z(true);
+ Project.ReloadCodeModel(true);
  return;
  }
  }
@@ -261,9 +261,9 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  {
  case ProjectTreeCommand.CancelInitialization:
  // The two commands are mutually exclusive: exactly one is enabled for the current mode.
- return CommandServiceRegistry.c_4.b==NodeMode.e;
+ return Project.IsCodeModelUpdateInProgress;
  case ProjectTreeCommand.ReloadProject:
- return CommandServiceRegistry.c_4.b!=NodeMode.e;
+ return !Project.IsCodeModelUpdateInProgress;
  }
  }
  if (command is ContextCommandId selection)
