@@ -280,13 +280,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	/// missing or loading fails, it falls back to dummy Windows, build and local debug settings, so
 	/// callers always receive a context.
 	/// </summary>
-	internal ProjectBuildContext CreateBuildContext(EnvDTE.Project project)
+	internal PathSegments CreateBuildContext(EnvDTE.Project project)
 	{
 		try
 		{
 			ProjectSettingsFileInfo settingsFile = LaunchSettings.ToSettingsFileInfo(ProjectLocator.GetLaunchSettings(project, true, null));
 			if (settingsFile.SettingsFileExists)
-				return new ProjectBuildContext(ProjectFileHelper.d(settingsFile), null, LaunchSettingsFactory.d(WrapProject(project, true), false), false, null, default(ContextFlags), null);
+				return new PathSegments(ProjectFileHelper.d(settingsFile), null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.d(WrapProject(project, true), false), null);
 		}
 		catch (Exception ex)
 		{
@@ -300,7 +300,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			Build = new DummyBuildSubsystemSettings(),
 			Debug = new LocalDebugSubsystemSettings()
 		};
-		return new ProjectBuildContext(fallbackSettings, null, LaunchSettingsFactory.d(WrapProject(project, true), false), false, null, default(ContextFlags), null);
+		return new PathSegments(fallbackSettings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.d(WrapProject(project, true), false), null);
 	}
 
 	private void RunLoadTimeChecks(EnvDTE.Project project, t85 presets, oo1 checkContext)

@@ -59,9 +59,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 {
                     try
                     {
-                        using (var ctx = new ProjectBuildContext(ProjectFileHelper.LoadSettings(psFile), null, LaunchSettingsFactory.Create(wrapper, false), false, null, ContextFlags.None, null))
+                        using (var ctx = new PathSegments(ProjectFileHelper.LoadSettings(psFile), null, null, PathSegments.ContextKind.Default, ContextFlags.None, LaunchSettingsFactory.Create(wrapper, false), null))
                         {
-                            loadedHostSettings = ctx.RemoteHostSettings;
+                            loadedHostSettings = ctx.BuildHost;
                         }
                     }
                     catch
@@ -144,7 +144,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
                         if (ps.SettingsFileExists)
                         {
-                            using (var ctx = new ProjectBuildContext(ProjectFileHelper.LoadSettings(ps), null, LaunchSettingsFactory.Create(wrapper, false), false, null, ContextFlags.None, null))
+                            using (var ctx = new PathSegments(ProjectFileHelper.LoadSettings(ps), null, null, PathSegments.ContextKind.Default, ContextFlags.None, LaunchSettingsFactory.Create(wrapper, false), null))
                             {
                                 // Paths collected from the import tree are virtual and are mapped
                                 // through this build context before being added, so each

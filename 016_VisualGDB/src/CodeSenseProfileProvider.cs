@@ -129,12 +129,12 @@ public partial class CodeSenseProfileProvider
             return null;
         }
         // Clang and Android selections have no Settings, so they take the fallback path and never
-        // build a ProjectBuildContext.
+        // build a project context.
         if (selection.Kind == ProfileKind.ClangProfile || selection.Kind == ProfileKind.AndroidProfile)
         {
             return this.CreateFallbackProfile(selection);
         }
-        using (ProjectBuildContext context = new ProjectBuildContext(selection.Settings, null, LaunchSettingsFactory.d(selection.Project, false), false, null, default(ContextFlags), null))
+        using (PathSegments context = new PathSegments(selection.Settings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.d(selection.Project, false), null))
         {
             CodeSenseProfile codeSenseProfile;
             if (selection.Kind == ProfileKind.NativeProfile)
@@ -202,7 +202,7 @@ public partial class CodeSenseProfileProvider
                 // CreateSettingsAccessor can find it later.
                 codeSenseProfile.ProviderSpecificTag = projectSettingsFileInfo.SettingsFile;
                 VisualGDBProjectSettings2 projectSettings = ProjectFileHelper.d(projectSettingsFileInfo);
-                using (ProjectBuildContext context = new ProjectBuildContext(projectSettings, null, null, false, null, default(ContextFlags), null))
+                using (PathSegments context = new PathSegments(projectSettings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), null, null))
                 {
                     context.d1(codeSenseProfile);
                 }
@@ -267,7 +267,7 @@ public partial class CodeSenseProfileProvider
 
     private partial class ProjectSettingsAccessor : IProjectSettingsAccessor, IDisposable, IBuildSettingsAccesor
     {
-        private ProjectBuildContext context;
+        private PathSegments context;
         private readonly ProjectSettingsFileInfo settingsFile;
         private readonly object vsProject;
         private IBuildSettingsAccesor buildSettingsAccessor;
@@ -289,7 +289,7 @@ public partial class CodeSenseProfileProvider
             if (this.context == null)
             {
                 VisualGDBProjectSettings2 settings = ProjectFileHelper.d(this.settingsFile);
-                this.context = new ProjectBuildContext(settings, null, this.vsProject as IDELevelProjectInfoForPropertyEditing, false, null, default(ContextFlags), null);
+                this.context = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), this.vsProject as IDELevelProjectInfoForPropertyEditing, null);
                 IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
                 this.buildSettingsAccessor = (project != null ? (object)project.h1() : null) as IBuildSettingsAccesor;
             }
@@ -509,7 +509,7 @@ public partial class CodeSenseProfileProvider
 
         private static void ApplyConfigurationFileEntry(ProjectSettingsFileInfo settingsFile, object vsProject, ConfigurationFixDatabase.ConfigurationFileEntry entry)
         {
-            using (ProjectBuildContext context = new ProjectBuildContext(ProjectFileHelper.d(settingsFile), null, vsProject as IDELevelProjectInfoForPropertyEditing, false, null, default(ContextFlags), null))
+            using (PathSegments context = new PathSegments(ProjectFileHelper.d(settingsFile), null, null, PathSegments.ContextKind.Default, default(ContextFlags), vsProject as IDELevelProjectInfoForPropertyEditing, null))
             {
                 IProjectInfo project = AppHost.o1.r_2().g2_2(settingsFile.ProjectFilePath);
                 if (project == null)

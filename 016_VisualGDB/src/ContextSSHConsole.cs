@@ -32,7 +32,7 @@ partial class AddIn
             // has no build context.
             var iprj = Instance.solutionEventSink.GetContextsForScope(_Scope).FirstOrDefault()?.GetBuildContext(false) ?? throw new Exception("Failed to obtain the project context");
             var context = iprj;
-            var hostSettings = _Type == ConnectionType.BuildHost ? context.BuildHostSettings : context.DeploymentHostSettings;
+            var hostSettings = _Type == ConnectionType.BuildHost ? context.BuildHost : context.TargetHost;
             // The build host uses the context toolchain; the deployment host uses the toolchain
             // derived from the Linux toolchain setup.
             AppHost.Instance.GetTerminalManager().OpenSshTerminal(hostSettings, new RemoteHostSettingsSource.ToolchainBased(_Type == ConnectionType.BuildHost ? context.GetToolchain() : FileExtensionHelper.ToToolchain(context.GetLinuxToolchainSetup())), ((IProjectBuildInfo)context).Configuration);

@@ -58,7 +58,7 @@ partial class AddIn
             using (var settings = iprj.OpenSettings(false))
                 try
                 {
-                    using (var ctx = new ProjectBuildContext(settings.GetSettings(), null, LaunchSettingsFactory.CreateConfiguration(iprj, true), false, null, ContextMode.Default, null))
+                    using (var ctx = new PathSegments(settings.GetSettings(), null, null, PathSegments.ContextKind.Default, ContextFlags.Default, LaunchSettingsFactory.CreateConfiguration(iprj, true), null))
                     {
                         // Embedded toolchains are checked first; a project with neither an
                         // embedded nor a Linux setup is rejected below.

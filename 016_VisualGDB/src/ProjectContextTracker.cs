@@ -26,7 +26,7 @@ internal class ProjectContextTracker : IDisposable
         DateTime fileDate;
         DateTime lastSettingsReadTime;
         protected bool settingsStale;
-        ProjectBuildContext cachedContext;
+        PathSegments cachedContext;
         DateTime lastAliasUpdateTime;
         string cachedName;
         ProjectSettingsFileInfo settingsFileInfo;
@@ -65,7 +65,7 @@ internal class ProjectContextTracker : IDisposable
             return settings;
         }
 
-        public ProjectBuildContext GetBuildContext(bool computeIDEInfoIfNeeded = false)
+        public PathSegments GetBuildContext(bool computeIDEInfoIfNeeded = false)
         {
             var settings = GetSettings();
             
@@ -105,9 +105,8 @@ internal class ProjectContextTracker : IDisposable
 
                 // Remembers which alias table version this context was built against.
                 lastAliasUpdateTime = AppHost.Instance.GetGDBAliasManager().Aliases.GetTimestamp();
-                cachedContext = new ProjectBuildContext(settings, null,
-                    ide ?? LaunchSettingsFactory.ComputeIDEInfo(projectInfo, true),
-                    true, null, ContextFlags.None, null);
+                cachedContext = new PathSegments(settings, null, null, PathSegments.ContextKind.Configuration, ContextFlags.None,
+                    ide ?? LaunchSettingsFactory.ComputeIDEInfo(projectInfo, true), null);
             }
             else if (ide != null)
             {
@@ -263,7 +262,7 @@ internal class ProjectContextTracker : IDisposable
                 try
                 {
                     var context = GetBuildContext(false);
-                    return DocumentPathConverter.ToDocumentPath(context.BaseDirectory, context.CreateExpansionContext());
+                    return DocumentPathConverter.ToDocumentPath(context.ProjectDirectory, context.CreateExpansionContext());
                 }
                 catch (Exception ex)
                 {

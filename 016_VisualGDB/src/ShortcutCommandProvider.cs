@@ -33,9 +33,9 @@ class ShortcutCommandProvider
 		readonly string projectSuffix;
 		int index;
 		string name;
-		readonly ProjectBuildContext projectContext;
+		readonly PathSegments projectContext;
 
-		public ShortcutCommand(ProjectContextTracker.ProjectContext entry, int index, ProjectBuildContext projectContext, string projectSuffix)
+		public ShortcutCommand(ProjectContextTracker.ProjectContext entry, int index, PathSegments projectContext, string projectSuffix)
 		{
 			Entry = entry;
 			this.projectSuffix = projectSuffix;
@@ -49,7 +49,7 @@ class ShortcutCommandProvider
 		/// index. Fails when the name is gone or appears more than once, to avoid running the wrong
 		/// shortcut.
 		/// </summary>
-		public bool TryResolveShortcut(ProjectBuildContext ctx, out string error)
+		public bool TryResolveShortcut(PathSegments ctx, out string error)
 		{
 			if (ctx.t1.a(index) != name)
 			{
@@ -209,7 +209,7 @@ class ShortcutCommandProvider
 
 		foreach (var p in contexts.EnsureNotNull())
 		{
-			ProjectBuildContext ctx = null;
+			PathSegments ctx = null;
 			int count = 0;
 			if (!p.HasProjectCustomization)
 				continue;
