@@ -255,7 +255,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			{
 				try
 				{
-					ConfigurationIdentifier key = projectInfo.r_2();
+					ConfigurationIdentifier key = projectInfo.ActiveConfiguration;
 					debugSettings = bc2.l(initializer.coverageProject, key.Name, key.Platform, null).b;
 				}
 				catch

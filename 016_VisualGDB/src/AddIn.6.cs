@@ -644,7 +644,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
         public ProjectSettingsFileInfo GetSettingsFileInfo(ConfigurationBase configuration = null)
         {
-            return LaunchSettings.ToSettingsFileInfo(ProjectLocator.GetLaunchSettings(Project2, false, configuration?.GetKey().GetFullName()));
+            return LaunchSettings.ToSettingsFileInfo(ProjectLocator.GetLaunchSettings(Project2, false, configuration?.Store.NameIncludingPlatform));
         }
 
         public void LaunchPerformance()

@@ -140,7 +140,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 {
                     foreach (ConfigurationBase cfg in wrapper.Configurations)
                     {
-                        var ps = LaunchSettings.ToSettingsFileInfo(ProjectLocator.GetLaunchSettings(project, false, cfg.GetIdentity().ToFullName()));
+                        var ps = LaunchSettings.ToSettingsFileInfo(ProjectLocator.GetLaunchSettings(project, false, cfg.Store.NameIncludingPlatform));
 
                         if (ps.SettingsFileExists)
                         {

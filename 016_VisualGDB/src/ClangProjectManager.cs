@@ -970,7 +970,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			if (project == null)
 				throw new Exception("Could not find " + ProjectPath.ToString());
 
-			var editor = project.BeginSettingsEdit(forWriting);
+			var editor = project.OpenSettings(forWriting);
 			if (editor == null)
 				throw new Exception("Failed to start editing " + ProjectPath.ToString());
 
@@ -998,16 +998,16 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 		private class EditableProjectSettings : IEditableCodeSenseProjectSettings, IDisposable
 		{
-			private ProjectSettingsEditor _Editor;
+			private IVisualGDBPackageWrapper _Editor;
 
-			public EditableProjectSettings(ProjectSettingsEditor editor)
+			public EditableProjectSettings(IVisualGDBPackageWrapper editor)
 			{
 				_Editor = editor;
 			}
 
 			public void AddCodingAssistanceOnlyFlags(string flags)
 			{
-				var settings = _Editor.GetSettings().CodeSense;
+				var settings = _Editor.ProjectSettings.CodeSense;
 				// Flags are appended only when not already present as a substring, so calling this
 				// twice does not add them twice.
 				if (string.IsNullOrEmpty(settings.CFLAGS))
@@ -1022,7 +1022,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 				// The settings are written back, because CodeSense may be a value copy that would
 				// otherwise lose the change.
-				_Editor.GetSettings().CodeSense = settings;
+				_Editor.ProjectSettings.CodeSense = settings;
 			}
 
 			public void Dispose()
@@ -1032,17 +1032,17 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 			public void EditCodeAnalyzerSettings(EditCodeAnalyzerSettingsHandler handler)
 			{
-				handler(ref _Editor.GetSettings().CodeSense.CodeAnalyzerSettings);
+				handler(ref _Editor.ProjectSettings.CodeSense.CodeAnalyzerSettings);
 			}
 
 			public void EditHeaderDiscoverySettings(Action<HeaderDiscoverySettings> handler)
 			{
 				// Discovery settings are created on first use so the handler always gets a
 				// non-null object.
-				if (_Editor.GetSettings().CodeSense.ExtraSettings.DiscoverySettings == null)
-					_Editor.GetSettings().CodeSense.ExtraSettings.DiscoverySettings = new HeaderDiscoverySettings();
+				if (_Editor.ProjectSettings.CodeSense.ExtraSettings.DiscoverySettings == null)
+					_Editor.ProjectSettings.CodeSense.ExtraSettings.DiscoverySettings = new HeaderDiscoverySettings();
 
-				handler(_Editor.GetSettings().CodeSense.ExtraSettings.DiscoverySettings);
+				handler(_Editor.ProjectSettings.CodeSense.ExtraSettings.DiscoverySettings);
 			}
 		}
 	}

@@ -39,8 +39,8 @@ public partial class CodeSenseProfileProvider
         // instead of returning no selection.
         var services = this.host.GetServices(false) ?? throw new Exception("Failed to create add-in instance");
         IProjectInfo projectInfo = services.WrapProject(project, true);
-        ConfigurationBase configuration = projectInfo.k_2(ConfigurationIdentifier.Parse(configurationName), true);
-        IVCConfiguration vcConfiguration = configuration.g_2();
+        ConfigurationBase configuration = projectInfo.GetConfiguration(ConfigurationIdentifier.Parse(configurationName), true);
+        IVCConfiguration vcConfiguration = configuration.Configuration;
         ProfileSelection selection = new ProfileSelection();
         selection.Configuration = configuration;
         selection.Project = projectInfo;
@@ -112,7 +112,7 @@ public partial class CodeSenseProfileProvider
             // Native IntelliSense cannot handle custom MSBuild platforms there.
             if (selection.Kind == ProfileKind.NativeProfile && AppHost.o1.v_2() < 14)
             {
-                c.ReportLogLine(false, "Native VS IntelliSense only supports custom MSBuild platforms starting from VS2015. Using Clang IntelliSense for " + selection.Project.d1() + " instead.");
+                c.ReportLogLine(false, "Native VS IntelliSense only supports custom MSBuild platforms starting from VS2015. Using Clang IntelliSense for " + selection.Project.Name2 + " instead.");
             }
             else
             {
@@ -186,7 +186,7 @@ public partial class CodeSenseProfileProvider
         {
             return null;
         }
-        CodeSenseProfile codeSenseProfile = (selection.Kind == ProfileKind.ClangProfile) ? bf5.c(selection.Project.e_2(), selection.Configuration.g_2()) : ql5.c(selection.Project.e_2(), selection.Configuration.g_2());
+        CodeSenseProfile codeSenseProfile = (selection.Kind == ProfileKind.ClangProfile) ? bf5.c(selection.Project.e_2(), selection.Configuration.Configuration) : ql5.c(selection.Project.e_2(), selection.Configuration.Configuration);
         if (codeSenseProfile == null)
         {
             return null;
@@ -195,7 +195,7 @@ public partial class CodeSenseProfileProvider
         {
             // All settings-file handling sits inside a catch-all. If any of it fails, the profile
             // still comes back with only the define added.
-            ProjectSettingsFileInfo projectSettingsFileInfo = LaunchSettings.a(ProjectLocator.GetLaunchSettings((EnvDTE.Project)(object)selection.Project.h1(), false, null));
+            ProjectSettingsFileInfo projectSettingsFileInfo = LaunchSettings.a(ProjectLocator.GetLaunchSettings((EnvDTE.Project)(object)selection.Project.NativeProject, false, null));
             if (projectSettingsFileInfo.SettingsFileExists)
             {
                 // The settings path is stored here so that HasSettingsFile and
@@ -291,7 +291,7 @@ public partial class CodeSenseProfileProvider
                 VisualGDBProjectSettings2 settings = ProjectFileHelper.d(this.settingsFile);
                 this.context = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), this.vsProject as IDELevelProjectInfoForPropertyEditing, null);
                 IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
-                this.buildSettingsAccessor = (project != null ? (object)project.h1() : null) as IBuildSettingsAccesor;
+                this.buildSettingsAccessor = (project != null ? (object)project.NativeProject : null) as IBuildSettingsAccesor;
             }
         }
 
@@ -336,10 +336,10 @@ public partial class CodeSenseProfileProvider
             if (addContext is DiscoveredHeaderDirectoryAddContext.CodingAssistance)
             {
                 project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
-                this.context.i1(directories, project.k_2(project.r_2(), true), addContext is DiscoveredHeaderDirectoryAddContext.BuildAndCodingAssistance);
+                this.context.i1(directories, project.GetConfiguration(project.ActiveConfiguration, true), addContext is DiscoveredHeaderDirectoryAddContext.BuildAndCodingAssistance);
                 this.context.i(project, (ConfigurationBase)null);
             }
-            AppHost.o1.r_2().r1_2(project.y());
+            AppHost.o1.r_2().r1_2(project.FullName);
         }
 
         public IRemoteFileLocator TryCreateRemoteFileLocator()
@@ -352,13 +352,13 @@ public partial class CodeSenseProfileProvider
                 {
                     throw new Exception("Could not find the project for " + this.settingsFile.ProjectFilePath);
                 }
-                ConfigurationBase configuration = project.k_2(project.r_2(), true) ?? throw new Exception("Could not find active configuration for " + this.settingsFile.ProjectFilePath);
-                string[] includeDirectories = configuration.a_2();
+                ConfigurationBase configuration = project.GetConfiguration(project.ActiveConfiguration, true) ?? throw new Exception("Could not find active configuration for " + this.settingsFile.ProjectFilePath);
+                string[] includeDirectories = configuration.GetIntelliSenseDirectories();
                 ZalmeZa.Commands.RemoteHostSettings hostSettings;
                 ProjectSettingsBase.s1[] mappings;
                 if (includeDirectories == null || includeDirectories.Length == 0)
                 {
-                    string[] makeIncludeDirectories = (configuration.g_2() as IMakeConfiguration)?.IncludePaths?.Split(new char[] { ';' });
+                    string[] makeIncludeDirectories = (configuration.Configuration as IMakeConfiguration)?.IncludePaths?.Split(new char[] { ';' });
                     if (makeIncludeDirectories == null)
                     {
                         return null;
@@ -535,14 +535,14 @@ public partial class CodeSenseProfileProvider
             {
                 throw new Exception("Could not find " + this.settingsFile.ProjectFilePath);
             }
-            using (xw settingsEditor = project.q_2(true))
+            using (IVisualGDBPackageWrapper settingsEditor = project.OpenSettings(true))
             {
-                string pchFile = settingsEditor.c().CodeSense.ExtraSettings.CodingAssistanceOnlyPCH;
+                string pchFile = settingsEditor.ProjectSettings.CodeSense.ExtraSettings.CodingAssistanceOnlyPCH;
                 if (DataExtensions.IsNullOrEmpty(pchFile))
                 {
                     // Writes a default file name into the settings when none is set, so callers
                     // always receive a non-empty name.
-                    settingsEditor.c().CodeSense.ExtraSettings.CodingAssistanceOnlyPCH = pchFile = "CodeSensePCH.h";
+                    settingsEditor.ProjectSettings.CodeSense.ExtraSettings.CodingAssistanceOnlyPCH = pchFile = "CodeSensePCH.h";
                 }
                 return pchFile;
             }
@@ -555,9 +555,9 @@ public partial class CodeSenseProfileProvider
             {
                 throw new Exception("Could not find " + this.settingsFile.ProjectFilePath);
             }
-            using (xw settingsEditor = project.q_2(true))
+            using (IVisualGDBPackageWrapper settingsEditor = project.OpenSettings(true))
             {
-                settingsEditor.c().CodeSense.ExtraSettings.SupportLightweightReferenceAnalysis = true;
+                settingsEditor.ProjectSettings.CodeSense.ExtraSettings.SupportLightweightReferenceAnalysis = true;
             }
         }
 

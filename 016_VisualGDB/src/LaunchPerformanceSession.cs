@@ -58,7 +58,7 @@ partial class AddIn
             using (var settings = iprj.OpenSettings(false))
                 try
                 {
-                    using (var ctx = new PathSegments(settings.GetSettings(), null, null, PathSegments.ContextKind.Default, ContextFlags.Default, LaunchSettingsFactory.CreateConfiguration(iprj, true), null))
+                    using (var ctx = new PathSegments(settings.ProjectSettings, null, null, PathSegments.ContextKind.Default, ContextFlags.Default, LaunchSettingsFactory.CreateConfiguration(iprj, true), null))
                     {
                         // Embedded toolchains are checked first; a project with neither an
                         // embedded nor a Linux setup is rejected below.
@@ -108,7 +108,7 @@ partial class AddIn
                     // On-device profiling with auto download takes its own launch path; every
                     // other mode starts a normal GDB session with profiling options.
                     if (newSettings.Linux?.Mode == LinuxProfilingMode.OnDeviceWithAutoDownload)
-                        CommonProfilingCommands.ProfileOnDeviceAndDownload(settings.GetSettings(), options);
+                        CommonProfilingCommands.ProfileOnDeviceAndDownload(settings.ProjectSettings, options);
                     else
                         Instance.launchGDBPlatformsDebuggerHost(options, false);
 

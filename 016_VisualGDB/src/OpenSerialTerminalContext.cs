@@ -24,8 +24,8 @@ partial class AddIn
                 // chosen port may be saved back below.
                 using (var settings = _Instance.WrapProject(obj as Project ?? throw new Exception("Not a project object"), true).OpenSettings(true))
                 {
-                    DeviceTerminalSettingsEx mode = settings.GetSettings().DeviceTerminalSettings;
-                    VisualGDBProjectSettings2 associated = settings.GetSettings();
+                    DeviceTerminalSettingsEx mode = settings.ProjectSettings.DeviceTerminalSettings;
+                    VisualGDBProjectSettings2 associated = settings.ProjectSettings;
                     if (mode == null)
                     {
                         var port = COMPortSelectionWindow.Run("Please select a COM port to open:", true);
@@ -34,7 +34,7 @@ partial class AddIn
                         // otherwise the terminal opens with no project settings.
                         if (port.AutoOpen)
                         {
-                            settings.GetSettings().DeviceTerminalSettings = mode;
+                            settings.ProjectSettings.DeviceTerminalSettings = mode;
                             settings.SaveNow();
                         }
                         else

@@ -41,7 +41,7 @@ internal class ProjectSettingsEditorPane : DocumentDataPane
 			
 		projectInfo = package.EnsureAddInIsInitialized(false).WrapProject(location.Project, true);
 		
-		var configuration = projectInfo.k_2(new ConfigurationIdentifier(location.Configuration.ConfigurationName, location.Configuration.PlatformName), true);
+		var configuration = projectInfo.GetConfiguration(new ConfigurationIdentifier(location.Configuration.ConfigurationName, location.Configuration.PlatformName), true);
 		control.Model = new VisualGDB.Common_GUI.Configuration_editors.ProjectPropertiesEditModel(configuration, false, null, null, null);
 		
 		settingsFile = fileName;
@@ -59,7 +59,7 @@ internal class ProjectSettingsEditorPane : DocumentDataPane
 			return;
 		
 		control?.Model?.t(false, null, fileName, null);
-		AppHost.o1.r_2().r1_2(projectInfo.y());
+		AppHost.o1.r_2().r1_2(projectInfo.FullName);
 	}
 	
 	public override int Save(string fileName, int remember, uint format) { SaveSettings(fileName); return 0; }

@@ -55,7 +55,7 @@ class SolutionConfigurationHelper
             launchableProject.UpdatePathCaches();
 
             List<string> outdatedProjects;
-            LoadProjectConfigurationData(solution, configuration, launchableProject.GetUniqueSubprojectName(), out outdatedProjects);
+            LoadProjectConfigurationData(solution, configuration, launchableProject.UniqueName, out outdatedProjects);
             if (outdatedProjects != null && outdatedProjects.Count > 0)
             {
                 StringBuilder message = new StringBuilder();
@@ -313,7 +313,7 @@ class SolutionConfigurationHelper
             try
             {
                 var context = contexts.Item(i);
-                if (StringComparer.CurrentCultureIgnoreCase.Compare(context.ProjectName, project.GetUniqueSubprojectName()) == 0)
+                if (StringComparer.CurrentCultureIgnoreCase.Compare(context.ProjectName, project.UniqueName) == 0)
                 {
                     context.ShouldBuild = true;
                     context.ConfigurationName = configuration;

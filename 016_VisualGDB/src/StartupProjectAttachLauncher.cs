@@ -58,7 +58,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
                 IProjectInfo linuxProject = solution.QueryProjectInfo(solution.GetStartupProjectPath());
                 if (linuxProject == null)
                     throw new Exception($"Could not find startup project: {solution.GetStartupProjectPath()}");
-                var settings = ProjectFileHelper.LoadFrom(linuxProject.GetProjectItem((ConfigurationBase)null));
+                var settings = ProjectFileHelper.LoadFrom(linuxProject.GetSettingsFileInfo((ConfigurationBase)null));
                 var linuxProjectSettings = settings.Project as LinuxProjectSubsystemSettings;
                 if (linuxProjectSettings == null)
                     throw new Exception("Startup project is not a Linux project");
@@ -80,7 +80,7 @@ partial class StartupProjectAttachLauncher : LaunchSessionBase
                         // Yes or No.
                         case VisualGDBSettings.YesNoAsk.Ask:
                             bool dontAskAgain = false;
-                            reuse = AdvancedMessageBox.Show(AppHost.GetPackage(), $"Do you want to inherit path mappings and other settings from {Path.GetFileNameWithoutExtension(linuxProject.ProjectFileName)}?", "VisualGDB", CommonMessageBoxImageType.Question, 
+                            reuse = AdvancedMessageBox.Show(AppHost.GetPackage(), $"Do you want to inherit path mappings and other settings from {Path.GetFileNameWithoutExtension(linuxProject.FullName)}?", "VisualGDB", CommonMessageBoxImageType.Question, 
                                 "Do not show this message again", ref dontAskAgain, CommonDialogResult.Yes, CommonDialogResult.No) == CommonDialogResult.Yes;
                             if (dontAskAgain)
                             {

@@ -97,7 +97,7 @@ public class VisualGDBTestContainerDiscoverer : ITestContainerDiscoverer
 	{
 		try
 		{
-			return project.y();
+			return project.FullName;
 		}
 		catch (Exception)
 		{
@@ -178,7 +178,7 @@ public class VisualGDBTestContainerDiscoverer : ITestContainerDiscoverer
 		{
 			if (diag != null)
 			{
-				var diagFile = Path.Combine(diag.c1(), project.d1() + target?.Suffix + (baseContainer.TestSetFiles.IsNullOrEmpty() ? "" : "_integration") + ".vgdbtestcontainer");
+				var diagFile = Path.Combine(diag.c1(), project.Name2 + target?.Suffix + (baseContainer.TestSetFiles.IsNullOrEmpty() ? "" : "_integration") + ".vgdbtestcontainer");
 				var bytes = baseContainer.SaveObjectToByteArray();
 
 				if (!File.Exists(diagFile) || !File.ReadAllBytes(diagFile).SequenceEqual(bytes))
