@@ -44,4 +44,10 @@ public interface IProjectInfo
 	/// Opens the existing settings file; with writeable set, it is saved when the result is disposed.
 	/// </summary>
 	IVisualGDBPackageWrapper OpenSettings(bool writeable);
+
+	/// <summary>
+	/// The values of a project setting; given a file extension such as ".h", the project's files
+	/// with that extension.
+	/// </summary>
+	string[] GetPropertyValues(string settingName);
 }

@@ -489,7 +489,7 @@ public partial class CodeSenseProfileProvider
                     if (projectHeaders == null)
                     {
                         IProjectInfo project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
-                        string[] headerFiles = project?.l1(".h");
+                        string[] headerFiles = project?.GetPropertyValues(".h");
                         projectHeaders = headerFiles == null ? null : DataExtensions.ToHashSet2<string>(headerFiles.Select(file => TextUtilities.n(file)), StringComparer.InvariantCultureIgnoreCase);
                     }
                     // An entry is skipped only when the header list is known and lacks the file.
@@ -520,7 +520,7 @@ public partial class CodeSenseProfileProvider
                 ConfigurationFileTemplate template = (bsp.c_4() ?? throw new Exception("Failed to locate a configuration file template for " + entry.File)).FirstOrDefault(t => t.TargetFileName == entry.File);
                 // The target file is matched by name, ignoring case, against the project's .h
                 // files.
-                string file = (project.l1(".h") ?? new string[0]).FirstOrDefault(f => StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetFileName(f), template.TargetFileName) == 0) ?? throw new Exception("Could not locate " + template.TargetFileName);
+                string file = (project.GetPropertyValues(".h") ?? new string[0]).FirstOrDefault(f => StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetFileName(f), template.TargetFileName) == 0) ?? throw new Exception("Could not locate " + template.TargetFileName);
                 cg1 editor = new cg1(file, template);
                 editor.a[entry.Name] = entry.Value;
                 editor.c();
