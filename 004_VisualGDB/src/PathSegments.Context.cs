@@ -64,6 +64,18 @@ internal partial class PathSegments : ProjectContext4
 	}
 
 	/// <summary>
+	/// Takes newer IDE-level info for the same configuration and platform (a context kept in a cache
+	/// is not made anew for it): the variables that came from the IDE are set from the new info.
+	/// </summary>
+	public void SetIDEInfo(IDELevelProjectInfoForDebugging ideInfo)
+	{
+		IdeInfo = ideInfo;
+		SetVariable("TargetPath", ideInfo?.TargetPath);
+		foreach (var kv in PropertyDictionary.ReadPropertyDictionary(ideInfo?.ExtraProjectVariables))
+			SetVariable(kv.Key, kv.Value);
+	}
+
+	/// <summary>
 	/// A value that is not known leaves the variable unset, so that $(Name) stays as it is.
 	/// </summary>
 	void SetVariable(string name, string value)

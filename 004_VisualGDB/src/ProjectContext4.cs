@@ -21,7 +21,11 @@ public abstract class ProjectContext4 : IDisposable
 	/// configuration and platform applied (copies: the stored settings stay as they are).
 	/// </summary>
 	public readonly VisualGDBProjectSettings2 Configuration;
-	public readonly IDELevelProjectInfoForDebugging IdeInfo;
+	/// <summary>
+	/// What the IDE passed on for this project (target path, project variables); a cached context takes
+	/// newer info for the same configuration and platform (PathSegments.SetIDEInfo).
+	/// </summary>
+	public IDELevelProjectInfoForDebugging IdeInfo { get; protected set; }
 	/// <summary>
 	/// The directory of the settings file ($(ProjectDir)).
 	/// </summary>

@@ -738,7 +738,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 if (session == null)
                     subsystemSettings = null;
                 else
-                    subsystemSettings = ((IProjectBuildInfo)session.Settings).BuildConfiguration.SubsystemSettings;
+                    subsystemSettings = ((ProjectContext4)session.Settings).BuildConfiguration.SubsystemSettings;
 
                 if (subsystemSettings is PicoSDKProjectSubsystemSettings)
                     addIn.pioDebuggerWindow.ActivateWithReason(PIODebuggerActivationReason.SessionStarted, control => control.AttachDebugSession(session));

@@ -308,7 +308,7 @@ public partial class CodeSenseProfileProvider
 
         public void Dispose()
         {
-            ((IProjectBuildInfo)this.context)?.Dispose();
+            ((ProjectContext4)this.context)?.Dispose();
             this.context = null;
         }
 

@@ -73,7 +73,7 @@ partial class AddIn
                         mgr = sharedContext.SessionManager;
                         // Aborting from the progress window disposes the context to interrupt the
                         // programming that is running.
-                        reporter.Aborted += () => ((IProjectBuildInfo)sharedContext)?.Dispose();
+                        reporter.Aborted += () => ((ProjectContext4)sharedContext)?.Dispose();
                         // Checks for an abort that happened before the handler above was attached.
                         if (reporter.IsAborted)
                             throw new OperationCanceledException();

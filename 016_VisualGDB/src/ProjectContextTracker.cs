@@ -80,7 +80,7 @@ internal class ProjectContextTracker : IDisposable
                 ide = presets.ComputeIDELevelProjectInfo(null);
                 if (ide != null)
                 {
-                    var prev = ((IProjectBuildInfo)cachedContext)?.GetIDEInfo();
+                    var prev = ((ProjectContext4)cachedContext)?.IdeInfo;
                     // A configuration or platform change makes the cached context describe the
                     // wrong build, so it is rebuilt.
                     if (prev != null && (prev.ConfigurationNameOverride != ide.ConfigurationNameOverride || prev.ExplicitPlatformName != ide.ExplicitPlatformName))
@@ -112,7 +112,7 @@ internal class ProjectContextTracker : IDisposable
             {
                 // The cached context is kept, but its IDE info is replaced with the fresh value.
                 Diagnostics2.Log.Info("Recomputing IDE-level info for a cached project context...");
-                ((IProjectBuildInfo)cachedContext).SetIDEInfo(ide);
+                cachedContext.SetIDEInfo(ide);
             }
 
             return cachedContext;
@@ -179,7 +179,7 @@ internal class ProjectContextTracker : IDisposable
             if (info.SettingsFile == settings?.SavedFileName && FileUtil.GetLastWriteTime(info.SettingsFile) == fileDate)
                 return settings;
 
-            ((IProjectBuildInfo)cachedContext)?.Dispose();
+            ((ProjectContext4)cachedContext)?.Dispose();
             // The build context was built from the old settings, so it is disposed and dropped
             // before the file is loaded again.
             cachedContext = null;
@@ -208,7 +208,7 @@ internal class ProjectContextTracker : IDisposable
         protected void Close()
         {
             IsClosed = true;
-            ((IProjectBuildInfo)cachedContext)?.Dispose();
+            ((ProjectContext4)cachedContext)?.Dispose();
             cachedContext = null;
         }
 

@@ -826,7 +826,7 @@ namespace VisualGDB
                     suppressFailureDialog = true;
                     var debugTarget = commandArguments?.e;
                     var hostSettings = ((ProjectSettingsBase)commandArguments)?.p2();
-                    var projectSettings = commandArguments != null ? ((IProjectBuildInfo)commandArguments).b : null;
+                    var projectSettings = commandArguments != null ? ((ProjectContext4)commandArguments).ProjectSettings : null;
                     AppHost.Invoke(delegate()
                     {
                         ReportDebuggingFailure(debugTarget, hostSettings, projectSettings, gdbCrashed);
