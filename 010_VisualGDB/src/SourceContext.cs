@@ -39,35 +39,35 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
         return unchecked((int)0x80004001);
     }
     /// <summary>
-    /// Resolves once and caches; a nonzero location.d marks it done. Address 0 is therefore
+    /// Resolves once and caches; a nonzero location.Address marks it done. Address 0 is therefore
     /// resolved again on every call.
     /// </summary>
     public void ResolveLocation()
     {
-        if (this.location.d != 0)
+        if (this.location.Address != 0)
             return;
-        this.location = new DefaultMarker { d = this.address };
+        this.location = new DefaultMarker { Address = this.address };
         // Frame data is used only when the frame sits exactly at this address. Otherwise the
         // function and source location come from the session's lookup.
         if (frame != null && frame.Address == this.address)
         {
-            this.location.a = new FunctionSymbol(frame.FunctionName, 0);
-            this.location.e = frame.FileAndLine;
-            this.location.b = frame.ModuleName;
+            this.location.Function = new FunctionSymbol(frame.FunctionName, 0);
+            this.location.Source = frame.FileAndLine;
+            this.location.Module = frame.ModuleName;
         }
         else
         {
-            this.location.a = Session.h_4()?.d_2(this.address) ?? default(FunctionSymbol);
-            this.location.e = Session.h_4()?.a_4(this.address) ?? default(RawSourceLocation);
+            this.location.Function = Session.h_4()?.d_2(this.address) ?? default(FunctionSymbol);
+            this.location.Source = Session.h_4()?.a_4(this.address) ?? default(RawSourceLocation);
         }
     }
     public SourceRangeInfo GetResolvedRange()
     {
         ResolveLocation();
-        if (!this.location.e.IsValid)
+        if (!this.location.Source.IsValid)
             return default(SourceRangeInfo);
         // Invalid source locations yield an empty range instead of being passed to the lookup.
-        return Session.h_4().e_2(this.location.e);
+        return Session.h_4().e_2(this.location.Source);
     }
     public int GetLanguageInfo(ref string languageName, ref Guid languageGuid)
     {
@@ -81,7 +81,7 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
             return 0;
         }
         ResolveLocation();
-        if (!this.location.e.IsValid)
+        if (!this.location.Source.IsValid)
         {
             languageName = null;
             languageGuid = Guid.Empty;
@@ -99,7 +99,7 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
         {
             case enum_GETNAME_TYPE.GN_NAME:
             case enum_GETNAME_TYPE.GN_FILENAME:
-                name = Session?.x_2_2_2_2_2_2(this.location.e.File);
+                name = Session?.x_2_2_2_2_2_2(this.location.Source.File);
                 // May null the name, which turns the result into 1.
                 this.ResolveMissingSourcePath(ref name);
                 if (name == null)
@@ -137,19 +137,19 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
                 return;
             if (IsUrl(path))
                 return;
-            if (!ExtensibilityHelper.Host.a_2().Common.Debug.LocateMissingSourceFiles)
+            if (!AppHost.ActionRunner.Settings.Common.Debug.LocateMissingSourceFiles)
             {
-                Log.v1.l("Invalid or missing source file: " + path);
+                Diagnostics2.Log.Info("Invalid or missing source file: " + path);
                 path = null;
                 return;
             }
 
-            path = this.location.e.File.Path;
+            path = this.location.Source.File.Path;
             Session?.r1(ref path);
         }
         catch (Exception ex)
         {
-            Log.v1.j(ex, "failed to resolve " + path);
+            Diagnostics2.Log.Error(ex, "failed to resolve " + path);
         }
     }
 
@@ -161,14 +161,14 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
     public int GetStatementRange(TEXT_POSITION[] start, TEXT_POSITION[] end)
     {
         ResolveLocation();
-        if (!this.location.e.IsValid)
+        if (!this.location.Source.IsValid)
             return 1;
 
-        start[0] = new TEXT_POSITION { dwColumn = 0, dwLine = (uint)(this.location.e.OneBasedLine - 1) };
-        if (this.location.c.HasValue)
-            end[0] = new TEXT_POSITION { dwColumn = 0, dwLine = (uint)(this.location.c.Value - 1) };
+        start[0] = new TEXT_POSITION { dwColumn = 0, dwLine = (uint)(this.location.Source.OneBasedLine - 1) };
+        if (this.location.EndLine.HasValue)
+            end[0] = new TEXT_POSITION { dwColumn = 0, dwLine = (uint)(this.location.EndLine.Value - 1) };
         else
-            end[0] = new TEXT_POSITION { dwColumn = 0, dwLine = (uint)(this.location.e.OneBasedLine - 1) };
+            end[0] = new TEXT_POSITION { dwColumn = 0, dwLine = (uint)(this.location.Source.OneBasedLine - 1) };
 
         return 0;
     }
@@ -198,16 +198,16 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
         var flags = dwFields;
         enum_CONTEXT_INFO_FIELDS flags2 = 0;
 
-        if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_MODULEURL) != 0 && this.location.b != null)
+        if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_MODULEURL) != 0 && this.location.Module != null)
         {
             flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_MODULEURL;
-            ao[0].bstrModuleUrl = this.location.b;
+            ao[0].bstrModuleUrl = this.location.Module;
         }
 
         if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_FUNCTION) != 0)
         {
             flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_FUNCTION;
-            ao[0].bstrFunction = this.location.a.d;
+            ao[0].bstrFunction = this.location.Function.Name;
         }
 
         if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE) != 0)
