@@ -7,7 +7,7 @@ using System.Linq;
 internal static class PlatformWizardHost
 {
 	/// <summary><para>Runs the platform creation wizard.</para></summary>
-	public static void ShowNewPlatformWizard (IWorkspaceModel context, string xsaPath)
+	public static void ShowNewPlatformWizard (XsctSession context, string xsaPath)
 	{
 		var info = new PlatformWizardData { XsaPath = xsaPath };
 		string[] existingPlatforms = null;
@@ -96,11 +96,11 @@ internal static class PlatformWizardHost
 		AppHost.d3(w);
 	}
 
-	private static int create(PlatformWizardData info, IWorkspaceModel context, Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter progressAction)
+	private static int create(PlatformWizardData info, XsctSession context, Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter progressAction)
 	{
 		// Passing -1 for both values gives indeterminate progress until the first step completes.
 		progressAction.ReportTaskProgress(-1, -1, null);
-		using (new ProgressScope(context, progressAction))
+		using (new XsctSession.ProgressScope(context, progressAction))
 		{
 			// The platform must exist before the domain and app calls, which name it by its label
 			// and path.

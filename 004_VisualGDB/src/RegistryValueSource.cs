@@ -22,7 +22,7 @@ internal partial class RegistryValueSource : IStatementList<ProjectItem, Project
 			this.translatePaths = translatePaths;
 		}
 
-		private IWorkspaceModel Model
+		private XsctSession Model
 		{
 			get { return owner.Project.Context.Model; }
 		}
@@ -64,9 +64,9 @@ internal partial class RegistryValueSource : IStatementList<ProjectItem, Project
 				string[] added = value.Except(current).ToArray();
 				// ToArray takes the removal set before any change is applied to the settings.
 				foreach (string item in current.Except(value).ToArray())
-					Model.Settings.ApplyChange(owner.SectionName, name, IWorkspaceModel.ChangeKind.Remove, item);
+					Model.UpdateApplicationProperties(owner.SectionName, name, XsctSession.ChangeKind.Remove, item);
 				foreach (string item in added)
-					Model.Settings.ApplyChange(owner.SectionName, name, IWorkspaceModel.ChangeKind.Add, item);
+					Model.UpdateApplicationProperties(owner.SectionName, name, XsctSession.ChangeKind.Add, item);
 				cachedItems = null;
 			}
 		}
@@ -93,7 +93,7 @@ internal partial class RegistryValueSource : IStatementList<ProjectItem, Project
 			this.name = name;
 		}
 
-		private IWorkspaceModel Model
+		private XsctSession Model
 		{
 			get { return owner.Project.Context.Model; }
 		}
@@ -110,7 +110,7 @@ internal partial class RegistryValueSource : IStatementList<ProjectItem, Project
 			{
 				// A null value is stored as an empty string.
 				string joined = string.Join(" ", value ?? new string[0]);
-				Model.Settings.ApplyChange(owner.SectionName, name, IWorkspaceModel.ChangeKind.Replace, joined);
+				Model.UpdateApplicationProperties(owner.SectionName, name, XsctSession.ChangeKind.Replace, joined);
 				cachedItems = null;
 			}
 		}

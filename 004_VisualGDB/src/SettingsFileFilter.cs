@@ -43,4 +43,10 @@ public interface SettingsFileFilter
     /// Shows the text in the host's status bar; null clears it.
     /// </summary>
     void SetStatus(string text);
+
+	/// <summary>
+	/// Shows the console of an XSCT session in the IDE's session window (in front if activate
+	/// is set).
+	/// </summary>
+	void ShowXsctSession(XsctSession session, bool activate);
 }

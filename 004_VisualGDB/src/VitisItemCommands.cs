@@ -131,7 +131,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 		_Settings.RebuildProject(XilinxVitisProject.ProjectKind.Vitis);
 	}
 
-	private static void DeletePlatform(IWorkspaceModel svc, ParsedVitisWorkspace ws, ParsedVitisWorkspace.ParsedPlatform platform)
+	private static void DeletePlatform(XsctSession svc, ParsedVitisWorkspace ws, ParsedVitisWorkspace.ParsedPlatform platform)
 	{
 		var platformDir = Path.GetDirectoryName(platform.PlatformFile);
 
@@ -142,9 +142,9 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 			var retval = new List<SystemProjectProperties>();
 			try
 			{
-				foreach (var system in svc.ReflectionPerformer.GetSystemList())
+				foreach (var system in svc.GetSystemList())
 				{
-					var props = svc.ReflectionPerformer.GetVitisSystemDetails(system);
+					var props = svc.GetSystemProperties(system);
 					if (platform.ContainsProject(props))
 						retval.Add(props);
 				}
@@ -208,15 +208,15 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 		}, "Deleting items", 500, "Removing applications...", "Removing platform...");
 	}
 
-	static void DeleteApp(IWorkspaceModel svc, ParsedVitisWorkspace ws, IItemizedProgressReporter reporter, string appName, bool isLibrary)
+	static void DeleteApp(XsctSession svc, ParsedVitisWorkspace ws, IItemizedProgressReporter reporter, string appName, bool isLibrary)
 	{
 		// A failed workspace-side delete is ignored so the folder on disk is still removed.
 		try
 		{
 			if(isLibrary)
-				svc.ReflectionPerformer.DeleteLibrary(appName);
+				svc.DeleteLibrary(appName);
 			else
-				svc.ReflectionPerformer.DeleteApp(appName);
+				svc.DeleteApp(appName);
         }
         catch
         {
@@ -238,11 +238,11 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 		}
 	}
 
-	private static void DeleteSystem(IWorkspaceModel svc, ParsedVitisWorkspace ws, IItemizedProgressReporter ipr, string name)
+	private static void DeleteSystem(XsctSession svc, ParsedVitisWorkspace ws, IItemizedProgressReporter ipr, string name)
 	{
 		// Unlike the application delete, a failure here is not caught and stops the rest of the
 		// operation.
-		svc.ReflectionPerformer.DeleteSystem(name);
+		svc.DeleteSystem(name);
 		var path = ws.Systems.SingleOrDefault(x => x.Name == name)?.ProjectFile;
 		if (path != null)
 		{
@@ -261,15 +261,15 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 		}
 	}
 
-    private static void DeleteDomain(IWorkspaceModel svc, ParsedVitisWorkspace ws, ParsedVitisWorkspace.Domain domain)
+    private static void DeleteDomain(XsctSession svc, ParsedVitisWorkspace ws, ParsedVitisWorkspace.Domain domain)
 	{
 		var platform = domain.ContainingPlatform ?? throw new Exception("Missing platform");
 		var apps = svc.ExecuteWithProgress(reporter =>
 		{
 			var retval = new List<AppProjectProperties>();
-			foreach (var app in svc.ReflectionPerformer.GetAppList(null))
+			foreach (var app in svc.GetAppList(null))
 			{
-				var props = svc.ReflectionPerformer.GetVitisAppDetails(app);
+				var props = svc.GetAppProperties(app);
 				// Apps are matched by containing platform and by domain name, since a domain name
 				// alone can repeat across platforms.
 				if (platform.ContainsProject(props) && props.Domain == domain.Name)
@@ -297,7 +297,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 			foreach (var app in apps)
 			{
 				// A failure here is not caught and aborts the remaining app and domain deletion.
-				svc.ReflectionPerformer.DeleteApp(app.Name);
+				svc.DeleteApp(app.Name);
 
 				var path = ws.Apps.SingleOrDefault(x => x.Name == app.Name)?.BaseDirectory;
 				if (path != null && Directory.Exists(path))
@@ -317,7 +317,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 			{
 				// The platform is selected first because the domain is deleted by name within the
 				// current platform.
-				svc.SelectPlatform(platform.Name);
+				svc.SetActivePlatform(platform.Name);
 				svc.DeleteDomain(domain.Name);
 			}
 			catch
@@ -327,7 +327,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 		}, "Deleting items", 500, "Removing applications...", "Removing domain...");
 	}
 
-	static void DeleteApp(IWorkspaceModel svc, ParsedVitisWorkspace ws, ParsedVitisWorkspace.ParsedApp app)
+	static void DeleteApp(XsctSession svc, ParsedVitisWorkspace ws, ParsedVitisWorkspace.ParsedApp app)
 	{
 		if (!Dialogs2.Confirm($"Do you want to delete the {app.Name} app?"))
 			throw new OperationCanceledException();
@@ -339,7 +339,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 		}, "Deleting items", 500, "Deleting application...");
 	}
 
-	static void DeletePlatformApp(IWorkspaceModel svc, ParsedVitisWorkspace ws, SystemNode app)
+	static void DeletePlatformApp(XsctSession svc, ParsedVitisWorkspace ws, SystemNode app)
 	{
 		// Only one confirmation covers the system and every application it contains.
 		if (!Dialogs2.Confirm($"Do you want to delete the '{app.SystemName}' system and all applications it contains?"))

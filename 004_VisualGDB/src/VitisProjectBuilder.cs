@@ -23,9 +23,9 @@ class VitisProjectBuilder : ProjectBuildBase2
 			this.context = context;
 		}
 
-		internal void OnLogMessage(GdbStreamKind kind, GdbEventTarget target, string text, bool flag, System.DateTime time)
+		internal void OnLogMessage(XsctLineType kind, XsctDirection target, string text, bool flag, System.DateTime time)
 		{
-			context.ReportLine(text, (ZalmeZa.Building.OutputLineType)((kind != GdbStreamKind.f) ? 4 : 5));
+			context.ReportLine(text, (ZalmeZa.Building.OutputLineType)((kind != XsctLineType.Error) ? 4 : 5));
 		}
 	}
 
@@ -86,7 +86,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		return RunWithWorkspace(Build, cancelEvent);
 	}
 
-	private bool RunWithWorkspace(System.Action<IWorkspaceModel, ParsedVitisWorkspace, ProjectEntry, System.Threading.EventWaitHandle> action, System.Threading.EventWaitHandle cancelEvent)
+	private bool RunWithWorkspace(System.Action<XsctSession, ParsedVitisWorkspace, ProjectEntry, System.Threading.EventWaitHandle> action, System.Threading.EventWaitHandle cancelEvent)
 	{
 		VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisProjectIDEInfo info = ((ProjectContext4)context)?.IdeInfo?.ProjectSpecificInfo as VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisProjectIDEInfo;
 		if (info?.Project == null)
@@ -98,13 +98,13 @@ class VitisProjectBuilder : ProjectBuildBase2
 		{
 			throw new System.Exception("Workspace contains no apps");
 		}
-		IWorkspaceModel workspaceModel = info.Project.b1;
+		XsctSession workspaceModel = info.Project.b1;
 		BuildLogForwarder forwarder = new BuildLogForwarder(context);
 		try
 		{
 			// The handler is removed in the finally block, so forwarders do not pile up across
 			// repeated builds and cleans.
-			workspaceModel.h1.e_2 += forwarder.OnLogMessage;
+			workspaceModel.XSCTLineReceived += forwarder.OnLogMessage;
 			action.Invoke(workspaceModel, info.Workspace, info.Request, cancelEvent);
 			return true;
 		}
@@ -114,7 +114,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 			VitisException vitisException = ex as VitisException;
 			if (vitisException != null)
 			{
-				string[] lines = vitisException.a.d;
+				string[] lines = vitisException.Output;
 				bool workspaceLocked;
 				if (lines == null)
 				{
@@ -135,7 +135,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		}
 		finally
 		{
-			workspaceModel.h1.e_2 -= forwarder.OnLogMessage;
+			workspaceModel.XSCTLineReceived -= forwarder.OnLogMessage;
 		}
 	}
 
@@ -180,7 +180,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		return new PreservedFileSet(preservedFiles);
 	}
 
-	private void Build(IWorkspaceModel workspaceModel, ParsedVitisWorkspace workspace, ProjectEntry entry, System.Threading.EventWaitHandle cancelEvent)
+	private void Build(XsctSession workspaceModel, ParsedVitisWorkspace workspace, ProjectEntry entry, System.Threading.EventWaitHandle cancelEvent)
 	{
 		if (controller.f.PatchBSPMakefiles)
 		{
@@ -208,8 +208,8 @@ class VitisProjectBuilder : ProjectBuildBase2
 			preserved = PreserveBitstreamFiles(selectedPlatform);
 			try
 			{
-				workspaceModel.u(selectedPlatform.Name);
-				workspaceModel.o(cancelEvent, (IWorkspaceModel.y1)(textEntry.IsEnabled ? 2 : 0));
+				workspaceModel.SetActivePlatform(selectedPlatform.Name);
+				workspaceModel.o(cancelEvent, (XsctSession.y1)(textEntry.IsEnabled ? 2 : 0));
 			}
 			finally
 			{
@@ -272,7 +272,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		List<BuildArtifact> artifacts = new List<BuildArtifact>();
 		foreach (var platform in workspace.Platforms)
 		{
-			platform.GetBuiltArtifacts(workspaceModel.d1, artifacts);
+			platform.GetBuiltArtifacts(workspaceModel.Toolchain, artifacts);
 		}
 
 		foreach (var app in workspace.Apps)
@@ -318,7 +318,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 			foreach (var app in workspace.Apps)
 			{
 				List<BuildArtifact> appArtifacts = new List<BuildArtifact>();
-				app.GetBuiltArtifacts(workspaceModel.d1, appArtifacts);
+				app.GetBuiltArtifacts(workspaceModel.Toolchain, appArtifacts);
 				foreach (var appArtifact in appArtifacts)
 				{
 					UpToDateStatus status = XilinxSubsystemController.m(context, appArtifact, settingsTime, out var changeReason);
@@ -372,7 +372,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				}
 				try
 				{
-					workspaceModel.l1.c(app.Name, context.BuildEnv.ExpandVariables("$(ConfigurationName)"));
+					workspaceModel.SetAppBuildConfiguration(app.Name, context.BuildEnv.ExpandVariables("$(ConfigurationName)"));
 				}
 				catch
 				{
@@ -422,7 +422,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 					}
 				}
 				string placeholderFile;
-				if (!rebuildPlatform && (ContainsPlaceholders(app, workspaceModel.d1, out placeholderFile) | reloadFailed))
+				if (!rebuildPlatform && (ContainsPlaceholders(app, workspaceModel.Toolchain, out placeholderFile) | reloadFailed))
 				{
 					context.ReportLine(placeholderFile + " contains placeholders. The " + platform.Name + " platform will be regenerated.", ZalmeZa.Building.OutputLineType.Raw);
 					rebuildPlatform = true;
@@ -446,7 +446,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 			{
 				foreach (var platform in platformsToRebuild.Values)
 				{
-					workspaceModel.u(platform.Name);
+					workspaceModel.SetActivePlatform(platform.Name);
 					preserved = controller.k(platform);
 					try
 					{
@@ -455,7 +455,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 						// .bit/.mmi files. A null result is fine for using.
 						using (PreserveBitstreamFiles(platform))
 						{
-							workspaceModel.o(cancelEvent, IWorkspaceModel.y1.d);
+							workspaceModel.o(cancelEvent, XsctSession.y1.d);
 						}
 					}
 					finally
@@ -483,7 +483,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 
 			bool notLoaded = loadedApps?.Contains(app.Name) == false;
 			List<BuildArtifact> appArtifacts = new List<BuildArtifact>();
-			app.GetBuiltArtifacts(workspaceModel.d1, appArtifacts);
+			app.GetBuiltArtifacts(workspaceModel.Toolchain, appArtifacts);
 			foreach (var appArtifact in appArtifacts)
 			{
 				if (!app.IsLibrary && librariesChanged && appArtifact.f != null)
@@ -540,7 +540,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		context.ReportLine(string.Format("Updated dependency database from {0} targets in {1:f0} msec", updatedTargets, updateTimer.ElapsedMilliseconds), ZalmeZa.Building.OutputLineType.Raw);
 	}
 
-	private void BuildSystemProject(IWorkspaceModel workspaceModel, ParsedVitisWorkspace.ParsedSystem system, EventWaitHandle cancelEvent)
+	private void BuildSystemProject(XsctSession workspaceModel, ParsedVitisWorkspace.ParsedSystem system, EventWaitHandle cancelEvent)
 	{
 		// Output goes to a subdirectory named after the configuration, next to the system project
 		// file.
@@ -560,7 +560,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				throw new Exception("Failed to generate " + bifFile);
 			}
 		}
-		VitisToolchain toolchain = workspaceModel.d1;
+		VitisToolchain toolchain = workspaceModel.Toolchain;
 		Dictionary<string, string> elfFiles = new Dictionary<string, string>();
 		foreach (var mapping in configuration.AppMappings)
 		{
@@ -621,7 +621,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		}
 	}
 
-	private void BuildSystems(IWorkspaceModel workspaceModel, ParsedVitisWorkspace workspace, string systemName, EventWaitHandle cancelEvent, bool forceOptimizedBuilder = false)
+	private void BuildSystems(XsctSession workspaceModel, ParsedVitisWorkspace workspace, string systemName, EventWaitHandle cancelEvent, bool forceOptimizedBuilder = false)
 	{
 		if (controller.f.UseOptimizedSystemBuilder || forceOptimizedBuilder)
 		{
@@ -635,7 +635,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 			}
 			return;
 		}
-		workspaceModel.c.c(systemName, cancelEvent);
+		workspaceModel.BuildSystem(systemName, cancelEvent);
 	}
 
 	private void PatchBSPMakefile(string directory)
@@ -687,28 +687,28 @@ class VitisProjectBuilder : ProjectBuildBase2
 		}
 	}
 
-	private static void GenerateApps(IWorkspaceModel workspaceModel, EventWaitHandle cancelEvent, HashSet<string> appNames)
+	private static void GenerateApps(XsctSession workspaceModel, EventWaitHandle cancelEvent, HashSet<string> appNames)
 	{
 		if (appNames == null)
 		{
-			workspaceModel.l1.hdc(null, cancelEvent);
+			workspaceModel.BuildApp(null, cancelEvent);
 			return;
 		}
 		foreach (string appName in appNames)
 		{
-			workspaceModel.l1.hdc(appName, cancelEvent);
+			workspaceModel.BuildApp(appName, cancelEvent);
 		}
 	}
 
-	private void Clean(IWorkspaceModel workspaceModel, ParsedVitisWorkspace workspace, ProjectEntry entry, EventWaitHandle cancelEvent)
+	private void Clean(XsctSession workspaceModel, ParsedVitisWorkspace workspace, ProjectEntry entry, EventWaitHandle cancelEvent)
 	{
 		ParsedVitisWorkspace.ParsedPlatform platform;
 		ProjectEntry.TextEntry textEntry = entry as ProjectEntry.TextEntry;
 		if (textEntry != null)
 		{
 			platform = workspace.Platforms.FirstOrDefault(candidate => candidate.Name == textEntry.Text) ?? throw new System.Exception("Could not find the '" + textEntry.Text + "' platform.");
-			workspaceModel.u(platform.Name);
-			workspaceModel.r();
+			workspaceModel.SetActivePlatform(platform.Name);
+			workspaceModel.CleanPlatform();
 			return;
 		}
 		ProjectEntry.ListEntry listEntry = entry as ProjectEntry.ListEntry;
@@ -716,7 +716,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		{
 			foreach (string systemName in listEntry.Items.EnsureNotNull())
 			{
-				workspaceModel.c.b(systemName, cancelEvent);
+				workspaceModel.CleanSystem(systemName, cancelEvent);
 			}
 			return;
 		}
@@ -732,7 +732,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 						throw new System.Exception("No app matches " + app.Name);
 					}
 					var appArtifacts = new List<BuildArtifact>();
-					app.GetBuiltArtifacts(workspaceModel.d1, appArtifacts);
+					app.GetBuiltArtifacts(workspaceModel.Toolchain, appArtifacts);
 					foreach (var appArtifact in appArtifacts)
 					{
 						XilinxSubsystemController.o(context, appArtifact);
@@ -749,7 +749,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 						}
 						else
 						{
-							workspaceModel.l1.d(app.Name, cancelEvent);
+							workspaceModel.CleanApp(app.Name, cancelEvent);
 						}
 					}
 				}
@@ -758,7 +758,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		}
 		// Recorded file state is reset for every artifact first, so the next build cannot treat
 		// stale outputs as up to date.
-		foreach (BuildArtifact artifact in workspace.GetAllArtifacts(workspaceModel.d1))
+		foreach (BuildArtifact artifact in workspace.GetAllArtifacts(workspaceModel.Toolchain))
 		{
 			XilinxSubsystemController.o(context, artifact);
 		}
@@ -767,17 +767,17 @@ class VitisProjectBuilder : ProjectBuildBase2
 		{
 			if (loadedApps?.Contains(app.Name) ?? true)
 			{
-				workspaceModel.l1.d(app.Name, cancelEvent);
+				workspaceModel.CleanApp(app.Name, cancelEvent);
 			}
 		}
 	}
 
-	private HashSet<string> GetActiveApps(IWorkspaceModel workspaceModel, System.Threading.EventWaitHandle cancelEvent, bool expectApps)
+	private HashSet<string> GetActiveApps(XsctSession workspaceModel, System.Threading.EventWaitHandle cancelEvent, bool expectApps)
 	{
 		HashSet<string> activeApps;
 		try
 		{
-			activeApps = workspaceModel.l1.o(cancelEvent).ToHashSet<string>(null);
+			activeApps = workspaceModel.GetAppList(cancelEvent).ToHashSet<string>(null);
 		}
 		catch
 		{
@@ -788,8 +788,8 @@ class VitisProjectBuilder : ProjectBuildBase2
 		if (activeApps.Count == 0 && expectApps)
 		{
 			context.ReportLine("XSCT reported no active apps. Trying to re-import the workspace...", ZalmeZa.Building.OutputLineType.Raw);
-			workspaceModel.d(context.n4);
-			activeApps = workspaceModel.l1.o(cancelEvent).ToHashSet<string>(null);
+			workspaceModel.ImportProjects(context.n4);
+			activeApps = workspaceModel.GetAppList(cancelEvent).ToHashSet<string>(null);
 		}
 		return activeApps;
 	}

@@ -66,23 +66,24 @@ public class VitisToolchain
             AppendToolchains(dir, toolchains);
     }
 
-    public IWorkspaceModel StartXsct(string directory, string appLaunchFile = null, string appDiagName = null, string makefile = null)
+    public XsctSession StartXsct(string directory, string appLaunchFile = null, string appDiagName = null, string makefile = null)
     {
         if (directory == null)
-            directory = Path.Combine(AppHost.InstallationDirectory, "XSCT");
+            directory = Path.Combine(AppHost.InstallDirectory, "XSCT");
         InstallationInfo versions = Installation;
         string xsctBat = Path.Combine(versions.BinDirectory, "xsct.bat");
         List<string> environment = new List<string>();
         if (!appLaunchFile.IsNullOrEmpty())
-            environment.Add(IWorkspaceModel.MakeLaunchScriptVariable(appLaunchFile));
+            environment.Add(XsctSession.MakeLaunchScriptVariable(appLaunchFile));
         // Empty segments are dropped, so a trailing or doubled ';' does not add blank repository
         // paths.
         string[] repoDirs = (AppHost.ActionRunner.Settings.Xilinx.ExtraRepositoryDirectories ?? "").Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
         if (repoDirs.Length > 0)
-            environment.Add(IWorkspaceModel.MakeRepositoryPathVariable(repoDirs));
+            environment.Add(XsctSession.MakeRepositoryPathVariable(repoDirs));
         ToolInvocation script = new ToolInvocation(xsctBat, directory, environment.ToArray(), appDiagName);
-        AppHost.ActionRunner.ActiveSession?.Register(script, false);
-        return new IWorkspaceModel(script, this, makefile);
+        XsctSession session = new XsctSession(script, this, makefile);
+        AppHost.ActionRunner.ActiveSession?.ShowXsctSession(session, false);
+        return session;
     }
 
     public static VitisToolchain LocateInstallation(string requestedSettingsBatch)

@@ -7,7 +7,7 @@ using MeldeTia.Tools;
 /// </summary>
 internal static class WorkspaceImport
 {
-	public static void ShowImportWizard(IWorkspaceModel context, VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace workspace, string platformName, string prePopParam)
+	public static void ShowImportWizard(XsctSession context, VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace workspace, string platformName, string prePopParam)
 	{
 		var info = new ImportWizardData { WorkspacePath = workspace.FullPath, PlatformName = platformName };
 
@@ -88,10 +88,10 @@ internal static class WorkspaceImport
 		AppHost.d3(w);
 	}
 
-	private static int create(ImportWizardData info, IWorkspaceModel context, Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter progressAction)
+	private static int create(ImportWizardData info, XsctSession context, Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter progressAction)
 	{
 		progressAction.ReportTaskProgress(-1, -1, null);
-		using (new ProgressScope(context, progressAction))
+		using (new XsctSession.ProgressScope(context, progressAction))
 		{
 			// The domain and app calls below refer to this platform by name, so it has to be
 			// loaded first.

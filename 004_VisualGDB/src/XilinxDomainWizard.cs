@@ -9,7 +9,7 @@ using VisualGDB.WPF.Wizards.Embedded.Xilinx;
 
 static class XilinxDomainWizard
 {
-    static DomainParameters DomainFromPage(VitisTypes.DomainProperties domain)
+    static DomainParameters DomainFromPage(VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.VitisTypes.DomainProperties domain)
     {
         return new DomainParameters
         {
@@ -20,11 +20,11 @@ static class XilinxDomainWizard
         };
     }
 
-    public static void ShowNewXilinxWizard(IWorkspaceModel tools, ParsedVitisWorkspace workspace, string platform, string appName, bool library)
+    public static void ShowNewXilinxWizard(XsctSession tools, ParsedVitisWorkspace workspace, string platform, string appName, bool library)
     {
         string selectedPlatform = platform;
         var context = new DomainContext { WorkspacePath = workspace.FullPath, PlatformName = selectedPlatform };
-        VitisTypes.DomainProperties[] existingDomains = null;
+        VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.VitisTypes.DomainProperties[] existingDomains = null;
         var existingApps = new Dictionary<string, string>();
         string[] allApps = null;
 
@@ -127,10 +127,10 @@ static class XilinxDomainWizard
         AppHost.ShowWizardWindow(wizard);
     }
 
-    static int RunCreation(DomainContext context, IWorkspaceModel tools, IItemizedProgressReporter reporter, bool isLibrary)
+    static int RunCreation(DomainContext context, XsctSession tools, IItemizedProgressReporter reporter, bool isLibrary)
     {
         reporter.ReportTaskProgress(-1, -1, null);
-        using (new ProgressScope(tools, reporter))
+        using (new XsctSession.ProgressScope(tools, reporter))
         {
             tools.LoadPlatform(context.PlatformName);
             reporter.ReportTaskCompletion(true);

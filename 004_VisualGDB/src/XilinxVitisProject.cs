@@ -50,7 +50,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             AllConfigs = ArrayOf(ProjectSettings.Configurations.SelectMany(c => new[] { new BuildConfiguration(true, c), new BuildConfiguration(false, c) }).ToArray());
     }
 
-    public IWorkspaceModel XsctInstance
+    public XsctSession XsctInstance
     {
         get { return m_XSCT; }
     }
@@ -202,7 +202,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
                         m_XSCT.CreateNamedPlatform(platform.PlatformFile);
                         m_XSCT.SetActivePlatform(platform.Name);
                     }
-                    m_XSCT.Build(cts, IWorkspaceModel.VirtualBuildMode.GenerateHighLevelFilesOnly);
+                    m_XSCT.GeneratePlatform(cts, XsctSession.PlatformGenerationMode.Quick);
                 }
                 // The export folder is registered as an SDK repository even when the rebuild was
                 // skipped. With no "export" folder at all, exportDir stays null and nothing is
@@ -342,7 +342,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         AppHost.ActionRunner.ActiveSession.OpenGDBSession(options, false);
     }
 
-    public IWorkspaceModel LaunchXsct()
+    public XsctSession LaunchXsct()
     {
         // The event is set by the wait window's cancel callback and is passed down to the XSCT
         // build and repository calls.
@@ -489,7 +489,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         var dbg = XmlTools.LoadObject<XilinxDebugSettings>(debugInfo, new Type[0]);
         AppHost.ActionRunner.RunItemized<int>(new ItemizedAction<int>((window) =>
         {
-            using (new XsctExtensions.ProgressScope(xscopeReq, window))
+            using (new XsctSession.ProgressScope(xscopeReq, window))
             {
                 window.ReportTaskProgress(-1, -1, null);
                 XsctExtensions.ProgramFPGA(xscopeReq, bitFile, dbg);
@@ -666,7 +666,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     readonly XilinxVitisProjectSubsystemSettings vitisSettings;
     readonly VitisItemCommands changeTracker;
     Type m_RecommendedSavedSettingsFormat;
-    IWorkspaceModel m_XSCT;
+    XsctSession m_XSCT;
     BuildConfiguration m_LastRequestedConfig;
     PathSegments m_ConfigurationContext;
     VitisWorkspaceScanner m_WorkspaceLoader;
@@ -854,7 +854,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             // launched before the first edit, and the tree is refreshed once after all directories
             // are added.
             var relPath = NativePath.GetRelativePath2(selectedApp.BaseDirectory, dir.OriginalDirectory, false).Replace('\\', '/');
-            LaunchXsct().ProjectEditor.UpdateApplicationProperties(selectedApp.Name, "include-path", IWorkspaceModel.ChangeKind.Replace, AdjustPathForEclipse(relPath, true));
+            LaunchXsct().UpdateApplicationProperties(selectedApp.Name, "include-path", XsctSession.ChangeKind.Replace, AdjustPathForEclipse(relPath, true));
         }
 
         RebuildProject(CoderefreshInitializationType.GUIAspectChanged);
@@ -909,7 +909,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             get { return m_Project.ParsedWorkspace?.HasBootloader ?? true; }
         }
 
-        public IWorkspaceModel GetWorkspaceModel()
+        public XsctSession GetWorkspaceModel()
         {
             return m_Project.XsctInstance;
         }
