@@ -1,4 +1,4 @@
-using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace;
+using static VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace;
 
 /// <summary>
 /// Tree node for one BSP library; the third base argument is passed as true and the icon is fixed

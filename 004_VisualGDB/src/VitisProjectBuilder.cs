@@ -209,7 +209,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 			try
 			{
 				workspaceModel.SetActivePlatform(selectedPlatform.Name);
-				workspaceModel.o(cancelEvent, (XsctSession.y1)(textEntry.IsEnabled ? 2 : 0));
+				workspaceModel.GeneratePlatform(cancelEvent, textEntry.IsEnabled ? XsctSession.PlatformGenerationMode.Rebuild : XsctSession.PlatformGenerationMode.Full);
 			}
 			finally
 			{
@@ -455,7 +455,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 						// .bit/.mmi files. A null result is fine for using.
 						using (PreserveBitstreamFiles(platform))
 						{
-							workspaceModel.o(cancelEvent, XsctSession.y1.d);
+							workspaceModel.GeneratePlatform(cancelEvent, XsctSession.PlatformGenerationMode.Full);
 						}
 					}
 					finally

@@ -23,10 +23,10 @@ internal class DomainItem : BackendItemNode<Domain>, IExplorerNode, ISubsystemGr
         DisplayName = item.Name ?? "???";
     }
 
-    protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, Domain>.ExplorerBrowsableItemAttributes CreateBrowseObject()
+    protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, Domain>.BrowseObject CreateBrowseObject()
     {
         return new BrowseObjectImpl(this).
-            Annotate(PropertyContext, "Domain");
+            Annotate(Label, "Domain");
     }
 
     protected override IEnumerable<IIdentifiable> GetChildNodes(Domain item)
@@ -130,15 +130,15 @@ internal class SystemProjectItem : BackendItemNode<SystemNode>
         // The key comes from the project file when there is one. Otherwise the parsed unique ID is
         // used, so the node keeps an identity even without a file.
         if (projectFile != null)
-            UniqueKey = GUI.MakePSI(projectFile);
+            UniqueKey = new BrowseSettings(projectFile, projectFile, false);
         else
             UniqueKey = new BrowseSettings(item.UniqueID);
     }
 
-    protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, SystemNode>.ExplorerBrowsableItemAttributes CreateBrowseObject()
+    protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, SystemNode>.BrowseObject CreateBrowseObject()
     {
         return new BrowseObjectImpl(this).
-            Annotate(PropertyContext, "System Project");
+            Annotate(Label, "System Project");
     }
 
     protected override IEnumerable<IIdentifiable> GetChildNodes(SystemNode item)
@@ -290,7 +290,7 @@ internal abstract partial class TargetItemBase<TargetType> : BackendItemNode<Tar
         if (item.FullPath == null)
             UniqueKey = new BrowseSettings(item.UniqueID);
         else
-            UniqueKey = BrowseSettings.CreateUnchecked(item.FullPath);
+            UniqueKey = new BrowseSettings(item.FullPath, item.FullPath, false);
     }
 
     private static void AddEntry(Dictionary<string, string> dict, string name, string value)

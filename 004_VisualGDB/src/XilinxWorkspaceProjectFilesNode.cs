@@ -13,17 +13,17 @@ internal class VitisWorkspaceItem : BackendItemNode<ParsedVitisWorkspace>
     public VitisWorkspaceItem(XilinxVitisProject project, ParsedVitisWorkspace workspace)
         : base(project, workspace, true)
     {
-        Identity = BrowseSettings.MakeIdentity(((CMakeProjectModel)project).ProjectFile);
+        UniqueKey = new BrowseSettings(((CMakeProjectModel)project).ProjectFilePath, ((CMakeProjectModel)project).ProjectFilePath, false);
         IsRootNode = true;
-        ImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Xilinx;
+        DefaultImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Xilinx;
     }
 
-    protected override void UpdateTitleFromSource(ParsedVitisWorkspace workspace)
+    protected override void SetLabel(ParsedVitisWorkspace workspace)
     {
         // The identity is rebuilt from the project file on every refresh so the node stays matched
         // to it if the file path changes.
-        Identity = BrowseSettings.MakeIdentity(((CMakeProjectModel)Project).ProjectFile);
-        Title = Path.GetFileNameWithoutExtension(((CMakeProjectModel)Project).ProjectFile);
+        UniqueKey = new BrowseSettings(((CMakeProjectModel)GUI).ProjectFilePath, ((CMakeProjectModel)GUI).ProjectFilePath, false);
+        DisplayName = Path.GetFileNameWithoutExtension(((CMakeProjectModel)GUI).ProjectFilePath);
     }
 
     protected override void SetCheckState(ICommandSource args, object command)
@@ -33,12 +33,12 @@ internal class VitisWorkspaceItem : BackendItemNode<ParsedVitisWorkspace>
             switch ((ProjectTreeCommand)command)
             {
                 case ProjectTreeCommand.ReloadProject:
-                    Project.RebuildProject(XilinxVitisProject.RebuildFlags.Reparse | XilinxVitisProject.RebuildFlags.Reload);
+                    GUI.RebuildProject(XilinxVitisProject.RebuildFlags.Reparse | XilinxVitisProject.RebuildFlags.Reload);
                     return;
                 case ProjectTreeCommand.ConfigureBsp:
                     // The scope lookup is passed as a delegate, so it runs only when configuring
                     // starts and uses the workspace current at that time.
-                    Project.ConfigureBsp(GetBspScopes);
+                    GUI.ConfigureBsp(GetBspScopes);
                     return;
             }
         }
@@ -60,12 +60,12 @@ internal class VitisWorkspaceItem : BackendItemNode<ParsedVitisWorkspace>
         return base.GetCheckState(command);
     }
 
-    protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ParsedVitisWorkspace>.AnnotatedBrowseObject CreateBrowseObject()
+    protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ParsedVitisWorkspace>.BrowseObject CreateBrowseObject()
     {
-        return new BrowseObjectImpl(this).Annotate(BrowseContext, "Vitis Workspace");
+        return new BrowseObjectImpl(this).Annotate(Label, "Vitis Workspace");
     }
 
-    protected override IEnumerable<IIdentifiable> GetChildItems(ParsedVitisWorkspace workspace)
+    protected override IEnumerable<IIdentifiable> GetChildNodes(ParsedVitisWorkspace workspace)
     {
         List<IIdentifiable> result = new List<IIdentifiable>();
         foreach (ParsedPlatform platform in workspace.Platforms)
@@ -108,8 +108,8 @@ internal class VitisWorkspaceItem : BackendItemNode<ParsedVitisWorkspace>
 
             // At root level every externally built app is listed regardless of its platform; the
             // platform node filters by platform name instead.
-            foreach (ExternallyBuiltXilinxApplication app in Project.Settings.ProjectModeSettings.ExternalApplications)
-                result.Add(new ImportedAppModel(Project.ProjectLocation.LocalPath, app));
+            foreach (ExternallyBuiltXilinxApplication app in GUI.Settings.ProjectModeSettings.ExternalApplications)
+                result.Add(new ImportedAppModel(GUI.ProjectLocation.LocalPath, app));
         }
 
         return result;
@@ -117,7 +117,7 @@ internal class VitisWorkspaceItem : BackendItemNode<ParsedVitisWorkspace>
 
     private ISelectableXilinxBSPScope[] GetBspScopes()
     {
-        return Project.XsctInstance.GetWorkspaceBspScopes(Source);
+        return GUI.XsctInstance.GetWorkspaceBspScopes(Object);
     }
 
     public class BrowseObjectImpl : BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ParsedVitisWorkspace>.BrowseObjectBase<VitisWorkspaceItem>
@@ -139,21 +139,21 @@ internal class VitisPlatformItem : BackendItemNode<ParsedPlatform>
     public VitisPlatformItem(XilinxVitisProject project, ParsedPlatform platform)
         : base(project, platform, true)
     {
-        ImageIndex = ExternalProjectImages.ExternalProjectImageIndex.GreenChip;
+        DefaultImageIndex = ExternalProjectImages.ExternalProjectImageIndex.GreenChip;
     }
 
-    protected override void UpdateTitleFromSource(ParsedPlatform platform)
+    protected override void SetLabel(ParsedPlatform platform)
     {
         // Only the extension is removed from the platform name; any directory part is removed too.
-        Title = Path.GetFileNameWithoutExtension(platform.Name);
+        DisplayName = Path.GetFileNameWithoutExtension(platform.Name);
     }
 
-    protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ParsedPlatform>.AnnotatedBrowseObject CreateBrowseObject()
+    protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ParsedPlatform>.BrowseObject CreateBrowseObject()
     {
-        return new BrowseObjectImpl(this).Annotate(BrowseContext, "Vitis Platform");
+        return new BrowseObjectImpl(this).Annotate(Label, "Vitis Platform");
     }
 
-    protected override IEnumerable<IIdentifiable> GetChildItems(ParsedPlatform platform)
+    protected override IEnumerable<IIdentifiable> GetChildNodes(ParsedPlatform platform)
     {
         List<IIdentifiable> result = new List<IIdentifiable>();
         result.AddRange(platform.DomainGroups);
@@ -201,11 +201,11 @@ internal class VitisPlatformItem : BackendItemNode<ParsedPlatform>
             if (specialApps.Length != 0)
                 result.Add(new FolderModel(specialApps, null));
 
-            foreach (ExternallyBuiltXilinxApplication app in Project.Settings.ProjectModeSettings.ExternalApplications)
+            foreach (ExternallyBuiltXilinxApplication app in GUI.Settings.ProjectModeSettings.ExternalApplications)
             {
                 // Imported apps are matched to this platform by exact, case-sensitive name.
                 if (app.PlatformName == platform.Name)
-                    result.Add(new ImportedAppModel(Project.ProjectLocation.LocalPath, app));
+                    result.Add(new ImportedAppModel(GUI.ProjectLocation.LocalPath, app));
             }
         }
 
@@ -250,24 +250,24 @@ internal class VitisPlatformItem : BackendItemNode<ParsedPlatform>
                 case ProjectTreeCommand.Rebuild:
                     // Build and Rebuild share one request; the IsEnabled flag is true only for
                     // Rebuild.
-                    Project.QueueBuildRequest(new ProjectEntry.TextEntry { Text = Source.Name, IsEnabled = id == ProjectTreeCommand.Rebuild }, false, true);
+                    GUI.QueueBuildRequest(new ProjectEntry.TextEntry { Text = Object.Name, IsEnabled = id == ProjectTreeCommand.Rebuild }, false, true);
                     return;
                 case ProjectTreeCommand.Clean:
                     // Clean passes true as the first flag where Build passes false; the entry
                     // carries no IsEnabled value.
-                    Project.QueueBuildRequest(new ProjectEntry.TextEntry { Text = Source.Name }, true, true);
+                    GUI.QueueBuildRequest(new ProjectEntry.TextEntry { Text = Object.Name }, true, true);
                     return;
                 case ProjectTreeCommand.ProgramFpga:
-                    Project.ShowProgramFpgaDialog(Source);
+                    GUI.ShowProgramFpgaDialog(Object);
                     return;
                 case ProjectTreeCommand.ConfigureBsp:
-                    Project.ConfigureBsp(GetBspScopes);
+                    GUI.ConfigureBsp(GetBspScopes);
                     return;
                 case ProjectTreeCommand.RegenerateBsp:
                     // Regeneration overwrites edits to drivers, libraries and Makefiles in this
                     // platform's BSPs, so it runs only after the user confirms.
                     if (Dialogs2.Confirm("This will overwrite any changes to drivers, libraries or Makefiles in the BSPs generated for this platform. Proceed?"))
-                        Project.RegenerateBspForPlatform(Source);
+                        GUI.RegenerateBspForPlatform(Object);
                     return;
             }
         }
@@ -277,7 +277,7 @@ internal class VitisPlatformItem : BackendItemNode<ParsedPlatform>
 
     private ISelectableXilinxBSPScope[] GetBspScopes()
     {
-        return Project.XsctInstance.GetPlatformBspScopes(Source, false);
+        return GUI.XsctInstance.GetPlatformBspScopes(Object, false);
     }
 
     public class BrowseObjectImpl : BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ParsedPlatform>.BrowseObjectBase<VitisPlatformItem>
@@ -309,21 +309,21 @@ internal class CpuItem : BackendItemNode<DomainGroup>
     public CpuItem(XilinxVitisProject project, DomainGroup group)
         : base(project, group, true)
     {
-        ImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Chip;
+        DefaultImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Chip;
     }
 
-    protected override void UpdateTitleFromSource(DomainGroup group)
+    protected override void SetLabel(DomainGroup group)
     {
         // A group with no CPU name is titled "???" rather than left blank.
-        Title = group.CPUName ?? "???";
+        DisplayName = group.CPUName ?? "???";
     }
 
-    protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, DomainGroup>.AnnotatedBrowseObject CreateBrowseObject()
+    protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, DomainGroup>.BrowseObject CreateBrowseObject()
     {
-        return new BrowseObjectImpl(this).Annotate(BrowseContext, "CPU");
+        return new BrowseObjectImpl(this).Annotate(Label, "CPU");
     }
 
-    protected override IEnumerable<IIdentifiable> GetChildItems(DomainGroup group)
+    protected override IEnumerable<IIdentifiable> GetChildNodes(DomainGroup group)
     {
         return group.Domains.ToArray();
     }

@@ -22,6 +22,10 @@ public class XsctSession : IDisposable
 		/// metadata), without building the BSPs.
 		/// </summary>
 		Quick,
+		/// <summary>
+		/// The platform is cleaned and generated again.
+		/// </summary>
+		Rebuild,
 	}
 
 	public enum ChangeKind
@@ -336,7 +340,12 @@ public class XsctSession : IDisposable
 	/// </summary>
 	public void CreateNamedPlatform(string platformFile) => RunCommand("platform read " + Quote(platformFile));
 
-	public void GeneratePlatform(EventWaitHandle cancelEvent, PlatformGenerationMode mode) => RunCommand(mode == PlatformGenerationMode.Quick ? "platform generate -quick" : "platform generate", cancelEvent);
+	public void GeneratePlatform(EventWaitHandle cancelEvent, PlatformGenerationMode mode)
+	{
+		if (mode == PlatformGenerationMode.Rebuild)
+			RunCommand("platform clean", cancelEvent);
+		RunCommand(mode == PlatformGenerationMode.Quick ? "platform generate -quick" : "platform generate", cancelEvent);
+	}
 
 	public void CleanPlatform() => RunCommand("platform clean");
 
