@@ -87,6 +87,8 @@ public class VitisWorkspaceTests : IDisposable
 		Assert.Equal(new[] { Path.Combine(_Dir, "hello") + "/src" }, release.IncludeDirectories);
 		Assert.Equal(new[] { "NDEBUG" }, release.PreprocessorMacros);
 		Assert.Equal(Path.Combine(_Dir, "hello/src/lscript.ld"), app.LinkerScript);
+		// The app's target (what a debug session loads) is the ELF of the active configuration.
+		Assert.Equal(Path.Combine(release.BuildSubdirectory, "hello.elf"), app.FullPath);
 
 		var system = Assert.Single(ws.Systems);
 		Assert.Equal("Release", system.ActiveConfiguration.Name);

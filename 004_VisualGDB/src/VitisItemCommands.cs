@@ -93,7 +93,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 				break;
 		}
 		// The project is rebuilt for every choice, including a dialog type that matches no case.
-		_Settings.RebuildProject(XilinxVitisProject.ProjectKind.Vitis);
+		_Settings.RebuildProject(CoderefreshInitializationType.GUIAspectChanged);
     }
 
 	public bool CanDelete(IIdentifiable o)
@@ -128,7 +128,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 			DeletePlatformApp(model, wspace, pa);
 		else
 			throw new NotSupportedException();
-		_Settings.RebuildProject(XilinxVitisProject.ProjectKind.Vitis);
+		_Settings.RebuildProject(CoderefreshInitializationType.GUIAspectChanged);
 	}
 
 	private static void DeletePlatform(XsctSession svc, ParsedVitisWorkspace ws, ParsedVitisWorkspace.ParsedPlatform platform)
@@ -454,7 +454,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 				RelativePath = NativePath.GetRelativePath2(projectDir, path, false)
 			});
 			_Settings.SaveData();
-			_Settings.RebuildProject(XilinxVitisProject.ProjectKind.Vitis);
+			_Settings.RebuildProject(CoderefreshInitializationType.GUIAspectChanged);
 		}
 	}
 }

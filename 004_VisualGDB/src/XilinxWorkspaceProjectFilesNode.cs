@@ -33,7 +33,7 @@ internal class VitisWorkspaceItem : BackendItemNode<ParsedVitisWorkspace>
             switch ((ProjectTreeCommand)command)
             {
                 case ProjectTreeCommand.ReloadProject:
-                    GUI.RebuildProject(XilinxVitisProject.RebuildFlags.Reparse | XilinxVitisProject.RebuildFlags.Reload);
+                    GUI.RebuildProject(CoderefreshInitializationType.EnvironmentCheckNeeded | CoderefreshInitializationType.ReplaceWithNewCoder);
                     return;
                 case ProjectTreeCommand.ConfigureBsp:
                     // The scope lookup is passed as a delegate, so it runs only when configuring

@@ -111,13 +111,14 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         /// </summary>
         public class ParsedTarget : BuildTarget, IIdentifiable
         {
+            public string Name;
             public string BaseDirectory;
             public FolderSnapshot SourceFiles;
             public FolderSnapshot HeaderFiles;
             public List<string> RelativeIncludeDirs = new List<string>();
             public List<string> PreprocessorMacros = new List<string>();
 
-            public string FullPath => BaseDirectory;
+            public virtual string FullPath => BaseDirectory;
 
             public string UniqueID => GetType().Name + ":" + BaseDirectory;
 
@@ -131,7 +132,6 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         public class ParsedApp : ParsedTarget
         {
             public string ProjectFile;
-            public string Name;
             public string CPU;
             public string System;
             public string CPUInstance;
@@ -151,6 +151,21 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public EclipseResource[] OutOfTreeSources = new EclipseResource[0];
 
             public string EclipseProjectFile => Path.Combine(BaseDirectory, ".project");
+
+            /// <summary>
+            /// The ELF file the active configuration builds (what a debug session loads); null
+            /// without an active configuration.
+            /// </summary>
+            public override string FullPath
+            {
+                get
+                {
+                    var cfg = ActiveConfiguration;
+                    if (string.IsNullOrEmpty(cfg?.BuildSubdirectory) || string.IsNullOrEmpty(cfg.OutputName))
+                        return null;
+                    return Path.Combine(cfg.BuildSubdirectory, cfg.OutputName);
+                }
+            }
 
             /// <summary>
             /// The active configuration's linker script, resolved against the app directory.
@@ -310,12 +325,17 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         /// </summary>
         public class SpecialApp : ParsedTarget
         {
-            public string Name;
             public string OutputName;
             public string RawLinkerScript;
             public Domain ContainingDomain;
 
             public override string LinkerScript => string.IsNullOrEmpty(RawLinkerScript) ? null : Path.GetFullPath(Path.Combine(BaseDirectory, RawLinkerScript));
+
+            /// <summary>
+            /// The ELF file the platform builds (the makefile's EXEC in its directory, e.g. the
+            /// first-stage boot loader that a debug session loads before the application).
+            /// </summary>
+            public override string FullPath => string.IsNullOrEmpty(OutputName) ? BaseDirectory : Path.Combine(BaseDirectory, OutputName);
         }
 
         public class BSP
@@ -358,7 +378,6 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
 
         public class BSPLibrary : ParsedTarget
         {
-            public string Name;
             public string Version;
         }
 
