@@ -19,7 +19,7 @@ internal static class PlatformWizardHost
 			{
 				try
 				{
-					existingPlatforms = context.f1();
+					existingPlatforms = context.GetPlatformList();
 				}
 				catch
 				{
@@ -27,7 +27,7 @@ internal static class PlatformWizardHost
 
 				try
 				{
-					HLs = System.Linq.Enumerable.Concat(context.l1.o(null), context.l1.i()).ToArray();
+					HLs = System.Linq.Enumerable.Concat(context.GetAppList(null), context.GetLibraryList()).ToArray();
 				}
 				catch
 				{
@@ -36,7 +36,7 @@ internal static class PlatformWizardHost
 				return 0;
 			};
 
-		context.g(load, "Analyzing workspace", 500, new string[]
+		context.ExecuteWithProgress(load, "Analyzing workspace", 500, new string[]
 		{
 			"Querying existing platforms...",
 			"Querying existing applications..."
@@ -104,13 +104,13 @@ internal static class PlatformWizardHost
 		{
 			// The platform must exist before the domain and app calls, which name it by its label
 			// and path.
-			context.p(info.PlatformParams.Path, info.PlatformParams.Label, info.DomainParams.b, info.PlatformParams.Key, info.XsaPath);
+			context.p(info.PlatformParams.Path, info.PlatformParams.Label, info.DomainParams.Processor, info.PlatformParams.Key, info.XsaPath);
 			progressAction.ReportTaskCompletion(true);
 
-			context.v(info.DomainParams.f, info.DomainParams.c, info.DomainParams.d, "cpp", info.DomainParams.b, info.AppParams.a);
+			context.CreateDomain(info.DomainParams.Name, info.DomainParams.OS, info.DomainParams.Architecture, "cpp", info.DomainParams.Processor, info.AppParams.Template);
 			progressAction.ReportTaskCompletion(true);
 
-			context.k1(info.AppParams.b, info.PlatformParams.Path, info.DomainParams.f, info.DomainParams.c, info.AppParams.a, info.AppParams.c, false);
+			context.CreateApp(info.AppParams.Name, info.PlatformParams.Path, info.DomainParams.Name, info.DomainParams.OS, info.AppParams.Template, info.AppParams.Language, false);
 			progressAction.ReportTaskCompletion(true);
 		}
 		return 0;

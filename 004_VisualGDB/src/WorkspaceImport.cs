@@ -21,9 +21,9 @@ internal static class WorkspaceImport
 			// fails, existingDomains stays null and the app list is still attempted.
 			try
 			{
-				context.u(platformName);
+				context.SetActivePlatform(platformName);
 				progressAction.ReportTaskCompletion(true);
-				existingDomains = context.s1().ArraySelect(d => context.z(d));
+				existingDomains = context.GetDomainList().ArraySelect(d => context.GetDomainProperties(d));
 			}
 			catch
 			{
@@ -31,7 +31,7 @@ internal static class WorkspaceImport
 
 			try
 			{
-				HLs = System.Linq.Enumerable.Concat(context.l1.o(null), context.l1.i()).ToArray();
+				HLs = System.Linq.Enumerable.Concat(context.GetAppList(null), context.GetLibraryList()).ToArray();
 			}
 			catch
 			{
@@ -39,7 +39,7 @@ internal static class WorkspaceImport
 
 			return 0;
 		};
-		context.g(querySoftwareHierarchy, "Analyzing workspace", 500, new string[]
+		context.ExecuteWithProgress(querySoftwareHierarchy, "Analyzing workspace", 500, new string[]
 		{
 			"Loading platform...",
 			"Querying existing domains...",
@@ -95,13 +95,13 @@ internal static class WorkspaceImport
 		{
 			// The domain and app calls below refer to this platform by name, so it has to be
 			// loaded first.
-			context.u(info.PlatformName);
+			context.SetActivePlatform(info.PlatformName);
 			progressAction.ReportTaskCompletion(true);
 
-			context.v(info.DomainParams.f, info.DomainParams.c, info.DomainParams.d, "cpp", info.DomainParams.b, info.AppParams.a);
+			context.CreateDomain(info.DomainParams.Name, info.DomainParams.OS, info.DomainParams.Architecture, "cpp", info.DomainParams.Processor, info.AppParams.Template);
 			progressAction.ReportTaskCompletion(true);
 
-			context.k1(info.AppParams.b, info.PlatformName, info.DomainParams.f, info.DomainParams.c, info.AppParams.a, info.AppParams.c, false);
+			context.CreateApp(info.AppParams.Name, info.PlatformName, info.DomainParams.Name, info.DomainParams.OS, info.AppParams.Template, info.AppParams.Language, false);
 			progressAction.ReportTaskCompletion(true);
 		}
 		return 0;

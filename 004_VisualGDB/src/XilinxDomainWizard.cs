@@ -33,27 +33,27 @@ static class XilinxDomainWizard
         var platformData = workspace.Platforms.FirstOrDefault(p => p.Name == selectedPlatform) ?? throw new Exception("Unrecognized platform: " + selectedPlatform);
         // Every lookup failure inside is swallowed, so the wizard still opens with whatever data
         // was gathered; only a null domain list stops it afterwards.
-        tools.RunOperations<int>(reporter =>
+        tools.ExecuteWithProgress<int>(reporter =>
         {
             try
             {
-                tools.LoadPlatform(selectedPlatform);
+                tools.SetActivePlatform(selectedPlatform);
                 reporter.ReportTaskCompletion(true);
 
                 // Boot domains are excluded, so they can never be chosen as the target of a new
                 // app or library.
-                existingDomains = tools.GetDomainNames().Select(d => tools.QueryDomain(d)).ArrayWhere(d => !d.IsBootDomain);
+                existingDomains = tools.GetDomainList().Select(d => tools.GetDomainProperties(d)).ArrayWhere(d => !d.IsBootDomain);
 
                 // Existing apps are collected only when a system name is given; the map keeps one
                 // app per domain, the last one seen winning.
                 if (appName != null)
-                    foreach (var bspApp in (tools.AppManager.QuerySystem(appName).Applications ?? new string[0]))
+                    foreach (var bspApp in (tools.GetSystemProperties(appName).Applications ?? new string[0]))
                     {
                         // A single unreadable app is skipped rather than aborting the rest of the
                         // scan.
                         try
                         {
-                            var bspAppProperties = tools.AppManager.GetAppProperties(bspApp);
+                            var bspAppProperties = tools.GetAppProperties(bspApp);
                             if (bspAppProperties.Domain != null)
                                 existingApps[bspAppProperties.Domain] = bspApp;
                         }
@@ -70,7 +70,7 @@ static class XilinxDomainWizard
             {
                 // Apps and libraries are merged into one list, presumably so the app page can
                 // check the new name against both.
-                allApps = tools.AppManager.GetApps(null).Concat(tools.AppManager.GetLibraries()).ToArray();
+                allApps = tools.GetAppList(null).Concat(tools.GetLibraryList()).ToArray();
             }
             catch
             {
@@ -132,7 +132,7 @@ static class XilinxDomainWizard
         reporter.ReportTaskProgress(-1, -1, null);
         using (new XsctSession.ProgressScope(tools, reporter))
         {
-            tools.LoadPlatform(context.PlatformName);
+            tools.SetActivePlatform(context.PlatformName);
             reporter.ReportTaskCompletion(true);
             // Libraries are created without a platform name; applications are bound to the
             // selected platform.

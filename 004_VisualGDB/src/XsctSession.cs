@@ -356,6 +356,53 @@ public class XsctSession : IDisposable
 	/// </summary>
 	public void RegisterSDKRepository(string directory, EventWaitHandle cancelEvent) => RunCommand("repo -add-platforms " + Quote(directory), cancelEvent);
 
+	public string[] GetPlatformList() => ParseListing(RunCommand("platform list"));
+
+	public string[] GetDomainList() => ParseListing(RunCommand("domain list"));
+
+	/// <summary>
+	/// A domain of the active platform; it becomes the active domain.
+	/// </summary>
+	public DomainProperties GetDomainProperties(string name)
+	{
+		RunCommand("domain active " + Quote(name));
+		return new DomainProperties(name, ParseReport(RunCommand("domain report")));
+	}
+
+	/// <summary>
+	/// Adds a domain to the active platform; supportApp names the application template whose
+	/// libraries the domain's BSP gets.
+	/// </summary>
+	public void CreateDomain(string name, string os, string architecture, string runtime, string processor, string supportApp)
+	{
+		string command = "domain create -name " + Quote(name) + " -os " + Quote(os) + " -proc " + Quote(processor);
+		if (!string.IsNullOrEmpty(architecture))
+			command += " -arch " + Quote(architecture);
+		if (!string.IsNullOrEmpty(runtime))
+			command += " -runtime " + Quote(runtime);
+		if (!string.IsNullOrEmpty(supportApp))
+			command += " -support-app " + Quote(supportApp);
+		RunCommand(command);
+	}
+
+	/// <summary>
+	/// Creates an application from a template on a domain of the platform, or a static library on
+	/// the domain (a library names no platform).
+	/// </summary>
+	public void CreateApp(string name, string platform, string domain, string os, string template, string language, bool isLibrary)
+	{
+		string command = (isLibrary ? "library create -name " + Quote(name) + " -type static" : "app create -name " + Quote(name)) + " -domain " + Quote(domain);
+		if (!string.IsNullOrEmpty(platform))
+			command += " -platform " + Quote(platform);
+		if (!string.IsNullOrEmpty(os))
+			command += " -os " + Quote(os);
+		if (!isLibrary && !string.IsNullOrEmpty(template))
+			command += " -template " + Quote(template);
+		if (!string.IsNullOrEmpty(language))
+			command += " -lang " + Quote(language);
+		RunCommand(command);
+	}
+
 	public void DeleteDomain(string name) => RunCommand("domain remove " + Quote(name));
 
 	public string[] GetAppList(EventWaitHandle cancelEvent) => ParseListing(RunCommand("app list", cancelEvent));
