@@ -82,8 +82,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             if (string.IsNullOrEmpty(platformFile))
                 return null;
             var fullPath = Path.GetFullPath(platformFile);
-            return Platforms.FirstOrDefault(p => p.PlatformFile != null && string.Equals(Path.GetFullPath(p.PlatformFile), fullPath, StringComparison.OrdinalIgnoreCase)) ??
-                Platforms.FirstOrDefault(p => p.PlatformFile != null && fullPath.StartsWith(Path.GetDirectoryName(Path.GetFullPath(p.PlatformFile)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+            return Platforms.FirstOrDefault(p => p.IsPlatformFile(fullPath, false)) ?? Platforms.FirstOrDefault(p => p.IsPlatformFile(fullPath, true));
         }
 
         /// <summary>
@@ -291,6 +290,32 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public ParsedVitisWorkspace ContainingWorkspace;
 
             public string UniqueID => "platform:" + (PlatformFile ?? Name);
+
+            /// <summary>
+            /// Whether the file is this platform's file or (withExports) a file under its directory,
+            /// such as the exported .xpfm that applications and systems name.
+            /// </summary>
+            internal bool IsPlatformFile(string fullPath, bool withExports)
+            {
+                if (PlatformFile == null)
+                    return false;
+                var own = Path.GetFullPath(PlatformFile);
+                if (string.Equals(own, fullPath, StringComparison.OrdinalIgnoreCase))
+                    return true;
+                return withExports && fullPath.StartsWith(Path.GetDirectoryName(own) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+            }
+
+            /// <summary>
+            /// Whether an application or system project that XSCT reports is built for this platform.
+            /// </summary>
+            public bool ContainsProject(VitisTypes.ProjectProperties project)
+            {
+                if (string.IsNullOrEmpty(project?.Platform))
+                    return false;
+                if (project.Platform == Name)
+                    return true;
+                return IsPlatformFile(Path.GetFullPath(project.Platform.Replace('/', Path.DirectorySeparatorChar)), true);
+            }
         }
 
         /// <summary>
