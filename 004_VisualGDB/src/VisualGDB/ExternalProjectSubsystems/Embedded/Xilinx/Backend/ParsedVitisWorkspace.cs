@@ -119,7 +119,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
 
             public virtual string FullPath => BaseDirectory;
 
-            public string UniqueID => GetType().Name + ":" + BaseDirectory;
+            public virtual string UniqueID => GetType().Name + ":" + BaseDirectory;
 
             public virtual string LinkerScript => null;
 
