@@ -82,8 +82,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             if (string.IsNullOrEmpty(platformFile))
                 return null;
             var fullPath = Path.GetFullPath(platformFile);
-            return Platforms.FirstOrDefault(p => p.PlatformFile != null && string.Equals(Path.GetFullPath(p.PlatformFile), fullPath, StringComparison.OrdinalIgnoreCase)) ??
-                Platforms.FirstOrDefault(p => p.PlatformFile != null && fullPath.StartsWith(Path.GetDirectoryName(Path.GetFullPath(p.PlatformFile)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+            return Platforms.FirstOrDefault(p => p.IsPlatformFile(fullPath, false)) ?? Platforms.FirstOrDefault(p => p.IsPlatformFile(fullPath, true));
         }
 
         /// <summary>
@@ -111,15 +110,16 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         /// </summary>
         public class ParsedTarget : BuildTarget, IIdentifiable
         {
+            public string Name;
             public string BaseDirectory;
             public FolderSnapshot SourceFiles;
             public FolderSnapshot HeaderFiles;
             public List<string> RelativeIncludeDirs = new List<string>();
             public List<string> PreprocessorMacros = new List<string>();
 
-            public string FullPath => BaseDirectory;
+            public virtual string FullPath => BaseDirectory;
 
-            public string UniqueID => GetType().Name + ":" + BaseDirectory;
+            public virtual string UniqueID => GetType().Name + ":" + BaseDirectory;
 
             public virtual string LinkerScript => null;
 
@@ -131,7 +131,6 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         public class ParsedApp : ParsedTarget
         {
             public string ProjectFile;
-            public string Name;
             public string CPU;
             public string System;
             public string CPUInstance;
@@ -151,6 +150,21 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public EclipseResource[] OutOfTreeSources = new EclipseResource[0];
 
             public string EclipseProjectFile => Path.Combine(BaseDirectory, ".project");
+
+            /// <summary>
+            /// The ELF file the active configuration builds (what a debug session loads); null
+            /// without an active configuration.
+            /// </summary>
+            public override string FullPath
+            {
+                get
+                {
+                    var cfg = ActiveConfiguration;
+                    if (string.IsNullOrEmpty(cfg?.BuildSubdirectory) || string.IsNullOrEmpty(cfg.OutputName))
+                        return null;
+                    return Path.Combine(cfg.BuildSubdirectory, cfg.OutputName);
+                }
+            }
 
             /// <summary>
             /// The active configuration's linker script, resolved against the app directory.
@@ -276,6 +290,32 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public ParsedVitisWorkspace ContainingWorkspace;
 
             public string UniqueID => "platform:" + (PlatformFile ?? Name);
+
+            /// <summary>
+            /// Whether the file is this platform's file or (withExports) a file under its directory,
+            /// such as the exported .xpfm that applications and systems name.
+            /// </summary>
+            internal bool IsPlatformFile(string fullPath, bool withExports)
+            {
+                if (PlatformFile == null)
+                    return false;
+                var own = Path.GetFullPath(PlatformFile);
+                if (string.Equals(own, fullPath, StringComparison.OrdinalIgnoreCase))
+                    return true;
+                return withExports && fullPath.StartsWith(Path.GetDirectoryName(own) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+            }
+
+            /// <summary>
+            /// Whether an application or system project that XSCT reports is built for this platform.
+            /// </summary>
+            public bool ContainsProject(VitisTypes.ProjectProperties project)
+            {
+                if (string.IsNullOrEmpty(project?.Platform))
+                    return false;
+                if (project.Platform == Name)
+                    return true;
+                return IsPlatformFile(Path.GetFullPath(project.Platform.Replace('/', Path.DirectorySeparatorChar)), true);
+            }
         }
 
         /// <summary>
@@ -310,12 +350,17 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         /// </summary>
         public class SpecialApp : ParsedTarget
         {
-            public string Name;
             public string OutputName;
             public string RawLinkerScript;
             public Domain ContainingDomain;
 
             public override string LinkerScript => string.IsNullOrEmpty(RawLinkerScript) ? null : Path.GetFullPath(Path.Combine(BaseDirectory, RawLinkerScript));
+
+            /// <summary>
+            /// The ELF file the platform builds (the makefile's EXEC in its directory, e.g. the
+            /// first-stage boot loader that a debug session loads before the application).
+            /// </summary>
+            public override string FullPath => string.IsNullOrEmpty(OutputName) ? BaseDirectory : Path.Combine(BaseDirectory, OutputName);
         }
 
         public class BSP
@@ -358,7 +403,6 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
 
         public class BSPLibrary : ParsedTarget
         {
-            public string Name;
             public string Version;
         }
 
