@@ -400,7 +400,7 @@ public partial class ProjectCodeSense : IDisposable
         return rdmList;
     }
 
-    CppSession CreateSession(ProjectContext3 context)
+    CppSession CreateSession(EngineFactory context)
     {
         var rdmList = LoadExternalSourceFiles();
 
@@ -516,7 +516,7 @@ public partial class ProjectCodeSense : IDisposable
             res.SetSearchPaths(false, hs.IgnoredDirs, false);
         }
 
-        var tuningInfo = ClangEngineTuningInfo.Load(Host.Services?.ReferenceSearchSettings);
+        var tuningInfo = ClangEngineTuningInfo.Load(Host.Services?.ProductAppDataDirectory);
         res.SetFileOptions(tuningInfo.SmartPointers, tuningInfo.Allocators, tuningInfo.Deallocators);
 
         // With a remote file system, Shutdown is queued on the cache's task scheduler instead of
@@ -1015,7 +1015,7 @@ public partial class ProjectCodeSense : IDisposable
 
             // Editors of the updated files are reparsed later at background priority; the path
             // match does not consider case.
-            Host.Services.Dispatcher.Post(() =>
+            Host.Services.Dispatcher.InvokeAsync(() =>
             {
                 foreach (var session in ActiveFilesSnapshot)
                     if (updatedFiles.Contains(session.FilePath))
@@ -1159,7 +1159,7 @@ public partial class ProjectCodeSense : IDisposable
         {
             int timeout = 100;
             if (Host.ShowLookupProgress)
-                TULookupProgressWindow.Show(path, locator);
+                HeaderLookupProgressForm.Show(path, locator);
             else
                 timeout = int.MaxValue;
             locator.TryGetResult(timeout, out result, out cached);
@@ -1605,9 +1605,9 @@ public partial class ProjectCodeSense : IDisposable
 
             foreach (SourceBundle bundle in _RemoteCache.Accessor.ResolveArtifacts(remoteDirectories))
             {
-                string match = bundle.Files?.FirstOrDefault(f => f.Name == nameOnly).Name;
+                string match = bundle.Entries?.FirstOrDefault(f => f.Name == nameOnly).Name;
                 if (match != null)
-                    return bundle.Path + "/" + nameOnly;
+                    return bundle.Label + "/" + nameOnly;
             }
         }
 
@@ -2048,7 +2048,7 @@ public partial class ProjectCodeSense : IDisposable
                         break;
 
                     case CppLanguageServiceSettings.PreprocessorMacroTipMode.PreprocessedValue:
-                        string value = Host.Services.Dispatcher.Invoke<string>(() =>
+                        string value = Host.Services.Dispatcher.InvokeSync<string>(() =>
                         {
                             SourceCoordinates invocationEnd = position.AddChars(tokenString.Length);
                             using (SyntaxSessions.ScanCursor cursor = context.CreateScanCursor(position.Line, position.CharOffset, document, text.Text.Split('\n')))
@@ -2287,7 +2287,7 @@ public partial class ProjectCodeSense : IDisposable
             if (_PreprocessRequestId != requestId || _Disposing)
                 return;
             PreprocessSelection(handle, path, context, range, null);
-        }, ex => preprocessorLogger.LogException(ex, "while trying to preprocess selected text", ProbeOptions.None), default(PreprocessingJobKey));
+        }, ex => preprocessorLogger.LogException(ex, "while trying to preprocess selected text", ProbeOptions.None));
     }
 
     public void PreprocessSelection(FileHandle handle, string path, EditorContext context, SourceRange range, FileLocation location = null)
@@ -2392,9 +2392,9 @@ public partial class ProjectCodeSense : IDisposable
             {
                 return _Backend._RemoteCache.CachedDirectories.Select(d => new CachedDirectorySnapshot
                 {
-                    Path = d.Contents.Path,
+                    Path = d.Contents.Label,
                     LastUpdateTime = d.LastUpdateTime,
-                    Files = d.Contents.Files?.Select(f => new CachedDirectorySnapshot.CachedFileSnapsnot
+                    Files = d.Contents.Entries?.Select(f => new CachedDirectorySnapshot.CachedFileSnapsnot
                     {
                         Name = f.Name,
                         Size = (long)f.Size,
@@ -2503,7 +2503,7 @@ public partial class ProjectCodeSense : IDisposable
         {
             try
             {
-                return Context.Project.Host.Services.Dispatcher.InvokeOnMainThread<string>(Context.Document.GetText);
+                return Context.Project.Host.Services.Dispatcher.InvokeSync<string>(Context.Document.GetText);
             }
             catch
             {

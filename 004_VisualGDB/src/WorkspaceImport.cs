@@ -7,7 +7,7 @@ using MeldeTia.Tools;
 /// </summary>
 internal static class WorkspaceImport
 {
-	public static void ShowImportWizard(IWorkspaceModel context, VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace workspace, string platformName, string prePopParam)
+	public static void ShowImportWizard(XsctSession context, VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace workspace, string platformName, string prePopParam)
 	{
 		var info = new ImportWizardData { WorkspacePath = workspace.FullPath, PlatformName = platformName };
 
@@ -21,9 +21,9 @@ internal static class WorkspaceImport
 			// fails, existingDomains stays null and the app list is still attempted.
 			try
 			{
-				context.u(platformName);
+				context.SetActivePlatform(platformName);
 				progressAction.ReportTaskCompletion(true);
-				existingDomains = context.s1().ArraySelect(d => context.z(d));
+				existingDomains = context.GetDomainList().ArraySelect(d => context.GetDomainProperties(d));
 			}
 			catch
 			{
@@ -31,7 +31,7 @@ internal static class WorkspaceImport
 
 			try
 			{
-				HLs = System.Linq.Enumerable.Concat(context.l1.o(null), context.l1.i()).ToArray();
+				HLs = System.Linq.Enumerable.Concat(context.GetAppList(null), context.GetLibraryList()).ToArray();
 			}
 			catch
 			{
@@ -39,7 +39,7 @@ internal static class WorkspaceImport
 
 			return 0;
 		};
-		context.g(querySoftwareHierarchy, "Analyzing workspace", 500, new string[]
+		context.ExecuteWithProgress(querySoftwareHierarchy, "Analyzing workspace", 500, new string[]
 		{
 			"Loading platform...",
 			"Querying existing domains...",
@@ -88,20 +88,20 @@ internal static class WorkspaceImport
 		AppHost.d3(w);
 	}
 
-	private static int create(ImportWizardData info, IWorkspaceModel context, Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter progressAction)
+	private static int create(ImportWizardData info, XsctSession context, Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter progressAction)
 	{
 		progressAction.ReportTaskProgress(-1, -1, null);
-		using (new ProgressScope(context, progressAction))
+		using (new XsctSession.ProgressScope(context, progressAction))
 		{
 			// The domain and app calls below refer to this platform by name, so it has to be
 			// loaded first.
-			context.u(info.PlatformName);
+			context.SetActivePlatform(info.PlatformName);
 			progressAction.ReportTaskCompletion(true);
 
-			context.v(info.DomainParams.f, info.DomainParams.c, info.DomainParams.d, "cpp", info.DomainParams.b, info.AppParams.a);
+			context.CreateDomain(info.DomainParams.Name, info.DomainParams.OS, info.DomainParams.Architecture, "cpp", info.DomainParams.Processor, info.AppParams.Template);
 			progressAction.ReportTaskCompletion(true);
 
-			context.k1(info.AppParams.b, info.PlatformName, info.DomainParams.f, info.DomainParams.c, info.AppParams.a, info.AppParams.c, false);
+			context.CreateApp(info.AppParams.Name, info.PlatformName, info.DomainParams.Name, info.DomainParams.OS, info.AppParams.Template, info.AppParams.Language, false);
 			progressAction.ReportTaskCompletion(true);
 		}
 		return 0;
