@@ -118,21 +118,21 @@ public partial class CreateImplementationAction
             // The declaration is looked up again from current document contents rather than
             // trusting entity, since the file may have changed since TryCreate.
             int declaration_start = document.e_4(in_range.InclusiveStart);
-            declaration_start = sync_ctx.q(declaration_start);
-            Document2.EntityIndex.EntityRange range = source_context.l(declaration_start);
+            declaration_start = sync_ctx.ToByteOffset(declaration_start);
+            Document2.EntityIndex.EntityRange range = source_context.FindRange(declaration_start);
             // An empty range, start equal to end, means nothing is declared at that offset any
             // more.
-            if (range.jed == range.g)
+            if (range.EndOffset == range.StartOffset)
                 throw new Exception("The specified entity no longer exists in the source file");
-            Document2.EntityDeclaration declaration = source_context.x(range.b);
+            Document2.EntityDeclaration declaration = source_context.x(range.Address);
             if (!SymbolKindExtensions.IsCallable(declaration.b))
                 throw new Exception("The specified entity is not a function/method");
             Document2.EntityEntry entry;
-            if (!source_context.a.TryGetValue(range.b, out entry))
+            if (!source_context.a.TryGetValue(range.Address, out entry))
                 throw new Exception("Cannot determine entity name");
 
-            int start_offset = sync_ctx.r(range.g);
-            int end_offset = sync_ctx.r(range.jed);
+            int start_offset = sync_ctx.ToCharOffset(range.StartOffset);
+            int end_offset = sync_ctx.ToCharOffset(range.EndOffset);
 
             SourceCoordinates stmt_start = document.a_6(start_offset);
             SourceCoordinates stmt_stop = document.a_6(end_offset);
@@ -144,7 +144,7 @@ public partial class CreateImplementationAction
             stmt_stop = stmt_stop.WithCharOffset(ident_stop.c + 1);
 
             string stmt = ((ITextSource)document).a_4(new SourceRange(stmt_start, stmt_stop), true);
-            string sym_name = entry.g;
+            string sym_name = entry.ShortName;
             if (sym_name.StartsWith("~"))
                 sym_name = sym_name.Substring(1);
 
@@ -213,7 +213,7 @@ public partial class CreateImplementationAction
                             Document2.EntityEntry member_entry;
                             if (source_context.a.TryGetValue(relation.e, out member_entry))
                             {
-                                string member_name = member_entry.m;
+                                string member_name = member_entry.ShortName;
 
                                 if (!trailing_commas)
                                     writer.NewLine();

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 /// <summary>
 /// The entities that the code-sense engine exported for one file (CppSession.GetDependencyData,
@@ -27,6 +28,11 @@ public class Document2
 		public string k;
 
 		public SymbolKind Kind;
+
+		/// <summary>
+		/// The name without its scope ("f" for "ns::A::f", "~A" for a destructor).
+		/// </summary>
+		public string ShortName => Localizer.t(h)?.Segments.LastOrDefault().Name;
 
 		/// <summary>
 		/// The unique name described with the given flags: for "ns::A::f(int)" with
@@ -198,6 +204,23 @@ public class Document2
 		if (a.TryGetValue(id, out entry))
 			return entry;
 		return new EntityEntry { Id = id };
+	}
+
+	/// <summary>
+	/// The innermost entity range that holds a byte offset; an empty range (start and end 0) when
+	/// none does or no range block was exported.
+	/// </summary>
+	public EntityIndex.EntityRange FindRange(int offset)
+	{
+		var result = default(EntityIndex.EntityRange);
+		bool found = false;
+		foreach (var range in t?.Ranges ?? new List<EntityIndex.EntityRange>())
+			if (range.Contains(offset) && (!found || range.EndOffset - range.StartOffset < result.EndOffset - result.StartOffset))
+			{
+				result = range;
+				found = true;
+			}
+		return result;
 	}
 
 	/// <summary>
