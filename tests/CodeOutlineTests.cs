@@ -81,6 +81,18 @@ public class CodeOutlineTests
     }
 
     [Fact]
+    public void AVariableDeclaredWithItsStructStandsBesideIt()
+    {
+        // The struct and the variable start at the same offset: they are one group, the struct
+        // (the shorter range) first, and the struct's members stay under the struct.
+        const string source = "struct Config { int speed; void Apply(); } config;\nint main() { return config.speed; }\n";
+        var info = new NavigationInfo(Document2.y(ClangEngine.EntityExport.Export(source)), null);
+        Assert.Equal(new[] { "Config", "config;", "main()" }, info.RootScopes.Select(s => s.ToString()).ToArray());
+        Assert.Equal(new[] { "Config::speed;", "Config::Apply();" }, info.RootScopes[0].Children.Select(s => s.ToString()).ToArray());
+        Assert.Empty(info.RootScopes[1].Children);
+    }
+
+    [Fact]
     public void NavigationNeedsTheEntityRangeBlock()
     {
         // An export with no entities and no blocks.
