@@ -308,7 +308,7 @@ namespace AlviVia
 			{
 				if (timingReport != null)
 				{
-					var report = Serializer.Deserialize<ParseTimingData>(timingReport, 0, SerializationSettings.DefaultSettings.Instance);
+					var report = RawBlockReader.Deserialize<ParseTimingData>(timingReport, 0, RawBlockWriter.SerializeOptions.None);
 					TimingReport = new AnalyzedParseTimingReport();
 
 					if (report.ReuseReason == -1)
@@ -400,7 +400,7 @@ namespace AlviVia
 							Text = "Analyzing references (lightweight)";
 							break;
 						case ParseTimingData.TimingEntryKind.OpenOrReopenAST:
-							Text = "Parsing " + PathFormatter.GetFileName(e.EntityFileName);
+							Text = "Parsing " + NativePath.GetFileName(e.EntityFileName);
 							break;
 						default:
 							Text = "???";
@@ -519,7 +519,7 @@ namespace AlviVia
 			}
 			catch (Exception ex)
 			{
-				Logger.ReportException(ex);
+				Dialogs2.ReportException(ex);
 			}
 		}
 
@@ -536,11 +536,11 @@ namespace AlviVia
 				using (var settings = prj.OpenExtraSettings(true))
 					settings.Settings.CodeSense.ExtraSettings.SupportLightweightReferenceAnalysis = true;
 				DialogService.DriverRegistry.SolutionManager.ReloadProject(_FullProjectPath);
-				Logger.ShowInfo("Lightweight reference analysis mode is now enabled for " + Path.GetFileNameWithoutExtension(_FullProjectPath) + ". You can turn it back off via VisualGDB Project Properties -> IntelliSense Settings", new object[0]);
+				Dialogs2.ShowInformation("Lightweight reference analysis mode is now enabled for " + Path.GetFileNameWithoutExtension(_FullProjectPath) + ". You can turn it back off via VisualGDB Project Properties -> IntelliSense Settings", new object[0]);
 			}
 			catch (Exception ex)
 			{
-				Logger.ReportException(ex);
+				Dialogs2.ReportException(ex);
 			}
 		}
 
@@ -556,7 +556,7 @@ namespace AlviVia
 			}
 			catch (Exception ex)
 			{
-				Logger.ReportException(ex);
+				Dialogs2.ReportException(ex);
 			}
 		}
 
