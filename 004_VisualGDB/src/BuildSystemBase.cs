@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using VisualGDB.Backend.Subsystems;
 using VisualGDB.ExternalProjectSubsystems;
 
 /// <summary>
@@ -26,6 +28,13 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	protected abstract string QueryingStatusText { get; }
 
 	/// <summary>
+	/// What the IDE may do to a plain folder of the project tree when the user deletes it: the
+	/// folders follow the build system's own layout, so by default they can be neither removed
+	/// nor deleted (nor renamed) from the tree.
+	/// </summary>
+	public virtual DeleteFlags GetFolderDeleteFlags() => DeleteFlags.None;
+
+	/// <summary>
 	/// The project mode settings stored in the project file (how the tree groups the sources).
 	/// </summary>
 	public abstract AdvancedProjectModeSettingsBase AdvancedModeSettings { get; }
@@ -34,7 +43,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// Edits the project's own files (makefiles, sketch settings) when sources are added to a
 	/// target; each kind of project sets its own.
 	/// </summary>
-	protected IProjectWriter<BuildTarget2> codeModel;
+	protected ComponentModelBase codeModel;
 
 	public IProjectWriter<BuildTarget2> Matcher => codeModel;
 
@@ -50,6 +59,209 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// serializer is passed on to the nodes so that they make their children the same way.
 	/// </summary>
 	public abstract AnalysisResult CreateNodeFor(IIdentifiable item, NullSettingsSerializer serializer);
+
+	/// <summary>
+	/// The context of the project as its code model was last read (its settings with the
+	/// configuration applied); null before the first read.
+	/// </summary>
+	public PathSegments ProjectContext { get; private set; }
+
+	/// <summary>
+	/// The configurations the project offers; each kind of project sets its own.
+	/// </summary>
+	protected ConfigurationSet configurationSource;
+
+	/// <summary>
+	/// What the last code-model query found (after the code-model editor's processing); null
+	/// before the first query ends.
+	/// </summary>
+	public ProjectAnalysisResult[] AnalysisResults { get; private set; }
+
+	/// <summary>
+	/// The target that the project tree shows, made from AnalysisResults.
+	/// </summary>
+	public BuildTarget2 CodeModelTarget { get; private set; }
+
+	readonly object _CodeModelLock = new object();
+	ProjectBuildBase _RunningQuery;
+	ProjectBuildBase.BuildResult _LastSnapshot;
+
+	public bool IsCodeModelUpdateInProgress
+	{
+		get
+		{
+			lock (_CodeModelLock)
+				return _RunningQuery != null;
+		}
+	}
+
+	/// <summary>
+	/// The query that reads the code model of the configuration; environment is the log of the
+	/// query (null when it runs without one).
+	/// </summary>
+	protected abstract ProjectBuildBase CreateCodeModelBuilder(DeviceInfo configuration, BuildEnvironment2 environment, BuildRequest request);
+
+	/// <summary>
+	/// The target of the project tree, from what the query found.
+	/// </summary>
+	protected abstract BuildTarget2 CreateCodeModelTarget(ProjectAnalysisResult[] results);
+
+	/// <summary>
+	/// The browse settings of a file or folder that the code model names (a path as the build
+	/// tools report it, mapped back to this computer by the project's source directory mapping);
+	/// a null path gives the default (unset) settings.
+	/// </summary>
+	public BrowseSettings GetBrowseSettings(string path)
+	{
+		if (path == null)
+			return default(BrowseSettings);
+		PathSegments context = ProjectContext;
+		string localPath = context?.CurrentSourceDirMapping?.GDBSourcePathToLocalSourcePath(path, context.BuildEnv, false, false) ?? path;
+		return new BrowseSettings(localPath, localPath, false);
+	}
+
+	/// <summary>
+	/// Whether the project offers a tree command for the target (subPath: the folder under the
+	/// target's folder that the command was given on); null leaves the command to the default
+	/// handling.
+	/// </summary>
+	public virtual bool? GetCapability(ProjectTreeCommand command, BuildTarget2 target, string subPath) => null;
+
+	/// <summary>
+	/// Runs a tree command that the project offers for the target; each kind of project handles its
+	/// own, and a command that none handles is refused.
+	/// </summary>
+	public virtual void ExecuteCommand(ProjectTreeCommand command, BuildTarget2 target, string subPath)
+	{
+		throw new NotSupportedException(command + " is not supported for " + (target?.DisplayName ?? Path.GetFileName(target?.FullPath ?? ProjectFilePath ?? "")));
+	}
+
+	/// <summary>
+	/// Whether the last build is still current. Without a quick check of its own a project cannot
+	/// tell, so it is taken as outdated (and built before it is used).
+	/// </summary>
+	public virtual bool IsUpToDate(bool quickCheck, DeviceInfo configuration) => false;
+
+	/// <summary>
+	/// Fills what the IDE hands to the build and the debugger for the configuration: its names and
+	/// the file the code model's target builds; each kind of project adds its own.
+	/// </summary>
+	protected virtual void ApplyBuildInfo(DeviceInfo configuration, IDELevelProjectInfoForBuilding info)
+	{
+		info.ConfigurationNameOverride = configuration?.ImplicitConfigurationName;
+		info.ExplicitPlatformName = configuration?.ImplicitPlatformName;
+		string target = CodeModelTarget?.FullPath;
+		if (target != null)
+			info.TargetPath = target.Replace('\\', '/');
+	}
+
+	/// <summary>
+	/// Reads the code model again in the background (a query still running is cancelled). Without
+	/// clean, a query whose snapshot shows that nothing changed since the last one keeps the
+	/// model it has. The code model is read for the project's first configuration (the IDE's
+	/// configuration choice is not joined here yet).
+	/// </summary>
+	public void ReloadCodeModel(bool clean, BuildRequest request = null)
+	{
+		DeviceInfo configuration = configurationSource?.Configurations?.FirstOrDefault();
+		var info = new IDELevelProjectInfoForBuilding();
+		ApplyBuildInfo(configuration, info);
+		var context = new PathSegments(ProjectSettings, AppHost.ActionRunner?.Connections, null, PathSegments.ContextKind.Configuration, ContextFlags.Default, info, null);
+
+		ProjectBuildBase query;
+		ProjectAnalysisResult[] previous;
+		lock (_CodeModelLock)
+		{
+			_RunningQuery?.Cancel();
+			ProjectContext = context;
+			query = _RunningQuery = CreateCodeModelBuilder(configuration, null, request);
+			previous = clean ? null : AnalysisResults;
+		}
+
+		string snapshotFile = Path.Combine(context.BuildDirectory, CodeModelSnapshotFileName);
+		new System.Threading.Thread(() => RunCodeModelQuery(query, snapshotFile, previous)) { IsBackground = true, Name = "Code model query" }.Start();
+	}
+
+	const string CodeModelSnapshotFileName = "CodeModelSnapshot.txt";
+
+	void RunCodeModelQuery(ProjectBuildBase query, string snapshotFile, ProjectAnalysisResult[] previous)
+	{
+		try
+		{
+			ProjectAnalysisResult[] results;
+			ProjectBuildBase.BuildResult snapshot;
+			if (previous != null && query.IsSnapshotCurrent(previous, snapshotFile, _LastSnapshot))
+			{
+				results = previous;
+				snapshot = _LastSnapshot;
+			}
+			else
+			{
+				// The edits kept on the old model are in the build files that the query reads.
+				codeModel?.OnCodeModelReloading();
+				results = query.QueryCodeModel(snapshotFile, out snapshot);
+			}
+			if (codeModel != null)
+				results = codeModel.ProcessItems(results);
+
+			BuildTarget2 target = results == null ? null : CreateCodeModelTarget(results);
+			lock (_CodeModelLock)
+			{
+				// A query that a newer one replaced leaves the model alone.
+				if (_RunningQuery != query)
+					return;
+				AnalysisResults = results;
+				CodeModelTarget = target;
+				_LastSnapshot = snapshot;
+				_RunningQuery = null;
+			}
+		}
+		catch (OperationCanceledException)
+		{
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.Log.Error(ex, "failed to read the code model of " + ProjectFilePath);
+			lock (_CodeModelLock)
+			{
+				if (_RunningQuery == query)
+					_RunningQuery = null;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Shows the code-model editor's latest edits without a new query: the last results are
+	/// processed again and the tree's target is made anew from them.
+	/// </summary>
+	public void ReloadSources()
+	{
+		ProjectAnalysisResult[] results;
+		lock (_CodeModelLock)
+			results = AnalysisResults;
+		if (results == null)
+			return;
+		if (codeModel != null)
+			results = codeModel.ProcessItems(results);
+		BuildTarget2 target = CreateCodeModelTarget(results);
+		lock (_CodeModelLock)
+		{
+			AnalysisResults = results;
+			CodeModelTarget = target;
+		}
+	}
+
+	/// <summary>
+	/// Stops the running code-model query; the model read before stays.
+	/// </summary>
+	public void CancelCodeModelUpdate()
+	{
+		lock (_CodeModelLock)
+		{
+			_RunningQuery?.Cancel();
+			_RunningQuery = null;
+		}
+	}
 
 	/// <summary>
 	/// What a file is to the quick up-to-date check of a project: a file the compiler builds, a
@@ -68,6 +280,205 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	public interface FileClassifier
 	{
 		FileType Classify(string path);
+	}
+
+	/// <summary>
+	/// Why the code model is read again (a plain reload has none); a kind of project passes its
+	/// own subclass to have the query do more (RestoreMbedOsRequest).
+	/// </summary>
+	public class BuildRequest
+	{
+	}
+
+	/// <summary>
+	/// The canonical snapshot of what a code model was read from: settings, file contents and the
+	/// time stamps of the sources and build scripts (the classifier tells which files count) in the
+	/// given directories. Two snapshots of an unchanged project give the same text, so a saved
+	/// snapshot tells whether the model must be read again.
+	/// </summary>
+	public class SnapshotWriter
+	{
+		readonly FileClassifier _Classifier;
+		readonly List<string> _Records = new List<string>();
+
+		public SnapshotWriter(FileClassifier classifier)
+		{
+			_Classifier = classifier;
+		}
+
+		/// <summary>
+		/// Records an object by its XML form; null is recorded as such.
+		/// </summary>
+		public void AddObject(string name, object value)
+		{
+			_Records.Add("object " + name + " " + (value == null ? "null" : Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(BSPEngine.XmlTools.SaveObjectToString(value)))));
+		}
+
+		public void AddValue(string name, string value)
+		{
+			_Records.Add("value " + name + " " + (value == null ? "null" : Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value))));
+		}
+
+		/// <summary>
+		/// Records the contents of the file (a project file, whose settings the model depends on).
+		/// </summary>
+		public void AddProjectFile(string path)
+		{
+			_Records.Add("contents " + path + " " + (File.Exists(path) ? Convert.ToBase64String(File.ReadAllBytes(path)) : "missing"));
+		}
+
+		/// <summary>
+		/// Records the time stamp of one file, whatever its kind; a missing file is recorded as
+		/// missing.
+		/// </summary>
+		public void AddFile(string path)
+		{
+			_Records.Add("file " + path + " " + (File.Exists(path) ? File.GetLastWriteTimeUtc(path).Ticks.ToString() : "missing"));
+		}
+
+		/// <summary>
+		/// Records the sources and build scripts in the directory (and its subdirectories when
+		/// recursive) with their time stamps; files that the classifier calls Other are left out.
+		/// </summary>
+		public void AddDirectory(string directory, bool recursive)
+		{
+			if (!Directory.Exists(directory))
+			{
+				_Records.Add("directory " + directory + " missing");
+				return;
+			}
+
+			_Records.Add("directory " + directory);
+			foreach (string file in Directory.GetFiles(directory).OrderBy(f => f, StringComparer.InvariantCultureIgnoreCase))
+				if (_Classifier.Classify(file) != FileType.Other)
+					AddFile(file);
+			if (recursive)
+				foreach (string subdirectory in Directory.GetDirectories(directory).OrderBy(d => d, StringComparer.InvariantCultureIgnoreCase))
+					AddDirectory(subdirectory, true);
+		}
+
+		public override string ToString() => string.Join("\n", _Records);
+
+		public void Save(string snapshotFile)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(snapshotFile));
+			File.WriteAllText(snapshotFile, ToString());
+		}
+	}
+
+	/// <summary>
+	/// The quick up-to-date check of a project built by its own tools: after a build, CheckFiles
+	/// records the time stamps of the project's sources and build scripts (the classifier tells
+	/// which files count) in the build directory; IsUpToDate then tells whether none of them
+	/// changed and no new one appeared in their directories since.
+	/// </summary>
+	public class QuickCheckBase
+	{
+		const string ChecklistFileName = "UpToDateChecklist.db";
+
+		protected readonly PathSegments Context;
+
+		public QuickCheckBase(PathSegments context)
+		{
+			Context = context;
+		}
+
+		string ChecklistFile => Path.Combine(Context.BuildDirectory, ChecklistFileName);
+
+		/// <summary>
+		/// Records every file under the project directory that the classifier calls a source or a
+		/// build script, except those under the build directory, and the extra files. A record
+		/// that cannot be made completely is deleted, so that it never reports a build as up to
+		/// date.
+		/// </summary>
+		protected void CheckFiles(FileClassifier classifier, string buildDirectory, string[] extraFiles)
+		{
+			string checklistFile = ChecklistFile;
+			try
+			{
+				var checklist = new DependencyDatabaseBuilder(FenteRel.FastDependencyDatabase.DependencyRecordSource.Linker);
+				string skipped = string.IsNullOrEmpty(buildDirectory) ? null : Path.GetFullPath(buildDirectory).TrimEnd('\\', '/');
+				AddDirectory(checklist, classifier, ((ProjectContext4)Context).ProjectDirectory, skipped);
+				foreach (string file in extraFiles ?? new string[0])
+					checklist.AddFile(file, true, null);
+				Directory.CreateDirectory(Path.GetDirectoryName(checklistFile));
+				checklist.Save(checklistFile, false, true);
+			}
+			catch (Exception ex)
+			{
+				Diagnostics2.Log.Error(ex, "failed to record the files of the quick up-to-date check");
+				try
+				{
+					File.Delete(checklistFile);
+				}
+				catch
+				{
+				}
+			}
+		}
+
+		static void AddDirectory(DependencyDatabaseBuilder checklist, FileClassifier classifier, string directory, string skipped)
+		{
+			if (skipped != null && string.Equals(Path.GetFullPath(directory).TrimEnd('\\', '/'), skipped, StringComparison.InvariantCultureIgnoreCase))
+				return;
+
+			bool any = false;
+			foreach (string file in Directory.GetFiles(directory))
+			{
+				if (classifier.Classify(file) != FileType.Other)
+				{
+					checklist.AddFile(file, true, null);
+					any = true;
+				}
+			}
+			// A directory that holds sources is watched for new files too.
+			if (any)
+				checklist.AddSourceDirectory(directory);
+			foreach (string subdirectory in Directory.GetDirectories(directory))
+				AddDirectory(checklist, classifier, subdirectory, skipped);
+		}
+
+		/// <summary>
+		/// False when nothing was recorded, when a recorded file changed or vanished, or when a
+		/// watched directory holds a file that the record does not know.
+		/// </summary>
+		public bool IsUpToDate()
+		{
+			string checklistFile = ChecklistFile;
+			if (!File.Exists(checklistFile))
+				return false;
+
+			var database = new FenteRel.FastDependencyDatabase(checklistFile);
+			if (!database.IsValid)
+				return false;
+
+			var knownFiles = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
+			foreach (var record in database.AllData)
+			{
+				if (!File.Exists(record.Key) || File.GetLastWriteTime(record.Key) != record.Value)
+				{
+					Diagnostics2.Log.Info("Project is outdated due to " + record.Key);
+					return false;
+				}
+				knownFiles.Add(record.Key);
+			}
+
+			foreach (string directory in database.SourceDirectories)
+			{
+				if (!Directory.Exists(directory))
+					return false;
+				foreach (string file in Directory.GetFiles(directory))
+				{
+					if (!knownFiles.Contains(file))
+					{
+						Diagnostics2.Log.Info("Project is outdated due to new file: " + file);
+						return false;
+					}
+				}
+			}
+
+			return knownFiles.Count > 0;
+		}
 	}
 
 	/// <summary>

@@ -53,14 +53,14 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  // lookup and the path and type checks in CanShowItem.
  if (standalone)
  {
- Path2= new BrowseSettings(buildSystem.x,buildSystem.x);
+ Path2= buildSystem.ProjectLocation;
  }
  else
  {
- Path2= buildSystem.h1(item.FullPath);
+ Path2= buildSystem.GetBrowseSettings(item.FullPath);
  // When the lookup yields no path, shared default settings are used instead.
  if (Path2.Path==null)
- Path2=BrowseSettings.k;
+ Path2=default(BrowseSettings);
  }
  itemType= item.GetType();
  Style= DefaultFolderKind.a;
@@ -173,26 +173,24 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  NodeHelper helper;
  items.AddRange(project.c_6.e(this, null, out helper));
  }
- public virtual IconKind ItemKind
+ public virtual DeleteFlags GetSupportedDeleteFlags()
  {
- get
- {
- return IconKind.d;
+ return DeleteFlags.None;
  }
- }
- public virtual string Caption
- {
- get
+ public virtual string GetEditLabel()
  {
  return null;
  }
- }
- public virtual bool IsLink
- {
- get
+ public virtual bool CanRename()
  {
  return false;
  }
+ /// <summary>
+ /// Only nodes that report delete flags are deleted; the others refuse.
+ /// </summary>
+ public virtual void Delete(bool deleteFromStorage)
+ {
+ throw new System.NotSupportedException();
  }
  BuildTarget2 ITargetHolder<BuildTarget2>.Value2
  {
@@ -201,10 +199,10 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  return SourceItem;
  }
  }
- public virtual void SetProjectName(string name)
+ public virtual void Rename(string name)
  {
  }
- public virtual void OnNameChanged(string name)
+ public virtual void OnSavedAs(string name)
  {
  }
  protected class SourceItemCommands : ValueEditorNode, ICommandTarget, ICommandHandler
@@ -216,10 +214,10 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  switch (id)
  {
  case ProjectTreeCommand.CancelInitialization:
- CommandServiceRegistry.a_16_2_2_2_2();
+ Project.CancelCodeModelUpdate();
  return;
  case ProjectTreeCommand.ReloadProject:
- CommandServiceRegistry.z(true);
+ Project.ReloadCodeModel(true);
  return;
  }
  }
@@ -263,9 +261,9 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  {
  case ProjectTreeCommand.CancelInitialization:
  // The two commands are mutually exclusive: exactly one is enabled for the current mode.
- return CommandServiceRegistry.c_4.b==NodeMode.e;
+ return Project.IsCodeModelUpdateInProgress;
  case ProjectTreeCommand.ReloadProject:
- return CommandServiceRegistry.c_4.b!=NodeMode.e;
+ return !Project.IsCodeModelUpdateInProgress;
  }
  }
  if (command is ContextCommandId selection)

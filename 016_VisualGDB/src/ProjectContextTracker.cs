@@ -26,7 +26,7 @@ internal class ProjectContextTracker : IDisposable
         DateTime fileDate;
         DateTime lastSettingsReadTime;
         protected bool settingsStale;
-        ProjectBuildContext cachedContext;
+        PathSegments cachedContext;
         DateTime lastAliasUpdateTime;
         string cachedName;
         ProjectSettingsFileInfo settingsFileInfo;
@@ -65,7 +65,7 @@ internal class ProjectContextTracker : IDisposable
             return settings;
         }
 
-        public ProjectBuildContext GetBuildContext(bool computeIDEInfoIfNeeded = false)
+        public PathSegments GetBuildContext(bool computeIDEInfoIfNeeded = false)
         {
             var settings = GetSettings();
             
@@ -80,7 +80,7 @@ internal class ProjectContextTracker : IDisposable
                 ide = presets.ComputeIDELevelProjectInfo(null);
                 if (ide != null)
                 {
-                    var prev = ((IProjectBuildInfo)cachedContext)?.GetIDEInfo();
+                    var prev = ((ProjectContext4)cachedContext)?.IdeInfo;
                     // A configuration or platform change makes the cached context describe the
                     // wrong build, so it is rebuilt.
                     if (prev != null && (prev.ConfigurationNameOverride != ide.ConfigurationNameOverride || prev.ExplicitPlatformName != ide.ExplicitPlatformName))
@@ -105,15 +105,14 @@ internal class ProjectContextTracker : IDisposable
 
                 // Remembers which alias table version this context was built against.
                 lastAliasUpdateTime = AppHost.Instance.GetGDBAliasManager().Aliases.GetTimestamp();
-                cachedContext = new ProjectBuildContext(settings, null,
-                    ide ?? LaunchSettingsFactory.ComputeIDEInfo(projectInfo, true),
-                    true, null, ContextFlags.None, null);
+                cachedContext = new PathSegments(settings, null, null, PathSegments.ContextKind.Configuration, ContextFlags.None,
+                    ide ?? LaunchSettingsFactory.ComputeIDEInfo(projectInfo, true), null);
             }
             else if (ide != null)
             {
                 // The cached context is kept, but its IDE info is replaced with the fresh value.
                 Diagnostics2.Log.Info("Recomputing IDE-level info for a cached project context...");
-                ((IProjectBuildInfo)cachedContext).SetIDEInfo(ide);
+                cachedContext.SetIDEInfo(ide);
             }
 
             return cachedContext;
@@ -180,7 +179,7 @@ internal class ProjectContextTracker : IDisposable
             if (info.SettingsFile == settings?.SavedFileName && FileUtil.GetLastWriteTime(info.SettingsFile) == fileDate)
                 return settings;
 
-            ((IProjectBuildInfo)cachedContext)?.Dispose();
+            ((ProjectContext4)cachedContext)?.Dispose();
             // The build context was built from the old settings, so it is disposed and dropped
             // before the file is loaded again.
             cachedContext = null;
@@ -209,7 +208,7 @@ internal class ProjectContextTracker : IDisposable
         protected void Close()
         {
             IsClosed = true;
-            ((IProjectBuildInfo)cachedContext)?.Dispose();
+            ((ProjectContext4)cachedContext)?.Dispose();
             cachedContext = null;
         }
 
@@ -263,7 +262,7 @@ internal class ProjectContextTracker : IDisposable
                 try
                 {
                     var context = GetBuildContext(false);
-                    return DocumentPathConverter.ToDocumentPath(context.BaseDirectory, context.CreateExpansionContext());
+                    return DocumentPathConverter.ToDocumentPath(context.ProjectDirectory, context.CreateExpansionContext());
                 }
                 catch (Exception ex)
                 {
