@@ -83,7 +83,7 @@ public class RemoteFileSystemCache : IDisposable
 				{
 					Diagnostics2.Log.Error(ex, "while running a remote file system task");
 				}
-			});
+			}, TaskScheduler.Default);
 	}
 
 	/// <summary>
