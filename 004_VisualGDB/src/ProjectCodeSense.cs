@@ -2083,7 +2083,7 @@ public partial class ProjectCodeSense : IDisposable
                             int startOffset = text.GetLineOffset(invocation.InclusiveStart.Line) + invocation.InclusiveStart.CharOffset;
                             int endOffset = text.GetLineOffset(invocation.ExclusiveEnd.Line) + invocation.ExclusiveEnd.CharOffset;
                             return text.Text.Substring(startOffset, endOffset - startOffset);
-                        }, null, null, false);
+                        });
                         if (value != null)
                             return TooltipBuilder.TooltipResult.FromText(Host.FormatPreprocessedValue(value, file, position.Line, context, false));
                         break;
