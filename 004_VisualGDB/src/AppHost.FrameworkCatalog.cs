@@ -18,4 +18,14 @@ public static partial class AppHost
 	}
 
 	internal static BspManager BspManager => FrameworkCatalog;
+
+	/// <summary>
+	/// Drops the loaded catalog, so that the next use scans the installed packages and toolchains
+	/// again (after an install, an import or a rescan).
+	/// </summary>
+	internal static void Reset2()
+	{
+		lock (s_BspManagerLock)
+			s_BspManager = null;
+	}
 }

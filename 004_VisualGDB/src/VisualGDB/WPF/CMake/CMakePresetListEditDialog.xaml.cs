@@ -15,7 +15,7 @@ using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Controls.Basic;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
-using VisualGDB.GUI.Portable.AdvancedConfigurationManagerDialog;
+using static VisualGDB.GUI.Portable.AdvancedConfigurationManagerDialog;
 
 namespace VisualGDB.WPF.CMake
 {

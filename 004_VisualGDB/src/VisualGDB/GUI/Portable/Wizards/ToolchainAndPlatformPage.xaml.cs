@@ -7,6 +7,7 @@ using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.GUI.Portable.Embedded.Models;
 using ITargetListSource = VisualGDB.GUI.Portable.Embedded.Models.ITargetListSource;
+using VisualGDB.WPF.Wizards.Embedded;
 
 namespace VisualGDB.GUI.Portable.Wizards
 {
@@ -54,7 +55,7 @@ namespace VisualGDB.GUI.Portable.Wizards
             string _Filter;
 			ITargetListSource _Targets;
 			SelectableTarget _SelectedTarget;
-			SdkSelector _SDKSelector;
+			ISimpleSDKSelector _SDKSelector;
 			ToolchainSelectionController _ToolchainController;
 
 			public ControllerImpl(UserControl control) : base(control, "Toolchain")
@@ -140,7 +141,7 @@ namespace VisualGDB.GUI.Portable.Wizards
 				}
 			}
 
-			public SdkSelector SDKSelector
+			public ISimpleSDKSelector SDKSelector
 			{
 				get { return _SDKSelector; }
 				set

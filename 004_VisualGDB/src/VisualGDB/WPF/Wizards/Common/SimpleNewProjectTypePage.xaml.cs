@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Shapes;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.WPF.Wizards.Controls;
+using VisualGDB.Wizard.Common;
 
 namespace VisualGDB.WPF.Wizards.Common
 {
@@ -85,25 +86,25 @@ namespace VisualGDB.WPF.Wizards.Common
 				base.CommitPage(commitMode);
 			}
 
-			public void Export(ProjectState stateObject, string projectDir)
+			public void Export(WizardState stateObject, string projectDir)
 			{
 				if (ExistingProject)
 				{
-					stateObject.Versions = ProjectSourceKind.ExistingProject;
-					stateObject.ExistingProjectDir = ImportedProject;
+					stateObject.Kind = ProjectImportType.ImportAsSourceTree;
+					stateObject.AlternateDirectory = ImportedProject;
 					// When relocating, the project files are placed inside the imported sources;
 					// otherwise they go to the caller's directory.
 					if (RelocateImportedProject)
-						stateObject.VSProjectDirectory = stateObject.ExistingProjectDir;
+						stateObject.VSProjectDirectory = stateObject.AlternateDirectory;
 					else
 						stateObject.VSProjectDirectory = projectDir;
 				}
 				else
 				{
-					stateObject.Versions = ProjectSourceKind.NewProject;
+					stateObject.Kind = ProjectImportType.MigrateAsAdvancedWizard;
 					// VSProjectDirectory is left untouched for new projects; only the import path
 					// is cleared.
-					stateObject.ExistingProjectDir = null;
+					stateObject.AlternateDirectory = null;
 				}
 			}
 
