@@ -73,6 +73,15 @@ namespace VisualGDB.Wizard.Toolchains
 		}
 
 		/// <summary>
+		/// The toolchain's make run with the given target ("" builds the default one) in the build
+		/// directory; $(ToolchainMake) and $(BuildDir) are expanded when the command runs.
+		/// </summary>
+		public ZalmeZa.Commands.CommandLineAction GenerateMakeCommand(string target)
+		{
+			return new ZalmeZa.Commands.CommandLineAction { Command = "$(ToolchainMake)", Arguments = target, WorkingDirectory = "$(BuildDir)" };
+		}
+
+		/// <summary>
 		/// One of the toolchains that use the build machine's own gcc or clang through PATH.
 		/// </summary>
 		public bool IsDefaultToolchain()

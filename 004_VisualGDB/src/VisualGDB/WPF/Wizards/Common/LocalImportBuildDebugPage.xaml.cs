@@ -93,9 +93,9 @@ namespace VisualGDB.WPF.Wizards.Common
 				try
 				{
 					var prm = new BuildLogSink();
-					_Toolchain.Evaluate(prm, new EvaluationContext2(TransportType.None)).PopulateMacros(prm, _Toolchain.Key);
-					prm.SetAssignment("BuildDir", BuildDirectory);
-					var executor = new BuildCommandRunner(prm.ExpandMacros(BuildCommand, true));
+					_Toolchain.Evaluate(prm, new EvaluationContext2(TransportType.None)).WriteToolchainProperties(prm, _Toolchain.Key);
+					prm.SetVariableValue("BuildDir", BuildDirectory);
+					var executor = new BuildCommandRunner(BuildCommand.ExpandVariables(prm, true));
 					executor.ExecuteAsynchronously();
 				}
 				catch (Exception ex)
