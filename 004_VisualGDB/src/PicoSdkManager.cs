@@ -9,7 +9,6 @@ using System.Runtime.ConstrainedExecution;
 using VisualGDB.Backend.Packages;
 using VisualGDB.Integration.RaspberryPi.Project;
 using VisualGDB.Integration.RaspberryPi.Tools;
-using VisualGDB.Resources.Utils;
 using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 
 /// <summary>
@@ -91,9 +90,9 @@ static class PicoSdkManager
 
     public static string PicoSdksXmlPath => Path.Combine(PicoSdkBaseDirectory, "PicoSDKs.xml");
 
-    static SmartConfigurationFile<PicoSDKDatabase> GetDatabase()
+    static SerializedFileStore<PicoSDKDatabase> GetDatabase()
     {
-        return new SmartConfigurationFile<PicoSDKDatabase>(PicoSdksXmlPath);
+        return new SerializedFileStore<PicoSDKDatabase>(PicoSdksXmlPath);
     }
 
     /// <summary>
@@ -119,7 +118,7 @@ static class PicoSdkManager
             if (!embeddedOnly)
             {
                 // A missing database or checkout list is treated as no checkouts.
-                foreach (var i in GetDatabase()?.Instance?.Checkouts ?? new PicoSDKDatabase.SDKCheckout[0])
+                foreach (var i in GetDatabase()?.Data?.Checkouts ?? new PicoSDKDatabase.SDKCheckout[0])
                 {
                     try
                     {
@@ -151,8 +150,8 @@ static class PicoSdkManager
     public static void RemoveCheckouts(PicoSDKReference reference)
     {
         var database = GetDatabase();
-        database.Instance.Checkouts = database.Instance.Checkouts.Where(i => !i.Reference.Equals(reference)).ToArray();
-        database.AcceptChanges();
+        database.Data.Checkouts = database.Data.Checkouts.Where(i => !i.Reference.Equals(reference)).ToArray();
+        database.Save();
     }
 
     public static string AddCheckout(PicoSDKReference reference, string location = null)
@@ -160,16 +159,16 @@ static class PicoSdkManager
         var database = GetDatabase();
         // Distinct removes an entry only when it compares equal to an existing one, so re-adding
         // the same reference and location does not duplicate it.
-        database.Instance.Checkouts = database.Instance.Checkouts.AppendSlow(new PicoSDKDatabase.SDKCheckout
+        database.Data.Checkouts = database.Data.Checkouts.AppendSlow(new PicoSDKDatabase.SDKCheckout
         {
             Reference = reference,
             Location = location
         }).Distinct().ToArray();
 
-        database.AcceptChanges();
+        database.Save();
         // Returns the given location, or the default folder derived from the reference under the
         // database directory.
-        return location ?? Path.Combine(database.BaseDirectory, reference.DirectoryName);
+        return location ?? Path.Combine(Path.GetDirectoryName(database.FilePath), reference.DirectoryName);
     }
 
     public static SDKItem FindSdkItem(PicoSDKReference reference)
