@@ -1,6 +1,6 @@
 using System;
 
-public abstract class NotificationEventArgs : EventArgs
+public abstract partial class NotificationEventArgs : EventArgs
 {
 	protected NotificationEventArgs(){}
 

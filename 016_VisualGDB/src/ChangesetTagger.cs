@@ -1402,9 +1402,9 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				}
 			}
 
-			ObservableEventHandler<ao4, je4> changed;
+			SenderEventHandler<ao4, je4> changed;
 
-			public event ObservableEventHandler<ao4, je4> Changed
+			public event SenderEventHandler<ao4, je4> Changed
 			{
 				add
 				{

@@ -69,29 +69,29 @@ internal class CodeSenseProjectWrapper : ICodeSenseBackend, IDisposable
             // Re-points documents that were already open and belong to this project. Documents on
             // the VC++ or VisualGDB service are switched to this service. Other documents have
             // their source backend recreated if it is not this backend.
-            foreach (DocumentBase document in _Service.ServiceWrapper.OpenDocuments.GetAll())
+            foreach (DocumentBase document in _Service.ServiceWrapper.DocumentManager.Documents)
             {
-                if (!backend.OwnsFile(document.GetFile().FullPath))
+                if (!backend.OwnsFile(document.Path.FullPath))
                     continue;
 
-                if (document.GetLanguageServiceMarker() is ToolWindowMarker)
+                if (document.LanguageService is ToolWindowMarker)
                 {
-                    backend.Logger.LogMessage(string.Format("Replacing VC++ language service for {0}", document.GetFile()), LogSeverity.Info);
-                    if (document is ILanguageServiceConsumer consumer)
-                        consumer.LanguageService = _Service;
+                    backend.Logger.LogMessage(string.Format("Replacing VC++ language service for {0}", document.Path), LogSeverity.Info);
+                    if (document is IDebugSessionSink sink)
+                        sink.Extensions = _Service;
                 }
-                else if (document.GetLanguageServiceMarker() is EditorFactoryMarker)
+                else if (document.LanguageService is EditorFactoryMarker)
                 {
-                    backend.Logger.LogMessage(string.Format("Replacing VisualGDB language service for {0}", document.GetFile()), LogSeverity.Info);
-                    if (document is ILanguageServiceConsumer consumer)
-                        consumer.LanguageService = _Service;
+                    backend.Logger.LogMessage(string.Format("Replacing VisualGDB language service for {0}", document.Path), LogSeverity.Info);
+                    if (document is IDebugSessionSink sink)
+                        sink.Extensions = _Service;
                 }
                 else
                 {
-                    IDocumentHandle2 editorDocument = document.GetEditorDocument();
+                    IDocumentHandle2 editorDocument = document.Annotation;
                     if (editorDocument != null && (editorDocument.GetBackendInfo() as SourceFileInfo)?.Backend != backend)
                     {
-                        backend.Logger.LogMessage(string.Format("Recreating source backend for {0}", document.GetFile()), LogSeverity.Info);
+                        backend.Logger.LogMessage(string.Format("Recreating source backend for {0}", document.Path), LogSeverity.Info);
                         editorDocument.ResetBackend(SourceBackendResetMode.Recreate);
                     }
                 }

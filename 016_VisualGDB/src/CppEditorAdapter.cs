@@ -305,7 +305,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                             if (string.Compare(System.IO.Path.GetDirectoryName(p), directory, StringComparison.InvariantCultureIgnoreCase) == 0)
                             {
                                 MessageSink.b_2("\tFound full match: " + p + ".", LogSeverity.Info);
-                                ServiceObject.ServiceWrapper.o_2(p, SourceRange.Invalid, true, false);
+                                ServiceObject.ServiceWrapper.OpenSourceFile(p, SourceRange.Invalid, true, false);
                                 return;
                             }
                             else
@@ -314,7 +314,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     if (firstMatch != null)
                     {
                         MessageSink.b_2("No full match found. Opening a partial match: " + firstMatch + ".", LogSeverity.Info);
-                        ServiceObject.ServiceWrapper.o_2(firstMatch, SourceRange.Invalid, true, false);
+                        ServiceObject.ServiceWrapper.OpenSourceFile(firstMatch, SourceRange.Invalid, true, false);
                         return;
                     }
                     MessageSink.b_2("No match found. Looking for other similar files in " + System.IO.Path.GetDirectoryName(path) + "...", LogSeverity.Info);
@@ -325,18 +325,18 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                         MessageSink.b_2("Found " + p + ".", LogSeverity.Info);
                         if (ServiceObject.IsSupportedFileExtension(System.IO.Path.GetExtension(p)) && IsCounterpartFile(p, baseNameWithoutExtension, isHeader))
                         {
-                            ServiceObject.ServiceWrapper.o_2(p, SourceRange.Invalid, true, false);
+                            ServiceObject.ServiceWrapper.OpenSourceFile(p, SourceRange.Invalid, true, false);
                             return;
                         }
                     }
                     MessageSink.b_2("No match found. Looking for open documents with similar names...", LogSeverity.Info);
 
                     // The last fallback is any open document whose name matches the counterpart.
-                    foreach (DocumentBase document in ServiceObject.ServiceWrapper.g_2.b())
-                        if (IsCounterpartFile(document.q_2().FullPath, baseNameWithoutExtension, isHeader))
+                    foreach (DocumentBase document in ServiceObject.ServiceWrapper.DocumentManager.Documents)
+                        if (IsCounterpartFile(document.Path.FullPath, baseNameWithoutExtension, isHeader))
                         {
-                            MessageSink.b_2(string.Format("Found {0}", document.q_2()), LogSeverity.Info);
-                            ServiceObject.ServiceWrapper.o_2(document.q_2().FullPath, SourceRange.Invalid, true, false);
+                            MessageSink.b_2(string.Format("Found {0}", document.Path), LogSeverity.Info);
+                            ServiceObject.ServiceWrapper.OpenSourceFile(document.Path.FullPath, SourceRange.Invalid, true, false);
                             return;
                         }
 
@@ -356,7 +356,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     // The resolved include path is opened if the engine recognizes it or if it
                     // exists on disk; otherwise the user gets a status bar hint.
                     if (!string.IsNullOrEmpty(s) && (PathUtilities2.j(s) || File.Exists(s)))
-                        ServiceObject.ServiceWrapper.o_2(s, SourceRange.Invalid, true, false);
+                        ServiceObject.ServiceWrapper.OpenSourceFile(s, SourceRange.Invalid, true, false);
                     else
                     {
                         var sb = ServiceObject.GetService<SVsStatusbar, IVsStatusbar>();

@@ -7,8 +7,3 @@ internal delegate void DebugEngineCallback(GDBDebugEngine engine);
 /// A default on a delegate parameter applies at invocation: calling without showToUser passes true.
 /// </summary>
 public delegate void ErrorReportHandler(Exception exception, bool showToUser = true);
-
-public interface IDebugSessionSink : DocumentBase
-{
-    ILanguageServiceExtensions Extensions { set; }
-}

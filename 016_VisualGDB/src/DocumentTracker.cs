@@ -459,7 +459,7 @@ public class DocumentTracker : DocumentSourceBase, IDisposable
 		}
 	}
 
-	public class OpenDocument2 : DocumentBase, IDocumentHandle, ITextBufferAccess
+	public class OpenDocument2 : IDebugSessionSink, IDocumentHandle, ITextBufferAccess
 	{
 		readonly DocumentTracker _tracker;
 		public readonly IVsTextLines TextLines;
@@ -502,6 +502,11 @@ public class DocumentTracker : DocumentSourceBase, IDisposable
 			}
 		}
 
+		ILanguageServiceExtensions IDebugSessionSink.Extensions
+		{
+			set { LanguageService = value; }
+		}
+
 		public OpenDocument2(DocumentTracker tracker, DocumentInfo info)
 		{
 			_tracker = tracker;
@@ -515,9 +520,9 @@ public class DocumentTracker : DocumentSourceBase, IDisposable
 			return Path.ToString();
 		}
 
-		public event DocumentEventHandler<DocumentBase> Saved;
-		public event DocumentEventHandler<DocumentBase> Closed;
-		public event ObservableEventHandler<DocumentBase, FilePathEventArgs> Renamed;
+		public event SenderEventHandler<DocumentBase, EventArgs> Saved;
+		public event SenderEventHandler<DocumentBase, EventArgs> Closed;
+		public event SenderEventHandler<DocumentBase, FilePathEventArgs> Renamed;
 
 		internal void TrackWindowFrame(IVsWindowFrame frame, bool shown)
 		{

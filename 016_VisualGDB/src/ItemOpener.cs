@@ -62,7 +62,7 @@ public class ItemOpener : IDisposable
 
         OpenDocumentShell = ServiceProviderObject.GetService(typeof(SVsUIShellOpenDocument)) as IVsUIShellOpenDocument;
 
-        PackageInstance.DocumentManager.OnDocumentStateChanged += DocumentManager_OnDocumentStateChanged;
+        PackageInstance.DocumentManager.LifecycleChanged += DocumentManager_OnDocumentStateChanged;
     }
 
     void DocumentManager_OnDocumentStateChanged(object Sender, NotificationEventArgs Args)
@@ -86,7 +86,7 @@ public class ItemOpener : IDisposable
 
     public void Dispose()
     {
-        PackageInstance.DocumentManager.OnDocumentStateChanged -= DocumentManager_OnDocumentStateChanged;
+        PackageInstance.DocumentManager.LifecycleChanged -= DocumentManager_OnDocumentStateChanged;
     }
 
     public DocumentEntry[] OpenDocuments

@@ -2,7 +2,7 @@
 /// Event arguments that carry an open document; the nested subclasses add either nothing or a
 /// DocumentInfo context.
 /// </summary>
-public class NotificationEventArgs : System.EventArgs
+public partial class NotificationEventArgs : System.EventArgs
 {
 	public readonly DocumentTracker.OpenDocument2 Payload;
 

@@ -221,7 +221,7 @@ internal class ProjectContextTracker : IDisposable
     private class LoadedProjectContext : ProjectContext, IDisposable, ISmartTerminalProject
     {
         ProjectLevelSmartTerminalContext _context;
-        event ObservableEventHandler<ISmartTerminalProject, SmartTerminalProjectEvent> terminalEvent;
+        event SenderEventHandler<ISmartTerminalProject, SmartTerminalProjectEvent> terminalEvent;
 
         public LoadedProjectContext(ProjectContextTracker tracker, IVsHierarchy hierarchy) : base(tracker, hierarchy)
         {
@@ -298,7 +298,7 @@ internal class ProjectContextTracker : IDisposable
             }
         }
 
-        public event ObservableEventHandler<ISmartTerminalProject, SmartTerminalProjectEvent> TerminalProjectEvent
+        public event SenderEventHandler<ISmartTerminalProject, SmartTerminalProjectEvent> TerminalProjectEvent
         {
             add { terminalEvent += value;} remove { terminalEvent -= value; }
         }

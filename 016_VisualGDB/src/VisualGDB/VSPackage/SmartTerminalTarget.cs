@@ -68,7 +68,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 		get { return _AddIn.solutionEventSink.GetTerminalProjects(); }
 	}
 
-	public event ObservableEventHandler<ISmartTerminalTarget, SmartTerminalEvent> TerminalEvent;
+	public event SenderEventHandler<ISmartTerminalTarget, SmartTerminalEvent> TerminalEvent;
 
 	public IBuildLogParser CreateBuildLogParser(TerminalProcessRequest request, LaunchOptions options)
 	{
@@ -202,7 +202,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 			get { return 0; }
 		}
 
-		public event ObservableEventHandler<IPreferencesSource<GlobalSmartTerminalPreferences>, PreferencesChangedArgs<GlobalSmartTerminalPreferences>> PreferencesChanged;
+		public event SenderEventHandler<IPreferencesSource<GlobalSmartTerminalPreferences>, PreferencesChangedArgs<GlobalSmartTerminalPreferences>> PreferencesChanged;
 
 		/// <summary>
 		/// Marks the shared global settings as being edited; edits go directly into the returned

@@ -1,0 +1,19 @@
+using ZalmeZa.Editor.Coordinates;
+
+/// <summary>
+/// One edit of an open document's text as the IDE reports it: the text from Start to OldEnd was
+/// replaced by the text from Start to NewEnd.
+/// </summary>
+public struct TextLinesChange
+{
+	public readonly SourceCoordinates Start;
+	public readonly SourceCoordinates OldEnd;
+	public readonly SourceCoordinates NewEnd;
+
+	public TextLinesChange(SourceCoordinates start, SourceCoordinates oldEnd, SourceCoordinates newEnd)
+	{
+		Start = start;
+		OldEnd = oldEnd;
+		NewEnd = newEnd;
+	}
+}
