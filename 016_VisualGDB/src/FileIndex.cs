@@ -541,7 +541,7 @@ class EditableDocument : DocumentHandle, IDisposable
 				this.tracker = tracker;
 			}
 
-			public IInvoker Invoker => AppHost.GUIService.Invoker;
+			public UiDispatcher Invoker => AppHost.GUIService.Invoker;
 
 			public bool? AskUser(string question)
 			{

@@ -21,7 +21,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	private readonly StorageProvider _storage;
 	private readonly VisualGDBSettings _settings;
 	private bool _isGuiTesting;
-	private readonly IInvoker _uiInvoker;
+	private readonly UiDispatcher _uiInvoker;
 	private int _sessionId;
 	private readonly SessionFactory2 _sshManager;
 	private readonly ConnectionPool _connections = new ConnectionPool(SshSettingsStore.Default);
@@ -40,7 +40,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	public ServiceHost(VisualGDBPackageCommon package, Size2 size, StorageProvider storage)
 	{
 		_settings = new VisualGDBSettings(true);
-		IInvoker invoker = new PortableCrossThreadInvoker();
+		UiDispatcher invoker = new PortableCrossThreadInvoker();
 		invoker.SetLogger(Logger.EngineLog);
 		_uiInvoker = invoker;
 		_initGuard = new ReentrancyGuard();
@@ -162,7 +162,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		private set { _isGuiTesting = value; }
 	}
 
-	public IInvoker UiInvoker
+	public UiDispatcher UiDispatcher
 	{
 		get { return _uiInvoker; }
 	}

@@ -41,7 +41,7 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 		get { return AppHost.GetProductVersion(); }
 	}
 
-	public IInvoker Configuration
+	public UiDispatcher Configuration
 	{
 		get { return AppHost.Current.GetInvoker(); }
 	}
