@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using VisualGDB.LinuxKernel;
 using ZalmeZa.Commands;
+using Dravidor.GUI.Portable.Dialogs;
 
 namespace VisualGDB.WPF.Wizards.Linux.KernelRelease
 {
@@ -24,7 +25,7 @@ namespace VisualGDB.WPF.Wizards.Linux.KernelRelease
     /// <summary>
     /// Wizard page state for choosing the target machine and the GDB binary to use with it.
     /// </summary>
-    public class ControllerImpl: WPFWizardPageController
+    public class ControllerImpl: WizardPageController
     {
       private readonly FrameworkElement _Control;
       public ControllerImpl(FrameworkElement control): base(control, "Machine Selection")
@@ -40,7 +41,7 @@ namespace VisualGDB.WPF.Wizards.Linux.KernelRelease
       {
         set
         {
-          _Control.Resources.SetIfNotNull(value, null);
+          HostSettingsPersister.ApplyToResources(_Control.Resources, value, null);
           if (RemoteHostSettings.IsValid(value))
           { UsePrebuiltGDB = IsLocalGDB = false; GDBBinary = "gdb"; } //Assume gdb is in path
           else
