@@ -37,6 +37,10 @@ public class CodeOutlineTests
         public void p(string file, uint detail, out SymbolInfo symbol) => throw new NotSupportedException();
         public bool g_2(NativeEngine engine) => true;
         public byte[] n(SymbolInfo cursor, string file, bool isMainFile, int futureProofingControl, out int length) => throw new NotSupportedException();
+        public DependencyReader.ParseResults ExportResults(string path) => throw new NotSupportedException();
+        public CppSession.SourceLocation ResolveMacro(string file, int offset, string macroName) => throw new NotSupportedException();
+        public byte[] GetContent(ContentKind2 kind) => throw new NotSupportedException();
+        public bool IsComplete => true;
     }
 
     static NavigationInfo Parse(byte[] data, out ParsedGraph graph)

@@ -131,7 +131,7 @@ public class CppSession : DisposableBase {
 	}
 
 	/// <summary>
-	/// Lookup order: an exact engine hit, then the caller's hint path (tu.f), or else the
+	/// Lookup order: an exact engine hit, then the caller's hint path (tu.Context), or else the
 	/// per-dependency cache. A cached or hinted unit is trusted only if its include graph still
 	/// contains the file. Otherwise the lookup falls through to an asynchronous full search.
 	/// </summary>
@@ -152,10 +152,10 @@ public class CppSession : DisposableBase {
 			return new TranslationUnitLocator(new FileHandle(tu.e, fileId, DataExtensions.NullIfEmpty(fixedCase)), true);
 		}
 
-		if (!string.IsNullOrEmpty(tu.f)) {
-			fileId = this.engine.p(tu.f, false, out fixedCase);
+		if (!string.IsNullOrEmpty(tu.Context)) {
+			fileId = this.engine.p(tu.Context, false, out fixedCase);
 			if (fileId != 0) {
-				cachedFile = new FileHandle(tu.f, fileId, DataExtensions.NullIfEmpty(fixedCase));
+				cachedFile = new FileHandle(tu.Context, fileId, DataExtensions.NullIfEmpty(fixedCase));
 			}
 		}
 		else if (tu.b) {
@@ -363,7 +363,7 @@ public class CppSession : DisposableBase {
 		return this.engine.z();
 	}
 
-	public lc3 GetCompletions(FileHandle consumer, string file, int line, int column, int detail, string prefix, int prefixBytes, string exportSymbolName = null, string sourceContents = null) {
+	public TooltipData GetCompletions(FileHandle consumer, string file, int line, int column, int detail, string prefix, int prefixBytes, string exportSymbolName = null, string sourceContents = null) {
 		using (CppSession.ReleaseGuard<UnitHandle> cpp = Guard(this.OpenUnit(consumer))) {
 			if (cpp == null) {
 				return null;
@@ -374,8 +374,16 @@ public class CppSession : DisposableBase {
 					return null;
 				}
 
-				lc3 lc = new lc3();
+				TooltipData lc = new TooltipData();
 				lc.e = fileWithDetail.Value.h(-1, this.engine, out lc.b, out lc.a, out lc.d, out lc.g, out lc.c, out lc.f);
+				// The tooltip's text comes in the result's line buffer, as for SymbolQuery.
+				int count, tokenBytes, lineBytes;
+				fileWithDetail.Value.g_2(out count, out tokenBytes, out lineBytes);
+				if (lineBytes > 0) {
+					byte[] tokens = new byte[tokenBytes], text = new byte[lineBytes];
+					if (fileWithDetail.Value.e_2(tokens, tokenBytes, text, lineBytes) > 0)
+						lc.Lines = System.Text.Encoding.UTF8.GetString(text).TrimEnd('\0').Replace("\r", "").Split('\n');
+				}
 				return lc;
 			}
 		}

@@ -54,6 +54,40 @@ public partial class DependencyReader : IDisposable
 		return new CppSession.DependencyData(data, Math.Min(length, data.Length));
 	}
 
+	/// <summary>
+	/// What the engine parsed from a file of the unit, with the entity export of the blocks the
+	/// reader was opened for; default results when the graph is gone.
+	/// </summary>
+	public ParseResults Export(string path)
+	{
+		if (_Graph == null)
+			return default(ParseResults);
+		ParseResults results = _Graph.ExportResults(path);
+		results.EntityData = GetEntityData(path);
+		return results;
+	}
+
+	/// <summary>
+	/// Where the macro is defined as seen from the byte offset of the file (its file and the byte
+	/// offset of its #define); a default location when it is not defined there.
+	/// </summary>
+	public CppSession.SourceLocation ResolveDefinition(string file, int offset, string macroName)
+	{
+		if (_Graph == null)
+			return default(CppSession.SourceLocation);
+		return _Graph.ResolveMacro(file, offset, macroName);
+	}
+
+	public byte[] GetData(ContentKind2 kind)
+	{
+		return _Graph?.GetContent(kind);
+	}
+
+	/// <summary>
+	/// The parse ran to its end (it was not cut short by a newer edit).
+	/// </summary>
+	public bool IsComplete => _Graph != null && _Graph.IsComplete;
+
 	public void Dispose()
 	{
 		r26.a(_Graph, true);

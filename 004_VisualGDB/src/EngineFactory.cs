@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 /// <summary>
 /// Makes code-sense sessions: each CppSession gets its own instance of the native engine, which
@@ -14,6 +15,8 @@ public class EngineFactory : IDisposable
 	}
 
 	public readonly HostMode Mode;
+
+	readonly List<WeakReference<NativeEngine>> _Engines = new List<WeakReference<NativeEngine>>();
 
 	public EngineFactory(HostMode mode)
 	{
@@ -33,11 +36,42 @@ public class EngineFactory : IDisposable
 	/// </summary>
 	internal NativeEngine n(string mainContentsCacheDirectory, int sysIncludeFolderCount, string[] sysIncludeFolders, int userIncludeFolderCount, string[] userIncludeFolders, string preamble)
 	{
-		return (NativeEngine)ClangEngine.CodeSenseEngine.Create(mainContentsCacheDirectory, sysIncludeFolders ?? new string[0], userIncludeFolders ?? new string[0], preamble);
+		var engine = (NativeEngine)ClangEngine.CodeSenseEngine.Create(mainContentsCacheDirectory, sysIncludeFolders ?? new string[0], userIncludeFolders ?? new string[0], preamble);
+		lock (_Engines)
+			_Engines.Add(new WeakReference<NativeEngine>(engine));
+		return engine;
 	}
 
 	/// <summary>
-	/// The factory holds nothing of its own: each session releases the engine it was given.
+	/// Every engine made here that is still alive searches for missing headers again.
+	/// </summary>
+	public void RestartHeaderDiscovery()
+	{
+		foreach (NativeEngine engine in LiveEngines())
+			engine.RestartHeaderDiscovery();
+	}
+
+	public void AbortHeaderDiscovery()
+	{
+		foreach (NativeEngine engine in LiveEngines())
+			engine.AbortHeaderDiscovery();
+	}
+
+	List<NativeEngine> LiveEngines()
+	{
+		var result = new List<NativeEngine>();
+		lock (_Engines)
+		{
+			_Engines.RemoveAll(r => !r.TryGetTarget(out _));
+			foreach (var reference in _Engines)
+				if (reference.TryGetTarget(out NativeEngine engine))
+					result.Add(engine);
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// The factory only remembers its engines: each session releases the engine it was given.
 	/// </summary>
 	public void Dispose()
 	{

@@ -19,4 +19,9 @@ public class EntityReferences
 	/// The entity is a preprocessor macro.
 	/// </summary>
 	public bool IsMacro => Entity.Kind == SymbolKind.h;
+
+	/// <summary>
+	/// The entity's name as the engine displays it (with its scope and arguments).
+	/// </summary>
+	public string UserFriendlyName => Entity.Name;
 }

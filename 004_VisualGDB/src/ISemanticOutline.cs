@@ -28,4 +28,20 @@ public interface ISemanticOutline
 	/// parsed file); null when the file's entity data could not be read.
 	/// </summary>
 	NavigationInfo.NavigationNode Navigation { get; }
+
+	/// <summary>
+	/// What the engine reported when it parsed the file.
+	/// </summary>
+	DependencyReader.ParseResults Results { get; }
+
+	/// <summary>
+	/// The byte offset of a position of the parsed text.
+	/// </summary>
+	int ToOffset(SourceCoordinates coordinates, SnapSupport.MappingMode mode);
+
+	/// <summary>
+	/// Moves a byte offset that the engine gave for a file to the same place in the file's text as
+	/// it is now (text); offsets of other files than the parsed one stay.
+	/// </summary>
+	void AdjustOffset(string file, ref int offset, SourceText text);
 }

@@ -33,4 +33,21 @@ public interface IncludeGraphHandle
 	/// a buffer and the length of its valid part.
 	/// </summary>
 	byte[] n(SymbolInfo cursor, string file, bool isMainFile, int futureProofingControl, out int length);
+
+	/// <summary>
+	/// The skipped ranges, parsed tokens and errors of a file of the unit.
+	/// </summary>
+	DependencyReader.ParseResults ExportResults(string path);
+
+	/// <summary>
+	/// The definition of a macro as seen from a byte offset of a file.
+	/// </summary>
+	CppSession.SourceLocation ResolveMacro(string file, int offset, string macroName);
+
+	byte[] GetContent(ContentKind2 kind);
+
+	/// <summary>
+	/// The parse that made the graph ran to its end.
+	/// </summary>
+	bool IsComplete { get; }
 }

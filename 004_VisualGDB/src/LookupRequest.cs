@@ -24,9 +24,9 @@ public struct LookupRequest
 	public string e;
 
 	/// <summary>
-	/// The path of a unit the caller expects to include e, or null.
+	/// The path of a unit the caller expects to include e (the file it was opened from), or null.
 	/// </summary>
-	public string f;
+	public string Context;
 
 	/// <summary>
 	/// The last active unit; the cache is used only while it is the one the mapping was made under.
@@ -34,7 +34,7 @@ public struct LookupRequest
 	public FileHandle g;
 
 	/// <summary>
-	/// When no unit includes e, a new one is made for it (with f for the preamble check).
+	/// When no unit includes e, a new one is made for it (with Context for the preamble check).
 	/// </summary>
 	public bool h;
 
@@ -56,4 +56,13 @@ public struct LookupRequest
 	/// The file a unit must include (e).
 	/// </summary>
 	public string FilePath => e;
+
+	/// <summary>
+	/// Only units that exist are searched: none is made for a file that no unit includes (h).
+	/// </summary>
+	public bool Lightweight
+	{
+		get { return !h; }
+		set { h = !value; }
+	}
 }

@@ -98,4 +98,14 @@ public interface NativeEngine
 	/// Opens the cache of parsed files in a directory.
 	/// </summary>
 	object k1(string filesDir);
+
+	/// <summary>
+	/// Starts the engine's search for headers that no include directory holds again.
+	/// </summary>
+	void RestartHeaderDiscovery();
+
+	/// <summary>
+	/// Stops the engine's header search.
+	/// </summary>
+	void AbortHeaderDiscovery();
 }

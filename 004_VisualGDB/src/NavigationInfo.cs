@@ -41,7 +41,15 @@ public class NavigationInfo
 
     public static NavigationInfo Create(DependencyReader reader, string path, SourceText source, bool translateAll = false)
     {
-        var document = Document2.y(reader.GetEntityData(path));
+        return Create(reader.GetEntityData(path), source, translateAll);
+    }
+
+    /// <summary>
+    /// The navigation data of a file from its entity export (DependencyReader.GetEntityData).
+    /// </summary>
+    public static NavigationInfo Create(byte[] entityData, SourceText source, bool translateAll = false)
+    {
+        var document = Document2.y(entityData);
         Segment2[] segments;
         var entities = RangeTranslation.TranslateRanges(document, source, null, out segments, false, translateAll);
         return new NavigationInfo(document, entities);

@@ -1,5 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using CppProjectEngine.Interfaces;
+using Dravidor.GUI.Portable.Services;
+using ZalmeZa.Documents;
 
 /// <summary>
 /// The C/C++ code-sense host: the path rules its projects and editors share.
@@ -10,6 +16,179 @@ public class PathUtilities2
 	/// The code-sense settings the host was made with (formatting, naming).
 	/// </summary>
 	public readonly CppProjectEngine.Settings.CppLanguageServiceSettings Settings;
+
+	/// <summary>
+	/// The program that hosts the code sense (the IDE's language service, or null for a
+	/// command-line run): its editors, status bar, dispatcher and project lookups.
+	/// </summary>
+	public readonly ICppProjectServiceHost Services;
+
+	public readonly PortableGUIService GUIService;
+
+	/// <summary>
+	/// The code-sense log; each part of the engine writes through its own scope (CreateScope).
+	/// </summary>
+	public readonly EntryLogger Log;
+
+	/// <summary>
+	/// Told whenever a project gains or loses a file, so that the views over the projects' file
+	/// lists read them again.
+	/// </summary>
+	public readonly ChangeNotifier ProjectChangeNotifier = new ChangeNotifier();
+
+	public readonly ActivityMonitor ActivityTracker = new ActivityMonitor();
+
+	readonly List<EditorContext> _OpenFiles = new List<EditorContext>();
+	EngineFactory _Context;
+	long _ChangeCounter;
+
+	public PathUtilities2() : this(null, null, null, null)
+	{
+	}
+
+	public PathUtilities2(ICppProjectServiceHost host, StreamWriter globalLog, PortableGUIService guiService, CppProjectEngine.Settings.CppLanguageServiceSettings settings)
+	{
+		Services = host;
+		GUIService = guiService;
+		Log = new EntryLogger(globalLog);
+		Settings = settings ?? new CppProjectEngine.Settings.CppLanguageServiceSettings();
+	}
+
+	/// <summary>
+	/// Moves on with every edit that reaches the code sense; a parse result checked under the same
+	/// value is still current (SharedResource.UpdateIfChanged).
+	/// </summary>
+	public long ChangeCounter => Interlocked.Read(ref _ChangeCounter);
+
+	/// <summary>
+	/// The engine factory that all projects make their sessions with; created on first use when
+	/// create is set.
+	/// </summary>
+	public EngineFactory GetContext(bool create)
+	{
+		lock (_OpenFiles)
+		{
+			if (_Context == null && create)
+				_Context = new EngineFactory(Services == null ? EngineFactory.HostMode.Standalone : EngineFactory.HostMode.IDE);
+			return _Context;
+		}
+	}
+
+	/// <summary>
+	/// A lookup of the translation unit for a file shows its progress window only where there is
+	/// an IDE to show it; a command-line run waits for the result.
+	/// </summary>
+	public bool ShowLookupProgress => Services != null;
+
+	/// <summary>
+	/// The open file of the editor that the host reports first among its active source editors.
+	/// </summary>
+	public EditorContext ActiveFile
+	{
+		get
+		{
+			IDocumentHandle2 active = Services?.ActiveSourceEditors?.FirstOrDefault();
+			if (active == null)
+				return null;
+			lock (_OpenFiles)
+				return _OpenFiles.LastOrDefault(f => f.Document == active);
+		}
+	}
+
+	/// <summary>
+	/// Keeps the file among the open files until the result is disposed.
+	/// </summary>
+	public IDisposable TrackActiveFile(EditorContext file)
+	{
+		lock (_OpenFiles)
+			_OpenFiles.Add(file);
+		return new ActionDisposable(() =>
+		{
+			lock (_OpenFiles)
+				_OpenFiles.Remove(file);
+		});
+	}
+
+	/// <summary>
+	/// An editor has unsaved text for the engine: the edit counts as a change, and the text is sent
+	/// to the engine in the background.
+	/// </summary>
+	public void OnContentProviderRegistered(EditorContext file)
+	{
+		Interlocked.Increment(ref _ChangeCounter);
+		if (Services == null)
+			file.CodeSense.FlushUnsavedContents();
+		else
+			Services.Dispatcher.RunInBackground(file.CodeSense.FlushUnsavedContents, ex => ReportException(ex, "while trying to send unsaved text of " + file.FilePath));
+	}
+
+	public void OnProjectClosed(string projectPath)
+	{
+		Services?.InvalidateLanguageServiceStateForProject(projectPath);
+	}
+
+	public void RunOnMainThread(Action action)
+	{
+		if (Services == null)
+			action();
+		else
+			Services.Dispatcher.InvokeAsync(action);
+	}
+
+	public void UpdateStatusText(string text)
+	{
+		Services?.SetStatusBarText(text);
+	}
+
+	public void ReportMessage(string text, EntryLogger.EntryType type)
+	{
+		Log.WriteEntryAt(type, EntryLogger.Component.ProjectBackend, text, DateTime.Now);
+	}
+
+	public void ReportException(Exception ex, string context = null)
+	{
+		Log.WriteEntryAt(EntryLogger.EntryType.Error, EntryLogger.Component.ProjectBackend, "Exception " + (context ?? "") + ": " + ex, DateTime.Now);
+	}
+
+	/// <summary>
+	/// The lexer's preset keywords: the extra C++ keywords of the completion settings.
+	/// </summary>
+	public string[] GetLexerSettings()
+	{
+		return (Settings.CodeCompletion.ExtraSuggestedCPPKeywords ?? "").Split(';').Where(k => k.Trim() != "").Select(k => "+" + k.Trim()).ToArray();
+	}
+
+	/// <summary>
+	/// Files of the C and C++ source and header kinds, and the extra header extensions of the
+	/// symbol search settings, are parsed by the code sense.
+	/// </summary>
+	public bool IsCodeSenseableExtension(string extensionWithDot)
+	{
+		if (string.IsNullOrEmpty(extensionWithDot))
+			return false;
+		if (CodeSenseableExtensions.Contains(extensionWithDot, StringComparer.InvariantCultureIgnoreCase))
+			return true;
+		return (Settings.Other.HeaderExtensionsForSymbolSearch ?? "").Split(';').Any(e => e != "." && StringComparer.InvariantCultureIgnoreCase.Equals(e.Trim(), extensionWithDot));
+	}
+
+	static readonly string[] CodeSenseableExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".ino", ".cu", ".h", ".hpp", ".hxx", ".hh", ".inl", ".ipp", ".tcc" };
+
+	public string ResolveFullPath(DocumentPath path) => path.FullPath;
+
+	public DocumentPath MakeDocumentPath(string path) => new DocumentPath(path, null, null);
+
+	/// <summary>
+	/// The macro invocation text with its macros expanded as they are defined at the given line of
+	/// the file.
+	/// </summary>
+	public string FormatPreprocessedValue(string value, string file, int line, EditorContext context, bool expandAll)
+	{
+		using (SharedResource.ResourceHandle resource = context.AcquireParseResult(false, false))
+		{
+			var tokens = context.CodeSense.PreprocessRange(resource?.Target, file, new SourceText(value), ZalmeZa.Editor.Coordinates.SourceRange.Invalid, new ProjectCodeSense.FileLocation { file = file, line = line }, expandAll);
+			return TextJoiner.CombineTokens(tokens, false);
+		}
+	}
 
 	/// <summary>
 	/// Files of a remote (Linux) machine go by their Unix paths ("/home/user/a.c"); local files
@@ -56,6 +235,33 @@ public class PathUtilities2
 		{
 			ConfigFile = configFile;
 			Error = error;
+		}
+	}
+
+	/// <summary>
+	/// Calls its listeners each time Notify is called.
+	/// </summary>
+	public class ChangeNotifier
+	{
+		public event Action Changed;
+
+		public void Notify() => Changed?.Invoke();
+	}
+
+	/// <summary>
+	/// Which projects run a symbol search now (Active) and which ended theirs (Inactive).
+	/// </summary>
+	public class ActivityMonitor
+	{
+		readonly Dictionary<ProjectCodeSense, ActivityState> _States = new Dictionary<ProjectCodeSense, ActivityState>();
+
+		public event Action<ProjectCodeSense, ActivityState> StateChanged;
+
+		public void Report(ProjectCodeSense project, ActivityState state)
+		{
+			lock (_States)
+				_States[project] = state;
+			StateChanged?.Invoke(project, state);
 		}
 	}
 }

@@ -2011,7 +2011,7 @@ public partial class ProjectCodeSense : IDisposable
         try
         {
             DependencyReader.ParseResults results = ExportParseResults(handle, file, flags, out reader);
-            ISemanticOutline outline = new ISemanticOutline(this, file, text, results, outlineCurlyBrackets, handle, logger);
+            ISemanticOutline outline = new ParsedFileOutline(this, file, text, results, outlineCurlyBrackets, handle, logger);
             SharedResource resource = new SharedResource(this, outline, reader);
             // Ownership of reader passes to the resource; clearing the local keeps finally from
             // disposing it.
@@ -2296,7 +2296,7 @@ public partial class ProjectCodeSense : IDisposable
         {
             SourceText text = ReadSourceText(path);
             LexerExtensions.TokenInfo[] result;
-            using (SharedResource.ResourceHandle resource = context.AcquireResource(EditorContext.ReferenceMode.Shared, false))
+            using (SharedResource.ResourceHandle resource = context.AcquireParseResult(false, false))
                 result = PreprocessRange(resource.Target, path, text, range, location, false);
 
             Host.RunOnMainThread(() =>
@@ -2326,7 +2326,7 @@ public partial class ProjectCodeSense : IDisposable
         try
         {
             EditorContext activeFile = Host.ActiveFile;
-            if (activeFile?.Project != this)
+            if (activeFile?.CodeSense != this)
                 activeFile = null;
 
             string path = document.Path.FullPath;
@@ -2503,7 +2503,7 @@ public partial class ProjectCodeSense : IDisposable
         {
             try
             {
-                return Context.Project.Host.Services.Dispatcher.InvokeSync<string>(Context.Document.GetText);
+                return Context.CodeSense.Host.Services.Dispatcher.InvokeSync<string>(Context.Document.GetText);
             }
             catch
             {

@@ -23,6 +23,12 @@ public class RemoteFileSystemCache : IDisposable
 	}
 
 	public readonly IToolchainProvider2 Accessor;
+
+	/// <summary>
+	/// The remote root that the engine reads the project's files under (the accessor's name, which
+	/// ProjectCodeSense.IsInProjectDirectory compares paths with).
+	/// </summary>
+	public string ProjectStorage => Accessor.DisplayName;
 	readonly Dictionary<string, CachedDirectory> _Directories = new Dictionary<string, CachedDirectory>();
 	readonly object _TaskLock = new object();
 	Task _LastTask = Task.FromResult(0);

@@ -24,6 +24,16 @@ public class SharedResource : IDisposable
         Id = Interlocked.Increment(ref _counter);
     }
 
+    /// <summary>
+    /// Each parse result has its own version (its Id).
+    /// </summary>
+    public int Version => Id;
+
+    /// <summary>
+    /// What the engine reported for the parsed file.
+    /// </summary>
+    public DependencyReader.ParseResults Result => Owner.Results;
+
     public bool IsCurrent()
     {
         return project.IsParseResultValid(reader);

@@ -194,10 +194,10 @@ public class TranslationUnitLocator : DisposableBase
 
     private void Run()
     {
-        // When the search fails and request.h is set, a fresh unit is built with request.f instead
+        // When the search fails and request.h is set, a fresh unit is built with request.Context instead
         // of returning nothing.
         if (!FindMatchingUnit() && request.h)
-            result = session.RefreshUnit(request.e, default(FileHandle), request.f);
+            result = session.RefreshUnit(request.e, default(FileHandle), request.Context);
         lock (syncRoot)
             progress = new SearchProgress(SearchStage.Completed);
     }

@@ -91,11 +91,11 @@ namespace CppProjectEngine.SourceBars
 		/// </summary>
 		public void RequestReparse()
 		{
-			this.SourceFile.CodeSense.Host.Integration.Dispatcher.BeginInvoke(delegate()
+			this.SourceFile.CodeSense.Host.Services.Dispatcher.InvokeAsync(delegate()
 			{
 				try
 				{
-					this.SourceFile.Updater.ScheduleUpdate(UpdateKinds.Reparse);
+					this.SourceFile.Document.Update(UpdateKinds.Reparse);
 				}
 				catch (Exception s)
 				{
@@ -312,7 +312,7 @@ namespace CppProjectEngine.SourceBars
 							// this branch only logs.
 							if (oldDirs.Length != 0 || newDirs.Length != 0)
 							{
-								this.SourceFile.CodeSense.headerDiscoveryLogger?.LogMessage("Reparsing " + this.SourceFile.FilePath + " due to changes in discovered include directories: [" + string.Join(";", oldDirs) + "] => [" + string.Join(";", newDirs) + "]", Constants.Default);
+								this.SourceFile.CodeSense.headerDiscoveryLogger?.Log("Reparsing " + this.SourceFile.FilePath + " due to changes in discovered include directories: [" + string.Join(";", oldDirs) + "] => [" + string.Join(";", newDirs) + "]", Constants.Default);
 								this.RequestReparse();
 								// Recording the version stops the same parse result from
 								// requesting another reparse on the next update.
@@ -320,7 +320,7 @@ namespace CppProjectEngine.SourceBars
 							}
 							else
 							{
-								this.SourceFile.CodeSense.headerDiscoveryLogger?.LogMessage("Unexpected !SequenceEqual()", Constants.Default);
+								this.SourceFile.CodeSense.headerDiscoveryLogger?.Log("Unexpected !SequenceEqual()", Constants.Default);
 							}
 						}
 					}
@@ -410,9 +410,9 @@ namespace CppProjectEngine.SourceBars
 		{
 			if (e.ReattachToProject)
 			{
-				this.Service.Integration.Dispatcher.BeginInvoke(delegate()
+				this.Service.Services.Dispatcher.InvokeAsync(delegate()
 				{
-					this.Service.Integration.ReattachToProjectIfFound(this.SourceFile.CodeSense.ProjectPath);
+					this.Service.Services.ReattachToProjectIfFound(this.SourceFile.CodeSense.ProjectPath);
 					return;
 				}, DispatchPriority.Background);
 				return;
@@ -473,7 +473,7 @@ namespace CppProjectEngine.SourceBars
 			{
 				if (this._CachedSettingsAccessor == null)
 				{
-					this._CachedSettingsAccessor = this.Service.Integration.AccessCodeSenseSettings(this.SourceFile.CodeSense.ProjectPath);
+					this._CachedSettingsAccessor = this.Service.Services.AccessCodeSenseSettings(this.SourceFile.CodeSense.ProjectPath);
 				}
 			}
 			catch (Exception s)
@@ -521,7 +521,7 @@ namespace CppProjectEngine.SourceBars
 				ProjectCodeSense codeSense = this.SourceFile.CodeSense;
 				if (mode == HeaderDiscoveryCancelMode.RunInBackground)
 				{
-					using (IEditableCodeSenseProjectSettings editableCodeSenseProjectSettings = ProjectSettingsEditor.Open(codeSense.ProjectInfo))
+					using (IEditableCodeSenseProjectSettings editableCodeSenseProjectSettings = codeSense.ProjectInfo.Project.GetEditableProjectSettings())
 					{
 						editableCodeSenseProjectSettings.EditHeaderDiscoverySettings(delegate(HeaderDiscoverySettings s)
 						{
@@ -536,7 +536,7 @@ namespace CppProjectEngine.SourceBars
 					this.SourceFile.CodeSense.CancelHeaderDiscovery(disableForProject);
 					if (disableForProject)
 					{
-						using (IEditableCodeSenseProjectSettings editableCodeSenseProjectSettings2 = ProjectSettingsEditor.Open(codeSense.ProjectInfo))
+						using (IEditableCodeSenseProjectSettings editableCodeSenseProjectSettings2 = codeSense.ProjectInfo.Project.GetEditableProjectSettings())
 						{
 							editableCodeSenseProjectSettings2.EditHeaderDiscoverySettings(delegate(HeaderDiscoverySettings s)
 							{
@@ -577,7 +577,7 @@ namespace CppProjectEngine.SourceBars
 					g.UpdateIgnoredHeaders(true, files, true);
 					if (persistent)
 					{
-						using (IEditableCodeSenseProjectSettings editableCodeSenseProjectSettings = ProjectSettingsEditor.Open(g.ProjectInfo))
+						using (IEditableCodeSenseProjectSettings editableCodeSenseProjectSettings = g.ProjectInfo.Project.GetEditableProjectSettings())
 						{
 							editableCodeSenseProjectSettings.EditHeaderDiscoverySettings(delegate(HeaderDiscoverySettings s)
 							{
@@ -634,7 +634,7 @@ namespace CppProjectEngine.SourceBars
 					}, true);
 					if (persistent)
 					{
-						using (IEditableCodeSenseProjectSettings editableCodeSenseProjectSettings = ProjectSettingsEditor.Open(g.ProjectInfo))
+						using (IEditableCodeSenseProjectSettings editableCodeSenseProjectSettings = g.ProjectInfo.Project.GetEditableProjectSettings())
 						{
 							editableCodeSenseProjectSettings.EditHeaderDiscoverySettings(delegate(HeaderDiscoverySettings s)
 							{

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using ZalmeZa.Editor.Coordinates;
+
+public static partial class SyntaxSessions
+{
+	/// <summary>
+	/// Walks the tokens of a document forward or backward from a line of it
+	/// (EditorContext.CreateScanCursor). Lines are read and tokenized on demand; a line's lexer
+	/// state comes from the lines before it, so a comment that spans lines is seen as one.
+	/// </summary>
+	public class ScanCursor : SourceText, IDisposable
+	{
+		readonly Func<int, string> _GetLine;
+		readonly int _LineCount;
+		readonly Lexer _Lexer;
+		readonly List<Lexer2.Token[]> _Tokens = new List<Lexer2.Token[]>();
+		readonly List<string> _Lines = new List<string>();
+		Lexer2.TokenType _State = Lexer2.TokenType.Whitespace;
+
+		public readonly SourceCoordinates Position;
+
+		public ScanCursor(SourceCoordinates position, int lineCount, Func<int, string> getLine, Lexer lexer)
+		{
+			Position = position;
+			_LineCount = lineCount;
+			_GetLine = getLine;
+			_Lexer = lexer;
+		}
+
+		Lexer2.Token[] GetTokens(int line)
+		{
+			while (_Tokens.Count <= line)
+			{
+				string text = (_GetLine(_Tokens.Count) ?? "").TrimEnd('\r');
+				_Lines.Add(text);
+				_Tokens.Add(_Lexer.Tokenize(text, ref _State, false));
+			}
+			return _Tokens[line];
+		}
+
+		/// <summary>
+		/// The tokens from startOffset of the cursor's line on (forward: the token there and those
+		/// after it; backward: those that start there or before, last first), then those of the
+		/// next or previous lines, over at most maxLines lines after the first (-1: to the end of the
+		/// document). Whitespace is skipped, and comments unless includeComments is set.
+		/// </summary>
+		public IEnumerable<ScanToken> Scan(bool forward, int startOffset, int maxLines, bool includeComments)
+		{
+			int step = forward ? 1 : -1;
+			for (int line = Position.Line, passed = 0; line >= 0 && line < _LineCount && (maxLines < 0 || passed <= maxLines); line += step, passed++)
+			{
+				Lexer2.Token[] tokens = GetTokens(line);
+				for (int i = forward ? 0 : tokens.Length - 1; i >= 0 && i < tokens.Length; i += step)
+				{
+					Lexer2.Token token = tokens[i];
+					if (token.Type == Lexer2.TokenType.Whitespace || (token.Type == Lexer2.TokenType.Comment && !includeComments))
+						continue;
+					if (line == Position.Line && (forward ? token.End <= startOffset : token.Start > startOffset))
+						continue;
+					yield return new ScanToken { Line = line, Token = token };
+				}
+			}
+		}
+
+		public string GetText(ScanToken token)
+		{
+			GetTokens(token.Line);
+			return token.Token.GetText(_Lines[token.Line]);
+		}
+
+		public void Dispose()
+		{
+			_Tokens.Clear();
+			_Lines.Clear();
+		}
+	}
+}
