@@ -3,12 +3,13 @@ using System.Linq;
 using System.Threading;
 using Microsoft.VisualStudio.Language.Intellisense;
 using MeldeTia.Tools;
+using GalleRio;
 
 internal class SuggestedAction : ISuggestedAction
 {
-	ActionSetProvider provider;
+	IUniversalSmartTagAction provider;
 
-	public SuggestedAction(ActionSetProvider provider)
+	public SuggestedAction(IUniversalSmartTagAction provider)
 	{
 		this.provider = provider;
 	}
@@ -17,9 +18,9 @@ internal class SuggestedAction : ISuggestedAction
 	/// WPF menus treat a single underscore as an access-key marker, so each one is doubled to show
 	/// up literally.
 	/// </summary>
-	public string DisplayText => provider.c_2()?.Replace("_", "__");
+	public string DisplayText => provider.Text?.Replace("_", "__");
 
-	public bool HasActionSets => !provider.d_2().IsNullOrEmpty();
+	public bool HasActionSets => !provider.NestedActions.IsNullOrEmpty();
 
 	public bool HasPreview => true;
 
@@ -34,13 +35,13 @@ internal class SuggestedAction : ISuggestedAction
 
 	public System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<SuggestedActionSet>> GetActionSetsAsync(CancellationToken cancellationToken)
 	{
-		var res = provider.d_2();
+		var res = provider.NestedActions;
 		// With no child providers this returns no sets. Otherwise it returns one set, titled with
 		// the provider's own text, with each child wrapped as a nested action.
 		return System.Threading.Tasks.Task.FromResult<System.Collections.Generic.IEnumerable<SuggestedActionSet>>(
 			res.IsNullOrEmpty()
 			? new SuggestedActionSet[0]
-			: new[] { new SuggestedActionSet(res.Select(x => new SuggestedAction(x)), provider.c_2()) });
+			: new[] { new SuggestedActionSet(res.Select(x => new SuggestedAction(x)), provider.Text) });
 	}
 
 	public System.Threading.Tasks.Task<object> GetPreviewAsync(CancellationToken cancellationToken)
@@ -50,7 +51,7 @@ internal class SuggestedAction : ISuggestedAction
 
 	public void Invoke(CancellationToken cancellationToken)
 	{
-		provider.b_2();
+		provider.Invoke();
 	}
 
 	public bool TryGetTelemetryId(out Guid telemetryId)
