@@ -11,7 +11,7 @@ namespace VisualGDB
 	/// The user's global settings (the options pages of the program): one XML file in the
 	/// program's data folder, read by every action runner and written back by Save.
 	/// </summary>
-	public class VisualGDBSettings
+	public class VisualGDBSettings : CppProjectEngine.Interfaces.IReflectableSettings
 	{
 		public enum YesNoAsk
 		{
@@ -468,6 +468,16 @@ namespace VisualGDB
 			Directory.CreateDirectory(Path.GetDirectoryName(file));
 			BSPEngine.XmlTools.SaveObject(this, file);
 		}
+
+		/// <summary>
+		/// The options pages (Tools > Options) show every settings field.
+		/// </summary>
+		public bool ShouldSkipReflectingField(System.Reflection.FieldInfo fld) => false;
+
+		/// <summary>
+		/// The defaults that the options pages compare the values with.
+		/// </summary>
+		public object GetDefaultSettings() => new VisualGDBSettings();
 
 		/// <summary>
 		/// Reads a ';'-separated list of colors given by name ("Red") or in HTML form ("#FF8000");
