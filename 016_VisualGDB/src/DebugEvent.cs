@@ -83,67 +83,9 @@ internal class ProgramDestroyEvent : ProgramScopedSyncEvent, IDebugProgramDestro
 	public int GetExitCode(out uint pdwExit) { pdwExit = exitCode; return 0; }
 }
 
-internal class ThreadCreateEvent : ProgramScopedSyncEvent, IDebugThreadCreateEvent2
-{
-	public override Type EventInterface => typeof(IDebugThreadCreateEvent2);
-	/// <summary>
-	/// The event's program comes from the context, and the context also serves as the reporting
-	/// thread.
-	/// </summary>
-	public ThreadCreateEvent(DebugContext context) : base(context.f) { thread = context; }
-}
-
-internal class ThreadDestroyEvent : ProgramScopedSyncEvent, IDebugThreadDestroyEvent2
-{
-	private uint exitCode;
-	public override Type EventInterface => typeof(IDebugThreadDestroyEvent2);
-	public ThreadDestroyEvent(DebugContext context, uint exitCode) : base(context.f) { thread = context; this.exitCode = exitCode; }
-	public int GetExitCode(out uint pdwExit) { pdwExit = exitCode; return 0; }
-}
-
-internal class BreakEvent : StopScopedEvent, IDebugBreakEvent2
-{
-	public override Type EventInterface => typeof(IDebugBreakEvent2);
-	public BreakEvent(DebugContext context) : base(context.f) { thread = context; }
-}
-
-internal class StepCompleteEvent : StopScopedEvent, IDebugStepCompleteEvent2
-{
-	public override Type EventInterface => typeof(IDebugStepCompleteEvent2);
-	public StepCompleteEvent(DebugContext context) : base(context.f) { thread = context; }
-}
-
-internal class EntryPointEvent : StopScopedEvent, IDebugEntryPointEvent2
-{
-	public override Type EventInterface => typeof(IDebugEntryPointEvent2);
-	public EntryPointEvent(DebugContext context) : base(context.f) { thread = context; }
-}
-
 internal class LoadCompleteEvent: StopScopedEvent, IDebugLoadCompleteEvent2
 {
 	public override Type EventInterface => typeof(IDebugLoadCompleteEvent2);
 	public LoadCompleteEvent(IDebugProgram2 program) : base(program) { }
 }
 
-internal class BreakpointEvent : StopScopedEvent, IDebugBreakpointEvent2
-{
-	public override Type EventInterface => typeof(IDebugBreakpointEvent2);
-	public IDebugBoundBreakpoint2[] boundBreakpoints;
-	public BreakpointEvent(DebugContext context) : base(context.f) { thread = context; }
-	/// <summary>
-	/// The list must be filled in before the event is sent; the enumerator is built from it each
-	/// time it is asked for.
-	/// </summary>
-	public int EnumBreakpoints(out IEnumDebugBoundBreakpoints2 ppEnum) { ppEnum = PendingBreakpoint.CreateBoundEnumerator(boundBreakpoints); return 0; }
-}
-
-internal class BreakpointErrorEvent : ImmediateProgramEvent, IDebugBreakpointErrorEvent2
-{
-	private PendingBreakpoint breakpoint;
-	public override Type EventInterface => typeof(IDebugBreakpointErrorEvent2);
-	/// <summary>
-	/// Reported without a program, as an immediate event.
-	/// </summary>
-	public BreakpointErrorEvent(PendingBreakpoint breakpoint) : base(null) { this.breakpoint = breakpoint; }
-	public int GetErrorBreakpoint(out IDebugErrorBreakpoint2 ppErrorBP) { ppErrorBP = breakpoint; return 0; }
-}

@@ -1,0 +1,8 @@
+using System;
+using Microsoft.VisualStudio.Debugger.Interop;
+
+internal class StepCompleteEvent : StopScopedEvent, IDebugStepCompleteEvent2
+{
+	public override Type EventInterface => typeof(IDebugStepCompleteEvent2);
+	public StepCompleteEvent(DebugContext context) : base(context.f) { thread = context; }
+}
