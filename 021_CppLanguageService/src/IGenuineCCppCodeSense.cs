@@ -6,7 +6,7 @@ using Dravidor.LanguageServices.Interfaces;
 /// <summary>
 /// Setter only; the slot receives its provider but cannot hand it back.
 /// </summary>
-public interface DocumentServiceSlot : OpenDocument
+public interface DocumentServiceSlot : DocumentBase
 {
     ILanguageServiceExtensions ServiceProvider { set; }
 }
