@@ -16,13 +16,13 @@ public class OutlinePresenter : IDisposable
     SourceCoordinates _LastCoordinates = SourceCoordinates.Invalid;
 
     readonly DocumentContext _documentContext;
-    private readonly EditorHost _documentManager;
+    private readonly ICaretHost _documentManager;
     private readonly RowPresenter _rowPresenter;
 
     public readonly IWritableValueSource<SemanticOutlinePreferences> optionsStore;
 
     public readonly PersistentExpansionManager rowTable = new PersistentExpansionManager();
-    readonly RowSourceStore<OutlinePresenter, OutlineNodesEventArgs, RowItem> _RowSource = new RowSourceStore<OutlinePresenter, OutlineNodesEventArgs, RowItem>();
+    readonly RowSourceStore<OutlinePresenter, OutlineNodesEventArgs, Priority> _RowSource = new RowSourceStore<OutlinePresenter, OutlineNodesEventArgs, Priority>();
     RecursionBreaker _SuppressOutlineSelectionUpdate = new RecursionBreaker();
 
     IExpansionScope _LastPresentableOutlineContext;
@@ -31,14 +31,14 @@ public class OutlinePresenter : IDisposable
     OutlineFilter _ActiveFilter;
     IRowUpdateHost _NodesListener;
 
-    public OutlinePresenter(EditorHost documentManager, DocumentContext documentContext, RowPresenter rowPresenter, IWritableValueSource<SemanticOutlinePreferences> optionsStore)
+    public OutlinePresenter(ICaretHost documentManager, DocumentContext documentContext, RowPresenter rowPresenter, IWritableValueSource<SemanticOutlinePreferences> optionsStore)
     {
         _documentManager = documentManager;
         _documentContext = documentContext;
         _rowPresenter = rowPresenter;
         this.optionsStore = optionsStore;
 
-        _documentManager.r += OnCaretMoved;
+        _documentManager.CaretMoved += OnCaretMoved;
     }
 
     void OnCaretMoved(SourceCoordinates coords)
@@ -167,9 +167,9 @@ public class OutlinePresenter : IDisposable
         return FlattenNodes(_WrappedSemanticOutline?.TopLevelNodes.AllNodes).Select(WrapForGui).ToArray();
     }
 
-    public IRowSourceView<OutlinePresenter, OutlineNodesEventArgs, RowItem> RowSource => _RowSource;
+    public IRowSourceView<OutlinePresenter, OutlineNodesEventArgs, Priority> RowSource => _RowSource;
 
-    public void LoadOutline(IAccessOptions outline, SourceMapping mapping, int generation)
+    public void LoadOutline(IReconstructedSemanticOutline outline, SourceMapping mapping, int generation)
     {
         // While a highlight scope is active, only the first outline after the scope began is
         // loaded; later calls return until the scope is dropped or replaced, so the compared tree
@@ -185,8 +185,8 @@ public class OutlinePresenter : IDisposable
         // The previous mapping is disposed before the new one is taken, and it is also disposed in
         // Dispose.
         ActionDisposable.DisposeAndClear(ref _AdjustmentMappings);
-        _AdjustmentMappings = mapping?.a();
-        SourceDescriptor = (outline as DocumentWrapper)?.b;
+        _AdjustmentMappings = mapping?.Clone();
+        SourceDescriptor = (outline as DocumentWrapper)?.Resolver;
 
         using (NodesListener?.HoldRowUpdating())
         {
@@ -197,7 +197,7 @@ public class OutlinePresenter : IDisposable
 
             PresentableSemanticOutlineNode[] topLevelNodes;
             if (filterPass != null)
-                topLevelNodes = filterPass.f(root, null);
+                topLevelNodes = filterPass.Apply(root, null);
             else
                 topLevelNodes = root.Select(n => new PresentableSemanticOutlineNode(null, this, n, null)).ToArray();
 
@@ -215,7 +215,7 @@ public class OutlinePresenter : IDisposable
 
             // A lone top-level node is auto-expanded so the outline never opens as a single
             // collapsed row; a node whose expansion is already set is left as it is.
-            if (topLevelNodes is { Length: 1 } && !topLevelNodes[0].e_2)
+            if (topLevelNodes is { Length: 1 } && !topLevelNodes[0].IsExpanded)
                 topLevelNodes[0].SetIsExpandedFromGUIThread(true, ItemState.ExpansionMode);
 
             _RowSource.Raise(this, new OutlineNodesEventArgs(topLevelNodes));
@@ -265,7 +265,7 @@ public class OutlinePresenter : IDisposable
         // The caret is set under the guard so OnCaretMoved ignores the echo and the selection is
         // not recomputed from this call.
         using (_SuppressOutlineSelectionUpdate.EnsureNotRunningAlready())
-            _documentManager.d_2 = coords;
+            _documentManager.CaretPosition = coords;
         CaretMoved?.Invoke(this, EventArgs.Empty);
     }
 
@@ -339,7 +339,7 @@ public class OutlinePresenter : IDisposable
 
     public bool UsesCustomOrdering { get; private set; }
 
-    public ViewTheme Appearance { get; set; }
+    public Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorTheme Appearance { get; set; }
 
     public bool CollapseUnchanged
     {
@@ -358,7 +358,7 @@ public class OutlinePresenter : IDisposable
     void OnExpandStateChangedFromGUIThread()
     {
         // The active filter reaches the row presenter only while CollapseUnchanged is on.
-        _rowPresenter?.d_2(CollapseUnchanged ? _ActiveFilter : null);
+        _rowPresenter?.SetCollapseFilter(CollapseUnchanged ? _ActiveFilter : null);
     }
 
     public SourceCoordinates MapCoordinates(SourceCoordinates coords, SnapSupport.MappingMode kind = SnapSupport.MappingMode.Default)
@@ -384,7 +384,7 @@ public class OutlinePresenter : IDisposable
 
     public OutlineScope CreateScope(RootedSemanticOutlineNode n)
     {
-        return WrappedSemanticOutline.MakeScope(n, _documentContext?.j_2 ?? default(DocumentPath));
+        return WrappedSemanticOutline.MakeScope(n, _documentContext?.Path ?? default(DocumentPath));
     }
 
     public PresentableSemanticOutlineNode[] CopyNodes()

@@ -23,30 +23,30 @@ using System.Windows.Controls;
     {
         private static IEnumerable<NodePatch> EnumeratePatches(ChangeSet version, bool removed)
         {
-            foreach (var item in version.q)
+            foreach (var item in version.Changes)
             {
                 if (item is ChangeSet.LineChange lineChange)
                 {
-                    var span = lineChange.g;
+                    var span = lineChange.Lines;
                     // A removed change is placed using its old-version line numbers; otherwise the
                     // new-version numbers are used.
-                    int startLine = removed ? span.d : span.c;
-                    int endLine = removed ? span.lmd : span.a;
+                    int startLine = removed ? span.OldStart : span.NewStart;
+                    int endLine = removed ? span.OldEnd : span.NewEnd;
                     yield return new NodePatch(new SourceRange(new SourceCoordinates(startLine, 0), new SourceCoordinates(endLine, 0)), lineChange);
                 }
                 else if (item is ChangeSet.ChangeGroup group)
                 {
-                    foreach (var hunk in group.b)
+                    foreach (var hunk in group.Hunks)
                     {
                         // Hunks for which b returns true are skipped and produce no patch.
-                        if (hunk.b(out ChangeSet.ChangeInfo info))
+                        if (hunk.IsWhitespaceOnly(out ChangeSet.ChangeInfo info))
                             continue;
 
-                        var span = hunk.j;
+                        var span = hunk.Columns;
                         if (removed)
-                            yield return new NodePatch(SourceRange.MakeSingleLine(group.o, span.d, span.lmd), hunk);
+                            yield return new NodePatch(SourceRange.MakeSingleLine(group.OldLine, span.OldStart, span.OldEnd), hunk);
                         else
-                            yield return new NodePatch(SourceRange.MakeSingleLine(group.d, span.c, span.a), hunk);
+                            yield return new NodePatch(SourceRange.MakeSingleLine(group.NewLine, span.NewStart, span.NewEnd), hunk);
                     }
                 }
             }
@@ -108,23 +108,23 @@ using System.Windows.Controls;
             foreach (var patch in EnumeratePatches(version, removed))
             {
                 var p = patch;
-                var current = p.a.InclusiveStart;
+                var current = p.Range.InclusiveStart;
                 // A change crossing node boundaries is split into pieces; each piece goes to the
                 // innermost node covering its start. Example: lines 10 to 30 with a method at 15
                 // to 20 give pieces 10-15, 15-20 and 20-30.
                 do
                 {
                     var cn = lut.FindOwner(current).Node;
-                    var next = lut.ClampToNextBoundary(p.a.ExclusiveEnd);
+                    var next = lut.ClampToNextBoundary(p.Range.ExclusiveEnd);
                     var patchRange = new SourceRange(current, next);
 
-                    var tg = version.h(patchRange, removed);
+                    var tg = version.GetText(patchRange, removed);
                     if (cn == null)
-                        (patches ??= new()).Add(p.c(patchRange, tg));
+                        (patches ??= new()).Add(p.Slice(patchRange, tg));
                     else
-                        cn.AttachPatch(p.c(patchRange, tg), removed);
+                        cn.AttachPatch(p.Slice(patchRange, tg), removed);
                     current = next;
-                } while (current < p.a.ExclusiveEnd);
+                } while (current < p.Range.ExclusiveEnd);
             }
         }
 
@@ -133,13 +133,13 @@ using System.Windows.Controls;
             foreach (var n in nodes.EnsureNotNull())
             {
                 SourceRange range;
-                // The ranges are taken crosswise: the removed pass reads InnerNode and the other
-                // pass reads PreviousVersionNode. Nodes without a valid range are left out, but
-                // their children are still walked.
+                // The removed pass reads the previous version's node (old-version lines) and the
+                // other pass reads InnerNode. Nodes without a valid range are left out, but their
+                // children are still walked.
                 if (removed)
-                    range = n.InnerNode.EntireRange;
-                else
                     range = n.PreviousVersionNode?.EntireRange ?? SourceRange.Invalid;
+                else
+                    range = n.InnerNode.EntireRange;
 
                 if (range.IsValid)
                     items.Add(new(n, range));

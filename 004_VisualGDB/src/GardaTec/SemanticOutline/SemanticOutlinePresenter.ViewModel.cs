@@ -115,12 +115,12 @@ namespace GardaTec.SemanticOutline
 						else
 							result = FilterResult.Create(ProgressPhase.Start);
 						if (node.Parent?.DiffState == DiffTextKind.Normal)
-							result.Layers |= MatchReason.Text;
+							result.Layers |= MatchReason.DescendantNodesMatched;
 					}
 
 					// InnerNode must be non-null for every filtered node.
 					if ((node.InnerNode.Flags & SemanticOutlineNodeFlags.DoNotRecurse) != 0)
-						result.Layers |= MatchReason.Aggregate;
+						result.Layers |= MatchReason.NodesMatched;
 
 					return result;
 				}
@@ -140,13 +140,13 @@ namespace GardaTec.SemanticOutline
 				{
 					get
 					{
-						return _Preferences?.Value?.FilterOutUnchangedItems == true;
+						return _Preferences?.Current?.FilterOutUnchangedItems == true;
 					}
 					set
 					{
 						// Writes are ignored when no preferences are attached or the value is
 						// unchanged. Only a real change raises FilterChanged.
-						if (_Preferences == null || _Preferences.Value == null || value == _Preferences.Value.FilterOutUnchangedItems)
+						if (_Preferences == null || _Preferences.Current == null || value == _Preferences.Current.FilterOutUnchangedItems)
 							return;
 						_Preferences.Fetch().FilterOutUnchangedItems = value;
 						FilterChanged?.Invoke(this, EventArgs.Empty);

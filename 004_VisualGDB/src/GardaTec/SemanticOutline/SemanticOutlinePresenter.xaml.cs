@@ -4,13 +4,11 @@ using System.Windows.Input;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Services;
-using Dravidor.GUI.Windows;
 using GardaTec.Abstractions;
 using ZalmeZa.Parsing.SemanticOutline;
 
 namespace GardaTec.SemanticOutline
 {
-	using Model;
 
 	public partial class SemanticOutlinePresenter : IGUIServiceAwareControl
 	{

@@ -18,6 +18,12 @@ namespace ZalmeZa.Parsing.SemanticOutline
 		}
 
 		/// <summary>
+		/// The edit generation of the document that the outline was made for (0 when it is not
+		/// known).
+		/// </summary>
+		public int EditGeneration => (Outline as DocumentWrapper)?.EditGeneration ?? 0;
+
+		/// <summary>
 		/// Null for a null outline.
 		/// </summary>
 		public static WrappedSemanticOutline Wrap(IReconstructedSemanticOutline outline)

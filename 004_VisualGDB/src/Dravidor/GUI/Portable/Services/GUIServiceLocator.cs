@@ -17,5 +17,10 @@ namespace Dravidor.GUI.Portable.Services
 		}
 
 		public PortableGUIService ServiceIfKnown => _Service ?? (_Service = PortableGUIService.LocateOnce(_Owner, false));
+
+		/// <summary>
+		/// Shows the exception through the control's service, or logs it when there is none.
+		/// </summary>
+		public void ReportException(System.Exception ex) => PortableGUIService.ReportException(_Owner, ex);
 	}
 }

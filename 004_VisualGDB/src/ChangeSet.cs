@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ZalmeZa.Editor.Coordinates;
+
+/// <summary>
+/// The changes between two versions of one text, line by line. A run of lines that was inserted,
+/// removed or replaced by a different number of lines is one LineChange; a run replaced line for
+/// line gives one ChangeGroup per line pair, holding the changed characters of that line.
+/// </summary>
+public class ChangeSet
+{
+	public readonly string[] OldLines, NewLines;
+	public readonly Change[] Changes;
+
+	/// <summary>
+	/// Raised when the changes are approved or reverted (the flag is true for a revert).
+	/// </summary>
+	public event Action<Change[], bool> ChangesCompleted;
+
+	public ChangeSet(string oldText, string newText)
+	{
+		OldLines = SplitLines(oldText);
+		NewLines = SplitLines(newText);
+		Changes = ComputeChanges().ToArray();
+	}
+
+	static string[] SplitLines(string text) => (text ?? "").Replace("\r\n", "\n").Split('\n');
+
+	IEnumerable<Change> ComputeChanges()
+	{
+		int prefix = 0;
+		while (prefix < OldLines.Length && prefix < NewLines.Length && OldLines[prefix] == NewLines[prefix])
+			prefix++;
+		int suffix = 0;
+		while (suffix < OldLines.Length - prefix && suffix < NewLines.Length - prefix && OldLines[OldLines.Length - 1 - suffix] == NewLines[NewLines.Length - 1 - suffix])
+			suffix++;
+
+		int oldCount = OldLines.Length - prefix - suffix, newCount = NewLines.Length - prefix - suffix;
+		// Longest common subsequence of the lines between the common head and tail.
+		var lcs = new int[oldCount + 1, newCount + 1];
+		for (int i = oldCount - 1; i >= 0; i--)
+			for (int j = newCount - 1; j >= 0; j--)
+				lcs[i, j] = OldLines[prefix + i] == NewLines[prefix + j] ? lcs[i + 1, j + 1] + 1 : Math.Max(lcs[i + 1, j], lcs[i, j + 1]);
+
+		int oi = 0, ni = 0, runOld = 0, runNew = 0;
+		while (oi < oldCount || ni < newCount)
+		{
+			if (oi < oldCount && ni < newCount && OldLines[prefix + oi] == NewLines[prefix + ni])
+			{
+				foreach (var c in MakeRun(prefix + runOld, prefix + oi, prefix + runNew, prefix + ni))
+					yield return c;
+				oi++;
+				ni++;
+				runOld = oi;
+				runNew = ni;
+			}
+			else if (ni < newCount && (oi == oldCount || lcs[oi, ni + 1] >= lcs[oi + 1, ni]))
+				ni++;
+			else
+				oi++;
+		}
+		foreach (var c in MakeRun(prefix + runOld, prefix + oldCount, prefix + runNew, prefix + newCount))
+			yield return c;
+	}
+
+	IEnumerable<Change> MakeRun(int oldStart, int oldEnd, int newStart, int newEnd)
+	{
+		if (oldStart == oldEnd && newStart == newEnd)
+			yield break;
+
+		// Lines replaced one for one are compared character by character.
+		if (oldEnd - oldStart == newEnd - newStart)
+		{
+			for (int i = 0; i < oldEnd - oldStart; i++)
+				yield return new ChangeGroup(this, oldStart + i, newStart + i);
+		}
+		else
+			yield return new LineChange(this, new LineSpan { OldStart = oldStart, OldEnd = oldEnd, NewStart = newStart, NewEnd = newEnd });
+	}
+
+	/// <summary>
+	/// The text of the range in the old or the new version, one string per line; a single-line
+	/// range gives the characters between its ends.
+	/// </summary>
+	public string[] GetText(SourceRange range, bool oldVersion)
+	{
+		var lines = oldVersion ? OldLines : NewLines;
+		int start = Math.Max(0, range.InclusiveStart.Line);
+		if (range.InclusiveStart.Line == range.ExclusiveEnd.Line)
+		{
+			if (start >= lines.Length)
+				return new string[0];
+			var line = lines[start];
+			int from = Math.Min(line.Length, range.InclusiveStart.CharOffset), to = Math.Min(line.Length, Math.Max(from, range.ExclusiveEnd.CharOffset));
+			return new[] { line.Substring(from, to - from) };
+		}
+		int end = Math.Min(lines.Length, range.ExclusiveEnd.Line);
+		return lines.Skip(start).Take(Math.Max(0, end - start)).ToArray();
+	}
+
+	/// <summary>
+	/// Approves (revert false) or reverts the changes; the owner of the edit applies the result.
+	/// </summary>
+	public void Complete(Change[] changes, bool revert)
+	{
+		foreach (var change in changes)
+			change.State = revert ? ChangeState.Reverted : ChangeState.Approved;
+		ChangesCompleted?.Invoke(changes, revert);
+	}
+
+	public enum ChangeState
+	{
+		Pending,
+		Approved,
+		Reverted,
+	}
+
+	public abstract class Change
+	{
+		public readonly ChangeSet Owner;
+		public ChangeState State { get; internal set; }
+
+		protected Change(ChangeSet owner)
+		{
+			Owner = owner;
+		}
+	}
+
+	/// <summary>
+	/// Line numbers in both versions; each end is exclusive.
+	/// </summary>
+	public struct LineSpan
+	{
+		public int OldStart, OldEnd, NewStart, NewEnd;
+	}
+
+	/// <summary>
+	/// Whole lines removed from the old version and/or inserted in the new one.
+	/// </summary>
+	public class LineChange : Change
+	{
+		public readonly LineSpan Lines;
+
+		public LineChange(ChangeSet owner, LineSpan lines) : base(owner)
+		{
+			Lines = lines;
+		}
+	}
+
+	/// <summary>
+	/// One line of the old version replaced by one line of the new one, with its changed characters.
+	/// </summary>
+	public class ChangeGroup : Change
+	{
+		public readonly int OldLine, NewLine;
+		public readonly Hunk[] Hunks;
+
+		public ChangeGroup(ChangeSet owner, int oldLine, int newLine) : base(owner)
+		{
+			OldLine = oldLine;
+			NewLine = newLine;
+			string oldText = owner.OldLines[oldLine], newText = owner.NewLines[newLine];
+			int prefix = 0;
+			while (prefix < oldText.Length && prefix < newText.Length && oldText[prefix] == newText[prefix])
+				prefix++;
+			int suffix = 0;
+			while (suffix < oldText.Length - prefix && suffix < newText.Length - prefix && oldText[oldText.Length - 1 - suffix] == newText[newText.Length - 1 - suffix])
+				suffix++;
+			// The span's ends are columns here.
+			Hunks = new[] { new Hunk(owner, new LineSpan { OldStart = prefix, OldEnd = oldText.Length - suffix, NewStart = prefix, NewEnd = newText.Length - suffix }, oldText, newText) };
+		}
+	}
+
+	/// <summary>
+	/// Characters of one line replaced by other characters.
+	/// </summary>
+	public class Hunk : Change
+	{
+		public readonly LineSpan Columns;
+		readonly ChangeInfo _Info;
+
+		public Hunk(ChangeSet owner, LineSpan columns, string oldLine, string newLine) : base(owner)
+		{
+			Columns = columns;
+			_Info = new ChangeInfo
+			{
+				OldText = oldLine.Substring(columns.OldStart, columns.OldEnd - columns.OldStart),
+				NewText = newLine.Substring(columns.NewStart, columns.NewEnd - columns.NewStart),
+			};
+		}
+
+		/// <summary>
+		/// True when the hunk only changes white space.
+		/// </summary>
+		public bool IsWhitespaceOnly(out ChangeInfo info)
+		{
+			info = _Info;
+			return string.IsNullOrWhiteSpace(_Info.OldText) && string.IsNullOrWhiteSpace(_Info.NewText);
+		}
+	}
+
+	public struct ChangeInfo
+	{
+		public string OldText, NewText;
+	}
+}

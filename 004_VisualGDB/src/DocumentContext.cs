@@ -1,0 +1,9 @@
+using ZalmeZa.Documents;
+
+/// <summary>
+/// The document that an editor shows.
+/// </summary>
+public interface DocumentContext
+{
+	DocumentPath Path { get; }
+}

@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Parsing.SemanticOutline;
+using ZalmeZa.Tools;
+
+public class SemanticOutlineTests
+{
+    const string OldText = "int a() {\n  return 1;\n}\nint b() {\n  return 2;\n}\nint d() {\n  return 4;\n}\n";
+    const string NewText = "int a() {\n  return 10;\n}\nint c() {\n  int x = 3;\n  return x;\n}\nint d() {\n  return 4;\n}\n";
+
+    class Node : ISemanticOutlineNode
+    {
+        public Node(string name, int startLine, int endLine)
+        {
+            Name = new LocalVisitableNodeName(null, name);
+            DisplayName = name;
+            EntireRange = new SourceRange(new SourceCoordinates(startLine, 0), new SourceCoordinates(endLine, 0));
+            PrimaryLocation = new SourceCoordinates(startLine, 4);
+        }
+
+        public LocalVisitableNodeName Name { get; }
+        public string DisplayName { get; }
+        public Enum Icon => null;
+        public SemanticOutlineNodeFlags Flags => SemanticOutlineNodeFlags.CanAutoSelectFromRange;
+        public SourceRange EntireRange { get; }
+        public SourceCoordinates PrimaryLocation { get; }
+        public ISemanticOutlineNode[] ChildNodes { get; } = new ISemanticOutlineNode[0];
+    }
+
+    class Editor : ICaretHost
+    {
+        public event Action<SourceCoordinates> CaretMoved;
+        public SourceCoordinates CaretPosition { get; set; }
+        public void MoveCaret(SourceCoordinates position) => CaretMoved?.Invoke(CaretPosition = position);
+    }
+
+    class CollapsingView : RowPresenter
+    {
+        public OutlineFilter Filter;
+        public void SetCollapseFilter(OutlineFilter filter) => Filter = filter;
+    }
+
+    static DocumentWrapper Outline(params Node[] nodes) => new DocumentWrapper(nodes, null, null, null, 0);
+
+    static DocumentWrapper OldOutline() => Outline(new Node("a", 0, 3), new Node("b", 3, 6), new Node("d", 6, 9));
+
+    static DocumentWrapper NewOutline() => Outline(new Node("a", 0, 3), new Node("c", 3, 7), new Node("d", 7, 10));
+
+    [Fact]
+    public void OutlineMadeFromAnOlderTextFollowsTheCaretAndMovesIt()
+    {
+        var editor = new Editor();
+        var presenter = new OutlinePresenter(editor, null, null, new ObservableValue2<SemanticOutlinePreferences>());
+        var selections = new List<string>();
+        presenter.SelectedNodeChanged += (s, e) => selections.Add(e.CurrentValue?.Name);
+
+        // The outline is of the older text; the caret moves in the newer one.
+        presenter.LoadOutline(OldOutline(), new SourceMapping(new ChangeSet(OldText, NewText)), 1);
+        editor.MoveCaret(new SourceCoordinates(8, 2));
+        Assert.Equal("d", presenter.SelectedNode.Name);
+
+        // Lines that replaced older ones go to the start of what they replaced.
+        editor.MoveCaret(new SourceCoordinates(5, 0));
+        Assert.Equal("b", presenter.SelectedNode.Name);
+        Assert.Equal(new[] { "d", "b" }, selections);
+
+        // Going to a node moves the caret to it in the newer text, and the selection stays.
+        presenter.Nodes.Single(n => n.Name == "d").GoToLocation();
+        Assert.Equal(new SourceCoordinates(7, 4), editor.CaretPosition);
+        Assert.Equal(new[] { "d", "b" }, selections);
+    }
+
+    [Fact]
+    public void ComparedOutlinePlacesEachChangeOnItsNodeAndCollapsesTheUnchangedOnes()
+    {
+        var view = new CollapsingView();
+        var presenter = new OutlinePresenter(new Editor(), null, view, new ObservableValue2<SemanticOutlinePreferences>());
+        presenter.LoadOutline(OldOutline(), null, 1);
+
+        var changes = new ChangeSet(OldText, NewText);
+        var completed = new List<Tuple<ChangeSet.Change[], bool>>();
+        changes.ChangesCompleted += (c, revert) => completed.Add(Tuple.Create(c, revert));
+        using (presenter.BeginScope(changes, null))
+        {
+            presenter.LoadOutline(NewOutline(), null, 2);
+            var nodes = presenter.Nodes;
+
+            // a changed in place, c is new, d is as it was; b's lines are outside every node now.
+            Assert.Equal(new[] { "a", "c", "d", "(uncaterogized edits)" }, nodes.Select(n => n.Name).ToArray());
+            Assert.Equal(new[] { DiffTextKind.Normal, DiffTextKind.New, DiffTextKind.Normal }, nodes.Take(3).Select(n => n.DiffState).ToArray());
+            Assert.Equal(new[] { true, true, false, true }, nodes.Select(n => n.HasChanges).ToArray());
+            Assert.True(presenter.UsesCustomOrdering);
+
+            // Collapsing unchanged items hands the view the range of d only.
+            presenter.CollapseUnchanged = true;
+            Assert.Equal(new[] { new SourceRange(new SourceCoordinates(7, 0), new SourceCoordinates(10, 0)) }, view.Filter.GetCollapsedRanges());
+
+            // Reverting c's changes hands them to the change set and clears them from the node.
+            nodes[1].CompleteChanges(true);
+            Assert.False(nodes[1].HasChanges);
+            var reverted = Assert.Single(completed);
+            Assert.True(reverted.Item2);
+            var lines = Assert.IsType<ChangeSet.LineChange>(Assert.Single(reverted.Item1)).Lines;
+            Assert.Equal(new[] { 3, 5, 3, 6 }, new[] { lines.OldStart, lines.OldEnd, lines.NewStart, lines.NewEnd });
+            Assert.Equal(ChangeSet.ChangeState.Reverted, reverted.Item1[0].State);
+        }
+
+        // Ending the comparison drops the highlights.
+        Assert.All(presenter.Nodes, n => Assert.False(n.HasChanges));
+    }
+}
