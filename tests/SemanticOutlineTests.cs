@@ -58,7 +58,7 @@ public class SemanticOutlineTests
         presenter.SelectedNodeChanged += (s, e) => selections.Add(e.CurrentValue?.Name);
 
         // The outline is of the older text; the caret moves in the newer one.
-        presenter.LoadOutline(OldOutline(), new SourceMapping(new ChangeSet(OldText, NewText)), 1);
+        presenter.LoadOutline(OldOutline(), new VersionMapping(new ChangeSet(OldText, NewText)), 1);
         editor.MoveCaret(new SourceCoordinates(8, 2));
         Assert.Equal("d", presenter.SelectedNode.Name);
 

@@ -12,9 +12,9 @@ public class OutlineFilter
 	public readonly PresentableSemanticOutlineNode[] Nodes;
 	public readonly ChangeSet Changes;
 	public readonly int Generation;
-	readonly SourceMapping _Mapping;
+	readonly VersionMapping _Mapping;
 
-	public OutlineFilter(PresentableSemanticOutlineNode[] nodes, ChangeSet changes, SourceMapping mapping, int generation)
+	public OutlineFilter(PresentableSemanticOutlineNode[] nodes, ChangeSet changes, VersionMapping mapping, int generation)
 	{
 		Nodes = nodes;
 		Changes = changes;

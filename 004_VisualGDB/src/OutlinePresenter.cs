@@ -11,7 +11,7 @@ using ZalmeZa.Tools;
 public class OutlinePresenter : IDisposable
 {
     WrappedSemanticOutline _WrappedSemanticOutline;
-    SourceMapping _AdjustmentMappings;
+    VersionMapping _AdjustmentMappings;
 
     SourceCoordinates _LastCoordinates = SourceCoordinates.Invalid;
 
@@ -169,7 +169,7 @@ public class OutlinePresenter : IDisposable
 
     public IRowSourceView<OutlinePresenter, OutlineNodesEventArgs, Priority> RowSource => _RowSource;
 
-    public void LoadOutline(IReconstructedSemanticOutline outline, SourceMapping mapping, int generation)
+    public void LoadOutline(IReconstructedSemanticOutline outline, VersionMapping mapping, int generation)
     {
         // While a highlight scope is active, only the first outline after the scope began is
         // loaded; later calls return until the scope is dropped or replaced, so the compared tree

@@ -6,11 +6,11 @@ using ZalmeZa.Editor.Coordinates;
 /// or back with TranslateOldCoordinates. A line inside changed lines goes to the start of the
 /// lines that replaced it (Exact refuses it); a line replaced by one line keeps its column.
 /// </summary>
-public class SourceMapping : CoordinateConverter, IDisposable
+public class VersionMapping : CoordinateConverter, IDisposable
 {
 	ChangeSet _Changes;
 
-	public SourceMapping(ChangeSet changes)
+	public VersionMapping(ChangeSet changes)
 	{
 		_Changes = changes;
 	}
@@ -18,7 +18,7 @@ public class SourceMapping : CoordinateConverter, IDisposable
 	/// <summary>
 	/// A mapping of its own over the same changes, for a holder that disposes it.
 	/// </summary>
-	public SourceMapping Clone() => new SourceMapping(_Changes);
+	public VersionMapping Clone() => new VersionMapping(_Changes);
 
 	public bool TryConvertCoordinate(ref SourceCoordinates coordinates, bool combineToSameLine, SnapSupport.MappingMode mode)
 	{
