@@ -13,8 +13,9 @@ public class SemanticOutlineTests
 
     class Node : ISemanticOutlineNode
     {
-        public Node(string name, int startLine, int endLine)
+        public Node(string name, int startLine, int endLine, params ISemanticOutlineNode[] children)
         {
+            ChildNodes = children;
             Name = new LocalVisitableNodeName(null, name);
             DisplayName = name;
             EntireRange = new SourceRange(new SourceCoordinates(startLine, 0), new SourceCoordinates(endLine, 0));
@@ -27,7 +28,7 @@ public class SemanticOutlineTests
         public SemanticOutlineNodeFlags Flags => SemanticOutlineNodeFlags.CanAutoSelectFromRange;
         public SourceRange EntireRange { get; }
         public SourceCoordinates PrimaryLocation { get; }
-        public ISemanticOutlineNode[] ChildNodes { get; } = new ISemanticOutlineNode[0];
+        public ISemanticOutlineNode[] ChildNodes { get; }
     }
 
     class Editor : ICaretHost
@@ -110,5 +111,55 @@ public class SemanticOutlineTests
 
         // Ending the comparison drops the highlights.
         Assert.All(presenter.Nodes, n => Assert.False(n.HasChanges));
+    }
+    static string Lines(int count, string prefix) => string.Concat(Enumerable.Range(0, count).Select(i => prefix + i + "\n"));
+
+    [Fact]
+    public void ChangeAcrossNodesIsSplitAtTheirBoundaries()
+    {
+        // Lines 2..9 of a 14-line class are replaced by 9 lines; the method at 4..7 lies inside
+        // the change and the one at 11..12 after it (12..13 in the new text).
+        string oldText = Lines(14, "line ");
+        string newText = Lines(2, "line ") + Lines(9, "new ") + string.Concat(Enumerable.Range(10, 4).Select(i => "line " + i + "\n"));
+        var presenter = new OutlinePresenter(new Editor(), null, null, new ObservableValue2<SemanticOutlinePreferences>());
+        presenter.LoadOutline(Outline(new Node("C", 0, 14, new Node("m", 4, 7), new Node("m2", 11, 13))), null, 1);
+
+        using (presenter.BeginScope(new ChangeSet(oldText, newText), null))
+        {
+            presenter.LoadOutline(Outline(new Node("C", 0, 15, new Node("m", 4, 7), new Node("m2", 12, 14))), null, 2);
+            var c = presenter.Nodes.Single();
+            // The piece before the method and the one after it stay on the class; the method gets
+            // its own; nothing is left outside the nodes.
+            Assert.Equal(new[] { "m", "m2" }, c.ChildNodes.Select(n => n.Name).ToArray());
+            Assert.Equal(new[] { true, true, false }, new[] { c, c.ChildNodes[0], c.ChildNodes[1] }.Select(n => n.HasChanges).ToArray());
+        }
+    }
+
+    [Fact]
+    public void CaretBetweenMembersPointsAtTheNeighbouringMember()
+    {
+        var presenter = new OutlinePresenter(new Editor(), null, null, new ObservableValue2<SemanticOutlinePreferences>());
+        presenter.LoadOutline(Outline(new Node("C", 0, 10, new Node("m1", 2, 4), new Node("m2", 6, 8))), null, 1);
+        var c = presenter.Nodes.Single();
+
+        // Inside a member: that member, with no neighbour.
+        var inside = SelectionResolver.ResolveSelection(new SourceCoordinates(3, 2), null, presenter.Nodes);
+        Assert.Equal("m1", inside.PrimaryNode.Name);
+        Assert.Null(inside.SecondaryNode);
+
+        // Between two members: the class, pointing at the top of the next member.
+        var between = SelectionResolver.ResolveSelection(new SourceCoordinates(5, 0), null, presenter.Nodes);
+        Assert.Same(c, between.PrimaryNode);
+        Assert.Equal("m2", between.SecondaryNode.Name);
+        Assert.Equal(SemanticTreeNodeHighlight.Top, between.Highlight);
+        var info = between.BuildSelectionInfo();
+        Assert.Null(info.Target);
+        Assert.Equal("m2", info.Anchor.Name);
+
+        // After the last member: the bottom of that member.
+        var after = SelectionResolver.ResolveSelection(new SourceCoordinates(9, 0), c, presenter.Nodes);
+        Assert.Same(c, after.PrimaryNode);
+        Assert.Equal("m2", after.SecondaryNode.Name);
+        Assert.Equal(SemanticTreeNodeHighlight.Bottom, after.Highlight);
     }
 }
