@@ -7,7 +7,7 @@ using System.Linq;
 /// their changes to. Changes made inside a SuspendRefresh scope are applied once the outermost
 /// scope ends.
 /// </summary>
-public class NodeStore<TCommonBase> : IWatchSession2 where TCommonBase : class, ITreeItem
+public class NodeStore<TCommonBase> : IWatchSession2, ITreeStore where TCommonBase : class, ITreeItem
 {
 	readonly NodeChildrenList<TCommonBase> _nodes;
 	TCommonBase[] _selectedNodes = new TCommonBase[0];
@@ -90,7 +90,15 @@ public class NodeStore<TCommonBase> : IWatchSession2 where TCommonBase : class, 
 
 		_refreshPending = false;
 		ApplyFilters();
+		Refreshed?.Invoke(this, EventArgs.Empty);
 	}
+
+	/// <summary>
+	/// Raised after each refresh, for the view that shows the nodes as rows.
+	/// </summary>
+	public event EventHandler Refreshed;
+
+	IEnumerable<ITreeItem> ITreeStore.RootItems => _nodes;
 
 	/// <summary>
 	/// Brings the nodes' depths up to date; derived stores apply their filters after calling it.
