@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
+using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Parsing.SemanticOutline;
 using ZalmeZa.Tools;
 
@@ -128,11 +129,14 @@ public class PresentableSemanticOutlineNode : TreeNodeBase3<PresentableSemanticO
 	}
 
 	/// <summary>
-	/// Moves the editor's caret to the node.
+	/// Moves the editor's caret to the node; a node that stands for no text (the changes outside
+	/// any node) has no place to go to.
 	/// </summary>
 	public void GoToLocation()
 	{
-		_Owner?.SetCaret(_Owner.MapCoordinates(InnerNode.PrimaryLocation, SnapSupport.MappingMode.TranslateOldCoordinates));
+		var location = _Owner?.MapCoordinates(InnerNode.PrimaryLocation, SnapSupport.MappingMode.TranslateOldCoordinates) ?? SourceCoordinates.Invalid;
+		if (location.IsValid)
+			_Owner.SetCaret(location);
 	}
 
 	/// <summary>
