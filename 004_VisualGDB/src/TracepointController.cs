@@ -370,7 +370,7 @@ public class TracepointController : ObservableBase, IObservableTracingController
 
 									// A node without physical children is bound as a single
 									// physical tracepoint.
-									TracepointNode[] physicalNodes = node.l ?? new[] { node };
+									TracepointNode[] physicalNodes = node.Children ?? new[] { node };
 									using (var scope = entry.BeginResolve(tp, physicalNodes.Length))
 									{
 										foreach (var physicalNode in physicalNodes)
@@ -977,7 +977,7 @@ public class TracepointController : ObservableBase, IObservableTracingController
 
 		public SourceLine Kind => new SourceLine(_CachedInfo.FileName, _CachedInfo.Line);
 
-		public TracepointNode[] l => null;
+		public TracepointNode[] Children => null;
 
 		public IModule n => null;
 

@@ -241,10 +241,10 @@ public class CppBuildErrorTracker : ErrorSourceBase
 			TelemetryReporter2.Report(TelemetryReporter2.TelemetryEvent.ChangeReviewPerOperationEnabled);
 	}
 
-	public ErrorAction[] GetActionableErrors(ScanOptions configuration,
+	public IOutlineNode[] GetActionableErrors(ScanOptions configuration,
 	    DocumentPath path)
 	{
-		List<ErrorAction> rs = new List<ErrorAction>();
+		List<IOutlineNode> rs = new List<IOutlineNode>();
 		// Build errors are skipped when configuration.a is set, and only the background scan is
 		// considered.
 		if (!configuration.a)
@@ -281,7 +281,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 	/// <summary>
 	/// Converts the errors reported by VisualGDB's build subsystem to AI issues
 	/// </summary>
-	public ErrorAction GetBuildErrors()
+	public IOutlineNode GetBuildErrors()
 	{
 		// Reads the field once so that a build finishing during this call cannot swap the log
 		// halfway through.
@@ -338,14 +338,14 @@ public class CppBuildErrorTracker : ErrorSourceBase
 		}
 	}
 
-	private class BackgroundScanAction : ErrorAction
+	private class BackgroundScanAction : IOutlineNode
 	{
 		private CppBuildErrorTracker owner;
 
 		public BackgroundScanAction(CppBuildErrorTracker owner) => this.owner = owner;
-		public string Description => "background scan";
-		public override string ToString() => Description;
-		public ActionableReference[] References
+		public string Text => "background scan";
+		public override string ToString() => Text;
+		public ActionableReference[] ActionableReferences
 		{
 			get
 			{
@@ -368,7 +368,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 				return msgs.ToArray();
 			}
 		}
-		public bool IsRecoverable => false;
+		public bool IsSelectable => false;
 
 		public static ActionableReference[] CollectReferences(SourceFileInfo p)
 		{
