@@ -2226,34 +2226,34 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial class SolutionExplorerPropertyWrapper : sg1
     {
-        [System.ComponentModel.Category("Sorting/Grouping"), CategoryAttribute("Group Sources By Types", "If enabled, sources inside CMake targets will be grouped into virtual filters like 'Source Files' and 'Header Files' according to extensions.")]
+        [System.ComponentModel.Category("Sorting/Grouping"), FormattingException("Group Sources By Types", "If enabled, sources inside CMake targets will be grouped into virtual filters like 'Source Files' and 'Header Files' according to extensions.")]
         public bool GroupSourcesByTypes { get => _Settings.GroupSourcesByTypes; set => _Settings.GroupSourcesByTypes = value; }
 
-        [System.ComponentModel.Category("Sorting/Grouping"), CategoryAttribute("Group Sources By Paths", "If enabled, sources from multiple directories will be grouped according to their directories.")]
+        [System.ComponentModel.Category("Sorting/Grouping"), FormattingException("Group Sources By Paths", "If enabled, sources from multiple directories will be grouped according to their directories.")]
         public bool GroupSourcesByPaths { get => _Settings.GroupSourcesByPaths; set => _Settings.GroupSourcesByPaths = value; }
 
-        [System.ComponentModel.Category("Sorting/Grouping"), CategoryAttribute("Group Targets By Paths", "If enabled, targets from multiple directories will be grouped according to their directories.")]
+        [System.ComponentModel.Category("Sorting/Grouping"), FormattingException("Group Targets By Paths", "If enabled, targets from multiple directories will be grouped according to their directories.")]
         public bool GroupTargetsByPaths { get => _Settings.GroupTargetsByPaths; set => _Settings.GroupTargetsByPaths = value; }
 
-        [System.ComponentModel.Category("Sorting/Grouping"), CategoryAttribute("Sort Targets By Name", "If enabled, targets will be shown in the alphabetic order (regardless of the order reported by CMake)")]
+        [System.ComponentModel.Category("Sorting/Grouping"), FormattingException("Sort Targets By Name", "If enabled, targets will be shown in the alphabetic order (regardless of the order reported by CMake)")]
         public bool SortTargetsByNames { get => _Settings.SortTargetsByName; set => _Settings.SortTargetsByName = value; }
 
-        [System.ComponentModel.Category("Sorting/Grouping"), CategoryAttribute("Sort Sources By Name", "If enabled, sources will be shown in the alphabetic order (regardless of the order reported by CMake)")]
+        [System.ComponentModel.Category("Sorting/Grouping"), FormattingException("Sort Sources By Name", "If enabled, sources will be shown in the alphabetic order (regardless of the order reported by CMake)")]
         public bool SortSourcesByNames { get => _Settings.SortSourcesByName; set => _Settings.SortSourcesByName = value; }
 
-        [System.ComponentModel.Category("Sorting/Grouping"), CategoryAttribute("Combine Trivial Folder Nodes", "If enabled, nested folder nodes with only 1 child will be automatically combined (e.g. 2x '..' into '../..').")]
+        [System.ComponentModel.Category("Sorting/Grouping"), FormattingException("Combine Trivial Folder Nodes", "If enabled, nested folder nodes with only 1 child will be automatically combined (e.g. 2x '..' into '../..').")]
         public bool FoldSingleItemPathLevels { get => _Settings.FoldSingleItemPathLevels; set => _Settings.FoldSingleItemPathLevels = value; }
 
-        [System.ComponentModel.Category("Up-to-date Checks"), CategoryAttribute("Reload Project Automatically", "Automatically reload the project if CMake reports it as outdated.")]
+        [System.ComponentModel.Category("Up-to-date Checks"), FormattingException("Reload Project Automatically", "Automatically reload the project if CMake reports it as outdated.")]
         public bool AutoRefreshProject { get => _Settings.AutoRefreshProject; set => _Settings.AutoRefreshProject = value; }
 
-        [System.ComponentModel.Category("Up-to-date Checks"), CategoryAttribute("Always Consider Outdated", "Bypasses the quick up-to-date check and always considers the project outdated.")]
+        [System.ComponentModel.Category("Up-to-date Checks"), FormattingException("Always Consider Outdated", "Bypasses the quick up-to-date check and always considers the project outdated.")]
         public bool AlwaysConsiderOutdated { get => _Settings.AlwaysConsiderOutdated; set => _Settings.AlwaysConsiderOutdated = value; }
 
-        [System.ComponentModel.Category("Usability"), CategoryAttribute("Hide Redundant Targets", "This option allows hiding CMake targets that are reported multiple types within different projects (this normally happens when one CMake-level project references another one)")]
+        [System.ComponentModel.Category("Usability"), FormattingException("Hide Redundant Targets", "This option allows hiding CMake targets that are reported multiple types within different projects (this normally happens when one CMake-level project references another one)")]
         public CMakeBuildSubsystemSettings.RedundantTargetHideMode RedundantTargetMode { get => _Settings.RedundantTargetMode; set => _Settings.RedundantTargetMode = value; }
 
-        [System.ComponentModel.Category("Usability"), CategoryAttribute("Build all Targets in a Target's subdirectory", "If enabled, selecting 'Build Target' on a target in Solution Explorer will build all targets in that directory.")]
+        [System.ComponentModel.Category("Usability"), FormattingException("Build all Targets in a Target's subdirectory", "If enabled, selecting 'Build Target' on a target in Solution Explorer will build all targets in that directory.")]
         public bool BuildAllTargetsInSubdir { get => _Settings.BuildAllTargetsInSubdir; set => _Settings.BuildAllTargetsInSubdir = value; }
 
 

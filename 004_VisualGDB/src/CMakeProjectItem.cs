@@ -158,7 +158,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 		public StartupTarget StartupTarget
 			=> _Item.s1.z4;
 
-		[Category("Code Model API", null)]
+		[FormattingException("Code Model API", null)]
 		public VisualGDBSettings.CMakeAPIType UsedAPI
 			=> _Item.ApiType;
 

@@ -405,17 +405,17 @@ internal partial class CMakeTargetNode : ProjectItemBase, jn1, ISelectable, ISel
 			return new CustomDisposable(EndCommit);
 		}
 
-		[CategoryAttribute("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
+		[FormattingException("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
 		public string DebuggedApplication => _Target.n1.c;
 
-		[CategoryAttribute("Command Line Arguments", "Specifies the arguments to the target. They will be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
+		[FormattingException("Command Line Arguments", "Specifies the arguments to the target. They will be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
 		public string DebugArguments
 		{
 			get => _Settings.Arguments;
 			set => _Settings.Arguments = value;
 		}
 
-		[CategoryAttribute("Working Directory", "Specifies the working directory when launching the target. Will be subsitituted to $(SelectedCMakeTargetLaunchDir) when this target is debugged. Empty value defaults to the directory where the target is located.")]
+		[FormattingException("Working Directory", "Specifies the working directory when launching the target. Will be subsitituted to $(SelectedCMakeTargetLaunchDir) when this target is debugged. Empty value defaults to the directory where the target is located.")]
 		public string WorkingDirectory
 		{
 			get => _Settings.WorkingDirectory;
@@ -452,14 +452,14 @@ internal partial class CMakeTargetNode : ProjectItemBase, jn1, ISelectable, ISel
 			return new CustomDisposable(EndCommit);
 		}
 
-		[CategoryAttribute("Header File Search Mode", "Allows VisualGDB to automatically discover header files in specified directories.")]
+		[FormattingException("Header File Search Mode", "Allows VisualGDB to automatically discover header files in specified directories.")]
 		public CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode HeaderDiscoveryMode
 		{
 			get => _Settings.HeaderDiscoveryMode;
 			set => _Settings.HeaderDiscoveryMode = value;
 		}
 
-		[CategoryAttribute("Header Directories for Solution Explorer", "Specifies header directories separated by ';' (absolute or relative to the target directory) where VisualGDB will search for header files. Leave empty to use the target directory.")]
+		[FormattingException("Header Directories for Solution Explorer", "Specifies header directories separated by ';' (absolute or relative to the target directory) where VisualGDB will search for header files. Leave empty to use the target directory.")]
 		public string HeaderDirectories
 		{
 			// A null directory list is shown as an empty string; setting empty or null gives an
@@ -504,7 +504,7 @@ internal partial class CMakeTargetNode : ProjectItemBase, jn1, ISelectable, ISel
 			return new CustomDisposable(EndCommit);
 		}
 
-		[CategoryAttribute("Alternate Name for Building", "Specifies the name that will be passed to Make/Ninja when building this target via context menu in Solution Explorer.")]
+		[FormattingException("Alternate Name for Building", "Specifies the name that will be passed to Make/Ninja when building this target via context menu in Solution Explorer.")]
 		public string HeaderDirectories
 		{
 			get => _Settings.AlternateNameForBuilding;
@@ -541,10 +541,10 @@ internal partial class CMakeTargetNode : ProjectItemBase, jn1, ISelectable, ISel
 			return new CustomDisposable(EndCommit);
 		}
 
-		[CategoryAttribute("Build Path", "Specifies the path to the target on the build machine.")]
+		[FormattingException("Build Path", "Specifies the path to the target on the build machine.")]
 		public string BuildPath => _Target.n1.c;
 
-		[CategoryAttribute("Deployment Path", "Specifies the path where the target will be deployed.")]
+		[FormattingException("Deployment Path", "Specifies the path where the target will be deployed.")]
 		public string DeploymentPath
 		{
 			// A null path is shown as the default deploy pattern but is not written back unless
@@ -553,21 +553,21 @@ internal partial class CMakeTargetNode : ProjectItemBase, jn1, ISelectable, ISel
 			set => _Settings.Path = value;
 		}
 
-		[CategoryAttribute("Deployment Mode", "Specifies how the target will be deployed.")]
+		[FormattingException("Deployment Mode", "Specifies how the target will be deployed.")]
 		public RemoteDebugSubsystemSettings.DeploymentCondition DeploymentMode
 		{
 			get => _Settings.Mode;
 			set => _Settings.Mode = value;
 		}
 
-		[CategoryAttribute("Deploy If Not Referenced", "If this setting is enabled, the target will be deployed even if it's not referenced by the target that is being debugged.")]
+		[FormattingException("Deploy If Not Referenced", "If this setting is enabled, the target will be deployed even if it's not referenced by the target that is being debugged.")]
 		public bool DeployIfNotSpecificallyReferenced
 		{
 			get => _Settings.DeployIfNotSpecificallyReferenced;
 			set => _Settings.DeployIfNotSpecificallyReferenced = value;
 		}
 
-		[CategoryAttribute("Deploy Versioned Binaries", "If this setting is enabled, the versioned copy of the library (libNAME.so.version) will be deployed as well.")]
+		[FormattingException("Deploy Versioned Binaries", "If this setting is enabled, the versioned copy of the library (libNAME.so.version) will be deployed as well.")]
 		public bool DeployVersionedBinaries
 		{
 			// Stored inverted, so the default false of DoNotDeployVersionedBinaries means
