@@ -853,7 +853,7 @@ internal partial class CMakeTargetItem : ProjectTreeNode, ITargetNode, IBackendO
 			BuildActionMenuItem = VirtualFileCommandIDs.BuildDefault;
 		}
 
-		public override void ExecuteCommand(CommandContext context, object command)
+		public override void ExecuteCommand(ICommandSource context, object command)
 		{
 			var host = Host;
 

@@ -63,7 +63,7 @@ internal partial class BoardFolder : j74<ProjectHost, VisualGDB.CMakeClient.CMak
             return base.QueryCommandState(command);
         }
 
-        public override void ExecuteCommand(CommandContext context, object command)
+        public override void ExecuteCommand(ICommandSource context, object command)
         {
             if (command is BuildAction)
             {

@@ -129,7 +129,7 @@ partial class BspItem : ProjectItemBase
             return null;
         }
 
-        public override void ExecuteCommand(CommandContext context, object command)
+        public override void ExecuteCommand(ICommandSource context, object command)
         {
             if (command is BuildAction action)
             {

@@ -96,7 +96,7 @@ class ReferencesGroup : GroupItemBase<ProjectModel2.CMakeSource>, CommandTarget
 
     public object SelectionKey => CommandId.ReferencesNode;
 
-    public void ExecuteCommand(CommandContext context, object param)
+    public void ExecuteCommand(ICommandSource context, object param)
     {
         // Only EditReferences is handled; any other command is ignored.
         if (param is CommandId param2)
@@ -159,7 +159,7 @@ class NatvisFilesGroup : GroupItemBase<CMakeProject.SettingsFileSource>, Command
         return null;
     }
 
-    public void ExecuteCommand(CommandContext context, object param)
+    public void ExecuteCommand(ICommandSource context, object param)
     {
         if (!(param is FolderCommand command))
             return;

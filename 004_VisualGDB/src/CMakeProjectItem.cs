@@ -175,7 +175,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 		public override object CommandOwner
 			=> null;
 
-		public override void ExecuteCommand(CommandContext context, object command)
+		public override void ExecuteCommand(ICommandSource context, object command)
 		{
 			if (command is CommandId)
 			{

@@ -224,7 +224,7 @@ class CMakeProjectNode : ItemNodeBase, IDropTarget
 			}
 		}
 
-		public override void InvokeCommand(CommandContext handle, object command)
+		public override void InvokeCommand(ICommandSource handle, object command)
 		{
 			// Handled BuildAction commands do not return, so they also reach base.InvokeCommand.
 			// Save returns early and skips the base call.

@@ -83,7 +83,7 @@ class CMakeStatusNode : StatusNodeBase
 			get { return BuildAction.StatusMenu; }
 		}
 
-		public void HandleCommand(CommandContext context, object command)
+		public void HandleCommand(ICommandSource context, object command)
 		{
 			if (command is BuildAction)
 			{

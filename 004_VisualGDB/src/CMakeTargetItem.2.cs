@@ -275,7 +275,7 @@ partial class CMakeTargetItem : CMakeTargetItemBase, IBuilddableProjectItem, IDe
 			return base.QueryStatus(command);
 		}
 
-		public override void ExecuteCommand(CommandContext context, object command)
+		public override void ExecuteCommand(ICommandSource context, object command)
 		{
 			var parent = Owner;
 			if (command is ContextCommand contextCommand)

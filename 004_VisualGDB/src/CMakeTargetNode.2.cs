@@ -643,7 +643,7 @@ internal partial class CMakeTargetNode : ProjectItemBase, jn1, ISelectable, ISel
 			this.g_2 = uo.h1;
 		}
 
-		public override void ExecuteCommand(CommandContext context, object command)
+		public override void ExecuteCommand(ICommandSource context, object command)
 		{
 			var project = bqb;
 			if (command is uo)

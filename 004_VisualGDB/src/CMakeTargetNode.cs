@@ -164,7 +164,7 @@ partial class CMakeTargetNode : SourceItemBase
 			return base.CanExecute(a);
 		}
 
-		public override void Execute(CommandContext a, object b)
+		public override void Execute(ICommandSource a, object b)
 		{
 			if (b is CommandId)
 			{

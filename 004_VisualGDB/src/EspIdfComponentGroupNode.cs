@@ -57,7 +57,7 @@ partial class EspIdfComponentGroupNode : CMakeProjectGroupedReferenceGroup<ESPID
 		/// <summary>
 		/// Only new C/C++ files and existing files are handled. Every other payload is ignored.
 		/// </summary>
-		public void Execute(CommandContext a, object c)
+		public void Execute(ICommandSource a, object c)
 		{
 			if(c is CompileUnitKind)
 			{

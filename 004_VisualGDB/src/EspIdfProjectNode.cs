@@ -173,7 +173,7 @@ partial class EspIdfProjectNode : CMakeTargetNode, IRemotableTargetConfiguration
 			return base.CanExecute(a);
 		}
 
-		public override void Execute(CommandContext a, object b)
+		public override void Execute(ICommandSource a, object b)
 		{
 			if (b is BuildAction)
 			{

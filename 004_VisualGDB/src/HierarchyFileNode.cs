@@ -75,7 +75,7 @@ internal class HierarchyFileNode : HierarchyNode<ProjectHost, CMakeImageIndex, B
 
         public object CommandGroup => null;
 
-        public void ExecuteCommand(CommandContext context, object command)
+        public void ExecuteCommand(ICommandSource context, object command)
         {
             // CompileUnitKind values other than Compile are ignored.
             if (command is CompileUnitKind)

@@ -71,7 +71,7 @@ partial class PackageItem : ProjectItemBase
 
             return null;
         }
-        public override void ExecuteCommand(CommandContext context, object command)
+        public override void ExecuteCommand(ICommandSource context, object command)
         {
             switch (command)
             {

@@ -294,7 +294,7 @@ class PartitionEntryPage : ItemNodeBase, IDisplayableItem, IOwnedItem, Reorderab
 			}
 		}
 
-		public virtual void ExecuteCommand(CommandContext context, object command)
+		public virtual void ExecuteCommand(ICommandSource context, object command)
 		{
 			if (command is BuildAction)
 			{

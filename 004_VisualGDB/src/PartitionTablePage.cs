@@ -278,7 +278,7 @@ partial class PartitionTablePage : ItemNodeBase
 		/// Any exception thrown here, including cancellation from InitiateEditing, stops the
 		/// command before it edits anything.
 		/// </summary>
-		public void ExecuteCommand(CommandContext context, object command)
+		public void ExecuteCommand(ICommandSource context, object command)
 		{
 			if (command is BuildAction)
 			{

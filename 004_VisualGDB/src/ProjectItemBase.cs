@@ -115,7 +115,7 @@ partial class ProjectItemBase : SourceItemBase
             return base.QueryCommandState(command);
         }
 
-        public override void ExecuteCommand(CommandContext context, object command)
+        public override void ExecuteCommand(ICommandSource context, object command)
         {
             if (command is BuildAction action)
             {

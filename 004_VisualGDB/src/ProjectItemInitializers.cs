@@ -26,7 +26,7 @@ class LinkerScriptInitializer : ItemBase
 
 		public object CommandId => CommandCode.LinkerScriptCommands;
 
-		public void ExecuteCommand(CommandContext context, object command)
+		public void ExecuteCommand(ICommandSource context, object command)
 		{
 			if (command is CommandCode)
 			{
@@ -86,7 +86,7 @@ class ResourceInitializer : ItemBase
 
 		public object CommandId => CommandCode.EmbeddedResourceGroupCommands;
 
-		public void ExecuteCommand(CommandContext context, object command)
+		public void ExecuteCommand(ICommandSource context, object command)
 		{
 			if (command is CommandCode && (CommandCode)command == CommandCode.AddEmbeddedResource)
 			{

@@ -144,7 +144,7 @@ class BspProjectNode : ProjectSourceFilter
 			return null;
 		}
 
-		public override void ExecuteCommand(CommandContext context, object command)
+		public override void ExecuteCommand(ICommandSource context, object command)
 		{
 			if (command is CommandCode)
 			{

@@ -120,7 +120,7 @@ partial class ProjectSourceFilter : ItemViewBase
 			return base.QueryCommandState(command);
 		}
 
-		public override void ExecuteCommand(CommandContext context, object command)
+		public override void ExecuteCommand(ICommandSource context, object command)
 		{
 			if (command is CommandCode)
 			{
@@ -257,7 +257,7 @@ class PackageProjectNode : ProjectSourceFilter
 			return null;
 		}
 
-		public override void ExecuteCommand(CommandContext context, object command)
+		public override void ExecuteCommand(ICommandSource context, object command)
 		{
 			if (command is CommandCode)
 			{

@@ -45,7 +45,7 @@ internal class RaspberryPiFolder : CMakeProjectNode
             return base.QueryCommandState(command);
         }
 
-        public override void InvokeCommand(CommandContext context, object command)
+        public override void InvokeCommand(ICommandSource context, object command)
         {
             if (command is CommandId)
             {

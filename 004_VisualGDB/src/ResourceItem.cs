@@ -96,7 +96,7 @@ partial class ResourceItem : ItemNodeBase, ITypedItem<wt.BuildTarget>, ta3
 
         public object DefaultCommand => BuildAction.g2;
 
-        public void ExecuteCommand(CommandContext context, object command)
+        public void ExecuteCommand(ICommandSource context, object command)
         {
             switch (command)
             {

@@ -75,7 +75,7 @@ public partial class SharedLibrarySession : GdbSession2 {
             }
         }
 
-        public bool Execute(CommandContext navigateTo, bool showMessageBoxes) {
+        public bool Execute(ICommandSource navigateTo, bool showMessageBoxes) {
             if (c == null || c.processId == 0 || this.b == null) {
                 return false;
             }

@@ -87,7 +87,7 @@ internal class SourceFileItem : ProjectItemBase2<CMakeProject, IconCatalog.Image
 		public object CommandOwner
 			=> null;
 
-		public void ExecuteCommand(CommandContext context, object command)
+		public void ExecuteCommand(ICommandSource context, object command)
 		{
 			if (command is FileCommandId)
 			{

@@ -103,7 +103,7 @@ partial class SpiffsPartitionPage : PartitionEntryPage, IFolderBackedItem
 			_NodeCommands = new HierarchyCommands<ProjectHost, CMakeImageIndex, CodeModel.BuildTarget>.NodeCommandHandler(item);
 		}
 
-		public override void ExecuteCommand(CommandContext context, object command)
+		public override void ExecuteCommand(ICommandSource context, object command)
 		{
 			// Node commands come before the partition Program and Erase commands.
 			if (_NodeCommands.CanExecuteCommand(command).GetValueOrDefault())

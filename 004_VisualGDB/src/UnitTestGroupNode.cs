@@ -86,7 +86,7 @@ partial class UnitTestGroupNode : ItemNodeBase
 			return null;
 		}
 
-		public void Execute(CommandContext a, object b)
+		public void Execute(ICommandSource a, object b)
 		{
 			if (b is BuildAction)
 			{
@@ -121,7 +121,7 @@ partial class UnitTestGroupNode : ItemNodeBase
 			}
 		}
 
-		public void ApplyToSelected(CommandContext a, object c, CommandBase[] d, out CommandBase[] b)
+		public void ApplyToSelected(ICommandSource a, object c, CommandBase[] d, out CommandBase[] b)
 		{
 			b = null;
 			if (c is BuildAction)

@@ -113,7 +113,7 @@ class EmbeddedResourceItem : FileItemBase, IProjectNode<ProjectNode>, IBrowsable
 
 		public object CommandId => CommandCode.EmbeddedResourceCommands;
 
-		public void ExecuteCommand(CommandContext context, object command)
+		public void ExecuteCommand(ICommandSource context, object command)
 		{
 			if (command is CommandCode)
 			{

@@ -134,7 +134,7 @@ class LinkerScriptItem : FileItemBase, IProjectNode<ProjectNode>, IBrowsable
 
 		public object CommandId => CommandCode.LinkerScriptFileCommands;
 
-		public void ExecuteCommand(CommandContext context, object command)
+		public void ExecuteCommand(ICommandSource context, object command)
 		{
 			if (command is CommandCode && (CommandCode)command == CommandCode.CustomizeLinkerScript)
 			{
