@@ -1,7 +1,7 @@
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using Dravidor.GUI.Portable.Theming;
-using GardaTec.Build.AdvancedBuildLogPresenter;
+using static GardaTec.Build.AdvancedBuildLogPresenter;
 using System;
 using System.Collections.Generic;
 using System.Linq;
