@@ -158,7 +158,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 		public StartupTarget StartupTarget
 			=> _Item.s1.z4;
 
-		[Category("Code Model API", null)]
+		[FormattingException("Code Model API", null)]
 		public VisualGDBSettings.CMakeAPIType UsedAPI
 			=> _Item.ApiType;
 
@@ -175,7 +175,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 		public override object CommandOwner
 			=> null;
 
-		public override void ExecuteCommand(CommandContext context, object command)
+		public override void ExecuteCommand(ICommandSource context, object command)
 		{
 			if (command is CommandId)
 			{
