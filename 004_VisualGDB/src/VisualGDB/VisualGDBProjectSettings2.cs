@@ -33,7 +33,7 @@ namespace VisualGDB
 		public string ProjectExtension;
 		public CodeSenseSettings CodeSense;
 		public CodedTracepointSettings CodedTracepoints;
-		public DeviceTerminalSettings DeviceTerminalSettings;
+		public DeviceTerminalSettingsEx DeviceTerminalSettings;
 		public AlternateDebuggerSetup[] DebuggerSetups;
 		public string SelectedDebuggerSetupName;
 		public string BuildMessageTemplateFile;
