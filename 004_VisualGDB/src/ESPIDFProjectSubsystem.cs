@@ -53,7 +53,7 @@ class ESPIDFProjectSubsystem : IProjectSubsystem, IConverterInfo, ISettingsResol
         // Null-conditional chain: a project whose build settings are not CMake, or that lacks
         // project-mode settings, an ESP-IDF extension or a checkout, yields null here and is
         // reported as not an ESP-IDF project.
-        if ((projectSettings.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings?.ESPIDFExtension?.IDFCheckout?.Type == VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.IDFCheckoutDatabase.SDKType.ESPIDF)
+        if ((projectSettings.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings?.ESPIDFExtension?.IDFCheckout?.Type == VisualGDB.WPF.Embedded.IDFCheckoutDatabase.SDKType.ESPIDF)
             return true;
        
         return false;

@@ -1,6 +1,7 @@
 using System.IO;
 using VisualGDB.ExternalProjectSubsystems.Embedded;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
+using VisualGDB.WPF.Embedded;
 
 public abstract partial class PythonClientBase
 {
