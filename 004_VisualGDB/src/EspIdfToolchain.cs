@@ -6,6 +6,7 @@ using System;
 using System.IO;
 using VisualGDBExtensibility;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
+using VisualGDB.WPF.Embedded;
 using System.Xml.Serialization;
 using GardaTec.Terminal;
 using MeldeTia.Tools;
