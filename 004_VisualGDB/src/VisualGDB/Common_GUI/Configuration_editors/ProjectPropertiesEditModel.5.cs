@@ -98,6 +98,12 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 			private string caption;
 			private PropertyChangedEventHandler propertyChanged;
 
+			public event PropertyChangedEventHandler PropertyChanged
+			{
+				add { propertyChanged += value; }
+				remove { propertyChanged -= value; }
+			}
+
 			public abstract void Import(PathSegments source, VisualGDBProjectSettings2 settings);
 			public abstract ExportResult Export(PathSegments source, VisualGDBProjectSettings2 settings);
 
