@@ -8,7 +8,7 @@ using VisualGDBProjectHelpers;
 /// (IPathResolver2) for the project subsystem: the toolchain it builds with and where the built
 /// program is.
 /// </summary>
-internal interface BuildSubsystemBase : IDisposable
+internal interface BuildSubsystemBase : INodeProcessor, IDisposable
 {
 	/// <summary>
 	/// The toolchain that the build settings name.

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using BSPEngine;
 using ZalmeZa.Commands;
 
 /// <summary>
@@ -6,7 +8,7 @@ using ZalmeZa.Commands;
 /// IProjectSubsystem from the project settings: where the project's sources are and which hosts
 /// build and run it. The build subsystems (BuildSubsystemBase) work through it.
 /// </summary>
-internal interface ISubsystem : IDisposable
+internal interface ISubsystem : INodeProcessor, IDisposable
 {
 	/// <summary>
 	/// The main source directory as an expression over the project's variables, such as
@@ -30,4 +32,25 @@ internal interface ISubsystem : IDisposable
 	/// project's test framework (null for none) and its source directory mapping.
 	/// </summary>
 	void OnPrepare(TestFrameworkSettings testFramework, VisualGDBProjectHelpers.SourceDirMapping sourceDirMapping);
+
+	/// <summary>
+	/// The project subsystem of one project configuration (ProjectConfiguration.BuildSubsystem);
+	/// settings are the pending project settings, or null. Null when the subsystem has none.
+	/// </summary>
+	ITemplateProvider CreateProjectInstance(PathSegments context, object settings);
+
+	/// <summary>
+	/// Sets up the toolchain selection of a configuration for the toolchain it builds with.
+	/// </summary>
+	void ConfigureToolchainTarget(PathSegments context, ProjectConfiguration.ToolchainSelectionHolder holder, ToolchainKey key, LoadedToolchain toolchain);
+
+	/// <summary>
+	/// The launch configurations of the project (ProjectConfiguration.GetLaunchConfigurations); null for none.
+	/// </summary>
+	IEnumerable<LaunchConfiguration> GetEmptyItems(PathSegments context);
+
+	/// <summary>
+	/// The targets of the project (ProjectConfiguration.GetProjectTargets); null for none.
+	/// </summary>
+	IEnumerable<ProjectTarget2> GetEmptyDescriptors(PathSegments context);
 }

@@ -411,7 +411,7 @@ public class LogcatControl : TerminalHostBase, ILineListener
 			}
 			catch (Exception ex)
 			{
-				Dialogs2.l1(ex.Message);
+				Dialogs2.ShowError(ex.Message);
 			}
 		}
 	}
@@ -444,7 +444,7 @@ public class LogcatControl : TerminalHostBase, ILineListener
 				this.filteredLines.Clear();
 				this.RefreshListSize();
 			}
-			newProcess.i();
+			newProcess.Start();
 		}
 		catch (Exception ex)
 		{

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using BSPEngine;
 using VisualGDB.Backend.Subsystems.Project;
 using ZalmeZa.Commands;
 
@@ -23,6 +25,39 @@ internal class WindowsProject : ISubsystem
 	/// </summary>
 	public void OnPrepare(TestFrameworkSettings testFramework, VisualGDBProjectHelpers.SourceDirMapping sourceDirMapping)
 	{
+	}
+
+	public void Process(PropertyPageList pages)
+	{
+		PropertyPageGuard.AddPages(pages);
+	}
+
+	/// <summary>
+	/// None: a Windows project has no project-level state to export or edit (ProjectConfiguration
+	/// treats a null project instance as such).
+	/// </summary>
+	public ITemplateProvider CreateProjectInstance(PathSegments context, object settings)
+	{
+		return null;
+	}
+
+	/// <summary>
+	/// Binds the loaded toolchain as the project's Windows toolchain, with selection defaults taken
+	/// from the key.
+	/// </summary>
+	public void ConfigureToolchainTarget(PathSegments context, ProjectConfiguration.ToolchainSelectionHolder holder, ToolchainKey key, LoadedToolchain toolchain)
+	{
+		holder.CreateController(new ToolchainFilter(ToolchainType.Windows, toolchain), ToolchainSelectionDefaults.FromKey(key));
+	}
+
+	public IEnumerable<LaunchConfiguration> GetEmptyItems(PathSegments context)
+	{
+		return null;
+	}
+
+	public IEnumerable<ProjectTarget2> GetEmptyDescriptors(PathSegments context)
+	{
+		return null;
 	}
 
 	public void Dispose()

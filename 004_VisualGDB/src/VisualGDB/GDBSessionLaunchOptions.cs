@@ -20,6 +20,12 @@ namespace VisualGDB
 		[XmlIgnore]
 		public VisualGDBProjectSettings2 CookedSettings;
 		public string ExternalAndroidProjectFile;
+		/// <summary>
+		/// A program or device to debug without a project; used only when there is no settings file.
+		/// </summary>
+		public Add_In.QuickDebugPreset QuickDebugPreset;
+		public CMakeQuickDebugPreset CMakeQuickDebugPreset;
+		public Add_In.AndroidQuickDebugPreset AndroidQuickDebugPreset;
 		public string PresetFileName;
 		public string DebuggerSetupName;
 		public DebugSessionStartMode SpecialStartMode;

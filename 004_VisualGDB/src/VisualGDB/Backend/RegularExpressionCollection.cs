@@ -16,6 +16,7 @@ namespace VisualGDB.Backend
 
 		public GDBRegexes GDB = new GDBRegexes();
 		public ToolchainTesterRegexes ToolchainTester = new ToolchainTesterRegexes();
+		public AndroidRegexes Android = new AndroidRegexes();
 
 		public class GDBRegexes
 		{
@@ -77,6 +78,15 @@ namespace VisualGDB.Backend
 			public SerializableRegex GDBVersion;
 			public SerializableRegex GDBTarget;
 			public SerializableRegex GNUMakeVersion;
+		}
+
+		public class AndroidRegexes
+		{
+			/// <summary>
+			/// A line of "logcat -v threadtime" (LogcatControl): date, time, PID, TID, level, tag and
+			/// message in groups 1 to 7.
+			/// </summary>
+			public SerializableRegex LogcatLine;
 		}
 
 		static RegularExpressionCollection _Instance;

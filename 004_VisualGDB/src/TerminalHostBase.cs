@@ -1,0 +1,15 @@
+using System.Windows.Forms;
+
+/// <summary>
+/// The base of the controls that a tool window hosts around a running session (the logcat window,
+/// the SSH console): a plain user control that the window can tell to drop its process filter.
+/// </summary>
+public class TerminalHostBase : UserControl
+{
+	/// <summary>
+	/// Shows output of every process again; the base control filters nothing.
+	/// </summary>
+	public virtual void ResetPidFilter()
+	{
+	}
+}

@@ -1,0 +1,11 @@
+namespace VisualGDB
+{
+	/// <summary>
+	/// A CMake script debugged without a project (the Debug via CMake command): the host that runs
+	/// CMake, here when not valid.
+	/// </summary>
+	public class CMakeQuickDebugPreset : BSPEngine.XmlTools.SerializableObjectWithFileNameTracking
+	{
+		public ZalmeZa.Commands.RemoteHostSettings RemoteHost;
+	}
+}
