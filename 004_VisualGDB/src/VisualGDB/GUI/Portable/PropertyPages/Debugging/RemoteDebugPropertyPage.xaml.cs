@@ -39,7 +39,7 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 
 			#region Settings properties
 
-			private DebugLayoutController _DebugLayout;
+			private SessionLayout _DebugLayout;
 			private bool _UseCtrlBreak;
 			private bool _BuildOnWindows;
 			private bool _NeedsDeployment;
@@ -78,7 +78,7 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 			/// <summary>
 			/// Where to show the debugging output
 			/// </summary>
-			public DebugLayoutController DebugLayout
+			public SessionLayout DebugLayout
 			{
 				get { return _DebugLayout; }
 				set { _DebugLayout = value; OnPropertyChanged(nameof(DebugLayout)); }
@@ -274,7 +274,7 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 				// Building is treated as local when the build host settings are not valid.
 				BuildOnWindows = !RemoteHostSettings.IsValid(newProjectContext.BuildHost);
 				NeedsDeployment = newProjectContext.NeedsDeployment;
-				DebugLayout = new DebugLayoutController(newProjectContext.BuildHost, newProjectContext.DebugHost, false);
+				DebugLayout = new SessionLayout(newProjectContext.BuildHost, newProjectContext.DebugHost, false);
 				// Lists each distinct user name once, in build-then-debug order. For example,
 				// build "root" and debug "dev" give "root/dev", and "root" on both hosts gives
 				// "root".
