@@ -11,6 +11,11 @@ public class GdbCompletionHost
 	/// </summary>
 	public readonly GdbSession2 Session;
 
+	/// <summary>
+	/// Raised when the session is about to close, so that what hangs on it can save its settings.
+	/// </summary>
+	public event System.EventHandler CloseRequested;
+
 	public GdbCompletionHost(GdbSession2 session)
 	{
 		Session = session;

@@ -217,6 +217,17 @@ public abstract partial class GdbSession : GdbDebugger
         return symbolCache.GetCachedSymbol(address, out symbolAddress, FindSymbolByAddress);
     }
 
+    /// <summary>
+    /// The symbol that the address belongs to, with the address's offset past its start; null
+    /// (and offset 0) when no symbol holds it.
+    /// </summary>
+    public string FormatLocation(ulong address, out ulong offset)
+    {
+        string name = GetSymbolName(address, out ulong symbolAddress);
+        offset = name == null ? 0 : address - symbolAddress;
+        return name;
+    }
+
     public virtual bool TryGetLineAddress(string file, int line, out ulong startAddress, out ulong endAddress)
     {
         endAddress = (startAddress = 0);

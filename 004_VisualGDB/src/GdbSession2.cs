@@ -2,8 +2,19 @@ using static MiOutput;
 using System;
 using System.Threading;
 
-public partial class GdbSession2 : GdbSession
+public partial class GdbSession2 : GdbSession, VisualGDBExtensibility.IGDBSession
 {
+    /// <summary>
+    /// The session as the plug-ins that it loads (thread providers) see it.
+    /// </summary>
+    public VisualGDBExtensibility.IGDBSession GDBSession => this;
+
+    /// <summary>
+    /// The user's preferences of this session (a VisualGDBUserPreferences.DebugPreferencesBase),
+    /// that its plug-ins update; null when the session keeps none.
+    /// </summary>
+    public VisualGDB.VisualGDBUserPreferences.PreferencesStore _UpdatedPreferences;
+
     public int GetTypeSize(string typeName, bool throwOnError = false)
     {
         // Backslashes are doubled before quotes are escaped, so the added quote escapes are not

@@ -25,4 +25,19 @@ public interface TracepointGroup
 	/// The level that the tracepoint's definition gives it, or null.
 	/// </summary>
 	TracepointLevelName LevelString { get; }
+
+	/// <summary>
+	/// The tracepoint's ID, that its recorded events and its name overrides refer to.
+	/// </summary>
+	PersistentTracepointLocation TracepointID { get; }
+
+	/// <summary>
+	/// The tracepoint's own description, or null.
+	/// </summary>
+	string Description { get; }
+
+	/// <summary>
+	/// The expression that the tracepoint watches, or null for a tracepoint at a code location.
+	/// </summary>
+	LinkedExpressionInfo LinkedExpressionInfo { get; }
 }

@@ -8,6 +8,7 @@ using Dravidor;
 using MeldeTia.Tools;
 using Dravidor.ProjectSystems.BaseTypes;
 using System.Windows.Threading;
+using BSPEngine;
 
 /// <summary>
 /// Presents provider threads plus one entry per CPU core as debugger threads. Showing a saved
@@ -183,7 +184,7 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 		if (me != null && IsMultiCore && me.CoreNumber != _CoreIds[0])
 		{
 			//This is a thread pointing to a non-default core.
-			_Connection.SendConsoleCommand($"-thread-select {me.CoreNumber}", default(CommandOptions2));
+			_Connection.ExecuteMi($"-thread-select {me.CoreNumber}", default(CommandOptions2));
 		}
 		else if (th.IsCurrentlyExecuting)
 		{
@@ -197,7 +198,7 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 
 				// Saved registers are written to the default core, so it must be selected first.
 				if (IsMultiCore)
-					_Connection.SendConsoleCommand($"-thread-select {_CoreIds[0]}", default(CommandOptions2));
+					_Connection.ExecuteMi($"-thread-select {_CoreIds[0]}", default(CommandOptions2));
 
 				var regs = th.GetSavedRegisters();
 				//Perform the backup BEFORE 'flushregs' since it will also reload the current register values, which will clear overridden values without the backup
@@ -247,7 +248,7 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 		// Backups are dropped even if the restore failed.
 		_GdbMonitorRegisterBackups.Clear();
 		if (coreId > 0 && IsMultiCore && coreId != _CoreIds[0])
-			_Connection.SendConsoleCommand($"-thread-select {coreId}", default(CommandOptions2));
+			_Connection.ExecuteMi($"-thread-select {coreId}", default(CommandOptions2));
 
 		return reset;
 	}
@@ -258,7 +259,7 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 		if (_GdbMonitorRegisterBackups.Count == 0)
 		{
 			if (IsMultiCore)
-				_Connection.SendConsoleCommand($"-thread-select {_CoreIds[0]}", default(CommandOptions2));
+				_Connection.ExecuteMi($"-thread-select {_CoreIds[0]}", default(CommandOptions2));
 			return true;
 		}
 
@@ -282,11 +283,11 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 			if (AppHost.ActionRunner.Settings.Embedded.Other.ParallelizeRegisterUpdatingCommands)
 			{
 				// Any missing or failed group result fails the whole update.
-				var results = _Connection.SendCommandGroup(regUpdateCommands.ToArray());
+				var results = _Connection.ExecuteParallel(regUpdateCommands.ToArray());
 				if (results == null)
 					return false;
 				foreach (var g in results)
-					if (g == null || !g.Success)
+					if (g == null || !g.Succeeded)
 						return false;
 				return true;
 			}
@@ -297,8 +298,8 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 				// failed.
 				foreach (string cmd in regUpdateCommands)
 				{
-					var res = _Connection.SendCommand(cmd);
-					if (res == null || !res.Success)
+					var res = _Connection.ExecuteMi(cmd);
+					if (res == null || !res.Succeeded)
 						success = false;
 				}
 
@@ -321,7 +322,7 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 		if(str == null)
 			return null;
 
-		var expr = ExpressionEvaluatorHelper.Parse(str, new CTypeParser.TypeDescriptor.PointerType(), _Connection.PrimitiveTypes.ProcessingSettings) as VisualGDBExpressions.ExpressionValue.Integral;
+		var expr = VisualGDBExpressions.ExpressionEvaluatorHelper.ChangeType(str, new CTypeParser.TypeDescriptor.PointerType(), _Connection.PrimitiveTypes.PointerSize) as VisualGDBExpressions.ExpressionValue.Integral;
 		if (expr == null)
 		{
 			Diagnostics2.Log.Info("Failed to parse result");
@@ -343,7 +344,7 @@ class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpr
 		if (str.StartsWith("\"") && str.EndsWith("\""))
 			return KeyValueSplitter.Unescape(str);
 
-		var expr = ExpressionEvaluatorHelper.Parse(str, new CTypeParser.TypeDescriptor.PointerType(), _Connection.PrimitiveTypes.ProcessingSettings) as VisualGDBExpressions.ExpressionValue.Integral;
+		var expr = VisualGDBExpressions.ExpressionEvaluatorHelper.ChangeType(str, new CTypeParser.TypeDescriptor.PointerType(), _Connection.PrimitiveTypes.PointerSize) as VisualGDBExpressions.ExpressionValue.Integral;
 		
 		// Suffix is the text after the numeric value. Without it there is no string to return.
 		if (expr == null || expr.Suffix == null)

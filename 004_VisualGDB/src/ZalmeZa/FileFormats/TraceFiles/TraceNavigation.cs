@@ -4,6 +4,7 @@ using System.Linq;
 using ZalmeZa.FileFormats.TraceFiles;
 using MeldeTia.Tools;
 using VisualGDBExtensibility;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 
 public static class TraceNavigation
 {
@@ -531,11 +532,11 @@ public static class TraceNavigation
 		if ((toEvent as StoredTraceEvent)?.Source != source)
 			toEvent = null;
 
-		if (newStartPosition is AllFrameFilter)
+		if (newStartPosition is FrameFilter.AllFrameFilter)
 			return new SequentialTraceNavigator(source, fromEvent?.SerialNumber ?? -1);
 
 		// Only ITracepointSpan frames are used, and at least one is required.
-		if (newStartPosition is ListFrameFilter se)
+		if (newStartPosition is FrameFilter.ListFrameFilter se)
 		{
 			var threads = se.Frames.EnsureNotNull().OfType<ITracepointSpan>().ToArray();
 			if (threads.IsNullOrEmpty())

@@ -312,12 +312,14 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 				}
 
 				// Each value is printed as text by $_trace_value, so an item of any type can be
-				// recorded; every argument is quoted, so an expression may hold spaces. The items
+				// recorded; the text passes through a convenience variable, which GDB prints as it is
+				// (a plain function result would be copied into the program's memory by a call to
+				// its malloc); every argument is quoted, so an expression may hold spaces. The items
 				// also make the point's condition (always true): GDB reads a condition in the scope of
 				// the location when the point is set, so an item that does not exist there is refused
 				// now, instead of stopping the program at the first hit without a stop record.
 				string format = EventTag + _Index + string.Concat(TracedItems.Select(item => "\t" + item.Replace("%", "%%") + "=%s")) + "\n";
-				string arguments = string.Concat(TracedItems.Select(item => " " + Quote("$_trace_value(" + Quote(item) + ")")));
+				string arguments = string.Concat(TracedItems.Select((item, i) => " " + Quote("($_trace" + i + " = $_trace_value(" + Quote(item) + "), $_trace" + i + ")")));
 				string condition = TracedItems.Length == 0 ? "" : "-c " + Quote("(" + string.Concat(TracedItems.Select(item => "(" + item + "), ")) + "1)") + " ";
 				var result = _Owner._Session.ExecuteMi("-dprintf-insert " + condition + Quote(cache.FileName + ":" + cache.Line) + " " + Quote(format) + arguments);
 				if (result == null || !result.Succeeded)
@@ -361,6 +363,15 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 			public TracepointLevelName LevelString => null;
 
 			public TracepointGroup LogicalTracepoint => this;
+
+			public PersistentTracepointLocation TracepointID => Record.Tracepoint.Location;
+
+			public string Description => Record.Cache.UserFriendlyName;
+
+			/// <summary>
+			/// The set's tracepoints stand at source lines; none watches an expression.
+			/// </summary>
+			public LinkedExpressionInfo LinkedExpressionInfo => null;
 
 			/// <summary>
 			/// The events hold their values as text, with no binary layout.
