@@ -87,6 +87,11 @@ public static partial class AppHost
 	}
 
 	/// <summary>
+	/// Looks up files on the web before they are downloaded.
+	/// </summary>
+	public static readonly ProfileUpdater VisualGDBProfileUpdater = new ProfileUpdater();
+
+	/// <summary>
 	/// The system's proxy, with the user's credentials.
 	/// </summary>
 	public static IWebProxy SystemProxy

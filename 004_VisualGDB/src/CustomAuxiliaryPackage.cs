@@ -13,6 +13,12 @@ internal class CustomAuxiliaryPackage : PackageInstaller.IAuxiliaryPackage
 
 	public static string GetInstallDirectory(string version) => Path.Combine(BaseDirectory, version);
 
+	/// <summary>
+	/// The folders of the packaged Pythons that are installed (one per version), none when there
+	/// are none.
+	/// </summary>
+	public static string[] GetArchiveVolumes() => Directory.Exists(BaseDirectory) ? Directory.GetDirectories(BaseDirectory) : new string[0];
+
 	public PackageInstaller.AuxiliaryPackageType PackageType => PackageInstaller.AuxiliaryPackageType.python;
 
 	public bool IsSideBySide => true;

@@ -22,6 +22,26 @@ internal static class Diagnostics2
 			dispatcher.Invoke(action);
 	}
 
+	/// <summary>
+	/// The text encoding of the programs that the program starts and reads the output of.
+	/// </summary>
+	public static class CommandLineEncoding
+	{
+		/// <summary>
+		/// Makes a Python program started by the action write its output in the given encoding
+		/// (UTF-8 when none is given), the one its output is read in, whatever the console's code
+		/// page is.
+		/// </summary>
+		public static void FixCommandLineActionEncoding(ZalmeZa.Commands.CommandLineAction action, System.Text.Encoding encoding)
+		{
+			if (action == null)
+				return;
+			if (action.Environment == null)
+				action.Environment = new ZalmeZa.Commands.ModifiedEnvirionment();
+			action.Environment.Records.Add(new ZalmeZa.Commands.ModifiedEnvirionment.Record("PYTHONIOENCODING", (encoding ?? System.Text.Encoding.UTF8).WebName));
+		}
+	}
+
 	public class DiagnosticLog
 	{
 		void Write(string kind, string text)

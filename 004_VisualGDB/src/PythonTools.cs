@@ -153,7 +153,7 @@ class PythonLocator
 			try
 			{
 				var vendorTools =
-					PackageCatalogProvider.GetToolsCatalog(false, PackageCatalogProvider.ResolutionOptions.None).Packages.OfType<AuxiliaryToolPackageSummary>()
+					PackageCatalogProvider.GetCatalog(false, PackageCatalogProvider.CatalogSource.Cached).Packages.OfType<AuxiliaryToolPackageSummary>()
 						.Where(x => x.PackageID == installedTool.Value.PackageID).OrderByDescending(x => x.PackageVersion, new VersionComparer(false)).ToArray();
 
 				// If the catalog entry for this exact installed version is incompatible, the
@@ -352,7 +352,7 @@ class PythonEnvironment
 
 		var step1 = new ActionStep("Downloading pip", null)
 		{
-			m_SynchronousAction = status =>
+			OnCompleted = status =>
 			{
 				string url;
 				var size = AppHost.VisualGDBProfileUpdater.GetURLSize("https://bootstrap.pypa.io/get-pip.py", out url);
@@ -365,7 +365,7 @@ class PythonEnvironment
 		};
 		// The command runs get-pip.py, and the synchronous action removes the temporary script
 		// afterwards; a failed delete is ignored.
-		var step2 = new ActionStep("Installing pip", PythonCommand(@"""" + pipInstaller + @"""")) { m_SynchronousAction = status => { try { File.Delete(pipInstaller); } catch { } } };
+		var step2 = new ActionStep("Installing pip", PythonCommand(@"""" + pipInstaller + @"""")) { OnCompleted = status => { try { File.Delete(pipInstaller); } catch { } } };
 		return new[] { step1, step2 };
 	}
 

@@ -160,6 +160,10 @@ namespace VisualGDB
 				public bool IgnoreDeadlocksWithNoDravidorFrames = true;
 				public bool IgnoreSourceControlRenamingErrors;
 				public string Proxy;
+				/// <summary>
+				/// Credentials for the proxy; none: it is used without them.
+				/// </summary>
+				public string ProxyUserName, ProxyPassword;
 				public ProxyExportMode ProxyVariable = ProxyExportMode.Both;
 				public YesNoAsk RebuildMissingToolchainProfiles = YesNoAsk.Ask;
 				public bool ShowProductUpdates = true;
