@@ -8,5 +8,9 @@ namespace BSPEngine
         public string Command;
         public string Arguments;
         public string WorkingDirectory;
+        /// <summary>
+        /// Variables set for the program, one NAME=value a line; none: it inherits this one's.
+        /// </summary>
+        public string Environment;
     }
 }

@@ -37,6 +37,36 @@ namespace BSPEngine
         public DebugMethod Method => LoadedMethod.Method;
 
         /// <summary>
+        /// The code that the method's package adds to it; null when it adds none.
+        /// </summary>
+        public IDebugMethodExtension Extension;
+
+        /// <summary>
+        /// What reads the device's memory while it runs; null when the method cannot.
+        /// </summary>
+        public ILiveMemoryEngine LiveMemoryEngine;
+
+        /// <summary>
+        /// The command line of the method's GDB stub with its variables expanded from the given
+        /// ones; null when the method starts no stub.
+        /// </summary>
+        public ZalmeZa.Commands.CommandLineAction GetCommandLineForConfiguredMethod(Dictionary<string, string> variables)
+        {
+            var stub = Method?.GDBStubCommand;
+            if (stub == null || string.IsNullOrEmpty(stub.Command))
+                return null;
+            var action = new ZalmeZa.Commands.CommandLineAction
+            {
+                Command = VariableHelper.ExpandVariables(stub.Command, variables),
+                Arguments = VariableHelper.ExpandVariables(stub.Arguments, variables),
+                WorkingDirectory = VariableHelper.ExpandVariables(stub.WorkingDirectory, variables),
+            };
+            foreach (var line in (VariableHelper.ExpandVariables(stub.Environment, variables) ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                (action.Environment ?? (action.Environment = new ZalmeZa.Commands.ModifiedEnvirionment())).Records.Add(ZalmeZa.Commands.ModifiedEnvirionment.Record.FromString(line));
+            return action;
+        }
+
+        /// <summary>
         /// The object that starts the method's GDB stub; made by the factory on first use.
         /// </summary>
         public IDebugMethodController Controller

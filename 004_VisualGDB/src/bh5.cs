@@ -5,7 +5,7 @@ using ZalmeZa.Commands;
 /// A program on a remote host whose output is piped to a console the user can see: the pipe
 /// (f) is handed over when it is created, and everything the program prints is kept (AllText).
 /// </summary>
-public class bh5 : TransportBase, CommandArgs2, DeviceTarget, IDisposable
+public class bh5 : TransportBase, CommandArgs2, DeviceTarget, BSPEngine.IExternalToolInstance, IDisposable
 {
 	/// <summary>
 	/// The title of the console.

@@ -8,6 +8,19 @@ namespace BSPEngine
 		public string ID;
 		public string UserFriendlyName;
 
+		/// <summary>
+		/// The GDB stub that the method starts (its variables expanded from the system variables
+		/// and the method's settings); none: GDB connects without one.
+		/// </summary>
+		public CommandLineToolLaunchInfo GDBStubCommand;
+
+		/// <summary>
+		/// The commands that GDB runs once it is connected to the stub.
+		/// </summary>
+		public string[] GDBStartupCommands;
+
+		public AutoProgramProfile AutoProgramProfile;
+
 		public override string ToString() => UserFriendlyName ?? ID;
 	}
 }

@@ -24,5 +24,16 @@ namespace BSPEngine
 		string TargetPath { get; }
 
 		IExternalToolInstance LaunchCommandLineTool(CommandLineToolLaunchInfo info);
+
+		/// <summary>
+		/// The device already holds the program as it is now, from an earlier session that
+		/// programmed it.
+		/// </summary>
+		bool IsCurrentFirmwareAlreadyProgrammed();
+
+		/// <summary>
+		/// Records that the device now holds the program as it is now.
+		/// </summary>
+		void OnFirmwareProgrammedSuccessfully();
 	}
 }
