@@ -29,5 +29,16 @@ namespace BSPEngine
 		/// The reason the stub failed, read from its output; null when its output names none.
 		/// </summary>
 		string TryGetMeaningfulErrorMessageFromStubOutput();
+
+		/// <summary>
+		/// Sorts the stub's output lines for its console; null: shown as plain text.
+		/// </summary>
+		IConsoleOutputClassifier OutputClassifier { get; }
+
+		/// <summary>
+		/// Runs the method's GDB startup commands once GDB is started: connects it to the stub and
+		/// programs the device as the method says.
+		/// </summary>
+		void ConnectGDBToStub(IDebugStartService host, ISimpleGDBSession session);
 	}
 }
