@@ -15,8 +15,14 @@ using BSPEngine;
 /// thread overrides the default core's registers, and the real values are kept in
 /// _GdbMonitorRegisterBackups until restored.
 /// </summary>
-class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpressionEvaluator
+class VirtualThreadPlugin : ProjectFileAssociatedMarshalByRefObject, IGlobalExpressionEvaluator, IThreadMapper
 {
+	// The session maps a stopped core to its thread, drops the thread list at each stop and puts
+	// the real registers back before the target resumes.
+	int IThreadMapper.Map(int rawThreadId) => MapToVirtualThreadId(rawThreadId);
+	void IThreadMapper.SendThreadEvents() => ResetThreadCache();
+	bool IThreadMapper.Refresh() => ResetThreadState();
+
 	IVirtualThreadProvider _Provider;
 	Dictionary<int, IVirtualThread> _Threads;
 	GdbSession2 _Connection;
