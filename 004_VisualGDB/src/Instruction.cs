@@ -10,7 +10,12 @@ public class Instruction
 	/// </summary>
 	public string OperandText;
 
-	public ulong? Address;
+	/// <summary>
+	/// Where the instruction lies; null when the disassembler gave no address.
+	/// </summary>
+	public ILinearAddress AddressInfo;
+
+	public ulong? Address => AddressInfo?.LinearAddress;
 
 	public override string ToString()
 	{
