@@ -229,6 +229,7 @@ namespace VisualGDB
 				public bool EnableWSLHangWorkaround;
 				public string EspressifSDKDirectory;
 				public string EspressifToolsDirectory;
+				public string GitLocation;
 				public string PicoSDKBaseDirectory;
 				public string PythonLocationForESPIDF;
 				public string PythonLocationForMbed;

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using MeldeTia.Tools;
+using Dravidor.GUI;
 using Dravidor.GUI.Portable.Dialogs;
 
 namespace VisualGDB.WPF.Wizards.Controls
@@ -29,7 +30,7 @@ namespace VisualGDB.WPF.Wizards.Controls
 		{
 			// Pushing the first visible check's message into ErrorMessage lets a two-way binding
 			// surface it to the host; null clears it.
-			PropertyUpdater.UpdateValue(this, ErrorMessageProperty, error, UiPriority.Normal2);
+			ParsedBinding.UpdateSource(this, ErrorMessageProperty, error);
 		}
 
 		public static readonly DependencyProperty ToolsProperty = DependencyProperty.Register("Tools", typeof(CommonTools), typeof(CommonToolLocatorControl), new PropertyMetadata(CommonTools.None));
@@ -116,7 +117,7 @@ namespace VisualGDB.WPF.Wizards.Controls
 					}
 					catch (Exception ex)
 					{
-						ApplicationLog.ErrorLogger.LogException(ex, $"failed to check {c}");
+						Diagnostics2.Log.Error(ex, $"failed to check {c}");
 						return false;
 					}
 				});
@@ -157,11 +158,11 @@ namespace VisualGDB.WPF.Wizards.Controls
 			{
 				public string Message => "Could not find CMake executable.";
 
-				public bool IsToolMissing() => string.IsNullOrEmpty(CMakeTools.LocateTool(CMakeTools.CMakeAction.Locate, CMakeTools.CMakeToolKind.Silent));
+				public bool IsToolMissing() => !PackageInstaller.AuxiliaryPackages.CMake.TryLocate(out _);
 
 				public CommonToolAction[] Actions { get; } = {
-							new CommonToolAction("Install CMake...", () => CMakeTools.LocateTool(CMakeTools.CMakeAction.Install, CMakeTools.CMakeToolKind.Interactive)),
-							new CommonToolAction("Locate...", () => ToolLocators.ToolLocator.CMakeLocator.BrowseForTool()) };
+							new CommonToolAction("Install CMake...", () => PackageInstaller.AuxiliaryPackages.CMake.Install()),
+							new CommonToolAction("Locate...", () => PackageInstaller.AuxiliaryPackages.CMake.BrowseForLocation()) };
 			}
 		}
 
