@@ -21,7 +21,7 @@ namespace VisualGDB.WPF.Embedded
 		{
 			Controller = new ControllerImpl(parameters);
 			InitializeComponent();
-			CommonGUIPreferences.ManageWindowLocation(this, WindowLocationManager.WindowSizeLimits.DefaultSizeLimits, DialogPositionStore.Default);
+			CommonGUIPreferences.ManageWindowLocation(this, WindowLocationManager.WindowSizeLimits.DefaultSizeLimits, VisualGDB.Common_GUI.Tools.BasicWindowSettings.None);
 		}
 
 		public ControllerImpl Controller { get; }
