@@ -11,7 +11,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Xml.Serialization;
 using VisualTTY.DeviceTerminal;
-using VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial;
+using static VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial;
 using BSPEngine;
 using GalleRio.GUI;
 
@@ -91,8 +91,8 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			_Controller.AttachVariableExpander(expander);
 			_Controller.ApplySettings(settings);
 			_KeepOpenAfterExit = (settings as DeviceTerminalSettingsEx)?.KeepOpenAfterExit ?? false;
-			_Controller.ShowVerticalScrollbar = AppHost.Toolchain2.CommonSettings.Common.GUI.ShowVerticalScrollBarInRawTerminal;
-			_Controller.TimingLabelFormat = AppHost.Toolchain2.CommonSettings.Common.GUI.RawTerminalTimeLabelFormat;
+			_Controller.ShowVerticalScrollbar = AppHost.ActionRunner.Settings.Common.GUI.ShowVerticalScrollBarInRawTerminal;
+			_Controller.TimingLabelFormat = AppHost.ActionRunner.Settings.Common.GUI.RawTerminalTimeLabelFormat;
 			_ProjectSettings = projectSettings;
 			TitleChanged?.Invoke(this, new TitleChangedEventArgs() { NewText = _Controller.ConnectionName });
 			AuxiliaryController.AttachResetSequence(boardResetSequence);
@@ -129,15 +129,15 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 			public bool ShowVerticalScrollBar
 			{
-				get { return AppHost.Toolchain2.CommonSettings.Common.GUI.ShowVerticalScrollBarInRawTerminal; }
+				get { return AppHost.ActionRunner.Settings.Common.GUI.ShowVerticalScrollBarInRawTerminal; }
 				set
 				{
 					if (value == ShowVerticalScrollBar)
 						return;
 					// The scroll bar choice is stored in the shared toolchain settings and saved
 					// right away, so it applies to every raw terminal.
-					AppHost.Toolchain2.CommonSettings.Common.GUI.ShowVerticalScrollBarInRawTerminal = value;
-					AppHost.Toolchain2.CommonSettings.Save();
+					AppHost.ActionRunner.Settings.Common.GUI.ShowVerticalScrollBarInRawTerminal = value;
+					AppHost.ActionRunner.Settings.Save();
 					OnPropertyChanged(nameof(ShowVerticalScrollBar));
 					_BaseController.ShowVerticalScrollbar = value;
 				}
@@ -241,7 +241,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				if (resetSequence == null)
 					throw new Exception("Cannot reset target. Reset sequence not defined.");
 
-				ApplicationLog.ErrorLogger.LogMessage("Executing target reset sequence: " + resetSequence);
+				Diagnostics2.Log.Info("Executing target reset sequence: " + resetSequence);
 
 				// Default delay for a bare WAIT or an empty item. A WAIT:n item also replaces it,
 				// so later bare waits reuse the last explicit value.
@@ -280,7 +280,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 								// A quoted argument is sent as ASCII text after unquoting;
 								// anything else is parsed as hex bytes.
 								if (arg.StartsWith("\""))
-									data = System.Text.Encoding.ASCII.GetBytes(PathSplitter.Unquote(arg));
+									data = System.Text.Encoding.ASCII.GetBytes(KeyValueSplitter.Unquote(arg));
 								else
 									data = DeviceTerminalController.ParseHexString(arg);
 								ps.Write(data, 0, data.Length);
@@ -439,7 +439,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			}
 			catch(Exception ex)
 			{
-				ApplicationLog.ErrorLogger.LogException(ex, "failed to save updated raw terminal settings");
+				Diagnostics2.Log.Error(ex, "failed to save updated raw terminal settings");
 			}
 		}
 
@@ -495,11 +495,11 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 		{
 		}
 
-		public void ApplyVisualSettings(CodeVisualSettingsProvider codeVisualSettingsProvider)
+		public void ApplyVisualSettings(GalleRio.CppEngine.IFontsAndColorsReader codeVisualSettingsProvider)
 		{
-			CodeVisualSettings visualSettings = codeVisualSettingsProvider.GetSettings();
-			if (visualSettings.Font != null && AppHost.Toolchain2.CommonSettings.Common.GUI.UseCommandWindowFont)
-				_Controller.ApplyFont(visualSettings.Font);
+			GalleRio.CppEngine.CodeVisualSettings visualSettings = codeVisualSettingsProvider.GetCodeVisualSettings();
+			if (visualSettings.CommandWindowFont != null && AppHost.ActionRunner.Settings.Common.GUI.UseCommandWindowFont)
+				_Controller.ApplyFont(visualSettings.CommandWindowFont);
 		}
 	}
 }
