@@ -53,12 +53,12 @@ public partial class CreateImplementationAction : CodeActionBase, IEditAwareActi
 
             // A span whose start is past its end means no token at the character after the
             // statement end, so no end offset can be derived.
-            TokenSpan2 ident_stop = document.i(stmt_end.WithCharOffset(stmt_end.CharOffset + 1));
-            if (ident_stop.b > ident_stop.c)
+            TokenSpan ident_stop = document.GetTokenInfo(stmt_end.WithCharOffset(stmt_end.CharOffset + 1));
+            if (ident_stop.Start > ident_stop.End)
                 return null;
 
             // Moves the end one character past the last token, making whole's end exclusive.
-            stmt_end.CharOffset = ident_stop.c + 1;
+            stmt_end.CharOffset = ident_stop.End + 1;
 
             SourceRange whole = new SourceRange(resolve.d.z1(resolve.a.i), stmt_end);
             if (!context.d4.c(whole))

@@ -117,7 +117,7 @@ public partial class CreateImplementationAction
 
             // The declaration is looked up again from current document contents rather than
             // trusting entity, since the file may have changed since TryCreate.
-            int declaration_start = document.e_4(in_range.InclusiveStart);
+            int declaration_start = document.GetPositionOf(in_range.InclusiveStart);
             declaration_start = sync_ctx.ToByteOffset(declaration_start);
             Document2.EntityIndex.EntityRange range = source_context.FindRange(declaration_start);
             // An empty range, start equal to end, means nothing is declared at that offset any
@@ -134,14 +134,14 @@ public partial class CreateImplementationAction
             int start_offset = sync_ctx.ToCharOffset(range.StartOffset);
             int end_offset = sync_ctx.ToCharOffset(range.EndOffset);
 
-            SourceCoordinates stmt_start = document.a_6(start_offset);
-            SourceCoordinates stmt_stop = document.a_6(end_offset);
+            SourceCoordinates stmt_start = document.GetCoordinates(start_offset);
+            SourceCoordinates stmt_stop = document.GetCoordinates(end_offset);
             // Extends the stop coordinate past the last token, as in TryCreate, so the whole final
             // token is included in the text.
-            TokenSpan2 ident_stop = document.i(stmt_stop.WithCharOffset(stmt_stop.CharOffset + 1));
-            if (ident_stop.b > ident_stop.c)
+            TokenSpan ident_stop = document.GetTokenInfo(stmt_stop.WithCharOffset(stmt_stop.CharOffset + 1));
+            if (ident_stop.Start > ident_stop.End)
                 throw new Exception("Cannot extract the size of last expression token");
-            stmt_stop = stmt_stop.WithCharOffset(ident_stop.c + 1);
+            stmt_stop = stmt_stop.WithCharOffset(ident_stop.End + 1);
 
             string stmt = ((ITextSource)document).a_4(new SourceRange(stmt_start, stmt_stop), true);
             string sym_name = entry.ShortName;

@@ -1,0 +1,6 @@
+/// <summary>
+/// The selection of an open source editor.
+/// </summary>
+public interface IEditorSelection
+{
+}
