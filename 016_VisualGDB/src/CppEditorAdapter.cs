@@ -236,7 +236,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
 
     public AnnotationSource Tooltips { get { return EditorContext.a5; } }
 
-    public Adornment GetCodeView(DocumentSnapshot snapshot) => EditorContext.d(snapshot);
+    public Adornment GetCodeView(ICodeWindowView snapshot) => EditorContext.d(snapshot);
 
     public bool IsCommandEnabled(ExpansionCommand command, EditorSession filePath)
     {

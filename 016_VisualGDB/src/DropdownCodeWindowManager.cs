@@ -42,7 +42,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
     /// Built once, on the first call that finds a primary view, a document and a hosted WPF view.
     /// Until then it returns null and tries again on the next call.
     /// </summary>
-    public DocumentSnapshot GetView()
+    public ICodeWindowView GetView()
     {
         if (view == null)
         {
@@ -134,7 +134,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
         return base.OnNewView(p0);
     }
 
-    class CodeWindowView : AdornmentViewBase, DocumentSnapshot
+    class CodeWindowView : AdornmentViewBase, ICodeWindowView
     {
         private DropdownCodeWindowManager manager;
         private TextAdornmentHost adornmentHost;

@@ -76,7 +76,7 @@ public interface ISourceFile : IDisposable
 
     AnnotationSource Annotations { get; }
 
-    Adornment CreateAdornment(DocumentSnapshot snapshot);
+    Adornment CreateAdornment(ICodeWindowView snapshot);
 
     bool CanExecuteExpansion(ExpansionCommand command, EditorSession session);
 
@@ -97,16 +97,4 @@ public interface ISourceFile : IDisposable
     bool IsLoaded { get; }
 
     SourceTree Tree { get; }
-}
-
-/// <summary>
-/// No member is zero, so default(TokenCategory) is an unnamed value; the same holds for LineKind.
-/// </summary>
-public enum TokenCategory
-{
-    Keyword = 1,
-    Identifier = 2,
-    Literal = 3,
-    Comment = 4,
-    Operator = 5,
 }

@@ -1,14 +1,14 @@
 using System;
 
 /// <summary>
-/// Carries the source file and document snapshot for a change notification.
+/// Carries the source file and the code window view for a change notification.
 /// </summary>
 public class SourceChangedEventArgs : EventArgs
 {
     public readonly ISourceFile SourceFile;
-    public readonly DocumentSnapshot Snapshot;
+    public readonly ICodeWindowView Snapshot;
 
-    public SourceChangedEventArgs(ISourceFile sourceFile, DocumentSnapshot snapshot)
+    public SourceChangedEventArgs(ISourceFile sourceFile, ICodeWindowView snapshot)
     {
         SourceFile = sourceFile;
         Snapshot = snapshot;
