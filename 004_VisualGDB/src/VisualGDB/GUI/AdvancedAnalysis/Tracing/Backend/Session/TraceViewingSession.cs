@@ -364,6 +364,15 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 
 			public TracepointGroup LogicalTracepoint => this;
 
+			public PersistentTracepointLocation TracepointID => Record.Tracepoint.Location;
+
+			public string Description => Record.Cache.UserFriendlyName;
+
+			/// <summary>
+			/// The set's tracepoints stand at source lines; none watches an expression.
+			/// </summary>
+			public LinkedExpressionInfo LinkedExpressionInfo => null;
+
 			/// <summary>
 			/// The events hold their values as text, with no binary layout.
 			/// </summary>
