@@ -613,4 +613,17 @@ public class CodeSenseTests
         Assert.Null(CallChainParser.ExtractCallChain(nested, nested.Tokens.Reverse(), true).GetText());
         Assert.Equal("f(g(x))", CallChainParser.ExtractCallChain(nested, nested.Tokens.Reverse(), true).GetText(false));
     }
+    [Fact]
+    public void AnEditMovesThePositionsBehindItAndRangesAreSortedAroundIt()
+    {
+        // (2,4)..(2,8) replaced by text with one line break that ends at (3,1).
+        var change = new ChangeInfo { EndOffset = new SourceCoordinates(2, 4), StartOffset = new SourceCoordinates(2, 8), After = new SourceCoordinates(3, 1) };
+        Assert.Equal(new SourceCoordinates(1, 7), SourceRangeHelpers.MapCoordinates(new SourceCoordinates(1, 7), change));
+        Assert.Equal(new SourceCoordinates(3, 3), SourceRangeHelpers.MapCoordinates(new SourceCoordinates(2, 10), change));
+        Assert.Equal(new SourceCoordinates(5, 6), SourceRangeHelpers.MapCoordinates(new SourceCoordinates(4, 6), change));
+
+        Assert.Equal(SourceRangeHelpers.RangeRelation.After, SourceRangeHelpers.Classify(new SourceRange(new SourceCoordinates(0, 0), new SourceCoordinates(2, 4)), change));
+        Assert.Equal(SourceRangeHelpers.RangeRelation.Before, SourceRangeHelpers.Classify(new SourceRange(new SourceCoordinates(2, 8), new SourceCoordinates(4, 0)), change));
+        Assert.Equal(SourceRangeHelpers.RangeRelation.Overlapping, SourceRangeHelpers.Classify(new SourceRange(new SourceCoordinates(2, 0), new SourceCoordinates(2, 6)), change));
+    }
 }

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using CppProjectEngine.Interfaces;
 using ZalmeZa.CodeModel;
+using Dravidor.PropertyEngine;
 using ZalmeZa.Documents;
 using ZalmeZa.Solution;
 using ZalmeZa.Editor.Coordinates;

@@ -1,5 +1,6 @@
 using MeldeTia.Tools;
 using ZalmeZa.CodeModel;
+using Dravidor.PropertyEngine;
 using System;
 using System.Collections.Generic;
 using MeldeTia.Controls;

@@ -509,7 +509,7 @@ public class ParseRequestHandler : IParseRequestHandler
 	{
 		try
 		{
-			using (var d = p.OpenScanner(immediateRange.InclusiveStart.Line, int.MaxValue, coreRequest.Editor, coreRequest.Context.SourceText?.Split('\n')))
+			using (var d = p.CreateScanCursor(immediateRange.InclusiveStart.Line, int.MaxValue, coreRequest.Editor, coreRequest.Context.SourceText?.Split('\n')))
 			{
 				var statementStart = FindStatementStart(d, immediateRange.InclusiveStart.Line, int.MaxValue);
 				return new ImmediateCompletionData
@@ -544,7 +544,7 @@ public class ParseRequestHandler : IParseRequestHandler
 		// skipped whole. In `if (a) { b; } c(` the `;` inside the braces is ignored and the start
 		// of `if` is returned.
 		var balance = 0;
-		foreach (var token in a.EnumerateTokens(false, maxLine, -1, false))
+		foreach (var token in a.Scan(false, maxLine, -1, false))
 		{
 			var s = a.GetText(token);
 			if (s == "}")
@@ -557,11 +557,11 @@ public class ParseRequestHandler : IParseRequestHandler
 				// its end, so the statement begins right after it.
 				if (s == "if" || s == "for" || s == "do" || s == "while")
 				{
-					return new SourceCoordinates { Line = token.Line, CharOffset = token.Info.Start };
+					return new SourceCoordinates { Line = token.Line, CharOffset = token.Token.Start };
 				}
 				else if (s == ";" || s == "{")
 				{
-					return new SourceCoordinates { Line = token.Line, CharOffset = token.Info.End };
+					return new SourceCoordinates { Line = token.Line, CharOffset = token.Token.End };
 				}
 			}
 		}
@@ -604,7 +604,7 @@ public class ParseRequestHandler : IParseRequestHandler
 		if (maxDistance <= 0)
 			maxDistance = int.MaxValue;
 
-		using (var scanner = b.OpenScanner(a.Context.SourceLocation.Line, a.Context.SourceLocation.CharOffset, a.Editor, a.Context.SourceText?.Split('\n')))
+		using (var scanner = b.CreateScanCursor(a.Context.SourceLocation.Line, a.Context.SourceLocation.CharOffset, a.Editor, a.Context.SourceText?.Split('\n')))
 		{
 			var tokens = scanner.GetCurrentTokens();
 			if (tokens == null || tokens.Length == 0)
@@ -612,22 +612,22 @@ public class ParseRequestHandler : IParseRequestHandler
 
 			foreach (var token in tokens)
 			{
-				if (token.Info.Type == TokenType.Bracket)
+				if (token.Token.Type == TokenType.Bracket)
 				{
 					string text = scanner.GetText(token);
 					if (text.Length >= 1)
 					{
-						var match = FindMatchingBracket(scanner, text[0], token.Info.Start);
+						var match = FindMatchingBracket(scanner, text[0], token.Token.Start);
 						result.Add(new BraceMatch(new[] { token.GetRange(), match }));
 					}
 				}
-				else if (token.Info.Type == TokenType.Keyword)
+				else if (token.Token.Type == TokenType.Keyword)
 				{
 					string keyword = scanner.GetText(token);
 					bool handled = false;
 					if (highlightLoops && (keyword == "for" || keyword == "do" || keyword == "while") || highlightSwitches && keyword == "switch")
 					{
-						var block = SyntaxSessions.FindStatementBlock(scanner, true, token.Line, token.Info.Start, Host.Settings.Formatting);
+						var block = SyntaxSessions.FindStatementBlock(scanner, true, token.Line, token.Token.Start, Host.Settings.Formatting);
 						if (block != null && block.Keywords.Count >= 2)
 						{
 							result.Add(new BraceMatch(block.GetRanges()));
@@ -642,17 +642,17 @@ public class ParseRequestHandler : IParseRequestHandler
 					bool isSwitchJump = keyword == "break" || keyword == "case" || keyword == "default";
 					if (!handled && highlightLoops && (isLoopJump || isSwitchJump))
 					{
-						var position = new SourceCoordinates(token.Line, token.Info.Start);
-						foreach (var previous in scanner.EnumerateTokens(false, token.Info.Start - 1, -1, false))
+						var position = new SourceCoordinates(token.Line, token.Token.Start);
+						foreach (var previous in scanner.Scan(false, token.Token.Start - 1, -1, false))
 						{
 							if (Math.Abs(previous.Line - caretLine) > maxDistance)
 								break;
-							if (previous.Info.Type == TokenType.Keyword)
+							if (previous.Token.Type == TokenType.Keyword)
 							{
 								string s = scanner.GetText(previous);
 								if (isLoopJump && (s == "for" || s == "while" || s == "do") || isSwitchJump && s == "switch")
 								{
-									var block = SyntaxSessions.FindStatementBlock(scanner, true, previous.Line, previous.Info.Start, Host.Settings.Formatting);
+									var block = SyntaxSessions.FindStatementBlock(scanner, true, previous.Line, previous.Token.Start, Host.Settings.Formatting);
 									// The loop or switch must strictly enclose the jump keyword.
 									// Otherwise the scan continues to an outer keyword.
 									if (block != null && block.Start < position && block.End > position)
@@ -673,7 +673,7 @@ public class ParseRequestHandler : IParseRequestHandler
 
 					if (highlightConditionals && (keyword == "if" || keyword == "else"))
 					{
-						var position = new SourceCoordinates(token.Line, token.Info.Start);
+						var position = new SourceCoordinates(token.Line, token.Token.Start);
 						var ifToken = token;
 						// The scan walks back along an `else if` chain. From an `if` only an
 						// immediately preceding `else` continues the chain. From an `else` any
@@ -682,19 +682,19 @@ public class ParseRequestHandler : IParseRequestHandler
 						// of the chain.
 						bool expectElse = keyword == "if";
 						bool foundIf = false;
-						foreach (var previous in scanner.EnumerateTokens(false, token.Info.Start - 1, -1, false))
+						foreach (var previous in scanner.Scan(false, token.Token.Start - 1, -1, false))
 						{
 							if (Math.Abs(previous.Line - caretLine) > maxDistance)
 								break;
 							if (expectElse)
 							{
-								if (previous.Info.Type != TokenType.Keyword)
+								if (previous.Token.Type != TokenType.Keyword)
 									break;
 								if (scanner.GetText(previous) != "else")
 									break;
 								expectElse = false;
 							}
-							else if (previous.Info.Type == TokenType.Keyword && scanner.GetText(previous) == "if")
+							else if (previous.Token.Type == TokenType.Keyword && scanner.GetText(previous) == "if")
 							{
 								expectElse = true;
 								ifToken = previous;
@@ -705,7 +705,7 @@ public class ParseRequestHandler : IParseRequestHandler
 						bool added = false;
 						if (foundIf)
 						{
-							var block = SyntaxSessions.FindStatementBlock(scanner, true, ifToken.Line, ifToken.Info.Start, Host.Settings.Formatting);
+							var block = SyntaxSessions.FindStatementBlock(scanner, true, ifToken.Line, ifToken.Token.Start, Host.Settings.Formatting);
 							if (block != null && block.Start < position && block.End > position)
 							{
 								result.Add(new BraceMatch(block.GetRanges()));
@@ -716,13 +716,13 @@ public class ParseRequestHandler : IParseRequestHandler
 						// is highlighted instead.
 						if (!added)
 						{
-							var block = SyntaxSessions.FindStatementBlock(scanner, true, token.Line, token.Info.Start, Host.Settings.Formatting);
+							var block = SyntaxSessions.FindStatementBlock(scanner, true, token.Line, token.Token.Start, Host.Settings.Formatting);
 							if (block != null)
 								result.Add(new BraceMatch(block.GetRanges()));
 						}
 					}
 				}
-				else if (token.Info.Type == TokenType.PreprocessorDirective && b.CodeSense.Host.Settings.BracketHighlight.HighlightPreprocessorDirectives)
+				else if (token.Token.Type == TokenType.PreprocessorDirective && b.CodeSense.Host.Settings.BracketHighlight.HighlightPreprocessorDirectives)
 				{
 					var kind = SyntaxSessions.GetDirectiveKind(scanner.GetText(token));
 					if (kind != default(SyntaxSessions.DirectiveKind))
@@ -735,11 +735,11 @@ public class ParseRequestHandler : IParseRequestHandler
 						if (kind == SyntaxSessions.DirectiveKind.If || kind == SyntaxSessions.DirectiveKind.Else)
 						{
 							int depth = 0;
-							foreach (var next in scanner.EnumerateTokens(true, token.Info.Start + 1, -1, false))
+							foreach (var next in scanner.Scan(true, token.Token.Start + 1, -1, false))
 							{
 								if (Math.Abs(next.Line - caretLine) > maxDistance)
 									break;
-								if (next.Info.Type == TokenType.PreprocessorDirective)
+								if (next.Token.Type == TokenType.PreprocessorDirective)
 								{
 									var nextKind = SyntaxSessions.GetDirectiveKind(scanner.GetText(next));
 									if (nextKind == SyntaxSessions.DirectiveKind.If)
@@ -762,11 +762,11 @@ public class ParseRequestHandler : IParseRequestHandler
 						if (kind == SyntaxSessions.DirectiveKind.EndIf || kind == SyntaxSessions.DirectiveKind.Else)
 						{
 							int depth = 0;
-							foreach (var previous in scanner.EnumerateTokens(false, token.Info.Start - 1, -1, false))
+							foreach (var previous in scanner.Scan(false, token.Token.Start - 1, -1, false))
 							{
 								if (Math.Abs(previous.Line - caretLine) > maxDistance)
 									break;
-								if (previous.Info.Type == TokenType.PreprocessorDirective)
+								if (previous.Token.Type == TokenType.PreprocessorDirective)
 								{
 									var previousKind = SyntaxSessions.GetDirectiveKind(scanner.GetText(previous));
 									if (previousKind == SyntaxSessions.DirectiveKind.EndIf)
@@ -788,7 +788,7 @@ public class ParseRequestHandler : IParseRequestHandler
 							result.Add(new BraceMatch(ranges.ToArray()));
 					}
 				}
-				else if (token.Info.Type == TokenType.Identifier || token.Info.Type == TokenType.PreprocessorMacro)
+				else if (token.Token.Type == TokenType.Identifier || token.Token.Type == TokenType.PreprocessorMacro)
 				{
 					// Same-symbol highlighting waits until the editor has been idle longer than
 					// the configured delay, because it runs a reference search.
@@ -796,7 +796,7 @@ public class ParseRequestHandler : IParseRequestHandler
 					{
 						SourceText source = b.CodeSense.ReadSourceText(a.Context.FilePath);
 						string name = scanner.GetText(token);
-						var references = b.FindReferences(token.Position, token.Info.Type, name, true, ReferenceFilter.Default, FindOptions.AllReferences, true, EditorContext.ReferenceMode.Default);
+						var references = b.FindReferences(token.Start, token.Token.Type, name, true, ReferenceFilter.Default, FindOptions.AllReferences, true, EditorContext.ReferenceMode.Default);
 						if (references != null)
 						{
 							b.Tracker.OnReferencesFound(references);
@@ -856,9 +856,9 @@ public class ParseRequestHandler : IParseRequestHandler
 		// still need closing.
 		bool forward = Lexer2.IsOpeningBracket(bracket);
 		var stack = new Stack<char>();
-		foreach (var token in scanner.EnumerateTokens(forward, offset + (forward ? 1 : -1), -1, false))
+		foreach (var token in scanner.Scan(forward, offset + (forward ? 1 : -1), -1, false))
 		{
-			if (token.Info.Type == TokenType.Bracket || token.Info.Type == TokenType.Operator)
+			if (token.Token.Type == TokenType.Bracket || token.Token.Type == TokenType.Operator)
 			{
 				string text = scanner.GetText(token);
 				if (text.Length >= 1)
@@ -885,7 +885,7 @@ public class ParseRequestHandler : IParseRequestHandler
 						}
 					}
 
-					if (token.Info.Type == TokenType.Bracket)
+					if (token.Token.Type == TokenType.Bracket)
 					{
 						if (Lexer2.IsOpeningBracket(ch) == forward)
 							stack.Push(ch);
@@ -1347,7 +1347,7 @@ public class ParseRequestHandler : IParseRequestHandler
 			this.context = context;
 		}
 
-		public IEditorHostState Expression => context;
+		public IEditorHostState State => context;
 	}
 
 	private class DataTipInfo : ISourceLocator, IQuickInfoSource

@@ -772,13 +772,13 @@ public class ScanManager : ScanServiceBase, IDisposable
 		public void ShiftLines(ChangeInfo change, ISourceDocument document)
 		{
 			m_IsModified = true;
-			int firstAffectedLine = change.m.Line;
-			int oldEndLine = change.b.Line;
-			int delta = change.f.Line - oldEndLine;
+			int firstAffectedLine = change.EndOffset.Line;
+			int oldEndLine = change.StartOffset.Line;
+			int delta = change.After.Line - oldEndLine;
 
 			// When text before the edit offset on the first line is non-trivial, a tag on that
 			// line stays put and shifting starts at the next line.
-			if (KeyValueSplitter.o(SourceRangeExtensions.GetLineText(document, firstAffectedLine), 0, change.m.CharOffset).IsNonTrivial())
+			if (KeyValueSplitter.o(SourceRangeExtensions.GetLineText(document, firstAffectedLine), 0, change.EndOffset.CharOffset).IsNonTrivial())
 				firstAffectedLine++;
 
 			if (delta != 0 && m_Tags.Any(kv => kv.Key >= firstAffectedLine))

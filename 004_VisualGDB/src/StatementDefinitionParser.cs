@@ -1,4 +1,5 @@
 using ZalmeZa.CodeModel;
+using Dravidor.PropertyEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -63,6 +63,26 @@ public static partial class SyntaxSessions
 			}
 		}
 
+		/// <summary>
+		/// The tokens that touch the cursor's position on its line: the one it stands in, the one
+		/// that ends there and the one that starts there (brace matching looks on both sides of
+		/// the caret). Whitespace and comments are left out.
+		/// </summary>
+		public ScanToken[] GetCurrentTokens()
+		{
+			if (Position.Line < 0 || Position.Line >= _LineCount)
+				return new ScanToken[0];
+			var result = new List<ScanToken>();
+			foreach (Lexer2.Token token in GetTokens(Position.Line))
+			{
+				if (token.Type == Lexer2.TokenType.Whitespace || token.Type == Lexer2.TokenType.Comment)
+					continue;
+				if (token.Start <= Position.CharOffset && token.End >= Position.CharOffset)
+					result.Add(new ScanToken { Line = Position.Line, Token = token });
+			}
+			return result.ToArray();
+		}
+
 		public string GetText(ScanToken token)
 		{
 			GetTokens(token.Line);

@@ -24,6 +24,8 @@ public static partial class SyntaxSessions
 
 		public SourceCoordinates Start => new SourceCoordinates(Line, Token.Start);
 		public SourceCoordinates End => new SourceCoordinates(Line, Token.End);
+
+		public SourceRange GetRange() => new SourceRange(Start, End);
 	}
 
 	/// <summary>

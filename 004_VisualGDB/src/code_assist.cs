@@ -55,7 +55,7 @@ class ChangeSignatureAction : CodeAction
 
 		public DeclarationInfo.MemberInfo[] Members { get { return declaration.Members; } }
 
-		public bool IsInstance { get { return (declaration.Flags & DeclarationInfo.DeclarationFlags.Static) == 0; } }
+		public bool IsInstance { get { return (declaration.Flags & DeclarationInfo.DeclarationFlags.IsStatic) == 0; } }
 
 		public AccessModifiers Accessibility
 		{
@@ -64,12 +64,12 @@ class ChangeSignatureAction : CodeAction
 				// Exact match: only a declaration whose flags are Defined and Static and nothing
 				// else gets Protected | Public; any other flag combination falls through to the
 				// checks below.
-				if (declaration.Flags == (DeclarationInfo.DeclarationFlags.Defined | DeclarationInfo.DeclarationFlags.Static))
+				if (declaration.Flags == (DeclarationInfo.DeclarationFlags.IsDefinition | DeclarationInfo.DeclarationFlags.IsStatic))
 					return AccessModifiers.Protected | AccessModifiers.Public;
 
 				// Any other static declaration offers Internal | Private; non-static declarations
 				// fall through to Protected | Internal | Private.
-				if ((declaration.Flags & DeclarationInfo.DeclarationFlags.Static) != 0)
+				if ((declaration.Flags & DeclarationInfo.DeclarationFlags.IsStatic) != 0)
 					return AccessModifiers.Internal | AccessModifiers.Private;
 
 				return AccessModifiers.Protected | AccessModifiers.Internal | AccessModifiers.Private;
@@ -129,7 +129,7 @@ class CreateFieldStubAction : CodeAction
 
 		public DeclarationInfo.ParameterInfo2[] Parameters { get { return field.Parameters; } }
 
-		public bool IsInstance { get { return (field.Flags & DeclarationInfo.DeclarationFlags.Static) == 0; } }
+		public bool IsInstance { get { return (field.Flags & DeclarationInfo.DeclarationFlags.IsStatic) == 0; } }
 
 		/// <summary>
 		/// A field stub has no members, so an empty array is returned rather than null.
