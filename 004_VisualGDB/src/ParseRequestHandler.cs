@@ -352,7 +352,7 @@ public class ParseRequestHandler : IParseRequestHandler
 			var unit = handle.Target;
 			if (unit != null)
 			{
-				var candidates = file.CodeSense.GetReferenceEntities(file.Project, file.FilePath, handle.Target, request.Context.SourceLocation, TokenType.Invalid, null, ReferenceFilter.Default);
+				var candidates = file.CodeSense.GetReferenceEntities(file.Handle, file.FilePath, handle.Target, request.Context.SourceLocation, TokenType.Invalid, null, ReferenceFilter.Default);
 				if (candidates != null && candidates.Length != 0)
 				{
 					unit.GetTarget();
@@ -397,7 +397,7 @@ public class ParseRequestHandler : IParseRequestHandler
 				// A symbol is attached only for advanced requests that resolve to exactly one
 				// annotatable entity.
 				if (advanced && refs != null && refs.Length == 1 && SymbolKindExtensions2.ShouldAnnotate(refs[0].Entity.Kind, Host.Settings, true))
-					symbol = new SymbolId(refs[0].Entity, file.Project, file.FilePath);
+					symbol = new SymbolId(refs[0].Entity, file.Handle, file.FilePath);
 			}
 			return new DataTipInfo(file.CodeSense, tooltip, SourceRange.MakeSingleLine(location.Line, cpos.Start, cpos.End), symbol);
 		}

@@ -5,7 +5,18 @@
 public struct SymbolId
 {
 	public readonly SymbolInfo Entity;
+	/// <summary>
+	/// The translation unit that the entity was found in (EditorContext.Handle).
+	/// </summary>
+	public readonly FileHandle Handle;
 	public readonly string FilePath;
+
+	public SymbolId(SymbolInfo entity, FileHandle handle, string filePath)
+	{
+		Entity = entity;
+		Handle = handle;
+		FilePath = filePath;
+	}
 
 	public SymbolKind Kind => Entity.Kind;
 	public string Name => Entity.Name;

@@ -263,7 +263,7 @@ namespace AlviVia
 				
 		private void Button_Click(object sender, RoutedEventArgs e)
 		{
-			QuickButtonPressed?.Invoke(this, QuickButtonType.JumpToTargetMainFunction, (ILeafItem)cmbTargets.SelectedItem);
+			QuickButtonPressed?.Invoke(this, QuickButtonType.Go, (ILeafItem)cmbTargets.SelectedItem);
 		}
 
 		public void SetTargetList(IEnumerable<ILeafItem> targetItems)
@@ -562,7 +562,7 @@ namespace AlviVia
 
 		private void LookupSymbol_Click(object sender, RoutedEventArgs e)
 		{
-			QuickButtonPressed?.Invoke(this, QuickButtonType.LookupSymbol, (ILeafItem)cmbTargets.SelectedItem);
+			QuickButtonPressed?.Invoke(this, QuickButtonType.CodeExplorer, (ILeafItem)cmbTargets.SelectedItem);
 		}
 
 		private void ToggleAnnotations_Click(object sender, RoutedEventArgs e)
