@@ -1,4 +1,5 @@
 using MeldeTia.BinaryFiles;
+using MessageScope = MessageBuilder.MessageScope;
 using MeldeTia.Tools;
 using System;
 
