@@ -13,7 +13,7 @@ public class KeyedFileStore<TKey, TValue> where TValue : class, new()
     readonly string directory;
     readonly string extension;
     readonly Func<TValue, TKey> keyGetter;
-    readonly ErrorCallback errorHandler;
+    readonly XmlTools.FileExceptionHandler errorHandler;
     readonly bool recursiveSearch;
 
     public Func<TKey, string> KeyToFileName { get; set; }
@@ -78,7 +78,7 @@ public class KeyedFileStore<TKey, TValue> where TValue : class, new()
 
     Dictionary<TKey, IValueStore<TValue>> entriesByKey = new Dictionary<TKey, IValueStore<TValue>>();
     object entryLock = new object();
-    public KeyedFileStore(string directory, string fileExtension, Func<TValue, TKey> keyGetter, ErrorCallback errorHandler = null, bool recursiveSearch = false)
+    public KeyedFileStore(string directory, string fileExtension, Func<TValue, TKey> keyGetter, XmlTools.FileExceptionHandler errorHandler = null, bool recursiveSearch = false)
     {
         this.directory = directory;
         extension = fileExtension;

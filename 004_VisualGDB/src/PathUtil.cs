@@ -85,6 +85,9 @@ public static class PathUtil
 		return path != null && path.StartsWith("/") ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
 	}
 
+	/// <summary>Compares Windows paths and file names, which ignore case</summary>
+	public static readonly StringComparer CaseInsensitiveComparer = StringComparer.OrdinalIgnoreCase;
+
 	public static bool PathsEqual(string path1, string path2)
 	{
 		return PathsEqual(path1, path2, PathSemanticsFlags.Default);

@@ -11,16 +11,6 @@ public interface IResultFactory : IBlobSource
     CommandMessage Create(int id, IDataSource source);
 }
 
-public interface IValueStore<TValue>
-{
-    string Key { get; }
-    string Label { get; }
-    void Add(TValue value);
-    TValue Current { get; }
-    TValue Find(ReadMode mode);
-    void Clear();
-}
-
 /// <summary>
 /// The GUID fixes this interface's COM identity, so changing it breaks callers bound to the old
 /// value.
