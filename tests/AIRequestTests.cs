@@ -2,6 +2,7 @@ using System.Linq;
 using ObroVex.Session;
 using Xunit;
 using ZalmeZa.Documents;
+using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Parsing.SemanticOutline;
 
 public class AIRequestTests
@@ -26,5 +27,20 @@ public class AIRequestTests
 		Assert.Equal(new[] { "c:\\src\\main.c", "c:\\src\\a.h" }, local.Scopes.AllScopes.Select(s => s.FilePath.FullPath).ToArray());
 		Assert.Equal("/remote/main.c", request.PrimaryFile.FullPath);
 		Assert.Equal("/remote/a.h", request.Scopes.SecondaryScopes[0].FilePath.FullPath);
+	}
+
+	[Fact]
+	public void ContextQuotesEachSnippetUnderAHeaderOfItsFile()
+	{
+		var sb = new ContextBuilder();
+		sb.AddLine("Fix it");
+		sb.AddSnippet(new Document { FileName = "main.c", Language = "c", Lines = new[] { "int x;" }, RelevantRange = SourceRange.Make(3, 0, 4, 0) }, EditMode.Excerpt);
+		sb.AddSnippet(new Document { FileName = "a \"q\".h", Language = "cpp", Lines = new[] { "#pragma once" } }, EditMode.Default);
+		sb.AddSnippet(new Document { FileName = "b.c", Language = "c", RelevantRange = SourceRange.Make(1, 0, 2, 0) }, EditMode.Default);
+
+		// A blank line separates the prompt from the first snippet; the header is a JSON object.
+		Assert.Equal("Fix it\n\n#FILE_EXCERPT: {\"fileName\":\"main.c\"}\n```c\nint x;\n```\n\n"
+			+ "#FILE: {\"name\":\"a \\\"q\\\".h\",\"showing\":\"allLines\"}\n```cpp\n#pragma once\n```\n\n"
+			+ "#FILE: {\"name\":\"b.c\",\"showing\":\"relevantLines\"}\n```c\n```\n", sb.GetText());
 	}
 }

@@ -1,0 +1,14 @@
+using ZalmeZa.Editor.Coordinates;
+
+/// <summary>
+/// One snippet of a file as it is quoted to the language model: the file's name and language and
+/// the lines that are shown. <see cref="RelevantRange"/> is the part of the file that the lines
+/// cover; null means the lines are the whole file.
+/// </summary>
+public class Document
+{
+    public string FileName;
+    public string Language;
+    public string[] Lines;
+    public SourceRange? RelevantRange;
+}
