@@ -4,6 +4,7 @@ using Xunit;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Parsing.SemanticOutline;
+using ZalmeZa.Parsing.SemanticOutline.Patcher;
 
 public class AIRequestTests
 {
@@ -42,5 +43,18 @@ public class AIRequestTests
 		Assert.Equal("Fix it\n\n#FILE_EXCERPT: {\"fileName\":\"main.c\"}\n```c\nint x;\n```\n\n"
 			+ "#FILE: {\"name\":\"a \\\"q\\\".h\",\"showing\":\"allLines\"}\n```cpp\n#pragma once\n```\n\n"
 			+ "#FILE: {\"name\":\"b.c\",\"showing\":\"relevantLines\"}\n```c\n```\n", sb.GetText());
+	}
+
+	[Fact]
+	public void PatchSetGroupsEditsByFileInTheirOrder()
+	{
+		EventContext context = new SemanticPatchSet();
+		context.AddEdit(new CoarseTextEdit { File = new DocumentPath("/src/a.c"), Start = 5 });
+		context.AddEdit(new CoarseTextEdit { File = new DocumentPath("/src/b.c"), Start = 1 });
+		context.AddEdit(new CoarseTextEdit { File = new DocumentPath("/src/a.c"), Start = 2 });
+
+		var files = ((SemanticPatchSet)context).FileEdits;
+		Assert.Equal(new[] { "/src/a.c", "/src/b.c" }, files.Select(f => f.Path.FullPath).ToArray());
+		Assert.Equal(new[] { 5, 2 }, files[0].Edits.Select(e => e.Start).ToArray());
 	}
 }
