@@ -158,7 +158,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         string selectedFile;
         if (m_Project.SshConnection != null)
         {
-            using (CommandRunner2 runner = AppHost.ActionRunner.Instance.Connect(m_Project.RemoteHost, ConnectionPurpose.FileBrowsing, null))
+            using (CommandRunner2 runner = AppHost.ActionRunner.Connections.Connect(m_Project.RemoteHost, ConnectionPurpose.FileBrowsing, null))
             {
                 selectedFile = AppHost.ShowRemoteFileDialog(runner, null, directory.Path, m_Project.RemoteHost.HostName, FileDialogType.Open);
                 if (selectedFile == null)

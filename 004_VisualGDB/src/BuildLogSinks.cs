@@ -5,12 +5,14 @@ public static class BuildLogSinks
     public class ForwardingBuildLogSink : VisualGDB.Builder.IFormattedBuildLogLineSink
     {
         private System.IO.TextWriter writer;
+        private Diagnostics2.DiagnosticLog log;
         public ForwardingBuildLogSink(System.IO.TextWriter writer) { this.writer = writer; }
+        internal ForwardingBuildLogSink(Diagnostics2.DiagnosticLog log) { this.log = log; }
         /// <summary>
-        /// The writer is not null-checked, so constructing this sink with null makes the first line
-        /// throw.
+        /// A sink made for the diagnostic log writes each line to it; the writer is not null-checked,
+        /// so constructing this sink with a null writer makes the first line throw.
         /// </summary>
-        public void OutputBuildMessage(string formattedLine, string plainLine, BuildMessage message) { this.writer.WriteLine(formattedLine); }
+        public void OutputBuildMessage(string formattedLine, string plainLine, BuildMessage message) { if (this.log != null) this.log.Info(formattedLine); else this.writer.WriteLine(formattedLine); }
     }
 
     public class ConsoleBuildLogSink : VisualGDB.Builder.IFormattedBuildLogLineSink

@@ -267,7 +267,7 @@ class CMakeProjectProvider : IBuildConfiguration
 					GdbSettings.CMakePackage,
 					new TestableLinuxPackage { UserFriendlyName = "CMake", DefaultPackageName = "cmake", BinaryToCheck = "cmake" },
 				};
-				new LinuxPackageHelper(debugRunner.Environment, AppHost.ActionRunner.Instance).ValidateLinuxPackages(extra, invoker);
+				new LinuxPackageHelper(debugRunner.Environment, AppHost.ActionRunner.Connections).ValidateLinuxPackages(extra, invoker);
 			}
 
 			// Lookup order is the user path first, then cmake on PATH, then

@@ -105,7 +105,7 @@ public abstract class CMakeServerSession : ConnectionBase, IDisposable, ILineLis
 public class RemoteCMakeServerSession : CMakeServerSession
 {
 	private CommandRunner2 ssh;
-	public RemoteCMakeServerSession(ZalmeZa.Commands.RemoteHostSettings settings, string command, ZalmeZa.Commands.ModifiedEnvirionment env) : this(AppHost.ActionRunner.Instance.CreateConnection(settings, ConnectionPurpose.CMakeServer, null), command, env) {}
+	public RemoteCMakeServerSession(ZalmeZa.Commands.RemoteHostSettings settings, string command, ZalmeZa.Commands.ModifiedEnvirionment env) : this(AppHost.ActionRunner.Connections.CreateConnection(settings, ConnectionPurpose.CMakeServer, null), command, env) {}
 	private RemoteCMakeServerSession(CommandRunner2 ssh, string command, ZalmeZa.Commands.ModifiedEnvirionment env) : base(command, env, ssh.ApplicationData)
 	{
 		this.ssh=ssh;

@@ -69,7 +69,7 @@ public class DirectoryListEditControl : ItemListBase
 			if(!string.IsNullOrEmpty(remoteArgumentName))
 				initialPath = remoteArgumentName;
 			
-			using(var helper = AppHost.ActionRunner.Instance.ConnectToRemoteHost(HostSettings, VisualGDBProcessConnector.PurposeGDBStub, null))
+			using(var helper = AppHost.ActionRunner.Connections.ConnectToRemoteHost(HostSettings, VisualGDBProcessConnector.PurposeGDBStub, null))
 			{
 				inputPath = AppHost.BrowseFileOrFolderOnRemoteHost(new NameResolver(helper.SSHStream), false, initialPath, HostSettings.HostName, null);
 				if(inputPath == null)
@@ -130,7 +130,7 @@ public class DirectoryListEditControl : ItemListBase
 		{
 			try
 			{
-				using(var helper = AppHost.ActionRunner.Instance.ConnectToRemoteHost(HostSettings, VisualGDBProcessConnector.PurposeGDBStub, null))
+				using(var helper = AppHost.ActionRunner.Connections.ConnectToRemoteHost(HostSettings, VisualGDBProcessConnector.PurposeGDBStub, null))
 				{
 					// RelativePath starts true; the remote browser may change it, and its final
 					// value is passed on in args.

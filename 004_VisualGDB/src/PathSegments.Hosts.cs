@@ -84,6 +84,12 @@ internal partial class PathSegments
 	}
 
 	/// <summary>
+	/// The project's directory as the build machine sees it: a remote build's copy is found through
+	/// the project's source directory mapping.
+	/// </summary>
+	public string ProjectSourceDirectory => IsRemote ? CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(ProjectDirectory, BuildEnv, true) : ProjectDirectory;
+
+	/// <summary>
 	/// Where the program runs from on the target: the deployment path of the debug settings, with
 	/// the project's variables expanded, or the program where the build made it.
 	/// </summary>
@@ -113,6 +119,12 @@ internal partial class PathSegments
 	/// it is not the build machine: the target; null when they run where the project is built.
 	/// </summary>
 	public RemoteHostSettings DownloadConnectionOverride => RemoteHostSettings.IsValid(TargetHost) && !TargetHost.Equals(BuildHost) ? TargetHost : null;
+
+	/// <summary>
+	/// True when the program runs on another machine than the one that builds it, so the build's
+	/// output is deployed to it.
+	/// </summary>
+	public bool NeedsDeployment => DownloadConnectionOverride != null;
 
 	/// <summary>
 	/// Runs commands on the machine of the helper tools: the target; null for this computer.

@@ -18,6 +18,10 @@ namespace VisualGDB.Backend.Subsystems
 		public LinkerScriptInfo KnownLinkerScript;
 		public PropertyDictionary ExtraProjectVariables;
 		public SpecificIDEInfoBase ProjectSpecificInfo;
+		/// <summary>
+		/// The project-specific info of a CMake project; null for other projects.
+		/// </summary>
+		public CMakeSpecificIDEInfo CMakeInfo => ProjectSpecificInfo as CMakeSpecificIDEInfo;
 		public TracingParameterSet TracingParameters;
 		public string SolutionFile;
 		public string[] AllNatvisFiles;

@@ -294,11 +294,11 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 			{
 				var profile = DebugInfoBuilder.GetDebuggingInfo(_Project, _ProjectContext.ProjectSettings);
 				using (var glsp = new BuildLogParser(new BuildLogSinks.ForwardingBuildLogSink(Diagnostics2.Log), BuildLogContext.Default, null, null))
-				using (var debugger = new ProjectContext(_ProjectContext.ProjectSettings, AppHost.ActionRunner.Instance, new GDBSessionLaunchOptions(profile), glsp, DeploymentFlags.Default, PathSegments.ContextKind.Default))
+				using (var debugger = new DebugLaunchContext(_ProjectContext.ProjectSettings, AppHost.ActionRunner.Connections, new GDBSessionLaunchOptions(profile), glsp, LaunchMode.Default, PathSegments.ContextKind.Default))
 				{
 					// A session that is not a RemoteGdbSession yields an empty list. The window
 					// still opens after the message, showing no items.
-					var items = (debugger.BackendSession as RemoteGdbSession)?.GetDeployedItems() ?? new DeploymentModel.DeployedItemSummary[0];
+					var items = (debugger.q as RemoteGdbSession)?.GetDeployedItems() ?? new DeploymentModel.DeployedItemSummary[0];
 					if (items.Length == 0)
 						Dialogs2.ShowMessage("The project is not configured to deploy any targets");
 					DeployedArtifactListWindow.Run(items);
