@@ -13,6 +13,7 @@ namespace VisualGDB.WPF.Wizards.Linux.KernelRelease
     /// </summary>
     public ImportBuiltKernelPage()
     {
+      InitializeComponent();
     }
   }
 }
