@@ -61,4 +61,9 @@ public class ExecutionContext
 	}
 
 	public override string ToString() => Name;
+
+	/// <summary>
+	/// The distribution as a host that commands and toolchains are looked up on.
+	/// </summary>
+	public ZalmeZa.Commands.RemoteHostSettings GetHostSettings() => new ZalmeZa.Commands.RemoteHostSettings { HostName = Name, Transport = ZalmeZa.Commands.TransportType.LinuxSubsystem };
 }

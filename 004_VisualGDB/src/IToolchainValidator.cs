@@ -7,5 +7,5 @@ internal interface IToolchainValidator : IToolchainBase
 	/// </summary>
 	bool IsValid(CommandRunner2 primaryRunner, CommandRunner2 secondaryRunner, ToolchainDefinition definition);
 	string Identifier { get; }
-	IWizardPage CreateDefinition();
+	GlobalFlagsSettings CreateDefinition();
 }

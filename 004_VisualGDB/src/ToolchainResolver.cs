@@ -32,6 +32,17 @@ public class ToolchainResolver
 	}
 
 	/// <summary>
+	/// The toolchain that a project or template names by its key (an empty version matches any
+	/// version of the ID); null when none of the known toolchains has that ID.
+	/// </summary>
+	public FullToolchainInfo CreateToolchainByID(ZalmeZa.Commands.RemoteHostSettings host, ExecutionContext distro, ToolchainKey id, ToolchainType type, ContextFlags flags)
+	{
+		if (id.ID == null)
+			return null;
+		return AllToolchains.FirstOrDefault(t => t.UniqueID == id.ID && (string.IsNullOrEmpty(id.Version) || t.Key.Version == id.Version));
+	}
+
+	/// <summary>
 	/// Writes FindToolchain.props, which sets ToolchainDir from the project's ToolchainID and
 	/// ToolchainVersion (an empty version matches any version of that ID).
 	/// </summary>

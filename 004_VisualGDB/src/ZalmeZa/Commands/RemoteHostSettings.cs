@@ -150,6 +150,11 @@ namespace ZalmeZa.Commands
             return host.Valid ? host : null;
         }
 
+        /// <summary>
+        /// The name under which a host selector lists the host (RemoteHostSelector.TrySelectMatchingEntry).
+        /// </summary>
+        public string ShortName => ToString();
+
         public override string ToString()
         {
             if (Transport == TransportType.LinuxSubsystem)

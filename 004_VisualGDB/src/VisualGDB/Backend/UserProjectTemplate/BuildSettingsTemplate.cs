@@ -7,5 +7,6 @@ namespace VisualGDB.Backend.UserProjectTemplate
 	/// </summary>
 	public abstract class BuildSettingsTemplate
 	{
+		public BSPEngine.ToolFlags Flags;
 	}
 }

@@ -13,5 +13,6 @@ namespace VisualGDB.Backend.Subsystems.Project
     {
         public RemoteHostSettings BuildHost;
         public RemoteHostSettings DeploymentHost;
+        public bool SkipDeploymentTests;
     }
 }

@@ -6,9 +6,7 @@ using Dravidor;
 using Dravidor.GUI.Portable.Dialogs;
 using System.Windows.Controls.Primitives;
 using VisualGDB.Backend;
-using PhysicalDriveMap = System.Collections.Generic.Dictionary<string, PhysicalDrive>;
 using Microsoft.Win32;
-using Microsoft.Windows.Controls;
 using VisualGDB.Backend.NewToolchainEngine;
 
 namespace VisualGDB.WPF.Wizards.Linux

@@ -6,10 +6,10 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using BSPEngine;
-using UsbDriverTool;
 using VisualGDB.Backend;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems.Project;
+using VisualGDB.Backend.UserProjectTemplate;
 using VisualGDB.Wizard.Linux;
 using VisualGDB.Wizard.Windows;
 
@@ -66,19 +66,19 @@ namespace VisualGDB.WPF.Wizards.Linux
 
 				// A valid build host means building on Linux; otherwise the build runs on Windows
 				// with a cross toolchain.
-				if (template.ProjectSettings.BuildHost.IsValid())
+				if (RemoteHostSettings.IsValid(template.ProjectSettings.BuildHost))
 				{
 					BuildOnLinux = true;
 					BuildComputer = template.ProjectSettings.BuildHost;
 
-					var remoteType = AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(template.ProjectSettings.BuildHost, null, template.ToolchainID, ToolchainType.Quoted, ContextFlags.Default);
+					var remoteType = AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(template.ProjectSettings.BuildHost, null, template.ToolchainID, ToolchainType.Linux, ContextFlags.Default);
 					_RemoteToolchainController?.SelectSpecificToolchain(remoteType);
 				}
 				else
 				{
 					BuildOnWindows = true;
 
-					var toolchainType = AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(template.ProjectSettings.BuildHost, null, template.ToolchainID, ToolchainType.Quoted, ContextFlags.Default);
+					var toolchainType = AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(template.ProjectSettings.BuildHost, null, template.ToolchainID, ToolchainType.Linux, ContextFlags.Default);
 					// A null toolchain is skipped, keeping the current cross toolchain selection.
 					if (toolchainType != null)
 						CrossToolchainController?.SelectSpecificToolchain(toolchainType);
@@ -92,7 +92,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 
 				// Gdbserver debugging is enabled only when the template names a valid deployment
 				// host.
-				if (template.ProjectSettings.DeploymentHost.IsValid())
+				if (RemoteHostSettings.IsValid(template.ProjectSettings.DeploymentHost))
 				{
 					UseGdbserver = true;
 					DeploymentComputer = template.ProjectSettings.DeploymentHost;

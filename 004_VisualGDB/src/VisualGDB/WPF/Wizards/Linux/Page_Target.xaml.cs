@@ -55,7 +55,7 @@ namespace VisualGDB.WPF.Wizards.Linux
                         bool validRemoteHost = RemoteHostSettings.IsValid(BuildComputer);
                         RemoteToolchainEnabled = validRemoteHost;
                         if (validRemoteHost)
-                            RemoteToolchainController = new ToolchainSelectionController(new ToolchainFilter(BSPEngine.ToolchainType.Deployment, BuildComputer), ToolchainSelectionDefaults.Default, null, null);
+                            RemoteToolchainController = new ToolchainSelectionController(new ToolchainFilter(BSPEngine.ToolchainType.Linux, BuildComputer), ToolchainSelectionDefaults.Default);
                         break;
                     case nameof(DeploymentComputer):
                         UpdateDebuggingScheme();
@@ -107,7 +107,7 @@ namespace VisualGDB.WPF.Wizards.Linux
                             // With no distro selected, the previous WSL toolchain controller is
                             // kept.
                             if (SelectedWSLDistro != null)
-                                LXSSToolchainController = new ToolchainSelectionController(new ToolchainFilter(BSPEngine.ToolchainType.Deployment, SelectedWSLDistro.GetHostSettings()), ToolchainSelectionDefaults.Default, null, null);
+                                LXSSToolchainController = new ToolchainSelectionController(new ToolchainFilter(BSPEngine.ToolchainType.Linux, SelectedWSLDistro.GetHostSettings()), ToolchainSelectionDefaults.Default);
                         }
                         RaiseUpdatePageVisibilityEvent();
                         RaiseInputsValidChangedEvent();

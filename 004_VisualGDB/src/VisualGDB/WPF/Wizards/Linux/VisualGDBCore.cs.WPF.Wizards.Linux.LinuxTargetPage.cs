@@ -43,11 +43,11 @@ namespace VisualGDB.WPF.Wizards.Linux {
                 // BuildOnWindows takes precedence over UseLXSS. Without gdbserver, no deployment
                 // computer is passed.
                 if (BuildOnWindows)
-                    DebugLayout = new DebugLayoutController((ZalmeZa.Commands.RemoteHostSettings)null, CrossDeploymentComputer, false);
+                    DebugLayout = new SessionLayout((ZalmeZa.Commands.RemoteHostSettings)null, CrossDeploymentComputer, false);
                 else if (UseLXSS)
-                    DebugLayout = new DebugLayoutController(true);
+                    DebugLayout = new SessionLayout(true);
                 else
-                    DebugLayout = new DebugLayoutController(BuildComputer, UseGdbserver ? DeploymentComputer : null, false);
+                    DebugLayout = new SessionLayout(BuildComputer, UseGdbserver ? DeploymentComputer : null, false);
                 RaiseInputsValidChangedEvent();
             }
         }
