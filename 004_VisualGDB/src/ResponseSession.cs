@@ -1907,6 +1907,28 @@ public partial class ResponseSession : ILineListener, IDisposable
         private set { pendingPrompt = value; }
     }
 
+    /// <summary>
+    /// Sends text to gdb as it is, outside the command queue: the answer to a question that holds
+    /// a command (PendingPrompt). A logged line shows in the session log like a command; an
+    /// answered prompt is cleared.
+    /// </summary>
+    public void SendRawText(string text, bool log, bool answersPrompt)
+    {
+        if (log)
+            WriteLog(text, false, GdbStreamKind.Log, null, DateTime.Now);
+        transport.SendLine(text);
+        if (answersPrompt)
+            PendingPrompt = null;
+    }
+
+    /// <summary>
+    /// Answers a "(y or n)" question of gdb.
+    /// </summary>
+    public void SendYesNoDecision(bool yes)
+    {
+        SendRawText(yes ? "y" : "n", true, true);
+    }
+
     public string LastLine
     {
         get { return lastLine; }

@@ -21,7 +21,7 @@ namespace VisualGDB.Common_GUI.WPF
         public DateTime StartTime = DateTime.Now;
         public GDBController.GDBTimeoutDecision Decision;
         internal BreakInWarningTypes.BreakInWarningState BreakInWarningContext;
-        public GDBTimeoutContext(GDBSession session, GDBCommandArgs e)
+        public GDBTimeoutContext(ResponseSession session, GDBCommandArgs e)
         {
             _Session = session;
             CommandName = e.CommandName;
@@ -41,7 +41,7 @@ namespace VisualGDB.Common_GUI.WPF
                 _Session.SendRawText(specificText, true, true);
             else
                 if (_Args.IsBreakIn)
-                    _Session.SendBreakIn();
+                    _Session.RequestBreakIn();
                 else
                     _Session.SendYesNoDecision(true);
         }
@@ -66,7 +66,7 @@ namespace VisualGDB.Common_GUI.WPF
         /// The getter remembers the prompt it returned, so UpdateState re-announces ModalPrompt
         /// only when the session's prompt has since changed.
         /// </summary>
-        public GDBController.ModalPrompt ModalPrompt { get { return _ReportedPrompt = _Session.CurrentModalPrompt; } }
+        public GDBController.ModalPrompt ModalPrompt { get { return _ReportedPrompt = _Session.PendingPrompt; } }
 
         string _ReportedOutputLine;
         public string LastInternalOutputLine
@@ -76,7 +76,7 @@ namespace VisualGDB.Common_GUI.WPF
                 // Leading and trailing '~' and newlines are removed. Lines longer than 100
                 // characters are cut and get "..." appended, so a 250-character line shows as 103
                 // characters.
-                string line = PathSplitter.SafeTrim((_ReportedOutputLine = _Session.LastInternalOutputLine)?.Trim('~', '\n'));
+                string line = PathSplitter.SafeTrim((_ReportedOutputLine = _Session.LastLine)?.Trim('~', '\n'));
                 if (line != null && line.Length > 100)
                     line = line.Substring(0, 100) + "...";
                 return line;
@@ -90,14 +90,14 @@ namespace VisualGDB.Common_GUI.WPF
             // ElapsedTime changes continuously, so it is announced on every call.
             OnPropertyChanged(nameof(ElapsedTime));
 
-            if (_Session.CurrentModalPrompt != _ReportedPrompt)
+            if (_Session.PendingPrompt != _ReportedPrompt)
                 OnPropertyChanged(nameof(ModalPrompt));
 
-            if (_Session.LastInternalOutputLine != _ReportedOutputLine)
+            if (_Session.LastLine != _ReportedOutputLine)
                 OnPropertyChanged(nameof(LastInternalOutputLine));
         }
 
         private readonly GDBCommandArgs _Args;
-        private GDBSession _Session;
+        private ResponseSession _Session;
     }
 }
