@@ -172,7 +172,7 @@ namespace VisualGDB.WPF.Wizards.Linux
                 if (_Toolchain == null)
                     return null;
 
-                var act = _Toolchain.Evaluate(null, new EvaluationContext2(_BuildHost?.Transport ?? default(ZalmeZa.Commands.TransportType))).BuildAction(cleanMode ? CleanCommandLine : BuildCommandLine, useBuildVars ? "$(BuildDir)" : BuildDirectory, !useBuildVars);
+                var act = _Toolchain.Evaluate(null, new EvaluationContext2(_BuildHost?.Transport ?? default(ZalmeZa.Commands.TransportType))).CreateCommand(cleanMode ? CleanCommandLine : BuildCommandLine, useBuildVars ? "$(BuildDir)" : BuildDirectory, !useBuildVars);
 
                 // Environment here is the string[] property, not System.Environment. Each entry is
                 // parsed by Record.FromString and appended to whatever the toolchain action
@@ -197,7 +197,7 @@ namespace VisualGDB.WPF.Wizards.Linux
             {
                 try
                 {
-                    new BuildCommandRunner(CookBuildCommand(false, false)).Execute();
+                    new BuildCommandRunner(CookBuildCommand(false, false)).ExecuteAsynchronously();
                 }
                 catch(Exception ex)
                 {
@@ -314,7 +314,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 				var path = e.Path;
 				try
 				{
-					if (e.Direction == MapPathDirection.StoreToModel)
+					if (e.Direction == PathMapDirection.BrowseToTextBox)
 					{
 						if (!string.IsNullOrEmpty(path) && System.IO.Path.IsPathRooted(path))
 							path = NativePath.GetRelativePath2(BuildDirectory, path, false);

@@ -111,7 +111,7 @@ namespace VisualGDB.WPF.Wizards.Linux
             {
                 if (_Toolchain == null)
                     return null;
-                var rv = _Toolchain.Evaluate(null, new EvaluationContext2(_BuildHost?.Transport ?? default(ZalmeZa.Commands.TransportType))).BuildAction(cleanMode ? CleanCmd : BuildCmd, useBuildVars ? "$(BuildDir)" : ReplaceKnownVars(BuildDirectory), true);
+                var rv = _Toolchain.Evaluate(null, new EvaluationContext2(_BuildHost?.Transport ?? default(ZalmeZa.Commands.TransportType))).CreateCommand(cleanMode ? CleanCmd : BuildCmd, useBuildVars ? "$(BuildDir)" : ReplaceKnownVars(BuildDirectory), true);
                 rv.RemoteHost = _BuildHost;
                 return rv;
             }
@@ -120,7 +120,7 @@ namespace VisualGDB.WPF.Wizards.Linux
             {
                 try
                 {
-                    new BuildCommandRunner(CookBuildCommand(false, false)).Execute();
+                    new BuildCommandRunner(CookBuildCommand(false, false)).ExecuteAsynchronously();
                 }
                 catch (Exception ex)
                 {
@@ -286,7 +286,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 				var path = e.Path;
 				try
 				{
-					if (e.Direction == MapPathDirection.StoreToModel)
+					if (e.Direction == PathMapDirection.BrowseToTextBox)
 					{
 						if (!string.IsNullOrEmpty(path) && Path.IsPathRooted(path))
 						{
