@@ -8,4 +8,6 @@ public interface EditorContext3
 	ILogicalSelection LogicalSelection { get; }
 
 	IDocumentStorage Storage { get; }
+
+	TextBuffer Text { get; }
 }

@@ -136,6 +136,13 @@ public abstract partial class UiDispatcher
 		return task;
 	}
 
+	/// <summary>
+	/// Runs the work on a background thread; the task shows initialStatus until the work reports
+	/// progress, and the work checks the task it is handed for cancellation.
+	/// </summary>
+	public IRunningTask RunAsync(Action<BackgroundTask> work, StatusReport initialStatus) =>
+		RunBackgroundTaskWithInvokedCompleter<bool>(task => { work(task); return true; }, null, initialStatus);
+
 	class DelegateTask<T> : BackgroundTask
 	{
 		readonly UiDispatcher _Dispatcher;

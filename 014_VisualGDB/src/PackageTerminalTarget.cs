@@ -131,7 +131,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
                 // entries in the duplicate check below.
                 pending.Add(new LookupEntry(request.Directory, false));
 
-                if ((request.Flags & TerminalLookupFlags.System) != 0)
+                if ((request.Flags & TerminalLookupFlags.SearchInPATH) != 0)
                 {
                     // The remote shell expands the PATH variable. Empty segments, such as the one
                     // from a leading, trailing or doubled colon, are skipped.
@@ -144,8 +144,8 @@ public class PackageTerminalTarget : ISmartTerminalTarget
                     }
                 }
 
-                bool executablesOnly = (request.Flags & TerminalLookupFlags.Executables) != 0;
-                bool directoriesOnly = (request.Flags & TerminalLookupFlags.Directories) != 0;
+                bool executablesOnly = (request.Flags & TerminalLookupFlags.ExecutableOnly) != 0;
+                bool directoriesOnly = (request.Flags & TerminalLookupFlags.DirectoriesOnly) != 0;
                 // Without ReportErrors, a listing failure in one directory is swallowed and the
                 // remaining directories are still searched. Cancellation is filtered the same way.
                 bool ignoreErrors = (request.Flags & TerminalLookupFlags.ReportErrors) == 0;
@@ -186,7 +186,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
                                     // Owner, group or others execute bit (octal 111)
                                     if ((file.Permissions.GetValueOrDefault(-1) & 0x49) == 0)
                                         continue;
-                                    kind = SmartTerminalSuggestionKind.Executable;
+                                    kind = SmartTerminalSuggestionKind.Command;
                                 }
                                 else
                                     kind = SmartTerminalSuggestionKind.File;

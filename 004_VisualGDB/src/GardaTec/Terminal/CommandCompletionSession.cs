@@ -46,8 +46,8 @@ namespace GardaTec.Terminal
 			// _SearchTask is never cleared, so a session can run only one lookup.
 			if(_SearchTask != null)
 				throw new Exception("The search task is already running");
-			var line = _Document.InputConnector.GetAllLines(false).FirstOrDefault();
-			var pos = _Document.UserTextBoxCaretViewModel.Location;
+			var line = _Document.Text.GetAllContent(false).FirstOrDefault();
+			var pos = _Document.LogicalSelection.CaretPosition;
 			// Completion works only on the first line, with the caret on it.
 			if(line == null || pos.Line != 0)
 				return;
@@ -198,14 +198,14 @@ namespace GardaTec.Terminal
 				else
 					newText = newText.Replace(" ", @"\ ");
 			}
-			((DocumentEditorBase)_Document.InputConnector).AppendText(null, new[] { new DocumentRun(ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(0, chunk.Value.index, chunk.Value.end), newText, ContentFormat.DefaultEditFlags) });
+			_Document.Text.SetContent(null, new[] { new DocumentRun(ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(0, chunk.Value.index, chunk.Value.end), newText, ContentFormat.DefaultEditFlags) });
 		}
 
 		public KeyValueSplitter.CommandChunk? GetEffectiveChunk(out int caretOffset)
 		{
 			caretOffset = 0;
-			var line = _Document.InputConnector.GetAllLines(false).FirstOrDefault();
-			var caretPos = _Document.UserTextBoxCaretViewModel.Location;
+			var line = _Document.Text.GetAllContent(false).FirstOrDefault();
+			var caretPos = _Document.LogicalSelection.CaretPosition;
 			var chunks = KeyValueSplitter.ParseCommandLine(line, SupportsEscapedSlashes);
 			int pos = line.Length;
 			foreach (var ch in chunks)

@@ -263,7 +263,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 				List<LookupDirectory> directories = new List<LookupDirectory>();
 				directories.Add(new LookupDirectory(request.Directory, false));
 
-				if ((request.Flags & TerminalLookupFlags.SearchPath) != 0)
+				if ((request.Flags & TerminalLookupFlags.SearchInPATH) != 0)
 				{
 					// The remote shell expands PATH, so the list reflects the remote login
 					// environment rather than the local one.
@@ -281,7 +281,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 					}
 				}
 
-				bool executablesOnly = (request.Flags & TerminalLookupFlags.ExecutablesOnly) != 0;
+				bool executablesOnly = (request.Flags & TerminalLookupFlags.ExecutableOnly) != 0;
 				bool filesExcluded = (request.Flags & TerminalLookupFlags.DirectoriesOnly) != 0;
 				// Without ReportErrors, a failure listing one directory is swallowed and the
 				// remaining directories are still searched.
@@ -325,7 +325,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 									// rather than dropped.
 									if ((entry.Mode.GetValueOrDefault(-1) & 73) == 0)
 										continue;
-									kind = SmartTerminalSuggestionKind.Executable;
+									kind = SmartTerminalSuggestionKind.Command;
 								}
 								else
 									kind = SmartTerminalSuggestionKind.File;
