@@ -12,6 +12,7 @@ public class GatedIntValue : INotifyPropertyChanged
 	readonly int _UncheckedValue;
 	bool _IsChecked;
 	int _Value;
+	bool _SuppressCallback;
 
 	public GatedIntValue(int uncheckedValue, int defaultValue)
 	{
@@ -70,11 +71,29 @@ public class GatedIntValue : INotifyPropertyChanged
 		}
 	}
 
+	/// <summary>
+	/// Sets EffectiveValue; with fromStorage the change reaches the bindings but not the callback,
+	/// so a value read from the settings that the callback writes is not written back.
+	/// </summary>
+	public void SetEffectiveValue(int value, bool fromStorage)
+	{
+		_SuppressCallback = fromStorage;
+		try
+		{
+			EffectiveValue = value;
+		}
+		finally
+		{
+			_SuppressCallback = false;
+		}
+	}
+
 	void OnChanged(string name)
 	{
 		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EffectiveValue)));
-		_Changed?.Invoke(this);
+		if (!_SuppressCallback)
+			_Changed?.Invoke(this);
 	}
 
 	public override string ToString() => EffectiveValue.ToString();

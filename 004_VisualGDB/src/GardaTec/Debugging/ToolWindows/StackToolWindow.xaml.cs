@@ -2,16 +2,11 @@ using MeldeTia.Text;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.GUI.Portable.Controls.Context;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
-using Dravidor.GUI.Portable.Keyboarding;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.Portable.Tools;
-using Dravidor.GUI.Portable.Visuals;
-using Dravidor.GUI.Portable.Visuals.Keymaps;
 using GardaTec.Debugging.ToolWindows;
 using ZalmeZa.EmbeddedDevelopment;
-using ZalmeZa.IDE;
 using System;
 using System.Linq;
 using System.Windows;
@@ -271,7 +266,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 			private void UpdateFrames()
 			{
-				CurrentThread = _Host.IDE.Debugger.CurrentThread?.CurrentlySelectedThread;
+				CurrentThread = _Host.IDE.Debugger.LastStopModel?.CurrentThread;
 			}
 
 			private void RebuildWrappers()

@@ -9,7 +9,7 @@ namespace Dravidor.GUI.Portable.Tools
 	/// </summary>
 	public class PortableTimer : DispatcherTimer
 	{
-		public PortableTimer(int periodMs, EventHandler tick, bool start = true, DispatcherPriority? priority = null, Dispatcher dispatcher = null)
+		public PortableTimer(double periodMs, EventHandler tick, bool start = true, DispatcherPriority? priority = null, Dispatcher dispatcher = null)
 			: base(priority ?? DispatcherPriority.Normal, dispatcher ?? Dispatcher.CurrentDispatcher)
 		{
 			Interval = TimeSpan.FromMilliseconds(periodMs);
