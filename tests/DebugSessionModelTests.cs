@@ -191,7 +191,28 @@ int main(void)
             stop.Main.Activate();
             Assert.True(WaitUntil(() => stop.Main.StackFrameLocationsAndFunctionArguments != null), "no stack view frames of the activated thread");
             Assert.Contains(stop.Main.StackFrameLocationsAndFunctionArguments, f => f.FunctionName == "main");
+
+            // Activating a frame selects it (and its thread) in GDB and has the IDE open it; a frame
+            // activated for the call stack view only opens nothing.
+            var gui = new RecordingGui();
+            stop.Model.GUI = gui;
+            DebugStackFrame mainFrame = stop.Main.StackFrameLocationsAndFunctionArguments.Single(f => f.FunctionName == "main");
+            Assert.True(mainFrame.Level > 0);
+            mainFrame.EnsureLocation(FrameActivationMode.Source);
+            Assert.Contains("level=\"" + mainFrame.Level + "\"", stop.Session.ExecuteMi("-stack-info-frame").ResultLine);
+            Assert.Equal(new[] { (mainFrame, FrameActivationMode.Source) }, gui.Shown);
+            stop.Worker.StackFrameLocationsAndFunctionArguments[0].EnsureLocation(FrameActivationMode.InCallStackViewOnly);
+            Assert.Same(stop.Worker, stop.Model.LastStopModel.CurrentThread);
+            Assert.Contains("func=\"worker\"", stop.Session.ExecuteMi("-stack-info-frame").ResultLine);
+            Assert.Single(gui.Shown);
         });
+    }
+
+    class RecordingGui : DebuggerGuiService
+    {
+        public readonly List<(DebugStackFrame, FrameActivationMode)> Shown = new List<(DebugStackFrame, FrameActivationMode)>();
+        public void ShowToolWindow(DebuggerGuiCommand command) { }
+        public void ShowFrameLocation(DebugStackFrame frame, FrameActivationMode mode) => Shown.Add((frame, mode));
     }
 
     [Fact]

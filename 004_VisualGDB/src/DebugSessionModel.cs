@@ -27,6 +27,11 @@ public class DebugSessionModel
 	/// </summary>
 	public WatchFlags ContinuousExecutionRequests { get; set; }
 
+	/// <summary>
+	/// The IDE's side of the debugger's views, handed in by the IDE; null without one.
+	/// </summary>
+	public DebuggerGuiService GUI { get; set; }
+
 	public event EventHandler<FlagEventArgs> DebugContextEvent;
 	public event EventHandler<SessionEventArgs> DebugLifecycleEvent;
 
@@ -176,6 +181,23 @@ public class DebugSessionModel
 		stop.CurrentThread = thread;
 		DebugContextEvent?.Invoke(this, new FlagEventArgs.FlagChanged(true));
 		LoadStackViewFrames(thread);
+	}
+
+	/// <summary>
+	/// Selects the frame of the thread in GDB, activating the thread first where it is not the
+	/// current one, then has the IDE show the frame's source or instructions (InCallStackViewOnly
+	/// shows nothing).
+	/// </summary>
+	internal void ActivateFrame(DebugThread thread, DebugStackFrame frame, FrameActivationMode mode)
+	{
+		if (_LastStop?.CurrentThread != thread)
+			ActivateThread(thread);
+
+		CommandResult result = thread.Session.SelectFrame(ResponseSession.DebugThread.FromThreadId(thread.Id.Number), frame.Level);
+		if (result == null || !result.Succeeded)
+			throw new Exception(result?.ErrorMessage ?? "Failed to select frame " + frame);
+		if (mode != FrameActivationMode.InCallStackViewOnly)
+			GUI?.ShowFrameLocation(frame, mode);
 	}
 
 	/// <summary>

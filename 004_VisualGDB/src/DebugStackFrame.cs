@@ -6,7 +6,19 @@ using VisualGDBExtensibility;
 /// </summary>
 public class DebugStackFrame
 {
+	readonly DebugThread _Thread;
+
 	public string FunctionName { get; }
+
+	/// <summary>
+	/// GDB's level of the frame: 0 is the innermost.
+	/// </summary>
+	public int Level { get; }
+
+	/// <summary>
+	/// The details that the call stack view shows of this frame while it is on screen.
+	/// </summary>
+	public FrameDetailFlags DisplayFlags { get; set; }
 
 	/// <summary>
 	/// The frame's source file and zero-based line; not valid when GDB knows no source for it.
@@ -19,9 +31,11 @@ public class DebugStackFrame
 	/// </summary>
 	public string Description { get; }
 
-	internal DebugStackFrame(GdbDebugger session, GdbDebugger.StackFrame2 frame)
+	internal DebugStackFrame(DebugThread thread, GdbDebugger session, GdbDebugger.StackFrame2 frame)
 	{
+		_Thread = thread;
 		FunctionName = frame.FunctionName;
+		Level = frame.Level;
 		if (frame.FullName != null && frame.LineNumber > 0)
 			File = new FileAndLine(frame.FullName, frame.LineNumber - 1);
 
@@ -31,6 +45,15 @@ public class DebugStackFrame
 		if (File.IsValid)
 			description += " Line " + frame.LineNumber;
 		Description = description;
+	}
+
+	/// <summary>
+	/// Selects the frame (and its thread) in GDB and has the IDE show its source or instructions
+	/// as the mode says.
+	/// </summary>
+	public void EnsureLocation(FrameActivationMode mode)
+	{
+		_Thread.ActivateFrame(this, mode);
 	}
 
 	public override string ToString()

@@ -56,7 +56,7 @@ public class DebugThread
 
 	void LoadCallStack()
 	{
-		CallStack = Session.GetStackFrames(Id.Number, true, true)?.Select(f => new DebugStackFrame(Session, f)).ToArray();
+		CallStack = Session.GetStackFrames(Id.Number, true, true)?.Select(f => new DebugStackFrame(this, Session, f)).ToArray();
 		var args = new ThreadInfoEventArgs(ThreadInfoChangeFlags.CallStack);
 		InfoChanged?.Invoke(this, args);
 		InfoLoaded?.Invoke(this, args);
@@ -77,7 +77,7 @@ public class DebugThread
 	{
 		Session.ExecuteMi("-gdb-set backtrace past-main " + (pastMain ? "on" : "off"));
 		GdbDebugger.StackFrame2[] frames = Session.GetStackFrames(Id.Number, withArguments, withArguments);
-		StackFrameLocationsAndFunctionArguments = frames?.Select(f => new DebugStackFrame(Session, f)).ToArray();
+		StackFrameLocationsAndFunctionArguments = frames?.Select(f => new DebugStackFrame(this, Session, f)).ToArray();
 		Status = frames == null ? new StatusReport(MeldeTia.StatusReportType.Error, "GDB could not list the frames of thread " + Id.UserVisibleID) : null;
 		var args = new ThreadInfoEventArgs(ThreadInfoChangeFlags.StackLocationsAndVariables);
 		InfoChanged?.Invoke(this, args);
@@ -90,6 +90,11 @@ public class DebugThread
 	public void Activate()
 	{
 		_Model.ActivateThread(this);
+	}
+
+	internal void ActivateFrame(DebugStackFrame frame, FrameActivationMode mode)
+	{
+		_Model.ActivateFrame(this, frame, mode);
 	}
 
 	public override string ToString()

@@ -1221,6 +1221,24 @@ public partial class ResponseSession : ILineListener, IDisposable
         }
     }
 
+    /// <summary>
+    /// Makes the frame of the thread the one GDB evaluates in (the user's selection), as the frame
+    /// sensitive commands do before they run.
+    /// </summary>
+    internal CommandResult SelectFrame(DebugThread thread, int frame)
+    {
+        lock (selection)
+        {
+            CommandResult result = SwitchThread(thread);
+            if (result == null || !result.Succeeded)
+                return result;
+            result = ExecuteMi("-stack-select-frame " + frame.ToString());
+            if (result != null && result.Succeeded)
+                selection.CurrentFrame = frame;
+            return result;
+        }
+    }
+
     internal MiResponse ExecuteFrameCommand(string command, DebugThread thread, int frame, bool captureOutput = false, bool strict = false, CommandOptions2 options = default(CommandOptions2))
     {
         string error;

@@ -12,7 +12,7 @@ public class SettingsRoot
   public SettingsRoot.StringLists NameLists = new SettingsRoot.StringLists();
 
   /// <summary>
-  /// Holds the numeric limits, which start at 1000 bytes and 50 items unless changed.
+  /// Holds the call stack view's limits: at most 1000 frames, loaded 50 at a time, unless changed.
   /// </summary>
   public Limits Thresholds = new SettingsRoot.Limits();
 
@@ -44,8 +44,8 @@ public class SettingsRoot
     {
     }
 
-    public int MaxBytes = 1000;
-    public int MaxItems = 50;
+    public int MaxStackFrames = 1000;
+    public int StackFrameBatchSize = 50;
   }
 
   /// <summary>

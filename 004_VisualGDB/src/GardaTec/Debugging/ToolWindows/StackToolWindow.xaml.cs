@@ -464,7 +464,7 @@ namespace GardaTec.Debugging.ToolWindows
 
 					_Preferences = preferences;
 					// Without a settings provider, a local TaskSource holds the thresholds.
-					_WorkspacePreferences = (host.IDE.WorkspaceSettings as ISettingsProvider)?.GetFlexibleProperty<SettingsRoot>() ?? new TaskSource<SettingsRoot>();
+					_WorkspacePreferences = (host.IDE.Solution as IWorkspaceWithPreferences)?.LoadPreferences<SettingsRoot>() ?? new TaskSource<SettingsRoot>();
 					_WorkspacePreferences.ItemChanged += WorkspacePreferences_ChunkEvent;
 
 					BatchSize = new GatedIntValue(delegate (GatedIntValue g)

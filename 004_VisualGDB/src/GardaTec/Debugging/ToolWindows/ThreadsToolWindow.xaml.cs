@@ -300,7 +300,7 @@ namespace GardaTec.Debugging.ToolWindows
                 if (Tree.SelectedNode is ThreadNode tn)
                     tn.Thread.Activate();
                 else if (Tree.SelectedNode is ThreadFrameNode tfn)
-                    tfn.Frame.Frame.Activate(FrameActivationMode.InCallStackViewOnly);
+                    tfn.Frame.Frame.EnsureLocation(FrameActivationMode.InCallStackViewOnly);
             }
 
             /// <summary>
@@ -350,7 +350,7 @@ namespace GardaTec.Debugging.ToolWindows
             internal void GoToStackView()
             {
                 ActivateSelection();
-                _Host.IDE.Debugger.GUI.ExecuteCommand(DebuggerGuiCommand.ShowCallStack);
+                _Host.IDE.Debugger.GUI.ShowToolWindow(DebuggerGuiCommand.ShowCallStack);
             }
 
             public abstract class ThreadNodeBase : ScopedRegistry<ThreadNodeBase>, System.ComponentModel.INotifyPropertyChanged, IThreadNodeBase, IDisposable, ExpandableNode, IChangeNotifier2
