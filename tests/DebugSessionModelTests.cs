@@ -205,7 +205,31 @@ int main(void)
             Assert.Same(stop.Worker, stop.Model.LastStopModel.CurrentThread);
             Assert.Contains("func=\"worker\"", stop.Session.ExecuteMi("-stack-info-frame").ResultLine);
             Assert.Single(gui.Shown);
+
+            // The solution's limits cut the frames and have them listed in batches.
+            int mainDepth = stop.Main.StackFrameLocationsAndFunctionArguments.Length;
+            Assert.True(mainDepth > 2);
+            var settings = new TaskSource<SettingsRoot>();
+            settings.Item.Thresholds.StackFrameBatchSize = 1;
+            settings.Item.Thresholds.MaxStackFrames = 2;
+            stop.Model.Workspace = new Workspace(settings);
+            int batches = 0;
+            var limitedLoaded = new ManualResetEvent(false);
+            stop.Main.InfoLoaded += (s, e) => { if (++batches == 2) limitedLoaded.Set(); };
+            stop.Main.Activate();
+            Assert.True(limitedLoaded.WaitOne(20000), "no batches");
+            Assert.True(WaitUntil(() => stop.Main.StackFrameLocationsAndFunctionArguments.Length == 2), "frames past the limit");
+            Assert.Equal(new[] { 0, 1 }, stop.Main.StackFrameLocationsAndFunctionArguments.Select(f => f.Level));
+            Thread.Sleep(500);
+            Assert.Equal(2, batches);
         });
+    }
+
+    class Workspace : IWorkspaceWithPreferences
+    {
+        readonly object settings;
+        public Workspace(object settings) { this.settings = settings; }
+        public IEntityContainer<T> LoadPreferences<T>() where T : class, new() => (IEntityContainer<T>)settings;
     }
 
     class RecordingGui : DebuggerGuiService

@@ -32,6 +32,12 @@ public class DebugSessionModel
 	/// </summary>
 	public DebuggerGuiService GUI { get; set; }
 
+	/// <summary>
+	/// The open solution, handed in by the IDE: its SettingsRoot.Thresholds, which the stack view
+	/// edits, limit the frames that the stack view gets. Without one the defaults apply.
+	/// </summary>
+	public IWorkspaceWithPreferences Workspace { get; set; }
+
 	public event EventHandler<FlagEventArgs> DebugContextEvent;
 	public event EventHandler<SessionEventArgs> DebugLifecycleEvent;
 
@@ -65,7 +71,7 @@ public class DebugSessionModel
 
 	/// <summary>
 	/// What the stack view asks for at each stop: Hidden loads the frames of the current thread
-	/// (DebugThread.StackFrameLocationsAndFunctionArguments), Locked lists them with their function
+	/// (DebugThread.StackFrameLocationsAndFunctionArguments, as Workspace's limits allow), Locked lists them with their function
 	/// arguments, Selected unwinds them past main. A request added at a stop is served at once.
 	/// </summary>
 	public WatchFlags DebuggerRequests
@@ -86,7 +92,7 @@ public class DebugSessionModel
 	{
 		WatchFlags requests = _DebuggerRequests;
 		if (thread != null && (requests & WatchFlags.Hidden) != 0)
-			ThreadPool.QueueUserWorkItem(_ => thread.LoadStackViewFrames((requests & WatchFlags.Locked) != 0, (requests & WatchFlags.Selected) != 0));
+			ThreadPool.QueueUserWorkItem(_ => thread.LoadStackViewFrames((requests & WatchFlags.Locked) != 0, (requests & WatchFlags.Selected) != 0, (Workspace?.LoadPreferences<SettingsRoot>()?.Item ?? new SettingsRoot()).Thresholds));
 	}
 
 	public void Attach(GdbSession2 session)

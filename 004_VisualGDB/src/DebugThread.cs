@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 
@@ -73,15 +74,32 @@ public class DebugThread
 	/// </summary>
 	public StatusReport Status { get; private set; }
 
-	internal void LoadStackViewFrames(bool withArguments, bool pastMain)
+	/// <summary>
+	/// Lists the frames in batches of limits.StackFrameBatchSize (0: all at once), up to
+	/// limits.MaxStackFrames (0: no limit); the view gets the frames listed so far after each batch.
+	/// </summary>
+	internal void LoadStackViewFrames(bool withArguments, bool pastMain, SettingsRoot.Limits limits)
 	{
 		Session.ExecuteMi("-gdb-set backtrace past-main " + (pastMain ? "on" : "off"));
-		GdbDebugger.StackFrame2[] frames = Session.GetStackFrames(Id.Number, withArguments, withArguments);
-		StackFrameLocationsAndFunctionArguments = frames?.Select(f => new DebugStackFrame(this, Session, f)).ToArray();
-		Status = frames == null ? new StatusReport(MeldeTia.StatusReportType.Error, "GDB could not list the frames of thread " + Id.UserVisibleID) : null;
-		var args = new ThreadInfoEventArgs(ThreadInfoChangeFlags.StackLocationsAndVariables);
-		InfoChanged?.Invoke(this, args);
-		InfoLoaded?.Invoke(this, args);
+		var loaded = new List<DebugStackFrame>();
+		GdbDebugger.StackFrame2[] frames;
+		int count;
+		do
+		{
+			count = limits.StackFrameBatchSize > 0 ? limits.StackFrameBatchSize : -1;
+			if (limits.MaxStackFrames > 0)
+				count = count == -1 ? limits.MaxStackFrames - loaded.Count : Math.Min(count, limits.MaxStackFrames - loaded.Count);
+			frames = Session.GetStackFrames(Id.Number, withArguments, withArguments, count, loaded.Count);
+			if (frames == null && loaded.Count > 0)
+				break;
+			loaded.AddRange(frames?.Select(f => new DebugStackFrame(this, Session, f)) ?? new DebugStackFrame[0]);
+			StackFrameLocationsAndFunctionArguments = frames == null ? null : loaded.ToArray();
+			Status = frames == null ? new StatusReport(MeldeTia.StatusReportType.Error, "GDB could not list the frames of thread " + Id.UserVisibleID) : null;
+			var args = new ThreadInfoEventArgs(ThreadInfoChangeFlags.StackLocationsAndVariables);
+			InfoChanged?.Invoke(this, args);
+			InfoLoaded?.Invoke(this, args);
+		}
+		while (frames != null && count != -1 && frames.Length == count && (limits.MaxStackFrames <= 0 || loaded.Count < limits.MaxStackFrames));
 	}
 
 	/// <summary>
