@@ -720,7 +720,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             // and simply skips disposal.
             using (log)
             {
-                f64.HostSettings settings = sshHost.t1;
+                HostConfiguration.HostSettings settings = sshHost.t1;
                 if (settings.DisableDravidorSync)
                     request.Policy |= SyncPolicy.a;
                 request.Context = new SyncContext() { b = settings.DisableTarTimestamps, a = settings.TimestampDelta };
@@ -867,7 +867,7 @@ public class CommandRunner2 : IDisposable, IVisualGDBTarget, IFileControllerOwne
             FileSystemHost sshHost = target as FileSystemHost;
             if (sshHost != null)
             {
-                f64.HostSettings settings = sshHost.t1;
+                HostConfiguration.HostSettings settings = sshHost.t1;
                 if (runner != null)
                     runner.LogMessage(string.Format("Current timestamp offset for {0} is {1} (generation={2}).", sshHost.Connection.HostName, settings.TimestampDelta, settings.SettingsGeneration), OutputLineType.Warning, null);
             }

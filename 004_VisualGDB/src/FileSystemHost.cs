@@ -248,9 +248,9 @@ public class FileSystemHost : ConnectionTarget
 	public override string ToString() => Connection.ToString();
 
 	/// <summary>
-	/// The host-wide settings of this host (f64).
+	/// The host-wide settings of this host (HostConfiguration).
 	/// </summary>
-	public f64.HostSettings t1 => f64.Load(Connection.HostName);
+	public HostConfiguration.HostSettings t1 => HostConfiguration.Load(Connection.HostName);
 
 	/// <summary>
 	/// The extra configuration data that a synchronization sends over its channel before it starts

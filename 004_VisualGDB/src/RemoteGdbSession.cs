@@ -626,7 +626,7 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
         if (!string.IsNullOrEmpty(dbg?.ProgramArguments))
             execCmd = execCmd + " " + Context.BuildEnv.ExpandVariables(dbg.ProgramArguments);
 
-        var ownerSettings = f64.Load(conn.HostSettings?.HostName);
+        var ownerSettings = HostConfiguration.Load(conn.HostSettings?.HostName);
         var gdbEnv = new CommandLineAction
         {
             Command = "", Environment = ModifiedEnvirionment.FromSingleString(dbg?.ProgramEnvironment)

@@ -112,6 +112,49 @@ namespace VisualGDB.Backend.TeamSettings
 			WriteLine("Team settings are up to date.");
 		}
 
+		/// <summary>
+		/// An edit of the shared settings file: Settings holds its contents (empty settings when the
+		/// folder has none yet), Save writes them back and applies them here. The file stays open
+		/// for writing until the session is disposed, so two members cannot edit it at once.
+		/// </summary>
+		public class SettingsEditSession : IDisposable
+		{
+			readonly TeamSettingsEngine _Engine;
+			readonly FileStream _File;
+
+			public VisualGDBTeamSettings Settings { get; }
+
+			/// <summary>
+			/// This computer's state (such as the shared packages installed here), written with the
+			/// shared file on Save.
+			/// </summary>
+			public TeamSettingsState GlobalSettings => _Engine.GlobalSettings;
+
+			internal SettingsEditSession(TeamSettingsEngine engine)
+			{
+				_Engine = engine;
+				if (!engine.IsEnabled)
+					throw new Exception("Team settings sharing is not enabled or has no location.");
+				Directory.CreateDirectory(engine.GlobalSettings.Location);
+				_File = new FileStream(Path.Combine(engine.GlobalSettings.Location, SharedSettingsFileName), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+				Settings = _File.Length > 0 ? XmlTools.LoadObjectFromStream<VisualGDBTeamSettings>(_File) : new VisualGDBTeamSettings();
+			}
+
+			public void Save()
+			{
+				_File.SetLength(0);
+				XmlTools.SaveObjectToStream(Settings, _File);
+				_File.Flush();
+				_Engine.TheSettingsObject = Settings;
+				Directory.CreateDirectory(Path.GetDirectoryName(StateFile));
+				XmlTools.SaveObject(GlobalSettings, StateFile);
+			}
+
+			public void Dispose() => _File.Dispose();
+		}
+
+		public SettingsEditSession BeginEditing() => new SettingsEditSession(this);
+
 		void WriteLine(string text)
 		{
 			if (_Log != null)

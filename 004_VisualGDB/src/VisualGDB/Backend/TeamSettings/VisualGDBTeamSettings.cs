@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using VisualGDB.Add_In;
 using VisualTTY;
+using ZalmeZa.Commands;
 
 namespace VisualGDB.Backend.TeamSettings
 {
@@ -27,5 +29,8 @@ namespace VisualGDB.Backend.TeamSettings
 		public List<SharedSSHConnectionSettings> SharedConnections = new List<SharedSSHConnectionSettings>();
 		public GlobalSettingsOverride SharedGlobalSettings = new GlobalSettingsOverride();
 		public List<SharedPackageID> SharedPackages = new List<SharedPackageID>();
+		public List<AliasDatabase.AliasRecord> SharedAliases = new List<AliasDatabase.AliasRecord>();
+		public List<QuickDebugPreset> SharedQuickDebugPresets = new List<QuickDebugPreset>();
+		public List<SharedHostSettings> SharedHostSettings = new List<SharedHostSettings>();
 	}
 }

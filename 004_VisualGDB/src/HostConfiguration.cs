@@ -7,10 +7,18 @@ using ZalmeZa.Commands;
 /// The host-wide settings of SSH hosts (SSH Host Manager, Host-wide Settings): one XML file per
 /// host in the program's data directory.
 /// </summary>
-public static class f64
+public static class HostConfiguration
 {
 	public class HostSettings
 	{
+		/// <summary>
+		/// The host these settings belong to (set when they are loaded).
+		/// </summary>
+		public string HostName;
+		/// <summary>
+		/// The settings are also stored in the team's shared settings.
+		/// </summary>
+		public bool IsShared;
 		/// <summary>
 		/// The host's fast synchronization is not used: files are copied one by one.
 		/// </summary>
@@ -57,13 +65,15 @@ public static class f64
 		{
 			try
 			{
-				return XmlTools.LoadObject<HostSettings>(file);
+				var settings = XmlTools.LoadObject<HostSettings>(file);
+				settings.HostName = hostName;
+				return settings;
 			}
 			catch (Exception ex)
 			{
 				Diagnostics2.Log.Error(ex, "cannot read " + file);
 			}
 		}
-		return new HostSettings();
+		return new HostSettings { HostName = hostName };
 	}
 }

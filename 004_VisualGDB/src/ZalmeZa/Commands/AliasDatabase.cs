@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BSPEngine;
+
+namespace ZalmeZa.Commands
+{
+    /// <summary>
+    /// The host aliases that the user has set up (a host of transport Alias names one of them):
+    /// each alias points at a real host, so projects can name the alias and follow it when the
+    /// target changes. Kept in one XML file; Save writes it back.
+    /// </summary>
+    public class AliasDatabase
+    {
+        public class AliasRecord
+        {
+            public string AliasName;
+            public RemoteHostSettings Target;
+            /// <summary>
+            /// The alias is also stored in the team's shared settings.
+            /// </summary>
+            public bool IsShared;
+        }
+
+        public class AliasList
+        {
+            public List<AliasRecord> Aliases = new List<AliasRecord>();
+        }
+
+        readonly string _FileName;
+        readonly AliasList _List;
+
+        public AliasDatabase(string fileName)
+        {
+            _FileName = fileName;
+            try
+            {
+                if (File.Exists(fileName))
+                    _List = XmlTools.LoadObject<AliasList>(fileName);
+            }
+            catch (Exception ex)
+            {
+                Diagnostics2.Log.Error(ex, "cannot read " + fileName);
+            }
+
+            if (_List == null)
+                _List = new AliasList();
+        }
+
+        public static AliasDatabase Default => new AliasDatabase(Path.Combine(AppHost.DataDirectory, "HostAliases.xml"));
+
+        public IEnumerable<AliasRecord> GetAllAliases() => _List.Aliases.ToArray();
+
+        /// <summary>
+        /// Replaces the alias of the same name (case does not matter); one with a new name is
+        /// added only when addIfMissing is set.
+        /// </summary>
+        public void UpdateAlias(AliasRecord alias, bool addIfMissing)
+        {
+            int index = _List.Aliases.FindIndex(a => string.Equals(a.AliasName, alias.AliasName, StringComparison.InvariantCultureIgnoreCase));
+            if (index != -1)
+                _List.Aliases[index] = alias;
+            else if (addIfMissing)
+                _List.Aliases.Add(alias);
+        }
+
+        public void Save()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_FileName));
+            XmlTools.SaveObject(_List, _FileName);
+        }
+    }
+}
