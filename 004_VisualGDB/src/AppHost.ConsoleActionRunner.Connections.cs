@@ -19,5 +19,20 @@ public static partial class AppHost
 				}
 			}
 		}
+
+		SettingsStores _Stores;
+
+		public SettingsStores Stores
+		{
+			get
+			{
+				lock (this)
+				{
+					if (_Stores == null)
+						_Stores = new SettingsStores(Connections.SshSettingsStore);
+					return _Stores;
+				}
+			}
+		}
 	}
 }

@@ -48,6 +48,11 @@ public partial class GuiServiceHost : ProjectWizardComponent, System.IDisposable
     {
         get { return m_cache; }
     }
+    SettingsStores m_stores;
+    public SettingsStores Stores
+    {
+        get { return m_stores ?? (m_stores = new SettingsStores(m_cache.SshSettingsStore)); }
+    }
     public UiDispatcher UiDispatcher
     {
         get { return m_Invoker; }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using BSPEngine;
 using ZalmeZa.Commands;
@@ -75,5 +76,53 @@ public static class HostConfiguration
 			}
 		}
 		return new HostSettings { HostName = hostName };
+	}
+
+	/// <summary>
+	/// The saved settings of every host; changes made with UpdateHostSettings are written by Save.
+	/// </summary>
+	public class Database
+	{
+		readonly Dictionary<string, HostSettings> _Changed = new Dictionary<string, HostSettings>(StringComparer.InvariantCultureIgnoreCase);
+
+		public IEnumerable<HostSettings> GetAllHostSettings()
+		{
+			var result = new Dictionary<string, HostSettings>(_Changed, StringComparer.InvariantCultureIgnoreCase);
+			if (System.IO.Directory.Exists(Directory))
+			{
+				foreach (var file in System.IO.Directory.GetFiles(Directory, "*.xml"))
+				{
+					HostSettings settings;
+					try
+					{
+						settings = XmlTools.LoadObject<HostSettings>(file);
+					}
+					catch (Exception ex)
+					{
+						Diagnostics2.Log.Error(ex, "cannot read " + file);
+						continue;
+					}
+					if (string.IsNullOrEmpty(settings.HostName))
+						settings.HostName = Path.GetFileNameWithoutExtension(file);
+					if (!result.ContainsKey(settings.HostName))
+						result[settings.HostName] = settings;
+				}
+			}
+			return result.Values;
+		}
+
+		public void UpdateHostSettings(string hostName, HostSettings settings)
+		{
+			settings.HostName = hostName;
+			_Changed[hostName] = settings;
+		}
+
+		public void Save()
+		{
+			System.IO.Directory.CreateDirectory(Directory);
+			foreach (var kv in _Changed)
+				XmlTools.SaveObject(kv.Value, GetFileName(kv.Key));
+			_Changed.Clear();
+		}
 	}
 }

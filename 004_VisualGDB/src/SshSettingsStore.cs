@@ -56,6 +56,14 @@ public class SshSettingsStore
 	}
 
 	/// <summary>
+	/// The stored hosts of this name (case and port aside), whatever their user.
+	/// </summary>
+	public IEnumerable<SSHConnectionSettings> GetSSHConnections(string hostName)
+	{
+		return Connections.Where(c => SSHConnectionSettings.HostNamesEqual(c.HostName, hostName));
+	}
+
+	/// <summary>
 	/// Stores the host in a file of its own, named after the user and host.
 	/// </summary>
 	public void AddConnection(SSHConnectionSettings settings)

@@ -323,6 +323,10 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 
 	public ConnectionPool Connections => _connections;
 
+	SettingsStores _stores;
+
+	public SettingsStores Stores => _stores ?? (_stores = new SettingsStores(_connections.SshSettingsStore));
+
 	public void Log(string msg)
 	{
 		Diagnostics2.Log.Info(msg);

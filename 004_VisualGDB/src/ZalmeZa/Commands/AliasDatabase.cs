@@ -48,8 +48,6 @@ namespace ZalmeZa.Commands
                 _List = new AliasList();
         }
 
-        public static AliasDatabase Default => new AliasDatabase(Path.Combine(AppHost.DataDirectory, "HostAliases.xml"));
-
         public IEnumerable<AliasRecord> GetAllAliases() => _List.Aliases.ToArray();
 
         /// <summary>

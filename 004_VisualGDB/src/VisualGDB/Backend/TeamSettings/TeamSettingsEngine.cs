@@ -39,6 +39,30 @@ namespace VisualGDB.Backend.TeamSettings
 
 		public static string StateFile => Path.Combine(AppHost.DataDirectory, "TeamSettingsState.xml");
 
+		/// <summary>
+		/// Whether sharing is on and the folder shared with the team, as a copy: assigning a
+		/// changed copy stores it, writes the state and reads the (new) folder again.
+		/// </summary>
+		public struct SharingSettings
+		{
+			public bool Enabled;
+			public string SharingRoot;
+		}
+
+		public SharingSettings SharingInfo
+		{
+			get => new SharingSettings { Enabled = GlobalSettings.Enabled, SharingRoot = GlobalSettings.Location };
+			set
+			{
+				GlobalSettings.Enabled = value.Enabled;
+				GlobalSettings.Location = value.SharingRoot;
+				TheSettingsObject = null;
+				Directory.CreateDirectory(Path.GetDirectoryName(StateFile));
+				XmlTools.SaveObject(GlobalSettings, StateFile);
+				Reload(true, EngineMode.Interactive);
+			}
+		}
+
 		public bool IsEnabled => GlobalSettings != null && GlobalSettings.Enabled && !string.IsNullOrEmpty(GlobalSettings.Location);
 
 		/// <summary>
