@@ -134,6 +134,10 @@ public static class Dialogs2
 
 	public static bool AskWarning(string format, params object[] args) => Ask(string.Format(format, args), CommonMessageBoxImageType.Warning);
 
+	public static bool AskYesNoWarning(string question) => Confirm(question);
+
+	public static void ReportWarning(string message) => ShowWarning(message);
+
 	public static bool AskError(string question) => Ask(question, CommonMessageBoxImageType.Error);
 
 	public static void ShowError(string format, params object[] args) => ShowError(string.Format(format, args));
