@@ -16,7 +16,7 @@ public class CMakeClient2 : ClientBase, IDisposable
 
     public ErrorSink ErrorSink => _errorReporter;
 
-    public event LineReceivedHandler OutputReceived;
+    public event CMakeOutputHandler OutputReceived;
     public event EventHandler<StatusEventArgs> StatusChanged;
     public event EventHandler<ErrorEventArgs> ErrorOccurred;
 
@@ -90,8 +90,8 @@ public class CMakeClient2 : ClientBase, IDisposable
             using (var session = new QuerySession(this, _launcher.CreateSession()))
             {
                 _configurationInProgress = session;
-                ReportMessage($@"Running CMake", false, session.Session.CommandLine);
-                _activeClientListener?.GenerationStarted(session.Session.CommandLine.ToString(), Constants.CMakeCategory);
+                ReportMessage($@"Running CMake", false, session.Session.a_2);
+                _activeClientListener?.Log(session.Session.a_2.ToString(), Constants.CMakeCategory);
                 // Index 0 is the session's finished event, set when the thread-exit notification
                 // arrives, so ExitCode is already filled in when this wait succeeds.
                 if (WaitHandle.WaitAny(DataExtensions.WhereNotNullArray(new WaitHandle[] { session.finished, _disposedEvent, cancellationToken })) != 0)
@@ -104,7 +104,7 @@ public class CMakeClient2 : ClientBase, IDisposable
         catch (Exception ex)
         {
             _activeClientListener?.LogException(ex, "failed to query CMake code model", ProbeOptions.None);
-            ErrorSink.ReportException(ex, null, false);
+            ErrorSink.ReportError(ex, null, false);
         }
         finally
         {
@@ -152,7 +152,7 @@ public class CMakeClient2 : ClientBase, IDisposable
 
         try
         {
-            using (IProgressReporter context = ErrorSink.CreateReporter())
+            using (IProgressReporter context = ErrorSink.ClearCache())
             {
                 var replyDir = String.Format(".cmake/api/v{0}/reply", DefaultReplyVersion);
                 var indexDir = _launcher.ReadReplyFile(replyDir);
@@ -172,7 +172,7 @@ public class CMakeClient2 : ClientBase, IDisposable
                 if (DataExtensions.IsNullOrEmpty(indexFiles))
                 {
                     if (session.ExitCode == 0)
-                        throw new CMakeException(true, session.Output, session.Session.CommandLine, null);
+                        throw new CMakeException(true, session.Output, session.Session.a_2, null);
                     throw new Exception("CMake exited with code " + session.ExitCode);
                 }
                 // A reply folder read back from the launcher is made relative to the reporter
@@ -187,8 +187,8 @@ public class CMakeClient2 : ClientBase, IDisposable
             // A missing reply folder is turned into a CMake error carrying the captured output and
             // command line.
             if (ex is DirectoryNotFoundException dirNotFound)
-                ex = new CMakeException(true, session.Output, session.Session.CommandLine, dirNotFound.Message);
-            ErrorSink.ReportException(ex, null, false);
+                ex = new CMakeException(true, session.Output, session.Session.a_2, dirNotFound.Message);
+            ErrorSink.ReportError(ex, null, false);
         }
     }
 
@@ -212,8 +212,8 @@ public class CMakeClient2 : ClientBase, IDisposable
         {
             _client = client;
             Session = session;
-            session.OutputHandler += OnOutputReceived;
-            session.BeginInvoke();
+            session.g_2 += OnOutputReceived;
+            session.l_2();
         }
 
         private void OnOutputReceived(CMakeSession sender, DebugNotification e)
@@ -269,7 +269,7 @@ public class CMakeClient2 : ClientBase, IDisposable
         {
             // Waits with no timeout for the session to complete before releasing it; Dispose later
             // calls Session.Dispose a second time.
-            Session.WaitForCompletion(-1);
+            Session.n(-1);
             Session.Dispose();
         }
     }

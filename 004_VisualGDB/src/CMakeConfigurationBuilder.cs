@@ -257,7 +257,7 @@ class CMakeConfigurationBuilder
                 AllEnv.Add(tempIter.evar);
         }
 
-        return new CMakeConfiguration { LocalSourcesDirectory = LocalRootDirectory, SourcesDirectory = sourceDirectory, BinaryPath = binarySubdir, CacheVariables = AllEnv, RuntimeVariables = RuntimeEnv, GeneratorType = effectiveCMakeGenerator, ToolchainFile = toolchainFile.ResolvedPath, SetupEnvironment = setupCommandExecutor, WriteRuntimeEnvironment = writeRuntimeEnvironment };
+        return new CMakeConfiguration { LocalSourcesDirectory = LocalRootDirectory, SourceDirectory = sourceDirectory, BuildDirectory = m_Environment.GetBuildDirectory(m_Properties), BinaryPath = binarySubdir, Variables = AllEnv, EnvironmentVariables = RuntimeEnv, GeneratorType = effectiveCMakeGenerator, ToolchainFile = toolchainFile.ResolvedPath, SetupEnvironment = setupCommandExecutor, WriteRuntimeEnvironment = writeRuntimeEnvironment };
     }
 
     /// <summary>

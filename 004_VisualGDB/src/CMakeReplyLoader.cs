@@ -3,10 +3,11 @@ using System;
 using System.IO;
 using System.Linq;
 using MeldeTia.Tools;
-using ZalmeZa.Toolchains;
+using VisualGDB.Backend.NewToolchainEngine;
+using VisualGDB.Core.CMakeClient;
 using ZalmeZa.Tools;
 
-public class CMakeReplyLoader : ErrorSink
+internal class CMakeReplyLoader : ErrorSink
 {
     public event EventHandler<StatusEventArgs> ErrorRaised;
     public event EventHandler<CodeModelResult> CodeModelLoaded;
@@ -20,9 +21,9 @@ public class CMakeReplyLoader : ErrorSink
     const string IndexFileName = "CodeModelIndex.txt";
     CMakeRegexes regexes;
     GenerationOptions generationOptions;
-    g45 suite;
+    PathSegments suite;
     ILogger logger;
-    public CMakeReplyLoader(string workspacePath, GenerationOptions devices, g45 suite, ILogger logger, CMakeRegexes cmakeRegexes)
+    public CMakeReplyLoader(string workspacePath, GenerationOptions devices, PathSegments suite, ILogger logger, CMakeRegexes cmakeRegexes)
     {
         cacheDirectory = Path.Combine(workspacePath, "CodeModelCache");
         regexes = cmakeRegexes;
@@ -141,7 +142,7 @@ public class CMakeReplyLoader : ErrorSink
         }
         catch (Exception ex)
         {
-            logger?.b_2(ex, "Failed to load cached code model", ProbeOptions.None);
+            logger?.LogException(ex, "Failed to load cached code model", ProbeOptions.None);
             return null;
         }
     }
@@ -158,14 +159,14 @@ public class CMakeReplyLoader : ErrorSink
         if (contents == null)
         {
             if (verbose)
-                logger?.a_2("Deleting " + path + "...", Constants.a);
+                logger?.Log("Deleting " + path + "...", Constants.CMakeCategory);
             if (File.Exists(path))
                 File.Delete(path);
         }
         else
         {
             if (verbose)
-                logger?.a_2("Saving " + path + "...", Constants.a);
+                logger?.Log("Saving " + path + "...", Constants.CMakeCategory);
             File.WriteAllText(path, contents);
         }
     }
@@ -187,17 +188,17 @@ public class CMakeReplyLoader : ErrorSink
         // dropped.
         if (cache?.cache != null)
             cacheContents = new CMakeFileAPIModel.Cache() { entries = cache.cache.ArraySelect(s => new CMakeFileAPIModel.Cache.Entry() { name = s.key, type = s.type, value = s.value, properties = new[] { new CMakeFileAPIModel.Cache.Entry.Property() { name = "ADVANCED", value = s.properties?.ADVANCED }, new CMakeFileAPIModel.Cache.Entry.Property() { name = "HELPSTRING", value = s.properties?.HELPSTRING } }.ArrayWhere(z => z.value != null) }) };
-        return new CodeModelResult(codeModel?.ToExtendedCodeModel(a: this.generationOptions), fileList, cacheContents, toolchain ?? this.DetectToolchain(cacheContents), context);
+        return new CodeModelResult(codeModel?.ToExtendedCodeModel(this.generationOptions), fileList, cacheContents, toolchain ?? this.DetectToolchain(cacheContents), context);
     }
 
     DetectedToolchainPrefix DetectToolchain(CMakeFileAPIModel.Cache cache)
     {
-        using (var session = suite.l())
+        using (var session = suite.GetCommandRunner(suite.BuildHost, true))
         {
             // Returns inside the using block so the session is still disposed.
             if (cache == null)
                 return default;
-            logger?.a_2("Trying to detect the toolchain from CMake cache...", Constants.a);
+            logger?.Log("Trying to detect the toolchain from CMake cache...", Constants.CMakeCategory);
             // Variables are tried in order, and the first one that names an existing file and
             // whose prefix also yields an existing gcc wins. A variable that throws is logged and
             // skipped, so one bad entry does not stop the others.
@@ -206,23 +207,23 @@ public class CMakeReplyLoader : ErrorSink
                 try
                 {
                     var cacheVar = cache.entries?.FirstOrDefault(s => s.name == detectionVariable.VariableName).value;
-                    logger?.a_2("Trying " + detectionVariable.VariableName + " = " + cacheVar + "...", Constants.a);
-                    if (cacheVar != null && session.b.s.f_2(cacheVar))
+                    logger?.Log("Trying " + detectionVariable.VariableName + " = " + cacheVar + "...", Constants.CMakeCategory);
+                    if (cacheVar != null && session.FileExists(cacheVar))
                     {
                         var toolchainPrefix = ParseToolchainPrefix(cacheVar, new[] { detectionVariable.ExeSuffix });
                         if (!toolchainPrefix.IsValid)
                             continue;
                         var gccPath = toolchainPrefix.FormatToolName("gcc");
-                        if (session.b.s.f_2(gccPath))
+                        if (session.FileExists(gccPath))
                         {
-                            logger?.a_2("Found GCC: " + gccPath, Constants.a);
+                            logger?.Log("Found GCC: " + gccPath, Constants.CMakeCategory);
                             return toolchainPrefix;
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    logger?.b_2(ex, "failed to auto-detect toolchain prefix from " + detectionVariable.VariableName, ProbeOptions.None);
+                    logger?.LogException(ex, "failed to auto-detect toolchain prefix from " + detectionVariable.VariableName, ProbeOptions.None);
                 }
             }
             return default;
@@ -296,7 +297,7 @@ public class CMakeReplyLoader : ErrorSink
         }
         catch (Exception ex)
         {
-            logger?.b_2(ex, "Failed to store CMake code model", ProbeOptions.None);
+            logger?.LogException(ex, "Failed to store CMake code model", ProbeOptions.None);
         }
         // Raised even when storing failed, so the caller still gets the freshly received model.
         CodeModelLoaded?.Invoke(this, CreateServerResult(codeModel, buildFiles, cache, context));
@@ -316,7 +317,7 @@ public class CMakeReplyLoader : ErrorSink
             codeModel.LoadError = new Exception($"CMake exited with code {exitCode}");
         CMakeListsFile fileList = this.LoadFileList(path, index);
         var cache = this.LoadCache(path, index);
-        var extendedModel = codeModel?.ToExtendedCodeModel(a: this.generationOptions);
+        var extendedModel = codeModel?.ToExtendedCodeModel(this.generationOptions);
         var detectedToolchain = toolchain ?? this.DetectToolchain(cache);
         return new CodeModelResult(extendedModel, fileList, cache, detectedToolchain, context);
     }
@@ -372,7 +373,7 @@ public class CMakeReplyLoader : ErrorSink
         }
         catch (Exception ex)
         {
-            logger?.b_2(ex, "failed to load CMake file list", ProbeOptions.None);
+            logger?.LogException(ex, "failed to load CMake file list", ProbeOptions.None);
         }
 
         return null;
@@ -388,7 +389,7 @@ public class CMakeReplyLoader : ErrorSink
         }
         catch (Exception ex)
         {
-            logger?.b_2(ex, "failed to load CMake cache state", ProbeOptions.None);
+            logger?.LogException(ex, "failed to load CMake cache state", ProbeOptions.None);
         }
 
         return null;
@@ -399,14 +400,14 @@ public class CMakeReplyLoader : ErrorSink
         var model = this.LoadFileApiModel(indexPath, exitCode, context);
         // The index is written after loading so the toolchain detected from this reply is saved
         // alongside it.
-        var entry = new CacheIndex() { fileName = indexPath, toolchain = model.e };
+        var entry = new CacheIndex() { fileName = indexPath, toolchain = model.Toolchain };
         try
         {
             this.WriteCacheFile(IndexFileName, entry.ToFileContent(), verbose: true);
         }
         catch (Exception ex)
         {
-            logger?.b_2(ex, "Failed to store CMake code model", ProbeOptions.None);
+            logger?.LogException(ex, "Failed to store CMake code model", ProbeOptions.None);
         }
         // Raised even if the index could not be written.
         this.CodeModelLoaded?.Invoke(this, model);

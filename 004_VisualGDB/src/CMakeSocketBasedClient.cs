@@ -14,7 +14,7 @@ public abstract class CMakeServerSession : ConnectionBase, IDisposable, ILineLis
 	private bool isShuttingDown;
 	private Queue<string> messages=new Queue<string>();
 	private Semaphore messageSignal=new Semaphore(0, int.MaxValue);
-	public event LineReceivedHandler OutputReceived;
+	public event CMakeOutputHandler OutputReceived;
 	public event Action<Exception> ErrorOccurred;
 
 	public CMakeServerSession(string command, ZalmeZa.Commands.ModifiedEnvirionment env, string scriptFolderPath)
@@ -45,8 +45,8 @@ public abstract class CMakeServerSession : ConnectionBase, IDisposable, ILineLis
 		isShuttingDown=true;
 		// Wakes a reader blocked in ReadLine so it can see the shutdown flag.
 		messageSignal.Release();
-		if (cmakeSession!=null) cmakeSession.Abort();
-		if (clientSession!=null) clientSession.Abort();
+		if (cmakeSession!=null) cmakeSession.Interrupt();
+		if (clientSession!=null) clientSession.Interrupt();
 	}
 
 	public virtual void Dispose()
@@ -68,7 +68,7 @@ public abstract class CMakeServerSession : ConnectionBase, IDisposable, ILineLis
 
 	public void SendLine(string msg)
 	{
-		clientSession.WriteStdInput(msg);
+		clientSession.SendLine(msg);
 	}
 	#region ILineListener Members
 
@@ -105,8 +105,8 @@ public abstract class CMakeServerSession : ConnectionBase, IDisposable, ILineLis
 public class RemoteCMakeServerSession : CMakeServerSession
 {
 	private CommandRunner2 ssh;
-	public RemoteCMakeServerSession(ZalmeZa.Commands.RemoteHostSettings settings, string command, ZalmeZa.Commands.ModifiedEnvirionment env) : this(AppHost.ActionRunner.Connections.CreateConnection(settings, ConnectionPurpose.CMakeServer, null), command, env) {}
-	private RemoteCMakeServerSession(CommandRunner2 ssh, string command, ZalmeZa.Commands.ModifiedEnvirionment env) : base(command, env, ssh.ApplicationData)
+	public RemoteCMakeServerSession(ZalmeZa.Commands.RemoteHostSettings settings, string command, ZalmeZa.Commands.ModifiedEnvirionment env) : this(AppHost.ActionRunner.Connections.Connect(settings, ConnectionMode.Command, null), command, env) {}
+	private RemoteCMakeServerSession(CommandRunner2 ssh, string command, ZalmeZa.Commands.ModifiedEnvirionment env) : base(command, env, ssh.WorkingDirectory)
 	{
 		this.ssh=ssh;
 	}

@@ -118,7 +118,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		{
 			var extraEnvironment = new ModifiedEnvirionment
 			{
-				Records = configuration.EnvironmentVariables.Select(v => new ModifiedEnvirionment.Record(v.Name, v.Value)).ToList()
+				Records = configuration.EnvironmentVariables.Select(v => new ModifiedEnvirionment.Record(v.VariableName, v.Value)).ToList()
 			};
 			// The configuration's variables are merged after the toolchain environment.
 			cmd.Environment = ModifiedEnvirionment.Merge(cmd.Environment, extraEnvironment, Platform2.IsPrimaryPlatform);

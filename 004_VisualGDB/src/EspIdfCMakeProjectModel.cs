@@ -107,8 +107,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		{
 			// This file is written by OnBeforeStateApplied and holds the IDF_PATH used by the last
 			// configure run.
-			string path = Path.Combine(configuration.i, n);
-			string idfPath = configuration.j?.FirstOrDefault(x => x.c == "IDF_PATH").enq;
+			string path = Path.Combine(configuration.BuildDirectory, n);
+			string idfPath = configuration.EnvironmentVariables?.FirstOrDefault(x => x.VariableName == "IDF_PATH")?.Value;
 
 			if (idfPath != null)
 				idfPath = Path.GetFullPath(idfPath);
@@ -118,11 +118,11 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				// Only a change in the cached IDF_PATH (compared case-insensitively) triggers the
 				// wipe. The length check keeps very short paths, such as a drive root, from being
 				// deleted recursively.
-				if (StringComparer.InvariantCultureIgnoreCase.Compare(idfPath, old) != 0 && configuration.i.Length >
+				if (StringComparer.InvariantCultureIgnoreCase.Compare(idfPath, old) != 0 && configuration.BuildDirectory.Length >
 					5) // Clean the extra paranoid way as the cache may refer to non-existent files after the initial checkout.
 				{
-					environment?.g_2($"ESP-IDF path changed from {old} to {idfPath}. Deleting {configuration.i}...", false, null);
-					ProjectBuildBase.g(Path.GetFullPath(configuration.i), 5d);
+					environment?.g_2($"ESP-IDF path changed from {old} to {idfPath}. Deleting {configuration.BuildDirectory}...", false, null);
+					ProjectBuildBase.g(Path.GetFullPath(configuration.BuildDirectory), 5d);
 				}
 			}
 		}
@@ -249,9 +249,9 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			{
 				// Only NodeMode.d records IDF_PATH. OnBeforeBuild later compares against this
 				// value to detect a switch to another checkout.
-				string idfPath = configuration.j?.FirstOrDefault(x => x.c == "IDF_PATH").enq;
-				if (idfPath != null && configuration.i != null)
-					File.WriteAllText(Path.Combine(configuration.i, n), idfPath);
+				string idfPath = configuration.EnvironmentVariables?.FirstOrDefault(x => x.VariableName == "IDF_PATH")?.Value;
+				if (idfPath != null && configuration.BuildDirectory != null)
+					File.WriteAllText(Path.Combine(configuration.BuildDirectory, n), idfPath);
 			}
 		}
 		catch (Exception ex)
@@ -363,19 +363,19 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	/// </summary>
 	private static IdfProjectConfig CreateProjectInfo(ProjectModel2 model, ProjectStateData state, CMakeConfiguration configuration, CMakeBuildSubsystemSettings.ESPIDFSettings settings)
 	{
-		string idfPath = configuration.j?.FirstOrDefault(x => x.c == "IDF_PATH").enq;
+		string idfPath = configuration.EnvironmentVariables?.FirstOrDefault(x => x.VariableName == "IDF_PATH")?.Value;
 		if (idfPath != null)
 			idfPath = Path.GetFullPath(idfPath);
 
-		IdfProjectConfig result = new IdfProjectConfig { i = configuration.i, h = configuration.b, k = idfPath };
+		IdfProjectConfig result = new IdfProjectConfig { i = configuration.BuildDirectory, h = configuration.SourceDirectory, k = idfPath };
 
 		try
 		{
-			ESPIDFProjectDescription description = ParseProjectDescriptionFile(configuration.i);
+			ESPIDFProjectDescription description = ParseProjectDescriptionFile(configuration.BuildDirectory);
 			string configFile = description.config_file;
-			// A relative config_file is resolved against configuration.b, not the build directory.
+			// A relative config_file is resolved against configuration.SourceDirectory, not the build directory.
 			if (!Path.IsPathRooted(configFile))
-				configFile = Path.Combine(configuration.b, configFile);
+				configFile = Path.Combine(configuration.SourceDirectory, configFile);
 			result.e = Path.GetFullPath(configFile);
 			result.a = description;
 		}
@@ -452,7 +452,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		try
 		{
-			result.j = ReadFlasherArgs(configuration.i);
+			result.j = ReadFlasherArgs(configuration.BuildDirectory);
 		}
 		catch (Exception ex)
 		{
@@ -530,13 +530,13 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			throw new Exception("Failed to locate CMake build subsystem");
 
 		CMakeConfiguration configuration = cmakeSettings.k(dby, ReportOptions.None);
-		string esptool = Path.Combine(configuration.j.FirstOrDefault(x => x.c == "IDF_PATH")?.enq ?? throw new Exception("Unknown ESP-IDF location"), "components/esptool_py/esptool/esptool.py");
+		string esptool = Path.Combine(configuration.EnvironmentVariables.FirstOrDefault(x => x.VariableName == "IDF_PATH")?.Value ?? throw new Exception("Unknown ESP-IDF location"), "components/esptool_py/esptool/esptool.py");
 		if (!File.Exists(esptool))
 			throw new Exception("Missing " + esptool);
 
 		// The Python from the configuration is preferred. The IDF checkout lookup is only a
 		// fallback.
-		PythonEnvironment python = configuration.m ?? PythonLocator.Instance.FindEnvironment(new PythonClientSubsystem.IdfCheckoutSource(_settings.IDFCheckout)) ?? throw new Exception("Missing Python");
+		PythonEnvironment python = configuration.SetupEnvironment ?? PythonLocator.Instance.FindEnvironment(new PythonClientSubsystem.IdfCheckoutSource(_settings.IDFCheckout)) ?? throw new Exception("Missing Python");
 
 		if (command == CommandId.ReadPartition)
 		{
