@@ -35,17 +35,26 @@ public class CMakeProjectTests : IDisposable
     }
 
     /// <summary>
-    /// Configures a project with a library and an executable linked to it, asking CMake for the
-    /// code model through the file API, and reads the reply the way the reply loader does.
+    /// A project with a library and an executable linked to it; returns its source directory.
     /// </summary>
-    CMakeFileAPIModel.CodeModel ConfigureAndReadCodeModel()
+    string WriteProject()
     {
-        string src = Path.Combine(_Dir, "src"), build = Path.Combine(_Dir, "build");
+        string src = Path.Combine(_Dir, "src");
         Directory.CreateDirectory(Path.Combine(src, "lib"));
         File.WriteAllText(Path.Combine(src, "CMakeLists.txt"), "cmake_minimum_required(VERSION 3.10)\nproject(demo C)\nadd_subdirectory(lib)\nadd_executable(app main.c)\ntarget_link_libraries(app util)\n");
         File.WriteAllText(Path.Combine(src, "lib", "CMakeLists.txt"), "add_library(util STATIC util.c)\n");
         File.WriteAllText(Path.Combine(src, "main.c"), "int util(void);\nint main(void) { return util(); }\n");
         File.WriteAllText(Path.Combine(src, "lib", "util.c"), "int util(void) { return 0; }\n");
+        return src;
+    }
+
+    /// <summary>
+    /// Configures a project with a library and an executable linked to it, asking CMake for the
+    /// code model through the file API, and reads the reply the way the reply loader does.
+    /// </summary>
+    CMakeFileAPIModel.CodeModel ConfigureAndReadCodeModel()
+    {
+        string src = WriteProject(), build = Path.Combine(_Dir, "build");
 
         string query = Path.Combine(build, ".cmake", "api", "v1", "query");
         Directory.CreateDirectory(query);
@@ -94,6 +103,40 @@ public class CMakeProjectTests : IDisposable
         // The statement that defines the target is found through the backtrace graph.
         Assert.Equal("add_library", util.BacktraceEntries[0].StatementName);
         Assert.EndsWith("lib/CMakeLists.txt", util.BacktraceEntries[0].RawFilePath.Replace('\\', '/'));
+    }
+
+    /// <summary>
+    /// The file-API client writes its queries into the build directory, runs the configure
+    /// command there and hands the reply to the loader, which raises it as a code model with the
+    /// CMake files and the cache.
+    /// </summary>
+    [Fact]
+    public void TheFileApiClientConfiguresAndTheLoaderRaisesTheCodeModel()
+    {
+        string src = WriteProject(), build = Path.Combine(_Dir, "build");
+        Directory.CreateDirectory(build);
+        var cmake = new ZalmeZa.Commands.CommandLineAction { Command = "cmake", Arguments = "-G Ninja -DCMAKE_BUILD_TYPE=Debug \"" + src + "\"", WorkingDirectory = build };
+        var regexes = new ZalmeZa.Tools.CMakeRegexes { ToolchainDetectionVariables = new ZalmeZa.Tools.CMakeToolchainDetectionVariable[0] };
+
+        using (var context = new PathSegments(new VisualGDBProjectSettings2(), null, null, PathSegments.ContextKind.Default, ContextFlags.None, null))
+        using (var runner = CommandRunner2.CreateLocal())
+        {
+            var loader = new CMakeReplyLoader(Path.Combine(_Dir, "cache"), new GenerationOptions(CMakeBuildSubsystemSettings.RedundantTargetHideMode.DoNotHide, true), context, null, regexes);
+            CodeModelResult result = null;
+            StatusEventArgs error = null;
+            loader.CodeModelLoaded += (s, e) => result = e;
+            loader.ErrorRaised += (s, e) => error = e;
+
+            using (var client = new CMakeClient2(new ToolLauncher(runner, cmake, build), loader, null, false, null))
+                client.BeginQuery(null, true, "load 1");
+
+            Assert.True(error == null, error?.Exception?.ToString());
+            Assert.True(File.Exists(Path.Combine(build, ".cmake", "api", "v1", "query", "codemodel-v2")));
+            Assert.Equal("load 1", result.Context);
+            Assert.Equal(new[] { "app", "util" }, result.Model.Projects.Single().Targets.Select(t => t.RawModel.name).ToArray());
+            Assert.Contains(result.Files.Inputs, i => i.path.Replace('\\', '/').EndsWith("src/lib/CMakeLists.txt"));
+            Assert.Equal("Debug", result.Cache.entries.Single(e => e.name == "CMAKE_BUILD_TYPE").value);
+        }
     }
 
     [Fact]
