@@ -161,15 +161,15 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 					case CommandId.StopBuild:
 						// Stop is offered only during a build. Build, debug and run are blocked
 						// while building, and Rebuild needs the Ready state.
-						return cmakeProject.BuildStatus.Mode == NodeMode.Building;
+						return cmakeProject.LoadState.Mode == NodeMode.Loading;
 					case CommandId.CollapseAll:
 						return true;
 					case CommandId.Build:
 					case CommandId.StartDebugging:
 					case CommandId.StartWithoutDebugging:
-						return cmakeProject.BuildStatus.Mode != NodeMode.Building;
+						return cmakeProject.LoadState.Mode != NodeMode.Loading;
 					case CommandId.Rebuild:
-						return cmakeProject.BuildStatus.Mode == NodeMode.Ready;
+						return cmakeProject.LoadState.Mode == NodeMode.Loaded;
 				}
 			}
 			else if (command is ProjectTreeCommand command2)

@@ -170,15 +170,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         this.u = null;
         // On a successful load with a live client, the client is restarted without a full
         // reconfigure unless a clean reload was asked for.
-        if (base.q_2.c == m22.b && a2 != null && !a)
+        if (LoadState.Mode == NodeMode.Loaded && a2 != null && !a)
         {
             RefreshProjectContext(v3);
-            a2.v_4(null, false);
+            a2.BeginQuery(null, false, null);
         }
         else
             Reconfigure(a ? ReloadMode.ReloadModeClean : ReloadMode.ReloadModeDefault, 0);
 
-        if (base.q_2.c == m22.a)
+        if (LoadState.Mode == NodeMode.Failed)
         {
             var ex = this.u;
             if (ex != null)
@@ -222,7 +222,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         this.r1?.b_2($"Loaded {bqe.SavedFileName}. Waiting for VS to set the active configuration...");
 
-        UpdateState(sl1.d(m22.d));
+        UpdateState(ProjectLoadState.Create(NodeMode.Loading));
     }
 
     protected virtual p42[] CreateConfigurations()
@@ -329,7 +329,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     #endregion
     protected override void ScheduleDeferredReload()
     {
-        if (base.q_2.c == m22.a)
+        if (LoadState.Mode == NodeMode.Failed)
             CommandRunner.e3(ReloadDeferred, false);
     }
 
@@ -410,7 +410,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1[] CurrentSourceItems
         => c1_2.d_4.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetItems() ?? new global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1[0];
 
-    string[] CMakeInputFiles => d1?.c?.a?.ArraySelect(x => x.path);
+    string[] CMakeInputFiles => d1?.Files?.Inputs?.ArraySelect(x => x.path);
 
     protected virtual void FillDebugInfo(IDELevelProjectInfoForDebugging a, jd2 b, CMakeTargetNode c)
     {
@@ -562,7 +562,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
-    protected virtual void OnBuildDirectoryPrepared(bf b, h9 a) { }
+    protected virtual void OnBeforeBuild(CMakeConfiguration b, BuildEnvironment2 a) { }
 
     public void Reconfigure(ReloadMode b = ReloadMode.ReloadModeDefault, int a = 0)
     {
@@ -583,31 +583,31 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             k1 = ((fb1)bqg)?.h;
             Directory.CreateDirectory(k1);
             var ffa = new qk(ProjectItemSettings.RedundantTargetMode, ProjectItemSettings.SortTargetsByName);
-            var cz = new zc(k1, ffa, bqg);
+            var cz = new CMakeReplyLoader(k1, ffa, bqg);
             var newData = cz.m();
             // Keeps the previous code model when nothing could be read from the build directory,
             // so the tree stays populated while CMake runs.
             this.CurrentCodeModel = newData ?? CurrentCodeModel;
-            var bs = bqg.f4<b5>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
-            var buildDirs = bs.k(bqg, dw.b | dw.c);
+            var bs = bqg.GetSubsystem<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
+            var buildDirs = bs.CreateCommandContext(bqg, ReportOptions.Summary | ReportOptions.Detailed);
             bool isCygwin = bqg.l1()?.IsCygwin ?? false;
             // Build directories are made absolute only for local non-Cygwin builds; remote and
             // Cygwin paths are not Windows paths and must stay as given.
             if (!bqg.o && !isCygwin)
             {
-                buildDirs.e = System.IO.Path.GetFullPath(buildDirs.e);
-                buildDirs.j = System.IO.Path.GetFullPath(buildDirs.j);
+                buildDirs.SourceDirectory = System.IO.Path.GetFullPath(buildDirs.SourceDirectory);
+                buildDirs.BuildDirectory = System.IO.Path.GetFullPath(buildDirs.BuildDirectory);
             }
             k2 = buildDirs;
-            l2 = buildDirs.e;
+            l2 = buildDirs.SourceDirectory;
 
             // The cache shortcut applies only to a plain configuration switch without a debugger
             // port, and only when a code model was read from disk and the subclass accepts it; the
             // base CanReuseCache always refuses.
             if ((b & ReloadMode.ReloadModeConfigurationChanged) != 0 && a == 0 && newData != null && CanReuseCache(newData, buildDirs, jd))
             {
-                u1?.h("Cached code model is valid. Skipping reconfiguration...", false, null);
-                UpdateState(new sl1(m22.b, true));
+                u1?.WriteLine("Cached code model is valid. Skipping reconfiguration...", false, null);
+                UpdateState(new ProjectLoadState(NodeMode.Loaded, true));
                 return;
             }
 
@@ -617,26 +617,26 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         catch (Exception ex)
         {
             u = ex;
-            UpdateState(sl1.d(m22.a));
+            UpdateState(ProjectLoadState.Create(NodeMode.Failed));
         }
     }
 
-    private void StartCMake(ReloadMode d, int e, zc c, b5 f, bf b, bool a)
+    private void StartCMake(ReloadMode d, int e, CMakeReplyLoader c, EnvironmentService f, CMakeConfiguration b, bool a)
     {
-        OnBuildDirectoryPrepared(b, u1);
+        OnBeforeBuild(b, u1);
 
         if (e == 0)
-            UpdateState(new sl1(m22.d, new VisualGDB.Common_GUI.WPF.BasicStatusMessage("Loading project structure...", -1d)));
+            UpdateState(new ProjectLoadState(NodeMode.Loading, new Dravidor.GUI.WPF.Basics.BasicStatusMessage("Loading project structure...", -1d)));
         else
-            UpdateState(new sl1(m22.d, (VisualGDB.Common_GUI.WPF.BasicStatusMessage)null));
+            UpdateState(new ProjectLoadState(NodeMode.Loading, (Dravidor.GUI.WPF.Basics.BasicStatusMessage)null));
 
         if ((d & ReloadMode.ReloadModeClean) != 0)
         {
-            u1?.h(string.Format("Deleting {0}...", (object)b.j), false, null);
-            bqg.x1.g1(b.j);
-            bqg.x1.j1(b.j, null);
-            if (b.k != null)
-                f.j(bqg, b.k, true);
+            u1?.WriteLine(string.Format("Deleting {0}...", (object)b.BuildDirectory), false, null);
+            bqg.x1.g1(b.BuildDirectory);
+            bqg.x1.j1(b.BuildDirectory, null);
+            if (b.ToolchainFile != null)
+                f.GenerateToolchainFile(bqg, b.ToolchainFile, true);
         }
 
         // Seeds the CMake client options: only "-D" cache definitions are taken from the user's
@@ -644,15 +644,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         // appended; a nonzero a enables the debugger port.
         var ec = new s13.t
         {
-            c = b.e,
-            b = b.j,
+            c = b.SourceDirectory,
+            b = b.BuildDirectory,
             e = global::u.q(bqg.t.j_2(CMakeSettings.CMakeCommand.Arguments))
-                .Where(s => s.StartsWith("-D")).Select(bf.a.d).Concat(b.g).Select(s => s.clw(true)).ToArray(),
+                .Where(s => s.StartsWith("-D")).Select(CMakeConfiguration.CMakeVariable.FromSingleString).Concat(b.Variables).Select(s => s.ToDefinition(false)).ToArray(),
             d = CMakeSettings.CMakeMakefileType ?? CommandRunner.a2.h_2.CMake.DefaultCMakeGenerator,
             a = e
         };
 
-        var vcr = f.m(bqg, b, true);
+        var vcr = f.CreateConfigureCommand(bqg, b, true);
         if (!bqg.o && !a)
             vcr.Command = CommandRunner.r(CommandRunner.t1.d, CommandRunner.u.a);
 
@@ -689,13 +689,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (a)
                 bqg?.j?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
 
-            a2 = new sl2(new dr(bqg.x1, vcr, dir), c, base.d3, ec.a != 0);
+            a2 = new CMakeClient2(new ToolLauncher(bqg.x1, vcr, dir), c, base.d3, ec.a != 0);
         }
         else
         {
-            ii1 server;
+            ConnectionBase server;
             if (bqg.o)
-                server = new b61(bqg.x1, vcr.Command, vcr.Environment);
+                server = new RemoteCMakeServerSession(bqg.x1, vcr.Command, vcr.Environment);
             else if (a)
                 server = new py2(bqg.l1().Location, vcr.Command, vcr.Environment);
             else
@@ -704,25 +704,25 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             a2 = new s13(server, ec, bqg.o, c) { r = q2 || !ProjectItemSettings.AutoRefreshProject };
         }
 
-        a2.v_2 += (line, isError, action) => u1?.h(line, isError, action);
-        a2.n_2 += (sender, args) => CommandRunner.e3(() =>
+        a2.OutputReceived += (line, isError, action) => u1?.WriteLine(line, isError, action);
+        a2.StatusChanged += (sender, args) => CommandRunner.e3(() =>
         {
             if (!args.c && !string.IsNullOrEmpty(args.a))
                 CommandRunner.a2.d_2?.a2_2("CMake: " + args.a, args.b, args.d);
             else
                 CommandRunner.a2.d_2?.a2_2(null, 0, 0);
         }, false);
-        a2.b_2 += (sender, args) => ReportError(args.c);
-        c.c1 += (sender, args) =>
+        a2.ErrorOccurred += (sender, args) => ReportError(args.GetException());
+        c.ErrorRaised += (sender, args) =>
         {
-            // A pv1 failure means the file API never replied: the fingerprint is stored in memory
+            // A CMakeException failure means the file API never replied: the fingerprint is stored in memory
             // and on disk so the next Reconfigure picks server mode, then the reload is queued on
             // the UI dispatcher.
-            if (args.c is pv1)
+            if (args.Exception is CMakeException)
             {
                 n2 = fingerprint;
                 BSPEngine.XmlTools.SaveObject(fingerprint, markerFile);
-                u1?.h("No reply via CMake file API. Restarting CMake in server mode...", false, null);
+                u1?.WriteLine("No reply via CMake file API. Restarting CMake in server mode...", false, null);
                 CommandRunner.e3(() => Reconfigure(ReloadMode.ReloadModeDefault, 0), false);
                 return;
             }
@@ -754,7 +754,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                         CommandRunner.e3(() => Reconfigure(ReloadMode.ReloadModeServer, 0), false);
                     else
                     {
-                        u = args.c;
+                        u = args.Exception;
                         CommandRunner.e3(SetFailedState, false);
                     }
                 }
@@ -765,12 +765,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 }
             }).Start();
         };
-        c.p += OnCodeModelReceived;
+        c.CodeModelLoaded += OnCodeModelReceived;
 
-        a2.v_4(null, false);
+        a2.BeginQuery(null, false, null);
     }
 
-    protected virtual bool CanReuseCache(jc a, bf b, jd2 c)
+    protected virtual bool CanReuseCache(CodeModelResult a, CMakeConfiguration b, jd2 c)
         => false;
 
     private void RefreshProjectContext(jd2 a)
@@ -807,7 +807,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return ctx;
     }
 
-    protected virtual void ApplyProjectContext(u7 a, bf c, m22 b) { }
+    protected virtual void OnBeforeStateApplied(PathSegments a, CMakeConfiguration c, NodeMode b) { }
 
     bool UploadSourcesForServer()
     {
@@ -816,7 +816,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (bqg?.o != true)
             return false;
 
-        u1?.h("Uploading sources to the build machine to initialize CMake Server...", false, null);
+        u1?.WriteLine("Uploading sources to the build machine to initialize CMake Server...", false, null);
 
         var a = new IDELevelProjectInfoForBuilding();
         FillProjectInfo(a, ActiveConfigurationInfo);
@@ -842,7 +842,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private void SetFailedState()
     {
-        UpdateState(sl1.d(m22.a));
+        UpdateState(ProjectLoadState.Create(NodeMode.Failed));
     }
 
     public void Stop()
@@ -853,7 +853,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             a2 = null;
         }
 
-        UpdateState(sl1.d(m22.a));
+        UpdateState(ProjectLoadState.Create(NodeMode.Failed));
     }
 
     public bool SupportsRemoteDebug()
@@ -868,7 +868,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     /// </summary>
     public override void OnReloadRequested()
     {
-        if (base.q_2.c == m22.d)
+        if (LoadState.Mode == NodeMode.Loading)
         {
             x = 1;
             return;
@@ -915,24 +915,24 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (u1 != null)
         {
             foreach (var line in a.ToString().Split('\n'))
-                u1?.h(line, true, null);
+                u1?.WriteLine(line, true, null);
             return;
         }
 
         r1?.b_2(a.ToString());
     }
 
-    private void UpdateState(sl1? a = null)
+    private void UpdateState(ProjectLoadState? a = null)
     {
         if (a.HasValue)
-            base.q_2 = a.Value;
+            LoadState = a.Value;
 
-        var state = base.q_2.c;
+        var state = LoadState.Mode;
         var model = CurrentCodeModel?.a;
-        if (state == m22.a && this.u != null)
+        if (state == NodeMode.Failed && this.u != null)
             ReportError(this.u);
 
-        ApplyProjectContext(bqg, k2, state);
+        OnBeforeStateApplied(bqg, k2, state);
 
         if (model != null)
         {
@@ -982,8 +982,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 CheckForMacroDefinedTargets(model?.b);
 
             m92 provider = new IntelliSenseSetupProvider(this, model, bqg);
-            bqh.d(provider, state == m22.d);
-            bool failed = state == m22.a;
+            bqh.d(provider, state == NodeMode.Loading);
+            bool failed = state == NodeMode.Failed;
             var startup = FindOrCreateTargetNode(model, failed, renames);
             if (failed)
                 r1?.a_2();
@@ -999,11 +999,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             (c1_2 as il2)?.b(state);
         }
 
-        if (state != m22.a)
+        if (state != NodeMode.Failed)
             u1?.l();
 
         // The configure log sink lives only while loading; in any settled state it is disposed.
-        if (state != m22.d)
+        if (state != NodeMode.Loading)
         {
             u1?.Dispose();
             u1 = null;
@@ -1226,7 +1226,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #region Parsing cache file
 
-    internal jc CurrentCodeModel { get => d1; set => d1 = value; }
+    internal CodeModelResult CurrentCodeModel { get => d1; set => d1 = value; }
 
     ProjectModel2.ProjectTarget CreateDebugOnlyTarget(ProjectModel2.CMakeConfig b, DebugOnlyTarget a)
     {
@@ -1247,7 +1247,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public bool IsRemoteBuild => bqg?.c3 == true;
     public RemoteHostSettings RemoteHost => bqg.z1;
 
-    public h21[] CacheEntries => d1?.b?.entries?.Select(e => new h21 { b = e.name, a = e.value })?.Where(e => e.b != null)?.ToArray();
+    public h21[] CacheEntries => d1?.Cache?.entries?.Select(e => new h21 { b = e.name, a = e.value })?.Where(e => e.b != null)?.ToArray();
 
     public override SccInformation SourceControlInfo
     {
@@ -1487,7 +1487,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         try
         {
-            var cm = d1?.a;
+            var cm = d1?.Model;
             if (cm == null)
                 return;
 
@@ -1672,14 +1672,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
-    protected virtual void OnTargetsLoaded(jc a)
+    protected virtual void OnCodeModelPreview(CodeModelResult a)
     {
 
     }
 
-    void OnCodeModelReceived(object b, jc a)
+    void OnCodeModelReceived(object b, CodeModelResult a)
     {
-        OnTargetsLoaded(a);
+        OnCodeModelPreview(a);
         try
         {
             // Header discovery runs on the delivering thread before the UI update is queued, so
@@ -1697,14 +1697,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
               {
                   // Results from a client replaced by a later Reconfigure are dropped: the sender
                   // must still be the current a2.
-                  if (b != a2?.b2)
+                  if (b != a2?.ErrorSink)
                       return;
                   // A model that carries an error object still updates the tree but marks the
                   // project failed.
                   if (a.a?.p != null)
-                      q_2 = new sl1(m22.a, true);
+                      LoadState = new ProjectLoadState(NodeMode.Failed, true);
                   else
-                      q_2 = new sl1(m22.b, true);
+                      LoadState = new ProjectLoadState(NodeMode.Loaded, true);
                   this.CurrentCodeModel = a;
                   m1.EndRefresh();
                   UpdateState();
@@ -1712,7 +1712,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
               catch (Exception ex)
               {
                   this.u = ex;
-                  UpdateState(sl1.d(m22.a));
+                  UpdateState(ProjectLoadState.Create(NodeMode.Failed));
               }
           }, false);
     }
@@ -1744,10 +1744,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var server = this.a2;
         // Reconfigures only when the project is not failed and a client that supports it exists;
         // otherwise the caller handles the missing Makefile itself.
-        if (base.q_2.c == m22.a || server == null || !server.t_4)
+        if (LoadState.Mode == NodeMode.Failed || server == null || !server.IsAvailable)
             return false;
 
-        zj1 forwarder = (line, isError, action) =>
+        CMakeOutputHandler forwarder = (line, isError, action) =>
         {
             if (action != null)
             {
@@ -1759,15 +1759,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         try
         {
-            server.v_2 += forwarder;
+            server.OutputReceived += forwarder;
             a.v("Reconfiguring project due to missing Makefile...", OutputLineType.Raw);
-            server.v_4(a.p()?.h_2(), true);
+            server.BeginQuery(a.p()?.h_2(), true, null);
         }
         finally
         {
             // The forwarder is detached even when reconfiguration throws, so later CMake output
             // does not reach a finished build log.
-            server.v_2 -= forwarder;
+            server.OutputReceived -= forwarder;
         }
         return true;
     }
@@ -2054,7 +2054,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 f = map,
                 e = defs,
-                a = f.q_2.b
+                a = f.LoadState.IsModelUpdate
                     ? ExistingFileReattachingMode.UseComparatorWhenPossible
                     : ExistingFileReattachingMode.OnlyByPath
             };

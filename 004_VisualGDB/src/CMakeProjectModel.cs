@@ -21,6 +21,12 @@ internal abstract class CMakeProjectModel
 
 	public string ProjectFilePath => ProjectSettings?.SavedFileName;
 
+	/// <summary>
+	/// Where the project stands in loading its structure (the tree and the configure and build
+	/// commands follow it).
+	/// </summary>
+	public ProjectLoadState LoadState { get; protected set; }
+
 	static readonly string[] SourceFileExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".s", ".asm" };
 
 	static readonly string[] HeaderFileExtensions = { ".h", ".hpp", ".hh", ".hxx", ".h++", ".inl", ".tcc" };

@@ -412,11 +412,11 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                     case CommandId.ReloadCMakeProject:
                     case CommandId.LaunchCMakeDebugger:
                     case CommandId.CleanAndLaunchCMakeDebugger:
-                        return dbu.c_4.b != NodeMode.e;
+                        return dbu.LoadState.Mode != NodeMode.Loading;
                     case CommandId.CleanAndReconfigureCMake:
-                        return dbu.c_4.b == NodeMode.c;
+                        return dbu.LoadState.Mode == NodeMode.Failed;
                     case CommandId.CancelCMakeInitialization:
-                        return dbu.c_4.b == NodeMode.e;
+                        return dbu.LoadState.Mode == NodeMode.Loading;
                     case CommandId.AddVirtualTargetFolder:
                     case CommandId.ReferenceCMakeFolder:
                     case CommandId.p1:
@@ -424,7 +424,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                     case CommandId.AddDebugOnlyTarget:
                         return true;
                     case CommandId.InstallAllTargets:
-                        return dbu.c_4.b == NodeMode.d;
+                        return dbu.LoadState.Mode == NodeMode.Loaded;
                 }
             }
 

@@ -174,10 +174,10 @@ internal class CMakeGroupNode : TreeNodeBase2
         b_2.Clear();
         switch (mode)
         {
-            case NodeMode.e:
+            case NodeMode.Loading:
                 b_2.Add(new ProgressNode(dbq));
                 return;
-            case NodeMode.c:
+            case NodeMode.Failed:
                 b_2.Add(new ErrorNode(dbq));
                 CMakeListsFile input = ((CMakeProject)dbp).GetCMakeFileApiInput();
                 if (input != null)
@@ -259,15 +259,15 @@ internal class CMakeGroupNode : TreeNodeBase2
                 switch (id)
                 {
                     case CommandId.CancelCMakeInitialization:
-                        return _Project.c_4.b == NodeMode.e;
+                        return _Project.LoadState.Mode == NodeMode.Loading;
                     case CommandId.CollapseAll:
                         return true;
                     case CommandId.ReloadCMakeProject:
                     case CommandId.LaunchCMakeDebugger:
                     case CommandId.CleanAndLaunchCMakeDebugger:
-                        return _Project.c_4.b != NodeMode.e;
+                        return _Project.LoadState.Mode != NodeMode.Loading;
                     case CommandId.CleanAndReconfigureCMake:
-                        return _Project.c_4.b == NodeMode.c;
+                        return _Project.LoadState.Mode == NodeMode.Failed;
                 }
             }
             // A null result tells the caller this handler does not decide the command.

@@ -96,7 +96,7 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 				switch (id)
 				{
 					case CommandId.CancelBuild:
-						return Project.CMakeState.Mode == NodeMode.Busy;
+						return Project.LoadState.Mode == NodeMode.Loading;
 					case CommandId.CollapseAll:
 						return true;
 					case CommandId.Reconfigure:
@@ -104,9 +104,9 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 					case CommandId.Rebuild:
 						// Build commands stay available whenever no operation is running; a clean
 						// reconfigure is offered only for a stale state.
-						return !(Project.CMakeState.Mode == NodeMode.Busy);
+						return !(Project.LoadState.Mode == NodeMode.Loading);
 					case CommandId.CleanReconfigure:
-						return Project.CMakeState.Mode == NodeMode.Stale;
+						return Project.LoadState.Mode == NodeMode.Failed;
 					case CommandId.Configure:
 						return true;
 				}

@@ -590,7 +590,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     public override void OnSettingsUpdated(SettingsUpdate update)
     {
         // A settings update made while the workspace is loading does not start another refresh.
-        if (buildState.Mode != NodeMode.Loading)
+        if (LoadState.Mode != NodeMode.Loading)
             RebuildProject(CoderefreshInitializationType.ReplaceWithNewCoder);
     }
 
@@ -685,9 +685,9 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     private void OnWorkspaceParsed(ParsedVitisWorkspace workspace, Exception error, bool isIncremental)
     {
         if(error != null)
-            buildState = BuildStatus.Create(NodeMode.Failed);
+            LoadState = ProjectLoadState.Create(NodeMode.Failed);
         else 
-            buildState = BuildStatus.Create(NodeMode.Loaded);
+            LoadState = ProjectLoadState.Create(NodeMode.Loaded);
 
         if(workspace != null)
         {
@@ -716,7 +716,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         if (!(m_ConfigBuilder is WorkspaceStatusItem))
             m_ConfigBuilder = new WorkspaceStatusItem(this);
 
-        (m_ConfigBuilder as WorkspaceStatusItem)?.ReportState(buildState.Mode);
+        (m_ConfigBuilder as WorkspaceStatusItem)?.ReportState(LoadState.Mode);
     }
 
     public override void AddTreeItems(List<IKeyedDescriptor> output)
