@@ -289,7 +289,7 @@ class CMakeConfigurationBuilder
     /// one found winning; otherwise the part before the first space is used. The result is then
     /// cased per caseSetting.
     /// </summary>
-    private static string GetConfigurationName(string name, CMakeBuildSubsystemSettings.ConfigurationTypeCase caseSetting)
+    internal static string GetConfigurationName(string name, CMakeBuildSubsystemSettings.ConfigurationTypeCase caseSetting)
     {
         if (name == null)
             return null;

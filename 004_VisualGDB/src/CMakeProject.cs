@@ -225,7 +225,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         UpdateState(ProjectLoadState.Create(NodeMode.Loading));
     }
 
-    protected virtual p42[] CreateConfigurations()
+    protected virtual DeviceInfo[] CreateConfigurations()
     {
         if (bqe.Configurations.IsNullOrEmpty())
             return DefaultConfigurations.ArraySelect(CreateDefaultConfiguration);
@@ -240,7 +240,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 x.Add(cfg.PlatformName);
         }
 
-        var result = new List<jd2>();
+        var result = new List<BuildConfigurationBase>();
         // Missing names or platforms fall back to defaults; the result is the cross product.
         // Example: 2 names and 1 platform give 2 configurations.
         if (cfgs.Count == 0)
@@ -250,7 +250,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             x.Add(CMakeProject.DefaultConfigurationName);
         foreach (var platform in x)
         foreach (var config in cfgs)
-            result.Add(new jd2(this, config, platform));
+            result.Add(new BuildConfigurationBase(this, config, platform));
         return result.ToArray();
     }
 
@@ -272,14 +272,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         throw new OperationCanceledException();
     }
 
-    public void SetStartupTarget(CMakeTargetNode a)
+    public void SetStartupTarget(CMakeTargetItem a)
     {
         if (r4 != null)
-            r4.i2 = false;
+            r4.SetModified(false);
 
         r4 = a;
-        w2.StartupTarget = CMakeTargetNode.GetTargetName(a?.Model);
-        a.i2 = true;
+        w2.StartupTarget = CMakeTargetItem.GetTargetName(a?.Target);
+        a.SetModified(true);
 
         o2();
     }
@@ -294,9 +294,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     #endregion
     #region Launch
 
-    protected override IDELevelProjectInfoForBuilding c1_4(p42 b, cl2 a)
+    protected override IDELevelProjectInfoForBuilding c1_4(DeviceInfo b, cl2 a)
     {
-        if (!(b is jd2 jd))
+        if (!(b is BuildConfigurationBase jd))
             throw new Exception($"Invalid CMake configuration object");
 
         var result = new IDELevelProjectInfoForBuilding();
@@ -312,7 +312,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 if (!ProjectItemSettings.BuildAllTargetsInSubdir)
                     result.CMakeInfo.SpecificTargetName = request.e.p.name;
                 // A per-target alternate build name wins over the CMake target name.
-                if (j5.TryGetValue(CMakeTargetNode.GetTargetNameOrEmpty(request.e), out var settings) && !string.IsNullOrEmpty(settings.AlternateNameForBuilding))
+                if (j5.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(request.e), out var settings) && !string.IsNullOrEmpty(settings.AlternateNameForBuilding))
                     result.CMakeInfo.SpecificTargetName = settings.AlternateNameForBuilding;
                 result.CMakeInfo.DisconnectRawTerminal = request.c;
             }
@@ -335,7 +335,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #region Utility section
 
-    public bool IsUpToDate(bool a, p42 b)
+    public bool IsUpToDate(bool a, DeviceInfo b)
     {
         if (k1 == null)
             return false;
@@ -362,15 +362,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return true;
     }
 
-    public void SetActiveConfiguration(p42 a)
+    public void SetActiveConfiguration(DeviceInfo a)
     {
-        if (!(a is jd2 jd))
+        if (!(a is BuildConfigurationBase jd))
             return;
 
         if (v3 == a)
             return;
 
-        r1?.b_2($"{bqe?.SavedFileName}: active configuration changed to {jd.i_2}");
+        r1?.b_2($"{bqe?.SavedFileName}: active configuration changed to {jd.ConfigurationName}");
 
         v3 = jd;
         Reconfigure(ReloadMode.ReloadModeConfigurationChanged, 0);
@@ -380,14 +380,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #region CMake Server interface
 
-    protected virtual void FillProjectInfo(IDELevelProjectInfoForBuilding a, jd2 b)
+    protected virtual void FillProjectInfo(IDELevelProjectInfoForBuilding a, BuildConfigurationBase b)
     {
         if (b == null)
             return;
 
-        a.ConfigurationNameOverride = b.i_2;
-        a.ExplicitPlatformName = b.a_2;
-        var ce = new CMakeSpecificIDEInfo { CurrentConfiguration = b.e(w2.ConfigurationNameCase), AllCMakeFiles = CMakeInputFiles };
+        a.ConfigurationNameOverride = b.ConfigurationName;
+        a.ExplicitPlatformName = b.PlatformName;
+        var ce = new CMakeSpecificIDEInfo { CurrentConfiguration = b.GetCMakeBuildType(w2.ConfigurationNameCase), AllCMakeFiles = CMakeInputFiles };
         a.ProjectSpecificInfo = ce;
 
         foreach (var v in CacheEntries.EnsureNotNull())
@@ -399,10 +399,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
 
         if (r4 != null)
-            a.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> { [ConfigurationVariable] = r4?.n1.c });
+            a.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> { [ConfigurationVariable] = r4?.Path2.Path });
     }
 
-    public virtual CMakeTargetNode[] TargetNodes
+    public virtual CMakeTargetItem[] TargetNodes
         => EnumerateTargets(c1_2).ToArray();
 
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => w2;
@@ -412,7 +412,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     string[] CMakeInputFiles => d1?.Files?.Inputs?.ArraySelect(x => x.path);
 
-    protected virtual void FillDebugInfo(IDELevelProjectInfoForDebugging a, jd2 b, CMakeTargetNode c)
+    protected virtual void FillDebugInfo(IDELevelProjectInfoForDebugging a, BuildConfigurationBase b, CMakeTargetItem c)
     {
         FillProjectInfo(a, b);
 
@@ -422,13 +422,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (c == null)
             throw new CMakeProjectException($"No startup target defined for {bqe.SavedFileName}. Please select a startup target via VisualGDB Project Properties");
 
-        var ts = j5.GetOrDefault(c.DisplayName);
+        var ts = j5.GetOrDefault(c.TargetName);
 
-        var currentDir = PathHelper.j(c.n1.c);
+        var currentDir = PathHelper.j(c.Path2.Path);
 
         if (IsRemoteBuild || w2.SetLDLibraryPathFromDependentArtifacts)
         {
-            var requiredTargets = new HashSet<ProjectModel2.ProjectTarget> { c.Model };
+            var requiredTargets = new HashSet<ProjectModel2.ProjectTarget> { c.Target };
             int currentLen;
             do
             {
@@ -449,10 +449,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
             foreach (var t in TargetNodes)
             {
-                var settings = j5.GetOrDefault(t.DisplayName);
+                var settings = j5.GetOrDefault(t.TargetName);
                 // Targets outside the dependency closure are skipped unless their settings ask for
                 // deployment anyway.
-                if (!settings.Deployment.DeployIfNotSpecificallyReferenced && !requiredTargets.Contains(t.Model))
+                if (!settings.Deployment.DeployIfNotSpecificallyReferenced && !requiredTargets.Contains(t.Target))
                     continue;
 
                 if (IsRemoteBuild)
@@ -465,7 +465,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                         ContainsDebugSymbols = true,
                     };
 
-                    var dt = t.Model.l;
+                    var dt = t.Target.l;
                     if (dt != null)
                     {
                         rt.DeploymentCondition = RemoteDebugSubsystemSettings.DeploymentCondition.Never;
@@ -474,10 +474,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     else
                     {
                         rt.DeploymentCondition = settings.Deployment.Mode;
-                        rt.BuildPath = t.n1.c;
+                        rt.BuildPath = t.Path2.Path;
                         // The %(FileName) placeholder becomes the artifact file name. Example:
                         // with no custom path, libfoo.so goes to "$(DeployDir)/libfoo.so".
-                        rt.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", t.n1.l);
+                        rt.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", t.Path2.Name);
                     }
 
                     // The startup target is inserted first, which
@@ -496,7 +496,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
                     if (!settings.Deployment.DoNotDeployVersionedBinaries)
                     {
-                        foreach (var af in t.Model.v.EnsureNotNull())
+                        foreach (var af in t.Target.v.EnsureNotNull())
                         {
                             var rt2 = rt.Clone();
                             rt2.BuildPath = af;
@@ -504,7 +504,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             a.DependentArtifacts.Add(rt2);
                         }
 
-                        foreach(var loc in t.Model.b.EnsureNotNull())
+                        foreach(var loc in t.Target.b.EnsureNotNull())
                         {
                             try
                             {
@@ -525,7 +525,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     }
                 }
                 else if (t != c)
-                    librariesForLDLibraryPath.Add(t.n1.c);
+                    librariesForLDLibraryPath.Add(t.Path2.Path);
             }
 
             if (w2.SetLDLibraryPathFromDependentArtifacts)
@@ -539,7 +539,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             ts.Debug.WorkingDirectory = currentDir;
 
         a.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> {
-            [ConfigurationVariable] = c.n1.c,
+            [ConfigurationVariable] = c.Path2.Path,
             [ArgumentsVariable] = ts.Debug.Arguments,
             [WorkingDirectoryVariable] = ts.Debug.WorkingDirectory
         });
@@ -770,10 +770,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         a2.BeginQuery(null, false, null);
     }
 
-    protected virtual bool CanReuseCache(CodeModelResult a, CMakeConfiguration b, jd2 c)
+    protected virtual bool CanReuseCache(CodeModelResult a, CMakeConfiguration b, BuildConfigurationBase c)
         => false;
 
-    private void RefreshProjectContext(jd2 a)
+    private void RefreshProjectContext(BuildConfigurationBase a)
     {
         if (a == null)
             return;
@@ -877,10 +877,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         Reconfigure(ReloadMode.ReloadModeDefault, 0);
     }
 
-    public override IDELevelProjectInfoForPropertyEditing CreatePropertyEditingInfo(p42 a = null)
+    public override IDELevelProjectInfoForPropertyEditing CreatePropertyEditingInfo(DeviceInfo a = null)
     {
         var info = new IDELevelProjectInfoForPropertyEditing();
-        FillProjectInfo(info, a as jd2 ?? v3);
+        FillProjectInfo(info, a as BuildConfigurationBase ?? v3);
         return info;
     }
 
@@ -961,16 +961,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             var renamer = m1.UpdateTargetRenames(model, out di2 renames);
             if (renamer != null)
             {
-                if (w2.StartupTarget == CMakeTargetNode.GetTargetName(renamer.a))
+                if (w2.StartupTarget == CMakeTargetItem.GetTargetName(renamer.a))
                 {
-                    w2.StartupTarget = CMakeTargetNode.GetTargetName(renamer.b);
+                    w2.StartupTarget = CMakeTargetItem.GetTargetName(renamer.b);
                     o2();
                 }
 
-                if (j5.TryGetValue(CMakeTargetNode.GetTargetNameOrEmpty(renamer.a), out var settings))
+                if (j5.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(renamer.a), out var settings))
                 {
-                    j5[CMakeTargetNode.GetTargetNameOrEmpty(renamer.b)] = settings;
-                    j5.Remove(CMakeTargetNode.GetTargetNameOrEmpty(renamer.a));
+                    j5[CMakeTargetItem.GetTargetNameOrEmpty(renamer.b)] = settings;
+                    j5.Remove(CMakeTargetItem.GetTargetNameOrEmpty(renamer.a));
                     o2();
                 }
 
@@ -988,9 +988,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (failed)
                 r1?.a_2();
 
-            r4?.SetFlag(false);
+            r4?.SetModified(false);
             r4 = startup;
-            startup?.SetFlag(true);
+            startup?.SetModified(true);
         }
         else
         {
@@ -1040,7 +1040,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             base.h3 = null;
     }
 
-    protected virtual CMakeTargetNode FindOrCreateTargetNode(ProjectModel2 a, bool b, di2 c)
+    protected virtual CMakeTargetItem FindOrCreateTargetNode(ProjectModel2 a, bool b, di2 c)
     {
         if ((c1_2 as CMakeProjectItem)?.Load(a) != true)
             c1_2 = new CMakeProjectItem(this, a);
@@ -1052,7 +1052,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var targets = EnumerateTargets(c1_2).ToArray();
         var startup = targets.FirstOrDefault(IsStartupTarget);
         if (startup == null)
-            startup = targets.FirstOrDefault(t => t.IsApplication);
+            startup = targets.FirstOrDefault(t => t.IsExecutable);
         return startup;
     }
 
@@ -1084,12 +1084,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #region Debugging
 
-    public bool IsCMakeConfiguration(p42 a)
-        => a is jd2;
+    public bool IsCMakeConfiguration(DeviceInfo a)
+        => a is BuildConfigurationBase;
 
-    public jd2 ActiveConfigurationInfo => v3;
+    public BuildConfigurationBase ActiveConfigurationInfo => v3;
 
-    public void SetConfiguration(p42 a, bool b)
+    public void SetConfiguration(DeviceInfo a, bool b)
         => LaunchDebugSession(a, b, false, null);
 
     public sealed override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging CreateDebugInfo()
@@ -1099,9 +1099,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return result;
     }
 
-    internal void LaunchDebugSession(p42 b, bool c, bool a, CMakeTargetNode d)
+    internal void LaunchDebugSession(DeviceInfo b, bool c, bool a, CMakeTargetItem d)
     {
-        var jd = b as jd2;
+        var jd = b as BuildConfigurationBase;
 
         var settings = new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging();
         if (base.f)
@@ -1184,7 +1184,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     }
 
-    protected virtual void FillLaunchInfo(CMakeTargetNode c, jd2 a, IDELevelProjectInfoForDebugging b)
+    protected virtual void FillLaunchInfo(CMakeTargetItem c, BuildConfigurationBase a, IDELevelProjectInfoForDebugging b)
     {
         var startup = c ?? r4;
         // Python launches without a startup target use the first target found.
@@ -1200,13 +1200,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #endregion
 
-    public void OnDebugSessionStart(p42 a) { }
+    public void OnDebugSessionStart(DeviceInfo a) { }
 
-    protected static IEnumerable<CMakeTargetNode> EnumerateTargets(IRequestHandler a)
+    protected static IEnumerable<CMakeTargetItem> EnumerateTargets(IRequestHandler a)
     {
-        // A CMakeTargetNode ends the descent unless it is a ur2, whose children may hold more
+        // A CMakeTargetItem ends the descent unless it is a ur2, whose children may hold more
         // targets.
-        var target = a as CMakeTargetNode;
+        var target = a as CMakeTargetItem;
         if (target != null)
         {
             yield return target;
@@ -1243,7 +1243,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public w02 GetProjectWatcher(bool a = true)
         => CommandRunner.a2.d_2?.w_2(wh.c, a);
-    public override p42 ActiveConfiguration => v3;
+    public override DeviceInfo ActiveConfiguration => v3;
     public bool IsRemoteBuild => bqg?.c3 == true;
     public RemoteHostSettings RemoteHost => bqg.z1;
 
@@ -1308,7 +1308,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             // Per-target settings are keyed by target name, with "" for unnamed targets; a missing
             // entry is created only when a is true.
-            if (j5.TryGetValue(CMakeTargetNode.GetTargetNameOrEmpty(target) ?? "", out var ts))
+            if (j5.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(target) ?? "", out var ts))
             {
                 b = ts.RootVirtualSourceFolder;
                 if (b == null && a)
@@ -1317,7 +1317,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             else
             {
                 if (a)
-                    j5[CMakeTargetNode.GetTargetNameOrEmpty(target)] = new CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings { RootVirtualSourceFolder = (b = new VirtualSourceFolder()), TargetID = CMakeTargetNode.GetTargetNameOrEmpty(target) };
+                    j5[CMakeTargetItem.GetTargetNameOrEmpty(target)] = new CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings { RootVirtualSourceFolder = (b = new VirtualSourceFolder()), TargetID = CMakeTargetItem.GetTargetNameOrEmpty(target) };
                 else
                     b = null;
             }
@@ -1354,7 +1354,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         string argsStr = (this.o1?.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings is GDBLaunchParametersNewInstance debugParams ? debugParams.ProgramArguments : null;
         if (argsStr == "$(SelectedCMakeTargetArgs)")
         {
-            string startSelectedTarget = this.r4?.DisplayName;
+            string startSelectedTarget = this.r4?.TargetName;
             if (startSelectedTarget != null)
                 return j5.GetOrDefault(startSelectedTarget).Debug.Arguments ?? "";
         }
@@ -1367,7 +1367,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var dp = this.o1?.Debug is DirectDebugSubsystemSettingsBase d && d.LaunchGDBSettings is GDBLaunchParametersNewInstance debugParams ? debugParams : null;
         if (dp?.ProgramArguments == "$(SelectedCMakeTargetArgs)")
         {
-            string startSelectedTarget = this.r4?.DisplayName;
+            string startSelectedTarget = this.r4?.TargetName;
             if (startSelectedTarget != null)
             {
                 var ts = j5.GetOrDefault(startSelectedTarget);
@@ -1375,7 +1375,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 ts.Debug.Arguments = a;
                 j5[startSelectedTarget] = ts;
 
-                this.r4?.DebugSettings?.UpdateDebugArgs(a);
+                this.r4?.DebugSettingsObject?.UpdateDebugArgs(a);
                 o2();
                 return true;
             }
@@ -1544,7 +1544,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     var headerDiscoveryMode = ProjectModeSettings.DefaultHeaderDiscoveryMode;
                     string[] wellKnownIncludeDirectories = null;
 
-                    if (j5.TryGetValue(CMakeTargetNode.GetTargetNameOrEmpty(target), out var settings))
+                    if (j5.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(target), out var settings))
                     {
                         wellKnownIncludeDirectories = settings.AlternateHeaderDirectories;
                         if (settings.HeaderDiscoveryMode != CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.AsGlobalSettings)
@@ -1733,11 +1733,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         ScheduleReload(false);
     }
 
-    private bool IsStartupTarget(CMakeTargetNode a)
-        => CMakeTargetNode.GetTargetName(a.Model) == w2.StartupTarget;
+    private bool IsStartupTarget(CMakeTargetItem a)
+        => CMakeTargetItem.GetTargetName(a.Target) == w2.StartupTarget;
 
-    private jd2 CreateDefaultConfiguration(string a)
-        => new jd2(this, a, null);
+    private BuildConfigurationBase CreateDefaultConfiguration(string a)
+        => new BuildConfigurationBase(this, a, null);
 
     private bool ReconfigureForMissingMakefile(u7 a)
     {
@@ -1787,16 +1787,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void UploadBuildArtifact(SourceFileItem a)
     {
-        var ch = a.n1;
+        var ch = a.Path2;
         try
         {
             if (bqg?.o == true && this.bqf == null)
             {
                 if (!(this.bqg.x1?.x1 is xe2))
                 {
-                    r1?.b_2("Uploading " + ch.i + " to " + ch.c + "...");
-                    if (!this.bqg.x1.i(ch.c, ch.i, null))
-                        throw new Exception($"Failed to upload {ch.i} to {ch.c}");
+                    r1?.b_2("Uploading " + ch.LocalPath + " to " + ch.Path + "...");
+                    if (!this.bqg.x1.i(ch.Path, ch.LocalPath, null))
+                        throw new Exception($"Failed to upload {ch.LocalPath} to {ch.Path}");
                 }
             }
         }
@@ -1833,7 +1833,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             foreach (var target in TargetNodes)
             {
                 targets.Add(target);
-                foreach (var src in target.Model.c)
+                foreach (var src in target.Target.c)
                 {
                     if (this.p2(src.g).i.ToLower() == a.ToLower())
                     {
@@ -1858,12 +1858,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void AddIncludeDirectories(IEnumerable<AutoDiscoveredDirectory> a, DiscoveredHeaderDirectoryAddContext b)
     {
-        var target = (b as DiscoveredHeaderDirectoryAddContext.SpecificTarget)?.SelectedTarget as CMakeTargetNode;
+        var target = (b as DiscoveredHeaderDirectoryAddContext.SpecificTarget)?.SelectedTarget as CMakeTargetItem;
         if (target == null)
             throw new Exception("Cannot add CMake include directory without a known target");
         // Include directories are added through the edit manager for the selected target's CMake
         // file.
-        m1.AddIncludeDirectories(target.Model, this.l2, a);
+        m1.AddIncludeDirectories(target.Target, this.l2, a);
     }
 
     public override string[] GetExtraFilesMatching(string a)
@@ -1880,8 +1880,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         ProjectItemResult result;
         if (a.g is NatvisFilesGroup natvis)
             result = natvis.RenameItem(a, b);
-        else if (a.g is CMakeTargetNode target)
-            result = m1.RemoveOrRenameSourceFile(target.Model, a, b);
+        else if (a.g is CMakeTargetItem target)
+            result = m1.RemoveOrRenameSourceFile(target.Target, a, b);
         else
             throw new NotSupportedException("Don't know how to rename a source file from " + a.g?.ToString());
         return result;
@@ -1899,8 +1899,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         ProjectItemResult result = default;
         if (a.g is NatvisFilesGroup natvis)
             natvis.RemoveItem(a);
-        else if (a.g is CMakeTargetNode target)
-            result = m1.RemoveOrRenameSourceFile(target.Model, a, null);
+        else if (a.g is CMakeTargetItem target)
+            result = m1.RemoveOrRenameSourceFile(target.Target, a, null);
         else
             throw new NotSupportedException("Don't know how to delete a source file from " + a.g?.ToString());
         return result;
@@ -2159,14 +2159,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
 
         public object[] f_2
-            => h.TargetNodes.Where(a => a.IsApplication).ToArray();
+            => h.TargetNodes.Where(a => a.IsExecutable).ToArray();
 
         public object a_2
         {
             get => h.r4;
             set
             {
-                if (value is CMakeTargetNode mt)
+                if (value is CMakeTargetItem mt)
                     this.h.SetStartupTarget(mt);
                 else
                     throw new Exception("Invalid property value");
@@ -2186,12 +2186,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private class ConfigurationSet : sb2, gv1
     {
-        public ConfigurationSet(p42[] a) : base()
+        public ConfigurationSet(DeviceInfo[] a) : base()
         {
             this.k = a;
         }
 
-        public p42[] k
+        public DeviceInfo[] k
         {
             get => this.a;
             private set => this.a = value;
@@ -2199,17 +2199,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public event EventHandler<i7> f_2;
 
-        public void b(p42[] a)
+        public void b(DeviceInfo[] a)
         {
-            var platforms = this.k.Select(p => p.a_2).WhereNotNull().Distinct().ToArray();
-            var configs = this.k.Select(p => p.i_2).WhereNotNull().Distinct().ToArray();
+            var platforms = this.k.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
+            var configs = this.k.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
 
             // The old and new sets are compared: event jh2.b fires for added configurations, jh2.a
             // for removed ones, jh2.c and jh2.e likewise for platforms.
-            k = a ?? new p42[0];
+            k = a ?? new DeviceInfo[0];
 
-            var newPlatforms = this.k.Select(p => p.a_2).WhereNotNull().Distinct().ToArray();
-            var newConfigs = this.k.Select(p => p.i_2).WhereNotNull().Distinct().ToArray();
+            var newPlatforms = this.k.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
+            var newConfigs = this.k.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
 
             f(newConfigs, configs, jh2.b);
             f(configs, newConfigs, jh2.a);
@@ -2312,6 +2312,37 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             SetLDLibraryPathFromDependentArtifacts = _Project.w2.SetLDLibraryPathFromDependentArtifacts;
         }
     };
+
+    /// <summary>
+    /// A configuration of the project (Debug, Release, ... on a platform, if any); the CMake build
+    /// type is its name, or the known build type that the name contains, cased as the project
+    /// settings say.
+    /// </summary>
+    public class BuildConfigurationBase : DeviceInfo
+    {
+        protected readonly CMakeProject Project;
+        readonly string _Name;
+
+        public BuildConfigurationBase(CMakeProject project, string configurationName, string platformName)
+        {
+            Project = project;
+            _Name = configurationName;
+            PlatformName = platformName;
+        }
+
+        public virtual string ConfigurationName => _Name;
+
+        public string PlatformName { get; }
+
+        public string ImplicitConfigurationName => ConfigurationName;
+
+        public string ImplicitPlatformName => PlatformName;
+
+        public string GetCMakeBuildType(CMakeBuildSubsystemSettings.ConfigurationTypeCase nameCase)
+            => CMakeConfigurationBuilder.GetConfigurationName(_Name, nameCase);
+
+        public override string ToString() => PlatformName == null ? ConfigurationName : ConfigurationName + "|" + PlatformName;
+    }
 
     protected class CMakeProjectException : Exception
     {

@@ -900,7 +900,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                 switch (id)
                 {
                     case CommandId.SetAsStartupTarget:
-                        cmakeProject.SaveAndRefresh(_Item);
+                        cmakeProject.SetStartupTarget(_Item);
                         break;
                     case CommandId.a:
                         dbu.l.ManageTargetReferences(dbv);

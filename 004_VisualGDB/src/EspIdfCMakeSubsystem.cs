@@ -23,7 +23,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         isIdfManaged = true;
     }
 
-    private class EspIdfConfigurationEntry : BuildConfigurationState
+    private class EspIdfConfigurationEntry : BuildConfigurationBase
     {
         public EspIdfConfigurationEntry(CMakeProject parentProject, string type) : base(parentProject, CorrectRelativePaths(type), null) { }
     }
@@ -33,7 +33,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         return new EspIdfCMakeEditManager(this);
     }
 
-    protected override CMakeStyleGeneratedBuildConfiguration[] CreateConfigurations()
+    protected override DeviceInfo[] CreateConfigurations()
     {
         var configurations = base.CreateConfigurations().ToList();
         if (GlobalConfiguration.GetBooleanSetting(GlobalConfiguration.Settings.ShowESPIDFBuildConfigurations, false))
@@ -41,10 +41,10 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
             // Each ESP-IDF entry is inserted just before the matching base configuration, or at
             // the front if it is missing. Release goes in first, so the later Debug insert does
             // not shift its index.
-            int idx = configurations.IndexOf(c => c.RelativePath == "Release") ?? 0;
+            int idx = configurations.IndexOf(c => c.ImplicitConfigurationName == "Release") ?? 0;
             configurations.Insert(idx, new EspIdfConfigurationEntry(this, "Release"));
 
-            idx = configurations.IndexOf(c => c.RelativePath == "Debug") ?? 0;
+            idx = configurations.IndexOf(c => c.ImplicitConfigurationName == "Debug") ?? 0;
             configurations.Insert(idx, new EspIdfConfigurationEntry(this, "Debug"));
         }
         return configurations.ToArray();
@@ -91,7 +91,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         }
     }
 
-    protected override void FillDebugInfo(IDELevelProjectInfoForDebugging ideInfo, BuildConfigurationState requiredState, CMakeTargetNode targetNode)
+    protected override void FillDebugInfo(IDELevelProjectInfoForDebugging ideInfo, BuildConfigurationBase requiredState, CMakeTargetItem targetNode)
     {
         base.FillDebugInfo(ideInfo, requiredState, targetNode);
 
@@ -134,7 +134,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
 
     public ManagedToolchain Toolchain { get => Context?.Toolchain; }
 
-    protected override void FillProjectInfo(IDELevelProjectInfoForBuilding ideParams, BuildConfigurationState requiredState)
+    protected override void FillProjectInfo(IDELevelProjectInfoForBuilding ideParams, BuildConfigurationBase requiredState)
     {
         base.FillProjectInfo(ideParams, requiredState);
 
@@ -207,7 +207,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         return es;
     }
 
-    protected override CMakeTargetNode FindOrCreateTargetNode(ProjectModel2 c, bool showErrors, ICMakeProjectConfigurationProvider configurationProvider)
+    protected override CMakeTargetItem FindOrCreateTargetNode(ProjectModel2 c, bool showErrors, ICMakeProjectConfigurationProvider configurationProvider)
     {
         try
         {
@@ -367,7 +367,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         return Context.Backend.LocalSourcePathToGDBSourcePath(localPath, Context.Host, false);
     }
 
-    public bool? GetFeatureEnabled(GlobalSubsystemFunctionality feature, CMakeTargetNode node)
+    public bool? GetFeatureEnabled(GlobalSubsystemFunctionality feature, CMakeTargetItem node)
     {
         switch (feature)
         {
@@ -390,7 +390,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         }
     }
 
-    public void HandleFeatureAction(GlobalSubsystemFunctionality feature, CMakeTargetNode node)
+    public void HandleFeatureAction(GlobalSubsystemFunctionality feature, CMakeTargetItem node)
     {
         switch (feature)
         {
@@ -438,7 +438,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         BuildTarget(flashTarget, VirtualProjectBuildType.Build, false, true);
     }
 
-    public override CMakeTargetNode[] TargetNodes
+    public override CMakeTargetItem[] TargetNodes
     {
         get
         {

@@ -77,7 +77,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         SdkDirectory = sdkPath;
     }
 
-    protected override void FillDebugInfo(IDELevelProjectInfoForDebugging info, ProjectBuildContext context, CMakeTargetItem target)
+    protected override void FillDebugInfo(IDELevelProjectInfoForDebugging info, BuildConfigurationBase context, CMakeTargetItem target)
     {
         base.FillDebugInfo(info, context, target);
     }
@@ -127,7 +127,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         }
     }
 
-    protected override void ConfigureBuildInfo(IDELevelProjectInfoForBuilding info, ProjectBuildContext context)
+    protected override void ConfigureBuildInfo(IDELevelProjectInfoForBuilding info, BuildConfigurationBase context)
     {
         base.ConfigureBuildInfo(info, context);
         if (info.CMakeInfo != null)
