@@ -51,7 +51,7 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 	public override BrowseNode CreateProperties()
 	{
 		BuildTools.BuildRuleInfo rule;
-		SourceFileItem[] fileItems = project.l.e(this, c.SourcePath, out rule);
+		SourceFileItem[] fileItems = project.EditManager.e(this, c.SourcePath, out rule);
 		// When the project yields source-file items for this path, the property page shows them
 		// instead of the generic folder/file page.
 		if (!DataExtensions.IsNullOrEmpty(fileItems))
@@ -82,35 +82,35 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 			if (command is CommandGroup group)
 			{
 				if (group == CommandGroup.j)
-					owner.project.StartSingleFileBuild(owner.Value2.d, SingleFileBuildMode.Compile);
+					owner.project.BuildSourceFile(owner.Value2.d, SingleFileBuildMode.Compile);
 			}
 			else if (command is CommandId id)
 			{
 				switch (id)
 				{
 					case CommandId.AssembleFile:
-						owner.project.StartSingleFileBuild(owner.Value2.d, SingleFileBuildMode.Assemble);
+						owner.project.BuildSourceFile(owner.Value2.d, SingleFileBuildMode.Assemble);
 						return;
 					case CommandId.PreprocessFile:
-						owner.project.StartSingleFileBuild(owner.Value2.d, SingleFileBuildMode.Preprocess);
+						owner.project.BuildSourceFile(owner.Value2.d, SingleFileBuildMode.Preprocess);
 						return;
 					case CommandId.IncludeInBuild:
-						owner.project.l.q2(owner.c, true);
+						owner.project.EditManager.q2(owner.c, true);
 						return;
 					case CommandId.ExcludeFromBuild:
-						owner.project.l.q2(owner.c, false);
+						owner.project.EditManager.q2(owner.c, false);
 						return;
 					case CommandId.CopyToProjectDirectory:
 						// The operation runs first, then the file is included, so inclusion sees
 						// the operation's result.
 						owner.project.ApplyOperation(owner.c);
-						owner.project.l.q2(owner.c, true);
+						owner.project.EditManager.q2(owner.c, true);
 						return;
 					case CommandId.DisableCodeCoverage:
-						owner.project.l.f2_2_2(owner.c.Owner, false, owner.c.DisplayName);
+						owner.project.EditManager.f2_2_2(owner.c.Owner, false, owner.c.DisplayName);
 						return;
 					case CommandId.EnableCodeCoverage:
-						owner.project.l.f2_2_2(owner.c.Owner, true, owner.c.DisplayName);
+						owner.project.EditManager.f2_2_2(owner.c.Owner, true, owner.c.DisplayName);
 						return;
 					case CommandId.LocateInSmartTerminal:
 						AppHost.ActionRunner.ActiveSession.q_2(owner.project.RemoteHost, new ShellInputArgs.c(PathUtil2.ParentDirectory(owner.c.DisplayName)), null);
@@ -132,9 +132,9 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 				switch (id)
 				{
 					case CommandId.AssembleFile:
-						return IsEditable && owner.project.TryBuildSingleFile(owner.Value2.d, SingleFileBuildMode.Assemble);
+						return IsEditable && owner.project.CanBuildSourceFile(owner.Value2.d, SingleFileBuildMode.Assemble);
 					case CommandId.PreprocessFile:
-						return IsEditable && owner.project.TryBuildSingleFile(owner.Value2.d, SingleFileBuildMode.Preprocess);
+						return IsEditable && owner.project.CanBuildSourceFile(owner.Value2.d, SingleFileBuildMode.Preprocess);
 					case CommandId.IncludeInBuild:
 						// Include is offered only while the Read option is unset and exclude only
 						// while it is set, so at most one of the two is enabled.
@@ -144,11 +144,11 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 					case CommandId.ExcludeFromBuild:
 						return IsEditable && owner.c != null && owner.c.HasOption(Permissions.Read);
 					case CommandId.DisableCodeCoverage:
-						return IsEditable && (owner.c?.HasOption(Permissions.Write) ?? false) && owner.project.l.y_2_2(owner.c.Owner, false, owner.c.DisplayName);
+						return IsEditable && (owner.c?.HasOption(Permissions.Write) ?? false) && owner.project.EditManager.y_2_2(owner.c.Owner, false, owner.c.DisplayName);
 					case CommandId.EnableCodeCoverage:
 						// Both this and the previous case query availability with false, even
 						// though this command executes with true.
-						return IsEditable && owner.c?.HasOption(Permissions.Write) == false && owner.project.l.y_2_2(owner.c.Owner, false, owner.c.DisplayName);
+						return IsEditable && owner.c?.HasOption(Permissions.Write) == false && owner.project.EditManager.y_2_2(owner.c.Owner, false, owner.c.DisplayName);
 					case CommandId.LocateInSmartTerminal:
 						// Opening the folder on the build machine is always available, even for
 						// non-editable files.
@@ -161,7 +161,7 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 			// The compile group is handled apart from the single commands and is not gated by
 			// IsEditable.
 			if (command is CommandGroup group && group == CommandGroup.j)
-				return owner.project.TryBuildSingleFile(owner.Value2.d, SingleFileBuildMode.Compile);
+				return owner.project.CanBuildSourceFile(owner.Value2.d, SingleFileBuildMode.Compile);
 			return null;
 		}
 	}

@@ -46,7 +46,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return new CMakeProject(a, b);
     }
 
-    public System.Windows.Forms.ImageList IconImageList => x2.a;
+    public System.Windows.Forms.ImageList IconImageList => Icons.a;
     public Guid ProjectGuid { get; private set; }
     public Type[] ExportedTypes { get; } = new Type[] { typeof(CommandId), typeof(gk) };
 
@@ -72,16 +72,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (b == null)
             return;
 
-        if (bqf != null)
+        if (RemoteFileSystem != null)
         {
             // With direct SSH access, the local mirror prefix is replaced by "/". Example: prefix
             // "C:\\m\\" and "C:\\m\\src/a.c" give "/src/a.c".
-            if (!b.StartsWith(bqf.e1))
+            if (!b.StartsWith(RemoteFileSystem.e1))
             {
                 DialogService.c1("Not a valid remote path: " + b);
                 return;
             }
-            b = "/" + b.Substring(bqf.e1.Length);
+            b = "/" + b.Substring(RemoteFileSystem.e1.Length);
         }
         else if (bqg?.o ?? false)
             b = bqg.q.LocalSourcePathToGDBSourcePath(b, bqg.t, false);
@@ -121,7 +121,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         else
             CMakeSettings.ExtraModuleDirectories = CMakeSettings.ExtraModuleDirectories.EnsureNotNull().AppendSlow(dir).ToArray();
 
-        o2();
+        SaveSettings();
         Reconfigure(ReloadMode.ReloadModeDefault, 0);
         DialogService.s("Successfully added a reference to " + dir + " to project settings.");
     }
@@ -148,7 +148,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var target = new DebugOnlyTarget { Path = path };
         ProjectModeSettings.DebugOnlyTargets = ProjectModeSettings.DebugOnlyTargets.EnsureNotNull().AppendSlow(target).ToArray();
         l1_4();
-        o2();
+        SaveSettings();
     }
 
     public void ScheduleReload(bool a = false)
@@ -190,11 +190,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public CMakeProject(IconCatalog a, VisualGDB.VisualGDBProjectSettings2 b) : base(b)
     {
-        this.i2 = new ItemFactory();
-        this.x2 = a;
+        this.i2 = new ProjectItemFactory();
+        this.Icons = a;
         this.z4 = new StartupTargetProvider(this);
 
-        this.m1 = CreateTargetTracker();
+        this.EditManager = CreateTargetTracker();
         var cmake = bqe.Build as CMakeBuildSubsystemSettings ?? throw new Exception($"{bqe.SavedFileName} is not a CMake-based project");
 
         this.r1 = CommandRunner.a2.d_2?.w_2(wh.c, true);
@@ -217,7 +217,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (w2.StartupTarget == null)
             w2.StartupTarget = cmake.MainCMakeTarget;
 
-        this.j5 = w2.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", null);
+        this.TargetSettings = w2.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", null);
         base.a1_2 = t4 = new ConfigurationSet(this.CreateConfigurations());
 
         this.r1?.b_2($"Loaded {bqe.SavedFileName}. Waiting for VS to set the active configuration...");
@@ -257,12 +257,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     internal void SetExtraFiles(SettingsFileSource a)
     {
         w2.ExtraFiles = a.a.ToArray();
-        o2();
+        SaveSettings();
     }
 
-    public virtual IEnumerable<IRequestTarget> GetSourceProviders()
+    public virtual IEnumerable<IIdentifiable> GetSourceProviders()
     {
-        return new IRequestTarget[] { CurrentCodeModel.c, new SettingsFileSource(Path.GetDirectoryName(bqe.SavedFileName), w2.ExtraFiles) };
+        return new IIdentifiable[] { CurrentCodeModel.c, new SettingsFileSource(Path.GetDirectoryName(bqe.SavedFileName), w2.ExtraFiles) };
     }
 
     public static void ShowCMakeVersionWarning()
@@ -281,13 +281,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         w2.StartupTarget = CMakeTargetItem.GetTargetName(a?.Target);
         a.SetModified(true);
 
-        o2();
+        SaveSettings();
     }
     public PropertyItem[] CreateSolutionExplorerWrappers()
     {
-        var result = new[] { new PropertyItem { a = new SolutionExplorerPropertyWrapper(this), b = x2.b.c } };
+        var result = new[] { new PropertyItem { a = new SolutionExplorerPropertyWrapper(this), b = Icons.b.c } };
         if (IsRemoteBuild)
-            result = result.AppendSlow(new PropertyItem { a = new DeploymentSettingsWrapper(this), b = x2.b.b }).ToArray();
+            result = result.AppendSlow(new PropertyItem { a = new DeploymentSettingsWrapper(this), b = Icons.b.b }).ToArray();
         return result;
 
     }
@@ -312,7 +312,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 if (!ProjectItemSettings.BuildAllTargetsInSubdir)
                     result.CMakeInfo.SpecificTargetName = request.e.p.name;
                 // A per-target alternate build name wins over the CMake target name.
-                if (j5.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(request.e), out var settings) && !string.IsNullOrEmpty(settings.AlternateNameForBuilding))
+                if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(request.e), out var settings) && !string.IsNullOrEmpty(settings.AlternateNameForBuilding))
                     result.CMakeInfo.SpecificTargetName = settings.AlternateNameForBuilding;
                 result.CMakeInfo.DisconnectRawTerminal = request.c;
             }
@@ -407,8 +407,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => w2;
 
-    public global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1[] CurrentSourceItems
-        => c1_2.d_4.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetItems() ?? new global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1[0];
+    public SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[] CurrentSourceItems
+        => c1_2.d_4.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetItems() ?? new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[0];
 
     string[] CMakeInputFiles => d1?.Files?.Inputs?.ArraySelect(x => x.path);
 
@@ -422,7 +422,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (c == null)
             throw new CMakeProjectException($"No startup target defined for {bqe.SavedFileName}. Please select a startup target via VisualGDB Project Properties");
 
-        var ts = j5.GetOrDefault(c.TargetName);
+        var ts = TargetSettings.GetOrDefault(c.TargetName);
 
         var currentDir = PathHelper.j(c.Path2.Path);
 
@@ -442,14 +442,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (IsRemoteBuild)
             {
                 a.FirstDependentArtifactIsPrimaryTarget = true;
-                a.DeploymentDirectory = w2.DeploymentDirectory ?? bqg?.x2?.f2 ?? "/tmp";
+                a.DeploymentDirectory = w2.DeploymentDirectory ?? bqg?.Icons?.f2 ?? "/tmp";
             }
 
             var librariesForLDLibraryPath = new List<string>();
 
             foreach (var t in TargetNodes)
             {
-                var settings = j5.GetOrDefault(t.TargetName);
+                var settings = TargetSettings.GetOrDefault(t.TargetName);
                 // Targets outside the dependency closure are skipped unless their settings ask for
                 // deployment anyway.
                 if (!settings.Deployment.DeployIfNotSpecificallyReferenced && !requiredTargets.Contains(t.Target))
@@ -784,18 +784,18 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         bqg = CreateProjectContext(info);
     }
 
-    private u7 CreateProjectContext(IDELevelProjectInfoForBuilding a)
+    private PathSegments CreateProjectContext(IDELevelProjectInfoForBuilding a)
     {
         u1?.Dispose();
         u1 = CommandRunner.a2.d_2.r_2(new aw1(AdvancedBuildLogSinkRequestType.Configure, bqe, base.b_2));
 
-        var ctx = new u7(bqe, CommandRunner.a2.a1, u1?.d, u7.c2.b, by1.c, a);
+        var ctx = new PathSegments(bqe, CommandRunner.a2.a1, u1?.d, PathSegments.c2.b, by1.c, a);
         if (bqe.Build is BuildSubsystemSettingsWithToolchain w)
             if (w.Toolchain != null && w.ToolchainID.ID == null)
             {
                 w.ToolchainID = CommandRunner.h3.t.x(ctx.z1, w.Toolchain, ctx.o1);
                 n();
-                ctx = new u7(bqe, CommandRunner.a2.a1, null, u7.c2.b, by1.a, a);
+                ctx = new PathSegments(bqe, CommandRunner.a2.a1, null, PathSegments.c2.b, by1.a, a);
             }
 
         if (ctx.j == null && ctx.l2.ID != null)
@@ -958,24 +958,24 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
             // When a target was renamed, the startup target, per-target settings and virtual
             // folders move from the old name to the new one, and each change is saved.
-            var renamer = m1.UpdateTargetRenames(model, out di2 renames);
+            var renamer = EditManager.UpdateTargetRenames(model, out di2 renames);
             if (renamer != null)
             {
                 if (w2.StartupTarget == CMakeTargetItem.GetTargetName(renamer.a))
                 {
                     w2.StartupTarget = CMakeTargetItem.GetTargetName(renamer.b);
-                    o2();
+                    SaveSettings();
                 }
 
-                if (j5.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(renamer.a), out var settings))
+                if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(renamer.a), out var settings))
                 {
-                    j5[CMakeTargetItem.GetTargetNameOrEmpty(renamer.b)] = settings;
-                    j5.Remove(CMakeTargetItem.GetTargetNameOrEmpty(renamer.a));
-                    o2();
+                    TargetSettings[CMakeTargetItem.GetTargetNameOrEmpty(renamer.b)] = settings;
+                    TargetSettings.Remove(CMakeTargetItem.GetTargetNameOrEmpty(renamer.a));
+                    SaveSettings();
                 }
 
                 if (renamer.RenameInFolders(w2.VirtualFolders))
-                    o2();
+                    SaveSettings();
             }
 
             if (g8.a(g8.b.l, false) && CommandRunner.a2.h_2.CMake.DetectAmbiguousTargets)
@@ -1071,7 +1071,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     void cy2.s1(string b, bool a)
     {
         w2.ProjectItemSettings = ProjectItemSettings;
-        w2.TargetSpecificSettings = j5.Values.ToArray();
+        w2.TargetSpecificSettings = TargetSettings.Values.ToArray();
         r2_2(b, a);
     }
 
@@ -1137,13 +1137,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 {
                     mpt2.WorkingDirectory = "$(SelectedCMakeTargetLaunchDir)";
                     mpt2.ProgramArguments = "$(SelectedCMakeTargetArgs)";
-                    o2();
+                    SaveSettings();
                     n();
                 }
                 else if (amb.CheckBoxIsChecked)
                 {
                     dsssb.SuppressArgumentVariablesCheck = true;
-                    o2();
+                    SaveSettings();
                     n();
                 }
             }
@@ -1202,7 +1202,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void OnDebugSessionStart(DeviceInfo a) { }
 
-    protected static IEnumerable<CMakeTargetItem> EnumerateTargets(IRequestHandler a)
+    protected static IEnumerable<CMakeTargetItem> EnumerateTargets(AnalysisResult a)
     {
         // A CMakeTargetItem ends the descent unless it is a ur2, whose children may hold more
         // targets.
@@ -1214,15 +1214,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 yield break;
         }
 
-        foreach (var child in a.d_4.EnsureNotNull())
+        foreach (var child in a.Children2.EnsureNotNull())
             foreach (var t2 in EnumerateTargets(child))
                 yield return t2;
     }
 
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings ProjectItemSettings { get => w2.ProjectItemSettings; set => w2.ProjectItemSettings = value; }
-    public ItemFactory SourceFileSettings { get => i2; protected set => i2 = value; }
+    public ProjectItemFactory SourceFileSettings { get => i2; protected set => i2 = value; }
 
-    public override BrowseSettings ActiveTargetInfo => this.p2(this.l2);
+    public override BrowseSettings ActiveTargetInfo => this.GetBrowseSettings(this.l2);
 
     #region Parsing cache file
 
@@ -1252,7 +1252,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public override SccInformation SourceControlInfo
     {
         get => this.ProjectModeSettings.SourceControl;
-        set { this.ProjectModeSettings.SourceControl = value; this.o2(); }
+        set { this.ProjectModeSettings.SourceControl = value; this.SaveSettings(); }
     }
 
     public Type ProjectTypeInfo
@@ -1260,15 +1260,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #region ls2 implementation
 
-    ITargetCollection<ProjectModel2.ProjectTarget> ls2<ProjectModel2.ProjectTarget>.i2 => m1;
+    ITargetCollection<ProjectModel2.ProjectTarget> ls2<ProjectModel2.ProjectTarget>.i2 => EditManager;
 
-    public jo1 c4 { get; } = jo1.b;
+    public PathKind SourceTreeMode { get; } = PathKind.Relative;
 
-    public fm2 y2 => new fm2 { c = ProjectItemSettings.SortSourcesByName, b = ProjectItemSettings.FoldSingleItemPathLevels };
+    public SortOptions SourceTreeOptions => new SortOptions { Sort = ProjectItemSettings.SortSourcesByName, MergeSingleFolders = ProjectItemSettings.FoldSingleItemPathLevels };
 
-    public override e6 CreateCompileSettings()
+    public override ProjectConfiguration CreateCompileSettings()
     {
-        return new e6(this.o1, null, CreatePropertyEditingInfo(null), false, null, by1.c);
+        return new ProjectConfiguration(this.o1, null, CreatePropertyEditingInfo(null), false, null, by1.c);
     }
 
     public virtual string GetSourceGroupPath(ProjectModel2.ProjectTarget a, string c, bool b)
@@ -1308,7 +1308,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             // Per-target settings are keyed by target name, with "" for unnamed targets; a missing
             // entry is created only when a is true.
-            if (j5.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(target) ?? "", out var ts))
+            if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(target) ?? "", out var ts))
             {
                 b = ts.RootVirtualSourceFolder;
                 if (b == null && a)
@@ -1317,7 +1317,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             else
             {
                 if (a)
-                    j5[CMakeTargetItem.GetTargetNameOrEmpty(target)] = new CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings { RootVirtualSourceFolder = (b = new VirtualSourceFolder()), TargetID = CMakeTargetItem.GetTargetNameOrEmpty(target) };
+                    TargetSettings[CMakeTargetItem.GetTargetNameOrEmpty(target)] = new CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings { RootVirtualSourceFolder = (b = new VirtualSourceFolder()), TargetID = CMakeTargetItem.GetTargetNameOrEmpty(target) };
                 else
                     b = null;
             }
@@ -1330,14 +1330,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public override string GetItemDisplayName(object a)
     {
-        if (a is global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 x)
-            return x.i;
+        if (a is SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode x)
+            return x.DisplayName;
         return base.GetItemDisplayName(a);
     }
 
     public ISymbolFindResultsNode CreateSymbolFindResult(op2 a)
     {
-        var p = p2(a.c);
+        var p = GetBrowseSettings(a.c);
         var path = p.e();
         if (!path.a)
             throw new Exception("Backtrace entry contains no path");
@@ -1356,7 +1356,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             string startSelectedTarget = this.r4?.TargetName;
             if (startSelectedTarget != null)
-                return j5.GetOrDefault(startSelectedTarget).Debug.Arguments ?? "";
+                return TargetSettings.GetOrDefault(startSelectedTarget).Debug.Arguments ?? "";
         }
 
         return argsStr;
@@ -1370,13 +1370,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             string startSelectedTarget = this.r4?.TargetName;
             if (startSelectedTarget != null)
             {
-                var ts = j5.GetOrDefault(startSelectedTarget);
+                var ts = TargetSettings.GetOrDefault(startSelectedTarget);
                 b = ts.Debug.Arguments;
                 ts.Debug.Arguments = a;
-                j5[startSelectedTarget] = ts;
+                TargetSettings[startSelectedTarget] = ts;
 
                 this.r4?.DebugSettingsObject?.UpdateDebugArgs(a);
-                o2();
+                SaveSettings();
                 return true;
             }
         }
@@ -1385,7 +1385,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             b = dp.ProgramArguments;
             dp.ProgramArguments = a;
-            o2();
+            SaveSettings();
             return true;
         }
 
@@ -1428,7 +1428,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 o1.Configurations = newCfg;
 
             t4.b(CreateConfigurations());
-            o2();
+            SaveSettings();
 
             CollectPlatformsAndConfigurations(base.a1_2.k.Select(p => yg.a(p, null)), out var newPlatforms, out var newConfigs);
 
@@ -1467,9 +1467,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         base.d_2.e_2(null);
 
-        if (!m1.IsRefreshing)
+        if (!EditManager.IsRefreshing)
         {
-            m1.BeginRefresh();
+            EditManager.BeginRefresh();
             Reconfigure(ReloadMode.ReloadModeDefault, 0);
         }
     }
@@ -1505,12 +1505,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void OpenRemoteFile()
     {
-        if (bqf == null)
+        if (RemoteFileSystem == null)
             throw new Exception("This command is only supported for projects configured to access remote filesystem directly via SSH");
 
         var path = pv.u1(null, bqg.z1, null, uc1.awx.a);
         if (path != null)
-            base.d_2.f_2(this.p2(path).e(), false);
+            base.d_2.f_2(this.GetBrowseSettings(path).e(), false);
     }
 
     protected virtual bool IsBuildableTarget(ProjectModel2.ProjectTarget a)
@@ -1539,12 +1539,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
                     var discoverySpecs = new List<HeaderDiscoveryBase>();
                     HeaderDirectoryDiscovery autoDiscovery = null;
-                    var b = new MakefileItem(target.h1, jo1.c);
+                    var b = new FolderInfo(target.h1, PathKind.Directory);
 
                     var headerDiscoveryMode = ProjectModeSettings.DefaultHeaderDiscoveryMode;
                     string[] wellKnownIncludeDirectories = null;
 
-                    if (j5.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(target), out var settings))
+                    if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(target), out var settings))
                     {
                         wellKnownIncludeDirectories = settings.AlternateHeaderDirectories;
                         if (settings.HeaderDiscoveryMode != CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.AsGlobalSettings)
@@ -1573,7 +1573,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             // Without a direct SSH filesystem, remote paths are mapped to local
                             // ones and missing directories are skipped; with it, files are listed
                             // on the remote side.
-                            if (bqf == null)
+                            if (RemoteFileSystem == null)
                             {
                                 var local = this.bqg.q.GDBSourcePathToLocalSourcePath(dir, this.bqg.t, this.bqg.o, false);
                                 if (local == null || !System.IO.Directory.Exists(local))
@@ -1586,7 +1586,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                     if (spec.b_2(h))
                                     {
                                         var rel = RelativePathHelper.c(local, h, false);
-                                        spec.d.Add(spec.b.f(PathHelper.i(dir, rel)));
+                                        spec.d.Add(spec.b.CreateEntry(PathHelper.i(dir, rel)));
                                     }
                             }
                             else
@@ -1595,12 +1595,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                 if (spec.c)
                                 {
                                     var cacheKey = new SearchDirectoryKey { a = dir, b = true };
-                                    files = fc.GetOrInsert(cacheKey, ListRemoteFilesRecursive).Where(spec.b_2).Select(s => spec.b.f(s)).ToArray();
+                                    files = fc.GetOrInsert(cacheKey, ListRemoteFilesRecursive).Where(spec.b_2).Select(s => spec.b.CreateEntry(s)).ToArray();
                                 }
                                 else
                                 {
                                     var cacheKey = new SearchDirectoryKey { a = dir, b = false };
-                                    files = fc.GetOrInsert(cacheKey, ListRemoteFiles).Where(spec.b_2).Select(s => spec.b.f(PathHelper.i(dir, s))).ToArray();
+                                    files = fc.GetOrInsert(cacheKey, ListRemoteFiles).Where(spec.b_2).Select(s => spec.b.CreateEntry(PathHelper.i(dir, s))).ToArray();
                                 }
                                 spec.d.AddRange(files);
                             }
@@ -1622,7 +1622,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private abstract partial class HeaderDiscoveryBase
     {
-        protected HeaderDiscoveryBase(MakefileItem b, string[] a, bool c)
+        protected HeaderDiscoveryBase(FolderInfo b, string[] a, bool c)
         {
             this.d = new List<SourceFileItem2>();
             this.b = b;
@@ -1633,7 +1633,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial class HeaderDirectoryDiscovery : HeaderDiscoveryBase
     {
-        public HeaderDirectoryDiscovery(MakefileItem a, string[] c, bool b, string[] d) : base(a, c, b)
+        public HeaderDirectoryDiscovery(FolderInfo a, string[] c, bool b, string[] d) : base(a, c, b)
         {
             this.a = d.ToHashSet(StringComparer.InvariantCultureIgnoreCase);
         }
@@ -1706,7 +1706,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                   else
                       LoadState = new ProjectLoadState(NodeMode.Loaded, true);
                   this.CurrentCodeModel = a;
-                  m1.EndRefresh();
+                  EditManager.EndRefresh();
                   UpdateState();
               }
               catch (Exception ex)
@@ -1721,10 +1721,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         r1?.b_2("Shutting down CMake project for " + bqe.SavedFileName + "...");
         a2?.Dispose();
-        bqf?.Dispose();
+        RemoteFileSystem?.Dispose();
         bqg?.Dispose();
         r1?.Dispose();
-        m1.Dispose();
+        EditManager.Dispose();
         base.Dispose();
     }
 
@@ -1739,7 +1739,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     private BuildConfigurationBase CreateDefaultConfiguration(string a)
         => new BuildConfigurationBase(this, a, null);
 
-    private bool ReconfigureForMissingMakefile(u7 a)
+    private bool ReconfigureForMissingMakefile(PathSegments a)
     {
         var server = this.a2;
         // Reconfigures only when the project is not failed and a client that supports it exists;
@@ -1778,19 +1778,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     }
 
     private string[] ListRemoteFilesRecursive(SearchDirectoryKey a)
-        => bqf.a1(a.a);
+        => RemoteFileSystem.a1(a.a);
 
     private string[] ListRemoteFiles(SearchDirectoryKey a)
-        => bqf.i1(new[] { bqf.n + "/" + a.a })[0].b.EnsureNotNull().ArraySelect(e => e.g);
+        => RemoteFileSystem.i1(new[] { RemoteFileSystem.n + "/" + a.a })[0].b.EnsureNotNull().ArraySelect(e => e.g);
 
     #endregion
 
-    public void UploadBuildArtifact(SourceFileItem a)
+    public void UploadChangedFile(CMakeFileItem a)
     {
         var ch = a.Path2;
         try
         {
-            if (bqg?.o == true && this.bqf == null)
+            if (bqg?.o == true && this.RemoteFileSystem == null)
             {
                 if (!(this.bqg.x1?.x1 is xe2))
                 {
@@ -1812,14 +1812,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             try
             {
                 w3 = true;
-                base.d_2.e_2(h => (h as SourceFileItem)?.i?.g is CMakeFilesGroup);
+                base.d_2.e_2(h => (h as CMakeFileItem)?.h?.f is CMakeListsFile);
             }
             finally
             {
                 w3 = false;
             }
 
-            m1.BeginRefresh();
+            EditManager.BeginRefresh();
             Reconfigure(ReloadMode.ReloadModeDefault, 0);
         }
     }
@@ -1835,9 +1835,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 targets.Add(target);
                 foreach (var src in target.Target.c)
                 {
-                    if (this.p2(src.g).i.ToLower() == a.ToLower())
+                    if (this.GetBrowseSettings(src.g).i.ToLower() == a.ToLower())
                     {
-                        LoggingHub.w1.d("Found " + a + " in the source file list for " + ((global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>)target).o + ".");
+                        LoggingHub.w1.d("Found " + a + " in the source file list for " + ((SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>)target).o + ".");
                         selected = target;
                         break;
                     }
@@ -1863,7 +1863,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             throw new Exception("Cannot add CMake include directory without a known target");
         // Include directories are added through the edit manager for the selected target's CMake
         // file.
-        m1.AddIncludeDirectories(target.Target, this.l2, a);
+        EditManager.AddIncludeDirectories(target.Target, this.l2, a);
     }
 
     public override string[] GetExtraFilesMatching(string a)
@@ -1875,34 +1875,34 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             .ToArray();
     }
 
-    public ProjectItemResult RenameSourceFile(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 a, string b)
+    public NodeResult RenameSourceFile(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a, string b)
     {
-        ProjectItemResult result;
-        if (a.g is NatvisFilesGroup natvis)
+        NodeResult result;
+        if (a.Owner is NatvisFilesGroup natvis)
             result = natvis.RenameItem(a, b);
-        else if (a.g is CMakeTargetItem target)
-            result = m1.RemoveOrRenameSourceFile(target.Target, a, b);
+        else if (a.Owner is CMakeTargetItem target)
+            result = EditManager.RemoveOrRenameSourceFile(target.Target, a, b);
         else
-            throw new NotSupportedException("Don't know how to rename a source file from " + a.g?.ToString());
+            throw new NotSupportedException("Don't know how to rename a source file from " + a.Owner?.ToString());
         return result;
     }
 
     public bool SourceFileExists(BrowseSettings a)
     {
-        if (a.f == PathComparison.c || bqf == null)
+        if (a.f == PathComparison.c || RemoteFileSystem == null)
             return File.Exists(a.i);
-        return bqf.r(a.i);
+        return RemoteFileSystem.r(a.i);
     }
 
-    public ProjectItemResult DeleteSourceFile(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 a)
+    public NodeResult DeleteSourceFile(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
     {
-        ProjectItemResult result = default;
-        if (a.g is NatvisFilesGroup natvis)
+        NodeResult result = default;
+        if (a.Owner is NatvisFilesGroup natvis)
             natvis.RemoveItem(a);
-        else if (a.g is CMakeTargetItem target)
-            result = m1.RemoveOrRenameSourceFile(target.Target, a, null);
+        else if (a.Owner is CMakeTargetItem target)
+            result = EditManager.RemoveOrRenameSourceFile(target.Target, a, null);
         else
-            throw new NotSupportedException("Don't know how to delete a source file from " + a.g?.ToString());
+            throw new NotSupportedException("Don't know how to delete a source file from " + a.Owner?.ToString());
         return result;
     }
 
@@ -1916,8 +1916,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         t(request);
     }
 
-    public bool HasSourceItem(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 a)
-        => a.g != null;
+    public virtual bool HasItemTarget(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
+        => a.Owner != null;
 
 
     #endregion
@@ -1928,7 +1928,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial class IntelliSenseSetupProvider : m92
     {
-        public IntelliSenseSetupProvider(CMakeProject c, ProjectModel2 a, u7 b)
+        public IntelliSenseSetupProvider(CMakeProject c, ProjectModel2 a, PathSegments b)
         {
             this.f = c;
             this.a = a;
@@ -1953,7 +1953,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 {
                     try
                     {
-                        var p = this.f.p2(s.g).i;
+                        var p = this.f.GetBrowseSettings(s.g).i;
                         b[p] = (a.TryGetValue(PathHelper.g(p), out var fm) && fm);
                     }
                     catch
@@ -1968,21 +1968,21 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public void b(SourceFileCollection b, Dictionary<string, bool> a)
         {
-            if (!this.f.m1.IsCacheEmpty)
+            if (!this.f.EditManager.IsCacheEmpty)
                 foreach (var target in (this.a?.b).EnsureNotNull())
                     this.c(b, target, a);
         }
 
         void c(SourceFileCollection b, ProjectModel2.ProjectTarget c, Dictionary<string, bool> a)
         {
-            CMakeEditManager.TargetState targetFileNamesList = this.f.m1.GetTargetState(c);
+            CMakeEditManager.TargetState targetFileNamesList = this.f.EditManager.GetTargetState(c);
             if (targetFileNamesList == null) return;
 
             foreach (var synthesizedImplicitAutogeneratedFile in targetFileNamesList.c)
             {
                 // Synthesized files are added under the target's source directory; originals
                 // listed in a are removed and replaced by their mapped names, if any.
-                var dest = this.f.p2(c.h1 + "/" + synthesizedImplicitAutogeneratedFile).i;
+                var dest = this.f.GetBrowseSettings(c.h1 + "/" + synthesizedImplicitAutogeneratedFile).i;
                 b[dest] = a != null
                     ? a.GetOrDefault(PathHelper.g(dest))
                     : true;
@@ -1990,11 +1990,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
             foreach (var originalAutogeneratedFile in targetFileNamesList.a)
             {
-                b.Remove(this.f.p2(c.h1 + "/" + originalAutogeneratedFile.Key).i);
+                b.Remove(this.f.GetBrowseSettings(c.h1 + "/" + originalAutogeneratedFile.Key).i);
                 //safety check when the value is null
                 if (originalAutogeneratedFile.Value.a != null)
                 {
-                    var dest = this.f.p2(c.h1 + "/" + originalAutogeneratedFile.Value.a).i;
+                    var dest = this.f.GetBrowseSettings(c.h1 + "/" + originalAutogeneratedFile.Value.a).i;
                     b[dest] = a != null
                         ? a.GetOrDefault(PathHelper.g(dest))
                         : true;
@@ -2034,7 +2034,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             foreach (var t in sg.a)
                                 try
                                 {
-                                    var p = this.f.p2(t.c.g).i;
+                                    var p = this.f.GetBrowseSettings(t.c.g).i;
                                     map[p] = def;
                                     bool included = false;
                                     if (a != null)
@@ -2061,11 +2061,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
-    public partial class SettingsFileSource : IRequestTarget
+    public partial class SettingsFileSource : IIdentifiable
     {
         public SettingsFileSource(string a, IEnumerable<string> b)
         {
-            this.b = new MakefileItem(a, jo1.d);
+            this.b = new FolderInfo(a, PathKind.Directory);
             var a1 = b?.ToList();
             if (a1 == null)
                 a1 = new List<string>();
@@ -2074,9 +2074,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         public string UniqueID => "<settings file list>";
 
-        public List<global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1> d(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget> a)
+        public List<SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode> d(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget> a)
         {
-            return this.a.EnsureNotNull().Select(c => new global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1(b.f(c), a) { e = 15 }).ToList();
+            return this.a.EnsureNotNull().Select(c => new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode(b.CreateEntry(c), a) { kind = CMakeImageIndex.File_Generic }).ToList();
         }
     }
 
@@ -2275,7 +2275,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 _Project.ProjectItemSettings = _Settings;
                 _Project.ScheduleReload(false);
-                _Project.o2();
+                _Project.SaveSettings();
             }
         }
     };
@@ -2301,7 +2301,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 _Project.w2.DeploymentDirectory = DeploymentDirectory;
                 _Project.w2.SetLDLibraryPathFromDependentArtifacts = SetLDLibraryPathFromDependentArtifacts;
-                _Project.o2();
+                _Project.SaveSettings();
             }
         }
 

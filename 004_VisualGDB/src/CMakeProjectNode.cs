@@ -5,7 +5,7 @@ internal partial class CMakeProjectNode : FileItemBase
 {
 	public CMakeProjectNode(CMakeProject cmakeProject, ProjectModel2.CMakeConfig config) : base(cmakeProject, true)
 	{
-		projectSettings = cmakeProject.h1(config.i);
+		projectSettings = cmakeProject.GetBrowseSettings(config.i);
 		// Settings with no n value fall back to the shared default.
 		if (projectSettings.n == null)
 			projectSettings = BrowseSettings.k;

@@ -53,7 +53,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
     public CMakeTargetItem(CMakeProject Owner, ProjectModel2.ProjectTarget target, bool ignoreLoadErrors = false)
         : base(Owner, true)
     {
-        Path2 = Owner.h1(target.FullPath);
+        Path2 = Owner.GetBrowseSettings(target.FullPath);
         if (Path2.Path == null)
             Path2 = BrowseSettings.k;
         Type = target.y.type;
@@ -173,7 +173,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         // under the target.
         FileNode[] objects = target.p1.Where(x => !IsIgnoredSourceFile(x)).ArraySelect(f => new FileNode(f.g.g(folderInfo), Target, flagsResolver.GetFlags(f)) { Data = f });
 
-        var ds = project.l.GetTargetState(target);
+        var ds = project.EditManager.GetTargetState(target);
         if (ds?.h?.Count > 0)
         {
             objects = objects.Concat(ds.h.Select(x => folderInfo.c(x)).Select(x => new FileNode(x, Target, Permissions.None))).ToArray();
@@ -198,7 +198,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
 
             foreach (var objFile in objects)
             {
-                var resolvedCategory = project.r.b.e(PathUtil2.Normalize(objFile.FileExtension)) ?? category;
+                var resolvedCategory = project.Icons.b.e(PathUtil2.Normalize(objFile.FileExtension)) ?? category;
                 // Groups are keyed by filter name, so different categories sharing a name merge
                 // into one group.
                 if (!grouping.TryGetValue(resolvedCategory.FilterName, out FilterDefinition record))
@@ -328,28 +328,28 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             bag = new PropertyBag(new DebugOnlyBrowseObject(this), Label, "Debug-only Target Properties");
             bag.d_2 = new[]
             {
-                new SourceFileItem { c = DebugSettingsObject = new TargetDebugSettingsObject(this), a = project.r.a.d, b = "Debug" }
+                new SourceFileItem { c = DebugSettingsObject = new TargetDebugSettingsObject(this), a = project.Icons.a.d, b = "Debug" }
             };
         }
         else
         {
             BuildTools.BuildRuleInfo locationInfo;
-            SourceFileItem[] extraPages = project.l.e(this, null, out locationInfo);
+            SourceFileItem[] extraPages = project.EditManager.e(this, null, out locationInfo);
             bag = new PropertyBag(new BrowseObject(this, locationInfo), Label, "CMake Target Properties");
             var pages = new List<SourceFileItem>();
             // The Debug page is offered only for executables, and creating it replaces the
             // DebugSettingsObject exposed by this item.
             if (IsExecutable)
-                pages.Add(new SourceFileItem { c = DebugSettingsObject = new TargetDebugSettingsObject(this), a = project.r.a.d, b = "Debug" });
+                pages.Add(new SourceFileItem { c = DebugSettingsObject = new TargetDebugSettingsObject(this), a = project.Icons.a.d, b = "Debug" });
 
-            pages.Add(new SourceFileItem { c = new TargetHeaderSettingsObject(this), a = project.r.a.a, b = "Headers (Files Window)" });
+            pages.Add(new SourceFileItem { c = new TargetHeaderSettingsObject(this), a = project.Icons.a.a, b = "Headers (Files Window)" });
 
             // The Deployment page appears only for remote projects.
-            if (project.IsRemote)
-                pages.Add(new SourceFileItem { c = new TargetDeploymentSettingsObject(this), a = project.r.a.f, b = "Deployment" });
+            if (project.IsRemoteBuild)
+                pages.Add(new SourceFileItem { c = new TargetDeploymentSettingsObject(this), a = project.Icons.a.f, b = "Deployment" });
 
             pages.AddRange(extraPages);
-            pages.Add(new SourceFileItem { c = new TargetAdvancedSettingsObject(this), a = project.r.a.c, b = "Advanced" });
+            pages.Add(new SourceFileItem { c = new TargetAdvancedSettingsObject(this), a = project.Icons.a.c, b = "Advanced" });
             AddSettingsPages(pages);
             bag.d_2 = pages.ToArray();
         }
@@ -377,7 +377,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
 
     public virtual bool CanRename() => Target?.m1?.FirstOrDefault().RawFilePath != null;
 
-    public virtual string GetEditLabel() => project.l.GetTargetName(Target);
+    public virtual string GetEditLabel() => project.EditManager.GetTargetName(Target);
 
     ProjectModel2.ProjectTarget ITargetHolder<ProjectModel2.ProjectTarget>.Value2
     {
@@ -392,16 +392,16 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         {
             var settings = project.ProjectModeSettings;
             settings.DebugOnlyTargets = project.ProjectModeSettings.DebugOnlyTargets?.Where(x => x.Path != Target.g.Path).ToArray();
-            project.q();
+            project.SaveSettings();
             project.OnProjectLoaded();
             return;
         }
-        project.l.RemoveTarget(Target, true);
+        project.EditManager.RemoveTarget(Target, true);
     }
 
     public virtual void Rename(string newName)
     {
-        project.l.RenameTarget(Target, newName);
+        project.EditManager.RenameTarget(Target, newName);
     }
 
     public void OnSavedAs(string path)
@@ -420,7 +420,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
     {
         // Dropping is accepted only when the first condition holds, a file or folder is among the
         // items and this item has a target.
-        if (project.j3 == null && items.Any(x => x is CMakeFileItem || x is FolderItem) && Target != null)
+        if (project.RemoteFileSystem == null && items.Any(x => x is CMakeFileItem || x is FolderItem) && Target != null)
             return ModifierKeys2.Control;
         return ModifierKeys2.None;
     }
@@ -553,7 +553,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         public TargetDebugSettingsObject(CMakeTargetItem targetItem)
         {
             _Target = targetItem;
-            _Settings = _Target.project.j1.GetOrDefault(targetItem.TargetName).Debug;
+            _Settings = _Target.project.TargetSettings.GetOrDefault(targetItem.TargetName).Debug;
             _InitialSettings = _Settings;
         }
 
@@ -592,13 +592,13 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             // construction, avoiding a needless save.
             if (!_Settings.Equals(_InitialSettings))
             {
-                var ts = _Target.project.j1.GetOrDefault(_Target.TargetName);
+                var ts = _Target.project.TargetSettings.GetOrDefault(_Target.TargetName);
                 ts.Debug = _Settings;
                 // The key is stamped onto the entry so a newly created default entry is stored
                 // under this target's name.
                 ts.TargetID = _Target.TargetName;
-                _Target.project.j1[_Target.TargetName] = ts;
-                _Target.project.q();
+                _Target.project.TargetSettings[_Target.TargetName] = ts;
+                _Target.project.SaveSettings();
             }
         }
     }
@@ -611,7 +611,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         public TargetHeaderSettingsObject(CMakeTargetItem targetItem)
         {
             _Target = targetItem;
-            _Settings = _Target.project.j1.GetOrDefault(TargetKey);
+            _Settings = _Target.project.TargetSettings.GetOrDefault(TargetKey);
         }
 
         string TargetKey
@@ -621,7 +621,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                 var t = _Target.Target;
                 // The target is resolved first so the settings key can differ from the raw target
                 // name; the same resolution runs on load and on commit so both use one key.
-                _Target.project.l.PrepareTarget(ref t, CMakeEditManager.ResolveMode.h);
+                _Target.project.EditManager.PrepareTarget(ref t, CMakeEditManager.ResolveMode.h);
                 return GetTargetNameOrEmpty(t);
             }
         }
@@ -651,7 +651,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         private void EndCommit()
         {
             var key = TargetKey;
-            var ts = _Target.project.j1.GetOrDefault(key);
+            var ts = _Target.project.TargetSettings.GetOrDefault(key);
             ts.TargetID = key;
 
             // Missing directory lists compare equal to empty ones, so clearing the field does not
@@ -660,8 +660,8 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             {
                 ts.AlternateHeaderDirectories = _Settings.AlternateHeaderDirectories;
                 ts.HeaderDiscoveryMode = _Settings.HeaderDiscoveryMode;
-                _Target.project.j1[key] = ts;
-                _Target.project.q();
+                _Target.project.TargetSettings[key] = ts;
+                _Target.project.SaveSettings();
                 // Header settings affect which files the tree shows, so the project is reloaded
                 // after saving.
                 _Target.project.OnProjectLoaded();
@@ -680,7 +680,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         public TargetAdvancedSettingsObject(CMakeTargetItem targetItem)
         {
             _Target = targetItem;
-            _Settings = _Target.project.j1.GetOrDefault(targetItem.TargetName);
+            _Settings = _Target.project.TargetSettings.GetOrDefault(targetItem.TargetName);
             AdditionalVariables = new VariablesPropertyImpl(this);
         }
 
@@ -700,7 +700,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
 
         private void EndCommit()
         {
-            var ts = _Target.project.j1.GetOrDefault(_Target.TargetName);
+            var ts = _Target.project.TargetSettings.GetOrDefault(_Target.TargetName);
             ts.TargetID = _Target.TargetName;
             // Missing variable lists are compared as empty arrays so null and empty count as the
             // same value.
@@ -708,8 +708,8 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             {
                 ts.AlternateNameForBuilding = _Settings.AlternateNameForBuilding;
                 ts.AdditionalInternalVariables = _Settings.AdditionalInternalVariables;
-                _Target.project.j1[_Target.TargetName] = ts;
-                _Target.project.q();
+                _Target.project.TargetSettings[_Target.TargetName] = ts;
+                _Target.project.SaveSettings();
                 _Target.project.OnProjectLoaded();
             }
         }
@@ -771,7 +771,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         public TargetDeploymentSettingsObject(CMakeTargetItem targetItem)
         {
             _Target = targetItem;
-            _Settings = _Target.project.j1.GetOrDefault(targetItem.TargetName).Deployment;
+            _Settings = _Target.project.TargetSettings.GetOrDefault(targetItem.TargetName).Deployment;
             _InitialSettings = _Settings;
         }
 
@@ -831,11 +831,11 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             // Deployment settings are saved only when they changed since the page was opened.
             if (!_Settings.Equals(_InitialSettings))
             {
-                var ts = _Target.project.j1.GetOrDefault(_Target.TargetName);
+                var ts = _Target.project.TargetSettings.GetOrDefault(_Target.TargetName);
                 ts.Deployment = _Settings;
                 ts.TargetID = _Target.TargetName;
-                _Target.project.j1[_Target.TargetName] = ts;
-                _Target.project.q();
+                _Target.project.TargetSettings[_Target.TargetName] = ts;
+                _Target.project.SaveSettings();
             }
         }
     }
@@ -864,7 +864,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                         return true;
                     case CommandId.OpenTerminalHere:
                         // This command is enabled only when the project value checked here is set.
-                        return dbu.j3 != null;
+                        return dbu.RemoteFileSystem != null;
                     case CommandId.BuildTargets:
                     case CommandId.InstallTargets:
                     case CommandId.CleanTarget:
@@ -873,9 +873,9 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                     case CommandId.StepIntoTargetDefinition:
                         return true;
                     case CommandId.o2:
-                        return dbu.l.IsSourceIgnored(dbv, false, null);
+                        return dbu.EditManager.IsSourceIgnored(dbv, false, null);
                     case CommandId.c2:
-                        return dbu.l.IsSourceIgnored(dbv, true, null);
+                        return dbu.EditManager.IsSourceIgnored(dbv, true, null);
                 }
             }
             else if (command is CommandGroup group)
@@ -903,10 +903,10 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                         cmakeProject.SetStartupTarget(_Item);
                         break;
                     case CommandId.a:
-                        dbu.l.ManageTargetReferences(dbv);
+                        dbu.EditManager.ManageTargetReferences(dbv);
                         break;
                     case CommandId.ReferenceCMakeFolder:
-                        dbu.l.AddReferenceToCMakeDirectory(dbv);
+                        dbu.EditManager.AddReferenceToCMakeDirectory(dbv);
                         break;
                     case CommandId.OpenTerminalHere:
                         AppHost.ActionRunner.ActiveSession.q_2(dbu.RemoteHost, new ShellInputArgs.c(dbv.b1), null);
@@ -921,19 +921,19 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                         dbu.BuildTarget(dbv, VirtualProjectBuildType.Clean, false, false, false);
                         break;
                     case CommandId.AddResourceDirectory:
-                        dbu.l.AddResourceDirectory(_Item.Target);
+                        dbu.EditManager.AddResourceDirectory(_Item.Target);
                         break;
                     case CommandId.k:
-                        dbu.l.OnTargetSelected(_Item.Target);
+                        dbu.EditManager.OnTargetSelected(_Item.Target);
                         break;
                     case CommandId.StepIntoTargetDefinition:
                         dbu.LaunchDebugSession(false, _Item.Target);
                         break;
                     case CommandId.c2:
-                        dbu.l.ApplyReferenceChange(dbv, true, null);
+                        dbu.EditManager.ApplyReferenceChange(dbv, true, null);
                         break;
                     case CommandId.o2:
-                        dbu.l.ApplyReferenceChange(dbv, false, null);
+                        dbu.EditManager.ApplyReferenceChange(dbv, false, null);
                         break;
                 }
             }

@@ -23,7 +23,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
     /// <summary>
     /// Only e-style folders can be renamed (and take dropped items), and only while j3 is null.
     /// </summary>
-    public bool CanRename() => Style == DefaultFolderKind.e && project.j3 == null;
+    public bool CanRename() => Style == DefaultFolderKind.e && project.RemoteFileSystem == null;
 
     public void Delete(bool selected)
     {
@@ -46,14 +46,14 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
 
         string oldPath = dbt.LastSegment.TrimEnd('/');
         var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(target, target, oldPath, PathUtil2.ReplaceFileName(oldPath, newName));
-        project.l.ExecuteSourceOperation(operation);
+        project.EditManager.ExecuteSourceOperation(operation);
         Path2 = new BrowseSettings(PathUtil2.ReplaceFileName(Path2.Path, newName), PathUtil2.ReplaceFileName(Path2.LocalPath, newName), Path2.IsRemote);
         this.ShortName = newName;
     }
 
     public ModifierKeys2 SelectSymbols(IEnumerable<DragItem> items)
     {
-        if (project.j3 == null)
+        if (project.RemoteFileSystem == null)
         {
             if (items.Any(v => v is CMakeFileItem || v is FolderItem) && dbt.Target != null)
                 return ModifierKeys2.Control;
@@ -231,17 +231,17 @@ internal class CMakeGroupNode : TreeNodeBase2
                 switch (id)
                 {
                     case CommandId.CancelCMakeInitialization:
-                        _Project.CancelRunningBuild();
+                        _Project.Stop();
                         return;
                     case CommandId.ReloadCMakeProject:
-                        _Project.t3(CMakeProject.d6.c, null);
+                        _Project.Reconfigure(ReloadMode.ReloadModeDefault);
                         return;
                     case CommandId.CleanAndReconfigureCMake:
-                        _Project.t3(CMakeProject.d6.f, null);
+                        _Project.Reconfigure(ReloadMode.ReloadModeClean);
                         return;
                     case CommandId.LaunchCMakeDebugger:
                     case CommandId.CleanAndLaunchCMakeDebugger:
-                        _Project.LaunchDebugSession(id == CommandId.CleanAndLaunchCMakeDebugger, null);
+                        _Project.StartDebugSession(id == CommandId.CleanAndLaunchCMakeDebugger, null);
                         return;
                     case CommandId.CollapseAll:
                         // Null-conditional calls allow the service, or the scope it returns, to be
