@@ -26,5 +26,16 @@ namespace Dravidor.GUI.Portable.Abstractions
 				x = Math.Floor(x) + 0.5;
 			context.DrawLine(pen, new Point(x, y1), new Point(x, y2));
 		}
+
+		/// <summary>
+		/// Draws a glyph run (made by PortableGlyphFactory, baseline below its top) with its top-left
+		/// corner at origin.
+		/// </summary>
+		public static void DrawGlyphRun(this DrawingContext context, Brush brush, GlyphRun run, Point origin)
+		{
+			context.PushTransform(new TranslateTransform(origin.X, origin.Y));
+			context.DrawGlyphRun(brush, run);
+			context.Pop();
+		}
 	}
 }

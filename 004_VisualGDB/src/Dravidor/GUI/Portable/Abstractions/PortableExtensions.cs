@@ -143,6 +143,88 @@ namespace Dravidor.GUI.Portable.Abstractions
 			rect.Inflate(dx, dy);
 			return rect;
 		}
+	
+		/// <summary>
+		/// Hands the control's theme chunk (e.g. GraphPresenterTheme) to the consumer while the
+		/// control is loaded: once when it loads and again on each change of the chunk. The chunk
+		/// comes from the theming engine of the control's GUI service, under its Service name; with
+		/// no service, the chunk's defaults are handed over once. Disposing the handle detaches it.
+		/// </summary>
+		public static IDisposable CreateSelfDetachingChunkConsumer<TChunk>(this FrameworkElement element, Action<TChunk> consumer) where TChunk : class, new()
+		{
+			return new ChunkConsumer<TChunk>(element, consumer);
+		}
+
+		private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Dravidor.GUI.Portable.Theming.ThemingEngine, System.Collections.Generic.Dictionary<Type, object>> _ChunkSources = new System.Runtime.CompilerServices.ConditionalWeakTable<Dravidor.GUI.Portable.Theming.ThemingEngine, System.Collections.Generic.Dictionary<Type, object>>();
+
+		/// <summary>
+		/// One chunk source per engine and chunk type, so that every control of a kind shares the
+		/// same chunk.
+		/// </summary>
+		private static IWritableValueSource<TChunk> GetChunkSource<TChunk>(Dravidor.GUI.Portable.Theming.ThemingEngine engine) where TChunk : class, new()
+		{
+			var sources = _ChunkSources.GetOrCreateValue(engine);
+			lock (sources)
+			{
+				if (!sources.TryGetValue(typeof(TChunk), out var source))
+				{
+					var path = (Attribute.GetCustomAttribute(typeof(TChunk), typeof(ServiceAttribute)) as ServiceAttribute)?.Name ?? typeof(TChunk).Name;
+					sources[typeof(TChunk)] = source = engine.RegisterReflectableChunk<TChunk>(path, null);
+				}
+				return (IWritableValueSource<TChunk>)source;
+			}
+		}
+
+		private class ChunkConsumer<TChunk> : IDisposable where TChunk : class, new()
+		{
+			private readonly FrameworkElement _Element;
+			private readonly Action<TChunk> _Consumer;
+			private IWritableValueSource<TChunk> _Source;
+
+			public ChunkConsumer(FrameworkElement element, Action<TChunk> consumer)
+			{
+				_Element = element;
+				_Consumer = consumer;
+				_Element.Loaded += OnLoaded;
+				_Element.Unloaded += OnUnloaded;
+				if (_Element.IsLoaded)
+					Attach();
+			}
+
+			private void OnLoaded(object sender, RoutedEventArgs e) => Attach();
+
+			private void OnUnloaded(object sender, RoutedEventArgs e) => Detach();
+
+			private void Attach()
+			{
+				Detach();
+				var engine = Dravidor.GUI.Portable.Services.PortableGUIService.LocateOnce(_Element, false)?.ThemingEngine;
+				if (engine == null)
+				{
+					_Consumer(new TChunk());
+					return;
+				}
+				_Source = GetChunkSource<TChunk>(engine);
+				_Source.Changed += OnChunkChanged;
+				_Consumer(_Source.Current);
+			}
+
+			private void Detach()
+			{
+				if (_Source != null)
+					_Source.Changed -= OnChunkChanged;
+				_Source = null;
+			}
+
+			private void OnChunkChanged(IValueSource<TChunk> sender, ValueChangedEventArgs<TChunk> args) => _Consumer(args.Value);
+
+			public void Dispose()
+			{
+				_Element.Loaded -= OnLoaded;
+				_Element.Unloaded -= OnUnloaded;
+				Detach();
+			}
+		}
 	}
 
 }

@@ -1,0 +1,216 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using Dravidor.GUI.Portable.Abstractions;
+
+namespace GardaTec.Graphs
+{
+	/// <summary>
+	/// Shows the PlacedGraphDocument of its DataContext: lays it out on each arrange pass, draws
+	/// the grid with its labels, and stacks the selection underlay, the hover overlay and the
+	/// movable legend over it. Moving the mouse updates the crosshair; dragging with the left
+	/// button selects an X range.
+	/// </summary>
+	public class GraphDocumentPresenter : Grid
+	{
+		private readonly GraphUnderlayLayer _Underlay = new GraphUnderlayLayer();
+		private readonly GraphOverlayLayer _Overlay = new GraphOverlayLayer();
+		private readonly GraphLegendWrapper _Legend;
+		private readonly ItemsControl _LegendItems = new ItemsControl();
+		private readonly IDisposable _ThemeHandle;
+		private GraphPresenterTheme _Theme;
+		private PlacedGraphDocument _Document;
+		private PortableGlyphFactory _GlyphFactory;
+		private Point _LegendPosition = new Point(-10, 10);
+		private bool _Selecting;
+
+		private PortableGlyphFactory GlyphFactory => _GlyphFactory ?? (_GlyphFactory = new PortableGlyphFactory(_Underlay));
+
+		public GraphDocumentPresenter()
+		{
+			ClipToBounds = true;
+
+			_Legend = new GraphLegendWrapper(_LegendItems, this) { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+			Children.Add(_Underlay);
+			Children.Add(_Overlay);
+			Children.Add(_Legend);
+			DataContextChanged += (s, e) => SetDocument(e.NewValue as PlacedGraphDocument);
+			_ThemeHandle = this.CreateSelfDetachingChunkConsumer<GraphPresenterTheme>(ApplyTheme);
+		}
+
+		public PlacedGraphDocument Document => _Document;
+
+		/// <summary>
+		/// The space between the control's edges and the graph area, as of the last layout.
+		/// </summary>
+		public Thickness ComputedGraphAreaPadding { get; private set; }
+
+		/// <summary>
+		/// A non-negative coordinate is the legend's offset from the left/top edge of the graph
+		/// area; a negative one is measured from the right/bottom edge to the legend's far edge.
+		/// </summary>
+		public Point LegendPosition
+		{
+			get => _LegendPosition;
+			set
+			{
+				_LegendPosition = value;
+				InvalidateArrange();
+			}
+		}
+
+		public event EventHandler<LegendButtonClickedEventArgs> LegendButtonClicked;
+		public event EventHandler<UpdateGraphOverlayModelsEventArgs> UpdateOverlayModels;
+
+		internal void OnLegendButtonClicked(GraphLegendButtonType buttonType) => LegendButtonClicked?.Invoke(this, new LegendButtonClickedEventArgs(buttonType));
+
+		private void ApplyTheme(GraphPresenterTheme theme)
+		{
+			_Theme = theme;
+			Background = theme.Background;
+			_Underlay.ApplyTheme(theme);
+			_Overlay.ApplyTheme(theme);
+			_Legend.ApplyTheme(theme);
+			InvalidateArrange();
+			InvalidateVisual();
+		}
+
+		private void SetDocument(PlacedGraphDocument document)
+		{
+			if (_Document != null)
+				_Document.VisualStateChanged -= Document_VisualStateChanged;
+			_Document = document;
+			if (_Document != null)
+				_Document.VisualStateChanged += Document_VisualStateChanged;
+			_Underlay.SetDocument(document);
+			_Overlay.SetDocument(document);
+			_LegendItems.ItemsSource = document?.Bands;
+			InvalidateArrange();
+			InvalidateVisual();
+		}
+
+		private void Document_VisualStateChanged(object sender, PresentedGraphEventArgs e)
+		{
+			InvalidateArrange();
+			InvalidateVisual();
+		}
+
+		protected override Size ArrangeOverride(Size arrangeSize)
+		{
+			if (_Document != null && _Theme != null)
+			{
+				_Document.ComputeLayout(GlyphFactory, _Theme, arrangeSize);
+				var area = _Document.Layout.GraphArea;
+				ComputedGraphAreaPadding = new Thickness(area.Left, area.Top, Math.Max(0, arrangeSize.Width - area.Right), Math.Max(0, arrangeSize.Height - area.Bottom));
+			}
+
+			var result = base.ArrangeOverride(arrangeSize);
+
+			// The legend is placed by the same sign rule that its drag handler writes.
+			var padding = ComputedGraphAreaPadding;
+			var sz = _Legend.DesiredSize;
+			var graphArea = new Rect(padding.Left, padding.Top, Math.Max(0, arrangeSize.Width - padding.Left - padding.Right), Math.Max(0, arrangeSize.Height - padding.Top - padding.Bottom));
+			double x = _LegendPosition.X >= 0 ? graphArea.Left + _LegendPosition.X : graphArea.Right + _LegendPosition.X - sz.Width;
+			double y = _LegendPosition.Y >= 0 ? graphArea.Top + _LegendPosition.Y : graphArea.Bottom + _LegendPosition.Y - sz.Height;
+			_Legend.Arrange(new Rect(new Point(Math.Max(0, x), Math.Max(0, y)), sz));
+			return result;
+		}
+
+		protected override void OnRender(DrawingContext dc)
+		{
+			base.OnRender(dc);
+			var document = _Document;
+			if (document == null || _Theme == null || document.PlacedVerticalGridLines == null)
+				return;
+
+			var area = document.Layout.GraphArea;
+			var gridPen = new Pen(_Theme.GridLine, 1);
+			var lineHeight = GlyphFactory.LineHeight;
+
+			foreach (var line in document.PlacedVerticalGridLines)
+			{
+				double x = document.XToVisual(line.Value);
+				if (double.IsNaN(x))
+					continue;
+				dc.DrawVerticalLine(gridPen, x, area.Top, area.Bottom);
+				if (!string.IsNullOrEmpty(line.Text))
+					dc.DrawGlyphRun(_Theme.Foreground, GlyphFactory.CreateGlyphRun(line.Text, out _), new Point(x - line.Width / 2, document.Layout.LabelY));
+			}
+
+			foreach (var band in document.Bands)
+			{
+				foreach (var line in band.GridLines)
+				{
+					double y = band.YToVisual(line.Value);
+					if (double.IsNaN(y))
+						continue;
+					dc.DrawHorizontalLine(gridPen, area.Left, area.Right, y);
+					// Y labels are right-aligned to the label column.
+					if (!string.IsNullOrEmpty(line.Text))
+						dc.DrawGlyphRun(_Theme.Foreground, GlyphFactory.CreateGlyphRun(line.Text, out _), new Point(document.MaxLabelWidth - line.Width, y - lineHeight / 2.0));
+				}
+			}
+
+			dc.DrawRectangle(null, new Pen(_Theme.Foreground, 1), area);
+		}
+
+		protected override void OnMouseMove(MouseEventArgs e)
+		{
+			base.OnMouseMove(e);
+			var document = _Document;
+			if (document == null)
+				return;
+
+			var position = e.GetPosition(this);
+			var point = document.HitTest(position);
+			document.Overlays.GuidelinesPosition = document.Layout.GraphArea.Contains(position) && point.Band != null ? point : null;
+			if (_Selecting)
+				document.Selection.SelectionEnd = point;
+
+			UpdateOverlayModels?.Invoke(this, new UpdateGraphOverlayModelsEventArgs(document, position));
+			_Overlay.InvalidateVisual();
+			_Underlay.InvalidateVisual();
+		}
+
+		protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
+		{
+			base.OnMouseLeftButtonDown(e);
+			var document = _Document;
+			if (document == null)
+				return;
+
+			var position = e.GetPosition(this);
+			// A press starts a new selection; a click without a drag leaves none.
+			document.Selection.SelectionEnd = null;
+			document.Selection.SelectionStart = document.Layout.GraphArea.Contains(position) ? document.HitTest(position) : null;
+			_Selecting = document.Selection.SelectionStart != null;
+			if (_Selecting)
+				CaptureMouse();
+			_Underlay.InvalidateVisual();
+		}
+
+		protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+		{
+			base.OnMouseLeftButtonUp(e);
+			if (!_Selecting)
+				return;
+			_Selecting = false;
+			ReleaseMouseCapture();
+			var selection = _Document?.Selection;
+			if (selection?.SelectionEnd != null && selection.SelectionEnd.VisualPosition.X == selection.SelectionStart.VisualPosition.X)
+				selection.SelectionEnd = null;
+			_Underlay.InvalidateVisual();
+		}
+
+		protected override void OnMouseLeave(MouseEventArgs e)
+		{
+			base.OnMouseLeave(e);
+			if (_Document == null)
+				return;
+			_Document.Overlays.GuidelinesPosition = null;
+			_Overlay.InvalidateVisual();
+		}
+	}
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace GardaTec.Graphs
+{
+	public class LegendButtonClickedEventArgs : EventArgs
+	{
+		public readonly GraphLegendButtonType ButtonType;
+
+		public LegendButtonClickedEventArgs(GraphLegendButtonType buttonType)
+		{
+			ButtonType = buttonType;
+		}
+	}
+}
