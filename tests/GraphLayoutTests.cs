@@ -16,3 +16,31 @@ public class GraphLayoutTests
         Assert.Null(default(GraphPaddings).ComputeAdvancedGridLines(document, new ValueRange(double.NaN, double.NaN), 400, 50, null, out _));
     }
 }
+
+public class SeriesRangeTests
+{
+    class PointSeries : GardaTec.Graphs.Backend.ConnectionInfo
+    {
+        readonly double[] _X, _Y;
+        public PointSeries(double[] x, double[] y) { _X = x; _Y = y; }
+        public int Length => _X.Length;
+        public double GetX(int index) => _X[index];
+        public double GetY(int index) => _Y[index];
+    }
+
+    [Fact]
+    public void ValueRangeOfAWindowTakesTheLinesEnteringAndLeavingIt()
+    {
+        // The sample at x=2 is NaN (a gap) and is skipped by the search.
+        var series = new PointSeries(new[] { 0.0, 1, double.NaN, 3, 4, 5 }, new[] { -10.0, 2, 99, 3, 1, 50 });
+        Assert.Equal(1, series.FindLastIndexBelow(2.5));
+
+        var range = series.GetValueRange(new ValueRange(2.5, 3.5)).Value;
+        // The last point before the window (y=2) and the first one after it (y=1) count; the
+        // points further out (-10, 50) do not.
+        Assert.Equal(1, range.Min);
+        Assert.Equal(3, range.Max);
+
+        Assert.Null(new PointSeries(new[] { 0.0, 1 }, new[] { 7.0, 7 }).GetValueRange(new ValueRange(0, 1)));
+    }
+}

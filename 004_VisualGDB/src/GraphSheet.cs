@@ -647,7 +647,3 @@ public class GraphSheetManager : ObservableBase
 		}
 	}
 }
-
-public class ConfiguratorEventArgs : EventArgs
-{
-}

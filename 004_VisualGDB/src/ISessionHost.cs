@@ -1,4 +1,5 @@
 using System;
+using GardaTec.Graphs.Backend;
 using System.Xml.Serialization;
 
 /// <summary>

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using GardaTec.Graphs;
+using GardaTec.Graphs.Backend;
 
 /// <summary>
 /// Helper methods for locating points and value ranges in a series
@@ -137,7 +139,7 @@ public static class SeriesExtensions
 
         // Starts at the last sample before the window (or at 0 when there is none), so the line
         // entering the window from the left counts toward the range.
-        for (var pos = FindLastIndexBelow(series, visibleArea.Min); pos < series.Length; pos++)
+        for (var pos = Math.Max(0, FindLastIndexBelow(series, visibleArea.Min)); pos < series.Length; pos++)
         {
             var nextTimestamp = series.GetX(pos);
             if(double.IsNaN(nextTimestamp))
