@@ -7,7 +7,7 @@ public class GraphLayoutTests
     [Fact]
     public void AxisGridLinesSnapToPreferredStepsAndEndAtTheMaximum()
     {
-        var document = new PlacedGraphDocument();
+        var document = new PlacedGraphDocument(null);
         // 400 px at 50 px spacing asks for a step of 0.125, which snaps up to 0.2.
         var lines = default(GraphPaddings).ComputeAdvancedGridLines(document, new ValueRange(0, 1), 400, 50, null, out int places);
         Assert.Equal(1, places);
@@ -42,5 +42,28 @@ public class SeriesRangeTests
         Assert.Equal(3, range.Max);
 
         Assert.Null(new PointSeries(new[] { 0.0, 1 }, new[] { 7.0, 7 }).GetValueRange(new ValueRange(0, 1)));
+    }
+
+    [Fact]
+    public void TheGraphDocumentFollowsItsTimelinesAndShowsTheTrailingWindow()
+    {
+        var timeline = new GardaTec.Graphs.Backend.TimelineManager(null, true);
+        var document = new PlacedGraphDocument(timeline);
+        Assert.Single(document.Bands);
+        Assert.True(document.HorizontalDataBounds.IsBad);
+
+        var attachment = timeline.DefaultHandle.Attach(new PointSeries(new[] { double.NaN, 10.0, 50, 100 }, new[] { 0.0, 1, 2, 3 }), null);
+        Assert.Equal(10, document.HorizontalDataBounds.Min);
+        Assert.Equal(100, document.HorizontalDataBounds.Max);
+
+        // A forced range of (30, NaN) shows the last 30 units of the data.
+        document.ForcedXRange = new ValueRange(30, double.NaN);
+        Assert.Equal(70, document.ComputeDisplayedXRange().Min);
+        Assert.Equal(100, document.ComputeDisplayedXRange().Max);
+
+        timeline.AddHandle();
+        Assert.Equal(2, document.Bands.Length);
+        attachment.Dispose();
+        Assert.True(document.HorizontalDataBounds.IsBad);
     }
 }

@@ -3,13 +3,15 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using Dravidor.GUI.Portable.Abstractions;
 
 namespace GardaTec.Graphs
 {
 	/// <summary>
 	/// Shows the PlacedGraphDocument of its DataContext: lays it out on each arrange pass, draws
-	/// the grid with its labels, and stacks the selection underlay, the hover overlay and the
+	/// the grid with its labels and the series of each band, takes up new data every
+	/// UpdateInterval unless the document's updates are suspended, and stacks the selection underlay, the hover overlay and the
 	/// movable legend over it. Moving the mouse updates the crosshair; dragging with the left
 	/// button selects an X range.
 	/// </summary>
@@ -25,6 +27,7 @@ namespace GardaTec.Graphs
 		private PortableGlyphFactory _GlyphFactory;
 		private Point _LegendPosition = new Point(-10, 10);
 		private bool _Selecting;
+		private readonly DispatcherTimer _UpdateTimer;
 
 		private PortableGlyphFactory GlyphFactory => _GlyphFactory ?? (_GlyphFactory = new PortableGlyphFactory(_Underlay));
 
@@ -38,6 +41,29 @@ namespace GardaTec.Graphs
 			Children.Add(_Legend);
 			DataContextChanged += (s, e) => SetDocument(e.NewValue as PlacedGraphDocument);
 			_ThemeHandle = this.CreateSelfDetachingChunkConsumer<GraphPresenterTheme>(ApplyTheme);
+			_UpdateTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(500), DispatcherPriority.Background, (s, e) => OnUpdateTimer(), Dispatcher);
+			_UpdateTimer.Stop();
+			Loaded += (s, e) => _UpdateTimer.Start();
+			Unloaded += (s, e) => _UpdateTimer.Stop();
+		}
+
+		/// <summary>
+		/// How often new samples of the series are taken up.
+		/// </summary>
+		public TimeSpan UpdateInterval
+		{
+			get => _UpdateTimer.Interval;
+			set => _UpdateTimer.Interval = value;
+		}
+
+		private void OnUpdateTimer()
+		{
+			var document = _Document;
+			if (document == null || document.Settings.SuspendGraphUpdates)
+				return;
+			document.Refresh();
+			InvalidateArrange();
+			InvalidateVisual();
 		}
 
 		public PlacedGraphDocument Document => _Document;
@@ -93,6 +119,13 @@ namespace GardaTec.Graphs
 
 		private void Document_VisualStateChanged(object sender, PresentedGraphEventArgs e)
 		{
+			// Series may be attached from another thread.
+			if (!Dispatcher.CheckAccess())
+			{
+				Dispatcher.BeginInvoke(new Action(() => Document_VisualStateChanged(sender, e)));
+				return;
+			}
+			_LegendItems.ItemsSource = _Document?.Bands;
 			InvalidateArrange();
 			InvalidateVisual();
 		}
@@ -153,7 +186,64 @@ namespace GardaTec.Graphs
 				}
 			}
 
+			DrawSeries(dc, document);
 			dc.DrawRectangle(null, new Pen(_Theme.Foreground, 1), area);
+		}
+
+		/// <summary>
+		/// Each series is a line through its points within the shown X range, from the last point
+		/// before it to the first one after it, broken where X or Y is NaN. Series take the theme's
+		/// default colours in order.
+		/// </summary>
+		private void DrawSeries(DrawingContext dc, PlacedGraphDocument document)
+		{
+			var colors = _Theme.DefaultColors?.AllColors;
+			if (colors == null || colors.Length == 0)
+				colors = new Brush[] { _Theme.Foreground };
+			var xRange = document.Layout.DisplayedXRange;
+			if (xRange.IsBad)
+				return;
+
+			int colorIndex = 0;
+			foreach (var band in document.Bands)
+			{
+				dc.PushClip(new RectangleGeometry(new Rect(document.Layout.GraphArea.Left, band.Top, document.Layout.GraphArea.Width, band.Height)));
+				foreach (var series in band.Series)
+				{
+					var pen = new Pen(colors[colorIndex++ % colors.Length], 1);
+					var data = series.Data;
+					if (data == null)
+						continue;
+
+					var geometry = new StreamGeometry();
+					using (var ctx = geometry.Open())
+					{
+						bool inFigure = false;
+						for (int i = Math.Max(0, data.FindLastIndexBelow(xRange.Min)); i < data.Length; i++)
+						{
+							double x = data.GetX(i), y = data.GetY(i);
+							if (double.IsNaN(x) || double.IsNaN(y))
+							{
+								inFigure = false;
+								continue;
+							}
+							var point = new Point(document.XToVisual(x), band.YToVisual(y));
+							if (double.IsNaN(point.X) || double.IsNaN(point.Y))
+								continue;
+							if (inFigure)
+								ctx.LineTo(point, true, false);
+							else
+								ctx.BeginFigure(point, false, false);
+							inFigure = true;
+							if (x > xRange.Max)
+								break;
+						}
+					}
+					geometry.Freeze();
+					dc.DrawGeometry(null, pen, geometry);
+				}
+				dc.Pop();
+			}
 		}
 
 		protected override void OnMouseMove(MouseEventArgs e)

@@ -3,12 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Dravidor.GUI.Portable.Abstractions;
+using GardaTec.Graphs.Backend;
 
 namespace GardaTec.Graphs
 {
 	/// <summary>
-	/// A graph document placed on the screen: its bands stacked from top to bottom over a shared X
-	/// axis, the grid lines of each axis with their labels, the mapping between data and pixels,
+	/// A graph document (its Backend) placed on the screen: a band for each of its timelines,
+	/// stacked from top to bottom over a shared X axis, the data bounds of their series, the grid lines of each axis with their labels, the mapping between data and pixels,
 	/// and the overlay and selection state that the layers draw. GraphDocumentPresenter computes
 	/// the layout on each arrange pass.
 	/// </summary>
@@ -17,14 +18,20 @@ namespace GardaTec.Graphs
 		private readonly List<PlacedBand> _Bands = new List<PlacedBand>();
 		private ValueRange _ForcedXRange = new ValueRange(double.NaN, double.NaN);
 
-		public PlacedGraphDocument(IGraphLogger logger = null)
+		public PlacedGraphDocument(TimelineManager backend, IGraphLogger logger = null)
 		{
+			Backend = backend;
 			Logger = logger;
 			Overlays = new OverlayModels();
 			Selection = new SelectionModel();
 			Layout = new DocumentLayout();
 			Settings = new DocumentSettings();
+			if (backend != null)
+				backend.Changed += (s, e) => Refresh();
+			Refresh();
 		}
+
+		public TimelineManager Backend { get; }
 
 		public IGraphLogger Logger { get; }
 
@@ -33,7 +40,14 @@ namespace GardaTec.Graphs
 		/// </summary>
 		public int[] PreferredScales { get; set; } = { 1, 2, 5, 10 };
 
-		public PlacedBand[] Bands => _Bands.ToArray();
+		public PlacedBand[] Bands
+		{
+			get
+			{
+				lock (_Bands)
+					return _Bands.ToArray();
+			}
+		}
 
 		public OverlayModels Overlays { get; }
 		public SelectionModel Selection { get; }
@@ -73,11 +87,34 @@ namespace GardaTec.Graphs
 		{
 			get
 			{
-				var valid = _Bands.Select(b => b.HorizontalDataBounds).Where(r => !r.IsBad).ToArray();
+				var valid = Bands.Select(b => b.HorizontalDataBounds).Where(r => !r.IsBad).ToArray();
 				if (valid.Length == 0)
 					return new ValueRange(double.NaN, double.NaN);
 				return new ValueRange(valid.Min(r => r.Min), valid.Max(r => r.Max));
 			}
+		}
+
+		/// <summary>
+		/// Takes up the timelines and series of the backend and the X bounds of their data (a band
+		/// per timeline, kept for a timeline that stays), and reports new data bounds.
+		/// </summary>
+		public void Refresh()
+		{
+			var oldBounds = HorizontalDataBounds;
+			lock (_Bands)
+			{
+				var handles = Backend?.Handles ?? new TimelineManager.TimelineHandle[0];
+				var bands = handles.Select(h => _Bands.FirstOrDefault(b => b.Handle == h) ?? new PlacedBand(this, h)).ToList();
+				_Bands.Clear();
+				_Bands.AddRange(bands);
+			}
+
+			foreach (var band in Bands)
+				band.HorizontalDataBounds = band.ComputeHorizontalDataBounds();
+
+			var newBounds = HorizontalDataBounds;
+			if (!newBounds.Min.Equals(oldBounds.Min) || !newBounds.Max.Equals(oldBounds.Max))
+				VisualStateChanged?.Invoke(this, new PresentedGraphEventArgs.DataBoundsChanged());
 		}
 
 		/// <summary>
@@ -101,7 +138,13 @@ namespace GardaTec.Graphs
 		/// </summary>
 		public string FormatGridLabel(double value, int decimalPlaces, PlacedBand bandIfY = null, double gridSpan = 0)
 		{
-			return value.ToString("f" + Math.Max(0, Math.Min(15, decimalPlaces)));
+			// The time formatter gets the step between two grid lines: the shown span divided by
+			// the number of steps (or, without one, by the lines of the last layout).
+			var span = bandIfY != null ? bandIfY.DisplayedYRange.Span : Layout.DisplayedXRange.Span;
+			if (gridSpan <= 0)
+				gridSpan = Math.Max(1, (bandIfY != null ? bandIfY.GridLines.Count : PlacedVerticalGridLines?.Count ?? 0) - 1);
+			var text = Backend?.Formatter?.FormatTime(new GridLabelFormattingRequest(value, decimalPlaces, bandIfY != null, span / gridSpan));
+			return text ?? value.ToString("f" + Math.Max(0, Math.Min(15, decimalPlaces)));
 		}
 
 		/// <summary>
@@ -112,17 +155,20 @@ namespace GardaTec.Graphs
 		internal void ComputeLayout(PortableGlyphFactory glyphFactory, GraphPresenterTheme theme, Size size)
 		{
 			var spacing = theme?.GridSpacing > 0 ? theme.GridSpacing : 50;
+			var bands = Bands;
+			Layout.DisplayedXRange = ComputeDisplayedXRange();
 
 			// The band heights do not depend on the label column, so they are computed first.
 			var provisional = new GraphPaddings(glyphFactory, theme, size.Width, size.Height, 0);
-			double bandHeight = _Bands.Count == 0 ? 0 : Math.Max(0, provisional.TotalGraphBottom) / _Bands.Count;
+			double bandHeight = bands.Length == 0 ? 0 : Math.Max(0, provisional.TotalGraphBottom) / bands.Length;
 			double maxLabelWidth = 0;
 
-			for (int i = 0; i < _Bands.Count; i++)
+			for (int i = 0; i < bands.Length; i++)
 			{
-				var band = _Bands[i];
+				var band = bands[i];
 				band.Top = i * bandHeight;
 				band.Height = bandHeight;
+				band.VerticalDataBounds = band.ComputeVerticalDataBounds(Layout.DisplayedXRange);
 				band.DisplayedYRange = band.ForcedYRange.IsBad ? band.VerticalDataBounds : band.ForcedYRange;
 				band.GridLines = provisional.ComputeAdvancedGridLines(this, band.DisplayedYRange, bandHeight, spacing, band, out int yPlaces) ?? new List<GridLineDefinition>();
 				band.BandLayout.SuggestedYDecimalPlaces = yPlaces;
@@ -134,7 +180,6 @@ namespace GardaTec.Graphs
 			var paddings = new GraphPaddings(glyphFactory, theme, size.Width, size.Height, maxLabelWidth);
 			Layout.GraphArea = new Rect(paddings.GraphAreaX, 0, Math.Max(0, paddings.GraphAreaWidth), Math.Max(0, paddings.TotalGraphBottom));
 			Layout.LabelY = paddings.LabelY;
-			Layout.DisplayedXRange = ComputeDisplayedXRange();
 			PlacedVerticalGridLines = paddings.ComputeAdvancedGridLines(this, Layout.DisplayedXRange, paddings.GraphAreaWidth, spacing, null, out int xPlaces) ?? new List<GridLineDefinition>();
 			Layout.SuggestedXDecimalPlaces = xPlaces;
 		}
@@ -161,7 +206,7 @@ namespace GardaTec.Graphs
 		/// <summary>
 		/// The band whose slice of the graph area holds the pixel Y, or null.
 		/// </summary>
-		public PlacedBand FindBandAt(double visualY) => _Bands.FirstOrDefault(b => visualY >= b.Top && visualY < b.Top + b.Height);
+		public PlacedBand FindBandAt(double visualY) => Bands.FirstOrDefault(b => visualY >= b.Top && visualY < b.Top + b.Height);
 
 		/// <summary>
 		/// The point under a pixel position, with its data coordinates in the band under it.
@@ -178,16 +223,72 @@ namespace GardaTec.Graphs
 		}
 
 		/// <summary>
-		/// One band of the document: a horizontal slice with its own Y axis.
+		/// One band of the document: a horizontal slice with its own Y axis, showing the series of
+		/// one timeline.
 		/// </summary>
 		public class PlacedBand
 		{
 			private readonly PlacedGraphDocument _Document;
 			private ValueRange _ForcedYRange = new ValueRange(double.NaN, double.NaN);
 
-			internal PlacedBand(PlacedGraphDocument document)
+			public readonly TimelineManager.TimelineHandle Handle;
+
+			internal PlacedBand(PlacedGraphDocument document, TimelineManager.TimelineHandle handle)
 			{
 				_Document = document;
+				Handle = handle;
+			}
+
+			public TimelineManager.AttachedSeries[] Series => Handle?.Series ?? new TimelineManager.AttachedSeries[0];
+
+			/// <summary>
+			/// From the first to the last valid X of all series (the series are in X order).
+			/// </summary>
+			internal ValueRange ComputeHorizontalDataBounds()
+			{
+				double min = double.NaN, max = double.NaN;
+				foreach (var series in Series)
+				{
+					var data = series.Data;
+					if (data == null)
+						continue;
+					int first = data.FindNearestValidIndex(-1, 1, out var firstX);
+					int last = data.FindNearestValidIndex(data.Length, -1, out var lastX);
+					if (first < 0 || last < 0)
+						continue;
+					min = double.IsNaN(min) ? firstX : Math.Min(min, firstX);
+					max = double.IsNaN(max) ? lastX : Math.Max(max, lastX);
+				}
+				return new ValueRange(min, max);
+			}
+
+			/// <summary>
+			/// The Y bounds of the series within the shown X range. A series that stays at one
+			/// value there gets a range of one unit around it, so its line is still shown.
+			/// </summary>
+			internal ValueRange ComputeVerticalDataBounds(ValueRange xRange)
+			{
+				if (xRange.IsBad)
+					return new ValueRange(double.NaN, double.NaN);
+				double min = double.NaN, max = double.NaN;
+				foreach (var series in Series)
+				{
+					var data = series.Data;
+					if (data == null || data.Length == 0)
+						continue;
+					var range = data.GetValueRange(xRange);
+					if (range == null)
+					{
+						int index = Math.Max(0, data.FindLastIndexBelow(xRange.Max));
+						double y = data.GetY(index);
+						if (double.IsNaN(y))
+							continue;
+						range = new ValueRange(y - 0.5, y + 0.5);
+					}
+					min = double.IsNaN(min) ? range.Value.Min : Math.Min(min, range.Value.Min);
+					max = double.IsNaN(max) ? range.Value.Max : Math.Max(max, range.Value.Max);
+				}
+				return new ValueRange(min, max);
 			}
 
 			public BandLayoutInfo BandLayout { get; } = new BandLayoutInfo();

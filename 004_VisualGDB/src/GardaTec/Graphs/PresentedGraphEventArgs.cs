@@ -8,6 +8,13 @@ namespace GardaTec.Graphs
 	public abstract class PresentedGraphEventArgs : EventArgs
 	{
 		/// <summary>
+		/// The X bounds of the document's data changed (new samples or series).
+		/// </summary>
+		public class DataBoundsChanged : PresentedGraphEventArgs
+		{
+		}
+
+		/// <summary>
 		/// A forced X range of the document or a forced Y range of one of its bands was set.
 		/// </summary>
 		public class ForcedRangeChanged : PresentedGraphEventArgs
