@@ -112,7 +112,7 @@ internal class ProjectItemAutomation : EnvDTE.ProjectItem
 
 	public FileCodeModel FileCodeModel => throw new System.NotImplementedException();
 
-	public Document Document => throw new System.NotImplementedException();
+	public EnvDTE.Document Document => throw new System.NotImplementedException();
 
 	public EnvDTE.Project SubProject => null;
 
