@@ -18,7 +18,7 @@ internal class SolutionEventListener : IProjectEvents, IVsSolutionEvents, IDispo
     event Action m_BuildFinished;
     event Action<IVsHierarchy, Project> m_ProjectOpened;
     event Action<Project> m_ProjectReady;
-    event Action<LoadedProject> m_HierarchyProjectOpened;
+    event Action<CMakeProjectModel> m_HierarchyProjectOpened;
     event Action<IVsHierarchy, bool> m_HierarchyClosed;
     event Action<IVsHierarchy, bool> m_HierarchyOpened;
 
@@ -31,7 +31,7 @@ internal class SolutionEventListener : IProjectEvents, IVsSolutionEvents, IDispo
     public event Action BuildFinished { add {  m_BuildFinished += value; } remove { m_BuildFinished -= value; } }
     public event Action<IVsHierarchy, Project> ProjectOpened { add { m_ProjectOpened += value; } remove { m_ProjectOpened -= value; } }
     public event Action<Project> ProjectReady { add { m_ProjectReady += value; } remove { m_ProjectReady -= value; } }
-    public event Action<LoadedProject> HierarchyProjectOpened { add { m_HierarchyProjectOpened += value; } remove { m_HierarchyProjectOpened -= value; } }
+    public event Action<CMakeProjectModel> HierarchyProjectOpened { add { m_HierarchyProjectOpened += value; } remove { m_HierarchyProjectOpened -= value; } }
     public event Action<IVsHierarchy, bool> HierarchyClosed { add { m_HierarchyClosed += value; } remove { m_HierarchyClosed -= value; } }
     public event Action<IVsHierarchy, bool> HierarchyOpened { add { m_HierarchyOpened += value; } remove { m_HierarchyOpened -= value; } }
 

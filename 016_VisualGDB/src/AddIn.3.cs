@@ -376,7 +376,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		ProjectNode node = project.Object as ProjectNode;
 		if (node != null)
 		{
-			LoadedProject loadedProject = node.BusinessObject;
+			CMakeProjectModel loadedProject = node.BusinessObject;
 			u4 context = loadedProject?.s1();
 			IProjectInfo wrapped = context == null ? null : sb.a(context);
 			if (wrapped != null)
@@ -544,7 +544,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			this.owner.Package.ProjectLoadMonitor.HierarchyProjectOpened += OnLoadedProjectHierarchy;
 		}
 
-		private void OnLoadedProjectHierarchy(LoadedProject project)
+		private void OnLoadedProjectHierarchy(CMakeProjectModel project)
 		{
 			t85 presets = project as t85;
 			if (presets != null)

@@ -790,9 +790,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return new ProjectConfigurationAccessor(this, config1, null);
         }
 
-        public LoadedProject GetProjectExtension()
+        public CMakeProjectModel GetProjectExtension()
         {
-            return (Project2.Object as ProjectNode)?.LoadedProject;
+            return (Project2.Object as ProjectNode)?.BusinessObject;
         }
 
         public IVisualGDBPackageWrapper OpenSettings(bool writeable)

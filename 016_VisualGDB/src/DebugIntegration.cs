@@ -1938,7 +1938,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 			}
 		}
 
-		public LoadedProject FindProject(string path)
+		public CMakeProjectModel FindProject(string path)
 		{
 			// Paths are compared case-insensitively. A project that is not yet in the solution is
 			// added from the file.
@@ -1955,7 +1955,7 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 			if (project == null)
 				project = Host.Dte2.Solution.AddFromFile(path, false);
 
-			return (project.Object as ProjectNode)?.LoadedProject;
+			return (project.Object as ProjectNode)?.BusinessObject;
 		}
 
 		/// <summary>

@@ -131,7 +131,6 @@ internal class DebugSessionHandler : IDebugSessionHandler
 				item.DisableWindow();
 		}
 
-		_package.RaisePortableDebugEvent(new StateChangedArgs.FrameChangedArgs(testSession?.CurrentFrame));
 		_addIn.AddVisualWatchCommand.Available = context != null;
 		_addIn.AddLiveVariableCommand.Available = arguments?.Target is LiveMemoryTarget;
 		_addIn.StepOverInterruptsCommand.SessionWrapper = result;
@@ -164,13 +163,6 @@ internal class DebugSessionHandler : IDebugSessionHandler
 	private void OnEnterDesignMode(EnvDTE.dbgEventReason reason)
 	{
 		DebugActive = false;
-		try
-		{
-			_package.RaisePortableDebugEvent(new StateChangedArgs.ClearedArgs(null));
-		}
-		catch
-		{
-		}
 
 		// The console is restored only if it was redirected and the ended session had a terminal.
 		_addIn.OnDebugSessionEnded(_restoreConsole, _consoleRedirected && _hasTerminal);
@@ -211,6 +203,8 @@ internal class DebugSessionHandler : IDebugSessionHandler
 			// context is needed first.
 			testSession.WhenReady(context => AttachCallStack(testSession.Result, context));
 			testSession.Result.AddClosedHandler((sender, e) => OnSessionClosed(testSession.Result));
+			// The debugger model follows the session's stops, resumes and end from here on.
+			_package.PortableDebugger.Attach(testSession.Result.Session);
 		}
 		else
 		{
@@ -222,7 +216,5 @@ internal class DebugSessionHandler : IDebugSessionHandler
 				_addIn.cmakeDebuggerWindow.ActivateWithReason(CMakeDebuggerActivationReason.SessionStarted, control => control.SetSession(cmakeSession));
 			}
 		}
-
-		_package.RaisePortableDebugEvent(new StateChangedArgs.StartedArgs());
 	}
 }

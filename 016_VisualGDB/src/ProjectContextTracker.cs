@@ -20,7 +20,7 @@ internal class ProjectContextTracker : IDisposable
     {
         readonly ProjectContextTracker tracker;
         readonly public IVsHierarchy Hierarchy;
-        readonly public LoadedProject loadedProject;
+        readonly public CMakeProjectModel loadedProject;
 
         VisualGDBProjectSettings2 settings;
         DateTime fileDate;
@@ -39,7 +39,7 @@ internal class ProjectContextTracker : IDisposable
             settingsStale = true;
             this.tracker = tracker;
             Hierarchy = hierarchy;
-            loadedProject = (hierarchy as ProjectNode)?.LoadedProject;
+            loadedProject = (hierarchy as ProjectNode)?.BusinessObject;
             (loadedProject as PresetsService)?.SetTitleUpdater(OnProjectSettingsChanged);
         }
 
@@ -477,7 +477,7 @@ internal class ProjectContextTracker : IDisposable
 
     ProjectContext mActiveProject, mStartupProject;
 
-    private void OnProjectLoaded(LoadedProject project)
+    private void OnProjectLoaded(CMakeProjectModel project)
     {
         ClearCachedState();
     }

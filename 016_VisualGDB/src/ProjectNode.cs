@@ -28,10 +28,10 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     lo4
 {
     /// <summary>
-    /// The project model that this IDE project shows (the add-in's LoadedProject: an Arduino, ESP-IDF,
+    /// The project model that this IDE project shows (a CMakeProjectModel: an Arduino, ESP-IDF,
     /// CMake... project); the commands of the project menus cast it to the kind they act on.
     /// </summary>
-    public readonly LoadedProject BusinessObject;
+    public readonly CMakeProjectModel BusinessObject;
     public readonly ConfigProvider ConfigProvider;
     /// <summary>
     /// The thread that created the node and its dispatcher: calls from other threads are re-posted there.

@@ -20,10 +20,6 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.Win32;
 using Dravidor;
-using Dravidor.ErrorLists;
-using Dravidor.EventWatchers;
-using Dravidor.VisualGDB;
-using Dravidor.VisualGDB.MenuExtensions;
 using VisualGDBExtensibility;
 
 internal class MenuCommandManager : IVsSelectionEvents, IDisposable

@@ -66,7 +66,7 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 		get { return AppHost.GetServiceRegistry(); }
 	}
 
-	public IDebugEngine PortableDebugger
+	public DebugSessionModel Debugger
 	{
 		get { return _Package.PortableDebugger; }
 	}

@@ -520,7 +520,7 @@ namespace VisualGDB.VSPackage
             _Package.EnsureAddInIsInitialized(false);
 
             var settings = ProjectFileHelper.LoadSettings(new ProjectSettingsFileInfo(pszFilename));
-            LoadedProject factory;
+            CMakeProjectModel factory;
             // Embedded external projects go through the code model service unless they build with
             // CMake, in which case the CMake branch handles them.
             if ((settings.Project is VisualGDB.ExternalProjectSubsystems.Embedded.ExternalEmbeddedProjectSubsystemSettings) &&

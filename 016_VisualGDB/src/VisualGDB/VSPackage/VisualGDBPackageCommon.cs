@@ -137,7 +137,7 @@ namespace VisualGDB.VSPackage
             DocumentManager = new DocumentTracker(this);
             FontsAndColorsReader = new VisualStudioColorProvider(this);
             // All three helpers are created in the constructor, before InitializeAsync runs.
-            PortableDebugger = new DebugEngineAdapter(this);
+            PortableDebugger = new DebugSessionModel();
         }
 
         FilePathFilter _CppFilePathFilter;
@@ -904,12 +904,11 @@ namespace VisualGDB.VSPackage
         #endregion
 
         #region Portable debugger integration
-        internal readonly DebugEngineAdapter PortableDebugger;
-
-        internal void RaisePortableDebugEvent(StateChangedArgs evt)
-        {
-            PortableDebugger.OnStateChanged(evt);
-        }
+        /// <summary>
+        /// The IDE's debugger model (IProjectServiceHostFeatures.Debugger) that the debugger tool
+        /// windows follow; DebugSessionHandler attaches each GDB session to it when it starts.
+        /// </summary>
+        internal readonly DebugSessionModel PortableDebugger;
         #endregion
 
     }
