@@ -127,7 +127,14 @@ public class EntryLogger
         CodeJumps = 17,
         CodeExplorer = 18,
         AI = 19,
-        BackgroundScanner = 20
+        BackgroundScanner = 20,
+        /// <summary>
+        /// The IDE side of the C/C++ language service (016's CppLanguageServiceObject): its editor,
+        /// token tagger and user interface.
+        /// </summary>
+        Editor = 21,
+        TokenTagger = 22,
+        UserInterface = 23
     }
 
     public enum EntryType { Exception = 0, Error = 1, Warning = 2, Info = 3, Lifecycle = 4, TimeTracking = 5 }

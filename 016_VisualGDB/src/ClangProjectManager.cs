@@ -28,7 +28,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 	private readonly DTE _DTE;
 	private readonly VCAutomationService _VCAutomation;
 	private readonly ICodeSenseProjectHost _ProjectHost;
-	private readonly EngineLogger _Log;
+	private readonly ILogger _Log;
 
 	private readonly CppLanguageService.CppLanguageServiceObject _AssistDatabase;
 	private readonly IVsSolution _Solution;
@@ -293,7 +293,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 				reattachText = " (reattach reason: " + request.Reason + ")";
 
 			ProjectWrapper wrapper;
-			using (_Log.Activity("Wrapping " + fullName + reattachText))
+			using (_Log.BeginOperation("Wrapping " + fullName + reattachText))
 			{
 				if (guid == VCProjectGuid)
 					wrapper = AttachToProject(hierarchy, fullName, request?.Profile);

@@ -76,13 +76,13 @@ internal class CodeSenseProjectWrapper : ICodeSenseBackend, IDisposable
 
                 if (document.LanguageService is ToolWindowMarker)
                 {
-                    backend.Logger.LogMessage(string.Format("Replacing VC++ language service for {0}", document.Path), LogSeverity.Info);
+                    backend.Logger.Log(string.Format("Replacing VC++ language service for {0}", document.Path), Constants.Info);
                     if (document is IDebugSessionSink sink)
                         sink.Extensions = _Service;
                 }
                 else if (document.LanguageService is EditorFactoryMarker)
                 {
-                    backend.Logger.LogMessage(string.Format("Replacing VisualGDB language service for {0}", document.Path), LogSeverity.Info);
+                    backend.Logger.Log(string.Format("Replacing VisualGDB language service for {0}", document.Path), Constants.Info);
                     if (document is IDebugSessionSink sink)
                         sink.Extensions = _Service;
                 }
@@ -91,7 +91,7 @@ internal class CodeSenseProjectWrapper : ICodeSenseBackend, IDisposable
                     IDocumentHandle2 editorDocument = document.Annotation;
                     if (editorDocument != null && (editorDocument.GetBackendInfo() as SourceFileInfo)?.Backend != backend)
                     {
-                        backend.Logger.LogMessage(string.Format("Recreating source backend for {0}", document.Path), LogSeverity.Info);
+                        backend.Logger.Log(string.Format("Recreating source backend for {0}", document.Path), Constants.Info);
                         editorDocument.ResetBackend(SourceBackendResetMode.Recreate);
                     }
                 }
@@ -101,7 +101,7 @@ internal class CodeSenseProjectWrapper : ICodeSenseBackend, IDisposable
         {
             // Any failure here is logged as a warning and is not rethrown, so creating the project
             // still continues.
-            backend.Logger.LogException(ex, "while trying to hook previously open files belonging to " + BackendProjectPath, ErrorSeverity.Warning);
+            backend.Logger.LogException(ex, "while trying to hook previously open files belonging to " + BackendProjectPath);
         }
     }
 

@@ -349,7 +349,7 @@ internal class CodeSource : Source, BackendClient
     {
         if (b == ParseReason.Goto)
         {
-            Language?.Configuration2?.DebugLogger?.b_2("Preparing for GoTo parsing", LogSeverity.Info);
+            Language?.Configuration2?.DebugLogger?.Log("Preparing for GoTo parsing", Constants.Info);
         }
         bool flag = false;
         switch (b)
@@ -412,12 +412,12 @@ internal class CodeSource : Source, BackendClient
 
             if (!result)
             {
-                Language?.Configuration2?.DebugLogger.b_2($"Creating non-word-start authoring sink (text=\"{line}\", col={a}, lastLine={lastWordLine}, lastCol={lastWordColumn}, ch={(int)lastTypedChar})", LogSeverity.Info);
+                Language?.Configuration2?.DebugLogger.Log($"Creating non-word-start authoring sink (text=\"{line}\", col={a}, lastLine={lastWordLine}, lastCol={lastWordColumn}, ch={(int)lastTypedChar})", Constants.Info);
             }
         }
         catch (Exception s)
         {
-            Language?.Configuration2?.DebugLogger.e(s, "Failed to determine start-of-word status", ErrorSeverity.Warning);
+            Language?.Configuration2?.DebugLogger.LogException(s, "Failed to determine start-of-word status");
         }
         return result;
     }

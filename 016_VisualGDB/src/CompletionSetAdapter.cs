@@ -105,7 +105,7 @@ class CompletionSetAdapter : CompletionSet
         }
         catch (Exception ex)
         {
-            collection?.Logger?.LogException(ex, "while trying to initialize completion set", ErrorSeverity.Error);
+            collection?.Logger?.LogException(ex, "while trying to initialize completion set");
         }
         finally
         {
@@ -186,7 +186,7 @@ class CompletionSetAdapter : CompletionSet
         }
         catch(Exception ex)
         {
-            _Declarations?.dataSource.Logger?.LogException(ex, "while trying to commit selected suggestion", ErrorSeverity.Error);
+            _Declarations?.dataSource.Logger?.LogException(ex, "while trying to commit selected suggestion");
         }
 
         // Reached when the character does not commit, no committer exists, the committer declines,
@@ -224,7 +224,7 @@ class CompletionSetAdapter : CompletionSet
     {
         IOleCommandTarget _NextTarget;
         readonly IVsTextView _View;
-        public readonly EngineLogger parameters;
+        public readonly ILogger parameters;
         readonly CompletionSetAdapter _Owner;
         readonly SourceCoordinates _Start;
         public readonly EditorTextView editor;
@@ -236,7 +236,7 @@ class CompletionSetAdapter : CompletionSet
             get => _Start;
         }
 
-        public PresenterSession(IVsTextView view, CompletionSetAdapter owner, SourceCoordinates start, EngineLogger logger)
+        public PresenterSession(IVsTextView view, CompletionSetAdapter owner, SourceCoordinates start, ILogger logger)
         {
             _Owner = owner;
             _View = view;
@@ -520,7 +520,7 @@ class CompletionSetAdapter : CompletionSet
 
         public int UpdateCompletionStatus(IVsCompletionSet set, uint cw)
         {
-            ((ISessionEvents)_Session).GetLogger().Log("Showing custom completion form", LogSeverity.Info);
+            ((ISessionEvents)_Session).GetLogger().Log("Showing custom completion form", Constants.Info);
             _Owner.GetInitialExtent(out int line, out int startCol, out var endCol);
             var pt = new POINT[1];
             Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(innerView.GetPointOfLineColumn(line, startCol, pt));

@@ -31,7 +31,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
 
     public SymbolLocation ActiveSnapshot { get { return this.EditorContext.y5(); } }
 
-    public EngineLogger ErrorLog { get { return this.EditorContext.m; } }
+    public ILogger ErrorLog { get { return this.EditorContext.m; } }
     bool disposalCompleted;
 
     /// <summary>
@@ -46,7 +46,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         disposalCompleted = true;
     }
 
-    public EngineLogger MessageSink { get { return this.EditorContext.g2(); } }
+    public ILogger MessageSink { get { return this.EditorContext.g2(); } }
 
     public void OnModified(EditorSession filePath, un2 changes, ys2 logWriter)
     {
@@ -56,7 +56,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
         catch(Exception ex)
         {
-            this.MessageSink.e(ex, "while trying to process source change event", ErrorSeverity.Error);
+            this.MessageSink.LogException(ex, "while trying to process source change event");
         }
     }
 
@@ -142,7 +142,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         {
             // Every failure is logged and S_OK is still returned, so the shell never sees a failed
             // command.
-            EditorContext.f.z.e(ex, "while trying handle context menu command", ErrorSeverity.Error);
+            EditorContext.f.z.LogException(ex, "while trying handle context menu command");
         }
         return VSConstants.S_OK;
     }
@@ -184,7 +184,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
         catch (Exception ex)
         {
-            ErrorLog.e(ex, "while trying to tokenize a watch window line", ErrorSeverity.Error);
+            ErrorLog.LogException(ex, "while trying to tokenize a watch window line");
             return default(NativeTokenInfo);
         }
     }
@@ -202,7 +202,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
         catch(Exception ex)
         {
-            ErrorLog.e(ex, "while trying to scan for auto expressions", ErrorSeverity.Error);
+            ErrorLog.LogException(ex, "while trying to scan for auto expressions");
             // A null result, not an empty array, signals a failed scan.
             return null;
         }
@@ -269,7 +269,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 }
                 catch (Exception p)
                 {
-                    this.ErrorLog.e(p, "while trying to rename entity", ErrorSeverity.Error);
+                    this.ErrorLog.LogException(p, "while trying to rename entity");
                 }
                 return false;
             default:
@@ -292,7 +292,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     bool isHeader = !ServiceObject.IsSourceFileExtension(System.IO.Path.GetExtension(path));
                     string baseNameWithoutExtension = System.IO.Path.GetFileNameWithoutExtension(path);
                     string directory = System.IO.Path.GetDirectoryName(path);
-                    MessageSink.b_2("Searching for a source/header file matching " + path + "...", LogSeverity.Info);
+                    MessageSink.Log("Searching for a source/header file matching " + path + "...", Constants.Info);
 
                     string firstMatch = null;
                     // Project files are searched first; a match in the same directory wins at
@@ -304,38 +304,38 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                                 firstMatch = p;
                             if (string.Compare(System.IO.Path.GetDirectoryName(p), directory, StringComparison.InvariantCultureIgnoreCase) == 0)
                             {
-                                MessageSink.b_2("\tFound full match: " + p + ".", LogSeverity.Info);
+                                MessageSink.Log("\tFound full match: " + p + ".", Constants.Info);
                                 ServiceObject.ServiceWrapper.OpenSourceFile(p, SourceRange.Invalid, true, false);
                                 return;
                             }
                             else
-                                MessageSink.b_2("\tFound a partial match: " + p + ".", LogSeverity.Info);
+                                MessageSink.Log("\tFound a partial match: " + p + ".", Constants.Info);
                         }
                     if (firstMatch != null)
                     {
-                        MessageSink.b_2("No full match found. Opening a partial match: " + firstMatch + ".", LogSeverity.Info);
+                        MessageSink.Log("No full match found. Opening a partial match: " + firstMatch + ".", Constants.Info);
                         ServiceObject.ServiceWrapper.OpenSourceFile(firstMatch, SourceRange.Invalid, true, false);
                         return;
                     }
-                    MessageSink.b_2("No match found. Looking for other similar files in " + System.IO.Path.GetDirectoryName(path) + "...", LogSeverity.Info);
+                    MessageSink.Log("No match found. Looking for other similar files in " + System.IO.Path.GetDirectoryName(path) + "...", Constants.Info);
                     // If the project has no match, the search falls back to same-named files on
                     // disk in this file's directory, keeping only supported extensions.
                     foreach(var p in Directory.GetFiles(System.IO.Path.GetDirectoryName(path), System.IO.Path.GetFileNameWithoutExtension(path) + ".*"))
                     {
-                        MessageSink.b_2("Found " + p + ".", LogSeverity.Info);
+                        MessageSink.Log("Found " + p + ".", Constants.Info);
                         if (ServiceObject.IsSupportedFileExtension(System.IO.Path.GetExtension(p)) && IsCounterpartFile(p, baseNameWithoutExtension, isHeader))
                         {
                             ServiceObject.ServiceWrapper.OpenSourceFile(p, SourceRange.Invalid, true, false);
                             return;
                         }
                     }
-                    MessageSink.b_2("No match found. Looking for open documents with similar names...", LogSeverity.Info);
+                    MessageSink.Log("No match found. Looking for open documents with similar names...", Constants.Info);
 
                     // The last fallback is any open document whose name matches the counterpart.
                     foreach (DocumentBase document in ServiceObject.ServiceWrapper.DocumentManager.Documents)
                         if (IsCounterpartFile(document.Path.FullPath, baseNameWithoutExtension, isHeader))
                         {
-                            MessageSink.b_2(string.Format("Found {0}", document.Path), LogSeverity.Info);
+                            MessageSink.Log(string.Format("Found {0}", document.Path), Constants.Info);
                             ServiceObject.ServiceWrapper.OpenSourceFile(document.Path.FullPath, SourceRange.Invalid, true, false);
                             return;
                         }
@@ -366,7 +366,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 }
                 catch(Exception ex)
                 {
-                    ErrorLog.e(ex, "while trying to open included document", ErrorSeverity.Error);
+                    ErrorLog.LogException(ex, "while trying to open included document");
                 }
                 break;
             case ExpansionCommand.Rename:
@@ -456,7 +456,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
         catch (Exception ex)
         {
-            EditorContext.h3.e(ex, "while trying to add entity on code map", ErrorSeverity.Error);
+            EditorContext.h3.LogException(ex, "while trying to add entity on code map");
             // A MissingMethodException is taken as a sign that the host is too old for the code
             // map API, so it gets a specific message.
             if (ex is MissingMethodException)

@@ -21,7 +21,7 @@ internal interface ExtraImageSource : IDisposable, ILanguageServiceExtensions
 
     ISourceFile CreateSourceFileExtension(IDocumentHandle2 document);
 
-    EngineLogger DebugLogger { get; }
+    ILogger DebugLogger { get; }
 
     bool SupportsExtendedCompletionInterfaces { get; }
 

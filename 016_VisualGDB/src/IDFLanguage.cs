@@ -228,7 +228,7 @@ class PioLanguageService : ExtraImageSource, IDisposable, ILanguageServiceExtens
 
     public ExtraImageEnum[] ExtraImageEnumsForImageList => _extraTokenImageEnumsForImageList;
 
-    public EngineLogger DebugLogger => debugLogger;
+    public ILogger DebugLogger => debugLogger;
 
     public void OnWrapperAttached(VisualGdbLanguageService wrapper)
     {
@@ -254,7 +254,7 @@ class PioLanguageService : ExtraImageSource, IDisposable, ILanguageServiceExtens
             new ColorableItem2("User Types", ColorRole.Text, ColorRole.Background),
         };
 
-    readonly EngineLogger debugLogger = Logger.DevNull;
+    readonly ILogger debugLogger = Logger.DevNull;
 
     private class NullParser : IParser
     {

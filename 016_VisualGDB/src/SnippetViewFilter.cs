@@ -73,7 +73,7 @@ internal partial class SnippetViewFilter : ViewFilter
 	public override bool HandlePreExec(ref Guid guidCmdGroup, uint id, uint nCmdexecopt, IntPtr args, IntPtr ptr2)
 	{
 		if (guidCmdGroup == VSConstants.VSStd2K && id == 107)
-			service.Language.Configuration2.DebugLogger.b_2("Completion start", LogSeverity.Info);
+			service.Language.Configuration2.DebugLogger.Log("Completion start", Constants.Info);
 		bool flag = false;
 		ISourceFile sourceFile = service.Host.w;
 
@@ -577,7 +577,7 @@ internal partial class SnippetViewFilter : ViewFilter
 	{
 		service.CommandId = id;
 		if (service.Language != null)
-			service.Language.Configuration2.DebugLogger.b_2(String.Format("GoTo request: {0}", id), LogSeverity.Debug);
+			service.Language.Configuration2.DebugLogger.Log(String.Format("GoTo request: {0}", id), Constants.Debug);
 		base.HandleGoto(id);
 	}
 	public override void OnChangeCaretLine(IVsTextView textView, int line, int col)

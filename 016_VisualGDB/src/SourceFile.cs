@@ -42,9 +42,9 @@ class SourceFile : IDisposable, IDocumentHandle2
         _closedHandler = closedHandler;
         FilePath = new DocumentPath(service.ResolveDocumentPath(lines), null, null);
         if (!FilePath.IsValid)
-            host.DebugLogger.LogMessage("Created a source file object without a valid path. Possibly using unsupported WSL paths.", LogSeverity.Warning);
+            host.DebugLogger.Log("Created a source file object without a valid path. Possibly using unsupported WSL paths.", Constants.Warning);
         if (_document == null)
-            host.DebugLogger.LogMessage(string.Format("Created a source file object for {0} without a valid editor.", FilePath), LogSeverity.Error);
+            host.DebugLogger.Log(string.Format("Created a source file object for {0} without a valid editor.", FilePath), Constants.Error);
 
         // The extension may be null; every use below checks for that.
         _extension = host.CreateSourceFileExtension(this);

@@ -123,7 +123,7 @@ class TextViewEditor : TextBufferEditor, ISourceFileEditorWithSnippets, EditorSe
         {
             // Exceptions are logged, not rethrown, since this runs from editor caret
             // notifications.
-            view?.Language?.Configuration2?.DebugLogger?.LogException(ex, "while trying to process caret move", ErrorSeverity.Error);
+            view?.Language?.Configuration2?.DebugLogger?.LogException(ex, "while trying to process caret move");
         }
     }
 

@@ -153,7 +153,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
 
         var context = new ParseRequestContext(this, req, editor);
         if (req.Reason == ParseReason.Goto)
-            _Backend.DebugLogger.LogMessage("Starting GoTo parsing", LogSeverity.Info);
+            _Backend.DebugLogger.Log("Starting GoTo parsing", Constants.Info);
 
         CodeSource source = context.HostPackage;
 
@@ -198,7 +198,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
         // calling thread for the whole delay.
         if (req.Reason == ParseReason.Check && Configuration2.AdaptiveReparseSettings.MinCheckDelayMs > 0)
         {
-            _Backend.DebugLogger.LogMessage(string.Format("Delaying source check by {0} msec as configured via settings", Configuration2.AdaptiveReparseSettings.MinCheckDelayMs), LogSeverity.Info);
+            _Backend.DebugLogger.Log(string.Format("Delaying source check by {0} msec as configured via settings", Configuration2.AdaptiveReparseSettings.MinCheckDelayMs), Constants.Info);
             Thread.Sleep(Configuration2.AdaptiveReparseSettings.MinCheckDelayMs);
         }
 

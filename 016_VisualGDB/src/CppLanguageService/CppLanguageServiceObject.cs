@@ -161,7 +161,7 @@ namespace CppLanguageService
 		internal readonly IImageListProvider ErrorImageListProvider;
 		public static CppLanguageServiceObject ActiveService;
 		private EnvDTE.DebuggerEvents _DebuggerEventsInstance;
-		internal EngineLogManager LogManager => InnerService.LogManager;
+		internal EntryLogger LogManager => InnerService.Log;
 		public AIEngine AIEngine => _Package.Host.GetServices(false)?.aiEngine;
 
 		public CppLanguageServiceObject(VisualGDBPackageCommon package, EnvDTE.DTE dte, bool outOfProcMode, StreamWriter globalLog, EngineFeatures features)
@@ -177,7 +177,7 @@ namespace CppLanguageService
 			_InnerHost = new InnerHostImpl(this, features);
 			InnerService = new PathUtilities2(InnerHost, globalLog, AppHost.GUIService, null);
 			InnerService.SetLogPrefix("[Clang IntelliSense] ");
-			DebugLogger = InnerService.LogManager.Get(EngineLogManager.Component.Editor);
+			DebugLogger = InnerService.Log.CreateScope(EntryLogger.Component.Editor);
 			if (InnerService.Settings.CodeJumps.ShowOnlineDocumentationLinks)
 				InnerService.AddDocumentationLocator(new DocumentationLocator("https://symbols.example/hwsupport/symdoc?ver=6.2.0.1", Path.Combine(AppHost.DataDirectory, "DocumentedSymbols.xml")));
 
@@ -207,7 +207,7 @@ namespace CppLanguageService
 			}
 			catch (Exception ex)
 			{
-				LogManager.Get(EngineLogManager.Component.Editor).LogException(ex, "while trying to load settings", ErrorSeverity.Normal);
+				LogManager.CreateScope(EntryLogger.Component.Editor).LogException(ex, "while trying to load settings");
 			}
 
 			Parser = new ParseRequestDispatcher(new CppParsingService(InnerService));
@@ -377,7 +377,7 @@ namespace CppLanguageService
 			var proj = LookupProject(context.GetPath().FullPath, overrides);
 			if (proj == null)
 			{
-				LogManager.AddTimestampedEntry(EngineLogManager.EntryType.Error, EngineLogManager.Component.Projects, "Cannot find a project that can handle the source file (" + context.GetPath() + ")", DateTime.Now);
+				LogManager.WriteEntryAt(EntryLogger.EntryType.Error, EntryLogger.Component.ProjectLifetimeTracker, "Cannot find a project that can handle the source file (" + context.GetPath() + ")", DateTime.Now);
 				return null;
 			}
 
@@ -405,14 +405,14 @@ namespace CppLanguageService
 			StringBuilder messages = new StringBuilder();
 			if (ProjectManager.TryResolveProjectPath(fn, out var name, messages))
 			{
-				LogManager.AddEntry(EngineLogManager.EntryType.ImportantInformation, EngineLogManager.Component.Hooks, $"{fn} belongs to a compatible project ({name} {messages}) and will be handled by our engine", null, null);
+				LogManager.WriteEntry(EntryLogger.EntryType.Info, EntryLogger.Component.CppFileServiceHook, $"{fn} belongs to a compatible project ({name} {messages}) and will be handled by our engine", null, null);
 				return true;
 			}
 			// A file outside any compatible project is still handled when every open project uses
 			// this engine.
 			if (ProjectManager.AllProjectsHaveBackends())
 			{
-				LogManager.AddEntry(EngineLogManager.EntryType.ImportantInformation, EngineLogManager.Component.Hooks, fn + " will be handled by Clang IntelliSense because all open projects have it enabled", null, null);
+				LogManager.WriteEntry(EntryLogger.EntryType.Info, EntryLogger.Component.CppFileServiceHook, fn + " will be handled by Clang IntelliSense because all open projects have it enabled", null, null);
 				return true;
 			}
 			return false;
@@ -440,14 +440,14 @@ namespace CppLanguageService
 			}
 			catch (Exception ex)
 			{
-				LogManager.Get(EngineLogManager.Component.Editor).LogException(ex, "while trying to re-attach to project", ErrorSeverity.Normal);
+				LogManager.CreateScope(EntryLogger.Component.Editor).LogException(ex, "while trying to re-attach to project");
 			}
 		}
-		public EngineLogger DebugLogger { get; }
+		public ILogger DebugLogger { get; }
 
 		public void LogException(Exception ex, string info)
 		{
-			LogManager.AddEntry(EngineLogManager.EntryType.Exception, EngineLogManager.Component.Editor, info, ex, null);
+			LogManager.WriteEntry(EntryLogger.EntryType.Exception, EntryLogger.Component.Editor, info, ex, null);
 		}
 
 		public bool SupportsExtendedCompletionInterfaces => true;
@@ -543,7 +543,7 @@ namespace CppLanguageService
 			}
 			catch (Exception ex)
 			{
-				LogManager.Get(EngineLogManager.Component.TokenTagger).LogException(ex,  "while trying to extract full expression name", ErrorSeverity.Normal);
+				LogManager.CreateScope(EntryLogger.Component.TokenTagger).LogException(ex,  "while trying to extract full expression name");
 				return null;
 			}
 		}
@@ -552,7 +552,7 @@ namespace CppLanguageService
 
 		public void ReportLogLine(bool isError, string line)
 		{
-			Status?.LogLineFromArbitraryThread(isError ? EngineLogManager.EntryType.Error : EngineLogManager.EntryType.ImportantInformation, EngineLogManager.Component.DLLHost, line, DateTime.Now, null, null);
+			Status?.LogLineFromArbitraryThread(isError ? EntryLogger.EntryType.Error : EntryLogger.EntryType.Info, EntryLogger.Component.RemotingEngine, line, DateTime.Now, null, null);
 		}
 
 		public void PerformDelayedInitialization()
@@ -580,7 +580,7 @@ namespace CppLanguageService
 			var items = new List<ILimitBase>();
 			if (_CachedExpansionList == null)
 			{
-				var log = LogManager.Get(EngineLogManager.Component.UserInterface);
+				var log = LogManager.CreateScope(EntryLogger.Component.UserInterface);
 
 				// Snippets must be enumerated on the UI thread; a background caller posts the work
 				// there and waits at most 500 ms, returning an empty list if it is not ready, so
@@ -592,7 +592,7 @@ namespace CppLanguageService
 					return _CachedExpansionList ?? items;
 				}
 
-				using (log.MeasureExecutionTime("Retrieving snippet list", -1, TimingOptions.None))
+				using (log.BeginOperation("Retrieving snippet list", -1, ScopeOptions.None))
 				{
 					try
 					{
@@ -648,7 +648,7 @@ namespace CppLanguageService
 					}
 					catch (Exception ex)
 					{
-						log.LogException(ex, "while trying to enumerate C++ code snippets", ErrorSeverity.Normal);
+						log.LogException(ex, "while trying to enumerate C++ code snippets");
 						return items;
 					}
 					finally
@@ -885,7 +885,7 @@ namespace CppLanguageService
 			{
 				if (wpfHost != null)
 				{
-					((ISessionEvents)session).GetLogger().Log("Showing custom completion popup", LogSeverity.Information);
+					((ISessionEvents)session).GetLogger().Log("Showing custom completion popup", Constants.Info);
 
 					var list = new SmartSuggestionListPopup(session, _Service.InnerService.DelayedCallbackTrigger, _Service.Settings.CodeCompletion.SuggestionTooltipDelay);
 					wpfHost.ShowCompletionPopup(new CompletionRequest((CompletionPresenter)list.Controller, null));

@@ -15,7 +15,7 @@ namespace CppLanguageService
     /// Exposes engine state, memory usage, the colourised log and the project list to the UI,
     /// raising PropertyChanged whenever any of these may have changed.
     /// </summary>
-    public class ObservableEngineStatus : INotifyPropertyChanged, IObservableLanguageServiceStatus, EngineLogManager.ILogSink
+    public class ObservableEngineStatus : INotifyPropertyChanged, IObservableLanguageServiceStatus, EntryLogger.ILogBackend
     {
         private DateTime _StartTime;
         private CppLanguageServiceObject _Service;
@@ -36,10 +36,10 @@ namespace CppLanguageService
 
         public bool SuspendLog 
         { 
-            get => _Service.InnerService.Logger.IsSuspended();
+            get => !_Service.InnerService.Log.Enabled;
             set
             {
-                _Service.InnerService.Logger.SetSuspended(value);
+                _Service.InnerService.Log.Enabled = !value;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SuspendLog)));
             }
         }
@@ -48,9 +48,8 @@ namespace CppLanguageService
         {
 			_Service = service;
             _Service.EnabledByDefault.ValueChanged += EnabledByDefault_ValueChanged;
-            // Registered as a weak sink, so the logger alone does not keep this status object
-            // alive.
-            service.InnerService.Logger.AddWeakEventSink(this);
+            // Every entry of the service's log reaches the status through its backend.
+            service.InnerService.Log.Backend = this;
 	    }
 
         private void EnabledByDefault_ValueChanged(bool obj)
@@ -65,13 +64,13 @@ namespace CppLanguageService
 
         internal struct LogLine
         {
-            public readonly EngineLogManager.EntryType EntryType;
-            public readonly EngineLogManager.Component Component;
+            public readonly EntryLogger.EntryType EntryType;
+            public readonly EntryLogger.Component Component;
             public readonly string FormattedText;
             public readonly TimeSpan Timestamp;
             public readonly TimeSpan? Duration;
 
-            public LogLine(EngineLogManager.EntryType entryType, EngineLogManager.Component component, string formattedText, TimeSpan timestamp, TimeSpan? duration)
+            public LogLine(EntryLogger.EntryType entryType, EntryLogger.Component component, string formattedText, TimeSpan timestamp, TimeSpan? duration)
             {
                 EntryType = entryType;
                 Component = component;
@@ -99,18 +98,18 @@ namespace CppLanguageService
             {
                 switch (EntryType)
                 {
-                    case EngineLogManager.EntryType.Error:
-                    case EngineLogManager.EntryType.Fatal:
+                    case EntryLogger.EntryType.Error:
+                    case EntryLogger.EntryType.Exception:
                         return statusObject._ErrorBrush;
-                    case EngineLogManager.EntryType.Diagnostic:
-                    case EngineLogManager.EntryType.Benchmark:
+                    case EntryLogger.EntryType.Lifecycle:
+                    case EntryLogger.EntryType.TimeTracking:
                         return statusObject._TimeBrush;
-                    case EngineLogManager.EntryType.Warning:
+                    case EntryLogger.EntryType.Warning:
                         return statusObject._WarningBrush;
-                    case EngineLogManager.EntryType.Trace:
-                        // Only trace lines from CodeDB get a colour; every other trace line falls
-                        // through to null and is appended without a brush.
-                        if (Component == EngineLogManager.Component.CodeDB)
+                    case EntryLogger.EntryType.Info:
+                        // Only information lines from the code database get a colour; every other
+                        // information line falls through to null and is appended without a brush.
+                        if (Component == EntryLogger.Component.CodeDatabase)
                             return statusObject._CodeDBBrush;
                         break;
                 }
@@ -128,12 +127,12 @@ namespace CppLanguageService
         /// exception details are added after it. Every line is returned with its component and type
         /// shown, even while the on-screen log is suspended.
         /// </summary>
-        public IEnumerable<string> LogLineFromArbitraryThread(EngineLogManager.EntryType entryType, EngineLogManager.Component component, string formattedText, DateTime timestamp, TimeSpan? duration, Exception relatedException)
+        public IEnumerable<string> LogLineFromArbitraryThread(EntryLogger.EntryType entryType, EntryLogger.Component component, string formattedText, DateTime timestamp, TimeSpan? duration, Exception relatedException)
         {
             switch (entryType)
             {
-                case EngineLogManager.EntryType.Error:
-                case EngineLogManager.EntryType.Fatal:
+                case EntryLogger.EntryType.Error:
+                case EntryLogger.EntryType.Exception:
                     // Marks the error time so that State reports Error for the next 500 ms.
                     _LastErrorTime = DateTime.Now;
                     break;
@@ -167,11 +166,11 @@ namespace CppLanguageService
                     if (e != relatedException)
                         lines.Add(new LogLine(entryType, component, "Related exception: " + e.Message, relativeTime, duration));
                     else
-                        lines.Add(new LogLine(EngineLogManager.EntryType.Error, component, "Stack trace:", relativeTime, duration));
+                        lines.Add(new LogLine(EntryLogger.EntryType.Error, component, "Stack trace:", relativeTime, duration));
                     if (e.StackTrace != null)
                     {
                         foreach (var line in e.StackTrace.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
-                            lines.Add(new LogLine(EngineLogManager.EntryType.Error, component, "\t" + line, relativeTime, duration));
+                            lines.Add(new LogLine(EntryLogger.EntryType.Error, component, "\t" + line, relativeTime, duration));
                     }
                 }
             }

@@ -40,7 +40,7 @@ namespace CyraTecImpl.CMake
             _ColorableItems[(int)color - 1] = new ColorableItem2(name, name, foreground, background, fullForeColor, fullBackColor, fontFlags, sourceVsColor, null, null);
         }
 
-        public EngineLogger DebugLogger { get; } = Logger.Log2;
+        public ILogger DebugLogger { get; } = Logger.Log2;
 
         public CMakeLanguageService(bool isDarkTheme)
         {

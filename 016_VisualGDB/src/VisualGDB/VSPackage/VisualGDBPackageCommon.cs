@@ -900,7 +900,7 @@ namespace VisualGDB.VSPackage
         public const bool ShowNewProjectCommand = false;
 
         private EditableFileStore _EditMgr;
-        internal EditableFileStore EditableFileManager => _EditMgr ?? (_EditMgr = new EditableFileStore((DocumentSourceBase)DocumentManager, (EngineLogger)Logger.Log3));
+        internal EditableFileStore EditableFileManager => _EditMgr ?? (_EditMgr = new EditableFileStore((DocumentSourceBase)DocumentManager, (ILogger)Logger.Log3));
         #endregion
 
         #region Portable debugger integration
