@@ -10,7 +10,7 @@ using VisualGDB.VSPackage;
 /// Keeps tool windows and debugger commands in step with the debug session: attaches them on start
 /// or state change and detaches them when it ends.
 /// </summary>
-internal class DebugSessionHandler : IDebugSessionHandler
+internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 {
 	/// <summary>
 	/// Static, so it is shared by every handler; cleared when the IDE returns to design mode.
@@ -33,7 +33,11 @@ internal class DebugSessionHandler : IDebugSessionHandler
 		private set;
 	}
 
-	public void ShowProfilingReport(ProjectReportFileInfo report, bool openInEditor)
+	/// <summary>
+	/// The IDE's report viewer (ProjectWizardComponent.ReportViewer): a report that a profiling
+	/// session wrote is listed in the reports window, and opened in the editor when asked.
+	/// </summary>
+	public void OpenReport(ProjectReportFileInfo report, bool openInEditor)
 	{
 		if (File.Exists(report.FullPath))
 		{

@@ -31,6 +31,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	private List<Action> _deferredActions;
 	private readonly DebugEventHub _eventHub;
 	private readonly string _exceptionDumpDir;
+	private readonly VisualGDB.Backend.TeamSettings.TeamSettingsEngine _teamSettings = new VisualGDB.Backend.TeamSettings.TeamSettingsEngine(true, null);
 
 	public StorageProvider Storage
 	{
@@ -258,6 +259,18 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		return _addIn;
 	}
 
+	/// <summary>
+	/// The team settings that the IDE's Manage Team Settings window edits; one engine for the
+	/// package's lifetime.
+	/// </summary>
+	public VisualGDB.Backend.TeamSettings.TeamSettingsEngine TeamSettings => _teamSettings;
+
+	/// <summary>
+	/// Reports written while the IDE debugs (profiling runs) are shown by the add-in's debug
+	/// session handler; null before the add-in exists.
+	/// </summary>
+	public IProjectReportViewer ReportViewer => GetServices(false)?.ConsoleFocusService?.debugSession;
+
 	public IDebugSessionHandler Platform
 	{
 		get { return GetServices(false)?.ConsoleFocusService?.debugSession; }
@@ -313,6 +326,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		Changed?.Invoke(this, EventArgs.Empty);
 		_addIn?.Dispose();
 		Timers?.Dispose();
+		_teamSettings.Dispose();
 		_connections.Dispose();
 	}
 
