@@ -3,9 +3,9 @@ using VisualGDB.ExternalProjectSubsystems.Embedded;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 using VisualGDB.WPF.Embedded;
 
-public abstract partial class PythonClientBase
+public abstract partial class PythonClientSubsystem
 {
-	public class EspIdfPythonClient : PythonClientBase
+	public class IdfCheckoutSource : PythonClientSubsystem
 	{
 		/// <summary>
 		/// Any SDK type without a case here, including a null type, maps to ESPIDF.
@@ -29,12 +29,12 @@ public abstract partial class PythonClientBase
 			set { AppHost.ActionRunner.Settings.Common.Tools.PythonLocationForESPIDF = value; }
 		}
 
-		public EspIdfPythonClient(IDFCheckoutDatabase.SDKType? type, string version)
+		public IdfCheckoutSource(IDFCheckoutDatabase.SDKType? type, string version)
 			: base(GetClientType(type.GetValueOrDefault(IDFCheckoutDatabase.SDKType.ESPIDF)), version)
 		{
 		}
 
-		public EspIdfPythonClient(IDFCheckoutDatabase.IDFCheckout checkout)
+		public IdfCheckoutSource(IDFCheckoutDatabase.IDFCheckout checkout)
 			: this(checkout?.Type, GetVersionNumber(checkout?.Version))
 		{
 		}
@@ -48,51 +48,10 @@ public abstract partial class PythonClientBase
 			if (version == null)
 				return null;
 
-			string result = StringUtilities.GetAfterLast(version, '/', version);
+			string result = KeyValueSplitter.AfterLast(version, '/', version);
 			if (result.StartsWith("v"))
 				result = result.Substring(1);
 			return result;
-		}
-	}
-
-	public class ManualPythonClient : PythonClientBase
-	{
-		readonly string m_Location;
-		readonly string m_InstallDirectory;
-
-		public ManualPythonClient(string location, string installDirectory) : base(PythonClientType.Manual, null)
-		{
-			m_Location = location;
-			m_InstallDirectory = installDirectory;
-		}
-
-		internal override void ApplyState(SettingsContext context, bool value)
-		{
-			base.ApplyState(context, value);
-		}
-
-		/// <summary>
-		/// This returns null, not false, when python.exe is not found, so the result is either true
-		/// or unknown.
-		/// </summary>
-		public bool? IsInstalled()
-		{
-			if (InstallDirectory != null && File.Exists(Path.Combine(InstallDirectory, "Scripts/python.exe")))
-				return true;
-			return null;
-		}
-
-		public override string Location
-		{
-			get { return m_Location; }
-			// Assignments are ignored, so the location given to the constructor always stays in
-			// effect.
-			set { }
-		}
-
-		public string InstallDirectory
-		{
-			get { return m_InstallDirectory; }
 		}
 	}
 }

@@ -1,0 +1,6 @@
+public enum ConnectionKind : int
+{
+    Default = 0,
+    Custom = 1,
+    Remote = 2,
+}

@@ -1,0 +1,7 @@
+public interface IBreakpointBinding
+{
+    ZalmeZa.Debugging.PortableBreakpointRequest Request { get; }
+    BreakpointLocation Location { get; }
+    IProjectNode[] Conditions { get; }
+    int Id { get; set; }
+}

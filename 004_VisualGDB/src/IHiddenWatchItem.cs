@@ -1,0 +1,4 @@
+public interface IHiddenWatchItem : VisualGDB.Backend.AdvancedAnalysis.IAdvancedWatchItem
+{
+    bool IsHidden { get; }
+}

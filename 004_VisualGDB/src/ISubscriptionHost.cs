@@ -1,0 +1,6 @@
+public interface ISubscriptionHost
+{
+    EditorHost Owner { get; }
+    void Refresh();
+    System.IDisposable Subscribe(object target, bool enable);
+}
