@@ -1,4 +1,4 @@
 public interface ITargetProvider : IOptionSource
 {
-    TargetDescriptor[] Targets { get; }
+    IInstructionNode[] Targets { get; }
 }

@@ -7,4 +7,13 @@ public interface LineElement
 	/// The presenter's data for this element; the view only keeps it for the presenter.
 	/// </summary>
 	IPresenterHolder ExtensionData { get; set; }
+
+	/// <summary>
+	/// The side of a boundary marker (cy): a, the text after it; b, the text before it.
+	/// </summary>
+	public enum a
+	{
+		a,
+		b,
+	}
 }

@@ -531,8 +531,8 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 						// starts at the first column node at or after the start offset and stops
 						// at the first one at or after the end, so non-column tokens in between
 						// are taken along.
-						int num = item.StartEntry?.k.CharOffset ?? 0;
-						int num2 = item.EndEntry?.k.CharOffset ?? int.MaxValue;
+						int num = item.StartEntry?.Coordinates.CharOffset ?? 0;
+						int num2 = item.EndEntry?.Coordinates.CharOffset ?? int.MaxValue;
 						bool flag = false;
 						foreach (TokenMark item2 in item.Line.GetElements())
 						{
@@ -570,12 +570,12 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 				{
 					continue;
 				}
-				int num = item.StartEntry?.k.CharOffset ?? (-1);
+				int num = item.StartEntry?.Coordinates.CharOffset ?? (-1);
 				if (num < 0)
 				{
 					num = 0;
 				}
-				int num2 = item.EndEntry?.k.CharOffset ?? (-1);
+				int num2 = item.EndEntry?.Coordinates.CharOffset ?? (-1);
 				if (num2 < 0)
 				{
 					num2 = int.MaxValue;
@@ -990,7 +990,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 				item.ClearSlot(slot);
 			}
 			owner.trailingLine.ClearSlot(slot);
-			ActionDisposable.e(ref tracked);
+			ActionDisposable.DisposeAll(System.Threading.Interlocked.Exchange(ref tracked, null));
 			// Augmented mode stays on only while another structural set remains.
 			owner.hasStructuralAugmentations = owner.augmentationSets.Any((AugmentationSet set) => set?.isStructural ?? false);
 			if (owner.ActiveSelection == statusSink)
@@ -1226,13 +1226,13 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 	{
 		private LineModel owner;
 
-		private ColorCollection<TEnum> source;
+		private IHighlighter<TEnum> source;
 
 		private System.Collections.Generic.IEqualityComparer<TEnum> comparer = System.Collections.Generic.EqualityComparer<TEnum>.Default;
 
 		public int Generation => source.Generation;
 
-		public EnumHighlightProvider(LineModel a, ColorCollection<TEnum> b)
+		public EnumHighlightProvider(LineModel a, IHighlighter<TEnum> b)
 		{
 			owner = a;
 			source = b;
@@ -1760,18 +1760,18 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 	}
 
 	/// <summary>
-	/// Orders by c_2 coordinates first, then by b_2.
+	/// Orders by the start anchors first, then by the end anchors.
 	/// </summary>
 	public static int CompareRanges(TrackableBase a, TrackableBase b)
 	{
-		SourceCoordinates start = a.c_2.k;
-		int result = start.CompareTo(b.c_2.k);
+		SourceCoordinates start = a.StartAnchor.Coordinates;
+		int result = start.CompareTo(b.StartAnchor.Coordinates);
 		if (result != 0)
 		{
 			return result;
 		}
-		start = a.b_2.k;
-		return start.CompareTo(b.b_2.k);
+		start = a.EndAnchor.Coordinates;
+		return start.CompareTo(b.EndAnchor.Coordinates);
 	}
 
 	public void SetForced(bool a)
@@ -1827,16 +1827,16 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 				AnnotationEntry pendingStart = null;
 				foreach (AnnotationEntry entry in (line as EditorLine)?.GetTokens() ?? new AnnotationEntry[0])
 				{
-					if (entry.d_2 is ICollapsibleRegion region)
+					if (entry.Value is ICollapsibleRegion region)
 					{
-						if (region.a_2)
+						if (region.IsCollapsed)
 						{
 							// A region opens a block only when no region is already open in it. A
 							// region with no end line, or one ending on this same line, folds
 							// nothing.
-							if (entry.i_2 == ItemKind.Primary && block?.Target == null)
+							if (entry.EventType == ItemKind.Primary && block?.Target == null)
 							{
-								EditorLine endLine = ((TrackableBase)region).b_2?.e_2;
+								EditorLine endLine = ((TrackableBase)region).EndAnchor?.Line;
 								if (endLine == null || endLine == line)
 								{
 									continue;
@@ -1848,21 +1848,21 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 								block.Target = region;
 								// Keeps this line's text from the previous cut point up to where
 								// the region starts.
-								block.AddChild(line, pendingStart, ((TrackableBase)region).c_2);
+								block.AddChild(line, pendingStart, ((TrackableBase)region).StartAnchor);
 								pendingStart = null;
-								block.AddElement(region.b_2, null);
+								block.AddElement(region.Placeholder, null);
 								continue;
 							}
 							// This is the closing entry of the open region, so the text after it
 							// on this line is kept from pendingStart onward.
-							if (entry.i_2 == ItemKind.Secondary && ReferenceEquals(entry.d_2, block?.Target))
+							if (entry.EventType == ItemKind.Secondary && ReferenceEquals(entry.Value, block?.Target))
 							{
 								block.Target = null;
-								pendingStart = ((TrackableBase)region).b_2;
+								pendingStart = ((TrackableBase)region).EndAnchor;
 							}
 						}
 					}
-					else if (entry.d_2 is il5 inlay && block?.Target == null)
+					else if (entry.Value is il5 inlay && block?.Target == null)
 					{
 						if (block == null)
 						{
@@ -1952,7 +1952,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		}
 		foreach (ICollapsibleRegion region in GetEnclosingRegions(a).EnsureNotNull())
 		{
-			region.e_2(false, new NullSink());
+			region.SetIsCollapsedWithNotification(false, new NullSink());
 		}
 	}
 
@@ -1983,26 +1983,26 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		System.Collections.Generic.List<ICollapsibleRegion> result = new System.Collections.Generic.List<ICollapsibleRegion>();
 		foreach (CollectionItem line in lines)
 		{
-			System.Collections.Generic.IEnumerable<AnnotationEntry> entries = (line as EditorLine)?.GetTokens()?.Where((AnnotationEntry entry) => entry.d_2 is ICollapsibleRegion);
+			System.Collections.Generic.IEnumerable<AnnotationEntry> entries = (line as EditorLine)?.GetTokens()?.Where((AnnotationEntry entry) => entry.Value is ICollapsibleRegion);
 			bool isTargetLine = line.LineNumber == a.Line;
 			if (entries != null)
 			{
 				foreach (AnnotationEntry entry in entries)
 				{
-					ICollapsibleRegion region = entry.d_2 as ICollapsibleRegion;
-					if (region == null || !region.a_2)
+					ICollapsibleRegion region = entry.Value as ICollapsibleRegion;
+					if (region == null || !region.IsCollapsed)
 					{
 						continue;
 					}
-					if (isTargetLine && entry.k.CharOffset >= a.CharOffset)
+					if (isTargetLine && entry.Coordinates.CharOffset >= a.CharOffset)
 					{
 						return result;
 					}
-					if (entry.i_2 == ItemKind.Primary)
+					if (entry.EventType == ItemKind.Primary)
 					{
 						result.Add(region);
 					}
-					else if (entry.i_2 == ItemKind.Secondary)
+					else if (entry.EventType == ItemKind.Secondary)
 					{
 						if (result.LastOrDefault() == region)
 						{
@@ -2050,7 +2050,7 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 		(a as AugmentationSet ?? throw new Exception("Unsupported augmentation set")).Finish();
 	}
 
-	public LogicalModel<TEnum> CreateHighlightProvider<TEnum>(ColorCollection<TEnum> a) where TEnum : struct, Enum
+	public LogicalModel<TEnum> CreateColorMap<TEnum>(IHighlighter<TEnum> a) where TEnum : struct, Enum
 	{
 		if (a == null)
 		{

@@ -1,0 +1,117 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using ZalmeZa.Editor.Coordinates;
+
+/// <summary>
+/// The lines of a document as an editor view shows them, with the anchors kept in its text
+/// (u1). A detached copy (t1) keeps lines of its own, so an augmentation set can put the view's
+/// lines into it (k1) while the view shows others.
+/// </summary>
+public class DocumentRenderer : j1
+{
+	/// <summary>
+	/// How many line elements were made for this document.
+	/// </summary>
+	internal int n1;
+
+	readonly LineList _Lines = new LineList();
+	readonly List<AnnotationEntry> _Annotations = new List<AnnotationEntry>();
+
+	internal bu4 Lines => _Lines;
+
+	internal LineModel.CollectionItem GetLine(int index)
+	{
+		if (index >= 0 && index < _Lines.Count)
+			return _Lines[index];
+		return null;
+	}
+
+	/// <summary>
+	/// Adds an anchor at the position for the owner; kind tells a range's start (Primary) from its
+	/// end (Secondary).
+	/// </summary>
+	public AnnotationEntry u1(SourceCoordinates position, ItemKind kind, ITrackedObject owner)
+	{
+		AnnotationEntry entry = new AnnotationEntry(this, position, kind, owner);
+		_Annotations.Add(entry);
+		return entry;
+	}
+
+	/// <summary>
+	/// The anchors on one line, in the order of their place in it.
+	/// </summary>
+	internal IEnumerable<AnnotationEntry> GetAnnotations(int line)
+	{
+		return _Annotations.Where(a => a.Coordinates.Line == line).OrderBy(a => a.Coordinates.CharOffset).ToArray();
+	}
+
+	internal void RemoveAnnotation(AnnotationEntry entry)
+	{
+		_Annotations.Remove(entry);
+	}
+
+	/// <summary>
+	/// A copy with the same lines, detached from this document: replacing its lines leaves this
+	/// document as it is.
+	/// </summary>
+	public DocumentRenderer t1()
+	{
+		DocumentRenderer copy = new DocumentRenderer();
+		copy._Lines.AddRange(_Lines);
+		return copy;
+	}
+
+	/// <summary>
+	/// Puts the line at the index (one past the last line appends it) and tells the views.
+	/// </summary>
+	internal void k1(int index, LineModel.CollectionItem line)
+	{
+		if (index < 0 || index > _Lines.Count)
+			throw new IndexOutOfRangeException($"Invalid line index {index} out of {_Lines.Count}");
+		if (index == _Lines.Count)
+		{
+			_Lines.Insert(index, new LineModel.CollectionItem[0], new[] { line });
+			return;
+		}
+		_Lines.Insert(index, new[] { _Lines[index] }, new[] { line });
+	}
+
+	sealed class LineList : bu4
+	{
+		readonly List<LineModel.CollectionItem> _Items = new List<LineModel.CollectionItem>();
+
+		public event EventHandler<qz4> m;
+
+		public event EventHandler<qw4> h;
+
+		public int Count => _Items.Count;
+
+		public LineModel.CollectionItem this[int index] => _Items[index];
+
+		public void AddRange(IEnumerable<LineModel.CollectionItem> lines)
+		{
+			_Items.AddRange(lines);
+			m?.Invoke(this, new qz4(null, true));
+		}
+
+		/// <summary>
+		/// Replaces the old lines, which start at the index, by the new ones; the lines after
+		/// them are numbered again.
+		/// </summary>
+		public void Insert(int index, LineModel.CollectionItem[] oldLines, LineModel.CollectionItem[] newLines)
+		{
+			_Items.RemoveRange(index, oldLines.Length);
+			_Items.InsertRange(index, newLines);
+			for (int i = index; i < _Items.Count; i++)
+				_Items[i].LineNumber = i;
+			SourceRange replaced = new SourceRange(new SourceCoordinates(index, 0), new SourceCoordinates(index + oldLines.Length, 0));
+			h?.Invoke(this, new qw4(oldLines, newLines, new qw4.Edit(replaced, new SourceCoordinates(index + newLines.Length, 0)), true, false));
+		}
+
+		public IEnumerator<LineModel.CollectionItem> GetEnumerator() => _Items.GetEnumerator();
+
+		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+
+/// <summary>
+/// The lines of a document as its view reads them, with their change notifications: m, lines
+/// changed in place; h, lines were replaced by others.
+/// </summary>
+internal interface bu4 : IItemCollection
+{
+	event EventHandler<qz4> m;
+
+	event EventHandler<qw4> h;
+}

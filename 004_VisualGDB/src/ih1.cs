@@ -1,0 +1,12 @@
+using System;
+
+/// <summary>
+/// An editor view that augmentation sets can change: they attach elements to its lines, insert
+/// lines and fold text; Changed is raised whenever what it shows changes.
+/// </summary>
+public interface ih1
+{
+	event EventHandler<s5> Changed;
+
+	PromptDocumentHandle CreateAugmentation(DocumentRenderer renderer);
+}

@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+/// <summary>
+/// What a document anchor shows inline in place of the text after it (up to the next anchor): its
+/// elements, drawn once their style is ready.
+/// </summary>
+public interface il5 : ITrackedObject
+{
+	IEnumerable<TokenMark> h();
+
+	IReadinessState j { get; }
+}

@@ -1,0 +1,9 @@
+using ZalmeZa.Editor.Coordinates;
+
+/// <summary>
+/// An element of a line that maps an offset inside it to its place in the document.
+/// </summary>
+public interface lt2
+{
+	SourceCoordinates ToSourceCoordinates(int offset);
+}

@@ -1,0 +1,11 @@
+/// <summary>
+/// A run of elements of a line, from Start to End, that share one style.
+/// </summary>
+public interface tf4
+{
+	IReadinessState Style { get; }
+
+	TokenMark Start { get; }
+
+	TokenMark End { get; }
+}
