@@ -36,7 +36,7 @@ using CppProjectEngine.Annotations;
 using Dravidor.GUI.WPF;
 using VisualTTY.DeviceTerminal;
 
-internal partial class DebugIntegration : DebugSessionBase, IDisposable
+internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, IDisposable
 {
 	readonly AddIn addIn;
 	readonly VisualGDBPackageCommon package;
@@ -298,6 +298,31 @@ internal partial class DebugIntegration : DebugSessionBase, IDisposable
 		if (prj == null)
 			return null;
 		return addIn.WrapProject(prj, true);
+	}
+
+	public IProjectInfo FindAssociatedVisualGDBProject(string projectPath)
+	{
+		return GetProjectOrNull(projectPath);
+	}
+
+	/// <summary>
+	/// An empty reload scope saves the project and, when disposed, loads it again from its file.
+	/// </summary>
+	public void ReloadProject(string projectPath)
+	{
+		var prj = ProjectLocator.FindProjectByFullPath(addIn.Dte2, projectPath);
+		if (prj == null)
+			throw new Exception("No project in the solution corresponds to " + projectPath);
+		using (new AddIn.EnvProjectWrapper(addIn, prj).CreateReloadScope())
+		{
+		}
+	}
+
+	public void ViewOrOpenDocument(string path, int line, int column, ReparseRequestKind reparse)
+	{
+		OpenDocument(path, line, column, OpenDocumentFlags.None);
+		if (reparse == ReparseRequestKind.Full)
+			ResetLanguageService();
 	}
 
 	public IProjectInfo GetRequiredProject(string name)

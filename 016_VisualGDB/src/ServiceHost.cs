@@ -327,6 +327,11 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 
 	public SettingsStores Stores => _stores ?? (_stores = new SettingsStores(_connections.SshSettingsStore));
 
+	/// <summary>
+	/// The solution is reached through the add-in's IDE integration; null until the add-in is created.
+	/// </summary>
+	public ISolutionManager SolutionManager => _addIn?.ConsoleFocusService;
+
 	public void Log(string msg)
 	{
 		Diagnostics2.Log.Info(msg);

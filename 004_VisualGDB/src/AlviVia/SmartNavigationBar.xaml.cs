@@ -497,7 +497,7 @@ namespace AlviVia
 		{
 			try
 			{
-				var prj = DialogService.DriverRegistry.SolutionManager.FindAssociatedVisualGDBProject(_FullProjectPath);
+				var prj = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(_FullProjectPath);
 				if (prj == null)
 					throw new Exception("Could not find " + _FullProjectPath);
 				string pchName, tmp;
@@ -505,17 +505,17 @@ namespace AlviVia
 				// replaced with "CodeSensePCH.h". The header is created next to the project file
 				// only if it is absent, so existing content is kept. The project reload happens
 				// after the settings are disposed.
-				using (var settings = prj.OpenExtraSettings(true))
+				using (var settings = prj.OpenSettings(true))
 				{
-					pchName = settings.Settings.CodeSense.ExtraSettings.IntelliSenseOnlyPCH;
+					pchName = settings.ProjectSettings.CodeSense.ExtraSettings.IntelliSenseOnlyPCH;
 					if (pchName.IsNullOrEmpty())
-						settings.Settings.CodeSense.ExtraSettings.IntelliSenseOnlyPCH = pchName = "CodeSensePCH.h";
+						settings.ProjectSettings.CodeSense.ExtraSettings.IntelliSenseOnlyPCH = pchName = "CodeSensePCH.h";
 					tmp = Path.Combine(Path.GetDirectoryName(_FullProjectPath), pchName);
 					if (!File.Exists(tmp))
 						File.WriteAllText(tmp, "#pragma once\r\n//This file will be automatically precompiled and used by Clang IntelliSense\r\n//as if every source file in your project started with '#include <" + pchName + ">'\r\n//TODO: include commonly used headers here to improve IntelliSense performance\r\n");
 				}
-				DialogService.DriverRegistry.SolutionManager.ReloadProject(_FullProjectPath);
-				DialogService.DriverRegistry.SolutionManager.ViewOrOpenDocument(tmp, -1, -1, ReparseRequestKind.Full);
+				AppHost.ActionRunner.SolutionManager.ReloadProject(_FullProjectPath);
+				AppHost.ActionRunner.SolutionManager.ViewOrOpenDocument(tmp, -1, -1, ReparseRequestKind.Full);
 			}
 			catch (Exception ex)
 			{
@@ -527,15 +527,15 @@ namespace AlviVia
 		{
 			try
 			{
-				var prj = DialogService.DriverRegistry.SolutionManager.FindAssociatedVisualGDBProject(_FullProjectPath);
+				var prj = AppHost.ActionRunner.SolutionManager.FindAssociatedVisualGDBProject(_FullProjectPath);
 				if (prj == null)
 					throw new Exception("Could not find " + _FullProjectPath);
 
 				// The flag is written inside the using block, so it is saved before the project is
 				// reloaded.
-				using (var settings = prj.OpenExtraSettings(true))
-					settings.Settings.CodeSense.ExtraSettings.SupportLightweightReferenceAnalysis = true;
-				DialogService.DriverRegistry.SolutionManager.ReloadProject(_FullProjectPath);
+				using (var settings = prj.OpenSettings(true))
+					settings.ProjectSettings.CodeSense.ExtraSettings.SupportLightweightReferenceAnalysis = true;
+				AppHost.ActionRunner.SolutionManager.ReloadProject(_FullProjectPath);
 				Dialogs2.ShowInformation("Lightweight reference analysis mode is now enabled for " + Path.GetFileNameWithoutExtension(_FullProjectPath) + ". You can turn it back off via VisualGDB Project Properties -> IntelliSense Settings", new object[0]);
 			}
 			catch (Exception ex)
@@ -551,7 +551,7 @@ namespace AlviVia
 				// A missing style file is reported through the logger rather than opened.
 				if(!File.Exists(_ClangFormatFile))
 					throw new IOException(_ClangFormatFile + " does not exist. Reformat the current document to automatically generate the default style.");
-				DialogService.DriverRegistry.SolutionManager.ViewOrOpenDocument(_ClangFormatFile, -1, -1, ReparseRequestKind.None);
+				AppHost.ActionRunner.SolutionManager.ViewOrOpenDocument(_ClangFormatFile, -1, -1, ReparseRequestKind.None);
 					
 			}
 			catch (Exception ex)

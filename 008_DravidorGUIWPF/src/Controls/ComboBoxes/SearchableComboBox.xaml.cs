@@ -168,6 +168,12 @@ namespace Dravidor.GUI.WPF.Controls.ComboBoxes
 			set { cbItems.ItemTemplateSelector = value; }
 		}
 
+		public string DisplayMemberPath
+		{
+			get { return cbItems.DisplayMemberPath; }
+			set { cbItems.DisplayMemberPath = value; }
+		}
+
 		public object SelectedItem
 		{
 			get { return GetValue(SelectedItemProperty); }

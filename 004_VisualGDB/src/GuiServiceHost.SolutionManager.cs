@@ -1,0 +1,4 @@
+public partial class GuiServiceHost
+{
+    public ISolutionManager SolutionManager => null;
+}
