@@ -10,7 +10,7 @@ public struct DocumentSnapshot
 	public readonly DocumentPath DocumentPath;
 	public readonly string Text;
 	public readonly SourceCoordinates Coordinates;
-	public readonly LineToken Scope;
+	public readonly SyntaxSessions.ScanToken Scope;
 	public readonly string Label;
 	public readonly int Offset;
 	public readonly IBackendInfo Provider;
@@ -19,7 +19,7 @@ public struct DocumentSnapshot
 	/// Parameter order differs from field order: offset comes before scope and label.
 	/// </summary>
 	public DocumentSnapshot(DocumentPath path, string text, SourceCoordinates coordinates,
-		int offset, LineToken scope, string label, IBackendInfo provider)
+		int offset, SyntaxSessions.ScanToken scope, string label, IBackendInfo provider)
 	{
 		DocumentPath = path; Text = text; Coordinates = coordinates; Offset = offset; Scope = scope; Label = label;
 		Provider = provider;
