@@ -22,6 +22,11 @@ public static partial class AppHost
 	public static string LastPath { get; set; }
 
 	/// <summary>
+	/// The serial port speeds that the device terminals' baud rate lists offer.
+	/// </summary>
+	public static int[] SuggestedBaudRates { get; } = { 9600, 19200, 38400, 57600, 74880, 115200 };
+
+	/// <summary>
 	/// The folder of the program's own assemblies, ending with a separator.
 	/// </summary>
 	public static string InstallDirectory

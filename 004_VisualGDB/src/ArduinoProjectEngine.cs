@@ -16,6 +16,7 @@ using BSPEngine;
 using Microsoft.Win32;
 using ZalmeZa.Commands;
 using ZalmeZa.Terminal.LowLevel;
+using VisualTTY.DeviceTerminal;
 using VisualGDB;
 using VisualGDB.Backend.AdvancedProjectHelpers;
 using VisualGDB.Backend.Arduino;

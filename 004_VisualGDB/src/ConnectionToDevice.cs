@@ -53,9 +53,9 @@ class TcpTerminalConnection : ISerialSession, IDisposable {
 	/// </summary>
 	private string _HostName => _expander?.ExpandVariables(_settings.Host) ?? _settings.Host;
 
-	public string ConnectionMessage => string.Concat("Connecting to ", _HostName, ":", _settings.Port.ToString(), "...");
+	public string StatusMessage => string.Concat("Connecting to ", _HostName, ":", _settings.Port.ToString(), "...");
 
-	public void Connect() {
+	public void Open() {
 		_Socket.Connect(_HostName, _settings.Port);
 	}
 	
@@ -70,7 +70,7 @@ class TcpTerminalConnection : ISerialSession, IDisposable {
 	/// <summary>
 	/// primaryPoint is ignored, so both ends are described by the same host:port.
 	/// </summary>
-	public string DescribeEndpoint(bool primaryPoint) {
+	public string GetDisplayName(bool primaryPoint) {
 		return string.Concat(_HostName, ":", _settings.Port.ToString());
 	}
 

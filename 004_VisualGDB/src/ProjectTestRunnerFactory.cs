@@ -84,7 +84,7 @@ class ProjectTestRunnerFactory : ISnapshotSource
         var activeTestSet = m_converter ?? throw new Exception("Could not find the debuggable mbed test set");
         var selection = m_platform.TestSelection as VisualGDB.TestEngine.GreenteaTestSelection ?? throw new Exception("Greentea test reporting can only be used with greentea test selector");
 
-        DeviceTerminal connection = new DeviceTerminal(serialPort, new ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings() { BaudRate = baudRate });
+        DeviceTerminal connection = new DeviceTerminal(serialPort, new VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings() { BaudRate = baudRate });
 
         MbedUnitTestSettings unittestSettings = (((ProjectContext4)m_segment).Configuration.Project as MbedProjectSubsystemSettings)?.TestSettings;
         string resetCommand = (m_segment.TargetInfo as MbedSettingsBase)?.ResetCommand;

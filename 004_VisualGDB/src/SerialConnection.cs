@@ -5,13 +5,15 @@ using System.Text;
 
 public partial class SerialConnection : IConnectionTarget, ISerialSession, IDisposable
 {
-    readonly ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings m_SerialProperties;
+    readonly VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings m_SerialProperties;
 
     readonly string m_Port;
 
+    DeviceTerminal m_FT2232PortStream;
+
     public string Name { get { return m_Port; } }
 
-    public SerialConnection(string port, ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings settings)
+    public SerialConnection(string port, VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings settings)
     {
         m_Port = port;
         m_SerialProperties = settings;
@@ -129,10 +131,8 @@ public partial class SerialConnection : IConnectionTarget, ISerialSession, IDisp
             }
     }
 
-    public static ProfileStore.ResetProfile[] LoadProfiles()
+    public static BSPEngine.COMPortInfo[] LoadProfiles()
     {
-        // The store is disposed on return, so ToArray reads all profiles first.
-        using (ProfileStore store = new ProfileStore(ProfileStore.DefaultLocation))
-            return store.EnumerateProfiles().ToArray();
+        return ZalmeZa.Terminal.LowLevel.LowLevelSerialPortScanner.EnumerateSerialPortsNative();
     }
 }

@@ -49,4 +49,10 @@ public interface SettingsFileFilter
 	/// is set).
 	/// </summary>
 	void ShowXsctSession(XsctSession session, bool activate);
+
+	/// <summary>
+	/// The open project that keeps its settings in the given file (a project file of its own, not
+	/// a .vgdbsettings file), to reload them after they were changed there; null when none does.
+	/// </summary>
+	ISettingsConnection TryGetConnection(string settingsFile);
 }

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using ZalmeZa.Terminal.LowLevel;
+using VisualTTY.DeviceTerminal;
 
 public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsProvider, IEndpointSelector, INotifyPropertyChanged
 {
@@ -24,5 +25,7 @@ public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsPro
         /// A new connection content object is created each time this property is read.
         /// </summary>
         public override IEndpointContent Content => TerminalConnectionFactory.Create(_tcp, endpointHost);
+
+        public override bool IsSameEndpoint(ITerminalEndpoint ep) => ep is TcpEndpoint rhs && string.Equals(rhs._tcp.Host, _tcp.Host, System.StringComparison.OrdinalIgnoreCase) && rhs._tcp.Port == _tcp.Port;
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZalmeZa.Terminal.LowLevel;
+using VisualTTY.DeviceTerminal;
 using System.ComponentModel;
 using Dravidor.GUI.Portable.Tools;
 using BSPEngine;
@@ -55,7 +56,7 @@ public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsPro
             advancedSerialSettings = serial.AdvancedSettings;
 
             // The returned port object is not used here.
-            endpointHost?.GetSerialPort(serial.ComPortName);
+            endpointHost?.ExpandVariables(serial.ComPortName);
             var serialEP = new SerialEndpoint(host, serial.ComPortName, advancedSerialSettings);
             
             // The configured port is added even if it is not currently present, so the saved
@@ -327,7 +328,7 @@ public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsPro
             owner.settingsChanged?.Invoke(owner, EventArgs.Empty);
         }
 
-        public int[] SuggestedBaudRates => AppHost.SuggestedSerialPortSpeeds;
+        public int[] SuggestedBaudRates => AppHost.SuggestedBaudRates;
 
         public void CommitBaudRate()
         {
@@ -550,7 +551,7 @@ public partial class TerminalEndpointList : ObservableBase, ITerminalSettingsPro
 
             if (info.InstanceID != null)
             {
-                var serial = UsbDeviceLocator.ParseSerialNumber(info.InstanceID);
+                var serial = UsbInstanceId.GetSerialNumber(info.InstanceID);
                 if (!string.IsNullOrEmpty(serial))
                     Detail2 = "USB S/N: " + serial;
             }

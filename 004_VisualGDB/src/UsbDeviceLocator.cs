@@ -125,16 +125,16 @@ class UsbDeviceLocator
 					// listed.
 					try
 					{
-						var serialNumber = ParseSerialNumber(serialPort.c);
+						var serialNumber = ParseSerialNumber(serialPort.InstanceID);
 
 						foreach (var devInterface in _cdcInterfaces)
 						{
 							instance = new KnownInterfaceInstance
 							{
-								Device = new USBDeviceReference(serialPort.b, null, serialPort.c) { SerialNumber = serialNumber },
+								Device = new USBDeviceReference(serialPort.Description, null, serialPort.InstanceID) { SerialNumber = serialNumber },
 								Interface = devInterface.Interface,
 								Context = devInterface.Context,
-								COMPortNumber = ParseSerialName(serialPort.a),
+								COMPortNumber = ParseSerialName(serialPort.Port),
 							};
 							result.Add(new DiscoveredInstance(instance));
 							// Likewise, each port is paired only with the first CDC binding unless
@@ -224,7 +224,7 @@ class UsbDeviceLocator
 		{
 			try
 			{
-				var sn = ParseSerialNumber(serialPort.c);
+				var sn = ParseSerialNumber(serialPort.InstanceID);
 				if(sn != null)
 					result.Add(sn);
 			}
@@ -237,7 +237,7 @@ class UsbDeviceLocator
 
 	public static string ParseSerialNumber(string portInstance)
 	{
-		return ProfileStore.h(portInstance, out var _);
+		return ZalmeZa.Terminal.LowLevel.UsbInstanceId.GetSerialNumber(portInstance);
 	}
 
 	class DiscoveredInstance

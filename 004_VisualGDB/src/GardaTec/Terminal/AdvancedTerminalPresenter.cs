@@ -5,6 +5,7 @@ using Dravidor.GUI.Portable.Converters;
 using Dravidor.GUI.Portable.Theming;
 using ZalmeZa.Editor;
 using ZalmeZa.Terminal.LowLevel;
+using VisualTTY.DeviceTerminal;
 using System;
 using System.Windows;
 using System.Windows.Controls;
