@@ -27,21 +27,33 @@ public class DeviceTerminal : Stream
 		_Port.Open();
 	}
 
+	public bool DtrEnable
+	{
+		get => _Port.DtrEnable;
+		set => _Port.DtrEnable = value;
+	}
+
+	public bool RtsEnable
+	{
+		get => _Port.RtsEnable;
+		set => _Port.RtsEnable = value;
+	}
+
 	public void SetDTRRTS(PinControl control)
 	{
 		switch (control)
 		{
 			case PinControl.SetDTR:
-				_Port.DtrEnable = true;
+				DtrEnable = true;
 				break;
 			case PinControl.ClearDTR:
-				_Port.DtrEnable = false;
+				DtrEnable = false;
 				break;
 			case PinControl.SetRTS:
-				_Port.RtsEnable = true;
+				RtsEnable = true;
 				break;
 			case PinControl.ClearRTS:
-				_Port.RtsEnable = false;
+				RtsEnable = false;
 				break;
 		}
 	}

@@ -210,7 +210,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 					// Snapshot the settings as serialized text before the popup binds to the live
 					// object; edits in the popup change that object directly, so this string is
 					// the only record of the values before editing.
-					_OriginalCOMPortSettings = ObjectCloner.Serialize(_BaseController.COMPortSettings ?? new AdvancedSerialPortSettings());
+					_OriginalCOMPortSettings = XmlTools.SaveObjectToString(_BaseController.COMPortSettings ?? new AdvancedSerialPortSettings());
 					COMPortSettings = _BaseController.COMPortSettings;
 					return true;
 				}
@@ -218,7 +218,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				{
 					// Null settings are compared as a default instance, matching how the snapshot
 					// was taken on open, so null on both sides counts as unchanged.
-					if (ObjectCloner.Serialize(COMPortSettings ?? new AdvancedSerialPortSettings()) == _OriginalCOMPortSettings)
+					if (XmlTools.SaveObjectToString(COMPortSettings ?? new AdvancedSerialPortSettings()) == _OriginalCOMPortSettings)
 						return false;
 
 					// Only a changed serialized snapshot triggers a reconnect, so opening and
@@ -434,7 +434,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 					if (_ProjectSettings.SavedFileName.EndsWith(".vgdbsettings", System.StringComparison.InvariantCultureIgnoreCase))
 						_ProjectSettings.SaveOrThrow();
 					else
-						AppHost.Toolchain2.Toolchains.FindToolchainByPath(_ProjectSettings.SavedFileName)?.SaveIfPossible();
+						AppHost.ActionRunner.ActiveSession?.TryGetConnection(_ProjectSettings.SavedFileName)?.ReloadRemoteSettingsNow();
 				}
 			}
 			catch(Exception ex)
