@@ -105,6 +105,22 @@ public class SshChannelTests : IClassFixture<SshServerFixture>
 	}
 
 	[Fact]
+	public void CommandInATerminalRunsToItsEndAndLeavesItsExitStatus()
+	{
+		// As the remote file editor's sudo retry runs its command: to the end, then closed, then
+		// the exit status read.
+		var session = Connect(out Socket socket);
+		using (socket)
+		using (ShellChannel channel = session.OpenChannel("sleep 1; exit 3", "xterm", ChannelOptions.Normal))
+		{
+			using (var scope = new ShellCommandScope(channel, "exit 3"))
+				scope.Run();
+			channel.Close();
+			Assert.Equal(3, channel.Available);
+		}
+	}
+
+	[Fact]
 	public void PolledChannelDeliversItsOutputThenReportsEofAndCloseOnce()
 	{
 		var session = Connect(out Socket socket);

@@ -32,6 +32,11 @@ public partial class FileSystemProvider
 	public int MinimumPtyRequestInterval;
 	public int ExtraPtyRequestDelay;
 
+	/// <summary>
+	/// The address of the host that the session is connected to.
+	/// </summary>
+	public string RemoteAddress => (socket?.RemoteEndPoint as System.Net.IPEndPoint)?.Address.ToString();
+
 	/// <param name="session">The native LIBSSH2_SESSION, connected, signed in and set non-blocking.</param>
 	/// <param name="socket">The socket the session runs on.</param>
 	public FileSystemProvider(IntPtr session, Socket socket)

@@ -183,6 +183,17 @@ public class ShellChannel : DeviceChannel, IChannelReader, IChannelCore
       ++processed;
     }
   }
+  /// <summary>
+  /// Closes the channel and waits until the server has closed it as well; the handle stays, so
+  /// that the exit status of the command (Available) can be read until Dispose frees it.
+  /// </summary>
+  public void Close()
+  {
+    this.IsOpen = false;
+    this._transport.RunBlocking(new FileSystemProvider.LIBSSH2Action<int>(() => Libssh2Native.libssh2_channel_close(this.dct)), -1);
+    this._transport.RunBlocking(new FileSystemProvider.LIBSSH2Action<int>(() => Libssh2Api.Bindings.v1(this.dct)), -1);
+  }
+
   public override void Dispose()
   {
     base.Dispose();
