@@ -325,8 +325,8 @@ public class Tracepoint : SignatureHelp
 
 			if (lineIndex == 0)
 			{
-				if (logger?.IsVerbose ?? false)
-					logger.LogLine("First Line: " + line, Constants.VerboseCategory);
+				if (logger?.IsActive ?? false)
+					logger.Log("First Line: " + line, Constants.VerboseCategory);
 			}
 
 			// The lexer state is carried across lines, so a comment or literal that spans lines is
@@ -377,8 +377,8 @@ public class Tracepoint : SignatureHelp
 			}
 			else if (token.Kind != Lexer2.TokenType.Whitespace && token.Kind != Lexer2.TokenType.Comment)
 			{
-				var tokenStart = new SourceCoordinates(token.Line, token.Token.StartColumn);
-				var tokenEnd = new SourceCoordinates(token.Line, token.Token.StartColumn + token.Text.Length);
+				var tokenStart = new SourceCoordinates(token.Line, token.Token.Start);
+				var tokenEnd = new SourceCoordinates(token.Line, token.Token.Start + token.Text.Length);
 
 				var tokenRange = new SourceRange(tokenStart, tokenEnd);
 				if (!state.IsValid)
