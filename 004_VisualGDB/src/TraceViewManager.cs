@@ -7,6 +7,7 @@ using MeldeTia.Tools;
 using ZalmeZa.Debugging.Tracing;
 using ZalmeZa.FileFormats.TraceFiles;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
 
 partial class TraceViewManager
 {

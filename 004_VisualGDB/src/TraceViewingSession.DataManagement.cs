@@ -10,6 +10,7 @@ using VisualGDB;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Formatting;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
 
 public partial class TraceViewManager : ObservableBase, ITraceDataViewManager, INotifyPropertyChanged, SymbolResolver, TraceSerializationContext
 {
