@@ -1,9 +1,4 @@
-using Dravidor.GUI.Portable.TreeVirtualization;
-using ZalmeZa.BasicCompletionProviders;
-using ZalmeZa.BasicCompletionProviders.ExpressionCompletion;
 using ZalmeZa.Debugging;
-using ZalmeZa.Debugging.ExpressionTree;
-using ZalmeZa.Navigation.NavigationExpressions;
 
 namespace GardaTec.Debugging.ToolWindows
 {

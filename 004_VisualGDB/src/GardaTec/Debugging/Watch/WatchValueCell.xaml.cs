@@ -1,9 +1,7 @@
 #region Using Directives
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.GUI.Portable.Agnostic;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
-using Dravidor.GUI.Portable.Primitives;
 using Dravidor.GUI.Portable.Services;
 using GardaTec.Debugging.Watch.Details;
 using ZalmeZa.Debugging;

@@ -158,6 +158,18 @@ namespace Dravidor.GUI.Portable.Services
 		}
 		#endregion
 
+		/// <summary>
+		/// Fills a menu with one item per element (a node with children becomes a submenu); with
+		/// clearMenu the items it held before go first.
+		/// </summary>
+		public void PopulateContextMenu<T>(System.Windows.Controls.ContextMenu menu, IEnumerable<T> elements, Func<T, ITreeNode2> createItem, bool clearMenu)
+		{
+			if (clearMenu)
+				menu.Items.Clear();
+			foreach (var element in elements)
+				menu.Items.Add(Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations.DynamicContextMenuItem.WrapItem(createItem(element), this));
+		}
+
 		public static void OpenURLOrDirectory(string urlOrDirectory)
 		{
 			Process.Start(new ProcessStartInfo(urlOrDirectory) { UseShellExecute = true });

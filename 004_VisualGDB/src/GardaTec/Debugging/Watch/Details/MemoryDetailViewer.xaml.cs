@@ -1,9 +1,7 @@
 #region Using Directives
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.Basic;
-using Dravidor.GUI.Portable.Primitives;
 using Dravidor.GUI.Portable.Services;
-using Dravidor.GUI.Portable.Services.Command;
 using GardaTec.Debugging.ToolWindows;
 using ZalmeZa.Debugging;
 using System;

@@ -1,8 +1,6 @@
 #region Using Directives
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.GUI.Portable.Agnostic;
 using Dravidor.GUI.Portable.Controls.Basic;
-using Dravidor.GUI.Portable.Primitives;
 using Dravidor.GUI.Portable.Services;
 using ZalmeZa.Debugging;
 using System;

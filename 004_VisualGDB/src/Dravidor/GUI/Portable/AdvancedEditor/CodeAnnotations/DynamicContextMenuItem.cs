@@ -40,6 +40,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations
             }
         }
 
+        public static MenuItem WrapItem(ITreeNode2 item, PortableGUIService service) => new MenuItemAdapter(item, service);
+
         public static System.Windows.Controls.ContextMenu WrapMenu(MenuModel menu, PortableGUIService service)
         {
             var result = new System.Windows.Controls.ContextMenu();
