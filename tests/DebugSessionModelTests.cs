@@ -32,6 +32,7 @@ int main(void)
     pthread_join(thread, 0);
     return result - 49;
 }
+const char *label = ""worker"";
 ";
 
     readonly string dir = Path.Combine(Path.GetTempPath(), "dsmtest-" + Path.GetRandomFileName());
@@ -302,6 +303,35 @@ int main(void)
             Assert.True(stop.SessionEnded.WaitOne(20000), "no session end reported");
             Assert.Same(inner, ((SessionEventArgs.ResponseReceived)stop.Lifecycle.Last()).Response);
             Assert.Empty(stop.Model.InnerSessions);
+        });
+    }
+
+    [Fact]
+    public void WatchValuesAreReadInTheStoppedFrameWhenPresentedWithTheirPreviews()
+    {
+        RunToWorker(WatchFlags.None, stop =>
+        {
+            var watches = new ExpressionCollection(new ExpressionContext(stop.Model, null, null), new[] { "(long)arg * 6", "label", "no_such_name" });
+            DebugExpressionNode[] nodes = watches.Model.Nodes.ToArray();
+            int loaded = 0;
+            nodes[0].ValidValueLoaded += () => loaded++;
+
+            // A value is read when its row is presented, and once only until the next stop.
+            watches.OnNodesPresented(nodes);
+            Assert.Equal("42", nodes[0].ValueText);
+            watches.OnNodesPresented(nodes);
+            Assert.Equal(1, loaded);
+
+            // A string's default preview is its text; a pointer also offers the memory it points to.
+            ExpressionPreviews previews = nodes[1].Previews;
+            var text = Assert.IsAssignableFrom<ZalmeZa.Debugging.IStringExpressionDetail>(previews.DefaultPreview.Detail);
+            Assert.Equal("worker", text.Preview.RawValue);
+            var memory = Assert.IsAssignableFrom<ZalmeZa.Debugging.IMemoryExpressionDetail>(previews.AllPreviews[1].Detail);
+            Assert.NotEqual(0UL, memory.Address);
+
+            // A name that the frame does not know has no value and nothing to preview.
+            Assert.Null(nodes[2].ValueText);
+            Assert.Null(nodes[2].Previews);
         });
     }
 
