@@ -893,12 +893,12 @@ namespace CppLanguageService
 			}
 		}
 
-		public class SymbolOperationHostAdapterImpl : ISymbolOperationHost
+		public class SymbolOperationHostAdapterImpl : IIndexingHost
 		{
-			public IIndexingOperation ActiveIndexingOperation { get; private set; }
+			public IConnectable ActiveIndexingOperation { get; private set; }
 			public event EventHandler ActiveIndexingOperationChanged;
 
-			public void PublishNamedSymbolSet(string name, SymbolReference[] symbols)
+			public void PublishNamedSymbolSet(string name, ISearchResult[] symbols)
 			{
 
 			}

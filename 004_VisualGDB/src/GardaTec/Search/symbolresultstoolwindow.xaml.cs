@@ -349,8 +349,8 @@ namespace GardaTec.Search
 
                 public FilterResult ApplyTypeFilter()
                 {
-                    // Connect keeps the node and Hide removes it, based on its kind's check box.
-                    return FilterResult.Create((_KindFilter?.IsChecked ?? true) ? ProgressPhase.Connect : ProgressPhase.Hide);
+                    // Start keeps the node and Connect removes it, based on its kind's check box.
+                    return FilterResult.Create((_KindFilter?.IsChecked ?? true) ? ProgressPhase.Start : ProgressPhase.Connect);
                 }
             }
 
@@ -363,7 +363,7 @@ namespace GardaTec.Search
             {
                 if (x is QuoteNode qnx && y is QuoteNode qny)
                 {
-                    if (_Preferences.Value.SortMode == ResultSortMode.ReferenceKind)
+                    if (_Preferences.Current.SortMode == ResultSortMode.ReferenceKind)
                     {
                         int compareKind = StringComparer.OrdinalIgnoreCase.Compare(qnx.ReferenceKind, qny.ReferenceKind);
                         if (compareKind != 0)
@@ -477,7 +477,7 @@ namespace GardaTec.Search
 
                 if (x is DocumentGroupingNode dnx && y is DocumentGroupingNode dny)
                 {
-                    if (_Preferences.Value.SortMode == ResultSortMode.Timestamp)
+                    if (_Preferences.Current.SortMode == ResultSortMode.Timestamp)
                         return InvertSortResultIfNeeded(-dnx.Document.LastEdited.CompareTo(dny.Document.LastEdited));
 
                     return InvertSortResultIfNeeded(StringComparer.OrdinalIgnoreCase.Compare(dnx.Document.Path.FullPath, dny.Document.Path.FullPath));
@@ -496,15 +496,15 @@ namespace GardaTec.Search
 
             public bool ShowQuotes
             {
-                get { return _Preferences.Value.ShowQuotesInsteadOfSymbolNames; }
+                get { return _Preferences.Current.ShowQuotesInsteadOfSymbolNames; }
                 set
                 {
-                    _Preferences.Value.ShowQuotesInsteadOfSymbolNames = value;
+                    _Preferences.Current.ShowQuotesInsteadOfSymbolNames = value;
                     _Preferences.Fetch();
                     OnPropertyChanged(nameof(ShowQuotes));
                     // Node names are computed at construction, so every node must be refreshed
                     // after the preference changes.
-                    foreach (var node in Tree.Items)
+                    foreach (var node in Tree.Nodes)
                         node.UpdateTextRecursively();
                 }
             }
@@ -518,7 +518,7 @@ namespace GardaTec.Search
             {
                 // Only the preference is checked here. AlwaysShowQuotes affects HighlightBlocks
                 // but not Name.
-                if (!_Preferences.Value.ShowQuotesInsteadOfSymbolNames)
+                if (!_Preferences.Current.ShowQuotesInsteadOfSymbolNames)
                 {
                     var target = rec.Target;
                     if (target != null)
@@ -576,12 +576,12 @@ namespace GardaTec.Search
                 _PresentedSearch = search;
                 CanExportTree = false;
 
-                Tree.Items.Clear();
+                Tree.Nodes.Clear();
                 FallbackText = null;
                 // Declared before the lambda so the callback can stop its own timer.
                 PortableTimer activationTimer = null;
                 // A fresh context per presentation keeps grouping nodes and the fetched count in
-                // step with the cleared Tree.Items.
+                // step with the cleared Tree.Nodes.
                 _IncrementalContext = new IncrementalNodeAddingContext();
                 ReferenceKinds.Reset();
 
@@ -666,7 +666,7 @@ namespace GardaTec.Search
                 var newRecords = pr.GetAccumulatedReferences(ref _IncrementalContext.FetchedResultCount);
 
                 // Suspended so a large batch of added nodes refreshes the view once.
-                using (Tree.SuspendGuiUpdates(false))
+                using (Tree.SuspendRefresh(false))
                 {
                     foreach (var rec in DataExtensions.EnsureNotNull(newRecords))
                     {
@@ -682,14 +682,14 @@ namespace GardaTec.Search
 
                         var newNode = new QuoteNode(this, rec, kindFilter);
                         if (parent != null)
-                            parent.Children.Add(newNode);
+                            parent.ChildNodes.Add(newNode);
                         else
-                            Tree.Items.Add(newNode);
+                            Tree.Nodes.Add(newNode);
                     }
 
                     // Only top-level nodes are sorted here. Children stay in arrival order until a
                     // column header is clicked.
-                    Tree.Items.Sort(CompareTopLevelNodes);
+                    Tree.Nodes.Sort(CompareTopLevelNodes);
                 }
 
                 _SymbolSetName = pr.Name;
@@ -698,7 +698,7 @@ namespace GardaTec.Search
                 // status and an empty tree.
                 if (OverlayStatus != null)
                     FallbackText = null;
-                else if (Tree.Items.Count == 0)
+                else if (Tree.Nodes.Count == 0)
                     FallbackText = pr.Name + ": no results.";
 
                 // Export stays disabled from PresentOperation until results have been applied.
@@ -709,7 +709,7 @@ namespace GardaTec.Search
                 // matches, the GoToBestResult preference plus OpenSingleReferenceOnFinish opens
                 // the first in tree order. No matches still requests activation, so the fallback
                 // text gets shown.
-                QuoteNode[] nodes = isFinal ? TreeNodeExtensions.HighlightableDescendants<SymbolRelatedNodeBase, CacheScope>(Tree.Items).OfType<QuoteNode>().ToArray() : null;
+                QuoteNode[] nodes = isFinal ? TreeNodeExtensions.HighlightableDescendants<SymbolRelatedNodeBase, CacheScope>(Tree.Nodes).OfType<QuoteNode>().ToArray() : null;
                 if (nodes != null && nodes.Length > 0)
                 {
                     bool singleResult = nodes.Length == 1;
@@ -717,7 +717,7 @@ namespace GardaTec.Search
                         RequestActivation?.Invoke(this, EventArgs.Empty);
                     if (singleResult && (pr.SortFlags & (ResultCategory.VisualOutputRequired | ResultCategory.OpenSingleReferenceOnFinish)) != 0)
                         nodes[0].GoTo(_IDE);
-                    else if (_Preferences.Value.GoToBestResult && (pr.SortFlags & ResultCategory.OpenSingleReferenceOnFinish) != 0)
+                    else if (_Preferences.Current.GoToBestResult && (pr.SortFlags & ResultCategory.OpenSingleReferenceOnFinish) != 0)
                         nodes[0].GoTo(_IDE);
                 }
                 else
@@ -754,7 +754,7 @@ namespace GardaTec.Search
                     {
                         node = new DocumentGroupingNode(model, doc);
                         _NodesByFullPath[doc.Path] = node;
-                        model.Tree.Items.Add(node);
+                        model.Tree.Nodes.Add(node);
                     }
                     return node;
                 }
@@ -770,7 +770,7 @@ namespace GardaTec.Search
                         if (_DummySymbol == null)
                         {
                             _DummySymbol = new SymbolGroupingNode(model, new DummySymbolNode());
-                            model.Tree.Items.Add(_DummySymbol);
+                            model.Tree.Nodes.Add(_DummySymbol);
                         }
                         return _DummySymbol;
                     }
@@ -779,7 +779,7 @@ namespace GardaTec.Search
                     {
                         node = new SymbolGroupingNode(model, symbol);
                         _NodesBySymbol[symbol] = node;
-                        model.Tree.Items.Add(node);
+                        model.Tree.Nodes.Add(node);
                     }
                     return node;
                 }
@@ -799,7 +799,7 @@ namespace GardaTec.Search
 
             public void CycleSortMode(string bindingExpression)
             {
-                var currentSortMode = _Preferences.Value.SortMode;
+                var currentSortMode = _Preferences.Current.SortMode;
                 // A null expression means a column without a binding. It toggles between
                 // SymbolName and SymbolType. Unrecognized columns change nothing.
                 if (bindingExpression == null)
@@ -820,19 +820,19 @@ namespace GardaTec.Search
 
                 // Clicking the active sort column again flips the direction; switching to another
                 // mode resets it to ascending.
-                if(_Preferences.Value.SortMode == currentSortMode)
+                if(_Preferences.Current.SortMode == currentSortMode)
                     _InvertSortOrder = !_InvertSortOrder;
                 else
                     _InvertSortOrder = false;
 
-                _Preferences.Value.SortMode = currentSortMode;
+                _Preferences.Current.SortMode = currentSortMode;
                 _Preferences.Fetch();
-                using (Tree.SuspendGuiUpdates(false))
+                using (Tree.SuspendRefresh(false))
                 {
                     // Only top-level nodes and their direct children are re-sorted.
-                    Tree.Items.Sort(CompareTopLevelNodes);
-                    foreach (var v in Tree.Items)
-                        v.Children.Sort(CompareQuoteNodes);
+                    Tree.Nodes.Sort(CompareTopLevelNodes);
+                    foreach (var v in Tree.Nodes)
+                        v.ChildNodes.Sort(CompareQuoteNodes);
                 }
             }
 
@@ -843,7 +843,7 @@ namespace GardaTec.Search
                 if (!_CanExportTree)
                     return;
 
-                var ourSymbols = DataExtensions.ArraySelect(TreeNodeExtensions.HighlightableDescendants<SymbolRelatedNodeBase, CacheScope>(Tree.Items).OfType<QuoteNode>(), n => n.InnerNode);
+                var ourSymbols = DataExtensions.ArraySelect(TreeNodeExtensions.HighlightableDescendants<SymbolRelatedNodeBase, CacheScope>(Tree.Nodes).OfType<QuoteNode>(), n => n.InnerNode);
                 _Host?.PublishNamedSymbolSet(_SymbolSetName, ourSymbols);
             }
         }

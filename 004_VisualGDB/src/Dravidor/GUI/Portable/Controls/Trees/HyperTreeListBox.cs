@@ -20,6 +20,11 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			set { TreeProperty.SetValue(this, value); }
 		}
 
+		/// <summary>
+		/// A column header was clicked (the views sort by that column).
+		/// </summary>
+		public event EventHandler<GridTreeHeaderClickedEventArgs> HeaderClicked;
+
 		protected override void OnPropertyChanged(PortablePropertyChangedEventArgs e)
 		{
 			base.OnPropertyChanged(e);
