@@ -10,7 +10,7 @@ using VisualGDB.VSPackage;
 /// Keeps tool windows and debugger commands in step with the debug session: attaches them on start
 /// or state change and detaches them when it ends.
 /// </summary>
-internal class DebugSessionHandler : IDebugSessionHandler
+internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 {
 	/// <summary>
 	/// Static, so it is shared by every handler; cleared when the IDE returns to design mode.
@@ -33,7 +33,11 @@ internal class DebugSessionHandler : IDebugSessionHandler
 		private set;
 	}
 
-	public void ShowProfilingReport(ProjectReportFileInfo report, bool openInEditor)
+	/// <summary>
+	/// The IDE's report viewer (ProjectWizardComponent.ReportViewer): a report that a profiling
+	/// session wrote is listed in the reports window, and opened in the editor when asked.
+	/// </summary>
+	public void OpenReport(ProjectReportFileInfo report, bool openInEditor)
 	{
 		if (File.Exists(report.FullPath))
 		{
@@ -131,7 +135,6 @@ internal class DebugSessionHandler : IDebugSessionHandler
 				item.DisableWindow();
 		}
 
-		_package.RaisePortableDebugEvent(new StateChangedArgs.FrameChangedArgs(testSession?.CurrentFrame));
 		_addIn.AddVisualWatchCommand.Available = context != null;
 		_addIn.AddLiveVariableCommand.Available = arguments?.Target is LiveMemoryTarget;
 		_addIn.StepOverInterruptsCommand.SessionWrapper = result;
@@ -164,13 +167,6 @@ internal class DebugSessionHandler : IDebugSessionHandler
 	private void OnEnterDesignMode(EnvDTE.dbgEventReason reason)
 	{
 		DebugActive = false;
-		try
-		{
-			_package.RaisePortableDebugEvent(new StateChangedArgs.ClearedArgs(null));
-		}
-		catch
-		{
-		}
 
 		// The console is restored only if it was redirected and the ended session had a terminal.
 		_addIn.OnDebugSessionEnded(_restoreConsole, _consoleRedirected && _hasTerminal);
@@ -211,6 +207,8 @@ internal class DebugSessionHandler : IDebugSessionHandler
 			// context is needed first.
 			testSession.WhenReady(context => AttachCallStack(testSession.Result, context));
 			testSession.Result.AddClosedHandler((sender, e) => OnSessionClosed(testSession.Result));
+			// The debugger model follows the session's stops, resumes and end from here on.
+			_package.PortableDebugger.Attach(testSession.Result.Session);
 		}
 		else
 		{
@@ -222,7 +220,5 @@ internal class DebugSessionHandler : IDebugSessionHandler
 				_addIn.cmakeDebuggerWindow.ActivateWithReason(CMakeDebuggerActivationReason.SessionStarted, control => control.SetSession(cmakeSession));
 			}
 		}
-
-		_package.RaisePortableDebugEvent(new StateChangedArgs.StartedArgs());
 	}
 }
