@@ -2,6 +2,8 @@ using MeldeTia.Text;
 using System;
 using System.Collections.ObjectModel;
 using ZalmeZa.Parsing.SemanticOutline;
+using Dravidor.ObjectSystem.Keyboard;
+using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 
 namespace CppProjectEngine.CodeExplorer
 {
