@@ -24,6 +24,18 @@ public class EmbeddedProjectTreeTests
 
 		public override BrowseSettings ProjectLocation => new BrowseSettings("/proj", "/proj", false);
 
+		public override DeviceInfo ActiveConfiguration => null;
+
+		public override VisualGDB.Backend.Subsystems.Build.CMake.SccInformation SourceControlInfo { get; set; }
+
+		public override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging GetDebuggingInfo() => null;
+
+		public override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing GetPropertyEditingInfo(DeviceInfo requestedConfig = null) => null;
+
+		public override ProjectConfiguration CreateProjectEditor() => null;
+
+		public override string[] GetFilesWithExtension(string extension) => new string[0];
+
 		protected override ProjectBuildBase CreateCodeModelBuilder(DeviceInfo configuration, BuildEnvironment2 environment, BuildRequest request) => null;
 
 		protected override BuildTarget2 CreateCodeModelTarget(ProjectAnalysisResult[] results) => null;

@@ -877,7 +877,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         Reconfigure(ReloadMode.ReloadModeDefault, 0);
     }
 
-    public override IDELevelProjectInfoForPropertyEditing CreatePropertyEditingInfo(DeviceInfo a = null)
+    public override IDELevelProjectInfoForPropertyEditing GetPropertyEditingInfo(DeviceInfo a = null)
     {
         var info = new IDELevelProjectInfoForPropertyEditing();
         FillProjectInfo(info, a as BuildConfigurationBase ?? v3);
@@ -1092,7 +1092,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public void SetConfiguration(DeviceInfo a, bool b)
         => LaunchDebugSession(a, b, false, null);
 
-    public sealed override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging CreateDebugInfo()
+    public sealed override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging GetDebuggingInfo()
     {
         var result = new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging();
         FillDebugInfo(result, ActiveConfigurationInfo, r4);
@@ -1266,9 +1266,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public SortOptions SourceTreeOptions => new SortOptions { Sort = ProjectItemSettings.SortSourcesByName, MergeSingleFolders = ProjectItemSettings.FoldSingleItemPathLevels };
 
-    public override ProjectConfiguration CreateCompileSettings()
+    public override ProjectConfiguration CreateProjectEditor()
     {
-        return new ProjectConfiguration(this.o1, null, CreatePropertyEditingInfo(null), false, null, by1.c);
+        return new ProjectConfiguration(this.o1, null, GetPropertyEditingInfo(null), false, null, by1.c);
     }
 
     public virtual string GetSourceGroupPath(ProjectModel2.ProjectTarget a, string c, bool b)
@@ -1866,7 +1866,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         EditManager.AddIncludeDirectories(target.Target, this.l2, a);
     }
 
-    public override string[] GetExtraFilesMatching(string a)
+    public override string[] GetFilesWithExtension(string a)
     {
         var baseDir = Path.GetDirectoryName(base.b_2);
         return w2.ExtraFiles.EnsureNotNull()

@@ -56,6 +56,38 @@ internal abstract class CMakeProjectModel
 	public abstract BrowseSettings ProjectLocation { get; }
 
 	/// <summary>
+	/// The configuration that the IDE has made active (null until it sets one).
+	/// </summary>
+	public abstract DeviceInfo ActiveConfiguration { get; }
+
+	/// <summary>
+	/// The source-control binding stored with the project; assigning it saves the project file.
+	/// </summary>
+	public abstract VisualGDB.Backend.Subsystems.Build.CMake.SccInformation SourceControlInfo { get; set; }
+
+	/// <summary>
+	/// What the debugger is told about the project in its active configuration (the startup
+	/// target, its arguments and working directory, what is deployed with it).
+	/// </summary>
+	public abstract VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging GetDebuggingInfo();
+
+	/// <summary>
+	/// What the property pages are told about the project in the given configuration (the active
+	/// one when none is given).
+	/// </summary>
+	public abstract VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing GetPropertyEditingInfo(DeviceInfo requestedConfig = null);
+
+	/// <summary>
+	/// The context that the project's property pages edit the settings of the project in.
+	/// </summary>
+	public abstract ProjectConfiguration CreateProjectEditor();
+
+	/// <summary>
+	/// The project's files that end with the extension (its Natvis files, for one), as full paths.
+	/// </summary>
+	public abstract string[] GetFilesWithExtension(string extension);
+
+	/// <summary>
 	/// The contents of a file taken before a build step that may overwrite it; Restore puts them
 	/// back (with the old time stamp, so that make does not see the file as changed). A file that
 	/// did not exist when the snapshot was taken is left as it is.

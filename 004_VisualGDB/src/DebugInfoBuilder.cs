@@ -64,7 +64,7 @@ public class DebugInfoBuilder
 		CMakeProjectModel exposedObject = thisProject.GetExposedObject() as CMakeProjectModel;
 		if (exposedObject != null)
 		{
-			return exposedObject.ReconstructIdeInfo();
+			return exposedObject.GetDebuggingInfo();
 		}
 		BuildInfoProvider bspjson = ConfigurationLocator.Locate<IPathResolver2>(settings.Build, false) as BuildInfoProvider;
 		IDELevelProjectInfoForDebugging ret;
@@ -177,7 +177,7 @@ public class DebugInfoBuilder
 		{
 			return null;
 		}
-		return (project.GetExposedObject() as CMakeProjectModel)?.QueryIDEInfoForDebugging(null);
+		return (project.GetExposedObject() as CMakeProjectModel)?.GetPropertyEditingInfo(null);
 	}
 
 	/// <summary>

@@ -444,7 +444,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 
 			var args = StandaloneProjectConversionWindow.Run(target.y.name);
 
-			var source = project.CreatePropertyEditingInfo(null);
+			var source = project.GetPropertyEditingInfo(null);
 			if (source.CMakeInfo?.Extension is EmbeddedCMakeExtension e)
 				e.BSPReference = new CMakeTargetReference(target ?? throw new Exception("Missing BSP target"));
 			else
