@@ -154,9 +154,9 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// </summary>
     public void AddReferenceToCMakeDirectory(ProjectTarget target)
     {
-        BrowseSettings directory = m_Project.MapPath(target?.Directory ?? m_Project.ActiveSourceDocument.Path);
+        BrowseSettings directory = m_Project.GetBrowseSettings(target?.Directory ?? m_Project.ActiveSourceDocument.Path);
         string selectedFile;
-        if (m_Project.SshConnection != null)
+        if (m_Project.RemoteFileSystem != null)
         {
             using (CommandRunner2 runner = AppHost.ActionRunner.Connections.Connect(m_Project.RemoteHost, ConnectionPurpose.FileBrowsing, null))
             {
@@ -185,17 +185,17 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// </summary>
     protected string AppendSubdirectory(string file, ProjectTarget target)
     {
-        BrowseSettings directory = m_Project.MapPath(target?.Directory ?? m_Project.ActiveSourceDocument.Path);
+        BrowseSettings directory = m_Project.GetBrowseSettings(target?.Directory ?? m_Project.ActiveSourceDocument.Path);
         string relativePath;
         // SSH projects use POSIX-style relative paths; local ones are computed natively and then
         // changed to forward slashes for CMake.
-        if (m_Project.SshConnection != null)
+        if (m_Project.RemoteFileSystem != null)
             relativePath = PathUtil2.MakeRelative(directory.Path, PathUtil2.ParentDirectory(file), true);
         else
             relativePath = NativePath.GetRelativePath2(directory.LocalPath, Path.GetDirectoryName(file), false).Replace('\\', '/');
 
         IQueryBuilder builder = ((CMakeProjectModel)m_Project).QueryBuilder;
-        BrowseSettings listFile = m_Project.MapPath(directory.Path + "/CMakeLists.txt");
+        BrowseSettings listFile = m_Project.GetBrowseSettings(directory.Path + "/CMakeLists.txt");
         ParseContext2 context = ((IDocumentServices)builder).OpenDocument(listFile.GetLocation(), true);
         // CMake needs an explicit binary directory when the source directory lies outside the
         // current tree. A path starting with ".." gets a second argument for that.
@@ -213,7 +213,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     public void AddResourceDirectory(ProjectTarget target)
     {
         string targetID = CMakeTargetItem.GetTargetNameOrEmpty(target);
-        CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings settings = m_Project.TargetSpecificSettings.GetOrDefault(targetID);
+        CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings settings = m_Project.TargetSettings.GetOrDefault(targetID);
         if (settings.ResourceDirectories == null)
             settings.ResourceDirectories = new List<ResourceDirectoryReference>();
 
@@ -224,9 +224,9 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             // TargetID is set, because settings obtained through GetOrDefault may be a new default
             // object without it.
             settings.TargetID = targetID;
-            m_Project.TargetSpecificSettings[targetID] = settings;
-            m_Project.SaveAndRefresh();
-            m_Project.ReloadProject(true);
+            m_Project.TargetSettings[targetID] = settings;
+            m_Project.SaveSettings();
+            m_Project.ScheduleReload(true);
         }
     }
 
@@ -486,7 +486,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             TargetHeaderDiscoveryMode discoveryMode = m_Project.ProjectModeSettings.DefaultHeaderDiscoveryMode;
             // A per-target discovery mode of 0 means it is not set, so the project-wide default
             // applies.
-            if (m_Project.TargetSpecificSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(target), out CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings targetSettings) && targetSettings.HeaderDiscoveryMode != 0)
+            if (m_Project.TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(target), out CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings targetSettings) && targetSettings.HeaderDiscoveryMode != 0)
                 discoveryMode = targetSettings.HeaderDiscoveryMode;
 
             foreach (SourceFileLocation location in locations)
@@ -585,10 +585,10 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         {
             SourceFileLocation newLocation = new SourceFileLocation(fileName, null) { Name = newName };
             NodeResult result = default(NodeResult);
-            result.OldPath = m_Project.MapPath(target.Directory + "/" + fileName);
-            result.NewPath = m_Project.MapPath(target.Directory + "/" + newLocation.ToString());
-            if (m_Project.SshConnection == null)
-                result.FileOperation = m_Project.RenameLocalFile(result.OldPath.LocalPath, result.NewPath.LocalPath);
+            result.OldPath = m_Project.GetBrowseSettings(target.Directory + "/" + fileName);
+            result.NewPath = m_Project.GetBrowseSettings(target.Directory + "/" + newLocation.ToString());
+            if (m_Project.RemoteFileSystem == null)
+                result.Handle = m_Project.RenameLocalFile(result.OldPath.LocalPath, result.NewPath.LocalPath);
 
             // Only the file name inside the token changes. Its directory part is kept as written.
             if (token != null)
@@ -601,10 +601,10 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         }
 
         NodeResult deletion = default(NodeResult);
-        deletion.OldPath = m_Project.MapPath(target.Directory + "/" + fileName);
+        deletion.OldPath = m_Project.GetBrowseSettings(target.Directory + "/" + fileName);
         deletion.NewPath = default(BrowseSettings);
-        if (m_Project.SshConnection == null)
-            deletion.FileOperation = m_Project.DeleteLocalFiles(Priority3.Medium, new string[] { deletion.OldPath.LocalPath });
+        if (m_Project.RemoteFileSystem == null)
+            deletion.Handle = m_Project.DeleteLocalFiles(Priority3.Medium, new string[] { deletion.OldPath.LocalPath });
 
         if (token != null)
         {
@@ -671,7 +671,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         Dictionary<string, FileNode> knownFiles = DataExtensions.ToOverridingDictionary<string, FileNode>(m_Project.ProjectNodes, x => PathUtil2.NormalizePath(x.DisplayName), comparer);
         if (!knownFiles.ContainsKey(listFile.Path))
         {
-            bool exists = m_Project.FileExists(listFile);
+            bool exists = m_Project.SourceFileExists(listFile);
             BrowseSettings parentListFile = default(BrowseSettings);
             BrowseSettings root = m_Project.ActiveSourceDocument;
             // Searches upwards from the parent directory for the closest CMakeLists.txt that is
@@ -781,7 +781,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
                 // Failures on single targets are logged and skipped, so one unreadable target does
                 // not block the removal.
-                foreach (ProjectTarget otherTarget in m_Project.Targets.Select(x => x.Target).Where(x => !ReferenceEquals(x, target)))
+                foreach (ProjectTarget otherTarget in m_Project.TargetNodes.Select(x => x.Target).Where(x => !ReferenceEquals(x, target)))
                 {
                     try
                     {
@@ -915,7 +915,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     public void ManageTargetReferences(ProjectTarget target)
     {
         Dictionary<string, EditableTargetReference> references = new Dictionary<string, EditableTargetReference>();
-        foreach (ProjectTarget otherTarget in m_Project.Targets.Select(x => x.Target))
+        foreach (ProjectTarget otherTarget in m_Project.TargetNodes.Select(x => x.Target))
         {
             if (!ReferenceEquals(otherTarget, target))
                 references[otherTarget.Model.name] = new EditableTargetReference(otherTarget, ReferenceSource.Available, false) { IsEditable = true };
@@ -964,7 +964,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 return;
             }
 
-            m_Project.ReloadProject(false);
+            m_Project.ScheduleReload(false);
         }
     }
 
@@ -1122,7 +1122,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             {
                 if (!string.IsNullOrEmpty(m_Project.ProjectModeSettings.CustomTargetDefinitionDirectory))
                 {
-                    string directory = Path.Combine(Path.GetDirectoryName(((CMakeProjectModel)m_Project).ProjectFilePath), m_Project.MapToGdbSourcePath(m_Project.ProjectModeSettings.CustomTargetDefinitionDirectory));
+                    string directory = Path.Combine(Path.GetDirectoryName(((CMakeProjectModel)m_Project).ProjectFilePath), m_Project.MapLocalPathToRemote(m_Project.ProjectModeSettings.CustomTargetDefinitionDirectory));
                     // A custom definition directory is layered on top of the base definitions, and
                     // only if it exists. Errors are logged and the base set is kept.
                     if (Directory.Exists(directory))
@@ -1457,7 +1457,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// </summary>
     public void ImportFolder(string targetName, string folder)
     {
-        if (m_Project.SshConnection != null)
+        if (m_Project.RemoteFileSystem != null)
             throw new NotImplementedException("Recursive folder importing is not implemented for projects accessed via SSH. Please contact support.");
 
         var importResult = FolderImportWindow.Run(m_Project.RemoteHost, folder, targetName, new FolderImportWindow.CMakeContext { TargetName = targetName, CreateNewTarget = true });
@@ -1469,7 +1469,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         // contents.
         File.WriteAllText(listFile, "");
         IQueryBuilder builder = ((CMakeProjectModel)m_Project).QueryBuilder;
-        BrowseSettings location = m_Project.MapPath(listFile);
+        BrowseSettings location = m_Project.GetBrowseSettings(listFile);
         ParseContext2 context = ((IDocumentServices)builder).OpenDocument(location.GetLocation(), true);
         string[] sources = importResult.Contents.AllFilesRecursively.ArraySelect(x => NativePath.GetRelativePath2(importResult.FinalPath, x, false).Replace('\\', '/'));
         // Each distinct directory of the sources becomes an include directory.
@@ -1531,8 +1531,8 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         if (differentTargets)
             destinationRecord = GetSourcesProperty(ref operation.DestinationTarget, out destinationFiles);
 
-        BrowseSettings sourceDirectory = m_Project.MapPath(operation.SourceTarget.Directory);
-        BrowseSettings destinationDirectory = m_Project.MapPath(operation.DestinationTarget.Directory);
+        BrowseSettings sourceDirectory = m_Project.GetBrowseSettings(operation.SourceTarget.Directory);
+        BrowseSettings destinationDirectory = m_Project.GetBrowseSettings(operation.DestinationTarget.Directory);
         CMakeTargetItem sourceItem = null;
         CMakeTargetItem destinationItem = null;
         foreach (CMakeTargetItem item in m_Project.Targets)

@@ -18,6 +18,7 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Core.CMakeClient;
+using VisualGDB.CMakeClient;
 using VisualGDB.GUI.WPF;
 using VisualGDB.ProjectEngine;
 using VisualGDB.Wizard.Toolchains;
@@ -25,7 +26,7 @@ using VisualGDBProjectHelpers;
 using IHighLevelHeaderDiscoveryTip = CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip;
 using ExistingFileReattachingMode = CppProjectEngine.Interfaces.ExistingFileReattachingMode;
 
-internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, cy2, ut, z9, ls2<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu
+internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, cy2, ut, z9, ITargetMatcher<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu
 {
 
     internal static rq CreateProjectInstance(IconCatalog a, VisualGDB.VisualGDBProjectSettings2 b)
@@ -147,7 +148,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var target = new DebugOnlyTarget { Path = path };
         ProjectModeSettings.DebugOnlyTargets = ProjectModeSettings.DebugOnlyTargets.EnsureNotNull().AppendSlow(target).ToArray();
-        l1_4();
+        OnProjectLoaded();
         SaveSettings();
     }
 
@@ -1061,9 +1062,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         this.u2(b.e(), a);
     }
 
-    public override void l1_4()
+    public override void OnProjectLoaded()
     {
-        base.l1_4();
+        base.OnProjectLoaded();
         ScheduleReload(false);
         bqh.q();
     }
@@ -1258,9 +1259,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public Type ProjectTypeInfo
         => null;
 
-    #region ls2 implementation
+    #region ITargetMatcher implementation
 
-    ITargetCollection<ProjectModel2.ProjectTarget> ls2<ProjectModel2.ProjectTarget>.i2 => EditManager;
+    IProjectWriter<ProjectModel2.ProjectTarget> ITargetMatcher<ProjectModel2.ProjectTarget>.Matcher => EditManager;
 
     public PathKind SourceTreeMode { get; } = PathKind.Relative;
 
@@ -1271,7 +1272,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return new ProjectConfiguration(this.o1, null, GetPropertyEditingInfo(null), false, null, by1.c);
     }
 
-    public virtual string GetSourceGroupPath(ProjectModel2.ProjectTarget a, string c, bool b)
+    public virtual string MatchesTarget(ProjectModel2.ProjectTarget a, string c, bool b)
     {
         if (!c.IsNullOrEmpty())
             return a.h1 + "/" + c;
@@ -2224,7 +2225,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
-    private partial class SolutionExplorerPropertyWrapper : sg1
+    private partial class SolutionExplorerPropertyWrapper : ICommitScopeFactory
     {
         [System.ComponentModel.Category("Sorting/Grouping"), FormattingException("Group Sources By Types", "If enabled, sources inside CMake targets will be grouped into virtual filters like 'Source Files' and 'Header Files' according to extensions.")]
         public bool GroupSourcesByTypes { get => _Settings.GroupSourcesByTypes; set => _Settings.GroupSourcesByTypes = value; }
@@ -2265,7 +2266,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public IDisposable CreateCommitScope()
         {
-            return new x01(EndCommit);
+            return new ActionDisposable(EndCommit);
         }
 
         void EndCommit()
@@ -2280,7 +2281,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     };
 
-    private partial class DeploymentSettingsWrapper : lr1, sg1
+    private partial class DeploymentSettingsWrapper : lr1, ICommitScopeFactory
     {
         public DeploymentSettingsWrapper(CMakeProject project)
         {
@@ -2291,7 +2292,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public IDisposable CreateCommitScope()
         {
-            return new x01(EndCommit);
+            return new ActionDisposable(EndCommit);
         }
 
         void EndCommit()

@@ -767,9 +767,9 @@ class EmbeddedProjectEditor : CMakeEditManager
 				record.eha.Add(dir);
 				e = new NodeResult
 				{
-					a = header,
-					d = source,
-					b = project.x1(source.q, header.q)
+					NewPath = header,
+					OldPath = source,
+					Handle = project.x1(source.q, header.q)
 				};
 			}
 			else
@@ -777,8 +777,8 @@ class EmbeddedProjectEditor : CMakeEditManager
 				((TargetState)record).f.GetOrInsertNew(node.FileExtension).a = true;
 				e = new NodeResult
 				{
-					d = source,
-					b = project.e5(Priority3.Medium, new[] { source.q })
+					OldPath = source,
+					Handle = project.e5(Priority3.Medium, new[] { source.q })
 				};
 			}
 

@@ -420,14 +420,14 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         }
     }
 
-    public override string GetSourceGroupPath(ProjectModel2.ProjectTarget toOpen, string projectName, bool flag)
+    public override string MatchesTarget(ProjectModel2.ProjectTarget toOpen, string projectName, bool flag)
     {
         // The executable target has no sources of its own, so its files are grouped under the
         // startup component.
         if (toOpen == CurrentModel?.MainTarget)
             toOpen = CurrentModel.Startup ?? throw new Exception("Could not find main component for ESP-IDF project.");
 
-        return base.GetSourceGroupPath(toOpen, projectName, flag);
+        return base.MatchesTarget(toOpen, projectName, flag);
     }
 
     public void BuildFlashTarget(bool? option)
