@@ -32,6 +32,25 @@ public class BuildTarget3
 
 	public virtual IVCProject VCProject => _VCProject;
 
+	/// <summary>
+	/// The object that the IDE's project exposes for automation: for a project that the package
+	/// loads itself (a CMake or Vitis project), the project model (a CMakeProjectModel); null
+	/// outside the IDE.
+	/// </summary>
+	public object GetExposedObject() => _VCProject?.Object;
+
+	/// <summary>
+	/// The full paths of the project's files with the extension (".natvis" gives the Natvis files
+	/// that the debugger loads); none outside the IDE.
+	/// </summary>
+	public string[] CollectAllFilesWithExtension(string extension)
+	{
+		return (_VCProject?.AllFileObjects ?? new IProjectFile[0])
+			.Select(f => f.FullPath)
+			.Where(p => p != null && p.EndsWith(extension, StringComparison.OrdinalIgnoreCase))
+			.ToArray();
+	}
+
 	string _ActiveConfiguration;
 
 	/// <summary>

@@ -223,7 +223,7 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 				// These two settings belong to the CMake project's mode settings, not the debug
 				// settings object. They are skipped when TryUpdateProjectContext has not run yet
 				// or the project is not a CMakeProject.
-				if(_Project?.Subsystems is CMakeProject cmakeProject)
+				if(_Project?.GetExposedObject() is CMakeProject cmakeProject)
 				{
 					cmakeProject.ProjectModeSettings.DeploymentDirectory = AdvancedDeploymentDirectory;
 					cmakeProject.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts = SetLDLibraryPathFromDependentArtifacts;
@@ -249,7 +249,7 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 				
 				// In the same cases as on export, the two advanced fields keep whatever values
 				// they already held.
-				if(_Project?.Subsystems is CMakeProject cmakeProject)
+				if(_Project?.GetExposedObject() is CMakeProject cmakeProject)
 				{
 					AdvancedDeploymentDirectory = cmakeProject.ProjectModeSettings.DeploymentDirectory;
 					SetLDLibraryPathFromDependentArtifacts = cmakeProject.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts;
