@@ -29,6 +29,34 @@ using ExistingFileReattachingMode = CppProjectEngine.Interfaces.ExistingFileReat
 internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, cy2, ut, z9, ITargetMatcher<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu
 {
 
+    // The project's state: its CMake context and client, the code model last received and the
+    // tree built from it.
+    PathSegments m_Context;
+    CMakeBuildSubsystemSettings.CMakeProjectModeSettings m_ModeSettings;
+    ConfigurationSet m_Configurations;
+    BuildConfigurationBase m_ActiveConfiguration;
+    CMakeTargetItem m_StartupTarget;
+    ClientBase m_Client;
+    Exception m_LastError;
+    CodeModelResult m_CodeModel;
+    CMakeConfiguration m_CMakeConfiguration;
+    string m_WorkDirectory;
+    string m_SourceDirectory;
+    int m_ReloadPending;
+    bool m_OldCMakeWarningShown;
+    bool m_ClosingCMakeDocuments;
+    AnalysisResult m_RootNode;
+    ProjectItemFactory m_ItemFactory;
+    StartupTargetProvider m_StartupTargetProvider;
+
+    public CMakeEditManager EditManager { get; private set; }
+
+    /// <summary>
+    /// The per-target settings stored in the project file, by target name ("" for a target
+    /// without one).
+    /// </summary>
+    public Dictionary<string, CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings> TargetSettings;
+
     internal static rq CreateProjectInstance(IconCatalog a, VisualGDB.VisualGDBProjectSettings2 b)
     {
         var cmake = (b.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings;
@@ -53,15 +81,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void StartDebugSession(bool a, string b = null)
     {
-        var jd = v3;
+        var jd = m_ActiveConfiguration;
         var info = new IDELevelProjectInfoForDebugging();
         FillProjectInfo(info, jd);
         int port = CommandRunner.a2.h_2.CMake.CMakeDebuggerPort;
         Reconfigure(a ? ReloadMode.ReloadModeClean : ReloadMode.ReloadModeDefault, port);
-        string hostName = bqg?.z1?.HostName ?? "localhost";
+        string hostName = m_Context?.z1?.HostName ?? "localhost";
         var flo = new GDBSessionLaunchOptions
         {
-            MainSettingsFile = new ProjectSettingsFileInfo(bqe.SavedFileName),
+            MainSettingsFile = new ProjectSettingsFileInfo(ProjectSettings.SavedFileName),
             ProjectInfo = info,
             CMakeEndpoint = new GDBSessionLaunchOptions.CMakeDebuggerEndpoint { Hostname = hostName, Port = port, InitialTargetBreakpoint = b }
         };
@@ -84,8 +112,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             }
             b = "/" + b.Substring(RemoteFileSystem.e1.Length);
         }
-        else if (bqg?.o ?? false)
-            b = bqg.q.LocalSourcePathToGDBSourcePath(b, bqg.t, false);
+        else if (m_Context?.o ?? false)
+            b = m_Context.q.LocalSourcePathToGDBSourcePath(b, m_Context.t, false);
 
         var request = new CMakeBuildRequest();
         ((cl2)request).b = VirtualProjectBuildType.Build;
@@ -99,12 +127,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         => true;
 
     private CMakeBuildSubsystemSettings CMakeSettings
-        => (bqg ?? throw new Exception("Missing project context")).w.g as CMakeBuildSubsystemSettings ?? throw new Exception("Failed to locate CMake settings");
+        => (m_Context ?? throw new Exception("Missing project context")).w.g as CMakeBuildSubsystemSettings ?? throw new Exception("Failed to locate CMake settings");
 
     public void AddReferenceDirectory(CommandId a)
     {
         string dir;
-        if (bqg?.o ?? false)
+        if (m_Context?.o ?? false)
         {
             using (var session = CommandRunner.a2.a1.a(this.RemoteHost, false))
                 dir = CommandRunner.w2(new ConnectionStream(session.j2), null, null, null, uc1.awx.a, false);
@@ -129,10 +157,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     internal void SelectDebugExecutable()
     {
-        if (bqg == null)
+        if (m_Context == null)
             throw new Exception("No project context");
 
-        var host = bqg.c3 ? bqg.x : bqg.z1;
+        var host = m_Context.c3 ? m_Context.x : m_Context.z1;
         string path = null;
         if (RemoteHostSettings.IsValid(host))
             path = pv.u1(null, host, "/", uc1.awx.a);
@@ -168,20 +196,20 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void CompleteLoad(bool a)
     {
-        this.u = null;
+        this.m_LastError = null;
         // On a successful load with a live client, the client is restarted without a full
         // reconfigure unless a clean reload was asked for.
-        if (LoadState.Mode == NodeMode.Loaded && a2 != null && !a)
+        if (LoadState.Mode == NodeMode.Loaded && m_Client != null && !a)
         {
-            RefreshProjectContext(v3);
-            a2.BeginQuery(null, false, null);
+            RefreshProjectContext(m_ActiveConfiguration);
+            m_Client.BeginQuery(null, false, null);
         }
         else
             Reconfigure(a ? ReloadMode.ReloadModeClean : ReloadMode.ReloadModeDefault, 0);
 
         if (LoadState.Mode == NodeMode.Failed)
         {
-            var ex = this.u;
+            var ex = this.m_LastError;
             if (ex != null)
                 DialogService.p(ex);
         }
@@ -191,15 +219,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public CMakeProject(IconCatalog a, VisualGDB.VisualGDBProjectSettings2 b) : base(b)
     {
-        this.i2 = new ProjectItemFactory();
+        this.m_ItemFactory = new ProjectItemFactory();
         this.Icons = a;
-        this.z4 = new StartupTargetProvider(this);
+        this.m_StartupTargetProvider = new StartupTargetProvider(this);
 
-        this.EditManager = CreateTargetTracker();
-        var cmake = bqe.Build as CMakeBuildSubsystemSettings ?? throw new Exception($"{bqe.SavedFileName} is not a CMake-based project");
+        EditManager = CreateTargetTracker();
+        var cmake = ProjectSettings.Build as CMakeBuildSubsystemSettings ?? throw new Exception($"{ProjectSettings.SavedFileName} is not a CMake-based project");
 
-        this.r1 = CommandRunner.a2.d_2?.w_2(wh.c, true);
-        c1_2 = new il2(this);
+        this.m_Watcher = CommandRunner.a2.d_2?.w_2(wh.c, true);
+        m_RootNode = new il2(this);
 
         // A project without a GUID gets one at first load, saved at once so the identity stays
         // stable.
@@ -209,31 +237,31 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 cmake.ProjectModeSettings = new CMakeBuildSubsystemSettings.CMakeProjectModeSettings();
 
             cmake.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
-            bqe.SaveOrThrow();
+            ProjectSettings.SaveOrThrow();
         }
 
-        this.w2 = cmake.ProjectModeSettings;
-        this.ProjectGuid = w2.ProjectGUID;
+        this.m_ModeSettings = cmake.ProjectModeSettings;
+        this.ProjectGuid = m_ModeSettings.ProjectGUID;
 
-        if (w2.StartupTarget == null)
-            w2.StartupTarget = cmake.MainCMakeTarget;
+        if (m_ModeSettings.StartupTarget == null)
+            m_ModeSettings.StartupTarget = cmake.MainCMakeTarget;
 
-        this.TargetSettings = w2.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", null);
-        base.a1_2 = t4 = new ConfigurationSet(this.CreateConfigurations());
+        this.TargetSettings = m_ModeSettings.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", null);
+        base.a1_2 = m_Configurations = new ConfigurationSet(this.CreateConfigurations());
 
-        this.r1?.b_2($"Loaded {bqe.SavedFileName}. Waiting for VS to set the active configuration...");
+        this.m_Watcher?.b_2($"Loaded {ProjectSettings.SavedFileName}. Waiting for VS to set the active configuration...");
 
         UpdateState(ProjectLoadState.Create(NodeMode.Loading));
     }
 
     protected virtual DeviceInfo[] CreateConfigurations()
     {
-        if (bqe.Configurations.IsNullOrEmpty())
+        if (ProjectSettings.Configurations.IsNullOrEmpty())
             return DefaultConfigurations.ArraySelect(CreateDefaultConfiguration);
 
         var cfgs = new HashSet<string>();
         var x = new HashSet<string>();
-        foreach (var cfg in bqe.Configurations)
+        foreach (var cfg in ProjectSettings.Configurations)
         {
             if (!string.IsNullOrEmpty(cfg.Name))
                 cfgs.Add(cfg.Name);
@@ -257,13 +285,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     internal void SetExtraFiles(SettingsFileSource a)
     {
-        w2.ExtraFiles = a.a.ToArray();
+        m_ModeSettings.ExtraFiles = a.a.ToArray();
         SaveSettings();
     }
 
     public virtual IEnumerable<IIdentifiable> GetSourceProviders()
     {
-        return new IIdentifiable[] { CurrentCodeModel.c, new SettingsFileSource(Path.GetDirectoryName(bqe.SavedFileName), w2.ExtraFiles) };
+        return new IIdentifiable[] { CurrentCodeModel.c, new SettingsFileSource(Path.GetDirectoryName(ProjectSettings.SavedFileName), m_ModeSettings.ExtraFiles) };
     }
 
     public static void ShowCMakeVersionWarning()
@@ -275,11 +303,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void SetStartupTarget(CMakeTargetItem a)
     {
-        if (r4 != null)
-            r4.SetModified(false);
+        if (m_StartupTarget != null)
+            m_StartupTarget.SetModified(false);
 
-        r4 = a;
-        w2.StartupTarget = CMakeTargetItem.GetTargetName(a?.Target);
+        m_StartupTarget = a;
+        m_ModeSettings.StartupTarget = CMakeTargetItem.GetTargetName(a?.Target);
         a.SetModified(true);
 
         SaveSettings();
@@ -338,7 +366,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public bool IsUpToDate(bool a, DeviceInfo b)
     {
-        if (k1 == null)
+        if (m_WorkDirectory == null)
             return false;
 
         if (ProjectItemSettings.AlwaysConsiderOutdated)
@@ -346,7 +374,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         // The project is up to date only when every file in the dependency database still has its
         // recorded write time; any missing file, bad database or mismatch means outdated.
-        var markerFile = Path.Combine(k1, CMakeProjectModel.f3);
+        var markerFile = Path.Combine(m_WorkDirectory, CMakeProjectModel.f3);
         if (!File.Exists(markerFile))
             return false;
 
@@ -368,12 +396,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (!(a is BuildConfigurationBase jd))
             return;
 
-        if (v3 == a)
+        if (m_ActiveConfiguration == a)
             return;
 
-        r1?.b_2($"{bqe?.SavedFileName}: active configuration changed to {jd.ConfigurationName}");
+        m_Watcher?.b_2($"{ProjectSettings?.SavedFileName}: active configuration changed to {jd.ConfigurationName}");
 
-        v3 = jd;
+        m_ActiveConfiguration = jd;
         Reconfigure(ReloadMode.ReloadModeConfigurationChanged, 0);
     }
 
@@ -388,7 +416,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         a.ConfigurationNameOverride = b.ConfigurationName;
         a.ExplicitPlatformName = b.PlatformName;
-        var ce = new CMakeSpecificIDEInfo { CurrentConfiguration = b.GetCMakeBuildType(w2.ConfigurationNameCase), AllCMakeFiles = CMakeInputFiles };
+        var ce = new CMakeSpecificIDEInfo { CurrentConfiguration = b.GetCMakeBuildType(m_ModeSettings.ConfigurationNameCase), AllCMakeFiles = CMakeInputFiles };
         a.ProjectSpecificInfo = ce;
 
         foreach (var v in CacheEntries.EnsureNotNull())
@@ -399,35 +427,35 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 ce.StagingPrefix = v.a;
         }
 
-        if (r4 != null)
-            a.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> { [ConfigurationVariable] = r4?.Path2.Path });
+        if (m_StartupTarget != null)
+            a.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> { [ConfigurationVariable] = m_StartupTarget?.Path2.Path });
     }
 
     public virtual CMakeTargetItem[] TargetNodes
-        => EnumerateTargets(c1_2).ToArray();
+        => EnumerateTargets(m_RootNode).ToArray();
 
-    public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => w2;
+    public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => m_ModeSettings;
 
     public SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[] CurrentSourceItems
-        => c1_2.d_4.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetItems() ?? new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[0];
+        => m_RootNode.d_4.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetItems() ?? new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[0];
 
-    string[] CMakeInputFiles => d1?.Files?.Inputs?.ArraySelect(x => x.path);
+    string[] CMakeInputFiles => m_CodeModel?.Files?.Inputs?.ArraySelect(x => x.path);
 
     protected virtual void FillDebugInfo(IDELevelProjectInfoForDebugging a, BuildConfigurationBase b, CMakeTargetItem c)
     {
         FillProjectInfo(a, b);
 
-        var rootDir = Path.GetDirectoryName(bqe.SavedFileName);
-        a.AllNatvisFiles = w2.ExtraFiles?.Select(x => Path.Combine(rootDir, x))?.ToArray();
+        var rootDir = Path.GetDirectoryName(ProjectSettings.SavedFileName);
+        a.AllNatvisFiles = m_ModeSettings.ExtraFiles?.Select(x => Path.Combine(rootDir, x))?.ToArray();
 
         if (c == null)
-            throw new CMakeProjectException($"No startup target defined for {bqe.SavedFileName}. Please select a startup target via VisualGDB Project Properties");
+            throw new CMakeProjectException($"No startup target defined for {ProjectSettings.SavedFileName}. Please select a startup target via VisualGDB Project Properties");
 
         var ts = TargetSettings.GetOrDefault(c.TargetName);
 
         var currentDir = PathHelper.j(c.Path2.Path);
 
-        if (IsRemoteBuild || w2.SetLDLibraryPathFromDependentArtifacts)
+        if (IsRemoteBuild || m_ModeSettings.SetLDLibraryPathFromDependentArtifacts)
         {
             var requiredTargets = new HashSet<ProjectModel2.ProjectTarget> { c.Target };
             int currentLen;
@@ -443,7 +471,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (IsRemoteBuild)
             {
                 a.FirstDependentArtifactIsPrimaryTarget = true;
-                a.DeploymentDirectory = w2.DeploymentDirectory ?? bqg?.Icons?.f2 ?? "/tmp";
+                a.DeploymentDirectory = m_ModeSettings.DeploymentDirectory ?? m_Context?.Icons?.f2 ?? "/tmp";
             }
 
             var librariesForLDLibraryPath = new List<string>();
@@ -461,8 +489,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
                     DependentArtifact rt = new DependentArtifact
                     {
-                        BuildHost = bqg.z1,
-                        DeploymentHost = bqg.x,
+                        BuildHost = m_Context.z1,
+                        DeploymentHost = m_Context.x,
                         ContainsDebugSymbols = true,
                     };
 
@@ -512,7 +540,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                 // Extra local files are attached only for local builds where the
                                 // file exists; they are marked never-deploy. Errors on odd paths
                                 // are ignored so one bad entry does not stop the launch.
-                                if (!bqg.o && System.IO.File.Exists(loc))
+                                if (!m_Context.o && System.IO.File.Exists(loc))
                                 {
                                     var rt2 = rt.Clone();
                                     rt2.DeploymentCondition = RemoteDebugSubsystemSettings.DeploymentCondition.Never;
@@ -529,7 +557,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     librariesForLDLibraryPath.Add(t.Path2.Path);
             }
 
-            if (w2.SetLDLibraryPathFromDependentArtifacts)
+            if (m_ModeSettings.SetLDLibraryPathFromDependentArtifacts)
                 a.ExtraLibrariesForLDLibraryPath = librariesForLDLibraryPath.ToArray();
         }
 
@@ -547,7 +575,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     }
 
     public string MapPath(string a)
-        => bqg?.t.j_2(a) ?? a;
+        => m_Context?.t.j_2(a) ?? a;
 
     #endregion
 
@@ -569,38 +597,38 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         try
         {
-            var jd = v3;
+            var jd = m_ActiveConfiguration;
             if (jd == null)
                 return;
             // Disposes the previous CMake client before starting another one, so two instances
             // never write to the same build directory.
-            a2?.Dispose();
-            a2 = null;
-            r1?.a_2();
+            m_Client?.Dispose();
+            m_Client = null;
+            m_Watcher?.a_2();
 
             RefreshProjectContext(jd);
-            w1(bqg, u1);
+            w1(m_Context, u1);
 
-            k1 = ((fb1)bqg)?.h;
-            Directory.CreateDirectory(k1);
+            m_WorkDirectory = ((fb1)m_Context)?.h;
+            Directory.CreateDirectory(m_WorkDirectory);
             var ffa = new qk(ProjectItemSettings.RedundantTargetMode, ProjectItemSettings.SortTargetsByName);
-            var cz = new CMakeReplyLoader(k1, ffa, bqg);
+            var cz = new CMakeReplyLoader(m_WorkDirectory, ffa, m_Context);
             var newData = cz.m();
             // Keeps the previous code model when nothing could be read from the build directory,
             // so the tree stays populated while CMake runs.
             this.CurrentCodeModel = newData ?? CurrentCodeModel;
-            var bs = bqg.GetSubsystem<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
-            var buildDirs = bs.CreateCommandContext(bqg, ReportOptions.Summary | ReportOptions.Detailed);
-            bool isCygwin = bqg.l1()?.IsCygwin ?? false;
+            var bs = m_Context.GetSubsystem<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
+            var buildDirs = bs.CreateCommandContext(m_Context, ReportOptions.Summary | ReportOptions.Detailed);
+            bool isCygwin = m_Context.l1()?.IsCygwin ?? false;
             // Build directories are made absolute only for local non-Cygwin builds; remote and
             // Cygwin paths are not Windows paths and must stay as given.
-            if (!bqg.o && !isCygwin)
+            if (!m_Context.o && !isCygwin)
             {
                 buildDirs.SourceDirectory = System.IO.Path.GetFullPath(buildDirs.SourceDirectory);
                 buildDirs.BuildDirectory = System.IO.Path.GetFullPath(buildDirs.BuildDirectory);
             }
-            k2 = buildDirs;
-            l2 = buildDirs.SourceDirectory;
+            m_CMakeConfiguration = buildDirs;
+            m_SourceDirectory = buildDirs.SourceDirectory;
 
             // The cache shortcut applies only to a plain configuration switch without a debugger
             // port, and only when a code model was read from disk and the subclass accepts it; the
@@ -617,7 +645,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         catch (Exception ex)
         {
-            u = ex;
+            m_LastError = ex;
             UpdateState(ProjectLoadState.Create(NodeMode.Failed));
         }
     }
@@ -634,10 +662,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if ((d & ReloadMode.ReloadModeClean) != 0)
         {
             u1?.WriteLine(string.Format("Deleting {0}...", (object)b.BuildDirectory), false, null);
-            bqg.x1.g1(b.BuildDirectory);
-            bqg.x1.j1(b.BuildDirectory, null);
+            m_Context.x1.g1(b.BuildDirectory);
+            m_Context.x1.j1(b.BuildDirectory, null);
             if (b.ToolchainFile != null)
-                f.GenerateToolchainFile(bqg, b.ToolchainFile, true);
+                f.GenerateToolchainFile(m_Context, b.ToolchainFile, true);
         }
 
         // Seeds the CMake client options: only "-D" cache definitions are taken from the user's
@@ -647,30 +675,30 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             c = b.SourceDirectory,
             b = b.BuildDirectory,
-            e = global::u.q(bqg.t.j_2(CMakeSettings.CMakeCommand.Arguments))
+            e = global::u.q(m_Context.t.j_2(CMakeSettings.CMakeCommand.Arguments))
                 .Where(s => s.StartsWith("-D")).Select(CMakeConfiguration.CMakeVariable.FromSingleString).Concat(b.Variables).Select(s => s.ToDefinition(false)).ToArray(),
             d = CMakeSettings.CMakeMakefileType ?? CommandRunner.a2.h_2.CMake.DefaultCMakeGenerator,
             a = e
         };
 
-        var vcr = f.CreateConfigureCommand(bqg, b, true);
-        if (!bqg.o && !a)
+        var vcr = f.CreateConfigureCommand(m_Context, b, true);
+        if (!m_Context.o && !a)
             vcr.Command = CommandRunner.r(CommandRunner.t1.d, CommandRunner.u.a);
 
         var fingerprint = new q51
         {
-            b = bqg.z1,
+            b = m_Context.z1,
             a = vcr.Command
         };
 
         // Marker file remembering that this host and command combination gave no file-API reply;
         // when present and matching, later loads go straight to server mode instead of waiting on
         // the file API again.
-        var markerFile = System.IO.Path.Combine(k1, "CMakeWithoutFileAPI.xml");
+        var markerFile = System.IO.Path.Combine(m_WorkDirectory, "CMakeWithoutFileAPI.xml");
         try
         {
-            if (!n2.HasValue && System.IO.File.Exists(markerFile))
-                n2 = BSPEngine.XmlTools.LoadObject<q51>(markerFile);
+            if (!m_ServerModeFallbackKey.HasValue && System.IO.File.Exists(markerFile))
+                m_ServerModeFallbackKey = BSPEngine.XmlTools.LoadObject<q51>(markerFile);
         }
         catch
         {
@@ -680,7 +708,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         // With the Default API setting, server mode is chosen only when the saved fingerprint
         // equals the current host and command; any change to either retries the file API first.
         if (api == VisualGDBSettings.CMakeAPIType.Default)
-            api = n2.HasValue && n2.Value.Equals(fingerprint) ? VisualGDBSettings.CMakeAPIType.ServerAPI : VisualGDBSettings.CMakeAPIType.FileAPI;
+            api = m_ServerModeFallbackKey.HasValue && m_ServerModeFallbackKey.Value.Equals(fingerprint) ? VisualGDBSettings.CMakeAPIType.ServerAPI : VisualGDBSettings.CMakeAPIType.FileAPI;
 
         if (api == VisualGDBSettings.CMakeAPIType.FileAPI)
         {
@@ -688,32 +716,32 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 vcr.AppendArguments("--debug-server-port=" + e);
             var dir = vcr.WorkingDirectory;
             if (a)
-                bqg?.j?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
+                m_Context?.j?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
 
-            a2 = new CMakeClient2(new ToolLauncher(bqg.x1, vcr, dir), c, base.d3, ec.a != 0);
+            m_Client = new CMakeClient2(new ToolLauncher(m_Context.x1, vcr, dir), c, base.d3, ec.a != 0);
         }
         else
         {
             ConnectionBase server;
-            if (bqg.o)
-                server = new RemoteCMakeServerSession(bqg.x1, vcr.Command, vcr.Environment);
+            if (m_Context.o)
+                server = new RemoteCMakeServerSession(m_Context.x1, vcr.Command, vcr.Environment);
             else if (a)
-                server = new py2(bqg.l1().Location, vcr.Command, vcr.Environment);
+                server = new py2(m_Context.l1().Location, vcr.Command, vcr.Environment);
             else
                 server = new eu(vcr.Command, vcr.Environment);
 
-            a2 = new s13(server, ec, bqg.o, c) { r = q2 || !ProjectItemSettings.AutoRefreshProject };
+            m_Client = new s13(server, ec, m_Context.o, c) { r = q2 || !ProjectItemSettings.AutoRefreshProject };
         }
 
-        a2.OutputReceived += (line, isError, action) => u1?.WriteLine(line, isError, action);
-        a2.StatusChanged += (sender, args) => CommandRunner.e3(() =>
+        m_Client.OutputReceived += (line, isError, action) => u1?.WriteLine(line, isError, action);
+        m_Client.StatusChanged += (sender, args) => CommandRunner.e3(() =>
         {
             if (!args.c && !string.IsNullOrEmpty(args.a))
                 CommandRunner.a2.d_2?.a2_2("CMake: " + args.a, args.b, args.d);
             else
                 CommandRunner.a2.d_2?.a2_2(null, 0, 0);
         }, false);
-        a2.ErrorOccurred += (sender, args) => ReportError(args.GetException());
+        m_Client.ErrorOccurred += (sender, args) => ReportError(args.GetException());
         c.ErrorRaised += (sender, args) =>
         {
             // A CMakeException failure means the file API never replied: the fingerprint is stored in memory
@@ -721,20 +749,20 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             // the UI dispatcher.
             if (args.Exception is CMakeException)
             {
-                n2 = fingerprint;
+                m_ServerModeFallbackKey = fingerprint;
                 BSPEngine.XmlTools.SaveObject(fingerprint, markerFile);
                 u1?.WriteLine("No reply via CMake file API. Restarting CMake in server mode...", false, null);
                 CommandRunner.e3(() => Reconfigure(ReloadMode.ReloadModeDefault, 0), false);
                 return;
             }
 
-            // x3 makes the old-CMake dialog appear at most once per project instance; it only
+            // m_OldCMakeWarningShown makes the old-CMake dialog appear at most once per project instance; it only
             // applies to remote or Cygwin builds.
-            if (args.a && !x3)
+            if (args.a && !m_OldCMakeWarningShown)
             {
-                if ((bqg?.o ?? false) | a)
+                if ((m_Context?.o ?? false) | a)
                 {
-                    x3 = true;
+                    m_OldCMakeWarningShown = true;
                     CommandRunner.e3(() =>
                     {
                         if (DialogService.v("Looks like you are using an old CMake build (" + args.b + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
@@ -755,20 +783,20 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                         CommandRunner.e3(() => Reconfigure(ReloadMode.ReloadModeServer, 0), false);
                     else
                     {
-                        u = args.Exception;
+                        m_LastError = args.Exception;
                         CommandRunner.e3(SetFailedState, false);
                     }
                 }
                 catch (Exception ex)
                 {
-                    u = ex;
+                    m_LastError = ex;
                     CommandRunner.e3(SetFailedState, false);
                 }
             }).Start();
         };
         c.CodeModelLoaded += OnCodeModelReceived;
 
-        a2.BeginQuery(null, false, null);
+        m_Client.BeginQuery(null, false, null);
     }
 
     protected virtual bool CanReuseCache(CodeModelResult a, CMakeConfiguration b, BuildConfigurationBase c)
@@ -781,22 +809,22 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var info = new IDELevelProjectInfoForBuilding();
         FillProjectInfo(info, a);
-        bqg?.Dispose();
-        bqg = CreateProjectContext(info);
+        m_Context?.Dispose();
+        m_Context = CreateProjectContext(info);
     }
 
     private PathSegments CreateProjectContext(IDELevelProjectInfoForBuilding a)
     {
         u1?.Dispose();
-        u1 = CommandRunner.a2.d_2.r_2(new aw1(AdvancedBuildLogSinkRequestType.Configure, bqe, base.b_2));
+        u1 = CommandRunner.a2.d_2.r_2(new aw1(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath));
 
-        var ctx = new PathSegments(bqe, CommandRunner.a2.a1, u1?.d, PathSegments.c2.b, by1.c, a);
-        if (bqe.Build is BuildSubsystemSettingsWithToolchain w)
+        var ctx = new PathSegments(ProjectSettings, CommandRunner.a2.a1, u1?.d, PathSegments.c2.b, by1.c, a);
+        if (ProjectSettings.Build is BuildSubsystemSettingsWithToolchain w)
             if (w.Toolchain != null && w.ToolchainID.ID == null)
             {
                 w.ToolchainID = CommandRunner.h3.t.x(ctx.z1, w.Toolchain, ctx.o1);
                 n();
-                ctx = new PathSegments(bqe, CommandRunner.a2.a1, null, PathSegments.c2.b, by1.a, a);
+                ctx = new PathSegments(ProjectSettings, CommandRunner.a2.a1, null, PathSegments.c2.b, by1.a, a);
             }
 
         if (ctx.j == null && ctx.l2.ID != null)
@@ -814,14 +842,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         // Returns true only for remote builds, after an upload of sources to the build machine;
         // the caller treats that as grounds for a server restart.
-        if (bqg?.o != true)
+        if (m_Context?.o != true)
             return false;
 
         u1?.WriteLine("Uploading sources to the build machine to initialize CMake Server...", false, null);
 
         var a = new IDELevelProjectInfoForBuilding();
         FillProjectInfo(a, ActiveConfigurationInfo);
-        using var bu = new bu(bqe, CommandRunner.a2.a1, a, u1?.d);
+        using var bu = new bu(ProjectSettings, CommandRunner.a2.a1, a, u1?.d);
         bu.c.c_2(false, out _);
         return true;
     }
@@ -832,7 +860,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         // Atomically reads and clears the pending-reload flag, so it is acted on once even if
         // several threads check it.
-        var removedCachedInterceptors = Interlocked.Exchange(ref x, 0) != 0;
+        var removedCachedInterceptors = Interlocked.Exchange(ref m_ReloadPending, 0) != 0;
 
         return wasUploadedWithInterceptors || removedCachedInterceptors;
     }
@@ -848,10 +876,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void Stop()
     {
-        if (a2 != null)
+        if (m_Client != null)
         {
-            a2.Dispose();
-            a2 = null;
+            m_Client.Dispose();
+            m_Client = null;
         }
 
         UpdateState(ProjectLoadState.Create(NodeMode.Failed));
@@ -871,7 +899,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         if (LoadState.Mode == NodeMode.Loading)
         {
-            x = 1;
+            m_ReloadPending = 1;
             return;
         }
 
@@ -881,13 +909,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public override IDELevelProjectInfoForPropertyEditing GetPropertyEditingInfo(DeviceInfo a = null)
     {
         var info = new IDELevelProjectInfoForPropertyEditing();
-        FillProjectInfo(info, a as BuildConfigurationBase ?? v3);
+        FillProjectInfo(info, a as BuildConfigurationBase ?? m_ActiveConfiguration);
         return info;
     }
 
     public string MapLocalPathToRemote(string a)
     {
-        var ctx = bqg;
+        var ctx = m_Context;
         if (ctx == null)
             throw new Exception("Failed to map path. Missing project context.");
 
@@ -920,7 +948,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             return;
         }
 
-        r1?.b_2(a.ToString());
+        m_Watcher?.b_2(a.ToString());
     }
 
     private void UpdateState(ProjectLoadState? a = null)
@@ -930,10 +958,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var state = LoadState.Mode;
         var model = CurrentCodeModel?.a;
-        if (state == NodeMode.Failed && this.u != null)
-            ReportError(this.u);
+        if (state == NodeMode.Failed && this.m_LastError != null)
+            ReportError(this.m_LastError);
 
-        OnBeforeStateApplied(bqg, k2, state);
+        OnBeforeStateApplied(m_Context, m_CMakeConfiguration, state);
 
         if (model != null)
         {
@@ -959,12 +987,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
             // When a target was renamed, the startup target, per-target settings and virtual
             // folders move from the old name to the new one, and each change is saved.
-            var renamer = EditManager.UpdateTargetRenames(model, out di2 renames);
+            var renamer = EditManager.ApplyTargetOverrides(model, out ProjectStateData renames);
             if (renamer != null)
             {
-                if (w2.StartupTarget == CMakeTargetItem.GetTargetName(renamer.a))
+                if (m_ModeSettings.StartupTarget == CMakeTargetItem.GetTargetName(renamer.a))
                 {
-                    w2.StartupTarget = CMakeTargetItem.GetTargetName(renamer.b);
+                    m_ModeSettings.StartupTarget = CMakeTargetItem.GetTargetName(renamer.b);
                     SaveSettings();
                 }
 
@@ -975,29 +1003,29 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     SaveSettings();
                 }
 
-                if (renamer.RenameInFolders(w2.VirtualFolders))
+                if (renamer.RenameItems(m_ModeSettings.VirtualFolders))
                     SaveSettings();
             }
 
             if (g8.a(g8.b.l, false) && CommandRunner.a2.h_2.CMake.DetectAmbiguousTargets)
                 CheckForMacroDefinedTargets(model?.b);
 
-            m92 provider = new IntelliSenseSetupProvider(this, model, bqg);
+            m92 provider = new IntelliSenseSetupProvider(this, model, m_Context);
             bqh.d(provider, state == NodeMode.Loading);
             bool failed = state == NodeMode.Failed;
-            var startup = FindOrCreateTargetNode(model, failed, renames);
+            var startup = UpdateTargetModel(model, failed, renames, m_CMakeConfiguration);
             if (failed)
-                r1?.a_2();
+                m_Watcher?.a_2();
 
-            r4?.SetModified(false);
-            r4 = startup;
+            m_StartupTarget?.SetModified(false);
+            m_StartupTarget = startup;
             startup?.SetModified(true);
         }
         else
         {
-            if (!(c1_2 is il2))
-                c1_2 = new il2(this);
-            (c1_2 as il2)?.b(state);
+            if (!(m_RootNode is il2))
+                m_RootNode = new il2(this);
+            (m_RootNode as il2)?.b(state);
         }
 
         if (state != NodeMode.Failed)
@@ -1041,16 +1069,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             base.h3 = null;
     }
 
-    protected virtual CMakeTargetItem FindOrCreateTargetNode(ProjectModel2 a, bool b, di2 c)
+    protected virtual CMakeTargetItem UpdateTargetModel(ProjectModel2 a, bool b, ProjectStateData c, CMakeConfiguration d)
     {
-        if ((c1_2 as CMakeProjectItem)?.Load(a) != true)
-            c1_2 = new CMakeProjectItem(this, a);
+        if ((m_RootNode as CMakeProjectItem)?.Load(a) != true)
+            m_RootNode = new CMakeProjectItem(this, a);
 
-        var root = c1_2 as CMakeProjectItem;
+        var root = m_RootNode as CMakeProjectItem;
         if (root.IsFailed != b)
             root.IsFailed = b;
 
-        var targets = EnumerateTargets(c1_2).ToArray();
+        var targets = EnumerateTargets(m_RootNode).ToArray();
         var startup = targets.FirstOrDefault(IsStartupTarget);
         if (startup == null)
             startup = targets.FirstOrDefault(t => t.IsExecutable);
@@ -1071,15 +1099,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     void cy2.s1(string b, bool a)
     {
-        w2.ProjectItemSettings = ProjectItemSettings;
-        w2.TargetSpecificSettings = TargetSettings.Values.ToArray();
+        m_ModeSettings.ProjectItemSettings = ProjectItemSettings;
+        m_ModeSettings.TargetSpecificSettings = TargetSettings.Values.ToArray();
         r2_2(b, a);
     }
 
     protected override void r2_2(string a, bool b)
     {
-        if (bqe.Build is CMakeBuildSubsystemSettings cmake)
-            cmake.MainCMakeTarget = w2.StartupTarget;
+        if (ProjectSettings.Build is CMakeBuildSubsystemSettings cmake)
+            cmake.MainCMakeTarget = m_ModeSettings.StartupTarget;
         base.r2_2(a, b);
     }
 
@@ -1088,7 +1116,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public bool IsCMakeConfiguration(DeviceInfo a)
         => a is BuildConfigurationBase;
 
-    public BuildConfigurationBase ActiveConfigurationInfo => v3;
+    public BuildConfigurationBase ActiveConfigurationInfo => m_ActiveConfiguration;
 
     public void SetConfiguration(DeviceInfo a, bool b)
         => LaunchDebugSession(a, b, false, null);
@@ -1096,7 +1124,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public sealed override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging GetDebuggingInfo()
     {
         var result = new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging();
-        FillDebugInfo(result, ActiveConfigurationInfo, r4);
+        FillDebugInfo(result, ActiveConfigurationInfo, m_StartupTarget);
         return result;
     }
 
@@ -1113,7 +1141,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         FillLaunchInfo(d, jd, settings);
 
-        if (bqe.Debug is DirectDebugSubsystemSettingsBase dsssb)
+        if (ProjectSettings.Debug is DirectDebugSubsystemSettingsBase dsssb)
         {
             // Offers to point the debugged program at $(TargetPath) when a fixed other program is
             // set; Python launches are exempt.
@@ -1151,7 +1179,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         }
 
-        var flo = new GDBSessionLaunchOptions { MainSettingsFile = new ProjectSettingsFileInfo(bqe.SavedFileName), ProjectInfo = settings };
+        var flo = new GDBSessionLaunchOptions { MainSettingsFile = new ProjectSettingsFileInfo(ProjectSettings.SavedFileName), ProjectInfo = settings };
 
         if (c)
         {
@@ -1162,7 +1190,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 try
                 {
-                    using (runner = new rj(bqe, CommandRunner.a2.a1, flo, null, true))
+                    using (runner = new rj(ProjectSettings, CommandRunner.a2.a1, flo, null, true))
                     {
                         var waiter = new kh();
                         runner.r.g = waiter;
@@ -1187,11 +1215,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     protected virtual void FillLaunchInfo(CMakeTargetItem c, BuildConfigurationBase a, IDELevelProjectInfoForDebugging b)
     {
-        var startup = c ?? r4;
+        var startup = c ?? m_StartupTarget;
         // Python launches without a startup target use the first target found.
         if (startup == null)
-            if (((bqe.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings) is GDBLaunchParametersPython)
-                startup = EnumerateTargets(c1_2).First();
+            if (((ProjectSettings.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings) is GDBLaunchParametersPython)
+                startup = EnumerateTargets(m_RootNode).First();
 
         if (startup == null)
             throw new CMakeProjectException($"No startup target defined for CMake project. Please define a startup target by right-clicking on it.");
@@ -1220,14 +1248,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 yield return t2;
     }
 
-    public CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings ProjectItemSettings { get => w2.ProjectItemSettings; set => w2.ProjectItemSettings = value; }
-    public ProjectItemFactory SourceFileSettings { get => i2; protected set => i2 = value; }
+    public CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings ProjectItemSettings { get => m_ModeSettings.ProjectItemSettings; set => m_ModeSettings.ProjectItemSettings = value; }
+    public ProjectItemFactory SourceFileSettings { get => m_ItemFactory; protected set => m_ItemFactory = value; }
 
-    public override BrowseSettings ActiveTargetInfo => this.GetBrowseSettings(this.l2);
+    public override BrowseSettings ActiveTargetInfo => this.GetBrowseSettings(this.m_SourceDirectory);
 
     #region Parsing cache file
 
-    internal CodeModelResult CurrentCodeModel { get => d1; set => d1 = value; }
+    internal CodeModelResult CurrentCodeModel { get => m_CodeModel; set => m_CodeModel = value; }
 
     ProjectModel2.ProjectTarget CreateDebugOnlyTarget(ProjectModel2.CMakeConfig b, DebugOnlyTarget a)
     {
@@ -1244,11 +1272,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public w02 GetProjectWatcher(bool a = true)
         => CommandRunner.a2.d_2?.w_2(wh.c, a);
-    public override DeviceInfo ActiveConfiguration => v3;
-    public bool IsRemoteBuild => bqg?.c3 == true;
-    public RemoteHostSettings RemoteHost => bqg.z1;
+    public override DeviceInfo ActiveConfiguration => m_ActiveConfiguration;
+    public bool IsRemoteBuild => m_Context?.c3 == true;
+    public RemoteHostSettings RemoteHost => m_Context.z1;
 
-    public h21[] CacheEntries => d1?.Cache?.entries?.Select(e => new h21 { b = e.name, a = e.value })?.Where(e => e.b != null)?.ToArray();
+    public h21[] CacheEntries => m_CodeModel?.Cache?.entries?.Select(e => new h21 { b = e.name, a = e.value })?.Where(e => e.b != null)?.ToArray();
 
     public override SccInformation SourceControlInfo
     {
@@ -1269,7 +1297,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public override ProjectConfiguration CreateProjectEditor()
     {
-        return new ProjectConfiguration(this.o1, null, GetPropertyEditingInfo(null), false, null, by1.c);
+        return new ProjectConfiguration(this.ProjectSettings, null, GetPropertyEditingInfo(null), false, null, by1.c);
     }
 
     public virtual string MatchesTarget(ProjectModel2.ProjectTarget a, string c, bool b)
@@ -1352,10 +1380,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public string GetProgramArguments()
     {
-        string argsStr = (this.o1?.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings is GDBLaunchParametersNewInstance debugParams ? debugParams.ProgramArguments : null;
+        string argsStr = (this.ProjectSettings?.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings is GDBLaunchParametersNewInstance debugParams ? debugParams.ProgramArguments : null;
         if (argsStr == "$(SelectedCMakeTargetArgs)")
         {
-            string startSelectedTarget = this.r4?.TargetName;
+            string startSelectedTarget = this.m_StartupTarget?.TargetName;
             if (startSelectedTarget != null)
                 return TargetSettings.GetOrDefault(startSelectedTarget).Debug.Arguments ?? "";
         }
@@ -1365,10 +1393,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public bool TrySetProgramArguments(string a, out string b)
     {
-        var dp = this.o1?.Debug is DirectDebugSubsystemSettingsBase d && d.LaunchGDBSettings is GDBLaunchParametersNewInstance debugParams ? debugParams : null;
+        var dp = this.ProjectSettings?.Debug is DirectDebugSubsystemSettingsBase d && d.LaunchGDBSettings is GDBLaunchParametersNewInstance debugParams ? debugParams : null;
         if (dp?.ProgramArguments == "$(SelectedCMakeTargetArgs)")
         {
-            string startSelectedTarget = this.r4?.TargetName;
+            string startSelectedTarget = this.m_StartupTarget?.TargetName;
             if (startSelectedTarget != null)
             {
                 var ts = TargetSettings.GetOrDefault(startSelectedTarget);
@@ -1376,7 +1404,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 ts.Debug.Arguments = a;
                 TargetSettings[startSelectedTarget] = ts;
 
-                this.r4?.DebugSettingsObject?.UpdateDebugArgs(a);
+                this.m_StartupTarget?.DebugSettingsObject?.UpdateDebugArgs(a);
                 SaveSettings();
                 return true;
             }
@@ -1424,11 +1452,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             // An empty list from the manager is stored as null, which makes CreateConfigurations
             // fall back to the default set.
             if (newCfg.IsNullOrEmpty())
-                o1.Configurations = null;
+                ProjectSettings.Configurations = null;
             else
-                o1.Configurations = newCfg;
+                ProjectSettings.Configurations = newCfg;
 
-            t4.b(CreateConfigurations());
+            m_Configurations.b(CreateConfigurations());
             SaveSettings();
 
             CollectPlatformsAndConfigurations(base.a1_2.k.Select(p => yg.a(p, null)), out var newPlatforms, out var newConfigs);
@@ -1458,7 +1486,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     }
 
     protected virtual List<VisualGDBConfiguration> ShowConfigurationManager(RuntimeConfigurationInfo a, out bool b)
-        => AdvancedConfigurationManagerWindow.Run(o1, a, out b);
+        => AdvancedConfigurationManagerWindow.Run(ProjectSettings, a, out b);
 
     #endregion
 
@@ -1488,7 +1516,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         try
         {
-            var cm = d1?.Model;
+            var cm = m_CodeModel?.Model;
             if (cm == null)
                 return;
 
@@ -1509,7 +1537,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (RemoteFileSystem == null)
             throw new Exception("This command is only supported for projects configured to access remote filesystem directly via SSH");
 
-        var path = pv.u1(null, bqg.z1, null, uc1.awx.a);
+        var path = pv.u1(null, m_Context.z1, null, uc1.awx.a);
         if (path != null)
             base.d_2.f_2(this.GetBrowseSettings(path).e(), false);
     }
@@ -1576,7 +1604,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             // on the remote side.
                             if (RemoteFileSystem == null)
                             {
-                                var local = this.bqg.q.GDBSourcePathToLocalSourcePath(dir, this.bqg.t, this.bqg.o, false);
+                                var local = this.m_Context.q.GDBSourcePathToLocalSourcePath(dir, this.m_Context.t, this.m_Context.o, false);
                                 if (local == null || !System.IO.Directory.Exists(local))
                                     continue;
 
@@ -1659,9 +1687,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             return false;
         }
 
-        public ModelTypes.v d()
+        public ProjectModel2.ResourceDirectory d()
         {
-            return new ModelTypes.v { b = base.d.ToArray(), a = this.a, c = this.c };
+            return new ProjectModel2.ResourceDirectory { Files = base.d.ToArray(), Reference = this.a, Target = this.c };
         }
     }
 
@@ -1697,8 +1725,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
               try
               {
                   // Results from a client replaced by a later Reconfigure are dropped: the sender
-                  // must still be the current a2.
-                  if (b != a2?.ErrorSink)
+                  // must still be the current m_Client.
+                  if (b != m_Client?.ErrorSink)
                       return;
                   // A model that carries an error object still updates the tree but marks the
                   // project failed.
@@ -1707,12 +1735,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                   else
                       LoadState = new ProjectLoadState(NodeMode.Loaded, true);
                   this.CurrentCodeModel = a;
-                  EditManager.EndRefresh();
+                  EditManager.StopRefresh();
                   UpdateState();
               }
               catch (Exception ex)
               {
-                  this.u = ex;
+                  this.m_LastError = ex;
                   UpdateState(ProjectLoadState.Create(NodeMode.Failed));
               }
           }, false);
@@ -1720,11 +1748,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public override void Dispose()
     {
-        r1?.b_2("Shutting down CMake project for " + bqe.SavedFileName + "...");
-        a2?.Dispose();
+        m_Watcher?.b_2("Shutting down CMake project for " + ProjectSettings.SavedFileName + "...");
+        m_Client?.Dispose();
         RemoteFileSystem?.Dispose();
-        bqg?.Dispose();
-        r1?.Dispose();
+        m_Context?.Dispose();
+        m_Watcher?.Dispose();
         EditManager.Dispose();
         base.Dispose();
     }
@@ -1735,14 +1763,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     }
 
     private bool IsStartupTarget(CMakeTargetItem a)
-        => CMakeTargetItem.GetTargetName(a.Target) == w2.StartupTarget;
+        => CMakeTargetItem.GetTargetName(a.Target) == m_ModeSettings.StartupTarget;
 
     private BuildConfigurationBase CreateDefaultConfiguration(string a)
         => new BuildConfigurationBase(this, a, null);
 
     private bool ReconfigureForMissingMakefile(PathSegments a)
     {
-        var server = this.a2;
+        var server = this.m_Client;
         // Reconfigures only when the project is not failed and a client that supports it exists;
         // otherwise the caller handles the missing Makefile itself.
         if (LoadState.Mode == NodeMode.Failed || server == null || !server.IsAvailable)
@@ -1791,12 +1819,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var ch = a.Path2;
         try
         {
-            if (bqg?.o == true && this.RemoteFileSystem == null)
+            if (m_Context?.o == true && this.RemoteFileSystem == null)
             {
-                if (!(this.bqg.x1?.x1 is xe2))
+                if (!(this.m_Context.x1?.x1 is xe2))
                 {
-                    r1?.b_2("Uploading " + ch.LocalPath + " to " + ch.Path + "...");
-                    if (!this.bqg.x1.i(ch.Path, ch.LocalPath, null))
+                    m_Watcher?.b_2("Uploading " + ch.LocalPath + " to " + ch.Path + "...");
+                    if (!this.m_Context.x1.i(ch.Path, ch.LocalPath, null))
                         throw new Exception($"Failed to upload {ch.LocalPath} to {ch.Path}");
                 }
             }
@@ -1806,18 +1834,18 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             DialogService.p(ex);
         }
 
-        // w3 guards against re-entry: closing CMake-group documents can call back here, and the
+        // m_ClosingCMakeDocuments guards against re-entry: closing CMake-group documents can call back here, and the
         // flag stops a nested reload.
-        if (!w3)
+        if (!m_ClosingCMakeDocuments)
         {
             try
             {
-                w3 = true;
+                m_ClosingCMakeDocuments = true;
                 base.d_2.e_2(h => (h as CMakeFileItem)?.h?.f is CMakeListsFile);
             }
             finally
             {
-                w3 = false;
+                m_ClosingCMakeDocuments = false;
             }
 
             EditManager.BeginRefresh();
@@ -1864,13 +1892,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             throw new Exception("Cannot add CMake include directory without a known target");
         // Include directories are added through the edit manager for the selected target's CMake
         // file.
-        EditManager.AddIncludeDirectories(target.Target, this.l2, a);
+        EditManager.AddIncludeDirectories(target.Target, this.m_SourceDirectory, a);
     }
 
     public override string[] GetFilesWithExtension(string a)
     {
-        var baseDir = Path.GetDirectoryName(base.b_2);
-        return w2.ExtraFiles.EnsureNotNull()
+        var baseDir = Path.GetDirectoryName(ProjectFilePath);
+        return m_ModeSettings.ExtraFiles.EnsureNotNull()
             .Where(f => f.EndsWith(a, StringComparison.InvariantCultureIgnoreCase))
             .Select(f => Path.Combine(baseDir, f))
             .ToArray();
@@ -1882,7 +1910,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (a.Owner is NatvisFilesGroup natvis)
             result = natvis.RenameItem(a, b);
         else if (a.Owner is CMakeTargetItem target)
-            result = EditManager.RemoveOrRenameSourceFile(target.Target, a, b);
+            result = EditManager.RenameSourceFile(target.Target, a, b);
         else
             throw new NotSupportedException("Don't know how to rename a source file from " + a.Owner?.ToString());
         return result;
@@ -1901,7 +1929,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (a.Owner is NatvisFilesGroup natvis)
             natvis.RemoveItem(a);
         else if (a.Owner is CMakeTargetItem target)
-            result = EditManager.RemoveOrRenameSourceFile(target.Target, a, null);
+            result = EditManager.RenameSourceFile(target.Target, a, null);
         else
             throw new NotSupportedException("Don't know how to delete a source file from " + a.Owner?.ToString());
         return result;
@@ -2164,7 +2192,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public object a_2
         {
-            get => h.r4;
+            get => h.m_StartupTarget;
             set
             {
                 if (value is CMakeTargetItem mt)
@@ -2298,10 +2326,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         void EndCommit()
         {
             // Writes back and saves only when a deployment value changed.
-            if (_Project.w2.DeploymentDirectory != DeploymentDirectory || _Project.w2.SetLDLibraryPathFromDependentArtifacts != SetLDLibraryPathFromDependentArtifacts)
+            if (_Project.m_ModeSettings.DeploymentDirectory != DeploymentDirectory || _Project.m_ModeSettings.SetLDLibraryPathFromDependentArtifacts != SetLDLibraryPathFromDependentArtifacts)
             {
-                _Project.w2.DeploymentDirectory = DeploymentDirectory;
-                _Project.w2.SetLDLibraryPathFromDependentArtifacts = SetLDLibraryPathFromDependentArtifacts;
+                _Project.m_ModeSettings.DeploymentDirectory = DeploymentDirectory;
+                _Project.m_ModeSettings.SetLDLibraryPathFromDependentArtifacts = SetLDLibraryPathFromDependentArtifacts;
                 _Project.SaveSettings();
             }
         }
@@ -2309,8 +2337,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public void BeforeLoad()
         {
-            DeploymentDirectory = _Project.w2.DeploymentDirectory;
-            SetLDLibraryPathFromDependentArtifacts = _Project.w2.SetLDLibraryPathFromDependentArtifacts;
+            DeploymentDirectory = _Project.m_ModeSettings.DeploymentDirectory;
+            SetLDLibraryPathFromDependentArtifacts = _Project.m_ModeSettings.SetLDLibraryPathFromDependentArtifacts;
         }
     };
 
