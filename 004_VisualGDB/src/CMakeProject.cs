@@ -1364,7 +1364,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return base.GetItemDisplayName(a);
     }
 
-    public ISymbolFindResultsNode CreateSymbolFindResult(op2 a)
+    public LanguageServiceInterfaces.ISymbolFindResultsNode CreateSymbolFindResult(op2 a)
     {
         var p = GetBrowseSettings(a.c);
         var path = p.e();
@@ -2109,7 +2109,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
-    private partial class SymbolFindResultNode : ISymbolFindResultsNode
+    private partial class SymbolFindResultNode : LanguageServiceInterfaces.ISymbolFindResultsNode
     {
         public ColoredTextBlock[] Text => this.a;
 
@@ -2138,7 +2138,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public int ImageIndex => -1;
 
-        public ISymbolFindResultsNode[] ChildNodes => null;
+        public LanguageServiceInterfaces.ISymbolFindResultsNode[] ChildNodes => null;
 
         public void OnDoubleClick()
         {
