@@ -6,6 +6,7 @@ using System.Xml;
 using ZalmeZa.Debugging.Recording;
 using VisualGDBExpressions;
 using MeldeTia.Tools;
+using GardaTec.Graphs.Backend;
 
 public class GraphSheetManager : ObservableBase
 {
@@ -325,7 +326,7 @@ public class GraphSheetManager : ObservableBase
 				{
 					// Sessions of the other nodes in the sheet are passed to the factory; the node
 					// itself is excluded so it does not see its own old session.
-					ConfigurableItem[] otherConfigurables = DataExtensions.WhereNotNullArray(Sheet.Nodes.Where(n => n != this).Select(n => n.ActiveConfigurator?.Session));
+					IConfigurable[] otherConfigurables = DataExtensions.WhereNotNullArray(Sheet.Nodes.Where(n => n != this).Select(n => n.ActiveConfigurator?.Session));
 					ActiveConfigurator = factory.CreateConfigurator(_Variable.Expression, _Variable.GrapherID, _Variable.Style, otherConfigurables);
 				}
 			}
@@ -345,7 +346,7 @@ public class GraphSheetManager : ObservableBase
 			IGrapher grapher = ActiveConfigurator?.Status2;
 			if (grapher != null && grapher != Grapher)
 			{
-				_Variable.GrapherID = grapher.ID;
+				_Variable.GrapherID = grapher.KindName;
 				Grapher = grapher;
 				Sheet.UpdateGrapher(this);
 			}
@@ -562,7 +563,7 @@ public class GraphSheetManager : ObservableBase
 				if (request.IsY)
 					return null;
 
-				TimeSpan? time = Grapher?.ConvertToTime(request.Value);
+				TimeSpan? time = Grapher?.ToTimeSpan(request.Value);
 				if (!time.HasValue)
 					return null;
 
@@ -577,7 +578,7 @@ public class GraphSheetManager : ObservableBase
 					return $"{(int)span.TotalMinutes}:{span.Seconds:D2}";
 			}
 
-			public bool IsTimeBased => _Grapher?.IsTimeBased ?? false;
+			public bool IsTimeBased => _Grapher?.IsScalar ?? false;
 
 			public IGrapher Grapher
 			{
@@ -601,11 +602,11 @@ public class GraphSheetManager : ObservableBase
 		private readonly IConnectionScope _Configurator;
 		private readonly GraphHost _Host;
 
-		public TimelineManager Timeline => _Timeline;
+		public TimelineManager Document => _Timeline;
 
 		public IConnectionScope Configurator2 => _Configurator;
 
-		public GraphHost Host => _Host;
+		public GraphHost OverlaysToCopy => _Host;
 
 		public ConfiguratorBinding(GraphSheetManager manager, IConnectionScope configurator)
 		{
@@ -631,7 +632,7 @@ public class GraphSheetManager : ObservableBase
 			// state changes are ignored after the first success.
 			if (Configurator2?.Connection != null && Configurator2.Session != null)
 			{
-				_Attachment = Timeline.DefaultHandle.Attach(Configurator2.Connection, Configurator2.Session);
+				_Attachment = Document.DefaultHandle.Attach(Configurator2.Connection, Configurator2.Session);
 				_TimeContext.Grapher = Configurator2.Status2;
 			}
 		}

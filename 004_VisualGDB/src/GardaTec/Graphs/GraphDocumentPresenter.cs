@@ -89,6 +89,7 @@ namespace GardaTec.Graphs
 
 		public event EventHandler<LegendButtonClickedEventArgs> LegendButtonClicked;
 		public event EventHandler<UpdateGraphOverlayModelsEventArgs> UpdateOverlayModels;
+		public event EventHandler<ArrangePassCompletedEventArgs> ArrangePassCompleted;
 
 		internal void OnLegendButtonClicked(GraphLegendButtonType buttonType) => LegendButtonClicked?.Invoke(this, new LegendButtonClickedEventArgs(buttonType));
 
@@ -148,6 +149,7 @@ namespace GardaTec.Graphs
 			double x = _LegendPosition.X >= 0 ? graphArea.Left + _LegendPosition.X : graphArea.Right + _LegendPosition.X - sz.Width;
 			double y = _LegendPosition.Y >= 0 ? graphArea.Top + _LegendPosition.Y : graphArea.Bottom + _LegendPosition.Y - sz.Height;
 			_Legend.Arrange(new Rect(new Point(Math.Max(0, x), Math.Max(0, y)), sz));
+			ArrangePassCompleted?.Invoke(this, new ArrangePassCompletedEventArgs(result));
 			return result;
 		}
 

@@ -11,13 +11,11 @@ using Dravidor.GUI.Portable.Controls;
 using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.GUI.Portable.Forms;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.Portable.SmartTextEditors;
-using Dravidor.GUI.Variables;
+using Dravidor.GUI.WPF.SmartTextEditors;
 using GardaTec.Graphs;
 using ZalmeZa.Debugging;
-using ZalmeZa.Debugging.Expressions;
 using System.Windows.Input;
 using GardaTec.Graphs.Backend;
 using System.Windows.Controls.Primitives;
@@ -125,7 +123,7 @@ namespace GardaTec.Debugging.ToolWindows
         {
             try
             {
-                if (e.ButtonType == GraphPresenterLegendButtonType.AddNewItem)
+                if (e.ButtonType == GraphLegendButtonType.AddGraph)
                 {
                     Model.AddItem(default(LocalizedString), null);
                 }

@@ -1,11 +1,9 @@
 #region Using Directives
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.Basic;
-using Dravidor.GUI.Portable.Primitives;
 using Dravidor.GUI.Portable.Services;
 using GardaTec.Debugging.ToolWindows;
 using GardaTec.Graphs;
-using GardaTec.Interaction;
 using ZalmeZa.Debugging;
 using System;
 using System.Windows;
