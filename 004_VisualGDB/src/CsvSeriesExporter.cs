@@ -1,5 +1,6 @@
 using MeldeTia.BinaryFiles;
 using MeldeTia.Text;
+using GardaTec.Graphs.Backend;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -141,7 +142,7 @@ public class CsvSeriesExporter
                     {
                         // With a converter the time column holds whole milliseconds, for example
                         // 1.2345 s becomes 1234; if conversion fails the raw X is written instead.
-                        TimeSpan? timeSpan = _Converter.ConvertTime(prevX);
+                        TimeSpan? timeSpan = _Converter.ToTimeSpan(prevX);
                         if (timeSpan.HasValue)
                             time = ((long)timeSpan.Value.TotalMilliseconds).ToString();
                         else

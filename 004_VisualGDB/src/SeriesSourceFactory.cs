@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using MeldeTia;
 using MeldeTia.BinaryFiles;
+using GardaTec.Graphs.Backend;
 
 public static class SeriesSourceFactory
 {

@@ -270,20 +270,20 @@ namespace GardaTec.Debugging.ToolWindows
                 private set
                 {
                     _TopTip = value;
-                    RaisePropertyChanged("TopTip");
+                    OnPropertyChanged("TopTip");
                 }
             }
             bool _ReloadPending;
 
             private void _LiveWatchPreferences_ValueChanged(IValueSource<LiveWatchPreferences> sender, ValueChangedEventArgs<LiveWatchPreferences> args)
             {
-                RaisePropertyChanged("LiveWatchUpdatePeriodText");
-                RaisePropertyChanged("SuspendDuringBreakpoints");
+                OnPropertyChanged("LiveWatchUpdatePeriodText");
+                OnPropertyChanged("SuspendDuringBreakpoints");
             }
 
             private void _Preferences_ValueChanged(IValueSource<DebuggerGraphPreferences> sender, ValueChangedEventArgs<DebuggerGraphPreferences> args)
             {
-                RaisePropertyChanged("GraphUpdatePeriodText");
+                OnPropertyChanged("GraphUpdatePeriodText");
                 GraphOverlays.RangeFunctions.ApplyEnabledFlagsFromSettings();
             }
 
@@ -312,7 +312,7 @@ namespace GardaTec.Debugging.ToolWindows
             {
                 get => _IsStarting;
 
-                private set { _IsStarting = value; RaisePropertyChanged("IsStarting");}
+                private set { _IsStarting = value; OnPropertyChanged("IsStarting");}
             }
 
             private void OnSheetsLoaded(object sender, EventArgs e)
@@ -389,7 +389,7 @@ namespace GardaTec.Debugging.ToolWindows
                     if (_Document != null)
                         _Document.VisualStateChanged -= _Document_VisualStateChanged;
                     _Document = value;
-                    RaisePropertyChanged("Document");
+                    OnPropertyChanged("Document");
                     if (_Document != null)
                         _Document.VisualStateChanged += _Document_VisualStateChanged;
                     RecentTimeScopes.SetDocument(value);
@@ -402,7 +402,7 @@ namespace GardaTec.Debugging.ToolWindows
             {
                 // IsZoomedOut is refreshed on data-bounds changes.
                 if (e is PresentedGraphEventArgs.DataBoundsChanged)
-                    RaisePropertyChanged(nameof(IsZoomedOut));
+                    OnPropertyChanged(nameof(IsZoomedOut));
             }
 
             /// <summary>
@@ -424,7 +424,7 @@ namespace GardaTec.Debugging.ToolWindows
                 set
                 {
                     _FreezeYScale = value;
-                    RaisePropertyChanged("FreezeYScale");
+                    OnPropertyChanged("FreezeYScale");
                     ApplyFeezeYScale();
                 }
             }
@@ -547,7 +547,7 @@ namespace GardaTec.Debugging.ToolWindows
                         _LiveWatchPreferences.Fetch().UpdateInterval = n;
                         _LiveWatchPreferences.Reset();
                     }
-                    RaisePropertyChanged("LiveWatchUpdatePeriodText");
+                    OnPropertyChanged("LiveWatchUpdatePeriodText");
                 }
             }
             public bool SuspendDuringBreakpoints
@@ -560,7 +560,7 @@ namespace GardaTec.Debugging.ToolWindows
                 {
                     _LiveWatchPreferences.Fetch().SuspendDuringBreakpoints = value;
                     _LiveWatchPreferences.Reset();
-                    RaisePropertyChanged("SuspendDuringBreakpoints");
+                    OnPropertyChanged("SuspendDuringBreakpoints");
                 }
             }
 
@@ -580,7 +580,7 @@ namespace GardaTec.Debugging.ToolWindows
                         _Preferences.Fetch().GraphUpdateInterval = n;
                         _Preferences.Reset();
                     }
-                    RaisePropertyChanged("GraphUpdatePeriodText");
+                    OnPropertyChanged("GraphUpdatePeriodText");
                 }
             }
 
@@ -643,7 +643,7 @@ namespace GardaTec.Debugging.ToolWindows
                     _SelectedPresetName = value.Name;
                 if (_IsVisible)
                     _SelectedPreset?.ApplyStyle(this);
-                RaisePropertyChanged("SelectedPreset");
+                OnPropertyChanged("SelectedPreset");
                 TitleChanged?.Invoke(this, EventArgs.Empty);
                 UpdateInstanceID();
                 // Document is replaced last. Its setter moves the event subscriptions, hands the
@@ -667,7 +667,7 @@ namespace GardaTec.Debugging.ToolWindows
                         _SelectedPresetName = n;
                         TitleChanged?.Invoke(this, EventArgs.Empty);
                         UpdateInstanceID();
-                        RaisePropertyChanged("SelectedPreset");
+                        OnPropertyChanged("SelectedPreset");
                     }
                 }
             }
@@ -773,7 +773,7 @@ namespace GardaTec.Debugging.ToolWindows
 
                 // Nodes hidden from the graph are not exported. Nothing happens when there is
                 // nothing to export or when the save dialog is cancelled.
-                var grappers = _SelectedPreset?.Nodes?.Where(n => n.HideFromGraph == false).ArraySelect(n => (n.ActiveConfigurator?.Grapher as ChartSeries));
+                var grappers = _SelectedPreset?.Nodes?.Where(n => n.HideFromGraph == false).ArraySelect(n => (n.ActiveConfigurator?.Connection as ChartSeries));
 
                 if (!grappers.IsNullOrEmpty())
                 {
