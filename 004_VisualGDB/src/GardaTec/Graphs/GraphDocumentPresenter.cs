@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -62,6 +63,9 @@ namespace GardaTec.Graphs
 			if (document == null || document.Settings.SuspendGraphUpdates)
 				return;
 			document.Refresh();
+			// Series that came or went without changing the data bounds still change the legend.
+			if (_LegendItems.Items.Count != document.Bands.Sum(b => b.Series.Length))
+				RebuildLegend();
 			InvalidateArrange();
 			InvalidateVisual();
 		}
@@ -100,6 +104,7 @@ namespace GardaTec.Graphs
 			_Underlay.ApplyTheme(theme);
 			_Overlay.ApplyTheme(theme);
 			_Legend.ApplyTheme(theme);
+			RebuildLegend();
 			InvalidateArrange();
 			InvalidateVisual();
 		}
@@ -113,7 +118,7 @@ namespace GardaTec.Graphs
 				_Document.VisualStateChanged += Document_VisualStateChanged;
 			_Underlay.SetDocument(document);
 			_Overlay.SetDocument(document);
-			_LegendItems.ItemsSource = document?.Bands;
+			RebuildLegend();
 			InvalidateArrange();
 			InvalidateVisual();
 		}
@@ -126,9 +131,41 @@ namespace GardaTec.Graphs
 				Dispatcher.BeginInvoke(new Action(() => Document_VisualStateChanged(sender, e)));
 				return;
 			}
-			_LegendItems.ItemsSource = _Document?.Bands;
+			RebuildLegend();
 			InvalidateArrange();
 			InvalidateVisual();
+		}
+
+		/// <summary>
+		/// The legend lists the series in drawing order, each in its colour, under its name (or
+		/// "Series N" when it has none).
+		/// </summary>
+		private void RebuildLegend()
+		{
+			_LegendItems.Items.Clear();
+			var document = _Document;
+			if (document == null || _Theme == null)
+				return;
+			var colors = SeriesColors;
+			int index = 0;
+			foreach (var band in document.Bands)
+			{
+				foreach (var series in band.Series)
+				{
+					var name = (series.Data as GardaTec.Graphs.Backend.NamedSeries)?.Name ?? "Series " + (index + 1);
+					_LegendItems.Items.Add(new TextBlock { Text = "\u25A0 " + name, Foreground = colors[index % colors.Length], Margin = new Thickness(4, 0, 4, 0) });
+					index++;
+				}
+			}
+		}
+
+		private Brush[] SeriesColors
+		{
+			get
+			{
+				var colors = _Theme.DefaultColors?.AllColors;
+				return colors == null || colors.Length == 0 ? new Brush[] { _Theme.Foreground } : colors;
+			}
 		}
 
 		protected override Size ArrangeOverride(Size arrangeSize)
@@ -199,9 +236,7 @@ namespace GardaTec.Graphs
 		/// </summary>
 		private void DrawSeries(DrawingContext dc, PlacedGraphDocument document)
 		{
-			var colors = _Theme.DefaultColors?.AllColors;
-			if (colors == null || colors.Length == 0)
-				colors = new Brush[] { _Theme.Foreground };
+			var colors = SeriesColors;
 			var xRange = document.Layout.DisplayedXRange;
 			if (xRange.IsBad)
 				return;
