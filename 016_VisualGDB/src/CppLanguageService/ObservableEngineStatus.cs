@@ -23,7 +23,7 @@ namespace CppLanguageService
         private ProjectSnapshot[] _CachedProjects;
         private string _Filter;
         private bool _ProjectCallbacksRegistered;
-        public Dravidor.GUI.Portable.Text.FastColorizedLog Log { get; set; } = new Dravidor.GUI.Portable.Text.FastColorizedLog();
+        public Dravidor.GUI.WPF.Text.FastColorizedLog Log { get; set; } = new Dravidor.GUI.WPF.Text.FastColorizedLog();
         public LanguageServerMonitor LanguageServerMonitor => _Service.InnerService.LanguageServerMonitor;
         
         private int _ActiveParseOps;
@@ -116,7 +116,7 @@ namespace CppLanguageService
                 return null;
             }
 
-            public void ApendToLog(Dravidor.GUI.Portable.Text.FastColorizedLog log, ObservableEngineStatus statusObject)
+            public void ApendToLog(Dravidor.GUI.WPF.Text.FastColorizedLog log, ObservableEngineStatus statusObject)
             {
                 log.AppendLine(ToString(false, false), GetBrush(statusObject));
             }
