@@ -408,6 +408,27 @@ public static class ArrayComparer
 		return true;
 	}
 
+	/// <summary>
+	/// The same comparison, with a function that tells whether two items are equal.
+	/// </summary>
+	public static bool ArraysEqual<_Ty>(this _Ty[] v1, _Ty[] v2, Func<_Ty, _Ty, bool> areEqual)
+	{
+		if (v1 == null && v2 == null)
+			return true;
+
+		if (v1 == null || v2 == null)
+			return false;
+
+		if (v1.Length != v2.Length)
+			return false;
+
+		for (int i = 0; i < v2.Length; i++)
+			if (!areEqual(v1[i], v2[i]))
+				return false;
+
+		return true;
+	}
+
 	public static bool BytesEqual(this byte[] v1, byte[] v2)
 	{
 		if (v1 == null && v2 == null)

@@ -56,7 +56,7 @@ namespace GardaTec.Editor.SideBars
 				FinalRectangle = line.InlineRectangleRelativeToTextArea;
 
 				RegionsEndingHere = RegionsStartingHere = null;
-				foreach (AnnotationEntry a in ((line.Line as EditorLine)?.GetAnnotations()).EnsureNotNull())
+				foreach (AnnotationEntry a in ((line.Line as EditorLine)?.GetTokens()).EnsureNotNull())
 				{
 					if (a.Value is ICollapsibleRegion region)
 					{
@@ -294,7 +294,7 @@ namespace GardaTec.Editor.SideBars
 			// the last hover computation.
 			if (e.GetPointerUpdateKind() == PointerUpdateKind.LeftButtonPressed && _HoveredRegion != null)
 			{
-				_HoveredRegion.SetIsCollapsedWithNotification(!_HoveredRegion.IsCollapsed, new ToggleSource());
+				_HoveredRegion.SetIsCollapsedWithNotification(!_HoveredRegion.IsCollapsed, new LineModel.NullSink());
 				InvalidateVisual();
 			}
 		}
