@@ -1,0 +1,74 @@
+using System.Collections.Generic;
+using System.Linq;
+using ZalmeZa.Editor.Coordinates;
+using Xunit;
+
+public class LineModelTests
+{
+    class Line : LineModel.CollectionItem, EditorLine
+    {
+        public readonly List<AnnotationEntry> Anchors = new List<AnnotationEntry>();
+        public override IList<TokenMark> GetElements() => new TokenMark[0];
+        public IEnumerable<AnnotationEntry> GetTokens() => Anchors;
+    }
+
+    class Region : ICollapsibleRegion, TrackableBase, ITrackedObject
+    {
+        public bool IsCollapsed { get; set; }
+        public TokenMark Placeholder => null;
+        public AnnotationEntry StartAnchor { get; set; }
+        public AnnotationEntry EndAnchor { get; set; }
+        public void SetIsCollapsedWithNotification(bool collapsed, v71 source) => IsCollapsed = collapsed;
+    }
+
+    // Five lines with a folded region from line 1 to line 3.
+    static LineModel CreateFoldedModel(out Region region, out List<Line> lines)
+    {
+        var document = new DocumentRenderer();
+        lines = Enumerable.Range(0, 5).Select(i => new Line()).ToList();
+        for (int i = 0; i < lines.Count; i++)
+            document.k1(i, lines[i]);
+
+        region = new Region { IsCollapsed = true };
+        region.StartAnchor = document.u1(new SourceCoordinates(1, 2), ItemKind.Primary, region);
+        region.EndAnchor = document.u1(new SourceCoordinates(3, 1), ItemKind.Secondary, region);
+        lines[1].Anchors.Add(region.StartAnchor);
+        lines[3].Anchors.Add(region.EndAnchor);
+
+        var model = new LineModel(document.Lines, null, false);
+        model.SetForced(true);
+        return model;
+    }
+
+    [Fact]
+    public void AFoldedRegionShowsAsOneLineUntilItIsUnfolded()
+    {
+        var model = CreateFoldedModel(out var region, out var lines);
+
+        var shown = model.EnumerateLines(null, 0, 1, false).ToList();
+        Assert.Equal(3, shown.Count);
+        Assert.Same(lines[0], shown[0]);
+        Assert.IsType<LineModel.CollapsedBlock>(shown[1]);
+        Assert.Same(lines[4], shown[2]);
+        // The folded line keeps its own text before the region starts.
+        Assert.True(((LineModel.CollapsedBlock)shown[1]).ContainsCoordinate(lines[1], new SourceCoordinates(1, 1)));
+
+        region.IsCollapsed = false;
+        model.Invalidate();
+        Assert.Equal(lines.Cast<IInstructionNode>(), model.EnumerateLines(null, 0, 1, false));
+    }
+
+    [Fact]
+    public void ShowingAPlaceInsideAFoldedRegionUnfoldsIt()
+    {
+        var model = CreateFoldedModel(out var region, out var lines);
+        model.EnumerateLines(null, 0, 1, false).ToList();
+
+        // Text on the first line before the region stays visible, so nothing unfolds.
+        model.NotifyCoordinate(new SourceCoordinates(1, 0));
+        Assert.True(region.IsCollapsed);
+
+        model.NotifyCoordinate(new SourceCoordinates(2, 0));
+        Assert.False(region.IsCollapsed);
+    }
+}
