@@ -25,7 +25,7 @@ public class LineModelTests
     static LineModel CreateFoldedModel(out Region region, out List<Line> lines)
     {
         var document = new DocumentRenderer();
-        lines = Enumerable.Range(0, 5).Select(i => new Line()).ToList();
+        lines = Enumerable.Range(0, 5).Select(i => new Line { LineNumber = i }).ToList();
         for (int i = 0; i < lines.Count; i++)
             document.k1(i, lines[i]);
 

@@ -97,15 +97,13 @@ public class DocumentRenderer : j1
 		}
 
 		/// <summary>
-		/// Replaces the old lines, which start at the index, by the new ones; the lines after
-		/// them are numbered again.
+		/// Replaces the old lines, which start at the index, by the new ones. The lines keep their
+		/// numbers: a detached copy holds lines of other documents.
 		/// </summary>
 		public void Insert(int index, LineModel.CollectionItem[] oldLines, LineModel.CollectionItem[] newLines)
 		{
 			_Items.RemoveRange(index, oldLines.Length);
 			_Items.InsertRange(index, newLines);
-			for (int i = index; i < _Items.Count; i++)
-				_Items[i].LineNumber = i;
 			SourceRange replaced = new SourceRange(new SourceCoordinates(index, 0), new SourceCoordinates(index + oldLines.Length, 0));
 			h?.Invoke(this, new qw4(oldLines, newLines, new qw4.Edit(replaced, new SourceCoordinates(index + newLines.Length, 0)), true, false));
 		}
