@@ -40,7 +40,7 @@ internal class ActivationService
 		}
 	}
 
-	static int GetFlags(FieldInfo field)
+	internal static int GetFlags(FieldInfo field)
 	{
 		var reason = field.GetCustomAttribute<ActivationReasonAttribute>();
 		if (reason != null)
@@ -72,6 +72,11 @@ internal class ActivationService
 			}
 		}
 
+		return ModeFromFlags(flags);
+	}
+
+	internal static ToolWindowActivationMode ModeFromFlags(int flags)
+	{
 		var f = (ZalmeZa.GUI.ActivationReasonFlags)flags;
 		if ((f & ZalmeZa.GUI.ActivationReasonFlags.DirectUserRequest) != 0)
 			return ToolWindowActivationMode.Explicit;
@@ -86,6 +91,11 @@ internal class ActivationService
 	/// </summary>
 	public void SetActivationMode<TReason>(TReason reason, ToolWindowActivationMode mode)
 	{
+		StoreChoice(reason, mode);
+	}
+
+	internal static void StoreChoice(object reason, ToolWindowActivationMode mode)
+	{
 		using (var key = AppHost.OpenRegistryKey(ChoicesKey, true))
 			key?.SetValue(ChoiceName(reason), mode.ToString());
 	}
@@ -94,7 +104,7 @@ internal class ActivationService
 
 	static string ChoiceName(object reason) => reason.GetType().FullName + "." + reason;
 
-	static ToolWindowActivationMode? GetChosenMode(object reason)
+	internal static ToolWindowActivationMode? GetChosenMode(object reason)
 	{
 		if (reason == null)
 			return null;

@@ -383,7 +383,11 @@ namespace VisualTTY.DeviceTerminal
 		public void ResetContents()
 		{
 			_HexBytesOnLine = 0;
-			InvokeOnTerminalThread(() => TerminalControl.Emulator.Reset());
+			InvokeOnTerminalThread(() =>
+			{
+				TerminalControl.Emulator.ClearBuffer();
+				TerminalControl.Emulator.Reset();
+			});
 		}
 
 		/// <summary>

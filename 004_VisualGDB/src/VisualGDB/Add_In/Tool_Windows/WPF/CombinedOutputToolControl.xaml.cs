@@ -14,6 +14,7 @@ using Dravidor.GUI.WPF.Controls;
 using Dravidor.GUI.WPF.Dialogs;
 using GalleRio.GUI;
 using VisualGDB.GUI.Portable.ToolWindows;
+using Dravidor.GUI.WPF;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {
@@ -130,7 +131,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 					return new MemoryUseWarningImpl(console);
 				}
 
-				public string Message => $"Stored output from {_Console} is using {_Console.State.Console.MemoryUse.ToFileSizeLocalizedString(true)} of RAM";
+				public string Message => $"Stored output from {_Console} is using {KeyValueSplitter.FormatSize(_Console.State.Console.MemoryUse, true)} of RAM";
 				public void UpdateMessage() => OnPropertyChanged(nameof(Message));
 			}
 
@@ -138,11 +139,11 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 			public bool UseBlackAndWhiteColors
 			{
-				get { return AppHost.Toolchain2.Settings.Common.GUI.UseBlackWhiteConsoleColorScheme; }
+				get { return AppHost.ActionRunner.Settings.Common.GUI.UseBlackWhiteConsoleColorScheme; }
 				set
 				{
-					AppHost.Toolchain2.Settings.Common.GUI.UseBlackWhiteConsoleColorScheme = value;
-					AppHost.Toolchain2.Settings.Save();
+					AppHost.ActionRunner.Settings.Common.GUI.UseBlackWhiteConsoleColorScheme = value;
+					AppHost.ActionRunner.Settings.Save();
 
 					OnPropertyChanged(nameof(UseBlackAndWhiteColors));
 				}
@@ -200,7 +201,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			public void CheckMemoryUse()
 			{
 				// An unset or unparsable threshold gives 0, which turns the check off.
-				var thresh = AppHost.Toolchain2.Settings.Common.GUI.ConsoleMemoryUseThreshold.ParseVariableSizeString() ?? 0;
+				var thresh = KeyValueSplitter.ParseSize(AppHost.ActionRunner.Settings.Common.GUI.ConsoleMemoryUseThreshold) ?? 0;
 				if (thresh <= 0)
 					return;
 
@@ -244,13 +245,13 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				var result = StringInputWindow.Run("Set console line limit", "Please enter the maximum number of lines that will be remembered by the console windows", "Number of lines:", "4K");
 				if (result == null)
 					return;
-				var parsed = result.ParseVariableSizeString();
+				var parsed = KeyValueSplitter.ParseSize(result);
 				if (parsed == null)
 					throw new Exception("Invalid number: " + result);
 
 				var value = (int)parsed.Value;
-				AppHost.Toolchain2.Settings.Common.GUI.MaxLogLines = value;
-				AppHost.Toolchain2.Settings.Save();
+				AppHost.ActionRunner.Settings.Common.GUI.MaxLogLines = value;
+				AppHost.ActionRunner.Settings.Save();
 
 				foreach (var c in AllConsoles)
 					c.State.Console.MaximumLines = value;
@@ -311,7 +312,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 		/// A null provider reuses the one stored on an earlier call; if none was ever stored,
 		/// nothing is applied.
 		/// </summary>
-		public void ApplyVisualSettings(CodeVisualSettingsProvider codeVisualSettingsProvider)
+		public void ApplyVisualSettings(GalleRio.CppEngine.IFontsAndColorsReader codeVisualSettingsProvider)
 		{
 			if (codeVisualSettingsProvider == null)
 				codeVisualSettingsProvider = _Provider; //We might have lost it in the meantime while handling the settings change event
@@ -320,24 +321,24 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			if (codeVisualSettingsProvider == null)
 				return;
 
-			var settings = codeVisualSettingsProvider.GetSettings();
+			var settings = codeVisualSettingsProvider.GetCodeVisualSettings();
 
-			if (AppHost.Toolchain2.Settings.Common.GUI.UseBlackWhiteConsoleColorScheme)
+			if (AppHost.ActionRunner.Settings.Common.GUI.UseBlackWhiteConsoleColorScheme)
 			{
 				programConsoleControl1.BackColor = System.Drawing.Color.Black;
 				programConsoleControl1.ForeColor = System.Drawing.Color.White;
 			}
 			else
 			{
-				programConsoleControl1.BackColor = settings.Background;
-				programConsoleControl1.ForeColor = settings.Foreground;
+				programConsoleControl1.BackColor = settings.TextEditorBackground;
+				programConsoleControl1.ForeColor = settings.NormalText;
 			}
 			
-			if (settings.FixedWidthFont != null && AppHost.Toolchain2.Settings.Common.GUI.UseCommandWindowFont)
-				programConsoleControl1.Font = settings.FixedWidthFont;
+			if (settings.CommandWindowFont != null && AppHost.ActionRunner.Settings.Common.GUI.UseCommandWindowFont)
+				programConsoleControl1.Font = settings.CommandWindowFont;
 		}
 
-		CodeVisualSettingsProvider _Provider;
+		GalleRio.CppEngine.IFontsAndColorsReader _Provider;
 
 		public void OnShownViaMenuCommand()
 		{
@@ -421,7 +422,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 		{
 			try
 			{
-				if (!DialogService.SilentlyAskForConfirmation("This will disable the combined output window and will show each output in its own separate tool window. Proceed?"))
+				if (!Dialogs2.AskYesNo("This will disable the combined output window and will show each output in its own separate tool window. Proceed?"))
 					return;
 
 				MultiWindowModeRequested?.Invoke(this, EventArgs.Empty);
@@ -434,7 +435,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		private void ManageToolWindows_Click(object sender, RoutedEventArgs e)
 		{
-			ToolWindowManagerWindow.Run(AppHost.Toolchain2.Shell.AddInGlobalService, typeof(ConsoleActivationReason));
+			ToolWindowManagerWindow.Run(AppHost.ActionRunner.ActiveSession?.ActiveHost, typeof(ConsoleActivationReason));
 		}
 
 		public EventHandler MultiWindowModeRequested;
