@@ -239,7 +239,9 @@ namespace VisualTTY.DeviceTerminal
 			}
 			catch (Exception ex)
 			{
-				SetState(ConnectionStateEnum.Failed, generation);
+				if (!SetState(ConnectionStateEnum.Failed, generation))
+					return;
+				CloseSession(generation);
 				TerminalControl.AppendOutput(ex.Message + "\r\n");
 				ReportException(ex);
 				Reconnect(false, AutomaticReconnectDelay);
@@ -261,6 +263,7 @@ namespace VisualTTY.DeviceTerminal
 
 			if (SetState(ConnectionStateEnum.Disconnected, generation))
 			{
+				CloseSession(generation);
 				TerminalControl.AppendOutput("\r\nConnection to " + session.GetDisplayName(false) + " closed.\r\n");
 				Reconnect(false, AutomaticReconnectDelay);
 			}
@@ -310,6 +313,15 @@ namespace VisualTTY.DeviceTerminal
 				TerminalControl.BeginInvoke(action);
 			else
 				action();
+		}
+
+		void CloseSession(int generation)
+		{
+			lock (_Lock)
+			{
+				if (generation == _Generation)
+					CloseSession();
+			}
 		}
 
 		void CloseSession()
