@@ -257,7 +257,7 @@ class CMakeConfigurationBuilder
                 AllEnv.Add(tempIter.evar);
         }
 
-        return new CMakeConfiguration { LocalSourcesDirectory = LocalRootDirectory, SourcesDirectory = sourceDirectory, BinaryPath = binarySubdir, CacheVariables = AllEnv, RuntimeVariables = RuntimeEnv, GeneratorType = effectiveCMakeGenerator, ToolchainFile = toolchainFile.ResolvedPath, SetupEnvironment = setupCommandExecutor, WriteRuntimeEnvironment = writeRuntimeEnvironment };
+        return new CMakeConfiguration { LocalSourcesDirectory = LocalRootDirectory, SourceDirectory = sourceDirectory, BuildDirectory = m_Environment.GetBuildDirectory(m_Properties), BinaryPath = binarySubdir, Variables = AllEnv, EnvironmentVariables = RuntimeEnv, GeneratorType = effectiveCMakeGenerator, ToolchainFile = toolchainFile.ResolvedPath, SetupEnvironment = setupCommandExecutor, WriteRuntimeEnvironment = writeRuntimeEnvironment };
     }
 
     /// <summary>
@@ -289,7 +289,7 @@ class CMakeConfigurationBuilder
     /// one found winning; otherwise the part before the first space is used. The result is then
     /// cased per caseSetting.
     /// </summary>
-    private static string GetConfigurationName(string name, CMakeBuildSubsystemSettings.ConfigurationTypeCase caseSetting)
+    internal static string GetConfigurationName(string name, CMakeBuildSubsystemSettings.ConfigurationTypeCase caseSetting)
     {
         if (name == null)
             return null;

@@ -46,7 +46,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return new CMakeProject(a, b);
     }
 
-    public System.Windows.Forms.ImageList IconImageList => x2.a;
+    public System.Windows.Forms.ImageList IconImageList => Icons.a;
     public Guid ProjectGuid { get; private set; }
     public Type[] ExportedTypes { get; } = new Type[] { typeof(CommandId), typeof(gk) };
 
@@ -72,16 +72,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (b == null)
             return;
 
-        if (bqf != null)
+        if (RemoteFileSystem != null)
         {
             // With direct SSH access, the local mirror prefix is replaced by "/". Example: prefix
             // "C:\\m\\" and "C:\\m\\src/a.c" give "/src/a.c".
-            if (!b.StartsWith(bqf.e1))
+            if (!b.StartsWith(RemoteFileSystem.e1))
             {
                 DialogService.c1("Not a valid remote path: " + b);
                 return;
             }
-            b = "/" + b.Substring(bqf.e1.Length);
+            b = "/" + b.Substring(RemoteFileSystem.e1.Length);
         }
         else if (bqg?.o ?? false)
             b = bqg.q.LocalSourcePathToGDBSourcePath(b, bqg.t, false);
@@ -121,7 +121,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         else
             CMakeSettings.ExtraModuleDirectories = CMakeSettings.ExtraModuleDirectories.EnsureNotNull().AppendSlow(dir).ToArray();
 
-        o2();
+        SaveSettings();
         Reconfigure(ReloadMode.ReloadModeDefault, 0);
         DialogService.s("Successfully added a reference to " + dir + " to project settings.");
     }
@@ -148,7 +148,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var target = new DebugOnlyTarget { Path = path };
         ProjectModeSettings.DebugOnlyTargets = ProjectModeSettings.DebugOnlyTargets.EnsureNotNull().AppendSlow(target).ToArray();
         l1_4();
-        o2();
+        SaveSettings();
     }
 
     public void ScheduleReload(bool a = false)
@@ -170,15 +170,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         this.u = null;
         // On a successful load with a live client, the client is restarted without a full
         // reconfigure unless a clean reload was asked for.
-        if (base.q_2.c == m22.b && a2 != null && !a)
+        if (LoadState.Mode == NodeMode.Loaded && a2 != null && !a)
         {
             RefreshProjectContext(v3);
-            a2.v_4(null, false);
+            a2.BeginQuery(null, false, null);
         }
         else
             Reconfigure(a ? ReloadMode.ReloadModeClean : ReloadMode.ReloadModeDefault, 0);
 
-        if (base.q_2.c == m22.a)
+        if (LoadState.Mode == NodeMode.Failed)
         {
             var ex = this.u;
             if (ex != null)
@@ -190,11 +190,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public CMakeProject(IconCatalog a, VisualGDB.VisualGDBProjectSettings2 b) : base(b)
     {
-        this.i2 = new ItemFactory();
-        this.x2 = a;
+        this.i2 = new ProjectItemFactory();
+        this.Icons = a;
         this.z4 = new StartupTargetProvider(this);
 
-        this.m1 = CreateTargetTracker();
+        this.EditManager = CreateTargetTracker();
         var cmake = bqe.Build as CMakeBuildSubsystemSettings ?? throw new Exception($"{bqe.SavedFileName} is not a CMake-based project");
 
         this.r1 = CommandRunner.a2.d_2?.w_2(wh.c, true);
@@ -217,15 +217,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (w2.StartupTarget == null)
             w2.StartupTarget = cmake.MainCMakeTarget;
 
-        this.j5 = w2.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", null);
+        this.TargetSettings = w2.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", null);
         base.a1_2 = t4 = new ConfigurationSet(this.CreateConfigurations());
 
         this.r1?.b_2($"Loaded {bqe.SavedFileName}. Waiting for VS to set the active configuration...");
 
-        UpdateState(sl1.d(m22.d));
+        UpdateState(ProjectLoadState.Create(NodeMode.Loading));
     }
 
-    protected virtual p42[] CreateConfigurations()
+    protected virtual DeviceInfo[] CreateConfigurations()
     {
         if (bqe.Configurations.IsNullOrEmpty())
             return DefaultConfigurations.ArraySelect(CreateDefaultConfiguration);
@@ -240,7 +240,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 x.Add(cfg.PlatformName);
         }
 
-        var result = new List<jd2>();
+        var result = new List<BuildConfigurationBase>();
         // Missing names or platforms fall back to defaults; the result is the cross product.
         // Example: 2 names and 1 platform give 2 configurations.
         if (cfgs.Count == 0)
@@ -250,19 +250,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             x.Add(CMakeProject.DefaultConfigurationName);
         foreach (var platform in x)
         foreach (var config in cfgs)
-            result.Add(new jd2(this, config, platform));
+            result.Add(new BuildConfigurationBase(this, config, platform));
         return result.ToArray();
     }
 
     internal void SetExtraFiles(SettingsFileSource a)
     {
         w2.ExtraFiles = a.a.ToArray();
-        o2();
+        SaveSettings();
     }
 
-    public virtual IEnumerable<IRequestTarget> GetSourceProviders()
+    public virtual IEnumerable<IIdentifiable> GetSourceProviders()
     {
-        return new IRequestTarget[] { CurrentCodeModel.c, new SettingsFileSource(Path.GetDirectoryName(bqe.SavedFileName), w2.ExtraFiles) };
+        return new IIdentifiable[] { CurrentCodeModel.c, new SettingsFileSource(Path.GetDirectoryName(bqe.SavedFileName), w2.ExtraFiles) };
     }
 
     public static void ShowCMakeVersionWarning()
@@ -272,31 +272,31 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         throw new OperationCanceledException();
     }
 
-    public void SetStartupTarget(CMakeTargetNode a)
+    public void SetStartupTarget(CMakeTargetItem a)
     {
         if (r4 != null)
-            r4.i2 = false;
+            r4.SetModified(false);
 
         r4 = a;
-        w2.StartupTarget = CMakeTargetNode.GetTargetName(a?.Model);
-        a.i2 = true;
+        w2.StartupTarget = CMakeTargetItem.GetTargetName(a?.Target);
+        a.SetModified(true);
 
-        o2();
+        SaveSettings();
     }
     public PropertyItem[] CreateSolutionExplorerWrappers()
     {
-        var result = new[] { new PropertyItem { a = new SolutionExplorerPropertyWrapper(this), b = x2.b.c } };
+        var result = new[] { new PropertyItem { a = new SolutionExplorerPropertyWrapper(this), b = Icons.b.c } };
         if (IsRemoteBuild)
-            result = result.AppendSlow(new PropertyItem { a = new DeploymentSettingsWrapper(this), b = x2.b.b }).ToArray();
+            result = result.AppendSlow(new PropertyItem { a = new DeploymentSettingsWrapper(this), b = Icons.b.b }).ToArray();
         return result;
 
     }
     #endregion
     #region Launch
 
-    protected override IDELevelProjectInfoForBuilding c1_4(p42 b, cl2 a)
+    protected override IDELevelProjectInfoForBuilding c1_4(DeviceInfo b, cl2 a)
     {
-        if (!(b is jd2 jd))
+        if (!(b is BuildConfigurationBase jd))
             throw new Exception($"Invalid CMake configuration object");
 
         var result = new IDELevelProjectInfoForBuilding();
@@ -312,7 +312,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 if (!ProjectItemSettings.BuildAllTargetsInSubdir)
                     result.CMakeInfo.SpecificTargetName = request.e.p.name;
                 // A per-target alternate build name wins over the CMake target name.
-                if (j5.TryGetValue(CMakeTargetNode.GetTargetNameOrEmpty(request.e), out var settings) && !string.IsNullOrEmpty(settings.AlternateNameForBuilding))
+                if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(request.e), out var settings) && !string.IsNullOrEmpty(settings.AlternateNameForBuilding))
                     result.CMakeInfo.SpecificTargetName = settings.AlternateNameForBuilding;
                 result.CMakeInfo.DisconnectRawTerminal = request.c;
             }
@@ -329,13 +329,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     #endregion
     protected override void ScheduleDeferredReload()
     {
-        if (base.q_2.c == m22.a)
+        if (LoadState.Mode == NodeMode.Failed)
             CommandRunner.e3(ReloadDeferred, false);
     }
 
     #region Utility section
 
-    public bool IsUpToDate(bool a, p42 b)
+    public bool IsUpToDate(bool a, DeviceInfo b)
     {
         if (k1 == null)
             return false;
@@ -362,15 +362,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return true;
     }
 
-    public void SetActiveConfiguration(p42 a)
+    public void SetActiveConfiguration(DeviceInfo a)
     {
-        if (!(a is jd2 jd))
+        if (!(a is BuildConfigurationBase jd))
             return;
 
         if (v3 == a)
             return;
 
-        r1?.b_2($"{bqe?.SavedFileName}: active configuration changed to {jd.i_2}");
+        r1?.b_2($"{bqe?.SavedFileName}: active configuration changed to {jd.ConfigurationName}");
 
         v3 = jd;
         Reconfigure(ReloadMode.ReloadModeConfigurationChanged, 0);
@@ -380,14 +380,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #region CMake Server interface
 
-    protected virtual void FillProjectInfo(IDELevelProjectInfoForBuilding a, jd2 b)
+    protected virtual void FillProjectInfo(IDELevelProjectInfoForBuilding a, BuildConfigurationBase b)
     {
         if (b == null)
             return;
 
-        a.ConfigurationNameOverride = b.i_2;
-        a.ExplicitPlatformName = b.a_2;
-        var ce = new CMakeSpecificIDEInfo { CurrentConfiguration = b.e(w2.ConfigurationNameCase), AllCMakeFiles = CMakeInputFiles };
+        a.ConfigurationNameOverride = b.ConfigurationName;
+        a.ExplicitPlatformName = b.PlatformName;
+        var ce = new CMakeSpecificIDEInfo { CurrentConfiguration = b.GetCMakeBuildType(w2.ConfigurationNameCase), AllCMakeFiles = CMakeInputFiles };
         a.ProjectSpecificInfo = ce;
 
         foreach (var v in CacheEntries.EnsureNotNull())
@@ -399,20 +399,20 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
 
         if (r4 != null)
-            a.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> { [ConfigurationVariable] = r4?.n1.c });
+            a.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> { [ConfigurationVariable] = r4?.Path2.Path });
     }
 
-    public virtual CMakeTargetNode[] TargetNodes
+    public virtual CMakeTargetItem[] TargetNodes
         => EnumerateTargets(c1_2).ToArray();
 
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => w2;
 
-    public global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1[] CurrentSourceItems
-        => c1_2.d_4.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetItems() ?? new global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1[0];
+    public SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[] CurrentSourceItems
+        => c1_2.d_4.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetItems() ?? new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[0];
 
-    string[] CMakeInputFiles => d1?.c?.a?.ArraySelect(x => x.path);
+    string[] CMakeInputFiles => d1?.Files?.Inputs?.ArraySelect(x => x.path);
 
-    protected virtual void FillDebugInfo(IDELevelProjectInfoForDebugging a, jd2 b, CMakeTargetNode c)
+    protected virtual void FillDebugInfo(IDELevelProjectInfoForDebugging a, BuildConfigurationBase b, CMakeTargetItem c)
     {
         FillProjectInfo(a, b);
 
@@ -422,13 +422,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (c == null)
             throw new CMakeProjectException($"No startup target defined for {bqe.SavedFileName}. Please select a startup target via VisualGDB Project Properties");
 
-        var ts = j5.GetOrDefault(c.DisplayName);
+        var ts = TargetSettings.GetOrDefault(c.TargetName);
 
-        var currentDir = PathHelper.j(c.n1.c);
+        var currentDir = PathHelper.j(c.Path2.Path);
 
         if (IsRemoteBuild || w2.SetLDLibraryPathFromDependentArtifacts)
         {
-            var requiredTargets = new HashSet<ProjectModel2.ProjectTarget> { c.Model };
+            var requiredTargets = new HashSet<ProjectModel2.ProjectTarget> { c.Target };
             int currentLen;
             do
             {
@@ -442,17 +442,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (IsRemoteBuild)
             {
                 a.FirstDependentArtifactIsPrimaryTarget = true;
-                a.DeploymentDirectory = w2.DeploymentDirectory ?? bqg?.x2?.f2 ?? "/tmp";
+                a.DeploymentDirectory = w2.DeploymentDirectory ?? bqg?.Icons?.f2 ?? "/tmp";
             }
 
             var librariesForLDLibraryPath = new List<string>();
 
             foreach (var t in TargetNodes)
             {
-                var settings = j5.GetOrDefault(t.DisplayName);
+                var settings = TargetSettings.GetOrDefault(t.TargetName);
                 // Targets outside the dependency closure are skipped unless their settings ask for
                 // deployment anyway.
-                if (!settings.Deployment.DeployIfNotSpecificallyReferenced && !requiredTargets.Contains(t.Model))
+                if (!settings.Deployment.DeployIfNotSpecificallyReferenced && !requiredTargets.Contains(t.Target))
                     continue;
 
                 if (IsRemoteBuild)
@@ -465,7 +465,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                         ContainsDebugSymbols = true,
                     };
 
-                    var dt = t.Model.l;
+                    var dt = t.Target.l;
                     if (dt != null)
                     {
                         rt.DeploymentCondition = RemoteDebugSubsystemSettings.DeploymentCondition.Never;
@@ -474,10 +474,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     else
                     {
                         rt.DeploymentCondition = settings.Deployment.Mode;
-                        rt.BuildPath = t.n1.c;
+                        rt.BuildPath = t.Path2.Path;
                         // The %(FileName) placeholder becomes the artifact file name. Example:
                         // with no custom path, libfoo.so goes to "$(DeployDir)/libfoo.so".
-                        rt.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", t.n1.l);
+                        rt.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", t.Path2.Name);
                     }
 
                     // The startup target is inserted first, which
@@ -496,7 +496,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
                     if (!settings.Deployment.DoNotDeployVersionedBinaries)
                     {
-                        foreach (var af in t.Model.v.EnsureNotNull())
+                        foreach (var af in t.Target.v.EnsureNotNull())
                         {
                             var rt2 = rt.Clone();
                             rt2.BuildPath = af;
@@ -504,7 +504,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             a.DependentArtifacts.Add(rt2);
                         }
 
-                        foreach(var loc in t.Model.b.EnsureNotNull())
+                        foreach(var loc in t.Target.b.EnsureNotNull())
                         {
                             try
                             {
@@ -525,7 +525,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     }
                 }
                 else if (t != c)
-                    librariesForLDLibraryPath.Add(t.n1.c);
+                    librariesForLDLibraryPath.Add(t.Path2.Path);
             }
 
             if (w2.SetLDLibraryPathFromDependentArtifacts)
@@ -539,7 +539,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             ts.Debug.WorkingDirectory = currentDir;
 
         a.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(new Dictionary<string, string> {
-            [ConfigurationVariable] = c.n1.c,
+            [ConfigurationVariable] = c.Path2.Path,
             [ArgumentsVariable] = ts.Debug.Arguments,
             [WorkingDirectoryVariable] = ts.Debug.WorkingDirectory
         });
@@ -562,7 +562,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
-    protected virtual void OnBuildDirectoryPrepared(bf b, h9 a) { }
+    protected virtual void OnBeforeBuild(CMakeConfiguration b, BuildEnvironment2 a) { }
 
     public void Reconfigure(ReloadMode b = ReloadMode.ReloadModeDefault, int a = 0)
     {
@@ -583,31 +583,31 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             k1 = ((fb1)bqg)?.h;
             Directory.CreateDirectory(k1);
             var ffa = new qk(ProjectItemSettings.RedundantTargetMode, ProjectItemSettings.SortTargetsByName);
-            var cz = new zc(k1, ffa, bqg);
+            var cz = new CMakeReplyLoader(k1, ffa, bqg);
             var newData = cz.m();
             // Keeps the previous code model when nothing could be read from the build directory,
             // so the tree stays populated while CMake runs.
             this.CurrentCodeModel = newData ?? CurrentCodeModel;
-            var bs = bqg.f4<b5>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
-            var buildDirs = bs.k(bqg, dw.b | dw.c);
+            var bs = bqg.GetSubsystem<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
+            var buildDirs = bs.CreateCommandContext(bqg, ReportOptions.Summary | ReportOptions.Detailed);
             bool isCygwin = bqg.l1()?.IsCygwin ?? false;
             // Build directories are made absolute only for local non-Cygwin builds; remote and
             // Cygwin paths are not Windows paths and must stay as given.
             if (!bqg.o && !isCygwin)
             {
-                buildDirs.e = System.IO.Path.GetFullPath(buildDirs.e);
-                buildDirs.j = System.IO.Path.GetFullPath(buildDirs.j);
+                buildDirs.SourceDirectory = System.IO.Path.GetFullPath(buildDirs.SourceDirectory);
+                buildDirs.BuildDirectory = System.IO.Path.GetFullPath(buildDirs.BuildDirectory);
             }
             k2 = buildDirs;
-            l2 = buildDirs.e;
+            l2 = buildDirs.SourceDirectory;
 
             // The cache shortcut applies only to a plain configuration switch without a debugger
             // port, and only when a code model was read from disk and the subclass accepts it; the
             // base CanReuseCache always refuses.
             if ((b & ReloadMode.ReloadModeConfigurationChanged) != 0 && a == 0 && newData != null && CanReuseCache(newData, buildDirs, jd))
             {
-                u1?.h("Cached code model is valid. Skipping reconfiguration...", false, null);
-                UpdateState(new sl1(m22.b, true));
+                u1?.WriteLine("Cached code model is valid. Skipping reconfiguration...", false, null);
+                UpdateState(new ProjectLoadState(NodeMode.Loaded, true));
                 return;
             }
 
@@ -617,26 +617,26 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         catch (Exception ex)
         {
             u = ex;
-            UpdateState(sl1.d(m22.a));
+            UpdateState(ProjectLoadState.Create(NodeMode.Failed));
         }
     }
 
-    private void StartCMake(ReloadMode d, int e, zc c, b5 f, bf b, bool a)
+    private void StartCMake(ReloadMode d, int e, CMakeReplyLoader c, EnvironmentService f, CMakeConfiguration b, bool a)
     {
-        OnBuildDirectoryPrepared(b, u1);
+        OnBeforeBuild(b, u1);
 
         if (e == 0)
-            UpdateState(new sl1(m22.d, new VisualGDB.Common_GUI.WPF.BasicStatusMessage("Loading project structure...", -1d)));
+            UpdateState(new ProjectLoadState(NodeMode.Loading, new Dravidor.GUI.WPF.Basics.BasicStatusMessage("Loading project structure...", -1d)));
         else
-            UpdateState(new sl1(m22.d, (VisualGDB.Common_GUI.WPF.BasicStatusMessage)null));
+            UpdateState(new ProjectLoadState(NodeMode.Loading, (Dravidor.GUI.WPF.Basics.BasicStatusMessage)null));
 
         if ((d & ReloadMode.ReloadModeClean) != 0)
         {
-            u1?.h(string.Format("Deleting {0}...", (object)b.j), false, null);
-            bqg.x1.g1(b.j);
-            bqg.x1.j1(b.j, null);
-            if (b.k != null)
-                f.j(bqg, b.k, true);
+            u1?.WriteLine(string.Format("Deleting {0}...", (object)b.BuildDirectory), false, null);
+            bqg.x1.g1(b.BuildDirectory);
+            bqg.x1.j1(b.BuildDirectory, null);
+            if (b.ToolchainFile != null)
+                f.GenerateToolchainFile(bqg, b.ToolchainFile, true);
         }
 
         // Seeds the CMake client options: only "-D" cache definitions are taken from the user's
@@ -644,15 +644,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         // appended; a nonzero a enables the debugger port.
         var ec = new s13.t
         {
-            c = b.e,
-            b = b.j,
+            c = b.SourceDirectory,
+            b = b.BuildDirectory,
             e = global::u.q(bqg.t.j_2(CMakeSettings.CMakeCommand.Arguments))
-                .Where(s => s.StartsWith("-D")).Select(bf.a.d).Concat(b.g).Select(s => s.clw(true)).ToArray(),
+                .Where(s => s.StartsWith("-D")).Select(CMakeConfiguration.CMakeVariable.FromSingleString).Concat(b.Variables).Select(s => s.ToDefinition(false)).ToArray(),
             d = CMakeSettings.CMakeMakefileType ?? CommandRunner.a2.h_2.CMake.DefaultCMakeGenerator,
             a = e
         };
 
-        var vcr = f.m(bqg, b, true);
+        var vcr = f.CreateConfigureCommand(bqg, b, true);
         if (!bqg.o && !a)
             vcr.Command = CommandRunner.r(CommandRunner.t1.d, CommandRunner.u.a);
 
@@ -689,13 +689,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (a)
                 bqg?.j?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
 
-            a2 = new sl2(new dr(bqg.x1, vcr, dir), c, base.d3, ec.a != 0);
+            a2 = new CMakeClient2(new ToolLauncher(bqg.x1, vcr, dir), c, base.d3, ec.a != 0);
         }
         else
         {
-            ii1 server;
+            ConnectionBase server;
             if (bqg.o)
-                server = new b61(bqg.x1, vcr.Command, vcr.Environment);
+                server = new RemoteCMakeServerSession(bqg.x1, vcr.Command, vcr.Environment);
             else if (a)
                 server = new py2(bqg.l1().Location, vcr.Command, vcr.Environment);
             else
@@ -704,25 +704,25 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             a2 = new s13(server, ec, bqg.o, c) { r = q2 || !ProjectItemSettings.AutoRefreshProject };
         }
 
-        a2.v_2 += (line, isError, action) => u1?.h(line, isError, action);
-        a2.n_2 += (sender, args) => CommandRunner.e3(() =>
+        a2.OutputReceived += (line, isError, action) => u1?.WriteLine(line, isError, action);
+        a2.StatusChanged += (sender, args) => CommandRunner.e3(() =>
         {
             if (!args.c && !string.IsNullOrEmpty(args.a))
                 CommandRunner.a2.d_2?.a2_2("CMake: " + args.a, args.b, args.d);
             else
                 CommandRunner.a2.d_2?.a2_2(null, 0, 0);
         }, false);
-        a2.b_2 += (sender, args) => ReportError(args.c);
-        c.c1 += (sender, args) =>
+        a2.ErrorOccurred += (sender, args) => ReportError(args.GetException());
+        c.ErrorRaised += (sender, args) =>
         {
-            // A pv1 failure means the file API never replied: the fingerprint is stored in memory
+            // A CMakeException failure means the file API never replied: the fingerprint is stored in memory
             // and on disk so the next Reconfigure picks server mode, then the reload is queued on
             // the UI dispatcher.
-            if (args.c is pv1)
+            if (args.Exception is CMakeException)
             {
                 n2 = fingerprint;
                 BSPEngine.XmlTools.SaveObject(fingerprint, markerFile);
-                u1?.h("No reply via CMake file API. Restarting CMake in server mode...", false, null);
+                u1?.WriteLine("No reply via CMake file API. Restarting CMake in server mode...", false, null);
                 CommandRunner.e3(() => Reconfigure(ReloadMode.ReloadModeDefault, 0), false);
                 return;
             }
@@ -754,7 +754,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                         CommandRunner.e3(() => Reconfigure(ReloadMode.ReloadModeServer, 0), false);
                     else
                     {
-                        u = args.c;
+                        u = args.Exception;
                         CommandRunner.e3(SetFailedState, false);
                     }
                 }
@@ -765,15 +765,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 }
             }).Start();
         };
-        c.p += OnCodeModelReceived;
+        c.CodeModelLoaded += OnCodeModelReceived;
 
-        a2.v_4(null, false);
+        a2.BeginQuery(null, false, null);
     }
 
-    protected virtual bool CanReuseCache(jc a, bf b, jd2 c)
+    protected virtual bool CanReuseCache(CodeModelResult a, CMakeConfiguration b, BuildConfigurationBase c)
         => false;
 
-    private void RefreshProjectContext(jd2 a)
+    private void RefreshProjectContext(BuildConfigurationBase a)
     {
         if (a == null)
             return;
@@ -784,18 +784,18 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         bqg = CreateProjectContext(info);
     }
 
-    private u7 CreateProjectContext(IDELevelProjectInfoForBuilding a)
+    private PathSegments CreateProjectContext(IDELevelProjectInfoForBuilding a)
     {
         u1?.Dispose();
         u1 = CommandRunner.a2.d_2.r_2(new aw1(AdvancedBuildLogSinkRequestType.Configure, bqe, base.b_2));
 
-        var ctx = new u7(bqe, CommandRunner.a2.a1, u1?.d, u7.c2.b, by1.c, a);
+        var ctx = new PathSegments(bqe, CommandRunner.a2.a1, u1?.d, PathSegments.c2.b, by1.c, a);
         if (bqe.Build is BuildSubsystemSettingsWithToolchain w)
             if (w.Toolchain != null && w.ToolchainID.ID == null)
             {
                 w.ToolchainID = CommandRunner.h3.t.x(ctx.z1, w.Toolchain, ctx.o1);
                 n();
-                ctx = new u7(bqe, CommandRunner.a2.a1, null, u7.c2.b, by1.a, a);
+                ctx = new PathSegments(bqe, CommandRunner.a2.a1, null, PathSegments.c2.b, by1.a, a);
             }
 
         if (ctx.j == null && ctx.l2.ID != null)
@@ -807,7 +807,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return ctx;
     }
 
-    protected virtual void ApplyProjectContext(u7 a, bf c, m22 b) { }
+    protected virtual void OnBeforeStateApplied(PathSegments a, CMakeConfiguration c, NodeMode b) { }
 
     bool UploadSourcesForServer()
     {
@@ -816,7 +816,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (bqg?.o != true)
             return false;
 
-        u1?.h("Uploading sources to the build machine to initialize CMake Server...", false, null);
+        u1?.WriteLine("Uploading sources to the build machine to initialize CMake Server...", false, null);
 
         var a = new IDELevelProjectInfoForBuilding();
         FillProjectInfo(a, ActiveConfigurationInfo);
@@ -842,7 +842,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private void SetFailedState()
     {
-        UpdateState(sl1.d(m22.a));
+        UpdateState(ProjectLoadState.Create(NodeMode.Failed));
     }
 
     public void Stop()
@@ -853,7 +853,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             a2 = null;
         }
 
-        UpdateState(sl1.d(m22.a));
+        UpdateState(ProjectLoadState.Create(NodeMode.Failed));
     }
 
     public bool SupportsRemoteDebug()
@@ -868,7 +868,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     /// </summary>
     public override void OnReloadRequested()
     {
-        if (base.q_2.c == m22.d)
+        if (LoadState.Mode == NodeMode.Loading)
         {
             x = 1;
             return;
@@ -877,10 +877,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         Reconfigure(ReloadMode.ReloadModeDefault, 0);
     }
 
-    public override IDELevelProjectInfoForPropertyEditing CreatePropertyEditingInfo(p42 a = null)
+    public override IDELevelProjectInfoForPropertyEditing CreatePropertyEditingInfo(DeviceInfo a = null)
     {
         var info = new IDELevelProjectInfoForPropertyEditing();
-        FillProjectInfo(info, a as jd2 ?? v3);
+        FillProjectInfo(info, a as BuildConfigurationBase ?? v3);
         return info;
     }
 
@@ -915,24 +915,24 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (u1 != null)
         {
             foreach (var line in a.ToString().Split('\n'))
-                u1?.h(line, true, null);
+                u1?.WriteLine(line, true, null);
             return;
         }
 
         r1?.b_2(a.ToString());
     }
 
-    private void UpdateState(sl1? a = null)
+    private void UpdateState(ProjectLoadState? a = null)
     {
         if (a.HasValue)
-            base.q_2 = a.Value;
+            LoadState = a.Value;
 
-        var state = base.q_2.c;
+        var state = LoadState.Mode;
         var model = CurrentCodeModel?.a;
-        if (state == m22.a && this.u != null)
+        if (state == NodeMode.Failed && this.u != null)
             ReportError(this.u);
 
-        ApplyProjectContext(bqg, k2, state);
+        OnBeforeStateApplied(bqg, k2, state);
 
         if (model != null)
         {
@@ -958,39 +958,39 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
             // When a target was renamed, the startup target, per-target settings and virtual
             // folders move from the old name to the new one, and each change is saved.
-            var renamer = m1.UpdateTargetRenames(model, out di2 renames);
+            var renamer = EditManager.UpdateTargetRenames(model, out di2 renames);
             if (renamer != null)
             {
-                if (w2.StartupTarget == CMakeTargetNode.GetTargetName(renamer.a))
+                if (w2.StartupTarget == CMakeTargetItem.GetTargetName(renamer.a))
                 {
-                    w2.StartupTarget = CMakeTargetNode.GetTargetName(renamer.b);
-                    o2();
+                    w2.StartupTarget = CMakeTargetItem.GetTargetName(renamer.b);
+                    SaveSettings();
                 }
 
-                if (j5.TryGetValue(CMakeTargetNode.GetTargetNameOrEmpty(renamer.a), out var settings))
+                if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(renamer.a), out var settings))
                 {
-                    j5[CMakeTargetNode.GetTargetNameOrEmpty(renamer.b)] = settings;
-                    j5.Remove(CMakeTargetNode.GetTargetNameOrEmpty(renamer.a));
-                    o2();
+                    TargetSettings[CMakeTargetItem.GetTargetNameOrEmpty(renamer.b)] = settings;
+                    TargetSettings.Remove(CMakeTargetItem.GetTargetNameOrEmpty(renamer.a));
+                    SaveSettings();
                 }
 
                 if (renamer.RenameInFolders(w2.VirtualFolders))
-                    o2();
+                    SaveSettings();
             }
 
             if (g8.a(g8.b.l, false) && CommandRunner.a2.h_2.CMake.DetectAmbiguousTargets)
                 CheckForMacroDefinedTargets(model?.b);
 
             m92 provider = new IntelliSenseSetupProvider(this, model, bqg);
-            bqh.d(provider, state == m22.d);
-            bool failed = state == m22.a;
+            bqh.d(provider, state == NodeMode.Loading);
+            bool failed = state == NodeMode.Failed;
             var startup = FindOrCreateTargetNode(model, failed, renames);
             if (failed)
                 r1?.a_2();
 
-            r4?.SetFlag(false);
+            r4?.SetModified(false);
             r4 = startup;
-            startup?.SetFlag(true);
+            startup?.SetModified(true);
         }
         else
         {
@@ -999,11 +999,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             (c1_2 as il2)?.b(state);
         }
 
-        if (state != m22.a)
+        if (state != NodeMode.Failed)
             u1?.l();
 
         // The configure log sink lives only while loading; in any settled state it is disposed.
-        if (state != m22.d)
+        if (state != NodeMode.Loading)
         {
             u1?.Dispose();
             u1 = null;
@@ -1040,7 +1040,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             base.h3 = null;
     }
 
-    protected virtual CMakeTargetNode FindOrCreateTargetNode(ProjectModel2 a, bool b, di2 c)
+    protected virtual CMakeTargetItem FindOrCreateTargetNode(ProjectModel2 a, bool b, di2 c)
     {
         if ((c1_2 as CMakeProjectItem)?.Load(a) != true)
             c1_2 = new CMakeProjectItem(this, a);
@@ -1052,7 +1052,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var targets = EnumerateTargets(c1_2).ToArray();
         var startup = targets.FirstOrDefault(IsStartupTarget);
         if (startup == null)
-            startup = targets.FirstOrDefault(t => t.IsApplication);
+            startup = targets.FirstOrDefault(t => t.IsExecutable);
         return startup;
     }
 
@@ -1071,7 +1071,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     void cy2.s1(string b, bool a)
     {
         w2.ProjectItemSettings = ProjectItemSettings;
-        w2.TargetSpecificSettings = j5.Values.ToArray();
+        w2.TargetSpecificSettings = TargetSettings.Values.ToArray();
         r2_2(b, a);
     }
 
@@ -1084,12 +1084,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #region Debugging
 
-    public bool IsCMakeConfiguration(p42 a)
-        => a is jd2;
+    public bool IsCMakeConfiguration(DeviceInfo a)
+        => a is BuildConfigurationBase;
 
-    public jd2 ActiveConfigurationInfo => v3;
+    public BuildConfigurationBase ActiveConfigurationInfo => v3;
 
-    public void SetConfiguration(p42 a, bool b)
+    public void SetConfiguration(DeviceInfo a, bool b)
         => LaunchDebugSession(a, b, false, null);
 
     public sealed override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging CreateDebugInfo()
@@ -1099,9 +1099,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return result;
     }
 
-    internal void LaunchDebugSession(p42 b, bool c, bool a, CMakeTargetNode d)
+    internal void LaunchDebugSession(DeviceInfo b, bool c, bool a, CMakeTargetItem d)
     {
-        var jd = b as jd2;
+        var jd = b as BuildConfigurationBase;
 
         var settings = new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging();
         if (base.f)
@@ -1137,13 +1137,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 {
                     mpt2.WorkingDirectory = "$(SelectedCMakeTargetLaunchDir)";
                     mpt2.ProgramArguments = "$(SelectedCMakeTargetArgs)";
-                    o2();
+                    SaveSettings();
                     n();
                 }
                 else if (amb.CheckBoxIsChecked)
                 {
                     dsssb.SuppressArgumentVariablesCheck = true;
-                    o2();
+                    SaveSettings();
                     n();
                 }
             }
@@ -1184,7 +1184,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     }
 
-    protected virtual void FillLaunchInfo(CMakeTargetNode c, jd2 a, IDELevelProjectInfoForDebugging b)
+    protected virtual void FillLaunchInfo(CMakeTargetItem c, BuildConfigurationBase a, IDELevelProjectInfoForDebugging b)
     {
         var startup = c ?? r4;
         // Python launches without a startup target use the first target found.
@@ -1200,13 +1200,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #endregion
 
-    public void OnDebugSessionStart(p42 a) { }
+    public void OnDebugSessionStart(DeviceInfo a) { }
 
-    protected static IEnumerable<CMakeTargetNode> EnumerateTargets(IRequestHandler a)
+    protected static IEnumerable<CMakeTargetItem> EnumerateTargets(AnalysisResult a)
     {
-        // A CMakeTargetNode ends the descent unless it is a ur2, whose children may hold more
+        // A CMakeTargetItem ends the descent unless it is a ur2, whose children may hold more
         // targets.
-        var target = a as CMakeTargetNode;
+        var target = a as CMakeTargetItem;
         if (target != null)
         {
             yield return target;
@@ -1214,19 +1214,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 yield break;
         }
 
-        foreach (var child in a.d_4.EnsureNotNull())
+        foreach (var child in a.Children2.EnsureNotNull())
             foreach (var t2 in EnumerateTargets(child))
                 yield return t2;
     }
 
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings ProjectItemSettings { get => w2.ProjectItemSettings; set => w2.ProjectItemSettings = value; }
-    public ItemFactory SourceFileSettings { get => i2; protected set => i2 = value; }
+    public ProjectItemFactory SourceFileSettings { get => i2; protected set => i2 = value; }
 
-    public override BrowseSettings ActiveTargetInfo => this.p2(this.l2);
+    public override BrowseSettings ActiveTargetInfo => this.GetBrowseSettings(this.l2);
 
     #region Parsing cache file
 
-    internal jc CurrentCodeModel { get => d1; set => d1 = value; }
+    internal CodeModelResult CurrentCodeModel { get => d1; set => d1 = value; }
 
     ProjectModel2.ProjectTarget CreateDebugOnlyTarget(ProjectModel2.CMakeConfig b, DebugOnlyTarget a)
     {
@@ -1243,16 +1243,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public w02 GetProjectWatcher(bool a = true)
         => CommandRunner.a2.d_2?.w_2(wh.c, a);
-    public override p42 ActiveConfiguration => v3;
+    public override DeviceInfo ActiveConfiguration => v3;
     public bool IsRemoteBuild => bqg?.c3 == true;
     public RemoteHostSettings RemoteHost => bqg.z1;
 
-    public h21[] CacheEntries => d1?.b?.entries?.Select(e => new h21 { b = e.name, a = e.value })?.Where(e => e.b != null)?.ToArray();
+    public h21[] CacheEntries => d1?.Cache?.entries?.Select(e => new h21 { b = e.name, a = e.value })?.Where(e => e.b != null)?.ToArray();
 
     public override SccInformation SourceControlInfo
     {
         get => this.ProjectModeSettings.SourceControl;
-        set { this.ProjectModeSettings.SourceControl = value; this.o2(); }
+        set { this.ProjectModeSettings.SourceControl = value; this.SaveSettings(); }
     }
 
     public Type ProjectTypeInfo
@@ -1260,15 +1260,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #region ls2 implementation
 
-    ITargetCollection<ProjectModel2.ProjectTarget> ls2<ProjectModel2.ProjectTarget>.i2 => m1;
+    ITargetCollection<ProjectModel2.ProjectTarget> ls2<ProjectModel2.ProjectTarget>.i2 => EditManager;
 
-    public jo1 c4 { get; } = jo1.b;
+    public PathKind SourceTreeMode { get; } = PathKind.Relative;
 
-    public fm2 y2 => new fm2 { c = ProjectItemSettings.SortSourcesByName, b = ProjectItemSettings.FoldSingleItemPathLevels };
+    public SortOptions SourceTreeOptions => new SortOptions { Sort = ProjectItemSettings.SortSourcesByName, MergeSingleFolders = ProjectItemSettings.FoldSingleItemPathLevels };
 
-    public override e6 CreateCompileSettings()
+    public override ProjectConfiguration CreateCompileSettings()
     {
-        return new e6(this.o1, null, CreatePropertyEditingInfo(null), false, null, by1.c);
+        return new ProjectConfiguration(this.o1, null, CreatePropertyEditingInfo(null), false, null, by1.c);
     }
 
     public virtual string GetSourceGroupPath(ProjectModel2.ProjectTarget a, string c, bool b)
@@ -1308,7 +1308,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             // Per-target settings are keyed by target name, with "" for unnamed targets; a missing
             // entry is created only when a is true.
-            if (j5.TryGetValue(CMakeTargetNode.GetTargetNameOrEmpty(target) ?? "", out var ts))
+            if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(target) ?? "", out var ts))
             {
                 b = ts.RootVirtualSourceFolder;
                 if (b == null && a)
@@ -1317,7 +1317,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             else
             {
                 if (a)
-                    j5[CMakeTargetNode.GetTargetNameOrEmpty(target)] = new CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings { RootVirtualSourceFolder = (b = new VirtualSourceFolder()), TargetID = CMakeTargetNode.GetTargetNameOrEmpty(target) };
+                    TargetSettings[CMakeTargetItem.GetTargetNameOrEmpty(target)] = new CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings { RootVirtualSourceFolder = (b = new VirtualSourceFolder()), TargetID = CMakeTargetItem.GetTargetNameOrEmpty(target) };
                 else
                     b = null;
             }
@@ -1330,14 +1330,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public override string GetItemDisplayName(object a)
     {
-        if (a is global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 x)
-            return x.i;
+        if (a is SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode x)
+            return x.DisplayName;
         return base.GetItemDisplayName(a);
     }
 
     public ISymbolFindResultsNode CreateSymbolFindResult(op2 a)
     {
-        var p = p2(a.c);
+        var p = GetBrowseSettings(a.c);
         var path = p.e();
         if (!path.a)
             throw new Exception("Backtrace entry contains no path");
@@ -1354,9 +1354,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         string argsStr = (this.o1?.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings is GDBLaunchParametersNewInstance debugParams ? debugParams.ProgramArguments : null;
         if (argsStr == "$(SelectedCMakeTargetArgs)")
         {
-            string startSelectedTarget = this.r4?.DisplayName;
+            string startSelectedTarget = this.r4?.TargetName;
             if (startSelectedTarget != null)
-                return j5.GetOrDefault(startSelectedTarget).Debug.Arguments ?? "";
+                return TargetSettings.GetOrDefault(startSelectedTarget).Debug.Arguments ?? "";
         }
 
         return argsStr;
@@ -1367,16 +1367,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var dp = this.o1?.Debug is DirectDebugSubsystemSettingsBase d && d.LaunchGDBSettings is GDBLaunchParametersNewInstance debugParams ? debugParams : null;
         if (dp?.ProgramArguments == "$(SelectedCMakeTargetArgs)")
         {
-            string startSelectedTarget = this.r4?.DisplayName;
+            string startSelectedTarget = this.r4?.TargetName;
             if (startSelectedTarget != null)
             {
-                var ts = j5.GetOrDefault(startSelectedTarget);
+                var ts = TargetSettings.GetOrDefault(startSelectedTarget);
                 b = ts.Debug.Arguments;
                 ts.Debug.Arguments = a;
-                j5[startSelectedTarget] = ts;
+                TargetSettings[startSelectedTarget] = ts;
 
-                this.r4?.DebugSettings?.UpdateDebugArgs(a);
-                o2();
+                this.r4?.DebugSettingsObject?.UpdateDebugArgs(a);
+                SaveSettings();
                 return true;
             }
         }
@@ -1385,7 +1385,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             b = dp.ProgramArguments;
             dp.ProgramArguments = a;
-            o2();
+            SaveSettings();
             return true;
         }
 
@@ -1428,7 +1428,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 o1.Configurations = newCfg;
 
             t4.b(CreateConfigurations());
-            o2();
+            SaveSettings();
 
             CollectPlatformsAndConfigurations(base.a1_2.k.Select(p => yg.a(p, null)), out var newPlatforms, out var newConfigs);
 
@@ -1467,9 +1467,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         base.d_2.e_2(null);
 
-        if (!m1.IsRefreshing)
+        if (!EditManager.IsRefreshing)
         {
-            m1.BeginRefresh();
+            EditManager.BeginRefresh();
             Reconfigure(ReloadMode.ReloadModeDefault, 0);
         }
     }
@@ -1487,7 +1487,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         try
         {
-            var cm = d1?.a;
+            var cm = d1?.Model;
             if (cm == null)
                 return;
 
@@ -1505,12 +1505,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void OpenRemoteFile()
     {
-        if (bqf == null)
+        if (RemoteFileSystem == null)
             throw new Exception("This command is only supported for projects configured to access remote filesystem directly via SSH");
 
         var path = pv.u1(null, bqg.z1, null, uc1.awx.a);
         if (path != null)
-            base.d_2.f_2(this.p2(path).e(), false);
+            base.d_2.f_2(this.GetBrowseSettings(path).e(), false);
     }
 
     protected virtual bool IsBuildableTarget(ProjectModel2.ProjectTarget a)
@@ -1539,12 +1539,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
                     var discoverySpecs = new List<HeaderDiscoveryBase>();
                     HeaderDirectoryDiscovery autoDiscovery = null;
-                    var b = new MakefileItem(target.h1, jo1.c);
+                    var b = new FolderInfo(target.h1, PathKind.Directory);
 
                     var headerDiscoveryMode = ProjectModeSettings.DefaultHeaderDiscoveryMode;
                     string[] wellKnownIncludeDirectories = null;
 
-                    if (j5.TryGetValue(CMakeTargetNode.GetTargetNameOrEmpty(target), out var settings))
+                    if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(target), out var settings))
                     {
                         wellKnownIncludeDirectories = settings.AlternateHeaderDirectories;
                         if (settings.HeaderDiscoveryMode != CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.AsGlobalSettings)
@@ -1573,7 +1573,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             // Without a direct SSH filesystem, remote paths are mapped to local
                             // ones and missing directories are skipped; with it, files are listed
                             // on the remote side.
-                            if (bqf == null)
+                            if (RemoteFileSystem == null)
                             {
                                 var local = this.bqg.q.GDBSourcePathToLocalSourcePath(dir, this.bqg.t, this.bqg.o, false);
                                 if (local == null || !System.IO.Directory.Exists(local))
@@ -1586,7 +1586,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                     if (spec.b_2(h))
                                     {
                                         var rel = RelativePathHelper.c(local, h, false);
-                                        spec.d.Add(spec.b.f(PathHelper.i(dir, rel)));
+                                        spec.d.Add(spec.b.CreateEntry(PathHelper.i(dir, rel)));
                                     }
                             }
                             else
@@ -1595,12 +1595,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                 if (spec.c)
                                 {
                                     var cacheKey = new SearchDirectoryKey { a = dir, b = true };
-                                    files = fc.GetOrInsert(cacheKey, ListRemoteFilesRecursive).Where(spec.b_2).Select(s => spec.b.f(s)).ToArray();
+                                    files = fc.GetOrInsert(cacheKey, ListRemoteFilesRecursive).Where(spec.b_2).Select(s => spec.b.CreateEntry(s)).ToArray();
                                 }
                                 else
                                 {
                                     var cacheKey = new SearchDirectoryKey { a = dir, b = false };
-                                    files = fc.GetOrInsert(cacheKey, ListRemoteFiles).Where(spec.b_2).Select(s => spec.b.f(PathHelper.i(dir, s))).ToArray();
+                                    files = fc.GetOrInsert(cacheKey, ListRemoteFiles).Where(spec.b_2).Select(s => spec.b.CreateEntry(PathHelper.i(dir, s))).ToArray();
                                 }
                                 spec.d.AddRange(files);
                             }
@@ -1622,7 +1622,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private abstract partial class HeaderDiscoveryBase
     {
-        protected HeaderDiscoveryBase(MakefileItem b, string[] a, bool c)
+        protected HeaderDiscoveryBase(FolderInfo b, string[] a, bool c)
         {
             this.d = new List<SourceFileItem2>();
             this.b = b;
@@ -1633,7 +1633,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial class HeaderDirectoryDiscovery : HeaderDiscoveryBase
     {
-        public HeaderDirectoryDiscovery(MakefileItem a, string[] c, bool b, string[] d) : base(a, c, b)
+        public HeaderDirectoryDiscovery(FolderInfo a, string[] c, bool b, string[] d) : base(a, c, b)
         {
             this.a = d.ToHashSet(StringComparer.InvariantCultureIgnoreCase);
         }
@@ -1672,14 +1672,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
-    protected virtual void OnTargetsLoaded(jc a)
+    protected virtual void OnCodeModelPreview(CodeModelResult a)
     {
 
     }
 
-    void OnCodeModelReceived(object b, jc a)
+    void OnCodeModelReceived(object b, CodeModelResult a)
     {
-        OnTargetsLoaded(a);
+        OnCodeModelPreview(a);
         try
         {
             // Header discovery runs on the delivering thread before the UI update is queued, so
@@ -1697,22 +1697,22 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
               {
                   // Results from a client replaced by a later Reconfigure are dropped: the sender
                   // must still be the current a2.
-                  if (b != a2?.b2)
+                  if (b != a2?.ErrorSink)
                       return;
                   // A model that carries an error object still updates the tree but marks the
                   // project failed.
                   if (a.a?.p != null)
-                      q_2 = new sl1(m22.a, true);
+                      LoadState = new ProjectLoadState(NodeMode.Failed, true);
                   else
-                      q_2 = new sl1(m22.b, true);
+                      LoadState = new ProjectLoadState(NodeMode.Loaded, true);
                   this.CurrentCodeModel = a;
-                  m1.EndRefresh();
+                  EditManager.EndRefresh();
                   UpdateState();
               }
               catch (Exception ex)
               {
                   this.u = ex;
-                  UpdateState(sl1.d(m22.a));
+                  UpdateState(ProjectLoadState.Create(NodeMode.Failed));
               }
           }, false);
     }
@@ -1721,10 +1721,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         r1?.b_2("Shutting down CMake project for " + bqe.SavedFileName + "...");
         a2?.Dispose();
-        bqf?.Dispose();
+        RemoteFileSystem?.Dispose();
         bqg?.Dispose();
         r1?.Dispose();
-        m1.Dispose();
+        EditManager.Dispose();
         base.Dispose();
     }
 
@@ -1733,21 +1733,21 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         ScheduleReload(false);
     }
 
-    private bool IsStartupTarget(CMakeTargetNode a)
-        => CMakeTargetNode.GetTargetName(a.Model) == w2.StartupTarget;
+    private bool IsStartupTarget(CMakeTargetItem a)
+        => CMakeTargetItem.GetTargetName(a.Target) == w2.StartupTarget;
 
-    private jd2 CreateDefaultConfiguration(string a)
-        => new jd2(this, a, null);
+    private BuildConfigurationBase CreateDefaultConfiguration(string a)
+        => new BuildConfigurationBase(this, a, null);
 
-    private bool ReconfigureForMissingMakefile(u7 a)
+    private bool ReconfigureForMissingMakefile(PathSegments a)
     {
         var server = this.a2;
         // Reconfigures only when the project is not failed and a client that supports it exists;
         // otherwise the caller handles the missing Makefile itself.
-        if (base.q_2.c == m22.a || server == null || !server.t_4)
+        if (LoadState.Mode == NodeMode.Failed || server == null || !server.IsAvailable)
             return false;
 
-        zj1 forwarder = (line, isError, action) =>
+        CMakeOutputHandler forwarder = (line, isError, action) =>
         {
             if (action != null)
             {
@@ -1759,15 +1759,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         try
         {
-            server.v_2 += forwarder;
+            server.OutputReceived += forwarder;
             a.v("Reconfiguring project due to missing Makefile...", OutputLineType.Raw);
-            server.v_4(a.p()?.h_2(), true);
+            server.BeginQuery(a.p()?.h_2(), true, null);
         }
         finally
         {
             // The forwarder is detached even when reconfiguration throws, so later CMake output
             // does not reach a finished build log.
-            server.v_2 -= forwarder;
+            server.OutputReceived -= forwarder;
         }
         return true;
     }
@@ -1778,25 +1778,25 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     }
 
     private string[] ListRemoteFilesRecursive(SearchDirectoryKey a)
-        => bqf.a1(a.a);
+        => RemoteFileSystem.a1(a.a);
 
     private string[] ListRemoteFiles(SearchDirectoryKey a)
-        => bqf.i1(new[] { bqf.n + "/" + a.a })[0].b.EnsureNotNull().ArraySelect(e => e.g);
+        => RemoteFileSystem.i1(new[] { RemoteFileSystem.n + "/" + a.a })[0].b.EnsureNotNull().ArraySelect(e => e.g);
 
     #endregion
 
-    public void UploadBuildArtifact(SourceFileItem a)
+    public void UploadChangedFile(CMakeFileItem a)
     {
-        var ch = a.n1;
+        var ch = a.Path2;
         try
         {
-            if (bqg?.o == true && this.bqf == null)
+            if (bqg?.o == true && this.RemoteFileSystem == null)
             {
                 if (!(this.bqg.x1?.x1 is xe2))
                 {
-                    r1?.b_2("Uploading " + ch.i + " to " + ch.c + "...");
-                    if (!this.bqg.x1.i(ch.c, ch.i, null))
-                        throw new Exception($"Failed to upload {ch.i} to {ch.c}");
+                    r1?.b_2("Uploading " + ch.LocalPath + " to " + ch.Path + "...");
+                    if (!this.bqg.x1.i(ch.Path, ch.LocalPath, null))
+                        throw new Exception($"Failed to upload {ch.LocalPath} to {ch.Path}");
                 }
             }
         }
@@ -1812,14 +1812,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             try
             {
                 w3 = true;
-                base.d_2.e_2(h => (h as SourceFileItem)?.i?.g is CMakeFilesGroup);
+                base.d_2.e_2(h => (h as CMakeFileItem)?.h?.f is CMakeListsFile);
             }
             finally
             {
                 w3 = false;
             }
 
-            m1.BeginRefresh();
+            EditManager.BeginRefresh();
             Reconfigure(ReloadMode.ReloadModeDefault, 0);
         }
     }
@@ -1833,11 +1833,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             foreach (var target in TargetNodes)
             {
                 targets.Add(target);
-                foreach (var src in target.Model.c)
+                foreach (var src in target.Target.c)
                 {
-                    if (this.p2(src.g).i.ToLower() == a.ToLower())
+                    if (this.GetBrowseSettings(src.g).i.ToLower() == a.ToLower())
                     {
-                        LoggingHub.w1.d("Found " + a + " in the source file list for " + ((global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>)target).o + ".");
+                        LoggingHub.w1.d("Found " + a + " in the source file list for " + ((SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>)target).o + ".");
                         selected = target;
                         break;
                     }
@@ -1858,12 +1858,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void AddIncludeDirectories(IEnumerable<AutoDiscoveredDirectory> a, DiscoveredHeaderDirectoryAddContext b)
     {
-        var target = (b as DiscoveredHeaderDirectoryAddContext.SpecificTarget)?.SelectedTarget as CMakeTargetNode;
+        var target = (b as DiscoveredHeaderDirectoryAddContext.SpecificTarget)?.SelectedTarget as CMakeTargetItem;
         if (target == null)
             throw new Exception("Cannot add CMake include directory without a known target");
         // Include directories are added through the edit manager for the selected target's CMake
         // file.
-        m1.AddIncludeDirectories(target.Model, this.l2, a);
+        EditManager.AddIncludeDirectories(target.Target, this.l2, a);
     }
 
     public override string[] GetExtraFilesMatching(string a)
@@ -1875,34 +1875,34 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             .ToArray();
     }
 
-    public ProjectItemResult RenameSourceFile(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 a, string b)
+    public NodeResult RenameSourceFile(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a, string b)
     {
-        ProjectItemResult result;
-        if (a.g is NatvisFilesGroup natvis)
+        NodeResult result;
+        if (a.Owner is NatvisFilesGroup natvis)
             result = natvis.RenameItem(a, b);
-        else if (a.g is CMakeTargetNode target)
-            result = m1.RemoveOrRenameSourceFile(target.Model, a, b);
+        else if (a.Owner is CMakeTargetItem target)
+            result = EditManager.RemoveOrRenameSourceFile(target.Target, a, b);
         else
-            throw new NotSupportedException("Don't know how to rename a source file from " + a.g?.ToString());
+            throw new NotSupportedException("Don't know how to rename a source file from " + a.Owner?.ToString());
         return result;
     }
 
     public bool SourceFileExists(BrowseSettings a)
     {
-        if (a.f == PathComparison.c || bqf == null)
+        if (a.f == PathComparison.c || RemoteFileSystem == null)
             return File.Exists(a.i);
-        return bqf.r(a.i);
+        return RemoteFileSystem.r(a.i);
     }
 
-    public ProjectItemResult DeleteSourceFile(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 a)
+    public NodeResult DeleteSourceFile(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
     {
-        ProjectItemResult result = default;
-        if (a.g is NatvisFilesGroup natvis)
+        NodeResult result = default;
+        if (a.Owner is NatvisFilesGroup natvis)
             natvis.RemoveItem(a);
-        else if (a.g is CMakeTargetNode target)
-            result = m1.RemoveOrRenameSourceFile(target.Model, a, null);
+        else if (a.Owner is CMakeTargetItem target)
+            result = EditManager.RemoveOrRenameSourceFile(target.Target, a, null);
         else
-            throw new NotSupportedException("Don't know how to delete a source file from " + a.g?.ToString());
+            throw new NotSupportedException("Don't know how to delete a source file from " + a.Owner?.ToString());
         return result;
     }
 
@@ -1916,8 +1916,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         t(request);
     }
 
-    public bool HasSourceItem(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1 a)
-        => a.g != null;
+    public virtual bool HasItemTarget(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
+        => a.Owner != null;
 
 
     #endregion
@@ -1928,7 +1928,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial class IntelliSenseSetupProvider : m92
     {
-        public IntelliSenseSetupProvider(CMakeProject c, ProjectModel2 a, u7 b)
+        public IntelliSenseSetupProvider(CMakeProject c, ProjectModel2 a, PathSegments b)
         {
             this.f = c;
             this.a = a;
@@ -1953,7 +1953,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 {
                     try
                     {
-                        var p = this.f.p2(s.g).i;
+                        var p = this.f.GetBrowseSettings(s.g).i;
                         b[p] = (a.TryGetValue(PathHelper.g(p), out var fm) && fm);
                     }
                     catch
@@ -1968,21 +1968,21 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public void b(SourceFileCollection b, Dictionary<string, bool> a)
         {
-            if (!this.f.m1.IsCacheEmpty)
+            if (!this.f.EditManager.IsCacheEmpty)
                 foreach (var target in (this.a?.b).EnsureNotNull())
                     this.c(b, target, a);
         }
 
         void c(SourceFileCollection b, ProjectModel2.ProjectTarget c, Dictionary<string, bool> a)
         {
-            CMakeEditManager.TargetState targetFileNamesList = this.f.m1.GetTargetState(c);
+            CMakeEditManager.TargetState targetFileNamesList = this.f.EditManager.GetTargetState(c);
             if (targetFileNamesList == null) return;
 
             foreach (var synthesizedImplicitAutogeneratedFile in targetFileNamesList.c)
             {
                 // Synthesized files are added under the target's source directory; originals
                 // listed in a are removed and replaced by their mapped names, if any.
-                var dest = this.f.p2(c.h1 + "/" + synthesizedImplicitAutogeneratedFile).i;
+                var dest = this.f.GetBrowseSettings(c.h1 + "/" + synthesizedImplicitAutogeneratedFile).i;
                 b[dest] = a != null
                     ? a.GetOrDefault(PathHelper.g(dest))
                     : true;
@@ -1990,11 +1990,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
             foreach (var originalAutogeneratedFile in targetFileNamesList.a)
             {
-                b.Remove(this.f.p2(c.h1 + "/" + originalAutogeneratedFile.Key).i);
+                b.Remove(this.f.GetBrowseSettings(c.h1 + "/" + originalAutogeneratedFile.Key).i);
                 //safety check when the value is null
                 if (originalAutogeneratedFile.Value.a != null)
                 {
-                    var dest = this.f.p2(c.h1 + "/" + originalAutogeneratedFile.Value.a).i;
+                    var dest = this.f.GetBrowseSettings(c.h1 + "/" + originalAutogeneratedFile.Value.a).i;
                     b[dest] = a != null
                         ? a.GetOrDefault(PathHelper.g(dest))
                         : true;
@@ -2034,7 +2034,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             foreach (var t in sg.a)
                                 try
                                 {
-                                    var p = this.f.p2(t.c.g).i;
+                                    var p = this.f.GetBrowseSettings(t.c.g).i;
                                     map[p] = def;
                                     bool included = false;
                                     if (a != null)
@@ -2054,18 +2054,18 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 f = map,
                 e = defs,
-                a = f.q_2.b
+                a = f.LoadState.IsModelUpdate
                     ? ExistingFileReattachingMode.UseComparatorWhenPossible
                     : ExistingFileReattachingMode.OnlyByPath
             };
         }
     }
 
-    public partial class SettingsFileSource : IRequestTarget
+    public partial class SettingsFileSource : IIdentifiable
     {
         public SettingsFileSource(string a, IEnumerable<string> b)
         {
-            this.b = new MakefileItem(a, jo1.d);
+            this.b = new FolderInfo(a, PathKind.Directory);
             var a1 = b?.ToList();
             if (a1 == null)
                 a1 = new List<string>();
@@ -2074,9 +2074,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         public string UniqueID => "<settings file list>";
 
-        public List<global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1> d(global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget> a)
+        public List<SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode> d(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget> a)
         {
-            return this.a.EnsureNotNull().Select(c => new global::ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.x1(b.f(c), a) { e = 15 }).ToList();
+            return this.a.EnsureNotNull().Select(c => new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode(b.CreateEntry(c), a) { kind = CMakeImageIndex.File_Generic }).ToList();
         }
     }
 
@@ -2159,14 +2159,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
 
         public object[] f_2
-            => h.TargetNodes.Where(a => a.IsApplication).ToArray();
+            => h.TargetNodes.Where(a => a.IsExecutable).ToArray();
 
         public object a_2
         {
             get => h.r4;
             set
             {
-                if (value is CMakeTargetNode mt)
+                if (value is CMakeTargetItem mt)
                     this.h.SetStartupTarget(mt);
                 else
                     throw new Exception("Invalid property value");
@@ -2186,12 +2186,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private class ConfigurationSet : sb2, gv1
     {
-        public ConfigurationSet(p42[] a) : base()
+        public ConfigurationSet(DeviceInfo[] a) : base()
         {
             this.k = a;
         }
 
-        public p42[] k
+        public DeviceInfo[] k
         {
             get => this.a;
             private set => this.a = value;
@@ -2199,17 +2199,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public event EventHandler<i7> f_2;
 
-        public void b(p42[] a)
+        public void b(DeviceInfo[] a)
         {
-            var platforms = this.k.Select(p => p.a_2).WhereNotNull().Distinct().ToArray();
-            var configs = this.k.Select(p => p.i_2).WhereNotNull().Distinct().ToArray();
+            var platforms = this.k.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
+            var configs = this.k.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
 
             // The old and new sets are compared: event jh2.b fires for added configurations, jh2.a
             // for removed ones, jh2.c and jh2.e likewise for platforms.
-            k = a ?? new p42[0];
+            k = a ?? new DeviceInfo[0];
 
-            var newPlatforms = this.k.Select(p => p.a_2).WhereNotNull().Distinct().ToArray();
-            var newConfigs = this.k.Select(p => p.i_2).WhereNotNull().Distinct().ToArray();
+            var newPlatforms = this.k.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
+            var newConfigs = this.k.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
 
             f(newConfigs, configs, jh2.b);
             f(configs, newConfigs, jh2.a);
@@ -2275,7 +2275,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 _Project.ProjectItemSettings = _Settings;
                 _Project.ScheduleReload(false);
-                _Project.o2();
+                _Project.SaveSettings();
             }
         }
     };
@@ -2301,7 +2301,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 _Project.w2.DeploymentDirectory = DeploymentDirectory;
                 _Project.w2.SetLDLibraryPathFromDependentArtifacts = SetLDLibraryPathFromDependentArtifacts;
-                _Project.o2();
+                _Project.SaveSettings();
             }
         }
 
@@ -2312,6 +2312,37 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             SetLDLibraryPathFromDependentArtifacts = _Project.w2.SetLDLibraryPathFromDependentArtifacts;
         }
     };
+
+    /// <summary>
+    /// A configuration of the project (Debug, Release, ... on a platform, if any); the CMake build
+    /// type is its name, or the known build type that the name contains, cased as the project
+    /// settings say.
+    /// </summary>
+    public class BuildConfigurationBase : DeviceInfo
+    {
+        protected readonly CMakeProject Project;
+        readonly string _Name;
+
+        public BuildConfigurationBase(CMakeProject project, string configurationName, string platformName)
+        {
+            Project = project;
+            _Name = configurationName;
+            PlatformName = platformName;
+        }
+
+        public virtual string ConfigurationName => _Name;
+
+        public string PlatformName { get; }
+
+        public string ImplicitConfigurationName => ConfigurationName;
+
+        public string ImplicitPlatformName => PlatformName;
+
+        public string GetCMakeBuildType(CMakeBuildSubsystemSettings.ConfigurationTypeCase nameCase)
+            => CMakeConfigurationBuilder.GetConfigurationName(_Name, nameCase);
+
+        public override string ToString() => PlatformName == null ? ConfigurationName : ConfigurationName + "|" + PlatformName;
+    }
 
     protected class CMakeProjectException : Exception
     {
