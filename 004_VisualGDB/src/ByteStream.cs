@@ -10,6 +10,8 @@ public struct ByteStream
 	public readonly int End;
 	int m_Position;
 
+	public int Length => End - Start;
+
 	public ByteStream(byte[] buffer, int start, int end)
 	{
 		Buffer = buffer;

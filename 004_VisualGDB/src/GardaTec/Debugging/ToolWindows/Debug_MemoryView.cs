@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GardaTec.Debugging.ToolWindows;
 using MeldeTia.Tools;
-using DravidorVisualGDBExtensions;
 using System.IO;
 
 namespace GardaTec.Debugging.ToolWindows
@@ -45,7 +44,7 @@ namespace GardaTec.Debugging.ToolWindows
 			if (!UpdateOnDebuggerEvents)
 				return;
 			// Empty2 reloads only while a context is active; Cleared always reloads.
-			if (e is FlagEventArgs.Empty2 && _Debugger.ActiveContext != null)
+			if (e is FlagEventArgs.Empty2 && _Debugger.LastStopModel != null)
 				ReloadContents();
 			else if (e is FlagEventArgs.Cleared)
 				ReloadContents();
