@@ -335,6 +335,32 @@ const char *label = ""worker"";
         });
     }
 
+    [Fact]
+    public void MemoryDocumentReadsTheProgramsMemoryByRowsAndWritesEditedWordsLittleEndian()
+    {
+        RunToWorker(WatchFlags.None, stop =>
+        {
+            var evaluator = new ExpressionContext(stop.Model, null, null).CreateEvaluator();
+            ulong address = ((VisualGDBExpressions.ExpressionValue.Integral)evaluator.EvaluateExpression("(unsigned long)&result", null)).Value;
+            var document = new GardaTec.Debugging.ToolWindows.DebugMemoryDocument(stop.Model);
+            var changed = new AutoResetEvent(false);
+            document.ContentsChanged += (s, e) => changed.Set();
+            var row = document.GetRow(new GardaTec.Debugging.ToolWindows.LayoutRowRequest { ScrollbarAnchor = new GardaTec.Debugging.ToolWindows.VisualStudioScrollbarPosition(address), Parameters = new GardaTec.Debugging.ToolWindows.MemoryLayoutParameters(8, 4) });
+
+            // Nothing is loaded until the view has presented the row.
+            var exported = new MemoryStream();
+            Assert.Equal(-1, ((GardaTec.Debugging.ToolWindows.IExportableRow)row).TryExportRange(exported, 0, 1));
+            document.OnLayoutPassCompleted(new[] { row });
+            Assert.True(changed.WaitOne(20000), "the row was not read");
+            Assert.Equal(4, ((GardaTec.Debugging.ToolWindows.IExportableRow)row).TryExportRange(exported, 0, 1));
+            Assert.Equal(new byte[4], exported.ToArray());
+
+            // A word typed as hex is written least significant byte first.
+            document.CommitEdit(row, 0, "0000012A", true);
+            Assert.True(WaitUntil(() => evaluator.EvaluateExpression("result", null)?.ToString() == "298"), "the word was not written");
+        });
+    }
+
     static bool WaitUntil(Func<bool> condition)
     {
         for (int i = 0; i < 200 && !condition(); i++)
