@@ -1,13 +1,10 @@
-using Dravidor.CancellableOperations;
 using MeldeTia.Text;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Controls.Trees;
-using Dravidor.GUI.Portable.Infrastructure;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.Portable.Tools;
 using GardaTec;
-using GardaTec.Compatibility;
 using ZalmeZa;
 using ZalmeZa.Documents;
 using System;
@@ -109,16 +106,16 @@ namespace GardaTec.Search
 				{
 					var matches = ssr.GetMatches();
 					var path = ssr.Path;
-					using (Tree.EnterBulkChangeScope(false))
+					using (Tree.SuspendRefresh(false))
 					{
-						Tree.Items.Clear();
+						Tree.Nodes.Clear();
 						foreach (var match in matches)
-							Tree.Items.Add(new SearchResultNode(this, path, match));
+							Tree.Nodes.Add(new SearchResultNode(this, path, match));
 					}
 				}
 				else if(search is MultiFileSearch mrsr)
 				{
-					Tree.Items.Clear();
+					Tree.Nodes.Clear();
 					_AttachedMultiSearch = mrsr;
 					mrsr.Completed += S2_Completed;
 					if(!mrsr.CanAbort)
@@ -184,11 +181,11 @@ namespace GardaTec.Search
 					{
 						if (bypassSuspend || !_AutoRefreshSuspended)
 						{
-							using (Tree.EnterBulkChangeScope(false))
+							using (Tree.SuspendRefresh(false))
 								for(int i = _LastKnownMultiFileItemCount; i < items.Length; i++)
 								{
 									var fsr = items[i];
-									try { Tree.Items.Add(new FileNode(this, fsr)); }
+									try { Tree.Nodes.Add(new FileNode(this, fsr)); }
 									catch { }
 								}
 							_LastKnownMultiFileItemCount = items.Length;
@@ -223,9 +220,9 @@ namespace GardaTec.Search
 				readonly DocumentPath _Path;
 				ColoredTextBlockCollection _NormalBlocks;
 				protected readonly ModelImpl _Model;
-				public override string LineNumberText => $"{_Quote.StartingLine + 1}";
+				public override string LineNumberText => $"{_Quote.Line + 1}";
 
-				public SearchResultNode(ModelImpl modelImpl, DocumentPath path, SourceLine2 quote) : base($"{path.FileName}:{quote.StartingLine + 1}")
+				public SearchResultNode(ModelImpl modelImpl, DocumentPath path, SourceLine2 quote) : base($"{path.FileName}:{quote.Line + 1}")
 				{
 					_Model = modelImpl;
 					_Quote = quote;
@@ -244,7 +241,7 @@ namespace GardaTec.Search
 
 				public override void GoTo(IGenericIDEWithGUI ide)
 				{
-					ide.OpenFile(_Path, _Quote.StartingLine, _Quote.StartingPositionInLine, null);
+					ide.OpenFile(_Path, _Quote.Line, _Quote.Column, null);
 				}
 			}
 
@@ -256,7 +253,7 @@ namespace GardaTec.Search
 				{
 					_Rec = rec;
 					IsDocument = true;
-					Items.AddRange(rec.Quotes.EnsureNotNull().ArraySelect(q => new SearchResultNode(modelImpl, _Rec.Path, q)));
+					ChildNodes.AddRange(rec.Quotes.EnsureNotNull().ArraySelect(q => new SearchResultNode(modelImpl, _Rec.Path, q)));
 				}
 
 				public override ColoredTextBlockCollection HighlightBlocks => base.HighlightBlocks ?? ColoredTextBlockCollection.MakeSimple(_Rec.Path.FullPath);
