@@ -19,6 +19,11 @@ namespace VisualGDBExtensibility
         {
         }
 
+        /// <summary>
+        /// The line counted from 0, as the IDE's text positions count it (016's CodeContext2).
+        /// </summary>
+        public int ZeroBasedLine => OneBasedLine - 1;
+
         public bool IsValid
         {
             get { return File.Path != null && OneBasedLine > 0; }
