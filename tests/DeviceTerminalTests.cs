@@ -72,4 +72,27 @@ public class DeviceTerminalTests
         editor.CommitBaudRate();
         Assert.Equal(57600, serial.AdvancedSettings.BaudRate);
     }
+
+    [Fact]
+    public void TerminalOptionsApplyOnCommitAndARefusedEndpointIsNotSelected()
+    {
+        var settings = new DeviceTerminalSettings { Connection = new DeviceTerminalSettings.ConnectionSettings.Tcp { Host = "localhost", Port = 2000 } };
+        var list = new TerminalEndpointList(settings, null, "device", null);
+        var tcp = list.SelectedEndpoint;
+        Assert.Equal("localhost:2000", tcp.Name);
+        Assert.Null(list.EditableSettings.ConnectionSpecific);
+
+        // An edited option is only pending until the settings are committed.
+        list.EditableSettings.ReconnectAutomatically = true;
+        Assert.True(list.EditableSettings.ReconnectAutomatically);
+        Assert.False(settings.ReconnectAutomatically);
+        list.CommitSettings();
+        Assert.True(settings.ReconnectAutomatically);
+        Assert.False(list.EditableSettings.HasChanges);
+
+        // A subscriber that throws keeps the previous endpoint selected.
+        list.EndpointSelected += ep => { if (ep == null) throw new InvalidOperationException("no endpoint"); };
+        list.SelectedEndpoint = null;
+        Assert.Same(tcp, list.SelectedEndpoint);
+    }
 }
