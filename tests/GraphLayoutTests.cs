@@ -66,4 +66,29 @@ public class SeriesRangeTests
         attachment.Dispose();
         Assert.True(document.HorizontalDataBounds.IsBad);
     }
+
+    [Fact]
+    public void RangeFunctionsCoverTheSelectedSamplesOfTheEnabledFunctionsOnly()
+    {
+        var preferences = new ObservableValue2<ZalmeZa.Debugging.DebuggerGraphPreferences>();
+        preferences.Current.EnabledRangeFunctions = "max;average";
+        var overlays = new GardaTec.Debugging.ToolWindows.GraphOverlayHelper(new GraphHost(null, null, preferences));
+
+        var timeline = new GardaTec.Graphs.Backend.TimelineManager(null, true);
+        timeline.DefaultHandle.Attach(new PointSeries(new[] { 0.0, 1, 2, 3, 4 }, new[] { 10.0, 2, double.NaN, 6, 100 }), null);
+        var document = new PlacedGraphDocument(timeline);
+        var band = document.Bands[0];
+        // Selected from right to left: X 3 down to 1 (the NaN sample at 2 is skipped).
+        document.Selection.SelectionStart = new PlacedGraphDocument.PlacedPoint(new System.Windows.Point(), 3, 0, band);
+        document.Selection.SelectionEnd = new PlacedGraphDocument.PlacedPoint(new System.Windows.Point(), 1, 0, band);
+        overlays.UpdateOverlayModels(new UpdateGraphOverlayModelsEventArgs(document, new System.Windows.Point(-1, -1)));
+
+        var results = overlays.RangeFunctions.Wrappers.ToDictionary(w => w.ID, w => w.Result);
+        Assert.Equal(6, results["max"]);
+        Assert.Equal(4, results["average"]);
+        Assert.Null(results["min"]);
+
+        overlays.RangeFunctions.Wrappers.First(w => w.ID == "min").IsEnabled = true;
+        Assert.Equal("max;average;min".Split(';').OrderBy(x => x), preferences.Current.EnabledRangeFunctions.Split(';').OrderBy(x => x));
+    }
 }
