@@ -27,8 +27,27 @@ namespace GardaTec.Graphs
 			Layout = new DocumentLayout();
 			Settings = new DocumentSettings();
 			if (backend != null)
-				backend.Changed += (s, e) => Refresh();
+				SubscribeWeakly(backend, this);
 			Refresh();
+		}
+
+		/// <summary>
+		/// A backend outlives the documents placed from it (the graph window places a new one each
+		/// time another sheet is selected), so it holds them only weakly: the handler drops itself
+		/// once its document is gone.
+		/// </summary>
+		private static void SubscribeWeakly(TimelineManager backend, PlacedGraphDocument document)
+		{
+			var reference = new WeakReference<PlacedGraphDocument>(document);
+			EventHandler handler = null;
+			handler = (s, e) =>
+			{
+				if (reference.TryGetTarget(out var target))
+					target.Refresh();
+				else
+					backend.Changed -= handler;
+			};
+			backend.Changed += handler;
 		}
 
 		public TimelineManager Backend { get; }
