@@ -59,6 +59,7 @@ internal partial class PathSegments : ProjectContext4
 		SetVariable("ConfigurationName", Configuration.ConfigurationName);
 		SetVariable("PlatformName", ideInfo?.ExplicitPlatformName);
 		SetVariable("TargetPath", ideInfo?.TargetPath);
+		SetVariable("DeployDir", ideInfo?.DeploymentDirectory);
 		foreach (var kv in PropertyDictionary.ReadPropertyDictionary(ideInfo?.ExtraProjectVariables))
 			SetVariable(kv.Key, kv.Value);
 	}
@@ -71,6 +72,7 @@ internal partial class PathSegments : ProjectContext4
 	{
 		IdeInfo = ideInfo;
 		SetVariable("TargetPath", ideInfo?.TargetPath);
+		SetVariable("DeployDir", ideInfo?.DeploymentDirectory);
 		foreach (var kv in PropertyDictionary.ReadPropertyDictionary(ideInfo?.ExtraProjectVariables))
 			SetVariable(kv.Key, kv.Value);
 	}

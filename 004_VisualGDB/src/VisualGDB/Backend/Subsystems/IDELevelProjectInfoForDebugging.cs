@@ -36,6 +36,11 @@ namespace VisualGDB.Backend.Subsystems
 		/// </summary>
 		public List<DependentArtifact> DependentArtifacts = new List<DependentArtifact>();
 		public bool FirstDependentArtifactIsPrimaryTarget;
+		/// <summary>
+		/// The directory on the target that the project's artifacts are deployed to (a CMake
+		/// project's deployment directory); the debug session knows it as $(DeployDir).
+		/// </summary>
+		public string DeploymentDirectory;
 		public CodeCoverageInfo[] CodeCoverage;
 		/// <summary>
 		/// Set when the coverage of the main project is already in CodeCoverage, so the debugger
