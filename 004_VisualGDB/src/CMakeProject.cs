@@ -116,10 +116,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             b = m_Context.q.LocalSourcePathToGDBSourcePath(b, m_Context.t, false);
 
         var request = new CMakeBuildRequest();
-        ((cl2)request).b = VirtualProjectBuildType.Build;
+        ((EntryBase)request).m_Type = VirtualProjectBuildType.Build;
         request.d = b;
         request.a = a;
-        ((cl2)request).a = true;
+        ((EntryBase)request).OnlyNeedImportedPaths = true;
         t(request);
     }
 
@@ -323,7 +323,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     #endregion
     #region Launch
 
-    protected override IDELevelProjectInfoForBuilding c1_4(DeviceInfo b, cl2 a)
+    protected override IDELevelProjectInfoForBuilding GetBuildInfo(DeviceInfo b, EntryBase a)
     {
         if (!(b is BuildConfigurationBase jd))
             throw new Exception($"Invalid CMake configuration object");
@@ -1938,10 +1938,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public void BuildTarget(ProjectModel2.ProjectTarget b, VirtualProjectBuildType c, bool d = false, bool a = false)
     {
         var request = new CMakeBuildRequest { e = b };
-        ((cl2)request).b = c;
+        ((EntryBase)request).m_Type = c;
         request.b = d;
         request.c = a;
-        ((cl2)request).a = true;
+        ((EntryBase)request).OnlyNeedImportedPaths = true;
         t(request);
     }
 
@@ -2176,7 +2176,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
-    private partial class CMakeBuildRequest : cl2
+    private partial class CMakeBuildRequest : EntryBase
     {
     }
 

@@ -390,9 +390,9 @@ class WicedProject : BuildSystemBase
         ExecuteAction(new DownloadAction { Args = "download" });
     }
 
-    protected override IDELevelProjectInfoForBuilding GetProjectInfo(DeviceInfo configuration, EntryBase action)
+    protected override IDELevelProjectInfoForBuilding GetBuildInfo(DeviceInfo configuration, EntryBase action)
     {
-        IDELevelProjectInfoForBuilding info = base.GetProjectInfo(configuration, action);
+        IDELevelProjectInfoForBuilding info = base.GetBuildInfo(configuration, action);
         // Download arguments are used only when the base class gave no project-specific info. If
         // it did, those settings are kept.
         if (action is DownloadAction && info.ProjectSpecificInfo == null)

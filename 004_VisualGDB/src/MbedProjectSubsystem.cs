@@ -450,9 +450,9 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		base.ResetBuildTimestamp(a);
 	}
 
-	protected override IDELevelProjectInfoForBuilding GetProjectInfo(DeviceInfo mode, EntryBase overrides)
+	protected override IDELevelProjectInfoForBuilding GetBuildInfo(DeviceInfo mode, EntryBase overrides)
 	{
-		var result = base.GetProjectInfo(mode, overrides);
+		var result = base.GetBuildInfo(mode, overrides);
 		var mbedIDE = result?.ProjectSpecificInfo as MbedProjectIDEInfo;
 
 		var mbed = mode as MbedPlatformConfiguration;
