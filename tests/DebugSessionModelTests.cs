@@ -361,6 +361,29 @@ const char *label = ""worker"";
         });
     }
 
+    [Fact]
+    public void ThreadViewMarksTheInnermostFrameOfEachThreadAndTheFrameSelectedFurtherOut()
+    {
+        RunToWorker(WatchFlags.None, stop =>
+        {
+            foreach (var thread in new[] { stop.Worker, stop.Main })
+                thread.RequestedFields |= AccessFlags.Enabled;
+            Assert.True(WaitUntil(() => stop.Worker.CallStack != null && stop.Main.CallStack != null), "no frames loaded");
+            Assert.Equal(ZalmeZa.Debugging.ObservableLineExecutionState.Current, stop.Worker.CallStack[0].SelectionState);
+            Assert.Equal(ZalmeZa.Debugging.ObservableLineExecutionState.OtherThread, stop.Main.CallStack[0].SelectionState);
+
+            // Selecting a frame further out in the other thread makes that thread current.
+            DebugStackFrame mainFrame = stop.Main.CallStack.First(f => f.FunctionName == "main");
+            var changed = new List<string>();
+            mainFrame.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            mainFrame.EnsureLocation(FrameActivationMode.InCallStackViewOnly);
+            Assert.Equal(ZalmeZa.Debugging.ObservableLineExecutionState.SelectedParent, mainFrame.SelectionState);
+            Assert.Equal(new[] { "SelectionState" }, changed);
+            Assert.Equal(ZalmeZa.Debugging.ObservableLineExecutionState.Current, stop.Main.CallStack[0].SelectionState);
+            Assert.Equal(ZalmeZa.Debugging.ObservableLineExecutionState.OtherThread, stop.Worker.CallStack[0].SelectionState);
+        });
+    }
+
     static bool WaitUntil(Func<bool> condition)
     {
         for (int i = 0; i < 200 && !condition(); i++)

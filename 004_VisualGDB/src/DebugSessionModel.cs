@@ -185,6 +185,8 @@ public class DebugSessionModel
 		if (result == null || !result.Succeeded)
 			throw new Exception(result?.ErrorMessage ?? "Failed to select thread " + thread);
 		stop.CurrentThread = thread;
+		foreach (var other in stop.Threads)
+			MarkFrames(other, null);
 		DebugContextEvent?.Invoke(this, new FlagEventArgs.FlagChanged(true));
 		LoadStackViewFrames(thread);
 	}
@@ -202,8 +204,24 @@ public class DebugSessionModel
 		CommandResult result = thread.Session.SelectFrame(ResponseSession.DebugThread.FromThreadId(thread.Id.Number), frame.Level);
 		if (result == null || !result.Succeeded)
 			throw new Exception(result?.ErrorMessage ?? "Failed to select frame " + frame);
+		MarkFrames(thread, frame);
 		if (mode != FrameActivationMode.InCallStackViewOnly)
 			GUI?.ShowFrameLocation(frame, mode);
+	}
+
+	/// <summary>
+	/// The innermost frame of a thread is marked Current in the current thread and OtherThread in
+	/// the others; the selected frame further out is marked SelectedParent.
+	/// </summary>
+	static void MarkFrames(DebugThread thread, DebugStackFrame selected)
+	{
+		foreach (var f in thread.CallStack ?? new DebugStackFrame[0])
+		{
+			if (f.Level == 0)
+				f.SelectionState = thread.IsCurrent ? ZalmeZa.Debugging.ObservableLineExecutionState.Current : ZalmeZa.Debugging.ObservableLineExecutionState.OtherThread;
+			else
+				f.SelectionState = f.Level == selected?.Level ? ZalmeZa.Debugging.ObservableLineExecutionState.SelectedParent : ZalmeZa.Debugging.ObservableLineExecutionState.None;
+		}
 	}
 
 	/// <summary>

@@ -1,10 +1,12 @@
+using System.ComponentModel;
 using System.Linq;
 using VisualGDBExtensibility;
+using ZalmeZa.Debugging;
 
 /// <summary>
 /// A frame of a thread's call stack at a stop, as the debugger's tool windows show it.
 /// </summary>
-public class DebugStackFrame
+public class DebugStackFrame : INotifyPropertyChanged
 {
 	readonly DebugThread _Thread;
 
@@ -31,11 +33,39 @@ public class DebugStackFrame
 	/// </summary>
 	public string Description { get; }
 
+	/// <summary>
+	/// The language of the frame's source as the IDE names it (GDB debugs C and C++ here); null for
+	/// a frame without source.
+	/// </summary>
+	public string LanguageID => File.IsValid ? "C++" : null;
+
+	ObservableLineExecutionState _SelectionState;
+
+	/// <summary>
+	/// How the views mark the frame: the innermost frame is Current in the current thread and
+	/// OtherThread in the others; a frame selected further out is SelectedParent.
+	/// </summary>
+	public ObservableLineExecutionState SelectionState
+	{
+		get => _SelectionState;
+		internal set
+		{
+			if (_SelectionState == value)
+				return;
+			_SelectionState = value;
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectionState)));
+		}
+	}
+
+	public event PropertyChangedEventHandler PropertyChanged;
+
 	internal DebugStackFrame(DebugThread thread, GdbDebugger session, GdbDebugger.StackFrame2 frame)
 	{
 		_Thread = thread;
 		FunctionName = frame.FunctionName;
 		Level = frame.Level;
+		if (Level == 0)
+			_SelectionState = thread.IsCurrent ? ObservableLineExecutionState.Current : ObservableLineExecutionState.OtherThread;
 		if (frame.FullName != null && frame.LineNumber > 0)
 			File = new FileAndLine(frame.FullName, frame.LineNumber - 1);
 

@@ -39,6 +39,8 @@ public class DebugThread
 	/// </summary>
 	public DebugStackFrame[] CallStack { get; private set; }
 
+	internal bool IsCurrent => _Model.LastStopModel?.CurrentThread == this;
+
 	/// <summary>
 	/// What the views showing this thread need loaded: Enabled loads its call stack (once; a stop
 	/// makes new threads). Fields are only added by the views.

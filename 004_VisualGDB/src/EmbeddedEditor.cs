@@ -243,6 +243,12 @@ public class NodeFilter<TCommonBase> : ObservableBase, IFilterable<TCommonBase> 
         remove => _FilterChanged -= value;
     }
 
+    /// <summary>
+    /// The type-ahead search that the user runs over the filtered tree (null when none runs); the
+    /// views end it when their contents are rebuilt.
+    /// </summary>
+    public object CurrentInteractiveAction { get; set; }
+
     private string _Text;
     public string FilterText
     {

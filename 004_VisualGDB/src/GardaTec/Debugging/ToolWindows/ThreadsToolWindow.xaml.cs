@@ -2,7 +2,6 @@ using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.Text;
 using Dravidor.GUI.Portable.Controls.Trees;
-using Dravidor.GUI.Portable.Persistence;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.WPF;
 using ZalmeZa.Debugging;
@@ -387,6 +386,11 @@ namespace GardaTec.Debugging.ToolWindows
 
                 public abstract ExpandableNode ParentExpandableNode { get; }
                 public virtual string LocationText { get; }
+                /// <summary>
+                /// The row shows more than one line of properties (a thread: its name and where it
+                /// is paused).
+                /// </summary>
+                public virtual bool HasMultipleRelevantPropertyLines => false;
 
                 public virtual void Dispose()
                 {
