@@ -107,33 +107,33 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 		return LineModel.CompareTokens(anchor1, anchor2, l1, l2);
 	}
 
-	public ILocator CreateLocator(CharPosition position)
+	public ILocator CreateResolver(CharPosition position)
 	{
 		var item = position.Line as LineModel.CollectionItem;
 		if (item != null && position.Element != null)
 		{
 			// The locator keeps the operand index, so the same position can be found on another
 			// line with the same token layout.
-			int index = item.Operands().IndexOf(position.Element);
+			int index = item.GetElements().IndexOf(position.Element);
 			if (index >= 0)
 				return new LineIndexLocator(index);
 		}
 		return null;
 	}
 
-	public CharPosition ToSourceCoordinates(SourceCoordinates coordinates)
+	public CharPosition GetPosition(SourceCoordinates coordinates)
 	{
 		throw new NotSupportedException();
 	}
 
-	public SourceCoordinates FromSourceCoordinates(CharPosition position)
+	public SourceCoordinates GetSourceCoordinates(CharPosition position)
 	{
 		throw new NotSupportedException();
 	}
 
-	public IEnumerable<ILayoutLine> EnumerateLines(IInstructionNode start, ILayoutLine layout, int first, int last)
+	public IEnumerable<LineElement> EnumerateLines(IInstructionNode start, LineElement layout, int first, int last)
 	{
-		return LineModel.EnumerateNodes(start, layout, first, last);
+		return LineModel.EnumerateParents(start, layout, first, last);
 	}
 
 	public override IEnumerable<IInstructionNode> EnumerateLines(IInstructionNode start, int offset, int direction, bool includeBoundary)
@@ -227,10 +227,10 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 		if (line != null)
 		{
 			var column = position.Element as LineModel.ColumnNode;
-			if (column != null && column.Range.Start >= 0)
+			if (column != null && column.StartOffset >= 0)
 			{
 				// The column start plus the offset in the column gives the index in the line text.
-				int index = column.Range.Start + position.Offset;
+				int index = column.StartOffset + position.Offset;
 				return line.GetWordAt(index);
 			}
 		}
@@ -307,7 +307,7 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 			}
 		}
 
-		public void ScrollView(WheelScrollRequest request)
+		public void HandleScrollBarFilter(Dravidor.GUI.Portable.AdvancedEditor.ScrollBarActionEventArgs request)
 		{
 			if (request == null)
 				return;
@@ -471,7 +471,7 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 			Backward.Clear();
 			Forward.Clear();
 			Head = lines[headIndex];
-			m_Request = new ILoadRequest.AddressRequest(address);
+			m_Request = new ILoadRequest.DwordAddress(address.LinearAddress);
 			m_SelectHeadOnLoad = false;
 
 			for (int i = 0; i < lines.Length; i++)
@@ -570,12 +570,12 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 			Text = text;
 			m_Tokens.Clear();
 			var builder = new DocumentRenderer.TokenBuilder(owner.m_Host, this, 16);
-			foreach (var token in DocumentRenderer.DefaultTokenizer.Split(new SingleItemList<LineToken>(new LineToken(null, 0, Text.Length, Text)), Text))
+			foreach (var token in DocumentRenderer.DefaultTokenizer.Split(new SingleItemList2<LineToken>(new LineToken(null, 0, Text.Length, Text)), Text))
 				m_Tokens.Add((TokenMark)builder.CreateToken(token.Kind, token.GetText(Text)));
 			return true;
 		}
 
-		public override IList<TokenMark> Operands()
+		public override IList<TokenMark> GetElements()
 		{
 			return m_Tokens;
 		}
@@ -585,7 +585,7 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 			return node as DisassemblyLine;
 		}
 
-		public override string Symbol
+		public override string DisplayNumber
 		{
 			get { return owner.FormatAddress(Instruction?.Address); }
 		}
@@ -690,7 +690,7 @@ public partial class DisassemblyView : TextEditorBase, IDisassemblyView
 			var item = node as LineModel.CollectionItem;
 			if (item != null)
 			{
-				var operands = item.Operands();
+				var operands = item.GetElements();
 				// Lines with fewer operands than the stored index give no position.
 				if (m_Index < operands.Count)
 					return new CharPosition(node, operands[m_Index], 0);

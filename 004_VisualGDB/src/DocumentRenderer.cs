@@ -78,6 +78,100 @@ public class DocumentRenderer : j1
 		_Lines.Insert(index, new[] { _Lines[index] }, new[] { line });
 	}
 
+	/// <summary>
+	/// Splits tokens of a line into words, runs of spaces and single other characters, each
+	/// keeping the kind of the token it came from.
+	/// </summary>
+	public static class DefaultTokenizer
+	{
+		public static IEnumerable<LineToken> Split(IEnumerable<LineToken> tokens, string text)
+		{
+			foreach (LineToken token in tokens)
+			{
+				int start = token.Start;
+				while (start < token.End)
+				{
+					int end = start + 1;
+					if (Lexer2.IsIdentifierChar(text[start]))
+					{
+						while (end < token.End && Lexer2.IsIdentifierChar(text[end]))
+							end++;
+					}
+					else if (char.IsWhiteSpace(text[start]))
+					{
+						while (end < token.End && char.IsWhiteSpace(text[end]))
+							end++;
+					}
+					yield return new LineToken(token.Kind, start, end, text);
+					start = end;
+				}
+			}
+		}
+	}
+
+	/// <summary>
+	/// Makes the text elements of one line one after another: each starts where the previous one
+	/// ended, and a tab takes the text to the next multiple of tabSize columns.
+	/// </summary>
+	public class TokenBuilder
+	{
+		readonly Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer _Document;
+		readonly IInstructionNode _Line;
+		readonly int _TabSize;
+		int _Offset, _Column;
+
+		public TokenBuilder(object document, IInstructionNode line, int tabSize)
+		{
+			_Document = document as Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer;
+			_Line = line;
+			_TabSize = tabSize;
+		}
+
+		public TokenMark CreateToken(IColorMappable kind, string text)
+		{
+			int width = 0;
+			foreach (char c in text)
+				width = c == '\t' ? (_Column + width) / _TabSize * _TabSize + _TabSize - _Column : width + 1;
+
+			TextToken token = new TextToken(_Document, text, kind, width);
+			token.Site = new LineModel.SourceAnchor(_Line) { Offset = _Offset, Column = _Column };
+			_Offset += text.Length;
+			_Column += width;
+			return token;
+		}
+	}
+
+	/// <summary>
+	/// A piece of text in a line, drawn with the colour of its kind.
+	/// </summary>
+	sealed class TextToken : LineModel.ColumnNode, TextElement
+	{
+		readonly int _Width;
+
+		public TextToken(Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer document, string text, IColorMappable kind, int width)
+			: base(document, text)
+		{
+			TokenType = kind;
+			_Width = width;
+		}
+
+		public IColorMappable TokenType { get; }
+
+		public override int Length => Text.Length;
+
+		public override int Width => _Width;
+
+		/// <summary>
+		/// The length characters from offset start, placed where they stand in this token.
+		/// </summary>
+		public override LineModel.ColumnNode Split(int length, int start)
+		{
+			TextToken part = new TextToken(document, Text.Substring(start, length), TokenType, length);
+			part.Site = new LineModel.SourceAnchor(Site.Owner) { Offset = StartOffset + start, Column = StartColumn + start };
+			return part;
+		}
+	}
+
 	sealed class LineList : bu4
 	{
 		readonly List<LineModel.CollectionItem> _Items = new List<LineModel.CollectionItem>();

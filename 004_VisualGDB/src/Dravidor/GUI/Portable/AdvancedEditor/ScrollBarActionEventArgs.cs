@@ -18,5 +18,26 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			Kind = kind;
 			Delta = delta;
 		}
+
+		/// <summary>
+		/// The action as a number of lines to move (negative: toward the start), at most
+		/// maxLines either way: a small step is one line, a page maxLines, a wheel notch (120)
+		/// three lines.
+		/// </summary>
+		public int TakeLines(int maxLines)
+		{
+			int lines;
+			switch (Kind)
+			{
+				case ScrollBarActions.SmallMinus: lines = -1; break;
+				case ScrollBarActions.SmallPlus: lines = 1; break;
+				case ScrollBarActions.ViewportMinus: lines = -maxLines; break;
+				case ScrollBarActions.ViewportPlus: lines = maxLines; break;
+				case ScrollBarActions.WheelMinus: lines = -System.Math.Max(1, Delta / 40); break;
+				case ScrollBarActions.WheelPlus: lines = System.Math.Max(1, Delta / 40); break;
+				default: lines = 0; break;
+			}
+			return System.Math.Max(-maxLines, System.Math.Min(maxLines, lines));
+		}
 	}
 }

@@ -1,0 +1,7 @@
+/// <summary>
+/// The colours of disassembly text; Default: the colours of the code editor.
+/// </summary>
+public enum DisassemblyColorScheme
+{
+	Default,
+}
