@@ -1,3 +1,5 @@
+using ZalmeZa.Editor;
+
 public interface IFactory : TokenizerState
 {
 	/// <summary>

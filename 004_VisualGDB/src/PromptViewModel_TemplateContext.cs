@@ -7,6 +7,7 @@ using ObroVex.GUI.DialogWindows;
 using ObroVex.GUI.Models.PromptEditor;
 using ObroVex.Session;
 using ObroVex.Templates;
+using ZalmeZa.Editor;
 using ZalmeZa.Editor.Coordinates;
 using static ObroVex.Session.SavedAISession.PostprocessingResults;
 
