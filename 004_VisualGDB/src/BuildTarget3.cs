@@ -44,6 +44,26 @@ public class BuildTarget3
 		set => _ActiveConfiguration = value;
 	}
 
+	/// <summary>
+	/// The settings file of the configuration ("Configuration|Platform"; the active one when null):
+	/// the file that its VisualGDBSettingsFile property names (relative to the project directory),
+	/// else "&lt;project name&gt;-&lt;configuration&gt;.vgdbsettings" beside the project file.
+	/// </summary>
+	public virtual VisualGDB.ProjectSettingsFileInfo GetSettingsFileInfo(string configuration = null)
+	{
+		configuration = configuration ?? ActiveConfiguration;
+		string projectDir = Path.GetDirectoryName(ProjectFilePath);
+		string settingsFile = configuration == null ? null : GetPropertyValue(configuration, "VisualGDBSettingsFile");
+		if (string.IsNullOrEmpty(settingsFile))
+		{
+			if (configuration == null)
+				return new VisualGDB.ProjectSettingsFileInfo(null, ProjectFilePath);
+			string configurationName = configuration.Split('|')[0];
+			settingsFile = Path.GetFileNameWithoutExtension(ProjectFilePath) + "-" + configurationName + ".vgdbsettings";
+		}
+		return new VisualGDB.ProjectSettingsFileInfo(Path.Combine(projectDir, settingsFile), ProjectFilePath);
+	}
+
 	XmlDocument Document
 	{
 		get

@@ -122,6 +122,21 @@ public static class Dialogs2
 	}
 
 	/// <summary>
+	/// Runs the action; an exception is shown to the user instead of reaching the caller.
+	/// </summary>
+	public static void SafeInvoke(Action action, bool ignoreCancellation)
+	{
+		try
+		{
+			action();
+		}
+		catch (Exception ex)
+		{
+			ReportException(ex, ignoreCancellation);
+		}
+	}
+
+	/// <summary>
 	/// Reports a failed operation to the user; with <paramref name="ignoreCancellation"/>, an
 	/// operation that the user canceled somewhere below is not reported either.
 	/// </summary>

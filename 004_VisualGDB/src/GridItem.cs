@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 
 /// <summary>
 /// Item of a tree shown in a grid: a label, child items, and the expanded and filtered-out flags
@@ -9,11 +10,63 @@ public class GridItem : IChangeNotifier2
 	public GridItem(string text)
 	{
 		Text = text;
+		Children = new ChildCollection(this);
 	}
 
 	public string Text { get; set; }
 
-	public List<GridItem> Children { get; } = new List<GridItem>();
+	/// <summary>
+	/// The child items; adding an item makes this item its parent, removing it clears that.
+	/// </summary>
+	public Collection<GridItem> Children { get; }
+
+	/// <summary>
+	/// The item whose Children hold this one; null for a root item.
+	/// </summary>
+	public GridItem Parent { get; private set; }
+
+	class ChildCollection : Collection<GridItem>
+	{
+		readonly GridItem _Owner;
+
+		public ChildCollection(GridItem owner)
+		{
+			_Owner = owner;
+		}
+
+		protected override void InsertItem(int index, GridItem item)
+		{
+			base.InsertItem(index, item);
+			if (item != null)
+				item.Parent = _Owner;
+		}
+
+		protected override void SetItem(int index, GridItem item)
+		{
+			var old = this[index];
+			base.SetItem(index, item);
+			if (old != null && old.Parent == _Owner)
+				old.Parent = null;
+			if (item != null)
+				item.Parent = _Owner;
+		}
+
+		protected override void RemoveItem(int index)
+		{
+			var old = this[index];
+			base.RemoveItem(index);
+			if (old != null && old.Parent == _Owner)
+				old.Parent = null;
+		}
+
+		protected override void ClearItems()
+		{
+			foreach (var item in this)
+				if (item != null && item.Parent == _Owner)
+					item.Parent = null;
+			base.ClearItems();
+		}
+	}
 
 	public bool IsExpanded { get; set; } = true;
 

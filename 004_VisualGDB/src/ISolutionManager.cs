@@ -20,4 +20,14 @@ public interface ISolutionManager
 	/// where it is.
 	/// </summary>
 	void ViewOrOpenDocument(string path, int line, int column, ReparseRequestKind reparse);
+
+	/// <summary>
+	/// The projects of the solution; unloaded ones only when includeUnloaded is set.
+	/// </summary>
+	BuildTarget3[] GetProjects(bool includeUnloaded);
+
+	/// <summary>
+	/// The locators of the reports (profiling, tracing) that the active project's kind offers.
+	/// </summary>
+	VisualGDB.Backend.IProjectReportLocator[] ActiveProjectReportLocators { get; }
 }

@@ -55,4 +55,21 @@ public interface SettingsFileFilter
 	/// a .vgdbsettings file), to reload them after they were changed there; null when none does.
 	/// </summary>
 	ISettingsConnection TryGetConnection(string settingsFile);
+
+	/// <summary>
+	/// The projects of the open solution.
+	/// </summary>
+	ISolutionManager ProjectManager { get; }
+
+	/// <summary>
+	/// Called before a report file is deleted or rewritten, so that the IDE closes its view of the
+	/// report (and reopens it when reopen is set).
+	/// </summary>
+	void InvalidateProjectReports(string reportFile, bool reopen);
+
+	/// <summary>
+	/// Opens a file of the solution in the IDE; line and column are 0-based, -1 keeps the caret
+	/// where it is.
+	/// </summary>
+	void OpenSolutionRelativePath(string path, int line, int column, CsvOpenMode mode);
 }

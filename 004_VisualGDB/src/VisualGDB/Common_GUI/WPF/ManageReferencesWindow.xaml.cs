@@ -13,17 +13,20 @@ namespace VisualGDB.Common_GUI.WPF
     /// </summary>
     public partial class ManageReferencesWindow : Window
     {
-        private ManageReferencesWindow(ReferenceManagement.ReferenceSet references, Action<ReferenceManagement.ReferenceSet> validator)
+        readonly CMakeEditManager.EditableReferenceSet _References;
+        readonly Action<CMakeEditManager.EditableReferenceSet> _Validator;
+
+        private ManageReferencesWindow(CMakeEditManager.EditableReferenceSet references, Action<CMakeEditManager.EditableReferenceSet> validator)
         {
             _References = references;
             _Validator = validator;
 
             InitializeComponent();
             // Bindings work against the reference collection, not the ReferenceSet itself.
-            DataContext = _References._Collection;
+            DataContext = _References.References;
         }
 
-        static internal bool Run(ReferenceManagement.ReferenceSet references, Action<ReferenceManagement.ReferenceSet> validator = null)
+        static internal bool Run(CMakeEditManager.EditableReferenceSet references, Action<CMakeEditManager.EditableReferenceSet> validator = null)
         {
             return new ManageReferencesWindow(references, validator).ShowDialog() == true;
         }
@@ -55,12 +58,12 @@ namespace VisualGDB.Common_GUI.WPF
             {
                 // Space toggles all selected editable references together, and non-editable ones
                 // are left alone.
-                ReferenceManagement.EditableTargetReference[] selected = lb.SelectedItems.OfType<ReferenceManagement.EditableTargetReference>().Where(r => r.IsEditable).ToArray();
+                CMakeEditManager.EditableTargetReference[] selected = lb.SelectedItems.OfType<CMakeEditManager.EditableTargetReference>().Where(r => r.IsEditable).ToArray();
 
                 // The new value is the inverse of the first reference's state, so a mixed
                 // selection becomes uniform. With none selected, nothing changes.
                 bool newValue = !(selected.FirstOrDefault()?.IsSelected == true);
-                foreach (ReferenceManagement.EditableTargetReference r in selected)
+                foreach (CMakeEditManager.EditableTargetReference r in selected)
                     r.IsSelected = newValue;
             }
         }

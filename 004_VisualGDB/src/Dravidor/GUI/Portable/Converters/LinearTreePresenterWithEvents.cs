@@ -1,22 +1,93 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 
 namespace Dravidor.GUI.Portable.Converters
 {
     /// <summary>
     /// A tree of GridItem nodes shown as a flat list of rows. The filters set IsFilteredOut on
     /// every node (see NodeFlags for how a filter result spreads to the descendants), and
-    /// ExpandParentsOfMatchingNodes opens the branches that lead to matching nodes.
+    /// ExpandParentsOfMatchingNodes opens the branches that lead to matching nodes. Enumerating
+    /// the presenter gives the rows: the nodes that are not filtered out and whose parents are
+    /// all expanded, parents before their children. A list bound to it is told to reread the rows
+    /// when the root items change or a filter was applied (once at the end of a batch).
     /// </summary>
-    public class LinearTreePresenterWithEvents
+    public class LinearTreePresenterWithEvents : IEnumerable<GridItem>, INotifyCollectionChanged
     {
         public ObservableCollection<GridItem> RootItems { get; } = new ObservableCollection<GridItem>();
+
+        public event NotifyCollectionChangedEventHandler CollectionChanged;
+
+        int _BatchDepth;
+        bool _ChangedInBatch;
+
+        /// <summary>
+        /// Holds the node selected in the tree; null for a tree without an owner.
+        /// </summary>
+        public IProjectReportController Host { get; }
+
+        public LinearTreePresenterWithEvents()
+        {
+            RootItems.CollectionChanged += (s, e) => OnRowsChanged();
+        }
+
+        public LinearTreePresenterWithEvents(IProjectReportController host) : this()
+        {
+            Host = host;
+        }
+
+        /// <summary>
+        /// Until the result is disposed, changes of the rows are collected and reported once at
+        /// the end (scopes nest; the outermost one reports). No flags are defined yet: pass 0.
+        /// </summary>
+        public IDisposable EnterBatchScope(int flags)
+        {
+            _BatchDepth++;
+            return new ActionDisposable(() =>
+            {
+                if (--_BatchDepth == 0 && _ChangedInBatch)
+                {
+                    _ChangedInBatch = false;
+                    CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+                }
+            });
+        }
+
+        void OnRowsChanged()
+        {
+            if (_BatchDepth > 0)
+                _ChangedInBatch = true;
+            else
+                CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+        }
+
+        public IEnumerator<GridItem> GetEnumerator()
+        {
+            var pending = new Stack<GridItem>();
+            for (int i = RootItems.Count - 1; i >= 0; i--)
+                pending.Push(RootItems[i]);
+
+            while (pending.Count > 0)
+            {
+                GridItem node = pending.Pop();
+                if (node.IsFilteredOut)
+                    continue;
+                yield return node;
+                if (node.IsExpanded)
+                    for (int i = node.Children.Count - 1; i >= 0; i--)
+                        pending.Push(node.Children[i]);
+            }
+        }
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         public void ApplyFilterRecursivelyEx(Func<GridItem, ProgressPhase> filter, bool expandMatches)
         {
             foreach (GridItem node in RootItems)
                 NodeFlags.EvaluateSubtree(node, filter, expandMatches);
+            OnRowsChanged();
         }
 
         /// <summary>
@@ -26,12 +97,14 @@ namespace Dravidor.GUI.Portable.Converters
         {
             foreach (GridItem node in RootItems)
                 NodeFlags.EvaluateAndPair(node, first, second);
+            OnRowsChanged();
         }
 
         public void ApplyFilterRecursivelyEx(Func<GridItem, ProgressPhase> first, Func<GridItem, ProgressPhase> second, Func<GridItem, ProgressPhase> third)
         {
             foreach (GridItem node in RootItems)
                 NodeFlags.EvaluateAndTriple(node, first, second, third);
+            OnRowsChanged();
         }
 
         /// <summary>

@@ -8,7 +8,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Converters;
-using Dravidor.GUI.Portable.Filters;
+using Dravidor.GUI.WPF.SmartTextEditors;
+using Dravidor.GUI.WPF.FilesAndLists;
 using VisualGDB.Add_In.Tool_Windows;
 using GalleRio.GUI;
 
@@ -134,7 +135,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                 /// </summary>
                 private static VisualGDB.Backend.ProjectReportType DetermineIconType(BuildTarget3 p)
                 {
-                    string toolchainPath = p.ToolchainPath;
+                    string toolchainPath = p.ProjectFilePath;
                     if (toolchainPath?.EndsWith("vgdbcmake", StringComparison.CurrentCultureIgnoreCase) == true)
                         return VisualGDB.Backend.ProjectReportType.CMake;
                     if (toolchainPath?.EndsWith("vkrnlproj", StringComparison.CurrentCultureIgnoreCase) == true)
@@ -197,7 +198,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
             public ControllerImpl()
             {
                 Tree = new LinearTreePresenterWithEvents(this);
-                FilterController = new TreeFilterController<NodeBase>(Tree, (a, c) => c.MatchesString(a.Label) ? ProgressPhase.Start : ProgressPhase.Build, null, true, null);
+                FilterController = new TreeFilterController<NodeBase>(Tree, (a, c) => c.MatchesString(a.Text) ? ProgressPhase.Start : ProgressPhase.Build, null, true, null);
             }
 
             public void Reset()
@@ -214,7 +215,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                     Tree.RootItems.Clear();
                     if (AppHost.ActionRunner.ActiveSession == null)
                         return;
-                    _Locators = AppHost.ActionRunner.SolutionExplorer.ActiveProjectReportLocators;
+                    _Locators = AppHost.ActionRunner.SolutionManager.ActiveProjectReportLocators;
                     if (_Locators.IsNullOrEmpty())
                         return;
 
