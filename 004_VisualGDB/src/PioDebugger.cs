@@ -14,7 +14,7 @@ using VisualGDB.Integration.RaspberryPi.PIO;
 /// One instance serves one PIO block at the base address passed in. It follows CPU halts and
 /// resumes through GDB session events and keeps one history entry per recorded PIO cycle.
 /// </summary>
-public class PioDebugger : ObservableBase, IPIODebugger, IDisposable
+public partial class PioDebugger : ObservableBase, IPIODebugger, IDisposable
 {
     #region General data
     public readonly string Name;
@@ -248,16 +248,6 @@ public class PioDebugger : ObservableBase, IPIODebugger, IDisposable
         OnPIOStateChanged();
     }
 
-    /// <summary>
-    /// Yields the set bit positions in ascending order. For example, 0b1010 gives 1 and 3, and 0
-    /// gives nothing.
-    /// </summary>
-    public static IEnumerable<int> EnumerateSetBits(uint mask)
-    {
-        for (int i = 0; i < 32; i++)
-            if (((1u << i) & mask) != 0)
-                yield return i;
-    }
     #endregion
 
     #region Callbacks

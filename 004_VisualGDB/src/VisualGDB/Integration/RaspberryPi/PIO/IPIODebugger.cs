@@ -4,17 +4,6 @@ using VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Watch;
 namespace VisualGDB.Integration.RaspberryPi.PIO
 {
     /// <summary>
-    /// None is 0, so a default-initialized icon reads as None.
-    /// </summary>
-    public enum PIOIcon
-    {
-        None,
-        Paused,
-        Running,
-        Cancel,
-    }
-
-    /// <summary>
     /// Contract for the PIO debugger view, covering watches, stepping, code highlighting, collected
     /// data and signal overrides.
     /// </summary>
