@@ -15,4 +15,8 @@ public enum GdbStreamKind
     Warning = 9,
     Error = 10,
     Debug = 11,
+    LogMessage = 12,
+    Highlighted = 13,
+    Done = 14,
+    Failure = 15,
 }

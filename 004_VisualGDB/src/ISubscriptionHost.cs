@@ -1,4 +1,4 @@
-public interface ISubscriptionHost
+internal interface ISubscriptionHost
 {
     EditorHost Owner { get; }
     void Refresh();
