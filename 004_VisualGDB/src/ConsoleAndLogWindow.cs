@@ -101,7 +101,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 				}
 			}
 		}
-		else if (status == GdbStreamKind.Error)
+		else if (status == GdbStreamKind.Result)
 		{
 			string prefix = "^error,msg=\"";
 			if (txt.StartsWith(prefix) && txt.EndsWith("\""))

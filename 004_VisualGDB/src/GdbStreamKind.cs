@@ -1,5 +1,7 @@
 /// <summary>
-/// The kind of a line in the GDB session log.
+/// The kind of a line in the GDB session log. LogMessage and Done are the kinds that the GDB
+/// console gives a result record itself (GdbConsoleModel.ParseRecord); Highlighted is a line that
+/// the console shows highlighted.
 /// </summary>
 public enum GdbStreamKind
 {
@@ -18,5 +20,4 @@ public enum GdbStreamKind
     LogMessage = 12,
     Highlighted = 13,
     Done = 14,
-    Failure = 15,
 }

@@ -10,7 +10,7 @@ public class LogEntry2
 	public bool isUserCommand;
 	public DateTime timestamp;
 
-	public bool IsFinal => kind == GdbStreamKind.Error || kind == GdbStreamKind.Done || kind == GdbStreamKind.LogMessage;
+	public bool IsFinal => kind == GdbStreamKind.Result || kind == GdbStreamKind.Done || kind == GdbStreamKind.LogMessage;
 
 	public string GetTextForView(GDBConsoleViewFilter viewMode)
 	{
@@ -30,7 +30,7 @@ public class LogEntry2
 				// In this view utility records are shown only when highlighted, a log message or a
 				// failure.
 				if (isUserCommand)
-					if (kind != GdbStreamKind.Highlighted && kind != GdbStreamKind.LogMessage && kind != GdbStreamKind.Failure)
+					if (kind != GdbStreamKind.Highlighted && kind != GdbStreamKind.LogMessage && kind != GdbStreamKind.Error)
 						return null;
 				break;
 			default:
@@ -55,7 +55,7 @@ public class LogEntry2
 			case GdbStreamKind.LogMessage:
 			case GdbStreamKind.Warning:
 				return BrushKind2.Warning;
-			case GdbStreamKind.Failure:
+			case GdbStreamKind.Error:
 				return BrushKind2.Error;
 			case GdbStreamKind.Highlighted:
 				return BrushKind2.Highlight;
