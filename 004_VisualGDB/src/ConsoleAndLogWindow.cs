@@ -79,7 +79,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 	{
 		List<string> splitLines = null;
 		bool forceValueCommand = false;
-		if (status == GdbStreamKind.Success || status == GdbStreamKind.AsyncCompleted)
+		if (status == GdbStreamKind.Console || status == GdbStreamKind.TargetOutput)
 		{
 			// For "~" and "@" stream records the leading marker char is dropped by Substring(1)
 			// and the rest, still quoted, is unescaped; trailing newlines are trimmed so a
@@ -117,7 +117,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 					}
 					// Error messages are shown as warnings for the user's own commands and as log
 					// messages otherwise, so both count as final records for timing.
-					if (requestedTag == ResponseSession.UserCommandTag)
+					if (requestedTag == expectedTag)
 						status = GdbStreamKind.Warning;
 					else
 						status = GdbStreamKind.LogMessage;
@@ -133,7 +133,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 				splitLines = new List<string>(new[] { "OK" });
 			}
 		}
-		else if (status == GdbStreamKind.Bell)
+		else if (status == GdbStreamKind.Internal)
 		{
 			if (txt == "000-data-evaluate-expression 0")
 				forceValueCommand = true;
@@ -165,7 +165,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 
 	public void AddEntry(GdbStreamKind status, GdbEventTarget tag, string gdbCommand, string text, bool isUtility, DateTime timestamp)
 	{
-		if (status == GdbStreamKind.None)
+		if (status == GdbStreamKind.Debug)
 			return;
 
 		lock (_QueuedRecords)
@@ -254,7 +254,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 						// this loop run zero times.
 						for (int i = recordIndex; i >= 0; i--)
 						{
-							if (Items[i].kind == GdbStreamKind.AsyncRequest)
+							if (Items[i].kind == GdbStreamKind.Log)
 							{
 								startLine = line;
 								startTimestamp = Items[i].timestamp;
@@ -265,7 +265,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 					}
 					else
 					{
-						if (rec.kind == GdbStreamKind.AsyncRequest)
+						if (rec.kind == GdbStreamKind.Log)
 						{
 							startLine = line;
 							startTimestamp = rec.timestamp;
