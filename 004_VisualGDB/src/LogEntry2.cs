@@ -47,7 +47,7 @@ public class LogEntry2
 
 	public BrushKind2 GetStyle()
 	{
-		if (source == GdbEventTarget.Internal)
+		if (source == GdbEventTarget.Secondary)
 			return BrushKind2.Dimmed;
 		switch (kind)
 		{

@@ -464,7 +464,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 				{
 					// DateTime.MinValue is used as the timestamp because this line comes from no
 					// debugger output.
-					HandleGDBLineFromWorkerThread(GdbStreamKind.NotificationFromGDB, GdbEventTarget.Incoming, text, null, DateTime.MinValue);
+					HandleGDBLineFromWorkerThread(GdbStreamKind.NotificationFromGDB, GdbEventTarget.Primary, text, null, DateTime.MinValue);
 				}
 
 				adapter.Session.GDB.OutputStreamListener = LogModel;
@@ -559,8 +559,8 @@ namespace VisualGDB.GUI.Portable.Debugging
 								// Only commands that produced a result are recorded.
 								if (rslt == null)
 								{
-									HandleGDBLineFromWorkerThread(GdbStreamKind.GDBStatus, GdbEventTarget.Incoming, "Cannot execute command. GDB is not ready.", _UserCommandCookie, DateTime.MinValue);
-									HandleGDBLineFromWorkerThread(GdbStreamKind.GDBStatus, GdbEventTarget.Incoming, "Please halt the debugged program by selecting Debug->Break All.", _UserCommandCookie, DateTime.MinValue);
+									HandleGDBLineFromWorkerThread(GdbStreamKind.GDBStatus, GdbEventTarget.Primary, "Cannot execute command. GDB is not ready.", _UserCommandCookie, DateTime.MinValue);
+									HandleGDBLineFromWorkerThread(GdbStreamKind.GDBStatus, GdbEventTarget.Primary, "Please halt the debugged program by selecting Debug->Break All.", _UserCommandCookie, DateTime.MinValue);
 									return;
 								}
 
