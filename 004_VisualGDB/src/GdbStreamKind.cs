@@ -1,5 +1,7 @@
 /// <summary>
-/// The kind of a line in the GDB session log.
+/// The kind of a line in the GDB session log. LogMessage and Done are the kinds that the GDB
+/// console gives a result record itself (GdbConsoleModel.ParseRecord); Highlighted is a line that
+/// the console shows highlighted.
 /// </summary>
 public enum GdbStreamKind
 {
@@ -15,4 +17,7 @@ public enum GdbStreamKind
     Warning = 9,
     Error = 10,
     Debug = 11,
+    LogMessage = 12,
+    Highlighted = 13,
+    Done = 14,
 }
