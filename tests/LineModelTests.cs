@@ -71,4 +71,28 @@ public class LineModelTests
         model.NotifyCoordinate(new SourceCoordinates(2, 0));
         Assert.False(region.IsCollapsed);
     }
+
+    class InsertedLines : ITargetProvider
+    {
+        public IInstructionNode[] Targets { get; set; }
+    }
+
+    [Fact]
+    public void AnAugmentationInsertsLinesBeforeItsLineUntilItIsDisposed()
+    {
+        var document = new DocumentRenderer();
+        var lines = Enumerable.Range(0, 3).Select(i => new Line { LineNumber = i }).ToList();
+        for (int i = 0; i < lines.Count; i++)
+            document.k1(i, lines[i]);
+        var model = new LineModel(document.Lines, null, false);
+        var inserted = new Line { LineNumber = -1 };
+
+        var augmentation = model.CreateAugmentation(document);
+        augmentation.SetSlot(1, new InsertedLines { Targets = new IInstructionNode[] { inserted } });
+
+        Assert.Equal(new IInstructionNode[] { lines[0], inserted, lines[1], lines[2] }, model.EnumerateLines(null, 0, 1, false));
+
+        augmentation.Dispose();
+        Assert.Equal(lines.Cast<IInstructionNode>(), model.EnumerateLines(null, 0, 1, false));
+    }
 }
