@@ -56,11 +56,11 @@ static class PicoSdkManager
         {
             ItemType = ItemType.EmbeddedSDK;
             EmbeddedSDK = sdk;
-            Directory = sdk.Directory;
+            Directory = sdk.DisplayName;
             Reference = new PicoSDKReference
             {
-                Version = sdk.CMakeListsVersion,
-                SubdirectoryHint = PathUtil.GetRelativePath(baseDir, sdk.Directory, PathUtil.PathSemanticsOptions.Normalize, PathSemanticsFlags.Default),
+                Version = sdk.Description,
+                SubdirectoryHint = PathUtil.GetRelativePath(baseDir, sdk.DisplayName, PathUtil.PathSemanticsOptions.Normalize, PathSemanticsFlags.Default),
                 Source = PicoSDKSource.Embedded
             };
         }
@@ -83,7 +83,7 @@ static class PicoSdkManager
             // folder under the application directory.
             var location = AppHost.ActionRunner.Settings.Embedded.Other.PicoSDKCheckoutDirectory;
             if (string.IsNullOrEmpty(location))
-                location = Path.Combine(AppHost.BaseDir, "PicoSDK");
+                location = Path.Combine(AppHost.DataDirectory, "PicoSDK");
             return location;
         }
     }
@@ -106,8 +106,8 @@ static class PicoSdkManager
         {
             try
             {
-                var dir = AppHost.FrameworkCatalog.PicoSdkTools.VisualGDBBaseDir;
-                foreach (ToolchainBase.EmbeddedSdkInfo i in AppHost.FrameworkCatalog.PicoSdkTools.EmbeddedSdkList)
+                var dir = AppHost.FrameworkCatalog.PicoSdkTools.BaseDirectory;
+                foreach (ToolchainBase.EmbeddedSdkInfo i in AppHost.FrameworkCatalog.PicoSdkTools.InstalledSdks)
                     rs.Add(new SDKItem(i, dir));
             }
             catch (Exception ex)
@@ -190,7 +190,7 @@ static class PicoSdkManager
 
     public static string GetPackageUrl(bool useMirror)
     {
-        return PackageInstaller.AuxiliaryPackages.Pico.GetUrl(useMirror, false, PathMode.Default);
+        return PackageInstaller.AuxiliaryPackages.Pico.Resolve(useMirror, false, PackageInstaller.PathMode.Directory);
     }
 
     static string QuoteArgument(string value)

@@ -38,11 +38,11 @@ public partial class PicoSdkToolchainProvider : ManagedToolchainBase
         // A project using the bundled toolchain may only reference SDKs shipped with it.
         if (reference.Source != PicoSDKSource.Embedded)
             throw new Exception("Project using built-in PicoSDK toolchain should reference PicoSDKs from it");
-        var items = GetEmbeddedSdks().OfType<ToolchainBase.EmbeddedSdkInfo>().ArrayWhere(i => i.CMakeListsVersion == reference.Version);
+        var items = GetEmbeddedSdks().OfType<ToolchainBase.EmbeddedSdkInfo>().ArrayWhere(i => i.Description == reference.Version);
         // A single version match is returned without checking the subdirectory hint.
         if (items.Length == 1)
             return items[0];
-        var match = items.FirstOrDefault(i => PathUtil.GetRelativePath(VisualGDBBaseDir, i.Directory, PathUtil.PathSemanticsOptions.Normalize, PathSemanticsFlags.Default) == reference.SubdirectoryHint);
+        var match = items.FirstOrDefault(i => PathUtil.GetRelativePath(BaseDirectory, i.DisplayName, PathUtil.PathSemanticsOptions.Normalize, PathSemanticsFlags.Default) == reference.SubdirectoryHint);
         // With several matches and no hint match, the first copy is used; throws only when no
         // bundled SDK has that version.
         return match ?? items.FirstOrDefault() ?? throw new Exception("Unknown PicoSDK:" + reference);

@@ -1,0 +1,35 @@
+using MeldeTia;
+using VendorSDKManager.Backend.PicoSDK;
+
+namespace VisualGDB.Integration.RaspberryPi.Project
+{
+	/// <summary>
+	/// The PicoSDK rules file (PicoSDK.xml) as the SDK checkouts read it: beside the tools of the
+	/// base rules, where the SDK is cloned from, which tag of the examples goes with an SDK version,
+	/// and how a checkout's version is read from its version file.
+	/// </summary>
+	public class PicoSDKRules : PicoSDKRulesBase
+	{
+		static readonly XmlResource<PicoSDKRules> Resource = new XmlResource<PicoSDKRules>(new string[] { "PicoSDK.xml" });
+
+		public static PicoSDKRules Instance => Resource.Value;
+
+		public string SDKURL;
+		/// <summary>
+		/// The examples tag for an SDK version ({0}).
+		/// </summary>
+		public string ExampleTagFormat;
+		/// <summary>
+		/// Relative to the SDK directory.
+		/// </summary>
+		public string VersionFile;
+		/// <summary>
+		/// Matches a name/value line of the version file: group 1 is the name, group 2 the value.
+		/// </summary>
+		public SerializableRegex VersionAssignment;
+		/// <summary>
+		/// The version built from the values of the version file, as $(name).
+		/// </summary>
+		public string VersionFormat;
+	}
+}
