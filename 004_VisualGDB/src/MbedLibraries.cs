@@ -108,7 +108,7 @@ internal partial class MbedLibraries : ProjectBackendBase
         try
         {
             var original = Project.Settings.Configurations.Select(x => (x.BuildSettingsExtension as MbedBuildSubsystemSettingsExtension)?.MCUName).WhereNotNull().ToArray();
-            var libDir = PathMacros.Expand((Project?.Settings.Build as MbedBuildSubsystemSettings)?.SharedCheckout, Project.ProjectLocation.FullPath, false);
+            var libDir = PackagePaths.Expand((Project?.Settings.Build as MbedBuildSubsystemSettings)?.SharedCheckout, Project.ProjectLocation.FullPath);
             var dlg = new EmbeddedPlatformsWindow(new EmbeddedPlatformSelection(Project.ProjectLocation.FullPath, libDir, original));
 
             if(ToolchainRegistry.ShowDialog(dlg) == true)

@@ -109,7 +109,7 @@ partial class MbedProjectNode : ComponentModelBase
 			// list holds only known platforms.
 			string[] oldSelectedPlatforms = Subsystem.Settings.Configurations.Select(c => (c.BuildSettingsExtension as MbedBuildSubsystemSettingsExtension)?.MCUName).WhereNotNull().ToArray();
 
-			string defaultRepository = PackagePaths.Expand((Subsystem?.Settings.Build as MbedBuildSubsystemSettings)?.SharedCheckout, Subsystem.ProjectLocation.LocalPath, false);
+			string defaultRepository = PackagePaths.Expand((Subsystem?.Settings.Build as MbedBuildSubsystemSettings)?.SharedCheckout, Subsystem.ProjectLocation.LocalPath);
 			var wnd = new EmbeddedPlatformsWindow(new MbedPlatformList(Subsystem.ProjectLocation.LocalPath, defaultRepository, oldSelectedPlatforms));
 
 			if (AppHost.ShowDialog(wnd).GetValueOrDefault())

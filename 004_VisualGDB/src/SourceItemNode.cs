@@ -205,7 +205,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  public virtual void OnSavedAs(string name)
  {
  }
- protected class SourceItemCommands : ValueEditorNode, ICommandTarget, ICommandHandler
+ protected class SourceItemCommands : ValueEditorNode, DynamicCommandProvider, ICommandHandler
  {
  public override void ExecuteCommand(ICommandSource args, object command)
  {
@@ -244,7 +244,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  // Commands not handled above fall through to the base editor.
  base.ExecuteCommand(args, command);
  }
- public DynamicCommandItem[] QueryCommands(object context)
+ public DynamicCommandItem[] GetCommands(object context)
  {
  if (context is ContextKind kind)
  {

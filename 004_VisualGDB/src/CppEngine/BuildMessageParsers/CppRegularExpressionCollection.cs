@@ -171,6 +171,15 @@ namespace CppEngine.BuildMessageParsers
 			/// 2 the file being compiled.
 			/// </summary>
 			public SerializableRegex FileScope;
+			/// <summary>
+			/// The mbed OS file that holds the version, relative to the mbed OS tree.
+			/// </summary>
+			public string VersionFile;
+			/// <summary>
+			/// 1 the major (or minor) version, on its line of the version file.
+			/// </summary>
+			public SerializableRegex MajorVersion;
+			public SerializableRegex MinorVersion;
 		}
 	}
 }

@@ -1,0 +1,18 @@
+using VisualGDB.Backend.Subsystems;
+
+namespace VisualGDB.ExternalProjectSubsystems.Embedded.mbed
+{
+    /// <summary>
+    /// The build settings of an mbed project: the mbed OS checkout that several projects share
+    /// (null for the project's own mbed-os folder) and the source directories built beside the
+    /// project's own.
+    /// </summary>
+    public class MbedBuildSubsystemSettings : BuildSubsystemSettingsBase
+    {
+        /// <summary>
+        /// May hold $(ProjectDir) or be relative to the project directory.
+        /// </summary>
+        public string SharedCheckout;
+        public string[] ExtraSourceDirectories;
+    }
+}
