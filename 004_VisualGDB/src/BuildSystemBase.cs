@@ -67,11 +67,6 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	public PathSegments ProjectContext { get; private set; }
 
 	/// <summary>
-	/// The configurations the project offers; each kind of project sets its own.
-	/// </summary>
-	protected ConfigurationSet configurationSource;
-
-	/// <summary>
 	/// What the last code-model query found (after the code-model editor's processing); null
 	/// before the first query ends.
 	/// </summary>

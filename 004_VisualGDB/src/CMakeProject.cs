@@ -247,7 +247,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             m_ModeSettings.StartupTarget = cmake.MainCMakeTarget;
 
         this.TargetSettings = m_ModeSettings.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", null);
-        base.a1_2 = m_Configurations = new ConfigurationSet(this.CreateConfigurations());
+        configurationSource = m_Configurations = new ConfigurationSet(this.CreateConfigurations());
 
         this.m_Watcher?.b_2($"Loaded {ProjectSettings.SavedFileName}. Waiting for VS to set the active configuration...");
 
@@ -1442,8 +1442,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public bool SyncConfigurations()
     {
-        CollectPlatformsAndConfigurations(base.a1_2.k.Select(p => yg.a(p, null)), out var initialPlatforms, out var initialConfigurations);
-        var rci = new RuntimeConfigurationInfo(base.a1_2, DefaultConfigurations, new[] { DefaultConfigurationName });
+        CollectPlatformsAndConfigurations(configurationSource.Configurations.Select(p => yg.a(p, null)), out var initialPlatforms, out var initialConfigurations);
+        var rci = new RuntimeConfigurationInfo(configurationSource, DefaultConfigurations, new[] { DefaultConfigurationName });
 
         var newCfg = ShowConfigurationManager(rci, out var f);
 
@@ -1456,10 +1456,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             else
                 ProjectSettings.Configurations = newCfg;
 
-            m_Configurations.b(CreateConfigurations());
+            m_Configurations.Update(CreateConfigurations());
             SaveSettings();
 
-            CollectPlatformsAndConfigurations(base.a1_2.k.Select(p => yg.a(p, null)), out var newPlatforms, out var newConfigs);
+            CollectPlatformsAndConfigurations(configurationSource.Configurations.Select(p => yg.a(p, null)), out var newPlatforms, out var newConfigs);
 
             CollectPlatformsAndConfigurations(CommandRunner.a2.d_2.g1_2.g_2, out var dPlatforms, out var dConfigs);
 
@@ -2213,14 +2213,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
-    private class ConfigurationSet : sb2, gv1
+    private class ConfigurationSet : sb2, global::ConfigurationSet
     {
         public ConfigurationSet(DeviceInfo[] a) : base()
         {
-            this.k = a;
+            this.Configurations = a;
         }
 
-        public DeviceInfo[] k
+        public DeviceInfo[] Configurations
         {
             get => this.a;
             private set => this.a = value;
@@ -2228,17 +2228,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public event EventHandler<i7> f_2;
 
-        public void b(DeviceInfo[] a)
+        public void Update(DeviceInfo[] a)
         {
-            var platforms = this.k.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
-            var configs = this.k.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
+            var platforms = this.Configurations.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
+            var configs = this.Configurations.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
 
             // The old and new sets are compared: event jh2.b fires for added configurations, jh2.a
             // for removed ones, jh2.c and jh2.e likewise for platforms.
-            k = a ?? new DeviceInfo[0];
+            Configurations = a ?? new DeviceInfo[0];
 
-            var newPlatforms = this.k.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
-            var newConfigs = this.k.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
+            var newPlatforms = this.Configurations.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
+            var newConfigs = this.Configurations.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
 
             f(newConfigs, configs, jh2.b);
             f(configs, newConfigs, jh2.a);

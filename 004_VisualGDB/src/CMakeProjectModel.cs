@@ -27,6 +27,11 @@ internal abstract class CMakeProjectModel
 	/// </summary>
 	public ProjectLoadState LoadState { get; protected set; }
 
+	/// <summary>
+	/// The configurations the project offers; each kind of project sets its own.
+	/// </summary>
+	protected ConfigurationSet configurationSource;
+
 	static readonly string[] SourceFileExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".s", ".asm" };
 
 	static readonly string[] HeaderFileExtensions = { ".h", ".hpp", ".hh", ".hxx", ".h++", ".inl", ".tcc" };
