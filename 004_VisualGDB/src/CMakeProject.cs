@@ -25,6 +25,7 @@ using VisualGDB.Wizard.Toolchains;
 using VisualGDBProjectHelpers;
 using IHighLevelHeaderDiscoveryTip = CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip;
 using ExistingFileReattachingMode = CppProjectEngine.Interfaces.ExistingFileReattachingMode;
+using ColoredTextBlock = LanguageServiceInterfaces.ColoredTextBlock;
 
 internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, cy2, ut, z9, ITargetMatcher<ProjectModel2.ProjectTarget>, IAdvancedProjectWithHeaderDiscoverySupport, CppProjectEngine.Interfaces.IBuildSettingsAccesor, b2, ma2, yu
 {
