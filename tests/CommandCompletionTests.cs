@@ -17,6 +17,7 @@ public class CommandCompletionTests
         public ILogicalSelection LogicalSelection => this;
         public IDocumentStorage Storage => null;
         public TextBuffer Text { get; }
+        public CompletionBase WordExtentsProvider => null;
         public SourceCoordinates CaretPosition { get; set; }
         public event EventHandler<SelectionEventArgs> CaretMoved { add { } remove { } }
     }

@@ -1,3 +1,5 @@
+using ZalmeZa.Editor.Coordinates;
+
 /// <summary>
 /// The language behind an editor document (its tokenizer and smart actions).
 /// </summary>
@@ -7,4 +9,10 @@ public interface CompletionBase
 	/// A click with modifier keys held; the language sets args.Handled when it acted on it.
 	/// </summary>
 	void HandleClickWithModifiers(ClickArgs args);
+
+	/// <summary>
+	/// The word at the position as the language sees it, or SourceRange.Invalid to leave it to
+	/// the lexer (EditorTextExtensions.GetWordRange).
+	/// </summary>
+	SourceRange GetWordExtents(SourceCoordinates position, RangeOptions options);
 }

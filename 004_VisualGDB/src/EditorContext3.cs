@@ -10,4 +10,9 @@ public interface EditorContext3
 	IDocumentStorage Storage { get; }
 
 	TextBuffer Text { get; }
+
+	/// <summary>
+	/// The language behind the document, which finds the word at a position; null for plain text.
+	/// </summary>
+	CompletionBase WordExtentsProvider { get; }
 }

@@ -61,11 +61,11 @@ public static class EditorTextExtensions
 
 	public static SourceRange GetWordRange(this EditorContext3 t, RangeOptions how, bool skipPrecedingWhitespace, SourceCoordinates? pos = null)
 	{
-		SourceCoordinates c = pos ?? t.Caret.Position;
+		SourceCoordinates c = pos ?? t.LogicalSelection.CaretPosition;
 		if (!c.Valid)
 			return SourceRange.Invalid;
 
-		string curLine = t.VisibleText.GetLine(c.Line).Text;
+		string curLine = t.Text.GetLine(c.Line).Text;
 		if (curLine == null)
 			return SourceRange.Invalid;
 
