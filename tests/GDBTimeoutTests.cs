@@ -25,7 +25,9 @@ public class GDBTimeoutTests
     public void PingAnswersThePendingYesNoQuestionOfAStalledCommand()
     {
         var session = new ResponseSession(GdbSessionTests.GdbPatterns(), new GDBController.GDBSettings());
-        var gdb = new RunOptions("gdb", "-q -nx --interpreter=mi2", null, null, session, null, RunOptions.OutputFraming.Lines, null, null);
+        // cat stands in for gdb here: it prints nothing until it is sent a line, so no output of its
+        // own arrives to clear the injected question (gdb's start-up lines raced with it).
+        var gdb = new RunOptions("cat", "", null, null, session, null, RunOptions.OutputFraming.Lines, null, null);
         gdb.Start();
         using (var channel = new RecordingChannel(gdb))
         {
