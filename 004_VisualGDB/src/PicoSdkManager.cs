@@ -15,7 +15,7 @@ using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackag
 /// Tracks SDK copies for the board: bundled ones from the toolchain, plus checkouts recorded in
 /// PicoSDKs.xml under the base directory.
 /// </summary>
-static class PicoSdkManager
+static partial class PicoSdkManager
 {
     public class SDKItem : IPresentableSDKItem
     {
@@ -66,13 +66,6 @@ static class PicoSdkManager
         }
 
         public override string ToString() => Reference.Version;
-    }
-
-    public enum ItemType
-    {
-        SDKPackage,
-        EmbeddedSDK,
-        Error
     }
 
     public static string PicoSdkBaseDirectory

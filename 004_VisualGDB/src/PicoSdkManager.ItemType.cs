@@ -1,0 +1,9 @@
+static partial class PicoSdkManager
+{
+    public enum ItemType
+    {
+        SDKPackage,
+        EmbeddedSDK,
+        Error
+    }
+}
