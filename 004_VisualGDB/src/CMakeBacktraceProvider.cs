@@ -7,9 +7,7 @@ using CppProjectEngine.Interfaces;
 using ZalmeZa.CodeModel;
 using Dravidor.PropertyEngine;
 using ZalmeZa.Documents;
-using ZalmeZa.Solution;
 using ZalmeZa.Editor.Coordinates;
-using ZalmeZa.Editor.Highlighting;
 using ZalmeZa.Tools;
 using MeldeTia.Text;
 using System.ComponentModel;
@@ -20,7 +18,7 @@ class CMakeBacktraceProvider : ISearchProvider
 {
     readonly StatusReport m_Status;
 
-    public StatusReport Project => m_Status;
+    public StatusReport Status => m_Status;
 
     public CMakeBacktraceProvider(TargetBacktraceEntry[] backtrace, CMakeProject project)
     {
@@ -57,15 +55,16 @@ class CMakeBacktraceProvider : ISearchProvider
     Dictionary<DocumentPath, DocumentEntry> m_DocumentCache;
     public string Name => "CMake Backtrace";
     public bool IsGrouped => false;
-    public ResultCategory Category => ResultCategory.Symbol;
+    public ResultCategory SortFlags => ResultCategory.Symbol;
+    public bool IsInProgress => false;
 
-    public event EventHandler Changed;
+    public event EventHandler Finished;
 
     /// <summary>
     /// Results are returned once from lastReadPosition to the end, and the position moves to Count.
     /// A later call returns null until the list grows.
     /// </summary>
-    public ISearchResult[] FetchNext(ref int lastReadPosition)
+    public ISearchResult[] GetAccumulatedReferences(ref int lastReadPosition)
     {
         if (lastReadPosition >= m_Matches.Count)
             return null;
@@ -81,7 +80,7 @@ class CMakeBacktraceProvider : ISearchProvider
         readonly IDocumentSource3 m_Document;
 
         public ColoredTextBlockCollection DisplayText => m_Text;
-        public Enum ElementKind => null;
+        public Enum IconType => null;
         public BacktraceResultNode(TargetBacktraceEntry match, IDocumentSource3 doc, string lineContents)
         {
             m_Match = match;
@@ -91,7 +90,7 @@ class CMakeBacktraceProvider : ISearchProvider
             lineContents = lineContents.Trim();
             var chunks = new List<ColoredTextBlock>
             {
-                new ColoredTextBlock($"{match.RawFilePath} ({match.LineNumber}): ", (int)CodeReferenceHighlightKind.Regular)
+                new ColoredTextBlock($"{match.RawFilePath} ({match.LineNumber}): ", (int)CodeReferenceHighlightKind.None)
             };
             // Passing an empty string when StatementName is null keeps IndexOf from throwing. An
             // empty name matches at 0, so the IsNonTrivial check below decides whether to
@@ -101,12 +100,12 @@ class CMakeBacktraceProvider : ISearchProvider
             {
                 // For "add_executable(app main.c)" with StatementName "add_executable", symPos is
                 // 0, which gives an empty prefix, the highlighted name and "(app main.c)".
-                chunks.Add(new ColoredTextBlock(lineContents.Substring(0, symPos), (int)CodeReferenceHighlightKind.Regular));
-                chunks.Add(new ColoredTextBlock(lineContents.Substring(symPos, match.StatementName.Length), (int)CodeReferenceHighlightKind.Identifier));
-                chunks.Add(new ColoredTextBlock(lineContents.Substring(symPos + match.StatementName.Length), (int)CodeReferenceHighlightKind.Regular));
+                chunks.Add(new ColoredTextBlock(lineContents.Substring(0, symPos), (int)CodeReferenceHighlightKind.None));
+                chunks.Add(new ColoredTextBlock(lineContents.Substring(symPos, match.StatementName.Length), (int)CodeReferenceHighlightKind.Normal));
+                chunks.Add(new ColoredTextBlock(lineContents.Substring(symPos + match.StatementName.Length), (int)CodeReferenceHighlightKind.None));
             }
             else
-                chunks.Add(new ColoredTextBlock(lineContents, (int)CodeReferenceHighlightKind.Regular));
+                chunks.Add(new ColoredTextBlock(lineContents, (int)CodeReferenceHighlightKind.None));
             m_Text = new ColoredTextBlockCollection(typeof(CodeReferenceHighlightKind), chunks.ToArray());
         }
 
@@ -118,11 +117,11 @@ class CMakeBacktraceProvider : ISearchProvider
         /// SourceCoordinates takes a zero-based line, so with LineNumber 12 navigation goes to line
         /// 11, column 0.
         /// </summary>
-        public SourceCoordinates Position => new SourceCoordinates(m_Match.LineNumber - 1, 0);
+        public SourceCoordinates Location => new SourceCoordinates(m_Match.LineNumber - 1, 0);
 
-        public IResultDetails Details => null;
+        public IResultDetails Target => null;
 
-        public ColoredTextBlockCollection GetText() => DisplayText;
+        public ColoredTextBlockCollection GetQuote() => DisplayText;
     }
 
     class DocumentEntry : IDocumentSource3
@@ -131,7 +130,7 @@ class CMakeBacktraceProvider : ISearchProvider
         readonly DateTime lastUpdated;
 
         public DocumentPath Path => m_Path;
-        public DateTime Timestamp => lastUpdated;
+        public DateTime LastEdited => lastUpdated;
 
         public DocumentEntry(DocumentPath path)
         {
