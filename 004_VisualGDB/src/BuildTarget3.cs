@@ -32,6 +32,25 @@ public class BuildTarget3
 
 	public virtual IVCProject VCProject => _VCProject;
 
+	/// <summary>
+	/// The object that the IDE's project exposes for automation: for a project that the package
+	/// loads itself (a CMake or Vitis project), the project model (a CMakeProjectModel); null
+	/// outside the IDE.
+	/// </summary>
+	public object GetExposedObject() => _VCProject?.Object;
+
+	/// <summary>
+	/// The full paths of the project's files with the extension (".natvis" gives the Natvis files
+	/// that the debugger loads); none outside the IDE.
+	/// </summary>
+	public string[] CollectAllFilesWithExtension(string extension)
+	{
+		return (_VCProject?.AllFileObjects ?? new IProjectFile[0])
+			.Select(f => f.FullPath)
+			.Where(p => p != null && p.EndsWith(extension, StringComparison.OrdinalIgnoreCase))
+			.ToArray();
+	}
+
 	string _ActiveConfiguration;
 
 	/// <summary>
@@ -42,6 +61,26 @@ public class BuildTarget3
 	{
 		get => _ActiveConfiguration ?? ConfigurationNames.FirstOrDefault();
 		set => _ActiveConfiguration = value;
+	}
+
+	/// <summary>
+	/// The settings file of the configuration ("Configuration|Platform"; the active one when null):
+	/// the file that its VisualGDBSettingsFile property names (relative to the project directory),
+	/// else "&lt;project name&gt;-&lt;configuration&gt;.vgdbsettings" beside the project file.
+	/// </summary>
+	public virtual VisualGDB.ProjectSettingsFileInfo GetSettingsFileInfo(string configuration = null)
+	{
+		configuration = configuration ?? ActiveConfiguration;
+		string projectDir = Path.GetDirectoryName(ProjectFilePath);
+		string settingsFile = configuration == null ? null : GetPropertyValue(configuration, "VisualGDBSettingsFile");
+		if (string.IsNullOrEmpty(settingsFile))
+		{
+			if (configuration == null)
+				return new VisualGDB.ProjectSettingsFileInfo(null, ProjectFilePath);
+			string configurationName = configuration.Split('|')[0];
+			settingsFile = Path.GetFileNameWithoutExtension(ProjectFilePath) + "-" + configurationName + ".vgdbsettings";
+		}
+		return new VisualGDB.ProjectSettingsFileInfo(Path.Combine(projectDir, settingsFile), ProjectFilePath);
 	}
 
 	XmlDocument Document

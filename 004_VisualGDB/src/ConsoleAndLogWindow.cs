@@ -79,7 +79,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 	{
 		List<string> splitLines = null;
 		bool forceValueCommand = false;
-		if (status == GdbStreamKind.Success || status == GdbStreamKind.AsyncCompleted)
+		if (status == GdbStreamKind.Console || status == GdbStreamKind.TargetOutput)
 		{
 			// For "~" and "@" stream records the leading marker char is dropped by Substring(1)
 			// and the rest, still quoted, is unescaped; trailing newlines are trimmed so a
@@ -101,7 +101,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 				}
 			}
 		}
-		else if (status == GdbStreamKind.Error)
+		else if (status == GdbStreamKind.Result)
 		{
 			string prefix = "^error,msg=\"";
 			if (txt.StartsWith(prefix) && txt.EndsWith("\""))
@@ -117,7 +117,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 					}
 					// Error messages are shown as warnings for the user's own commands and as log
 					// messages otherwise, so both count as final records for timing.
-					if (requestedTag == ResponseSession.UserCommandTag)
+					if (requestedTag == expectedTag)
 						status = GdbStreamKind.Warning;
 					else
 						status = GdbStreamKind.LogMessage;
@@ -133,7 +133,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 				splitLines = new List<string>(new[] { "OK" });
 			}
 		}
-		else if (status == GdbStreamKind.Bell)
+		else if (status == GdbStreamKind.Internal)
 		{
 			if (txt == "000-data-evaluate-expression 0")
 				forceValueCommand = true;
@@ -165,7 +165,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 
 	public void AddEntry(GdbStreamKind status, GdbEventTarget tag, string gdbCommand, string text, bool isUtility, DateTime timestamp)
 	{
-		if (status == GdbStreamKind.None)
+		if (status == GdbStreamKind.Debug)
 			return;
 
 		lock (_QueuedRecords)
@@ -254,7 +254,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 						// this loop run zero times.
 						for (int i = recordIndex; i >= 0; i--)
 						{
-							if (Items[i].kind == GdbStreamKind.AsyncRequest)
+							if (Items[i].kind == GdbStreamKind.Log)
 							{
 								startLine = line;
 								startTimestamp = Items[i].timestamp;
@@ -265,7 +265,7 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 					}
 					else
 					{
-						if (rec.kind == GdbStreamKind.AsyncRequest)
+						if (rec.kind == GdbStreamKind.Log)
 						{
 							startLine = line;
 							startTimestamp = rec.timestamp;
@@ -329,70 +329,4 @@ public class GdbConsoleModel : ObservableBase, IConsoleSink, IDisposable, IItemL
 	}
 
 
-}
-
-public class LogEntry2
-{
-	public string text;
-	public string rawText;
-	public GdbStreamKind kind;
-	public GdbEventTarget source;
-	public bool isUserCommand;
-	public DateTime timestamp;
-
-	public bool IsFinal => kind == GdbStreamKind.Error || kind == GdbStreamKind.Done || kind == GdbStreamKind.LogMessage;
-
-	public string GetTextForView(GDBConsoleViewFilter viewMode)
-	{
-		// The raw view shows rawText; every other view shows parsed text, and a null field hides
-		// the record in that view.
-		string result = viewMode != GDBConsoleViewFilter.RawGDBOutput ? text : rawText;
-		if (result == null)
-			return null;
-
-		switch (viewMode)
-		{
-			case GDBConsoleViewFilter.UserCommandsOnly:
-				if (isUserCommand)
-					return null;
-				break;
-			case GDBConsoleViewFilter.UserCommandsAndErrors:
-				// In this view utility records are shown only when highlighted, a log message or a
-				// failure.
-				if (isUserCommand)
-					if (kind != GdbStreamKind.Highlighted && kind != GdbStreamKind.LogMessage && kind != GdbStreamKind.Failure)
-						return null;
-				break;
-			default:
-				break;
-		}
-		return result;
-	}
-
-
-	public override string ToString()
-	{
-		return text;
-	}
-
-	public BrushKind2 GetStyle()
-	{
-		if (source == GdbEventTarget.Internal)
-			return BrushKind2.Dimmed;
-		switch (kind)
-		{
-			case GdbStreamKind.Notice:
-			case GdbStreamKind.LogMessage:
-			case GdbStreamKind.Warning:
-				return BrushKind2.Warning;
-			case GdbStreamKind.Failure:
-				return BrushKind2.Error;
-			case GdbStreamKind.Highlighted:
-				return BrushKind2.Highlight;
-			case GdbStreamKind.Done:
-				return BrushKind2.Success;
-			default:
-				return BrushKind2.Normal;
-		}
-	}
 }
