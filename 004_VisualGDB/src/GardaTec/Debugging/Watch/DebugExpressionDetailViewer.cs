@@ -8,7 +8,8 @@ namespace GardaTec.Debugging.Watch
 {
 	/// <summary>
 	/// Shows one value in detail: the viewer of its default preview (the string viewer for text,
-	/// the memory viewer for what a pointer points to), or the value's text where it has none.
+	/// the memory viewer for what a pointer points to, the graph viewer for a plot), or the
+	/// value's text where it has none.
 	/// </summary>
 	public class DebugExpressionDetailViewer : ContentControl
 	{
@@ -26,6 +27,8 @@ namespace GardaTec.Debugging.Watch
 					return new StringDetailViewer { Detail = text };
 				case IMemoryExpressionDetail memory:
 					return new MemoryDetailViewer { Detail = memory, MemoryController = new DebugMemoryEditingController(context.Debugger) };
+				case IPlottableExpressionDetail plot:
+					return new GraphDetailViewer { Detail = plot };
 				default:
 					return null;
 			}
