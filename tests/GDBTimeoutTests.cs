@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using VisualGDB.Common_GUI.WPF;
@@ -25,13 +26,17 @@ public class GDBTimeoutTests
     public void PingAnswersThePendingYesNoQuestionOfAStalledCommand()
     {
         var session = new ResponseSession(GdbSessionTests.GdbPatterns(), new GDBController.GDBSettings());
-        // cat stands in for gdb here: it prints nothing until it is sent a line, so no output of its
-        // own arrives to clear the injected question (gdb's start-up lines raced with it).
-        var gdb = new RunOptions("cat", "", null, null, session, null, RunOptions.OutputFraming.Lines, null, null);
+        var gdb = new RunOptions("gdb", "-q -nx --interpreter=mi2", null, null, session, null, RunOptions.OutputFraming.Lines, null, null);
+        // Any line of gdb's own clears a pending question: the question is injected only once
+        // gdb has been quiet for a while after its start-up output.
+        long lastLineTicks = DateTime.Now.Ticks;
+        session.RawLineReceived += (sender, target, kind, line, context2, time) => Interlocked.Exchange(ref lastLineTicks, DateTime.Now.Ticks);
         gdb.Start();
         using (var channel = new RecordingChannel(gdb))
         {
             Assert.True(session.AttachTransport(channel, true));
+            while (DateTime.Now.Ticks - Interlocked.Read(ref lastLineTicks) < TimeSpan.FromMilliseconds(500).Ticks)
+                Thread.Sleep(50);
             session.LineReceived(gdb, SwitchState.On, "~\"Quit anyway? (y or n) \"");
             var context = new GDBTimeoutContext(session, new GDBCommandArgs { CommandName = "-exec-run", Completed = new ManualResetEvent(false) });
             Assert.Equal("Quit anyway? (y or n) ", context.ModalPrompt.Prompt);
