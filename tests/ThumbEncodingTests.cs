@@ -84,4 +84,55 @@ public class ThumbEncodingTests : IDisposable
         var ex = Assert.Throws<Exception>(() => store.Value = 0x9D05);
         Assert.Contains("tSTRspi", ex.Message);
     }
+
+    /// <summary>
+    /// The branches and PC-relative loads of a trace program reach the addresses that the
+    /// assembler and linker give for the same code placed at 0x08000000.
+    /// </summary>
+    [Fact]
+    public void BranchesAndLiteralLoadsAreWrittenAsTheLinkerPlacesThem()
+    {
+        File.WriteAllText(Path.Combine(dir, "prog.s"), ".syntax unified\n.thumb\n.cpu cortex-m4\n.globl _start\n_start:\n" +
+            " bl far\n b.n near\n beq.n near\n ldr.n r5, lit\n nop\n ldr.w pc, lit\n beq.w far\n adr.n r3, lit\n nop\n" +
+            "lit: .word 0x12345678\nnear: nop\n.org 0x1000\nfar: nop\n");
+        Run("arm-none-eabi-as", "-o prog.o prog.s");
+        Run("arm-none-eabi-ld", "-Ttext=0x08000000 -o prog.elf prog.o");
+        Run("arm-none-eabi-objcopy", "-O binary -j .text prog.elf prog.bin");
+        byte[] expected = File.ReadAllBytes(Path.Combine(dir, "prog.bin"));
+
+        var shard = new ShardVeneer(0x08000000, expected.Length);
+        var far = new CodeReference(shard, 0x1000);
+        var near = new CodeReference(shard, 0x1C);
+        var lit = new CodeReference(shard, 0x18);
+        byte[] written = new byte[0x18];
+        int offset = 0;
+        foreach (var (encoder, target, argument) in new (IBranchEncoder, CodeReference, ulong)[]
+        {
+            (Relocations.BranchEncodings.BranchWithLink, far, 0),
+            (Relocations.BranchEncodings.UnconditionalBranch, near, 0),
+            ((IBranchEncoder)Relocations.BranchEncodings.BranchIfEqual, near, 0),
+            (Relocations.BranchEncodings.LoadLiteral, lit, 5),
+            (null, null, 0),
+            (Relocations.BranchEncodings.JumpLiteral, lit, 0),
+            (Relocations.BranchEncodings.WideBranchIfEqual, far, 0),
+            (Relocations.BranchEncodings.AddressLiteral, lit, 3),
+        })
+        {
+            if (encoder == null)
+            {
+                Array.Copy(expected, offset, written, offset, 2);
+                offset += 2;
+                continue;
+            }
+            var context = new EncodingContext(target, argument);
+            Assert.Equal(encoder.GetSize(context), encoder.Emit(context, written, 0x08000000, (uint)offset));
+            offset += encoder.GetSize(context);
+        }
+        Array.Copy(expected, offset, written, offset, 2);
+        Assert.Equal(BitConverter.ToString(expected, 0, 0x18), BitConverter.ToString(written));
+
+        Assert.True(((IBranchRange)Relocations.BranchEncodings.BranchIfEqual).CanEncode(new BranchTarget(0x08000006, 0x0800001C)));
+        Assert.False(((IBranchRange)Relocations.BranchEncodings.BranchIfEqual).CanEncode(new BranchTarget(0x08000006, 0x08001000)));
+        Assert.Throws<Relocations.BranchOutOfRangeException>(() => Relocations.BranchEncodings.UnconditionalBranch.Validate(new UInt64Pair(0x08000004, 0x08001000)));
+    }
 }

@@ -33,4 +33,15 @@ public static class EncodingHelpers
 		uint magnitude = wordScaled ? (field & 0xFFu) << 2 : field & 0xFFFu;
 		return (field & 0x1000u) != 0 ? magnitude : (uint)-(int)magnitude;
 	}
+
+	/// <summary>
+	/// The inverse of DecodeOffset: the magnitude of offset with the U bit set for a forward
+	/// (non-negative) offset.
+	/// </summary>
+	public static uint EncodeSignedOffset(int offset, bool wordScaled)
+	{
+		uint magnitude = (uint)System.Math.Abs(offset);
+		uint field = wordScaled ? magnitude >> 2 : magnitude;
+		return offset >= 0 ? field | 0x1000u : field;
+	}
 }
