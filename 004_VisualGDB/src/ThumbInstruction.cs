@@ -1,6 +1,17 @@
 public abstract partial class ThumbInstruction
 {
 	/// <summary>
+	/// Writes the relocated form of the instruction.
+	/// </summary>
+	public abstract void Emit(InstructionWriter writer);
+
+	/// <summary>
+	/// The length of the original instruction, after which execution resumes; 0 where the
+	/// relocated form jumps on by itself.
+	/// </summary>
+	public abstract uint Size { get; }
+
+	/// <summary>
 	/// Re-emits a 16-bit opcode unchanged; only valid for instructions whose meaning does not
 	/// depend on their address.
 	/// </summary>
@@ -39,7 +50,7 @@ public abstract partial class ThumbInstruction
 		readonly uint address;
 		readonly uint offset;
 
-		public override uint Offset
+		public override uint Size
 		{
 			get { return offset; }
 		}
@@ -58,7 +69,7 @@ public abstract partial class ThumbInstruction
 			// register is needed.
 			if (register < 8u)
 			{
-				writer.LoadConstant(Relocations.Fixup.Literal, (int)register, "RecomputedAddr", address);
+				writer.LoadConstant(Relocations.BranchEncodings.LoadLiteral, (int)register, "RecomputedAddr", address);
 				load = default(ThumbEncodings.LdrImmediate);
 				load.Rt = register;
 				load.Imm5 = EncodingHelpers.EncodeOffset(register, 0u, 2);
@@ -70,7 +81,7 @@ public abstract partial class ThumbInstruction
 			// to the target with MOV, and restored by the closing pop.
 			uint scratch = 0u;
 			writer.EmitOpcode(0xB401u, "push {r0}", null);
-			writer.LoadConstant(Relocations.Fixup.Literal, (int)scratch, "RecomputedAddr", address);
+			writer.LoadConstant(Relocations.BranchEncodings.LoadLiteral, (int)scratch, "RecomputedAddr", address);
 			load = default(ThumbEncodings.LdrImmediate);
 			load.Rt = scratch;
 			load.Imm5 = EncodingHelpers.EncodeOffset(scratch, 0u, 2);
@@ -115,9 +126,9 @@ public abstract partial class ThumbInstruction
 			{
 				// Bit 0 is set so the return address stays in Thumb state when it is popped into
 				// pc.
-				writer.LoadConstant(Relocations.Fixup.Literal, (int)register, "ReturnValue", returnAddress | 1u);
+				writer.LoadConstant(Relocations.BranchEncodings.LoadLiteral, (int)register, "ReturnValue", returnAddress | 1u);
 				writer.EmitOpcode(0xB400u | (1u << (int)register), string.Format("push r{0}", register), null);
-				writer.LoadConstant(Relocations.Fixup.Literal, (int)register, "NewRegisterValue", newValue);
+				writer.LoadConstant(Relocations.BranchEncodings.LoadLiteral, (int)register, "NewRegisterValue", newValue);
 				writer.EmitOpcode(0xBD00u, "pop {pc}", null);
 				return;
 			}
@@ -125,11 +136,11 @@ public abstract partial class ThumbInstruction
 			// Two words are pushed: r0 is used as scratch, and the second slot is overwritten with
 			// the return address.
 			writer.EmitOpcode(0xB403u, "push {r0, r1}", null);
-			writer.LoadConstant(Relocations.Fixup.Literal, 0, "ReturnValue", returnAddress | 1u);
+			writer.LoadConstant(Relocations.BranchEncodings.LoadLiteral, 0, "ReturnValue", returnAddress | 1u);
 			// The return address goes into the slot saved for r1, so the final pop restores r0 and
 			// loads it into pc.
 			writer.EmitOpcode(0x9001u, "str r0, [sp, #4]", null);
-			writer.LoadConstant(Relocations.Fixup.Literal, 0, "NewRegisterValue", newValue);
+			writer.LoadConstant(Relocations.BranchEncodings.LoadLiteral, 0, "NewRegisterValue", newValue);
 			ThumbEncodings.MovRegister move = default(ThumbEncodings.MovRegister);
 			move.Rm = 0u;
 			move.Rd = register;
@@ -170,7 +181,7 @@ public abstract partial class ThumbInstruction
 			if (register != 0u)
 				writer.EmitOpcode(0xB401u, "push {r0}", null);
 
-			writer.LoadConstant(Relocations.Fixup.Literal, 0, "RecomputedBase", baseAddress);
+			writer.LoadConstant(Relocations.BranchEncodings.LoadLiteral, 0, "RecomputedBase", baseAddress);
 			// Each load is assumed to be a 16-bit ldr r0, [r0, #0] form, so the chain dereferences
 			// r0 repeatedly.
 			foreach (ushort load in loads)
@@ -215,7 +226,7 @@ public abstract partial class ThumbInstruction
 		public override void Emit(InstructionWriter writer)
 		{
 			writer.EmitOpcode(0xB401u, "push {r0}", null);
-			writer.LoadConstant(Relocations.Fixup.Literal, 0, "RecomputedBase", baseAddress);
+			writer.LoadConstant(Relocations.BranchEncodings.LoadLiteral, 0, "RecomputedBase", baseAddress);
 			writer.EmitOpcode((encoding >> 16) & 0xFFFFu, "<vldr>", null);
 			writer.EmitOpcode(encoding & 0xFFFFu, "<vldr>", null);
 			writer.EmitOpcode(0xBC01u, "pop {r0}", null);
@@ -252,11 +263,11 @@ public abstract partial class ThumbInstruction
 		public override void Emit(InstructionWriter writer)
 		{
 			writer.EmitOpcode(0xB403u, "push {r0, r1}", null);
-			writer.LoadConstant(Relocations.Fixup.Literal, 0, "nextAddress", takenAddress | 1u);
+			writer.LoadConstant(Relocations.BranchEncodings.LoadLiteral, 0, "nextAddress", takenAddress | 1u);
 			// When the condition holds, execution skips the fallthrough load and r0 keeps the
 			// taken address.
-			LabelReference label = writer.EmitBranch(Relocations.Fixup.ConditionalBranch(condition), "lblTrue", 0ul, null);
-			writer.LoadConstant(Relocations.Fixup.Literal, 0, "nextAddress", fallthroughAddress | 1u);
+			LabelReference label = writer.EmitBranch(Relocations.BranchEncodings.CreateConditionalBranch(condition), "lblTrue", 0ul, null);
+			writer.LoadConstant(Relocations.BranchEncodings.LoadLiteral, 0, "nextAddress", fallthroughAddress | 1u);
 			writer.PlaceLabel(label, 0);
 			writer.EmitOpcode(0x9001u, "str r0, [sp, #4]", null);
 			writer.EmitOpcode(0xBD01u, "pop {r0, pc}", null);
