@@ -1,4 +1,5 @@
 using CppProjectEngine.Interfaces;
+using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
 using Dravidor.GUI.Portable.Dialogs;
 using MeldeTia.Tools;
 using Dravidor.ProjectSystems.BaseTypes;

@@ -579,7 +579,7 @@ class CMakeReferenceItem : ProjectItemBase, EditableNode
         if (token == null)
             throw new Exception("Unable to locate a direct reference to " + _Reference.Name + " among target_link_libraries() statements for " + _Reference.OwnerTarget.Info.name);
 
-        if (DialogService.Confirm("Remove reference to " + _Reference.Name + "?"))
+        if (Dialogs2.Confirm("Remove reference to " + _Reference.Name + "?"))
         {
             // Clearing the token value drops that entry from the link statement; the edit state
             // records the change so the references list shows it before the reload finishes.

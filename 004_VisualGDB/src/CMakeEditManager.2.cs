@@ -71,7 +71,7 @@ internal partial class CMakeEditManager : ProjectSettingsBase<ModelTypes.Library
             writer.AppendLines(new[] { "add_subdirectory(" + chosenReference + ")" });
 
         // Nothing is reloaded here. The new subdirectory only shows up after the project is saved.
-        DialogService.ShowMessage("Successfully added a reference to " + chosenReference + " to " +
+        Dialogs2.ShowMessage("Successfully added a reference to " + chosenReference + " to " +
             targetDir.Path +
             ". Please save your project to update the Solution Explorer contents.");
     }
@@ -331,7 +331,7 @@ internal partial class CMakeEditManager : ProjectSettingsBase<ModelTypes.Library
 
         if (newSources.Count == 0)
         {
-            DialogService.ShowMessage("All selected sources are already added to the target");
+            Dialogs2.ShowMessage("All selected sources are already added to the target");
             return;
         }
         using (etgt.Properties.BeginUpdate())
@@ -498,7 +498,7 @@ internal partial class CMakeEditManager : ProjectSettingsBase<ModelTypes.Library
                 else
                     question = listsFile.Path + " does not exist. Do you want to create it and reference it from " + parentLists.Path + "?";
 
-                if (!DialogService.AskYesNo(question))
+                if (!Dialogs2.AskYesNo(question))
                     throw new OperationCanceledException();
             }
 
@@ -602,7 +602,7 @@ internal partial class CMakeEditManager : ProjectSettingsBase<ModelTypes.Library
 
             // The "+1" in the count is the primary declaration statement, which is removed in
             // addition to the related statements.
-            if (askConfirmation && !DialogService.AskYesNo(string.Format("{0} will be removed from project.\n{1} statements related to this target and {2} references from other targets will be removed.\nContinue?", oldName, statementsToRemove.Count + 1, incomingReferencesToRemove.Count)))
+            if (askConfirmation && !Dialogs2.AskYesNo(string.Format("{0} will be removed from project.\n{1} statements related to this target and {2} references from other targets will be removed.\nContinue?", oldName, statementsToRemove.Count + 1, incomingReferencesToRemove.Count)))
                 throw new OperationCanceledException();
 
             // The target is marked before its statements are removed, so later edits through

@@ -332,7 +332,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
             project.ReloadFromFile(targetItem.Path2, false);
     }
 
-    protected class CommandHandlerBase : ProjectItemCreator, ICommandTarget, ICommandHandler
+    protected class CommandHandlerBase : ProjectItemCreator, DynamicCommandProvider, ICommandHandler
     {
         public CommandHandlerBase(CMakeProject hostingProject) : base(hostingProject, default(BrowseSettings))
         {
@@ -392,7 +392,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
             base.ExecuteCommand(args, command);
         }
 
-        public DynamicCommandItem[] GetCommandMenu(object context)
+        public DynamicCommandItem[] GetCommands(object context)
         {
             if (context is ContextKind kind && kind == ContextKind.AddCustomShortcuts)
                 return dbu.CreateDebuggerSetups(null);

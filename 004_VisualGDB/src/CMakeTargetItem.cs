@@ -840,7 +840,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         }
     }
 
-    protected class TargetItemNode : CommandHandlerBase<CMakeProject, ProjectModel2.ProjectTarget>, ICommandTarget, ICommandHandler
+    protected class TargetItemNode : CommandHandlerBase<CMakeProject, ProjectModel2.ProjectTarget>, DynamicCommandProvider, ICommandHandler
     {
         private readonly CMakeTargetItem _Item;
 
@@ -957,7 +957,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             base.ExecuteCommand(args, command);
         }
 
-        public DynamicCommandItem[] a_2(object context)
+        public DynamicCommandItem[] GetCommands(object context)
         {
             // Debugger setups are offered only for the one context kind; every other context gets
             // no extra items.

@@ -3,8 +3,6 @@ using ZalmeZa.CodeModel;
 using Dravidor.PropertyEngine;
 using System;
 using System.Collections.Generic;
-using MeldeTia.Controls;
-using MeldeTia.Extensions;
 using System.Windows.Controls;
 using System.IO;
 

@@ -1,4 +1,4 @@
-using MeldeTia.BinaryFiles;
+using VisualGDBExpressions;
 using MeldeTia.Text;
 using GardaTec.Graphs.Backend;
 using System;
@@ -11,7 +11,7 @@ using System.Linq;
 public class CsvSeriesExporter
 {
     private readonly ChartSeries[] _Series;
-    private readonly PortableValueFormattingOptions _Options;
+    private readonly ValueFormattingOptions _Options;
     private readonly IGrapher _Converter;
 
     /// <summary>
@@ -20,7 +20,7 @@ public class CsvSeriesExporter
     /// <param name="series">Series to combine</param>
     /// <param name="csvOptions">Options to format the values</param>
     /// <param name="converter">Optional converter of X values to time</param>
-    public CsvSeriesExporter(ChartSeries[] series, PortableValueFormattingOptions csvOptions, IGrapher converter = null)
+    public CsvSeriesExporter(ChartSeries[] series, ValueFormattingOptions csvOptions, IGrapher converter = null)
     {
         _Series = series;
         _Options = csvOptions;
@@ -46,7 +46,7 @@ public class CsvSeriesExporter
     /// still lies after lastX. NextTime is the X where this column next changes, or double.MaxValue
     /// after the last sample.
     /// </summary>
-    private static SampleValue GetNextSeriesValue(ChartSeries series, int length, ref int pos, double lastX, PortableValueFormattingOptions options)
+    private static SampleValue GetNextSeriesValue(ChartSeries series, int length, ref int pos, double lastX, ValueFormattingOptions options)
     {
         // Skipping every sample at or before lastX makes a column repeat its latest value until
         // the next sample replaces it.

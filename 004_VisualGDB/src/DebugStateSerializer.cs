@@ -1,4 +1,4 @@
-using MeldeTia.BinaryFiles;
+using VisualGDBExpressions;
 using MessageScope = MessageBuilder.MessageScope;
 using MeldeTia.Tools;
 using System;
@@ -14,7 +14,7 @@ public abstract class DebugStateSerializer
     public void Visit<TContext>(ContextForwarder<TContext> output) => output.Forward(Writer.GetResultProducer(), OutputStyle.RawData);
     public class VariablesSerializer : DebugStateSerializer
     {
-        public void WriteVariables(RecordedMemoryChunk[] list, PortableValueFormattingOptions valueFormattingOptions)
+        public void WriteVariables(RecordedMemoryChunk[] list, ValueFormattingOptions valueFormattingOptions)
         {
             using (var scope = Writer.CreateValueRangeWriter())
             {
@@ -35,7 +35,7 @@ public abstract class DebugStateSerializer
         /// With the default index of -1 no "index" field is written, and every item gets the same
         /// index when one is passed.
         /// </summary>
-        public void WriteVariableList(RecordedMemoryChunk[] list, PortableValueFormattingOptions valueFormattingOptions, int index = -1)
+        public void WriteVariableList(RecordedMemoryChunk[] list, ValueFormattingOptions valueFormattingOptions, int index = -1)
         {
             using (var rangeOfValues = Writer.CreateRangeOfValues(false))
                 foreach (var item in list)
@@ -43,7 +43,7 @@ public abstract class DebugStateSerializer
                         WriteVariable(range, item, valueFormattingOptions, index);
         }
 
-        private static void WriteVariable(MessageScope valueRange, RecordedMemoryChunk mc, PortableValueFormattingOptions valueFormattingOptions, int index)
+        private static void WriteVariable(MessageScope valueRange, RecordedMemoryChunk mc, ValueFormattingOptions valueFormattingOptions, int index)
         {
             MiscUtils.ThrowPlannedExceptionIfAvailable("Figure out how to detect delayed loading of types");
             DataNode result = mc.a;
@@ -279,12 +279,12 @@ public abstract class DebugStateSerializer
         /// <summary>
         /// Passes no bound state, so the frames are written without expressions.
         /// </summary>
-        public void WriteThreadFrames(MessageScope valueRange, int index, NodeInfo.ThreadDetails threadDetails, IDebugSymbolFileContext symbolContext, PortableValueFormattingOptions valueFormattingOptions)
+        public void WriteThreadFrames(MessageScope valueRange, int index, NodeInfo.ThreadDetails threadDetails, IDebugSymbolFileContext symbolContext, ValueFormattingOptions valueFormattingOptions)
         {
             WriteFrames(valueRange, index, threadDetails, null, symbolContext, valueFormattingOptions);
         }
 
-        void ExtractThread(MessageBuilder.RangeWriter threads, int index, NodeInfo.ThreadDetails threadDetails, IBoundGDBExecutionState state, IDebugSymbolFileContext symbolContext, PortableValueFormattingOptions valueFormattingOptions, bool framesAlreadyWritten, bool isStoppedThread)
+        void ExtractThread(MessageBuilder.RangeWriter threads, int index, NodeInfo.ThreadDetails threadDetails, IBoundGDBExecutionState state, IDebugSymbolFileContext symbolContext, ValueFormattingOptions valueFormattingOptions, bool framesAlreadyWritten, bool isStoppedThread)
         {
             using (var thread = threads.CreateValueRange())
             {
@@ -299,7 +299,7 @@ public abstract class DebugStateSerializer
             }
         }
 
-        public void WriteFrames(MessageScope valueRange, int threadIndex, NodeInfo.ThreadDetails threadDetails, IBoundGDBExecutionState state, IDebugSymbolFileContext symbolContext, PortableValueFormattingOptions valueFormattingOptions)
+        public void WriteFrames(MessageScope valueRange, int threadIndex, NodeInfo.ThreadDetails threadDetails, IBoundGDBExecutionState state, IDebugSymbolFileContext symbolContext, ValueFormattingOptions valueFormattingOptions)
         {
             using (var frames = valueRange.CreateRangeOfValues("frames", false))
             {
@@ -341,7 +341,7 @@ public abstract class DebugStateSerializer
         /// Recurses through child expressions, so the depth of the output follows the depth of the
         /// expression tree.
         /// </summary>
-        void ExtractExpression(MessageBuilder.RangeWriter range, NodeInfo.User_StackFrameExpressionEvaluationResult expression, int index, PortableValueFormattingOptions valueFormattingOptions, IBoundGDBExecutionState state, int threadIndex, int frameIndex)
+        void ExtractExpression(MessageBuilder.RangeWriter range, NodeInfo.User_StackFrameExpressionEvaluationResult expression, int index, ValueFormattingOptions valueFormattingOptions, IBoundGDBExecutionState state, int threadIndex, int frameIndex)
         {
             using (var item = range.CreateValueRange())
             {

@@ -330,7 +330,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
             }
             catch (Exception ex)
             {
-                DialogService.ReportException(ex);
+                Dialogs2.ReportException(ex);
             }
 
 
@@ -495,7 +495,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
         // Test components are keyed by their folder name. The configuration is regenerated only
         // when the enabled set actually changed.
         if (!UpdateEnabledUnitTests(newTargets.ArraySelect(t => Path.GetFileName(t.SourceDirectory)), enabled))
-            DialogService.ShowWarning("Could not find any test components to update");
+            Dialogs2.ShowWarning("Could not find any test components to update");
         else
         {
             UpdateCMakeConfiguration();

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using CppProjectEngine.Interfaces;
+using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
 using CppProjectEngine.Interfaces.Categories.BuildEnvironments;
 using GardaTec;
 using ZalmeZa;

@@ -1,5 +1,6 @@
 using BSPEngine;
 using CppProjectEngine.Interfaces;
+using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
 using MeldeTia.Tools;
 using ZalmeZa.FileFormats;
 using System;

@@ -286,7 +286,7 @@ internal class NRFConnectSubsystem : ProjectContext3, IHighLevelHeaderDiscoveryT
 		}
 		catch (Exception ex)
 		{
-			DialogService.ShowError(ex);
+			Dialogs2.ShowError(ex);
 			changed = false;
 			return null;
 		}
@@ -353,7 +353,7 @@ internal class NRFConnectSubsystem : ProjectContext3, IHighLevelHeaderDiscoveryT
 		// directory when BoardRoot is not set.
 		var newDir = Path.Combine(ProjectDeclaration.Macros.Expand(settings.BoardRoot ?? "$(ProjectDir)"), relativeBoarPath);
 		if (Directory.Exists(newDir))
-			if (!DialogService.Confirm($"{newDir} already exists. Overwrite it?"))
+			if (!Dialogs2.Confirm($"{newDir} already exists. Overwrite it?"))
 				throw new OperationCanceledException();
 
 		Directory.CreateDirectory(newDir);
@@ -367,7 +367,7 @@ internal class NRFConnectSubsystem : ProjectContext3, IHighLevelHeaderDiscoveryT
 
 		FireProjectModelChangeNotification(true);
 
-		DialogService.ShowMessage($"Board directory copied to {newDir}.\nYou can now edit its contents to apply changes specific to your board.");
+		Dialogs2.ShowMessage($"Board directory copied to {newDir}.\nYou can now edit its contents to apply changes specific to your board.");
 	}
 
 	public class OverlayFilesEditor : ProjectFilesListTreeItem<NRFConnectSubsystem>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MeldeTia;
-using MeldeTia.BinaryFiles;
+using VisualGDBExpressions;
 using GardaTec.Graphs.Backend;
 
 public static class SeriesSourceFactory
@@ -185,7 +185,7 @@ public static class SeriesSourceFactory
 			// A value error takes precedence over the loading text, and the loading text over the
 			// empty-data error.
 			if (value != null && (value.Flags & DebugOptions.HasError) != 0)
-				_status = new StatusReport(StatusReportType.Error, value.Format(default(PortableValueFormattingOptions)), (Func<string>)null);
+				_status = new StatusReport(StatusReportType.Error, value.Format(default(ValueFormattingOptions)), (Func<string>)null);
 			else if (alternativeText != null)
 				_status = new StatusReport(alternativeText, -1);
 			else if (points.Count == 0 && _view.Children?.Children?.Length > 0)

@@ -172,10 +172,10 @@ internal partial class VitisWorkspaceCommands : PropertyEngineForProjects<Parsed
 			msg.AppendLine("The platform and projects will be physically deleted from the disk.");
 			// Cancelling throws, so nothing is deleted and the workspace refresh in DeleteItem is
 			// skipped.
-			if (!DialogService.Confirm(msg.ToString()))
+			if (!Dialogs2.Confirm(msg.ToString()))
 				throw new OperationCanceledException();
 		}
-		else if (!DialogService.Confirm($"Do you want to delete the {Path.GetDirectoryName(pp.PlatformFile)} directory?"))
+		else if (!Dialogs2.Confirm($"Do you want to delete the {Path.GetDirectoryName(pp.PlatformFile)} directory?"))
 			throw new OperationCanceledException();
 
 		// Apps and systems are removed before the platform, and every step ignores failures so one
@@ -301,10 +301,10 @@ internal partial class VitisWorkspaceCommands : PropertyEngineForProjects<Parsed
 				msg.AppendLine($"\t{app.Name}");
 
 			msg.AppendLine("The domain BSP and projects will be physically deleted from the disk.");
-			if (!DialogService.Confirm(msg.ToString()))
+			if (!Dialogs2.Confirm(msg.ToString()))
 				throw new OperationCanceledException();
 		}
-		else if (!DialogService.Confirm($"Do you want to delete the {dom.Name} domain?"))
+		else if (!Dialogs2.Confirm($"Do you want to delete the {dom.Name} domain?"))
 			throw new OperationCanceledException();
 
 		proj.RunTaskWithProgress(progress =>
@@ -347,7 +347,7 @@ internal partial class VitisWorkspaceCommands : PropertyEngineForProjects<Parsed
 
 	private static void DeleteItem(XsctEngine proj, ParsedVitisWorkspace ws, ParsedVitisWorkspace.ParsedApp app)
 	{
-		if (!DialogService.Confirm($"Do you want to delete the {app.Name} app?"))
+		if (!Dialogs2.Confirm($"Do you want to delete the {app.Name} app?"))
 			throw new OperationCanceledException();
 
 		proj.RunTaskWithProgress(progress=> 
@@ -359,7 +359,7 @@ internal partial class VitisWorkspaceCommands : PropertyEngineForProjects<Parsed
 
 	private static void DeleteItem(XsctEngine proj, ParsedVitisWorkspace ws, SystemNode app)
 	{
-		if (!DialogService.Confirm($"Do you want to delete the '{app.Name}' system and all applications it contains?"))
+		if (!Dialogs2.Confirm($"Do you want to delete the '{app.Name}' system and all applications it contains?"))
 			throw new OperationCanceledException();
 
 		proj.RunTaskWithProgress(progress =>

@@ -259,7 +259,7 @@ internal class VitisPlatformNode : SnapshotNodeBase<ParsedVitisWorkspace.ParsedP
                 case CommandId.RegenerateAllDomains:
                     // Regenerating every domain overwrites hand edits in the generated BSPs, so it
                     // runs only after the user confirms.
-                    if (DialogService.AskYesNo("This will overwrite any changes to drivers, libraries or Makefiles in the BSPs generated for this platform. Proceed?"))
+                    if (Dialogs2.AskYesNo("This will overwrite any changes to drivers, libraries or Makefiles in the BSPs generated for this platform. Proceed?"))
                         Project.RegenerateAllDomains(Snapshot);
                     return;
             }

@@ -21,6 +21,7 @@ using Dravidor.GUI.Portable.Services;
 using VisualGDB.Backend.NewToolchainEngine;
 using System.Threading;
 using CppProjectEngine.Interfaces;
+using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
 using Dravidor.ProjectSystems.BaseTypes;
 
 partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, ICPPHeaderDirectoryListProject, IDisposable, IHeaderDiscoveryTipSource, ICodeModelProvider, IBuildStateListener, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor, IHighLevelHeaderDiscoveryTipProvider
@@ -821,7 +822,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     /// The first app that lists the file as a source is preselected. If none does, every app is
     /// still offered with no selection; with no workspace the result is null.
     /// </summary>
-    public CppProjectEngine.Interfaces.DiscoveredHeaderDirectoryAddContext[] GetSupportedAddContexts(string file)
+    public DiscoveredHeaderDirectoryAddContext[] GetSupportedAddContexts(string file)
     {
         ParsedApp selectedApp = null;
         var ws = ParsedWorkspace;
@@ -841,7 +842,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         }
         return new DiscoveredHeaderDirectoryAddContext[]
         {
-            new DiscoveredHeaderDirectoryAddContext.SpecificTarget(DiscoveredHeaderDirectoryAddContext.TargetType.Application, ws.Apps.ToArray(), selectedApp)
+            new DiscoveredHeaderDirectoryAddContext.SpecificTarget(DiscoveredHeaderDirectoryAddContext.TargetType.Xilinx, ws.Apps.ToArray(), selectedApp)
         };
     }
 

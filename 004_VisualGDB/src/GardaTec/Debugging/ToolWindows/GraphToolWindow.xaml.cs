@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using MeldeTia.BinaryFiles;
+using VisualGDBExpressions;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Common;
@@ -718,7 +718,7 @@ namespace GardaTec.Debugging.ToolWindows
             }
             public RecentTimeScopeManager RecentTimeScopes { get; }
 
-            public PortableValueFormattingOptions GetEffectiveValueFormattingOptions()
+            public ValueFormattingOptions GetEffectiveValueFormattingOptions()
             {
                 return ExpressionSettings.Current.GetEffectiveFormattingOptions(ExpressionPreferences.Current.UseExtendedFormat);
             }
