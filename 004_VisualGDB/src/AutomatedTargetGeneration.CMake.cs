@@ -20,6 +20,7 @@ using VisualGDB.WPF.CMake;
 using ProjectTarget = ProjectModel2.ProjectTarget;
 using FileNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode;
 using TargetHeaderDiscoveryMode = VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode;
+using VirtualProjectItemFolder = VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.VirtualProjectItemFolder;
 
 internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildTools.BuildRuleInfo>, ITargetAttachable<ProjectTarget>, IProjectWriter<ProjectTarget>, IDisposable, BuildLog2
 {

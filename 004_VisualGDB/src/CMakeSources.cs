@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using VisualGDB.CMakeClient;
+using static VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings;
 
 /// <summary>
 /// Tree node for one entry of a target's linked libraries. It can be shown in the property grid and

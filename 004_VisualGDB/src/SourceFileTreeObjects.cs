@@ -8,6 +8,7 @@ using ZalmeZa.CodeModel;
 using MeldeTia.Tools;
 using GardaTec.Dialogs;
 using VisualGDB.CMakeClient;
+using static VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings;
 
 internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderActions, ISymbolMapper
 {

@@ -324,19 +324,19 @@ public partial class CodeSenseProfileProvider
             // A null context counts as false, so both add contexts are offered.
             if (((ProjectSettingsBase)this.context)?.c2() ?? false)
             {
-                return new DiscoveredHeaderDirectoryAddContext[] { new DiscoveredHeaderDirectoryAddContext.BuildAndCodingAssistance() };
+                return new DiscoveredHeaderDirectoryAddContext[] { new DiscoveredHeaderDirectoryAddContext.BuildAndIntelliSense() };
             }
-            return new DiscoveredHeaderDirectoryAddContext[] { new DiscoveredHeaderDirectoryAddContext.BuildAndCodingAssistance(), new DiscoveredHeaderDirectoryAddContext.CodingAssistance() };
+            return new DiscoveredHeaderDirectoryAddContext[] { new DiscoveredHeaderDirectoryAddContext.BuildAndIntelliSense(), new DiscoveredHeaderDirectoryAddContext.IntelliSense() };
         }
 
         public void AddIncludeDirectories(IEnumerable<AutoDiscoveredDirectory> directories, DiscoveredHeaderDirectoryAddContext addContext)
         {
             EnsureLoaded();
             IProjectInfo project = null;
-            if (addContext is DiscoveredHeaderDirectoryAddContext.CodingAssistance)
+            if (addContext is DiscoveredHeaderDirectoryAddContext.IntelliSense)
             {
                 project = AppHost.o1.r_2().g2_2(this.settingsFile.ProjectFilePath);
-                this.context.i1(directories, project.GetConfiguration(project.ActiveConfiguration, true), addContext is DiscoveredHeaderDirectoryAddContext.BuildAndCodingAssistance);
+                this.context.i1(directories, project.GetConfiguration(project.ActiveConfiguration, true), addContext is DiscoveredHeaderDirectoryAddContext.BuildAndIntelliSense);
                 this.context.i(project, (ConfigurationBase)null);
             }
             AppHost.o1.r_2().r1_2(project.FullName);
