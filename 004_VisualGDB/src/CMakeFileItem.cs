@@ -51,11 +51,11 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 	public override BrowseNode CreateProperties()
 	{
 		BuildTools.BuildRuleInfo rule;
-		SourceFileItem[] fileItems = project.EditManager.e(this, c.SourcePath, out rule);
+		PropertyPageEntry[] fileItems = project.EditManager.e(this, c.SourcePath, out rule);
 		// When the project yields source-file items for this path, the property page shows them
 		// instead of the generic folder/file page.
 		if (!DataExtensions.IsNullOrEmpty(fileItems))
-			return new PropertyBag(new FolderFileItem<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.BrowseObject(this), Label, "Source File Properties") { d_2 = fileItems };
+			return new PropertyBag(new FolderFileItem<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.BrowseObject(this), Label, "Source File Properties") { Pages = fileItems };
 		return base.CreateProperties();
 	}
 

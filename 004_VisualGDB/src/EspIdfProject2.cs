@@ -69,7 +69,7 @@ internal partial class EspIdfProject2 : SourceItemNode, EditableNode
         return base.CreateBrowseObject();
     }
 
-    protected override void AddProperties(List<SourceFileItem> properties)
+    protected override void AddProperties(List<PropertyPageEntry> properties)
     {
         base.AddProperties(properties);
     }

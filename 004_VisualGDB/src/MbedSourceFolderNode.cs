@@ -63,7 +63,7 @@ class MbedSourceFolderNode : SourceItemNode
 		return new BrowseObjectImpl((MbedProjectSubsystem)project, this);
 	}
 
-	protected override void AddProperties(List<SourceFileItem> properties)
+	protected override void AddProperties(List<PropertyPageEntry> properties)
 	{
 		base.AddProperties(properties);
 	}

@@ -33,7 +33,7 @@ class XilinxApp : TargetItemBase<ParsedVitisWorkspace.ParsedApp>, INodeIdentity
         base.InitializeFromTarget(app);
     }
 
-    protected override void AddChildren(List<SourceFileItem> ret)
+    protected override void AddChildren(List<PropertyPageEntry> ret)
     {
         base.AddChildren(ret);
 

@@ -161,13 +161,13 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  public sealed override BrowseNode CreateProperties()
  {
  PropertyBag properties = new PropertyBag(CreateBrowseObject(), Label, "Target Properties");
- List<SourceFileItem>
- items = new List<SourceFileItem>();
+ List<PropertyPageEntry>
+ items = new List<PropertyPageEntry>();
  AddProperties(items);
- properties.d_2=items.ToArray();
+ properties.Pages=items.ToArray();
  return properties;
  }
- protected virtual void AddProperties(List<SourceFileItem>
+ protected virtual void AddProperties(List<PropertyPageEntry>
  items)
  {
  NodeHelper helper;

@@ -17,7 +17,7 @@ public abstract class TargetResolver<_TargetType, _LocationInfoType>
 		this.Context = Context;
 	}
 
-	public SourceFileItem[] GetItems(ITargetHolder<_TargetType> Target, ComponentEntry Entry, out _LocationInfoType Location)
+	public PropertyPageEntry[] GetItems(ITargetHolder<_TargetType> Target, ComponentEntry Entry, out _LocationInfoType Location)
 	{
 		return new ResolutionSession(this, Target, Entry).CollectItems(out Location);
 	}
@@ -80,16 +80,16 @@ public abstract class TargetResolver<_TargetType, _LocationInfoType>
 			return _Properties;
 		}
 
-		public SourceFileItem[] CollectItems(out _LocationInfoType Location)
+		public PropertyPageEntry[] CollectItems(out _LocationInfoType Location)
 		{
 			ParseResult result = _Resolver.Resolve(_Target, _Entry, out Location);
 			if (result == null)
-				return new SourceFileItem[0];
+				return new PropertyPageEntry[0];
 
 			// Dependencies are registered before items are built, so a change in those files can
 			// refresh the result.
 			_Resolver.Context.AddDependency(result.Dependencies);
-			var items = new List<SourceFileItem>();
+			var items = new List<PropertyPageEntry>();
 			foreach (PropertyGroupDefinition group in result.Groups)
 			{
 				// Unnamed or hidden groups never become items.
@@ -98,9 +98,9 @@ public abstract class TargetResolver<_TargetType, _LocationInfoType>
 					// Without a type table every visible group is listed with no item type; with
 					// one, groups whose names are missing from it are skipped.
 					if (_Resolver._SupportedTypes == null)
-						items.Add(new SourceFileItem { Content = new DeferredItem(this, group), Name = group.Name });
+						items.Add(new PropertyPageEntry { Page = new DeferredItem(this, group), Title = group.Name });
 					else if (_Resolver._SupportedTypes.TryGetValue(group.Name, out Type type))
-						items.Add(new SourceFileItem { ItemType = type, Content = new DeferredItem(this, group), Name = group.Name });
+						items.Add(new PropertyPageEntry { PageType = type, Page = new DeferredItem(this, group), Title = group.Name });
 				}
 			}
 			return items.ToArray();

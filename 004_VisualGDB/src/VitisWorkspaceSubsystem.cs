@@ -36,7 +36,7 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 	/// Library apps get only the base items. Other apps also list the nodes the navigator
 	/// associates with them; the CPU-config node it returns is discarded.
 	/// </summary>
-	protected override void AddAppItems(List<SourceFileItem> target)
+	protected override void AddAppItems(List<PropertyPageEntry> target)
 	{
 		base.AddAppItems(target);
 		if (!Item.IsLibrary)
