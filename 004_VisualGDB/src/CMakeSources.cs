@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using VisualGDB.CMakeClient;
+using static VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings;
 
 /// <summary>
 /// Tree node for one entry of a target's linked libraries. It can be shown in the property grid and
@@ -332,7 +333,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
             project.ReloadFromFile(targetItem.Path2, false);
     }
 
-    protected class CommandHandlerBase : ProjectItemCreator, ICommandTarget, ICommandHandler
+    protected class CommandHandlerBase : ProjectItemCreator, DynamicCommandProvider, ICommandHandler
     {
         public CommandHandlerBase(CMakeProject hostingProject) : base(hostingProject, default(BrowseSettings))
         {
@@ -392,7 +393,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
             base.ExecuteCommand(args, command);
         }
 
-        public DynamicCommandItem[] GetCommandMenu(object context)
+        public DynamicCommandItem[] GetCommands(object context)
         {
             if (context is ContextKind kind && kind == ContextKind.AddCustomShortcuts)
                 return dbu.CreateDebuggerSetups(null);
