@@ -1,0 +1,17 @@
+using Microsoft.VisualStudio.Shell.Interop;
+using ZalmeZa;
+using GalleRio;
+using GalleRio.CppEngine;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using VisualGDB.WPF.Adornments;
+using CompilerFlagChunkForCodeSense = CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense;
+using CompilerFlagsForCodeSense = CppProjectEngine.Interfaces.CompilerFlagsForCodeSense;
+using ZalmeZa.Editor.Coordinates;
+
+public interface IFilteredMemberProvider : IMemberProvider
+{
+	System.Collections.Generic.IEnumerable<ClassifiedToken> GetFilteredMembers(ISymbolSource source, int position, string text, ref int offset, IEditSession session, bool includeAll);
+}

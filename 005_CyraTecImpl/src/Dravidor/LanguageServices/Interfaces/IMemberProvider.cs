@@ -1,0 +1,17 @@
+using Microsoft.VisualStudio.Shell.Interop;
+using ZalmeZa;
+using GalleRio;
+using GalleRio.CppEngine;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using VisualGDB.WPF.Adornments;
+using CompilerFlagChunkForCodeSense = CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense;
+using CompilerFlagsForCodeSense = CppProjectEngine.Interfaces.CompilerFlagsForCodeSense;
+using ZalmeZa.Editor.Coordinates;
+
+public interface IMemberProvider
+{
+	System.Collections.Generic.IEnumerable<ClassifiedToken> GetMembers(ISymbolSource source, string text, ref int position, IEditSession session);
+}

@@ -1,0 +1,23 @@
+using Microsoft.VisualStudio.Shell.Interop;
+using ZalmeZa;
+using GalleRio;
+using GalleRio.CppEngine;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using VisualGDB.WPF.Adornments;
+using CompilerFlagChunkForCodeSense = CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense;
+using CompilerFlagsForCodeSense = CppProjectEngine.Interfaces.CompilerFlagsForCodeSense;
+using ZalmeZa.Editor.Coordinates;
+
+public struct IndexRange
+{
+	public System.Collections.Generic.IEnumerable<int> indices;
+
+	public int start;
+
+	public int length;
+
+	public bool isComplete;
+}

@@ -1,0 +1,32 @@
+using Microsoft.VisualStudio.Shell.Interop;
+using ZalmeZa;
+using GalleRio;
+using GalleRio.CppEngine;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using VisualGDB.WPF.Adornments;
+using CompilerFlagChunkForCodeSense = CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense;
+using CompilerFlagsForCodeSense = CppProjectEngine.Interfaces.CompilerFlagsForCodeSense;
+using ZalmeZa.Editor.Coordinates;
+
+public struct ItemGroup
+{
+	public string name;
+
+	public string title;
+
+	public string version;
+
+	public ItemPart[] parts;
+
+	public struct ItemPart
+	{
+		public string identifier;
+
+		public string text;
+
+		public string display;
+	}
+}

@@ -1,0 +1,24 @@
+using Microsoft.VisualStudio.Shell.Interop;
+using ZalmeZa;
+using GalleRio;
+using GalleRio.CppEngine;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using VisualGDB.WPF.Adornments;
+using CompilerFlagChunkForCodeSense = CppProjectEngine.Interfaces.CompilerFlagChunkForCodeSense;
+using CompilerFlagsForCodeSense = CppProjectEngine.Interfaces.CompilerFlagsForCodeSense;
+using ZalmeZa.Editor.Coordinates;
+
+/// <summary>
+/// Starts at 1, so default(OrdinalLevel) is 0 and matches no named member.
+/// </summary>
+public enum OrdinalLevel
+{
+	First = 1,
+	Second,
+	Third,
+	Fourth,
+	Fifth
+}
