@@ -12,6 +12,7 @@ using Dravidor.GUI.WPF.SmartTextEditors;
 
 using VisualGDB;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
+using CppProjectEngine.CodeExplorer;
 
 namespace CppLanguageService.CodeExplorer
 {

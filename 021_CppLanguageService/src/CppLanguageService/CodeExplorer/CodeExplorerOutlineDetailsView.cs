@@ -8,6 +8,7 @@ using GalleRio.IntelliSense;
 using VisualGDB;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using System.ComponentModel;
+using CppProjectEngine.CodeExplorer;
 using Dravidor.GUI.WPF.SmartTextEditors;
 
 namespace CppLanguageService.CodeExplorer

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows.Input;
 using VisualGDB;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
+using CppProjectEngine.CodeExplorer;
 
 namespace CppLanguageService.CodeExplorer
 {
