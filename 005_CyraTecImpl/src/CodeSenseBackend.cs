@@ -2353,7 +2353,7 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 
 	private class ChunkPairAccessor : LineOffsetUtilities.g<RdbInfoBlock.RdbFunctions.RdbFunctionEntry>
 	{
-		public int d
+		public int FieldCount
 		{
 			get
 			{
@@ -2361,14 +2361,14 @@ partial class CodeSenseBackend : ICodeSenseSession, IDisposable, IViewOptions
 			}
 		}
 
-		public int c(ref RdbInfoBlock.RdbFunctions.RdbFunctionEntry entry, int index)
+		public int GetOffset(ref RdbInfoBlock.RdbFunctions.RdbFunctionEntry entry, int index)
 		{
 			if (index == 0)
 				return entry.a;
 			return entry.c;
 		}
 
-		public void b(ref RdbInfoBlock.RdbFunctions.RdbFunctionEntry entry, int index, int value)
+		public void SetOffset(ref RdbInfoBlock.RdbFunctions.RdbFunctionEntry entry, int index, int value)
 		{
 			if (index == 0)
 			{
