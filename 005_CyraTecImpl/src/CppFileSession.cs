@@ -3366,7 +3366,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 	/// Bar shown when lone CR line endings are present. Its button calls Reset on the session's
 	/// tracker.
 	/// </summary>
-	private class LineEndingFixModel : VisualGDB.NotifyPropertyChangedImpl, IBasicTopBarFixModel, ITopSourceBarModel, IDisposable, IHighLevelHeaderDiscoveryTip
+	private class LineEndingFixModel : Dravidor.GUI.WPF.Basics.NotifyPropertyChangedImpl, IBasicTopBarFixModel, ITopSourceBarModel, IDisposable, IHighLevelHeaderDiscoveryTip
 	{
 		private CppFileSession session;
 
@@ -3411,7 +3411,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 	/// Bar shown for wide characters in a file that is not UTF-8. Its button sets the tracked code
 	/// page to UTF-8.
 	/// </summary>
-	private class EncodingFixModel : VisualGDB.NotifyPropertyChangedImpl, IBasicTopBarFixModel, ITopSourceBarModel, IDisposable, IHighLevelHeaderDiscoveryTip
+	private class EncodingFixModel : Dravidor.GUI.WPF.Basics.NotifyPropertyChangedImpl, IBasicTopBarFixModel, ITopSourceBarModel, IDisposable, IHighLevelHeaderDiscoveryTip
 	{
 		private CppFileSession session;
 
@@ -3456,7 +3456,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 	/// Bar shown when no project builds the file and no source includes it. Refresh starts a new
 	/// lookup for a compiling context.
 	/// </summary>
-	private class DetachedSourceTip : VisualGDB.NotifyPropertyChangedImpl, IBasicTopBarFixModel, ITopSourceBarModel, IDisposable, IHighLevelHeaderDiscoveryTip
+	private class DetachedSourceTip : Dravidor.GUI.WPF.Basics.NotifyPropertyChangedImpl, IBasicTopBarFixModel, ITopSourceBarModel, IDisposable, IHighLevelHeaderDiscoveryTip
 	{
 		private CppFileSession session;
 		private readonly string text;

@@ -11,6 +11,7 @@ using MeldeTia.Tools;
 using Dravidor.GUI.WPF.SmartTextEditors;
 
 using VisualGDB;
+using Dravidor.GUI.WPF.Basics;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using CppProjectEngine.CodeExplorer;
 

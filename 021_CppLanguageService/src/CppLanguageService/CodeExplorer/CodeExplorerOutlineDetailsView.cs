@@ -6,6 +6,7 @@ using MeldeTia.Tools;
 using ZalmeZa;
 using GalleRio.IntelliSense;
 using VisualGDB;
+using Dravidor.GUI.WPF.Basics;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using System.ComponentModel;
 using CppProjectEngine.CodeExplorer;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using VisualGDB;
+using Dravidor.GUI.WPF.Basics;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using CppProjectEngine.CodeExplorer;
 
