@@ -412,7 +412,7 @@ class CMakeConfigurationBuilder
                         RuntimeEnv.Add(new CMakeVariable("IDF_PYTHON_DIR", ((PythonClientSubsystem)p).PythonDirectory));
                         RuntimeEnv.Add(new CMakeVariable("IDF_PYTHON_ENV_PATH", p.InstallPath));
 
-                        setupCommandExecutor = GitCommandBuilder.CreatePythonEnvironment(idfInfo, idfPath, MeldeTia.Settings.YesNoAsk.Ask, p, false);
+                        setupCommandExecutor = IDFCheckoutManager.ProvideVirtualPythonEnvironment(idfInfo, idfPath, MeldeTia.Settings.YesNoAsk.Ask, p, false);
 
                         RuntimePaths.Add(p.InstallPath + "/Scripts");
                         if (gitDir != null)
@@ -442,7 +442,7 @@ class CMakeConfigurationBuilder
                     var installPath = Path.GetDirectoryName(GitPathLocator.GetIDFInstallationPrefix(GitPathLocator.InstallationRootType.Install));
                     var handle = new PythonClientSubsystem.IdfCheckoutSource(es.IDFCheckout);
                     var pythonConfig = PythonLocator.Instance.EnsurePython(handle);
-                    setupCommandExecutor = GitCommandBuilder.CreatePythonEnvironment(idfInfo, idfPath, MeldeTia.Settings.YesNoAsk.Ask, handle, false);
+                    setupCommandExecutor = IDFCheckoutManager.ProvideVirtualPythonEnvironment(idfInfo, idfPath, MeldeTia.Settings.YesNoAsk.Ask, handle, false);
 
                     RuntimeEnv.Add(new CMakeVariable("IDF_GIT_DIR", installPath));
                     RuntimeEnv.Add(new CMakeVariable("IDF_PYTHON_DIR", pythonConfig.RootPath));

@@ -128,7 +128,7 @@ internal class EspIdfCheckoutBuilder
         PythonEnvironment python = PythonLocator.Instance.EnsurePython(checkoutSource);
         EspressifToolchainInfo idfInfo = EspressifToolchainInfo.FromToolchain(toolchain);
         string idfPath = Path.Combine(toolchain.Location, checkout.Subdirectory);
-        PythonEnvironment pythonEnvironment = GitCommandBuilder.e(idfInfo, idfPath, YesNoAsk.Ask, checkoutSource, false);
+        PythonEnvironment pythonEnvironment = VisualGDB.WPF.Embedded.IDFCheckoutManager.ProvideVirtualPythonEnvironment(idfInfo, idfPath, YesNoAsk.Ask, checkoutSource, false);
         startInfo.EnvironmentVariables["IDF_GIT_DIR"] = gitDir;
         startInfo.EnvironmentVariables["IDF_PYTHON_DIR"] = python.RootPath;
         // The IDF path uses forward slashes, whereas the other paths keep backslashes.

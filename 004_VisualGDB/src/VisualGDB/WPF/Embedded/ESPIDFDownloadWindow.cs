@@ -395,7 +395,7 @@ namespace VisualGDB.WPF.Embedded
 					ProgramRunner.InstallPackages(ops2, label, errorMessage, showGitOutputWindow, onInvalidGitOutput, helpTopic);
 					InstalledCheckout = new IDFCheckoutDatabase.IDFCheckout() { Version = CheckoutMode == IDFCheckoutMode.Master ? "master" : Tag, Subdirectory = IDFCheckoutSelector.Win32PathToRelativeCygwinPath(_Context.VisualGDBUserDataDirectory, CheckoutLocation, _Context.ToolchainLinuxRoot), Type = _SDKType };
 					if (_Context.ShowThirdPartySettingsPersistenceWarning)
-						GitCommandBuilder.SaveCheckoutSettings(_Context, CheckoutLocation, YesNoAsk.Yes, new PythonClientSubsystem.IdfCheckoutSource(InstalledCheckout), false);
+						IDFCheckoutManager.ProvideVirtualPythonEnvironment(_Context, CheckoutLocation, YesNoAsk.Yes, new PythonClientSubsystem.IdfCheckoutSource(InstalledCheckout), false);
 					e.Cancel = false;
 				}
 				catch (Exception ex)
