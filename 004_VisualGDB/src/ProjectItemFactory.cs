@@ -43,7 +43,7 @@ class ProjectItemFactory : IProjectAnalyzer<CMakeProject>
             return new FolderNode4(builder, container);
         if (treeNode is BackendObject<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget> folder)
             return new VirtualSourceFolderItem(builder, folder, this);
-        if (treeNode is ProjectModel2.ResourceDirectoryEntry rsrc)
+        if (treeNode is ProjectModel2.ResourceDirectory rsrc)
             return new ResourceDirectoryItem(builder, rsrc);
         if (treeNode is PendingPackage pending)
             return new LoadingPlaceholderItem(builder, pending);

@@ -11,27 +11,27 @@ using FileNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIn
 /// Folder for a resource directory of a target; its properties edit the stored settings and reload
 /// the project.
 /// </summary>
-class ResourceDirectoryItem : FolderItemBase<ProjectModel2.ResourceDirectoryEntry>, IBrowsable, IItemProvider
+class ResourceDirectoryItem : FolderItemBase<ProjectModel2.ResourceDirectory>, IBrowsable, IItemProvider
 {
-    public ResourceDirectoryItem(CMakeProject builder, ProjectModel2.ResourceDirectoryEntry rd)
-        : base(builder, rd.Directory?.Name, CMakeImageIndex.Folder_Resource_Closed, CMakeImageIndex.Folder_Resource_Open, rd)
+    public ResourceDirectoryItem(CMakeProject builder, ProjectModel2.ResourceDirectory rd)
+        : base(builder, rd.Reference?.Name, CMakeImageIndex.Folder_Resource_Closed, CMakeImageIndex.Folder_Resource_Open, rd)
     {
         Path2 = new BrowseSettings(rd.UniqueID);
     }
 
     public override bool UpdateFilter(object backendObject)
     {
-        ProjectModel2.ResourceDirectoryEntry rsrc = backendObject as ProjectModel2.ResourceDirectoryEntry;
+        ProjectModel2.ResourceDirectory rsrc = backendObject as ProjectModel2.ResourceDirectory;
         if (rsrc == null)
             return false;
         // A renamed directory produces a new node rather than reusing this one.
-        if (ShortName != rsrc.Directory.Name)
+        if (ShortName != rsrc.Reference.Name)
             return false;
 
         return base.UpdateFilter(backendObject);
     }
 
-    public ResourceDirectoryReference ResourceDirectory => UnderlyingObject.Directory;
+    public VisualGDB.Core.CMakeClient.ResourceDirectoryReference ResourceDirectory => UnderlyingObject.Reference;
 
     public IconKind ResourceKind => IconKind.ResourceFolder;
 
@@ -41,19 +41,19 @@ class ResourceDirectoryItem : FolderItemBase<ProjectModel2.ResourceDirectoryEntr
 
     public string ResourceUrl => "rsrc://" + Path2.Value;
 
-    protected override string GetItemName(ProjectModel2.ResourceDirectoryEntry cfg) => cfg.Directory.Name;
+    protected override string GetItemName(ProjectModel2.ResourceDirectory cfg) => cfg.Reference.Name;
 
-    protected override FolderNodeBase<ProjectModel2.ResourceDirectoryEntry, CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.BrowseObject CreateBrowseObject()
+    protected override FolderNodeBase<ProjectModel2.ResourceDirectory, CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.BrowseObject CreateBrowseObject()
     {
         return new BrowseObject(this);
     }
 
-    FileNode[] GetFileNodes(ProjectModel2.ResourceDirectoryEntry backendObject)
+    FileNode[] GetFileNodes(ProjectModel2.ResourceDirectory backendObject)
     {
         return backendObject.Files.Select(x => CreateFileNode(x)).ToArray();
     }
 
-    protected override IEnumerable<IIdentifiable> GetChildren(ProjectModel2.ResourceDirectoryEntry backendObject)
+    protected override IEnumerable<IIdentifiable> GetChildren(ProjectModel2.ResourceDirectory backendObject)
     {
         FileNode[] subsources = GetFileNodes(backendObject);
 
@@ -75,7 +75,7 @@ class ResourceDirectoryItem : FolderItemBase<ProjectModel2.ResourceDirectoryEntr
         if (settings.ResourceDirectories != null)
         {
             // Nothing is saved or reloaded when the target has no resource directory list.
-            settings.ResourceDirectories.Remove(UnderlyingObject.Directory);
+            settings.ResourceDirectories.Remove(UnderlyingObject.Reference);
             SaveAndReload();
         }
     }
@@ -103,7 +103,7 @@ class ResourceDirectoryItem : FolderItemBase<ProjectModel2.ResourceDirectoryEntr
         return new FileNode(entry, UnderlyingObject, Permissions.None) { kind = CMakeImageIndex.File_Generic };
     }
 
-    public class BrowseObject : FolderNodeBase<ProjectModel2.ResourceDirectoryEntry, CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.BrowseObject
+    public class BrowseObject : FolderNodeBase<ProjectModel2.ResourceDirectory, CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.BrowseObject
     {
         ResourceDirectoryItem _Item;
 
