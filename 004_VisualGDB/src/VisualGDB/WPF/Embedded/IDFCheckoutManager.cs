@@ -31,13 +31,13 @@ namespace VisualGDB.WPF.Embedded
 
 
 		static PythonEnvironment ProvideVirtualPythonEnvironmentIDF5(EspressifToolchainInfo toolchainInfo, string idfPath,
-			VisualGDBSettings.YesNoAsk installIfMissing, PythonClient client, bool alwaysRebuild = false)
+			MeldeTia.Settings.YesNoAsk installIfMissing, PythonClientSubsystem client, bool alwaysRebuild = false)
 		{
 			var copy = PythonEnvironmentFactories.DefaultPythonEnvironmentFactory.CloneForBulkInstaller(client);
 
 			string pyEnvDir = null;
 			// An environment path supplied by the client context overrides the derived one.
-			if (client is PythonClient.PythonClientContext actualContext && actualContext.IDFPythonEnv != null)
+			if (client is PythonClientSubsystem.PythonClientContext actualContext && actualContext.IDFPythonEnv != null)
 				pyEnvDir = actualContext.IDFPythonEnv;
 			else
 			{
@@ -59,17 +59,17 @@ namespace VisualGDB.WPF.Embedded
 
 			// The context's own up-to-date check takes precedence; the marker file is consulted
 			// only without a context.
-			if (!((client as PythonClient.PythonClientContext)?.IsEnvironmentUpToDate() ?? env.MarkerFileMatches) || alwaysRebuild)
+			if (!((client as PythonClientSubsystem.PythonClientContext)?.IsEnvironmentUpToDate() ?? env.MarkerFileMatches) || alwaysRebuild)
 			{
 				ApplicationLog.Logger.PrintMessage("Marker file mismatches");
 				switch (installIfMissing)
 				{
-					case VisualGDBSettings.YesNoAsk.Ask:
+					case MeldeTia.Settings.YesNoAsk.Ask:
 
 						if (!Dialogs2.Confirm($"The selected ESP-IDF checkout requires a Python environment in {pyEnvDir}. Would you like to create it automatically?"))
 							throw new OperationCanceledException();
 						break;
-					case VisualGDBSettings.YesNoAsk.No:
+					case MeldeTia.Settings.YesNoAsk.No:
 						throw new Exception("Missing Python environment in " + pyEnvDir);
 				}
 
@@ -110,7 +110,7 @@ namespace VisualGDB.WPF.Embedded
 
 		
 
-		internal static PythonEnvironment ProvideVirtualPythonEnvironment(EspressifToolchainInfo toolchainInfo, string idfPath, VisualGDBSettings.YesNoAsk installIfMissing, PythonClient client, bool alwaysRebuild = false)
+		internal static PythonEnvironment ProvideVirtualPythonEnvironment(EspressifToolchainInfo toolchainInfo, string idfPath, MeldeTia.Settings.YesNoAsk installIfMissing, PythonClientSubsystem client, bool alwaysRebuild = false)
 		{
 			if (toolchainInfo.ManagesPythonEnvironments)
 				return ProvideVirtualPythonEnvironmentIDF5(toolchainInfo, idfPath, installIfMissing, client, alwaysRebuild);
@@ -138,11 +138,11 @@ namespace VisualGDB.WPF.Embedded
 					return env;
 				switch (installIfMissing)
 				{
-					case VisualGDBSettings.YesNoAsk.Ask:
+					case MeldeTia.Settings.YesNoAsk.Ask:
 						if (!Dialogs2.Confirm($"The selected ESP-IDF checkout does not have a virtual Python environment. Would you like to create it automatically?"))
 							throw new OperationCanceledException();
 						break;
-					case VisualGDBSettings.YesNoAsk.No:
+					case MeldeTia.Settings.YesNoAsk.No:
 						throw new Exception("Missing Python environment in " + pyEnvDir);
 				}
 			}
