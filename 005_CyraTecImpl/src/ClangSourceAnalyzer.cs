@@ -33,7 +33,7 @@ internal class ClangSourceAnalyzer : IDisposable
 	public bool IsDisabled;
 	public readonly RdbInfoBlock RdbInfo;
 	private readonly string _sourcePath;
-	private readonly ProjectContext _projectContext;
+	private readonly FileHandle _projectContext;
 	private readonly CodeSenseBackend.SourceText _sourceFile;
 	public readonly SymbolLocator JumpNavigator;
 	public CodeQuote[] CodeQuotes;
@@ -193,7 +193,7 @@ internal class ClangSourceAnalyzer : IDisposable
 	}
 
 	public ClangSourceAnalyzer(CodeSenseBackend backend, string sourcePath, CodeSenseBackend.SourceText sourceFile,
-		RdbParser.RdbSource info, bool trackBraces, ProjectContext projectContext, ContextLogger.ILogContext logger)
+		RdbParser.RdbSource info, bool trackBraces, FileHandle projectContext, ContextLogger.ILogContext logger)
 	{
 		_options = backend.Plugin.Settings;
 		_sourceFile = sourceFile;

@@ -100,7 +100,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 		this.referenceHighlighter = new ar(this);
 		service.IdeServices.n(out this.indentSize, out this.useTabs);
 		this.FormattingLog.Info2(string.Format("Indentation size: {0}, will insert ", this.indentSize) + (this.useTabs ? "tabs" : "spaces"));
-		ProjectContext unit = default(ProjectContext);
+		FileHandle unit = default(FileHandle);
 		// If the pending lookup has already finished, its context is used right away and the timer
 		// path is skipped. Otherwise the session starts with a file handle so that requests made
 		// before the lookup completes still have a context.
@@ -137,7 +137,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 		}
 	}
 
-	public ProjectContext MasterUnit { get; private set; }
+	public FileHandle MasterUnit { get; private set; }
 
 	/// <summary>
 	/// Runs on the Windows Forms timer, so the ticks arrive on the UI thread. masterUnitLock is
@@ -163,8 +163,8 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 	{
 		try
 		{
-			ProjectContext newUnit = default(ProjectContext);
-			ProjectContext previousUnit = default(ProjectContext);
+			FileHandle newUnit = default(FileHandle);
+			FileHandle previousUnit = default(FileHandle);
 			PendingMasterUnit completed = null;
 			// The swap happens under the lock because Dispose and ReparseFile read
 			// pendingMasterUnit from other threads.
@@ -183,19 +183,19 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 			if (completed != null)
 			{
 				this.masterUnitTimer.Enabled = false;
-				this.FileOperationsLog.InfoFormat("Found a source file that includes {0}: {1}.", this.filePath, newUnit.h ?? "");
+				this.FileOperationsLog.InfoFormat("Found a source file that includes {0}: {1}.", this.filePath, newUnit.Path ?? "");
 				completed.Dispose();
 			}
 			// This is evaluated on every tick, not only when a context arrives, so the
 			// detached-file tip also tracks the current setting.
-			if (this.MasterUnit.a() && string.IsNullOrEmpty(this.MasterUnit.h) && this.backend.Plugin.Settings.ErrorReporting.WarnAboutDetachedSources)
+			if (!this.MasterUnit.i && string.IsNullOrEmpty(this.MasterUnit.Path) && this.backend.Plugin.Settings.ErrorReporting.WarnAboutDetachedSources)
 				this.detachedSourceTip = new DetachedSourceTip(this, this.filePath.EndsWith(".h", StringComparison.InvariantCultureIgnoreCase) || this.filePath.EndsWith(".hpp", StringComparison.InvariantCultureIgnoreCase));
 			else
 				this.detachedSourceTip = null;
 			// The backend is told about the change off the UI thread, and the reparse request is
 			// then posted back to the UI thread. Exceptions are dropped because the thread has no
 			// other place to report them.
-			if (previousUnit.c())
+			if (previousUnit.i)
 				new Thread(delegate()
 				{
 					try
@@ -408,7 +408,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 	/// </summary>
 	private void RefreshMasterUnit()
 	{
-		this.WaitForMasterUnit(this.backend.RequestTranslationUnit(this.FilePath, false, default(ProjectContext), false, false));
+		this.WaitForMasterUnit(this.backend.RequestTranslationUnit(this.FilePath, false, default(FileHandle), false, false));
 	}
 
 	/// <summary>
@@ -1311,7 +1311,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 			// data is left out of the parse.
 			if (!full && this.backend.SupportsLightweightReferences)
 				flags &= ~hx1.FullReferences;
-			ProjectContext unit = this.MasterUnit;
+			FileHandle unit = this.MasterUnit;
 			bool masterUnitPending = false;
 			if (this.masterUnitLock != null)
 				lock (this.masterUnitLock)
@@ -1367,7 +1367,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 			{
 				if (reference?.Session == null)
 					return;
-				this.referenceHighlighter.c(view, buffer, reference.Session.Context, this.MasterUnit.h, reference.Session.Context.SymbolIndex);
+				this.referenceHighlighter.c(view, buffer, reference.Session.Context, this.MasterUnit.Path, reference.Session.Context.SymbolIndex);
 				if (view != null)
 				{
 					try
@@ -1433,12 +1433,12 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 	{
 		try
 		{
-			ProjectContext unit = this.MasterUnit;
+			FileHandle unit = this.MasterUnit;
 			bool extendedScope = false;
-			if (this.MasterUnit.h != null && !exactLocation)
+			if (this.MasterUnit.Path != null && !exactLocation)
 			{
-				ProjectContext masterFile = this.backend.LookupFileId(this.MasterUnit.h);
-				if (masterFile.c())
+				FileHandle masterFile = this.backend.LookupFileId(this.MasterUnit.Path);
+				if (masterFile.i)
 				{
 					this.CoreLog.Info2("Extending reference search scope from " + this.MasterUnit.ToString() + " to " + masterFile.ToString());
 					unit = masterFile;
@@ -3261,8 +3261,8 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 			// Standalone means built directly and valid, with no path.
 			if (this.isDirectSource)
 			{
-				if (this.MasterUnit.c())
-					return this.MasterUnit.h == null;
+				if (this.MasterUnit.i)
+					return this.MasterUnit.Path == null;
 			}
 			return false;
 		}
