@@ -626,4 +626,13 @@ public class CodeSenseTests
         Assert.Equal(SourceRangeHelpers.RangeRelation.Before, SourceRangeHelpers.Classify(new SourceRange(new SourceCoordinates(2, 8), new SourceCoordinates(4, 0)), change));
         Assert.Equal(SourceRangeHelpers.RangeRelation.Overlapping, SourceRangeHelpers.Classify(new SourceRange(new SourceCoordinates(2, 0), new SourceCoordinates(2, 6)), change));
     }
+
+    [Fact]
+    public void CodeJumpsReferencesLabelCountsEachDirectionAndLeavesOutZero()
+    {
+        var plane = new ReferencesPlane();
+        Assert.Equal("Found 1 reference and 3 references", plane.BuildText(SymbolKind.Function, 1, 3, true));
+        Assert.Equal("2 references", plane.BuildText(SymbolKind.Function, 0, 2, false));
+        Assert.Equal("Found no references", plane.BuildText(SymbolKind.Function, 0, 0, true));
+    }
 }

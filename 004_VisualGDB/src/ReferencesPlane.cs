@@ -1,8 +1,6 @@
 using CppProjectEngine;
 using CppProjectEngine.CodeJumps;
-using CppProjectEngine.Expressions;
 using CppProjectEngine.Interfaces;
-using MeldeTia.Interfaces;
 using MeldeTia.Tools;
 using System.Linq;
 
@@ -30,9 +28,9 @@ internal class ReferencesPlane : ICodeJumpSearchPlane, ICodeJumpPlane
     /// </summary>
     public string BuildText(SymbolKind kind, int firstCount, int secondCount, bool withPrefix)
     {
-        bu2.c s = new bu2.c("reference", null);
+        CountLabel s = new CountLabel("reference", null);
         string value = string.Join(" and ", DataExtensions.WhereNotNullArray<string>(new string[] {
-            s.a(firstCount, true), s.a(secondCount, true)
+            s.Format(firstCount, true), s.Format(secondCount, true)
             }));
         // When both phrases are dropped the join is empty, so the sentence falls back to "no
         // references".

@@ -191,31 +191,4 @@ internal static class CodeJumpTexts
 				throw new Exception("Unsupported CodeJump plane");
 		}
 	}
-
-	struct CountLabel
-	{
-		public readonly string singular;
-		public readonly string plural;
-
-		public CountLabel(string singular, string plural = null)
-		{
-			this.singular = singular;
-			this.plural = plural;
-		}
-
-		public string Format(int count, bool omitZero = true)
-		{
-			if (count == 0 && omitZero)
-				return null;
-
-			string noun;
-			// Zero and counts above one take the plural; when no plural is given it is the
-			// singular plus "s", so 3 "base class" needs its explicit plural.
-			if (count != 1)
-				noun = plural ?? singular + "s";
-			else
-				noun = singular;
-			return count.ToString() + " " + noun;
-		}
-	}
 }
