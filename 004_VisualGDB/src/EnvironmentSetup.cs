@@ -12,10 +12,10 @@ using VisualGDBExtensibility;
 /// </summary>
 internal class DebugSettingsUpdater<SettingsType> : ExtremeOperationPrivateMetadata where SettingsType : DebugSubsystemSettingsBase
 {
-    private ProjectContext _info;
+    private PathSegments _info;
     private readonly Action<SettingsType> _onLoad;
 
-    public DebugSettingsUpdater(ProjectContext info, Action<SettingsType> onLoad)
+    public DebugSettingsUpdater(PathSegments info, Action<SettingsType> onLoad)
     {
         _info = info;
         _onLoad = onLoad;
