@@ -1,7 +1,7 @@
 /// <summary>
 /// One overload shown in a signature tip: its name, description, parameters and return type.
 /// </summary>
-class MethodOverload
+public class MethodOverload
 {
 	public string a;	//Name
 	public string b;	//Description

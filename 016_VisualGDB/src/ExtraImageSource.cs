@@ -77,7 +77,7 @@ public interface IImageListProvider
 
 public interface ICodeMapBackend
 {
-    NodeActivationHandler ActivationHandler { get; }
+    CodeMapGoToHandler ActivationHandler { get; }
 
     ICodeMapCommand[] Commands { get; }
 

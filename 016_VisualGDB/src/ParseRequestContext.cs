@@ -31,7 +31,7 @@ public class ParseRequestContext : IParseRequest
     /// <summary>
     /// Gets the parse input.
     /// </summary>
-    public ParseInputData ParseData
+    public ParseInputData Input
     {
         get { return _parseData; }
     }
@@ -39,7 +39,7 @@ public class ParseRequestContext : IParseRequest
     /// <summary>
     /// Gets the view range.
     /// </summary>
-    public ViewRange ViewInfo
+    public ViewRange VisibleRange
     {
         get { return _view; }
     }
@@ -111,7 +111,7 @@ public class ParseRequestContext : IParseRequest
     /// <summary>
     /// Gets the parse handler.
     /// </summary>
-    public ParseHandler ParseHost
+    public ParseHandler Handler
     {
         get { return _handler; }
     }
@@ -119,7 +119,7 @@ public class ParseRequestContext : IParseRequest
     /// <summary>
     /// Gets the parse reason.
     /// </summary>
-    public ParseReasonWrapper ParseReason
+    public ParseReasonWrapper Reason
     {
         get { return _vsRequest.Reason; }
     }
@@ -139,7 +139,7 @@ public class ParseRequestContext : IParseRequest
     /// Sets the column and refreshes the time stamp.
     /// </summary>
     /// <param name="column">The column.</param>
-    public void SetColumn(int column)
+    public void SetProgress(int column)
     {
         _vsRequest.Col = column;
         CodeSource.ParseSink source = _vsRequest.Sink as CodeSource.ParseSink;
@@ -169,7 +169,7 @@ public class ParseRequestContext : IParseRequest
     /// <summary>
     /// Gets the command that triggered the request.
     /// </summary>
-    public CommandKind CompletionCommand
+    public CommandKind Kind
     {
         get
         {
@@ -182,7 +182,7 @@ public class ParseRequestContext : IParseRequest
     /// <summary>
     /// Gets the source tree.
     /// </summary>
-    public SourceTree Context
+    public SourceTree Tree
     {
         get { return _context; }
     }

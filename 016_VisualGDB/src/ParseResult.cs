@@ -7,19 +7,19 @@ using System.Collections.Generic;
 public struct ParseResult
 {
     public ScopeInfo[] Scopes;
-    public List<DiagnosticInfo> Diagnostics;
+    public List<OutlineNode> Diagnostics;
     public MemberInfo[] Members;
-    public CompletionSource Completions;
-    public CompletionSourceBase FileInfo;
-    public DeclarationInfo Declaration;
-    public SymbolSource Symbols;
+    public ICheckResult Completions;
+    public SemanticTokenSet FileInfo;
+    public IQuickInfoSource Declaration;
+    public IGoToProvider Symbols;
     public OutlineInfo Outline;
 
     public ParseResult(object extra)
     {
-        FileInfo = extra as CompletionSourceBase;
-        Declaration = extra as DeclarationInfo;
-        Symbols = extra as SymbolSource;
+        FileInfo = extra as SemanticTokenSet;
+        Declaration = extra as IQuickInfoSource;
+        Symbols = extra as IGoToProvider;
         Scopes = null;
         Diagnostics = null;
         Outline = null;

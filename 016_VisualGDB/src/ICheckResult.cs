@@ -1,0 +1,7 @@
+/// <summary>
+/// The result of a background check parse (the engine's outline reporter): the code source asks it
+/// for the markers, errors and hidden regions of the checked buffer once the parse completes.
+/// </summary>
+public interface ICheckResult
+{
+}
