@@ -6,5 +6,5 @@ public interface ISourceLocator
 	/// <summary>
 	/// The result is a struct, so a failed lookup cannot return null.
 	/// </summary>
-	KeyValuePair<string, SourceRange> LocateSource(SourceQuery query);
+	KeyValuePair<string, SourceRange> LocateSource(IPositionProvider positions);
 }

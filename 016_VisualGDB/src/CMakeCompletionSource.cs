@@ -11,7 +11,7 @@ using CyraTecImpl.CMake;
 /// caret. It records each top-level command call as a SetCommand spanning its name token to its
 /// closing parenthesis.
 /// </summary>
-class CMakeCompletionSource : CompletionSourceBase, DeclarationInfo, SymbolSource
+class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
 {
     readonly string _SourceCode;
     readonly CMakeLexer.Token[] _Tokens;
@@ -302,7 +302,7 @@ class CMakeCompletionSource : CompletionSourceBase, DeclarationInfo, SymbolSourc
         return null;
     }
 
-    public GoToOutcome GetDefinitionRange(IGoToRequest request)
+    public GoToOutcome GetDefinition(IGoToRequest request)
     {
         SetCommand ctx = GetAssignmentForVariable();
         if (ctx != null)
@@ -313,7 +313,7 @@ class CMakeCompletionSource : CompletionSourceBase, DeclarationInfo, SymbolSourc
         return default(GoToOutcome);
     }
 
-    public KeyValuePair<string, SourceRange> GetQuickInfo(IPositionSource codeFiles)
+    public KeyValuePair<string, SourceRange> LocateSource(IPositionProvider codeFiles)
     {
         CMakeVariableSet data = (_Service.TryGetProjectForCMakeFile(_FileName) as CMakeProject)?.GetVariables();
 

@@ -8,10 +8,10 @@ internal class CodeAuthoringScope : Microsoft.VisualStudio.Package.AuthoringScop
 {
     protected ParseResult LanguageContext;
     private readonly Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView;
-    public DeclarationItem[] Items;
+    public MethodOverload[] Items;
     public int ItemCount;
 
-    public DeclarationCatalog DeclarationSource;
+    public DelimiterOptions DeclarationSource;
 
     private VisualGdbLanguageService service;
     private CodeSource source;
@@ -27,7 +27,7 @@ internal class CodeAuthoringScope : Microsoft.VisualStudio.Package.AuthoringScop
     /// <summary>
     /// Turns a text-view character position into a line and column.
     /// </summary>
-    class TextViewPositionSource : IPositionSource, IPositionProvider
+    class TextViewPositionSource : IPositionProvider
     {
         protected readonly Microsoft.VisualStudio.TextManager.Interop.IVsTextView View;
         public TextViewPositionSource(Microsoft.VisualStudio.TextManager.Interop.IVsTextView view)
@@ -35,7 +35,7 @@ internal class CodeAuthoringScope : Microsoft.VisualStudio.Package.AuthoringScop
             View = view;
         }
 
-        public ZalmeZa.Editor.Coordinates.SourceCoordinates GetPosition(int position)
+        public ZalmeZa.Editor.Coordinates.SourceCoordinates GetCoordinatesForOffset(int position)
         {
             View.GetLineAndColumn(position, out int line, out int ch);
             return new ZalmeZa.Editor.Coordinates.SourceCoordinates(line, ch);
@@ -118,10 +118,10 @@ internal class CodeAuthoringScope : Microsoft.VisualStudio.Package.AuthoringScop
             return null;
 
         var param = new CodeAuthoringScope.GoToRequest(service, TokenConversions.ToCommandKind(v), tv, line, ch);
-        var result = LanguageContext.Symbols.b_2(param);
+        var result = LanguageContext.Symbols.GetDefinition(param);
 
-        if (result.b != null)
-            service.OpenSourceFile(result.b, result.c, true, false);
+        if (result.DestinationFile != null)
+            service.OpenSourceFile(result.DestinationFile, result.Location, true, false);
 
         throw new OperationCanceledException();
     }
@@ -135,12 +135,12 @@ internal class CodeAuthoringScope : Microsoft.VisualStudio.Package.AuthoringScop
             throw new Exception("GoTo result object missing");
 
         var param = new CodeAuthoringScope.GoToRequest(service, TokenConversions.ToCommandKind(command), view, line, ch, callback);
-        return LanguageContext.Symbols.b_2(param);
+        return LanguageContext.Symbols.GetDefinition(param);
     }
 
     public override Microsoft.VisualStudio.Package.Methods GetMethods(int line, int col, string name)
     {
-        return new MethodCollection(Items, ItemCount, DeclarationSource);
+        return new MethodOverloadList(Items, ItemCount, DeclarationSource);
     }
 
     /// <summary>
@@ -181,7 +181,7 @@ internal class CodeAuthoringScope : Microsoft.VisualStudio.Package.AuthoringScop
         }
         else
         {
-            var result = LanguageContext.Declaration.c_2(new TextViewPositionSource(textView));
+            var result = LanguageContext.Declaration.LocateSource(new TextViewPositionSource(textView));
             span = TokenConversions.SourceRangeToTextSpan(result.Value);
             return result.Key;
         }

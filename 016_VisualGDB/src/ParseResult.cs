@@ -11,14 +11,14 @@ public struct ParseResult
     public MemberInfo[] Members;
     public ICheckResult Completions;
     public SemanticTokenSet FileInfo;
-    public IQuickInfoSource Declaration;
+    public ISourceLocator Declaration;
     public IGoToProvider Symbols;
     public OutlineInfo Outline;
 
     public ParseResult(object extra)
     {
         FileInfo = extra as SemanticTokenSet;
-        Declaration = extra as IQuickInfoSource;
+        Declaration = extra as ISourceLocator;
         Symbols = extra as IGoToProvider;
         Scopes = null;
         Diagnostics = null;

@@ -203,10 +203,10 @@ class CMakeParser : IParser
         if (request.Reason == ParseReasonWrapper.Goto)
             return ParseGoto(request);
 
-        string text = request.Source.Text;
-        IPositionProvider positions = (IPositionProvider)request.Buffer;
+        string text = request.Input.Text;
+        IPositionProvider positions = (IPositionProvider)request.Handler;
         List<ScopeInfo> scopes = collectScopes ? new List<ScopeInfo>() : null;
-        List<DiagnosticInfo> diagnostics = request.Reason == ParseReasonWrapper.Check ? new List<DiagnosticInfo>() : null;
+        List<OutlineNode> diagnostics = request.Reason == ParseReasonWrapper.Check ? new List<OutlineNode>() : null;
         CMakeLexer.TokenType lexerState = default(CMakeLexer.TokenType);
         List<CMakeLexer.Token> tokens = new List<CMakeLexer.Token>();
         Stack<int> openBrackets = new Stack<int>();
@@ -230,10 +230,10 @@ class CMakeParser : IParser
                 // when the file ends is never reported.
                 if (commentLineCount >= 3 && diagnostics != null)
                 {
-                    diagnostics.Add(new DiagnosticInfo
+                    diagnostics.Add(new OutlineNode
                     {
-                        Range = new SourceRange(positions.GetCoordinatesForOffset(commentBlockStart), positions.GetCoordinatesForOffset(commentBlockEnd)),
-                        Text = "# ..."
+                        source_range = new SourceRange(positions.GetCoordinatesForOffset(commentBlockStart), positions.GetCoordinatesForOffset(commentBlockEnd)),
+                        collapsed = "# ..."
                     });
                 }
                 commentLineCount = 0;
@@ -284,8 +284,8 @@ class CMakeParser : IParser
             }
         }
 
-        int caretOffset = ((IOffsetProvider)request.Buffer).GetOffsetForCoordinates(request.Source.Caret);
-        return new ParseResult(new CMakeCompletionSource(text, tokens.ToArray(), caretOffset, request.Source.FileName, _Service))
+        int caretOffset = ((IOffsetProvider)request.Handler).GetOffsetForCoordinates(request.Input.Caret);
+        return new ParseResult(new CMakeCompletionSource(text, tokens.ToArray(), caretOffset, request.Input.FileName, _Service))
         {
             Scopes = scopes?.ToArray(),
             Diagnostics = diagnostics
@@ -316,15 +316,15 @@ class CMakeParser : IParser
     LookupResult FindProject(IParseRequest request)
     {
         LookupResult result = default(LookupResult);
-        result.Project = _Service.TryGetProjectForCMakeFile(request.Source.FileName) as CMakeProject;
+        result.Project = _Service.TryGetProjectForCMakeFile(request.Input.FileName) as CMakeProject;
         if (result.Project != null)
         {
-            string line = TextEditHelper.GetLineText((ITextEditor)request.Buffer, request.Source.Caret.Line);
+            string line = TextEditHelper.GetLineText((ITextEditor)request.Handler, request.Input.Caret.Line);
             if (line != null)
             {
                 // The caret is clamped to the last character, then the word is grown both ways
                 // over identifier characters.
-                int start = Math.Min(request.Source.Caret.CharOffset, line.Length - 1);
+                int start = Math.Min(request.Input.Caret.CharOffset, line.Length - 1);
                 while (start > 0 && CMakeLexer.IsIdentifierChar(line[start - 1]))
                     start--;
 
@@ -338,7 +338,7 @@ class CMakeParser : IParser
         return result;
     }
 
-    class SymbolDefinition : SymbolSource
+    class SymbolDefinition : IGoToProvider
     {
         readonly string _FileName;
         readonly int _Line;
