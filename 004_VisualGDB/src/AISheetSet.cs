@@ -16,7 +16,7 @@ public struct AISheetSet
 
     public const string EditTemplatesFileName = "AIEditTemplates.xml";
 
-    public SerializedFileStore<AIQuickEditTemplateSheet> EditTemplates;
+    public SerializedFileStore<AIQuickEditTemplateSheet> QuickEditTemplates;
 
     public AISheetSet(string path)
     {
@@ -24,6 +24,6 @@ public struct AISheetSet
         // stopping the load of the other sheets.
         Guidelines = new SerializedFileStore<AIGuidelineSheet>(Path.Combine(path, GuidelinesFileName), ReadOptions.RecoverFromCorruption);
         Techniques = new SerializedFileStore<AITechniqueSheet>(Path.Combine(path, TechniquesFileName), ReadOptions.RecoverFromCorruption);
-        EditTemplates = new SerializedFileStore<AIQuickEditTemplateSheet>(Path.Combine(path, EditTemplatesFileName), ReadOptions.RecoverFromCorruption);
+        QuickEditTemplates = new SerializedFileStore<AIQuickEditTemplateSheet>(Path.Combine(path, EditTemplatesFileName), ReadOptions.RecoverFromCorruption);
     }
 }

@@ -12,17 +12,17 @@ partial class AITechniquesTree : SnippetTree
 	{
 		var globalRoot = model.GlobalSettings.Techniques.Data.Root;
 		var factory = new TechniqueNodeFactory(this);
-		factory.CreateNodes(Tree.Items, globalRoot, null, EditableSnippetScope.Global);
+		factory.Populate(Tree.Nodes, globalRoot, null, EditableSnippetScope.Global);
 		var workspaceRoot = model.WorkspaceSettings.Techniques?.Data?.Root;
 		// A missing workspace sheet leaves only global entries, and an empty root is not created.
 		if (workspaceRoot.HasValue)
-			factory.CreateNodes(Tree.Items, workspaceRoot.Value, null, EditableSnippetScope.Workspace);
+			factory.Populate(Tree.Nodes, workspaceRoot.Value, null, EditableSnippetScope.Workspace);
 
-		// Deserialize runs after every node for both scopes is in Tree.Items, so it can reach all
+		// Sorting runs after every node for both scopes is in Tree.Nodes, so it can reach all
 		// of them.
-		Deserialize(Tree.Items, true);
-		foreach (TreeNode item in Tree.Items)
-			item.ExpandCleanly();
+		SortNodes(Tree.Nodes, true);
+		foreach (TreeNode item in Tree.Nodes)
+			item.RefreshCheckState();
 	}
 
 	public void SaveToSheet(SerializedFileStore<AITechniqueSheet> builder, EditableSnippetScope scope)
@@ -31,27 +31,27 @@ partial class AITechniquesTree : SnippetTree
 			return;
 
 		// Snapshots start from an empty group, so the saved root holds only nodes that pass
-		// ApplyTo for this scope.
+		// AppendTo for this scope.
 		var ctx = new SnapshotContext<AITechniqueBody>(default(ItemTree<AITechniqueBody>.TreeGroup), scope);
-		foreach (TreeNode el in Tree.Items)
-			(el as EditableNode<AITechniqueBody>)?.ApplyTo(ctx);
+		foreach (TreeNode el in Tree.Nodes)
+			(el as EditableNode<AITechniqueBody>)?.AppendTo(ctx);
 		
-		// The whole root for this scope is replaced, so entries not added by ApplyTo are dropped
+		// The whole root for this scope is replaced, so entries not added by AppendTo are dropped
 		// from this file.
-		builder.Data.Root = ctx.Sheet();
+		builder.Data.Root = ctx.Build();
 		builder.Save();
 	}
 
-	protected override TreeNode CreateItem(ItemKind itemType, TreeNode parentItem)
+	protected override TreeNode CreateNode(ItemKind itemType, TreeNode parentItem)
 	{
 		switch (itemType)
 		{
 			case ItemKind.Group:
 				return new GroupNode<AITechniqueBody>(this, new ItemTree<AITechniqueBody>.TreeGroup() { Name = "<New group>" }, parentItem);
-			case ItemKind.Node:
-				// A fresh Guid gives the node its identity for ResolveNode, and the new node
+			case ItemKind.Leaf:
+				// A fresh Guid gives the node its identity for FindNode, and the new node
 				// starts checked.
-				return new TechniqueNode(this, new ItemTree<AITechniqueBody>.TreeItem() { Label = "<New technique>", Id = Guid.NewGuid(), IsChecked = true }, parentItem, GetSelectedDefaultScopeOrNull());
+				return new TechniqueNode(this, new ItemTree<AITechniqueBody>.TreeItem() { Label = "<New technique>", Id = Guid.NewGuid(), IsChecked = true }, parentItem, GetEditScope());
 			default:
 				throw new ArgumentException($"Unsupported ItemType: {itemType}", nameof(itemType));
 		}
@@ -66,7 +66,7 @@ partial class AITechniquesTree : SnippetTree
 		{
 			// The search walks depth first in tree order and returns the first match, so with
 			// duplicate tags the earlier entry is picked.
-			foreach (var node in Tree.Items.OfType<EditableNode<AITechniqueBody>>())
+			foreach (var node in Tree.Nodes.OfType<EditableNode<AITechniqueBody>>())
 			{
 				var found = FindMatchingNode(node, query);
 				if (found != null)
@@ -91,7 +91,7 @@ partial class AITechniquesTree : SnippetTree
 		var group = node as GroupNode<AITechniqueBody>;
 		if (group != null)
 		{
-			foreach (var child in group.Children.OfType<EditableNode<AITechniqueBody>>())
+			foreach (var child in group.ChildSettings.OfType<EditableNode<AITechniqueBody>>())
 			{
 				var found = FindMatchingNode(child, query);
 				if (found != null)
@@ -111,7 +111,7 @@ partial class AITechniquesTree : SnippetTree
 			_tree = tree;
 		}
 
-		protected override TreeNode CreateNode(TreeNode parent, ItemTree<AITechniqueBody>.TreeItem item, EditableSnippetScope scope)
+		protected override TreeNode CreateLeaf(TreeNode parent, ItemTree<AITechniqueBody>.TreeItem item, EditableSnippetScope scope)
 		{
 			return new TechniqueNode(_tree, item, parent, scope);
 		}
@@ -125,22 +125,33 @@ partial class AITechniquesTree : SnippetTree
 		public bool IsActive => _Wrapped.IsChecked;
 		private EditableSnippetScope _CurrentScope;
 
-		protected override bool? ReadCheckState() => _Wrapped.IsChecked;
+		public TechniqueNode(AITechniquesTree tree, ItemTree<AITechniqueBody>.TreeItem item, TreeNode parent, EditableSnippetScope scope) : base(item.Label, tree, parent)
+		{
+			_tree = tree;
+			_Wrapped = item;
+			_CurrentScope = scope;
+			_Title = item.Label;
+			_TagName = item.Body.TagName;
+			_TechniqueText = item.Body.Text;
+			_SelectedLanguageFilter = tree.FindLanguage(item.Description);
+		}
+
+		protected override bool? ComputeCheckState() => _Wrapped.IsChecked;
 
 		public EditableSnippetScope CurrentScope { get { return _CurrentScope; } set {
 				_CurrentScope = value;
 				OnPropertyChanged(nameof(CurrentScope));
-				RefreshTree();
+				MarkUnsaved();
 			}
 		}
-		public LanguageFilter[] LanguageFilters => _tree.AllLanguages;
+		public LanguageFilter[] LanguageFilters => _tree.Languages;
 		private LanguageFilter _SelectedLanguageFilter;
 		public LanguageFilter SelectedLanguageFilter {
 			get { return _SelectedLanguageFilter; }
 			set {
 				_SelectedLanguageFilter = value;
 				OnPropertyChanged(nameof(SelectedLanguageFilter));
-				RefreshTree();
+				MarkUnsaved();
 			}
 		}
 
@@ -155,7 +166,7 @@ partial class AITechniquesTree : SnippetTree
 			set
 			{
 				_Title = value;
-				RefreshTree();
+				MarkUnsaved();
 				OnPropertyChanged(nameof(Name));
 			}
 		}
@@ -165,7 +176,7 @@ partial class AITechniquesTree : SnippetTree
 			set
 			{
 				_TagName = value;
-				RefreshTree();
+				MarkUnsaved();
 				OnPropertyChanged(nameof(TagName));
 			}
 		}
@@ -175,49 +186,49 @@ partial class AITechniquesTree : SnippetTree
 			set
 			{
 				_TechniqueText = value;
-				RefreshTree();
+				MarkUnsaved();
 				OnPropertyChanged(nameof(TechniqueText));
 			}
 		}
 
-		protected override void RefreshTree()
+		protected override void MarkUnsaved()
 		{
-			base.RefreshTree();
-			// Any edit recounts the language statistics for the whole tree.
-			_tree.UpdateLanguageStatistics();
+			base.MarkUnsaved();
+			// Any edit marks the whole tree changed.
+			_tree.RaiseTreeChanged();
 		}
 
-		public override void ApplyTo(SnapshotContext<AITechniqueBody> ctx)
+		public override void AppendTo(SnapshotContext<AITechniqueBody> ctx)
 		{
 			// Each node is written only into the sheet of its own scope, so saving one scope
 			// leaves the other scope's nodes out.
-			if (CurrentScope != ctx.CurrentScope)
+			if (CurrentScope != ctx.scope)
 				return;
 			_Wrapped.Label = _Title;
 			_Wrapped.Body.Text = _TechniqueText;
 			_Wrapped.Body.TagName = _TagName;
 			// The chosen language filter is stored in the Description field. It is read without a
 			// null check, so a node saved with no filter selected throws here.
-			_Wrapped.Description = _SelectedLanguageFilter.storedValue;
+			_Wrapped.Description = _SelectedLanguageFilter.Value;
 			// An indeterminate check state is saved as unchecked.
 			_Wrapped.IsChecked = VisibleCheckState.GetValueOrDefault();
-			ctx.Items.Add(_Wrapped);
+			ctx.leaves.Add(_Wrapped);
 		}
 
-		public override TreeNode ResolveNode(TreeNode other)
+		public override TreeNode FindNode(TreeNode other)
 		{
 			var technique = other as TechniqueNode;
 			// Nodes with the same TechniqueId count as the same node even if their labels or tags
 			// differ.
 			if (technique != null && technique.TechniqueId == TechniqueId)
 				return this;
-			return base.ResolveNode(other);
+			return base.FindNode(other);
 		}
 
 		public bool MatchesTag(TagQuery query)
 		{
 			// Matching compares the stored body tag, not the edited _TagName, so edits count only
-			// after ApplyTo has copied them back. A leading '@' on the stored tag is ignored, but
+			// after AppendTo has copied them back. A leading '@' on the stored tag is ignored, but
 			// the query tag is compared as given.
 			if (_Wrapped.Body.TagName?.TrimStart('@') == query.Tag.Tag)
 				return true;

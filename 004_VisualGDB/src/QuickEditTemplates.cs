@@ -9,7 +9,7 @@ using ZalmeZa.Tools;
 
 internal partial class QuickEditTemplates : SnippetTree
 {
-	public override string DisplayName
+	public override string Title
 	{
 		get
 		{
@@ -36,18 +36,18 @@ internal partial class QuickEditTemplates : SnippetTree
 	{
 		ItemTree<AIQuickEditTemplateBody>.TreeGroup globalRoot = host.GlobalSettings.QuickEditTemplates.Data.Root;
 		NodeFactory factory = new NodeFactory(this);
-		factory.AddChildren(Tree.Children, globalRoot, null, EditableSnippetScope.Global);
+		factory.Populate(Tree.Nodes, globalRoot, null, EditableSnippetScope.Global);
 
 		// The workspace store, its data or its root may be missing; in that case only the global
 		// tree is shown.
 		ItemTree<AIQuickEditTemplateBody>.TreeGroup? workspaceRoot = host.WorkspaceSettings.QuickEditTemplates?.Data?.Root;
 		if (workspaceRoot.HasValue)
-			factory.AddChildren(Tree.Children, workspaceRoot.Value, null, EditableSnippetScope.Workspace);
+			factory.Populate(Tree.Nodes, workspaceRoot.Value, null, EditableSnippetScope.Workspace);
 
 		// Nodes are refreshed before the top-level ones are expanded.
-		RefreshNodes(Tree.Children, true);
-		foreach (TreeNode node in Tree.Children)
-			node.Expand();
+		SortNodes(Tree.Nodes, true);
+		foreach (TreeNode node in Tree.Nodes)
+			node.RefreshCheckState();
 	}
 
 	public TemplateInfo[] Templates
@@ -67,10 +67,10 @@ internal partial class QuickEditTemplates : SnippetTree
 		// The snapshot starts from an empty default group, so nodes that do not match the scope
 		// are left out of the rebuilt root and the store's previous root is fully replaced.
 		SnapshotContext<AIQuickEditTemplateBody> context = new SnapshotContext<AIQuickEditTemplateBody>(default(ItemTree<AIQuickEditTemplateBody>.TreeGroup), scope);
-		foreach (TreeNode node in Tree.Children)
-			(node as EditableNode<AIQuickEditTemplateBody>)?.ApplyTo(context);
+		foreach (TreeNode node in Tree.Nodes)
+			(node as EditableNode<AIQuickEditTemplateBody>)?.AppendTo(context);
 
-		store.Data.Root = context.BuildRoot();
+		store.Data.Root = context.Build();
 		store.Save();
 	}
 
@@ -82,9 +82,9 @@ internal partial class QuickEditTemplates : SnippetTree
 			case ItemKind.Group:
 				result = new GroupNode<AIQuickEditTemplateBody>(this, new ItemTree<AIQuickEditTemplateBody>.TreeGroup { Name = "<New group>" }, parent);
 				break;
-			case ItemKind.Item:
+			case ItemKind.Leaf:
 				// New templates get a fresh Id and start enabled in the editor's default scope.
-				result = new TemplateNode(this, new ItemTree<AIQuickEditTemplateBody>.TreeItem { Label = "<New edit template>", Id = Guid.NewGuid(), IsChecked = true }, parent, GetDefaultScope());
+				result = new TemplateNode(this, new ItemTree<AIQuickEditTemplateBody>.TreeItem { Label = "<New edit template>", Id = Guid.NewGuid(), IsChecked = true }, parent, GetEditScope());
 				break;
 			default:
 				throw new ArgumentException(string.Format("Unsupported ItemType: {0}", itemType), "itemType");
@@ -101,7 +101,7 @@ internal partial class QuickEditTemplates : SnippetTree
 			this.owner = owner;
 		}
 
-		protected override TreeNode CreateChild(TreeNode parent, ItemTree<AIQuickEditTemplateBody>.TreeItem item, EditableSnippetScope scope)
+		protected override TreeNode CreateLeaf(TreeNode parent, ItemTree<AIQuickEditTemplateBody>.TreeItem item, EditableSnippetScope scope)
 		{
 			return new TemplateNode(owner, item, parent, scope);
 		}
@@ -116,6 +116,17 @@ internal partial class QuickEditTemplates : SnippetTree
 		private LanguageFilter languageFilter;
 		private string name;
 		private string initialPrompt;
+
+		public TemplateNode(QuickEditTemplates owner, ItemTree<AIQuickEditTemplateBody>.TreeItem item, TreeNode parent, EditableSnippetScope scope) : base(item.Label, owner, parent)
+		{
+			this.owner = owner;
+			this.item = item;
+			this.scope = scope;
+			name = item.Label;
+			initialPrompt = (item.Body.Instructions as AIQuickEditInstructions.Simple)?.Instructions;
+			entityTypeFilter = new EntityFilter(owner.Templates) { SelectedEntityTypes = item.Body.TypeFilter };
+			languageFilter = owner.FindLanguage(item.Description);
+		}
 
 		public Guid Id
 		{
@@ -151,7 +162,7 @@ internal partial class QuickEditTemplates : SnippetTree
 			{
 				scope = value;
 				OnPropertyChanged("CurrentScope");
-				NotifyChanged();
+				MarkUnsaved();
 			}
 		}
 
@@ -159,7 +170,7 @@ internal partial class QuickEditTemplates : SnippetTree
 		{
 			get
 			{
-				return owner.LanguageFilters;
+				return owner.Languages;
 			}
 		}
 
@@ -173,11 +184,11 @@ internal partial class QuickEditTemplates : SnippetTree
 			{
 				languageFilter = value;
 				OnPropertyChanged("SelectedLanguageFilter");
-				NotifyChanged();
+				MarkUnsaved();
 			}
 		}
 
-		protected override bool? GetCheckState()
+		protected override bool? ComputeCheckState()
 		{
 			return item.IsChecked;
 		}
@@ -199,7 +210,7 @@ internal partial class QuickEditTemplates : SnippetTree
 			set
 			{
 				name = value;
-				NotifyChanged();
+				MarkUnsaved();
 				OnPropertyChanged("Name");
 			}
 		}
@@ -213,46 +224,46 @@ internal partial class QuickEditTemplates : SnippetTree
 			set
 			{
 				initialPrompt = value;
-				NotifyChanged();
+				MarkUnsaved();
 				OnPropertyChanged("InitialPrompt");
 			}
 		}
 
 		/// <summary>
 		/// Every edit also flags the whole editor as modified, so property setters must go through
-		/// NotifyChanged rather than assigning fields directly.
+		/// MarkUnsaved rather than assigning fields directly.
 		/// </summary>
-		protected override void NotifyChanged()
+		protected override void MarkUnsaved()
 		{
-			base.NotifyChanged();
-			owner.MarkModified();
+			base.MarkUnsaved();
+			owner.RaiseTreeChanged();
 		}
 
-		public override void ApplyTo(SnapshotContext<AIQuickEditTemplateBody> context)
+		public override void AppendTo(SnapshotContext<AIQuickEditTemplateBody> context)
 		{
 			// Each scope is written separately, so a node only contributes to the snapshot whose
 			// scope matches its own; nodes of the other scope are skipped here and saved by their
 			// own WriteSheet call.
-			if (CurrentScope != context.Scope)
+			if (CurrentScope != context.scope)
 				return;
 
 			item.Label = name;
 			item.Body.Instructions = new AIQuickEditInstructions.Simple { Instructions = initialPrompt };
-			item.Body.TypeFilter = EntityTypeFilter.Value;
+			item.Body.TypeFilter = EntityTypeFilter.SelectedEntityTypes;
 			item.Description = languageFilter.Value;
 			// A null visible check state is saved as unchecked.
 			item.IsChecked = VisibleCheckState.GetValueOrDefault();
-			context.Items.Add(item);
+			context.leaves.Add(item);
 		}
 
-		public override TreeNode FindExisting(TreeNode other)
+		public override TreeNode FindNode(TreeNode other)
 		{
 			TemplateNode node = other as TemplateNode;
 			// Templates are matched by Id rather than by label, so two templates with the same
 			// name stay distinct during refresh.
 			if (node != null && node.Id == Id)
 				return this;
-			return base.FindExisting(other);
+			return base.FindNode(other);
 		}
 	}
 }

@@ -85,6 +85,18 @@ public abstract partial class SnippetTree : ObservableBase
 
 	public LanguageFilter[] Languages => _languages;
 
+	/// <summary>
+	/// The language whose value a snippet stored; a value that no language has any more keeps an
+	/// entry of its own, so saving the snippet writes it back unchanged.
+	/// </summary>
+	public LanguageFilter FindLanguage(string value)
+	{
+		foreach (var l in _languages)
+			if (l.Value == value)
+				return l;
+		return new LanguageFilter(value, value);
+	}
+
 	public bool HasWorkspace => _hasWorkspace;
 
 	protected virtual void OnNodeCheckStateChanged(SnippetTree.TreeNode settings, bool? state, bool propagateToChildren) { }
@@ -96,6 +108,8 @@ public abstract partial class SnippetTree : ObservableBase
 		{
 			owner = target;
 		}
+
+		public IObservableList<SnippetTree.TreeNode> ChildSettings => Children;
 
 		protected override void OnVisibleCheckStateChanged(bool? oldState, bool fromUser) => owner.OnNodeCheckStateChanged(this, oldState, fromUser);
 

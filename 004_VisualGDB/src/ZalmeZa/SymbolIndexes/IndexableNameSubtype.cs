@@ -6,10 +6,15 @@ namespace ZalmeZa.SymbolIndexes
 	public enum IndexableNameSubtype
 	{
 		None,
+		[Template("Namespace")]
 		Namespace,
+		[Template("Class")]
 		Class,
+		[Template("Function")]
 		Function,
+		[Template("Variable")]
 		Variable,
+		[Template("Constant")]
 		Constant,
 	}
 }

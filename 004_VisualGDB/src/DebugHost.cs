@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+
+/// <summary>
+/// The AI assistant's model behind its editors and sessions: the global sheets (guidelines,
+/// techniques and quick-edit templates) kept in the assistant's data folder, the workspace sheets
+/// kept in the workspace's rules folder when the workspace has one, and the languages that
+/// snippets can be limited to.
+/// </summary>
+public class DebugHost
+{
+	public readonly AISheetSet GlobalSettings;
+
+	/// <summary>
+	/// Holds null stores when the workspace has no rules folder.
+	/// </summary>
+	public readonly AISheetSet WorkspaceSettings;
+
+	public readonly AILanguageRegistry LanguageRegistry = new AILanguageRegistry();
+
+	public readonly WorkspaceInfo Workspace;
+
+	public DebugHost(string dataDirectory, string workspaceRulesDirectory)
+	{
+		GlobalSettings = new AISheetSet(dataDirectory);
+		Workspace = new WorkspaceInfo(workspaceRulesDirectory);
+		if (workspaceRulesDirectory != null)
+			WorkspaceSettings = new AISheetSet(workspaceRulesDirectory);
+	}
+
+	public class WorkspaceInfo
+	{
+		/// <summary>
+		/// The folder with the workspace's own sheets, or null when the workspace has none.
+		/// </summary>
+		public readonly string DownloadedWorkspaceRules;
+
+		public WorkspaceInfo(string downloadedWorkspaceRules)
+		{
+			DownloadedWorkspaceRules = downloadedWorkspaceRules;
+		}
+	}
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A snippet tree node that holds other nodes: new and dropped nodes go into the nearest one.
+/// </summary>
+public interface ISnippetFolder
+{
+}
