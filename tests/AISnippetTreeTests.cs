@@ -17,11 +17,11 @@ public class AISnippetTreeTests
 	static ItemTree<AIGuidelineBody>.TreeItem Guideline(string label, bool enabled, string language = null) =>
 		new ItemTree<AIGuidelineBody>.TreeItem { Id = Guid.NewGuid(), Label = label, IsChecked = enabled, Description = language, Body = new AIGuidelineBody { PrimaryText = label + " text" } };
 
-	static DebugHost MakeHost(out string globalDir, out string workspaceDir)
+	static AIEngine MakeHost(out string globalDir, out string workspaceDir)
 	{
 		globalDir = MakeFolder();
 		workspaceDir = MakeFolder();
-		var host = new DebugHost(globalDir, workspaceDir);
+		var host = new AIEngine(globalDir, workspaceDir);
 		host.LanguageRegistry.Register("cpp", "C++");
 		return host;
 	}

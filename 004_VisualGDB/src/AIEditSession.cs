@@ -42,7 +42,7 @@ internal class AIEditSession : SessionBase
     Dictionary<DocumentPath, FileEditState> _ActiveTabs = new Dictionary<DocumentPath, FileEditState>();
     List<ReplayStep2> _ReplayableSteps = new List<ReplayStep2>();
 
-    public AIEditSession(DebugHost host, IDocumentHost documentHost)
+    public AIEditSession(AIEngine host, IDocumentHost documentHost)
         : base(host)
     {
         _DocumentHost = documentHost;
@@ -928,7 +928,7 @@ internal class AIEditSession : SessionBase
                 {
                     // Multi-step progress is only created when the reply contains tool calls or a
                     // fenced code block in a known language. It is created on the UI thread.
-                    if (!toolCalls.IsNullOrEmpty() || lines.Select(s => s.Trim()).Any(s => s.StartsWith("```") && DebugHost.IsKnownLanguage(s.Substring(3))))
+                    if (!toolCalls.IsNullOrEmpty() || lines.Select(s => s.Trim()).Any(s => s.StartsWith("```") && AIEngine.IsKnownLanguage(s.Substring(3))))
                     {
                         var view = _Session.View;
                         if (view.MultiStepProgress == null)

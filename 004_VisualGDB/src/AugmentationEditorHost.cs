@@ -13,8 +13,8 @@ public partial class AugmentationEditorHost : EditorHostBase, IEditorHost2
     public const string TemplatesPath = "QuickEdit Templates";
     public const string BuildMessageRegexPrefix = "BuildMessageRegexes:";
 
-    private DebugHost _Access;
-    public AugmentationEditorHost(DebugHost access)
+    private AIEngine _Access;
+    public AugmentationEditorHost(AIEngine access)
     {
         _Access = access;
     }
@@ -74,16 +74,16 @@ public partial class AugmentationEditorHost : EditorHostBase, IEditorHost2
         _Techniques = null;
     }
 
-    public void ShowSnippetDialog(DebugHost.ContentTypeFlags flags)
+    public void ShowSnippetDialog(AIEngine.ContentTypeFlags flags)
     {
         SnippetEditorBase node;
-        if (flags == DebugHost.ContentTypeFlags.Guidelines)
+        if (flags == AIEngine.ContentTypeFlags.Guidelines)
         {
             GuidelinesEditorPanel panel;
             Guidelines = panel = new GuidelinesEditorPanel(this, GuidelinesPath, new GuidelineTreeRoot(_Access, null, false));
             node = panel;
         }
-        else if (flags == DebugHost.ContentTypeFlags.Techniques)
+        else if (flags == AIEngine.ContentTypeFlags.Techniques)
             node = new TechniqueEditor(this, TechniquesPath, new AITechniquesTree(_Access));
         else
             throw new NotSupportedException("Unsupported snippet type: " + flags);

@@ -10,14 +10,14 @@ public partial class AugmentationEditorHost
     /// </summary>
     private abstract class SnippetEditorBase : LanguageServiceBase, IBuildable, ILineProvider, IDisposable
     {
-        protected readonly DebugHost Context;
+        protected readonly AIEngine Context;
         public readonly SnippetTree Document;
         private bool _IsUnsaved;
         private object _EmbeddedPresenter;
 
         protected abstract void PersistSnippets();
 
-        public SnippetEditorBase(DebugHost host, string name, SnippetTree document)
+        public SnippetEditorBase(AIEngine host, string name, SnippetTree document)
             : base(LoggerExtensions.ResolveVariable(host.SystematicNode, name.Replace(" ", "")))
         {
             Document = document;

@@ -8,7 +8,7 @@ using ObroVex.GUI.Models.Augmentations;
 partial class AITechniquesTree : SnippetTree
 {
 	public override string Title => @"AI Techniques";
-	public AITechniquesTree(DebugHost model) : base(model)
+	public AITechniquesTree(AIEngine model) : base(model)
 	{
 		var globalRoot = model.GlobalSettings.Techniques.Data.Root;
 		var factory = new TechniqueNodeFactory(this);

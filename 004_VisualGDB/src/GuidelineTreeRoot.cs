@@ -10,7 +10,7 @@ internal partial class GuidelineTreeRoot : SnippetTree {
     private readonly List<GuidelineNode> guidelines;
     private readonly Dictionary<Guid, bool> checkOverrides;
 
-    public GuidelineTreeRoot(DebugHost host, string key, bool trackOverrides) : base(host) {
+    public GuidelineTreeRoot(AIEngine host, string key, bool trackOverrides) : base(host) {
         guidelines = new List<GuidelineNode>();
         if (trackOverrides) {
             checkOverrides = new Dictionary<Guid, bool>();

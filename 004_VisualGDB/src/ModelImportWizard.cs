@@ -3,7 +3,7 @@ public class ModelImportWizard {
   /// Runs the modal three-page wizard. Returns true only if the user reached the finish step;
   /// cancelling returns false.
   /// </summary>
-  public static bool RunImportWizard(Dravidor.GUI.Portable.Services.PortableGUIService guiService, DebugHost host) {
+  public static bool RunImportWizard(Dravidor.GUI.Portable.Services.PortableGUIService guiService, AIEngine host) {
     ModelImportWizard.WizardState state = new ModelImportWizard.WizardState();
     state.TypePage = new ObroVex.Wizards.ModelImport.ModelTypePage.ModelImpl(host);
     state.CloudPage = new ObroVex.Wizards.ModelImport.CloudConfigurationPage.ModelImpl(host);

@@ -32,7 +32,7 @@ internal partial class QuickEditTemplates : SnippetTree
 		.Where(template => template.Label != null)
 		.ToArray();
 
-	public QuickEditTemplates(DebugHost host) : base(host)
+	public QuickEditTemplates(AIEngine host) : base(host)
 	{
 		ItemTree<AIQuickEditTemplateBody>.TreeGroup globalRoot = host.GlobalSettings.QuickEditTemplates.Data.Root;
 		NodeFactory factory = new NodeFactory(this);

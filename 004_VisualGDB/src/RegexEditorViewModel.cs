@@ -20,7 +20,7 @@ using ObroVex.GUI.RegexEditor;
 
 public class RegexEditorViewModel : ObservableBase
 {
-	readonly DebugHost _mainModel;
+	readonly AIEngine _mainModel;
 	readonly TextBuffer _linesModel;
 	readonly DocumentRenderer _linesView;
 	readonly Dictionary<string, RegularExpressionSchema> _schemasByName;
@@ -70,7 +70,7 @@ public class RegexEditorViewModel : ObservableBase
 	public NodeStore<ParsedMessageNode> ParsedMessageTree => _parsedMessageTree;
 	public AIEditor AIEditModel => _itemModel;
 
-	public RegexEditorViewModel(DebugHost mainModel, RegularExpressionSheet sheet, ILineProvider lineProvider, string title)
+	public RegexEditorViewModel(AIEngine mainModel, RegularExpressionSheet sheet, ILineProvider lineProvider, string title)
 	{
 		// Schemas with a null ID are stored under "". RuleNode looks them up with the same
 		// fallback.

@@ -12,7 +12,7 @@ using MeldeTia.Tools;
 
 public class SemanticOutlineView : ObservableBase, IDisposable
 {
-    private readonly DebugHost _session;
+    private readonly AIEngine _session;
     private readonly IBackendInfo _backend;
     private readonly DocumentPath _documentPath;
     private string _projectDirectory;
@@ -24,7 +24,7 @@ public class SemanticOutlineView : ObservableBase, IDisposable
     private string _filterText;
     private StatusReport _searchStatus;
 
-    public SemanticOutlineView(DebugHost session, DocumentPath documentPath, string filter, IBackendInfo backend)
+    public SemanticOutlineView(AIEngine session, DocumentPath documentPath, string filter, IBackendInfo backend)
     {
         _session = session;
         _backend = backend;

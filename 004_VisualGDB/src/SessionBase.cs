@@ -1,13 +1,13 @@
 /// <summary>
-/// Session bound to the DebugHost given at construction and exposed through Context.
+/// Session bound to the AIEngine given at construction and exposed through Context.
 /// </summary>
 internal abstract class SessionBase : ObservableBase
 {
 	public abstract void ProcessPending();
 
-	private readonly DebugHost m_Ownership;
-	public DebugHost Context => m_Ownership;
-	public SessionBase(DebugHost ownership)
+	private readonly AIEngine m_Ownership;
+	public AIEngine Context => m_Ownership;
+	public SessionBase(AIEngine ownership)
 	{
 		m_Ownership = ownership;
 	}

@@ -9,11 +9,11 @@ using System.Runtime.CompilerServices;
 public class SessionViewModel : ObservableBase, IScopeSessionView, IPopupHost
 {
     bool isPresented = false;
-    readonly DebugHost host;
+    readonly AIEngine host;
     AIChatView session;
     readonly string sessionKey;
 
-    public SessionViewModel(DebugHost host, AIChatView session, string sessionKey)
+    public SessionViewModel(AIEngine host, AIChatView session, string sessionKey)
     {
         this.host = host;
         this.session = session;

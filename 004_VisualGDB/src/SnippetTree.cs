@@ -9,11 +9,11 @@ public abstract partial class SnippetTree : ObservableBase
 {
 	public abstract string Title { get; }
 	public event EventHandler TreeChanged;
-	private readonly DebugHost _project;
+	private readonly AIEngine _project;
 	private readonly LanguageFilter[] _languages;
 	private readonly bool _hasWorkspace;
 
-	public SnippetTree(DebugHost project)
+	public SnippetTree(AIEngine project)
 	{
 		_project = project;
 		// The "All languages" entry with a null filter is always first. The rest follow by display

@@ -16,7 +16,7 @@ public class Workspace2 : ObservableBase, ResultSink
 	GuidelineTreeRoot m_GuidelineManager;
 	internal AIChatView context;
 
-	readonly DebugHost m_Host;
+	readonly AIEngine m_Host;
 	readonly RequestInfo m_RequestInfo;
 	string m_PromptBasedGuidelineLocation;
 
@@ -26,7 +26,7 @@ public class Workspace2 : ObservableBase, ResultSink
 	string m_SynthesizedPrompt;
 	string m_ExtraContextSummary = "";
 
-	internal Workspace2(DebugHost host, AIChatView context, RequestInfo requestInfo, AIEditSession session)
+	internal Workspace2(AIEngine host, AIChatView context, RequestInfo requestInfo, AIEditSession session)
 	{
 		m_Host = host;
 		m_PromptBasedGuidelineLocation = session.key;

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// kept in the workspace's rules folder when the workspace has one, and the languages that
 /// snippets can be limited to.
 /// </summary>
-public class DebugHost
+public class AIEngine
 {
 	public readonly AISheetSet GlobalSettings;
 
@@ -19,7 +19,7 @@ public class DebugHost
 
 	public readonly WorkspaceInfo Workspace;
 
-	public DebugHost(string dataDirectory, string workspaceRulesDirectory)
+	public AIEngine(string dataDirectory, string workspaceRulesDirectory)
 	{
 		GlobalSettings = new AISheetSet(dataDirectory);
 		Workspace = new WorkspaceInfo(workspaceRulesDirectory);
