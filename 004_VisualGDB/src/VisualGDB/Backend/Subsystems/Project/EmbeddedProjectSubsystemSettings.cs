@@ -17,5 +17,21 @@ namespace VisualGDB.Backend.Subsystems.Project
         public string LinkerScriptIncludeSearchPath;
         public bool ExportAdvancedBuildVariables;
         public bool TroubleshootGeneratedConfigurationFiles;
+        /// <summary>
+        /// Whether the memories of the project come from the device definition or from the linker
+        /// script.
+        /// </summary>
+        public EmbeddedMemoryListSource MemoryListSource;
+        /// <summary>
+        /// The profile of a project imported from another IDE's project file, kept in the settings
+        /// instead of a profile file.
+        /// </summary>
+        public EmbeddedProfile ImportedProjectProfile;
+        public bool SkipImportedProjectChecks;
+        /// <summary>
+        /// The profile of a quick-debug preset (a built binary debugged without a project); it comes
+        /// before any other profile.
+        /// </summary>
+        public EmbeddedProfile QuickDebugProfile;
     }
 }
