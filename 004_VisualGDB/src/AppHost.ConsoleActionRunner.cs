@@ -48,6 +48,8 @@ public static partial class AppHost
 
 		public IProjectReportViewer ReportViewer => null;
 
+		public IGdbCommandExtensions Instance => null;
+
 		public _ResultType RunItemized<_ResultType>(ItemizedAction<_ResultType> action, string friendlyActionName, ErrorHandler preparator, params string[] topCategoryNames)
 		{
 			Log(friendlyActionName + "...");

@@ -31,7 +31,7 @@ public struct CallFrame
 	/// The address of the test's code in the test program, where the program knows it.
 	/// </summary>
 	public ulong? ReferenceAddress;
-	public object Test;
+	public VisualGDB.Backend.Embedded.IntegrationTests.VisualGDBTestSet.Test Test;
 
 	/// <summary>
 	/// Whether the test program reported this test: the same number, and the same reference

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using VisualGDB.Backend.Embedded.IntegrationTests;
 using VisualGDB.Common_GUI;
-using VisualGDB.TestEngine.TestReportingProtocolReader;
+using static VisualGDB.TestEngine.TestReportingProtocolReader;
 using VisualGDBExpressions;
 using VisualGDBExtensibility;
 using static VisualGDB.Backend.Embedded.IntegrationTests.VisualGDBTestSet;
@@ -39,7 +39,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
     private ReportStream _responseAvailable = new ReportStream();
     private ConsoleHistory.TagIndex _codeTagLookup = new ConsoleHistory.TagIndex();
 
-    public EmbeddedTestRunner(ProjectContext context, IEnumerable<CallFrame> runTests, bool failFast)
+    public EmbeddedTestRunner(DebugLaunchContext context, IEnumerable<CallFrame> runTests, bool failFast)
         : base(context, TestDuration, runTests)
     {
         _gdbCustomCommand = AppHost.ActionRunner?.Instance?.RegisterCustomCommandSupport();
@@ -48,16 +48,16 @@ internal class EmbeddedTestRunner : TestRunnerBase
 
     public override IBasicStream OpenStream()
     {
-        GdbSession2 session = Session.DebugSession.GdbSession;
+        GdbSession2 session = Session.q.Profile;
         if (session == null)
             throw new Exception("Missing GDB session object");
 
-        if ((Session.DebugSession as IDebugController)?.IsAttached() ?? false)
+        if ((Session.q as IDebugController)?.IsAttached() ?? false)
             session.ReleaseCurrent();
 
         // The waiter registers its stop filter before the worker thread starts. A stop that
         // arrives before the thread runs still leaves stopSignal set for the first WaitForStop.
-        StopWaiter waiter = new StopWaiter(session, StopSignal, (Session.DebugSession as IDebugController)?.Settings);
+        StopWaiter waiter = new StopWaiter(session, StopSignal, (Session.q as IDebugController)?.Settings);
 
         _WorkThread = new Thread(() => { DoRunTests(waiter); });
         _WorkThread.Start();
@@ -90,7 +90,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
                     // run only one test.
                     if (first)
                         first = false;
-                    else if (Session.DebugSession is IDebugController controller)
+                    else if (Session.q is IDebugController controller)
                         controller.Enable(false);
                     else
                         throw new Exception("Don't know how to reset this application type after running one test");
@@ -116,7 +116,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
                             if (_failFast)
                                 throw;
                             else
-                                ReportFailure(Session.DebugSession.GdbSession, default(ResponseSession.DebugThread), ex.Message, 0, true);
+                                ReportFailure(Session.q.Profile, default(ResponseSession.DebugThread), ex.Message, 0, true);
                         }
                     }
                     else
@@ -126,12 +126,12 @@ internal class EmbeddedTestRunner : TestRunnerBase
             }
             // Reached only after every test finished. The using block has already disposed the
             // waiter, which hands the last stop back to the session before shutdown.
-            Session.DebugSession.GdbSession.Shutdown();
+            Session.q.Profile.Shutdown();
         }
         catch (Exception ex)
         {
             Diagnostics2.Log.Error(ex, "failed to run virtual tests");
-            ReportFailure(Session.DebugSession.GdbSession, default(ResponseSession.DebugThread), ex.Message, 0, true);
+            ReportFailure(Session.q.Profile, default(ResponseSession.DebugThread), ex.Message, 0, true);
             _responseAvailable.Write(new TestEndedPacket());
         }
         finally
@@ -221,8 +221,8 @@ internal class EmbeddedTestRunner : TestRunnerBase
             {
                 if (_TestException != null)
                 {
-                    lastStopInfo.ReasonCode = GDBController.KnownStopReason.SignalReceived;
-                    lastStopInfo.Reason = "Embedded integration test failed\r\n" + _TestException.Message;
+                    lastStopInfo.Reason = GDBController.KnownStopReason.SignalReceived;
+                    lastStopInfo.Description = "Embedded integration test failed\r\n" + _TestException.Message;
                 }
                 gdbSession.ReportStopOrDefault(lastStopInfo);
             }
@@ -270,7 +270,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
     /// </summary>
     private class TestStepExecutor : IDisposable
     {
-        readonly ProjectContext Workspace;
+        readonly DebugLaunchContext Workspace;
         StopWaiter _Wrapper;
         EmbeddedIntegrationTest _Test;
         public readonly ConsoleHistory.TagIndex tagIndex;
@@ -278,7 +278,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
         ulong? _LastTicks, _NextToLastTicks;
         Dictionary<int, GdbSession2.BreakpointManager.Breakpoint2> _KeptBreakpoints = new Dictionary<int, GdbSession2.BreakpointManager.Breakpoint2>();
 
-        public TestStepExecutor(ProjectContext workspace, StopWaiter wrapper, EmbeddedIntegrationTest test, string opaqueTestName, ConsoleHistory.TagIndex codeTagLookup)
+        public TestStepExecutor(DebugLaunchContext workspace, StopWaiter wrapper, EmbeddedIntegrationTest test, string opaqueTestName, ConsoleHistory.TagIndex codeTagLookup)
         {
             Workspace = workspace;
             _Wrapper = wrapper;
@@ -287,7 +287,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
             tagIndex = codeTagLookup;
         }
 
-        DebugSettings2 _Chronometer => (Workspace?.DebugSession as IDebugController)?.Settings;
+        DebugSettings2 _Chronometer => (Workspace?.q as IDebugController)?.Settings;
 
         public void Execute(ReportStream stream)
         {
@@ -311,7 +311,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
                                 var bp = CreateBreakpoint(create);
                                 // The test's own breakpoint number is stored on the breakpoint, so
                                 // ExpectStopReasonForStep can map a stop back to it.
-                                bp._OpaqueObject = create.BreakpointNumber;
+                                bp.Tag = create.BreakpointNumber;
                                 _KeptBreakpoints[create.BreakpointNumber] = bp;
                                 break;
                             }
@@ -349,12 +349,12 @@ internal class EmbeddedTestRunner : TestRunnerBase
                                 if (cmd.OptionalReplyRegex != null)
                                 {
                                     Regex rx = new Regex(cmd.OptionalReplyRegex);
-                                    if (output?.Ascii == null)
+                                    if (output?.ConsoleOutput == null)
                                         throw new TestStepException(step, "Unexpected empty output to " + cmd.Command);
                                     // Passes if at least one output line matches. IsMatch finds
                                     // the pattern anywhere in the line unless the regex is
                                     // anchored.
-                                    if (output.Ascii.FirstOrDefault(l => rx.IsMatch(l)) == null)
+                                    if (output.ConsoleOutput.FirstOrDefault(l => rx.IsMatch(l)) == null)
                                         throw new TestStepException(step, "None of the output lines of '" + cmd.Command + "' match '" + cmd.OptionalReplyRegex + "'");
                                 }
                                 break;
@@ -511,10 +511,10 @@ internal class EmbeddedTestRunner : TestRunnerBase
             // breakpoint, such as the end of a step.
             if (step.ExpectedBreakpoint != null)
             {
-                if (stopInfo.ReasonCode != GDBController.KnownStopReason.Breakpoint)
-                    throw new TestStepException(step, string.Format("Unexpected stop reason: expected {0}, got {1}", nameof(GDBController.KnownStopReason.Breakpoint), stopInfo.ReasonCode));
+                if (stopInfo.Reason != GDBController.KnownStopReason.Breakpoint)
+                    throw new TestStepException(step, string.Format("Unexpected stop reason: expected {0}, got {1}", nameof(GDBController.KnownStopReason.Breakpoint), stopInfo.Reason));
 
-                object opaqueBreakpoint = stopInfo.Breakpoint?._OpaqueObject;
+                object opaqueBreakpoint = (stopInfo.Extra as GdbSession2.BreakpointManager.Breakpoint2)?.Tag;
                 // Only breakpoints carrying an int opaque object count as test breakpoints. Any
                 // other breakpoint stop fails the step, even when some test breakpoint was
                 // expected.
@@ -526,8 +526,8 @@ internal class EmbeddedTestRunner : TestRunnerBase
                 else
                     throw new TestStepException(step, "Stopped on a breakpoint not created by test logic");
             }
-            else if (stopInfo.ReasonCode == GDBController.KnownStopReason.Breakpoint)
-                throw new TestStepException(step, string.Format("Unexpected stop reason: {0}, expected any other reason", stopInfo.ReasonCode));
+            else if (stopInfo.Reason == GDBController.KnownStopReason.Breakpoint)
+                throw new TestStepException(step, string.Format("Unexpected stop reason: {0}, expected any other reason", stopInfo.Reason));
         }
 
         private void DoStep(EmbeddedIntegrationTest.TestStep.ResumeExecution step)
@@ -565,7 +565,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
             FileAndLine tl = tagIndex.TryLookupTag(fullPath, tagName);
             if (tl.File == null)
                 throw new TestStepException(step, "Could not find test tag " + tagName + " in " + fullPath);
-            tl = new FileAndLine(Workspace.Project.ExpandMacros(fullPath, Workspace.MacroContext), tl.Line);
+            tl = new FileAndLine(Workspace.BuildEnv.ExpandVariables(fullPath), tl.Line);
             return tl;
         }
 

@@ -74,6 +74,11 @@ public partial class GuiServiceHost : ProjectWizardComponent, System.IDisposable
     /// </summary>
     public IProjectReportViewer ReportViewer => null;
 
+    /// <summary>
+    /// The GUI host outside the IDE adds no GDB commands.
+    /// </summary>
+    public IGdbCommandExtensions Instance => null;
+
     public SettingsFileFilter CreateSession()
     {
         return null;

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using VisualGDB.Backend;
+using VisualGDB.Backend.Embedded.IntegrationTests;
 
 namespace VisualGDB.WPF.IntegrationTests
 {
