@@ -4,10 +4,12 @@
 /// chunks through IChunkFactory; Debugger is the IDE's debugger model, whose events and last stop
 /// the debugger tool windows follow; Solution is the open solution (Source: its directory and
 /// file name, empty without one), which raises Changed when the solution or its projects change.
+/// LoadedUserSettings gives the chunks of the user's settings as loaded for this IDE instance.
 /// </summary>
 public interface IProjectServiceHostFeatures
 {
 	IChangeSource Solution { get; }
 	IServiceRegistry Services { get; }
+	IChunkFactory LoadedUserSettings { get; }
 	DebugSessionModel Debugger { get; }
 }

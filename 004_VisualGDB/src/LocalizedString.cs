@@ -6,6 +6,10 @@ public struct LocalizedString
 {
     public string Original;
     public string Translation;
+    /// <summary>
+    /// Why the text could not be translated (Translate), or null.
+    /// </summary>
+    public string Error;
     public string Text
     {
         get
@@ -67,9 +71,9 @@ public struct LocalizedString
             string s = model.PreprocessExpression(text);
             return new LocalizedString(text, s);
         }
-        catch
+        catch (System.Exception ex)
         {
-            return new LocalizedString(text);
+            return new LocalizedString(text) { Error = ex.Message };
         }
     }
     public override string ToString()

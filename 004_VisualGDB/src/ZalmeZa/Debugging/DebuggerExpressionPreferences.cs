@@ -10,5 +10,16 @@ namespace ZalmeZa.Debugging
 		/// The popups use smaller fonts and detail viewers.
 		/// </summary>
 		public bool CompactTheme;
+
+		/// <summary>
+		/// The views that show values in several formats use their extended format
+		/// (DebuggerExpressionSettings.GetEffectiveFormattingOptions).
+		/// </summary>
+		public bool UseExtendedFormat;
+
+		/// <summary>
+		/// Typing a watch expression opens the completion list.
+		/// </summary>
+		public bool AutoCompleteWatchExpressions = true;
 	}
 }

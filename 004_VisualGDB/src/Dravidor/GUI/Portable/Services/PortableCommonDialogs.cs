@@ -54,6 +54,15 @@ namespace Dravidor.GUI.Portable.Services
 		}
 
 		/// <summary>
+		/// Asks for one line of text (label is shown before the box); null when the user cancels.
+		/// The validation callback sees the text on OK and keeps the dialog open by throwing.
+		/// </summary>
+		public string AskForString(string title, string prompt, string defaultValue, string label = null, Action<string> validationCallback = null)
+		{
+			return _Service.Invoker.Invoke(() => _Service.ShowModelBasedWindow(new Dialogs.Common.StringInputDialog.ModelImpl(title, prompt, label, defaultValue, validationCallback)));
+		}
+
+		/// <summary>
 		/// Lets the user pick a folder, starting at <paramref name="initialPath"/> when it exists.
 		/// </summary>
 		public string ShowOpenFolderDialog(string title, string initialPath)

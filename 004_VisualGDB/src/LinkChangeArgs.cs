@@ -1,0 +1,11 @@
+using System;
+
+public class LinkChangeArgs : EventArgs
+{
+	public readonly ScalarSample Value;
+
+	public LinkChangeArgs(ScalarSample value)
+	{
+		Value = value;
+	}
+}
