@@ -1,4 +1,4 @@
 public partial class GuiServiceHost
 {
-    public IVendorToolsProvider VendorTools => null;
+    public IVendorToolsProvider VendorTools { get; } = new VendorToolsProvider();
 }

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using ZalmeZa.Commands;
 using MeldeTia.Tools;
-using MeldeTia.Tools.ProxyCompilationDatabase;
 using System;
 using System.IO;
 using System.Linq;
@@ -9,14 +8,10 @@ using VendorSDKManager.Backend.PicoSDK;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.NewToolchainEngine.Hardcoded;
 using VisualGDB.Backend.NewToolchainEngine.Hardcoded.Environment;
-using VisualGDB.Backend.VendorSDKManager.Backend.JSON;
 using VisualGDB.Integration.RaspberryPi.Project;
 using VisualGDB.Integration.RaspberryPi.Tools;
 using VisualGDB.Utils;
-using VisualGDB.Utils.KnownLocations;
-using VisualGDBBashShell;
 using VisualGDBExtensibility;
-using VisualGDBExtensibility.DeveloperToolsProject;
 
 public partial class PicoSdkToolchainProvider : ManagedToolchainBase
 {
@@ -38,7 +33,7 @@ public partial class PicoSdkToolchainProvider : ManagedToolchainBase
         // A project using the bundled toolchain may only reference SDKs shipped with it.
         if (reference.Source != PicoSDKSource.Embedded)
             throw new Exception("Project using built-in PicoSDK toolchain should reference PicoSDKs from it");
-        var items = GetEmbeddedSdks().OfType<ToolchainBase.EmbeddedSdkInfo>().ArrayWhere(i => i.Description == reference.Version);
+        var items = GetAllSDKs().OfType<ToolchainBase.EmbeddedSdkInfo>().ArrayWhere(i => i.Description == reference.Version);
         // A single version match is returned without checking the subdirectory hint.
         if (items.Length == 1)
             return items[0];
@@ -56,6 +51,24 @@ public partial class PicoSdkToolchainProvider : ManagedToolchainBase
     public partial class PicoSdkManagedToolchain : ManagedToolchain, IEnvironmentModifierToolchain
     {
         private readonly PicoSdkToolchainProvider m_Parent;
+
+        public PicoSdkManagedToolchain(PicoSdkToolchainProvider parent)
+        {
+            m_Parent = parent;
+        }
+
+        public override string UniqueID => DynamicPicoSdkKey;
+        public override string Name => "PicoSDK toolchain";
+        public override bool IsDeletable => false;
+        public override string UserFriendlyTarget => "arm-none-eabi / riscv32-unknown-elf";
+
+        /// <summary>
+        /// The compilers come from the SDK's own environment (PICO_TOOLCHAIN_PATH, see
+        /// BuildCMakeEnvironment), so there is no single toolchain directory.
+        /// </summary>
+        public override string Location => null;
+
+        public override VisualGDB.Wizard.Toolchains.ToolchainDefinition ComputedToolchain => new VisualGDB.Wizard.Toolchains.ToolchainDefinition(false) { UniqueID = UniqueID, Name = Name, Ninja = LoadNinja(m_Parent.BaseDirectory) };
 
         public override ToolchainIconType Icon => ToolchainIconType.PicoSDK;
         public override string DetailLine => "Includes ARM and RISC-V toolchains";
@@ -75,7 +88,7 @@ public partial class PicoSdkToolchainProvider : ManagedToolchainBase
                 return null;
             // When several folders qualify, the highest one by version ordering is taken.
             var platform = platforms.OrderByDescending(i => i, new VersionComparer(false)).First();
-            return PathUtil.Combine(new[] { prebuiltDir, platform, "ninja" + ninjaExt });
+            return Path.Combine(prebuiltDir, platform, "ninja" + ninjaExt);
         }
     }
 
@@ -85,9 +98,9 @@ public partial class PicoSdkToolchainProvider : ManagedToolchainBase
     /// </summary>
     public static string GetPicoSdkPath(ToolchainInfo toolchain)
     {
-        if (toolchain?.EffectiveToolchain is PicoSdkManagedToolchain)
+        if (toolchain?.Identity is PicoSdkManagedToolchain)
             return null;
-        return toolchain?.Location;
+        return toolchain?.ToolchainDirectory;
     }
 
     public static string GetToolchainLocation(ManagedToolchain toolchain)

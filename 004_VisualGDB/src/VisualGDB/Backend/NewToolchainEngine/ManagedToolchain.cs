@@ -28,6 +28,13 @@ namespace VisualGDB.Backend.NewToolchainEngine
 		}
 
 		/// <summary>
+		/// A toolchain that computes its own definition (the Pico SDK's).
+		/// </summary>
+		protected ManagedToolchain()
+		{
+		}
+
+		/// <summary>
 		/// The toolchain's directory; null for a custom toolchain whose tools are found through
 		/// PATH.
 		/// </summary>
@@ -67,7 +74,7 @@ namespace VisualGDB.Backend.NewToolchainEngine
 		/// programs under $(ToolchainDir) with the toolchain's prefix, its binary directory before
 		/// PATH and its extra environment.
 		/// </summary>
-		public ToolchainDefinition ComputedToolchain
+		public virtual ToolchainDefinition ComputedToolchain
 		{
 			get
 			{
