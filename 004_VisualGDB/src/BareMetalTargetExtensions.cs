@@ -89,26 +89,26 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 			var config = ((EspIdfCMakeProjectModel)project).ProjectInfo;
 			var sdkConfig = config?.SdkConfig ?? throw new Exception("Missing SDKConfig values");
 
-			var table = new PartitionTableFile { FileName = sdkConfig.Find("PARTITION_TABLE_FILENAME")?.GetString() };
+			var table = new PartitionTableFile { Csv = sdkConfig.Find("PARTITION_TABLE_FILENAME")?.GetString() };
 			table.Offset = (int?)sdkConfig.Find("PARTITION_TABLE_OFFSET")?.GetInteger();
 
 			// Both single-app and two-OTA choices use built-in layouts. Anything else is a custom
 			// table.
 			if (sdkConfig.Find("PARTITION_TABLE_SINGLE_APP")?.BoolValue ?? false)
-				table.Layout = PartitionLayout.BuiltIn;
+				table.Layout = PartitionLayout.SingleApp;
 			else if (sdkConfig.Find("PARTITION_TABLE_TWO_OTA")?.BoolValue ?? false)
-				table.Layout = PartitionLayout.BuiltIn;
+				table.Layout = PartitionLayout.TwoOta;
 			else
 				table.Layout = PartitionLayout.Custom;
 
 			// Relative names resolve against the project directory for custom tables. Built-in
 			// ones resolve inside the IDF partition_table component.
-			if (table.FileName != null && !Path.IsPathRooted(table.FileName))
+			if (table.Csv != null && !Path.IsPathRooted(table.Csv))
 			{
 				if (table.Layout == PartitionLayout.Custom)
-					table.FileName = Path.Combine(config.ProjectDirectory, table.FileName);
+					table.Csv = Path.Combine(config.ProjectDirectory, table.Csv);
 				else
-					table.FileName = NativePath.CombineAll(new string[] { config.IdfPath, "components", "partition_table", table.FileName });
+					table.Csv = NativePath.CombineAll(new string[] { config.IdfPath, "components", "partition_table", table.Csv });
 			}
 
 			return table;

@@ -30,11 +30,11 @@ class PartitionItem : FileItemBase, EditableNode, DragItem, ISymbolMapper
 
 	public DeleteFlags GetSupportedDeleteFlags() => !Entry2.IsActive ? DeleteFlags.None : DeleteFlags.RemoveFromProject;
 
-	public string GetEditLabel() => Entry2.Record.dut ?? "";
+	public string GetEditLabel() => Entry2.Record.Name ?? "";
 
 	public bool CanRename() => Entry2.IsActive;
 
-	public object Value => Entry2;
+	public object Data => Entry2;
 
 	public override bool UpdateFilter(object value)
 	{
@@ -44,9 +44,9 @@ class PartitionItem : FileItemBase, EditableNode, DragItem, ISymbolMapper
 		// Entries whose dut names a known build project are rejected here (IsTargetMatch is true
 		// only for a null device); those are created as SpiffsPartitionItem instead.
 		BuildProject device = null;
-		if (entry.Record.dut != null && Project.ProjectInfo != null)
+		if (entry.Record.Name != null && Project.ProjectInfo != null)
 		{
-			Project.ProjectInfo.Projects.TryGetValue(entry.Record.dut, out device);
+			Project.ProjectInfo.Projects.TryGetValue(entry.Record.Name, out device);
 		}
 		if (!IsTargetMatch(device))
 			return false;
@@ -110,7 +110,7 @@ class PartitionItem : FileItemBase, EditableNode, DragItem, ISymbolMapper
 	/// Inserting is allowed only when every dragged item is a partition; a single non-partition
 	/// item disables it.
 	/// </summary>
-	public ModifierKeys2 GetInsertState(IEnumerable<DragItem> items)
+	public ModifierKeys2 GetAllowedEffects(IEnumerable<DragItem> items)
 	{
 		if (items.Count(i => !(i is PartitionItem)) != 0)
 			return ModifierKeys2.None;

@@ -19,7 +19,7 @@ class PartitionNodeFactory : ProjectItemFactory
 		{
 			// An entry is shown as a filesystem image partition only when its dut names a project
 			// known to the build; every other entry is a plain partition.
-			if (entry.Record.dut != null && model.ProjectInfo != null && model.ProjectInfo.Projects.TryGetValue(entry.Record.dut, out BuildProject _))
+			if (entry.Record.Name != null && model.ProjectInfo != null && model.ProjectInfo.Projects.TryGetValue(entry.Record.Name, out BuildProject _))
 				return new SpiffsPartitionItem(model, entry);
 			return new PartitionItem(model, entry, false);
 		}

@@ -116,7 +116,7 @@ partial class PartitionTableItem : FileItemBase
 		AppHost.ActionRunner.ActiveSession.Open(PartitionFile.Csv, -1, -1, CsvOpenMode.Edit).InsertLine(-1, record.ToCsvLine());
 		if (targetDirectory != null)
 		{
-			Project.ModelBuilder.AddSpiffsImage(record.dut, targetDirectory, autoProgram);
+			Project.ModelBuilder.AddSpiffsImage(record.Name, targetDirectory, autoProgram);
 			AppHost.ActionRunner.ActiveSession.NotifyChanged(ProjectChangeKind.Targets);
 		}
 		PartitionTableReload();

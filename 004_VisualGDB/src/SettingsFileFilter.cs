@@ -72,4 +72,10 @@ public interface SettingsFileFilter
 	/// where it is.
 	/// </summary>
 	void OpenSolutionRelativePath(string path, int line, int column, CsvOpenMode mode);
+
+	/// <summary>
+	/// Opens a document: its lines to read or change (Edit, ReadOnly; null when it cannot be read),
+	/// or in the IDE's editor (OpenInEditor, at the 0-based line and column; -1 keeps the caret).
+	/// </summary>
+	CsvTable Open(string path, int line, int column, CsvOpenMode mode);
 }
