@@ -1,5 +1,6 @@
 using CppProjectEngine.Interfaces;
 using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
+using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
 using Dravidor.GUI.Portable.Dialogs;
 using MeldeTia.Tools;
 using Dravidor.ProjectSystems.BaseTypes;
@@ -863,6 +864,10 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         {
             get { return configuration.PlatformName; }
         }
+
+        public string ImplicitConfigurationName => Mode;
+
+        public string ImplicitPlatformName => PlatformName;
 
         public bool? IsDebug
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using MeldeTia.Tools;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.ExternalProjectSubsystems;
 
@@ -132,6 +133,17 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	}
 
 	/// <summary>
+	/// The tip that the header discovery bar shows for headers that the code model does not find;
+	/// a kind of project that knows why (a missing sdkconfig.h) offers its own, the others none.
+	/// </summary>
+	public virtual CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(GalleRio.CppEngine.MissingHeaderFile[] missingHeaders, bool headersChangedSinceLastCall) => null;
+
+	/// <summary>
+	/// The projects are built on this computer, so their files need no remote locator.
+	/// </summary>
+	public virtual CppProjectEngine.Interfaces.IRemoteFileLocator TryCreateRemoteFileLocator() => null;
+
+	/// <summary>
 	/// Whether the last build is still current. Without a quick check of its own a project cannot
 	/// tell, so it is taken as outdated (and built before it is used).
 	/// </summary>
@@ -150,15 +162,79 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 			info.TargetPath = target.Replace('\\', '/');
 	}
 
+	DeviceInfo _ActiveConfiguration;
+
+	/// <summary>
+	/// The configuration that the IDE made active; the project's first configuration until it
+	/// chooses one.
+	/// </summary>
+	public override DeviceInfo ActiveConfiguration => _ActiveConfiguration ?? configurationSource?.Configurations?.FirstOrDefault();
+
+	/// <summary>
+	/// Makes the configuration active and reads its code model.
+	/// </summary>
+	public void SetActiveConfiguration(DeviceInfo configuration)
+	{
+		if (configuration == null || configuration == _ActiveConfiguration)
+			return;
+		_ActiveConfiguration = configuration;
+		ReloadCodeModel(false);
+	}
+
+	public override VisualGDB.Backend.Subsystems.Build.CMake.SccInformation SourceControlInfo
+	{
+		get => AdvancedModeSettings?.SourceControl;
+		set
+		{
+			if (AdvancedModeSettings != null)
+				AdvancedModeSettings.SourceControl = value;
+			ProjectSettings.SaveOrThrow();
+		}
+	}
+
+	public override IDELevelProjectInfoForDebugging GetDebuggingInfo()
+	{
+		var info = new IDELevelProjectInfoForBuilding();
+		ApplyBuildInfo(ActiveConfiguration, info);
+		return info;
+	}
+
+	public override IDELevelProjectInfoForPropertyEditing GetPropertyEditingInfo(DeviceInfo requestedConfig = null)
+	{
+		var info = new IDELevelProjectInfoForPropertyEditing();
+		ApplyBuildInfo(requestedConfig ?? ActiveConfiguration, info);
+		return info;
+	}
+
+	public override ProjectConfiguration CreateProjectEditor()
+	{
+		return new ProjectConfiguration(ProjectSettings, null, GetPropertyEditingInfo(null));
+	}
+
+	/// <summary>
+	/// The files of the last code model (the targets' inputs and their sources) that end with the
+	/// extension.
+	/// </summary>
+	public override string[] GetFilesWithExtension(string extension)
+	{
+		var files = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
+		foreach (var result in AnalysisResults.EnsureNotNull())
+			foreach (var target in (result?.CodeModel?.Targets?.Values).EnsureNotNull())
+				foreach (var input in target.Inputs.EnsureNotNull())
+					foreach (string path in new[] { input.Entry?.FullPath, input.Source?.Entry?.FullPath })
+						if (path != null && path.EndsWith(extension, StringComparison.InvariantCultureIgnoreCase))
+							files.Add(path);
+		return files.ToArray();
+	}
+
 	/// <summary>
 	/// Reads the code model again in the background (a query still running is cancelled). Without
 	/// clean, a query whose snapshot shows that nothing changed since the last one keeps the
-	/// model it has. The code model is read for the project's first configuration (the IDE's
-	/// configuration choice is not joined here yet).
+	/// model it has. The code model is read for the active configuration.
 	/// </summary>
 	public void ReloadCodeModel(bool clean, BuildRequest request = null)
 	{
-		DeviceInfo configuration = configurationSource?.Configurations?.FirstOrDefault();
+		DeviceInfo configuration = ActiveConfiguration;
 		var info = new IDELevelProjectInfoForBuilding();
 		ApplyBuildInfo(configuration, info);
 		var context = new PathSegments(ProjectSettings, AppHost.ActionRunner?.Connections, null, PathSegments.ContextKind.Configuration, ContextFlags.Default, info, null);

@@ -1,6 +1,7 @@
 using BSPEngine;
 using CppProjectEngine.Interfaces;
 using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
+using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
 using MeldeTia.Tools;
 using ZalmeZa.FileFormats;
 using System;
@@ -657,6 +658,8 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		}
 
 		public string PlatformName => Configuration.PlatformName;
+		public string ImplicitConfigurationName => BuildType;
+		public string ImplicitPlatformName => PlatformName;
 		public bool? IsDebug => DebugMode;
 		public string ConfigurationKey => BuildType + "|" + PlatformName;
 
