@@ -119,7 +119,7 @@ public class DebugInfoBuilder
 					list.Clear();
 					foreach (PathSegments component in externalProjectReferencesInfo.PrebuiltBinaryComponents)
 					{
-						CoverageProvider coverageProvider = component.Deserialize<CoverageProvider>(false);
+						CoverageProvider coverageProvider = component.GetSubsystem<CoverageProvider>(false);
 						if (coverageProvider != null)
 						{
 							list.Add(coverageProvider.GetCodeCoverageInfo(component));

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Dravidor.GUI;
 using Dravidor.GUI.Portable.Services;
-using Dravidor.GUI.SearchableTreeView;
 
 class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>, EditableNode, IFolderOwner
     where _ProjectType : CMakeProjectModel
@@ -152,7 +151,7 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
             _Item = item;
         }
 
-        public object CommandSet => ProjectTreeCommand.FolderCommands;
+        public object CommandGroupId => ProjectTreeCommand.FolderCommands;
 
         protected virtual string PromptNewFilePath(out string contents)
         {
