@@ -196,7 +196,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		try
 		{
 			session = Launch(report, ref gdbServerSession);
-			((Context as ProjectContext)?.LogSink)?.AddSource(GdbLogSink.LogSource.GdbServer, GdbLogSink.LogLevel.Info, gdbServerSession?.Program, (CancellationToken?)null);
+			((Context as DebugLaunchContext)?.LogSink)?.AddSource(GdbLogSink.LogSource.GdbServer, GdbLogSink.LogLevel.Info, gdbServerSession?.Program, (CancellationToken?)null);
 			if (settings.AdditionalStartupCommands.GDBStartupCommands != null)
 			{
 				string[] gDBStartupCommands = settings.AdditionalStartupCommands.GDBStartupCommands;
@@ -553,7 +553,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 		{
 			flags |= RunOptions.RunFlags.UseJobObject;
 		}
-		RunOptions runner = new RunOptions(Context.Variables.ExpandAction(action, true), (ILineListener)target, logPath, flags, (ConsoleSignals.IWarningReporter)(Context as ProjectContext)?.WarningReporter);
+		RunOptions runner = new RunOptions(Context.Variables.ExpandAction(action, true), (ILineListener)target, logPath, flags, (ConsoleSignals.IWarningReporter)(Context as DebugLaunchContext)?.WarningReporter);
 		IDisposable runnerToDispose = runner;
 		try
 		{
@@ -586,7 +586,7 @@ internal class AndroidLaunchSession : BuildActionBase, IDebugCustomizationServic
 					throw new global::System.OperationCanceledException();
 				}
 				launchResult.GdbServerProcess = new GdbServerConnection(launchResult.Session.controlClient);
-				((Context as ProjectContext)?.LogSink)?.AddSource(GdbLogSink.LogSource.GdbServer, GdbLogSink.LogLevel.Info, launchResult.GdbServerProcess, (CancellationToken?)null);
+				((Context as DebugLaunchContext)?.LogSink)?.AddSource(GdbLogSink.LogSource.GdbServer, GdbLogSink.LogLevel.Info, launchResult.GdbServerProcess, (CancellationToken?)null);
 			}
 			Func<bool> isStarted = () => IsGdbServerStarted(launchResult);
 			// With a cancel event there is no dialog. The loop polls every 100 ms until the

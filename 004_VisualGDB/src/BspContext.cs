@@ -179,7 +179,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 	/// <summary>
 	/// An explicit MCUDefinitionFile in the profile wins over the external translator's file.
 	/// </summary>
-	public string GetMcuDefinitionFile(ProjectContext context)
+	public string GetMcuDefinitionFile(PathSegments context)
 	{
 		string file = Profile?.MCUDefinitionFile;
 		if (file == null)
@@ -786,7 +786,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 	/// the profile file, the CMake project view, or the imported project profile, depending on how
 	/// the profile was obtained.
 	/// </summary>
-	public bool SetMcuDefinitionFile(ProjectContext configData, string mcuFileName, bool ApplyBSP)
+	public bool SetMcuDefinitionFile(PathSegments configData, string mcuFileName, bool ApplyBSP)
 	{
 		if (Profile != null)
 		{

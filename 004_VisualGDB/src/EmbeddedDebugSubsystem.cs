@@ -72,7 +72,7 @@ class EmbeddedDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
         return (project as DebugSessionProvider)?.CreateStartupCommandCreator(managedTC, environment) ?? new DefaultDebugSession(this.managedTC);
     }
 
-    public IDebugCustomizationService StartDebugSession(ProjectContext context, GDBSessionLaunchOptions launchOptions)
+    public IDebugCustomizationService StartDebugSession(DebugLaunchContext context, GDBSessionLaunchOptions launchOptions)
     {
         // An unsupported edition shows an error and cancels the launch by throwing rather than
         // returning null.

@@ -39,7 +39,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
     private ReportStream _responseAvailable = new ReportStream();
     private ConsoleHistory.TagIndex _codeTagLookup = new ConsoleHistory.TagIndex();
 
-    public EmbeddedTestRunner(ProjectContext context, IEnumerable<CallFrame> runTests, bool failFast)
+    public EmbeddedTestRunner(DebugLaunchContext context, IEnumerable<CallFrame> runTests, bool failFast)
         : base(context, TestDuration, runTests)
     {
         _gdbCustomCommand = AppHost.ActionRunner?.Instance?.RegisterCustomCommandSupport();
@@ -270,7 +270,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
     /// </summary>
     private class TestStepExecutor : IDisposable
     {
-        readonly ProjectContext Workspace;
+        readonly DebugLaunchContext Workspace;
         StopWaiter _Wrapper;
         EmbeddedIntegrationTest _Test;
         public readonly ConsoleHistory.TagIndex tagIndex;
@@ -278,7 +278,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
         ulong? _LastTicks, _NextToLastTicks;
         Dictionary<int, GdbSession2.BreakpointManager.Breakpoint2> _KeptBreakpoints = new Dictionary<int, GdbSession2.BreakpointManager.Breakpoint2>();
 
-        public TestStepExecutor(ProjectContext workspace, StopWaiter wrapper, EmbeddedIntegrationTest test, string opaqueTestName, ConsoleHistory.TagIndex codeTagLookup)
+        public TestStepExecutor(DebugLaunchContext workspace, StopWaiter wrapper, EmbeddedIntegrationTest test, string opaqueTestName, ConsoleHistory.TagIndex codeTagLookup)
         {
             Workspace = workspace;
             _Wrapper = wrapper;

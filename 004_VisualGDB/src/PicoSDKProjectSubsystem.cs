@@ -127,7 +127,7 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
         return null;
     }
 
-    public override string GetMcuDefinitionPath(ProjectContext project)
+    public override string GetMcuDefinitionPath(PathSegments project)
     {
         return LoadConfiguredMcu(project, null)?.MCUDefinitionFile;
     }

@@ -143,11 +143,11 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
     /// Returns null when no definition file is set; otherwise expands the stored path against the
     /// project.
     /// </summary>
-    public virtual string GetMcuDefinitionPath(ProjectContext project)
+    public virtual string GetMcuDefinitionPath(PathSegments project)
     {
         if (!string.IsNullOrEmpty(this._settings?.MCUDefinitionFile))
         {
-            return project.g3.a_2_2_2_2_2(this._settings.MCUDefinitionFile);
+            return project.BuildEnv.ExpandVariables(this._settings.MCUDefinitionFile);
         }
         return null;
     }
@@ -156,7 +156,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
     /// Returns true even when no CMake model or matching settings are found; false only when an
     /// exception was shown to the user.
     /// </summary>
-    public bool TrySetMcuDefinitionFile(ProjectContext project, string newFile, bool updateProject)
+    public bool TrySetMcuDefinitionFile(PathSegments project, string newFile, bool updateProject)
     {
         try
         {

@@ -59,7 +59,7 @@ class KextDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
 		return null;
 	}
 
-	public IDebugCustomizationService CreateSession(ProjectContext context, GDBSessionLaunchOptions options)
+	public IDebugCustomizationService CreateSession(DebugLaunchContext context, GDBSessionLaunchOptions options)
 	{
 		if (!EditionChecker.IsAvailable(EditionChecker.Edition.Linux, false))
 		{
@@ -89,13 +89,13 @@ class KextDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
 class KextDebugSession : IDebugCustomizationService, IDisposable
 {
 	readonly KEXTDebugSubsystemSettings S;
-	private ProjectContext vcConfig;
+	private DebugLaunchContext vcConfig;
 	private CommandRunner2 debugConnection, pipeConnection;
 	private ISubsystem subsystem;
 	private GDBEngine gsb;
 	private string remoteTargetKEXT;
 
-	public KextDebugSession(ProjectContext vcConfig, KEXTDebugSubsystemSettings filteredSettings, GDBSessionLaunchOptions options, ISubsystem subsystem)
+	public KextDebugSession(DebugLaunchContext vcConfig, KEXTDebugSubsystemSettings filteredSettings, GDBSessionLaunchOptions options, ISubsystem subsystem)
 	{
 		S = filteredSettings;
 		this.vcConfig = vcConfig;
@@ -110,8 +110,8 @@ class KextDebugSession : IDebugCustomizationService, IDisposable
 
 	public void ApplySettings(VisualGDB.Backend.Subsystems.Settings.DebugCustomizationSettings debugCustomization, bool shouldProgramFlash)
 	{
-		debugConnection = vcConfig.GetSSHConnection(subsystem.SecondaryRemoteHostSettings, false);
-		pipeConnection = vcConfig.GetSSHConnection(subsystem.RemoteHostSettings, false);
+		debugConnection = vcConfig.GetCommandRunner(subsystem.SecondaryRemoteHostSettings, false);
+		pipeConnection = vcConfig.GetCommandRunner(subsystem.RemoteHostSettings, false);
 
 		string target;
 		IPAddress ip;
@@ -135,9 +135,9 @@ class KextDebugSession : IDebugCustomizationService, IDisposable
 			}
 		}
 
-		var expressionResolver = vcConfig.ExpressionResolver;
-		var targetFile = expressionResolver.ExpandExpressions("$(TargetPath).kext");
-		var targetKEXT = expressionResolver.ExpandExpressions(S.TargetKEXTLocation) + "/" + PathUtil2.ToFullPath(targetFile);
+		var expressionResolver = vcConfig.BuildEnv;
+		var targetFile = expressionResolver.ExpandVariables("$(TargetPath).kext");
+		var targetKEXT = expressionResolver.ExpandVariables(S.TargetKEXTLocation) + "/" + PathUtil2.ToFullPath(targetFile);
 		remoteTargetKEXT = targetKEXT;
 
 		string localTempOutput = AppHost.GetTempFileName();
