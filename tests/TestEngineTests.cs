@@ -102,4 +102,43 @@ public class TestEngineTests
             Assert.Null(reader.ReadPacket(stream));
         }
     }
+
+    /// <summary>
+    /// The debug method of an embedded session, as far as the semihosting channel uses it.
+    /// </summary>
+    class StartCountingController : IDebugController
+    {
+        public int Starts;
+        public BSPEngine.ConfiguredDebugMethod DebugMethod => null;
+        public void ApplyOptions(int index, DebugOption option) { }
+        public void Start() => Starts++;
+        public void Attach(NullTerminal terminal) { }
+        public bool IsAttached() => true;
+        public void Enable(bool enable) { }
+        public DebugSettings2 Settings => null;
+        public void Detach() { }
+        public HashSet<string> ExcludedNames => null;
+        public int? Timeout => null;
+    }
+
+    [Fact]
+    public void ReportOfAnEmbeddedProgramArrivesOverSemihosting()
+    {
+        var controller = new StartCountingController();
+        byte[] packet = new TestReportingProtocolReader.TestMessagePacket(TestReportingProtocolReader.TestMessageSeverity.tmsInfo, "hello").Synthesize();
+        using (var stream = new SemihostingReportStream(controller))
+        {
+            // The target writes the packet in pieces of its own choosing.
+            stream.WriteChannelData(0x43, packet, 0, 3);
+            stream.WriteChannelData(0x43, packet, 3, packet.Length - 3);
+            stream.CompleteReport(ReportStage.ProgramExited, null);
+
+            var reader = new TestReportingProtocolReader();
+            var message = Assert.IsType<TestReportingProtocolReader.TestMessagePacket>(reader.ReadPacket(stream));
+            Assert.Equal("hello", message.Message);
+            Assert.Null(reader.ReadPacket(stream));
+            // The target is let run on once the report stage is handled.
+            Assert.Equal(1, controller.Starts);
+        }
+    }
 }
