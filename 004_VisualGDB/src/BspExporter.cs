@@ -7,30 +7,12 @@ using System.Windows.Forms;
 using System.Xml.XPath;
 using BSPEngine;
 using Dravidor;
-using Dravidor.AppDeployment;
 using MeldeTia.Tools;
-using MeldeTia.Tools.Environment;
 using Dravidor.GUI.Portable.Legacy;
-using Dravidor.Parsing;
-using Dravidor.VisualGDB.Core;
-using Dravidor.Win;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build;
-using VisualGDB.Backend.Subsystems.Build.PathMapping;
-using VisualGDB.Backend.Subsystems.Build.Semihosting;
-using VisualGDB.Backend.Subsystems.Core;
-using VisualGDB.Backend.Subsystems.Environment;
 using VisualGDB.Backend.Subsystems.Project;
-using VisualGDB.Backend.Subsystems.Project.Profile;
-using VisualGDB.Backend.Subsystems.Project.Properties;
-using VisualGDB.Backend.Subsystems.Project.Properties.Model;
-using VisualGDB.Backend.Subsystems.Project.Properties.Semihosting;
-using VisualGDB.Backend.Subsystems.Project.Properties.Toolchain;
-using VisualGDB.Backend.Subsystems.PuTTY;
-using VisualGDB.Backend.Subsystems.SystemIntegration;
-using VisualGDB.Backend.Subsystems.VS;
-using VisualGDB.Backend.Utils;
 using VisualGDBExpressions;
 
 internal class BspExporter
@@ -58,7 +40,7 @@ internal class BspExporter
 	/// </summary>
 	public static void ExportBsp(EmbeddedProfile profile, BSPEngine.LoadedBSP.ConfiguredMCU mcu, string packageFile, BSPCopyingParameters copyParameters)
 	{
-		AppHost.ActionRunner.ShowItemizedProgress<int>(progress =>
+		AppHost.ActionRunner.RunItemized<int>(progress =>
 		{
 			string target = copyParameters.TargetDirectory;
 
@@ -73,7 +55,7 @@ internal class BspExporter
 				progress.SkipCurrentTask();
 			Directory.CreateDirectory(target);
 
-			Cleaner.CopyDirectory(packageFile, target, null);
+			Cleaner.CopyDirectoryTree(packageFile, target, null);
 
 			List<EmbeddedFramework> frameworks = new List<EmbeddedFramework>();
 			List<FileCondition> allConditions = new List<FileCondition>();
@@ -82,7 +64,7 @@ internal class BspExporter
 			{
 				string fDir = NativePath.CombineAll(new string[] { target, "frameworks", framework.ShortName });
 				Directory.CreateDirectory(fDir);
-				Cleaner.CopyDirectory(framework.Directory, fDir, (src, isDir) =>
+				Cleaner.CopyDirectoryTree(framework.Directory, fDir, (src, isDir) =>
 				{
 					//Skip the original XML; we'll add our own below
 					if (StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetFileName(src), "EFP.xml") == 0)
@@ -170,10 +152,10 @@ internal class BspExporter
 			progress.ReportTaskCompletion();
 
 			progress.ReportTaskProgress();
-			BspFileProcessor.UpdateXmlFiles(pkg, target, true);
+			BspFileProcessor.UpdateBspFiles(pkg, target, true);
 
 			AppHost.FrameworkCatalog.ReloadFromFolder(LoadedBSP.Load(new BSPSummary(target), mcu.BSP.Toolchain, default(LoadedBSP.BSPSource)), target);
-			AppHost.RescanAllFolders();
+			AppHost.Reset2();
 
 			return 0;
 		}, "Exporting BSP", default(ErrorHandler), "Deleting previous version...", "Copying files...", "Building BSP archive...", "Reloading BSP list..."

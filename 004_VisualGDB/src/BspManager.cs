@@ -680,6 +680,22 @@ internal class BspManager : IDisposable
 	}
 
 	/// <summary>
+	/// Takes a BSP that was just written into folder in place of the one loaded from there before,
+	/// so that LoadBspFromPath gives the new contents; a null BSP drops the folder's entry.
+	/// </summary>
+	public void ReloadFromFolder(LoadedBSP bsp, string folder)
+	{
+		var path = Path.GetFullPath(folder);
+		lock (m_CachedBSPs)
+		{
+			if (bsp == null)
+				m_CachedBSPs.Remove(path);
+			else
+				m_CachedBSPs[path] = bsp;
+		}
+	}
+
+	/// <summary>
 	/// Tries to find a BSP with the given ID and (optional) version. If  version is not specified, the most recent version will be chosen.
 	/// </summary>
 	/// <param name="b"></param>

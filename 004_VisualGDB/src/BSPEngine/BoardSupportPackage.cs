@@ -35,6 +35,10 @@ namespace BSPEngine
 		public MCU[] SupportedMCUs;
 		public EmbeddedFramework[] Frameworks;
 		/// <summary>
+		/// The files of the package (and of its frameworks) that a project gets only on a condition.
+		/// </summary>
+		public FileCondition[] FileConditions;
+		/// <summary>
 		/// Folders of the package's sample projects, and of the samples that its tests build.
 		/// </summary>
 		public string[] Examples;

@@ -27,6 +27,10 @@ namespace BSPEngine
 		public string[] AdditionalHeaderFiles;
 		public string[] AdditionalIncludeDirs;
 		public string[] AdditionalPreprocessorMacros;
+		/// <summary>
+		/// Headers included before every source file of the project.
+		/// </summary>
+		public string[] AdditionalForcedIncludes;
 		public PropertyList ConfigurableProperties;
 
 		/// <summary>

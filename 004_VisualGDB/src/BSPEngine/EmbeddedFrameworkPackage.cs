@@ -18,5 +18,6 @@ namespace BSPEngine
 		/// </summary>
 		public string GNUTargetFilter;
 		public EmbeddedFramework[] Frameworks;
+		public FileCondition[] FileConditions;
 	}
 }

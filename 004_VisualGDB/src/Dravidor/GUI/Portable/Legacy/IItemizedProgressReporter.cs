@@ -19,7 +19,7 @@ namespace Dravidor.GUI.Portable.Legacy
 		/// <summary>
 		/// Ends the current task; the next one becomes current.
 		/// </summary>
-		void ReportTaskCompletion(bool success);
+		void ReportTaskCompletion(bool success = true);
 		void SkipCurrentTask();
 		void FlagTaskAsSkipped(int index);
 
