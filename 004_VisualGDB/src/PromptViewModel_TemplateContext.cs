@@ -76,7 +76,7 @@ public partial class PromptViewModel
     /// Let the user pick a prompt from the prompt lookup dialog
     /// </summary>
     /// <param name="cmd">Execution context</param>
-    public void ShowPromptLookup(DebugHost cmd)
+    public void ShowPromptLookup(AIEngine cmd)
     {
         var selectedPrompt = PromptLookupDialog.Run(cmd.Context.GUIService, cmd.PromptModel, cmd.Context.IDE.SolutionExtensions.PerIDEProductDirectory);
         if (selectedPrompt != null)
@@ -91,7 +91,7 @@ public partial class PromptViewModel
     /// </summary>
     /// <param name="cmd">Execution context</param>
     /// <param name="host">Document to look up the prompt for</param>
-    internal void ReuseErrorFixingPrompt(DebugHost cmd, IDocumentHost host)
+    internal void ReuseErrorFixingPrompt(AIEngine cmd, IDocumentHost host)
     {
         var prompt = cmd.PromptModel.GetErrorFixingPrompt(host);
         if (prompt != null)
