@@ -10,7 +10,7 @@ using ZalmeZa.Editor.Coordinates;
 /// (u1). A detached copy (t1) keeps lines of its own, so an augmentation set can put the view's
 /// lines into it (k1) while the view shows others.
 /// </summary>
-public class DocumentRenderer : j1
+public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer, Dravidor.GUI.Portable.AdvancedEditor.ILanguageInformation
 {
 	/// <summary>
 	/// How many line elements were made for this document.
@@ -21,6 +21,85 @@ public class DocumentRenderer : j1
 	readonly List<AnnotationEntry> _Annotations = new List<AnnotationEntry>();
 
 	internal bu4 Lines => _Lines;
+
+	public DocumentRenderer()
+	{
+	}
+
+	/// <summary>
+	/// A document that shows a text buffer: its lines follow the buffer's text (each line split
+	/// into words, spaces and single characters), its view is a LineModel over them, and its
+	/// service node is the owner's.
+	/// </summary>
+	public DocumentRenderer(ILineProvider owner, TextBuffer mergedDocument, bool trackHighlights, ISettingWriter<bq> logWriter, CompletionBase language)
+	{
+		SystematicNode = owner?.SystematicNode;
+		MergedDocument = mergedDocument;
+		Root = language;
+		View = new LineModel(_Lines, logWriter, trackHighlights);
+		_Lines.AddRange(CreateTextLines());
+		mergedDocument.ContentChanged.Subscribe(OnContentChanged, HandlerOptions.UIThread);
+	}
+
+	/// <summary>
+	/// The text buffer the document shows; null for a document whose lines are put in directly.
+	/// </summary>
+	public TextBuffer MergedDocument { get; }
+
+	public DocumentHost SystematicNode { get; }
+
+	public TextEditorBase View { get; }
+
+	public CopyRange Selection { get; set; }
+
+	public CompletionBase Root { get; set; }
+
+	public Dravidor.GUI.Portable.AdvancedEditor.ILanguageInformation LanguageInformation => this;
+
+	public Dravidor.GUI.Portable.Tooltips.AdvancedTooltipManager TooltipManager { get; set; }
+
+	LineModel.CollectionItem[] CreateTextLines()
+	{
+		var lines = MergedDocument.GetAllContent(false);
+		var result = new LineModel.CollectionItem[lines.Length];
+		for (int i = 0; i < lines.Length; i++)
+			result[i] = new TextBufferLine(this, i, lines[i]);
+		return result;
+	}
+
+	void OnContentChanged(TextBuffer buffer, EditorEventArgs args)
+	{
+		_Lines.Insert(0, _Lines.ToArray(), CreateTextLines());
+	}
+
+	/// <summary>
+	/// The shown line and element of a text position; a position past the last line has no line.
+	/// </summary>
+	public CharPosition TranslateCoordinatesToLanguageCoordinates(SourceCoordinates coordinates)
+	{
+		var line = GetLine(coordinates.Line);
+		if (line == null)
+			return new CharPosition(null, null, 0);
+		return line.GetTokenAt(coordinates.CharOffset);
+	}
+
+	/// <summary>
+	/// A line of the text buffer, numbered from 0, with its text split as DefaultTokenizer does.
+	/// </summary>
+	sealed class TextBufferLine : LineModel.CollectionItem
+	{
+		readonly List<TokenMark> _Tokens = new List<TokenMark>();
+
+		public TextBufferLine(DocumentRenderer document, int lineNumber, string text)
+		{
+			LineNumber = lineNumber;
+			var builder = new TokenBuilder(document, this, 4);
+			foreach (var token in DefaultTokenizer.Split(new SingleItemList2<LineToken>(new LineToken(null, 0, text.Length, text)), text))
+				_Tokens.Add((TokenMark)builder.CreateToken(token.Kind, token.GetText(text)));
+		}
+
+		public override IList<TokenMark> GetElements() => _Tokens;
+	}
 
 	internal LineModel.CollectionItem GetLine(int index)
 	{

@@ -39,7 +39,7 @@ namespace GardaTec.Terminal
 				if (args.CommonButton != CommonBarButton.OK)
 					return null;
 
-				var lines = CommandLineDocument.MergedDocument.ApplyToDocument(false);
+				var lines = CommandLineDocument.MergedDocument.GetAllContent(false);
 				return string.Join(" ", lines);
 			}
 
