@@ -123,28 +123,28 @@ public class RegexEditorViewModel : ObservableBase
 		
 		// The outgoing node's buffer must be saved before the incoming node's lines replace it.
 		// Rules inside a fixed set with a layout share the set's lines.
-		var prevParsedItem = FindParentFixedRuleSet(e.OldNode);
+		var prevParsedItem = FindParentFixedRuleSet(e.HistoricValue);
 		if (prevParsedItem != null)
 			prevParsedItem.TestLines2 = _linesModel.GetAllContent(false);
 
-		var parsedItem = FindParentFixedRuleSet(e.ActualNode);
+		var parsedItem = FindParentFixedRuleSet(e.CurrentValue);
 		if (parsedItem != null)
 			_linesModel.SetContent(ProgrammaticSource.Instance, new[] { DocumentRun.FromText(string.Join("\n", parsedItem.TestLines2 ?? new string[0]), ContentFormat.PlainText) });
 
-		AIEditModel.SelectedNode = e.ActualNode as RuleNode;
-		if (e.ActualNode is RuleNode)
+		AIEditModel.SelectedNode = e.CurrentValue as RuleNode;
+		if (e.CurrentValue is RuleNode)
 			AddMatchingDetails();
 
 		// The test-line pane and matching apply only to rule nodes. Any change of selection hides
 		// the AI controls.
-		ShowTestLines = e.ActualNode is RuleNode;
+		ShowTestLines = e.CurrentValue is RuleNode;
 		AIEditModel.AreAIControlsVisible = false;
 	}
 
 
 	private void ParsedMessageTreeItemModel(object sender, SelectionChangedArgs<ParsedMessageNode, SelectionInfo> e)
 	{
-		e.ActualNode?.Rule.UpdateGroupValues(e.ActualNode?.CurrentMatch);
+		e.CurrentValue?.Rule.UpdateGroupValues(e.CurrentValue?.CurrentMatch);
 	}
 
 	private void OnTestLinesChanged(TextBuffer buffer, EditorEventArgs args)
