@@ -38,4 +38,14 @@ public class ComponentContext
 	{
 		Response = text;
 	}
+
+	/// <summary>
+	/// The call as a session transcript shows it: the tool's name with the arguments the model
+	/// gave, then the tool's reply.
+	/// </summary>
+	public string ToForUI()
+	{
+		string arguments = (Data?.TryLookupByPath("function.arguments") as JSONObject.String)?.Value;
+		return string.Format("{0}({1}) => {2}", FunctionName, arguments, Response);
+	}
 }

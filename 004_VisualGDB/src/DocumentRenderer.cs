@@ -58,18 +58,74 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 
 	public Dravidor.GUI.Portable.Tooltips.AdvancedTooltipManager TooltipManager { get; set; }
 
+	IEditorBackend _Backend;
+
+	/// <summary>
+	/// Follows the lines as they are tokenized; when it is also a tokenizer (FormatterState), its
+	/// tokens colour the lines.
+	/// </summary>
+	public IEditorBackend Backend
+	{
+		get => _Backend;
+		set
+		{
+			_Backend = value;
+			InvalidateLayout();
+		}
+	}
+
+	/// <summary>
+	/// The tokenizer of the lines: the backend's, else the language's; null leaves the text plain.
+	/// </summary>
+	FormatterState Tokenizer => ((_Backend as FormatterState) ?? (Root as FormatterState))?.Tokenizer;
+
+	/// <summary>
+	/// Where the caret stands in the text: an empty selection at that place, which the view draws
+	/// as the caret.
+	/// </summary>
+	public SourceCoordinates CaretPosition
+	{
+		get
+		{
+			var line = Selection.End.Line as LineModel.CollectionItem;
+			if (line == null)
+				return default(SourceCoordinates);
+			return new SourceCoordinates(line.LineNumber, ((Selection.End.Element as LineModel.ColumnNode)?.StartOffset ?? 0) + Selection.End.Offset);
+		}
+		set
+		{
+			var position = TranslateCoordinatesToLanguageCoordinates(value);
+			Selection = new CopyRange(position, position);
+		}
+	}
+
+	/// <summary>
+	/// Makes the lines again from the buffer's text, tokenizing them anew.
+	/// </summary>
+	public void InvalidateLayout()
+	{
+		if (MergedDocument != null)
+			_Lines.Insert(0, _Lines.ToArray(), CreateTextLines());
+	}
+
 	LineModel.CollectionItem[] CreateTextLines()
 	{
 		var lines = MergedDocument.GetAllContent(false);
 		var result = new LineModel.CollectionItem[lines.Length];
+		var tokenizer = Tokenizer;
+		TokenizerState state = null;
 		for (int i = 0; i < lines.Length; i++)
-			result[i] = new TextBufferLine(this, i, lines[i]);
+		{
+			var tokens = tokenizer?.TokenizeLine(new TokenizationRequest { LineIndex = i, SourceString = lines[i] }, ref state)?.ToArray() ?? new LineToken[0];
+			result[i] = new TextBufferLine(this, i, lines[i], tokens);
+			_Backend?.OnLineTokenized(new LineTokenizedContext(i, lines[i], tokens));
+		}
 		return result;
 	}
 
 	void OnContentChanged(TextBuffer buffer, EditorEventArgs args)
 	{
-		_Lines.Insert(0, _Lines.ToArray(), CreateTextLines());
+		InvalidateLayout();
 	}
 
 	/// <summary>
@@ -90,11 +146,28 @@ public class DocumentRenderer : j1, Dravidor.GUI.Portable.AdvancedEditor.ITextBu
 	{
 		readonly List<TokenMark> _Tokens = new List<TokenMark>();
 
-		public TextBufferLine(DocumentRenderer document, int lineNumber, string text)
+		/// <summary>
+		/// The text that no token covers is plain (a token without a kind).
+		/// </summary>
+		public TextBufferLine(DocumentRenderer document, int lineNumber, string text, LineToken[] tokens)
 		{
 			LineNumber = lineNumber;
+			var covered = new List<LineToken>();
+			int position = 0;
+			foreach (var token in tokens.Where(t => t.Start >= 0 && t.End <= text.Length).OrderBy(t => t.Start))
+			{
+				if (token.Start < position)
+					continue;
+				if (token.Start > position)
+					covered.Add(new LineToken(null, position, token.Start, text));
+				covered.Add(token);
+				position = token.End;
+			}
+			if (position < text.Length)
+				covered.Add(new LineToken(null, position, text.Length, text));
+
 			var builder = new TokenBuilder(document, this, 4);
-			foreach (var token in DefaultTokenizer.Split(new SingleItemList2<LineToken>(new LineToken(null, 0, text.Length, text)), text))
+			foreach (var token in DefaultTokenizer.Split(covered, text))
 				_Tokens.Add((TokenMark)builder.CreateToken(token.Kind, token.GetText(text)));
 		}
 

@@ -109,7 +109,7 @@ namespace ObroVex.GUI.VirtualDocuments
 											string lang = lineText.Substring(3).Trim();
 											codeSnippetName = string.IsNullOrEmpty(lang) ? "Code Snippet" : lang;
 										}
-										AIArtifactType t = (colorType == LogLevel3.Medium) ? AIArtifactType.CodeSnippet : AIArtifactType.UserCode;
+										AIArtifactType t = (colorType == LogLevel3.Medium) ? AIArtifactType.IncomingSnippet : AIArtifactType.OutgoingSnippet;
 										codeArtifact = new ArtifactNode(this, codeSnippetName, lineIndex, t);
 										Children.Add(codeArtifact);
 										isInsideCode = true;
@@ -218,8 +218,8 @@ namespace ObroVex.GUI.VirtualDocuments
 											var call = new ComponentContext(d);
 											// When two calls share an ID, the later one replaces
 											// the earlier.
-											if (call.ID != null)
-												toolCallsByID[call.ID] = call;
+											if (call.CallID != null)
+												toolCallsByID[call.CallID] = call;
 										}
 									}
 								}
@@ -240,7 +240,7 @@ namespace ObroVex.GUI.VirtualDocuments
 								{
 									call.FillFromResult(toolMsg.Text, OutputStyle.Init);
 									displayedText = call.ToForUI();
-									toolTitle = call.Title ?? toolTitle;
+									toolTitle = call.FunctionName ?? toolTitle;
 								}
 								else
 									displayedText = toolMsg.Text;
@@ -430,11 +430,11 @@ namespace ObroVex.GUI.VirtualDocuments
 				Tree.SelectionChanged += Tree_SelectionChanged;
 				// Notifications are held back while adding the steps, so the tree updates once
 				// instead of once per step.
-				using (Tree.LockUpdateNotifications(false))
+				using (Tree.SuspendRefresh(false))
 				{
 					for (int i = 0; i < session.Steps.Length; i++)
 					{
-						Tree.Items.Add(new SavedStepNode(i, session.Steps[i]));
+						Tree.Nodes.Add(new SavedStepNode(i, session.Steps[i]));
 					}
 				}
 			}
@@ -460,9 +460,9 @@ namespace ObroVex.GUI.VirtualDocuments
 				if (stepNode != null)
 				{
 					if (Tree.SelectedNode is ArtifactNode artifact)
-						SessionDocument.View.CaretPosition = new SourceCoordinates(artifact.StartingLineIndex, 0);
+						SessionDocument.CaretPosition = new SourceCoordinates(artifact.StartingLineIndex, 0);
 					else if (_RawDocument.NumberOfLines > 0)
-						SessionDocument.View.CaretPosition = new SourceCoordinates(_RawDocument.NumberOfLines - 1, 0);
+						SessionDocument.CaretPosition = new SourceCoordinates(_RawDocument.NumberOfLines - 1, 0);
 				}
 			}
 		}

@@ -94,6 +94,14 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		private Dictionary<ILineRelatedElementDestinationInternal, ILineLevelAdvancedEditorBar>
 			_BarDestinations = new Dictionary<ILineRelatedElementDestinationInternal, ILineLevelAdvancedEditorBar>();
 
+		/// <summary>
+		/// Gives the keyboard focus to the editor, whose text area takes the keys.
+		/// </summary>
+		public void FocusOnTextArea()
+		{
+			Focus();
+		}
+
 		public bool IsReadOnly
 		{
 			get => _IsReadOnly;

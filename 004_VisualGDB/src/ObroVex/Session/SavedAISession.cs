@@ -1,0 +1,134 @@
+using System;
+using System.Linq;
+using System.Xml.Serialization;
+using ObroVex.Interfaces;
+using ObroVex.Templates;
+using ZalmeZa.Documents;
+
+namespace ObroVex.Session
+{
+	/// <summary>
+	/// The steps of an AI session as they are saved to a file and loaded again (to replay the
+	/// session or to show it in the saved-session viewer).
+	/// </summary>
+	public class SavedAISession
+	{
+		public LinearAIEditingStep[] Steps;
+		public SavedAISessionKind Kind;
+
+		/// <summary>
+		/// A copy whose file paths went through the translator (to save a session relative to a
+		/// folder, for example); the messages are shared with this session.
+		/// </summary>
+		public SavedAISession WithPathTransformation(Func<DocumentPath, DocumentPath> translator)
+		{
+			return new SavedAISession { Steps = Steps?.Select(s => s.WithPathTransformation(translator)).ToArray(), Kind = Kind };
+		}
+
+		/// <summary>
+		/// One request to the AI model and what came of it: the messages it added to the chat,
+		/// the files it included and changed, and how its reply was processed.
+		/// </summary>
+		public class LinearAIEditingStep
+		{
+			public ScopedAIEditingRequest OriginalRequest;
+			public EditedFile[] EditedFiles;
+			public EditedFile[] ActuallyChangedFiles;
+			public ChatMessageBase[] AddedMessages;
+			public string WarningMessage;
+			public PostprocessingResults PostprocessingResult;
+			public int ToolCallCount;
+			public bool IsAutoStarted;
+			public bool AutoStartNextStep;
+			public AISessionTimelineType Timeline;
+
+			public bool HadToolCalls => ToolCallCount > 0;
+
+			public LinearAIEditingStep WithPathTransformation(Func<DocumentPath, DocumentPath> translator)
+			{
+				var copy = (LinearAIEditingStep)MemberwiseClone();
+				copy.OriginalRequest = OriginalRequest?.WithPathTransformation(translator);
+				copy.EditedFiles = EditedFiles?.Select(f => f.WithPathTransformation(translator)).ToArray();
+				copy.ActuallyChangedFiles = ActuallyChangedFiles?.Select(f => f.WithPathTransformation(translator)).ToArray();
+				return copy;
+			}
+		}
+
+		/// <summary>
+		/// A file that a step included for editing; IsNewFile is set for a file the AI model
+		/// created.
+		/// </summary>
+		public class EditedFile
+		{
+			public DocumentPath FullPath;
+			public bool IsWritable;
+			public bool IsNewFile;
+
+			public EditedFile()
+			{
+			}
+
+			public EditedFile(DocumentPath fullPath, bool isWritable)
+			{
+				FullPath = fullPath;
+				IsWritable = isWritable;
+			}
+
+			public EditedFile WithPathTransformation(Func<DocumentPath, DocumentPath> translator)
+			{
+				var copy = (EditedFile)MemberwiseClone();
+				copy.FullPath = translator(FullPath);
+				return copy;
+			}
+		}
+
+		/// <summary>
+		/// How the reply of a step was processed: kept as a plain reply, read as a report, as a
+		/// request to start editing, as edits to the files, or as one of the results that change
+		/// no file (expanded instructions, pulled context, IDE control).
+		/// </summary>
+		[XmlInclude(typeof(RawReply)), XmlInclude(typeof(StructuredReport)), XmlInclude(typeof(EditRequest)), XmlInclude(typeof(RegularEdit)),
+		 XmlInclude(typeof(ExpandedInstructions)), XmlInclude(typeof(PulledContext)), XmlInclude(typeof(PulledContextWithPlan)), XmlInclude(typeof(IDEControlSummary))]
+		public abstract class PostprocessingResults
+		{
+			public class RawReply : PostprocessingResults
+			{
+			}
+
+			public class StructuredReport : PostprocessingResults
+			{
+			}
+
+			public class EditRequest : PostprocessingResults
+			{
+				public string[] Lines;
+			}
+
+			public class RegularEdit : PostprocessingResults
+			{
+			}
+
+			public abstract class NonEditingStepResults : PostprocessingResults
+			{
+			}
+
+			public class ExpandedInstructions : NonEditingStepResults
+			{
+			}
+
+			public class PulledContext : NonEditingStepResults
+			{
+				public string ExpandedInstructionsText;
+			}
+
+			public class PulledContextWithPlan : PulledContext
+			{
+			}
+
+			public class IDEControlSummary : NonEditingStepResults
+			{
+				public string ExtraToolSummary;
+			}
+		}
+	}
+}
