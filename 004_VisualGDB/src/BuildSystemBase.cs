@@ -106,7 +106,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// tools report it, mapped back to this computer by the project's source directory mapping);
 	/// a null path gives the default (unset) settings.
 	/// </summary>
-	public BrowseSettings GetBrowseSettings(string path)
+	public override BrowseSettings GetBrowseSettings(string path)
 	{
 		if (path == null)
 			return default(BrowseSettings);

@@ -231,7 +231,7 @@ class AddItemsFolderItem : FolderItemBase<ItemFolder>, ICommandHandler, IFolderA
         Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
         File.WriteAllText(fullPath, template.Contents ?? "");
         AddFiles(new string[] { fullPath });
-        AppHost.ActionRunner.ActiveSession?.OpenFile(fullPath, -1, -1, CsvOpenMode.Normal);
+        AppHost.ActionRunner.ActiveSession?.OpenSolutionRelativePath(fullPath, -1, -1, CsvOpenMode.Normal);
     }
 
     public bool FileExists(string path)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
@@ -54,6 +55,72 @@ internal abstract class CMakeProjectModel
 	/// files ("Source Files|*.c;*.cpp;...|Header Files|*.h;...").
 	/// </summary>
 	public virtual string FileFilter => "Source Files|" + string.Join(";", SourceFileExtensions.Select(e => "*" + e)) + "|Header Files|" + string.Join(";", HeaderFileExtensions.Select(e => "*" + e));
+
+	/// <summary>
+	/// The IDE's context of the project when the IDE loaded it (its project system sets it); the
+	/// project tree leaves the folders of a project with a host to it, and creates, renames and
+	/// deletes them on the disk itself only when there is none.
+	/// </summary>
+	public object Host { get; set; }
+
+	/// <summary>
+	/// The browse settings of a file or folder that the project names: by default the path is a
+	/// path on this computer; a project built elsewhere maps it back through its source directory
+	/// mapping. A null path gives the default (unset) settings.
+	/// </summary>
+	public virtual BrowseSettings GetBrowseSettings(string path)
+	{
+		if (path == null)
+			return default(BrowseSettings);
+		return new BrowseSettings(path, path, false);
+	}
+
+	/// <summary>
+	/// Reads the directory of a folder node of the tree again: its subfolders and files (those that
+	/// the folder's resolver lets through) become its children, and the nodes that show it are told.
+	/// With recursive, the subfolders whose contents were read before are read again too.
+	/// </summary>
+	public void RefreshNode<_ProjectType, _IconIndexType, _TargetType>(SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>.ContainerNode container, bool recursive)
+		where _ProjectType : CMakeProjectModel
+		where _IconIndexType : Enum
+		where _TargetType : BuildTarget
+	{
+		if (container == null)
+			return;
+
+		var previous = container.Children ?? new IIdentifiable[0];
+		var children = new List<IIdentifiable>();
+		Exception error = null;
+		try
+		{
+			string directory = container.Location.FullPath;
+			foreach (var subdirectory in Directory.GetDirectories(directory).OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
+			{
+				string name = Path.GetFileName(subdirectory);
+				if (!container.Validate(name, true))
+					continue;
+				var child = container.CreateChild(name);
+				var loadedBefore = previous.OfType<SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>.ContainerNode>().FirstOrDefault(c => StringComparer.OrdinalIgnoreCase.Equals(c.Location.Name, name));
+				if (recursive && loadedBefore?.Children != null)
+					RefreshNode(child, true);
+				children.Add(child);
+			}
+
+			foreach (var file in Directory.GetFiles(directory).OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
+			{
+				string name = Path.GetFileName(file);
+				if (container.Validate(name, false))
+					children.Add(new SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>.FileNode(container.Location.t(name), container.Owner));
+			}
+		}
+		catch (Exception ex)
+		{
+			// A folder that cannot be read (removed meanwhile, no access) shows what was read of it.
+			error = ex;
+		}
+
+		container.SetChildren(children.ToArray(), error);
+	}
 
 	/// <summary>
 	/// The project's directory (for an Arduino project, its sketch directory).

@@ -63,7 +63,7 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
         string name = typedItem.Tooltip;
         // The resolver may replace both the browse settings and the display name; whatever it
         // leaves in place is what the node shows.
-        typedItem.Resolver?.Resolve(typedItem, ref settings, ref name);
+        typedItem.Resolver?.PostProcessFile(typedItem, ref settings, ref name);
         Path2 = settings;
         ShortName = name;
 
@@ -220,7 +220,7 @@ class FolderNode<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBase<_Pr
                             Directory.CreateDirectory(Path.GetDirectoryName(name));
                             File.WriteAllText(name, contents);
                             RefreshAfterAdd(NewItemKind.File, Path.GetFileName(name));
-                            AppHost.ActionRunner.ActiveSession.OpenDocument(name, -1, -1, CsvOpenMode.Default);
+                            AppHost.ActionRunner.ActiveSession.OpenSolutionRelativePath(name, -1, -1, CsvOpenMode.Default);
                         }
                         break;
                 }

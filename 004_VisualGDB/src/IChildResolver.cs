@@ -9,4 +9,9 @@ public interface IChildResolver
 	/// The ID of the folder level, or null to use its path.
 	/// </summary>
 	string GetOutputPath(IRenameable level);
+
+	/// <summary>
+	/// Lets the resolver change how a folder level is shown: its browse settings and its label.
+	/// </summary>
+	void PostProcessFile(IRenameable parentLevel, ref BrowseSettings presentationData, ref string customLabel);
 }
