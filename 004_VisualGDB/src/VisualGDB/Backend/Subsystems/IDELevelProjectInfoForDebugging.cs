@@ -47,5 +47,10 @@ namespace VisualGDB.Backend.Subsystems
 		/// does not ask its build system again.
 		/// </summary>
 		public bool CodeCoverageForMainProjectQueried;
+		/// <summary>
+		/// The source directory mappings of the projects that this one references, so that the
+		/// debugger finds their sources too.
+		/// </summary>
+		public VisualGDBProjectHelpers.SourceDirMapping[] SourceDirMappingsFromReferencedProjects;
 	}
 }
