@@ -37,7 +37,7 @@ class LineColorizer : Colorizer
 
         var _pScanner = Scanner as CppScanner;
         if(_pScanner!=null)
-            if (_pScanner.e is LineTokenizer ts)
+            if (_pScanner.Tokenizer is LineTokenizer ts)
             {
                 int pos = 0;
                 try
@@ -47,13 +47,13 @@ class LineColorizer : Colorizer
                     {
                         if (_pAttributes != null)
                         {
-                            uint value = tok.d;
+                            uint value = tok.Color;
                             // The gap before each token is filled as plain text, and the token
-                            // fills the range from e to f inclusive.
-                            while (pos < tok.e)
+                            // fills the range from StartIndex to EndIndex inclusive.
+                            while (pos < tok.StartIndex)
                                 _pAttributes[pos++] = (uint)TokenColor.Text;
 
-                            while (pos <= tok.f)
+                            while (pos <= tok.EndIndex)
                                 _pAttributes[pos++] = value;
                         }
                     }

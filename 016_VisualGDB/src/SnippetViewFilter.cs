@@ -125,7 +125,7 @@ internal partial class SnippetViewFilter : ViewFilter
 			{
 				BufferEventArgs eventArgs = new BufferEventArgs();
 				ExpansionRequested?.Invoke(this, eventArgs);
-				if (eventArgs.a())
+				if (eventArgs.Handled)
 					return true;
 			}
 		}

@@ -200,19 +200,19 @@ public class MakefileTokenizer : ITokenizer
 		return ClassifyPosition(ParseLine(scanner, document, line), line, index);
 	}
 
-	private LexerToken GetToken(ITextBuffer2 scanner, string document, int index)
+	private NativeTokenInfo GetToken(ITextBuffer2 scanner, string document, int index)
 	{
 		// The line number is -1, so no cache or multi-line context is used and each call parses
 		// only this physical line.
 		TokenMatch match = FindTokenAt(scanner, document, -1, index);
 		if (match == null)
-			return new LexerToken { StartIndex = index, EndIndex = index };
+			return new NativeTokenInfo { StartIndex = index, EndIndex = index };
 
-		LexerToken info = new LexerToken();
+		NativeTokenInfo info = new NativeTokenInfo();
 		info.StartIndex = match.Start;
 		info.EndIndex = match.End;
 		info.Token = (int)match.Kind;
-		info.Triggers = TokenTriggers.None;
+		info.Trigger = CommandStatus.None;
 		info.Type = TokenClass.Text;
 		// The colour values index the language service's colourable items, and Color 1 is the
 		// default. The case values must stay in line with those items.
@@ -243,7 +243,7 @@ public class MakefileTokenizer : ITokenizer
 			case TokenKind.Dollar:
 				info.Type = TokenClass.Delimiter;
 				info.Color = 1;
-				info.Triggers = TokenTriggers.MemberSelect;
+				info.Trigger = CommandStatus.MemberSelect;
 				break;
 			case TokenKind.OpenBracket:
 			case TokenKind.CloseBracket:
@@ -253,7 +253,7 @@ public class MakefileTokenizer : ITokenizer
 			case TokenKind.CloseBrace:
 				info.Type = TokenClass.Text;
 				info.Color = 1;
-				info.Triggers = TokenTriggers.MatchBraces;
+				info.Trigger = CommandStatus.MatchBraces;
 				break;
 		}
 
@@ -277,22 +277,22 @@ public class MakefileTokenizer : ITokenizer
 				startsVariableReference = !hasNonLetter;
 			}
 		}
-		info.Triggers = startsVariableReference ? TokenTriggers.MemberSelect : info.Triggers;
+		info.Trigger = startsVariableReference ? CommandStatus.MemberSelect : info.Trigger;
 		return info;
 	}
 
-	public IEnumerable<LexerToken> TokenizeLine(ITextBuffer2 scanner, string document, ref int state, ISourceFile sourceFile)
+	public IEnumerable<NativeTokenInfo> TokenizeLine(ITextBuffer2 scanner, string document, ref int state, ISourceFile sourceFile)
 	{
 		return Tokenize(scanner, document);
 	}
 
-	public IEnumerable<LexerToken> Tokenize(ITextBuffer2 scanner, string document)
+	public IEnumerable<NativeTokenInfo> Tokenize(ITextBuffer2 scanner, string document)
 	{
 		// Each token begins one character after the end of the previous one. End is clamped to at
 		// least the start, so the loop always moves forward.
 		for (int startIndex = 0; startIndex < document.Length; )
 		{
-			LexerToken info = GetToken(scanner, document, startIndex);
+			NativeTokenInfo info = GetToken(scanner, document, startIndex);
 			if (info.EndIndex < startIndex)
 				info.EndIndex = startIndex;
 			startIndex = info.EndIndex + 1;
