@@ -1278,9 +1278,9 @@ public class ParseRequestHandler : IParseRequestHandler
 			_includePath = path;
 		}
 
-		public BackForwardCommands Resolve(GoToContext context)
+		public GoToOutcome GetDefinition(IGoToRequest context)
 		{
-			return new BackForwardCommands(_includePath, default(SourceRange), null);
+			return new GoToOutcome(_includePath, default(SourceRange), null);
 		}
 	}
 
@@ -1383,7 +1383,7 @@ public class ParseRequestHandler : IParseRequestHandler
 			return value;
 		}
 
-		public KeyValuePair<string, SourceRange> LocateSource(SourceQuery query)
+		public KeyValuePair<string, SourceRange> LocateSource(IPositionProvider query)
 		{
 			return new KeyValuePair<string, SourceRange>(tooltip?.ToString(), span);
 		}
