@@ -113,7 +113,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
         return txt;
     }
 
-    public CompletionResult GetCompletions(ParseContext context, SourceCoordinates position)
+    public CompletionResult GetCompletions(TextDocument2 context, SourceCoordinates position)
     {
         List<ILimitBase> items = new List<ILimitBase>();
         int recDepth = -1;
@@ -307,7 +307,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
         SetCommand ctx = GetAssignmentForVariable();
         if (ctx != null)
         {
-            SourceCoordinates coordinates = ((IPositionProvider)request).GetCoordinatesForOffset(_Tokens[ctx.ValueIndex + 1].Start);
+            SourceCoordinates coordinates = ((IPositionProvider)request).GetCoordinates(_Tokens[ctx.ValueIndex + 1].Start);
             return new GoToOutcome(_FileName, coordinates.ToRange(_Tokens[ctx.ValueIndex + 1].Length()), null);
         }
         return default(GoToOutcome);
@@ -327,7 +327,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
                 CMakeVariable variableData = data.GetAllVariables().FirstOrDefault(variable => variable.Identifier?.ToLower() == variableName);
                 if (variableData.Identifier != null)
                 {
-                    SourceCoordinates sourceCoordinates = ((IPositionProvider)codeFiles).GetCoordinatesForOffset(_Tokens[_TokenIndexAfterPosition].Start);
+                    SourceCoordinates sourceCoordinates = ((IPositionProvider)codeFiles).GetCoordinates(_Tokens[_TokenIndexAfterPosition].Start);
                     string value = (variableData.Value ?? "(undefined)");
                     return new KeyValuePair<string, SourceRange>(variableData.Identifier + " = " + value, sourceCoordinates.ToRange(_Tokens[_TokenIndexAfterPosition].Length()));
                 }
@@ -337,7 +337,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
         SetCommand ctx = GetAssignmentForVariable();
         if (ctx != null)
         {
-            SourceRange textRange = ((IPositionProvider)codeFiles).GetCoordinatesForOffset(_Tokens[_TokenIndexAfterPosition].Start).ToRange(_Tokens[_TokenIndexAfterPosition].Length());
+            SourceRange textRange = ((IPositionProvider)codeFiles).GetCoordinates(_Tokens[_TokenIndexAfterPosition].Start).ToRange(_Tokens[_TokenIndexAfterPosition].Length());
             // The quick-info text runs from the command name through its closing ")". For example,
             // it shows "set(A 1)".
             int valueBegin = _Tokens[ctx.ValueIndex - 1].Start;

@@ -35,7 +35,7 @@ internal class CodeAuthoringScope : Microsoft.VisualStudio.Package.AuthoringScop
             View = view;
         }
 
-        public ZalmeZa.Editor.Coordinates.SourceCoordinates GetCoordinatesForOffset(int position)
+        public ZalmeZa.Editor.Coordinates.SourceCoordinates GetCoordinates(int position)
         {
             View.GetLineAndColumn(position, out int line, out int ch);
             return new ZalmeZa.Editor.Coordinates.SourceCoordinates(line, ch);
@@ -159,7 +159,7 @@ internal class CodeAuthoringScope : Microsoft.VisualStudio.Package.AuthoringScop
                 case Microsoft.VisualStudio.Package.ParseReason.MemberSelectAndHighlightBraces:
                 case Microsoft.VisualStudio.Package.ParseReason.CompleteWord:
                 case Microsoft.VisualStudio.Package.ParseReason.DisplayMemberList:
-                    decls = LanguageContext.FileInfo.d_2((ParseContext)source.GetBufferInfo(tv), position);
+                    decls = LanguageContext.FileInfo.d_2((TextDocument2)source.GetBufferInfo(tv), position);
                     break;
                 default:
                     throw new System.ArgumentException(nameof(reason));

@@ -63,7 +63,7 @@ class TextViewRegistry
 /// Wraps a text buffer for line, position and text queries; every buffer call throws on a failing
 /// HRESULT instead of returning a default.
 /// </summary>
-class TextBufferEditor : ParseContext, ITextEditor, ILineSource, IPositionProvider
+class TextBufferEditor : TextDocument2, ISourceDocument, ILineSource, IPositionProvider
 {
     protected readonly VisualGdbLanguageService services;
     protected readonly IVsTextLines textLines;
@@ -102,7 +102,7 @@ class TextBufferEditor : ParseContext, ITextEditor, ILineSource, IPositionProvid
         VsTextExtensions.ReplaceText(textLines, range.InclusiveStart, range.ExclusiveEnd, replaceWith);
     }
 
-    public string GetRangeText(SourceRange range, bool includeTrailingNewlines)
+    public string TextInRange(SourceRange range, bool includeTrailingNewlines)
     {
         // Text reads are marshalled to the UI thread, so this may be called from a background
         // parser.

@@ -5,5 +5,5 @@ using ZalmeZa.Editor.Coordinates;
 /// </summary>
 public interface IPositionProvider
 {
-    SourceCoordinates GetCoordinatesForOffset(int offset);
+    SourceCoordinates GetCoordinates(int offset);
 }

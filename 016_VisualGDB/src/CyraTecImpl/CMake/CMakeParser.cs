@@ -232,7 +232,7 @@ class CMakeParser : IParser
                 {
                     diagnostics.Add(new OutlineNode
                     {
-                        source_range = new SourceRange(positions.GetCoordinatesForOffset(commentBlockStart), positions.GetCoordinatesForOffset(commentBlockEnd)),
+                        source_range = new SourceRange(positions.GetCoordinates(commentBlockStart), positions.GetCoordinates(commentBlockEnd)),
                         collapsed = "# ..."
                     });
                 }
@@ -268,12 +268,12 @@ class CMakeParser : IParser
                     SourceSpan openingSpan = new SourceSpan();
                     SourceSpan closingSpan = new SourceSpan();
 
-                    SourceCoordinates coordinates = positions.GetCoordinatesForOffset(openBrackets.Peek());
+                    SourceCoordinates coordinates = positions.GetCoordinates(openBrackets.Peek());
                     openingSpan.StartLine = coordinates.Line;
                     openingSpan.StartColumn = coordinates.CharOffset;
                     openingSpan.SetLength(1);
 
-                    coordinates = positions.GetCoordinatesForOffset(token.Start);
+                    coordinates = positions.GetCoordinates(token.Start);
                     closingSpan.StartLine = coordinates.Line;
                     closingSpan.StartColumn = coordinates.CharOffset;
                     closingSpan.SetLength(1);
@@ -284,7 +284,7 @@ class CMakeParser : IParser
             }
         }
 
-        int caretOffset = ((IOffsetProvider)request.Handler).GetOffsetForCoordinates(request.Input.Caret);
+        int caretOffset = ((ISourceDocument)request.Handler).GetPositionOf(request.Input.Caret);
         return new ParseResult(new CMakeCompletionSource(text, tokens.ToArray(), caretOffset, request.Input.FileName, _Service))
         {
             Scopes = scopes?.ToArray(),
@@ -319,7 +319,7 @@ class CMakeParser : IParser
         result.Project = _Service.TryGetProjectForCMakeFile(request.Input.FileName) as CMakeProject;
         if (result.Project != null)
         {
-            string line = TextEditHelper.GetLineText((ITextEditor)request.Handler, request.Input.Caret.Line);
+            string line = SourceRangeExtensions.GetLineText((ISourceDocument)request.Handler, request.Input.Caret.Line);
             if (line != null)
             {
                 // The caret is clamped to the last character, then the word is grown both ways
