@@ -35,7 +35,7 @@ internal interface IServiceHost
 
     void ReportCommentTasks(string path, CommentBasedTaskCollection[] tasks);
 
-    SpanInfo Preferences { get; }
+    EditorPreferences Preferences { get; }
 
     DocumentSourceBase DocumentManager { get; }
 
