@@ -464,7 +464,7 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
 
     public abstract string GetResultTitle(CodeNode[] nodes);
 
-    protected abstract CodeNode[] CollectResults(CodeNode node, IProject project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress);
+    protected abstract CodeNode[] CollectResults(CodeNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress);
 
     public abstract string StatusMessage { get; }
 
@@ -507,7 +507,7 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
                     if (status.Completed)
                     {
                         SymbolLocation location = default(SymbolLocation);
-                        IProject searchProject = search.GetProject();
+                        ProjectCodeSense searchProject = search.GetProject();
                         if (searchProject != null && query.Results != null && query.Results.Length != 0)
                         {
                             // Uses the first result whose file exists and gives a valid location;
@@ -596,7 +596,7 @@ internal partial class ShowContainingTypeCommand : CodeMapCommandBase
         get { return "Searching for containing type"; }
     }
 
-    protected override CodeNode[] CollectResults(CodeNode node, IProject project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress)
+    protected override CodeNode[] CollectResults(CodeNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress)
     {
         if (graph == null || graph.Nesting == null || graph.Entities == null)
             return null;
@@ -679,7 +679,7 @@ internal class AddToWatchCommand : CodeMapCommandBase
         get { return "Adding to real-time watch"; }
     }
 
-    protected override CodeNode[] CollectResults(CodeNode node, IProject project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress)
+    protected override CodeNode[] CollectResults(CodeNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress)
     {
         CallGraph.Entity entity;
         // Without the entity no watch request can be built; the exception ends up in the base
@@ -718,7 +718,7 @@ internal class ShowTypeContentsCommand : CodeMapCommandBase
         get { return "Searching for type contents"; }
     }
 
-    protected override CodeNode[] CollectResults(CodeNode node, IProject project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress)
+    protected override CodeNode[] CollectResults(CodeNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress)
     {
         if (graph == null || graph.Nesting == null || graph.Entities == null)
             return null;

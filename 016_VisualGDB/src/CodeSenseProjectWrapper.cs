@@ -14,7 +14,7 @@ internal class CodeSenseProjectWrapper : ICodeSenseBackend, IDisposable
 {
     private readonly CppLanguageServiceObject _Service;
     public readonly IClangCodeSenseCompatibleProject advancedProject;
-    public readonly IProject backend;
+    public readonly ProjectCodeSense backend;
     private readonly bool _IsVcppBased;
 
     public CppLanguageServiceObject Service => _Service;

@@ -404,7 +404,7 @@ internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, ID
 		return new TextViewDocument(view);
 	}
 
-	public void PresentSymbolResults(SymbolResult result)
+	public void PresentSymbolResults(ISearchProvider result)
 	{
 		addIn.findSymbolResultsWindow.Post(SymbolResultsActivation.ActivationReason.ShowResults, (ToolWindowHost<GardaTec.Search.SymbolResultsToolWindow.ModelImpl> w) => { w.InnerControl?.PresentOperation(result, true); });
 	}

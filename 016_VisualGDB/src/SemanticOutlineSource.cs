@@ -5,14 +5,14 @@ class SemanticOutlineSource : SemanticOutlineProviderBase
 	readonly OutlineContext _Context;
 	readonly SemanticOutlineParser _Parser;
 	DocumentContent _Content;
-	IProject _Project;
+	ProjectCodeSense _Project;
 	WrappedSemanticOutline _Outline;
 
 	public OutlineContext Context => _Context;
 
 	public ISemanticOutlineParser Parser => _Parser;
 
-	public SemanticOutlineSource(OutlineContext context, SemanticOutlineParser parser, DocumentContent content, IProject project, WrappedSemanticOutline outline)
+	public SemanticOutlineSource(OutlineContext context, SemanticOutlineParser parser, DocumentContent content, ProjectCodeSense project, WrappedSemanticOutline outline)
 	{
 		_Context = context;
 		_Parser = parser;

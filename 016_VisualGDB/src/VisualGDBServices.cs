@@ -41,7 +41,7 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 		get { return AppHost.GetProductVersion(); }
 	}
 
-	public UiDispatcher Configuration
+	public UiDispatcher Dispatcher
 	{
 		get { return AppHost.Current.GetInvoker(); }
 	}

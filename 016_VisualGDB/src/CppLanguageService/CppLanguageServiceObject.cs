@@ -335,7 +335,7 @@ namespace CppLanguageService
 
 		public string FormatFilterList => "C/C++ files\n*.c;*.cpp;*.cc;*.cxx\n";
 
-		IProject LookupProject(string fullPath, ProjectStyleOverrides overrides)
+		ProjectCodeSense LookupProject(string fullPath, ProjectStyleOverrides overrides)
 		{
 			// An explicit project in the per-source overrides wins; if no loaded project has that
 			// path, normal lookup continues.
@@ -738,7 +738,7 @@ namespace CppLanguageService
 				_CompressedCatalogFileName = cacheFileName + GZipExtension;
 			}
 
-			public DocumentationSummary LookupDocumentationURL(IProject project, SymbolNameParser fqn, ReferenceGroupKind tokenType)
+			public DocumentationSummary LookupDocumentationURL(ProjectCodeSense project, SymbolNameParser fqn, ReferenceGroupKind tokenType)
 			{
 				ProjectTypeSummary profile = project?.GetProjectType();
 				if (fqn == null || profile == null || profile.PrimaryTargetID==null)
@@ -987,7 +987,7 @@ namespace CppLanguageService
 		public void StartErrorFixingSession()
 		{
 			var reason = new DocumentBuffer.ErrorWindowReason { Context = _Package.EnsureAddInIsInitialized(false).aiHost.GetContext(), ForceStart = true };
-			InnerHost.InitiateAIEdit(default(SymbolIdentity), default(SourceCoordinates), reason);
+			InnerHost.InitiateAIEdit(default(SymbolId), default(SourceCoordinates), reason);
 		}
 
 		private class InnerHostImpl : VisualGDBServices, ICppProjectServiceHost, IProjectServiceHostFeatures
@@ -1029,7 +1029,7 @@ namespace CppLanguageService
 				return new SymbolCacheFiles.SQLiteSymbolCacheFile(path);
 			}
 
-			public IProject FindProjectForSourceFile(string file)
+			public ProjectCodeSense FindProjectForSourceFile(string file)
 			{
 				return (_Service.ProjectManager.FindBackend(file, null,null) as CodeSenseProjectWrapper)?.backend;
 			}
@@ -1159,7 +1159,7 @@ namespace CppLanguageService
 					}
 			}
 
-			public void ShowRefactorScriptWindow(SymbolLookupContext context)
+			public void ShowRefactorScriptWindow(GJobs.Functions.RefactorScriptContext context)
 			{
 				RefactorScriptWindow.Run(_Service.InnerService, context);
 			}
@@ -1168,7 +1168,7 @@ namespace CppLanguageService
 			/// A project listing the file directly wins at once; otherwise the last project that
 			/// contains the file, then the first engine project.
 			/// </summary>
-			public IProject GetProjectContainingFile(string file)
+			public ProjectCodeSense GetProjectContainingFile(string file)
 			{
 				CodeSenseProjectWrapper first = null;
 				CodeSenseProjectWrapper candidate = null;
@@ -1189,6 +1189,7 @@ namespace CppLanguageService
 			}
 
 			public string CustomEngineHostExecutable => null;
+			public string ProductAppDataDirectory => AppHost.DataDirectory;
 			public void SynchronizeSettingsWithIDE() => _Service.SynchronizeSettingsWithVSSettings();
 
 			public IEnumerable<ILimitBase> GetCodeSnippetList()
@@ -1196,7 +1197,7 @@ namespace CppLanguageService
 				return _Service.GetVsExpansionList();
 			}
 
-			public EntityReferences ShowEntitySelectionPopup(ScreenPoint point, EntityReferences[] entities)
+			public EntityReferences ShowEntitySelectionPopup(Dravidor.Editor.DataModel.EditorPoint point, EntityReferences[] entities)
 			{
 				var pt = new System.Windows.Point(point.X, point.Y);
 				if (point.UseMousePosition())
@@ -1237,13 +1238,13 @@ namespace CppLanguageService
 
 			public IClangCodeSenseCompatibleProject[] GetAllActiveAdvancedProjects() => _Service.ProjectManager.GetClangProjects();
 
-			public StructuredEditButton CreateStructuredEditButton(DocumentPath documentPath)
+			public Dravidor.Editor.DataModel.StructuredEditButton CreateStructuredEditButton(DocumentPath documentPath)
 			{
 				var addin = _Service._Package.EnsureAddInIsInitialized(false);
 				return (addin?.aiEngine).CreateStructuredEditButton(documentPath);
 			}
 
-			public IAIProgressModel InitiateAIEdit(SymbolIdentity symbolID, SourceCoordinates primaryCoordinates, DocumentBuffer attachment)
+			public IPopupHost InitiateAIEdit(SymbolId symbolID, SourceCoordinates primaryCoordinates, DocumentBuffer attachment)
 			{
 				var addin = _Service._Package.EnsureAddInIsInitialized(false);
 				var ai = addin?.aiEngine;
@@ -1274,7 +1275,7 @@ namespace CppLanguageService
 				_Service.ProjectManager.ReportAllProjectFiles();
 			}
 
-			public void DisplayReferenceSearchOperation(SymbolResult search, IndexingOperation progressOperation, ToolWindowActivation.ActivationReason reason)
+			public void DisplayReferenceSearchOperation(ISearchProvider search, IndexingOperation progressOperation, ReferenceSearchWindow.ActivationReason reason)
 			{
 				var addin = _Service._Package.EnsureAddInIsInitialized(true);
 				_Service.SymbolOperationHostAdapter.InstallAuxiliaryIndexingOperation(progressOperation);
