@@ -383,7 +383,7 @@ public partial class ProjectCodeSense : IDisposable
                         rdmList.Add(rdm);
                         // Each listed file is also recorded as external so CreateSession and
                         // IsFileInProject can recognize it.
-                        _ExternalSourceFiles.SetFile(new DocumentPath(rdm.Key), true);
+                        _ExternalSourceFiles.AddFile(new DocumentPath(rdm.Key), true);
                     }
                 }
             }

@@ -124,7 +124,7 @@ public class ProjectDataCodec
                             break;
                     }
 
-                    result.SetFile(new DocumentPath(Encoding.UTF8.GetString(strings, nameOffset, length)), true);
+                    result.AddFile(new DocumentPath(Encoding.UTF8.GetString(strings, nameOffset, length)), true);
                     if (chunkCount < 0)
                         break;
                     index += chunkCount;

@@ -11,4 +11,11 @@ public interface SourceFileSet
 	SourceFileEntry[] EnumerateAllSourceFilesFromAnyThread();
 
 	bool ContainsFile(DocumentPath path, out bool isValid);
+
+	void AddFile(DocumentPath path, bool isValid);
+
+	/// <summary>
+	/// False when the file was not in the set.
+	/// </summary>
+	bool RemoveFile(DocumentPath path);
 }

@@ -46,14 +46,14 @@ public class SourceFileRegistry : SourceFileSet
       return mPath2Validity.TryGetValue(path, out isValid);
   }
 
-  public void SetFile(DocumentPath file, bool isValid)
+  public void AddFile(DocumentPath file, bool isValid)
   {
     lock (mPath2Validity)
       mPath2Validity[file] = isValid;
   }
-  public void RemoveFile(DocumentPath file)
+  public bool RemoveFile(DocumentPath file)
   {
     lock (mPath2Validity)
-      mPath2Validity.Remove(file);
+      return mPath2Validity.Remove(file);
   }
 }

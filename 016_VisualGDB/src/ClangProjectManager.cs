@@ -144,7 +144,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 		}
 	}
 
-	private ProjectWrapper AttachToProject(IVsHierarchy hierarchy, string fullName, CppProjectEngine.Interfaces.CodeSenseProfile profile)
+	private ProjectWrapper AttachToProject(IVsHierarchy hierarchy, string fullName, CodeSenseProfile profile)
 	{
 		var ext = Path.GetExtension(fullName).ToLower();
 		if (ext != ".vcproj" && ext != ".vcxproj")
@@ -177,7 +177,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 		if (vcConfig == null)
 			return null;
 
-		ISourceFileCollection cppFiles = new LocalSourceFileCollection();
+		SourceFileSet cppFiles = new SourceFileRegistry();
 
 		foreach (var f in Project.AllFileObjects)
 		{
@@ -303,7 +303,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 					// dereferences it without a check.
 					ch2.Initialize(_AssistDatabase?.InnerService.CreateAssistDatabaseConnection(), _AssistDatabase.InnerService.EngineCallbacks);
 					var profile = request?.Profile ?? ch2.BuildInitialCodeSenseProfile();
-					ISourceFileCollection sources = request?.Files ?? ch2.GetAllSourceFiles(false);
+					SourceFileSet sources = request?.Files ?? ch2.GetAllSourceFiles(false);
 					CppEngineIndexer indexer = null;
 					if (profile != null)
 					{
@@ -708,13 +708,13 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			return ProjectsByFullName.Values.ToArray();
 	}
 
-	internal CppProjectEngine.Interfaces.ProjectSnapshot GetProjectSnapshot(string canonicalName, CppLanguageService.ObservableEngineStatus status)
+	internal GalleRio.CppEngine.ProjectSnapshot GetProjectSnapshot(string canonicalName, CppLanguageService.ObservableEngineStatus status)
 	{
 		lock (ProjectsByFullName)
 		{
 			if (!ProjectsByFullName.TryGetValue(canonicalName, out var impl))
 				return null;
-			var rs = new CppProjectEngine.Interfaces.ProjectSnapshot(status, _AssistDatabase);
+			var rs = new GalleRio.CppEngine.ProjectSnapshot(status, _AssistDatabase);
 			var prof = impl.Profile;
 			if (prof == null)
 				return null;
@@ -739,7 +739,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 			foreach (var f in impl.SourceFiles)
 			{
-				var sf = new ProjectSnapshot.FileSnapshot
+				var sf = new GalleRio.CppEngine.ProjectSnapshot.FileSnapshot
 				{
 					FullPath = f.Path.FullPath,
 					IncludedInBuild = f.IncludedInBuild
@@ -930,10 +930,10 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 	{
 		public readonly ReattachReason Reason;
 		public CodeSenseProfile Profile;
-		public ISourceFileCollection Files;
+		public SourceFileSet Files;
 		public bool ForceRebuild;
 
-		public ReattachRequest(ReattachReason reason, CodeSenseProfile profile = null, ISourceFileCollection files = null)
+		public ReattachRequest(ReattachReason reason, CodeSenseProfile profile = null, SourceFileSet files = null)
 		{
 			Reason = reason;
 			Profile = profile;
@@ -941,7 +941,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 		}
 	}
 
-	private class ProjectFrontend : IProjectFrontendContext, CppProjectEngine.Interfaces.ICppProjectFrontend, IProjectFrontendView
+	private class ProjectFrontend : IProjectRef, CppProjectEngine.Interfaces.ICppProjectFrontend
 	{
 		private readonly ClangProjectManager _Owner;
 		private readonly DocumentPath _ProjectPath;
@@ -956,32 +956,36 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			_AdvancedProject = advancedProject;
 		}
 
-		public DocumentPath ProjectPath => _ProjectPath;
+		public DocumentPath Path => _ProjectPath;
 
-		public string CodeDbDirectory => _CodeDbDirectory;
+		public string FullPath => _ProjectPath.FullPath;
+
+		public string Directory => _CodeDbDirectory;
+
+		public string CodeDatabaseDirectory => _CodeDbDirectory;
 
 		public IClangCodeSenseCompatibleProject AdvancedProject => _AdvancedProject;
 
-		public IProjectFrontendView FrontendView => this;
+		public IProjectFrontend Project => this;
 
 		public IEditableCodeSenseProjectSettings GetEditableProjectSettings(bool forWriting)
 		{
-			IProjectInfo project = AppHost.ProjectManager.GetProjectRegistry().FindProject(ProjectPath.FullPath);
+			IProjectInfo project = AppHost.ProjectManager.GetProjectRegistry().FindProject(Path.FullPath);
 			if (project == null)
-				throw new Exception("Could not find " + ProjectPath.ToString());
+				throw new Exception("Could not find " + Path.ToString());
 
 			var editor = project.OpenSettings(forWriting);
 			if (editor == null)
-				throw new Exception("Failed to start editing " + ProjectPath.ToString());
+				throw new Exception("Failed to start editing " + Path.ToString());
 
 			return new EditableProjectSettings(editor);
 		}
 
-		public string[] GetReferencedProjectPaths()
+		public string[] GetDependentProjectPaths()
 		{
 			foreach (global::EnvDTE.Project project in _Owner._AssistDatabase.DTE.Solution.Projects)
 			{
-				if (project.FullName == ProjectPath.FullPath)
+				if (project.FullName == Path.FullPath)
 				{
 					try
 					{
@@ -1097,9 +1101,9 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			Backend?.Dispose();
 		}
 
-		protected readonly ISourceFileCollection sourceFiles = new LocalSourceFileCollection();
+		protected readonly SourceFileSet sourceFiles = new SourceFileRegistry();
 
-		public ProjectWrapper(ClangProjectManager owner, ISourceFileCollection files, CodeSenseProfile profile, CppEngineIndexer backend, IVsHierarchy hierarchy, string projectPath)
+		public ProjectWrapper(ClangProjectManager owner, SourceFileSet files, CodeSenseProfile profile, CppEngineIndexer backend, IVsHierarchy hierarchy, string projectPath)
 		{
 			this.owner = owner;
 			sourceFiles = files;
@@ -1143,7 +1147,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 			return false;
 		}
 
-		protected void UpdateProfile(CodeSenseProfile newProfile, ISourceFileCollection files = null)
+		protected void UpdateProfile(CodeSenseProfile newProfile, SourceFileSet files = null)
 		{
 			if (Profile == null || Backend == null)
 			{
@@ -1212,7 +1216,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 		private bool _PostponedBootstrap;
 		public bool reloadQueued;
 
-		public HierarchyProjectWrapper(ClangProjectManager owner, IVsHierarchy hierarchy, DteProjectLocator locator, IVCConfiguration configuration, CppEngineIndexer backend, ISourceFileCollection files, CodeSenseProfile profile, bool postponedBootstrap)
+		public HierarchyProjectWrapper(ClangProjectManager owner, IVsHierarchy hierarchy, DteProjectLocator locator, IVCConfiguration configuration, CppEngineIndexer backend, SourceFileSet files, CodeSenseProfile profile, bool postponedBootstrap)
 			: base(owner, files, profile, backend, hierarchy, locator.FullName)
 		{
 			_ConfigurationName = configuration.NameIncludingPlatform;
@@ -1442,7 +1446,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 	{
 		public readonly IClangCodeSenseCompatibleProject ClangProject;
 
-		public CodeSenseProjectWrapper(ClangProjectManager owner, IVsHierarchy hierarchy, IClangCodeSenseCompatibleProject project, string fullName, CppEngineIndexer backend, ISourceFileCollection files, CodeSenseProfile profile)
+		public CodeSenseProjectWrapper(ClangProjectManager owner, IVsHierarchy hierarchy, IClangCodeSenseCompatibleProject project, string fullName, CppEngineIndexer backend, SourceFileSet files, CodeSenseProfile profile)
 			: base(owner, files, profile, backend, hierarchy, fullName)
 		{
 			ClangProject = project;

@@ -28,9 +28,9 @@ internal class CodeSenseProjectWrapper : ICodeSenseBackend, IDisposable
         return backend.ContainsFile(path);
     }
 
-    public CodeSenseProjectWrapper(CppLanguageServiceObject service, IProjectAdapter project, CodeSenseProjectContext context, CodeSenseProfile profile)
+    public CodeSenseProjectWrapper(CppLanguageServiceObject service, IProjectRef project, SourceFileSet context, CodeSenseProfile profile)
     {
-        advancedProject = (project.GetFrontend() as ICppProjectFrontend)?.AdvancedProject;
+        advancedProject = (project.Project as ICppProjectFrontend)?.AdvancedProject;
         _IsVcppBased = profile.IsVCPPBased;
         _Service = service;
         backend = service.InnerService.CreateProjectBackend(project, context, profile);

@@ -10,5 +10,5 @@ using PerProjectCodeSenseSettings = GalleRio.CppEngine.PerProjectCodeSenseSettin
 
 internal interface ICodeSenseProjectHost
 {
-    ICompilerFlagsCodeSense CreateCompilerFlags(CodeSenseProjectInfo project, CodeSenseConfiguration configuration, CodeSenseProfile profile);
+    ICompilerFlagsCodeSense CreateCompilerFlags(IProjectRef project, SourceFileSet configuration, CodeSenseProfile profile);
 }

@@ -738,7 +738,7 @@ namespace CppLanguageService
 				_CompressedCatalogFileName = cacheFileName + GZipExtension;
 			}
 
-			public DocumentationSummary LookupDocumentationURL(ProjectCodeSense project, SymbolNameParser fqn, ReferenceGroupKind tokenType)
+			public DocumentationSummary LookupDocumentationURL(ProjectCodeSense project, Localizer fqn, SymbolKind tokenType)
 			{
 				ProjectTypeSummary profile = project?.GetProjectType();
 				if (fqn == null || profile == null || profile.PrimaryTargetID==null)
@@ -932,7 +932,7 @@ namespace CppLanguageService
 		public void BindSessionParametersToPersistentSettings(ISessionEvents session) => InnerService.BindSessionParametersToPersistentSettings(session);
 		public void SetCurrentlyDebuggedProject(string projectName) => ProjectManager.SetDebugSessionProject(projectName);
 
-		IProjectBackend ICodeSenseProjectHost.CreateProjectBackend(IProjectHostObject project, ISourceFileCollection allSourceFiles, CodeSenseProfile profile)
+		IProjectBackend ICodeSenseProjectHost.CreateProjectBackend(IProjectRef project, SourceFileSet allSourceFiles, CodeSenseProfile profile)
 		{
 			return new CodeSenseProjectWrapper(this, project, allSourceFiles, profile);
 		}
