@@ -26,7 +26,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 {
 	private readonly CodeSenseProfileProvider _ProjectFrontendFactory;
 	private readonly DTE _DTE;
-	private readonly VCAutomationService _VCAutomation;
+	private readonly IVCProjectResolver _VCAutomation;
 	private readonly ICodeSenseProjectHost _ProjectHost;
 	private readonly ILogger _Log;
 
