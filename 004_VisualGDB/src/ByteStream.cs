@@ -32,4 +32,34 @@ public struct ByteStream
 		m_Position += length;
 		return result;
 	}
+
+	// The values below are little-endian, as BinaryTagWriter writes them.
+
+	public byte ReadByte()
+	{
+		if (m_Position >= End)
+			throw new IndexOutOfRangeException("Unexpected end of data");
+		return Buffer[m_Position++];
+	}
+
+	public int ReadInt32()
+	{
+		return BitConverter.ToInt32(u(4), 0);
+	}
+
+	public ulong ReadUInt64()
+	{
+		return BitConverter.ToUInt64(u(8), 0);
+	}
+
+	/// <summary>
+	/// A string is its UTF-8 length as an Int32, then its bytes; a length of -1 is null.
+	/// </summary>
+	public string ReadString()
+	{
+		int length = ReadInt32();
+		if (length < 0)
+			return null;
+		return System.Text.Encoding.UTF8.GetString(u(length));
+	}
 }
