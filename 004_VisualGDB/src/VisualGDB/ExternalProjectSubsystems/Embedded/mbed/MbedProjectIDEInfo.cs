@@ -1,0 +1,25 @@
+using BSPEngine;
+using VisualGDB.Backend.Subsystems;
+using PreprocessorMacro = Dravidor.ProjectSystems.CodeModel.Reconstructed.CodeModelEntry.PreprocessorMacro;
+
+namespace VisualGDB.ExternalProjectSubsystems.Embedded.mbed
+{
+    /// <summary>
+    /// What an mbed project tells the IDE about a configuration's build: the memories and the
+    /// TARGET_ macros of its mbed target, its built tests and how a build runs them, and the baud
+    /// rate of the device's console.
+    /// </summary>
+    public class MbedProjectIDEInfo : ExternalEmbeddedSpecificIDEInfo
+    {
+        public AdvancedMemoryMap OptionalMemoryMap;
+        public PreprocessorMacro[] TargetSpecificMacros;
+        public bool IsDebugConfiguration;
+        public BuiltTestBinary[] Tests;
+        public MbedUnitTestBuildContext TestBuildContext;
+        public int SerialBaudRate;
+        public int FLASHSize;
+        public uint FLASHBase;
+        public int RAMSize;
+        public uint RAMBase;
+    }
+}

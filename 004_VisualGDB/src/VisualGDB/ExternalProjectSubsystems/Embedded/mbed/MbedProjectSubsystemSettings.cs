@@ -1,0 +1,16 @@
+using VisualGDB.Backend.Subsystems.Project;
+
+namespace VisualGDB.ExternalProjectSubsystems.Embedded.mbed
+{
+    /// <summary>
+    /// Settings of an mbed project: its project mode (GUID, test case choices), the directory of
+    /// its sources (null: the project directory, whose mbed-os checkout the project may restore)
+    /// and the frameworks it references.
+    /// </summary>
+    public class MbedProjectSubsystemSettings : ExternalEmbeddedProjectSubsystemSettings
+    {
+        public MbedProjectModeSettings ProjectModeSettings;
+        public string SourceDirectory;
+        public ConfiguredFrameworkSet ReferencedFrameworks;
+    }
+}
