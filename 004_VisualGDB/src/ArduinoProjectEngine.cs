@@ -1,6 +1,10 @@
 using CppProjectEngine.Interfaces;
 using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
 using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
+using SuggestedHeaderFile = GalleRio.CppEngine.SuggestedHeaderFile;
+using ConfigurationInvalidatedProjectArgs = GalleRio.CppEngine.ConfigurationInvalidatedProjectArgs;
+using DomainSpecificLanguageExtension = GalleRio.CppEngine.DomainSpecificLanguageExtension;
+using AddNewProjectItemWindow = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
 using Dravidor.GUI.Portable.Dialogs;
 using MeldeTia.Tools;
 using Dravidor.ProjectSystems.BaseTypes;

@@ -7,7 +7,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.mbed
     /// <summary>
     /// What an mbed project tells the IDE about a configuration's build: the memories and the
     /// TARGET_ macros of its mbed target, its built tests and how a build runs them, and the baud
-    /// rate of the device's console.
+    /// rate of the device's console (the sizes of FLASH and RAM are in the base).
     /// </summary>
     public class MbedProjectIDEInfo : ExternalEmbeddedSpecificIDEInfo
     {
@@ -17,9 +17,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.mbed
         public BuiltTestBinary[] Tests;
         public MbedUnitTestBuildContext TestBuildContext;
         public int SerialBaudRate;
-        public int FLASHSize;
         public uint FLASHBase;
-        public int RAMSize;
         public uint RAMBase;
     }
 }
