@@ -4,5 +4,5 @@ public interface IRecordReader
     /// <summary>
     /// Both arguments are ref, so the implementation may replace the caller's text and record.
     /// </summary>
-    void Read(ref string text, ref n8 record);
+    void Read(ref string text, ref ProgressInfo record);
 }

@@ -699,12 +699,12 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 		public int Count => 10;
 
-		public void Read(ref string line, ref n8 result)
+		public void Read(ref string line, ref ProgressInfo result)
 		{
 			var m = this.progressPattern.Match(line);
 			if (m.Success && double.TryParse(m.Groups[1].Value, out var pct))
 			{
-				result = new n8 { a = pct / 100, b = "Building...", c = true };
+				result = new ProgressInfo { Fraction = pct / 100, Text = "Building...", HasProgress = true };
 			}
 		}
 
