@@ -51,6 +51,57 @@ public class BuildTarget3
 			.ToArray();
 	}
 
+	/// <summary>
+	/// The configuration ("Configuration|Platform") of the project as the IDE holds it; null when
+	/// the IDE has no such configuration (or no project is handed in), or an exception with
+	/// throwIfMissing.
+	/// </summary>
+	public IProjectDescriptor GetProjectDescriptor(string configuration, bool throwIfMissing)
+	{
+		IVCConfiguration cfg = _VCProject?.Configurations?.FirstOrDefault(c => c.NameIncludingPlatform == configuration);
+		if (cfg == null)
+		{
+			if (throwIfMissing)
+				throw new Exception("Configuration " + configuration + " not found in " + ProjectFilePath);
+			return null;
+		}
+		return new ProjectDescriptor(this, cfg);
+	}
+
+	/// <summary>
+	/// One configuration of the project; a VC project has no run-time configuration of its own
+	/// (Device), as a virtual project has.
+	/// </summary>
+	class ProjectDescriptor : IProjectDescriptor
+	{
+		public ProjectDescriptor(BuildTarget3 target, IVCConfiguration configuration)
+		{
+			Target = target;
+			Configuration = configuration;
+		}
+
+		public BuildTarget3 Target { get; }
+
+		public IVCConfiguration Configuration { get; }
+
+		public ConfigurationIdentifier Config => new ConfigurationIdentifier(Configuration.Name, Configuration.PlatformName);
+
+		public string Name => Configuration.NameIncludingPlatform;
+
+		public DeviceInfo Device => null;
+
+		public string[] ListSources() => (Target._VCProject?.AllFileObjects ?? new IProjectFile[0]).Select(f => f.FullPath).Where(p => p != null).ToArray();
+
+		/// <summary>
+		/// Throws when the configuration has left the project (removed in the IDE meanwhile).
+		/// </summary>
+		public void Validate()
+		{
+			if (Target._VCProject?.Configurations?.Contains(Configuration) != true)
+				throw new Exception("Configuration " + Name + " no longer exists in " + Target.ProjectFilePath);
+		}
+	}
+
 	string _ActiveConfiguration;
 
 	/// <summary>

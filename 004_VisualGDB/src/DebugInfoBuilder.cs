@@ -72,7 +72,7 @@ public class DebugInfoBuilder
 		{
 			ret = new IDELevelProjectInfoForDebugging
 			{
-				SolutionFile = AppHost.ActionRunner.Current?.ActiveSolution?.FilePath
+				SolutionFile = AppHost.ActionRunner.SolutionManager?.SolutionFilePath
 			};
 			if (bspjson != null)
 			{

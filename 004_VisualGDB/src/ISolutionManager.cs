@@ -30,4 +30,9 @@ public interface ISolutionManager
 	/// The locators of the reports (profiling, tracing) that the active project's kind offers.
 	/// </summary>
 	VisualGDB.Backend.IProjectReportLocator[] ActiveProjectReportLocators { get; }
+
+	/// <summary>
+	/// The solution file's full path; null when no solution is open.
+	/// </summary>
+	string SolutionFilePath { get; }
 }

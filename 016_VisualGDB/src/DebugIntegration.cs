@@ -67,6 +67,8 @@ internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, ID
 
 	public SolutionInfoSource SolutionInfo => solutionInfo;
 
+	public string SolutionFilePath => solutionInfo?.SolutionPath;
+
 	/// <summary>
 	/// Lazily resolves the annotation manager from the component model and caches it once found.
 	/// Each lookup retries for up to 500 ms, pumping messages between attempts so a service still

@@ -1,0 +1,34 @@
+using System;
+using System.Linq;
+using System.Reflection;
+
+public static partial class AppHost
+{
+	static Type[] _TestContainerSerializer;
+
+	/// <summary>
+	/// The extra types that reading or writing a test container (.vgdbtestcontainer) needs: the
+	/// kinds of project-specific IDE info that its launch information may hold (each kind of
+	/// project derives its own, and the base names only some of them).
+	/// </summary>
+	public static Type[] TestContainerSerializer
+	{
+		get
+		{
+			if (_TestContainerSerializer == null)
+			{
+				Type[] allTypes;
+				try
+				{
+					allTypes = typeof(SpecificIDEInfoBase).Assembly.GetTypes();
+				}
+				catch (ReflectionTypeLoadException ex)
+				{
+					allTypes = ex.Types.Where(t => t != null).ToArray();
+				}
+				_TestContainerSerializer = allTypes.Where(t => t.IsClass && !t.IsAbstract && typeof(SpecificIDEInfoBase).IsAssignableFrom(t)).ToArray();
+			}
+			return _TestContainerSerializer;
+		}
+	}
+}
