@@ -26,9 +26,23 @@ public static partial class AppHost
 				{
 					allTypes = ex.Types.Where(t => t != null).ToArray();
 				}
-				_TestContainerSerializer = allTypes.Where(t => t.IsClass && !t.IsAbstract && typeof(SpecificIDEInfoBase).IsAssignableFrom(t)).ToArray();
+				_TestContainerSerializer = allTypes.Where(IsSpecificIDEInfo).ToArray();
 			}
 			return _TestContainerSerializer;
+		}
+	}
+
+	static bool IsSpecificIDEInfo(Type type)
+	{
+		try
+		{
+			return type.IsClass && !type.IsAbstract && typeof(SpecificIDEInfoBase).IsAssignableFrom(type);
+		}
+		catch (TypeLoadException)
+		{
+			// A class whose fields name types missing on this machine (screens where WPF is absent)
+			// is no IDE info.
+			return false;
 		}
 	}
 }
