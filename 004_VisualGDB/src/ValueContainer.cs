@@ -16,5 +16,5 @@ public class ValueContainer : ChildCollection
     /// </summary>
     public bool? IsExpandable => true;
 
-    public event EventHandler<ChildrenChangedArgs> ValueChanged;
+    public event EventHandler<ChildrenChangedArgs> ChildrenChanged;
 }
