@@ -18,6 +18,23 @@ partial class SpiffsPartitionItem : PartitionItem, IFolderOwner
 
 	public string SpiffsName => buildProject?.Node?.Location?.Name;
 
+	/// <summary>
+	/// The directory of the file-system image (its FS Directory), where the folder commands add
+	/// files and folders.
+	/// </summary>
+	public string FullPath => GetSourceDirectory();
+
+	public bool HasNoHost => project.Host == null;
+
+	/// <summary>
+	/// Reads the image directory's node again; its ChildrenLoaded then updates this node.
+	/// </summary>
+	public void Refresh()
+	{
+		if (buildProject?.Node != null)
+			project.RefreshNode<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(buildProject.Node, true);
+	}
+
 	public SpiffsPartitionItem(EspIdfCMakeProjectModel project, PartitionTable.PartitionEntry entry) : base(project, entry, true)
 	{
 		Commands = new SpiffsPartitionCommands(this);
