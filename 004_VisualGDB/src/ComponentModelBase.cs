@@ -53,6 +53,20 @@ internal abstract class ComponentModelBase : IProjectWriter<BuildTarget2>, IDisp
 	protected abstract void RenameProjectFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, string newName, bool flag, out bool handled);
 
 	/// <summary>
+	/// Whether the file is one that the code model lists for a target (so the build files hold
+	/// it), and what the tree may do to it on delete: remove it from the project, which renames it
+	/// to no name in the build files. Each kind of project narrows or widens this.
+	/// </summary>
+	public virtual bool TryGetItemState(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file, out DeleteFlags kind)
+	{
+		kind = DeleteFlags.None;
+		if (file?.Owner == null)
+			return false;
+		kind = DeleteFlags.RemoveFromProject;
+		return true;
+	}
+
+	/// <summary>
 	/// Starts an edit of the build files; refused while the code model is being read.
 	/// </summary>
 	protected void BeginSourceUpdate()
