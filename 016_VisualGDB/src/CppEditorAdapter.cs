@@ -48,7 +48,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
 
     public ILogger MessageSink { get { return this.EditorContext.g2(); } }
 
-    public void OnModified(EditorSession filePath, un2 changes, ys2 logWriter)
+    public void RequestCompletion(EditorSession filePath, SourceChange changes, CompletionCallback logWriter)
     {
         try
         {
@@ -64,7 +64,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
 
     public CppLanguageService.CppLanguageServiceObject Service { get { return ServiceObject; } }
 
-    public bool IsAvailable { get { return true; } }
+    public bool HandlesCommands { get { return true; } }
 
     /// <summary>
     /// Returns the default entity when the cursor is invalid or when any part of the synchronized
@@ -80,7 +80,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             return (sync?.a()?.b?.d1(cursor.WithCharOffset(token.b))).GetValueOrDefault();
     }
 
-    public int GetCommandStatus(EditorSession filePath, ExecCommandId command)
+    public int QueryCommandStatus(EditorSession filePath, ExecCommandId command)
     {
         switch(command)
         {
@@ -157,7 +157,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         return r;
     }
 
-    public void OnCursorLineChanged(EditorSession filePath, int caret)
+    public void OnCaretLineChanged(EditorSession filePath, int caret)
     {
         if (ServiceObject.InnerService.c3)
         {
@@ -167,7 +167,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         (AppHost.o1.r_2()?.r2() as r92)?.a?.Disassembly?.OnActiveDocumentLineChanged(path, caret);
     }
 
-    public NativeTokenInfo TokenizeLine(ITextBuffer2 parserOptions, string text)
+    public NativeTokenInfo ClassifyToken(ITextBuffer2 parserOptions, string text)
     {
         CppTokenizerWrapper na = new CppTokenizerWrapper(ServiceObject.InnerService);
         try
@@ -189,7 +189,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
     }
 
-    public string[] GetAutoExpressions(EditorSession filePath, SourceCoordinates cursor, int how)
+    public string[] GetCompletionWords(EditorSession filePath, SourceCoordinates cursor, int how)
     {
         try
         {
@@ -208,7 +208,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
     }
 
-    public SourceRange GetExpressionRange(EditorSession filePath, SourceCoordinates atPos)
+    public SourceRange GetWordRange(EditorSession filePath, SourceCoordinates atPos)
     {
         return ServiceObject.InnerService.h3(
             filePath,
@@ -217,28 +217,28 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         )?.a() ?? SourceRange.Invalid;
     }
 
-    public void ProcessTypedChar(EditorSession filePath, char proposedChar, ref bool handled)
+    public void OnCharTyped(EditorSession filePath, char proposedChar, ref bool handled)
     {
         EditorContext.r4(filePath, proposedChar, ref handled);
     }
 
-    public void InsertChar(ISourceFileEditorWithSnippets source, char cCh)
+    public void OnSnippetCharTyped(ISourceFileEditorWithSnippets source, char cCh)
     {
         this.EditorContext.e1((EditorSession)source, cCh);
     }
 
-    public string GetTokenAt(EditorSession filePath, int pos, out string typeName)
+    public string GetLineIndent(EditorSession filePath, int pos, out string typeName)
     {
         return this.EditorContext.v(filePath, pos, out typeName);
     }
 
-    public m2 Formatter { get { return EditorContext.e4; } }
+    public SourceFileFeatures Features { get { return EditorContext.e4; } }
 
-    public AnnotationSource Tooltips { get { return EditorContext.a5; } }
+    public AnnotationSource Annotations { get { return EditorContext.a5; } }
 
-    public Adornment GetCodeView(ICodeWindowView snapshot) => EditorContext.d(snapshot);
+    public Adornment CreateAdornment(ICodeWindowView snapshot) => EditorContext.d(snapshot);
 
-    public bool IsCommandEnabled(ExpansionCommand command, EditorSession filePath)
+    public bool CanExecuteExpansion(ExpansionCommand command, EditorSession filePath)
     {
         switch(command)
         {
@@ -277,7 +277,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
     }
 
-    public void ExecuteContextCommand(ExpansionCommand command, EditorSession filePath, ExpansionOptions options)
+    public void ExecuteExpansion(ExpansionCommand command, EditorSession filePath, ExpansionOptions options)
     {
         switch (command)
         {
@@ -466,7 +466,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
     }
 
-    public void GetPlatformObject(EditorSession filePath, out object result)
+    public void SaveState(EditorSession filePath, out object result)
     {
         try
         {
@@ -478,9 +478,9 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
     }
 
-    public bool ShowClipboardRing(Point ab, ThreadStart processNextEntry) => ServiceObject.ClipboardRing.ShowHistoryMenu(ab.X, ab.Y, processNextEntry);
+    public bool ShowContextMenu(Point ab, ThreadStart processNextEntry) => ServiceObject.ClipboardRing.ShowHistoryMenu(ab.X, ab.Y, processNextEntry);
 
-    public void SetClipboardText(EditorSession filePath, object vs)
+    public void RestoreState(EditorSession filePath, object vs)
     {
         try
         {
@@ -491,7 +491,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
     }
 
-    public bool ToggleLineComment(ISourceFileEditorWithSnippets source, ref TextSpan r, bool start)
+    public bool AdjustSnippetSpan(ISourceFileEditorWithSnippets source, ref TextSpan r, bool start)
     {
         var lc = ((ParseContext)source).g();
         var cmds = new List<TextChange>();
@@ -529,14 +529,14 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         return true;
     }
 
-    public IEnumerable<TextChange> GetTextEdits(EditorSession filePath, SourceRange changedSpan, FormatMode c, out SourceRange? selectionAfterFormatting) => EditorContext.q1(filePath, changedSpan, c, out selectionAfterFormatting);
+    public IEnumerable<TextChange> Format(EditorSession filePath, SourceRange changedSpan, FormatMode c, out SourceRange? selectionAfterFormatting) => EditorContext.q1(filePath, changedSpan, c, out selectionAfterFormatting);
 
     public Guid LanguageGuid { get { return typeof(ToolWindowMarker).GUID; } }
 
-    public IFileEncodingManager FileEncodingManager { set => EditorContext.s(value); }
-    public bool UsesSuggestionList { get { return this.Service.EffectiveSuggestionListGUI == CppLanguageServiceSettings.SuggestionListGUIType.VisualStudio2019; } }
+    public IFileEncodingManager EncodingManager { set => EditorContext.s(value); }
+    public bool IsLoaded { get { return this.Service.EffectiveSuggestionListGUI == CppLanguageServiceSettings.SuggestionListGUIType.VisualStudio2019; } }
 
-    public SourceTree Context { get { return EditorContext; } }
+    public SourceTree Tree { get { return EditorContext; } }
 
     public bool IsDisposed { get { return disposalCompleted; } }
 }
