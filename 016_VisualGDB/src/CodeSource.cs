@@ -204,7 +204,7 @@ internal class CodeSource : Source, BackendClient
         FilePath = GetFilePath();
         UpdateSuggestedActionsSink();
         serviceHub = ServiceHub.FromTextLines(e);
-        serviceHub?.Publish<AnnotationSource>(b?.Extension?.d2);
+        serviceHub?.Publish<AnnotationSource>(b?.Extension?.Annotations);
         try
         {
             // Reads the base class's private cookie by reflection so hidden regions created here
@@ -263,14 +263,14 @@ internal class CodeSource : Source, BackendClient
 
     private void UpdateSuggestedActionsSink()
     {
-        serviceHub?.Publish<AnnotationSource>(Host?.Extension?.d2);
+        serviceHub?.Publish<AnnotationSource>(Host?.Extension?.Annotations);
         // The annotation source is republished on every call, but the sink is looked up only once
         // until OnHostReparsed clears it.
         if (suggestedActionsSink != null)
         {
             return;
         }
-        m2 provider = Host?.Extension?.z;
+        SourceFileFeatures provider = Host?.Extension?.Features;
         if (provider != null)
         {
             ReflectedPropertyAccessor accessor = new ReflectedPropertyAccessor(base.GetTextLines());
@@ -314,7 +314,7 @@ internal class CodeSource : Source, BackendClient
     {
         // When the extension handles the request itself, the span it writes back is returned
         // unchanged and the base commenting is skipped.
-        if (Host?.Extension?.p(GetBufferInfo(null), ref a, true) == true)
+        if (Host?.Extension?.AdjustSnippetSpan(GetBufferInfo(null), ref a, true) == true)
         {
             return a;
         }
@@ -328,7 +328,7 @@ internal class CodeSource : Source, BackendClient
         // when the extension handles uncommenting the caller gets back the original span, not the
         // rewritten one.
         SourceSpan visibleSpan = TokenConversions.TextSpanToNativeSpan(a);
-        if (Host?.Extension?.p(GetBufferInfo(null), ref a, false) == true)
+        if (Host?.Extension?.AdjustSnippetSpan(GetBufferInfo(null), ref a, false) == true)
         {
             return TokenConversions.NativeSpanToTextSpan(visibleSpan);
         }

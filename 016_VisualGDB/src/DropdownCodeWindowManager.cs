@@ -74,7 +74,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
 
         source.Host.y += OnActivated;
         source.Host.h += OnDeactivated;
-        UpdateDropdown(source.Host.w);
+        UpdateDropdown(source.Host.Extension);
         return rc;
     }
 
@@ -85,7 +85,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
 
     private void OnActivated(object sender, EventArgs e)
     {
-        UpdateDropdown(source.Host.w);
+        UpdateDropdown(source.Host.Extension);
     }
 
     /// <summary>
@@ -113,7 +113,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
             if (wpfTextView == null)
                 return;
 
-            adornment = source.Host.w?.u1(wpfTextView);
+            adornment = source.Host.Extension?.CreateAdornment(wpfTextView);
         }
     }
 

@@ -75,7 +75,7 @@ internal partial class SnippetViewFilter : ViewFilter
 		if (guidCmdGroup == VSConstants.VSStd2K && id == 107)
 			service.Language.Configuration2.DebugLogger.Log("Completion start", Constants.Info);
 		bool flag = false;
-		ISourceFile sourceFile = service.Host.w;
+		ISourceFile sourceFile = service.Host.Extension;
 
 		if (guidCmdGroup == VSConstants.VSStd2K)
 		{
@@ -85,10 +85,10 @@ internal partial class SnippetViewFilter : ViewFilter
 				// the backend see the newline.
 				if (expansionSession != null && expansionSession.CancelExpansion())
 					return true;
-				sourceFile?.v1(CurrentEditor, '\n', ref flag);
+				sourceFile?.OnCharTyped(CurrentEditor, '\n', ref flag);
 			}
 			else if (id == 4)
-				sourceFile?.v1(CurrentEditor, '\t', ref flag);
+				sourceFile?.OnCharTyped(CurrentEditor, '\t', ref flag);
 			// Tab and BackTab move between snippet fields while a session is active, and this
 			// takes precedence over a pending insert-on-tab action below.
 			if (expansionSession != null && (id == 4 || id == 5))
@@ -116,7 +116,7 @@ internal partial class SnippetViewFilter : ViewFilter
 					System.Drawing.Point pt = GetCaretScreenPosition(this.TextView);
 					if (ErrorHandler.Succeeded(this.TextView.GetLineHeight(out int lineHeight)))
 					{
-						if (sourceFile.f(new System.Drawing.Point(pt.X, pt.Y + lineHeight), new ThreadStart(ExecutePaste)))
+						if (sourceFile.ShowContextMenu(new System.Drawing.Point(pt.X, pt.Y + lineHeight), new ThreadStart(ExecutePaste)))
 							return true;
 					}
 				}
@@ -138,7 +138,7 @@ internal partial class SnippetViewFilter : ViewFilter
 				// it is swallowed by the empty catch so the command still reaches the base
 				// handler.
 				char typedChar = Convert.ToChar(Marshal.GetObjectForNativeVariant(args));
-				sourceFile?.v1(CurrentEditor, typedChar, ref flag);
+				sourceFile?.OnCharTyped(CurrentEditor, typedChar, ref flag);
 				if (enableBraceSurround && SurroundSelection(typedChar))
 					return true;
 			}
@@ -168,23 +168,23 @@ internal partial class SnippetViewFilter : ViewFilter
 
 	protected override int QueryCommandStatus(ref Guid guidCmdGroup, uint id)
 	{
-		ISourceFile sourceFile = service.Host.w;
+		ISourceFile sourceFile = service.Host.Extension;
 		// A status of 3 is OLECMDF_SUPPORTED | OLECMDF_ENABLED.
-		if (guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c") && id == 35113 && sourceFile != null && sourceFile.c2(ExpansionCommand.Refactor, CurrentEditor))
+		if (guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c") && id == 35113 && sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.Refactor, CurrentEditor))
 			return 3;
 
 		if (guidCmdGroup == VSConstants.VSStd2K)
 		{
-			if (id == 138 && sourceFile != null && sourceFile.c2(ExpansionCommand.Expand, CurrentEditor))
+			if (id == 138 && sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.Expand, CurrentEditor))
 				return 3;
 			if (id == 150)
 				return 3;
 			if (id == 323 || id == 1561)
 			{
-				if (sourceFile != null && sourceFile.g1 != Guid.Empty)
+				if (sourceFile != null && sourceFile.LanguageGuid != Guid.Empty)
 					return 3;
 			}
-			if (id == 1550 && sourceFile != null && sourceFile.c2(ExpansionCommand.QuickAction, CurrentEditor))
+			if (id == 1550 && sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.QuickAction, CurrentEditor))
 				return 3;
 			if (id == 133)
 				return 3;
@@ -211,7 +211,7 @@ internal partial class SnippetViewFilter : ViewFilter
 				// same action.
 				if (snippetCommandQueried && !service.Language.IsCodeMapEnabled)
 					return 0;
-				if (sourceFile != null && sourceFile.c2(ExpansionCommand.InsertSnippet, CurrentEditor))
+				if (sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.InsertSnippet, CurrentEditor))
 					return 3;
 				return 0;
 			}
@@ -223,13 +223,13 @@ internal partial class SnippetViewFilter : ViewFilter
 				return 3;
 			}
 			if (sourceFile != null)
-				return sourceFile.d1(CurrentEditor, commandId);
+				return sourceFile.QueryCommandStatus(CurrentEditor, commandId);
 		}
 
 		if (guidCmdGroup == ExtensionCommandSetGuid && id == CF_SNIPPET)
 		{
 			snippetCommandQueried = true;
-			if (sourceFile != null && sourceFile.c2(ExpansionCommand.InsertSnippet, CurrentEditor))
+			if (sourceFile != null && sourceFile.CanExecuteExpansion(ExpansionCommand.InsertSnippet, CurrentEditor))
 				return 3;
 		}
 		else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
@@ -307,17 +307,17 @@ internal partial class SnippetViewFilter : ViewFilter
 				}
 			}
 
-			ISourceFile sourceFile = service.Host.w;
+			ISourceFile sourceFile = service.Host.Extension;
 
 			if (sourceFile != null && guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c") && id == 35113)
 			{
-				sourceFile.d(ExpansionCommand.Refactor, CurrentEditor, null);
+				sourceFile.ExecuteExpansion(ExpansionCommand.Refactor, CurrentEditor, null);
 				return 0;
 			}
 
 			if (guidCmdGroup == VSConstants.VSStd2K && id == 138 && sourceFile != null)
 			{
-				sourceFile.d(ExpansionCommand.Expand, CurrentEditor, null);
+				sourceFile.ExecuteExpansion(ExpansionCommand.Expand, CurrentEditor, null);
 				return 0;
 			}
 
@@ -329,7 +329,7 @@ internal partial class SnippetViewFilter : ViewFilter
 
 			if (guidCmdGroup == VSConstants.VSStd2K && id == 1550 && sourceFile != null)
 			{
-				sourceFile.d(ExpansionCommand.QuickAction, CurrentEditor, null);
+				sourceFile.ExecuteExpansion(ExpansionCommand.QuickAction, CurrentEditor, null);
 				return 0;
 			}
 
@@ -350,7 +350,7 @@ internal partial class SnippetViewFilter : ViewFilter
 			{
 				if (sourceFile != null)
 				{
-					Guid guid = sourceFile.g1;
+					Guid guid = sourceFile.LanguageGuid;
 					if (guid != Guid.Empty)
 					{
 						IVsTextLines buffer;
@@ -377,7 +377,7 @@ internal partial class SnippetViewFilter : ViewFilter
 					ExpansionOptions options = service.Language.CodeMapSession;
 					if (options != null)
 					{
-						sourceFile.d(ExpansionCommand.InsertSnippet, CurrentEditor, options);
+						sourceFile.ExecuteExpansion(ExpansionCommand.InsertSnippet, CurrentEditor, options);
 						return 0;
 					}
 				}
@@ -393,7 +393,7 @@ internal partial class SnippetViewFilter : ViewFilter
 						return 0;
 					}
 					if (sourceFile != null)
-						return sourceFile.c(CurrentEditor, commandId, nCmdexecopt, args, ptr2);
+						return sourceFile.ExecuteCommand(CurrentEditor, commandId, nCmdexecopt, args, ptr2);
 				}
 				else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
 				{
@@ -409,10 +409,10 @@ internal partial class SnippetViewFilter : ViewFilter
 						// back after it, so the backend can restore it around the edit.
 						object v1 = null;
 						if (sourceFile != null)
-							sourceFile.w1(CurrentEditor, out v1);
+							sourceFile.SaveState(CurrentEditor, out v1);
 						int id2 = base.ExecCommand(ref guidCmdGroup, id, nCmdexecopt, args, ptr2);
 						if (sourceFile != null)
-							sourceFile.s(CurrentEditor, v1);
+							sourceFile.RestoreState(CurrentEditor, v1);
 						return id2;
 					}
 				}
@@ -461,10 +461,10 @@ internal partial class SnippetViewFilter : ViewFilter
 			var changes = service.LastChanges;
 			if (changes != null && changes.Length > 0)
 			{
-				var sourceFile = service.Host.w;
+				var sourceFile = service.Host.Extension;
 				if (sourceFile != null)
 				{
-					var edits = sourceFile.r1(CurrentEditor, VsTextExtensions.ToSourceRange(new TextSpan { iStartLine = changes[0].iStartLine, iStartIndex = changes[0].iStartIndex, iEndLine = changes[0].iNewEndLine, iEndIndex = changes[0].iNewEndIndex }), FormatMode.AfterPaste, out SourceRange? range);
+					var edits = sourceFile.Format(CurrentEditor, VsTextExtensions.ToSourceRange(new TextSpan { iStartLine = changes[0].iStartLine, iStartIndex = changes[0].iStartIndex, iEndLine = changes[0].iNewEndLine, iEndIndex = changes[0].iNewEndIndex }), FormatMode.AfterPaste, out SourceRange? range);
 					if (edits != null)
 						CodeFormatter.d(CurrentEditor, edits, range, null);
 				}
@@ -583,7 +583,7 @@ internal partial class SnippetViewFilter : ViewFilter
 	public override void OnChangeCaretLine(IVsTextView textView, int line, int col)
 	{
 		base.OnChangeCaretLine(textView, line, col);
-		service.Host.w?.y1(service?.GetBufferInfo(textView), line);
+		service.Host.Extension?.OnCaretLineChanged(service?.GetBufferInfo(textView), line);
 		viewContext.OnCaretMoved();
 	}
 	public override int GetWordExtent(int line, int idx, uint flags, TextSpan[] span)
@@ -592,11 +592,11 @@ internal partial class SnippetViewFilter : ViewFilter
 		// position; without a backend a single-line range comes from the expression resolver.
 		if ((flags & WORDEXT_FINDEXPRESSION) != 0)
 		{
-			var sourceFile = service.Host.w;
+			var sourceFile = service.Host.Extension;
 			if (sourceFile != null)
 			{
 				SourceCoordinates sourceCoordinates = new SourceCoordinates(line, idx);
-				SourceRange sourceRange = sourceFile.m1(CurrentEditor, sourceCoordinates);
+				SourceRange sourceRange = sourceFile.GetWordRange(CurrentEditor, sourceCoordinates);
 				if (sourceRange.IsValid && sourceRange.Contains(sourceCoordinates))
 				{
 					span[0] = VsTextExtensions.ToTextSpan(sourceRange);
@@ -614,7 +614,7 @@ internal partial class SnippetViewFilter : ViewFilter
 	}
 	public override bool HandleSmartIndent()
 	{
-		if (service.Host.w == null)
+		if (service.Host.Extension == null)
 			return base.HandleSmartIndent();
 		return service.AutoIndent(TextView);
 	}
@@ -695,14 +695,14 @@ internal partial class SnippetViewFilter : ViewFilter
 		protected abstract void ApplyTo(ExpansionSession session);
 		public void Run(SnippetViewFilter filter)
 		{
-			ISourceFile sourceFile = filter.service.Host.w;
+			ISourceFile sourceFile = filter.service.Host.Extension;
 			filter.TextView.GetBuffer(out IVsTextLines lines);
 			if (sourceFile != null)
 			{
 				if (lines is IVsExpansion expansion)
 				{
 					filter.expansionSession?.Dispose();
-					ExpansionSession session = new ExpansionSession(filter.service, filter.TextView, expansion, sourceFile.g1, span, false);
+					ExpansionSession session = new ExpansionSession(filter.service, filter.TextView, expansion, sourceFile.LanguageGuid, span, false);
 					ApplyTo(session);
 					filter.expansionSession = session;
 				}
@@ -756,10 +756,10 @@ internal partial class SnippetViewFilter : ViewFilter
 
 		public int FormatSpan(IVsTextLines pBuffer, TextSpan[] ts)
 		{
-			var sourceFile = source.Host.w;
+			var sourceFile = source.Host.Extension;
 			if (sourceFile != null)
 			{
-				var edit = sourceFile.r1(source.GetBufferInfo(textView), VsTextExtensions.ToSourceRange(ts[0]), FormatMode.Snippet, out SourceRange? range);
+				var edit = sourceFile.Format(source.GetBufferInfo(textView), VsTextExtensions.ToSourceRange(ts[0]), FormatMode.Snippet, out SourceRange? range);
 				if (edit != null)
 				{
 					var editor = source.GetBufferInfo(textView);

@@ -194,7 +194,7 @@ class SourceFile : IDisposable, IDocumentHandle2
         try
         {
             if (_view?.GetBufferInfo(null) != null)
-                return _extension?.GetSignatures(_view?.GetBufferInfo(null), new SourceCoordinates(line, column), count);
+                return _extension?.GetCompletionWords(_view?.GetBufferInfo(null), new SourceCoordinates(line, column), count);
         }
         catch
         {
@@ -214,7 +214,7 @@ class SourceFile : IDisposable, IDocumentHandle2
 
     public SourceTree Navigation
     {
-        get { return _extension?.Navigation; }
+        get { return _extension?.Tree; }
     }
 
     public void Reparse(ReparseKind kind = ReparseKind.None)
