@@ -59,13 +59,13 @@ internal partial class SnippetViewFilter : ViewFilter
 
 	public override void OnSetFocus(IVsTextView view)
 	{
-		service.Language.e1(this, StateFlag.GotFocus);
+		service.Language.QueueDispatcherCallback(this, StateFlag.GotFocus);
 		base.OnSetFocus(view);
 		viewContext.RaiseStateChanged(StateFlag.GotFocus);
 	}
 	public override void OnKillFocus(IVsTextView text)
 	{
-		service.Language.e1(this, StateFlag.LostFocus);
+		service.Language.QueueDispatcherCallback(this, StateFlag.LostFocus);
 		base.OnKillFocus(text);
 		viewContext.RaiseStateChanged(StateFlag.LostFocus);
 	}
@@ -632,7 +632,7 @@ internal partial class SnippetViewFilter : ViewFilter
 	{
 		viewContext.RaiseStateChanged(StateFlag.Closed);
 		service.Host.b.e(this);
-		service.Language?.e1(this, StateFlag.Closed);
+		service.Language?.QueueDispatcherCallback(this, StateFlag.Closed);
 		base.Close();
 		ActionDisposable.c(ref expansionSession);
 	}
