@@ -27,7 +27,7 @@ internal class CodeSource : Source, BackendClient
 
         public readonly bool IsMatching;
 
-        internal CompletionSource resultData;
+        internal ICheckResult resultData;
 
         public ParseSink(CodeSource b, ParseReason e, int d, int a, int c, bool f)
             : base(e, d, a, c)
@@ -75,7 +75,7 @@ internal class CodeSource : Source, BackendClient
             tags = a;
         }
 
-        public void AddHiddenRegions(System.Collections.Generic.List<DiagnosticInfo> a)
+        public void AddHiddenRegions(System.Collections.Generic.List<OutlineNode> a)
         {
             try
             {
@@ -86,7 +86,7 @@ internal class CodeSource : Source, BackendClient
                 // Definition spans are rebuilt from scratch on every call, so a region that
                 // vanishes from the parse also drops out of CollapseToDefinitions.
                 Owner.definitionSpans.Clear();
-                foreach (DiagnosticInfo item in a)
+                foreach (OutlineNode item in a)
                 {
                     ProcessHiddenRegions = true;
                     NewHiddenRegion region = default(NewHiddenRegion);
@@ -95,15 +95,15 @@ internal class CodeSource : Source, BackendClient
                     // with state 0.
                     region.dwState = (uint)((!item.c) ? 1u : 0u);
                     region.iType = 1;
-                    region.pszBanner = item.d;
-                    region.tsHiddenText = VsTextExtensions.ToTextSpan(item.i);
+                    region.pszBanner = item.collapsed;
+                    region.tsHiddenText = VsTextExtensions.ToTextSpan(item.source_range);
                     region.dwClient = Owner.HiddenRegionCookie;
                     AddHiddenRegion(region);
-                    // Only regions flagged a are remembered as definitions; CollapseToDefinitions
+                    // Only regions flagged included are remembered as definitions; CollapseToDefinitions
                     // acts on these spans alone.
-                    if (item.a)
+                    if (item.included)
                     {
-                        Owner.definitionSpans?.Add(VsTextExtensions.ToTextSpan(item.i));
+                        Owner.definitionSpans?.Add(VsTextExtensions.ToTextSpan(item.source_range));
                     }
                 }
             }
@@ -785,11 +785,11 @@ internal class CodeSource : Source, BackendClient
         {
             ErrorHandler.ThrowOnFailure(b.TextView.GetBuffer(out IVsTextLines ppBuffer));
             ErrorHandler.ThrowOnFailure(ppBuffer.GetLineCount(out var plCount));
-            System.Collections.Generic.IEnumerable<TextChange> enumerable = extension.r1(GetBufferInfo(b.TextView), VsTextExtensions.ToSourceRange(a), FormatMode.Selection, out SourceRange? prangeToSelect);
+            System.Collections.Generic.IEnumerable<TextChange> enumerable = extension.Format(GetBufferInfo(b.TextView), VsTextExtensions.ToSourceRange(a), FormatMode.Selection, out SourceRange? prangeToSelect);
             foreach (TextChange item in enumerable.EnsureNotNull())
             {
-                TextSpan span = VsTextExtensions.ToTextSpan(item.d);
-                string newText = item.c;
+                TextSpan span = VsTextExtensions.ToTextSpan(item.Range);
+                string newText = item.NewText;
                 // An edit that starts or ends past the last line is moved to the end of the last
                 // line, and that line's ending is put in front of its text. For example, with 10
                 // lines an edit aimed at line 10 is inserted at the end of line 9 after a newline.
@@ -910,7 +910,7 @@ internal class CodeSource : Source, BackendClient
         base.OnHiddenRegionChange(b, a, c);
     }
 
-    public void ApplyHiddenRegionSpans(System.Collections.Generic.IEnumerable<DiagnosticInfo> a)
+    public void ApplyHiddenRegionSpans(System.Collections.Generic.IEnumerable<OutlineNode> a)
     {
         // A throwaway sink is used only to gather regions in the form that ProcessHiddenRegions
         // expects.
@@ -919,19 +919,19 @@ internal class CodeSource : Source, BackendClient
             ProcessHiddenRegions = true
         };
         definitionSpans.Clear();
-        foreach (DiagnosticInfo item in a.EnsureNotNull())
+        foreach (OutlineNode item in a.EnsureNotNull())
         {
             NewHiddenRegion region = default(NewHiddenRegion);
             region.dwBehavior = 0u;
             region.dwState = (uint)((!item.c) ? 1u : 0u);
             region.iType = 1;
-            region.pszBanner = item.d;
-            region.tsHiddenText = VsTextExtensions.ToTextSpan(item.i);
+            region.pszBanner = item.collapsed;
+            region.tsHiddenText = VsTextExtensions.ToTextSpan(item.source_range);
             region.dwClient = HiddenRegionCookie;
             source.AddHiddenRegion(region);
-            if (item.a)
+            if (item.included)
             {
-                definitionSpans.Add(VsTextExtensions.ToTextSpan(item.i));
+                definitionSpans.Add(VsTextExtensions.ToTextSpan(item.source_range));
             }
         }
 
