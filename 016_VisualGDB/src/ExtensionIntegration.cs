@@ -109,6 +109,12 @@ class TextBufferEditor : TextDocument2, ISourceDocument, ILineSource, IPositionP
         return AppHost.Instance.GetUiThread().ExecuteOnUiThread(() => VsTextExtensions.GetText(textLines, range, includeTrailingNewlines));
     }
 
+    public object Owner => textLines;
+
+    public string GetRangeText(SourceRange range) => TextInRange(range, true);
+
+    public string GetText() => TextInRange(new SourceRange(new SourceCoordinates(0, 0), new SourceCoordinates(int.MaxValue, int.MaxValue)), true);
+
     public TokenSpan GetTokenInfo(SourceCoordinates pos)
     {
         return AppHost.Instance.GetUiThread().ExecuteOnUiThread(() =>
