@@ -97,7 +97,7 @@ class TextBufferEditor : TextDocument2, ISourceDocument, ILineSource, IPositionP
         return pos;
     }
 
-    public virtual void ReplaceRange(SourceRange range, string replaceWith)
+    public virtual void ReplaceTextInRange(SourceRange range, string replaceWith)
     {
         VsTextExtensions.ReplaceText(textLines, range.InclusiveStart, range.ExclusiveEnd, replaceWith);
     }

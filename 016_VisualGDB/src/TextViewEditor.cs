@@ -36,7 +36,7 @@ class TextViewEditor : TextBufferEditor, ISourceFileEditorWithSnippets, EditorSe
         src.ExpansionRequested += OnExpansionRequested;
     }
 
-    public SourceCoordinates Caret
+    public SourceCoordinates Coordinates
     {
         get
         {
@@ -78,7 +78,7 @@ class TextViewEditor : TextBufferEditor, ISourceFileEditorWithSnippets, EditorSe
         view?.SetOperation(snippet, range);
     }
 
-    public override void ReplaceRange(SourceRange range, string replaceWith)
+    public override void ReplaceTextInRange(SourceRange range, string replaceWith)
     {
         // Single-line edits go through the view; multi-line ones, or those without a view, fall
         // back to the buffer.
@@ -91,7 +91,7 @@ class TextViewEditor : TextBufferEditor, ISourceFileEditorWithSnippets, EditorSe
                     replaceWith ?? "",
                     replaceWith?.Length ?? 0));
         else
-            base.ReplaceRange(range, replaceWith);
+            base.ReplaceTextInRange(range, replaceWith);
     }
 
     public void OnCaretMoved()
@@ -174,7 +174,7 @@ class TextViewEditor : TextBufferEditor, ISourceFileEditorWithSnippets, EditorSe
 
     public SourceCoordinates GetCaret()
     {
-        return Caret;
+        return Coordinates;
     }
 
     private void OnExpansionRequested(object sender, BufferEventArgs e)
