@@ -902,7 +902,7 @@ internal class CodeSource : Source, BackendClient
         }
 
         Host.decorations = a;
-        Language?.ErrorTasks?.h(a, base.GetTextLines());
+        Language?.ErrorTasks?.SetErrors(a, base.GetTextLines());
     }
 
     public override void OnHiddenRegionChange(IVsHiddenRegion b, HIDDEN_REGION_EVENT a, int c)

@@ -39,7 +39,7 @@ internal class CompletionSessionProvider : SessionFactoryBase
             _codeSource = codeSource;
             spaceReservationManager.AgentChanged += OnSpaceReservationAgentChanged;
             _spaceReservationManager = spaceReservationManager;
-            _codeSource.CommandScopes.ScopeOpened += OnCommandIntercept;
+            _codeSource.Scopes.ScopeOpened += OnCommandIntercept;
         }
 
         #region Helper Functions 

@@ -33,7 +33,7 @@ internal partial class SnippetViewFilter : ViewFilter
 	{
 		this.enableBraceSurround = enableBraceSurround;
 		service = manager.Source as CodeSource ?? throw new InvalidOperationException("Incompatible source object");
-		service.Host.b.b(this);
+		service.Host.viewRegistry.Register(this);
 		viewContext = new TextViewEditor(this);
 	}
 
@@ -290,7 +290,7 @@ internal partial class SnippetViewFilter : ViewFilter
 
 		// The scope must be disposed on every return path; a non-null State means an enclosing
 		// scope already decided the result for this command.
-		using (ScopeStack.IScopeHandle scope = service.v.PushScope(guidCmdGroup, id, nCmdexecopt, args, ptr2, this))
+		using (ScopeStack.IScopeHandle scope = service.Scopes.PushScope(guidCmdGroup, id, nCmdexecopt, args, ptr2, this))
 		{
 			if (scope.State != null)
 				return (int)scope.State;
@@ -431,7 +431,7 @@ internal partial class SnippetViewFilter : ViewFilter
 	}
 	public override void HandlePostExec(ref Guid guidCmdGroup, uint id, uint nCmdexecopt, IntPtr args, IntPtr ptr2, bool bufferWasChanged)
 	{
-		ScopeStack.ScopeInfo scope = service.v.CurrentScope();
+		ScopeStack.ScopeInfo scope = service.Scopes.CurrentScope();
 		if (scope != null)
 		{
 			// A non-zero Tag is a character to retype after the command finishes, and IsActive
@@ -631,7 +631,7 @@ internal partial class SnippetViewFilter : ViewFilter
 	public override void Close()
 	{
 		viewContext.RaiseStateChanged(StateFlag.Closed);
-		service.Host.b.e(this);
+		service.Host.viewRegistry.Unregister(this);
 		service.Language?.QueueDispatcherCallback(this, StateFlag.Closed);
 		base.Close();
 		ActionDisposable.c(ref expansionSession);
