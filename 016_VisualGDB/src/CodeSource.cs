@@ -471,7 +471,7 @@ internal class CodeSource : Source, BackendClient
             SourceCoordinates newEnd = new SourceCoordinates(b[0].iNewEndLine, b[0].iNewEndIndex);
             ys2 change = new ys2(start, oldEnd, newEnd);
             TextViewEditor editor = GetBufferInfo(null);
-            extension?.g(editor, editor?.GetUndoContext(), change);
+            extension?.RequestCompletion(editor, editor?.GetUndoContext(), change);
         }
         LastChangeTime = DateTime.Now;
     }
@@ -487,7 +487,7 @@ internal class CodeSource : Source, BackendClient
 
     internal TextViewEditor GetBufferInfo(IVsTextView a)
     {
-        return Host.viewRegistry.c(a);
+        return Host.viewRegistry.GetEditorOrDefault(a);
     }
 
     public override void OnCommand(IVsTextView b, VSConstants.VSStd2KCmdID c, char a)
@@ -497,28 +497,28 @@ internal class CodeSource : Source, BackendClient
         {
             if (extension != null)
             {
-                extension.b2(GetBufferInfo(b), a);
+                extension.OnSnippetCharTyped(GetBufferInfo(b), a);
             }
         }
         else if (c == VSConstants.VSStd2KCmdID.BACKSPACE)
         {
             if (extension != null)
             {
-                extension.b2(GetBufferInfo(b), '\b');
+                extension.OnSnippetCharTyped(GetBufferInfo(b), '\b');
             }
         }
         else if (c == VSConstants.VSStd2KCmdID.TAB)
         {
             if (extension != null)
             {
-                extension.b2(GetBufferInfo(b), '\t');
+                extension.OnSnippetCharTyped(GetBufferInfo(b), '\t');
             }
         }
         else if (c == VSConstants.VSStd2KCmdID.RETURN)
         {
             if (extension != null)
             {
-                extension.b2(GetBufferInfo(b), '\n');
+                extension.OnSnippetCharTyped(GetBufferInfo(b), '\n');
             }
         }
         try
@@ -840,7 +840,7 @@ internal class CodeSource : Source, BackendClient
             return false;
         }
 
-        string smartIndentation = extension.c1(GetBufferInfo(a), piLine, out var tokenPrefix);
+        string smartIndentation = extension.GetLineIndent(GetBufferInfo(a), piLine, out var tokenPrefix);
         if (smartIndentation == null)
         {
             return false;
