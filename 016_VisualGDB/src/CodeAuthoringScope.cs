@@ -81,29 +81,29 @@ internal class CodeAuthoringScope : Microsoft.VisualStudio.Package.AuthoringScop
         /// On the last line that call fails and the point of the requested character is kept. The
         /// point is then changed from view client coordinates to screen coordinates.
         /// </summary>
-        public ScreenPoint GetPopupLocation(ZalmeZa.Editor.Coordinates.SourceCoordinates x)
+        public Dravidor.Editor.DataModel.EditorPoint GetPopupLocation(ZalmeZa.Editor.Coordinates.SourceCoordinates x)
         {
             int line = x.Line;
             int ch = x.CharOffset;
             var lp = new Microsoft.VisualStudio.OLE.Interop.POINT[1];
             Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(View.GetPointOfLineColumn(line, ch, lp));
-            var pt = new ScreenPoint(lp[0].x, lp[0].y);
+            var pt = new Dravidor.Editor.DataModel.EditorPoint { X = lp[0].x, Y = lp[0].y };
             // This log text is built but never written anywhere.
             string log = $"GoTo popup location: ";
             if (Microsoft.VisualStudio.ErrorHandler.Succeeded(View.GetPointOfLineColumn(line + 1, 0, lp)))
             {
-                log += $"text:({line}, {ch})[+1] => wnd:({pt.c}, {pt.a})";
-                pt = new ScreenPoint(pt.c, lp[0].y);
+                log += $"text:({line}, {ch})[+1] => wnd:({pt.X}, {pt.Y})";
+                pt = new Dravidor.Editor.DataModel.EditorPoint { X = pt.X, Y = lp[0].y };
             }
             else
             {
-                log += $"text:({line}, {ch}) => wnd({pt.c}, {pt.a})";
+                log += $"text:({line}, {ch}) => wnd({pt.X}, {pt.Y})";
             }
 
             var hWnd = View.GetWindowHandle();
-            var point = new System.Drawing.Point(pt.c, pt.a);
+            var point = new System.Drawing.Point((int)pt.X, (int)pt.Y);
             ClientToScreen(hWnd, ref point);
-            return new ScreenPoint(point.X, point.Y);
+            return new Dravidor.Editor.DataModel.EditorPoint { X = point.X, Y = point.Y };
         }
     }
 
