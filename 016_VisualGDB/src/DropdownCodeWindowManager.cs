@@ -50,7 +50,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
             if (primaryView == null)
                 return null;
 
-            var doc = source.Host.b.d(primaryView);
+            var doc = source.Host.viewRegistry.GetContext(primaryView);
             if (doc == null)
                 return null;
 
@@ -72,8 +72,8 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
     {
         var rc = base.AddAdornments();
 
-        source.Host.y += OnActivated;
-        source.Host.h += OnDeactivated;
+        source.Host.Reparsed += OnActivated;
+        source.Host.Changed += OnDeactivated;
         UpdateDropdown(source.Host.Extension);
         return rc;
     }
@@ -94,8 +94,8 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
     /// </summary>
     public override int RemoveAdornments()
     {
-        source.Host.y -= OnActivated;
-        source.Host.h -= OnDeactivated;
+        source.Host.Reparsed -= OnActivated;
+        source.Host.Changed -= OnDeactivated;
         UpdateDropdown(null);
         return base.RemoveAdornments();
     }
@@ -120,13 +120,13 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
     public override void OnSetFocus(Microsoft.VisualStudio.TextManager.Interop.IVsTextView p0)
     {
         base.OnSetFocus(p0);
-        source.Host.u(true);
+        source.Host.SetActive(true);
     }
 
     public override void OnKillFocus(Microsoft.VisualStudio.TextManager.Interop.IVsTextView p0)
     {
         base.OnKillFocus(p0);
-        source.Host.u(false);
+        source.Host.SetActive(false);
     }
 
     public override int OnNewView(Microsoft.VisualStudio.TextManager.Interop.IVsTextView p0)
