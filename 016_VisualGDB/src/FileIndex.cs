@@ -267,7 +267,7 @@ class EditableDocument : DocumentHandle, IDisposable
 		{
 			// A positive indent width from the file overrides the edit script's own indentation.
 			var overview = (doc?.Host?.Document?.Source as SourceFileInfo)?.GetIndentSettings() ?? default(IndentSettings);
-			if (overview.IndentWidth > 0)
+			if (overview.Size > 0)
 				document.ApplySettings(new SelectionResult() { Indent = overview });
 		}
 
