@@ -40,11 +40,11 @@ class SourceFile : IDisposable, IDocumentHandle2
         _document = service.DocumentTracker.FindByTextLines(textLines);
         _host = host;
         _closedHandler = closedHandler;
-        FilePath = new DocumentPath(service.ResolveDocumentPath(lines), null, null);
-        if (!FilePath.IsValid)
+        Path = new DocumentPath(service.ResolveDocumentPath(lines), null, null);
+        if (!Path.IsValid)
             host.DebugLogger.Log("Created a source file object without a valid path. Possibly using unsupported WSL paths.", Constants.Warning);
         if (_document == null)
-            host.DebugLogger.Log(string.Format("Created a source file object for {0} without a valid editor.", FilePath), Constants.Error);
+            host.DebugLogger.Log(string.Format("Created a source file object for {0} without a valid editor.", Path), Constants.Error);
 
         // The extension may be null; every use below checks for that.
         _extension = host.CreateSourceFileExtension(this);
@@ -69,7 +69,7 @@ class SourceFile : IDisposable, IDocumentHandle2
 
     void OnDocumentRenamed(DocumentBase sender, FilePathEventArgs e)
     {
-        FilePath = e.Path;
+        Path = e.Path;
         // A new path can change how the file is parsed, so the extension is rebuilt, not just
         // reparsed.
         Reparse(ReparseKind.RecreateExtension);
@@ -152,7 +152,7 @@ class SourceFile : IDisposable, IDocumentHandle2
         get { return _extension; }
     }
 
-    public DocumentPath FilePath { get; private set; }
+    public DocumentPath Path { get; private set; }
 
     public void ShowCompletionOrTip(CommandFilter.PendingCommand pending, CommandStatus extraTriggers = CommandStatus.None)
     {
