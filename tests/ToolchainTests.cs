@@ -74,6 +74,28 @@ public class ToolchainTests : IDisposable
     }
 
     [Fact]
+    public void AnImportedToolchainIsFoundAgainThroughItsLink()
+    {
+        string tcDir = Path.Combine(_Dir, "read-only-gcc");
+        Directory.CreateDirectory(tcDir);
+        var definition = new Toolchain { ToolchainID = "test.imported-" + Guid.NewGuid().ToString("N"), GCCVersion = "9.9" };
+        var imported = new VisualGDB.Backend.NewToolchainEngine.ManagedToolchain(new LoadedToolchain(new ToolchainSource.Imported(tcDir), definition, false));
+
+        imported.CreateLinkUnderLocalAppData(true);
+        try
+        {
+            var found = new ToolchainDetector(null).LoadedToolchains[tcDir];
+            Assert.IsType<ToolchainSource.Imported>(found.Source);
+            Assert.Equal(definition.ToolchainID, found.Toolchain.ToolchainID);
+            Assert.True(new VisualGDB.Backend.NewToolchainEngine.ManagedToolchain(found).IsDeletable);
+        }
+        finally
+        {
+            Directory.Delete(Path.Combine(VisualGDB.Backend.NewToolchainEngine.ManagedToolchain.LinkDirectory, definition.ToolchainID + "-9.9"), true);
+        }
+    }
+
+    [Fact]
     public void ABspToolchainBecomesADefinitionOfItsTools()
     {
         var loaded = new LoadedToolchain(new ToolchainSource.Other(_Dir), new Toolchain

@@ -218,6 +218,44 @@ internal class ToolchainDetector
         }
     }
 
+    /// <summary>
+    /// The toolchains that the user imported (ManagedToolchain.CreateLinkUnderLocalAppData): each
+    /// link folder names the toolchain's directory, and holds its definition when that directory
+    /// could not take it.
+    /// </summary>
+    void LookupLinkedToolchains()
+    {
+        try
+        {
+            string root = VisualGDB.Backend.NewToolchainEngine.ManagedToolchain.LinkDirectory;
+            if (!System.IO.Directory.Exists(root))
+                return;
+            foreach (var linkDir in System.IO.Directory.GetDirectories(root))
+            {
+                try
+                {
+                    string linkFile = Path.Combine(linkDir, VisualGDB.Backend.NewToolchainEngine.ManagedToolchain.LinkFileName);
+                    if (!File.Exists(linkFile))
+                        continue;
+                    var src = new ToolchainSource.Imported(File.ReadAllText(linkFile).Trim());
+                    if (!src.IsValid || LoadedToolchains.ContainsKey(src.Directory))
+                        continue;
+                    string definitionFile = Path.Combine(linkDir, LoadedToolchain.DefinitionFileName);
+                    var t = File.Exists(definitionFile) ? new LoadedToolchain(src, XmlTools.LoadObject<Toolchain>(definitionFile), false) : LoadedToolchain.Load(src);
+                    if (t != null)
+                        LoadedToolchains[src.Directory] = t;
+                }
+                catch (Exception ex)
+                {
+                    Diagnostics2.Log.Error(ex, "failed to load the toolchain linked in " + linkDir);
+                }
+            }
+        }
+        catch
+        {
+        }
+    }
+
     public Dictionary<string, LoadedToolchain> LoadedToolchains = new Dictionary<string, LoadedToolchain>(StringComparer.InvariantCultureIgnoreCase);
 
     public ToolchainDetector(string knownLocationsFile)
@@ -234,6 +272,7 @@ internal class ToolchainDetector
             LookupCustomKeys(Microsoft.Win32.Registry.LocalMachine, true);
 
         LookupUninstallKeys();
+        LookupLinkedToolchains();
 
         // IDs already loaded from the registry are skipped in the known-locations pass, so
         // registry entries take priority over auto-detection.

@@ -125,6 +125,46 @@ namespace VisualGDB.Backend.NewToolchainEngine
 		}
 
 		/// <summary>
+		/// The folder under the program's data folder where the links to imported toolchains are
+		/// kept: one subfolder a toolchain, named by its key.
+		/// </summary>
+		public static string LinkDirectory => System.IO.Path.Combine(AppHost.DataDirectory, "ToolchainLinks");
+
+		/// <summary>
+		/// The file in a link folder that names the toolchain's directory.
+		/// </summary>
+		public const string LinkFileName = "ToolchainDir.txt";
+
+		/// <summary>
+		/// Records the toolchain in its own folder under <see cref="LinkDirectory"/>, so that the
+		/// toolchain list finds it again (ToolchainDetector loads each link as an imported
+		/// toolchain). With saveDefinition the definition is written into the link folder too, for
+		/// a toolchain directory that cannot be written to; a custom toolchain always keeps its
+		/// CustomToolchain.xml there.
+		/// </summary>
+		public void CreateLinkUnderLocalAppData(bool saveDefinition)
+		{
+			string name = Key.ID + (string.IsNullOrEmpty(Key.Version) ? "" : "-" + Key.Version);
+			foreach (char c in System.IO.Path.GetInvalidFileNameChars())
+				name = name.Replace(c, '_');
+			string dir = System.IO.Path.Combine(LinkDirectory, name);
+			System.IO.Directory.CreateDirectory(dir);
+
+			if (CustomToolchain != null)
+			{
+				XmlTools.SaveObject(CustomToolchain, System.IO.Path.Combine(dir, "CustomToolchain.xml"));
+				return;
+			}
+
+			System.IO.File.WriteAllText(System.IO.Path.Combine(dir, LinkFileName), BSPToolchain.Directory);
+			string definitionFile = System.IO.Path.Combine(dir, LoadedToolchain.DefinitionFileName);
+			if (saveDefinition)
+				XmlTools.SaveObject(BSPToolchain.Toolchain, definitionFile);
+			else if (System.IO.File.Exists(definitionFile))
+				System.IO.File.Delete(definitionFile);
+		}
+
+		/// <summary>
 		/// The toolchain as it runs for a build: its tools, environment and sysroot. Variables of
 		/// the settings are expanded in the tool paths.
 		/// </summary>
