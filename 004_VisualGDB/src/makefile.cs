@@ -238,7 +238,7 @@ internal class Makefile
         if (a == null)
             return;
 
-        int maxLineLength = new RegistryKey2("Settings").c("MaxMakefileItemsPerLine", 0);
+        int maxLineLength = new Dravidor.RegistryKey("Settings").GetInt("MaxMakefileItemsPerLine", 0);
 
         SetWordsVariable(
             "PREPROCESSOR_MACROS",
@@ -284,7 +284,7 @@ internal class Makefile
         if (a == null)
             return;
 
-        int maxLineLength = new RegistryKey2("Settings").c("MaxMakefileItemsPerLine", 0);
+        int maxLineLength = new Dravidor.RegistryKey("Settings").GetInt("MaxMakefileItemsPerLine", 0);
 
         SetWordsArray("DEFINES", a.PreprocessorMacros, maxLineLength);
         SetWordsArray("INCLUDEPATH", a.IncludeDirectories, maxLineLength);
@@ -332,7 +332,7 @@ internal class Makefile
 
     public static string CombinePaths(string first, string second, BuildEnvironment environment)
     {
-        return Path.Combine(environment != null ? environment.a_2_2_2_2_2(first) : first, environment != null ? environment.a_2_2_2_2_2(second) : second);
+        return Path.Combine(environment != null ? environment.ExpandVariables(first) : first, environment != null ? environment.ExpandVariables(second) : second);
     }
 
     /// <summary>

@@ -92,6 +92,25 @@ namespace VisualGDB.Wizard.Toolchains
 		public override string ToString() => Name ?? UniqueID;
 
 		/// <summary>
+		/// A tool path as a makefile names it: forward slashes, and a path inside the toolchain's
+		/// directory given as $(TOOLCHAIN_ROOT)/..., which the toolchain's environment sets (for
+		/// C:\Toolchains\arm with the tool C:\Toolchains\arm\bin\gcc.exe:
+		/// $(TOOLCHAIN_ROOT)/bin/gcc.exe). escapeSpaces puts a backslash before each space for make.
+		/// </summary>
+		public string FixSlashesAndSubstituteRoot(string path, bool escapeSpaces)
+		{
+			if (path == null)
+				return null;
+			path = path.Replace('\\', '/');
+			string root = Location?.Replace('\\', '/').TrimEnd('/');
+			if (!string.IsNullOrEmpty(root) && path.StartsWith(root + "/", System.StringComparison.InvariantCultureIgnoreCase))
+				path = "$(TOOLCHAIN_ROOT)" + path.Substring(root.Length);
+			if (escapeSpaces)
+				path = path.Replace(" ", "\\ ");
+			return path;
+		}
+
+		/// <summary>
 		/// The include directories that the toolchain reported (specs.RawIncludeDirs, in the form its
 		/// gcc prints them), as directories of this computer: an absolute one through the
 		/// toolchain's source directory mapping (e.g. a MinGW or Cygwin "/usr/include"), a
