@@ -6,14 +6,6 @@ using VisualGDBProjectHelpers;
 using VisualGDB.Backend.Subsystems;
 using BSPEngine;
 using System.Diagnostics;
-using VisualGDBDebuggers;
-using VisualGDB.Common_GUI.WPF.Property_pages.Build;
-using VisualGDB.Backend.Subsystems.Policy.Projects.Load;
-using VisualGDB.Backend.Subsystems.DebugHostSubsystem;
-using VisualGDB.Backend.Common;
-using VisualGDB.Backend.Projects.Modeling;
-using VisualGDB.Backend.Projects.IDE;
-using VisualGDB.Backend.Projects.Modeling.Tools.BuildFlags;
 using VisualGDB.Backend.Subsystems.Build;
 using VisualGDB.Backend.Subsystems.Build.Make;
 
