@@ -1,0 +1,70 @@
+using System.Linq;
+using VisualGDB.Android;
+using Xunit;
+
+/// <summary>
+/// The makefile model (part 004's Makefile) on the files that make and NDK projects keep: a
+/// configuration's flags file and an Android.mk with its modules.
+/// </summary>
+public class MakefileTests
+{
+    [Fact]
+    public void FlagsFileGivesToolFlagsWithTheLinkerScriptOutOfLDFLAGS()
+    {
+        var makefile = new Makefile("debug.mak", new[]
+        {
+            "BINARYDIR := Debug",
+            "INCLUDE_DIRS := inc \\",
+            "\tlib/inc",
+            "PREPROCESSOR_MACROS := DEBUG 'MODE=A|B'",
+            "LDFLAGS := -Wl,--gc-sections -Wl,-Tflash.ld",
+            "START_GROUP := -Wl,--start-group",
+            "END_GROUP := -Wl,--end-group",
+        });
+
+        var flags = makefile.ReadToolFlags();
+        Assert.Equal(new[] { "inc", "lib/inc" }, flags.IncludeDirectories);
+        Assert.Equal(new[] { "DEBUG", "MODE=A|B" }, flags.PreprocessorMacros);
+        Assert.Equal("flash.ld", flags.LinkerScript);
+        Assert.Equal("-Wl,--gc-sections", flags.LDFLAGS);
+        Assert.Equal("-Wl,--start-group", flags.StartGroup);
+        Assert.Equal("-Wl,--end-group", flags.EndGroup);
+    }
+
+    [Fact]
+    public void AndroidMkModulesAreReadAndANewOneIsWrittenBack()
+    {
+        var makefile = new Makefile("Android.mk", new[]
+        {
+            "LOCAL_PATH := $(call my-dir)",
+            "include $(CLEAR_VARS)",
+            "LOCAL_MODULE := prebuilt",
+            "LOCAL_SRC_FILES := libs/libfoo.so",
+            "include $(PREBUILT_SHARED_LIBRARY)",
+            "",
+            "include $(CLEAR_VARS)",
+            "LOCAL_MODULE := app",
+            "LOCAL_SRC_FILES := main.cpp util.cpp",
+            "LOCAL_CFLAGS := -O0",
+            "LOCAL_SHARED_LIBRARIES := prebuilt",
+            "include $(BUILD_SHARED_LIBRARY)",
+        });
+
+        var modules = makefile.GetAndroidModules();
+        Assert.Equal(new[] { "prebuilt", "app" }, modules.Select(m => m.Name));
+        Assert.Equal("foo", Makefile.GetLibraryName(modules[0]));
+        Assert.Equal(AndroidModuleType.BUILD_SHARED_LIBRARY, modules[1].OutputType);
+        Assert.Equal(new[] { "main.cpp", "util.cpp" }, modules[1].LocalSourceFiles);
+        Assert.Equal("-O0", modules[1].Flags.CFLAGS);
+        Assert.Equal(new[] { "prebuilt" }, modules[1].Flags.SharedLibraries);
+
+        modules[1].Flags.CFLAGS += " -gdwarf-2";
+        modules.Add(new AndroidModule { Name = "tool", LocalSourceFiles = new[] { "tool.c" }, OutputType = AndroidModuleType.BUILD_EXECUTABLE });
+        makefile.UpdateAndroidModules(modules);
+
+        var reread = new Makefile("Android.mk", makefile.ToString().Split(new[] { "\r\n" }, System.StringSplitOptions.None)).GetAndroidModules();
+        Assert.Equal(new[] { "prebuilt", "app", "tool" }, reread.Select(m => m.Name));
+        Assert.Equal("-O0 -gdwarf-2", reread[1].Flags.CFLAGS);
+        Assert.Equal(AndroidModuleType.BUILD_EXECUTABLE, reread[2].OutputType);
+    }
+}
