@@ -121,27 +121,12 @@ internal class ProjectBuilder : IDisposable
 	}
 
 	/// <summary>
-	/// make runs in the Makefile's directory with CONFIG set to the configuration, so that the
-	/// Makefile reads that configuration's flags file; "clean" is the Makefile's clean target.
+	/// The make project's build steps (MakeBuildSupport) clean and build it.
 	/// </summary>
 	bool RunMake(PathSegments context, MakeBuildSubsystemSettings settings, bool clean, bool build)
 	{
-		string makefile = Path.Combine(context.ProjectDirectory, (settings.MakeFilePathRelativeToSourceDir ?? "Makefile").Replace('\\', '/'));
-		CommandLineAction template = settings.MakeCommandTemplate?.Clone() ?? new CommandLineAction { Command = "make" };
-		template.WorkingDirectory = template.WorkingDirectory == null ? Path.GetDirectoryName(makefile) : context.BuildEnv.ExpandVariables(template.WorkingDirectory);
-		template.AppendArguments("-f \"" + Path.GetFileName(makefile) + "\"");
-		if (!string.IsNullOrEmpty(settings.MakeConfigurationName))
-			template.AppendArguments("CONFIG=" + settings.MakeConfigurationName);
-
-		CommandRunner2 runner = context.GetCommandRunner(template.RemoteHost, false);
-		if (clean)
-		{
-			var cleanAction = template.Clone();
-			cleanAction.AppendArguments("clean");
-			if (!RunTool(context, runner, cleanAction))
-				return false;
-		}
-		return !build || RunTool(context, runner, template);
+		using (var steps = new MakeBuildSupport(context, settings))
+			return (!clean || steps.Clean(context.StopEvent)) && (!build || steps.Build(false, context.StopEvent));
 	}
 
 	/// <summary>

@@ -6,6 +6,8 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Backend.Subsystems.Settings;
+using VisualGDB.Backend.UserProjectTemplate;
+using CppProjectEngine.Reconstructed;
 
 class WindowsProjectSubsystem : ITemplateProvider, IBuildSettingsProvider, IDisposable, ISysrootProvider
 {
