@@ -43,13 +43,13 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
 
         // The source directory is read from the makefile, while the build directory and linker
         // script below come from the per-configuration flags file.
-        string sourceDirMakeVar = makeVars.GetValue(VCppMakefileToken.TargetSourceDirVar, 0, -1);
+        string sourceDirMakeVar = makeVars.GetValue(ProjectVariableNames.TargetName, 0, -1);
         if (sourceDirMakeVar == null)
-            throw new Exception("Missing " + VCppMakefileToken.TargetSourceDirVar + " statement in " + makeVars.FilePath);
+            throw new Exception("Missing " + ProjectVariableNames.TargetName + " statement in " + makeVars.FilePath);
 
-        string buildDirMakeVar = makeFlags.GetValue(VCppMakefileToken.TargetBuildDirVar, 0, -1);
+        string buildDirMakeVar = makeFlags.GetValue(ProjectVariableNames.BinaryDir, 0, -1);
         if (buildDirMakeVar == null)
-            throw new Exception("Missing " + VCppMakefileToken.TargetBuildDirVar + " statement in " + makeFlags.FilePath);
+            throw new Exception("Missing " + ProjectVariableNames.BinaryDir + " statement in " + makeFlags.FilePath);
 
         linkerScriptMakeVar = makeFlags.GetValue("LINKER_SCRIPT", 0, -1);
         // Both values are trimmed before joining, so trailing spaces in the make assignments don't
@@ -166,9 +166,9 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
                     break;
                 }
 
-            string buildDir = makeFlags.GetValue(VCppMakefileToken.TargetBuildDirVar, 0, -1);
+            string buildDir = makeFlags.GetValue(ProjectVariableNames.BinaryDir, 0, -1);
             if (buildDir == null)
-                throw new Exception("Missing " + VCppMakefileToken.TargetBuildDirVar + " statement in " + makeFlags.FilePath);
+                throw new Exception("Missing " + ProjectVariableNames.BinaryDir + " statement in " + makeFlags.FilePath);
 
             CodeCoverageInfo result = new CodeCoverageInfo();
             result.Directories = new CoverageDirectorySet();

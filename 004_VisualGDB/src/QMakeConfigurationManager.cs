@@ -72,7 +72,7 @@ internal class QMakeConfigurationManager : CompilerInfo
 		Makefile makefile = new Makefile(newMakefileFullPath, null);
 		// Rewriting the build directory in the copied file keeps its output apart from the
 		// configuration it was copied from.
-		makefile.SetValue(MakeVariableNames.BuildDirectory, newMakefile, 0, -1);
+		makefile.SetValue(ProjectVariableNames.BinaryDir, newMakefile, 0, -1);
 		makefile.Save();
 		try
 		{

@@ -87,14 +87,14 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 	{
 		string target = ReadMakeFileDefinition(makefile);
 		if (target == null)
-			throw new Exception(string.Format("Missing {0} definition in {1}", MakeVariableNames.Target, makefile));
+			throw new Exception(string.Format("Missing {0} definition in {1}", ProjectVariableNames.TargetName, makefile));
 		target = target.Trim();
 		string flagsFile = QMakeCommandRunner.ResolveRelativePath(Path.GetDirectoryName(makefile), configurationName);
 		if (!File.Exists(flagsFile))
 			throw new Exception("Missing make flags file: " + flagsFile);
 		string buildDir = ReadBuildFlags(flagsFile);
 		if (buildDir == null)
-			throw new Exception(string.Format("Missing {0} definition in {1}", MakeVariableNames.BuildDirectory, flagsFile));
+			throw new Exception(string.Format("Missing {0} definition in {1}", ProjectVariableNames.BinaryDir, flagsFile));
 		buildDir = buildDir.Trim();
 		return string.Format("{0}/{1}", buildDir, target);
 	}
@@ -146,13 +146,13 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 	public static string ReadBuildFlags(string makefile)
 	{
 		Makefile parser = new Makefile(makefile, null);
-		return parser.GetValue(MakeVariableNames.BuildDirectory, 0, -1);
+		return parser.GetValue(ProjectVariableNames.BinaryDir, 0, -1);
 	}
 
 	public static string ReadMakeFileDefinition(string makefile)
 	{
 		Makefile parser = new Makefile(makefile, null);
-		return parser.GetValue(MakeVariableNames.Target, 0, -1);
+		return parser.GetValue(ProjectVariableNames.TargetName, 0, -1);
 	}
 
 	/// <summary>
@@ -286,7 +286,7 @@ internal class QMakeBuildRunner : BuildActionBase, IBuildSubsystemSupport, IDisp
 					throw new Exception("Missing make flags file: " + flagsFile);
 				string buildDir = QMakeBuildSubsystemBase.ReadBuildFlags(flagsFile);
 				if (buildDir == null)
-					throw new Exception(string.Format("Missing {0} definition in {1}", MakeVariableNames.BuildDirectory, flagsFile));
+					throw new Exception(string.Format("Missing {0} definition in {1}", ProjectVariableNames.BinaryDir, flagsFile));
 				buildDir = buildDir.Trim();
 				// The build directory is turned into a forward-slash path under $(BuildDir) on the
 				// remote machine, then mapped to the matching local directory.
