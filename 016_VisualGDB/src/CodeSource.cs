@@ -27,7 +27,7 @@ internal class CodeSource : Source, BackendClient
 
         public readonly bool IsMatching;
 
-        internal CompletionSource resultData;
+        internal ICheckResult resultData;
 
         public ParseSink(CodeSource b, ParseReason e, int d, int a, int c, bool f)
             : base(e, d, a, c)
@@ -75,7 +75,7 @@ internal class CodeSource : Source, BackendClient
             tags = a;
         }
 
-        public void AddHiddenRegions(System.Collections.Generic.List<DiagnosticInfo> a)
+        public void AddHiddenRegions(System.Collections.Generic.List<OutlineNode> a)
         {
             try
             {
@@ -86,7 +86,7 @@ internal class CodeSource : Source, BackendClient
                 // Definition spans are rebuilt from scratch on every call, so a region that
                 // vanishes from the parse also drops out of CollapseToDefinitions.
                 Owner.definitionSpans.Clear();
-                foreach (DiagnosticInfo item in a)
+                foreach (OutlineNode item in a)
                 {
                     ProcessHiddenRegions = true;
                     NewHiddenRegion region = default(NewHiddenRegion);
@@ -95,15 +95,15 @@ internal class CodeSource : Source, BackendClient
                     // with state 0.
                     region.dwState = (uint)((!item.c) ? 1u : 0u);
                     region.iType = 1;
-                    region.pszBanner = item.d;
-                    region.tsHiddenText = VsTextExtensions.ToTextSpan(item.i);
+                    region.pszBanner = item.collapsed;
+                    region.tsHiddenText = VsTextExtensions.ToTextSpan(item.source_range);
                     region.dwClient = Owner.HiddenRegionCookie;
                     AddHiddenRegion(region);
-                    // Only regions flagged a are remembered as definitions; CollapseToDefinitions
+                    // Only regions flagged included are remembered as definitions; CollapseToDefinitions
                     // acts on these spans alone.
-                    if (item.a)
+                    if (item.included)
                     {
-                        Owner.definitionSpans?.Add(VsTextExtensions.ToTextSpan(item.i));
+                        Owner.definitionSpans?.Add(VsTextExtensions.ToTextSpan(item.source_range));
                     }
                 }
             }
@@ -204,7 +204,7 @@ internal class CodeSource : Source, BackendClient
         FilePath = GetFilePath();
         UpdateSuggestedActionsSink();
         serviceHub = ServiceHub.FromTextLines(e);
-        serviceHub?.Publish<AnnotationSource>(b?.Extension?.d2);
+        serviceHub?.Publish<AnnotationSource>(b?.Extension?.Annotations);
         try
         {
             // Reads the base class's private cookie by reflection so hidden regions created here
@@ -263,14 +263,14 @@ internal class CodeSource : Source, BackendClient
 
     private void UpdateSuggestedActionsSink()
     {
-        serviceHub?.Publish<AnnotationSource>(Host?.Extension?.d2);
+        serviceHub?.Publish<AnnotationSource>(Host?.Extension?.Annotations);
         // The annotation source is republished on every call, but the sink is looked up only once
         // until OnHostReparsed clears it.
         if (suggestedActionsSink != null)
         {
             return;
         }
-        m2 provider = Host?.Extension?.z;
+        SourceFileFeatures provider = Host?.Extension?.Features;
         if (provider != null)
         {
             ReflectedPropertyAccessor accessor = new ReflectedPropertyAccessor(base.GetTextLines());
@@ -314,7 +314,7 @@ internal class CodeSource : Source, BackendClient
     {
         // When the extension handles the request itself, the span it writes back is returned
         // unchanged and the base commenting is skipped.
-        if (Host?.Extension?.p(GetBufferInfo(null), ref a, true) == true)
+        if (Host?.Extension?.AdjustSnippetSpan(GetBufferInfo(null), ref a, true) == true)
         {
             return a;
         }
@@ -328,7 +328,7 @@ internal class CodeSource : Source, BackendClient
         // when the extension handles uncommenting the caller gets back the original span, not the
         // rewritten one.
         SourceSpan visibleSpan = TokenConversions.TextSpanToNativeSpan(a);
-        if (Host?.Extension?.p(GetBufferInfo(null), ref a, false) == true)
+        if (Host?.Extension?.AdjustSnippetSpan(GetBufferInfo(null), ref a, false) == true)
         {
             return TokenConversions.NativeSpanToTextSpan(visibleSpan);
         }
@@ -471,7 +471,7 @@ internal class CodeSource : Source, BackendClient
             SourceCoordinates newEnd = new SourceCoordinates(b[0].iNewEndLine, b[0].iNewEndIndex);
             ys2 change = new ys2(start, oldEnd, newEnd);
             TextViewEditor editor = GetBufferInfo(null);
-            extension?.g(editor, editor?.GetUndoContext(), change);
+            extension?.RequestCompletion(editor, editor?.GetUndoContext(), change);
         }
         LastChangeTime = DateTime.Now;
     }
@@ -487,7 +487,7 @@ internal class CodeSource : Source, BackendClient
 
     internal TextViewEditor GetBufferInfo(IVsTextView a)
     {
-        return Host.viewRegistry.c(a);
+        return Host.viewRegistry.GetEditorOrDefault(a);
     }
 
     public override void OnCommand(IVsTextView b, VSConstants.VSStd2KCmdID c, char a)
@@ -497,28 +497,28 @@ internal class CodeSource : Source, BackendClient
         {
             if (extension != null)
             {
-                extension.b2(GetBufferInfo(b), a);
+                extension.OnSnippetCharTyped(GetBufferInfo(b), a);
             }
         }
         else if (c == VSConstants.VSStd2KCmdID.BACKSPACE)
         {
             if (extension != null)
             {
-                extension.b2(GetBufferInfo(b), '\b');
+                extension.OnSnippetCharTyped(GetBufferInfo(b), '\b');
             }
         }
         else if (c == VSConstants.VSStd2KCmdID.TAB)
         {
             if (extension != null)
             {
-                extension.b2(GetBufferInfo(b), '\t');
+                extension.OnSnippetCharTyped(GetBufferInfo(b), '\t');
             }
         }
         else if (c == VSConstants.VSStd2KCmdID.RETURN)
         {
             if (extension != null)
             {
-                extension.b2(GetBufferInfo(b), '\n');
+                extension.OnSnippetCharTyped(GetBufferInfo(b), '\n');
             }
         }
         try
@@ -785,11 +785,11 @@ internal class CodeSource : Source, BackendClient
         {
             ErrorHandler.ThrowOnFailure(b.TextView.GetBuffer(out IVsTextLines ppBuffer));
             ErrorHandler.ThrowOnFailure(ppBuffer.GetLineCount(out var plCount));
-            System.Collections.Generic.IEnumerable<TextChange> enumerable = extension.r1(GetBufferInfo(b.TextView), VsTextExtensions.ToSourceRange(a), FormatMode.Selection, out SourceRange? prangeToSelect);
+            System.Collections.Generic.IEnumerable<TextChange> enumerable = extension.Format(GetBufferInfo(b.TextView), VsTextExtensions.ToSourceRange(a), FormatMode.Selection, out SourceRange? prangeToSelect);
             foreach (TextChange item in enumerable.EnsureNotNull())
             {
-                TextSpan span = VsTextExtensions.ToTextSpan(item.d);
-                string newText = item.c;
+                TextSpan span = VsTextExtensions.ToTextSpan(item.Range);
+                string newText = item.NewText;
                 // An edit that starts or ends past the last line is moved to the end of the last
                 // line, and that line's ending is put in front of its text. For example, with 10
                 // lines an edit aimed at line 10 is inserted at the end of line 9 after a newline.
@@ -840,7 +840,7 @@ internal class CodeSource : Source, BackendClient
             return false;
         }
 
-        string smartIndentation = extension.c1(GetBufferInfo(a), piLine, out var tokenPrefix);
+        string smartIndentation = extension.GetLineIndent(GetBufferInfo(a), piLine, out var tokenPrefix);
         if (smartIndentation == null)
         {
             return false;
@@ -902,7 +902,7 @@ internal class CodeSource : Source, BackendClient
         }
 
         Host.decorations = a;
-        Language?.ErrorTasks?.h(a, base.GetTextLines());
+        Language?.ErrorTasks?.SetErrors(a, base.GetTextLines());
     }
 
     public override void OnHiddenRegionChange(IVsHiddenRegion b, HIDDEN_REGION_EVENT a, int c)
@@ -910,7 +910,7 @@ internal class CodeSource : Source, BackendClient
         base.OnHiddenRegionChange(b, a, c);
     }
 
-    public void ApplyHiddenRegionSpans(System.Collections.Generic.IEnumerable<DiagnosticInfo> a)
+    public void ApplyHiddenRegionSpans(System.Collections.Generic.IEnumerable<OutlineNode> a)
     {
         // A throwaway sink is used only to gather regions in the form that ProcessHiddenRegions
         // expects.
@@ -919,19 +919,19 @@ internal class CodeSource : Source, BackendClient
             ProcessHiddenRegions = true
         };
         definitionSpans.Clear();
-        foreach (DiagnosticInfo item in a.EnsureNotNull())
+        foreach (OutlineNode item in a.EnsureNotNull())
         {
             NewHiddenRegion region = default(NewHiddenRegion);
             region.dwBehavior = 0u;
             region.dwState = (uint)((!item.c) ? 1u : 0u);
             region.iType = 1;
-            region.pszBanner = item.d;
-            region.tsHiddenText = VsTextExtensions.ToTextSpan(item.i);
+            region.pszBanner = item.collapsed;
+            region.tsHiddenText = VsTextExtensions.ToTextSpan(item.source_range);
             region.dwClient = HiddenRegionCookie;
             source.AddHiddenRegion(region);
-            if (item.a)
+            if (item.included)
             {
-                definitionSpans.Add(VsTextExtensions.ToTextSpan(item.i));
+                definitionSpans.Add(VsTextExtensions.ToTextSpan(item.source_range));
             }
         }
 

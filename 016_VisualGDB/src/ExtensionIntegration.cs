@@ -63,7 +63,7 @@ class TextViewRegistry
 /// Wraps a text buffer for line, position and text queries; every buffer call throws on a failing
 /// HRESULT instead of returning a default.
 /// </summary>
-class TextBufferEditor : ParseContext, ITextEditor, ILineSource, IPositionProvider
+class TextBufferEditor : TextDocument2, ISourceDocument, ILineSource, IPositionProvider
 {
     protected readonly VisualGdbLanguageService services;
     protected readonly IVsTextLines textLines;
@@ -97,17 +97,23 @@ class TextBufferEditor : ParseContext, ITextEditor, ILineSource, IPositionProvid
         return pos;
     }
 
-    public virtual void ReplaceRange(SourceRange range, string replaceWith)
+    public virtual void ReplaceTextInRange(SourceRange range, string replaceWith)
     {
         VsTextExtensions.ReplaceText(textLines, range.InclusiveStart, range.ExclusiveEnd, replaceWith);
     }
 
-    public string GetRangeText(SourceRange range, bool includeTrailingNewlines)
+    public string TextInRange(SourceRange range, bool includeTrailingNewlines)
     {
         // Text reads are marshalled to the UI thread, so this may be called from a background
         // parser.
         return AppHost.Instance.GetUiThread().ExecuteOnUiThread(() => VsTextExtensions.GetText(textLines, range, includeTrailingNewlines));
     }
+
+    public object Owner => textLines;
+
+    public string GetRangeText(SourceRange range) => TextInRange(range, true);
+
+    public string GetText() => TextInRange(new SourceRange(new SourceCoordinates(0, 0), new SourceCoordinates(int.MaxValue, int.MaxValue)), true);
 
     public TokenSpan GetTokenInfo(SourceCoordinates pos)
     {
