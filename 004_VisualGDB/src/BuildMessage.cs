@@ -34,6 +34,19 @@ public struct BuildMessage
 	public string SourceSpecificIDPrefix;
 	public string CompilerToolName;
 
+	public ParsedBuildMessageType Level => Type;
+
+	public string Text { get => Message; set => Message = value; }
+
+	public MessageFlags Options => PresentationOptions;
+
+	public LogSource[] InclusionStack => IncludedFrom;
+
+	/// <summary>
+	/// The entities the message is about: the first names the entity, the rest tell it apart.
+	/// </summary>
+	public BuildNote[] References => RequiredFrom;
+
 	public BrushKind2 Brush
 	{
 		get

@@ -1,4 +1,6 @@
 using System;
+using ZalmeZa.Documents;
+using ZalmeZa.Editor.Coordinates;
 
 /// <summary>
 /// A place in a source file that a build log line names: the path as resolved on this machine,
@@ -18,6 +20,23 @@ public struct LogSource : IEquatable<LogSource>
 		Line = line;
 		Column = column;
 	}
+
+	public LogSource(DocumentPath path, string originalPath, int line, int column)
+		: this(path.FullPath, originalPath, line, column)
+	{
+	}
+
+	/// <summary>
+	/// The file as the message list and the editor open it (the resolved path, else the printed
+	/// one).
+	/// </summary>
+	public DocumentPath Document => new DocumentPath(sFile ?? file);
+
+	public DocumentPath Path => Document;
+
+	public SourceCoordinates Position => new SourceCoordinates(Line, Column);
+
+	public SourceCoordinates Location => Position;
 
 	/// <summary>
 	/// A default LogSource names no file and is not valid.

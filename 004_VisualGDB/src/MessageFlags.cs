@@ -15,4 +15,12 @@ public enum MessageFlags
 	/// Later notes may be attached below this message.
 	/// </summary>
 	ContinuationParent = 2,
+	/// <summary>
+	/// A note that belongs to the message before it, shown below that message.
+	/// </summary>
+	WithPrecedingLine = 4,
+	/// <summary>
+	/// Reported by the quick background check, which a real build may not confirm.
+	/// </summary>
+	ProbablyOnlyInQuickCheck = 8,
 }

@@ -138,7 +138,7 @@ namespace GardaTec.Build
 				}
 				sb.Append("\r\n");
 			}
-			this.TrySetText(sb.ToString());
+			PortableClipboardAccessor.TrySetText(this, sb.ToString());
 		}
 
 		private void GoToDetail_Click(object sender, RoutedEventArgs e)

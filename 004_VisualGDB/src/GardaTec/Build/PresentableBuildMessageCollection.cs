@@ -1,19 +1,12 @@
-using QuaSysGUI.UI.Windows;
 using Dravidor;
-using Dravidor.BuildTools;
 using GardaTec.Build;
-using GardaTec.Interop;
-using GardaTec.ProjectModel;
 using ZalmeZa.Building;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZalmeZa.Base.ParsingRecords;
 using System.Windows;
 using System.Windows.Controls;
 using ZalmeZa.Parsing.BuildLog;
-using ZalmeZa.Serialization;
-using ZalmeZa.Interop;
 using MeldeTia.Tools;
 using ZalmeZa.Tools;
 using ZalmeZa.Documents;
@@ -106,7 +99,7 @@ namespace GardaTec.Build
 			_IncrementalContext.Clear();
 			MessageTree.Nodes.Clear();
 			_TypeFilters.ResetCounts();
-			using (MessageTree.BeginManualUpdates(false))
+			using (MessageTree.SuspendRefresh(false))
 			{
 				DoAddMessages(_InnerCollection.AllMessages);
 				if (_SortMode != BuildMessageSorters.None)
@@ -127,7 +120,7 @@ namespace GardaTec.Build
 				errors = new List<BuildMessageNodeBase>();
 				nonErrors = new List<BuildMessageNodeBase>();
 			}
-			using (MessageTree.BeginManualUpdates(false))
+			using (MessageTree.SuspendRefresh(false))
 			{
 				foreach (var sm in messages)	//Can be called multiple times when appending
 				{
@@ -223,7 +216,7 @@ namespace GardaTec.Build
 
 		private bool TryConsumeDuplicate(BuildMessage rec, BuildMessageNode node)
 		{
-			if (_ViewMode == BuildMessageViewKind.Regular)
+			if (_ViewMode == BuildMessageViewKind.Plain)
 				return false;
 			if (rec.Location.IsValid)
 			{
@@ -245,7 +238,7 @@ namespace GardaTec.Build
 
 		private bool TryConsumeAttachableNote(BuildMessage rec, BuildMessageNode node)
 		{
-			if (_ViewMode == BuildMessageViewKind.Regular)
+			if (_ViewMode == BuildMessageViewKind.Plain)
 				return false;
 			if (rec.Level == ParsedBuildMessageType.Note)
 			{
@@ -296,21 +289,25 @@ namespace GardaTec.Build
 			int result;
 			switch (_SortMode)
 			{
-				case BuildMessageSorters.File:
+				case BuildMessageSorters.ByEntity:
 					result = StringComparer.InvariantCultureIgnoreCase.Compare(x.EntityName, y.EntityName);
 					break;
 
-				case BuildMessageSorters.Project:
+				case BuildMessageSorters.ByProject:
 					result = StringComparer.InvariantCultureIgnoreCase.Compare(x.ProjectName, y.ProjectName);
 					break;
 
-				case BuildMessageSorters.Location:
+				case BuildMessageSorters.ByLine:
 					result = StringComparer.InvariantCultureIgnoreCase.Compare(x.Location.Document.FullPath, y.Location.Document.FullPath);
 					if (result == 0)
 						result = x.Location.Position.Line - y.Location.Position.Line;
 					break;
 
-				case BuildMessageSorters.Description:
+				case BuildMessageSorters.BySeverity:
+					result = (int)y.Type - (int)x.Type;
+					break;
+
+				case BuildMessageSorters.ByDescription:
 					result = StringComparer.InvariantCultureIgnoreCase.Compare(x.Description, y.Description);
 					break;
 
@@ -344,7 +341,7 @@ namespace GardaTec.Build
 
 		internal void ChangeExpansionStateForAll(bool expand)
 		{
-			using (MessageTree.BeginManualUpdates(false))
+			using (MessageTree.SuspendRefresh(false))
 			{
 				// Descendants are copied to an array first, so changing expansion does not affect
 				// the enumeration.
@@ -455,7 +452,7 @@ namespace GardaTec.Build
 			/// <summary>
 			/// The first reference names the entity; the remaining ones form DisambiguationStack.
 			/// </summary>
-			public override string EntityName => Record.References?.FirstOrDefault().SymbolName;
+			public override string EntityName => Record.References?.FirstOrDefault().Name;
 			public override GeneralizedSymbolType EntityType { get; }
 			public override string QuickCheckOnlyHint => (Record.Options & MessageFlags.ProbablyOnlyInQuickCheck) == 0 ? null : "This error comes from the quick background check and may not affect build";
 			public override string FileName => Record.Location.Document.FileName;
@@ -707,19 +704,19 @@ namespace GardaTec.Build
 			public static bool operator !=(MessageFoldingKey left, MessageFoldingKey right) => !(left == right);
 		}
 
-		struct IncrementalMessageContext
+		class IncrementalMessageContext
 		{
 			//Source nodes for the final nodes generated from the message components
-			public readonly List<BuildMessageNode> AllMessagesUnsorted;
+			public readonly List<BuildMessageNode> AllMessagesUnsorted = new List<BuildMessageNode>();
 
 			//All messages by canonical location and text
-			public readonly Dictionary<MessageFoldingKey, BuildMessageNode> FirstMessagePerLocation;
+			public readonly Dictionary<MessageFoldingKey, BuildMessageNode> FirstMessagePerLocation = new Dictionary<MessageFoldingKey, BuildMessageNode>();
 
 			//Files by file name
-			public readonly Dictionary<DocumentPath, FileBasedMessageGroupNode> FileGroupNodes;
+			public readonly Dictionary<DocumentPath, FileBasedMessageGroupNode> FileGroupNodes = new Dictionary<DocumentPath, FileBasedMessageGroupNode>();
 
 			//Nodes by the primary message text
-			public readonly Dictionary<string, BuildMessageNodeBase> MessageByPrimaryText;
+			public readonly Dictionary<string, BuildMessageNodeBase> MessageByPrimaryText = new Dictionary<string, BuildMessageNodeBase>();
 
 			//For collapsing sticky notes
 			public BuildMessageNode LastNoteHost;

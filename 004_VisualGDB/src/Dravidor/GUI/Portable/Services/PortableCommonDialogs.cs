@@ -65,15 +65,6 @@ namespace Dravidor.GUI.Portable.Services
 		/// <summary>
 		/// Lets the user pick a folder, starting at <paramref name="initialPath"/> when it exists.
 		/// </summary>
-		/// <summary>
-		/// Asks for a line of text (sameLineLabel names the field; validate may throw to keep the
-		/// dialog open on a bad value); null when the user cancels.
-		/// </summary>
-		public string AskForString(string title, string prompt, string initialValue, string sameLineLabel = null, Action<string> validate = null)
-		{
-			return _Service.Invoker.Invoke(() => _Service.ShowModelBasedWindow(new Dialogs.Common.StringInputDialog.ModelImpl(title, prompt, sameLineLabel, initialValue, validate)));
-		}
-
 		public string ShowOpenFolderDialog(string title, string initialPath)
 		{
 			return _Service.Invoker.Invoke(() =>
