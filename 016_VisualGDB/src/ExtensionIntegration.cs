@@ -97,7 +97,7 @@ class TextBufferEditor : TextDocument2, ISourceDocument, ILineSource, IPositionP
         return pos;
     }
 
-    public virtual void ReplaceRange(SourceRange range, string replaceWith)
+    public virtual void ReplaceTextInRange(SourceRange range, string replaceWith)
     {
         VsTextExtensions.ReplaceText(textLines, range.InclusiveStart, range.ExclusiveEnd, replaceWith);
     }
@@ -108,6 +108,12 @@ class TextBufferEditor : TextDocument2, ISourceDocument, ILineSource, IPositionP
         // parser.
         return AppHost.Instance.GetUiThread().ExecuteOnUiThread(() => VsTextExtensions.GetText(textLines, range, includeTrailingNewlines));
     }
+
+    public object Owner => textLines;
+
+    public string GetRangeText(SourceRange range) => TextInRange(range, true);
+
+    public string GetText() => TextInRange(new SourceRange(new SourceCoordinates(0, 0), new SourceCoordinates(int.MaxValue, int.MaxValue)), true);
 
     public TokenSpan GetTokenInfo(SourceCoordinates pos)
     {
