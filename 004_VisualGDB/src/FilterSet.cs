@@ -53,7 +53,5 @@ public class FilterSet
 				return false;
 			return Configuration == null || string.Equals(Configuration, scope.Configuration, StringComparison.InvariantCultureIgnoreCase);
 		}
-
-		public override string ToString() => ShowAll ? "All projects" : (ProjectFile == null ? "" : System.IO.Path.GetFileNameWithoutExtension(ProjectFile)) + (Configuration == null ? "" : " (" + Configuration + ")");
 	}
 }

@@ -21,7 +21,5 @@ public class MsBuildLogProjectDeclarationEntry
 		}
 
 		public string ProjectName => ProjectFile == null ? null : System.IO.Path.GetFileNameWithoutExtension(ProjectFile);
-
-		public override string ToString() => Configuration == null ? ProjectName : ProjectName + " (" + Configuration + ")";
 	}
 }

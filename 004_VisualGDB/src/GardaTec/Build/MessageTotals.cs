@@ -41,7 +41,5 @@ namespace GardaTec.Build
 				parts.Add(KeyValueSplitter.FormatCount(Notes, "message", KeyValueSplitter.LocalizationKey.Plural));
 			return string.Join(", ", parts);
 		}
-
-		public override string ToString() => ToString(false);
 	}
 }
