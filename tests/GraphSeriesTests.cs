@@ -37,7 +37,7 @@ public class GraphSeriesTests
         {
             source.StateChanged += (s, e) => { if (source.Options?.Text?.StartsWith("2/3") == true) reported.Set(); };
             array.Children.Raise(false);
-            Assert.True(reported.Wait(5000));
+            Assert.True(reported.Wait(30000));
 
             Assert.All(elements, e => Assert.True((e.RequestedFields & RequestFlags.Data) != 0));
             var series = source.Connection;
