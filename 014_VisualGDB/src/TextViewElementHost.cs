@@ -25,9 +25,9 @@ class TextViewElementHost : ITextViewOverlay
 	public IDisposable CreateHost(FrameworkElement element, bool flag)
 	{
 		var host = new ElementHost { Child = element };
-		if (element is IViewElement)
+		if (element is IDocumentView)
 		{
-			// Elements implementing IViewElement get a fixed width and keep their height free,
+			// Elements implementing IDocumentView get a fixed width and keep their height free,
 			// while other elements get a fixed height. A NaN size falls back to 21 pixels.
 			if (double.IsNaN(element.Width))
 				host.Width = DefaultSize;
@@ -39,8 +39,8 @@ class TextViewElementHost : ITextViewOverlay
 		else
 			host.Height = (int)element.Height;
 
-		_Overlay.i(host, !(element is IViewElement), flag);
-		var viewElement = element as IViewElement;
+		_Overlay.i(host, !(element is IDocumentView), flag);
+		var viewElement = element as IDocumentView;
 		if (viewElement != null)
 			new TextViewListener(_TextView, viewElement);
 
@@ -51,7 +51,7 @@ class TextViewElementHost : ITextViewOverlay
 	{
 		const int VerticalBar = 1;
 
-		public TextViewListener(IVsTextView textView, IViewElement manager)
+		public TextViewListener(IVsTextView textView, IDocumentView manager)
 		{
 			_TextView = textView;
 
@@ -78,7 +78,7 @@ class TextViewElementHost : ITextViewOverlay
 			Interlocked.Exchange(ref _TextViewConnectionPoint, null)?.Unadvise(_TextViewCookie);
 		}
 
-		void OnDocumentLayoutChanged(kp4[] changedLines = null)
+		void OnDocumentLayoutChanged(EditorDocument[] changedLines = null)
 		{
 			var snapshot = TakeSnapshot();
 			if(snapshot != null)
@@ -97,18 +97,18 @@ class TextViewElementHost : ITextViewOverlay
 
 			// Only the first change record is reported. Its count is the line delta, for example
 			// old end 10 and new end 12 give 2 inserted lines after the start line.
-			OnDocumentLayoutChanged(new[] { new kp4 { d = pTextChanges[0].iStartLine, a = pTextChanges[0].iNewEndLine - pTextChanges[0].iOldEndLine } });
+			OnDocumentLayoutChanged(new[] { new EditorDocument { Line = pTextChanges[0].iStartLine, LineDelta = pTextChanges[0].iNewEndLine - pTextChanges[0].iOldEndLine } });
 		}
 
 		public void OnChangeLineAttributes(int iFirstLine, int iLastLine)
 		{
 		}
 
-		qv[] TakeSnapshot()
+		DocumentChangeInfo[] TakeSnapshot()
 		{
 			int lineX, lineY, nLines, height;
 			Microsoft.VisualStudio.OLE.Interop.POINT[] pts;
-			qv[] result;
+			DocumentChangeInfo[] result;
 			int scrollUnit, wndSize;
 
 
@@ -132,7 +132,7 @@ class TextViewElementHost : ITextViewOverlay
 			pts = new Microsoft.VisualStudio.OLE.Interop.POINT[1];
 			// One entry is created per visible line, starting at the first visible line. When a
 			// line has no screen point, the array is cut to the lines already resolved.
-			result = new qv[lineX];
+			result = new DocumentChangeInfo[lineX];
 			for (int n = 0; n < lineX; n++)
 			{
 				if (Microsoft.VisualStudio.ErrorHandler.Failed(_TextView.GetPointOfLineColumn(_LineY + n, 0, pts)))
@@ -141,7 +141,7 @@ class TextViewElementHost : ITextViewOverlay
 					break;
 				}
 				else
-					result[n] = new qv { a = _LineY + n, c = pts[0].y, d = height };
+					result[n] = new DocumentChangeInfo { Line = _LineY + n, Top = pts[0].y, Height = height };
 			}
 
 			return _Snapshot = result;
@@ -152,9 +152,9 @@ class TextViewElementHost : ITextViewOverlay
 		IConnectionPoint _LinesConnectionPoint, _TextViewConnectionPoint;
 		uint _LinesCookie, _TextViewCookie;
 		int _LineX, _LineY, _nLines;
-		qv[] _Snapshot;
+		DocumentChangeInfo[] _Snapshot;
 
-		IViewElement Manager;
+		IDocumentView Manager;
 
 		public void OnSetFocus(IVsTextView pView)
 		{

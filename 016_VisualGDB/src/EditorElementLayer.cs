@@ -70,7 +70,7 @@ internal class EditorElementLayer : TextAdornmentHost
 	{
 		private IWpfTextView view;
 
-		private ht2 host;
+		private IDocumentView host;
 
 		private bool disposed;
 
@@ -80,9 +80,9 @@ internal class EditorElementLayer : TextAdornmentHost
 		/// </summary>
 		private double lastViewportTop = -1.0;
 
-		private List<a94> lineLayouts = new List<a94>();
+		private List<DocumentChangeInfo> lineLayouts = new List<DocumentChangeInfo>();
 
-		public LineLayoutTracker(IWpfTextView view, ht2 host)
+		public LineLayoutTracker(IWpfTextView view, IDocumentView host)
 		{
 			this.view = view;
 			this.host = host;
@@ -111,7 +111,7 @@ internal class EditorElementLayer : TextAdornmentHost
 
 		private void OnTextBufferChanged(object sender, Microsoft.VisualStudio.Text.TextContentChangedEventArgs e)
 		{
-			List<li1> list = null;
+			List<EditorDocument> list = null;
 			foreach (Microsoft.VisualStudio.Text.ITextChange current in e.Changes)
 			{
 				// Only edits that add or remove lines are reported; edits within a line do not
@@ -120,16 +120,16 @@ internal class EditorElementLayer : TextAdornmentHost
 				{
 					if (list == null)
 					{
-						list = new List<li1>();
+						list = new List<EditorDocument>();
 					}
 					Microsoft.VisualStudio.Text.ITextSnapshotLine lineFromPosition = e.Before.GetLineFromPosition(current.OldSpan.Start);
 					if (lineFromPosition != null)
 					{
-						list.Add(new li1
+						list.Add(new EditorDocument
 						{
-							e = lineFromPosition.LineNumber,
-							a = current.LineCountDelta,
-							f = (current.OldSpan.Start - lineFromPosition.Start == 0)
+							Line = lineFromPosition.LineNumber,
+							LineDelta = current.LineCountDelta,
+							AtLineStart = (current.OldSpan.Start - lineFromPosition.Start == 0)
 						});
 					}
 				}
@@ -157,7 +157,7 @@ internal class EditorElementLayer : TextAdornmentHost
 			this.UpdateLayout(null);
 		}
 
-		private void UpdateLayout(li1[] changes)
+		private void UpdateLayout(EditorDocument[] changes)
 		{
 			if (this.disposed)
 			{
@@ -195,12 +195,12 @@ internal class EditorElementLayer : TextAdornmentHost
 						point = this.view.VisualElement.TranslatePoint(new Point(0.0, current.TextBottom - viewportTop), this.host.Element);
 						double y2 = point.Y;
 						num++;
-						a94 existing;
-						a94 layout = new a94
+						DocumentChangeInfo existing;
+						DocumentChangeInfo layout = new DocumentChangeInfo
 						{
-							f = y,
-							b = y2 - y,
-							e = current.Start.Snapshot.GetLineNumberFromPosition(current.Start.Position)
+							Top = y,
+							Height = y2 - y,
+							Line = current.Start.Snapshot.GetLineNumberFromPosition(current.Start.Position)
 						};
 
 						// Entries that are unchanged at the same index are skipped, so the host is
@@ -345,7 +345,7 @@ internal class EditorElementLayer : TextAdornmentHost
 			{
 				this.multiViewHost.Children.Insert(0, element);
 			}
-			ht2 ht = element as ht2;
+			IDocumentView ht = element as IDocumentView;
 			if (ht != null)
 			{
 				// The tracker stays alive through its event subscriptions until the host is
