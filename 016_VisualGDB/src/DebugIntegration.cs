@@ -1267,7 +1267,7 @@ internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, ID
 			return new ActionDisposable(close);
 		}
 
-		public IDisposable AttachDocument(ISourceBarProvider provider)
+		public IDisposable AttachDocument(IResultResolver provider)
 		{
 			var set = new DocumentBindingSet(this, provider);
 			bindingSets.Add(set);
@@ -1306,11 +1306,11 @@ internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, ID
 		private class DocumentBindingSet : IDisposable
 		{
 			private SourceBarHost host;
-			public readonly ISourceBarProvider Provider;
+			public readonly IResultResolver Provider;
 			public Dictionary<IVsWindowFrame, DocumentBinding> ByFrame = new Dictionary<IVsWindowFrame, DocumentBinding>();
 			public Dictionary<DocumentBase, List<DocumentBinding>> ByDocument = new Dictionary<DocumentBase, List<DocumentBinding>>();
 
-			public DocumentBindingSet(SourceBarHost host, ISourceBarProvider provider)
+			public DocumentBindingSet(SourceBarHost host, IResultResolver provider)
 			{
 				this.host = host;
 				Provider = provider;
@@ -1331,7 +1331,7 @@ internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, ID
 
 			public class DocumentBinding : IDisposable
 			{
-				private ISourceBar sourceBar;
+				private IDocumentView sourceBar;
 				private readonly string filePath;
 				private readonly DocumentBindingSet set;
 				private readonly IVsWindowFrame frame;
@@ -1340,7 +1340,7 @@ internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, ID
 
 				public Exception BindingError { get; private set; }
 
-				public ISourceBar BindingElement => sourceBar;
+				public IDocumentView BindingElement => sourceBar;
 
 				public DocumentBinding(IVsWindowFrame frame, DocumentBindingSet set, SourceBarHost host)
 				{
@@ -1365,7 +1365,7 @@ internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, ID
 				{
 					try
 					{
-						var newBar = set.Provider.CreateSourceBar(filePath);
+						var newBar = set.Provider.LookupItem(filePath);
 						if (ReferenceEquals(newBar, sourceBar))
 							return;
 
