@@ -44,9 +44,9 @@ public class LocateToolchainProvider : BasicToolchainProviderBase
         // A temporary evaluated toolchain is built only to query the compiler version.
         var fake = new ManagedToolchain(new LoadedToolchain(new ToolchainSource.Imported(dir), toolchain, false)).Evaluate(null, default(EvaluationContext2));
 
-        var t = BspContext.e(new ConfigureOptions(null, null, new BuildLogSink(), fake, null, null, null, null, null, false), null, null);
+        var t = BspContext.RunToolchainTest(new ConfigureOptions(null, null, new BuildLogSink(), fake, null, null, null, null, null, false), null, null);
         // If the version query yields nothing the version is stored as "unknown".
-        toolchain.GCCVersion = t?.ejb?.b ?? "unknown";
+        toolchain.GCCVersion = t?.GccResult?.Version ?? "unknown";
 
         bool useAppData = false;
         try

@@ -6,6 +6,7 @@ using Microsoft.Win32;
 using System.Text.RegularExpressions;
 using BSPEngine;
 using MeldeTia.Tools;
+using VisualGDB.Backend.NewToolchainEngine;
 
 internal class ToolchainDetector
 {
@@ -218,6 +219,36 @@ internal class ToolchainDetector
         }
     }
 
+    /// <summary>
+    /// Toolchains that the user imported: each subfolder of the link directory names the
+    /// toolchain's directory, and may hold its definition where the directory could not.
+    /// </summary>
+    void LookupLinkedToolchains(string linkDirectory)
+    {
+        if (!System.IO.Directory.Exists(linkDirectory))
+            return;
+        foreach (var dir in System.IO.Directory.GetDirectories(linkDirectory))
+        {
+            try
+            {
+                string linkFile = Path.Combine(dir, ManagedToolchain.LinkFileName);
+                if (!File.Exists(linkFile))
+                    continue;
+                var src = new ToolchainSource.Imported(File.ReadAllText(linkFile).Trim());
+                if (!src.IsValid || LoadedToolchains.ContainsKey(src.Directory))
+                    continue;
+                string storedDefinition = Path.Combine(dir, LoadedToolchain.DefinitionFileName);
+                var t = LoadedToolchain.Load(src, File.Exists(storedDefinition) ? XmlTools.LoadObject<Toolchain>(storedDefinition) : null);
+                if (t != null)
+                    LoadedToolchains[src.Directory] = t;
+            }
+            catch (Exception ex)
+            {
+                Diagnostics2.Log.Error(ex, "failed to load the toolchain linked in " + dir);
+            }
+        }
+    }
+
     public Dictionary<string, LoadedToolchain> LoadedToolchains = new Dictionary<string, LoadedToolchain>(StringComparer.InvariantCultureIgnoreCase);
 
     public ToolchainDetector(string knownLocationsFile)
@@ -234,6 +265,7 @@ internal class ToolchainDetector
             LookupCustomKeys(Microsoft.Win32.Registry.LocalMachine, true);
 
         LookupUninstallKeys();
+        LookupLinkedToolchains(ManagedToolchain.LinkDirectory);
 
         // IDs already loaded from the registry are skipped in the known-locations pass, so
         // registry entries take priority over auto-detection.

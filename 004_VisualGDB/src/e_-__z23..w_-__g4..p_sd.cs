@@ -62,7 +62,7 @@ internal class EmbeddedMemoryContext : oi, ITemplateProvider, IBuildSettingsProv
     {
         // Only the GCC specs are kept from the created context; the other two inputs are passed as
         // null.
-        return BspContext.e(options, null, null).h;
+        return BspContext.RunToolchainTest(options, null, null).RawSpecs;
     }
 
     public void Dispose()

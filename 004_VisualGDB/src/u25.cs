@@ -17,7 +17,7 @@ internal class ToolchainRepairCheck : IResolver2
 			// raised.
 			foreach (var config in ((ProjectContext4)settings).ProjectSettings.Configurations ?? new List<VisualGDB.VisualGDBConfiguration>())
 				if (config.ProjectSettingsOverride == null)
-					if (config.BuildSettingsOverride is VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain creatorConfig && AppHost.FrameworkCatalog.Toolchains.LocateToolchain(settings.RemoteHost, null, creatorConfig.ToolchainID, default(BSPEngine.ToolchainType), ContextFlags.None) == null)
+					if (config.BuildSettingsOverride is VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain creatorConfig && AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(settings.RemoteHost, null, creatorConfig.ToolchainID, default(BSPEngine.ToolchainType), ContextFlags.None) == null)
 					{
 						var info = new ToolchainTarget(creatorConfig.ToolchainID, settings.RemoteHost, settings.ToolchainType);
 						ctx.Bind(info, MessageKind.Warning, new MissingToolchainAction(info, creatorConfig), MessageOptions.None);

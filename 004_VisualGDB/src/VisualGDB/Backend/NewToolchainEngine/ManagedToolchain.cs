@@ -125,6 +125,34 @@ namespace VisualGDB.Backend.NewToolchainEngine
 		}
 
 		/// <summary>
+		/// The folder under the user's local application data where imported toolchains are linked,
+		/// one subfolder per toolchain key; <see cref="ToolchainDetector"/> loads them from there.
+		/// </summary>
+		public static string LinkDirectory => System.IO.Path.Combine(AppHost.DataDirectory, "ToolchainLinks");
+
+		public const string LinkFileName = "location.txt";
+
+		/// <summary>
+		/// Links the toolchain's directory under the user's local application data, so that the
+		/// toolchain is found again with the installed ones. With storeDefinition the definition is
+		/// kept beside the link too (for a directory where it could not be written).
+		/// </summary>
+		public void CreateLinkUnderLocalAppData(bool storeDefinition)
+		{
+			var key = Key;
+			string dir = System.IO.Path.Combine(LinkDirectory, string.IsNullOrEmpty(key.Version) ? key.ID : key.ID + "-" + key.Version);
+			System.IO.Directory.CreateDirectory(dir);
+			System.IO.File.WriteAllText(System.IO.Path.Combine(dir, LinkFileName), Location);
+			if (storeDefinition)
+			{
+				if (BSPToolchain != null)
+					XmlTools.SaveObject(BSPToolchain.Toolchain, System.IO.Path.Combine(dir, LoadedToolchain.DefinitionFileName));
+				else
+					XmlTools.SaveObject(CustomToolchain, System.IO.Path.Combine(dir, "CustomToolchain.xml"));
+			}
+		}
+
+		/// <summary>
 		/// The toolchain as it runs for a build: its tools, environment and sysroot. Variables of
 		/// the settings are expanded in the tool paths.
 		/// </summary>
