@@ -74,6 +74,28 @@ public class ToolchainTests : IDisposable
     }
 
     [Fact]
+    public void AnImportedToolchainIsFoundAgainThroughItsLink()
+    {
+        string tcDir = Path.Combine(_Dir, "imported-gcc");
+        Directory.CreateDirectory(tcDir);
+        var definition = new Toolchain { ToolchainID = "test.imported-" + Guid.NewGuid().ToString("N"), GCCVersion = "9.1" };
+        XmlTools.SaveObject(definition, Path.Combine(tcDir, LoadedToolchain.DefinitionFileName));
+
+        var key = new VisualGDB.WPF.Wizards.Toolchains.ImportedBSPToolchainContainer(LoadedToolchain.Load(new ToolchainSource.Imported(tcDir)), false).Save(false);
+        try
+        {
+            var found = new ToolchainDetector(null).LoadedToolchains[tcDir];
+            Assert.Equal(definition.ToolchainID, key.ID);
+            Assert.Equal(key.ID, found.Toolchain.ToolchainID);
+            Assert.IsType<ToolchainSource.Imported>(found.Source);
+        }
+        finally
+        {
+            Directory.Delete(Path.Combine(VisualGDB.Backend.NewToolchainEngine.ManagedToolchain.LinkDirectory, key.ID + "-9.1"), true);
+        }
+    }
+
+    [Fact]
     public void ABspToolchainBecomesADefinitionOfItsTools()
     {
         var loaded = new LoadedToolchain(new ToolchainSource.Other(_Dir), new Toolchain
