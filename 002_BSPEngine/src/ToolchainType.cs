@@ -11,6 +11,7 @@ namespace BSPEngine
         Windows,
         Linux,
         AndroidApp,
-        AndroidTool
+        AndroidTool,
+        Custom
     }
 }

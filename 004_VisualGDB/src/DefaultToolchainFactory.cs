@@ -1,5 +1,4 @@
 using BSPEngine;
-using BSPGenerationTools;
 using Microsoft.Win32;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using System;
@@ -7,13 +6,10 @@ using System.Management;
 using System.ServiceProcess;
 using VisualGDB.Backend;
 using VisualGDB.Backend.NewToolchainEngine;
-using VisualGDB.Forms;
 using VisualGDB.Linux_Packages;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
-using vgdbAPIv8;
-using DotNetUtils;
 
 class DefaultToolchainFactory
 {

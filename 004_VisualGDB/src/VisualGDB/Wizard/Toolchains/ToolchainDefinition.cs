@@ -38,6 +38,11 @@ namespace VisualGDB.Wizard.Toolchains
 		/// Directories that go before PATH when the tools run.
 		/// </summary>
 		public string[] AdditionalPathDirectories;
+
+		/// <summary>
+		/// The packages that a Linux machine needs for these tools.
+		/// </summary>
+		public TestableLinuxPackage[] RequiredLinuxPackages;
 		/// <summary>
 		/// NAME=value lines added to the tools' environment.
 		/// </summary>
