@@ -15,3 +15,23 @@ public class BuildFrameworkEditException : Exception
         this.ContainerName = file;
     }
 }
+
+/// <summary>
+/// What a project editor says about a build file before one of its statements is edited
+/// (CreateFileHandle): b is set when the file belongs to the build framework (an SDK's or a BSP's
+/// own CMake files), which is not edited; the default value lets every file be edited.
+/// </summary>
+public struct BuildStatement
+{
+	public bool b;
+
+	/// <summary>
+	/// Called before the statements of the file are changed: refuses a file of the build
+	/// framework.
+	/// </summary>
+	public void Prepare(string file)
+	{
+		if (b)
+			throw new BuildFrameworkEditException(this, file);
+	}
+}
