@@ -50,7 +50,7 @@ public abstract class FileStatement<_RawStatementType, _FileType> : ISourceRange
 		return rawStatement?.ToString();
 	}
 
-	public virtual ComponentSource Metadata => null;
+	public virtual CodeModel2.ComponentSource Metadata => null;
 
 	public FileStatement(_FileType File, _RawStatementType RawStatement, SourceRange Range, CommandOptions Editor)
 	{

@@ -11,7 +11,7 @@ using System.Threading;
 public abstract class StatementContainer<_StatementType, _NewStatementArgs> : IValidator, IItemIndex, IDisposable where _StatementType : ISourceRangeProvider
 {
 	ParseContext2 _Context;
-	DocumentSnapshot _OpenDocument;
+	OpenDocumentState _OpenDocument;
 	protected readonly IDocumentServices FileProvider;
 	protected readonly FileLocation FilePath;
 	protected readonly ILogger Logger;

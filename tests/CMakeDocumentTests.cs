@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+public class CMakeDocumentTests
+{
+	static bool IsHeaderFileOnly(CMakeStatement statement)
+	{
+		string[] last = statement.Arguments.Reverse().Take(3).Select(x => x.Text.ToLower()).ToArray();
+		return statement.Name.ToLower() == "set_source_files_properties" && last.Length == 3 && last[0] == "true" && last[1] == "header_file_only" && last[2] == "properties";
+	}
+
+	// Excludes a file the way the edit manager does: reuse the first unconditional
+	// HEADER_FILE_ONLY statement, else insert one above the first statement.
+	static void Exclude(CMakeDocument document, string path)
+	{
+		CMakeStatement statement = document.Statements.Where(x => x.Condition == null).FirstOrDefault(IsHeaderFileOnly);
+		if (statement == null)
+			statement = document.InsertStatement2(InsertPosition.Before, null, new BuildRequest("set_source_files_properties", "PROPERTIES", "HEADER_FILE_ONLY", "TRUE"), out int unused);
+		statement.Arguments.Remove(path);
+		statement.Arguments.Insert(0, path);
+		statement.Commit();
+	}
+
+	[Fact]
+	public void EditsStatementsAndKeepsTheRestOfTheFile()
+	{
+		string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+		Directory.CreateDirectory(dir);
+		string file = Path.Combine(dir, "CMakeLists.txt");
+		try
+		{
+			File.WriteAllText(file, string.Join("\r\n",
+				"# top comment",
+				"cmake_minimum_required(VERSION 3.15)",
+				"project(demo C)",
+				"if(WIN32)",
+				"  set_source_files_properties(win.c PROPERTIES HEADER_FILE_ONLY TRUE)",
+				"endif()",
+				"add_executable(demo",
+				"\tmain.c   # entry",
+				"\tutil.c",
+				"\told.c",
+				")",
+				"") );
+
+			var files = new FileDocumentServices();
+			var document = new CMakeDocument(files, new FileLocation(file));
+			Assert.Equal("if", document.Statements.Single(x => x.Name == "set_source_files_properties").Condition.Name);
+
+			Exclude(document, "a.c");
+			Exclude(document, "my file.c");
+			CMakeStatement project = document.Statements.Single(x => x.Name == "project");
+			document.InsertStatement2(InsertPosition.After, project, new BuildRequest { Name = "find_test_framework" }, out int line);
+			Assert.Equal(4, line);
+
+			// The statement below the inserted lines still edits its own lines.
+			CMakeStatement executable = document.Statements.Single(x => x.Name == "add_executable");
+			Assert.Equal(1, executable.Arguments.Remove("main.c"));
+			Assert.Equal(-1, executable.Arguments.Remove("none.c"));
+			executable.Arguments.Insert(1, "new.c");
+			executable.Commit();
+
+			Assert.Equal(string.Join("\r\n",
+				"# top comment",
+				"set_source_files_properties(\"my file.c\" a.c PROPERTIES HEADER_FILE_ONLY TRUE)",
+				"cmake_minimum_required(VERSION 3.15)",
+				"project(demo C)",
+				"find_test_framework()",
+				"if(WIN32)",
+				"  set_source_files_properties(win.c PROPERTIES HEADER_FILE_ONLY TRUE)",
+				"endif()",
+				"add_executable(demo",
+				"\tnew.c",
+				"\tutil.c",
+				"\told.c",
+				")",
+				""), File.ReadAllText(file));
+
+			// A file changed outside the editor is read again, and a later edit applies to it.
+			File.WriteAllText(file, "add_library(lib STATIC x.c)\n");
+			File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(1));
+			document = new CMakeDocument(files, new FileLocation(file));
+			CMakeStatement library = document.Statements.Single();
+			library.Arguments.Remove("x.c");
+			library.Arguments.Insert(library.Arguments.Count, "y.c");
+			library.Commit();
+			Assert.Equal("add_library(lib STATIC y.c)\n", File.ReadAllText(file));
+		}
+		finally
+		{
+			Directory.Delete(dir, true);
+		}
+	}
+
+	[Fact]
+	public void ParsesQuotedBracketAndNestedArgumentsAndRefusesBrokenText()
+	{
+		var commands = CMakeArgument.ParseCommands(new[]
+		{
+			"if((A OR B) AND \"x\\\"y\")",
+			"  message([==[multi",
+			"line]==] #[[ note ]] end)",
+			"endif()",
+		});
+
+		Assert.Equal(new[] { "if", "message", "endif" }, commands.Select(x => x.Name));
+		Assert.Equal(new[] { "(", "A", "OR", "B", ")", "AND", "x\"y" }, commands[0].Arguments.Select(x => x.Text));
+		Assert.Equal(new[] { "multi\nline", "end" }, commands[1].Arguments.Select(x => x.Text));
+		Assert.Equal(1, commands[1].StartLine);
+		Assert.Equal(2, commands[1].EndLine);
+		Assert.Throws<Exception>(() => CMakeArgument.ParseCommands(new[] { "add_executable(app main.c" }));
+		Assert.Throws<Exception>(() => CMakeArgument.ParseCommands(new[] { "set(A \"open" }));
+	}
+}
