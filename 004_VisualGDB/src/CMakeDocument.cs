@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
@@ -47,5 +48,124 @@ public class CMakeDocument : StatementContainer<CMakeStatement, BuildRequest>, I
 		CommandOptions editor = context.InsertLines(line, new[] { text });
 		insertionOffset = line;
 		return new CMakeStatement(this, command, SourceRange.Make(line, 0, line, text.Length), null, editor);
+	}
+}
+
+/// <summary>
+/// One command of a CMakeLists.txt as an editable statement: its name and arguments, the if()
+/// block it stands in, and Commit, which writes the changed arguments back over its lines in the
+/// layout it was read with.
+/// </summary>
+public class CMakeStatement : FileStatement<CMakeArgument.CMakeCommand, CMakeDocument>, ISourceRangeProvider
+{
+	readonly string _OriginalText;
+
+	public CMakeStatement(CMakeDocument file, CMakeArgument.CMakeCommand command, SourceRange range, CMakeStatement condition, CommandOptions editor)
+		: base(file, command, range, editor)
+	{
+		_OriginalText = command.GetOriginalText();
+		Condition = condition;
+		Arguments = new ArgumentList(this);
+	}
+
+	/// <summary>
+	/// Where the statement stands now: its editor follows the lines inserted or removed above it
+	/// since the file was read, so a statement used as an anchor places new ones right.
+	/// </summary>
+	SourceRange ISourceRangeProvider.Range
+	{
+		get
+		{
+			CommandOptions editor = GetEditor();
+			return SourceRange.Make(editor.StartLine, 0, editor.StartLine + Math.Max(editor.LineCount, 1) - 1, 0);
+		}
+	}
+
+	public string Name => rawStatement.Name;
+
+	public override string Text => Name;
+
+	/// <summary>
+	/// The if(), elseif() or else() statement whose block holds this one; null outside any.
+	/// </summary>
+	public CMakeStatement Condition { get; }
+
+	public ArgumentList Arguments { get; }
+
+	/// <summary>
+	/// Writes the statement back to its file (after the current batch, when one is open).
+	/// </summary>
+	public void Commit()
+	{
+		MarkChanged();
+		if (!File.CanApply(this))
+			Flush();
+	}
+
+	protected override string[] RenderLines()
+	{
+		var writer = new CMakeArgument.StatementWriter(_OriginalText);
+		rawStatement.WriteTo(writer);
+		return writer.GetLines();
+	}
+
+	protected override CMakeArgument.CMakeCommand ParseFromLines(string[] lines, int startLine)
+	{
+		return CMakeArgument.ParseCommands(lines, startLine).FirstOrDefault() ?? throw new Exception($"Failed to reparse statement at {File.FileName}:{startLine + 1}");
+	}
+
+	/// <summary>
+	/// The statement's arguments, edited by value; comments between them keep their places.
+	/// </summary>
+	public class ArgumentList : IEnumerable<CMakeArgument>
+	{
+		readonly CMakeStatement _Statement;
+
+		internal ArgumentList(CMakeStatement statement)
+		{
+			_Statement = statement;
+		}
+
+		List<CMakeArgument> Items => _Statement.rawStatement.Arguments;
+
+		public int Count => Items.Count;
+
+		public CMakeArgument this[int index]
+		{
+			get => Items[index];
+			set => Items[index] = value;
+		}
+
+		/// <summary>
+		/// Removes the first argument with the given value and returns its index, or -1 when no
+		/// argument has it.
+		/// </summary>
+		public int Remove(string text)
+		{
+			int index = Items.FindIndex(x => x.Text == text);
+			if (index >= 0)
+			{
+				Items.RemoveAt(index);
+				// A comment that ended the removed argument's line goes with it.
+				var comments = _Statement.rawStatement.Comments;
+				comments.RemoveAll(x => x.ArgumentsBefore == index + 1 && !x.OwnLine);
+				foreach (var comment in comments)
+					if (comment.ArgumentsBefore > index)
+						comment.ArgumentsBefore--;
+			}
+			return index;
+		}
+
+		public void Insert(int index, string text)
+		{
+			Items.Insert(index, new CMakeArgument.CMakeArgumentValue(text, true));
+			foreach (var comment in _Statement.rawStatement.Comments)
+				if (comment.ArgumentsBefore > index)
+					comment.ArgumentsBefore++;
+		}
+
+		public IEnumerator<CMakeArgument> GetEnumerator() => Items.GetEnumerator();
+
+		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
 }
