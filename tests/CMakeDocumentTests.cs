@@ -113,4 +113,49 @@ public class CMakeDocumentTests
 		Assert.Throws<Exception>(() => CMakeArgument.ParseCommands(new[] { "add_executable(app main.c" }));
 		Assert.Throws<Exception>(() => CMakeArgument.ParseCommands(new[] { "set(A \"open" }));
 	}
+
+	[Fact]
+	public void SourceGroupsAreCreatedRenamedAndTheirFilesMoved()
+	{
+		string file = Path.GetTempFileName();
+		try
+		{
+			File.WriteAllText(file, string.Join("\n",
+				"add_executable(app main.c drv/a.c drv/b.c)",
+				"source_group(\"Sources\\Drivers\" FILES drv/a.c drv/b.c)",
+				"source_group(TREE ${CMAKE_CURRENT_SOURCE_DIR} FILES main.c)",
+				""));
+			var document = new CMakeDocument(new FileDocumentServices(), new FileLocation(file));
+			var editor = new SourceGroupEditor(document);
+			Assert.Equal(new[] { "Sources\\Drivers" }, editor.Groups.Select(x => x.Name));
+			Assert.False(editor.GetOrCreateGroup("Sources/Main", false).Exists);
+
+			// Moving a file: added to the new group, removed from the others.
+			SourceGroupEditor.SourceGroup main = editor.GetOrCreateGroup("Sources/Main", true);
+			main.AddFiles(new[] { "drv/a.c", "drv/a.c" }, true);
+			SourceGroupEditor.SourceGroup drivers = editor.GetOrCreateGroup("Sources/Drivers", false);
+			drivers.RenameFile("drv/a.c", null, false);
+			drivers.Statement.Commit();
+			drivers.RenameFile("drv/b.c", "c.c", true);
+			main.Rename("Sources/Core");
+			main.Statement.Commit();
+
+			Assert.Equal(new[] { "drv/c.c" }, drivers.Files);
+			Assert.Equal(string.Join("\n",
+				"add_executable(app main.c drv/a.c drv/b.c)",
+				"source_group(\"Sources\\Drivers\" FILES drv/c.c)",
+				"source_group(Sources/Core FILES drv/a.c)",
+				"source_group(TREE ${CMAKE_CURRENT_SOURCE_DIR} FILES main.c)",
+				""), File.ReadAllText(file));
+
+			// A deleted group stays deleted when it is committed after.
+			drivers.Statement.Delete();
+			drivers.Statement.Commit();
+			Assert.DoesNotContain("Drivers", File.ReadAllText(file));
+		}
+		finally
+		{
+			File.Delete(file);
+		}
+	}
 }

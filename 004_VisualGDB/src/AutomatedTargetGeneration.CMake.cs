@@ -85,14 +85,14 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 BuildRequest request = default(BuildRequest);
                 request.Name = SetSourceFilePropertiesCommand;
                 request.Arguments = new string[] { "PROPERTIES", "HEADER_FILE_ONLY", "TRUE" };
-                statement = document.InsertStatement(InsertPosition.Before, null, request, out int unused);
+                statement = document.InsertStatement2(InsertPosition.Before, null, request, out int unused);
             }
 
             // The path is removed before being inserted, so excluding an already-excluded file
             // does not list it twice. Inserting at index 0 keeps it ahead of PROPERTIES.
             statement.Arguments.Remove(path);
             statement.Arguments.Insert(0, path);
-            statement.Commit(this);
+            statement.Commit();
         }
         else
         {
@@ -104,7 +104,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 if (statement.Arguments.Remove(path) >= 0)
                 {
                     found = true;
-                    statement.Commit(this);
+                    statement.Commit();
                 }
             }
 
@@ -140,7 +140,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         }
 
         if (projectStatement != null)
-            document.InsertStatement(InsertPosition.After, projectStatement, new BuildRequest { Name = "find_test_framework" }, out int unused);
+            document.InsertStatement2(InsertPosition.After, projectStatement, new BuildRequest { Name = "find_test_framework" }, out int unused);
     }
 
     public virtual bool IsSourceIgnored(IItemOwner owner, bool recursive, string path)
@@ -197,7 +197,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
         IQueryBuilder builder = ((CMakeProjectModel)m_Project).QueryBuilder;
         BrowseSettings listFile = m_Project.GetBrowseSettings(directory.Path + "/CMakeLists.txt");
-        ParseContext2 context = ((IDocumentServices)builder).OpenDocument(listFile.GetLocation(), true);
+        ParseContext2 context = ((IDocumentServices)builder).GetParseContext(listFile.GetLocation(), true);
         // CMake needs an explicit binary directory when the source directory lies outside the
         // current tree. A path starting with ".." gets a second argument for that.
         if (relativePath.StartsWith(".."))
@@ -709,7 +709,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             if (!exists)
                 m_Project.CreateFile(directory, CMakeListsFileName, "", false, true);
 
-            ParseContext2 parentContext = ((IDocumentServices)((CMakeProjectModel)m_Project).QueryBuilder).OpenDocument(parentListFile.GetLocation(), false);
+            ParseContext2 parentContext = ((IDocumentServices)((CMakeProjectModel)m_Project).QueryBuilder).GetParseContext(parentListFile.GetLocation(), false);
             string relativePath = PathUtil2.MakeRelative(parentListFile.GetParent().Path, directory.Path, true);
             parentContext.AppendLines(new string[] { "", "add_subdirectory(" + relativePath + ")" });
         }
@@ -729,7 +729,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 firstFile = createdFile;
         }
 
-        ((IDocumentServices)((CMakeProjectModel)m_Project).QueryBuilder).OpenDocument(listFile.GetLocation(), false).AppendLines(new string[] { "", expander.ReplaceTargetSources(template) });
+        ((IDocumentServices)((CMakeProjectModel)m_Project).QueryBuilder).GetParseContext(listFile.GetLocation(), false).AppendLines(new string[] { "", expander.ReplaceTargetSources(template) });
         ((CMakeProjectModel)m_Project).QueryBuilder.Filter(null);
         if (firstFile != null && (options & LinkOptions.OpenFile) != 0)
             ((CMakeProjectModel)m_Project).QueryBuilder.Append(new FileLocation(firstFile), true);
@@ -1403,7 +1403,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                     sourceGroup.Statement.Delete();
                 }
 
-                sourceGroup.Statement.Commit(this);
+                sourceGroup.Statement.Commit();
             }
         }
 
@@ -1446,7 +1446,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             }
 
             if (changed)
-                sourceGroup.Statement.Commit(this);
+                sourceGroup.Statement.Commit();
         }
 
         m_Project.OnProjectLoaded();
@@ -1471,7 +1471,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         File.WriteAllText(listFile, "");
         IQueryBuilder builder = ((CMakeProjectModel)m_Project).QueryBuilder;
         BrowseSettings location = m_Project.GetBrowseSettings(listFile);
-        ParseContext2 context = ((IDocumentServices)builder).OpenDocument(location.GetLocation(), true);
+        ParseContext2 context = ((IDocumentServices)builder).GetParseContext(location.GetLocation(), true);
         string[] sources = importResult.Contents.AllFilesRecursively.ArraySelect(x => NativePath.GetRelativePath2(importResult.FinalPath, x, false).Replace('\\', '/'));
         // Each distinct directory of the sources becomes an include directory.
         string[] includeDirs = sources.Select(x => PathUtil2.ParentDirectory(x)).Distinct().ToArray();
@@ -1627,7 +1627,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
         public CMakeArgument.CMakeArgumentValue InsertStatement(string text, int position = int.MaxValue)
         {
-            CMakeArgument.CMakeArgumentValue value = new CMakeArgument.CMakeArgumentValue(text, true, m_Context);
+            CMakeArgument.CMakeArgumentValue value = new CMakeArgument.CMakeArgumentValue(text, true);
             if (position > Statement.Arguments.Count)
                 Statement.Arguments.Add(value);
             else
@@ -1649,21 +1649,20 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
             CMakeArgument.StatementWriter writer = new CMakeArgument.StatementWriter(m_OriginalText);
             Statement.WriteTo(writer);
-            m_Options.SetLines(writer.GetLines());
+            m_Options.ReplaceLines(writer.GetLines());
         }
 
         public void DeleteStatement()
         {
             m_IsDeleted = true;
-            m_Options.Remove(true);
+            m_Options.Delete(true);
         }
 
         public void Reparse()
         {
             string[] lines = m_Options.GetLines();
-            CMakeParser.Result parsed = CMakeParser.Parse(m_Options.Document.File.ActualPath.FullPath, lines, m_Options.Line);
-            CMakeArgument.CMakeCommand command = m_Context.ParseCommand(parsed, m_Options.Line);
-            Statement = command ?? throw new Exception(string.Format("Failed to reparse statement at {0}:{1}", m_Options.Document.File, m_Options.Line));
+            CMakeArgument.CMakeCommand command = CMakeArgument.ParseCommands(lines, m_Options.StartLine).FirstOrDefault();
+            Statement = command ?? throw new Exception(string.Format("Failed to reparse statement at {0}:{1}", m_Options.Context, m_Options.StartLine));
             if (m_OriginalText == null)
                 m_OriginalText = command.GetOriginalText();
         }

@@ -93,10 +93,23 @@ public class CMakeStatement : FileStatement<CMakeArgument.CMakeCommand, CMakeDoc
 	public ArgumentList Arguments { get; }
 
 	/// <summary>
+	/// Removes the statement's lines from its file; a later Commit writes nothing.
+	/// </summary>
+	public new void Delete()
+	{
+		_IsDeleted = true;
+		base.Delete();
+	}
+
+	bool _IsDeleted;
+
+	/// <summary>
 	/// Writes the statement back to its file (after the current batch, when one is open).
 	/// </summary>
 	public void Commit()
 	{
+		if (_IsDeleted)
+			return;
 		MarkChanged();
 		if (!File.CanApply(this))
 			Flush();

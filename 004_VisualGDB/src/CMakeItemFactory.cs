@@ -2,7 +2,7 @@ internal class CMakeItemFactory : ItemFactory
 {
 	public override IRequestHandler CreateItem(CMakeProject project, IRequestTarget target)
 	{
-		BuildRequest request = (BuildRequest)(object)project;
+		NRFConnectCMakeProject request = (NRFConnectCMakeProject)(object)project;
 		ProjectModel2.ProjectTarget entry = target as ProjectModel2.ProjectTarget;
 
 		if (entry != null)

@@ -71,7 +71,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var nrf = cmake?.NRFConnectExtension;
         if (nrf != null)
-            return new BuildRequest(a, b, nrf);
+            return new NRFConnectCMakeProject(a, b, nrf);
 
         return new CMakeProject(a, b);
     }
