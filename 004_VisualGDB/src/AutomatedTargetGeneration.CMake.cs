@@ -1147,7 +1147,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
     public CMakeDocument GetProjectFile(string path)
     {
-        return m_FileContext.GetDocument(path);
+        return m_FileContext.GetFileByPath(path);
     }
 
     /// <summary>

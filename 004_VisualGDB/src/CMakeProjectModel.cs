@@ -8,7 +8,7 @@ using System.Linq;
 /// work on (CMake projects, Vitis workspaces, and through BuildSystemBase the embedded projects
 /// that read their code model from a build).
 /// </summary>
-internal abstract class CMakeProjectModel
+internal abstract class CMakeProjectModel : IProjectContext
 {
 	/// <summary>
 	/// The project file's settings (SavedFileName is the project file).
@@ -62,6 +62,12 @@ internal abstract class CMakeProjectModel
 	/// deletes them on the disk itself only when there is none.
 	/// </summary>
 	public object Host { get; set; }
+
+	/// <summary>
+	/// The IDE's document service for the project's files (its project system sets it): the
+	/// editable file caches read and edit the CMake files and makefiles through it.
+	/// </summary>
+	public IQueryBuilder QueryBuilder { get; set; }
 
 	/// <summary>
 	/// The browse settings of a file or folder that the project names: by default the path is a

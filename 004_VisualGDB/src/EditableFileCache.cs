@@ -21,7 +21,7 @@ public class EditableFileCache<_FileType, _Statement, _NewStatementArgs> : IDisp
 		_FileFactory = FileFactory;
 	}
 
-	public _FileType GetFileByPath(string Path) => GetFile(_Project.LocateFile(Path));
+	public _FileType GetFileByPath(string Path) => GetFile(_Project.GetBrowseSettings(Path));
 
 	public _FileType GetFile(BrowseSettings Settings)
 	{

@@ -12,4 +12,9 @@ public interface IStatementList<_Statement, _NewStatementArgs> : IItemIndex, IDi
 	/// The index where the new statement landed is returned through the out parameter.
 	/// </summary>
 	_Statement InsertStatement2(InsertPosition position, _Statement anchor, _NewStatementArgs args, out int index);
+	/// <summary>
+	/// Brings the statements in step with the file's current text (the editable file cache calls
+	/// it before handing out a file again).
+	/// </summary>
+	void Synchronize();
 }
