@@ -20,7 +20,7 @@ public class CMakeDocumentTests
 			statement = document.InsertStatement2(InsertPosition.Before, null, new BuildRequest("set_source_files_properties", "PROPERTIES", "HEADER_FILE_ONLY", "TRUE"), out int unused);
 		statement.Arguments.Remove(path);
 		statement.Arguments.Insert(0, path);
-		statement.Commit();
+		statement.SetValue(null);
 	}
 
 	[Fact]
@@ -60,7 +60,7 @@ public class CMakeDocumentTests
 			Assert.Equal(1, executable.Arguments.Remove("main.c"));
 			Assert.Equal(-1, executable.Arguments.Remove("none.c"));
 			executable.Arguments.Insert(1, "new.c");
-			executable.Commit();
+			executable.SetValue(null);
 
 			Assert.Equal(string.Join("\r\n",
 				"# top comment",
@@ -85,7 +85,7 @@ public class CMakeDocumentTests
 			CMakeStatement library = document.Statements.Single();
 			library.Arguments.Remove("x.c");
 			library.Arguments.Insert(library.Arguments.Count, "y.c");
-			library.Commit();
+			library.SetValue(null);
 			Assert.Equal("add_library(lib STATIC y.c)\n", File.ReadAllText(file));
 		}
 		finally
@@ -135,10 +135,10 @@ public class CMakeDocumentTests
 			main.AddFiles(new[] { "drv/a.c", "drv/a.c" }, true);
 			SourceGroupEditor.SourceGroup drivers = editor.GetOrCreateGroup("Sources/Drivers", false);
 			drivers.RenameFile("drv/a.c", null, false);
-			drivers.Statement.Commit();
+			drivers.Statement.SetValue(null);
 			drivers.RenameFile("drv/b.c", "c.c", true);
 			main.Rename("Sources/Core");
-			main.Statement.Commit();
+			main.Statement.SetValue(null);
 
 			Assert.Equal(new[] { "drv/c.c" }, drivers.Files);
 			Assert.Equal(string.Join("\n",
@@ -148,10 +148,9 @@ public class CMakeDocumentTests
 				"source_group(TREE ${CMAKE_CURRENT_SOURCE_DIR} FILES main.c)",
 				""), File.ReadAllText(file));
 
-			// A deleted group stays deleted when it is committed after.
 			drivers.Statement.Delete();
-			drivers.Statement.Commit();
 			Assert.DoesNotContain("Drivers", File.ReadAllText(file));
+			Assert.Throws<Exception>(() => drivers.Statement.SetValue(null));
 		}
 		finally
 		{

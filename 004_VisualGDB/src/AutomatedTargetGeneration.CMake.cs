@@ -92,7 +92,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             // does not list it twice. Inserting at index 0 keeps it ahead of PROPERTIES.
             statement.Arguments.Remove(path);
             statement.Arguments.Insert(0, path);
-            statement.Commit();
+            statement.SetValue(this);
         }
         else
         {
@@ -104,7 +104,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 if (statement.Arguments.Remove(path) >= 0)
                 {
                     found = true;
-                    statement.Commit();
+                    statement.SetValue(this);
                 }
             }
 
@@ -1397,13 +1397,13 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                     int start = (group.Parent?.FullName?.Length ?? -1) + 1;
                     string renamed = sourceGroup.Name.Substring(0, start) + newName + sourceGroup.Name.Substring(groupName.Length);
                     sourceGroup.Rename(renamed);
+                    sourceGroup.Statement.SetValue(this);
                 }
                 else
                 {
+                    // A deleted statement is not written again (SetValue would refuse it).
                     sourceGroup.Statement.Delete();
                 }
-
-                sourceGroup.Statement.Commit();
             }
         }
 
@@ -1446,7 +1446,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             }
 
             if (changed)
-                sourceGroup.Statement.Commit();
+                sourceGroup.Statement.SetValue(this);
         }
 
         m_Project.OnProjectLoaded();

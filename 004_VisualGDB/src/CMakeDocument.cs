@@ -52,9 +52,9 @@ public class CMakeDocument : StatementContainer<CMakeStatement, BuildRequest>, I
 }
 
 /// <summary>
-/// One command of a CMakeLists.txt as an editable statement: its name and arguments, the if()
-/// block it stands in, and Commit, which writes the changed arguments back over its lines in the
-/// layout it was read with.
+/// One command of a CMakeLists.txt as an editable statement: its name and arguments and the if()
+/// block it stands in. Changing its arguments marks it changed; SetValue writes it back over its
+/// lines in the layout it was read with.
 /// </summary>
 public class CMakeStatement : FileStatement<CMakeArgument.CMakeCommand, CMakeDocument>, ISourceRangeProvider
 {
@@ -92,29 +92,6 @@ public class CMakeStatement : FileStatement<CMakeArgument.CMakeCommand, CMakeDoc
 
 	public ArgumentList Arguments { get; }
 
-	/// <summary>
-	/// Removes the statement's lines from its file; a later Commit writes nothing.
-	/// </summary>
-	public new void Delete()
-	{
-		_IsDeleted = true;
-		base.Delete();
-	}
-
-	bool _IsDeleted;
-
-	/// <summary>
-	/// Writes the statement back to its file (after the current batch, when one is open).
-	/// </summary>
-	public void Commit()
-	{
-		if (_IsDeleted)
-			return;
-		MarkChanged();
-		if (!File.CanApply(this))
-			Flush();
-	}
-
 	protected override string[] RenderLines()
 	{
 		var writer = new CMakeArgument.StatementWriter(_OriginalText);
@@ -146,7 +123,11 @@ public class CMakeStatement : FileStatement<CMakeArgument.CMakeCommand, CMakeDoc
 		public CMakeArgument this[int index]
 		{
 			get => Items[index];
-			set => Items[index] = value;
+			set
+			{
+				Items[index] = value;
+				_Statement.MarkChanged();
+			}
 		}
 
 		/// <summary>
@@ -159,6 +140,7 @@ public class CMakeStatement : FileStatement<CMakeArgument.CMakeCommand, CMakeDoc
 			if (index >= 0)
 			{
 				Items.RemoveAt(index);
+				_Statement.MarkChanged();
 				// A comment that ended the removed argument's line goes with it.
 				var comments = _Statement.rawStatement.Comments;
 				comments.RemoveAll(x => x.ArgumentsBefore == index + 1 && !x.OwnLine);
@@ -172,6 +154,7 @@ public class CMakeStatement : FileStatement<CMakeArgument.CMakeCommand, CMakeDoc
 		public void Insert(int index, string text)
 		{
 			Items.Insert(index, new CMakeArgument.CMakeArgumentValue(text, true));
+			_Statement.MarkChanged();
 			foreach (var comment in _Statement.rawStatement.Comments)
 				if (comment.ArgumentsBefore > index)
 					comment.ArgumentsBefore++;

@@ -81,7 +81,7 @@ class ComponentSourceBuilder : ComponentModelBase
         setting.Variables = ItemValue.Append(setting.Variables, newEntries.Select(e => e.RelativePath).ToArray());
         // The makefile is saved before the in-memory model is updated and the sources are
         // reloaded.
-        setting.Save(this);
+        setting.SetValue(this);
         AddSourcesToModel(fullPath, newEntries);
         _Host.ReloadSources();
     }
@@ -138,7 +138,7 @@ class ComponentSourceBuilder : ComponentModelBase
             setting.Variables = ItemValue.Remove(setting.Variables, file.FileExtension);
             modelEntry.Overrides.GetOrInsertNew(entry.FullPath).Replacement = null;
         }
-        setting.Save(this);
+        setting.SetValue(this);
     }
 
     public class ComponentInfo

@@ -9,7 +9,7 @@ using static Makefile;
 internal class SettingNode : FileStatement<Assignment, SourceTokenProvider>
 {
 	public string ComponentName { get { return rawStatement.Name; } }
-	public override ComponentSource Metadata => null;
+	public override CodeModel2.ComponentSource Metadata => null;
 	protected override Assignment ParseFromLines(string[] lines, int lineNumber)
 	{
 		// Reparses the edited lines as a standalone makefile and expects the first parsed line to

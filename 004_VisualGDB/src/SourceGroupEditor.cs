@@ -98,7 +98,7 @@ public class SourceGroupEditor
 			}
 
 			if (commit)
-				Statement.Commit();
+				Statement.SetValue(null);
 		}
 
 		/// <summary>
@@ -121,7 +121,7 @@ public class SourceGroupEditor
 			}
 
 			if (commit)
-				Statement.Commit();
+				Statement.SetValue(null);
 		}
 	}
 }

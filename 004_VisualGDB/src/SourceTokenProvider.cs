@@ -31,13 +31,13 @@ class SourceTokenProvider : StatementContainer<SettingNode, BuildEnvironment4>, 
 
   protected override SettingNode CreateStatement(ParseContext2 context, BuildEnvironment4 environment, int line, out int offset)
   {
-    var assignment = new Makefile.Assignment(environment.b, "", environment.a, 0, 0);
-    var options = context.n_2(new ZalmeZa.Editor.Coordinates.SourceCoordinates(line, 0), new[] { assignment.ToString() }, b55.b);
+    var assignment = new Makefile.Assignment(environment.Name, "", environment.Operator, 0, 0);
+    var options = context.InsertLines(line, new[] { assignment.ToString() });
     offset = 0;
     return new SettingNode(this, assignment, default(ZalmeZa.Editor.Coordinates.SourceRange), options);
   }
 
-  public SettingNode FindOrCreateItem(string name,Makefile.AssignmentOperator? kind,bool create, string fallbackName=null, InsertPosition position=InsertPosition.a)
+  public SettingNode FindOrCreateItem(string name,Makefile.AssignmentOperator? kind,bool create, string fallbackName=null, InsertPosition position=InsertPosition.After)
   {
     // A null kind matches any operator; otherwise the operator must match too.
     var existing=Statements.FirstOrDefault(x => x.ComponentName == name && (!kind.HasValue || kind == x.Kind));
@@ -46,7 +46,7 @@ class SourceTokenProvider : StatementContainer<SettingNode, BuildEnvironment4>, 
     // When no entry has fallbackName, the new assignment is inserted with no neighbour.
     var fallback = fallbackName != null ? Statements.FirstOrDefault(x => x.ComponentName == fallbackName) : null;
     // Without a given kind the new assignment uses the simple operator.
-    return InsertStatement2(position, fallback, new BuildEnvironment4{b=name,a=kind??Makefile.AssignmentOperator.Simple}, out var unused);
+    return InsertStatement2(position, fallback, new BuildEnvironment4{Name=name,Operator=kind??Makefile.AssignmentOperator.Simple}, out var unused);
   }
 
   public ItemValue GetItemValue(string name)
