@@ -18,6 +18,7 @@ public class CommandCompletionTests
         public IDocumentStorage Storage => null;
         public TextBuffer Text { get; }
         public CompletionBase WordExtentsProvider => null;
+        public EditorSelection Selection => null;
         public SourceCoordinates CaretPosition { get; set; }
         public event EventHandler<SelectionEventArgs> CaretMoved { add { } remove { } }
     }

@@ -39,6 +39,6 @@ public class LogDocumentTests
 		var entry = source.GetLogLine(1);
 		Assert.Equal("main.c:3: error: x undeclared", entry.Data.Text);
 		Assert.Equal(BrushKind2.Error, entry.Data.Brush);
-		Assert.Equal(-1, entry.Offset);
+		Assert.Equal(-1, entry.LineNumber);
 	}
 }

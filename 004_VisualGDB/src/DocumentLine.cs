@@ -8,4 +8,10 @@ public interface DocumentLine
 	/// The zero-based number of the line in the document.
 	/// </summary>
 	int LineNumber { get; }
+
+	/// <summary>
+	/// The index of the document's record that the line shows (a log keeps one record a line, so
+	/// there it is the line's number).
+	/// </summary>
+	int FragmentIndex { get; }
 }

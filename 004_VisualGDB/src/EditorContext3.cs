@@ -12,6 +12,11 @@ public interface EditorContext3
 	TextBuffer Text { get; }
 
 	/// <summary>
+	/// The selected range and the caret in text coordinates.
+	/// </summary>
+	EditorSelection Selection { get; }
+
+	/// <summary>
 	/// The language behind the document, which finds the word at a position; null for plain text.
 	/// </summary>
 	CompletionBase WordExtentsProvider { get; }

@@ -216,6 +216,8 @@ internal class LineModel : TextEditorBase, IDisassemblyView, ih1, ScrollBarColor
 			}
 		}
 
+		public virtual int FragmentIndex => LineNumber;
+
 		public LinePresenterBase Presenter
 		{
 			get

@@ -13,7 +13,13 @@ public class LogDocumentSearcher
 	public LogDocumentSearcher(LogSourceBase source)
 	{
 		_Source = source;
+		ResultColors = new ResultHighlighter(this);
 	}
+
+	/// <summary>
+	/// The lines holding the searched text, for the marks of the viewer's scroll bar.
+	/// </summary>
+	public IHighlighter<ThemeColorKey> ResultColors { get; }
 
 	/// <summary>
 	/// The line the last search found, or -1.
@@ -47,8 +53,11 @@ public class LogDocumentSearcher
 			_Query = query;
 			FoundLine = _Source.FindLine(query, start);
 		}
+		_Generation++;
 		SearchPerformed?.Invoke(this, EventArgs.Empty);
 	}
+
+	int _Generation;
 
 	/// <summary>
 	/// Every place in the line that holds the searched text; false when there is none.
@@ -80,6 +89,32 @@ public class LogDocumentSearcher
 		{
 			StartOffset = startOffset;
 			Length = length;
+		}
+	}
+
+	/// <summary>
+	/// One mark a line that holds the text; a new search makes a new generation.
+	/// </summary>
+	class ResultHighlighter : IHighlighter<ThemeColorKey>
+	{
+		readonly LogDocumentSearcher _Searcher;
+
+		public ResultHighlighter(LogDocumentSearcher searcher)
+		{
+			_Searcher = searcher;
+		}
+
+		public int Generation => _Searcher._Generation;
+
+		public IEnumerable<EnumSpan<ThemeColorKey>> GetHighlightBlocks()
+		{
+			var query = _Searcher._Query;
+			if (query == null)
+				yield break;
+			var lines = _Searcher._Source.Lines;
+			for (int i = 0; i < lines.Count; i++)
+				if (query.Match(lines[i]) >= 0)
+					yield return new EnumSpan<ThemeColorKey>(ThemeColorKey.SearchResult, i, 1);
 		}
 	}
 }

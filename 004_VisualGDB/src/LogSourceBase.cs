@@ -4,14 +4,15 @@ using System.Collections.Generic;
 /// <summary>
 /// A log document: a subclass keeps its own records and appends their text with AppendLines. The
 /// text is held only once a viewer reads it (TotalLines is null until then); the first read calls
-/// Flush so that the records added before are shown.
+/// Flush so that the records added before are shown. A viewer that shows the document (Host)
+/// reads the text as it is attached.
 /// </summary>
-public abstract class LogSourceBase
+public abstract class LogSourceBase : BuildLogDocument, IDisposable
 {
 	readonly ISettingWriter<LogSettings> _SettingWriter;
 	List<string> _Lines;
 
-	protected LogSourceBase(DocumentHost parent, ISettingWriter<LogSettings> settingWriter)
+	protected LogSourceBase(DocumentHost parent, ISettingWriter<LogSettings> settingWriter) : base(parent)
 	{
 		_SettingWriter = settingWriter;
 		Controller = new LogDocumentSearcher(this);
@@ -21,6 +22,35 @@ public abstract class LogSourceBase
 	/// The document's search bar.
 	/// </summary>
 	public LogDocumentSearcher Controller { get; }
+
+	public override LogDocumentSearcher SearchContext => Controller;
+
+	public override bool IsLoaded => TotalLines != null;
+
+	public override LogEntry TryGetLineInfo(int line)
+	{
+		if (line < 0 || line >= (TotalLines ?? 0))
+			return default(LogEntry);
+		return GetLogLine(line);
+	}
+
+	/// <summary>
+	/// The text of the view follows the lines only while a viewer shows them; an attached viewer
+	/// gets the lines added so far.
+	/// </summary>
+	protected override void OnHostChanged(IBuildLogHost host)
+	{
+		if (host != null)
+			SetLines(Lines);
+	}
+
+	/// <summary>
+	/// Lets the viewer go; the records stay.
+	/// </summary>
+	public virtual void Dispose()
+	{
+		Host = null;
+	}
 
 	/// <summary>
 	/// The number of text lines shown, or null while no viewer has read the text.
@@ -75,6 +105,7 @@ public abstract class LogSourceBase
 	/// </summary>
 	protected void AppendLines(int firstLine, IEnumerable<string> lines)
 	{
+		string[] shown;
 		lock (this)
 		{
 			if (_Lines == null)
@@ -82,7 +113,10 @@ public abstract class LogSourceBase
 			if (firstLine < _Lines.Count)
 				_Lines.RemoveRange(firstLine, _Lines.Count - firstLine);
 			_Lines.AddRange(lines);
+			shown = _Lines.ToArray();
 		}
+		if (Host != null)
+			SetLines(shown);
 	}
 
 	/// <summary>

@@ -21,7 +21,7 @@ public struct SimpleLogLine : IEquatable<SimpleLogLine>
 
     public LogEntry ToEntry()
     {
-        // Only text and kind are carried; the other entry fields are left empty and the offset is
+        // Only text and kind are carried; the other entry fields are left empty and the line number is
         // -1.
         return new LogEntry(new LogLineData(Text, Kind, default(LogSource)), null, null, null, null, -1);
     }
