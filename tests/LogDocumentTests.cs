@@ -41,4 +41,25 @@ public class LogDocumentTests
 		Assert.Equal(BrushKind2.Error, entry.Data.Brush);
 		Assert.Equal(-1, entry.LineNumber);
 	}
+
+	[Fact]
+	public void TheViewerMarksTheLinesOfSearchResultsAndReadsTheRecordBehindEachLine()
+	{
+		var source = MakeSource();
+		source.AddLines(new[] { new SimpleLogLine("cc main.c", BrushKind2.None), new SimpleLogLine("main.c:3: error", BrushKind2.Error), new SimpleLogLine("ld app", BrushKind2.None), new SimpleLogLine("app: error", BrushKind2.Error) });
+		Assert.False(source.IsLoaded);
+		Assert.Null(source.TryGetLineInfo(1).Data.Text);
+		Assert.Equal(4, source.Lines.Count);
+		Assert.True(source.IsLoaded);
+		Assert.Equal(BrushKind2.Error, source.TryGetLineInfo(1).Data.Brush);
+		Assert.Null(source.TryGetLineInfo(4).Data.Text);
+
+		var marks = source.SearchContext.ResultColors;
+		Assert.Empty(marks.GetHighlightBlocks());
+		int generation = marks.Generation;
+		source.SearchContext.Search("error", false, false);
+		Assert.NotEqual(generation, marks.Generation);
+		Assert.Equal(new[] { 1, 3 }, marks.GetHighlightBlocks().Select(b => b.Start));
+		Assert.All(marks.GetHighlightBlocks(), b => Assert.Equal(ThemeColorKey.SearchResult, b.Kind));
+	}
 }
