@@ -12,8 +12,6 @@ using VisualGDB.Backend.AdvancedBuildLogs;
 using System.Threading;
 using VisualGDB.Backend.AdvancedBuildLogs.Repair;
 using ZalmeZa.Parsing;
-using ZalmeZa.Parsing.BuildLog.CMake;
-using MeldeTia.IO;
 
 /// <summary>
 /// Groups build output into sessions and keeps, per log category, the most recent log whose status
@@ -168,7 +166,7 @@ public class BuildLogManager
             "MemoryExplorer",
             "Go to Embedded Memory Explorer",
             PostBuildLinkIcon.Chip,
-            () => AppHost.ActionRunner.ActiveSession?.GoToToolWindow(ToolWindowType.MemoryExplorer),
+            () => AppHost.ActionRunner.ActiveSession?.OpenToolWindow(ToolWindowKind.MemoryExplorer),
             PostBuildPlaceholders.MemoryExplorer);
     }
 
@@ -560,8 +558,8 @@ public class BuildLogManager
             if (pending != null)
             {
                 var message = default(BuildMessage);
-                message.Text = ex.Message;
-                message.MessageType = ParsedBuildMessageType.Error;
+                message.Message = ex.Message;
+                message.Type = ParsedBuildMessageType.Error;
                 pending.Complete(message, 0);
             }
         }

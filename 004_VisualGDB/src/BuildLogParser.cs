@@ -161,6 +161,56 @@ public class BuildLogParser : ActionRunnerBase, IDisposable
 		_Events?.StoreLogLine(new LogLine(data, pending, _ScopeHandle, action, state, default(BuildMessage)));
 	}
 
+	public void ProcessLine(string line, OutputLineType type, CommandLineAction action)
+	{
+		ParseAndFormatBuildLogLine(line, type, action);
+	}
+
+	/// <summary>
+	/// A line that a command of the step printed; it goes into the log with the command.
+	/// </summary>
+	public void ProcessActionLine(string line, CommandLineAction action)
+	{
+		ParseAndFormatBuildLogLine(line, OutputLineType.Raw, action);
+	}
+
+	/// <summary>
+	/// A line of an action that the step began with BeginAction: it goes into the log inside that
+	/// action's scope.
+	/// </summary>
+	public void ProcessScopedLine(string line, OutputLineType type, ILifetimeHandle scope, CommandLineAction action)
+	{
+		var outer = _ScopeHandle;
+		_ScopeHandle = scope;
+		try
+		{
+			ParseAndFormatBuildLogLine(line, type, action);
+		}
+		finally
+		{
+			if (_ScopeHandle == scope)
+				_ScopeHandle = outer;
+		}
+	}
+
+	/// <summary>
+	/// Starts an action of the step: its title (when given) is the first line of its scope.
+	/// </summary>
+	public void BeginAction(string title, CommandLineAction action, ILifetimeHandle scope)
+	{
+		FinishSession(true);
+		if (title != null)
+			ProcessScopedLine(title, OutputLineType.Info, scope, action);
+	}
+
+	/// <summary>
+	/// What the step is doing now, as a line of the log.
+	/// </summary>
+	public void ReportStatus(string status)
+	{
+		ParseAndFormatBuildLogLine(status, OutputLineType.Info, null);
+	}
+
 	public void LogMessage(string text, OutputLineType type, CommandLineAction actionForFiltering = null)
 	{
 		ParseAndFormatBuildLogLine(text, type, actionForFiltering);

@@ -9,6 +9,5 @@ public interface IBuildEvents
 	IPendingMessage CreatePendingMessage(ILifetimeHandle scope);
 	ILifetimeHandle CreateBuildScope(LinkerCommand command);
 	void StoreLogLine(LogLine line);
-	void Reset();
 	void OnBuildCompleted(VirtualProjectBuildType buildType, bool succeeded);
 }

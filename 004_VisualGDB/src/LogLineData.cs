@@ -7,6 +7,11 @@ public struct LogLineData
 	public string Text;
 	public BrushKind2 Brush;
 	public LogSource FilePosition;
+
+	/// <summary>
+	/// The source location the line names (FilePosition).
+	/// </summary>
+	public LogSource Source => FilePosition;
 	/// <summary>
 	/// Where the linked text starts in the line and how long it is; 0 and 0 when nothing is linked.
 	/// </summary>

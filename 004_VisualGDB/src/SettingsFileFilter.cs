@@ -78,4 +78,9 @@ public interface SettingsFileFilter
 	/// or in the IDE's editor (OpenInEditor, at the 0-based line and column; -1 keeps the caret).
 	/// </summary>
 	CsvTable Open(string path, int line, int column, CsvOpenMode mode);
+
+	/// <summary>
+	/// Shows the session's tool window of that kind (opening it if needed) and gives its model.
+	/// </summary>
+	object OpenToolWindow(ToolWindowKind kind);
 }

@@ -53,7 +53,12 @@ namespace ZalmeZa.Building
 		/// A line that a build step writes about itself; like Info, it is left out of the build
 		/// log when of low importance.
 		/// </summary>
-		CustomMessage
+		CustomMessage,
+		/// <summary>
+		/// The unparsed output of a step, by the stream it came on.
+		/// </summary>
+		StdOut = Raw,
+		StdErr = RawStderr,
 	}
 
 	public enum BuildMessageNodeType
