@@ -22,4 +22,11 @@ public interface CommandArgs2 : IDisposable
 	bool SendBreak();
 
 	void SendText(string text);
+
+	/// <summary>
+	/// The listener gets the output printed from now on, and the end of the program.
+	/// </summary>
+	void AddListener(ITestSession listener);
+
+	void RemoveListener(ITestSession listener);
 }

@@ -30,6 +30,17 @@ internal class DebugLaunchContext : PathSegments
 	public IDebugCustomizationService q => _Session ?? (_Session = StartSession());
 
 	/// <summary>
+	/// The debug session once it has started (null before): what runs the program for this context.
+	/// </summary>
+	public DebugSessionBase Host => _Session as DebugSessionBase;
+
+	/// <summary>
+	/// Waits up to timeout milliseconds for the session's program to end; true when it has ended
+	/// or no session was started.
+	/// </summary>
+	public bool Sync(int timeout) => Host?.WaitForEnd(timeout) ?? true;
+
+	/// <summary>
 	/// Starts the session and runs the program until the session ends.
 	/// </summary>
 	public void d1(DebugCustomizationSettings customization)

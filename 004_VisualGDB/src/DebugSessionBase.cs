@@ -487,6 +487,29 @@ internal class DebugSessionBase : da5, IDisposable
 			_Ended.WaitOne();
 	}
 
+	public bool WaitForEnd(int timeout) => _Ended.WaitOne(timeout);
+
+	/// <summary>
+	/// Takes in an end of the session that no stop record reported (GDB gone).
+	/// </summary>
+	public void Refresh()
+	{
+		if (Session == null || Session.GdbExited)
+			_Ended.Set();
+	}
+
+	/// <summary>
+	/// Stops the program and GDB (a test that ran past its time), as the session's exit action
+	/// says.
+	/// </summary>
+	public void Abort()
+	{
+		var session = Session;
+		if (session != null && !session.GdbExited)
+			session.Shutdown();
+		_Ended.Set();
+	}
+
 	void StopGdb()
 	{
 		_Profiler?.Dispose();

@@ -37,7 +37,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
     }
 
     private ReportStream _responseAvailable = new ReportStream();
-    private ConsoleHistory.TagIndex _codeTagLookup = new ConsoleHistory.TagIndex();
+    private CodeTagIndex _codeTagLookup = new CodeTagIndex();
 
     public EmbeddedTestRunner(DebugLaunchContext context, IEnumerable<CallFrame> runTests, bool failFast)
         : base(context, TestDuration, runTests)
@@ -273,12 +273,12 @@ internal class EmbeddedTestRunner : TestRunnerBase
         readonly DebugLaunchContext Workspace;
         StopWaiter _Wrapper;
         EmbeddedIntegrationTest _Test;
-        public readonly ConsoleHistory.TagIndex tagIndex;
+        public readonly CodeTagIndex tagIndex;
         string _BaseTestDir;
         ulong? _LastTicks, _NextToLastTicks;
         Dictionary<int, GdbSession2.BreakpointManager.Breakpoint2> _KeptBreakpoints = new Dictionary<int, GdbSession2.BreakpointManager.Breakpoint2>();
 
-        public TestStepExecutor(DebugLaunchContext workspace, StopWaiter wrapper, EmbeddedIntegrationTest test, string opaqueTestName, ConsoleHistory.TagIndex codeTagLookup)
+        public TestStepExecutor(DebugLaunchContext workspace, StopWaiter wrapper, EmbeddedIntegrationTest test, string opaqueTestName, CodeTagIndex codeTagLookup)
         {
             Workspace = workspace;
             _Wrapper = wrapper;

@@ -50,7 +50,15 @@ public class GdbLogSink
     {
         lock (_Sources)
             _Sources[source] = new Source { Console = console, Level = level, Cancellation = cancellation };
+        SourceChanged?.Invoke(source, new SubsystemChangedArgs(console));
     }
+
+    /// <summary>
+    /// A source got another console (a program restarted under the session, or its console closed).
+    /// </summary>
+    public event SourceChangedHandler SourceChanged;
+
+    public delegate void SourceChangedHandler(LogSource source, SubsystemChangedArgs args);
 
     /// <summary>
     /// The console registered for the source; null when none is.

@@ -16,8 +16,10 @@ using static VisualGDB.TestEngine.TestSelectionModeBase;
 /// The tests of a project whose program runs on this machine under GDB (LocalDebugSubsystemSettings):
 /// found in the program's symbols by the host test framework (HostTestFramework.xml), run in a
 /// debug session of the project with the chosen tests on the command line, their reports read
-/// from a pipe that the program finds in its environment. Like every test framework, it needs the
-/// Custom edition.
+/// from a pipe that the program finds in its environment. A test container may name integration
+/// test sets instead: their tests drive the program under the debugger step by step
+/// (EmbeddedTestRunner), from its stop at main. Like every test framework, it needs the Custom
+/// edition.
 /// </summary>
 class ProjectTestContainer : TestContainer
 {
@@ -26,15 +28,18 @@ class ProjectTestContainer : TestContainer
 	readonly IDELevelProjectInfoForDebugging _IdeInfo;
 	readonly TestFrameworkSettings _Framework;
 	readonly string _TargetPath;
+	readonly string[] _TestSetFiles;
+	TestRunnerBase _Runner;
 	Action<string> _LogCallback;
 	FrameFilter _Filter;
 	List<CallFrame> _Tests;
 	string _CommandLine;
 	bool _Started;
 
-	ProjectTestContainer(VisualGDBProjectSettings2 settings, BuildLogParser log, IDELevelProjectInfoForDebugging ideInfo, UnitTestTargetInfo customTarget)
+	ProjectTestContainer(VisualGDBProjectSettings2 settings, BuildLogParser log, IDELevelProjectInfoForDebugging ideInfo, UnitTestTargetInfo customTarget, string[] testSetFiles)
 	{
 		_IdeInfo = ideInfo;
+		_TestSetFiles = testSetFiles;
 		_Connections = new ConnectionPool(SshSettingsStore.Default);
 		_Context = new DebugLaunchContext(settings, _Connections, new GDBSessionLaunchOptions(ideInfo), log, LaunchMode.Default, PathSegments.ContextKind.Default);
 
@@ -75,17 +80,19 @@ class ProjectTestContainer : TestContainer
 			throw new Exception("Your edition does not support unit test frameworks (" + EditionChecker.Edition.Custom + ")");
 
 		string settingsFile = file;
+		string[] testSets = null;
 		if (file.EndsWith(".vgdbtestcontainer", StringComparison.InvariantCultureIgnoreCase))
 		{
 			var container = XmlTools.LoadObject<VisualGDBTestContainer>(file);
+			// Test set files are named relative to the container.
 			if (container.TestSetFiles != null && container.TestSetFiles.Length > 0)
-				throw new NotSupportedException("Cannot run the integration test sets of " + file + ": their runner (EmbeddedTestRunner) is not in this build");
+				testSets = container.TestSetFiles.Select(f => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(file)), f))).ToArray();
 			settingsFile = container.SettingsFile;
 			ideInfo = ideInfo ?? container.ExtendedInfo;
 			customTarget = customTarget ?? container.Target;
 		}
 
-		return new ProjectTestContainer(VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(settingsFile)), log, ideInfo, customTarget);
+		return new ProjectTestContainer(VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(settingsFile)), log, ideInfo, customTarget, testSets);
 	}
 
 	public override void SetLogCallback(Action<string> callback)
@@ -108,6 +115,8 @@ class ProjectTestContainer : TestContainer
 	{
 		if (_Tests != null)
 			return _Tests;
+		if (_TestSetFiles != null)
+			return _Tests = DiscoverIntegrationTests();
 
 		string rule = _Framework.Configuration.TestSymbolRegex;
 		if (string.IsNullOrEmpty(rule))
@@ -154,6 +163,33 @@ class ProjectTestContainer : TestContainer
 		return _Tests = result;
 	}
 
+	/// <summary>
+	/// The tests of the test sets, each under its own name; a test set file that cannot be read
+	/// fails the discovery.
+	/// </summary>
+	List<CallFrame> DiscoverIntegrationTests()
+	{
+		var result = new List<CallFrame>();
+		foreach (var file in _TestSetFiles)
+		{
+			var set = XmlTools.LoadObject<VisualGDB.Backend.Embedded.IntegrationTests.VisualGDBTestSet>(file);
+			foreach (var test in set.Tests ?? new VisualGDB.Backend.Embedded.IntegrationTests.VisualGDBTestSet.Test[0])
+			{
+				result.Add(new CallFrame
+				{
+					TestID = test.Name,
+					Name = test.Name,
+					SuiteName = Path.GetFileNameWithoutExtension(file),
+					FilePath = file,
+					NumericID = (uint)result.Count + 1,
+					Test = test,
+				});
+			}
+		}
+		Report(string.Format("Found {0} tests in {1}", result.Count, string.Join(", ", _TestSetFiles)));
+		return result;
+	}
+
 	public override void SelectTestsForExecution(FrameFilter filter)
 	{
 		_Filter = filter;
@@ -167,6 +203,9 @@ class ProjectTestContainer : TestContainer
 	/// </summary>
 	public override TestReportingProtocolReader.IBasicStream OpenStreamingPipe(BuildLogParser log)
 	{
+		if (_TestSetFiles != null)
+			return RunIntegrationTests();
+
 		var platform = _Framework.Configuration;
 		var selection = platform.TestSelection as ArgumentBasedTestSelection;
 		var channel = platform.TestReportChannel as TestReportChannelBase.PipeBasedTestChannelWithEnv;
@@ -207,6 +246,29 @@ class ProjectTestContainer : TestContainer
 	}
 
 	/// <summary>
+	/// Loads the program under GDB, lets the runner watch its stops, and starts it to its stop at
+	/// main, from where the runner's thread drives the tests.
+	/// </summary>
+	TestReportingProtocolReader.IBasicStream RunIntegrationTests()
+	{
+		var tests = DiscoverTests();
+		_Context.q.ApplySettings(new DebugCustomizationSettings(), false);
+		_Started = true;
+		var runner = new EmbeddedTestRunner(_Context, tests, false);
+		_Runner = runner;
+		if (_Filter != null)
+			runner.FilterChanged += _Filter;
+		runner.Execute();
+		var stream = runner.OpenStream();
+		if (_Context.q.Profile.Options.SetBreakpointByLocation("main") == null)
+			throw new Exception("Cannot stop " + _TargetPath + " at main");
+		_CommandLine = _TargetPath;
+		Report("Running " + _CommandLine);
+		_Context.q.SetLogging(false);
+		return stream;
+	}
+
+	/// <summary>
 	/// Where a program opens the pipe that LocalPipeReportStream serves: a named pipe on Windows,
 	/// the Unix socket in the temporary folder that .NET pipes use elsewhere.
 	/// </summary>
@@ -229,6 +291,8 @@ class ProjectTestContainer : TestContainer
 
 	public override void StopIfRunning()
 	{
+		_Runner?.Dispose();
+		_Runner = null;
 		if (_Started)
 			_Context.Dispose();
 		_Started = false;
@@ -247,6 +311,7 @@ class ProjectTestContainer : TestContainer
 
 	public override void Dispose()
 	{
+		_Runner?.Dispose();
 		_Context.Dispose();
 		_Connections.Dispose();
 	}

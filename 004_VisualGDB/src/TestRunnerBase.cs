@@ -57,7 +57,7 @@ internal abstract class TestRunnerBase : System.IDisposable {
     public virtual void PollSession() {
         // Null-conditional calls make polling a no-op while the session or its host is absent.
         Session?.Sync(1000);
-        Session?.Host?.Runner?.Refresh();
+        Session?.Host?.Refresh();
     }
     protected bool IsAccepted(CallFrame frame) {
         if (this.filter == null) {
@@ -96,7 +96,7 @@ internal abstract class TestRunnerBase : System.IDisposable {
                 bool hadError = this.Error != null;
                 this.Error = ex;
                 if (!hadError) {
-                    Session.Host.Runner.Abort();
+                    Session.Host?.Abort();
                 }
             }
         }

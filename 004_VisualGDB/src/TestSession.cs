@@ -351,8 +351,8 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		// Primary log output is preferred, with Secondary as fallback. Registration forwards log
 		// lines to LogMessage.
 		_LogTarget = Session.LogSink.GetSource(GdbLogSink.LogSource.Primary)?.Console ?? Session.LogSink.GetSource(GdbLogSink.LogSource.Secondary)?.Console;
-		_LogTarget?.i(this);
-		Session.a.o += OnLogSourceChanged;
+		_LogTarget?.AddListener(this);
+		Session.LogSink.SourceChanged += OnLogSourceChanged;
 		Session.q.Profile.StopReceived += OnInferiorStopped;
 		return _receiverStream;
 	}
@@ -389,12 +389,12 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 	{
 		// Only a change of the primary source moves the registration, and only when the sink
 		// object actually differs.
-		if (ReferenceEquals(_LogTarget, args.a) || source != GdbLogSink.LogSource.Primary)
+		if (ReferenceEquals(_LogTarget, args.Console) || source != GdbLogSink.LogSource.Primary)
 			return;
 
-		_LogTarget?.d_2(this);
-		_LogTarget = args.a;
-		_LogTarget?.i(this);
+		_LogTarget?.RemoveListener(this);
+		_LogTarget = args.Console;
+		_LogTarget?.AddListener(this);
 	}
 	
 	/// <summary>

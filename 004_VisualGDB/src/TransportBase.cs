@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 
@@ -25,12 +26,37 @@ public abstract class TransportBase
 
 	public bool IsRunning => !_Exited.WaitOne(0);
 
+	readonly List<ITestSession> _Listeners = new List<ITestSession>();
+
+	public void AddListener(ITestSession listener)
+	{
+		lock (_Listeners)
+			_Listeners.Add(listener);
+	}
+
+	public void RemoveListener(ITestSession listener)
+	{
+		lock (_Listeners)
+			_Listeners.Remove(listener);
+	}
+
+	ITestSession[] Listeners
+	{
+		get
+		{
+			lock (_Listeners)
+				return _Listeners.ToArray();
+		}
+	}
+
 	protected void ReportOutput(string text, bool isError)
 	{
 		if (string.IsNullOrEmpty(text))
 			return;
 		lock (_AllText)
 			_AllText.Append(text);
+		foreach (var listener in Listeners)
+			listener.LogMessage(this, text);
 	}
 
 	/// <summary>
@@ -39,5 +65,7 @@ public abstract class TransportBase
 	protected void ReportExit(int? exitCode)
 	{
 		_Exited.Set();
+		foreach (var listener in Listeners)
+			listener.OnTimeoutChanged(this, exitCode);
 	}
 }
