@@ -9,4 +9,9 @@ public interface CustomTarget : ConnectionTarget
 	/// The transport's way of copying whole directories; null when it has none.
 	/// </summary>
 	IBulkTransferTarget e();
+
+	/// <summary>
+	/// The plug-in's own target object, which may offer more (ITargetWithRawPipes).
+	/// </summary>
+	object PluginTarget { get; }
 }

@@ -19,6 +19,40 @@ public static class KeyValueSplitter
     }
 
     /// <summary>
+    /// Replaces each {name} and {name:format} of the template (formatSeparator in place of ':')
+    /// with what resolve gives for the name and format (null without one). A separator doubled, as
+    /// in a C++ scope "a::b", belongs to the name. Text outside braces stays as it is, as does an
+    /// unclosed '{'.
+    /// </summary>
+    public static string ExpandPlaceholders(string template, System.Func<string, string, string> resolve, char formatSeparator)
+    {
+        StringBuilder result = new StringBuilder();
+        int pos = 0;
+        while (pos < template.Length)
+        {
+            int start = template.IndexOf('{', pos);
+            int end = start < 0 ? -1 : template.IndexOf('}', start + 1);
+            if (end < 0)
+            {
+                result.Append(template, pos, template.Length - pos);
+                break;
+            }
+            result.Append(template, pos, start - pos);
+            string body = template.Substring(start + 1, end - start - 1);
+            string format = null;
+            int sep = body.LastIndexOf(formatSeparator);
+            if (sep > 0 && body[sep - 1] != formatSeparator)
+            {
+                format = body.Substring(sep + 1);
+                body = body.Substring(0, sep);
+            }
+            result.Append(resolve(body, format));
+            pos = end + 1;
+        }
+        return result.ToString();
+    }
+
+    /// <summary>
     /// The count with its noun ("1 event", "3 events").
     /// </summary>
     public static string FormatCount(int count, string noun, LocalizationKey key)

@@ -140,6 +140,17 @@ internal partial class PathSegments
 	/// <summary>
 	/// The toolchain that the build settings name; default when they name none.
 	/// </summary>
+	/// <summary>
+	/// The command runner of the machine that runs the program (TargetHost; this computer when it
+	/// is not set).
+	/// </summary>
+	public CommandRunner2 TargetRunner => GetCommandRunner(TargetHost, false);
+
+	/// <summary>
+	/// The kind of program the project's toolchain builds; Unknown without a toolchain.
+	/// </summary>
+	public BSPEngine.ToolchainType ToolchainType => Toolchain?.ToolchainBinding?.Toolchain?.ToolchainType ?? BSPEngine.ToolchainType.Unknown;
+
 	public ToolchainKey ToolchainID => (Configuration.Build as BuildSubsystemSettingsWithToolchain)?.ToolchainID ?? default(ToolchainKey);
 
 	ToolchainInfo _Toolchain;

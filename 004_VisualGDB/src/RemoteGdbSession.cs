@@ -36,6 +36,11 @@ class RemoteGdbSession : DebugSessionBase, IGdbLaunchSupport, IDebugSessionHost
 
     public override StepOverInterruptsContext StepOverContext => SchedulerLockingCommands;
 
+    /// <summary>
+    /// A run that collects code coverage lets the program end, which writes the coverage data.
+    /// </summary>
+    public bool ContinueAfterTests => CoverageTracker != null;
+
     protected override void ConfigureEnvironment(DebugTool tool, CommandLineAction action)
     {
         // The environment is created here so the Set calls below always have a target.

@@ -26,7 +26,7 @@ class SocketReportStream : TimestampGatedStream
 		if (bp == null)
 			throw new Exception("Failed to create a breakpoint on the 'socket ready' hook");
 
-		bp.p_2 = this;
+		bp.Tag = this;
 		target.StopPrepared += CheckStartupSequence;
 		_Device = target.x;
 	}
@@ -37,9 +37,9 @@ class SocketReportStream : TimestampGatedStream
 	/// </summary>
 	void CheckStartupSequence(ResponseSession session, StopContext stop)
 	{
-		if (!_StartupComplete && stop.b == 0 && ReferenceEquals(stop.e, this))
+		if (!_StartupComplete && stop.Reason == GDBController.KnownStopReason.Breakpoint && ReferenceEquals((stop.Extra as GdbSession2.BreakpointManager.Breakpoint2)?.Tag, this))
 		{
-			stop.g.a_2();
+			stop.Session.ContinueSession();
 				
 			var androidConn = new AdbClient(SdkTools.AdbPath, null);
 

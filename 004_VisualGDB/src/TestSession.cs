@@ -108,7 +108,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			// that path. A local or null target keeps the long line.
 			if (argumentBasedTestSelection.ResponseFileFormat != null && argumentBasedTestSelection.CommandLineLengthLimit > 0  && cmdLine.Length > argumentBasedTestSelection.CommandLineLengthLimit)
 			{
-				var virtualTarget = Session.f2 ?? ((PathSegments)Session).y;
+				var virtualTarget = Session.TargetRunner;
 				if (virtualTarget?.IsLocal == false)
 				{
 					_ResponseFile = virtualTarget.WorkingDirectory + "/vgdb-" + Guid.NewGuid().ToString() + ".args";
@@ -132,7 +132,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		// local.
 		if (_TestPlatform.TestReportChannel is TestReportChannelBase.PipeBasedTestChannelBase)
 		{
-			var ctrl = Session.f2 ?? ((PathSegments)Session).y;
+			var ctrl = Session.TargetRunner;
 			if (_TestPlatform.TestReportChannel is TestReportChannelBase.LocalSocketTestChannelWithEnv || _TestPlatform.TestReportChannel is TestReportChannelBase.LocalSocketTestChannelWithHook)
 			{
 				PipeName = Guid.NewGuid().ToString();
@@ -279,7 +279,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			}
 			else
 			{
-				var runner = Session.f2 ?? ((PathSegments)Session).y;
+				var runner = Session.TargetRunner;
 				ConnectionTarget connectionTarget = runner?.target;
 
 				if (connectionTarget is CommandRunnerBase commandRunner)
@@ -288,7 +288,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 					_receiverStream = _TestReportBuilder = new LocalPipeReportStream(System.IO.Path.GetFileName(PipeName), pipeChannel.PipeTimestampVariableName);
 				else if (connectionTarget is CustomTarget customTarget)
 				{
-					if (!(customTarget.c is ITargetWithRawPipes extendedVT))
+					if (!(customTarget.PluginTarget is ITargetWithRawPipes extendedVT))
 						throw new Exception("Remote target does not implement the ITargetWithRawPipes interface.");
 					_receiverStream = _TestReportBuilder = new RawStreamReportStream(extendedVT.OpenPipeForReading(PipeName), pipeChannel.PipeTimestampVariableName);
 				}
@@ -449,20 +449,20 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 			switch (status)
 			{
 				case TestHookResult.Continue:
-					if ((Session.q as IDebugSessionHost)?.a_2 ?? false)
-						handle.b_2();
+					if ((Session.q as IDebugSessionHost)?.ContinueAfterTests ?? false)
+						handle.Continue();
 					else
-						((GdbSession2)session).y();
+						((GdbSession2)session).Shutdown();
 					break;
 				case TestHookResult.Finish:
-					((GdbSession2)session).y();
+					((GdbSession2)session).Shutdown();
 					break;
 				// With resuming allowed, the stop keeps the failure reason and skipped-frame
 				// count. Otherwise this takes the same path as Stop.
 				case TestHookResult.Failure:
 					if (!_AllowTestResume)
 					{
-						handle.b_2();
+						handle.Continue();
 						break;
 					}
 					var am = handle.GetStopEvent();
@@ -472,7 +472,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 						Context = new ErrorContext { Code = hook.SkippedFrames, Message = am.Description };
 					break;
 				default:
-					handle.b_2();
+					handle.Continue();
 					break;
 			}
 		}
@@ -592,7 +592,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 				string name = null;
 				
 				if (nameTemplate != null)
-					name = KeyValueSplitter.e1(nameTemplate, (s, format) => ExpandTestVariable(s, format, addr, i, frame), ':');
+					name = KeyValueSplitter.ExpandPlaceholders(nameTemplate, (s, format) => ExpandTestVariable(s, format, addr, i, frame), ':');
 				
 				CallFrame testEntry;
 				bool remove = false;
@@ -674,7 +674,7 @@ class TestSession : TestRunnerBase, ITestSession, IDisposable
 		{
 			try
 			{
-				var ctrl = Session.f2 ?? ((PathSegments)Session).y;
+				var ctrl = Session.TargetRunner;
 				if(PipeName != null)
 					ctrl.TryRemoveFile(PipeName);
 				if (_ResponseFile != null)
