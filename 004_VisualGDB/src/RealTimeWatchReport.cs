@@ -24,7 +24,9 @@ class RealTimeWatchReport : IDisposable
 
 	public void AddStream(string expression, IRealTimeWatchDataSource dataSource, string sourcePath)
 	{
-		if (dataSource is IgnoredDataSource)
+		// A source that only shows a message (an expression that cannot be watched) has no data to
+		// save.
+		if (dataSource is IFixedMessageDataSource)
 			return;
 
 		mStreams.Add(new WatchStream
