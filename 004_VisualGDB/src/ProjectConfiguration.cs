@@ -47,6 +47,11 @@ class ProjectConfiguration:PathSegments
 	public readonly ShortcutList Shortcuts;
 	protected virtual CustomBuildSettings DesignSettings => null;
 	public readonly SharedCache SharedState = new SharedCache();
+	/// <summary>
+	/// Whether an embedded project leaves out the framework configuration files that hold only
+	/// default values (the frameworks page shows it).
+	/// </summary>
+	public bool ExcludeEntireFilesWithDefaultConfiguration => (Configuration.Project as VisualGDB.Backend.Subsystems.Project.EmbeddedProjectSubsystemSettings)?.ExcludeEntireFilesWithDefaultConfiguration ?? false;
 
 	public ProjectConfiguration(VisualGDBProjectSettings2 d,ProjectConfiguration c,IDELevelProjectInfoForPropertyEditing e,bool f=false,ActionRunnerBase g=null,ContextFlags a=ContextFlags.Default,AlternateDebuggerSetup b=null)
 	:base(d,AppHost.ActionRunner.Connections,g,PathSegments.ContextKind.Configuration,a,e,b)

@@ -32,6 +32,10 @@ namespace BSPEngine
 		/// </summary>
 		public string[] AdditionalForcedIncludes;
 		public PropertyList ConfigurableProperties;
+		/// <summary>
+		/// The configuration files that the framework generates from its property values.
+		/// </summary>
+		public string[] GeneratedConfigurationFiles;
 
 		/// <summary>
 		/// The installed package the framework was loaded from; null for a framework of a BSP.

@@ -17,6 +17,7 @@ namespace VisualGDB.Backend.Subsystems.Project
         public string LinkerScriptIncludeSearchPath;
         public bool ExportAdvancedBuildVariables;
         public bool TroubleshootGeneratedConfigurationFiles;
+        public bool ExcludeEntireFilesWithDefaultConfiguration;
         /// <summary>
         /// Whether the memories of the project come from the device definition or from the linker
         /// script.

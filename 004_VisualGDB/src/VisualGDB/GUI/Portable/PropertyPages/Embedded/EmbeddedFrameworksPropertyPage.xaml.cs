@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Backend.Subsystems;
 using VisualGDBExtensibility;
+using EventArgsHolder = System.EventArgs;
 
 namespace VisualGDB.GUI.Portable.PropertyPages.Embedded
 {

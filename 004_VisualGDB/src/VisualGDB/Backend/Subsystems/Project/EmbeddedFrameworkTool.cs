@@ -1,0 +1,20 @@
+using BSPEngine;
+
+namespace VisualGDB.Backend.Subsystems.Project
+{
+	/// <summary>
+	/// The build subsystem of an embedded project as its property pages see it: the device it
+	/// builds for and the frameworks the project references, which the frameworks page edits.
+	/// </summary>
+	interface EmbeddedFrameworkTool
+	{
+		LoadedBSP.LoadedMCU ConfiguredMCU { get; }
+
+		ConfiguredFrameworkSet FrameworkSettings { get; }
+
+		/// <summary>
+		/// Stores the edited framework references and properties in the project's settings.
+		/// </summary>
+		void ApplyProjectConfigurationChanges(EmbeddedFrameworkChanges changes, object context);
+	}
+}
