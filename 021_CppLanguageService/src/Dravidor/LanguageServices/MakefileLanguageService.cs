@@ -9,7 +9,7 @@ namespace Dravidor.LanguageServices
 	/// Dynamically creates objects (tokenizer, parser, etc) to support Makefile language.
 	/// </summary>
 	[Guid("4C2EFE0B-9DB7-4321-A3FC-13836E0E62F3")]
-	public class MakefileLanguageService : BaseLanguageService, IDisposable, ILanguageServiceExtensions
+	internal class MakefileLanguageService : ExtraImageSource, IDisposable, ILanguageServiceExtensions
 	{
 		/// <summary>
 		/// Language name used to register the service; the extensions below are the file types it
@@ -21,7 +21,7 @@ namespace Dravidor.LanguageServices
 		public const string Extension3 = ".mak";
 		private readonly IParser _Parser;
 		private readonly CommentSettings _Commenter;
-		private readonly ColorableItem[] _ColorableItems;
+		private readonly ColorableItem2[] _ColorableItems;
 		public readonly bool IsVS2010OrOlder;
 
 		public bool SupportsSecondaryParsingThread
@@ -34,29 +34,27 @@ namespace Dravidor.LanguageServices
 			return null;
 		}
 
-		public ActivityLog DebugLogger { get; } = NullDebugLogger.Instance;
+		public ILogger DebugLogger { get; } = Logger.DevNull;
 
 		public MakefileLanguageService(bool isVS2010OrOlder)
 		{
 			_Parser = new MakefileParser(this);
 			IsVS2010OrOlder = isVS2010OrOlder;
 
-			// '#' is set as the block-end marker and block comments are enabled for the
-			// comment/uncomment commands.
-			_Commenter = new CommentSettings { BlockEnd = "#", UsesBlockComments = true };
-			// One item per Colors value. Only the first five are filled, and they match the Color
-			// numbers 1 to 5 the tokenizer emits.
-			_ColorableItems = new ColorableItem[Enum.GetValues(typeof(Colors)).Length];
-			_ColorableItems[0] = new ColorableItem("Identifier", ColorStyle.Tilde, ColorStyle.Pointer, null, null);
-			_ColorableItems[1] = new ColorableItem("Keyword", ColorStyle.Preprocessor, ColorStyle.Identifier, null, null);
-			_ColorableItems[2] = new ColorableItem("Comment", ColorStyle.Operator, ColorStyle.Pointer, null, null);
-			_ColorableItems[3] = new ColorableItem("String", ColorStyle.Character, ColorStyle.Identifier, null, null);
-			_ColorableItems[4] = new ColorableItem("User Types", ColorStyle.CloseParen, ColorStyle.Identifier, null, null);
+			// '#' starts a comment line for the comment/uncomment commands.
+			_Commenter = new CommentSettings { LineStart = "#", UseLineComments = true };
+			// One item per Colors value; they match the Color numbers 1 to 5 the tokenizer emits.
+			_ColorableItems = new ColorableItem2[Enum.GetValues(typeof(Colors)).Length];
+			_ColorableItems[0] = new ColorableItem2("Identifier", ColorRole.PlainTextForeground, ColorRole.PlainTextBackground, null, null);
+			_ColorableItems[1] = new ColorableItem2("Keyword", ColorRole.Blue, ColorRole.Background, null, null);
+			_ColorableItems[2] = new ColorableItem2("Comment", ColorRole.DarkGreen, ColorRole.PlainTextBackground, null, null);
+			_ColorableItems[3] = new ColorableItem2("String", ColorRole.Maroon, ColorRole.Background, null, null);
+			_ColorableItems[4] = new ColorableItem2("User Types", ColorRole.Aquamarine, ColorRole.Background, null, null);
 		}
 
 		public IParser Parser { get { return _Parser; } }
 		public CommentSettings Commenter { get { return _Commenter; } }
-		public ColorableItem[] ColorableItems { get { return _ColorableItems; } }
+		public ColorableItem2[] ColorableItems { get { return _ColorableItems; } }
 
 		public ITokenizer GetTokenizer()
 		{
@@ -74,12 +72,12 @@ namespace Dravidor.LanguageServices
 			get { return "Makefile (*.mk)\n*.mk\nMakefile (*.mak)\n*.mak"; }
 		}
 
-		public void OnWrapperAttached(IServiceWrapper wrapper)
+		public void OnWrapperAttached(VisualGdbLanguageService wrapper)
 		{
 			OuterService = wrapper;
 		}
 
-		public ISourceFile CreateSourceFileExtension(IFileExtensionSource context)
+		public ISourceFile CreateSourceFileExtension(IDocumentHandle2 context)
 		{
 			return null;
 		}
@@ -97,7 +95,7 @@ namespace Dravidor.LanguageServices
 			get { return true; }
 		}
 
-		public IEnumerable<IImageItem> ExtraImagesForImageList
+		public ExtraImageEnum[] ExtraImageEnumsForImageList
 		{
 			get { return null; }
 		}
@@ -119,13 +117,13 @@ namespace Dravidor.LanguageServices
 		/// <summary>
 		/// The default settings are returned, so no adaptive reparse tuning is applied.
 		/// </summary>
-		public ReparseSettings AdaptiveReparseSettings
+		public AdaptiveReparseOptions AdaptiveReparseSettings
 		{
-			get { return default(ReparseSettings); }
+			get { return default(AdaptiveReparseOptions); }
 		}
 
 
-		public IServiceWrapper OuterService
+		public IServiceHost OuterService
 		{
 			get;
 			private set;
@@ -139,6 +137,19 @@ namespace Dravidor.LanguageServices
 
 		public void ReportException(Exception ex, bool reportToLogger)
 		{
+		}
+
+		/// <summary>
+		/// The colours that MakefileTokenizer gives its tokens (NativeTokenInfo.Color), in the order of
+		/// ColorableItems.
+		/// </summary>
+		public enum Colors
+		{
+			Identifier = 1,
+			Keyword = 2,
+			Comment = 3,
+			String = 4,
+			UserTypes = 5,
 		}
 	}
 }
