@@ -107,10 +107,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		package.CommandManager.RegisterProjectCommand(new GDBContextProjectProperties(this));
 		package.CommandManager.RegisterProjectCommand(new OpenSerialTerminalContext(this));
-		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, a.SshConsole, ve.Console, ProjectScopeFilter.ActiveProject));
-		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, a.SshTerminal, ve.Terminal, ProjectScopeFilter.ActiveProject));
-		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, CommandGroup.SshConsole, ve.Console, ProjectScopeFilter.SelectedProject));
-		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, CommandGroup.SshTerminal, ve.Terminal, ProjectScopeFilter.SelectedProject));
+		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, a.SshConsole, ConnectionType.DeploymentHost, ProjectScopeFilter.ActiveProject));
+		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, a.SshTerminal, ConnectionType.BuildHost, ProjectScopeFilter.ActiveProject));
+		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, CommandGroup.SshConsole, ConnectionType.DeploymentHost, ProjectScopeFilter.SelectedProject));
+		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, CommandGroup.SshTerminal, ConnectionType.BuildHost, ProjectScopeFilter.SelectedProject));
 		package.CommandManager.RegisterProjectCommand(new GDBContextViewLog(this));
 		package.CommandManager.RegisterProjectCommand(new ContextLaunchWithoutDebugging(this));
 		package.CommandManager.RegisterProjectCommand(new DebugCrashDump(this));

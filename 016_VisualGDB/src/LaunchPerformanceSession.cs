@@ -2,7 +2,6 @@ using System;
 using EnvDTE;
 using LanlaLix;
 using VisualGDB;
-using VisualGDB.WPF.Embedded.Profiler;
 using VisualGDB.WPF.Profiler;
 
 partial class AddIn

@@ -8,6 +8,9 @@ using System.Xml;
 using VisualGDB;
 using VisualGDB.Interfaces.Plugins;
 using VisualGDB.WPF;
+using SourceAndHeaderFolders = GalleRio.SourceAndHeaderFolders;
+using AdvancedFileConfiguration = GalleRio.AdvancedFileConfiguration;
+using FlexibleFileReference = GalleRio.FlexibleFileReference;
 
 /// <summary>
 /// Collects pending file and folder edits for one project and applies them all in Dispose; nothing
