@@ -43,7 +43,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
     private class CustomShortcutList : MenuHost, CommandHost
     {
         private AddIn owner;
-        private IShortcutCommand cachedItem;
+        private ShortcutCommandProvider.IShortcutCommand cachedItem;
         private CommandState state;
 
         public event EventHandler Changed;
@@ -95,7 +95,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             set
             {
-                cachedItem = value as IShortcutCommand;
+                cachedItem = value as ShortcutCommandProvider.IShortcutCommand;
             }
         }
 
@@ -224,7 +224,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     if (selectedItem == null)
                     {
                         DynamicCommandItem defaultCommand;
-                        CommandBase[] commands = owner.sessionMonitor.GetCommandsForScope(ProjectScopeFilter.AllProjects, out defaultCommand);
+                        DynamicCommandItem[] commands = owner.sessionMonitor.GetCommandsForScope(ProjectScopeFilter.AllProjects, out defaultCommand);
                         selectedItem = defaultCommand ?? commands?.FirstOrDefault();
                     }
 

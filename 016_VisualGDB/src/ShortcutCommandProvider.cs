@@ -152,7 +152,7 @@ class ShortcutCommandProvider
 		}
 	}
 
-	class DebuggerSetupCommand : CommandBase, DynamicCommandItem
+	class DebuggerSetupCommand : DynamicCommandItem
 	{
 		string commandName;
 		AlternateDebuggerSetup setup;
@@ -260,17 +260,17 @@ class ShortcutCommandProvider
 		}
 	}
 
-	public CommandBase[] GetCommandsForScope(ProjectScopeFilter scopeFilter, out DynamicCommandItem defaultCommand)
+	public DynamicCommandItem[] GetCommandsForScope(ProjectScopeFilter scopeFilter, out DynamicCommandItem defaultCommand)
 	{
 		defaultCommand = null;
 		if (!EditionChecker.IsAvailable(EditionChecker.Edition.CustomShortcutsInQuickSelector, false))
-			return new CommandBase[0];
+			return new DynamicCommandItem[0];
 		// Returns nothing for AllProjects scope when the selected hierarchy is a Clang CodeSense
 		// host.
 		if (addIn.Package.CommandManager.SelectedHierarchy is CppProjectEngine.Interfaces.IClangCodeSenseCompatibleProjectHost && scopeFilter == ProjectScopeFilter.AllProjects)
-			return new CommandBase[0];
+			return new DynamicCommandItem[0];
 
-		var rv = new List<CommandBase>();
+		var rv = new List<DynamicCommandItem>();
 		foreach (var p in tracker.GetContextsForScope(scopeFilter).EnsureNotNull())
 		{
 			var setups = p.Settings?.DebuggerSetups;
