@@ -451,7 +451,7 @@ internal class ProjectContextTracker : IDisposable
         }
     }
 
-    public ISmartTerminalProject[] GetSmartTerminalProjects()
+    public ISmartTerminalProject[] GetTerminalProjects()
     {
         return AllProjects;
     }
