@@ -107,8 +107,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		package.CommandManager.RegisterProjectCommand(new GDBContextProjectProperties(this));
 		package.CommandManager.RegisterProjectCommand(new OpenSerialTerminalContext(this));
-		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, a.SshConsole, ConnectionType.DeploymentHost, ProjectScopeFilter.ActiveProject));
-		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, a.SshTerminal, ConnectionType.BuildHost, ProjectScopeFilter.ActiveProject));
+		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, ContextCommandId.OpenDeploymentMachineConsole, ConnectionType.DeploymentHost, ProjectScopeFilter.ActiveProject));
+		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, ContextCommandId.OpenBuildMachineConsole, ConnectionType.BuildHost, ProjectScopeFilter.ActiveProject));
 		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, CommandGroup.SshConsole, ConnectionType.DeploymentHost, ProjectScopeFilter.SelectedProject));
 		package.CommandManager.RegisterProjectCommand(new ContextSSHConsole(this, CommandGroup.SshTerminal, ConnectionType.BuildHost, ProjectScopeFilter.SelectedProject));
 		package.CommandManager.RegisterProjectCommand(new GDBContextViewLog(this));
@@ -848,46 +848,23 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			Context = new TraceDocumentManager(this);
 		}
 
-		public void DisplayView(ys1 view)
+		public void DisplayView(ToolWindowRequest view)
 		{
-			ViewApplier applier = new ViewApplier();
-			applier.view = view;
-
-			ToolWindowActivationMode mode;
-			// Background and unknown modes both use Default activation, which does not force the
-			// window to the front.
-			switch (applier.view.a)
-			{
-				case bq2.Background:
-					mode = ToolWindowActivationMode.Implicit;
-					break;
-				case bq2.Show:
-					mode = ToolWindowActivationMode.Explicit;
-					break;
-				case bq2.Activate:
-					mode = ToolWindowActivationMode.EnsureVisible;
-					break;
-				default:
-					mode = ToolWindowActivationMode.Implicit;
-					break;
-			}
-
-			r55 viewKind = applier.view.b;
-			// Only trace points and trace data views have a window. Any other view kind is
-			// ignored.
-			if (viewKind == r55.TracePoints)
-				Owner.tracepointListWindow.ActivateWindow(applier.ApplyViewToPoints, mode);
-			else if (viewKind == r55.TraceData)
-				Owner.traceDataWindow.ActivateWindow(applier.ApplyViewToData, mode);
+			// The request carries its activation mode. Only trace points and trace data views
+			// have a window; any other view kind is ignored.
+			if (view.Kind == ToolWindowKind.Tracepoints)
+				Owner.tracepointListWindow.ActivateWindow(control => control.ShowView(view), view.ActivationMode);
+			else if (view.Kind == ToolWindowKind.TraceData)
+				Owner.traceDataWindow.ActivateWindow(control => control.ShowView(view), view.ActivationMode);
 		}
 
-		public void GoToLocation(sp4 location, cf2 navigation)
+		public void GoToLocation(VisualGDBExtensibility.FileAndLine location, VisualGDB.Backend.Subsystems.GoToLocationMode navigation)
 		{
-			// Locations that fail the a() check are ignored. A non-default navigation argument
-			// opens the document without activating it.
-			if (!location.a())
+			// Invalid locations are ignored. A preview navigation opens the document without
+			// activating it.
+			if (!location.IsValid)
 				return;
-			AppHost.o1.r_2()?.OpenDocument(location.b, location.c, -1, navigation == default(cf2) ? OpenDocumentFlags.None : OpenDocumentFlags.NoActivate);
+			AppHost.o1.r_2()?.OpenDocument(location.File, location.Line, -1, navigation == default(VisualGDB.Backend.Subsystems.GoToLocationMode) ? OpenDocumentFlags.None : OpenDocumentFlags.NoActivate);
 		}
 	}
 }

@@ -21,7 +21,7 @@ using OleServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 
 internal partial class AddIn : StartupProjectController, IDisposable
 {
-	internal partial class ToolCommandSet : ITracingGUIHost, IDisposable
+	internal partial class ToolCommandSet : VisualGDB.Backend.Subsystems.ITracingGUIHost, IDisposable
 	{
 		public IReplaySessionHandle StartTraceViewingSession(ITraceSessionBase session)
 		{
@@ -139,12 +139,12 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			SetViewSlot(ViewSlot.Explorer, null);
 		}
 
-		public void DisplayMemoryBlock(MemoryBlockInfo block)
+		public void DisplayMemoryBlock(IViewableMemoryBlock block)
 		{
 			Owner.Package.ShowAdvancedToolWindow<AdvancedMemoryToolControl, AdvancedMemoryToolWindow>(0).DisplayMemoryBlock(block);
 		}
 
-		public ITraceDataView DisplayDataView(TraceDataViewRequest request)
+		public VisualGDB.Backend.Subsystems.ITraceDataViewPresenter DisplayDataView(ITraceDataViewBase request)
 		{
 			return Context.OpenTraceWindow(request);
 		}
@@ -231,10 +231,10 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				this.host = host;
 			}
 
-			public ITraceDataView OpenTraceWindow(TraceDataViewRequest request)
+			public VisualGDB.Backend.Subsystems.ITraceDataViewPresenter OpenTraceWindow(ITraceDataViewBase request)
 			{
 				var serviceProvider = new ServiceProvider((OleServiceProvider)host.Owner.Dte2);
-				if (request.GetTraceFilePath() == null)
+				if (request.RelatedTraceFile == null)
 					throw new Exception("Unknown trace file path");
 
 				Guid editorType = typeof(TraceDataViewFactory).GUID;
@@ -246,7 +246,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				uint itemId;
 
 				ErrorHandler.ThrowOnFailure((serviceProvider.GetService(typeof(IVsUIShellOpenDocument)) as IVsUIShellOpenDocument).OpenDocumentViaProjectWithSpecific(
-					JoinTracePath(request.GetTraceFilePath(), request.GetViewId()),
+					JoinTracePath(request.RelatedTraceFile, request.PersistentViewID),
 					(uint)(__VSSPECIFICEDITORFLAGS.VSSPECIFICEDITOR_DoOpen | __VSSPECIFICEDITORFLAGS.VSSPECIFICEDITOR_UseEditor),
 					ref editorType,
 					null,
@@ -257,9 +257,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					out frame));
 
 				frame.Show();
-				frame.SetProperty((int)__VSFPROPID.VSFPROPID_Caption, request.GetTitle());
+				frame.SetProperty((int)__VSFPROPID.VSFPROPID_Caption, request.WindowTitle);
 				frame.GetProperty((int)__VSFPROPID.VSFPROPID_DocView, out docView);
-				return (docView as DocumentDataPane)?.GetEditorInterface<ITraceDataView>();
+				return (docView as DocumentDataPane)?.GetEditorInterface<VisualGDB.Backend.Subsystems.ITraceDataViewPresenter>();
 			}
 
 			internal IDisposable AttachController(string path, TraceDataViewToolControl.ControllerImpl controller)
@@ -463,7 +463,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 	{
 		protected abstract void DoExecuteOrThrowException(AndroidLauncher launcher, ProjectSettingsFileInfo settingsFile);
 
-		protected AndroidLaunchCommandBase(AddIn parent, NamedCommand command, string menuGUID) : base(parent, CommandPlacement.BeforeCompile, true, command, menuGUID) { }
+		protected AndroidLaunchCommandBase(AddIn parent, ContextCommandId command, string menuGUID) : base(parent, CommandPlacement.BeforeCompile, true, command, menuGUID) { }
 		protected AndroidLaunchCommandBase(AddIn parent, CommandGroup ctype, string menuGUID) : base(parent, CommandPlacement.BeforeCompile, true, ctype, menuGUID) { }
 
 		public override void Execute()
