@@ -493,20 +493,20 @@ internal partial class AddIn : StartupProjectController, IDisposable
         /// Forwards CMake output lines to the General output pane. It also owns disposal of the
         /// remote session once the session ends.
         /// </summary>
-        class CommandClient : ICommandOutputHandler
+        class CommandClient : ILineListener
         {
             RemoteProcess _Target;
             private readonly PaneScope _Stream;
             public CommandClient(RemoteProcess target)
             {
                 _Target = target;
-                _Stream = ((ServiceHost)AppHost.ActionRunner).GetServices().GetOutputPane(PaneKind.General, true);
+                _Stream = ((ServiceHost)AppHost.ActionRunner).GetServices().ConsoleFocusService.BeginPaneScope(PaneKind.General, true);
             }
-            public void LineReceived(IRemoteSession sender, IOutputStreamController stream, string line)
+            public void LineReceived(CommandChannel sender, SwitchState stream, string line)
             {
-                _Stream?.OutputLine(line);
+                _Stream?.WriteLine(line);
             }
-            public void SessionTerminated(IRemoteSession sender, int? exitCode)
+            public void SessionTerminated(CommandChannel sender, int? exitCode)
             {
                 // Disposal runs on a separate thread instead of inside the termination callback,
                 // and any exception from it is ignored.
