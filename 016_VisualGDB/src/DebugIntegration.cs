@@ -1011,7 +1011,7 @@ internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, ID
 		addIn.CodeCoverageWindow.GetExistingControl()?.Controller?.CloseActiveReport();
 	}
 
-	public void ShowXsctSession(XsctSessionInfo session, bool activate = false)
+	public void ShowXsctSession(XsctSession session, bool activate = false)
 	{
 		AppHost.Invoke(() =>
 		{
