@@ -691,11 +691,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
             Project2.Save("");
         }
 
-        public void SuspendReload()
+        public void Reload()
         {
             // Opening and disposing a scope at once saves the project and reloads it from disk
             // straight away, with no edits in between.
-            using (CreateReloadScope())
+            using (BeginBatchUpdate())
             {
             }
         }
@@ -709,7 +709,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
         }
 
-        public VCProject VcProjectObject
+        public VCProject VCProject
         {
             get
             {
@@ -723,7 +723,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             {
                 // Yields an empty sequence instead of null when Project2 is not a VCProject or has
                 // no file collection.
-                return ((IVCCollection)VcProjectObject?.Files as System.Collections.IEnumerable)?.OfType<VCFile>() ?? new VCFile[0];
+                return ((IVCCollection)VCProject?.Files as System.Collections.IEnumerable)?.OfType<VCFile>() ?? new VCFile[0];
             }
         }
 
@@ -767,7 +767,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return new ProjectEditContext(this, description);
         }
 
-        public IDisposable CreateReloadScope()
+        public IDisposable BeginBatchUpdate()
         {
             return new ProjectReloadScope(this);
         }

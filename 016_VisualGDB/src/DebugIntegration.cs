@@ -315,7 +315,7 @@ internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, ID
 		var prj = ProjectLocator.FindProjectByFullPath(addIn.Dte2, projectPath);
 		if (prj == null)
 			throw new Exception("No project in the solution corresponds to " + projectPath);
-		using (new AddIn.EnvProjectWrapper(addIn, prj).CreateReloadScope())
+		using (new AddIn.EnvProjectWrapper(addIn, prj).BeginBatchUpdate())
 		{
 		}
 	}

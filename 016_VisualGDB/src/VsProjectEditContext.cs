@@ -60,7 +60,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
             m_FileNamesLoaded = true;
             // Only the file name is stored, so files of the same name in different folders count
             // as one.
-            foreach (VCFile file in m_Project.w)
+            foreach (VCFile file in m_Project.Files)
                 m_ExistingFileNames.Add(Path.GetFileName(file.FullPath));
         }
         return m_ExistingFileNames.Contains(fileName);
@@ -72,7 +72,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
     /// </summary>
     public void ReplaceFile(string oldPath, string newPath)
     {
-        foreach (VCFile file in m_Project.w)
+        foreach (VCFile file in m_Project.Files)
         {
             if (StringComparer.InvariantCultureIgnoreCase.Compare(file.RelativePath, oldPath) == 0)
             {
@@ -216,7 +216,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
             {
                 // The project is held through this disposable for the whole time its file is
                 // loaded, edited and saved.
-                using (m_Project.b())
+                using (m_Project.BeginBatchUpdate())
                 {
                     var editor = new MsBuildProjectEditor(projectFile);
                     editor.Sync(this);
@@ -224,7 +224,7 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
             }
             else if (projectFile.EndsWith(".vcproj", StringComparison.InvariantCultureIgnoreCase))
             {
-                using (m_Project.b())
+                using (m_Project.BeginBatchUpdate())
                 {
                     var editor = new VcprojEditor(projectFile);
                     editor.Apply(this);
@@ -237,12 +237,12 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
         {
             // The first pass is a dry run and changes nothing; it only counts the steps so the
             // progress bar has a maximum.
-            var adder = new VcProjectAdder(m_Project.n, ((IProjectInfo)m_Project).FullName, true);
+            var adder = new VcProjectAdder(m_Project.VCProject, ((IProjectInfo)m_Project).FullName, true);
             adder.Run(this);
             int total = adder.Progress.Progress;
             // A fresh adder is made for the real pass so its progress starts at zero instead of
             // continuing the dry-run count.
-            adder = new VcProjectAdder(m_Project.n, ((IProjectInfo)m_Project).FullName, false);
+            adder = new VcProjectAdder(m_Project.VCProject, ((IProjectInfo)m_Project).FullName, false);
             // A progress window is only shown for more than 10 steps; smaller batches run straight
             // away.
             if (total > 10)
@@ -466,13 +466,13 @@ class VsProjectEditContext : IProjectEditContext, IDisposable
                     switch (m_Kind)
                     {
                         case Kind.Sources:
-                            existing = GenericVCProjectGroup.TryCreate(VcProjectAdder.GetSourceFilter(parent.m_Project.n, null));
+                            existing = GenericVCProjectGroup.TryCreate(VcProjectAdder.GetSourceFilter(parent.m_Project.VCProject, null));
                             break;
                         case Kind.Headers:
-                            existing = GenericVCProjectGroup.TryCreate(VcProjectAdder.GetHeaderFilter(parent.m_Project.n, null));
+                            existing = GenericVCProjectGroup.TryCreate(VcProjectAdder.GetHeaderFilter(parent.m_Project.VCProject, null));
                             break;
                         case Kind.RootFolder:
-                            existing = new GenericVCProjectGroup.ProjectGenericVCProjectGroup(parent.m_Project.n);
+                            existing = new GenericVCProjectGroup.ProjectGenericVCProjectGroup(parent.m_Project.VCProject);
                             break;
                     }
                 }
