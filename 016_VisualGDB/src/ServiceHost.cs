@@ -337,6 +337,11 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 
 	public ConnectionPool Connections => _connections;
 
+	/// <summary>
+	/// The vendor SDK managers (PicoSDK, NRFConnect), as in the program's other GUI host.
+	/// </summary>
+	public IVendorToolsProvider VendorTools { get; } = new VendorToolsProvider();
+
 	SettingsStores _stores;
 
 	public SettingsStores Stores => _stores ?? (_stores = new SettingsStores(_connections.SshSettingsStore));
