@@ -9,12 +9,12 @@ using ZalmeZa.Editor.Coordinates;
 class ActiveDocumentContext : ContextBase, IDocumentContext
 {
 	public CppBuildErrorTracker Host;
-	readonly DocumentBuffer _ContentSource;
+	readonly ScopeBase _ContentSource;
 	readonly DocumentLocation _Location;
 
-	public DocumentBuffer ContentSource => _ContentSource;
+	public ScopeBase ContentSource => _ContentSource;
 
-	public ActiveDocumentContext(CppBuildErrorTracker host, SourceCoordinates coordinates, DocumentBuffer contentSource)
+	public ActiveDocumentContext(CppBuildErrorTracker host, SourceCoordinates coordinates, ScopeBase contentSource)
 	{
 		// _Location stays default when no document is active.
 		Host = host;

@@ -216,7 +216,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 	}
 
 	
-	public ContextBase CreateOutlineNodeView(RootedSemanticOutlineNode item, DocumentBuffer buffer)
+	public ContextBase CreateOutlineNodeView(RootedSemanticOutlineNode item, ScopeBase buffer)
 	{
 		return new ActiveDocumentContext
 			(this, item?.PrimaryLocation ?? SourceCoordinates.Invalid, buffer);

@@ -1382,7 +1382,7 @@ internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, ID
 								{
 									var adornmentHost = VisualGdbLanguageService.GetHostedView(view);
 									if (adornmentHost != null)
-										attachment = adornmentHost.AddAdornment(BindingElement.Element, BindingElement.AttachToBack);
+										attachment = adornmentHost.AttachWpfBar(BindingElement.Element, BindingElement.AttachToBack);
 								}
 							}
 						}

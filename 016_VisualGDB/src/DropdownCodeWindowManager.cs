@@ -137,11 +137,11 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
     class CodeWindowView : AdornmentViewBase, ICodeWindowView
     {
         private DropdownCodeWindowManager manager;
-        private TextAdornmentHost adornmentHost;
+        private GalleRio.IntelliSense.IEditorBarManager adornmentHost;
         private readonly Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView;
         readonly TextBuffer buffer;
 
-        public CodeWindowView(DropdownCodeWindowManager owner, SnippetViewFilter filter, TextAdornmentHost textEditorAdapter, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView)
+        public CodeWindowView(DropdownCodeWindowManager owner, SnippetViewFilter filter, GalleRio.IntelliSense.IEditorBarManager textEditorAdapter, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView)
         {
             manager = owner;
             adornmentHost = textEditorAdapter;
@@ -153,7 +153,7 @@ internal class DropdownCodeWindowManager : Microsoft.VisualStudio.Package.CodeWi
 
         public System.IDisposable CreateAdornment(object a, bool v)
         {
-            return adornmentHost.a_2((FrameworkElement)a, v);
+            return adornmentHost.AttachWpfBar((FrameworkElement)a, v);
         }
 
         public void ForceFocus()

@@ -11,7 +11,7 @@ using System.Windows.Media;
 /// Places WPF elements in the editor's multi-view dock panel, queuing them until that panel can be
 /// found in the visual tree.
 /// </summary>
-internal class EditorElementLayer : TextAdornmentHost
+internal class EditorElementLayer : GalleRio.IntelliSense.IEditorBarManager
 {
 	private struct PendingElement
 	{
@@ -263,14 +263,14 @@ internal class EditorElementLayer : TextAdornmentHost
 	{
 		if (this.TryFindMultiViewHost())
 		{
-			// Taking the list atomically clears it, so AddElement inserts directly from now on
+			// Taking the list atomically clears it, so AttachWpfBar inserts directly from now on
 			// instead of re-queuing.
 			List<EditorElementLayer.PendingElement> list = Interlocked.Exchange<List<EditorElementLayer.PendingElement>>(ref this.pendingElements, null);
 			if (list != null)
 			{
 				foreach (EditorElementLayer.PendingElement current in list)
 				{
-					this.AddElement(current.Element, current.AppendAtEnd);
+					this.AttachWpfBar(current.Element, current.AppendAtEnd);
 				}
 			}
 		}
@@ -304,7 +304,7 @@ internal class EditorElementLayer : TextAdornmentHost
 		}
 	}
 
-	public IDisposable AddElement(FrameworkElement element, bool appendAtEnd)
+	public IDisposable AttachWpfBar(FrameworkElement element, bool appendAtEnd)
 	{
 		AppHost.GUIService.Install(element);
 		if (this.multiViewHost == null)

@@ -244,6 +244,20 @@ class SourceFile : IDisposable, IDocumentHandle2
         _view?.BeginParse();
     }
 
+    /// <summary>
+    /// How the code sense treats this document; null gives the default treatment.
+    /// </summary>
+    public DocumentOptions Options { get; set; }
+
+    /// <summary>
+    /// The code sense's request to redo the document: when the engine's data for the file changed
+    /// (Full), the extension is made anew; otherwise the file is parsed again.
+    /// </summary>
+    public void Update(UpdateKinds kind)
+    {
+        Reparse(kind == UpdateKinds.Full ? ReparseKind.RecreateExtension : ReparseKind.None);
+    }
+
     public bool IsActive { get; private set; }
 
     public IndentSettings IndentSettings

@@ -827,7 +827,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
         }
     }
 
-    public static TextAdornmentHost GetHostedView(IVsTextView view)
+    public static GalleRio.IntelliSense.IEditorBarManager GetHostedView(IVsTextView view)
     {
         var userData = view as IVsUserData;
         if (userData == null)

@@ -903,12 +903,12 @@ namespace CppLanguageService
 
 			}
 
-			public void InstallAuxiliaryIndexingOperation(IndexingOperation operation)
+			public void InstallAuxiliaryIndexingOperation(IRemoteSource operation)
 			{
 
 				// Only operations still running are tracked; finished ones would never raise
 				// completion.
-				if (operation == null || !operation.IsInProgress())
+				if (operation == null || !operation.IsConnected)
 					return;
 
 				ActiveIndexingOperation = operation;
@@ -917,13 +917,13 @@ namespace CppLanguageService
 				// no newer one replaced it.
 				handler = (sender, e) =>
 				{
-					operation.RemoveCompletionHandler(handler);
+					operation.Disconnected -= handler;
 
 					if (ActiveIndexingOperation == operation)
 						ActiveIndexingOperation = null;
 					ActiveIndexingOperationChanged?.Invoke(this, EventArgs.Empty);
 				};
-				operation.AddCompletionHandler(handler);
+				operation.Disconnected += handler;
 				ActiveIndexingOperationChanged?.Invoke(this, EventArgs.Empty);
 			}
 
@@ -986,7 +986,7 @@ namespace CppLanguageService
 
 		public void StartErrorFixingSession()
 		{
-			var reason = new DocumentBuffer.ErrorWindowReason { Context = _Package.EnsureAddInIsInitialized(false).aiHost.GetContext(), ForceStart = true };
+			var reason = new ScopeBase.ErrorWindowReason { Context = _Package.EnsureAddInIsInitialized(false).aiHost.GetContext(), ForceStart = true };
 			InnerHost.InitiateAIEdit(default(SymbolId), default(SourceCoordinates), reason);
 		}
 
@@ -1244,7 +1244,7 @@ namespace CppLanguageService
 				return (addin?.aiEngine).CreateStructuredEditButton(documentPath);
 			}
 
-			public IPopupHost InitiateAIEdit(SymbolId symbolID, SourceCoordinates primaryCoordinates, DocumentBuffer attachment)
+			public IPopupHost InitiateAIEdit(SymbolId symbolID, SourceCoordinates primaryCoordinates, ScopeBase attachment)
 			{
 				var addin = _Service._Package.EnsureAddInIsInitialized(false);
 				var ai = addin?.aiEngine;
@@ -1275,7 +1275,7 @@ namespace CppLanguageService
 				_Service.ProjectManager.ReportAllProjectFiles();
 			}
 
-			public void DisplayReferenceSearchOperation(ISearchProvider search, IndexingOperation progressOperation, ReferenceSearchWindow.ActivationReason reason)
+			public void DisplayReferenceSearchOperation(ISearchProvider search, IRemoteSource progressOperation, ReferenceSearchWindow.ActivationReason reason)
 			{
 				var addin = _Service._Package.EnsureAddInIsInitialized(true);
 				_Service.SymbolOperationHostAdapter.InstallAuxiliaryIndexingOperation(progressOperation);
