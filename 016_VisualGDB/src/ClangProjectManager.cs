@@ -238,7 +238,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 				}
 
 				var context = new ProjectFrontend(this, fullName, path, null);
-				var indexer = _ProjectHost.CreateIndexer(context, cppFiles, profile);
+				var indexer = _ProjectHost.CreateCompilerFlags(context, cppFiles, profile);
 
 				if (indexer != null)
 					return new HierarchyProjectWrapper(this, hierarchy, frontend, vcConfig, indexer, cppFiles, profile, false);
@@ -304,7 +304,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 					ch2.Initialize(_AssistDatabase?.InnerService.CreateAssistDatabaseConnection(), _AssistDatabase.InnerService.EngineCallbacks);
 					var profile = request?.Profile ?? ch2.BuildInitialCodeSenseProfile();
 					SourceFileSet sources = request?.Files ?? ch2.GetAllSourceFiles(false);
-					CppEngineIndexer indexer = null;
+					ICompilerFlagsCodeSense indexer = null;
 					if (profile != null)
 					{
 						var computedSolutionPath = _DTE.Solution.FullName;
@@ -313,7 +313,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 						if (computedSolutionPath == "")
 							computedSolutionPath = fullName;
 						var context = new ProjectFrontend(this, fullName, ch2.GetCodeDatabaseDirectory(Path.GetDirectoryName(computedSolutionPath), _AssistDatabase.Settings.Indexing.Other.CodeDBFolderName), ch2);
-						indexer = _ProjectHost.CreateIndexer(context, sources, profile);
+						indexer = _ProjectHost.CreateCompilerFlags(context, sources, profile);
 					}
 
 					wrapper = new CodeSenseProjectWrapper(this, hierarchy, ch2, fullName, indexer, sources, profile);
@@ -335,7 +335,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 			UpdateClangEngineState(true);
 
-			wrapper.Backend?.AssignOpenedFiles(openedFiles);
+			wrapper.Backend?.HookOpenFiles(openedFiles);
 
 			// ForceRebuild is set when the earlier backend had not finished initializing, or when
 			// a project starts using the engine; the engine is refreshed only after the new
@@ -352,7 +352,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 		}
 	}
 
-	private ProjectWrapper FindDocumentWrapper(string fullPath, List<KeyValuePair<string, CppEngineIndexer>> projectsFound = null, System.Text.StringBuilder debug = null)
+	private ProjectWrapper FindDocumentWrapper(string fullPath, List<KeyValuePair<string, ICompilerFlagsCodeSense>> projectsFound = null, System.Text.StringBuilder debug = null)
 	{
 		lock (ProjectsByFullName)
 		{
@@ -368,11 +368,11 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 				if (kv.Value.ContainsFile2(fullPath))
 				{
 					matches.Add(kv.Value);
-					projectsFound?.Add(new KeyValuePair<string, CppEngineIndexer>(kv.Key, kv.Value.Backend));
+					projectsFound?.Add(new KeyValuePair<string, ICompilerFlagsCodeSense>(kv.Key, kv.Value.Backend));
 				}
 				else if (anyLooksLikeURL)
 				{
-					if (kv.Value.Backend?.MapsIdeFileNameToSourceLocation(fullPath) ?? false)
+					if (kv.Value.Backend?.ContainsFile(fullPath) ?? false)
 						anyUrlMatch = kv.Value;
 				}
 			}
@@ -434,7 +434,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 		}
 	}
 
-	public CppEngineIndexer FindBackend(string fullPath, List<KeyValuePair<string, CppEngineIndexer>> projectsFound = null, System.Text.StringBuilder debug = null)
+	public ICompilerFlagsCodeSense FindBackend(string fullPath, List<KeyValuePair<string, ICompilerFlagsCodeSense>> projectsFound = null, System.Text.StringBuilder debug = null)
 	{
 		return FindDocumentWrapper(fullPath, projectsFound, debug)?.Backend;
 	}
@@ -558,10 +558,10 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 			if (wrapper != null)
 			{
-				openedFiles = wrapper.Backend?.GetOpenedFiles();
-				// A backend that was not initialized yet forces a full engine refresh once the
-				// reattach completes.
-				if (wrapper.Backend?.IsInitialized == false && request != null)
+				openedFiles = wrapper.Backend?.GetIncludedFiles();
+				// A backend that is not VC++-based forces a full engine refresh once the reattach
+				// completes.
+				if (wrapper.Backend?.IsVcppBased == false && request != null)
 					request.ForceRebuild = true;
 				wrapper.Dispose();
 			}
@@ -569,7 +569,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 		NotifyWorkspaceChanged(null);
 		// The files open in the old backend are returned so the new backend can take them over
-		// through AssignOpenedFiles.
+		// through HookOpenFiles.
 		return openedFiles;
 	}
 
@@ -772,7 +772,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 	}
 
-	internal CppEngineIndexer GetBackend(string canonicalName, bool switchCodeBase = true)
+	internal ICompilerFlagsCodeSense GetBackend(string canonicalName, bool switchCodeBase = true)
 	{
 		return GetProjectWrapper(canonicalName, switchCodeBase)?.Backend;
 	}
@@ -791,7 +791,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 		}
 	}
 
-	internal CppEngineIndexer GetActiveBackend()
+	internal ICompilerFlagsCodeSense GetActiveBackend()
 	{
 		lock (ProjectsByFullName)
 		{
@@ -1056,7 +1056,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 		public readonly IVsHierarchy hierarchy;
 		private CodeSenseProfile _Profile;
 		public readonly string projectPath;
-		private readonly CppEngineIndexer _Backend;
+		private readonly ICompilerFlagsCodeSense _Backend;
 		protected readonly ClangProjectManager owner;
 		private ReattachRequest _PendingReattach;
 		public bool isReattaching;
@@ -1087,7 +1087,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 		public IEnumerable<SourceFileEntry> SourceFiles => sourceFiles.EnumerateAllSourceFilesFromAnyThread();
 
-		public CppEngineIndexer Backend => _Backend;
+		public ICompilerFlagsCodeSense Backend => _Backend;
 
 		public ReattachRequest PendingReattach
 		{
@@ -1103,7 +1103,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 		protected readonly SourceFileSet sourceFiles = new SourceFileRegistry();
 
-		public ProjectWrapper(ClangProjectManager owner, SourceFileSet files, CodeSenseProfile profile, CppEngineIndexer backend, IVsHierarchy hierarchy, string projectPath)
+		public ProjectWrapper(ClangProjectManager owner, SourceFileSet files, CodeSenseProfile profile, ICompilerFlagsCodeSense backend, IVsHierarchy hierarchy, string projectPath)
 		{
 			this.owner = owner;
 			sourceFiles = files;
@@ -1216,7 +1216,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 		private bool _PostponedBootstrap;
 		public bool reloadQueued;
 
-		public HierarchyProjectWrapper(ClangProjectManager owner, IVsHierarchy hierarchy, DteProjectLocator locator, IVCConfiguration configuration, CppEngineIndexer backend, SourceFileSet files, CodeSenseProfile profile, bool postponedBootstrap)
+		public HierarchyProjectWrapper(ClangProjectManager owner, IVsHierarchy hierarchy, DteProjectLocator locator, IVCConfiguration configuration, ICompilerFlagsCodeSense backend, SourceFileSet files, CodeSenseProfile profile, bool postponedBootstrap)
 			: base(owner, files, profile, backend, hierarchy, locator.FullName)
 		{
 			_ConfigurationName = configuration.NameIncludingPlatform;
@@ -1235,7 +1235,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 		{
 			// Tool window roots of this backend's source trees are marked before the backend is
 			// disposed, so views can tell the backend is gone.
-			foreach (var tree in (Backend?.SourceTrees).EnsureNotNull())
+			foreach (var tree in (Backend?.ProjectItems).EnsureNotNull())
 			{
 				var node = tree.GetView()?.GetRoot() as ToolWindowNode;
 				if (node != null)
@@ -1284,7 +1284,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 				sourceFiles.AddFile(new DocumentPath(path), true);
 			}
 
-			Backend?.AddFile(path, true);
+			Backend?.SetFileFlag(path, true);
 			owner.NotifyWorkspaceChanged(null);
 		}
 
@@ -1301,7 +1301,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 				owner._Log.Log(path + " removed from to " + projectPath);
 			}
 
-			Backend?.RemoveFile(path);
+			Backend?.ClearFileState(path);
 			owner.NotifyWorkspaceChanged(null);
 		}
 
@@ -1404,7 +1404,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 							return VSConstants.S_OK;
 
 						sourceFiles.AddFile(new DocumentPath(path), includedInBuild);
-						Backend?.UpdateFileBuildState(path, includedInBuild);
+						Backend?.SetFileFlag(path, includedInBuild);
 					}
 
 					owner._Log.Log(path + " is now " + DescribeBuildState(includedInBuild) + " in " + projectPath);
@@ -1446,7 +1446,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 	{
 		public readonly IClangCodeSenseCompatibleProject ClangProject;
 
-		public CodeSenseProjectWrapper(ClangProjectManager owner, IVsHierarchy hierarchy, IClangCodeSenseCompatibleProject project, string fullName, CppEngineIndexer backend, SourceFileSet files, CodeSenseProfile profile)
+		public CodeSenseProjectWrapper(ClangProjectManager owner, IVsHierarchy hierarchy, IClangCodeSenseCompatibleProject project, string fullName, ICompilerFlagsCodeSense backend, SourceFileSet files, CodeSenseProfile profile)
 			: base(owner, files, profile, backend, hierarchy, fullName)
 		{
 			ClangProject = project;
@@ -1496,7 +1496,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 					{
 						lock (sourceFiles)
 							sourceFiles.RemoveFile(new DocumentPath(file));
-						Backend?.RemoveFile(file);
+						Backend?.ClearFileState(file);
 					}
 
 					foreach (var file in addedFiles)
@@ -1508,7 +1508,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 							args.AllFiles.ContainsFile(new DocumentPath(file), out var includedInBuild);
 							sourceFiles.AddFile(new DocumentPath(file), includedInBuild);
 						}
-						Backend?.AddFile(file, true);
+						Backend?.SetFileFlag(file, true);
 					}
 
 					bool needsEngineRefresh = false;
@@ -1523,7 +1523,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 							if (needsEngineRefresh)
 								owner._AssistDatabase.InnerService.RefreshEngine();
 							if (args.ReparseOpenFiles)
-								Backend?.ReparseOpenFiles();
+								Backend?.RefreshProject();
 						});
 					}
 				}
@@ -1584,7 +1584,7 @@ internal class ClangProjectManager : IDisposable, IVsUpdateSolutionEvents, CppPr
 
 	public interface IClangProjectEntry
 	{
-		CppEngineIndexer Backend { get; }
+		ICompilerFlagsCodeSense Backend { get; }
 		bool ContainsFile2(string path);
 		void CollectSourceFiles(HashSet<DocumentPath> files);
 	}

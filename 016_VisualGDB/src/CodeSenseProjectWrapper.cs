@@ -1,6 +1,7 @@
 using CppLanguageService;
 using CppProjectEngine.Interfaces;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
+using static Dravidor.ProjectSystems.CodeModel.Reconstructed.CodeModelEntry;
 using System;
 using System.Collections.Generic;
 using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
@@ -10,7 +11,7 @@ using PerProjectCodeSenseSettings = GalleRio.CppEngine.PerProjectCodeSenseSettin
 /// Wraps one project's analysis backend, which is created in the constructor and owned by this
 /// wrapper.
 /// </summary>
-internal class CodeSenseProjectWrapper : ICodeSenseBackend, IDisposable
+internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
 {
     private readonly CppLanguageServiceObject _Service;
     public readonly IClangCodeSenseCompatibleProject advancedProject;
@@ -46,7 +47,7 @@ internal class CodeSenseProjectWrapper : ICodeSenseBackend, IDisposable
         backend.Refresh();
     }
 
-    public void UpdateDefines(List<KeyValuePair<string, MacroDefinition>> defines)
+    public void UpdateDefines(List<KeyValuePair<string, PreprocessorMacro>> defines)
     {
         backend.UpdateDefines(defines);
     }

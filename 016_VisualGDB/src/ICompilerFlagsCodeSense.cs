@@ -11,35 +11,35 @@ using PerProjectCodeSenseSettings = GalleRio.CppEngine.PerProjectCodeSenseSettin
 
 internal interface ICompilerFlagsCodeSense : IDisposable
 {
-    void UpdateFlags(CompilerFlagChunkForCodeSense oldFlags, CompilerFlagChunkForCodeSense newFlags);
+    void ApplyCompilerFlags(CompilerFlagChunkForCodeSense first, CompilerFlagChunkForCodeSense second);
 
     /// <summary>
     /// A list of pairs, unlike a dictionary, can hold the same macro name more than once and keeps
     /// the given order.
     /// </summary>
-    void SetMacros(List<KeyValuePair<string, PreprocessorMacro>> macros);
+    void UpdateDefines(List<KeyValuePair<string, PreprocessorMacro>> defines);
 
-    void AddIncludeDirectory(string path, bool isSystem);
+    void SetFileFlag(string path, bool value);
 
-    void RemoveIncludeDirectory(string path);
+    void ClearFileState(string path);
 
-    void AddForcedInclude(string path, bool prepend);
+    void SetPrecompiledHeader(string path, bool enabled);
 
-    void SetAdditionalFlags(List<string> flags);
+    void HookOpenFiles(List<string> files);
 
-    List<string> GetAdditionalFlags();
+    List<string> GetIncludedFiles();
 
     bool ApplySettings(PerProjectCodeSenseSettings settings);
 
-    string[] IncludeDirectories { get; }
+    string[] SourceFiles { get; }
 
-    string Target { get; }
+    string ProjectPath { get; }
 
-    bool IsValid { get; }
+    bool IsVcppBased { get; }
 
-    void Reload();
+    void RefreshProject();
 
     bool ContainsFile(string path);
 
-    SourceTree[] SourceTrees { get; }
+    SourceTree[] ProjectItems { get; }
 }

@@ -280,7 +280,7 @@ namespace CppLanguageService
 
 		}
 
-		internal CodeExplorerController CodeExplorerController => InnerService.GetCodeExplorerController();
+		internal ICodeExplorerController CodeExplorerController => InnerService.GetCodeExplorerController();
 
 		public void SynchronizeSettingsWithVSSettings()
 		{
@@ -932,7 +932,7 @@ namespace CppLanguageService
 		public void BindSessionParametersToPersistentSettings(ISessionEvents session) => InnerService.BindSessionParametersToPersistentSettings(session);
 		public void SetCurrentlyDebuggedProject(string projectName) => ProjectManager.SetDebugSessionProject(projectName);
 
-		IProjectBackend ICodeSenseProjectHost.CreateProjectBackend(IProjectRef project, SourceFileSet allSourceFiles, CodeSenseProfile profile)
+		ICompilerFlagsCodeSense ICodeSenseProjectHost.CreateCompilerFlags(IProjectRef project, SourceFileSet allSourceFiles, CodeSenseProfile profile)
 		{
 			return new CodeSenseProjectWrapper(this, project, allSourceFiles, profile);
 		}
