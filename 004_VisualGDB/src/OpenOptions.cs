@@ -8,4 +8,10 @@ public class OpenOptions
 	/// lookup of the translation unit tries that file's unit first. Null when there is none.
 	/// </summary>
 	public string Context;
+
+	/// <summary>
+	/// The project that the file's per-source settings name for it; that project's code sense
+	/// opens the file before any other. Null when the settings name none.
+	/// </summary>
+	public string ProjectPath;
 }

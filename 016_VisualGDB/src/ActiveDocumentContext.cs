@@ -69,7 +69,7 @@ class ActiveDocumentContext : ContextBase, IDocumentContext
 			var codeSource = new ReflectedPropertyAccessor(lines).ReadProperty(typeof(CodeSource)) as CodeSource;
 			if (codeSource != null)
 			{
-				var fileInfo = codeSource.Host?.Parser?.SourceFile as SourceFileInfo;
+				var fileInfo = codeSource.Host?.Parser?.SourceFile as EditorContext;
 				if (fileInfo != null)
 				{
 					var settings = fileInfo?.GetIndentSettings() ?? default(IndentSettings);

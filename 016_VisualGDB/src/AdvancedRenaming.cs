@@ -17,7 +17,7 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
 
     RenameContext m_RR;
     string m_OldInitialName, m_OldShortName, m_NewShortName;
-    SourceFileInfo m_Backend;
+    EditorContext m_Backend;
     CppLanguageService.CppLanguageServiceObject m_Service;
     public readonly CppProjectEngine.Interfaces.ILanguageServiceImageList ImageList;
     string m_DisplayedPath;

@@ -90,7 +90,7 @@ internal class CodeSenseProjectWrapper : ICompilerFlagsCodeSense, IDisposable
                 else
                 {
                     IDocumentHandle2 editorDocument = document.Annotation;
-                    if (editorDocument != null && (editorDocument.GetBackendInfo() as SourceFileInfo)?.Backend != backend)
+                    if (editorDocument != null && (editorDocument.GetBackendInfo() as EditorContext)?.Backend != backend)
                     {
                         backend.Logger.Log(string.Format("Recreating source backend for {0}", document.Path), Constants.Info);
                         editorDocument.ResetBackend(SourceBackendResetMode.Recreate);

@@ -136,7 +136,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 		p?.k();
 		var fileName=DocumentPathHelper.GetFullPath(file);
 
-		SourceFileInfo f=null;
+		EditorContext f=null;
 
 		DocumentContent semanticOutline=null;
 
@@ -150,7 +150,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 			pointer?.GetBuffer(out fi );
 			var fa=new ReflectedPropertyAccessor(fi).ReadProperty(typeof(CodeSource)) as CodeSource;
 			if(fa!=null)
-				f=(fa.Host?.w?.i1 as SourceFileInfo);
+				f=(fa.Host?.w?.i1 as EditorContext);
 			var tx=fi==null ? null : VsTextExtensions.GetText(fi, SourceRange.EntireDocument, false);
 			if(tx!=null)
 				semanticOutline=new DocumentContent(tx);
@@ -370,7 +370,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 		}
 		public bool IsSelectable => false;
 
-		public static ActionableReference[] CollectReferences(SourceFileInfo p)
+		public static ActionableReference[] CollectReferences(EditorContext p)
 		{
 			// The analysis is disposed after use. A null analysis, or one without results, gives
 			// an empty array.

@@ -21,8 +21,8 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
 
     public readonly CppLanguageService.CppLanguageServiceObject ServiceObject;
     readonly string path;
-    public readonly SourceFileInfo EditorContext;
-    public CppEditorAdapter(CppLanguageService.CppLanguageServiceObject s, SourceFileInfo h)
+    public readonly EditorContext EditorContext;
+    public CppEditorAdapter(CppLanguageService.CppLanguageServiceObject s, EditorContext h)
     {
         EditorContext = h;
         ServiceObject = s;
@@ -151,7 +151,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     {
         var entity = ((EditorTextView)filePath).b_6();
         TokenSpan token = ((ParseContext)filePath).e_2(entity);
-        var r = EditorContext.r2(entity.WithCharOffset(token.b), CharClassifier.TokenType.Identifier, null, true, gj5.Any, lf5.None, true, SourceFileInfo.p2.Symbol);
+        var r = EditorContext.r2(entity.WithCharOffset(token.b), CharClassifier.TokenType.Identifier, null, true, gj5.Any, lf5.None, true, EditorContext.p2.Symbol);
         if (r == null || r.Length == 0)
             throw new Exception("Cannot locate entity at cursor location");
         return r;
@@ -429,7 +429,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             var cursor = ((EditorTextView)filePath).b_6();
             TokenSpan token = ((ParseContext)filePath).e_2(cursor);
             EditorContext.f.k();
-            var entities = EditorContext.r2(cursor.WithCharOffset(token.b), CharClassifier.TokenType.Identifier, null, true, gj5.Any, lf5.None, true, SourceFileInfo.p2.Symbol);
+            var entities = EditorContext.r2(cursor.WithCharOffset(token.b), CharClassifier.TokenType.Identifier, null, true, gj5.Any, lf5.None, true, EditorContext.p2.Symbol);
             if (entities == null || entities.Length == 0)
                 throw new Exception("Cannot locate entity at cursor location");
             var map = options.n().a_2();

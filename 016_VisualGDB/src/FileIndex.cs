@@ -21,7 +21,7 @@ public class GlobalSymbolList
 	public readonly DocumentPath Path;
 	public readonly DateTime Timestamp;
 
-	public GlobalSymbolList(SourceFileInfo file, DocumentPath path)
+	public GlobalSymbolList(EditorContext file, DocumentPath path)
 	{
 		this.Path = path;
 		if (file == null)
@@ -33,7 +33,7 @@ public class GlobalSymbolList
 		Timestamp = file.GetTimestamp();
 
 		using (file.Lock(true, true))
-		using (var h = file.OpenAnalysisSession(SourceFileInfo.AnalysisScope.GlobalSymbols, true))
+		using (var h = file.OpenAnalysisSession(EditorContext.AnalysisScope.GlobalSymbols, true))
 		{
 			// Header: symbol count, then the offset of the dependency table inside the same data.
 			var globalList = new SymbolStreamReader(h.GetResult().GetGlobalSymbolList() ?? throw new Exception("Could not query the global symbol list from the current file"), 0, -1);
@@ -108,7 +108,7 @@ public class SymbolSearchSession : SymbolSearchBase, IDisposable
 	private CppBuildErrorTracker tracker;
 	private DocumentPath documentPath;
 	private readonly string searchText;
-	private SourceFileInfo currentFile;
+	private EditorContext currentFile;
 
 	HashSet<DocumentPath> allFiles = new HashSet<DocumentPath>();
 	HashSet<DocumentPath> openFiles = new HashSet<DocumentPath>();
@@ -137,7 +137,7 @@ public class SymbolSearchSession : SymbolSearchBase, IDisposable
 
 		if (request.HasScope(SearchScope.Symbols))
 		{
-			var file = request.Context as SourceFileInfo;
+			var file = request.Context as EditorContext;
 			if (file != null)
 			{
 				currentFile = file;
@@ -266,7 +266,7 @@ class EditableDocument : DocumentHandle, IDisposable
 		if (textView.TextBuffer.Properties.TryGetProperty(typeof(CodeSource), out CodeSource doc))
 		{
 			// A positive indent width from the file overrides the edit script's own indentation.
-			var overview = (doc?.Host?.Document?.Source as SourceFileInfo)?.GetIndentSettings() ?? default(IndentSettings);
+			var overview = (doc?.Host?.Document?.Source as EditorContext)?.GetIndentSettings() ?? default(IndentSettings);
 			if (overview.Size > 0)
 				document.ApplySettings(new SelectionResult() { Indent = overview });
 		}

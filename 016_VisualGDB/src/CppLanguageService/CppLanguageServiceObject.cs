@@ -140,7 +140,7 @@ namespace CppLanguageService
 
 		private readonly VisualGDBPackageCommon _Package;
 		public IProjectEvents ProjectLoadMonitor => _Package.ProjectLoadMonitor;
-		private void ProjectService_ConfigureCrashDumpReporting(ICrashDumpReporter factory)
+		private void ProjectService_ConfigureCrashDumpReporting(CppEngineProxy factory)
 		{
 			// Dump collection is configured only when the user opted in; the dump folder is
 			// created beforehand so the reporter can write there.
@@ -150,7 +150,7 @@ namespace CppLanguageService
 				Directory.CreateDirectory(appFolder);
 
 				var exe = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "EngineCrashReporter.exe");
-				factory.ConfigureLocalDumpCollection(appFolder + "\\minidump.dmp", exe);
+				factory.EnableCrashDumps(appFolder + "\\minidump.dmp", exe);
 			}
 		}
 
@@ -270,7 +270,7 @@ namespace CppLanguageService
 		public List<TextChange> FormatSourceFileUsingCustomStyle(EditorSession editor, string filePath, string styleContents)
 		{
 			PendingWork.Note("Translate char to byte offsets in DoComputeFormattingChangesUsingClang");
-			return SourceFileInfo.FormatSourceFile(InnerService.CreateCustomFormattingEngine(styleContents), filePath, editor, default(SourceRange), false);
+			return EditorContext.FormatSourceFile(InnerService.CreateCustomFormattingEngine(styleContents), filePath, editor, default(SourceRange), false);
 		}
 
 		public SymbolOperationHostAdapterImpl SymbolOperationHostAdapter { get; } = new SymbolOperationHostAdapterImpl();
@@ -335,7 +335,7 @@ namespace CppLanguageService
 
 		public string FormatFilterList => "C/C++ files\n*.c;*.cpp;*.cc;*.cxx\n";
 
-		ProjectCodeSense LookupProject(string fullPath, ProjectStyleOverrides overrides)
+		ProjectCodeSense LookupProject(string fullPath, OpenOptions overrides)
 		{
 			// An explicit project in the per-source overrides wins; if no loaded project has that
 			// path, normal lookup continues.
@@ -369,7 +369,7 @@ namespace CppLanguageService
 			return proj?.backend;
 		}
 
-		SourceFileInfo DoCreateSource(IDocumentHandle2 context)
+		EditorContext DoCreateSource(IDocumentHandle2 context)
 		{
 			if (context == null || context.GetPath().FullPath == null)
 				return null;
@@ -384,7 +384,7 @@ namespace CppLanguageService
 			// Secondary attachment is allowed only from major IDE version 14.
 			var allowSecondary = VSVersion >= 14;
 
-			return proj.AttachToSource(context,allowSecondary, overrides);
+			return proj.OpenSourceFile(context,allowSecondary, overrides);
 		}
 
 		public ISourceFile CreateSourceFileExtension(IDocumentHandle2 context)
@@ -538,7 +538,7 @@ namespace CppLanguageService
 					}
 				}
 
-				var refs = source.GetReferencesAtPosition(new SourceCoordinates(line, col), CharClassifier.TokenType.PostfixIdentifier, null, true, ReferenceScope.All, ReferenceFilter.None, true, SourceFileInfo.LookupMode.Blocking);
+				var refs = source.GetReferencesAtPosition(new SourceCoordinates(line, col), CharClassifier.TokenType.PostfixIdentifier, null, true, ReferenceScope.All, ReferenceFilter.None, true, EditorContext.LookupMode.Blocking);
 				return refs?.Length > 0 ? EntityNameFormatter.GetFullName(refs[0].Entity) : null;
 			}
 			catch (Exception ex)
@@ -834,9 +834,8 @@ namespace CppLanguageService
 					{
 						try
 						{
-							// The catalog path stored here ends in ".gz"; stripping that extension
-							// passes the uncompressed name, which the loader is given instead of
-							// the downloaded file name.
+							// The catalog path stored here ends in ".gz"; the loader is given the
+							// name without it and reads the compressed file beside it.
 							_Catalog = SerializedType.LoadAndDeserializeFromGZipFile<DocumentedSymbolCatalog>(_CompressedCatalogFileName.Substring(0, _CompressedCatalogFileName.Length - GZipExtension.Length));
 							_LoadedCatalogTimestamp = lwt;
 						}
@@ -1268,6 +1267,12 @@ namespace CppLanguageService
 				var model = ai.StartSession(new ActiveDocumentContext(addin.aiHost, primaryCoordinates, attachment));
 				return new EditingSessionProgressModel(ai, model, null);
 			}
+
+			/// <summary>
+			/// The folder beside a workspace's files that keeps its state (the one that the
+			/// project manager names for the code database).
+			/// </summary>
+			public string GetWorkspaceStateDirectory(string baseDirectory) => Path.Combine(baseDirectory, ClangProjectManager.VisualGdbFolderName);
 
 			public void ReattachToAllProjects()
 			{
