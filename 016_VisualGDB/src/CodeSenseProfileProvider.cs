@@ -8,12 +8,14 @@ using MeldeTia.Tools;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using VisualGDB;
 using VisualGDB.Backend.AdvancedBuildLogs.Repair;
-using VisualGDB.Backend.KnownHeaderCollection;
+using static VisualGDB.Backend.KnownHeaderCollection;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Interfaces.Plugins;
 using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
 using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
 using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
+using SuggestedConfigurationChange = GalleRio.CppEngine.SuggestedConfigurationChange;
+using MissingSymbolFix = GalleRio.CppEngine.MissingSymbolFix;
 
 public partial class CodeSenseProfileProvider
 {
@@ -462,7 +464,7 @@ public partial class CodeSenseProfileProvider
             List<MissingSymbolFix> fixes = new List<MissingSymbolFix>();
             // Known headers are matched first, with at most one Include per header thanks to the
             // break.
-            foreach (KnownHeader header in DataExtensions.EnsureNotNull<KnownHeader>(cg.z.b_2().KnownHeaders))
+            foreach (KnownHeader header in DataExtensions.EnsureNotNull<KnownHeader>(KnownDataFiles.KnownHeaders.Value?.KnownHeaders))
             {
                 foreach (ProvidedSymbol providedSymbol in DataExtensions.EnsureNotNull<ProvidedSymbol>(header.ProvidedSymbols))
                 {
