@@ -475,7 +475,7 @@ class OverLineSpaceAgent : ISpaceReservationAgent
 					var text = (lineSpan.Snapshot.GetText(lineSpan)?.Trim()) ?? "";
 					var firstSpace = text.IndexOfAny((new char[] { ' ', '\t' }));
 					if (firstSpace != -1)
-						address = AddressParser.TryParseAddress(text.Substring(0, firstSpace)) ?? ulong.MaxValue;
+						address = KeyValueSplitter.TryParseNumber(text.Substring(0, firstSpace)) ?? ulong.MaxValue;
 				}
 				catch {}
 				elementsFromRange = adornmentSettings.GetAdornmentsForAddress(address);
