@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using CppLanguageService;
+using GalleRio;
 using CppProjectEngine.Settings;
 using VisualGDB.Backend.AdvancedAnalysis;
 
@@ -24,15 +25,15 @@ internal class CodeMapCommandProvider : ICodeMapBackend
         // keeps pointing caller-to-callee, derived-to-base and so on.
         commands = new ICodeMapCommand[]
             {
-                new RelatedNodesCommand(this, NodeKind.Function, NodeKind.Function, SearchKind.Calls, RelationKind.Calls, false, "Show Called Functions", "Locating called functions"),
-                new RelatedNodesCommand(this, NodeKind.Function, NodeKind.Function, SearchKind.Calls | SearchKind.Reverse, RelationKind.Calls, true, "Show Functions Calling This", "Locating calling functions"),
-                new RelatedNodesCommand(this, NodeKind.Function, NodeKind.Function, SearchKind.Overrides, RelationKind.Overrides, false, "Show Overridden Methods", "Locating overridden methods"),
-                new RelatedNodesCommand(this, NodeKind.Function, NodeKind.Function, SearchKind.Overrides | SearchKind.Reverse, RelationKind.Overrides, true, "Show Methods Overriding This", "Locating overriding functions"),
+                new RelatedNodesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Method, SearchKind.Calls, CodeMapLinkType.Calls, false, "Show Called Functions", "Locating called functions"),
+                new RelatedNodesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Method, SearchKind.Calls | SearchKind.Reverse, CodeMapLinkType.Calls, true, "Show Functions Calling This", "Locating calling functions"),
+                new RelatedNodesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Method, SearchKind.Overrides, CodeMapLinkType.Overrides, false, "Show Overridden Methods", "Locating overridden methods"),
+                new RelatedNodesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Method, SearchKind.Overrides | SearchKind.Reverse, CodeMapLinkType.Overrides, true, "Show Methods Overriding This", "Locating overriding functions"),
 
-                new RelatedNodesCommand(this, NodeKind.Type, NodeKind.Type, SearchKind.BaseTypes, RelationKind.Inherits, false, "Show Base Types", "Locating base types"),
-                new RelatedNodesCommand(this, NodeKind.Type, NodeKind.Type, SearchKind.BaseTypes | SearchKind.Reverse, RelationKind.Inherits, true, "Show Derived Types", "Locating derived types"),
-                new RelatedNodesCommand(this, NodeKind.Function, NodeKind.Data, SearchKind.DataUses, RelationKind.References, false, "Show Referenced Data", "Locating referenced data"),
-                new RelatedNodesCommand(this, NodeKind.Data, NodeKind.Function, SearchKind.DataUses | SearchKind.Reverse, RelationKind.References, true, "Show Functions Referencing This", "Locating referencing functions"),
+                new RelatedNodesCommand(this, CodeMapNodeType.Type, CodeMapNodeType.Type, SearchKind.BaseTypes, CodeMapLinkType.InheritsFrom, false, "Show Base Types", "Locating base types"),
+                new RelatedNodesCommand(this, CodeMapNodeType.Type, CodeMapNodeType.Type, SearchKind.BaseTypes | SearchKind.Reverse, CodeMapLinkType.InheritsFrom, true, "Show Derived Types", "Locating derived types"),
+                new RelatedNodesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Data, SearchKind.DataUses, CodeMapLinkType.ReferencesData, false, "Show Referenced Data", "Locating referenced data"),
+                new RelatedNodesCommand(this, CodeMapNodeType.Data, CodeMapNodeType.Method, SearchKind.DataUses | SearchKind.Reverse, CodeMapLinkType.ReferencesData, true, "Show Functions Referencing This", "Locating referencing functions"),
                 new ShowContainingTypeCommand(this),
                 new ShowTypeContentsCommand(this),
                 new AddToWatchCommand(this),
@@ -43,13 +44,13 @@ internal class CodeMapCommandProvider : ICodeMapBackend
         languageService.InnerService.CodeMapViews.Subscribe(new Action<CodeMapView>(OnViewChanged));
     }
 
-    private bool ActivateNodes(CodeNode[] nodes)
+    private bool ActivateNodes(ICodeMapNode[] nodes)
     {
-        foreach (CodeNode node in nodes)
+        foreach (ICodeMapNode node in nodes)
         {
             // Only the first node that belongs to this language service is navigated to; nodes
             // from other services are skipped, and false tells the host nothing was handled.
-            if (node.LanguageId == typeof(CppLanguageServiceObject).GUID)
+            if (node.LanguageID == typeof(CppLanguageServiceObject).GUID)
             {
                 CodeSenseProjectWrapper project = service.ProjectManager.GetActiveNonClosingEngine() as CodeSenseProjectWrapper;
                 if (project == null) return false;
@@ -71,9 +72,9 @@ internal class CodeMapCommandProvider : ICodeMapBackend
         return false;
     }
 
-    NodeActivationHandler ICodeMapBackend.ActivationHandler
+    CodeMapGoToHandler ICodeMapBackend.ActivationHandler
     {
-        get { return new NodeActivationHandler(ActivateNodes); }
+        get { return new CodeMapGoToHandler(ActivateNodes); }
     }
 
     public ICodeMapCommand[] Commands
@@ -96,28 +97,28 @@ internal class CodeMapCommandProvider : ICodeMapBackend
         get { return 4099; }
     }
 
-    public static EntityModel.EntityKey ToNodeKey(CodeNode node)
+    public static EntityModel.EntityKey ToNodeKey(ICodeMapNode node)
     {
         // "???" is the placeholder GetOrCreateNode stores for a named entity with an empty name.
         // It still counts as named here (hasName is computed first) but is passed on as a null
         // name, so the key round-trips to the same entity.
-        string name = node.QueryPath;
+        string name = node.IDForLocationSearches;
         bool hasName = !string.IsNullOrEmpty(name);
         if (name == "???") name = null;
 
-        return new EntityModel.EntityKey(node.NodeId, hasName, name);
+        return new EntityModel.EntityKey(node.UniqueID, hasName, name);
     }
 
-    internal static CodeNode GetOrCreateNode(CodeMapContext context, EntityModel.EntityKey key, NodeKind kind, bool stripScope)
+    internal static ICodeMapNode GetOrCreateNode(ICodeMapTransaction context, EntityModel.EntityKey key, CodeMapNodeType kind, bool stripScope)
     {
-        // NodeKind.None means the entity kind has no code map equivalent; callers treat null as
+        // CodeMapNodeType.Unknown means the entity kind has no code map equivalent; callers treat null as
         // "skip this result".
-        if (kind == NodeKind.None)
+        if (kind == CodeMapNodeType.Unknown)
             return null;
 
         // Reuses an existing node with the same ID so repeated searches add links to one node and
         // never duplicate it.
-        CodeNode node = context.FindNode(key.ID);
+        ICodeMapNode node = context.FindNode(key.ID);
         if (node == null)
         {
             node = context.CreateNode(key.ID);
@@ -125,36 +126,36 @@ internal class CodeMapCommandProvider : ICodeMapBackend
             {
                 // With scope stripping the short name is shown and the qualified name is kept as
                 // the full name.
-                node.Label = SymbolNameParser.StripScope(key.ID, NameFormat.Unqualified);
+                node.Name = SymbolNameParser.StripScope(key.ID, NameFormat.Unqualified);
                 node.Description = key.GetDisplayName();
             }
             else
-                node.Label = key.GetDisplayName();
+                node.Name = key.GetDisplayName();
 
-            node.NodeCategory = kind;
+            node.Type = kind;
             // An empty symbol name would make ToNodeKey treat the node as unnamed, so "???" is
             // stored to keep HasName true.
             if (key.HasName)
-                node.QueryPath = string.IsNullOrEmpty(key.Name) ? "???" : key.Name;
+                node.IDForLocationSearches = string.IsNullOrEmpty(key.Name) ? "???" : key.Name;
         }
         return node;
     }
 
-    internal static EntityModel.RelationQueryNode BuildNodeInfo(CodeNode node)
+    internal static EntityModel.RelationQueryNode BuildNodeInfo(ICodeMapNode node)
     {
         EntityModel.EntityKey key = ToNodeKey(node);
         EntityModel.RelationQueryNode info = new EntityModel.RelationQueryNode { HasName = key.HasName, ID = key.ID };
-        NodeKind kind = node.NodeCategory;
+        CodeMapNodeType kind = node.Type;
         // Functions ask for call, override and data-use edges and types for inheritance edges; any
         // other kind leaves Kinds at its default.
-        if (kind == NodeKind.Function)
+        if (kind == CodeMapNodeType.Method)
             info.Kinds = EdgeKind.Call | EdgeKind.Override | EdgeKind.DataUse;
-        else if (kind == NodeKind.Type)
+        else if (kind == CodeMapNodeType.Type)
             info.Kinds = EdgeKind.Inheritance;
         return info;
     }
 
-    internal static void ApplyRelations(CodeMapContext context, CodeNode[] nodes, IEnumerable<ReferenceSearch.Relation> relations)
+    internal static void ApplyRelations(ICodeMapTransaction context, ICodeMapNode[] nodes, IEnumerable<ReferenceSearch.Relation> relations)
     {
         if (relations != null)
         {
@@ -164,29 +165,29 @@ internal class CodeMapCommandProvider : ICodeMapBackend
                 // out-of-range indices are ignored and never throw.
                 if (relation.From >= 0 && relation.From < nodes.Length && relation.To >= 0 && relation.To < nodes.Length)
                 {
-                    RelationKind kind = MapRelationKind(relation.Kind);
+                    CodeMapLinkType kind = MapRelationKind(relation.Kind);
                     // Edge kinds with no code map relation are dropped.
-                    if (kind != RelationKind.None)
-                        context.AddLink(nodes[relation.From], nodes[relation.To], kind);
+                    if (kind != CodeMapLinkType.Unknown)
+                        context.CreateLinkIfMissing(nodes[relation.From], nodes[relation.To], kind);
                 }
             }
         }
     }
 
-    internal static RelationKind MapRelationKind(EdgeKind kind)
+    internal static CodeMapLinkType MapRelationKind(EdgeKind kind)
     {
         switch (kind)
         {
             case EdgeKind.Call:
-                return RelationKind.Calls;
+                return CodeMapLinkType.Calls;
             case EdgeKind.Override:
-                return RelationKind.Overrides;
+                return CodeMapLinkType.Overrides;
             case EdgeKind.Inheritance:
-                return RelationKind.Inherits;
+                return CodeMapLinkType.InheritsFrom;
             case EdgeKind.DataUse:
-                return RelationKind.References;
+                return CodeMapLinkType.ReferencesData;
             default:
-                return RelationKind.None;
+                return CodeMapLinkType.Unknown;
         }
     }
 
@@ -232,7 +233,7 @@ internal class ReferenceSearchBase
 {
     protected ReferenceSearch activeSearch;
 
-    public void CancelSearch()
+    public void Abort()
     {
         // Copies the field first because the search thread can set it to null between the check
         // and the Cancel call.
@@ -241,16 +242,16 @@ internal class ReferenceSearchBase
             search.Cancel();
     }
 
-    protected void SearchAndApplyReferences(CodeMapContext context, ProgressReporter progress, CodeSenseProjectWrapper project)
+    protected void SearchAndApplyReferences(ICodeMapTransaction context, ICodeMapProgress progress, CodeSenseProjectWrapper project)
     {
         // Queries relations among every node already on the map, linking new results to existing
         // nodes as well.
-        CodeNode[] nodes = context.GetAllNodes();
+        ICodeMapNode[] nodes = context.GetAllGraphNodes();
         if (nodes != null)
         {
             ReferenceSearch.QuerySpec spec = default(ReferenceSearch.QuerySpec);
             spec.Kind = SearchKind.Relations;
-            spec.Nodes = ArrayComparer.SelectToArray<CodeNode, EntityModel.RelationQueryNode>(nodes, CodeMapCommandProvider.BuildNodeInfo);
+            spec.Nodes = ArrayComparer.SelectToArray<ICodeMapNode, EntityModel.RelationQueryNode>(nodes, CodeMapCommandProvider.BuildNodeInfo);
             ReferenceSearch.Query query = spec.CreateQuery(null);
             ReferenceSearch search = new ReferenceSearch(project.backend, project.Service.Settings.Indexing.Search.FindReferencesScope, SearchPurpose.FindReferences, new ReferenceSearch.Query[] { query });
             activeSearch = search;
@@ -268,7 +269,7 @@ internal class ReferenceSearchBase
                     break;
                 }
                 if (progress != null)
-                    progress.Report(status.Description, status.Percentage);
+                    progress.ReportProgress(status.Description, status.Percentage);
             }
             activeSearch = null;
         }
@@ -278,20 +279,20 @@ internal class ReferenceSearchBase
 internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
 {
     private CodeMapCommandProvider provider;
-    private NodeKind sourceKind;
-    private NodeKind targetKind;
+    private CodeMapNodeType sourceKind;
+    private CodeMapNodeType targetKind;
     private SearchKind searchKind;
     private string title;
     private string statusMessage;
-    private RelationKind relationKind;
+    private CodeMapLinkType relationKind;
     private bool reverse;
 
     public RelatedNodesCommand(
         CodeMapCommandProvider provider,
-        NodeKind sourceKind,
-        NodeKind targetKind,
+        CodeMapNodeType sourceKind,
+        CodeMapNodeType targetKind,
         SearchKind searchKind,
-        RelationKind relationKind,
+        CodeMapLinkType relationKind,
         bool reverse,
         string title,
         string statusMessage)
@@ -306,12 +307,12 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
         this.reverse = reverse;
     }
 
-    public string GetResultTitle(CodeNode[] nodes)
+    public string GetName(ICodeMapNode[] nodes)
     {
         return title;
     }
 
-    public void Execute(CodeMapContext context, ProgressReporter progress)
+    public void Invoke(ICodeMapTransaction context, ICodeMapProgress progress)
     {
         try
         {
@@ -323,13 +324,13 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
 
             bool isEnabled;
             string optionName;
-            CodeNode[] nodes = context.GetSelectedNodes();
+            ICodeMapNode[] nodes = context.SelectedNodes;
             for (int i = 0; i < nodes.Length; i++)
             {
-                CodeNode node = nodes[i];
+                ICodeMapNode node = nodes[i];
                 // Selected nodes from other language services, or of a kind this command does not
                 // accept, are ignored.
-                if (node.LanguageId != typeof(CppLanguageServiceObject).GUID || node.NodeCategory != sourceKind)
+                if (node.LanguageID != typeof(CppLanguageServiceObject).GUID || node.Type != sourceKind)
                     continue;
 
                 ReferenceSearch.QuerySpec spec = default(ReferenceSearch.QuerySpec);
@@ -358,7 +359,7 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
                             provider.service.BeginInvoke(new ThreadStart(delegate
                             {
                                 promptShown.Set();
-                                proceed = MessageBox.Show("Found " + query.Results.Length.ToString() + " results for '" + node.Label + "'. Displaying all of them may take a long time. Do you want to proceed?", "Clang IntelliSense", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes;
+                                proceed = MessageBox.Show("Found " + query.Results.Length.ToString() + " results for '" + node.Name + "'. Displaying all of them may take a long time. Do you want to proceed?", "Clang IntelliSense", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes;
                                 dismissed.Set();
                             }));
                             // If the prompt has not started within 5 seconds, the results are
@@ -378,21 +379,21 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
                         foreach (ReferenceSearch.Result result in query.Results)
                         {
                             EntityModel.EntityKey key = result.Entity.ToKey();
-                            CodeNode target = CodeMapCommandProvider.GetOrCreateNode(context, key, targetKind, provider.service.Settings.CodeMap.StripScopeFromNodeNames);
+                            ICodeMapNode target = CodeMapCommandProvider.GetOrCreateNode(context, key, targetKind, provider.service.Settings.CodeMap.StripScopeFromNodeNames);
                             // A null target means the result's kind maps to nothing, so no link is
                             // added.
                             if (target != null)
                             {
                                 if (reverse)
-                                    context.AddLink(target, node, relationKind);
+                                    context.CreateLinkIfMissing(target, node, relationKind);
                                 else
-                                    context.AddLink(node, target, relationKind);
+                                    context.CreateLinkIfMissing(node, target, relationKind);
                             }
                         }
                         break;
                     }
                     if (progress != null)
-                        progress.Report(status.Description, status.Percentage);
+                        progress.ReportProgress(status.Description, status.Percentage);
                 }
                 activeSearch = null;
             }
@@ -402,9 +403,9 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
             if (hasEntry)
             {
                 if (project.Service.Settings.Indexing.Search.FindReferencesScope != CppLanguageServiceSettings.ProjectSearchMode.EntireSolution)
-                    context.ReportMessage("No items found. Try expanding reference finding scope to Entire Solution.");
+                    context.SetInfoText("No items found. Try expanding reference finding scope to Entire Solution.");
                 else
-                    context.ReportMessage("No items found.");
+                    context.SetInfoText("No items found.");
             }
             else if (provider.service.Settings.CodeMap.FetchConnectionsToExistingNodes)
                 SearchAndApplyReferences(context, progress, project);
@@ -435,7 +436,7 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
             // The note explains that results may be incomplete; it is added even when results were
             // found.
             if (!isEnabled)
-                context.ReportMessage("Indexing for the " + optionName + " tree is disabled in Language Options. The results will only include recently modified files.");
+                context.SetInfoText("Indexing for the " + optionName + " tree is disabled in Language Options. The results will only include recently modified files.");
         }
         catch (Exception e)
         {
@@ -445,12 +446,12 @@ internal class RelatedNodesCommand : ReferenceSearchBase, ICodeMapCommand
         }
     }
 
-    public NodeKind[] NodeKinds
+    public CodeMapNodeType[] SupportedNodeTypes
     {
-        get { return new NodeKind[] { sourceKind }; }
+        get { return new CodeMapNodeType[] { sourceKind }; }
     }
 
-    public string StatusMessage
+    public string ProgressOpName
     {
         get { return statusMessage; }
     }
@@ -460,30 +461,30 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
 {
     protected readonly CodeMapCommandProvider provider;
 
-    public abstract NodeKind[] NodeKinds { get; }
+    public abstract CodeMapNodeType[] SupportedNodeTypes { get; }
 
-    public abstract string GetResultTitle(CodeNode[] nodes);
+    public abstract string GetName(ICodeMapNode[] nodes);
 
-    protected abstract CodeNode[] CollectResults(CodeNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress);
+    protected abstract ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress);
 
-    public abstract string StatusMessage { get; }
+    public abstract string ProgressOpName { get; }
 
     protected CodeMapCommandBase(CodeMapCommandProvider provider)
     {
         this.provider = provider;
     }
 
-    public void Execute(CodeMapContext context, ProgressReporter progress)
+    public void Invoke(ICodeMapTransaction context, ICodeMapProgress progress)
     {
         // Set by LocateSymbol as an out-style flag; its value is not read afterwards.
         bool locationOutdated = false;
         try
         {
             bool hasEntry = true;
-            NodeKind[] kinds = NodeKinds;
-            foreach (CodeNode node in context.GetSelectedNodes())
+            CodeMapNodeType[] kinds = SupportedNodeTypes;
+            foreach (ICodeMapNode node in context.SelectedNodes)
             {
-                if (node.LanguageId != typeof(CppLanguageServiceObject).GUID || !ArrayComparer.ContainsValue<NodeKind>(kinds, node.NodeCategory))
+                if (node.LanguageID != typeof(CppLanguageServiceObject).GUID || !ArrayComparer.ContainsValue<CodeMapNodeType>(kinds, node.Type))
                     continue;
 
                 CodeSenseProjectWrapper project = provider.service.ProjectManager.GetActiveNonClosingEngine() as CodeSenseProjectWrapper;
@@ -543,7 +544,7 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
                         if (entry.Value.GlobalID == null)
                             break;
 
-                        CodeNode[] results = CollectResults(node, searchProject, location, entry.Key, graph, context, progress);
+                        ICodeMapNode[] results = CollectResults(node, searchProject, location, entry.Key, graph, context, progress);
                         // An empty or null result counts as "nothing found" for this node, so
                         // AddToWatchCommand, which always returns null, always gets the "No items
                         // found" message.
@@ -554,7 +555,7 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
                         break;
                     }
                     if (progress != null)
-                        progress.Report(status.Description, status.Percentage);
+                        progress.ReportProgress(status.Description, status.Percentage);
                 }
 
                 // Unlike RelatedNodesCommand, the message and the follow-up relation search run
@@ -562,9 +563,9 @@ internal abstract class CodeMapCommandBase : ReferenceSearchBase, ICodeMapComman
                 if (hasEntry)
                 {
                     if (project.Service.Settings.Indexing.Search.FindReferencesScope != CppLanguageServiceSettings.ProjectSearchMode.EntireSolution)
-                        context.ReportMessage("No items found. Try expanding reference finding scope to Entire Solution.");
+                        context.SetInfoText("No items found. Try expanding reference finding scope to Entire Solution.");
                     else
-                        context.ReportMessage("No items found.");
+                        context.SetInfoText("No items found.");
                 }
                 else if (provider.service.Settings.CodeMap.FetchConnectionsToExistingNodes)
                     SearchAndApplyReferences(context, progress, project);
@@ -586,22 +587,27 @@ internal partial class ShowContainingTypeCommand : CodeMapCommandBase
     {
     }
 
-    public override string GetResultTitle(CodeNode[] nodes)
+    public override CodeMapNodeType[] SupportedNodeTypes
+    {
+        get { return new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Method, CodeMapNodeType.Type }; }
+    }
+
+    public override string GetName(ICodeMapNode[] nodes)
     {
         return "Show Containing Type";
     }
 
-    public override string StatusMessage
+    public override string ProgressOpName
     {
         get { return "Searching for containing type"; }
     }
 
-    protected override CodeNode[] CollectResults(CodeNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress)
+    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress)
     {
         if (graph == null || graph.Nesting == null || graph.Entities == null)
             return null;
 
-        List<CodeNode> results = new List<CodeNode>();
+        List<ICodeMapNode> results = new List<ICodeMapNode>();
         // Searches every scope for one that lists the selected entity as a member; that scope's
         // entity is the container.
         foreach (KeyValuePair<uint, CallGraph.NestingTable.Scope> scope in graph.Nesting.Scopes)
@@ -624,7 +630,7 @@ internal partial class ShowContainingTypeCommand : CodeMapCommandBase
                 if (reference.ID == null)
                     break;
 
-                CodeNode containerNode = CodeMapCommandProvider.GetOrCreateNode(context, EntityReferenceConverter.ToKey(reference), NodeKindMapper.FromEntityKind(scope.Value.Kind), provider.service.Settings.CodeMap.StripScopeFromNodeNames);
+                ICodeMapNode containerNode = CodeMapCommandProvider.GetOrCreateNode(context, EntityReferenceConverter.ToKey(reference), NodeKindMapper.FromEntityKind(scope.Value.Kind), provider.service.Settings.CodeMap.StripScopeFromNodeNames);
                 if (containerNode == null)
                     break;
 
@@ -635,14 +641,14 @@ internal partial class ShowContainingTypeCommand : CodeMapCommandBase
                     CallGraph.Entity entity;
                     if (graph.Entities.TryGetValue(sibling.EntityKey, out entity))
                     {
-                        CodeNode siblingNode = context.FindNode(entity.GlobalID);
+                        ICodeMapNode siblingNode = context.FindNode(entity.GlobalID);
                         if (siblingNode != null)
-                            context.AddLink(containerNode, siblingNode, RelationKind.Contains);
+                            context.CreateLinkIfMissing(containerNode, siblingNode, CodeMapLinkType.Contains);
                     }
                 }
 
                 results.Add(containerNode);
-                context.AddLink(containerNode, node, RelationKind.Contains);
+                context.CreateLinkIfMissing(containerNode, node, CodeMapLinkType.Contains);
                 break;
             }
         }
@@ -657,29 +663,29 @@ internal class AddToWatchCommand : CodeMapCommandBase
     {
     }
 
-    public override NodeKind[] NodeKinds
+    public override CodeMapNodeType[] SupportedNodeTypes
     {
         get
         {
             // With no real-time watch available the command accepts no node kinds, so it never
             // runs on any node.
             if (AppHost.Instance.GetRealtimeWatch().IsAvailable())
-                return new NodeKind[] { NodeKind.Data, NodeKind.Function };
-            return new NodeKind[0];
+                return new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Method };
+            return new CodeMapNodeType[0];
         }
     }
 
-    public override string GetResultTitle(CodeNode[] nodes)
+    public override string GetName(ICodeMapNode[] nodes)
     {
         return "Add to Real-time Watch";
     }
 
-    public override string StatusMessage
+    public override string ProgressOpName
     {
         get { return "Adding to real-time watch"; }
     }
 
-    protected override CodeNode[] CollectResults(CodeNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress)
+    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress)
     {
         CallGraph.Entity entity;
         // Without the entity no watch request can be built; the exception ends up in the base
@@ -703,27 +709,27 @@ internal class ShowTypeContentsCommand : CodeMapCommandBase
     {
     }
 
-    public override NodeKind[] NodeKinds
+    public override CodeMapNodeType[] SupportedNodeTypes
     {
-        get { return new NodeKind[] { NodeKind.Type }; }
+        get { return new CodeMapNodeType[] { CodeMapNodeType.Type }; }
     }
 
-    public override string GetResultTitle(CodeNode[] nodes)
+    public override string GetName(ICodeMapNode[] nodes)
     {
         return "Show Type Contents";
     }
 
-    public override string StatusMessage
+    public override string ProgressOpName
     {
         get { return "Searching for type contents"; }
     }
 
-    protected override CodeNode[] CollectResults(CodeNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, CodeMapContext context, ProgressReporter progress)
+    protected override ICodeMapNode[] CollectResults(ICodeMapNode node, ProjectCodeSense project, SymbolLocation location, uint key, CallGraph graph, ICodeMapTransaction context, ICodeMapProgress progress)
     {
         if (graph == null || graph.Nesting == null || graph.Entities == null)
             return null;
 
-        List<CodeNode> results = new List<CodeNode>();
+        List<ICodeMapNode> results = new List<ICodeMapNode>();
         CallGraph.NestingTable.Scope scope;
         // The type's own graph key names its scope; a type without a nesting entry or members
         // gives an empty result.
@@ -735,11 +741,11 @@ internal class ShowTypeContentsCommand : CodeMapCommandBase
                 if (graph.Entities.TryGetValue(member.EntityKey, out entity))
                 {
                     // Members whose kind maps to no node kind come back null and are left out.
-                    CodeNode memberNode = CodeMapCommandProvider.GetOrCreateNode(context, entity.ToKey(), NodeKindMapper.FromEntityKind(member.Kind), provider.service.Settings.CodeMap.StripScopeFromNodeNames);
+                    ICodeMapNode memberNode = CodeMapCommandProvider.GetOrCreateNode(context, entity.ToKey(), NodeKindMapper.FromEntityKind(member.Kind), provider.service.Settings.CodeMap.StripScopeFromNodeNames);
                     if (memberNode != null)
                     {
                         results.Add(memberNode);
-                        context.AddLink(node, memberNode, RelationKind.Contains);
+                        context.CreateLinkIfMissing(node, memberNode, CodeMapLinkType.Contains);
                     }
                 }
             }

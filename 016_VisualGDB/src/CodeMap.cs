@@ -10,8 +10,9 @@ using Microsoft.VisualStudio.GraphModel;
 using Microsoft.VisualStudio.Shell;
 using System.ComponentModel.Design;
 using System.Threading;
+using GalleRio;
 
-class CodeMapNode : CodeNode
+class CodeMapNode : ICodeMapNode
 {
     public readonly GraphNode Node;
     public CodeMapNode(GraphNode node)
@@ -19,7 +20,7 @@ class CodeMapNode : CodeNode
         Node = node;
     }
 
-    public Guid LanguageId
+    public Guid LanguageID
     {
         get
         {
@@ -38,7 +39,7 @@ class CodeMapNode : CodeNode
             Node[DgmlProperties.Language] = "{" + value.ToString() + "}";
         }
     }
-    public string Label
+    public string Name
     {
         get
         {
@@ -62,7 +63,7 @@ class CodeMapNode : CodeNode
         }
     }
 
-    public NodeKind NodeCategory
+    public CodeMapNodeType Type
     {
         get
         {
@@ -73,13 +74,13 @@ class CodeMapNode : CodeNode
             GraphCategory cat;
             switch (value)
             {
-                case NodeKind.Function:
+                case CodeMapNodeType.Method:
                     cat = NodeCategories.Method;
                     break;
-                case NodeKind.Variable:
+                case CodeMapNodeType.Data:
                     cat = NodeCategories.Field;
                     break;
-                case NodeKind.Class:
+                case CodeMapNodeType.Type:
                     cat = NodeCategories.Class;
                     break;
                 default:
@@ -96,7 +97,7 @@ class CodeMapNode : CodeNode
         }
     }
 
-    public string NodeId
+    public string UniqueID
     {
         get
         {
@@ -104,20 +105,20 @@ class CodeMapNode : CodeNode
         }
     }
 
-    public string QueryPath
+    public string IDForLocationSearches
     {
         get
         {
-            return Node[DgmlProperties.QueryPath] as string;
+            return Node[DgmlProperties.IDForLocationSearches] as string;
         }
         set
         {
-            Node[DgmlProperties.QueryPath] = value;
+            Node[DgmlProperties.IDForLocationSearches] = value;
         }
     }
 }
 
-class CodeMapView2 : ICodeMapView
+class CodeMapView2 : ICodeMapWindow
 {
     public readonly IGraphDocumentWindowPane Document;
     internal int SearchActive;
@@ -134,30 +135,30 @@ class CodeMapView2 : ICodeMapView
         UiContext = SynchronizationContext.Current;
     }
 
-    public ICodeMapSnapshot CreateSnapshot()
+    public IOwnedCodeMapTransaction BeginTransaction()
     {
         // The search writes into a copy of the graph, not the live document, so a background
         // thread never touches the displayed graph. The selection is mapped to the copy's nodes by
         // id. The results reach the window only through MergeIntoView.
         var g = Document.Graph.Copy();
 
-        var nodes = (from n in Document.Selection where n is GraphNode select (CodeNode)new CodeMapNode(g.Nodes.Get((n as GraphNode).Id))).ToArray();
+        var nodes = (from n in Document.Selection where n is GraphNode select (ICodeMapNode)new CodeMapNode(g.Nodes.Get((n as GraphNode).Id))).ToArray();
         return new CodeMapSearchResult(this, g, nodes);
     }
 
-    public CodeNode[] SelectedNodes
+    public ICodeMapNode[] SelectedNodes
     {
         get
         {
-            return (from n in Document.Selection where n is GraphNode select (CodeNode)new CodeMapNode((GraphNode)n)).ToArray();
+            return (from n in Document.Selection where n is GraphNode select (ICodeMapNode)new CodeMapNode((GraphNode)n)).ToArray();
         }
     }
 
-    public IEnumerable<NodeKind> SelectedCategories
+    public IEnumerable<CodeMapNodeType> SelectedCategories
     {
         get
         {
-            var types = new Dictionary<NodeKind, bool>();
+            var types = new Dictionary<CodeMapNodeType, bool>();
             foreach (var n in from n in Document.Selection where n is GraphNode select n)
             {
                 string lang = (n as GraphNode)[DgmlProperties.Language] as string;
@@ -207,22 +208,22 @@ class CodeMapView2 : ICodeMapView
     }
 }
 
-class CodeMapSearchResult : ICodeMapSnapshot, CodeMapContext
+class CodeMapSearchResult : IOwnedCodeMapTransaction
 {
     private Microsoft.VisualStudio.GraphModel.Graph m_newNodes;
-    private CodeNode[] m_selectedNodes;
+    private ICodeMapNode[] m_selectedNodes;
     private CodeMapView2 m_view;
     private bool m_isMerged;
     private string m_infoMessage;
 
-    public CodeMapSearchResult(CodeMapView2 view, Microsoft.VisualStudio.GraphModel.Graph newNodes, CodeNode[] selectedNodes)
+    public CodeMapSearchResult(CodeMapView2 view, Microsoft.VisualStudio.GraphModel.Graph newNodes, ICodeMapNode[] selectedNodes)
     {
         m_view = view;
         m_newNodes = newNodes;
         m_selectedNodes = selectedNodes;
     }
 
-    public CodeNode[] Nodes
+    public ICodeMapNode[] SelectedNodes
     {
         get
         {
@@ -230,7 +231,7 @@ class CodeMapSearchResult : ICodeMapSnapshot, CodeMapContext
         }
     }
 
-    public CodeNode FindNode(string codepath)
+    public ICodeMapNode FindNode(string codepath)
     {
         GraphNode newNode = m_newNodes.Nodes.Get(CodeMapController.EncodeNodeId(codepath));
         if (newNode == null)
@@ -238,11 +239,11 @@ class CodeMapSearchResult : ICodeMapSnapshot, CodeMapContext
         return new CodeMapNode(newNode);
     }
 
-    public CodeNode CreateNode(string codepath)
+    public ICodeMapNode CreateNode(string codepath)
     {
         GraphNode newNode = m_newNodes.Nodes.CreateNew(CodeMapController.EncodeNodeId(codepath));
         var ret = new CodeMapNode(newNode);
-        ret.LanguageId = m_view.Owner.ProviderId;
+        ret.LanguageID = m_view.Owner.ProviderId;
         m_newNodes.Nodes.Add(newNode);
         return ret;
     }
@@ -251,7 +252,7 @@ class CodeMapSearchResult : ICodeMapSnapshot, CodeMapContext
     /// Merges the search results as a single undoable update. The m_isMerged flag makes repeated
     /// calls do nothing, so the nodes and the info bar are added at most once.
     /// </summary>
-    public void MergeIntoView()
+    public void Complete()
     {
         if (m_isMerged)
             return;
@@ -267,24 +268,24 @@ class CodeMapSearchResult : ICodeMapSnapshot, CodeMapContext
         m_isMerged = true;
     }
 
-    public void AddLink(CodeNode from, CodeNode to, RelationKind type)
+    public void CreateLinkIfMissing(ICodeMapNode from, ICodeMapNode to, CodeMapLinkType type)
     {
         GraphCategory category;
         switch (type)
         {
-            case RelationKind.Calls:
+            case CodeMapLinkType.Calls:
                 category = LinkCategories.Calls;
                 break;
-            case RelationKind.Contains:
+            case CodeMapLinkType.Contains:
                 category = LinkCategories.Contains;
                 break;
-            case RelationKind.InheritsFrom:
+            case CodeMapLinkType.InheritsFrom:
                 category = LinkCategories.InheritsFrom;
                 break;
-            case RelationKind.FieldReference:
+            case CodeMapLinkType.ReferencesData:
                 category = LinkCategories.FieldReference;
                 break;
-            case RelationKind.Implements:
+            case CodeMapLinkType.Overrides:
                 category = LinkCategories.Implements;
                 break;
             default:
@@ -295,23 +296,23 @@ class CodeMapSearchResult : ICodeMapSnapshot, CodeMapContext
         // relation twice creates no duplicate. For Contains, the source is marked as an expanded
         // group so its children show inside it.
         m_newNodes.Links.GetOrCreate((from as CodeMapNode).Node, (to as CodeMapNode).Node, "", category);
-        if (type == RelationKind.Contains)
+        if (type == CodeMapLinkType.Contains)
             (from as CodeMapNode).Node.SetValue("Group", GraphGroupStyle.Expanded);
     }
 
-    public void SetInfoBarText(string msg)
+    public void SetInfoText(string msg)
     {
         m_infoMessage = msg;
     }
 
-    public CodeNode[] GetNodes()
+    public ICodeMapNode[] GetAllGraphNodes()
     {
-        CodeNode[] nodes = (from n in m_newNodes.Nodes select new CodeMapNode(n)).ToArray();
+        ICodeMapNode[] nodes = (from n in m_newNodes.Nodes select new CodeMapNode(n)).ToArray();
         return nodes;
     }
 }
 
-class ProgressReporter2 : ProgressReporter
+class ProgressReporter2 : ICodeMapProgress
 {
     private IGraphDocumentWindowPane m_DocumentWindow;
     private Microsoft.VisualStudio.Progression.ProgressTask m_embeddedTask;
@@ -324,7 +325,7 @@ class ProgressReporter2 : ProgressReporter
         m_DocumentWindow = documentWindow;
         m_MainThread = mainThread;
         m_command = command;
-        m_query = command.GetQueryDescription();
+        m_query = command.ProgressOpName;
     }
 
     internal void CompleteProgress()
@@ -338,7 +339,7 @@ class ProgressReporter2 : ProgressReporter
 
     void EmbeddedTaskAction(IProgressUIController controller)
     {
-        m_command.Cancel();
+        m_command.Abort();
     }
 
     /// <summary>
@@ -354,7 +355,7 @@ class ProgressReporter2 : ProgressReporter
         // takes it over.
         if (m_embeddedTask == null)
         {
-            m_embeddedTask = new Microsoft.VisualStudio.Progression.ProgressTask(m_query, new string[] { m_command.GetQueryDescription() }, EmbeddedTaskAction);
+            m_embeddedTask = new Microsoft.VisualStudio.Progression.ProgressTask(m_query, new string[] { m_command.ProgressOpName }, EmbeddedTaskAction);
             if (m_DocumentWindow.EmbeddedProgressIndicator.Initialized)
             {
                 m_DocumentWindow.EmbeddedProgressIndicator.SetStepResult(0, Microsoft.VisualStudio.Progression.StepResult.Failure);
@@ -379,7 +380,7 @@ class ProgressReporter2 : ProgressReporter
     /// Callable from the search thread. The update is posted to the main thread, because the
     /// progress indicator is changed only there.
     /// </summary>
-    public void PostProgress(string status, double progress)
+    public void ReportProgress(string status, double progress)
     {
         m_MainThread.Post((x) =>
         {
@@ -388,10 +389,10 @@ class ProgressReporter2 : ProgressReporter
     }
 }
 
-public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
+public class CodeMapController : ICodeMapProvider, IGraphDocumentNotify
 {
     private readonly CommandID CodeMapCommandID;
-    private readonly NodeExpansionHandler m_expandedSymbols;
+    private readonly CodeMapGoToHandler m_expandedSymbols;
     private readonly ICodeMapCommand[] m_symbols;
     public readonly Guid ProviderId;
     private IServiceProvider m_IDEServices;
@@ -399,7 +400,7 @@ public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
     private IGraphDocumentManager m_documentManager;
     private Dictionary<IGraphDocumentWindowPane, CodeMapView2> m_controllers = new Dictionary<IGraphDocumentWindowPane, CodeMapView2>();
 
-    public ICodeMapView OpenCodeMap()
+    public ICodeMapWindow CreateOrGetCodeMapForCurrentProject()
     {
         var window = m_documentManager.MostRecentlyActivated;
         if (window == null)
@@ -450,11 +451,11 @@ public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
         CodeMapCommandID = new CommandID(backend.CommandSetGuid, backend.CommandId);
         m_nonFatalExceptionOutput = exceptionHandler;
         Microsoft.VisualStudio.Progression.Actions.Open.ActionHandlers.Add(new ActionHandler(CreateCodeMap));
-        m_expandedSymbols = backend.ExpansionHandler;
+        m_expandedSymbols = backend.ActivationHandler;
         m_symbols = backend.Commands;
         ProviderId = packageId;
         m_IDEServices = oleInterop;
-        backend.StatusChanged += new Action<string>(UpdateCursorLocation);
+        backend.StatusChanged += new Action<string>(SetEntityAtCursorLocation);
 
         IGraphDocumentManager manager = oleInterop.GetService(typeof(IGraphDocumentManager)) as IGraphDocumentManager;
         m_documentManager = manager;
@@ -472,7 +473,7 @@ public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
         if (m_expandedSymbols != null)
         {
             var se = m_expandedSymbols;
-            CodeNode[] arr = ctxt.InputNodes.Select(n => new CodeMapNode(n)).ToArray();
+            ICodeMapNode[] arr = ctxt.InputNodes.Select(n => new CodeMapNode(n)).ToArray();
             // The input nodes are marked handled only when the expansion handler reports success.
             // Otherwise other open handlers can still process them.
             if (se(arr))
@@ -491,20 +492,20 @@ public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
     /// <summary>
     /// A null node, or one with none of the three known categories, is Other.
     /// </summary>
-    internal static NodeKind GetNodeCategory(GraphNode n)
+    internal static CodeMapNodeType GetNodeCategory(GraphNode n)
     {
         if (n == null)
-            return NodeKind.Other;
+            return CodeMapNodeType.Unknown;
         foreach (var c in n.Categories)
         {
             if (c.Id == NodeCategories.Method.Id)
-                return NodeKind.Function;
+                return CodeMapNodeType.Method;
             if (c.Id == NodeCategories.Field.Id)
-                return NodeKind.Variable;
+                return CodeMapNodeType.Data;
             if (c.Id == NodeCategories.Class.Id)
-                return NodeKind.Class;
+                return CodeMapNodeType.Type;
         }
-        return NodeKind.Other;
+        return CodeMapNodeType.Unknown;
     }
 
     private static readonly List<KeyValuePair<string, string>> EscapedStrings = new List<KeyValuePair<string, string>>
@@ -587,7 +588,7 @@ public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
             m_nonFatalExceptionOutput(ex, true);
     }
 
-    public void UpdateCursorLocation(string codepath)
+    public void SetEntityAtCursorLocation(string codepath)
     {
         // Iterates over a copy, because a window can close and be removed from the dictionary
         // while this runs.
@@ -600,7 +601,7 @@ public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
         private readonly CodeMapView2 m_view;
         private IMenuCommandService m_mcs;
         private ICodeMapCommand m_hint;
-        private List<NodeKind> currentSymbols = new List<NodeKind>();
+        private List<CodeMapNodeType> currentSymbols = new List<CodeMapNodeType>();
         private List<CodeMapSubMenuCommand> multipleSymbols = new List<CodeMapSubMenuCommand>();
 
         public CodeMapMenuCommand(CommandID id, CodeMapView2 view, IMenuCommandService mcs)
@@ -614,7 +615,7 @@ public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
 
         private void OnBeforeQueryStatus(object sender, EventArgs e)
         {
-            var selectedSymbols = m_view.SelectedCategories ?? new List<NodeKind>();
+            var selectedSymbols = m_view.SelectedCategories ?? new List<CodeMapNodeType>();
             // The submenu is rebuilt only when the set of selected kinds changes. This runs on
             // every status query, and the comparison depends on order.
             if (currentSymbols.SequenceEqual(selectedSymbols))
@@ -625,7 +626,7 @@ public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
             List<ICodeMapCommand> candidates = new List<ICodeMapCommand>();
             foreach (var h in m_view.Owner.m_symbols)
             {
-                var hintTypes = h.GetHintTypes();
+                var hintTypes = h.SupportedNodeTypes;
                 bool hasType = false;
                 if (hintTypes != null)
                 {
@@ -660,7 +661,7 @@ public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
                 // The first matching command takes over the main menu item. Each later one gets a
                 // subcommand whose ID is the main ID plus 1, 2 and so on.
                 m_hint = candidates[0];
-                Text = candidates[0].TryGetName(selectedNodes);
+                Text = candidates[0].GetName(selectedNodes);
                 Enabled = Visible = true;
                 int i = 1;
                 foreach (var h in candidates.Skip(1))
@@ -669,7 +670,7 @@ public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
                     {
                         Visible = true,
                         Enabled = true,
-                        Text = h.TryGetName(selectedNodes)
+                        Text = h.GetName(selectedNodes)
                     };
                     try
                     {
@@ -688,14 +689,14 @@ public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
         {
             if (command == null)
                 return;
-            var searchResult = view.CreateSnapshot();
+            var searchResult = view.BeginTransaction();
 
             // With no captured UI context there is no thread to post progress or the merge back
             // to, so the search runs on the calling thread with no progress reporter.
             if (view.UiContext == null)
             {
-                command.Search((CodeMapContext)searchResult, null);
-                searchResult.MergeIntoView();
+                command.Invoke((ICodeMapTransaction)searchResult, null);
+                searchResult.Complete();
                 return;
             }
 
@@ -718,7 +719,7 @@ public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
             {
                 try
                 {
-                    command.Search((CodeMapContext)searchResult, progressReporter);
+                    command.Invoke((ICodeMapTransaction)searchResult, progressReporter);
                     view.UiContext.Post((x) =>
                     {
                         try
@@ -726,7 +727,7 @@ public class CodeMapController : ExpansionOptions, IGraphDocumentNotify
                             // Close the progress indicator before merging, so it no longer shows
                             // once the new nodes appear.
                             progressReporter.CompleteProgress();
-                            searchResult.MergeIntoView();
+                            searchResult.Complete();
                         }
                         catch (Exception ex)
                         {

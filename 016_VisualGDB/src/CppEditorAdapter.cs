@@ -277,7 +277,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         }
     }
 
-    public void ExecuteExpansion(ExpansionCommand command, EditorSession filePath, ExpansionOptions options)
+    public void ExecuteExpansion(ExpansionCommand command, EditorSession filePath, GalleRio.ICodeMapProvider options)
     {
         switch (command)
         {
@@ -422,7 +422,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         return ServiceObject.IsSourceFileExtension(Path.GetExtension(p)) == isHeader;
     }
 
-    private void AddToCodeMap(EditorSession filePath, ExpansionOptions options)
+    private void AddToCodeMap(EditorSession filePath, GalleRio.ICodeMapProvider options)
     {
         try
         {
@@ -432,18 +432,18 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             var entities = EditorContext.r2(cursor.WithCharOffset(token.b), CharClassifier.TokenType.Identifier, null, true, gj5.Any, lf5.None, true, EditorContext.p2.Symbol);
             if (entities == null || entities.Length == 0)
                 throw new Exception("Cannot locate entity at cursor location");
-            var map = options.n().a_2();
+            var map = options.CreateOrGetCodeMapForCurrentProject().BeginTransaction();
             CodeMapCommandProvider.GetOrCreateNode(map, ec.e(entities[0].Entity), i2.a(entities[0].Entity.e), this.Service.Settings.CodeMap.StripScopeFromNodeNames);
             if (this.Service.Settings.CodeMap.FetchConnectionsToExistingNodes)
             {
-                CodeNode[] nodes = ((CodeMapContext)map).f();
+                GalleRio.ICodeMapNode[] nodes = map.GetAllGraphNodes();
                 // Relations are fetched only when the map holds more than one node, since one node
                 // has nothing to connect to.
                 if (nodes != null && nodes.Length > 1)
                 {
                     var query = new ReferenceSearch.h();
                     query.d = SearchKind.Relations;
-                    query.a = ArrayComparer.SelectToArray<CodeNode, om1.h3>(nodes, node => CodeMapCommandProvider.BuildNodeInfo(node));
+                    query.a = ArrayComparer.SelectToArray<GalleRio.ICodeMapNode, om1.h3>(nodes, node => CodeMapCommandProvider.BuildNodeInfo(node));
                     var request = query.c(null);
                     var search = new ReferenceSearch(EditorContext.f, ServiceObject.Settings.Indexing.Search.FindReferencesScope, dq2.g, new ReferenceSearch.o[] { request });
                     z85.c(search, ec.b(entities[0].Entity));
@@ -452,7 +452,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                         CodeMapCommandProvider.ApplyRelations(map, nodes, request.d);
                 }
             }
-            map.i();
+            map.Complete();
         }
         catch (Exception ex)
         {

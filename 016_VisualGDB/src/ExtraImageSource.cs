@@ -77,9 +77,9 @@ public interface IImageListProvider
 
 public interface ICodeMapBackend
 {
-    CodeMapGoToHandler ActivationHandler { get; }
+    GalleRio.CodeMapGoToHandler ActivationHandler { get; }
 
-    ICodeMapCommand[] Commands { get; }
+    GalleRio.ICodeMapCommand[] Commands { get; }
 
     Guid CommandSetGuid { get; }
 

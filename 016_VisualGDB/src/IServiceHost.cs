@@ -27,7 +27,7 @@ internal interface IServiceHost
 
     object GetService(Type serviceType);
 
-    ExpansionOptions CodeMap { get; }
+    GalleRio.ICodeMapProvider CodeMap { get; }
 
     ILanguageServiceImageList ImageList { get; }
 

@@ -80,7 +80,7 @@ public interface ISourceFile : IDisposable
 
     bool CanExecuteExpansion(ExpansionCommand command, EditorSession session);
 
-    void ExecuteExpansion(ExpansionCommand command, EditorSession session, ExpansionOptions options);
+    void ExecuteExpansion(ExpansionCommand command, EditorSession session, GalleRio.ICodeMapProvider options);
 
     void SaveState(EditorSession session, out object state);
 

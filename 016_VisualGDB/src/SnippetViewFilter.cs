@@ -374,7 +374,7 @@ internal partial class SnippetViewFilter : ViewFilter
 			{
 				if (sourceFile != null)
 				{
-					ExpansionOptions options = service.Language.CodeMapSession;
+					GalleRio.ICodeMapProvider options = service.Language.CodeMapSession;
 					if (options != null)
 					{
 						sourceFile.ExecuteExpansion(ExpansionCommand.InsertSnippet, CurrentEditor, options);

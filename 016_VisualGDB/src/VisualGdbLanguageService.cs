@@ -21,7 +21,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
     private readonly ExtraImageSource _Backend;
     internal ErrorListTasks ErrorTasks;
     internal TaskProvider CommentTasks;
-    internal ExpansionOptions CodeMapSession;
+    internal GalleRio.ICodeMapProvider CodeMapSession;
     readonly VisualGDBPackageCommon ParentPackage;
     private Microsoft.VisualStudio.Package.LanguagePreferences _VSPreferences;
     private ParseQueue _ParseQueue;
@@ -794,7 +794,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
         return new DropdownCodeWindowManager(codeWindow, (CodeSource)source);
     }
 
-    public ExpansionOptions CodeMap => CodeMapSession;
+    public GalleRio.ICodeMapProvider CodeMap => CodeMapSession;
 
     EditorPreferences IServiceHost.Preferences
     {
