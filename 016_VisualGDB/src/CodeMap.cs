@@ -109,11 +109,11 @@ class CodeMapNode : ICodeMapNode
     {
         get
         {
-            return Node[DgmlProperties.IDForLocationSearches] as string;
+            return Node[DgmlProperties.QueryPath] as string;
         }
         set
         {
-            Node[DgmlProperties.IDForLocationSearches] = value;
+            Node[DgmlProperties.QueryPath] = value;
         }
     }
 }
