@@ -8,10 +8,10 @@ using Microsoft.VisualStudio.Debugger.Interop;
 //Represents a code location as reported to Visual Studio
 internal class CodeContext2 : VisualGDB.ComHelperBase, IDebugCodeContext2, IDebugMemoryContext2, IDebugDocumentContext2
 {
-	public readonly DebugSession2 pathResolver;
+	public readonly DebugSessionWrapper pathResolver;
 	public IAbstractCodeLocation location;
 
-	public CodeContext2(DebugSession2 owner, IAbstractCodeLocation location)
+	public CodeContext2(DebugSessionWrapper owner, IAbstractCodeLocation location)
 	{
 		pathResolver = owner; this.location = location;
 	}

@@ -8,7 +8,7 @@ using VisualGDB;
 /// </summary>
 internal class DebugMemoryContext : ComHelperBase, IDebugMemoryContext2
 {
-	protected DebugSession2 Session;
+	protected DebugSessionWrapper Session;
 	protected ulong address;
 	protected ulong OriginAddress;
 	public ExpressionProperty Frame;
@@ -19,7 +19,7 @@ internal class DebugMemoryContext : ComHelperBase, IDebugMemoryContext2
 		get { return OriginAddress; }
 	}
 
-	public DebugMemoryContext(DebugSession2 session, ulong address, DebugMemoryContext parent)
+	public DebugMemoryContext(DebugSessionWrapper session, ulong address, DebugMemoryContext parent)
 	{
 		Session = session;
 		this.address = address;

@@ -98,7 +98,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 		}
 	}
 
-	public void OnDebugStateChanged(DebugSession2 session)
+	public void OnDebugStateChanged(DebugSessionWrapper session)
 	{
 		TestSession testSession = session as TestSession;
 		GdbCompletionHost result = testSession?.Result;
@@ -194,7 +194,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 		}
 	}
 
-	public void OnDebugStarted(DebugSession2 session)
+	public void OnDebugStarted(DebugSessionWrapper session)
 	{
 		TestSession testSession = session as TestSession;
 		if (testSession != null)

@@ -13,7 +13,7 @@ partial class ExpressionProperty : ComHelperBase,
 
 {
     private ExpressionProperty parent;
-    private DebugSession2 session;
+    private DebugSessionWrapper session;
     internal readonly DebugContext context;
     private IExpression expression;
 
@@ -214,7 +214,7 @@ partial class ExpressionProperty : ComHelperBase,
         }
     }
 
-    public ExpressionProperty(DebugSession2 session, ExpressionProperty parent, IExpression expression, IExpressionEvaluator evaluator, DebugContext context, string label = null)
+    public ExpressionProperty(DebugSessionWrapper session, ExpressionProperty parent, IExpression expression, IExpressionEvaluator evaluator, DebugContext context, string label = null)
     {
         this.session = session;
         this.context = context;

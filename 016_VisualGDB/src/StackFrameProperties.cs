@@ -12,7 +12,7 @@ using VisualGDB;
 /// </summary>
 class StackFrameProperties : ComHelperBase, IDebugStackFrame2, IDebugExpressionContext2, IDebugProperty2 
 {
-	DebugSession2 m_Session;
+	DebugSessionWrapper m_Session;
 	DebugContext m_Thread;
 	private readonly IStackFrame m_Frame;
 	int m_StackIndex;
@@ -24,7 +24,7 @@ class StackFrameProperties : ComHelperBase, IDebugStackFrame2, IDebugExpressionC
 	string m_CurrentFileName;
 	int m_CurrentLineNumber;
 
-	public StackFrameProperties(DebugSession2 session, DebugContext thread, IStackFrame frame, int stackIndex)
+	public StackFrameProperties(DebugSessionWrapper session, DebugContext thread, IStackFrame frame, int stackIndex)
 	{
 		m_Session = session;
 		m_Process = thread.Process;

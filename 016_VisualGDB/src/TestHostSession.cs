@@ -215,7 +215,7 @@ partial class TestHostSession : DebugHostBase, ITestHost
         }, null);
     }
 
-    DebugSession2 CreateTestSession(TestHostInfo obj)
+    DebugSessionWrapper CreateTestSession(TestHostInfo obj)
     {
         // A null result means the wait timed out. The message divides milliseconds by 1000 using
         // integer division, so 2500 ms shows as 2 seconds.

@@ -14,7 +14,7 @@ partial class ThreadTracker
 	private Dictionary<string, DebugHostBase> m_Groups;
 	private DebugHostBase m_PrimaryProcess;
 
-	private readonly DebugSession2 m_Session;
+	private readonly DebugSessionWrapper m_Session;
 	private readonly VisualGDB.GDBDebugEngine m_Engine;
 
 	public DebugHostBase PrimaryProcess
@@ -22,7 +22,7 @@ partial class ThreadTracker
 		get { return m_PrimaryProcess; }
 	}
 
-	public ThreadTracker(VisualGDB.GDBDebugEngine engine, DebugSession2 session, DebugHostBase primaryProcess)
+	public ThreadTracker(VisualGDB.GDBDebugEngine engine, DebugSessionWrapper session, DebugHostBase primaryProcess)
 	{
 		m_Lock = new object();
 
@@ -39,14 +39,14 @@ partial class ThreadTracker
 		GetOrCreateThread(1, true);
 	}
 
-	private void OnSessionEvent(object sender, SessionEventArgs args)
+	private void OnSessionEvent(object sender, ThreadEventArgs args)
 	{
 		switch (args.Kind)
 		{
-			case SessionEventKind.ThreadCreated:
+			case ThreadEventKind.ThreadCreated:
 				AddThread(args.ThreadID, args.GroupID);
 				return;
-			case SessionEventKind.ThreadGroupChanged:
+			case ThreadEventKind.ThreadGroupChanged:
 				AddThread(args.ThreadID, args.GroupID);
 				return;
 		}
@@ -218,7 +218,7 @@ partial class ThreadTracker
 	private void QueryAllThreads()
 	{
 		Diagnostics2.Log.Info("Querying all threads from GDB session...");
-		ThreadDescriptor[] threads = m_Session.GetThreads(default(ThreadFilter))?.ToArray();
+		ThreadDescriptor[] threads = m_Session.GetThreads(default(CommandOptions2))?.ToArray();
 		Diagnostics2.Log.Info(string.Format("Got {0} threads.", threads == null ? (int?)null : threads.Length));
 		// An empty or failed reply leaves the list unchanged rather than removing every thread.
 		if (threads == null || threads.Length == 0)

@@ -26,10 +26,10 @@ namespace VisualGDB
         internal bool isRemoved;
         readonly PendingBreakpoint breakpoint;
         readonly BreakpointLocation underlying;
-        readonly DebugSession2 params_s;
+        readonly DebugSessionWrapper params_s;
         CodeContext cachedLocation;
 
-        public BoundBreakpoint(PendingBreakpoint pending, BreakpointLocation location, DebugSession2 session)
+        public BoundBreakpoint(PendingBreakpoint pending, BreakpointLocation location, DebugSessionWrapper session)
         {
             breakpoint = pending;
             underlying = location;

@@ -15,7 +15,7 @@ namespace VisualGDB
         private class DebugSessionHost
         {
             readonly GDBDebugEngine engine;
-            DebugSession2 session;
+            DebugSessionWrapper session;
             ThreadTracker threadCache;
             object sync;
             SessionState state;
@@ -43,30 +43,30 @@ namespace VisualGDB
                 return this.engine.SendDebugEvent(n, synchronous);
             }
 
-            public void AttachSession(DebugSession2 session)
+            public void AttachSession(DebugSessionWrapper session)
             {
                 this.session = session;
-                session.l1_2(this.OnSessionStopped);
-                session.r2_2(this.OnConnectionStateChanged);
-                session.s_2(this.OnBreakpointsModified);
+                session.Stopped += this.OnSessionStopped;
+                session.EndRequested += this.OnConnectionStateChanged;
+                session.BreakpointsChanged += this.OnBreakpointsModified;
                 this.threadCache = new ThreadTracker(engine, session, process);
             }
 
-            private void OnSessionStopped(object sender, e94 e)
+            private void OnSessionStopped(object sender, SessionStoppedEventArgs e)
             {
                 Diagnostics2.Log.Info("GDB stop event received");
-                oy5 r = e.b;
+                StopReason r = e.Reason;
 
                 // This stop reason ends the session instead of pausing at a location.
-                if (r is oy5.a)
+                if (r is StopReason.Exited)
                 {
                     this.RequestStop(false);
                     return;
                 }
 
-                // Any stop other than oy5.g shows the target ran, so the "no breakpoint hit"
+                // Any stop other than the entry point shows the target ran, so the "no breakpoint hit"
                 // dialog is suppressed from here on.
-                if (!(r is oy5.g))
+                if (!(r is StopReason.EntryPoint))
                     engine.suppressFailureDialog = true;
 
                 var cache = this.threadCache;
@@ -76,34 +76,34 @@ namespace VisualGDB
                     return;
                 }
 
-                var thread = cache.GetOrCreateThread(r.b, true);
+                var thread = cache.GetOrCreateThread(r.ThreadId, true);
                 if (thread == null)
                 {
-                    Diagnostics2.Log.Info("Failed to lookup thread object for ID = " + r.b);
+                    Diagnostics2.Log.Info("Failed to lookup thread object for ID = " + r.ThreadId);
                     return;
                 }
 
                 // The order matters: breakpoint hits first, then exceptions, step completion, the
                 // entry point, a pending auto-resume, and finally a plain break.
-                oy5.d hr = r as oy5.d;
+                StopReason.BreakpointHit hr = r as StopReason.BreakpointHit;
                 if (hr != null)
                 {
-                    var wrapper = hr.a as PendingBreakpoint;
+                    var wrapper = hr.Breakpoint as PendingBreakpoint;
                     if (wrapper != null)
                     {
                         Diagnostics2.Log.Info("Sending a breakpoint hit event for " + ((object)wrapper.Target)?.ToString());
                         var notification = new BreakpointEvent(thread);
-                        notification.boundBreakpoints = wrapper.FindBreakpoints(hr.d);
+                        notification.boundBreakpoints = wrapper.FindBreakpoints(hr.ThreadId);
                         SendEvent(notification, false);
                         return;
                     }
                 }
 
-                oy5.d hr2 = r as oy5.d;
+                StopReason.BreakpointHit hr2 = r as StopReason.BreakpointHit;
 
                 if (hr2 != null)
                 {
-                    var t51 = hr2.a as t51;
+                    var t51 = hr2.Breakpoint as t51;
                     if (t51 != null)
                     {
                         var notification = new BreakpointEvent(thread);
@@ -113,20 +113,20 @@ namespace VisualGDB
                     }
                 }
 
-                oy5.c er = r as oy5.c;
-                if (er != null && er.c != null)
+                StopReason.Signal er = r as StopReason.Signal;
+                if (er != null && er.Message != null)
                 {
-                    SendEvent(new ExceptionEvent(thread) { b = er.c }, false);
+                    SendEvent(new ExceptionEvent(thread) { b = er.Message }, false);
                     return;
                 }
 
-                if (r is oy5.e)
+                if (r is StopReason.StepComplete)
                 {
                     SendEvent(new StepCompleteEvent(thread), false);
                     return;
                 }
 
-                if (r is oy5.g)
+                if (r is StopReason.EntryPoint)
                 {
                     SendEvent(new EntryPointEvent(thread), false);
                     return;
@@ -149,9 +149,9 @@ namespace VisualGDB
             {
                 try
                 {
-                    var session = sender as DebugSession2;
+                    var session = sender as DebugSessionWrapper;
                     if (session != null)
-                        session.d_2();
+                        session.Resume();
                     else
                         throw new Exception("Debug session event sender is not a debug session");
                 }
@@ -205,27 +205,27 @@ namespace VisualGDB
                     this.RequestStop(false);
             }
 
-            private void OnConnectionStateChanged(object sender, mh e)
+            private void OnConnectionStateChanged(object sender, SessionEndRequestedEventArgs e)
             {
-                this.RequestStop(e.a);
+                this.RequestStop(e.Stopping);
             }
 
-            private void OnBreakpointsModified(object sender, hl args)
+            private void OnBreakpointsModified(object sender, BreakpointsChangedEventArgs args)
             {
                 List<ImmediateEvent> notifications = new List<ImmediateEvent>();
-                foreach (hl.c item in MeldeTia.Tools.DataExtensions.EnsureNotNull<hl.c>(args.a))
+                foreach (var item in MeldeTia.Tools.DataExtensions.EnsureNotNull(args.Items))
                 {
-                    var bp = item.a.e_2() as PendingBreakpoint;
+                    var bp = item.Tag as PendingBreakpoint;
 
                     if (bp != null)
                         bp.CollectItems(notifications);
                 }
 
-                // When args.g is set, args.h is called only if EnqueueEvent returns true.
-                if (args.g != null)
+                // When a continuation is set, MarkDeferred is called only if EnqueueEvent returns true.
+                if (args.Continuation != null)
                 {
-                    if (this.engine.EnqueueEvent(delegate(GDBDebugEngine e) { args.g.Invoke(); }, notifications.ToArray()))
-                        args.h();
+                    if (this.engine.EnqueueEvent(delegate(GDBDebugEngine e) { args.Continuation.Invoke(); }, notifications.ToArray()))
+                        args.MarkDeferred();
                 }
                 else
                     this.engine.EnqueueEvent(null, notifications.ToArray());
@@ -258,8 +258,8 @@ namespace VisualGDB
                 var oldSession = Interlocked.Exchange(ref this.session, null);
                 if (oldSession != null)
                 {
-                    oldSession.n_2(this.OnSessionStopped);
-                    oldSession.o1_2(this.OnConnectionStateChanged);
+                    oldSession.Stopped -= this.OnSessionStopped;
+                    oldSession.EndRequested -= this.OnConnectionStateChanged;
                 }
 
                 bool mainProcessDestroyed = false;

@@ -17,7 +17,7 @@ namespace VisualGDB
         /// Set only after a successful attach and cleared by StopAndDetachFromProcess; a non-null
         /// value is what blocks a second attach.
         /// </summary>
-        DebugSession2 session;
+        DebugSessionWrapper session;
         /// <summary>
         /// Once true, StopAndDetachFromProcess shows the failure dialog only if GDB is found dead.
         /// It is set by an intentional shutdown, by any stop other than the oy5.g kind, and after
@@ -153,7 +153,7 @@ namespace VisualGDB
             throw new Exception("Unsupported process type");
         }
 
-        private void InitializeSessionEventHandlers(DebugSession2 session, Exception e)
+        private void InitializeSessionEventHandlers(DebugSessionWrapper session, Exception e)
         {
             var process = this.process;
 
@@ -223,7 +223,7 @@ namespace VisualGDB
                 if (wrapper == null)
                     throw new Exception("SessionWrapper destroyed at the time of session initialization");
 
-                wrapper.w_2();
+                wrapper.PrepareForEngineInitialization();
 
                 AppHost.BeginInvoke(delegate
                 {
@@ -232,7 +232,7 @@ namespace VisualGDB
 
                 // The state is read twice; either outcome means GDB is gone and no events may be
                 // sent to the IDE.
-                if (wrapper.m2_2() == l4.ExitedPrematurely || wrapper.m2_2() == l4.Dead)
+                if (wrapper.GetSessionState() == GDBSessionState.ExitedPrematurely || wrapper.GetSessionState() == GDBSessionState.Dead)
                     throw new Exception("GDB has exited prematurely");
 
                 process.h = wrapper.k1_2();
@@ -301,7 +301,7 @@ namespace VisualGDB
             }
         }
 
-        private void HandleFatalDebuggingError(DebugHostBase process, DebugSession2 session, Exception e)
+        private void HandleFatalDebuggingError(DebugHostBase process, DebugSessionWrapper session, Exception e)
         {
             ErrorReporter.ReportException(e);
             // Ownership is released before the dialogs, which can stay open for a long time.
@@ -369,7 +369,7 @@ namespace VisualGDB
         {
             try
             {
-                session.i1_2();
+                session.CauseBreak();
                 return VSConstants.S_OK;
             }
             catch
@@ -406,7 +406,7 @@ namespace VisualGDB
                 // the breakpoint.
                 var location = PendingBreakpoint.CreateLocation(bpRequestInfo[0], session);
                 var host = this.sessionHost;
-                var bp = session.n2_2(location) ?? throw new Exception("Failed to create the breakpoint");
+                var bp = session.CreateBreakpoint(location) ?? throw new Exception("Failed to create the breakpoint");
 
                 // Breakpoints that resolve to BreakpointTarget get the full pending wrapper; every
                 // other kind uses t51, which OnSessionStopped also reports as its own bound
@@ -448,7 +448,7 @@ namespace VisualGDB
         public int RemoveAllSetExceptions(ref Guid guidType)
         {
             if (guidType == EngineGuid)
-                session?.j_2()?.n1();
+                session?.GetExceptionBreakmode()?.RemoveAll();
 
             return VSConstants.S_OK;
         }
@@ -458,7 +458,7 @@ namespace VisualGDB
             if (pException != null)
                 foreach (var ei in pException)
                     if (ei.guidType == EngineGuid)
-                        session?.j_2()?.p1(ei.bstrExceptionName, null);
+                        session?.GetExceptionBreakmode()?.SetExceptionState(ei.bstrExceptionName, null);
 
             return VSConstants.S_OK;
         }
@@ -472,7 +472,7 @@ namespace VisualGDB
                 if (!exceptionExpressionExampleShown)
                 {
                     exceptionExpressionExampleShown = true;
-                    session?.j_2()?.n1();
+                    session?.GetExceptionBreakmode()?.RemoveAll();
                 }
 
                 foreach (var ei in pException)
@@ -481,7 +481,7 @@ namespace VisualGDB
                     {
                         // Only first-chance stopping is passed on; the other state flags in
                         // dwState are ignored.
-                        session?.j_2().p1(ei.bstrExceptionName, (ei.dwState & enum_EXCEPTION_STATE.EXCEPTION_STOP_FIRST_CHANCE) != 0);
+                        session?.GetExceptionBreakmode().SetExceptionState(ei.bstrExceptionName, (ei.dwState & enum_EXCEPTION_STATE.EXCEPTION_STOP_FIRST_CHANCE) != 0);
                     }
                 }
             }
@@ -509,13 +509,13 @@ namespace VisualGDB
         /// Static and given copies of the host and session, because the fields have already been
         /// set to null by the time this runs, possibly on another thread.
         /// </summary>
-        static void DetachFromSession(bool synchronous, StopKind stopKind, DebugSessionHost host, DebugSession2 s)
+        static void DetachFromSession(bool synchronous, StopKind stopKind, DebugSessionHost host, DebugSessionWrapper s)
         {
             var sessionCopy = s;
 
             host?.DetachSession(synchronous);
             // Only StopKind.Forced asks the session to stop forcibly.
-            sessionCopy?.l2_2(stopKind == StopKind.Forced);
+            sessionCopy?.Terminate(stopKind == StopKind.Forced);
 
             // Views are cleared and the session disposed on the thread used by AppHost.BeginInvoke, after the host
             // has stopped listening for its events.
@@ -616,7 +616,7 @@ namespace VisualGDB
 
             try
             {
-                wrapper.x1_2_2_2_2_2_2(false);
+                wrapper.StartSession(false);
                 return true;
             }
             catch (CommandResult.p2)
@@ -653,11 +653,11 @@ namespace VisualGDB
             }
         }
 
-        public void StepSession(n4 t, int index, int mode)
+        public void StepSession(GdbDebugger.StepKind t, int index, int mode)
         {
             try
             {
-                this.session.z_2(t, index);
+                this.session.Step(t, index);
             }
             catch (Exception ex)
             {
@@ -673,7 +673,7 @@ namespace VisualGDB
         {
             try
             {
-                session.d_2();
+                session.Resume();
             }
             catch (Exception ex)
             {
@@ -685,7 +685,7 @@ namespace VisualGDB
 
         public VisualGDBExtensibility.IDebugModule[] GetDebugModules(int pProcessIndex)
         {
-            return this.session?.r1_2();
+            return this.session?.GetDebugModules();
         }
 
         internal IEnumerable<DebugContext> GetProcessThreads(DebugHostBase process)
@@ -727,11 +727,11 @@ namespace VisualGDB
             }
         }
 
-        public l4 State
+        public GDBSessionState State
         {
             get
             {
-                return session?.m2_2() ?? default(l4);
+                return session?.GetSessionState() ?? default(GDBSessionState);
             }
         }
         
@@ -740,12 +740,12 @@ namespace VisualGDB
             get
             {
                 var s = this.session;
-                // A session in the default l4 state counts as inactive.
-                return (s != null && s.m2_2() != default(l4));
+                // A session in the default state (NotStarted) counts as inactive.
+                return (s != null && s.GetSessionState() != default(GDBSessionState));
             }
         }
 
-        internal DebugSession2 SessionWrapper
+        internal DebugSessionWrapper SessionWrapper
         {
             get
             {
@@ -813,7 +813,7 @@ namespace VisualGDB
                 friendlyRegisterWarnings = null;
             });
 
-            bool gdbCrashed = oldSessionWrapper != null && oldSessionWrapper.m2_2() == l4.Dead;
+            bool gdbCrashed = oldSessionWrapper != null && oldSessionWrapper.GetSessionState() == GDBSessionState.Dead;
 
             // The failure dialog is skipped when silent, when a stop was requested asynchronously,
             // or when it is suppressed and GDB did not crash. Setting the flag again below keeps

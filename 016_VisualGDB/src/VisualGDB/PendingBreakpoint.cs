@@ -22,7 +22,7 @@ namespace VisualGDB
 
         private BreakpointTarget underlyingBreakpoint;
         private GDBDebugEngine parent;
-        private DebugSession2 params_s;
+        private DebugSessionWrapper params_s;
         PENDING_BP_STATE_INFO stateInfo;
         private IDebugBreakpointRequest2 bpRequest;
         private IDebugProgram2 program;
@@ -40,7 +40,7 @@ namespace VisualGDB
         /// unmanaged members of the location on every path, including failures, so callers must not
         /// use them afterwards.
         /// </summary>
-        internal static BindLocation CreateLocation(BP_REQUEST_INFO r, DebugSession2 session)
+        internal static BindLocation CreateLocation(BP_REQUEST_INFO r, DebugSessionWrapper session)
         {
             var loc = r.bpLocation;
 
@@ -57,7 +57,7 @@ namespace VisualGDB
                             string fileName;
 
                             ErrorHandler.ThrowOnFailure(s.GetFileName(out fileName));
-                            var rfile = session.k_2_2_2_2_2_2(fileName);
+                            var rfile = session.TranslateLocalPath(fileName);
                             var start = new TEXT_POSITION[1];
                             var end = new TEXT_POSITION[1];
 
@@ -178,7 +178,7 @@ namespace VisualGDB
         /// </summary>
         private List<BoundBreakpoint> boundLocations = new List<BoundBreakpoint>();
 
-        public PendingBreakpoint(IDebugBreakpointRequest2 request, BreakpointTarget target, GDBDebugEngine parent, DebugSession2 session, IDebugProgram2 program)
+        public PendingBreakpoint(IDebugBreakpointRequest2 request, BreakpointTarget target, GDBDebugEngine parent, DebugSessionWrapper session, IDebugProgram2 program)
         {
             bpRequest = request;
             this.underlyingBreakpoint = target;

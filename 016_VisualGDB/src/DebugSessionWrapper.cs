@@ -1,0 +1,245 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using VisualGDBExtensibility;
+
+/// <summary>
+/// The debug engine's session: one GDB/MI session (004's GdbSession2) seen the way the engine
+/// drives it (run, break, step, threads, breakpoints), with GDB's stops turned into the stop
+/// reasons the engine sends to the IDE. The engine's files name it DebugSessionWrapper, which is 004's
+/// debug-adapter client; they point here.
+/// </summary>
+public class DebugSessionWrapper : IDisposable
+{
+	readonly GdbSession2 m_Session;
+	readonly ExceptionBreakmode m_Exceptions;
+	readonly object m_Lock = new object();
+	GDBSessionState m_State;
+	bool m_StopRequested;
+	bool m_Disposed;
+
+	/// <summary>
+	/// Raised on a pool thread for each stop, because GDB cannot answer on the thread that reports
+	/// the stop.
+	/// </summary>
+	public event EventHandler<SessionStoppedEventArgs> Stopped;
+
+	/// <summary>
+	/// Raised once when GDB ends; Stopping tells whether Terminate asked for it.
+	/// </summary>
+	public event EventHandler<SessionEndRequestedEventArgs> EndRequested;
+
+	/// <summary>
+	/// Raised when GDB has bound breakpoints anew.
+	/// </summary>
+	public event EventHandler<BreakpointsChangedEventArgs> BreakpointsChanged;
+
+	event EventHandler<ThreadEventArgs> m_ThreadEvent;
+
+	public DebugSessionWrapper(GdbSession2 session)
+	{
+		m_Session = session ?? throw new ArgumentNullException(nameof(session));
+		m_Exceptions = new ExceptionBreakmode(this);
+		session.StopReceived += OnStopReceived;
+		session.SessionEnded += OnSessionEnded;
+		session.ThreadCreated += OnThreadCreated;
+		session.ThreadExited += OnThreadExited;
+		session.Options.BreakpointsUpdated += OnBreakpointsUpdated;
+	}
+
+	public GdbSession2 Session => m_Session;
+
+	public GDBSessionState GetSessionState()
+	{
+		lock (m_Lock)
+			return m_State;
+	}
+
+	public void AddSessionEventHandler(EventHandler<ThreadEventArgs> handler) => m_ThreadEvent += handler;
+	public void RemoveSessionEventHandler(EventHandler<ThreadEventArgs> handler) => m_ThreadEvent -= handler;
+
+	/// <summary>
+	/// Called before the engine announces itself: a GDB that has already gone is reported through
+	/// the state, so that no event reaches the IDE.
+	/// </summary>
+	public void PrepareForEngineInitialization()
+	{
+		lock (m_Lock)
+		{
+			if (m_State == GDBSessionState.NotStarted)
+				m_State = m_Session.IsGdbTerminated ? GDBSessionState.ExitedPrematurely : GDBSessionState.Starting;
+		}
+	}
+
+	/// <summary>
+	/// Starts the program: GDB runs it, or, when it is already attached (a process or a gdbserver
+	/// target), continues it. The signal filters set before the start are applied first.
+	/// </summary>
+	public void StartSession(bool attached)
+	{
+		m_Exceptions.ApplyAll();
+		SetRunning();
+		string error;
+		bool started = attached ? m_Session.TryContinue(out error) : m_Session.Run(out error);
+		if (!started)
+			throw new Exception(error ?? "GDB could not start the program");
+	}
+
+	public void Resume()
+	{
+		SetRunning();
+		string error;
+		if (!m_Session.TryContinue(out error))
+			throw new Exception(error ?? "GDB could not resume the program");
+	}
+
+	public void Step(GdbDebugger.StepKind kind, int threadId)
+	{
+		SetRunning();
+		string error;
+		if (!m_Session.Step(kind, threadId, false, out error))
+			throw new Exception(error ?? "GDB could not step the program");
+	}
+
+	public void CauseBreak()
+	{
+		if (!m_Session.SendInterrupt())
+			throw new Exception("GDB could not interrupt the program");
+	}
+
+	/// <summary>
+	/// Ends the session: the program is killed (forced), then GDB ends it the way its settings'
+	/// exit action says and exits.
+	/// </summary>
+	public void Terminate(bool forced)
+	{
+		lock (m_Lock)
+			m_StopRequested = true;
+
+		if (forced)
+			m_Session.ExecuteCommandFormat("kill");
+		m_Session.Shutdown();
+	}
+
+	public ThreadDescriptor[] GetThreads(CommandOptions2 options)
+	{
+		return m_Session.GetThreads(options)?.Select(t => new ThreadDescriptor(t.Id, t.ThreadName, t.TargetId, t.State, t.Location)).ToArray();
+	}
+
+	public ExceptionBreakmode GetExceptionBreakmode() => m_Exceptions;
+
+	/// <summary>
+	/// The program and the shared libraries loaded into it.
+	/// </summary>
+	public IDebugModule[] GetDebugModules() => m_Session.ListModules()?.ToArray<IDebugModule>();
+
+	/// <summary>
+	/// Sets the breakpoint in GDB; null when GDB refused it. The engine keeps its own object for
+	/// it in Tag, which a stop at it reports.
+	/// </summary>
+	public GdbSession2.BreakpointManager.Breakpoint2 CreateBreakpoint(BindLocation location)
+	{
+		if (location is BindLocation.SourceLineLocation line)
+			return m_Session.Options.SetBreakpoint(line.Location.File.Path, line.Location.OneBasedLine, null);
+		if (location is BindLocation.CodeAddressLocation address)
+			return m_Session.Options.SetBreakpointAtAddress(address.Address);
+		if (location is BindLocation.DataAddressLocation data)
+			return m_Session.Options.SetBreakpointWithKind(data.Expression, false, true);
+		return m_Session.Options.SetBreakpointByLocation(location.ToGDBLocation());
+	}
+
+	/// <summary>
+	/// The path of a file as the debugged program's symbols name it.
+	/// </summary>
+	public RawSourceFilePath TranslateLocalPath(string fileName) => new RawSourceFilePath(m_Session.TranslatePath(fileName) ?? fileName);
+
+	void SetRunning()
+	{
+		lock (m_Lock)
+		{
+			if (m_State != GDBSessionState.Dead && m_State != GDBSessionState.ExitedPrematurely)
+				m_State = GDBSessionState.Running;
+		}
+	}
+
+	void OnStopReceived(ResponseSession session, ItemEventArgs stop)
+	{
+		StopReason reason = CreateStopReason(stop);
+		lock (m_Lock)
+		{
+			if (m_State != GDBSessionState.Dead)
+				m_State = reason is StopReason.Exited ? GDBSessionState.TargetExited : GDBSessionState.Stopped;
+		}
+
+		ThreadPool.QueueUserWorkItem(_ => Stopped?.Invoke(this, new SessionStoppedEventArgs(reason)));
+	}
+
+	StopReason CreateStopReason(ItemEventArgs stop)
+	{
+		switch (stop.Reason)
+		{
+			case GDBController.KnownStopReason.Exited:
+				return new StopReason.Exited(stop.ThreadId);
+			case GDBController.KnownStopReason.Breakpoint:
+			case GDBController.KnownStopReason.DataBreakpoint:
+				int number = stop.Notification?.Results?.GetInt("bkptno", -1) ?? -1;
+				var breakpoint = stop.Extra as GdbSession2.BreakpointManager.Breakpoint2 ?? m_Session.Options.GetBreakpoints(false)?.FirstOrDefault(b => b.Number == number);
+				return new StopReason.BreakpointHit(stop.ThreadId, breakpoint?.Tag ?? breakpoint);
+			case GDBController.KnownStopReason.SignalReceived:
+				return new StopReason.Signal(stop.ThreadId, stop.Description ?? stop.RawReason);
+			case GDBController.KnownStopReason.StepComplete:
+				return new StopReason.StepComplete(stop.ThreadId);
+			case GDBController.KnownStopReason.EntryPoint:
+				return new StopReason.EntryPoint(stop.ThreadId);
+			default:
+				return new StopReason.Break(stop.ThreadId);
+		}
+	}
+
+	void OnSessionEnded(ResponseSession session)
+	{
+		bool stopping;
+		lock (m_Lock)
+		{
+			// GDB gone before the program was started counts as a premature exit; later it is a
+			// dead session unless the program had exited or the session was asked to end.
+			if (m_State == GDBSessionState.NotStarted || m_State == GDBSessionState.Starting)
+				m_State = GDBSessionState.ExitedPrematurely;
+			else if (m_State != GDBSessionState.TargetExited && !m_StopRequested)
+				m_State = GDBSessionState.Dead;
+			else
+				m_State = GDBSessionState.Ended;
+			stopping = m_StopRequested;
+		}
+
+		EndRequested?.Invoke(this, new SessionEndRequestedEventArgs(stopping));
+	}
+
+	void OnBreakpointsUpdated(List<GdbSession2.BreakpointManager.Breakpoint2> breakpoints, CompletionHandle handle, bool fromStop)
+	{
+		// The session releases its own handle when this returns; a copy keeps the program stopped
+		// for as long as the engine defers.
+		var args = new BreakpointsChangedEventArgs(breakpoints.ToArray(), handle?.Clone());
+		BreakpointsChanged?.Invoke(this, args);
+		if (!args.Deferred)
+			args.Release();
+	}
+
+	void OnThreadCreated(ResponseSession session, int id, string groupId) => m_ThreadEvent?.Invoke(this, new ThreadEventArgs(ThreadEventKind.ThreadCreated, id, groupId));
+
+	void OnThreadExited(ResponseSession session, int id, string groupId) => m_ThreadEvent?.Invoke(this, new ThreadEventArgs(ThreadEventKind.ThreadExited, id, groupId));
+
+	public void Dispose()
+	{
+		if (m_Disposed)
+			return;
+
+		m_Disposed = true;
+		m_Session.StopReceived -= OnStopReceived;
+		m_Session.SessionEnded -= OnSessionEnded;
+		m_Session.ThreadCreated -= OnThreadCreated;
+		m_Session.ThreadExited -= OnThreadExited;
+		m_Session.Options.BreakpointsUpdated -= OnBreakpointsUpdated;
+	}
+}

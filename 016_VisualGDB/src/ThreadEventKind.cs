@@ -1,0 +1,6 @@
+public enum ThreadEventKind
+{
+	ThreadCreated,
+	ThreadExited,
+	ThreadGroupChanged,
+}
