@@ -17,7 +17,7 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
 {
     private IStackFrame frame;
     private DefaultMarker location;
-    public CodeContext(DebugSession2 session, ulong address, IStackFrame frame, DebugMemoryContext parent = null, DefaultMarker location = default(DefaultMarker)) : base(session, address, parent)
+    public CodeContext(DebugSessionWrapper session, ulong address, IStackFrame frame, DebugMemoryContext parent = null, DefaultMarker location = default(DefaultMarker)) : base(session, address, parent)
     {
         this.frame = frame;
         this.location = location;
@@ -125,7 +125,7 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
     /// <summary>
     /// Leaves empty paths, existing rooted paths and URLs unchanged. When locating missing sources
     /// is off, the path is logged and cleared. Otherwise it is reset to the raw location path and
-    /// DebugSession2 may rewrite it. On an exception the path keeps whatever value it had reached.
+    /// DebugSessionWrapper may rewrite it. On an exception the path keeps whatever value it had reached.
     /// </summary>
     private void ResolveMissingSourcePath(ref string path)
     {

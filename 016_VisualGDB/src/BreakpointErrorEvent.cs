@@ -1,5 +1,6 @@
 using System;
 using Microsoft.VisualStudio.Debugger.Interop;
+using VisualGDB;
 
 internal class BreakpointErrorEvent : ImmediateProgramEvent, IDebugBreakpointErrorEvent2
 {

@@ -179,7 +179,7 @@ internal class DebugProperty : VisualGDB.ComHelperBase, IDebugProperty3, IDebugP
 	{
 		// The event's thread is set to the evaluation context so the debugger ties the result to
 		// the thread it was evaluated on.
-		evaluationContext.m_engine.SendProgramEvent(new EvaluationCompleteEvent(evaluationContext.Program, this) { thread = evaluationContext }, false);
+		evaluationContext.Engine.SendDebugEvent(new EvaluationCompleteEvent(evaluationContext.Program, this) { thread = evaluationContext }, false);
 
 		return 0;
 	}

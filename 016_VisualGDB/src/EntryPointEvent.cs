@@ -4,5 +4,5 @@ using Microsoft.VisualStudio.Debugger.Interop;
 internal class EntryPointEvent : StopScopedEvent, IDebugEntryPointEvent2
 {
 	public override Type EventInterface => typeof(IDebugEntryPointEvent2);
-	public EntryPointEvent(DebugContext context) : base(context.f) { thread = context; }
+	public EntryPointEvent(DebugContext context) : base(context.Program) { thread = context; }
 }

@@ -3,7 +3,6 @@ using Microsoft.VisualStudio.Debugger.Interop;
 using MeldeTia;
 using System;
 using VisualGDB.Backend;
-using VisualGDB.Debugger;
 
 
 // This event is sent if an exception occurs in the debugged process and the
@@ -14,10 +13,15 @@ internal class ExceptionEvent : StopScopedEvent, IDebugExceptionEvent2
     private readonly DebugContext m_context;
 
     /// <summary>
+    /// GDB's text about the stop (a received signal) or the error that the engine reports.
+    /// </summary>
+    public string InformationalText;
+
+    /// <summary>
     /// The thread is taken from the context; a null context gives a null thread instead of
     /// throwing.
     /// </summary>
-    public ExceptionEvent(DebugContext context) : base(context?.Thread)
+    public ExceptionEvent(DebugContext context) : base(context?.Program)
     {
         m_context = context;
     }

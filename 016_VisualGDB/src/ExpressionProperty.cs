@@ -59,7 +59,7 @@ partial class ExpressionProperty : ComHelperBase,
 
         public int GetCount(out uint count)
         {
-            count = (uint)children.g();
+            count = (uint)children.Count;
             return 0;
         }
 
@@ -69,7 +69,7 @@ partial class ExpressionProperty : ComHelperBase,
             DEBUG_PROPERTY_INFO[] info = new DEBUG_PROPERTY_INFO[1];
             // The cache may return fewer items than requested, and null or empty at the end. The
             // position advances by the number actually returned.
-            IExpression[] items = children.l((int)position, (int)count);
+            IExpression[] items = children.GetChildren((int)position, (int)count);
             if (items == null || items.Length == 0)
                 return S_FALSE;
 
@@ -242,7 +242,7 @@ partial class ExpressionProperty : ComHelperBase,
     {
         // The event is tagged with the thread from this property's context and sent for the
         // program in that context.
-        context.n.s1(new ExpressionCompleteEvent(context.f, this) { thread = context }, false);
+        context.Engine.SendDebugEvent(new ExpressionCompleteEvent(context.Program, this) { thread = context }, false);
         return 0;
     }
 
@@ -425,7 +425,7 @@ partial class ExpressionProperty : ComHelperBase,
                         break;
                 }
 
-                if (children.m())
+                if (children.HasChildren)
                     flags |= enum_DBG_ATTRIB_FLAGS.DBG_ATTRIB_OBJ_IS_EXPANDABLE;
 
                 if (expression.HasRawStringValue)
@@ -538,20 +538,20 @@ partial class ExpressionProperty : ComHelperBase,
                         summary.Append(u.ToString(GetFormattingOptions(radix)));
                         // A pointer shows its address followed by its first child in braces, or
                         // "???" when that child or its value is missing.
-                        if (children.g() > 0)
+                        if (children.Count > 0)
                         {
                             summary.Append(" {");
-                            summary.Append(children.e(0)?.Value?.ToString(GetFormattingOptions(radix)) ?? "???");
+                            summary.Append(children.GetChild(0)?.Value?.ToString(GetFormattingOptions(radix)) ?? "???");
                             summary.Append('}');
                         }
                     }
-                    else if (children.g() < 128)
+                    else if (children.Count < 128)
                     {
                         summary.Append("{");
-                        for (int index = 0; index < children.g(); index++)
+                        for (int index = 0; index < children.Count; index++)
                         {
                             StringBuilder item = new StringBuilder(maxLength);
-                            IExpression child = children.e(index);
+                            IExpression child = children.GetChild(index);
                             // A missing child ends the listing early; a closing brace is still
                             // appended.
                             if (child == null)
@@ -569,7 +569,7 @@ partial class ExpressionProperty : ComHelperBase,
                             }
 
                             summary.Append(item);
-                            if (index != children.g() - 1)
+                            if (index != children.Count - 1)
                                 summary.Append(", ");
                         }
                         summary.Append("}");

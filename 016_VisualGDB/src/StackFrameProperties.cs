@@ -18,7 +18,7 @@ class StackFrameProperties : ComHelperBase, IDebugStackFrame2, IDebugExpressionC
 	int m_StackIndex;
 
 	private readonly ExpressionContext m_ExpressionContext;
-	private readonly DebugProcess m_Process;
+	private readonly DebugHostBase m_Process;
 
 	List<ExpressionProperty> m_Locals;
 	string m_CurrentFileName;

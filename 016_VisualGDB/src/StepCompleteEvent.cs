@@ -4,5 +4,5 @@ using Microsoft.VisualStudio.Debugger.Interop;
 internal class StepCompleteEvent : StopScopedEvent, IDebugStepCompleteEvent2
 {
 	public override Type EventInterface => typeof(IDebugStepCompleteEvent2);
-	public StepCompleteEvent(DebugContext context) : base(context.f) { thread = context; }
+	public StepCompleteEvent(DebugContext context) : base(context.Program) { thread = context; }
 }

@@ -8,5 +8,5 @@ internal class ThreadCreateEvent : ProgramScopedSyncEvent, IDebugThreadCreateEve
 	/// The event's program comes from the context, and the context also serves as the reporting
 	/// thread.
 	/// </summary>
-	public ThreadCreateEvent(DebugContext context) : base(context.f) { thread = context; }
+	public ThreadCreateEvent(DebugContext context) : base(context.Program) { thread = context; }
 }

@@ -5,6 +5,6 @@ internal class ThreadDestroyEvent : ProgramScopedSyncEvent, IDebugThreadDestroyE
 {
 	private uint exitCode;
 	public override Type EventInterface => typeof(IDebugThreadDestroyEvent2);
-	public ThreadDestroyEvent(DebugContext context, uint exitCode) : base(context.f) { thread = context; this.exitCode = exitCode; }
+	public ThreadDestroyEvent(DebugContext context, uint exitCode) : base(context.Program) { thread = context; this.exitCode = exitCode; }
 	public int GetExitCode(out uint pdwExit) { pdwExit = exitCode; return 0; }
 }

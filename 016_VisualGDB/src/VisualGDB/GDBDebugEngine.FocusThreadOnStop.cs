@@ -116,7 +116,7 @@ namespace VisualGDB
                 StopReason.Signal er = r as StopReason.Signal;
                 if (er != null && er.Message != null)
                 {
-                    SendEvent(new ExceptionEvent(thread) { b = er.Message }, false);
+                    SendEvent(new ExceptionEvent(thread) { InformationalText = er.Message }, false);
                     return;
                 }
 
@@ -157,7 +157,7 @@ namespace VisualGDB
                 }
                 catch (Exception ex)
                 {
-                    SendEvent(new ExceptionEvent(thread) { b = ex.ToString() }, false);
+                    SendEvent(new ExceptionEvent(thread) { InformationalText = ex.ToString() }, false);
                 }
             }
 
@@ -278,7 +278,7 @@ namespace VisualGDB
                             if (p == process)
                                 mainProcessDestroyed = true;
 
-                            p.d(null);
+                            p.AttachEngine(null);
                         }
                     }
 

@@ -76,7 +76,7 @@ namespace VisualGDB
             {
                 if (!CanUpdateInPlace)
                 {
-                    thread.o();
+                    thread.ResetProperties();
                     lock (threads)
                     {
                         // A HashSet, so a thread scheduled several times while blocked is

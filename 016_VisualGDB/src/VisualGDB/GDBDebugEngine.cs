@@ -138,7 +138,7 @@ namespace VisualGDB
             // A false return means another engine already owns this process. The ownership taken
             // here is released by passing null in HandleFatalDebuggingError, ShutdownSession and
             // DetachSession.
-            if (!process.d(this))
+            if (!process.AttachEngine(this))
                 throw new Exception("The process is already being debugged");
 
             var sessionProvider = process as ITestHost;
@@ -305,7 +305,7 @@ namespace VisualGDB
         {
             ErrorReporter.ReportException(e);
             // Ownership is released before the dialogs, which can stay open for a long time.
-            process.d(null);
+            process.AttachEngine(null);
 
             // Tracing-setup failures get their own prompts; in that case the generic failure
             // window is not shown.
@@ -580,7 +580,7 @@ namespace VisualGDB
             if (!(objProcess is DebugHostBase))
                 throw new ArgumentException();
 
-            process.b_2_2();
+            process.Resume();
 
             return VSConstants.S_OK;
         }
@@ -595,14 +595,14 @@ namespace VisualGDB
             return eventProcessor.Enqueue(continuation, relatedEvents);
         }
 
-        internal oz GetOrCreateModule(VisualGDBExtensibility.IDebugModule module)
+        internal DebugModule GetOrCreateModule(VisualGDBExtensibility.IDebugModule module)
         {
-            oz moduleTracker = module.Tag as oz;
+            DebugModule moduleTracker = module.Tag as DebugModule;
 
             if (moduleTracker != null)
                 return moduleTracker;
 
-            moduleTracker = new oz(module);
+            moduleTracker = new DebugModule(module);
             module.Tag = moduleTracker;
             return moduleTracker;
         }
@@ -665,7 +665,7 @@ namespace VisualGDB
                 // Errors are reported as an exception event on thread 1, which is created in the
                 // cache if missing, so the IDE does not wait for a step that never completes.
                 DebugContext context = sessionHost?.ThreadCache?.GetOrCreateThread(1, true);
-                SendDebugEvent(new ExceptionEvent(context) { b = ex.Message }, false);
+                SendDebugEvent(new ExceptionEvent(context) { InformationalText = ex.Message }, false);
             }
         }
 
@@ -679,7 +679,7 @@ namespace VisualGDB
             {
                 Diagnostics2.Log.Error(ex, "failed to resume debug session");
                 DebugContext context = sessionHost?.ThreadCache?.GetOrCreateThread(1, true);
-                SendDebugEvent(new ExceptionEvent(context) { b = ex.Message }, false);
+                SendDebugEvent(new ExceptionEvent(context) { InformationalText = ex.Message }, false);
             }
         }
 
@@ -793,7 +793,7 @@ namespace VisualGDB
                 StopAndDetachFromProcess(true, terminateProcess ? StopKind.Normal : StopKind.Forced, true);
 
             SendDebugEvent(new ProgramDestroyEvent(process, 0u), true);
-            process.d(null);
+            process.AttachEngine(null);
         }
 
         void StopAndDetachFromProcess(bool synchronous, StopKind stopKind, bool silent)
