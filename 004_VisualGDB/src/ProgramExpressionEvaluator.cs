@@ -37,6 +37,27 @@ public class ProgramExpressionEvaluator : IExpressionEvaluator
     }
 
     /// <summary>
+    /// An expression typed in the IDE's watch or immediate window; the preprocessor (the language
+    /// service resolving the names in it) may rewrite it first. The radix and format specifier
+    /// only change how the value is shown, which the view does.
+    /// </summary>
+    public IExpression ParseExpression(string text, int radix, string formatSpecifier, Func<string, string> preprocessor)
+    {
+        return CreateExpression(preprocessor?.Invoke(text) ?? text);
+    }
+
+    /// <summary>
+    /// Assigns the value to the expression in this frame; throws with GDB's error when it cannot.
+    /// </summary>
+    public void SetExpressionValue(string expression, string value)
+    {
+        IExpression target = CreateExpression(expression) ?? throw new Exception("Cannot evaluate " + expression);
+        string error;
+        if (!target.TrySetValue(value, out error))
+            throw new Exception(error ?? "Cannot assign " + value + " to " + expression);
+    }
+
+    /// <summary>
     /// The locals and arguments of the frame; null when GDB cannot list them.
     /// </summary>
     public List<IExpression> GetLocals()

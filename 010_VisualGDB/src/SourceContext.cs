@@ -57,8 +57,10 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
         }
         else
         {
-            this.location.Function = Session.h_4()?.d_2(this.address) ?? default(FunctionSymbol);
-            this.location.Source = Session.h_4()?.a_4(this.address) ?? default(RawSourceLocation);
+            ulong offset = 0;
+            string function = Session.GetMemoryProvider()?.FormatLocation(this.address, out offset);
+            this.location.Function = function != null ? new FunctionSymbol(function, (int)offset) : default(FunctionSymbol);
+            this.location.Source = Session.GetMemoryProvider()?.GetFileAndLine(this.address) ?? default(RawSourceLocation);
         }
     }
     public SourceRangeInfo GetResolvedRange()
@@ -67,7 +69,10 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
         if (!this.location.Source.IsValid)
             return default(SourceRangeInfo);
         // Invalid source locations yield an empty range instead of being passed to the lookup.
-        return Session.h_4().e_2(this.location.Source);
+        ulong start, end;
+        if (!Session.GetMemoryProvider().TryGetLineAddress(this.location.Source.File.Path, this.location.Source.OneBasedLine, out start, out end))
+            return default(SourceRangeInfo);
+        return new SourceRangeInfo(start, end);
     }
     public int GetLanguageInfo(ref string languageName, ref Guid languageGuid)
     {
@@ -99,7 +104,7 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
         {
             case enum_GETNAME_TYPE.GN_NAME:
             case enum_GETNAME_TYPE.GN_FILENAME:
-                name = Session?.x_2_2_2_2_2_2(this.location.Source.File);
+                name = Session?.GetConvertedPath(this.location.Source.File);
                 // May null the name, which turns the result into 1.
                 this.ResolveMissingSourcePath(ref name);
                 if (name == null)
@@ -145,7 +150,7 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
             }
 
             path = this.location.Source.File.Path;
-            Session?.r1(ref path);
+            Session?.LocateMissingSource(ref path);
         }
         catch (Exception ex)
         {
@@ -213,19 +218,19 @@ class CodeContext : DebugMemoryContext, global::Microsoft.VisualStudio.Debugger.
         if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE) != 0)
         {
             flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE;
-            ao[0].bstrAddressAbsolute = Session.h_4()?.g_2(address, 8) ?? "???";
+            ao[0].bstrAddressAbsolute = Session.GetMemoryProvider()?.FormatAddress(address, 8) ?? "???";
         }
 
         if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET) != 0)
         {
             flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET;
-            ao[0].bstrAddressOffset = Session.h_4()?.g_2(address, 8) ?? "???";
+            ao[0].bstrAddressOffset = Session.GetMemoryProvider()?.FormatAddress(address, 8) ?? "???";
         }
 
         if ((flags & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS) != 0)
         {
             flags2 |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS;
-            ao[0].bstrAddress = Session.h_4()?.g_2(address, 8) ?? "???";
+            ao[0].bstrAddress = Session.GetMemoryProvider()?.FormatAddress(address, 8) ?? "???";
         }
 
         ao[0].dwFields = flags2;

@@ -1,5 +1,6 @@
 using System;
 using Microsoft.VisualStudio.Debugger.Interop;
+using VisualGDB;
 
 internal class BreakpointEvent : StopScopedEvent, IDebugBreakpointEvent2
 {

@@ -81,9 +81,7 @@ internal class DebugMemoryContext : ComHelperBase, IDebugMemoryContext2
 				// Same-function needs this address to resolve (a()) and both locations to share
 				// the same d value.
 				case enum_CONTEXT_COMPARE.CONTEXT_SAME_FUNCTION:
-					MemoryLocation2 thisLocation = Session.n1_2().x1(address);
-					MemoryLocation2 otherLocation = Session.n1_2().x1(other.address);
-					match = thisLocation.a() && thisLocation.d == otherLocation.d;
+					match = Session.GetMemoryProvider().GetSymbolName(address, out ulong thisFunction) != null && Session.GetMemoryProvider().GetSymbolName(other.address, out ulong otherFunction) != null && thisFunction == otherFunction;
 					break;
 				default:
 					throw new NotImplementedException();
@@ -102,7 +100,7 @@ internal class DebugMemoryContext : ComHelperBase, IDebugMemoryContext2
 
 	public int GetName(out string name)
 	{
-		name = Session.n1_2().t2(address, 0);
+		name = Session.GetMemoryProvider().FormatAddress(address, 0);
 		return 0;
 	}
 
@@ -120,7 +118,7 @@ internal class DebugMemoryContext : ComHelperBase, IDebugMemoryContext2
 		if ((fields & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE) != 0)
 		{
 			info[0].dwFields |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE;
-			info[0].bstrAddressAbsolute = Session.n1_2().t2(address, 0);
+			info[0].bstrAddressAbsolute = Session.GetMemoryProvider().FormatAddress(address, 0);
 		}
 
 		if ((fields & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS) != 0)
@@ -129,14 +127,14 @@ internal class DebugMemoryContext : ComHelperBase, IDebugMemoryContext2
 			// Caller-supplied address and offset strings are preserved; only empty fields are
 			// filled with the formatted address.
 			if (info[0].bstrAddress == null)
-				info[0].bstrAddress = Session.n1_2().t2(address, 0);
+				info[0].bstrAddress = Session.GetMemoryProvider().FormatAddress(address, 0);
 		}
 
 		if ((fields & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET) != 0)
 		{
 			info[0].dwFields |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET;
 			if (info[0].bstrAddressOffset == null)
-				info[0].bstrAddressOffset = Session.n1_2().t2(address, 0);
+				info[0].bstrAddressOffset = Session.GetMemoryProvider().FormatAddress(address, 0);
 		}
 
 		return 0;

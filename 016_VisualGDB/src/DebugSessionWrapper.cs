@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using VisualGDBExtensibility;
@@ -150,6 +151,46 @@ public class DebugSessionWrapper : IDisposable
 	}
 
 	/// <summary>
+	/// Evaluates expressions in the frame (the IDE's watch, locals and immediate windows).
+	/// </summary>
+	public ProgramExpressionEvaluator CreateExpressionContext(IStackFrame frame) => (frame as GdbStackFrame)?.CreateExpressionEvaluator() ?? new ProgramExpressionEvaluator(m_Session, -1, frame.Level);
+
+	/// <summary>
+	/// Reads the program's memory and names its addresses (symbols, source lines).
+	/// </summary>
+	public GdbSession2 GetMemoryProvider() => m_Session;
+
+	public IAbstractCodeLocation CreateAbstractCodeLocation(RawSourceLocation location) => location.IsValid ? new GdbCodeLocation(m_Session, location) : null;
+
+	/// <summary>
+	/// The IDE's path of a file that the program's symbols name: GDB runs here, so the files are
+	/// where it says.
+	/// </summary>
+	public string GetConvertedPath(RawSourceFilePath path) => path.Path;
+
+	/// <summary>
+	/// Looks for a source file that is not where the symbols say in GDB's source directories
+	/// ("directory" command); null when it is in none.
+	/// </summary>
+	public void LocateMissingSource(ref string path)
+	{
+		string name = Path.GetFileName(path ?? "");
+		string found = null;
+		foreach (string dir in (m_Session.GetGdbSetting("directories") ?? "").Split(Path.PathSeparator))
+		{
+			if (dir.Length == 0 || dir.StartsWith("$"))
+				continue;
+			string candidate = Path.Combine(dir, name);
+			if (File.Exists(candidate))
+			{
+				found = candidate;
+				break;
+			}
+		}
+		path = found;
+	}
+
+	/// <summary>
 	/// The path of a file as the debugged program's symbols name it.
 	/// </summary>
 	public RawSourceFilePath TranslateLocalPath(string fileName) => new RawSourceFilePath(m_Session.TranslatePath(fileName) ?? fileName);
@@ -185,7 +226,9 @@ public class DebugSessionWrapper : IDisposable
 			case GDBController.KnownStopReason.DataBreakpoint:
 				int number = stop.Notification?.Results?.GetInt("bkptno", -1) ?? -1;
 				var breakpoint = stop.Extra as GdbSession2.BreakpointManager.Breakpoint2 ?? m_Session.Options.GetBreakpoints(false)?.FirstOrDefault(b => b.Number == number);
-				return new StopReason.BreakpointHit(stop.ThreadId, breakpoint?.Tag ?? breakpoint);
+				ulong address = 0;
+				bool hasAddress = stop.Notification?.Results != null && stop.Notification.Results.TryGetULong("frame.addr", out address);
+				return new StopReason.BreakpointHit(stop.ThreadId, breakpoint?.Tag ?? breakpoint, hasAddress ? address : (ulong?)null);
 			case GDBController.KnownStopReason.SignalReceived:
 				return new StopReason.Signal(stop.ThreadId, stop.Description ?? stop.RawReason);
 			case GDBController.KnownStopReason.StepComplete:

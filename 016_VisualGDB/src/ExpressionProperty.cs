@@ -298,7 +298,7 @@ partial class ExpressionProperty : ComHelperBase,
 
     public int GetMemoryBytes(out Microsoft.VisualStudio.Debugger.Interop.IDebugMemoryBytes2 memoryBytes)
     {
-        MemoryProvider provider = session.n1_2();
+        GdbSession2 provider = session.GetMemoryProvider();
         if (provider != null)
         {
             memoryBytes = new MemoryBytes(provider);
@@ -318,13 +318,13 @@ partial class ExpressionProperty : ComHelperBase,
             Tracer.c(TelemetryEvents.q);
 
         // An integral value is taken directly as the address.
-        if (u is ExpressionValue.Integral)
+        if (expression.Value is ExpressionValue.Integral)
         {
-            memoryContext = new CodeContext(session, (u as ExpressionValue.Integral).Value, null, null) { Frame = this };
+            memoryContext = new CodeContext(session, (expression.Value as ExpressionValue.Integral).Value, null, null) { Frame = this };
             return 0;
         }
 
-        string text = u.ToString();
+        string text = expression.Value.ToString();
         if (text != null)
         {
             // Otherwise the value text is scanned for an "0x" token that ends just before a "<".
@@ -460,7 +460,7 @@ partial class ExpressionProperty : ComHelperBase,
         {
             // Only composite character arrays get a char-pointer value. It is evaluated at most
             // once, from the expression "&((full name)[0])" cast to char *.
-            if (charPointerValue == null && u is ExpressionValue.Composite && expression.IsCharacterArray)
+            if (charPointerValue == null && expression.Value is ExpressionValue.Composite && expression.IsCharacterArray)
             {
                 string pointerExpression = string.Format("&(({0})[0])", FullName);
                 charPointerValue = evaluator.EvaluateExpression(pointerExpression, "char *");
@@ -511,7 +511,7 @@ partial class ExpressionProperty : ComHelperBase,
         {
             // Character arrays are shown through their first-element address. The pointer is
             // evaluated again here, bypassing the CharPointerValue cache.
-            if (u is ExpressionValue.Composite && expression.IsCharacterArray)
+            if (expression.Value is ExpressionValue.Composite && expression.IsCharacterArray)
             {
                 string pointerExpression = string.Format("&(({0})[0])", FullName);
                 ExpressionValue pointerValue = evaluator.EvaluateExpression(pointerExpression, "char *");
@@ -524,7 +524,7 @@ partial class ExpressionProperty : ComHelperBase,
 
             // The summary is used only when the char-pointer path produced no text.
             if (info[0].bstrValue == null)
-                if (u is ExpressionValue.Composite || expression.IsPointer)
+                if (expression.Value is ExpressionValue.Composite || expression.IsPointer)
                 {
                     // The summary budget is 50 characters. The first item that would push past it
                     // is replaced by "..." and the loop stops.
@@ -535,7 +535,7 @@ partial class ExpressionProperty : ComHelperBase,
 
                     if (expression.IsPointer)
                     {
-                        summary.Append(u.ToString(GetFormattingOptions(radix)));
+                        summary.Append(expression.Value.ToString(GetFormattingOptions(radix)));
                         // A pointer shows its address followed by its first child in braces, or
                         // "???" when that child or its value is missing.
                         if (children.Count > 0)
@@ -578,7 +578,7 @@ partial class ExpressionProperty : ComHelperBase,
                     info[0].bstrValue = summary.ToString();
                 }
                 else
-                    info[0].bstrValue = u.ToString(GetFormattingOptions(radix));
+                    info[0].bstrValue = expression.Value.ToString(GetFormattingOptions(radix));
 
             filled |= enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE;
         }
@@ -631,7 +631,7 @@ partial class ExpressionProperty : ComHelperBase,
         {
             // The custom viewer and object ID calls are forwarded to the value's own
             // IDebugProperty3 when it has one, and return E_NOTIMPL otherwise.
-            object propertyObject = u?.VSPropertyObject;
+            object propertyObject = expression.Value?.VSPropertyObject;
             IDebugProperty3 property = propertyObject as IDebugProperty3;
 
             if (property != null)
@@ -679,7 +679,7 @@ partial class ExpressionProperty : ComHelperBase,
                 // The raw string is read from the char-pointer value when there is one, and from
                 // the plain value otherwise. A null result is stored as "" so it is not fetched
                 // again.
-                rawString = expression.GetRawStringValue(CharPointerValue ?? u);
+                rawString = expression.GetRawStringValue(CharPointerValue ?? expression.Value);
                 if (rawString == null)
                     rawString = "";
             }

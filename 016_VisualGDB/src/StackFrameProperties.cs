@@ -17,7 +17,7 @@ class StackFrameProperties : ComHelperBase, IDebugStackFrame2, IDebugExpressionC
 	private readonly IStackFrame m_Frame;
 	int m_StackIndex;
 
-	private readonly ExpressionContext m_ExpressionContext;
+	private readonly ProgramExpressionEvaluator m_ExpressionContext;
 	private readonly DebugHostBase m_Process;
 
 	List<ExpressionProperty> m_Locals;
@@ -188,7 +188,7 @@ class StackFrameProperties : ComHelperBase, IDebugStackFrame2, IDebugExpressionC
 		if (m_Frame.FunctionName != null)
 			pbstrName = m_Frame.FunctionName;
 		else
-			pbstrName = m_Session?.GetMemoryProvider()?.GetNearestFunctionSymbol(m_Frame.Address, 0) ?? "???";
+			pbstrName = m_Session?.GetMemoryProvider()?.GetSymbolName(m_Frame.Address, out _) ?? "???";
 
 		return VSConstants.S_OK;
 	}
@@ -234,9 +234,9 @@ class StackFrameProperties : ComHelperBase, IDebugStackFrame2, IDebugExpressionC
 					result.m_bstrFuncName = string.Format("{0} + 0x{1:x}", module.ShortName, delta);
 				}
 				else if (m_Frame.ModuleName != null)
-					result.m_bstrFuncName = m_Session.GetMemoryProvider()?.GetNearestFunctionSymbol(m_Frame.Address, 0) + string.Format(" (in {0})", m_Frame.ModuleName);
+					result.m_bstrFuncName = m_Session.GetMemoryProvider()?.GetSymbolName(m_Frame.Address, out _) + string.Format(" (in {0})", m_Frame.ModuleName);
 				else
-					result.m_bstrFuncName = m_Session.GetMemoryProvider()?.GetNearestFunctionSymbol(m_Frame.Address, 0) ?? "???";
+					result.m_bstrFuncName = m_Session.GetMemoryProvider()?.GetSymbolName(m_Frame.Address, out _) ?? "???";
 			}
 			else
 			{
@@ -481,10 +481,10 @@ class StackFrameProperties : ComHelperBase, IDebugStackFrame2, IDebugExpressionC
 
 	public int GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS dwFields, uint nRadix, uint dwTimeout, IDebugReference2[] rgpArgs, uint dwArgCount, DEBUG_PROPERTY_INFO[] pPropertyInfo)
 	{
-		if ((dwFields & enum_DEBUGPROP_INFO_FLAGS.DPI_TYPE) != 0)
+		if ((dwFields & enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE) != 0)
 		{
 			pPropertyInfo[0].bstrType = "Stack frame";
-			pPropertyInfo[0].dwFields |= enum_DEBUGPROP_INFO_FLAGS.DPI_TYPE;
+			pPropertyInfo[0].dwFields |= enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE;
 		}
 
 		return VSConstants.S_OK;

@@ -21,15 +21,18 @@ public abstract class StopReason
 
 	/// <summary>
 	/// A breakpoint was hit; Breakpoint is the object the engine keeps for it (the GDB
-	/// breakpoint's Tag), or the GDB breakpoint when it has none.
+	/// breakpoint's Tag), or the GDB breakpoint when it has none; Address is where (null when GDB
+	/// did not say), which picks the bound location of a breakpoint with several.
 	/// </summary>
 	public class BreakpointHit : StopReason
 	{
 		public readonly object Breakpoint;
+		public readonly ulong? Address;
 
-		public BreakpointHit(int threadId, object breakpoint) : base(threadId)
+		public BreakpointHit(int threadId, object breakpoint, ulong? address) : base(threadId)
 		{
 			Breakpoint = breakpoint;
+			Address = address;
 		}
 	}
 

@@ -12,6 +12,11 @@ namespace VisualGDBExtensibility
             Path = path;
         }
 
+        /// <summary>
+        /// False when no path is known (a frame without debug information).
+        /// </summary>
+        public bool IsValid => !string.IsNullOrEmpty(Path);
+
         public override string ToString()
         {
             return Path;

@@ -67,7 +67,7 @@ namespace VisualGDB
                 if (bp.b())
                 {
                     pBPResolutionInfo[0].bpResLocation.bpType = (uint)enum_BP_TYPE.BPT_DATA;
-                    pBPResolutionInfo[0].bpResLocation.unionmember1 = Marshal.StringToBSTR(params_s.n1_2()?.t2(this.underlying.i(), 0) ?? "???");
+                    pBPResolutionInfo[0].bpResLocation.unionmember1 = Marshal.StringToBSTR(params_s.GetMemoryProvider()?.FormatAddress(this.underlying.i(), 0) ?? "???");
                 }
                 else
                 {

@@ -93,7 +93,7 @@ namespace VisualGDB
                     {
                         Diagnostics2.Log.Info("Sending a breakpoint hit event for " + ((object)wrapper.Target)?.ToString());
                         var notification = new BreakpointEvent(thread);
-                        notification.boundBreakpoints = wrapper.FindBreakpoints(hr.ThreadId);
+                        notification.boundBreakpoints = wrapper.FindBreakpoints(hr.Address);
                         SendEvent(notification, false);
                         return;
                     }

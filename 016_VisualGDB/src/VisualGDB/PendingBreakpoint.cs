@@ -351,15 +351,15 @@ namespace VisualGDB
                     break;
                 
                 case enum_BP_PASSCOUNT_STYLE.BP_PASSCOUNT_EQUAL_OR_GREATER:
-                    m = BreakpointPassCountModeType.EqualOrGreater;
+                    m = BreakpointPassCountModeType.GreaterOrEqual;
                     break;
                 
                 case enum_BP_PASSCOUNT_STYLE.BP_PASSCOUNT_EQUAL:
-                    m = BreakpointPassCountModeType.Equal;
+                    m = BreakpointPassCountModeType.EqualTo;
                     break;
 
                 case enum_BP_PASSCOUNT_STYLE.BP_PASSCOUNT_MOD:
-                    m = BreakpointPassCountModeType.Modulo;
+                    m = BreakpointPassCountModeType.Mod;
                     break;
 
                 // Unknown styles throw instead of returning an HRESULT.
