@@ -21,6 +21,16 @@ public partial class GdbSession2 : GdbSession
             AddressRange[] FilteredLocations { get; }
             BreakpointRequest Request2 { get; }
             object Tag { get; set; }
+            /// <summary>
+            /// How many times the program stopped at it; setting it changes the count the pass
+            /// count settings compare with.
+            /// </summary>
+            int HitCount { get; set; }
+            /// <summary>
+            /// Sets the condition (null for none); with whenChanged, the program stops when the
+            /// expression's value changes from the one it has now.
+            /// </summary>
+            bool SetCondition(string condition, bool whenChanged);
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using VisualGDBExtensibility;
+using ZalmeZa.Debugging;
 
 /// <summary>
 /// The debug engine's session: one GDB/MI session (004's GdbSession2) seen the way the engine
@@ -148,6 +149,33 @@ public class DebugSessionWrapper : IDisposable
 		if (location is BindLocation.DataAddressLocation data)
 			return m_Session.Options.SetBreakpointWithKind(data.Expression, false, true);
 		return m_Session.Options.SetBreakpointByLocation(location.ToGDBLocation());
+	}
+
+	public bool DeleteBreakpoint(GdbSession2.BreakpointManager.Breakpoint2 breakpoint) => m_Session.Options.DeleteBreakpoint(breakpoint);
+
+	/// <summary>
+	/// The IDE's pass count: the program stops at the breakpoint only when its hit count is equal
+	/// to, at least, or a multiple of the count.
+	/// </summary>
+	public bool SetPassCount(GdbSession2.BreakpointManager.Breakpoint2 breakpoint, BreakpointPassCountModeType mode, int count)
+	{
+		GdbSession2.BreakpointManager.SkipCountMode skip;
+		switch (mode)
+		{
+			case BreakpointPassCountModeType.EqualTo:
+				skip = GdbSession2.BreakpointManager.SkipCountMode.Equal;
+				break;
+			case BreakpointPassCountModeType.GreaterOrEqual:
+				skip = GdbSession2.BreakpointManager.SkipCountMode.GreaterOrEqual;
+				break;
+			case BreakpointPassCountModeType.Mod:
+				skip = GdbSession2.BreakpointManager.SkipCountMode.MultipleOf;
+				break;
+			default:
+				skip = GdbSession2.BreakpointManager.SkipCountMode.Always;
+				break;
+		}
+		return m_Session.Options.ApplyBreakpointSettings(breakpoint, skip, count);
 	}
 
 	/// <summary>

@@ -18,18 +18,18 @@ namespace VisualGDB
             get
             {
                 // Reports 0 when no location is attached.
-                return underlying == null ? 0 : underlying.i();
+                return underlying == null ? 0 : underlying.Address;
             }
         }
 
         internal bool isStale;
         internal bool isRemoved;
         readonly PendingBreakpoint breakpoint;
-        readonly BreakpointLocation underlying;
+        readonly GdbSession2.BreakpointManager.AddressRange underlying;
         readonly DebugSessionWrapper params_s;
         CodeContext cachedLocation;
 
-        public BoundBreakpoint(PendingBreakpoint pending, BreakpointLocation location, DebugSessionWrapper session)
+        public BoundBreakpoint(PendingBreakpoint pending, GdbSession2.BreakpointManager.AddressRange location, DebugSessionWrapper session)
         {
             breakpoint = pending;
             underlying = location;
@@ -37,12 +37,13 @@ namespace VisualGDB
 
             // The code context is built once at construction, and GetResolutionInfo reuses it only
             // while the address is unchanged.
-            cachedLocation = new CodeContext(session, location.i(), null, null, default(DefaultMarker));
-            cachedLocation.d();
+            cachedLocation = new CodeContext(session, location.Address, null, null, default(DefaultMarker));
+            cachedLocation.ResolveLocation();
 
             // Registers itself with the location, so CollectItems can find this object again
-            // through l().
-            location.b(this);
+            // through its UserData.
+            if (location is GdbSession2.BreakpointManager.IBreakpointLocationState state)
+                state.UserData = this;
         }
 
         public int GetBreakpointType(enum_BP_TYPE[] pBPType)
@@ -64,10 +65,10 @@ namespace VisualGDB
                 // Data breakpoints report a text description as a BSTR, with "???" when the
                 // session cannot describe the address; code breakpoints report a COM code context
                 // pointer instead.
-                if (bp.b())
+                if (bp.Request2.IsWatch)
                 {
                     pBPResolutionInfo[0].bpResLocation.bpType = (uint)enum_BP_TYPE.BPT_DATA;
-                    pBPResolutionInfo[0].bpResLocation.unionmember1 = Marshal.StringToBSTR(params_s.GetMemoryProvider()?.FormatAddress(this.underlying.i(), 0) ?? "???");
+                    pBPResolutionInfo[0].bpResLocation.unionmember1 = Marshal.StringToBSTR(params_s.GetMemoryProvider()?.FormatAddress(this.underlying.Address, 0) ?? "???");
                 }
                 else
                 {
@@ -77,10 +78,10 @@ namespace VisualGDB
 
                     IDebugCodeContext2 ctx;
 
-                    if (cachedLoc != null && cachedLoc.Address == this.underlying.i())
+                    if (cachedLoc != null && cachedLoc.Address == this.underlying.Address)
                         ctx = cachedLoc;
                     else
-                        ctx = new CodeContext(params_s, this.underlying.i(), null, null, default(DefaultMarker));
+                        ctx = new CodeContext(params_s, this.underlying.Address, null, null, default(DefaultMarker));
 
                     // Hands the IDE a COM interface pointer for the context as the resolution
                     // location.
@@ -102,7 +103,8 @@ namespace VisualGDB
                 if (this.isRemoved)
                     return VSConstants.S_OK;
 
-                underlying?.o();
+                if (underlying is GdbSession2.BreakpointManager.IBreakpointLocationState state)
+                    state.Enabled = false;
                 return VSConstants.S_OK;
             }
             catch
@@ -118,7 +120,8 @@ namespace VisualGDB
 
             try
             {
-                underlying.h(fEnable != 0);
+                if (underlying is GdbSession2.BreakpointManager.IBreakpointLocationState state)
+                state.Enabled = fEnable != 0;
                 return VSConstants.S_OK;
             }
             catch (BreakpointBindException)
@@ -155,7 +158,7 @@ namespace VisualGDB
             // The pending breakpoint gives the overall state, and the location's own flag refines
             // only an enabled or disabled result; deleted or other states pass through unchanged.
             if (underlying != null && (pState[0] == enum_BP_STATE.BPS_ENABLED || pState[0] == enum_BP_STATE.BPS_DISABLED))
-                pState[0] = underlying.n() ? enum_BP_STATE.BPS_ENABLED : enum_BP_STATE.BPS_DISABLED;
+                pState[0] = (underlying as GdbSession2.BreakpointManager.IBreakpointLocationState)?.Enabled != false ? enum_BP_STATE.BPS_ENABLED : enum_BP_STATE.BPS_DISABLED;
 
             return result;
         }

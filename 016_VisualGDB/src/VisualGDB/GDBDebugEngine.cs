@@ -408,10 +408,10 @@ namespace VisualGDB
                 var host = this.sessionHost;
                 var bp = session.CreateBreakpoint(location) ?? throw new Exception("Failed to create the breakpoint");
 
-                // Breakpoints that resolve to BreakpointTarget get the full pending wrapper; every
+                // Breakpoints that GDB sets get the full pending wrapper; every
                 // other kind uses t51, which OnSessionStopped also reports as its own bound
                 // breakpoint.
-                if (bp is BreakpointTarget target)
+                if (bp is GdbSession2.BreakpointManager.Breakpoint2 target)
                     ppPendingBp = new PendingBreakpoint(bpRequest, target, this, session, host?.Process);
                 else
                     ppPendingBp = new t51(this, host?.Process, bpRequest, bp, session);

@@ -20,14 +20,14 @@ namespace VisualGDB
         /// </summary>
         private const int E_BP_DELETED = unchecked((int)0x80040060);
 
-        private BreakpointTarget underlyingBreakpoint;
+        private GdbSession2.BreakpointManager.Breakpoint2 underlyingBreakpoint;
         private GDBDebugEngine parent;
         private DebugSessionWrapper params_s;
         PENDING_BP_STATE_INFO stateInfo;
         private IDebugBreakpointRequest2 bpRequest;
         private IDebugProgram2 program;
 
-        internal BreakpointTarget Target
+        internal GdbSession2.BreakpointManager.Breakpoint2 Target
         {
             get
             {
@@ -178,7 +178,7 @@ namespace VisualGDB
         /// </summary>
         private List<BoundBreakpoint> boundLocations = new List<BoundBreakpoint>();
 
-        public PendingBreakpoint(IDebugBreakpointRequest2 request, BreakpointTarget target, GDBDebugEngine parent, DebugSessionWrapper session, IDebugProgram2 program)
+        public PendingBreakpoint(IDebugBreakpointRequest2 request, GdbSession2.BreakpointManager.Breakpoint2 target, GDBDebugEngine parent, DebugSessionWrapper session, IDebugProgram2 program)
         {
             bpRequest = request;
             this.underlyingBreakpoint = target;
@@ -191,7 +191,7 @@ namespace VisualGDB
             if (RandomSource.a.Next(13) == 7 || AppHost.o1.q1())
                 TelemetryReporter.a(TelemetryEvents.q);
 
-            ((IBreakpointControl)target).h_2(this);
+            target.Tag = this;
         }
 
         public static IEnumDebugBoundBreakpoints2 CreateBoundEnumerator(IDebugBoundBreakpoint2[] items)
@@ -210,7 +210,7 @@ namespace VisualGDB
 
             // If the target has no valid binding, an error event is sent and the IDE queries this
             // object for the warning text.
-            if (!((IBreakpointControl)underlyingBreakpoint).p_2())
+            if (!underlyingBreakpoint.HasLocations)
                 parent.SendDebugEvent(new BreakpointErrorEvent2(this), false);
             else
             {
@@ -218,7 +218,7 @@ namespace VisualGDB
                 // place.
                 boundLocations.Clear();
 
-                foreach (var loc in underlyingBreakpoint.a())
+                foreach (var loc in underlyingBreakpoint.FilteredLocations)
                     boundLocations.Add(new BoundBreakpoint(this, loc, params_s));
 
                 parent.SendDebugEvent(new PendingBreakpointBoundEvent(program, this), false);
@@ -245,7 +245,7 @@ namespace VisualGDB
                 if (underlyingBreakpoint == null)
                     return E_BP_DELETED;
 
-                ((IBreakpointControl)underlyingBreakpoint).n_2();
+                params_s.DeleteBreakpoint(underlyingBreakpoint);
                 // Clearing the reference marks this breakpoint deleted; every later call then
                 // returns E_BP_DELETED.
                 underlyingBreakpoint = null;
@@ -263,7 +263,7 @@ namespace VisualGDB
             if (underlyingBreakpoint == null)
                 return E_BP_DELETED;
 
-            ((IBreakpointControl)underlyingBreakpoint).o_2(fEnable != 0);
+            underlyingBreakpoint.IsEnabled = fEnable != 0;
             return VSConstants.S_OK;
         }
 
@@ -294,7 +294,7 @@ namespace VisualGDB
 
             // The state is kept in stateInfo so that the virtualized flag set by Virtualize is
             // returned along with it.
-            if (((IBreakpointControl)underlyingBreakpoint).i_2())
+            if (underlyingBreakpoint.IsEnabled)
                 stateInfo.state = enum_PENDING_BP_STATE.PBPS_ENABLED;
             else
                 stateInfo.state = enum_PENDING_BP_STATE.PBPS_DISABLED;
@@ -315,17 +315,17 @@ namespace VisualGDB
                 switch (bpCondition.styleCondition)
                 {
                     case enum_BP_COND_STYLE.BP_COND_NONE:
-                        underlyingBreakpoint.k(null, false);
+                        underlyingBreakpoint.SetCondition(null, false);
                         break;
 
                     // Change-based conditions pass true to the target; plain conditions pass
                     // false.
                     case enum_BP_COND_STYLE.BP_COND_WHEN_CHANGED:
-                        underlyingBreakpoint.k(bpCondition.bstrCondition, true);
+                        underlyingBreakpoint.SetCondition(bpCondition.bstrCondition, true);
                         break;
 
                     case enum_BP_COND_STYLE.BP_COND_WHEN_TRUE:
-                        underlyingBreakpoint.k(bpCondition.bstrCondition, false);
+                        underlyingBreakpoint.SetCondition(bpCondition.bstrCondition, false);
                         break;
                 }
 
@@ -369,7 +369,7 @@ namespace VisualGDB
 
             // The pass count is cast from uint to int, so values above int.MaxValue become
             // negative.
-            underlyingBreakpoint.n(m, (int)bpPassCount.dwPassCount);
+            params_s.SetPassCount(underlyingBreakpoint, m, (int)bpPassCount.dwPassCount);
             return VSConstants.S_OK;
         }
 
@@ -407,7 +407,7 @@ namespace VisualGDB
 
             // The target's hit count is cast to uint; a negative count would wrap to a very large
             // value.
-            hitCount = (uint)underlyingBreakpoint.d();
+            hitCount = (uint)underlyingBreakpoint.HitCount;
             return VSConstants.S_OK;
         }
 
@@ -416,7 +416,7 @@ namespace VisualGDB
             if (underlyingBreakpoint == null)
                 return E_BP_DELETED;
 
-            if (((IBreakpointControl)underlyingBreakpoint).i_2())
+            if (underlyingBreakpoint.IsEnabled)
                 state[0] = enum_BP_STATE.BPS_ENABLED;
             else
                 state[0] = enum_BP_STATE.BPS_DISABLED;
@@ -429,7 +429,7 @@ namespace VisualGDB
             if (underlyingBreakpoint == null)
                 return E_BP_DELETED;
 
-            underlyingBreakpoint.i((int)pCount);
+            underlyingBreakpoint.HitCount = (int)pCount;
             return VSConstants.S_OK;
         }
 
@@ -437,7 +437,7 @@ namespace VisualGDB
         {
             if (underlyingBreakpoint == null)
                 return E_BP_DELETED;
-            else if (underlyingBreakpoint.b())
+            else if (underlyingBreakpoint.Request2.IsWatch)
                 pBPType[0] = enum_BP_TYPE.BPT_DATA;
             else
                 pBPType[0] = enum_BP_TYPE.BPT_CODE;
@@ -540,7 +540,7 @@ namespace VisualGDB
         {
             lock (boundLocations)
             {
-                if (((IBreakpointControl)underlyingBreakpoint).p_2())
+                if (underlyingBreakpoint.HasLocations)
                 {
                     // Every entry starts marked stale, and locations still reported by the target
                     // are then unmarked, so whatever is left marked has vanished.
@@ -549,8 +549,8 @@ namespace VisualGDB
 
                     var newLocations = new List<BoundBreakpoint>();
 
-                    foreach (var newLoc in underlyingBreakpoint.a())
-                        if (newLoc.l() is BoundBreakpoint existing)
+                    foreach (var newLoc in underlyingBreakpoint.FilteredLocations)
+                        if ((newLoc as GdbSession2.BreakpointManager.IBreakpointLocationState)?.UserData is BoundBreakpoint existing)
                             existing.isStale = false;
                         else
                         {
