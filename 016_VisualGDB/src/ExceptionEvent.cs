@@ -41,7 +41,7 @@ internal class ExceptionEvent : StopScopedEvent, IDebugExceptionEvent2
         SerializableRegex re = RegularExpressionCollection.Instance.GDB.SignalReceived;
         pExceptionInfo[0].dwState = enum_EXCEPTION_STATE.EXCEPTION_STOP_FIRST_CHANCE;
 
-        RegexMatchResult m = re.Match(InformationalText);
+        RegexMatch m = re.Match(InformationalText);
         if (m.Success)
         {
             string msg = m.Groups[1].ToString();

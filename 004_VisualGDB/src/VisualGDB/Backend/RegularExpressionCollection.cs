@@ -38,6 +38,15 @@ namespace VisualGDB.Backend
 			public SerializableRegex TargetProcessID;
 			public SerializableRegex DisassemblyFunctionHeader;
 			public SerializableRegex DisassemblyInstructionLine;
+			/// <summary>
+			/// GDB's text about a signal that stopped the program: the signal's name in group 1
+			/// (016's ExceptionEvent).
+			/// </summary>
+			public SerializableRegex SignalReceived;
+			/// <summary>
+			/// The signals that breakpoints raise, which are not reported as exceptions.
+			/// </summary>
+			public SerializableRegex BreakpointSignal;
 		}
 
 		/// <summary>
