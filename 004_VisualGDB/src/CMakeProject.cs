@@ -1252,7 +1252,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings ProjectItemSettings { get => m_ModeSettings.ProjectItemSettings; set => m_ModeSettings.ProjectItemSettings = value; }
     public ProjectItemFactory SourceFileSettings { get => m_ItemFactory; protected set => m_ItemFactory = value; }
 
-    public override BrowseSettings ActiveTargetInfo => this.GetBrowseSettings(this.m_SourceDirectory);
+    public override BrowseSettings ProjectLocation => this.GetBrowseSettings(this.m_SourceDirectory);
 
     #region Parsing cache file
 

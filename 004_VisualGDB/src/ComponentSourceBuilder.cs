@@ -26,7 +26,7 @@ class ComponentSourceBuilder : ComponentModelBase
         return _MakefileCache.GetFile(context);
     }
 
-    public SettingNode GetSourceVariables(BrowseSettings context, string variableName, string visibleLinkName = null, Makefile.AssignmentOperator assignment = Makefile.AssignmentOperator.Append, InsertPosition position = InsertPosition.Default)
+    public SettingNode GetSourceVariables(BrowseSettings context, string variableName, string visibleLinkName = null, Makefile.AssignmentOperator assignment = Makefile.AssignmentOperator.Append, InsertPosition position = InsertPosition.After)
     {
         return GetComponent(context).FindOrCreateItem(variableName, assignment, true, visibleLinkName, position);
     }
@@ -72,7 +72,7 @@ class ComponentSourceBuilder : ComponentModelBase
     {
         BeginSourceUpdate();
         ComponentInfo info = GetComponentInfo(target);
-        SettingNode setting = GetSourceVariables(info.Settings, "$(NAME)_SOURCES", null, Makefile.AssignmentOperator.Simple, InsertPosition.Default);
+        SettingNode setting = GetSourceVariables(info.Settings, "$(NAME)_SOURCES", null, Makefile.AssignmentOperator.Simple, InsertPosition.After);
         string fullPath = GetProjectItemPath(target);
         // Entries already in $(NAME)_SOURCES, or that are not source files, are skipped, so adding
         // the same file twice does not duplicate it in the makefile.
@@ -113,7 +113,7 @@ class ComponentSourceBuilder : ComponentModelBase
         BeginSourceUpdate();
         BuildTarget2 target = file.Owner as BuildTarget2 ?? throw new Exception("Failed to locate the target");
         ComponentInfo info = GetComponentInfo(target);
-        SettingNode setting = GetSourceVariables(info.Settings, "$(NAME)_SOURCES", null, Makefile.AssignmentOperator.Simple, InsertPosition.Default);
+        SettingNode setting = GetSourceVariables(info.Settings, "$(NAME)_SOURCES", null, Makefile.AssignmentOperator.Simple, InsertPosition.After);
         string fullPath = GetProjectItemPath(target);
         TargetEdits modelEntry = GetModelEntry(fullPath);
         ComponentEntry entry = target.Folder.GetEntry(file.FileExtension);
