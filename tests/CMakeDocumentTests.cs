@@ -151,6 +151,11 @@ public class CMakeDocumentTests
 			drivers.Statement.Delete();
 			Assert.DoesNotContain("Drivers", File.ReadAllText(file));
 			Assert.Throws<Exception>(() => drivers.Statement.SetValue(null));
+
+			// The document read again after the edits keeps its statements and drops the deleted group.
+			document.Synchronize();
+			Assert.Equal(new[] { "Sources/Core" }, editor.Groups.Select(x => x.Name));
+			Assert.Equal("drv/a.c", editor.Groups.Single().Files.Single());
 		}
 		finally
 		{

@@ -99,8 +99,16 @@ public class CMakeStatement : FileStatement<CMakeArgument.CMakeCommand, CMakeDoc
 		return writer.GetLines();
 	}
 
+	/// <summary>
+	/// True once the statement was deleted: its lines are gone from the file.
+	/// </summary>
+	public bool IsDeleted => GetEditor().LineCount == 0;
+
 	protected override CMakeArgument.CMakeCommand ParseFromLines(string[] lines, int startLine)
 	{
+		// A deleted statement has no lines left to read; it keeps what it held.
+		if (lines.Length == 0)
+			return rawStatement;
 		return CMakeArgument.ParseCommands(lines, startLine).FirstOrDefault() ?? throw new Exception($"Failed to reparse statement at {File.FileName}:{startLine + 1}");
 	}
 

@@ -21,7 +21,7 @@ public class SourceGroupEditor
 	}
 
 	public IEnumerable<SourceGroup> Groups => _Document.Statements
-		.Where(x => x.Name.ToLower() == Command && x.Arguments.Count > 0 && x.Arguments[0].Text != "TREE")
+		.Where(x => x.Name.ToLower() == Command && !x.IsDeleted && x.Arguments.Count > 0 && x.Arguments[0].Text != "TREE")
 		.Select(x => new SourceGroup(x));
 
 	static string Normalize(string name) => name.Replace('\\', '/');
