@@ -101,13 +101,13 @@ public class CMakeDocumentTests
 		{
 			"if((A OR B) AND \"x\\\"y\")",
 			"  message([==[multi",
-			"line]==] #[[ note ]] end)",
+			"line]==] #[[ note ]] end $(CC)x)",
 			"endif()",
 		});
 
 		Assert.Equal(new[] { "if", "message", "endif" }, commands.Select(x => x.Name));
 		Assert.Equal(new[] { "(", "A", "OR", "B", ")", "AND", "x\"y" }, commands[0].Arguments.Select(x => x.Text));
-		Assert.Equal(new[] { "multi\nline", "end" }, commands[1].Arguments.Select(x => x.Text));
+		Assert.Equal(new[] { "multi\nline", "end", "$(CC)x" }, commands[1].Arguments.Select(x => x.Text));
 		Assert.Equal(1, commands[1].StartLine);
 		Assert.Equal(2, commands[1].EndLine);
 		Assert.Throws<Exception>(() => CMakeArgument.ParseCommands(new[] { "add_executable(app main.c" }));

@@ -339,6 +339,21 @@ public abstract class CMakeArgument
 			return new CMakeArgumentValue(value.ToString(), raw.ToString(), line);
 		}
 
+		/// <summary>
+		/// The length of a $(NAME) reference at the current position, or 0 when none starts there.
+		/// </summary>
+		int MakeVariableLength()
+		{
+			string text = _Lines[_Line];
+			int i = _Column + 1;
+			if (i >= text.Length || text[i] != '(')
+				return 0;
+			i++;
+			while (i < text.Length && (char.IsLetterOrDigit(text[i]) || text[i] == '_'))
+				i++;
+			return i < text.Length && text[i] == ')' ? i - _Column + 1 : 0;
+		}
+
 		CMakeArgument ReadUnquoted(int line)
 		{
 			var raw = new StringBuilder();
@@ -351,6 +366,14 @@ public abstract class CMakeArgument
 				{
 					// A quoted part inside an unquoted argument (a"b c"d) stays part of it.
 					raw.Append(ReadQuoted(line).RawText);
+					continue;
+				}
+				if (c == '$' && MakeVariableLength() > 0)
+				{
+					// A make-style reference $(NAME) is part of the argument, not a nested group.
+					int length = MakeVariableLength();
+					raw.Append(_Lines[_Line], _Column, length);
+					_Column += length;
 					continue;
 				}
 				raw.Append(c);
