@@ -174,7 +174,7 @@ internal class ComponentEditors : StatementRouter<SettingNode, BuildEnvironment4
 				var f = factory.CreateStatement(command.Context.Document.RawFilePath) as SourceTokenProvider;
 				if (f == null)
 					throw new Exception("Failed to start editing component.mk");
-				var name = commandParams.Arguments.FirstOrDefault() ?? throw new Exception("Missing ESP-IDF variable name");
+				var name = commandParams.Values.FirstOrDefault() ?? throw new Exception("Missing ESP-IDF variable name");
 				return new ListProperty(f, name);
 			}
 		}
@@ -274,11 +274,11 @@ internal class ComponentEditors : StatementRouter<SettingNode, BuildEnvironment4
 					throw new Exception("Failed to start editing component.mk");
 				// Expects exactly two variable names, the absolute one first and the relative one
 				// second.
-				if(commandParams.Arguments?.Length != 2)
+				if(commandParams.Values?.Length != 2)
 					throw new Exception("Invalid arguments to " + Label);
 				return new SplitListProperty(
-					new ListProperty(f, commandParams.Arguments[0]),
-					new ListProperty(f, commandParams.Arguments[1])
+					new ListProperty(f, commandParams.Values[0]),
+					new ListProperty(f, commandParams.Values[1])
 					);
 			}
 		}
@@ -325,10 +325,10 @@ internal class ComponentEditors : StatementRouter<SettingNode, BuildEnvironment4
 				var f = factory.CreateStatement(command.Context.Document.RawFilePath) as SourceTokenProvider;
 				if (f == null)
 					throw new Exception("Failed to start editing component.mk");
-				var name = commandParams.Arguments.FirstOrDefault() ?? throw new Exception("Missing ESP-IDF variable name");
+				var name = commandParams.Values.FirstOrDefault() ?? throw new Exception("Missing ESP-IDF variable name");
 				// The first argument names the variable and every later argument names a variable
 				// that must reference it.
-				return new ChainedListProperty(f, name, commandParams.Arguments.Skip(1).ToArray());
+				return new ChainedListProperty(f, name, commandParams.Values.Skip(1).ToArray());
 			}
 		}
 	}
