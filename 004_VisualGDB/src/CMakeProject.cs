@@ -422,10 +422,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         foreach (var v in CacheEntries.EnsureNotNull())
         {
-            if (v.b.ToUpper() == "CMAKE_INSTALL_PREFIX")
-                ce.InstallPrefix = v.a;
-            else if (v.b.ToUpper() == "CMAKE_STAGING_PREFIX")
-                ce.StagingPrefix = v.a;
+            if (v.Key.ToUpper() == "CMAKE_INSTALL_PREFIX")
+                ce.InstallPrefix = v.Value;
+            else if (v.Key.ToUpper() == "CMAKE_STAGING_PREFIX")
+                ce.StagingPrefix = v.Value;
         }
 
         if (m_StartupTarget != null)
@@ -1277,7 +1277,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public bool IsRemoteBuild => m_Context?.c3 == true;
     public RemoteHostSettings RemoteHost => m_Context.z1;
 
-    public h21[] CacheEntries => m_CodeModel?.Cache?.entries?.Select(e => new h21 { b = e.name, a = e.value })?.Where(e => e.b != null)?.ToArray();
+    public PropertyDictionary.KeyValue[] CacheEntries => m_CodeModel?.Cache?.entries?.Select(e => new PropertyDictionary.KeyValue { Key = e.name, Value = e.value })?.Where(e => e.Key != null)?.ToArray();
 
     public override SccInformation SourceControlInfo
     {
