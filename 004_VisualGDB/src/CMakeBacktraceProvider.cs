@@ -31,7 +31,7 @@ class CMakeBacktraceProvider : ISearchProvider
             // may hold fewer items than backtrace.
             try
             {
-                var p = project.ResolveRawPath(f.RawFilePath);
+                var p = project.GetBrowseSettings(f.RawFilePath);
                 var d = p.GetDocumentDirectory();
                 if (!d.HasPath)
                     throw new Exception("Backtrace entry contains no path");

@@ -1365,14 +1365,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return base.GetItemDisplayName(a);
     }
 
-    public LanguageServiceInterfaces.ISymbolFindResultsNode CreateSymbolFindResult(op2 a)
+    public LanguageServiceInterfaces.ISymbolFindResultsNode CreateSymbolFindResult(Dravidor.PropertyEngine.TargetBacktraceEntry a)
     {
-        var p = GetBrowseSettings(a.c);
-        var path = p.e();
-        if (!path.a)
+        var p = GetBrowseSettings(a.RawFilePath);
+        var path = p.GetDocumentDirectory();
+        if (!path.HasPath)
             throw new Exception("Backtrace entry contains no path");
-        var lines = (base.d_2.d_2(path)?.e ?? base.d_2.g_2(path, false)?.h_2) ?? throw new Exception($"Failed to open {path}");
-        var text = lines.TryGet(a.f) ?? throw new Exception($"No line {a.d} in {path}");
+        var lines = (base.VCMonitor.TryReadAnyTextFile(path)?.Lines ?? ((IDocumentServices)base.VCMonitor).GetUnderlyingTextFile(path, false)?.TextLines) ?? throw new Exception($"Failed to open {path}");
+        var text = lines.TryGet(a.ZeroBasedLineNumber) ?? throw new Exception($"No line {a.LineNumber} in {path}");
 
         return new SymbolFindResultNode(a, p, text);
     }
@@ -2114,22 +2114,22 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         public ColoredTextBlock[] Text => this.a;
 
-        public SymbolFindResultNode(op2 b, BrowseSettings a, string c)
+        public SymbolFindResultNode(Dravidor.PropertyEngine.TargetBacktraceEntry b, BrowseSettings a, string c)
         {
             this.b = b;
             this.c = a;
 
             c = c.Trim();
             var text = new List<ColoredTextBlock>();
-            text.Add(new ColoredTextBlock { Text = $"{b.c} ({b.d}): " });
-            // Highlights the first match of the search text in yellow; when there is none, the
+            text.Add(new ColoredTextBlock { Text = $"{b.RawFilePath} ({b.LineNumber}): " });
+            // Highlights the first match of the statement name in yellow; when there is none, the
             // line is shown unmarked.
-            var pos = c.IndexOf(b.e ?? "");
-            if (b.e.IsNonTrivial() && pos != -1)
+            var pos = c.IndexOf(b.StatementName ?? "");
+            if (b.StatementName.IsNonTrivial() && pos != -1)
             {
                 text.Add(new ColoredTextBlock { Text = c.Substring(0, pos) });
-                text.Add(new ColoredTextBlock { Text = c.Substring(pos, b.e.Length), Background = System.Windows.Media.Brushes.Yellow });
-                text.Add(new ColoredTextBlock { Text = c.Substring(pos + b.e.Length) });
+                text.Add(new ColoredTextBlock { Text = c.Substring(pos, b.StatementName.Length), Background = System.Windows.Media.Brushes.Yellow });
+                text.Add(new ColoredTextBlock { Text = c.Substring(pos + b.StatementName.Length) });
             }
             else
                 text.Add(new ColoredTextBlock { Text = c });
@@ -2144,7 +2144,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         public void OnDoubleClick()
         {
             // Line numbers in results start at 1, and the editor call takes them from 0.
-            CommandRunner.a2.d_2.h1_2(c.i, b.d - 1, -1, bk1.a);
+            CommandRunner.a2.d_2.h1_2(c.i, b.LineNumber - 1, -1, bk1.a);
         }
 
         public void TriggerTextUpdate()
