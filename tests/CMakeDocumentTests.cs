@@ -101,13 +101,13 @@ public class CMakeDocumentTests
 		{
 			"if((A OR B) AND \"x\\\"y\")",
 			"  message([==[multi",
-			"line]==] #[[ note ]] end)",
+			"line]==] #[[ note ]] end $(CC)x)",
 			"endif()",
 		});
 
 		Assert.Equal(new[] { "if", "message", "endif" }, commands.Select(x => x.Name));
 		Assert.Equal(new[] { "(", "A", "OR", "B", ")", "AND", "x\"y" }, commands[0].Arguments.Select(x => x.Text));
-		Assert.Equal(new[] { "multi\nline", "end" }, commands[1].Arguments.Select(x => x.Text));
+		Assert.Equal(new[] { "multi\nline", "end", "$(CC)x" }, commands[1].Arguments.Select(x => x.Text));
 		Assert.Equal(1, commands[1].StartLine);
 		Assert.Equal(2, commands[1].EndLine);
 		Assert.Throws<Exception>(() => CMakeArgument.ParseCommands(new[] { "add_executable(app main.c" }));
@@ -151,6 +151,11 @@ public class CMakeDocumentTests
 			drivers.Statement.Delete();
 			Assert.DoesNotContain("Drivers", File.ReadAllText(file));
 			Assert.Throws<Exception>(() => drivers.Statement.SetValue(null));
+
+			// The document read again after the edits keeps its statements and drops the deleted group.
+			document.Synchronize();
+			Assert.Equal(new[] { "Sources/Core" }, editor.Groups.Select(x => x.Name));
+			Assert.Equal("drv/a.c", editor.Groups.Single().Files.Single());
 		}
 		finally
 		{
