@@ -44,4 +44,25 @@ public class BuildSubsystemTests
         Assert.Null(ConfigurationLocator.Locate<IProjectSubsystem>(new VisualGDB.Backend.Subsystems.Build.Make.MakeBuildSubsystemSettings(), false));
         Assert.Throws<Exception>(() => ConfigurationLocator.Locate<IProjectSubsystem>(null, true));
     }
+
+    [Fact]
+    public void CustomBuildSettingsGetTheCustomBuildPluginWithTheirToolchain()
+    {
+        var build = new VisualGDB.Backend.Subsystems.Build.BasicCustomBuildSubsystemSettings { ToolchainID = new BSPEngine.ToolchainKey { ID = "com.example.gcc", Version = "1.0" } };
+        var settings = new VisualGDBProjectSettings2 { Project = new WindowsProjectSubsystemSettings(), Build = build };
+        using (var context = new PathSegments(settings, null, null, PathSegments.ContextKind.Default, ContextFlags.None, null))
+        {
+            var plugin = ConfigurationLocator.Locate<IPathResolver2>(context.Configuration.Build, true);
+            Assert.Equal("com.visualgdb.build.custom", plugin.Name);
+            var subsystem = plugin.Resolve(context, null);
+            Assert.Equal("com.example.gcc", subsystem.ToolchainKey.ID);
+            Assert.Null(subsystem.GetBuildOutputPath(null, null, null, null));
+        }
+
+        using (var other = CreateContext(new WindowsProjectSubsystemSettings()))
+        {
+            var ex = Assert.Throws<Exception>(() => ConfigurationLocator.Locate<IPathResolver2>(build, true).Resolve(other, null));
+            Assert.Equal("Invalid VisualGDB settings - expected BasicCustomBuildSubsystemSettings", ex.Message);
+        }
+    }
 }
