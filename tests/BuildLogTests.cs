@@ -136,4 +136,30 @@ public class BuildLogTests
         Assert.True(detailed.Calls > 0);
         Assert.True(detailed.Matches > 0 && detailed.Matches < detailed.Calls);
     }
+
+    [Fact]
+    public void TheLinesOfAMessageGetItInTheBuildLogOnceItIsCompleteAndItIsCounted()
+    {
+        var log = new VisualGDB.Backend.AdvancedBuildLogs.AdvancedBuildLog(new SynchronousDispatcher(null), new VisualGDB.Backend.AdvancedBuildLogs.ObservableBuildStatus(SimpleBuildOperationType.Build, false, "test"), BuildLogCategory.Build, null, false);
+        int firstLines = 0;
+        log.FirstLineAdded += (s, e) => firstLines++;
+        var command = new ZalmeZa.Commands.CommandLineAction { Command = "gcc" };
+        var pending = log.CreatePendingMessage(null, null);
+        log.AppendLine(new LogLineData("gcc -c main.c", BrushKind2.None, default(LogSource)), null, null, null, command);
+        log.AppendLine(new LogLineData("main.c:3:1: error: 'x' undeclared", BrushKind2.Error, new LogSource("/p/main.c", "main.c", 2, 0)), null, pending, null, command);
+        Assert.Equal(1, firstLines);
+        Assert.Equal(2, log.Lines.Count);
+        Assert.Null(log.TryGetLineInfo(1).BuildMessage);
+        Assert.Equal(0, log.Summary.Errors);
+
+        pending.Complete(new BuildMessage { Type = ParsedBuildMessageType.Error, Message = "'x' undeclared" }, 0);
+        Assert.Equal(1, log.Summary.Errors);
+        Assert.Equal("'x' undeclared", log.TryGetLineInfo(1).BuildMessage.Message.Message);
+        Assert.Equal(2, log.TryGetLineInfo(1).RelatedLocation.Value.Line);
+        Assert.Null(log.TryGetLineInfo(0).BuildMessage);
+        Assert.Same(command, log.TryGetLineInfo(0).CommandLine);
+
+        log.Complete(VisualGDB.Backend.AdvancedBuildLogs.EffectiveBuildStepStatus.Failed, null);
+        Assert.Equal(VisualGDB.Backend.AdvancedBuildLogs.EffectiveBuildStepStatus.Failed, log.Summary.Status);
+    }
 }

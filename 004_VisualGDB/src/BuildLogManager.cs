@@ -43,6 +43,10 @@ public class BuildLogManager
         public readonly BuildLogCategory? Category;
         public readonly IAdvancedBuildLog Changed;
         public AdvancedBuildRepairController.Cache RepairCache;
+        /// <summary>
+        /// The log the summary is about (the one that changed); null when slots were cleared.
+        /// </summary>
+        public IAdvancedBuildLog PrimaryLog => Changed;
         public SummaryChangedEventArgs(EffectiveBuildStepStatus result, IAdvancedBuildLog[] categoryResults, BuildLogCategory? category, IAdvancedBuildLog changed, AdvancedBuildRepairController.Cache repairCache)
         {
             Result = result;
@@ -491,7 +495,7 @@ public class BuildLogManager
         readonly BuildLogParser _Parser;
         readonly ProjectBuildContext _Context;
 
-        bool _Succeeded;
+        bool _Succeeded = true;
         bool _IsDisposed;
 
         public ActionRunnerBase Output => _Parser;
@@ -516,7 +520,7 @@ public class BuildLogManager
 
         public void MarkFailed()
         {
-            _Succeeded = true;
+            _Succeeded = false;
         }
 
         public void Dispose()

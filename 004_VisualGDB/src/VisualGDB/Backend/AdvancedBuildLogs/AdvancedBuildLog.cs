@@ -90,6 +90,11 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 				_WasCanceled = true;
 		}
 
+		/// <summary>
+		/// How the log window lists the log: what it was made for, else its category.
+		/// </summary>
+		public override string ToString() => Tag?.ToString() ?? _Category.ToString();
+
 		protected override string GetText(LogEntry line) => line.Data.Text ?? "";
 
 		protected override LogEntry ToLogLine(LogEntry line) => line;
