@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using Dravidor.GUI.Portable.Tooltips;
 using ZalmeZa.Building;
+using ZalmeZa.Editor;
 using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Editor.TextDocumentCommands;
 
 /// <summary>
 /// A log document as the build-log viewer (GardaTec.Build.AdvancedBuildLogPresenter) shows it: its
@@ -11,7 +13,7 @@ using ZalmeZa.Editor.Coordinates;
 /// bar, the build message that the viewer highlights, and the viewer itself (Host) while it is
 /// shown. Subclasses keep the records behind the lines and read them back by line number.
 /// </summary>
-public abstract class BuildLogDocument : Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer, EditorContext3, IDocumentSnapshot, ILogicalSelection, IDocumentStorage
+public abstract class BuildLogDocument : Dravidor.GUI.Portable.AdvancedEditor.ITextBuffer, EditorContext3, IDocumentSnapshot, ILogicalSelection, IDocumentStorage, IEditableDocument
 {
 	readonly DocumentRenderer _Renderer;
 	IBuildLogHost _Host;
@@ -23,7 +25,15 @@ public abstract class BuildLogDocument : Dravidor.GUI.Portable.AdvancedEditor.IT
 		Text = new TextBuffer(null);
 		_Renderer = new DocumentRenderer(this, Text, false, null, null);
 		Selection = new EditorSelection(this);
+		_Commands = new ReadOnlyCommands(this);
 	}
+
+	readonly ReadOnlyCommands _Commands;
+
+	/// <summary>
+	/// How many lines Page Up and Page Down move the caret.
+	/// </summary>
+	public int PageUpDownAmount { get; set; } = 20;
 
 	public DocumentHost SystematicNode { get; }
 
@@ -131,4 +141,143 @@ public abstract class BuildLogDocument : Dravidor.GUI.Portable.AdvancedEditor.IT
 	public event EventHandler<SelectionEventArgs> CaretMoved;
 
 	EditorEvent<TextBuffer, EditorEventArgs> IDocumentStorage.DocumentEdited => Text.ContentChanged;
+
+	ISelectionCommands IEditableDocument.Selection => _Commands;
+	IEditingCommands IEditableDocument.Editing => _Commands;
+	IDocumentViewCommands IEditableDocument.View => _Commands;
+
+	/// <summary>
+	/// The view moves the caret and selects text as in an editor; the text itself cannot be
+	/// changed. The viewer redraws after each move.
+	/// </summary>
+	class ReadOnlyCommands : ISelectionCommands, IEditingCommands, IDocumentViewCommands
+	{
+		readonly BuildLogDocument _Document;
+
+		public ReadOnlyCommands(BuildLogDocument document)
+		{
+			_Document = document;
+		}
+
+		DocumentRenderer Renderer => _Document._Renderer;
+
+		void Select(CharPosition anchor, CharPosition caret)
+		{
+			Renderer.Selection = new CopyRange(anchor, caret);
+			_Document.CaretMoved?.Invoke(_Document, new SelectionEventArgs());
+			_Document._Host?.Invalidate();
+		}
+
+		public void GoToVisualPosition(ILogWriter context, CharPosition position, ThreadPriority viewMode, bool extendSelection, bool enableCaretsAtInvisibleCharacters)
+		{
+			var selection = Renderer.Selection;
+			Select(extendSelection && selection.IsValid ? selection.Start : position, position);
+		}
+
+		/// <summary>
+		/// The word is the text element under the position.
+		/// </summary>
+		public void SelectCurrentWordEx(ILogWriter context, CharPosition position, bool enableCaretsAtInvisibleCharacters)
+		{
+			if (position.Element is LineModel.ColumnNode word)
+				Select(new CharPosition(position.Line, word, 0), new CharPosition(position.Line, word, word.Length));
+			else
+				Select(position, position);
+		}
+
+		public void GoToRelativePosition(ILogWriter context, RelativePositionType direction, bool extendSelection)
+		{
+			var text = _Document.Text;
+			int lineCount = text.NumberOfLines;
+			var caret = _Document.Selection.Caret;
+			int line = caret.IsValid ? Math.Min(caret.Line, lineCount - 1) : 0;
+			int column = caret.IsValid ? caret.CharOffset : 0;
+			int LineLength(int l) => text.GetLine(l).Text?.Length ?? 0;
+
+			switch (direction)
+			{
+				case RelativePositionType.Left:
+					if (column > 0)
+						column--;
+					else if (line > 0)
+						column = LineLength(--line);
+					break;
+				case RelativePositionType.Right:
+					if (column < LineLength(line))
+						column++;
+					else if (line + 1 < lineCount)
+					{
+						line++;
+						column = 0;
+					}
+					break;
+				case RelativePositionType.Up:
+				case RelativePositionType.Down:
+				case RelativePositionType.PageUp:
+				case RelativePositionType.PageDown:
+					int step = direction == RelativePositionType.Up || direction == RelativePositionType.Down ? 1 : _Document.PageUpDownAmount;
+					line += direction == RelativePositionType.Up || direction == RelativePositionType.PageUp ? -step : step;
+					line = Math.Max(0, Math.Min(lineCount - 1, line));
+					column = Math.Min(column, LineLength(line));
+					break;
+				case RelativePositionType.LineStart:
+					column = 0;
+					break;
+				case RelativePositionType.LineEnd:
+					column = LineLength(line);
+					break;
+				case RelativePositionType.DocumentStart:
+					line = column = 0;
+					break;
+				case RelativePositionType.DocumentEnd:
+					line = lineCount - 1;
+					column = LineLength(line);
+					break;
+			}
+
+			var position = Renderer.TranslateCoordinatesToLanguageCoordinates(new SourceCoordinates(line, column));
+			GoToVisualPosition(context, position, default(ThreadPriority), extendSelection, false);
+		}
+
+		public bool IsOverwriteMode => false;
+
+		public void SelectAll(ILogWriter context)
+		{
+			var text = _Document.Text;
+			int last = text.NumberOfLines - 1;
+			Select(Renderer.TranslateCoordinatesToLanguageCoordinates(new SourceCoordinates(0, 0)), Renderer.TranslateCoordinatesToLanguageCoordinates(new SourceCoordinates(last, text.GetLine(last).Text?.Length ?? 0)));
+		}
+
+		/// <summary>
+		/// Copies the selected text (a log is not cut from).
+		/// </summary>
+		public void CopyToClipboard(ILogWriter context, bool cut)
+		{
+			var range = _Document.Selection.Range;
+			if (range.IsValid)
+				SetClipboardText(EditorTextExtensions.GetText(_Document.Text, range));
+		}
+
+		static void SetClipboardText(string text)
+		{
+			System.Windows.Clipboard.SetText(text);
+		}
+
+		public void ScrollLines(ILogWriter context, int delta)
+		{
+			var viewport = Renderer.View?.Viewport;
+			if (viewport == null)
+				return;
+			viewport.Position = Math.Max(0, Math.Min(_Document.Text.NumberOfLines - 1, viewport.Position + delta));
+			_Document._Host?.Invalidate();
+		}
+
+		// The text of a log is not edited: typing, deleting, pasting and the like leave it as it is.
+		public void ProcessTypedText(ILogWriter context, string text) { }
+		public void DeleteText(ILogWriter context, bool backwards) { }
+		public void PasteFromClipboard(ILogWriter context) { }
+		public void ToggleOverwriteMode(ILogWriter context) { }
+		public void HandleTab(ILogWriter context, bool shift) { }
+		public void ChangeLineClass(ILogWriter context, ContentKind kind) { }
+	}
 }
