@@ -87,6 +87,14 @@ int main(void) { return add(20, 22) == 42 ? 0 : 1; }
     }
 
     [Fact]
+    public void MissingCodeTagFailsTheTest()
+    {
+        var packets = Run(new Step.CreateBreakpoint { BreakpointNumber = 1, BreakpointRequest = new EmbeddedIntegrationTest.BreakpointRequest.CodeTag { RelativeFilePath = "prog.c", Name = "no_such_tag" } });
+        var failure = Assert.Single(packets.OfType<TestReportingProtocolReader.TestFailedPacket>());
+        Assert.Contains("Could not find test tag no_such_tag in " + Path.Combine(dir, "prog.c"), string.Join("\n", failure.Objects.Select(o => o.ToString())));
+    }
+
+    [Fact]
     public void FailedConditionIsReported()
     {
         var packets = Run(StopAtTag("sum == 41"));
