@@ -257,7 +257,7 @@ internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
 	private void OnRunAsButtonChanged(object s, EventArgs a)
 	{
 		// Shown only for a user change to manual mode (index 1), never during ImportSettings.
-		if (cbRunAs.SelectedIndex == 1 && !dontNotifySettingsChanged && Dialogs2.ShowYesNo("Please ensure that the gdbserver_launcher.c is included in your main library and that LAUNCH_GDBSERVER_FROM_APP is defined. Display more information?"))
+		if (cbRunAs.SelectedIndex == 1 && !dontNotifySettingsChanged && Dialogs2.AskYesNo("Please ensure that the gdbserver_launcher.c is included in your main library and that LAUNCH_GDBSERVER_FROM_APP is defined. Display more information?"))
 			Process.Start("http://docs.example/KB/runas");
 		OnSettingsChange(s, a);
 	}

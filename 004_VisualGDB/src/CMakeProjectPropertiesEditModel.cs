@@ -3,7 +3,7 @@ using VisualGDB.Common_GUI.Configuration_editors;
 
 class CMakeProjectPropertiesEditModel : ProjectPropertiesEditModel
 {
-    public CMakeProjectPropertiesEditModel(IProjectDescriptor descriptor, bool isClonedConfiguration, VsProjectEditContext context)
+    public CMakeProjectPropertiesEditModel(IProjectDescriptor descriptor, bool isClonedConfiguration, VisualGDB.Interfaces.Plugins.IProjectEditContext context)
     : base(descriptor, isClonedConfiguration, context, null, null)
     {
         // Build-system changes are blocked for this editor.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using BSPEngine;
 
 namespace VisualGDB.Common_GUI.Configuration_editors
 {
@@ -16,11 +17,11 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 			SaveResult result = default(SaveResult);
 			VisualGDBProjectSettings2 settings = projectContext2.ProjectSettings;
 			// Captured before Export, since Export may change currentConfig.
-			string oldToolchainID = currentConfig.ToolchainID;
+			ToolchainKey oldToolchainID = currentConfig.ToolchainID;
 			ExportResult exported = page.Export(currentConfig, settings);
 			ProjectConfiguration newConfig = new ProjectConfiguration(settings, currentConfig, CollectIDELevelInfo(), false, null, ContextFlags.Default, debuggerSetup);
 
-			if (newConfig.ToolchainID != oldToolchainID && newConfig.ToolchainHandler != null)
+			if (!newConfig.ToolchainID.Equals(oldToolchainID) && newConfig.ToolchainHandler != null)
 			{
 				try
 				{
@@ -57,7 +58,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 					}
 					catch (Exception ex)
 					{
-						Dialogs2.LogException(ex);
+						Diagnostics2.Log.Error(ex, "Toolchain test failed");
 						if (ex is OperationCanceledException)
 						{
 							// Any value other than Ask or IgnoreChanges saves the settings without

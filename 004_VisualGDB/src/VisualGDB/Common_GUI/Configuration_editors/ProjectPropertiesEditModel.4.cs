@@ -40,11 +40,11 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 // the current configuration.
                 currentConfig.EditProject(Configuration.g, Configuration);
 
-                if (saveResult.HasValue && saveResult.Value.a)
+                if (saveResult.HasValue && saveResult.Value.ToolchainTested)
                 {
                     List<string> backupsToRestore;
                     currentConfig.ApplyIncludeSettings(buildRunner.b, out backupsToRestore);
-                    buildRunner.h(null, t54.a);
+                    buildRunner.Complete(null, RunnerState.Idle);
                 }
 
                 buildRunner.k(Configuration);
@@ -96,7 +96,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     {
                         // A failed reload is reported but does not stop the pages from being
                         // recreated.
-                        Dialogs2.i1(ex);
+                        Dialogs2.ReportException(ex);
                     }
 
                     recreatePages = true;

@@ -27,7 +27,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 		/// The project configuration being edited: its project, configuration name and device.
 		/// </summary>
 		protected IProjectDescriptor Configuration;
-		protected VsProjectEditContext projectContext;
+		protected VisualGDB.Interfaces.Plugins.IProjectEditContext projectContext;
 		PageHolder currentPageHolder;
 		/// <summary>
 		/// Set while the open page holds edits that Save has to apply first.
@@ -75,6 +75,39 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 			// OfType skips entries that are not PageHolder, and nulls too.
 			foreach (PageHolder model in onDemandPages.OfType<PageHolder>())
 				model.CreatePageIfMissing(currentConfig, new SettingsChangedHandler(ProjectQuery), this, PageRoute);
+		}
+
+		#endregion
+			#region Helper types
+
+		/// <summary>
+		/// What saving one page did: whether the toolchain was tested on the way.
+		/// </summary>
+		struct SaveResult
+		{
+			public bool ToolchainTested;
+		}
+
+		/// <summary>
+		/// What a page's export asks for beyond the settings it wrote: a new build subsystem
+		/// (SubsystemConverter) or a changed toolchain that has to be tested.
+		/// </summary>
+		class ExportResult
+		{
+		}
+
+		class EditScope : IDisposable
+		{
+			public EditScope(ProjectPropertiesEditModel model) { }
+			public void Dispose() { }
+		}
+
+		class PageHost
+		{
+		}
+
+		class BuildRunner
+		{
 		}
 
 		#endregion

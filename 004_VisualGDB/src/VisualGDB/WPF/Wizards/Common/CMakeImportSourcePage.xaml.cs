@@ -205,7 +205,7 @@ namespace VisualGDB.WPF.Wizards.Common
 				var file = ToolchainFile;
 				if (string.IsNullOrEmpty(file))
 				{
-					if (!Dialogs2.IsYes("The existing toolchain file was not specified. Do you want to proceed without generating a toolchain file or referencing one?"))
+					if (!Dialogs2.AskYesNo("The existing toolchain file was not specified. Do you want to proceed without generating a toolchain file or referencing one?"))
 						throw new OperationCanceledException();
 					return;
 				}

@@ -96,7 +96,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 						// Refusing the switch to CMake also aborts the commit.
 						if (_Subsystem != NewEmbeddedProjectSubsystem.CMake)
 						{
-							if (Dialogs2.ShowYesNo(
+							if (Dialogs2.AskYesNo(
 								"Smart configurators are only supported with Advanced CMake. Would you like to switch to it?"))
 								_Subsystem = NewEmbeddedProjectSubsystem.CMake;
 							else
