@@ -15,7 +15,7 @@ using System.Threading;
 using IVsTextColorState = Microsoft.VisualStudio.TextManager.Interop.IVsTextColorState;
 using ParseReason = Microsoft.VisualStudio.Package.ParseReason;
 using VSConstants = Microsoft.VisualStudio.VSConstants;
-internal class CodeSource : Source, BackendClient
+internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
 {
     public class ParseSink : AuthoringSink
     {
@@ -177,7 +177,7 @@ internal class CodeSource : Source, BackendClient
 
     public VSConstants.VSStd97CmdID CommandId;
 
-    private ISuggestedActionsSink suggestedActionsSink;
+    private GalleRio.IUniversalSmartTagBackend suggestedActionsSink;
 
     internal SnippetViewFilter.ExpansionAction tipData;
 
@@ -270,20 +270,20 @@ internal class CodeSource : Source, BackendClient
         {
             return;
         }
-        SourceFileFeatures provider = Host?.Extension?.Features;
+        GalleRio.IUniversalSmartTagManager provider = Host?.Extension?.Features;
         if (provider != null)
         {
             ReflectedPropertyAccessor accessor = new ReflectedPropertyAccessor(base.GetTextLines());
-            suggestedActionsSink = accessor.ReadProperty(typeof(ISuggestedActionsSink)) as ISuggestedActionsSink;
+            suggestedActionsSink = accessor.ReadProperty(typeof(GalleRio.IUniversalSmartTagBackend)) as GalleRio.IUniversalSmartTagBackend;
             // Registers this object on the text buffer so other components can find it; when no
-            // sink was found it is also registered under BackendClient.
+            // sink was found it is also registered as the buffer's smart-tag backend client.
             accessor.WriteProperty(typeof(CodeSource), this);
             if (suggestedActionsSink == null)
             {
-                accessor.WriteProperty(typeof(BackendClient), this);
+                accessor.WriteProperty(typeof(GalleRio.IUniversalSmartTagBackendClient), this);
             }
         }
-        suggestedActionsSink?.i_2(provider);
+        suggestedActionsSink?.AttachProvider(provider);
     }
 
     public override CommentInfo GetCommentFormat()
@@ -888,7 +888,7 @@ internal class CodeSource : Source, BackendClient
         return true;
     }
 
-    public void OnRefreshRequested(ISuggestedActionsSink a)
+    public void OnBackendAvailable(GalleRio.IUniversalSmartTagBackend a)
     {
         UpdateSuggestedActionsSink();
     }

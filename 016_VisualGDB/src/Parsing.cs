@@ -72,7 +72,7 @@ public interface ISourceFile : IDisposable
     /// </summary>
     IEnumerable<TextChange> Format(EditorSession session, SourceRange range, FormatMode mode, out SourceRange? newSelection);
 
-    SourceFileFeatures Features { get; }
+    GalleRio.IUniversalSmartTagManager Features { get; }
 
     AnnotationSource Annotations { get; }
 

@@ -87,13 +87,13 @@ class SuggestedActionsFactory
 		var provider = new SuggestedActionsSource(reference);
 		try
 		{
-			if (textBuffer.Properties.ContainsProperty(typeof(BackendClient)))
+			if (textBuffer.Properties.ContainsProperty(typeof(GalleRio.IUniversalSmartTagBackendClient)))
 			{
-				var client = textBuffer.Properties.GetProperty<BackendClient>(typeof(BackendClient));
+				var client = textBuffer.Properties.GetProperty<GalleRio.IUniversalSmartTagBackendClient>(typeof(GalleRio.IUniversalSmartTagBackendClient));
 				Diagnostics2.Log.Info("Backend client " + (client == null ? "missing" : "found"));
-				// The cast throws if the source is not an ISuggestedActionsSink; the catch below
-				// logs it.
-				client?.OnNewSuggestedActionsProviderCreated((ISuggestedActionsSink)reference);
+				// The cast throws if the source is not a smart-tag backend; the catch below logs
+				// it.
+				client?.OnBackendAvailable((GalleRio.IUniversalSmartTagBackend)reference);
 			}
 			else
 				Diagnostics2.Log.Info("No backend client found. Could not create the SuggestedActionsProvider");
