@@ -43,7 +43,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
     private class CustomShortcutList : MenuHost, CommandHost
     {
         private AddIn owner;
-        private IShortcutCommand cachedItem;
+        private ShortcutCommandProvider.IShortcutCommand cachedItem;
         private CommandState state;
 
         public event EventHandler Changed;
@@ -95,7 +95,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
             set
             {
-                cachedItem = value as IShortcutCommand;
+                cachedItem = value as ShortcutCommandProvider.IShortcutCommand;
             }
         }
 
@@ -224,7 +224,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     if (selectedItem == null)
                     {
                         DynamicCommandItem defaultCommand;
-                        CommandBase[] commands = owner.sessionMonitor.GetCommandsForScope(ProjectScopeFilter.AllProjects, out defaultCommand);
+                        DynamicCommandItem[] commands = owner.sessionMonitor.GetCommandsForScope(ProjectScopeFilter.AllProjects, out defaultCommand);
                         selectedItem = defaultCommand ?? commands?.FirstOrDefault();
                     }
 
@@ -691,11 +691,11 @@ internal partial class AddIn : StartupProjectController, IDisposable
             Project2.Save("");
         }
 
-        public void SuspendReload()
+        public void Reload()
         {
             // Opening and disposing a scope at once saves the project and reloads it from disk
             // straight away, with no edits in between.
-            using (CreateReloadScope())
+            using (BeginBatchUpdate())
             {
             }
         }
@@ -709,7 +709,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             }
         }
 
-        public VCProject VcProjectObject
+        public VCProject VCProject
         {
             get
             {
@@ -723,7 +723,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             {
                 // Yields an empty sequence instead of null when Project2 is not a VCProject or has
                 // no file collection.
-                return ((IVCCollection)VcProjectObject?.Files as System.Collections.IEnumerable)?.OfType<VCFile>() ?? new VCFile[0];
+                return ((IVCCollection)VCProject?.Files as System.Collections.IEnumerable)?.OfType<VCFile>() ?? new VCFile[0];
             }
         }
 
@@ -767,7 +767,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             return new ProjectEditContext(this, description);
         }
 
-        public IDisposable CreateReloadScope()
+        public IDisposable BeginBatchUpdate()
         {
             return new ProjectReloadScope(this);
         }

@@ -13,7 +13,7 @@ partial class ExpressionProperty : ComHelperBase,
 
 {
     private ExpressionProperty parent;
-    private DebugSession2 session;
+    private DebugSessionWrapper session;
     internal readonly DebugContext context;
     private IExpression expression;
 
@@ -59,7 +59,7 @@ partial class ExpressionProperty : ComHelperBase,
 
         public int GetCount(out uint count)
         {
-            count = (uint)children.g();
+            count = (uint)children.Count;
             return 0;
         }
 
@@ -69,7 +69,7 @@ partial class ExpressionProperty : ComHelperBase,
             DEBUG_PROPERTY_INFO[] info = new DEBUG_PROPERTY_INFO[1];
             // The cache may return fewer items than requested, and null or empty at the end. The
             // position advances by the number actually returned.
-            IExpression[] items = children.l((int)position, (int)count);
+            IExpression[] items = children.GetChildren((int)position, (int)count);
             if (items == null || items.Length == 0)
                 return S_FALSE;
 
@@ -214,7 +214,7 @@ partial class ExpressionProperty : ComHelperBase,
         }
     }
 
-    public ExpressionProperty(DebugSession2 session, ExpressionProperty parent, IExpression expression, IExpressionEvaluator evaluator, DebugContext context, string label = null)
+    public ExpressionProperty(DebugSessionWrapper session, ExpressionProperty parent, IExpression expression, IExpressionEvaluator evaluator, DebugContext context, string label = null)
     {
         this.session = session;
         this.context = context;
@@ -242,7 +242,7 @@ partial class ExpressionProperty : ComHelperBase,
     {
         // The event is tagged with the thread from this property's context and sent for the
         // program in that context.
-        context.n.s1(new ExpressionCompleteEvent(context.f, this) { thread = context }, false);
+        context.Engine.SendDebugEvent(new ExpressionCompleteEvent(context.Program, this) { thread = context }, false);
         return 0;
     }
 
@@ -298,7 +298,7 @@ partial class ExpressionProperty : ComHelperBase,
 
     public int GetMemoryBytes(out Microsoft.VisualStudio.Debugger.Interop.IDebugMemoryBytes2 memoryBytes)
     {
-        MemoryProvider provider = session.n1_2();
+        GdbSession2 provider = session.GetMemoryProvider();
         if (provider != null)
         {
             memoryBytes = new MemoryBytes(provider);
@@ -318,13 +318,13 @@ partial class ExpressionProperty : ComHelperBase,
             Tracer.c(TelemetryEvents.q);
 
         // An integral value is taken directly as the address.
-        if (u is ExpressionValue.Integral)
+        if (expression.Value is ExpressionValue.Integral)
         {
-            memoryContext = new CodeContext(session, (u as ExpressionValue.Integral).Value, null, null) { Frame = this };
+            memoryContext = new CodeContext(session, (expression.Value as ExpressionValue.Integral).Value, null, null) { Frame = this };
             return 0;
         }
 
-        string text = u.ToString();
+        string text = expression.Value.ToString();
         if (text != null)
         {
             // Otherwise the value text is scanned for an "0x" token that ends just before a "<".
@@ -425,7 +425,7 @@ partial class ExpressionProperty : ComHelperBase,
                         break;
                 }
 
-                if (children.m())
+                if (children.HasChildren)
                     flags |= enum_DBG_ATTRIB_FLAGS.DBG_ATTRIB_OBJ_IS_EXPANDABLE;
 
                 if (expression.HasRawStringValue)
@@ -460,7 +460,7 @@ partial class ExpressionProperty : ComHelperBase,
         {
             // Only composite character arrays get a char-pointer value. It is evaluated at most
             // once, from the expression "&((full name)[0])" cast to char *.
-            if (charPointerValue == null && u is ExpressionValue.Composite && expression.IsCharacterArray)
+            if (charPointerValue == null && expression.Value is ExpressionValue.Composite && expression.IsCharacterArray)
             {
                 string pointerExpression = string.Format("&(({0})[0])", FullName);
                 charPointerValue = evaluator.EvaluateExpression(pointerExpression, "char *");
@@ -511,7 +511,7 @@ partial class ExpressionProperty : ComHelperBase,
         {
             // Character arrays are shown through their first-element address. The pointer is
             // evaluated again here, bypassing the CharPointerValue cache.
-            if (u is ExpressionValue.Composite && expression.IsCharacterArray)
+            if (expression.Value is ExpressionValue.Composite && expression.IsCharacterArray)
             {
                 string pointerExpression = string.Format("&(({0})[0])", FullName);
                 ExpressionValue pointerValue = evaluator.EvaluateExpression(pointerExpression, "char *");
@@ -524,7 +524,7 @@ partial class ExpressionProperty : ComHelperBase,
 
             // The summary is used only when the char-pointer path produced no text.
             if (info[0].bstrValue == null)
-                if (u is ExpressionValue.Composite || expression.IsPointer)
+                if (expression.Value is ExpressionValue.Composite || expression.IsPointer)
                 {
                     // The summary budget is 50 characters. The first item that would push past it
                     // is replaced by "..." and the loop stops.
@@ -535,23 +535,23 @@ partial class ExpressionProperty : ComHelperBase,
 
                     if (expression.IsPointer)
                     {
-                        summary.Append(u.ToString(GetFormattingOptions(radix)));
+                        summary.Append(expression.Value.ToString(GetFormattingOptions(radix)));
                         // A pointer shows its address followed by its first child in braces, or
                         // "???" when that child or its value is missing.
-                        if (children.g() > 0)
+                        if (children.Count > 0)
                         {
                             summary.Append(" {");
-                            summary.Append(children.e(0)?.Value?.ToString(GetFormattingOptions(radix)) ?? "???");
+                            summary.Append(children.GetChild(0)?.Value?.ToString(GetFormattingOptions(radix)) ?? "???");
                             summary.Append('}');
                         }
                     }
-                    else if (children.g() < 128)
+                    else if (children.Count < 128)
                     {
                         summary.Append("{");
-                        for (int index = 0; index < children.g(); index++)
+                        for (int index = 0; index < children.Count; index++)
                         {
                             StringBuilder item = new StringBuilder(maxLength);
-                            IExpression child = children.e(index);
+                            IExpression child = children.GetChild(index);
                             // A missing child ends the listing early; a closing brace is still
                             // appended.
                             if (child == null)
@@ -569,7 +569,7 @@ partial class ExpressionProperty : ComHelperBase,
                             }
 
                             summary.Append(item);
-                            if (index != children.g() - 1)
+                            if (index != children.Count - 1)
                                 summary.Append(", ");
                         }
                         summary.Append("}");
@@ -578,7 +578,7 @@ partial class ExpressionProperty : ComHelperBase,
                     info[0].bstrValue = summary.ToString();
                 }
                 else
-                    info[0].bstrValue = u.ToString(GetFormattingOptions(radix));
+                    info[0].bstrValue = expression.Value.ToString(GetFormattingOptions(radix));
 
             filled |= enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE;
         }
@@ -631,7 +631,7 @@ partial class ExpressionProperty : ComHelperBase,
         {
             // The custom viewer and object ID calls are forwarded to the value's own
             // IDebugProperty3 when it has one, and return E_NOTIMPL otherwise.
-            object propertyObject = u?.VSPropertyObject;
+            object propertyObject = expression.Value?.VSPropertyObject;
             IDebugProperty3 property = propertyObject as IDebugProperty3;
 
             if (property != null)
@@ -679,7 +679,7 @@ partial class ExpressionProperty : ComHelperBase,
                 // The raw string is read from the char-pointer value when there is one, and from
                 // the plain value otherwise. A null result is stored as "" so it is not fetched
                 // again.
-                rawString = expression.GetRawStringValue(CharPointerValue ?? u);
+                rawString = expression.GetRawStringValue(CharPointerValue ?? expression.Value);
                 if (rawString == null)
                     rawString = "";
             }
