@@ -81,7 +81,7 @@ internal class VisualGdbLanguageService : LanguageService, IServiceHost, IVsImme
         if (codeMap != null)
             try
             {
-                CodeMapSession = new CodeMapController(Site, _Backend.GetType().GUID, codeMap, new ErrorHandlerCallback(ErrorReporter.ReportError));
+                CodeMapSession = new CodeMapController(Site, _Backend.GetType().GUID, codeMap, new NonFatalExceptionHandler(ErrorReporter.ReportError));
                 CodeMapFlags = codeMap.CurrentRequestID;
                 IsCodeMapEnabled = codeMap.NeedsReparse;
             }
