@@ -6,11 +6,24 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using VisualGDB;
-using VisualGDBExtensibility.Debugger;
+using MeldeTia.Tools;
 using VisualGDBProjectHelpers;
 
 partial class TestHostSession : DebugHostBase, ITestHost
 {
+    readonly OutputReader m_Waiter;
+    readonly string m_Title;
+    readonly bool m_SendTestEXE;
+    /// <summary>
+    /// The test host's shared memory block, where the name of the reporting pipe is left for it.
+    /// </summary>
+    SharedMemoryBlock m_Pipe;
+
+    /// <summary>
+    /// The error that stopped the test host from reporting; WaitForTestInfo throws it.
+    /// </summary>
+    Exception LaunchException { get; set; }
+
     public TestHostSession(HostContext rdp, Process process, string mainEXE, bool sendTestEXE = false) : base(rdp)
     {
         m_Waiter = new OutputReader(mainEXE);
@@ -21,8 +34,8 @@ partial class TestHostSession : DebugHostBase, ITestHost
         {
             // With sendTestEXE set, the main executable path goes to the test host as a
             // NUL-terminated ASCII string over the pipe named by its process ID.
-            m_Pipe = AppHost.ConnectToNamedPipeServer(process.Id);
-            m_Pipe?.Write(0, Encoding.ASCII.GetBytes(mainEXE + "\0"), 0, -1);
+            m_Pipe = SharedMemory.CreateForProcess(process.Id);
+            m_Pipe?.WriteData(0, Encoding.ASCII.GetBytes(mainEXE + "\0"), 0, -1);
         }
     }
 
@@ -38,7 +51,7 @@ partial class TestHostSession : DebugHostBase, ITestHost
     {
         // Writes a buffer of Available bytes before disposing the pipe; write errors are ignored
         // so that detaching still completes.
-        try { m_Pipe?.Write(0, new byte[m_Pipe?.Available ?? 0], 0, -1);} catch { }
+        try { m_Pipe?.WriteData(0, new byte[m_Pipe?.LengthInBytes ?? 0], 0, -1);} catch { }
         m_Pipe?.Dispose();
         m_Pipe = null;
 
@@ -62,7 +75,7 @@ partial class TestHostSession : DebugHostBase, ITestHost
     private class OutputReader
     {
         public string Output { get; private set; }
-        public IPipeStream Stream { get; private set; }
+        public PipeConnection Stream { get; private set; }
 
         private ManualResetEvent EventToWaitFor;
         private string m_ResultingCommand;
@@ -77,7 +90,7 @@ partial class TestHostSession : DebugHostBase, ITestHost
             m_ResultingProcessReader = new PipeServer(testHost, SynchronouslyProcessMessage, false) { OwnsClientStream = false };
         }
 
-        void ServiceMessageSynchronously(IPipeStream source)
+        void ServiceMessageSynchronously(PipeConnection source)
         {
             try
             {
@@ -174,7 +187,7 @@ partial class TestHostSession : DebugHostBase, ITestHost
             return new TestHostInfo(Stream, tokens[0].Trim(), tokens.Skip(1).Select(x => x.Trim()).ToArray());
         }
 
-        private void SynchronouslyProcessMessage(IPipeStream obj)
+        private void SynchronouslyProcessMessage(PipeConnection obj)
         {
             ServiceMessageSynchronously(obj);
         }

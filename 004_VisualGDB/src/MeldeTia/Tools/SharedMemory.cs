@@ -12,6 +12,14 @@ namespace MeldeTia.Tools
 		public static string GetNameForProcess(int pid) => "VisualGDB.SharedMemory." + pid;
 
 		/// <summary>
+		/// Creates the block announced for the process (1 KB: room for a pipe name).
+		/// </summary>
+		public static SharedMemoryBlock CreateForProcess(int pid)
+		{
+			return new SharedMemoryBlock(GetNameForProcess(pid), 1024, true);
+		}
+
+		/// <summary>
 		/// The block announced for the process, or null when there is none.
 		/// </summary>
 		public static SharedMemoryBlock OpenForProcess(int pid)
