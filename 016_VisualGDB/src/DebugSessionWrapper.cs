@@ -88,6 +88,15 @@ public class DebugSessionWrapper : IDisposable
 			throw new Exception(error ?? "GDB could not start the program");
 	}
 
+	/// <summary>
+	/// The IDE is ending the debugging: GDB's end that follows is reported as asked for.
+	/// </summary>
+	public void NotifyShutdown()
+	{
+		lock (m_Lock)
+			m_StopRequested = true;
+	}
+
 	public void Resume()
 	{
 		SetRunning();

@@ -311,7 +311,7 @@ namespace VisualGDB
             // window is not shown.
             if (!HandleInitError(e))
             {
-                var tmp174 = e as tp;
+                var tmp174 = e as BuildCommandException;
                 if (tmp174 != null)
                     VisualGDB.Common_GUI.WPF.DetailedErrorWindow.Run(tmp174);
                 else if (!(e is OperationCanceledException))
@@ -779,7 +779,7 @@ namespace VisualGDB
             suppressFailureDialog = true;
             threadWindowVisibility?.Dispose();
             threadWindowVisibility = null;
-            (this.session as fp4)?.o2();
+            this.session?.NotifyShutdown();
 
             bool detached = false;
             var host = this.sessionHost;
