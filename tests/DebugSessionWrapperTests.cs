@@ -3,7 +3,11 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using VisualGDB;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDBExpressions;
 using VisualGDBExtensibility;
+using VisualGDBProjectHelpers;
 using Xunit;
 
 /// <summary>
@@ -42,21 +46,30 @@ int main(void)
         Directory.Delete(dir, true);
     }
 
+    /// <summary>
+    /// The session starts GDB the way the project's debug settings say (a launch of the engine
+    /// with the project's launch options), and the engine reads the stopped program's frame and a
+    /// variable through it.
+    /// </summary>
     [Fact]
     public void ReportsBreakpointStepSignalAndExitStopsToTheEngine()
     {
-        var gdb = new GdbSession2(new GDBController.GDBSettings(), GdbSessionTests.GdbPatterns());
-        var session = new DebugSessionWrapper(gdb);
+        var settings = new VisualGDBProjectSettings2
+        {
+            Debug = new LocalDebugSubsystemSettings
+            {
+                LaunchGDBSettings = new GDBLaunchParametersNewInstance { GDBExe = "gdb", DebuggedProgram = "$(ProjectDir)/prog", WorkingDirectory = "$(ProjectDir)" },
+            },
+        };
+        string file = Path.Combine(dir, "prog.vgdbsettings");
+        settings.SaveAsOrThrow(file, true);
+
         var stops = new BlockingCollection<StopReason>();
         var ended = new BlockingCollection<SessionEndRequestedEventArgs>();
-        session.Stopped += (s, e) => stops.Add(e.Reason);
-        session.EndRequested += (s, e) => ended.Add(e);
-
-        using (var channel = new RunOptions("gdb", "-q -nx --interpreter=mi2", dir, null, gdb, null, RunOptions.OutputFraming.Lines, null, null))
+        using (var session = DebugSessionWrapper.Launch(new GDBSessionLaunchOptions(null) { MainSettingsFile = new ProjectSettingsFileInfo(file) }))
         {
-            channel.Start();
-            Assert.True(gdb.AttachTransport(channel, true));
-            Assert.True(gdb.ExecuteMi("-file-exec-and-symbols prog").Succeeded);
+            session.Stopped += (s, e) => stops.Add(e.Reason);
+            session.EndRequested += (s, e) => ended.Add(e);
             session.PrepareForEngineInitialization();
             Assert.Equal(GDBSessionState.Starting, session.GetSessionState());
 
@@ -77,6 +90,11 @@ int main(void)
 
             session.Step(GdbDebugger.StepKind.Next, hit.ThreadId);
             Assert.IsType<StopReason.StepComplete>(Next(stops));
+            GdbStackFrame frame = GdbStackFrame.ListFrames(session.Session, hit.ThreadId)[0];
+            Assert.Equal("main", frame.FunctionName);
+            Assert.Equal(9, frame.FileAndLine.OneBasedLine);
+            var counter = Assert.IsType<ExpressionValue.Integral>(session.CreateExpressionContext(frame).CreateExpression("counter").Value);
+            Assert.Equal(42UL, counter.Value);
 
             session.Resume();
             var signal = Assert.IsType<StopReason.Signal>(Next(stops));

@@ -16,6 +16,10 @@ public class DebugSessionWrapper : IDisposable
 {
 	readonly GdbSession2 m_Session;
 	readonly ExceptionBreakmode m_Exceptions;
+	/// <summary>
+	/// The launch that started GDB (Launch), which runs the program and ends with the session.
+	/// </summary>
+	DebugLaunchContext m_Launch;
 	readonly object m_Lock = new object();
 	GDBSessionState m_State;
 	bool m_StopRequested;
@@ -52,6 +56,26 @@ public class DebugSessionWrapper : IDisposable
 
 	public GdbSession2 Session => m_Session;
 
+	/// <summary>
+	/// Starts GDB for the launch options the way the project's debug settings say (004's
+	/// DebugLaunchContext) and loads the program, stopped before it runs.
+	/// </summary>
+	public static DebugSessionWrapper Launch(VisualGDB.GDBSessionLaunchOptions options)
+	{
+		var settings = options.CookedSettings ?? VisualGDB.VisualGDBProjectSettings2.Load(options.MainSettingsFile);
+		var launch = new DebugLaunchContext(settings, AppHost.ActionRunner?.Connections, options, null, LaunchMode.Default, PathSegments.ContextKind.Default);
+		try
+		{
+			launch.q.ApplySettings(null, false);
+			return new DebugSessionWrapper(launch.q.Profile) { m_Launch = launch };
+		}
+		catch
+		{
+			launch.Dispose();
+			throw;
+		}
+	}
+
 	public GDBSessionState GetSessionState()
 	{
 		lock (m_Lock)
@@ -82,6 +106,12 @@ public class DebugSessionWrapper : IDisposable
 	{
 		m_Exceptions.ApplyAll();
 		SetRunning();
+		if (m_Launch != null && !attached)
+		{
+			m_Launch.q.SetLogging(false);
+			return;
+		}
+
 		string error;
 		bool started = attached ? m_Session.TryContinue(out error) : m_Session.Run(out error);
 		if (!started)
@@ -321,5 +351,6 @@ public class DebugSessionWrapper : IDisposable
 		m_Session.ThreadCreated -= OnThreadCreated;
 		m_Session.ThreadExited -= OnThreadExited;
 		m_Session.Options.BreakpointsUpdated -= OnBreakpointsUpdated;
+		m_Launch?.Dispose();
 	}
 }
