@@ -561,7 +561,7 @@ namespace VisualGDB
             {
                 // Anything else expects options to be serialized GDBSessionLaunchOptions XML; a
                 // parse failure is reported to the user and returns E_FAIL with a null process.
-                GDBSessionLaunchOptions o = BSPEngine.XmlTools.LoadObjectFromString<GDBSessionLaunchOptions>(options, AppHost.g4());
+                GDBSessionLaunchOptions o = BSPEngine.XmlTools.LoadObjectFromString<GDBSessionLaunchOptions>(options, AppHost.TestContainerSerializer);
                 process = new GDBLaunchedProcess(dte, o);
                 return VSConstants.S_OK;
             }
