@@ -150,6 +150,16 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	public virtual bool IsUpToDate(bool quickCheck, DeviceInfo configuration) => false;
 
 	/// <summary>
+	/// The configuration's info filled by ApplyBuildInfo; the kinds add what their requests ask for.
+	/// </summary>
+	protected override IDELevelProjectInfoForBuilding GetBuildInfo(DeviceInfo configuration, EntryBase request)
+	{
+		var info = new IDELevelProjectInfoForBuilding();
+		ApplyBuildInfo(configuration, info);
+		return info;
+	}
+
+	/// <summary>
 	/// Fills what the IDE hands to the build and the debugger for the configuration: its names and
 	/// the file the code model's target builds; each kind of project adds its own.
 	/// </summary>

@@ -139,6 +139,12 @@ internal abstract class CMakeProjectModel : IProjectContext
 	public abstract DeviceInfo ActiveConfiguration { get; }
 
 	/// <summary>
+	/// What a build of the configuration is started with (request, when given, is the build that
+	/// asked for it: a test build, a download, a target of the project).
+	/// </summary>
+	protected abstract VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding GetBuildInfo(DeviceInfo configuration, EntryBase request);
+
+	/// <summary>
 	/// The source-control binding stored with the project; assigning it saves the project file.
 	/// </summary>
 	public abstract VisualGDB.Backend.Subsystems.Build.CMake.SccInformation SourceControlInfo { get; set; }
