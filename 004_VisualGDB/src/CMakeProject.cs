@@ -71,7 +71,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var nrf = cmake?.NRFConnectExtension;
         if (nrf != null)
-            return new BuildRequest(a, b, nrf);
+            return new NRFConnectCMakeProject(a, b, nrf);
 
         return new CMakeProject(a, b);
     }
@@ -422,10 +422,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         foreach (var v in CacheEntries.EnsureNotNull())
         {
-            if (v.b.ToUpper() == "CMAKE_INSTALL_PREFIX")
-                ce.InstallPrefix = v.a;
-            else if (v.b.ToUpper() == "CMAKE_STAGING_PREFIX")
-                ce.StagingPrefix = v.a;
+            if (v.Key.ToUpper() == "CMAKE_INSTALL_PREFIX")
+                ce.InstallPrefix = v.Value;
+            else if (v.Key.ToUpper() == "CMAKE_STAGING_PREFIX")
+                ce.StagingPrefix = v.Value;
         }
 
         if (m_StartupTarget != null)
@@ -1252,7 +1252,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings ProjectItemSettings { get => m_ModeSettings.ProjectItemSettings; set => m_ModeSettings.ProjectItemSettings = value; }
     public ProjectItemFactory SourceFileSettings { get => m_ItemFactory; protected set => m_ItemFactory = value; }
 
-    public override BrowseSettings ActiveTargetInfo => this.GetBrowseSettings(this.m_SourceDirectory);
+    public override BrowseSettings ProjectLocation => this.GetBrowseSettings(this.m_SourceDirectory);
 
     #region Parsing cache file
 
@@ -1277,7 +1277,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public bool IsRemoteBuild => m_Context?.c3 == true;
     public RemoteHostSettings RemoteHost => m_Context.z1;
 
-    public h21[] CacheEntries => m_CodeModel?.Cache?.entries?.Select(e => new h21 { b = e.name, a = e.value })?.Where(e => e.b != null)?.ToArray();
+    public PropertyDictionary.KeyValue[] CacheEntries => m_CodeModel?.Cache?.entries?.Select(e => new PropertyDictionary.KeyValue { Key = e.name, Value = e.value })?.Where(e => e.Key != null)?.ToArray();
 
     public override SccInformation SourceControlInfo
     {
@@ -1365,14 +1365,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return base.GetItemDisplayName(a);
     }
 
-    public LanguageServiceInterfaces.ISymbolFindResultsNode CreateSymbolFindResult(op2 a)
+    public LanguageServiceInterfaces.ISymbolFindResultsNode CreateSymbolFindResult(Dravidor.PropertyEngine.TargetBacktraceEntry a)
     {
-        var p = GetBrowseSettings(a.c);
-        var path = p.e();
-        if (!path.a)
+        var p = GetBrowseSettings(a.RawFilePath);
+        var path = p.GetDocumentDirectory();
+        if (!path.HasPath)
             throw new Exception("Backtrace entry contains no path");
-        var lines = (base.d_2.d_2(path)?.e ?? base.d_2.g_2(path, false)?.h_2) ?? throw new Exception($"Failed to open {path}");
-        var text = lines.TryGet(a.f) ?? throw new Exception($"No line {a.d} in {path}");
+        var lines = (base.VCMonitor.TryReadAnyTextFile(path)?.Lines ?? ((IDocumentServices)base.VCMonitor).GetUnderlyingTextFile(path, false)?.TextLines) ?? throw new Exception($"Failed to open {path}");
+        var text = lines.TryGet(a.ZeroBasedLineNumber) ?? throw new Exception($"No line {a.LineNumber} in {path}");
 
         return new SymbolFindResultNode(a, p, text);
     }
@@ -2114,22 +2114,22 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         public ColoredTextBlock[] Text => this.a;
 
-        public SymbolFindResultNode(op2 b, BrowseSettings a, string c)
+        public SymbolFindResultNode(Dravidor.PropertyEngine.TargetBacktraceEntry b, BrowseSettings a, string c)
         {
             this.b = b;
             this.c = a;
 
             c = c.Trim();
             var text = new List<ColoredTextBlock>();
-            text.Add(new ColoredTextBlock { Text = $"{b.c} ({b.d}): " });
-            // Highlights the first match of the search text in yellow; when there is none, the
+            text.Add(new ColoredTextBlock { Text = $"{b.RawFilePath} ({b.LineNumber}): " });
+            // Highlights the first match of the statement name in yellow; when there is none, the
             // line is shown unmarked.
-            var pos = c.IndexOf(b.e ?? "");
-            if (b.e.IsNonTrivial() && pos != -1)
+            var pos = c.IndexOf(b.StatementName ?? "");
+            if (b.StatementName.IsNonTrivial() && pos != -1)
             {
                 text.Add(new ColoredTextBlock { Text = c.Substring(0, pos) });
-                text.Add(new ColoredTextBlock { Text = c.Substring(pos, b.e.Length), Background = System.Windows.Media.Brushes.Yellow });
-                text.Add(new ColoredTextBlock { Text = c.Substring(pos + b.e.Length) });
+                text.Add(new ColoredTextBlock { Text = c.Substring(pos, b.StatementName.Length), Background = System.Windows.Media.Brushes.Yellow });
+                text.Add(new ColoredTextBlock { Text = c.Substring(pos + b.StatementName.Length) });
             }
             else
                 text.Add(new ColoredTextBlock { Text = c });
@@ -2144,7 +2144,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         public void OnDoubleClick()
         {
             // Line numbers in results start at 1, and the editor call takes them from 0.
-            CommandRunner.a2.d_2.h1_2(c.i, b.d - 1, -1, bk1.a);
+            CommandRunner.a2.d_2.h1_2(c.i, b.LineNumber - 1, -1, bk1.a);
         }
 
         public void TriggerTextUpdate()

@@ -72,7 +72,7 @@ public interface ISourceFile : IDisposable
     /// </summary>
     IEnumerable<TextChange> Format(EditorSession session, SourceRange range, FormatMode mode, out SourceRange? newSelection);
 
-    SourceFileFeatures Features { get; }
+    GalleRio.IUniversalSmartTagManager Features { get; }
 
     AnnotationSource Annotations { get; }
 
@@ -80,7 +80,7 @@ public interface ISourceFile : IDisposable
 
     bool CanExecuteExpansion(ExpansionCommand command, EditorSession session);
 
-    void ExecuteExpansion(ExpansionCommand command, EditorSession session, ExpansionOptions options);
+    void ExecuteExpansion(ExpansionCommand command, EditorSession session, GalleRio.ICodeMapProvider options);
 
     void SaveState(EditorSession session, out object state);
 
