@@ -28,4 +28,10 @@ public class BuildLogSink : BuildEnvironment
 	{
 		_Variables.Remove(name);
 	}
+
+	/// <summary>
+	/// A Windows path in the form that $(ProjectDirUnixStyle) stands for: forward slashes
+	/// ("C:\Projects\App" gives "C:/Projects/App"). Null passes through.
+	/// </summary>
+	public static string WinPathToUnix(string path) => path?.Replace('\\', '/');
 }

@@ -38,7 +38,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
             if (context.Config.Platform == "Android")
             {
-                ProjectSettingsFileInfo info = context.Target.j_2(null);
+                ProjectSettingsFileInfo info = context.Target.GetSettingsFileInfo(null);
                 if (!string.IsNullOrEmpty(info.SettingsFile))
                 {
                     result.fallbackFileName = info.SettingsFile;

@@ -82,7 +82,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 				}
 			}
 
-			ApplyConfiguration(newConfig, scope);
+			UpdatePages(newConfig, scope);
 			return result;
 		}
 	}

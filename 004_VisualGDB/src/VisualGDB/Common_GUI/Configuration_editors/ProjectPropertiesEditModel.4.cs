@@ -38,7 +38,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
                 // Runs even when no page result was saved, so the toolchain is always applied to
                 // the current configuration.
-                currentConfig.EditProject(Configuration.g, Configuration);
+                currentConfig.EditProject(Configuration.Target, Configuration);
 
                 if (saveResult.HasValue && saveResult.Value.ToolchainTested)
                 {
@@ -105,17 +105,16 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
             if (!isClosing && currentConfig != null)
             {
-                PageSearchState searchState = new PageSearchState();
-                searchState.a = currentPageHolder?.Text;
+                string previousTitle = currentPageHolder?.Text;
                 if (recreatePages)
                 {
                     using (var scope = new EditScope(this))
-                        RebuildPages(currentConfig, scope);
+                        UpdatePages(currentConfig, scope);
                 }
 
                 // Falls back to the first page when the previous page title is no longer found;
                 // this requires at least one page.
-                SelectedPage = onDemandPages.FirstOrDefault(searchState.b) ?? onDemandPages[0];
+                SelectedPage = onDemandPages.FirstOrDefault(p => (p as PageHolder)?.Text == previousTitle) ?? onDemandPages[0];
             }
 
             if (saveSettingsAtEnd)

@@ -61,7 +61,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 				using (oldPage)
 					page.TransferStateFrom(oldPage, currentConfig, PageRoute);
 
-				using (scope.d(oldPage, page))
+				using (scope.ReplacePage(oldPage, page))
 					onDemandPages[i] = page;
 			}
 
@@ -164,7 +164,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 				(Page as IRefreshable)?.Refresh();
 			}
 
-			public virtual System.Windows.UIElement WPFControl { get { return host?.a; } }
+			public virtual System.Windows.UIElement WPFControl { get { return host?.Control; } }
 
 			public Enum Icon { get { return (VisualGDB.Backend.Subsystems.ProjectPropertyPageIcon)(Definition?.Icon ?? VisualGDB.Backend.Subsystems.ProjectPropertyPageIcon.None); } }
 		}

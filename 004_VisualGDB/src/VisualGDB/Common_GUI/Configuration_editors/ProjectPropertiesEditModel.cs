@@ -89,27 +89,117 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 		}
 
 		/// <summary>
-		/// What a page's export asks for beyond the settings it wrote: a new build subsystem
-		/// (SubsystemConverter) or a changed toolchain that has to be tested.
+		/// What a page's export asks for beyond the settings it wrote: a changed toolchain that
+		/// has to be tested (the pages mark it through BuildEventArgs).
 		/// </summary>
 		class ExportResult
 		{
+			public bool ToolchainChanged;
 		}
 
+		/// <summary>
+		/// Opened while the model itself rebuilds or saves pages: the pages' SettingsChanged
+		/// raised meanwhile are no user edits, and a page that replaces the selected one becomes
+		/// the selected page.
+		/// </summary>
 		class EditScope : IDisposable
 		{
-			public EditScope(ProjectPropertiesEditModel model) { }
-			public void Dispose() { }
+			readonly ProjectPropertiesEditModel _Model;
+
+			public EditScope(ProjectPropertiesEditModel model)
+			{
+				_Model = model;
+				_Model.editScopeDepth++;
+			}
+
+			public IDisposable ReplacePage(IOnDemandPropertyPage oldPage, IOnDemandPropertyPage newPage) => new PageReplacement(_Model, oldPage, newPage);
+
+			public void Dispose()
+			{
+				_Model.editScopeDepth--;
+			}
+
+			class PageReplacement : IDisposable
+			{
+				readonly ProjectPropertiesEditModel _Model;
+				readonly IOnDemandPropertyPage _NewPage;
+				readonly bool _WasSelected;
+
+				public PageReplacement(ProjectPropertiesEditModel model, IOnDemandPropertyPage oldPage, IOnDemandPropertyPage newPage)
+				{
+					_Model = model;
+					_NewPage = newPage;
+					_WasSelected = oldPage != null && model.SelectedPage == oldPage;
+				}
+
+				public void Dispose()
+				{
+					if (_WasSelected)
+						_Model.SelectedPage = _NewPage;
+				}
+			}
 		}
 
+		/// <summary>
+		/// The frame a page's control is shown in (PropertyPageAutoSizeMode): as it is for a page
+		/// that sizes itself, else docked on top inside a scroll viewer.
+		/// </summary>
 		class PageHost
 		{
-		}
+			public readonly System.Windows.UIElement Control;
 
-		class BuildRunner
-		{
+			public PageHost(PageHolder holder, System.Windows.UIElement page, VisualGDB.Backend.Subsystems.PropertyPageAutoSizeMode mode)
+			{
+				if (mode == VisualGDB.Backend.Subsystems.PropertyPageAutoSizeMode.Stretch || holder.HideScrollBars)
+				{
+					Control = page;
+					return;
+				}
+
+				var panel = new System.Windows.Controls.DockPanel { LastChildFill = false };
+				System.Windows.Controls.DockPanel.SetDock(page, System.Windows.Controls.Dock.Top);
+				panel.Children.Add(page);
+				Control = new System.Windows.Controls.ScrollViewer
+				{
+					Content = panel,
+					VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
+					HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Disabled,
+				};
+			}
 		}
 
 		#endregion
+
+		/// <summary>
+		/// Nonzero while an EditScope is open.
+		/// </summary>
+		int editScopeDepth;
+
+		/// <summary>
+		/// A page reports an edit: the open page now holds changes that Save has to apply, and the
+		/// dialog has unsaved changes. Changes raised while the model rebuilds its pages are none.
+		/// </summary>
+		/// <summary>
+		/// Writes the edited settings to the settings file, with the configuration they belong to.
+		/// </summary>
+		protected virtual void SaveSettingsFile(string fileName)
+		{
+			VisualGDBProjectSettings2 settings = projectContext2.ProjectSettings;
+			UpdateStoredConfigurationName(settings);
+			settings.SaveAsOrThrow(fileName, true);
+		}
+
+		protected virtual void UpdateStoredConfigurationName(VisualGDBProjectSettings2 settings)
+		{
+			settings.ConfigurationName = Configuration?.Config.Name;
+		}
+
+		void ProjectQuery(object sender, EventArgs e)
+		{
+			if (editScopeDepth > 0)
+				return;
+			isReadOnly = true;
+			Unsaved = true;
+		}
 	}
 }

@@ -379,7 +379,7 @@ namespace VisualGDB.WPF.Wizards.Common
 						// This turns the project directory back into the macro, so the stored path
 						// stays relative to the project.
 						if (_ProjectDir != null)
-							path = path.Replace(BuildLogSink.ToUnixStyle(_ProjectDir), "$(ProjectDirUnixStyle)");
+							path = path.Replace(BuildLogSink.WinPathToUnix(_ProjectDir), "$(ProjectDirUnixStyle)");
 					}
 					else
 						path = Path.GetDirectoryName(path);
