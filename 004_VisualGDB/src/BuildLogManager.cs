@@ -12,8 +12,6 @@ using VisualGDB.Backend.AdvancedBuildLogs;
 using System.Threading;
 using VisualGDB.Backend.AdvancedBuildLogs.Repair;
 using ZalmeZa.Parsing;
-using ZalmeZa.Parsing.BuildLog.CMake;
-using MeldeTia.IO;
 
 /// <summary>
 /// Groups build output into sessions and keeps, per log category, the most recent log whose status
@@ -45,6 +43,10 @@ public class BuildLogManager
         public readonly BuildLogCategory? Category;
         public readonly IAdvancedBuildLog Changed;
         public AdvancedBuildRepairController.Cache RepairCache;
+        /// <summary>
+        /// The log the summary is about (the one that changed); null when slots were cleared.
+        /// </summary>
+        public IAdvancedBuildLog PrimaryLog => Changed;
         public SummaryChangedEventArgs(EffectiveBuildStepStatus result, IAdvancedBuildLog[] categoryResults, BuildLogCategory? category, IAdvancedBuildLog changed, AdvancedBuildRepairController.Cache repairCache)
         {
             Result = result;
@@ -168,7 +170,7 @@ public class BuildLogManager
             "MemoryExplorer",
             "Go to Embedded Memory Explorer",
             PostBuildLinkIcon.Chip,
-            () => AppHost.ActionRunner.ActiveSession?.GoToToolWindow(ToolWindowType.MemoryExplorer),
+            () => AppHost.ActionRunner.ActiveSession?.OpenToolWindow(ToolWindowKind.MemoryExplorer),
             PostBuildPlaceholders.MemoryExplorer);
     }
 
@@ -493,7 +495,7 @@ public class BuildLogManager
         readonly BuildLogParser _Parser;
         readonly ProjectBuildContext _Context;
 
-        bool _Succeeded;
+        bool _Succeeded = true;
         bool _IsDisposed;
 
         public ActionRunnerBase Output => _Parser;
@@ -518,7 +520,7 @@ public class BuildLogManager
 
         public void MarkFailed()
         {
-            _Succeeded = true;
+            _Succeeded = false;
         }
 
         public void Dispose()
@@ -560,8 +562,8 @@ public class BuildLogManager
             if (pending != null)
             {
                 var message = default(BuildMessage);
-                message.Text = ex.Message;
-                message.MessageType = ParsedBuildMessageType.Error;
+                message.Message = ex.Message;
+                message.Type = ParsedBuildMessageType.Error;
                 pending.Complete(message, 0);
             }
         }

@@ -9,12 +9,12 @@ using ZalmeZa.Editor.Coordinates;
 class ActiveDocumentContext : ContextBase, IDocumentContext
 {
 	public CppBuildErrorTracker Host;
-	readonly DocumentBuffer _ContentSource;
+	readonly ScopeBase _ContentSource;
 	readonly DocumentLocation _Location;
 
-	public DocumentBuffer ContentSource => _ContentSource;
+	public ScopeBase ContentSource => _ContentSource;
 
-	public ActiveDocumentContext(CppBuildErrorTracker host, SourceCoordinates coordinates, DocumentBuffer contentSource)
+	public ActiveDocumentContext(CppBuildErrorTracker host, SourceCoordinates coordinates, ScopeBase contentSource)
 	{
 		// _Location stays default when no document is active.
 		Host = host;
@@ -69,7 +69,7 @@ class ActiveDocumentContext : ContextBase, IDocumentContext
 			var codeSource = new ReflectedPropertyAccessor(lines).ReadProperty(typeof(CodeSource)) as CodeSource;
 			if (codeSource != null)
 			{
-				var fileInfo = codeSource.Host?.Parser?.SourceFile as SourceFileInfo;
+				var fileInfo = codeSource.Host?.Parser?.SourceFile as EditorContext;
 				if (fileInfo != null)
 				{
 					var settings = fileInfo?.GetIndentSettings() ?? default(IndentSettings);

@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using VisualGDB;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDBExpressions;
+using VisualGDBExtensibility;
+using VisualGDBProjectHelpers;
+using Xunit;
+
+/// <summary>
+/// The debug engine's session over Debian's gdb: the stops it reports to the engine, its state,
+/// and the signal settings of the IDE's exception list.
+/// </summary>
+public class DebugSessionWrapperTests : IDisposable
+{
+    const string Program = @"
+#include <signal.h>
+int counter;
+int main(void)
+{
+    signal(SIGUSR1, SIG_IGN);
+    signal(SIGUSR2, SIG_IGN);
+    counter = 42;
+    raise(SIGUSR1);
+    raise(SIGUSR2);
+    return counter - 42;
+}
+";
+
+    readonly string dir = Path.Combine(Path.GetTempPath(), "dswtest-" + Path.GetRandomFileName());
+
+    public DebugSessionWrapperTests()
+    {
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "prog.c"), Program);
+        var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
+        gcc.WaitForExit();
+        Assert.Equal(0, gcc.ExitCode);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(dir, true);
+    }
+
+    /// <summary>
+    /// The session starts GDB the way the project's debug settings say (a launch of the engine
+    /// with the project's launch options), and the engine reads the stopped program's frame and a
+    /// variable through it.
+    /// </summary>
+    [Fact]
+    public void ReportsBreakpointStepSignalAndExitStopsToTheEngine()
+    {
+        var settings = new VisualGDBProjectSettings2
+        {
+            Debug = new LocalDebugSubsystemSettings
+            {
+                LaunchGDBSettings = new GDBLaunchParametersNewInstance { GDBExe = "gdb", DebuggedProgram = "$(ProjectDir)/prog", WorkingDirectory = "$(ProjectDir)" },
+            },
+        };
+        string file = Path.Combine(dir, "prog.vgdbsettings");
+        settings.SaveAsOrThrow(file, true);
+
+        var stops = new BlockingCollection<StopReason>();
+        var ended = new BlockingCollection<SessionEndRequestedEventArgs>();
+        using (var session = DebugSessionWrapper.Launch(new GDBSessionLaunchOptions(null) { MainSettingsFile = new ProjectSettingsFileInfo(file) }))
+        {
+            session.Stopped += (s, e) => stops.Add(e.Reason);
+            session.EndRequested += (s, e) => ended.Add(e);
+            session.PrepareForEngineInitialization();
+            Assert.Equal(GDBSessionState.Starting, session.GetSessionState());
+
+            // The engine's own object for a breakpoint comes back with the stop at it.
+            var breakpoint = session.CreateBreakpoint(new BindLocation.SourceLineLocation(new RawSourceLocation(session.TranslateLocalPath("prog.c"), 8), "prog.c"));
+            Assert.NotNull(breakpoint);
+            var pending = new object();
+            breakpoint.Tag = pending;
+
+            // SIGUSR1 passes without a stop, SIGUSR2 stops the program.
+            session.GetExceptionBreakmode().SetExceptionState("SIGUSR1", false);
+            session.GetExceptionBreakmode().SetExceptionState("SIGUSR2", true);
+            session.StartSession(false);
+            var hit = Assert.IsType<StopReason.BreakpointHit>(Next(stops));
+            Assert.Same(pending, hit.Breakpoint);
+            Assert.Equal(GDBSessionState.Stopped, session.GetSessionState());
+            Assert.Contains(session.GetThreads(default(CommandOptions2)), t => t.ID == hit.ThreadId);
+
+            session.Step(GdbDebugger.StepKind.Next, hit.ThreadId);
+            Assert.IsType<StopReason.StepComplete>(Next(stops));
+            GdbStackFrame frame = GdbStackFrame.ListFrames(session.Session, hit.ThreadId)[0];
+            Assert.Equal("main", frame.FunctionName);
+            Assert.Equal(9, frame.FileAndLine.OneBasedLine);
+            var counter = Assert.IsType<ExpressionValue.Integral>(session.CreateExpressionContext(frame).CreateExpression("counter").Value);
+            Assert.Equal(42UL, counter.Value);
+
+            session.Resume();
+            var signal = Assert.IsType<StopReason.Signal>(Next(stops));
+            Assert.Contains("SIGUSR2", signal.Message);
+
+            session.Resume();
+            Assert.IsType<StopReason.Exited>(Next(stops));
+            Assert.Equal(GDBSessionState.TargetExited, session.GetSessionState());
+
+            session.Terminate(false);
+            Assert.True(ended.TryTake(out var end, 20000), "no end reported");
+            Assert.True(end.Stopping);
+            Assert.Equal(GDBSessionState.Ended, session.GetSessionState());
+        }
+    }
+
+    static StopReason Next(BlockingCollection<StopReason> stops)
+    {
+        Assert.True(stops.TryTake(out var reason, 20000), "no stop reported");
+        return reason;
+    }
+}
