@@ -19,7 +19,7 @@ public static class TagStorageFactory
         private readonly RegistryKey _Key;
         public RegistryDebugTagStore()
         {
-            _Key = AppHost.GetUserSettingsSubkey(@"Preferences\Embedded\DebugInterfaceTags", true);
+            _Key = AppHost.OpenRegistryKey(@"Preferences\Embedded\DebugInterfaceTags", true);
         }
 
         public void SetTag(BSPEngine.USBDeviceReference edt, string newTag)

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using UsbDriverTool;
-using VisualGDBComponents;
 
 /// <summary>
 /// Keeps the debug-interface bindings a board package declares. USB identities are indexed by VID,

@@ -21,6 +21,11 @@ namespace BSPEngine
 
 		public AutoProgramProfile AutoProgramProfile;
 
+		/// <summary>
+		/// The debug probes that the method works with, each with the USB identities it is found by.
+		/// </summary>
+		public ProgrammingInterface[] SupportedInterfaces;
+
 		public override string ToString() => UserFriendlyName ?? ID;
 	}
 }

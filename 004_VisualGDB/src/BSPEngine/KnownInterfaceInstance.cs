@@ -6,6 +6,14 @@ namespace BSPEngine
 	public class KnownInterfaceInstance
 	{
 		/// <summary>
+		/// The USB device (or, for a serial-port probe, the port's device) that was found.
+		/// </summary>
+		public USBDeviceReference Device;
+		/// <summary>
+		/// The interface of the debug method that the device was matched against.
+		/// </summary>
+		public ProgrammingInterface Interface;
+		/// <summary>
 		/// The object the interface was registered with (UsbDeviceLocator.AddInterface).
 		/// </summary>
 		public object Context;

@@ -2,5 +2,9 @@ namespace VisualGDB.Backend.Packages.DownloadablePackageCatalog
 {
 	public class EDPSummary : PackageSummary
 	{
+		/// <summary>
+		/// The debug methods that the package offers.
+		/// </summary>
+		public BSPEngine.DebugMethodSummary[] Methods;
 	}
 }
