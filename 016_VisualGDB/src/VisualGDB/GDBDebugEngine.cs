@@ -311,7 +311,7 @@ namespace VisualGDB
             // window is not shown.
             if (!HandleInitError(e))
             {
-                var tmp174 = e as tp;
+                var tmp174 = e as BuildCommandException;
                 if (tmp174 != null)
                     VisualGDB.Common_GUI.WPF.DetailedErrorWindow.Run(tmp174);
                 else if (!(e is OperationCanceledException))
@@ -561,8 +561,8 @@ namespace VisualGDB
             {
                 // Anything else expects options to be serialized GDBSessionLaunchOptions XML; a
                 // parse failure is reported to the user and returns E_FAIL with a null process.
-                GDBSessionLaunchOptions o = BSPEngine.XmlTools.LoadObjectFromString<GDBSessionLaunchOptions>(options, AppHost.g4());
-                process = new eg(dte, o);
+                GDBSessionLaunchOptions o = BSPEngine.XmlTools.LoadObjectFromString<GDBSessionLaunchOptions>(options, AppHost.TestContainerSerializer);
+                process = new GDBLaunchedProcess(dte, o);
                 return VSConstants.S_OK;
             }
             catch (Exception ex)
@@ -779,7 +779,7 @@ namespace VisualGDB
             suppressFailureDialog = true;
             threadWindowVisibility?.Dispose();
             threadWindowVisibility = null;
-            (this.session as fp4)?.o2();
+            this.session?.NotifyShutdown();
 
             bool detached = false;
             var host = this.sessionHost;
