@@ -47,7 +47,7 @@ internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
 			// Suppresses only the run-as and rebuild dialogs while controls are filled.
 			// SettingsChanged is still raised for each control that changes.
 			dontNotifySettingsChanged = true;
-			VisualGDB.Android.AndroidDebugSubsystemSettings settings = SettingsCaster.Cast<VisualGDB.Android.AndroidDebugSubsystemSettings>(projectSettings);
+			VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings settings = SettingsCaster.Cast<VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings>(projectSettings);
 
 			cbDebuggerType.SelectedIndex = settings.UseLLDB ? 1 : 0;
 			androidDeviceSelector1.PreferredDeviceName = settings.PreferredDevice;
@@ -142,7 +142,7 @@ internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
 
 	public void ExportSettings(object projectSettings, BuildEventArgs changes)
 	{
-		VisualGDB.Android.AndroidDebugSubsystemSettings settings = SettingsCaster.Cast<VisualGDB.Android.AndroidDebugSubsystemSettings>(projectSettings);
+		VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings settings = SettingsCaster.Cast<VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings>(projectSettings);
 
 		// Index 1 is "LLDB (experimental)". Any other index means GDB.
 		settings.UseLLDB = cbDebuggerType.SelectedIndex == 1;
@@ -163,7 +163,7 @@ internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
 		settings.AppProcess = (VisualGDB.Android.AppProcessExecutableType)cbAppProcess.SelectedIndex;
 		settings.AdditionalSearchPath = lbeSearchPath.Text;
 		settings.EnableRunAsWorkaround = cbRunAs.SelectedIndex == 1;
-		settings.SharedLibraryBreakpointWorkaroundMode = (VisualGDB.Android.AndroidDebugSubsystemSettings.LinkerWorkaroundMode)cbLinkerWorkaroundMode.SelectedIndex;
+		settings.SharedLibraryBreakpointWorkaroundMode = (VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings.LinkerWorkaroundMode)cbLinkerWorkaroundMode.SelectedIndex;
 		// Index 0 (automatic) or no selection is stored as null, not as the entry's text.
 		if (cbGDBToolchain.SelectedIndex >= 1)
 			settings.ToolchainWithGDB = cbGDBToolchain.Text;
@@ -180,7 +180,7 @@ internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
 		settings.StandaloneExeSettings.RunAsPackage = cbLaunchAsPackage.Checked ? txtExePackage.Text : null;
 		// With no selection (-1), the previous launch mode is kept.
 		if (cbStartMode.SelectedIndex != -1)
-			settings.StandaloneExeSettings.LaunchMode = (VisualGDB.Android.AndroidDebugSubsystemSettings.StandaloneExeDebugSettings.DebugStartMode)cbStartMode.SelectedIndex;
+			settings.StandaloneExeSettings.LaunchMode = (VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings.StandaloneExeDebugSettings.DebugStartMode)cbStartMode.SelectedIndex;
 
 		settings.StandaloneExeSettings.StartGDBServerAsRoot = cbRunAsRoot.Checked;
 

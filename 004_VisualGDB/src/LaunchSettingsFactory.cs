@@ -103,7 +103,7 @@ static class LaunchSettingsFactory
             ret.Project = new AndroidProjectSubsystemSettings { AndroidProjectPath = "$(ProjectDir)\\" + AppHost.ActionRunner.Settings.Android.Integration.VSAndroidDirectoryName };
             ret.Build = new VSAndroidBuildSubsystemSettings { IsDebugConfiguration = true };
         }
-        ret.Debug = new VisualGDB.Android.AndroidDebugSubsystemSettings();
+        ret.Debug = new VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings();
         
         // Source directory paths use forward slashes in the MinGW style for this Android debug
         // setup.
@@ -117,7 +117,7 @@ static class LaunchSettingsFactory
         // The APK's own directory serves as the Android project path.
         ret.Project = new AndroidProjectSubsystemSettings { AndroidProjectPath = Path.GetDirectoryName(options.APKFile) };
         ret.Build = new AndroidBuildSubsystemSettings { IsDebugConfiguration = true };
-        ret.Debug = new VisualGDB.Android.AndroidDebugSubsystemSettings
+        ret.Debug = new VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings
         {
             CustomDebugPreset = options,
             SharedLibraryBreakpointWorkaroundMode = options.LinkerBreakpointWorkaroundMode,

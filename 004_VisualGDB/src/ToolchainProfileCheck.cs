@@ -46,7 +46,7 @@ class ToolchainProfileCheck : IResolver2
 
                 string toolchainProfileDir = expanded[2];
 
-                string canonicalDir = System.IO.Path.Combine(AppHost.AppDataDirectory, "ToolchainProfiles");
+                string canonicalDir = System.IO.Path.Combine(AppHost.DataDirectory, "ToolchainProfiles");
 
                 // Profiles under the app data directory are validated even when their directory no
                 // longer exists, so a deleted canonical profile counts as missing.

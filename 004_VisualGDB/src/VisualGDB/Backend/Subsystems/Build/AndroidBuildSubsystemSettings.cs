@@ -1,0 +1,22 @@
+using System.Xml.Serialization;
+
+namespace VisualGDB.Backend.Subsystems.Build
+{
+	/// <summary>
+	/// The build settings of an Android project built with the NDK and Ant (AndroidBuildSubsystem).
+	/// The XML type name keys saved project files; keep it stable.
+	/// </summary>
+	[XmlType("com.visualgdb.build.android")]
+	public class AndroidBuildSubsystemSettings : AndroidNDKSettingsBase
+	{
+		/// <summary>
+		/// Directories removed on clean besides the NDK's own outputs: relative to the project directory,
+		/// separated by ';', with the project's variables expanded.
+		/// </summary>
+		public string AdditionalDirectoriesToDeleteOnClean;
+		/// <summary>
+		/// Builds only the native (JNI) code; the Java part and the APK are left to another build.
+		/// </summary>
+		public bool JNIOnlyBuild;
+	}
+}
