@@ -3,7 +3,7 @@ class CMakeProjectTemplate : ITemplateCatalog
     /// <summary>
     /// Templates come from the fixed CMake folder in the data path.
     /// </summary>
-    public CMakeProjectTemplate(string templateId) : base(ITemplateCatalog.ParseTemplateId(templateId), AppHost.GetDataPath("ProjectTemplates/CMake"))
+    public CMakeProjectTemplate(string templateId) : base(ITemplateCatalog.ParseTemplateId(templateId), AppHost.GetHelperFilePath("ProjectTemplates/CMake"))
 	{
 	}    
 }
