@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 
 /// <summary>
 /// Parses a JSON array of objects with string values into compile commands; keys other than

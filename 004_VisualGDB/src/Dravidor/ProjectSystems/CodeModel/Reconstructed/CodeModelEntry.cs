@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using CppProjectEngine.Settings;
+
 namespace Dravidor.ProjectSystems.CodeModel.Reconstructed
 {
 	/// <summary>
@@ -6,6 +10,48 @@ namespace Dravidor.ProjectSystems.CodeModel.Reconstructed
 	/// </summary>
 	public class CodeModelEntry
 	{
+		/// <summary>
+		/// The flags that code sense takes over from a compiler command line; null keeps every
+		/// argument.
+		/// </summary>
+		public readonly CFLAGSFilters Filter;
+
+		/// <summary>
+		/// The kept arguments, in their order on the command line, response files expanded.
+		/// </summary>
+		public readonly List<string> Arguments = new List<string>();
+
+		public CodeModelEntry(CFLAGSFilters filter)
+		{
+			Filter = filter;
+		}
+
+		/// <summary>
+		/// Adds the arguments of a compiler command line that the filter keeps (a kept flag that
+		/// takes an argument keeps the next one too). An "@file" argument is replaced by the
+		/// arguments of the response file, whose text readResponseFile returns for its path.
+		/// </summary>
+		public void AddArguments(IEnumerable<string> arguments, Func<string, string> readResponseFile)
+		{
+			bool keepNext = false;
+			foreach (var arg in arguments)
+			{
+				if (keepNext)
+				{
+					Arguments.Add(arg);
+					keepNext = false;
+				}
+				else if (arg.Length > 1 && arg[0] == '@')
+					AddArguments(KeyValueSplitter.SplitArguments(readResponseFile(arg.Substring(1))), readResponseFile);
+				else if (Filter == null)
+					Arguments.Add(arg);
+				else if (!Filter.ShouldSkipFlag(arg, out keepNext))
+					Arguments.Add(arg);
+				else
+					keepNext = false;
+			}
+		}
+
 		/// <summary>
 		/// A macro defined on the command line or built into the compiler: Key is the name,
 		/// Value the text it stands for (empty for a macro defined without one).
