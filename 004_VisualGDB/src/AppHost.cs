@@ -206,6 +206,18 @@ public static partial class AppHost
 	}
 
 	/// <summary>
+	/// Lets the user pick a file on the computer that the shell runs its commands on (a device),
+	/// starting in initialDir with initialValue in the path box; null when cancelled. remote tells
+	/// that the shell is not this computer's, so the title names hostName.
+	/// </summary>
+	public static string DisplayOpenFileDialog(NameResolver shell, string initialValue, string initialDir, string hostName, FileDialogType type, bool remote)
+	{
+		string title = (type == FileDialogType.Save ? "Save a file" : "Select a file") + (remote ? " on " + hostName : "");
+		var dlg = new RemoteBrowseDialog(shell, hostName, title, initialDir, initialValue, null, false);
+		return ShowDialog(dlg) == true ? dlg.SelectedPath : null;
+	}
+
+	/// <summary>
 	/// Creates an empty temporary file and returns its path; the caller deletes it.
 	/// </summary>
 	public static string GetTempFileName()

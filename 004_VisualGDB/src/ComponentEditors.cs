@@ -68,7 +68,7 @@ internal class ComponentEditors : StatementRouter<SettingNode, BuildEnvironment4
 			// writing before the list has ever been read.
 			if (entry != null && items != null)
 			{
-				entry.Variables = ItemValue.FromValues(items.ArraySelect(a => a.Name));
+				entry.Variables = ItemValue.FromValues(items.ArraySelect(a => a.Label2));
 				// Passing this instance as the value lets OnEntryChanged ignore the notification
 				// raised by this list's own update.
 				entry.SetValue(this);
@@ -190,7 +190,7 @@ internal class ComponentEditors : StatementRouter<SettingNode, BuildEnvironment4
 				this.value = value;
 			}
 
-			public string Name
+			public string Label2
 			{
 				get { return value; }
 				set
@@ -250,7 +250,7 @@ internal class ComponentEditors : StatementRouter<SettingNode, BuildEnvironment4
 		/// </summary>
 		public bool Contains(INamed item)
 		{
-			if (IsRelative(item.Name))
+			if (IsRelative(item.Label2))
 				return relative.Contains(item);
 			return absolute.Contains(item);
 		}

@@ -305,8 +305,8 @@ public class FileSelector : ControlBase2
 					am = PathUtil2.ParentDirectory(a);
 					bj = PathUtil2.ToFullPath(a);
 				}
-				DeviceSession session = DeviceSession.Open(this.configPath);
-				string str = AppHost.DisplayOpenFileDialog(new NameResolver(session.Project), bj, am, session.Serial, this.dialogType, this.isRemote);
+				AdbClient.DeviceSession session = AdbClient.DeviceSession.Open(this.configPath);
+				string str = AppHost.DisplayOpenFileDialog(new NameResolver(session.ExecuteShell), bj, am, session.Serial, this.dialogType, this.isRemote);
 				// A null result means the picker was cancelled, so the path is left unchanged.
 				if (str == null)
 				{
@@ -385,7 +385,7 @@ public class FileSelector : ControlBase2
 		{
 			// Any failure while browsing is reported here and treated like a cancel, so the text
 			// box keeps its old value.
-			Dialogs2.MaskException(fp);
+			Dialogs2.ReportException(fp);
 			return false;
 		}
 	}
