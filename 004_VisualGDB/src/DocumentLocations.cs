@@ -24,14 +24,6 @@ public static partial class DocumentLocations
 	}
 
 	/// <summary>
-	/// IsComplete reports whether the handler has received all positions it will get.
-	/// </summary>
-	public interface IPositionCollection : IQueryHandler<IPosition>
-	{
-		bool IsComplete { get; }
-	}
-
-	/// <summary>
 	/// A position that can resolve itself to another IPosition on request.
 	/// </summary>
 	public interface IPositionProvider : IPosition
