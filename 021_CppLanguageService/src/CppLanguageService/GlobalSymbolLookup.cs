@@ -485,7 +485,7 @@ namespace CppLanguageService
                     NotifyPropertyChanged(nameof(ScrollBarMaximum));
 
                     if ((flags & LookupFlags.RestoreScroll) != 0 && previousScroll != null)
-                        ApplyQueryResult(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Absolute, previousScroll.Offset, uint.MaxValue, previousScroll);
+                        ApplyQueryResult(ScrollType.Absolute, previousScroll.Offset, uint.MaxValue, previousScroll);
                     else if ((long)result.TopEntryIndex <= result.MatchCount)
                     {
                         // The target sits within the first screen, so the list starts at 0. Near
@@ -494,14 +494,14 @@ namespace CppLanguageService
                         // top. For example, with TopEntryIndex 500 and offsetInList 20, the list
                         // starts at row 480.
                         if (result.TopEntryIndex <= ScrollBarViewport)
-                            ApplyQueryResult(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Absolute, 0, topEntryId);
+                            ApplyQueryResult(ScrollType.Absolute, 0, topEntryId);
                         else if (result.TopEntryIndex > result.MatchCount - ScrollBarViewport)
-                            ApplyQueryResult(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Absolute, int.MaxValue, topEntryId);
+                            ApplyQueryResult(ScrollType.Absolute, int.MaxValue, topEntryId);
                         else
-                            ApplyQueryResult(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Absolute, Math.Max(0, (int)result.TopEntryIndex - offsetInList), topEntryId);
+                            ApplyQueryResult(ScrollType.Absolute, Math.Max(0, (int)result.TopEntryIndex - offsetInList), topEntryId);
                     }
                     else
-                        Scroll(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Absolute, 0);
+                        Scroll(ScrollType.Absolute, 0);
                 }
             }
             catch (Exception ex)
@@ -523,21 +523,21 @@ namespace CppLanguageService
             }
         }
 
-        AsyncDBUpdateResult _LastSymbolUpdateResult = new AsyncDBUpdateResult(AsyncDBAccessState.NeedRefresh, null);
+        GlobalSymbolState _LastSymbolUpdateResult = new GlobalSymbolState(GlobalSymbolState.DatabaseState.NeedRefresh, null);
 
-        public AsyncDBUpdateResult UpdateState()
+        public GlobalSymbolState UpdateState()
         {
             try
             {
                 // Once a refresh has failed, the failed result is kept and the handler is no
                 // longer polled.
-                if (_LastSymbolUpdateResult.State != AsyncDBAccessState.Failed)
+                if (_LastSymbolUpdateResult.State != GlobalSymbolState.DatabaseState.Failed)
                     _LastSymbolUpdateResult = _FileList.UpdateState();
                 return _LastSymbolUpdateResult;
             }
             catch
             {
-                return _LastSymbolUpdateResult = new AsyncDBUpdateResult(AsyncDBAccessState.Failed, null);
+                return _LastSymbolUpdateResult = new GlobalSymbolState(GlobalSymbolState.DatabaseState.Failed, null);
             }
         }
 
@@ -563,7 +563,7 @@ namespace CppLanguageService
             return true;
         }
 
-        void ApplyQueryResult(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType scrollType, int offsetInList, uint topEntryId, ScrollState restoredState = null)
+        void ApplyQueryResult(ScrollType scrollType, int offsetInList, uint topEntryId, ScrollState restoredState = null)
         {
             if (topEntryId == uint.MaxValue)
             {
@@ -585,12 +585,12 @@ namespace CppLanguageService
             // When all matches fit on one screen, every scroll resets to the top.
             if (_FilteredItemCount <= count)
             {
-                scrollType = VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Absolute;
+                scrollType = ScrollType.Absolute;
                 offsetInList = 0;
             }
 
             var state = _ScrollState;
-            if (scrollType == VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Relative && state != null)
+            if (scrollType == ScrollType.Relative && state != null)
             {
                 // A relative delta is clamped so Offset stays within [0, ScrollExtent]. For
                 // example, with Offset 10 and a -50 request, the delta becomes -10.
@@ -655,7 +655,7 @@ namespace CppLanguageService
             return page;
         }
 
-        public void Scroll(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType type, int offsetInList = 0)
+        public void Scroll(ScrollType type, int offsetInList = 0)
         {
             ApplyQueryResult(type, offsetInList, uint.MaxValue);
         }
@@ -674,7 +674,7 @@ namespace CppLanguageService
         double _ScrollBarViewport;
         ScrollState _ScrollState;
 
-        public double ScrollBarPosition { get { return _ScrollBarPosition; } set { Scroll(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Absolute, (int)value); } }
+        public double ScrollBarPosition { get { return _ScrollBarPosition; } set { Scroll(ScrollType.Absolute, (int)value); } }
         /// <summary>
         /// ScrollExtent is the highest valid top-row offset, and it never goes negative. For
         /// example, 120 matches in a 50-row viewport give 70.
@@ -698,12 +698,12 @@ namespace CppLanguageService
                     // shrinking one scrolls so a selection that fell below the bottom returns to
                     // mid-screen. For example, with Index 60 and value 40, it scrolls by 40.
                     if (_ScrollBarViewport > prevViewport)
-                        Scroll(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Relative, 0);
+                        Scroll(ScrollType.Relative, 0);
                     else if (SelectedItem is SymbolItem si && si.Index >= value && value > 0)
                     {
                         int vis = (int)value / 2;
                         int pos = si.Index - vis;
-                        Scroll(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Relative, pos);
+                        Scroll(ScrollType.Relative, pos);
                     }
                 }
             }
@@ -793,9 +793,9 @@ namespace CppLanguageService
         }
         private FilterMatcherHolder _FilterMatcherHolder;
 
-        public GlobalSymbolHandler.SearchResult[] PerformSemanticSearch(SemanticSearchOptions arguments, params CppLanguageServiceGlobalEntryMatchOptions[] searchOptions)
+        public SemanticSearch.SemanticSearchMatch[] PerformSemanticSearch(SemanticSearchParameters arguments, params SymbolReference2[] searchOptions)
         {
-            return CppLanguageServiceEntrySerializer.Deserialize<GlobalSymbolHandler.SearchResult[]>(
+            return CppLanguageServiceEntrySerializer.Deserialize<SemanticSearch.SemanticSearchMatch[]>(
                 _FileList.MatchSymbols(arguments.Pattern, arguments.MaxResults, (uint)arguments.Options, searchOptions), 0, SerializerSettings.Options.None);
         }
 
@@ -866,12 +866,12 @@ namespace CppLanguageService
             {
                 case Key.Home:
                     e.Handled = true;
-                    Scroll(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Absolute, 0);
+                    Scroll(ScrollType.Absolute, 0);
                     SetSelectedItem(DisplayedItems.FirstOrDefault(), false);
                     break;
                 case Key.End:
                     e.Handled = true;
-                    Scroll(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Absolute, int.MaxValue);
+                    Scroll(ScrollType.Absolute, int.MaxValue);
                     SetSelectedItem(DisplayedItems.LastOrDefault(), false);
                     break;
                 case Key.Up:
@@ -880,14 +880,14 @@ namespace CppLanguageService
                     // process them too.
                     if (!SelectItemAt(topIndex - 1))
                     {
-                        Scroll(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Relative, -1);
+                        Scroll(ScrollType.Relative, -1);
                         SelectItemAt(0);
                     }
                     break;
                 case Key.Down:
                     if (!SelectItemAt(topIndex + 1))
                     {
-                        Scroll(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Relative, 1);
+                        Scroll(ScrollType.Relative, 1);
                         SelectItemAt(DisplayedItems.Count - 1);
                     }
                     break;
@@ -895,12 +895,12 @@ namespace CppLanguageService
                     e.Handled = true;
                     // Page keys scroll a full viewport and keep the selection at the same
                     // on-screen row.
-                    Scroll(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Relative, -(int)_ScrollBarViewport);
+                    Scroll(ScrollType.Relative, -(int)_ScrollBarViewport);
                     SelectItemAt(topIndex);
                     break;
                 case Key.PageDown:
                     e.Handled = true;
-                    Scroll(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Relative, +(int)_ScrollBarViewport);
+                    Scroll(ScrollType.Relative, +(int)_ScrollBarViewport);
                     SelectItemAt(topIndex);
                     break;
                 case Key.Left:
@@ -986,15 +986,15 @@ namespace CppLanguageService
                 SourceVersion = page.Info.FirstEntryIndex;
             }
 
-            public void TranslateScrollRequest(ref VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType scrollType, ref int offsetInList, int count, StringWriter log)
+            public void TranslateScrollRequest(ref ScrollType scrollType, ref int offsetInList, int count, StringWriter log)
             {
-                if (scrollType == VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Absolute)
+                if (scrollType == ScrollType.Absolute)
                 {
                     int scrollDelta = offsetInList - Offset;
                     if (Math.Abs(scrollDelta) < count * 2)
                     {
                         log?.WriteLine(string.Format("Translated absolute scroll request to {0} into a relative +{1}", offsetInList, scrollDelta));
-                        scrollType = VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ScrollType.Relative;
+                        scrollType = ScrollType.Relative;
                         offsetInList = scrollDelta;
                     }
                 }
