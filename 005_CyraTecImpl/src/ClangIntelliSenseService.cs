@@ -1081,7 +1081,7 @@ public partial class ClangIntelliSenseService : ILanguageHost, IDisposable, ICod
 		return CppEngineProxy.LoadState(data);
 	}
 
-	ICodeSenseSession ICodeSenseFactory.Create(string projectFile, string projectName, SourceFileCollection files, CodeSenseProfile profile, ICompilerSettings compilerSettings, IClangCodeSenseCompatibleProject project)
+	ICodeSenseSession ICodeSenseFactory.Create(string projectFile, string projectName, SourceFileCollection files, CodeSenseProfile profile, IToolchainProvider2 compilerSettings, IClangCodeSenseCompatibleProject project)
 	{
 		return new CodeSenseBackend(this, projectName, projectFile, files, profile, compilerSettings, project);
 	}

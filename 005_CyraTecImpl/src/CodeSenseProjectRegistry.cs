@@ -861,7 +861,7 @@ internal class CodeSenseProjectRegistry : IDisposable, IVsUpdateSolutionEvents ,
                                     solutionPath = path;
 
                                 var factPath = proj.GetCodeDatabaseDirectory(System.IO.Path.GetDirectoryName(solutionPath), cpp.Settings.Indexing.Other.CodeDBFolderName);
-                                backend = _BackendFactory.Create(factPath, path, collection, profile, proj.RemoteFSAccessor as ICompilerSettings, proj);
+                                backend = _BackendFactory.Create(factPath, path, collection, profile, proj.RemoteFSAccessor as IToolchainProvider2, proj);
                             }
                             var VCProj = new ClangProjectWrapper(this, Observer, proj, path, backend, collection ,profile);
 

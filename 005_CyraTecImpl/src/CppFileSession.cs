@@ -1719,19 +1719,19 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 	/// <summary>
 	/// Maps a context-menu command to the index it browses. Unmapped commands give None.
 	/// </summary>
-	private static IndexKinds GetIndexKind(ErrorCode command)
+	private static IndexKinds GetIndexKind(BrowseCommand command)
 	{
 		switch (command)
 		{
-		case ErrorCode.Code2:
+		case BrowseCommand.Code2:
 			return IndexKinds.Calls;
-		case ErrorCode.Code1:
+		case BrowseCommand.Code1:
 			return IndexKinds.Inheritance;
-		case ErrorCode.Code3:
+		case BrowseCommand.Code3:
 			return IndexKinds.Overrides;
-		case ErrorCode.Code4:
+		case BrowseCommand.Code4:
 			return IndexKinds.Base;
-		case ErrorCode.Code5:
+		case BrowseCommand.Code5:
 			return IndexKinds.DataUses;
 		default:
 			return IndexKinds.None;
@@ -1796,17 +1796,17 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 	/// </summary>
 	public int QueryCommand(IVsTextView view, ITextBuffer buffer, uint command)
 	{
-		ErrorCode code = (ErrorCode)command;
+		BrowseCommand code = (BrowseCommand)command;
 		switch (code)
 		{
-		case ErrorCode.Code0:
+		case BrowseCommand.Code0:
 			return 3;
-		case ErrorCode.Code1:
-		case ErrorCode.Code2:
-		case ErrorCode.Code3:
-		case ErrorCode.Code4:
-		case ErrorCode.Code5:
-		case ErrorCode.Code7:
+		case BrowseCommand.Code1:
+		case BrowseCommand.Code2:
+		case BrowseCommand.Code3:
+		case BrowseCommand.Code4:
+		case BrowseCommand.Code5:
+		case BrowseCommand.Code7:
 			IndexKinds available = GetIndexKinds(this.GetDiagnosticAtCaret(view, buffer).b);
 			// Command 32775 needs data uses at the caret and BackgroundTaskQueue.h.v_2().q1() to
 			// be true.
@@ -1816,7 +1816,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 					return 3;
 				return 0;
 			}
-			IndexKinds requested = GetIndexKind((ErrorCode)command);
+			IndexKinds requested = GetIndexKind((BrowseCommand)command);
 			switch (requested)
 			{
 			case IndexKinds.Calls:
@@ -1839,7 +1839,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 			if ((available & requested) == 0)
 				return 0;
 			return 3;
-		case ErrorCode.Code8:
+		case BrowseCommand.Code8:
 			return 3;
 		default:
 			return 0;
@@ -1853,21 +1853,21 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 	{
 		try
 		{
-			ErrorCode code = (ErrorCode)command;
+			BrowseCommand code = (BrowseCommand)command;
 			switch (code)
 			{
-			case ErrorCode.Code0:
+			case BrowseCommand.Code0:
 				this.backend.RefreshOpenBuffers();
 				this.backend.PreprocessSelection(this.MasterUnit, this.filePath, this, TextSpanConverter.b(view), null);
 				break;
-			case ErrorCode.Code1:
-			case ErrorCode.Code2:
-			case ErrorCode.Code3:
-			case ErrorCode.Code4:
-			case ErrorCode.Code5:
-				this.ShowIndexBrowser(GetIndexKind((ErrorCode)command), buffer, view);
+			case BrowseCommand.Code1:
+			case BrowseCommand.Code2:
+			case BrowseCommand.Code3:
+			case BrowseCommand.Code4:
+			case BrowseCommand.Code5:
+				this.ShowIndexBrowser(GetIndexKind((BrowseCommand)command), buffer, view);
 				break;
-			case ErrorCode.Code7:
+			case BrowseCommand.Code7:
 				int line, column;
 				if (!ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
 				{
@@ -1878,7 +1878,7 @@ internal class CppFileSession : IEditSession, IDisposable, ISmartTagLocator
 					BackgroundTaskQueue.h.v_2().e3(new RealtimeWatchRequest.ByClangID { ClangGlobalID = matches[0].c.l, DemangledName = matches[0].c.i() });
 				}
 				break;
-			case ErrorCode.Code8:
+			case BrowseCommand.Code8:
 				this.ToggleSetting();
 				break;
 			}

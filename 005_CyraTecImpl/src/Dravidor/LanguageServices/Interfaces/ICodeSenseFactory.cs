@@ -13,5 +13,5 @@ using ZalmeZa.Editor.Coordinates;
 
 internal interface ICodeSenseFactory
 {
-	ICodeSenseSession Create(string projectPath, string configuration, SourceFileCollection sources, CodeSenseProfile profile, ICompilerSettings compilerSettings, IClangCodeSenseCompatibleProject project);
+	ICodeSenseSession Create(string projectPath, string configuration, SourceFileCollection sources, CodeSenseProfile profile, IToolchainProvider2 compilerSettings, IClangCodeSenseCompatibleProject project);
 }

@@ -11,7 +11,11 @@ using CompilerFlagChunkForCodeSense = CppProjectEngine.Interfaces.CompilerFlagCh
 using CompilerFlagsForCodeSense = CppProjectEngine.Interfaces.CompilerFlagsForCodeSense;
 using ZalmeZa.Editor.Coordinates;
 
-internal enum ErrorCode
+/// <summary>
+/// The ids of the code-browsing commands of the C/C++ editor's context menu that CppFileSession
+/// queries and runs (the index browsers: calls, inheritance, overrides, base, data uses).
+/// </summary>
+internal enum BrowseCommand
 {
 	Code0 = 0x8000,
 	Code1 = 0x8001,
