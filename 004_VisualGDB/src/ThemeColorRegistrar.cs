@@ -44,6 +44,16 @@ diffLineStatusColors.SetColor(DiffLineStatus.Deleted, lightRed);
 diffLineStatusColors.SetColor(DiffLineStatus.DeletedDragged, lightRed);
 diffLineStatusColors.SetColor(DiffLineStatus.Deferred, gray);
 
+// The scroll-bar marks of a reviewed change: added lines and inserted text in the added green,
+// deleted lines and text in the removed red, modified and mixed rows in the deferred colour.
+Dravidor.GUI.Portable.Theming.IEditableEnumColorCollection<Dravidor.GUI.Portable.AdvancedEditor.DiffOverlayType> diffOverlayColors = embeddedInVS.ThemingEngine.CommonColors.RegisterEnum<Dravidor.GUI.Portable.AdvancedEditor.DiffOverlayType>("Editor\\Side Bars\\Changes", ThemeColorScope.Default);
+diffOverlayColors.SetColor(Dravidor.GUI.Portable.AdvancedEditor.DiffOverlayType.AddedLines, gc1);
+diffOverlayColors.SetColor(Dravidor.GUI.Portable.AdvancedEditor.DiffOverlayType.InsertedText, gc1);
+diffOverlayColors.SetColor(Dravidor.GUI.Portable.AdvancedEditor.DiffOverlayType.DeletedLines, lightRed);
+diffOverlayColors.SetColor(Dravidor.GUI.Portable.AdvancedEditor.DiffOverlayType.DeletedText, lightRed);
+diffOverlayColors.SetColor(Dravidor.GUI.Portable.AdvancedEditor.DiffOverlayType.ModifiedText, gray);
+diffOverlayColors.SetColor(Dravidor.GUI.Portable.AdvancedEditor.DiffOverlayType.Mixed, gray);
+
 
 
 Dravidor.GUI.Portable.Theming.IEditableEnumColorCollection<DependencyProblemKind> dependencyProblemColors = embeddedInVS.ThemingEngine.CommonColors.RegisterEnum<DependencyProblemKind>("Status", ThemeColorScope.Default);

@@ -73,7 +73,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			SourceRange newRange = OverLineTagger.ToSourceRange(new SnapshotSpan(e.After, change.NewSpan));
 			// A change is passed as three coordinates: the shared start, the old end (what was
 			// removed) and the new end (what was inserted).
-			session?.ApplyTextChange(new ys2(oldRange.InclusiveStart, oldRange.ExclusiveEnd, newRange.ExclusiveEnd));
+			session?.ApplyTextChange(new TextLinesChange(oldRange.InclusiveStart, oldRange.ExclusiveEnd, newRange.ExclusiveEnd));
 		}
 	}
 
@@ -250,7 +250,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				outliningManager.RegionsChanged += OnRegionsChanged;
 				outliningManager.RegionsCollapsed += OnRegionsCollapsed;
 				outliningManager.RegionsExpanded += OnRegionsExpanded;
-				var overlayModel = ScrollBarOverlayAdapter.Wrap<sr3>(new HighlightProvider(this), new AdvancedScrollBar.DiffOverlayAttributeManager(AppHost.GUIService.ThemingEngine.CommonColors));
+				var overlayModel = ScrollBarOverlayAdapter.Wrap<DiffOverlayType>(new HighlightProvider(this), new AdvancedScrollBar.DiffOverlayAttributeManager(AppHost.GUIService.ThemingEngine.CommonColors));
 				statusMargin.Initialize();
 				statusMargin.Content = scrollBarOverlay = new ScrollBarOverlayElement(overlayModel, GetTotalLineCount);
 			}
@@ -555,7 +555,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			}
 		}
 
-		public void ApplyTextChange(ys2 change)
+		public void ApplyTextChange(TextLinesChange change)
 		{
 			if (!IsInitialized)
 				return;
@@ -564,18 +564,18 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			indexesValid = false;
 			// Single-line changes only shift the character edits of that one line. For example,
 			// replacing columns 4..6 with 5 characters shifts later edits by 5 - 2 = 3.
-			if (change.d())
+			if (change.IsSingleLine)
 			{
-				lines.TryGet(change.o.Line)?.ShiftOffsets(change.o.CharOffset, change.i.CharOffset, change.m.CharOffset - change.i.CharOffset);
+				lines.TryGet(change.Start.Line)?.ShiftOffsets(change.Start.CharOffset, change.OldEnd.CharOffset, change.NewEnd.CharOffset - change.OldEnd.CharOffset);
 				return;
 			}
 
 			// A replacement is handled as a deletion followed by an insertion at the same start.
 			// The deletion must run first because both use start-relative line numbers.
-			if (change.o != change.i)
-				HandleDeletion(new SourceRange(change.o, change.i));
-			if (change.o != change.m)
-				HandleInsertion(new SourceRange(change.o, change.m));
+			if (change.Start != change.OldEnd)
+				HandleDeletion(new SourceRange(change.Start, change.OldEnd));
+			if (change.Start != change.NewEnd)
+				HandleInsertion(new SourceRange(change.Start, change.NewEnd));
 			Invalidate();
 		}
 
@@ -1041,10 +1041,10 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			/// </summary>
 			public int GetCollapseCount(int generation) => generation != collapseGeneration ? 0 : collapseCount;
 
-			public sr3 GetDisplayKind()
+			public DiffOverlayType GetDisplayKind()
 			{
 				if (Block?.IsDisposed == false)
-					return sr3.AddedLines;
+					return DiffOverlayType.AddedLines;
 				if (charEdits == null)
 					return default;
 
@@ -1063,11 +1063,11 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				}
 
 				if (inserted)
-					return deleted || modified ? sr3.Mixed : sr3.InsertedText;
+					return deleted || modified ? DiffOverlayType.Mixed : DiffOverlayType.InsertedText;
 				if (deleted)
-					return inserted || modified ? sr3.Mixed : sr3.DeletedText;
+					return inserted || modified ? DiffOverlayType.Mixed : DiffOverlayType.DeletedText;
 				if (modified)
-					return inserted || deleted ? sr3.Mixed : sr3.ModifiedText;
+					return inserted || deleted ? DiffOverlayType.Mixed : DiffOverlayType.ModifiedText;
 				return default;
 			}
 		}
@@ -1313,7 +1313,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 			public void RaiseSecondaryAction(po2 action) => session.OnSecondaryActionRaised(action);
 		}
 
-		private class HighlightProvider : g31<sr3>, rm<sr3>
+		private class HighlightProvider : LogicalModel<DiffOverlayType>, IHighlighter<DiffOverlayType>
 		{
 			ChangesetSession session;
 
@@ -1324,7 +1324,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 
 			public int Generation => session.generation;
 
-			public IEnumerable<u04<sr3>> GetHighlightBlocks()
+			public IEnumerable<EnumSpan<DiffOverlayType>> GetHighlightBlocks()
 			{
 				int shift = 0;
 				for (int line = 0; line < session.lines.Count; line++)
@@ -1338,7 +1338,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 						var count = leading.Lines.Length;
 						// Deleted lines take scroll bar rows of their own. The shift therefore
 						// grows by their count, and every later row moves down by that count.
-						yield return new u04<sr3>(sr3.DeletedLines, line + shift, count);
+						yield return new EnumSpan<DiffOverlayType>(DiffOverlayType.DeletedLines, line + shift, count);
 						shift += count;
 					}
 
@@ -1353,7 +1353,7 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 							state = session.lines.TryGet(line + i + 1);
 							var subKind = state?.GetDisplayKind() ?? default;
 							if (state?.LeadingEdit is { } nested && !nested.IsDisposed)
-								subKind = AdvancedScrollBar.CombineDiffOverlayTypes(subKind, sr3.DeletedLines);
+								subKind = AdvancedScrollBar.CombineDiffOverlayTypes(subKind, DiffOverlayType.DeletedLines);
 							kind = AdvancedScrollBar.CombineDiffOverlayTypes(kind, subKind);
 						}
 						line += collapsed;
@@ -1362,12 +1362,12 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 					}
 
 					if (kind != default)
-						yield return new u04<sr3>(kind, line + shift, 1);
+						yield return new EnumSpan<DiffOverlayType>(kind, line + shift, 1);
 
 					if (state?.TrailingEdit is { } trailing && !trailing.IsDisposed)
 					{
 						var count = trailing.Lines.Length;
-						yield return new u04<sr3>(sr3.DeletedLines, line + shift + 1, count);
+						yield return new EnumSpan<DiffOverlayType>(DiffOverlayType.DeletedLines, line + shift + 1, count);
 						shift += count;
 					}
 				}

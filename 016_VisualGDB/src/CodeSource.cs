@@ -469,7 +469,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
             SourceCoordinates start = new SourceCoordinates(b[0].iStartLine, b[0].iStartIndex);
             SourceCoordinates oldEnd = new SourceCoordinates(b[0].iOldEndLine, b[0].iOldEndIndex);
             SourceCoordinates newEnd = new SourceCoordinates(b[0].iNewEndLine, b[0].iNewEndIndex);
-            ys2 change = new ys2(start, oldEnd, newEnd);
+            TextLinesChange change = new TextLinesChange(start, oldEnd, newEnd);
             TextViewEditor editor = GetBufferInfo(null);
             extension?.RequestCompletion(editor, editor?.GetUndoContext(), change);
         }

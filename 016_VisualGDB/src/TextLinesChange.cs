@@ -16,4 +16,9 @@ public struct TextLinesChange
 		OldEnd = oldEnd;
 		NewEnd = newEnd;
 	}
+
+	/// <summary>
+	/// The edit stays within one line: Start, OldEnd and NewEnd are all on it.
+	/// </summary>
+	public bool IsSingleLine => Start.Line == OldEnd.Line && Start.Line == NewEnd.Line;
 }

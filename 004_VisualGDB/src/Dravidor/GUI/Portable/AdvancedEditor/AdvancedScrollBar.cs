@@ -166,5 +166,40 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			else
 				drawingContext.DrawRectangle(attributes.Brush, null, rect);
 		}
+
+		/// <summary>
+		/// Folds two diff kinds that share one row of the bar: None gives way to the other kind,
+		/// equal kinds stay as they are and two different kinds make Mixed.
+		/// </summary>
+		public static DiffOverlayType CombineDiffOverlayTypes(DiffOverlayType x, DiffOverlayType y)
+		{
+			if (x == DiffOverlayType.None || x == y)
+				return y;
+			if (y == DiffOverlayType.None)
+				return x;
+			return DiffOverlayType.Mixed;
+		}
+
+		/// <summary>
+		/// Gives each diff kind of a reviewed change the brush that the theme's common colors hold
+		/// for it (registered by ThemeColorRegistrar); blocks sharing a row are folded by
+		/// CombineDiffOverlayTypes.
+		/// </summary>
+		public class DiffOverlayAttributeManager : IScrollBarBlockAttributeManager<DiffOverlayType>
+		{
+			readonly Theming.EnumColorManager _Colors;
+
+			public DiffOverlayAttributeManager(Theming.EnumColorManager colors)
+			{
+				_Colors = colors;
+			}
+
+			public ScrollBarBlockAttributes GetAttributesForType(DiffOverlayType type)
+			{
+				return new ScrollBarBlockAttributes(_Colors?.GetColorsForEnum<DiffOverlayType>()?.GetBrush(type), false);
+			}
+
+			public DiffOverlayType CombineValues(DiffOverlayType x, DiffOverlayType y) => CombineDiffOverlayTypes(x, y);
+		}
 	}
 }
