@@ -1045,7 +1045,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         };
     }
 
-    public void NotifyChange(pm1 a)
+    public void NotifyChange(BufferChange a)
     {
         tipSource ??= new ReflectedPropertyAccessor(GetTextLines()).ReadProperty(typeof(TipSource)) as TipSource;
         tipSource?.a(a);
