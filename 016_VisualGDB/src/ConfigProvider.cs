@@ -252,14 +252,14 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		private readonly BuildHandle buildHandle;
 		private int completionPending;
 		private readonly Queue<QueuedMessage> queue = new Queue<QueuedMessage>();
-		private readonly BuildParameters parameters;
+		private readonly EntryBase parameters;
 		private int reportingDepth;
 		private ProjectNode project;
 
 		public event Action<Exception> Failed;
 		public event ThreadStart Tick;
 
-		public BuildJob(BuildRunner runner, ConfigSource source, VirtualProjectBuildType buildType, IVsOutputWindowPane pane, ProjectNode project, BuildParameters parameters)
+		public BuildJob(BuildRunner runner, ConfigSource source, VirtualProjectBuildType buildType, IVsOutputWindowPane pane, ProjectNode project, EntryBase parameters)
 		{
 			// Captured here; every later BeginInvoke targets this thread.
 			dispatcher = Dispatcher.CurrentDispatcher ?? throw new Exception("Dispatcher is not available");
@@ -796,9 +796,9 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 			BuildRunner runner = Runner;
 			if (runner == null)
 				return VSConstants.E_FAIL;
-			// Refused while the pending build request has flag c set. A successful check consumes
+			// Refused while the pending build request asks for a full rebuild. A successful check consumes
 			// the request.
-			if (cfg.provider.project.PeekBuildRequest()?.c ?? false)
+			if (cfg.provider.project.PeekBuildRequest()?.FullRebuildBeforeReturning ?? false)
 				return VSConstants.E_FAIL;
 			if (!runner.j_2(pIVsOutputWindowPane == null, cfg.Source))
 				return VSConstants.E_FAIL;

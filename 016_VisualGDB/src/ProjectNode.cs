@@ -24,8 +24,8 @@ using OLE = Microsoft.VisualStudio.OLE.Interop;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 
 [ComVisible(true)]
-internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetCfgProvider, IClangCodeSenseCompatibleProjectHost, IPersistFileFormat, ss2, IVsSccProject2, ii2, IVsProject3,
-    lo4
+internal partial class ProjectNode : ProjectHierarchy, IVsProject2, IVirtualProjectHost, IVsGetCfgProvider, IClangCodeSenseCompatibleProjectHost, IPersistFileFormat, IBuildRequestSource, IVsSccProject2, IProjectDocumentSource, IVsProject3,
+    IEditableFileOwner
 {
     /// <summary>
     /// The project model that this IDE project shows (a CMakeProjectModel: an Arduino, ESP-IDF,
@@ -40,7 +40,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     private readonly System.Windows.Threading.Dispatcher dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
     private StatusBarElement statusBarElement;
     private SolutionUpdateListener solutionUpdateListener;
-    private BuildParameters pendingBuildRequest;
+    private EntryBase pendingBuildRequest;
     private TaskProvider errorTaskProvider;
     private IVsSccManager2 sccManager;
     private bool sccManagerRequested;
@@ -252,7 +252,7 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     /// Atomically takes the pending request and clears it, so only one consumer can pick up a given
     /// build request.
     /// </summary>
-    public BuildParameters ExchangeBuildRequest()
+    public EntryBase ExchangeBuildRequest()
     {
         return Interlocked.Exchange(ref pendingBuildRequest, null);
     }
@@ -260,16 +260,16 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
     /// <summary>
     /// Reads without clearing, so a later ExchangeBuildRequest still returns the same request.
     /// </summary>
-    public BuildParameters PeekBuildRequest()
+    public EntryBase PeekBuildRequest()
     {
         return pendingBuildRequest;
     }
 
-    private void StartBuild(object sender, BuildParameters request)
+    private void StartBuild(object sender, EntryBase request)
     {
         IVsSolutionBuildManager2 buildManager = GetService2<SVsSolutionBuildManager, IVsSolutionBuildManager2>();
         VSSOLNBUILDUPDATEFLAGS vSSOLNBUILDUPDATEFLAGS = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_NONE;
-        switch (request.b)
+        switch (request.m_Type)
         {
             case VirtualProjectBuildType.Build:
                 vSSOLNBUILDUPDATEFLAGS = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_BUILD;
@@ -687,12 +687,12 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         return OpenItemCore(itemid, ref rguidLogicalView, punkDocDataExisting, ItemOpener.WindowShowMode.Activate, out ppWindowFrame, find);
     }
 
-    public io m1_2(DocumentRef document, bool bDisableEditing)
+    public EditableDocumentHandle m1_2(DocumentRef document, bool bDisableEditing)
     {
         return package.EditableFileManager.GetDocument(ToDocumentPath(document), () => OpenTextDocument(document, bDisableEditing));
     }
 
-    public n9 p1_2(DocumentRef document)
+    public EditableTextHandle p1_2(DocumentRef document)
     {
         return package.EditableFileManager.GetEditableText(ToDocumentPath(document), () => documentTracker.IsOpen(document.Path) ? null : ReadDocumentText(document), () => documentTracker.IsOpen(document.Path));
     }
@@ -910,14 +910,14 @@ internal partial class ProjectNode : ProjectHierarchy, IVsProject2, kb4, IVsGetC
         throw new UnimplementedException();
     }
 
-    public m13 GetDocumentBuffer(DocumentRef document)
+    public IDocumentHandle GetDocumentBuffer(DocumentRef document)
     {
         return OpenTextDocument(document, OpenReadOnly: true).AsDocumentHandle();
     }
 
-    public void ApplyPendingChange(lg5 change)
+    public void ApplyPendingChange(ProjectChange change)
     {
-        l2(change.a, change.b);
+        ExpandAndActivate(change.Item, change.Rename);
     }
 
     public void SetAsStartupProject()
