@@ -2368,6 +2368,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public string ImplicitPlatformName => PlatformName;
 
+        /// <summary>
+        /// Told by the name, as for the other projects' configurations ("Debug" is, "Release" is not).
+        /// </summary>
+        public bool? IsDebug => ConfigurationName?.ToLower().Contains("debug") ?? false;
+
         public string GetCMakeBuildType(CMakeBuildSubsystemSettings.ConfigurationTypeCase nameCase)
             => CMakeConfigurationBuilder.GetConfigurationName(_Name, nameCase);
 

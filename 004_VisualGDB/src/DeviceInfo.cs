@@ -7,4 +7,10 @@ public interface DeviceInfo
 {
 	string ImplicitConfigurationName { get; }
 	string ImplicitPlatformName { get; }
+
+	/// <summary>
+	/// Whether the configuration builds for debugging (the IDE lists it as debug-only or
+	/// release-only); null when the configuration does not tell.
+	/// </summary>
+	bool? IsDebug { get; }
 }

@@ -207,7 +207,7 @@ internal class EspIdfProject : BuildSystemBase, IAdvancedProjectWithHeaderDiscov
             }
         }
 
-        public bool? IsDebugConfig
+        public bool? IsDebug
         {
             get
             {

@@ -39,13 +39,13 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 	{
 		this.project = project;
 		this.owner = owner;
-		ConfigManager manager = this.project.BusinessObject.u();
+		ConfigurationSet manager = this.project.BusinessObject.u();
 		if (manager == null)
 			throw new Exception("No configuration manager found for " + project);
 
-		ConfigManagerNotifier notifier = manager as ConfigManagerNotifier;
+		IStatusNotifier notifier = manager as IStatusNotifier;
 		if (notifier != null)
-			notifier.c_2(new EventHandler<ConfigEventArgs>(OnConfigurationsChanged));
+			notifier.StatusChanged += OnConfigurationsChanged;
 	}
 
 	/// <summary>
@@ -77,20 +77,20 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 	{
 		// Configurations are name/platform pairs, so names repeat. Example: Debug|x64 and
 		// Debug|ARM give one "Debug".
-		return CopyToOutput(GetProjectCfgs().Select(c => c.Source.i_2()).Distinct().ToArray(), celt, rgbstr, pcActual);
+		return CopyToOutput(GetProjectCfgs().Select(c => c.Source.ImplicitConfigurationName).Distinct().ToArray(), celt, rgbstr, pcActual);
 	}
 
 	public int GetPlatformNames(uint celt, string[] rgbstr, uint[] pcActual)
 	{
 		// Duplicates are removed the same way as configuration names.
-		return CopyToOutput(GetProjectCfgs().Select(c => c.Source.g_2_2_2_2_2_2_2_2()).Distinct().ToArray(), celt, rgbstr, pcActual);
+		return CopyToOutput(GetProjectCfgs().Select(c => c.Source.ImplicitPlatformName).Distinct().ToArray(), celt, rgbstr, pcActual);
 	}
 
 	public int GetCfgOfName(string pszCfgName, string pszPlatformName, out IVsCfg ppCfg)
 	{
 		// Both the configuration name and the platform must match exactly. When nothing matches,
 		// ppCfg is null and E_FAIL is returned.
-		ppCfg = GetProjectCfgs().FirstOrDefault(c => c.Source.g_2_2_2_2_2_2_2_2() == pszPlatformName && c.Source.i_2() == pszCfgName);
+		ppCfg = GetProjectCfgs().FirstOrDefault(c => c.Source.ImplicitPlatformName == pszPlatformName && c.Source.ImplicitConfigurationName == pszCfgName);
 		if (ppCfg == null)
 			return VSConstants.E_FAIL;
 		return VSConstants.S_OK;
@@ -183,7 +183,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		return callbacks.Unadvise(dwCookie);
 	}
 
-	private void OnConfigurationsChanged(object sender, ConfigEventArgs e)
+	private void OnConfigurationsChanged(object sender, SourceEventArgs e)
 	{
 		// The cache is cleared before the sinks are notified, so a sink that queries
 		// configurations again gets the new list.
@@ -194,19 +194,19 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		{
 			foreach (IVsCfgProviderEvents sink in callbacks.Callbacks)
 			{
-				switch (e.b)
+				switch (e.Source)
 				{
-					case CfgEventKind.CfgNameAdded:
-						sink.OnCfgNameAdded(e.a);
+					case EventOwner.Added:
+						sink.OnCfgNameAdded(e.Message);
 						break;
-					case CfgEventKind.CfgNameDeleted:
-						sink.OnCfgNameDeleted(e.a);
+					case EventOwner.Removed:
+						sink.OnCfgNameDeleted(e.Message);
 						break;
-					case CfgEventKind.PlatformNameAdded:
-						sink.OnPlatformNameAdded(e.a);
+					case EventOwner.PlatformAdded:
+						sink.OnPlatformNameAdded(e.Message);
 						break;
-					case CfgEventKind.PlatformNameDeleted:
-						sink.OnPlatformNameDeleted(e.a);
+					case EventOwner.PlatformRemoved:
+						sink.OnPlatformNameDeleted(e.Message);
 						break;
 				}
 			}
@@ -239,7 +239,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 	private class BuildJob : IFormattedBuildLogLineSink
 	{
 		private BuildRunner runner;
-		private ConfigSource source;
+		private DeviceInfo source;
 		private VirtualProjectBuildType buildType;
 		private Thread workerThread;
 		private ManualResetEvent cancelEvent = new ManualResetEvent(false);
@@ -259,7 +259,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		public event Action<Exception> Failed;
 		public event ThreadStart Tick;
 
-		public BuildJob(BuildRunner runner, ConfigSource source, VirtualProjectBuildType buildType, IVsOutputWindowPane pane, ProjectNode project, EntryBase parameters)
+		public BuildJob(BuildRunner runner, DeviceInfo source, VirtualProjectBuildType buildType, IVsOutputWindowPane pane, ProjectNode project, EntryBase parameters)
 		{
 			// Captured here; every later BeginInvoke targets this thread.
 			dispatcher = Dispatcher.CurrentDispatcher ?? throw new Exception("Dispatcher is not available");
@@ -490,9 +490,9 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 
 	public class BaseCfg : IVsCfg
 	{
-		public readonly ConfigSource Source;
+		public readonly DeviceInfo Source;
 
-		public BaseCfg(ConfigSource source)
+		public BaseCfg(DeviceInfo source)
 		{
 			Source = source;
 		}
@@ -501,7 +501,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		{
 			// Shown as "Name|Platform", for example "Debug|x64"; this is also used as the
 			// canonical name.
-			pbstrDisplayName = Source.i_2() + "|" + Source.g_2_2_2_2_2_2_2_2();
+			pbstrDisplayName = Source.ImplicitConfigurationName + "|" + Source.ImplicitPlatformName;
 			return VSConstants.S_OK;
 		}
 
@@ -509,19 +509,19 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		{
 			// f_2 is a nullable flag. true means debug-only and false means release-only; null
 			// makes both getters return 0.
-			pfIsDebugOnly = Source.f_2() == true ? 1 : 0;
+			pfIsDebugOnly = Source.IsDebug == true ? 1 : 0;
 			return VSConstants.S_OK;
 		}
 
 		public int get_IsReleaseOnly(out int pfIsReleaseOnly)
 		{
-			pfIsReleaseOnly = Source.f_2() == false ? 1 : 0;
+			pfIsReleaseOnly = Source.IsDebug == false ? 1 : 0;
 			return VSConstants.S_OK;
 		}
 
 		public override string ToString()
 		{
-			return Source.i_2();
+			return Source.ImplicitConfigurationName;
 		}
 	}
 
@@ -532,7 +532,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 		private PropertyPageEntry[] pages;
 		private BrowseNode pageSource;
 
-		public ProjectCfg(ConfigProvider provider, ConfigSource source) : base(source)
+		public ProjectCfg(ConfigProvider provider, DeviceInfo source) : base(source)
 		{
 			this.provider = provider;
 		}
