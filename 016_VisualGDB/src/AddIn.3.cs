@@ -215,7 +215,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 						projectInfo = WrapProject(project, true);
 						// The search stops at the first locator that reports anything. Only the
 						// yes/no answer matters, not the number of reports.
-						foreach (IProjectReportLocator locator in DataExtensions.EnsureNotNull<IProjectReportLocator>(AppHost.o1.j_2().p()))
+						foreach (IProjectReportLocator locator in DataExtensions.EnsureNotNull<IProjectReportLocator>(AppHost.ActionRunner.SolutionManager.ActiveProjectReportLocators))
 						{
 							if (locator.HasReportsForProject(projectInfo))
 							{

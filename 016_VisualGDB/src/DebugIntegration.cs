@@ -1,3 +1,4 @@
+using CppProjectEngine.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
@@ -326,6 +327,40 @@ internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, ID
 		if (reparse == ReparseRequestKind.Full)
 			ResetLanguageService();
 	}
+
+	/// <summary>
+	/// The projects of the open solution (solution folders flattened), each by its project file;
+	/// a project that the IDE has unloaded only with includeUnloaded.
+	/// </summary>
+	public BuildTarget3[] GetProjects(bool includeUnloaded)
+	{
+		var result = new List<BuildTarget3>();
+		foreach (Project project in new ProjectEnumerator(addIn.Dte2).Projects)
+		{
+			string path = null;
+			try
+			{
+				if (!includeUnloaded && string.Equals(project.Kind, EnvDTE.Constants.vsProjectKindUnmodeled, StringComparison.OrdinalIgnoreCase))
+					continue;
+				path = project.FullName;
+			}
+			catch
+			{
+			}
+
+			if (!string.IsNullOrEmpty(path))
+				result.Add(new BuildTarget3(path));
+		}
+
+		return result.ToArray();
+	}
+
+	VisualGDB.Backend.IProjectReportLocator[] reportLocators;
+
+	/// <summary>
+	/// The kinds of report that the projects of the solution can have (the profiler's reports).
+	/// </summary>
+	public VisualGDB.Backend.IProjectReportLocator[] ActiveProjectReportLocators => reportLocators ?? (reportLocators = new VisualGDB.Backend.IProjectReportLocator[] { new ProfilingReportLocator() });
 
 	public IProjectInfo GetRequiredProject(string name)
 	{

@@ -1,3 +1,4 @@
+using CppProjectEngine.Interfaces;
 using System;
 using System.Drawing;
 using Microsoft.VisualStudio.Shell.Interop;

@@ -1,3 +1,4 @@
+using CppProjectEngine.Interfaces;
 using System.Linq;
 using Dravidor.GUI.Portable.Controls.RuleBased;
 using Dravidor.GUI.Portable.Themes;
