@@ -17,6 +17,12 @@ internal class DebugLaunchContext : PathSegments
 	public readonly GdbLogSink LogSink = new GdbLogSink();
 	IDebugCustomizationService _Session;
 
+	/// <summary>
+	/// Set when the user ended the debugging (the IDE's stop); an end of the session after that
+	/// is no failure to report.
+	/// </summary>
+	public volatile bool StopRequested;
+
 	public DebugLaunchContext(VisualGDBProjectSettings2 settings, ConnectionPool connections, GDBSessionLaunchOptions options, ActionRunnerBase output, LaunchMode driver, ContextKind kind)
 		: base(settings, connections, output, kind, ContextFlags.Default, options?.ProjectInfo)
 	{

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 
@@ -59,6 +60,24 @@ public class GdbLogSink
     public event SourceChangedHandler SourceChanged;
 
     public delegate void SourceChangedHandler(LogSource source, SubsystemChangedArgs args);
+
+    /// <summary>
+    /// What the consoles have printed so far, as lines: of one source, or of every source (GDB
+    /// first, then the gdbserver and the program) when source is null. A failure report shows them.
+    /// </summary>
+    public string[] GetLogLines(LogSource? source)
+    {
+        var lines = new List<string>();
+        foreach (LogSource s in Enum.GetValues(typeof(LogSource)))
+        {
+            if (source.HasValue && source.Value != s)
+                continue;
+            string text = GetSource(s)?.Console?.AllText;
+            if (!string.IsNullOrEmpty(text))
+                lines.AddRange(text.Replace("\r\n", "\n").TrimEnd('\n').Split('\n'));
+        }
+        return lines.ToArray();
+    }
 
     /// <summary>
     /// The console registered for the source; null when none is.

@@ -21,6 +21,20 @@ internal abstract class DebugHostBase : ComHelperBase, IDebugProcess2, IDebugPro
 	/// </summary>
 	protected ProcessIdentity m_HostDescriptor;
 
+	/// <summary>
+	/// What the launch asks of the program's first stop; null when nothing is asked.
+	/// </summary>
+	public LaunchStartupState StartupState;
+
+	/// <summary>
+	/// ResumeOnFirstStop: the engine runs the program on past its first stop, once, instead of
+	/// reporting the stop to the IDE.
+	/// </summary>
+	public class LaunchStartupState
+	{
+		public bool ResumeOnFirstStop;
+	}
+
 	protected DebugHostBase(HostContext port)
 	{
 		m_Port = port;

@@ -57,6 +57,12 @@ public class DebugSessionWrapper : IDisposable
 	public GdbSession2 Session => m_Session;
 
 	/// <summary>
+	/// The launch that started GDB (the project, its hosts and the consoles of the session's
+	/// sources); null for a session made over a GDB that was started otherwise.
+	/// </summary>
+	internal DebugLaunchContext LaunchContext => m_Launch;
+
+	/// <summary>
 	/// Starts GDB for the launch options the way the project's debug settings say (004's
 	/// DebugLaunchContext) and loads the program, stopped before it runs.
 	/// </summary>
@@ -125,6 +131,8 @@ public class DebugSessionWrapper : IDisposable
 	{
 		lock (m_Lock)
 			m_StopRequested = true;
+		if (m_Launch != null)
+			m_Launch.StopRequested = true;
 	}
 
 	public void Resume()
@@ -157,6 +165,8 @@ public class DebugSessionWrapper : IDisposable
 	{
 		lock (m_Lock)
 			m_StopRequested = true;
+		if (m_Launch != null)
+			m_Launch.StopRequested = true;
 
 		if (forced)
 			m_Session.ExecuteCommandFormat("kill");

@@ -135,9 +135,9 @@ namespace VisualGDB
                 // The flag is cleared before resuming so the auto-resume happens only once. It
                 // runs on a new thread to avoid calling back into the session from inside its own
                 // event.
-                if (((w15)process)?.c?.a ?? false)
+                if (process?.StartupState?.ResumeOnFirstStop ?? false)
                 {
-                    ((w15)process).c.a = false;
+                    process.StartupState.ResumeOnFirstStop = false;
                     new Thread(delegate() { ResumeSessionFromSender(sender, thread); }).Start();
                     return;
                 }

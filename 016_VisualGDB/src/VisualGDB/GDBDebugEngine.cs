@@ -315,7 +315,7 @@ namespace VisualGDB
                 if (tmp174 != null)
                     VisualGDB.Common_GUI.WPF.DetailedErrorWindow.Run(tmp174);
                 else if (!(e is OperationCanceledException))
-                    AppHost.ShowDialog(new VisualGDB.GUI.WPF.DebuggingFailedWindow(e, (session as hl2)?.b()?.e));
+                    AppHost.ShowDialog(new VisualGDB.GUI.WPF.DebuggingFailedWindow(e, session?.LaunchContext?.LogSink));
             }
 
             // Silent, because the user has already seen the dialog for this error.
@@ -635,14 +635,14 @@ namespace VisualGDB
                 }
                 else
                 {
-                    var summaryBuilder = (wrapper as hl2)?.b()?.e?.o(null) ?? new yy();
+                    var summaryBuilder = wrapper?.LaunchContext?.LogSink?.GetLogLines(null);
 
                     var errMessage = new hv(
                             "Failed to start GDB session",
                             "GDB has reported the following error:", 
                             e.Message, 
                             "(gdb begin)",
-                            summaryBuilder?.d() ?? new string[0],
+                            summaryBuilder ?? new string[0],
                             "http://help.example/KB/startdiag.php",
                             Array.Empty<string>());
                     ((DpiAwareForm)errMessage).ShowDialogTracked();
@@ -820,12 +820,12 @@ namespace VisualGDB
             // it from appearing twice.
             if ((!suppressFailureDialog || gdbCrashed) && !silent && (oldHost == null || !oldHost.StopRequested))
             {
-                var commandArguments = (oldSessionWrapper as hl2)?.b();
-                if (commandArguments == null || !commandArguments.i())
+                var commandArguments = oldSessionWrapper?.LaunchContext;
+                if (commandArguments == null || !commandArguments.StopRequested)
                 {
                     suppressFailureDialog = true;
-                    var debugTarget = commandArguments?.e;
-                    var hostSettings = ((ProjectSettingsBase)commandArguments)?.p2();
+                    var debugTarget = commandArguments?.LogSink;
+                    var hostSettings = commandArguments?.DebugHost;
                     var projectSettings = commandArguments != null ? ((ProjectContext4)commandArguments).ProjectSettings : null;
                     AppHost.Invoke(delegate()
                     {
@@ -845,7 +845,7 @@ namespace VisualGDB
             new Thread(() => DetachFromSession(false, stopKind, oldHost, oldSessionWrapper)).Start();
         }
 
-        private void ReportDebuggingFailure(hc4 debugTarget, ZalmeZa.Commands.RemoteHostSettings hostSettings, VisualGDBProjectSettings2 projectSettings, bool gdbCrashed)
+        private void ReportDebuggingFailure(GdbLogSink debugTarget, ZalmeZa.Commands.RemoteHostSettings hostSettings, VisualGDBProjectSettings2 projectSettings, bool gdbCrashed)
         {
             // Each kind of failure has its own "do not show again" setting; the one chosen is
             // cleared and saved when the user ticks the box.
