@@ -637,7 +637,7 @@ namespace VisualGDB
                 {
                     var summaryBuilder = wrapper?.LaunchContext?.LogSink?.GetLogLines(null);
 
-                    var errMessage = new hv(
+                    var errMessage = new StartErrorDialog(
                             "Failed to start GDB session",
                             "GDB has reported the following error:", 
                             e.Message, 
