@@ -71,6 +71,15 @@ public class ProgramExpressionEvaluator : IExpressionEvaluator
         return result;
     }
 
+    /// <summary>
+    /// The registers of the frame for the IDE's Registers window, their values in the radix (10 or
+    /// 16; any other radix gives hexadecimal).
+    /// </summary>
+    public EvaluationResult GetLocals(int radix)
+    {
+        return new EvaluationResult(_Session.GetRegisterValuesForThread(_ThreadId, _Frame, radix));
+    }
+
     public ExpressionValue EvaluateExpression(string expression, string type)
     {
         if (!_Session.VersionInfo.IsLldb)

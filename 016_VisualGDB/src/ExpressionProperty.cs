@@ -450,7 +450,7 @@ partial class ExpressionProperty : ComHelperBase,
             name = expression.ShortName;
             fullName = expression.TryGetFullName();
             if (fullName == null)
-                fullName = NameBuilder.f(parent?.FullName, name, parent?.expression);
+                fullName = NameBuilder.BuildFullName(parent?.FullName, name, parent?.expression);
         }
     }
 

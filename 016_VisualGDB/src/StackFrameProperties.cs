@@ -94,10 +94,10 @@ class StackFrameProperties : ComHelperBase, IDebugStackFrame2, IDebugExpressionC
 				return VSConstants.E_FAIL;
 			}
 
-			foreach (DebugState.VariableScope row in VariableScopes.SplitLocalsBySection(locals, null))
+			foreach (VariableScopes.VariableScope row in VariableScopes.SplitLocalsBySection(locals, null))
 			{
 				RegisterGroup group = CreateRegisterGroup(row.Title);
-				foreach (DebugState.VariableScope.VariableItem r in row.Items)
+				foreach (VariableScopes.VariableScope.VariableItem r in row.Items)
 				{
 					// Each register gets a callback that clears the warning's pending state; this
 					// dereferences RegisterWarning without a null check.
@@ -248,7 +248,7 @@ class StackFrameProperties : ComHelperBase, IDebugStackFrame2, IDebugExpressionC
 					if (m_Frame.FunctionName.Contains("!"))
 						resultStr = string.Format("{0}", m_Frame.FunctionName);
 					else
-						resultStr = string.Format("{0}!{1}", FileExtensionHelper.EscapeMangledSymbol(m_Frame.ModuleName), m_Frame.FunctionName);
+						resultStr = string.Format("{0}!{1}", NativePath.GetFileName(m_Frame.ModuleName), m_Frame.FunctionName);
 				}
 				else
 					resultStr = m_Frame.FunctionName;
