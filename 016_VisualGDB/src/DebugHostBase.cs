@@ -48,6 +48,21 @@ internal abstract class DebugHostBase : ComHelperBase, IDebugProcess2, IDebugPro
 
 	public int ProcessID => m_HostDescriptor?.ProcessID ?? 0;
 
+	/// <summary>
+	/// The name and process ID shown for the process; the engine sets what its session knows once
+	/// GDB has loaded the program, and a part the session does not know (no name, ID 0) stays as
+	/// the launch gave it.
+	/// </summary>
+	public ProcessIdentity Identity
+	{
+		get => m_HostDescriptor;
+		set
+		{
+			if (value != null)
+				m_HostDescriptor = new ProcessIdentity(value.Name ?? m_HostDescriptor?.Name, value.ProcessID != 0 ? value.ProcessID : ProcessID);
+		}
+	}
+
 	public GDBDebugEngine Engine => m_Engine;
 
 	/// <summary>

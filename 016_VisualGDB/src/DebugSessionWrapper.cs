@@ -173,6 +173,17 @@ public class DebugSessionWrapper : IDisposable
 		m_Session.Shutdown();
 	}
 
+	/// <summary>
+	/// The debugged process as GDB knows it: the program's name (from its symbols) and its process
+	/// ID (0 while GDB has not started or attached to it).
+	/// </summary>
+	public ProcessIdentity GetProcessIdentity()
+	{
+		var info = m_Session.ReadTargetInfo();
+		string program = info.symEntryPoint;
+		return new ProcessIdentity(string.IsNullOrEmpty(program) ? null : Path.GetFileNameWithoutExtension(program), info.nProcessID);
+	}
+
 	public ThreadDescriptor[] GetThreads(CommandOptions2 options)
 	{
 		return m_Session.GetThreads(options)?.Select(t => new ThreadDescriptor(t.Id, t.ThreadName, t.TargetId, t.State, t.Location)).ToArray();

@@ -235,7 +235,7 @@ namespace VisualGDB
                 if (wrapper.GetSessionState() == GDBSessionState.ExitedPrematurely || wrapper.GetSessionState() == GDBSessionState.Dead)
                     throw new Exception("GDB has exited prematurely");
 
-                process.h = wrapper.k1_2();
+                process.Identity = wrapper.GetProcessIdentity();
                 if (this.engineInitializationDelay > 0)
                     RunOnGDBSTAThread(delegate() { ((DpiAwareForm)new EngineInitForm(this.engineInitializationDelay)).ShowDialogTracked(); });
 
