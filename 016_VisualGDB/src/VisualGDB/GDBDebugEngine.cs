@@ -619,7 +619,7 @@ namespace VisualGDB
                 wrapper.StartSession(false);
                 return true;
             }
-            catch (CommandResult.p2)
+            catch (OperationCanceledException)
             {
                 throw;
             }
