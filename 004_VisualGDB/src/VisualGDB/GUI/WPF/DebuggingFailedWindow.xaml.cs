@@ -41,7 +41,7 @@ namespace VisualGDB.GUI.WPF
 
 		void Close_Click(object sender, RoutedEventArgs e)
 		{
-			DialogResult = true;
+			Close();
 		}
 	}
 }
