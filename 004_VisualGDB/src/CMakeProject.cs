@@ -2214,48 +2214,49 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
-    private class ConfigurationSet : sb2, global::ConfigurationSet
+    private class ConfigurationSet : ConfigManagerNotifier, global::ConfigurationSet
     {
         public ConfigurationSet(DeviceInfo[] a) : base()
         {
             this.Configurations = a;
         }
 
-        public DeviceInfo[] Configurations
-        {
-            get => this.a;
-            private set => this.a = value;
-        }
+        public DeviceInfo[] Configurations { get; private set; }
 
-        public event EventHandler<i7> f_2;
+        public event EventHandler<ConfigEventArgs> f_2;
+
+        public void c_2(EventHandler<ConfigEventArgs> a) => f_2 += a;
 
         public void Update(DeviceInfo[] a)
         {
             var platforms = this.Configurations.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
             var configs = this.Configurations.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
 
-            // The old and new sets are compared: event jh2.b fires for added configurations, jh2.a
-            // for removed ones, jh2.c and jh2.e likewise for platforms.
+            // The old and new sets are compared: a name only in the new set is reported as added,
+            // a name only in the old set as deleted, for configurations and platforms alike.
             Configurations = a ?? new DeviceInfo[0];
 
             var newPlatforms = this.Configurations.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
             var newConfigs = this.Configurations.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
 
-            f(newConfigs, configs, jh2.b);
-            f(configs, newConfigs, jh2.a);
-            f(newPlatforms, platforms, jh2.c);
-            f(platforms, newPlatforms, jh2.e);
+            f(newConfigs, configs, CfgEventKind.CfgNameDeleted);
+            f(configs, newConfigs, CfgEventKind.CfgNameAdded);
+            f(newPlatforms, platforms, CfgEventKind.PlatformNameDeleted);
+            f(platforms, newPlatforms, CfgEventKind.PlatformNameAdded);
         }
 
-        private void f(string[] b, string[] c, jh2 a)
+        private void f(string[] b, string[] c, CfgEventKind a)
         {
             foreach (var n in c.Except(b))
-                this.f_2?.Invoke(this, new i7 { b = n, a = a });
+                this.f_2?.Invoke(this, new ConfigEventArgs { a = n, b = a });
         }
     }
 
     private partial class SolutionExplorerPropertyWrapper : ICommitScopeFactory
     {
+        readonly CMakeProject _Project;
+        CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings _Settings;
+
         [System.ComponentModel.Category("Sorting/Grouping"), FormattingException("Group Sources By Types", "If enabled, sources inside CMake targets will be grouped into virtual filters like 'Source Files' and 'Header Files' according to extensions.")]
         public bool GroupSourcesByTypes { get => _Settings.GroupSourcesByTypes; set => _Settings.GroupSourcesByTypes = value; }
 
@@ -2312,6 +2313,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial class DeploymentSettingsWrapper : lr1, ICommitScopeFactory
     {
+        readonly CMakeProject _Project;
+
         public DeploymentSettingsWrapper(CMakeProject project)
         {
             _Project = project;
