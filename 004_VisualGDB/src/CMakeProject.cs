@@ -87,7 +87,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         FillProjectInfo(info, jd);
         int port = CommandRunner.a2.h_2.CMake.CMakeDebuggerPort;
         Reconfigure(a ? ReloadMode.ReloadModeClean : ReloadMode.ReloadModeDefault, port);
-        string hostName = m_Context?.z1?.HostName ?? "localhost";
+        string hostName = m_Context?.BuildHost?.HostName ?? "localhost";
         var flo = new GDBSessionLaunchOptions
         {
             MainSettingsFile = new ProjectSettingsFileInfo(ProjectSettings.SavedFileName),
@@ -113,8 +113,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             }
             b = "/" + b.Substring(RemoteFileSystem.e1.Length);
         }
-        else if (m_Context?.o ?? false)
-            b = m_Context.q.LocalSourcePathToGDBSourcePath(b, m_Context.t, false);
+        else if (m_Context?.IsRemote ?? false)
+            b = m_Context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(b, m_Context.BuildEnv, false);
 
         var request = new CMakeBuildRequest();
         ((EntryBase)request).m_Type = VirtualProjectBuildType.Build;
@@ -128,12 +128,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         => true;
 
     private CMakeBuildSubsystemSettings CMakeSettings
-        => (m_Context ?? throw new Exception("Missing project context")).w.g as CMakeBuildSubsystemSettings ?? throw new Exception("Failed to locate CMake settings");
+        => (m_Context ?? throw new Exception("Missing project context")).Configuration.Build as CMakeBuildSubsystemSettings ?? throw new Exception("Failed to locate CMake settings");
 
     public void AddReferenceDirectory(CommandId a)
     {
         string dir;
-        if (m_Context?.o ?? false)
+        if (m_Context?.IsRemote ?? false)
         {
             using (var session = CommandRunner.a2.a1.a(this.RemoteHost, false))
                 dir = CommandRunner.w2(new ConnectionStream(session.j2), null, null, null, uc1.awx.a, false);
@@ -161,7 +161,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (m_Context == null)
             throw new Exception("No project context");
 
-        var host = m_Context.c3 ? m_Context.x : m_Context.z1;
+        var host = m_Context.NeedsDeployment ? m_Context.TargetHost : m_Context.BuildHost;
         string path = null;
         if (RemoteHostSettings.IsValid(host))
             path = pv.u1(null, host, "/", uc1.awx.a);
@@ -454,7 +454,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var ts = TargetSettings.GetOrDefault(c.TargetName);
 
-        var currentDir = PathHelper.j(c.Path2.Path);
+        var currentDir = PathUtil2.ParentDirectory(c.Path2.Path);
 
         if (IsRemoteBuild || m_ModeSettings.SetLDLibraryPathFromDependentArtifacts)
         {
@@ -490,8 +490,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
                     DependentArtifact rt = new DependentArtifact
                     {
-                        BuildHost = m_Context.z1,
-                        DeploymentHost = m_Context.x,
+                        BuildHost = m_Context.BuildHost,
+                        DeploymentHost = m_Context.TargetHost,
                         ContainsDebugSymbols = true,
                     };
 
@@ -530,7 +530,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                         {
                             var rt2 = rt.Clone();
                             rt2.BuildPath = af;
-                            rt2.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", PathHelper.e(af));
+                            rt2.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", Path.GetFileName(af));
                             a.DependentArtifacts.Add(rt2);
                         }
 
@@ -541,12 +541,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                 // Extra local files are attached only for local builds where the
                                 // file exists; they are marked never-deploy. Errors on odd paths
                                 // are ignored so one bad entry does not stop the launch.
-                                if (!m_Context.o && System.IO.File.Exists(loc))
+                                if (!m_Context.IsRemote && System.IO.File.Exists(loc))
                                 {
                                     var rt2 = rt.Clone();
                                     rt2.DeploymentCondition = RemoteDebugSubsystemSettings.DeploymentCondition.Never;
                                     rt2.BuildPath = loc;
-                                    rt2.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", PathHelper.e(loc));
+                                    rt2.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", Path.GetFileName(loc));
                                     a.DependentArtifacts.Add(rt2);
                                 }
                             }
@@ -576,7 +576,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     }
 
     public string MapPath(string a)
-        => m_Context?.t.j_2(a) ?? a;
+        => m_Context?.BuildEnv.ExpandVariables(a) ?? a;
 
     #endregion
 
@@ -623,7 +623,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             bool isCygwin = m_Context.l1()?.IsCygwin ?? false;
             // Build directories are made absolute only for local non-Cygwin builds; remote and
             // Cygwin paths are not Windows paths and must stay as given.
-            if (!m_Context.o && !isCygwin)
+            if (!m_Context.IsRemote && !isCygwin)
             {
                 buildDirs.SourceDirectory = System.IO.Path.GetFullPath(buildDirs.SourceDirectory);
                 buildDirs.BuildDirectory = System.IO.Path.GetFullPath(buildDirs.BuildDirectory);
@@ -663,8 +663,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if ((d & ReloadMode.ReloadModeClean) != 0)
         {
             u1?.WriteLine(string.Format("Deleting {0}...", (object)b.BuildDirectory), false, null);
-            m_Context.x1.g1(b.BuildDirectory);
-            m_Context.x1.j1(b.BuildDirectory, null);
+            m_Context.GetCommandRunner(m_Context.BuildHost, false).DeleteDirectoryNow(b.BuildDirectory);
+            m_Context.GetCommandRunner(m_Context.BuildHost, false).TryCreateDirectory(b.BuildDirectory);
             if (b.ToolchainFile != null)
                 f.GenerateToolchainFile(m_Context, b.ToolchainFile, true);
         }
@@ -676,19 +676,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             c = b.SourceDirectory,
             b = b.BuildDirectory,
-            e = global::u.q(m_Context.t.j_2(CMakeSettings.CMakeCommand.Arguments))
+            e = global::u.q(m_Context.BuildEnv.ExpandVariables(CMakeSettings.CMakeCommand.Arguments))
                 .Where(s => s.StartsWith("-D")).Select(CMakeConfiguration.CMakeVariable.FromSingleString).Concat(b.Variables).Select(s => s.ToDefinition(false)).ToArray(),
             d = CMakeSettings.CMakeMakefileType ?? CommandRunner.a2.h_2.CMake.DefaultCMakeGenerator,
             a = e
         };
 
         var vcr = f.CreateConfigureCommand(m_Context, b, true);
-        if (!m_Context.o && !a)
+        if (!m_Context.IsRemote && !a)
             vcr.Command = CommandRunner.r(CommandRunner.t1.d, CommandRunner.u.a);
 
         var fingerprint = new q51
         {
-            b = m_Context.z1,
+            b = m_Context.BuildHost,
             a = vcr.Command
         };
 
@@ -719,19 +719,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (a)
                 m_Context?.j?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
 
-            m_Client = new CMakeClient2(new ToolLauncher(m_Context.x1, vcr, dir), c, base.d3, ec.a != 0);
+            m_Client = new CMakeClient2(new ToolLauncher(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr, dir), c, base.d3, ec.a != 0);
         }
         else
         {
             ConnectionBase server;
-            if (m_Context.o)
-                server = new RemoteCMakeServerSession(m_Context.x1, vcr.Command, vcr.Environment);
+            if (m_Context.IsRemote)
+                server = new RemoteCMakeServerSession(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr.Command, vcr.Environment);
             else if (a)
                 server = new py2(m_Context.l1().Location, vcr.Command, vcr.Environment);
             else
                 server = new eu(vcr.Command, vcr.Environment);
 
-            m_Client = new s13(server, ec, m_Context.o, c) { r = q2 || !ProjectItemSettings.AutoRefreshProject };
+            m_Client = new s13(server, ec, m_Context.IsRemote, c) { r = q2 || !ProjectItemSettings.AutoRefreshProject };
         }
 
         m_Client.OutputReceived += (line, isError, action) => u1?.WriteLine(line, isError, action);
@@ -761,7 +761,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             // applies to remote or Cygwin builds.
             if (args.a && !m_OldCMakeWarningShown)
             {
-                if ((m_Context?.o ?? false) | a)
+                if ((m_Context?.IsRemote ?? false) | a)
                 {
                     m_OldCMakeWarningShown = true;
                     CommandRunner.e3(() =>
@@ -823,15 +823,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (ProjectSettings.Build is BuildSubsystemSettingsWithToolchain w)
             if (w.Toolchain != null && w.ToolchainID.ID == null)
             {
-                w.ToolchainID = CommandRunner.h3.t.x(ctx.z1, w.Toolchain, ctx.o1);
+                w.ToolchainID = CommandRunner.h3.t.x(ctx.BuildHost, w.Toolchain, ctx.o1);
                 n();
                 ctx = new PathSegments(ProjectSettings, CommandRunner.a2.a1, null, PathSegments.c2.b, by1.a, a);
             }
 
         if (ctx.j == null && ctx.l2.ID != null)
         {
-            if (ctx.o)
-                throw new System.Exception($"Missing toolchain: {ctx.l2.ID} on {ctx.z1.HostName}. Please re-import it via the Linux Project Wizard.");
+            if (ctx.IsRemote)
+                throw new System.Exception($"Missing toolchain: {ctx.l2.ID} on {ctx.BuildHost.HostName}. Please re-import it via the Linux Project Wizard.");
             throw new System.Exception($"Missing toolchain: {ctx.l2.ID}. Please install it via VisualGDB Package Manager.");
         }
         return ctx;
@@ -843,7 +843,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         // Returns true only for remote builds, after an upload of sources to the build machine;
         // the caller treats that as grounds for a server restart.
-        if (m_Context?.o != true)
+        if (m_Context?.IsRemote != true)
             return false;
 
         u1?.WriteLine("Uploading sources to the build machine to initialize CMake Server...", false, null);
@@ -922,12 +922,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         // The strict mapping is tried first; the lenient one is used only when the target is not
         // remote Unix.
-        string result = ctx.q.LocalSourcePathToGDBSourcePath(a, ctx.t, true);
+        string result = ctx.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(a, ctx.BuildEnv, true);
         if (result != null)
             return result;
 
-        if (ctx.q.PathStyle != GDBPathStyle.RemoteUnix)
-            result = ctx.q.LocalSourcePathToGDBSourcePath(a, ctx.t, false);
+        if (ctx.CurrentSourceDirMapping.PathStyle != GDBPathStyle.RemoteUnix)
+            result = ctx.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(a, ctx.BuildEnv, false);
 
         if (result == null)
             throw new Exception("Don't know how to map " + a + " to the path on the target system. Please select another location.");
@@ -1263,8 +1263,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (string.IsNullOrEmpty(a?.Path))
             return null;
 
-        var bd = MeldeTia.Tools.DataExtensions.ReplaceIfNullOrEmpty(PathHelper.j(a.Path), "/");
-        return new ProjectModel2.ProjectTarget(b, new qe2.Message.Reply.CodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = PathHelper.e(a.Path), fullName = PathHelper.e(a.Path), artifacts = new[] { a.Path } }) { l = a, u = a.Path };
+        var bd = MeldeTia.Tools.DataExtensions.ReplaceIfNullOrEmpty(PathUtil2.ParentDirectory(a.Path), "/");
+        return new ProjectModel2.ProjectTarget(b, new qe2.Message.Reply.CodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = Path.GetFileName(a.Path), fullName = Path.GetFileName(a.Path), artifacts = new[] { a.Path } }) { l = a, u = a.Path };
     }
 
     #endregion
@@ -1274,8 +1274,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public w02 GetProjectWatcher(bool a = true)
         => CommandRunner.a2.d_2?.w_2(wh.c, a);
     public override DeviceInfo ActiveConfiguration => m_ActiveConfiguration;
-    public bool IsRemoteBuild => m_Context?.c3 == true;
-    public RemoteHostSettings RemoteHost => m_Context.z1;
+    public bool IsRemoteBuild => m_Context?.NeedsDeployment == true;
+    public RemoteHostSettings RemoteHost => m_Context.BuildHost;
 
     public PropertyDictionary.KeyValue[] CacheEntries => m_CodeModel?.Cache?.entries?.Select(e => new PropertyDictionary.KeyValue { Key = e.name, Value = e.value })?.Where(e => e.Key != null)?.ToArray();
 
@@ -1309,9 +1309,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             return a.h1;
         try
         {
-            var unique = a.c.Select(x => PathHelper.j(x.n)).Distinct().ToArray();
+            var unique = a.c.Select(x => PathUtil2.ParentDirectory(x.n)).Distinct().ToArray();
             if (unique.Length == 1)
-                return PathHelper.i(a.h1, unique[0]);
+                return PathUtil2.Combine(a.h1, unique[0]);
             if (unique.Length > 1)
             {
                 // A common prefix is taken from the shortest directory when every other directory
@@ -1319,7 +1319,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 // shared prefix, so the group path stays a.h1.
                 var shortestFirst = unique.OrderBy(s => s.Length).ToArray();
                 if (shortestFirst.Skip(1).FirstOrDefault(s => !s.StartsWith(shortestFirst[0])) == null)
-                    return PathHelper.i(a.h1, shortestFirst[0]);
+                    return PathUtil2.Combine(a.h1, shortestFirst[0]);
             }
         }
         catch
@@ -1538,7 +1538,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (RemoteFileSystem == null)
             throw new Exception("This command is only supported for projects configured to access remote filesystem directly via SSH");
 
-        var path = pv.u1(null, m_Context.z1, null, uc1.awx.a);
+        var path = pv.u1(null, m_Context.BuildHost, null, uc1.awx.a);
         if (path != null)
             base.d_2.f_2(this.GetBrowseSettings(path).e(), false);
     }
@@ -1590,8 +1590,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     {
                         discoverySpecs.Add(autoDiscovery = new HeaderDirectoryDiscovery(b,
                             wellKnownIncludeDirectories == null || wellKnownIncludeDirectories.Length == 0
-                            ? new[] { b.g }
-                            : wellKnownIncludeDirectories.Select(p => b.a(p)).ToArray(),
+                            ? new[] { b.Path }
+                            : wellKnownIncludeDirectories.Select(p => b.CreateEntry(p).FullPath).ToArray(),
                             headerDiscoveryMode == CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.HeaderDirectoryAndSubdirectories,
                             ProjectModeSettings.HeaderExtensions ?? HeaderExtensions.Split(';')));
                     }
@@ -1605,7 +1605,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             // on the remote side.
                             if (RemoteFileSystem == null)
                             {
-                                var local = this.m_Context.q.GDBSourcePathToLocalSourcePath(dir, this.m_Context.t, this.m_Context.o, false);
+                                var local = this.m_Context.CurrentSourceDirMapping.GDBSourcePathToLocalSourcePath(dir, this.m_Context.BuildEnv, this.m_Context.IsRemote, false);
                                 if (local == null || !System.IO.Directory.Exists(local))
                                     continue;
 
@@ -1616,7 +1616,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                     if (spec.b_2(h))
                                     {
                                         var rel = RelativePathHelper.c(local, h, false);
-                                        spec.d.Add(spec.b.CreateEntry(PathHelper.i(dir, rel)));
+                                        spec.d.Add(spec.b.CreateEntry(PathUtil2.Combine(dir, rel)));
                                     }
                             }
                             else
@@ -1630,7 +1630,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                 else
                                 {
                                     var cacheKey = new SearchDirectoryKey { a = dir, b = false };
-                                    files = fc.GetOrInsert(cacheKey, ListRemoteFiles).Where(spec.b_2).Select(s => spec.b.CreateEntry(PathHelper.i(dir, s))).ToArray();
+                                    files = fc.GetOrInsert(cacheKey, ListRemoteFiles).Where(spec.b_2).Select(s => spec.b.CreateEntry(PathUtil2.Combine(dir, s))).ToArray();
                                 }
                                 spec.d.AddRange(files);
                             }
@@ -1652,17 +1652,36 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private abstract partial class HeaderDiscoveryBase
     {
+        /// <summary>
+        /// The directories to search (as the build machine names them), the folder the found files
+        /// are made relative to, whether subdirectories are searched, and the files found.
+        /// </summary>
+        public readonly string[] a;
+        public readonly FolderInfo b;
+        public readonly bool c;
+        public readonly List<ComponentEntry> d;
+
         protected HeaderDiscoveryBase(FolderInfo b, string[] a, bool c)
         {
-            this.d = new List<SourceFileItem2>();
+            this.d = new List<ComponentEntry>();
             this.b = b;
             this.a = a;
             this.c = c;
         }
+
+        /// <summary>
+        /// Whether a file of a searched directory is taken.
+        /// </summary>
+        public abstract bool b_2(string a);
     }
 
     private partial class HeaderDirectoryDiscovery : HeaderDiscoveryBase
     {
+        /// <summary>
+        /// The header extensions (".h", ...) whose files are taken.
+        /// </summary>
+        new readonly HashSet<string> a;
+
         public HeaderDirectoryDiscovery(FolderInfo a, string[] c, bool b, string[] d) : base(a, c, b)
         {
             this.a = d.ToHashSet(StringComparer.InvariantCultureIgnoreCase);
@@ -1670,18 +1689,35 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public override bool b_2(string a)
         {
-            return this.a.Contains(PathHelper.g(a));
+            return this.a.Contains(Path.GetExtension(a));
         }
     }
 
     private partial class RegexHeaderDiscovery : HeaderDiscoveryBase
     {
+        /// <summary>
+        /// The resource directory of the target (its path relative to the target's source
+        /// directory, its file masks), the masks as regexes, and the target.
+        /// </summary>
+        new readonly ResourceDirectoryReference a;
+        new readonly List<Regex> b;
+        new readonly ProjectModel2.ProjectTarget c;
+
+        public RegexHeaderDiscovery(FolderInfo a, ResourceDirectoryReference b, ProjectModel2.ProjectTarget c)
+            : base(a, new[] { a.CreateEntry(b.RelativePath ?? ".").FullPath }, b.IncludeSubdirectories)
+        {
+            this.a = b;
+            this.c = c;
+            // FileMasks holds wildcards separated by semicolons ("*.h;*.inc"); none takes every file.
+            this.b = (b.FileMasks ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(m => PathSegments.CreateRegexFromPattern(m.Trim(), true).Key).ToList();
+        }
+
         public override bool b_2(string a)
         {
             // An empty regex list accepts every file.
             if (this.b.Count == 0)
                 return true;
-            var fileName = PathHelper.e(a);
+            var fileName = Path.GetFileName(a);
             foreach (Regex re in this.b)
                 if (re.IsMatch(fileName))
                     return true;
@@ -1696,6 +1732,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial struct SearchDirectoryKey
     {
+        /// <summary>
+        /// A directory and whether its subdirectories are listed too.
+        /// </summary>
+        public string a;
+        public bool b;
+
         public override string ToString()
         {
             return this.a;
@@ -1820,12 +1862,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var ch = a.Path2;
         try
         {
-            if (m_Context?.o == true && this.RemoteFileSystem == null)
+            if (m_Context?.IsRemote == true && this.RemoteFileSystem == null)
             {
                 if (!(this.m_Context.x1?.x1 is xe2))
                 {
                     m_Watcher?.b_2("Uploading " + ch.LocalPath + " to " + ch.Path + "...");
-                    if (!this.m_Context.x1.i(ch.Path, ch.LocalPath, null))
+                    if (!this.m_Context.GetCommandRunner(this.m_Context.BuildHost, false).UploadFile(ch.Path, ch.LocalPath, null))
                         throw new Exception($"Failed to upload {ch.LocalPath} to {ch.Path}");
                 }
             }
@@ -1964,10 +2006,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             this.a = a;
             this.d = b;
 
-            if (b?.o == true)
+            if (b?.IsRemote == true)
                 try
                 {
-                    if (RemoteHostSettings.ExtractHostName(b.z1, out var hostname))
+                    if (RemoteHostSettings.ExtractHostName(b.BuildHost, out var hostname))
                         this.g = new n4().d(hostname, true);
                 }
                 catch
@@ -1984,7 +2026,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     try
                     {
                         var p = this.f.GetBrowseSettings(s.g).i;
-                        b[p] = (a.TryGetValue(PathHelper.g(p), out var fm) && fm);
+                        b[p] = (a.TryGetValue(Path.GetExtension(p), out var fm) && fm);
                     }
                     catch
                     {
@@ -2014,7 +2056,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 // listed in a are removed and replaced by their mapped names, if any.
                 var dest = this.f.GetBrowseSettings(c.h1 + "/" + synthesizedImplicitAutogeneratedFile).i;
                 b[dest] = a != null
-                    ? a.GetOrDefault(PathHelper.g(dest))
+                    ? a.GetOrDefault(Path.GetExtension(dest))
                     : true;
             }
 
@@ -2026,7 +2068,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 {
                     var dest = this.f.GetBrowseSettings(c.h1 + "/" + originalAutogeneratedFile.Value.a).i;
                     b[dest] = a != null
-                        ? a.GetOrDefault(PathHelper.g(dest))
+                        ? a.GetOrDefault(Path.GetExtension(dest))
                         : true;
                 }
             }
@@ -2068,7 +2110,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                     map[p] = def;
                                     bool included = false;
                                     if (a != null)
-                                        a[p] = (d?.TryGetValue(PathHelper.g(p), out included) ?? false) & included;
+                                        a[p] = (d?.TryGetValue(Path.GetExtension(p), out included) ?? false) & included;
                                 }
                                 catch
                                 {
