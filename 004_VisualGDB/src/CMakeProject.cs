@@ -338,9 +338,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 // With Ninja the build directory is not overridden per target.
                 if (CMakeSettings.CMakeMakefileType != "Ninja")
-                    result.CMakeInfo.BuildDirectoryOverride = request.e.i;
+                    result.CMakeInfo.BuildDirectoryOverride = request.e.BuildDirectory;
                 if (!ProjectItemSettings.BuildAllTargetsInSubdir)
-                    result.CMakeInfo.SpecificTargetName = request.e.p.name;
+                    result.CMakeInfo.SpecificTargetName = request.e.RawModel.name;
                 // A per-target alternate build name wins over the CMake target name.
                 if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(request.e), out var settings) && !string.IsNullOrEmpty(settings.AlternateNameForBuilding))
                     result.CMakeInfo.SpecificTargetName = settings.AlternateNameForBuilding;
@@ -1047,7 +1047,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         int unknown = 0;
         foreach (var target in a.EnsureNotNull())
         {
-            var type = target.p?.type;
+            var type = target.RawModel?.type;
             if (type == null)
                 continue;
 
@@ -1102,14 +1102,21 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         m_ModeSettings.ProjectItemSettings = ProjectItemSettings;
         m_ModeSettings.TargetSpecificSettings = TargetSettings.Values.ToArray();
-        r2_2(b, a);
+        SaveSettingsAs(b, a);
     }
 
-    protected override void r2_2(string a, bool b)
+    /// <summary>
+    /// Saves the project's settings to its own file, with the tree and per-target settings stored
+    /// into its mode settings first.
+    /// </summary>
+    public void SaveSettings()
+        => ((cy2)this).s1(ProjectSettings.SavedFileName, true);
+
+    protected override void SaveSettingsAs(string a, bool b)
     {
         if (ProjectSettings.Build is CMakeBuildSubsystemSettings cmake)
             cmake.MainCMakeTarget = m_ModeSettings.StartupTarget;
-        base.r2_2(a, b);
+        base.SaveSettingsAs(a, b);
     }
 
     #region Debugging
@@ -1264,7 +1271,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             return null;
 
         var bd = MeldeTia.Tools.DataExtensions.ReplaceIfNullOrEmpty(PathUtil2.ParentDirectory(a.Path), "/");
-        return new ProjectModel2.ProjectTarget(b, new qe2.Message.Reply.CodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = Path.GetFileName(a.Path), fullName = Path.GetFileName(a.Path), artifacts = new[] { a.Path } }) { l = a, u = a.Path };
+        return new ProjectModel2.ProjectTarget(b, new qe2.Message.Reply.CodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = Path.GetFileName(a.Path), fullName = Path.GetFileName(a.Path), artifacts = new[] { a.Path } }) { DebugTarget = a, OutputPath = a.Path };
     }
 
     #endregion
@@ -1304,28 +1311,28 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public virtual string MatchesTarget(ProjectModel2.ProjectTarget a, string c, bool b)
     {
         if (!c.IsNullOrEmpty())
-            return a.h1 + "/" + c;
+            return a.SourceDirectory + "/" + c;
         if (!b)
-            return a.h1;
+            return a.SourceDirectory;
         try
         {
             var unique = a.c.Select(x => PathUtil2.ParentDirectory(x.n)).Distinct().ToArray();
             if (unique.Length == 1)
-                return PathUtil2.Combine(a.h1, unique[0]);
+                return PathUtil2.Combine(a.SourceDirectory, unique[0]);
             if (unique.Length > 1)
             {
                 // A common prefix is taken from the shortest directory when every other directory
                 // starts with it. Example: "src" and "src/x" give "src"; "src" and "lib" give no
-                // shared prefix, so the group path stays a.h1.
+                // shared prefix, so the group path stays a.SourceDirectory.
                 var shortestFirst = unique.OrderBy(s => s.Length).ToArray();
                 if (shortestFirst.Skip(1).FirstOrDefault(s => !s.StartsWith(shortestFirst[0])) == null)
-                    return PathUtil2.Combine(a.h1, shortestFirst[0]);
+                    return PathUtil2.Combine(a.SourceDirectory, shortestFirst[0]);
             }
         }
         catch
         {
         }
-        return a.h1;
+        return a.SourceDirectory;
     }
 
     #endregion
@@ -1545,7 +1552,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     protected virtual bool IsBuildableTarget(ProjectModel2.ProjectTarget a)
     {
-        if (a?.p.type == "UTILITY")
+        if (a?.RawModel.type == "UTILITY")
             return false;
         return true;
     }
@@ -1559,7 +1566,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         using (LoggingHub.w1.m("Locating headers for CMake targets...", -1))
         {
-            foreach (var target in a.b)
+            foreach (var target in a.Targets)
             {
                 try
                 {
@@ -1569,7 +1576,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
                     var discoverySpecs = new List<HeaderDiscoveryBase>();
                     HeaderDirectoryDiscovery autoDiscovery = null;
-                    var b = new FolderInfo(target.h1, PathKind.Directory);
+                    var b = new FolderInfo(target.SourceDirectory, PathKind.Directory);
 
                     var headerDiscoveryMode = ProjectModeSettings.DefaultHeaderDiscoveryMode;
                     string[] wellKnownIncludeDirectories = null;
@@ -2054,7 +2061,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 // Synthesized files are added under the target's source directory; originals
                 // listed in a are removed and replaced by their mapped names, if any.
-                var dest = this.f.GetBrowseSettings(c.h1 + "/" + synthesizedImplicitAutogeneratedFile).i;
+                var dest = this.f.GetBrowseSettings(c.SourceDirectory + "/" + synthesizedImplicitAutogeneratedFile).i;
                 b[dest] = a != null
                     ? a.GetOrDefault(Path.GetExtension(dest))
                     : true;
@@ -2062,11 +2069,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
             foreach (var originalAutogeneratedFile in targetFileNamesList.a)
             {
-                b.Remove(this.f.GetBrowseSettings(c.h1 + "/" + originalAutogeneratedFile.Key).i);
+                b.Remove(this.f.GetBrowseSettings(c.SourceDirectory + "/" + originalAutogeneratedFile.Key).i);
                 //safety check when the value is null
                 if (originalAutogeneratedFile.Value.a != null)
                 {
-                    var dest = this.f.GetBrowseSettings(c.h1 + "/" + originalAutogeneratedFile.Value.a).i;
+                    var dest = this.f.GetBrowseSettings(c.SourceDirectory + "/" + originalAutogeneratedFile.Value.a).i;
                     b[dest] = a != null
                         ? a.GetOrDefault(Path.GetExtension(dest))
                         : true;
@@ -2135,6 +2142,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public partial class SettingsFileSource : IIdentifiable
     {
+        /// <summary>
+        /// The extra settings files (relative to the project's directory) and that directory.
+        /// </summary>
+        public readonly List<string> a;
+        readonly FolderInfo b;
+
         public SettingsFileSource(string a, IEnumerable<string> b)
         {
             this.b = new FolderInfo(a, PathKind.Directory);
@@ -2154,6 +2167,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial class SymbolFindResultNode : LanguageServiceInterfaces.ISymbolFindResultsNode
     {
+        /// <summary>
+        /// The result's text, the backtrace entry it was made from and where its file is.
+        /// </summary>
+        readonly ColoredTextBlock[] a;
+        readonly Dravidor.PropertyEngine.TargetBacktraceEntry b;
+        readonly BrowseSettings c;
+
         public ColoredTextBlock[] Text => this.a;
 
         public SymbolFindResultNode(Dravidor.PropertyEngine.TargetBacktraceEntry b, BrowseSettings a, string c)
@@ -2221,10 +2241,22 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial class CMakeBuildRequest : EntryBase
     {
+        /// <summary>
+        /// How a single source file is built (a), whether the build installs the project (b), whether
+        /// the raw terminal is let go after the build (c), the source file to build alone (d) and the
+        /// target to build (e; null for the whole project).
+        /// </summary>
+        public SingleFileBuildMode a;
+        public bool b;
+        public bool c;
+        public string d;
+        public ProjectModel2.ProjectTarget e;
     }
 
     private partial class StartupTargetProvider : StartupTarget
     {
+        readonly CMakeProject h;
+
         public StartupTargetProvider(CMakeProject a)
         {
             this.h = a;

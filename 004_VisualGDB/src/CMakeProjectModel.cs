@@ -129,6 +129,15 @@ internal abstract class CMakeProjectModel : IProjectContext
 	}
 
 	/// <summary>
+	/// Writes the project's settings to the file (with updateSavedFileName, later saves go there
+	/// too); a project that keeps state of its own in the settings stores it first.
+	/// </summary>
+	protected virtual void SaveSettingsAs(string fileName, bool updateSavedFileName)
+	{
+		ProjectSettings.SaveAsOrThrow(fileName, updateSavedFileName);
+	}
+
+	/// <summary>
 	/// The project's directory (for an Arduino project, its sketch directory).
 	/// </summary>
 	public abstract BrowseSettings ProjectLocation { get; }

@@ -35,12 +35,12 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         if (target == null)
             return null;
 
-        return target.y.name;
+        return target.RawModel.name;
     }
 
     public static string GetTargetNameOrEmpty(ProjectModel2.ProjectTarget target1)
     {
-        return target1.y?.name ?? "";
+        return target1.RawModel?.name ?? "";
     }
 
     public string TargetName => GetTargetNameOrEmpty(Target);
@@ -56,7 +56,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         Path2 = Owner.GetBrowseSettings(target.FullPath);
         if (Path2.Path == null)
             Path2 = BrowseSettings.k;
-        Type = target.y.type;
+        Type = target.RawModel.type;
 
         Style = DefaultFolderKind.c;
 
@@ -124,7 +124,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
 
         // Target is stored before this check, so even a rejected update leaves the new target
         // object in place; only the child rebuild and naming are skipped.
-        if (!folder.Matches(target.FullPath) || target.y.type != Type || ignoreModelChanges)
+        if (!folder.Matches(target.FullPath) || target.RawModel.type != Type || ignoreModelChanges)
             return false;
 
         var bob = CreateNode();
@@ -136,12 +136,12 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         // The assignment inside the condition means the test-framework name is used only when the
         // cache exists and the composed key is non-null; otherwise the ambiguous-name branch is
         // tried.
-        if (CMakeProject.IsTestFrameworkTarget(target) && (filterName = project.CMakeCache == null ? null : KeyNameExtensions.ComposeKey(project.CMakeCache, target.y.name, "TEST_FRAMEWORK_NAME")) != null)
+        if (CMakeProject.IsTestFrameworkTarget(target) && (filterName = project.CMakeCache == null ? null : KeyNameExtensions.ComposeKey(project.CMakeCache, target.RawModel.name, "TEST_FRAMEWORK_NAME")) != null)
         {
             ShortName = filterName;
         }
         else if (!string.IsNullOrEmpty(target.y?.name) && AppHost.ActionRunner.Settings.CMake.DetectAmbiguousTargets)
-            ShortName = target.y.name;
+            ShortName = target.RawModel.name;
         else
             ShortName = null;
 
