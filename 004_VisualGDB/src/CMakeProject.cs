@@ -85,7 +85,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var jd = m_ActiveConfiguration;
         var info = new IDELevelProjectInfoForDebugging();
         FillProjectInfo(info, jd);
-        int port = CommandRunner.a2.h_2.CMake.CMakeDebuggerPort;
+        int port = AppHost.ActionRunner.Settings.CMake.CMakeDebuggerPort;
         Reconfigure(a ? ReloadMode.ReloadModeClean : ReloadMode.ReloadModeDefault, port);
         string hostName = m_Context?.BuildHost?.HostName ?? "localhost";
         var flo = new GDBSessionLaunchOptions
@@ -94,7 +94,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             ProjectInfo = info,
             CMakeEndpoint = new GDBSessionLaunchOptions.CMakeDebuggerEndpoint { Hostname = hostName, Port = port, InitialTargetBreakpoint = b }
         };
-        CommandRunner.a2.d_2.o_2(flo, false);
+        AppHost.ActionRunner.ActiveSession.OpenGDBSession(flo, false);
     }
 
     public virtual void BuildSourceFile(string b, SingleFileBuildMode a)
@@ -135,7 +135,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         string dir;
         if (m_Context?.IsRemote ?? false)
         {
-            using (var session = CommandRunner.a2.a1.a(this.RemoteHost, false))
+            using (var session = AppHost.ActionRunner.Connections.a(this.RemoteHost, false))
                 dir = CommandRunner.w2(new ConnectionStream(session.j2), null, null, null, uc1.awx.a, false);
         }
         else
@@ -360,7 +360,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     protected override void ScheduleDeferredReload()
     {
         if (LoadState.Mode == NodeMode.Failed)
-            CommandRunner.e3(ReloadDeferred, false);
+            AppHost.BeginInvoke(ReloadDeferred);
     }
 
     #region Utility section
@@ -586,7 +586,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         get
         {
-            if (CommandRunner.a2.h_2.Common.Build.UseLegacyBuildDirectories)
+            if (AppHost.ActionRunner.Settings.Common.Build.UseLegacyBuildDirectories)
                 return "VisualGDB/$(ConfigurationName)";
             return "build/$(PlatformName)/$(ConfigurationName)";
         }
@@ -678,7 +678,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             b = b.BuildDirectory,
             e = global::u.q(m_Context.BuildEnv.ExpandVariables(CMakeSettings.CMakeCommand.Arguments))
                 .Where(s => s.StartsWith("-D")).Select(CMakeConfiguration.CMakeVariable.FromSingleString).Concat(b.Variables).Select(s => s.ToDefinition(false)).ToArray(),
-            d = CMakeSettings.CMakeMakefileType ?? CommandRunner.a2.h_2.CMake.DefaultCMakeGenerator,
+            d = CMakeSettings.CMakeMakefileType ?? AppHost.ActionRunner.Settings.CMake.DefaultCMakeGenerator,
             a = e
         };
 
@@ -705,7 +705,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
         }
 
-        var api = CommandRunner.a2.h_2.CMake.CMakeAPI;
+        var api = AppHost.ActionRunner.Settings.CMake.CMakeAPI;
         // With the Default API setting, server mode is chosen only when the saved fingerprint
         // equals the current host and command; any change to either retries the file API first.
         if (api == VisualGDBSettings.CMakeAPIType.Default)
@@ -735,13 +735,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
 
         m_Client.OutputReceived += (line, isError, action) => u1?.WriteLine(line, isError, action);
-        m_Client.StatusChanged += (sender, args) => CommandRunner.e3(() =>
+        m_Client.StatusChanged += (sender, args) => AppHost.BeginInvoke(() =>
         {
             if (!args.c && !string.IsNullOrEmpty(args.a))
                 CommandRunner.a2.d_2?.a2_2("CMake: " + args.a, args.b, args.d);
             else
                 CommandRunner.a2.d_2?.a2_2(null, 0, 0);
-        }, false);
+        });
         m_Client.ErrorOccurred += (sender, args) => ReportError(args.GetException());
         c.ErrorRaised += (sender, args) =>
         {
@@ -753,7 +753,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 m_ServerModeFallbackKey = fingerprint;
                 BSPEngine.XmlTools.SaveObject(fingerprint, markerFile);
                 u1?.WriteLine("No reply via CMake file API. Restarting CMake in server mode...", false, null);
-                CommandRunner.e3(() => Reconfigure(ReloadMode.ReloadModeDefault, 0), false);
+                AppHost.BeginInvoke(() => Reconfigure(ReloadMode.ReloadModeDefault, 0));
                 return;
             }
 
@@ -764,16 +764,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 if ((m_Context?.IsRemote ?? false) | a)
                 {
                     m_OldCMakeWarningShown = true;
-                    CommandRunner.e3(() =>
+                    AppHost.BeginInvoke(() =>
                     {
                         if (DialogService.v("Looks like you are using an old CMake build (" + args.b + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
                             rx2.c(rx2.b.c1);
-                    }, false);
+                    });
                 }
             }
 
             // Runs on a worker thread because PrepareServerRestart may upload sources over the
-            // network; state changes are marshalled back through CommandRunner.e3.
+            // network; state changes are marshalled back through AppHost.BeginInvoke.
             new Thread(() =>
             {
                 try
@@ -781,17 +781,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     // Only one retry: a reload already running with ReloadModeServer never
                     // restarts itself again, which prevents an endless restart loop.
                     if ((d & ReloadMode.ReloadModeServer) == 0 && PrepareServerRestart())
-                        CommandRunner.e3(() => Reconfigure(ReloadMode.ReloadModeServer, 0), false);
+                        AppHost.BeginInvoke(() => Reconfigure(ReloadMode.ReloadModeServer, 0));
                     else
                     {
                         m_LastError = args.Exception;
-                        CommandRunner.e3(SetFailedState, false);
+                        AppHost.BeginInvoke(SetFailedState);
                     }
                 }
                 catch (Exception ex)
                 {
                     m_LastError = ex;
-                    CommandRunner.e3(SetFailedState, false);
+                    AppHost.BeginInvoke(SetFailedState);
                 }
             }).Start();
         };
@@ -819,13 +819,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         u1?.Dispose();
         u1 = CommandRunner.a2.d_2.r_2(new aw1(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath));
 
-        var ctx = new PathSegments(ProjectSettings, CommandRunner.a2.a1, u1?.d, PathSegments.c2.b, by1.c, a);
+        var ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, u1?.d, PathSegments.c2.b, by1.c, a);
         if (ProjectSettings.Build is BuildSubsystemSettingsWithToolchain w)
             if (w.Toolchain != null && w.ToolchainID.ID == null)
             {
                 w.ToolchainID = CommandRunner.h3.t.x(ctx.BuildHost, w.Toolchain, ctx.o1);
                 n();
-                ctx = new PathSegments(ProjectSettings, CommandRunner.a2.a1, null, PathSegments.c2.b, by1.a, a);
+                ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, null, PathSegments.c2.b, by1.a, a);
             }
 
         if (ctx.j == null && ctx.l2.ID != null)
@@ -850,7 +850,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var a = new IDELevelProjectInfoForBuilding();
         FillProjectInfo(a, ActiveConfigurationInfo);
-        using var bu = new bu(ProjectSettings, CommandRunner.a2.a1, a, u1?.d);
+        using var bu = new bu(ProjectSettings, AppHost.ActionRunner.Connections, a, u1?.d);
         bu.c.c_2(false, out _);
         return true;
     }
@@ -1008,7 +1008,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     SaveSettings();
             }
 
-            if (g8.a(g8.b.l, false) && CommandRunner.a2.h_2.CMake.DetectAmbiguousTargets)
+            if (g8.a(g8.b.l, false) && AppHost.ActionRunner.Settings.CMake.DetectAmbiguousTargets)
                 CheckForMacroDefinedTargets(model?.b);
 
             m92 provider = new IntelliSenseSetupProvider(this, model, m_Context);
@@ -1198,7 +1198,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 try
                 {
-                    using (runner = new rj(ProjectSettings, CommandRunner.a2.a1, flo, null, true))
+                    using (runner = new rj(ProjectSettings, AppHost.ActionRunner.Connections, flo, null, true))
                     {
                         var waiter = new kh();
                         runner.r.g = waiter;
@@ -1207,17 +1207,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 }
                 catch (Exception ex)
                 {
-                    CommandRunner.e3(() =>
+                    AppHost.BeginInvoke(() =>
                     {
                         DialogService.i(ex);
                         if (!(ex is OperationCanceledException))
                             CommandRunner.z2(new DebuggingFailedWindow(ex, runner?.r));
-                    }, false);
+                    });
                 }
             }).Start();
         }
         else
-            CommandRunner.a2.d_2.o_2(flo, a);
+            AppHost.ActionRunner.ActiveSession.OpenGDBSession(flo, a);
 
     }
 
@@ -1770,7 +1770,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             LoggingHub.w1.g(ex, $"failed to discover headers for targets");
         }
 
-        CommandRunner.e3(() =>
+        AppHost.BeginInvoke(() =>
           {
               try
               {
@@ -1793,7 +1793,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                   this.m_LastError = ex;
                   UpdateState(ProjectLoadState.Create(NodeMode.Failed));
               }
-          }, false);
+          });
     }
 
     public override void Dispose()
@@ -2206,7 +2206,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         public void OnDoubleClick()
         {
             // Line numbers in results start at 1, and the editor call takes them from 0.
-            CommandRunner.a2.d_2.h1_2(c.i, b.LineNumber - 1, -1, bk1.a);
+            AppHost.ActionRunner.ActiveSession.OpenSolutionRelativePath(c.i, b.LineNumber - 1, -1, CsvOpenMode.OpenInEditor);
         }
 
         public void TriggerTextUpdate()
