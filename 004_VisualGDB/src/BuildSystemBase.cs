@@ -139,11 +139,6 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	public virtual CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(GalleRio.CppEngine.MissingHeaderFile[] missingHeaders, bool headersChangedSinceLastCall) => null;
 
 	/// <summary>
-	/// The projects are built on this computer, so their files need no remote locator.
-	/// </summary>
-	public virtual CppProjectEngine.Interfaces.IRemoteFileLocator TryCreateRemoteFileLocator() => null;
-
-	/// <summary>
 	/// Whether the last build is still current. Without a quick check of its own a project cannot
 	/// tell, so it is taken as outdated (and built before it is used).
 	/// </summary>

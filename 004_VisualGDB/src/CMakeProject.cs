@@ -1339,7 +1339,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #region High-level bookkeeping
 
-    public override bool TryGetVirtualFolder(eq2 c, out VirtualSourceFolder b, bool a = false)
+    public override bool TryGetVirtualFolder(BuildTarget c, out VirtualSourceFolder b, bool a = false)
     {
         if (c is ProjectModel2.ProjectTarget target)
         {
@@ -1378,7 +1378,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var path = p.GetDocumentDirectory();
         if (!path.HasPath)
             throw new Exception("Backtrace entry contains no path");
-        var lines = (base.VCMonitor.TryReadAnyTextFile(path)?.Lines ?? ((IDocumentServices)base.VCMonitor).GetUnderlyingTextFile(path, false)?.TextLines) ?? throw new Exception($"Failed to open {path}");
+        var lines = (QueryBuilder.GetOpenDocument(path)?.Lines ?? QueryBuilder.GetParseContext(path, false)?.Lines) ?? throw new Exception($"Failed to open {path}");
         var text = lines.TryGet(a.ZeroBasedLineNumber) ?? throw new Exception($"No line {a.LineNumber} in {path}");
 
         return new SymbolFindResultNode(a, p, text);
@@ -1502,7 +1502,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void ReloadConfigurations()
     {
-        base.d_2.e_2(null);
+        QueryBuilder.Filter(null);
 
         if (!EditManager.IsRefreshing)
         {
@@ -1547,7 +1547,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var path = pv.u1(null, m_Context.BuildHost, null, uc1.awx.a);
         if (path != null)
-            base.d_2.f_2(this.GetBrowseSettings(path).e(), false);
+            QueryBuilder.Append(this.GetBrowseSettings(path).e(), false);
     }
 
     protected virtual bool IsBuildableTarget(ProjectModel2.ProjectTarget a)
@@ -1891,7 +1891,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             try
             {
                 m_ClosingCMakeDocuments = true;
-                base.d_2.e_2(h => (h as CMakeFileItem)?.h?.f is CMakeListsFile);
+                QueryBuilder.Filter(h => (h as CMakeFileItem)?.h?.f is CMakeListsFile);
             }
             finally
             {

@@ -138,6 +138,36 @@ internal abstract class CMakeProjectModel : IProjectContext
 	}
 
 	/// <summary>
+	/// The locator that finds missing headers on the machine the project is built on; none (null)
+	/// for a project whose files are all on this computer, and none is made for the others here
+	/// either (the header discovery bar then offers no remote repair).
+	/// </summary>
+	public virtual CppProjectEngine.Interfaces.IRemoteFileLocator TryCreateRemoteFileLocator() => null;
+
+	/// <summary>
+	/// The virtual folders (filters) that the project keeps for a target's sources; with create, a
+	/// missing root folder is made. A project without per-target folders has none.
+	/// </summary>
+	public virtual bool TryGetVirtualFolder(BuildTarget target, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder folder, bool create = false)
+	{
+		folder = null;
+		return false;
+	}
+
+	/// <summary>
+	/// The name under which an item of the tree (a source file, a folder) is stored in the
+	/// project's virtual folders; null for an item that the project does not name.
+	/// </summary>
+	public virtual string GetItemDisplayName(object item) => null;
+
+	/// <summary>
+	/// Releases what the project holds when the IDE closes it.
+	/// </summary>
+	public virtual void Dispose()
+	{
+	}
+
+	/// <summary>
 	/// The project's directory (for an Arduino project, its sketch directory).
 	/// </summary>
 	public abstract BrowseSettings ProjectLocation { get; }
