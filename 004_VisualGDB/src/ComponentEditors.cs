@@ -171,7 +171,7 @@ internal class ComponentEditors : StatementRouter<SettingNode, BuildEnvironment4
 
 			public IVariableSource Rewrite(IStatementFactory<SettingNode, BuildEnvironment4> factory, BuildLog2 designerAvailability, CommandArguments commandParams, IRewriteLogger command, bool registerRules)
 			{
-				var f = factory.CreateStatement(command.Context.Document.RawFilePath) as SourceTokenProvider;
+				var f = factory.CreateStatement(command.Statement.Backtrace.RawFilePath) as SourceTokenProvider;
 				if (f == null)
 					throw new Exception("Failed to start editing component.mk");
 				var name = commandParams.Values.FirstOrDefault() ?? throw new Exception("Missing ESP-IDF variable name");
@@ -269,7 +269,7 @@ internal class ComponentEditors : StatementRouter<SettingNode, BuildEnvironment4
 
 			public IVariableSource Rewrite(IStatementFactory<SettingNode, BuildEnvironment4> factory, BuildLog2 designerAvailability, CommandArguments commandParams, IRewriteLogger command, bool registerRules)
 			{
-				var f = factory.CreateStatement(command.Context.Document.RawFilePath) as SourceTokenProvider;
+				var f = factory.CreateStatement(command.Statement.Backtrace.RawFilePath) as SourceTokenProvider;
 				if (f == null)
 					throw new Exception("Failed to start editing component.mk");
 				// Expects exactly two variable names, the absolute one first and the relative one
@@ -308,7 +308,7 @@ internal class ComponentEditors : StatementRouter<SettingNode, BuildEnvironment4
 				{
 					// Passing true lets this create the assignment when the file has none.
 					var entry = component.FindOrCreateItem(file, AssignmentOperator.Append, true, null, InsertPosition.After);
-					entry.Variables = entry.Variables.Append(new[] { r });
+					entry.Variables = ItemValue.Append(entry.Variables, new[] { r });
 					// A null value means every listener, including ListProperty instances bound to
 					// this variable, treats the change as external and reloads.
 					entry.SetValue(null);
@@ -322,7 +322,7 @@ internal class ComponentEditors : StatementRouter<SettingNode, BuildEnvironment4
 
 			public IVariableSource Rewrite(IStatementFactory<SettingNode, BuildEnvironment4> factory, BuildLog2 designerAvailability, CommandArguments commandParams, IRewriteLogger command, bool registerRules)
 			{
-				var f = factory.CreateStatement(command.Context.Document.RawFilePath) as SourceTokenProvider;
+				var f = factory.CreateStatement(command.Statement.Backtrace.RawFilePath) as SourceTokenProvider;
 				if (f == null)
 					throw new Exception("Failed to start editing component.mk");
 				var name = commandParams.Values.FirstOrDefault() ?? throw new Exception("Missing ESP-IDF variable name");

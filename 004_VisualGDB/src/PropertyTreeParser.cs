@@ -13,7 +13,7 @@ using MeldeTia.Tools;
 /// </summary>
 public class PropertyTreeParser : ParserBase
 {
-	public ParseResult ParseText(string source)
+	public PropertyDescriptorSet ParseText(string source)
 	{
 		// A null source yields no result rather than an empty one.
 		if (source == null)
@@ -76,9 +76,9 @@ public class PropertyTreeParser : ParserBase
                 i--;
             }
 
-        var location = new ZalmeZa.CodeModel.TargetBacktraceEntry{RawFilePath = source};
+        var location = new Dravidor.PropertyEngine.TargetBacktraceEntry{RawFilePath = source};
         location.LineNumber = 0;
-        var result = new ParseResult(location, groups.ArraySelect(g => g.ToGroupData()), h.ToArray(), new InputSource[] { InputSource.d(source) });
+        var result = new PropertyDescriptorSet(location, groups.ArraySelect(g => g.ToGroupData()), h.ToArray(), new InputSource[] { InputSource.d(source) });
         return result;
     }
 

@@ -39,7 +39,7 @@ public class StatementRouter<_Statement, _NewStatementArgs> : mm where _Statemen
         var rewriter = DataExtensions.GetOrDefault(_Rewriters, option.Label ?? "")
             ?? throw new ParserSetting("Unknown statement type: " + option.Label, ((CommandOption)option).Origin);
 
-        var args = new CommandArguments { a = option.Items, b = argument, c = logger.f };
+        var args = new CommandArguments { Values = option.Items, Argument = argument };
         return rewriter.Rewrite(factory, log, args, logger, false);
     }
 

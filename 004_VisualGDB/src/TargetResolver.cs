@@ -6,9 +6,9 @@ public abstract class TargetResolver<_TargetType, _LocationInfoType>
 {
 	readonly Dictionary<string, Type> _SupportedTypes;
 	protected readonly IResolverContext Context;
-	ParseResult _CachedResult;
+	PropertyDescriptorSet _CachedResult;
 
-	protected abstract ParseResult Resolve(ITargetHolder<_TargetType> Target, ComponentEntry Entry, out _LocationInfoType Location);
+	protected abstract PropertyDescriptorSet Resolve(ITargetHolder<_TargetType> Target, ComponentEntry Entry, out _LocationInfoType Location);
 	protected abstract PropertySet CreateSession(ITargetHolder<_TargetType> Target, ComponentEntry Entry);
 
 	protected TargetResolver(Dictionary<string, Type> SupportedTypes, IResolverContext Context)
@@ -26,7 +26,7 @@ public abstract class TargetResolver<_TargetType, _LocationInfoType>
 	/// Ignores Target; returns null whenever Entry is given, otherwise parses Path once and reuses
 	/// the result while it stays valid.
 	/// </summary>
-	protected ParseResult GetOrBuildResult<TargetType, LocationInfoType>(ITargetHolder<TargetType> Target, ComponentEntry Entry, string[] Keys, string Path, out LocationInfoType Location)
+	protected PropertyDescriptorSet GetOrBuildResult<TargetType, LocationInfoType>(ITargetHolder<TargetType> Target, ComponentEntry Entry, string[] Keys, string Path, out LocationInfoType Location)
 	{
 		Location = default(LocationInfoType);
 		if (Entry != null)
@@ -82,7 +82,7 @@ public abstract class TargetResolver<_TargetType, _LocationInfoType>
 
 		public PropertyPageEntry[] CollectItems(out _LocationInfoType Location)
 		{
-			ParseResult result = _Resolver.Resolve(_Target, _Entry, out Location);
+			PropertyDescriptorSet result = _Resolver.Resolve(_Target, _Entry, out Location);
 			if (result == null)
 				return new PropertyPageEntry[0];
 
