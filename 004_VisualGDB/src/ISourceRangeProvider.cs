@@ -9,4 +9,8 @@ public interface ISourceRangeProvider : ComponentReference
 	void Reset();
 	void Validate();
 	void Apply();
+	/// <summary>
+	/// False once the file was read again after the statement was made.
+	/// </summary>
+	bool IsCurrent { get; }
 }

@@ -9,4 +9,5 @@ public interface IValidator : IItemIndex, IDisposable
     ParseContext2 Describe();
     bool CanApply(ISourceRangeProvider provider);
     bool CanRemove(ISourceRangeProvider provider);
+    IDisposable BeginBatch();
 }
