@@ -42,4 +42,10 @@ internal interface BuildSubsystemBase : INodeProcessor, IDisposable
 	/// Adds the directories that paths of the registry's category are relative to.
 	/// </summary>
 	void RegisterBuildDirectories(BuildDirectoryRegistry registry);
+
+	/// <summary>
+	/// Whether VisualGDB builds the project itself (false where the IDE runs the user's own
+	/// commands); the project properties then show the build subsystem's settings pages.
+	/// </summary>
+	bool SupportsBuild { get; }
 }

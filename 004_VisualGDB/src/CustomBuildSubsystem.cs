@@ -34,6 +34,11 @@ internal class CustomBuildSubsystem : BuildSubsystemBase
 		retry = false;
 	}
 
+	/// <summary>
+	/// The user's commands build the project, not VisualGDB.
+	/// </summary>
+	public bool SupportsBuild => false;
+
 	public IBuildSubsystemSupport CreateBuildSteps(PathSegments context) => throw new NotSupportedException("A custom-build project is built by its own commands in the IDE, not by VisualGDB");
 
 	/// <summary>

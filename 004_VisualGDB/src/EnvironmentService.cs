@@ -41,7 +41,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 			androidHelper = new AndroidBuildHelper(context, androidSettings, backend);
 	}
 
-	public bool SupportsDebugging => true;
+	public bool SupportsBuild => true;
 
 	public string SourceDirectoryMacro
 	{

@@ -203,7 +203,7 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
             pages.Add(new TestFrameworkPropertyPage.Stub());
     }
 
-    public bool SupportsBuildOutput { get { return true; } }
+    public bool SupportsBuild { get { return true; } }
 
     public string MakeDirectoryMacro
     {

@@ -22,7 +22,7 @@ internal class QMakeBuildSubsystemBase : BuildSubsystemBase, INodeProcessor, IDi
 	protected ProjectContext4 Context;
 	protected ISubsystem Target;
 	private string buildOutput;
-	public bool IsBuildSupported
+	public bool SupportsBuild
 	{
 		get
 		{

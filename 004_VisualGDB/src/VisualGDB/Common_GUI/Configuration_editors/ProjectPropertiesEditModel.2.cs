@@ -51,7 +51,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     SettingsFileFilter filter = AppHost.ActionRunner.ActiveSession;
                     // When the filter reports this outcome, the lookup is abandoned as cancelled
                     // instead of falling back to defaults.
-                    if (filter.j3(info.SettingsFile, null) == LookupOutcome.d)
+                    if (filter.QueryEditFile(info.SettingsFile, null) == System.Windows.Forms.DialogResult.Cancel)
                         throw new OperationCanceledException();
 
                     result.ProjectSettings = VisualGDB.VisualGDBProjectSettings2.Load(info);
@@ -71,7 +71,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     else if (!Path.IsPathRooted(settings))
                         settings = Path.Combine(projectFileDir, settings);
 
-                    result.isReadOnly = !w1(makeConfig);
+                    result.isReadOnly = !makeConfig.IsMakefileConfiguration;
                     result.isNewProject = DataExtensions.IsNullOrEmpty(settings);
                     if (!string.IsNullOrEmpty(settings))
                         result.defaultFileName = settings;

@@ -43,11 +43,11 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 if (saveResult.HasValue && saveResult.Value.ToolchainTested)
                 {
                     List<string> backupsToRestore;
-                    currentConfig.ApplyIncludeSettings(buildRunner.b, out backupsToRestore);
+                    currentConfig.ApplyIncludeSettings(buildRunner.IntelliSenseSettings, out backupsToRestore);
                     buildRunner.Complete(null, RunnerState.Idle);
                 }
 
-                buildRunner.k(Configuration);
+                buildRunner.SaveIntelliSenseSettings(Configuration);
             }
 
             bool saveSettingsAtEnd = false;
@@ -59,7 +59,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             // With a callback and this flag set, the settings file is written only after the
             // callback and page rebuild; without a callback it is written now, and never when a
             // debugger setup exists.
-            if (migrationCallback != null && ((PathSegments)currentConfig).q)
+            if (migrationCallback != null && projectContext2.isNewProject)
                 saveSettingsAtEnd = true;
             else if (debuggerSetup == null)
                 SaveSettingsFile(mainFileName);
@@ -73,24 +73,24 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 if (currentConfig != null && currentConfig.Settings != null && !currentConfig.Settings.IsEmpty)
                     throw new Exception("Internal error: cannot commit some of the pending changes. Please re-open the properties dialog.");
 
-                jc5 callbackResult = new jc5();
+                MigrationContext callbackResult = new MigrationContext();
                 currentConfig = new ProjectConfiguration(settings, null, CollectIDELevelInfo(), false, null, ContextFlags.Default, debuggerSetup);
                 migrationCallback(Configuration, currentConfig, callbackResult);
 
                 SettingsFileFilter filter = AppHost.ActionRunner.ActiveSession;
                 if (filter != null)
-                    filter.h1_2(v12.c);
+                    filter.Run();
 
                 // Built a second time so it picks up whatever the callback changed in the
                 // settings.
                 currentConfig = new ProjectConfiguration(settings, null, CollectIDELevelInfo(), false, null, ContextFlags.Default, debuggerSetup);
-                if (callbackResult.b)
+                if (callbackResult.IncludeSettingsChanged)
                 {
                     try
                     {
                         List<string> reloadedBackups;
-                        currentConfig.ApplyIncludeSettings(buildRunner.b, out reloadedBackups);
-                        buildRunner.b.t(Configuration);
+                        currentConfig.ApplyIncludeSettings(buildRunner.IntelliSenseSettings, out reloadedBackups);
+                        buildRunner.SaveIntelliSenseSettings(Configuration);
                     }
                     catch (Exception ex)
                     {

@@ -41,9 +41,9 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 			bool subsystemOption = true;
 			BuildSubsystemBase buildSubsystem = currentConfig.GetSubsystem<BuildSubsystemBase>(false);
 			if (buildSubsystem != null)
-				subsystemOption = buildSubsystem.k_2;
+				subsystemOption = buildSubsystem.SupportsBuild;
 
-			List<PageHolder> pages = k1(currentConfig, buildRunner, Configuration, subsystemOption, debuggerSetup);
+			List<PageHolder> pages = CreatePageHolders(currentConfig, subsystemOption, debuggerSetup);
 			for (int i = 0; i < pages.Count; i++)
 			{
 				PageHolder page = pages[i];
