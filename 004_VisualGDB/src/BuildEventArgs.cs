@@ -14,6 +14,20 @@ public class BuildEventArgs : EventArgs
 
 	public IEnumerable<object> PendingChanges => _PendingChanges.Values;
 
+	public BuildEventArgs()
+	{
+	}
+
+	/// <summary>
+	/// Starts from the changes still pending from an earlier export (null for none), so that an
+	/// export adds to them.
+	/// </summary>
+	public BuildEventArgs(object pendingChanges)
+	{
+		if (pendingChanges != null)
+			_PendingChanges[pendingChanges.GetType()] = pendingChanges;
+	}
+
 	/// <summary>
 	/// Returns the pending-changes object of the given type, creating it on first use, so pages
 	/// exporting into the same type share one object.

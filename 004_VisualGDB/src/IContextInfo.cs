@@ -4,4 +4,9 @@
 /// </summary>
 internal interface IContextInfo
 {
+	/// <summary>
+	/// Set by the visitor when the configuration's include directories have to be detected again
+	/// (its toolchain or flags changed).
+	/// </summary>
+	bool IncludeSettingsChanged { get; set; }
 }

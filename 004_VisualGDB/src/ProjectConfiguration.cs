@@ -385,6 +385,37 @@ class ProjectConfiguration:PathSegments
 		ProjectSubsystem.ConfigureToolchainTarget(this,a,v,d);
 	}
 	public CompilerInfo CodeSenseSession=>debugSubsystem?.GetCompilerInfo();
+	/// <summary>
+	/// The toolchain side of the configuration's build settings while the project properties edit
+	/// them.
+	/// </summary>
+	public ToolchainSettingsHandler ToolchainHandler => new ToolchainSettingsHandler(this);
+	/// <summary>
+	/// Tests the configuration's toolchain on the machine that builds it (gcc, g++, gdb and make),
+	/// showing the progress, and writes what it found to output (when given). Throws when the
+	/// toolchain is not installed or neither gcc nor g++ runs; messages lists what else is missing.
+	/// </summary>
+	public void TestToolchain(ILineSink output, out List<string> messages)
+	{
+		var toolchain=Toolchain??throw new Exception("The toolchain of the configuration ("+ToolchainID.ID+") is not installed");
+		var result=AppHost.ActionRunner.RunItemized(progress=>
+		{
+			using (CommandRunner2 runner=AppHost.ActionRunner.Connections.Connect(BuildHost,ConnectionMode.Command,progress))
+				return new CompilerSpecsProvider(runner,BuildEnv,toolchain,null).TestToolchain(progress);
+		},"Testing the toolchain",null,CompilerSpecsProvider.ProgressStepLabels);
+		if(result.GccResult==null)
+			throw new Exception("The compiler of "+ToolchainID.ID+" could not be run");
+		messages=new List<string>();
+		if(!result.GxxAvailable)
+			messages.Add("g++ was not found");
+		if(result.GdbResult==null)
+			messages.Add("gdb was not found");
+		output?.WriteMessage("Compiler: "+result.GccResult);
+		if(result.GdbResult!=null)
+			output?.WriteMessage("GDB: "+result.GdbResult);
+		foreach(var m in messages)
+			output?.WriteMessage(m);
+	}
 	
 	public void CleanupProjectFiles(IProjectEditContext a)
 	{

@@ -29,6 +29,12 @@ public interface SettingsFileFilter
 	void OnBeforeSavingProfile(string path);
 
 	/// <summary>
+	/// Asks the IDE whether a file of the solution may be changed (a file under source control is
+	/// checked out first); Cancel when the user refuses, and the caller gives up the change.
+	/// </summary>
+	System.Windows.Forms.DialogResult QueryEditFile(string path, System.Windows.Forms.IWin32Window owner);
+
+	/// <summary>
 	/// Starts a GDB session from the given settings in the IDE; debugging is false for a launch
 	/// without the debugger.
 	/// </summary>
