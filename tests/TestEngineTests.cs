@@ -141,4 +141,38 @@ public class TestEngineTests
             Assert.Equal(1, controller.Starts);
         }
     }
+
+    /// <summary>
+    /// An ESP-IDF test program's greentea lines, passed on as the program's output, become the
+    /// report; a test that the filter leaves out is dropped with its output.
+    /// </summary>
+    [Fact]
+    public void ReportOfAnEspIdfProgramComesFromItsGreenteaLines()
+    {
+        var tests = new[]
+        {
+            new CallFrame { TestID = "adds", Name = "adds", NumericID = 1 },
+            new CallFrame { TestID = "skipped", Name = "skipped", NumericID = 2 },
+            new CallFrame { TestID = "divides", Name = "divides", NumericID = 3 },
+        };
+        var gdb = new GdbSession2(new GDBController.GDBSettings(), VisualGDB.Backend.RegularExpressionCollection.BuildGDBSessionProfile());
+        SnapshotData channel = new GreenteaReportChannel(gdb, null, new ESPIDFTestSelection(), new ESPIDFTestReportingChannel(), tests, t => t.TestID != "skipped");
+        var info = TestReportingProtocolReader.TestMessageSeverity.tmsInfo;
+        channel.WriteMessage(info, "{{__testcase_start;adds}}\nadding\n{{__testcase_finish;adds;1;0}}\n");
+        channel.WriteMessage(info, "{{__testcase_start;skipped}}\nnot shown\n{{__testcase_finish;skipped;1;0}}\n");
+        // A line may come in pieces.
+        channel.WriteMessage(info, "{{__testcase_st");
+        channel.WriteMessage(info, "art;divides}}\n{{__testcase_finish;divides;0;1}}\n{{end;failure}}\n");
+
+        var reader = new TestReportingProtocolReader();
+        Assert.Equal("adds", Assert.IsType<TestReportingProtocolReader.TestStartingPacket>(reader.ReadPacket(channel)).TestName);
+        Assert.Equal("adding\n", Assert.IsType<TestReportingProtocolReader.TestMessagePacket>(reader.ReadPacket(channel)).Message);
+        Assert.IsType<TestReportingProtocolReader.TestEndedPacket>(reader.ReadPacket(channel));
+        var started = Assert.IsType<TestReportingProtocolReader.TestStartingPacket>(reader.ReadPacket(channel));
+        Assert.Equal((3U, "divides"), (started.TestID, started.TestName));
+        var failed = Assert.IsType<TestReportingProtocolReader.TestFailedPacket>(reader.ReadPacket(channel));
+        Assert.Contains("divides", failed.Objects.OfType<TestReportingProtocolReader.TestFailedPacket.TestObject.ErrorSummary>().Single().Summary);
+        Assert.IsType<TestReportingProtocolReader.TestEndedPacket>(reader.ReadPacket(channel));
+        Assert.Null(reader.ReadPacket(channel));
+    }
 }

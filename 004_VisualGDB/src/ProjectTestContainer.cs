@@ -47,7 +47,7 @@ class ProjectTestContainer : TestContainer
 		if (launch == null || ZalmeZa.Commands.RemoteHostSettings.IsValid(launch.RemoteHostOverride))
 		{
 			Dispose();
-			throw new NotSupportedException("Cannot run the tests of " + settings.SavedFileName + ": only programs started by GDB on this machine are tested here; tests on embedded targets and other machines need the debugger test session (TestSession), which is not in this build");
+			throw new NotSupportedException("Cannot run the tests of " + settings.SavedFileName + ": only programs started by GDB on this machine are tested here; tests on embedded targets and other machines are not run from here");
 		}
 
 		var definition = KnownDataFiles.HostTestFramework.Value;
@@ -210,7 +210,7 @@ class ProjectTestContainer : TestContainer
 		var selection = platform.TestSelection as ArgumentBasedTestSelection;
 		var channel = platform.TestReportChannel as TestReportChannelBase.PipeBasedTestChannelWithEnv;
 		if (selection == null || channel == null)
-			throw new NotSupportedException("Tests are run here with argument-based selection and a pipe named in the environment; other modes need the debugger test session (TestSession), which is not in this build");
+			return RunTestSession();
 
 		var tests = DiscoverTests().Where(IsSelected).ToArray();
 		var launch = (GDBLaunchParametersNewInstance)((LocalDebugSubsystemSettings)_Context.Configuration.Debug).LaunchGDBSettings;
@@ -242,6 +242,27 @@ class ProjectTestContainer : TestContainer
 			stream.Dispose();
 			throw;
 		}
+		return stream;
+	}
+
+	/// <summary>
+	/// The other ways of choosing the tests and reading their reports (hooks in the program,
+	/// semihosting, sockets, the ESP-IDF report) are the debugger test session's: it adjusts the
+	/// launch settings before GDB starts and sets its hooks once the program is loaded.
+	/// </summary>
+	TestReportingProtocolReader.IBasicStream RunTestSession()
+	{
+		var runner = new TestSession(_Context, _Framework, DiscoverTests(), false);
+		_Runner = runner;
+		if (_Filter != null)
+			runner.FilterChanged += _Filter;
+		runner.Execute();
+		_Context.q.ApplySettings(new DebugCustomizationSettings(), false);
+		_Started = true;
+		var stream = runner.OpenStream();
+		_CommandLine = _TargetPath;
+		Report("Running " + _CommandLine);
+		_Context.q.SetLogging(false);
 		return stream;
 	}
 
