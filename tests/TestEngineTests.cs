@@ -144,7 +144,8 @@ public class TestEngineTests
 
     /// <summary>
     /// An ESP-IDF test program's greentea lines, passed on as the program's output, become the
-    /// report; a test that the filter leaves out is dropped with its output.
+    /// report; a test that the filter leaves out, or that the runner does not know, is dropped
+    /// with its output.
     /// </summary>
     [Fact]
     public void ReportOfAnEspIdfProgramComesFromItsGreenteaLines()
@@ -160,6 +161,7 @@ public class TestEngineTests
         var info = TestReportingProtocolReader.TestMessageSeverity.tmsInfo;
         channel.WriteMessage(info, "{{__testcase_start;adds}}\nadding\n{{__testcase_finish;adds;1;0}}\n");
         channel.WriteMessage(info, "{{__testcase_start;skipped}}\nnot shown\n{{__testcase_finish;skipped;1;0}}\n");
+        channel.WriteMessage(info, "{{__testcase_start;unknown}}\nnot shown\n{{__testcase_finish;unknown;0;1}}\n");
         // A line may come in pieces.
         channel.WriteMessage(info, "{{__testcase_st");
         channel.WriteMessage(info, "art;divides}}\n{{__testcase_finish;divides;0;1}}\n{{end;failure}}\n");
@@ -168,6 +170,7 @@ public class TestEngineTests
         Assert.Equal("adds", Assert.IsType<TestReportingProtocolReader.TestStartingPacket>(reader.ReadPacket(channel)).TestName);
         Assert.Equal("adding\n", Assert.IsType<TestReportingProtocolReader.TestMessagePacket>(reader.ReadPacket(channel)).Message);
         Assert.IsType<TestReportingProtocolReader.TestEndedPacket>(reader.ReadPacket(channel));
+        Assert.Equal("Skipping unrecognized test unknown\n", Assert.IsType<TestReportingProtocolReader.TestMessagePacket>(reader.ReadPacket(channel)).Message);
         var started = Assert.IsType<TestReportingProtocolReader.TestStartingPacket>(reader.ReadPacket(channel));
         Assert.Equal((3U, "divides"), (started.TestID, started.TestName));
         var failed = Assert.IsType<TestReportingProtocolReader.TestFailedPacket>(reader.ReadPacket(channel));

@@ -12,7 +12,7 @@ using static VisualGDB.TestEngine.TestReportingProtocolReader;
 /// {{__testcase_start;name}} starts a test, {{__testcase_finish;name;passed;failed}} ends it (a
 /// failed count above 0 fails it), and {{end;result}} or {{__exit;code}} ends the report. Other
 /// lines are the messages of the running test. Tests that the filter does not accept are left
-/// out of the report with their output.
+/// out of the report with their output, and so are tests that the runner does not know.
 /// </summary>
 class GreenteaReportChannel : ReportStreamBase, SnapshotData
 {
@@ -113,10 +113,14 @@ class GreenteaReportChannel : ReportStreamBase, SnapshotData
 
 		var test = _Tests.FirstOrDefault(t => t.TestID == name || t.Name == name);
 		_RunningTest = name;
-		_SkippingTest = test.TestID != null && _Filter != null && !_Filter(test);
+		// A test that the runner does not know is left out, as TestSession does with an
+		// unrecognized entry of the test array.
+		if (test.TestID == null)
+			WriteMessageLine(TestMessageSeverity.tmsWarning, "Skipping unrecognized test " + name);
+		_SkippingTest = test.TestID == null || (_Filter != null && !_Filter(test));
 		if (_SkippingTest)
 			return;
-		AppendBytes(new TestStartingPacket { TestID = test.NumericID, ReferenceAddress = test.ReferenceAddress, TestName = test.TestID ?? name }.Synthesize());
+		AppendBytes(new TestStartingPacket { TestID = test.NumericID, ReferenceAddress = test.ReferenceAddress, TestName = test.TestID }.Synthesize());
 	}
 
 	/// <summary>
