@@ -64,3 +64,50 @@ public class LaunchOptionsTests
         }
     }
 }
+
+public class LaunchSettingsFactoryTests
+{
+    [Fact]
+    public void SettingsComeFromTheFileOrElseFromThePresetOrAndroidProject()
+    {
+        string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".vgdbsettings");
+        try
+        {
+            new VisualGDBProjectSettings2 { Build = new VisualGDB.Backend.Subsystems.Build.DummyBuildSubsystemSettings { AbsoluteTargetPath = "/tmp/app" } }.SaveAsOrThrow(file, true);
+            var fromFile = LaunchSettingsFactory.CreateProjectSettings(new GDBSessionLaunchOptions { MainSettingsFile = new ProjectSettingsFileInfo(file), CMakeQuickDebugPreset = new CMakeQuickDebugPreset() });
+            Assert.Equal("/tmp/app", Assert.IsType<VisualGDB.Backend.Subsystems.Build.DummyBuildSubsystemSettings>(fromFile.Build).AbsoluteTargetPath);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+
+        var missing = new ProjectSettingsFileInfo(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".vgdbsettings"));
+        var remote = LaunchSettingsFactory.CreateProjectSettings(new GDBSessionLaunchOptions
+        {
+            MainSettingsFile = missing,
+            CMakeQuickDebugPreset = new CMakeQuickDebugPreset { RemoteHost = new ZalmeZa.Commands.RemoteHostSettings { HostName = "pi", Transport = ZalmeZa.Commands.TransportType.SSH } },
+        });
+        Assert.Equal("pi", Assert.IsType<VisualGDB.Backend.Subsystems.Project.LinuxProjectSubsystemSettings>(remote.Project).BuildHost.HostName);
+        Assert.IsType<VisualGDB.Backend.Subsystems.Build.DummyBuildSubsystemSettings>(remote.Build);
+
+        var msProject = LaunchSettingsFactory.CreateProjectSettings(new GDBSessionLaunchOptions { MainSettingsFile = missing, ExternalAndroidProjectFile = "/src/App.AndroidProj" });
+        Assert.Equal("/src/App.vgdbsettings", msProject.SavedFileName);
+        Assert.Equal("App.AndroidProj", Assert.IsType<VisualGDB.Backend.Subsystems.Build.MSAndroidBuildSubsystemSettings>(msProject.Build).ProjectFileName);
+        Assert.Equal("$(ProjectDir)", Assert.IsType<VisualGDB.Backend.Subsystems.Project.AndroidProjectSubsystemSettings>(msProject.Project).AndroidProjectPath);
+        var previousRunner = AppHost.ActionRunner;
+        AppHost.ActionRunner = new AppHost.ConsoleActionRunner(null, new VisualGDBSettings());
+        try
+        {
+            var vsProject = LaunchSettingsFactory.CreateProjectSettings(new GDBSessionLaunchOptions { MainSettingsFile = missing, ExternalAndroidProjectFile = "/src/App.vcxproj" });
+            Assert.True(Assert.IsType<VisualGDB.Backend.Subsystems.Build.VSAndroidBuildSubsystemSettings>(vsProject.Build).IsDebugConfiguration);
+            Assert.Equal("$(ProjectDir)\\Android", ((VisualGDB.Backend.Subsystems.Project.AndroidProjectSubsystemSettings)vsProject.Project).AndroidProjectPath);
+        }
+        finally
+        {
+            AppHost.ActionRunner = previousRunner;
+        }
+
+        Assert.Throws<System.Exception>(() => LaunchSettingsFactory.CreateProjectSettings(new GDBSessionLaunchOptions { MainSettingsFile = missing }));
+    }
+}

@@ -39,7 +39,7 @@ static class LaunchSettingsFactory
             throw new Exception("No settings files specified");
         }
 
-        return ConfigurationLocator.LoadAndCookSettings(options.MainSettingsFile);
+        return VisualGDBProjectSettings2.Load(options.MainSettingsFile);
     }
 
 
@@ -135,7 +135,7 @@ static class LaunchSettingsFactory
         if (HostResolver.RequiresPresetSave(settings) && preset.SavedFileName != null)
             preset.Save();
         
-        VisualGDBProjectSettings2 ret = new VisualGDBProjectSettings2 { ProjectExtension = preset.ProjectExtension, CustomDebug = preset.CustomDebug };
+        VisualGDBProjectSettings2 ret = new VisualGDBProjectSettings2 { ProjectExtension = preset.ProjectExtension, DebuggerSetups = preset.CustomDebug };
 
         // Working directory priority: explicit WorkingDirectory, then the program's parent
         // directory. PathUtil2.ParentDirectory is used for a remote host so the remote path's form
@@ -158,10 +158,10 @@ static class LaunchSettingsFactory
         else
         {
             // Locally, the toolchain is looked up by the preset's ToolchainID.
-            toolchain = AppHost.FrameworkCatalog.Toolchains.FindByID(settings.RemoteHost, null, settings.ToolchainID, default(BSPEngine.ToolchainType), ContextFlags.Default).ComputedToolchain;
+            toolchain = AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(settings.RemoteHost, null, settings.ToolchainID, default(BSPEngine.ToolchainType), ContextFlags.Default).ComputedToolchain;
         }
 
-        ToolchainInfo toolchainInfo = ToolchainInfo.FromToolchain(toolchain, settings.RemoteHost);
+        ToolchainInfo toolchainInfo = ToolchainInfo.Create(toolchain, settings.RemoteHost);
         // Merges the toolchain environment with the program's own environment. The result is
         // passed to every custom GDB command line built below.
         ModifiedEnvirionment gdbEnvironment = ModifiedEnvirionment.Merge(toolchainInfo.GetEnvironment(), settings.DebuggedProgram?.Environment, true);

@@ -35,7 +35,7 @@ public class ToolchainResolver
 	/// The toolchain that a project or template names by its key (an empty version matches any
 	/// version of the ID); null when none of the known toolchains has that ID.
 	/// </summary>
-	public FullToolchainInfo CreateToolchainByID(ZalmeZa.Commands.RemoteHostSettings host, ExecutionContext distro, ToolchainKey id, ToolchainType type, ContextFlags flags)
+	public ManagedToolchain CreateToolchainByID(ZalmeZa.Commands.RemoteHostSettings host, ExecutionContext distro, ToolchainKey id, ToolchainType type, ContextFlags flags)
 	{
 		if (id.ID == null)
 			return null;

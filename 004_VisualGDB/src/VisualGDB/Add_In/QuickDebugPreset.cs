@@ -22,6 +22,10 @@ namespace VisualGDB.Add_In
 		/// </summary>
 		public string ProjectExtension;
 		/// <summary>
+		/// The alternate debug commands offered for the session (VisualGDBProjectSettings2.DebuggerSetups).
+		/// </summary>
+		public AlternateDebuggerSetup[] CustomDebug;
+		/// <summary>
 		/// Set when the preset is also listed in the team's shared settings.
 		/// </summary>
 		public bool IsShared;
