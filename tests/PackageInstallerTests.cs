@@ -59,6 +59,36 @@ public class PackageInstallerTests
 	}
 
 	[Fact]
+	public void BspSharedWithTheTeamMovesIntoItsVersionFolder()
+	{
+		string dataHome = NewTempDirectory();
+		string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+		var previousRunner = AppHost.ActionRunner;
+		Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+		AppHost.ActionRunner = new AppHost.ConsoleActionRunner(new Sink(), new VisualGDBSettings());
+		try
+		{
+			string directory = Path.Combine(AppHost.DataDirectory, BspManager.EmbeddedBSPs, "arm-eabi", "com.test.bsp");
+			Directory.CreateDirectory(directory);
+			XmlTools.SaveObject(new BoardSupportPackage { PackageID = "com.test.bsp", PackageVersion = "1.2", GNUTargetID = "arm-eabi" }, Path.Combine(directory, "BSP.xml"));
+			var before = Assert.Single(new BspManager(false).FindAllLoadedBSPs());
+			Assert.Null(before.MultiVersionContext);
+
+			SideBySideInstaller.ConvertLocalCopyToMultiVersion(before);
+
+			var after = Assert.Single(new BspManager(false).FindAllLoadedBSPs());
+			Assert.Equal(directory, after.MultiVersionContext.Directory);
+			Assert.Equal(Path.Combine(directory, "1.2"), after.Directory);
+			Assert.Equal(new VisualGDB.Backend.TeamSettings.SharedPackageID("com.test.bsp", "1.2"), VisualGDB.Backend.TeamSettings.TeamSettingsEngine.GetPackageIDFull(after));
+		}
+		finally
+		{
+			AppHost.ActionRunner = previousRunner;
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+		}
+	}
+
+	[Fact]
 	public void FileOfUnknownFormatIsRefusedAndItsFolderRemoved()
 	{
 		string file = Path.Combine(NewTempDirectory(), "broken.vgdbxbsp");

@@ -344,6 +344,12 @@ internal class BspManager : IDisposable
 	}
 
 	/// <summary>
+	/// Every BSP found in the BSP tree or imported, as it was loaded when the tree was scanned, with
+	/// the multi-version folder it sits in.
+	/// </summary>
+	public IEnumerable<ExtendedBSPSummary> FindAllLoadedBSPs() => m_EmbeddedBSPsByBase.Values.SelectMany(l => l).ToArray();
+
+	/// <summary>
 	/// Registers an imported BSP so that it will be loaded together with the embedded ones.
 	/// </summary>
 	/// <param name="target"></param>

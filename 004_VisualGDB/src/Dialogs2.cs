@@ -153,6 +153,17 @@ public static class Dialogs2
 
 	public static void ReportWarning(string message) => ShowWarning(message);
 
+	/// <summary>
+	/// Reports a failed operation as a warning with its message; with <paramref name="ignoreCancellation"/>,
+	/// an operation that the user canceled is not reported.
+	/// </summary>
+	public static void ReportWarning(Exception ex, bool ignoreCancellation)
+	{
+		if (ignoreCancellation && GetInnermostException(ex) is OperationCanceledException)
+			return;
+		ShowWarning(ex.Message);
+	}
+
 	public static bool AskError(string question) => Ask(question, CommonMessageBoxImageType.Error);
 
 	public static void ShowError(string format, params object[] args) => ShowError(string.Format(format, args));

@@ -16,6 +16,10 @@ internal class ExtendedBSPSummary : BSPSummary
 	/// </summary>
 	public readonly string ToolchainID;
 	public readonly MultiVersionContext MultiVersionContext;
+	/// <summary>
+	/// The package description of the BSP as it was loaded.
+	/// </summary>
+	public readonly BoardSupportPackage BSP;
 	public ImportedBSPTag ImportedTag;
 
 	public ExtendedBSPSummary(LoadedBSP bsp, MultiVersionContext multiVersionContext) : base(bsp.Directory)
@@ -25,6 +29,7 @@ internal class ExtendedBSPSummary : BSPSummary
 		GNUTarget = bsp.BSP?.GNUTargetID;
 		ToolchainID = bsp.Toolchain?.Toolchain?.ToolchainID;
 		MultiVersionContext = multiVersionContext;
+		BSP = bsp.BSP;
 	}
 
 	public override string ToString() => ID + " " + Version + " (" + Directory + ")";

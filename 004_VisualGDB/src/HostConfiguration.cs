@@ -45,6 +45,11 @@ public static class HostConfiguration
 		/// The valgrind that profiling runs on the host; null for "valgrind" from the PATH.
 		/// </summary>
 		public string ValgrindExecutable;
+
+		/// <summary>
+		/// The settings belong to a host (they were saved for one or loaded for one).
+		/// </summary>
+		public bool Valid => !string.IsNullOrEmpty(HostName);
 	}
 
 	public static string Directory => Path.Combine(AppHost.DataDirectory, "HostSettings");

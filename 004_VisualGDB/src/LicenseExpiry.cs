@@ -18,6 +18,11 @@ internal static class LicenseExpiry
 		ExpirationDate = DateTime.MinValue;
 	}
 
+	/// <summary>
+	/// Only a trial that the server started lets the user switch between editions.
+	/// </summary>
+	public static bool CanSwitchToStandardEdition => IsTrialValid;
+
 	public static string TrialStatusText => IsTrialValid
 		? string.Format("Trial version, expires on {0:d}", ExpirationDate)
 		: "Trial period has expired";

@@ -75,4 +75,20 @@ public class SshSettingsStore
 		settings.FileName = Path.Combine(Directory, name + ".xml");
 		settings.Save();
 	}
+
+	/// <summary>
+	/// Writes an edited host back: into its own file, or into a new one as AddConnection makes it
+	/// for a host not stored yet. The file of the host as it was stored before (previous), when it
+	/// is another one, is removed.
+	/// </summary>
+	public void UpdateConnection(SSHConnectionSettings settings, SSHConnectionSettings previous)
+	{
+		if (settings.FileName == null)
+			AddConnection(settings);
+		else
+			settings.Save();
+
+		if (previous?.FileName != null && previous.FileName != settings.FileName && File.Exists(previous.FileName))
+			File.Delete(previous.FileName);
+	}
 }

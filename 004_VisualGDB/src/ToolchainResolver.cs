@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BSPEngine;
@@ -40,6 +41,18 @@ public class ToolchainResolver
 		if (id.ID == null)
 			return null;
 		return AllToolchains.FirstOrDefault(t => t.UniqueID == id.ID && (string.IsNullOrEmpty(id.Version) || t.Key.Version == id.Version));
+	}
+
+	/// <summary>
+	/// The toolchains of each host that has some. All toolchains known here run on this computer,
+	/// so they are listed under its name.
+	/// </summary>
+	public Dictionary<ZalmeZa.Commands.RemoteHostSettings, ManagedToolchain[]> GetToolchainsByHost()
+	{
+		var result = new Dictionary<ZalmeZa.Commands.RemoteHostSettings, ManagedToolchain[]>();
+		if (AllToolchains.Length > 0)
+			result[new ZalmeZa.Commands.RemoteHostSettings { HostName = System.Environment.MachineName }] = AllToolchains;
+		return result;
 	}
 
 	/// <summary>

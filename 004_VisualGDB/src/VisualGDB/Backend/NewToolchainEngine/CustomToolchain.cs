@@ -14,6 +14,12 @@ namespace VisualGDB.Backend.NewToolchainEngine
 		public ToolchainDefinition Toolchain;
 		public bool IsShared;
 
+		/// <summary>
+		/// The compiler version of the packaged toolchain the definition was made from; empty for
+		/// one described from scratch.
+		/// </summary>
+		public string Version => Toolchain?.BSPToolchainObject?.Toolchain?.GCCVersion ?? "";
+
 		public override string ToString() => Name;
 	}
 }

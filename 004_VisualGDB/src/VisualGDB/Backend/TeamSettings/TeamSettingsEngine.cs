@@ -179,6 +179,26 @@ namespace VisualGDB.Backend.TeamSettings
 
 		public SettingsEditSession BeginEditing() => new SettingsEditSession(this);
 
+		/// <summary>
+		/// The package of an installed toolchain: its ID and compiler version.
+		/// </summary>
+		public static SharedPackageID GetPackageIDFull(NewToolchainEngine.ManagedToolchain toolchain) => new SharedPackageID(toolchain.Key.ID, toolchain.Key.Version);
+
+		/// <summary>
+		/// The package of an installed BSP, with its version (BSPs are shared per version).
+		/// </summary>
+		internal static SharedPackageID GetPackageIDFull(ExtendedBSPSummary bsp) => new SharedPackageID(bsp.BSP?.PackageID ?? bsp.ID, bsp.BSP?.PackageVersion ?? bsp.Version);
+
+		/// <summary>
+		/// Debug packages, embedded frameworks and test frameworks are shared whatever their
+		/// version, so their package is named by its ID alone.
+		/// </summary>
+		internal static SharedPackageID GetPackageIDFull(BspManager.DebugPackageEntry package) => new SharedPackageID(package.Package?.PackageID, null);
+
+		public static SharedPackageID GetPackageIDFull(EmbeddedFramework framework) => new SharedPackageID(framework.RelatedEFP?.Package?.PackageID, null);
+
+		public static SharedPackageID GetPackageIDFull(System.Collections.Generic.KeyValuePair<TestEngine.TestFrameworkDefinition, string> framework) => new SharedPackageID(framework.Key.ID, null);
+
 		void WriteLine(string text)
 		{
 			if (_Log != null)

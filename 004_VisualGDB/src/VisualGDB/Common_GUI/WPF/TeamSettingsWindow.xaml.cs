@@ -21,6 +21,7 @@ using VisualGDB.TestEngine;
 using VisualGDB.Wizard.Toolchains;
 using VisualTTY;
 using static MeldeTia.Tools.DataExtensions;
+using AuthType = VisualTTY.AuthType;
 using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 
 namespace VisualGDB.Common_GUI.WPF
@@ -705,7 +706,7 @@ namespace VisualGDB.Common_GUI.WPF
                             // written.
                             editor.Save();
                         }
-                        _Toolchain.SaveXMLUnderLocalAppData();
+                        _Toolchain.CreateLinkUnderLocalAppData(true);
                     }
                 }
 
@@ -867,7 +868,7 @@ namespace VisualGDB.Common_GUI.WPF
                         {
                             // A catalog that fails to load gives an empty list. Only catalog
                             // entries whose package is installed are shown.
-                            return (PackageCatalogProvider.LoadCatalog(false, PackageCatalogProvider.CatalogPlatform.Current)?.Packages).EnsureNotNull().OfType<_ItemType>().Where(IsPackageInstalled);
+                            return (PackageCatalogProvider.GetCatalog(false, PackageCatalogProvider.CatalogSource.Cached)?.Packages).EnsureNotNull().OfType<_ItemType>().Where(IsPackageInstalled);
                         }
                     }
 
@@ -976,7 +977,7 @@ namespace VisualGDB.Common_GUI.WPF
                     public override string ToString() => "Embedded Frameworks";
                     protected override HashSet<SharedPackageID> GetInstalledPackageIDs()
                     {
-                        return AppHost.FrameworkCatalog.GetAllEmbeddedFrameworks(null).Select(TeamSettingsEngine.GetPackageIDFull).ToHashSet();
+                        return AppHost.FrameworkCatalog.EnumerateEmbeddedFrameworks(null).Select(TeamSettingsEngine.GetPackageIDFull).ToHashSet();
                     }
                 }
 
@@ -989,7 +990,7 @@ namespace VisualGDB.Common_GUI.WPF
                     public override string ToString() => "Test Frameworks";
                     protected override HashSet<SharedPackageID> GetInstalledPackageIDs()
                     {
-                        return AppHost.GetAllInstalledTestFrameworks().Select(TeamSettingsEngine.GetPackageIDFull).ToHashSet();
+                        return AppHost.InstalledTestFrameworks().Select(TeamSettingsEngine.GetPackageIDFull).ToHashSet();
                     }
                 }
             }

@@ -97,6 +97,17 @@ namespace VisualGDB.Wizard.Toolchains
 		public override string ToString() => Name ?? UniqueID;
 
 		/// <summary>
+		/// A copy that can be edited without touching this definition (the arrays and the source
+		/// mapping are copied too); it keeps the BSP toolchain it was made from.
+		/// </summary>
+		public ToolchainDefinition Clone()
+		{
+			var copy = BSPEngine.XmlTools.LoadObjectFromString<ToolchainDefinition>(BSPEngine.XmlTools.SaveObjectToString(this));
+			copy.BSPToolchainObject = BSPToolchainObject;
+			return copy;
+		}
+
+		/// <summary>
 		/// A tool path as a makefile names it: forward slashes, and a path inside the toolchain's
 		/// directory given as $(TOOLCHAIN_ROOT)/..., which the toolchain's environment sets (for
 		/// C:\Toolchains\arm with the tool C:\Toolchains\arm\bin\gcc.exe:
