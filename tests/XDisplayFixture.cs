@@ -25,6 +25,9 @@ public class XDisplayFixture : IDisposable
 			return;
 
 		int display = 90 + Process.GetCurrentProcess().Id % 100;
+		// a killed server leaves its lock and socket behind: take a number no server holds
+		while (File.Exists("/tmp/.X" + display + "-lock") || File.Exists("/tmp/.X11-unix/X" + display))
+			display++;
 		_Server = Process.Start(new ProcessStartInfo("/usr/bin/Xvfb", ":" + display + " -nolisten tcp") { UseShellExecute = false, RedirectStandardError = true });
 		_Server.ErrorDataReceived += (s, e) => { };
 		_Server.BeginErrorReadLine();
