@@ -121,3 +121,45 @@ public class ToolchainTests : IDisposable
         Assert.Equal(VisualGDBProjectHelpers.GDBPathStyle.MinGWUnixSlash, definition.SourceDirMapping.PathStyle);
     }
 }
+
+// Sets the process-wide action runner and data folder.
+[Collection("AppHost")]
+public class ToolchainImportTests
+{
+    class Sink : ILineSink
+    {
+        public void WriteMessage(string line) { }
+        public void OnFinished() { }
+    }
+
+    [Fact]
+    public void ImportedToolchainFolderWithADefinitionIsLinkedWithoutAskingAgain()
+    {
+        string dataHome = Path.Combine(Path.GetTempPath(), "tcimport-" + Guid.NewGuid().ToString("N"));
+        string root = Path.Combine(dataHome, "MinGW");
+        Directory.CreateDirectory(Path.Combine(root, "bin"));
+        File.WriteAllText(Path.Combine(root, "bin", "gcc.exe"), "");
+        XmlTools.SaveObject(new VisualGDB.Backend.NewToolchainEngine.CustomToolchain { Name = "Team MinGW", Toolchain = new VisualGDB.Wizard.Toolchains.ToolchainDefinition { UniqueID = "team-mingw", Location = root } }, Path.Combine(root, "CustomToolchain.xml"));
+
+        string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var previousRunner = AppHost.ActionRunner;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        AppHost.ActionRunner = new AppHost.ConsoleActionRunner(new Sink(), new VisualGDB.VisualGDBSettings());
+        try
+        {
+            var importer = new FileToolchainImporter(new MinGwToolchainProvider(), "MinGW", VisualGDB.Backend.NewToolchainEngine.ToolchainProviderIcon.OpenFile, ToolchainType.Windows);
+            var token = importer.Load(Path.Combine(root, "bin", "gcc.exe"));
+
+            Assert.Equal(Path.Combine(root, "CustomToolchain.xml"), token.ExistingDefinitionFile);
+            var key = token.Toolchain.Save(false);
+            Assert.Equal("team-mingw", key.ID);
+            var linked = XmlTools.LoadObject<VisualGDB.Backend.NewToolchainEngine.CustomToolchain>(Path.Combine(VisualGDB.Backend.NewToolchainEngine.ManagedToolchain.LinkDirectory, "team-mingw", "CustomToolchain.xml"));
+            Assert.Equal("Team MinGW", linked.Name);
+        }
+        finally
+        {
+            AppHost.ActionRunner = previousRunner;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+        }
+    }
+}

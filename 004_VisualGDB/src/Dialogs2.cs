@@ -151,6 +151,8 @@ public static class Dialogs2
 
 	public static bool AskYesNoWarning(string question) => Confirm(question);
 
+	public static bool ShowQuestion(string question) => Ask(question, CommonMessageBoxImageType.Question);
+
 	public static void ReportWarning(string message) => ShowWarning(message);
 
 	/// <summary>

@@ -5,7 +5,7 @@ using BSPEngine;
 
 using Dravidor.GUI.Portable.Services;
 using VisualGDB.Backend.NewToolchainEngine;
-using VisualGDB.WPF.Wizards;
+using VisualGDB.WPF.Wizards.Toolchains;
 
 public class FileToolchainImporter : BasicToolchainProviderBase, IMultiStepToolchainImporter
 {
@@ -29,7 +29,7 @@ public class FileToolchainImporter : BasicToolchainProviderBase, IMultiStepToolc
 
 	public ToolchainKey Import(string inputFile)
 	{
-		var settings = AppHost.ActionRunner.Default.MakeCopy(HostSettings, true);
+		var settings = AppHost.ActionRunner.Stores.AliasStore.MakeCopy(HostSettings, true);
 		bool isRemote = ZalmeZa.Commands.RemoteHostSettings.IsValid(settings);
 
 		string fileName;
@@ -42,7 +42,7 @@ public class FileToolchainImporter : BasicToolchainProviderBase, IMultiStepToolc
 			if (isRemote)
 			{
 				using (CommandRunner2 target = AppHost.ActionRunner.Connections.Connect(settings, ConnectionMode.Generic, null))
-					fileName = AppHost.ShellBrowseFile(new NameResolver(target.StartInteractiveProcessSimple), null, null, settings.HostName, FileDialogType.Open, false);
+					fileName = AppHost.DisplayOpenFileDialog(new NameResolver(target.StartInteractiveProcessSimple), null, null, settings.HostName, FileDialogType.Open, false);
 
 				if (fileName == null)
 					throw new OperationCanceledException();
@@ -73,7 +73,7 @@ public class FileToolchainImporter : BasicToolchainProviderBase, IMultiStepToolc
 			// container's toolchain unchanged.
 			var definition = import.MutableToolchain.Toolchain.Clone();
 
-			if (!HostResolver.TryUpdatingToolchainDefinition(definition, settings, true))
+			if (!HostResolver.EditToolchain(definition, settings, true))
 				throw new OperationCanceledException();
 
 			import.MutableToolchain.Toolchain = definition;
@@ -91,7 +91,7 @@ public class FileToolchainImporter : BasicToolchainProviderBase, IMultiStepToolc
 
 	public IImportableToolchainToken Load(string fileName)
 	{
-		var settings = AppHost.ActionRunner.Default.MakeCopy(HostSettings, true);
+		var settings = AppHost.ActionRunner.Stores.AliasStore.MakeCopy(HostSettings, true);
 		return GetSupport(fileName, settings);
 	}
 
@@ -175,7 +175,7 @@ public class FileToolchainImporter : BasicToolchainProviderBase, IMultiStepToolc
 				Type = parent.ToolchainType
 			};
 
-			var settings = AppHost.ActionRunner.Default.MakeCopy(parent.HostSettings, true);
+			var settings = AppHost.ActionRunner.Stores.AliasStore.MakeCopy(parent.HostSettings, true);
 			if (ZalmeZa.Commands.RemoteHostSettings.IsValid(settings))
 				ctc.Toolchain.UniqueID = AppHost.FrameworkCatalog.Toolchains.GetGenericGUID(PathUtil2.ToFullPath(Location.Secondary.TrimEnd('/')).TrimEnd('-'), settings);
 			else

@@ -124,7 +124,7 @@ internal class MinGwToolchainProvider : IToolchainProvider
 	}
 
     
-    public TextValue GetToolchainLocation(string fileName)
+    public TextValue Analyze(string fileName)
     {
         // Works for a file either in the MinGW root or in its bin folder; both yield the root.
         string dir = Path.GetDirectoryName(fileName), mingwRoot = dir;
@@ -135,7 +135,7 @@ internal class MinGwToolchainProvider : IToolchainProvider
         return new TextValue(mingwRoot);
     }
 
-    public ToolchainDefinition CreateToolchain(TextValue location)
+    public ToolchainDefinition Import(TextValue location)
     {
         return CreateToolchainDefinition(location.Primary);
     }
@@ -145,10 +145,10 @@ internal class MinGwToolchainProvider : IToolchainProvider
         get { return "Mingw executables|mingw*.exe"; }
     }
 
-    public string Description
+    public string InstallerMask
     {
         get { return "Locate a MinGW binary directory"; }
     }
 
-	public string ToolchainName { get { return "MinGW"; } }
+	public string DefaultName { get { return "MinGW"; } }
 }

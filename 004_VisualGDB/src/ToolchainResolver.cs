@@ -56,6 +56,16 @@ public class ToolchainResolver
 	}
 
 	/// <summary>
+	/// The ID that a toolchain imported by the user gets: the same for the same name (or folder)
+	/// on the same host, so that importing it again replaces the earlier import.
+	/// </summary>
+	public string GetGenericGUID(string name, ZalmeZa.Commands.RemoteHostSettings host)
+	{
+		using (var md5 = System.Security.Cryptography.MD5.Create())
+			return new System.Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes((ZalmeZa.Commands.RemoteHostSettings.IsValid(host) ? host.ToString() : "") + "|" + name))).ToString();
+	}
+
+	/// <summary>
 	/// Writes FindToolchain.props, which sets ToolchainDir from the project's ToolchainID and
 	/// ToolchainVersion (an empty version matches any version of that ID).
 	/// </summary>

@@ -63,6 +63,24 @@ namespace ZalmeZa.Commands
                 _List.Aliases.Add(alias);
         }
 
+        /// <summary>
+        /// A copy of the host settings that can be changed freely (null for none); with
+        /// resolveAlias, a host named by its alias is replaced by the alias's target.
+        /// </summary>
+        public RemoteHostSettings MakeCopy(RemoteHostSettings host, bool resolveAlias)
+        {
+            if (host == null)
+                return null;
+            if (resolveAlias && host.Transport == TransportType.Alias)
+            {
+                var alias = _List.Aliases.FirstOrDefault(a => string.Equals(a.AliasName, host.HostName, StringComparison.InvariantCultureIgnoreCase));
+                if (alias?.Target == null)
+                    throw new Exception("Unknown host alias: " + host.HostName);
+                host = alias.Target;
+            }
+            return new RemoteHostSettings { HostName = host.HostName, UserName = host.UserName, Transport = host.Transport };
+        }
+
         public void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_FileName));
