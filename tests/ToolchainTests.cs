@@ -163,3 +163,19 @@ public class ToolchainImportTests
         }
     }
 }
+
+public class ToolchainInstallerTests
+{
+    [Fact]
+    public void InstallStartsOnlyWithTheLicenceAcceptedAndAFolder()
+    {
+        var installer = new ToolchainInstaller(null, new VisualGDB.Backend.Packages.DownloadablePackageCatalog.ToolchainSummary { Target = "arm-none-eabi" });
+        Assert.Equal(@"C:\SysGCC\arm-none-eabi", installer.InstallationFolder);
+
+        Assert.Equal("Please accept the license before starting the installation", Assert.Throws<Exception>(() => installer.Install()).Message);
+        installer.AcceptLicense = true;
+        installer.InstallationFolder = "";
+        Assert.Equal("Please select an installation folder", Assert.Throws<Exception>(() => installer.Install()).Message);
+        Assert.True(installer.ControlsEnabled);
+    }
+}

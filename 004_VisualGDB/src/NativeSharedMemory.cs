@@ -29,6 +29,8 @@ internal class NativeSharedMemory : IDisposable
 
 	public bool WaitForExit(int milliseconds) => m_Process.WaitForExit(milliseconds);
 
+	public bool IsRunning => m_Process != null && !m_Process.HasExited;
+
 	public long GetProgress(int scale) => -1L;
 
 	/// <summary>

@@ -53,7 +53,7 @@ public class ToolchainInstaller : ObservableBase
 
         // Declining the overwrite prompt throws OperationCanceledException instead of a message
         // exception, so the caller can tell a user cancel apart from a validation error.
-        if (Cleaner.DirectoryExists(folder) && !_gui.MessageBoxes.Ask(folder + " already exists. Do you want to overwrite it?", CommonMessageBoxImageType.Warning))
+        if (Cleaner.DirectoryHasEntries(folder) && !_gui.MessageBoxes.Ask(folder + " already exists. Do you want to overwrite it?", CommonMessageBoxImageType.Warning))
             throw new OperationCanceledException();
 
         Directory.CreateDirectory(folder);
@@ -66,7 +66,7 @@ public class ToolchainInstaller : ObservableBase
           try
           {
             // A value of -1 means the progress is indeterminate.
-            progress.Report(new StatusReport("Downloading toolchain...", -1));
+            progress.ReportProgress(new StatusReport("Downloading toolchain...", -1));
             var itemizedReporter = ProgressReporterFactory.CreateReporter(progress);
             itemizedReporter.ThrowIfCanceled = true;
 
@@ -80,26 +80,26 @@ public class ToolchainInstaller : ObservableBase
                 packageFileName = updatedName;
             }
 
-            progress.Report(new StatusReport("Installing toolchain...", -1));
+            progress.ReportProgress(new StatusReport("Installing toolchain...", -1));
             PackageActionLogger.LogInstallation(new TrackablePackageActionSummary(_RegistryEntry, null), folder, PackageInstallationPhase.Starting);
             using (var inst = new NativeSharedMemory(packageFileName))
             {
-                inst.Install(folder, InstallForAllUsers);
+                inst.Start(folder, InstallForAllUsers);
                 while (inst.IsRunning)
                 {
                     // GetCurrentPercentage is called with a scale of 1000 and divided by 1000.0 to
                     // give a fraction, e.g. 437 becomes 0.437; the status text stays the same
                     // throughout the install.
-                    double percentage = inst.GetCurrentPercentage(1000) / 1000.0;
+                    double percentage = inst.GetProgress(1000) / 1000.0;
                     // Cancellation is only checked between polls, about every 200 ms, and throwing
                     // here leaves the using block so the installer object is disposed.
-                    if (progress.IsCanceling)
+                    if (progress.CancelRequested)
                         throw new OperationCanceledException();
-                    progress.Report(new StatusReport("Installing toolchain...", percentage));
+                    progress.ReportProgress(new StatusReport("Installing toolchain...", percentage));
                     Thread.Sleep(200);
                 }
 
-                var err = inst.CompletionResult;
+                var err = inst.Error;
                 if (err != null)
                     throw new Exception(err);
             }

@@ -7,5 +7,17 @@ namespace VisualGDB.Backend.Packages.DownloadablePackageCatalog
 		/// </summary>
 		public string GCCVersion;
 		public string GDBVersion;
+		/// <summary>
+		/// The GNU target of the toolchain (such as arm-none-eabi).
+		/// </summary>
+		public string Target;
+		/// <summary>
+		/// The folder name under which the toolchain is installed by default; null for the target.
+		/// </summary>
+		public string SuggestedDirectoryName;
+		/// <summary>
+		/// The page with the licence of the toolchain's package, shown before it is installed.
+		/// </summary>
+		public string PackageLicenseURL;
 	}
 }
