@@ -85,16 +85,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var jd = m_ActiveConfiguration;
         var info = new IDELevelProjectInfoForDebugging();
         FillProjectInfo(info, jd);
-        int port = CommandRunner.a2.h_2.CMake.CMakeDebuggerPort;
+        int port = AppHost.ActionRunner.Settings.CMake.CMakeDebuggerPort;
         Reconfigure(a ? ReloadMode.ReloadModeClean : ReloadMode.ReloadModeDefault, port);
-        string hostName = m_Context?.z1?.HostName ?? "localhost";
+        string hostName = m_Context?.BuildHost?.HostName ?? "localhost";
         var flo = new GDBSessionLaunchOptions
         {
             MainSettingsFile = new ProjectSettingsFileInfo(ProjectSettings.SavedFileName),
             ProjectInfo = info,
             CMakeEndpoint = new GDBSessionLaunchOptions.CMakeDebuggerEndpoint { Hostname = hostName, Port = port, InitialTargetBreakpoint = b }
         };
-        CommandRunner.a2.d_2.o_2(flo, false);
+        AppHost.ActionRunner.ActiveSession.OpenGDBSession(flo, false);
     }
 
     public virtual void BuildSourceFile(string b, SingleFileBuildMode a)
@@ -113,8 +113,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             }
             b = "/" + b.Substring(RemoteFileSystem.e1.Length);
         }
-        else if (m_Context?.o ?? false)
-            b = m_Context.q.LocalSourcePathToGDBSourcePath(b, m_Context.t, false);
+        else if (m_Context?.IsRemote ?? false)
+            b = m_Context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(b, m_Context.BuildEnv, false);
 
         var request = new CMakeBuildRequest();
         ((EntryBase)request).m_Type = VirtualProjectBuildType.Build;
@@ -128,14 +128,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         => true;
 
     private CMakeBuildSubsystemSettings CMakeSettings
-        => (m_Context ?? throw new Exception("Missing project context")).w.g as CMakeBuildSubsystemSettings ?? throw new Exception("Failed to locate CMake settings");
+        => (m_Context ?? throw new Exception("Missing project context")).Configuration.Build as CMakeBuildSubsystemSettings ?? throw new Exception("Failed to locate CMake settings");
 
     public void AddReferenceDirectory(CommandId a)
     {
         string dir;
-        if (m_Context?.o ?? false)
+        if (m_Context?.IsRemote ?? false)
         {
-            using (var session = CommandRunner.a2.a1.a(this.RemoteHost, false))
+            using (var session = AppHost.ActionRunner.Connections.a(this.RemoteHost, false))
                 dir = CommandRunner.w2(new ConnectionStream(session.j2), null, null, null, uc1.awx.a, false);
         }
         else
@@ -161,7 +161,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (m_Context == null)
             throw new Exception("No project context");
 
-        var host = m_Context.c3 ? m_Context.x : m_Context.z1;
+        var host = m_Context.NeedsDeployment ? m_Context.TargetHost : m_Context.BuildHost;
         string path = null;
         if (RemoteHostSettings.IsValid(host))
             path = pv.u1(null, host, "/", uc1.awx.a);
@@ -338,9 +338,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 // With Ninja the build directory is not overridden per target.
                 if (CMakeSettings.CMakeMakefileType != "Ninja")
-                    result.CMakeInfo.BuildDirectoryOverride = request.e.i;
+                    result.CMakeInfo.BuildDirectoryOverride = request.e.BuildDirectory;
                 if (!ProjectItemSettings.BuildAllTargetsInSubdir)
-                    result.CMakeInfo.SpecificTargetName = request.e.p.name;
+                    result.CMakeInfo.SpecificTargetName = request.e.RawModel.name;
                 // A per-target alternate build name wins over the CMake target name.
                 if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(request.e), out var settings) && !string.IsNullOrEmpty(settings.AlternateNameForBuilding))
                     result.CMakeInfo.SpecificTargetName = settings.AlternateNameForBuilding;
@@ -360,7 +360,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     protected override void ScheduleDeferredReload()
     {
         if (LoadState.Mode == NodeMode.Failed)
-            CommandRunner.e3(ReloadDeferred, false);
+            AppHost.BeginInvoke(ReloadDeferred);
     }
 
     #region Utility section
@@ -454,7 +454,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var ts = TargetSettings.GetOrDefault(c.TargetName);
 
-        var currentDir = PathHelper.j(c.Path2.Path);
+        var currentDir = PathUtil2.ParentDirectory(c.Path2.Path);
 
         if (IsRemoteBuild || m_ModeSettings.SetLDLibraryPathFromDependentArtifacts)
         {
@@ -490,8 +490,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
                     DependentArtifact rt = new DependentArtifact
                     {
-                        BuildHost = m_Context.z1,
-                        DeploymentHost = m_Context.x,
+                        BuildHost = m_Context.BuildHost,
+                        DeploymentHost = m_Context.TargetHost,
                         ContainsDebugSymbols = true,
                     };
 
@@ -530,7 +530,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                         {
                             var rt2 = rt.Clone();
                             rt2.BuildPath = af;
-                            rt2.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", PathHelper.e(af));
+                            rt2.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", Path.GetFileName(af));
                             a.DependentArtifacts.Add(rt2);
                         }
 
@@ -541,12 +541,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                 // Extra local files are attached only for local builds where the
                                 // file exists; they are marked never-deploy. Errors on odd paths
                                 // are ignored so one bad entry does not stop the launch.
-                                if (!m_Context.o && System.IO.File.Exists(loc))
+                                if (!m_Context.IsRemote && System.IO.File.Exists(loc))
                                 {
                                     var rt2 = rt.Clone();
                                     rt2.DeploymentCondition = RemoteDebugSubsystemSettings.DeploymentCondition.Never;
                                     rt2.BuildPath = loc;
-                                    rt2.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", PathHelper.e(loc));
+                                    rt2.DeploymentPath = (settings.Deployment.Path ?? $"$(DeployDir)/%(FileName)").Replace("%(FileName)", Path.GetFileName(loc));
                                     a.DependentArtifacts.Add(rt2);
                                 }
                             }
@@ -576,7 +576,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     }
 
     public string MapPath(string a)
-        => m_Context?.t.j_2(a) ?? a;
+        => m_Context?.BuildEnv.ExpandVariables(a) ?? a;
 
     #endregion
 
@@ -586,7 +586,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         get
         {
-            if (CommandRunner.a2.h_2.Common.Build.UseLegacyBuildDirectories)
+            if (AppHost.ActionRunner.Settings.Common.Build.UseLegacyBuildDirectories)
                 return "VisualGDB/$(ConfigurationName)";
             return "build/$(PlatformName)/$(ConfigurationName)";
         }
@@ -623,7 +623,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             bool isCygwin = m_Context.l1()?.IsCygwin ?? false;
             // Build directories are made absolute only for local non-Cygwin builds; remote and
             // Cygwin paths are not Windows paths and must stay as given.
-            if (!m_Context.o && !isCygwin)
+            if (!m_Context.IsRemote && !isCygwin)
             {
                 buildDirs.SourceDirectory = System.IO.Path.GetFullPath(buildDirs.SourceDirectory);
                 buildDirs.BuildDirectory = System.IO.Path.GetFullPath(buildDirs.BuildDirectory);
@@ -663,8 +663,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if ((d & ReloadMode.ReloadModeClean) != 0)
         {
             u1?.WriteLine(string.Format("Deleting {0}...", (object)b.BuildDirectory), false, null);
-            m_Context.x1.g1(b.BuildDirectory);
-            m_Context.x1.j1(b.BuildDirectory, null);
+            m_Context.GetCommandRunner(m_Context.BuildHost, false).DeleteDirectoryNow(b.BuildDirectory);
+            m_Context.GetCommandRunner(m_Context.BuildHost, false).TryCreateDirectory(b.BuildDirectory);
             if (b.ToolchainFile != null)
                 f.GenerateToolchainFile(m_Context, b.ToolchainFile, true);
         }
@@ -676,19 +676,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             c = b.SourceDirectory,
             b = b.BuildDirectory,
-            e = global::u.q(m_Context.t.j_2(CMakeSettings.CMakeCommand.Arguments))
+            e = global::u.q(m_Context.BuildEnv.ExpandVariables(CMakeSettings.CMakeCommand.Arguments))
                 .Where(s => s.StartsWith("-D")).Select(CMakeConfiguration.CMakeVariable.FromSingleString).Concat(b.Variables).Select(s => s.ToDefinition(false)).ToArray(),
-            d = CMakeSettings.CMakeMakefileType ?? CommandRunner.a2.h_2.CMake.DefaultCMakeGenerator,
+            d = CMakeSettings.CMakeMakefileType ?? AppHost.ActionRunner.Settings.CMake.DefaultCMakeGenerator,
             a = e
         };
 
         var vcr = f.CreateConfigureCommand(m_Context, b, true);
-        if (!m_Context.o && !a)
+        if (!m_Context.IsRemote && !a)
             vcr.Command = CommandRunner.r(CommandRunner.t1.d, CommandRunner.u.a);
 
         var fingerprint = new q51
         {
-            b = m_Context.z1,
+            b = m_Context.BuildHost,
             a = vcr.Command
         };
 
@@ -705,7 +705,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
         }
 
-        var api = CommandRunner.a2.h_2.CMake.CMakeAPI;
+        var api = AppHost.ActionRunner.Settings.CMake.CMakeAPI;
         // With the Default API setting, server mode is chosen only when the saved fingerprint
         // equals the current host and command; any change to either retries the file API first.
         if (api == VisualGDBSettings.CMakeAPIType.Default)
@@ -719,29 +719,29 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (a)
                 m_Context?.j?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
 
-            m_Client = new CMakeClient2(new ToolLauncher(m_Context.x1, vcr, dir), c, base.d3, ec.a != 0);
+            m_Client = new CMakeClient2(new ToolLauncher(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr, dir), c, base.d3, ec.a != 0);
         }
         else
         {
             ConnectionBase server;
-            if (m_Context.o)
-                server = new RemoteCMakeServerSession(m_Context.x1, vcr.Command, vcr.Environment);
+            if (m_Context.IsRemote)
+                server = new RemoteCMakeServerSession(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr.Command, vcr.Environment);
             else if (a)
                 server = new py2(m_Context.l1().Location, vcr.Command, vcr.Environment);
             else
                 server = new eu(vcr.Command, vcr.Environment);
 
-            m_Client = new s13(server, ec, m_Context.o, c) { r = q2 || !ProjectItemSettings.AutoRefreshProject };
+            m_Client = new s13(server, ec, m_Context.IsRemote, c) { r = q2 || !ProjectItemSettings.AutoRefreshProject };
         }
 
         m_Client.OutputReceived += (line, isError, action) => u1?.WriteLine(line, isError, action);
-        m_Client.StatusChanged += (sender, args) => CommandRunner.e3(() =>
+        m_Client.StatusChanged += (sender, args) => AppHost.BeginInvoke(() =>
         {
             if (!args.c && !string.IsNullOrEmpty(args.a))
                 CommandRunner.a2.d_2?.a2_2("CMake: " + args.a, args.b, args.d);
             else
                 CommandRunner.a2.d_2?.a2_2(null, 0, 0);
-        }, false);
+        });
         m_Client.ErrorOccurred += (sender, args) => ReportError(args.GetException());
         c.ErrorRaised += (sender, args) =>
         {
@@ -753,7 +753,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 m_ServerModeFallbackKey = fingerprint;
                 BSPEngine.XmlTools.SaveObject(fingerprint, markerFile);
                 u1?.WriteLine("No reply via CMake file API. Restarting CMake in server mode...", false, null);
-                CommandRunner.e3(() => Reconfigure(ReloadMode.ReloadModeDefault, 0), false);
+                AppHost.BeginInvoke(() => Reconfigure(ReloadMode.ReloadModeDefault, 0));
                 return;
             }
 
@@ -761,19 +761,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             // applies to remote or Cygwin builds.
             if (args.a && !m_OldCMakeWarningShown)
             {
-                if ((m_Context?.o ?? false) | a)
+                if ((m_Context?.IsRemote ?? false) | a)
                 {
                     m_OldCMakeWarningShown = true;
-                    CommandRunner.e3(() =>
+                    AppHost.BeginInvoke(() =>
                     {
                         if (DialogService.v("Looks like you are using an old CMake build (" + args.b + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
                             rx2.c(rx2.b.c1);
-                    }, false);
+                    });
                 }
             }
 
             // Runs on a worker thread because PrepareServerRestart may upload sources over the
-            // network; state changes are marshalled back through CommandRunner.e3.
+            // network; state changes are marshalled back through AppHost.BeginInvoke.
             new Thread(() =>
             {
                 try
@@ -781,17 +781,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     // Only one retry: a reload already running with ReloadModeServer never
                     // restarts itself again, which prevents an endless restart loop.
                     if ((d & ReloadMode.ReloadModeServer) == 0 && PrepareServerRestart())
-                        CommandRunner.e3(() => Reconfigure(ReloadMode.ReloadModeServer, 0), false);
+                        AppHost.BeginInvoke(() => Reconfigure(ReloadMode.ReloadModeServer, 0));
                     else
                     {
                         m_LastError = args.Exception;
-                        CommandRunner.e3(SetFailedState, false);
+                        AppHost.BeginInvoke(SetFailedState);
                     }
                 }
                 catch (Exception ex)
                 {
                     m_LastError = ex;
-                    CommandRunner.e3(SetFailedState, false);
+                    AppHost.BeginInvoke(SetFailedState);
                 }
             }).Start();
         };
@@ -819,19 +819,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         u1?.Dispose();
         u1 = CommandRunner.a2.d_2.r_2(new aw1(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath));
 
-        var ctx = new PathSegments(ProjectSettings, CommandRunner.a2.a1, u1?.d, PathSegments.c2.b, by1.c, a);
+        var ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, u1?.d, PathSegments.c2.b, by1.c, a);
         if (ProjectSettings.Build is BuildSubsystemSettingsWithToolchain w)
             if (w.Toolchain != null && w.ToolchainID.ID == null)
             {
-                w.ToolchainID = CommandRunner.h3.t.x(ctx.z1, w.Toolchain, ctx.o1);
+                w.ToolchainID = CommandRunner.h3.t.x(ctx.BuildHost, w.Toolchain, ctx.o1);
                 n();
-                ctx = new PathSegments(ProjectSettings, CommandRunner.a2.a1, null, PathSegments.c2.b, by1.a, a);
+                ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, null, PathSegments.c2.b, by1.a, a);
             }
 
         if (ctx.j == null && ctx.l2.ID != null)
         {
-            if (ctx.o)
-                throw new System.Exception($"Missing toolchain: {ctx.l2.ID} on {ctx.z1.HostName}. Please re-import it via the Linux Project Wizard.");
+            if (ctx.IsRemote)
+                throw new System.Exception($"Missing toolchain: {ctx.l2.ID} on {ctx.BuildHost.HostName}. Please re-import it via the Linux Project Wizard.");
             throw new System.Exception($"Missing toolchain: {ctx.l2.ID}. Please install it via VisualGDB Package Manager.");
         }
         return ctx;
@@ -843,14 +843,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         // Returns true only for remote builds, after an upload of sources to the build machine;
         // the caller treats that as grounds for a server restart.
-        if (m_Context?.o != true)
+        if (m_Context?.IsRemote != true)
             return false;
 
         u1?.WriteLine("Uploading sources to the build machine to initialize CMake Server...", false, null);
 
         var a = new IDELevelProjectInfoForBuilding();
         FillProjectInfo(a, ActiveConfigurationInfo);
-        using var bu = new bu(ProjectSettings, CommandRunner.a2.a1, a, u1?.d);
+        using var bu = new bu(ProjectSettings, AppHost.ActionRunner.Connections, a, u1?.d);
         bu.c.c_2(false, out _);
         return true;
     }
@@ -922,12 +922,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         // The strict mapping is tried first; the lenient one is used only when the target is not
         // remote Unix.
-        string result = ctx.q.LocalSourcePathToGDBSourcePath(a, ctx.t, true);
+        string result = ctx.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(a, ctx.BuildEnv, true);
         if (result != null)
             return result;
 
-        if (ctx.q.PathStyle != GDBPathStyle.RemoteUnix)
-            result = ctx.q.LocalSourcePathToGDBSourcePath(a, ctx.t, false);
+        if (ctx.CurrentSourceDirMapping.PathStyle != GDBPathStyle.RemoteUnix)
+            result = ctx.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(a, ctx.BuildEnv, false);
 
         if (result == null)
             throw new Exception("Don't know how to map " + a + " to the path on the target system. Please select another location.");
@@ -1008,7 +1008,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     SaveSettings();
             }
 
-            if (g8.a(g8.b.l, false) && CommandRunner.a2.h_2.CMake.DetectAmbiguousTargets)
+            if (g8.a(g8.b.l, false) && AppHost.ActionRunner.Settings.CMake.DetectAmbiguousTargets)
                 CheckForMacroDefinedTargets(model?.b);
 
             m92 provider = new IntelliSenseSetupProvider(this, model, m_Context);
@@ -1047,7 +1047,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         int unknown = 0;
         foreach (var target in a.EnsureNotNull())
         {
-            var type = target.p?.type;
+            var type = target.RawModel?.type;
             if (type == null)
                 continue;
 
@@ -1102,14 +1102,21 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         m_ModeSettings.ProjectItemSettings = ProjectItemSettings;
         m_ModeSettings.TargetSpecificSettings = TargetSettings.Values.ToArray();
-        r2_2(b, a);
+        SaveSettingsAs(b, a);
     }
 
-    protected override void r2_2(string a, bool b)
+    /// <summary>
+    /// Saves the project's settings to its own file, with the tree and per-target settings stored
+    /// into its mode settings first.
+    /// </summary>
+    public void SaveSettings()
+        => ((cy2)this).s1(ProjectSettings.SavedFileName, true);
+
+    protected override void SaveSettingsAs(string a, bool b)
     {
         if (ProjectSettings.Build is CMakeBuildSubsystemSettings cmake)
             cmake.MainCMakeTarget = m_ModeSettings.StartupTarget;
-        base.r2_2(a, b);
+        base.SaveSettingsAs(a, b);
     }
 
     #region Debugging
@@ -1191,7 +1198,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 try
                 {
-                    using (runner = new rj(ProjectSettings, CommandRunner.a2.a1, flo, null, true))
+                    using (runner = new rj(ProjectSettings, AppHost.ActionRunner.Connections, flo, null, true))
                     {
                         var waiter = new kh();
                         runner.r.g = waiter;
@@ -1200,17 +1207,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 }
                 catch (Exception ex)
                 {
-                    CommandRunner.e3(() =>
+                    AppHost.BeginInvoke(() =>
                     {
                         DialogService.i(ex);
                         if (!(ex is OperationCanceledException))
                             CommandRunner.z2(new DebuggingFailedWindow(ex, runner?.r));
-                    }, false);
+                    });
                 }
             }).Start();
         }
         else
-            CommandRunner.a2.d_2.o_2(flo, a);
+            AppHost.ActionRunner.ActiveSession.OpenGDBSession(flo, a);
 
     }
 
@@ -1263,8 +1270,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (string.IsNullOrEmpty(a?.Path))
             return null;
 
-        var bd = MeldeTia.Tools.DataExtensions.ReplaceIfNullOrEmpty(PathHelper.j(a.Path), "/");
-        return new ProjectModel2.ProjectTarget(b, new qe2.Message.Reply.CodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = PathHelper.e(a.Path), fullName = PathHelper.e(a.Path), artifacts = new[] { a.Path } }) { l = a, u = a.Path };
+        var bd = MeldeTia.Tools.DataExtensions.ReplaceIfNullOrEmpty(PathUtil2.ParentDirectory(a.Path), "/");
+        return new ProjectModel2.ProjectTarget(b, new qe2.Message.Reply.CodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = Path.GetFileName(a.Path), fullName = Path.GetFileName(a.Path), artifacts = new[] { a.Path } }) { DebugTarget = a, OutputPath = a.Path };
     }
 
     #endregion
@@ -1274,8 +1281,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public w02 GetProjectWatcher(bool a = true)
         => CommandRunner.a2.d_2?.w_2(wh.c, a);
     public override DeviceInfo ActiveConfiguration => m_ActiveConfiguration;
-    public bool IsRemoteBuild => m_Context?.c3 == true;
-    public RemoteHostSettings RemoteHost => m_Context.z1;
+    public bool IsRemoteBuild => m_Context?.NeedsDeployment == true;
+    public RemoteHostSettings RemoteHost => m_Context.BuildHost;
 
     public PropertyDictionary.KeyValue[] CacheEntries => m_CodeModel?.Cache?.entries?.Select(e => new PropertyDictionary.KeyValue { Key = e.name, Value = e.value })?.Where(e => e.Key != null)?.ToArray();
 
@@ -1304,35 +1311,35 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public virtual string MatchesTarget(ProjectModel2.ProjectTarget a, string c, bool b)
     {
         if (!c.IsNullOrEmpty())
-            return a.h1 + "/" + c;
+            return a.SourceDirectory + "/" + c;
         if (!b)
-            return a.h1;
+            return a.SourceDirectory;
         try
         {
-            var unique = a.c.Select(x => PathHelper.j(x.n)).Distinct().ToArray();
+            var unique = a.c.Select(x => PathUtil2.ParentDirectory(x.n)).Distinct().ToArray();
             if (unique.Length == 1)
-                return PathHelper.i(a.h1, unique[0]);
+                return PathUtil2.Combine(a.SourceDirectory, unique[0]);
             if (unique.Length > 1)
             {
                 // A common prefix is taken from the shortest directory when every other directory
                 // starts with it. Example: "src" and "src/x" give "src"; "src" and "lib" give no
-                // shared prefix, so the group path stays a.h1.
+                // shared prefix, so the group path stays a.SourceDirectory.
                 var shortestFirst = unique.OrderBy(s => s.Length).ToArray();
                 if (shortestFirst.Skip(1).FirstOrDefault(s => !s.StartsWith(shortestFirst[0])) == null)
-                    return PathHelper.i(a.h1, shortestFirst[0]);
+                    return PathUtil2.Combine(a.SourceDirectory, shortestFirst[0]);
             }
         }
         catch
         {
         }
-        return a.h1;
+        return a.SourceDirectory;
     }
 
     #endregion
 
     #region High-level bookkeeping
 
-    public override bool TryGetVirtualFolder(eq2 c, out VirtualSourceFolder b, bool a = false)
+    public override bool TryGetVirtualFolder(BuildTarget c, out VirtualSourceFolder b, bool a = false)
     {
         if (c is ProjectModel2.ProjectTarget target)
         {
@@ -1371,7 +1378,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var path = p.GetDocumentDirectory();
         if (!path.HasPath)
             throw new Exception("Backtrace entry contains no path");
-        var lines = (base.VCMonitor.TryReadAnyTextFile(path)?.Lines ?? ((IDocumentServices)base.VCMonitor).GetUnderlyingTextFile(path, false)?.TextLines) ?? throw new Exception($"Failed to open {path}");
+        var lines = (QueryBuilder.GetOpenDocument(path)?.Lines ?? QueryBuilder.GetParseContext(path, false)?.Lines) ?? throw new Exception($"Failed to open {path}");
         var text = lines.TryGet(a.ZeroBasedLineNumber) ?? throw new Exception($"No line {a.LineNumber} in {path}");
 
         return new SymbolFindResultNode(a, p, text);
@@ -1495,7 +1502,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void ReloadConfigurations()
     {
-        base.d_2.e_2(null);
+        QueryBuilder.Filter(null);
 
         if (!EditManager.IsRefreshing)
         {
@@ -1538,14 +1545,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (RemoteFileSystem == null)
             throw new Exception("This command is only supported for projects configured to access remote filesystem directly via SSH");
 
-        var path = pv.u1(null, m_Context.z1, null, uc1.awx.a);
+        var path = pv.u1(null, m_Context.BuildHost, null, uc1.awx.a);
         if (path != null)
-            base.d_2.f_2(this.GetBrowseSettings(path).e(), false);
+            QueryBuilder.Append(this.GetBrowseSettings(path).e(), false);
     }
 
     protected virtual bool IsBuildableTarget(ProjectModel2.ProjectTarget a)
     {
-        if (a?.p.type == "UTILITY")
+        if (a?.RawModel.type == "UTILITY")
             return false;
         return true;
     }
@@ -1559,7 +1566,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         using (LoggingHub.w1.m("Locating headers for CMake targets...", -1))
         {
-            foreach (var target in a.b)
+            foreach (var target in a.Targets)
             {
                 try
                 {
@@ -1569,7 +1576,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
                     var discoverySpecs = new List<HeaderDiscoveryBase>();
                     HeaderDirectoryDiscovery autoDiscovery = null;
-                    var b = new FolderInfo(target.h1, PathKind.Directory);
+                    var b = new FolderInfo(target.SourceDirectory, PathKind.Directory);
 
                     var headerDiscoveryMode = ProjectModeSettings.DefaultHeaderDiscoveryMode;
                     string[] wellKnownIncludeDirectories = null;
@@ -1590,8 +1597,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     {
                         discoverySpecs.Add(autoDiscovery = new HeaderDirectoryDiscovery(b,
                             wellKnownIncludeDirectories == null || wellKnownIncludeDirectories.Length == 0
-                            ? new[] { b.g }
-                            : wellKnownIncludeDirectories.Select(p => b.a(p)).ToArray(),
+                            ? new[] { b.Path }
+                            : wellKnownIncludeDirectories.Select(p => b.CreateEntry(p).FullPath).ToArray(),
                             headerDiscoveryMode == CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.HeaderDirectoryAndSubdirectories,
                             ProjectModeSettings.HeaderExtensions ?? HeaderExtensions.Split(';')));
                     }
@@ -1605,7 +1612,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             // on the remote side.
                             if (RemoteFileSystem == null)
                             {
-                                var local = this.m_Context.q.GDBSourcePathToLocalSourcePath(dir, this.m_Context.t, this.m_Context.o, false);
+                                var local = this.m_Context.CurrentSourceDirMapping.GDBSourcePathToLocalSourcePath(dir, this.m_Context.BuildEnv, this.m_Context.IsRemote, false);
                                 if (local == null || !System.IO.Directory.Exists(local))
                                     continue;
 
@@ -1616,7 +1623,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                     if (spec.b_2(h))
                                     {
                                         var rel = RelativePathHelper.c(local, h, false);
-                                        spec.d.Add(spec.b.CreateEntry(PathHelper.i(dir, rel)));
+                                        spec.d.Add(spec.b.CreateEntry(PathUtil2.Combine(dir, rel)));
                                     }
                             }
                             else
@@ -1630,7 +1637,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                 else
                                 {
                                     var cacheKey = new SearchDirectoryKey { a = dir, b = false };
-                                    files = fc.GetOrInsert(cacheKey, ListRemoteFiles).Where(spec.b_2).Select(s => spec.b.CreateEntry(PathHelper.i(dir, s))).ToArray();
+                                    files = fc.GetOrInsert(cacheKey, ListRemoteFiles).Where(spec.b_2).Select(s => spec.b.CreateEntry(PathUtil2.Combine(dir, s))).ToArray();
                                 }
                                 spec.d.AddRange(files);
                             }
@@ -1652,17 +1659,36 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private abstract partial class HeaderDiscoveryBase
     {
+        /// <summary>
+        /// The directories to search (as the build machine names them), the folder the found files
+        /// are made relative to, whether subdirectories are searched, and the files found.
+        /// </summary>
+        public readonly string[] a;
+        public readonly FolderInfo b;
+        public readonly bool c;
+        public readonly List<ComponentEntry> d;
+
         protected HeaderDiscoveryBase(FolderInfo b, string[] a, bool c)
         {
-            this.d = new List<SourceFileItem2>();
+            this.d = new List<ComponentEntry>();
             this.b = b;
             this.a = a;
             this.c = c;
         }
+
+        /// <summary>
+        /// Whether a file of a searched directory is taken.
+        /// </summary>
+        public abstract bool b_2(string a);
     }
 
     private partial class HeaderDirectoryDiscovery : HeaderDiscoveryBase
     {
+        /// <summary>
+        /// The header extensions (".h", ...) whose files are taken.
+        /// </summary>
+        new readonly HashSet<string> a;
+
         public HeaderDirectoryDiscovery(FolderInfo a, string[] c, bool b, string[] d) : base(a, c, b)
         {
             this.a = d.ToHashSet(StringComparer.InvariantCultureIgnoreCase);
@@ -1670,18 +1696,35 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public override bool b_2(string a)
         {
-            return this.a.Contains(PathHelper.g(a));
+            return this.a.Contains(Path.GetExtension(a));
         }
     }
 
     private partial class RegexHeaderDiscovery : HeaderDiscoveryBase
     {
+        /// <summary>
+        /// The resource directory of the target (its path relative to the target's source
+        /// directory, its file masks), the masks as regexes, and the target.
+        /// </summary>
+        new readonly ResourceDirectoryReference a;
+        new readonly List<Regex> b;
+        new readonly ProjectModel2.ProjectTarget c;
+
+        public RegexHeaderDiscovery(FolderInfo a, ResourceDirectoryReference b, ProjectModel2.ProjectTarget c)
+            : base(a, new[] { a.CreateEntry(b.RelativePath ?? ".").FullPath }, b.IncludeSubdirectories)
+        {
+            this.a = b;
+            this.c = c;
+            // FileMasks holds wildcards separated by semicolons ("*.h;*.inc"); none takes every file.
+            this.b = (b.FileMasks ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(m => PathSegments.CreateRegexFromPattern(m.Trim(), true).Key).ToList();
+        }
+
         public override bool b_2(string a)
         {
             // An empty regex list accepts every file.
             if (this.b.Count == 0)
                 return true;
-            var fileName = PathHelper.e(a);
+            var fileName = Path.GetFileName(a);
             foreach (Regex re in this.b)
                 if (re.IsMatch(fileName))
                     return true;
@@ -1696,6 +1739,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial struct SearchDirectoryKey
     {
+        /// <summary>
+        /// A directory and whether its subdirectories are listed too.
+        /// </summary>
+        public string a;
+        public bool b;
+
         public override string ToString()
         {
             return this.a;
@@ -1721,7 +1770,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             LoggingHub.w1.g(ex, $"failed to discover headers for targets");
         }
 
-        CommandRunner.e3(() =>
+        AppHost.BeginInvoke(() =>
           {
               try
               {
@@ -1744,7 +1793,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                   this.m_LastError = ex;
                   UpdateState(ProjectLoadState.Create(NodeMode.Failed));
               }
-          }, false);
+          });
     }
 
     public override void Dispose()
@@ -1820,12 +1869,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var ch = a.Path2;
         try
         {
-            if (m_Context?.o == true && this.RemoteFileSystem == null)
+            if (m_Context?.IsRemote == true && this.RemoteFileSystem == null)
             {
                 if (!(this.m_Context.x1?.x1 is xe2))
                 {
                     m_Watcher?.b_2("Uploading " + ch.LocalPath + " to " + ch.Path + "...");
-                    if (!this.m_Context.x1.i(ch.Path, ch.LocalPath, null))
+                    if (!this.m_Context.GetCommandRunner(this.m_Context.BuildHost, false).UploadFile(ch.Path, ch.LocalPath, null))
                         throw new Exception($"Failed to upload {ch.LocalPath} to {ch.Path}");
                 }
             }
@@ -1842,7 +1891,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             try
             {
                 m_ClosingCMakeDocuments = true;
-                base.d_2.e_2(h => (h as CMakeFileItem)?.h?.f is CMakeListsFile);
+                QueryBuilder.Filter(h => (h as CMakeFileItem)?.h?.f is CMakeListsFile);
             }
             finally
             {
@@ -1964,10 +2013,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             this.a = a;
             this.d = b;
 
-            if (b?.o == true)
+            if (b?.IsRemote == true)
                 try
                 {
-                    if (RemoteHostSettings.ExtractHostName(b.z1, out var hostname))
+                    if (RemoteHostSettings.ExtractHostName(b.BuildHost, out var hostname))
                         this.g = new n4().d(hostname, true);
                 }
                 catch
@@ -1984,7 +2033,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     try
                     {
                         var p = this.f.GetBrowseSettings(s.g).i;
-                        b[p] = (a.TryGetValue(PathHelper.g(p), out var fm) && fm);
+                        b[p] = (a.TryGetValue(Path.GetExtension(p), out var fm) && fm);
                     }
                     catch
                     {
@@ -2012,21 +2061,21 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 // Synthesized files are added under the target's source directory; originals
                 // listed in a are removed and replaced by their mapped names, if any.
-                var dest = this.f.GetBrowseSettings(c.h1 + "/" + synthesizedImplicitAutogeneratedFile).i;
+                var dest = this.f.GetBrowseSettings(c.SourceDirectory + "/" + synthesizedImplicitAutogeneratedFile).i;
                 b[dest] = a != null
-                    ? a.GetOrDefault(PathHelper.g(dest))
+                    ? a.GetOrDefault(Path.GetExtension(dest))
                     : true;
             }
 
             foreach (var originalAutogeneratedFile in targetFileNamesList.a)
             {
-                b.Remove(this.f.GetBrowseSettings(c.h1 + "/" + originalAutogeneratedFile.Key).i);
+                b.Remove(this.f.GetBrowseSettings(c.SourceDirectory + "/" + originalAutogeneratedFile.Key).i);
                 //safety check when the value is null
                 if (originalAutogeneratedFile.Value.a != null)
                 {
-                    var dest = this.f.GetBrowseSettings(c.h1 + "/" + originalAutogeneratedFile.Value.a).i;
+                    var dest = this.f.GetBrowseSettings(c.SourceDirectory + "/" + originalAutogeneratedFile.Value.a).i;
                     b[dest] = a != null
-                        ? a.GetOrDefault(PathHelper.g(dest))
+                        ? a.GetOrDefault(Path.GetExtension(dest))
                         : true;
                 }
             }
@@ -2068,7 +2117,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                     map[p] = def;
                                     bool included = false;
                                     if (a != null)
-                                        a[p] = (d?.TryGetValue(PathHelper.g(p), out included) ?? false) & included;
+                                        a[p] = (d?.TryGetValue(Path.GetExtension(p), out included) ?? false) & included;
                                 }
                                 catch
                                 {
@@ -2093,6 +2142,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public partial class SettingsFileSource : IIdentifiable
     {
+        /// <summary>
+        /// The extra settings files (relative to the project's directory) and that directory.
+        /// </summary>
+        public readonly List<string> a;
+        readonly FolderInfo b;
+
         public SettingsFileSource(string a, IEnumerable<string> b)
         {
             this.b = new FolderInfo(a, PathKind.Directory);
@@ -2112,6 +2167,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial class SymbolFindResultNode : LanguageServiceInterfaces.ISymbolFindResultsNode
     {
+        /// <summary>
+        /// The result's text, the backtrace entry it was made from and where its file is.
+        /// </summary>
+        readonly ColoredTextBlock[] a;
+        readonly Dravidor.PropertyEngine.TargetBacktraceEntry b;
+        readonly BrowseSettings c;
+
         public ColoredTextBlock[] Text => this.a;
 
         public SymbolFindResultNode(Dravidor.PropertyEngine.TargetBacktraceEntry b, BrowseSettings a, string c)
@@ -2144,7 +2206,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         public void OnDoubleClick()
         {
             // Line numbers in results start at 1, and the editor call takes them from 0.
-            CommandRunner.a2.d_2.h1_2(c.i, b.LineNumber - 1, -1, bk1.a);
+            AppHost.ActionRunner.ActiveSession.OpenSolutionRelativePath(c.i, b.LineNumber - 1, -1, CsvOpenMode.OpenInEditor);
         }
 
         public void TriggerTextUpdate()
@@ -2179,10 +2241,22 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial class CMakeBuildRequest : EntryBase
     {
+        /// <summary>
+        /// How a single source file is built (a), whether the build installs the project (b), whether
+        /// the raw terminal is let go after the build (c), the source file to build alone (d) and the
+        /// target to build (e; null for the whole project).
+        /// </summary>
+        public SingleFileBuildMode a;
+        public bool b;
+        public bool c;
+        public string d;
+        public ProjectModel2.ProjectTarget e;
     }
 
     private partial class StartupTargetProvider : StartupTarget
     {
+        readonly CMakeProject h;
+
         public StartupTargetProvider(CMakeProject a)
         {
             this.h = a;
@@ -2214,48 +2288,49 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
-    private class ConfigurationSet : sb2, global::ConfigurationSet
+    private class ConfigurationSet : ConfigManagerNotifier, global::ConfigurationSet
     {
         public ConfigurationSet(DeviceInfo[] a) : base()
         {
             this.Configurations = a;
         }
 
-        public DeviceInfo[] Configurations
-        {
-            get => this.a;
-            private set => this.a = value;
-        }
+        public DeviceInfo[] Configurations { get; private set; }
 
-        public event EventHandler<i7> f_2;
+        public event EventHandler<ConfigEventArgs> f_2;
+
+        public void c_2(EventHandler<ConfigEventArgs> a) => f_2 += a;
 
         public void Update(DeviceInfo[] a)
         {
             var platforms = this.Configurations.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
             var configs = this.Configurations.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
 
-            // The old and new sets are compared: event jh2.b fires for added configurations, jh2.a
-            // for removed ones, jh2.c and jh2.e likewise for platforms.
+            // The old and new sets are compared: a name only in the new set is reported as added,
+            // a name only in the old set as deleted, for configurations and platforms alike.
             Configurations = a ?? new DeviceInfo[0];
 
             var newPlatforms = this.Configurations.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
             var newConfigs = this.Configurations.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
 
-            f(newConfigs, configs, jh2.b);
-            f(configs, newConfigs, jh2.a);
-            f(newPlatforms, platforms, jh2.c);
-            f(platforms, newPlatforms, jh2.e);
+            f(newConfigs, configs, CfgEventKind.CfgNameDeleted);
+            f(configs, newConfigs, CfgEventKind.CfgNameAdded);
+            f(newPlatforms, platforms, CfgEventKind.PlatformNameDeleted);
+            f(platforms, newPlatforms, CfgEventKind.PlatformNameAdded);
         }
 
-        private void f(string[] b, string[] c, jh2 a)
+        private void f(string[] b, string[] c, CfgEventKind a)
         {
             foreach (var n in c.Except(b))
-                this.f_2?.Invoke(this, new i7 { b = n, a = a });
+                this.f_2?.Invoke(this, new ConfigEventArgs { a = n, b = a });
         }
     }
 
     private partial class SolutionExplorerPropertyWrapper : ICommitScopeFactory
     {
+        readonly CMakeProject _Project;
+        CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings _Settings;
+
         [System.ComponentModel.Category("Sorting/Grouping"), FormattingException("Group Sources By Types", "If enabled, sources inside CMake targets will be grouped into virtual filters like 'Source Files' and 'Header Files' according to extensions.")]
         public bool GroupSourcesByTypes { get => _Settings.GroupSourcesByTypes; set => _Settings.GroupSourcesByTypes = value; }
 
@@ -2312,6 +2387,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial class DeploymentSettingsWrapper : lr1, ICommitScopeFactory
     {
+        readonly CMakeProject _Project;
+
         public DeploymentSettingsWrapper(CMakeProject project)
         {
             _Project = project;
@@ -2367,6 +2444,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         public string ImplicitConfigurationName => ConfigurationName;
 
         public string ImplicitPlatformName => PlatformName;
+
+        /// <summary>
+        /// Told by the name, as for the other projects' configurations ("Debug" is, "Release" is not).
+        /// </summary>
+        public bool? IsDebug => ConfigurationName?.ToLower().Contains("debug") ?? false;
 
         public string GetCMakeBuildType(CMakeBuildSubsystemSettings.ConfigurationTypeCase nameCase)
             => CMakeConfigurationBuilder.GetConfigurationName(_Name, nameCase);

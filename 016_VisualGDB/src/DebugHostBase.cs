@@ -21,6 +21,20 @@ internal abstract class DebugHostBase : ComHelperBase, IDebugProcess2, IDebugPro
 	/// </summary>
 	protected ProcessIdentity m_HostDescriptor;
 
+	/// <summary>
+	/// What the launch asks of the program's first stop; null when nothing is asked.
+	/// </summary>
+	public LaunchStartupState StartupState;
+
+	/// <summary>
+	/// ResumeOnFirstStop: the engine runs the program on past its first stop, once, instead of
+	/// reporting the stop to the IDE.
+	/// </summary>
+	public class LaunchStartupState
+	{
+		public bool ResumeOnFirstStop;
+	}
+
 	protected DebugHostBase(HostContext port)
 	{
 		m_Port = port;
@@ -33,6 +47,21 @@ internal abstract class DebugHostBase : ComHelperBase, IDebugProcess2, IDebugPro
 	protected virtual string HostName => m_HostDescriptor?.Name;
 
 	public int ProcessID => m_HostDescriptor?.ProcessID ?? 0;
+
+	/// <summary>
+	/// The name and process ID shown for the process; the engine sets what its session knows once
+	/// GDB has loaded the program, and a part the session does not know (no name, ID 0) stays as
+	/// the launch gave it.
+	/// </summary>
+	public ProcessIdentity Identity
+	{
+		get => m_HostDescriptor;
+		set
+		{
+			if (value != null)
+				m_HostDescriptor = new ProcessIdentity(value.Name ?? m_HostDescriptor?.Name, value.ProcessID != 0 ? value.ProcessID : ProcessID);
+		}
+	}
 
 	public GDBDebugEngine Engine => m_Engine;
 
