@@ -20,7 +20,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 		return default(BuildStatement);
 	}
 
-	protected override ParseResult Resolve(ITargetHolder<ParsedVitisWorkspace.ParsedTarget> matcher, ComponentEntry name, out NodeHelper target)
+	protected override PropertyDescriptorSet Resolve(ITargetHolder<ParsedVitisWorkspace.ParsedTarget> matcher, ComponentEntry name, out NodeHelper target)
 	{
 		return GetOrBuildResult(matcher, name, new [] { "VITIS" }, "Rules\\PropertyEngine\\xilinx\\app.prop", out target);
 	}
