@@ -11,6 +11,7 @@ using System.Windows.Threading;
 using System.Windows.Controls;
 using VisualGDBExtensibility;
 using System.Windows.Interop;
+using VisualGDB.Common_GUI.WPF.Property_pages;
 
 namespace VisualGDB.Common_GUI.Configuration_editors
 {
@@ -121,11 +122,11 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 				if (Page != null) return;
 				HideScrollBars = false;
 				Page = Definition.CreatePropertyPage(configuration, route);
-				g04 gg = Page as g04;
+				IProjectChangeRequester gg = Page as IProjectChangeRequester;
 				if (gg != null)
 				{
-					gg.OneWayTransformRequested += relay.c;
-					gg.RequestCloseWindowAndRunProjectAction += relay.a;
+					gg.OneWayTransformRequested += relay.ApplyTransform;
+					gg.RequestCloseWindowAndRunProjectAction += relay.CloseAndRun;
 				}
 				Page.SettingsChanged += settingsChanged;
 				host = new PageHost(this, Page.WPFControl, Page.AutoSizeMode);

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using VisualGDB.Common_GUI.WPF.Property_pages;
 
 namespace VisualGDB.Common_GUI.Configuration_editors
 {
@@ -126,6 +127,26 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 		protected virtual VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing CollectIDELevelInfo()
 		{
 			return DebugInfoBuilder.GetPropertyEditingInfo(Configuration?.Target);
+		}
+
+		#endregion
+
+		#region Page requests
+
+		/// <summary>
+		/// A page asks the window that shows the model to close, keeping the settings, and then to run
+		/// the project action it gives.
+		/// </summary>
+		public event EventHandler<Action> CloseRequested;
+
+		/// <summary>
+		/// Makes the change of the project file that a page asks for, in the configuration being
+		/// edited; it is not undone when the properties are cancelled.
+		/// </summary>
+		void ApplyOneWayTransform(OneWayTransform transform)
+		{
+			var project = new ProjectContext();
+			transform.Apply(new TransformContext { Configuration = Configuration.Configuration }, project, new ProjectTransformContext { Project = Configuration });
 		}
 
 		#endregion
@@ -363,6 +384,24 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 		{
 			Idle,
 			Running,
+		}
+
+		/// <summary>
+		/// Hands the requests of a page (IProjectChangeRequester) to the model that shows it.
+		/// </summary>
+		class PageEventRelay
+		{
+			public ProjectPropertiesEditModel Owner;
+
+			public void ApplyTransform(object sender, OneWayTransform transform)
+			{
+				Owner.ApplyOneWayTransform(transform);
+			}
+
+			public void CloseAndRun(object sender, Action projectAction)
+			{
+				Owner.CloseRequested?.Invoke(Owner, projectAction);
+			}
 		}
 
 		/// <summary>

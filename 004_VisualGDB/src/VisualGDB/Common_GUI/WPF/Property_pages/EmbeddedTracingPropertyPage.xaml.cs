@@ -56,7 +56,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 			HelpLauncher.ShowHelp(HelpLauncher.HelpTopic.SoftwareTracing);
 		}
 
-		public class ControllerImpl : ObservableBase, IComponentHost2, GatedTextValue.IGatedTextValueClient
+		public class ControllerImpl : ObservableBase, IComponentHost2, IProjectChangeRequester, GatedTextValue.IGatedTextValueClient
 		{
 			private bool _SettingsImportInProgress;
 			private bool _EnableTracing;
