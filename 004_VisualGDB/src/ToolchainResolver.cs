@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BSPEngine;
@@ -35,11 +36,23 @@ public class ToolchainResolver
 	/// The toolchain that a project or template names by its key (an empty version matches any
 	/// version of the ID); null when none of the known toolchains has that ID.
 	/// </summary>
-	public FullToolchainInfo CreateToolchainByID(ZalmeZa.Commands.RemoteHostSettings host, ExecutionContext distro, ToolchainKey id, ToolchainType type, ContextFlags flags)
+	public ManagedToolchain CreateToolchainByID(ZalmeZa.Commands.RemoteHostSettings host, ExecutionContext distro, ToolchainKey id, ToolchainType type, ContextFlags flags)
 	{
 		if (id.ID == null)
 			return null;
 		return AllToolchains.FirstOrDefault(t => t.UniqueID == id.ID && (string.IsNullOrEmpty(id.Version) || t.Key.Version == id.Version));
+	}
+
+	/// <summary>
+	/// The toolchains of each host that has some. All toolchains known here run on this computer,
+	/// so they are listed under its name.
+	/// </summary>
+	public Dictionary<ZalmeZa.Commands.RemoteHostSettings, ManagedToolchain[]> GetToolchainsByHost()
+	{
+		var result = new Dictionary<ZalmeZa.Commands.RemoteHostSettings, ManagedToolchain[]>();
+		if (AllToolchains.Length > 0)
+			result[new ZalmeZa.Commands.RemoteHostSettings { HostName = System.Environment.MachineName }] = AllToolchains;
+		return result;
 	}
 
 	/// <summary>
