@@ -1109,7 +1109,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     /// Saves the project's settings to its own file, with the tree and per-target settings stored
     /// into its mode settings first.
     /// </summary>
-    public void SaveSettings()
+    public override void SaveSettings()
         => ((cy2)this).s1(ProjectSettings.SavedFileName, true);
 
     protected override void SaveSettingsAs(string a, bool b)

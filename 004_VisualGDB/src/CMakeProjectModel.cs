@@ -138,6 +138,11 @@ internal abstract class CMakeProjectModel : IProjectContext
 	}
 
 	/// <summary>
+	/// Writes the project's settings back to their own file.
+	/// </summary>
+	public virtual void SaveSettings() => SaveSettingsAs(ProjectSettings.SavedFileName, true);
+
+	/// <summary>
 	/// The locator that finds missing headers on the machine the project is built on; none (null)
 	/// for a project whose files are all on this computer, and none is made for the others here
 	/// either (the header discovery bar then offers no remote repair).

@@ -26,9 +26,9 @@ class CMakeProjectPropertiesEditModel : ProjectPropertiesEditModel
     {
         get
         {
-            // Resolves the CMake model from the configuration target; any target that is not a
-            // CMakeConfiguration2, or one whose model is null, makes every member below throw.
-            var w = (Configuration.Target as CMakeConfiguration2)?.i;
+            // Resolves the CMake model from the configuration target (the project object it
+            // exposes); any other target, or none, makes every member below throw.
+            var w = Configuration.Target?.GetExposedObject() as CMakeProjectModel;
             if (w == null)
                 throw new Exception("Cannot create CMake property edit model for a non-CMake project");
             return w;
@@ -40,19 +40,19 @@ class CMakeProjectPropertiesEditModel : ProjectPropertiesEditModel
         CMakeProjectModel w = ProjectModel;
         return new ProjectContext2()
         {
-            fallbackFileName = w.x,
-            ProjectSettings = w.w2
+            fallbackFileName = w.ProjectFilePath,
+            ProjectSettings = w.ProjectSettings
         };
     }
 
     protected override void SaveSettingsFile(string fileName)
     {
         // The fileName argument is ignored; saving goes through the CMake model.
-        ProjectModel.k();
+        ProjectModel.SaveSettings();
     }
 
     protected override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing CollectIDELevelInfo()
     {
-        return ProjectModel.b4_2_2_2_2(Configuration?.Device);
+        return ProjectModel.GetPropertyEditingInfo(Configuration?.Device);
     }
 }
