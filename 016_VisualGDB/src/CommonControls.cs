@@ -26,7 +26,7 @@ internal class ImageListAdapter : CppProjectEngine.Interfaces.ILanguageServiceIm
         for (int i = 0; i < baseImageCount; i++)
             images.Add(new ImageEntry(this, i));
         guiService.IconLibrary.RegisterHardcodedEnum<ZalmeZa.Tools.GeneralizedSymbolType>(GetSymbolImageBytes, 16);
-        guiService.IconLibrary.RegisterHardcodedEnum<d>(GetCategoryImageBytes, 16);
+        guiService.IconLibrary.RegisterHardcodedEnum<ZalmeZa.Editor.Suggestions.SpecialCategoryIcon>(GetCategoryImageBytes, 16);
         // Each extra enum value whose image is non-null is appended to the list, the entry table
         // and the key map, so its entry index always equals its position in imageList.
         foreach (ExtraImageEnum en in resolver.ExtraImageEnumsForImageList.EnsureNotNull())
@@ -102,21 +102,21 @@ internal class ImageListAdapter : CppProjectEngine.Interfaces.ILanguageServiceIm
     /// Returns null when the reference does not pass its check. Focused and Selected styles pick
     /// those image variants, and any other style uses Default.
     /// </summary>
-    private ImageEntry FindEntry(ImageReference reference)
+    private ImageEntry FindEntry(EnumSelection reference)
     {
-        if (!reference.d())
+        if (!reference.HasValue)
             return null;
         ImageKeyMapper.ImageCategory category = ImageKeyMapper.ImageCategory.Default;
-        switch (reference.b)
+        switch (reference.Alternate)
         {
             case ImageStyle style when style == ImageStyle.Focused: category = ImageKeyMapper.ImageCategory.Focused; break;
             case ImageStyle style when style == ImageStyle.Selected: category = ImageKeyMapper.ImageCategory.Selected; break;
         }
-        switch (reference.c)
+        switch (reference.Value)
         {
             case ZalmeZa.Tools.GeneralizedSymbolType symbolType: return images.TryGet(ImageKeyMapper.GetSymbolImageIndex(symbolType, category));
-            case d kind: return images.TryGet(ImageKeyMapper.GetCategoryImageIndex(kind, category));
-            // Keys that are neither symbol types nor d values are looked up among the extra images
+            case ZalmeZa.Editor.Suggestions.SpecialCategoryIcon kind: return images.TryGet(ImageKeyMapper.GetCategoryImageIndex(kind, category));
+            // Keys that are neither symbol types nor category icons are looked up among the extra images
             // registered in the constructor.
             case object key when key != null && imagesByKey.TryGetValue(key, out ImageEntry entry): return entry;
         }
@@ -125,7 +125,7 @@ internal class ImageListAdapter : CppProjectEngine.Interfaces.ILanguageServiceIm
     /// <summary>
     /// Returns -1 when no entry is found.
     /// </summary>
-    public int GetIndexOfKnownImage(ImageReference reference)
+    public int GetIndexOfKnownImage(EnumSelection reference)
     {
         return (FindEntry(reference)?.Index).GetValueOrDefault(-1);
     }
@@ -189,7 +189,7 @@ internal class ImageListAdapter : CppProjectEngine.Interfaces.ILanguageServiceIm
         return images.TryGet(ImageKeyMapper.GetTokenImageIndex(kind, ImageKeyMapper.ImageCategory.Default))?.Image;
     }
 
-    public System.Drawing.Image ToWinformsBitmap(ImageReference reference)
+    public System.Drawing.Image ToWinformsBitmap(EnumSelection reference)
     {
         return FindEntry(reference)?.Image;
     }
@@ -207,7 +207,7 @@ internal class ImageListAdapter : CppProjectEngine.Interfaces.ILanguageServiceIm
         return Dravidor.GUI.WPF.WPFTools.ToByteArray(img);
     }
 
-    private byte[] GetCategoryImageBytes(d kind)
+    private byte[] GetCategoryImageBytes(ZalmeZa.Editor.Suggestions.SpecialCategoryIcon kind)
     {
         var index = ImageKeyMapper.GetCategoryImageIndex(kind, ImageKeyMapper.ImageCategory.Default);
         var item = images.TryGet(index);
@@ -286,12 +286,12 @@ internal static class ImageKeyMapper
         Package = 25,
     }
 
-    private static ImageKind MapCategory(global::d value)
+    private static ImageKind MapCategory(ZalmeZa.Editor.Suggestions.SpecialCategoryIcon value)
     {
         switch (value)
         {
-            case global::d.e: return ImageKind.None;
-            case global::d.d: return ImageKind.Package;
+            case ZalmeZa.Editor.Suggestions.SpecialCategoryIcon.None: return ImageKind.None;
+            case ZalmeZa.Editor.Suggestions.SpecialCategoryIcon.Package: return ImageKind.Package;
             // -1 marks values with no image; the index methods turn it into -1.
             default: return (ImageKind)(-1);
         }
@@ -385,7 +385,7 @@ internal static class ImageKeyMapper
         return index * 6 + (int)category;
     }
 
-    public static int GetCategoryImageIndex(global::d value, ImageKeyMapper.ImageCategory category = ImageKeyMapper.ImageCategory.Default)
+    public static int GetCategoryImageIndex(ZalmeZa.Editor.Suggestions.SpecialCategoryIcon value, ImageKeyMapper.ImageCategory category = ImageKeyMapper.ImageCategory.Default)
     {
         int index = (int)MapCategory(value);
         if (index < 0)

@@ -1,14 +1,14 @@
 using Microsoft.VisualStudio.Debugger.Interop;
-using VisualGDB.ComHelperBase;
+using static VisualGDB.ComHelperBase;
 
 
 internal class ProcessEnumContainer : HostContext
 {
     // enumerator for processes
-    private class ProcessEnumerator : BaseEnum<IDebugProcess2, ProcessSnapshot, IEnumDebugProcesses2>, IEnumDebugProcesses2
+    private class ProcessEnumerator : c<IDebugProcess2, ProcessSnapshot, IEnumDebugProcesses2>, IEnumDebugProcesses2
     {
         /// <summary>
-        /// Each explicit member forwards to the BaseEnum method of the same name, which supplies
+        /// Each explicit member forwards to the enumerator base (ComHelperBase.c) method of the same name, which supplies
         /// the enumerator's behaviour.
         /// </summary>
         int IEnumDebugProcesses2.Next(uint celt, IDebugProcess2[] rgelt, ref uint pceltFetched) => Next(celt, rgelt, ref pceltFetched);

@@ -1,11 +1,11 @@
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Debugger.Interop;
-using VisualGDB.ComHelperBase;
+using static VisualGDB.ComHelperBase;
 
 
 internal class ProcessListContainer : HostContext
 {
-    private class ProcessListEnumerator : BaseEnum<IDebugProcess2, StartupProjectAttachLauncher, IEnumDebugProcesses2>, IEnumDebugProcesses2
+    private class ProcessListEnumerator : c<IDebugProcess2, StartupProjectAttachLauncher, IEnumDebugProcesses2>, IEnumDebugProcesses2
     {
         /// <summary>
         /// Same forwarding as the snapshot enumerator, but the items come from a

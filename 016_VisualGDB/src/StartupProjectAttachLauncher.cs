@@ -15,7 +15,7 @@ using Dravidor.GUI.Portable.Dialogs;
 using VisualGDB.Platform;
 using VisualGDB.UI.SettingsSerialization;
 
-partial class StartupProjectAttachLauncher : LaunchSessionBase
+partial class StartupProjectAttachLauncher : DebugHostBase
 {
     public StartupProjectAttachLauncher(ProcessListContainer parameters, string executableWindowsPath, int processID, string initialCommand, string title = null, string exePath = null)
         :

@@ -54,7 +54,7 @@ class SuggestionDeclarations : Declarations
 
     public override int GetGlyph(int dwIndex)
     {
-        return _Provider.ImageList.GetIndexOfKnownImage(Collection.GetAllItems().TryGet<ILimitBase>(dwIndex)?.GetImage() ?? default(ImageReference));
+        return _Provider.ImageList.GetIndexOfKnownImage(Collection.GetAllItems().TryGet<ILimitBase>(dwIndex)?.GetImage() ?? default(EnumSelection));
     }
 
     public override string GetDisplayText(int dwIndex)
