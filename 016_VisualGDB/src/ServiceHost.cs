@@ -292,15 +292,15 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		_addIn?.ConsoleFocusService.WritePane(target, text, activate);
 	}
 
-	public TResult RunItemized<TResult>(ItemizedAction<TResult> operation, string description, ItemizedOperationOptions options, params string[] arguments)
+	public TResult RunItemized<TResult>(ItemizedAction<TResult> operation, string description, ErrorHandler preparator, params string[] arguments)
 	{
 		TResult result = default(TResult);
 		// Runs inside the backend's progress host when one accepts the operation; otherwise it
-		// falls back to a GUI runner on the GUI thread.
-		if (CurrentBackend?.GetProgressHost()?.RunItemizedOperation(reporter => result = operation(reporter), description, options.Mode, arguments) ?? false)
+		// falls back to a progress window on the GUI thread, where preparator sees its errors.
+		if (CurrentBackend?.GetProgressHost()?.RunItemizedOperation(reporter => result = operation(reporter), description, arguments) ?? false)
 			return result;
 
-		return AppHost.Invoke(() => ItemizedOperationRunner.Run(AppHost.GUIService, operation, description, options, arguments));
+		return AppHost.Invoke(() => VisualGDB.Common_GUI.WPF.ItemizedProgressWindow.RunAction(operation, description, description, preparator, 0, arguments));
 	}
 
 	public void RunOnGuiThread(string message)

@@ -122,33 +122,33 @@ class SolutionConfigurationHelper
         var sln = new SolutionFile(slnPath);
         // Names are captured before any clearing, so with replaceExisting the new platforms still
         // get every configuration name the file had before.
-        string[] configurationNames = sln.Configurations.Values.SelectMany(p => p.Values).Select(e => e.Name).Distinct().ToArray();
+        string[] configurationNames = sln.configurations.Values.SelectMany(p => p.Values).Select(e => e.PlatformName).Distinct().ToArray();
 
         if (replaceExisting)
         {
-            sln.Configurations.Clear();
-            sln.SolutionConfigurationLines.Clear();
+            sln.configurations.Clear();
+            sln.globalSectionLines.Clear();
         }
 
         foreach (var platform in platforms)
         {
-            var platformEntry = new SolutionFile.ConfigurationEntry() { Name = platform };
+            var platformEntry = new SolutionFile.ConfigGroup() { ConfigName = platform };
             foreach (var configuration in configurationNames)
             {
                 // Only Visual C++ and this package's project types get mappings. See
                 // CreateProjectEntry.
                 platformEntry[configuration] = CreateProjectEntry(sln, platformEntry, configuration);
-                sln.SolutionConfigurationLines.Add(new SolutionFile.EntryLine(configuration + "|" + platform));
+                sln.globalSectionLines.Add(new SolutionFile.GlobalSectionLine(configuration + "|" + platform));
             }
-            sln.Configurations[platform] = platformEntry;
+            sln.configurations[platform] = platformEntry;
         }
 
         if (configurationsToAdd != null)
         {
             // Built once before the loop, so pairs added inside the loop are not in the set. Each
             // pair is still produced only once per platform entry.
-            var existingLines = sln.SolutionConfigurationLines.Select(l => l.Text).ToHashSet(null);
-            foreach (var platformEntry in sln.Configurations)
+            var existingLines = sln.globalSectionLines.Select(l => l.Key).ToHashSet(null);
+            foreach (var platformEntry in sln.configurations)
             {
                 foreach (var configuration in configurationsToAdd)
                 {
@@ -157,7 +157,7 @@ class SolutionConfigurationHelper
 
                     string line = configuration + "|" + platformEntry.Key;
                     if (!existingLines.Contains(line))
-                        sln.SolutionConfigurationLines.Add(new SolutionFile.EntryLine(line));
+                        sln.globalSectionLines.Add(new SolutionFile.GlobalSectionLine(line));
                 }
             }
         }
@@ -165,12 +165,12 @@ class SolutionConfigurationHelper
         if (platformsToRemove != null)
         {
             foreach (var platform in platformsToRemove)
-                sln.Configurations.Remove(platform);
+                sln.configurations.Remove(platform);
         }
 
         if (configurationsToRemove != null)
         {
-            foreach (var platformEntry in sln.Configurations.Values)
+            foreach (var platformEntry in sln.configurations.Values)
                 foreach (var configuration in configurationsToRemove)
                     platformEntry.Remove(configuration);
         }
@@ -182,18 +182,18 @@ class SolutionConfigurationHelper
         {
             var removedPlatforms = platformsToRemove.EnsureNotNull().ToHashSet(null);
             var removedConfigurations = configurationsToRemove.EnsureNotNull().ToHashSet(null);
-            for (int i = sln.SolutionConfigurationLines.Count - 1; i >= 0; i--)
+            for (int i = sln.globalSectionLines.Count - 1; i >= 0; i--)
             {
-                var pair = AddressParser.SplitPair(sln.SolutionConfigurationLines[i].Text, '|', null, null);
+                var pair = AddressParser.SplitPair(sln.globalSectionLines[i].Key, '|', null, null);
                 if (pair.Key != null && pair.Value != null)
                 {
                     if (removedConfigurations.Contains(pair.Key) || removedPlatforms.Contains(pair.Value))
-                        sln.SolutionConfigurationLines.RemoveAt(i);
+                        sln.globalSectionLines.RemoveAt(i);
                 }
             }
         }
 
-        sln.InterimSave();
+        sln.Save();
         try
         {
             // The counter is decremented in finally, so it goes back even if Open throws.
@@ -211,19 +211,21 @@ class SolutionConfigurationHelper
     /// Every Visual C++ or package-type project is mapped to the same configuration name with
     /// ActiveCfg and Build.0, so it builds by default. Other project types are left unmapped.
     /// </summary>
-    static SolutionFile.ProjectEntry CreateProjectEntry(SolutionFile sln, SolutionFile.ConfigurationEntry platformEntry, string configuration)
+    static SolutionFile.ConfigPlatform CreateProjectEntry(SolutionFile sln, SolutionFile.ConfigGroup platformEntry, string configuration)
     {
-        var entry = new SolutionFile.ProjectEntry() { Name = configuration, Parent = platformEntry };
-        foreach (SolutionFile.ProjectRef project in sln.Projects)
+        var entry = new SolutionFile.ConfigPlatform() { PlatformName = configuration, ConfigGroup = platformEntry };
+        foreach (SolutionFile.SolutionProject project in sln.projects)
         {
             if (project.TypeGuid == SolutionEventListener.ProjectTypeFilter || project.TypeGuid == typeof(AdvancedProjectFactory).GUID)
             {
-                entry[project.ProjectGuid] = new SolutionFile.ConfigMapping()
+                entry[project.ProjectGuid] = new SolutionFile.ProjectBuildEntry()
                 {
-                    Entries = new Dictionary<string, SolutionFile.ConfigEntry>
+                    ConfigPlatform = entry,
+                    SolutionProject = project,
+                    entries = new Dictionary<string, SolutionFile.ProjectConfigEntry>
                     {
-                        { "ActiveCfg", new SolutionFile.ConfigEntry(project, entry, "ActiveCfg") },
-                        { "Build.0", new SolutionFile.ConfigEntry(project, entry, "Build.0") }
+                        { "ActiveCfg", new SolutionFile.ProjectConfigEntry(project, entry, "ActiveCfg") },
+                        { "Build.0", new SolutionFile.ProjectConfigEntry(project, entry, "Build.0") }
                     }
                 };
             }
@@ -401,7 +403,7 @@ class SolutionConfigurationHelper
         try
         {
             var sln = new SolutionFile(solutionPath);
-            var proj = sln.GetProjectByPath(path);
+            var proj = sln.FindProjectByPath(path);
             if (proj == null)
             {
                 outdatedProjects = new List<string>();
@@ -409,25 +411,25 @@ class SolutionConfigurationHelper
                 return;
             }
             int missingConfigurationCount = 0;
-            foreach (var platformEntry in sln.Configurations.Values)
+            foreach (var platformEntry in sln.configurations.Values)
             {
-                SolutionFile.ProjectEntry projectConfig;
+                SolutionFile.ConfigPlatform projectConfig;
                 if (!platformEntry.TryGetValue(solutionConfiguration, out projectConfig))
                 {
                     missingConfigurationCount++;
                     continue;
                 }
-                SolutionFile.ConfigMapping setupForProject;
+                SolutionFile.ProjectBuildEntry setupForProject;
                 if (!projectConfig.TryGetValue(proj.ProjectGuid, out setupForProject))
-                    setupForProject = new SolutionFile.ConfigMapping() { Owner = projectConfig, Project = proj };
-                setupForProject.Load(solutionConfiguration);
+                    projectConfig[proj.ProjectGuid] = setupForProject = new SolutionFile.ProjectBuildEntry() { ConfigPlatform = projectConfig, SolutionProject = proj };
+                setupForProject.AddBuildEntries(solutionConfiguration);
             }
             if (missingConfigurationCount > 0)
             {
                 outdatedProjects = new List<string>();
                 outdatedProjects.Add(System.IO.Path.GetFileName(path));
             }
-            sln.InterimSave();
+            sln.Save();
         }
         finally
         {
