@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Media;
+using System.Drawing;
+using System.Windows.Forms;
 
 namespace CppProjectEngine.GUI.Legacy
 {
 	/// <summary>
-	/// The content of the Preprocessor Lens tool window: the selected code with its macros expanded
+	/// The content of the Preprocessor Lens tool window (a Windows Forms control, hosted by the
+	/// package's ControlHost): the selected code with its macros expanded
 	/// (ProjectCodeSense.PreprocessSelection), coloured like the editor.
 	/// </summary>
 	public class PreprocessorLensControl : UserControl
@@ -18,16 +18,12 @@ namespace CppProjectEngine.GUI.Legacy
 		/// </summary>
 		public static Func<PreprocessorLensControl> ActivateControl;
 
-		readonly TextBlock _Text = new TextBlock { TextWrapping = System.Windows.TextWrapping.NoWrap };
+		readonly RichTextBox _Text = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, WordWrap = false, BorderStyle = BorderStyle.None, ScrollBars = RichTextBoxScrollBars.Both };
 
 		public PreprocessorLensControl()
 		{
-			Content = new ScrollViewer
-			{
-				HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
-				VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-				Content = _Text,
-			};
+			Text = "Preprocessor Lens";
+			Controls.Add(_Text);
 		}
 
 		/// <summary>
@@ -36,13 +32,16 @@ namespace CppProjectEngine.GUI.Legacy
 		public void DisplayResults(IEnumerable<LexerExtensions.TokenInfo> tokens, FontColorTheme colors, PathUtilities2 host)
 		{
 			FontColorTheme.CodeColors code = colors.SourceCode;
-			Background = new SolidColorBrush(code.TextEditorBackground);
-			if (code.FontData != null)
-				_Text.FontFamily = code.FontData.FontFamily;
-			if (code.Size > 0)
-				_Text.FontSize = code.Size;
+			_Text.BackColor = ToColor(code.TextEditorBackground, SystemColors.Window);
+			if (code.FontData != null || code.Size > 0)
+			{
+				string family = code.FontData?.FontFamily?.Source ?? _Text.Font.FontFamily.Name;
+				// WPF sizes are in device-independent pixels (1/96 inch), Windows Forms sizes in points.
+				float size = code.Size > 0 ? (float)(code.Size * 72 / 96) : _Text.Font.Size;
+				_Text.Font = new Font(family, size);
+			}
 
-			_Text.Inlines.Clear();
+			_Text.Clear();
 			bool first = true;
 			foreach (LexerExtensions.TokenInfo token in tokens ?? new LexerExtensions.TokenInfo[0])
 			{
@@ -50,18 +49,23 @@ namespace CppProjectEngine.GUI.Legacy
 				if (token.IsFirstToken)
 				{
 					if (!first)
-						_Text.Inlines.Add(new LineBreak());
+						_Text.AppendText(Environment.NewLine);
 					prefix = token.Prefix;
 				}
 				else
 					prefix = string.IsNullOrEmpty(token.Prefix) ? "" : " ";
 				first = false;
 
-				_Text.Inlines.Add(new Run(prefix + token.Value) { Foreground = new SolidColorBrush(GetColor(code, token.Token.Type)) });
+				_Text.SelectionStart = _Text.TextLength;
+				_Text.SelectionLength = 0;
+				_Text.SelectionColor = ToColor(GetColor(code, token.Token.Type), SystemColors.WindowText);
+				_Text.AppendText(prefix + token.Value);
 			}
 		}
 
-		static Color GetColor(FontColorTheme.CodeColors code, Lexer2.TokenType type)
+		static Color ToColor(System.Windows.Media.Color color, Color fallback) => color.A == 0 ? fallback : Color.FromArgb(color.A, color.R, color.G, color.B);
+
+		static System.Windows.Media.Color GetColor(FontColorTheme.CodeColors code, Lexer2.TokenType type)
 		{
 			switch (type)
 			{
