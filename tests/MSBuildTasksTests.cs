@@ -420,6 +420,62 @@ public class MSBuildTasksTests : IDisposable
     }
 
     [Fact]
+    public void CoverageDataOfAnEarlierBuildIsDetachedFromTheNewlyLinkedTarget()
+    {
+        string obj = Path.Combine(_Dir, "obj"), target = Path.Combine(_Dir, "Debug", "app");
+        Directory.CreateDirectory(obj);
+        Directory.CreateDirectory(Path.GetDirectoryName(target));
+        File.WriteAllText(Path.Combine(obj, "main.o"), "");
+        File.WriteAllText(Path.Combine(obj, "util.o"), "");
+        File.WriteAllText(target, "");
+        DateTime linked = File.GetLastWriteTime(target);
+        // main.gcda was counted by a run of the build before; util.gcda by a run of this one.
+        File.WriteAllText(Path.Combine(obj, "main.gcda"), "");
+        File.SetLastWriteTime(Path.Combine(obj, "main.gcda"), linked.AddMinutes(-5));
+        File.WriteAllText(Path.Combine(obj, "util.gcda"), "");
+        File.SetLastWriteTime(Path.Combine(obj, "util.gcda"), linked.AddMinutes(1));
+
+        string log = Build("DetachCoverage");
+
+        Assert.False(File.Exists(Path.Combine(obj, "main.gcda")));
+        Assert.True(File.Exists(Path.Combine(obj, "util.gcda")));
+        Assert.Contains("Detached outdated coverage data of 1 object file(s) from app", log);
+    }
+
+    [Fact]
+    public void TheRemoteUpToDateDatabaseHoldsTheTransferredSourcesThatStillExist()
+    {
+        _DataHome = Path.Combine(_Dir, "data");
+        const string remote = "/home/builder/project";
+        var mapping = new VisualGDBProjectHelpers.SourceDirMapping();
+        mapping.Directories.Add(new VisualGDBProjectHelpers.SourceDirMappingEntry { LocalDir = _Dir, RemoteDir = remote });
+        new VisualGDBProjectSettings2 { ConfigurationName = "Debug", Project = new VisualGDB.Backend.Subsystems.Project.LinuxProjectSubsystemSettings { CustomSourceDirectories = mapping } }.SaveAsOrThrow(_SettingsFile, true);
+        Directory.CreateDirectory(Path.Combine(_Dir, "src"));
+        Directory.CreateDirectory(Path.Combine(_Dir, "Debug"));
+        File.WriteAllText(Path.Combine(_Dir, "main.c"), "int main() { return 0; }\n");
+        File.WriteAllText(Path.Combine(_Dir, "src", "util.c"), "int util;\n");
+
+        // The record that the upload of the sources to the build machine left in the program's
+        // data folder; gone.c was uploaded and deleted since.
+        var transfers = new DownloadOptions(Path.Combine(_DataHome, "VisualGDB", "Cache", "SourceTransfers"));
+        using (var record = transfers.a(_Dir, remote, DownloadOptions.g.b))
+        {
+            record.RecordCopy("main.c", 25, File.GetLastWriteTime(Path.Combine(_Dir, "main.c")));
+            record.RecordCopy("src/util.c", 10, File.GetLastWriteTime(Path.Combine(_Dir, "src", "util.c")));
+            record.RecordCopy("gone.c", 1, DateTime.Now);
+        }
+
+        Build("RemoteUpToDateCheck", "FastUpToDateCheckDatabaseFile=Debug/Project.vgdbdeps");
+
+        var db = new FastDependencyDatabase(Path.Combine(_Dir, "Debug", "Project.vgdbdeps"));
+        Assert.Equal(FastDependencyDatabase.DependencyRecordSource.FileTransfer, db.PresentSourcesAndFlags);
+        var records = db.AllData.ToDictionary(kv => kv.Key, kv => kv.Value);
+        Assert.Equal(new[] { Path.Combine(_Dir, "main.c"), Path.Combine(_Dir, "src", "util.c") }.OrderBy(p => p), records.Keys.OrderBy(p => p));
+        foreach (var kv in records)
+            Assert.Equal(File.GetLastWriteTime(kv.Key), kv.Value);
+    }
+
+    [Fact]
     public void LaunchVisualGDBRunsTheGeneratedMakefileOfAnMSBuildProjectAndCleansIt()
     {
         string settings = CreateMSBuildProject("int main() { return 0; }\n");

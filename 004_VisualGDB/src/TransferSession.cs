@@ -44,6 +44,24 @@ public class TransferSession : IDisposable
 		return _Entries.TryGetValue(relativePath, out entry) && entry.Key == size && entry.Value == modificationTime.ToUniversalTime().Ticks;
 	}
 
+	/// <summary>
+	/// Whether a record was kept for the directory pair.
+	/// </summary>
+	public bool Exists => File.Exists(_File);
+
+	/// <summary>
+	/// Each recorded file (by its path relative to the directory) with the modification time it
+	/// had when copied.
+	/// </summary>
+	public IEnumerable<KeyValuePair<string, DateTime>> CopiedFiles
+	{
+		get
+		{
+			foreach (var kv in _Entries)
+				yield return new KeyValuePair<string, DateTime>(kv.Key, new DateTime(kv.Value.Value, DateTimeKind.Utc));
+		}
+	}
+
 	public void RecordCopy(string relativePath, long size, DateTime modificationTime)
 	{
 		_Entries[relativePath] = new KeyValuePair<long, long>(size, modificationTime.ToUniversalTime().Ticks);

@@ -318,6 +318,58 @@ namespace VisualGDB.MSBuild
 		}
 
 		/// <summary>
+		/// Detaches the coverage data (.gcda) that earlier runs of the program left beside the
+		/// linked objects from the newly linked target: gcov data older than the target was counted
+		/// by an earlier build of the program and no longer matches the objects' notes (.gcno), so
+		/// it is deleted before a run of the new build merges into it. Returns what was done, or
+		/// null when there was nothing to detach.
+		/// </summary>
+		public static string DetachCoverageInformation(string targetPath, string[] sources)
+		{
+			if (!File.Exists(targetPath))
+				return null;
+
+			DateTime linked = File.GetLastWriteTimeUtc(targetPath);
+			int detached = 0;
+			foreach (var obj in sources ?? new string[0])
+			{
+				string dataFile = Path.ChangeExtension(obj, ".gcda");
+				if (File.Exists(dataFile) && File.GetLastWriteTimeUtc(dataFile) < linked)
+				{
+					File.Delete(dataFile);
+					detached++;
+				}
+			}
+
+			if (detached == 0)
+				return null;
+			return string.Format("Detached outdated coverage data of {0} object file(s) from {1}", detached, Path.GetFileName(targetPath));
+		}
+
+		/// <summary>
+		/// The files that the source transfers of the project (one per source directory mapping)
+		/// copied to the build machine, each with the (local) modification time it had when copied, as
+		/// the local transfer record holds them. Null when no mapping has a record.
+		/// </summary>
+		public IEnumerable<PathWithTimestamp> ReadSourceTransferCache()
+		{
+			var cache = new DownloadOptions(Path.Combine(AppHost.CacheRoot, "SourceTransfers"));
+			List<PathWithTimestamp> result = null;
+			foreach (var entry in _Settings.Project?.CustomSourceDirectories?.Directories ?? new List<SourceDirMappingEntry>())
+			{
+				if (string.IsNullOrEmpty(entry.RemoteDir) || string.IsNullOrEmpty(entry.LocalDir))
+					continue;
+				var record = cache.a(entry.LocalDir, entry.RemoteDir, DownloadOptions.g.c);
+				if (!record.Exists)
+					continue;
+				result = result ?? new List<PathWithTimestamp>();
+				foreach (var kv in record.CopiedFiles)
+					result.Add(new PathWithTimestamp { Path = Path.Combine(entry.LocalDir, kv.Key.Replace('/', Path.DirectorySeparatorChar)), Timestamp = kv.Value.ToLocalTime() });
+			}
+			return result;
+		}
+
+		/// <summary>
 		/// Ends the message that the tool's last lines left open, so that it is reported.
 		/// </summary>
 		public void Dispose()
