@@ -23,7 +23,7 @@ using VisualGDB.VSPackage;
 
 namespace VisualGDB.AutoTests
 {
-	public class RemoteControlServer : MarshalByRefBase, IRemoteControlServer
+	public class RemoteControlServer : RemoteObjectWithLease, IRemoteControlServer
 	{
 		public const string ChannelName = "DravidorGUITest_RemoteControlPipe";
 		private static VisualGDBPackageCommon _Package;
@@ -117,7 +117,7 @@ namespace VisualGDB.AutoTests
 			return ret;
 		}
 
-		public class PeripheralRegisterController : MarshalByRefBase, IPeripheralRegisterController
+		public class PeripheralRegisterController : RemoteObjectWithLease, IPeripheralRegisterController
 		{
 			private HardwareRegistersToolControl.ControllerImpl _Controller;
 
@@ -219,7 +219,7 @@ namespace VisualGDB.AutoTests
 				});
 			}
 
-			public class Row : MarshalByRefBase, IRow
+			public class Row : RemoteObjectWithLease, IRow
 			{
 				private PeripheralRegisterController _Controller;
 				private int _RowIdx;
@@ -321,7 +321,7 @@ namespace VisualGDB.AutoTests
 			}
 		}
 
-		public class LinuxTargetWrapper : MarshalByRefBase, ILinuxTargetWrapper
+		public class LinuxTargetWrapper : RemoteObjectWithLease, ILinuxTargetWrapper
 		{
 			private RemoteTarget _Target;
 
@@ -330,7 +330,7 @@ namespace VisualGDB.AutoTests
 				_Target = target;
 			}
 
-			public class AsyncProcess : MarshalByRefBase, IAsyncProcess
+			public class AsyncProcess : RemoteObjectWithLease, IAsyncProcess
 			{
 				private RemoteProcess _Command;
 
@@ -576,7 +576,7 @@ namespace VisualGDB.AutoTests
 			}
 		}
 
-		private class RemoteControlledProject : MarshalByRefBase, IRemoteControlledAdvancedProject
+		private class RemoteControlledProject : RemoteObjectWithLease, IRemoteControlledAdvancedProject
 		{
 			private ProjectInfo _Project;
 			public RemoteControlledProject(ProjectInfo virtualProject)
@@ -586,7 +586,7 @@ namespace VisualGDB.AutoTests
 
 			public IRemoteControlledProjectNode RootNode => new NodeWrapper(_Project.GetRootItem());
 
-			private class NodeWrapper : MarshalByRefBase, IRemoteControlledProjectNode
+			private class NodeWrapper : RemoteObjectWithLease, IRemoteControlledProjectNode
 			{
 				private AnalysisResult _Item;
 
@@ -598,7 +598,7 @@ namespace VisualGDB.AutoTests
 				public string Name => _Item.Label;
 				public string FullPath => _Item.GetLogicalItem().Path;
 
-				private class PropertyPageWrapper : MarshalByRefBase, IRemoteControlledPropertyPage
+				private class PropertyPageWrapper : RemoteObjectWithLease, IRemoteControlledPropertyPage
 				{
 					public PropertyPageWrapper(PropertyPageEntry desc)
 					{
@@ -658,7 +658,7 @@ namespace VisualGDB.AutoTests
 					public DummyHost() { }
 				}
 
-				private class BrowseObjectWrapper : MarshalByRefBase, IRemoteControlledBrowseObject
+				private class BrowseObjectWrapper : RemoteObjectWithLease, IRemoteControlledBrowseObject
 				{
 					private BrowseNode _Obj;
 					public BrowseObjectWrapper(BrowseNode obj)
