@@ -15,7 +15,7 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 
 	ProjectModel2.ProjectTarget ITargetHolder<ProjectModel2.ProjectTarget>.Value2 => c?.Owner as ProjectModel2.ProjectTarget;
 
-	object DragItem.Item2 => c;
+	object DragItem.Data => c;
 
 	protected override NodeResult RemoveItem(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode node, bool b)
 	{
@@ -36,7 +36,7 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 			project.UploadChangedFile(this);
 	}
 
-	public ModifierKeys2 GetGroupStatus(IEnumerable<DragItem> items)
+	public ModifierKeys2 GetAllowedEffects(IEnumerable<DragItem> items)
 	{
 		// A file with no owner cannot take a group drop.
 		if (h.f == null)
@@ -75,7 +75,7 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 			owner = item;
 		}
 
-		public object SelectedValue => null;
+		public object CommandGroupId => null;
 
 		public void ExecuteCommand(ICommandSource args, object command)
 		{

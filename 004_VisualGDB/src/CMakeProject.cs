@@ -49,6 +49,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     AnalysisResult m_RootNode;
     ProjectItemFactory m_ItemFactory;
     StartupTargetProvider m_StartupTargetProvider;
+    CMakeFileAPIFallbackKey? m_ServerModeFallbackKey;
 
     public CMakeEditManager EditManager { get; private set; }
 
@@ -686,10 +687,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (!m_Context.IsRemote && !a)
             vcr.Command = CommandRunner.r(CommandRunner.t1.d, CommandRunner.u.a);
 
-        var fingerprint = new q51
+        var fingerprint = new CMakeFileAPIFallbackKey
         {
-            b = m_Context.BuildHost,
-            a = vcr.Command
+            Host = m_Context.BuildHost,
+            Command = vcr.Command
         };
 
         // Marker file remembering that this host and command combination gave no file-API reply;
@@ -699,7 +700,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         try
         {
             if (!m_ServerModeFallbackKey.HasValue && System.IO.File.Exists(markerFile))
-                m_ServerModeFallbackKey = BSPEngine.XmlTools.LoadObject<q51>(markerFile);
+                m_ServerModeFallbackKey = BSPEngine.XmlTools.LoadObject<CMakeFileAPIFallbackKey>(markerFile);
         }
         catch
         {
@@ -1511,6 +1512,21 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
+    /// <summary>
+    /// The configurations a project has when its settings list none; the platform name of its
+    /// configurations when they name none (also the title of its message boxes).
+    /// </summary>
+    public static readonly string[] DefaultConfigurations;
+    public const string DefaultConfigurationName = VisualGDBVersion.Constants.ProductName;
+
+    /// <summary>
+    /// The build variables that the selected target's path, arguments and working directory are
+    /// handed to the debugger under.
+    /// </summary>
+    const string ConfigurationVariable = "SelectedCMakeTarget";
+    const string ArgumentsVariable = "SelectedCMakeTargetArgs";
+    const string WorkingDirectoryVariable = "SelectedCMakeTargetLaunchDir";
+
     static CMakeProject()
     {
         DefaultConfigurations = new string[] { "Debug", "Release", "RelWithDebInfo", "MinSizeRel" };
@@ -1600,7 +1616,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             ? new[] { b.Path }
                             : wellKnownIncludeDirectories.Select(p => b.CreateEntry(p).FullPath).ToArray(),
                             headerDiscoveryMode == CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.HeaderDirectoryAndSubdirectories,
-                            ProjectModeSettings.HeaderExtensions ?? HeaderExtensions.Split(';')));
+                            ProjectModeSettings.HeaderExtensions ?? HeaderFileExtensions));
                     }
 
                     foreach (var spec in discoverySpecs)
@@ -2007,6 +2023,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial class IntelliSenseSetupProvider : m92
     {
+        /// <summary>
+        /// The project, the code model it received and its build context.
+        /// </summary>
+        readonly CMakeProject f;
+        readonly ProjectModel2 a;
+        readonly PathSegments d;
+
         public IntelliSenseSetupProvider(CMakeProject c, ProjectModel2 a, PathSegments b)
         {
             this.f = c;

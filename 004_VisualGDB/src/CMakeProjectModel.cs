@@ -35,7 +35,7 @@ internal abstract class CMakeProjectModel : IProjectContext
 
 	static readonly string[] SourceFileExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".s", ".asm" };
 
-	static readonly string[] HeaderFileExtensions = { ".h", ".hpp", ".hh", ".hxx", ".h++", ".inl", ".tcc" };
+	protected static readonly string[] HeaderFileExtensions = { ".h", ".hpp", ".hh", ".hxx", ".h++", ".inl", ".tcc" };
 
 	static bool HasExtension(string path, string[] extensions)
 	{

@@ -339,7 +339,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
         {
         }
 
-        public override object ItemTag => null;
+        public override object CommandGroupId => null;
 
         public override void ExecuteCommand(ICommandSource args, object command)
         {
@@ -404,7 +404,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
         /// The enable rules depend on c_4.b. Cancel is allowed only while the node mode is e, the
         /// opposite of configure and debug, and Build only in mode d.
         /// </summary>
-        public override bool? CanExecuteCommand(object command)
+        public override bool? QueryCommandState(object command)
         {
             if (command is CommandId id)
             {
@@ -432,7 +432,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
             if (command is ContextCommandId selection && selection == ContextCommandId.g)
                 return true;
 
-            return base.CanExecuteCommand(command);
+            return base.QueryCommandState(command);
         }
     }
 }

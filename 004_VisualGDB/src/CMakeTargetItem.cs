@@ -45,7 +45,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
 
     public string TargetName => GetTargetNameOrEmpty(Target);
 
-    object DragItem.d
+    object DragItem.Data
     {
         get { return Target; }
     }
@@ -408,7 +408,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
     {
     }
 
-    public ModifierKeys2 GetMultiSelectionState(IEnumerable<DragItem> items)
+    public ModifierKeys2 GetAllowedEffects(IEnumerable<DragItem> items)
     {
         // Multi-selection is allowed only when every selected item is a target.
         if (items.FirstOrDefault(x => !(x is CMakeTargetItem)) != null)

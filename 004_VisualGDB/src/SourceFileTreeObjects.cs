@@ -139,7 +139,7 @@ internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderA
 			_SourceFile = sourceFileItem;
 		}
 
-		public override bool? CanExecuteCommand(object command)
+		public override bool? QueryCommandState(object command)
 		{
 			// Filter folders allow adding subfilters but turn off the Add New Item group that the
 			// base class enables.
@@ -147,7 +147,7 @@ internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderA
 				return true;
 			if (command is CommandGroup group && group == CommandGroup.AddNewItem)
 				return false;
-			return base.CanExecuteCommand(command);
+			return base.QueryCommandState(command);
 		}
 
 		public override void ExecuteCommand(ICommandSource args, object command)
@@ -181,7 +181,7 @@ internal class ProjectItemCreator : ServiceProvider<CMakeProject>, ICommandHandl
 		_Location = location;
 	}
 
-	public virtual object ItemTag => null;
+	public virtual object CommandGroupId => null;
 
 	public virtual void ExecuteCommand(ICommandSource args, object command)
 	{
@@ -257,7 +257,7 @@ internal class ProjectItemCreator : ServiceProvider<CMakeProject>, ICommandHandl
 		throw new Exception("Failed to compute a unique target name");
 	}
 
-	public virtual bool? CanExecuteCommand(object command)
+	public virtual bool? QueryCommandState(object command)
 	{
 		if (command is CommandGroup group && group == CommandGroup.AddNewItem)
 			return true;

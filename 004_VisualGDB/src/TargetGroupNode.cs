@@ -60,7 +60,7 @@ internal class TargetGroupNode : FolderItemBase<ResourceReference>
             this.owner = owner;
         }
 
-        public object DisplayValue => ProjectTreeCommand.TargetNode;
+        public object CommandGroupId => ProjectTreeCommand.TargetNode;
 
         public void ExecuteCommand(ICommandSource args, object command)
         {
