@@ -1,13 +1,13 @@
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.FilesAndLists;
 using Dravidor.ProjectSystems.BaseTypes;
-using Dravidor.ProjectSystems.CMake.Session.CMakeFileAPIModel;
+using static VisualGDB.Core.CMakeClient.CMakeFileAPIModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZalmeZa.Building;
 using VisualGDB.Backend.AdvancedProjectHelpers;
-using VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
+using static VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.CMakeClient;
@@ -469,12 +469,12 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
 
     private class FileFlagsResolver
     {
-        private readonly Dictionary<ProjectModel2.BuildConfig.d, Permissions> _FlagsByGroup;
+        private readonly Dictionary<ProjectModel2.BuildConfig.CompileGroupInfo, Permissions> _FlagsByGroup;
         private readonly IArtifactSource _ArtifactSource;
 
         public FileFlagsResolver(IArtifactSource artifactSource)
         {
-            _FlagsByGroup = new Dictionary<ProjectModel2.BuildConfig.d, Permissions>();
+            _FlagsByGroup = new Dictionary<ProjectModel2.BuildConfig.CompileGroupInfo, Permissions>();
             _ArtifactSource = artifactSource;
         }
 
@@ -483,9 +483,9 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             Permissions flags = GetGroupFlags(file);
             // An explicit per-file value overrides the group result in both directions: true
             // forces Read on, false clears it even if the group set it.
-            if (file.b.HasValue)
+            if (file.Tag.HasValue)
             {
-                if (file.b.Value)
+                if (file.Tag.Value)
                     flags |= Permissions.Read;
                 else
                     flags &= ~Permissions.Read;
@@ -497,9 +497,9 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         {
             // Files with no compile group get Read only when the model check on their path passes;
             // they never get the coverage flag because there are no fragments to scan.
-            if (file.a == null)
+            if (file.CompileGroup == null)
             {
-                if (CMakeProjectModel.f1(file.g.e))
+                if (CMakeProjectModel.f1(file.File.e))
                     return Permissions.Read;
                 return Permissions.None;
             }
@@ -507,11 +507,11 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             Permissions flags;
             // Flags are computed once per compile group and cached, so files sharing a group reuse
             // the result instead of rescanning every command fragment.
-            if (!_FlagsByGroup.TryGetValue(file.a, out flags))
+            if (!_FlagsByGroup.TryGetValue(file.CompileGroup, out flags))
             {
                 flags = Permissions.None;
                 string coverageFlag = "-coverage";
-                foreach (var fragment in file.a.a?.compileCommandFragments ?? new TargetBase.CommandFragment[0])
+                foreach (var fragment in file.CompileGroup.Group?.compileCommandFragments ?? new TargetBase.CommandFragment[0])
                 {
                     if (fragment.fragment != null)
                     {
@@ -524,7 +524,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                             flags |= Permissions.Write;
                     }
                 }
-                _FlagsByGroup[file.a] = flags;
+                _FlagsByGroup[file.CompileGroup] = flags;
             }
             return flags;
         }
