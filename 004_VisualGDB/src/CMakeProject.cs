@@ -109,7 +109,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             // "C:\\m\\" and "C:\\m\\src/a.c" give "/src/a.c".
             if (!b.StartsWith(RemoteFileSystem.e1))
             {
-                DialogService.c1("Not a valid remote path: " + b);
+                Dialogs2.ShowError("Not a valid remote path: " + b);
                 return;
             }
             b = "/" + b.Substring(RemoteFileSystem.e1.Length);
@@ -154,7 +154,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         SaveSettings();
         Reconfigure(ReloadMode.ReloadModeDefault, 0);
-        DialogService.s("Successfully added a reference to " + dir + " to project settings.");
+        Dialogs2.ShowMessage("Successfully added a reference to " + dir + " to project settings.");
     }
 
     internal void SelectDebugExecutable()
@@ -213,7 +213,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             var ex = this.m_LastError;
             if (ex != null)
-                DialogService.p(ex);
+                Dialogs2.ShowException(ex);
         }
     }
 
@@ -298,7 +298,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public static void ShowCMakeVersionWarning()
     {
-        if (DialogService.v("Your CMake version does not report source locations for target-related statements. Many editing and navigation functions will not work. Do you want to see instructions on fixing this?"))
+        if (Dialogs2.AskYesNo("Your CMake version does not report source locations for target-related statements. Many editing and navigation functions will not work. Do you want to see instructions on fixing this?"))
             rx2.c(rx2.b.c1);
         throw new OperationCanceledException();
     }
@@ -387,7 +387,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         foreach (var kv in fdd.AllData)
             if (File.GetLastWriteTime(kv.Key) != kv.Value)
             {
-                LoggingHub.w1.d($"CMake project is outdated due to {kv.Key}");
+                Diagnostics2.Log.Info($"CMake project is outdated due to {kv.Key}");
                 return false;
             }
         return true;
@@ -767,7 +767,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     m_OldCMakeWarningShown = true;
                     AppHost.BeginInvoke(() =>
                     {
-                        if (DialogService.v("Looks like you are using an old CMake build (" + args.b + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
+                        if (Dialogs2.AskYesNo("Looks like you are using an old CMake build (" + args.b + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
                             rx2.c(rx2.b.c1);
                     });
                 }
@@ -1157,7 +1157,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (dsssb.LaunchGDBSettings is GDBLaunchParametersWithMainEXE mpt
                 && mpt.DebuggedProgram != null && mpt.DebuggedProgram != "$(TargetPath)" && mpt.DebuggedProgram != "$(SelectedCMakeTarget)"
                 && !(mpt is GDBLaunchParametersPython)
-                && DialogService.a1("The project debug settings are not configured to debug the startup or selected target. Do you want to fix the debug settings?"))
+                && Dialogs2.Confirm("The project debug settings are not configured to debug the startup or selected target. Do you want to fix the debug settings?"))
             {
                 mpt.DebuggedProgram = "$(TargetPath)";
                 n();
@@ -1486,7 +1486,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     removedPlatforms.Select(s => $"\tRemove the '{s}' platform")).Concat(
                     removedConfigs.Select(s => $"\tRemove the '{s}' configuration"));
 
-                if (DialogService.a1($"Do you want to apply the following changes to the solution:\r\n{string.Join("\r\n", strs.ToArray())}"))
+                if (Dialogs2.Confirm($"Do you want to apply the following changes to the solution:\r\n{string.Join("\r\n", strs.ToArray())}"))
                     CommandRunner.a2.d_2.g1_2.k(addedPlatforms, addedConfigs, removedPlatforms, removedConfigs);
             }
         }
@@ -1548,7 +1548,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         catch (Exception ex)
         {
-            LoggingHub.w1.g(ex, $"failed to discover headers for targets");
+            Diagnostics2.Log.Error(ex, $"failed to discover headers for targets");
         }
         finally
         {
@@ -1580,7 +1580,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         Dictionary<SearchDirectoryKey, string[]> fc = new Dictionary<SearchDirectoryKey, string[]>();
 
-        using (LoggingHub.w1.m("Locating headers for CMake targets...", -1))
+        using (Diagnostics2.Log.Measure("Locating headers for CMake targets...", -1))
         {
             foreach (var target in a.Targets)
             {
@@ -1667,7 +1667,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 }
                 catch (Exception ex)
                 {
-                    LoggingHub.w1.g(ex, $"failed to discover headers for {target.p.name}");
+                    Diagnostics2.Log.Error(ex, $"failed to discover headers for {target.p.name}");
                 }
             }
         }
@@ -1783,7 +1783,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         catch (Exception ex)
         {
-            LoggingHub.w1.g(ex, $"failed to discover headers for targets");
+            Diagnostics2.Log.Error(ex, $"failed to discover headers for targets");
         }
 
         AppHost.BeginInvoke(() =>
@@ -1897,7 +1897,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         catch (Exception ex)
         {
-            DialogService.p(ex);
+            Dialogs2.ShowException(ex);
         }
 
         // m_ClosingCMakeDocuments guards against re-entry: closing CMake-group documents can call back here, and the
@@ -1932,7 +1932,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 {
                     if (this.GetBrowseSettings(src.g).i.ToLower() == a.ToLower())
                     {
-                        LoggingHub.w1.d("Found " + a + " in the source file list for " + ((SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>)target).o + ".");
+                        Diagnostics2.Log.Info("Found " + a + " in the source file list for " + ((SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>)target).o + ".");
                         selected = target;
                         break;
                     }
