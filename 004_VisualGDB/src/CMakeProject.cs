@@ -718,7 +718,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 vcr.AppendArguments("--debug-server-port=" + e);
             var dir = vcr.WorkingDirectory;
             if (a)
-                m_Context?.j?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
+                m_Context?.Toolchain?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
 
             m_Client = new CMakeClient2(new ToolLauncher(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr, dir), c, base.d3, ec.a != 0);
         }
@@ -820,20 +820,20 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         u1?.Dispose();
         u1 = CommandRunner.a2.d_2.r_2(new aw1(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath));
 
-        var ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, u1?.d, PathSegments.c2.b, by1.c, a);
+        var ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, u1?.d, PathSegments.ContextKind.Configuration, ContextFlags.ProjectLoad, a);
         if (ProjectSettings.Build is BuildSubsystemSettingsWithToolchain w)
             if (w.Toolchain != null && w.ToolchainID.ID == null)
             {
                 w.ToolchainID = CommandRunner.h3.t.x(ctx.BuildHost, w.Toolchain, ctx.o1);
                 n();
-                ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, null, PathSegments.c2.b, by1.a, a);
+                ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, null, PathSegments.ContextKind.Configuration, ContextFlags.Default, a);
             }
 
-        if (ctx.j == null && ctx.l2.ID != null)
+        if (ctx.Toolchain == null && ctx.ToolchainID.ID != null)
         {
             if (ctx.IsRemote)
-                throw new System.Exception($"Missing toolchain: {ctx.l2.ID} on {ctx.BuildHost.HostName}. Please re-import it via the Linux Project Wizard.");
-            throw new System.Exception($"Missing toolchain: {ctx.l2.ID}. Please install it via VisualGDB Package Manager.");
+                throw new System.Exception($"Missing toolchain: {ctx.ToolchainID.ID} on {ctx.BuildHost.HostName}. Please re-import it via the Linux Project Wizard.");
+            throw new System.Exception($"Missing toolchain: {ctx.ToolchainID.ID}. Please install it via VisualGDB Package Manager.");
         }
         return ctx;
     }
@@ -1849,13 +1849,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 a.p()?.t_2(line, action);
                 return;
             }
-            a.v(line, isError ? OutputLineType.StdErr : OutputLineType.StdOut);
+            a.ReportLine(line, isError ? OutputLineType.RawStderr : OutputLineType.Raw);
         };
 
         try
         {
             server.OutputReceived += forwarder;
-            a.v("Reconfiguring project due to missing Makefile...", OutputLineType.Raw);
+            a.ReportLine("Reconfiguring project due to missing Makefile...", OutputLineType.Raw);
             server.BeginQuery(a.p()?.h_2(), true, null);
         }
         finally
