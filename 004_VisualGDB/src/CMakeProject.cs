@@ -1667,7 +1667,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics2.Log.Error(ex, $"failed to discover headers for {target.p.name}");
+                    Diagnostics2.Log.Error(ex, $"failed to discover headers for {target.RawModel.name}");
                 }
             }
         }
