@@ -49,6 +49,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     AnalysisResult m_RootNode;
     ProjectItemFactory m_ItemFactory;
     StartupTargetProvider m_StartupTargetProvider;
+    CMakeFileAPIFallbackKey? m_ServerModeFallbackKey;
 
     public CMakeEditManager EditManager { get; private set; }
 
@@ -108,7 +109,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             // "C:\\m\\" and "C:\\m\\src/a.c" give "/src/a.c".
             if (!b.StartsWith(RemoteFileSystem.e1))
             {
-                DialogService.c1("Not a valid remote path: " + b);
+                Dialogs2.ShowError("Not a valid remote path: " + b);
                 return;
             }
             b = "/" + b.Substring(RemoteFileSystem.e1.Length);
@@ -153,7 +154,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         SaveSettings();
         Reconfigure(ReloadMode.ReloadModeDefault, 0);
-        DialogService.s("Successfully added a reference to " + dir + " to project settings.");
+        Dialogs2.ShowMessage("Successfully added a reference to " + dir + " to project settings.");
     }
 
     internal void SelectDebugExecutable()
@@ -212,7 +213,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             var ex = this.m_LastError;
             if (ex != null)
-                DialogService.p(ex);
+                Dialogs2.ShowException(ex);
         }
     }
 
@@ -297,7 +298,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public static void ShowCMakeVersionWarning()
     {
-        if (DialogService.v("Your CMake version does not report source locations for target-related statements. Many editing and navigation functions will not work. Do you want to see instructions on fixing this?"))
+        if (Dialogs2.AskYesNo("Your CMake version does not report source locations for target-related statements. Many editing and navigation functions will not work. Do you want to see instructions on fixing this?"))
             rx2.c(rx2.b.c1);
         throw new OperationCanceledException();
     }
@@ -386,7 +387,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         foreach (var kv in fdd.AllData)
             if (File.GetLastWriteTime(kv.Key) != kv.Value)
             {
-                LoggingHub.w1.d($"CMake project is outdated due to {kv.Key}");
+                Diagnostics2.Log.Info($"CMake project is outdated due to {kv.Key}");
                 return false;
             }
         return true;
@@ -686,10 +687,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (!m_Context.IsRemote && !a)
             vcr.Command = CommandRunner.r(CommandRunner.t1.d, CommandRunner.u.a);
 
-        var fingerprint = new q51
+        var fingerprint = new CMakeFileAPIFallbackKey
         {
-            b = m_Context.BuildHost,
-            a = vcr.Command
+            Host = m_Context.BuildHost,
+            Command = vcr.Command
         };
 
         // Marker file remembering that this host and command combination gave no file-API reply;
@@ -699,7 +700,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         try
         {
             if (!m_ServerModeFallbackKey.HasValue && System.IO.File.Exists(markerFile))
-                m_ServerModeFallbackKey = BSPEngine.XmlTools.LoadObject<q51>(markerFile);
+                m_ServerModeFallbackKey = BSPEngine.XmlTools.LoadObject<CMakeFileAPIFallbackKey>(markerFile);
         }
         catch
         {
@@ -717,7 +718,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 vcr.AppendArguments("--debug-server-port=" + e);
             var dir = vcr.WorkingDirectory;
             if (a)
-                m_Context?.j?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
+                m_Context?.Toolchain?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
 
             m_Client = new CMakeClient2(new ToolLauncher(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr, dir), c, base.d3, ec.a != 0);
         }
@@ -766,7 +767,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     m_OldCMakeWarningShown = true;
                     AppHost.BeginInvoke(() =>
                     {
-                        if (DialogService.v("Looks like you are using an old CMake build (" + args.b + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
+                        if (Dialogs2.AskYesNo("Looks like you are using an old CMake build (" + args.b + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
                             rx2.c(rx2.b.c1);
                     });
                 }
@@ -819,20 +820,20 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         u1?.Dispose();
         u1 = CommandRunner.a2.d_2.r_2(new aw1(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath));
 
-        var ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, u1?.d, PathSegments.c2.b, by1.c, a);
+        var ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, u1?.d, PathSegments.ContextKind.Configuration, ContextFlags.ProjectLoad, a);
         if (ProjectSettings.Build is BuildSubsystemSettingsWithToolchain w)
             if (w.Toolchain != null && w.ToolchainID.ID == null)
             {
                 w.ToolchainID = CommandRunner.h3.t.x(ctx.BuildHost, w.Toolchain, ctx.o1);
                 n();
-                ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, null, PathSegments.c2.b, by1.a, a);
+                ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, null, PathSegments.ContextKind.Configuration, ContextFlags.Default, a);
             }
 
-        if (ctx.j == null && ctx.l2.ID != null)
+        if (ctx.Toolchain == null && ctx.ToolchainID.ID != null)
         {
             if (ctx.IsRemote)
-                throw new System.Exception($"Missing toolchain: {ctx.l2.ID} on {ctx.BuildHost.HostName}. Please re-import it via the Linux Project Wizard.");
-            throw new System.Exception($"Missing toolchain: {ctx.l2.ID}. Please install it via VisualGDB Package Manager.");
+                throw new System.Exception($"Missing toolchain: {ctx.ToolchainID.ID} on {ctx.BuildHost.HostName}. Please re-import it via the Linux Project Wizard.");
+            throw new System.Exception($"Missing toolchain: {ctx.ToolchainID.ID}. Please install it via VisualGDB Package Manager.");
         }
         return ctx;
     }
@@ -1156,7 +1157,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (dsssb.LaunchGDBSettings is GDBLaunchParametersWithMainEXE mpt
                 && mpt.DebuggedProgram != null && mpt.DebuggedProgram != "$(TargetPath)" && mpt.DebuggedProgram != "$(SelectedCMakeTarget)"
                 && !(mpt is GDBLaunchParametersPython)
-                && DialogService.a1("The project debug settings are not configured to debug the startup or selected target. Do you want to fix the debug settings?"))
+                && Dialogs2.Confirm("The project debug settings are not configured to debug the startup or selected target. Do you want to fix the debug settings?"))
             {
                 mpt.DebuggedProgram = "$(TargetPath)";
                 n();
@@ -1485,7 +1486,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     removedPlatforms.Select(s => $"\tRemove the '{s}' platform")).Concat(
                     removedConfigs.Select(s => $"\tRemove the '{s}' configuration"));
 
-                if (DialogService.a1($"Do you want to apply the following changes to the solution:\r\n{string.Join("\r\n", strs.ToArray())}"))
+                if (Dialogs2.Confirm($"Do you want to apply the following changes to the solution:\r\n{string.Join("\r\n", strs.ToArray())}"))
                     CommandRunner.a2.d_2.g1_2.k(addedPlatforms, addedConfigs, removedPlatforms, removedConfigs);
             }
         }
@@ -1511,6 +1512,21 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
+    /// <summary>
+    /// The configurations a project has when its settings list none; the platform name of its
+    /// configurations when they name none (also the title of its message boxes).
+    /// </summary>
+    public static readonly string[] DefaultConfigurations;
+    public const string DefaultConfigurationName = VisualGDBVersion.Constants.ProductName;
+
+    /// <summary>
+    /// The build variables that the selected target's path, arguments and working directory are
+    /// handed to the debugger under.
+    /// </summary>
+    const string ConfigurationVariable = "SelectedCMakeTarget";
+    const string ArgumentsVariable = "SelectedCMakeTargetArgs";
+    const string WorkingDirectoryVariable = "SelectedCMakeTargetLaunchDir";
+
     static CMakeProject()
     {
         DefaultConfigurations = new string[] { "Debug", "Release", "RelWithDebInfo", "MinSizeRel" };
@@ -1532,7 +1548,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         catch (Exception ex)
         {
-            LoggingHub.w1.g(ex, $"failed to discover headers for targets");
+            Diagnostics2.Log.Error(ex, $"failed to discover headers for targets");
         }
         finally
         {
@@ -1564,7 +1580,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         Dictionary<SearchDirectoryKey, string[]> fc = new Dictionary<SearchDirectoryKey, string[]>();
 
-        using (LoggingHub.w1.m("Locating headers for CMake targets...", -1))
+        using (Diagnostics2.Log.Measure("Locating headers for CMake targets...", -1))
         {
             foreach (var target in a.Targets)
             {
@@ -1600,7 +1616,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             ? new[] { b.Path }
                             : wellKnownIncludeDirectories.Select(p => b.CreateEntry(p).FullPath).ToArray(),
                             headerDiscoveryMode == CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.HeaderDirectoryAndSubdirectories,
-                            ProjectModeSettings.HeaderExtensions ?? HeaderExtensions.Split(';')));
+                            ProjectModeSettings.HeaderExtensions ?? HeaderFileExtensions));
                     }
 
                     foreach (var spec in discoverySpecs)
@@ -1651,7 +1667,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 }
                 catch (Exception ex)
                 {
-                    LoggingHub.w1.g(ex, $"failed to discover headers for {target.p.name}");
+                    Diagnostics2.Log.Error(ex, $"failed to discover headers for {target.RawModel.name}");
                 }
             }
         }
@@ -1767,7 +1783,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         catch (Exception ex)
         {
-            LoggingHub.w1.g(ex, $"failed to discover headers for targets");
+            Diagnostics2.Log.Error(ex, $"failed to discover headers for targets");
         }
 
         AppHost.BeginInvoke(() =>
@@ -1833,13 +1849,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 a.p()?.t_2(line, action);
                 return;
             }
-            a.v(line, isError ? OutputLineType.StdErr : OutputLineType.StdOut);
+            a.ReportLine(line, isError ? OutputLineType.RawStderr : OutputLineType.Raw);
         };
 
         try
         {
             server.OutputReceived += forwarder;
-            a.v("Reconfiguring project due to missing Makefile...", OutputLineType.Raw);
+            a.ReportLine("Reconfiguring project due to missing Makefile...", OutputLineType.Raw);
             server.BeginQuery(a.p()?.h_2(), true, null);
         }
         finally
@@ -1881,7 +1897,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         catch (Exception ex)
         {
-            DialogService.p(ex);
+            Dialogs2.ShowException(ex);
         }
 
         // m_ClosingCMakeDocuments guards against re-entry: closing CMake-group documents can call back here, and the
@@ -1916,7 +1932,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 {
                     if (this.GetBrowseSettings(src.g).i.ToLower() == a.ToLower())
                     {
-                        LoggingHub.w1.d("Found " + a + " in the source file list for " + ((SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>)target).o + ".");
+                        Diagnostics2.Log.Info("Found " + a + " in the source file list for " + ((SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>)target).o + ".");
                         selected = target;
                         break;
                     }
@@ -2007,6 +2023,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     private partial class IntelliSenseSetupProvider : m92
     {
+        /// <summary>
+        /// The project, the code model it received and its build context.
+        /// </summary>
+        readonly CMakeProject f;
+        readonly ProjectModel2 a;
+        readonly PathSegments d;
+
         public IntelliSenseSetupProvider(CMakeProject c, ProjectModel2 a, PathSegments b)
         {
             this.f = c;
