@@ -2311,7 +2311,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
-    private class ConfigurationSet : ConfigManagerNotifier, global::ConfigurationSet
+    private class ConfigurationSet : IStatusNotifier, global::ConfigurationSet
     {
         public ConfigurationSet(DeviceInfo[] a) : base()
         {
@@ -2320,9 +2320,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public DeviceInfo[] Configurations { get; private set; }
 
-        public event EventHandler<ConfigEventArgs> f_2;
-
-        public void c_2(EventHandler<ConfigEventArgs> a) => f_2 += a;
+        public event EventHandler<SourceEventArgs> StatusChanged;
 
         public void Update(DeviceInfo[] a)
         {
@@ -2336,16 +2334,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             var newPlatforms = this.Configurations.Select(p => p.ImplicitPlatformName).WhereNotNull().Distinct().ToArray();
             var newConfigs = this.Configurations.Select(p => p.ImplicitConfigurationName).WhereNotNull().Distinct().ToArray();
 
-            f(newConfigs, configs, CfgEventKind.CfgNameDeleted);
-            f(configs, newConfigs, CfgEventKind.CfgNameAdded);
-            f(newPlatforms, platforms, CfgEventKind.PlatformNameDeleted);
-            f(platforms, newPlatforms, CfgEventKind.PlatformNameAdded);
+            f(newConfigs, configs, EventOwner.Removed);
+            f(configs, newConfigs, EventOwner.Added);
+            f(newPlatforms, platforms, EventOwner.PlatformRemoved);
+            f(platforms, newPlatforms, EventOwner.PlatformAdded);
         }
 
-        private void f(string[] b, string[] c, CfgEventKind a)
+        private void f(string[] b, string[] c, EventOwner a)
         {
             foreach (var n in c.Except(b))
-                this.f_2?.Invoke(this, new ConfigEventArgs { a = n, b = a });
+                this.StatusChanged?.Invoke(this, new SourceEventArgs { Message = n, Source = a });
         }
     }
 

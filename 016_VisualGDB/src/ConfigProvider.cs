@@ -32,7 +32,7 @@ internal class ConfigProvider : IVsCfgProvider2, IVsCfgProvider, IVsProjectCfgPr
 
 	/// <summary>
 	/// Throws if the project has no configuration manager. Change events are subscribed only when
-	/// the manager also implements ConfigManagerNotifier; otherwise the cached list is never
+	/// the manager also implements IStatusNotifier; otherwise the cached list is never
 	/// cleared.
 	/// </summary>
 	public ConfigProvider(ProjectNode project, IProviderOwner owner)
