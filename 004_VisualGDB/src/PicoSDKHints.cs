@@ -23,10 +23,10 @@ class PioHeaderGenerator : ProjectModel2.ItemData
     /// </summary>
     public static PioHeaderGenerator TryCreate(CMakeStatement entry)
     {
-        if (!entry.CheckPrefix(GenerateHeaderCommand))
+        if (!string.Equals(entry.Name, GenerateHeaderCommand, System.StringComparison.OrdinalIgnoreCase))
             return null;
 
-        var args = entry.Values.ArraySelect(x => x.OriginalSpelling);
+        var args = entry.Arguments.ArraySelect(x => x.Text);
         if (args.Length < 2)
             return null;
 
@@ -41,7 +41,7 @@ class PioHeaderGenerator : ProjectModel2.ItemData
     {
         return new BuildRequest()
         {
-            Executable = GenerateHeaderCommand,
+            Name = GenerateHeaderCommand,
             Arguments = new[] { header, output }
         };
     }
