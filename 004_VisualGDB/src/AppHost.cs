@@ -218,6 +218,17 @@ public static partial class AppHost
 	}
 
 	/// <summary>
+	/// Lets the user pick a folder (a file with selectFiles) on the computer that the shell runs its
+	/// commands on, starting at initialPath; null when cancelled. The options go with the pick as
+	/// given (RelativePath: keep the path relative to the project where it can be).
+	/// </summary>
+	public static string BrowseFileOrFolderOnRemoteHost(NameResolver shell, bool selectFiles, string initialPath, string hostName, RemoteCommandOptions options)
+	{
+		var dlg = new RemoteBrowseDialog(shell, hostName, null, initialPath, initialPath, null, !selectFiles);
+		return ShowDialog(dlg) == true ? dlg.SelectedPath : null;
+	}
+
+	/// <summary>
 	/// Creates an empty temporary file and returns its path; the caller deletes it.
 	/// </summary>
 	public static string GetTempFileName()

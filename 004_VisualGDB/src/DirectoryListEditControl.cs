@@ -69,9 +69,9 @@ public class DirectoryListEditControl : ItemListBase
 			if(!string.IsNullOrEmpty(remoteArgumentName))
 				initialPath = remoteArgumentName;
 			
-			using(var helper = AppHost.ActionRunner.Connections.ConnectToRemoteHost(HostSettings, VisualGDBProcessConnector.PurposeGDBStub, null))
+			using(var helper = AppHost.ActionRunner.Connections.Connect(HostSettings, ConnectionMode.Default, null))
 			{
-				inputPath = AppHost.BrowseFileOrFolderOnRemoteHost(new NameResolver(helper.SSHStream), false, initialPath, HostSettings.HostName, null);
+				inputPath = AppHost.BrowseFileOrFolderOnRemoteHost(new NameResolver(helper.StartInteractiveProcessSimple), false, initialPath, HostSettings.HostName, null);
 				if(inputPath == null)
 				{
 					res = DialogResult.Cancel;
@@ -130,12 +130,12 @@ public class DirectoryListEditControl : ItemListBase
 		{
 			try
 			{
-				using(var helper = AppHost.ActionRunner.Connections.ConnectToRemoteHost(HostSettings, VisualGDBProcessConnector.PurposeGDBStub, null))
+				using(var helper = AppHost.ActionRunner.Connections.Connect(HostSettings, ConnectionMode.Default, null))
 				{
 					// RelativePath starts true; the remote browser may change it, and its final
 					// value is passed on in args.
 					var tmpArgs = new RemoteCommandOptions{RelativePath = true};
-					filePath = AppHost.BrowseFileOrFolderOnRemoteHost(new NameResolver(helper.SSHStream), false, null, HostSettings.HostName, tmpArgs);
+					filePath = AppHost.BrowseFileOrFolderOnRemoteHost(new NameResolver(helper.StartInteractiveProcessSimple), false, null, HostSettings.HostName, tmpArgs);
 					args = new EditArgs{RelativePath = tmpArgs.RelativePath};
 					if(filePath == null)
 						res = DialogResult.Cancel;

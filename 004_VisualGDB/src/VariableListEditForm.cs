@@ -49,6 +49,15 @@ public class VariableListEditForm : DpiAwareForm
         // 
         this.ClientSize = new System.Drawing.Size(484, 262);
         this.Controls.Add(this.lecItems);
+            // The OK/Cancel bar docks at the bottom; the list, first in the z-order, fills the rest.
+            var bar = new System.Windows.Forms.FlowLayoutPanel { Dock = System.Windows.Forms.DockStyle.Bottom, FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft, Height = 33, Padding = new System.Windows.Forms.Padding(5) };
+            var btnCancel = new System.Windows.Forms.Button { Text = "Cancel", DialogResult = System.Windows.Forms.DialogResult.Cancel };
+            var btnOK = new System.Windows.Forms.Button { Text = "OK", DialogResult = System.Windows.Forms.DialogResult.OK };
+            bar.Controls.Add(btnCancel);
+            bar.Controls.Add(btnOK);
+            this.Controls.Add(bar);
+            this.AcceptButton = btnOK;
+            this.CancelButton = btnCancel;
         this.MinimumSize = new System.Drawing.Size(242, 186);
         this.Name = "VariableListEditForm";
         this.Text = "Edit List";
