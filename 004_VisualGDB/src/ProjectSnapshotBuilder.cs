@@ -3,6 +3,7 @@ using GalleRio.CppEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 
 public static class ProjectSnapshotBuilder
 {
@@ -53,7 +54,7 @@ public static class ProjectSnapshotBuilder
                 // Target flags are built only once, from the "-D" defines of the first argument
                 // set seen, and reused for every later set.
                 if (baseArgsIncludes == null)
-                    baseArgsIncludes = ClangTargetFlags.BuildTargetFlags(AppHost.UsedCompilerVersion, overridenArgs.Where(t => t.StartsWith("-D")).Select(t => CodeModelEntry.PreprocessorMacro.FromAEqualsBForm(t.Substring(2), false)));
+                    baseArgsIncludes = ClangTargetFlags.BuildTargetFlags(AppHost.CacheRoot, overridenArgs.Where(t => t.StartsWith("-D")).Select(t => CodeModelEntry.PreprocessorMacro.FromAEqualsBForm(t.Substring(2), false)));
                 overridenArgs = overridenArgs.Concat(baseArgsIncludes).ToArray();
             }
 

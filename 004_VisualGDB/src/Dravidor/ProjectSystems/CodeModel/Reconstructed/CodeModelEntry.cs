@@ -21,6 +21,12 @@ namespace Dravidor.ProjectSystems.CodeModel.Reconstructed
 		/// </summary>
 		public readonly List<string> Arguments = new List<string>();
 
+		/// <summary>
+		/// The compiler invocations behind the entry, one a build step (a project snapshot lists
+		/// the arguments of each).
+		/// </summary>
+		public readonly List<BuildStep> ExtendedInfo = new List<BuildStep>();
+
 		public CodeModelEntry(CFLAGSFilters filter)
 		{
 			Filter = filter;
@@ -50,6 +56,23 @@ namespace Dravidor.ProjectSystems.CodeModel.Reconstructed
 				else
 					keepNext = false;
 			}
+		}
+
+		/// <summary>
+		/// One compiler invocation: its arguments, the include directories it names (each as the
+		/// switch and the full path, e.g. "-I" and "C:\Project\inc") and the macros it defines.
+		/// </summary>
+		public class BuildStep
+		{
+			public List<string> CompilerArgs = new List<string>();
+			public List<IncludeDirectory> IncludeBaseObjects = new List<IncludeDirectory>();
+			public List<PreprocessorMacro> PreprocessorMacros = new List<PreprocessorMacro>();
+		}
+
+		public class IncludeDirectory
+		{
+			public string BaseObject;
+			public string BaseObjectFullPath;
 		}
 
 		/// <summary>
