@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Media;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Suggestions;
+using ZalmeZa.ExtensibilityLinkage.Editors;
 using System.Diagnostics;
 using System.IO;
 
@@ -97,18 +98,18 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
             // Items from the fallback pass and placeholders are shown dimmed; ClearFlag removes
             // the dimming later.
             if (isSecondPass || isPlaceholder)
-                i_2 |= CompletionItemFlags.Dimmed;
+                Flags |= CompletionItemFlags.Dimmed;
             this.IsPlaceholder = isPlaceholder;
         }
 
         public static int CompareByName(IncludePathCompletion.IncludeItem left, IncludePathCompletion.IncludeItem right)
         {
-            return System.StringComparer.InvariantCultureIgnoreCase.Compare(left?.h_2, right?.h_2);
+            return System.StringComparer.InvariantCultureIgnoreCase.Compare(left?.Text, right?.Text);
         }
 
         public void ClearFlag()
         {
-            i_2 &= ~CompletionItemFlags.Dimmed;
+            Flags &= ~CompletionItemFlags.Dimmed;
         }
 
         public override CompletionDescription BuildDescription(CompletionContext context)
@@ -189,7 +190,7 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
             public void Execute()
             {
                 // Remote paths have no action; folders open only if they still exist, and files
-                // open in the editor through e1 when it is set.
+                // open in the editor through Services when it is set.
                 if (!PathUtilities2.IsUnixPath(Source.FullPath))
                     if (Source.IsDirectory)
                     {
@@ -197,7 +198,7 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
                             Process.Start(Source.FullPath);
                     }
                     else
-                        Editor.e1?.GoTo(Source.FullPath, SourceRange.Invalid, false);
+                        Editor.Services?.GoTo(Source.FullPath, SourceRange.Invalid, false);
             }
         }
     }
@@ -218,7 +219,7 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
 
         // Each entry gets exactly one leading dot, so "h", ".h" and "..h" all become ".h"; an
         // empty setting yields ".", which matches no real extension.
-        foreach (var extension in (pathContext.e5.CodeCompletion.ExcludedExtensionsForIncludeFileCompletion ?? "")
+        foreach (var extension in (pathContext.Settings.CodeCompletion.ExcludedExtensionsForIncludeFileCompletion ?? "")
                  .Split(new[] {';'}))
             excludedExtensions.Add("." + extension.TrimStart('.'));
         var remoteDirectory = directories?.FirstOrDefault(PathUtilities2.IsUnixPath);
@@ -297,9 +298,9 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
                             var file = files[i];
                             string extension = System.IO.Path.GetExtension(file);
                             // Files without an extension are always kept; files with one are kept
-                            // only when j3 accepts the extension, and then only if it is not in
+                            // only when IsCodeSenseableExtension accepts the extension, and then only if it is not in
                             // the excluded set.
-                            if (extension != "" && !pathContext.j3(extension))
+                            if (extension != "" && !pathContext.IsCodeSenseableExtension(extension))
                                 continue;
 
                             if (excludedExtensions.Contains(extension))
@@ -350,16 +351,16 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
         this._useQuotes = useQuotes;
     }
 
-    public bool InsertIncludeName(CompletionSession2 session)
+    public bool HandleKey(CompletionSession2 session)
     {
         try
         {
-            var item = session.d as IncludeItem;
+            var item = session.CurrentBlock as IncludeItem;
             if (item == null)
                 return false;
 
-            var cursor = session.i.d_2;
-            var line = ((ITextSource)session.i).a_4(SourceRange.MakeSingleLine(cursor.Line, 0, int.MaxValue), true); //Reading the line
+            var cursor = session.TextBuffer.Coordinates;
+            var line = ((ITextSource)session.TextBuffer).TextInRange(SourceRange.MakeSingleLine(cursor.Line, 0, int.MaxValue), true); //Reading the line
             // The name being completed starts after the last '<', quote or separator before the
             // cursor; without one on the line nothing is inserted.
             int start = line.LastIndexOfAny(new[] {'<', '\"', '/', '\\'}, cursor.CharOffset - 1);
@@ -376,26 +377,26 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
             else
                 endsWithSlash = (line[end] == '/' || line[end] == '\\');
 
-            session.i.e_2_2_2_2_2(SourceRange.MakeSingleLine(cursor.Line, start, end), item.h_2);
+            session.TextBuffer.ReplaceTextInRange(SourceRange.MakeSingleLine(cursor.Line, start, end), item.Text);
             // A folder gets a trailing '/' unless the typed commit character or the existing text
             // already supplies one, so the user can keep completing inside it.
             if (item.IsDirectory)
             {
-                if (session.m != '/' && session.m != '\\' && !endsWithSlash)
-                    session.h_2_2('/');
+                if (session.CommitChar != '/' && session.CommitChar != '\\' && !endsWithSlash)
+                    session.HandledText('/');
             }
-            else if (session.m != '/' && session.m != '\\' && session.m != '>' && session.m != '\"' && line.IndexOfAny(new[] {'>', '\"'}, cursor.CharOffset) == -1)
-                session.h_2_2(this._useQuotes ? '\"' : '>');
+            else if (session.CommitChar != '/' && session.CommitChar != '\\' && session.CommitChar != '>' && session.CommitChar != '\"' && line.IndexOfAny(new[] {'>', '\"'}, cursor.CharOffset) == -1)
+                session.HandledText(this._useQuotes ? '\"' : '>');
             return true;
         }
         catch (System.Exception ex)
         {
-            _editor.k4.b_2(ex, "while trying to insert an include file name/dir", ProbeOptions.None);
+            _editor.Logger.LogException(ex, "while trying to insert an include file name/dir", ProbeOptions.None);
             return false;
         }
     }
 
-    public bool? IsSeparatorChar(string text, int offset, char ch)
+    public bool? CommitOnSpace(string text, int offset, char ch)
     {
         switch (ch)
         {

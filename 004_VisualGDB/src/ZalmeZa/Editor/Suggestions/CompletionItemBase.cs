@@ -1,0 +1,48 @@
+using System;
+using ZalmeZa.ExtensibilityLinkage.Editors;
+
+namespace ZalmeZa.Editor.Suggestions
+{
+    /// <summary>
+    /// A plain entry of a completion list: its text, its icon and how it is shown.
+    /// </summary>
+    public class CompletionItemBase : ILimitBase
+    {
+        string _InsertionText;
+
+        public CompletionItemBase(string text, Enum icon)
+        {
+            Text = text;
+            Icon = icon;
+        }
+
+        /// <summary>
+        /// The text shown in the list and matched against what is typed.
+        /// </summary>
+        public string Text { get; }
+
+        /// <summary>
+        /// The icon shown beside the text (any icon enum, such as SpecialCategoryIcon).
+        /// </summary>
+        public Enum Icon { get; }
+
+        public CompletionItemFlags Flags { get; set; }
+
+        /// <summary>
+        /// The text a commit puts into the editor; the shown text unless set otherwise.
+        /// </summary>
+        public string InsertionText
+        {
+            get { return _InsertionText ?? Text; }
+            set { _InsertionText = value; }
+        }
+
+        /// <summary>
+        /// The description shown beside the entry when it is selected; a plain entry has none.
+        /// </summary>
+        public virtual CompletionDescription BuildDescription(CompletionContext context)
+        {
+            return null;
+        }
+    }
+}

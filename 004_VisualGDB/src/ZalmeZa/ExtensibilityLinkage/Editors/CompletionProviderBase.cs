@@ -1,0 +1,10 @@
+namespace ZalmeZa.ExtensibilityLinkage.Editors
+{
+    /// <summary>
+    /// The base of the objects that a completion list is made with and that commit its entries
+    /// (ICompletionInserter).
+    /// </summary>
+    public abstract class CompletionProviderBase
+    {
+    }
+}

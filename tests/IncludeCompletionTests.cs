@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.ExtensibilityLinkage.Editors;
+
+public class IncludeCompletionTests
+{
+    // One line of text with a caret, as the editor hands it to a completion commit.
+    class LineView : EditorView
+    {
+        public string Line;
+        public SourceCoordinates Coordinates { get; set; }
+
+        public string TextInRange(SourceRange range, bool clip)
+        {
+            int end = Math.Min(range.ExclusiveEnd.CharOffset, Line.Length);
+            return Line.Substring(range.InclusiveStart.CharOffset, end - range.InclusiveStart.CharOffset);
+        }
+
+        public void ReplaceTextInRange(SourceRange range, string text)
+        {
+            int start = range.InclusiveStart.CharOffset, end = Math.Min(range.ExclusiveEnd.CharOffset, Line.Length);
+            Line = Line.Substring(0, start) + text + Line.Substring(end);
+            // As in the editor, a caret inside the replaced text ends up after the new text.
+            if (Coordinates.CharOffset >= start)
+                Coordinates = new SourceCoordinates(0, Math.Max(Coordinates.CharOffset - end, 0) + start + text.Length);
+        }
+    }
+
+    static string Commit(string line, int caret, IncludePathCompletion.IncludeItem item, char commitChar, bool useQuotes)
+    {
+        var view = new LineView { Line = line, Coordinates = new SourceCoordinates(0, caret) };
+        Assert.True(new IncludePathCompletion(null, useQuotes).HandleKey(new CompletionSession2(view, item, commitChar)));
+        return view.Line;
+    }
+
+    [Fact]
+    public void CommittingAnIncludeReplacesTheTypedNameAndClosesIt()
+    {
+        var file = new IncludePathCompletion.IncludeItem("/inc/stdio.h", "stdio.h", false, false);
+        var dir = new IncludePathCompletion.IncludeItem("/inc/sys", "sys", true, false);
+        Assert.Equal("#include <stdio.h>", Commit("#include <st", 12, file, '\t', false));
+        Assert.Equal("#include \"stdio.h\"", Commit("#include \"std", 13, file, '\r', true));
+        // A folder gets a slash so the completion can go on inside it; an existing closer stays single.
+        Assert.Equal("#include <sys/", Commit("#include <sy", 12, dir, '\t', false));
+        Assert.Equal("#include <stdio.h>", Commit("#include <s>", 11, file, '\t', false));
+    }
+
+    [Fact]
+    public void IncludeItemsListHeadersAndFoldersButNotSources()
+    {
+        // A relative folder: a path starting with '/' counts as one on the remote machine.
+        var root = "inc" + Guid.NewGuid().ToString("N");
+        var fallback = Path.Combine(root, "fallback");
+        Directory.CreateDirectory(Path.Combine(root, "main", "net"));
+        Directory.CreateDirectory(fallback);
+        File.WriteAllText(Path.Combine(root, "main", "a.h"), "");
+        File.WriteAllText(Path.Combine(root, "main", "a.cpp"), "");
+        File.WriteAllText(Path.Combine(root, "main", "notes.txt"), "");
+        File.WriteAllText(Path.Combine(fallback, "B.h"), "");
+        File.WriteAllText(Path.Combine(fallback, "a.h"), "");
+        try
+        {
+            var items = IncludePathCompletion.CollectItems(null, new[] { Path.Combine(root, "main") }, null, new PathUtilities2(), fallback);
+            Assert.Equal(new[] { "a.h", "B.h", "net" }, items.Select(i => i.Text).ToArray());
+            Assert.Equal(new[] { false, true, false }, items.Select(i => (i.Flags & CompletionItemFlags.Dimmed) != 0).ToArray());
+            Assert.True(items.Single(i => i.Text == "net").IsDirectory);
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
+}
