@@ -3,7 +3,7 @@ using ZalmeZa.ExtensibilityLinkage.Editors;
 
 public class BaseKeyHandler : CompletionProviderBase, ICompletionInserter
 {
-    public virtual bool? CommitOnSpace(string text, int position, char c)
+    public virtual bool? IsCommitChar(string text, int position, char c)
     {
         // Returning null leaves the decision to other handlers; only a space forces a commit here.
         if (c == ' ')

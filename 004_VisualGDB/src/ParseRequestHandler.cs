@@ -1193,7 +1193,7 @@ public class ParseRequestHandler : IParseRequestHandler
 
 		private class PreprocessorCommitRules : TabKeyHandler
 		{
-			public override bool? CommitOnSpace(string lineText, int length, char ch)
+			public override bool? IsCommitChar(string lineText, int length, char ch)
 			{
 				// A space typed right after a bare `#` is answered with false here instead of
 				// going through the base rule.
@@ -1201,7 +1201,7 @@ public class ParseRequestHandler : IParseRequestHandler
 				{
 					return false;
 				}
-				return base.CommitOnSpace(lineText, length, ch);
+				return base.IsCommitChar(lineText, length, ch);
 			}
 
 			protected override void ProcessCharacter(CompletionSession2 context, ILimitBase item, ref bool handled, ref bool cont)

@@ -396,7 +396,7 @@ class IncludePathCompletion : CompletionProviderBase, ICompletionInserter
         }
     }
 
-    public bool? CommitOnSpace(string text, int offset, char ch)
+    public bool? IsCommitChar(string text, int offset, char ch)
     {
         switch (ch)
         {

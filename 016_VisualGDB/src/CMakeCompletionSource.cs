@@ -1,4 +1,5 @@
 using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Editor.Suggestions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -183,7 +184,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
                 {
                     foreach (var v in data.GetAllVariables())
                     {
-                        CompletionItem item = new CompletionItem(prefix + v.Identifier + suffix, iconType);
+                        CompletionItemBase item = new CompletionItemBase(prefix + v.Identifier + suffix, iconType);
                         item.SetFilterText(v.Identifier);
                         item.SetToolTip(v.Identifier + " = " + v.Value);
                         items.Add(item);
@@ -197,7 +198,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
                         string name = GetTextForToken(ctx.ValueIndex + 1);
                         if (name != null)
                         {
-                            CompletionItem item = new CompletionItem(prefix + name + suffix, iconType);
+                            CompletionItemBase item = new CompletionItemBase(prefix + name + suffix, iconType);
                             item.SetFilterText(name);
                             items.Add(item);
                         }
@@ -209,7 +210,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
                 {
                     foreach (CMakeData.Variable var in allData.BuiltInVariables)
                     {
-                        CompletionItem item = new CompletionItem(prefix + var.Name + suffix, iconType);
+                        CompletionItemBase item = new CompletionItemBase(prefix + var.Name + suffix, iconType);
                         item.SetFilterText(var.Name);
                         items.Add(item);
                     }
@@ -227,7 +228,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
                 {
                     foreach (CMakeData.Command c in allData.Commands)
                     {
-                        CompletionItem item = new CompletionItem(c.Name, iconType);
+                        CompletionItemBase item = new CompletionItemBase(c.Name, iconType);
                         item.SetFilterText(c.Name);
                         items.Add(item);
                     }
@@ -244,7 +245,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
                 {
                     string listName = GetTextForToken(ctx.ValueIndex + 1);
 
-                    CompletionItem item = new CompletionItem(listName, iconType);
+                    CompletionItemBase item = new CompletionItemBase(listName, iconType);
                     item.SetFilterText(listName);
                     items.Add(item);
                 }

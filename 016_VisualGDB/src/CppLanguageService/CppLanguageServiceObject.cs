@@ -28,6 +28,7 @@ using GardaTec.Suggestions;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Suggestions;
+using ZalmeZa.ExtensibilityLinkage.Editors;
 using VisualGDB.Add_In;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using VisualGDB.Backend.Packages;
@@ -643,7 +644,7 @@ namespace CppLanguageService
 						Marshal.FreeCoTaskMem(buffer[0]);
 						// Ordinal sort keeps the list in a stable, culture-independent order for
 						// completion matching.
-						items.Sort((a, b) => StringComparer.Ordinal.Compare(a.GetSuggestionText(), b.GetSuggestionText()));
+						items.Sort((a, b) => StringComparer.Ordinal.Compare(a.Text, b.Text));
 						_CachedExpansionList = items;
 					}
 					catch (Exception ex)
@@ -670,7 +671,7 @@ namespace CppLanguageService
 				return _CachedExpansionList;
 			}
 		}
-		public class SnippetSuggestion : CompletionItem, ISuggestionCommit, ILimitBase
+		public class SnippetSuggestion : CompletionItemBase, ISuggestionCommit, ILimitBase
 		{
 			readonly CppLanguageServiceObject _Service;
 			public VsExpansion Expansion;
@@ -681,7 +682,7 @@ namespace CppLanguageService
 				Expansion = expansion;
 			}
 
-			public override SuggestionInfo BuildDescription(SuggestionPresentationFlags flags)
+			public override CompletionDescription BuildDescription(CompletionContext flags)
 			{
 				string text;
 				if (_Service.Settings.CodeCompletion.RequireExtraTabForSnippets)

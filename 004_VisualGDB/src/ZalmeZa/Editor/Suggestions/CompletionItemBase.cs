@@ -9,6 +9,7 @@ namespace ZalmeZa.Editor.Suggestions
     public class CompletionItemBase : ILimitBase
     {
         string _InsertionText;
+        string _FilterText;
 
         public CompletionItemBase(string text, Enum icon)
         {
@@ -27,6 +28,17 @@ namespace ZalmeZa.Editor.Suggestions
         public Enum Icon { get; }
 
         public CompletionItemFlags Flags { get; set; }
+
+        /// <summary>
+        /// The text matched against what is typed; the shown text unless set otherwise (an entry
+        /// shown as "${NAME}" is matched by NAME).
+        /// </summary>
+        public string FilterText => _FilterText ?? Text;
+
+        public void SetFilterText(string text)
+        {
+            _FilterText = text;
+        }
 
         /// <summary>
         /// The text a commit puts into the editor; the shown text unless set otherwise.

@@ -9,7 +9,7 @@ namespace ZalmeZa.ExtensibilityLinkage.Editors
         /// Whether typing c at position of the line text commits the selected entry; null leaves
         /// the decision to the list's default rule.
         /// </summary>
-        bool? CommitOnSpace(string text, int position, char c);
+        bool? IsCommitChar(string text, int position, char c);
 
         /// <summary>
         /// Inserts the session's selected entry; false when this inserter did not handle it.
