@@ -3,9 +3,10 @@ using System.IO;
 using System.Linq;
 using Xunit;
 using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Editor.Suggestions;
 using ZalmeZa.ExtensibilityLinkage.Editors;
 
-public class IncludeCompletionTests
+public class CompletionCommitTests
 {
     // One line of text with a caret, as the editor hands it to a completion commit.
     class LineView : EditorView
@@ -34,6 +35,18 @@ public class IncludeCompletionTests
         var view = new LineView { Line = line, Coordinates = new SourceCoordinates(0, caret) };
         Assert.True(new IncludePathCompletion(null, useQuotes).HandleKey(new CompletionSession2(view, item, commitChar)));
         return view.Line;
+    }
+
+    [Fact]
+    public void TabCommitReplacesTheWordAtTheCaret()
+    {
+        var view = new LineView { Line = "n = coun + 1;", Coordinates = new SourceCoordinates(0, 8) };
+        var session = new CompletionSession2(view, new CompletionItemBase("counter", SpecialCategoryIcon.None), '\t');
+        Assert.True(new TabKeyHandler().HandleKey(session));
+        Assert.Equal("n = counter + 1;", view.Line);
+        Assert.Equal(11, view.Coordinates.CharOffset);
+        Assert.True(session.CommitByTab);
+        Assert.Equal("counter", session.LastCommitStringUsed);
     }
 
     [Fact]
