@@ -4,6 +4,7 @@ using CppProjectEngine.Settings;
 using MeldeTia.Tools;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Suggestions;
+using ZalmeZa.ExtensibilityLinkage.Editors;
 using ZalmeZa.Parsing;
 using System;
 using System.Collections.Generic;
@@ -1222,12 +1223,12 @@ public class ParseRequestHandler : IParseRequestHandler
 						text += " ";
 				}
 
-				var range = SourceRangeExtensions.GetRangeAt(context.View, context.View.CaretPosition, RangeOptions.Preprocessor);
+				var range = SourceRangeExtensions.GetRangeAt(context.TextBuffer, context.TextBuffer.Coordinates, RangeOptions.Preprocessor);
 				// An empty range at the caret is widened back to the last `#` before it on the
 				// line. The inserted text then replaces that `#` instead of repeating it.
 				if (range.InclusiveStart.CharOffset == range.ExclusiveEnd.CharOffset)
 				{
-					var prefix = ((ITextSource)context.View).GetText(SourceRange.MakeSingleLine(range.InclusiveStart.Line, 0, range.InclusiveStart.CharOffset), true).LastIndexOf('#');
+					var prefix = ((ITextSource)context.TextBuffer).TextInRange(SourceRange.MakeSingleLine(range.InclusiveStart.Line, 0, range.InclusiveStart.CharOffset), true).LastIndexOf('#');
 					if (prefix != -1)
 					{
 						var orig = range.InclusiveStart;
@@ -1236,16 +1237,16 @@ public class ParseRequestHandler : IParseRequestHandler
 				}
 				else
 				{
-					var existing = ((ITextSource)context.View).GetText(SourceRange.MakeSingleLine(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, range.ExclusiveEnd.CharOffset), true);
+					var existing = ((ITextSource)context.TextBuffer).TextInRange(SourceRange.MakeSingleLine(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, range.ExclusiveEnd.CharOffset), true);
 					// When the existing word has no `#`, the `#` is stripped from the insertion.
 					// For example, `if` typed after `# ` is completed without a second `#`.
 					if (existing != null && !existing.StartsWith("#"))
 						text = text.TrimStart('#');
 				}
 
-				context.View.ReplaceText(SourceRange.MakeSingleLine(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, range.ExclusiveEnd.CharOffset), text);
+				context.TextBuffer.ReplaceTextInRange(SourceRange.MakeSingleLine(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, range.ExclusiveEnd.CharOffset), text);
 				var newPos = new SourceCoordinates(range.InclusiveStart.Line, range.InclusiveStart.CharOffset + text.Length);
-				context.View.CaretPosition = newPos;
+				context.TextBuffer.Coordinates = newPos;
 				handled = true;
 				if (item is PartialCodeSuggestion pcs)
 					pcs.Commit(context, SourceRange.MakeSingleLine(newPos.Line, 0, newPos.CharOffset));
