@@ -1021,9 +1021,9 @@ public class ParseRequestHandler : IParseRequestHandler
 		/// <summary>
 		/// Without an explicit preview generator, the host's default generator is used.
 		/// </summary>
-		protected FileParseResults CreateParseResult(ISuggestionSource items, ICompletionInserter inserter, IPreviewGenerator preview = null, CodeSuggestionCommitParameters commit = default(CodeSuggestionCommitParameters))
+		protected CompletionResult CreateParseResult(ISuggestionSource items, ICompletionInserter inserter, IPreviewGenerator preview = null, TriggerState commit = default(TriggerState))
 		{
-			return new FileParseResults(items, position, inserter, preview ?? sourceFile.CodeSense.Host.CreatePreviewGenerator(), sourceFile.Logger, commit);
+			return new CompletionResult(items, position, inserter, preview ?? sourceFile.CodeSense.Host.CreatePreviewGenerator(), sourceFile.Logger, commit);
 		}
 	}
 
@@ -1042,7 +1042,7 @@ public class ParseRequestHandler : IParseRequestHandler
 			this.isDelayed = isDelayed;
 		}
 
-		public FileParseResults GetResult(TextDocument2 document, SourceCoordinates location)
+		public CompletionResult GetResult(TextDocument2 document, SourceCoordinates location)
 		{
 			if (suggestions == null)
 				throw new Exception("Missing suggestion collection");
@@ -1072,12 +1072,12 @@ public class ParseRequestHandler : IParseRequestHandler
 				filteredList.AddItems(replacements.ArraySelect(r => new CompletionItemBase(r, SpecialCategoryIcon.Bulb) { InsertionText = r.TrimEnd('(') }));
 
 			var inserter = new CompletionCommitHandler(sourceFile, filteredList, gesture, timestamp, isDelayed, position);
-			CodeSuggestionCommitParameters commit = default(CodeSuggestionCommitParameters);
+			TriggerState commit = default(TriggerState);
 			if (filteredList.Metadata.ContextKind == CompletionContextKind.Option11)
-				commit = new CodeSuggestionCommitParameters
+				commit = new TriggerState
 				{
-					Exclusions = ".",
-					Characters = "->"
+					CaretChar = ".",
+					BufferChar = "->"
 				};
 
 			// The commit handler also serves as the preview generator.
@@ -1105,9 +1105,9 @@ public class ParseRequestHandler : IParseRequestHandler
 			this.useQuotes = useQuotes;
 		}
 
-		public FileParseResults GetResult(TextDocument2 document, SourceCoordinates location)
+		public CompletionResult GetResult(TextDocument2 document, SourceCoordinates location)
 		{
-			return CreateParseResult(new AutoSortedSuggestionList(items.ToArray()), new IncludePathCompletion(sourceFile, useQuotes), null, default(CodeSuggestionCommitParameters));
+			return CreateParseResult(new AutoSortedSuggestionList(items.ToArray()), new IncludePathCompletion(sourceFile, useQuotes), null, default(TriggerState));
 		}
 	}
 
@@ -1120,10 +1120,10 @@ public class ParseRequestHandler : IParseRequestHandler
 			this.methods = methods;
 		}
 
-		public FileParseResults GetResult(TextDocument2 document, SourceCoordinates location)
+		public CompletionResult GetResult(TextDocument2 document, SourceCoordinates location)
 		{
 			var items = methods.Overrides.OrderBy(m => m.Name ?? "").ArraySelect(m => new OverridableMethodSignatureCodeModelGenerator.MethodItem(m));
-			return CreateParseResult(new AutoSortedSuggestionList(items), new OverridableMethodSignatureCodeModelGenerator(sourceFile, methods), null, default(CodeSuggestionCommitParameters));
+			return CreateParseResult(new AutoSortedSuggestionList(items), new OverridableMethodSignatureCodeModelGenerator(sourceFile, methods), null, default(TriggerState));
 		}
 	}
 
@@ -1152,7 +1152,7 @@ public class ParseRequestHandler : IParseRequestHandler
 			return StringComparer.InvariantCultureIgnoreCase.Compare(x, y);
 		}
 
-		public FileParseResults GetResult(TextDocument2 document, SourceCoordinates location)
+		public CompletionResult GetResult(TextDocument2 document, SourceCoordinates location)
 		{
 			var sortedKeywords = new List<string>(keywords);
 			sortedKeywords.Sort(CompareKeywords);
@@ -1189,7 +1189,7 @@ public class ParseRequestHandler : IParseRequestHandler
 			}
 
 			// PreserveOrder keeps the merged order instead of re-sorting the list.
-			return CreateParseResult(new AutoSortedSuggestionList(items) { PreserveOrder = true }, new PreprocessorCommitRules(), null, default(CodeSuggestionCommitParameters));
+			return CreateParseResult(new AutoSortedSuggestionList(items) { PreserveOrder = true }, new PreprocessorCommitRules(), null, default(TriggerState));
 		}
 
 		private class PreprocessorCommitRules : TabKeyHandler
@@ -1263,10 +1263,10 @@ public class ParseRequestHandler : IParseRequestHandler
 			this.labels = labels;
 		}
 
-		public FileParseResults GetResult(TextDocument2 document, SourceCoordinates location)
+		public CompletionResult GetResult(TextDocument2 document, SourceCoordinates location)
 		{
 			var list = new AutoSortedSuggestionList(labels, SpecialCategoryIcon.Snippet);
-			return CreateParseResult(list, new TabKeyHandler(), null, default(CodeSuggestionCommitParameters));
+			return CreateParseResult(list, new TabKeyHandler(), null, default(TriggerState));
 		}
 	}
 
