@@ -114,7 +114,7 @@ class CMakeCompletionSource : SemanticTokenSet, ISourceLocator, IGoToProvider
         return txt;
     }
 
-    public CompletionResult GetCompletions(TextDocument2 context, SourceCoordinates position)
+    public CompletionResult GetResult(TextDocument2 context, SourceCoordinates position)
     {
         List<ILimitBase> items = new List<ILimitBase>();
         int recDepth = -1;
