@@ -4,6 +4,7 @@ using CppProjectEngine.Settings;
 using MeldeTia.Tools;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Suggestions;
+using ZalmeZa.ExtensibilityLinkage.Editors;
 using ZalmeZa.Parsing;
 using System;
 using System.Collections.Generic;
@@ -1020,9 +1021,9 @@ public class ParseRequestHandler : IParseRequestHandler
 		/// <summary>
 		/// Without an explicit preview generator, the host's default generator is used.
 		/// </summary>
-		protected FileParseResults CreateParseResult(ISuggestionSource items, ICompletionInserter inserter, IPreviewGenerator preview = null, CodeSuggestionCommitParameters commit = default(CodeSuggestionCommitParameters))
+		protected CompletionResult CreateParseResult(ISuggestionSource items, ICompletionInserter inserter, IPreviewGenerator preview = null, TriggerState commit = default(TriggerState))
 		{
-			return new FileParseResults(items, position, inserter, preview ?? sourceFile.CodeSense.Host.CreatePreviewGenerator(), sourceFile.Logger, commit);
+			return new CompletionResult(items, position, inserter, preview ?? sourceFile.CodeSense.Host.CreatePreviewGenerator(), sourceFile.Logger, commit);
 		}
 	}
 
@@ -1041,7 +1042,7 @@ public class ParseRequestHandler : IParseRequestHandler
 			this.isDelayed = isDelayed;
 		}
 
-		public FileParseResults GetResult(TextDocument2 document, SourceCoordinates location)
+		public CompletionResult GetResult(TextDocument2 document, SourceCoordinates location)
 		{
 			if (suggestions == null)
 				throw new Exception("Missing suggestion collection");
@@ -1071,12 +1072,12 @@ public class ParseRequestHandler : IParseRequestHandler
 				filteredList.AddItems(replacements.ArraySelect(r => new CompletionItemBase(r, SpecialCategoryIcon.Bulb) { InsertionText = r.TrimEnd('(') }));
 
 			var inserter = new CompletionCommitHandler(sourceFile, filteredList, gesture, timestamp, isDelayed, position);
-			CodeSuggestionCommitParameters commit = default(CodeSuggestionCommitParameters);
+			TriggerState commit = default(TriggerState);
 			if (filteredList.Metadata.ContextKind == CompletionContextKind.Option11)
-				commit = new CodeSuggestionCommitParameters
+				commit = new TriggerState
 				{
-					Exclusions = ".",
-					Characters = "->"
+					CaretChar = ".",
+					BufferChar = "->"
 				};
 
 			// The commit handler also serves as the preview generator.
@@ -1104,9 +1105,9 @@ public class ParseRequestHandler : IParseRequestHandler
 			this.useQuotes = useQuotes;
 		}
 
-		public FileParseResults GetResult(TextDocument2 document, SourceCoordinates location)
+		public CompletionResult GetResult(TextDocument2 document, SourceCoordinates location)
 		{
-			return CreateParseResult(new AutoSortedSuggestionList(items.ToArray()), new IncludePathCompletion(sourceFile, useQuotes), null, default(CodeSuggestionCommitParameters));
+			return CreateParseResult(new AutoSortedSuggestionList(items.ToArray()), new IncludePathCompletion(sourceFile, useQuotes), null, default(TriggerState));
 		}
 	}
 
@@ -1119,10 +1120,10 @@ public class ParseRequestHandler : IParseRequestHandler
 			this.methods = methods;
 		}
 
-		public FileParseResults GetResult(TextDocument2 document, SourceCoordinates location)
+		public CompletionResult GetResult(TextDocument2 document, SourceCoordinates location)
 		{
 			var items = methods.Overrides.OrderBy(m => m.Name ?? "").ArraySelect(m => new OverridableMethodSignatureCodeModelGenerator.MethodItem(m));
-			return CreateParseResult(new AutoSortedSuggestionList(items), new OverridableMethodSignatureCodeModelGenerator(sourceFile, methods), null, default(CodeSuggestionCommitParameters));
+			return CreateParseResult(new AutoSortedSuggestionList(items), new OverridableMethodSignatureCodeModelGenerator(sourceFile, methods), null, default(TriggerState));
 		}
 	}
 
@@ -1151,7 +1152,7 @@ public class ParseRequestHandler : IParseRequestHandler
 			return StringComparer.InvariantCultureIgnoreCase.Compare(x, y);
 		}
 
-		public FileParseResults GetResult(TextDocument2 document, SourceCoordinates location)
+		public CompletionResult GetResult(TextDocument2 document, SourceCoordinates location)
 		{
 			var sortedKeywords = new List<string>(keywords);
 			sortedKeywords.Sort(CompareKeywords);
@@ -1188,12 +1189,12 @@ public class ParseRequestHandler : IParseRequestHandler
 			}
 
 			// PreserveOrder keeps the merged order instead of re-sorting the list.
-			return CreateParseResult(new AutoSortedSuggestionList(items) { PreserveOrder = true }, new PreprocessorCommitRules(), null, default(CodeSuggestionCommitParameters));
+			return CreateParseResult(new AutoSortedSuggestionList(items) { PreserveOrder = true }, new PreprocessorCommitRules(), null, default(TriggerState));
 		}
 
 		private class PreprocessorCommitRules : TabKeyHandler
 		{
-			public override bool? CommitOnSpace(string lineText, int length, char ch)
+			public override bool? IsCommitChar(string lineText, int length, char ch)
 			{
 				// A space typed right after a bare `#` is answered with false here instead of
 				// going through the base rule.
@@ -1201,7 +1202,7 @@ public class ParseRequestHandler : IParseRequestHandler
 				{
 					return false;
 				}
-				return base.CommitOnSpace(lineText, length, ch);
+				return base.IsCommitChar(lineText, length, ch);
 			}
 
 			protected override void ProcessCharacter(CompletionSession2 context, ILimitBase item, ref bool handled, ref bool cont)
@@ -1222,12 +1223,12 @@ public class ParseRequestHandler : IParseRequestHandler
 						text += " ";
 				}
 
-				var range = SourceRangeExtensions.GetRangeAt(context.View, context.View.CaretPosition, RangeOptions.Preprocessor);
+				var range = SourceRangeExtensions.GetRangeAt(context.TextBuffer, context.TextBuffer.Coordinates, RangeOptions.Preprocessor);
 				// An empty range at the caret is widened back to the last `#` before it on the
 				// line. The inserted text then replaces that `#` instead of repeating it.
 				if (range.InclusiveStart.CharOffset == range.ExclusiveEnd.CharOffset)
 				{
-					var prefix = ((ITextSource)context.View).GetText(SourceRange.MakeSingleLine(range.InclusiveStart.Line, 0, range.InclusiveStart.CharOffset), true).LastIndexOf('#');
+					var prefix = ((ITextSource)context.TextBuffer).TextInRange(SourceRange.MakeSingleLine(range.InclusiveStart.Line, 0, range.InclusiveStart.CharOffset), true).LastIndexOf('#');
 					if (prefix != -1)
 					{
 						var orig = range.InclusiveStart;
@@ -1236,16 +1237,16 @@ public class ParseRequestHandler : IParseRequestHandler
 				}
 				else
 				{
-					var existing = ((ITextSource)context.View).GetText(SourceRange.MakeSingleLine(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, range.ExclusiveEnd.CharOffset), true);
+					var existing = ((ITextSource)context.TextBuffer).TextInRange(SourceRange.MakeSingleLine(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, range.ExclusiveEnd.CharOffset), true);
 					// When the existing word has no `#`, the `#` is stripped from the insertion.
 					// For example, `if` typed after `# ` is completed without a second `#`.
 					if (existing != null && !existing.StartsWith("#"))
 						text = text.TrimStart('#');
 				}
 
-				context.View.ReplaceText(SourceRange.MakeSingleLine(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, range.ExclusiveEnd.CharOffset), text);
+				context.TextBuffer.ReplaceTextInRange(SourceRange.MakeSingleLine(range.InclusiveStart.Line, range.InclusiveStart.CharOffset, range.ExclusiveEnd.CharOffset), text);
 				var newPos = new SourceCoordinates(range.InclusiveStart.Line, range.InclusiveStart.CharOffset + text.Length);
-				context.View.CaretPosition = newPos;
+				context.TextBuffer.Coordinates = newPos;
 				handled = true;
 				if (item is PartialCodeSuggestion pcs)
 					pcs.Commit(context, SourceRange.MakeSingleLine(newPos.Line, 0, newPos.CharOffset));
@@ -1262,10 +1263,10 @@ public class ParseRequestHandler : IParseRequestHandler
 			this.labels = labels;
 		}
 
-		public FileParseResults GetResult(TextDocument2 document, SourceCoordinates location)
+		public CompletionResult GetResult(TextDocument2 document, SourceCoordinates location)
 		{
 			var list = new AutoSortedSuggestionList(labels, SpecialCategoryIcon.Snippet);
-			return CreateParseResult(list, new TabKeyHandler(), null, default(CodeSuggestionCommitParameters));
+			return CreateParseResult(list, new TabKeyHandler(), null, default(TriggerState));
 		}
 	}
 
