@@ -21,6 +21,7 @@ using VisualGDB;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.GUI.Portable.Debugging.Models;
 using VisualGDB.WPF;
+using GardaTec;
 
 namespace VisualGDB.GUI.Portable.Debugging
 {
