@@ -66,6 +66,15 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 		get { return AppHost.GetServiceRegistry(); }
 	}
 
+	/// <summary>
+	/// The user's settings are the chunks of the same preference registry (Services), which the
+	/// tool windows also read through IChunkFactory.
+	/// </summary>
+	public IChunkFactory LoadedUserSettings
+	{
+		get { return Services as IChunkFactory; }
+	}
+
 	public DebugSessionModel Debugger
 	{
 		get { return _Package.PortableDebugger; }
