@@ -2,9 +2,10 @@ using System.Windows.Forms;
 
 /// <summary>
 /// The base of the controls that a tool window hosts around a running session (the logcat window,
-/// the SSH console): a plain user control that the window can tell to drop its process filter.
+/// the SSH console): the package's tool window control (its Text is the window's title) that the
+/// window can tell to drop its process filter.
 /// </summary>
-public class TerminalHostBase : UserControl
+public class TerminalHostBase : ToolWindowModel
 {
 	/// <summary>
 	/// Shows output of every process again; the base control filters nothing.

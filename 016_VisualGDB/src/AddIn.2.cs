@@ -55,7 +55,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		embeddedRegistersWindow = new ToolWindowPane2<HardwareRegistersToolControl.ControllerImpl, EmbeddedRegistersToolWindow, HardwareRegistersActivationReason>(
 			guiDispatcher, common, CommandGroup.HardwareRegistersWindow, ToolWindowFlags.DefaultFlags);
 
-		logCatWindow = new ToolWindowController<LogCatModel, LogCatToolWindow, NoActivationReason>(guiDispatcher, common);
+		logCatWindow = new ToolWindowController<LogcatControl, LogCatToolWindow, NoActivationReason>(guiDispatcher, common);
 		AndroidFileManagerWindow = new ToolWindowController<FileManagerModel, AndroidFileManagerToolWindow, NoActivationReason>(guiDispatcher, common);
 		RawTerminalWindow = new ToolWindowPane2<LowLevelTerminalToolControl.ModelImpl, RawTerminalToolWindow, RawTerminalActivationReason>(guiDispatcher, common, CommandGroup.RawTerminalWindow, ToolWindowFlags.EnableProjectFilterByDefault);
 		MemoryExplorerWindow = new ToolWindowController<MemoryExplorerToolControl, MemoryExplorerToolWindow, MemoryExplorerActivationReason>(

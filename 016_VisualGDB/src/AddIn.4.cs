@@ -658,7 +658,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					return;
 			}
 
-			try { Instance.logCatWindow.ActivateWindow((LogCatModel c) => AndroidLauncher.StartLogCat(c), ToolWindowActivationMode.EnsureVisible); }
+			try { Instance.logCatWindow.ActivateWindow((LogcatControl c) => AndroidLauncher.LaunchWithDevicePicker(c), ToolWindowActivationMode.EnsureVisible); }
 			catch (OperationCanceledException) { }
 			catch (Exception e) { ErrorReporter.ReportException(e); }
 		}

@@ -521,13 +521,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
                         // LogCat is restarted only when it is not yet attached to the session's
                         // device, matched by serial number. For the same device only the target
                         // process changes.
-                        if (logCat.GetDevice() == null || logCat.GetDevice().GetSerialNumber() != androidContext.GetDevice().GetSerialNumber())
+                        if (logCat.Device == null || logCat.Device.Serial != androidContext.GetDevice().Serial)
                         {
                             var adbClient = new AdbClient(SdkTools.AdbPath, (ManualResetEvent)null);
-                            adbClient.SelectDevice(androidContext.GetDevice());
-                            adbClient.StartLogCat((ILogCatTarget)logCat, androidContext.GetDevice());
+                            adbClient.SelectedDevice = androidContext.GetDevice();
+                            adbClient.StartLogcat(logCat, androidContext.GetDevice());
                         }
-                        logCat.SetTargetProcess(androidContext.GetProcessId());
+                        logCat.ApplyPidFilter(new HashSet<int> { androidContext.GetProcessId() });
                     }, ToolWindowActivationMode.Implicit);
                 }
                 // Posted to the GUI synchronisation context so the Android windows update on the

@@ -39,7 +39,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
     internal ToolWindowController<SshChannelModel, SSHChannelToolWindow, SSHConsoleActivationReason> sshChannelWindow;
     private ToolWindowController<DiagnosticsToolControl, DiagnosticsToolWindow, NoActivationReason> diagnosticsWindow;
     internal ToolWindowPane2<HardwareRegistersToolControl.ControllerImpl, EmbeddedRegistersToolWindow, HardwareRegistersActivationReason> embeddedRegistersWindow;
-    private ToolWindowController<LogCatModel, LogCatToolWindow, NoActivationReason> logCatWindow;
+    private ToolWindowController<LogcatControl, LogCatToolWindow, NoActivationReason> logCatWindow;
     private ToolWindowController<FileManagerModel, AndroidFileManagerToolWindow, NoActivationReason> AndroidFileManagerWindow;
     internal ToolWindowPane2<LowLevelTerminalToolControl.ModelImpl, RawTerminalToolWindow, RawTerminalActivationReason> RawTerminalWindow;
     internal ToolWindowController<MemoryExplorerToolControl, MemoryExplorerToolWindow, MemoryExplorerActivationReason> MemoryExplorerWindow;

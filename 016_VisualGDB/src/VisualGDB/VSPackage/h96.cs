@@ -7,7 +7,7 @@ using VisualGDB.VSPackage;
 namespace VisualGDB.VSPackage
 {
     [Guid("0A5939C4-2215-493F-815D-DD3AD6DD4669")]
-    public class LogCatToolWindow : DefaultControlToolWindow<LogCatModel>
+    public class LogCatToolWindow : DefaultControlToolWindow<LogcatControl>
     {
 		public LogCatToolWindow()
 		    : base(ToolWindowImage.Browser, "LogCat")
