@@ -413,7 +413,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		project.r1_2(true);
 	}
 
-	internal class ConsoleWindowHost<WindowType> : ToolWindowController<ConsoleModel, WindowType, ConsoleActivationReason> where WindowType : ControlToolWindowBase<ConsoleModel>
+	internal class ConsoleWindowHost<WindowType> : ToolWindowController<ControlHost<ProgramConsoleControl>, WindowType, ConsoleActivationReason> where WindowType : ControlToolWindowBase<ControlHost<ProgramConsoleControl>>
 	{
 		private hc4.j consoleKind;
 		private readonly AddIn owner;
@@ -470,7 +470,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 					return;
 				}
 
-				ActivateWithReason(ConsoleActivationReason.ConsoleChanged, console => console.s1(state.b, false, state.a));
+				ActivateWithReason(ConsoleActivationReason.ConsoleChanged, console => console.HostedControl.SetBufferredConsole(state.b, false, state.a));
 			}
 		}
 
@@ -483,9 +483,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				ActivateWindow(WritePendingOutput, ToolWindowActivationMode.Implicit);
 		}
 
-		private void WritePendingOutput(ConsoleModel console)
+		private void WritePendingOutput(ControlHost<ProgramConsoleControl> console)
 		{
-			console.s1(pendingState.b, false, pendingState.a);
+			console.HostedControl.SetBufferredConsole(pendingState.b, false, pendingState.a);
 		}
 	}
 
