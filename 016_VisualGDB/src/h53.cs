@@ -341,7 +341,7 @@ public class LazyControlToolWindow<_ControlClass> : ControlToolWindowBase<_Contr
 	{
 		try
 		{
-			var fw = o as IVisualSettingsReceiver;
+			var fw = o as IWpfToolWindowWithFontCallbacks;
 			if (fw != null)
 			{
 				// Failures while applying the style are ignored, so a missing theme leaves default
