@@ -21,7 +21,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 	/// <summary>
 	/// Interaction logic for CombinedOutputToolControl.xaml
 	/// </summary>
-	public partial class CombinedOutputToolControl : UserControl, IToolWindowBase, IActivationSource<ConsoleActivationReason>
+	public partial class CombinedOutputToolControl : UserControl, IToolWindowBase, IWpfToolWindowWithFontCallbacks, IActivationSource<ConsoleActivationReason>
 	{
 		/// <summary>
 		/// Keeps the combined window's console list and selection in step with the attached

@@ -17,7 +17,7 @@ using GalleRio.GUI;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {
-	public partial class RawTerminalToolControl : UserControl, IToolWindowBase
+	public partial class RawTerminalToolControl : UserControl, IToolWindowBase, IWpfToolWindowWithFontCallbacks
 	{
 		readonly DeviceTerminalController _Controller = new DeviceTerminalController();
 		VisualGDBProjectSettings2 _ProjectSettings;
