@@ -82,7 +82,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		codeExplorerWindow = new ToolWindowController<CodeExplorerToolControl, CodeExplorerToolWindow, CodeExplorerActivationReason>(
 			guiDispatcher, common, CommandGroup.CodeExplorerWindow, true);
 		codeExplorerDetailsWindow = new ToolWindowController<CodeExplorerDetailsToolControl, CodeExplorerDetailsToolWindow, NoActivationReason>(guiDispatcher, common);
-		sshChannelWindow = new ToolWindowController<SshChannelModel, SSHChannelToolWindow, SSHConsoleActivationReason>(
+		sshChannelWindow = new ToolWindowController<SshChannelToolControl, SSHChannelToolWindow, SSHConsoleActivationReason>(
 			guiDispatcher, common, CommandGroup.SSHChannelWindow, false);
 		cppEngineStatusWindow = new ToolWindowController<ClangIntellISenseDiagnosticsToolControl, CppEngineStatusToolWindow, NoActivationReason>(guiDispatcher, common);
 		findSymbolResultsWindow = new ToolWindowPane2<SymbolResultsToolWindow.ModelImpl, FindSymbolResultsToolWindow, VsdaResourceToolWindowBase.ActivationReason>(

@@ -36,7 +36,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
     private ConsoleWindowSet launchState;
     private ToolWindowPane2<CombinedOutputToolControl.ControllerImpl, CombinedConsoleToolWindow, ConsoleActivationReason> combinedConsoleWindow;
     internal ToolWindowPane2<GDBSessionToolControl.ModelImpl, GDBSessionToolWindow, GDBSessionActivationReason> gdbSessionWindow;
-    internal ToolWindowController<SshChannelModel, SSHChannelToolWindow, SSHConsoleActivationReason> sshChannelWindow;
+    internal ToolWindowController<SshChannelToolControl, SSHChannelToolWindow, SSHConsoleActivationReason> sshChannelWindow;
     private ToolWindowController<DiagnosticsToolControl, DiagnosticsToolWindow, NoActivationReason> diagnosticsWindow;
     internal ToolWindowPane2<HardwareRegistersToolControl.ControllerImpl, EmbeddedRegistersToolWindow, HardwareRegistersActivationReason> embeddedRegistersWindow;
     private ToolWindowController<LogcatControl, LogCatToolWindow, NoActivationReason> logCatWindow;

@@ -2,7 +2,6 @@ using Microsoft.VisualStudio.Shell;
 using System;
 using VisualGDB.Add_In;
 using VisualGDB.Add_In.Tool_Windows;
-using VisualGDB.Add_In.Tool_Windows.ContextSensitiveToolWindow;
 using System.ComponentModel.Design;
 
 namespace VisualGDB.VSPackage {

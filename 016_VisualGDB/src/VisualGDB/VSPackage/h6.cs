@@ -27,7 +27,7 @@ namespace VisualGDB.VSPackage
 	}
 
     [Guid("A3D787D9-1E94-48F1-A569-ADBFDAABA0F4")]
-    public class SSHChannelToolWindow : DefaultControlToolWindow<SshChannelModel>
+    public class SSHChannelToolWindow : DefaultControlToolWindow<SshChannelToolControl>
     {
         public SSHChannelToolWindow()
             : base(ToolWindowImage.Output, "SSH Console")
