@@ -13,4 +13,18 @@ public class TerminalHostBase : ToolWindowModel
 	public virtual void ResetPidFilter()
 	{
 	}
+
+	/// <summary>
+	/// The window that hosts the control is closing: a control that holds a session releases it
+	/// here; the base control holds none.
+	/// </summary>
+	public virtual void OnHostClosing()
+	{
+	}
+
+	public override void OnToolWindowClosed()
+	{
+		base.OnToolWindowClosed();
+		OnHostClosing();
+	}
 }
