@@ -113,7 +113,7 @@ internal partial class CMakeFileItem : FolderFileItem<CMakeProject, CMakeImageIn
 						owner.project.EditManager.f2_2_2(owner.c.Owner, true, owner.c.DisplayName);
 						return;
 					case CommandId.LocateInSmartTerminal:
-						AppHost.ActionRunner.ActiveSession.q_2(owner.project.RemoteHost, new ShellInputArgs.c(PathUtil2.ParentDirectory(owner.c.DisplayName)), null);
+						AppHost.ActionRunner.ActiveSession.q_2(owner.project.RemoteHost, new RemoteHostSettingsSource.WorkingDirectorySource(PathUtil2.ParentDirectory(owner.c.DisplayName)), null);
 						return;
 				}
 			}

@@ -909,7 +909,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                         dbu.EditManager.AddReferenceToCMakeDirectory(dbv);
                         break;
                     case CommandId.OpenTerminalHere:
-                        AppHost.ActionRunner.ActiveSession.q_2(dbu.RemoteHost, new ShellInputArgs.c(dbv.b1), null);
+                        AppHost.ActionRunner.ActiveSession.q_2(dbu.RemoteHost, new RemoteHostSettingsSource.WorkingDirectorySource(dbv.b1), null);
                         break;
                     case CommandId.BuildTargets:
                         dbu.BuildTarget(dbv, VirtualProjectBuildType.Build, false, false, false);

@@ -180,7 +180,7 @@ public class SshChannelToolControl : TerminalHostBase
 		/// Marks the session KeepOpen, opens a shell if none exists, and forwards the text as UTF-8
 		/// input.
 		/// </summary>
-		public void SendInitialData(ShellInputArgs terminalOutput)
+		public void SendInitialData(RemoteHostSettingsSource terminalOutput)
 		{
 			this.KeepOpen = true;
 
@@ -375,7 +375,7 @@ public class SshChannelToolControl : TerminalHostBase
 		btnOpenTerminal.Visible = supportsLogging;
 	}
 
-	public void ConnectSession(ZalmeZa.Commands.RemoteHostSettings hostSettings, VisualGDB.VisualGDBProjectSettings2 projectSettings, ShellInputArgs initialTerminalOutput = null)
+	public void ConnectSession(ZalmeZa.Commands.RemoteHostSettings hostSettings, VisualGDB.VisualGDBProjectSettings2 projectSettings, RemoteHostSettingsSource initialTerminalOutput = null)
 	{
 		// Reconnecting to the same host settings keeps the existing session and channel. When the
 		// settings match, any initial output is not sent.

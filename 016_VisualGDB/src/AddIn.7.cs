@@ -657,14 +657,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // the project's remote host decide, and that branch also accepts tunneled SSH.
             if (session.GetConnection()?.GetConnectionSettings()?.Transport == TransportType.SSH)
             {
-                addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(session.GetConnection().GetConnectionSettings(), session.GetDeviceSettings()));
+                addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(session.GetConnection().GetConnectionSettings(), session.GetDeviceSettings(), (RemoteHostSettingsSource)null));
                 return true;
             }
 
             var transport = ((ProjectSettingsBase)session.Settings)?.GetRemoteHost()?.GetConnectionSettings()?.Transport;
             if (transport == TransportType.SSH || transport == TransportType.TunneledSSH)
             {
-                addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(((ProjectSettingsBase)session.Settings).GetRemoteHost().GetConnectionSettings(), session.GetDeviceSettings()));
+                addIn.sshChannelWindow.ActivateWithReason(SSHConsoleActivationReason.SessionStarting, channel => channel.ConnectSession(((ProjectSettingsBase)session.Settings).GetRemoteHost().GetConnectionSettings(), session.GetDeviceSettings(), (RemoteHostSettingsSource)null));
                 return true;
             }
             return false;
