@@ -55,7 +55,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		embeddedRegistersWindow = new ToolWindowPane2<HardwareRegistersToolControl.ControllerImpl, EmbeddedRegistersToolWindow, HardwareRegistersActivationReason>(
 			guiDispatcher, common, CommandGroup.HardwareRegistersWindow, ToolWindowFlags.DefaultFlags);
 
-		logCatWindow = new ToolWindowController<LogCatModel, LogCatToolWindow, NoActivationReason>(guiDispatcher, common);
+		logCatWindow = new ToolWindowController<LogcatControl, LogCatToolWindow, NoActivationReason>(guiDispatcher, common);
 		AndroidFileManagerWindow = new ToolWindowController<FileManagerModel, AndroidFileManagerToolWindow, NoActivationReason>(guiDispatcher, common);
 		RawTerminalWindow = new ToolWindowPane2<LowLevelTerminalToolControl.ModelImpl, RawTerminalToolWindow, RawTerminalActivationReason>(guiDispatcher, common, CommandGroup.RawTerminalWindow, ToolWindowFlags.EnableProjectFilterByDefault);
 		MemoryExplorerWindow = new ToolWindowController<MemoryExplorerToolControl, MemoryExplorerToolWindow, MemoryExplorerActivationReason>(
@@ -82,7 +82,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		codeExplorerWindow = new ToolWindowController<CodeExplorerToolControl, CodeExplorerToolWindow, CodeExplorerActivationReason>(
 			guiDispatcher, common, CommandGroup.CodeExplorerWindow, true);
 		codeExplorerDetailsWindow = new ToolWindowController<CodeExplorerDetailsToolControl, CodeExplorerDetailsToolWindow, NoActivationReason>(guiDispatcher, common);
-		sshChannelWindow = new ToolWindowController<SshChannelModel, SSHChannelToolWindow, SSHConsoleActivationReason>(
+		sshChannelWindow = new ToolWindowController<SshChannelToolControl, SSHChannelToolWindow, SSHConsoleActivationReason>(
 			guiDispatcher, common, CommandGroup.SSHChannelWindow, false);
 		cppEngineStatusWindow = new ToolWindowController<ClangIntellISenseDiagnosticsToolControl, CppEngineStatusToolWindow, NoActivationReason>(guiDispatcher, common);
 		findSymbolResultsWindow = new ToolWindowPane2<SymbolResultsToolWindow.ModelImpl, FindSymbolResultsToolWindow, VsdaResourceToolWindowBase.ActivationReason>(
