@@ -1,4 +1,5 @@
 using VisualGDBExtensibility;
+using VisualGDB.Common_GUI.WPF;
 
 namespace VisualGDB.GUI.Portable.Debugging.SettingsEditors {
     public interface IDebugMethodOrDeviceItem {
