@@ -38,11 +38,11 @@ namespace VisualGDB.WPF.Wizards.Embedded
 				settingsControl.SettingsChanged += EmbeddedDebugSettingsControl1_SettingsChanged;
 			}
 
-			internal DebugSettingsBundle SelectedDebugMethod => new DebugSettingsBundle
+			internal DebugMethodWithAdditionalSettings SelectedDebugMethod => new DebugMethodWithAdditionalSettings
 			{
 				Method = settingsControl.ConfiguredMethod,
-				FLASHPatching = EnableFLASHPatching && LivePatchingHint != null && SelectedPatcher != null ? new FLASHPatcherSettings { ID = SelectedPatcher?.UniqueID } : null,
-				SoftwareTracing = SupportsSoftwareTracing && EnableSoftwareTracing ? new EmbeddedSoftwareTracingSettings
+				FLASHPatchingSettings = EnableFLASHPatching && LivePatchingHint != null && SelectedPatcher != null ? new FLASHPatcherSettings { ID = SelectedPatcher?.UniqueID } : null,
+				TracingSettings = SupportsSoftwareTracing && EnableSoftwareTracing ? new EmbeddedSoftwareTracingSettings
 				{
 					TraceWhileDebugging = true,
 					WorkAreaSize = TracingBufferSize
