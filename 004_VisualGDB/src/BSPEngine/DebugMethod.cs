@@ -26,6 +26,12 @@ namespace BSPEngine
 		/// </summary>
 		public ProgrammingInterface[] SupportedInterfaces;
 
+		/// <summary>
+		/// What patching the FLASH memory gives this method (SoftwareBreakpoints: it has no
+		/// unlimited breakpoints without it).
+		/// </summary>
+		public FLASHPatchingCapability FLASHPatchingCapability;
+
 		public override string ToString() => UserFriendlyName ?? ID;
 	}
 }

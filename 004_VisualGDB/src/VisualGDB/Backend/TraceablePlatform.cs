@@ -13,6 +13,10 @@ namespace VisualGDB.Backend
 		public string DWARFRegisters;
 		public string FunctionArgumentRegisters;
 		public string FrameRelatedRegisters;
+		/// <summary>
+		/// The GNU target IDs of the embedded toolchains that build for this CPU.
+		/// </summary>
+		public string[] EmbeddedTargets;
 
 		/// <summary>
 		/// Expands a register list such as "r0-r3,sp,lr" into one name per register ("r0", "r1",

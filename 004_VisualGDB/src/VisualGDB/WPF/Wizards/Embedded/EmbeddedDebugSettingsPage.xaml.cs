@@ -45,7 +45,9 @@ namespace VisualGDB.WPF.Wizards.Embedded
 				TracingSettings = SupportsSoftwareTracing && EnableSoftwareTracing ? new EmbeddedSoftwareTracingSettings
 				{
 					TraceWhileDebugging = true,
-					WorkAreaSize = TracingBufferSize
+					// The wizard knows no symbols yet: the work area goes at the end of RAM, as the
+					// tracing property page places it by default.
+					WorkArea = new EmbeddedSoftwareTracingSettings.WorkAreaPlacement.AtEndOfRAM { WorkAreaSize = TracingBufferSize }
 				} : null
 			};
 
@@ -69,7 +71,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 					var target = mcu?.BSP?.Toolchain?.Toolchain?.GNUTargetID;
 					// A target is traceable when any registered traceable platform lists its GNU
 					// target ID; a missing ID means no tracing.
-					SupportsSoftwareTracing = target != null && PlatformRegistry.Instance.TraceablePlatforms.Any(p => p.EmbeddedTargets?.Contains(target) == true);
+					SupportsSoftwareTracing = target != null && KnownDataFiles.TraceablePlatforms.Value.Any(p => p.EmbeddedTargets?.Contains(target) == true);
 				}
 				else
 					SupportsSoftwareTracing = false;
@@ -244,14 +246,14 @@ namespace VisualGDB.WPF.Wizards.Embedded
 					// Writes the backing field directly, bypassing the SelectedPatcher setter, so
 					// change notification for it is raised manually below after the patching
 					// default has been recomputed.
-					FLASHPatchers = FLASHPatcherLocator.GetFLASHPatchers(_MCU, out _SelectedPatcher);
+					FLASHPatchers = PatcherFactory.GetApplicablePatchers(_MCU, out _SelectedPatcher);
 					UpdateFLASHPatchingSetting();
 					OnPropertyChanged(nameof(SelectedPatcher));
 					OnPropertyChanged(nameof(LivePatchingHint));
 				}
 				catch (Exception ex)
 				{
-					DebugNotice.Report(ex);
+					Dialogs2.ReportException(ex);
 				}
 			}
 		}
@@ -267,7 +269,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 
 		private void ShowTracingHelp_Click(object sender, RoutedEventArgs e)
 		{
-			HelpLauncher.Show(HelpLauncher.Topic.SoftwareTracing);
+			HelpLauncher.ShowHelp(HelpLauncher.HelpTopic.SoftwareTracing);
 		}
 	}
 }
