@@ -53,7 +53,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 
 		private void ShowHelp_Click(object sender, RoutedEventArgs e)
 		{
-			HelpLauncher.ShowHelp(HelpLauncher.HelpTopic.SoftwareTracing);
+			HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.SoftwareTracing);
 		}
 
 		public class ControllerImpl : ObservableBase, IComponentHost2, IProjectChangeRequester, GatedTextValue.IGatedTextValueClient

@@ -269,7 +269,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 
 		private void ShowTracingHelp_Click(object sender, RoutedEventArgs e)
 		{
-			HelpLauncher.ShowHelp(HelpLauncher.HelpTopic.SoftwareTracing);
+			HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.SoftwareTracing);
 		}
 	}
 }
