@@ -235,7 +235,7 @@ public partial class PioDebugger : ObservableBase, IPIODebugger, IDisposable
         _OnCycleSkipFinished(Reconstructor.Halt(_pausedWith.Value, isNotRestart ? PioStepOutcome.Halted : PioStepOutcome.Started), isNotRestart);
 
         if (isNotRestart)
-            OverflowDataSource.ReportResourceAccess(new ResourceOccupancyRecord() { Start = (ulong)LastHistoryIndex * 1000, Length = 1 });
+            OverflowDataSource.AddRecord(new ResourceOccupancyRecord() { Start = (ulong)LastHistoryIndex * 1000, Length = 1 });
     }
 
     void UnpauseDebugging()

@@ -49,7 +49,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 
 		public FunctionWatch(string a, int b, ulong c) : base(a)
 		{
-			base.a = "Timing diagram";
+			base.Label = "Timing diagram";
 			Index = b;
 			Address = c;
 		}
@@ -310,12 +310,12 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 				if (type != null)
 				{
 					RTOSObject matchedObject = default(RTOSObject);
-					var transportMode = RealTimeWatchMonitor.WatchType.None2;
+					var transportMode = RealTimeWatchMonitor.WatchType.Unknown;
 					// Types in the RTOS object table win. ParseWatchType is only tried for other
 					// types, and a default matchedObject has null PresentationForms.
 					if (CustomTimingUnit == null || !CustomTimingUnit.s.TryGetValue(type, out matchedObject))
 						transportMode = _ObjectParser.ParseWatchType(type);
-					if (matchedObject.PresentationForms == null && transportMode == RealTimeWatchMonitor.WatchType.None2)
+					if (matchedObject.PresentationForms == null && transportMode == RealTimeWatchMonitor.WatchType.Unknown)
 						throw new Exception("Don't know how to trace " + a + " of type '" + type + "'. Please ensure that you have all tracing options enabled on the Dynamic Analysis page of project properties");
 					// The value is tried first, for pointers; otherwise the address of the
 					// expression itself is used.
@@ -327,7 +327,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 					foreach (var trans in matchedObject.Transformations.EnsureNotNull())
 						trans.Apply(ref val);
 
-					if (transportMode != RealTimeWatchMonitor.WatchType.None2)
+					if (transportMode != RealTimeWatchMonitor.WatchType.Unknown)
 						return _ObjectParser.CreateProvider(_Process.p, a, (uint) val, transportMode);
 
 					// The null check applies only to RTOS objects; ParseWatchType providers return
@@ -387,8 +387,8 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 			// This turns on reporting for the function index; it is turned off again on pause or
 			// delete.
 			CustomTimingUnit.r(func.b, true);
-			data.o += _OnWatchPaused;
-			data.q += _OnWatchDeleted;
+			data.PausedChanged += _OnWatchPaused;
+			data.Disposed += _OnWatchDeleted;
 			lock (_ThreadWatches)
 				_ThreadWatches[func.a.d] = data;
 			return data;
@@ -455,7 +455,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 					lock (_ThreadWatches)
 					{
 						if (_ThreadWatches.TryGetValue(measurement.b, out var wf))
-							wf.c(new ResourceOccupancyRecord { Start = measurement.c, Length = measurement.a });
+							wf.AddRecord(new ResourceOccupancyRecord { Start = measurement.c, Length = measurement.a });
 					}
 
 					continue;
@@ -464,7 +464,7 @@ internal class RealTimeWatchBackend : IRealTimeWatchBackend, DebugOption, IBasic
 				if (evt is ConstantFormatter.ConstantKind.OccupancyRecord occupancy)
 				{
 					// Overflow events become length-1 marks at the reported time.
-					_OverflowDataSource.c(new ResourceOccupancyRecord { Start = occupancy.a, Length = 1 });
+					_OverflowDataSource.AddRecord(new ResourceOccupancyRecord { Start = occupancy.a, Length = 1 });
 					continue;
 				}
 

@@ -121,7 +121,7 @@ class RealtimeWatchManager
             if (rec is ConstantFormatter.ConstantKind.ObjectEventRecord)
             {
                 var rec2 = rec as ConstantFormatter.ConstantKind.ObjectEventRecord;
-                _QueueSizeSource.a(rec2.b, rec2.jlg, string.Format(_ValueFormat, rec2.jlg));
+                _QueueSizeSource.AddRecord(rec2.StartTime, rec2.Value, string.Format(_ValueFormat, rec2.Value));
             }
         }
 
@@ -137,9 +137,9 @@ class RealtimeWatchManager
             _Object = obj;
             _SwapTakeAndRelease = presentation.SwapTakeAndRelease;
             _Address = addr;
-            this.m = "No events were reported for this mutex yet";
-            this.t = System.Windows.Media.Colors.DarkGreen;
-            this.a = "Mutex owner";
+            this.DefaultMessage = "No events were reported for this mutex yet";
+            this.Color = System.Windows.Media.Colors.DarkGreen;
+            this.Label = "Mutex owner";
         }
 
         public override bool Paused
@@ -192,10 +192,10 @@ class RealtimeWatchManager
                 var take = rec as ConstantFormatter.ConstantKind.ObjectEventRecord;
                 // SwapTakeAndRelease inverts which flag value counts as a take. A second take
                 // before a release overwrites the first one's owner and time.
-                if (take.a == !_SwapTakeAndRelease)
+                if (take.IsTakenRecord == !_SwapTakeAndRelease)
                 {
-                    _LastOwner = ResolveOwner(take.c);
-                    _LastTakeTime = take.b;
+                    _LastOwner = ResolveOwner(take.OwnerThread);
+                    _LastTakeTime = take.StartTime;
                 }
                 else
                 {
@@ -204,7 +204,7 @@ class RealtimeWatchManager
                     // 1250 give Start 1000 and Length 250.
                     if (_LastTakeTime != 0)
                     {
-                        this.c(new ResourceOccupancyRecord { Start = _LastTakeTime, Length = take.b - _LastTakeTime, Tag = _LastOwner });
+                        this.AddRecord(new ResourceOccupancyRecord { Start = _LastTakeTime, Length = take.StartTime - _LastTakeTime, Tag = _LastOwner });
                         _LastOwner = null;
                         _LastTakeTime = 0;
                     }
@@ -355,7 +355,7 @@ class RealtimeWatchManager
         // The lock covers only the lookup; the handler runs outside it so that plotting does not
         // block registration.
         lock (_Trackers)
-            if (!_Trackers.TryGetValue(((ConstantFormatter.ConstantKind.ObjectIdRecord)rec).a, out ctrl))
+            if (!_Trackers.TryGetValue(((ConstantFormatter.ConstantKind.ObjectIdRecord)rec).nonce, out ctrl))
                 return;
 
         if (ctrl != null)

@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Windows.Media;
+using VisualGDB.Backend.AdvancedAnalysis;
+
+/// <summary>
+/// A real-time watch of one expression whose data is a list of occupancy intervals (a function's
+/// run times, a mutex held by a thread, overflow marks), kept in the order of their start times.
+/// </summary>
+public class ExpressionDataProviderBase : IRealtimeDataProvider, IResourceOccupancyDataSource
+{
+	readonly List<ResourceOccupancyRecord> _Records = new List<ResourceOccupancyRecord>();
+	bool _Paused;
+
+	/// <summary>
+	/// The name of the single data source the provider offers.
+	/// </summary>
+	public string Label = "Resource occupancy";
+	public string DefaultMessage;
+	public Color Color = Colors.Blue;
+
+	public ExpressionDataProviderBase(string expression)
+	{
+		OriginalExpression = expression;
+	}
+
+	public string OriginalExpression { get; private set; }
+
+	public RealtimeDataSourceType[] SupportedSources => new[] { new RealtimeDataSourceType { Name = Label } };
+
+	public int SelectedSourceIndex { get; set; }
+
+	public IRealTimeWatchDataSource SelectedDataSource => this;
+
+	public virtual bool Paused
+	{
+		get => _Paused;
+		set
+		{
+			if (_Paused == value)
+				return;
+			_Paused = value;
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Paused)));
+			PausedChanged?.Invoke(this, EventArgs.Empty);
+		}
+	}
+
+	public event EventHandler PausedChanged;
+	/// <summary>
+	/// Raised when the watch is deleted, so that its owner stops feeding it.
+	/// </summary>
+	public event EventHandler Disposed;
+	public event PropertyChangedEventHandler PropertyChanged;
+	public event EventHandler DataUpdated;
+
+	public string EmptyMessage => DefaultMessage;
+
+	public Brush NormalBrush => new SolidColorBrush(Color);
+	/// <summary>
+	/// Intervals too short to draw apart are drawn as one block in a paler shade.
+	/// </summary>
+	public Brush MergedBrush => new SolidColorBrush(Color.FromArgb(128, Color.R, Color.G, Color.B));
+	public Brush TextBrush => Brushes.White;
+
+	public TimeBounds Bounds
+	{
+		get
+		{
+			lock (_Records)
+			{
+				if (_Records.Count == 0)
+					return new TimeBounds();
+				ulong end = 0;
+				foreach (var rec in _Records)
+					end = Math.Max(end, rec.Start + rec.Length);
+				return new TimeBounds(_Records[0].Start, end);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Records arrive in time order; one that starts before the last is placed by its start time.
+	/// </summary>
+	public void AddRecord(ResourceOccupancyRecord record)
+	{
+		lock (_Records)
+		{
+			int index = _Records.Count;
+			while (index > 0 && _Records[index - 1].Start > record.Start)
+				index--;
+			_Records.Insert(index, record);
+		}
+		DataUpdated?.Invoke(this, EventArgs.Empty);
+	}
+
+	/// <summary>
+	/// The intervals that overlap [start, start + size], in the order of their start times.
+	/// </summary>
+	public IEnumerable<ResourceOccupancyRecord> GetRecords(ulong start, ulong size)
+	{
+		ulong end = start + size < start ? ulong.MaxValue : start + size;
+		var result = new List<ResourceOccupancyRecord>();
+		lock (_Records)
+		{
+			foreach (var rec in _Records)
+			{
+				if (rec.Start > end)
+					break;
+				if (rec.Start + rec.Length >= start)
+					result.Add(rec);
+			}
+		}
+		return result;
+	}
+
+	public void DiscardCollectedData()
+	{
+		lock (_Records)
+			_Records.Clear();
+		DataUpdated?.Invoke(this, EventArgs.Empty);
+	}
+
+	public virtual void Dispose()
+	{
+		Disposed?.Invoke(this, EventArgs.Empty);
+	}
+}
