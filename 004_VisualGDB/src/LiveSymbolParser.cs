@@ -4,7 +4,7 @@ using System.Linq;
 using MeldeTia.Tools;
 using VisualGDBExtensibility.LiveWatch;
 
-public partial class LiveSymbolParser : ILiveSymbolParser, x91, IDisposable, ya1
+public partial class LiveSymbolParser : ILiveSymbolParser, IDisposable, ya1
 {
 	private class PinnedEnumVariable : t, IPinnedEnumVariable, IPinnedVariable
 	{
@@ -58,7 +58,7 @@ public partial class LiveSymbolParser : ILiveSymbolParser, x91, IDisposable, ya1
 
 			// With alphabetical ordering on, the declaration order is replaced by a
 			// case-insensitive sort on the display name.
-			if (rb2.g2.e_2.Embedded.LiveVariables.OrderStructFieldsAlphabetically)
+			if (AppHost.ActionRunner.Settings.Embedded.LiveVariables.OrderStructFieldsAlphabetically)
 				children.Sort((x, y) => StringComparer.InvariantCultureIgnoreCase.Compare(x.UserFriendlyName, y.UserFriendlyName));
 
 			return children.ToArray();
@@ -74,7 +74,7 @@ public partial class LiveSymbolParser : ILiveSymbolParser, x91, IDisposable, ya1
 			int? size = memberType?.a_2_2_2_2_2_2_2_2();
 			if (!size.HasValue)
 			{
-				kb2.m1.c(string.Format("Unknown size for {0}::{1} (field at offset {2})", parentType.s, member.e, member.c));
+				Diagnostics2.Log.Warning(string.Format("Unknown size for {0}::{1} (field at offset {2})", parentType.s, member.e, member.c));
 				return null;
 			}
 
@@ -85,7 +85,7 @@ public partial class LiveSymbolParser : ILiveSymbolParser, x91, IDisposable, ya1
 
 			if (member.e == null)
 			{
-				kb2.m1.c(string.Format("Unknown name field of {0} at offset {1}", parentType.s, member.c));
+				Diagnostics2.Log.Warning(string.Format("Unknown name field of {0} at offset {1}", parentType.s, member.c));
 				return null;
 			}
 
@@ -157,7 +157,7 @@ public partial class LiveSymbolParser : ILiveSymbolParser, x91, IDisposable, ya1
 				return new PinnedStructMember(this, member);
 			}
 
-			private class PinnedStructMember : IPinnedVariableStructMember
+			internal class PinnedStructMember : IPinnedVariableStructMember
 			{
 				private readonly PinnedStructType _owner;
 				private readonly o61.k.bxc _member;

@@ -1,0 +1,345 @@
+using System.Collections.Generic;
+using MeldeTia.Tools;
+using ZalmeZa.ELFParser;
+
+/// <summary>
+/// A type of the program's DWARF debug information, as the live watch and the variable tracer
+/// walk it: its name (s), the table of the program's types it was read from (g1) and its size.
+/// </summary>
+public abstract class o61
+{
+	public string s;
+	public Table g1;
+	/// <summary>
+	/// Offset of the type's entry in .debug_info.
+	/// </summary>
+	public long Offset;
+
+	/// <summary>
+	/// The size in bytes; null when the debug information does not give it.
+	/// </summary>
+	public abstract int? a_2_2_2_2_2_2_2_2();
+
+	/// <summary>
+	/// The type itself, or for a typedef or a const/volatile qualifier the type it ends at.
+	/// </summary>
+	public virtual o61 o() => this;
+
+	public override string ToString() => s ?? "(unnamed)";
+
+	/// <summary>
+	/// A type with a size of its own (b, in bytes).
+	/// </summary>
+	public class t : o61
+	{
+		public int? b;
+
+		public override int? a_2_2_2_2_2_2_2_2() => b;
+	}
+
+	/// <summary>
+	/// A scalar: a base type (with its DW_ATE encoding) or a pointer.
+	/// </summary>
+	public class f1 : t
+	{
+		/// <summary>
+		/// The base type's DW_AT_encoding (DW_ATE_*); 0 for a pointer.
+		/// </summary>
+		public int Encoding;
+
+		public const int DW_ATE_boolean = 0x02, DW_ATE_float = 0x04, DW_ATE_signed = 0x05, DW_ATE_signed_char = 0x06, DW_ATE_unsigned = 0x07, DW_ATE_unsigned_char = 0x08;
+		/// <summary>
+		/// The type a pointer points to; -1 for a base type or a pointer to void.
+		/// </summary>
+		public long PointerTarget = -1;
+		public bool IsPointer;
+	}
+
+	/// <summary>
+	/// An enumeration: its values (f) and the scalar type it is stored as.
+	/// </summary>
+	public class i1 : t
+	{
+		public List<bxd> f = new List<bxd>();
+		public f1 BaseType;
+
+		public struct bxd
+		{
+			public string a;
+			public long b;
+		}
+	}
+
+	/// <summary>
+	/// A structure, union or class and its members (b).
+	/// </summary>
+	public class k : t
+	{
+		public new List<bxc> b = new List<bxc>();
+		public bool IsUnion;
+
+		public pj m() => new pj(this);
+
+		/// <summary>
+		/// A member: its byte offset (c), name (e), type (l), declaration file and line (t, v).
+		/// For a bitfield, d is the storage size, h the width in bits and s the offset in bits from
+		/// the start of the structure; s is -1 for any other member. q marks a base class.
+		/// </summary>
+		public struct bxc
+		{
+			public int c;
+			public int d;
+			public string e;
+			public int h;
+			public long l;
+			public bool q;
+			public int s;
+			public int t;
+			public int v;
+			public string DeclFile;
+
+			public override string ToString() => e ?? "(unnamed)";
+		}
+	}
+
+	/// <summary>
+	/// An array of Count elements (0 when the bound is not given).
+	/// </summary>
+	public class Array : o61
+	{
+		public long ElementType;
+		public int Count;
+
+		public o61 Element => g1.j(ElementType);
+
+		public override int? a_2_2_2_2_2_2_2_2() => Element?.a_2_2_2_2_2_2_2_2() * Count;
+	}
+
+	/// <summary>
+	/// A typedef or a const, volatile, restrict or atomic qualifier of another type.
+	/// </summary>
+	public class Alias : o61
+	{
+		public long Target;
+
+		public override o61 o()
+		{
+			// A chain that loops back on itself ends at the last type seen.
+			o61 type = this;
+			for (int i = 0; i < 64 && type is Alias alias; i++)
+			{
+				var next = g1.j(alias.Target);
+				if (next == null)
+					return null;
+				type = next;
+			}
+			return type;
+		}
+
+		public override int? a_2_2_2_2_2_2_2_2() => o()?.a_2_2_2_2_2_2_2_2();
+	}
+
+	/// <summary>
+	/// A type that a variable cannot be watched as (void, a function type).
+	/// </summary>
+	public class Other : t
+	{
+		public DwarfConstants.dwarf_tag Tag;
+	}
+
+	/// <summary>
+	/// The types of a program's debug information, read from their entries on first use.
+	/// </summary>
+	public class Table
+	{
+		readonly DwarfReader _Reader;
+		readonly Dictionary<long, DebugInfo.DieRecord> _Entries = new Dictionary<long, DebugInfo.DieRecord>();
+		readonly Dictionary<long, DebugInfo> _Units = new Dictionary<long, DebugInfo>();
+		readonly Dictionary<long, DwarfLineTable> _Files = new Dictionary<long, DwarfLineTable>();
+		readonly Dictionary<long, o61> _Types = new Dictionary<long, o61>();
+
+		public Table(DwarfReader reader)
+		{
+			_Reader = reader;
+		}
+
+		/// <summary>
+		/// Adds the entries of one unit; files are the unit's line table, for the declaration
+		/// files of members.
+		/// </summary>
+		public void AddUnit(DebugInfo.DieTree tree, DwarfLineTable files)
+		{
+			foreach (var entry in tree.Entries)
+			{
+				_Entries[entry.Offset] = entry;
+				_Units[entry.Offset] = tree.Unit;
+				if (files != null)
+					_Files[entry.Offset] = files;
+			}
+		}
+
+		/// <summary>
+		/// The offset in .debug_info that a reference attribute of the entry points to; -1 when the
+		/// entry has none.
+		/// </summary>
+		public long GetReference(DebugInfo.DieRecord entry, DwarfConstants.dwarf_attribute attribute)
+		{
+			var value = entry.Attributes.GetOrDefault(attribute) as DebugInfo.DieAttributes.AttributeValue.DwarfAttribute;
+			if (value == null)
+				return -1;
+			// Only DW_FORM_ref_addr holds an offset in the section; the other forms count from the
+			// start of the unit.
+			if (value.Form == DwarfConstants.dwarf_form.DW_FORM_ref_addr)
+				return (long)value.Value;
+			return _Units[entry.Offset].Offset + (long)value.Value;
+		}
+
+		public string GetName(DebugInfo.DieRecord entry) => entry.GetString(DwarfConstants.dwarf_attribute.DW_AT_name, _Reader);
+
+		/// <summary>
+		/// The type whose entry is at the given offset; null when there is none.
+		/// </summary>
+		public o61 j(long offset)
+		{
+			if (offset < 0)
+				return null;
+			if (_Types.TryGetValue(offset, out var type))
+				return type;
+			if (!_Entries.TryGetValue(offset, out var entry))
+				return null;
+			type = Read(entry);
+			type.s = type.s ?? GetName(entry);
+			type.g1 = this;
+			type.Offset = offset;
+			// Cached before the members are read, so that a structure that points to itself ends.
+			_Types[offset] = type;
+			if (type is k structure)
+				ReadMembers(entry, structure);
+			return type;
+		}
+
+		o61 Read(DebugInfo.DieRecord entry)
+		{
+			int? size = (int?)entry.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_byte_size);
+			switch (entry.Tag)
+			{
+				case DwarfConstants.dwarf_tag.DW_TAG_base_type:
+					return new f1 { b = size, Encoding = (int)(entry.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_encoding) ?? 0) };
+				case DwarfConstants.dwarf_tag.DW_TAG_pointer_type:
+				case DwarfConstants.dwarf_tag.DW_TAG_reference_type:
+				case DwarfConstants.dwarf_tag.DW_TAG_rvalue_reference_type:
+					return new f1 { b = size ?? _Units[entry.Offset].AddressSize, IsPointer = true, PointerTarget = GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type) };
+				case DwarfConstants.dwarf_tag.DW_TAG_structure_type:
+				case DwarfConstants.dwarf_tag.DW_TAG_class_type:
+				case DwarfConstants.dwarf_tag.DW_TAG_union_type:
+					var structure = new k { IsUnion = entry.Tag == DwarfConstants.dwarf_tag.DW_TAG_union_type };
+					((t)structure).b = size;
+					return structure;
+				case DwarfConstants.dwarf_tag.DW_TAG_enumeration_type:
+					var enumeration = new i1 { b = size };
+					foreach (var value in entry.Children)
+						if (value.Tag == DwarfConstants.dwarf_tag.DW_TAG_enumerator)
+							enumeration.f.Add(new i1.bxd { a = GetName(value), b = (long)(value.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_const_value) ?? 0) });
+					// Without a DW_AT_type (before DWARF 3), the values are stored as an unsigned
+					// integer of the enumeration's size.
+					enumeration.BaseType = j(GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type))?.o() as f1
+						?? new f1 { b = size, s = GetName(entry), Encoding = f1.DW_ATE_unsigned, g1 = this };
+					return enumeration;
+				case DwarfConstants.dwarf_tag.DW_TAG_array_type:
+					var array = new Array { ElementType = GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type) };
+					int count = 1;
+					bool hasBound = false;
+					foreach (var range in entry.Children)
+					{
+						if (range.Tag != DwarfConstants.dwarf_tag.DW_TAG_subrange_type)
+							continue;
+						var length = range.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_count)
+							?? range.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_upper_bound) + 1;
+						// An array of arrays is watched as one flat array of its elements.
+						count *= (int)(length ?? 0);
+						hasBound = true;
+					}
+					array.Count = hasBound ? count : 0;
+					return array;
+				case DwarfConstants.dwarf_tag.DW_TAG_typedef:
+				case DwarfConstants.dwarf_tag.DW_TAG_const_type:
+				case DwarfConstants.dwarf_tag.DW_TAG_volatile_type:
+				case DwarfConstants.dwarf_tag.DW_TAG_restrict_type:
+				case DwarfConstants.dwarf_tag.DW_TAG_atomic_type:
+					return new Alias { Target = GetReference(entry, DwarfConstants.dwarf_attribute.DW_AT_type) };
+				default:
+					return new Other { b = size, Tag = entry.Tag };
+			}
+		}
+
+		void ReadMembers(DebugInfo.DieRecord entry, k structure)
+		{
+			foreach (var member in entry.Children)
+			{
+				if (member.Tag != DwarfConstants.dwarf_tag.DW_TAG_member && member.Tag != DwarfConstants.dwarf_tag.DW_TAG_inheritance)
+					continue;
+				// A static member has no place in the structure's memory.
+				if (member.Attributes.ContainsKey(DwarfConstants.dwarf_attribute.DW_AT_external) || member.Attributes.ContainsKey(DwarfConstants.dwarf_attribute.DW_AT_declaration))
+					continue;
+				int byteSize = (int)(member.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_byte_size) ?? 0);
+				int bitSize = (int)(member.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_bit_size) ?? 0);
+				int offset = (int)GetMemberOffset(member);
+				int bitOffset = -1;
+				if (bitSize > 0)
+				{
+					var dataBitOffset = member.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_data_bit_offset);
+					var msbBitOffset = member.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_bit_offset);
+					if (dataBitOffset.HasValue)
+						bitOffset = (int)dataBitOffset.Value;
+					else if (msbBitOffset.HasValue)
+					{
+						// DWARF 2 and 3 count the bits from the most significant one of the storage
+						// unit at the member's offset (for a little-endian target).
+						int storageBits = (byteSize > 0 ? byteSize : (j(GetReference(member, DwarfConstants.dwarf_attribute.DW_AT_type))?.a_2_2_2_2_2_2_2_2() ?? 0)) * 8;
+						bitOffset = offset * 8 + storageBits - (int)msbBitOffset.Value - bitSize;
+					}
+				}
+
+				int file = (int)(member.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_decl_file) ?? 0);
+				structure.b.Add(new k.bxc
+				{
+					c = offset,
+					d = byteSize,
+					e = GetName(member),
+					h = bitSize,
+					l = GetReference(member, DwarfConstants.dwarf_attribute.DW_AT_type),
+					q = member.Tag == DwarfConstants.dwarf_tag.DW_TAG_inheritance,
+					s = bitOffset,
+					t = file,
+					v = (int)(member.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_decl_line) ?? 0),
+					DeclFile = file > 0 ? _Files.GetOrDefault(member.Offset)?.GetFilePath(file) : null,
+				});
+			}
+		}
+
+		/// <summary>
+		/// DW_AT_data_member_location as a constant, or as the DW_OP_plus_uconst expression that
+		/// DWARF 2 writes; 0 for a union member or a bitfield that only has DW_AT_data_bit_offset.
+		/// </summary>
+		static ulong GetMemberOffset(DebugInfo.DieRecord member)
+		{
+			var constant = member.Attributes.GetNumber(DwarfConstants.dwarf_attribute.DW_AT_data_member_location);
+			if (constant.HasValue)
+				return constant.Value;
+			var expression = member.GetBlock(DwarfConstants.dwarf_attribute.DW_AT_data_member_location);
+			if (expression != null && expression.Length > 1 && expression[0] == 0x23)
+			{
+				ulong result = 0;
+				int shift = 0;
+				for (int i = 1; i < expression.Length; i++, shift += 7)
+				{
+					result |= (ulong)(expression[i] & 0x7f) << shift;
+					if ((expression[i] & 0x80) == 0)
+						break;
+				}
+				return result;
+			}
+			return 0;
+		}
+	}
+}
