@@ -1,4 +1,5 @@
 using ZalmeZa.Debugging.Tracing;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 
 public class TraceViewingPreferencesHost : PreferencesBase
 {

@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using MeldeTia.Tools;
 using ZalmeZa.Debugging.Tracing;
 using ZalmeZa.FileFormats.TraceFiles;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
+using VariableTraceMode = VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.VariableTraceMode;
 
 /// <summary>
 /// Keeps tracing preferences in memory; every setter that changes state calls Save at once, but
