@@ -18,7 +18,14 @@ internal abstract class CMakeProjectModel : IProjectContext
 	protected CMakeProjectModel(VisualGDB.VisualGDBProjectSettings2 settings)
 	{
 		ProjectSettings = settings;
+		CodeModelUpdater = new CodeModelUpdater(this);
 	}
+
+	/// <summary>
+	/// Keeps the project's code model for code sense; each kind of project hands it the provider
+	/// of its model when its structure is loaded.
+	/// </summary>
+	public CodeModelUpdater CodeModelUpdater { get; }
 
 	public string ProjectFilePath => ProjectSettings?.SavedFileName;
 

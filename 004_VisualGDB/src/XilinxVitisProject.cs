@@ -23,6 +23,9 @@ using System.Threading;
 using CppProjectEngine.Interfaces;
 using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
 using Dravidor.ProjectSystems.BaseTypes;
+using Dravidor.ProjectSystems.CodeModel.Reconstructed;
+using VisualGDB.Backend.Subsystems.Build.CMake;
+using GalleRio.CppEngine;
 
 partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, ICPPHeaderDirectoryListProject, IDisposable, IHeaderDiscoveryTipSource, ICodeModelProvider, IBuildStateListener, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor, IHighLevelHeaderDiscoveryTipProvider
 {
@@ -946,7 +949,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             m_VitisVersion = vitisVersion;
         }
 
-        public void AddSourceFilesToDocuments(SourceFileList files, Dictionary<string, bool> extensions)
+        public void AddSourceFilesToDocuments(SourceFileSet files, Dictionary<string, bool> extensions)
         {
             foreach (ParsedTarget target in m_Workspace.AllTargets)
             {
@@ -977,15 +980,15 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             return new ManagedToolchain(new LoadedToolchain(source, definition, false)).Evaluate(null, default(EvaluationContext2));
         }
 
-        public ProjectModel BuildCodeModel(CppProjectEngine.Settings.CFLAGSFilters filter, SourceFileList files, Dictionary<string, bool> extensions, GalleRio.CppEngine.IntelliSenseSetupProgressObject progress)
+        public ProjectModel BuildCodeModel(CppProjectEngine.Settings.CFLAGSFilters filter, SourceFileSet files, Dictionary<string, bool> extensions, GalleRio.CppEngine.IntelliSenseSetupProgressObject progress, GalleRio.CppEngine.CodeSenseProfile profile)
         {
             progress?.UpdateProgress("Building code model...", -1d);
             var model = new ProjectModel
             {
-                Entries = new List<CodeModelValue>(),
-                FileMap = new Dictionary<string, CodeModelValue>(),
-                Targets = ProjectTarget.Sources | ProjectTarget.Headers,
-                Flags = ProjectFlags.ExternalBuild
+                Entries = new List<CodeModelEntry>(),
+                FileMap = new Dictionary<string, CodeModelEntry>(),
+                Targets = ProjectModel.ProjectTarget.Sources | ProjectModel.ProjectTarget.Headers,
+                Flags = ProjectModel.ProjectFlags.ExternalBuild
             };
 
             var installation = VitisToolchain.LocateOrPrompt(m_VitisVersion);
@@ -1054,9 +1057,9 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             return model;
         }
 
-        private static CodeModelValue CreateEntry(ParsedTarget target, CppProjectEngine.Settings.CFLAGSFilters filter, ProjectModel model, ToolchainInfo toolchain, SourceFileList files)
+        private static CodeModelEntry CreateEntry(ParsedTarget target, CppProjectEngine.Settings.CFLAGSFilters filter, ProjectModel model, ToolchainInfo toolchain, SourceFileSet files)
         {
-            var entry = new CodeModelValue(filter) { Toolchain = toolchain };
+            var entry = new CodeModelEntry(filter) { Toolchain = toolchain };
             var fileConfiguration = entry.GetConfiguration();
             foreach (string dir in target.RelativeIncludeDirs)
                 fileConfiguration.IncludeDirectories.Add(new CodeModelEntry.FlagItem { Kind = CodeModelEntry.FlagKind.IncludeDirectory, Value = Path.Combine(target.BaseDirectory, dir) });

@@ -27,9 +27,76 @@ namespace Dravidor.ProjectSystems.CodeModel.Reconstructed
 		/// </summary>
 		public readonly List<BuildStep> ExtendedInfo = new List<BuildStep>();
 
+		/// <summary>
+		/// The toolchain that builds the entry's files (null where the project does not name one).
+		/// </summary>
+		public ToolchainInfo Toolchain;
+
+		/// <summary>
+		/// Whether the entry's files are compiled as C++ (false: as C).
+		/// </summary>
+		public bool IsCXX;
+
+		FileConfiguration _Configuration;
+
 		public CodeModelEntry(CFLAGSFilters filter)
 		{
 			Filter = filter;
+		}
+
+		/// <summary>
+		/// The include directories, macros and other flags that the entry's files are compiled with
+		/// beyond the kept command-line arguments (made on first use).
+		/// </summary>
+		public FileConfiguration GetConfiguration() => _Configuration ?? (_Configuration = new FileConfiguration());
+
+		/// <summary>
+		/// The flags that code sense parses the entry's files with: the kept arguments, then each
+		/// include directory ("-I" + path, or "-isystem" and the path for a system directory), each
+		/// macro ("-D" + definition) and the other flags.
+		/// </summary>
+		public string[] GetCompilerFlags()
+		{
+			var flags = new List<string>(Arguments);
+			if (_Configuration != null)
+			{
+				foreach (var dir in _Configuration.IncludeDirectories)
+				{
+					if (dir.Kind == FlagKind.SystemIncludeDirectory)
+					{
+						flags.Add("-isystem");
+						flags.Add(dir.Value);
+					}
+					else
+						flags.Add("-I" + dir.Value);
+				}
+				foreach (var macro in _Configuration.PreprocessorMacros)
+					flags.Add("-D" + macro.ToString());
+				flags.AddRange(_Configuration.AdditionalFlags);
+			}
+			return flags.ToArray();
+		}
+
+		public class FileConfiguration
+		{
+			public readonly List<FlagItem> IncludeDirectories = new List<FlagItem>();
+			public readonly List<PreprocessorMacro> PreprocessorMacros = new List<PreprocessorMacro>();
+			public readonly List<string> AdditionalFlags = new List<string>();
+		}
+
+		public enum FlagKind
+		{
+			IncludeDirectory,
+			SystemIncludeDirectory,
+		}
+
+		/// <summary>
+		/// A flag that names a path (an include directory).
+		/// </summary>
+		public class FlagItem
+		{
+			public FlagKind Kind;
+			public string Value;
 		}
 
 		/// <summary>
