@@ -27,7 +27,7 @@ using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using GalleRio.CppEngine;
 
-partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, ICPPHeaderDirectoryListProject, IDisposable, IHeaderDiscoveryTipSource, ICodeModelProvider, IBuildStateListener, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor, IHighLevelHeaderDiscoveryTipProvider
+partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, ICPPHeaderDirectoryListProject, IDisposable, IHeaderDiscoveryTipSource, ICodeModelProvider, IReloadableProject, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor, IHighLevelHeaderDiscoveryTipProvider
 {
     public XilinxVitisProject(ExternalProjectImages loadingContext, VisualGDBProjectSettings2 settings) : base(settings)
     {
@@ -46,7 +46,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             ProjectSettings.SaveOrThrow();
         }
         // Each saved configuration gives a Debug and a Release entry. With no saved configurations
-        // a single Debug and Release pair is made without a source configuration, and PlatformName
+        // a single Debug and Release pair is made without a source configuration, and ImplicitPlatformName
         // then falls back to "VisualGDB".
         if(ProjectSettings.Configurations.IsNullOrEmpty())
             AllConfigs = ArrayOf(new[] { new BuildConfiguration(true), new BuildConfiguration(false) });
@@ -70,12 +70,12 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             configurationName = isDebug ? "Debug" : "Release";
         }
 
-        public string ConfigurationName
+        public string ImplicitConfigurationName
         {
             get { return configurationName; }
         }
 
-        public string PlatformName
+        public string ImplicitPlatformName
         {
             get { return sourceConfiguration?.PlatformName ?? "VisualGDB"; }
         }
@@ -84,7 +84,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         {
             // The name is only ever "Debug" or "Release", so this is true exactly for the Debug
             // configuration and never null.
-            get { return ConfigurationName?.ToLower()?.Contains("debug") ?? false; }
+            get { return ImplicitConfigurationName?.ToLower()?.Contains("debug") ?? false; }
         }
 
        /// <summary>
@@ -386,8 +386,8 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
 
     protected void FillIdeProjectInfo(DeviceInfo config, IDELevelProjectInfoForBuilding info, IProjectTarget forcedStartupApp = null)
     {
-        info.ConfigurationNameOverride = config?.ConfigurationName;
-        info.ExplicitPlatformName = config?.PlatformName;
+        info.ConfigurationNameOverride = config?.ImplicitConfigurationName;
+        info.ExplicitPlatformName = config?.ImplicitPlatformName;
         // A failure to get the solution file is ignored, so the rest of the info is still filled.
         try
         {
@@ -573,7 +573,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         // The requested configuration is used first, then the active one, then the first known
         // configuration.
         var cfg = requestedConfig ?? m_LastRequestedConfig ?? AllConfigs?.Configurations?.FirstOrDefault();
-        Diagnostics2.Log.Info("Collecting IDE-level information for " + cfg?.ConfigurationName + "...");
+        Diagnostics2.Log.Info("Collecting IDE-level information for " + cfg?.ImplicitConfigurationName + "...");
         FillIdeProjectInfo(cfg, info);
         return info;
     }
@@ -603,7 +603,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         ActionDisposable.DisposeAndClear(ref m_WorkspaceLoader);
     }
 
-    void IBuildStateListener.RefreshBuildState()
+    void IReloadableProject.Reload()
     {
         RebuildProject(CoderefreshInitializationType.ReplaceWithNewCoder);
     }
