@@ -27,7 +27,7 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 	/// <summary>
 	/// The CPU name comes from the imported app's own CPUName, not from a workspace lookup.
 	/// </summary>
-	public string ImportedDebuggableCpu => ParsedVitisWorkspace.TranslateCPUInstanceToDebuggableCPUName(Item.App.CPUName);
+	public string AppDebuggableCpu => ParsedVitisWorkspace.TranslateCPUInstanceToDebuggableCPUName(Item.App.CPUName);
 
 	public override object AppKind => ProjectTreeCommand.OpenWithDefault;
 
@@ -73,7 +73,7 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 		base.SetCheckState(owner, id);
 	}
 
-	public string GetImportedToolchain(ParsedVitisWorkspace workspace)
+	public string GetAppToolchain(ParsedVitisWorkspace workspace)
 	{
 		return Item.App.ToolchainTarget;
 	}
@@ -93,7 +93,7 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 		if (platform.XSAFile != null)
 			args.HardwareFile = Path.GetFullPath(platform.XSAFile).Replace('\\', '/');
 
-		args.DebugCPUName = ImportedDebuggableCpu;
+		args.DebugCPUName = AppDebuggableCpu;
 		args.ExecutableFile = Path.GetFullPath(Item.FullPath);
 
 		var domain = platform.FSBLDomain;

@@ -305,7 +305,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				if (XilinxSubsystemController.m(context, artifact, settingsTime, out var changeReason) != default(UpToDateStatus))
 				{
 					rebuildRequired = librariesChanged = true;
-					context.ReportLine(artifact.j + " needs rebuilding due to " + changeReason + ". Launching a long rebuild via XSCT...", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine(artifact.Title + " needs rebuilding due to " + changeReason + ". Launching a long rebuild via XSCT...", ZalmeZa.Building.OutputLineType.Raw);
 					break;
 				}
 			}
@@ -486,11 +486,11 @@ class VitisProjectBuilder : ProjectBuildBase2
 			app.GetBuiltArtifacts(workspaceModel.Toolchain, appArtifacts);
 			foreach (var appArtifact in appArtifacts)
 			{
-				if (!app.IsLibrary && librariesChanged && appArtifact.f != null)
+				if (!app.IsLibrary && librariesChanged && appArtifact.Path != null)
 				{
-					context.ReportLine("Re-linking " + appArtifact.f + " due to updated libraries", ZalmeZa.Building.OutputLineType.Raw);
+					context.ReportLine("Re-linking " + appArtifact.Path + " due to updated libraries", ZalmeZa.Building.OutputLineType.Raw);
 					// Deleting the linked output forces make to relink it.
-					Cleaner.DeleteFileIfExists(appArtifact.f);
+					Cleaner.DeleteFileIfExists(appArtifact.Path);
 				}
 				// Unloaded non-library apps are not built, but their state is still recorded
 				// below.
@@ -500,7 +500,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 					{
 						if (!context.o(appArtifact.d, BuildMessages2.b, (VisualGDBExtensibility.CommandFlags)0, true))
 						{
-							throw new Exception("Failed to build " + appArtifact.j);
+							throw new Exception("Failed to build " + appArtifact.Title);
 						}
 					}
 				}
@@ -744,7 +744,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 							commandLineAction.AppendArguments("clean");
 							if (!context.o(commandLineAction, BuildMessages2.b, (VisualGDBExtensibility.CommandFlags)0, true))
 							{
-								throw new System.Exception("Failed to build " + appArtifact.j);
+								throw new System.Exception("Failed to build " + appArtifact.Title);
 							}
 						}
 						else

@@ -232,7 +232,7 @@ internal class SpecialAppTarget : TargetItemBase<SpecialApp>, IProjectTarget
 	/// Returns null when the item has no containing domain or BSP. The workspace argument is not
 	/// used.
 	/// </summary>
-	public string GetSpecialToolchain(ParsedVitisWorkspace workspace)
+	public string GetAppToolchain(ParsedVitisWorkspace workspace)
 	{
 		return Item?.ContainingDomain?.BSP?.ToolchainTarget;
 	}
@@ -302,7 +302,7 @@ internal class SpecialAppTarget : TargetItemBase<SpecialApp>, IProjectTarget
 		args.DebugCPUName = ParsedVitisWorkspace.TranslateCPUInstanceToDebuggableCPUName(Item.ContainingDomain?.CPUName);
 	}
 
-	public string SpecialDebuggableCpu => null;
+	public string AppDebuggableCpu => null;
 
 	BrowseSettings IProjectTarget.ProjectBrowser => Identity;
 

@@ -1,0 +1,12 @@
+namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
+{
+	/// <summary>
+	/// A file that building a part of a Vitis workspace makes (an app's ELF file, a BSP library):
+	/// the name it is reported under and its full path.
+	/// </summary>
+	public class BuildArtifact
+	{
+		public string Title;
+		public string Path;
+	}
+}
