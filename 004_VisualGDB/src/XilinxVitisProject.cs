@@ -49,9 +49,9 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         // a single Debug and Release pair is made without a source configuration, and ImplicitPlatformName
         // then falls back to "VisualGDB".
         if(ProjectSettings.Configurations.IsNullOrEmpty())
-            AllConfigs = ArrayOf(new[] { new BuildConfiguration(true), new BuildConfiguration(false) });
+            configurationSource = ArrayOf(new[] { new BuildConfiguration(true), new BuildConfiguration(false) });
         else
-            AllConfigs = ArrayOf(ProjectSettings.Configurations.SelectMany(c => new[] { new BuildConfiguration(true, c), new BuildConfiguration(false, c) }).ToArray());
+            configurationSource = ArrayOf(ProjectSettings.Configurations.SelectMany(c => new[] { new BuildConfiguration(true, c), new BuildConfiguration(false, c) }).ToArray());
     }
 
     public XsctSession XsctInstance
@@ -145,7 +145,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             ToolchainTarget = fallbackDomain.BSP?.ToolchainTarget ?? LookupCPUToolchainTarget(fallbackDomain.CPUName)
         });
 
-        OnCompleteEvent();
+        SaveSettings();
         NotifyWorkspaceChanged();
     }
 
@@ -157,7 +157,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     public void RemoveExternalApp(ExternallyBuiltXilinxApplication app)
     {
         ProjectMode.ExternalApplications.RemoveAll(a => a.RelativePath == app.RelativePath);
-        OnCompleteEvent();
+        SaveSettings();
         NotifyWorkspaceChanged();
     }
 
@@ -269,7 +269,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         {
             if (ProjectSettings.Project is XilinxVitisProjectSubsystemSettings s)
                 s.SourceControl = value;
-            OnCompleteEvent();
+            SaveSettings();
         }
     }
 
@@ -481,7 +481,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         if (updateBitFile == true)
         {
             vitisSettings.BitstreamFile = NativePath.GetRelativePath2(Path.GetDirectoryName(ProjectFilePath), bitFile, false);
-            OnCompleteEvent();
+            SaveSettings();
         }
 
         var xscopeReq = this.XsctInstance;
@@ -572,7 +572,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         IDELevelProjectInfoForPropertyEditing info = new IDELevelProjectInfoForPropertyEditing();
         // The requested configuration is used first, then the active one, then the first known
         // configuration.
-        var cfg = requestedConfig ?? m_LastRequestedConfig ?? AllConfigs?.Configurations?.FirstOrDefault();
+        var cfg = requestedConfig ?? m_LastRequestedConfig ?? configurationSource?.Configurations?.FirstOrDefault();
         Diagnostics2.Log.Info("Collecting IDE-level information for " + cfg?.ImplicitConfigurationName + "...");
         FillIdeProjectInfo(cfg, info);
         return info;
@@ -752,7 +752,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
 
         vitisSettings.ProjectModeSettings.StartupAppName = app.Title;
         StartupApplicationSetting = app;
-        OnCompleteEvent();
+        SaveSettings();
         SelectMandatoryApplication();
     }
 
