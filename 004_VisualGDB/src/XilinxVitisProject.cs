@@ -591,14 +591,14 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         return files.ToArray();
     }
 
-    public override void OnSettingsUpdated(SettingsUpdate update)
+    public override void OnReloadRequested()
     {
-        // A settings update made while the workspace is loading does not start another refresh.
+        // A reload requested while the workspace is loading does not start another refresh.
         if (LoadState.Mode != NodeMode.Loading)
             RebuildProject(CoderefreshInitializationType.ReplaceWithNewCoder);
     }
 
-    public override void DisposeTaskRunner()
+    public void DisposeTaskRunner()
     {
         ActionDisposable.DisposeAndClear(ref m_WorkspaceLoader);
     }
@@ -877,10 +877,10 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         return null;
     }
 
-    protected override void OnProjectLoaded(CoderefreshParser context)
+    public override void OnProjectLoaded()
     {
         AppHost.Invoke(OnNonOptionalRecoderefreshRequested);
-        base.OnProjectLoaded(context);
+        base.OnProjectLoaded();
     }
 
     private void OnNonOptionalRecoderefreshRequested()
