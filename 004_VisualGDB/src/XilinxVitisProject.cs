@@ -352,7 +352,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         // build and repository calls.
         var handle = new ManualResetEvent(false);
 
-        AppHost.RunWithWaitWindow(() => EnsureVitisLibrariesBuilt(handle), 
+        AppHost.RunWithProgress(() => EnsureVitisLibrariesBuilt(handle), 
             "Initializing XSCT", 
             "VisualGDB is launching the XSCT tool that is used to manage Xilinx projects...",
             true, 
@@ -629,7 +629,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
                 logContext.Channels |= ChannelOptions2.Write;
 
             var buildLog = AppHost.ActionRunner.ActiveSession.OpenBuildLog(logContext);
-            m_ConfigurationContext = new PathSegments(ProjectSettings, AppHost.ActionRunner.Environment, buildLog?.Output, PathSegments.ContextKind.Configuration, ContextFlags.Default, GetBuildInfo(m_LastRequestedConfig, null), null);
+            m_ConfigurationContext = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, buildLog?.Output, PathSegments.ContextKind.Configuration, ContextFlags.Default, GetBuildInfo(m_LastRequestedConfig, null), null);
 
             string logPath = null;
             if(vitisSettings.LogXSCTCommunication)
