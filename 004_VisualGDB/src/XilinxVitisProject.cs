@@ -626,7 +626,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             var logContext = BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath);
             // ForceRegeneration adds the Write channel to the configure log.
             if ((type & CoderefreshInitializationType.ForceRegeneration) != 0)
-                logContext.Channels |= ChannelOptions2.Write;
+                logContext = new BuildLogContext(logContext.RequestType, logContext.Options | ChannelOptions2.Write, logContext.Title, logContext.ProjectFile, logContext.LogMode, logContext.BuildMessageTemplateFile);
 
             var buildLog = AppHost.ActionRunner.ActiveSession.OpenBuildLog(logContext);
             m_ConfigurationContext = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, buildLog?.Output, PathSegments.ContextKind.Configuration, ContextFlags.Default, GetBuildInfo(m_LastRequestedConfig, null), null);
