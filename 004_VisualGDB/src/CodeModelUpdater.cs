@@ -175,8 +175,12 @@ internal class CodeModelUpdater
 
 	static bool SameFlags(CodeSenseProfile a, CodeSenseProfile b)
 	{
-		var before = (a.PerFileConfigurations ?? new CodeSenseProfile.PerFileConfiguration[0]).ToDictionary(f => f.FilePathRelativeToProject, f => f.CompilerArgumentsOverride, StringComparer.InvariantCultureIgnoreCase);
-		var after = b.PerFileConfigurations ?? new CodeSenseProfile.PerFileConfiguration[0];
-		return before.Count == after.Length && after.All(f => before.TryGetValue(f.FilePathRelativeToProject, out var flags) && Equals(flags, f.CompilerArgumentsOverride));
+		var before = new Dictionary<string, CompilerFlagsForCodeSense>(StringComparer.InvariantCultureIgnoreCase);
+		foreach (var file in a.PerFileConfigurations ?? new CodeSenseProfile.PerFileConfiguration[0])
+			before[file.FilePathRelativeToProject] = file.CompilerArgumentsOverride;
+		var after = new Dictionary<string, CompilerFlagsForCodeSense>(StringComparer.InvariantCultureIgnoreCase);
+		foreach (var file in b.PerFileConfigurations ?? new CodeSenseProfile.PerFileConfiguration[0])
+			after[file.FilePathRelativeToProject] = file.CompilerArgumentsOverride;
+		return before.Count == after.Count && after.All(f => before.TryGetValue(f.Key, out var flags) && Equals(flags, f.Value));
 	}
 }
