@@ -591,7 +591,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         return files.ToArray();
     }
 
-    public override void OnReloadRequested()
+    public virtual void OnReloadRequested()
     {
         // A reload requested while the workspace is loading does not start another refresh.
         if (LoadState.Mode != NodeMode.Loading)
@@ -877,10 +877,9 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         return null;
     }
 
-    public override void OnProjectLoaded()
+    public virtual void OnProjectLoaded()
     {
         AppHost.Invoke(OnNonOptionalRecoderefreshRequested);
-        base.OnProjectLoaded();
     }
 
     private void OnNonOptionalRecoderefreshRequested()
