@@ -32,7 +32,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     public XilinxVitisProject(ExternalProjectImages loadingContext, VisualGDBProjectSettings2 settings) : base(settings)
     {
         host = loadingContext;
-        m_ExistentialToken = AppHost.ActionRunner.ActiveSession?.CreateOrTryGetFileVersionLogger(NodeExpansionMode.Collapsed, true);
+        m_ExistentialToken = AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, true);
         vitisSettings = ProjectSettings.Project as XilinxVitisProjectSubsystemSettings;
         if(vitisSettings == null)
             throw new Exception(ProjectSettings.SavedFileName + " is not an Xilinx Vitis-based project");
