@@ -13,8 +13,8 @@ public partial class AugmentationEditorHost
             var dict = new Dictionary<string, TechniqueEntry>(StringComparer.InvariantCultureIgnoreCase);
             // A missing sheet or tree yields a default group, whose null Items and Groups the walk
             // treats as empty.
-            WalkReferenceTree(dict, (_Access.GlobalContent.Techniques?.Tree?.Root).GetValueOrDefault());
-            WalkReferenceTree(dict, (_Access.WorkspaceContent.Techniques?.Tree?.Root).GetValueOrDefault());
+            WalkReferenceTree(dict, (_Access.GlobalSettings.Techniques?.Data?.Root).GetValueOrDefault());
+            WalkReferenceTree(dict, (_Access.WorkspaceSettings.Techniques?.Data?.Root).GetValueOrDefault());
             _Techniques = dict;
         }
         return _Techniques;
@@ -27,10 +27,10 @@ public partial class AugmentationEditorHost
         if (_QuickEditSnippetCatalog == null)
         {
             var templates = new TemplateTree(null);
-            var global = (_Access.GlobalContent.QuickEditTemplates?.Tree?.Root).GetValueOrDefault();
+            var global = (_Access.GlobalSettings.QuickEditTemplates?.Data?.Root).GetValueOrDefault();
             templates.Load(global);
 
-            var workspace = (_Access.WorkspaceContent.QuickEditTemplates?.Tree?.Root).GetValueOrDefault();
+            var workspace = (_Access.WorkspaceSettings.QuickEditTemplates?.Data?.Root).GetValueOrDefault();
             templates.Load(workspace);
 
             // Both scopes are merged into one tree first, then groups left without any template

@@ -95,8 +95,8 @@ public partial class AugmentationEditorHost
         protected override void PersistSnippets()
         {
             // Global and workspace scopes are written separately from the same adapter.
-            _Adapter.SaveToSheet(Context.GlobalContent.Techniques, EditableSnippetScope.Global);
-            _Adapter.SaveToSheet(Context.WorkspaceContent.Techniques, EditableSnippetScope.Workspace);
+            _Adapter.SaveToSheet(Context.GlobalSettings.Techniques, EditableSnippetScope.Global);
+            _Adapter.SaveToSheet(Context.WorkspaceSettings.Techniques, EditableSnippetScope.Workspace);
             // Cleared after both writes so the next lookup reads the saved content.
             _Owner._Techniques = null;
         }
@@ -115,8 +115,8 @@ public partial class AugmentationEditorHost
 
         protected override void PersistSnippets()
         {
-            _Adapter.WriteSheet(Context.GlobalContent.QuickEditTemplates, EditableSnippetScope.Global);
-            _Adapter.WriteSheet(Context.WorkspaceContent.QuickEditTemplates, EditableSnippetScope.Workspace);
+            _Adapter.WriteSheet(Context.GlobalSettings.QuickEditTemplates, EditableSnippetScope.Global);
+            _Adapter.WriteSheet(Context.WorkspaceSettings.QuickEditTemplates, EditableSnippetScope.Workspace);
             // Dropping the catalog also drops its cached subtype views.
             _Owner._QuickEditSnippetCatalog = null;
         }
