@@ -43,9 +43,9 @@ public partial class PromptViewModel : PromptViewModelBase
         referenceCompletionTimer = new PortableTimer(200, Timer_Tick, false, null, null);
     }
 
-    private IEditor activeDockedEditor;
+    private GardaTec.Terminal.CommandLineEditor activeDockedEditor;
 
-    public IEditor Editor
+    public GardaTec.Terminal.CommandLineEditor Editor
     {
         get { return activeDockedEditor; }
         set { activeDockedEditor = value; }
