@@ -19,8 +19,15 @@ public class AIEngine
 
 	public readonly WorkspaceInfo Workspace;
 
-	public AIEngine(string dataDirectory, string workspaceRulesDirectory)
+	/// <summary>
+	/// The IDE that the sessions open files in and ask the user through (its GUI service and
+	/// project features); null when the engine runs without one.
+	/// </summary>
+	public readonly GardaTec.IGenericIDEWithGUI Editor;
+
+	public AIEngine(string dataDirectory, string workspaceRulesDirectory, GardaTec.IGenericIDEWithGUI editor = null)
 	{
+		Editor = editor;
 		GlobalSettings = new AISheetSet(dataDirectory);
 		Workspace = new WorkspaceInfo(workspaceRulesDirectory);
 		if (workspaceRulesDirectory != null)

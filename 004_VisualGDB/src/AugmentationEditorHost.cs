@@ -90,6 +90,6 @@ public partial class AugmentationEditorHost : EditorHostBase, IEditorHost2
 
         // The editor is disposed once the modal window returns, whether or not OK was pressed.
         using (node)
-            _Access.Environment.GUIService.ShowModelBasedWindow(new SnippetDialogViewModel(node));
+            _Access.Editor.GUIService.ShowModelBasedWindow(new SnippetDialogViewModel(node));
     }
 }
