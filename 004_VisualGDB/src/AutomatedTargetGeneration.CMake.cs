@@ -1201,7 +1201,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
         HashSet<string> keywords = GetTargetTypeKeywords(target);
         StatementRouter<CMakeStatement, BuildRequest> router = definition.GetStatementRouter(keywords, true) ?? throw new Exception("Failed to load statement descriptors for " + target.Model?.name);
-        ParseResult parseResult = definition.GetParseResult(keywords, null) ?? throw new Exception("Failed to load property descriptors for " + target.Model?.name);
+        PropertyDescriptorSet parseResult = definition.GetParseResult(keywords, null) ?? throw new Exception("Failed to load property descriptors for " + target.Model?.name);
         PropertySet properties = parseResult.CreateProperties<CMakeStatement, BuildRequest>(context, m_FileContext, null, router, this, InstantiationMode.Editable)
             ?? throw new Exception("Failed to instantiate structured properties for " + target.Model?.name);
 
@@ -1266,7 +1266,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             keywords.Add("SINGLE_FILE");
             string path = GetSourceReference(target, entry, false);
             StatementRouter<CMakeStatement, BuildRequest> router = definition.GetStatementRouter(keywords, true) ?? throw new Exception("Failed to load statement descriptors for " + entry);
-            ParseResult parseResult = definition.GetParseResult(keywords, entry) ?? throw new Exception("Failed to load property descriptors for " + entry);
+            PropertyDescriptorSet parseResult = definition.GetParseResult(keywords, entry) ?? throw new Exception("Failed to load property descriptors for " + entry);
             return parseResult.CreateProperties<CMakeStatement, BuildRequest>(record.RewriteContext, m_FileContext, path, router, this, InstantiationMode.Editable)
                 ?? throw new Exception("Failed to instantiate structured properties for " + entry);
         }
@@ -1274,7 +1274,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         return record.Properties;
     }
 
-    protected override ParseResult Resolve(ITargetHolder<ProjectTarget> holder, ComponentEntry entry, out BuildTools.BuildRuleInfo rule)
+    protected override PropertyDescriptorSet Resolve(ITargetHolder<ProjectTarget> holder, ComponentEntry entry, out BuildTools.BuildRuleInfo rule)
     {
         ProjectTarget target = holder.Value2;
         if (target == null)

@@ -54,12 +54,23 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public CMakeEditManager EditManager { get; private set; }
 
     /// <summary>
+    /// What the IDE package handed to the project: its property pages, tree images and source-file
+    /// categories.
+    /// </summary>
+    public readonly CMakeProjectService Service;
+
+    /// <summary>
+    /// The IDE's output pane for the project's load and reload messages.
+    /// </summary>
+    ILineSink m_Watcher;
+
+    /// <summary>
     /// The per-target settings stored in the project file, by target name ("" for a target
     /// without one).
     /// </summary>
     public Dictionary<string, CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings> TargetSettings;
 
-    internal static rq CreateProjectInstance(IconCatalog a, VisualGDB.VisualGDBProjectSettings2 b)
+    internal static rq CreateProjectInstance(CMakeProjectService a, VisualGDB.VisualGDBProjectSettings2 b)
     {
         var cmake = (b.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings;
         var android = cmake?.AndroidExtension;
@@ -77,7 +88,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return new CMakeProject(a, b);
     }
 
-    public System.Windows.Forms.ImageList IconImageList => Icons.a;
+    public System.Windows.Forms.ImageList IconImageList => Service.Pages.Images;
     public Guid ProjectGuid { get; private set; }
     public Type[] ExportedTypes { get; } = new Type[] { typeof(CommandId), typeof(gk) };
 
@@ -219,16 +230,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #region Project loading / unloading
 
-    public CMakeProject(IconCatalog a, VisualGDB.VisualGDBProjectSettings2 b) : base(b)
+    public CMakeProject(CMakeProjectService a, VisualGDB.VisualGDBProjectSettings2 b) : base(b)
     {
         this.m_ItemFactory = new ProjectItemFactory();
-        this.Icons = a;
+        this.Service = a;
         this.m_StartupTargetProvider = new StartupTargetProvider(this);
 
         EditManager = CreateTargetTracker();
         var cmake = ProjectSettings.Build as CMakeBuildSubsystemSettings ?? throw new Exception($"{ProjectSettings.SavedFileName} is not a CMake-based project");
 
-        this.m_Watcher = CommandRunner.a2.d_2?.w_2(wh.c, true);
+        this.m_Watcher = AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, true);
         m_RootNode = new il2(this);
 
         // A project without a GUID gets one at first load, saved at once so the identity stays
@@ -251,7 +262,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         this.TargetSettings = m_ModeSettings.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", null);
         configurationSource = m_Configurations = new ConfigurationSet(this.CreateConfigurations());
 
-        this.m_Watcher?.b_2($"Loaded {ProjectSettings.SavedFileName}. Waiting for VS to set the active configuration...");
+        this.m_Watcher?.WriteMessage($"Loaded {ProjectSettings.SavedFileName}. Waiting for VS to set the active configuration...");
 
         UpdateState(ProjectLoadState.Create(NodeMode.Loading));
     }
@@ -314,11 +325,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         SaveSettings();
     }
-    public PropertyItem[] CreateSolutionExplorerWrappers()
+    public PropertyPageEntry[] CreateSolutionExplorerWrappers()
     {
-        var result = new[] { new PropertyItem { a = new SolutionExplorerPropertyWrapper(this), b = Icons.b.c } };
+        var result = new[] { new PropertyPageEntry { Page = new SolutionExplorerPropertyWrapper(this), PageType = Service.Pages.ItemsPageType } };
         if (IsRemoteBuild)
-            result = result.AppendSlow(new PropertyItem { a = new DeploymentSettingsWrapper(this), b = Icons.b.b }).ToArray();
+            result = result.AppendSlow(new PropertyPageEntry { Page = new DeploymentSettingsWrapper(this), PageType = Service.Pages.DeploymentPageType }).ToArray();
         return result;
 
     }
@@ -358,7 +369,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     }
 
     #endregion
-    protected override void ScheduleDeferredReload()
+    protected virtual void ScheduleDeferredReload()
     {
         if (LoadState.Mode == NodeMode.Failed)
             AppHost.BeginInvoke(ReloadDeferred);
@@ -401,7 +412,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (m_ActiveConfiguration == a)
             return;
 
-        m_Watcher?.b_2($"{ProjectSettings?.SavedFileName}: active configuration changed to {jd.ConfigurationName}");
+        m_Watcher?.WriteMessage($"{ProjectSettings?.SavedFileName}: active configuration changed to {jd.ConfigurationName}");
 
         m_ActiveConfiguration = jd;
         Reconfigure(ReloadMode.ReloadModeConfigurationChanged, 0);
@@ -606,7 +617,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             // never write to the same build directory.
             m_Client?.Dispose();
             m_Client = null;
-            m_Watcher?.a_2();
+            GetProjectWatcher(true);
 
             RefreshProjectContext(jd);
             w1(m_Context, u1);
@@ -897,7 +908,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     /// consumes the flag with Interlocked.Exchange, so a reload requested mid-load forces one
     /// restart instead of being lost.
     /// </summary>
-    public override void OnReloadRequested()
+    public virtual void OnReloadRequested()
     {
         if (LoadState.Mode == NodeMode.Loading)
         {
@@ -935,9 +946,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return result;
     }
 
-    public override void h_4()
+    /// <summary>
+    /// Called when the IDE has loaded the project's configurations: the project's structure is
+    /// loaded for the first time.
+    /// </summary>
+    public virtual void OnConfigurationLoaded()
     {
-        base.h_4();
         Reconfigure(ReloadMode.ReloadModeDefault, 0);
     }
 
@@ -950,7 +964,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             return;
         }
 
-        m_Watcher?.b_2(a.ToString());
+        m_Watcher?.WriteMessage(a.ToString());
     }
 
     private void UpdateState(ProjectLoadState? a = null)
@@ -1017,7 +1031,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             bool failed = state == NodeMode.Failed;
             var startup = UpdateTargetModel(model, failed, renames, m_CMakeConfiguration);
             if (failed)
-                m_Watcher?.a_2();
+                GetProjectWatcher(true);
 
             m_StartupTarget?.SetModified(false);
             m_StartupTarget = startup;
@@ -1092,9 +1106,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         this.u2(b.e(), a);
     }
 
-    public override void OnProjectLoaded()
+    public virtual void OnProjectLoaded()
     {
-        base.OnProjectLoaded();
         ScheduleReload(false);
         bqh.q();
     }
@@ -1279,8 +1292,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #endregion
 
-    public w02 GetProjectWatcher(bool a = true)
-        => CommandRunner.a2.d_2?.w_2(wh.c, a);
+    public ILineSink GetProjectWatcher(bool a = true)
+        => AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, a);
     public override DeviceInfo ActiveConfiguration => m_ActiveConfiguration;
     public bool IsRemoteBuild => m_Context?.NeedsDeployment == true;
     public RemoteHostSettings RemoteHost => m_Context.BuildHost;
@@ -1436,25 +1449,25 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #region Bookkeeping for target configuration tracking
 
-    static void CollectPlatformsAndConfigurations(IEnumerable<fj2> c, out HashSet<string> a, out HashSet<string> b)
+    static void CollectPlatformsAndConfigurations(IEnumerable<DeviceInfo> c, out HashSet<string> a, out HashSet<string> b)
     {
         a = new HashSet<string>();
         b = new HashSet<string>();
         foreach (var bp in c)
         {
-            if (bp.g != null)
-                b.Add(bp.g);
-            if (bp.a != null)
-                a.Add(bp.a);
+            if (bp.ImplicitConfigurationName != null)
+                b.Add(bp.ImplicitConfigurationName);
+            if (bp.ImplicitPlatformName != null)
+                a.Add(bp.ImplicitPlatformName);
         }
     }
 
     public bool SyncConfigurations()
     {
-        CollectPlatformsAndConfigurations(configurationSource.Configurations.Select(p => yg.a(p, null)), out var initialPlatforms, out var initialConfigurations);
-        var rci = new RuntimeConfigurationInfo(configurationSource, DefaultConfigurations, new[] { DefaultConfigurationName });
+        CollectPlatformsAndConfigurations(configurationSource.Configurations, out var initialPlatforms, out var initialConfigurations);
+        var rci = new RuntimeConfigurationSet(configurationSource, DefaultConfigurations, new[] { DefaultConfigurationName });
 
-        var newCfg = ShowConfigurationManager(rci, out var f);
+        var newCfg = ShowConfigurationDialog(rci, out var f);
 
         if (f)
         {
@@ -1468,9 +1481,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             m_Configurations.Update(CreateConfigurations());
             SaveSettings();
 
-            CollectPlatformsAndConfigurations(configurationSource.Configurations.Select(p => yg.a(p, null)), out var newPlatforms, out var newConfigs);
+            CollectPlatformsAndConfigurations(configurationSource.Configurations, out var newPlatforms, out var newConfigs);
 
-            CollectPlatformsAndConfigurations(CommandRunner.a2.d_2.g1_2.g_2, out var dPlatforms, out var dConfigs);
+            CollectPlatformsAndConfigurations(AppHost.ActionRunner.ActiveSession.SolutionConfigurations, out var dPlatforms, out var dConfigs);
 
             var addedPlatforms = newPlatforms.Except(initialPlatforms).ToArray();
             // Configurations already in the solution are not offered for addition, and only
@@ -1487,15 +1500,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     removedConfigs.Select(s => $"\tRemove the '{s}' configuration"));
 
                 if (Dialogs2.Confirm($"Do you want to apply the following changes to the solution:\r\n{string.Join("\r\n", strs.ToArray())}"))
-                    CommandRunner.a2.d_2.g1_2.k(addedPlatforms, addedConfigs, removedPlatforms, removedConfigs);
+                    AppHost.ActionRunner.ActiveSession.UpdateSolutionConfigurations(addedPlatforms, addedConfigs, removedPlatforms, removedConfigs);
             }
         }
 
         return f;
     }
 
-    protected virtual List<VisualGDBConfiguration> ShowConfigurationManager(RuntimeConfigurationInfo a, out bool b)
-        => AdvancedConfigurationManagerWindow.Run(ProjectSettings, a, out b);
+    protected virtual List<VisualGDBConfiguration> ShowConfigurationDialog(RuntimeConfigurationSet a, out bool b)
+        => VisualGDB.GUI.Portable.AdvancedConfigurationManagerDialog.Run(this, a, out b);
 
     #endregion
 
@@ -1814,11 +1827,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public override void Dispose()
     {
-        m_Watcher?.b_2("Shutting down CMake project for " + ProjectSettings.SavedFileName + "...");
+        m_Watcher?.WriteMessage("Shutting down CMake project for " + ProjectSettings.SavedFileName + "...");
         m_Client?.Dispose();
         RemoteFileSystem?.Dispose();
         m_Context?.Dispose();
-        m_Watcher?.Dispose();
+        m_Watcher?.OnFinished();
         EditManager.Dispose();
         base.Dispose();
     }
@@ -1889,7 +1902,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 if (!(this.m_Context.x1?.x1 is xe2))
                 {
-                    m_Watcher?.b_2("Uploading " + ch.LocalPath + " to " + ch.Path + "...");
+                    m_Watcher?.WriteMessage("Uploading " + ch.LocalPath + " to " + ch.Path + "...");
                     if (!this.m_Context.GetCommandRunner(this.m_Context.BuildHost, false).UploadFile(ch.Path, ch.LocalPath, null))
                         throw new Exception($"Failed to upload {ch.LocalPath} to {ch.Path}");
                 }

@@ -198,7 +198,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
 
             foreach (var objFile in objects)
             {
-                var resolvedCategory = project.Icons.b.e(PathUtil2.Normalize(objFile.FileExtension)) ?? category;
+                var resolvedCategory = project.Service.Categories.Find(PathUtil2.Normalize(objFile.FileExtension)) ?? category;
                 // Groups are keyed by filter name, so different categories sharing a name merge
                 // into one group.
                 if (!grouping.TryGetValue(resolvedCategory.FilterName, out FilterDefinition record))
@@ -211,7 +211,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                 else if (objFile.HasOption(Permissions.Write))
                     objFile.kind = CMakeImageIndex.File_CPP_With_Coverage;
                 else
-                    objFile.kind = resolvedCategory.AssignedIconKey;
+                    objFile.kind = (CMakeImageIndex)resolvedCategory.AssignedIconKey;
 
                 record.Items.Add(objFile);
             }
@@ -312,7 +312,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         children = Target.i1.Concat(children);
     }
 
-    protected virtual void AddSettingsPages(List<SourceFileItem> pages)
+    protected virtual void AddSettingsPages(List<PropertyPageEntry> pages)
     {
     }
 
@@ -326,32 +326,32 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         if (Target?.g != null)
         {
             bag = new PropertyBag(new DebugOnlyBrowseObject(this), Label, "Debug-only Target Properties");
-            bag.d_2 = new[]
+            bag.Pages = new[]
             {
-                new SourceFileItem { c = DebugSettingsObject = new TargetDebugSettingsObject(this), a = project.Icons.a.d, b = "Debug" }
+                new PropertyPageEntry { Page = DebugSettingsObject = new TargetDebugSettingsObject(this), PageType = project.Service.Pages.DebugPageType, Title = "Debug" }
             };
         }
         else
         {
             BuildTools.BuildRuleInfo locationInfo;
-            SourceFileItem[] extraPages = project.EditManager.e(this, null, out locationInfo);
+            PropertyPageEntry[] extraPages = project.EditManager.GetItems(this, null, out locationInfo);
             bag = new PropertyBag(new BrowseObject(this, locationInfo), Label, "CMake Target Properties");
-            var pages = new List<SourceFileItem>();
+            var pages = new List<PropertyPageEntry>();
             // The Debug page is offered only for executables, and creating it replaces the
             // DebugSettingsObject exposed by this item.
             if (IsExecutable)
-                pages.Add(new SourceFileItem { c = DebugSettingsObject = new TargetDebugSettingsObject(this), a = project.Icons.a.d, b = "Debug" });
+                pages.Add(new PropertyPageEntry { Page = DebugSettingsObject = new TargetDebugSettingsObject(this), PageType = project.Service.Pages.DebugPageType, Title = "Debug" });
 
-            pages.Add(new SourceFileItem { c = new TargetHeaderSettingsObject(this), a = project.Icons.a.a, b = "Headers (Files Window)" });
+            pages.Add(new PropertyPageEntry { Page = new TargetHeaderSettingsObject(this), PageType = project.Service.Pages.HeadersPageType, Title = "Headers (Files Window)" });
 
             // The Deployment page appears only for remote projects.
             if (project.IsRemoteBuild)
-                pages.Add(new SourceFileItem { c = new TargetDeploymentSettingsObject(this), a = project.Icons.a.f, b = "Deployment" });
+                pages.Add(new PropertyPageEntry { Page = new TargetDeploymentSettingsObject(this), PageType = project.Service.Pages.DeploymentPageType, Title = "Deployment" });
 
             pages.AddRange(extraPages);
-            pages.Add(new SourceFileItem { c = new TargetAdvancedSettingsObject(this), a = project.Icons.a.c, b = "Advanced" });
+            pages.Add(new PropertyPageEntry { Page = new TargetAdvancedSettingsObject(this), PageType = project.Service.Pages.AdvancedPageType, Title = "Advanced" });
             AddSettingsPages(pages);
-            bag.d_2 = pages.ToArray();
+            bag.Pages = pages.ToArray();
         }
         return bag;
     }

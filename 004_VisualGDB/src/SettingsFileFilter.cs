@@ -68,6 +68,17 @@ public interface SettingsFileFilter
 	ISolutionManager ProjectManager { get; }
 
 	/// <summary>
+	/// The configurations of the open solution (their configuration and platform names).
+	/// </summary>
+	DeviceInfo[] SolutionConfigurations { get; }
+
+	/// <summary>
+	/// Adds platforms and configurations to the open solution and removes others (after a project
+	/// changed its own list); null stands for none.
+	/// </summary>
+	void UpdateSolutionConfigurations(string[] addedPlatforms, string[] addedConfigurations, string[] removedPlatforms, string[] removedConfigurations);
+
+	/// <summary>
 	/// Called before a report file is deleted or rewritten, so that the IDE closes its view of the
 	/// report (and reopens it when reopen is set).
 	/// </summary>
