@@ -220,13 +220,13 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 				settings.CustomTerminalProgram = CustomTerminalProgram.EffectiveValue;
 				settings.X11WindowMode = X11Mode;
 				
-				// These two settings belong to the CMake project's mode settings, not the debug
-				// settings object. They are skipped when TryUpdateProjectContext has not run yet
-				// or the project is not a CMakeProject.
-				if(_Project?.GetExposedObject() is CMakeProject cmakeProject)
+				// These two settings belong to the CMake project's mode settings (kept in its
+				// build settings), not the debug settings object. They are skipped when
+				// TryUpdateProjectContext has not run yet or the project is not a CMake project.
+				if(GetCMakeModeSettings() is var modeSettings && modeSettings != null)
 				{
-					cmakeProject.ProjectModeSettings.DeploymentDirectory = AdvancedDeploymentDirectory;
-					cmakeProject.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts = SetLDLibraryPathFromDependentArtifacts;
+					modeSettings.DeploymentDirectory = AdvancedDeploymentDirectory;
+					modeSettings.SetLDLibraryPathFromDependentArtifacts = SetLDLibraryPathFromDependentArtifacts;
 				}
 
 				settings.RunLiveMemoryAgentAsRoot = RunLiveMemoryAgentWithSudo;
@@ -249,10 +249,10 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 				
 				// In the same cases as on export, the two advanced fields keep whatever values
 				// they already held.
-				if(_Project?.GetExposedObject() is CMakeProject cmakeProject)
+				if(GetCMakeModeSettings() is var modeSettings && modeSettings != null)
 				{
-					AdvancedDeploymentDirectory = cmakeProject.ProjectModeSettings.DeploymentDirectory;
-					SetLDLibraryPathFromDependentArtifacts = cmakeProject.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts;
+					AdvancedDeploymentDirectory = modeSettings.DeploymentDirectory;
+					SetLDLibraryPathFromDependentArtifacts = modeSettings.SetLDLibraryPathFromDependentArtifacts;
 				}
 
 				RunLiveMemoryAgentWithSudo = settings.RunLiveMemoryAgentAsRoot;
@@ -260,6 +260,13 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Debugging
 
 			private ProjectConfiguration _ProjectContext;
 			private BuildTarget3 _Project;
+
+			/// <summary>
+			/// The mode settings of the CMake project that the page edits (CMakeProject's
+			/// ProjectModeSettings); null for another kind of project.
+			/// </summary>
+			VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.CMakeProjectModeSettings GetCMakeModeSettings()
+				=> ((_Project?.GetExposedObject() as CMakeProjectModel)?.ProjectSettings.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.ProjectModeSettings;
 
 			/// <summary>
 			/// This must run before VerifyDeploymentSettings, which reads _Project and
