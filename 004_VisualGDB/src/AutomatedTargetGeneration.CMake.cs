@@ -17,6 +17,8 @@ using VisualGDB.Backend.AdvancedProjectHelpers;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.WPF.CMake;
+using static VariableModel;
+using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
 using ProjectTarget = ProjectModel2.ProjectTarget;
 using FileNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode;
 using TargetHeaderDiscoveryMode = VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode;
@@ -899,7 +901,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         }
 
         nameProperty.Title = newName;
-        m_PendingRename = new PendingRename { OriginalDefinition = new ProjectModel2.StatementKey(record.RewriteContext.Statement.Location), NewName = newName, Target = target };
+        m_PendingRename = new PendingRename { OriginalDefinition = new ProjectModel2.BacktraceLocation(record.RewriteContext.Statement.Backtrace), NewName = newName, Target = target };
         ((CMakeProjectModel)m_Project).QueryBuilder.Filter(null);
     }
 
@@ -1050,7 +1052,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                     BuildTools.BuildRuleInfo rule = target.BuildRule;
                     if (rule != null)
                     {
-                        ProjectModel2.StatementKey key = new ProjectModel2.StatementKey(rule.Statement.Location);
+                        ProjectModel2.BacktraceLocation key = new ProjectModel2.BacktraceLocation(rule.Statement.Backtrace);
                         // The same defining statement with a different UniqueID means the rename
                         // caused the model to create a new identity.
                         if (key.Equals(m_PendingRename.OriginalDefinition) && m_PendingRename.Target.UniqueID != target.UniqueID)
@@ -1779,6 +1781,31 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
     public partial class EditableTargetReference : INotifyPropertyChanged, IEditableReference
     {
+        /// <summary>
+        /// Where the reference was found: another target of the project (Available), the code
+        /// model's own dependencies (CodeModel) or an entry of a reference property (Property).
+        /// </summary>
+        public readonly ReferenceSource Source;
+        public string Name { get; }
+        public bool IsEditable { get; set; }
+        public readonly bool WasSelectedInitially;
+        bool _IsSelected;
+
+        /// <summary>
+        /// The target (or ReferenceKey) that the reference names; null for a name only.
+        /// </summary>
+        public object Tag { get; set; }
+        public string TargetType { get; set; }
+        public string PathHint { get; set; }
+        public bool ProducesImportLibrary { get; set; }
+        public ProjectReferenceIcon Icon { get; set; }
+
+        /// <summary>
+        /// The reference property and its entry that name the target (for a Property reference).
+        /// </summary>
+        public readonly IRegistry Property;
+        public readonly INamed Token;
+
         public bool HasChanged => IsSelected != WasSelectedInitially;
 
         public EditableTargetReference(ProjectTarget target, ReferenceSource source, bool isSelected)
@@ -1856,7 +1883,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
     private class PendingRename
     {
-        public ProjectModel2.StatementKey OriginalDefinition;
+        public ProjectModel2.BacktraceLocation OriginalDefinition;
         public string NewName;
         public ProjectTarget Target;
     }

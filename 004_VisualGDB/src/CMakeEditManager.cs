@@ -7,6 +7,79 @@ using ProjectTarget = ProjectModel2.ProjectTarget;
 
 internal partial class CMakeEditManager
 {
+    /// <summary>
+    /// What a target is resolved for before it is read or edited (PrepareTarget lets a project
+    /// kind adjust the target first, for one: ESP-IDF's components).
+    /// </summary>
+    public enum ResolveMode
+    {
+        Resolve,
+        ReadName,
+        ReadPath,
+        ReadSources,
+        ReadRewriteContext,
+        AddSources,
+        Edit,
+        EditDeclaration,
+        EditProperties,
+        EditReferences,
+        EditSourceGroups,
+        Remove,
+    }
+
+    /// <summary>
+    /// How GetOrCreateTargetRecord treats the target's editable properties: SkipLoad leaves them
+    /// unread when they are missing or out of date.
+    /// </summary>
+    [Flags]
+    public enum UpdateFlags
+    {
+        None = 0,
+        SkipLoad = 1,
+    }
+
+    /// <summary>
+    /// Where a reference of the reference editor comes from (EditableTargetReference.Source).
+    /// </summary>
+    public enum ReferenceSource
+    {
+        Available,
+        CodeModel,
+        Property,
+    }
+
+    /// <summary>
+    /// The properties of a target's definition that list the targets it references (its
+    /// definition's ReferenceProperties); the default value when the definition names none.
+    /// </summary>
+    public struct BuildTargetInfo2
+    {
+        public ProjectTarget Target;
+        public VariableModel.IRegistry[] Properties;
+    }
+
+    /// <summary>
+    /// A file that LinkTargetReference creates for a new target: its name (with $$TARGETNAME$$
+    /// for the target's name) and its contents.
+    /// </summary>
+    public class FileTemplate
+    {
+        public string FileName;
+        public string Contents;
+    }
+
+    /// <summary>
+    /// How LinkTargetReference links a new target: without asking before a CMakeLists.txt is
+    /// created or referenced (NoConfirmation), and opening the first file it created (OpenFile).
+    /// </summary>
+    [Flags]
+    public enum LinkOptions
+    {
+        Default = 0,
+        NoConfirmation = 1,
+        OpenFile = 2,
+    }
+
     public abstract partial class SourceOperation
     {
         protected SourceOperation(ProjectTarget sourceTarget, ProjectTarget destinationTarget)

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
+using static VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
 using VisualGDB.CMakeClient;
 using FileNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode;
 using FilterDefinition = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FilterDefinition;

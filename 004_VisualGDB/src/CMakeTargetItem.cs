@@ -621,7 +621,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                 var t = _Target.Target;
                 // The target is resolved first so the settings key can differ from the raw target
                 // name; the same resolution runs on load and on commit so both use one key.
-                _Target.project.EditManager.PrepareTarget(ref t, CMakeEditManager.ResolveMode.h);
+                _Target.project.EditManager.PrepareTarget(ref t, CMakeEditManager.ResolveMode.ReadName);
                 return GetTargetNameOrEmpty(t);
             }
         }

@@ -1,5 +1,5 @@
 using VisualGDB.CMakeClient;
-using VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
+using static VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
 
 internal class EmbeddedResourceCategory : SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FilterDefinition
 {

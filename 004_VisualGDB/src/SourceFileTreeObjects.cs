@@ -201,14 +201,14 @@ internal class ProjectItemCreator : ServiceProvider<CMakeProject>, ICommandHandl
 
 			if (result.Item.Tag is SimpleTargetTemplate simpleTemplate)
 			{
-				Project.EditManager.LinkTargetReference(Project.GetBrowseSettings(path), result.FinalName, simpleTemplate.CMakeStatement, new[] { new CMakeEditManager.NameAndContent { Name = "$$TARGETNAME$$.cpp", Content = simpleTemplate.SourceText } }, null, CMakeEditManager.CreatedFileTarget.SourceFolder);
+				Project.EditManager.LinkTargetReference(Project.GetBrowseSettings(path), result.FinalName, simpleTemplate.CMakeStatement, new[] { new CMakeEditManager.FileTemplate { FileName = "$$TARGETNAME$$.cpp", Contents = simpleTemplate.SourceText } }, null, CMakeEditManager.LinkOptions.OpenFile);
 				return;
 			}
 
 			if (result.Item.Tag is CMakeTargetTemplate template)
 			{
-				Func<string, CMakeEditManager.NameAndContent> loadTemplate = t => new CMakeEditManager.NameAndContent { Name = t, Content = File.ReadAllText(Path.Combine(template.Directory, t)) };
-				Project.EditManager.LinkTargetReference(Project.GetBrowseSettings(path), result.FinalName, template.CMakeStatementTemplate, template.SourceFileTemplates?.ArraySelect(loadTemplate), template.ExtraFileTemplates?.ArraySelect(loadTemplate), CMakeEditManager.CreatedFileTarget.SourceFolder);
+				Func<string, CMakeEditManager.FileTemplate> loadTemplate = t => new CMakeEditManager.FileTemplate { FileName = t, Contents = File.ReadAllText(Path.Combine(template.Directory, t)) };
+				Project.EditManager.LinkTargetReference(Project.GetBrowseSettings(path), result.FinalName, template.CMakeStatementTemplate, template.SourceFileTemplates?.ArraySelect(loadTemplate), template.ExtraFileTemplates?.ArraySelect(loadTemplate), CMakeEditManager.LinkOptions.OpenFile);
 				return;
 			}
 
