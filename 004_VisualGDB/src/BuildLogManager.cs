@@ -495,7 +495,7 @@ public class BuildLogManager
         readonly BuildLogParser _Parser;
         readonly ProjectBuildContext _Context;
 
-        bool _Succeeded = true;
+        bool _Succeeded;
         bool _IsDisposed;
 
         public ActionRunnerBase Output => _Parser;
@@ -518,9 +518,9 @@ public class BuildLogManager
                 _Parser.ProcessLine(line, isError ? OutputLineType.StdErr : OutputLineType.StdOut, null);
         }
 
-        public void MarkFailed()
+        public void Complete()
         {
-            _Succeeded = false;
+            _Succeeded = true;
         }
 
         public void Dispose()

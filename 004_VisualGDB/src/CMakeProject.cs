@@ -65,6 +65,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     ILineSink m_Watcher;
 
     /// <summary>
+    /// The build log of the configure step while the project loads its structure (null once the
+    /// load has settled).
+    /// </summary>
+    BuildEnvironment2 u1;
+
+    /// <summary>
     /// The per-target settings stored in the project file, by target name ("" for a target
     /// without one).
     /// </summary>
@@ -829,9 +835,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     private PathSegments CreateProjectContext(IDELevelProjectInfoForBuilding a)
     {
         u1?.Dispose();
-        u1 = CommandRunner.a2.d_2.r_2(new aw1(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath));
+        u1 = AppHost.ActionRunner.ActiveSession.OpenBuildLog(BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath));
 
-        var ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, u1?.d, PathSegments.ContextKind.Configuration, ContextFlags.ProjectLoad, a);
+        var ctx = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, u1?.Output, PathSegments.ContextKind.Configuration, ContextFlags.ProjectLoad, a);
         if (ProjectSettings.Build is BuildSubsystemSettingsWithToolchain w)
             if (w.Toolchain != null && w.ToolchainID.ID == null)
             {
@@ -862,7 +868,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var a = new IDELevelProjectInfoForBuilding();
         FillProjectInfo(a, ActiveConfigurationInfo);
-        using var bu = new bu(ProjectSettings, AppHost.ActionRunner.Connections, a, u1?.d);
+        using var bu = new bu(ProjectSettings, AppHost.ActionRunner.Connections, a, u1?.Output);
         bu.c.c_2(false, out _);
         return true;
     }
@@ -1045,7 +1051,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
 
         if (state != NodeMode.Failed)
-            u1?.l();
+            u1?.Complete();
 
         // The configure log sink lives only while loading; in any settled state it is disposed.
         if (state != NodeMode.Loading)

@@ -17,6 +17,13 @@ public interface SettingsFileFilter
 	ILineSink CreateOutputSink(NodeExpansionMode expansion, bool activate);
 
 	/// <summary>
+	/// Opens the build log of a configure step (a project loading its structure) in the IDE's
+	/// build-log window, its lines also going to the output pane; the step counts as failed
+	/// unless it is completed before it is disposed.
+	/// </summary>
+	BuildEnvironment2 OpenBuildLog(BuildLogContext context);
+
+	/// <summary>
 	/// The host of the session's tool window that is in front (for example the memory explorer);
 	/// null when none is.
 	/// </summary>
