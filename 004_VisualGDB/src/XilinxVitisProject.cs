@@ -23,8 +23,11 @@ using System.Threading;
 using CppProjectEngine.Interfaces;
 using DiscoveredHeaderDirectoryAddContext = GalleRio.CppEngine.DiscoveredHeaderDirectoryAddContext;
 using Dravidor.ProjectSystems.BaseTypes;
+using Dravidor.ProjectSystems.CodeModel.Reconstructed;
+using VisualGDB.Backend.Subsystems.Build.CMake;
+using GalleRio.CppEngine;
 
-partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, ICPPHeaderDirectoryListProject, IDisposable, IHeaderDiscoveryTipSource, ICodeModelProvider, IBuildStateListener, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor, IHighLevelHeaderDiscoveryTipProvider
+partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, ICPPHeaderDirectoryListProject, IDisposable, IHeaderDiscoveryTipSource, ICodeModelProvider, IReloadableProject, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor, IHighLevelHeaderDiscoveryTipProvider
 {
     public XilinxVitisProject(ExternalProjectImages loadingContext, VisualGDBProjectSettings2 settings) : base(settings)
     {
@@ -43,12 +46,12 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             ProjectSettings.SaveOrThrow();
         }
         // Each saved configuration gives a Debug and a Release entry. With no saved configurations
-        // a single Debug and Release pair is made without a source configuration, and PlatformName
+        // a single Debug and Release pair is made without a source configuration, and ImplicitPlatformName
         // then falls back to "VisualGDB".
         if(ProjectSettings.Configurations.IsNullOrEmpty())
-            AllConfigs = ArrayOf(new[] { new BuildConfiguration(true), new BuildConfiguration(false) });
+            configurationSource = ArrayOf(new[] { new BuildConfiguration(true), new BuildConfiguration(false) });
         else
-            AllConfigs = ArrayOf(ProjectSettings.Configurations.SelectMany(c => new[] { new BuildConfiguration(true, c), new BuildConfiguration(false, c) }).ToArray());
+            configurationSource = ArrayOf(ProjectSettings.Configurations.SelectMany(c => new[] { new BuildConfiguration(true, c), new BuildConfiguration(false, c) }).ToArray());
     }
 
     public XsctSession XsctInstance
@@ -67,12 +70,12 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             configurationName = isDebug ? "Debug" : "Release";
         }
 
-        public string ConfigurationName
+        public string ImplicitConfigurationName
         {
             get { return configurationName; }
         }
 
-        public string PlatformName
+        public string ImplicitPlatformName
         {
             get { return sourceConfiguration?.PlatformName ?? "VisualGDB"; }
         }
@@ -81,7 +84,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         {
             // The name is only ever "Debug" or "Release", so this is true exactly for the Debug
             // configuration and never null.
-            get { return ConfigurationName?.ToLower()?.Contains("debug") ?? false; }
+            get { return ImplicitConfigurationName?.ToLower()?.Contains("debug") ?? false; }
         }
 
        /// <summary>
@@ -142,7 +145,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             ToolchainTarget = fallbackDomain.BSP?.ToolchainTarget ?? LookupCPUToolchainTarget(fallbackDomain.CPUName)
         });
 
-        OnCompleteEvent();
+        SaveSettings();
         NotifyWorkspaceChanged();
     }
 
@@ -154,7 +157,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     public void RemoveExternalApp(ExternallyBuiltXilinxApplication app)
     {
         ProjectMode.ExternalApplications.RemoveAll(a => a.RelativePath == app.RelativePath);
-        OnCompleteEvent();
+        SaveSettings();
         NotifyWorkspaceChanged();
     }
 
@@ -266,7 +269,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         {
             if (ProjectSettings.Project is XilinxVitisProjectSubsystemSettings s)
                 s.SourceControl = value;
-            OnCompleteEvent();
+            SaveSettings();
         }
     }
 
@@ -349,7 +352,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         // build and repository calls.
         var handle = new ManualResetEvent(false);
 
-        AppHost.RunWithWaitWindow(() => EnsureVitisLibrariesBuilt(handle), 
+        AppHost.RunWithProgress(() => EnsureVitisLibrariesBuilt(handle), 
             "Initializing XSCT", 
             "VisualGDB is launching the XSCT tool that is used to manage Xilinx projects...",
             true, 
@@ -383,8 +386,8 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
 
     protected void FillIdeProjectInfo(DeviceInfo config, IDELevelProjectInfoForBuilding info, IProjectTarget forcedStartupApp = null)
     {
-        info.ConfigurationNameOverride = config?.ConfigurationName;
-        info.ExplicitPlatformName = config?.PlatformName;
+        info.ConfigurationNameOverride = config?.ImplicitConfigurationName;
+        info.ExplicitPlatformName = config?.ImplicitPlatformName;
         // A failure to get the solution file is ignored, so the rest of the info is still filled.
         try
         {
@@ -478,7 +481,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         if (updateBitFile == true)
         {
             vitisSettings.BitstreamFile = NativePath.GetRelativePath2(Path.GetDirectoryName(ProjectFilePath), bitFile, false);
-            OnCompleteEvent();
+            SaveSettings();
         }
 
         var xscopeReq = this.XsctInstance;
@@ -569,8 +572,8 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         IDELevelProjectInfoForPropertyEditing info = new IDELevelProjectInfoForPropertyEditing();
         // The requested configuration is used first, then the active one, then the first known
         // configuration.
-        var cfg = requestedConfig ?? m_LastRequestedConfig ?? AllConfigs?.Configurations?.FirstOrDefault();
-        Diagnostics2.Log.Info("Collecting IDE-level information for " + cfg?.ConfigurationName + "...");
+        var cfg = requestedConfig ?? m_LastRequestedConfig ?? configurationSource?.Configurations?.FirstOrDefault();
+        Diagnostics2.Log.Info("Collecting IDE-level information for " + cfg?.ImplicitConfigurationName + "...");
         FillIdeProjectInfo(cfg, info);
         return info;
     }
@@ -588,19 +591,19 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         return files.ToArray();
     }
 
-    public override void OnSettingsUpdated(SettingsUpdate update)
+    public virtual void OnReloadRequested()
     {
-        // A settings update made while the workspace is loading does not start another refresh.
+        // A reload requested while the workspace is loading does not start another refresh.
         if (LoadState.Mode != NodeMode.Loading)
             RebuildProject(CoderefreshInitializationType.ReplaceWithNewCoder);
     }
 
-    public override void DisposeTaskRunner()
+    public void DisposeTaskRunner()
     {
         ActionDisposable.DisposeAndClear(ref m_WorkspaceLoader);
     }
 
-    void IBuildStateListener.RefreshBuildState()
+    void IReloadableProject.Reload()
     {
         RebuildProject(CoderefreshInitializationType.ReplaceWithNewCoder);
     }
@@ -623,10 +626,10 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             var logContext = BuildLogSinkFactory.CreateBuildLogSink(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings, ProjectFilePath);
             // ForceRegeneration adds the Write channel to the configure log.
             if ((type & CoderefreshInitializationType.ForceRegeneration) != 0)
-                logContext.Channels |= ChannelOptions2.Write;
+                logContext = new BuildLogContext(logContext.RequestType, logContext.Options | ChannelOptions2.Write, logContext.Title, logContext.ProjectFile, logContext.LogMode, logContext.BuildMessageTemplateFile);
 
             var buildLog = AppHost.ActionRunner.ActiveSession.OpenBuildLog(logContext);
-            m_ConfigurationContext = new PathSegments(ProjectSettings, AppHost.ActionRunner.Environment, buildLog?.Output, PathSegments.ContextKind.Configuration, ContextFlags.Default, GetBuildInfo(m_LastRequestedConfig, null), null);
+            m_ConfigurationContext = new PathSegments(ProjectSettings, AppHost.ActionRunner.Connections, buildLog?.Output, PathSegments.ContextKind.Configuration, ContextFlags.Default, GetBuildInfo(m_LastRequestedConfig, null), null);
 
             string logPath = null;
             if(vitisSettings.LogXSCTCommunication)
@@ -749,7 +752,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
 
         vitisSettings.ProjectModeSettings.StartupAppName = app.Title;
         StartupApplicationSetting = app;
-        OnCompleteEvent();
+        SaveSettings();
         SelectMandatoryApplication();
     }
 
@@ -874,10 +877,9 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         return null;
     }
 
-    protected override void OnProjectLoaded(CoderefreshParser context)
+    public virtual void OnProjectLoaded()
     {
         AppHost.Invoke(OnNonOptionalRecoderefreshRequested);
-        base.OnProjectLoaded(context);
     }
 
     private void OnNonOptionalRecoderefreshRequested()
@@ -946,7 +948,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             m_VitisVersion = vitisVersion;
         }
 
-        public void AddSourceFilesToDocuments(SourceFileList files, Dictionary<string, bool> extensions)
+        public void AddSourceFilesToDocuments(SourceFileSet files, Dictionary<string, bool> extensions)
         {
             foreach (ParsedTarget target in m_Workspace.AllTargets)
             {
@@ -977,15 +979,15 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             return new ManagedToolchain(new LoadedToolchain(source, definition, false)).Evaluate(null, default(EvaluationContext2));
         }
 
-        public ProjectModel BuildCodeModel(CppProjectEngine.Settings.CFLAGSFilters filter, SourceFileList files, Dictionary<string, bool> extensions, GalleRio.CppEngine.IntelliSenseSetupProgressObject progress)
+        public ProjectModel BuildCodeModel(CppProjectEngine.Settings.CFLAGSFilters filter, SourceFileSet files, Dictionary<string, bool> extensions, GalleRio.CppEngine.IntelliSenseSetupProgressObject progress, GalleRio.CppEngine.CodeSenseProfile profile)
         {
             progress?.UpdateProgress("Building code model...", -1d);
             var model = new ProjectModel
             {
-                Entries = new List<CodeModelValue>(),
-                FileMap = new Dictionary<string, CodeModelValue>(),
-                Targets = ProjectTarget.Sources | ProjectTarget.Headers,
-                Flags = ProjectFlags.ExternalBuild
+                Entries = new List<CodeModelEntry>(),
+                FileMap = new Dictionary<string, CodeModelEntry>(),
+                Targets = ProjectModel.ProjectTarget.Sources | ProjectModel.ProjectTarget.Headers,
+                Flags = ProjectModel.ProjectFlags.ExternalBuild
             };
 
             var installation = VitisToolchain.LocateOrPrompt(m_VitisVersion);
@@ -1054,9 +1056,9 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             return model;
         }
 
-        private static CodeModelValue CreateEntry(ParsedTarget target, CppProjectEngine.Settings.CFLAGSFilters filter, ProjectModel model, ToolchainInfo toolchain, SourceFileList files)
+        private static CodeModelEntry CreateEntry(ParsedTarget target, CppProjectEngine.Settings.CFLAGSFilters filter, ProjectModel model, ToolchainInfo toolchain, SourceFileSet files)
         {
-            var entry = new CodeModelValue(filter) { Toolchain = toolchain };
+            var entry = new CodeModelEntry(filter) { Toolchain = toolchain };
             var fileConfiguration = entry.GetConfiguration();
             foreach (string dir in target.RelativeIncludeDirs)
                 fileConfiguration.IncludeDirectories.Add(new CodeModelEntry.FlagItem { Kind = CodeModelEntry.FlagKind.IncludeDirectory, Value = Path.Combine(target.BaseDirectory, dir) });
