@@ -18,7 +18,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 {
 	private readonly VisualGDBPackageCommon _package;
 	private System.Windows.Forms.Timer _cleanupTimer;
-	private readonly StorageProvider _storage;
+	private readonly ServiceRegistry _storage;
 	private readonly VisualGDBSettings _settings;
 	private bool _isGuiTesting;
 	private readonly UiDispatcher _uiInvoker;
@@ -33,12 +33,12 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	private readonly string _exceptionDumpDir;
 	private readonly VisualGDB.Backend.TeamSettings.TeamSettingsEngine _teamSettings = new VisualGDB.Backend.TeamSettings.TeamSettingsEngine(true, null);
 
-	public StorageProvider Storage
+	public ServiceRegistry Storage
 	{
 		get { return _storage; }
 	}
 
-	public ServiceHost(VisualGDBPackageCommon package, Size2 size, StorageProvider storage)
+	public ServiceHost(VisualGDBPackageCommon package, Size2 size, ServiceRegistry storage)
 	{
 		_settings = new VisualGDBSettings(true);
 		UiDispatcher invoker = new PortableCrossThreadInvoker();
@@ -361,9 +361,9 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		Diagnostics2.Log.Error(ex, diagnosticMessage);
 	}
 
-	public IChannel GetChannel(ChannelKey key)
+	public VisualGDB.Backend.AdvancedBuildLogs.IBuildLogRequest GetChannel(BuildLogContext key)
 	{
-		return _addIn?.projectLoadHandler.GetChannel(key);
+		return _addIn?.projectLoadHandler.StartBuild(key);
 	}
 
 	public string GetConfigPath()

@@ -408,7 +408,7 @@ namespace VisualGDB.VSPackage
 
                     // The previous host is saved so Dispose can restore it.
                     _FallbackHost = AppHost.ActionRunner;
-                    AppHost.ActionRunner = Host = new ServiceHost(this, pkgConfig, new ProductionIPCServiceFactory());
+                    AppHost.ActionRunner = Host = new ServiceHost(this, pkgConfig, new ServiceRegistry());
 
                     if (Host.IsGuiTesting)
                     {
