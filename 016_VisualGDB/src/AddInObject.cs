@@ -85,7 +85,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 }
 
                 var result = VisualGDB.Common_GUI.WPF.FolderImportWindow.Run(loadedHostSettings, Path.GetDirectoryName(project.FullName), pathInProject, null);
-                VisualGDB.Interfaces.Plugins.VirtualDirRecord importedDir = result.Contents;
+                GalleRio.VirtualDirRecord importedDir = result.Contents;
 
                 // When the dialog asks for an extra node, the imported contents get that name and
                 // are placed under a fresh "(root)". The parent-walking loop below then renames
@@ -94,9 +94,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 if (!string.IsNullOrEmpty(result.ExtraNodeName))
                 {
                     importedDir.ShortName = result.ExtraNodeName;
-                    importedDir = new VisualGDB.Interfaces.Plugins.VirtualDirRecord()
+                    importedDir = new GalleRio.VirtualDirRecord()
                     {
-                        Subdirs = new List<VisualGDB.Interfaces.Plugins.VirtualDirRecord>() { importedDir },
+                        Subdirs = new List<GalleRio.VirtualDirRecord>() { importedDir },
                         ShortName = "(root)"
                     };
                 }
@@ -111,9 +111,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     if (IsTopLevelFilter(projectItem, true))
                         break;
                     importedDir.ShortName = projectItem.Name;
-                    importedDir = new VisualGDB.Interfaces.Plugins.VirtualDirRecord()
+                    importedDir = new GalleRio.VirtualDirRecord()
                     {
-                        Subdirs = new List<VisualGDB.Interfaces.Plugins.VirtualDirRecord>() { importedDir },
+                        Subdirs = new List<GalleRio.VirtualDirRecord>() { importedDir },
                         ShortName = "(root)"
                     };
 
@@ -166,7 +166,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         /// Collects the directory of every header file in the tree, recursing depth-first into
         /// subdirectories. A null directory, or null header or subdir lists, contribute nothing.
         /// </summary>
-        private static void FillIncludeDirsRecursively(Dictionary<string, bool> includeDirs, VisualGDB.Interfaces.Plugins.VirtualDirRecord dir)
+        private static void FillIncludeDirsRecursively(Dictionary<string, bool> includeDirs, GalleRio.VirtualDirRecord dir)
         {
             if (dir?.HeaderFiles != null)
             {

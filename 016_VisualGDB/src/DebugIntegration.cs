@@ -529,7 +529,7 @@ internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, ID
 		}
 	}
 
-	public ProgressSink ProgressReporter
+	public VisualGDB.Add_In.Tool_Windows.WPF.DockedProgressPresenterModel ProgressReporter
 	{
 		get
 		{

@@ -8,7 +8,7 @@ using VisualGDB;
 using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
 using PerProjectCodeSenseSettings = GalleRio.CppEngine.PerProjectCodeSenseSettings;
 
-internal interface ProjectNodeBase : IProjectInfo, IProjectNode
+internal interface ProjectNodeBase : IProjectInfo
 {
     IEnumerable<VCFile> Files { get; }
 
