@@ -37,7 +37,7 @@ using CppProjectEngine.Annotations;
 using Dravidor.GUI.WPF;
 using VisualTTY.DeviceTerminal;
 
-internal partial class DebugIntegration : DebugSessionBase, ISolutionManager, IDisposable
+internal partial class DebugIntegration : ISolutionManager, IDisposable
 {
 	readonly AddIn addIn;
 	readonly VisualGDBPackageCommon package;

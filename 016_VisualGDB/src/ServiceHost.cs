@@ -184,13 +184,13 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		get { return _sshManager; }
 	}
 
-	public DebugSessionBase CurrentBackend
+	public DebugIntegration CurrentBackend
 	{
 		// Unlike GetBackend, this may run the lazy initialization.
 		get { return GetServices(false)?.ConsoleFocusService; }
 	}
 
-	public DebugSessionBase GetBackend()
+	public DebugIntegration GetBackend()
 	{
 		return _addIn?.ConsoleFocusService;
 	}
