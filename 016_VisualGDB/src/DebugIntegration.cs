@@ -37,7 +37,7 @@ using CppProjectEngine.Annotations;
 using Dravidor.GUI.WPF;
 using VisualTTY.DeviceTerminal;
 
-internal partial class DebugIntegration : ISolutionManager, IDisposable
+internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, IDisposable
 {
 	readonly AddIn addIn;
 	readonly VisualGDBPackageCommon package;
@@ -1098,6 +1098,85 @@ internal partial class DebugIntegration : ISolutionManager, IDisposable
 
 	public AIEngine ProjectPropertiesSource => addIn.aiEngine;
 
+	// The open solution as the program's actions reach it (AppHost.ActionRunner.ActiveSession):
+	// the interface's members under the names that the actions call them by.
+
+	void SettingsFileFilter.Run() => HandleNothing();
+
+	ILineSink SettingsFileFilter.CreateOutputSink(NodeExpansionMode expansion, bool activate) => (OutputPaneScope)BeginPaneScope(PaneKind.General, activate);
+
+	/// <summary>
+	/// No tool window of the package keeps a ToolWindowHostBase.
+	/// </summary>
+	ToolWindowHostBase SettingsFileFilter.ActiveHost => null;
+
+	void SettingsFileFilter.OnBeforeSavingProfile(string path) => IgnoreEvent(path);
+
+	/// <summary>
+	/// A file under source control is checked out; the IDE does not ask further.
+	/// </summary>
+	System.Windows.Forms.DialogResult SettingsFileFilter.QueryEditFile(string path, System.Windows.Forms.IWin32Window owner)
+	{
+		CheckOutFile(path);
+		return System.Windows.Forms.DialogResult.OK;
+	}
+
+	void SettingsFileFilter.OpenGDBSession(GDBSessionLaunchOptions options, bool debugging) => StartGdbSession(options, debugging);
+
+	ISolutionSettings SettingsFileFilter.SolutionSettings => solutionInfo?.SolutionPath is string path && path != "" ? new SolutionFolderSettings(Path.GetDirectoryName(path)) : null;
+
+	void SettingsFileFilter.SetStatus(string text) => SetStatusText(text);
+
+	/// <summary>
+	/// No project of the IDE keeps its settings in a file of its own that could be reloaded.
+	/// </summary>
+	ISettingsConnection SettingsFileFilter.TryGetConnection(string settingsFile) => null;
+
+	ISolutionManager SettingsFileFilter.ProjectManager => this;
+
+	/// <summary>
+	/// The report's document window is closed without saving and, with reopen, opened again.
+	/// </summary>
+	void SettingsFileFilter.InvalidateProjectReports(string reportFile, bool reopen)
+	{
+		if (CloseDocument(reportFile, false) == CloseResult.Closed && reopen)
+			OpenDocument(reportFile);
+	}
+
+	/// <summary>
+	/// A relative path is taken from the solution's directory.
+	/// </summary>
+	void SettingsFileFilter.OpenSolutionRelativePath(string path, int line, int column, CsvOpenMode mode)
+	{
+		if (!Path.IsPathRooted(path) && solutionInfo != null)
+			path = Path.Combine(solutionInfo.SolutionDirectory, path);
+		OpenDocument(path, line, column);
+	}
+
+	/// <summary>
+	/// Edit and ReadOnly read the file's lines (null when it does not exist); OpenInEditor and
+	/// Default open it in the editor.
+	/// </summary>
+	CsvTable SettingsFileFilter.Open(string path, int line, int column, CsvOpenMode mode)
+	{
+		if (mode == CsvOpenMode.Edit || mode == CsvOpenMode.ReadOnly)
+			return File.Exists(path) ? new CsvTable(path) : null;
+		OpenDocument(path, line, column);
+		return null;
+	}
+
+	object SettingsFileFilter.OpenToolWindow(ToolWindowKind kind) => ShowToolWindow(kind);
+
+	private class SolutionFolderSettings : ISolutionSettings
+	{
+		public SolutionFolderSettings(string folder)
+		{
+			SolutionConfigurationFolder = folder;
+		}
+
+		public string SolutionConfigurationFolder { get; }
+	}
+
 	/// <summary>
 	/// Buffers text from any thread under a lock and writes it out when flushed. Also counts the
 	/// open scopes, so a consolidated pane can hide itself once the last scope closes.
@@ -1644,7 +1723,7 @@ internal partial class DebugIntegration : ISolutionManager, IDisposable
 		}
 	}
 
-	private class OutputPaneScope : PaneScope, IDisposable
+	private class OutputPaneScope : PaneScope, ILineSink, IDisposable
 	{
 		private readonly OutputPane pane;
 
@@ -1671,6 +1750,10 @@ internal partial class DebugIntegration : ISolutionManager, IDisposable
 		{
 			pane.WriteText(text, true);
 		}
+
+		void ILineSink.WriteMessage(string line) => WriteLine(line);
+
+		void ILineSink.OnFinished() => Dispose();
 	}
 
 	/// <summary>

@@ -196,6 +196,12 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	}
 
 	/// <summary>
+	/// The solution open in the IDE is reached through the add-in's DebugIntegration (created on
+	/// first use from the main thread).
+	/// </summary>
+	public SettingsFileFilter ActiveSession => CurrentBackend;
+
+	/// <summary>
 	/// Creates the AddIn lazily on the first call from the main thread. Calls from other threads,
 	/// or re-entrant calls during creation, get null.
 	/// </summary>
