@@ -443,7 +443,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public void PresentSymbolResults(ISearchProvider result)
 	{
-		addIn.findSymbolResultsWindow.Post(SymbolResultsActivation.ActivationReason.ShowResults, (ToolWindowHost<GardaTec.Search.SymbolResultsToolWindow.ModelImpl> w) => { w.InnerControl?.PresentOperation(result, true); });
+		addIn.findSymbolResultsWindow.Post(SymbolResultsActivationReason.ShowResults, (ToolWindowHost<GardaTec.Search.SymbolResultsToolWindow.ModelImpl> w) => { w.InnerControl?.PresentOperation(result, true); });
 	}
 
 	public void SelectStackFrame(int row)
