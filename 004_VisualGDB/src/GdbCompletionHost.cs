@@ -12,6 +12,12 @@ public class GdbCompletionHost
 	public readonly GdbSession2 Session;
 
 	/// <summary>
+	/// The consoles of the session (its program, its gdbserver, GDB's own output), which the IDE's
+	/// console windows show.
+	/// </summary>
+	public VisualGDB.Add_In.ConsoleManager Consoles { get; } = new VisualGDB.Add_In.ConsoleManager();
+
+	/// <summary>
 	/// Raised when the session is about to close, so that what hangs on it can save its settings.
 	/// </summary>
 	public event System.EventHandler CloseRequested;

@@ -13,6 +13,7 @@ using ZalmeZa.Parsing.BuildLog;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using BSPEngine;
 using VisualGDB;
@@ -415,9 +416,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 	internal class ConsoleWindowHost<WindowType> : ToolWindowController<ControlHost<ProgramConsoleControl>, WindowType, ConsoleActivationReason> where WindowType : ControlToolWindowBase<ControlHost<ProgramConsoleControl>>
 	{
-		private hc4.j consoleKind;
+		private ConsoleManager.ConsoleType consoleKind;
 		private readonly AddIn owner;
-		private uz pendingState;
+		private ConsoleHandle pendingState;
 
 		public ConsoleWindowHost(ActivationService activation, AddIn owner, CommandGroup command, bool deferred = false)
 			: base(activation, owner.Package, command, deferred)
@@ -425,7 +426,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			this.owner = owner;
 		}
 
-		internal void Initialize2(hc4.j kind)
+		internal void Initialize2(ConsoleManager.ConsoleType kind)
 		{
 			consoleKind = kind;
 			QueryRequested += HandleStateChanged;
@@ -437,23 +438,23 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		/// </summary>
 		private bool HandleStateChanged(SessionContext context, ActivationContext args, GdbCompletionHost result)
 		{
-			if (consoleKind == hc4.j.Program)
+			if (consoleKind == ConsoleManager.ConsoleType.Program)
 				owner.ConsoleFocusService.ClearAndShowBuildPane();
 
-			pendingState = default(uz);
-			hc4 consoles = result?.s4();
+			pendingState = null;
+			ConsoleManager consoles = result?.Consoles;
 			if (consoles == null)
 				return false;
 
 			// Subscribes to later console updates, then applies the current state at once, so
 			// output produced before the subscription is not lost.
-			consoles.i(ApplyPendingState);
-			uz state = consoles.k(consoleKind);
+			consoles.BestConsoleChanged += ApplyPendingState;
+			ConsoleHandle state = consoles.All.FirstOrDefault(c => c.Type == consoleKind).State;
 			ApplyPendingState(consoleKind, state);
 			return true;
 		}
 
-		private void ApplyPendingState(hc4.j kind, uz state)
+		private void ApplyPendingState(ConsoleManager.ConsoleType kind, ConsoleHandle state)
 		{
 			// Updates for other console kinds are ignored. Each host handles only its own kind.
 			if (kind == consoleKind)
@@ -463,14 +464,14 @@ internal partial class AddIn : StartupProjectController, IDisposable
 				if (!ConsoleWindowSet.UseSeparateConsoles)
 					pendingState = state;
 
-				// No output (b is null) or combined mode disables the separate window.
-				if (state.b == null || !ConsoleWindowSet.UseSeparateConsoles)
+				// No console output or combined mode disables the separate window.
+				if (state?.Console == null || !ConsoleWindowSet.UseSeparateConsoles)
 				{
 					DisableWindow();
 					return;
 				}
 
-				ActivateWithReason(ConsoleActivationReason.ConsoleChanged, console => console.HostedControl.SetBufferredConsole(state.b, false, state.a));
+				ActivateWithReason(ConsoleActivationReason.ConsoleChanged, console => console.HostedControl.SetBufferredConsole(state.Console, false, state.AccumulateWithTimestamps));
 			}
 		}
 
@@ -479,13 +480,13 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		/// </summary>
 		public void ActivateConsole(ConsoleActivationReason reason)
 		{
-			if (pendingState.b != null)
+			if (pendingState?.Console != null)
 				ActivateWindow(WritePendingOutput, ToolWindowActivationMode.Implicit);
 		}
 
 		private void WritePendingOutput(ControlHost<ProgramConsoleControl> console)
 		{
-			console.HostedControl.SetBufferredConsole(pendingState.b, false, pendingState.a);
+			console.HostedControl.SetBufferredConsole(pendingState.Console, false, pendingState.AccumulateWithTimestamps);
 		}
 	}
 
@@ -510,9 +511,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		/// </summary>
 		public void RegisterConsoles(List<ControllerBase> controllers)
 		{
-			ProgramConsole.Initialize2(hc4.j.Program);
-			GdbServerConsole.Initialize2(hc4.j.GdbServer);
-			VirtualGdbConsole.Initialize2(hc4.j.VirtualGdb);
+			ProgramConsole.Initialize2(ConsoleManager.ConsoleType.Program);
+			GdbServerConsole.Initialize2(ConsoleManager.ConsoleType.GdbServer);
+			VirtualGdbConsole.Initialize2(ConsoleManager.ConsoleType.VirtualGdb);
 			controllers.Add(ProgramConsole);
 			controllers.Add(GdbServerConsole);
 			controllers.Add(VirtualGdbConsole);

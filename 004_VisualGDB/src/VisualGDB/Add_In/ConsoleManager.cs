@@ -14,8 +14,8 @@ namespace VisualGDB.Add_In
 		public enum ConsoleType
 		{
 			None,
-			GDB,
-			GDBServer,
+			VirtualGdb,
+			GdbServer,
 			Program,
 			Tool,
 		}
