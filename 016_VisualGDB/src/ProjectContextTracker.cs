@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 using MeldeTia.Tools;
@@ -57,7 +58,7 @@ internal class ProjectContextTracker : IDisposable
                 return presets.GetSettings();
             // Settings are reused for up to 3000 ms after the last read unless invalidated; after
             // that ComputeSettings rechecks the file.
-            if (!settingsStale && !TimeUtil.IsOlderThan(lastSettingsReadTime, 3000))
+            if (!settingsStale && !DateTimeExtensions2.HasElapsed(lastSettingsReadTime, 3000))
                 return settings;
 
             settings = ComputeSettings();
@@ -146,9 +147,9 @@ internal class ProjectContextTracker : IDisposable
             switch (filter)
             {
                 case ProjectScopeFilter.ActiveProject:
-                    return tracker._Controller.Package.CommandManager.ActiveProjectState.Hierarchy == Hierarchy;
+                    return tracker._Controller.Package.CommandManager.CurrentStartupProject.Hierarchy == Hierarchy;
                 case ProjectScopeFilter.SelectedProject:
-                    return tracker._Controller.Package.CommandManager.SelectedProject == Hierarchy;
+                    return tracker._Controller.Package.CommandManager.SelectedHierarchy == Hierarchy;
                 default:
                     return !IsClosed;
             }
@@ -176,7 +177,7 @@ internal class ProjectContextTracker : IDisposable
 
             // Same file with an unchanged write time keeps both the current settings object and
             // the cached build context.
-            if (info.SettingsFile == settings?.SavedFileName && FileUtil.GetLastWriteTime(info.SettingsFile) == fileDate)
+            if (info.SettingsFile == settings?.SavedFileName && Cleaner.GetLastWriteTimeOrDefault(info.SettingsFile) == fileDate)
                 return settings;
 
             ((ProjectContext4)cachedContext)?.Dispose();
@@ -192,7 +193,7 @@ internal class ProjectContextTracker : IDisposable
                 var result = ProjectFileHelper.LoadSettings(info);
                 // The write time is recorded only after a successful load, so a failed load is
                 // retried on the next read.
-                fileDate = FileUtil.GetLastWriteTime(info.SettingsFile);
+                fileDate = Cleaner.GetLastWriteTimeOrDefault(info.SettingsFile);
                 return result;
             }
             catch (Exception ex)
@@ -426,7 +427,7 @@ internal class ProjectContextTracker : IDisposable
             // Hierarchies not reported again by the solution are disposed and removed afterwards.
             var remaining = mProjects.Keys.ToHashSet();
 
-            if (ErrorHandler.Succeeded(mSolutionService.GetProjectEnum((uint) __VSENUMPROJFLAGS.EPF_ALLINSLN, ref emptyGuid, out var penum)) && penum != null)
+            if (ErrorHandler.Succeeded(mSolutionService.GetProjectEnum((uint) __VSENUMPROJFLAGS.EPF_ALLINSOLUTION, ref emptyGuid, out var penum)) && penum != null)
             {
                 IVsHierarchy[] arr = new IVsHierarchy[1];
                 // Enumeration stops at the first failure, empty fetch or null hierarchy.
@@ -458,7 +459,7 @@ internal class ProjectContextTracker : IDisposable
     
     public ProjectContext GetActiveContext()
     {
-        var hierarchy = _Controller.Package.CommandManager.ActiveProjectState.Hierarchy;
+        var hierarchy = _Controller.Package.CommandManager.CurrentStartupProject.Hierarchy;
         // The same hierarchy reuses the earlier context instead of another dictionary lookup.
         if (hierarchy == mActiveProject?.Hierarchy)
             return mActiveProject;
@@ -468,7 +469,7 @@ internal class ProjectContextTracker : IDisposable
 
     public ProjectContext GetStartupContext()
     {
-        var hierarchy = _Controller.Package.CommandManager.SelectedProject;
+        var hierarchy = _Controller.Package.CommandManager.SelectedHierarchy;
         if (hierarchy == mStartupProject?.Hierarchy)
             return mStartupProject;
         return mStartupProject =

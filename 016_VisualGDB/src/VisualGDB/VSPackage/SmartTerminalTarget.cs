@@ -483,7 +483,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 
 		internal void OpenPath()
 		{
-			FileUtil.TryDeleteFile(path);
+			Cleaner.DeleteFileIfExists(path);
 		}
 	}
 }
