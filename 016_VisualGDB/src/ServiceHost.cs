@@ -18,7 +18,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 {
 	private readonly VisualGDBPackageCommon _package;
 	private System.Windows.Forms.Timer _cleanupTimer;
-	private readonly StorageProvider _storage;
+	private readonly ServiceRegistry _storage;
 	private readonly VisualGDBSettings _settings;
 	private bool _isGuiTesting;
 	private readonly UiDispatcher _uiInvoker;
@@ -33,12 +33,12 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	private readonly string _exceptionDumpDir;
 	private readonly VisualGDB.Backend.TeamSettings.TeamSettingsEngine _teamSettings = new VisualGDB.Backend.TeamSettings.TeamSettingsEngine(true, null);
 
-	public StorageProvider Storage
+	public ServiceRegistry Storage
 	{
 		get { return _storage; }
 	}
 
-	public ServiceHost(VisualGDBPackageCommon package, Size2 size, StorageProvider storage)
+	public ServiceHost(VisualGDBPackageCommon package, Size2 size, ServiceRegistry storage)
 	{
 		_settings = new VisualGDBSettings(true);
 		UiDispatcher invoker = new PortableCrossThreadInvoker();
@@ -184,16 +184,22 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		get { return _sshManager; }
 	}
 
-	public DebugSessionBase CurrentBackend
+	public DebugIntegration CurrentBackend
 	{
 		// Unlike GetBackend, this may run the lazy initialization.
 		get { return GetServices(false)?.ConsoleFocusService; }
 	}
 
-	public DebugSessionBase GetBackend()
+	public DebugIntegration GetBackend()
 	{
 		return _addIn?.ConsoleFocusService;
 	}
+
+	/// <summary>
+	/// The solution open in the IDE is reached through the add-in's DebugIntegration (created on
+	/// first use from the main thread).
+	/// </summary>
+	public SettingsFileFilter ActiveSession => CurrentBackend;
 
 	/// <summary>
 	/// Creates the AddIn lazily on the first call from the main thread. Calls from other threads,
@@ -361,9 +367,9 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		Diagnostics2.Log.Error(ex, diagnosticMessage);
 	}
 
-	public IChannel GetChannel(ChannelKey key)
+	public VisualGDB.Backend.AdvancedBuildLogs.IBuildLogRequest GetChannel(BuildLogContext key)
 	{
-		return _addIn?.projectLoadHandler.GetChannel(key);
+		return _addIn?.projectLoadHandler.StartBuild(key);
 	}
 
 	public string GetConfigPath()
