@@ -25,6 +25,11 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		public AuxiliaryControllerImpl AuxiliaryController { get; }
 
+		/// <summary>
+		/// The device terminal that the control shows (the portable window's InnerController).
+		/// </summary>
+		public DeviceTerminalController Controller => _Controller;
+
 		public int[] SuggestedBaudRates => AppHost.SuggestedBaudRates;
 
 		public RawTerminalToolControl()
