@@ -5,6 +5,8 @@
 /// the debugger tool windows follow; Solution is the open solution (Source: its directory and
 /// file name, empty without one), which raises Changed when the solution or its projects change.
 /// LoadedUserSettings gives the chunks of the user's settings as loaded for this IDE instance.
+/// GetConnectionManager gives the consoles of the IDE's debug sessions, which the combined output
+/// window shows.
 /// </summary>
 public interface IProjectServiceHostFeatures
 {
@@ -12,4 +14,5 @@ public interface IProjectServiceHostFeatures
 	IServiceRegistry Services { get; }
 	IChunkFactory LoadedUserSettings { get; }
 	DebugSessionModel Debugger { get; }
+	VisualGDB.Add_In.ConsoleManager GetConnectionManager();
 }

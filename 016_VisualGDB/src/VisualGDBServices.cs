@@ -14,6 +14,10 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 	/// unrelated locks.
 	/// </summary>
 	private readonly object _SyncRoot = new SyncLock();
+	/// <summary>
+	/// One set of consoles for the IDE instance: each debug session opens its consoles here.
+	/// </summary>
+	private readonly VisualGDB.Add_In.ConsoleManager _Consoles = new VisualGDB.Add_In.ConsoleManager();
 
 	public VisualGDBServices(VisualGDBPackageCommon package)
 	{
@@ -78,6 +82,11 @@ internal class VisualGDBServices : IProjectServiceHostFeatures
 	public DebugSessionModel Debugger
 	{
 		get { return _Package.PortableDebugger; }
+	}
+
+	public VisualGDB.Add_In.ConsoleManager GetConnectionManager()
+	{
+		return _Consoles;
 	}
 
 	private class SolutionPathProvider : IChangeSource

@@ -5,16 +5,22 @@ using System.Windows.Controls;
 using VisualGDB.Common_GUI.WPF;
 using MeldeTia.Tools;
 using GalleRio.GUI;
+using GardaTec;
 
-namespace VisualGDB.Add_In.Tool_Windows.WPF
+namespace VisualGDB.GUI.Portable.ToolWindows
 {
 	/// <summary>
 	/// Interaction logic for XSCTSessionToolControl.xaml
 	/// </summary>
 	public partial class XSCTSessionToolControl : UserControl, IToolWindowBase
 	{
-		public XSCTSessionToolControl()
+		/// <summary>
+		/// The control is made by its ControllerImpl, the model that the package's XSCT Session
+		/// window hosts; the XAML binds to Controller, so it is set first.
+		/// </summary>
+		public XSCTSessionToolControl(ControllerImpl controller)
 		{
+			Controller = controller;
 			InitializeComponent();
 			Controller.XSCTLineReceived += Controller_XSCTLineReceived;
 		}
@@ -27,10 +33,43 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			fastGDBConsole1.AppendLineFromWorkerThread(lineType, direction, line, line, isInternalCommand, timestamp);
 		}
 
-		public class ControllerImpl : ObservableBase
+		public class ControllerImpl : ObservableBase, IPortableToolWindow
 		{
 			string _ActiveCommandText;
 			XsctSession _Session;
+			readonly XSCTSessionToolControl _Control;
+
+			/// <summary>
+			/// The window's model: makes the control that shows the XSCT console. The services are
+			/// the package's; the session comes later through AttachSession.
+			/// </summary>
+			public ControllerImpl(ServiceContainer services)
+			{
+				_Control = new XSCTSessionToolControl(this);
+			}
+
+			public string Name => "XSCT Session";
+
+			public object Control => _Control;
+
+			/// <summary>
+			/// The caption never changes.
+			/// </summary>
+			public event EventHandler TitleChanged { add { } remove { } }
+
+			/// <summary>
+			/// A focused window gives the keyboard to the console's command line.
+			/// </summary>
+			public void OnFocusStateChanged(FocusState newState)
+			{
+				if (newState == FocusState.Focused)
+					_Control.fastGDBConsole1.Focus();
+			}
+
+			/// <summary>
+			/// Shows the session's XSCT traffic in the console, clearing it for a new session.
+			/// </summary>
+			public void AttachSession(XsctSession session) => _Control.AttachSession(session);
 
 			public string ActiveCommandText => _ActiveCommandText;
 
@@ -125,7 +164,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			}
 		}
 
-		public ControllerImpl Controller { get; } = new ControllerImpl();
+		public ControllerImpl Controller { get; }
 
 		public event EventHandler<TitleChangedEventArgs> TitleChanged;
 

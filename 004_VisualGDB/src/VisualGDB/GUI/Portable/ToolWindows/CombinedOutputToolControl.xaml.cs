@@ -13,10 +13,11 @@ using VisualGDB.Add_In;
 using Dravidor.GUI.WPF.Controls;
 using Dravidor.GUI.WPF.Dialogs;
 using GalleRio.GUI;
-using VisualGDB.GUI.Portable.ToolWindows;
+using VisualGDB.Add_In.Tool_Windows.WPF;
+using GardaTec;
 using Dravidor.GUI.WPF;
 
-namespace VisualGDB.Add_In.Tool_Windows.WPF
+namespace VisualGDB.GUI.Portable.ToolWindows
 {
 	/// <summary>
 	/// Interaction logic for CombinedOutputToolControl.xaml
@@ -28,16 +29,54 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 		/// ConsoleManager and raises activation requests when the best console changes or a memory
 		/// warning appears.
 		/// </summary>
-		public class ControllerImpl : ObservableBase
+		public class ControllerImpl : ObservableBase, IPortableToolWindow
 		{
 			public event Action<ConsoleActivationReason> WindowActivationRequested;
 			ProgramConsoleControl _ConsoleControl;
 			ConsoleManager.ConsoleEntry _SelectedConsole;
 			ConsoleManager _ConsoleManager;
+			readonly CombinedOutputToolControl _Control;
 
 			public ControllerImpl(ProgramConsoleControl console)
 			{
 				_ConsoleControl = console;
+			}
+
+			/// <summary>
+			/// The model that the package's combined output window hosts: makes the control (with
+			/// its console) and shows the consoles of the manager. The services are the package's.
+			/// </summary>
+			public ControllerImpl(ServiceContainer services, ConsoleManager consoleManager)
+				: this(new ProgramConsoleControl())
+			{
+				_Control = new CombinedOutputToolControl(this);
+				ConsoleManager = consoleManager;
+			}
+
+			internal ProgramConsoleControl ConsoleControl => _ConsoleControl;
+
+			public string Name => "VisualGDB Output";
+
+			public object Control => _Control;
+
+			/// <summary>
+			/// The caption never changes.
+			/// </summary>
+			public event EventHandler TitleChanged { add { } remove { } }
+
+			/// <summary>
+			/// Set by the package: leaves the combined window for one window per output.
+			/// </summary>
+			public EventHandler MultiWindowModeRequested;
+
+				/// <summary>
+			/// A focused window gives the keyboard to the console, which passes typed text to the
+			/// program.
+			/// </summary>
+			public void OnFocusStateChanged(FocusState newState)
+			{
+				if (newState == FocusState.Focused)
+					_ConsoleControl.Focus();
 			}
 
 			public string ProductName => "VisualGDB";
@@ -266,13 +305,14 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		public ControllerImpl Controller { get; }
 
-		ProgramConsoleControl programConsoleControl1 = new ProgramConsoleControl();
+		readonly ProgramConsoleControl programConsoleControl1;
 
-		public CombinedOutputToolControl()
+		public CombinedOutputToolControl(ControllerImpl controller)
 		{
-			// The controller is created before InitializeComponent because the XAML DataContext
-			// binds to Controller.
-			Controller = new ControllerImpl(programConsoleControl1);
+			// The controller is set before InitializeComponent because the XAML DataContext
+			// binds to Controller; it owns the console that the control shows.
+			Controller = controller;
+			programConsoleControl1 = controller.ConsoleControl;
 
 			InitializeComponent();
 
@@ -425,7 +465,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				if (!Dialogs2.AskYesNo("This will disable the combined output window and will show each output in its own separate tool window. Proceed?"))
 					return;
 
-				MultiWindowModeRequested?.Invoke(this, EventArgs.Empty);
+				Controller.MultiWindowModeRequested?.Invoke(this, EventArgs.Empty);
 			}
 			catch (Exception ex)
 			{
@@ -437,8 +477,6 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 		{
 			ToolWindowManagerWindow.Run(AppHost.ActionRunner.ActiveSession?.ActiveHost, typeof(ConsoleActivationReason));
 		}
-
-		public EventHandler MultiWindowModeRequested;
 
 		private void ResetConsole_Click(object sender, RoutedEventArgs e)
 		{
