@@ -26,6 +26,11 @@ public abstract class TransportBase
 
 	public bool IsRunning => !_Exited.WaitOne(0);
 
+	/// <summary>
+	/// Signaled once the program has ended, for waiting on it together with other handles.
+	/// </summary>
+	public WaitHandle Event => _Exited;
+
 	readonly List<ITestSession> _Listeners = new List<ITestSession>();
 
 	public void AddListener(ITestSession listener)

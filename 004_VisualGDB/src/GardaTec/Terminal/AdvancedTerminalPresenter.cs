@@ -1,4 +1,5 @@
 using MeldeTia.Tools;
+using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls;
 using Dravidor.GUI.Portable.Converters;

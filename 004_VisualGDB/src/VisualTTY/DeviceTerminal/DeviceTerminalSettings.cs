@@ -179,7 +179,18 @@ namespace VisualTTY.DeviceTerminal
 			public ColorWrapper Text { get; set; }
 			public ColorWrapper Echo { get; set; }
 			public ColorWrapper Inactive { get; set; }
+
+			/// <summary>
+			/// The colour over selected text; alpha 0 (settings saved without it) stands for
+			/// DefaultSelectionHighlightColor.
+			/// </summary>
+			public ColorWrapper SelectionHighlight { get; set; }
 		}
+
+		/// <summary>
+		/// A half-transparent blue, so the selected text stays readable on any background.
+		/// </summary>
+		public static readonly ColorWrapper DefaultSelectionHighlightColor = Color.FromArgb(96, 51, 153, 255);
 
 		TerminalColors _Colors = new TerminalColors()
 		{

@@ -36,6 +36,7 @@ namespace VisualGDB.GUI.Portable.Debugging.SettingsEditors
 		public DebugMethodTestWindow(IGDBStubInstance stub, ICustomDebugMethodConfigurator configurator, bool resumeAfterTest, string remoteHostName)
 		{
 			InitializeComponent();
+			terminal.Session = Model.TerminalBackend;
 			_Invoker = new PortableCrossThreadInvoker();
 			_Stub = stub;
 			_Configurator = configurator;
@@ -50,7 +51,7 @@ namespace VisualGDB.GUI.Portable.Debugging.SettingsEditors
 			_TestThread.Start();
 		}
 
-		void BeginInvoke(Action a) => _Invoker.BeginInvokeOnUiThread(a, DispatchPriority.Normal);
+		void BeginInvoke(Action a) => _Invoker.InvokeAsync(a, DispatchPriority.Normal);
 
 		void UpdateProgressText(string text)
 		{
@@ -284,8 +285,8 @@ namespace VisualGDB.GUI.Portable.Debugging.SettingsEditors
 		{
 			try
 			{
-				if(_Stub.Tool is CommandLineTool)
-					PortableClipboardAccessor.TrySetText(this, ((CommandLineTool)_Stub.Tool).m_YetiTool.CommandLine);
+				if(_Stub.Tool is AsyncTool)
+					PortableClipboardAccessor.TrySetText(this, ((AsyncTool)_Stub.Tool).Action.CommandLine);
 			}
 			catch
 			{
