@@ -363,6 +363,11 @@ namespace VisualTTY.DeviceTerminal
 			return wasOpen;
 		}
 
+		/// <summary>
+		/// Disconnect with the state change reported on the calling thread.
+		/// </summary>
+		public bool Disconnect(string comPortFilter) => Disconnect(comPortFilter, null);
+
 		void OnDataTyped(object sender, byte[] data, ChannelDataArgs args)
 		{
 			Send(data);

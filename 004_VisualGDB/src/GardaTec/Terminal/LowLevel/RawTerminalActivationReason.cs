@@ -2,7 +2,7 @@ using GalleRio.GUI;
 using Dravidor;
 using System.Windows.Controls;
 
-namespace VisualGDB.Add_In.Tool_Windows.WPF
+namespace GardaTec.Terminal.LowLevel
 {
     /// <summary>
     /// Activation reasons for the raw terminal, with categories that set how strongly each one
@@ -17,6 +17,6 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
         /// Reconnects after FLASH programming.
         /// </summary>
         [ActivationReasonInfo("Reconnect after FLASH programming", ActivationReasonFlags.None)]
-        AutoReconnect
+        Reconnect
     }
 }
