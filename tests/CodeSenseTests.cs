@@ -635,4 +635,18 @@ public class CodeSenseTests
         Assert.Equal("2 references", plane.BuildText(SymbolKind.Function, 0, 2, false));
         Assert.Equal("Found no references", plane.BuildText(SymbolKind.Function, 0, 0, true));
     }
+
+    [Fact]
+    public void ReferenceSearchProgressNamesThePhaseAndTheProjectBeingSearched()
+    {
+        var building = new ReferenceSearch.ProgressInfo(new CppSession.TranslationUnitResult.ProgressInfo { Phase = CppEngine.SymbolSearchPhase.sspBuildingFiles, File = "src/main.cpp", Done = 1, Total = 4 }, "(Lib) ");
+        Assert.Equal("(Lib) Building main.cpp ...", building.Text);
+        Assert.Equal(0.25, building.Fraction);
+        Assert.False(building.IsDone);
+
+        // A finished count and a table update without a file name give no fraction and the plain phase text.
+        var table = new ReferenceSearch.ProgressInfo(new CppSession.TranslationUnitResult.ProgressInfo { Phase = CppEngine.SymbolSearchPhase.sspUpdatingGFT, Done = 3, Total = 3 }, "");
+        Assert.Equal("Updating global file table", table.Text);
+        Assert.Equal(-1, table.Fraction);
+    }
 }

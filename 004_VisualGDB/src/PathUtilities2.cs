@@ -39,6 +39,7 @@ public class PathUtilities2
 	public readonly ActivityMonitor ActivityTracker = new ActivityMonitor();
 
 	readonly List<EditorContext> _OpenFiles = new List<EditorContext>();
+	readonly List<ProjectCodeSense> _Projects = new List<ProjectCodeSense>();
 	EngineFactory _Context;
 	long _ChangeCounter;
 
@@ -122,9 +123,39 @@ public class PathUtilities2
 			Services.Dispatcher.RunInBackground(file.CodeSense.FlushUnsavedContents, ex => ReportException(ex, "while trying to send unsaved text of " + file.FilePath));
 	}
 
+	/// <summary>
+	/// The project is among the host's open projects until it is closed (OnProjectClosed).
+	/// </summary>
+	internal void OnProjectOpened(ProjectCodeSense project)
+	{
+		lock (_Projects)
+			_Projects.Add(project);
+	}
+
 	public void OnProjectClosed(string projectPath)
 	{
+		lock (_Projects)
+			_Projects.RemoveAll(p => p.ProjectPath == projectPath);
 		Services?.InvalidateLanguageServiceStateForProject(projectPath);
+	}
+
+	/// <summary>
+	/// The files of the open projects, in the order they were opened (a search over the entire
+	/// solution goes through them after the current project).
+	/// </summary>
+	public string[] GetProjectPaths()
+	{
+		lock (_Projects)
+			return _Projects.Select(p => p.ProjectPath).ToArray();
+	}
+
+	/// <summary>
+	/// The open project with the given file (compared without regard to case), or null.
+	/// </summary>
+	public ProjectCodeSense FindProject(string projectPath)
+	{
+		lock (_Projects)
+			return _Projects.FirstOrDefault(p => string.Equals(p.ProjectPath, projectPath, StringComparison.InvariantCultureIgnoreCase));
 	}
 
 	public void RunOnMainThread(Action action)

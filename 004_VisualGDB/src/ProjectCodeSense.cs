@@ -169,6 +169,7 @@ public partial class ProjectCodeSense : IDisposable
         // names; for example, "/usr/inc" becomes "/usr/inc/" and does not match "/usr/include".
         _SystemTUDirectoryPrefixes = profile?.SystemTUDirectoryPrefixes?.Select(AddSlashIfMissing)?.ToArray();
         WellKnownIncludeDirectories = profile?.WellKnownIncludeDirectories;
+        host.OnProjectOpened(this);
     }
 
     /// <summary>

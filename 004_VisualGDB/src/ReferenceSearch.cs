@@ -3,34 +3,33 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using CppLanguageService;
 using CppProjectEngine.Settings;
 
 /// <summary>
 /// Runs one symbol search over the current project, then over fallback projects chosen by the
-/// search mode, and merges the hits into each SearchSpec once the search is done.
+/// search mode, and merges the hits into each Request once the search is done.
 /// </summary>
-class GlobalSymbolSearch
+class ReferenceSearch
 {
-	SourceFileUtils.SymbolSearchOperation m_Index;
+	CppSession.TranslationUnitResult m_Index;
 	bool m_EOF;
 	readonly SymbolSearchGroup[] m_Parts;
-	readonly CodeSenseBackend m_Backend;
-	readonly MultiFileSearchOptions m_SearchOptions;
+	readonly ProjectCodeSense m_Backend;
+	readonly SearchMode m_SearchOptions;
 
 	List<string> m_FallbackProjects;
 	int m_NextFallbackProject;
 	readonly CppLanguageServiceSettings.ProjectSearchMode m_FallbackMode;
-	CodeSenseBackend m_CurrentBackend;
+	ProjectCodeSense m_CurrentBackend;
 	/// <summary>
 	/// Backend stamped onto each hit as it is converted, so the hits in a batch point at the
 	/// project that produced them.
 	/// </summary>
-	CodeSenseBackend m_ResultOwner;
-	public CodeSenseBackend Root => m_CurrentBackend;
+	ProjectCodeSense m_ResultOwner;
+	public ProjectCodeSense Root => m_CurrentBackend;
 	readonly object m_Lock = new object();
 
-	public GlobalSymbolSearch(CodeSenseBackend backend, CppLanguageServiceSettings.ProjectSearchMode fallbackMode, MultiFileSearchOptions searchOptions, params SearchSpec[] parts)
+	public ReferenceSearch(ProjectCodeSense backend, CppLanguageServiceSettings.ProjectSearchMode fallbackMode, SearchMode searchOptions, params Request[] parts)
 	{
 		m_Parts = parts.Select(p => new SymbolSearchGroup(p)).ToArray();
 		m_Backend = backend;
@@ -40,8 +39,8 @@ class GlobalSymbolSearch
 		m_FallbackMode = fallbackMode;
 	}
 
-	public GlobalSymbolSearch(CodeSenseBackend backend, CppLanguageServiceSettings.ProjectSearchMode fallbackMode, params SearchSpec[] parts)
-		:this(backend, fallbackMode, default(MultiFileSearchOptions), parts)
+	public ReferenceSearch(ProjectCodeSense backend, CppLanguageServiceSettings.ProjectSearchMode fallbackMode, params Request[] parts)
+		:this(backend, fallbackMode, default(SearchMode), parts)
 	{}
 
 
@@ -59,11 +58,11 @@ class GlobalSymbolSearch
 
 		switch (m_FallbackMode)
 		{
-			case CppLanguageServiceSettings.ProjectSearchMode.AllProjectsInSolution:
-				additionalProjects = m_Backend.Plugin.ProjectManager.GetProjectPaths();
+			case CppLanguageServiceSettings.ProjectSearchMode.EntireSolution:
+				additionalProjects = m_Backend.Host.GetProjectPaths();
 				break;
-			case CppLanguageServiceSettings.ProjectSearchMode.CurrentProjectAndItsReferences:
-				additionalProjects = m_Backend.GetDependencyFiles();
+			case CppLanguageServiceSettings.ProjectSearchMode.ReferencedProjects:
+				additionalProjects = m_Backend.ProjectInfo.Project?.GetDependentProjectPaths();
 				break;
 			case CppLanguageServiceSettings.ProjectSearchMode.CurrentProject:
 			default:
@@ -74,7 +73,7 @@ class GlobalSymbolSearch
 		if (additionalProjects != null)
 			m_FallbackProjects.AddRange(additionalProjects);
 
-		m_FallbackProjects.Remove(m_Backend.ProjectFile);
+		m_FallbackProjects.Remove(m_Backend.ProjectPath);
 	}
 
 	public string CurrentFileLabel
@@ -94,10 +93,10 @@ class GlobalSymbolSearch
 	/// Throws rather than returning null, so Advance never has to handle a missing operation right
 	/// after switching projects.
 	/// </summary>
-	SourceFileUtils.SymbolSearchOperation StartGlobSearch(CodeSenseBackend backend)
+	CppSession.TranslationUnitResult StartGlobSearch(ProjectCodeSense backend)
 	{
 		m_CurrentBackend = backend;
-		var query = backend.SearchSymbols(m_SearchOptions, m_Parts.Select(p => p.Spec));
+		var query = backend.SearchSymbols(m_SearchOptions == SearchMode.ReportProgress ? ActivityState.Active : ActivityState.None, m_Parts.Select(p => p.Spec.Target.ToQuery()), null);
 		if (query == null)
 			throw new Exception("Failed to start global symbol search operation");
 		return query;
@@ -107,7 +106,7 @@ class GlobalSymbolSearch
 	/// Call this repeatedly until IsDone is true. Each call either reports progress, collects the
 	/// results of the finished operation, or starts the next fallback project.
 	/// </summary>
-	public SearchProgress Advance(int minWaitMs)
+	public ProgressInfo Advance(int minWaitMs)
 	{
 		if (!m_EOF)
 		{
@@ -115,38 +114,38 @@ class GlobalSymbolSearch
 			if (query != null)
 			{
 				// The wait happens outside the lock so that Cancel can run while we are blocked.
-				bool gotData = query.WaitForData(minWaitMs);
+				bool gotData = query.Contains2(minWaitMs);
 				lock (m_Lock)
 				{
 					// Cancel or a project switch replaced the operation during the wait, so these
 					// results are discarded.
 					if (m_Index != query)
-						return default(SearchProgress);
+						return default(ProgressInfo);
 					if (!gotData)
-						return new SearchProgress(query.GetProgress(), CurrentFileLabel);
+						return new ProgressInfo(query.GetProgress(), CurrentFileLabel);
 					bool overflow = false;
 					for (int i = 0; i < m_Parts.Length; i++)
 					{
 						var part = m_Parts[i];
 						// Hits from earlier projects stay in the list. Results from every project
 						// searched are appended to them.
-						var Array = query.GetResults(i, ref overflow);
+						var Array = query.GetSymbols(i, out overflow);
 						if (Array != null)
 							part.Hits.AddRange(Array.Select(ToSearchHit));
 						if (overflow)
-							part.Spec.IsPartial = true;
+							part.Spec.IsOutdated = true;
 						if (part.Spec.IsSymbolKind)
 						{
-							// Records are 12 bytes each: kind at offset 0, column at 4, line at 8.
+							// Records are 12 bytes each: kind at offset 0, target node at 4, source node at 8.
 							// Buffers whose length is not a multiple of 12 are ignored.
-							var raw = query.GetRawData(0);
+							var raw = query.GetData(0);
 							if (raw != null && raw.Length % 12 == 0)
 							{
 								int count = raw.Length / 12;
 								for (int j = 0; j < count; j++)
 								{
-									var record = new SymbolRecord()
-										{ Line = BitConverter.ToInt32(raw, j * 12 + 8), Column = BitConverter.ToInt32(raw, j * 12 + 4), Kind = (SymbolRecordKind)BitConverter.ToInt32(raw, j * 12) };
+									var record = new Relation()
+										{ From = BitConverter.ToInt32(raw, j * 12 + 8), To = BitConverter.ToInt32(raw, j * 12 + 4), Kind = (EdgeKind)BitConverter.ToInt32(raw, j * 12) };
 									part.Records[record] = true;
 								}
 							}
@@ -166,7 +165,7 @@ class GlobalSymbolSearch
 				BuildFallbackProjectList();
 				while (m_NextFallbackProject < m_FallbackProjects.Count)
 				{
-					var backend = m_Backend.Plugin.ProjectManager.GetBackendByPath(m_FallbackProjects[m_NextFallbackProject++], false) as CodeSenseBackend;
+					var backend = m_Backend.Host.FindProject(m_FallbackProjects[m_NextFallbackProject++]);
 					if (backend != null)
 					{
 						var newIndex = StartGlobSearch(backend);
@@ -177,7 +176,7 @@ class GlobalSymbolSearch
 						}
 						// Returns right after starting a fallback search. Its results are
 						// collected on a later call.
-						return new SearchProgress(m_Index.GetProgress(), CurrentFileLabel);
+						return new ProgressInfo(m_Index.GetProgress(), CurrentFileLabel);
 					}
 				}
 			}
@@ -190,7 +189,7 @@ class GlobalSymbolSearch
 		foreach (var p in m_Parts)
 			p.Resolve();
 
-		return new SearchProgress() { IsDone = true };
+		return new ProgressInfo() { IsDone = true };
 	}
 
 
@@ -202,7 +201,7 @@ class GlobalSymbolSearch
 			{
 				try
 				{
-					m_Index.Abort();
+					m_Index.Release();
 					m_Index.Dispose();
 				}
 				catch
@@ -214,63 +213,72 @@ class GlobalSymbolSearch
 		}
 	}
 
-	private SearchHit ToSearchHit(SourceFileUtils.SymbolMatch symbol)
+	private Result ToSearchHit(CppSession.SymbolInfo symbol)
 	{
-		return new SearchHit() { Symbol = symbol, Owner = m_ResultOwner };
+		return new Result() { Location = symbol, CodeSense = m_ResultOwner };
 	}
 
-	public struct SearchTarget
+	public struct Query
 	{
-		public SourceFileUtils.SymbolSource Source;
-		public SymbolKind Kind;
-		public SourceFileUtils.SymbolTag[] Tags;
+		public CppSession.SourceDescriptor Descriptor;
+		public CursorCategory Category;
+		public CppSession.SearchRequest[] Relations;
 
-		public SearchSpec ToSpec(SourceFileUtils.ReferenceLocation[] filters = null)
+		public Request ToRequest(CppSession.IncludeEntry[] filters = null)
 		{
-			return new SearchSpec(this, filters);
+			return new Request(this, filters);
+		}
+
+		public SymbolSearch.Query ToQuery()
+		{
+			return new SymbolSearch.Query { Target = Descriptor, Options = Category, Relations = Relations };
 		}
 	}
 
-	public class SearchSpec
+	public class Request
 	{
-		public SearchTarget Target;
-		public SourceFileUtils.ReferenceLocation[] Filters;
-		public SearchHit[] Hits;
-		public IEnumerable<SymbolRecord> Keys;
-		public bool IsPartial;
-		public Action Callback;
+		public Query Target;
+		public CppSession.IncludeEntry[] Filters;
+		public Result[] Results;
+		public IEnumerable<Relation> Keys;
+		public bool IsOutdated;
+		public Action Completed;
 
-		public SearchSpec(SearchTarget target, SourceFileUtils.ReferenceLocation[] filters = null)
+		public Request(Query target, CppSession.IncludeEntry[] filters = null)
 		{
 			Target = target;
 			Filters = filters;
 		}
 
-		public bool IsFileKind => Target.Kind == SymbolKind.File;
+		/// <summary>
+		/// The cursor categories of a query hold no file search, so no request ends the search
+		/// before the fallback projects.
+		/// </summary>
+		public bool IsFileKind => false;
 
-		public bool IsSymbolKind => Target.Kind == SymbolKind.Symbol;
+		public bool IsSymbolKind => Target.Relations != null;
 	}
 
-	private class SearchResultComparer : IEqualityComparer<SearchHit>
+	private class SearchResultComparer : IEqualityComparer<Result>
 	{
-		public bool Equals(SearchHit x, SearchHit y)
+		public bool Equals(Result x, Result y)
 		{
-			return x.Symbol.Equals(y.Symbol);
+			return x.Location.Equals(y.Location);
 		}
 
-		public int GetHashCode(SearchHit obj)
+		public int GetHashCode(Result obj)
 		{
-			return obj.Symbol.GetHashCode();
+			return obj.Location.GetHashCode();
 		}
 	}
 
 	private class SymbolSearchGroup
 	{
-		public SearchSpec Spec;
-		public List<SearchHit> Hits = new List<SearchHit>();
-		public Dictionary<SymbolRecord, bool> Records = new Dictionary<SymbolRecord, bool>();
+		public Request Spec;
+		public List<Result> Hits = new List<Result>();
+		public Dictionary<Relation, bool> Records = new Dictionary<Relation, bool>();
 
-		public SymbolSearchGroup(SearchSpec spec)
+		public SymbolSearchGroup(Request spec)
 		{
 			Spec = spec;
 		}
@@ -284,83 +292,86 @@ class GlobalSymbolSearch
 			if (Hits.Count == 0)
 			{
 				foreach (var g in Spec.Filters.EnsureNotNull())
-					Hits.Add(new SearchHit() { Symbol = new SourceFileUtils.SymbolMatch() { Line = g.Line, Document = g.Document }, Owner = null });
+					Hits.Add(new Result() { Location = new CppSession.SymbolInfo() { Line = g.Line, Name = g.File, Flags = g.Flags }, CodeSense = null });
 			}
-			Spec.Hits = Hits.Distinct(new SearchResultComparer()).ToArray();
+			Spec.Results = Hits.Distinct(new SearchResultComparer()).ToArray();
 			Spec.Keys = Records.Keys;
 		}
 	}
 
-	public struct SearchProgress
+	public struct ProgressInfo
 	{
 		public bool IsDone;
-		public SourceFileUtils.SymbolSearchOperation.SymbolSearchProgress Progress;
+		public CppSession.TranslationUnitResult.ProgressInfo Progress;
 		public double Fraction;
-		public string Message;
+		public string Text;
 		public string Details;
 
-		public SearchProgress(SourceFileUtils.SymbolSearchOperation.SymbolSearchProgress progress, string prefix)
+		public ProgressInfo(CppSession.TranslationUnitResult.ProgressInfo progress, string prefix)
 		{
 			Progress = progress;
 			IsDone = false;
 			// -1 means no fraction is known, either because the total is zero or because the
 			// completed count has reached the total.
-			if (progress.Total != 0 && progress.Completed < progress.Total)
-				Fraction = (double)progress.Completed / progress.Total;
+			if (progress.Total != 0 && progress.Done < progress.Total)
+				Fraction = (double)progress.Done / progress.Total;
 			else
 				Fraction = -1;
 
-			Message = null;
+			Text = null;
 			switch (progress.Phase)
 			{
-				case CppEngine.SymbolSearchPhase.ReadingCache:
-					Message = "Reading cache...";
+				case CppEngine.SymbolSearchPhase.sspAccessingCache:
+					Text = "Reading cache...";
 					break;
-				case CppEngine.SymbolSearchPhase.Building:
-					if (string.IsNullOrEmpty(progress.FileName))
-						Message = "Building files...";
+				case CppEngine.SymbolSearchPhase.sspBuildingFiles:
+					if (string.IsNullOrEmpty(progress.File))
+						Text = "Building files...";
 					else
-						Message = "Building " + Path.GetFileName(progress.FileName) + " ...";
+						Text = "Building " + Path.GetFileName(progress.File) + " ...";
 					break;
-				case CppEngine.SymbolSearchPhase.UpdatingCache:
-					if (string.IsNullOrEmpty(progress.FileName))
-						Message = "Updating cache...";
+				case CppEngine.SymbolSearchPhase.sspUpdatingCache:
+					if (string.IsNullOrEmpty(progress.File))
+						Text = "Updating cache...";
 					else
-						Message = "Caching " + Path.GetFileName(progress.FileName) + " ...";
+						Text = "Caching " + Path.GetFileName(progress.File) + " ...";
 					break;
-				case CppEngine.SymbolSearchPhase.Finalizing:
-					if (string.IsNullOrEmpty(progress.FileName))
-						Message = "Finalizing...";
+				case CppEngine.SymbolSearchPhase.sspCheckingNonCachedFiles:
+					if (string.IsNullOrEmpty(progress.File))
+						Text = "Finalizing...";
 					else
-						Message = "Checking " + Path.GetFileName(progress.FileName) + " ...";
+						Text = "Checking " + Path.GetFileName(progress.File) + " ...";
 					break;
-				case CppEngine.SymbolSearchPhase.UpdatingGlobalFileTable:
+				case CppEngine.SymbolSearchPhase.sspUpdatingGFT:
 					// In this phase the file name itself is shown as the message, with no prefix
 					// text added.
-					Message = progress.FileName ?? "Updating global file table";
+					Text = progress.File ?? "Updating global file table";
 					break;
 				default:
-					Message = "Loading...";
+					Text = "Loading...";
 					break;
 			}
 
-			if (Message != null)
-				Message = prefix + Message;
+			if (Text != null)
+				Text = prefix + Text;
 
-			Details = IncludePathHelper.Describe(progress.Location);
+			Details = progress.Message;
 		}
 	}
 
-	public struct SymbolRecord
+	/// <summary>
+	/// A relation found by a relation search: From and To index the nodes the search was given.
+	/// </summary>
+	public struct Relation
 	{
-		public int Line;
-		public int Column;
-		public SymbolRecordKind Kind;
+		public int From;
+		public int To;
+		public EdgeKind Kind;
 	}
 
-	public struct SearchHit
+	public struct Result
 	{
-		public SourceFileUtils.SymbolMatch Symbol;
-		public CodeSenseBackend Owner;
+		public CppSession.SymbolInfo Location;
+		public ProjectCodeSense CodeSense;
 	}
 }
