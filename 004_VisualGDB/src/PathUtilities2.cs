@@ -140,23 +140,24 @@ public class PathUtilities2
 	}
 
 	/// <summary>
+	/// The open projects, in the order they were opened.
+	/// </summary>
+	public ProjectCodeSense[] GetProjects()
+	{
+		lock (_Projects)
+			return _Projects.ToArray();
+	}
+
+	/// <summary>
 	/// The files of the open projects, in the order they were opened (a search over the entire
 	/// solution goes through them after the current project).
 	/// </summary>
-	public string[] GetProjectPaths()
-	{
-		lock (_Projects)
-			return _Projects.Select(p => p.ProjectPath).ToArray();
-	}
+	public string[] GetProjectPaths() => GetProjects().Select(p => p.ProjectPath).ToArray();
 
 	/// <summary>
 	/// The open project with the given file (compared without regard to case), or null.
 	/// </summary>
-	public ProjectCodeSense FindProject(string projectPath)
-	{
-		lock (_Projects)
-			return _Projects.FirstOrDefault(p => string.Equals(p.ProjectPath, projectPath, StringComparison.InvariantCultureIgnoreCase));
-	}
+	public ProjectCodeSense FindProject(string projectPath) => GetProjects().FirstOrDefault(p => string.Equals(p.ProjectPath, projectPath, StringComparison.InvariantCultureIgnoreCase));
 
 	public void RunOnMainThread(Action action)
 	{

@@ -342,7 +342,7 @@ namespace CppLanguageService
 			// path, normal lookup continues.
 			if (overrides?.ProjectPath != null)
 			{
-				var rq = InnerService.GetProjects().FirstOrDefault(p => p.GetProjectPath() == overrides.ProjectPath);
+				var rq = InnerService.GetProjects().FirstOrDefault(p => p.ProjectPath == overrides.ProjectPath);
 				if (rq != null)
 					return rq;
 			}
