@@ -65,7 +65,7 @@ class AggregateSearch
 		log.Log(string.Format("Running CodeJumps lookup for {0} global objects.", m_PendingSearches.Count), Constants.Info);
 		SearchMode options = UpdatesLabels ? SearchMode.ReportProgress : SearchMode.Default;
 
-		ReferenceSearch search = new ReferenceSearch(backend, backend.Host.ExtensionSettings.Indexing.Search.CodeJumpScope, options, m_PendingSearches.ToArray());
+		ReferenceSearch search = new ReferenceSearch(backend, backend.Host.Settings.Indexing.Search.CodeJumpScope, options, m_PendingSearches.ToArray());
 		while (true)
 		{
 			if (Host != null && Host.IsCancelRequested)
@@ -82,7 +82,7 @@ class AggregateSearch
 				log.Log("CodeJumps popup closed. Lookup status will be shown in the 'Find references' window...", Constants.Info);
 				backend.Host.RunInBackground(() =>
 				{
-					bool activate = backend.Host.ExtensionSettings.CodeJumps.ActivateSymbolFindWindow;
+					bool activate = backend.Host.Settings.CodeJumps.ActivateSymbolFindWindow;
 					backend.Host.Navigator.ShowSearchResults(backend, search, default(SymbolInfo), null, true, activate);
 				});
 				return;

@@ -56,7 +56,7 @@ public class CodeJumpsService
         {
             // A failed documentation lookup is ignored, and the popup is built with a default
             // summary.
-            summary = document.Host.Documentation.LookupDocumentationURL(document, Localizer.GetFullName(position.Descriptor.path), position.Kind);
+            summary = document.Host.Documentation.LookupDocumentationURL(document, Localizer.t(position.Entity.ToDescriptor().path), position.Kind);
         }
         catch
         {
@@ -77,7 +77,7 @@ public class CodeJumpsService
     public CodeJumpsService(PathUtilities2 host)
     {
         this.host = host;
-        Logger = host.Diagnostics.CreateScope(EntryLogger.Component.CodeJumps);
+        Logger = host.Log.CreateScope(EntryLogger.Component.CodeJumps);
         host.SolutionModel.RevisionChanged += OnRevisionChanged;
         DefaultPlane = new ReferencesPlane();
         ActivePlane = DefaultPlane;
@@ -172,11 +172,11 @@ public class CodeJumpsService
 
     public bool EntireSolutionScope
     {
-        get { return host.ExtensionSettings.Indexing.Search.CodeJumpScope == CppLanguageServiceSettings.ProjectSearchMode.EntireSolution; }
+        get { return host.Settings.Indexing.Search.CodeJumpScope == CppLanguageServiceSettings.ProjectSearchMode.EntireSolution; }
         set
         {
-            host.ExtensionSettings.Indexing.Search.CodeJumpScope = value ? CppLanguageServiceSettings.ProjectSearchMode.EntireSolution : CppLanguageServiceSettings.ProjectSearchMode.CurrentProject;
-            host.ExtensionSettings.Save();
+            host.Settings.Indexing.Search.CodeJumpScope = value ? CppLanguageServiceSettings.ProjectSearchMode.EntireSolution : CppLanguageServiceSettings.ProjectSearchMode.CurrentProject;
+            host.Settings.Save();
         }
     }
 
@@ -202,7 +202,7 @@ public class CodeJumpsService
         {
             // Runs on success and on failure. Clearing activeSearch and calling StartUpdate on the
             // dispatcher lets targets that changed during the search be queued afterwards.
-            host.Dispatcher.Invoker.BeginInvoke(new Action(() =>
+            host.Services.Dispatcher.InvokeAsync(new Action(() =>
             {
                 activeSearch = null;
                 search.Complete();
@@ -218,7 +218,7 @@ public class CodeJumpsService
             return;
 
         CodeJumpsTarget[] relevant = RelevantTargets;
-        host.Diagnostics.WriteEntry(EntryLogger.EntryType.Info, EntryLogger.Component.CodeJumps, string.Format("Checking if CodeJumps labels for {0} objects need updating...", relevant.Length), null, null);
+        host.Log.WriteEntry(EntryLogger.EntryType.Info, EntryLogger.Component.CodeJumps, string.Format("Checking if CodeJumps labels for {0} objects need updating...", relevant.Length), null, null);
 
         foreach (var target in relevant)
         {
@@ -236,7 +236,7 @@ public class CodeJumpsService
         // running search below.
         if (activeSearch != null && operation == null)
         {
-            host.Diagnostics.WriteEntry(EntryLogger.EntryType.Info, EntryLogger.Component.CodeJumps, "Another CodeJumps search is already in progress.", null, null);
+            host.Log.WriteEntry(EntryLogger.EntryType.Info, EntryLogger.Component.CodeJumps, "Another CodeJumps search is already in progress.", null, null);
             return;
         }
 
@@ -247,11 +247,11 @@ public class CodeJumpsService
         // Nothing starts when no target needs a search, and activeSearch is left unchanged.
         if (search?.IsEmpty ?? true)
         {
-            host.Diagnostics.WriteEntry(EntryLogger.EntryType.Info, EntryLogger.Component.CodeJumps, "No CodeJumps labels need updating. Cancelling aggregate search.", null, null);
+            host.Log.WriteEntry(EntryLogger.EntryType.Info, EntryLogger.Component.CodeJumps, "No CodeJumps labels need updating. Cancelling aggregate search.", null, null);
             return;
         }
 
-        host.Diagnostics.WriteEntry(EntryLogger.EntryType.Info, EntryLogger.Component.CodeJumps, "Starting a new CodeJumps search...", null, null);
+        host.Log.WriteEntry(EntryLogger.EntryType.Info, EntryLogger.Component.CodeJumps, "Starting a new CodeJumps search...", null, null);
         // The running search is cancelled and replaced, but its completion callback still runs on
         // the dispatcher.
         activeSearch?.Cancel();
@@ -270,7 +270,7 @@ public class CodeJumpsService
         public readonly ProjectCodeSense Context;
         readonly FileHandle file;
 
-        internal DefinitionEntity(ProjectCodeSense context, CppSession.SourceDescriptor symbol, FoundRelations.IconType type, FileHandle file) : base(symbol.path, Localizer.FormatName(symbol.path, MemberFlags.Qualified))
+        internal DefinitionEntity(ProjectCodeSense context, CppSession.SourceDescriptor symbol, FoundRelations.IconType type, FileHandle file) : base(symbol.path, Localizer.Format(symbol.path, MemberFlags.Qualified))
         {
             Symbol = symbol;
             Icon = type;
@@ -282,13 +282,13 @@ public class CodeJumpsService
         {
             ReferenceSearch.Query query = new ReferenceSearch.Query() { Descriptor = Symbol, Category = CursorCategory.Definition };
             ReferenceSearch.Request request = new ReferenceSearch.Request(query, null) { Completed = NavigateToDefinition };
-            ReferenceSearch search = new ReferenceSearch(Context, Context.Host.ExtensionSettings.Indexing.Search.FindDefinitionScope, SearchMode.Default, new ReferenceSearch.Request[] { request });
+            ReferenceSearch search = new ReferenceSearch(Context, Context.Host.Settings.Indexing.Search.FindDefinitionScope, SearchMode.Default, new ReferenceSearch.Request[] { request });
             // The definition search runs in the background, and NavigateToDefinition is its
             // Completed callback.
             Context.Host.RunInBackground(() =>
             {
                 // Virtual symbols are requested with the medium item size.
-                SymbolInfo info = new SymbolInfo() { Path = Symbol.path, Size = Symbol.isVirtual ? ItemSize.Medium : ItemSize.Normal };
+                SymbolInfo info = new SymbolInfo() { Name = Symbol.path, Size = Symbol.isVirtual ? ItemSize.Medium : ItemSize.Normal };
                 Context.Host.Navigator.ShowDefinition(Context, search, info, request, ReferenceSearchWindow.ActivationReason.GoToCodeJumpsEntity, false);
             });
         }
@@ -302,7 +302,7 @@ public class CodeJumpsService
                 SymbolInfo info = Context.GetTranslationUnitId(file, Symbol.EffectivePath, 0u, false);
                 bool navigated = false;
 
-                if (info.Path != null)
+                if (info.Name != null)
                 {
                     EntityReferences refs = Context.GetReferences(file, info, FindOptions.Definitions, false);
                     // With no resolved reference, the default entry has a null File and navigation
@@ -321,7 +321,7 @@ public class CodeJumpsService
             }
             catch (Exception ex)
             {
-                Context.Host.OnUnhandledException(ex);
+                Context.Host.ReportException(ex);
             }
         }
     }
@@ -364,7 +364,7 @@ public class CodeJumpsService
             }
             catch (Exception ex)
             {
-                owner.host.ReportError(ex, "while trying to remember popup position when starting search");
+                owner.host.ReportException(ex, "while trying to remember popup position when starting search");
             }
         }
 
@@ -468,7 +468,7 @@ public class CodeJumpsService
 
         public void GoToCodeExplorer()
         {
-            Owner.host.UIService.OpenCodeExplorer(true, Position.Descriptor.path);
+            Owner.host.Services.OpenCodeExplorer(true, Position.Entity.ToDescriptor().path);
         }
 
         public bool SearchEntireSolution
@@ -605,7 +605,7 @@ public class CodeJumpsService
         internal CodeJumpsSearch(ProjectCodeSense document, SymbolId position, CodeJumpsService owner)
         {
             owner.AssertMainThread();
-            theme = document.Host.UIService.GetTheme();
+            theme = document.Host.Services.GetTheme();
             Document = document;
             this.position = position;
             this.owner = owner;
@@ -777,7 +777,7 @@ public class CodeJumpsService
 
         private FoundRelations.Entity CreateResultEntity(ReferenceSearch.Result result)
         {
-            return CreateEntity(result.Location.GetDescriptor(), result.Location.Kind);
+            return CreateEntity(result.Location.ToSourceDescriptor(), result.Location.Kind);
         }
 
         private FoundRelations.Entity CreateEntity(CppSession.SourceDescriptor descriptor, SymbolKind kind)
@@ -792,7 +792,7 @@ public class CodeJumpsService
             else if (SymbolKindExtensions.IsDataMember(kind))
                 iconType = FoundRelations.IconType.Field;
 
-            return new DefinitionEntity(Document, descriptor, iconType, position.File);
+            return new DefinitionEntity(Document, descriptor, iconType, position.Handle);
         }
 
         public void CompleteSearch()
@@ -820,7 +820,7 @@ public class CodeJumpsService
                     relationsPlane.SplitResults(position.Kind, primaryResults, fallbackResults, out parents, out children);
 
                     Relations = new FoundRelations(parents.EnsureNotNull().ArraySelect(CreateResultEntity), children.EnsureNotNull().ArraySelect(CreateResultEntity),
-                        CreateEntity(position.Descriptor, position.Kind),
+                        CreateEntity(position.Entity.ToDescriptor(), position.Kind),
                         primaryRequest.Plane2.BuildText(position.Kind, parents != null ? parents.Length : 0, children != null ? children.Length : 0, true),
                         primaryRequest.Plane2.IsEnabled);
                 }
@@ -830,13 +830,13 @@ public class CodeJumpsService
                     // Results are grouped per file ignoring case and sorted by offset, so quote[i]
                     // lines up with entities[i]. A file whose quoting fails is logged and left
                     // out, but the summary still counts all primary results.
-                    foreach (var F in primaryResults.GroupBy(i => i.Location.File.ToLower()))
+                    foreach (var F in primaryResults.GroupBy(i => i.Location.Name.ToLower()))
                     {
                         try
                         {
-                            var entities = F.OrderBy(i => i.Location.Offset).ToArray();
-                            SourceLine2[] quote = F.First().CodeSense.GetTokenSpans(F.First().Location.File, entities.Select(i => i.Location.Offset).ToArray());
-                            string file = F.First().Location.File;
+                            var entities = F.OrderBy(i => i.Location.Line).ToArray();
+                            SourceLine2[] quote = F.First().CodeSense.GetTokenSpans(F.First().Location.Name, entities.Select(i => i.Location.Line).ToArray());
+                            string file = F.First().Location.Name;
                             string scriptName = PathUtil2.ToFullPath(file);
 
                             var rec = FR.AddFileRecord(file);
@@ -878,7 +878,7 @@ public class CodeJumpsService
         public readonly ProjectCodeSense Document;
 
         public SearchRequest(ProjectCodeSense document, SymbolId position, CursorCategory category, int revision, ICodeJumpSearchPlane plane)
-            : base(new ReferenceSearch.Query() { Descriptor = position.Descriptor, Category = category }, null)
+            : base(new ReferenceSearch.Query() { Descriptor = position.Entity.ToDescriptor(), Category = category }, null)
         {
             Revision = revision;
             Plane2 = plane;

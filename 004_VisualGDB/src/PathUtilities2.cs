@@ -167,6 +167,18 @@ public class PathUtilities2
 			Services.Dispatcher.InvokeAsync(action);
 	}
 
+	/// <summary>
+	/// Runs the work off the caller's thread through the host's dispatcher (at once where there is
+	/// no host); a failure is reported to the host.
+	/// </summary>
+	public void RunInBackground(Action action)
+	{
+		if (Services == null)
+			action();
+		else
+			Services.Dispatcher.RunInBackground(action, ex => ReportException(ex));
+	}
+
 	public void UpdateStatusText(string text)
 	{
 		Services?.SetStatusBarText(text);
