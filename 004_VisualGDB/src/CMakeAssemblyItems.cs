@@ -1,22 +1,23 @@
+using VisualGDB.CMakeClient;
 using MeldeTia.Tools;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-using ProjectNode = ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>;
-using ProjectBackendObject = VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>;
+using ProjectNode = ProjectNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>;
+using ProjectBackendObject = VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>;
 
-abstract class ProjectItemBase : ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>
+abstract class ProjectItemBase : ProjectNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>
 {
     protected ProjectItemBase(CMakeProject project, bool expandable = true) : base(project, project.SourceFileSettings, expandable)
     {
     }
 }
 
-abstract class GroupItemBase<_UnderlyingType> : ItemBase<_UnderlyingType, CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget> where _UnderlyingType : class
+abstract class GroupItemBase<_UnderlyingType> : ItemBase<_UnderlyingType, CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget> where _UnderlyingType : class
 {
-    protected GroupItemBase(CMakeProject project, string caption, IconCatalog.ImageIndex closedIcon, IconCatalog.ImageIndex openIcon, _UnderlyingType item)
+    protected GroupItemBase(CMakeProject project, string caption, CMakeImageIndex closedIcon, CMakeImageIndex openIcon, _UnderlyingType item)
         : base(project, caption, closedIcon, openIcon, project.SourceFileSettings, item, false)
     {
     }
@@ -31,7 +32,7 @@ class AdditionalOutputItem : ProjectItemBase
         // Build outputs are produced by the build and can only be viewed, never edited, from the
         // tree.
         State = ItemStates.ReadOnly;
-        Icon = IconCatalog.ImageIndex.File_Gear;
+        Icon = CMakeImageIndex.File_Gear;
         ItemUri = project.MakeItemUri(output.File?.FullPath);
         _Output = output;
         // The result is discarded here; the call runs the same match logic the tree uses on
@@ -70,7 +71,7 @@ class AdditionalOutputItem : ProjectItemBase
 
 class AdditionalOutputsGroup : GroupItemBase<ProjectModel2.OutputList>
 {
-    public AdditionalOutputsGroup(CMakeProject p, ProjectModel2.OutputList item) : base(p, "Additional Outputs", IconCatalog.ImageIndex.Folder_Output_Closed, IconCatalog.ImageIndex.Folder_Output_Open, item)
+    public AdditionalOutputsGroup(CMakeProject p, ProjectModel2.OutputList item) : base(p, "Additional Outputs", CMakeImageIndex.Folder_Output_Closed, CMakeImageIndex.Folder_Output_Open, item)
     {
         // The URI carries the target id, so each target's outputs group gets its own identity; a
         // missing target gives an empty id segment.
@@ -88,7 +89,7 @@ class AdditionalOutputsGroup : GroupItemBase<ProjectModel2.OutputList>
 
 class ReferencesGroup : GroupItemBase<ProjectModel2.CMakeSource>, CommandTarget
 {
-    public ReferencesGroup(CMakeProject p, ProjectModel2.CMakeSource folder) : base(p, "References", IconCatalog.ImageIndex.Reference, IconCatalog.ImageIndex.Reference, folder)
+    public ReferencesGroup(CMakeProject p, ProjectModel2.CMakeSource folder) : base(p, "References", CMakeImageIndex.Reference, CMakeImageIndex.Reference, folder)
     {
         ItemUri = new BrowseSettings("cmake://" + folder.Target?.Id + "/references");
         CommandHandler = this;
@@ -139,7 +140,7 @@ class NatvisFilesGroup : GroupItemBase<CMakeProject.SettingsFileSource>, Command
 {
     public object SelectionKey => null;
 
-    public NatvisFilesGroup(CMakeProject p, CMakeProject.SettingsFileSource folder) : base(p, "Natvis Files", IconCatalog.ImageIndex.Folder_Filter_Closed, IconCatalog.ImageIndex.Folder_Filter_Open, folder)
+    public NatvisFilesGroup(CMakeProject p, CMakeProject.SettingsFileSource folder) : base(p, "Natvis Files", CMakeImageIndex.Folder_Filter_Closed, CMakeImageIndex.Folder_Filter_Open, folder)
     {
         EditHandler = this;
         CommandHandler = this;
@@ -270,7 +271,7 @@ class NatvisFilesGroup : GroupItemBase<CMakeProject.SettingsFileSource>, Command
 
 class CMakeFilesGroup : GroupItemBase<CMakeFilesList>
 {
-    public CMakeFilesGroup(CMakeProject p, CMakeFilesList files) : base(p, "CMake Files", IconCatalog.ImageIndex.Folder_CMake_Closed, IconCatalog.ImageIndex.Folder_CMake_Open, files)
+    public CMakeFilesGroup(CMakeProject p, CMakeFilesList files) : base(p, "CMake Files", CMakeImageIndex.Folder_CMake_Closed, CMakeImageIndex.Folder_CMake_Open, files)
     {
         ItemUri = new BrowseSettings("cmake://cmake_files");
     }
@@ -304,7 +305,7 @@ class CMakeFilesGroup : GroupItemBase<CMakeFilesList>
 
 class ResourceDirectoryItem : GroupItemBase<ProjectModel2.ResourceDirectory>, EditableNode
 {
-    public ResourceDirectoryItem(CMakeProject p, ProjectModel2.ResourceDirectory directory) : base(p, directory.Reference?.Name, IconCatalog.ImageIndex.Folder_Resource_Closed, IconCatalog.ImageIndex.Folder_Resource_Open, directory)
+    public ResourceDirectoryItem(CMakeProject p, ProjectModel2.ResourceDirectory directory) : base(p, directory.Reference?.Name, CMakeImageIndex.Folder_Resource_Closed, CMakeImageIndex.Folder_Resource_Open, directory)
     {
         ItemUri = new BrowseSettings(directory.UniqueID);
     }
@@ -333,7 +334,7 @@ class ResourceDirectoryItem : GroupItemBase<ProjectModel2.ResourceDirectory>, Ed
 
     protected override string GetCaption(ProjectModel2.ResourceDirectory directory) => directory.Reference.Name;
 
-    protected override ItemBase<ProjectModel2.ResourceDirectory, CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
+    protected override ItemBase<ProjectModel2.ResourceDirectory, CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
 
     private ProjectNode.FileNode[] CreateFileItems(ProjectModel2.ResourceDirectory directory) => directory.Files.Select(CreateFileItem).ToArray();
 
@@ -381,7 +382,7 @@ class ResourceDirectoryItem : GroupItemBase<ProjectModel2.ResourceDirectory>, Ed
 
     private ProjectNode.FileNode CreateFileItem(SourceFileItem2 file) => new ProjectNode.FileNode(file, this) { Flags = 15 };
 
-    public class BrowseObject : ItemBase<ProjectModel2.ResourceDirectory, CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>.BrowseObject
+    public class BrowseObject : ItemBase<ProjectModel2.ResourceDirectory, CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.BrowseObject
     {
         private readonly ResourceDirectoryItem _Item;
 
@@ -442,7 +443,7 @@ class LoadingPackageItem : ProjectItemBase
     {
         ItemUri = new BrowseSettings(item.UniqueID);
         Caption = item.Name + " (loading...)";
-        Icon = IconCatalog.ImageIndex.Package;
+        Icon = CMakeImageIndex.Package;
     }
 
     /// <summary>
@@ -451,9 +452,9 @@ class LoadingPackageItem : ProjectItemBase
     public override bool Matches(object newItem) => false;
 }
 
-class VirtualFolderItem : FilteredFolderBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>
+class VirtualFolderItem : FilteredFolderBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>
 {
-    public VirtualFolderItem(CMakeProject p, ProjectBackendObject backend, IItemFactory<CMakeProject> factory) : base(p, backend, factory, IconCatalog.ImageIndex.Folder_Filter_Closed, IconCatalog.ImageIndex.Folder_Filter_Open)
+    public VirtualFolderItem(CMakeProject p, ProjectBackendObject backend, IItemFactory<CMakeProject> factory) : base(p, backend, factory, CMakeImageIndex.Folder_Filter_Closed, CMakeImageIndex.Folder_Filter_Open)
     {
     }
 
@@ -469,9 +470,9 @@ class VirtualFolderItem : FilteredFolderBase<CMakeProject, IconCatalog.ImageInde
     }
 }
 
-class ProjectSubtreeItem : SubtreeItemBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>
+class ProjectSubtreeItem : SubtreeItemBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>
 {
-    public ProjectSubtreeItem(CMakeProject p, ProjectNode.SubtreeEntry entry, ItemFactory factory) : base(p, entry, factory, IconCatalog.ImageIndex.Folder_Filter_Closed, IconCatalog.ImageIndex.Folder_Filter_Open)
+    public ProjectSubtreeItem(CMakeProject p, ProjectNode.SubtreeEntry entry, ItemFactory factory) : base(p, entry, factory, CMakeImageIndex.Folder_Filter_Closed, CMakeImageIndex.Folder_Filter_Open)
     {
     }
 
@@ -490,9 +491,9 @@ class ProjectSubtreeItem : SubtreeItemBase<CMakeProject, IconCatalog.ImageIndex,
     }
 }
 
-class TargetItem : TargetItemBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>
+class TargetItem : TargetItemBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>
 {
-    public TargetItem(CMakeProject p, ProjectNode.TargetEntry entry, ItemFactory factory) : base(p, entry, factory, IconCatalog.ImageIndex.Folder_Normal_Closed, IconCatalog.ImageIndex.Folder_Normal_Open)
+    public TargetItem(CMakeProject p, ProjectNode.TargetEntry entry, ItemFactory factory) : base(p, entry, factory, CMakeImageIndex.Folder_Normal_Closed, CMakeImageIndex.Folder_Normal_Open)
     {
     }
 
@@ -530,7 +531,7 @@ class CMakeReferenceItem : ProjectItemBase, EditableNode
     {
         State = ItemStates.ReadOnly;
         Caption = reference.Name;
-        Icon = IconCatalog.ImageIndex.Reference;
+        Icon = CMakeImageIndex.Reference;
         _Reference = reference;
         Matches(reference);
     }

@@ -1,3 +1,4 @@
+using VisualGDB.CMakeClient;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -24,7 +25,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 		// file name while the flag is set.
 		set
 		{
-			a_2 = value ? IconCatalog.ImageIndex.Error : IconCatalog.ImageIndex.CMake;
+			a_2 = value ? CMakeImageIndex.Error : CMakeImageIndex.CMake;
 			f2 = value ? $"{n1.l} (failed)" : Path.GetFileNameWithoutExtension(n1.l);
 			isFailed = value;
 		}
@@ -36,7 +37,7 @@ internal class CMakeProjectItem : ProjectItemBase, IProjectItem
 	{
 		n1 = new BrowseSettings(((CMakeProjectModel)project).b_2, ((CMakeProjectModel)project).b_2, false);
 		z = ItemStates.b;
-		a_2 = IconCatalog.ImageIndex.CMake;
+		a_2 = CMakeImageIndex.CMake;
 		// Goes through the setter so the caption and icon are initialised together with the flag.
 		IsFailed = false;
 		e_2 = new ProjectCommandHandler(project);

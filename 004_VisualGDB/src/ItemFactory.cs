@@ -1,5 +1,6 @@
-using ProjectNode = ProjectNodeBase<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>;
-using ProjectBackendObject = VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<CMakeProject, IconCatalog.ImageIndex, ProjectModel2.ProjectTarget>;
+using VisualGDB.CMakeClient;
+using ProjectNode = ProjectNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>;
+using ProjectBackendObject = VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>;
 
 /// <summary>
 /// Maps each tree data object to the node type that shows it; the order of the cases matters for
