@@ -513,7 +513,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             foreach (ComponentEntry entry in entries)
                 folder.Files.Add(entry.Path);
 
-            if (folder is Settings2 sourceGroupFolder)
+            if (folder is SourceGroupFolder sourceGroupFolder)
             {
                 // Files are added to the matching source group only if it already exists. Only
                 // paths that were written to the list are added.
@@ -1358,7 +1358,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         return new SourceGroupEditor(GetProjectFile(file) ?? throw new Exception("Failed to start editing " + file));
     }
 
-    public string CreateSourceGroup(ProjectTarget target, Settings2 parent, string name)
+    public string CreateSourceGroup(ProjectTarget target, SourceGroupFolder parent, string name)
     {
         SourceGroupEditor editor = OpenSourceGroups(target, out TargetRecord record);
         if (name == null)
@@ -1379,7 +1379,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// <summary>
     /// Renames or, when newName is null, deletes a source group and every nested group under it.
     /// </summary>
-    public void RenameSourceGroup(ProjectTarget target, Settings2 group, string newName)
+    public void RenameSourceGroup(ProjectTarget target, SourceGroupFolder group, string newName)
     {
         string groupName = group.FullName.Replace('\\', '/');
         string prefix = groupName + "/";
@@ -1416,7 +1416,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// Adds files to the target group, then removes them from every other group. A file therefore
     /// belongs to one group.
     /// </summary>
-    public void MoveSourcesToGroup(ProjectTarget target, Settings2 group, ComponentEntry[] entries)
+    public void MoveSourcesToGroup(ProjectTarget target, SourceGroupFolder group, ComponentEntry[] entries)
     {
         SourceGroupEditor editor = OpenSourceGroups(target, out TargetRecord record);
         if (record.Modifications == null)

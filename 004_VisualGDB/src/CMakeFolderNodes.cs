@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using static VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
+using VisualGDB.Backend.AdvancedProjectHelpers;
 using VisualGDB.CMakeClient;
 using FileNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode;
 using FilterDefinition = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FilterDefinition;
@@ -16,7 +17,7 @@ class FolderNode4 : FolderNode<CMakeProject, CMakeImageIndex, ProjectModel2.Proj
 
 /// <summary>
 /// Virtual folder whose rename, move and delete are written to the target's model when the folder
-/// is a Settings2 with a target.
+/// is a SourceGroupFolder with a target.
 /// </summary>
 class VirtualSourceFolderItem : VirtualFolderNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>
 {
@@ -40,7 +41,7 @@ class VirtualSourceFolderItem : VirtualFolderNodeBase<CMakeProject, CMakeImageIn
         var project = this.project;
         if (project != null)
         {
-            var folder = FolderObject.Folder as Settings2;
+            var folder = FolderObject.Folder as SourceGroupFolder;
             if (folder != null)
             {
                 var target = FolderObject.Target;
@@ -57,7 +58,7 @@ class VirtualSourceFolderItem : VirtualFolderNodeBase<CMakeProject, CMakeImageIn
         var project = this.project;
         if (project != null)
         {
-            var folder = FolderObject.Folder as Settings2;
+            var folder = FolderObject.Folder as SourceGroupFolder;
             if (folder != null)
             {
                 var target = FolderObject.Target;
@@ -82,7 +83,7 @@ class VirtualSourceFolderItem : VirtualFolderNodeBase<CMakeProject, CMakeImageIn
         var project = this.project;
         if (project != null)
         {
-            var folder = FolderObject.Folder as Settings2;
+            var folder = FolderObject.Folder as SourceGroupFolder;
             if (folder != null)
             {
                 var target = FolderObject.Target;

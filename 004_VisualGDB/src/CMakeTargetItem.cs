@@ -273,7 +273,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
 
     private IEnumerable<IIdentifiable> CreateSourceGroupBackendObjects(FileNode[] objects)
     {
-        Settings2 sourceGroupFolder = new Settings2(null);
+        SourceGroupFolder sourceGroupFolder = new SourceGroupFolder(null);
         var roots = new Dictionary<string, FileNode>(vj2.b);
         HashSet<string> excludedFiles = Target.t?.a?.Where(x => x.c == ProjectModel2.t.b).SelectMany(x => x.a.EnsureNotNull()).ToHashSet2(vj2.b);
 

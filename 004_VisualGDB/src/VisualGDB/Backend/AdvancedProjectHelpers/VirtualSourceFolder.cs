@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace VisualGDB.Backend.AdvancedProjectHelpers
 {
@@ -12,6 +13,94 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		public string Name;
 		public List<string> Files = new List<string>();
 		public List<VirtualSourceFolder> Subfolders = new List<VirtualSourceFolder>();
+
+		/// <summary>
+		/// The folder at the path below this one (its names separated by '\\' or '/', as CMake's
+		/// source groups name them), made where it is missing. An empty path gives this folder.
+		/// </summary>
+		public VirtualSourceFolder CreateFolderRecursively(string path)
+		{
+			VirtualSourceFolder folder = this;
+			foreach (string name in (path ?? "").Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				VirtualSourceFolder subfolder = folder.Subfolders.FirstOrDefault(f => f.Name == name);
+				if (subfolder == null)
+					folder.Subfolders.Add(subfolder = folder.CreateSubfolder(name));
+				folder = subfolder;
+			}
+			return folder;
+		}
+
+		protected virtual VirtualSourceFolder CreateSubfolder(string name) => new VirtualSourceFolder { Name = name };
+
+		/// <summary>
+		/// Makes the tree nodes of this folder and its subfolders for a target: each folder takes
+		/// the file nodes that it lists (by their paths relative to the target) out of files; the
+		/// nodes that no folder lists stay there. The folders' IDs start with category (the filter
+		/// the tree shows them under).
+		/// </summary>
+		internal BackendObject<_ProjectType, _IconIndexType, _TargetType> CreateBackendObjectRecursively<_ProjectType, _IconIndexType, _TargetType>(_ProjectType project, _TargetType target, Dictionary<string, SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>.FileNode> files, string category)
+			where _ProjectType : CMakeProjectModel
+			where _IconIndexType : Enum
+			where _TargetType : BuildTarget
+		{
+			return CreateBackendObject(project, target, files, null, "vfolder:" + category);
+		}
+
+		BackendObject<_ProjectType, _IconIndexType, _TargetType> CreateBackendObject<_ProjectType, _IconIndexType, _TargetType>(_ProjectType project, _TargetType target, Dictionary<string, SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>.FileNode> files, BackendObject<_ProjectType, _IconIndexType, _TargetType> parent, string uniqueID)
+			where _ProjectType : CMakeProjectModel
+			where _IconIndexType : Enum
+			where _TargetType : BuildTarget
+		{
+			var result = new BackendObject<_ProjectType, _IconIndexType, _TargetType>(this, parent, project, target, uniqueID);
+			result.Subfolders = Subfolders.Select(f => f.CreateBackendObject(project, target, files, result, uniqueID + "/" + f.Name)).ToArray();
+			var children = new List<IIdentifiable>(result.Subfolders);
+			foreach (string file in Files)
+			{
+				if (files.TryGetValue(file, out var node))
+				{
+					children.Add(node);
+					files.Remove(file);
+				}
+			}
+			result.Children = children.ToArray();
+			return result;
+		}
+
+		/// <summary>
+		/// A folder of the tree as it is shown for one target: its subfolders and the file nodes
+		/// that it lists.
+		/// </summary>
+		internal class BackendObject<_ProjectType, _IconIndexType, _TargetType> : IIdentifiable
+			where _ProjectType : CMakeProjectModel
+			where _IconIndexType : Enum
+			where _TargetType : BuildTarget
+		{
+			public readonly VirtualSourceFolder Folder;
+			public readonly BackendObject<_ProjectType, _IconIndexType, _TargetType> Parent;
+			public readonly _ProjectType Project;
+			public readonly _TargetType Target;
+
+			public BackendObject<_ProjectType, _IconIndexType, _TargetType>[] Subfolders;
+
+			/// <summary>
+			/// The subfolders, then the file nodes of the folder.
+			/// </summary>
+			public IIdentifiable[] Children;
+
+			public BackendObject(VirtualSourceFolder folder, BackendObject<_ProjectType, _IconIndexType, _TargetType> parent, _ProjectType project, _TargetType target, string uniqueID)
+			{
+				Folder = folder;
+				Parent = parent;
+				Project = project;
+				Target = target;
+				UniqueID = uniqueID;
+			}
+
+			public string UniqueID { get; }
+
+			public BackendObject<_ProjectType, _IconIndexType, _TargetType> RootFolder => Parent?.RootFolder ?? this;
+		}
 
 		/// <summary>
 		/// Compares paths as the Windows file system does: case does not matter, and '/' and '\'
