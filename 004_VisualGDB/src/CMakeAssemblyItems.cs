@@ -439,7 +439,7 @@ class ResourceDirectoryItem : GroupItemBase<ProjectModel2.ResourceDirectory>, Ed
 
 class LoadingPackageItem : ProjectItemBase
 {
-    public LoadingPackageItem(CMakeProject p, LoadingPackage item) : base(p, false)
+    public LoadingPackageItem(CMakeProject p, PendingPackage item) : base(p, false)
     {
         ItemUri = new BrowseSettings(item.UniqueID);
         Caption = item.Name + " (loading...)";

@@ -42,7 +42,7 @@ class ItemFactory
                 return new VirtualFolderItem(parent, fi, this);
             case ProjectModel2.ResourceDirectory rdp:
                 return new ResourceDirectoryItem(parent, rdp);
-            case LoadingPackage phi:
+            case PendingPackage phi:
                 return new LoadingPackageItem(parent, phi);
 
             // Returns null for an object type that has no node, so it gets no entry in the tree.
