@@ -322,13 +322,13 @@ class ChangesetTagger : ITagger<InterLineAdornmentTag>, ITagger<IntraTextAdornme
 				return;
 
 			var preferences = tagger.provider.ReviewPreferences;
-			if (preferences != null && ((IPreferencesSource<ChangeReviewPreferences>)preferences).d_4() != null)
+			if (preferences != null && ((IPreferencesSource<ChangeReviewPreferences>)preferences).CurrentPreferences != null)
 			{
-				var confirmAll = ((IPreferencesSource<ChangeReviewPreferences>)preferences).d_4().ConfirmAllOnSave;
+				var confirmAll = ((IPreferencesSource<ChangeReviewPreferences>)preferences).CurrentPreferences.ConfirmAllOnSave;
 				if (AppHost.GUIService.MessageBoxes.ResolveYesNoAsk(ref confirmAll, "Do you want to confirm all suggested edits when saving files?"))
 				{
-					tagger.provider.ReviewPreferences.a_4().ConfirmAllOnSave = confirmAll;
-					tagger.provider.ReviewPreferences.h_2();
+					tagger.provider.ReviewPreferences.BeginEditing().ConfirmAllOnSave = confirmAll;
+					tagger.provider.ReviewPreferences.SaveIfModified();
 				}
 
 				if (confirmAll == YesNoAsk.yes)

@@ -229,7 +229,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 		var s = AppHost.ActionRunner.Settings;
 		// ExcludedSymbols is split on ';'. If it is null, IgnoredSymbolSpecifiers is null too.
 		return new CodeTrimmingSettings {SnippetSizeLimit = s.AI.CodeSizeLimitPerRequest,
-			IgnoredSymbolSpecifiers = s.AI.ExcludedSymbols?.Split(';'), IgnoreSymbolsFromSystemDirectories = ((IPreferencesSource<AIEditingPreferences>)ch).d_4().SkipWellKnownFiles
+			IgnoredSymbolSpecifiers = s.AI.ExcludedSymbols?.Split(';'), IgnoreSymbolsFromSystemDirectories = ((IPreferencesSource<AIEditingPreferences>)ch).CurrentPreferences.SkipWellKnownFiles
 			};
 	}
 
