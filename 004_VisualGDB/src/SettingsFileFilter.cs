@@ -17,6 +17,13 @@ public interface SettingsFileFilter
 	ILineSink CreateOutputSink(NodeExpansionMode expansion, bool activate);
 
 	/// <summary>
+	/// Opens the build log of a configure step (a project loading its structure) in the IDE's
+	/// build-log window, its lines also going to the output pane; the step counts as failed
+	/// unless it is completed before it is disposed.
+	/// </summary>
+	BuildEnvironment2 OpenBuildLog(BuildLogContext context);
+
+	/// <summary>
 	/// The host of the session's tool window that is in front (for example the memory explorer);
 	/// null when none is.
 	/// </summary>
@@ -66,6 +73,17 @@ public interface SettingsFileFilter
 	/// The projects of the open solution.
 	/// </summary>
 	ISolutionManager ProjectManager { get; }
+
+	/// <summary>
+	/// The configurations of the open solution (their configuration and platform names).
+	/// </summary>
+	DeviceInfo[] SolutionConfigurations { get; }
+
+	/// <summary>
+	/// Adds platforms and configurations to the open solution and removes others (after a project
+	/// changed its own list); null stands for none.
+	/// </summary>
+	void UpdateSolutionConfigurations(string[] addedPlatforms, string[] addedConfigurations, string[] removedPlatforms, string[] removedConfigurations);
 
 	/// <summary>
 	/// Called before a report file is deleted or rewritten, so that the IDE closes its view of the
