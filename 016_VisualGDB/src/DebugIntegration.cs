@@ -1135,6 +1135,19 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	ISolutionManager SettingsFileFilter.ProjectManager => this;
 
 	/// <summary>
+	/// The configure step's log goes to the add-in's build logs, its lines also to the general
+	/// output pane.
+	/// </summary>
+	BuildEnvironment2 SettingsFileFilter.OpenBuildLog(BuildLogContext context) => addIn.projectLoadHandler.BeginConfigure(context, (OutputPaneScope)BeginPaneScope(PaneKind.General, false));
+
+	DeviceInfo[] SettingsFileFilter.SolutionConfigurations => (solutionInfo?.Configurations ?? new ConfigurationIdentifier[0]).Select(c => (DeviceInfo)new SolutionConfigurationName(c)).ToArray();
+
+	void SettingsFileFilter.UpdateSolutionConfigurations(string[] addedPlatforms, string[] addedConfigurations, string[] removedPlatforms, string[] removedConfigurations)
+	{
+		solutionInfo.CheckProjects(addedPlatforms, addedConfigurations, removedPlatforms, removedConfigurations);
+	}
+
+	/// <summary>
 	/// The report's document window is closed without saving and, with reopen, opened again.
 	/// </summary>
 	void SettingsFileFilter.InvalidateProjectReports(string reportFile, bool reopen)
@@ -1166,6 +1179,21 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	}
 
 	object SettingsFileFilter.OpenToolWindow(ToolWindowKind kind) => ShowToolWindow(kind);
+
+	private class SolutionConfigurationName : DeviceInfo
+	{
+		public SolutionConfigurationName(ConfigurationIdentifier key)
+		{
+			ImplicitConfigurationName = key.Name;
+			ImplicitPlatformName = key.Platform;
+		}
+
+		public string ImplicitConfigurationName { get; }
+
+		public string ImplicitPlatformName { get; }
+
+		public bool? IsDebug => null;
+	}
 
 	private class SolutionFolderSettings : ISolutionSettings
 	{
