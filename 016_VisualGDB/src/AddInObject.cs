@@ -456,7 +456,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             var preset = wnd.Controller.Preset;
             // The same port is passed to CMake's debug server and to the debug session, so both
             // sides must read it from this one setting.
-            int port = AppHost.Services.GetSettings().CMake.CMakeDebuggerPort;
+            int port = AppHost.ActionRunner.Settings.CMake.CMakeDebuggerPort;
             var options = new VisualGDB.GDBSessionLaunchOptions()
             {
                 CMakeQuickDebugPreset = preset,
@@ -470,7 +470,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             var cmakeCommand = ((ICommandLineBuilder)new CommandLineBuilders()).CreateCMakeCommandLine(preset.Action, true);
             cmakeCommand.AppendArguments("--debug-server-port=" + port);
 
-            RemoteProcess session = AppHost.Services.GetHostServices().OpenSession(preset.RemoteHost, LogVerbosity.Normal, null);
+            CommandRunner2 session = AppHost.ActionRunner.Connections.Connect(preset.RemoteHost, ConnectionMode.Command, null);
 
             var client = new CommandClient(session);
 
@@ -478,7 +478,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
             // alive and is disposed by the client when the session terminates.
             try
             {
-                session.ExecuteCommand(client, cmakeCommand, VisualGDBExtensibility.CommandFlags.None);
+                session.StartProcessFromAction(client, cmakeCommand, VisualGDBExtensibility.CommandFlags.None);
             }
             catch
             {
@@ -495,9 +495,9 @@ internal partial class AddIn : StartupProjectController, IDisposable
         /// </summary>
         class CommandClient : ILineListener
         {
-            RemoteProcess _Target;
+            CommandRunner2 _Target;
             private readonly PaneScope _Stream;
-            public CommandClient(RemoteProcess target)
+            public CommandClient(CommandRunner2 target)
             {
                 _Target = target;
                 _Stream = ((ServiceHost)AppHost.ActionRunner).GetServices().ConsoleFocusService.BeginPaneScope(PaneKind.General, true);
