@@ -1,6 +1,7 @@
 using MeldeTia.Settings;
 using MeldeTia.Tools;
 using Dravidor.GUI.WPF.Controls.Basic;
+using Dravidor.GUI.Portable.Legacy;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -390,7 +391,7 @@ namespace VisualGDB.WPF.Embedded
 					string label = "Cloning ESP-IDF";
 					string errorMessage = "Failed to clone ESP-IDF. Please check the git output.";
 					bool showGitOutputWindow = true;
-					Action<string, IItemizedProgressReporter> onInvalidGitOutput = GitPathLocator.HandleInvalidGitOutput;
+					Action<string, IItemizedProgressReporter> onInvalidGitOutput = GitPathLocator.ReportError;
 					HelpTopics.HelpTopic? helpTopic = null;
 					ProgramRunner.InstallPackages(ops2, label, errorMessage, showGitOutputWindow, onInvalidGitOutput, helpTopic);
 					InstalledCheckout = new IDFCheckoutDatabase.IDFCheckout() { Version = CheckoutMode == IDFCheckoutMode.Master ? "master" : Tag, Subdirectory = IDFCheckoutSelector.Win32PathToRelativeCygwinPath(_Context.VisualGDBUserDataDirectory, CheckoutLocation, _Context.ToolchainLinuxRoot), Type = _SDKType };

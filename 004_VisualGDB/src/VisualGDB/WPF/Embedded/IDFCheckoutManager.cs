@@ -24,7 +24,7 @@ namespace VisualGDB.WPF.Embedded
 			}
 			catch(Exception ex)
 			{
-				ApplicationLog.Logger.LogException(ex, $"failed to detect ESP-IDF version in {idfPath}");
+				Diagnostics2.Log.Error(ex, $"failed to detect ESP-IDF version in {idfPath}");
 				return null;
 			}
 		}
@@ -44,7 +44,7 @@ namespace VisualGDB.WPF.Embedded
 				var idfHomeDir = Environment.GetEnvironmentVariable("IDF_TOOLS_PATH") ?? Environment.ExpandEnvironmentVariables("%USERPROFILE%\\.espressif");
 				var pyVersion = DetectPythonVersion(copy);
 				var idfVersion = TryDetectIDFVersion(idfPath, true);
-				ApplicationLog.Logger.PrintMessage($"Checking ESP-IDF Python environment for Python {pyVersion} and ESP-IDF {idfVersion} in {idfPath}...");
+				Diagnostics2.Log.Info($"Checking ESP-IDF Python environment for Python {pyVersion} and ESP-IDF {idfVersion} in {idfPath}...");
 				// Without both versions the environment directory cannot be named, so null is
 				// returned instead of guessing.
 				if (pyVersion == null || idfVersion == null)
@@ -55,13 +55,13 @@ namespace VisualGDB.WPF.Embedded
 			}
 
 			var env = copy.FromWorkingDirectory(pyEnvDir, new RequirementsSet(), PythonEnvironment.EnvironmentMode.NoCheck);
-			ApplicationLog.Logger.PrintMessage($"Virtual Python environment in {pyEnvDir}.");
+			Diagnostics2.Log.Info($"Virtual Python environment in {pyEnvDir}.");
 
 			// The context's own up-to-date check takes precedence; the marker file is consulted
 			// only without a context.
 			if (!((client as PythonClientSubsystem.PythonClientContext)?.IsEnvironmentUpToDate() ?? env.MarkerFileMatches) || alwaysRebuild)
 			{
-				ApplicationLog.Logger.PrintMessage("Marker file mismatches");
+				Diagnostics2.Log.Info("Marker file mismatches");
 				switch (installIfMissing)
 				{
 					case MeldeTia.Settings.YesNoAsk.Ask:
@@ -87,7 +87,7 @@ namespace VisualGDB.WPF.Embedded
 				env.RefreshMarkerFile(null);
 			}
 			else
-				ApplicationLog.Logger.PrintMessage("Marker file matches");
+				Diagnostics2.Log.Info("Marker file matches");
 
 			return env;
 		}
@@ -103,7 +103,7 @@ namespace VisualGDB.WPF.Embedded
 			}
 			catch (Exception ex)
 			{
-				ApplicationLog.Logger.LogException(ex, $"failed to detect Python version in {regularPythonEnv.EnvironmentDir}");
+				Diagnostics2.Log.Error(ex, $"failed to detect Python version in {regularPythonEnv.EnvironmentDir}");
 				return null;
 			}
 		}

@@ -23,6 +23,7 @@ using static VisualGDB.Common_GUI.WPF.Property_pages.PropertyPageHelpers;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Common_GUI.WPF.Property_pages;
 using Dravidor.GUI.WPF.Basics;
+using FilterItemEventArgs = Dravidor.GUI.WPF.Controls.ComboBoxes.SearchableComboBox.FilterItemEventArgs;
 
 namespace VisualGDB.Common_GUI.WPF.Property_pages
 {
@@ -664,7 +665,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 					_DebuggingInfo = newProjectContext.IdeInfo;
 					_Project = ctx2.Source;
 
-					using (ElfImage image = new ElfImage(outputFile, (ElfImage.ImageOptions)null, (ImageFilter[])null))
+					using (ElfBase image = new ElfBase(outputFile))
 					{
 						Drivers = DialogService.DriverRegistry.DriverLoader.LoadDrivers(image, out _DefaultDriver);
 
@@ -674,17 +675,18 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 							// Section types 9 and 4 are the ELF relocation-table types (REL and
 							// RELA). Every symbol referenced by a relocation entry is recorded so
 							// that HasRelocations can be checked later.
-							foreach (ElfImage.SectionInfo section in image.Sections.Where(s => s.Header.Type == 9u || s.Header.Type == 4u))
+							foreach (ElfBase.SectionInfo section in image.Sections.Where(s => s.Type == 9u || s.Type == 4u))
 							{
-								foreach (RelocationEntry entry in image.GetRelocationTable(section).ReadEntries())
-									relocatableSymbols.Add(entry.SymbolIndex);
+								foreach (AddressReference entry in new ElfBase.RelocationTable(image.Is64Bit, section.Type, image.ReadSectionData(section)).LoadRelocationsWithoutAddend())
+									relocatableSymbols.Add(entry.Index);
 							}
 						}
 						catch
 						{
 						}
 
-						List<SymbolInfo> symbols = image.LoadSymbols(new SymbolQueryOptions { IncludeFunctions = false, IncludeData = true, IncludeLocals = false });
+						// Data symbols only: functions (symbol type 2) and local symbols are left out.
+						ElfSymbol[] symbols = DataExtensions.EnsureNotNull(image.LoadSymbols(ResolverOptions.Default, false)).Where(s => s.Type != StepCode.ValueTwo && s.Binding != SymbolBinding.Local).ToArray();
 						DataSymbolWrapper[] allSymbols = symbols
 							.Where(s => !DataExtensions.IsNullOrEmpty(s.Name))
 							.Select(s => new DataSymbolWrapper(image, s, relocatableSymbols))
@@ -696,7 +698,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 						BufferDataSymbols = DataExtensions.ArrayWhere(allSymbols, s => s.CanBeBuffer);
 						PossibleVectorTables = DataExtensions.ArrayWhere(allSymbols, s => s.CanBeVectorTable);
 
-						ElfImage.SectionInfo[] loadedSections = image.Sections.Where(s => s.IsAllocated).OrderBy(s => s.Header.Address).ToArray();
+						ElfBase.SectionInfo[] loadedSections = image.Sections.Where(s => s.IsAllocated).OrderBy(s => s.Address).ToArray();
 						SectionWrapper[] sectionWrappers = new SectionWrapper[loadedSections.Length];
 						for (int i = 0; i < loadedSections.Length; i++)
 							sectionWrappers[i] = new SectionWrapper(loadedSections, i);
@@ -784,11 +786,11 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 					Name = sectionName;
 				}
 
-				public SectionWrapper(ElfImage.SectionInfo[] sections, int i)
+				public SectionWrapper(ElfBase.SectionInfo[] sections, int i)
 				{
-					ElfImage.SectionInfo section = sections[i];
+					ElfBase.SectionInfo section = sections[i];
 					Name = section.Name;
-					AddressInfo = string.Format(" (0x{0:x8})", section.Header.Address);
+					AddressInfo = string.Format(" (0x{0:x8})", section.Address);
 
 					if (i < sections.Length - 1)
 					{
@@ -796,7 +798,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 						// next one in address order. For example, a section at 0x20000000 of size
 						// 0x100 followed by one at 0x20000400 gives a gap of 0x300, which is 768
 						// bytes. That is under MinSpace, so the warning is shown.
-						int gap = (int)(sections[i + 1].Header.Address - (section.Header.Address + section.Size));
+						int gap = (int)(sections[i + 1].Address - (section.Address + section.Size));
 						// A negative gap means the sections overlap or the next one lies in
 						// another address range, so no warning is given. Only a small positive gap
 						// means placing the trace area after this section would run into the next
@@ -814,18 +816,18 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 
 			public class DataSymbolWrapper
 			{
-				public DataSymbolWrapper(ElfImage image, SymbolInfo symbol, HashSet<int> relocatableSymbols)
+				public DataSymbolWrapper(ElfBase image, ElfSymbol symbol, HashSet<int> relocatableSymbols)
 				{
 					Name = symbol.Name;
 					Info = " (" + SizeParser.FormatByteCount((long)symbol.Size, true) + ")";
 					AddressInfo = string.Format(" (0x{0:x8})", symbol.Address);
 					HasRelocations = relocatableSymbols.Contains(symbol.Index);
 
-					ElfImage.SectionInfo section = DataExtensions.TryGet(image.Sections, symbol.SectionIndex);
+					ElfBase.SectionInfo section = symbol.SectionIndex < image.Sections.Count ? image.Sections[symbol.SectionIndex] : null;
 
 					// Only named data objects larger than 128 bytes, in allocated or unknown
 					// sections, are offered as trace buffers.
-					if (symbol.Binding == SymbolBinding.Object && symbol.Size > 128ul)
+					if (symbol.Type == StepCode.ValueOne && symbol.Size > 128ul)
 					{
 						if (section == null || section.IsAllocated)
 							CanBeBuffer = true;
@@ -836,7 +838,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 						// Zero-size markers qualify as end-of-stack or data symbols only if their
 						// section is unknown or has ELF flag bit 1 (SHF_WRITE), meaning they sit
 						// in writable memory.
-						if (section == null || (section.Header.Flags & 1ul) != 0ul)
+						if (section == null || (section.Flags & 1ul) != 0ul)
 							CanBeEndOfStackOrData = true;
 					}
 
@@ -844,7 +846,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 					// bytes, a zero-size data object (a label marking the table start), or an
 					// untyped symbol, since vector tables are often defined by such labels in
 					// startup code.
-					if (symbol.Binding == SymbolBinding.Object && (symbol.Size > 32ul || symbol.Size == 0ul) || symbol.Binding == SymbolBinding.NoType)
+					if (symbol.Type == StepCode.ValueOne && (symbol.Size > 32ul || symbol.Size == 0ul) || symbol.Type == StepCode.ValueZero)
 						CanBeVectorTable = true;
 
 					if (section?.HasContents == true)
