@@ -40,4 +40,13 @@ public class EspressifCheckoutTests
 		Assert.Null(TryLocateBestMatch(new[] { adf }, wanted));
 		Assert.Same(adf, TryLocateBestMatch(new[] { adf }, wanted, true));
 	}
+
+	[Fact]
+	public void APythonEnvironmentIsOnlyProvidedForACheckoutThatExists()
+	{
+		string missing = Path.Combine(Path.GetTempPath(), "idf-" + Path.GetRandomFileName());
+		var client = new PythonClientSubsystem.IdfCheckoutSource(new IDFCheckout { Version = "v4.4", Subdirectory = "esp-idf/v4.4" });
+		var ex = Assert.ThrowsAny<System.Exception>(() => IDFCheckoutManager.ProvideVirtualPythonEnvironment(new EspressifToolchainInfo(), missing, MeldeTia.Settings.YesNoAsk.No, client));
+		Assert.Equal("Missing " + missing, ex.Message);
+	}
 }

@@ -394,8 +394,10 @@ namespace VisualGDB.WPF.Embedded
 					Action<string, IItemizedProgressReporter> onInvalidGitOutput = GitPathLocator.ReportError;
 					HelpTopics.HelpTopic? helpTopic = null;
 					ProgramRunner.InstallPackages(ops2, label, errorMessage, showGitOutputWindow, onInvalidGitOutput, helpTopic);
-					InstalledCheckout = new IDFCheckoutDatabase.IDFCheckout() { Version = CheckoutMode == IDFCheckoutMode.Master ? "master" : Tag, Subdirectory = IDFCheckoutSelector.Win32PathToRelativeCygwinPath(_Context.VisualGDBUserDataDirectory, CheckoutLocation, _Context.ToolchainLinuxRoot), Type = _SDKType };
-					if (_Context.ShowThirdPartySettingsPersistenceWarning)
+					InstalledCheckout = new IDFCheckoutDatabase.IDFCheckout() { Version = CheckoutMode == IDFCheckoutMode.Master ? "master" : Tag, Subdirectory = IDFCheckoutSelector.Win32PathToRelativeCygwinPath(_Context.VisualGDBUserDataDirectory, CheckoutLocation), Type = _SDKType };
+					// Toolchains with stand-alone tools run ESP-IDF's scripts from a virtual Python
+					// environment of the checkout, made right after cloning.
+					if (_Context.UsesStandAloneTools)
 						IDFCheckoutManager.ProvideVirtualPythonEnvironment(_Context, CheckoutLocation, YesNoAsk.Yes, new PythonClientSubsystem.IdfCheckoutSource(InstalledCheckout), false);
 					e.Cancel = false;
 				}

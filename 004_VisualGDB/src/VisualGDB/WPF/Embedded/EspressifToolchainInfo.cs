@@ -22,11 +22,16 @@ public struct EspressifToolchainInfo
 	/// toolchain.
 	/// </summary>
 	public bool IsConsolidated => EspressifCheckoutDirectory != null;
+	/// <summary>
+	/// The folder that the toolchain's SDK checkouts sit in, and that keeps its list of
+	/// compatible ESP-IDF versions (CompatibleIDFVersions.txt).
+	/// </summary>
+	public string VisualGDBUserDataDirectory => EspressifCheckoutDirectory ?? ToolchainDir;
 
 	public string GetCheckoutDirectory(IDFCheckoutDatabase.IDFCheckout checkout)
 	{
 		// Falls back to the toolchain directory for non-consolidated toolchains.
-		return Path.Combine(EspressifCheckoutDirectory ?? ToolchainDir, checkout.Subdirectory);
+		return Path.Combine(VisualGDBUserDataDirectory, checkout.Subdirectory);
 	}
 
     EspressifToolchainInfo(FullToolchainInfo toolchain, LoadedToolchain bspToolchain, string location, bool isCygwin, VisualGDBProjectHelpers.SourceDirMapping sourceDirMapping)

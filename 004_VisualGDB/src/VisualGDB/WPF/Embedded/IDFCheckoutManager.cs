@@ -15,11 +15,11 @@ namespace VisualGDB.WPF.Embedded
 		{
 			try
 			{
-				var result = AppHost.RegistryInstance.CheckoutLocator.GetReleaseVersion(idfPath);
+				var result = AppHost.FrameworkCatalog.SdkManager.DetectVersion(idfPath);
 				// Patch stripping lets environment paths be shared across patch releases of one
 				// minor version.
 				if (stripPatchLevel)
-					result = IdfVersionUtils.StripPatchLevelFromSemverVersion(result);
+					result = EspIdfLocations.NormalizeVersion(result);
 				return result;
 			}
 			catch(Exception ex)
@@ -33,33 +33,23 @@ namespace VisualGDB.WPF.Embedded
 		static PythonEnvironment ProvideVirtualPythonEnvironmentIDF5(EspressifToolchainInfo toolchainInfo, string idfPath,
 			MeldeTia.Settings.YesNoAsk installIfMissing, PythonClientSubsystem client, bool alwaysRebuild = false)
 		{
-			var copy = PythonEnvironmentFactories.DefaultPythonEnvironmentFactory.CloneForBulkInstaller(client);
+			var copy = PythonLocator.Instance.EnsurePython(client);
 
-			string pyEnvDir = null;
-			// An environment path supplied by the client context overrides the derived one.
-			if (client is PythonClientSubsystem.PythonClientContext actualContext && actualContext.IDFPythonEnv != null)
-				pyEnvDir = actualContext.IDFPythonEnv;
-			else
-			{
-				var idfHomeDir = Environment.GetEnvironmentVariable("IDF_TOOLS_PATH") ?? Environment.ExpandEnvironmentVariables("%USERPROFILE%\\.espressif");
-				var pyVersion = DetectPythonVersion(copy);
-				var idfVersion = TryDetectIDFVersion(idfPath, true);
-				Diagnostics2.Log.Info($"Checking ESP-IDF Python environment for Python {pyVersion} and ESP-IDF {idfVersion} in {idfPath}...");
-				// Without both versions the environment directory cannot be named, so null is
-				// returned instead of guessing.
-				if (pyVersion == null || idfVersion == null)
-					return null;
-				// The layout format's "{idf}" and "{python}" placeholders are filled in, e.g.
-				// "5.1" and "3.11".
-				pyEnvDir = Path.Combine(idfHomeDir, AppHost.RegistryInstance.CheckoutLocator.Layout.Definition.PythonEnvSubdirFormat.Replace("{idf}", idfVersion).Replace("{python}", pyVersion));
-			}
+			var idfHomeDir = Environment.GetEnvironmentVariable("IDF_TOOLS_PATH") ?? Environment.ExpandEnvironmentVariables("%USERPROFILE%\\.espressif");
+			var pyVersion = DetectPythonVersion(copy);
+			var idfVersion = TryDetectIDFVersion(idfPath, true);
+			Diagnostics2.Log.Info($"Checking ESP-IDF Python environment for Python {pyVersion} and ESP-IDF {idfVersion} in {idfPath}...");
+			// Without both versions the environment directory cannot be named, so null is
+			// returned instead of guessing.
+			if (pyVersion == null || idfVersion == null)
+				return null;
+			// Named as the SDK manager's Python environments are (python_env\idf5.1_py3.11_env).
+			var pyEnvDir = Path.Combine(idfHomeDir, EspIdfLocations.PythonEnvDirName, "idf" + idfVersion + "_py" + EspIdfLocations.NormalizeVersion(pyVersion) + "_env");
 
-			var env = copy.FromWorkingDirectory(pyEnvDir, new RequirementsSet(), PythonEnvironment.EnvironmentMode.NoCheck);
+			var env = copy.Initialize(pyEnvDir, new DependencyManifest(), PythonEnvironment.InitializeMode.Skip);
 			Diagnostics2.Log.Info($"Virtual Python environment in {pyEnvDir}.");
 
-			// The context's own up-to-date check takes precedence; the marker file is consulted
-			// only without a context.
-			if (!((client as PythonClientSubsystem.PythonClientContext)?.IsEnvironmentUpToDate() ?? env.MarkerFileMatches) || alwaysRebuild)
+			if (!env.IsCached || alwaysRebuild)
 			{
 				Diagnostics2.Log.Info("Marker file mismatches");
 				switch (installIfMissing)
@@ -81,10 +71,10 @@ namespace VisualGDB.WPF.Embedded
 						idfTools = alt;
 				}
 
-				ProgressRunner.TraceAndVerifyCommand(copy.RunCommandWithOutput(idfTools + " install-python-env", null, null), "Initializing Python Environment", "Failed to initialize virtual Python environment", null);
+				ProgramRunner.InstallPackages(new[] { new ActionStep("Initializing Python Environment", copy.PythonCommand("\"" + idfTools + "\" install-python-env")) }, "Initializing Python Environment", "Failed to initialize virtual Python environment", true, null, null);
 				// Refreshing the marker only after a verified install keeps a failed install from
 				// being reported up to date on the next call.
-				env.RefreshMarkerFile(null);
+				env.SaveCacheAfterInitialization(null);
 			}
 			else
 				Diagnostics2.Log.Info("Marker file matches");
@@ -96,14 +86,14 @@ namespace VisualGDB.WPF.Embedded
 		{
 			try
 			{
-				var ver = FileVersionInfo.GetVersionInfo(regularPythonEnv.RunCommandWithOutput("--version", null, null).Command);
+				var ver = FileVersionInfo.GetVersionInfo(regularPythonEnv.PythonCommand("--version").Command);
 				// Reads the interpreter executable's file version, giving "major.minor" such as
 				// "3.11".
 				return string.Format("{0}.{1}", ver.ProductMajorPart, ver.ProductMinorPart);
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.Log.Error(ex, $"failed to detect Python version in {regularPythonEnv.EnvironmentDir}");
+				Diagnostics2.Log.Error(ex, $"failed to detect Python version in {regularPythonEnv.RootPath}");
 				return null;
 			}
 		}
@@ -121,19 +111,19 @@ namespace VisualGDB.WPF.Embedded
 
 			var pyEnvDir = Path.Combine(checkoutDir, PythonEnvSubdirectory);
 
-			var copy = PythonEnvironmentFactories.DefaultPythonEnvironmentFactory.CloneForBulkInstaller(client);
+			var copy = PythonLocator.Instance.EnsurePython(client);
 			// Nested "esp-idf" requirements take precedence, and IDF_PATH is set to the folder
 			// containing the first one found.
 			var idfToolsFiles = new[] { @"esp-idf\requirements.txt", @"requirements.txt" }.Select(f => Path.Combine(checkoutDir, f)).Where(File.Exists).ToArray();
 			if (idfToolsFiles.Length > 0)
 				copy.SetEnvironmentVariable(@"IDF_PATH", Path.GetFullPath( Path.GetDirectoryName(idfToolsFiles[0])));
-			var markerFile = RequirementsSet.Combine(idfToolsFiles);
+			var markerFile = DependencyManifest.CreateFromFiles(idfToolsFiles);
 
 			if(!alwaysRebuild)
 			{
-				// MustExist gives null when the environment is absent or its marker differs from
+				// Mode None gives null when the environment is absent or its marker differs from
 				// the requirements.
-				var env = copy.FromWorkingDirectory(pyEnvDir, markerFile, PythonEnvironment.EnvironmentMode.MustExist);
+				var env = copy.Initialize(pyEnvDir, markerFile, PythonEnvironment.InitializeMode.None);
 				if (env != null)
 					return env;
 				switch (installIfMissing)
@@ -149,7 +139,7 @@ namespace VisualGDB.WPF.Embedded
 
 
 			// Rebuild requests skip the prompt entirely.
-			return copy.FromWorkingDirectory(pyEnvDir, markerFile, PythonEnvironment.EnvironmentMode.CreateIfMissing);
+			return copy.Initialize(pyEnvDir, markerFile, PythonEnvironment.InitializeMode.IfInvalid);
 		}
 	}
 }
