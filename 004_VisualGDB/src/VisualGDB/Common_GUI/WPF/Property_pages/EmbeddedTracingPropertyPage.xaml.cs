@@ -19,7 +19,6 @@ using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Windows.Forms;
 using MeldeTia.Tools;
-using static VisualGDB.Common_GUI.WPF.Property_pages.PropertyPageHelpers;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Common_GUI.WPF.Property_pages;
 using Dravidor.GUI.WPF.Basics;
@@ -585,7 +584,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 						// Work area sizes accept suffixed text such as "2K". Unparseable text
 						// throws even when validation is off, because a placement without a size
 						// cannot be saved.
-						placement.WorkAreaSize = (int?)SizeParser.ParseSize(WorkAreaSize) ?? throw new Exception("Invalid work area size");
+						placement.WorkAreaSize = (int?)KeyValueSplitter.ParseSize(WorkAreaSize) ?? throw new Exception("Invalid work area size");
 						_TracingSettings.WorkArea = placement;
 					}
 					else if (validate)
@@ -597,7 +596,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 					if (section != null)
 					{
 						var placement = new EmbeddedSoftwareTracingSettings.WorkAreaPlacement.AfterData { LastSectionName = section.Name };
-						placement.WorkAreaSize = (int?)SizeParser.ParseSize(WorkAreaSize) ?? throw new Exception("Invalid work area size");
+						placement.WorkAreaSize = (int?)KeyValueSplitter.ParseSize(WorkAreaSize) ?? throw new Exception("Invalid work area size");
 
 						// The heap normally starts at the end symbol of the last data section. If
 						// that symbol has no relocation records, it cannot be moved past the trace
@@ -637,7 +636,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 				{
 					// The dynamic area size is saved only when the gated value is checked.
 					// Unchecked saves 0, and import maps 0 or less back to an empty value.
-					int? size = (int?)SizeParser.ParseSize(DynamicMemorySize.Text);
+					int? size = (int?)KeyValueSplitter.ParseSize(DynamicMemorySize.Text);
 					if (size.HasValue)
 						_TracingSettings.DynamicProgramAreaSize = size.Value;
 					else if (validate)
@@ -819,7 +818,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 				public DataSymbolWrapper(ElfBase image, ElfSymbol symbol, HashSet<int> relocatableSymbols)
 				{
 					Name = symbol.Name;
-					Info = " (" + SizeParser.FormatByteCount((long)symbol.Size, true) + ")";
+					Info = " (" + KeyValueSplitter.FormatSize((long)symbol.Size, true) + ")";
 					AddressInfo = string.Format(" (0x{0:x8})", symbol.Address);
 					HasRelocations = relocatableSymbols.Contains(symbol.Index);
 
