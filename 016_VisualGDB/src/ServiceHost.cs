@@ -303,7 +303,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		TResult result = default(TResult);
 		// Runs inside the backend's progress host when one accepts the operation; otherwise it
 		// falls back to a progress window on the GUI thread, where preparator sees its errors.
-		if (CurrentBackend?.GetProgressHost()?.RunItemizedOperation(reporter => result = operation(reporter), description, arguments) ?? false)
+		if (CurrentBackend?.ProgressReporter?.RunItemizedOperation(reporter => result = operation(reporter), description, arguments) ?? false)
 			return result;
 
 		return AppHost.Invoke(() => VisualGDB.Common_GUI.WPF.ItemizedProgressWindow.RunAction(operation, description, description, preparator, 0, arguments));

@@ -2,16 +2,119 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text;
+using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Windows.Threading;
 using Dravidor.GUI.Portable.Legacy;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {
 	/// <summary>
-	/// The models that progress presenters (the itemized progress window) bind to.
+	/// The models that progress presenters (the itemized progress window) bind to. An instance is
+	/// the progress area docked in a window (the GDB session window): while it is active, the IDE
+	/// runs itemized operations there instead of in a progress window of their own.
 	/// </summary>
 	public class DockedProgressPresenterModel
 	{
+		readonly UiDispatcher _Invoker;
+		DynamicItemizedProgressContext _CurrentOperation;
+
+		public DockedProgressPresenterModel(UiDispatcher invoker)
+		{
+			_Invoker = invoker;
+		}
+
+		/// <summary>
+		/// Set while the window that shows the presenter follows a debug session; only then do
+		/// operations run in it.
+		/// </summary>
+		public bool IsActive { get; set; }
+
+		/// <summary>
+		/// The operation that the presenter shows; null when none runs.
+		/// </summary>
+		public DynamicItemizedProgressContext CurrentOperation => _CurrentOperation;
+
+		public event Action CurrentOperationChanged;
+
+		/// <summary>
+		/// The session has ended: no further operations run here, and the one running is asked to
+		/// stop.
+		/// </summary>
+		public void Deactivate()
+		{
+			IsActive = false;
+			_CurrentOperation?.Abort();
+		}
+
+		/// <summary>
+		/// Runs an itemized operation (its tasks named by stages) and shows its progress here until
+		/// it ends; on a GUI thread the operation runs on a thread of its own while the GUI thread
+		/// keeps pumping. Returns false, running nothing, when the presenter is inactive or shows
+		/// another operation. An exception of the operation reaches the caller.
+		/// </summary>
+		public bool RunItemizedOperation(Action<IItemizedProgressReporter> action, string caption, string[] stages)
+		{
+			if (!IsActive || _CurrentOperation != null)
+				return false;
+
+			ExceptionDispatchInfo error = null;
+			using (var ctx = new DynamicItemizedProgressContext(_Invoker, caption, stages))
+			{
+				SetCurrentOperation(ctx);
+				try
+				{
+					if (Dispatcher.FromThread(Thread.CurrentThread) == null)
+						action(ctx);
+					else
+					{
+						var frame = new DispatcherFrame();
+						var worker = new Thread(() =>
+						{
+							try
+							{
+								action(ctx);
+							}
+							catch (Exception ex)
+							{
+								error = ExceptionDispatchInfo.Capture(ex);
+							}
+							finally
+							{
+								frame.Continue = false;
+							}
+						});
+						worker.SetApartmentState(ApartmentState.STA);
+						worker.Start();
+						Dispatcher.PushFrame(frame);
+						worker.Join();
+					}
+				}
+				catch (Exception ex)
+				{
+					ctx.OnExceptionCaught(ex);
+					throw;
+				}
+				finally
+				{
+					SetCurrentOperation(null);
+				}
+
+				if (error != null)
+				{
+					ctx.OnExceptionCaught(error.SourceException);
+					error.Throw();
+				}
+			}
+			return true;
+		}
+
+		void SetCurrentOperation(DynamicItemizedProgressContext operation)
+		{
+			_CurrentOperation = operation;
+			CurrentOperationChanged?.Invoke();
+		}
+
 		public enum ItemState
 		{
 			Pending,
