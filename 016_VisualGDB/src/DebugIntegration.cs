@@ -1067,7 +1067,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public ActivationService EnvironmentState => addIn.guiDispatcher;
 
-	public bool CommandsEnabled => addIn.Package.CommandManager.CommandsEnabled;
+	public bool CommandsEnabled => addIn.Package.CommandManager.IsSolutionOpen;
 
 	public ThemeProviderBase FontsAndColorsSource => package.FontsAndColorsReader;
 

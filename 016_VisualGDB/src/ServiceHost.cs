@@ -248,7 +248,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 					_deferredActions.Clear();
 
 					_addIn.OnCommandsReady();
-					_package.CommandManager.RefreshCommands();
+					_package.CommandManager.DoNothing();
 					AppHost.OnAddInCreated();
 					// Timers start only after initialization succeeds.
 					Timers.Start();
