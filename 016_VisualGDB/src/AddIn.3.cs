@@ -811,7 +811,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		/// </summary>
 		public void OpenFile(DocumentPath path, int line = -1, int column = -1, object options = null, bool activate = true)
 		{
-			AppHost.o1.r_2().OpenDocument(DocumentPathHelper.GetFullPath(path), line, column, activate ? OpenDocumentFlags.None : OpenDocumentFlags.NoActivate);
+			((ServiceHost)AppHost.ActionRunner).GetBackend().OpenDocument(DocumentPathHelper.GetFullPath(path), line, column, activate ? OpenDocumentFlags.None : OpenDocumentFlags.NoActivate);
 		}
 
 		private Ty ShowToolWindow<Ty>(ToolWindowActivationFlags flags) where Ty : ToolWindowPane
@@ -865,7 +865,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			// activating it.
 			if (!location.IsValid)
 				return;
-			AppHost.o1.r_2()?.OpenDocument(location.File, location.Line, -1, navigation == default(VisualGDB.Backend.Subsystems.GoToLocationMode) ? OpenDocumentFlags.None : OpenDocumentFlags.NoActivate);
+			((ServiceHost)AppHost.ActionRunner).GetBackend()?.OpenDocument(location.File, location.Line, -1, navigation == default(VisualGDB.Backend.Subsystems.GoToLocationMode) ? OpenDocumentFlags.None : OpenDocumentFlags.NoActivate);
 		}
 	}
 }

@@ -43,7 +43,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 		{
 			_addIn.ProfilingReportsWindow?.Activate(ProjectReportsActivationReason.ReportCreated, control => control.Controller.OnProfilingReportCreated(report));
 			if (openInEditor)
-				AppHost.Host.GetDebugIntegration().OpenDocument(report.FullPath, -1, -1, OpenDocumentFlags.None);
+				((ServiceHost)AppHost.ActionRunner).GetBackend().OpenDocument(report.FullPath, -1, -1, OpenDocumentFlags.None);
 		}
 	}
 
@@ -84,7 +84,7 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 
 	private void AttachCallStack(GdbCompletionHost result, SessionContext context)
 	{
-		AppHost.Invoke(() => (AppHost.Host.GetDebugIntegration()?.GetCallStackWindow() as DebugStackWindow)?.Control?.DebugStack?.AttachGDBSession(result));
+		AppHost.Invoke(() => (((ServiceHost)AppHost.ActionRunner).GetBackend()?.GetCallStackWindow() as DebugStackWindow)?.Control?.DebugStack?.AttachGDBSession(result));
 	}
 
 	public void HandleExceptionEvent(VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session.ITraceSessionBase activation)
