@@ -486,7 +486,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 throw;
             }
 
-            ((ServiceHost)AppHost.ActionRunner).GetServices().StartDebugSession(options, false);
+            ((ServiceHost)AppHost.ActionRunner).GetServices().launchGDBPlatformsDebuggerHost(options, false);
         }
 
         /// <summary>
@@ -588,7 +588,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
             var options = LaunchOptionsResolver.GetLaunchOptions(Instance, null, null);
             options.HighLevelParameters = new VisualGDB.GDBSessionLaunchOptions.TraceDebugParameters();
-            ((ServiceHost)AppHost.ActionRunner).GetServices().StartDebugSession(options, false);
+            ((ServiceHost)AppHost.ActionRunner).GetServices().launchGDBPlatformsDebuggerHost(options, false);
         }
     }
     private class AboutVisualGDB : CommandBase3

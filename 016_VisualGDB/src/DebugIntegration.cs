@@ -481,7 +481,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public void StartGdbSession(GDBSessionLaunchOptions options, bool flag)
 	{
-		addIn.StartGdbSession(options, flag);
+		addIn.launchGDBPlatformsDebuggerHost(options, flag);
 	}
 
 	public void ResetLanguageService()
@@ -1121,7 +1121,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		return System.Windows.Forms.DialogResult.OK;
 	}
 
-	void SettingsFileFilter.OpenGDBSession(GDBSessionLaunchOptions options, bool debugging) => StartGdbSession(options, debugging);
+	void SettingsFileFilter.OpenGDBSession(GDBSessionLaunchOptions options, bool withoutDebugging) => StartGdbSession(options, withoutDebugging);
 
 	ISolutionSettings SettingsFileFilter.SolutionSettings => solutionInfo?.SolutionPath is string path && path != "" ? new SolutionFolderSettings(Path.GetDirectoryName(path)) : null;
 
