@@ -232,7 +232,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 if (!File.Exists(logFile))
                     throw new Exception(logFile + " does not exist.");
 
-                (AppHost.ActionRunner as ServiceHost)?.GetServices()?.ShowDocument(logFile, -1, -1, OpenDocumentFlags.None);
+                (AppHost.ActionRunner as ServiceHost)?.GetServices()?.ConsoleFocusService.OpenDocument(logFile, -1, -1, OpenDocumentFlags.None);
             }
             catch (Exception ex)
             {
