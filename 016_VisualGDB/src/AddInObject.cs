@@ -232,7 +232,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 if (!File.Exists(logFile))
                     throw new Exception(logFile + " does not exist.");
 
-                (AppHost.ActionRunner as ServiceHost)?.GetServices()?.ShowDocument(logFile, -1, -1, OpenDocumentFlags.None);
+                (AppHost.ActionRunner as ServiceHost)?.GetServices()?.ConsoleFocusService.OpenDocument(logFile, -1, -1, OpenDocumentFlags.None);
             }
             catch (Exception ex)
             {
@@ -486,7 +486,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                 throw;
             }
 
-            ((ServiceHost)AppHost.ActionRunner).GetServices().StartDebugSession(options, false);
+            ((ServiceHost)AppHost.ActionRunner).GetServices().launchGDBPlatformsDebuggerHost(options, false);
         }
 
         /// <summary>
@@ -588,7 +588,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
             var options = LaunchOptionsResolver.GetLaunchOptions(Instance, null, null);
             options.HighLevelParameters = new VisualGDB.GDBSessionLaunchOptions.TraceDebugParameters();
-            ((ServiceHost)AppHost.ActionRunner).GetServices().StartDebugSession(options, false);
+            ((ServiceHost)AppHost.ActionRunner).GetServices().launchGDBPlatformsDebuggerHost(options, false);
         }
     }
     private class AboutVisualGDB : CommandBase3

@@ -481,7 +481,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public void StartGdbSession(GDBSessionLaunchOptions options, bool flag)
 	{
-		addIn.StartGdbSession(options, flag);
+		addIn.launchGDBPlatformsDebuggerHost(options, flag);
 	}
 
 	public void ResetLanguageService()
@@ -1067,7 +1067,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public ActivationService EnvironmentState => addIn.guiDispatcher;
 
-	public bool CommandsEnabled => addIn.Package.CommandManager.CommandsEnabled;
+	public bool CommandsEnabled => addIn.Package.CommandManager.IsSolutionOpen;
 
 	public ThemeProviderBase FontsAndColorsSource => package.FontsAndColorsReader;
 
@@ -1121,7 +1121,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 		return System.Windows.Forms.DialogResult.OK;
 	}
 
-	void SettingsFileFilter.OpenGDBSession(GDBSessionLaunchOptions options, bool debugging) => StartGdbSession(options, debugging);
+	void SettingsFileFilter.OpenGDBSession(GDBSessionLaunchOptions options, bool withoutDebugging) => StartGdbSession(options, withoutDebugging);
 
 	ISolutionSettings SettingsFileFilter.SolutionSettings => solutionInfo?.SolutionPath is string path && path != "" ? new SolutionFolderSettings(Path.GetDirectoryName(path)) : null;
 
