@@ -28,4 +28,15 @@ public class LicenseTests
         Assert.False(LicenseManager.Instance.IsRegistered);
         Assert.False(EditionChecker.IsAvailable(EditionChecker.Edition.Ultimate, false));
     }
+
+    [Fact]
+    public void DebugEngineCheckRefusesWithoutLicence()
+    {
+        // No licence is saved on this machine and no trial runs: reloading registers nothing and
+        // the engine's check cancels the breakpoint, memory or session operation behind it.
+        LicenseExpiry.MarkExpired();
+        TelemetryEvents.q.h(null);
+        Assert.False(TelemetryEvents.q.r());
+        Assert.Throws<OperationCanceledException>(() => TelemetryReporter.a(TelemetryEvents.q));
+    }
 }

@@ -53,7 +53,7 @@ internal class DebugMemoryContext : ComHelperBase, IDebugMemoryContext2
 	/// </summary>
 	public int Compare(enum_CONTEXT_COMPARE compare, IDebugMemoryContext2[] contexts, uint count, out uint foundIndex)
 	{
-		BreakpointSync.a((CommandContext)null);
+		TelemetryReporter.a(TelemetryEvents.q);
 		for (uint index = 0; index < count; index++)
 		{
 			CodeContext other = contexts[(int)index] as CodeContext;

@@ -312,10 +312,10 @@ partial class ExpressionProperty : ComHelperBase,
 
     public int GetMemoryContext(out Microsoft.VisualStudio.Debugger.Interop.IDebugMemoryContext2 memoryContext)
     {
-        // Telemetry is sent on about one call in five (Next(5) == 3), or whenever the service
+        // The licence check runs on about one call in five (Next(5) == 3), or whenever the service
         // locator's condition holds.
         if (RandomSource.a.Next(5) == 3 || AppHost.o1.q1())
-            Tracer.c(TelemetryEvents.q);
+            TelemetryReporter.a(TelemetryEvents.q);
 
         // An integral value is taken directly as the address.
         if (expression.Value is ExpressionValue.Integral)

@@ -610,9 +610,9 @@ namespace VisualGDB
         bool StartWrapperProcess()
         {
             var wrapper = this.session ?? throw new Exception("Missing session wrapper");
-            // Breakpoint sync runs before the session starts so breakpoints that already exist are
-            // applied when the target begins.
-            BreakpointSync.a(default(CommandContext));
+            // The licence check runs before the session starts: without a licence or a trial no
+            // session is started.
+            TelemetryReporter.a(TelemetryEvents.q);
 
             try
             {

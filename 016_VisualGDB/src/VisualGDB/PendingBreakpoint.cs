@@ -186,8 +186,9 @@ namespace VisualGDB
             this.program = program;
             this.params_s = session;
 
-            // The constructor registers this pending breakpoint with the target, so the target can
-            // reach it later.
+            // The licence check runs on about one breakpoint in 13, or on every one while the host's
+            // condition holds; the constructor then registers this pending breakpoint with the
+            // target, so the target can reach it later.
             if (RandomSource.a.Next(13) == 7 || AppHost.o1.q1())
                 TelemetryReporter.a(TelemetryEvents.q);
 
@@ -204,9 +205,8 @@ namespace VisualGDB
             if (underlyingBreakpoint == null)
                 return E_BP_DELETED;
 
-            // Called before checking the target so that the binding result reflects the current
-            // state.
-            BreakpointSync.a(null);
+            // The licence check runs before the breakpoint is bound.
+            TelemetryReporter.a(TelemetryEvents.q);
 
             // If the target has no valid binding, an error event is sent and the IDE queries this
             // object for the warning text.
@@ -249,7 +249,7 @@ namespace VisualGDB
                 // Clearing the reference marks this breakpoint deleted; every later call then
                 // returns E_BP_DELETED.
                 underlyingBreakpoint = null;
-                BreakpointSync.a(null);
+                TelemetryReporter.a(TelemetryEvents.q);
                 return VSConstants.S_OK;
             }
             catch (Exception)
