@@ -9,6 +9,13 @@ namespace VisualGDBExpressions
     public abstract class ExpressionValue
     {
         /// <summary>
+        /// The IDE's own property object (an IDebugProperty3) of a value that the IDE evaluated; the
+        /// expression views pass their custom viewer and object ID calls to it. Null for a value
+        /// that the debugger produced.
+        /// </summary>
+        public object VSPropertyObject { get; set; }
+
+        /// <summary>
         /// The value as the user sees it with the given options.
         /// </summary>
         public virtual string ToString(ValueFormattingOptions options)
