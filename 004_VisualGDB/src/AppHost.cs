@@ -39,6 +39,15 @@ public static partial class AppHost
 	}
 
 	/// <summary>
+	/// The text of a rule file that comes with the program (the path is relative to
+	/// InstallDirectory, with backslashes).
+	/// </summary>
+	public static string LoadRules(string relativePath)
+	{
+		return File.ReadAllText(Path.Combine(InstallDirectory, relativePath.Replace('\\', Path.DirectorySeparatorChar)));
+	}
+
+	/// <summary>
 	/// The function's result, or the default value when it throws (the exception goes to the log).
 	/// </summary>
 	public static T SafeInvoke<T>(Func<T> function)

@@ -439,12 +439,12 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		Project.Editors.RefreshAnalysis(r => r.Location.Path?.ToLower() == mainSketch.Path.ToLower());
 	}
 
-	protected override ParseResult GetPropertyRules(ITargetHolder<BuildTarget2> holder, ComponentEntry entry, out NodeHelper helper)
+	protected override PropertyDescriptorSet Resolve(ITargetHolder<BuildTarget2> holder, ComponentEntry entry, out NodeHelper helper)
 	{
-		return LoadPropertyRules<BuildTarget2, NodeHelper>(holder, entry, new string[] { "ARDUINO", "GCC" }, "Rules\\PropertyEngine\\Arduino\\project.prop", out helper);
+		return GetOrBuildResult<BuildTarget2, NodeHelper>(holder, entry, new string[] { "ARDUINO", "GCC" }, "Rules\\PropertyEngine\\Arduino\\project.prop", out helper);
 	}
 
-	protected override PropertySet CreatePropertyPage(ITargetHolder<BuildTarget2> holder, ComponentEntry entry)
+	protected override PropertySet CreateSession(ITargetHolder<BuildTarget2> holder, ComponentEntry entry)
 	{
 		return CreateRules<ArduinoRules, ArduinoRules.Entry>(holder, entry, RuleSource, RuleContext);
 	}

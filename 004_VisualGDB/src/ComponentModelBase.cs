@@ -10,7 +10,7 @@ using VisualGDB.Backend.AdvancedProjectHelpers;
 /// removed in the project tree, and keeps those edits on the model that the last query read, so
 /// that the tree shows them before the next query reads them back from the build files.
 /// </summary>
-internal abstract class ComponentModelBase : IProjectWriter<BuildTarget2>, IDisposable
+internal abstract class ComponentModelBase : TargetResolver<BuildTarget2, NodeHelper>, IProjectWriter<BuildTarget2>, IDisposable
 {
 	readonly BuildSystemBase _Owner;
 
@@ -19,7 +19,11 @@ internal abstract class ComponentModelBase : IProjectWriter<BuildTarget2>, IDisp
 	/// </summary>
 	readonly Dictionary<string, TargetEdits> _Edits = new Dictionary<string, TargetEdits>(StringComparer.InvariantCultureIgnoreCase);
 
+	/// <summary>
+	/// The property pages of the targets are made from the rule files that the project reads.
+	/// </summary>
 	protected ComponentModelBase(BuildSystemBase project)
+		: base(null, project)
 	{
 		_Owner = project;
 	}

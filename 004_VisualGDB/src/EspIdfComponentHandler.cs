@@ -410,7 +410,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
     /// Only the component itself has a rule set; folders get null. The parsed rules are cached
     /// until they are no longer valid.
     /// </summary>
-    protected override ParseResult GetPropertyRules(ITargetHolder<BuildTarget2> request, ComponentEntry folder, out NodeHelper warning)
+    protected override PropertyDescriptorSet Resolve(ITargetHolder<BuildTarget2> request, ComponentEntry folder, out NodeHelper warning)
     {
         warning = null;
         if (folder != null)
@@ -426,7 +426,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
         return m_CompilerOptionsProvider;
     }
 
-    protected override PropertySet CreatePropertyPage(ITargetHolder<BuildTarget2> request, ComponentEntry folder)
+    protected override PropertySet CreateSession(ITargetHolder<BuildTarget2> request, ComponentEntry folder)
     {
         if (folder != null)
             return null;
@@ -440,7 +440,7 @@ internal partial class EspIdfComponentHandler : ComponentModelBase
             if (!context2.PropertiesFile.Exists)
                 throw new Exception("Could not locate component path for " + node.FullPath);
 
-            ParseResult settings = GetPropertyRules(request, folder, out NodeHelper warning);
+            PropertyDescriptorSet settings = Resolve(request, folder, out NodeHelper warning);
             var entry = new TargetBacktraceEntry { RawFilePath = context2.PropertiesFile.Path, LineNumber = 0 };
             var state = new IRewriteLogger
             {

@@ -331,12 +331,12 @@ partial class MbedProjectNode : ComponentModelBase
 		}
 	}
 
-	protected override ParseResult GetPropertyRules(ITargetHolder<BuildTarget2> holder, ComponentEntry entry, out NodeHelper helper)
+	protected override PropertyDescriptorSet Resolve(ITargetHolder<BuildTarget2> holder, ComponentEntry entry, out NodeHelper helper)
 	{
-		return LoadPropertyRules<BuildTarget2, NodeHelper>(holder, entry, new[] { "MBED", "STATIC_LIBRARY", "GCC" }, "Rules\\PropertyEngine\\mbed\\project.prop", out helper);
+		return GetOrBuildResult<BuildTarget2, NodeHelper>(holder, entry, new[] { "MBED", "STATIC_LIBRARY", "GCC" }, "Rules\\PropertyEngine\\mbed\\project.prop", out helper);
 	}
 
-	protected override PropertySet CreatePropertyPage(ITargetHolder<BuildTarget2> holder, ComponentEntry entry)
+	protected override PropertySet CreateSession(ITargetHolder<BuildTarget2> holder, ComponentEntry entry)
 	{
 		return CreatePropertySet<ExternalProject, ExternalProject.ProjectOptions>(holder, entry, mbedFlagsPool, m_PropertyCache);
 	}
