@@ -2,6 +2,11 @@ internal interface IDataSourceContext : IDataContextBase
 {
     BuildTarget3 Source { get; }
 
+    /// <summary>
+    /// The loaded project's context: its settings for the active configuration and its subsystems.
+    /// </summary>
+    PathSegments Project { get; }
+
     CMakeProjectModel Target { get; }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using VisualGDB.Backend.Packages;
 using VisualGDB.Backend.ProjectLoadChecks;
 using VisualGDB.Backend.Subsystems.Build.CMake;
@@ -15,7 +16,7 @@ internal partial class PicoSdkProjectCheck : IResolver2
 
 		// Settings that are not CMake, or a mode without a Pico extension, leave data null; the
 		// check then falls through to the build-tools version test below.
-		var baseData = ((ProjectContext4)context.Project).Snapshot.Settings as CMakeBuildSubsystemSettings;
+		var baseData = ((ProjectContext4)context.Project).Configuration.Build as CMakeBuildSubsystemSettings;
 		PicoSDKSettingsExtension data = baseData?.ProjectModeSettings.EffectiveExtension as PicoSDKSettingsExtension;
 
 		// Manual SDKs are skipped because their location is user-managed; a null Version means no
@@ -37,7 +38,7 @@ internal partial class PicoSdkProjectCheck : IResolver2
 					{
 						// Failures here are logged and swallowed so one bad dependency list does
 						// not abort the whole load check.
-						var missingDependencies = PackageHelpers.FilterNotInstalled(ext.GetDependencies(false));
+						var missingDependencies = PackageHelpers.FilterNotInstalled(ext.GetItems(false));
 						if(missingDependencies != null && missingDependencies.Length > 0)
 							context.Bind(default(MissingBuildToolsPrompt.ToolsKey), MessageKind.RepairAction, new MissingBuildToolsPrompt(missingDependencies), MessageOptions.Default);
 					}
@@ -92,17 +93,17 @@ internal partial class PicoSdkProjectCheck : IResolver2
 			switch(this.reference.Source)
 			{
 				case PicoSDKSource.Package:
-					var catalog = new PackageCatalog();
+					var catalog = new DownloadablePackageCatalog.PackageCatalog();
 					// A missing catalog entry throws, so no result is set and the project is not
 					// reloaded.
-					PicoSdkManager.InstallSdkFromPackage(catalog.FindPackage<DownloadablePackageCatalog.BSPSummary>(new Predicate<DownloadablePackageCatalog.BSPSummary>(IsRequiredSDK), true) ?? throw new Exception("Failed to locate Pico SDK " + reference.Version));
+					PicoSdkManager.InstallSdkFromPackage(catalog.FindPackages<DownloadablePackageCatalog.BSPSummary>(IsRequiredSDK, true).FirstOrDefault() ?? throw new Exception("Failed to locate Pico SDK " + reference.Version));
 					break;
 				case PicoSDKSource.Git:
 					PicoSdkManager.CloneSdkFromGit(this.reference.Version);
 					break;
 				
 				case PicoSDKSource.Embedded:
-					AppHost.FrameworkCatalog.Instance.CheckoutEmbeddedSdk(null, this.reference.Version);
+					AppHost.FrameworkCatalog.PicoSdkTools.DownloadSdk(null, this.reference.Version);
 					break;
 			}
 			status.SetResult(PromptResult.Completed | PromptResult.ReloadProject);
@@ -134,6 +135,13 @@ internal partial class PicoSdkProjectCheck : IResolver2
 
 		public ProjectRepairPrompt Prompt => prompt;
 
+		/// <summary>
+		/// The key of the missing-tools report: the same for every load, so that it stands once.
+		/// </summary>
+		public struct ToolsKey
+		{
+		}
+
 		public void ApplyResolution(RepairContext status, object option)
 		{
 			if (option is YesNoOption choice && !choice.Value)
@@ -142,7 +150,7 @@ internal partial class PicoSdkProjectCheck : IResolver2
 			// A null list means the tools come through the package path, where passing true
 			// fetches it.
 			if (requiredComponents != null)
-				VendorSDKManager.GUI.CommonOperations.InstallMissingDependenciesWithGUI(AppHost.AvailableComponents, requiredComponents);
+				VendorSDKManager.GUI.CommonOperations.InstallMissingDependenciesWithGUI(AppHost.GUIService, requiredComponents);
 			else
 				PicoSdkManager.GetPackageUrl(true);
 
