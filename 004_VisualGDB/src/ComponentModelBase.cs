@@ -152,6 +152,18 @@ internal abstract class ComponentModelBase : TargetResolver<BuildTarget2, NodeHe
 	}
 
 	/// <summary>
+	/// The property rules of a target (or of one of its files); a kind of project without rules of
+	/// its own (WICED) has none, so its targets show no extra property pages.
+	/// </summary>
+	protected override PropertyDescriptorSet Resolve(ITargetHolder<BuildTarget2> target, ComponentEntry entry, out NodeHelper location)
+	{
+		location = null;
+		return null;
+	}
+
+	protected override PropertySet CreateSession(ITargetHolder<BuildTarget2> target, ComponentEntry entry) => null;
+
+	/// <summary>
 	/// Forgets the kept edits: the next query reads them from the build files.
 	/// </summary>
 	protected virtual void ResetCaches()
