@@ -35,7 +35,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 				// Build rules are checked only when p.q is set, and only for a BSP whose version
 				// matched exactly.
 				if (p.q && ib.directory != null && !BspFileProcessor.f(ib.directory, null))
-					context.Bind(new FolderPathRef { folderPath = ib.directory }, MessageKind.i, new MissingCMakeRulesPrompt<BoardSupportPackage>(ib.package, ib.directory, ib.package.PackageDescription, BspFileProcessor.g), MessageOptions.c);
+					context.Bind(new FolderPathRef { folderPath = ib.directory }, MessageKind.i, new MissingCMakeRulesPrompt<BoardSupportPackage>(ib.package, ib.directory, ib.package.PackageDescription, BspFileProcessor.UpdateBspFiles), MessageOptions.c);
 			} else if(ib.package == null && ib.downloadSummary == null && p.m2 == null) {
 				missing = true;
 			} else {
@@ -218,7 +218,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 					File.WriteAllText(linkPath, newDir);
 					// Passing false here lets an existing build rules file stay as it is, while
 					// the prompt's Generate action passes true.
-					BspFileProcessor.g(bsp, newDir, false);
+					BspFileProcessor.UpdateBspFiles(bsp, newDir, false);
 					result = bsp;
 					AppHost.y2();
 				}

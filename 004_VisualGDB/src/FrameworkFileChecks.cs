@@ -1,30 +1,234 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using BSPEngine;
+using VisualGDB.TestEngine;
 
 /// <summary>
 /// Keeps the generated build files of framework packages and projects (their CMake rules) in
-/// step with their definitions.
+/// step with their definitions. The rules of a package are its framework.cmake (which
+/// FindFrameworks.cmake includes when a project references one of its frameworks or test
+/// frameworks), with framework.cmake.ver beside it naming the generator version that wrote them.
 /// </summary>
 internal static class FrameworkFileChecks
 {
+	public const string RulesFileName = "framework.cmake";
+	public const string VersionFileSuffix = ".ver";
 	/// <summary>
-	/// Writes the CMake rules for the package (or, without one, for the project at path); with
-	/// force, also where they exist already.
+	/// Rules stamped with another version are reported missing, so that they get regenerated.
+	/// </summary>
+	public const string RulesVersion = "1";
+
+	/// <summary>
+	/// Tells whether the package in the directory has CMake rules of the current version.
+	/// </summary>
+	public static bool f(string directory)
+	{
+		return HasRules(directory, RulesFileName);
+	}
+
+	internal static bool HasRules(string directory, string rulesFile)
+	{
+		string path = Path.Combine(directory, rulesFile);
+		return File.Exists(path) && File.Exists(path + VersionFileSuffix) && File.ReadAllText(path + VersionFileSuffix).Trim() == RulesVersion;
+	}
+
+	/// <summary>
+	/// Writes the CMake rules for the package (or, without one, for the package whose EFP.xml is
+	/// at path); with force, also where they exist already.
 	/// </summary>
 	public static void b(EmbeddedFrameworkPackage package, string path, bool force)
 	{
-		// The rules are generated from the CMake templates of the BSP engine, which this build
-		// does not hold.
-		throw new NotSupportedException("Cannot regenerate the CMake files for " + (package?.PackageID ?? path) + ": this build has no CMake rule generator for framework packages");
+		string directory = PackageDirectory(path);
+		if (!force && File.Exists(Path.Combine(directory, RulesFileName)))
+			return;
+		if (package == null)
+			package = XmlTools.LoadObject<EmbeddedFrameworkPackage>(Path.Combine(directory, "EFP.xml"), PropertyEntry.EntryTypes);
+
+		var writer = new IndentedStringWriter();
+		WriteHeader(writer, package.PackageID + " " + package.PackageVersion);
+		// Framework paths are relative to $$SYS:FRAMEWORK_ROOT$$, the folder of this file.
+		writer.WriteLine("set(FRAMEWORK_ROOT \"${CMAKE_CURRENT_LIST_DIR}\")");
+		WriteFrameworks(writer, package.Frameworks, package.FileConditions);
+		WriteRules(writer, directory, RulesFileName);
 	}
 
 	/// <summary>
 	/// Writes the CMake rules for the test framework (or, without one, for the one installed at
 	/// path); with force, also where they exist already.
 	/// </summary>
-	public static void a(VisualGDB.TestEngine.TestFrameworkDefinition framework, string path, bool force)
+	public static void a(TestFrameworkDefinition framework, string path, bool force)
 	{
-		// Generated from the same CMake templates as the framework packages' rules.
-		throw new NotSupportedException("Cannot regenerate the CMake files for " + (framework?.ID ?? path) + ": this build has no CMake rule generator for test frameworks");
+		string directory = PackageDirectory(path);
+		if (!force && File.Exists(Path.Combine(directory, RulesFileName)))
+			return;
+		if (framework == null)
+			framework = XmlTools.LoadObject<TestFrameworkDefinition>(Path.Combine(directory, "TestFramework.xml"), PropertyEntry.EntryTypes);
+
+		// Embedded CMake projects are the ones that include these rules, so the embedded
+		// platform's settings are added to the common ones.
+		var platform = framework.Embedded == null ? framework.Common : TestFrameworkDefinition.TestPlatform.Merge(framework.Common, framework.Embedded);
+		var writer = new IndentedStringWriter();
+		WriteHeader(writer, framework.ID);
+		writer.WriteLine("set(FRAMEWORK_ROOT \"${CMAKE_CURRENT_LIST_DIR}\")");
+		string target = TargetName(framework.ID);
+		WriteConfigurationDefaults(writer, platform?.ConfigurableProperties);
+		string scope = WriteTarget(writer, target, platform?.AdditionalSourceFiles, null, platform?.AdditionalIncludeDirs, platform?.AdditionalPreprocessorMacros, null, null);
+		if (platform?.AdditionalLibraries != null && platform.AdditionalLibraries.Length > 0)
+			writer.WriteLine("target_link_libraries(" + target + " " + scope + " " + string.Join(" ", platform.AdditionalLibraries.Select(Quote).ToArray()) + ")");
+		WriteCacheEntry(writer, target, "FRAMEWORK_ID", framework.ID);
+		WriteRules(writer, directory, RulesFileName);
+	}
+
+	/// <summary>
+	/// The folder of the package: path itself, or the folder of the file that path names.
+	/// </summary>
+	static string PackageDirectory(string path)
+	{
+		return File.Exists(path) ? Path.GetDirectoryName(Path.GetFullPath(path)) : path;
+	}
+
+	internal static void WriteHeader(IndentedStringWriter writer, string source)
+	{
+		writer.WriteLine("# CMake rules generated from the definition of " + source + ".");
+		writer.WriteLine("# They are regenerated from that definition: do not edit this file.");
+		writer.WriteLine("");
+	}
+
+	internal static void WriteRules(IndentedStringWriter writer, string directory, string rulesFile)
+	{
+		string path = Path.Combine(directory, rulesFile);
+		File.WriteAllText(path, writer.ToString());
+		File.WriteAllText(path + VersionFileSuffix, RulesVersion);
+	}
+
+	/// <summary>
+	/// One block per framework, taken when the project references it (BSP_FRAMEWORK_ID is
+	/// defined) and it has no target yet (FindFrameworks.cmake includes a package's rules once
+	/// for each of its frameworks): the defaults of its configuration, then a library target with its sources
+	/// (conditional ones in if() blocks), include directories, defines and forced includes, and
+	/// the cache entries that the project reads back for the target.
+	/// </summary>
+	internal static void WriteFrameworks(IndentedStringWriter writer, EmbeddedFramework[] frameworks, FileCondition[] fileConditions)
+	{
+		var conditions = new Dictionary<string, Condition>(StringComparer.InvariantCultureIgnoreCase);
+		foreach (var fc in fileConditions ?? new FileCondition[0])
+			if (fc.FilePath != null && fc.ConditionToInclude != null)
+				conditions[fc.FilePath] = fc.ConditionToInclude;
+
+		foreach (var fw in frameworks ?? new EmbeddedFramework[0])
+		{
+			if (fw.ID == null)
+				continue;
+			string target = TargetName(fw.ID);
+			writer.WriteLine("if((" + ConditionCompiler.DefinedFramework(fw.ID) + ") AND (NOT TARGET " + target + "))");
+			writer.Indent();
+			WriteConfigurationDefaults(writer, fw.ConfigurableProperties);
+			WriteTarget(writer, target, fw.AdditionalSourceFiles, fw.AdditionalHeaderFiles, fw.AdditionalIncludeDirs, fw.AdditionalPreprocessorMacros, fw.AdditionalForcedIncludes, conditions);
+			foreach (var required in fw.RequiredFrameworks ?? new string[0])
+			{
+				writer.WriteLine("if(TARGET " + TargetName(required) + ")");
+				writer.WriteLine("\ttarget_link_libraries(" + target + " PUBLIC " + TargetName(required) + ")");
+				writer.WriteLine("endif()");
+			}
+			WriteCacheEntry(writer, target, "FRAMEWORK_ID", fw.ID);
+			WriteCacheEntry(writer, target, "FRAMEWORK_CAPTION", fw.UserFriendlyName ?? fw.ID);
+			writer.Unindent();
+			writer.WriteLine("endif()");
+			writer.WriteLine("");
+		}
+	}
+
+	/// <summary>
+	/// A configuration value the project has not set takes the default of its property
+	/// (BSP_CONFIGURATION_ID, as the conditions and defines read it).
+	/// </summary>
+	internal static void WriteConfigurationDefaults(IndentedStringWriter writer, PropertyList properties)
+	{
+		if (properties == null)
+			return;
+		foreach (var kv in properties.GetDefaultPropertyValues())
+		{
+			string name = ConditionCompiler.ConfigurationDefine(kv.Key);
+			writer.WriteLine("if(NOT DEFINED " + name + ")");
+			writer.WriteLine("\tset(" + name + " " + Quote(kv.Value) + ")");
+			writer.WriteLine("endif()");
+		}
+	}
+
+	/// <summary>
+	/// A static library of the sources, or an interface library where there are none (a
+	/// header-only framework), with the include directories, defines and forced includes that
+	/// it passes on to what links it.
+	/// </summary>
+	static string WriteTarget(IndentedStringWriter writer, string target, string[] sources, string[] headers, string[] includeDirs, string[] macros, string[] forcedIncludes, Dictionary<string, Condition> conditions)
+	{
+		var files = (sources ?? new string[0]).Concat(headers ?? new string[0]).Where(s => !string.IsNullOrEmpty(s)).ToList();
+		string listName = target + "_SOURCES";
+		writer.WriteLine("set(" + listName + ")");
+		WriteFileList(writer, listName, files, conditions);
+
+		bool hasSources = (sources ?? new string[0]).Any(s => !string.IsNullOrEmpty(s));
+		string scope = hasSources ? "PUBLIC" : "INTERFACE";
+		if (hasSources)
+			writer.WriteLine("add_library(" + target + " STATIC ${" + listName + "})");
+		else
+		{
+			writer.WriteLine("add_library(" + target + " INTERFACE)");
+			writer.WriteLine("target_sources(" + target + " INTERFACE ${" + listName + "})");
+		}
+		if (includeDirs != null && includeDirs.Length > 0)
+			writer.WriteLine("target_include_directories(" + target + " " + scope + " " + string.Join(" ", includeDirs.Select(Quote).ToArray()) + ")");
+		if (macros != null && macros.Length > 0)
+			writer.WriteLine("target_compile_definitions(" + target + " " + scope + " " + string.Join(" ", macros.Select(Quote).ToArray()) + ")");
+		if (forcedIncludes != null && forcedIncludes.Length > 0)
+			writer.WriteLine("target_compile_options(" + target + " " + scope + " " + string.Join(" ", forcedIncludes.Select(f => Quote("SHELL:-include \"" + f + "\"")).ToArray()) + ")");
+		return scope;
+	}
+
+	/// <summary>
+	/// Appends the files to the list; a file with a condition is appended only where its
+	/// condition holds.
+	/// </summary>
+	internal static void WriteFileList(IndentedStringWriter writer, string listName, IEnumerable<string> files, Dictionary<string, Condition> conditions)
+	{
+		foreach (var file in files)
+		{
+			Condition condition = null;
+			if (conditions != null && conditions.TryGetValue(file, out condition))
+			{
+				var compiled = ConditionCompiler.Compile(condition);
+				foreach (var line in compiled.Lines ?? new string[0])
+					writer.WriteLine(line);
+				writer.WriteLine("if(" + compiled.Expression + ")");
+				writer.WriteLine("\tlist(APPEND " + listName + " " + Quote(file) + ")");
+				writer.WriteLine("endif()");
+			}
+			else
+				writer.WriteLine("list(APPEND " + listName + " " + Quote(file) + ")");
+		}
+	}
+
+	static void WriteCacheEntry(IndentedStringWriter writer, string target, string key, string value)
+	{
+		writer.WriteLine("set(" + target + "_" + key + " " + Quote(value) + " CACHE INTERNAL \"\")");
+	}
+
+	/// <summary>
+	/// A framework ID as a CMake target name: "com.x:my fw" becomes "com.x_my_fw".
+	/// </summary>
+	internal static string TargetName(string id)
+	{
+		return id.Replace(':', '_').Replace(' ', '_');
+	}
+
+	/// <summary>
+	/// A quoted CMake argument, with the package's variables ($$SYS:BSP_ROOT$$, $$com.x:opt$$)
+	/// turned into the CMake variables that hold them.
+	/// </summary>
+	internal static string Quote(string value)
+	{
+		return "\"" + ConditionCompiler.ExpandVariables((value ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"")) + "\"";
 	}
 }

@@ -7,5 +7,6 @@ namespace BSPEngine
 	public class FileCondition
 	{
 		public string FilePath;
+		public Condition ConditionToInclude;
 	}
 }

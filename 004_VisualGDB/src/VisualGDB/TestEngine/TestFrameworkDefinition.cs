@@ -28,6 +28,7 @@ namespace VisualGDB.TestEngine
 		{
 			public string[] IncludeLines;
 			public string[] InitializationLines;
+			public string[] AdditionalSourceFiles;
 			public string[] AdditionalIncludeDirs;
 			public string[] AdditionalPreprocessorMacros;
 			public string[] AdditionalLibraries;
@@ -55,6 +56,7 @@ namespace VisualGDB.TestEngine
 				{
 					IncludeLines = Join(common.IncludeLines, platform.IncludeLines),
 					InitializationLines = Join(common.InitializationLines, platform.InitializationLines),
+					AdditionalSourceFiles = Join(common.AdditionalSourceFiles, platform.AdditionalSourceFiles),
 					AdditionalIncludeDirs = Join(common.AdditionalIncludeDirs, platform.AdditionalIncludeDirs),
 					AdditionalPreprocessorMacros = Join(common.AdditionalPreprocessorMacros, platform.AdditionalPreprocessorMacros),
 					AdditionalLibraries = Join(common.AdditionalLibraries, platform.AdditionalLibraries),
