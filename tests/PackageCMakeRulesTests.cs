@@ -68,8 +68,9 @@ public class PackageCMakeRulesTests
     }
 
     /// <summary>
-    /// A BSP's rules select the device's and its family's settings; installing (no force) leaves
-    /// rules that the package brought, regenerating (force) replaces them.
+    /// A BSP's rules select the device's and its family's settings and hold the frameworks it
+    /// ships; installing (no force) leaves rules that the package brought, regenerating (force)
+    /// replaces them.
     /// </summary>
     [Fact]
     public void BspRulesFollowTheDeviceAndForce()
@@ -83,8 +84,9 @@ public class PackageCMakeRulesTests
                 PackageID = "com.x.chips",
                 MCUFamilies = new[] { new MCUFamily { ID = "CHIP1", CompilationFlags = new ToolFlags { COMMONFLAGS = "-mcpu=cortex-m4", IncludeDirectories = new[] { "$$SYS:BSP_ROOT$$/CHIP1/inc" } } } },
                 SupportedMCUs = new[] { new MCU { ID = "CHIP1A", FamilyID = "CHIP1", AdditionalSourceFiles = new[] { "$$SYS:BSP_ROOT$$/CHIP1/startup_a.c" }, CompilationFlags = new ToolFlags { PreprocessorMacros = new[] { "CHIP1A" }, LinkerScript = "$$SYS:BSP_ROOT$$/CHIP1/a.ld" } } },
+                Frameworks = new[] { new EmbeddedFramework { ID = "com.x.hal", AdditionalHeaderFiles = new[] { "$$SYS:BSP_ROOT$$/hal/hal.h" }, ConfigurableProperties = new PropertyList { PropertyGroups = { new PropertyGroup { UniqueID = "com.x.hal.", Properties = { new PropertyEntry.Boolean { UniqueID = "assert", DefaultValue = true, ValueForTrue = "1" } } } } } } },
             };
-            XmlTools.SaveObject(bsp, Path.Combine(dir, "BSP.xml"));
+            XmlTools.SaveObject(bsp, Path.Combine(dir, "BSP.xml"), PropertyEntry.EntryTypes);
             File.WriteAllText(Path.Combine(dir, "BSP.cmake"), "# shipped");
 
             BspFileProcessor.UpdateBspFiles(null, dir, false);
@@ -106,7 +108,10 @@ public class PackageCMakeRulesTests
                 "\tlist(APPEND BSP_INCLUDE_DIRECTORIES \"${BSP_ROOT}/CHIP1/inc\")",
                 "\tstring(APPEND BSP_COMMON_FLAGS \" -mcpu=cortex-m4\")",
                 "endif()");
-            Assert.Contains(expected, File.ReadAllText(Path.Combine(dir, "BSP.cmake")));
+            string rules = File.ReadAllText(Path.Combine(dir, "BSP.cmake"));
+            Assert.Contains(expected, rules);
+            Assert.Contains("\t\tset(BSP_CONFIGURATION_com.x.hal.assert \"1\")", rules);
+            Assert.Contains("\tadd_library(com.x.hal INTERFACE)" + Environment.NewLine + "\ttarget_sources(com.x.hal INTERFACE ${com.x.hal_SOURCES})", rules);
         }
         finally
         {

@@ -125,7 +125,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 		return false;
 	}
 
-	private BspLoadResult ResolveBSP(LoadedToolchain toolchain, VisualGDB.Backend.Subsystems.Project.EmbeddedProfile ep, PackageCatalog catalog, string baseDir) {
+	private BspLoadResult ResolveBSP(LoadedToolchain toolchain, VisualGDB.Backend.Subsystems.Project.EmbeddedProfile ep, DownloadablePackageCatalog.PackageCatalog catalog, string baseDir) {
 		var result = default(BspLoadResult);
 		// A relative BSP path is resolved against the project's base directory. Any toolchain or
 		// catalog lookup is skipped in this case.

@@ -5,8 +5,10 @@ namespace BSPEngine
 {
 	/// <summary>
 	/// One configurable property. Its value is a string; GNUPrefix is put before the value when it
-	/// is passed to GNU tools as a command-line flag.
+	/// is passed to GNU tools as a command-line flag. The kinds of entries are named to the XML
+	/// serializer, so a package definition that holds properties (BSP.xml, EFP.xml) loads as is.
 	/// </summary>
+	[System.Xml.Serialization.XmlInclude(typeof(PropertyEntry.String)), System.Xml.Serialization.XmlInclude(typeof(PropertyEntry.Integral)), System.Xml.Serialization.XmlInclude(typeof(PropertyEntry.Boolean)), System.Xml.Serialization.XmlInclude(typeof(PropertyEntry.Enumerated))]
 	public abstract class PropertyEntry
 	{
 		/// <summary>
