@@ -83,7 +83,7 @@ public class PackageCMakeRulesTests
             {
                 PackageID = "com.x.chips",
                 MCUFamilies = new[] { new MCUFamily { ID = "CHIP1", CompilationFlags = new ToolFlags { COMMONFLAGS = "-mcpu=cortex-m4", IncludeDirectories = new[] { "$$SYS:BSP_ROOT$$/CHIP1/inc" } } } },
-                SupportedMCUs = new[] { new MCU { ID = "CHIP1A", FamilyID = "CHIP1", AdditionalSourceFiles = new[] { "$$SYS:BSP_ROOT$$/CHIP1/startup_a.c" }, CompilationFlags = new ToolFlags { PreprocessorMacros = new[] { "CHIP1A" }, LinkerScript = "$$SYS:BSP_ROOT$$/CHIP1/a.ld" } } },
+                SupportedMCUs = new[] { new MCU { ID = "CHIP1A", FamilyID = "CHIP1", AdditionalSystemVars = new[] { new SysVarEntry { Key = "com.x.chips:flash", Value = "512K" } }, AdditionalSourceFiles = new[] { "$$SYS:BSP_ROOT$$/CHIP1/startup_a.c" }, CompilationFlags = new ToolFlags { PreprocessorMacros = new[] { "CHIP1A" }, LinkerScript = "$$SYS:BSP_ROOT$$/CHIP1/a.ld" } } },
                 Frameworks = new[] { new EmbeddedFramework { ID = "com.x.hal", AdditionalHeaderFiles = new[] { "$$SYS:BSP_ROOT$$/hal/hal.h" }, ConfigurableProperties = new PropertyList { PropertyGroups = { new PropertyGroup { UniqueID = "com.x.hal.", Properties = { new PropertyEntry.Boolean { UniqueID = "assert", DefaultValue = true, ValueForTrue = "1" } } } } } } },
             };
             XmlTools.SaveObject(bsp, Path.Combine(dir, "BSP.xml"), PropertyEntry.EntryTypes);
@@ -98,6 +98,7 @@ public class PackageCMakeRulesTests
             string expected = string.Join(Environment.NewLine,
                 "if(\"${BSP_MCU}\" STREQUAL \"CHIP1A\")",
                 "\tset(BSP_MCU_FAMILY \"CHIP1\")",
+                "\tset(BSP_CONFIGURATION_com.x.chips__flash \"512K\")",
                 "\tlist(APPEND BSP_SOURCES \"${BSP_ROOT}/CHIP1/startup_a.c\")",
                 "\tlist(APPEND BSP_PREPROCESSOR_MACROS \"CHIP1A\")",
                 "\tif(NOT DEFINED BSP_LINKER_SCRIPT)",

@@ -49,6 +49,7 @@ internal static class BspFileProcessor
 			writer.Indent();
 			if (mcu.FamilyID != null)
 				writer.WriteLine("set(BSP_MCU_FAMILY " + FrameworkFileChecks.Quote(mcu.FamilyID) + ")");
+			WriteSystemVariables(writer, mcu.AdditionalSystemVars);
 			FrameworkFileChecks.WriteFileList(writer, "BSP_SOURCES", (mcu.AdditionalSourceFiles ?? new string[0]).Concat(mcu.AdditionalHeaderFiles ?? new string[0]), conditions);
 			WriteFlags(writer, mcu.CompilationFlags);
 			writer.Unindent();
@@ -58,6 +59,7 @@ internal static class BspFileProcessor
 		{
 			writer.WriteLine("if(\"${BSP_MCU_FAMILY}\" STREQUAL " + FrameworkFileChecks.Quote(family.ID) + ")");
 			writer.Indent();
+			WriteSystemVariables(writer, family.AdditionalSystemVars);
 			FrameworkFileChecks.WriteFileList(writer, "BSP_SOURCES", family.AdditionalHeaderFiles ?? new string[0], conditions);
 			WriteFlags(writer, family.CompilationFlags);
 			writer.Unindent();
@@ -66,6 +68,21 @@ internal static class BspFileProcessor
 		writer.WriteLine("");
 		FrameworkFileChecks.WriteFrameworks(writer, bsp.Frameworks, bsp.FileConditions);
 		FrameworkFileChecks.WriteRules(writer, path, RulesFileName);
+	}
+
+	/// <summary>
+	/// The device's (or family's) own variables, under the CMake names that the conditions and
+	/// paths of the rules read them by ($$SYS:X$$ as X, $$com.x:y$$ as BSP_CONFIGURATION_com.x__y).
+	/// </summary>
+	static void WriteSystemVariables(IndentedStringWriter writer, SysVarEntry[] variables)
+	{
+		foreach (var v in variables ?? new SysVarEntry[0])
+		{
+			if (string.IsNullOrEmpty(v.Key))
+				continue;
+			string name = v.Key.StartsWith("SYS:") ? v.Key.Substring(4) : ConditionCompiler.ConfigurationDefine(v.Key);
+			writer.WriteLine("set(" + name + " " + FrameworkFileChecks.Quote(v.Value) + ")");
+		}
 	}
 
 	static void WriteFlags(IndentedStringWriter writer, ToolFlags flags)
