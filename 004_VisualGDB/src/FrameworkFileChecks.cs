@@ -73,11 +73,16 @@ internal static class FrameworkFileChecks
 		WriteHeader(writer, framework.ID);
 		writer.WriteLine("set(FRAMEWORK_ROOT \"${CMAKE_CURRENT_LIST_DIR}\")");
 		string target = TargetName(framework.ID);
+		// A project with several test targets instantiates the framework once.
+		writer.WriteLine("if(NOT TARGET " + target + ")");
+		writer.Indent();
 		WriteConfigurationDefaults(writer, platform?.ConfigurableProperties);
 		string scope = WriteTarget(writer, target, platform?.AdditionalSourceFiles, null, platform?.AdditionalIncludeDirs, platform?.AdditionalPreprocessorMacros, null, null);
 		if (platform?.AdditionalLibraries != null && platform.AdditionalLibraries.Length > 0)
 			writer.WriteLine("target_link_libraries(" + target + " " + scope + " " + string.Join(" ", platform.AdditionalLibraries.Select(Quote).ToArray()) + ")");
 		WriteCacheEntry(writer, target, "FRAMEWORK_ID", framework.ID);
+		writer.Unindent();
+		writer.WriteLine("endif()");
 		WriteRules(writer, directory, RulesFileName);
 	}
 
