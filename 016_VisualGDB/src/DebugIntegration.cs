@@ -64,6 +64,42 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	uint progressCookie;
 	readonly NotifyEngineThreadManager threadManager;
 
+	/// <summary>
+	/// Made by the add-in (AddIn.ConsoleFocusService). The host is the package's ServiceHost, whose
+	/// SSH session pool the launched sessions share. The output panes are looked up by their GUIDs
+	/// and flushed by a timer on the UI thread; the IDE's debugger events keep InBreakMode and the
+	/// session handler's views in step.
+	/// </summary>
+	public DebugIntegration(VisualGDBPackageCommon package, AddIn addIn, ProjectWizardComponent host)
+	{
+		this.package = package;
+		this.addIn = addIn;
+		sessionFactory = (host as ServiceHost)?.SshManager;
+		statusBar = package.GetService<SVsStatusbar, IVsStatusbar>();
+		solutionInfo = new SolutionAccessor(this);
+
+		panes = new List<OutputPane>();
+		IVsOutputWindow outputWindow = package.VSOutputWindow;
+		if (outputWindow != null)
+		{
+			generalScopePane = GetPane(outputWindow, new Guid(KnownGuid1), true);
+			generalPane = GetPane(outputWindow, new Guid(KnownGuid2));
+			buildPane = GetPane(outputWindow, new Guid(KnownGuid3));
+			auxiliaryPane = GetPane(outputWindow, new Guid(KnownGuid4));
+			gdbLogPane = GetPane(outputWindow, VSConstants.OutputWindowPaneGuid.DebugPane_guid);
+		}
+		flushTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
+		flushTimer.Tick += OutputPaneChangedHandler;
+		flushTimer.Start();
+
+		debuggerEvents = addIn.Dte2.Events.DebuggerEvents;
+		debuggerEvents.OnEnterDesignMode += DebuggerEventsOnOnEnterDesignMode;
+		debuggerEvents.OnEnterRunMode += DebuggerEventsOnOnEnterRunMode;
+		debuggerEvents.OnEnterBreakMode += DebuggerEventsOnOnEnterBreakMode;
+		debugSession = new DebugSessionHandler(package, addIn, this);
+		sourceBarHost = new SourceBarHost(package, addIn);
+	}
+
 	public bool IsThisMainThread { get { return package.IsThisMainThread; } }
 
 	public SolutionInfoSource SolutionInfo => solutionInfo;

@@ -25,6 +25,19 @@ internal class DebugSessionHandler : IDebugSessionHandler, IProjectReportViewer
 	private bool _consoleRedirected;
 	private bool _keepTerminalOpen;
 
+	/// <summary>
+	/// Made by the add-in's DebugIntegration once its debugger events are hooked: the IDE entering
+	/// design or run mode restores the console and clears the views.
+	/// </summary>
+	public DebugSessionHandler(VisualGDBPackageCommon package, AddIn addIn, DebugIntegration debugIntegration)
+	{
+		_package = package;
+		_addIn = addIn;
+		_debugIntegration = debugIntegration;
+		debugIntegration.debuggerEvents.OnEnterDesignMode += OnEnterDesignMode;
+		debugIntegration.debuggerEvents.OnEnterRunMode += OnEnterRunMode;
+	}
+
 	public event Action SessionChanged;
 
 	public TestSession CurrentSession
