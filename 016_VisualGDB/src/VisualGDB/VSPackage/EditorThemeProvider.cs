@@ -1,7 +1,6 @@
 using CppProjectEngine.Interfaces;
 using System.Linq;
 using Dravidor.GUI.Portable.Controls.RuleBased;
-using Dravidor.GUI.Portable.Themes;
 using Dravidor.GUI.Widgets;
 using VisualGDB.VSPackage.OptionsPages;
 using GardaTec;
