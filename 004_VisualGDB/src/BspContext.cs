@@ -15,7 +15,7 @@ using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Packages;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
-using VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
+using static VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Backend.Subsystems.Settings;
 using VisualGDB.Common_GUI.WPF.Property_pages;
@@ -24,7 +24,11 @@ using VisualGDB.GUI.Portable.Embedded;
 using VisualGDB.GUI.Portable.PropertyPages.Embedded;
 using VisualGDB.Interfaces.Plugins;
 using VisualGDB.TestEngine;
+using AdvancedFileConfiguration = GalleRio.AdvancedFileConfiguration;
+using VirtualDirRecord = GalleRio.VirtualDirRecord;
 using File = System.IO.File;
+using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
+using PackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog.PackageCatalog;
 
 internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDisposable, IMemoryMapSource, ITestFrameworkSource, ManagedSubsystem
 {
@@ -138,7 +142,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 			Profile = XmlTools.LoadObject<EmbeddedProfile>(profileFilePath);
 		}
 
-		_toolchain = TryLoadToolchain(() => AppHost.FrameworkCatalog.Toolchains.GetToolchainByKey(null, model.ImportedProject, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.ARM_GNU, _customizationContext));
+		_toolchain = TryLoadToolchain(() => AppHost.FrameworkCatalog.Toolchains.GetToolchainByKey(null, model.ImportedProject, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.Embedded, _customizationContext));
 		// While the project is loading, an unknown toolchain is tolerated so the project can still
 		// open. ToolchainInstance and _materializedToolchain then stay null. In every other
 		// context this throws.
@@ -1000,7 +1004,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 
 	public ToolchainType GetToolchainType(PathSegments provider, BuildSubsystemBase buildSubsystem)
 	{
-		return ToolchainType.ARM_GNU;
+		return ToolchainType.Embedded;
 	}
 
 	public class UnknownBspException : Exception

@@ -10,6 +10,7 @@ using VisualGDB.Backend.Packages;
 using VisualGDB.Backend.Subsystems.Debugging;
 using Dravidor.GUI.Portable.Dialogs;
 using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
+using PackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog.PackageCatalog;
 
 internal class EmbeddedPackageCheck : IResolver2 {
 	public CheckOutcome Resolve(IDataSourceContext context) {

@@ -12,10 +12,11 @@ using VisualGDB.Backend.Embedded.CMake;
 using VisualGDB.Backend.Packages;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build;
-using VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
+using static VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
 using VisualGDB.CMakeClient;
 using VisualGDB.Common_GUI.WPF.Embedded.Classic;
 using VisualGDB.TestEngine;
+using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 
 /// <summary>
 /// Edits the CMake files of embedded projects: links targets to a single BSP and at most one test

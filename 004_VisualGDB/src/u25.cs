@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 
 internal class ToolchainRepairCheck : IResolver2
 {

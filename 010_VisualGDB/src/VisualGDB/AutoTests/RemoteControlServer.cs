@@ -20,6 +20,7 @@ using VisualGDB.GUI.Portable.Embedded.PeripheralRegisters;
 using VisualGDB.GUI.WPF;
 using VisualGDB.Interfaces.Plugins;
 using VisualGDB.VSPackage;
+using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 
 namespace VisualGDB.AutoTests
 {
