@@ -253,6 +253,12 @@ namespace BSPEngine
 
             public MCU ExpandedMCU => MCU?.ExpandedMCU;
             public LoadedBSP BSP => MCU?.BSP;
+
+            /// <summary>
+            /// Whether the device definition gives a memory layout (its memory map, or its FLASH and
+            /// RAM regions), so that no linker script has to be read for one.
+            /// </summary>
+            public bool HasMemoryLayout => ExpandedMCU?.GetEffectiveMemoryMap() != null;
         }
     }
 }

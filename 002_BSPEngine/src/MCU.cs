@@ -41,6 +41,11 @@ namespace BSPEngine
         /// Lines put before the test program that checks the device's build settings.
         /// </summary>
         public string[] AdditionalTestProgramLines;
+        /// <summary>
+        /// The device's settings that the project chooses (the project's MCU properties); their
+        /// defaults apply where the project chooses none.
+        /// </summary>
+        public PropertyList ConfigurableProperties;
 
         /// <summary>
         /// The memory map that the BSP gives, or else one made of the main FLASH and RAM regions;

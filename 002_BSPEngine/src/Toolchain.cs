@@ -69,6 +69,12 @@ namespace BSPEngine
 		public ToolFlags CompilationFlags;
 
 		/// <summary>
+		/// The toolchain's own settings; where a configuration overrides the toolchain, their
+		/// defaults are merged under the project's MCU properties.
+		/// </summary>
+		public PropertyList ConfigurableProperties;
+
+		/// <summary>
 		/// Raised by the vendor when the layout of the toolchain's directory changes.
 		/// </summary>
 		public int TargetSpecificLayoutVersion;

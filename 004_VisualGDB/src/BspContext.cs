@@ -364,7 +364,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		var externalTranslator = externalTranslatorOverride?.GetTranslatedMCU(toolchain?.BSPToolchain);
 		// A translator override that yields an MCU bypasses ResolveMCU entirely.
 		if (externalTranslator != null)
-			return new LoadedBSP.ConfiguredMCU(externalTranslator, dictMCUProperties?.ToDictionary());
+			return new LoadedBSP.ConfiguredMCU(externalTranslator, dictMCUProperties == null ? null : PropertyDictionary.ReadPropertyDictionary(dictMCUProperties));
 
 		return ResolveMCU(toolchain?.BSPToolchain, mcuID, Profile, _projectDir, dictMCUProperties, _customizationContext);
 	}
@@ -540,11 +540,11 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 			BspVersion = mcu.BSP.BSP.PackageVersion,
 			McuID = mcu.ExpandedMCU.ID,
 			ToolchainID = mcu.BSP.Toolchain.Toolchain.ToolchainID,
-			ToolchainVersion = mcu.BSP.Toolchain.Toolchain.Version,
-			MCUDefinitionFile = GetRelativeMcuDefinitionFile(mcu),
+			ToolchainVersion = mcu.BSP.Toolchain.Toolchain.GCCVersion,
+			MCUDefinitionFile = GetRelativeMcuDefinitionFile(mcu.MCU),
 			MCUProperties = PropertyDictionary.MakePropertyDictionary(mcu.Configuration),
 			BSPSourceFolderName = mcu.BSP.BSP.BSPSourceFolderName,
-			MCUMakFile = mcu.GeneratedMakFileName,
+			MCUMakFile = mcu.BSP.BSP.GeneratedMakFileName,
 			ReferencedFrameworks = referencedFrameworks,
 			FrameworkProperties = PropertyDictionary.MakePropertyDictionary(frameworkProperties),
 			TestFrameworkID = testFramework?.TestFrameworkID,
@@ -585,7 +585,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 			// An explicit language runs a single spec query. Auto runs the full detection and
 			// combines the results.
 			if (options.Language != ProbeLanguage.Auto)
-				return new ConfigurationResult.ProbeState { Specs = tester.GetSpecs(options.Language == ProbeLanguage.Cpp ? "c++" : "c") };
+				return new ConfigurationResult.ProbeState { RawSpecs = tester.GetRawGccSpecs(options.Language == ProbeLanguage.Cpp ? "c++" : "c") };
 
 			return CompilerSpecsProvider.RunToolchainTestAction<ConfigurationResult.ProbeState>(new ItemizedAction<ConfigurationResult.ProbeState>(tester.DetectToolchain), ConfigurationResult.CombinedSpecs);
 		}
@@ -908,16 +908,16 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 	public void AddBuildVariables(BuildEnvironment remote)
 	{
 		if (ToolchainInstance?.Location != null)
-			remote.ReplaceOrAdd("TOOLCHAIN_ROOT", ToolchainInstance.Location);
+			remote.SetVariableValue("TOOLCHAIN_ROOT", ToolchainInstance.Location);
 		// These variables resolve the MCU, which can throw outside project load when the BSP is
 		// missing. BSP values become empty strings when the MCU has no BSP.
 		if (ProjectSettings.ExportAdvancedBuildVariables)
 		{
 			var props = GetConfiguredMcu(Profile.McuID, Profile.MCUProperties, null);
-			remote.ReplaceOrAdd("MCU_ID", props.ExpandedMCU.ID);
-			remote.ReplaceOrAdd("BSP_ROOT", props.BSP?.Directory ?? "");
-			remote.ReplaceOrAdd("BSP_ID", props.BSP?.BSP?.PackageID ?? "");
-			remote.ReplaceOrAdd("BSP_VERSION", props.BSP?.BSP?.PackageVersion ?? "");
+			remote.SetVariableValue("MCU_ID", props.ExpandedMCU.ID);
+			remote.SetVariableValue("BSP_ROOT", props.BSP?.Directory ?? "");
+			remote.SetVariableValue("BSP_ID", props.BSP?.BSP?.PackageID ?? "");
+			remote.SetVariableValue("BSP_VERSION", props.BSP?.BSP?.PackageVersion ?? "");
 		}
 	}
 

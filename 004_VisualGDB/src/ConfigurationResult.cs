@@ -117,7 +117,7 @@ public class ConfigurationResult : CompilerSpecsProvider, System.IDisposable
 
             if (this.skipLinking == false)
             {
-                string linkArgs = string.Format("{0} \"{1}\" -o \"{2}\" {3} {4}", this.ToolFlags.StartGroup, objectFile, binaryFile, this.ToolFlags.EffectiveLDFLAGS, this.ToolFlags.EndGroup);
+                string linkArgs = string.Format("{0} \"{1}\" -o \"{2}\" {3} {4}", (this.ToolFlags as ToolFlagsExtendedLinkerGroups)?.StartGroup, objectFile, binaryFile, this.ToolFlags.EffectiveLDFLAGS, (this.ToolFlags as ToolFlagsExtendedLinkerGroups)?.EndGroup);
                 if (this.mcu?.ExpandedMCU?.SymbolsRequiredByLinkerScript != null)
                     linkArgs = linkArgs + " " + string.Join(" ", this.mcu.ExpandedMCU.SymbolsRequiredByLinkerScript.Select(s => "-Wl,--defsym," + s + "=0").ToArray());
 

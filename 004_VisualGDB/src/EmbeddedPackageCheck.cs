@@ -148,7 +148,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 		}
 		// The download summary is looked up in every case, even when a local BSP was found, so the
 		// repair prompt can still offer a download of the exact version.
-		result.downloadSummary = catalog.i<DownloadablePackageCatalog.BSPSummary>(ep.BspID, ep.BspVersion);
+		result.downloadSummary = catalog.FindVersion<DownloadablePackageCatalog.BSPSummary>(ep.BspID, ep.BspVersion);
 		return result;
 	}
 

@@ -5,6 +5,7 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Integration.RaspberryPi.Subsystems;
 using VisualGDB.Integration.RaspberryPi.Tools;
 using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
+using PackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog.PackageCatalog;
 
 internal partial class PicoSdkProjectCheck : IResolver2
 {
@@ -95,7 +96,7 @@ internal partial class PicoSdkProjectCheck : IResolver2
 					var catalog = new PackageCatalog();
 					// A missing catalog entry throws, so no result is set and the project is not
 					// reloaded.
-					PicoSdkManager.InstallSdkFromPackage(catalog.FindPackage<DownloadablePackageCatalog.BSPSummary>(new Predicate<DownloadablePackageCatalog.BSPSummary>(IsRequiredSDK), true) ?? throw new Exception("Failed to locate Pico SDK " + reference.Version));
+					PicoSdkManager.InstallSdkFromPackage(catalog.FindMatching<DownloadablePackageCatalog.BSPSummary>(IsRequiredSDK, true) ?? throw new Exception("Failed to locate Pico SDK " + reference.Version));
 					break;
 				case PicoSDKSource.Git:
 					PicoSdkManager.CloneSdkFromGit(this.reference.Version);

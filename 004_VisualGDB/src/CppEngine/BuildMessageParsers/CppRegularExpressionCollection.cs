@@ -117,6 +117,11 @@ namespace CppEngine.BuildMessageParsers
 			/// 1 name, 2 line.
 			/// </summary>
 			public SerializableRegex SameFileInstantiationMessage;
+			/// <summary>
+			/// The version line of the IAR compiler and linker (ConfigurationResult's toolchain probe):
+			/// the version in group PrimaryIndex.
+			/// </summary>
+			public SerializableRegex IARToolProductVersion;
 		}
 
 		public class KeilRegexes
@@ -133,6 +138,20 @@ namespace CppEngine.BuildMessageParsers
 			/// 1 severity, 2 message number, 3 text.
 			/// </summary>
 			public SerializableRegex LinkerMessage;
+			/// <summary>
+			/// The product line that the MDK-ARM compiler and linker print (ConfigurationResult's
+			/// toolchain probe): the version in group PrimaryIndex, the linker's in group 2.
+			/// </summary>
+			public SerializableRegex MDKARMProductVersion;
+			/// <summary>
+			/// A line that marks the output as the MDK-ARM tool's where no product version is printed; the
+			/// version is then reported as "Unknown" (ToolVersionProbe).
+			/// </summary>
+			public SerializableRegex MDKARMFallbackProductID;
+			/// <summary>
+			/// The version line of armclang --version: the version in group 2.
+			/// </summary>
+			public SerializableRegex ARMClangProductVersion;
 		}
 
 		public class CXSTM8Regexes
@@ -141,6 +160,11 @@ namespace CppEngine.BuildMessageParsers
 			/// 1 severity, 2 tool, 3 file, 4 line, 5 column, 6 text.
 			/// </summary>
 			public SerializableRegex ToolMessage;
+			/// <summary>
+			/// The version line of the Cosmic compiler and linker (-vers): the version in group
+			/// PrimaryIndex.
+			/// </summary>
+			public SerializableRegex CosmicToolVersion;
 		}
 
 		public class LintRegexes
