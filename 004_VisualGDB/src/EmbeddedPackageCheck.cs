@@ -81,7 +81,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 				// BSP does not supply it; a framework that is installed locally is checked for
 				// build rules instead.
 				if (!localPackages.TryGetValue(f, out localPackage) && !brokenFrameworkIDs.Contains(f)) {
-					var epackage = packageCatalog.c(delegate(DownloadablePackageCatalog.EFPSummary pkg) { return pkg.Frameworks?.FirstOrDefault(delegate(BSPEngine.EmbeddedFramework ef) { return ef.ID == f; } ) != null; }, true);
+					var epackage = packageCatalog.FindMatching(delegate(DownloadablePackageCatalog.EFPSummary pkg) { return pkg.Frameworks?.FirstOrDefault(delegate(BSPEngine.EmbeddedFramework ef) { return ef.ID == f; } ) != null; }, true);
 					if (epackage != null)
 						brokenFrameworks.Add(epackage);
 				} else if (localPackage != null) {

@@ -44,6 +44,15 @@ public class ToolchainResolver
 	}
 
 	/// <summary>
+	/// The toolchain package with the ID, in any version; null when none of the known toolchains
+	/// has that ID.
+	/// </summary>
+	public LoadedToolchain FindToolchain(string toolchainID)
+	{
+		return AllToolchains.FirstOrDefault(t => t.BSPToolchain != null && t.UniqueID == toolchainID)?.BSPToolchain;
+	}
+
+	/// <summary>
 	/// The toolchains of each host that has some. All toolchains known here run on this computer,
 	/// so they are listed under its name.
 	/// </summary>
