@@ -865,7 +865,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 					if (!File.Exists(linkerScript.Path))
 						throw new FileNotFoundException("Missing " + linkerScript);
 
-					return LinkerScriptMemoryBuilder.BuildAdvancedMemoryMap(linkerScript.Path, context.ConvertLinkerScriptIncludePathToList(ProjectSettings.LinkerScriptIncludeSearchPath), new OutputLineHandler(context.ReportLine));
+					return LinkerScriptMemoryMap.Load(linkerScript.Path, context.ConvertLinkerScriptIncludePathToList(ProjectSettings.LinkerScriptIncludeSearchPath));
 				}
 				catch (Exception ex)
 				{

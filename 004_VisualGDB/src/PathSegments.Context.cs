@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using BSPEngine;
@@ -89,6 +90,22 @@ internal partial class PathSegments : ProjectContext4
 	public void ReportLine(string text, OutputLineType type)
 	{
 		Output?.LogMessage(text, type, null);
+	}
+
+	/// <summary>
+	/// The folders of a ';'-separated search path (such as the linker script include path of an
+	/// embedded project) with the project's variables expanded; a relative folder is taken from the
+	/// project directory, and empty entries are left out.
+	/// </summary>
+	public string[] ConvertLinkerScriptIncludePathToList(string searchPath)
+	{
+		if (string.IsNullOrEmpty(searchPath))
+			return new string[0];
+		return searchPath.Split(';')
+			.Select(p => BuildEnv.ExpandVariables(p.Trim()))
+			.Where(p => p != "")
+			.Select(p => System.IO.Path.IsPathRooted(p) || ProjectDirectory == null ? p : System.IO.Path.Combine(ProjectDirectory, p))
+			.ToArray();
 	}
 
 	/// <summary>
