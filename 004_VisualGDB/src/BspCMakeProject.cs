@@ -276,7 +276,7 @@ internal class BspCMakeProject : CMakeProject
 				return "${BSP_ROOT}" + fullPath.Substring(bspRoot.Length).Replace('\\', '/');
 			}
 		}
-		return CMakeCache?.Diagnostics?.d(source.k) ?? base.GetSourceDisplayPath(target, source, flag);
+		return CMakeCache?.RootEncoder?.Encode(source.k) ?? base.GetSourceDisplayPath(target, source, flag);
 	}
 
 	public j4 CreateBuildContext(BspTranslator a)

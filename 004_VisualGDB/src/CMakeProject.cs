@@ -1307,6 +1307,25 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public bool IsRemoteBuild => m_Context?.NeedsDeployment == true;
     public RemoteHostSettings RemoteHost => m_Context.BuildHost;
 
+    CMakeCache m_Cache;
+
+    /// <summary>
+    /// The CMake cache of the code model last received (null before the first one), made once per model.
+    /// </summary>
+    public IArtifactSource CMakeCache
+    {
+        get
+        {
+            var model = m_CodeModel;
+            if (model?.Cache == null)
+                return null;
+            var cache = m_Cache;
+            if (cache == null || cache.Source != model.Cache)
+                m_Cache = cache = new CMakeCache(model.Cache);
+            return cache;
+        }
+    }
+
     public PropertyDictionary.KeyValue[] CacheEntries => m_CodeModel?.Cache?.entries?.Select(e => new PropertyDictionary.KeyValue { Key = e.name, Value = e.value })?.Where(e => e.Key != null)?.ToArray();
 
     public override SccInformation SourceControlInfo

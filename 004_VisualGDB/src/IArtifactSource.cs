@@ -1,8 +1,10 @@
 /// <summary>
-/// A project node that also exposes its build-step artifacts and a diagnostics sink.
+/// The CMake cache of a loaded project (CMakeProject.CMakeCache): its entries by name, text
+/// expanded through them and the encoder that writes paths under the cache's root directories.
 /// </summary>
-public interface IArtifactSource : IProjectNode2
+public interface IArtifactSource
 {
-	IBuildStep[] Artifacts { get; }
-	IOutputSink Diagnostics { get; }
+	string GetValue(string name);
+	string Expand(string text);
+	CMakeCacheRootEncoder RootEncoder { get; }
 }

@@ -297,12 +297,12 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		if (ext != null)
 			result = result.PrependSlow(new DeviceTreeOverlayItem(this, ext));
 
-		var boardDir = CMakeCache?.TryGet("BOARD_DIR");
+		var boardDir = CMakeCache?.GetValue("BOARD_DIR");
 		if (!string.IsNullOrEmpty(boardDir))
 		{
-			string name = CMakeCache?.TryGet("BOARD") ?? "Board";
+			string name = CMakeCache?.GetValue("BOARD") ?? "Board";
 			// The board node owns its files only when BOARD_DIR differs from ZEPHYR_BASE.
-			var model = new BoardTarget(boardDir, name, !NativePath.ArePathsEqual(boardDir, CMakeCache.TryGet("ZEPHYR_BASE")));
+			var model = new BoardTarget(boardDir, name, !NativePath.ArePathsEqual(boardDir, CMakeCache.GetValue("ZEPHYR_BASE")));
 			setLoadOutput<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(model, true);
 			result = result.PrependSlow<IIdentifiable>(model);
 		}

@@ -124,9 +124,9 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			var pioStatement = t2.BacktraceFramesInAllModules?.FirstOrDefault(t4 => t4.StatementName == "pico_generate_pio_header");
 			if (pioStatement?.StatementName != null)
 			{
-				var inputFile = projectContext.CMakeCache?.ResolveMacro(t2.Description.name + "_INPUT_FILE");
-				var outputFile = projectContext.CMakeCache?.ResolveMacro(t2.Description.name + "_OUTPUT_FILE");
-				var targetID = projectContext.CMakeCache?.ResolveMacro(t2.Description.name + "_CONTAINING_TARGET");
+				var inputFile = projectContext.CMakeCache?.GetValue(t2.Description.name + "_INPUT_FILE");
+				var outputFile = projectContext.CMakeCache?.GetValue(t2.Description.name + "_OUTPUT_FILE");
+				var targetID = projectContext.CMakeCache?.GetValue(t2.Description.name + "_CONTAINING_TARGET");
 				// If any of the three variables is missing, the target gets SDK defaults instead
 				// of a header generator.
 				if (inputFile != null && outputFile != null && targetID != null)

@@ -296,7 +296,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
 
     public override string[] GetToolchainDirectories(ProjectConfiguration configuration)
     {
-        var cmakePath = CMakeCache?.GetEntry("CMAKE_C_COMPILER");
+        var cmakePath = CMakeCache?.GetValue("CMAKE_C_COMPILER");
         try
         {
             if (!string.IsNullOrEmpty(cmakePath))
