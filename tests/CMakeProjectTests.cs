@@ -115,7 +115,7 @@ public class CMakeProjectTests : IDisposable
     {
         string src = WriteProject(), build = Path.Combine(_Dir, "build");
         Directory.CreateDirectory(build);
-        var cmake = new ZalmeZa.Commands.CommandLineAction { Command = "cmake", Arguments = "-G Ninja -DCMAKE_BUILD_TYPE=Debug \"" + src + "\"", WorkingDirectory = build };
+        var cmake = new ZalmeZa.Commands.CommandLineAction { Command = "cmake", Arguments = "-G Ninja -DCMAKE_BUILD_TYPE=Debug \"-DAPP_ROOT=" + src.Replace('\\', '/') + "\" \"" + src + "\"", WorkingDirectory = build };
         var regexes = new ZalmeZa.Tools.CMakeRegexes { ToolchainDetectionVariables = new ZalmeZa.Tools.CMakeToolchainDetectionVariable[0] };
 
         using (var context = new PathSegments(new VisualGDBProjectSettings2(), null, null, PathSegments.ContextKind.Default, ContextFlags.None, null))
@@ -136,6 +136,13 @@ public class CMakeProjectTests : IDisposable
             Assert.Equal(new[] { "app", "util" }, result.Model.Projects.Single().Targets.Select(t => t.RawModel.name).ToArray());
             Assert.Contains(result.Files.Inputs, i => i.path.Replace('\\', '/').EndsWith("src/lib/CMakeLists.txt"));
             Assert.Equal("Debug", result.Cache.entries.Single(e => e.name == "CMAKE_BUILD_TYPE").value);
+
+            // The project's cache: entries by key, ${NAME} expanded, paths under a *_ROOT entry made portable.
+            IArtifactSource cache = new CMakeCache(result.Cache);
+            Assert.Equal("Debug", KeyNameExtensions.ComposeKey(cache, "CMAKE_BUILD", "TYPE"));
+            Assert.Equal("Debug/${UNSET}", cache.Expand("${CMAKE_BUILD_TYPE}/${UNSET}"));
+            Assert.Equal("${APP_ROOT}/lib/util.c", cache.RootEncoder.Encode(Path.Combine(src, "lib", "util.c")));
+            Assert.Null(cache.RootEncoder.Encode(Path.Combine(_Dir, "other.c")));
         }
     }
 
