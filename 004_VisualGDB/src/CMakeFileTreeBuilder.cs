@@ -84,11 +84,11 @@ class ReferencesFolderItem : FolderItemBase<ProjectModel2.CMakeSource>, ICommand
         Commands = this;
     }
 
-    public object DefaultCommand => CommandId.ReferencesMenu;
+    public object CommandGroupId => CommandId.ReferencesMenu;
 
-    public void HandleCommand(ICommandSource args, object commandID)
+    public void ExecuteCommand(ICommandSource args, object commandID)
     {
-        // Only AddReference is handled here; CanExecuteCommand answers null for everything else so
+        // Only AddReference is handled here; QueryCommandState answers null for everything else so
         // other handlers can decide.
         if (commandID is CommandId cmd && cmd == CommandId.AddReference)
         {
@@ -97,7 +97,7 @@ class ReferencesFolderItem : FolderItemBase<ProjectModel2.CMakeSource>, ICommand
         }
     }
 
-    public bool? CanExecuteCommand(object commandID)
+    public bool? QueryCommandState(object commandID)
     {
         if (commandID is CommandId cmd && cmd == CommandId.AddReference)
             return true;
@@ -137,12 +137,12 @@ class ReferencesFolderItem : FolderItemBase<ProjectModel2.CMakeSource>, ICommand
 /// </summary>
 class AddItemsFolderItem : FolderItemBase<ItemFolder>, ICommandHandler, IFolderActions, AddNewProjectItemWindow.INewProjectWindowItemCallbacks
 {
-    public object DefaultCommand => null;
+    public object CommandGroupId => null;
 
     public AddItemsFolderItem(CMakeProject builder, ItemFolder folder)
         : base(builder, folder.Name, CMakeImageIndex.Folder_Filter_Closed, CMakeImageIndex.Folder_Filter_Open, folder)
     {
-        // The node is its own parent and command handler, so add commands reach HandleCommand
+        // The node is its own parent and command handler, so add commands reach ExecuteCommand
         // below.
         Parent = this;
         Commands = this;
@@ -154,14 +154,14 @@ class AddItemsFolderItem : FolderItemBase<ItemFolder>, ICommandHandler, IFolderA
     protected override IEnumerable<IIdentifiable> GetChildren(ItemFolder cfg)
         => cfg.GetItems().Select(x => new FileNode(x, cfg, Permissions.None) { kind = cfg.ItemKind }).ToArray();
 
-    public bool? CanExecuteCommand(object commandID)
+    public bool? QueryCommandState(object commandID)
     {
         if (commandID is CommandGroup cmd && (cmd == CommandGroup.AddExistingItem || cmd == CommandGroup.AddNewItem))
             return true;
         return null;
     }
 
-    public void HandleCommand(ICommandSource args, object commandID)
+    public void ExecuteCommand(ICommandSource args, object commandID)
     {
         if (commandID is CommandGroup cmd)
         {
