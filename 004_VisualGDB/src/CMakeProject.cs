@@ -249,7 +249,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var cmake = ProjectSettings.Build as CMakeBuildSubsystemSettings ?? throw new Exception($"{ProjectSettings.SavedFileName} is not a CMake-based project");
 
         this.m_Watcher = AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, true);
-        m_RootNode = new il2(this);
+        m_RootNode = new CMakeGroupNode(this);
 
         // A project without a GUID gets one at first load, saved at once so the identity stays
         // stable.
@@ -1048,9 +1048,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         else
         {
-            if (!(m_RootNode is il2))
-                m_RootNode = new il2(this);
-            (m_RootNode as il2)?.b(state);
+            if (!(m_RootNode is CMakeGroupNode))
+                m_RootNode = new CMakeGroupNode(this);
+            (m_RootNode as CMakeGroupNode)?.BuildChildren(state);
         }
 
         if (state != NodeMode.Failed)

@@ -147,9 +147,9 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
         Parent = null;
     }
 
-    public object ParentObject => null;
+    public object Data => null;
 
-    public ModifierKeys2 QueryDragEffect(IEnumerable<DragItem> items)
+    public ModifierKeys2 GetAllowedEffects(IEnumerable<DragItem> items)
     {
         if (CanRename())
             return ModifierKeys2.Control;
@@ -222,7 +222,7 @@ internal class CMakeGroupNode : TreeNodeBase2
             _Project = hostingProject;
         }
 
-        public object Tag => CommandId.m1;
+        public object CommandGroupId => CommandId.m1;
 
         public void ExecuteCommand(ICommandSource args, object command)
         {
@@ -252,7 +252,7 @@ internal class CMakeGroupNode : TreeNodeBase2
             }
         }
 
-        public bool? CanExecuteCommand(object command)
+        public bool? QueryCommandState(object command)
         {
             if (command is CommandId id)
             {
