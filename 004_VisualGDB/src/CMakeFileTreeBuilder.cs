@@ -4,9 +4,10 @@ using System.Linq;
 using System.IO;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Services;
-using Dravidor.ProjectSystems.CMake.Session.CMakeFileAPIModel.Files;
+using static VisualGDB.Core.CMakeClient.CMakeFileAPIModel.Files;
 using GardaTec.Dialogs;
 using VisualGDB.CMakeClient;
+using VisualGDB.Common_GUI.WPF;
 using FileNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode;
 
 /// <summary>
@@ -252,11 +253,11 @@ class AddItemsFolderItem : FolderItemBase<ItemFolder>, ICommandHandler, IFolderA
 
 class CMakeFilesFolderItem : FolderItemBase<CMakeListsFile>, IItemProvider
 {
-    public string CMakeFilesUrl => "cmake://cmake_files";
+    public string FolderPath => "cmake://cmake_files";
 
     public CMakeFilesFolderItem(CMakeProject builder, CMakeListsFile e) : base(builder, "CMake Files", CMakeImageIndex.Folder_CMake_Closed, CMakeImageIndex.Folder_CMake_Open, e)
     {
-        Path2 = new BrowseSettings(CMakeFilesUrl);
+        Path2 = new BrowseSettings(FolderPath);
     }
 
     protected override string GetItemName(CMakeListsFile cfg) => project.CurrentConfigurationNode?.Label;
