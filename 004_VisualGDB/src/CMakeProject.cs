@@ -249,7 +249,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var cmake = ProjectSettings.Build as CMakeBuildSubsystemSettings ?? throw new Exception($"{ProjectSettings.SavedFileName} is not a CMake-based project");
 
         this.m_Watcher = AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, true);
-        m_RootNode = new il2(this);
+        m_RootNode = new CMakeGroupNode(this);
 
         // A project without a GUID gets one at first load, saved at once so the identity stays
         // stable.
@@ -1048,9 +1048,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         else
         {
-            if (!(m_RootNode is il2))
-                m_RootNode = new il2(this);
-            (m_RootNode as il2)?.b(state);
+            if (!(m_RootNode is CMakeGroupNode))
+                m_RootNode = new CMakeGroupNode(this);
+            (m_RootNode as CMakeGroupNode)?.BuildChildren(state);
         }
 
         if (state != NodeMode.Failed)
@@ -1306,6 +1306,25 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public override DeviceInfo ActiveConfiguration => m_ActiveConfiguration;
     public bool IsRemoteBuild => m_Context?.NeedsDeployment == true;
     public RemoteHostSettings RemoteHost => m_Context.BuildHost;
+
+    CMakeCache m_Cache;
+
+    /// <summary>
+    /// The CMake cache of the code model last received (null before the first one), made once per model.
+    /// </summary>
+    public IArtifactSource CMakeCache
+    {
+        get
+        {
+            var model = m_CodeModel;
+            if (model?.Cache == null)
+                return null;
+            var cache = m_Cache;
+            if (cache == null || cache.Source != model.Cache)
+                m_Cache = cache = new CMakeCache(model.Cache);
+            return cache;
+        }
+    }
 
     public PropertyDictionary.KeyValue[] CacheEntries => m_CodeModel?.Cache?.entries?.Select(e => new PropertyDictionary.KeyValue { Key = e.name, Value = e.value })?.Where(e => e.Key != null)?.ToArray();
 
