@@ -637,6 +637,30 @@ public class CodeSenseTests
     }
 
     [Fact]
+    public void CodeJumpsCallsPlaneMovesDefinitionsToTheOtherSide()
+    {
+        var plane = new ReferenceKindPlane(ReferenceKind.Calls);
+        var call = new ReferenceSearch.Result { Location = new CppSession.SymbolInfo { Name = "a.c", Flags = (AccessFlagSet)AssignmentKind.j } };
+        var definition = new ReferenceSearch.Result { Location = new CppSession.SymbolInfo { Name = "b.c", Flags = (AccessFlagSet)AssignmentKind.h } };
+        ReferenceSearch.Result[] parents, children;
+        plane.SplitResults(SymbolKind.Function, new[] { call, definition }, null, out parents, out children);
+        Assert.Equal(new[] { "a.c" }, parents.Select(r => r.Location.Name).ToArray());
+        Assert.Equal(new[] { "b.c" }, children.Select(r => r.Location.Name).ToArray());
+        Assert.Equal("Found 1 outgoing call and 1 incoming call", plane.BuildText(SymbolKind.Function, parents.Length, children.Length, true));
+    }
+
+    [Fact]
+    public void CodeJumpsImplementationsPlaneFallsBackToOverridesForVirtualMethods()
+    {
+        var implementations = new ReferenceKindPlane(ReferenceKind.Implementations);
+        var overrides = new ReferenceKindPlane(ReferenceKind.Overrides);
+        Assert.False(implementations.CanNavigate(SymbolKind.VirtualMethod));
+        Assert.True(overrides.CanNavigate(SymbolKind.VirtualMethod) && overrides.IsSameKind(implementations));
+        Assert.False(implementations.IsSameKind(overrides));
+        Assert.Equal("assigned pointers", implementations.GetKind(SymbolKind.p));
+    }
+
+    [Fact]
     public void ReferenceSearchProgressNamesThePhaseAndTheProjectBeingSearched()
     {
         var building = new ReferenceSearch.ProgressInfo(new CppSession.TranslationUnitResult.ProgressInfo { Phase = CppEngine.SymbolSearchPhase.sspBuildingFiles, File = "src/main.cpp", Done = 1, Total = 4 }, "(Lib) ");

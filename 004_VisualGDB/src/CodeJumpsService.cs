@@ -811,7 +811,7 @@ public class CodeJumpsService
             }
             else
             {
-                RelationsPlane relationsPlane = primaryRequest?.Plane2 as RelationsPlane;
+                ReferenceKindPlane relationsPlane = primaryRequest?.Plane2 as ReferenceKindPlane;
                 if (relationsPlane != null)
                 {
                     ReferenceSearch.Result[] parents, children;
