@@ -15,11 +15,13 @@ using ZalmeZa.Editor.Coordinates;
 /// Supplies the UI element for a code annotation lazily. The element starts as a "loading..."
 /// label, and the real text is pushed in later through the label sink that is registered here.
 /// </summary>
-internal class LazyCodeAnnotation : VisualGDB.Backend.Annotations.Public.ICodeAnnotation
+internal class LazyCodeAnnotation : CppProjectEngine.Annotations.ICodeAnnotation
 {
-	private readonly CodeJumpsController.SearchTarget target;
+	private readonly CodeJumpsService service;
 
-	private readonly CodeSenseBackend backend;
+	private readonly SymbolId target;
+
+	private readonly ProjectCodeSense backend;
 
 	private readonly int inTypePriority;
 
@@ -37,21 +39,22 @@ internal class LazyCodeAnnotation : VisualGDB.Backend.Annotations.Public.ICodeAn
 
 	public double InitialHeight => initialHeight;
 
-	public LazyCodeAnnotation(CodeSenseBackend backend, CodeJumpsController.SearchTarget target)
+	public LazyCodeAnnotation(CodeJumpsService service, ProjectCodeSense backend, SymbolId target)
 	{
+		this.service = service;
 		this.backend = backend;
 		this.target = target;
 	}
 
 	/// <summary>
-	/// Each call builds a fresh label and registers it with the controller, so every created
+	/// Each call builds a fresh label and registers it with the service, so every created
 	/// element gets its own content update. Registration happens before the element is returned, so
 	/// content that is already known can reach it at once.
 	/// </summary>
 	public System.Windows.FrameworkElement CreateInstance()
 	{
-		LoadingAnnotationLabel label = new LoadingAnnotationLabel(backend, target);
-		backend.Plugin.r.RegisterLabel(backend, target, label);
+		LoadingAnnotationLabel label = new LoadingAnnotationLabel(service, backend, target);
+		service.TrackTarget(backend, target, label);
 		return label.Label;
 	}
 }

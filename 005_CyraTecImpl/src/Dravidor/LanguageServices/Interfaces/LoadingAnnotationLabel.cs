@@ -12,50 +12,52 @@ using CompilerFlagsForCodeSense = CppProjectEngine.Interfaces.CompilerFlagsForCo
 using ZalmeZa.Editor.Coordinates;
 
 /// <summary>
-/// Bridges the controller's label sink to a visible annotation label. The label text stays
-/// "loading..." until ShowLabel is called.
+/// Bridges CodeJumpsService's label host to a visible annotation label. The label text stays
+/// "loading..." until UpdateContent is called.
 /// </summary>
-internal class LoadingAnnotationLabel : CodeJumpsController.ILabelSink
+internal class LoadingAnnotationLabel : LabelHost
 {
 	public readonly CodeAnnotationLabel Label;
 
-	private readonly CodeSenseBackend backend;
+	private readonly CodeJumpsService service;
 
-	private readonly CodeJumpsController.SearchTarget target;
+	private readonly ProjectCodeSense backend;
 
-	public event EventHandler Changed;
+	private readonly SymbolId target;
 
-	public LoadingAnnotationLabel(CodeSenseBackend backend, CodeJumpsController.SearchTarget target)
+	public event EventHandler Disposed;
+
+	public LoadingAnnotationLabel(CodeJumpsService service, ProjectCodeSense backend, SymbolId target)
 	{
+		this.service = service;
 		this.backend = backend;
 		this.target = target;
 		// AlwaysRecreatePopupContent makes the label call CreatePopupContent on every popup
-		// opening. Each opening therefore asks the controller again, instead of reusing a popup
+		// opening. Each opening therefore asks the service again, instead of reusing a popup
 		// built from older data.
 		Label = new CodeAnnotationLabel("loading...", CreatePopupContent)
 		{
 			AlwaysRecreatePopupContent = true
 		};
-		// Disposing the label raises Changed, which lets whoever holds this sink find out that the
-		// element is gone.
+		// Disposing the label raises Disposed, which lets the service stop tracking the target.
 		Label.Disposed += OnLabelDisposed;
 	}
 
 	private object CreatePopupContent()
 	{
-		return backend.Plugin.r.ShowPopup(backend, target, null);
+		return service.CreatePopup(backend, target, null);
 	}
 
 	/// <summary>
-	/// Changed is raised only here, so listeners see it only on disposal and never on content
+	/// Disposed is raised only here, so listeners see it only on disposal and never on content
 	/// updates.
 	/// </summary>
 	private void OnLabelDisposed()
 	{
-		Changed?.Invoke(this, EventArgs.Empty);
+		Disposed?.Invoke(this, EventArgs.Empty);
 	}
 
-	public void ShowLabel(CodeJumpsController.LabelContent content)
+	public void UpdateContent(LabelContent content)
 	{
 		// A null text still replaces the "loading..." placeholder, so the label never stays in the
 		// loading state after content arrives.
