@@ -47,6 +47,12 @@ namespace VisualGDB.Backend
 			/// The signals that breakpoints raise, which are not reported as exceptions.
 			/// </summary>
 			public SerializableRegex BreakpointSignal;
+			/// <summary>
+			/// A command typed in the GDB session window that resumes the program (continue, step,
+			/// next, finish, ...): the window records it as the last resume command instead of
+			/// running it itself.
+			/// </summary>
+			public SerializableRegex ResumingCommand;
 		}
 
 		/// <summary>

@@ -14,6 +14,7 @@ using MeldeTia;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Controls.Basic;
+using Dravidor.GUI.Portable.Legacy;
 using Dravidor.GUI.Portable.Services;
 using Dravidor.GUI.Portable.Theming;
 using Dravidor.ObjectSystem.Keyboard;
@@ -283,7 +284,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 				// The send button stays disabled until the completer runs. The completer runs even
 				// when the command throws, so the button is re-enabled.
 				SendButtonEnabled = false;
-				AppHost.ActionRunner.BackgroundTasks.RunBackgroundTaskWithInvokedCompleter<int>((c) =>
+				AppHost.ActionRunner.UiDispatcher.RunBackgroundTaskWithInvokedCompleter<int>((c) =>
 				{
 					DoExecuteCLICommand(command);
 					return 0;
@@ -465,7 +466,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 				{
 					// DateTime.MinValue is used as the timestamp because this line comes from no
 					// debugger output.
-					HandleGDBLineFromWorkerThread(GdbStreamKind.NotificationFromGDB, GdbEventTarget.Primary, text, null, DateTime.MinValue);
+					HandleGDBLineFromWorkerThread(GdbStreamKind.Notice, GdbEventTarget.Primary, text, null, DateTime.MinValue);
 				}
 
 				adapter.Session.GDB.OutputStreamListener = LogModel;
@@ -560,8 +561,8 @@ namespace VisualGDB.GUI.Portable.Debugging
 								// Only commands that produced a result are recorded.
 								if (rslt == null)
 								{
-									HandleGDBLineFromWorkerThread(GdbStreamKind.GDBStatus, GdbEventTarget.Primary, "Cannot execute command. GDB is not ready.", _UserCommandCookie, DateTime.MinValue);
-									HandleGDBLineFromWorkerThread(GdbStreamKind.GDBStatus, GdbEventTarget.Primary, "Please halt the debugged program by selecting Debug->Break All.", _UserCommandCookie, DateTime.MinValue);
+									HandleGDBLineFromWorkerThread(GdbStreamKind.Notice, GdbEventTarget.Primary, "Cannot execute command. GDB is not ready.", _UserCommandCookie, DateTime.MinValue);
+									HandleGDBLineFromWorkerThread(GdbStreamKind.Notice, GdbEventTarget.Primary, "Please halt the debugged program by selecting Debug->Break All.", _UserCommandCookie, DateTime.MinValue);
 									return;
 								}
 
@@ -727,7 +728,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 						var ef = new ElfFile(elf, null);
 						// Only sections that are allocated and have file contents are compared.
 						var sections = ef.Sections.Where(s => s.Header.IsAllocated && s.Header.HasContents).ToArray();
-						var report = AppHost.ActionRunner.WaitAndRetrieveValue(new ItemizedAction<MemoryComparisonReport>(r =>
+						var report = AppHost.ActionRunner.RunItemized(new ItemizedAction<MemoryComparisonReport>(r =>
 						{
 							// The session is held while target memory is read.
 							using (_SessionWrapper.Session.TryAcquireSession(false))
