@@ -173,6 +173,26 @@ internal abstract class CMakeProjectModel : IProjectContext
 	public virtual string GetItemDisplayName(object item) => null;
 
 	/// <summary>
+	/// The entries that the project lists beside its tree (the Vitis project: its apps, to pick
+	/// the startup app from); a project without such entries adds none.
+	/// </summary>
+	public virtual void AddTreeItems(List<IKeyedDescriptor> output)
+	{
+	}
+
+	/// <summary>
+	/// An entry of AddTreeItems was picked; the base lists none, so it has nothing to act on.
+	/// </summary>
+	public virtual void HandleTreeItemSelected(IKeyedDescriptor element)
+	{
+	}
+
+	/// <summary>
+	/// The app that debugging starts, by name; a project of a single output names none.
+	/// </summary>
+	public virtual string StartupAppName => null;
+
+	/// <summary>
 	/// Releases what the project holds when the IDE closes it.
 	/// </summary>
 	public virtual void Dispose()

@@ -384,7 +384,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         }
     }
 
-    protected void FillIdeProjectInfo(DeviceInfo config, IDELevelProjectInfoForBuilding info, IProjectTarget forcedStartupApp = null)
+    protected void FillIdeProjectInfo(DeviceInfo config, IDELevelProjectInfoForDebugging info, IProjectTarget forcedStartupApp = null)
     {
         info.ConfigurationNameOverride = config?.ImplicitConfigurationName;
         info.ExplicitPlatformName = config?.ImplicitPlatformName;
@@ -671,6 +671,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     readonly VitisItemCommands changeTracker;
     Type m_RecommendedSavedSettingsFormat;
     XsctSession m_XSCT;
+    ILineSink m_ExistentialToken;
     BuildConfiguration m_LastRequestedConfig;
     PathSegments m_ConfigurationContext;
     VitisWorkspaceScanner m_WorkspaceLoader;
