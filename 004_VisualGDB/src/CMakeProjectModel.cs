@@ -40,6 +40,22 @@ internal abstract class CMakeProjectModel : IProjectContext
 	/// </summary>
 	protected ConfigurationSet configurationSource;
 
+	/// <summary>
+	/// A fixed set of configurations, for a project whose configurations stay as they were made
+	/// while it is open (the Vitis project's Debug and Release of each saved configuration).
+	/// </summary>
+	protected static ConfigurationSet ArrayOf(DeviceInfo[] configurations) => new FixedConfigurationSet(configurations);
+
+	class FixedConfigurationSet : ConfigurationSet
+	{
+		public FixedConfigurationSet(DeviceInfo[] configurations)
+		{
+			Configurations = configurations;
+		}
+
+		public DeviceInfo[] Configurations { get; }
+	}
+
 	static readonly string[] SourceFileExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".s", ".asm" };
 
 	protected static readonly string[] HeaderFileExtensions = { ".h", ".hpp", ".hh", ".hxx", ".h++", ".inl", ".tcc" };

@@ -244,7 +244,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     public override BrowseSettings ProjectLocation
     {
         get {
-            string baseDir = m_ConfigurationContext?.m_StagingDir ?? (Path.GetDirectoryName(ProjectFilePath));
+            string baseDir = m_ConfigurationContext?.ProjectDirectory ?? (Path.GetDirectoryName(ProjectFilePath));
             return new BrowseSettings(baseDir, baseDir, false);
         }
     }
@@ -288,7 +288,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             // When the build settings say targets should not be invalidated by settings changes,
             // the project file's write time is replaced with DateTime.MinValue, so no artifact can
             // be older than it and only the artifact's own inputs decide whether it is outdated.
-            if (cfg.Project.BuildSettings is XilinxVitisBuildSubsystemSettings s && !s.InvalidateTargetsWhenSettingsChanged)
+            if (cfg.Configuration.Build is XilinxVitisBuildSubsystemSettings s && !s.InvalidateTargetsWhenSettingsChanged)
             {
                 lastModified = DateTime.MinValue;
             }
@@ -391,7 +391,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         // A failure to get the solution file is ignored, so the rest of the info is still filled.
         try
         {
-            info.SolutionFile = ActualProject?.SolutionFile;
+            info.SolutionFile = AppHost.ActionRunner.SolutionManager?.SolutionFilePath;
         }
         catch { } 
 
@@ -641,10 +641,10 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             if ((type & CoderefreshInitializationType.ReplaceWithNewCoder) != 0)
                 ActionDisposable.DisposeAndClear(ref m_XSCT);
 
-            var rtDir = Path.Combine(m_ConfigurationContext.StagingDirectory, "XSCT");
+            var rtDir = Path.Combine(m_ConfigurationContext.BuildDirectory, "XSCT");
 
             if(m_XSCT == null)
-                m_XSCT = VitisToolchain.LocateOrPrompt(vitisSettings.VitisVersionHint)?.StartXsct(rtDir, ProjectLocation.LocalPath,  logPath, m_ConfigurationContext.StagingDirectory) ?? throw new Exception("Failed to launch XSCT");
+                m_XSCT = VitisToolchain.LocateOrPrompt(vitisSettings.VitisVersionHint)?.StartXsct(rtDir, ProjectLocation.LocalPath,  logPath, m_ConfigurationContext.BuildDirectory) ?? throw new Exception("Failed to launch XSCT");
 
             m_WorkspaceLoader = new VitisWorkspaceScanner(ProjectLocation.LocalPath, buildLog, m_ExistentialToken, BuildConfigurationSource);
             // The build log is disposed on every completion, but it is marked complete only when
@@ -699,7 +699,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             workspace.SetupBackLinks();
             ParsedWorkspace = workspace;
             if (m_ConfigurationContext != null)
-                XmlTools.SaveObject(workspace, Path.Combine(m_ConfigurationContext.StagingDirectory, "ParsedWorkspace.xml"), new Type[0]);
+                XmlTools.SaveObject(workspace, Path.Combine(m_ConfigurationContext.BuildDirectory, "ParsedWorkspace.xml"), new Type[0]);
             // The existing workspace tree item is reused while it still matches the new workspace,
             // and rebuilt otherwise.
             var workspaceItem = m_ConfigBuilder as VitisWorkspaceItem;

@@ -26,6 +26,12 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         public IEnumerable<Domain> AllDomains => Platforms.SelectMany(p => p.DomainGroups ?? new DomainGroup[0]).SelectMany(g => g.Domains);
 
         /// <summary>
+        /// Whether a platform of the workspace has a first-stage boot loader domain (see
+        /// ParsedPlatform.FSBLDomain), which a debug session loads before the application.
+        /// </summary>
+        public bool HasBootloader => Platforms.Any(p => p.FSBLDomain != null);
+
+        /// <summary>
         /// Every target with source files: the applications and the applications built into the
         /// domains.
         /// </summary>
@@ -290,6 +296,12 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public ParsedVitisWorkspace ContainingWorkspace;
 
             public string UniqueID => "platform:" + (PlatformFile ?? Name);
+
+            /// <summary>
+            /// The domain that builds the platform's first-stage boot loader (zynq_fsbl,
+            /// zynqmp_fsbl), named as XSCT names the boot domains; null when there is none.
+            /// </summary>
+            public Domain FSBLDomain => DomainGroups?.SelectMany(g => g.Domains).FirstOrDefault(d => d.Name?.EndsWith("_fsbl", StringComparison.OrdinalIgnoreCase) == true);
 
             /// <summary>
             /// Whether the file is this platform's file or (withExports) a file under its directory,
