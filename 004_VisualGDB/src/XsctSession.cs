@@ -405,6 +405,78 @@ public class XsctSession : IDisposable
 
 	public void DeleteDomain(string name) => RunCommand("domain remove " + Quote(name));
 
+	public void SetActiveDomain(string name) => RunCommand("domain active " + Quote(name));
+
+	/// <summary>
+	/// The session's work that runs in the background while a progress window waits for it.
+	/// </summary>
+	public RequestSet Requests => new RequestSet(this);
+
+	public class RequestSet
+	{
+		readonly XsctSession _Session;
+
+		internal RequestSet(XsctSession session)
+		{
+			_Session = session;
+		}
+
+		/// <summary>
+		/// Starts regenerating the BSP of a domain: its platform and the domain are made active
+		/// (loading the BSP), then "bsp regenerate" runs.
+		/// </summary>
+		public BSPRegenerationRequest RegenerateBSPForRootDomain_Async(DomainDescriptor domain) => new BSPRegenerationRequest(_Session, domain);
+	}
+
+	public class BSPRegenerationRequest : IDisposable
+	{
+		readonly ManualResetEvent _Loaded = new ManualResetEvent(false);
+		readonly System.Threading.Tasks.Task _Task;
+
+		internal BSPRegenerationRequest(XsctSession session, DomainDescriptor domain)
+		{
+			_Task = System.Threading.Tasks.Task.Run(() =>
+			{
+				try
+				{
+					session.SetActivePlatform(domain.PlatformName);
+					session.SetActiveDomain(domain.DomainName);
+				}
+				finally
+				{
+					_Loaded.Set();
+				}
+				session.RunCommand("bsp regenerate");
+			});
+		}
+
+		/// <summary>
+		/// Waits for the regeneration, completing the window's loading task first when it has one
+		/// (separateLoadingStep), then the regeneration task; a failed command is thrown here.
+		/// </summary>
+		public void WaitAndGetResult(IItemizedProgressReporter reporter, bool separateLoadingStep)
+		{
+			_Loaded.WaitOne();
+			if (separateLoadingStep && !_Task.IsFaulted)
+				reporter.ReportTaskCompletion(true);
+			try
+			{
+				_Task.Wait();
+			}
+			catch (AggregateException ex) when (ex.InnerExceptions.Count == 1)
+			{
+				throw ex.InnerException;
+			}
+			reporter.ReportTaskCompletion(true);
+		}
+
+		public void Dispose()
+		{
+			((IAsyncResult)_Task).AsyncWaitHandle.WaitOne();
+			_Loaded.Dispose();
+		}
+	}
+
 	public string[] GetAppList(EventWaitHandle cancelEvent) => ParseListing(RunCommand("app list", cancelEvent));
 
 	public string[] GetLibraryList() => ParseListing(RunCommand("library list"));

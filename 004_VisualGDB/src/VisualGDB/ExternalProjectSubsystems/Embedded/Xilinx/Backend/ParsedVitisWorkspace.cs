@@ -354,6 +354,8 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public ParsedPlatform ContainingPlatform;
 
             public string UniqueID => "domain:" + Name;
+
+            public VitisTypes.DomainDescriptor MakeDescriptor() => new VitisTypes.DomainDescriptor { PlatformName = ContainingPlatform?.Name, DomainName = Name, BSPRoot = BSP?.Root };
         }
 
         /// <summary>
