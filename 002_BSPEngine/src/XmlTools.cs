@@ -48,6 +48,19 @@ namespace BSPEngine
         }
 
         /// <summary>
+        /// Reads an object from an element (such as a debug method's configuration), the element's
+        /// own name taken as the root name, as LoadObject(element, type) does.
+        /// </summary>
+        public static _Ty LoadObject<_Ty>(XmlElement element, Type[] extraTypes = null)
+        {
+            if (element == null)
+                return default(_Ty);
+            var ser = new XmlSerializer(typeof(_Ty), null, extraTypes ?? new Type[0], new XmlRootAttribute(element.LocalName) { Namespace = element.NamespaceURI }, null);
+            using (var reader = new XmlNodeReader(element))
+                return (_Ty)ser.Deserialize(reader);
+        }
+
+        /// <summary>
         /// Reads an object of the given type from an element written by SaveObjectToNode; the
         /// element's own name is taken as the root name.
         /// </summary>
