@@ -40,6 +40,22 @@ internal abstract class CMakeProjectModel : IProjectContext
 	/// </summary>
 	protected ConfigurationSet configurationSource;
 
+	/// <summary>
+	/// A fixed set of configurations, for a project whose configurations stay as they were made
+	/// while it is open (the Vitis project's Debug and Release of each saved configuration).
+	/// </summary>
+	protected static ConfigurationSet ArrayOf(DeviceInfo[] configurations) => new FixedConfigurationSet(configurations);
+
+	class FixedConfigurationSet : ConfigurationSet
+	{
+		public FixedConfigurationSet(DeviceInfo[] configurations)
+		{
+			Configurations = configurations;
+		}
+
+		public DeviceInfo[] Configurations { get; }
+	}
+
 	static readonly string[] SourceFileExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".s", ".asm" };
 
 	protected static readonly string[] HeaderFileExtensions = { ".h", ".hpp", ".hh", ".hxx", ".h++", ".inl", ".tcc" };
@@ -171,6 +187,26 @@ internal abstract class CMakeProjectModel : IProjectContext
 	/// project's virtual folders; null for an item that the project does not name.
 	/// </summary>
 	public virtual string GetItemDisplayName(object item) => null;
+
+	/// <summary>
+	/// The entries that the project lists beside its tree (the Vitis project: its apps, to pick
+	/// the startup app from); a project without such entries adds none.
+	/// </summary>
+	public virtual void AddTreeItems(List<IKeyedDescriptor> output)
+	{
+	}
+
+	/// <summary>
+	/// An entry of AddTreeItems was picked; the base lists none, so it has nothing to act on.
+	/// </summary>
+	public virtual void HandleTreeItemSelected(IKeyedDescriptor element)
+	{
+	}
+
+	/// <summary>
+	/// The app that debugging starts, by name; a project of a single output names none.
+	/// </summary>
+	public virtual string StartupAppName => null;
 
 	/// <summary>
 	/// Releases what the project holds when the IDE closes it.
