@@ -223,6 +223,11 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         }
     }
 
+    public BoardConfigurationList Boards
+    {
+        get { return boardConfigurations; }
+    }
+
     public ArduinoProjectHandler CodeModelSource
     {
         get { return (ArduinoProjectHandler)codeModel; }

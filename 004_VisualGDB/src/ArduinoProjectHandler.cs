@@ -19,6 +19,14 @@ using VisualGDB.Backend.AdvancedProjectHelpers;
 
 internal class ArduinoProjectHandler : ComponentModelBase
 {
+	readonly ArduinoProject Project;
+
+	public ArduinoProjectHandler(ArduinoProject project)
+		: base(project)
+	{
+		Project = project;
+	}
+
 	private static bool IsSourceFile(string fileName)
 	{
 		string extension = Path.GetExtension(fileName).ToLower();
@@ -33,8 +41,8 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		if (target is SketchTarget)
 		{
 			Project.SaveSketchModel();
-			FolderInfo projectDirectory = new FolderInfo(Path.GetDirectoryName(Project.SketchFilePath), PathKind.Absolute);
-			FolderInfo sketchDirectory = new FolderInfo(Project.Layout.SketchDirectory, PathKind.Absolute);
+			FolderInfo projectDirectory = new FolderInfo(Path.GetDirectoryName(Project.MainSketchFilePath), PathKind.Absolute);
+			FolderInfo sketchDirectory = new FolderInfo(Project.ProjectLocation.Path, PathKind.Absolute);
 
 			foreach (ComponentEntry file in files)
 			{
@@ -51,7 +59,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 					else if (file.HasExtension(".ino", false))
 					{
 						addedFiles.Add(relativeToSketch);
-						VirtualSourceFolder folder = virtualFolder ?? Project.Model.RootSketchFolder;
+						VirtualSourceFolder folder = virtualFolder ?? Project.ProjectModeSettings.RootSketchFolder;
 						if (!folder.Files.Contains(relativeToSketch.RelativePath, VirtualSourceFolder.PathComparer.Instance))
 							folder.Files.Add(relativeToSketch.RelativePath);
 					}
@@ -67,10 +75,10 @@ internal class ArduinoProjectHandler : ComponentModelBase
 					// Other files are stored once in OtherFiles. A path already listed is neither
 					// stored again nor passed to registration.
 					string relativePath = projectDirectory.GetRelativePath(file.FullPath);
-					if (!Project.Model.OtherFiles.Contains(relativePath))
+					if (!Project.ProjectModeSettings.OtherFiles.Contains(relativePath))
 					{
 						addedFiles.Add(file.MakeRelativeTo(projectDirectory));
-						Project.Model.OtherFiles.Add(relativePath);
+						Project.ProjectModeSettings.OtherFiles.Add(relativePath);
 					}
 				}
 			}
@@ -108,14 +116,14 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		}
 
 		string targetPath = GetProjectItemPath(target);
-		RegisterFiles(targetPath, addedFiles);
+		AddSourcesToModel(targetPath, addedFiles);
 		// Apply runs even when every file was rejected. Only the warning depends on the Quiet
 		// flag.
 		Project.ApplySketchChanges();
 
 		if (rejectedFiles.Count > 0 && (flags & SourceAdditionOptions.DoNotOutputConfirmation) == 0)
 		{
-			Dialogs2.ShowWarning("The following files could not be added to the project:\r\n\t" + string.Join("\r\n\t", rejectedFiles.ToArray()) + "\r\nThe Arduino build system requires all sketches and sources to be in the same directory (" + Project.Layout.SketchDirectory + ").");
+			Dialogs2.ShowWarning("The following files could not be added to the project:\r\n\t" + string.Join("\r\n\t", rejectedFiles.ToArray()) + "\r\nThe Arduino build system requires all sketches and sources to be in the same directory (" + Project.ProjectLocation.Path + ").");
 		}
 	}
 
@@ -163,28 +171,28 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		IItemOwner owner = node.Owner;
 		if (owner is SketchTarget)
 		{
-			FolderInfo projectDirectory = new FolderInfo(Path.GetDirectoryName(Project.SketchFilePath), PathKind.Absolute);
-			FolderInfo sketchDirectory = new FolderInfo(Project.Layout.SketchDirectory, PathKind.Absolute);
+			FolderInfo projectDirectory = new FolderInfo(Path.GetDirectoryName(Project.MainSketchFilePath), PathKind.Absolute);
+			FolderInfo sketchDirectory = new FolderInfo(Project.ProjectLocation.Path, PathKind.Absolute);
 
 			// Only .ino files live in the sketch folder model. Every other file is tracked through
 			// OtherFiles.
 			if (PathUtil2.GetFullPathOrNull(node.DisplayName).ToLower() == ".ino")
 			{
 				ComponentEntry sketchFile = sketchDirectory.Combine(node.DisplayName);
-				Project.Model.RootSketchFolder.RemoveOrRenameAllReferencesToFileRecursively(sketchFile.RelativePath, newName);
+				Project.ProjectModeSettings.RootSketchFolder.RemoveOrRenameAllReferencesToFileRecursively(sketchFile.RelativePath, newName);
 			}
 			else
 			{
 				ComponentEntry file = projectDirectory.Combine(node.DisplayName);
 				// Paths are compared with the folder model's path comparer, so an entry that
 				// differs only by that comparer's rules still matches.
-				int? index = MeldeTia.Tools.DataExtensions.IndexOf<string>(Project.Model.OtherFiles, p => VirtualSourceFolder.PathComparer.Instance.Equals(p, file.RelativePath));
+				int? index = MeldeTia.Tools.DataExtensions.IndexOf<string>(Project.ProjectModeSettings.OtherFiles, p => VirtualSourceFolder.PathComparer.Instance.Equals(p, file.RelativePath));
 				if (index.HasValue)
 				{
 					if (newName != null)
-						Project.Model.OtherFiles[index.Value] = file.WithFileName(newName).RelativePath;
+						Project.ProjectModeSettings.OtherFiles[index.Value] = file.WithFileName(newName).RelativePath;
 					else
-						Project.Model.OtherFiles.RemoveAt(index.Value);
+						Project.ProjectModeSettings.OtherFiles.RemoveAt(index.Value);
 				}
 			}
 
@@ -286,7 +294,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 			// A library created outside the standard library folders would not be found unless its
 			// parent is added as a search directory.
 			if (controller.IsOutsideStandardLibraryPath)
-				Project.AddLibrarySearchDirectory(controller.ParentDirectory);
+				Project.AddLibraryDirectory(controller.ParentDirectory);
 
 			AddLibraryIncludes(new ArduinoCodeModel.BasicKnownLibrary[] { new ArduinoCodeModel.BasicKnownLibrary { Folder = controller.FinalDirectory, SrcFolder = srcFolder } }, null);
 			Project.Editors.OpenFile(new FileLocation(headerFile), true);
@@ -334,7 +342,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 
 	public void AddLibraryIncludes(IEnumerable<ArduinoCodeModel.BasicKnownLibrary> librariesToAdd, IEnumerable<string> removedLibraryDirectories)
 	{
-		FileLocation mainSketch = Project.LocateFolder(Project.MainSketchPath).GetLocation();
+		FileLocation mainSketch = Project.LocateFolder(Project.MainSketchFilePath).GetLocation();
 		IEditorState editor = Project.Editors.GetEditor(mainSketch);
 		Lexer lexer = new Lexer(null, true);
 		Lexer2.TokenType state = Lexer2.TokenType.Whitespace;
