@@ -307,7 +307,7 @@ internal class ArduinoProjectHandler : ComponentModelBase
 		if (!File.Exists(propertiesFile))
 			throw new Exception(propertiesFile + " does not exist!");
 
-		Dictionary<string, string> properties = PropertiesFile.Load(propertiesFile);
+		Dictionary<string, string> properties = PropertiesFileParser.Parse(propertiesFile);
 		ArduinoLibraryPropertiesWindow.ControllerImpl controller = new ArduinoLibraryPropertiesWindow.ControllerImpl(null, false, properties, null);
 		if (AppHost.ShowDialog(new ArduinoLibraryPropertiesWindow(controller)).GetValueOrDefault())
 		{

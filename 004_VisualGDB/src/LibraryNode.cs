@@ -4,6 +4,11 @@ internal class LibraryNode : BuildTarget2
 {
 	public readonly FileItem Extension;
 
+	/// <summary>
+	/// The directory that the library's sources are compiled from; added sources must lie inside it.
+	/// </summary>
+	public FolderInfo SourceFolder => new FolderInfo(Extension.Library.SourceDirectory, PathKind.Absolute);
+
 	public LibraryNode(ProjectNodeContext context, CodeModel2.ItemTreeNode item, bool isDevice) : base(context, item)
 	{
 		// The tree item must carry a FileItem extension; otherwise construction fails with an
