@@ -13,4 +13,9 @@ public struct ChangeInfo
 	public SourceCoordinates EndOffset;
 	public SourceCoordinates StartOffset;
 	public SourceCoordinates After;
+
+	/// <summary>
+	/// The text the edit replaced, as it stood before the edit.
+	/// </summary>
+	public SourceRange ReplacedRange => new SourceRange(EndOffset, StartOffset);
 }

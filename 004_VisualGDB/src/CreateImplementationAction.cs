@@ -67,20 +67,20 @@ public partial class CreateImplementationAction : CodeActionBase, IEditAwareActi
             if (context.d4.d(resolve.g.k))
                 return null;
 
-            string decl_text = ((ITextSource)document).a_4(whole, true);
+            string decl_text = ((ITextSource)document).TextInRange(whole, true);
             SourceCoordinates decl_end = SourceCoordinates.Invalid;
 
             // Scans forward from the declaration end: a brace before the first semicolon means a
             // body already follows, so no action is offered.
             using (SyntaxSessions.ScanCursor cursor = context.x4(stmt_end.Line, stmt_end.CharOffset, document, null))
-                foreach (SyntaxSessions.ScanToken token in cursor.j(true, stmt_end.CharOffset, -1, false))
+                foreach (SyntaxSessions.ScanToken token in cursor.Scan(true, stmt_end.CharOffset, -1, false))
                 {
-                    string token_text = cursor.a_2(token);
+                    string token_text = cursor.GetText(token);
                     if (token_text == "{" || token_text == "}")
                         return null;
                     else if (token_text == ";")
                     {
-                        decl_end = token.c;
+                        decl_end = token.Start;
                         break;
                     }
                 }
@@ -102,7 +102,7 @@ public partial class CreateImplementationAction : CodeActionBase, IEditAwareActi
             if (signature == null || signature.Parts == null)
                 return null;
 
-            TokenSignature.NamePart name_part = ArrayComparer.z<TokenSignature.SignaturePart>(signature.Parts, part => part is TokenSignature.NamePart, null) as TokenSignature.NamePart;
+            TokenSignature.NamePart name_part = ArrayComparer.FirstOrDefaultWhere<TokenSignature.SignaturePart>(signature.Parts, part => part is TokenSignature.NamePart, null) as TokenSignature.NamePart;
             if (name_part == null || !name_part.Location.Valid)
                 return null;
 

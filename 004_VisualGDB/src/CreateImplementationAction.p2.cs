@@ -36,7 +36,7 @@ public partial class CreateImplementationAction
                 // An edit inside the span is accepted only if it leaves the first character, the
                 // last character of in_range and the character before the semicolon untouched; an
                 // edit at any of those drops the action.
-                if (!change.o.Contains(in_range.InclusiveStart) && !change.o.Contains(in_range.ExclusiveEnd + new CoordinateDelta(0, -1)) && !change.o.Contains(implementation_start + new CoordinateDelta(0, -1)))
+                if (!change.ReplacedRange.Contains(in_range.InclusiveStart) && !change.ReplacedRange.Contains(in_range.ExclusiveEnd + new CoordinateDelta(0, -1)) && !change.ReplacedRange.Contains(implementation_start + new CoordinateDelta(0, -1)))
                 {
                     in_range = new SourceRange(SourceRangeHelpers.MapCoordinates(in_range.InclusiveStart, change), SourceRangeHelpers.MapCoordinates(in_range.ExclusiveEnd, change));
                     implementation_start = SourceRangeHelpers.MapCoordinates(implementation_start, change);
@@ -44,7 +44,7 @@ public partial class CreateImplementationAction
 
                     // The edited text is reparsed with the stored name; if it no longer parses as
                     // a signature the action is dropped.
-                    string current_text = ((ITextSource)document).a_4(new SourceRange(in_range.InclusiveStart, implementation_start), false);
+                    string current_text = ((ITextSource)document).TextInRange(new SourceRange(in_range.InclusiveStart, implementation_start), false);
                     if (current_text != null)
                     {
                         TokenSignature changed_content = TokenSignature.Parse(current_text, in_range.InclusiveStart, m_name, true, true);
@@ -111,9 +111,9 @@ public partial class CreateImplementationAction
             if (source_context == null || source_context.t == null || source_context.d1 == null)
                 throw new Exception("Cannot fetch entity range information block");
 
-            SourceText sync_ctx = context.g5.b2(context.j4);
+            SourceText sync_ctx = context.CodeSense.ReadSourceText(context.FilePath);
             if (sync_ctx == null)
-                throw new Exception("Cannot fetch file contents for " + context.j4);
+                throw new Exception("Cannot fetch file contents for " + context.FilePath);
 
             // The declaration is looked up again from current document contents rather than
             // trusting entity, since the file may have changed since TryCreate.
@@ -143,7 +143,7 @@ public partial class CreateImplementationAction
                 throw new Exception("Cannot extract the size of last expression token");
             stmt_stop = stmt_stop.WithCharOffset(ident_stop.End + 1);
 
-            string stmt = ((ITextSource)document).a_4(new SourceRange(stmt_start, stmt_stop), true);
+            string stmt = ((ITextSource)document).TextInRange(new SourceRange(stmt_start, stmt_stop), true);
             string sym_name = entry.ShortName;
             if (sym_name.StartsWith("~"))
                 sym_name = sym_name.Substring(1);
@@ -190,7 +190,7 @@ public partial class CreateImplementationAction
                 context.u5.b_2(x, "while trying to resolve nested type names", ProbeOptions.None);
             }
 
-            TokenSignature.SignatureWriter writer = signature.Format(context.g5.o1, argumentsPerLine, context.u3, TokenSignature.OutputMode.Brief, "");
+            TokenSignature.SignatureWriter writer = signature.Format(context.CodeSense.Host, argumentsPerLine, context.u3, TokenSignature.OutputMode.Brief, "");
 
             // uint.MaxValue in declaration.i means no details entry exists for the constructor, so
             // no initializer list is written.
@@ -200,7 +200,7 @@ public partial class CreateImplementationAction
                 // The layout setting decides where separators go. With trailing commas: ":" then
                 // newline then " a()", "," newline " b()". Otherwise: newline then " : a()",
                 // newline " , b()".
-                bool trailing_commas = context.g5.o1.e5.Formatting.NewLines.MemberInitializers == StatementFormattingSettings.MemberInitializerLayout.EndLinesWithCommas;
+                bool trailing_commas = context.CodeSense.Host.Settings.Formatting.NewLines.MemberInitializers == StatementFormattingSettings.MemberInitializerLayout.EndLinesWithCommas;
 
                 writer.Indent();
                 Document2.EntityDetails.MemberDetails details;
@@ -237,7 +237,7 @@ public partial class CreateImplementationAction
 
             // Whether the opening brace goes on its own line follows the Functions newline
             // setting.
-            if (context.g5.o1.e5.Formatting.NewLines.Functions != StatementFormattingSettings.NewLineMode.Remove)
+            if (context.CodeSense.Host.Settings.Formatting.NewLines.Functions != StatementFormattingSettings.NewLineMode.Remove)
                 writer.NewLine();
 
             writer.Append(" ", "{");
@@ -253,7 +253,7 @@ public partial class CreateImplementationAction
         }
         catch (Exception x)
         {
-            context.g5.o1.x1(x);
+            context.CodeSense.Host.ReportException(x);
         }
     }
 
