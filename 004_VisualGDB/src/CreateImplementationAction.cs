@@ -72,7 +72,7 @@ public partial class CreateImplementationAction : CodeActionBase, IEditAwareActi
 
             // Scans forward from the declaration end: a brace before the first semicolon means a
             // body already follows, so no action is offered.
-            using (SyntaxSessions.ScanCursor cursor = context.x4(stmt_end.Line, stmt_end.CharOffset, document, null))
+            using (SyntaxSessions.ScanCursor cursor = context.CreateScanCursor(stmt_end.Line, stmt_end.CharOffset, (TextDocument2)document, null))
                 foreach (SyntaxSessions.ScanToken token in cursor.Scan(true, stmt_end.CharOffset, -1, false))
                 {
                     string token_text = cursor.GetText(token);

@@ -187,7 +187,7 @@ public partial class CreateImplementationAction
             }
             catch (Exception x)
             {
-                context.u5.b_2(x, "while trying to resolve nested type names", ProbeOptions.None);
+                context.Logger.LogException(x, "while trying to resolve nested type names", ProbeOptions.None);
             }
 
             TokenSignature.SignatureWriter writer = signature.Format(context.CodeSense.Host, argumentsPerLine, context.u3, TokenSignature.OutputMode.Brief, "");
