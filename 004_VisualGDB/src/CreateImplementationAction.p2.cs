@@ -107,7 +107,7 @@ public partial class CreateImplementationAction
     {
         try
         {
-            Document2 source_context = context.y(DependencyFlags.h | DependencyFlags.o | DependencyFlags.q, true);
+            Document2 source_context = context.CodeSense.GetExtendedRdbData(context.Handle, context.FilePath, DependencyFlags.h | DependencyFlags.o | DependencyFlags.q, true);
             if (source_context == null || source_context.t == null || source_context.d1 == null)
                 throw new Exception("Cannot fetch entity range information block");
 
