@@ -179,7 +179,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 			}
 		}
 
-		return new l53(selectedTargetStuff, selectedTargetStuff.PrimaryTarget, targetDirectory, b1.h);
+		return new MbedTarget(selectedTargetStuff, selectedTargetStuff.PrimaryTarget, targetDirectory, b1.h);
 	}
 
 	public void CloneMbedTarget(string current, string projectDir)
@@ -223,20 +223,20 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 
 	protected override SourceItemNode CreateTargetNode(BuildTarget2 a)
 	{
-		if (a is l53)
-			return new MbedSourceFolderNode(this, a as l53);
+		if (a is MbedTarget)
+			return new MbedSourceFolderNode(this, a as MbedTarget);
 		return base.CreateTargetNode(a);
 	}
 
 	public override AnalysisResult CreateNodeFor(IIdentifiable a, NullSettingsSerializer b)
 	{
-		if (a is dd libraries)
+		if (a is MbedProjectSettings libraries)
 			return new LibrariesFolderNode(this, libraries);
 		else if (a is gq3 folder)
 			return new vk3(this, folder);
-		else if (a is er1 loading)
+		else if (a is MbedPackageInfo loading)
 			return new MbedLoadingNode(this, loading);
-		else if (a is v93 library)
+		else if (a is MbedLibraryItem library)
 			return new MbedLibraryNode(this, library);
 		else if (a is ProjectFileNode test)
 			return new MbedTestItem(this, test);
