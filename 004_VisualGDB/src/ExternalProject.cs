@@ -18,12 +18,12 @@ partial class ExternalProject : ComponentReference
 
     public bool IsSupported { get { return true; } }
 
-    public virtual ComponentSource Source { get { return null; } }
+    public virtual CodeModel2.ComponentSource Source { get { return null; } }
 
     /// <summary>
-    /// The project's configuration serves as its component index.
+    /// The project's configuration is the index (the file) that holds it.
     /// </summary>
-    IItemIndex ComponentReference.Index { get { return Configuration; } }
+    IItemIndex ComponentReference.Owner { get { return Configuration; } }
 
     /// <summary>
     /// Resetting is not supported and always throws.
