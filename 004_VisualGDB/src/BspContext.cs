@@ -15,7 +15,7 @@ using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Packages;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
-using VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
+using static VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Backend.Subsystems.Settings;
 using VisualGDB.Common_GUI.WPF.Property_pages;
@@ -24,7 +24,11 @@ using VisualGDB.GUI.Portable.Embedded;
 using VisualGDB.GUI.Portable.PropertyPages.Embedded;
 using VisualGDB.Interfaces.Plugins;
 using VisualGDB.TestEngine;
+using AdvancedFileConfiguration = GalleRio.AdvancedFileConfiguration;
+using VirtualDirRecord = GalleRio.VirtualDirRecord;
 using File = System.IO.File;
+using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
+using PackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog.PackageCatalog;
 
 internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDisposable, IMemoryMapSource, ITestFrameworkSource, ManagedSubsystem
 {
@@ -138,7 +142,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 			Profile = XmlTools.LoadObject<EmbeddedProfile>(profileFilePath);
 		}
 
-		_toolchain = TryLoadToolchain(() => AppHost.FrameworkCatalog.Toolchains.GetToolchainByKey(null, model.ImportedProject, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.ARM_GNU, _customizationContext));
+		_toolchain = TryLoadToolchain(() => AppHost.FrameworkCatalog.Toolchains.GetToolchainByKey(null, model.ImportedProject, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.Embedded, _customizationContext));
 		// While the project is loading, an unknown toolchain is tolerated so the project can still
 		// open. ToolchainInstance and _materializedToolchain then stay null. In every other
 		// context this throws.
@@ -360,7 +364,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		var externalTranslator = externalTranslatorOverride?.GetTranslatedMCU(toolchain?.BSPToolchain);
 		// A translator override that yields an MCU bypasses ResolveMCU entirely.
 		if (externalTranslator != null)
-			return new LoadedBSP.ConfiguredMCU(externalTranslator, dictMCUProperties?.ToDictionary());
+			return new LoadedBSP.ConfiguredMCU(externalTranslator, dictMCUProperties == null ? null : PropertyDictionary.ReadPropertyDictionary(dictMCUProperties));
 
 		return ResolveMCU(toolchain?.BSPToolchain, mcuID, Profile, _projectDir, dictMCUProperties, _customizationContext);
 	}
@@ -536,11 +540,11 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 			BspVersion = mcu.BSP.BSP.PackageVersion,
 			McuID = mcu.ExpandedMCU.ID,
 			ToolchainID = mcu.BSP.Toolchain.Toolchain.ToolchainID,
-			ToolchainVersion = mcu.BSP.Toolchain.Toolchain.Version,
-			MCUDefinitionFile = GetRelativeMcuDefinitionFile(mcu),
+			ToolchainVersion = mcu.BSP.Toolchain.Toolchain.GCCVersion,
+			MCUDefinitionFile = GetRelativeMcuDefinitionFile(mcu.MCU),
 			MCUProperties = PropertyDictionary.MakePropertyDictionary(mcu.Configuration),
 			BSPSourceFolderName = mcu.BSP.BSP.BSPSourceFolderName,
-			MCUMakFile = mcu.GeneratedMakFileName,
+			MCUMakFile = mcu.BSP.BSP.GeneratedMakFileName,
 			ReferencedFrameworks = referencedFrameworks,
 			FrameworkProperties = PropertyDictionary.MakePropertyDictionary(frameworkProperties),
 			TestFrameworkID = testFramework?.TestFrameworkID,
@@ -581,7 +585,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 			// An explicit language runs a single spec query. Auto runs the full detection and
 			// combines the results.
 			if (options.Language != ProbeLanguage.Auto)
-				return new ConfigurationResult.ProbeState { Specs = tester.GetSpecs(options.Language == ProbeLanguage.Cpp ? "c++" : "c") };
+				return new ConfigurationResult.ProbeState { RawSpecs = tester.GetRawGccSpecs(options.Language == ProbeLanguage.Cpp ? "c++" : "c") };
 
 			return CompilerSpecsProvider.RunToolchainTestAction<ConfigurationResult.ProbeState>(new ItemizedAction<ConfigurationResult.ProbeState>(tester.DetectToolchain), ConfigurationResult.CombinedSpecs);
 		}
@@ -861,7 +865,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 					if (!File.Exists(linkerScript.Path))
 						throw new FileNotFoundException("Missing " + linkerScript);
 
-					return LinkerScriptMemoryBuilder.BuildAdvancedMemoryMap(linkerScript.Path, context.ConvertLinkerScriptIncludePathToList(ProjectSettings.LinkerScriptIncludeSearchPath), new OutputLineHandler(context.ReportLine));
+					return LinkerScriptMemoryMap.Load(linkerScript.Path, context.ConvertLinkerScriptIncludePathToList(ProjectSettings.LinkerScriptIncludeSearchPath));
 				}
 				catch (Exception ex)
 				{
@@ -904,16 +908,16 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 	public void AddBuildVariables(BuildEnvironment remote)
 	{
 		if (ToolchainInstance?.Location != null)
-			remote.ReplaceOrAdd("TOOLCHAIN_ROOT", ToolchainInstance.Location);
+			remote.SetVariableValue("TOOLCHAIN_ROOT", ToolchainInstance.Location);
 		// These variables resolve the MCU, which can throw outside project load when the BSP is
 		// missing. BSP values become empty strings when the MCU has no BSP.
 		if (ProjectSettings.ExportAdvancedBuildVariables)
 		{
 			var props = GetConfiguredMcu(Profile.McuID, Profile.MCUProperties, null);
-			remote.ReplaceOrAdd("MCU_ID", props.ExpandedMCU.ID);
-			remote.ReplaceOrAdd("BSP_ROOT", props.BSP?.Directory ?? "");
-			remote.ReplaceOrAdd("BSP_ID", props.BSP?.BSP?.PackageID ?? "");
-			remote.ReplaceOrAdd("BSP_VERSION", props.BSP?.BSP?.PackageVersion ?? "");
+			remote.SetVariableValue("MCU_ID", props.ExpandedMCU.ID);
+			remote.SetVariableValue("BSP_ROOT", props.BSP?.Directory ?? "");
+			remote.SetVariableValue("BSP_ID", props.BSP?.BSP?.PackageID ?? "");
+			remote.SetVariableValue("BSP_VERSION", props.BSP?.BSP?.PackageVersion ?? "");
 		}
 	}
 
@@ -1000,7 +1004,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 
 	public ToolchainType GetToolchainType(PathSegments provider, BuildSubsystemBase buildSubsystem)
 	{
-		return ToolchainType.ARM_GNU;
+		return ToolchainType.Embedded;
 	}
 
 	public class UnknownBspException : Exception

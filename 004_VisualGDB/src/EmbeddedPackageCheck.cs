@@ -10,6 +10,7 @@ using VisualGDB.Backend.Packages;
 using VisualGDB.Backend.Subsystems.Debugging;
 using Dravidor.GUI.Portable.Dialogs;
 using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
+using PackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog.PackageCatalog;
 
 internal class EmbeddedPackageCheck : IResolver2 {
 	public CheckOutcome Resolve(IDataSourceContext context) {
@@ -80,7 +81,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 				// BSP does not supply it; a framework that is installed locally is checked for
 				// build rules instead.
 				if (!localPackages.TryGetValue(f, out localPackage) && !brokenFrameworkIDs.Contains(f)) {
-					var epackage = packageCatalog.c(delegate(DownloadablePackageCatalog.EFPSummary pkg) { return pkg.Frameworks?.FirstOrDefault(delegate(BSPEngine.EmbeddedFramework ef) { return ef.ID == f; } ) != null; }, true);
+					var epackage = packageCatalog.FindMatching(delegate(DownloadablePackageCatalog.EFPSummary pkg) { return pkg.Frameworks?.FirstOrDefault(delegate(BSPEngine.EmbeddedFramework ef) { return ef.ID == f; } ) != null; }, true);
 					if (epackage != null)
 						brokenFrameworks.Add(epackage);
 				} else if (localPackage != null) {
@@ -147,7 +148,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 		}
 		// The download summary is looked up in every case, even when a local BSP was found, so the
 		// repair prompt can still offer a download of the exact version.
-		result.downloadSummary = catalog.i<DownloadablePackageCatalog.BSPSummary>(ep.BspID, ep.BspVersion);
+		result.downloadSummary = catalog.FindVersion<DownloadablePackageCatalog.BSPSummary>(ep.BspID, ep.BspVersion);
 		return result;
 	}
 

@@ -6,6 +6,7 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Integration.RaspberryPi.Subsystems;
 using VisualGDB.Integration.RaspberryPi.Tools;
 using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
+using PackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog.PackageCatalog;
 
 internal partial class PicoSdkProjectCheck : IResolver2
 {
@@ -96,7 +97,7 @@ internal partial class PicoSdkProjectCheck : IResolver2
 					var catalog = new DownloadablePackageCatalog.PackageCatalog();
 					// A missing catalog entry throws, so no result is set and the project is not
 					// reloaded.
-					PicoSdkManager.InstallSdkFromPackage(catalog.FindPackages<DownloadablePackageCatalog.BSPSummary>(IsRequiredSDK, true).FirstOrDefault() ?? throw new Exception("Failed to locate Pico SDK " + reference.Version));
+					PicoSdkManager.InstallSdkFromPackage(catalog.FindMatching<DownloadablePackageCatalog.BSPSummary>(IsRequiredSDK, true) ?? throw new Exception("Failed to locate Pico SDK " + reference.Version));
 					break;
 				case PicoSDKSource.Git:
 					PicoSdkManager.CloneSdkFromGit(this.reference.Version);
