@@ -50,14 +50,14 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
         {
             owner = a;
         }
-        public object Command
+        public object CommandGroupId
         {
             get
             {
                 return ProjectTreeCommand.Libraries;
             }
         }
-        public void Execute(ICommandSource dh, object dg)
+        public void ExecuteCommand(ICommandSource dh, object dg)
         {
             // Commands arrive either as a CommandGroup or as a ProjectTreeCommand; any other value, or any
             // other member of these, is silently ignored.
@@ -80,7 +80,7 @@ class LibrariesFolderNode : ProjectSettingsBase<MbedProjectSettings>
                 }
             }
         }
-        public bool? IsEnabledFor(object dg)
+        public bool? QueryCommandState(object dg)
         {
             if (dg is CommandGroup)
             {

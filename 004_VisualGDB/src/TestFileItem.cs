@@ -50,7 +50,7 @@ internal class TestFileItem : EmbeddedTreeNode
         private readonly MbedProjectSubsystem _Project;
         private readonly TestFileInfo _Info;
 
-        public object NodeKind
+        public object CommandGroupId
         {
             get
             {
@@ -72,7 +72,7 @@ internal class TestFileItem : EmbeddedTreeNode
             _Info = info;
         }
 
-        public bool? GetCommandState(object command)
+        public bool? QueryCommandState(object command)
         {
             if (command is ProjectTreeCommand && (ProjectTreeCommand)command == ProjectTreeCommand.EnableSelectedTests)
                 return true;
