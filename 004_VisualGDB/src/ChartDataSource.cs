@@ -10,7 +10,7 @@ using VisualGDB.Backend.AdvancedAnalysis;
 /// </summary>
 public class ChartDataSource : IScalarRealtimeDataSource
 {
-	readonly List<ScalarRealtimeRecord> _Records = new List<ScalarRealtimeRecord>();
+	readonly TimeOrderedRecords<ScalarRealtimeRecord> _Records = new TimeOrderedRecords<ScalarRealtimeRecord>(r => r.Timestamp);
 	readonly string _EmptyMessage;
 	readonly Color _Color;
 
@@ -33,14 +33,12 @@ public class ChartDataSource : IScalarRealtimeDataSource
 	{
 		get
 		{
-			lock (_Records)
-			{
-				double min = 0;
-				for (int i = 0; i < _Records.Count; i++)
-					if (i == 0 || _Records[i].Value < min)
-						min = _Records[i].Value;
-				return min;
-			}
+			var records = _Records.ToList();
+			double min = 0;
+			for (int i = 0; i < records.Count; i++)
+				if (i == 0 || records[i].Value < min)
+					min = records[i].Value;
+			return min;
 		}
 	}
 
@@ -48,39 +46,23 @@ public class ChartDataSource : IScalarRealtimeDataSource
 	{
 		get
 		{
-			lock (_Records)
-			{
-				double max = 0;
-				for (int i = 0; i < _Records.Count; i++)
-					if (i == 0 || _Records[i].Value > max)
-						max = _Records[i].Value;
-				return max;
-			}
+			var records = _Records.ToList();
+			double max = 0;
+			for (int i = 0; i < records.Count; i++)
+				if (i == 0 || records[i].Value > max)
+					max = records[i].Value;
+			return max;
 		}
 	}
 
-	public TimeBounds Bounds
-	{
-		get
-		{
-			lock (_Records)
-				return _Records.Count == 0 ? new TimeBounds() : new TimeBounds(_Records[0].Timestamp, _Records[_Records.Count - 1].Timestamp);
-		}
-	}
+	public TimeBounds Bounds => _Records.Bounds;
 
 	/// <summary>
 	/// message is shown with the value, or null.
 	/// </summary>
 	public void AddRecord(ulong timestamp, double value, string message)
 	{
-		var record = new ScalarRealtimeRecord { Timestamp = timestamp, Value = value, OptionalValueMessage = message };
-		lock (_Records)
-		{
-			int index = _Records.Count;
-			while (index > 0 && _Records[index - 1].Timestamp > timestamp)
-				index--;
-			_Records.Insert(index, record);
-		}
+		_Records.Add(new ScalarRealtimeRecord { Timestamp = timestamp, Value = value, OptionalValueMessage = message });
 		DataUpdated?.Invoke(this, EventArgs.Empty);
 	}
 
@@ -89,25 +71,12 @@ public class ChartDataSource : IScalarRealtimeDataSource
 	/// </summary>
 	public IEnumerable<ScalarRealtimeRecord> GetRecords(ulong start, ulong size)
 	{
-		ulong end = start + size < start ? ulong.MaxValue : start + size;
-		var result = new List<ScalarRealtimeRecord>();
-		lock (_Records)
-		{
-			foreach (var rec in _Records)
-			{
-				if (rec.Timestamp > end)
-					break;
-				if (rec.Timestamp >= start)
-					result.Add(rec);
-			}
-		}
-		return result;
+		return _Records.GetRange(start, size);
 	}
 
 	public void DiscardCollectedData()
 	{
-		lock (_Records)
-			_Records.Clear();
+		_Records.Clear();
 		DataUpdated?.Invoke(this, EventArgs.Empty);
 	}
 }

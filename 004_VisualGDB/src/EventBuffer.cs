@@ -8,7 +8,7 @@ using VisualGDB.Backend.AdvancedAnalysis;
 /// </summary>
 public class EventBuffer : IRealtimeEventSource
 {
-	readonly List<RealtimeEventRecord> _Records = new List<RealtimeEventRecord>();
+	readonly TimeOrderedRecords<RealtimeEventRecord> _Records = new TimeOrderedRecords<RealtimeEventRecord>(r => r.Timestamp);
 	readonly string _EmptyMessage;
 
 	public EventBuffer(string emptyMessage)
@@ -21,24 +21,11 @@ public class EventBuffer : IRealtimeEventSource
 	public event EventHandler DataUpdated;
 	public event PropertyChangedEventHandler PropertyChanged;
 
-	public TimeBounds Bounds
-	{
-		get
-		{
-			lock (_Records)
-				return _Records.Count == 0 ? new TimeBounds() : new TimeBounds(_Records[0].Timestamp, _Records[_Records.Count - 1].Timestamp);
-		}
-	}
+	public TimeBounds Bounds => _Records.Bounds;
 
 	public void AddRecord(ulong timestamp, string message)
 	{
-		lock (_Records)
-		{
-			int index = _Records.Count;
-			while (index > 0 && _Records[index - 1].Timestamp > timestamp)
-				index--;
-			_Records.Insert(index, new RealtimeEventRecord { Timestamp = timestamp, Message = message });
-		}
+		_Records.Add(new RealtimeEventRecord { Timestamp = timestamp, Message = message });
 		DataUpdated?.Invoke(this, EventArgs.Empty);
 	}
 
@@ -47,25 +34,12 @@ public class EventBuffer : IRealtimeEventSource
 	/// </summary>
 	public IEnumerable<RealtimeEventRecord> GetRecords(ulong start, ulong size)
 	{
-		ulong end = start + size < start ? ulong.MaxValue : start + size;
-		var result = new List<RealtimeEventRecord>();
-		lock (_Records)
-		{
-			foreach (var rec in _Records)
-			{
-				if (rec.Timestamp > end)
-					break;
-				if (rec.Timestamp >= start)
-					result.Add(rec);
-			}
-		}
-		return result;
+		return _Records.GetRange(start, size);
 	}
 
 	public void DiscardCollectedData()
 	{
-		lock (_Records)
-			_Records.Clear();
+		_Records.Clear();
 		DataUpdated?.Invoke(this, EventArgs.Empty);
 	}
 }

@@ -10,7 +10,7 @@ using VisualGDB.Backend.AdvancedAnalysis;
 /// </summary>
 public class ExpressionDataProviderBase : IRealtimeDataProvider, IResourceOccupancyDataSource
 {
-	readonly List<ResourceOccupancyRecord> _Records = new List<ResourceOccupancyRecord>();
+	readonly TimeOrderedRecords<ResourceOccupancyRecord> _Records = new TimeOrderedRecords<ResourceOccupancyRecord>(r => r.Start, r => r.Start + r.Length);
 	bool _Paused;
 
 	/// <summary>
@@ -63,34 +63,14 @@ public class ExpressionDataProviderBase : IRealtimeDataProvider, IResourceOccupa
 	public Brush MergedBrush => new SolidColorBrush(Color.FromArgb(128, Color.R, Color.G, Color.B));
 	public Brush TextBrush => Brushes.White;
 
-	public TimeBounds Bounds
-	{
-		get
-		{
-			lock (_Records)
-			{
-				if (_Records.Count == 0)
-					return new TimeBounds();
-				ulong end = 0;
-				foreach (var rec in _Records)
-					end = Math.Max(end, rec.Start + rec.Length);
-				return new TimeBounds(_Records[0].Start, end);
-			}
-		}
-	}
+	public TimeBounds Bounds => _Records.Bounds;
 
 	/// <summary>
 	/// Records arrive in time order; one that starts before the last is placed by its start time.
 	/// </summary>
 	public void AddRecord(ResourceOccupancyRecord record)
 	{
-		lock (_Records)
-		{
-			int index = _Records.Count;
-			while (index > 0 && _Records[index - 1].Start > record.Start)
-				index--;
-			_Records.Insert(index, record);
-		}
+		_Records.Add(record);
 		DataUpdated?.Invoke(this, EventArgs.Empty);
 	}
 
@@ -99,25 +79,12 @@ public class ExpressionDataProviderBase : IRealtimeDataProvider, IResourceOccupa
 	/// </summary>
 	public IEnumerable<ResourceOccupancyRecord> GetRecords(ulong start, ulong size)
 	{
-		ulong end = start + size < start ? ulong.MaxValue : start + size;
-		var result = new List<ResourceOccupancyRecord>();
-		lock (_Records)
-		{
-			foreach (var rec in _Records)
-			{
-				if (rec.Start > end)
-					break;
-				if (rec.Start + rec.Length >= start)
-					result.Add(rec);
-			}
-		}
-		return result;
+		return _Records.GetRange(start, size);
 	}
 
 	public void DiscardCollectedData()
 	{
-		lock (_Records)
-			_Records.Clear();
+		_Records.Clear();
 		DataUpdated?.Invoke(this, EventArgs.Empty);
 	}
 
