@@ -65,6 +65,7 @@ public class LaunchOptionsTests
     }
 }
 
+[Collection("AppHost")]
 public class LaunchSettingsFactoryTests
 {
     [Fact]

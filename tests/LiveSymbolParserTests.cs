@@ -10,6 +10,7 @@ using Xunit;
 /// Live watch symbols: the global variables and types of a program built by gcc, read from its
 /// DWARF and pinned to their addresses.
 /// </summary>
+[Collection("AppHost")]
 public class LiveSymbolParserTests : IDisposable
 {
     const string Program = @"typedef enum { IDLE = 0, RUNNING = 3, BLOCKED = -1 } state_t;

@@ -6,6 +6,7 @@ using VisualGDB.Integration.RaspberryPi.Subsystems;
 using VisualGDB.Integration.RaspberryPi.Tools;
 using Xunit;
 
+[Collection("AppHost")]
 public class PicoSdkProjectCheckTests
 {
 	class LoadContext : IDataSourceContext
