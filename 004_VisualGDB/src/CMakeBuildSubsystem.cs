@@ -1,5 +1,7 @@
 using BSPEngine;
 using CppProjectEngine.Interfaces;
+using CppProjectEngine.Reconstructed;
+using CodeSenseProfile = GalleRio.CppEngine.CodeSenseProfile;
 using MeldeTia.Tools;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using ZalmeZa.Commands;
@@ -516,7 +518,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 		return new ConfigurationExport { Flags = ParseCMakeFlags() };
 	}
 
-	public LinkerFlagsSnapshot GetLinkLibraries(BuildTarget3 buildTarget, string targetID)
+	public LinkerFlagsSnapshot GetLinkerFlags(BuildTarget3 buildTarget, string targetID)
 	{
 		var project = buildTarget.GetProject() as CMakeProject;
 		// Projects that are not CMake projects fall back to the parsed flags. An unknown target

@@ -461,7 +461,7 @@ class MSBuildSubsystem : ProjectSubsystemBase, BuildSettingsProvider, IBuildSett
 		ds.DefaultRemoteHostSettings = rhs ?? new RemoteHostSettings();
 	}
 
-	public LinkerFlagsSnapshot GetLinkerOptions(BuildTarget3 vcp, string entityToBuild)
+	public LinkerFlagsSnapshot GetLinkerFlags(BuildTarget3 vcp, string entityToBuild)
 	{
 		// Runs through AppHost.Invoke, so configuration access happens on the host's thread.
 		return AppHost.Invoke(() =>

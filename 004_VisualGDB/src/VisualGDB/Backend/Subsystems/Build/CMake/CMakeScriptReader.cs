@@ -23,12 +23,6 @@ namespace VisualGDB.Backend.Subsystems.Build.CMake
 			/// Space-separated, as link_directories lists them.
 			/// </summary>
 			public string LibraryDirectories;
-
-			public string[] MacroDefinitions
-			{
-				get { return PreprocessorMacros; }
-				set { PreprocessorMacros = value; }
-			}
 		}
 
 		public struct ConfigFlags

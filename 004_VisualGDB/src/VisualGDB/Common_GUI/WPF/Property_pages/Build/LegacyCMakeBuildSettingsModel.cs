@@ -287,8 +287,8 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 
 				// A target chosen in pending, not yet saved changes takes precedence over the
 				// stored setting.
-				if (pendingChanges != null && pendingChanges.TargetFlags.HasValue)
-					effectiveSelectedTarget = pendingChanges.MainCMakeTarget;
+				if (pendingChanges != null && pendingChanges.MainTarget.HasValue)
+					effectiveSelectedTarget = pendingChanges.MainTargetID;
 				else
 					effectiveSelectedTarget = tool.BuildSettings.MainCMakeTarget;
 
@@ -408,7 +408,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 				string selectedName = SelectedTarget;
 				if (selectedName == AutoTargetWrapperText)
 					selectedName = null;
-				settings.MainCMakeTarget = pendingChanges.MainCMakeTarget = selectedName;
+				settings.MainCMakeTarget = pendingChanges.MainTargetID = selectedName;
 
 				string[] allLibDirs = LibraryDirectories;
 				// This rewrites the LibraryDirectories array itself, not a copy. Relative paths
@@ -419,7 +419,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 
 				// The order is -L directories, then -l names, then other inputs. Example: dirs
 				// ["lib"] and names ["m"] give "-L${CMAKE_SOURCE_DIR}/lib -lm".
-				pendingChanges.TargetFlags = new CMakeScriptReader.TargetSettings()
+				pendingChanges.MainTarget = new CMakeScriptReader.TargetSettings()
 				{
 					LinkerFlags = (allLibDirs.Select(d => "-L" + d).Concat(LibraryNames.Select(d => "-l" + d)).Concat(AdditionalLinkerInputs)).ToArray(),
 				};
@@ -435,7 +435,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 
 				// Shared macros are written back as -D flags into both the C and C++ strings, and
 				// empty entries are dropped.
-				pendingChanges.ConfigSettings = new CMakeScriptReader.ConfigFlags
+				pendingChanges.ConfigFlags = new CMakeScriptReader.ConfigFlags
 				{
 					CFLAGS = string.Join(" ", (((PreprocessorMacros ?? new string[] { })).Select(m => ("-D" + m)).PrependSlow(CFLAGS)).Where(s => !String.IsNullOrEmpty(s)).ToArray()),
 					CXXFLAGS = string.Join(" ", (((PreprocessorMacros ?? new string[] { })).Select(m => ("-D" + m)).PrependSlow(CXXFLAGS)).Where(s => !String.IsNullOrEmpty(s)).ToArray()),
@@ -459,7 +459,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 					CXXFLAGS = CommonCXXFLAGS,
 					LibraryDirectories = string.Join(" ", allLibDirs),
 					IncludeDirectories = CommonIncludeDirectories.Select(s => s.TrimEnd('\\')).ToArray(),
-					MacroDefinitions = CommonPreprocessorMacros,
+					PreprocessorMacros = CommonPreprocessorMacros,
 				};
 
 				ectx.InvalidateIntelliSenseSetup();
