@@ -495,12 +495,12 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         return base.CreateNodeFor(item, serializer);
     }
 
-    public override string GetDisplayPath(object item)
+    public override string GetItemDisplayName(object item)
     {
         var file = item as SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode;
         if (file != null && file.Owner is SketchTarget)
             return new FolderInfo(ProjectLocation.Path, PathKind.Default).GetItem(file.DisplayName).DisplayPath;
-        return base.GetDisplayPath(item);
+        return base.GetItemDisplayName(item);
     }
 
     /// <summary>

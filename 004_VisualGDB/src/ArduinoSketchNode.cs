@@ -99,7 +99,7 @@ internal class ArduinoSketchNode : SourceItemNode
 
 	string GetPlatformPath(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode file)
 	{
-		return project.GetDisplayPath(file) ?? "";
+		return project.GetItemDisplayName(file) ?? "";
 	}
 
 	class CommandHandler : SourceItemNode.SourceItemCommands

@@ -165,6 +165,51 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	public virtual CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(GalleRio.CppEngine.MissingHeaderFile[] missingHeaders, bool headersChangedSinceLastCall) => null;
 
 	/// <summary>
+	/// The code-sense view of the configuration changed; the project's code model is read again for
+	/// it. A kind of project whose language needs more (the sketches of an Arduino project) asks for
+	/// the open files to be parsed again too.
+	/// </summary>
+	public virtual void OnConfigurationInvalidated(GalleRio.CppEngine.ConfigurationInvalidatedProjectArgs args)
+	{
+		ReloadCodeModel(false);
+	}
+
+	/// <summary>
+	/// Opens the terminal of the device that the project is programmed to; a kind of project that
+	/// knows its device's port offers it, the others refuse.
+	/// </summary>
+	public virtual void OpenDeviceTerminal()
+	{
+		throw new NotSupportedException("A device terminal is not supported for " + Path.GetFileName(ProjectFilePath ?? ""));
+	}
+
+	/// <summary>
+	/// The language extension that code sense parses the project's files with (the Arduino
+	/// sketches); plain C and C++ projects need none.
+	/// </summary>
+	public virtual GalleRio.CppEngine.DomainSpecificLanguageExtension LanguageExtension => null;
+
+	/// <summary>
+	/// Whether the file of the tree is one of the project's own component files (an Arduino
+	/// sketch, an ESP-IDF component's file); plain sources are not.
+	/// </summary>
+	protected virtual bool IsComponentFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node) => false;
+
+	/// <summary>
+	/// The model of the bar above the editor for what the code-model query found (an Arduino
+	/// sketch's board and libraries); a project that shows nothing there has none.
+	/// </summary>
+	protected virtual CppProjectEngine.Interfaces.ITopSourceBarModel GetTopBarModel(ProjectAnalysisResult[] results) => null;
+
+	/// <summary>
+	/// Adds the readers of the project's own build output lines (progress, errors) to the parser of
+	/// the build log; the parser's own readers handle the rest.
+	/// </summary>
+	protected virtual void RegisterOutputFilters(BuildLogParser parser)
+	{
+	}
+
+	/// <summary>
 	/// Whether the last build is still current. Without a quick check of its own a project cannot
 	/// tell, so it is taken as outdated (and built before it is used).
 	/// </summary>

@@ -245,9 +245,9 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		return base.CreateNodeFor(a, b);
 	}
 
-	public override string GetDisplayPath(object a)
+	public override string GetItemDisplayName(object a)
 	{
-		return base.GetDisplayPath(a);
+		return base.GetItemDisplayName(a);
 	}
 
 	public DiscoveredHeaderDirectoryAddContext[] GetSupportedAddContexts(string targetRelativePath)
