@@ -321,12 +321,31 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 		{
 			_RunningQuery?.Cancel();
 			ProjectContext = context;
+			LoadMbedSettings(context, null);
 			query = _RunningQuery = CreateCodeModelBuilder(configuration, null, request);
 			previous = clean ? null : AnalysisResults;
 		}
 
 		string snapshotFile = Path.Combine(context.BuildDirectory, CodeModelSnapshotFileName);
 		new System.Threading.Thread(() => RunCodeModelQuery(query, snapshotFile, previous)) { IsBackground = true, Name = "Code model query" }.Start();
+	}
+
+	/// <summary>
+	/// Reads what the project takes from the context that its code model is read in (environment:
+	/// the log of the query, null when there is none); the base takes nothing beyond the context
+	/// itself, a kind of project loads its own settings from it (the Mbed targets).
+	/// </summary>
+	protected virtual void LoadMbedSettings(PathSegments context, BuildEnvironment2 environment)
+	{
+	}
+
+	/// <summary>
+	/// The code-model query failed (the error is logged); a kind of project that can repair the
+	/// cause offers it to the user (the Mbed project: restoring a missing mbed-os checkout), the
+	/// base has nothing to offer.
+	/// </summary>
+	protected virtual void OfferMbedOsRestore(Exception error)
+	{
 	}
 
 	const string CodeModelSnapshotFileName = "CodeModelSnapshot.txt";
@@ -374,6 +393,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 				if (_RunningQuery == query)
 					_RunningQuery = null;
 			}
+			OfferMbedOsRestore(ex);
 		}
 	}
 
