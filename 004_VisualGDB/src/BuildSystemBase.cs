@@ -24,6 +24,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 		: base(settings)
 	{
 		Images = images;
+		CodeModelUpdater.ConfigurationChanged += (sender, args) => OnConfigurationInvalidated(args);
 	}
 
 	protected abstract string QueryingStatusText { get; }
@@ -165,13 +166,13 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	public virtual CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(GalleRio.CppEngine.MissingHeaderFile[] missingHeaders, bool headersChangedSinceLastCall) => null;
 
 	/// <summary>
-	/// The code-sense view of the configuration changed; the project's code model is read again for
-	/// it. A kind of project whose language needs more (the sketches of an Arduino project) asks for
-	/// the open files to be parsed again too.
+	/// A new code model was handed to code sense (CodeModelUpdater.ConfigurationChanged, seen here
+	/// before code sense sees it): the base hands the args on as the updater made them; a kind of
+	/// project whose language needs more (the sketches of an Arduino project) asks for the open
+	/// files to be parsed again.
 	/// </summary>
 	public virtual void OnConfigurationInvalidated(GalleRio.CppEngine.ConfigurationInvalidatedProjectArgs args)
 	{
-		ReloadCodeModel(false);
 	}
 
 	/// <summary>
