@@ -552,12 +552,12 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     }
 
     /// <summary>
-    /// Only the primary source folder of the sketch target is provided; any other kind or target
+    /// Only the virtual folders of the sketch target (its root sketch folder) are provided; source groups or another target
     /// reports none.
     /// </summary>
-    public override bool TryGetSourceFolder(BuildTarget target, CMakeProjectModel.SourceFolderKind kind, out VirtualSourceFolder folder, bool flag = false)
+    public override bool TryGetVirtualFolder(BuildTarget target, CMakeProjectModel.FolderMode kind, out VirtualSourceFolder folder, bool flag = false)
     {
-        if (kind != CMakeProjectModel.SourceFolderKind.Primary)
+        if (kind != CMakeProjectModel.FolderMode.VirtualFolders)
         {
             folder = null;
             return false;

@@ -183,6 +183,28 @@ internal abstract class CMakeProjectModel : IProjectContext
 	}
 
 	/// <summary>
+	/// The two ways a target's sources are grouped in the tree: the project's own virtual folders,
+	/// or the source groups that the build files declare.
+	/// </summary>
+	public enum FolderMode
+	{
+		VirtualFolders,
+		SourceGroups,
+	}
+
+	/// <summary>
+	/// The target's folder of the given grouping: the virtual folders are those of
+	/// TryGetVirtualFolder; a project that reads no source groups from its build files has none.
+	/// </summary>
+	public virtual bool TryGetVirtualFolder(BuildTarget target, FolderMode mode, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder folder, bool create = false)
+	{
+		if (mode == FolderMode.VirtualFolders)
+			return TryGetVirtualFolder(target, out folder, create);
+		folder = null;
+		return false;
+	}
+
+	/// <summary>
 	/// The name under which an item of the tree (a source file, a folder) is stored in the
 	/// project's virtual folders; null for an item that the project does not name.
 	/// </summary>

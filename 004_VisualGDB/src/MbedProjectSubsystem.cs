@@ -260,7 +260,7 @@ class MbedProjectSubsystem : BuildSystemBase, IHighLevelHeaderDiscoveryTipProvid
 		throw new NotSupportedException("Cannot add include directories to Mbed projects");
 	}
 
-	public override bool TryGetVirtualFolder(BuildTarget t, CMakeProjectModel.SourceFolderKind commonBuildData, out VirtualSourceFolder compiledSubFolder, bool callerReleaseMode = false)
+	public override bool TryGetVirtualFolder(BuildTarget t, CMakeProjectModel.FolderMode commonBuildData, out VirtualSourceFolder compiledSubFolder, bool callerReleaseMode = false)
 	{
 		compiledSubFolder = null;
 		return false;
