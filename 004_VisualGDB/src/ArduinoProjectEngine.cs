@@ -495,12 +495,12 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
         return base.CreateNodeFor(item, serializer);
     }
 
-    public override string GetDisplayPath(object item)
+    public override string GetItemDisplayName(object item)
     {
         var file = item as SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode;
         if (file != null && file.Owner is SketchTarget)
             return new FolderInfo(ProjectLocation.Path, PathKind.Default).GetItem(file.DisplayName).DisplayPath;
-        return base.GetDisplayPath(item);
+        return base.GetItemDisplayName(item);
     }
 
     /// <summary>
@@ -552,12 +552,12 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     }
 
     /// <summary>
-    /// Only the primary source folder of the sketch target is provided; any other kind or target
+    /// Only the virtual folders of the sketch target (its root sketch folder) are provided; source groups or another target
     /// reports none.
     /// </summary>
-    public override bool TryGetSourceFolder(BuildTarget target, CMakeProjectModel.SourceFolderKind kind, out VirtualSourceFolder folder, bool flag = false)
+    public override bool TryGetVirtualFolder(BuildTarget target, CMakeProjectModel.FolderMode kind, out VirtualSourceFolder folder, bool flag = false)
     {
-        if (kind != CMakeProjectModel.SourceFolderKind.Primary)
+        if (kind != CMakeProjectModel.FolderMode.VirtualFolders)
         {
             folder = null;
             return false;

@@ -24,6 +24,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 		: base(settings)
 	{
 		Images = images;
+		CodeModelUpdater.ConfigurationChanged += (sender, args) => OnConfigurationInvalidated(args);
 	}
 
 	protected abstract string QueryingStatusText { get; }
@@ -165,6 +166,51 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	public virtual CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(GalleRio.CppEngine.MissingHeaderFile[] missingHeaders, bool headersChangedSinceLastCall) => null;
 
 	/// <summary>
+	/// A new code model was handed to code sense (CodeModelUpdater.ConfigurationChanged, seen here
+	/// before code sense sees it): the base hands the args on as the updater made them; a kind of
+	/// project whose language needs more (the sketches of an Arduino project) asks for the open
+	/// files to be parsed again.
+	/// </summary>
+	public virtual void OnConfigurationInvalidated(GalleRio.CppEngine.ConfigurationInvalidatedProjectArgs args)
+	{
+	}
+
+	/// <summary>
+	/// Opens the terminal of the device that the project is programmed to; a kind of project that
+	/// knows its device's port offers it, the others refuse.
+	/// </summary>
+	public virtual void OpenDeviceTerminal()
+	{
+		throw new NotSupportedException("A device terminal is not supported for " + Path.GetFileName(ProjectFilePath ?? ""));
+	}
+
+	/// <summary>
+	/// The language extension that code sense parses the project's files with (the Arduino
+	/// sketches); plain C and C++ projects need none.
+	/// </summary>
+	public virtual GalleRio.CppEngine.DomainSpecificLanguageExtension LanguageExtension => null;
+
+	/// <summary>
+	/// Whether the file of the tree is one of the project's own component files (an Arduino
+	/// sketch, an ESP-IDF component's file); plain sources are not.
+	/// </summary>
+	protected virtual bool IsComponentFile(SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FileNode node) => false;
+
+	/// <summary>
+	/// The model of the bar above the editor for what the code-model query found (an Arduino
+	/// sketch's board and libraries); a project that shows nothing there has none.
+	/// </summary>
+	protected virtual CppProjectEngine.Interfaces.ITopSourceBarModel GetTopBarModel(ProjectAnalysisResult[] results) => null;
+
+	/// <summary>
+	/// Adds the readers of the project's own build output lines (progress, errors) to the parser of
+	/// the build log; the parser's own readers handle the rest.
+	/// </summary>
+	protected virtual void RegisterOutputFilters(BuildLogParser parser)
+	{
+	}
+
+	/// <summary>
 	/// Whether the last build is still current. Without a quick check of its own a project cannot
 	/// tell, so it is taken as outdated (and built before it is used).
 	/// </summary>
@@ -276,12 +322,31 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 		{
 			_RunningQuery?.Cancel();
 			ProjectContext = context;
+			LoadMbedSettings(context, null);
 			query = _RunningQuery = CreateCodeModelBuilder(configuration, null, request);
 			previous = clean ? null : AnalysisResults;
 		}
 
 		string snapshotFile = Path.Combine(context.BuildDirectory, CodeModelSnapshotFileName);
 		new System.Threading.Thread(() => RunCodeModelQuery(query, snapshotFile, previous)) { IsBackground = true, Name = "Code model query" }.Start();
+	}
+
+	/// <summary>
+	/// Reads what the project takes from the context that its code model is read in (environment:
+	/// the log of the query, null when there is none); the base takes nothing beyond the context
+	/// itself, a kind of project loads its own settings from it (the Mbed targets).
+	/// </summary>
+	protected virtual void LoadMbedSettings(PathSegments context, BuildEnvironment2 environment)
+	{
+	}
+
+	/// <summary>
+	/// The code-model query failed (the error is logged); a kind of project that can repair the
+	/// cause offers it to the user (the Mbed project: restoring a missing mbed-os checkout), the
+	/// base has nothing to offer.
+	/// </summary>
+	protected virtual void OfferMbedOsRestore(Exception error)
+	{
 	}
 
 	const string CodeModelSnapshotFileName = "CodeModelSnapshot.txt";
@@ -329,6 +394,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 				if (_RunningQuery == query)
 					_RunningQuery = null;
 			}
+			OfferMbedOsRestore(ex);
 		}
 	}
 
