@@ -65,12 +65,12 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     {
         ProjectTarget target = node.Owner as ProjectTarget ?? throw new Exception("Could not locate a target that defines " + node.DisplayName);
         TargetRecord record = GetOrCreateTargetRecord(ref target, ResolveMode.EditProperties);
-        if (target.BuildRule.Location.File == null)
+        if (target.BuildRule.Location.RawFilePath == null)
             throw new Exception(target.Model.name + " does not have a known definition location");
 
         // The definition file is prepared for editing before its document is fetched and changed.
-        CreateFileHandle(target.BuildRule.Location.File).Prepare(target.BuildRule.Location.File);
-        CMakeDocument document = GetProjectFile(target.BuildRule.Location.File);
+        CreateFileHandle(target.BuildRule.Location.RawFilePath).Prepare(target.BuildRule.Location.RawFilePath);
+        CMakeDocument document = GetProjectFile(target.BuildRule.Location.RawFilePath);
         // Statements inside a condition are skipped, because changing them would only affect some
         // configurations.
         CMakeStatement[] statements = document.Statements.Where(x => x.Condition == null).Where(IsHeaderFileOnlyStatement).ToArray();
@@ -1350,7 +1350,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     private SourceGroupEditor OpenSourceGroups(ProjectTarget target, out TargetRecord record)
     {
         record = GetOrCreateTargetRecord(ref target, ResolveMode.EditSourceGroups);
-        string file = target.BuildRule?.Location.File;
+        string file = target.BuildRule?.Location.RawFilePath;
         if (file == null)
             throw new Exception("Could not find the source file defining " + target.Model.name);
 

@@ -63,16 +63,16 @@ class OutputFileItem : FileItemBase
     }
 }
 
-class OutputsFolderItem : FolderItemBase<ProjectModel2.OutputsGroup>
+class OutputsFolderItem : FolderItemBase<ProjectModel2.OutputList>
 {
-    public OutputsFolderItem(CMakeProject builder, ProjectModel2.OutputsGroup e) : base(builder, "Additional Outputs", CMakeImageIndex.Folder_Output_Closed, CMakeImageIndex.Folder_Output_Open, e)
+    public OutputsFolderItem(CMakeProject builder, ProjectModel2.OutputList e) : base(builder, "Additional Outputs", CMakeImageIndex.Folder_Output_Closed, CMakeImageIndex.Folder_Output_Open, e)
     {
         Path2 = new BrowseSettings("cmake://" + e.Configuration?.FullPath + "/outputs");
     }
 
-    protected override string GetItemName(ProjectModel2.OutputsGroup cfg) => cfg.Configuration?.ApiConfiguration.name;
+    protected override string GetItemName(ProjectModel2.OutputList cfg) => cfg.Configuration?.ApiConfiguration.name;
 
-    protected override IEnumerable<IIdentifiable> GetChildren(ProjectModel2.OutputsGroup cfg)
+    protected override IEnumerable<IIdentifiable> GetChildren(ProjectModel2.OutputList cfg)
         => cfg.Outputs.Where(x => !x.IsExcluded).Cast<IIdentifiable>();
 }
 
@@ -226,7 +226,7 @@ class AddItemsFolderItem : FolderItemBase<ItemFolder>, ICommandHandler, IFolderA
         string fullPath = Path.Combine(result.Location, result.FinalName);
         // Only FileTemplate tags can be written, so any other selection fails before anything
         // touches the disk.
-        FileTemplate template = result.Item?.Tag as FileTemplate ?? throw new Exception("Unexpected template tag");
+        CMakeEditManager.FileTemplate template = result.Item?.Tag as CMakeEditManager.FileTemplate ?? throw new Exception("Unexpected template tag");
         // Creates missing directories first, as WriteAllText would fail otherwise; a null template
         // body becomes an empty file.
         Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
@@ -237,7 +237,7 @@ class AddItemsFolderItem : FolderItemBase<ItemFolder>, ICommandHandler, IFolderA
 
     public bool FileExists(string path)
     {
-        return File.Exists(UnderlyingObject.PathResolver.GetFullPath(path));
+        return File.Exists(UnderlyingObject.PathResolver.CreateEntry(path).FullPath);
     }
 
     public string GetUniqueItemName(string directory, string name)

@@ -19,7 +19,7 @@ class FolderNode4 : FolderNode<CMakeProject, CMakeImageIndex, ProjectModel2.Proj
 /// Virtual folder whose rename, move and delete are written to the target's model when the folder
 /// is a SourceGroupFolder with a target.
 /// </summary>
-class VirtualSourceFolderItem : VirtualFolderNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>
+class VirtualSourceFolderItem : VirtualFolderNode<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>
 {
     public VirtualSourceFolderItem(CMakeProject builder, BackendObject<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget> folder, IProjectAnalyzer<CMakeProject> analyzer)
         : base(builder, folder, analyzer, folder.Folder.ClosedImage, folder.Folder.OpenImage)

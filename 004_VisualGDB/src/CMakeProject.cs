@@ -313,7 +313,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public virtual IEnumerable<IIdentifiable> GetSourceProviders()
     {
-        return new IIdentifiable[] { CurrentCodeModel.c, new SettingsFileSource(Path.GetDirectoryName(ProjectSettings.SavedFileName), m_ModeSettings.ExtraFiles) };
+        var extraFiles = new SettingsFileSource(Path.GetDirectoryName(ProjectSettings.SavedFileName), m_ModeSettings.ExtraFiles);
+        extraFiles.Changed += (sender, e) => SetExtraFiles(extraFiles);
+        return new IIdentifiable[] { CurrentCodeModel.c, extraFiles };
     }
 
     public static void ShowCMakeVersionWarning()
@@ -459,7 +461,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => m_ModeSettings;
 
     public SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[] CurrentSourceItems
-        => m_RootNode.d_4.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetItems() ?? new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[0];
+        => m_RootNode.d_4.OfType<CMakeFilesFolderItem>().FirstOrDefault()?.GetChildItems() ?? new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[0];
 
     string[] CMakeInputFiles => m_CodeModel?.Files?.Inputs?.ArraySelect(x => x.path);
 
@@ -1096,10 +1098,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     protected virtual CMakeTargetItem UpdateTargetModel(ProjectModel2 a, bool b, ProjectStateData c, CMakeConfiguration d)
     {
-        if ((m_RootNode as CMakeProjectItem)?.Load(a) != true)
-            m_RootNode = new CMakeProjectItem(this, a);
+        if ((m_RootNode as ProjectItem2)?.UpdateFilter(a) != true)
+            m_RootNode = new ProjectItem2(this, a);
 
-        var root = m_RootNode as CMakeProjectItem;
+        var root = m_RootNode as ProjectItem2;
         if (root.IsFailed != b)
             root.IsFailed = b;
 
@@ -2014,10 +2016,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public NodeResult RenameSourceFile(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a, string b)
     {
         NodeResult result;
-        if (a.Owner is NatvisFilesGroup natvis)
-            result = natvis.RenameItem(a, b);
-        else if (a.Owner is CMakeTargetItem target)
-            result = EditManager.RenameSourceFile(target.Target, a, b);
+        if (a.Owner is ItemFolder folder)
+            result = folder.RenameItem(a.SourcePath, b);
+        else if (a.Owner is ProjectModel2.ProjectTarget target)
+            result = EditManager.RenameSourceFile(target, a, b);
         else
             throw new NotSupportedException("Don't know how to rename a source file from " + a.Owner?.ToString());
         return result;
@@ -2033,10 +2035,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public NodeResult DeleteSourceFile(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
     {
         NodeResult result = default;
-        if (a.Owner is NatvisFilesGroup natvis)
-            natvis.RemoveItem(a);
-        else if (a.Owner is CMakeTargetItem target)
-            result = EditManager.RenameSourceFile(target.Target, a, null);
+        if (a.Owner is ItemFolder folder)
+            folder.RemoveItem(a.SourcePath);
+        else if (a.Owner is ProjectModel2.ProjectTarget target)
+            result = EditManager.RenameSourceFile(target, a, null);
         else
             throw new NotSupportedException("Don't know how to delete a source file from " + a.Owner?.ToString());
         return result;
@@ -2204,7 +2206,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
     }
 
-    public partial class SettingsFileSource : IIdentifiable
+    public partial class SettingsFileSource : ItemFolder
     {
         /// <summary>
         /// The extra settings files (relative to the project's directory) and that directory.
@@ -2213,15 +2215,58 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         readonly FolderInfo b;
 
         public SettingsFileSource(string a, IEnumerable<string> b)
+            : base("Natvis Files", new FolderInfo(a, PathKind.Directory))
         {
-            this.b = new FolderInfo(a, PathKind.Directory);
+            this.b = PathResolver;
             var a1 = b?.ToList();
             if (a1 == null)
                 a1 = new List<string>();
 
             this.a = a1;
+            ItemKind = CMakeImageIndex.File_Generic;
+            FileFilter = new Dravidor.GUI.Portable.Services.MultiFileBrowseRequest("Add Natvis files", "Natvis files (*.natvis)|*.natvis", a);
+            ItemTemplates = new[] { new AddNewProjectItemWindow.Item { Name = "Debugger Visualization File", FileNameBase = "natvis.natvis", Type = AddNewProjectItemWindow.ItemType.GenericFile, Tag = new CMakeEditManager.FileTemplate { FileName = "natvis.natvis", Contents = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<AutoVisualizer xmlns=\"http://schemas.microsoft.com/vstudio/debugger/natvis/2010\">\n</AutoVisualizer>" } } };
         }
-        public string UniqueID => "<settings file list>";
+
+        public override string UniqueID => "<settings file list>";
+
+        public override IEnumerable<ComponentEntry> GetItems() => this.a.Select(c => b.CreateEntry(c)).ToArray();
+
+        /// <summary>
+        /// The files are kept relative to the project's directory; one that is listed already is
+        /// not added twice.
+        /// </summary>
+        public override void AddFiles(string[] fullPaths)
+        {
+            this.a.AddRange(fullPaths.Select(f => b.GetRelativePath(f)).Where(f => !this.a.Contains(f)).ToArray());
+            OnChanged();
+        }
+
+        public override void RemoveItem(ComponentEntry item)
+        {
+            // The comparison is exact and case-sensitive; the list is saved only if an entry went.
+            if (this.a.RemoveAll(f => StringComparer.InvariantCulture.Compare(f, item.Path) == 0) > 0)
+                OnChanged();
+        }
+
+        public override NodeResult RenameItem(ComponentEntry item, string newName)
+        {
+            for (int i = 0; i < this.a.Count; i++)
+            {
+                if (StringComparer.InvariantCulture.Compare(this.a[i], item.Path) != 0)
+                    continue;
+
+                // The directory part of the entry stays ("dbg/a.natvis" renamed to b.natvis gives
+                // "dbg/b.natvis"); an entry without one becomes the new name.
+                var old = this.a[i];
+                var leaf = old.LastIndexOfAny(new[] { '\\', '/' });
+                this.a[i] = leaf == -1 ? newName : old.Substring(0, leaf + 1) + newName;
+                OnChanged();
+                return new NodeResult { OldPath = new BrowseSettings(b.CreateEntry(old).FullPath), NewPath = new BrowseSettings(b.CreateEntry(this.a[i]).FullPath) };
+            }
+
+            return default(NodeResult);
+        }
 
         public List<SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode> d(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget> a)
         {

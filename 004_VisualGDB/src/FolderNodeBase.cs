@@ -47,4 +47,30 @@ abstract class FolderNodeBase<_UnderlyingType, _ProjectType, _IconIndexType, _Ta
 		UpdateChildrenRecursively2(GetChildren(item) ?? new IIdentifiable[0]);
 		return true;
 	}
+
+	/// <summary>
+	/// What the property grid shows for the folder; null for none.
+	/// </summary>
+	protected virtual BrowseObject CreateBrowseObject() => null;
+
+	public override BrowseNode CreateProperties()
+	{
+		var browseObject = CreateBrowseObject();
+		if (browseObject == null)
+			return null;
+		return new PropertyBag(browseObject, Label, "Folder Properties");
+	}
+
+	/// <summary>
+	/// The base of a folder's properties: the folder they belong to.
+	/// </summary>
+	public class BrowseObject
+	{
+		protected readonly FolderNodeBase<_UnderlyingType, _ProjectType, _IconIndexType, _TargetType> Node;
+
+		public BrowseObject(FolderNodeBase<_UnderlyingType, _ProjectType, _IconIndexType, _TargetType> node)
+		{
+			Node = node;
+		}
+	}
 }

@@ -27,7 +27,7 @@ class ProjectItemFactory : IProjectAnalyzer<CMakeProject>
             return new ReferencesFolderItem(builder, source);
         if (treeNode is ProjectModel2.ReferenceEntry reference)
             return new ReferenceItem(builder, reference);
-        if (treeNode is ProjectModel2.OutputsGroup outputs)
+        if (treeNode is ProjectModel2.OutputList outputs)
             return new OutputsFolderItem(builder, outputs);
         if (treeNode is ProjectModel2.OutputFile output)
             return new OutputFileItem(builder, output);

@@ -459,7 +459,7 @@ public partial class ProjectModel2 : IIdentifiable
 
 		public bool IsHidden;
 
-		public BuildTools.BuildRuleInfo Context;
+		public BuildTools.BuildRuleInfo BuildRule;
 
 		public readonly BacktraceStatement[] Statements;
 

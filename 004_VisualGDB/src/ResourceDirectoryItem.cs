@@ -11,7 +11,7 @@ using FileNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIn
 /// Folder for a resource directory of a target; its properties edit the stored settings and reload
 /// the project.
 /// </summary>
-class ResourceDirectoryItem : FolderItemBase<ProjectModel2.ResourceDirectory>, IBrowsable, IItemProvider
+class ResourceDirectoryItem : FolderItemBase<ProjectModel2.ResourceDirectory>, EditableNode, IItemProvider
 {
     public ResourceDirectoryItem(CMakeProject builder, ProjectModel2.ResourceDirectory rd)
         : base(builder, rd.Reference?.Name, CMakeImageIndex.Folder_Resource_Closed, CMakeImageIndex.Folder_Resource_Open, rd)
@@ -33,13 +33,13 @@ class ResourceDirectoryItem : FolderItemBase<ProjectModel2.ResourceDirectory>, I
 
     public VisualGDB.Core.CMakeClient.ResourceDirectoryReference ResourceDirectory => UnderlyingObject.Reference;
 
-    public IconKind ResourceKind => IconKind.ResourceFolder;
+    public DeleteFlags GetSupportedDeleteFlags() => DeleteFlags.RemoveFromProject;
 
-    public string Description => null;
+    public string GetEditLabel() => null;
 
-    public bool CanRename => false;
+    public bool CanRename() => false;
 
-    public string ResourceUrl => "rsrc://" + Path2.Value;
+    public string FolderPath => "rsrc://" + Path2.Path;
 
     protected override string GetItemName(ProjectModel2.ResourceDirectory cfg) => cfg.Reference.Name;
 
@@ -68,7 +68,7 @@ class ResourceDirectoryItem : FolderItemBase<ProjectModel2.ResourceDirectory>, I
         return GetFileNodes(UnderlyingObject);
     }
 
-    public void RemoveFromSettings(bool removeFiles)
+    public void Delete(bool removeFiles)
     {
         // Settings are looked up by target name, with an empty name for a missing target.
         CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings settings = DataExtensions.GetOrDefault(project.TargetSettings, CMakeTargetItem.GetTargetNameOrEmpty(UnderlyingObject.Target));
@@ -89,12 +89,12 @@ class ResourceDirectoryItem : FolderItemBase<ProjectModel2.ResourceDirectory>, I
         project.ReloadProject(true);
     }
 
-    public void RenameItem(string newName)
+    public void Rename(string newName)
     {
         throw new NotSupportedException();
     }
 
-    public void NotifyRenamed(string newName)
+    public void OnSavedAs(string newName)
     {
     }
 
