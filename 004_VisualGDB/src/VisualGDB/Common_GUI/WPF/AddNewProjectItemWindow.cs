@@ -196,6 +196,23 @@ namespace VisualGDB.Common_GUI.WPF
       return result.ExportResult();
     }
 
+    /// <summary>
+    /// The form that the project trees use: the dialog is shown through the GUI service (owned by
+    /// the IDE's windows) with selectedItem chosen at first (when given), and a dismissed dialog
+    /// gives a result without an Item instead of throwing.
+    /// </summary>
+    public static RunResult Run(Dravidor.GUI.Portable.Services.PortableGUIService gui, Item[] items, string initialLocation, INewProjectWindowItemCallbacks callbacks, Item selectedItem)
+    {
+      Controller result = new Controller { Items = items, ItemLocation = initialLocation, Callbacks = callbacks };
+      if (selectedItem != null)
+        result.SelectedItem = selectedItem;
+
+      if (AppHost.Invoke(() => { var window = new AddNewProjectItemWindow(result); return gui?.ShowModalWindowSync(window) ?? window.ShowDialog(); }) != true)
+        return default(RunResult);
+
+      return result.ExportResult();
+    }
+
     private void ListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
       // A double-click accepts the dialog only when an Item is actually selected.
