@@ -27,6 +27,35 @@ using VirtualProjectItemFolder = VisualGDB.Backend.Subsystems.Build.CMake.CMakeB
 internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildTools.BuildRuleInfo>, ITargetAttachable<ProjectTarget>, IProjectWriter<ProjectTarget>, IDisposable, BuildLog2
 {
     /// <summary>
+    /// The project whose build scripts are edited, the scripts open for editing, and the edit
+    /// state of each target being edited (by its UniqueID). The manager is used from the GUI
+    /// thread that made it only.
+    /// </summary>
+    readonly CMakeProject m_Project;
+    readonly CMakeFileContext m_FileContext;
+    readonly Dictionary<string, TargetRecord> m_TargetRecords = new Dictionary<string, TargetRecord>();
+    readonly Thread m_GUIThread = Thread.CurrentThread;
+
+    /// <summary>
+    /// A rename written to the scripts and not yet seen in a reloaded model.
+    /// </summary>
+    PendingRename m_PendingRename;
+
+    /// <summary>
+    /// The target definitions and the project's custom definition directory that they were
+    /// loaded with.
+    /// </summary>
+    ComponentLocation m_TargetDefinitions;
+    string m_CustomDefinitionDirectory;
+
+    public CMakeEditManager(CMakeProject project)
+        : base(null, project)
+    {
+        m_Project = project;
+        m_FileContext = new CMakeFileContext(project);
+    }
+
+    /// <summary>
     /// Returns true only for a set_source_files_properties call whose last three arguments are
     /// PROPERTIES HEADER_FILE_ONLY followed by TRUE or 1, compared without case. The file list in
     /// front of them is ignored.
@@ -66,7 +95,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         ProjectTarget target = node.Owner as ProjectTarget ?? throw new Exception("Could not locate a target that defines " + node.DisplayName);
         TargetRecord record = GetOrCreateTargetRecord(ref target, ResolveMode.EditProperties);
         if (target.BuildRule.Location.RawFilePath == null)
-            throw new Exception(target.Model.name + " does not have a known definition location");
+            throw new Exception(target.RawModel.name + " does not have a known definition location");
 
         // The definition file is prepared for editing before its document is fetched and changed.
         CreateFileHandle(target.BuildRule.Location.RawFilePath).Prepare(target.BuildRule.Location.RawFilePath);
@@ -157,7 +186,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// </summary>
     public void AddReferenceToCMakeDirectory(ProjectTarget target)
     {
-        BrowseSettings directory = m_Project.GetBrowseSettings(target?.Directory ?? m_Project.ActiveSourceDocument.Path);
+        BrowseSettings directory = m_Project.GetBrowseSettings(target?.SourceDirectory ?? m_Project.ActiveSourceDocument.Path);
         string selectedFile;
         if (m_Project.RemoteFileSystem != null)
         {
@@ -188,7 +217,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// </summary>
     protected string AppendSubdirectory(string file, ProjectTarget target)
     {
-        BrowseSettings directory = m_Project.GetBrowseSettings(target?.Directory ?? m_Project.ActiveSourceDocument.Path);
+        BrowseSettings directory = m_Project.GetBrowseSettings(target?.SourceDirectory ?? m_Project.ActiveSourceDocument.Path);
         string relativePath;
         // SSH projects use POSIX-style relative paths; local ones are computed natively and then
         // changed to forward slashes for CMake.
@@ -220,7 +249,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         if (settings.ResourceDirectories == null)
             settings.ResourceDirectories = new List<ResourceDirectoryReference>();
 
-        ResourceDirectoryReference directory = NewResourceFolderDialog.Run(m_Project.RemoteHost, target.Directory);
+        ResourceDirectoryReference directory = NewResourceFolderDialog.Run(m_Project.RemoteHost, target.SourceDirectory);
         if (directory != null)
         {
             settings.ResourceDirectories.Add(directory);
@@ -242,7 +271,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         PropertySet properties = GetOrCreateTargetRecord(ref target, ResolveMode.EditProperties).Properties;
         IRegistry defines = properties.FindProperty("cc.defines", false) as IRegistry;
         if (defines == null)
-            throw new Exception(target.Model?.name + " does not provide a property called 'cc.defines'");
+            throw new Exception(target.RawModel?.name + " does not provide a property called 'cc.defines'");
 
         // All insertions go into one update batch, so the definition file is rewritten once.
         using (properties.BeginUpdate())
@@ -265,7 +294,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         PropertySet properties = GetOrCreateTargetRecord(ref target, ResolveMode.EditProperties).Properties;
         IRegistry includeDirs = properties.FindProperty("cc.includedirs", false) as IRegistry;
         if (includeDirs == null)
-            throw new Exception(target.Model?.name + " does not provide a property called 'cc.includedirs'");
+            throw new Exception(target.RawModel?.name + " does not provide a property called 'cc.includedirs'");
 
         using (properties.BeginUpdate())
         {
@@ -312,9 +341,9 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                     // The final path is made relative to the target directory, so the CMake file
                     // does not contain absolute locations.
                     if (isWindowsPath)
-                        path = NativePath.GetRelativePath2(target.Directory, fullPath, false).Replace('\\', '/');
+                        path = NativePath.GetRelativePath2(target.SourceDirectory, fullPath, false).Replace('\\', '/');
                     else
-                        path = PathUtil2.MakeRelative(target.Directory, fullPath, true);
+                        path = PathUtil2.MakeRelative(target.SourceDirectory, fullPath, true);
                 }
 
                 // Backslashes are replaced again, because CMake treats backslashes as escape
@@ -399,7 +428,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     protected virtual string GetTargetPath(ProjectTarget target)
     {
         PrepareTarget(ref target, ResolveMode.ReadPath);
-        return target.Directory;
+        return target.SourceDirectory;
     }
 
     /// <summary>
@@ -423,12 +452,12 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             throw new UnsavedTargetException("Cannot modify a target that has unsaved name changes.");
 
         // A missing backtrace causes a warning, but the edit still continues.
-        if (target.Backtrace.IsNullOrEmpty())
+        if (target.BacktraceEntries.IsNullOrEmpty())
             CMakeProject.ShowOldCMakeWarning();
 
         // Properties are reloaded when missing or out of date, unless the caller asked to skip
         // loading.
-        if (record.Properties?.IsUpToDate() != true && (flags & UpdateFlags.SkipLoad) == 0)
+        if (record.Properties?.IsValid() != true && (flags & UpdateFlags.SkipLoad) == 0)
             LoadTargetProperties(record);
         return record;
     }
@@ -447,7 +476,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         TargetRecord record = GetOrCreateTargetRecord(ref target, ResolveMode.ReadSources);
         sources = record.Properties?.FindProperty("target.sources", true) as IRegistry;
         if (sources == null)
-            throw new Exception("Could not locate the 'target.sources' property for " + target.Model.name + ". Please check the target definition.");
+            throw new Exception("Could not locate the 'target.sources' property for " + target.RawModel.name + ". Please check the target definition.");
         return record;
     }
 
@@ -588,8 +617,8 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         {
             SourceFileLocation newLocation = new SourceFileLocation(fileName, null) { Name = newName };
             NodeResult result = default(NodeResult);
-            result.OldPath = m_Project.GetBrowseSettings(target.Directory + "/" + fileName);
-            result.NewPath = m_Project.GetBrowseSettings(target.Directory + "/" + newLocation.ToString());
+            result.OldPath = m_Project.GetBrowseSettings(target.SourceDirectory + "/" + fileName);
+            result.NewPath = m_Project.GetBrowseSettings(target.SourceDirectory + "/" + newLocation.ToString());
             if (m_Project.RemoteFileSystem == null)
                 result.Handle = m_Project.RenameLocalFile(result.OldPath.LocalPath, result.NewPath.LocalPath);
 
@@ -604,7 +633,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         }
 
         NodeResult deletion = default(NodeResult);
-        deletion.OldPath = m_Project.GetBrowseSettings(target.Directory + "/" + fileName);
+        deletion.OldPath = m_Project.GetBrowseSettings(target.SourceDirectory + "/" + fileName);
         deletion.NewPath = default(BrowseSettings);
         if (m_Project.RemoteFileSystem == null)
             deletion.Handle = m_Project.DeleteLocalFiles(Priority3.Medium, new string[] { deletion.OldPath.LocalPath });
@@ -644,7 +673,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         }
 
         if (matches.Length > 1)
-            throw new Exception("Unable to uniquely identify " + fileName + " inside the source file list for " + target.Model.name + ". Automatic deletion/rename is not possible.");
+            throw new Exception("Unable to uniquely identify " + fileName + " inside the source file list for " + target.RawModel.name + ". Automatic deletion/rename is not possible.");
 
         if (matches.Length == 0)
         {
@@ -757,7 +786,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
         // Exactly one primary statement is needed. Otherwise the wrong code could be deleted.
         if (declaration == null || declaration.Statements?.Length != 1)
-            throw new Exception("Unable to uniquely identify the primary statement belonging to " + target.Model?.name);
+            throw new Exception("Unable to uniquely identify the primary statement belonging to " + target.RawModel?.name);
 
         string targetName = nameProperty?.Title;
         using (properties.BeginUpdate())
@@ -801,7 +830,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                     }
                     catch (Exception ex)
                     {
-                        Diagnostics2.Log.Error(ex, "failed to update target references for " + otherTarget.Model?.name);
+                        Diagnostics2.Log.Error(ex, "failed to update target references for " + otherTarget.RawModel?.name);
                     }
                 }
 
@@ -853,7 +882,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         PropertySet properties = record.Properties;
         IDisplayable nameProperty = properties.FindProperty("target.name", false) as IDisplayable;
         if (nameProperty == null)
-            throw new Exception("Failed to locate the name declaration for " + target.Model?.name);
+            throw new Exception("Failed to locate the name declaration for " + target.RawModel?.name);
 
         string oldName = nameProperty.Title;
         using (properties.BeginUpdate())
@@ -895,7 +924,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 }
                 catch (Exception ex)
                 {
-                    Diagnostics2.Log.Error(ex, "failed to update target references for " + otherTarget.Model?.name);
+                    Diagnostics2.Log.Error(ex, "failed to update target references for " + otherTarget.RawModel?.name);
                 }
             }
         }
@@ -907,7 +936,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
     public string GetTargetName(ProjectTarget target)
     {
-        return (GetOrCreateTargetRecord(ref target, ResolveMode.ReadName).Properties?.FindProperty("target.name", true) as IDisplayable)?.Title ?? target.Model.name;
+        return (GetOrCreateTargetRecord(ref target, ResolveMode.ReadName).Properties?.FindProperty("target.name", true) as IDisplayable)?.Title ?? target.RawModel.name;
     }
 
     /// <summary>
@@ -921,20 +950,20 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         foreach (ProjectTarget otherTarget in m_Project.TargetNodes.Select(x => x.Target))
         {
             if (!ReferenceEquals(otherTarget, target))
-                references[otherTarget.Model.name] = new EditableTargetReference(otherTarget, ReferenceSource.Available, false) { IsEditable = true };
+                references[otherTarget.RawModel.name] = new EditableTargetReference(otherTarget, ReferenceSource.Available, false) { IsEditable = true };
         }
 
         foreach (ProjectModel2.ReferenceEntry entry in (target.References?.Entries).EnsureNotNull())
         {
             if (entry.Target != null)
-                references[entry.Target.Model.name] = new EditableTargetReference(entry.Target, ReferenceSource.CodeModel, true) { IsEditable = false };
+                references[entry.Target.RawModel.name] = new EditableTargetReference(entry.Target, ReferenceSource.CodeModel, true) { IsEditable = false };
         }
 
         TargetRecord record = GetOrCreateTargetRecord(ref target, ResolveMode.EditReferences);
         TargetState state = GetTargetState(target) ?? throw new Exception("Could not get editable settings object for target");
         BuildTargetInfo2 info = GetReferencedProperties(target);
         if (info.Properties.IsNullOrEmpty())
-            throw new Exception(target.Model?.name + " does not define a list of properties containing references to other targets");
+            throw new Exception(target.RawModel?.name + " does not define a list of properties containing references to other targets");
 
         foreach (IRegistry property in info.Properties)
         {
@@ -1003,7 +1032,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                     if (referencedTarget != null)
                     {
                         info.Properties[0].Find(null, InsertPosition.After, reference.Name);
-                        state.References[reference.Name] = new ProjectModel2.ReferenceEntry { FileName = referencedTarget.Model.nameOnDisk, Target = referencedTarget, Owner = target };
+                        state.References[reference.Name] = new ProjectModel2.ReferenceEntry { FileName = referencedTarget.RawModel.nameOnDisk, Target = referencedTarget, Owner = target };
                     }
                     else if (reference.Tag is ReferenceKey key && key.Name != null)
                     {
@@ -1065,16 +1094,16 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 {
                     foreach (ProjectModel2.BuildConfig.CMakeSourceFile file in target.Config.SourceFiles.EnsureNotNull())
                     {
-                        if (file.Entry != null)
+                        if (file.File != null)
                         {
-                            TargetOverride fileOverride = targetState.Overrides.GetOrDefault(file.Entry.Path);
+                            TargetOverride fileOverride = targetState.Overrides.GetOrDefault(file.File.Path);
                             if (fileOverride != null)
                             {
                                 // A rename takes priority over a deletion flag for the same file.
                                 if (fileOverride.NewName != null)
-                                    file.Entry = file.Entry.Root.CreateEntry(fileOverride.NewName);
+                                    file.File = file.File.Root.CreateEntry(fileOverride.NewName);
                                 else if (fileOverride.IsDeleted)
-                                    file.Entry = null;
+                                    file.File = null;
 
                                 if (fileOverride.IsExcluded.HasValue)
                                     file.IsExcluded = fileOverride.IsExcluded.Value;
@@ -1163,18 +1192,18 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         definition = rule != null ? rule.Definition : null;
 
         StatementReference statement;
-        if (target.Backtrace == null)
+        if (target.BacktraceEntries == null)
             statement = default(StatementReference);
         else
-            statement = target.Backtrace.FirstOrDefault().ToStatementReference();
+            statement = target.BacktraceEntries.FirstOrDefault().ToStatementReference();
 
         if (rule != null && rule.Statement.IsValid)
             statement = rule.Statement;
 
-        string name = definition?.Descriptor.NameOverride ?? target.Model.name;
+        string name = definition?.Descriptor.NameOverride ?? target.RawModel.name;
         // The first capture group of NameRegex, when it matches, replaces the target name used for
         // rewriting.
-        Match match = definition?.Descriptor.NameRegex?.Match(target.Model.name ?? "");
+        Match match = definition?.Descriptor.NameRegex?.Match(target.RawModel.name ?? "");
         if (match != null && match.Success)
             name = match.Groups[1].Value;
 
@@ -1185,9 +1214,9 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         PropertyDictionary.KeyValue[] variableDefinitions = definition?.Descriptor.Variables;
         // Variable values may use {target} and are then expanded through the CMake cache.
         if (variableDefinitions != null)
-            variables = DataExtensions.ToOverridingDictionary<string, string, PropertyDictionary.KeyValue>(variableDefinitions, x => x.Key, x => cache?.Expand(x.Value.Replace("{target}", target.Model.name)), null);
+            variables = DataExtensions.ToOverridingDictionary<string, string, PropertyDictionary.KeyValue>(variableDefinitions, x => x.Key, x => cache?.Expand(x.Value.Replace("{target}", target.RawModel.name)), null);
 
-        return new IRewriteLogger(name, target.Backtrace, statement, dependencies, m_Project.RemoteHost, directory, variables);
+        return new IRewriteLogger(name, target.BacktraceEntries, statement, dependencies, m_Project.RemoteHost, directory, variables);
     }
 
     /// <summary>
@@ -1199,15 +1228,15 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         ProjectTarget target = record.Target;
         IRewriteLogger context = CreateRewriteContext(target, out ComponentLocation.Definition definition);
         if (definition == null)
-            throw new TargetDefinitionException("Failed to locate target type definition for " + target.Model?.name);
+            throw new TargetDefinitionException("Failed to locate target type definition for " + target.RawModel?.name);
 
         HashSet<string> keywords = GetTargetTypeKeywords(target);
-        StatementRouter<CMakeStatement, BuildRequest> router = definition.GetStatementRouter(keywords, true) ?? throw new Exception("Failed to load statement descriptors for " + target.Model?.name);
-        PropertyDescriptorSet parseResult = definition.GetParseResult(keywords, null) ?? throw new Exception("Failed to load property descriptors for " + target.Model?.name);
+        StatementRouter<CMakeStatement, BuildRequest> router = definition.GetStatementRouter(keywords, true) ?? throw new Exception("Failed to load statement descriptors for " + target.RawModel?.name);
+        PropertyDescriptorSet parseResult = definition.GetParseResult(keywords, null) ?? throw new Exception("Failed to load property descriptors for " + target.RawModel?.name);
         PropertySet properties = parseResult.CreateProperties<CMakeStatement, BuildRequest>(context, m_FileContext, null, router, this, InstantiationMode.Editable)
-            ?? throw new Exception("Failed to instantiate structured properties for " + target.Model?.name);
+            ?? throw new Exception("Failed to instantiate structured properties for " + target.RawModel?.name);
 
-        Diagnostics2.Log.Info("Created property list for " + target.Model?.name + " using " + router.Plugins.FirstOrDefault().Name + " and " + parseResult.Sources.FirstOrDefault().Name);
+        Diagnostics2.Log.Info("Created property list for " + target.RawModel?.name + " using " + router.Plugins.FirstOrDefault().Name + " and " + parseResult.Sources.FirstOrDefault().Name);
         Context.AddSettings(properties.ParserSettings.EnsureNotNull().Concat(router.Exceptions));
         record.Definition = definition;
         record.Properties = properties;
@@ -1218,7 +1247,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     protected virtual HashSet<string> GetTargetTypeKeywords(ProjectTarget target)
     {
         HashSet<string> keywords = new HashSet<string>();
-        switch (target.Model?.type)
+        switch (target.RawModel?.type)
         {
             case "EXECUTABLE":
                 keywords.Add("EXECUTABLE");
@@ -1352,7 +1381,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         record = GetOrCreateTargetRecord(ref target, ResolveMode.EditSourceGroups);
         string file = target.BuildRule?.Location.RawFilePath;
         if (file == null)
-            throw new Exception("Could not find the source file defining " + target.Model.name);
+            throw new Exception("Could not find the source file defining " + target.RawModel.name);
 
         CreateFileHandle(file).Prepare(file);
         return new SourceGroupEditor(GetProjectFile(file) ?? throw new Exception("Failed to start editing " + file));
@@ -1601,7 +1630,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     public void Detach(ProjectTarget target)
     {
         GetSourcesProperty(ref target, out IRegistry sources);
-        AppHost.GUIService.ShowModelBasedWindow<bool>(new CMakeSourceSynchronizationDialog.ModelImpl(sources, target.Directory));
+        AppHost.GUIService.ShowModelBasedWindow<bool>(new CMakeSourceSynchronizationDialog.ModelImpl(sources, target.SourceDirectory));
     }
 
     public class TargetOverride
@@ -1613,6 +1642,16 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
     public partial class StatementEditor
     {
+        /// <summary>
+        /// The lines of the statement in its file, the range it was read from, the files being
+        /// edited, its text as read (so the writer keeps its layout) and whether it was deleted.
+        /// </summary>
+        readonly CommandOptions m_Options;
+        readonly SourceRange m_Range;
+        readonly CMakeFileContext m_Context;
+        string m_OriginalText;
+        bool m_IsDeleted;
+
         public CMakeArgument.CMakeCommand Statement
         {
             get;
@@ -1672,6 +1711,19 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
     public partial class TargetState
     {
+        /// <summary>
+        /// The edits of a target that the reloaded model does not show yet: sources added, files
+        /// renamed, deleted or excluded (by relative path), entries attached, references added
+        /// (by name) and removed (by path), and its source group changes.
+        /// </summary>
+        public List<string> AddedSources;
+        public Dictionary<string, TargetOverride> Overrides;
+        public HashSet<string> RenamedFiles;
+        public HashSet<ComponentEntry> AttachedEntries;
+        public HashSet<string> RemovedReferencePaths;
+        public Dictionary<string, ProjectModel2.ReferenceEntry> References;
+        public ProjectModel2.ModificationList Modifications;
+
         public TargetState()
         {
             AddedSources = new List<string>();
@@ -1686,6 +1738,20 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
     protected partial class TargetRecord : TargetState
     {
+        /// <summary>
+        /// The target, the directory of the script that defines it and the machine the scripts
+        /// are on; once loaded, its definition with the statement rules and properties made from
+        /// it and the statement that defines it; set when the target is deleted.
+        /// </summary>
+        public readonly ProjectTarget Target;
+        public readonly string DefinitionPath;
+        public readonly RemoteHostSettings Host;
+        public ComponentLocation.Definition Definition;
+        public StatementRouter<CMakeStatement, BuildRequest> Router;
+        public PropertySet Properties;
+        public IRewriteLogger RewriteContext;
+        public bool IsPendingDeletion;
+
         public TargetRecord(ProjectTarget target, string definitionPath, RemoteHostSettings host)
         {
             DefinitionPath = definitionPath;
@@ -1704,6 +1770,15 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
     private partial class SourceFileMatcher
     {
+        /// <summary>
+        /// The target's files (full paths), the directories its files are under mapped to the
+        /// directories the list writes them under, and the list's entries by full path.
+        /// </summary>
+        readonly ProjectTarget m_Target;
+        readonly HashSet<string> m_KnownFiles;
+        readonly Dictionary<string, string> m_DirectoryMap;
+        readonly ILookup<string, string> m_FilesByName;
+
         /// <summary>
         /// Indexes the list entries by full-path form and learns how the actual file directories
         /// map to the directories written in the list, using only names that match exactly one
@@ -1767,6 +1842,9 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
     private partial class TargetSourcesTemplate
     {
+        readonly string m_TargetName;
+        readonly string m_Sources;
+
         public TargetSourcesTemplate(string targetName, string sources)
         {
             m_TargetName = targetName;
@@ -1811,15 +1889,15 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         public EditableTargetReference(ProjectTarget target, ReferenceSource source, bool isSelected)
         {
             Source = source;
-            Name = target.Model.name;
+            Name = target.RawModel.name;
             IsSelected = WasSelectedInitially = isSelected;
             Tag = target;
-            TargetType = target.Model.type;
-            if (target.Model.nameOnDisk != null)
-                PathHint = "(" + target.Model.nameOnDisk + ")";
+            TargetType = target.RawModel.type;
+            if (target.RawModel.nameOnDisk != null)
+                PathHint = "(" + target.RawModel.nameOnDisk + ")";
 
             // The import library is detected by the cmse-implib linker flag in the link fragments.
-            ProducesImportLibrary = target.Model.link.commandFragments?.Any(f => f.fragment?.Contains("-Wl,--cmse-implib") ?? false) ?? false;
+            ProducesImportLibrary = target.RawModel.link.commandFragments?.Any(f => f.fragment?.Contains("-Wl,--cmse-implib") ?? false) ?? false;
             if (CMakeProject.IsTestFrameworkTarget(target))
                 Icon = ProjectReferenceIcon.TestFramework;
         }
@@ -1891,6 +1969,12 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     public partial class ItemReferenceRenamer
     {
         /// <summary>
+        /// The target as it was before the rename and as the reloaded model has it.
+        /// </summary>
+        public ProjectTarget OldTarget;
+        public ProjectTarget NewTarget;
+
+        /// <summary>
         /// Replaces the old target identifier with the new one in all folders, recursively. Only
         /// the first occurrence in each folder is replaced.
         /// </summary>
@@ -1899,10 +1983,10 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             bool changed = false;
             foreach (VirtualProjectItemFolder folder in folders)
             {
-                int index = folder.Contents.IndexOf(OldTarget.Identifier);
+                int index = folder.Contents.IndexOf(OldTarget.UniqueID);
                 if (index != -1)
                 {
-                    folder.Contents[index] = NewTarget.Identifier;
+                    folder.Contents[index] = NewTarget.UniqueID;
                     changed = true;
                 }
 
@@ -1923,6 +2007,13 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
     private partial class ResolvedSource
     {
+        /// <summary>
+        /// A moved source file, the list entry that names it and its full path.
+        /// </summary>
+        public readonly SourceMapping Mapping;
+        public readonly INamed Token;
+        public readonly string FullPath;
+
         public ResolvedSource(SourceMapping mapping, INamed token, string fullPath)
         {
             Mapping = mapping;
@@ -1938,6 +2029,12 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
     public partial struct SourceMapping
     {
+        /// <summary>
+        /// The file and where it goes (relative to the destination target's directory).
+        /// </summary>
+        public readonly ProjectModel2.BuildConfig.CMakeSourceFile Source;
+        public readonly string Destination;
+
         public SourceMapping(ProjectModel2.BuildConfig.CMakeSourceFile source, string destination)
         {
             Source = source;

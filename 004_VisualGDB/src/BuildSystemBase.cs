@@ -50,32 +50,6 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	public IProjectWriter<BuildTarget2> Matcher => codeModel;
 
 	/// <summary>
-	/// The rule files that the property pages of the code-model editor were made from.
-	/// </summary>
-	readonly HashSet<string> _RuleSources = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
-
-	string IResolverContext.ReadText(string path) => AppHost.LoadRules(path);
-
-	void IResolverContext.AddDependency(IEnumerable<InputSource> sources)
-	{
-		foreach (var source in sources ?? new InputSource[0])
-		{
-			if (source.Name != null && _RuleSources.Add(source.Name))
-				Diagnostics2.Log.Info("Property pages of " + ProjectFilePath + " use the rules of " + source.Name);
-		}
-	}
-
-	/// <summary>
-	/// The errors found in the rules go to the log with the rule line they were found at; the
-	/// pages are made from the rest.
-	/// </summary>
-	void IResolverContext.AddSettings(IEnumerable<ParserSetting> errors)
-	{
-		foreach (var error in errors ?? new ParserSetting[0])
-			Diagnostics2.Log.Error(error, "invalid property rule in " + error.BackTrace);
-	}
-
-	/// <summary>
 	/// The directory of the target that the given relative path is taken in (the path itself is
 	/// appended when given); with exactMatch, the directory where new files of the target are
 	/// written.

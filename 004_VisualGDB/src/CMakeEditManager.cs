@@ -82,6 +82,12 @@ internal partial class CMakeEditManager
 
     public abstract partial class SourceOperation
     {
+        /// <summary>
+        /// The target the files are moved out of and the one they are moved into.
+        /// </summary>
+        public readonly ProjectTarget SourceTarget;
+        public readonly ProjectTarget DestinationTarget;
+
         protected SourceOperation(ProjectTarget sourceTarget, ProjectTarget destinationTarget)
         {
             SourceTarget = sourceTarget;
@@ -94,6 +100,15 @@ internal partial class CMakeEditManager
 
         public partial class FolderMoveOperation : SourceOperation
         {
+            /// <summary>
+            /// The folder (relative to the source target's directory) and where it goes (relative
+            /// to the destination's); with MoveFiles, the files are moved one by one into an
+            /// existing folder instead of moving the folder.
+            /// </summary>
+            public readonly string SourceDirectory;
+            public readonly string DestinationDirectory;
+            public bool MoveFiles;
+
             public FolderMoveOperation(ProjectTarget sourceTarget, ProjectTarget destinationTarget, string sourceDirectory, string destinationDirectory)
                 : base(sourceTarget, destinationTarget)
             {
@@ -166,12 +181,18 @@ internal partial class CMakeEditManager
                 if (files.Length == 0)
                     throw new Exception("Could not find any source files under " + sourcePrefix);
 
-                return files.ArraySelect(x => new SourceMapping(x, destinationPrefix + x.Entry.Path.Substring(sourcePrefix.Length)));
+                return files.ArraySelect(x => new SourceMapping(x, destinationPrefix + x.File.Path.Substring(sourcePrefix.Length)));
             }
         }
 
         public partial class FileCopyOperation : SourceOperation
         {
+            /// <summary>
+            /// The files and the folder (relative to the destination target's directory) they go to.
+            /// </summary>
+            public readonly List<ProjectModel2.BuildConfig.CMakeSourceFile> Files;
+            public readonly string DestinationPrefix;
+
             public FileCopyOperation(ProjectTarget sourceTarget, ProjectTarget destinationTarget, List<ProjectModel2.BuildConfig.CMakeSourceFile> files, string destinationPrefix)
                 : base(sourceTarget, destinationTarget)
             {
@@ -188,13 +209,13 @@ internal partial class CMakeEditManager
             {
                 foreach (ProjectModel2.BuildConfig.CMakeSourceFile file in Files)
                 {
-                    if (!File.Exists(file.Entry.FullPath))
-                        throw new Exception(file.Entry.FullPath + " does not exist");
+                    if (!File.Exists(file.File.FullPath))
+                        throw new Exception(file.File.FullPath + " does not exist");
 
                     // Only the file name is kept, so subdirectories are flattened under
                     // DestinationPrefix.
-                    BrowseSettings targetPath = destinationDirectory.GetChild(DestinationPrefix + file.Entry.FileName);
-                    if (!NativePath.IsSamePath(targetPath.LocalPath, file.Entry.FullPath) && File.Exists(targetPath.LocalPath))
+                    BrowseSettings targetPath = destinationDirectory.GetChild(DestinationPrefix + file.File.FileName);
+                    if (!NativePath.IsSamePath(targetPath.LocalPath, file.File.FullPath) && File.Exists(targetPath.LocalPath))
                         throw new Exception(targetPath.LocalPath + " already exists");
                 }
 
@@ -202,17 +223,17 @@ internal partial class CMakeEditManager
                 {
                     foreach (ProjectModel2.BuildConfig.CMakeSourceFile file in Files)
                     {
-                        BrowseSettings targetPath = destinationDirectory.GetChild(DestinationPrefix + file.Entry.FileName);
+                        BrowseSettings targetPath = destinationDirectory.GetChild(DestinationPrefix + file.File.FileName);
                         Directory.CreateDirectory(Path.GetDirectoryName(targetPath.LocalPath));
-                        if (!NativePath.IsSamePath(targetPath.LocalPath, file.Entry.FullPath))
-                            File.Move(file.Entry.FullPath, targetPath.LocalPath);
+                        if (!NativePath.IsSamePath(targetPath.LocalPath, file.File.FullPath))
+                            File.Move(file.File.FullPath, targetPath.LocalPath);
                     }
                 };
             }
 
             private SourceMapping CreateMapping(ProjectModel2.BuildConfig.CMakeSourceFile file)
             {
-                return new SourceMapping(file, DestinationPrefix + file.Entry.FileName);
+                return new SourceMapping(file, DestinationPrefix + file.File.FileName);
             }
         }
     }

@@ -22,7 +22,7 @@ class OutputFileItem : FileItemBase
     {
         Style = DefaultFolderKind.Generated;
         IconIndex = CMakeImageIndex.File_Gear;
-        Path2 = builder.CreatePathSelector(backendObject.Entry?.Path);
+        Path2 = builder.CreatePathSelector(backendObject.File?.Path);
         SourceFile = backendObject;
         UpdateFilter(backendObject);
     }
@@ -37,7 +37,7 @@ class OutputFileItem : FileItemBase
         ProjectModel2.OutputFile output = backendObject as ProjectModel2.OutputFile;
         if (output == null)
             return false;
-        if (output.Entry?.Path != SourceFile.Entry?.Path)
+        if (output.File?.Path != SourceFile.File?.Path)
             return false;
         return true;
     }
@@ -59,7 +59,7 @@ class OutputFileItem : FileItemBase
         /// <summary>
         /// Null-conditional chain keeps the property grid readable when the output has no entry.
         /// </summary>
-        public string FullPath => _Item.SourceFile?.Entry?.Path;
+        public string FullPath => _Item.SourceFile?.File?.Path;
     }
 }
 
@@ -67,13 +67,13 @@ class OutputsFolderItem : FolderItemBase<ProjectModel2.OutputList>
 {
     public OutputsFolderItem(CMakeProject builder, ProjectModel2.OutputList e) : base(builder, "Additional Outputs", CMakeImageIndex.Folder_Output_Closed, CMakeImageIndex.Folder_Output_Open, e)
     {
-        Path2 = new BrowseSettings("cmake://" + e.Configuration?.FullPath + "/outputs");
+        Path2 = new BrowseSettings("cmake://" + e.Target?.FullPath + "/outputs");
     }
 
-    protected override string GetItemName(ProjectModel2.OutputList cfg) => cfg.Configuration?.ApiConfiguration.name;
+    protected override string GetItemName(ProjectModel2.OutputList cfg) => cfg.Target?.RawModel.name;
 
     protected override IEnumerable<IIdentifiable> GetChildren(ProjectModel2.OutputList cfg)
-        => cfg.Outputs.Where(x => !x.IsExcluded).Cast<IIdentifiable>();
+        => cfg.Outputs.Where(x => !x.MatchesName).Cast<IIdentifiable>();
 }
 
 class ReferencesFolderItem : FolderItemBase<ProjectModel2.CMakeSource>, ICommandHandler
@@ -81,7 +81,7 @@ class ReferencesFolderItem : FolderItemBase<ProjectModel2.CMakeSource>, ICommand
     public ReferencesFolderItem(CMakeProject builder, ProjectModel2.CMakeSource e)
         : base(builder, "References", CMakeImageIndex.Reference, CMakeImageIndex.Reference, e)
     {
-        Path2 = new BrowseSettings("cmake://" + e.Configuration?.FullPath + "/references");
+        Path2 = new BrowseSettings("cmake://" + e.Owner?.FullPath + "/references");
         Commands = this;
     }
 
@@ -93,7 +93,7 @@ class ReferencesFolderItem : FolderItemBase<ProjectModel2.CMakeSource>, ICommand
         // other handlers can decide.
         if (commandID is CommandId cmd && cmd == CommandId.AddReference)
         {
-            project.Model.AddReference(UnderlyingObject.Configuration);
+            project.Model.AddReference(UnderlyingObject.Owner);
             return;
         }
     }
@@ -105,7 +105,7 @@ class ReferencesFolderItem : FolderItemBase<ProjectModel2.CMakeSource>, ICommand
         return null;
     }
 
-    protected override string GetItemName(ProjectModel2.CMakeSource cfg) => cfg.Configuration?.ApiConfiguration.name;
+    protected override string GetItemName(ProjectModel2.CMakeSource cfg) => cfg.Owner?.RawModel.name;
 
     /// <summary>
     /// Without overrides the raw references are shown (possibly null); with overrides, ignored keys
@@ -113,12 +113,12 @@ class ReferencesFolderItem : FolderItemBase<ProjectModel2.CMakeSource>, ICommand
     /// </summary>
     protected override IEnumerable<IIdentifiable> GetChildren(ProjectModel2.CMakeSource cfg)
     {
-        var overrides = project.Model.GetReferenceOverrides(cfg.Configuration);
+        var overrides = project.Model.GetReferenceOverrides(cfg.Owner);
         IEnumerable<IIdentifiable> result;
         if (overrides == null)
-            result = cfg?.References?.ToArray();
+            result = cfg?.Dependencies?.ToArray();
         else
-            result = (cfg?.References).EnsureNotNull().Where(x => !overrides.IgnoreList.Contains(x.Key)).Concat(overrides.AddedReferences.Values).ToArray();
+            result = (cfg?.Dependencies).EnsureNotNull().Where(x => !overrides.IgnoreList.Contains(x.Key)).Concat(overrides.AddedReferences.Values).ToArray();
 
         FilterChildren(ref result);
         return result;

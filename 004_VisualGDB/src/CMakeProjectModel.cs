@@ -8,7 +8,7 @@ using System.Linq;
 /// work on (CMake projects, Vitis workspaces, and through BuildSystemBase the embedded projects
 /// that read their code model from a build).
 /// </summary>
-internal abstract class CMakeProjectModel : IProjectContext
+internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 {
 	/// <summary>
 	/// The project file's settings (SavedFileName is the project file).
@@ -28,6 +28,33 @@ internal abstract class CMakeProjectModel : IProjectContext
 	public CodeModelUpdater CodeModelUpdater { get; }
 
 	public string ProjectFilePath => ProjectSettings?.SavedFileName;
+
+	/// <summary>
+	/// The rule files that the property pages of the project's editor (its targets' definitions, the
+	/// code-model editor of an embedded project) were made from.
+	/// </summary>
+	readonly HashSet<string> _RuleSources = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
+
+	string IResolverContext.ReadText(string path) => AppHost.LoadRules(path);
+
+	void IResolverContext.AddDependency(IEnumerable<InputSource> sources)
+	{
+		foreach (var source in sources ?? new InputSource[0])
+		{
+			if (source.Name != null && _RuleSources.Add(source.Name))
+				Diagnostics2.Log.Info("Property pages of " + ProjectFilePath + " use the rules of " + source.Name);
+		}
+	}
+
+	/// <summary>
+	/// The errors found in the rules go to the log with the rule line they were found at; the
+	/// pages are made from the rest.
+	/// </summary>
+	void IResolverContext.AddSettings(IEnumerable<ParserSetting> errors)
+	{
+		foreach (var error in errors ?? new ParserSetting[0])
+			Diagnostics2.Log.Error(error, "invalid property rule in " + error.BackTrace);
+	}
 
 	/// <summary>
 	/// Where the project stands in loading its structure (the tree and the configure and build

@@ -461,6 +461,11 @@ public partial class ProjectModel2 : IIdentifiable
 
 		public BuildTools.BuildRuleInfo BuildRule;
 
+		/// <summary>
+		/// The edits of the target's source groups made since the build last reported it.
+		/// </summary>
+		public ModificationList Modifications;
+
 		public readonly BacktraceStatement[] Statements;
 
 		public readonly Dravidor.PropertyEngine.TargetBacktraceEntry[] BacktraceEntries;
