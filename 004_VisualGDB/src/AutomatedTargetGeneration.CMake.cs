@@ -18,6 +18,9 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.WPF.CMake;
 using static VariableModel;
+using Dravidor.PropertyEngine;
+using BSPEngine;
+using PathComparer = VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.PathComparer;
 using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
 using ProjectTarget = ProjectModel2.ProjectTarget;
 using FileNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode;
@@ -31,6 +34,14 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// state of each target being edited (by its UniqueID). The manager is used from the GUI
     /// thread that made it only.
     /// </summary>
+    const string CMakeListsFileName = "CMakeLists.txt";
+    const string SetSourceFilePropertiesCommand = "set_source_files_properties";
+
+    /// <summary>
+    /// Stands for the new target's name in the names and texts of its template files.
+    /// </summary>
+    const string TargetNamePlaceholder = "$$TARGETNAME$$";
+
     readonly CMakeProject m_Project;
     readonly CMakeFileContext m_FileContext;
     readonly Dictionary<string, TargetRecord> m_TargetRecords = new Dictionary<string, TargetRecord>();
@@ -174,9 +185,23 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             document.InsertStatement2(InsertPosition.After, projectStatement, new BuildRequest { Name = "find_test_framework" }, out int unused);
     }
 
+    /// <summary>
+    /// Whether the code coverage of a target (path null) or of one of its files is off (expected
+    /// false asks whether it can be turned off, true whether it can be turned on); a plain CMake
+    /// project has no coverage settings.
+    /// </summary>
     public virtual bool IsSourceIgnored(IItemOwner owner, bool recursive, string path)
     {
         return false;
+    }
+
+    /// <summary>
+    /// Turns the code coverage of a target (path null) or of one of its files on (include) or
+    /// off; only the projects whose IsSourceIgnored offers it have coverage settings.
+    /// </summary>
+    public virtual void ApplyReferenceChange(IItemOwner owner, bool include, string path)
+    {
+        throw new NotSupportedException("This project has no code coverage settings");
     }
 
     /// <summary>
@@ -527,7 +552,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 {
                     // An explicit reference path wins. Otherwise MapSourcePath reuses the
                     // directory prefix the existing entries use.
-                    string path = location.ReferencePath ?? matcher.MapSourcePath(location);
+                    string path = location.Query ?? matcher.MapSourcePath(location);
                     addedPaths.Add(path);
                     sources.Find(null, InsertPosition.After, path);
                 }
@@ -594,7 +619,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         // display path.
         if (m_Project.TryGetVirtualFolder(target, CMakeProjectModel.FolderMode.SourceGroups, out folder, false) && token != null)
         {
-            referencePath = token.Text;
+            referencePath = token.Label2;
             SourceGroupEditor editor = OpenSourceGroups(target, out TargetRecord groupRecord);
             if (groupRecord.Modifications == null)
                 groupRecord.Modifications = new ProjectModel2.ModificationList();
@@ -624,7 +649,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
             // Only the file name inside the token changes. Its directory part is kept as written.
             if (token != null)
-                token.Text = new SourceFileLocation(token.Text, null) { Name = newName }.ToString();
+                token.Label2 = new SourceFileLocation(token.Label2, null) { Name = newName }.ToString();
 
             record.Overrides.GetOrInsertNew(fileName).NewName = newLocation.ToString();
             node.ApplySegment(newLocation.ToString(), true);
@@ -660,7 +685,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// </summary>
     protected virtual INamed FindSourceFileToken(ProjectTarget target, string fileName, string referencePath, IRegistry sources)
     {
-        INamed[] matches = sources.Entries.ArrayWhere(x => x.Text == referencePath);
+        INamed[] matches = sources.Entries.ArrayWhere(x => x.Label2 == referencePath);
         // The check is repeated after the fallback search, because either stage may find
         // duplicates.
         if (matches.Length > 1)
@@ -669,7 +694,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         if (matches.Length == 0)
         {
             string baseName = PathUtil2.ToFullPath(fileName);
-            matches = sources.Entries.ArrayWhere(x => PathUtil2.ToFullPath(x.Text) == baseName);
+            matches = sources.Entries.ArrayWhere(x => PathUtil2.ToFullPath(x.Label2) == baseName);
         }
 
         if (matches.Length > 1)
@@ -775,7 +800,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     {
         TargetRecord record = GetOrCreateTargetRecord(ref target, ResolveMode.EditDeclaration);
         PropertySet properties = record.Properties;
-        IDisplayable nameProperty = properties.FindProperty("target.name", false) as IDisplayable;
+        VariableModel.IDisplayable nameProperty = properties.FindProperty("target.name", false) as VariableModel.IDisplayable;
         // Sources for the primary statement are tried in order: target.decl, then the name
         // property, then target.remove_stmt.
         StatementSet declaration = (properties.FindProperty("target.decl", false) as StatementSet.Reference)?.Set;
@@ -823,7 +848,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                             // is being enumerated.
                             foreach (INamed token in property.Entries.ToArray())
                             {
-                                if (token.Text == targetName)
+                                if (token.Label2 == targetName)
                                     references.Add(new KeyValuePair<IRegistry, INamed>(property, token));
                             }
                         }
@@ -880,7 +905,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     {
         TargetRecord record = GetOrCreateTargetRecord(ref target, ResolveMode.EditDeclaration);
         PropertySet properties = record.Properties;
-        IDisplayable nameProperty = properties.FindProperty("target.name", false) as IDisplayable;
+        VariableModel.IDisplayable nameProperty = properties.FindProperty("target.name", false) as VariableModel.IDisplayable;
         if (nameProperty == null)
             throw new Exception("Failed to locate the name declaration for " + target.RawModel?.name);
 
@@ -917,8 +942,8 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                     {
                         foreach (INamed token in property.Entries)
                         {
-                            if (token.Text == oldName)
-                                token.Text = newName;
+                            if (token.Label2 == oldName)
+                                token.Label2 = newName;
                         }
                     }
                 }
@@ -930,13 +955,14 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         }
 
         nameProperty.Title = newName;
+        record.PendingName = newName;
         m_PendingRename = new PendingRename { OriginalDefinition = new ProjectModel2.BacktraceLocation(record.RewriteContext.Statement.Backtrace), NewName = newName, Target = target };
         ((CMakeProjectModel)m_Project).QueryBuilder.Filter(null);
     }
 
     public string GetTargetName(ProjectTarget target)
     {
-        return (GetOrCreateTargetRecord(ref target, ResolveMode.ReadName).Properties?.FindProperty("target.name", true) as IDisplayable)?.Title ?? target.RawModel.name;
+        return (GetOrCreateTargetRecord(ref target, ResolveMode.ReadName).Properties?.FindProperty("target.name", true) as VariableModel.IDisplayable)?.Title ?? target.RawModel.name;
     }
 
     /// <summary>
@@ -953,7 +979,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 references[otherTarget.RawModel.name] = new EditableTargetReference(otherTarget, ReferenceSource.Available, false) { IsEditable = true };
         }
 
-        foreach (ProjectModel2.ReferenceEntry entry in (target.References?.Entries).EnsureNotNull())
+        foreach (ProjectModel2.ReferenceEntry entry in (target.Links?.Dependencies).EnsureNotNull())
         {
             if (entry.Target != null)
                 references[entry.Target.RawModel.name] = new EditableTargetReference(entry.Target, ReferenceSource.CodeModel, true) { IsEditable = false };
@@ -968,7 +994,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         foreach (IRegistry property in info.Properties)
         {
             foreach (INamed token in property.Entries)
-                references[token.Text] = new EditableTargetReference(property, token, references.GetOrDefault(token.Text));
+                references[token.Label2] = new EditableTargetReference(property, token, references.GetOrDefault(token.Label2));
         }
 
         EditableReferenceSet referenceSet = new EditableReferenceSet
@@ -1025,14 +1051,14 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                         state.RemovedReferencePaths.Add(referencedTarget.FullPath);
                     state.References.Remove(reference.Name);
                     // Setting Text to null removes the entry from the list.
-                    reference.Token.Text = null;
+                    reference.Token.Label2 = null;
                 }
                 else if (reference.Token == null && reference.IsSelected)
                 {
                     if (referencedTarget != null)
                     {
                         info.Properties[0].Find(null, InsertPosition.After, reference.Name);
-                        state.References[reference.Name] = new ProjectModel2.ReferenceEntry { FileName = referencedTarget.RawModel.nameOnDisk, Target = referencedTarget, Owner = target };
+                        state.References[reference.Name] = new ProjectModel2.ReferenceEntry { RawReference = referencedTarget.RawModel.nameOnDisk, Target = referencedTarget, Owner = target };
                     }
                     else if (reference.Tag is ReferenceKey key && key.Name != null)
                     {
@@ -1092,7 +1118,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 TargetState targetState = GetTargetState(target);
                 if (targetState != null)
                 {
-                    foreach (ProjectModel2.BuildConfig.CMakeSourceFile file in target.Config.SourceFiles.EnsureNotNull())
+                    foreach (ProjectModel2.BuildConfig.CMakeSourceFile file in target.BuildData.Sources.EnsureNotNull())
                     {
                         if (file.File != null)
                         {
@@ -1356,7 +1382,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             return;
 
         IRegistry property = properties.FindProperty(name, false) as IRegistry ?? throw new Exception("The selected target does not provide a property called '" + name + "'");
-        List<string> items = property.Entries.Select(x => x.Text).ToList();
+        List<string> items = property.Entries.Select(x => x.Label2).ToList();
         foreach (string value in values)
         {
             string item = value;
@@ -1456,7 +1482,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         if (!destination.Exists)
             throw new Exception("Could not find any source_group statements for " + group.Name);
 
-        destination.AddFiles(locations.Select(x => x.ReferencePath ?? x.ToString()), true);
+        destination.AddFiles(locations.Select(x => x.Query ?? x.ToString()), true);
         record.Modifications.Items.Add(new ProjectModel2.Modification(ProjectModel2.ModificationType.AddedFiles, destination.Name) { Files = locations.ArraySelect(x => x.ToString()) });
 
         foreach (SourceGroupEditor.SourceGroup sourceGroup in editor.Groups)
@@ -1467,7 +1493,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             bool changed = false;
             foreach (SourceFileLocation location in locations)
             {
-                string path = location.ReferencePath ?? location.ToString();
+                string path = location.Query ?? location.ToString();
                 if (sourceGroup.Files?.Contains(path) ?? false)
                 {
                     sourceGroup.RenameFile(path, null, false);
@@ -1553,8 +1579,8 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// </summary>
     public void ExecuteSourceOperation(SourceOperation operation)
     {
-        AddSource(operation.SourceTarget, SourceKind.Default);
-        AddSource(operation.DestinationTarget, SourceKind.Default);
+        AddSource(operation.SourceTarget, SourceChangeKind.Default);
+        AddSource(operation.DestinationTarget, SourceChangeKind.Default);
         SourceMapping[] mappings = operation.GetSourceMappings();
         bool differentTargets = !ReferenceEquals(operation.DestinationTarget, operation.SourceTarget);
         TargetRecord sourceRecord = GetSourcesProperty(ref operation.SourceTarget, out IRegistry sourceFiles);
@@ -1563,8 +1589,8 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         if (differentTargets)
             destinationRecord = GetSourcesProperty(ref operation.DestinationTarget, out destinationFiles);
 
-        BrowseSettings sourceDirectory = m_Project.GetBrowseSettings(operation.SourceTarget.Directory);
-        BrowseSettings destinationDirectory = m_Project.GetBrowseSettings(operation.DestinationTarget.Directory);
+        BrowseSettings sourceDirectory = m_Project.GetBrowseSettings(operation.SourceTarget.SourceDirectory);
+        BrowseSettings destinationDirectory = m_Project.GetBrowseSettings(operation.DestinationTarget.SourceDirectory);
         CMakeTargetItem sourceItem = null;
         CMakeTargetItem destinationItem = null;
         foreach (CMakeTargetItem item in m_Project.Targets)
@@ -1584,8 +1610,8 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         List<ResolvedSource> resolvedSources = new List<ResolvedSource>();
         foreach (SourceMapping mapping in mappings)
         {
-            string path = mapping.Source.Entry.Path;
-            string referencePath = GetSourceReference(operation.SourceTarget, mapping.Source.Entry, true) ?? path;
+            string path = mapping.Source.File.Path;
+            string referencePath = GetSourceReference(operation.SourceTarget, mapping.Source.File, true) ?? path;
             if (sourceRecord.Overrides.ContainsKey(path) || sourceRecord.RenamedFiles.Contains(path))
                 throw new Exception(path + " was already renamed or deleted. Please save the project before modifying it further.");
 
@@ -1606,14 +1632,14 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             // and added to the destination list.
             if (!differentTargets)
             {
-                source.Token.Text = source.Mapping.Destination;
-                sourceRecord.Overrides.GetOrInsertNew(source.Mapping.Source.Entry.Path).NewName = source.Mapping.Destination;
+                source.Token.Label2 = source.Mapping.Destination;
+                sourceRecord.Overrides.GetOrInsertNew(source.Mapping.Source.File.Path).NewName = source.Mapping.Destination;
             }
             else
             {
-                source.Token.Text = null;
+                source.Token.Label2 = null;
                 destinationFiles.Find(null, InsertPosition.After, source.Mapping.Destination);
-                sourceRecord.Overrides.GetOrInsertNew(source.Mapping.Source.Entry.Path).IsDeleted = true;
+                sourceRecord.Overrides.GetOrInsertNew(source.Mapping.Source.File.Path).IsDeleted = true;
                 destinationRecord.AddedSources.Add(source.Mapping.Destination);
             }
         }
@@ -1752,6 +1778,11 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         public IRewriteLogger RewriteContext;
         public bool IsPendingDeletion;
 
+        /// <summary>
+        /// The name the target was renamed to; edits wait until the rename is saved and reloaded.
+        /// </summary>
+        public string PendingName;
+
         public TargetRecord(ProjectTarget target, string definitionPath, RemoteHostSettings host)
         {
             DefinitionPath = definitionPath;
@@ -1788,7 +1819,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         {
             m_KnownFiles = new HashSet<string>();
             m_DirectoryMap = new Dictionary<string, string>();
-            m_FilesByName = sources.Entries.Select(x => x.Text).WhereNotNull().ToLookup(x => PathUtil2.ToFullPath(x));
+            m_FilesByName = sources.Entries.Select(x => x.Label2).WhereNotNull().ToLookup(x => PathUtil2.ToFullPath(x));
             m_Target = target;
             try
             {
@@ -1812,7 +1843,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
         public bool ContainsFile(string path)
         {
-            return m_KnownFiles.Contains(PathUtil2.NormalizePath(m_Target.Directory + "/" + path));
+            return m_KnownFiles.Contains(PathUtil2.NormalizePath(m_Target.SourceDirectory + "/" + path));
         }
 
         /// <summary>
@@ -1826,13 +1857,13 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
                 SourceFileLocation current = location;
                 while (true)
                 {
-                    if (m_DirectoryMap.TryGetValue(current.Directory ?? "", out string mappedDirectory))
+                    if (m_DirectoryMap.TryGetValue(current.LocalPath ?? "", out string mappedDirectory))
                         return mappedDirectory + "/" + current.Name;
 
-                    if (string.IsNullOrEmpty(current.Directory))
+                    if (string.IsNullOrEmpty(current.LocalPath))
                         break;
 
-                    current = current.GetParentLocation();
+                    current = current.ForwardSlashesPath();
                 }
             }
 
@@ -1920,7 +1951,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             Source = ReferenceSource.Property;
             IsEditable = true;
             IsSelected = WasSelectedInitially = true;
-            Name = token.Text;
+            Name = token.Label2;
             Property = property;
             Token = token;
             if (linkedReference != null)

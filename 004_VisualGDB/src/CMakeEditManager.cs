@@ -85,8 +85,8 @@ internal partial class CMakeEditManager
         /// <summary>
         /// The target the files are moved out of and the one they are moved into.
         /// </summary>
-        public readonly ProjectTarget SourceTarget;
-        public readonly ProjectTarget DestinationTarget;
+        public ProjectTarget SourceTarget;
+        public ProjectTarget DestinationTarget;
 
         protected SourceOperation(ProjectTarget sourceTarget, ProjectTarget destinationTarget)
         {

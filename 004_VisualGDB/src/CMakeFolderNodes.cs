@@ -66,7 +66,7 @@ class VirtualSourceFolderItem : VirtualFolderNode<CMakeProject, CMakeImageIndex,
                 {
                     // Only CMakeFileItem entries are moved; the return skips the base mapping so
                     // files are not moved twice.
-                    project.Model.MoveFilesToVirtualFolder(target, folder, items.OfType<CMakeFileItem>().Select(x => x.Node.SourcePath).ToArray());
+                    project.Model.MoveFilesToVirtualFolder(target, folder, items.OfType<CMakeFileItem>().Select(x => x.Descriptor.SourcePath).ToArray());
                     return;
                 }
             }

@@ -1950,7 +1950,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             try
             {
                 m_ClosingCMakeDocuments = true;
-                QueryBuilder.Filter(h => (h as CMakeFileItem)?.h?.f is CMakeListsFile);
+                QueryBuilder.Filter(h => (h as CMakeFileItem)?.Descriptor?.f is CMakeListsFile);
             }
             finally
             {

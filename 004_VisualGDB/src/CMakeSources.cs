@@ -348,36 +348,36 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                 switch (id)
                 {
                     case CommandId.ReloadCMakeProject:
-                        dbu.ResetProjectState(false);
+                        Project.ResetProjectState(false);
                         break;
                     case CommandId.CleanAndReconfigureCMake:
-                        dbu.ResetProjectState(true);
+                        Project.ResetProjectState(true);
                         break;
                     case CommandId.LaunchCMakeDebugger:
                     case CommandId.CleanAndLaunchCMakeDebugger:
-                        dbu.LaunchDebugSession(id == CommandId.CleanAndLaunchCMakeDebugger, null);
+                        Project.LaunchDebugSession(id == CommandId.CleanAndLaunchCMakeDebugger, null);
                         break;
                     case CommandId.InstallAllTargets:
-                        dbu.BuildTarget(null, VirtualProjectBuildType.Build, true, false, false);
+                        Project.BuildTarget(null, VirtualProjectBuildType.Build, true, false, false);
                         break;
                     case CommandId.CancelCMakeInitialization:
-                        dbu.CancelRunningBuild();
+                        Project.CancelRunningBuild();
                         break;
                     case CommandId.AddVirtualTargetFolder:
-                        dbu.ProjectModeSettings.VirtualFolders.Add(new VirtualProjectItemFolder { Name = "New Virtual Folder" });
-                        dbu.SaveAndRefresh();
-                        dbu.ReloadProject(false);
-                        dbu.ReloadFromFile(new BrowseSettings("vfolder://New Virtual Folder"), true);
+                        Project.ProjectModeSettings.VirtualFolders.Add(new VirtualProjectItemFolder { Name = "New Virtual Folder" });
+                        Project.SaveAndRefresh();
+                        Project.ReloadProject(false);
+                        Project.ReloadFromFile(new BrowseSettings("vfolder://New Virtual Folder"), true);
                         break;
                     case CommandId.ReferenceCMakeFolder:
-                        dbu.l.AddReferenceToCMakeDirectory(null);
+                        Project.l.AddReferenceToCMakeDirectory(null);
                         break;
                     case CommandId.p1:
                     case CommandId.n1:
-                        dbu.AddCMakeDirectory(id);
+                        Project.AddCMakeDirectory(id);
                         break;
                     case CommandId.AddDebugOnlyTarget:
-                        dbu.AddDebugOnlyTarget();
+                        Project.AddDebugOnlyTarget();
                         break;
                 }
             }
@@ -386,7 +386,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
             // handler is skipped.
             if (command is ContextCommandId selection && selection == ContextCommandId.g)
             {
-                dbu.q1(null, false);
+                Project.q1(null, false);
                 return;
             }
 
@@ -396,7 +396,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
         public DynamicCommandItem[] GetCommands(object context)
         {
             if (context is ContextKind kind && kind == ContextKind.AddCustomShortcuts)
-                return dbu.CreateDebuggerSetups(null);
+                return Project.CreateDebuggerSetups(null);
             return null;
         }
 
@@ -413,11 +413,11 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                     case CommandId.ReloadCMakeProject:
                     case CommandId.LaunchCMakeDebugger:
                     case CommandId.CleanAndLaunchCMakeDebugger:
-                        return dbu.LoadState.Mode != NodeMode.Loading;
+                        return Project.LoadState.Mode != NodeMode.Loading;
                     case CommandId.CleanAndReconfigureCMake:
-                        return dbu.LoadState.Mode == NodeMode.Failed;
+                        return Project.LoadState.Mode == NodeMode.Failed;
                     case CommandId.CancelCMakeInitialization:
-                        return dbu.LoadState.Mode == NodeMode.Loading;
+                        return Project.LoadState.Mode == NodeMode.Loading;
                     case CommandId.AddVirtualTargetFolder:
                     case CommandId.ReferenceCMakeFolder:
                     case CommandId.p1:
@@ -425,7 +425,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                     case CommandId.AddDebugOnlyTarget:
                         return true;
                     case CommandId.InstallAllTargets:
-                        return dbu.LoadState.Mode == NodeMode.Loaded;
+                        return Project.LoadState.Mode == NodeMode.Loaded;
                 }
             }
 

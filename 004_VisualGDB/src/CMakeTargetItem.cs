@@ -864,7 +864,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                         return true;
                     case CommandId.OpenTerminalHere:
                         // This command is enabled only when the project value checked here is set.
-                        return dbu.RemoteFileSystem != null;
+                        return Project.RemoteFileSystem != null;
                     case CommandId.BuildTargets:
                     case CommandId.InstallTargets:
                     case CommandId.CleanTarget:
@@ -873,9 +873,9 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                     case CommandId.StepIntoTargetDefinition:
                         return true;
                     case CommandId.o2:
-                        return dbu.EditManager.IsSourceIgnored(dbv, false, null);
+                        return Project.EditManager.IsSourceIgnored(Target, false, null);
                     case CommandId.c2:
-                        return dbu.EditManager.IsSourceIgnored(dbv, true, null);
+                        return Project.EditManager.IsSourceIgnored(Target, true, null);
                 }
             }
             else if (command is CommandGroup group)
@@ -894,7 +894,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
 
         public override void ExecuteCommand(ICommandSource args, object command)
         {
-            CMakeProject cmakeProject = dbu;
+            CMakeProject cmakeProject = Project;
             if (command is CommandId id)
             {
                 switch (id)
@@ -903,37 +903,37 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                         cmakeProject.SetStartupTarget(_Item);
                         break;
                     case CommandId.a:
-                        dbu.EditManager.ManageTargetReferences(dbv);
+                        Project.EditManager.ManageTargetReferences(Target);
                         break;
                     case CommandId.ReferenceCMakeFolder:
-                        dbu.EditManager.AddReferenceToCMakeDirectory(dbv);
+                        Project.EditManager.AddReferenceToCMakeDirectory(Target);
                         break;
                     case CommandId.OpenTerminalHere:
-                        AppHost.ActionRunner.ActiveSession.q_2(dbu.RemoteHost, new RemoteHostSettingsSource.WorkingDirectorySource(dbv.b1), null);
+                        AppHost.ActionRunner.ActiveSession.ShowTerminal(Project.RemoteHost, new RemoteHostSettingsSource.WorkingDirectorySource(Target.b1), null);
                         break;
                     case CommandId.BuildTargets:
-                        dbu.BuildTarget(dbv, VirtualProjectBuildType.Build, false, false, false);
+                        Project.BuildTarget(Target, VirtualProjectBuildType.Build, false, false, false);
                         break;
                     case CommandId.InstallTargets:
-                        dbu.BuildTarget(dbv, VirtualProjectBuildType.Build, true, false, false);
+                        Project.BuildTarget(Target, VirtualProjectBuildType.Build, true, false, false);
                         break;
                     case CommandId.CleanTarget:
-                        dbu.BuildTarget(dbv, VirtualProjectBuildType.Clean, false, false, false);
+                        Project.BuildTarget(Target, VirtualProjectBuildType.Clean, false, false, false);
                         break;
                     case CommandId.AddResourceDirectory:
-                        dbu.EditManager.AddResourceDirectory(_Item.Target);
+                        Project.EditManager.AddResourceDirectory(_Item.Target);
                         break;
                     case CommandId.k:
-                        dbu.EditManager.OnTargetSelected(_Item.Target);
+                        Project.EditManager.OnTargetSelected(_Item.Target);
                         break;
                     case CommandId.StepIntoTargetDefinition:
-                        dbu.LaunchDebugSession(false, _Item.Target);
+                        Project.LaunchDebugSession(false, _Item.Target);
                         break;
                     case CommandId.c2:
-                        dbu.EditManager.ApplyReferenceChange(dbv, true, null);
+                        Project.EditManager.ApplyReferenceChange(Target, true, null);
                         break;
                     case CommandId.o2:
-                        dbu.EditManager.ApplyReferenceChange(dbv, false, null);
+                        Project.EditManager.ApplyReferenceChange(Target, false, null);
                         break;
                 }
             }
@@ -948,7 +948,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                         cmakeProject.z1(cmakeProject.ActiveConfiguration, false, false, _Item, null);
                         break;
                     case CommandGroup.i:
-                        dbu.ShowTargetBacktrace(dbv);
+                        Project.ShowTargetBacktrace(Target);
                         break;
                 }
             }
@@ -962,7 +962,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             // Debugger setups are offered only for the one context kind; every other context gets
             // no extra items.
             if (context is ContextKind kind && kind == ContextKind.AddCustomShortcuts)
-                return dbu.CreateDebuggerSetups(_Item);
+                return Project.CreateDebuggerSetups(_Item);
             return null;
         }
     }

@@ -40,11 +40,11 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
     /// </summary>
     public void Rename(string newName)
     {
-        ProjectModel2.ProjectTarget target = dbt.Target;
+        ProjectModel2.ProjectTarget target = CurrentFolderDescriptor.Target;
         if (target == null)
             return;
 
-        string oldPath = dbt.LastSegment.TrimEnd('/');
+        string oldPath = CurrentFolderDescriptor.LastSegment.TrimEnd('/');
         var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(target, target, oldPath, PathUtil2.ReplaceFileName(oldPath, newName));
         project.EditManager.ExecuteSourceOperation(operation);
         Path2 = new BrowseSettings(PathUtil2.ReplaceFileName(Path2.Path, newName), PathUtil2.ReplaceFileName(Path2.LocalPath, newName), Path2.IsRemote);
@@ -55,7 +55,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
     {
         if (project.RemoteFileSystem == null)
         {
-            if (items.Any(v => v is CMakeFileItem || v is FolderItem) && dbt.Target != null)
+            if (items.Any(v => v is CMakeFileItem || v is FolderItem) && CurrentFolderDescriptor.Target != null)
                 return ModifierKeys2.Control;
         }
         return ModifierKeys2.None;
@@ -63,11 +63,11 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
 
     public void MapSymbols(IEnumerable<DragItem> items, ModifierKeys2 modifiers)
     {
-        ProjectModel2.ProjectTarget target = dbt.Target;
+        ProjectModel2.ProjectTarget target = CurrentFolderDescriptor.Target;
         if (target == null)
             return;
 
-        MoveItemsTo(project, target, dbt.LastSegment, items);
+        MoveItemsTo(project, target, CurrentFolderDescriptor.LastSegment, items);
     }
 
     /// <summary>
@@ -81,7 +81,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
         {
             if (item is CMakeFileItem fileItem)
             {
-                if (fileItem.c?.f is ProjectModel2.ProjectTarget fileTarget && fileItem.c.a is ProjectModel2.BuildConfig.CMakeSourceFile sourceFile)
+                if (fileItem.Descriptor?.f is ProjectModel2.ProjectTarget fileTarget && fileItem.Descriptor.a is ProjectModel2.BuildConfig.CMakeSourceFile sourceFile)
                 {
                     if (!filesByTarget.TryGetValue(fileTarget, out var files))
                         filesByTarget[fileTarget] = files = new List<ProjectModel2.BuildConfig.CMakeSourceFile>();
@@ -92,16 +92,16 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
 
             if (item is FolderItem folder)
             {
-                ProjectModel2.ProjectTarget sourceTarget = folder.dbt.Target;
+                ProjectModel2.ProjectTarget sourceTarget = folder.CurrentFolderDescriptor.Target;
                 if (sourceTarget != null)
                 {
-                    string folderPath = folder.dbt.FilePath;
+                    string folderPath = folder.CurrentFolderDescriptor.FilePath;
                     // Stops a folder from being dropped onto itself. Moving it into one of its own
                     // subfolders is not checked here.
                     if (NativePath.ArePathsEqual(Path.Combine(destinationTarget.FullPath, destinationPath), folderPath))
                         throw new Exception("Cannot move " + folderPath + " inside itself");
 
-                    var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(sourceTarget, destinationTarget, folder.dbt.LastSegment, PathUtil.b1(destinationPath, PathUtil.s(folder.dbt.FilePath), PathSemanticsFlags.Default)) { b = true };
+                    var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(sourceTarget, destinationTarget, folder.CurrentFolderDescriptor.LastSegment, PathUtil.b1(destinationPath, PathUtil.s(folder.CurrentFolderDescriptor.FilePath), PathSemanticsFlags.Default)) { b = true };
                     hostingProject.l.ExecuteSourceOperation(operation);
                 }
             }
@@ -196,10 +196,9 @@ internal class CMakeGroupNode : TreeNodeBase2
 
         public override bool RunAction()
         {
-            // The scope is opened and closed at once, so only its side effects run.
-            using (AppHost.ActionRunner.ActiveSession.k1_2(NodeExpansionMode.Collapsed, true))
-            {
-            }
+            // The output pane is opened (brought to the front) and its sink closed at once, so only
+            // its side effects run.
+            AppHost.ActionRunner.ActiveSession.CreateOutputSink(NodeExpansionMode.Collapsed, true)?.OnFinished();
             return true;
         }
     }
@@ -246,7 +245,7 @@ internal class CMakeGroupNode : TreeNodeBase2
                     case CommandId.CollapseAll:
                         // Null-conditional calls allow the service, or the scope it returns, to be
                         // absent.
-                        AppHost.ActionRunner.ActiveSession?.k1_2(NodeExpansionMode.Collapsed, true)?.Dispose();
+                        AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, true)?.OnFinished();
                         return;
                 }
             }

@@ -107,4 +107,10 @@ public interface SettingsFileFilter
 	/// Shows the session's tool window of that kind (opening it if needed) and gives its model.
 	/// </summary>
 	object OpenToolWindow(ToolWindowKind kind);
+
+	/// <summary>
+	/// Shows the smart terminal on the given machine, in the working directory or running the
+	/// command that workingDir gives.
+	/// </summary>
+	void ShowTerminal(ZalmeZa.Commands.RemoteHostSettings settings, RemoteHostSettingsSource workingDir, VisualGDB.VisualGDBProjectSettings2 projSettings = null);
 }
