@@ -22,6 +22,12 @@ public class ConnectionPool : IDisposable
 	public SshSettingsStore SshSettingsStore => _Store;
 
 	/// <summary>
+	/// The delays between PTY requests that the user's SSH settings ask for, kept on every
+	/// connection that the pool opens from now on; null keeps none.
+	/// </summary>
+	public FileSystemProvider.PtyTiming PtySettings { get; set; }
+
+	/// <summary>
 	/// Synchronizes directories with the pool's hosts.
 	/// </summary>
 	public readonly FileTransfer i2 = new FileTransfer();
@@ -63,7 +69,7 @@ public class ConnectionPool : IDisposable
 		progress?.ReportTaskProgress("Connecting to " + settings.DisplayName + "...");
 
 		if (mode == ConnectionMode.Terminal)
-			return new CommandRunner2(new FileSystemHost(OpenConnection(settings), true), host, false);
+			return new CommandRunner2(new FileSystemHost(OpenConnection(settings, PtySettings), true), host, false);
 
 		string key = GetConnectionKey(host);
 		SshConnectionInfo connection;
@@ -72,16 +78,17 @@ public class ConnectionPool : IDisposable
 			if (!_Connections.TryGetValue(key, out connection) || !connection.IsConnected)
 			{
 				connection?.Dispose();
-				connection = OpenConnection(settings);
+				connection = OpenConnection(settings, PtySettings);
 				_Connections[key] = connection;
 			}
+			connection.Acquire();
 		}
 		return new CommandRunner2(new FileSystemHost(connection, false), host, false);
 	}
 
-	static SshConnectionInfo OpenConnection(SSHConnectionSettings settings)
+	static SshConnectionInfo OpenConnection(SSHConnectionSettings settings, FileSystemProvider.PtyTiming ptyTiming)
 	{
-		var connection = new SshConnectionInfo(settings, null);
+		var connection = new SshConnectionInfo(settings, null) { PtyTiming = ptyTiming };
 		try
 		{
 			connection.Connect();
@@ -93,6 +100,28 @@ public class ConnectionPool : IDisposable
 		}
 		settings.UpdateLastConnectionTime();
 		return connection;
+	}
+
+	/// <summary>
+	/// Closes the pooled connections that no runner has used for the given number of minutes (the
+	/// IDE calls this on a timer with the user's SSH session cleanup timeout).
+	/// </summary>
+	public void CleanupIdleSessions(int timeoutMinutes)
+	{
+		var idle = new List<SshConnectionInfo>();
+		lock (_Connections)
+		{
+			foreach (var entry in new List<KeyValuePair<string, SshConnectionInfo>>(_Connections))
+			{
+				if (entry.Value.IsIdleFor(TimeSpan.FromMinutes(timeoutMinutes)))
+				{
+					_Connections.Remove(entry.Key);
+					idle.Add(entry.Value);
+				}
+			}
+		}
+		foreach (var connection in idle)
+			connection.Dispose();
 	}
 
 	public void Dispose()

@@ -259,10 +259,17 @@ public class FileSystemHost : ConnectionTarget
 	/// </summary>
 	public IRecordSink z(string command) => null;
 
+	bool _Released;
+
 	public void Dispose()
 	{
 		if (_OwnsConnection)
 			Connection.Dispose();
+		else if (!_Released)
+		{
+			_Released = true;
+			Connection.Release();
+		}
 	}
 
 	/// <summary>

@@ -33,6 +33,15 @@ public partial class FileSystemProvider
 	public int ExtraPtyRequestDelay;
 
 	/// <summary>
+	/// The two PTY request delays as the user's SSH settings give them, in milliseconds.
+	/// </summary>
+	public class PtyTiming
+	{
+		public int MinimalDelay;
+		public int ExtraDelay;
+	}
+
+	/// <summary>
 	/// The address of the host that the session is connected to.
 	/// </summary>
 	public string RemoteAddress => (socket?.RemoteEndPoint as System.Net.IPEndPoint)?.Address.ToString();

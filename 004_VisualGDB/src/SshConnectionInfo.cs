@@ -28,6 +28,40 @@ public class SshConnectionInfo : IDisposable
 	readonly string _KeyFile;
 	readonly object _ChannelLock = new object();
 	FileSystemProvider _ChannelSession;
+
+	/// <summary>
+	/// The delays kept between PTY requests on this connection's channels; null keeps none.
+	/// </summary>
+	public FileSystemProvider.PtyTiming PtyTiming;
+
+	int _Users;
+	DateTime _LastUsed = DateTime.Now;
+
+	/// <summary>
+	/// A runner of a connection pool takes the connection (Acquire) and lets it go when disposed
+	/// (Release); ConnectionPool.CleanupIdleSessions closes a connection that nobody used for long.
+	/// </summary>
+	internal void Acquire()
+	{
+		lock (_ChannelLock)
+			_Users++;
+	}
+
+	internal void Release()
+	{
+		lock (_ChannelLock)
+		{
+			if (_Users > 0)
+				_Users--;
+			_LastUsed = DateTime.Now;
+		}
+	}
+
+	internal bool IsIdleFor(TimeSpan time)
+	{
+		lock (_ChannelLock)
+			return _Users == 0 && DateTime.Now - _LastUsed >= time;
+	}
 	IntPtr _NativeSession;
 	Socket _NativeSocket;
 	static readonly object _InitLock = new object();
@@ -332,6 +366,8 @@ public class SshConnectionInfo : IDisposable
 		// Non-blocking from the start: RunBlocking waits for the socket itself.
 		Libssh2Native.libssh2_session_set_blocking(session, 0);
 		var provider = new FileSystemProvider(session, socket);
+		provider.MinimumPtyRequestInterval = PtyTiming?.MinimalDelay ?? 0;
+		provider.ExtraPtyRequestDelay = PtyTiming?.ExtraDelay ?? 0;
 		try
 		{
 			IntPtr handle = socket.Handle;

@@ -42,7 +42,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	readonly AddIn addIn;
 	readonly VisualGDBPackageCommon package;
 	readonly IVsStatusbar statusBar;
-	readonly SessionFactory2 sessionFactory;
+	readonly ConnectionPool sessionFactory;
 	readonly DebugLauncher debugLauncher;
 	internal readonly DebuggerEvents debuggerEvents;
 	readonly OutputPane generalScopePane;

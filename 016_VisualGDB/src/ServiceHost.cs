@@ -23,15 +23,13 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	private bool _isGuiTesting;
 	private readonly UiDispatcher _uiInvoker;
 	private int _sessionId;
-	private readonly SessionFactory2 _sshManager;
-	private readonly ConnectionPool _connections = new ConnectionPool(SshSettingsStore.Default);
+	private readonly ConnectionPool _sshManager;
 	private AddIn _addIn;
 	private ReentrancyGuard _initGuard;
-	private TimerScheduler _timers;
+	private VisualGDB.Backend.TeamSettings.TeamSettingsEngine _timers;
 	private List<Action> _deferredActions;
 	private readonly DebugEventHub _eventHub;
 	private readonly string _exceptionDumpDir;
-	private readonly VisualGDB.Backend.TeamSettings.TeamSettingsEngine _teamSettings = new VisualGDB.Backend.TeamSettings.TeamSettingsEngine(true, null);
 
 	public ServiceRegistry Storage
 	{
@@ -52,10 +50,10 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		// directory.
 		DpiAwareForm.ApartmentStateWarning = OnInvalidThreadAccess;
 		_package = package;
-		Timers = new TimerScheduler(false, null);
-		_sshManager = new SessionFactory2(false, Settings.Common.Debug.EnableControllingTerminalWorkaround, false)
+		Timers = new VisualGDB.Backend.TeamSettings.TeamSettingsEngine(false, null);
+		_sshManager = new ConnectionPool(SshSettingsStore.Default)
 		{
-			PtySettings = new SshTransport.PtyTiming
+			PtySettings = new FileSystemProvider.PtyTiming
 			{
 				MinimalDelay = Settings.Common.SSH.MinimalDelayBetweenPtyRequests,
 				ExtraDelay = Settings.Common.SSH.ExtraPtyRequestDelay
@@ -179,7 +177,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		get { return _package.IsThisMainThread; }
 	}
 
-	public SessionFactory2 SshManager
+	public ConnectionPool SshManager
 	{
 		get { return _sshManager; }
 	}
@@ -267,9 +265,9 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 
 	/// <summary>
 	/// The team settings that the IDE's Manage Team Settings window edits; one engine for the
-	/// package's lifetime.
+	/// package's lifetime, started (brought in step with the team folder) once the add-in is up.
 	/// </summary>
-	public VisualGDB.Backend.TeamSettings.TeamSettingsEngine TeamSettings => _teamSettings;
+	public VisualGDB.Backend.TeamSettings.TeamSettingsEngine TeamSettings => Timers;
 
 	/// <summary>
 	/// Reports written while the IDE debugs (profiling runs) are shown by the add-in's debug
@@ -282,7 +280,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		get { return GetServices(false)?.ConsoleFocusService?.debugSession; }
 	}
 
-	public TimerScheduler Timers
+	public VisualGDB.Backend.TeamSettings.TeamSettingsEngine Timers
 	{
 		get { return _timers; }
 		private set { _timers = value; }
@@ -332,8 +330,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		Changed?.Invoke(this, EventArgs.Empty);
 		_addIn?.Dispose();
 		Timers?.Dispose();
-		_teamSettings.Dispose();
-		_connections.Dispose();
+		_sshManager.Dispose();
 	}
 
 	/// <summary>
@@ -341,7 +338,18 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	/// </summary>
 	public bool IsInteractive => true;
 
-	public ConnectionPool Connections => _connections;
+	public ConnectionPool Connections => _sshManager;
+
+	/// <summary>
+	/// The add-in's live-watch engine is not joined to the program's live-watch host yet: a
+	/// session that asks for it is told that this host has none.
+	/// </summary>
+	public ILiveWatchHost LiveWatch => null;
+
+	/// <summary>
+	/// No GDB commands of the IDE are declared in any part for a test run to register.
+	/// </summary>
+	public IGdbCommandExtensions Instance => null;
 
 	/// <summary>
 	/// The vendor SDK managers (PicoSDK, NRFConnect), as in the program's other GUI host.
@@ -350,7 +358,7 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 
 	SettingsStores _stores;
 
-	public SettingsStores Stores => _stores ?? (_stores = new SettingsStores(_connections.SshSettingsStore));
+	public SettingsStores Stores => _stores ?? (_stores = new SettingsStores(_sshManager.SshSettingsStore));
 
 	/// <summary>
 	/// The solution is reached through the add-in's IDE integration; null until the add-in is created.

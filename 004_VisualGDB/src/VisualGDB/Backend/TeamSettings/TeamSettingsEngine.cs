@@ -137,6 +137,25 @@ namespace VisualGDB.Backend.TeamSettings
 		}
 
 		/// <summary>
+		/// Brings this computer in step with the team folder in the background, as the program does
+		/// at start-up (the IDE host starts its engine once its add-in is up); a failure is logged.
+		/// </summary>
+		public void Start()
+		{
+			System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+			{
+				try
+				{
+					Reload(false, EngineMode.Automatic);
+				}
+				catch (Exception ex)
+				{
+					Diagnostics2.Log.Error(ex, "cannot synchronize the team settings");
+				}
+			});
+		}
+
+		/// <summary>
 		/// An edit of the shared settings file: Settings holds its contents (empty settings when the
 		/// folder has none yet), Save writes them back and applies them here. The file stays open
 		/// for writing until the session is disposed, so two members cannot edit it at once.
