@@ -69,7 +69,7 @@ public class CppBuildErrorTracker : ErrorSourceBase
 		f2.SetHost(this);
 		// The adorner reads its review preferences from this property; it must be set here, before
 		// any change session starts.
-		this.changesetAdorner.ReviewPreferences=((IDiagnostics)AppHost.k1()).b<AIEngineVSHost.ChangeReviewPreferences>();
+		this.changesetAdorner.ReviewPreferences=AppHost.GetDiagnostics().b<AIEngineVSHost.ChangeReviewPreferences>();
 		this.cppService.ServiceWrapper.KeyPressRequested+=OnKeyPress;
 		vdb.ProjectLoadMonitor.BuildStarted+=OnProjectLoadMonitorChanged;
 		vdb.ProjectLoadMonitor.BuildFinished+=OnProjectLoadMonitorUpdated;
