@@ -682,7 +682,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			var environment = artifacts.OfType<ProjectLevelSmartTerminalContext.NamedEnvironmentWithIcon>().FirstOrDefault();
 			// Without a named environment, the terminal opens but no command is started.
 			if (environment != null)
-				terminal.StartCommand(new LaunchSpec("idf.py -B " + toolchain.BuildDirName + " " + arguments, new DocumentPath(dby.c, null, default(bool?)), (ModifiedEnvirionment)environment));
+				terminal.StartCommand(new GardaTec.Terminal.TerminalProcessRequest("idf.py -B " + toolchain.BuildDirName + " " + arguments, new DocumentPath(dby.c, null, default(bool?)), (ModifiedEnvirionment)environment));
 		}
 
 		return terminal;

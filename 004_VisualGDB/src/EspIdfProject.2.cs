@@ -582,7 +582,7 @@ partial class EspIdfProject : BindableElement, IProjectEspIdf
 			// The command starts only if the CMake subsystem offers a named environment; otherwise
 			// the terminal opens idle.
 			if (settings != null)
-				model.StartCommand(new eh(
+				model.StartCommand(new GardaTec.Terminal.TerminalProcessRequest(
 					$"idf.py -B \"{cp.h}\" {extraparams}",
 					new DocumentPath(cxj.j2, null, null),
 					(ModifiedEnvirionment)settings));

@@ -289,7 +289,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
             build.CollectProjectLevelArtifacts(Session, artifacts);
             var env = Enumerable.OfType<ProjectLevelSmartTerminalContext.NamedEnvironmentWithIcon>(artifacts).FirstOrDefault();
             if (env != null)
-                im.StartCommand(new LaunchSpec("picotool", new DocumentPath(Session.ProjectDirectory, null, null), env));
+                im.StartCommand(new TerminalProcessRequest("picotool", new DocumentPath(Session.ProjectDirectory, null, null), env));
         }
         return im;
     }

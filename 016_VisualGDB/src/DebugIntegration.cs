@@ -706,7 +706,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 				if (workingDir is RemoteHostSettingsSource.WorkingDirectorySource directory)
 					tw.CurrentDirectory = DocumentPathConverter.TranslatePath(settings, directory.Directory);
 				else if (workingDir is RemoteHostSettingsSource.CommandSource command)
-					tw.StartCommand(new TerminalCommand(((RemoteHostSettingsSource)command).GetCommandLine(), DocumentPathConverter.TranslatePath(settings, command.WorkingDirectory), null));
+					tw.StartCommand(new GardaTec.Terminal.TerminalProcessRequest(((RemoteHostSettingsSource)command).GetCommandLine(), DocumentPathConverter.TranslatePath(settings, command.WorkingDirectory), null));
 				else
 					tw.CurrentDirectory = DocumentPathConverter.TranslatePath(settings, @"/");
 			}

@@ -55,7 +55,7 @@ namespace VisualGDB.VSPackage {
         /// </summary>
         static GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl DoCreateWindow()
         {
-            return new GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl(new PackageTerminalTarget(), AppHost.ServiceHost.GetServices(), AppHost.GUIService);
+            return new GardaTec.Terminal.SmartTerminalToolWindow.ModelImpl(new PackageTerminalTarget(), AppHost.Core.GetServices(), AppHost.GUIService);
         }
     }
 
