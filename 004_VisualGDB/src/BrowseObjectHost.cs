@@ -39,6 +39,12 @@ internal abstract class BrowseObjectHost<_ProjectType, _IconIndexType, _TargetTy
 
 	protected virtual IEnumerable<IIdentifiable> GetChildNodes(_ItemType item) => new IIdentifiable[0];
 
+	/// <summary>
+	/// Whether the node can show an item with its key that was read again: false when the item
+	/// became another kind of thing (an application that is now a library), so a new node is made.
+	/// </summary>
+	protected virtual bool MatchesLibraryFlag(_ItemType item) => true;
+
 	protected string DisplayName
 	{
 		get => ShortName;
@@ -78,7 +84,7 @@ internal abstract class BrowseObjectHost<_ProjectType, _IconIndexType, _TargetTy
 		var item = value as _ItemType;
 		if (item == null)
 			return false;
-		if (Object != null && item != Object && item.UniqueID != Object.UniqueID)
+		if (Object != null && item != Object && (item.UniqueID != Object.UniqueID || !MatchesLibraryFlag(item)))
 			return false;
 		Object = item;
 		SetLabel(item);
@@ -111,12 +117,21 @@ internal abstract class BrowseObjectHost<_ProjectType, _IconIndexType, _TargetTy
 	/// </summary>
 	protected virtual BrowseObject CreateBrowseObject() => null;
 
+	/// <summary>
+	/// The property pages shown beside the node's properties (none by default).
+	/// </summary>
+	protected virtual void AddAppItems(List<PropertyPageEntry> pages)
+	{
+	}
+
 	public override BrowseNode CreateProperties()
 	{
 		var browseObject = CreateBrowseObject();
 		if (browseObject == null)
 			return null;
-		return new PropertyBag(browseObject.Target, browseObject.Name, browseObject.Kind + " Properties");
+		var pages = new List<PropertyPageEntry>();
+		AddAppItems(pages);
+		return new PropertyBag(browseObject.Target, browseObject.Name, browseObject.Kind + " Properties") { Pages = pages.Count > 0 ? pages.ToArray() : null };
 	}
 
 	/// <summary>

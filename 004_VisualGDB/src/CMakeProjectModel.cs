@@ -243,6 +243,13 @@ internal abstract class CMakeProjectModel : IProjectContext
 	public abstract BrowseSettings ProjectLocation { get; }
 
 	/// <summary>
+	/// The file system that the project's remote paths are deleted and moved through (the tree's
+	/// file nodes use it for a path that is not on this computer); null while the project's files
+	/// are on this computer.
+	/// </summary>
+	public IFileTransferer RemoteFileSystem { get; protected set; }
+
+	/// <summary>
 	/// The configuration that the IDE has made active (null until it sets one).
 	/// </summary>
 	public abstract DeviceInfo ActiveConfiguration { get; }

@@ -49,7 +49,7 @@ abstract class FolderFileItem<ProjectType, IconIndexType, TargetType> : SourceNo
 			Path2 = new BrowseSettings(descriptor.DisplayName, localPath, false);
 		}
 		else
-			Path2 = project.GetAbsoluteLocalPath(descriptor.DisplayName);
+			Path2 = project.GetBrowseSettings(descriptor.DisplayName);
 		Style = DefaultFolderKind.File;
 		UpdateFilter(descriptor);
 	}
@@ -111,7 +111,7 @@ abstract class FolderFileItem<ProjectType, IconIndexType, TargetType> : SourceNo
 		NodeResult result = RemoveItem(CurrentFileDescriptor, deleteFile);
 		if (deleteFile)
 		{
-			BrowseSettings path = project.GetAbsoluteLocalPath(CurrentFileDescriptor.DisplayName);
+			BrowseSettings path = project.GetBrowseSettings(CurrentFileDescriptor.DisplayName);
 			if (!path.IsRemote || project.RemoteFileSystem == null)
 			{
 				if (File.Exists(path.LocalPath))
@@ -140,7 +140,7 @@ abstract class FolderFileItem<ProjectType, IconIndexType, TargetType> : SourceNo
 			project.RemoteFileSystem.MoveFile(result.OldPath.LocalPath, result.NewPath.LocalPath);
 		result.Handle?.Dispose();
 		// The path is recomputed from the renamed descriptor so later matching uses the new name.
-		Path2 = project.GetAbsoluteLocalPath(CurrentFileDescriptor.DisplayName);
+		Path2 = project.GetBrowseSettings(CurrentFileDescriptor.DisplayName);
 	}
 
 	public virtual void OnSavedAs(string path)

@@ -16,6 +16,10 @@ public interface IFileTransferer : ISshConnection
 	/// Removes the file; throws on failure.
 	/// </summary>
 	void DeleteFile(string path);
+	/// <summary>
+	/// Moves (renames) the file; throws on failure.
+	/// </summary>
+	void MoveFile(string oldPath, string newPath);
 	RemoteFileInfo GetFileInfo(string path);
 	/// <summary>
 	/// Sets when the file was last written (UTC), as a copy keeps the time of its source; throws

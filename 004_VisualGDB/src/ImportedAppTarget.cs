@@ -2,18 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
 using static VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace;
 
 internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectableNode, ICheckableNode, AnalysisResult, IStatefulNode, IProjectTarget
 {
 	public ImportedAppTarget(XilinxVitisProject repository, ImportedAppModel app) : base(repository, app, false)
 	{
-		BrowseImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Console;
+		DefaultImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Console;
 	}
 
-	protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ImportedAppModel>.BrowseObject CreateAppBrowseObject()
+	protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ImportedAppModel>.BrowseObject CreateBrowseObject()
 	{
-		return new BrowseObjectImpl(this).Annotate(kLocation, "Imported Application");
+		return new BrowseObjectImpl(this).Annotate(Label, "Imported Application");
 	}
 
 	/// <summary>
@@ -27,9 +28,9 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 	/// <summary>
 	/// The CPU name comes from the imported app's own CPUName, not from a workspace lookup.
 	/// </summary>
-	public string AppDebuggableCpu => ParsedVitisWorkspace.TranslateCPUInstanceToDebuggableCPUName(Item.App.CPUName);
+	public string AppDebuggableCpu => ParsedVitisWorkspace.TranslateCPUInstanceToDebuggableCPUName(Object.App.CPUName);
 
-	public override object AppKind => ProjectTreeCommand.OpenWithDefault;
+	public override object ItemKind => ProjectTreeCommand.OpenWithDefault;
 
 	protected override bool? GetCheckState(object id)
 	{
@@ -56,7 +57,7 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 		{
 			if (commandId.Value == ProjectTreeCommand.SetAsStartupProject)
 			{
-				Repository.SelectStartupApplication(this);
+				GUI.SelectStartupApplication(this);
 				return;
 			}
 		}
@@ -65,7 +66,7 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 			var group = (CommandGroup)id;
 			if (group == CommandGroup.RunApplication || group == CommandGroup.DebugApplication)
 			{
-				Repository.LaunchApplicationDebug(this, group == CommandGroup.DebugApplication);
+				GUI.LaunchApplicationDebug(this, group == CommandGroup.DebugApplication);
 				return;
 			}
 		}
@@ -75,7 +76,7 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 
 	public string GetAppToolchain(ParsedVitisWorkspace workspace)
 	{
-		return Item.App.ToolchainTarget;
+		return Object.App.ToolchainTarget;
 	}
 
 	/// <summary>
@@ -86,7 +87,7 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 	{
 		// The platform is matched by name, falling back to the first platform. With no platforms,
 		// the next line dereferences null.
-		var platform = a.Platforms.FirstOrDefault(p => p.Name == Item.App.PlatformName) ?? a.Platforms.FirstOrDefault();
+		var platform = a.Platforms.FirstOrDefault(p => p.Name == Object.App.PlatformName) ?? a.Platforms.FirstOrDefault();
 
 		// The XSA path is resolved to a full path and uses forward slashes; when it is null, the
 		// hardware file is left unchanged.
@@ -94,7 +95,7 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 			args.HardwareFile = Path.GetFullPath(platform.XSAFile).Replace('\\', '/');
 
 		args.DebugCPUName = AppDebuggableCpu;
-		args.ExecutableFile = Path.GetFullPath(Item.FullPath);
+		args.ExecutableFile = Path.GetFullPath(Object.FullPath);
 
 		var domain = platform.FSBLDomain;
 
@@ -120,10 +121,10 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 	/// </summary>
 	public override void Delete(bool selected)
 	{
-		Repository.SwitchApplication(Item.App);
+		GUI.RemoveExternalApp(Object.App);
 	}
 
-	BrowseSettings IProjectTarget.ProjectBrowser => Identity;
+	BrowseSettings IProjectTarget.ProjectBrowser => UniqueKey;
 
 	class BrowseObjectImpl : BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ImportedAppModel>.BrowseObjectBase<ImportedAppTarget>
 	{
@@ -131,10 +132,10 @@ internal class ImportedAppTarget : TargetItemBase<ImportedAppModel>, ISelectable
 		{
 		}
 
-		public string RelativePath => _Item.Item.App.RelativePath;
-		public string FullPath => _Item.Item.FullPath;
-		public string PlatformName => _Item.Item.App.PlatformName;
-		public string ProcessorName => _Item.Item.App.CPUName;
-		public string ToolchainTarget => _Item.Item.App.ToolchainTarget;
+		public string RelativePath => _Item.Object.App.RelativePath;
+		public string FullPath => _Item.Object.FullPath;
+		public string PlatformName => _Item.Object.App.PlatformName;
+		public string ProcessorName => _Item.Object.App.CPUName;
+		public string ToolchainTarget => _Item.Object.App.ToolchainTarget;
 	}
 }

@@ -18,6 +18,8 @@ public class LocalHost : IFileTransferer
 
 	public void DeleteFile(string path) => File.Delete(path);
 
+	public void MoveFile(string oldPath, string newPath) => File.Move(oldPath, newPath);
+
 	public RemoteFileInfo GetFileInfo(string path) => File.Exists(path) ? new RemoteFileInfo { ModifiedTime = File.GetLastWriteTimeUtc(path), Size = new FileInfo(path).Length } : new RemoteFileInfo { ModifiedTime = DateTime.MinValue };
 
 	public void SetModifiedTime(string path, DateTime modifiedTime) => File.SetLastWriteTimeUtc(path, modifiedTime);

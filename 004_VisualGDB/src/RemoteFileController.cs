@@ -25,6 +25,8 @@ public class RemoteFileController : IFileTransferer
 
 	public void DeleteFile(string path) => _Runner.RunCommandChecked("rm", "-f " + Quote(path));
 
+	public void MoveFile(string oldPath, string newPath) => _Runner.RunCommandChecked("mv", "-f " + Quote(oldPath) + " " + Quote(newPath));
+
 	static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
 	/// <summary>

@@ -30,6 +30,17 @@ public interface SettingsFileFilter
 	ToolWindowHostBase ActiveHost { get; }
 
 	/// <summary>
+	/// Whether the IDE is building now: a project's own build commands wait until it is done.
+	/// </summary>
+	bool IsBusy { get; }
+
+	/// <summary>
+	/// Whether a debug session runs now: starting a program (with or without the debugger) waits
+	/// until it ends.
+	/// </summary>
+	bool RuntimeLocked { get; }
+
+	/// <summary>
 	/// Called before the program rewrites a file on disk (a settings profile, a makefile, a
 	/// generated header), so that the IDE does not take the change for an outside edit.
 	/// </summary>

@@ -307,7 +307,7 @@ class AppSourceItem : FolderFileItem<XilinxVitisProject, ExternalProjectImages.E
 
         project.NotifyWorkspaceChanged();
 
-        return new NodeResult { OldPath = project.ResolvePath(item.DisplayName) };
+        return new NodeResult { OldPath = project.GetBrowseSettings(item.DisplayName) };
     }
 
     protected override NodeResult RenameItem(FileNode item, string newName)
@@ -316,7 +316,7 @@ class AppSourceItem : FolderFileItem<XilinxVitisProject, ExternalProjectImages.E
         var newPath = item.SourcePath.WithFileName(newName);
         // Both paths are resolved before any change is made, so OldPath still refers to the
         // original name.
-        var rs = new NodeResult { OldPath = project.ResolvePath(item.DisplayName), NewPath = project.ResolvePath(newPath.FullPath) };
+        var rs = new NodeResult { OldPath = project.GetBrowseSettings(item.DisplayName), NewPath = project.GetBrowseSettings(newPath.FullPath) };
 
         if (item.Data is LinkedFileData file)
         {

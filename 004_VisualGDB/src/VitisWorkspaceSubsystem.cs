@@ -10,21 +10,21 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 {
 	public AppView(XilinxVitisProject repository, ParsedApp app) : base(repository, app, true)
 	{
-		BrowseImageIndex = app.IsLibrary ? ExternalProjectImages.ExternalProjectImageIndex.Library : ExternalProjectImages.ExternalProjectImageIndex.EmbeddedApp;
+		DefaultImageIndex = app.IsLibrary ? ExternalProjectImages.ExternalProjectImageIndex.Library : ExternalProjectImages.ExternalProjectImageIndex.EmbeddedApp;
 	}
 
 	protected override bool MatchesLibraryFlag(ParsedApp other)
 	{
-		return Item.IsLibrary == other.IsLibrary;
+		return Object.IsLibrary == other.IsLibrary;
 	}
 
-	public ParsedApp App => Item;
+	public ParsedApp App => Object;
 
-	protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ParsedApp>.BrowseObject CreateAppBrowseObject()
+	protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ParsedApp>.BrowseObject CreateBrowseObject()
 	{
 		// Library apps are labelled "Library" in the browse panel; everything else is labelled
 		// "Application".
-		return new BrowseObjectImpl(this).Annotate(kLocation, App.IsLibrary ? "Library" : "Application");
+		return new BrowseObjectImpl(this).Annotate(Label, App.IsLibrary ? "Library" : "Application");
 	}
 
 	protected override void SetLabel(ParsedApp a)
@@ -39,14 +39,14 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 	protected override void AddAppItems(List<PropertyPageEntry> target)
 	{
 		base.AddAppItems(target);
-		if (!Item.IsLibrary)
+		if (!Object.IsLibrary)
 		{
 			NodeHelper aCPUConfigNode;
-			target.AddRange(Repository.Navigator.GetAssociatedNodes(this, null, out aCPUConfigNode));
+			target.AddRange(GUI.Navigator.GetAssociatedNodes(this, null, out aCPUConfigNode));
 		}
 	}
 
-	public override object AppKind => ProjectTreeCommand.OpenWithDefault;
+	public override object ItemKind => ProjectTreeCommand.OpenWithDefault;
 
 	/// <summary>
 	/// Returning null from this method hides a command, true enables it, and any other case falls
@@ -72,7 +72,7 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 				// enabled only for non-library apps.
 				case ProjectTreeCommand.SetAsStartupProject:
 				case ProjectTreeCommand.OpenContainingFolder:
-					return !Item.IsLibrary;
+					return !Object.IsLibrary;
 			}
 		}
 		else if(id is CommandGroup)
@@ -86,7 +86,7 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 				// Profiling is hidden (null) for non-library apps. Libraries fall through to the
 				// base class instead.
 				case CommandGroup.ProfileApplication:
-					if (!Item.IsLibrary)
+					if (!Object.IsLibrary)
 						return null;
 					break;
 			}
@@ -105,15 +105,15 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 				case ProjectTreeCommand.Build:
 					// The second argument separates Build (false) from Rebuild (true). Both queue
 					// only this one app as the template.
-					Repository.QueueBuildRequest(new ProjectEntry.TemplateEntry { Templates = new IIdentifiable[] { Item } }, false, false);
+					GUI.QueueBuildRequest(new ProjectEntry.TemplateEntry { Templates = new IIdentifiable[] { Object } }, false, false);
 					return;
 
 				case ProjectTreeCommand.Rebuild:
-					Repository.QueueBuildRequest(new ProjectEntry.TemplateEntry { Templates = new IIdentifiable[] { Item } }, true, false);
+					GUI.QueueBuildRequest(new ProjectEntry.TemplateEntry { Templates = new IIdentifiable[] { Object } }, true, false);
 					return;
 
 				case ProjectTreeCommand.SetAsStartupProject:
-					Repository.SelectStartupApplication(this);
+					GUI.SelectStartupApplication(this);
 					return;
 
 				// The chain is app -> platform -> system -> active-configuration mapping ->
@@ -122,31 +122,31 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 				// configured against a guessed domain.
 				case ProjectTreeCommand.ConfigureBsp:
 				{
-					var ws = Item.ContainingWorkspace;
-					var platform = ws?.TryLookupPlatformForApp(Item);
+					var ws = Object.ContainingWorkspace;
+					var platform = ws?.TryLookupPlatformForApp(Object);
 
 					if (platform == null)
-						throw new Exception("Failed to locate the platform for " + Item.Name);
+						throw new Exception("Failed to locate the platform for " + Object.Name);
 
-					var system = ws.Systems.FirstOrDefault(s => s.Name == Item.System) ?? throw new Exception("Failed to locate the system for " + Item.Name);
+					var system = ws.Systems.FirstOrDefault(s => s.Name == Object.System) ?? throw new Exception("Failed to locate the system for " + Object.Name);
 					// If the system has no active configuration, this step throws instead of
 					// continuing with an empty mapping.
-					var mapping = system.ActiveConfiguration?.AppMappings.FirstOrDefault(m => m.AppName == Item.Name) ?? throw new Exception("Failed to locate app mapping for " + Item.Name);
+					var mapping = system.ActiveConfiguration?.AppMappings.FirstOrDefault(m => m.AppName == Object.Name) ?? throw new Exception("Failed to locate app mapping for " + Object.Name);
 					var domain = platform.DomainGroups.SelectMany(g => g.Domains).FirstOrDefault(d => d.Name == mapping.DomainName);
 
 					if (domain == null)
-						throw new Exception("Failed to locate the domain for " + Item.Name);
+						throw new Exception("Failed to locate the domain for " + Object.Name);
 
-					Repository.ConfigureBsp(() => new ISelectableXilinxBSPScope[] { new XilinxBSPConfigurationContext(Repository.XsctInstance, domain.MakeDescriptor(), false) });
+					GUI.ConfigureBsp(() => new ISelectableXilinxBSPScope[] { new XilinxBSPConfigurationContext(GUI.XsctInstance, domain.MakeDescriptor(), false) });
 					return;
 				}
 
 				case ProjectTreeCommand.OpenContainingFolder:
-					Repository.Navigator.OpenContainingFolder(this);
+					GUI.Navigator.OpenContainingFolder(this);
 					return;
 
 				case ProjectTreeCommand.GenericQuickOpenCommand:
-					Repository.Navigator.QuickOpen(Item.Name);
+					GUI.Navigator.QuickOpen(Object.Name);
 					return;
 			}
 		}
@@ -156,7 +156,7 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 			if (group == CommandGroup.RunApplication || group == CommandGroup.DebugApplication)
 			{
 				// Run and Debug share one entry point; the flag is true only for Debug.
-				Repository.LaunchApplicationDebug(this, group == CommandGroup.DebugApplication);
+				GUI.LaunchApplicationDebug(this, group == CommandGroup.DebugApplication);
 				return;
 			}
 		}
@@ -166,7 +166,7 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 
 	public string GetAppToolchain(ParsedVitisWorkspace workspace)
 	{
-		return workspace.LookupToolchainForApp(Item);
+		return workspace.LookupToolchainForApp(Object);
 	}
 
 	/// <summary>
@@ -178,19 +178,19 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 		// The platform whose file matches the app's platform is preferred, otherwise the first
 		// external platform. Only the first hardware configuration's XSA is used. If any step is
 		// missing, the hardware file stays as the base class left it.
-		var xsa = (a.ExternalPlatforms.FirstOrDefault(p => p.PlatformFile == Item.Platform) ?? a.ExternalPlatforms.FirstOrDefault())?.HardwareConfigurations?.FirstOrDefault()?.XSAFile;
+		var xsa = (a.ExternalPlatforms.FirstOrDefault(p => p.PlatformFile == Object.Platform) ?? a.ExternalPlatforms.FirstOrDefault())?.HardwareConfigurations?.FirstOrDefault()?.XSAFile;
 
 		if (xsa != null)
 			args.HardwareFile = Path.GetFullPath(xsa).Replace('\\', '/');
 
 		// The debug CPU is set only when the app names a CPU instance; otherwise the base value is
 		// kept.
-		if (Item.CPUInstance != null)
+		if (Object.CPUInstance != null)
 			args.DebugCPUName = AppDebuggableCpu;
 
 		// This falls back to the first platform when no platform is mapped to the app. If the
 		// workspace has no platforms at all, this dereferences null.
-		var domain = (a.TryLookupPlatformForApp(Item) ?? a.Platforms.FirstOrDefault()).FSBLDomain;
+		var domain = (a.TryLookupPlatformForApp(Object) ?? a.Platforms.FirstOrDefault()).FSBLDomain;
 
 		if (domain != null)
 		{
@@ -204,9 +204,9 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 		}
 	}
 
-	public string AppDebuggableCpu => Item.DebuggableCPUName;
+	public string AppDebuggableCpu => Object.DebuggableCPUName;
 
-	BrowseSettings IProjectTarget.ProjectBrowser => Identity;
+	BrowseSettings IProjectTarget.ProjectBrowser => UniqueKey;
 
 	public class BrowseObjectImpl : BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, ParsedApp>.BrowseObjectBase<AppView>
 	{
@@ -225,7 +225,7 @@ internal class SpecialAppTarget : TargetItemBase<SpecialApp>, IProjectTarget
 {
 	public SpecialAppTarget(XilinxVitisProject repository, SpecialApp app) : base(repository, app, true)
 	{
-		BrowseImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Console;
+		DefaultImageIndex = ExternalProjectImages.ExternalProjectImageIndex.Console;
 	}
 
 	/// <summary>
@@ -234,15 +234,15 @@ internal class SpecialAppTarget : TargetItemBase<SpecialApp>, IProjectTarget
 	/// </summary>
 	public string GetAppToolchain(ParsedVitisWorkspace workspace)
 	{
-		return Item?.ContainingDomain?.BSP?.ToolchainTarget;
+		return Object?.ContainingDomain?.BSP?.ToolchainTarget;
 	}
 
-	protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, SpecialApp>.BrowseObject CreateAppBrowseObject()
+	protected override BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, SpecialApp>.BrowseObject CreateBrowseObject()
 	{
-		return new BrowseObjectImpl(this).Annotate(kLocation, "Special Application");
+		return new BrowseObjectImpl(this).Annotate(Label, "Special Application");
 	}
 
-	public override object AppKind => ProjectTreeCommand.OpenWithDefault;
+	public override object ItemKind => ProjectTreeCommand.OpenWithDefault;
 
 	/// <summary>
 	/// Starting this app is always allowed. Run and Debug are enabled unless the runtime is locked.
@@ -272,7 +272,7 @@ internal class SpecialAppTarget : TargetItemBase<SpecialApp>, IProjectTarget
 		{
 			if (commandId.Value == ProjectTreeCommand.SetAsStartupProject)
 			{
-				Repository.SelectStartupApplication(this);
+				GUI.SelectStartupApplication(this);
 				return;
 			}
 		}
@@ -281,7 +281,7 @@ internal class SpecialAppTarget : TargetItemBase<SpecialApp>, IProjectTarget
 			var group = (CommandGroup)id;
 			if (group == CommandGroup.RunApplication || group == CommandGroup.DebugApplication)
 			{
-				Repository.LaunchApplicationDebug(this, group == CommandGroup.DebugApplication);
+				GUI.LaunchApplicationDebug(this, group == CommandGroup.DebugApplication);
 				return;
 			}
 		}
@@ -298,13 +298,13 @@ internal class SpecialAppTarget : TargetItemBase<SpecialApp>, IProjectTarget
 
 		// The hardware file comes from the containing platform's XSA, without resolving it to a
 		// full path. It is null if the domain or platform is missing.
-		args.HardwareFile = Item.ContainingDomain?.ContainingPlatform?.XSAFile?.Replace('\\', '/');
-		args.DebugCPUName = ParsedVitisWorkspace.TranslateCPUInstanceToDebuggableCPUName(Item.ContainingDomain?.CPUName);
+		args.HardwareFile = Object.ContainingDomain?.ContainingPlatform?.XSAFile?.Replace('\\', '/');
+		args.DebugCPUName = ParsedVitisWorkspace.TranslateCPUInstanceToDebuggableCPUName(Object.ContainingDomain?.CPUName);
 	}
 
 	public string AppDebuggableCpu => null;
 
-	BrowseSettings IProjectTarget.ProjectBrowser => Identity;
+	BrowseSettings IProjectTarget.ProjectBrowser => UniqueKey;
 
 	public class BrowseObjectImpl : BrowseObjectHost<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, ParsedTarget, ProjectViewFactory, SpecialApp>.BrowseObjectBase<SpecialAppTarget>
 	{

@@ -261,6 +261,20 @@ internal class SystemProjectItem : BackendItemNode<SystemNode>
 internal abstract partial class TargetItemBase<TargetType> : BackendItemNode<TargetType>,
     IExplorerNode, ISubsystemGroupItem, AnalysisResult, ICommandHandler, ITargetHolder<ParsedTarget> where TargetType : ParsedTarget
 {
+    /// <summary>
+    /// The files and CPUs that a target's build and debug variables name (CollectBuildProperties):
+    /// the target's executable, the hardware (platform) file, the CPU it is debugged on, and the
+    /// boot loader with its CPU.
+    /// </summary>
+    public struct BuildPaths
+    {
+        public string ExecutableFile;
+        public string HardwareFile;
+        public string DebugCPUName;
+        public string FSBLFile;
+        public string FSBLCPUName;
+    }
+
     public void SetAutoGenerate(bool v)
     {
         RefreshAllItems = v;
@@ -273,6 +287,24 @@ internal abstract partial class TargetItemBase<TargetType> : BackendItemNode<Tar
     public LinkerScriptInfo LinkerScript => ((ParsedTarget)Object)?.LinkerScript == null ? default(LinkerScriptInfo) : new LinkerScriptInfo(((ParsedTarget)Object)?.LinkerScript, null);
 
     public string UniqueId => ((ParsedTarget)Object)?.UniqueID;
+
+    /// <summary>
+    /// The target's name as the tree shows it (the app list and the startup app are matched by it).
+    /// </summary>
+    public string Title => Label;
+
+    /// <summary>
+    /// The startup app is shown in bold.
+    /// </summary>
+    public void Select(bool selected)
+    {
+        IsBold = selected;
+    }
+
+    /// <summary>
+    /// The ELF file that the target builds (its FullPath), under the target's name.
+    /// </summary>
+    public BuildArtifact MainBinary => new BuildArtifact { Title = Title, Path = ((ParsedTarget)Object)?.FullPath };
 
     public ParsedTarget Value2 => (ParsedTarget)Object;
 
@@ -307,23 +339,23 @@ internal abstract partial class TargetItemBase<TargetType> : BackendItemNode<Tar
         var paths = default(BuildPaths);
         CollectPaths(systemProject, ref paths);
 
-        AddEntry(dict, "SelectedVitisAppPath", paths.ApplicationPath);
-        AddEntry(dict, "ActiveVitisPlatformFile", paths.PlatformFile);
-        AddEntry(dict, "ApplicationCPUName", paths.ApplicationCPU);
-        AddEntry(dict, "BootloaderCPUName", paths.BootloaderCPU);
-        AddEntry(dict, "VitisFSBLPath", paths.FSBLPath);
+        AddEntry(dict, "SelectedVitisAppPath", paths.ExecutableFile);
+        AddEntry(dict, "ActiveVitisPlatformFile", paths.HardwareFile);
+        AddEntry(dict, "ApplicationCPUName", paths.DebugCPUName);
+        AddEntry(dict, "BootloaderCPUName", paths.FSBLCPUName);
+        AddEntry(dict, "VitisFSBLPath", paths.FSBLFile);
 
         // The init script is only looked up next to a platform file that exists. Otherwise the
         // PSUInitializationScript key is never added, unlike the other keys, which are always
         // present.
-        if (!string.IsNullOrEmpty(paths.PlatformFile) && File.Exists(paths.PlatformFile))
+        if (!string.IsNullOrEmpty(paths.HardwareFile) && File.Exists(paths.HardwareFile))
         {
             // Only the first file matching the mask in the platform file's directory is used. If
             // several match, which one is picked depends on the order GetFiles returns.
-            string psInitFile = Directory.GetFiles(Path.GetDirectoryName(paths.PlatformFile), XilinxRules.Instance.PSInitFileMask).FirstOrDefault();
+            string psInitFile = Directory.GetFiles(Path.GetDirectoryName(paths.HardwareFile), XilinxRules.Instance.PSInitFileMask).FirstOrDefault();
             if (psInitFile == null)
             {
-                Diagnostics2.Log.Warning("Could not find any PS init files in " + Path.GetDirectoryName(paths.PlatformFile));
+                Diagnostics2.Log.Warning("Could not find any PS init files in " + Path.GetDirectoryName(paths.HardwareFile));
                 // If no file matches, a warning is logged and the key is still set, to an empty
                 // string.
                 psInitFile = "";
@@ -334,9 +366,9 @@ internal abstract partial class TargetItemBase<TargetType> : BackendItemNode<Tar
         string bitstreamFile = GUI.Project.BitstreamFile;
         // A bitstream set explicitly on the project wins. Otherwise a .bit file with the platform
         // file's base name is used if it exists, e.g. "hw/top.xsa" gives "hw/top.bit".
-        if (string.IsNullOrEmpty(bitstreamFile) && !string.IsNullOrEmpty(paths.PlatformFile))
+        if (string.IsNullOrEmpty(bitstreamFile) && !string.IsNullOrEmpty(paths.HardwareFile))
         {
-            string candidate = Path.ChangeExtension(paths.PlatformFile, ".bit");
+            string candidate = Path.ChangeExtension(paths.HardwareFile, ".bit");
             if (File.Exists(candidate))
                 bitstreamFile = candidate;
         }
@@ -350,7 +382,7 @@ internal abstract partial class TargetItemBase<TargetType> : BackendItemNode<Tar
     protected virtual void CollectPaths(ParsedVitisWorkspace systemProject, ref BuildPaths paths)
     {
         // Backslashes are turned into forward slashes, e.g. "C:\ws\app" becomes "C:/ws/app".
-        paths.ApplicationPath = ((ParsedTarget)Object)?.FullPath?.Replace('\\', '/');
+        paths.ExecutableFile = ((ParsedTarget)Object)?.FullPath?.Replace('\\', '/');
     }
 
     private IIdentifiable CreateFolderReference(FolderInfo folder, FolderSnapshot snapshot, IChildResolver resolver, ExternalProjectImageIndex imageIndex, string name = null)

@@ -233,7 +233,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
 
     public Type[] SupportedTypes => new Type[] { typeof(ProjectTreeCommand), typeof(CommandId) };
 
-    public IEmbeddedFileSetProvider HostSettings => host.EmbeddedRoots;
+    public ExternalProjectImages HostSettings => host;
 
     public virtual Type ProjectType
     {

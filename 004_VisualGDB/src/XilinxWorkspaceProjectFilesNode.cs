@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using MeldeTia.Tools;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx;
+using VisualGDB.Common_GUI.WPF.Embedded.Xilinx;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
 using static VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace;
 
@@ -212,7 +213,7 @@ internal class VitisPlatformItem : BackendItemNode<ParsedPlatform>
         return result;
     }
 
-    public override object DefaultCommandKey
+    public override object ItemKind
     {
         get { return ProjectTreeCommand.ShowProperties; }
     }

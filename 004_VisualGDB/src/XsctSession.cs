@@ -4,6 +4,9 @@ using System.Linq;
 using System.Threading;
 using Dravidor.GUI.Portable.Legacy;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.VitisTypes;
+using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
+using VisualGDB.Common_GUI.WPF.Embedded.Xilinx;
+using MeldeTia.Tools;
 
 /// <summary>
 /// A running XSCT (the Xilinx software command-line tool, a Tcl shell) that manages the Vitis
@@ -476,6 +479,26 @@ public class XsctSession : IDisposable
 			_Loaded.Dispose();
 		}
 	}
+
+	/// <summary>
+	/// What the BSP configuration window offers for a platform: each domain that has a BSP, after
+	/// the platform's heading when the list holds several platforms (underHeading).
+	/// </summary>
+	public ISelectableXilinxBSPScope[] GetPlatformBspScopes(ParsedVitisWorkspace.ParsedPlatform platform, bool underHeading)
+	{
+		var result = new List<ISelectableXilinxBSPScope>();
+		if (underHeading)
+			result.Add(new XilinxPlatformScopeItem(platform.Name));
+		foreach (var domain in platform.DomainGroups.EnsureNotNull().SelectMany(g => g.Domains))
+		{
+			var desc = domain.MakeDescriptor();
+			if (desc.HasBSP)
+				result.Add(new XilinxBSPConfigurationContext(this, desc, underHeading));
+		}
+		return result.ToArray();
+	}
+
+	public ISelectableXilinxBSPScope[] GetWorkspaceBspScopes(ParsedVitisWorkspace workspace) => workspace.Platforms.SelectMany(p => GetPlatformBspScopes(p, true)).ToArray();
 
 	public string[] GetAppList(EventWaitHandle cancelEvent) => ParseListing(RunCommand("app list", cancelEvent));
 

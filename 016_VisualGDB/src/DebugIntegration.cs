@@ -235,6 +235,10 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 
 	public bool InBreakMode { get; private set; }
 
+	public bool IsBusy => addIn.Dte2.Solution.SolutionBuild.BuildState == vsBuildState.vsBuildStateInProgress;
+
+	public bool RuntimeLocked => addIn.Dte2.Debugger.CurrentMode != dbgDebugMode.dbgDesignMode;
+
 	public void ToggleHexDisplay()
 	{
 		addIn.Dte2.Debugger.HexDisplayMode = addIn.Dte2.Debugger.HexDisplayMode;

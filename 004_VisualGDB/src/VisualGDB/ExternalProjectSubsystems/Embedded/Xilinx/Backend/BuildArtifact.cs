@@ -8,5 +8,10 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
 	{
 		public string Title;
 		public string Path;
+
+		/// <summary>
+		/// The files it is made from (sources, headers, linker script).
+		/// </summary>
+		public string[] Inputs = new string[0];
 	}
 }

@@ -69,6 +69,69 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         public ParsedPlatform TryLookupPlatformForSystem(ParsedSystem system) => TryLookupPlatformByFile(system?.PlatformFile);
 
         /// <summary>
+        /// Whether the tree lists the systems, the domains' built-in apps and the imported apps at
+        /// the workspace's root rather than under each platform: so it does unless the workspace
+        /// has several platforms and every system is built for one of them.
+        /// </summary>
+        public bool ShowPlatformContentsOnRootLevel => Platforms.Count < 2 || Systems.Any(s => TryLookupPlatformForSystem(s) == null);
+
+        static readonly (System.Text.RegularExpressions.Regex Instance, string Format)[] DebuggableCPUNames =
+        {
+            (new System.Text.RegularExpressions.Regex("cortexa9_([0-9]+)$"), "ARM Cortex-A9 MPCore #{0}"),
+            (new System.Text.RegularExpressions.Regex("cortexa53_([0-9]+)$"), "Cortex-A53 #{0}"),
+            (new System.Text.RegularExpressions.Regex("cortexa72_([0-9]+)$"), "Cortex-A72 #{0}"),
+            (new System.Text.RegularExpressions.Regex("cortexr5_([0-9]+)$"), "Cortex-R5 #{0}"),
+            (new System.Text.RegularExpressions.Regex("microblaze_([0-9]+)$"), "MicroBlaze #{0}"),
+        };
+
+        /// <summary>
+        /// The name under which the debugger's target list shows the CPU of a hardware design
+        /// (such as "ps7_cortexa9_0", which it lists as "ARM Cortex-A9 MPCore #0"); a CPU of
+        /// another kind keeps its instance name, null stays null.
+        /// </summary>
+        public static string TranslateCPUInstanceToDebuggableCPUName(string cpuInstance)
+        {
+            if (cpuInstance == null)
+                return null;
+            foreach (var rule in DebuggableCPUNames)
+            {
+                var m = rule.Instance.Match(cpuInstance);
+                if (m.Success)
+                    return string.Format(rule.Format, m.Groups[1].Value);
+            }
+            return cpuInstance;
+        }
+
+        /// <summary>
+        /// The files that building the workspace makes, each with the files it is made from: the
+        /// libraries of each domain's BSP (libxil.a of each processor directory), the domains'
+        /// built-in apps and the applications (their ELF files or library archives).
+        /// </summary>
+        public List<BuildArtifact> GetAllArtifacts(VitisToolchain installation)
+        {
+            var result = new List<BuildArtifact>();
+            foreach (var domain in AllDomains)
+            {
+                foreach (var dir in domain.BSP?.ProcessorDirectories ?? new BSPProcessorDirectory[0])
+                {
+                    if (dir.Path == null)
+                        continue;
+                    result.Add(new BuildArtifact
+                    {
+                        Title = "BSP for " + domain.Name,
+                        Path = System.IO.Path.Combine(dir.Path, "lib", "libxil.a"),
+                        Inputs = dir.Libraries.SelectMany(l => l.GetAllSourceFiles().Concat(l.GetAllHeaderFiles())).ToArray(),
+                    });
+                }
+                if (domain.BuiltInApp?.FullPath != null)
+                    result.Add(new BuildArtifact { Title = domain.BuiltInApp.Name ?? domain.Name, Path = domain.BuiltInApp.FullPath, Inputs = domain.BuiltInApp.GetAllSourceFiles().ToArray() });
+            }
+            foreach (var app in Apps)
+                app.GetBuiltArtifacts(installation, result);
+            return result;
+        }
+
+        /// <summary>
         /// The toolchain (e.g. "arm-none-eabi") that builds an application: the one of the BSP of
         /// the app's domain on its platform (same CPU, the same OS first), else the one the Vitis
         /// rules give for the CPU.
@@ -156,6 +219,26 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public EclipseResource[] OutOfTreeSources = new EclipseResource[0];
 
             public string EclipseProjectFile => Path.Combine(BaseDirectory, ".project");
+
+            /// <summary>
+            /// The name under which the debugger lists the CPU that the app runs on.
+            /// </summary>
+            public string DebuggableCPUName => TranslateCPUInstanceToDebuggableCPUName(CPUInstance);
+
+            /// <summary>
+            /// Adds what the app's active configuration builds (its ELF file or library archive),
+            /// made from the app's sources, headers and linker script; nothing without an active
+            /// configuration.
+            /// </summary>
+            public void GetBuiltArtifacts(VitisToolchain installation, List<BuildArtifact> result)
+            {
+                if (FullPath == null)
+                    return;
+                var inputs = GetAllSourceFiles().Concat(GetAllHeaderFiles());
+                if (LinkerScript != null)
+                    inputs = inputs.Concat(new[] { LinkerScript });
+                result.Add(new BuildArtifact { Title = Name, Path = FullPath, Inputs = inputs.ToArray() });
+            }
 
             /// <summary>
             /// The ELF file the active configuration builds (what a debug session loads); null

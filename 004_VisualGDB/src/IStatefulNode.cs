@@ -1,0 +1,7 @@
+/// <summary>
+/// One of the roles that ImportedAppTarget's class line names; no file calls a member through
+/// it, so it declares none.
+/// </summary>
+internal interface IStatefulNode
+{
+}
