@@ -41,15 +41,15 @@ internal abstract class BackendItemNode<BackendItemType> : BrowseObjectHost<Xili
     protected override bool? GetCheckState(object command) {
         // Only this command group is routed to the project's own check-state handling; all others
         // use the base behaviour.
-        if (command is CommandGroup && (CommandGroup)command == CommandGroup.k) {
-            return project.e1.f((IIdentifiable)dbo);
+        if (command is CommandGroup && (CommandGroup)command == CommandGroup.AddNewItem) {
+            return project.ItemCommands.CanAddTo(Object);
         }
         return base.GetCheckState(command);
     }
 
     protected override void SetCheckState(ICommandSource args, object command) {
-        if (command is CommandGroup && (CommandGroup)command == CommandGroup.k) {
-            project.e1.u((IIdentifiable)dbo);
+        if (command is CommandGroup && (CommandGroup)command == CommandGroup.AddNewItem) {
+            project.ItemCommands.AddItem(Object);
             return;
         }
         base.SetCheckState(args, command);
@@ -57,7 +57,7 @@ internal abstract class BackendItemNode<BackendItemType> : BrowseObjectHost<Xili
 
     public virtual DeleteFlags GetSupportedDeleteFlags() {
             // Only items that the project's state lists can be removed.
-            if (!project.e1.h((IIdentifiable)dbo)) {
+            if (!project.ItemCommands.CanDelete(Object)) {
                 return DeleteFlags.None;
             }
             return DeleteFlags.RemoveFromProject;
@@ -72,7 +72,7 @@ internal abstract class BackendItemNode<BackendItemType> : BrowseObjectHost<Xili
         }
 
     public virtual void Delete(bool isChecked) {
-        project.e1.w((IIdentifiable)dbo);
+        project.ItemCommands.DeleteItem(Object);
     }
 
     public void Rename(string name) {
@@ -111,7 +111,7 @@ internal abstract class BackendItemNode<BackendItemType> : BrowseObjectHost<Xili
         return new ChildFolderNode(entry, children.ToArray(), owner) {
             Resolver = resolver,
             Tooltip = tooltip,
-            CollapsedIcon = (resolver as p72)?.e ?? ExternalProjectImages.ExternalProjectImageIndex.File_Generic
+            CollapsedIcon = (resolver as ChildReferenceContext)?.Icon ?? ExternalProjectImages.ExternalProjectImageIndex.File_Generic
         };
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
-using VisualGDB.Integration.Xilinx.XilinxGUI;
+using VisualGDB.Common_GUI.WPF.Embedded.Xilinx;
 using static VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace;
 
 internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget

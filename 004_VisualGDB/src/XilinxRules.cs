@@ -6,7 +6,7 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.ExternalProjectSubsystems;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
-using VisualGDB.Integration.Xilinx.XilinxGUI;
+using VisualGDB.Common_GUI.WPF.Embedded.Xilinx;
 using MeldeTia.Tools;
 using static VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace;
 using static ExternalProjectImages;
@@ -77,7 +77,7 @@ internal class DomainItem : BackendItemNode<Domain>, IExplorerNode, ISubsystemGr
             switch (cmd)
             {
                 case ProjectTreeCommand.EditBSP:
-                    GUI.EditBSPSettings(null, Object.ContainingPlatform?.Name, Object);
+                    GUI.ImportExternalApp(null, Object.ContainingPlatform?.Name, Object);
                     return;
                 case ProjectTreeCommand.SelectBSP:
                     GUI.ConfigureBsp(() => new ISelectableXilinxBSPScope[] { new XilinxBSPConfigurationContext(GUI.XsctInstance, Object.MakeDescriptor(), false) });
@@ -199,7 +199,7 @@ internal class SystemProjectItem : BackendItemNode<SystemNode>
             string systemName = Object?.ParsedSystem?.Name;
             if (systemName != null)
             {
-                if (_Item.GUI.Configuration?.Build is XilinxVitisBuildSubsystemSettings settings)
+                if (_Item.GUI.ProjectSettings?.Build is XilinxVitisBuildSubsystemSettings settings)
                 {
                     var result = settings.SystemProjects?.FirstOrDefault(s => s.SystemName == systemName);
                     // On a read (create false) a missing entry stays missing, so showing a
@@ -237,7 +237,7 @@ internal class SystemProjectItem : BackendItemNode<SystemNode>
                 // Setting a value always creates the per-system settings entry. An empty string
                 // becomes null, which clears the override while leaving the entry in place.
                 ProvideSubsystemSettings(true).PlatformFileOverride = value.NullIfEmpty();
-                _Item.GUI.OnSettingsChanged();
+                _Item.GUI.SaveSettings();
             }
         }
 
@@ -248,7 +248,7 @@ internal class SystemProjectItem : BackendItemNode<SystemNode>
             set
             {
                 ProvideSubsystemSettings(true).BIFFile = value.NullIfEmpty();
-                _Item.GUI.OnSettingsChanged();
+                _Item.GUI.SaveSettings();
             }
         }
 
@@ -274,6 +274,11 @@ internal abstract partial class TargetItemBase<TargetType> : BackendItemNode<Tar
         public string FSBLFile;
         public string FSBLCPUName;
     }
+
+    /// <summary>
+    /// Whether the target takes part in the workspace's builds (SetAutoGenerate).
+    /// </summary>
+    public bool RefreshAllItems { get; private set; }
 
     public void SetAutoGenerate(bool v)
     {
@@ -363,7 +368,7 @@ internal abstract partial class TargetItemBase<TargetType> : BackendItemNode<Tar
             AddEntry(dict, "PSUInitializationScript", psInitFile);
         }
 
-        string bitstreamFile = GUI.Project.BitstreamFile;
+        string bitstreamFile = GUI.Settings.BitstreamFile;
         // A bitstream set explicitly on the project wins. Otherwise a .bit file with the platform
         // file's base name is used if it exists, e.g. "hw/top.xsa" gives "hw/top.bit".
         if (string.IsNullOrEmpty(bitstreamFile) && !string.IsNullOrEmpty(paths.HardwareFile))
@@ -394,15 +399,15 @@ internal abstract partial class TargetItemBase<TargetType> : BackendItemNode<Tar
     {
         // Resource directories are matched to this target by name only, so two targets sharing a
         // name would both show the same folders.
-        var rawReferences = GUI.Project.ProjectModeSettings.ResourceDirectories.EnsureNotNull()
+        var rawReferences = GUI.ProjectMode.ResourceDirectories.EnsureNotNull()
             .Where(r => r.TargetName == Object.Name)
-            .Select(r => new ChildFolderNode(GUI, r, (IItemOwner)Object) { ImageIndex = ExternalProjectImageIndex.File_Generic })
+            .Select(r => new ChildFolderNode(GUI, r, (IItemOwner)Object) { CollapsedIcon = ExternalProjectImageIndex.File_Generic })
             .ToArray();
 
         // Each extra folder node is registered as a known folder before being returned with the
         // other children.
         foreach (var r in rawReferences)
-            GUI.SetKnownFolder<XilinxVitisProject, ExternalProjectImageIndex, ParsedTarget>(r, true);
+            GUI.RefreshNode<XilinxVitisProject, ExternalProjectImageIndex, ParsedTarget>(r, true);
 
         return new IIdentifiable[]
         {

@@ -221,6 +221,10 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
         }
     }
 
+    internal VitisItemCommands ItemCommands => changeTracker;
+
+    public XilinxVitisProjectSubsystemSettings Settings => vitisSettings;
+
     public XilinxVitisProjectModeSettings ProjectMode
     {
         get { return vitisSettings.ProjectModeSettings; }
@@ -672,6 +676,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     Type m_RecommendedSavedSettingsFormat;
     XsctSession m_XSCT;
     ILineSink m_ExistentialToken;
+    AnalysisResult m_ConfigBuilder;
     BuildConfiguration m_LastRequestedConfig;
     PathSegments m_ConfigurationContext;
     VitisWorkspaceScanner m_WorkspaceLoader;
@@ -703,7 +708,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             // The existing workspace tree item is reused while it still matches the new workspace,
             // and rebuilt otherwise.
             var workspaceItem = m_ConfigBuilder as VitisWorkspaceItem;
-            if (workspaceItem == null || !workspaceItem.StillMatches(workspace))
+            if (workspaceItem == null || !workspaceItem.UpdateFilter(workspace))
                 m_ConfigBuilder = workspaceItem = new VitisWorkspaceItem(this, workspace);
 
             // Library apps are left out of the application list; targets that are not AppView are
@@ -722,6 +727,18 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             m_ConfigBuilder = new WorkspaceStatusItem(this);
 
         (m_ConfigBuilder as WorkspaceStatusItem)?.ReportState(LoadState.Mode);
+    }
+
+    /// <summary>
+    /// The node and the nodes under it that are of the type, the node first.
+    /// </summary>
+    static IEnumerable<T> AllObjectsOfType<T>(AnalysisResult node) where T : class
+    {
+        if (node is T t)
+            yield return t;
+        foreach (var child in node.Children2 ?? Enumerable.Empty<AnalysisResult>())
+            foreach (var result in AllObjectsOfType<T>(child))
+                yield return result;
     }
 
     public override void AddTreeItems(List<IKeyedDescriptor> output)

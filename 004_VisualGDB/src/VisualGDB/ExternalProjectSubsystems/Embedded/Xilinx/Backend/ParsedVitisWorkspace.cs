@@ -177,7 +177,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         /// Something built from sources under BaseDirectory: an application, a library of a BSP or
         /// an application built into a domain.
         /// </summary>
-        public class ParsedTarget : BuildTarget, IIdentifiable
+        public class ParsedTarget : BuildTarget, IIdentifiable, IItemOwner
         {
             public string Name;
             public string BaseDirectory;
@@ -424,7 +424,7 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public string UniqueID => "cpu:" + CPUName;
         }
 
-        public class Domain : IIdentifiable
+        public class Domain : IIdentifiable, IItemOwner
         {
             public string Name;
             public string CPUName;
