@@ -176,7 +176,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		summary.BspID = Profile?.BspID;
 	}
 
-	public CodeCoverageMode Capabilities => CodeCoverageMode.Functions | CodeCoverageMode.Lines;
+	public CodeCoverageMode EmbeddedContextTypes => CodeCoverageMode.RealTimeWatchSupport | CodeCoverageMode.CodeCoverageSupport;
 
 	public NonInstrumentableFunctionCollection NonInstrumentableFunctions => default(NonInstrumentableFunctionCollection);
 
@@ -222,7 +222,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 
 	public LoadedBSP.ConfiguredMCU LoadConfiguredMcu(PathSegments unused, object toolSettings)
 	{
-		return GetConfiguredMcu(Profile.McuID, Profile.MCUProperties, toolSettings as ToolSettings);
+		return GetConfiguredMcu(Profile.McuID, Profile.MCUProperties, toolSettings as EmbeddedFrameworkChanges);
 	}
 
 	public string GetBspDirectory()
@@ -340,7 +340,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		return new LoadedBSP.ConfiguredMCU(mcu, configDictionary);
 	}
 
-	public LoadedBSP.ConfiguredMCU GetConfiguredMcu(string mcuID, PropertyDictionary dictMCUProperties, ToolSettings toolSettings, BspTranslator externalTranslatorOverride = null)
+	public LoadedBSP.ConfiguredMCU GetConfiguredMcu(string mcuID, PropertyDictionary dictMCUProperties, EmbeddedFrameworkChanges toolSettings, BspTranslator externalTranslatorOverride = null)
 	{
 		var toolchain = ToolchainInstance;
 		// With a toolchain override, the toolchain's property defaults are merged with the chosen
@@ -483,7 +483,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 			Dialogs2.ShowError("Your edition of VisualGDB does not support embedded projects.");
 			throw new OperationCanceledException();
 		}
-		return new EmbeddedProjectEditor();
+		return new ProcessSubsystem();
 	}
 
 	public void OnBuildSettingsChanged(ZalmeZa.Commands.RemoteHostSettings remoteTargetSettings, BuildEnvironment buildEnvironment, VisualGDBProjectHelpers.SourceDirMapping sourceDirMapping, VisualGDBPropertySheet[] settings)
@@ -923,7 +923,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 
 	public TestFrameworkSettings CreateTestFramework(PathSegments segments, object settings, TestFrameworkDefinition definition)
 	{
-		ProjectBuildInfo buildInfo = (settings as ToolSettings)?.BuildInfo;
+		ProjectBuildInfo buildInfo = (settings as EmbeddedFrameworkChanges)?.BuildInfo;
 		string configuredID;
 		if (buildInfo != null)
 			configuredID = buildInfo.TestFrameworkID;
@@ -998,8 +998,8 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 	{
 		// A toolchain override in the tool settings takes precedence over the project's own
 		// toolchain.
-		var toolchain = ((cgExtension as ToolSettings)?.BuildConfigurationOverride ?? ToolchainInstance);
-		return new LicenseDataBlock(sourceProvider, profileFilePath, Profile, toolchain, this, cgExtension as ToolSettings);
+		var toolchain = ((cgExtension as EmbeddedFrameworkChanges)?.BuildConfigurationOverride ?? ToolchainInstance);
+		return new LicenseDataBlock(sourceProvider, profileFilePath, Profile, toolchain, this, cgExtension as EmbeddedFrameworkChanges);
 	}
 
 	public ToolchainType GetToolchainType(PathSegments provider, BuildSubsystemBase buildSubsystem)

@@ -6,4 +6,13 @@ using System.Collections.Generic;
 /// </summary>
 internal class PropertyPageList : List<IPropertyPageDescriptor>
 {
+	/// <summary>
+	/// The configuration whose pages are listed; the subsystems choose pages by its toolchain.
+	/// </summary>
+	public readonly PathSegments Context;
+
+	public PropertyPageList(PathSegments context = null)
+	{
+		Context = context;
+	}
 }

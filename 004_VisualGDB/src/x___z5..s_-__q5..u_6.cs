@@ -89,7 +89,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
 
     public virtual ProcessorBase CreateProvider(PathSegments segments)
     {
-        return new oc();
+        return new ProcessSubsystem();
     }
 
     public virtual void OnSettingsApplied(ZalmeZa.Commands.RemoteHostSettings host, BuildEnvironment environment, SourceDirMapping sourceDirMapping, VisualGDBPropertySheet[] propertySheets)

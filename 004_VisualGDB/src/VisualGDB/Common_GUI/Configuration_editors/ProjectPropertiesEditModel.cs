@@ -183,7 +183,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 				if (kind == SubsystemKind.Build && !supportsBuild)
 					continue;
 
-				var pages = new PropertyPageList();
+				var pages = new PropertyPageList(configuration);
 				configuration.GetSubsystem(kind)?.Process(pages);
 				foreach (IPropertyPageDescriptor page in pages)
 					result.Add(new SubsystemPageHolder(kind, page));

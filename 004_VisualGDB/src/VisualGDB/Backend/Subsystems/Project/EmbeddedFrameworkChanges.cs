@@ -7,5 +7,17 @@ namespace VisualGDB.Backend.Subsystems.Project
 	public class EmbeddedFrameworkChanges
 	{
 		public ConfiguredFrameworkSet Configuration;
+
+		/// <summary>
+		/// A toolchain chosen on the pages in place of the project's own (BspContext builds the
+		/// pending configuration with it); null to keep the project's.
+		/// </summary>
+		public VisualGDB.Backend.NewToolchainEngine.ManagedToolchain BuildConfigurationOverride;
+
+		/// <summary>
+		/// The test framework chosen on the pages with its property values; null to keep the
+		/// profile's.
+		/// </summary>
+		public ProjectBuildInfo BuildInfo;
 	}
 }
