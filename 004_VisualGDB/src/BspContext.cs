@@ -142,7 +142,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 			Profile = XmlTools.LoadObject<EmbeddedProfile>(profileFilePath);
 		}
 
-		_toolchain = TryLoadToolchain(() => AppHost.FrameworkCatalog.Toolchains.GetToolchainByKey(null, model.ImportedProject, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.Embedded, _customizationContext));
+		_toolchain = TryLoadToolchain(() => AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(null, model.ImportedProject, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.Embedded, _customizationContext));
 		// While the project is loading, an unknown toolchain is tolerated so the project can still
 		// open. ToolchainInstance and _materializedToolchain then stay null. In every other
 		// context this throws.

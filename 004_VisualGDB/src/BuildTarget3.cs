@@ -69,6 +69,12 @@ public class BuildTarget3
 	}
 
 	/// <summary>
+	/// The configurations of the project as the IDE holds them, in its order; none when no project
+	/// is handed in.
+	/// </summary>
+	public IProjectDescriptor[] Configurations => (_VCProject?.Configurations ?? new IVCConfiguration[0]).Select(c => (IProjectDescriptor)new ProjectDescriptor(this, c)).ToArray();
+
+	/// <summary>
 	/// One configuration of the project; a VC project has no run-time configuration of its own
 	/// (Device), as a virtual project has.
 	/// </summary>
