@@ -82,7 +82,7 @@ class EmbeddedDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
             throw new OperationCanceledException();
         }
 
-        Telemetry.ReportFeatureUsed("dbgEmbedded");
+        Telemetry.LogSuccess("dbgEmbedded");
         return new MbedSettingsBase(context, settings, project, this, launchOptions, project.GetDefaultConnectionParametersForEmbedded(context));
     }
 
@@ -106,7 +106,7 @@ class EmbeddedDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
 
         if (EditionChecker.IsAvailable(EditionChecker.Edition.RealtimeWatch, false))
         {
-            var project = pages.Context?.GetService<EmbeddedProject>();
+            var project = pages.Context?.GetSubsystem<EmbeddedProject>(false);
             if (project != null)
             {
                 // EmbeddedContextTypes is a bit mask, so either page, both, or neither may be

@@ -66,7 +66,7 @@ class KextDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
 			Dialogs2.ShowError("Your edition of VisualGDB does not support Linux projects.");
 			throw new OperationCanceledException();
 		}
-		Telemetry.ReportFeatureUsage("dbgRemote");
+		Telemetry.LogSuccess("dbgRemote");
 		return new KextDebugSession(context, S, options, subsystem);
 	}
 
