@@ -124,7 +124,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 				catch(Exception ex)
 				{
 					Diagnostics2.Log.Error(ex, "failed to generate CMake-based embedded profile");
-					model.Log(ex.Message, ZalmeZa.Building.OutputLineType.Error);
+					(model as PathSegments)?.ReportLine(ex.Message, ZalmeZa.Building.OutputLineType.Error);
 					this.Profile = new EmbeddedProfile() { BspID = ImportToolsUtilities.UnknownCMakeBSPID, BSPSubdirectory = ".", InPlaceMCU = new MCU { ID = "UNKNOWN" }};
 				}
 			}
