@@ -43,6 +43,10 @@ namespace VisualGDB.Backend.Subsystems.Project
 		public MCU InPlaceMCU;
 		public string ARMClangProcessor;
 		public string EditableLinkerScriptFile;
+		/// <summary>
+		/// Memories of the board beyond the device's own (BspContext.GetMemoryMap adds them).
+		/// </summary>
+		public ExtraMemory[] ExtraMemories;
 
 		public string[] ReferencedFrameworks;
 		public PropertyDictionary FrameworkProperties;
