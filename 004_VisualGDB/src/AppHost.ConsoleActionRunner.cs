@@ -24,6 +24,8 @@ public static partial class AppHost
 
 		public bool IsInteractive => false;
 
+		public int IdeVersion => 0;
+
 		public VisualGDBSettings Settings => _Settings ?? StoredSettings.Value;
 
 		static readonly Lazy<VisualGDBSettings> StoredSettings = new Lazy<VisualGDBSettings>(() => new VisualGDBSettings(true));

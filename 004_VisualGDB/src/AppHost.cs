@@ -194,6 +194,21 @@ public static partial class AppHost
 	}
 
 	/// <summary>
+	/// Answers a question that the user can answer once for good: a setting of Yes or No is the
+	/// answer; with Ask the user is asked, and the answer is kept in the setting and the settings
+	/// saved, so that the question is not asked again.
+	/// </summary>
+	public static bool PromptAndSave(ref VisualGDB.VisualGDBSettings.YesNoAsk setting, string question)
+	{
+		if (setting != VisualGDB.VisualGDBSettings.YesNoAsk.Ask)
+			return setting == VisualGDB.VisualGDBSettings.YesNoAsk.Yes;
+		bool answer = Dialogs2.AskYesNo(question);
+		setting = answer ? VisualGDB.VisualGDBSettings.YesNoAsk.Yes : VisualGDB.VisualGDBSettings.YesNoAsk.No;
+		ActionRunner?.Settings.Save();
+		return answer;
+	}
+
+	/// <summary>
 	/// Shows the window modally on the UI thread, owned by the GUI service's windows when there is
 	/// one.
 	/// </summary>

@@ -15,6 +15,11 @@ internal class DebugLaunchContext : PathSegments
 	/// The consoles of the session's sources (GDB, the gdbserver, the program).
 	/// </summary>
 	public readonly GdbLogSink LogSink = new GdbLogSink();
+
+	/// <summary>
+	/// The session's log as the GDB session window reads it (LogSink).
+	/// </summary>
+	public GdbLogSink GDB => LogSink;
 	IDebugCustomizationService _Session;
 
 	/// <summary>
@@ -41,6 +46,48 @@ internal class DebugLaunchContext : PathSegments
 	public DebugSessionBase Host => _Session as DebugSessionBase;
 
 	/// <summary>
+	/// The debug session once it has started (null before), as the windows of the session read
+	/// it; the project's configuration stays reachable through ProjectContext4.
+	/// </summary>
+	public new IDebugCustomizationService Configuration => _Session;
+
+	/// <summary>
+	/// The program that the session debugs, as it was built on this machine.
+	/// </summary>
+	public string ElfFilePath => IdeInfo?.TargetPath;
+
+	/// <summary>
+	/// The directory that relative source paths of the debugged program are taken from: the
+	/// project's directory, where it is built.
+	/// </summary>
+	public string LauncherDirectory => ProjectDirectory;
+
+	SourceFileIndex _FullClosureIndex;
+
+	/// <summary>
+	/// The source files of the project, to find the files that GDB names.
+	/// </summary>
+	public SourceFileIndex FullClosureIndex => _FullClosureIndex ?? (_FullClosureIndex = new SourceFileIndex(ProjectDirectory));
+
+	/// <summary>
+	/// GDB's own catch commands (exec, fork, system calls, C++ exceptions) work where GDB debugs a
+	/// process that it runs or attaches to (DebugSessionBase).
+	/// </summary>
+	public bool CatchpointCommandsAvailable => _Session is DebugSessionBase;
+
+	/// <summary>
+	/// Catchpoints set through a TCF agent of the target; no session of this build debugs over one.
+	/// </summary>
+	public bool TcfCatchpointsAvailable => false;
+
+	VisualGDB.VisualGDBUserPreferences.PreferencesStore _Preferences;
+
+	/// <summary>
+	/// The user's own settings of the project's debug sessions, kept beside its settings file.
+	/// </summary>
+	public VisualGDB.VisualGDBUserPreferences.PreferencesStore Preferences => _Preferences ?? (_Preferences = new VisualGDB.VisualGDBUserPreferences.PreferencesStore(ProjectSettings.SavedFileName + ".user", typeof(VisualGDB.VisualGDBUserPreferences.DebugPreferencesBase)));
+
+	/// <summary>
 	/// Waits up to timeout milliseconds for the session's program to end; true when it has ended
 	/// or no session was started.
 	/// </summary>
@@ -64,7 +111,7 @@ internal class DebugLaunchContext : PathSegments
 	/// </summary>
 	IDebugCustomizationService StartSession()
 	{
-		var local = Configuration.Debug as VisualGDB.Backend.Subsystems.Debugging.LocalDebugSubsystemSettings;
+		var local = base.Configuration.Debug as VisualGDB.Backend.Subsystems.Debugging.LocalDebugSubsystemSettings;
 		var launch = local?.LaunchGDBSettings as VisualGDBProjectHelpers.GDBLaunchParametersNewInstanceBase;
 		if (launch != null && !ZalmeZa.Commands.RemoteHostSettings.IsValid(launch.RemoteHostOverride) && !(launch is VisualGDBProjectHelpers.GDBLaunchParametersPython))
 			return new DebugSessionBase(this, local, LaunchOptions);

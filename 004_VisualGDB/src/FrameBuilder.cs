@@ -15,7 +15,7 @@ static class FrameBuilder
 	/// </summary>
 	public static CallStack BuildCallStack(GdbDebugger.StackFrame2[] frames, int skipFrames, DebugLaunchContext context)
 	{
-		var mapping = context?.Configuration?.Project?.CustomSourceDirectories;
+		var mapping = ((ProjectContext4)context)?.Configuration?.Project?.CustomSourceDirectories;
 		var locations = new List<CodeLocation>();
 		foreach (var frame in frames.Skip(Math.Max(skipFrames, 0)))
 		{

@@ -26,4 +26,71 @@ public class GdbCompletionHost
 	{
 		Session = session;
 	}
+
+	internal GdbCompletionHost(GdbSession2 session, DebugLaunchContext context)
+		: this(session)
+	{
+		Context = context;
+	}
+
+	/// <summary>
+	/// The launch that started the session: the project, its debug session (Configuration) and
+	/// the user's preferences of it; null for a session made over a GDB that was started otherwise.
+	/// </summary>
+	internal DebugLaunchContext Context { get; }
+
+	/// <summary>
+	/// The commands that the user ran in the session's window.
+	/// </summary>
+	public GdbCommandHistory History { get; } = new GdbCommandHistory();
+
+	bool _StepOverInterrupts;
+
+	/// <summary>
+	/// Whether interrupts (or the other threads) are kept from running while the user steps. The
+	/// debug session says how (its StepContext); turning it on or off sends the command that does it
+	/// to GDB at once.
+	/// </summary>
+	public bool StepOverInterrupts
+	{
+		get => _StepOverInterrupts;
+		set
+		{
+			if (_StepOverInterrupts == value)
+				return;
+			_StepOverInterrupts = value;
+			string command = value ? Context?.Configuration?.StepContext?.EnableCommand : Context?.Configuration?.StepContext?.DisableCommand;
+			if (!string.IsNullOrEmpty(command))
+				Session.ExecuteMi(command);
+			ConnectionStatesChanged?.Invoke(this, System.EventArgs.Empty);
+		}
+	}
+
+	/// <summary>
+	/// Raised when a setting of the connection changes (StepOverInterrupts).
+	/// </summary>
+	public event System.EventHandler ConnectionStatesChanged;
+
+	/// <summary>
+	/// The user asked to edit the path mappings of the session's project; the IDE opens them.
+	/// </summary>
+	public event System.EventHandler EditMappingsRequested;
+
+	/// <summary>
+	/// The user asked why breakpoints (those in the given file, or all when it is null) are not
+	/// bound; the IDE runs the diagnostics.
+	/// </summary>
+	public event System.Action<GdbCompletionHost, string> VerifyBreakpointsRequested;
+
+	/// <summary>
+	/// The user asked to reset the debugged device; the IDE resets it through the session's
+	/// debug method.
+	/// </summary>
+	public event System.EventHandler ResetDeviceRequested;
+
+	public void OnEditMappingsRequested() => EditMappingsRequested?.Invoke(this, System.EventArgs.Empty);
+
+	public void OnVerifyBreakpointsRequested(string file) => VerifyBreakpointsRequested?.Invoke(this, file);
+
+	public void OnResetDevice() => ResetDeviceRequested?.Invoke(this, System.EventArgs.Empty);
 }

@@ -51,7 +51,48 @@ public class GdbLogSink
     {
         lock (_Sources)
             _Sources[source] = new Source { Console = console, Level = level, Cancellation = cancellation };
+        console?.AddListener(new OutputForwarder(this, source, level));
         SourceChanged?.Invoke(source, new SubsystemChangedArgs(console));
+    }
+
+    /// <summary>
+    /// Where the lines that the consoles print from now on also go (the GDB session window's log);
+    /// null for nowhere.
+    /// </summary>
+    public IConsoleSink OutputStreamListener;
+
+    /// <summary>
+    /// Hands the output of one source's console to the OutputStreamListener: the program's output
+    /// as target output, the tools' messages as log lines; the console of the debugger comes from
+    /// the primary side, the others from the secondary.
+    /// </summary>
+    class OutputForwarder : ITestSession
+    {
+        readonly GdbLogSink _Owner;
+        readonly LogSource _Source;
+        readonly LogLevel _Level;
+
+        public OutputForwarder(GdbLogSink owner, LogSource source, LogLevel level)
+        {
+            _Owner = owner;
+            _Source = source;
+            _Level = level;
+        }
+
+        public void LogMessage(object sender, string message)
+        {
+            var listener = _Owner.OutputStreamListener;
+            if (listener == null || _Owner.GetSource(_Source)?.Console != sender)
+                return;
+            var kind = _Level == LogLevel.Program ? GdbStreamKind.TargetOutput : GdbStreamKind.Log;
+            var target = _Source == LogSource.Debugger ? GdbEventTarget.Primary : GdbEventTarget.Secondary;
+            foreach (var line in message.Replace("\r\n", "\n").TrimEnd('\n').Split('\n'))
+                listener.AddEntry(kind, target, line, line, true, DateTime.Now);
+        }
+
+        public void OnTimeoutChanged(object sender, int? resultCode)
+        {
+        }
     }
 
     /// <summary>

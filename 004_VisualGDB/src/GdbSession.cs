@@ -132,6 +132,19 @@ public abstract partial class GdbSession : GdbDebugger
         fileNameMap = newMap;
     }
 
+    /// <summary>
+    /// The source files of the debugged program as GDB lists them (asked once per attach): each
+    /// name with its full path, or with null where GDB could not resolve it.
+    /// </summary>
+    public KeyValuePair<string, string>[] QuerySourceFiles()
+    {
+        LoadSourceFileList();
+        var result = new List<KeyValuePair<string, string>>(fileNameMap);
+        foreach (var file in unresolvedFileNames)
+            result.Add(new KeyValuePair<string, string>(file, null));
+        return result.ToArray();
+    }
+
     protected string MapSourceFileName(string fileName)
     {
         string fullPath;

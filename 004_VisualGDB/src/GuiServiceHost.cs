@@ -44,6 +44,10 @@ public partial class GuiServiceHost : ProjectWizardComponent, System.IDisposable
     {
         get { return true; }
     }
+    public int IdeVersion
+    {
+        get { return 0; }
+    }
     public ConnectionPool Connections
     {
         get { return m_cache; }

@@ -46,6 +46,12 @@ internal class LicenseManager
 	public string EditionName => Key?.EditionName;
 
 	/// <summary>
+	/// The line that names the licence holder at the top of a GDB session's log; null while nothing
+	/// is registered.
+	/// </summary>
+	public string LicenseLine => Key == null ? null : "Licensed to " + Key.Owner;
+
+	/// <summary>
 	/// Throws while no licence is registered.
 	/// </summary>
 	public uint EditionId => (Key ?? throw new InvalidOperationException("No licence is registered")).EditionId;

@@ -43,7 +43,7 @@ class ProjectTestContainer : TestContainer
 		_Connections = new ConnectionPool(SshSettingsStore.Default);
 		_Context = new DebugLaunchContext(settings, _Connections, new GDBSessionLaunchOptions(ideInfo), log, LaunchMode.Default, PathSegments.ContextKind.Default);
 
-		var launch = (_Context.Configuration.Debug as LocalDebugSubsystemSettings)?.LaunchGDBSettings as GDBLaunchParametersNewInstance;
+		var launch = (((ProjectContext4)_Context).Configuration.Debug as LocalDebugSubsystemSettings)?.LaunchGDBSettings as GDBLaunchParametersNewInstance;
 		if (launch == null || ZalmeZa.Commands.RemoteHostSettings.IsValid(launch.RemoteHostOverride))
 		{
 			Dispose();
@@ -213,7 +213,7 @@ class ProjectTestContainer : TestContainer
 			return RunTestSession();
 
 		var tests = DiscoverTests().Where(IsSelected).ToArray();
-		var launch = (GDBLaunchParametersNewInstance)((LocalDebugSubsystemSettings)_Context.Configuration.Debug).LaunchGDBSettings;
+		var launch = (GDBLaunchParametersNewInstance)((LocalDebugSubsystemSettings)((ProjectContext4)_Context).Configuration.Debug).LaunchGDBSettings;
 
 		var replacer = new BuildLogSink();
 		string perTest = string.Join(selection.PerTestArgumentSeparator ?? " ", tests.Select(t =>

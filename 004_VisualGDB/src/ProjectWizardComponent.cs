@@ -19,6 +19,11 @@ public partial interface ProjectWizardComponent
 	VisualGDBSettings Settings { get; }
 
 	/// <summary>
+	/// The major version of the IDE that hosts the program (17 for 17.x); 0 in hosts outside an IDE.
+	/// </summary>
+	int IdeVersion { get; }
+
+	/// <summary>
 	/// The team settings engine, where the host keeps one; null otherwise.
 	/// </summary>
 	TeamSettingsEngine TeamSettings { get; }

@@ -1940,6 +1940,19 @@ public partial class ResponseSession : ILineListener, IDisposable
     }
 
     /// <summary>
+    /// A line that the user typed for gdb while gdb waits for the answer to its own question
+    /// (PendingPrompt) is that answer: it goes to gdb as it is, outside the command queue, and true
+    /// is returned. Otherwise false: the line is a command to run.
+    /// </summary>
+    public bool ProcessLocalCommand(string command)
+    {
+        if (PendingPrompt == null)
+            return false;
+        SendRawText(command, true, true);
+        return true;
+    }
+
+    /// <summary>
     /// Answers a "(y or n)" question of gdb.
     /// </summary>
     public void SendYesNoDecision(bool yes)

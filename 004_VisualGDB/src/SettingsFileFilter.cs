@@ -107,4 +107,28 @@ public interface SettingsFileFilter
 	/// Shows the session's tool window of that kind (opening it if needed) and gives its model.
 	/// </summary>
 	object OpenToolWindow(ToolWindowKind kind);
+
+	/// <summary>
+	/// The user resumed the target from the GDB session window (a "continue", "step" or "signal"
+	/// typed there): the IDE resumes its debugger, and the debug engine sends this command to GDB in
+	/// place of its own resume command.
+	/// </summary>
+	void SetLastResumeCommand(string command, bool force);
+
+	/// <summary>
+	/// GDB loaded symbols for a module in the session: the driver sessions of the IDE (the load
+	/// states of the debugged drivers) are read again from it.
+	/// </summary>
+	void UpdateDriverSessionsFromGDBSession(GdbCompletionHost session);
+
+	/// <summary>
+	/// A breakpoint was set in GDB outside the IDE (a "break" typed in the GDB session window): the
+	/// IDE adds it to its own breakpoints, at the source line, so that it shows in the editor.
+	/// </summary>
+	void AttachBreakpointLinesToProject(GdbSession2.BreakpointManager.BreakpointRequest breakpoint);
+
+	/// <summary>
+	/// The GDB session of the IDE's debugger; null when none is running.
+	/// </summary>
+	GdbCompletionHost FindAnyDebugSessionWrapper();
 }

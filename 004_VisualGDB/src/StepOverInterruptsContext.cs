@@ -5,4 +5,14 @@
 public class StepOverInterruptsContext
 {
 	public string Label;
+
+	/// <summary>
+	/// The GDB command that turns the option on (for Linux, "set scheduler-locking step").
+	/// </summary>
+	public string EnableCommand;
+
+	/// <summary>
+	/// The GDB command that turns it off again.
+	/// </summary>
+	public string DisableCommand;
 }

@@ -10,5 +10,16 @@ namespace VisualGDB.VisualGDBUserPreferences
 		/// The settings of the RTOS thread plug-in, as it last reported them.
 		/// </summary>
 		public BSPEngine.PropertyDictionary RTOSThreadPluginSettings;
+
+		/// <summary>
+		/// The user's changes to GDB's signal handling (stop, print, pass), as the GDB session
+		/// window's signal settings last set them.
+		/// </summary>
+		public GdbSession.SignalInfo[] ChangedSignals;
+
+		/// <summary>
+		/// The catchpoints that the user set in the GDB session window.
+		/// </summary>
+		public CatchpointSummary CatchpointConfiguration;
 	}
 }

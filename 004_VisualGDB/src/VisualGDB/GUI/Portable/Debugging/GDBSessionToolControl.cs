@@ -22,6 +22,8 @@ using VisualGDB;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.GUI.Portable.Debugging.Models;
 using VisualGDB.WPF;
+using VisualGDB.WPF.Licensing;
+using VisualGDB.Add_In;
 using GardaTec;
 
 namespace VisualGDB.GUI.Portable.Debugging
@@ -73,7 +75,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 			{
 				get
 				{
-					var context = _Wrapper?.Context?.Configuration?.StepOverInterruptsContext;
+					var context = _Wrapper?.Context?.Configuration?.StepContext;
 					if (context == null)
 						return null;
 					// A null hint, when there is no context, leaves the checkbox without a label.
@@ -301,8 +303,8 @@ namespace VisualGDB.GUI.Portable.Debugging
 				string hack = intVersion.ToString() + ".0";
 				try
 				{
-					var helper = AppHost.CreateWebDownloader();
-					string url = $"https://updates.example/checkupdate?ver={ProductInfo.Version}&vsver={hack}";
+					var helper = AppHost.CreateWebClient();
+					string url = $"https://updates.example/checkupdate?ver={ProductInfo.FullVersion}&vsver={hack}";
 					var response = KeyValueSplitter.SplitAtNearestSeparator(helper.DownloadString(url), '|', null, null);
 					if (!Uri.TryCreate(response.Key, UriKind.Absolute, out var updateUri) || (updateUri.Scheme != Uri.UriSchemeHttps && updateUri.Scheme != Uri.UriSchemeHttp))
 						return;
@@ -362,8 +364,8 @@ namespace VisualGDB.GUI.Portable.Debugging
 				TitleChanged?.Invoke(this, EventArgs.Empty);
 				if (session != null)
 				{
-					EKVisibility = !LicenseManager.AppSettingsValues.IsValid;
-					_Control.SettingsFileText = StringHolder.AlternateValue;
+					EKVisibility = !LicenseManager.Instance.IsRegistered;
+					_Control.SettingsFileText = LicenseExpiry.TrialStatusText;
 				}
 				else
 				{
@@ -460,7 +462,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 				LogModel.ClearLog();
 				Progress.IsActive = true;
 
-				string text = LicenseManager.AppSettingsValues.GdbVersion ?? LicenseExpiry.UnknownVersionText;
+				string text = LicenseManager.Instance.LicenseLine ?? LicenseExpiry.TrialStatusText;
 
 				if (text != null)
 				{
@@ -568,7 +570,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 
 								// A "Loaded symbols for" message makes the driver sessions refresh
 								// from this session on the GUI thread.
-								if (rslt.GDBMessages?.FirstOrDefault(l => l.StartsWith("Loaded symbols for")) != null)
+								if (rslt.ConsoleOutput?.FirstOrDefault(l => l.StartsWith("Loaded symbols for")) != null)
 								{
 									AppHost.Invoke(() => { AppHost.ActionRunner.ActiveSession.UpdateDriverSessionsFromGDBSession(wrp); });
 								}
@@ -609,7 +611,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 					if (i.BreakpointType != "breakpoint")
 						continue;
 
-					if (i.ChangeKind == BreakpointChangeKind.Created)
+					if (i.ChangeKind == ResponseSession.BreakpointChangeKind.Created)
 					{
 						int idx = i.OriginalLocation.IndexOf(':');
 						GdbSession2.BreakpointManager.BreakpointRequest resolved;
@@ -641,7 +643,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 				KeyInputWindow.RequestCode();
 				// Visibility is refreshed after the key request. Otherwise it changes only when a
 				// session starts.
-				EKVisibility = !LicenseManager.AppSettingsValues.IsValid;
+				EKVisibility = !LicenseManager.Instance.IsRegistered;
 			}
 
 			internal void HandleDiagnoseBreakpoints()
@@ -691,7 +693,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 						var combined = sw.Session.SignalController.GetAppliedList(true);
 						// Signals and catchpoints are stored in preferences only when the options
 						// are of this type. Save runs either way.
-						if (sw.Context.Preferences.GetABIDebugOptions(true) is VisualGDBUserPreferences.DebugPreferencesBase options)
+						if (sw.Context.Preferences.GetValue(true) is VisualGDBUserPreferences.DebugPreferencesBase options)
 						{
 							options.ChangedSignals = combined;
 							options.CatchpointConfiguration = sw.Session.Options.LastCatchpointSummary;
@@ -770,7 +772,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 
 			internal void HandleManageToolWindows()
 			{
-				ToolWindowManagerWindow.Run(AppHost.ActionRunner.ActiveSession.ToolWindowHost, typeof(GDBSessionActivationReason));
+				ToolWindowManagerWindow.Run(AppHost.ActionRunner.ActiveSession?.ActiveHost, typeof(GDBSessionActivationReason));
 			}
 
 			public bool ShouldKeepForPerspective(Perspective perspective, bool? presentInLayout)
