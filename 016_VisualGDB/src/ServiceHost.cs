@@ -397,6 +397,20 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		LogException(ex, ExceptionSource.GuiReport, "reported from GUI");
 	}
 
+	/// <summary>
+	/// The major version of the IDE, from its automation object's version ("17.0" gives 17); 0 until
+	/// the add-in has started.
+	/// </summary>
+	public int IdeVersion
+	{
+		get
+		{
+			string version = _addIn?.Dte2?.Version;
+			int major;
+			return version != null && int.TryParse(KeyValueSplitter.GetPrefix(version, '.', null), out major) ? major : 0;
+		}
+	}
+
 	public struct Size2
 	{
 		public int Width;
