@@ -54,15 +54,7 @@ int main(void)
     [Fact]
     public void ReportsBreakpointStepSignalAndExitStopsToTheEngine()
     {
-        var settings = new VisualGDBProjectSettings2
-        {
-            Debug = new LocalDebugSubsystemSettings
-            {
-                LaunchGDBSettings = new GDBLaunchParametersNewInstance { GDBExe = "gdb", DebuggedProgram = "$(ProjectDir)/prog", WorkingDirectory = "$(ProjectDir)" },
-            },
-        };
-        string file = Path.Combine(dir, "prog.vgdbsettings");
-        settings.SaveAsOrThrow(file, true);
+        string file = SaveSettings();
 
         var stops = new BlockingCollection<StopReason>();
         var ended = new BlockingCollection<SessionEndRequestedEventArgs>();
@@ -109,6 +101,48 @@ int main(void)
             Assert.True(end.Stopping);
             Assert.Equal(GDBSessionState.Ended, session.GetSessionState());
         }
+    }
+
+    /// <summary>
+    /// The signal handling that the user chose in the GDB session window, kept in the project's
+    /// user preferences, is set again when the next session starts: SIGUSR1 no longer stops the
+    /// program, SIGUSR2 still does.
+    /// </summary>
+    [Fact]
+    public void SessionStartSetsTheSignalHandlingSavedFromTheGdbSessionWindow()
+    {
+        string file = SaveSettings();
+        var preferences = new VisualGDB.VisualGDBUserPreferences.DebugPreferencesBase
+        {
+            ChangedSignals = new[] { new GdbSession.SignalInfo { Name = "SIGUSR1", Stop = false, Print = false } },
+        };
+        using (var stream = File.Create(file + ".user"))
+            new System.Xml.Serialization.XmlSerializer(preferences.GetType()).Serialize(stream, preferences);
+
+        var stops = new BlockingCollection<StopReason>();
+        using (var session = DebugSessionWrapper.Launch(new GDBSessionLaunchOptions(null) { MainSettingsFile = new ProjectSettingsFileInfo(file) }))
+        {
+            session.Stopped += (s, e) => stops.Add(e.Reason);
+            session.PrepareForEngineInitialization();
+            session.StartSession(false);
+            var signal = Assert.IsType<StopReason.Signal>(Next(stops));
+            Assert.Contains("SIGUSR2", signal.Message);
+            session.Terminate(false);
+        }
+    }
+
+    string SaveSettings()
+    {
+        var settings = new VisualGDBProjectSettings2
+        {
+            Debug = new LocalDebugSubsystemSettings
+            {
+                LaunchGDBSettings = new GDBLaunchParametersNewInstance { GDBExe = "gdb", DebuggedProgram = "$(ProjectDir)/prog", WorkingDirectory = "$(ProjectDir)" },
+            },
+        };
+        string file = Path.Combine(dir, "prog.vgdbsettings");
+        settings.SaveAsOrThrow(file, true);
+        return file;
     }
 
     static StopReason Next(BlockingCollection<StopReason> stops)

@@ -438,6 +438,7 @@ internal class DebugSessionBase : da5, IDisposable
 			session.ExecuteCommandFormat("set environment {0}={1}", record.VariableName, Context.BuildEnv.ExpandVariables(record.Value));
 
 		RunStartupCommands(DebugSettings?.AdditionalStartupCommands?.GDBStartupCommands);
+		ApplyUserPreferences(session);
 
 		var tracing = SessionLaunchOptions?.ProjectInfo?.TracingParameters;
 		if (tracing != null)
@@ -447,6 +448,21 @@ internal class DebugSessionBase : da5, IDisposable
 			_Trace = new TraceViewingSession(session, tracing);
 			_Trace.Start();
 		}
+	}
+
+	/// <summary>
+	/// The user's own settings of the project's sessions (Context.Preferences) go with the session
+	/// (the RTOS plug-in keeps its settings there), and the signal handling and catchpoints that the
+	/// user chose in the GDB session window last time are set again.
+	/// </summary>
+	void ApplyUserPreferences(GdbSession2 session)
+	{
+		session._UpdatedPreferences = Context.Preferences;
+		var preferences = Context.Preferences.GetValue(false) as VisualGDB.VisualGDBUserPreferences.DebugPreferencesBase;
+		if (preferences?.ChangedSignals != null)
+			session.SignalController?.RegisterSignalNames(preferences.ChangedSignals, true);
+		if (preferences?.CatchpointConfiguration != null)
+			session.Options.SetCatchpoints(preferences.CatchpointConfiguration);
 	}
 
 	void RunStartupCommands(string[] commands)
