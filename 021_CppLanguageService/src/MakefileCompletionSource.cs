@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using Dravidor.LanguageServices;
 using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Editor.Suggestions;
+using ZalmeZa.Tools;
 
-public class MakefileCompletionSource : CompletionList
+internal class MakefileCompletionSource : SemanticTokenSet
 {
 	public MakefileFileInfo root;
 	public string prefix;
@@ -34,25 +36,25 @@ public class MakefileCompletionSource : CompletionList
 		}
 	}
 
-	public CompletionResult GetCompletions(ICompletionContext context, SourceCoordinates position)
+	public CompletionResult GetResult(TextDocument2 context, SourceCoordinates position)
 	{
 		if (root == null || prefix == null)
 			return default(CompletionResult);
 
-		var image = new CompletionOptions(ImageGroup.Variable, ImageAccess.Public);
+		var image = GeneralizedSymbolType.Field;
 		var variables = new Dictionary<string, bool>();
 		CollectVariables(root, prefix, ref variables);
 
-		var completions = new List<ICompletionItem>();
+		var completions = new List<ILimitBase>();
 		foreach (string name in variables.Keys)
 		{
 			// The text ends with ')'. A bare variable gives "NAME)"; otherwise "$(NAME)", without
 			// the '$' when the service says IsVS2010OrOlder.
-			var item = new CompletionItem(string.Format("{0}{1}{2})", isBareVariable || m_Service.IsVS2010OrOlder ? "" : "$", isBareVariable ? "" : "(", name), image);
-			item.SetMatchText(name);
+			var item = new CompletionItemBase(string.Format("{0}{1}{2})", isBareVariable || m_Service.IsVS2010OrOlder ? "" : "$", isBareVariable ? "" : "(", name), image);
+			item.SetFilterText(name);
 			completions.Add(item);
 		}
-		return new CompletionResult(new CompletionItemCollection(completions), position, null, null, null, default(CompletionBehavior));
+		return new CompletionResult(new StaticCompletionList(completions), position, null, null, null, default(TriggerState));
 	}
 
 	public class MakefileFileInfo

@@ -5,7 +5,7 @@ using Dravidor.LanguageServices;
 using Dravidor.LanguageServices.Interfaces;
 using ZalmeZa.Editor.Coordinates;
 
-public class MakefileParser : IParser
+internal class MakefileParser : IParser
 {
 	private readonly MakefileLanguageService m_Service;
 
@@ -120,29 +120,28 @@ public class MakefileParser : IParser
 		return result;
 	}
 
-	public ParseContext CreateParser(IParseSource parameters, bool withHighlighters)
+	public ParseResult Parse(IParseRequest parameters, bool withHighlighters)
 	{
 		var completions = new MakefileCompletionSource(m_Service);
-		var result = new ParseContext(completions);
-		if (withHighlighters)
-			result.SpanGroups = new List<TextSpan2[]>();
+		var result = new ParseResult(completions);
+		var scopes = withHighlighters ? new List<ScopeInfo>() : null;
 		if (parameters.Reason == ParseReasonWrapper.Check)
-			result.ErrorItems = new List<ErrorItem>();
+			result.Diagnostics = new List<OutlineNode>();
 
-		string[] lines = parameters.Lexer.Text.Split(new[] { "\n" }, StringSplitOptions.None);
+		string[] lines = parameters.Input.Text.Split(new[] { "\n" }, StringSplitOptions.None);
 
 		// Needs the host's line count to match the split on "\n"; a caret line past the end throws
 		// here.
-		completions.prefix = GetVariablePrefix(lines[parameters.Lexer.Position.Line], parameters.Lexer.Position.CharOffset, out completions.isBareVariable);
+		completions.prefix = GetVariablePrefix(lines[parameters.Input.Caret.Line], parameters.Input.Caret.CharOffset, out completions.isBareVariable);
 		if (completions.prefix != null)
 		{
 			var scannedFiles = new Dictionary<string, bool>();
-			completions.root = ParseLines(parameters.Lexer.FilePath, lines, scannedFiles);
+			completions.root = ParseLines(parameters.Input.FileName, lines, scannedFiles);
 		}
 
 		if (withHighlighters)
 		{
-			var openBraces = new Stack<TextSpan2>();
+			var openBraces = new Stack<SourceRange>();
 			char[] braceChars = new[] { '[', ']', '(', ')', '{', '}' };
 			for (int i = 0; i < lines.Length; i++)
 			{
@@ -158,13 +157,13 @@ public class MakefileParser : IParser
 							case '(':
 							case '[':
 							case '{':
-								openBraces.Push(TextSpan2.FromLine(i, j, j + 1));
+								openBraces.Push(SourceRange.MakeSingleLine(i, j, j + 1));
 								break;
 							case ')':
 							case ']':
 							case '}':
 								if (openBraces.Count > 0)
-									result.SpanGroups.Add(new[] { openBraces.Pop(), TextSpan2.FromLine(i, j, j + 1) });
+									scopes.Add(new ScopeInfo(new[] { openBraces.Pop(), SourceRange.MakeSingleLine(i, j, j + 1) }));
 								break;
 						}
 						j++;
@@ -175,8 +174,8 @@ public class MakefileParser : IParser
 
 		if (parameters.Reason == ParseReasonWrapper.Check)
 		{
-			ErrorItem rule = default(ErrorItem);
-			ErrorItem comment = default(ErrorItem);
+			OutlineNode rule = default(OutlineNode);
+			OutlineNode comment = default(OutlineNode);
 
 			for (int i = 0; i < lines.Length; i++)
 			{
@@ -190,62 +189,62 @@ public class MakefileParser : IParser
 					// more than one line.
 					if (new MakefileDocument.CommentLine(line, i0, i).comment == null)
 					{
-						if (comment.IsSet())
+						if (comment.length_present)
 						{
-							if (comment.Range.End.Line > comment.Range.Start.Line)
+							if (comment.source_range.ExclusiveEnd.Line > comment.source_range.InclusiveStart.Line)
 							{
-								result.ErrorItems.Add(comment);
-								comment = default(ErrorItem);
+								result.Diagnostics.Add(comment);
+								comment = default(OutlineNode);
 							}
 							else
-								comment = default(ErrorItem);
+								comment = default(OutlineNode);
 						}
 					}
-					else if (!comment.IsSet())
+					else if (!comment.length_present)
 					{
-						comment = new ErrorItem
+						comment = new OutlineNode
 						{
-							Range = new TextSpan2(new SourceCoordinates(i0, 0), new SourceCoordinates(i, lines[i].TrimEnd().Length)),
-							DefaultCollapsedText = lines[i0] + " ..."
+							source_range = new SourceRange(new SourceCoordinates(i0, 0), new SourceCoordinates(i, lines[i].TrimEnd().Length)),
+							collapsed = lines[i0] + " ..."
 						};
 					}
 					else
-						comment.Range = new TextSpan2(comment.Range.Start, new SourceCoordinates(i, lines[i].TrimEnd().Length));
+						comment.source_range = new SourceRange(comment.source_range.InclusiveStart, new SourceCoordinates(i, lines[i].TrimEnd().Length));
 				}
 				else
 				{
-					if (comment.IsSet())
+					if (comment.length_present)
 					{
-						if (comment.Range.End.Line > comment.Range.Start.Line)
+						if (comment.source_range.ExclusiveEnd.Line > comment.source_range.InclusiveStart.Line)
 						{
-							result.ErrorItems.Add(comment);
-							comment = default(ErrorItem);
+							result.Diagnostics.Add(comment);
+							comment = default(OutlineNode);
 						}
 						else
-							comment = default(ErrorItem);
+							comment = default(OutlineNode);
 					}
 
 					// A line starting with a tab extends the current rule's fold; any other line
 					// closes it and may begin a new one.
-					if (MakefileDocument.RecipeLine.StartsWithRecipePrefix(line, "\t") && rule.IsSet())
+					if (MakefileDocument.RecipeLine.StartsWithRecipePrefix(line, "\t") && rule.length_present)
 					{
-						rule.Range = new TextSpan2(rule.Range.Start, new SourceCoordinates(i, lines[i].TrimEnd().Length));
+						rule.source_range = new SourceRange(rule.source_range.InclusiveStart, new SourceCoordinates(i, lines[i].TrimEnd().Length));
 					}
 					else
 					{
-						if (rule.IsSet())
+						if (rule.length_present)
 						{
-							result.ErrorItems.Add(rule);
-							rule = default(ErrorItem);
+							result.Diagnostics.Add(rule);
+							rule = default(OutlineNode);
 						}
 
 						if (!MakefileDocument.DirectiveLine.IsDirective(line) && MakefileDocument.RuleLine.IsRuleLine(line))
 						{
 							var ruleLine = new MakefileDocument.RuleLine(line, i0, i);
-							rule = new ErrorItem
+							rule = new OutlineNode
 							{
-								Range = new TextSpan2(new SourceCoordinates(i0, ruleLine.indent.Length + ruleLine.Targets.Length + 1), new SourceCoordinates(i, lines[i].TrimEnd().Length)),
-								DefaultCollapsedText = "..."
+								source_range = new SourceRange(new SourceCoordinates(i0, ruleLine.indent.Length + ruleLine.Targets.Length + 1), new SourceCoordinates(i, lines[i].TrimEnd().Length)),
+								collapsed = "..."
 							};
 						}
 					}
@@ -253,12 +252,13 @@ public class MakefileParser : IParser
 			}
 
 			// Folds still open at end of file are added here, including single-line comments.
-			if (rule.IsSet())
-				result.ErrorItems.Add(rule);
-			if (comment.IsSet())
-				result.ErrorItems.Add(comment);
+			if (rule.length_present)
+				result.Diagnostics.Add(rule);
+			if (comment.length_present)
+				result.Diagnostics.Add(comment);
 		}
 
+		result.Scopes = scopes?.ToArray();
 		return result;
 	}
 }
