@@ -775,6 +775,21 @@ public class CodeJumpsService
             }
         }
 
+        /// <summary>
+        /// The popup shows a quote as WPF blocks: the referenced token in the editor's selection
+        /// colours, the rest of the code in its text colours, the location header in the default
+        /// ones.
+        /// </summary>
+        private GalleRio.IntelliSense.ColoredTextBlock2[] ToBlocks(ColoredTextBlockCollection text)
+        {
+            FontColorTheme colors = theme.Colors;
+            return text.Blocks.Select(b => b.Type != (int)CodeReferenceHighlightKind.None
+                ? new GalleRio.IntelliSense.ColoredTextBlock2(b.Text, colors.SelectionBackground, colors.SelectionForeground, true)
+                : b.Style != 0
+                    ? new GalleRio.IntelliSense.ColoredTextBlock2(b.Text, colors.SourceCode.TextEditorBackground, colors.SourceCode.NormalText, true)
+                    : new GalleRio.IntelliSense.ColoredTextBlock2(b.Text)).ToArray();
+        }
+
         private FoundRelations.Entity CreateResultEntity(ReferenceSearch.Result result)
         {
             return CreateEntity(result.Location.ToSourceDescriptor(), result.Location.Kind);
@@ -843,7 +858,7 @@ public class CodeJumpsService
                             for (int i = 0; i < quote.Length; i++)
                             {
                                 SourceLine2 line = quote[i];
-                                rec.AddQuote(line.Text, line.Line, Highlight(scriptName, entities[i].Location.Flags, line));
+                                rec.AddQuote(line.Text, line.Line, ToBlocks(Highlight(scriptName, entities[i].Location.Flags, line)));
                             }
                         }
                         catch (Exception ex)

@@ -38,6 +38,26 @@ public class PathUtilities2
 
 	public readonly ActivityMonitor ActivityTracker = new ActivityMonitor();
 
+	/// <summary>
+	/// The revision of the open projects' code; CodeJumps labels found at an older one are outdated.
+	/// </summary>
+	public readonly CodeSenseSolutionModel SolutionModel = new CodeSenseSolutionModel();
+
+	/// <summary>
+	/// The CodeJumps labels and popups of the open editors.
+	/// </summary>
+	public readonly CodeJumpsService CodeJumps;
+
+	/// <summary>
+	/// Shows the results of reference searches and goes to the definitions they find.
+	/// </summary>
+	internal readonly NavigationManager Navigator;
+
+	/// <summary>
+	/// Where the online documentation of a symbol is looked up (AddDocumentationLocator).
+	/// </summary>
+	public readonly DocumentationLocatorList Documentation = new DocumentationLocatorList();
+
 	readonly List<EditorContext> _OpenFiles = new List<EditorContext>();
 	readonly List<ProjectCodeSense> _Projects = new List<ProjectCodeSense>();
 	EngineFactory _Context;
@@ -53,7 +73,19 @@ public class PathUtilities2
 		GUIService = guiService;
 		Log = new EntryLogger(globalLog);
 		Settings = settings ?? new CppProjectEngine.Settings.CppLanguageServiceSettings();
+		Navigator = new NavigationManager(this);
+		CodeJumps = new CodeJumpsService(this);
 	}
+
+	public void AddDocumentationLocator(ISymbolDocumentationLocator locator)
+	{
+		Documentation.Add(locator);
+	}
+
+	/// <summary>
+	/// CodeJumps labels are not refreshed while the host's Code Explorer is in use.
+	/// </summary>
+	public bool CodeJumpsSuspended => Services?.HasActiveSymbolBrowser ?? false;
 
 	/// <summary>
 	/// Moves on with every edit that reaches the code sense; a parse result checked under the same
@@ -117,6 +149,7 @@ public class PathUtilities2
 	public void OnContentProviderRegistered(EditorContext file)
 	{
 		Interlocked.Increment(ref _ChangeCounter);
+		RunOnMainThread(SolutionModel.OnChanged);
 		if (Services == null)
 			file.CodeSense.FlushUnsavedContents();
 		else
@@ -130,6 +163,7 @@ public class PathUtilities2
 	{
 		lock (_Projects)
 			_Projects.Add(project);
+		RunOnMainThread(SolutionModel.OnChanged);
 	}
 
 	public void OnProjectClosed(string projectPath)
@@ -137,6 +171,7 @@ public class PathUtilities2
 		lock (_Projects)
 			_Projects.RemoveAll(p => p.ProjectPath == projectPath);
 		Services?.InvalidateLanguageServiceStateForProject(projectPath);
+		RunOnMainThread(SolutionModel.OnChanged);
 	}
 
 	/// <summary>
@@ -279,6 +314,35 @@ public class PathUtilities2
 		{
 			ConfigFile = configFile;
 			Error = error;
+		}
+	}
+
+	/// <summary>
+	/// The documentation locators in the order they were added; a symbol's documentation is the
+	/// first that one of them finds (a summary with a URL).
+	/// </summary>
+	public class DocumentationLocatorList : ISymbolDocumentationLocator
+	{
+		readonly List<ISymbolDocumentationLocator> _Locators = new List<ISymbolDocumentationLocator>();
+
+		public void Add(ISymbolDocumentationLocator locator)
+		{
+			lock (_Locators)
+				_Locators.Add(locator);
+		}
+
+		public DocumentationSummary LookupDocumentationURL(ProjectCodeSense project, Localizer uniqueSymbolName, SymbolKind tokenType)
+		{
+			ISymbolDocumentationLocator[] locators;
+			lock (_Locators)
+				locators = _Locators.ToArray();
+			foreach (var locator in locators)
+			{
+				DocumentationSummary summary = locator.LookupDocumentationURL(project, uniqueSymbolName, tokenType);
+				if (summary.URL != null)
+					return summary;
+			}
+			return default(DocumentationSummary);
 		}
 	}
 

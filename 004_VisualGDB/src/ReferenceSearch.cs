@@ -27,6 +27,11 @@ class ReferenceSearch
 	/// </summary>
 	ProjectCodeSense m_ResultOwner;
 	public ProjectCodeSense Root => m_CurrentBackend;
+
+	/// <summary>
+	/// The requests that the search runs, in the order they were given.
+	/// </summary>
+	public Request[] Requests => m_Parts.Select(p => p.Spec).ToArray();
 	readonly object m_Lock = new object();
 
 	public ReferenceSearch(ProjectCodeSense backend, CppLanguageServiceSettings.ProjectSearchMode fallbackMode, SearchMode searchOptions, params Request[] parts)

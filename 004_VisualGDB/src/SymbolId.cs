@@ -20,4 +20,10 @@ public struct SymbolId
 
 	public SymbolKind Kind => Entity.Kind;
 	public string Name => Entity.Name;
+
+	/// <summary>
+	/// The entity has a unique name that a search over other files can find: it is named and is
+	/// not of the Medium size class, which searches never report (2_T.ShouldReport).
+	/// </summary>
+	public bool IsGlobal => Entity.Name != null && (Entity.Size & ItemSize.Maximal) != ItemSize.Medium;
 }

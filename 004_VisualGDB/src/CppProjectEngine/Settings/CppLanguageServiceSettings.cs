@@ -291,7 +291,8 @@ namespace CppProjectEngine.Settings
             MinimumPopupHeight = 100,
             MaximumPopupWidth = 1000,
             MaximumPopupHeight = 400,
-            RelationCountLimit = 100
+            RelationCountLimit = 100,
+            ActivateSymbolFindWindow = true
         };
 
         /// <summary>
@@ -380,6 +381,9 @@ namespace CppProjectEngine.Settings
             public int RelationCountLimit;
 
             public bool ShowOnlineDocumentationLinks; 
+
+            [FormattingException("Activate 'Find references' window", "Brings the 'Find references' window to front when a CodeJumps lookup is moved there from its popup")]
+            public bool ActivateSymbolFindWindow;
             
             /// <summary>
             /// Computed on every read from the four per-kind flags, so it is true when any of them
