@@ -661,6 +661,18 @@ public class CodeSenseTests
     }
 
     [Fact]
+    public void CodeJumpsServiceSwitchesToAPlaneOfTheSameKindThatCanShowTheSymbol()
+    {
+        var jumps = new PathUtilities2().CodeJumps;
+        var implementations = new ReferenceKindPlane(ReferenceKind.Implementations);
+        var resolved = jumps.ResolvePlane(SymbolKind.VirtualMethod, implementations);
+        Assert.Contains(resolved, jumps.Planes);
+        Assert.True(resolved.CanNavigate(SymbolKind.VirtualMethod) && resolved.IsSameKind(implementations));
+        Assert.Same(jumps.DefaultPlane, jumps.ResolvePlane(SymbolKind.Function, new QuickInfoPlane()));
+        Assert.Same(jumps.DefaultPlane, jumps.ResolvePlane(SymbolKind.Function, null));
+    }
+
+    [Fact]
     public void ReferenceSearchProgressNamesThePhaseAndTheProjectBeingSearched()
     {
         var building = new ReferenceSearch.ProgressInfo(new CppSession.TranslationUnitResult.ProgressInfo { Phase = CppEngine.SymbolSearchPhase.sspBuildingFiles, File = "src/main.cpp", Done = 1, Total = 4 }, "(Lib) ");
