@@ -10,7 +10,7 @@ using ZalmeZa.Tools;
 /// <summary>
 /// Shows the reference searches of the code sense (PathUtilities2.Navigator) in the host's symbol
 /// results window (ICppProjectServiceHost.DisplayReferenceSearchOperation): the window presents the
-/// search while the calling thread runs it to its end. A definition search opens its single
+/// search while the calling (background) thread runs it to its end. A definition search opens its single
 /// result; a request that found nothing runs its Completed handler instead.
 /// </summary>
 class NavigationManager
@@ -48,7 +48,10 @@ class NavigationManager
 	void Present(ProjectCodeSense project, ReferenceSearch search, SymbolInfo symbol, ReferenceSearch.Request request, ResultCategory flags, ReferenceSearchWindow.ActivationReason reason)
 	{
 		SearchResults results = new SearchResults(project, search, symbol, flags);
-		_Host.Services?.DisplayReferenceSearchOperation(results, null, reason);
+		// The window is brought up on the main thread, while this (background) thread runs the
+		// search that the window polls.
+		if (_Host.Services != null)
+			_Host.RunOnMainThread(() => _Host.Services.DisplayReferenceSearchOperation(results, null, reason));
 		results.Run();
 
 		if (request != null && (request.Results == null || request.Results.Length == 0))
