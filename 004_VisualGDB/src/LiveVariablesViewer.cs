@@ -28,7 +28,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 					return;
 				var ids = AppHost.ActionRunner.Settings.Embedded.LiveVariables.RangeFunctions.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 				if (value)
-					ids = ids.AppendSlow(ID);
+					ids = ids.AppendSlow(ID).ToArray();
 				else
 					ids = ids.Except(new[] { ID }).ToArray();
 				AppHost.ActionRunner.Settings.Embedded.LiveVariables.RangeFunctions = String.Join(";", ids);
@@ -299,13 +299,13 @@ class LiveVariablesViewer : ThemableGraphViewer
 				// This finds the anchor's sample index in the same watch under the cursor. An
 				// offset outside the sample list leaves no anchor key.
 				v.m.i1(anchor.f, out ofs);
-				if (ofs >= 0 && ofs < v.m.c1.j.Count)
-					taKey = v.m.c1.j[ofs];
+				if (ofs >= 0 && ofs < v.m.c1.Samples.Count)
+					taKey = v.m.c1.Samples[ofs];
 			}
 
 			string str = null;
 
-			ValueTimeline man = v?.m?.f1 as ValueTimeline;
+			ValueTimeline man = v?.m?.Tag as ValueTimeline;
 			if (v != null)
 			{
 				var cell = man?.LookupValue(v.c);
@@ -356,7 +356,7 @@ class LiveVariablesViewer : ThemableGraphViewer
 									// Range values are fetched once, and only when at least one
 									// function is checked.
 									if (rangeValues == null)
-										rangeValues = man?.GetValues(Math.Min(v.d, taKey.Value.c), Math.Max(v.d, taKey.Value.c));
+										rangeValues = man?.GetValues(Math.Min(v.d, taKey.Value.X), Math.Max(v.d, taKey.Value.X));
 									if (rangeValues == null)
 										break;
 									str += "\n" + f.Format(rangeValues);
@@ -386,8 +386,8 @@ class LiveVariablesViewer : ThemableGraphViewer
 				if (taKey != null)
 				{
 					// The band is kept within the visible bounds so it is not drawn off-chart.
-					RangeBand.d = ClampToBounds(Math.Min(taKey.Value.c, v.d));
-					RangeBand.p = ClampToBounds(Math.Max(taKey.Value.c, v.d));
+					RangeBand.Left = ClampToBounds(Math.Min(taKey.Value.X, v.d));
+					RangeBand.Right = ClampToBounds(Math.Max(taKey.Value.X, v.d));
 					RangeBand.x = RangeActive = true;
 				}
 				else

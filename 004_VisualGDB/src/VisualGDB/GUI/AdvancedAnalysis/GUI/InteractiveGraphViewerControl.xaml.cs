@@ -24,7 +24,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI
 
         private void ZoomOut_Click(object sender, RoutedEventArgs e)
         {
-            Dialogs2.InvokeAsync(Controller.ZoomOut, false);
+            Dialogs2.SafeInvoke(Controller.ZoomOut, false);
         }
 
         public void LoadDocument(string document)
