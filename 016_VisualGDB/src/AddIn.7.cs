@@ -433,7 +433,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
         public CppLanguageServiceObject settings3;
         public AddIn addIn;
 
-        internal ICodeJumpsPopup GetCodeJumpPopup(CodeJumpSource source)
+        internal ICodeJumpsPopup GetCodeJumpPopup(CodeJumpContext source)
         {
             CppLanguageServiceSettings.CodeJumpSettings codeJumps = settings3.Settings.CodeJumps;
             return new CodeJumpPopup(settings3.InnerService.ThemeProvider.GetTheme(), source, new CodeJumpPopup.Bounds
