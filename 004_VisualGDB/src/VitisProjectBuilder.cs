@@ -156,7 +156,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 
 	private System.IDisposable PreserveBitstreamFiles(ParsedVitisWorkspace.ParsedPlatform platform)
 	{
-		string bitstreamFile = controller.l.e.BitstreamFile;
+		string bitstreamFile = controller.ProjectSettings.BitstreamFile;
 		// With no configured bitstream, the name is taken from the XSA file. For example,
 		// "hw/design.xsa" gives "hw/design.bit" and "hw/design.mmi". Files that do not exist are
 		// skipped, and null is returned when none remain.
@@ -182,7 +182,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 
 	private void Build(XsctSession workspaceModel, ParsedVitisWorkspace workspace, ProjectEntry entry, System.Threading.EventWaitHandle cancelEvent)
 	{
-		if (controller.f.PatchBSPMakefiles)
+		if (controller.Settings.PatchBSPMakefiles)
 		{
 			foreach (ParsedVitisWorkspace.ParsedPlatform platform in workspace.Platforms.EnsureNotNull())
 			{
@@ -234,14 +234,14 @@ class VitisProjectBuilder : ProjectBuildBase2
 		HashSet<string> selectedSystems = null;
 		bool rebuildRequired = false;
 		System.DateTime settingsTime = System.IO.File.GetLastWriteTime(((ProjectContext4)context).ProjectSettings.SavedFileName);
-		if (!controller.f.InvalidateTargetsWhenSettingsChanged)
+		if (!controller.Settings.InvalidateTargetsWhenSettingsChanged)
 		{
 			// With MinValue, the settings file never looks newer than an artifact, so settings
 			// changes alone never invalidate targets.
 			settingsTime = System.DateTime.MinValue;
 		}
 		// Narrowing to the startup app applies only when the workspace has no library apps.
-		if (entry == null && controller.f.BuildStartupAppOnly && workspace.Apps.FirstOrDefault(app => app.IsLibrary) == null)
+		if (entry == null && controller.Settings.BuildStartupAppOnly && workspace.Apps.FirstOrDefault(app => app.IsLibrary) == null)
 		{
 			string startupAppPath = context.BuildEnv.ExpandVariables("$(SelectedVitisAppPath)");
 			var startupApp = workspace.Apps.FirstOrDefault(app => NativePath.IsSamePath(app.FullPath, startupAppPath));
@@ -302,7 +302,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 			{
 				// One stale platform artifact is enough to force a full rebuild. It also forces
 				// apps to be relinked, so the scan stops there.
-				if (XilinxSubsystemController.m(context, artifact, settingsTime, out var changeReason) != default(UpToDateStatus))
+				if (XilinxSubsystemController.IsArtifactUpToDate(context, artifact, settingsTime, out var changeReason) != ArtifactQuickCheckResult.UpToDate)
 				{
 					rebuildRequired = librariesChanged = true;
 					context.ReportLine(artifact.Title + " needs rebuilding due to " + changeReason + ". Launching a long rebuild via XSCT...", ZalmeZa.Building.OutputLineType.Raw);
@@ -321,8 +321,8 @@ class VitisProjectBuilder : ProjectBuildBase2
 				app.GetBuiltArtifacts(workspaceModel.Toolchain, appArtifacts);
 				foreach (var appArtifact in appArtifacts)
 				{
-					UpToDateStatus status = XilinxSubsystemController.m(context, appArtifact, settingsTime, out var changeReason);
-					if (status == UpToDateStatus.b)
+					ArtifactQuickCheckResult status = XilinxSubsystemController.IsArtifactUpToDate(context, appArtifact, settingsTime, out var changeReason);
+					if (status == ArtifactQuickCheckResult.FileSetChanged)
 					{
 						context.ReportLine(app.Name + " needs Makefile regeneration due to " + changeReason,
 							ZalmeZa.Building.OutputLineType.Raw);
@@ -339,7 +339,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 					}
 					// Any library change, even one needing no regeneration, makes apps relink
 					// further down.
-					if (status != default(UpToDateStatus) && app.IsLibrary)
+					if (status != ArtifactQuickCheckResult.UpToDate && app.IsLibrary)
 						librariesChanged = true;
 				}
 			}
@@ -381,7 +381,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				}
 			}
 
-			bool generatePlatformsExplicitly = controller.f.GeneratePlatformsExplicitly;
+			bool generatePlatformsExplicitly = controller.Settings.GeneratePlatformsExplicitly;
 			if (!generatePlatformsExplicitly)
 			{
 				// If any library is selected, all apps are regenerated rather than just the
@@ -504,12 +504,12 @@ class VitisProjectBuilder : ProjectBuildBase2
 						}
 					}
 				}
-				XilinxSubsystemController.i(context, appArtifact);
+				XilinxSubsystemController.RecordBuiltArtifact(context, appArtifact);
 				updatedTargets++;
 			}
 		}
 
-		if (controller.f.BuildSystemProjects)
+		if (controller.Settings.BuildSystemProjects)
 		{
 			// An empty selection builds no systems; only a null selection builds all of them.
 			if (selectedSystems != null)
@@ -533,7 +533,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 			// already found up to date.
 			foreach (var artifact in artifacts)
 			{
-				XilinxSubsystemController.i(context, artifact);
+				XilinxSubsystemController.RecordBuiltArtifact(context, artifact);
 			}
 			updatedTargets += artifacts.Count;
 		}
@@ -547,12 +547,12 @@ class VitisProjectBuilder : ProjectBuildBase2
 		string outputDirectory = Path.Combine(Path.GetDirectoryName(system.ProjectFile), context.BuildEnv.ExpandVariables("$(ConfigurationName)"));
 		Directory.CreateDirectory(outputDirectory);
 		ParsedVitisWorkspace.ParsedSystemConfiguration configuration = system.ActiveConfiguration ?? throw new System.Exception("Failed to locate current configuration for " + system.Name);
-		VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisBuildSubsystemSettings.SystemProjectSettings systemSettings = controller.f.SystemProjects?.FirstOrDefault(settings => settings.SystemName == system.Name);
+		VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.XilinxVitisBuildSubsystemSettings.SystemProjectSettings systemSettings = controller.Settings.SystemProjects?.FirstOrDefault(settings => settings.SystemName == system.Name);
 		string platformFile = context.BuildEnv.ExpandVariables(systemSettings?.PlatformFileOverride) ?? system.PlatformFile;
 		string bifFile = context.BuildEnv.ExpandVariables(systemSettings?.BIFFile) ?? Path.Combine(outputDirectory, "system.bif");
 		// The BIF file is generated only when missing, unless settings demand regeneration every
 		// time.
-		if (!File.Exists(bifFile) || controller.f.AlwaysRebuildBIFFiles)
+		if (!File.Exists(bifFile) || controller.Settings.AlwaysRebuildBIFFiles)
 		{
 			workspaceModel.n1(bifFile, platformFile, configuration.AppMappings.Select(mapping => mapping.DomainName).WhereNotNull().Distinct().ToArray());
 			if (!File.Exists(bifFile))
@@ -623,7 +623,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 
 	private void BuildSystems(XsctSession workspaceModel, ParsedVitisWorkspace workspace, string systemName, EventWaitHandle cancelEvent, bool forceOptimizedBuilder = false)
 	{
-		if (controller.f.UseOptimizedSystemBuilder || forceOptimizedBuilder)
+		if (controller.Settings.UseOptimizedSystemBuilder || forceOptimizedBuilder)
 		{
 			foreach (var system in workspace.Systems)
 			{
@@ -735,7 +735,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 					app.GetBuiltArtifacts(workspaceModel.Toolchain, appArtifacts);
 					foreach (var appArtifact in appArtifacts)
 					{
-						XilinxSubsystemController.o(context, appArtifact);
+						XilinxSubsystemController.ForgetArtifact(context, appArtifact);
 						// Artifacts with a build command are cleaned by running it with "clean"
 						// appended; the rest are cleaned through XSCT.
 						if (appArtifact.b() && appArtifact.d != null)
@@ -760,7 +760,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		// stale outputs as up to date.
 		foreach (BuildArtifact artifact in workspace.GetAllArtifacts(workspaceModel.Toolchain))
 		{
-			XilinxSubsystemController.o(context, artifact);
+			XilinxSubsystemController.ForgetArtifact(context, artifact);
 		}
 		HashSet<string> loadedApps = GetActiveApps(workspaceModel, cancelEvent, workspace.Apps.Count > 0);
 		foreach (ParsedVitisWorkspace.ParsedApp app in workspace.Apps)

@@ -4,9 +4,12 @@ using System.Linq;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
 
 /// <summary>
-/// Builds the parts of a Xilinx Vitis workspace (platforms, domains, BSPs, applications).
+/// Builds the parts of a Xilinx Vitis workspace (platforms, domains, BSPs, applications): the
+/// build subsystem of a Vitis project (VitisBuildSubsystem), whose builds run through the
+/// project's XSCT session (VitisProjectBuilder), and the record of what each built file was made
+/// from.
 /// </summary>
-internal class XilinxSubsystemController
+internal partial class XilinxSubsystemController
 {
 	/// <summary>
 	/// Where the files that a built artifact was made from are recorded: one file per artifact
