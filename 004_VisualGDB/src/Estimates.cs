@@ -11,6 +11,11 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
 internal class ChildFolderNode : SourceNodeBase<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedTarget>.ContainerNode {
     private readonly PhysicalFolderReference folder;
 
+    /// <summary>
+    /// The resource directory of the project that the folder shows; null for a folder of a target.
+    /// </summary>
+    public PhysicalFolderReference PhysicalFolder => folder;
+
     public ChildFolderNode(XilinxVitisProject project, PhysicalFolderReference folder, IItemOwner owner) : base(new FolderInfo(project.ProjectLocation.LocalPath, PathKind.a).c(folder.RelativePath), null, owner) {
         this.folder = folder;
     }

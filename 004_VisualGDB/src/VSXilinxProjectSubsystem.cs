@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Services;
 using GardaTec.Dialogs;
+using VisualGDB.Common_GUI.WPF;
 
 class AppSourcesFolder : FolderNode<XilinxVitisProject, ExternalProjectImages.ExternalProjectImageIndex, VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedTarget>
 {
@@ -59,7 +60,7 @@ class AppSourcesFolder : FolderNode<XilinxVitisProject, ExternalProjectImages.Ex
                     if (!NativePath.ArePathsEqual(fullPath, projectDir))
                         continue;
 
-                    if (!(folder.Resolver?.ShouldShow(folder, Path.GetFileName(r.Name), false) ?? true))
+                    if (!(folder.Resolver?.ShouldInclude(folder, Path.GetFileName(r.Name), false) ?? true))
                         continue;
 
                     // Splits the relative path at the first backslash; a null key means no
@@ -75,7 +76,7 @@ class AppSourcesFolder : FolderNode<XilinxVitisProject, ExternalProjectImages.Ex
                         {
                             // Linked files take the resolver's external-file icon when one is set,
                             // and fall back to the generic file icon otherwise.
-                            var imageIndex = (folder.Resolver as ExternalSubtreeResolver)?.ExternalFileImageIndex ?? ExternalProjectImages.ExternalProjectImageIndex.File_Generic;
+                            var imageIndex = (folder.Resolver as ChildReferenceContext)?.Icon ?? ExternalProjectImages.ExternalProjectImageIndex.File_Generic;
 
                             files.Add(new FileNode(appPath.Relativize(r.RelativePath), app, Permissions.None) { kind = imageIndex, Data = new LinkedFileData { FullPath = fullPath, Resource = r } });
                         }
@@ -167,8 +168,8 @@ class AppSourcesFolder : FolderNode<XilinxVitisProject, ExternalProjectImages.Ex
         if (physFolder != null)
         {
             physicalParent = true;
-            project.Configuration.ProjectModeSettings.ResourceDirectories.Remove(physFolder);
-            project.SaveMainSettings();
+            project.ProjectMode.ResourceDirectories.Remove(physFolder);
+            project.SaveSettings();
         }
 
         if (Directory.Exists(Source.Location.FullPath))
@@ -176,14 +177,14 @@ class AppSourcesFolder : FolderNode<XilinxVitisProject, ExternalProjectImages.Ex
         // The code-sense database is rebuilt only when the folder belongs to an app or was a
         // linked physical folder.
         if (Source.Owner is VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp || physicalParent)
-            project.RebuildProject(XilinxVitisProject.RebuildScope.UpdateCodeSenseDatabase);
+            project.RebuildProject(CoderefreshInitializationType.GUIAspectChanged);
     }
 
     public override void Rename(string newName)
     {
         base.Rename(newName);
         if (Source.Owner is VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp)
-            project.RebuildProject(XilinxVitisProject.RebuildScope.UpdateCodeSenseDatabase);
+            project.RebuildProject(CoderefreshInitializationType.GUIAspectChanged);
     }
 
     public class SourceItemActions : FolderCommandHandler
@@ -271,13 +272,13 @@ class AppSourceItem : FolderFileItem<XilinxVitisProject, ExternalProjectImages.E
     {
     }
 
-    protected override bool HasApp => Node?.Owner is VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp;
+    protected override bool HasApp => Descriptor?.Owner is VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp;
 
     public override DeleteFlags GetSupportedDeleteFlags()
     {
-        if (Node?.Owner is VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp)
+        if (Descriptor?.Owner is VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp)
         {
-            if (Node.Data is LinkedFileData)
+            if (Descriptor.Data is LinkedFileData)
                 return DeleteFlags.RemoveFromProject;
 
             return DeleteFlags.DeleteFromStorage;
@@ -288,7 +289,7 @@ class AppSourceItem : FolderFileItem<XilinxVitisProject, ExternalProjectImages.E
 
     protected override NodeResult RemoveItem(FileNode item, bool forceDelete)
     {
-        var app = Node?.Owner as VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp ?? throw new Exception("Failed to locate the app");
+        var app = Descriptor?.Owner as VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp ?? throw new Exception("Failed to locate the app");
 
         // Removing a linked file deletes only its mapping entry; an in-project file is recorded as
         // a rename to null, which the enumeration treats as deleted.
@@ -312,7 +313,7 @@ class AppSourceItem : FolderFileItem<XilinxVitisProject, ExternalProjectImages.E
 
     protected override NodeResult RenameItem(FileNode item, string newName)
     {
-        var app = Node?.Owner as VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp ?? throw new Exception("Failed to locate the app");
+        var app = Descriptor?.Owner as VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.ParsedVitisWorkspace.ParsedApp ?? throw new Exception("Failed to locate the app");
         var newPath = item.SourcePath.WithFileName(newName);
         // Both paths are resolved before any change is made, so OldPath still refers to the
         // original name.

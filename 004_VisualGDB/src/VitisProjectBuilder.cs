@@ -98,7 +98,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		{
 			throw new System.Exception("Workspace contains no apps");
 		}
-		XsctSession workspaceModel = info.Project.b1;
+		XsctSession workspaceModel = info.Project.XsctInstance;
 		BuildLogForwarder forwarder = new BuildLogForwarder(context);
 		try
 		{
