@@ -146,4 +146,27 @@ public class VitisWorkspaceTests : IDisposable
 		Assert.Equal("Debug", ws.Apps[0].ActiveConfiguration.Name);
 		Assert.Equal("Debug", ws.Systems[0].ActiveConfiguration.Name);
 	}
+
+	[Fact]
+	public void BspMakefileNamesTheToolchainOfTheDomainAndItsApps()
+	{
+		MakeWorkspace();
+		Write("plat/ps7_cortexa9_0/standalone_domain/bsp/Makefile", "PROCESSOR = ps7_cortexa9_0\n\nlibs:\n\t$(MAKE) -C ps7_cortexa9_0/libsrc -s libs \"COMPILER=arm-none-eabi-gcc\" \"ARCHIVER=arm-none-eabi-ar\"\n");
+		Write("plat/ps7_cortexa9_0/standalone_domain/bsp/ps7_cortexa9_0/include/xparameters.h", "");
+		Directory.CreateDirectory(Path.Combine(_Dir, "plat/ps7_cortexa9_0/standalone_domain/bsp/ps7_cortexa9_0/libsrc"));
+
+		var ws = new VitisWorkspaceScanner(_Dir, null, new Sink(), new ReleaseFilter()).Scan();
+		ws.SetupBackLinks();
+
+		var domain = ws.AllDomains.Single();
+		Assert.Equal("arm-none-eabi", domain.BSP.ToolchainTarget);
+		Assert.True(domain.BSP.IsMissingIncludes);
+		Assert.Equal("arm-none-eabi", ws.LookupToolchainForApp(ws.Apps[0]));
+
+		// What building the workspace makes: the domain's BSP library and the app's ELF file.
+		var artifacts = ws.GetAllArtifacts(null);
+		Assert.Equal(new[] { "BSP for standalone_domain", "hello" }, artifacts.Select(a => a.Title));
+		Assert.Equal(ws.Apps[0].FullPath, artifacts[1].Path);
+		Assert.Contains(Path.Combine(_Dir, "hello/src/lscript.ld"), artifacts[1].Inputs);
+	}
 }
