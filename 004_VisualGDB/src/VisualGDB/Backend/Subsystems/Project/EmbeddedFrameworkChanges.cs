@@ -19,5 +19,11 @@ namespace VisualGDB.Backend.Subsystems.Project
 		/// profile's.
 		/// </summary>
 		public ProjectBuildInfo BuildInfo;
+
+		/// <summary>
+		/// The values of the device's configurable properties chosen on the pages; null to keep the
+		/// profile's.
+		/// </summary>
+		public BSPEngine.PropertyDictionary MCUConfiguration;
 	}
 }

@@ -13,6 +13,11 @@ namespace VisualGDB.Backend.Subsystems.Project
 		ConfiguredFrameworkSet FrameworkSettings { get; }
 
 		/// <summary>
+		/// The values of the device's configurable properties that the configuration builds with.
+		/// </summary>
+		System.Collections.Generic.Dictionary<string, string> MCUConfiguration { get; }
+
+		/// <summary>
 		/// Stores the edited framework references and properties in the project's settings.
 		/// </summary>
 		void ApplyProjectConfigurationChanges(EmbeddedFrameworkChanges changes, object context);
