@@ -33,7 +33,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 		if (bsp.ProjectSettings.SkipImportedProjectChecks)
 			return CheckOutcome.Done;
 
-		var ep = bsp.EmbeddedProfile;
+		var ep = bsp.Profile;
 		var stub = ep as ArmToolchainSettings;
 		if (stub != null)
 		{
@@ -327,7 +327,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 			}
 
 			var projectDir = Path.GetDirectoryName(project.ProjectFile);
-			var embedded = bsp.EmbeddedProfile;
+			var embedded = bsp.Profile;
 			Diagnostics2.Log.Info("Updating " + project.ProjectFile + "...");
 
 			// The new import is read before anything is changed, so a failing importer throws
@@ -343,9 +343,9 @@ internal class ImportedProjectSynchronizer : IResolver2
 				Diagnostics2.Log.Info("Project synchronization completed");
 			}
 
-			bsp.EmbeddedProfile.ImportedProject = ImportedProjectConverter.CreateProfile(projectDir, replacement);
+			bsp.Profile.ImportedProject = ImportedProjectConverter.CreateProfile(projectDir, replacement);
 			Diagnostics2.Log.Info("Saving embedded profile...");
-			bsp.Save();
+			bsp.SaveProfileInformation();
 
 			Diagnostics2.Log.Info("Finished updating the project");
 		}

@@ -215,11 +215,11 @@ class CMakeConfigurationBuilder
         {
             AllEnv.Add(new CMakeVariable("LOCALAPPDATA", AppHost.LocalAppDataDirectory.Replace('\\', '/')));
 
-            if (m_Properties.Toolchain?.Subtype == ToolchainSubtype.ARMCLang && bspContext.BSP is ArmToolchainSettings ntcs)
+            if (m_Properties.Toolchain?.Subtype == ToolchainSubtype.ARMCLang && bspContext.Profile is ArmToolchainSettings ntcs)
                 if (!string.IsNullOrEmpty(ntcs.ARMClangProcessor))
                     AllEnv.Add(new CMakeVariable("CMAKE_SYSTEM_PROCESSOR", ntcs.ARMClangProcessor));
 
-            var xlat = bspContext.BSP?.ExternalBSPTranslator;
+            var xlat = bspContext.Profile?.ExternalBSPTranslator;
             // The BSP translator runs only when it has an output location; the generated BSP.cmake
             // is written there and its defines become cache variables.
             if (xlat != null && xlat.Translator != null && xlat.Output.Name != null)
@@ -230,7 +230,7 @@ class CMakeConfigurationBuilder
                 if (res.CMakeContents != null)
                     Cleaner.WriteFile(Path.Combine(xlat.Output.Name, "BSP.cmake"), res.CMakeContents);
 
-                foreach (var kv in xlat.Translator.TranslateDefines(bspContext.BSP.BspVersion).EnsureNotNull())
+                foreach (var kv in xlat.Translator.TranslateDefines(bspContext.Profile.BspVersion).EnsureNotNull())
                     AllEnv.Add(new CMakeVariable(kv.Key, kv.Value));
             }
         }

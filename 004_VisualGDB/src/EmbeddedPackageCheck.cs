@@ -17,13 +17,13 @@ internal class EmbeddedPackageCheck : IResolver2 {
 		if (!AppHost.ActionRunner.Settings.Common.ProjectLoadChecks.CheckEmbeddedPackages)
 			return CheckOutcome.Skipped;
 
-		var p = context.c_4;
-		var e = p?.b1<BspContext>();
+		var p = context.Project;
+		var e = p?.GetSubsystem<BspContext>(false);
 		if (e == null)
 			return CheckOutcome.Done;
 
 		bool missing = false;
-		var bd = e.i;
+		var bd = e.Profile;
 		var packageCatalog = context.a_4;
 		IList<BSPEngine.EmbeddedFramework> requiredFrameworks = null;
 

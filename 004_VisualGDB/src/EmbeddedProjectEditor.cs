@@ -151,7 +151,7 @@ class EmbeddedProjectEditor : CMakeEditManager
 		profile = xp.j(default(CMakeTargetReference), reference, default(CMakeTargetReference));
 		var bspData = target.n1 as FrameworkKinds.BspData;
 		var toolchain = (bspData?.h.a) ?? throw new Exception("Missing toolchain object");
-		mcu = BspContext.n(toolchain, null/*Configuration can be inferred from the profile*/, profile, System.IO.Path.GetDirectoryName(reference.Location.RawFilePath), null, IProjectBuildContext.c);
+		mcu = BspContext.ResolveMCU(toolchain, null/*Configuration can be inferred from the profile*/, profile, System.IO.Path.GetDirectoryName(reference.Location.RawFilePath), null, ContextFlags.ProjectLoad);
 	}
 
 	public PropertySet GetConfigurationFor(CMakeTargetItem item)

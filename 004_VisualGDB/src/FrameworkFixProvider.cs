@@ -193,8 +193,8 @@ class FrameworkFixProvider
 			SecondaryObjectsByName = Database.Symbols.Where(x => !string.IsNullOrEmpty(x.ObjectName)).GroupBy(x => x.ObjectName)
 				.ToOverridingDictionary(x => x.Key, x => x.ToArray());
 
-			missingIncludeFiles = context.i.ReferencedFrameworks.EnsureNotNull().ToHashSet();
-			activeBSPSettings = context.i.FrameworkProperties?.ToDictionary() ?? new Dictionary<string, string>();
+			missingIncludeFiles = context.Profile.ReferencedFrameworks.EnsureNotNull().ToHashSet();
+			activeBSPSettings = context.Profile.FrameworkProperties?.ToDictionary() ?? new Dictionary<string, string>();
 
 			Mcu = mcu;
 
@@ -205,11 +205,11 @@ class FrameworkFixProvider
 
 		public static FrameworkFixDatabase TryLoad(BspContext bsp, PathSegments context)
 		{
-			var mcu = bsp?.y_2_2_2_2_2_2_2_2_2_2(context, null);
+			var mcu = bsp?.LoadConfiguredMcu(context, null);
 			if (mcu == null)
 				return null;
 			var dir = (mcu?.BSP)?.Directory;
-			if (string.IsNullOrEmpty(dir) || bsp.i == null)
+			if (string.IsNullOrEmpty(dir) || bsp.Profile == null)
 				return null;
 
 			string fxs = Path.Combine(dir, "AutoFixes.xml");

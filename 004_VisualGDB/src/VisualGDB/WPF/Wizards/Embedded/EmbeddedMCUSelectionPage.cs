@@ -80,7 +80,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 						}
 
 						var tc = _SelectedToolchain.Evaluate(null, default(EvaluationContext2));
-						_ToolchainTestResult = BspContext.TestToolchain(new ConfigureOptions(null, null, new BuildLogSink(), tc, toolFlags, null, null, null, null, false), sources, mcu);
+						_ToolchainTestResult = BspContext.RunToolchainTest(new ConfigureOptions(null, null, new BuildLogSink(), tc, toolFlags, null, null, null, null, false), sources, mcu);
 					}
 
 					if (_ToolchainTestResult?.LanguageStandardUnsupported ?? false)
