@@ -53,6 +53,16 @@ namespace VisualGDB.Common_GUI.WPF
 			Content = panel;
 		}
 
+		/// <summary>
+		/// Shows only the command box, for a window that shows the session's lines elsewhere (the
+		/// GDB session window's log).
+		/// </summary>
+		public bool InputOnly
+		{
+			get => _Output.Visibility != Visibility.Visible;
+			set => _Output.Visibility = value ? Visibility.Collapsed : Visibility.Visible;
+		}
+
 		private void Input_KeyDown(object sender, KeyEventArgs e)
 		{
 			if (e.Key != Key.Return)
