@@ -458,7 +458,7 @@ internal class DebugSessionBase : da5, IDisposable
 	void ApplyUserPreferences(GdbSession2 session)
 	{
 		session._UpdatedPreferences = Context.Preferences;
-		var preferences = Context.Preferences.GetValue(false) as VisualGDB.VisualGDBUserPreferences.DebugPreferencesBase;
+		var preferences = Context.Preferences?.GetValue(false) as VisualGDB.VisualGDBUserPreferences.DebugPreferencesBase;
 		if (preferences?.ChangedSignals != null)
 			session.SignalController?.RegisterSignalNames(preferences.ChangedSignals, true);
 		if (preferences?.CatchpointConfiguration != null)
