@@ -42,4 +42,10 @@ public abstract class DriverSession : GdbSession2
 	public abstract void LoadDriver();
 
 	public abstract void UnloadDriver();
+
+	/// <summary>
+	/// Reads the driver's state from GDB again (whether it is among the loaded modules, whether its
+	/// symbols are loaded), after GDB loaded symbols; a change is reported through DriverEvent.
+	/// </summary>
+	public abstract void UpdateDriverState();
 }
