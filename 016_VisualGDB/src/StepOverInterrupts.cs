@@ -16,7 +16,7 @@ partial class AddIn
         /// Moves the change handler to the new wrapper and syncs Checked at once; a null wrapper
         /// leaves the command unchecked.
         /// </summary>
-        public GdbCompletionHost SessionWrapper { get { return _SessionWrapper; } set { var cur = _SessionWrapper; if (cur != null) cur.StepOverInterruptsChanged -= Value_StepOverInterruptsChanged; _SessionWrapper = value; if (value != null) value.StepOverInterruptsChanged += Value_StepOverInterruptsChanged; Value_StepOverInterruptsChanged(null, null); } }
+        public GdbCompletionHost SessionWrapper { get { return _SessionWrapper; } set { var cur = _SessionWrapper; if (cur != null) cur.ConnectionStatesChanged -= Value_StepOverInterruptsChanged; _SessionWrapper = value; if (value != null) value.ConnectionStatesChanged += Value_StepOverInterruptsChanged; Value_StepOverInterruptsChanged(null, null); } }
         private void Value_StepOverInterruptsChanged(object sender, EventArgs e)
         {
             Checked = SessionWrapper?.StepOverInterrupts == true;
