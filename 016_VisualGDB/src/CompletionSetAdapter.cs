@@ -311,7 +311,7 @@ class CompletionSetAdapter : CompletionSet
             bool allIdentifierChars = true;
             for (int i = 0; i < text.Length; i++)
             {
-                if (!CharClassifier.IsIdentifierChar(text[i]))
+                if (!Lexer2.IsIdentifierChar(text[i]))
                     allIdentifierChars = false;
             }
             return new TextResult(text, range, allIdentifierChars);

@@ -24,12 +24,12 @@ internal class ParseRequestDispatcher : IParser, ISourceParseRequestSink
     /// </summary>
     private static void ExtendCompletionWordToCaret(IParseRequest request)
     {
-        SourceCoordinates caret = request.Document.GetCaretPosition();
-        if (caret.Line == request.Location.Start.Line && caret.CharOffset > request.Location.Start.CharOffset)
+        SourceCoordinates caret = ((EditorView)request.Handler).Coordinates;
+        if (caret.Line == request.Input.Caret.Line && caret.CharOffset > request.Input.Caret.CharOffset)
         {
-            string typedText = ((ITextEditor)request.Document).GetText(SourceRange.MakeSingleLine(caret.Line, request.Location.Start.CharOffset, caret.CharOffset), true).TrimStart(' ', '\t');
-            if (typedText.All(CharClassifier.IsIdentifierChar))
-                request.SetCompletionWordEnd(caret.CharOffset);
+            string typedText = ((ITextSource)request.Handler).TextInRange(SourceRange.MakeSingleLine(caret.Line, request.Input.Caret.CharOffset, caret.CharOffset), true).TrimStart(' ', '\t');
+            if (typedText.All(Lexer2.IsIdentifierChar))
+                request.SetProgress(caret.CharOffset);
         }
     }
 
@@ -48,36 +48,36 @@ internal class ParseRequestDispatcher : IParser, ISourceParseRequestSink
             case ParseReasonWrapper.MemberSelectAndHighlightBraces:
             case ParseReasonWrapper.CompleteWord:
             case ParseReasonWrapper.DisplayMemberList:
-                if (request.CompletionWord == null)
+                if (request.VisibleRange == null)
                     ExtendCompletionWordToCaret(request);
                 // Only MemberSelectAndHighlightBraces passes false for the final flag. The other
                 // completion reasons pass true.
-                var completeRequest = new SourceParseRequest.CodeComplete(request.File, request.Location, request.Document, request.CompletionWord, collector, request.Reason != ParseReasonWrapper.MemberSelectAndHighlightBraces);
+                var completeRequest = new SourceParseRequest.CodeComplete(request.Tree, request.Input, request.Handler, request.VisibleRange, collector, request.Reason != ParseReasonWrapper.MemberSelectAndHighlightBraces);
                 applyResult = () => result.FileInfo = completeRequest.Result;
                 parseRequest = completeRequest;
                 break;
             case ParseReasonWrapper.MethodTip:
-                var methodTipRequest = new SourceParseRequest.MethodTip(request.File, request.Location, request.Document, request.CompletionWord, collector);
+                var methodTipRequest = new SourceParseRequest.MethodTip(request.Tree, request.Input, request.Handler, request.VisibleRange, collector);
                 applyResult = () => result.Outline = methodTipRequest.Result;
                 parseRequest = methodTipRequest;
                 break;
             case ParseReasonWrapper.Goto:
-                var goToRequest = new SourceParseRequest.GoTo(request.File, request.Location, request.Document, request.CompletionWord, collector, request.GoToMode);
+                var goToRequest = new SourceParseRequest.GoTo(request.Tree, request.Input, request.Handler, request.VisibleRange, collector, request.Kind);
                 applyResult = () => result.Symbols = goToRequest.Result;
                 parseRequest = goToRequest;
                 break;
             case ParseReasonWrapper.QuickInfo:
-                var dataTipRequest = new SourceParseRequest.DataTip(request.File, request.Location, request.Document, request.CompletionWord, collector);
+                var dataTipRequest = new SourceParseRequest.DataTip(request.Tree, request.Input, request.Handler, request.VisibleRange, collector);
                 applyResult = () => result.Declaration = dataTipRequest.Result;
                 parseRequest = dataTipRequest;
                 break;
             case ParseReasonWrapper.Check:
-                var checkRequest = new SourceParseRequest.Check(request.File, request.Location, request.Document, request.CompletionWord, collector);
+                var checkRequest = new SourceParseRequest.Check(request.Tree, request.Input, request.Handler, request.VisibleRange, collector);
                 applyResult = () => result.Completions = checkRequest.Result;
                 parseRequest = checkRequest;
                 break;
             default:
-                parseRequest = new SourceParseRequest.Core(request.File, request.Location, request.Document, request.CompletionWord, collector);
+                parseRequest = new SourceParseRequest.Core(request.Tree, request.Input, request.Handler, request.VisibleRange, collector);
                 applyResult = null;
                 break;
         }

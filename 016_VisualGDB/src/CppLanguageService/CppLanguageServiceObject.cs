@@ -534,7 +534,7 @@ namespace CppLanguageService
 					// Walks left from the column over identifier characters to reach the start of
 					// the name; stops at column 0 and skips the walk if the column lies beyond the
 					// line.
-					for (;col < lineContents.Length && col > 0 && CharClassifier.IsIdentifierChar(lineContents[col]); col--)
+					for (;col < lineContents.Length && col > 0 && Lexer2.IsIdentifierChar(lineContents[col]); col--)
 					{
 					}
 				}
