@@ -338,9 +338,10 @@ public class ParseRequestHandler : IParseRequestHandler
 					return;
 				}
 			}
-			else if (request is AdvancedQuickInfoRequest aqir)
+			else if (request is AdvancedQuickInfoRequest aqir && !aqir.IsCanceled)
 			{
-				// No hit token is given, so BuildDataTip looks up the token at the location.
+				// A request that the hover canceled before it was served is dropped. No hit token is
+				// given, so BuildDataTip looks up the token at the location.
 				aqir.Result = BuildDataTip(aqir.Location, request.Editor, default(TokenSpan2), file, true);
 			}
 		}
@@ -1351,7 +1352,7 @@ public class ParseRequestHandler : IParseRequestHandler
 		public IEditorHostState State => context;
 	}
 
-	private class DataTipInfo : ISourceLocator, IQuickInfoSource
+	private class DataTipInfo : ISourceLocator, AdvancedQuickInfoResult
 	{
 		private readonly ProjectCodeSense codeSense;
 		public readonly TooltipBuilder.TooltipResult tooltip;

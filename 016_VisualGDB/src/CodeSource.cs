@@ -149,7 +149,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
 
     public bool EnableAdvancedQuickInfo()
     {
-        if (Language?.Configuration2?.Parser is gx parser && parser.i_2<CppProjectEngine.Parser.AdvancedQuickInfoRequest>())
+        if (Language?.Configuration2?.Parser is ZalmeZa.Parsing.ISourceParseRequestSink parser && parser.SupportsType<CppProjectEngine.Parser.AdvancedQuickInfoRequest>())
         {
             IsParsePending = true;
             return true;

@@ -5,6 +5,7 @@ using ZalmeZa.Editor.Coordinates;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using CppProjectEngine.Parser;
+using ZalmeZa.Parsing;
 
 /// <summary>
 /// Supplies hover tooltips by running the parser query on a background thread, then reopening the
@@ -39,7 +40,7 @@ class QuickInfoSource : IQuickInfoSource
 	{
 		applicableToSpan = null;
 
-		var svcObj = model.Language?.ClientSite as CppLanguageService.CppLanguageServiceObject;
+		var svcObj = model.Language?.Configuration2 as CppLanguageService.CppLanguageServiceObject;
 		if (svcObj != null && svcObj.Settings?.Other.DisableQuickInfo == true)
 			return;
 
@@ -59,13 +60,13 @@ class QuickInfoSource : IQuickInfoSource
 		{
 			// Runs only when there was no job or the previous one had already finished; a job
 			// still running is asked to cancel and this hover starts nothing.
-			var parser = model.Language.ClientSite?.Parser as Parser;
+			var parser = model.Language.Configuration2?.Parser as ISourceParseRequestSink;
 			if (parser != null)
 			{
 				var line = triggerPoint.GetContainingLine();
 				// The column is the offset from the line start, e.g. position 1050 on a line
 				// starting at 1040 gives column 10.
-				pendingQITask = new QuickInfoJob(this, session, triggerPoint, parser, new AdvancedQuickInfoRequest(model.Host.Module?.ExeName,
+				pendingQITask = new QuickInfoJob(this, session, triggerPoint, parser, new AdvancedQuickInfoRequest(model.Host?.Navigation,
 					(ParseHandler)model.GetBufferInfo(null), new SourceCoordinates(line.LineNumber, triggerPoint.Position - line.Start)));
 				pendingQITask.Start2(dispatcher);
 			}
@@ -84,7 +85,7 @@ class QuickInfoSource : IQuickInfoSource
 	class QuickInfoJob
 	{
 		readonly QuickInfoSource owner;
-		readonly Parser parser;
+		readonly ISourceParseRequestSink parser;
 		readonly AdvancedQuickInfoRequest request;
 		ITrackingPoint triggerPoint;
 		Microsoft.VisualStudio.Text.Editor.ITextView view;
@@ -96,7 +97,7 @@ class QuickInfoSource : IQuickInfoSource
 
 		public object Content { get; private set; }
 
-		public QuickInfoJob(QuickInfoSource owner, IQuickInfoSession session, SnapshotPoint triggerPoint, Parser parser, AdvancedQuickInfoRequest request)
+		public QuickInfoJob(QuickInfoSource owner, IQuickInfoSession session, SnapshotPoint triggerPoint, ISourceParseRequestSink parser, AdvancedQuickInfoRequest request)
 		{
 			this.owner = owner;
 			this.parser = parser;
@@ -125,7 +126,7 @@ class QuickInfoSource : IQuickInfoSource
 			{
 				try
 				{
-					parser.AdvancedQuickInfo(request);
+					parser.Submit(request);
 					// Results are built and shown on the UI thread; an exception from the parser
 					// skips this, leaving the job pending with no content.
 					dispatcher.BeginInvoke(new Action(ReportResults));
@@ -144,7 +145,7 @@ class QuickInfoSource : IQuickInfoSource
 			{
 				// Opening a new session triggers AugmentQuickInfoSession again, which then finds
 				// Content set and appends it.
-				Content = Result?.BuildItem();
+				Content = Result?.GetValue();
 				if (Content != null)
 					owner._QuickInfoBroker.CreateQuickInfoSession(view, triggerPoint, true).Start();
 				else if (owner.pendingQITask == this)
@@ -167,7 +168,7 @@ class QuickInfoSource : IQuickInfoSource
 
 				// The result span start is relative to the trigger line, so the line's start
 				// offset is added to get a buffer position in the snapshot taken at job creation.
-				return triggerSnapshot.CreateTrackingSpan(Result.GetSpanStart() + (int)triggerPoint.GetPoint(triggerSnapshot).GetContainingLine().Start, Result.GetSpanLength(), SpanTrackingMode.EdgeExclusive);
+				return triggerSnapshot.CreateTrackingSpan(Result.StartOffset + (int)triggerPoint.GetPoint(triggerSnapshot).GetContainingLine().Start, Result.Length, SpanTrackingMode.EdgeExclusive);
 			}
 			return null;
 		}
