@@ -42,7 +42,7 @@ namespace CppLanguageService
             private set { _Exception = value; NotifyPropertyChanged(nameof(Exception)); }
         }
         StringWriter _LogFile;
-        ComponentLog.ComponentLogger _Logger;
+        ILogger _Logger;
 
         CodeExplorerStatusMessage _Status;
         public CodeExplorerStatusMessage Status
@@ -423,7 +423,7 @@ namespace CppLanguageService
                 if (Interlocked.Exchange(ref _PendingFilters.Version, 0) != 0)
                     _FileList.SetGlobalFilters(_PendingFilters.Filters2);
 
-                using (_Logger?.BeginOperation("Applying global symbol filter: '{0}'", new object[] { _Filter }))
+                using (_Logger?.BeginOperation(string.Format("Applying global symbol filter: '{0}'", _Filter)))
                 {
                     // By default the target entry is centred in the viewport. A selected item
                     // instead keeps its current on-screen row.
@@ -818,7 +818,7 @@ namespace CppLanguageService
             _Timer.Interval = TimeSpan.FromMilliseconds(100);
             _Timer.Tick += _Timer_Tick;
             _Timer.Start();
-            _Logger = ls.LogManager.OpenComponentLog(ComponentLog.Component.CodeExplorer, null, false);
+            _Logger = ls.LogManager.CreateScope(EntryLogger.Component.CodeExplorer);
             _FilterCollection.Changed += (o, e) => ApplyFilter(LookupFlags.None);
 
             // The dispatcher is captured on the constructing thread, so construction must happen

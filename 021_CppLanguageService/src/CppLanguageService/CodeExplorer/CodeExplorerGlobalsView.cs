@@ -43,7 +43,7 @@ namespace CppLanguageService.CodeExplorer
         private readonly CppLanguageServiceObject _owner;
         private readonly ISymbolDatabase _symbolDatabase;
         private readonly IGlobalSymbolViewSettings _viewSettings;
-        private readonly global::vb.ComponentLogger _log;
+        private readonly ILogger _log;
         private readonly DispatcherTimer _refreshTimer;
 
         public IGlobalSymbolViewSettings ViewSettings => _viewSettings;
@@ -55,7 +55,7 @@ namespace CppLanguageService.CodeExplorer
         public CodeExplorerGlobalsView(CppLanguageServiceObject owner, ISymbolDatabase symbolDatabase)
         {
             this._owner = owner;
-            _log = owner.LogManager.b(global::vb.Component.CodeExplorer, null, false);
+            _log = owner.LogManager.CreateScope(EntryLogger.Component.CodeExplorer);
             _viewSettings = new ViewSettingsAdapter(owner, symbolDatabase);
             _symbolDatabase = symbolDatabase;
             this._detailNodes = new OutlineTree(this);
@@ -442,7 +442,7 @@ namespace CppLanguageService.CodeExplorer
 
         List<SymbolGraphNode> CollectRootCandidates(IGlobalSymbolLookup lookup, x02 flags, qu3[] queries)
         {
-            var diag = this._log.g ? this._log : null;
+            var diag = this._log.IsActive ? this._log : null;
             var results = lookup.PerformSemanticSearch(flags, queries);
             RemoveRedundantResults(ref results);
 

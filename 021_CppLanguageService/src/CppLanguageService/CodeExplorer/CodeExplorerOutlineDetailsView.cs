@@ -10,6 +10,7 @@ using Dravidor.GUI.WPF.Basics;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using System.ComponentModel;
 using CppProjectEngine.CodeExplorer;
+using CppProjectEngine.Settings;
 using Dravidor.GUI.WPF.SmartTextEditors;
 
 namespace CppLanguageService.CodeExplorer
@@ -17,7 +18,7 @@ namespace CppLanguageService.CodeExplorer
     partial class CodeExplorerOutlineDetailsView : NotifyPropertyChangedImpl, ICodeExplorerOutlineDetailsView, ICodeExplorerDetailsView, ICodeExplorerOutlineHost
     {
         private readonly CppLanguageServiceObject owner;
-        private readonly ComponentLogger log;
+        private readonly ILogger log;
         private readonly FilterController filterController;
         private SemanticTreeNode selectedDetailNode;
         private SourceTarget[] lastOutlineReferences;
@@ -28,7 +29,7 @@ namespace CppLanguageService.CodeExplorer
         public CodeExplorerOutlineDetailsView(CppLanguageServiceObject owner, ISymbolDatabase symbolDatabase)
         {
             this.owner = owner;
-            log = owner.LogManager.CreateLog(PluginComponent.CodeExplorer, null, false);
+            log = owner.LogManager.CreateScope(EntryLogger.Component.CodeExplorer);
             DetailNodes = new OutlineTree(this);
             filterController = new FilterController(DetailNodes, this, symbolDatabase);
         }
@@ -485,7 +486,7 @@ namespace CppLanguageService.CodeExplorer
             }
             catch (Exception ex)
             {
-                log.Log(ex, "while trying to rebuild outline detail nodes");
+                log.LogException(ex, "while trying to rebuild outline detail nodes");
             }
         }
 

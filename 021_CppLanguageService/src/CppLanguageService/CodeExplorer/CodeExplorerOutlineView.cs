@@ -8,6 +8,8 @@ using VisualGDB;
 using Dravidor.GUI.WPF.Basics;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using CppProjectEngine.CodeExplorer;
+using CppProjectEngine.Settings;
+using ZalmeZa.Editor.Coordinates;
 
 namespace CppLanguageService.CodeExplorer
 {
