@@ -15,7 +15,7 @@ using System.Text.RegularExpressions;
 using TokenType = Lexer2.TokenType;
 using EditGesture = CompletionCommitHandler.EditGesture;
 
-public class ParseRequestHandler : IParseRequestHandler
+public class ParseRequestHandler : ISourceParseRequestSink
 {
 	public readonly PathUtilities2 Host;
 	private readonly ILogger _contextLogger;
@@ -27,7 +27,7 @@ public class ParseRequestHandler : IParseRequestHandler
 		_contextLogger = host.Logger.CreateScope(EntryLogger.Component.CppParser);
 	}
 
-	public void HandleParseRequest(SourceParseRequest request)
+	public void Submit(SourceParseRequest request)
 	{
 		using (_contextLogger.BeginScope("Parse - " + request, -1, ScopeOptions.Default))
 		{
@@ -52,7 +52,7 @@ public class ParseRequestHandler : IParseRequestHandler
 				{
 					try
 					{
-						coreRequest.OptionalBraceSink.SetCurrentBraceMatches(DoParseBracesMatches(coreRequest, file));
+						coreRequest.OptionalBraceSink.SetResults(DoParseBracesMatches(coreRequest, file));
 					}
 					catch (Exception e)
 					{
@@ -67,7 +67,7 @@ public class ParseRequestHandler : IParseRequestHandler
 					// A hit token with no type is re-anchored at the caret offset before its type
 					// is read.
 					if (cpos.RawType == 0)
-						cpos = cpos.At(coreRequest.Context.SourceLocation.CharOffset);
+						cpos = cpos.At(coreRequest.Context.Caret.CharOffset);
 					var tt = SourceRangeHelpers.ToTokenType(cpos.RawType);
 					// Set for keywords, identifiers and macros. The query then starts at the token
 					// start so the whole word gets replaced.
@@ -76,7 +76,7 @@ public class ParseRequestHandler : IParseRequestHandler
 					// immediate part.
 					if (tt == TokenType.PreprocessorDirective && coreRequest.Immediate == null)
 					{
-						codeComplete.Result = new KeywordCompletionProvider(file, coreRequest.Context.SourceLocation.Line, cpos.Start, file.CodeSense.Host.GetPreprocessorDirectives());
+						codeComplete.Result = new KeywordCompletionProvider(file, coreRequest.Context.Caret.Line, cpos.Start, file.CodeSense.Host.GetPreprocessorDirectives());
 						return;
 					}
 					else if (tt == TokenType.IncludeDirectiveArgument && coreRequest.Immediate == null)
@@ -90,7 +90,7 @@ public class ParseRequestHandler : IParseRequestHandler
 					{
 						// No completion is offered inside comments and literals.
 						if (_contextLogger.IsVerbose)
-							_contextLogger.Log("Ignoring code completion request inside comment/literal at " + Path.GetFileName(file.FilePath) + ":(" + coreRequest.Context.SourceLocation.OneBasedText + ")", Constants.Info);
+							_contextLogger.Log("Ignoring code completion request inside comment/literal at " + Path.GetFileName(file.FilePath) + ":(" + coreRequest.Context.Caret.OneBasedText + ")", Constants.Info);
 						return;
 					}
 
@@ -100,7 +100,7 @@ public class ParseRequestHandler : IParseRequestHandler
 					bool forceCreationOfTooltip = false;
 					bool forceSuppressionOfTooltip = false;
 					// The text from column 0 up to the caret.
-					var line = ((ITextSource)coreRequest.Editor).GetText(SourceRange.MakeSingleLine(coreRequest.Context.SourceLocation.Line, 0, coreRequest.Context.SourceLocation.CharOffset), true);
+					var line = ((ITextSource)coreRequest.Editor).GetText(SourceRange.MakeSingleLine(coreRequest.Context.Caret.Line, 0, coreRequest.Context.Caret.CharOffset), true);
 					if (line != null)
 					{
 						if (line.TrimStart().StartsWith("#"))
@@ -135,7 +135,7 @@ public class ParseRequestHandler : IParseRequestHandler
 						}
 						else if (tt == default(TokenType))
 						{
-							cpos = cpos.At(coreRequest.Context.SourceLocation.CharOffset);
+							cpos = cpos.At(coreRequest.Context.Caret.CharOffset);
 							try
 							{
 								// From here on, `line` has no trailing whitespace. In `  return `
@@ -187,7 +187,7 @@ public class ParseRequestHandler : IParseRequestHandler
 					}
 
 					// For typed words the query position is the token start, otherwise the caret.
-					int qpos = (acceptTokenTypeAsFinalAnswer ? cpos.Start : coreRequest.Context.SourceLocation.CharOffset);
+					int qpos = (acceptTokenTypeAsFinalAnswer ? cpos.Start : coreRequest.Context.Caret.CharOffset);
 					if (line != null && line.Length > 4)
 					{
 						// `goto` must be a whole word. It is either the entire trimmed prefix or
@@ -212,7 +212,7 @@ public class ParseRequestHandler : IParseRequestHandler
 									}
 								}
 
-								codeComplete.Result = new SnippetCompletionProvider(file, coreRequest.Context.SourceLocation.Line, cpos.Start, labels.ToArray());
+								codeComplete.Result = new SnippetCompletionProvider(file, coreRequest.Context.Caret.Line, cpos.Start, labels.ToArray());
 								return;
 							}
 					}
@@ -221,7 +221,7 @@ public class ParseRequestHandler : IParseRequestHandler
 					if (coreRequest.Immediate is ImmediateCompletionRequest ir && ir.Range.IsValid)
 						immediateCompletionData = GetImmediateStatement(coreRequest, file, line, ir.Range);
 
-					var replacement = file.GetCompletions(coreRequest.Context.SourceLocation.Line, forcedCaretPos != -1 ? forcedCaretPos : qpos,
+					var replacement = file.GetCompletions(coreRequest.Context.Caret.Line, forcedCaretPos != -1 ? forcedCaretPos : qpos,
 						new AdditionalCompletionContext
 					{
 						LineBeforeCursor = line,
@@ -264,7 +264,7 @@ public class ParseRequestHandler : IParseRequestHandler
 
 					#endregion
 
-					codeComplete.Result = new SuggestionListProvider(file, replacement, coreRequest.Context.SourceLocation.Line, qpos, gesture, ts, coreRequest.Context.IsDelayed);
+					codeComplete.Result = new SuggestionListProvider(file, replacement, coreRequest.Context.Caret.Line, qpos, gesture, ts, coreRequest.Context.IsDelayed);
 				}
 				else if (coreRequest is SourceParseRequest.Check check)
 				{
@@ -297,7 +297,7 @@ public class ParseRequestHandler : IParseRequestHandler
 				{
 					var cpos2 = coreRequest.Context.HitToken;
 					if (cpos2.RawType == 0)
-						cpos2 = cpos2.At(coreRequest.Context.SourceLocation.CharOffset);
+						cpos2 = cpos2.At(coreRequest.Context.Caret.CharOffset);
 					if (SourceRangeHelpers.ToTokenType(cpos2.RawType) == TokenType.IncludeDirectiveArgument)
 					{
 						var path2 = DoGetIncludeFilePath(file, coreRequest);
@@ -309,10 +309,10 @@ public class ParseRequestHandler : IParseRequestHandler
 					// The text is taken only for a typed token. Here End is treated as inclusive,
 					// hence +1.
 					if (cpos2.RawType != 0)
-						text = ((ITextSource)coreRequest.Editor).GetText(SourceRange.MakeSingleLine(coreRequest.Context.SourceLocation.Line, cpos2.Start, cpos2.End + 1), false);
+						text = ((ITextSource)coreRequest.Editor).GetText(SourceRange.MakeSingleLine(coreRequest.Context.Caret.Line, cpos2.Start, cpos2.End + 1), false);
 
 					var jumpOptions = ReferenceFilter.IncludeGlobalSymbols;
-					var coords = new SourceCoordinates(coreRequest.Context.SourceLocation.Line, cpos2.Start);
+					var coords = new SourceCoordinates(coreRequest.Context.Caret.Line, cpos2.Start);
 					if (Host.Settings.Indexing.Other.PreprocessorMacrosHideExpandedSymbols)
 						jumpOptions |= ReferenceFilter.NoExpansion;
 					// Definition requests also search definitions. All other go-to kinds search
@@ -329,7 +329,7 @@ public class ParseRequestHandler : IParseRequestHandler
 				}
 				else if (coreRequest is SourceParseRequest.DataTip dataTip)
 				{
-					dataTip.Result = BuildDataTip(coreRequest.Context.SourceLocation, coreRequest.Editor, coreRequest.Context.HitToken, file, false);
+					dataTip.Result = BuildDataTip(coreRequest.Context.Caret, coreRequest.Editor, coreRequest.Context.HitToken, file, false);
 					return;
 				}
 				else if (coreRequest is SourceParseRequest.AnalyzeExpression ae)
@@ -354,7 +354,7 @@ public class ParseRequestHandler : IParseRequestHandler
 			var unit = handle.Target;
 			if (unit != null)
 			{
-				var candidates = file.CodeSense.GetReferenceEntities(file.Handle, file.FilePath, handle.Target, request.Context.SourceLocation, TokenType.Invalid, null, ReferenceFilter.Default);
+				var candidates = file.CodeSense.GetReferenceEntities(file.Handle, file.FilePath, handle.Target, request.Context.Caret, TokenType.Invalid, null, ReferenceFilter.Default);
 				if (candidates != null && candidates.Length != 0)
 				{
 					unit.GetTarget();
@@ -414,7 +414,7 @@ public class ParseRequestHandler : IParseRequestHandler
 	{
 		try
 		{
-			return ResolveIncludePath(file, core.Editor, core.Context.SourceLocation);
+			return ResolveIncludePath(file, core.Editor, core.Context.Caret);
 		}
 		catch (Exception e)
 		{
@@ -511,7 +511,7 @@ public class ParseRequestHandler : IParseRequestHandler
 	{
 		try
 		{
-			using (var d = p.CreateScanCursor(immediateRange.InclusiveStart.Line, int.MaxValue, coreRequest.Editor, coreRequest.Context.SourceText?.Split('\n')))
+			using (var d = p.CreateScanCursor(immediateRange.InclusiveStart.Line, int.MaxValue, coreRequest.Editor, coreRequest.Context.Text?.Split('\n')))
 			{
 				var statementStart = FindStatementStart(d, immediateRange.InclusiveStart.Line, int.MaxValue);
 				return new ImmediateCompletionData
@@ -574,13 +574,13 @@ public class ParseRequestHandler : IParseRequestHandler
 	}
 
 
-	private SemanticTokenList DoParseFunctionSignatures(SourceParseRequest.Core a, EditorContext file)
+	private OutlineInfo DoParseFunctionSignatures(SourceParseRequest.Core a, EditorContext file)
 	{
 		ImmediateCompletionData id = null;
 		if (a.Immediate is ImmediateCompletionRequest ir && ir.Range.IsValid)
-			id = GetImmediateStatement(a, file, ((ITextSource)a.Editor).GetText(SourceRange.MakeSingleLine(a.Context.SourceLocation.Line, 0, a.Context.SourceLocation.CharOffset), true), ir.Range);
+			id = GetImmediateStatement(a, file, ((ITextSource)a.Editor).GetText(SourceRange.MakeSingleLine(a.Context.Caret.Line, 0, a.Context.Caret.CharOffset), true), ir.Range);
 		var cpos = a.Context.HitToken;
-		var location = a.Context.SourceLocation;
+		var location = a.Context.Caret;
 		var ttype = SourceRangeHelpers.ToTokenType(cpos.RawType);
 		// Inside a character or string literal, the lookup position moves to the literal start.
 		if (ttype == TokenType.CharacterLiteral || ttype == TokenType.StringLiteral)
@@ -589,24 +589,24 @@ public class ParseRequestHandler : IParseRequestHandler
 		// Null when no overloads are found, so no signature help is shown.
 		if (overloads.Overloads == null)
 			return null;
-		return new MethodTipInfo(overloads, a.Context.SourceText, location, file);
+		return new MethodTipInfo(overloads, a.Context.Text, location, file);
 	}
 
-	private BraceMatch[] DoParseBracesMatches(SourceParseRequest.Core a, EditorContext b)
+	private ScopeInfo[] DoParseBracesMatches(SourceParseRequest.Core a, EditorContext b)
 	{
-		var result = new List<BraceMatch>();
+		var result = new List<ScopeInfo>();
 		CppLanguageServiceSettings settings = b.CodeSense.Host.Settings;
 		bool highlightLoops = settings.BracketHighlight.HighlightLoops;
 		bool highlightConditionals = settings.BracketHighlight.HighlightConditionals;
 		bool highlightSwitches = settings.BracketHighlight.HighlightSwitches;
 		int maxDistance = settings.BracketHighlight.MaxUpwardScanDistance;
-		int caretLine = a.Context.SourceLocation.Line;
+		int caretLine = a.Context.Caret.Line;
 		// A non-positive maximum means the upward and downward scans below are not limited by line
 		// distance.
 		if (maxDistance <= 0)
 			maxDistance = int.MaxValue;
 
-		using (var scanner = b.CreateScanCursor(a.Context.SourceLocation.Line, a.Context.SourceLocation.CharOffset, a.Editor, a.Context.SourceText?.Split('\n')))
+		using (var scanner = b.CreateScanCursor(a.Context.Caret.Line, a.Context.Caret.CharOffset, a.Editor, a.Context.Text?.Split('\n')))
 		{
 			var tokens = scanner.GetCurrentTokens();
 			if (tokens == null || tokens.Length == 0)
@@ -620,7 +620,7 @@ public class ParseRequestHandler : IParseRequestHandler
 					if (text.Length >= 1)
 					{
 						var match = FindMatchingBracket(scanner, text[0], token.Token.Start);
-						result.Add(new BraceMatch(new[] { token.GetRange(), match }));
+						result.Add(new ScopeInfo(new[] { token.GetRange(), match }));
 					}
 				}
 				else if (token.Token.Type == TokenType.Keyword)
@@ -632,7 +632,7 @@ public class ParseRequestHandler : IParseRequestHandler
 						var block = SyntaxSessions.FindStatementBlock(scanner, true, token.Line, token.Token.Start, Host.Settings.Formatting);
 						if (block != null && block.Keywords.Count >= 2)
 						{
-							result.Add(new BraceMatch(block.GetRanges()));
+							result.Add(new ScopeInfo(block.GetRanges()));
 							handled = true;
 						}
 					}
@@ -660,9 +660,9 @@ public class ParseRequestHandler : IParseRequestHandler
 									if (block != null && block.Start < position && block.End > position)
 									{
 										if (Host.Settings.BracketHighlight.ShowAllRelevantLoopStatements)
-											result.Add(new BraceMatch(block.GetRanges()));
+											result.Add(new ScopeInfo(block.GetRanges()));
 										else
-											result.Add(new BraceMatch(block.GetRangesFor(token)));
+											result.Add(new ScopeInfo(block.GetRangesFor(token)));
 										break;
 									}
 								}
@@ -710,7 +710,7 @@ public class ParseRequestHandler : IParseRequestHandler
 							var block = SyntaxSessions.FindStatementBlock(scanner, true, ifToken.Line, ifToken.Token.Start, Host.Settings.Formatting);
 							if (block != null && block.Start < position && block.End > position)
 							{
-								result.Add(new BraceMatch(block.GetRanges()));
+								result.Add(new ScopeInfo(block.GetRanges()));
 								added = true;
 							}
 						}
@@ -720,7 +720,7 @@ public class ParseRequestHandler : IParseRequestHandler
 						{
 							var block = SyntaxSessions.FindStatementBlock(scanner, true, token.Line, token.Token.Start, Host.Settings.Formatting);
 							if (block != null)
-								result.Add(new BraceMatch(block.GetRanges()));
+								result.Add(new ScopeInfo(block.GetRanges()));
 						}
 					}
 				}
@@ -787,7 +787,7 @@ public class ParseRequestHandler : IParseRequestHandler
 						}
 						// A directive without any partner found within range adds nothing.
 						if (ranges.Count >= 2)
-							result.Add(new BraceMatch(ranges.ToArray()));
+							result.Add(new ScopeInfo(ranges.ToArray()));
 					}
 				}
 				else if (token.Token.Type == TokenType.Identifier || token.Token.Type == TokenType.PreprocessorMacro)
@@ -796,7 +796,7 @@ public class ParseRequestHandler : IParseRequestHandler
 					// the configured delay, because it runs a reference search.
 					if (b.CodeSense.Host.Settings.BracketHighlight.HighlightSameVariableReferences && b.IdleTime > Host.Settings.BracketHighlight.ReferenceHighlightDelay)
 					{
-						SourceText source = b.CodeSense.ReadSourceText(a.Context.FilePath);
+						SourceText source = b.CodeSense.ReadSourceText(a.Context.FileName);
 						string name = scanner.GetText(token);
 						var references = b.FindReferences(token.Start, token.Token.Type, name, true, ReferenceFilter.Default, FindOptions.AllReferences, true, EditorContext.ReferenceMode.Default);
 						if (references != null)
@@ -925,27 +925,27 @@ public class ParseRequestHandler : IParseRequestHandler
 				}
 			}
 		}
-		// An empty range means no match. It is still added to the BraceMatch next to the original
+		// An empty range means no match. It is still added to the ScopeInfo next to the original
 		// token.
 		return default(SourceRange);
 	}
 
 	private static SemanticTokenSet DoParseOverridableMethods(SourceParseRequest.Core core, EditorContext file)
 	{
-		var chainInfo = file.GetOverridableMethods(core.Context.SourceLocation);
+		var chainInfo = file.GetOverridableMethods(core.Context.Caret);
 		if (chainInfo.Overrides == null || chainInfo.Overrides.Length == 0)
 			throw new Exception("Could not find any overridable methods in base classes");
-		return new MethodOverrideCompletionProvider(file, chainInfo, core.Context.SourceLocation);
+		return new MethodOverrideCompletionProvider(file, chainInfo, core.Context.Caret);
 	}
 
 	private static SemanticTokenSet DoParseIncludeDirectivePath(SourceParseRequest.Core a, EditorContext file)
 	{
-		string str = ((ITextSource)a.Editor).GetText(SourceRange.MakeSingleLine(a.Context.SourceLocation.Line, 0, a.Context.SourceLocation.CharOffset), true);
+		string str = ((ITextSource)a.Editor).GetText(SourceRange.MakeSingleLine(a.Context.Caret.Line, 0, a.Context.Caret.CharOffset), true);
 
 		// For `#include "sub/dir/fo`: the quote is at 9, the prefix becomes `sub/dir`, and pos
 		// becomes 18, where `fo` begins.
 		int quotePos = str.LastIndexOfAny(new[] { '<', '"' });
-		int pos = a.Context.SourceLocation.CharOffset;
+		int pos = a.Context.Caret.CharOffset;
 		string prefix = "";
 		string driveLetter = null;
 		bool useQuotes = false;
@@ -993,10 +993,10 @@ public class ParseRequestHandler : IParseRequestHandler
 
 		// The `..` entry is always offered, even when no files were found.
 		suggestions.Add(new IncludePathCompletion.IncludeItem(null, "..", true, false, false));
-		return new HeaderFileCompletionProvider(file, suggestions, useQuotes, a.Context.SourceLocation.Line, pos, file.CodeSense.languageExtension?.HeaderProvider?.GetSuggestedHeaderFiles(file.FilePath, driveLetter ?? prefix));
+		return new HeaderFileCompletionProvider(file, suggestions, useQuotes, a.Context.Caret.Line, pos, file.CodeSense.languageExtension?.HeaderProvider?.GetSuggestedHeaderFiles(file.FilePath, driveLetter ?? prefix));
 	}
 
-	public bool SupportsRequestType<T>()
+	public bool SupportsType<T>()
 	{
 		if (typeof(SourceParseRequest.Core).IsAssignableFrom(typeof(T)))
 			return true;
@@ -1391,7 +1391,7 @@ public class ParseRequestHandler : IParseRequestHandler
 		}
 	}
 
-	private class MethodTipInfo : MethodTipBase, SemanticTokenList
+	private class MethodTipInfo : MethodTipBase, OutlineInfo
 	{
 		private readonly EditorContext file;
 

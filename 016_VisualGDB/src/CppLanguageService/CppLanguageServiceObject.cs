@@ -211,7 +211,7 @@ namespace CppLanguageService
 				LogManager.CreateScope(EntryLogger.Component.Editor).LogException(ex, "while trying to load settings");
 			}
 
-			Parser = new ParseRequestDispatcher(new CppParsingService(InnerService));
+			Parser = new ParseRequestDispatcher(new ParseRequestHandler(InnerService));
 			_DebuggerEventsInstance = DTE.Events.DebuggerEvents;
 			_SyncContext = SynchronizationContext.Current;
 			ErrorImageListProvider = new ErrorImageProvider();
