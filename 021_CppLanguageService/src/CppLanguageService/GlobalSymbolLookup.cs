@@ -783,12 +783,12 @@ namespace CppLanguageService
 
         class FilterMatcherHolder
         {
-            public readonly FilterControllerBase.FilterState Matcher;
+            public readonly Dravidor.GUI.WPF.FilesAndLists.AdvancedFilterControllerBase.IAdvancedFilter Matcher;
             public readonly string Filter2;
             public FilterMatcherHolder(string text)
             {
                 Filter2 = text;
-                Matcher = FilterControllerBase.CreateState(text);
+                Matcher = Dravidor.GUI.WPF.FilesAndLists.AdvancedFilterControllerBase.ParseFilter(text);
             }
         }
         private FilterMatcherHolder _FilterMatcherHolder;

@@ -14,6 +14,7 @@ using VisualGDB;
 using Dravidor.GUI.WPF.Basics;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using CppProjectEngine.CodeExplorer;
+using Dravidor.GUI.WPF.FilesAndLists;
 
 namespace CppLanguageService.CodeExplorer
 {
@@ -1048,7 +1049,7 @@ namespace CppLanguageService.CodeExplorer
             }
         }
 
-        private partial class DetailFilterController : FilterControllerBase, ICodeExplorerFilterController
+        private partial class DetailFilterController : AdvancedFilterControllerBase, ICodeExplorerFilterController
         {
             public readonly SymbolFilterCollection categories;
             public readonly KindFilterCollection tokenFilterSource;

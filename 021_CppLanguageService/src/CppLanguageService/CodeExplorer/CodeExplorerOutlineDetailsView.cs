@@ -11,6 +11,7 @@ using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using System.ComponentModel;
 using CppProjectEngine.CodeExplorer;
 using CppProjectEngine.Settings;
+using Dravidor.GUI.WPF.FilesAndLists;
 using Dravidor.GUI.WPF.SmartTextEditors;
 
 namespace CppLanguageService.CodeExplorer
@@ -570,7 +571,7 @@ namespace CppLanguageService.CodeExplorer
             AddChildReferences((OutlineNode)item);
         }
 
-        private partial class FilterController : FilterControllerBase, ICodeExplorerFilterController, IFilterController, INotifyPropertyChanged
+        private partial class FilterController : AdvancedFilterControllerBase, ICodeExplorerFilterController, IFilterController, INotifyPropertyChanged
         {
             private OutlineTree tree;
             private CodeExplorerOutlineDetailsView view;
@@ -595,7 +596,7 @@ namespace CppLanguageService.CodeExplorer
 
             private OutlineItem.VisibilityState GetVisibility(OutlineItem item)
             {
-                FilterState state = GetCurrentFilter();
+                IAdvancedFilter state = ParsedFilter;
                 if (state == null)
                     return OutlineItem.VisibilityState.Visible;
                 // Section nodes stay visible only through matching children.
@@ -603,7 +604,7 @@ namespace CppLanguageService.CodeExplorer
                     return OutlineItem.VisibilityState.DependsOnChildren;
 
                 string name = item.Name;
-                if (state.Matches(name))
+                if (state.MatchesString(name))
                     return OutlineItem.VisibilityState.Visible;
                 return OutlineItem.VisibilityState.DependsOnChildren;
             }

@@ -9,6 +9,7 @@ using Dravidor.GUI.WPF.Basics;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using CppProjectEngine.CodeExplorer;
 using CppProjectEngine.Settings;
+using Dravidor.GUI.WPF.FilesAndLists;
 using ZalmeZa.Editor.Coordinates;
 
 namespace CppLanguageService.CodeExplorer
@@ -895,7 +896,7 @@ namespace CppLanguageService.CodeExplorer
 		HashSet<string> m_ExpandedNodes = new HashSet<string>();
 		NestedActionGuard m_UpdateState = new NestedActionGuard();
 
-		class CodeExplorerFilterController : FilterControllerBase, ICodeExplorerFilterController
+		class CodeExplorerFilterController : AdvancedFilterControllerBase, ICodeExplorerFilterController
 		{
 			readonly OutlineTree m_Nodes;
 			public readonly KindFilterCollection categories;
