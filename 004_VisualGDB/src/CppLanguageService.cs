@@ -429,7 +429,7 @@ public abstract class CppLanguageService : LanguageServiceBase, IProjectSession,
                         // The replaced range starts at column 0 of the statement's first line so
                         // its original indentation is kept in the copied text.
                         SourceRange range = new SourceRange(new SourceCoordinates(userStmt.FirstToken.Start.Line, 0), userStmt.LastToken.End);
-                        string originalCode = ((ITextSource)document).GetText(range, true);
+                        string originalCode = ((ITextSource)document).TextInRange(range, true);
                         string innerIndent = Indentation.GetLeadingWhitespace(SourceRangeExtensions.GetLineText(document, userStmt.FirstToken.Start.Line));
                         string outerIndent = innerIndent;
                         // The outer brace is indented one level less than the statement: one tab

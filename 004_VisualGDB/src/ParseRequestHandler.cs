@@ -100,7 +100,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 					bool forceCreationOfTooltip = false;
 					bool forceSuppressionOfTooltip = false;
 					// The text from column 0 up to the caret.
-					var line = ((ITextSource)coreRequest.Editor).GetText(SourceRange.MakeSingleLine(coreRequest.Context.Caret.Line, 0, coreRequest.Context.Caret.CharOffset), true);
+					var line = ((ITextSource)coreRequest.Editor).TextInRange(SourceRange.MakeSingleLine(coreRequest.Context.Caret.Line, 0, coreRequest.Context.Caret.CharOffset), true);
 					if (line != null)
 					{
 						if (line.TrimStart().StartsWith("#"))
@@ -309,7 +309,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 					// The text is taken only for a typed token. Here End is treated as inclusive,
 					// hence +1.
 					if (cpos2.RawType != 0)
-						text = ((ITextSource)coreRequest.Editor).GetText(SourceRange.MakeSingleLine(coreRequest.Context.Caret.Line, cpos2.Start, cpos2.End + 1), false);
+						text = ((ITextSource)coreRequest.Editor).TextInRange(SourceRange.MakeSingleLine(coreRequest.Context.Caret.Line, cpos2.Start, cpos2.End + 1), false);
 
 					var jumpOptions = ReferenceFilter.IncludeGlobalSymbols;
 					var coords = new SourceCoordinates(coreRequest.Context.Caret.Line, cpos2.Start);
@@ -392,7 +392,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 			// token span is still returned.
 			if (!Host.Environment.IsDebugging)
 			{
-				var text = ((ITextSource)editor).GetText(SourceRange.MakeSingleLine(location.Line, cpos.Start, cpos.End + 1), true);
+				var text = ((ITextSource)editor).TextInRange(SourceRange.MakeSingleLine(location.Line, cpos.Start, cpos.End + 1), true);
 				EntityReferences[] refs;
 				tooltip = file.BuildTooltip(new SourceCoordinates(location.Line, cpos.Start), SourceRangeHelpers.ToTokenType(cpos.RawType), text, editor, out refs);
 				tooltip?.LimitLines(Host.Settings.CodeCompletion.TooltipLineLimit);
@@ -426,7 +426,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 	public static string ResolveIncludePath(EditorContext file, TextDocument2 editor, SourceCoordinates location)
 	{
 		int lineLength = editor.GetLineLength(location.Line);
-		string line = ((ITextSource)editor).GetText(SourceRange.MakeSingleLine(location.Line, 0, lineLength), true);
+		string line = ((ITextSource)editor).TextInRange(SourceRange.MakeSingleLine(location.Line, 0, lineLength), true);
 		if (location.CharOffset < 0 || location.CharOffset > line.Length)
 			throw new Exception("Invalid coordinates in source file");
 		// Stepping back two characters keeps both searches inside the argument when the caret is
@@ -578,7 +578,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 	{
 		ImmediateCompletionData id = null;
 		if (a.Immediate is ImmediateCompletionRequest ir && ir.Range.IsValid)
-			id = GetImmediateStatement(a, file, ((ITextSource)a.Editor).GetText(SourceRange.MakeSingleLine(a.Context.Caret.Line, 0, a.Context.Caret.CharOffset), true), ir.Range);
+			id = GetImmediateStatement(a, file, ((ITextSource)a.Editor).TextInRange(SourceRange.MakeSingleLine(a.Context.Caret.Line, 0, a.Context.Caret.CharOffset), true), ir.Range);
 		var cpos = a.Context.HitToken;
 		var location = a.Context.Caret;
 		var ttype = SourceRangeHelpers.ToTokenType(cpos.RawType);
@@ -940,7 +940,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 
 	private static SemanticTokenSet DoParseIncludeDirectivePath(SourceParseRequest.Core a, EditorContext file)
 	{
-		string str = ((ITextSource)a.Editor).GetText(SourceRange.MakeSingleLine(a.Context.Caret.Line, 0, a.Context.Caret.CharOffset), true);
+		string str = ((ITextSource)a.Editor).TextInRange(SourceRange.MakeSingleLine(a.Context.Caret.Line, 0, a.Context.Caret.CharOffset), true);
 
 		// For `#include "sub/dir/fo`: the quote is at 9, the prefix becomes `sub/dir`, and pos
 		// becomes 18, where `fo` begins.

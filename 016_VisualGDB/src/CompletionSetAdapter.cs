@@ -227,7 +227,7 @@ class CompletionSetAdapter : CompletionSet
         public readonly ILogger parameters;
         readonly CompletionSetAdapter _Owner;
         readonly SourceCoordinates _Start;
-        public readonly EditorTextView editor;
+        public readonly EditorView editor;
         int _Disposed;
         bool _Committed;
 
@@ -549,7 +549,7 @@ class CompletionSetAdapter : CompletionSet
     /// Adapts a native text view and its buffer to the editor interfaces used by the commit and
     /// typed-text helpers.
     /// </summary>
-    class TextBufferAdapter : EditorTextView, ITextEditor
+    class TextBufferAdapter : EditorView
     {
         readonly IVsTextLines _Lines;
         readonly IVsTextView _View;
@@ -559,7 +559,7 @@ class CompletionSetAdapter : CompletionSet
             Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(_View.GetBuffer(out _Lines));
         }
 
-        public SourceCoordinates CaretPosition
+        public SourceCoordinates Coordinates
         {
             get
             {
@@ -574,12 +574,12 @@ class CompletionSetAdapter : CompletionSet
             }
         }
 
-        public string GetText(SourceRange location, bool weakStart = true)
+        public string TextInRange(SourceRange location, bool weakStart)
         {
             return VsTextExtensions.GetText(_Lines, location, weakStart);
         }
 
-        public void ReplaceText(SourceRange location, string text)
+        public void ReplaceTextInRange(SourceRange location, string text)
         {
             // A replacement that stays on one line goes through ReplaceTextOnLine with length end
             // minus start; spans across several lines use the buffer helper.
@@ -604,7 +604,7 @@ class CompletionSetAdapter : CompletionSet
             if (owner.OnCommit(text, index, 1, (ushort)0, out string completion) == VSConstants.S_OK)
             {
                 if (!string.IsNullOrEmpty(completion))
-                    session.editor.ReplaceText(range, completion);
+                    session.editor.ReplaceTextInRange(range, completion);
                 return true;
             }
             return false;

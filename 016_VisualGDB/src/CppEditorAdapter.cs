@@ -72,7 +72,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     /// </summary>
     private de5 GetEntityAtCursor(EditorSession filePath)
     {
-        var cursor = ((EditorTextView)filePath).b_6();
+        var cursor = ((EditorView)filePath).Coordinates;
         if (!cursor.Valid)
             return default(de5);
         TokenSpan token = ((ParseContext)filePath).e_2(cursor);
@@ -149,7 +149,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
 
     private EntityReferences[] GetEntityReferencesForCommand(EditorSession filePath)
     {
-        var entity = ((EditorTextView)filePath).b_6();
+        var entity = ((EditorView)filePath).Coordinates;
         TokenSpan token = ((ParseContext)filePath).e_2(entity);
         var r = EditorContext.r2(entity.WithCharOffset(token.b), CharClassifier.TokenType.Identifier, null, true, gj5.Any, lf5.None, true, EditorContext.p2.Symbol);
         if (r == null || r.Length == 0)
@@ -247,7 +247,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 // node kind.
                 return i2.a(GetEntityAtCursor(filePath).c) != 0;
             case ExpansionCommand.OpenIncludeFile:
-                var cursor = ((EditorTextView)filePath).b_6();
+                var cursor = ((EditorView)filePath).Coordinates;
                 if (!cursor.Valid)
                     return false;
                 return v32.b(((ParseContext)filePath).e_2(cursor).a) == CharClassifier.TokenType.IncludePath;
@@ -259,7 +259,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     using (var a = EditorContext.m3(false, false))
                         if (a?.a()?.b?.s != null)
                         {
-                            var at = ((EditorTextView)filePath).b_6();
+                            var at = ((EditorView)filePath).Coordinates;
                             if (!at.Valid)
                                 return false;
                             var be = a.a().b?.s.d(at);
@@ -352,7 +352,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             case ExpansionCommand.OpenIncludeFile:
                 try
                 {
-                    var s = j8.u(this.EditorContext, (ParseContext)filePath, ((EditorTextView)filePath).b_6());
+                    var s = j8.u(this.EditorContext, (ParseContext)filePath, ((EditorView)filePath).Coordinates);
                     // The resolved include path is opened if the engine recognizes it or if it
                     // exists on disk; otherwise the user gets a status bar hint.
                     if (!string.IsNullOrEmpty(s) && (PathUtilities2.j(s) || File.Exists(s)))
@@ -376,7 +376,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     {
                         if (sync?.a()?.b?.s != null)
                         {
-                            var baseCoordinates = ((EditorTextView)filePath).b_6();
+                            var baseCoordinates = ((EditorView)filePath).Coordinates;
                             // An invalid cursor silently ends the rename without a message.
                             if (!baseCoordinates.Valid)
                                 break;
@@ -426,7 +426,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     {
         try
         {
-            var cursor = ((EditorTextView)filePath).b_6();
+            var cursor = ((EditorView)filePath).Coordinates;
             TokenSpan token = ((ParseContext)filePath).e_2(cursor);
             EditorContext.f.k();
             var entities = EditorContext.r2(cursor.WithCharOffset(token.b), CharClassifier.TokenType.Identifier, null, true, gj5.Any, lf5.None, true, EditorContext.p2.Symbol);
@@ -502,7 +502,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         // for later lines do not shift the ranges of earlier ones.
         for (int i = Math.Min(end, lc - 1); i >= r.iStartLine; i--)
         {
-            var l = TextEditHelper.e((ITextEditor)source, i);
+            var l = TextEditHelper.e((ITextSource)source, i);
             if (l != null)
             {
                 if (start)

@@ -8,7 +8,7 @@ using ZalmeZa.Editor.Coordinates;
 /// Editor bound to a specific text view, adding caret, selection, single-line replace and undo
 /// grouping on top of the buffer editor.
 /// </summary>
-class TextViewEditor : TextBufferEditor, ISourceFileEditorWithSnippets, EditorSession, EditorTextView, IUndoContextProvider, ParseHandler, IOpenedSourceFileEditor, TextBuffer
+class TextViewEditor : TextBufferEditor, ISourceFileEditorWithSnippets, EditorSession, EditorView, IUndoContextProvider, ParseHandler, IOpenedSourceFileEditor, TextBuffer
 {
     public readonly IVsTextView textView;
     bool _inactive;
