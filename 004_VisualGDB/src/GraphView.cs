@@ -106,7 +106,7 @@ public class GraphView : Control
 	double _ForcedLeft = double.NaN, _ForcedRight = double.NaN, _ForcedMin = double.NaN, _ForcedMax = double.NaN;
 	bool _ForceCustomBounds, _ShowLegend, _AlwaysShowZeroY;
 	GridLineDefinition[] _GridLines = new GridLineDefinition[0];
-	ViewBounds _DrawnBounds;
+	ViewBounds _DrawnBounds = new ViewBounds(0, 1, 0, 1);
 
 	public event ValueFormatter FormatXValue, FormatYValue;
 	public event EventHandler<GridLineComputation> ComputeGridLines;

@@ -22,6 +22,9 @@ namespace MeldeTia.Tools
 			int exponent = (int)Math.Floor(Math.Log10(Math.Abs(value)) / 3);
 			exponent = Math.Max(-4, Math.Min(4, exponent));
 			double scaled = value / Math.Pow(1000, exponent);
+			// 999.7 rounds to 1000 at 3 digits: it is shown as 1k.
+			if (Math.Abs(Math.Round(scaled, 2 - (int)Math.Floor(Math.Log10(Math.Abs(scaled))))) >= 1000 && exponent < 4)
+				scaled = value / Math.Pow(1000, ++exponent);
 			string prefix = exponent == 0 ? "" : prefixes[exponent + 4].ToString();
 			return scaled.ToString("g3", CultureInfo.InvariantCulture) + prefix;
 		}
