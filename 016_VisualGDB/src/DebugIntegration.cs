@@ -42,7 +42,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	readonly AddIn addIn;
 	readonly VisualGDBPackageCommon package;
 	readonly IVsStatusbar statusBar;
-	readonly SessionFactory2 sessionFactory;
+	readonly ConnectionPool sessionFactory;
 	readonly DebugLauncher debugLauncher;
 	internal readonly DebuggerEvents debuggerEvents;
 	readonly OutputPane generalScopePane;
@@ -234,6 +234,10 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	public event ThreadStart RunStarted;
 
 	public bool InBreakMode { get; private set; }
+
+	public bool IsBusy => addIn.Dte2.Solution.SolutionBuild.BuildState == vsBuildState.vsBuildStateInProgress;
+
+	public bool RuntimeLocked => addIn.Dte2.Debugger.CurrentMode != dbgDebugMode.dbgDesignMode;
 
 	public void ToggleHexDisplay()
 	{
@@ -706,7 +710,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 				if (workingDir is RemoteHostSettingsSource.WorkingDirectorySource directory)
 					tw.CurrentDirectory = DocumentPathConverter.TranslatePath(settings, directory.Directory);
 				else if (workingDir is RemoteHostSettingsSource.CommandSource command)
-					tw.StartCommand(new TerminalCommand(((RemoteHostSettingsSource)command).GetCommandLine(), DocumentPathConverter.TranslatePath(settings, command.WorkingDirectory), null));
+					tw.StartCommand(new GardaTec.Terminal.TerminalProcessRequest(((RemoteHostSettingsSource)command).GetCommandLine(), DocumentPathConverter.TranslatePath(settings, command.WorkingDirectory), null));
 				else
 					tw.CurrentDirectory = DocumentPathConverter.TranslatePath(settings, @"/");
 			}
