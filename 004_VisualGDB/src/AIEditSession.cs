@@ -1096,7 +1096,7 @@ internal class AIEditSession : SessionBase
         private PostprocessingResults ParsedChatReplyProcessor(string[] lines, MultiStepProgress progress, PostprocessingStrategy postprocessor, IContextSource<ItemDescriptor>[] requests, string replyText)
         {
             if (postprocessor != null)
-                return postprocessor.Process(lines, this, _CurrentStep);
+                return postprocessor.ParseOptions(lines, this, _CurrentStep);
 
             var editRequest = requests?.OfType<EditRequestSource>().FirstOrDefault();
             if (editRequest != null && editRequest.Text != null)

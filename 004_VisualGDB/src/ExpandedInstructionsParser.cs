@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ObroVex.Interfaces;
+using static ObroVex.Session.SavedAISession;
+using static ObroVex.Templates.AdvancedPromptTemplate;
 
 /// <summary>
 /// Parses a reply into options, each delimited by the request's begin and end marker lines.
@@ -18,7 +20,7 @@ class ExpandedInstructionsParser : PostprocessingStrategy
         _pseudoPrompt = pseudoPrompt;
     }
 
-    public PostprocessingResults ParseOptions(string[] lines, BuildOptions options, int index)
+    public override PostprocessingResults ParseOptions(string[] lines, UiDispatcher.BackgroundTask options, int index)
     {
         List<PostprocessingResults.ExpandedInstructions.Option> result = new List<PostprocessingResults.ExpandedInstructions.Option>();
 

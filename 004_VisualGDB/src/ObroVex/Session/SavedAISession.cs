@@ -112,8 +112,19 @@ namespace ObroVex.Session
 			{
 			}
 
+			/// <summary>
+			/// Alternative instructions that the AI model proposed, the most likely one first.
+			/// </summary>
 			public class ExpandedInstructions : NonEditingStepResults
 			{
+				public Option[] Options;
+
+				public class Option
+				{
+					public int Order;
+					public string Title;
+					public string Instructions;
+				}
 			}
 
 			public class PulledContext : NonEditingStepResults

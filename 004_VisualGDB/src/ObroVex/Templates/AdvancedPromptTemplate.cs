@@ -1,0 +1,51 @@
+using System.Xml.Serialization;
+
+namespace ObroVex.Templates
+{
+	/// <summary>
+	/// A prompt template of an AI session: which timeline its steps belong to, how the reply of a
+	/// step is post-processed, and whether read-only snippets may be edited too.
+	/// </summary>
+	public class AdvancedPromptTemplate
+	{
+		public AISessionTimelineType Timeline;
+		public PostprocessingRequest Postprocessor;
+		public bool AllowEditingAllSnippets;
+
+		/// <summary>
+		/// How the reply is read: as plain chat (ForcedRaw), as a report, as alternative
+		/// instructions between marker lines (ExpandInstructions), or as edits whose impact on
+		/// other symbols is analyzed. No request reads the reply as edits.
+		/// </summary>
+		[XmlInclude(typeof(ForcedRaw)), XmlInclude(typeof(StructuredReport)), XmlInclude(typeof(ExpandInstructions)), XmlInclude(typeof(AnalyzeEditImpact))]
+		public abstract class PostprocessingRequest
+		{
+			public class ForcedRaw : PostprocessingRequest
+			{
+			}
+
+			public class StructuredReport : PostprocessingRequest
+			{
+			}
+
+			public class AnalyzeEditImpact : PostprocessingRequest
+			{
+			}
+
+			/// <summary>
+			/// The reply lists options, each between a BeginLine and an EndLine; inside an option
+			/// a line starting with NumberPrefix gives its order and one starting with TitlePrefix
+			/// its title. Outside the options, a line starting with MostLikelyOptionNumber names the
+			/// option to list first.
+			/// </summary>
+			public class ExpandInstructions : PostprocessingRequest
+			{
+				public string BeginLine;
+				public string EndLine;
+				public string NumberPrefix;
+				public string TitlePrefix;
+				public string MostLikelyOptionNumber;
+			}
+		}
+	}
+}
