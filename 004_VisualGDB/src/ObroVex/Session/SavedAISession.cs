@@ -41,6 +41,7 @@ namespace ObroVex.Session
 			public bool IsAutoStarted;
 			public bool AutoStartNextStep;
 			public AISessionTimelineType Timeline;
+			public PulledScopeSummary PulledScopes;
 
 			public bool HadToolCalls => ToolCallCount > 0;
 
@@ -139,6 +140,22 @@ namespace ObroVex.Session
 			public class IDEControlSummary : NonEditingStepResults
 			{
 				public string ExtraToolSummary;
+				public ModalResponseToUser ModalResponse;
+
+				/// <summary>
+				/// What the session shows the user when it stops for them instead of continuing.
+				/// </summary>
+				[XmlInclude(typeof(Basic))]
+				public abstract class ModalResponseToUser
+				{
+					public class Basic : ModalResponseToUser
+					{
+						public string Text;
+						public MeldeTia.StatusReportType Type;
+
+						public StatusReport ToStatusMessage() => new StatusReport(Type, Text);
+					}
+				}
 			}
 		}
 	}
