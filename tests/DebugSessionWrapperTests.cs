@@ -131,6 +131,22 @@ int main(void)
         }
     }
 
+    /// <summary>
+    /// The GDB session window's source file list: the files that GDB knows for the loaded
+    /// program, each with the full path that GDB resolved it to.
+    /// </summary>
+    [Fact]
+    public void ListsTheSourceFilesThatGdbKnowsWithTheirFullPaths()
+    {
+        string file = SaveSettings();
+        using (var session = DebugSessionWrapper.Launch(new GDBSessionLaunchOptions(null) { MainSettingsFile = new ProjectSettingsFileInfo(file) }))
+        {
+            var files = session.Session.QuerySourceFiles();
+            Assert.Contains(files, f => Path.GetFileName(f.Key) == "prog.c" && f.Value == Path.Combine(dir, "prog.c"));
+            session.Terminate(false);
+        }
+    }
+
     string SaveSettings()
     {
         var settings = new VisualGDBProjectSettings2
