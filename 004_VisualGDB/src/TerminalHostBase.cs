@@ -22,6 +22,14 @@ public class TerminalHostBase : ToolWindowModel
 	{
 	}
 
+	/// <summary>
+	/// The IDE's command window font changed (or the control was created): a control with a
+	/// terminal shows its text in it; the base control has none.
+	/// </summary>
+	protected virtual void ApplyTerminalAppearance(TerminalAppearance appearance)
+	{
+	}
+
 	public override void OnToolWindowClosed()
 	{
 		base.OnToolWindowClosed();
