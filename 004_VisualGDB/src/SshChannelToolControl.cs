@@ -209,7 +209,7 @@ public class SshChannelToolControl : TerminalHostBase
 
 		public void RemoveTempKeyFile()
 		{
-			TempFileCleaner.Open(m_LogFile);
+			TempFileCleaner.OpenFile(m_LogFile);
 		}
 
 		public void WriteInput(byte[] data, ChannelDataArgs args)
@@ -780,7 +780,7 @@ public class SshChannelToolControl : TerminalHostBase
 
 	private void OnOpenTerminalInNewTab(object sender, EventArgs e)
 	{
-		Dialogs2.RunWithErrorReporting(new Action(this.RemoveSessionKeyFile), false);
+		Dialogs2.SafeInvoke(new Action(this.RemoveSessionKeyFile), false);
 	}
 
 	private void RemoveSessionKeyFile()
