@@ -7,6 +7,7 @@ using VisualGDB.Backend.ProjectLoadChecks;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 using VendorSDKManager.GUI.ESPIDF;
 using VisualGDB.Backend.Subsystems.Build.CMake;
+using VisualGDB.Backend.NewToolchainEngine;
 
 /// <summary>
 /// Load check that verifies the ESP-IDF checkout referenced by the project exists in the selected
@@ -40,16 +41,16 @@ class EspIdfCheckoutCheck : IResolver2
 		if(project.Toolchain == null)
 			return CheckOutcome.Incomplete;
 
-		string dir = CheckoutLocator.GetInstallationDir(project, checkout);
+		string dir = CheckoutLocator.GetIDFPath(project, checkout);
 		// A null directory is treated the same as a directory that does not exist, so both lead to
 		// the missing checkout prompt.
 		if(dir == null || !System.IO.Directory.Exists(dir))
 			loadSettings.Bind(new CheckoutReport { Version = checkout.Version }, MessageKind.ConfigurationCritical, new MissingSdkCheckoutPrompt(checkout, project.Toolchain), MessageOptions.Default);
-		else if(project.Toolchain?.Provider is EspIdfSdk)
+		else if(project.Toolchain?.Identity is EspressifToolchain)
 		{
-			// Dependencies are queried only when the toolchain provider is EspIdfSdk; other
+			// Dependencies are queried only for a toolchain of the Espressif tools; other
 			// toolchains get no dependency prompt.
-			BuildToolItem[] deps = PackageHelpers.FilterNotInstalled(AppHost.FrameworkCatalog.SdkManager.GetDependencies(dir, false));
+			BuildToolItem[] deps = PackageHelpers.FilterNotInstalled(AppHost.FrameworkCatalog.SdkManager.GetInstallItems(dir, false));
 			// A null result from the filter counts as nothing missing, so no prompt is shown in
 			// that case.
 			if(dir == null || (deps != null && deps.Length > 0))
@@ -72,7 +73,7 @@ class EspIdfCheckoutCheck : IResolver2
 			{
 				// Entries are filtered by type again in the loop, so only checkouts of the
 				// project's SDK type are offered for retargeting.
-				foreach (IDFCheckoutDatabase.IDFCheckout c in IDFCheckoutDatabase.LoadCheckouts(toolchain == null ? null : toolchain.ExtensionDirectory, this.toolchain.Provider is EspIdfSdk, checkout.Type))
+				foreach (IDFCheckoutDatabase.IDFCheckout c in IDFCheckoutDatabase.LoadCheckouts(toolchain == null ? null : toolchain.ToolchainDirectory, this.toolchain.Identity is EspressifToolchain, checkout.Type))
 				{
 					if(c.Type == checkout.Type)
 						options.Add(new RetargetOption(c));
@@ -102,17 +103,17 @@ class EspIdfCheckoutCheck : IResolver2
 			}
 			else if(allOptions is InstallOption)
 			{
-				if(toolchain.Provider is EspIdfSdk)
+				if(toolchain.Identity is EspressifToolchain)
 				{
 					// The dialog opens with the project's version preselected, and a null result
 					// means the user cancelled without choosing a version.
 					ESPIDFSelectionDialog.ModelImpl model = new ESPIDFSelectionDialog.ModelImpl(AppHost.FrameworkCatalog.SdkManager, checkout.Version);
-					string version = AppHost.Shell.ShowModelBasedWindow<string>(model);
+					string version = AppHost.GUIService.ShowModelBasedWindow<string>(model);
 					if(version != null)
 					{
-						// The ESP-ADF flag is passed so that the lookup returns a checkout of the
-						// same SDK type as the missing one.
-						ApplySelectedCheckout(decision, EspIdfSdk.FindCheckout(version, checkout.Type == IDFCheckoutDatabase.SDKType.ESPADF));
+						// Only checkouts of the same SDK type as the missing one are searched for
+						// the new version.
+						ApplySelectedCheckout(decision, IDFCheckoutDatabase.TryLocateBestMatch(IDFCheckoutDatabase.LoadCheckouts(null, true, checkout.Type), new IDFCheckoutDatabase.IDFCheckout { Version = version, Type = checkout.Type }));
 						decision.SetResult(PromptResult.OK);
 					}
 				}
@@ -170,7 +171,7 @@ class EspIdfCheckoutCheck : IResolver2
 			Title = "Found missing ESP-IDF dependencies";
 			// The count is null when no dependency array was passed, and then it is formatted as
 			// empty text.
-			prompt = new ProjectRepairPrompt.Alternative(ProjectRepairPromptIcon.Related, string.Format("ESP-IDF {0} is missing {1} dependencies.", checkout.Version, missingDependencies?.Length), "Install", "Ignore");
+			prompt = new ProjectRepairPrompt.Alternative(ProjectRepairPromptIcon.Package, string.Format("ESP-IDF {0} is missing {1} dependencies.", checkout.Version, missingDependencies?.Length), "Install", "Ignore");
 		}
 
 		public string Title { get; }
@@ -181,7 +182,7 @@ class EspIdfCheckoutCheck : IResolver2
 			// Installation runs only when the user picks the affirmative answer, and any other
 			// selection just closes the prompt.
 			if(selectedOption is YesNoOption && ((YesNoOption)selectedOption).Value)
-				AppHost.FrameworkCatalog.SdkManager.InstallDependencies(AppHost.Shell, dependenciesDirectory);
+				AppHost.FrameworkCatalog.SdkManager.InstallMissingDependencies(AppHost.GUIService, dependenciesDirectory);
 			decision.SetResult(PromptResult.Cancel);
 		}
 	}

@@ -4,6 +4,8 @@
 /// </summary>
 internal class RepairContext : IDataContextBase
 {
+	public PathSegments Project { get; set; }
+
 	public PromptResult Result { get; private set; }
 
 	public void SetResult(PromptResult result)

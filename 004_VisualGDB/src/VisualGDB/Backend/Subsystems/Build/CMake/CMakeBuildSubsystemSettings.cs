@@ -161,6 +161,7 @@ namespace VisualGDB.Backend.Subsystems.Build.CMake
 
 		public class ESPIDFSettings : ICMakeProjectModeSettingsExtension
 		{
+			public VisualGDB.WPF.Embedded.IDFCheckoutDatabase.IDFCheckout IDFCheckout;
 			public string IDFTarget;
 			public string DeviceID;
 			public string COMPort;
