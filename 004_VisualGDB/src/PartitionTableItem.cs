@@ -215,9 +215,9 @@ partial class PartitionTableItem : FileItemBase
 			ex0 = ex;
 		}
 
-		public override EnumPair Icon => EnumPair.FromEnum(CMakeImageIndex.Error);
+		public override EnumPair NodeImage => EnumPair.FromEnum(CMakeImageIndex.Error);
 
-		public override bool Execute()
+		public override bool RunAction()
 		{
 			Dialogs2.ShowError(ex0);
 			return true;
