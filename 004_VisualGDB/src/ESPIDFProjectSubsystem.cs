@@ -1,11 +1,7 @@
 using System;
-using VisualGDB.ExternalProjectSubsystems.Interfaces;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
-using VisualGDB.Backend.Subsystems.CPPTools;
 using VisualGDBExtensibility;
 using System.Windows;
-using Util = VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.ESPIDFSubsystemUtils;
-using VisualGDB.SystemIncludesExtractor;
 
 class ESPIDFProjectSubsystem : IProjectSubsystem, IConverterInfo, ISettingsResolver, ISubsystemProvider
 {

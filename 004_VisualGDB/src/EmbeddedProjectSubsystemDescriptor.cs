@@ -1,6 +1,5 @@
 using BSPEngine;
 using System;
-using VisualGDB.Backend.System;
 using VisualGDBExtensibility;
 
 internal class EmbeddedProjectSubsystemDescriptor : IProjectSubsystem, IConverterInfo, ISubsystemProvider, ISettingsResolver
