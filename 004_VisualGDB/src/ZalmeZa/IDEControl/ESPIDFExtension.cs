@@ -30,7 +30,7 @@ namespace ZalmeZa.IDEControl
 			public StatusReportType Type;
 			public string Text;
 
-			public StatusMessage ToStatusMessage() => new StatusMessage(Type, Text);
+			public StatusReport ToStatusMessage() => new StatusReport(Type, Text);
 		}
 	}
 
@@ -45,7 +45,7 @@ namespace ZalmeZa.IDEControl
 
 namespace GardaTec
 {
-	public class ModalIDERequest : SearchResultsBase
+	public class ModalIDERequest : ObservableBase
 	{
 		public string Text { get; }
 		public string AllowText { get; }
