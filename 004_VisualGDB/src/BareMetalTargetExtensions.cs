@@ -273,7 +273,7 @@ internal class ComponentGroupItem : FolderItemBase<ComponentInfo>
 			this.owner = owner;
 		}
 
-		public object Kind => ProjectTreeCommand.ComponentGroup;
+		public object CommandGroupId => ProjectTreeCommand.ComponentGroup;
 
 		public void ExecuteCommand(ICommandSource args, object command)
 		{
@@ -281,18 +281,18 @@ internal class ComponentGroupItem : FolderItemBase<ComponentInfo>
 			{
 				if (group == CommandGroup.AddNewComponent || group == CommandGroup.AddExistingComponent)
 				{
-					(owner.project.EditManager as EspIdfProject3)?.AddComponent(group == CommandGroup.AddNewComponent ? EspIdfProject3.AddKind.NewComponent : EspIdfProject3.AddKind.ExistingComponent);
+					(owner.project.EditManager as EspIdfProject3)?.AddComponent(group == CommandGroup.AddNewComponent ? EspIdfProject3.AddKind.Empty : EspIdfProject3.AddKind.ExistingComponent);
 					return;
 				}
 			}
 			else if (command is ProjectTreeCommand command2)
 			{
 				if (command2 == ProjectTreeCommand.AddComponent)
-					(owner.project.EditManager as EspIdfProject3)?.AddComponent(EspIdfProject3.AddKind.NewComponent);
+					(owner.project.EditManager as EspIdfProject3)?.AddComponent(EspIdfProject3.AddKind.Empty);
 			}
 		}
 
-		public bool? GetCommandState(object command)
+		public bool? QueryCommandState(object command)
 		{
 			if (command is CommandGroup group)
 			{

@@ -322,4 +322,15 @@ internal partial class EspIdfProject3 : CMakeEditManager
 		Project.ReloadConfigurationState();
 		System.IO.Directory.CreateDirectory(dir); //Avoid CMake errors about missing directories
 	}
+
+	/// <summary>
+	/// What AddComponent adds: a new empty component, the ESP32 Arduino core cloned as a component,
+	/// or an existing component picked by its CMakeLists.txt.
+	/// </summary>
+	public enum AddKind
+	{
+		Empty,
+		Arduino,
+		ExistingComponent,
+	}
 }
