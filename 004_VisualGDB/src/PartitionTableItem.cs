@@ -202,6 +202,11 @@ partial class PartitionTableItem : FileItemBase
 		}
 	}
 
+	/// <summary>
+	/// The CSV file name that the sdkconfig gives a custom partition table when it names none.
+	/// </summary>
+	const string DefaultPartitionFileName = "partitions.csv";
+
 	public EspIdfCMakeProjectModel Project { get; private set; }
 	public PartitionTableFile PartitionFile { get; private set; }
 	PartitionTable PartitionTableLogic;
