@@ -1,5 +1,6 @@
 /// <summary>
-/// Where a source file extension reports back on a document change it was handed.
+/// The text change that the editor hands its source file extension (TextLinesChange: the range
+/// replaced and the range that replaced it).
 /// </summary>
 public interface CompletionCallback
 {

@@ -4,7 +4,7 @@ using ZalmeZa.Editor.Coordinates;
 /// One edit of an open document's text as the IDE reports it: the text from Start to OldEnd was
 /// replaced by the text from Start to NewEnd.
 /// </summary>
-public struct TextLinesChange
+public struct TextLinesChange : CompletionCallback
 {
 	public readonly SourceCoordinates Start;
 	public readonly SourceCoordinates OldEnd;

@@ -8,7 +8,7 @@ using ZalmeZa.Editor.Coordinates;
 /// Editor bound to a specific text view, adding caret, selection, single-line replace and undo
 /// grouping on top of the buffer editor.
 /// </summary>
-class TextViewEditor : TextBufferEditor, ISourceFileEditorWithSnippets, EditorSession, EditorView, IUndoContextProvider, ParseHandler, IOpenedSourceFileEditor, TextBuffer
+class TextViewEditor : TextBufferEditor, ISourceFileEditorWithSnippets, EditorSession, EditorView, IUndoContextProvider, ParseHandler, IOpenedSourceFileEditor
 {
     public readonly IVsTextView textView;
     bool _inactive;
@@ -163,7 +163,7 @@ class TextViewEditor : TextBufferEditor, ISourceFileEditorWithSnippets, EditorSe
             _reformattingActionDepth--;
     }
 
-    public IUndoContext GetUndoContext()
+    public SourceChange GetUndoContext()
     {
         // An undo context exists only inside a reformatting action; outside, null is returned. The
         // same context is reused for all later actions.
@@ -198,7 +198,7 @@ class TextViewEditor : TextBufferEditor, ISourceFileEditorWithSnippets, EditorSe
         }
     }
 
-    class UndoContext : UndoContextBase, IUndoContext
+    class UndoContext : SourceChange
     {
     }
 }
