@@ -601,9 +601,9 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
     {
         RenamePreview m_Engine;
         KeyValuePair<string, List<RenameContext.ReferenceEntry>> m_File;
-        ReferenceGroupKind m_Mode;
+        SymbolKind m_Mode;
 
-        public FileItem(RenamePreview engine, KeyValuePair<string, List<RenameContext.ReferenceEntry>> file, ReferenceGroupKind mode)
+        public FileItem(RenamePreview engine, KeyValuePair<string, List<RenameContext.ReferenceEntry>> file, SymbolKind mode)
         {
             m_Engine = engine;
             m_File = file;
@@ -637,7 +637,7 @@ internal class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
                 // Declaration and reference groups hide mismatched names. Every other group kind
                 // lists all of its entries, including the mismatches that are flagged with a
                 // warning icon.
-                if (m_Mode == ReferenceGroupKind.Declaration || m_Mode == ReferenceGroupKind.Reference)
+                if (m_Mode == SymbolKind.Declaration || m_Mode == SymbolKind.Reference)
                     return ArrayComparer.ToArrayCopy(ArrayComparer.SelectWhereLazy<RenameContext.ReferenceEntry, ReferenceItem>(m_File.Value, CreateItem, x => !x.IsNameMismatch));
 
                 return ArrayComparer.SelectToArray<RenameContext.ReferenceEntry, ReferenceItem>(m_File.Value.ToArray(), CreateItem);

@@ -184,7 +184,7 @@ internal class ImageListAdapter : CppProjectEngine.Interfaces.ILanguageServiceIm
             target.Images.Add(images[i].Image);
     }
 
-    public System.Drawing.Image ToWinformsBitmap(ReferenceGroupKind kind)
+    public System.Drawing.Image ToWinformsBitmap(SymbolKind kind)
     {
         return images.TryGet(ImageKeyMapper.GetTokenImageIndex(kind, ImageKeyMapper.ImageCategory.Default))?.Image;
     }
@@ -326,40 +326,40 @@ internal static class ImageKeyMapper
         return kind;
     }
 
-    private static ImageKind MapReferenceGroup(ReferenceGroupKind group)
+    private static ImageKind MapReferenceGroup(SymbolKind group)
     {
         switch (group)
         {
-            case ReferenceGroupKind.Constructor: return ImageKind.Constructor;
-            case ReferenceGroupKind.Method: return ImageKind.Method;
-            case ReferenceGroupKind.MethodDeclaration: return ImageKind.Method;
-            case ReferenceGroupKind.Function: return ImageKind.Function;
-            case ReferenceGroupKind.FunctionDeclaration: return ImageKind.Function;
-            case ReferenceGroupKind.Field: return ImageKind.Field;
-            case ReferenceGroupKind.StaticField: return ImageKind.Field;
-            case ReferenceGroupKind.Variable: return ImageKind.Field;
-            case ReferenceGroupKind.GlobalVariable: return ImageKind.Field;
-            case ReferenceGroupKind.LocalVariable: return ImageKind.Field;
-            case ReferenceGroupKind.Parameter: return ImageKind.Field;
-            case ReferenceGroupKind.MemberVariable: return ImageKind.Field;
-            case ReferenceGroupKind.StaticVariable: return ImageKind.Field;
-            case ReferenceGroupKind.EnumValue: return ImageKind.Field;
-            case ReferenceGroupKind.Constant: return ImageKind.Field;
-            case ReferenceGroupKind.Property: return ImageKind.Property;
-            case ReferenceGroupKind.PropertyGetter: return ImageKind.Property;
-            case ReferenceGroupKind.PropertySetter: return ImageKind.Property;
-            case ReferenceGroupKind.IndexedProperty: return ImageKind.Property;
-            case ReferenceGroupKind.StaticProperty: return ImageKind.Property;
-            case ReferenceGroupKind.AutoProperty: return ImageKind.Property;
-            case ReferenceGroupKind.ReadOnlyProperty: return ImageKind.Property;
-            case ReferenceGroupKind.WriteOnlyProperty: return ImageKind.Property;
-            case ReferenceGroupKind.Namespace: return ImageKind.Namespace;
-            case ReferenceGroupKind.Event: return ImageKind.Event;
-            case ReferenceGroupKind.Class: return ImageKind.Class;
-            case ReferenceGroupKind.ClassTemplate: return ImageKind.Class;
-            case ReferenceGroupKind.Typedef: return ImageKind.Class;
-            case ReferenceGroupKind.BaseClass: return ImageKind.Class;
-            case ReferenceGroupKind.Struct: return ImageKind.Struct;
+            case SymbolKind.Constructor: return ImageKind.Constructor;
+            case SymbolKind.Method: return ImageKind.Method;
+            case SymbolKind.MethodDeclaration: return ImageKind.Method;
+            case SymbolKind.Function: return ImageKind.Function;
+            case SymbolKind.FunctionDeclaration: return ImageKind.Function;
+            case SymbolKind.Field: return ImageKind.Field;
+            case SymbolKind.StaticField: return ImageKind.Field;
+            case SymbolKind.Variable: return ImageKind.Field;
+            case SymbolKind.GlobalVariable: return ImageKind.Field;
+            case SymbolKind.LocalVariable: return ImageKind.Field;
+            case SymbolKind.Parameter: return ImageKind.Field;
+            case SymbolKind.MemberVariable: return ImageKind.Field;
+            case SymbolKind.StaticVariable: return ImageKind.Field;
+            case SymbolKind.EnumValue: return ImageKind.Field;
+            case SymbolKind.Constant: return ImageKind.Field;
+            case SymbolKind.Property: return ImageKind.Property;
+            case SymbolKind.PropertyGetter: return ImageKind.Property;
+            case SymbolKind.PropertySetter: return ImageKind.Property;
+            case SymbolKind.IndexedProperty: return ImageKind.Property;
+            case SymbolKind.StaticProperty: return ImageKind.Property;
+            case SymbolKind.AutoProperty: return ImageKind.Property;
+            case SymbolKind.ReadOnlyProperty: return ImageKind.Property;
+            case SymbolKind.WriteOnlyProperty: return ImageKind.Property;
+            case SymbolKind.Namespace: return ImageKind.Namespace;
+            case SymbolKind.Event: return ImageKind.Event;
+            case SymbolKind.Class: return ImageKind.Class;
+            case SymbolKind.ClassTemplate: return ImageKind.Class;
+            case SymbolKind.Typedef: return ImageKind.Class;
+            case SymbolKind.BaseClass: return ImageKind.Class;
+            case SymbolKind.Struct: return ImageKind.Struct;
             default: return (ImageKind)(-1);
         }
     }
@@ -367,7 +367,7 @@ internal static class ImageKeyMapper
     /// <summary>
     /// Returns -1 when the group has no image kind; TryGet is then expected to give no entry.
     /// </summary>
-    public static int GetTokenImageIndex(ReferenceGroupKind group, ImageKeyMapper.ImageCategory category = ImageKeyMapper.ImageCategory.Default)
+    public static int GetTokenImageIndex(SymbolKind group, ImageKeyMapper.ImageCategory category = ImageKeyMapper.ImageCategory.Default)
     {
         int index = (int)MapReferenceGroup(group);
         if (index < 0)
@@ -398,7 +398,7 @@ internal static class ImageKeyMapper
     /// The theme picks the variant within the group: Focused for high contrast, Selected for dark,
     /// and Default otherwise.
     /// </summary>
-    public static int GetTokenThemedIndex(ReferenceGroupKind group, ThemeMode mode)
+    public static int GetTokenThemedIndex(SymbolKind group, ThemeMode mode)
     {
         int index = (int)MapReferenceGroup(group);
         if (index < 0)

@@ -57,7 +57,7 @@ public class GlobalSymbolList
 			for (int i = 0; i < count; i++)
 			{
 				int first1 = globalList.ReadInt();
-				var type = (ReferenceGroupKind)globalList.ReadByte();
+				var type = (SymbolKind)globalList.ReadByte();
 
 				// Out-of-range file indices yield no path rather than throwing.
 				var depIndex = DepFiles.TryGet(globalList.ReadInt());
