@@ -1143,7 +1143,7 @@ namespace CppLanguageService
 								controller.SelectedViewMode = controller.ViewModes.Last(m => m.View is ICodeExplorerGlobalView);
 								if (controller.ActiveView is ICodeExplorerGlobalView view)
 								{
-									(view as CodeExplorerGlobalView)?.OnStateChanged(CodeExplorerState.Unknown);
+									(view as global::CppLanguageService.CodeExplorer.CodeExplorerGlobalsView)?.OnStateChanged(CodeExplorerState.Unknown);
 									if (selectionFQN != null)
 										((ICodeExplorerView)view).SelectionFQN = selectionFQN;
 								}
