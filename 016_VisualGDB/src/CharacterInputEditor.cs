@@ -15,7 +15,7 @@ class CharacterInputEditor : ICommitContext
     private readonly CodeSource _view;
     private readonly IVsTextView _textView;
 
-    public CharacterInputEditor(CodeSource view, IVsTextView textView, SuggestionCollection buffer, EditorView parser, SourceCoordinates p, string originalText, int parseID, bool syntaxHighlighting, char defaultInitialChar) : base(buffer, parser, p, originalText, parseID, syntaxHighlighting, defaultInitialChar)
+    public CharacterInputEditor(CodeSource view, IVsTextView textView, CompletionSearcher buffer, EditorView parser, SourceCoordinates p, string originalText, int parseID, bool syntaxHighlighting, char defaultInitialChar) : base(buffer, parser, p, originalText, parseID, syntaxHighlighting, defaultInitialChar)
     {
         _view = view;
         _textView = textView;

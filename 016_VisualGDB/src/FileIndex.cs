@@ -155,13 +155,13 @@ public class SymbolSearchSession : SymbolSearchBase, IDisposable
 		// '\0' stands for an empty or null filter when matching.
 		var firstChar = string.IsNullOrEmpty(searchText) ? '\0' : char.ToLower(searchText[0]);
 
-		SuggestionCollection.MatchType bestMatchType = SuggestionCollection.MatchType.None;
+		CompletionSearcher.MatchType bestMatchType = CompletionSearcher.MatchType.None;
 		SymbolLocation2 bestMatch = null;
 
 		foreach (var path in allFiles)
 		{
-			var match = SuggestionCollection.Match(path.FileName, searchText, firstChar).GetValueOrDefault(SuggestionCollection.MatchType.None);
-			if (match == SuggestionCollection.MatchType.None)
+			var match = CompletionSearcher.GetMatchType(path.FileName, searchText, firstChar).GetValueOrDefault(CompletionSearcher.MatchType.None);
+			if (match == CompletionSearcher.MatchType.None)
 				continue;
 			var fileRef = new SymbolLocation2.SymbolFileMatch(path, openFiles.Contains(path));
 			SymbolFound?.Invoke(fileRef);
@@ -187,8 +187,8 @@ public class SymbolSearchSession : SymbolSearchBase, IDisposable
 			int count = 0;
 			foreach (var sym in file.Symbols)
 			{
-				var match = SuggestionCollection.Match(sym.SearchableName, searchText, firstChar).GetValueOrDefault(SuggestionCollection.MatchType.None);
-				if (match == SuggestionCollection.MatchType.None)
+				var match = CompletionSearcher.GetMatchType(sym.SearchableName, searchText, firstChar).GetValueOrDefault(CompletionSearcher.MatchType.None);
+				if (match == CompletionSearcher.MatchType.None)
 					continue;
 				SymbolFound?.Invoke(sym);
 				if (match < bestMatchType)

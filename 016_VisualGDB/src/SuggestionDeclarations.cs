@@ -12,7 +12,7 @@ class SuggestionDeclarations : Declarations
 {
     readonly VisualGdbLanguageService _Provider;
     public readonly CompletionResult dataSource;
-    SuggestionCollection _Collection;
+    CompletionSearcher _Collection;
     SourceCoordinates _Position;
 
     public SourceCoordinates Anchor
@@ -23,7 +23,7 @@ class SuggestionDeclarations : Declarations
     /// <summary>
     /// Created on first use without a view, so no bracket repair is tried on that path.
     /// </summary>
-    public SuggestionCollection Collection
+    public CompletionSearcher Collection
     {
         get
         {
@@ -49,17 +49,17 @@ class SuggestionDeclarations : Declarations
 
     public override string GetName(int dwIndex)
     {
-        return Collection.GetAllItems().TryGet<ILimitBase>(dwIndex)?.GetName();
+        return Collection.Items.TryGet<ILimitBase>(dwIndex)?.GetName();
     }
 
     public override int GetGlyph(int dwIndex)
     {
-        return _Provider.ImageList.GetIndexOfKnownImage(Collection.GetAllItems().TryGet<ILimitBase>(dwIndex)?.GetImage() ?? default(EnumSelection));
+        return _Provider.ImageList.GetIndexOfKnownImage(Collection.Items.TryGet<ILimitBase>(dwIndex)?.GetImage() ?? default(EnumSelection));
     }
 
     public override string GetDisplayText(int dwIndex)
     {
-        return Collection.GetAllItems().TryGet<ILimitBase>(dwIndex)?.GetDisplayText();
+        return Collection.Items.TryGet<ILimitBase>(dwIndex)?.GetDisplayText();
     }
 
     public override string GetDescription(int dwIndex)
@@ -78,7 +78,7 @@ class SuggestionDeclarations : Declarations
 
     public override void GetBestMatch(string szWord, out int pIndex, out bool pfBestMatch)
     {
-        var mode = SuggestionCollection.MatchMode.Filter;
+        var mode = CompletionSearcher.MatchMode.Filter;
         var match = Collection.CheckBestMatch(szWord, mode);
         pIndex = match.MatchedSuggestion.Index;
         pfBestMatch = match.IsFirstMatch;
@@ -131,7 +131,7 @@ class SuggestionDeclarations : Declarations
         return false;
     }
 
-    public SuggestionCollection CreateCollection(Microsoft.VisualStudio.TextManager.Interop.IVsTextView pView = null)
+    public CompletionSearcher CreateCollection(Microsoft.VisualStudio.TextManager.Interop.IVsTextView pView = null)
     {
         if (dataSource.Properties != null)
         {
@@ -141,10 +141,10 @@ class SuggestionDeclarations : Declarations
             if (state.IsBracketMismatch() && HandleBracketMismatchIssue(pView, state))
                 state.AdjustCaret(ref _Position);
 
-            _Collection = new SuggestionCollection(dataSource);
+            _Collection = new CompletionSearcher(dataSource);
         }
         else
-            _Collection = new SuggestionCollection(new SegregatedSortedSuggestionCollection(new ILimitBase[0]), null, null);
+            _Collection = new CompletionSearcher(new SegregatedSortedSuggestionCollection(new ILimitBase[0]), null, null);
         return _Collection;
     }
 }
