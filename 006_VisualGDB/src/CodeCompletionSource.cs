@@ -405,7 +405,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         }
     }
 
-    private class TextViewAdapter : gt2, mg, iq1, i54, l14, wf5
+    private class TextViewAdapter : ParseHandler, EditorView, TextDocument2, ISourceDocument, IPositionProvider, EditorSession
     {
         private ITextView textView;
         private readonly CodeSource engine;
@@ -418,7 +418,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
         private ITextSnapshot Snapshot => textView.TextSnapshot;
 
-        public SourceCoordinates CaretCoordinates
+        public SourceCoordinates Coordinates
         {
             get
             {
@@ -435,12 +435,12 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
         public SourceCoordinates GetCaretCoordinates()
         {
-            return CaretCoordinates;
+            return Coordinates;
         }
 
         public int LineCount => Snapshot.LineCount;
 
-        public SourceCoordinates GetCoordinatesAt(int position)
+        public SourceCoordinates GetCoordinates(int position)
         {
             var line = Snapshot.GetLineFromPosition(position);
             return new SourceCoordinates(line.LineNumber, position - line.Start.Position);
@@ -451,7 +451,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             return Snapshot.GetLineFromLineNumber(line).Length;
         }
 
-        public string GetText(SourceRange range, bool throwOnError = true)
+        public string TextInRange(SourceRange range, bool throwOnError)
         {
             try
             {
@@ -471,8 +471,8 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
                 if (endOffset < 0 || endOffset == int.MaxValue)
                     endOffset = snapshot.GetLineFromLineNumber(endLine).Length;
 
-                int start = GetPosition(range.InclusiveStart);
-                int end = GetPosition(new SourceCoordinates(endLine, endOffset));
+                int start = GetPositionOf(range.InclusiveStart);
+                int end = GetPositionOf(new SourceCoordinates(endLine, endOffset));
                 return textView.TextSnapshot.GetText(start, end - start);
             }
             catch (Exception) when (!throwOnError)
@@ -481,25 +481,25 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             }
         }
 
-        public TokenRange GetTokenAt(SourceCoordinates coords)
+        public TokenSpan GetTokenInfo(SourceCoordinates coords)
         {
             // A negative offset asks for the line-level token rather than a token at a column.
             if (coords.CharOffset < 0)
-                return new TokenRange(engine.o2(coords.Line), 0, 0);
+                return new TokenSpan(engine.o2(coords.Line), 0, 0);
 
             TokenInfo token = engine.GetTokenInfo(coords.Line, coords.CharOffset);
-            return new TokenRange(token.Token, token.StartIndex, token.EndIndex);
+            return new TokenSpan(token.Token, token.StartIndex, token.EndIndex);
         }
 
-        public int GetPosition(SourceCoordinates coords)
+        public int GetPositionOf(SourceCoordinates coords)
         {
             return Snapshot.GetLineFromLineNumber(coords.Line).Start.Position + coords.CharOffset;
         }
 
-        public void ReplaceText(SourceRange range, string text)
+        public void ReplaceTextInRange(SourceRange range, string text)
         {
-            int start = GetPosition(range.InclusiveStart);
-            int end = GetPosition(range.ExclusiveEnd);
+            int start = GetPositionOf(range.InclusiveStart);
+            int end = GetPositionOf(range.ExclusiveEnd);
             textView.TextBuffer.Replace(new Span(start, end - start), text);
         }
     }
