@@ -110,7 +110,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
     private class ImageCache
     {
         private readonly ILanguageServiceImageList img;
-        private Dictionary<ImageKey, IImageHandle> dic = new Dictionary<ImageKey, IImageHandle>();
+        private Dictionary<EnumSelection, IImageHandle> dic = new Dictionary<EnumSelection, IImageHandle>();
         private readonly ImageLibrary imageLibrary;
 
         public ImageCache(ILanguageServiceImageList img)
@@ -119,9 +119,9 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             imageLibrary = ImageLibrary.Default;
         }
 
-        public ImageElement GetImageElement(ImageKey a)
+        public ImageElement GetImageElement(EnumSelection a)
         {
-            if (!a.d())
+            if (!a.HasValue)
                 return null;
             IImageHandle handle;
             // The lock guards the dictionary because descriptions and list updates can request
@@ -167,7 +167,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
     public async Task<CompletionContext> GetCompletionContextAsync(IAsyncCompletionSession session, CompletionTrigger trigger, SnapshotPoint cp, SnapshotSpan applicableToSpan, CancellationToken token)
     {
-        logger?.b_2("GetCompletionContextAsync() - starting");
+        logger?.Log("GetCompletionContextAsync() - starting");
         var coords = GetCompletionPoint(cp);
 
         var parser = (ParserHost)engine.u.m_2.Parser;
@@ -186,7 +186,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         var intellisense = cc.Result?.d_2(src, new SourceCoordinates(coords.LineNumber, coords.StartColumn)) ?? default(ParseResult);
         if (intellisense.c == null)
         {
-            logger?.b_2($"GetCompletionContextAsync({coords}) -> empty");
+            logger?.Log($"GetCompletionContextAsync({coords}) -> empty");
             return CompletionContext.Empty;
         }
 
@@ -222,9 +222,9 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         SuggestionSession completionListWrapper = new SuggestionSession(new SuggestionList(intellisense));
         (engine.u.m_2 as fk4)?.BindSessionParametersToPersistentSettings(completionListWrapper);
 
-        logger?.b_2("GetCompletionContextAsync() before switch to GUI thread");
+        logger?.Log("GetCompletionContextAsync() before switch to GUI thread");
 
-        logger?.b_2("GetCompletionContextAsync() switched to GUI thread");
+        logger?.Log("GetCompletionContextAsync() switched to GUI thread");
         // Attaching stores the session in the completion session properties; the later callbacks
         // find it there and bail out if it is missing.
         new CompletionSession(session, completionListWrapper, coords, engine, engine.u, src, intellisense.b, loff).Attach();
@@ -235,7 +235,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         for (int i = 0; i < items.Length; i++)
             items[i] = new CompletionItem("#" + i, this);
 
-        logger?.b_2($"GetCompletionContextAsync({coords}) -> {items.Length} results");
+        logger?.Log($"GetCompletionContextAsync({coords}) -> {items.Length} results");
         return new CompletionContext(ImmutableArray.Create(items));
     }
 
@@ -256,7 +256,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
     {
         // The filter state is cached in the button's Tag, so the same CompletionFilter instance is
         // returned on each update and only its selected flag is refreshed from IsChecked.
-        var state = c.Tag as CompletionFilterWithState ?? new CompletionFilterWithState(new CompletionFilter(c.Text, c.AccessKey.ToString(), imageCache.GetImageElement(new ImageKey(c.Icon))), true, c.IsChecked);
+        var state = c.Tag as CompletionFilterWithState ?? new CompletionFilterWithState(new CompletionFilter(c.Text, c.AccessKey.ToString(), imageCache.GetImageElement(new EnumSelection(c.Icon))), true, c.IsChecked);
         c.Tag = state = state.WithSelected(c.IsChecked);
         return state;
     }
@@ -264,7 +264,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
     private CompletionItemWithHighlight MakeCompletionItem(SuggestionItem suggestion, int index)
     {
         string displayText = suggestion?.n_2() ?? "???";
-        var item = new CompletionItem(displayText, this, imageCache.GetImageElement(suggestion != null ? suggestion.m_2() : default(ImageKey)));
+        var item = new CompletionItem(displayText, this, imageCache.GetImageElement(suggestion != null ? suggestion.m_2() : default(EnumSelection)));
         // The index ties the editor item back to the suggestion list entry; descriptions and
         // commits look it up through this key.
         item.Properties[itemIndexKey] = index;
@@ -531,7 +531,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
     public CompletionStartData InitializeCompletion(CompletionTrigger t, SnapshotPoint tp, CancellationToken token)
     {
-        logger?.b_2("InitializeCompletion()");
+        logger?.Log("InitializeCompletion()");
         try
         {
             // Completion is offered only when the engine reports it is enabled.
@@ -563,7 +563,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             var span = new SnapshotSpan(tp.Snapshot, new Span(loff.Start, loff.Length));
             try
             {
-                logger?.b_2($"InitializeCompletion({loff.LineNumber}, {loff.StartColumn}):  \"{loff}\"");
+                logger?.Log($"InitializeCompletion({loff.LineNumber}, {loff.StartColumn}):  \"{loff}\"");
             }
             catch
             {
@@ -581,12 +581,12 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
 
     public async Task<FilteredCompletionModel> UpdateCompletionListAsync(IAsyncCompletionSession s, AsyncCompletionSessionDataSnapshot data, CancellationToken token)
     {
-        logger?.b_2("UpdateCompletionListAsync() - background thread");
+        logger?.Log("UpdateCompletionListAsync() - background thread");
         var ctx = CompletionSession.GetSession(s);
         if (ctx == null)
             return null;
 
-        logger?.b_2("UpdateCompletionListAsync() - GUI thread");
+        logger?.Log("UpdateCompletionListAsync() - GUI thread");
 
         string filter = ctx.GetSearchText().TrimStart();
         // Filter toggles made in the editor UI are copied to the session's buttons before
@@ -594,13 +594,13 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         foreach (var f in data.SelectedFilters.EnsureNotNull())
             ctx.SetFilterChecked(f.Filter.DisplayText, f.IsSelected);
 
-        logger?.b_2("UpdateCompletionListAsync() UpdateList starting");
+        logger?.Log("UpdateCompletionListAsync() UpdateList starting");
         var completionList = ctx.sessionData.m(filter);
-        logger?.b_2("UpdateCompletionListAsync() UpdateList done");
+        logger?.Log("UpdateCompletionListAsync() UpdateList done");
 
         var items = completionList.b.d.EnsureNotNull().Select(e => MakeCompletionItem(ctx.sessionData.d().f_2().TryGet(e.c), e.c)).ToArray();
 
-        logger?.b_2("UpdateCompletionListAsync() created items");
+        logger?.Log("UpdateCompletionListAsync() created items");
 
         var ci = completionList.e();
         // A negative selected index from the list means nothing selected; the editor receives 0,
@@ -608,7 +608,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         int selected = Math.Max(0, ci.b);
         ctx.selectedIndex = ci.b;
 
-        logger?.b_2($"UpdateCompletionListAsync(\"{filter}\") -> {items.Length} results");
+        logger?.Log($"UpdateCompletionListAsync(\"{filter}\") -> {items.Length} results");
 
         // With no matches, text containing non-identifier characters closes the session; otherwise
         // the typed text is shown as a single item so the list stays open.
@@ -626,7 +626,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         // A confirmed selection is hard-selected; otherwise it is soft-selected so typing a commit
         // character does not insert it.
         var result = new FilteredCompletionModel(ImmutableArray.Create(items), selected, ctx.filterButtons.Where(f => f.IsVisible).Select(ToFilterState).ToImmutableArray(), ci.a ? UpdateSelectionHint.Selected : UpdateSelectionHint.SoftSelected, false, null);
-        logger?.b_2("UpdateCompletionListAsync() returning");
+        logger?.Log("UpdateCompletionListAsync() returning");
         return result;
     }
 
@@ -643,12 +643,12 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             bool result = ctx.settings?.c_2(filter, ctx.selectedIndex, typedChar) ?? !CharClassifier.g(typedChar);
 
 
-            logger?.b_2($"ShouldCommitCompletion('{typedChar}', {token.IsCancellationRequested}) -> {result}");
+            logger?.Log($"ShouldCommitCompletion('{typedChar}', {token.IsCancellationRequested}) -> {result}");
             return result;
         }
         catch (Exception ex)
         {
-            logger?.b_2($"ShouldCommitCompletion('{typedChar}') -> {ex.Message}");
+            logger?.Log($"ShouldCommitCompletion('{typedChar}') -> {ex.Message}");
             return false;
         }
     }
@@ -661,7 +661,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             return new CommitResult(true, CommitBehavior.CancelCommit);
 
         IVsTextView textView = editorAdapters.GetViewAdapter(session.TextView);
-        logger?.b_2($"TryCommit({ctx.selectedIndex})");
+        logger?.Log($"TryCommit({ctx.selectedIndex})");
 
         if (ctx.selectedIndex < 0)
             return new CommitResult(true, CommitBehavior.CancelCommit);
@@ -682,7 +682,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
             // directly.
             if (!facade.g_2_2_2_2_2_2(editInfo))
             {
-                logger?.b_2($"TryCommit(): fallback commit of '{editInfo.a}'");
+                logger?.Log($"TryCommit(): fallback commit of '{editInfo.a}'");
                 if (!editInfo.a.IsNullOrEmpty())
                     b.Replace(session.ApplicableToSpan.GetSpan(b.CurrentSnapshot).Span, editInfo.a);
             }
@@ -722,7 +722,7 @@ internal class CodeCompletionSource : IAsyncCompletionSource, IAsyncCompletionIt
         return new CommitResult(true, st != null && st.e.c ? CommitBehavior.RaiseFurtherReturnKeyAndTabKeyCommandHandlers : CommitBehavior.None);
     }
 
-    private readonly DebugLogger logger;
+    private readonly ILogger logger;
     private object itemIndexKey = new object();
     private readonly ImageCache imageCache;
 }
