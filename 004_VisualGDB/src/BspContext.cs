@@ -629,7 +629,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 
 			// The toolchain is installed and the catalog reset before the BSP lookup, because the
 			// BSP is resolved against this toolchain.
-			ToolchainInstallationControl.RunModal(AppHost.MainWindow, toolchainPackage);
+			ToolchainInstallationControl.RunModal(TempFileCleaner.OwnerWindow, toolchainPackage);
 			AppHost.Reset2();
 			installed = true;
 		}
