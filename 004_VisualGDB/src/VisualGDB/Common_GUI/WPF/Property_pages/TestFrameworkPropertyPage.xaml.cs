@@ -37,6 +37,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 			readonly TestFrameworkPropertyPage _Page;
 			FrameworkItem _SelectedFramework;
 			string _Properties;
+			bool _Changed;
 			ProjectConfiguration _Context;
 
 			public ModelImpl()
@@ -57,7 +58,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 			public FrameworkItem SelectedFramework
 			{
 				get { return _SelectedFramework; }
-				set { if (_SelectedFramework == value) return; _SelectedFramework = value; OnPropertyChanged(nameof(SelectedFramework)); OnPropertyChanged(nameof(HasFramework)); FireSettingsChanged(); }
+				set { if (_SelectedFramework == value) return; _SelectedFramework = value; OnPropertyChanged(nameof(SelectedFramework)); OnPropertyChanged(nameof(HasFramework)); _Changed = true; FireSettingsChanged(); }
 			}
 
 			public bool HasFramework => _SelectedFramework?.ID != null;
@@ -65,11 +66,17 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 			public string Properties
 			{
 				get { return _Properties; }
-				set { if (_Properties == value) return; _Properties = value; OnPropertyChanged(nameof(Properties)); FireSettingsChanged(); }
+				set { if (_Properties == value) return; _Properties = value; OnPropertyChanged(nameof(Properties)); _Changed = true; FireSettingsChanged(); }
 			}
 
+			/// <summary>
+			/// Only a choice the user changed becomes pending.
+			/// </summary>
 			public void ExportSettings(object settingsObject, BuildEventArgs ectx)
 			{
+				if (!_Changed)
+					return;
+
 				var properties = new Dictionary<string, string>();
 				foreach (var line in (_Properties ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
 				{
@@ -107,6 +114,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 
 				_SelectedFramework = Frameworks.FirstOrDefault(f => f.ID == id) ?? Frameworks[0];
 				_Properties = string.Join("\r\n", (properties ?? new Dictionary<string, string>()).Select(kv => kv.Key + "=" + kv.Value));
+				_Changed = false;
 				foreach (var name in new[] { nameof(SelectedFramework), nameof(HasFramework), nameof(Properties) })
 					OnPropertyChanged(name);
 			}

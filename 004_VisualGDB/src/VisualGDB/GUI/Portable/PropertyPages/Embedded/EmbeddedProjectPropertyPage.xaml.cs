@@ -34,7 +34,7 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Embedded
 			readonly EmbeddedProjectPropertyPage _Page;
 			EmbeddedFrameworkTool _Tool;
 			string _DeviceDescription, _MainSourceDirectory;
-			bool _ExportAdvancedBuildVariables;
+			bool _ExportAdvancedBuildVariables, _DeviceValuesChanged;
 
 			public ModelImpl()
 			{
@@ -65,6 +65,7 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Embedded
 
 			internal void OnDevicePropertyChanged()
 			{
+				_DeviceValuesChanged = true;
 				FireSettingsChanged();
 			}
 
@@ -74,7 +75,8 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Embedded
 				settings.MainSourceDirectory = string.IsNullOrEmpty(_MainSourceDirectory) ? null : _MainSourceDirectory;
 				settings.ExportAdvancedBuildVariables = _ExportAdvancedBuildVariables;
 
-				if (_Page.editor.PropertyList != null)
+				// Only values the user changed become pending.
+				if (_DeviceValuesChanged && _Page.editor.PropertyList != null)
 				{
 					ectx.GetPendingChangesObject<EmbeddedFrameworkChanges>().MCUConfiguration = PropertyDictionary.MakePropertyDictionary(_Page.editor.Dictionary);
 					// The device's values change its flags and memories.
@@ -102,6 +104,7 @@ namespace VisualGDB.GUI.Portable.PropertyPages.Embedded
 					values[kv.Key] = kv.Value;
 				_Page.editor.PropertyList = properties;
 				_Page.editor.Dictionary = values;
+				_DeviceValuesChanged = false;
 			}
 
 			/// <summary>
