@@ -211,7 +211,7 @@ namespace CppLanguageService
 				LogManager.CreateScope(EntryLogger.Component.Editor).LogException(ex, "while trying to load settings");
 			}
 
-			Parser = new ParseRequestDispatcher(new CppParsingService(InnerService));
+			Parser = new ParseRequestDispatcher(new ParseRequestHandler(InnerService));
 			_DebuggerEventsInstance = DTE.Events.DebuggerEvents;
 			_SyncContext = SynchronizationContext.Current;
 			ErrorImageListProvider = new ErrorImageProvider();
@@ -534,7 +534,7 @@ namespace CppLanguageService
 					// Walks left from the column over identifier characters to reach the start of
 					// the name; stops at column 0 and skips the walk if the column lies beyond the
 					// line.
-					for (;col < lineContents.Length && col > 0 && CharClassifier.IsIdentifierChar(lineContents[col]); col--)
+					for (;col < lineContents.Length && col > 0 && Lexer2.IsIdentifierChar(lineContents[col]); col--)
 					{
 					}
 				}

@@ -14,6 +14,7 @@ using VisualGDB;
 using Dravidor.GUI.WPF.Basics;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using CppProjectEngine.CodeExplorer;
+using Dravidor.GUI.WPF.FilesAndLists;
 
 namespace CppLanguageService.CodeExplorer
 {
@@ -43,7 +44,7 @@ namespace CppLanguageService.CodeExplorer
         private readonly CppLanguageServiceObject _owner;
         private readonly ISymbolDatabase _symbolDatabase;
         private readonly IGlobalSymbolViewSettings _viewSettings;
-        private readonly global::vb.ComponentLogger _log;
+        private readonly ILogger _log;
         private readonly DispatcherTimer _refreshTimer;
 
         public IGlobalSymbolViewSettings ViewSettings => _viewSettings;
@@ -55,7 +56,7 @@ namespace CppLanguageService.CodeExplorer
         public CodeExplorerGlobalsView(CppLanguageServiceObject owner, ISymbolDatabase symbolDatabase)
         {
             this._owner = owner;
-            _log = owner.LogManager.b(global::vb.Component.CodeExplorer, null, false);
+            _log = owner.LogManager.CreateScope(EntryLogger.Component.CodeExplorer);
             _viewSettings = new ViewSettingsAdapter(owner, symbolDatabase);
             _symbolDatabase = symbolDatabase;
             this._detailNodes = new OutlineTree(this);
@@ -442,7 +443,7 @@ namespace CppLanguageService.CodeExplorer
 
         List<SymbolGraphNode> CollectRootCandidates(IGlobalSymbolLookup lookup, x02 flags, qu3[] queries)
         {
-            var diag = this._log.g ? this._log : null;
+            var diag = this._log.IsActive ? this._log : null;
             var results = lookup.PerformSemanticSearch(flags, queries);
             RemoveRedundantResults(ref results);
 
@@ -1048,7 +1049,7 @@ namespace CppLanguageService.CodeExplorer
             }
         }
 
-        private partial class DetailFilterController : FilterControllerBase, ICodeExplorerFilterController
+        private partial class DetailFilterController : AdvancedFilterControllerBase, ICodeExplorerFilterController
         {
             public readonly SymbolFilterCollection categories;
             public readonly KindFilterCollection tokenFilterSource;

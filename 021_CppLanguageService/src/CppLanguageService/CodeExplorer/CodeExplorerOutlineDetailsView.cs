@@ -10,6 +10,8 @@ using Dravidor.GUI.WPF.Basics;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using System.ComponentModel;
 using CppProjectEngine.CodeExplorer;
+using CppProjectEngine.Settings;
+using Dravidor.GUI.WPF.FilesAndLists;
 using Dravidor.GUI.WPF.SmartTextEditors;
 
 namespace CppLanguageService.CodeExplorer
@@ -17,7 +19,7 @@ namespace CppLanguageService.CodeExplorer
     partial class CodeExplorerOutlineDetailsView : NotifyPropertyChangedImpl, ICodeExplorerOutlineDetailsView, ICodeExplorerDetailsView, ICodeExplorerOutlineHost
     {
         private readonly CppLanguageServiceObject owner;
-        private readonly ComponentLogger log;
+        private readonly ILogger log;
         private readonly FilterController filterController;
         private SemanticTreeNode selectedDetailNode;
         private SourceTarget[] lastOutlineReferences;
@@ -28,7 +30,7 @@ namespace CppLanguageService.CodeExplorer
         public CodeExplorerOutlineDetailsView(CppLanguageServiceObject owner, ISymbolDatabase symbolDatabase)
         {
             this.owner = owner;
-            log = owner.LogManager.CreateLog(PluginComponent.CodeExplorer, null, false);
+            log = owner.LogManager.CreateScope(EntryLogger.Component.CodeExplorer);
             DetailNodes = new OutlineTree(this);
             filterController = new FilterController(DetailNodes, this, symbolDatabase);
         }
@@ -485,7 +487,7 @@ namespace CppLanguageService.CodeExplorer
             }
             catch (Exception ex)
             {
-                log.Log(ex, "while trying to rebuild outline detail nodes");
+                log.LogException(ex, "while trying to rebuild outline detail nodes");
             }
         }
 
@@ -569,7 +571,7 @@ namespace CppLanguageService.CodeExplorer
             AddChildReferences((OutlineNode)item);
         }
 
-        private partial class FilterController : FilterControllerBase, ICodeExplorerFilterController, IFilterController, INotifyPropertyChanged
+        private partial class FilterController : AdvancedFilterControllerBase, ICodeExplorerFilterController, IFilterController, INotifyPropertyChanged
         {
             private OutlineTree tree;
             private CodeExplorerOutlineDetailsView view;
@@ -594,7 +596,7 @@ namespace CppLanguageService.CodeExplorer
 
             private OutlineItem.VisibilityState GetVisibility(OutlineItem item)
             {
-                FilterState state = GetCurrentFilter();
+                IAdvancedFilter state = ParsedFilter;
                 if (state == null)
                     return OutlineItem.VisibilityState.Visible;
                 // Section nodes stay visible only through matching children.
@@ -602,7 +604,7 @@ namespace CppLanguageService.CodeExplorer
                     return OutlineItem.VisibilityState.DependsOnChildren;
 
                 string name = item.Name;
-                if (state.Matches(name))
+                if (state.MatchesString(name))
                     return OutlineItem.VisibilityState.Visible;
                 return OutlineItem.VisibilityState.DependsOnChildren;
             }
