@@ -24,6 +24,16 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 		}
 
 		/// <summary>
+		/// Whether a project subsystem takes no test framework: the configuration asks only an
+		/// ITestFrameworkSource for it (ProjectConfiguration.TestFramework), so the build subsystems
+		/// leave the page out for any other.
+		/// </summary>
+		public static bool IsUnsupportedProjectSubsystem(object projectSubsystem)
+		{
+			return !(projectSubsystem is ITestFrameworkSource);
+		}
+
+		/// <summary>
 		/// One choice of the list; the first one (no ID) builds without a test framework.
 		/// </summary>
 		public class FrameworkItem
