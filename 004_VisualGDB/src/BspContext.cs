@@ -99,7 +99,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		}
 		else if (settings.EmbeddedProfileFile == null)
 		{
-			if (model.CMakeProject?.CMakeInfo?.Extension is EmbeddedCMakeExtension ext && ext.BSPReference.IsValid)
+			if (model.IdeInfo?.CMakeInfo?.Extension is EmbeddedCMakeExtension ext && ext.BSPReference.IsValid)
 			{
 				try
 				{
