@@ -363,6 +363,16 @@ internal class DebugSessionBase : da5, IDisposable
 	}
 
 	/// <summary>
+	/// The GDB that the session starts: the launch parameters' GDB, else the one on the PATH.
+	/// </summary>
+	protected virtual string GDBExecutable => string.IsNullOrEmpty(LaunchParameters?.GDBExe) ? "gdb" : Context.BuildEnv.ExpandVariables(LaunchParameters.GDBExe);
+
+	/// <summary>
+	/// Starts the loaded program: GDB runs it here (-exec-run).
+	/// </summary>
+	protected virtual bool StartProgram(out string error) => Session.Run(out error);
+
+	/// <summary>
 	/// Starts GDB (through sudo when the settings ask for it) and loads the program, stopped before
 	/// it runs. A restart starts a new GDB in place of the old one.
 	/// </summary>
@@ -377,7 +387,7 @@ internal class DebugSessionBase : da5, IDisposable
 
 		PerformInitializationSteps();
 		var parameters = LaunchParameters;
-		string gdb = string.IsNullOrEmpty(parameters?.GDBExe) ? "gdb" : Context.BuildEnv.ExpandVariables(parameters.GDBExe);
+		string gdb = GDBExecutable;
 		string args = "--interpreter=mi2 -q -nx";
 		if (RunUnderSudo)
 		{
@@ -495,7 +505,7 @@ internal class DebugSessionBase : da5, IDisposable
 		string error;
 		if (_Profiler != null)
 			_Profiler.ReadGdbOutput(Session, Context);
-		else if (!Session.Run(out error))
+		else if (!StartProgram(out error))
 			throw new Exception("Cannot start the program: " + error);
 		if (AppHost.ActionRunner?.LiveWatch != null)
 			InitializeLiveMemory(out _, out _);

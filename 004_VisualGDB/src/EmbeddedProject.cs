@@ -5,4 +5,10 @@
 internal interface EmbeddedProject
 {
 	CodeCoverageMode EmbeddedContextTypes { get; }
+
+	/// <summary>
+	/// The project's device with its BSP (and the pending property changes, when given); the
+	/// embedded debug session starts its debug method for it.
+	/// </summary>
+	BSPEngine.LoadedBSP.ConfiguredMCU LoadConfiguredMcu(PathSegments context, object toolSettings);
 }

@@ -1,0 +1,295 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using BSPEngine;
+using VisualGDB;
+using VisualGDB.Backend.Subsystems.Debugging;
+using ZalmeZa.Building;
+
+/// <summary>
+/// The debug session of an embedded project (EmbeddedDebugSubsystem.StartDebugSession): GDB of the
+/// project's toolchain loads the program's symbols, the GDB stub of the project's debug method
+/// (OpenOCD, a J-Link or ST-Link server, gdbserver) is started with the session's system
+/// variables, and the method's startup commands connect GDB to it (target remote) and program the
+/// device. The stub's GDB commands are run through this session (ISimpleGDBSession).
+/// </summary>
+internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
+{
+	public readonly EmbeddedDebugSubsystemSettings Settings;
+	public readonly EmbeddedProject Project;
+	protected readonly DebugSubsystemBase Subsystem;
+
+	/// <summary>
+	/// The machine that the stub runs on; null for this computer.
+	/// </summary>
+	public readonly IRemoteHostingContext StubHost;
+
+	RemoteDebugStartService _StartService;
+	IGDBStubInstance _Stub;
+
+	public MbedSettingsBase(DebugLaunchContext context, EmbeddedDebugSubsystemSettings settings, EmbeddedProject project, DebugSubsystemBase subsystem, GDBSessionLaunchOptions launchOptions, IRemoteHostingContext stubHost)
+		: base(context, settings, launchOptions)
+	{
+		Settings = settings;
+		Project = project;
+		Subsystem = subsystem;
+		StubHost = stubHost;
+	}
+
+	/// <summary>
+	/// The command that resets the device through its stub (the test runner resets the board with
+	/// it before reading a test's output).
+	/// </summary>
+	public string ResetCommand => "monitor reset";
+
+	/// <summary>
+	/// The device of the project, with its BSP and the BSP's system variables; null when the
+	/// project names none.
+	/// </summary>
+	public LoadedBSP.ConfiguredMCU MCU => Project?.LoadConfiguredMcu(Context, null);
+
+	/// <summary>
+	/// The debug method that the settings name (DebugMethodReference.ID) among the methods of the
+	/// device's BSP and the debug packages that support it, with the project's settings of it.
+	/// </summary>
+	protected virtual ConfiguredDebugMethod FindDebugMethod(LoadedBSP.ConfiguredMCU mcu)
+	{
+		string id = Settings.DebugMethod.ID;
+		if (id == null || mcu?.BSP == null)
+			return null;
+		var method = AppHost.FrameworkCatalog.GetDebugMethodsFor(mcu.BSP).FirstOrDefault(m => m.Method?.ID == id);
+		return method == null ? null : new ConfiguredDebugMethod(method, Settings.DebugMethod, cd => new GdbStubDebugMethodController(cd));
+	}
+
+	/// <summary>
+	/// The toolchain's GDB (gdb-multiarch where the toolchain's own GDB is missing).
+	/// </summary>
+	protected override string GDBExecutable => Context.Toolchain?.GetGdbPath() ?? base.GDBExecutable;
+
+	/// <summary>
+	/// Starts GDB with the program's symbols, then the debug method's stub, and connects GDB to it
+	/// with the method's startup commands.
+	/// </summary>
+	public override void ApplySettings(VisualGDB.Backend.Subsystems.Settings.DebugCustomizationSettings customization, bool restart)
+	{
+		StopStub();
+		base.ApplySettings(customization, restart);
+
+		var mcu = MCU;
+		var method = FindDebugMethod(mcu) ?? throw new Exception("Cannot find the debug method " + (Settings.DebugMethod.ID ?? "(none)") + " of the project");
+		int port = FindFreePort();
+		var variables = new Dictionary<string, string>(mcu?.BSP?.SystemVariables ?? new Dictionary<string, string>());
+		variables["SYS:GDB_PORT"] = port.ToString();
+		if (mcu?.ExpandedMCU?.ID != null)
+			variables["SYS:MCU_ID"] = mcu.ExpandedMCU.ID;
+
+		_StartService = new RemoteDebugStartService(variables, mcu, method, Context.ElfFilePath ?? DebuggedProgram, StubHost, null);
+		var startContext = new DebugStartContext
+		{
+			ResolvedDevices = DebugSessionLookup.ResolveDevices(method, mcu, true),
+			Method = method,
+			Configuration = method.Context.Configuration == null ? null : method.LoadConfigurationObject(method.Context.Configuration),
+			RemoteContext = StubHost,
+		};
+		_Stub = method.Controller.StartGDBStub(_StartService, startContext);
+		if (_Stub != null)
+		{
+			Context.ReportLine("Started " + method.Method.UserFriendlyName, OutputLineType.Info);
+			if (!_Stub.WaitForToolToStart(new ManualResetEvent(false)) && StubHost == null)
+				WaitForPort(port);
+			_Stub.ConnectGDBToStub(_StartService, this);
+		}
+		else
+			RunGDBCommand("target remote :" + port, false);
+	}
+
+	/// <summary>
+	/// Waits until the stub on this computer takes connections on the port (or has ended).
+	/// </summary>
+	void WaitForPort(int port)
+	{
+		for (int i = 0; i < 100; i++)
+		{
+			if (_Stub.Tool != null && !_Stub.Tool.IsRunning)
+				throw new Exception("The GDB stub has ended: " + (_Stub.TryGetMeaningfulErrorMessageFromStubOutput() ?? _Stub.Tool.AllText));
+			try
+			{
+				using (var client = new TcpClient())
+				{
+					client.Connect(IPAddress.Loopback, port);
+					return;
+				}
+			}
+			catch (SocketException)
+			{
+				Thread.Sleep(100);
+			}
+		}
+	}
+
+	static int FindFreePort()
+	{
+		var listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		return port;
+	}
+
+	/// <summary>
+	/// The program is already loaded and stopped on the device: it goes on from where it is.
+	/// </summary>
+	protected override bool StartProgram(out string error) => Session.TryContinue(out error);
+
+	void StopStub()
+	{
+		_Stub?.Dispose();
+		_Stub = null;
+		_StartService?.Dispose();
+		_StartService = null;
+	}
+
+	public override void Dispose()
+	{
+		base.Dispose();
+		StopStub();
+	}
+
+	public void ConnectToExtendedRemote(string host, int port, bool expectTargetToRun)
+	{
+		var result = Session.ExecuteMi(string.Format("-target-select extended-remote {0}:{1}", host, port));
+		if (result?.ResultClass != "^connected" && !(expectTargetToRun && result?.ResultClass == "^running"))
+			throw new Exception("Failed to connect to " + host + ":" + port + ": " + result?.ErrorMessage);
+	}
+
+	public void EnableAsyncMode(GDBAsyncMode async, bool nonstop, bool useInterruptToBreak)
+	{
+		Session.ExecuteCommandFormat("set mi-async {0}", async == GDBAsyncMode.Enabled ? "on" : "off");
+		Session.ExecuteCommandFormat("set non-stop {0}", nonstop ? "on" : "off");
+		if (useInterruptToBreak)
+			Session.SwapInterruptHandler(new GdbInterruptHandler(Session));
+	}
+
+	public string EvaluateExpression(string expression) => Session.EvaluateExpression(expression);
+
+	public ILoadProgressReporter CreateScopedProgressReporter(string caption, string[] stages) => new LoadProgress(Context, caption, stages);
+
+	public IHiddenStopAwaiter InterceptFirstStoppedEvent() => new StopAwaiter(Session);
+
+	public void RequestInitialBreakpoint(string initialHardBreakpointExpression)
+	{
+		var result = Session.ExecuteMi("-break-insert -t -h " + initialHardBreakpointExpression);
+		if (result == null || !result.Succeeded)
+			Context.ReportLine("Cannot set the initial breakpoint at " + initialHardBreakpointExpression + ": " + result?.ErrorMessage, OutputLineType.Warning);
+	}
+
+	/// <summary>
+	/// Runs a command as typed in GDB's console; the result holds its result class (^done, ^error)
+	/// and the lines that the stub printed meanwhile.
+	/// </summary>
+	public SimpleGDBCommandResult RunGDBCommand(string command, bool expandSystemVariables = true)
+	{
+		if (expandSystemVariables && _StartService != null)
+			command = VariableHelper.ExpandVariables(command, _StartService.SystemDictionary);
+		string before = _Stub?.Tool?.AllText ?? "";
+		var result = Session.ExecuteCommandFormat("{0}", command);
+		string after = _Stub?.Tool?.AllText ?? "";
+		string stubOutput = after.Length > before.Length && after.StartsWith(before) ? after.Substring(before.Length) : "";
+		return new SimpleGDBCommandResult
+		{
+			MainStatus = result?.ResultClass,
+			StubOutput = stubOutput.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries),
+		};
+	}
+
+	public void ResumeAndWaitForStop(int timeout)
+	{
+		StepAndWaitForStop(StepKind.ResumeUnconditionally, timeout);
+	}
+
+	public void StepAndWaitForStop(StepKind kind, int timeout)
+	{
+		using (var awaiter = InterceptFirstStoppedEvent())
+		{
+			var result = Session.ExecuteMi(kind == StepKind.StepInstruction ? "-exec-step-instruction" : "-exec-continue");
+			if (result == null || !result.Succeeded)
+				throw new Exception("Cannot resume the target: " + result?.ErrorMessage);
+			if (!awaiter.WaitForStop(timeout))
+				throw new TimeoutException("The target did not stop within " + timeout + " ms");
+		}
+	}
+
+	public void SendInformationalOutput(string line)
+	{
+		Context.ReportLine(line, OutputLineType.Info);
+	}
+
+	/// <summary>
+	/// The next stop that GDB reports after it was made.
+	/// </summary>
+	class StopAwaiter : IHiddenStopAwaiter
+	{
+		readonly GdbSession2 _Session;
+		readonly ManualResetEvent _Stopped = new ManualResetEvent(false);
+
+		public StopAwaiter(GdbSession2 session)
+		{
+			_Session = session;
+			_Session.StopReceived += OnStop;
+		}
+
+		void OnStop(ResponseSession session, ItemEventArgs args) => _Stopped.Set();
+
+		public bool WaitForStop(int timeout) => _Stopped.WaitOne(timeout);
+
+		public void Dispose()
+		{
+			_Session.StopReceived -= OnStop;
+			_Stopped.Dispose();
+		}
+	}
+
+	/// <summary>
+	/// The progress of a programming sequence, written to the session's output.
+	/// </summary>
+	class LoadProgress : ILoadProgressReporter
+	{
+		readonly DebugLaunchContext _Context;
+		readonly string _Caption;
+		readonly string[] _Stages;
+		int _Stage;
+
+		public LoadProgress(DebugLaunchContext context, string caption, string[] stages)
+		{
+			_Context = context;
+			_Caption = caption;
+			_Stages = stages ?? new string[0];
+			_Context.ReportLine(caption + (_Stages.Length > 0 ? ": " + _Stages[0] : ""), OutputLineType.Info);
+		}
+
+		public void ReportTaskCompletion(bool successful)
+		{
+			_Stage++;
+			if (successful && _Stage < _Stages.Length)
+				_Context.ReportLine(_Caption + ": " + _Stages[_Stage], OutputLineType.Info);
+		}
+
+		public void ReportTaskProgress(long progress, long maxProgress, string additionalInfo = null)
+		{
+		}
+
+		public void AppendLogLine(string text) => _Context.ReportLine(text, OutputLineType.Info);
+
+		public void ReportException(Exception ex) => _Context.ReportLine(_Caption + ": " + ex.Message, OutputLineType.Error);
+
+		public bool IsAborted => _Context.StopRequested;
+
+		public event ThreadStart Aborted;
+		public event ThreadStart Disposed;
+
+		public void Dispose() => Disposed?.Invoke();
+	}
+}
