@@ -1,0 +1,80 @@
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using BSPEngine;
+using VisualGDB;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Debugging;
+using Xunit;
+
+/// <summary>
+/// The embedded debug session over a debug method whose GDB stub is Debian's gdbserver running a
+/// program built here.
+/// </summary>
+public class EmbeddedDebugSessionTests
+{
+    /// <summary>
+    /// The session with the debug method that the device's debug package would give it.
+    /// </summary>
+    class GdbServerSession : MbedSettingsBase
+    {
+        readonly ConfiguredDebugMethod _Method;
+
+        public GdbServerSession(DebugLaunchContext context, EmbeddedDebugSubsystemSettings settings, ConfiguredDebugMethod method)
+            : base(context, settings, null, null, context.LaunchOptions, null)
+        {
+            _Method = method;
+        }
+
+        protected override ConfiguredDebugMethod FindDebugMethod(LoadedBSP.ConfiguredMCU mcu) => _Method;
+    }
+
+    [Fact]
+    public void StubStartedAndGdbConnectedToIt()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "embsession-" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        try
+        {
+            File.WriteAllText(Path.Combine(dir, "prog.c"), "int add(int a, int b) { return a + b; }\nint main() { return add(20, 22) == 42 ? 0 : 1; }\n");
+            var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
+            gcc.WaitForExit();
+            Assert.Equal(0, gcc.ExitCode);
+            string program = Path.Combine(dir, "prog");
+
+            var reference = new DebugMethodReference { ID = "gdbserver" };
+            var settings = new EmbeddedDebugSubsystemSettings { DebugMethod = reference };
+            var method = new DebugMethod
+            {
+                ID = "gdbserver",
+                UserFriendlyName = "gdbserver",
+                GDBStubCommand = new CommandLineToolLaunchInfo { Command = "gdbserver", Arguments = "127.0.0.1:$$SYS:GDB_PORT$$ " + program, WorkingDirectory = dir },
+                GDBStartupCommands = new[] { "target remote :$$SYS:GDB_PORT$$" },
+            };
+            var configured = new ConfiguredDebugMethod(new LoadedBSP.LoadedDebugMethod(method, null, dir), reference, cd => new GdbStubDebugMethodController(cd));
+
+            var project = new VisualGDBProjectSettings2 { Debug = settings };
+            string file = Path.Combine(dir, "prog.vgdbsettings");
+            project.SaveAsOrThrow(file, true);
+            var loaded = VisualGDBProjectSettings2.Load(new ProjectSettingsFileInfo(file));
+            using (var context = new DebugLaunchContext(loaded, null, new GDBSessionLaunchOptions(new IDELevelProjectInfoForDebugging { TargetPath = program }), null, LaunchMode.Default, PathSegments.ContextKind.Default))
+            using (var session = new GdbServerSession(context, settings, configured))
+            {
+                session.ApplySettings(null, false);
+                var gdb = session.Profile;
+                ItemEventArgs stop = null;
+                var stopped = new ManualResetEvent(false);
+                gdb.StopReceived += (s, e) => { if (e.Reason == GDBController.KnownStopReason.Breakpoint) { stop = e; stopped.Set(); } };
+                Assert.NotNull(gdb.Options.SetBreakpointByLocation("add"));
+
+                session.SetLogging(false);
+                Assert.True(stopped.WaitOne(20000), "no stop at the breakpoint");
+                Assert.Equal("42", gdb.EvaluateExpression("a+b", stop.ThreadId, 0));
+            }
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+}
