@@ -202,8 +202,8 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		// directory. For other subsystem settings they stay relative.
 		if (file != null && !Path.IsPathRooted(file) && !file.StartsWith("$("))
 		{
-			if (context.SubsystemSettings is MbedSettingsBase mbedSettings)
-				file = Path.Combine(mbedSettings.SourceLocation.Directory, file);
+			if (context.Configuration.Project is VisualGDB.ExternalProjectSubsystems.Embedded.mbed.MbedProjectSubsystemSettings mbedSettings)
+				file = Path.Combine(mbedSettings.SourceDirectory, file);
 		}
 
 		return file;
