@@ -140,7 +140,7 @@ class EmbeddedDebugSubsystem : DebugSubsystemBase, INodeProcessor, IDisposable
         if (method == null && mcu != null)
         {
             // A null catalog result is treated as an empty list.
-            foreach (var d in AppHost.FrameworkCatalog.GetBSPSpecificDebugMethodForProject(mcu.BSP) ?? new List<LoadedBSP.LoadedDebugMethod>())
+            foreach (var d in AppHost.FrameworkCatalog.GetDebugMethodsFor(mcu.BSP) ?? new List<LoadedBSP.LoadedDebugMethod>())
                 if (d.Method.ID == settings.DebugMethod.ID)
                 {
                     method = d;

@@ -260,7 +260,7 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
 		readonly DebugLaunchContext _Context;
 		readonly string _Caption;
 		readonly string[] _Stages;
-		int _Stage;
+		int _Stage, _ReportedTenths;
 
 		public LoadProgress(DebugLaunchContext context, string caption, string[] stages)
 		{
@@ -273,12 +273,23 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
 		public void ReportTaskCompletion(bool successful)
 		{
 			_Stage++;
+			_ReportedTenths = 0;
 			if (successful && _Stage < _Stages.Length)
 				_Context.ReportLine(_Caption + ": " + _Stages[_Stage], OutputLineType.Info);
 		}
 
+		/// <summary>
+		/// Writes the progress of the current stage at each further tenth.
+		/// </summary>
 		public void ReportTaskProgress(long progress, long maxProgress, string additionalInfo = null)
 		{
+			if (maxProgress <= 0)
+				return;
+			int tenths = (int)(Math.Min(progress, maxProgress) * 10 / maxProgress);
+			if (tenths <= _ReportedTenths)
+				return;
+			_ReportedTenths = tenths;
+			_Context.ReportLine(_Caption + ": " + (tenths * 10) + "%" + (string.IsNullOrEmpty(additionalInfo) ? "" : " (" + additionalInfo + ")"), OutputLineType.Info);
 		}
 
 		public void AppendLogLine(string text) => _Context.ReportLine(text, OutputLineType.Info);
