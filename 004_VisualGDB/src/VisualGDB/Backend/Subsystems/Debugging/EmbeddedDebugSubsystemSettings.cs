@@ -36,6 +36,11 @@ namespace VisualGDB.Backend.Subsystems.Debugging
 		public RemoteDebugSubsystemSettings.CodeCoverageSettings CodeCoverage;
 
 		/// <summary>
+		/// The instruction trace; null when the session records none.
+		/// </summary>
+		public EmbeddedTraceSettings TraceSettings;
+
+		/// <summary>
 		/// A copy whose own fields can be changed (a preference overriding the debug method) while
 		/// the objects it refers to stay shared with this one.
 		/// </summary>
