@@ -15,6 +15,23 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend.VitisTypes;
 
 internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.ParsedTarget, NodeHelper>, BuildLog2
 {
+	readonly XilinxVitisProject _Settings;
+
+	/// <summary>
+	/// The structured properties of each app, by the app's path; made again when the project's
+	/// rules were not instantiated for it.
+	/// </summary>
+	readonly Dictionary<string, PropertyHolder> _Context = new Dictionary<string, PropertyHolder>(StringComparer.InvariantCultureIgnoreCase);
+
+	/// <summary>
+	/// The app property pages are made from the project's rule files (the project reads them).
+	/// </summary>
+	public VitisItemCommands(XilinxVitisProject project)
+		: base(null, project)
+	{
+		_Settings = project;
+	}
+
 	public BuildStatement GetEmptyValue(string PlatformFile)
 	{
 		return default(BuildStatement);
@@ -89,7 +106,7 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 				XilinxDomainWizard.ShowNewXilinxWizard(_Settings.XsctInstance, ws, ctx.Platform, ctx.System, ctx.Type == NewXilinxItemType.StaticLibrary);
 				break;
 			case NewXilinxItemType.ExternalApp:
-				_Settings.AddExistingPlatformApp(ctx.ELFFile, ctx.Platform, ctx.Domain);
+				_Settings.ImportExternalApp(ctx.ELFFile, ctx.Platform, ctx.Domain);
 				break;
 		}
 		// The project is rebuilt for every choice, including a dialog type that matches no case.
@@ -443,17 +460,17 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 
 	public void PinResourceFolder(string Target)
 	{
-		string projectDir = _Settings.ProjectLocation.BaseDirectory;
+		string projectDir = _Settings.ProjectLocation.LocalPath;
 		// A null path means the dialog was cancelled, and then nothing is saved or rebuilt.
 		string path = AppHost.GUIService.CommonDialogs.ShowOpenFolderDialog("Pin a resource folder...", projectDir);
 		if (path != null)
 		{
-			_Settings.XilinxSettings.ProjectModeSettings.ResourceDirectories.Add(new PhysicalFolderReference()
+			_Settings.ProjectMode.ResourceDirectories.Add(new PhysicalFolderReference()
 			{
 				TargetName = Target,
 				RelativePath = NativePath.GetRelativePath2(projectDir, path, false)
 			});
-			_Settings.SaveData();
+			_Settings.SaveSettings();
 			_Settings.RebuildProject(CoderefreshInitializationType.GUIAspectChanged);
 		}
 	}

@@ -42,7 +42,7 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 		if (!Object.IsLibrary)
 		{
 			NodeHelper aCPUConfigNode;
-			target.AddRange(GUI.Navigator.GetAssociatedNodes(this, null, out aCPUConfigNode));
+			target.AddRange(GUI.ItemCommands.GetItems(this, null, out aCPUConfigNode));
 		}
 	}
 
@@ -142,11 +142,11 @@ internal class AppView : TargetItemBase<ParsedApp>, IProjectTarget
 				}
 
 				case ProjectTreeCommand.OpenContainingFolder:
-					GUI.Navigator.OpenContainingFolder(this);
+					GUI.ItemCommands.ManageLibraryReferences(this);
 					return;
 
 				case ProjectTreeCommand.GenericQuickOpenCommand:
-					GUI.Navigator.QuickOpen(Object.Name);
+					GUI.ItemCommands.PinResourceFolder(Object.Name);
 					return;
 			}
 		}

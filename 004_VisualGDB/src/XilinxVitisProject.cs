@@ -797,7 +797,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
 
     public void QueueBuildRequest(ProjectEntry entry, bool skipOutputCheck = false, bool fullRebuildBeforeReturning = true)
     {
-        RebuildProjectAsync(new ProjectEntryHolder() { Source = entry, m_Type = skipOutputCheck ? VirtualProjectBuildType.SkipOutputCheck : VirtualProjectBuildType.Normal, OnlyNeedImportedPaths = true, FullRebuildBeforeReturning = fullRebuildBeforeReturning });
+        RebuildProjectAsync(new ProjectEntryHolder() { Source = entry, m_Type = skipOutputCheck ? VirtualProjectBuildType.Clean : VirtualProjectBuildType.Build, OnlyNeedImportedPaths = true, FullRebuildBeforeReturning = fullRebuildBeforeReturning });
     }
 
     public override void Dispose()
