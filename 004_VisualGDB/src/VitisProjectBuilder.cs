@@ -498,7 +498,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				{
 					using (context.e4(appArtifact.i))
 					{
-						if (!context.o(appArtifact.d, BuildMessages2.b, (VisualGDBExtensibility.CommandFlags)0, true))
+						if (!ProjectBuilder.RunTool(context, context.GetCommandRunner(appArtifact.d.RemoteHost, false), appArtifact.d))
 						{
 							throw new Exception("Failed to build " + appArtifact.Title);
 						}
@@ -614,7 +614,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				WorkingDirectory = outputDirectory,
 				Environment = toolchain.BuildEnvironment(null)
 			};
-			if (!context.o(sdCardGenCommand, BuildMessages2.b, (VisualGDBExtensibility.CommandFlags)0, true))
+			if (!ProjectBuilder.RunTool(context, context.GetCommandRunner(sdCardGenCommand.RemoteHost, false), sdCardGenCommand))
 			{
 				throw new Exception("Failed to build " + system.Name);
 			}
@@ -742,7 +742,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 						{
 							CommandLineAction commandLineAction = appArtifact.d.Clone();
 							commandLineAction.AppendArguments("clean");
-							if (!context.o(commandLineAction, BuildMessages2.b, (VisualGDBExtensibility.CommandFlags)0, true))
+							if (!ProjectBuilder.RunTool(context, context.GetCommandRunner(commandLineAction.RemoteHost, false), commandLineAction))
 							{
 								throw new System.Exception("Failed to build " + appArtifact.Title);
 							}
@@ -788,7 +788,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		if (activeApps.Count == 0 && expectApps)
 		{
 			context.ReportLine("XSCT reported no active apps. Trying to re-import the workspace...", ZalmeZa.Building.OutputLineType.Raw);
-			workspaceModel.ImportProjects(context.n4);
+			workspaceModel.ImportProjects(context.ProjectDirectory);
 			activeApps = workspaceModel.GetAppList(cancelEvent).ToHashSet<string>(null);
 		}
 		return activeApps;

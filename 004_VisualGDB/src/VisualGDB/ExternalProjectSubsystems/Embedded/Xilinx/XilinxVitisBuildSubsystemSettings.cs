@@ -49,6 +49,12 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx
         public bool BuildSystemProjects;
 
         /// <summary>
+        /// System projects are built by making their boot images here (a BIF file for the
+        /// domains' ELF files, then the SD card image) instead of through XSCT.
+        /// </summary>
+        public bool UseOptimizedSystemBuilder;
+
+        /// <summary>
         /// The settings of one system project, found by its name.
         /// </summary>
         public class SystemProjectSettings

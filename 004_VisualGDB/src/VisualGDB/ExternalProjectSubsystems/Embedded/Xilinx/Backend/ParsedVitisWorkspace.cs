@@ -103,29 +103,15 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
         }
 
         /// <summary>
-        /// The files that building the workspace makes, each with the files it is made from: the
-        /// libraries of each domain's BSP (libxil.a of each processor directory), the domains'
-        /// built-in apps and the applications (their ELF files or library archives).
+        /// The files that building the workspace makes, each with the files it is made from: what
+        /// each platform builds (see ParsedPlatform.GetBuiltArtifacts), then the applications
+        /// (their ELF files or library archives).
         /// </summary>
         public List<BuildArtifact> GetAllArtifacts(VitisToolchain installation)
         {
             var result = new List<BuildArtifact>();
-            foreach (var domain in AllDomains)
-            {
-                foreach (var dir in domain.BSP?.ProcessorDirectories ?? new BSPProcessorDirectory[0])
-                {
-                    if (dir.Path == null)
-                        continue;
-                    result.Add(new BuildArtifact
-                    {
-                        Title = "BSP for " + domain.Name,
-                        Path = System.IO.Path.Combine(dir.Path, "lib", "libxil.a"),
-                        Inputs = dir.Libraries.SelectMany(l => l.GetAllSourceFiles().Concat(l.GetAllHeaderFiles())).ToArray(),
-                    });
-                }
-                if (domain.BuiltInApp?.FullPath != null)
-                    result.Add(new BuildArtifact { Title = domain.BuiltInApp.Name ?? domain.Name, Path = domain.BuiltInApp.FullPath, Inputs = domain.BuiltInApp.GetAllSourceFiles().ToArray() });
-            }
+            foreach (var platform in Platforms)
+                platform.GetBuiltArtifacts(installation, result);
             foreach (var app in Apps)
                 app.GetBuiltArtifacts(installation, result);
             return result;
@@ -385,6 +371,31 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             /// zynqmp_fsbl), named as XSCT names the boot domains; null when there is none.
             /// </summary>
             public Domain FSBLDomain => DomainGroups?.SelectMany(g => g.Domains).FirstOrDefault(d => d.Name?.EndsWith("_fsbl", StringComparison.OrdinalIgnoreCase) == true);
+
+            /// <summary>
+            /// Adds what building the platform makes: the library of each processor directory of
+            /// each domain's BSP (lib/libxil.a, made from the BSP libraries' sources and headers)
+            /// and the application built into a domain (such as its boot loader).
+            /// </summary>
+            public void GetBuiltArtifacts(VitisToolchain installation, List<BuildArtifact> result)
+            {
+                foreach (var domain in (DomainGroups ?? new DomainGroup[0]).SelectMany(g => g.Domains))
+                {
+                    foreach (var dir in domain.BSP?.ProcessorDirectories ?? new BSPProcessorDirectory[0])
+                    {
+                        if (dir.Path == null)
+                            continue;
+                        result.Add(new BuildArtifact
+                        {
+                            Title = "BSP for " + domain.Name,
+                            Path = System.IO.Path.Combine(dir.Path, "lib", "libxil.a"),
+                            Inputs = dir.Libraries.SelectMany(l => l.GetAllSourceFiles().Concat(l.GetAllHeaderFiles())).ToArray(),
+                        });
+                    }
+                    if (domain.BuiltInApp?.FullPath != null)
+                        result.Add(new BuildArtifact { Title = domain.BuiltInApp.Name ?? domain.Name, Path = domain.BuiltInApp.FullPath, Inputs = domain.BuiltInApp.GetAllSourceFiles().ToArray() });
+                }
+            }
 
             /// <summary>
             /// Whether the file is this platform's file or (withExports) a file under its directory,
