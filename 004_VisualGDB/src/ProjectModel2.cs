@@ -459,7 +459,12 @@ public partial class ProjectModel2 : IIdentifiable
 
 		public bool IsHidden;
 
-		public BuildTools.BuildRuleInfo Context;
+		public BuildTools.BuildRuleInfo BuildRule;
+
+		/// <summary>
+		/// The edits of the target's source groups made since the build last reported it.
+		/// </summary>
+		public ModificationList Modifications;
 
 		public readonly BacktraceStatement[] Statements;
 

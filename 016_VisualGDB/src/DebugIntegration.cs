@@ -42,7 +42,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	readonly AddIn addIn;
 	readonly VisualGDBPackageCommon package;
 	readonly IVsStatusbar statusBar;
-	readonly SessionFactory2 sessionFactory;
+	readonly ConnectionPool sessionFactory;
 	readonly DebugLauncher debugLauncher;
 	internal readonly DebuggerEvents debuggerEvents;
 	readonly OutputPane generalScopePane;
@@ -710,7 +710,7 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 				if (workingDir is RemoteHostSettingsSource.WorkingDirectorySource directory)
 					tw.CurrentDirectory = DocumentPathConverter.TranslatePath(settings, directory.Directory);
 				else if (workingDir is RemoteHostSettingsSource.CommandSource command)
-					tw.StartCommand(new TerminalCommand(((RemoteHostSettingsSource)command).GetCommandLine(), DocumentPathConverter.TranslatePath(settings, command.WorkingDirectory), null));
+					tw.StartCommand(new GardaTec.Terminal.TerminalProcessRequest(((RemoteHostSettingsSource)command).GetCommandLine(), DocumentPathConverter.TranslatePath(settings, command.WorkingDirectory), null));
 				else
 					tw.CurrentDirectory = DocumentPathConverter.TranslatePath(settings, @"/");
 			}

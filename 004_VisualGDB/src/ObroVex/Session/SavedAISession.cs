@@ -41,6 +41,7 @@ namespace ObroVex.Session
 			public bool IsAutoStarted;
 			public bool AutoStartNextStep;
 			public AISessionTimelineType Timeline;
+			public PulledScopeSummary PulledScopes;
 
 			public bool HadToolCalls => ToolCallCount > 0;
 
@@ -112,8 +113,19 @@ namespace ObroVex.Session
 			{
 			}
 
+			/// <summary>
+			/// Alternative instructions that the AI model proposed, the most likely one first.
+			/// </summary>
 			public class ExpandedInstructions : NonEditingStepResults
 			{
+				public Option[] Options;
+
+				public class Option
+				{
+					public int Order;
+					public string Title;
+					public string Instructions;
+				}
 			}
 
 			public class PulledContext : NonEditingStepResults
@@ -128,6 +140,22 @@ namespace ObroVex.Session
 			public class IDEControlSummary : NonEditingStepResults
 			{
 				public string ExtraToolSummary;
+				public ModalResponseToUser ModalResponse;
+
+				/// <summary>
+				/// What the session shows the user when it stops for them instead of continuing.
+				/// </summary>
+				[XmlInclude(typeof(Basic))]
+				public abstract class ModalResponseToUser
+				{
+					public class Basic : ModalResponseToUser
+					{
+						public string Text;
+						public MeldeTia.StatusReportType Type;
+
+						public StatusReport ToStatusMessage() => new StatusReport(Type, Text);
+					}
+				}
 			}
 		}
 	}
