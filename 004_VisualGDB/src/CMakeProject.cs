@@ -461,7 +461,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => m_ModeSettings;
 
     public SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[] CurrentSourceItems
-        => m_RootNode.d_4.OfType<CMakeFilesFolderItem>().FirstOrDefault()?.GetChildItems() ?? new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[0];
+        => m_RootNode.Children2.OfType<CMakeFilesFolderItem>().FirstOrDefault()?.GetChildItems() ?? new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[0];
 
     string[] CMakeInputFiles => m_CodeModel?.Files?.Inputs?.ArraySelect(x => x.path);
 
@@ -1017,16 +1017,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             var renamer = EditManager.ApplyTargetOverrides(model, out ProjectStateData renames);
             if (renamer != null)
             {
-                if (m_ModeSettings.StartupTarget == CMakeTargetItem.GetTargetName(renamer.a))
+                if (m_ModeSettings.StartupTarget == CMakeTargetItem.GetTargetName(renamer.OldTarget))
                 {
-                    m_ModeSettings.StartupTarget = CMakeTargetItem.GetTargetName(renamer.b);
+                    m_ModeSettings.StartupTarget = CMakeTargetItem.GetTargetName(renamer.NewTarget);
                     SaveSettings();
                 }
 
-                if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(renamer.a), out var settings))
+                if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(renamer.OldTarget), out var settings))
                 {
-                    TargetSettings[CMakeTargetItem.GetTargetNameOrEmpty(renamer.b)] = settings;
-                    TargetSettings.Remove(CMakeTargetItem.GetTargetNameOrEmpty(renamer.a));
+                    TargetSettings[CMakeTargetItem.GetTargetNameOrEmpty(renamer.NewTarget)] = settings;
+                    TargetSettings.Remove(CMakeTargetItem.GetTargetNameOrEmpty(renamer.OldTarget));
                     SaveSettings();
                 }
 
@@ -1950,7 +1950,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             try
             {
                 m_ClosingCMakeDocuments = true;
-                QueryBuilder.Filter(h => (h as CMakeFileItem)?.Descriptor?.f is CMakeListsFile);
+                QueryBuilder.Filter(h => (h as CMakeFileItem)?.Descriptor?.Owner is CMakeListsFile);
             }
             finally
             {
@@ -2027,9 +2027,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public bool SourceFileExists(BrowseSettings a)
     {
-        if (a.f == PathComparison.c || RemoteFileSystem == null)
-            return File.Exists(a.i);
-        return RemoteFileSystem.r(a.i);
+        if (!a.IsRemote || RemoteFileSystem == null)
+            return File.Exists(a.LocalPath);
+        return RemoteFileSystem.FileExists(a.Path);
     }
 
     public NodeResult DeleteSourceFile(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
@@ -2270,7 +2270,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public List<SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode> d(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget> a)
         {
-            return this.a.EnsureNotNull().Select(c => new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode(b.CreateEntry(c), a) { kind = CMakeImageIndex.File_Generic }).ToList();
+            return this.a.EnsureNotNull().Select(c => new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode(b.CreateEntry(c), this) { kind = CMakeImageIndex.File_Generic }).ToList();
         }
     }
 

@@ -1,4 +1,5 @@
 using MeldeTia.Tools;
+using BSPEngine;
 using Dravidor.GUI.Portable.FilesAndLists;
 using Dravidor.ProjectSystems.BaseTypes;
 using static VisualGDB.Core.CMakeClient.CMakeFileAPIModel;
@@ -80,7 +81,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                 break;
         }
 
-        if (target.g != null)
+        if (target.DebugTarget != null)
             IconIndex = CMakeImageIndex.DebugOnlyTarget;
 
         if (!ignoreLoadErrors)
@@ -140,14 +141,14 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         {
             ShortName = filterName;
         }
-        else if (!string.IsNullOrEmpty(target.y?.name) && AppHost.ActionRunner.Settings.CMake.DetectAmbiguousTargets)
+        else if (!string.IsNullOrEmpty(target.RawModel?.name) && AppHost.ActionRunner.Settings.CMake.DetectAmbiguousTargets)
             ShortName = target.RawModel.name;
         else
             ShortName = null;
 
         UpdateChildrenRecursively2(GetChildNodes(false));
 
-        var ie = target.y?.LoadError;
+        var ie = target.RawModel?.LoadError;
         if (ie != null)
         {
             ShortName = ie.Message;
@@ -167,7 +168,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
     public IEnumerable<IIdentifiable> GetChildNodes(bool explicitOnly = false)
     {
         var target = Target;
-        var folderInfo = new FolderInfo(target.b1, project.SourceTreeMode);
+        var folderInfo = new FolderInfo(target.SourceDirectory, project.SourceTreeMode);
         var flagsResolver = new FileFlagsResolver(project.CMakeCache);
         // Object files flagged by the model are dropped before any grouping, so they never appear
         // under the target.
@@ -224,7 +225,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                 var settings = project.SourceTreeOptions;
                 // Source groups win over type and path grouping, but only when the model actually
                 // reports at least one group.
-                if (project.ProjectItemSettings.FollowCMakeSourceGroups && (target.y as Target)?.sourceGroups?.Length > 0)
+                if (project.ProjectItemSettings.FollowCMakeSourceGroups && (target.RawModel as Target)?.sourceGroups?.Length > 0)
                     result = CreateSourceGroupBackendObjects(objects);
                 else if (project.ProjectItemSettings.GroupSourcesByTypes)
                 {
@@ -237,7 +238,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                             if (collapsedFilters != null)
                                 entry.Items = collapsedFilters.ToList();
                             else
-                                entry.Items = ResolveItems(project.ProjectItemSettings.GroupSourcesByPaths, new FolderInfo(target.b1, PathKind.c), entry.Items, Target, settings, ds?.e, new VirtualFolderItem(target, entry)).ToList();
+                                entry.Items = ResolveItems(project.ProjectItemSettings.GroupSourcesByPaths, new FolderInfo(target.SourceDirectory, PathKind.c), entry.Items, Target, settings, ds?.e, new VirtualFolderItem(target, entry)).ToList();
                         }
                     result = grouping.Values.OrderBy(x => x.Priority).Cast<IIdentifiable>();
                 }
@@ -247,7 +248,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                     if (collapsedFilters != null)
                         result = collapsedFilters;
                     else
-                        result = ResolveItems(project.ProjectItemSettings.GroupSourcesByPaths, new FolderInfo(target.b1, PathKind.c), objects, Target, settings, ds?.e, null);
+                        result = ResolveItems(project.ProjectItemSettings.GroupSourcesByPaths, new FolderInfo(target.SourceDirectory, PathKind.c), objects, Target, settings, ds?.e, null);
                 }
             }
 
@@ -323,7 +324,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         PropertyBag bag;
         // Debug-only targets get a single Debug page; all other pages apply only to real CMake
         // targets.
-        if (Target?.g != null)
+        if (Target?.DebugTarget != null)
         {
             bag = new PropertyBag(new DebugOnlyBrowseObject(this), Label, "Debug-only Target Properties");
             bag.Pages = new[]
@@ -358,7 +359,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
 
     public override string ToString()
     {
-        return Target?.y?.name ?? "(unknown target)";
+        return Target?.RawModel?.name ?? "(unknown target)";
     }
 
     public void SetModified(bool modified)
@@ -370,12 +371,12 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
     {
         // Debug-only targets and targets defined in a CMake file (the first backtrace entry has a
         // file path) can be removed from the project; other targets cannot.
-        if (Target?.g == null && Target?.m1?.FirstOrDefault().RawFilePath == null)
+        if (Target?.DebugTarget == null && Target?.BacktraceEntries?.FirstOrDefault().RawFilePath == null)
             return DeleteFlags.None;
         return DeleteFlags.RemoveFromProject;
     }
 
-    public virtual bool CanRename() => Target?.m1?.FirstOrDefault().RawFilePath != null;
+    public virtual bool CanRename() => Target?.BacktraceEntries?.FirstOrDefault().RawFilePath != null;
 
     public virtual string GetEditLabel() => project.EditManager.GetTargetName(Target);
 
@@ -388,10 +389,10 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
     {
         // A debug-only target is removed by filtering it out of the settings by path and
         // reloading, not by editing CMake files.
-        if (Target?.g != null)
+        if (Target?.DebugTarget != null)
         {
             var settings = project.ProjectModeSettings;
-            settings.DebugOnlyTargets = project.ProjectModeSettings.DebugOnlyTargets?.Where(x => x.Path != Target.g.Path).ToArray();
+            settings.DebugOnlyTargets = project.ProjectModeSettings.DebugOnlyTargets?.Where(x => x.Path != Target.DebugTarget.Path).ToArray();
             project.SaveSettings();
             project.OnProjectLoaded();
             return;
@@ -441,18 +442,18 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         }
 
         public string Name => _Item.Label;
-        public string Type => _Item.Target?.y.type;
+        public string Type => _Item.Target?.RawModel.type;
 
         public string FullPath => _Item.Target?.FullPath;
 
-        public string SourceDirectory => _Item.Target?.b1;
-        public string BuildDirectory => _Item.Target?.d;
+        public string SourceDirectory => _Item.Target?.SourceDirectory;
+        public string BuildDirectory => _Item.Target?.BuildDirectory;
 
-        public string DeclarationLocation => _LocationInfo?.d.ToString() ?? "(unknown)";
+        public string DeclarationLocation => _LocationInfo?.Location.ToString() ?? "(unknown)";
 
-        public string MatchingLayoutRuleName => _LocationInfo?.gfe?.f.n;
+        public string MatchingLayoutRuleName => _LocationInfo?.Definition?.Name;
 
-        public string RawName => _Item.Target?.y?.name;
+        public string RawName => _Item.Target?.RawModel?.name;
     }
 
     public class DebugOnlyBrowseObject
@@ -464,7 +465,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             _Item = targetItem;
         }
 
-        public string Path => _Item?.Target?.g?.Path ?? "???";
+        public string Path => _Item?.Target?.DebugTarget?.Path ?? "???";
     }
 
     private class FileFlagsResolver
@@ -909,7 +910,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                         Project.EditManager.AddReferenceToCMakeDirectory(Target);
                         break;
                     case CommandId.OpenTerminalHere:
-                        AppHost.ActionRunner.ActiveSession.ShowTerminal(Project.RemoteHost, new RemoteHostSettingsSource.WorkingDirectorySource(Target.b1), null);
+                        AppHost.ActionRunner.ActiveSession.ShowTerminal(Project.RemoteHost, new RemoteHostSettingsSource.WorkingDirectorySource(Target.SourceDirectory), null);
                         break;
                     case CommandId.BuildTargets:
                         Project.BuildTarget(Target, VirtualProjectBuildType.Build, false, false, false);

@@ -81,7 +81,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
         {
             if (item is CMakeFileItem fileItem)
             {
-                if (fileItem.Descriptor?.f is ProjectModel2.ProjectTarget fileTarget && fileItem.Descriptor.a is ProjectModel2.BuildConfig.CMakeSourceFile sourceFile)
+                if (fileItem.Descriptor?.Owner is ProjectModel2.ProjectTarget fileTarget && fileItem.Descriptor.a is ProjectModel2.BuildConfig.CMakeSourceFile sourceFile)
                 {
                     if (!filesByTarget.TryGetValue(fileTarget, out var files))
                         filesByTarget[fileTarget] = files = new List<ProjectModel2.BuildConfig.CMakeSourceFile>();
