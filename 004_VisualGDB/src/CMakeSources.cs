@@ -19,7 +19,7 @@ internal class ReferenceItem : FileItemBase, EditableNode
     public ReferenceItem(CMakeProject hostingProject, ProjectModel2.ReferenceEntry reference) : base(hostingProject, false)
     {
         Style = DefaultFolderKind.g;
-        this.ShortName = reference.g;
+        this.ShortName = reference.TargetName;
         IconIndex = CMakeImageIndex.Reference;
         _DirectReference = reference;
         // Runs the same refresh as a later model update, so a test-framework reference gets its
@@ -35,8 +35,8 @@ internal class ReferenceItem : FileItemBase, EditableNode
         {
             _Item = sourceFileItem;
         }
-        public string FullPath { get { return _Item._DirectReference?.e; } }
-        public string RawPath { get { return _Item._DirectReference?.c; } }
+        public string FullPath { get { return _Item._DirectReference?.Key; } }
+        public string RawPath { get { return _Item._DirectReference?.RawReference; } }
     }
 
 
@@ -56,20 +56,20 @@ internal class ReferenceItem : FileItemBase, EditableNode
         // unchanged.
         if (tag is ProjectModel2.ReferenceEntry reference)
         {
-            if (reference.e == _DirectReference?.e)
+            if (reference.Key == _DirectReference?.Key)
             {
                 // Test-framework targets are labelled through the CMake cache. With no cache
                 // loaded the short name is null rather than falling back to g.
-                if(CMakeProject.IsTestFrameworkTarget(reference.d))
+                if(CMakeProject.IsTestFrameworkTarget(reference.Target))
                 {
                     IconIndex = CMakeImageIndex.UnitTest;
                     IArtifactSource cache = project.CMakeCache;
-                    this.ShortName = cache == null ? null : KeyNameExtensions.ComposeKey(cache, reference.d.y.name, "TEST_FRAMEWORK_NAME");
+                    this.ShortName = cache == null ? null : KeyNameExtensions.ComposeKey(cache, reference.Target.RawModel.name, "TEST_FRAMEWORK_NAME");
                 }
                 else
                 {
                     IconIndex = CMakeImageIndex.Reference;
-                    this.ShortName = reference.g;
+                    this.ShortName = reference.TargetName;
                 }
                 // Keeps the newest entry so that later removal and the browse paths use current
                 // data.
@@ -90,33 +90,33 @@ internal class ReferenceItem : FileItemBase, EditableNode
         ProjectModel2.ReferenceEntry direct = _DirectReference;
         // d is the referenced target. Without it there is no name to match against the link
         // statements.
-        if (direct.d == null)
-            throw new Exception("Could not locate a target corresponding to " + direct.e);
-        CMakeEditManager.BuildTargetInfo2 parent = project.l.GetReferencedProperties(direct.f);
-        string targetName = direct.d.y.name;
-        var linkLibrariesStatement = parent.b?.SelectMany(v => v.Entries).FirstOrDefault(v => v.f == targetName);
+        if (direct.Target == null)
+            throw new Exception("Could not locate a target corresponding to " + direct.Key);
+        CMakeEditManager.BuildTargetInfo2 parent = project.EditManager.GetReferencedProperties(direct.Owner);
+        string targetName = direct.Target.RawModel.name;
+        var linkLibrariesStatement = parent.Properties?.SelectMany(v => v.Entries).FirstOrDefault(v => v.Label2 == targetName);
 
         // If the entry does not match the target's plain name, the lookup tries again with the
         // name given by GetTargetName.
         if (linkLibrariesStatement == null)
         {
-            var definedInFile = project.l.GetTargetName(direct.d);
-            linkLibrariesStatement = parent.b?.SelectMany(v => v.Entries).FirstOrDefault(v => v.f == definedInFile);
+            var definedInFile = project.EditManager.GetTargetName(direct.Target);
+            linkLibrariesStatement = parent.Properties?.SelectMany(v => v.Entries).FirstOrDefault(v => v.Label2 == definedInFile);
         }
 
         if (linkLibrariesStatement == null)
-            throw new Exception("Unable to locate a direct reference to " + direct.g + " among target_link_libraries() statements for " + direct.f.y.name);
+            throw new Exception("Unable to locate a direct reference to " + direct.TargetName + " among target_link_libraries() statements for " + direct.Owner.RawModel.name);
 
-        if (Dialogs2.f("Remove reference to " + direct.g + "?"))
+        if (Dialogs2.AskYesNo("Remove reference to " + direct.TargetName + "?"))
         {
             // Clearing f marks the statement entry for removal. The changes collection below must
             // also be updated, or the reload rebuilds the old state.
             linkLibrariesStatement.f = null;
-            var editedCMakeFile = project.l.GetTargetState(direct.f);
+            var editedCMakeFile = project.EditManager.GetTargetState(direct.Owner);
             if (editedCMakeFile == null)
                 throw new Exception("Could not locate changes collection for target");
-            editedCMakeFile.c.Remove(direct.g);
-            editedCMakeFile.i.Add(direct.d.FullPath);
+            editedCMakeFile.References.Remove(direct.TargetName);
+            editedCMakeFile.RemovedReferencePaths.Add(direct.Target.FullPath);
 
             // Reloads so the tree drops this node. It runs only after the user confirms.
             project.ReloadProject(false);
@@ -152,8 +152,8 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
         // path plus " (failed)", otherwise the file name without extension.
         set 
         {
-            IconIndex = value ? CMakeImageIndex.CMake_DirtyFiles : CMakeImageIndex.CMake;
-            ShortName = value ? (Path2.m + " (failed)") : Path.GetFileNameWithoutExtension(Path2.m);
+            IconIndex = value ? CMakeImageIndex.CMakeError : CMakeImageIndex.CMake;
+            ShortName = value ? (Path2.Path + " (failed)") : Path.GetFileNameWithoutExtension(Path2.Path);
             _IsFailed = value;
         }
     }
@@ -172,7 +172,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
 
     public ProjectItem2(CMakeProject hostingProject, ProjectModel2 tag) : base(hostingProject, true)
     {
-        Path2 = new BrowseSettings(((CMakeProjectModel)hostingProject).x, ((CMakeProjectModel)hostingProject).x, false);
+        Path2 = new BrowseSettings(((CMakeProjectModel)hostingProject).ProjectFilePath, ((CMakeProjectModel)hostingProject).ProjectFilePath, false);
         Style = DefaultFolderKind.f;
         IconIndex = CMakeImageIndex.CMake;
         // Called through the setter so that the icon and caption start in the not-failed state.
@@ -189,7 +189,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
         {
             get
             {
-                return ((CMakeProjectModel)_Item.project).x;
+                return ((CMakeProjectModel)_Item.project).ProjectFilePath;
             }
         }
 
@@ -240,8 +240,8 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
 
         // Usage is refreshed even when the model has no configurations and the method returns
         // false.
-        Usage = data.m;
-        if (data.u.Length == 0)
+        Usage = data.Status;
+        if (data.Projects.Length == 0)
             return false;
 
         List<VirtualFolderObject> virtualFolders = new List<VirtualFolderObject>();
@@ -254,19 +254,19 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
             CreateVirtualFolders(project.ProjectModeSettings.VirtualFolders, virtualFolders, null, virtualFolderMap);
 
             //Also apply folders to targets
-            foreach(ProjectModel2.ProjectTarget target in data.z)
+            foreach(ProjectModel2.ProjectTarget target in data.Targets)
             {
-                if(virtualFolderMap.TryGetValue(target.a_4, out var folder))
+                if(virtualFolderMap.TryGetValue(target.UniqueID, out var folder))
                 {
                     folder.MatchedItems.Add(target);
-                    target.q = folder;
+                    target.VirtualFolder = folder;
                 }
                 else
-                    target.q = null;
+                    target.VirtualFolder = null;
             }
         }
 
-        ProjectModel2.CMakeConfig[] configs = data.u;
+        ProjectModel2.CMakeConfig[] configs = data.Projects;
         List<IIdentifiable> nodes = virtualFolders.Cast<IIdentifiable>().ToList();
         virtualFolders = null;
 
@@ -279,8 +279,8 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
         // configuration becomes its own child node.
         if (configs.Length == 1)
         {
-            configs[0].h();
-            tail = GetFilteredItems(project.ProjectItemSettings.GroupTargetsByPaths, configs[0].i, configs[0].g, null, null);
+            configs[0].AssignArtifactDirectories();
+            tail = GetFilteredItems(project.ProjectItemSettings.GroupTargetsByPaths, configs[0].SourceDirectory, configs[0].VisibleTargets, null, null);
         }
         else
             tail = configs;
@@ -370,7 +370,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                         Project.ReloadFromFile(new BrowseSettings("vfolder://New Virtual Folder"), true);
                         break;
                     case CommandId.ReferenceCMakeFolder:
-                        Project.l.AddReferenceToCMakeDirectory(null);
+                        Project.EditManager.AddReferenceToCMakeDirectory(null);
                         break;
                     case CommandId.p1:
                     case CommandId.n1:

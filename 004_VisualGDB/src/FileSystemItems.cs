@@ -102,7 +102,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
                         throw new Exception("Cannot move " + folderPath + " inside itself");
 
                     var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(sourceTarget, destinationTarget, folder.CurrentFolderDescriptor.LastSegment, PathUtil.b1(destinationPath, PathUtil.s(folder.CurrentFolderDescriptor.FilePath), PathSemanticsFlags.Default)) { b = true };
-                    hostingProject.l.ExecuteSourceOperation(operation);
+                    hostingProject.EditManager.ExecuteSourceOperation(operation);
                 }
             }
         }
@@ -116,7 +116,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
         foreach (var pair in filesByTarget)
         {
             var operation = new CMakeEditManager.SourceOperation.FileCopyOperation(pair.Key, destinationTarget, pair.Value, prefix);
-            hostingProject.l.ExecuteSourceOperation(operation);
+            hostingProject.EditManager.ExecuteSourceOperation(operation);
         }
     }
 
