@@ -725,7 +725,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         else
             comparer = StringComparer.InvariantCulture;
 
-        Dictionary<string, FileNode> knownFiles = DataExtensions.ToOverridingDictionary<string, FileNode>(m_Project.ProjectNodes, x => PathUtil2.NormalizePath(x.DisplayName), comparer);
+        Dictionary<string, FileNode> knownFiles = DataExtensions.ToOverridingDictionary<string, FileNode>(m_Project.CurrentSourceItems, x => PathUtil2.NormalizePath(x.DisplayName), comparer);
         if (!knownFiles.ContainsKey(listFile.Path))
         {
             bool exists = m_Project.SourceFileExists(listFile);
@@ -1593,7 +1593,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         BrowseSettings destinationDirectory = m_Project.GetBrowseSettings(operation.DestinationTarget.SourceDirectory);
         CMakeTargetItem sourceItem = null;
         CMakeTargetItem destinationItem = null;
-        foreach (CMakeTargetItem item in m_Project.Targets)
+        foreach (CMakeTargetItem item in m_Project.TargetNodes)
         {
             if (ReferenceEquals(item.Target, operation.SourceTarget))
                 sourceItem = item;

@@ -309,7 +309,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 					if (string.IsNullOrEmpty(kv.Key))
 						target = project.GetStartupTarget(true);
 					else
-						target = project.Targets.FirstOrDefault(t => t.TargetID == kv.Key);
+						target = project.TargetNodes.FirstOrDefault(t => t.TargetID == kv.Key);
 
 					if (target == null)
 						throw new Exception("Could not find a target object for " + kv.Key);
@@ -526,7 +526,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 		if (project == null)
 			return new LinkerFlagsSnapshot(ParseCMakeFlags(), null);
 
-		CMakeTargetItem target = project.Targets.FirstOrDefault(t => t.TargetID == targetID);
+		CMakeTargetItem target = project.TargetNodes.FirstOrDefault(t => t.TargetID == targetID);
 		if (target?.Target?.FileApiTarget == null)
 			return default(LinkerFlagsSnapshot);
 

@@ -111,7 +111,7 @@ internal class ReferenceItem : FileItemBase, EditableNode
         {
             // Clearing f marks the statement entry for removal. The changes collection below must
             // also be updated, or the reload rebuilds the old state.
-            linkLibrariesStatement.f = null;
+            linkLibrariesStatement.Label2 = null;
             var editedCMakeFile = project.EditManager.GetTargetState(direct.Owner);
             if (editedCMakeFile == null)
                 throw new Exception("Could not locate changes collection for target");
@@ -312,7 +312,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
     {
         if (items.FirstOrDefault() != null)
         {
-            if (items.Select(v => v.ParentObject).OfType<IFolderItem>().Count() == items.Count())
+            if (items.Select(v => v.Data).OfType<IFolderItem>().Count() == items.Count())
                 return ModifierKeys2.Control;
         }
 
@@ -323,7 +323,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
     {
         // The settings are saved and the project reloaded before the target path is reopened, so
         // the refreshed tree already shows the folder removal.
-        foreach (var subfolder in items.Select(v => v.ParentObject).OfType<IFolderItem>())
+        foreach (var subfolder in items.Select(v => v.Data).OfType<IFolderItem>())
             SourceFilterFolder.RemoveFromFolders(subfolder, project.ProjectModeSettings.VirtualFolders);
         project.SaveAndRefresh();
         project.ReloadProject(false);
@@ -348,20 +348,20 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                 switch (id)
                 {
                     case CommandId.ReloadCMakeProject:
-                        Project.ResetProjectState(false);
+                        Project.Reconfigure(ReloadMode.ReloadModeDefault);
                         break;
                     case CommandId.CleanAndReconfigureCMake:
-                        Project.ResetProjectState(true);
+                        Project.Reconfigure(ReloadMode.ReloadModeClean);
                         break;
                     case CommandId.LaunchCMakeDebugger:
                     case CommandId.CleanAndLaunchCMakeDebugger:
-                        Project.LaunchDebugSession(id == CommandId.CleanAndLaunchCMakeDebugger, null);
+                        Project.StartDebugSession(id == CommandId.CleanAndLaunchCMakeDebugger, null);
                         break;
                     case CommandId.InstallAllTargets:
-                        Project.BuildTarget(null, VirtualProjectBuildType.Build, true, false, false);
+                        Project.BuildTarget(null, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, true, false);
                         break;
                     case CommandId.CancelCMakeInitialization:
-                        Project.CancelRunningBuild();
+                        Project.Stop();
                         break;
                     case CommandId.AddVirtualTargetFolder:
                         Project.ProjectModeSettings.VirtualFolders.Add(new VirtualProjectItemFolder { Name = "New Virtual Folder" });
@@ -374,7 +374,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                         break;
                     case CommandId.p1:
                     case CommandId.n1:
-                        Project.AddCMakeDirectory(id);
+                        Project.AddReferenceDirectory(id);
                         break;
                     case CommandId.AddDebugOnlyTarget:
                         Project.AddDebugOnlyTarget();

@@ -233,7 +233,7 @@ internal class ProjectItemCreator : ServiceProvider<CMakeProject>, ICommandHandl
 		if (_Identifiers == null)
 		{
 			_Identifiers = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
-			foreach (CMakeTargetItem target in Project.Targets)
+			foreach (CMakeTargetItem target in Project.TargetNodes)
 			{
 				string name = PathUtil2.Canonicalize(target.Label);
 				_Identifiers.Add(name);
