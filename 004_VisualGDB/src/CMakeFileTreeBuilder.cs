@@ -93,7 +93,7 @@ class ReferencesFolderItem : FolderItemBase<ProjectModel2.CMakeSource>, ICommand
         // other handlers can decide.
         if (commandID is CommandId cmd && cmd == CommandId.AddReference)
         {
-            project.Model.AddReference(UnderlyingObject.Owner);
+            project.EditManager.ManageTargetReferences(UnderlyingObject.Owner);
             return;
         }
     }
@@ -113,12 +113,12 @@ class ReferencesFolderItem : FolderItemBase<ProjectModel2.CMakeSource>, ICommand
     /// </summary>
     protected override IEnumerable<IIdentifiable> GetChildren(ProjectModel2.CMakeSource cfg)
     {
-        var overrides = project.Model.GetReferenceOverrides(cfg.Owner);
+        var overrides = project.EditManager.GetTargetState(cfg.Owner);
         IEnumerable<IIdentifiable> result;
         if (overrides == null)
             result = cfg?.Dependencies?.ToArray();
         else
-            result = (cfg?.Dependencies).EnsureNotNull().Where(x => !overrides.IgnoreList.Contains(x.Key)).Concat(overrides.AddedReferences.Values).ToArray();
+            result = (cfg?.Dependencies).EnsureNotNull().Where(x => !overrides.RemovedReferencePaths.Contains(x.Key)).Concat(overrides.References.Values).ToArray();
 
         FilterChildren(ref result);
         return result;
@@ -232,7 +232,7 @@ class AddItemsFolderItem : FolderItemBase<ItemFolder>, ICommandHandler, IFolderA
         Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
         File.WriteAllText(fullPath, template.Contents ?? "");
         AddFiles(new string[] { fullPath });
-        AppHost.ActionRunner.ActiveSession?.OpenSolutionRelativePath(fullPath, -1, -1, CsvOpenMode.Normal);
+        AppHost.ActionRunner.ActiveSession?.OpenSolutionRelativePath(fullPath, -1, -1, CsvOpenMode.Default);
     }
 
     public bool FileExists(string path)

@@ -7,14 +7,14 @@ using VisualGDB.CMakeClient;
 abstract class FolderItemBase<_UnderlyingType> : FolderNodeBase<_UnderlyingType, CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget> where _UnderlyingType : class
 {
     protected FolderItemBase(CMakeProject builder, string name, CMakeImageIndex closedImage, CMakeImageIndex openImage, _UnderlyingType backendObject)
-        : base(builder, name, closedImage, openImage, builder.ProjectSettingsList, backendObject, false)
+        : base(builder, name, closedImage, openImage, builder.SourceFileSettings, backendObject, false)
     {
     }
 }
 
 abstract class FileItemBase : SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>
 {
-    protected FileItemBase(CMakeProject builder, bool isExpandable = true) : base(builder, builder.ProjectSettingsList, isExpandable)
+    protected FileItemBase(CMakeProject builder, bool isExpandable = true) : base(builder, builder.SourceFileSettings, isExpandable)
     {
     }
 }

@@ -10,7 +10,7 @@ using ContainerNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeIm
 class FolderNode4 : FolderNode<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>
 {
     public FolderNode4(CMakeProject builder, ContainerNode container)
-        : base(builder, builder.ProjectSettingsList, container, CMakeImageIndex.Folder_Normal_Open, CMakeImageIndex.Folder_Normal_Closed)
+        : base(builder, builder.SourceFileSettings, container, CMakeImageIndex.Folder_Normal_Open, CMakeImageIndex.Folder_Normal_Closed)
     {
     }
 }
@@ -46,7 +46,7 @@ class VirtualSourceFolderItem : VirtualFolderNode<CMakeProject, CMakeImageIndex,
             {
                 var target = FolderObject.Target;
                 if (target != null)
-                    project.Model.RenameVirtualFolder(target, folder, name);
+                    project.EditManager.RenameSourceGroup(target, folder, name);
             }
         }
 
@@ -66,7 +66,7 @@ class VirtualSourceFolderItem : VirtualFolderNode<CMakeProject, CMakeImageIndex,
                 {
                     // Only CMakeFileItem entries are moved; the return skips the base mapping so
                     // files are not moved twice.
-                    project.Model.MoveFilesToVirtualFolder(target, folder, items.OfType<CMakeFileItem>().Select(x => x.Descriptor.SourcePath).ToArray());
+                    project.EditManager.MoveSourcesToGroup(target, folder, items.OfType<CMakeFileItem>().Select(x => x.Descriptor.SourcePath).ToArray());
                     return;
                 }
             }
@@ -88,7 +88,7 @@ class VirtualSourceFolderItem : VirtualFolderNode<CMakeProject, CMakeImageIndex,
             {
                 var target = FolderObject.Target;
                 if (target != null)
-                    project.Model.RenameVirtualFolder(target, folder, null);
+                    project.EditManager.RenameSourceGroup(target, folder, null);
             }
         }
     }

@@ -4,7 +4,7 @@ using VisualGDB.Core.CMakeClient;
 /// The files that CMake read to configure the project (CMakeLists.txt, included scripts, the
 /// toolchain file), with the source directory that they are under.
 /// </summary>
-public class CMakeListsFile
+public class CMakeListsFile : IItemOwner
 {
     public readonly string RootDirectory;
     public readonly CMakeFileAPIModel.Files.Input[] Inputs;

@@ -119,7 +119,7 @@ internal class ReferenceItem : FileItemBase, EditableNode
             editedCMakeFile.RemovedReferencePaths.Add(direct.Target.FullPath);
 
             // Reloads so the tree drops this node. It runs only after the user confirms.
-            project.ReloadProject(false);
+            project.ScheduleReload(false);
         }
     }
 
@@ -325,8 +325,8 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
         // the refreshed tree already shows the folder removal.
         foreach (var subfolder in items.Select(v => v.Data).OfType<IFolderItem>())
             SourceFilterFolder.RemoveFromFolders(subfolder, project.ProjectModeSettings.VirtualFolders);
-        project.SaveAndRefresh();
-        project.ReloadProject(false);
+        project.SaveSettings();
+        project.ScheduleReload(false);
 
         CMakeTargetItem targetItem = items.OfType<CMakeTargetItem>().FirstOrDefault();
         if (targetItem != null)
@@ -365,8 +365,8 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                         break;
                     case CommandId.AddVirtualTargetFolder:
                         Project.ProjectModeSettings.VirtualFolders.Add(new VirtualProjectItemFolder { Name = "New Virtual Folder" });
-                        Project.SaveAndRefresh();
-                        Project.ReloadProject(false);
+                        Project.SaveSettings();
+                        Project.ScheduleReload(false);
                         Project.ReloadFromFile(new BrowseSettings("vfolder://New Virtual Folder"), true);
                         break;
                     case CommandId.ReferenceCMakeFolder:

@@ -101,7 +101,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
                     if (NativePath.ArePathsEqual(Path.Combine(destinationTarget.FullPath, destinationPath), folderPath))
                         throw new Exception("Cannot move " + folderPath + " inside itself");
 
-                    var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(sourceTarget, destinationTarget, folder.CurrentFolderDescriptor.LastSegment, PathUtil.b1(destinationPath, PathUtil.s(folder.CurrentFolderDescriptor.FilePath), PathSemanticsFlags.Default)) { b = true };
+                    var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(sourceTarget, destinationTarget, folder.CurrentFolderDescriptor.LastSegment, PathUtil.b1(destinationPath, PathUtil.s(folder.CurrentFolderDescriptor.FilePath), PathSemanticsFlags.Default)) { MoveFiles = true };
                     hostingProject.EditManager.ExecuteSourceOperation(operation);
                 }
             }

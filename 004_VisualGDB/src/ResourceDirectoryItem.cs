@@ -85,8 +85,8 @@ class ResourceDirectoryItem : FolderItemBase<ProjectModel2.ResourceDirectory>, E
     /// </summary>
     void SaveAndReload()
     {
-        project.Save();
-        project.ReloadProject(true);
+        project.SaveSettings();
+        project.ScheduleReload(true);
     }
 
     public void Rename(string newName)

@@ -64,7 +64,7 @@ internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderA
 			folder.Parent.SubfolderObjects.Remove(folder);
 		}
 		project.MarkContentChange();
-		project.ReloadProject(false);
+		project.ScheduleReload(false);
 	}
 
 	public void Rename(string newName) { ShortName = folder.Folder.Name = newName; Path2 = new BrowseSettings(folder.URL); project.MarkContentChange(); }
@@ -98,7 +98,7 @@ internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderA
 		}
 
 		project.MarkContentChange();
-		project.ReloadProject(false);
+		project.ScheduleReload(false);
 
 		// Only the first dragged item that is a target item is re-opened after the reload.
 		CMakeTargetItem firstFile = selection.OfType<CMakeTargetItem>().FirstOrDefault();
@@ -161,7 +161,7 @@ internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderA
 				_SourceFile.folder.Folder.Subfolders.Add(newFolder);
 				_SourceFile.folder.SubfolderObjects.Add(newObject);
 				Project.MarkContentChange();
-				Project.ReloadProject(false);
+				Project.ScheduleReload(false);
 				Project.ReloadFromFile(new BrowseSettings(newObject.URL), true);
 				return;
 			}
