@@ -23,6 +23,7 @@ using BSPEngine;
 using PathComparer = VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.PathComparer;
 using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
 using ProjectTarget = ProjectModel2.ProjectTarget;
+using ResourceDirectoryReference = VisualGDB.Core.CMakeClient.ResourceDirectoryReference;
 using FileNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode;
 using TargetHeaderDiscoveryMode = VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode;
 using VirtualProjectItemFolder = VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.VirtualProjectItemFolder;
@@ -1823,7 +1824,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             m_Target = target;
             try
             {
-                foreach (ComponentEntry entry in target.Sources)
+                foreach (ComponentEntry entry in target.SourceFilePaths)
                 {
                     m_KnownFiles.Add(entry.FullPath);
                     string[] matches = m_FilesByName[entry.FileName].ToArray();

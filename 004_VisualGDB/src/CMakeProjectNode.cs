@@ -3,16 +3,21 @@ using VisualGDB.CMakeClient;
 
 internal partial class CMakeProjectNode : FileItemBase
 {
+	/// <summary>
+	/// The CMake project (of one configuration) that the node shows.
+	/// </summary>
+	ProjectModel2.CMakeConfig descriptor;
+
 	public CMakeProjectNode(CMakeProject cmakeProject, ProjectModel2.CMakeConfig config) : base(cmakeProject, true)
 	{
-		projectSettings = cmakeProject.GetBrowseSettings(config.i);
-		// Settings with no n value fall back to the shared default.
-		if (projectSettings.n == null)
-			projectSettings = BrowseSettings.k;
-		projectPath = config.c;
-		sourceType = DefaultFolderKind.f;
-		normalIcon = CMakeImageIndex.CMake;
-		selectedIcon = CMakeImageIndex.CMake;
+		Path2 = cmakeProject.GetBrowseSettings(config.SourceDirectory);
+		// A project with no source directory is named by its ID instead.
+		if (Path2.Path == null)
+			Path2 = new BrowseSettings(config.UniqueID);
+		ShortName = config.Name;
+		Style = DefaultFolderKind.f;
+		IconIndex = CMakeImageIndex.CMake;
+		overlayIconIndex = CMakeImageIndex.CMake;
 		UpdateFilter(config);
 	}
 
@@ -24,12 +29,12 @@ internal partial class CMakeProjectNode : FileItemBase
 		descriptor = config;
 		// The descriptor is stored before this check, so a rejected config still replaces the one
 		// the property page reads, but the children are not rebuilt.
-		if (!projectSettings.o(config.i))
+		if (!Path2.Matches(config.SourceDirectory))
 			return false;
-		descriptor.h();
+		descriptor.AssignArtifactDirectories();
 		// Children are rebuilt from the new config each time, grouped by path when the project
 		// setting asks for it.
-		UpdateChildrenRecursively2(GetFilteredItems(project.ProjectItemSettings.GroupTargetsByPaths, descriptor.i, config.g, null, null));
+		UpdateChildrenRecursively2(GetFilteredItems(project.ProjectItemSettings.GroupTargetsByPaths, descriptor.SourceDirectory, config.VisibleTargets, null, null));
 		return true;
 	}
 
@@ -51,8 +56,8 @@ internal partial class CMakeProjectNode : FileItemBase
 
 		public string Type => "CMake Project";
 
-		public string SourceDirectory => _Item.descriptor.i;
+		public string SourceDirectory => _Item.descriptor.SourceDirectory;
 
-		public string BuildDirectory => _Item.descriptor.m;
+		public string BuildDirectory => _Item.descriptor.BuildDirectory;
 	}
 }
