@@ -8,6 +8,7 @@ using ZalmeZa.CodeModel;
 using MeldeTia.Tools;
 using GardaTec.Dialogs;
 using VisualGDB.CMakeClient;
+using VisualGDB.Common_GUI.WPF;
 using static VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings;
 
 internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderActions, ISymbolMapper
@@ -63,11 +64,11 @@ internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderA
 			folder.Parent.Folder.Subfolders.Remove(folder.Folder);
 			folder.Parent.SubfolderObjects.Remove(folder);
 		}
-		project.MarkContentChange();
+		project.SaveSettings();
 		project.ScheduleReload(false);
 	}
 
-	public void Rename(string newName) { ShortName = folder.Folder.Name = newName; Path2 = new BrowseSettings(folder.URL); project.MarkContentChange(); }
+	public void Rename(string newName) { ShortName = folder.Folder.Name = newName; Path2 = new BrowseSettings(folder.URL); project.SaveSettings(); }
 
 	public void OnSavedAs(string newCommand)
 	{
@@ -80,7 +81,7 @@ internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderA
 	public ModifierKeys2 SelectSymbols(IEnumerable<DragItem> selection)
 	{
 		if (selection.FirstOrDefault() != null)
-			if (selection.Select(i => i.Tag).OfType<IFolderItem>().Count() == selection.Count())	//We are selecting files only
+			if (selection.Select(i => i.Data).OfType<IFolderItem>().Count() == selection.Count())	//We are selecting files only
 				return ModifierKeys2.Control;
 		return ModifierKeys2.None;
 	}
@@ -90,14 +91,14 @@ internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderA
 		// Each dragged file is first removed from every virtual folder in the tree, then added
 		// here once. A file therefore ends up in exactly one filter, and dropping it onto its
 		// current folder does not duplicate it.
-		foreach (IFolderItem sf in selection.Select(i => i.Tag).OfType<IFolderItem>())
+		foreach (IFolderItem sf in selection.Select(i => i.Data).OfType<IFolderItem>())
 		{
 			RemoveFromFolders(sf, project.ProjectModeSettings.VirtualFolders);
 			if (!folder.Folder.Contents.Contains(sf.Item))
 				folder.Folder.Contents.Add(sf.Item);
 		}
 
-		project.MarkContentChange();
+		project.SaveSettings();
 		project.ScheduleReload(false);
 
 		// Only the first dragged item that is a target item is re-opened after the reload.
@@ -160,7 +161,7 @@ internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderA
 				VirtualFolderObject newObject = new VirtualFolderObject(newFolder, _SourceFile.folder);
 				_SourceFile.folder.Folder.Subfolders.Add(newFolder);
 				_SourceFile.folder.SubfolderObjects.Add(newObject);
-				Project.MarkContentChange();
+				Project.SaveSettings();
 				Project.ScheduleReload(false);
 				Project.ReloadFromFile(new BrowseSettings(newObject.URL), true);
 				return;
@@ -190,11 +191,11 @@ internal class ProjectItemCreator : ServiceProvider<CMakeProject>, ICommandHandl
 			// With no explicit location, the active document's URL is used. When there is no
 			// LocalRoot, the path is converted to local for the dialog and mapped back to remote
 			// afterwards.
-			string location = _Location.Url ?? Project.ActiveSourceDocument.Url;
+			string location = _Location.Path ?? Project.ActiveSourceDocument.Url;
 			if (Project.LocalRoot == null)
 				location = Project.GetBrowseSettings(location).LocalPath;
 
-			AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(AppHost.MainWindow, Project.GetAddNewItemTemplates(), location, this, null);
+			AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(AppHost.GUIService, Project.GetAddNewItemTemplates(), location, this, null);
 			string path = result.Location;
 			if (Project.LocalRoot == null)
 				path = Project.MapLocalPathToRemote(path);
