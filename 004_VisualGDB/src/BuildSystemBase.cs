@@ -50,6 +50,11 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	public IProjectWriter<BuildTarget2> Matcher => codeModel;
 
 	/// <summary>
+	/// The editor of the project's own files, which gives a target's property pages.
+	/// </summary>
+	public ComponentModelBase CodeModelEditor => codeModel;
+
+	/// <summary>
 	/// The directory of the target that the given relative path is taken in (the path itself is
 	/// appended when given); with exactMatch, the directory where new files of the target are
 	/// written.

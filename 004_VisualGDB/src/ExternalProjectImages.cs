@@ -31,4 +31,24 @@ public class ExternalProjectImages
         Error,
         Xilinx,
     }
+
+    VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories _Categories;
+
+    /// <summary>
+    /// The categories (filters) that the tree sorts a target's source files into, each with the
+    /// tree image its Icon names (read from SourceFileCategories.xml when first asked for).
+    /// </summary>
+    public VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories Categories
+    {
+        get
+        {
+            if (_Categories == null)
+            {
+                var categories = KnownDataFiles.SourceFileCategories.Load();
+                categories.AssignIcons(ExternalProjectImageIndex.File_Generic);
+                _Categories = categories;
+            }
+            return _Categories;
+        }
+    }
 }

@@ -114,7 +114,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  foreach (var file in files)
  {
  // Files whose extension matches no known category fall into a shared generic category.
- var category = project.a.b.e(PathUtil2.ToFullPath(file.FileExtension)) ?? fallbackCategory;
+ var category = project.Images.Categories.Find(PathUtil2.ToFullPath(file.FileExtension)) ?? fallbackCategory;
  SourceNodeBase<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>.FilterDefinition
  filter;
  // One filter per category name; categories sharing a name are merged into one filter.
@@ -171,7 +171,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  items)
  {
  NodeHelper helper;
- items.AddRange(project.c_6.e(this, null, out helper));
+ items.AddRange(project.CodeModelEditor.GetItems(this, null, out helper));
  }
  public virtual DeleteFlags GetSupportedDeleteFlags()
  {
