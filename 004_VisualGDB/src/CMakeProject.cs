@@ -315,7 +315,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         var extraFiles = new SettingsFileSource(Path.GetDirectoryName(ProjectSettings.SavedFileName), m_ModeSettings.ExtraFiles);
         extraFiles.Changed += (sender, e) => SetExtraFiles(extraFiles);
-        return new IIdentifiable[] { CurrentCodeModel.c, extraFiles };
+        return new IIdentifiable[] { CurrentCodeModel.Files, extraFiles };
     }
 
     public static void ShowCMakeVersionWarning()
@@ -984,7 +984,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             LoadState = a.Value;
 
         var state = LoadState.Mode;
-        var model = CurrentCodeModel?.a;
+        var model = CurrentCodeModel?.Model;
         if (state == NodeMode.Failed && this.m_LastError != null)
             ReportError(this.m_LastError);
 
@@ -1822,7 +1822,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             // Header discovery runs on the delivering thread before the UI update is queued, so
             // the model assigned below already holds discovered headers.
-            DiscoverHeaders(a?.a);
+            DiscoverHeaders(a?.Model);
         }
         catch (Exception ex)
         {
@@ -1839,7 +1839,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                       return;
                   // A model that carries an error object still updates the tree but marks the
                   // project failed.
-                  if (a.a?.p != null)
+                  if (a.Model?.p != null)
                       LoadState = new ProjectLoadState(NodeMode.Failed, true);
                   else
                       LoadState = new ProjectLoadState(NodeMode.Loaded, true);
@@ -2092,7 +2092,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public void AddSourceFilesToDocuments(SourceFileSet b, Dictionary<string, bool> a)
         {
-            foreach (var t in (this.a?.b).EnsureNotNull())
+            foreach (var t in (this.a?.Targets).EnsureNotNull())
             {
                 foreach (var s in t.c)
                 {
@@ -2114,7 +2114,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         public void b(SourceFileSet b, Dictionary<string, bool> a)
         {
             if (!this.f.EditManager.IsCacheEmpty)
-                foreach (var target in (this.a?.b).EnsureNotNull())
+                foreach (var target in (this.a?.Targets).EnsureNotNull())
                     this.c(b, target, a);
         }
 
@@ -2155,7 +2155,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             var map = new Dictionary<string, CodeModelEntry>(StringComparer.InvariantCultureIgnoreCase);
             var defs = new List<CodeModelEntry>();
 
-            foreach (var target in (this.a?.b).EnsureNotNull())
+            foreach (var target in (this.a?.Targets).EnsureNotNull())
                 if (!(target.e.c.IsNullOrEmpty()))
                     foreach (var sg in target.e.b.EnsureNotNull())
                         if (sg.a != null)
