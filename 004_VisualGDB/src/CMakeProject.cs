@@ -315,7 +315,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     {
         var extraFiles = new SettingsFileSource(Path.GetDirectoryName(ProjectSettings.SavedFileName), m_ModeSettings.ExtraFiles);
         extraFiles.Changed += (sender, e) => SetExtraFiles(extraFiles);
-        return new IIdentifiable[] { CurrentCodeModel.c, extraFiles };
+        return new IIdentifiable[] { CurrentCodeModel.Files, extraFiles };
     }
 
     public static void ShowCMakeVersionWarning()
@@ -461,7 +461,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => m_ModeSettings;
 
     public SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[] CurrentSourceItems
-        => m_RootNode.d_4.OfType<CMakeFilesFolderItem>().FirstOrDefault()?.GetChildItems() ?? new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[0];
+        => m_RootNode.Children2.OfType<CMakeFilesFolderItem>().FirstOrDefault()?.GetChildItems() ?? new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode[0];
 
     string[] CMakeInputFiles => m_CodeModel?.Files?.Inputs?.ArraySelect(x => x.path);
 
@@ -984,7 +984,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             LoadState = a.Value;
 
         var state = LoadState.Mode;
-        var model = CurrentCodeModel?.a;
+        var model = CurrentCodeModel?.Model;
         if (state == NodeMode.Failed && this.m_LastError != null)
             ReportError(this.m_LastError);
 
@@ -1017,16 +1017,16 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             var renamer = EditManager.ApplyTargetOverrides(model, out ProjectStateData renames);
             if (renamer != null)
             {
-                if (m_ModeSettings.StartupTarget == CMakeTargetItem.GetTargetName(renamer.a))
+                if (m_ModeSettings.StartupTarget == CMakeTargetItem.GetTargetName(renamer.OldTarget))
                 {
-                    m_ModeSettings.StartupTarget = CMakeTargetItem.GetTargetName(renamer.b);
+                    m_ModeSettings.StartupTarget = CMakeTargetItem.GetTargetName(renamer.NewTarget);
                     SaveSettings();
                 }
 
-                if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(renamer.a), out var settings))
+                if (TargetSettings.TryGetValue(CMakeTargetItem.GetTargetNameOrEmpty(renamer.OldTarget), out var settings))
                 {
-                    TargetSettings[CMakeTargetItem.GetTargetNameOrEmpty(renamer.b)] = settings;
-                    TargetSettings.Remove(CMakeTargetItem.GetTargetNameOrEmpty(renamer.a));
+                    TargetSettings[CMakeTargetItem.GetTargetNameOrEmpty(renamer.NewTarget)] = settings;
+                    TargetSettings.Remove(CMakeTargetItem.GetTargetNameOrEmpty(renamer.OldTarget));
                     SaveSettings();
                 }
 
@@ -1822,7 +1822,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             // Header discovery runs on the delivering thread before the UI update is queued, so
             // the model assigned below already holds discovered headers.
-            DiscoverHeaders(a?.a);
+            DiscoverHeaders(a?.Model);
         }
         catch (Exception ex)
         {
@@ -1839,7 +1839,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                       return;
                   // A model that carries an error object still updates the tree but marks the
                   // project failed.
-                  if (a.a?.p != null)
+                  if (a.Model?.p != null)
                       LoadState = new ProjectLoadState(NodeMode.Failed, true);
                   else
                       LoadState = new ProjectLoadState(NodeMode.Loaded, true);
@@ -1950,7 +1950,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             try
             {
                 m_ClosingCMakeDocuments = true;
-                QueryBuilder.Filter(h => (h as CMakeFileItem)?.Descriptor?.f is CMakeListsFile);
+                QueryBuilder.Filter(h => (h as CMakeFileItem)?.Descriptor?.Owner is CMakeListsFile);
             }
             finally
             {
@@ -2027,9 +2027,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public bool SourceFileExists(BrowseSettings a)
     {
-        if (a.f == PathComparison.c || RemoteFileSystem == null)
-            return File.Exists(a.i);
-        return RemoteFileSystem.r(a.i);
+        if (!a.IsRemote || RemoteFileSystem == null)
+            return File.Exists(a.LocalPath);
+        return RemoteFileSystem.FileExists(a.Path);
     }
 
     public NodeResult DeleteSourceFile(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
@@ -2092,7 +2092,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public void AddSourceFilesToDocuments(SourceFileSet b, Dictionary<string, bool> a)
         {
-            foreach (var t in (this.a?.b).EnsureNotNull())
+            foreach (var t in (this.a?.Targets).EnsureNotNull())
             {
                 foreach (var s in t.c)
                 {
@@ -2114,7 +2114,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         public void b(SourceFileSet b, Dictionary<string, bool> a)
         {
             if (!this.f.EditManager.IsCacheEmpty)
-                foreach (var target in (this.a?.b).EnsureNotNull())
+                foreach (var target in (this.a?.Targets).EnsureNotNull())
                     this.c(b, target, a);
         }
 
@@ -2123,7 +2123,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             CMakeEditManager.TargetState targetFileNamesList = this.f.EditManager.GetTargetState(c);
             if (targetFileNamesList == null) return;
 
-            foreach (var synthesizedImplicitAutogeneratedFile in targetFileNamesList.c)
+            foreach (var synthesizedImplicitAutogeneratedFile in targetFileNamesList.References)
             {
                 // Synthesized files are added under the target's source directory; originals
                 // listed in a are removed and replaced by their mapped names, if any.
@@ -2155,7 +2155,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             var map = new Dictionary<string, CodeModelEntry>(StringComparer.InvariantCultureIgnoreCase);
             var defs = new List<CodeModelEntry>();
 
-            foreach (var target in (this.a?.b).EnsureNotNull())
+            foreach (var target in (this.a?.Targets).EnsureNotNull())
                 if (!(target.e.c.IsNullOrEmpty()))
                     foreach (var sg in target.e.b.EnsureNotNull())
                         if (sg.a != null)
@@ -2270,7 +2270,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public List<SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode> d(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget> a)
         {
-            return this.a.EnsureNotNull().Select(c => new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode(b.CreateEntry(c), a) { kind = CMakeImageIndex.File_Generic }).ToList();
+            return this.a.EnsureNotNull().Select(c => new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode(b.CreateEntry(c), this) { kind = CMakeImageIndex.File_Generic }).ToList();
         }
     }
 

@@ -81,7 +81,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
         {
             if (item is CMakeFileItem fileItem)
             {
-                if (fileItem.Descriptor?.f is ProjectModel2.ProjectTarget fileTarget && fileItem.Descriptor.a is ProjectModel2.BuildConfig.CMakeSourceFile sourceFile)
+                if (fileItem.Descriptor?.Owner is ProjectModel2.ProjectTarget fileTarget && fileItem.Descriptor.a is ProjectModel2.BuildConfig.CMakeSourceFile sourceFile)
                 {
                     if (!filesByTarget.TryGetValue(fileTarget, out var files))
                         filesByTarget[fileTarget] = files = new List<ProjectModel2.BuildConfig.CMakeSourceFile>();
@@ -101,8 +101,8 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
                     if (NativePath.ArePathsEqual(Path.Combine(destinationTarget.FullPath, destinationPath), folderPath))
                         throw new Exception("Cannot move " + folderPath + " inside itself");
 
-                    var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(sourceTarget, destinationTarget, folder.CurrentFolderDescriptor.LastSegment, PathUtil.b1(destinationPath, PathUtil.s(folder.CurrentFolderDescriptor.FilePath), PathSemanticsFlags.Default)) { b = true };
-                    hostingProject.l.ExecuteSourceOperation(operation);
+                    var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(sourceTarget, destinationTarget, folder.CurrentFolderDescriptor.LastSegment, PathUtil.b1(destinationPath, PathUtil.s(folder.CurrentFolderDescriptor.FilePath), PathSemanticsFlags.Default)) { MoveFiles = true };
+                    hostingProject.EditManager.ExecuteSourceOperation(operation);
                 }
             }
         }
@@ -116,7 +116,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
         foreach (var pair in filesByTarget)
         {
             var operation = new CMakeEditManager.SourceOperation.FileCopyOperation(pair.Key, destinationTarget, pair.Value, prefix);
-            hostingProject.l.ExecuteSourceOperation(operation);
+            hostingProject.EditManager.ExecuteSourceOperation(operation);
         }
     }
 
