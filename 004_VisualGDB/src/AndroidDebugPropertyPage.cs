@@ -1,3 +1,4 @@
+using EventArgsHolder = System.EventArgs;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -160,7 +161,7 @@ internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
 		settings.LaunchAMStartParameters = txtAMStartParameters.Text;
 		settings.StartupActivity = cbLaunchActivityName.Text;
 		settings.GDBServer = afsGDBServer.Text;
-		settings.AppProcess = (VisualGDB.Android.AppProcessExecutableType)cbAppProcess.SelectedIndex;
+		settings.AppProcess = (VisualGDB.Backend.Subsystems.Debugging.AppProcessExecutableType)cbAppProcess.SelectedIndex;
 		settings.AdditionalSearchPath = lbeSearchPath.Text;
 		settings.EnableRunAsWorkaround = cbRunAs.SelectedIndex == 1;
 		settings.SharedLibraryBreakpointWorkaroundMode = (VisualGDB.Backend.Subsystems.Debugging.AndroidDebugSubsystemSettings.LinkerWorkaroundMode)cbLinkerWorkaroundMode.SelectedIndex;
@@ -197,7 +198,7 @@ internal class AndroidDebugPropertyPage : EditorControlBase, IComponentHost2
 	}
 
 
-	public event SettingsEventHandler SettingsChanged;
+	public event SettingsChangedHandler SettingsChanged;
 	public bool TryUpdateProjectContext(ProjectConfiguration context, RouteEntry globalSettings)
 	{
 		projectContext = context;
