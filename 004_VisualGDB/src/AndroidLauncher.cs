@@ -51,13 +51,13 @@ internal partial class AndroidLauncher
         _ProjectDir = info.c;
         _ProjectSettings = ((ProjectContext4)info).ProjectSettings;
         ApkLocator locator = info.w;
-        string[] libraryDirs = locator?.r(info);
+        string[] libraryDirs = locator?.GetLibraryDirectories(info);
         _AltLibraryDirectory = libraryDirs?.FirstOrDefault();
         _AndroidSettings = ((ProjectContext4)info).ProjectSettings.Debug as AndroidDebugSubsystemSettings;
         if (_AndroidSettings == null)
             throw new Exception("Android project launcher requires an Android project");
-        _BinaryDir = info.BuildEnv.ExpandVariables(info.w.d_4);
-        _ReadManifest(info.w.n(info.BuildEnv), noDevice);
+        _BinaryDir = info.BuildEnv.ExpandVariables(info.w.BinaryDirectory);
+        _ReadManifest(info.w.GetManifestPath(info.BuildEnv), noDevice);
         _LogSink = ((object)info as ProjectContext)?.a;
     }
 
