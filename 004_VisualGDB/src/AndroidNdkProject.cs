@@ -11,6 +11,7 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.CMakeClient;
 using BSPEngine;
+using CppProjectEngine.Reconstructed;
 
 class AndroidNdkProject : CMakeProject
 {
