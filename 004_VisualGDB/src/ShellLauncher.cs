@@ -61,7 +61,7 @@ public static class ShellLauncher
 	/// Quotes one argument of a process command line so that it reaches the process unchanged
 	/// (backslashes are doubled only before a quote).
 	/// </summary>
-	static string QuoteArgument(string argument)
+	internal static string QuoteArgument(string argument)
 	{
 		var result = new StringBuilder("\"");
 		int backslashes = 0;

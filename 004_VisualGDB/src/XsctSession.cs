@@ -292,7 +292,7 @@ public class XsctSession : IDisposable
 	/// rows below the line of '=' under the header. A listing without rows prints a message
 	/// instead of the table, which gives none.
 	/// </summary>
-	static string[] ParseListing(string[] output)
+	internal static string[] ParseListing(string[] output)
 	{
 		var result = new List<string>();
 		bool inTable = false;

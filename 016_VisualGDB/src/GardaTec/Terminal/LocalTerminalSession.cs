@@ -42,7 +42,7 @@ namespace GardaTec.Terminal
 			// one argument. Either shell sends the errors of the whole command line to its output.
 			var startInfo = windows
 				? new ProcessStartInfo("cmd.exe", "/s /c \"(" + command.CommandLine + ") 2>&1\"")
-				: new ProcessStartInfo("/bin/sh", "-c " + QuoteArgument("exec 2>&1; " + command.CommandLine));
+				: new ProcessStartInfo("/bin/sh", "-c " + ShellLauncher.QuoteArgument("exec 2>&1; " + command.CommandLine));
 			startInfo.UseShellExecute = false;
 			startInfo.CreateNoWindow = true;
 			startInfo.RedirectStandardInput = true;
@@ -58,29 +58,6 @@ namespace GardaTec.Terminal
 			var shown = original ?? command;
 			var process = Process.Start(startInfo);
 			return new LocalTerminalSession(process, new TerminalSessionSetup(shown, shown.WorkingDirectory + "> " + shown.CommandLine), onDisposed);
-		}
-
-		/// <summary>
-		/// One argument as the process start parses it: in quotes, with a quote (and the
-		/// backslashes before it, or at the end) escaped by backslashes.
-		/// </summary>
-		static string QuoteArgument(string text)
-		{
-			var result = new System.Text.StringBuilder("\"");
-			int backslashes = 0;
-			foreach (char c in text)
-			{
-				if (c == '\\')
-				{
-					backslashes++;
-					continue;
-				}
-				result.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
-				backslashes = 0;
-				result.Append(c);
-			}
-			result.Append('\\', backslashes * 2);
-			return result.Append('"').ToString();
 		}
 
 		public Stream OutputStream => _Process.StandardOutput.BaseStream;

@@ -52,37 +52,15 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Xilinx
 			_Session.SetActiveDomain(Domain.DomainName);
 		}
 
-		/// <summary>
-		/// The names in the first column of a "bsp listparams" or "bsp getlibs" table: the rows
-		/// below the line of '=' under the header.
-		/// </summary>
-		static IEnumerable<string> FirstColumn(string[] output)
-		{
-			bool inTable = false;
-			foreach (var line in output)
-			{
-				string trimmed = line.Trim();
-				if (trimmed.Length == 0)
-					continue;
-				if (trimmed.Trim('=', ' ').Length == 0)
-				{
-					inTable = true;
-					continue;
-				}
-				if (inTable)
-					yield return trimmed.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)[0];
-			}
-		}
-
 		public Parameter[] LoadParameters()
 		{
 			Activate();
 			var result = new List<Parameter>();
-			foreach (var name in FirstColumn(_Session.RunCommand("bsp listparams -os")))
+			foreach (var name in XsctSession.ParseListing(_Session.RunCommand("bsp listparams -os")))
 				result.Add(ReadParameter(null, name));
 
-			foreach (var lib in FirstColumn(_Session.RunCommand("bsp getlibs")).ToArray())
-				foreach (var name in FirstColumn(_Session.RunCommand("bsp listparams -lib " + XsctSession.Quote(lib))))
+			foreach (var lib in XsctSession.ParseListing(_Session.RunCommand("bsp getlibs")).ToArray())
+				foreach (var name in XsctSession.ParseListing(_Session.RunCommand("bsp listparams -lib " + XsctSession.Quote(lib))))
 					result.Add(ReadParameter(lib, name));
 
 			return result.ToArray();
