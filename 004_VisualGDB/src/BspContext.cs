@@ -99,7 +99,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		}
 		else if (settings.EmbeddedProfileFile == null)
 		{
-			if (model.CMakeProject?.CMakeInfo?.Extension is EmbeddedCMakeExtension ext && ext.BSPReference.IsValid)
+			if (model.IdeInfo?.CMakeInfo?.Extension is EmbeddedCMakeExtension ext && ext.BSPReference.IsValid)
 			{
 				try
 				{
@@ -202,8 +202,8 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		// directory. For other subsystem settings they stay relative.
 		if (file != null && !Path.IsPathRooted(file) && !file.StartsWith("$("))
 		{
-			if (context.SubsystemSettings is MbedSettingsBase mbedSettings)
-				file = Path.Combine(mbedSettings.SourceLocation.Directory, file);
+			if (context.Configuration.Project is VisualGDB.ExternalProjectSubsystems.Embedded.mbed.MbedProjectSubsystemSettings mbedSettings)
+				file = Path.Combine(mbedSettings.SourceDirectory, file);
 		}
 
 		return file;
@@ -629,7 +629,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 
 			// The toolchain is installed and the catalog reset before the BSP lookup, because the
 			// BSP is resolved against this toolchain.
-			ToolchainInstallationControl.RunModal(AppHost.MainWindow, toolchainPackage);
+			ToolchainInstallationControl.RunModal(TempFileCleaner.OwnerWindow, toolchainPackage);
 			AppHost.Reset2();
 			installed = true;
 		}
