@@ -127,6 +127,22 @@ namespace BSPEngine
         }
 
         /// <summary>
+        /// The debug method of the given ID from the debug package that the BSP carries in its own
+        /// folder (an EDP.xml beside its BSP.xml); null when it carries none or none of that ID.
+        /// </summary>
+        public LoadedDebugMethod FindDebugMethodByID(string id)
+        {
+            if (id == null || Directory == null)
+                return null;
+            string packageFile = Path.Combine(Directory, "EDP.xml");
+            if (!File.Exists(packageFile))
+                return null;
+            var methods = new List<LoadedDebugMethod>();
+            LoadedDebugMethod.LoadMethodsFromPackage(Directory, packageFile, methods);
+            return methods.FirstOrDefault(m => m.Method.ID == id);
+        }
+
+        /// <summary>
         /// Two sets of command-line flags as one, separated by a space; an empty side gives the
         /// other one.
         /// </summary>

@@ -52,6 +52,8 @@ public static partial class AppHost
 
 		public IGdbCommandExtensions Instance => null;
 
+		public EmbeddedDebugExtensions Current { get; } = new EmbeddedDebugExtensions();
+
 		public _ResultType RunItemized<_ResultType>(ItemizedAction<_ResultType> action, string friendlyActionName, ErrorHandler preparator, params string[] topCategoryNames)
 		{
 			Log(friendlyActionName + "...");

@@ -225,6 +225,12 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		return GetConfiguredMcu(Profile.McuID, Profile.MCUProperties, toolSettings as EmbeddedFrameworkChanges);
 	}
 
+	/// <summary>
+	/// The project builds and debugs on this computer (no remote host settings), so the stub runs
+	/// here too.
+	/// </summary>
+	public IRemoteHostingContext GetDefaultConnectionParametersForEmbedded(DebugLaunchContext context) => null;
+
 	public string GetBspDirectory()
 	{
 		try

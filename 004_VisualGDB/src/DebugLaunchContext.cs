@@ -80,21 +80,11 @@ internal class DebugLaunchContext : PathSegments
 	/// </summary>
 	public bool TcfCatchpointsAvailable => false;
 
-	VisualGDB.VisualGDBUserPreferences.PreferencesStore _Preferences;
-
 	/// <summary>
-	/// The user's own settings of the project's debug sessions, kept beside its settings file; null
-	/// for settings that were not read from a file.
+	/// The user's own settings of the project's debug sessions, kept beside its settings file
+	/// (VisualGDBProjectSettings2.Preferences); null for settings that were not read from a file.
 	/// </summary>
-	public VisualGDB.VisualGDBUserPreferences.PreferencesStore Preferences
-	{
-		get
-		{
-			if (_Preferences == null && ProjectSettings?.SavedFileName != null)
-				_Preferences = new VisualGDB.VisualGDBUserPreferences.PreferencesStore(ProjectSettings.SavedFileName + ".user", typeof(VisualGDB.VisualGDBUserPreferences.DebugPreferencesBase));
-			return _Preferences;
-		}
-	}
+	public VisualGDB.VisualGDBUserPreferences.PreferencesStore Preferences => ProjectSettings?.Preferences;
 
 	/// <summary>
 	/// Waits up to timeout milliseconds for the session's program to end; true when it has ended

@@ -4,6 +4,16 @@
 public class DebugSession3
 {
 	/// <summary>
+	/// The toolchain whose GDB debugs the program; null where the session brings its own.
+	/// </summary>
+	public readonly VisualGDB.Backend.NewToolchainEngine.ManagedToolchain Toolchain;
+
+	public DebugSession3(VisualGDB.Backend.NewToolchainEngine.ManagedToolchain toolchain)
+	{
+		Toolchain = toolchain;
+	}
+
+	/// <summary>
 	/// How closely a path that GDB reports must match a file of the project: Default takes any
 	/// file of the same name when the path itself does not exist here; Strict only takes files whose
 	/// path ends with the whole reported path.

@@ -11,4 +11,10 @@ internal interface EmbeddedProject
 	/// embedded debug session starts its debug method for it.
 	/// </summary>
 	BSPEngine.LoadedBSP.ConfiguredMCU LoadConfiguredMcu(PathSegments context, object toolSettings);
+
+	/// <summary>
+	/// The machine that the debug method's GDB stub runs on for a launch of the project; null for
+	/// this computer.
+	/// </summary>
+	BSPEngine.IRemoteHostingContext GetDefaultConnectionParametersForEmbedded(DebugLaunchContext context);
 }

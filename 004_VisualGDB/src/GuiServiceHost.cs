@@ -73,6 +73,8 @@ public partial class GuiServiceHost : ProjectWizardComponent, System.IDisposable
     /// </summary>
     public ILiveWatchHost LiveWatch => null;
 
+    public EmbeddedDebugExtensions Current { get; } = new EmbeddedDebugExtensions();
+
     /// <summary>
     /// The GUI host outside the IDE has no report viewer.
     /// </summary>

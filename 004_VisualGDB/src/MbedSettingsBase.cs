@@ -20,7 +20,7 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
 {
 	public readonly EmbeddedDebugSubsystemSettings Settings;
 	public readonly EmbeddedProject Project;
-	protected readonly DebugSubsystemBase Subsystem;
+	protected readonly EmbeddedDebugSubsystem Subsystem;
 
 	/// <summary>
 	/// The machine that the stub runs on; null for this computer.
@@ -30,7 +30,7 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
 	RemoteDebugStartService _StartService;
 	IGDBStubInstance _Stub;
 
-	public MbedSettingsBase(DebugLaunchContext context, EmbeddedDebugSubsystemSettings settings, EmbeddedProject project, DebugSubsystemBase subsystem, GDBSessionLaunchOptions launchOptions, IRemoteHostingContext stubHost)
+	public MbedSettingsBase(DebugLaunchContext context, EmbeddedDebugSubsystemSettings settings, EmbeddedProject project, EmbeddedDebugSubsystem subsystem, GDBSessionLaunchOptions launchOptions, IRemoteHostingContext stubHost)
 		: base(context, settings, launchOptions)
 	{
 		Settings = settings;
@@ -52,16 +52,15 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
 	public LoadedBSP.ConfiguredMCU MCU => Project?.LoadConfiguredMcu(Context, null);
 
 	/// <summary>
-	/// The debug method that the settings name (DebugMethodReference.ID) among the methods of the
-	/// device's BSP and the debug packages that support it, with the project's settings of it.
+	/// The debug method that the settings name (DebugMethodReference.ID), with the project's
+	/// settings of it, as the subsystem finds it (EmbeddedDebugSubsystem.FindConfiguredDebugMethod:
+	/// the device's BSP, the system BSP, the project subsystem, the debug packages, the host).
 	/// </summary>
 	protected virtual ConfiguredDebugMethod FindDebugMethod(LoadedBSP.ConfiguredMCU mcu)
 	{
-		string id = Settings.DebugMethod.ID;
-		if (id == null || mcu?.BSP == null)
+		if (Settings.DebugMethod.ID == null || mcu?.BSP == null)
 			return null;
-		var method = AppHost.FrameworkCatalog.GetDebugMethodsFor(mcu.BSP).FirstOrDefault(m => m.Method?.ID == id);
-		return method == null ? null : new ConfiguredDebugMethod(method, Settings.DebugMethod, cd => new GdbStubDebugMethodController(cd));
+		return Subsystem.FindConfiguredDebugMethod(Context, mcu);
 	}
 
 	/// <summary>

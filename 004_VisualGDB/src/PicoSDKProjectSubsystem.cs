@@ -26,7 +26,7 @@ using VisualGDB.Integration.RaspberryPi.Tools;
 /// board header, feeds CMake variables and PATH entries to the build, and adds the SDK property
 /// pages.
 /// </summary>
-class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IProjectPropertyPageProvider, ISubsystem, INodeProcessor, IDisposable, ExtensionHooks, ICMakeBuildSubsystemCallback
+class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IProjectPropertyPageProvider, ISubsystem, INodeProcessor, IDisposable, DebugSessionProvider, ICMakeBuildSubsystemCallback
 {
     public readonly PicoSDKProjectSubsystemSettings Settings;
     public const string SdkPathVariable = "PICO_SDK_PATH";
@@ -154,7 +154,7 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
         return null;
     }
 
-    public d53 CreateToolchainSupport(ManagedToolchain toolchainInfo, BuildEnvironment environment) => null;
+    public DebugSession3 CreateStartupCommandCreator(ManagedToolchain toolchainInfo, BuildEnvironment environment) => null;
 
     public void PopulateDebugEntries(PathSegments project, List<CMakeConfiguration.CMakeVariable> variablesToSet, List<CMakeConfiguration.CMakeVariable> variablesToPassToVSBuild)
     {}
@@ -253,7 +253,7 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
         }
     }
 
-    public LoadedBSP.LoadedDebugMethod GetDebugMethod(DebugMethodReference method)
+    public LoadedBSP.LoadedDebugMethod FindDebugMethodByID(DebugMethodReference method)
     {
         return null;
     }

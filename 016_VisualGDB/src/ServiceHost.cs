@@ -346,6 +346,8 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 	/// </summary>
 	public ILiveWatchHost LiveWatch => null;
 
+	public EmbeddedDebugExtensions Current { get; } = new EmbeddedDebugExtensions();
+
 	/// <summary>
 	/// No GDB commands of the IDE are declared in any part for a test run to register.
 	/// </summary>

@@ -43,6 +43,29 @@ namespace VisualGDB
 		/// </summary>
 		public List<string> ProgramArgumentsSuggestions;
 
+		VisualGDBUserPreferences.PreferencesStore _Preferences;
+
+		/// <summary>
+		/// The user's own preferences of the project, kept beside its settings file (.user) and not
+		/// shared with it: the debug subsystem's preferences (Debug), of the type that its plug-in
+		/// names. Null for settings that were not read from or saved to a file.
+		/// </summary>
+		[XmlIgnore]
+		public VisualGDBUserPreferences.PreferencesStore Preferences
+		{
+			get
+			{
+				if (_Preferences == null && SavedFileName != null)
+				{
+					var type = ConfigurationLocator.Locate<DebugSettings>(Debug, false)?.ResultType;
+					if (type == null || !typeof(VisualGDBUserPreferences.DebugPreferencesBase).IsAssignableFrom(type))
+						type = typeof(VisualGDBUserPreferences.DebugPreferencesBase);
+					_Preferences = new VisualGDBUserPreferences.PreferencesStore(SavedFileName + ".user", type);
+				}
+				return _Preferences;
+			}
+		}
+
 		public VisualGDBProjectSettings2()
 		{
 		}

@@ -41,6 +41,12 @@ namespace VisualGDB.VisualGDBUserPreferences
 		}
 
 		/// <summary>
+		/// The debug preferences read from the file (of the debug subsystem's own type, such as
+		/// the embedded one's); null when there are none.
+		/// </summary>
+		public DebugPreferencesBase Debug => GetValue(false) as DebugPreferencesBase;
+
+		/// <summary>
 		/// Writes the preferences back; nothing is written when they were never read or made.
 		/// </summary>
 		public void Save()

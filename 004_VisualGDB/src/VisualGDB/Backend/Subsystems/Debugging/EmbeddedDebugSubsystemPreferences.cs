@@ -4,8 +4,25 @@ namespace VisualGDB.Backend.Subsystems.Debugging
 	/// The user's preferences of the embedded debug subsystem that are kept between sessions; the
 	/// PIO debugger of the RP2040 keeps its view settings and signal overrides here.
 	/// </summary>
-	public class EmbeddedDebugSubsystemPreferences
+	public class EmbeddedDebugSubsystemPreferences : VisualGDB.VisualGDBUserPreferences.DebugPreferencesBase
 	{
+		/// <summary>
+		/// The user's own choice of debug settings over the project's; only the debug method is
+		/// taken from it (EmbeddedDebugSubsystem).
+		/// </summary>
+		public class SettingsOverride
+		{
+			/// <summary>
+			/// The debug method to use in place of the project's; null keeps the project's.
+			/// </summary>
+			public BSPEngine.DebugMethodReference? DebugMethod;
+		}
+
+		/// <summary>
+		/// Null when the user overrides nothing.
+		/// </summary>
+		public SettingsOverride OverriddenSettings;
+
 		/// <summary>
 		/// The preferences of the PIO debugger, saved when a session ends.
 		/// </summary>
