@@ -104,8 +104,9 @@ internal class DebugLaunchContext : PathSegments
 
 	/// <summary>
 	/// A project whose debug settings run GDB on this machine (LocalDebugSubsystemSettings) gets a
-	/// DebugSessionBase. Linux projects (RemoteDebugSubsystemSettings: RemoteGdbSession, started
-	/// through RemoteDebugSession with its edition check), embedded and other sessions are not in
+	/// DebugSessionBase; an embedded project (EmbeddedDebugSubsystemSettings) the session of its
+	/// EmbeddedDebugSubsystem. Linux projects (RemoteDebugSubsystemSettings: RemoteGdbSession,
+	/// started through RemoteDebugSession with its edition check) and other sessions are not in
 	/// this build yet.
 	/// </summary>
 	IDebugCustomizationService StartSession()
@@ -114,6 +115,8 @@ internal class DebugLaunchContext : PathSegments
 		var launch = local?.LaunchGDBSettings as VisualGDBProjectHelpers.GDBLaunchParametersNewInstanceBase;
 		if (launch != null && !ZalmeZa.Commands.RemoteHostSettings.IsValid(launch.RemoteHostOverride) && !(launch is VisualGDBProjectHelpers.GDBLaunchParametersPython))
 			return new DebugSessionBase(this, local, LaunchOptions);
+		if (base.Configuration.Debug is VisualGDB.Backend.Subsystems.Debugging.EmbeddedDebugSubsystemSettings)
+			return GetSubsystem<EmbeddedDebugSubsystem>(true).StartDebugSession(this, LaunchOptions);
 		throw new NotSupportedException("Cannot start a debug session for " + ProjectDirectory + ": this build has no GDB session launcher for the project's debug settings");
 	}
 
