@@ -23,6 +23,7 @@ using BSPEngine;
 using PathComparer = VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.PathComparer;
 using AutoDiscoveredDirectory = GalleRio.CppEngine.AutoDiscoveredDirectory;
 using ProjectTarget = ProjectModel2.ProjectTarget;
+using ResourceDirectoryReference = VisualGDB.Core.CMakeClient.ResourceDirectoryReference;
 using FileNode = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode;
 using TargetHeaderDiscoveryMode = VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode;
 using VirtualProjectItemFolder = VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.VirtualProjectItemFolder;
@@ -725,7 +726,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         else
             comparer = StringComparer.InvariantCulture;
 
-        Dictionary<string, FileNode> knownFiles = DataExtensions.ToOverridingDictionary<string, FileNode>(m_Project.ProjectNodes, x => PathUtil2.NormalizePath(x.DisplayName), comparer);
+        Dictionary<string, FileNode> knownFiles = DataExtensions.ToOverridingDictionary<string, FileNode>(m_Project.CurrentSourceItems, x => PathUtil2.NormalizePath(x.DisplayName), comparer);
         if (!knownFiles.ContainsKey(listFile.Path))
         {
             bool exists = m_Project.SourceFileExists(listFile);
@@ -1593,7 +1594,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         BrowseSettings destinationDirectory = m_Project.GetBrowseSettings(operation.DestinationTarget.SourceDirectory);
         CMakeTargetItem sourceItem = null;
         CMakeTargetItem destinationItem = null;
-        foreach (CMakeTargetItem item in m_Project.Targets)
+        foreach (CMakeTargetItem item in m_Project.TargetNodes)
         {
             if (ReferenceEquals(item.Target, operation.SourceTarget))
                 sourceItem = item;
@@ -1823,7 +1824,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             m_Target = target;
             try
             {
-                foreach (ComponentEntry entry in target.Sources)
+                foreach (ComponentEntry entry in target.SourceFilePaths)
                 {
                     m_KnownFiles.Add(entry.FullPath);
                     string[] matches = m_FilesByName[entry.FileName].ToArray();

@@ -202,6 +202,11 @@ partial class PartitionTableItem : FileItemBase
 		}
 	}
 
+	/// <summary>
+	/// The CSV file name that the sdkconfig gives a custom partition table when it names none.
+	/// </summary>
+	const string DefaultPartitionFileName = "partitions.csv";
+
 	public EspIdfCMakeProjectModel Project { get; private set; }
 	public PartitionTableFile PartitionFile { get; private set; }
 	PartitionTable PartitionTableLogic;
@@ -215,9 +220,9 @@ partial class PartitionTableItem : FileItemBase
 			ex0 = ex;
 		}
 
-		public override EnumPair Icon => EnumPair.FromEnum(CMakeImageIndex.Error);
+		public override EnumPair NodeImage => EnumPair.FromEnum(CMakeImageIndex.Error);
 
-		public override bool Execute()
+		public override bool RunAction()
 		{
 			Dialogs2.ShowError(ex0);
 			return true;
