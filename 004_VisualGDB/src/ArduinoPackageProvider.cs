@@ -12,6 +12,8 @@ using VisualGDB.Interfaces.Plugins;
 using VisualGDB.Backend.Packages;
 using System.Windows.Input;
 using VisualGDB.Backend.Arduino.ArduinoPackageTypes;
+using KeyValue = GalleRio.KeyValue;
+using SideBySideInstallationContext = GalleRio.SideBySideInstallationContext;
 
 
 /// <summary>

@@ -19,6 +19,25 @@ namespace VisualGDB.Backend.Arduino.ArduinoPackageTypes
 			Version = version;
 		}
 
+		/// <summary>
+		/// A platform is named by its packager and architecture, as it is installed
+		/// (packages/packager/hardware/architecture/version).
+		/// </summary>
+		public PackageKey(string packager, ArduinoPlatform platform)
+			: this(packager, platform.architecture, platform.version)
+		{
+		}
+
+		public PackageKey(string packager, ArduinoTool tool)
+			: this(packager, tool.name, tool.version)
+		{
+		}
+
+		public PackageKey(ArduinoPlatform.ToolDependency dependency)
+			: this(dependency.packager, dependency.name, dependency.version)
+		{
+		}
+
 		public enum PartialMatchKind
 		{
 			PackagerAndName,
