@@ -424,6 +424,7 @@ namespace VisualGDB
 		public CMakeSettings CMake = new CMakeSettings();
 		public XilinxSettings Xilinx = new XilinxSettings();
 		public CCacheSettings CCache = new CCacheSettings();
+		public VisualGDB.Backend.Arduino.ArduinoSettings Arduino = new VisualGDB.Backend.Arduino.ArduinoSettings();
 
 		[XmlIgnore]
 		public string FileName;
@@ -465,6 +466,7 @@ namespace VisualGDB
 			Xilinx = stored.Xilinx ?? Xilinx;
 			Xilinx._Owner = this;
 			CCache = stored.CCache ?? CCache;
+			Arduino = stored.Arduino ?? Arduino;
 		}
 
 		public void Save()
