@@ -7,11 +7,18 @@ namespace VisualGDB.Backend.Arduino
 {
 	/// <summary>
 	/// The global Arduino settings (the Arduino options page, VisualGDBSettings.Arduino): the
-	/// library directories of every Arduino project and the package and library index locations.
+	/// package directories, the library directories of every Arduino project and the package and
+	/// library index locations.
 	/// </summary>
 	public class ArduinoSettings
 	{
 		public const string DefaultPackageIndexURL = "https://downloads.arduino.cc/packages/package_index.json";
+
+		/// <summary>
+		/// The Arduino data directories that hold the installed packages (packages/...) and their
+		/// package indexes; the first one is where packages are installed.
+		/// </summary>
+		public string[] PackageDirectories = { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Arduino15") };
 
 		public string[] LibraryDirectories = { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Arduino", "libraries") };
 
