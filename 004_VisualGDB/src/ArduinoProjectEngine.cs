@@ -41,6 +41,14 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     readonly ArduinoHeaderDiscovery headerDiscovery;
     readonly BoardConfigurationList boardConfigurations;
 
+    public const string SketchExtension = ".ino";
+
+    /// <summary>
+    /// The packages and libraries that the sketch was last built with are listed beside the
+    /// project file under this extension (read by the Arduino package repair check).
+    /// </summary>
+    const string DependenciesFileExtension = ".adeps";
+
     protected override string QueryingStatusText
     {
         get { return "Querying Arduino code model..."; }
@@ -1191,7 +1199,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                     {
                         platformDirectory = Path.GetFullPath(platformDirectory);
                         ArduinoEnvironment.Packages.Refresh(false);
-                        var platformKey = ArduinoEnvironment.Packages.InstalledPlatforms.FirstOrDefault(kv => kv.Value != null && StringComparer.InvariantCultureIgnoreCase.Compare(NativePath.GetFullPathOrNull(kv.Value), platformDirectory) == 0).Key;
+                        var platformKey = ArduinoEnvironment.Packages.InstalledPlatforms.FirstOrDefault(kv => ArduinoEnvironment.Packages.TryGetLocationForTool(kv.Key) != null && StringComparer.InvariantCultureIgnoreCase.Compare(NativePath.GetFullPathOrNull(ArduinoEnvironment.Packages.TryGetLocationForTool(kv.Key)), platformDirectory) == 0).Key;
                         if (platformKey.Name != null)
                             dependencies.Dependencies.Add(new ArduinoDependencyCollection.Dependency { Key = platformKey, Type = ArduinoDependencyCollection.DependencyType.Platform });
                     }
@@ -1287,7 +1295,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                     return new ArduinoDependencyCollection.Dependency
                     {
                         Type = ArduinoDependencyCollection.DependencyType.Library,
-                        Key = new ArduinoPackageTypes.PackageKey(properties.GetOrDefault("author"), properties.GetOrDefault("name"), properties.GetOrDefault("version")),
+                        Key = new VisualGDB.Backend.Arduino.ArduinoPackageTypes.PackageKey(properties.GetOrDefault("author"), properties.GetOrDefault("name"), properties.GetOrDefault("version")),
                     };
                 }
             }

@@ -40,6 +40,12 @@ internal class ProjectNodeContext : ProjectAnalysisResult
 
 	public ArduinoDependencyCollection Dependencies;
 
+	/// <summary>
+	/// After a failed query, the installed packages that a newer installed version supersedes
+	/// (shown in the top bar), or null.
+	/// </summary>
+	public ArduinoPackageProvider.OutdatedPackage[] OutdatedPackages;
+
 	public ProjectNodeContext(ArduinoCodeModel model)
 	{
 		ArduinoModel = model;

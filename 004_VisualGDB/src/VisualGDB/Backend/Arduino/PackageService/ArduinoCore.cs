@@ -58,6 +58,28 @@ namespace VisualGDB.Backend.Arduino.PackageService
 				}
 			}
 
+			AddInstalledPlatforms();
+		}
+
+		/// <summary>
+		/// Scans the installed platforms and tools again; the loaded indexes are kept unless
+		/// reloadIndexes asks to load them again too.
+		/// </summary>
+		public void Refresh(bool reloadIndexes)
+		{
+			if (reloadIndexes)
+			{
+				ReloadIndexes(true);
+				return;
+			}
+			if (ArduinoPackagesDirectory == null)
+				return;
+			ScanInstalledPackages();
+			AddInstalledPlatforms();
+		}
+
+		void AddInstalledPlatforms()
+		{
 			foreach (var installed in m_PlatformDirectories)
 				if (!m_Platforms.ContainsKey(installed.Key))
 					m_Platforms[installed.Key] = ReadInstalledPlatform(installed.Value, installed.Key.Name, installed.Key.Version);
