@@ -39,6 +39,11 @@ namespace MeldeTia.Tools
 			return string.IsNullOrEmpty(text);
 		}
 
+		public static bool ContainsInsensitive(this string text, string part)
+		{
+			return text != null && text.IndexOf(part, StringComparison.InvariantCultureIgnoreCase) >= 0;
+		}
+
 		/// <summary>
 		/// The count with the noun, plural unless the count is 1 ("1 package", "3 packages").
 		/// </summary>

@@ -14,6 +14,30 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Arduino
         public KeyValue[] BuildProperties;
 
         /// <summary>
+        /// The prototypes generated for the functions of the sketch files.
+        /// </summary>
+        public GeneratedPrototype[] Prototypes;
+
+        /// <summary>
+        /// The headers that the known libraries provide, for #include suggestions in sketch files.
+        /// </summary>
+        public KnownHeader[] KnownHeaders;
+
+        public class GeneratedPrototype
+        {
+            public string Prototype;
+        }
+
+        /// <summary>
+        /// A header file name and the directories of the libraries that hold it.
+        /// </summary>
+        public class KnownHeader
+        {
+            public string Name;
+            public string[] LibraryDirectories;
+        }
+
+        /// <summary>
         /// One compiler run: the compiler, the file it compiled, the object file it wrote and its
         /// arguments.
         /// </summary>
