@@ -436,7 +436,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                     if (lines[0].StartsWith("<?"))
                         lines.RemoveAt(0);
                     lines.Insert(0, "<!-- Add this file to source control in order to automatically restore library dependencies when opening the project on another machine -->");
-                    Cleaner.WriteIfChanged(dependencyFile, string.Join("\n", lines.ToArray()));
+                    Cleaner.WriteTextIfChanged(dependencyFile, string.Join("\n", lines.ToArray()));
                 }
                 catch
                 {
