@@ -44,6 +44,12 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     public const string SketchExtension = ".ino";
 
     /// <summary>
+    /// The macro that GeneratedPrototypes.h defines to the sketch's prototypes; the code model
+    /// finds where prototypes go in a sketch by it.
+    /// </summary>
+    const string GeneratedPrototypesMacro = "DRAVIDOR_ARDUINO_EXPAND_GENERATED_PROTOTYPES";
+
+    /// <summary>
     /// The packages and libraries that the sketch was last built with are listed beside the
     /// project file under this extension (read by the Arduino package repair check).
     /// </summary>
