@@ -41,6 +41,20 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
     readonly ArduinoHeaderDiscovery headerDiscovery;
     readonly BoardConfigurationList boardConfigurations;
 
+    public const string SketchExtension = ".ino";
+
+    /// <summary>
+    /// The macro that GeneratedPrototypes.h defines to the sketch's prototypes; the code model
+    /// finds where prototypes go in a sketch by it.
+    /// </summary>
+    const string GeneratedPrototypesMacro = "DRAVIDOR_ARDUINO_EXPAND_GENERATED_PROTOTYPES";
+
+    /// <summary>
+    /// The packages and libraries that the sketch was last built with are listed beside the
+    /// project file under this extension (read by the Arduino package repair check).
+    /// </summary>
+    const string DependenciesFileExtension = ".adeps";
+
     protected override string QueryingStatusText
     {
         get { return "Querying Arduino code model..."; }
@@ -428,7 +442,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                     if (lines[0].StartsWith("<?"))
                         lines.RemoveAt(0);
                     lines.Insert(0, "<!-- Add this file to source control in order to automatically restore library dependencies when opening the project on another machine -->");
-                    Cleaner.WriteIfChanged(dependencyFile, string.Join("\n", lines.ToArray()));
+                    Cleaner.WriteTextIfChanged(dependencyFile, string.Join("\n", lines.ToArray()));
                 }
                 catch
                 {
@@ -1191,7 +1205,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                     {
                         platformDirectory = Path.GetFullPath(platformDirectory);
                         ArduinoEnvironment.Packages.Refresh(false);
-                        var platformKey = ArduinoEnvironment.Packages.InstalledPlatforms.FirstOrDefault(kv => kv.Value != null && StringComparer.InvariantCultureIgnoreCase.Compare(NativePath.GetFullPathOrNull(kv.Value), platformDirectory) == 0).Key;
+                        var platformKey = ArduinoEnvironment.Packages.InstalledPlatforms.FirstOrDefault(kv => ArduinoEnvironment.Packages.TryGetLocationForTool(kv.Key) != null && StringComparer.InvariantCultureIgnoreCase.Compare(NativePath.GetFullPathOrNull(ArduinoEnvironment.Packages.TryGetLocationForTool(kv.Key)), platformDirectory) == 0).Key;
                         if (platformKey.Name != null)
                             dependencies.Dependencies.Add(new ArduinoDependencyCollection.Dependency { Key = platformKey, Type = ArduinoDependencyCollection.DependencyType.Platform });
                     }
@@ -1287,7 +1301,7 @@ internal partial class ArduinoProject : BuildSystemBase, IHighLevelHeaderDiscove
                     return new ArduinoDependencyCollection.Dependency
                     {
                         Type = ArduinoDependencyCollection.DependencyType.Library,
-                        Key = new ArduinoPackageTypes.PackageKey(properties.GetOrDefault("author"), properties.GetOrDefault("name"), properties.GetOrDefault("version")),
+                        Key = new VisualGDB.Backend.Arduino.ArduinoPackageTypes.PackageKey(properties.GetOrDefault("author"), properties.GetOrDefault("name"), properties.GetOrDefault("version")),
                     };
                 }
             }
