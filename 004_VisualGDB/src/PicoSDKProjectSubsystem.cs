@@ -262,11 +262,11 @@ class PicoSDKSubsystem : EmbeddedProjectBase2, ISubsystemWithLoadedSettings, IPr
     {
     }
 
-    public override lq1 DefaultLayout
+    public override CodeCoverageMode EmbeddedContextTypes
     {
         get
         {
-            return lq1.c;
+            return CodeCoverageMode.CodeCoverageSupport;
         }
     }
     public override NonInstrumentableFunctionCollection NonInstrumentableFunctions

@@ -1,16 +1,18 @@
 using System;
 using System.Collections.Generic;
 using BSPEngine;
+using CppProjectEngine.Reconstructed;
 using Dravidor.ProjectSystems.CodeModel.Reconstructed;
 using VisualGDB.Backend;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Project;
+using VisualGDB.Backend.UserProjectTemplate;
 
 /// <summary>
 /// Memory and build-settings context tied to one device and one set of path segments; memory map
 /// requests are passed back to the owning project type.
 /// </summary>
-internal class EmbeddedMemoryContext : oi, ITemplateProvider, IBuildSettingsProvider, IDisposable
+internal class EmbeddedMemoryContext : EmbeddedFrameworkTool, ITemplateProvider, IBuildSettingsProvider, IDisposable
 {
     private readonly EmbeddedProjectBase2 _framework;
 
@@ -33,6 +35,22 @@ internal class EmbeddedMemoryContext : oi, ITemplateProvider, IBuildSettingsProv
         }
     }
 
+    public LoadedBSP.LoadedMCU ConfiguredMCU
+    {
+        get
+        {
+            return this._mcu?.MCU;
+        }
+    }
+
+    public Dictionary<string, string> MCUConfiguration
+    {
+        get
+        {
+            return this._mcu?.Configuration;
+        }
+    }
+
     /// <summary>
     /// Mcu may be null, in which case only the linker script can yield a map.
     /// </summary>
@@ -41,7 +59,7 @@ internal class EmbeddedMemoryContext : oi, ITemplateProvider, IBuildSettingsProv
         return this._framework.LoadMemoryMap(Mcu, linkerScriptInfo, this._segments);
     }
 
-    public virtual ConfiguredFrameworkSet Frameworks
+    public virtual ConfiguredFrameworkSet FrameworkSettings
     {
         get
         {
@@ -51,6 +69,14 @@ internal class EmbeddedMemoryContext : oi, ITemplateProvider, IBuildSettingsProv
 
     public virtual void ApplyState(BuildManager manager, object context)
     {
+    }
+
+    /// <summary>
+    /// The pages' framework changes are applied as the configuration's own pending state.
+    /// </summary>
+    public void ApplyProjectConfigurationChanges(EmbeddedFrameworkChanges changes, object context)
+    {
+        ApplyState(context as BuildManager, changes);
     }
 
     public virtual object CreateState()

@@ -10,7 +10,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded;
 using VisualGDB.TestEngine;
 using VisualGDBProjectHelpers;
 
-internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, IDisposable, ITestFrameworkSource
+internal abstract class EmbeddedProjectBase2 : EmbeddedProject, ISubsystem, INodeProcessor, IDisposable, ITestFrameworkSource
 {
     /// <summary>
     /// Starts as the $(ProjectDir) macro, not an expanded path; subclasses may replace it through
@@ -87,6 +87,15 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         checkedOut = false;
     }
 
+    /// <summary>
+    /// The project builds and debugs on this computer (no remote host settings), so the stub runs
+    /// here too.
+    /// </summary>
+    public BSPEngine.IRemoteHostingContext GetDefaultConnectionParametersForEmbedded(DebugLaunchContext context)
+    {
+        return null;
+    }
+
     public virtual ProcessorBase CreateProvider(PathSegments segments)
     {
         return new ProcessSubsystem();
@@ -129,7 +138,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
 
     public virtual ToolchainInfo GetLinkerOptions(PathSegments segments)
     {
-        return segments.m2;
+        return segments.Toolchain;
     }
 
     protected EmbeddedProjectBase2(ProjectContext4 context)
@@ -166,7 +175,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
             CMakeProjectModel projectModel = (buildTarget as CMakeConfiguration2)?.i;
             if (projectModel != null)
             {
-            	var settings = projectModel.w2.Project as ExternalEmbeddedProjectSubsystemSettings; 
+            	var settings = projectModel.ProjectSettings.Project as ExternalEmbeddedProjectSubsystemSettings; 
             	if(settings != null)
             	{
 	                settings.MCUDefinitionFile = newFile;
@@ -180,7 +189,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         catch (Exception ex)
         {
             Exception e = ex;
-            Dialogs2.i1(e);
+            Dialogs2.ShowException(e);
             return false;
         }
     }
@@ -201,11 +210,11 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         }
     }
 
-    public virtual lq1 DefaultLayout
+    public virtual CodeCoverageMode EmbeddedContextTypes
     {
         get
         {
-            return lq1.d;
+            return CodeCoverageMode.RealTimeWatchSupport | CodeCoverageMode.CodeCoverageSupport;
         }
     }
 
@@ -243,9 +252,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         {
             return null;
         }
-        // The configured device must be a LoadedBSP.LoadedMCU, otherwise this cast throws outside
-        // the try block.
-        MCU expandedMCU = ((LoadedBSP.LoadedMCU)configuredMCU).ExpandedMCU;
+        MCU expandedMCU = configuredMCU.ExpandedMCU;
         if (expandedMCU == null)
         {
             return null;
