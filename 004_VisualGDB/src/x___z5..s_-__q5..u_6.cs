@@ -171,7 +171,7 @@ internal abstract class EmbeddedProjectBase2 : EmbeddedProject, ISubsystem, INod
         {
             // A missing service, an unknown saved file or a configuration that is not CMake all
             // leave projectModel null and skip the update.
-            BuildTarget3 buildTarget = AppHost.ActionRunner.ActiveSession?.t2(((ProjectContext4)project).ProjectSettings.SavedFileName);
+            BuildTarget3 buildTarget = AppHost.ActionRunner.ActiveSession?.FindProject(((ProjectContext4)project).ProjectSettings.SavedFileName);
             CMakeProjectModel projectModel = (buildTarget as CMakeConfiguration2)?.i;
             if (projectModel != null)
             {
@@ -179,9 +179,9 @@ internal abstract class EmbeddedProjectBase2 : EmbeddedProject, ISubsystem, INod
             	if(settings != null)
             	{
 	                settings.MCUDefinitionFile = newFile;
-	                // Applied only after the new file is stored in the settings, so the refresh
-	                // sees the new path.
-	                buildTarget.d_2();
+	                // Saved only after the new file is stored in the settings, so the project
+	                // is saved (and reloaded) with the new path.
+	                buildTarget.Save();
                 }
             }
             return true;
