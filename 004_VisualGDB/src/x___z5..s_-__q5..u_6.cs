@@ -10,7 +10,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded;
 using VisualGDB.TestEngine;
 using VisualGDBProjectHelpers;
 
-internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, IDisposable, ITestFrameworkSource
+internal abstract class EmbeddedProjectBase2 : EmbeddedProject, ISubsystem, INodeProcessor, IDisposable, ITestFrameworkSource
 {
     /// <summary>
     /// Starts as the $(ProjectDir) macro, not an expanded path; subclasses may replace it through
@@ -87,6 +87,15 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         checkedOut = false;
     }
 
+    /// <summary>
+    /// The project builds and debugs on this computer (no remote host settings), so the stub runs
+    /// here too.
+    /// </summary>
+    public BSPEngine.IRemoteHostingContext GetDefaultConnectionParametersForEmbedded(DebugLaunchContext context)
+    {
+        return null;
+    }
+
     public virtual ProcessorBase CreateProvider(PathSegments segments)
     {
         return new ProcessSubsystem();
@@ -129,7 +138,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
 
     public virtual ToolchainInfo GetLinkerOptions(PathSegments segments)
     {
-        return segments.m2;
+        return segments.Toolchain;
     }
 
     protected EmbeddedProjectBase2(ProjectContext4 context)
@@ -162,17 +171,17 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         {
             // A missing service, an unknown saved file or a configuration that is not CMake all
             // leave projectModel null and skip the update.
-            BuildTarget3 buildTarget = AppHost.ActionRunner.ActiveSession?.t2(((ProjectContext4)project).ProjectSettings.SavedFileName);
+            BuildTarget3 buildTarget = AppHost.ActionRunner.ActiveSession?.FindProject(((ProjectContext4)project).ProjectSettings.SavedFileName);
             CMakeProjectModel projectModel = (buildTarget as CMakeConfiguration2)?.i;
             if (projectModel != null)
             {
-            	var settings = projectModel.w2.Project as ExternalEmbeddedProjectSubsystemSettings; 
+            	var settings = projectModel.ProjectSettings.Project as ExternalEmbeddedProjectSubsystemSettings; 
             	if(settings != null)
             	{
 	                settings.MCUDefinitionFile = newFile;
-	                // Applied only after the new file is stored in the settings, so the refresh
-	                // sees the new path.
-	                buildTarget.d_2();
+	                // Saved only after the new file is stored in the settings, so the project
+	                // is saved (and reloaded) with the new path.
+	                buildTarget.Save();
                 }
             }
             return true;
@@ -180,7 +189,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         catch (Exception ex)
         {
             Exception e = ex;
-            Dialogs2.i1(e);
+            Dialogs2.ShowException(e);
             return false;
         }
     }
@@ -201,11 +210,11 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         }
     }
 
-    public virtual lq1 DefaultLayout
+    public virtual CodeCoverageMode EmbeddedContextTypes
     {
         get
         {
-            return lq1.d;
+            return CodeCoverageMode.RealTimeWatchSupport | CodeCoverageMode.CodeCoverageSupport;
         }
     }
 
@@ -243,9 +252,7 @@ internal abstract class EmbeddedProjectBase2 : t15, ISubsystem, INodeProcessor, 
         {
             return null;
         }
-        // The configured device must be a LoadedBSP.LoadedMCU, otherwise this cast throws outside
-        // the try block.
-        MCU expandedMCU = ((LoadedBSP.LoadedMCU)configuredMCU).ExpandedMCU;
+        MCU expandedMCU = configuredMCU.ExpandedMCU;
         if (expandedMCU == null)
         {
             return null;
