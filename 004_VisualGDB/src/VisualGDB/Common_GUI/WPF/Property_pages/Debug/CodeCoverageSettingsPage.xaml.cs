@@ -7,7 +7,8 @@ using VisualGDB.Backend.Subsystems.Debugging;
 namespace VisualGDB.Common_GUI.WPF.Property_pages.Debug
 {
 	/// <summary>
-	/// The gcov coverage of a Linux debug session (RemoteDebugSubsystemSettings.CodeCoverage):
+	/// The gcov coverage of a Linux or embedded debug session (RemoteDebugSubsystemSettings or
+	/// EmbeddedDebugSubsystemSettings .CodeCoverage):
 	/// whether it is collected, where the reports go, the gcov to use and the extra directories
 	/// whose data is collected (build-time, runtime and base directory of each, one a line).
 	/// </summary>
@@ -62,8 +63,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Debug
 
 			public void ExportSettings(object settingsObject, BuildEventArgs ectx)
 			{
-				var settings = settingsObject.CastToReferenceType<RemoteDebugSubsystemSettings>();
-				settings.CodeCoverage = new RemoteDebugSubsystemSettings.CodeCoverageSettings
+				var coverage = new RemoteDebugSubsystemSettings.CodeCoverageSettings
 				{
 					Enabled = _Enabled,
 					CoverageReportDirectory = string.IsNullOrEmpty(_CoverageReportDirectory) ? null : _CoverageReportDirectory,
@@ -79,11 +79,15 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Debug
 						};
 					}).ToArray(),
 				};
+				if (settingsObject is EmbeddedDebugSubsystemSettings embedded)
+					embedded.CodeCoverage = coverage;
+				else
+					settingsObject.CastToReferenceType<RemoteDebugSubsystemSettings>().CodeCoverage = coverage;
 			}
 
 			public void ImportSettings(object settingsObject, object pendingChanges)
 			{
-				var coverage = settingsObject.CastToReferenceType<RemoteDebugSubsystemSettings>().CodeCoverage;
+				var coverage = settingsObject is EmbeddedDebugSubsystemSettings embedded ? embedded.CodeCoverage : settingsObject.CastToReferenceType<RemoteDebugSubsystemSettings>().CodeCoverage;
 				_Enabled = coverage?.Enabled ?? false;
 				_CoverageReportDirectory = coverage?.CoverageReportDirectory;
 				_GCovExecutableOverride = coverage?.GCovExecutableOverride;
