@@ -258,6 +258,32 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	public virtual string StartupAppName => null;
 
 	/// <summary>
+	/// Raised when the project asks the IDE to build it (an item of its tree, an app, a test): the
+	/// IDE's project node starts the solution build of the project, and the build reads the
+	/// request back.
+	/// </summary>
+	public event EventHandler<EntryBase> BuildRequested;
+
+	/// <summary>
+	/// Queues a build of the project in the IDE; the build runs after the call returns. A project
+	/// that no IDE node hosts has nowhere to build.
+	/// </summary>
+	protected void RebuildProjectAsync(EntryBase request)
+	{
+		var handler = BuildRequested ?? throw new InvalidOperationException("No IDE project hosts " + ProjectFilePath + " to build it");
+		handler(this, request);
+	}
+
+	/// <summary>
+	/// After the project's own startup target or app changed: the IDE is asked to make the project
+	/// the solution's startup project as well.
+	/// </summary>
+	protected void SelectMandatoryApplication()
+	{
+		(Host as Dravidor.ProjectSystems.BaseTypes.IVirtualProjectHost)?.SetAsStartupProject();
+	}
+
+	/// <summary>
 	/// Releases what the project holds when the IDE closes it.
 	/// </summary>
 	public virtual void Dispose()

@@ -199,7 +199,7 @@ class AppSourcesFolder : FolderNode<XilinxVitisProject, ExternalProjectImages.Ex
         protected override string PromptNewFilePath(out string name)
         {
             var items = new List<AddNewProjectItemWindow.Item>();
-            folder.project.FetchNewExternalProjectItems(null, items);
+            folder.project.CollectNewItemTemplates(null, items);
             var window = AddNewProjectItemWindow.Run(AppHost.GUIService, items.ToArray(), folder.Source.Location.FullPath, new ServiceProvider<XilinxVitisProject>(folder.project), null);
 
             // A null or non-string tag on the chosen template becomes an empty name.

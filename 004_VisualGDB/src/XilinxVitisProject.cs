@@ -370,7 +370,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
 
     public void ApplyFileChange(string filePath, bool refresh)
     {
-        GenerateCPPCodeFor(filePath, refresh);
+        SaveSettingsAs(filePath, refresh);
     }
 
     public IProjectTarget StartupApplicationSetting
@@ -619,7 +619,10 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
             // EnvironmentCheckNeeded resets the file version logger, so the next load checks the
             // environment again instead of reusing earlier results.
             if ((type & CoderefreshInitializationType.EnvironmentCheckNeeded) != 0)
-                m_ExistentialToken?.Reset();
+            {
+                m_ExistentialToken?.OnFinished();
+                m_ExistentialToken = AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, true);
+            }
 
             // The previous loader and configuration context are disposed before new ones are made,
             // so a parse that is still running cannot report into a context that has been
@@ -766,7 +769,7 @@ partial class XilinxVitisProject : CMakeProjectModel, ICPPFileSetListProject, IC
     {
         // Threads are aborted before the startup app changes. SelectMandatoryApplication runs
         // after the change is saved.
-        m_LoaderContext?.AbortThreads();
+        DisposeTaskRunner();
 
         vitisSettings.ProjectModeSettings.StartupAppName = app.Title;
         StartupApplicationSetting = app;

@@ -2,9 +2,14 @@ namespace Dravidor.ProjectSystems.BaseTypes
 {
 	/// <summary>
 	/// The IDE node that hosts a project model the package loads itself (ProjectNode): the model's
-	/// side of the IDE project. Nothing outside the node calls it through this interface.
+	/// side of the IDE project.
 	/// </summary>
 	public interface IVirtualProjectHost
 	{
+		/// <summary>
+		/// Makes the project the solution's startup project too, when the user agrees (the model
+		/// asks for it after its own startup target or app changed).
+		/// </summary>
+		void SetAsStartupProject();
 	}
 }
