@@ -177,7 +177,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		{
 			return null;
 		}
-		return new PreservedFileSet(preservedFiles);
+		return new DisposableGroup(preservedFiles);
 	}
 
 	private void Build(XsctSession workspaceModel, ParsedVitisWorkspace workspace, ProjectEntry entry, System.Threading.EventWaitHandle cancelEvent)
@@ -286,10 +286,10 @@ class VitisProjectBuilder : ProjectBuildBase2
 				continue;
 			}
 			// A C-only app holding C++ sources has its Eclipse project file passed to
-			// EclipseProjectWriter.b and forces the full XSCT path.
+			// EclipseProjectFileExtensions.AddCppNature and forces the full XSCT path.
 			if (app.GetAllSourceFiles().FirstOrDefault(IsCppSource) != null)
 			{
-				EclipseProjectWriter.b(app.EclipseProjectFile);
+				EclipseProjectFileExtensions.AddCppNature(app.EclipseProjectFile);
 				rebuildRequired = true;
 			}
 		}
@@ -494,11 +494,11 @@ class VitisProjectBuilder : ProjectBuildBase2
 				}
 				// Unloaded non-library apps are not built, but their state is still recorded
 				// below.
-				if (appArtifact.d != null && (!notLoaded || app.IsLibrary))
+				if (appArtifact.BuildCommand != null && (!notLoaded || app.IsLibrary))
 				{
 					using (context.e4(appArtifact.i))
 					{
-						if (!ProjectBuilder.RunTool(context, context.GetCommandRunner(appArtifact.d.RemoteHost, false), appArtifact.d))
+						if (!ProjectBuilder.RunTool(context, context.GetCommandRunner(appArtifact.BuildCommand.RemoteHost, false), appArtifact.BuildCommand))
 						{
 							throw new Exception("Failed to build " + appArtifact.Title);
 						}
@@ -554,7 +554,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 		// time.
 		if (!File.Exists(bifFile) || controller.Settings.AlwaysRebuildBIFFiles)
 		{
-			workspaceModel.n1(bifFile, platformFile, configuration.AppMappings.Select(mapping => mapping.DomainName).WhereNotNull().Distinct().ToArray());
+			workspaceModel.GenerateBIF(bifFile, platformFile, configuration.AppMappings.Select(mapping => mapping.DomainName).WhereNotNull().Distinct().ToArray());
 			if (!File.Exists(bifFile))
 			{
 				throw new Exception("Failed to generate " + bifFile);
@@ -609,7 +609,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 
 			CommandLineAction sdCardGenCommand = new CommandLineAction
 			{
-				Command = Path.Combine(toolchain.Installation.b, "sdcard_gen.bat"),
+				Command = Path.Combine(toolchain.Installation.BinDirectory, "sdcard_gen.bat"),
 				Arguments = arguments + string.Join(" ", elfFiles.ArraySelect(elf => "--elf \"" + elf.Value.WithForwardSlashes() + "," + elf.Key + "\"")),
 				WorkingDirectory = outputDirectory,
 				Environment = toolchain.BuildEnvironment(null)
@@ -738,9 +738,9 @@ class VitisProjectBuilder : ProjectBuildBase2
 						XilinxSubsystemController.ForgetArtifact(context, appArtifact);
 						// Artifacts with a build command are cleaned by running it with "clean"
 						// appended; the rest are cleaned through XSCT.
-						if (appArtifact.b() && appArtifact.d != null)
+						if (appArtifact.HasMakefiles() && appArtifact.BuildCommand != null)
 						{
-							CommandLineAction commandLineAction = appArtifact.d.Clone();
+							CommandLineAction commandLineAction = appArtifact.BuildCommand.Clone();
 							commandLineAction.AppendArguments("clean");
 							if (!ProjectBuilder.RunTool(context, context.GetCommandRunner(commandLineAction.RemoteHost, false), commandLineAction))
 							{
@@ -800,14 +800,14 @@ class VitisProjectBuilder : ProjectBuildBase2
 		app.GetBuiltArtifacts(toolchain, artifacts);
 		foreach (var artifact in artifacts)
 		{
-			if (artifact.a == null)
+			if (artifact.Makefiles == null)
 			{
 				continue;
 			}
 
 			// A listed file that does not exist ends the whole scan with false, so files after it
 			// are not checked.
-			foreach (string path in artifact.a)
+			foreach (string path in artifact.Makefiles)
 			{
 				file = path;
 				if (!File.Exists(path))

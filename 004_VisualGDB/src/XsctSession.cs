@@ -408,6 +408,15 @@ public class XsctSession : IDisposable
 
 	public void DeleteDomain(string name) => RunCommand("domain remove " + Quote(name));
 
+	/// <summary>
+	/// Writes the boot image description (BIF) of a system for the platform file's boot components
+	/// and the given domains' applications (the system-wizard tool's generate_bif).
+	/// </summary>
+	public void GenerateBIF(string bifFile, string platformFile, string[] domains)
+	{
+		RunCommand("::scw::generate_bif -xpfm " + Quote(platformFile) + " -domains {" + string.Join(" ", domains) + "} -bif " + Quote(bifFile));
+	}
+
 	public void SetActiveDomain(string name) => RunCommand("domain active " + Quote(name));
 
 	/// <summary>

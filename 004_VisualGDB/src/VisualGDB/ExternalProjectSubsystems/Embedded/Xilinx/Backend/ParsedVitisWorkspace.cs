@@ -207,14 +207,21 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
             public string EclipseProjectFile => Path.Combine(BaseDirectory, ".project");
 
             /// <summary>
+            /// Whether the app's Eclipse project builds C++ (has the C++ nature); an app without a
+            /// project file counts as C only.
+            /// </summary>
+            public bool SupportsCPP => File.Exists(EclipseProjectFile) && EclipseProjectFileExtensions.HasCppNature(EclipseProjectFile);
+
+            /// <summary>
             /// The name under which the debugger lists the CPU that the app runs on.
             /// </summary>
             public string DebuggableCPUName => TranslateCPUInstanceToDebuggableCPUName(CPUInstance);
 
             /// <summary>
             /// Adds what the app's active configuration builds (its ELF file or library archive),
-            /// made from the app's sources, headers and linker script; nothing without an active
-            /// configuration.
+            /// made from the app's sources, headers and linker script by the makefile that Vitis
+            /// generated in the configuration's build directory (make of the installation, with
+            /// the app's toolchain first on the path); nothing without an active configuration.
             /// </summary>
             public void GetBuiltArtifacts(VitisToolchain installation, List<BuildArtifact> result)
             {
@@ -223,7 +230,21 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend
                 var inputs = GetAllSourceFiles().Concat(GetAllHeaderFiles());
                 if (LinkerScript != null)
                     inputs = inputs.Concat(new[] { LinkerScript });
-                result.Add(new BuildArtifact { Title = Name, Path = FullPath, Inputs = inputs.ToArray() });
+                var artifact = new BuildArtifact { Title = Name, Path = FullPath, Inputs = inputs.ToArray() };
+                string buildDirectory = ActiveConfiguration.BuildSubdirectory;
+                artifact.Makefiles = new[] { Path.Combine(buildDirectory, "makefile") };
+                if (installation?.Installation.MakePath != null)
+                {
+                    var toolchain = installation.FindToolchain(ContainingWorkspace?.LookupToolchainForApp(this));
+                    artifact.BuildCommand = new ZalmeZa.Commands.CommandLineAction
+                    {
+                        Command = installation.Installation.MakePath,
+                        Arguments = "all",
+                        WorkingDirectory = buildDirectory,
+                        Environment = installation.BuildEnvironment(toolchain.RootDirectory == null ? null : toolchain.BinDirectory),
+                    };
+                }
+                result.Add(artifact);
             }
 
             /// <summary>
