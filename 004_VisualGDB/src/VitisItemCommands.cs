@@ -61,17 +61,17 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 		var context = _Context.GetOrInsertNew(GetTargetPath(target));
 		// Resolved properties are cached per target path and rebuilt only when the cached set is
 		// missing or was never instantiated.
-		if (context.Properties?.WasInstantiated() != true)
+		if (context.Properties?.IsValid() != true)
 		{
 			var props = Resolve(matcher, name, out var _);
-			var backtrace = new ZalmeZa.CodeModel.TargetBacktraceEntry { RawFilePath = ((CMakeProjectModel)_Settings).PropertyEnginePath, LineNumber = 0, StatementName = (target as ParsedVitisWorkspace.ParsedApp)?.Name };
+			var backtrace = new Dravidor.PropertyEngine.TargetBacktraceEntry { RawFilePath = ((CMakeProjectModel)_Settings).ProjectFilePath, LineNumber = 0, StatementName = (target as ParsedVitisWorkspace.ParsedApp)?.Name };
 
-			context.Properties = props.ResolveProperties<ProjectItem, ProjectItem.Factory>(new IRewriteLogger()
+			context.Properties = props.CreateProperties<ProjectItem, ProjectItem.Factory>(new IRewriteLogger()
 			{
-				PrefixBacktrace = new[] { backtrace },
-				UseConfidenceLevels = new ConfidenceLevelOptions { ConstantBacktraceEntry = backtrace, AllowInference = true },
+				Backtrace = new[] { backtrace },
+				Statement = new Dravidor.PropertyEngine.StatementReference { Backtrace = backtrace, IsPrimary = true },
 				BaseDirectory = target.BaseDirectory
-			}, _Evaluator, null, _Environment, this, PropertyResolutionMode.Default) ?? throw new Exception($"Failed to instantiate structured properties for {target.FullPath}");
+			}, _Evaluator, null, _Environment, this) ?? throw new Exception($"Failed to instantiate structured properties for {target.FullPath}");
 		}
 		return context.Properties;
 	}
@@ -383,8 +383,8 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 
 		// Both lists are loaded into hash sets, so duplicate entries already in the properties
 		// collapse and are written back only once.
-		var selectedPaths = PropertyExtensions.GetList(backend.GetProperty("ld.libpath", true)).ToHashSet(null);
-		var selectedNames = PropertyExtensions.GetList(backend.GetProperty("ld.libraries", true)).ToHashSet(null);
+		var selectedPaths = PropertyExtensions.GetList(backend.FindProperty("ld.libpath", true)).ToHashSet(null);
+		var selectedNames = PropertyExtensions.GetList(backend.FindProperty("ld.libraries", true)).ToHashSet(null);
 
 		foreach (var app in apps)
 		{
@@ -429,8 +429,8 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 			// confirming with no changes leaves the property set untouched.
 			if(modified)
 			{
-				PropertyExtensions.SetList(backend.GetProperty("ld.libpath", true), selectedPaths.ToArray());
-				PropertyExtensions.SetList(backend.GetProperty("ld.libraries", true), selectedNames.ToArray());
+				PropertyExtensions.SetList(backend.FindProperty("ld.libpath", true), selectedPaths.ToArray());
+				PropertyExtensions.SetList(backend.FindProperty("ld.libraries", true), selectedNames.ToArray());
 			}
 		}
 	}
