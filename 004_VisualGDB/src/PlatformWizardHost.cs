@@ -76,13 +76,13 @@ internal static class PlatformWizardHost
 			info.AppParams = app.Parameters;
 		};
 
-		var w = new Dravidor.GUI.Portable.Dialogs.WizardWindow(AppHost.GUIService, "New Xilinx Platform", new Dravidor.GUI.Portable.Dialogs.WizardPageController[] { platform, domain, app }) { Width = 870, Height = 700 };
+		var w = new Dravidor.GUI.Portable.Dialogs.WizardController("New Xilinx Platform", new Dravidor.GUI.Portable.Dialogs.WizardPageController[] { platform, domain, app }, AppHost.GUIService, 870, 700);
 		Dravidor.GUI.Portable.Legacy.ItemizedAction<int> wizard = progressAction =>
 		{
 			return create(info, context, progressAction);
 		};
 
-		w.Controller.WizardFinishing += (s1, e) =>
+		w.WizardFinishing += (s1, e) =>
 		{
 			// The three step names match the three ReportTaskCompletion calls in create, one per
 			// step.
@@ -93,7 +93,7 @@ internal static class PlatformWizardHost
 				"Creating App..."
 			});
 		};
-		AppHost.d3(w);
+		w.TryRun();
 	}
 
 	private static int create(PlatformWizardData info, XsctSession context, Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter progressAction)
@@ -104,7 +104,7 @@ internal static class PlatformWizardHost
 		{
 			// The platform must exist before the domain and app calls, which name it by its label
 			// and path.
-			context.p(info.PlatformParams.Path, info.PlatformParams.Label, info.DomainParams.Processor, info.PlatformParams.Key, info.XsaPath);
+			context.CreatePlatform(info.PlatformParams.Path, info.PlatformParams.Label, info.DomainParams.Processor, info.PlatformParams.Key, info.XsaPath);
 			progressAction.ReportTaskCompletion(true);
 
 			context.CreateDomain(info.DomainParams.Name, info.DomainParams.OS, info.DomainParams.Architecture, "cpp", info.DomainParams.Processor, info.AppParams.Template);

@@ -68,13 +68,13 @@ internal static class WorkspaceImport
 			info.AppParams = app.Parameters;
 		};
 
-		var w = new Dravidor.GUI.Portable.Dialogs.WizardWindow(AppHost.GUIService, "New Xilinx Platform", new Dravidor.GUI.Portable.Dialogs.WizardPageController[] { domain, app }) { Width = 870, Height = 700 };
+		var w = new Dravidor.GUI.Portable.Dialogs.WizardController("New Xilinx Platform", new Dravidor.GUI.Portable.Dialogs.WizardPageController[] { domain, app }, AppHost.GUIService, 870, 700);
 		Dravidor.GUI.Portable.Legacy.ItemizedAction<int> wizard = progressAction =>
 		{
 			return create(info, context, progressAction);
 		};
 
-		w.Controller.WizardFinishing += (s1, e) =>
+		w.WizardFinishing += (s1, e) =>
 		{
 			// Three labels for three steps; the first step reloads the platform by name in case
 			// the workspace state changed while the wizard was open.
@@ -85,7 +85,7 @@ internal static class WorkspaceImport
 				"Creating app..."
 			});
 		};
-		AppHost.d3(w);
+		w.TryRun();
 	}
 
 	private static int create(ImportWizardData info, XsctSession context, Dravidor.GUI.Portable.Legacy.IItemizedProgressReporter progressAction)

@@ -113,18 +113,14 @@ static class XilinxDomainWizard
             context.Tools = appPage.Parameters;
         };
 
-        var wizard = new WizardWindow(AppHost.MainWindow, "New Xilinx " + kind, new WizardPageController[] { domainPage, appPage })
-        {
-            Width = 870,
-            Height = 700
-        };
-        wizard.Controller.WizardFinishing += (s, e) =>
+        var wizard = new WizardController("New Xilinx " + kind, new WizardPageController[] { domainPage, appPage }, AppHost.GUIService, 870, 700);
+        wizard.WizardFinishing += (s, e) =>
         {
             // Runs only once the wizard is finishing, when both pages have exported into the
             // shared context.
             AppHost.ActionRunner.RunItemized<int>(reporter => RunCreation(context, tools, reporter, library), "Creating " + kind, default(ErrorHandler), new[] { "Loading platform...", "Creating " + kind + "..." });
         };
-        AppHost.ShowWizardWindow(wizard);
+        wizard.TryRun();
     }
 
     static int RunCreation(DomainContext context, XsctSession tools, IItemizedProgressReporter reporter, bool isLibrary)

@@ -409,6 +409,42 @@ public class XsctSession : IDisposable
 	public void DeleteDomain(string name) => RunCommand("domain remove " + Quote(name));
 
 	/// <summary>
+	/// Creates a platform from a hardware (XSA) file in the output directory, with a first domain
+	/// of the given operating system on the processor.
+	/// </summary>
+	public void CreatePlatform(string name, string hardwareFile, string processor, string os, string outputDirectory)
+	{
+		RunCommand("platform create -name " + Quote(name) + " -hw " + Quote(hardwareFile) + " -proc " + Quote(processor) + " -os " + Quote(os) + " -out " + Quote(outputDirectory));
+	}
+
+	/// <summary>
+	/// The processors of a hardware (XSA) file, as a domain names them (-proc).
+	/// </summary>
+	public string[] GetProcessors(string hardwareFile)
+	{
+		RunCommand("hsi::open_hw_design " + Quote(hardwareFile));
+		try
+		{
+			return RunCommand("join [hsi::get_cells -hier -filter {IP_TYPE==PROCESSOR}] \\n").Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
+		}
+		finally
+		{
+			RunCommand("hsi::close_hw_design [hsi::current_hw_design]");
+		}
+	}
+
+	/// <summary>
+	/// The operating systems that a domain can run (-os), from the software repositories.
+	/// </summary>
+	public string[] GetOSList() => ParseListing(RunCommand("repo -os"));
+
+	/// <summary>
+	/// The application templates that an app can be created from (-template), from the software
+	/// repositories.
+	/// </summary>
+	public string[] GetAppTemplateList() => ParseListing(RunCommand("repo -apps"));
+
+	/// <summary>
 	/// Writes the boot image description (BIF) of a system for the platform file's boot components
 	/// and the given domains' applications (the system-wizard tool's generate_bif).
 	/// </summary>
