@@ -436,13 +436,24 @@ public class XsctSession : IDisposable
 	/// <summary>
 	/// The operating systems that a domain can run (-os), from the software repositories.
 	/// </summary>
-	public string[] GetOSList() => ParseListing(RunCommand("repo -os"));
+	public string[] GetOSList() => ParseNames(RunCommand("repo -os"));
 
 	/// <summary>
 	/// The application templates that an app can be created from (-template), from the software
 	/// repositories.
 	/// </summary>
-	public string[] GetAppTemplateList() => ParseListing(RunCommand("repo -apps"));
+	public string[] GetAppTemplateList() => ParseNames(RunCommand("repo -apps"));
+
+	/// <summary>
+	/// The names that a repository listing prints: the first column of its table, or, without a
+	/// table, one name per line (template names have spaces in them).
+	/// </summary>
+	static string[] ParseNames(string[] output)
+	{
+		if (output.Any(l => l.Trim().Length > 0 && l.Trim().Trim('=', ' ').Length == 0))
+			return ParseListing(output);
+		return output.Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
+	}
 
 	/// <summary>
 	/// Writes the boot image description (BIF) of a system for the platform file's boot components
