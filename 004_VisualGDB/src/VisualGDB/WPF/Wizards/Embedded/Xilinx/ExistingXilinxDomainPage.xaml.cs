@@ -20,10 +20,16 @@ namespace VisualGDB.WPF.Wizards.Embedded.Xilinx
 			DataContext = Controller = new ControllerImpl(this);
 		}
 
+		/// <summary>
+		/// A row of the domain list (the report's fields as properties, which the list binds to).
+		/// </summary>
 		public class DomainItem
 		{
 			public DomainProperties Domain { get; set; }
 			public string ExistingApp { get; set; }
+			public string Name => Domain.Name;
+			public string Processor => Domain.Processor;
+			public string OS => Domain.OS;
 		}
 
 		public class ControllerImpl : WizardPageController
