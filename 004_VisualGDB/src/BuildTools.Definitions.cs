@@ -45,7 +45,7 @@ public static partial class BuildTools
 				Statement = new StatementReference { Backtrace = backtrace[i], IsPrimary = true },
 				Location = backtrace[i],
 				Definition = definition,
-				Dependencies = target.Statements.EnsureNotNull().ArraySelect(s => target.ExpandBacktrace(s.Backtrace)).ArraySelect(e => new BuildRuleInfo { Statement = e.ToStatementReference(), Location = e }),
+				Dependencies = target.Statements.EnsureNotNull().ArraySelect(s => target.ExpandBacktrace(s.Backtrace)).ArraySelect(e => new BuildRuleInfo { Statement = new StatementReference { Backtrace = e, IsPrimary = true }, Location = e }),
 			};
 		}
 		return null;

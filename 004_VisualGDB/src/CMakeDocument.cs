@@ -146,17 +146,20 @@ public class CMakeStatement : FileStatement<CMakeArgument.CMakeCommand, CMakeDoc
 		{
 			int index = Items.FindIndex(x => x.Text == text);
 			if (index >= 0)
-			{
-				Items.RemoveAt(index);
-				_Statement.MarkChanged();
-				// A comment that ended the removed argument's line goes with it.
-				var comments = _Statement.rawStatement.Comments;
-				comments.RemoveAll(x => x.ArgumentsBefore == index + 1 && !x.OwnLine);
-				foreach (var comment in comments)
-					if (comment.ArgumentsBefore > index)
-						comment.ArgumentsBefore--;
-			}
+				RemoveAt(index);
 			return index;
+		}
+
+		public void RemoveAt(int index)
+		{
+			Items.RemoveAt(index);
+			_Statement.MarkChanged();
+			// A comment that ended the removed argument's line goes with it.
+			var comments = _Statement.rawStatement.Comments;
+			comments.RemoveAll(x => x.ArgumentsBefore == index + 1 && !x.OwnLine);
+			foreach (var comment in comments)
+				if (comment.ArgumentsBefore > index)
+					comment.ArgumentsBefore--;
 		}
 
 		public void Insert(int index, string text)

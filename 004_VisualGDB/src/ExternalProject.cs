@@ -25,6 +25,8 @@ partial class ExternalProject : ComponentReference
     /// </summary>
     IItemIndex ComponentReference.Owner { get { return Configuration; } }
 
+    CodeModel2.ComponentSource ComponentReference.MappedTo { get { return Source; } }
+
     /// <summary>
     /// Resetting is not supported and always throws.
     /// </summary>

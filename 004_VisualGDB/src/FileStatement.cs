@@ -141,6 +141,8 @@ public abstract class FileStatement<_RawStatementType, _FileType> : ISourceRange
 
 	IItemIndex ComponentReference.Owner => (IItemIndex)File;
 
+	CodeModel2.ComponentSource ComponentReference.MappedTo => Metadata;
+
 	public virtual void Validate()
 	{
 		if (_IsDisabled)

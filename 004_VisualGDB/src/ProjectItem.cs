@@ -40,6 +40,8 @@ internal partial class ProjectItem : ComponentReference
         get { return Source; }
     }
 
+    CodeModel2.ComponentSource ComponentReference.MappedTo => Parent;
+
     public void Initialize()
     {
     }

@@ -16,26 +16,26 @@ public class StatementDefinitionParser : ParserBase
 	public StatementDefinition[] ParseStatements(string code)
 	{
 		var types = new List<StatementDefinition>();
-		var lines = SplitTopLevelLines(code);
+		var lines = b(code);
 		var statementTypeRe = new Regex(@"([a-zA-Z0-9_]+)(|\(.*\))$");
 		var fieldSplitter = new Regex(@"([a-zA-Z0-9_]+)[ \t]*\((.*)\)[ \t]*$");
 
 		for (int i = 0;i < lines.Length; i++)
 		{
-			var typeMatch = statementTypeRe.Match(lines[i].Content);
+			var typeMatch = statementTypeRe.Match(lines[i].c);
 			if (!typeMatch.Success)
 			{
-				Error("Unexpected statement definition", lines[i].Backtrace);
+				m("Unexpected statement definition", lines[i].b);
 				continue;
 			}
-			if (lines[i].Indentation != 0)
+			if (lines[i].a != 0)
 			{
-				Error("Unexpected indentation", lines[i].Backtrace);
+				m("Unexpected indentation", lines[i].b);
 				continue;
 			}
 			string name = typeMatch.Groups[1].Value;
 			var arguments = typeMatch.Groups[2].Value.Trim(new char[] { '(', ')' }).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ArraySelect(a => new StatementDefinition.Parameter2(a));
-			var backtrace = lines[i].Backtrace;
+			var backtrace = lines[i].b;
 
 			Dictionary<string, string> fields = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
 
@@ -43,7 +43,7 @@ public class StatementDefinitionParser : ParserBase
 			// and a repeated key keeps the last value.
 			for (i = i + 1; i < lines.Length; i++)
 			{
-				if (lines[i].Indentation == 0)
+				if (lines[i].a == 0)
 				{
 					// Step back so the outer loop's increment lands on this unindented line again,
 					// and it is parsed as the next definition instead of being skipped.
@@ -52,11 +52,11 @@ public class StatementDefinitionParser : ParserBase
 				}
 				else
 				{
-					int colon = lines[i].Content.IndexOf(':');
+					int colon = lines[i].c.IndexOf(':');
 					if (colon == -1)
-						Error("Unexpected statement property", lines[i].Backtrace);
+						m("Unexpected statement property", lines[i].b);
 					else
-						fields[lines[i].Content.Substring(0, colon).Trim()] = lines[i].Content.Substring(colon + 1).Trim();
+						fields[lines[i].c.Substring(0, colon).Trim()] = lines[i].c.Substring(colon + 1).Trim();
 				}
 			}
 
@@ -161,7 +161,7 @@ public class StatementDefinitionParser : ParserBase
 			}
 			catch (ParserSetting ex)
 			{
-				Error(ex.Message, ex.BackTrace);
+				m(ex.Message, ex.BackTrace);
 			}
 		}
 		return types.ToArray();
@@ -261,7 +261,7 @@ public class StatementDefinitionParser : ParserBase
 		var definitions = parser.ParseStatements(code);
 		// The router is given the parser's error list and the source text, so mistakes found
 		// during parsing go along with the table.
-		var router = new StatementRouter<CMakeStatement, BuildRequest>(parser.Errors, new InputSource[] { InputSource.FromText(code) });
+		var router = new StatementRouter<CMakeStatement, BuildRequest>(parser.h, new InputSource[] { InputSource.d(code) });
 		foreach (var definition in definitions)
 			router.Register(definition);
 		return router;

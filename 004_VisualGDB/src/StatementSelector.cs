@@ -18,10 +18,10 @@ public abstract class StatementSelector
     {
         if (statementNames == null)
         {
-            if (logger.PrimaryTarget.IsResolved)
-                return logger.PrimaryTarget.Entry;
+            if (logger.Statement.IsPrimary)
+                return logger.Statement.Backtrace;
             if (throwIfMissing)
-                throw new Exception("Multiple targets defined at " + logger.PrimaryTarget.Entry.StatementName);
+                throw new Exception("Multiple targets defined at " + logger.Statement.Backtrace.StatementName);
             return default(TargetBacktraceEntry);
         }
 
@@ -132,14 +132,14 @@ public abstract class StatementSelector
         public override IEnumerable<_Statement> SelectStatements<_Statement, _NewStatementArgs>(IRewriteLogger logger, IStatementFactory<_Statement, _NewStatementArgs> factory, bool throwIfMissing)
         {
             List<_Statement> result = new List<_Statement>();
-            foreach (var target in logger.Targets.EnsureNotNull())
+            foreach (var target in logger.Dependencies.EnsureNotNull())
             {
-                if (target.IsResolved && target.Entry.StatementName != null && StatementNames.Contains(target.Entry.StatementName, StringComparer.InvariantCultureIgnoreCase))
+                if (target.IsPrimary && target.Backtrace.StatementName != null && StatementNames.Contains(target.Backtrace.StatementName, StringComparer.InvariantCultureIgnoreCase))
                 {
-                    IStatementList<_Statement, _NewStatementArgs> list = factory.CreateStatement(target.Entry.RawFilePath);
+                    IStatementList<_Statement, _NewStatementArgs> list = factory.CreateStatement(target.Backtrace.RawFilePath);
                     if (list != null)
                     {
-                        _Statement statement = list.GetStatement(target.Entry.ZeroBasedLineNumber);
+                        _Statement statement = list.GetStatement(target.Backtrace.ZeroBasedLineNumber);
                         if (statement != null)
                             result.Add(statement);
                     }
