@@ -170,7 +170,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// </summary>
     public void AddTestFramework()
     {
-        CMakeDocument document = GetProjectFile(m_Project.ActiveSourceDocument.Path + "/CMakeLists.txt");
+        CMakeDocument document = GetProjectFile(m_Project.ProjectLocation.Path + "/CMakeLists.txt");
         CMakeStatement projectStatement = null;
         foreach (CMakeStatement statement in document.Statements)
         {
@@ -212,11 +212,11 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// </summary>
     public void AddReferenceToCMakeDirectory(ProjectTarget target)
     {
-        BrowseSettings directory = m_Project.GetBrowseSettings(target?.SourceDirectory ?? m_Project.ActiveSourceDocument.Path);
+        BrowseSettings directory = m_Project.GetBrowseSettings(target?.SourceDirectory ?? m_Project.ProjectLocation.Path);
         string selectedFile;
         if (m_Project.RemoteFileSystem != null)
         {
-            using (CommandRunner2 runner = AppHost.ActionRunner.Connections.Connect(m_Project.RemoteHost, ConnectionPurpose.FileBrowsing, null))
+            using (CommandRunner2 runner = AppHost.ActionRunner.Connections.Connect(m_Project.RemoteHost, ConnectionMode.Generic, null))
             {
                 selectedFile = AppHost.ShowRemoteFileDialog(runner, null, directory.Path, m_Project.RemoteHost.HostName, FileDialogType.Open);
                 if (selectedFile == null)
@@ -243,7 +243,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
     /// </summary>
     protected string AppendSubdirectory(string file, ProjectTarget target)
     {
-        BrowseSettings directory = m_Project.GetBrowseSettings(target?.SourceDirectory ?? m_Project.ActiveSourceDocument.Path);
+        BrowseSettings directory = m_Project.GetBrowseSettings(target?.SourceDirectory ?? m_Project.ProjectLocation.Path);
         string relativePath;
         // SSH projects use POSIX-style relative paths; local ones are computed natively and then
         // changed to forward slashes for CMake.
@@ -383,7 +383,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
     protected virtual ComponentLocation GetBaseDefinitions()
     {
-        return m_Project.TargetDefinitions.Location;
+        return m_Project.TargetDefinitions;
     }
 
     public bool IsRefreshing
@@ -477,9 +477,10 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         if (record.PendingName != null)
             throw new UnsavedTargetException("Cannot modify a target that has unsaved name changes.");
 
-        // A missing backtrace causes a warning, but the edit still continues.
+        // A missing backtrace (a CMake too old to report statement locations) offers the
+        // instructions and cancels the edit.
         if (target.BacktraceEntries.IsNullOrEmpty())
-            CMakeProject.ShowOldCMakeWarning();
+            CMakeProject.ShowCMakeVersionWarning();
 
         // Properties are reloaded when missing or out of date, unless the caller asked to skip
         // loading.
@@ -731,7 +732,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         {
             bool exists = m_Project.SourceFileExists(listFile);
             BrowseSettings parentListFile = default(BrowseSettings);
-            BrowseSettings root = m_Project.ActiveSourceDocument;
+            BrowseSettings root = m_Project.ProjectLocation;
             // Searches upwards from the parent directory for the closest CMakeLists.txt that is
             // already part of the project, staying inside the source root.
             for (BrowseSettings parent = directory.GetParent(); parent.IsWithin(root); parent = parent.GetParent())
@@ -1019,7 +1020,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             // refresh.
             if (reloadRequired)
             {
-                m_Project.ReloadConfigurationState();
+                m_Project.Reconfigure();
                 return;
             }
 
@@ -1260,7 +1261,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         HashSet<string> keywords = GetTargetTypeKeywords(target);
         StatementRouter<CMakeStatement, BuildRequest> router = definition.GetStatementRouter(keywords, true) ?? throw new Exception("Failed to load statement descriptors for " + target.RawModel?.name);
         PropertyDescriptorSet parseResult = definition.GetParseResult(keywords, null) ?? throw new Exception("Failed to load property descriptors for " + target.RawModel?.name);
-        PropertySet properties = parseResult.CreateProperties<CMakeStatement, BuildRequest>(context, m_FileContext, null, router, this, InstantiationMode.Editable)
+        PropertySet properties = parseResult.CreateProperties<CMakeStatement, BuildRequest>(context, m_FileContext, null, router, this)
             ?? throw new Exception("Failed to instantiate structured properties for " + target.RawModel?.name);
 
         Diagnostics2.Log.Info("Created property list for " + target.RawModel?.name + " using " + router.Plugins.FirstOrDefault().Name + " and " + parseResult.Sources.FirstOrDefault().Name);
@@ -1325,7 +1326,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
             string path = GetSourceReference(target, entry, false);
             StatementRouter<CMakeStatement, BuildRequest> router = definition.GetStatementRouter(keywords, true) ?? throw new Exception("Failed to load statement descriptors for " + entry);
             PropertyDescriptorSet parseResult = definition.GetParseResult(keywords, entry) ?? throw new Exception("Failed to load property descriptors for " + entry);
-            return parseResult.CreateProperties<CMakeStatement, BuildRequest>(record.RewriteContext, m_FileContext, path, router, this, InstantiationMode.Editable)
+            return parseResult.CreateProperties<CMakeStatement, BuildRequest>(record.RewriteContext, m_FileContext, path, router, this)
                 ?? throw new Exception("Failed to instantiate structured properties for " + entry);
         }
 
@@ -1538,7 +1539,7 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
 
         WriteLibraryDefinition(context, importResult.CMakeTargetName, sources, importResult.AutoAddIncludes ? includeDirs : null);
         AppendSubdirectory(listFile, null);
-        m_Project.ReloadConfigurationState();
+        m_Project.Reconfigure();
     }
 
     protected virtual void WriteLibraryDefinition(ParseContext2 context, string targetName, string[] sources, string[] includeDirs)
@@ -1917,6 +1918,12 @@ internal partial class CMakeEditManager : TargetResolver<ProjectTarget, BuildToo
         public readonly INamed Token;
 
         public bool HasChanged => IsSelected != WasSelectedInitially;
+
+        /// <summary>
+        /// A property entry that is not a plain name (a variable or a generator expression): the
+        /// dialog's ticks do not add or remove it.
+        /// </summary>
+        public bool UsesSpecialSyntax => Token != null && Name != null && (Name.Contains("${") || Name.Contains("$<"));
 
         public EditableTargetReference(ProjectTarget target, ReferenceSource source, bool isSelected)
         {

@@ -14,6 +14,16 @@ internal class BuildFlagDefinition
 
 	public readonly LinkerFlags Linker = new LinkerFlags();
 
+	/// <summary>
+	/// The target's structured properties that the flags set (by name, to a string or bool).
+	/// </summary>
+	public PropertyList Properties;
+
+	public class PropertyList
+	{
+		public PropertyAssignment[] Items;
+	}
+
 	public static BuildFlagDefinition ForLibraries(string[] inputs, string[] directories, string[] libraries)
 	{
 		var result = new BuildFlagDefinition();

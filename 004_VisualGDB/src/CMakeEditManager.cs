@@ -177,7 +177,7 @@ internal partial class CMakeEditManager
             {
                 string sourcePrefix = SourceDirectory + "/";
                 string destinationPrefix = DestinationDirectory + "/";
-                ProjectModel2.BuildConfig.CMakeSourceFile[] files = SourceTarget.AllSourceFiles.Where(x => x.Entry.Path.StartsWith(sourcePrefix)).ToArray();
+                ProjectModel2.BuildConfig.CMakeSourceFile[] files = SourceTarget.ActiveSourceFiles.Where(x => x.File.Path.StartsWith(sourcePrefix)).ToArray();
                 if (files.Length == 0)
                     throw new Exception("Could not find any source files under " + sourcePrefix);
 

@@ -465,6 +465,79 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     string[] CMakeInputFiles => m_CodeModel?.Files?.Inputs?.ArraySelect(x => x.path);
 
+    /// <summary>
+    /// The targets of the code model last received (none before the first one).
+    /// </summary>
+    public IEnumerable<ProjectModel2.ProjectTarget> CodeModelTargets => m_CodeModel?.Model?.Targets ?? new ProjectModel2.ProjectTarget[0];
+
+    static ComponentLocation s_TargetDefinitions;
+
+    /// <summary>
+    /// The CMake target definitions that come with the program (CMake\TargetDefinitions under its
+    /// directory); a project's custom definition directory is layered over them.
+    /// </summary>
+    public ComponentLocation TargetDefinitions
+    {
+        get
+        {
+            if (s_TargetDefinitions == null)
+                s_TargetDefinitions = new ComponentLocation(Path.Combine(AppHost.InstallDirectory, "CMake", "TargetDefinitions"), Diagnostics2.Log, null);
+            return s_TargetDefinitions;
+        }
+    }
+
+    /// <summary>
+    /// A target that a test framework package defines (its sources are under the test
+    /// frameworks directory).
+    /// </summary>
+    public static bool IsTestFrameworkTarget(ProjectModel2.ProjectTarget target)
+    {
+        string directory = target?.SourceDirectory;
+        if (directory == null)
+            return false;
+        string root = Path.GetFullPath(AppHost.TestFrameworksDirectory).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+        return (Path.GetFullPath(directory).TrimEnd('\\', '/') + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.InvariantCultureIgnoreCase);
+    }
+
+    /// <summary>
+    /// How a target's build script names one of its sources: relative to the target's source
+    /// directory, with forward slashes. With nullIfSame, null when that is the entry's own path.
+    /// </summary>
+    public virtual string GetSourceDisplayPath(ProjectModel2.ProjectTarget target, ComponentEntry source, bool nullIfSame = false)
+    {
+        string path = target?.SourceDirectory == null ? source.FullPath : PathUtil2.MakeRelative(target.SourceDirectory, source.FullPath, true);
+        path = path.Replace('\\', '/');
+        if (nullIfSame && path == source.Path.Replace('\\', '/'))
+            return null;
+        return path;
+    }
+
+    /// <summary>
+    /// Writes a new file of the project and returns its path. An existing file is overwritten
+    /// only after the user agrees (when askBeforeOverwriting; otherwise it is an error); with
+    /// suppressNotifications the project's own change notifications for it are held back while
+    /// it is written.
+    /// </summary>
+    public string CreateFile(BrowseSettings directory, string name, string contents, bool askBeforeOverwriting, bool suppressNotifications)
+    {
+        BrowseSettings file = directory.GetChild(name);
+        string path = file.LocalPath ?? throw new Exception("Cannot create " + file.Path + ": it is not on this computer");
+        if (File.Exists(path))
+        {
+            if (!askBeforeOverwriting)
+                throw new Exception(path + " already exists");
+            if (!Dialogs2.AskYesNo(path + " already exists. Do you want to overwrite it?"))
+                throw new OperationCanceledException();
+        }
+
+        using (suppressNotifications ? SuppressChangeNotifications(Priority3.Medium, new[] { path }) : null)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, contents ?? "");
+        }
+        return path;
+    }
+
     protected virtual void FillDebugInfo(IDELevelProjectInfoForDebugging a, BuildConfigurationBase b, CMakeTargetItem c)
     {
         FillProjectInfo(a, b);
@@ -1704,9 +1777,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     }
 
                     if (autoDiscovery?.d?.Count > 0)
-                        target.p1 = autoDiscovery.d.ToArray();
+                        target.ComponentEntries = autoDiscovery.d.ToArray();
 
-                    target.i1 = discoverySpecs.OfType<RegexHeaderDiscovery>().Select(s => s.d()).ToArray();
+                    target.ResourceDirectories = discoverySpecs.OfType<RegexHeaderDiscovery>().Select(s => s.d()).ToArray();
                 }
                 catch (Exception ex)
                 {

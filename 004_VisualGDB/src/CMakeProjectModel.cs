@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using MeldeTia.Tools;
 
 /// <summary>
 /// The base of every project model that the project tree, the build and the project-load checks
@@ -275,6 +276,41 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	/// are on this computer.
 	/// </summary>
 	public IFileTransferer RemoteFileSystem { get; protected set; }
+
+	readonly Dictionary<string, int> m_SuppressedPaths = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
+
+	/// <summary>
+	/// Holds back the project's reaction to changes of the given files (the project's own edits:
+	/// files it creates, renames or deletes) until the result is disposed.
+	/// </summary>
+	public IDisposable SuppressChangeNotifications(Priority3 priority, string[] paths)
+	{
+		string[] fullPaths = paths.EnsureNotNull().Select(p => Path.GetFullPath(p)).ToArray();
+		lock (m_SuppressedPaths)
+			foreach (var path in fullPaths)
+				m_SuppressedPaths[path] = m_SuppressedPaths.TryGetValue(path, out int count) ? count + 1 : 1;
+
+		return new ActionDisposable(() =>
+		{
+			lock (m_SuppressedPaths)
+				foreach (var path in fullPaths)
+					if (m_SuppressedPaths.TryGetValue(path, out int count) && --count > 0)
+						m_SuppressedPaths[path] = count;
+					else
+						m_SuppressedPaths.Remove(path);
+		});
+	}
+
+	/// <summary>
+	/// A file of the project that its tree node is about to rename on disk: both names are held
+	/// back from change notifications until the returned handle is disposed.
+	/// </summary>
+	public IDisposable RenameLocalFile(string oldPath, string newPath) => SuppressChangeNotifications(Priority3.Medium, new[] { oldPath, newPath });
+
+	/// <summary>
+	/// Files of the project that are about to be deleted (see RenameLocalFile).
+	/// </summary>
+	public IDisposable DeleteLocalFiles(Priority3 priority, string[] paths) => SuppressChangeNotifications(priority, paths);
 
 	/// <summary>
 	/// The configuration that the IDE has made active (null until it sets one).

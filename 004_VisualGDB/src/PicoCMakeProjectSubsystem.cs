@@ -382,6 +382,6 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			}
 		}
 
-		references.Items = references.Items.Concat(components.Select(s => new CMakeEditManager.EditableTargetReference(s.Value.TargetName, "(" + s.Value.TargetName + ")", false, new ReferenceKey { Value = s.Value.TargetName }) { Name = s.Value.UserFriendlyName, Icon = ProjectReferenceIcon.RaspberryPi, IsEditable = true })).ToArray();
+		references.Items = references.Items.Concat(components.Select(s => new CMakeEditManager.EditableTargetReference(s.Value.TargetName, "(" + s.Value.TargetName + ")", false, new ReferenceKey { Name = s.Value.TargetName }) { Name = s.Value.UserFriendlyName, Icon = ProjectReferenceIcon.RaspberryPi, IsEditable = true })).ToArray();
 	}
 }

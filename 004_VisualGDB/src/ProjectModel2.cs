@@ -324,6 +324,12 @@ public partial class ProjectModel2 : IIdentifiable
 
 			public readonly bool IsGenerated;
 
+			/// <summary>
+			/// Excluded from the build (HEADER_FILE_ONLY) by an edit that the next load of the
+			/// model has not reported yet.
+			/// </summary>
+			public bool IsExcluded;
+
 			public bool? Tag;
 
 			public ProjectTarget Target;
@@ -493,6 +499,12 @@ public partial class ProjectModel2 : IIdentifiable
 		public ComponentEntry ArtifactDirectory { get; set; }
 
 		public DebugOnlyTarget DebugTarget { get; set; }
+
+		/// <summary>
+		/// The header files that header discovery found for the target (the build lists only the
+		/// files it compiles).
+		/// </summary>
+		public ComponentEntry[] ComponentEntries { get; set; }
 
 		public IEnumerable<BuildConfig.CMakeSourceFile> ActiveSourceFiles => BuildData.Sources.EnsureNotNull().Where(s => s.File != null && !s.IsGenerated);
 

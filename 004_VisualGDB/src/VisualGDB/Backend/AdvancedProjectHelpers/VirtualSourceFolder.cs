@@ -71,6 +71,29 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		/// A folder of the tree as it is shown for one target: its subfolders and the file nodes
 		/// that it lists.
 		/// </summary>
+		/// <summary>
+		/// Renames the file in this folder and its subfolders (the new name replaces the last part
+		/// of its path), or removes it when newName is empty.
+		/// </summary>
+		public void RemoveOrRenameAllReferencesToFileRecursively(string fileName, string newName)
+		{
+			for (int i = Files.Count - 1; i >= 0; i--)
+			{
+				if (!PathComparer.Instance.Equals(Files[i], fileName))
+					continue;
+				if (string.IsNullOrEmpty(newName))
+					Files.RemoveAt(i);
+				else
+				{
+					int slash = Files[i].LastIndexOfAny(new[] { '/', '\\' });
+					Files[i] = Files[i].Substring(0, slash + 1) + newName;
+				}
+			}
+
+			foreach (var subfolder in Subfolders)
+				subfolder.RemoveOrRenameAllReferencesToFileRecursively(fileName, newName);
+		}
+
 		internal class BackendObject<_ProjectType, _IconIndexType, _TargetType> : IIdentifiable
 			where _ProjectType : CMakeProjectModel
 			where _IconIndexType : Enum
