@@ -11,6 +11,7 @@ using VisualGDB.Android;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
+using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Common_GUI.WPF.Property_pages;
 using VisualGDB.Common_GUI.WPF.Property_pages.Build;
 using VisualGDB.Common_GUI.WPF.Property_pages.Embedded;
@@ -173,7 +174,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		if (cmakeSettings.ExplicitDebugTarget != null)
 			return cmakeSettings.ExplicitDebugTarget;
 
-		string cmakeListsFile = Path.Combine(Path.Combine(env.ExpandStringWithMacros("$(LocalSourceDir)"), cmakeSettings.RelativeSourceDirectory), "CMakeLists.txt");
+		string cmakeListsFile = Path.Combine(Path.Combine(env.ExpandVariables("$(LocalSourceDir)"), cmakeSettings.RelativeSourceDirectory), "CMakeLists.txt");
 		string name = ResolveBuildOutputName(cmakeListsFile, cmakeSettings.MainCMakeTarget, projectBackend is LinuxProjectSubsystem);
 		if (string.IsNullOrEmpty(name))
 			return "";
@@ -199,7 +200,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 	{
 		if (string.IsNullOrEmpty(GetBuildOutputPath(projectBackend, env, mapping, ideInfo)))
 		{
-			string cfgDir = env.ExpandStringWithMacros("$(BuildDir)");
+			string cfgDir = env.ExpandVariables("$(BuildDir)");
 			ChooserForm f = new ChooserForm(env.FormatTitle(projectBackend.TargetPlatform), selectedFile != null, null, cfgDir);
 			if (selectedFile != null)
 				f.SelectedFile = selectedFile;
@@ -313,7 +314,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		if (project.IsRemoteSSHConnection)
 			localFile = Path.Combine(((ProjectContext4)project).ProjectDirectory, ToolchainFileName);
 
-		ToolchainKey key = project.ToolchainKey;
+		ToolchainKey key = project.ToolchainID;
 		string id = key.ToString();
 		TestFrameworkSettings testFramework = null;
 		try
@@ -373,7 +374,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 
 	public void ExportBuildProperties(BuildEnvironment env)
 	{
-		env.SetVariable("CMakeConfigurationDir", "$(BuildDir)/" + cmakeSettings.BinaryDirectory);
+		env.SetVariableValue("CMakeConfigurationDir", "$(BuildDir)/" + cmakeSettings.BinaryDirectory);
 		androidHelper?.ExportBuildProperties(env);
 	}
 
