@@ -133,4 +133,36 @@ General
 
 		Assert.Equal("A target is declared once", Assert.Throws<Exception>(() => ((StatementSet.Reference)sources).Set.Definition.Inserter.Insert(null, logger, new BuildRequest("add_executable"))).Message);
 	}
+
+	[Fact]
+	public void BadStatementRulesAreReportedAndTheOthersKept()
+	{
+		var parser = new StatementDefinitionParser(new HashSet<string> { "GCC" }, null);
+		StatementDefinition[] rules = parser.ParseStatements(string.Join("\n",
+			"nofrom",
+			"\tformat: add_library(%target @*)",
+			"noarray",
+			"\tfrom: add_library",
+			"\tformat: add_library(%target STATIC)",
+			"badinsert",
+			"\tfrom: add_library",
+			"\tformat: add_library(%target @*)",
+			"\tinsert: somewhere add_library",
+			"%if GCC",
+			"opts(kind)",
+			"\tfrom: refs.target_compile_options, file:{dir}/flags.cmake",
+			"\tformat: target_compile_options(%target kind @*)",
+			"\tsubformat: %mode=ON[Yes]|OFF[No] @flags",
+			"%endif"));
+
+		Assert.Equal(new[] { "1: Missing 'from' field", "3: Last component in the statement format should be '@*'", "6: Invalid 'insert'" },
+			parser.h.Select(e => e.BackTrace.LineNumber + ": " + e.Message));
+		StatementDefinition opts = rules.Single();
+		Assert.Equal("target_compile_options", opts.FormatType);
+		Assert.IsType<StatementDefinition.FormatComponent.ParameterComponent>(opts.Format[1]);
+		Assert.Equal(new[] { typeof(StatementSelector.AllMatchingSelector), typeof(StatementSelector.PathStatementSelector) }, opts.Dependencies.Select(d => d.GetType()));
+		Assert.Equal("flags", opts.Contents.SlaveList);
+		Assert.Equal(new[] { "Yes", "No" }, opts.Contents.Items.Single().Selector.Select(v => v.Type));
+		Assert.Throws<Exception>(() => opts.Inserter.Insert(null, default(IRewriteLogger), new BuildRequest("target_compile_options")));
+	}
 }

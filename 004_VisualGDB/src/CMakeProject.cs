@@ -321,7 +321,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public static void ShowCMakeVersionWarning()
     {
         if (Dialogs2.AskYesNo("Your CMake version does not report source locations for target-related statements. Many editing and navigation functions will not work. Do you want to see instructions on fixing this?"))
-            rx2.c(rx2.b.c1);
+            HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.OldCMake);
         throw new OperationCanceledException();
     }
 
@@ -560,9 +560,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             {
                 currentLen = requiredTargets.Count;
                 foreach (var t in requiredTargets.ToArray())
-                    foreach (var d in (t.r?.b).EnsureNotNull())
-                        if (d.a != null)
-                            requiredTargets.Add(d.a);
+                    foreach (var d in (t.Links?.Dependencies).EnsureNotNull())
+                        if (d.Target != null)
+                            requiredTargets.Add(d.Target);
             } while (requiredTargets.Count != currentLen);
 
             if (IsRemoteBuild)
@@ -591,7 +591,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                         ContainsDebugSymbols = true,
                     };
 
-                    var dt = t.Target.l;
+                    var dt = t.Target.DebugTarget;
                     if (dt != null)
                     {
                         rt.DeploymentCondition = RemoteDebugSubsystemSettings.DeploymentCondition.Never;
@@ -863,7 +863,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     AppHost.BeginInvoke(() =>
                     {
                         if (Dialogs2.AskYesNo("Looks like you are using an old CMake build (" + args.b + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
-                            rx2.c(rx2.b.c1);
+                            HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.OldCMake);
                     });
                 }
             }

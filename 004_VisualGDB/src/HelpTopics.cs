@@ -17,6 +17,7 @@ public static class HelpTopics
 		LinuxLibrariesDiagnosing,
 		LinuxSymbolsLoad,
 		MbedPython,
+		OldCMake,
 		PicoSdkPatching,
 		RunAs,
 		SoftwareTracing,

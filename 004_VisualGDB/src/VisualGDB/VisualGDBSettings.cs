@@ -381,6 +381,11 @@ namespace VisualGDB
 			/// </summary>
 			public string IngoredCMakeSubfolders;
 			public bool InitialBreakForCMakeSessions;
+			/// <summary>
+			/// The TCP port that CMake's debugger listens on while a CMake debug session configures
+			/// the project.
+			/// </summary>
+			public int CMakeDebuggerPort = 2020;
 			public string MinimumVersion = "3.15";
 		}
 

@@ -80,6 +80,7 @@ namespace VisualGDB.Backend.Subsystems.Build.CMake
 		public struct CMakeTargetDeploymentSettings
 		{
 			public string Path;
+			public VisualGDB.Backend.Subsystems.Debugging.RemoteDebugSubsystemSettings.DeploymentCondition Mode;
 			public bool DeployIfNotSpecificallyReferenced;
 			public bool DoNotDeployVersionedBinaries;
 			public string AdditionalNamesForDeplyoment;
