@@ -381,7 +381,7 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// Shows the code-model editor's latest edits without a new query: the last results are
 	/// processed again and the tree's target is made anew from them.
 	/// </summary>
-	public void ReloadSources()
+	public override void ReloadSources()
 	{
 		ProjectAnalysisResult[] results;
 		lock (_CodeModelLock)

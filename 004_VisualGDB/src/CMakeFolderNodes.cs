@@ -22,8 +22,19 @@ class FolderNode4 : FolderNode<CMakeProject, CMakeImageIndex, ProjectModel2.Proj
 class VirtualSourceFolderItem : VirtualFolderNode<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>
 {
     public VirtualSourceFolderItem(CMakeProject builder, BackendObject<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget> folder, IProjectAnalyzer<CMakeProject> analyzer)
-        : base(builder, folder, analyzer, folder.Folder.ClosedImage, folder.Folder.OpenImage)
+        : base(builder, folder, analyzer, GetIcon(folder.Folder, false), GetIcon(folder.Folder, true))
     {
+    }
+
+    /// <summary>
+    /// A source group of the CMake files shows with the CMake folder icon, a virtual folder of the
+    /// settings with the filter icon.
+    /// </summary>
+    static CMakeImageIndex GetIcon(VirtualSourceFolder folder, bool open)
+    {
+        if (folder.Mode == CMakeProjectModel.FolderMode.SourceGroups)
+            return open ? CMakeImageIndex.Folder_CMake_Open : CMakeImageIndex.Folder_CMake_Closed;
+        return open ? CMakeImageIndex.Folder_Filter_Open : CMakeImageIndex.Folder_Filter_Closed;
     }
 
     public override ModifierKeys2 SelectSymbols(IEnumerable<DragItem> items)
@@ -109,7 +120,7 @@ class FilterFolderItem : SourceFilterNode<CMakeProject, CMakeImageIndex, Project
     {
         if (filter.Target != null)
         {
-            var handler = new CommandHandlerBase<CMakeProject, ProjectModel2.ProjectTarget>(project, filter.Target, null) { Title = Label };
+            var handler = new CommandHandlerBase<CMakeProject, ProjectModel2.ProjectTarget>(project, filter.Target, null) { LastOperation = Label };
             Commands = handler;
             Parent = handler;
             return;

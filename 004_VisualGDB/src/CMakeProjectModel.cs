@@ -232,6 +232,35 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	}
 
 	/// <summary>
+	/// Adds a folder of the given grouping under parent (the target's root folder when null), named
+	/// name ("New Virtual Folder" when null; a number follows a name that the parent already has),
+	/// and shows the tree with it. The base keeps the
+	/// virtual folders in the project's settings; a project that reads source groups from its build
+	/// files adds those itself.
+	/// </summary>
+	public virtual void CreateVirtualSubfolder(BuildTarget target, FolderMode mode, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder parent, string name)
+	{
+		if (mode != FolderMode.VirtualFolders || !TryGetVirtualFolder(target, out var root, true) || root == null)
+			throw new NotSupportedException("This project keeps no " + mode + " for its targets");
+		var folder = parent ?? root;
+		string baseName = name ?? "New Virtual Folder", uniqueName = baseName;
+		for (int i = 2; folder.Subfolders.Any(f => f.Name == uniqueName); i++)
+			uniqueName = baseName + " " + i;
+		folder.CreateFolderRecursively(uniqueName);
+		SaveSettings();
+		ReloadSources();
+	}
+
+	/// <summary>
+	/// Makes the tree's nodes anew from the model that the project already holds (after its
+	/// virtual folders or their files changed); a project whose tree shows no virtual folders has
+	/// nothing to make again.
+	/// </summary>
+	public virtual void ReloadSources()
+	{
+	}
+
+	/// <summary>
 	/// The name under which an item of the tree (a source file, a folder) is stored in the
 	/// project's virtual folders; null for an item that the project does not name.
 	/// </summary>

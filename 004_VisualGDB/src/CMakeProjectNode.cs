@@ -15,7 +15,7 @@ internal partial class CMakeProjectNode : FileItemBase
 		if (Path2.Path == null)
 			Path2 = new BrowseSettings(config.UniqueID);
 		ShortName = config.Name;
-		Style = DefaultFolderKind.f;
+		Style = DefaultFolderKind.Project;
 		IconIndex = CMakeImageIndex.CMake;
 		overlayIconIndex = CMakeImageIndex.CMake;
 		UpdateFilter(config);

@@ -18,7 +18,7 @@ internal class ReferenceItem : FileItemBase, EditableNode
 
     public ReferenceItem(CMakeProject hostingProject, ProjectModel2.ReferenceEntry reference) : base(hostingProject, false)
     {
-        Style = DefaultFolderKind.g;
+        Style = DefaultFolderKind.Reference;
         this.ShortName = reference.TargetName;
         IconIndex = CMakeImageIndex.Reference;
         _DirectReference = reference;
@@ -173,7 +173,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
     public ProjectItem2(CMakeProject hostingProject, ProjectModel2 tag) : base(hostingProject, true)
     {
         Path2 = new BrowseSettings(((CMakeProjectModel)hostingProject).ProjectFilePath, ((CMakeProjectModel)hostingProject).ProjectFilePath, false);
-        Style = DefaultFolderKind.f;
+        Style = DefaultFolderKind.Project;
         IconIndex = CMakeImageIndex.CMake;
         // Called through the setter so that the icon and caption start in the not-failed state.
         IsFailed = false;

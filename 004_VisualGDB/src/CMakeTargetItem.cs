@@ -59,7 +59,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             Path2 = BrowseSettings.k;
         Type = target.RawModel.type;
 
-        Style = DefaultFolderKind.c;
+        Style = DefaultFolderKind.Target;
 
         switch (Type ?? "")
         {

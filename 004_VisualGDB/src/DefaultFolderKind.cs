@@ -9,4 +9,20 @@ public enum DefaultFolderKind
 	File,
 	Filter,
 	Generated,
+	/// <summary>
+	/// A project's root node.
+	/// </summary>
+	Project,
+	/// <summary>
+	/// A build target of a project.
+	/// </summary>
+	Target,
+	/// <summary>
+	/// A target's reference to another target or library.
+	/// </summary>
+	Reference,
+	/// <summary>
+	/// A virtual folder of a target (a group of its sources kept in the project's settings only).
+	/// </summary>
+	VirtualFolder,
 }

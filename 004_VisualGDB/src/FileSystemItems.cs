@@ -21,9 +21,9 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
     public string GetEditLabel() => Label;
 
     /// <summary>
-    /// Only e-style folders can be renamed (and take dropped items), and only while j3 is null.
+    /// Only a folder node can be renamed, and only in a project without a remote file system.
     /// </summary>
-    public bool CanRename() => Style == DefaultFolderKind.e && project.RemoteFileSystem == null;
+    public bool CanRename() => Style == DefaultFolderKind.Folder && project.RemoteFileSystem == null;
 
     public void Delete(bool selected)
     {

@@ -44,20 +44,20 @@ internal class ReferenceCleanupNode : FilterFolderNode, ISymbolMapper
 			string path = project.GetItemDisplayName(node.Target);
 			if (path != null)
 			{
-				AdvancedProjectHelpers.VirtualSourceFolder rootFolder = (project as ArduinoProject).ProjectModeSettings.RootSketchFolder;
+				VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder rootFolder = (project as ArduinoProject).ProjectModeSettings.RootSketchFolder;
 				// Existing references are removed first so the file ends up listed once, at the
 				// sketch root.
 				rootFolder.RemoveOrRenameAllReferencesToFileRecursively(path, null);
 				// Path comparison uses the folder's own comparer, so an equivalent path already
 				// present is not added twice.
-				if (!rootFolder.Files.Contains(path, AdvancedProjectHelpers.VirtualSourceFolder.PathComparer.Instance))
+				if (!rootFolder.Files.Contains(path, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.PathComparer.Instance))
 					rootFolder.Files.Add(path);
 			}
 		}
 
 		// Settings are saved and nodes refreshed once after the loop, even when nothing was moved.
 		project.SaveSettings();
-		project.RefreshNodes();
+		project.ReloadSources();
 	}
 
 	private class SourceFileNode : CommandHandlerBase<BuildSystemBase, BuildTarget2>

@@ -63,7 +63,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  Path2=default(BrowseSettings);
  }
  itemType= item.GetType();
- Style= DefaultFolderKind.a;
+ Style= DefaultFolderKind.Target;
  IconIndex= item.ImageIndex;
  // With deferUpdate set, children are built later by an explicit CanShowItem call.
  if (!deferUpdate)

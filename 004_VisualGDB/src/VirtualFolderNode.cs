@@ -63,8 +63,8 @@ internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetT
 			throw new Exception("Cannot delete the virtual folder - unknown parent object");
 
 		FolderObject.Parent.Folder.Subfolders.Remove(FolderObject.Folder);
-		ProjectFileStore.RecalculateBackendIDs();
-		ProjectFileStore.RaiseBackendProjectChanged();
+		project.SaveSettings();
+		project.ReloadSources();
 	}
 
 	//Please call when this item has been renamed
@@ -74,8 +74,9 @@ internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetT
 		// refreshes settings that depend on the ID.
 		ShortName = (FolderObject.Folder.Name = newName);
 		Path2 = new BrowseSettings(FolderObject.UniqueID);
-		// Backend IDs are recalculated after a rename, so cached IDs are stale until this runs.
-		ProjectFileStore.RecalculateBackendIDs();
+		// The folders' IDs follow their names, so the tree is made again with the new one.
+		project.SaveSettings();
+		project.ReloadSources();
 	}
 
 	//Please call when files have been dragged to this item
@@ -93,7 +94,8 @@ internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetT
 	{
 		foreach (var targetFile in items.OfType<FolderFileItem<_ProjectType, _IconIndexType, _TargetType>>())
 		{
-			var backendPath = ProjectFileStore.GetProjectBackendPath(targetFile.TargetFile);
+			// The folders list a file by its path relative to the target.
+			var backendPath = targetFile.Descriptor?.FileExtension;
 			// Files with no backend path are skipped rather than stopping the rest of the drop.
 			if (backendPath == null)
 				continue;
@@ -107,10 +109,9 @@ internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetT
 				FolderObject.Folder.Files.Add(backendPath);
 		}
 
-		// IDs are recalculated once after all files are moved, then listeners are told the source
-		// list changed.
-		ProjectFileStore.RecalculateBackendIDs();
-		ProjectFileStore.RaiseBackendRecursiveSourceListChanged();
+		// The settings are saved and the tree made again once, after all files are moved.
+		project.SaveSettings();
+		project.ReloadSources();
 	}
 
 	public void OnSavedAs(string element)
@@ -154,17 +155,17 @@ internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetT
 			if (id is ProjectTreeCommand)
 			{
 				ProjectTreeCommand cmd = (ProjectTreeCommand)id;
-				if (cmd == ProjectTreeCommand.ClearColors)
+				if (cmd == ProjectTreeCommand.AddVirtualSourceFolder)
 				{
 					VirtualSourceFolder matchedFolder;
-					// Enabled only when the target has colored folders and this folder is colored
-					// itself.
-					return CommandServiceRegistry.FindRecursiveMatchingFolders(Target, CMakeProjectModel.FolderColor.Colored, out matchedFolder, false) && _Item.FolderObject.Folder.Type == CMakeProjectModel.FolderColor.Colored;
+					// Enabled only when the target keeps virtual folders and this folder is one of
+					// them.
+					return Project.TryGetVirtualFolder(Target, CMakeProjectModel.FolderMode.VirtualFolders, out matchedFolder, false) && _Item.FolderObject.Folder.Mode == CMakeProjectModel.FolderMode.VirtualFolders;
 				}
-				if (cmd == ProjectTreeCommand.ClearColorsGray)
+				if (cmd == ProjectTreeCommand.AddCMakeSourceGroup)
 				{
 					VirtualSourceFolder matchedFolder;
-					return CommandServiceRegistry.FindRecursiveMatchingFolders(Target, CMakeProjectModel.FolderColor.Gray, out matchedFolder, false) && _Item.FolderObject.Folder.Type == CMakeProjectModel.FolderColor.Gray;
+					return Project.TryGetVirtualFolder(Target, CMakeProjectModel.FolderMode.SourceGroups, out matchedFolder, false) && _Item.FolderObject.Folder.Mode == CMakeProjectModel.FolderMode.SourceGroups;
 				}
 			}
 
@@ -181,14 +182,14 @@ internal abstract class VirtualFolderNode<_ProjectType, _IconIndexType, _TargetT
 			if (id is ProjectTreeCommand)
 			{
 				ProjectTreeCommand cmd = (ProjectTreeCommand)id;
-				if (cmd == ProjectTreeCommand.ClearColors)
+				if (cmd == ProjectTreeCommand.AddVirtualSourceFolder)
 				{
-					CommandServiceRegistry.ClearRecursiveColors(Target, CMakeProjectModel.FolderColor.Colored, _Item.VirtualFolder, null);
+					Project.CreateVirtualSubfolder(Target, CMakeProjectModel.FolderMode.VirtualFolders, _Item.VirtualFolder, DefaultFilterName);
 					return;
 				}
-				if (cmd == ProjectTreeCommand.ClearColorsGray)
+				if (cmd == ProjectTreeCommand.AddCMakeSourceGroup)
 				{
-					CommandServiceRegistry.ClearRecursiveColors(Target, CMakeProjectModel.FolderColor.Gray, _Item.VirtualFolder, null);
+					Project.CreateVirtualSubfolder(Target, CMakeProjectModel.FolderMode.SourceGroups, _Item.VirtualFolder, null);
 					return;
 				}
 			}

@@ -21,5 +21,7 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		public string FullName => Parent?.FullName == null ? Name : Parent.FullName + "\\" + Name;
 
 		protected override VirtualSourceFolder CreateSubfolder(string name) => new SourceGroupFolder(this) { Name = name };
+
+		internal override CMakeProjectModel.FolderMode Mode => CMakeProjectModel.FolderMode.SourceGroups;
 	}
 }

@@ -34,6 +34,33 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		protected virtual VirtualSourceFolder CreateSubfolder(string name) => new VirtualSourceFolder { Name = name };
 
 		/// <summary>
+		/// The grouping that the folder belongs to: a folder kept in the project's settings is a
+		/// virtual folder.
+		/// </summary>
+		internal virtual CMakeProjectModel.FolderMode Mode => CMakeProjectModel.FolderMode.VirtualFolders;
+
+		/// <summary>
+		/// Takes the file (its path relative to the target, compared as PathComparer does) out of
+		/// this folder and every folder below it; with a new name, the new name stands in its place
+		/// instead.
+		/// </summary>
+		public void RemoveOrRenameAllReferencesToFileRecursively(string file, string newName)
+		{
+			for (int i = Files.Count - 1; i >= 0; i--)
+			{
+				if (!PathComparer.Instance.Equals(Files[i], file))
+					continue;
+				if (newName == null)
+					Files.RemoveAt(i);
+				else
+					Files[i] = newName;
+			}
+
+			foreach (VirtualSourceFolder subfolder in Subfolders)
+				subfolder.RemoveOrRenameAllReferencesToFileRecursively(file, newName);
+		}
+
+		/// <summary>
 		/// Makes the tree nodes of this folder and its subfolders for a target: each folder takes
 		/// the file nodes that it lists (by their paths relative to the target) out of files; the
 		/// nodes that no folder lists stay there. The folders' IDs start with category (the filter
