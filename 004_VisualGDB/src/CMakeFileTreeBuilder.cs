@@ -247,7 +247,7 @@ class AddItemsFolderItem : FolderItemBase<ItemFolder>, ICommandHandler, IFolderA
 
     public string BrowseForFolder(string path)
     {
-        return project.ShowFolderBrowser(new BrowseSettings(path, path, false)).Value;
+        return project.BrowseForFolder(new BrowseSettings(path, path, false)).Path;
     }
 }
 

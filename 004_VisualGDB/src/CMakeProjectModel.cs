@@ -260,6 +260,71 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	{
 	}
 
+	bool PathExists(BrowseSettings path)
+	{
+		if (path.LocalPath == null)
+			return false;
+		if (path.IsRemote && RemoteFileSystem != null)
+			return RemoteFileSystem.FileExists(path.LocalPath) || RemoteFileSystem.DirectoryExists(path.LocalPath);
+		return File.Exists(path.LocalPath) || Directory.Exists(path.LocalPath);
+	}
+
+	/// <summary>
+	/// A name for a new file in the directory (a path of the project, mapped as GetBrowseSettings
+	/// maps it, or with localPath a path on this computer) that nothing there has yet: the name
+	/// itself, else the name with 2, 3, ... before its extension ("main.cpp", "main2.cpp").
+	/// </summary>
+	public string GetUniqueFileName(string directory, string name, bool localPath)
+	{
+		if (directory == null || name == null)
+			return name;
+		BrowseSettings folder = localPath ? new BrowseSettings(directory, directory, false) : GetBrowseSettings(directory);
+		string baseName = Path.GetFileNameWithoutExtension(name), extension = Path.GetExtension(name), candidate = name;
+		for (int i = 2; PathExists(folder.GetChild(candidate)); i++)
+			candidate = baseName + i + extension;
+		return candidate;
+	}
+
+	/// <summary>
+	/// Lets the user pick a folder, starting at the given one; the folder picked, or the default
+	/// (unset) settings when the dialog is cancelled.
+	/// </summary>
+	public virtual BrowseSettings BrowseForFolder(BrowseSettings initialFolder)
+	{
+		string path = AppHost.GUIService.CommonDialogs.ShowOpenFolderDialog("Select a folder", initialFolder.LocalPath);
+		return path == null ? default(BrowseSettings) : new BrowseSettings(path, path, false);
+	}
+
+	/// <summary>
+	/// Lets the user pick files to add, starting in initialFolder; the files picked (none when the
+	/// dialog is cancelled) as entries of baseFolder, and their full paths in files.
+	/// </summary>
+	public virtual ComponentEntry[] BrowseForFiles(BrowseSettings initialFolder, string filter, BrowseSettings baseFolder, out string[] files)
+	{
+		files = AppHost.GUIService.CommonDialogs.ShowMultiFileDialog(new Dravidor.GUI.Portable.Services.MultiFileBrowseRequest("Add Existing Files", filter, initialFolder.LocalPath));
+		if (files == null)
+			return new ComponentEntry[0];
+		var folder = new FolderInfo(baseFolder.LocalPath ?? baseFolder.Path, PathKind.Default);
+		return files.Select(folder.CreateEntry).ToArray();
+	}
+
+	/// <summary>
+	/// Writes a new file with the contents into the folder (with createDirectories, the folders
+	/// missing above it are made first); an existing file is replaced only with overwrite. The
+	/// project's files reached over SSH only are not written here.
+	/// </summary>
+	public void CreateFile(BrowseSettings folder, string name, string contents, bool createDirectories, bool overwrite)
+	{
+		BrowseSettings file = folder.GetChild(name);
+		if (file.LocalPath == null || (file.IsRemote && RemoteFileSystem != null))
+			throw new NotSupportedException("Cannot create " + file.Path + ": the folder is not on this computer");
+		if (!overwrite && File.Exists(file.LocalPath))
+			throw new IOException(file.LocalPath + " already exists");
+		if (createDirectories)
+			Directory.CreateDirectory(Path.GetDirectoryName(file.LocalPath));
+		File.WriteAllText(file.LocalPath, contents ?? "");
+	}
+
 	/// <summary>
 	/// The name under which an item of the tree (a source file, a folder) is stored in the
 	/// project's virtual folders; null for an item that the project does not name.

@@ -12,8 +12,8 @@ class ServiceProvider<ProjectType> : AddNewProjectItemWindow.INewProjectWindowIt
 	protected readonly ProjectType Project;
 
 	public ServiceProvider(ProjectType p) { Project = p; }
-	public virtual string GetUniqueItemName(string baseName, string startingPath) => Project.GetUniqueItemName(baseName, startingPath, false);
-	public string BrowseForFolder(string baseName) => Project.BrowseForFolder(Project.GetAbsoluteLocalPath(baseName)).FullPath;
+	public virtual string GetUniqueItemName(string location, string nameBase) => Project.GetUniqueFileName(location, nameBase, false);
+	public string BrowseForFolder(string location) => Project.BrowseForFolder(Project.GetBrowseSettings(location)).Path;
 }
 
 /// <summary>
@@ -114,8 +114,8 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 					{
 						// The target is recorded as manually edited before any files are added.
 						Project.Matcher.AddSource(Target, SourceChangeKind.Manual);
-						ComponentEntry[] newEntries = Project.BrowseForFiles(Project.GetAbsoluteLocalPath(RealRealStartingPath), FileFilter,
-							Project.GetAbsoluteLocalPath(Project.MatchesTarget(Target, null, false)), out string[] newFiles);
+						ComponentEntry[] newEntries = Project.BrowseForFiles(Project.GetBrowseSettings(RealRealStartingPath), FileFilter,
+							Project.GetBrowseSettings(Project.MatchesTarget(Target, null, false)), out string[] newFiles);
 						// Change notifications are suppressed only when files were picked; using
 						// on a null suppression is allowed and disposes nothing.
 						IDisposable suppression = null;
@@ -134,14 +134,14 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 						if (Project.RemoteFileSystem != null)
 							startingPath = RealRealStartingPath;
 						else
-							startingPath = Project.GetAbsoluteLocalPath(RealRealStartingPath).LocalPath;
+							startingPath = Project.GetBrowseSettings(RealRealStartingPath).LocalPath;
 						Project.Matcher.AddSource(Target, SourceChangeKind.Manual);
 						List<AddNewProjectItemWindow.Item> templates = new List<AddNewProjectItemWindow.Item>();
 						Project.CollectNewItemTemplates(Target, templates);
 						AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(AppHost.GUIService, templates.ToArray(), startingPath, this, null);
 
 						string targetDir = Project.MatchesTarget(Target, null, false);
-						BrowseSettings location = Project.GetLocationPath(result.Location);
+						BrowseSettings location = Project.GetBrowseSettings(result.Location);
 						IDisposable suppression = null;
 						List<CMakeTargetTemplate.QueuedFile> queuedFiles = new List<CMakeTargetTemplate.QueuedFile>();
 						// A template tag may expand to several files; a string or file-template
@@ -150,7 +150,7 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 							queuedFiles.AddRange(template.Expand(result));
 						else if (result.Item.Tag is string contents)
 							queuedFiles.Add(new CMakeTargetTemplate.QueuedFile(result.FinalName, contents));
-						else if (result.Item.Tag is FileTemplate fileTemplate && fileTemplate.Contents != null)
+						else if (result.Item.Tag is CMakeEditManager.FileTemplate fileTemplate && fileTemplate.Contents != null)
 							queuedFiles.Add(new CMakeTargetTemplate.QueuedFile(result.FinalName, fileTemplate.Contents));
 						else
 							queuedFiles.Add(new CMakeTargetTemplate.QueuedFile(result.FinalName, ""));
@@ -166,7 +166,7 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 							{
 								// The local path is resolved again for each queued file and stored
 								// back into targetDir.
-								targetDir = Project.GetAbsoluteLocalPath(targetDir).LocalPath;
+								targetDir = Project.GetBrowseSettings(targetDir).LocalPath;
 								folder = new FolderInfo(targetDir, PathKind.Default);
 								// Suppression is created only for local projects; for remote ones
 								// it keeps the previous file's value, which has already been
@@ -183,7 +183,7 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 							{
 								Project.CreateFile(location, file.Name, file.Contents, true, false);
 								Project.Matcher.AddSourceFolders(Target, new ComponentEntry[] { folder.CreateEntry(fullPath) }, batch, SourceFolder, SourceAdditionOptions.Default);
-								Project.DocumentManager.OpenDocument(filePath.GetDocumentPath(), false);
+								AppHost.ActionRunner.ActiveSession?.OpenSolutionRelativePath(filePath.LocalPath, -1, -1, CsvOpenMode.Default);
 							}
 						}
 						break;
