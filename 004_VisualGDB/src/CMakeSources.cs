@@ -372,8 +372,8 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                     case CommandId.ReferenceCMakeFolder:
                         Project.EditManager.AddReferenceToCMakeDirectory(null);
                         break;
-                    case CommandId.p1:
-                    case CommandId.n1:
+                    case CommandId.AddModuleDirectory:
+                    case CommandId.AddPrefixDirectory:
                         Project.AddReferenceDirectory(id);
                         break;
                     case CommandId.AddDebugOnlyTarget:
@@ -420,8 +420,8 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                         return Project.LoadState.Mode == NodeMode.Loading;
                     case CommandId.AddVirtualTargetFolder:
                     case CommandId.ReferenceCMakeFolder:
-                    case CommandId.p1:
-                    case CommandId.n1:
+                    case CommandId.AddModuleDirectory:
+                    case CommandId.AddPrefixDirectory:
                     case CommandId.AddDebugOnlyTarget:
                         return true;
                     case CommandId.InstallAllTargets:

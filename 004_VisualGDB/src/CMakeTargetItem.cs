@@ -56,7 +56,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
     {
         Path2 = Owner.GetBrowseSettings(target.FullPath);
         if (Path2.Path == null)
-            Path2 = BrowseSettings.k;
+            Path2 = default(BrowseSettings);
         Type = target.RawModel.type;
 
         Style = DefaultFolderKind.Target;
@@ -849,7 +849,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             : base(item.project, item.Target, null)
         {
             _Item = item;
-            b_4_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2_2 = CommandId.ComponentMenu;
+            CommandGroupId = CommandId.ComponentMenu;
         }
 
         public override bool? GetCommandState(object command)
@@ -861,7 +861,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                     case CommandId.SetAsStartupTarget:
                         return _Item.IsExecutable;
                     case CommandId.ReferenceCMakeFolder:
-                    case CommandId.a:
+                    case CommandId.AddReference:
                         return true;
                     case CommandId.OpenTerminalHere:
                         // This command is enabled only when the project value checked here is set.
@@ -873,9 +873,9 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                         return true;
                     case CommandId.StepIntoTargetDefinition:
                         return true;
-                    case CommandId.o2:
+                    case CommandId.DisableCodeCoverage:
                         return Project.EditManager.IsSourceIgnored(Target, false, null);
-                    case CommandId.c2:
+                    case CommandId.EnableCodeCoverage:
                         return Project.EditManager.IsSourceIgnored(Target, true, null);
                 }
             }
@@ -903,7 +903,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                     case CommandId.SetAsStartupTarget:
                         cmakeProject.SetStartupTarget(_Item);
                         break;
-                    case CommandId.a:
+                    case CommandId.AddReference:
                         Project.EditManager.ManageTargetReferences(Target);
                         break;
                     case CommandId.ReferenceCMakeFolder:
@@ -913,13 +913,13 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                         AppHost.ActionRunner.ActiveSession.ShowTerminal(Project.RemoteHost, new RemoteHostSettingsSource.WorkingDirectorySource(Target.SourceDirectory), null);
                         break;
                     case CommandId.BuildTargets:
-                        Project.BuildTarget(Target, VirtualProjectBuildType.Build, false, false, false);
+                        Project.BuildTarget(Target, VirtualProjectBuildType.Build, false, false);
                         break;
                     case CommandId.InstallTargets:
-                        Project.BuildTarget(Target, VirtualProjectBuildType.Build, true, false, false);
+                        Project.BuildTarget(Target, VirtualProjectBuildType.Build, true, false);
                         break;
                     case CommandId.CleanTarget:
-                        Project.BuildTarget(Target, VirtualProjectBuildType.Clean, false, false, false);
+                        Project.BuildTarget(Target, VirtualProjectBuildType.Clean, false, false);
                         break;
                     case CommandId.AddResourceDirectory:
                         Project.EditManager.AddResourceDirectory(_Item.Target);
@@ -928,12 +928,12 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                         Project.EditManager.OnTargetSelected(_Item.Target);
                         break;
                     case CommandId.StepIntoTargetDefinition:
-                        Project.LaunchDebugSession(false, _Item.Target);
+                        Project.StartDebugSession(false, _Item.Target.RawModel?.name);
                         break;
-                    case CommandId.c2:
+                    case CommandId.EnableCodeCoverage:
                         Project.EditManager.ApplyReferenceChange(Target, true, null);
                         break;
-                    case CommandId.o2:
+                    case CommandId.DisableCodeCoverage:
                         Project.EditManager.ApplyReferenceChange(Target, false, null);
                         break;
                 }
@@ -943,10 +943,10 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                 switch (group)
                 {
                     case CommandGroup.l:
-                        cmakeProject.z1(cmakeProject.ActiveConfiguration, false, true, _Item, null);
+                        cmakeProject.LaunchDebugSession(cmakeProject.ActiveConfiguration, false, true, _Item);
                         break;
                     case CommandGroup.g:
-                        cmakeProject.z1(cmakeProject.ActiveConfiguration, false, false, _Item, null);
+                        cmakeProject.LaunchDebugSession(cmakeProject.ActiveConfiguration, false, false, _Item);
                         break;
                     case CommandGroup.i:
                         Project.ShowTargetBacktrace(Target);
