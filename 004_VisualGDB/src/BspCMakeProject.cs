@@ -618,11 +618,11 @@ internal class BspCMakeProject : CMakeProject
             if (item is ProjectModel2.ReferenceEntry reference)
                 return new kp5(project, reference);
             if (item is EmbeddedResourceCategory resourceCategory)
-                return new al5(project, resourceCategory, this);
+                return new ResourceInitializer(project, resourceCategory, this);
             if (item is ResourceEntry resource)
                 return new ir3(bspProject, resource);
             if (item is LinkerScriptCategory linkerScripts)
-                return new mi5(project, linkerScripts, this);
+                return new LinkerScriptInitializer(project, linkerScripts, this);
             if (item is tk1 other)
                 return new zx3(bspProject, other);
             return base.CreateItem(project, item);

@@ -1,42 +1,48 @@
+using VisualGDB.CMakeClient;
+using FilterDefinition = SourceNodeBase<CMakeProject, VisualGDB.CMakeClient.CMakeImageIndex, ProjectModel2.ProjectTarget>.FilterDefinition;
+
 /// <summary>
-/// Linker script group node with create and import commands and no children.
+/// Linker script group node of an embedded target with change and copy-to-project commands.
 /// </summary>
-class LinkerScriptInitializer : ItemBase
+class LinkerScriptInitializer : FilterFolderItem
 {
-	public LinkerScriptInitializer(BuildInput input, ProjectNodeBase<BuildInput, ImageCatalog.ImageIndex, ProjectNode>.NodeFactory factory, ItemPolicy policy)
-		: base(input, factory, policy)
+	public LinkerScriptInitializer(CMakeProject project, LinkerScriptCategory category, ProjectItemFactory factory)
+		: base(project, category, factory)
 	{
 	}
 
-	protected override void InitializeHandler(ProjectNodeBase<BuildInput, ImageCatalog.ImageIndex, ProjectNode>.NodeFactory factory)
+	protected override void ApplyFilter(FilterDefinition filter)
 	{
-		Handler = new ScriptCommandHandler(this);
-		// Clearing ChildSource keeps the node from listing any children.
-		ChildSource = null;
+		Commands = new ScriptCommandHandler(this, filter.Target);
+		Parent = null;
 	}
 
-	class ScriptCommandHandler : CommandHandlerBase
+	class ScriptCommandHandler : ICommandHandler
 	{
 		readonly LinkerScriptInitializer m_Owner;
+		readonly ProjectModel2.ProjectTarget m_Target;
 
-		public ScriptCommandHandler(LinkerScriptInitializer owner)
+		public ScriptCommandHandler(LinkerScriptInitializer owner, ProjectModel2.ProjectTarget target)
 		{
 			m_Owner = owner;
+			m_Target = target;
 		}
 
-		public object CommandId => CommandCode.LinkerScriptCommands;
+		public object CommandGroupId => CommandId.LinkerMenu;
+
+		EmbeddedProjectEditor Editor => ((BspCMakeProject)m_Owner.project).ProjectView;
 
 		public void ExecuteCommand(ICommandSource context, object command)
 		{
-			if (command is CommandCode)
+			if (command is CommandId)
 			{
-				switch ((CommandCode)command)
+				switch ((CommandId)command)
 				{
-					case CommandCode.CreateLinkerScript:
-						((IdeHost)m_Owner.Input).Tree.CreateLinkerScript(m_Owner.ParentNode);
+					case CommandId.CopyToProjectDirectory:
+						Editor.CopyLinkerScriptLocally(m_Target);
 						return;
-					case CommandCode.ImportLinkerScript:
-						((IdeHost)m_Owner.Input).Tree.ImportLinkerScript(m_Owner.ParentNode);
+					case CommandId.ChangeLinkerScript:
+						Editor.AddLinkerScript(m_Target);
 						return;
 				}
 			}
@@ -44,13 +50,13 @@ class LinkerScriptInitializer : ItemBase
 
 		public bool? QueryCommandState(object command)
 		{
-			if (command is CommandCode)
+			if (command is CommandId)
 			{
-				switch ((CommandCode)command)
+				switch ((CommandId)command)
 				{
-					case CommandCode.CreateLinkerScript:
-					case CommandCode.ImportLinkerScript:
-						return true;
+					case CommandId.CopyToProjectDirectory:
+					case CommandId.ChangeLinkerScript:
+						return m_Target != null;
 				}
 			}
 			return null;
@@ -59,46 +65,52 @@ class LinkerScriptInitializer : ItemBase
 }
 
 /// <summary>
-/// Embedded resource group node; its only command adds a resource.
+/// Embedded resource group node of an embedded target; its commands add resources to the target.
 /// </summary>
-class ResourceInitializer : ItemBase
+class ResourceInitializer : FilterFolderItem
 {
-	public ResourceInitializer(BuildInput input, ProjectNodeBase<BuildInput, ImageCatalog.ImageIndex, ProjectNode>.NodeFactory factory, ItemPolicy policy)
-		: base(input, factory, policy)
+	public ResourceInitializer(CMakeProject project, EmbeddedResourceCategory category, ProjectItemFactory factory)
+		: base(project, category, factory)
 	{
 	}
 
-	protected override void InitializeHandler(ProjectNodeBase<BuildInput, ImageCatalog.ImageIndex, ProjectNode>.NodeFactory factory)
+	protected override void ApplyFilter(FilterDefinition filter)
 	{
-		// The handler is named for exclusion but handles only AddEmbeddedResource.
-		Handler = new ExcludeCommandHandler(this);
-		ChildSource = null;
+		// The handler is named for exclusion but handles only the resource group's commands.
+		Commands = new ExcludeCommandHandler(this, filter.Target);
+		Parent = null;
 	}
 
-	class ExcludeCommandHandler : CommandHandlerBase
+	class ExcludeCommandHandler : ICommandHandler
 	{
 		readonly ResourceInitializer m_Owner;
+		readonly ProjectModel2.ProjectTarget m_Target;
 
-		public ExcludeCommandHandler(ResourceInitializer owner)
+		public ExcludeCommandHandler(ResourceInitializer owner, ProjectModel2.ProjectTarget target)
 		{
 			m_Owner = owner;
+			m_Target = target;
 		}
 
-		public object CommandId => CommandCode.EmbeddedResourceGroupCommands;
+		public object CommandGroupId => CommandId.EmbeddedResourceMenu;
+
+		EmbeddedProjectEditor Editor => ((BspCMakeProject)m_Owner.project).ProjectView;
 
 		public void ExecuteCommand(ICommandSource context, object command)
 		{
-			if (command is CommandCode && (CommandCode)command == CommandCode.AddEmbeddedResource)
+			if (command is CommandId && (CommandId)command == CommandId.AddEmbeddedResources)
 			{
-				((IdeHost)m_Owner.Input).Tree.AddEmbeddedResource(m_Owner.ParentNode);
+				Editor.AddEmbeddedResources(m_Target);
 				return;
 			}
+			if (command is CommandId && (CommandId)command == CommandId.EmbedAnotherTarget)
+				Editor.EmbedTargetOutput(m_Target);
 		}
 
 		public bool? QueryCommandState(object command)
 		{
-			if (command is CommandCode && (CommandCode)command == CommandCode.AddEmbeddedResource)
-				return true;
+			if (command is CommandId && ((CommandId)command == CommandId.AddEmbeddedResources || (CommandId)command == CommandId.EmbedAnotherTarget))
+				return m_Target != null;
 			return null;
 		}
 	}
