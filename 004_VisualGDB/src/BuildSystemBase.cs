@@ -411,6 +411,70 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	}
 
 	/// <summary>
+	/// Starts debugging the project's program in the active configuration (withoutDebugging: it
+	/// is programmed and run without the debugger); program names the file to debug in place of
+	/// the one that the code model's target builds, debuggerSetup one of the setups that the
+	/// project's settings list, attach an attach to the running target.
+	/// </summary>
+	public void StartDebugSession(bool withoutDebugging, string program = null, string debuggerSetup = null, bool attach = false)
+	{
+		var info = GetDebuggingInfo();
+		if (program != null)
+			info.TargetPath = program.Replace('\\', '/');
+		var options = new VisualGDB.GDBSessionLaunchOptions
+		{
+			MainSettingsFile = new VisualGDB.ProjectSettingsFileInfo(ProjectSettings.SavedFileName),
+			ProjectInfo = info,
+			DebuggerSetupName = debuggerSetup,
+		};
+		if (attach)
+			options.SpecialStartMode = ZalmeZa.Debugging.DebugSessionStartMode.Attach;
+		AppHost.ActionRunner.ActiveSession.OpenGDBSession(options, withoutDebugging);
+	}
+
+	/// <summary>
+	/// A debug session can start once the code model is read and names the file that its target
+	/// builds.
+	/// </summary>
+	public bool CanStartDebugSession => !IsCodeModelUpdateInProgress && CodeModelTarget?.FullPath != null;
+
+	/// <summary>
+	/// A command for each debugger setup that the project's settings list (the custom shortcuts of
+	/// the project's nodes): each starts debugging with its setup.
+	/// </summary>
+	public DynamicCommandItem[] CreateDebuggerSetupCommands()
+	{
+		return ProjectSettings?.DebuggerSetups.EnsureNotNull().Select(setup => (DynamicCommandItem)new DebuggerSetupCommand(this, setup)).ToArray();
+	}
+
+	/// <summary>
+	/// Starts debugging with the debugger setup that the project's settings select (the default of
+	/// its custom shortcuts); with none selected, as StartDebugSession does.
+	/// </summary>
+	public void StartSelectedDebuggerSetup()
+	{
+		string name = ProjectSettings?.SelectedDebuggerSetupName;
+		var setup = ProjectSettings?.DebuggerSetups.EnsureNotNull().FirstOrDefault(s => s.CommandName == name);
+		StartDebugSession(false, null, setup?.CommandName, setup?.EmbeddedAttach == true);
+	}
+
+	class DebuggerSetupCommand : DynamicCommandItem
+	{
+		readonly BuildSystemBase _Project;
+		readonly VisualGDB.AlternateDebuggerSetup _Setup;
+
+		public DebuggerSetupCommand(BuildSystemBase project, VisualGDB.AlternateDebuggerSetup setup)
+		{
+			_Project = project;
+			_Setup = setup;
+		}
+
+		public void Execute() => _Project.StartDebugSession(false, null, _Setup.CommandName, _Setup.EmbeddedAttach);
+
+		public override string ToString() => _Setup.CommandName;
+	}
+
+	/// <summary>
 	/// What a file is to the quick up-to-date check of a project: a file the compiler builds, a
 	/// build script (makefile, build settings), or anything else.
 	/// </summary>

@@ -118,9 +118,9 @@ internal class MbedTestItem : SourceItemNode, EditableNode
                 ProjectTreeCommand id = (ProjectTreeCommand)command;
                 if (id == ProjectTreeCommand.DebugSelectedTest)
                 {
-                    // Opens the test source file by its full path; the command goes no further to
-                    // the base handler.
-                    CommandServiceRegistry.v1(null, false, false, _File.FullPath, null);
+                    // Debugs the test's file in place of the project's program; the command goes
+                    // no further to the base handler.
+                    Project.StartDebugSession(false, _File.FullPath);
                     return;
                 }
             }

@@ -234,10 +234,10 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  switch (group)
  {
  case CommandGroup.g:
- CommandServiceRegistry.v1();
+ Project.StartDebugSession(false);
  return;
  case CommandGroup.l:
- CommandServiceRegistry.v1(null,false,true);
+ Project.StartDebugSession(true);
  return;
  }
  }
@@ -249,7 +249,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  if (context is ContextKind kind)
  {
  if (kind==ContextKind.AddCustomShortcuts)
- return CommandServiceRegistry.c1();
+ return Project.CreateDebuggerSetupCommands();
  }
  return null;
  }
@@ -277,7 +277,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  {
  case CommandGroup.l:
  case CommandGroup.l9:
- return CommandServiceRegistry.a1_2();
+ return Project.CanStartDebugSession;
  case CommandGroup.c:
  // This group is always reported disabled for targets.
  return false;

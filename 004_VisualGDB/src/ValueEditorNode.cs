@@ -28,10 +28,10 @@ class ValueEditorNode : CommandHandlerBase<BuildSystemBase, BuildTarget2>
     {
         if (value is CommandGroup)
         {
-            // Only the primary group runs the default command, scoped to this project; the base
-            // handler still runs afterwards.
+            // Only the primary group runs the default command (the project's selected debugger
+            // setup, as its custom shortcuts default to); the base handler still runs afterwards.
             if ((CommandGroup)value == CommandGroup.Primary)
-                CommandServiceRegistry.Default.Run(SelectionService, CommandServiceRegistry.GetScope(Project), Context);
+                Project.StartSelectedDebuggerSetup();
         }
         else if (value is ProjectTreeCommand)
             Project.ExecuteCommand((ProjectTreeCommand)value, Target, StartingPath);
