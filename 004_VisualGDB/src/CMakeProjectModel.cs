@@ -260,6 +260,54 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	{
 	}
 
+	/// <summary>
+	/// Whether the user may change the target's sources (add files, import or pin folders); every
+	/// target of the model takes them through the project's writer.
+	/// </summary>
+	public virtual bool CanModifyTarget(BuildTarget target) => target != null;
+
+	/// <summary>
+	/// The folders that a target can be given beside its source files: its include directories, and
+	/// source folders whose files it builds.
+	/// </summary>
+	public enum SpecialFolderKind
+	{
+		Include,
+		Source,
+	}
+
+	/// <summary>
+	/// Whether the user may add a folder of the kind to the target (reason says why not); the model
+	/// keeps no such folders itself, so only a kind of project that keeps them offers it.
+	/// </summary>
+	public virtual bool CanAddSpecialFolder(BuildTarget target, SpecialFolderKind kind, out string reason, bool quiet)
+	{
+		reason = "This project keeps no " + kind.ToString().ToLower() + " folders for its targets";
+		return false;
+	}
+
+	/// <summary>
+	/// Adds a folder of the kind to the target (path: the folder, or null to let the user pick it;
+	/// filterName: the tree filter the command came from); only a project whose CanAddSpecialFolder
+	/// offers the kind adds it.
+	/// </summary>
+	public virtual void AddSpecialFolder(BuildTarget target, SpecialFolderKind kind, string path, string filterName)
+	{
+		CanAddSpecialFolder(target, kind, out string reason, false);
+		throw new NotSupportedException(reason);
+	}
+
+	/// <summary>
+	/// The kinds of new file that the Add New Item dialog offers for a target: a C++ or C source
+	/// file, or a header, each made empty.
+	/// </summary>
+	public virtual void CollectNewItemTemplates(BuildTarget target, List<VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item> templates)
+	{
+		templates.Add(new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item { Name = "C++ Source File", FileNameBase = "Source.cpp", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.CPlusPlusFile, BuiltinType = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.BuiltinItemType.CPPSource });
+		templates.Add(new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item { Name = "C Source File", FileNameBase = "Source.c", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.CPlusPlusFile, BuiltinType = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.BuiltinItemType.CSource });
+		templates.Add(new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item { Name = "Header File", FileNameBase = "Header.h", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.CPlusPlusFile, BuiltinType = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.BuiltinItemType.CPPHeader });
+	}
+
 	bool PathExists(BrowseSettings path)
 	{
 		if (path.LocalPath == null)

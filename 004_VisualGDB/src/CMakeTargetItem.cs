@@ -194,7 +194,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             var grouping = new Dictionary<string, FilterDefinition>();
             var category = SourceFileCategory.MakeFallbackCategory(CMakeImageIndex.File_Generic);
             VirtualSourceFolder vsf;
-            if (!project.TryGetVirtualFolder(target, CMakeProjectModel.t1.c, out vsf, false))
+            if (!project.TryGetVirtualFolder(target, CMakeProjectModel.FolderMode.VirtualFolders, out vsf, false))
                 vsf = null;
 
             foreach (var objFile in objects)
@@ -500,7 +500,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             // they never get the coverage flag because there are no fragments to scan.
             if (file.CompileGroup == null)
             {
-                if (CMakeProjectModel.f1(file.File.e))
+                if (CMakeProjectModel.IsHeaderFile(file.File.e))
                     return Permissions.Read;
                 return Permissions.None;
             }
