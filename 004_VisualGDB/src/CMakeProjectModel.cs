@@ -233,6 +233,148 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	}
 
 	/// <summary>
+	/// Adds a folder of the given grouping under parent (the target's root folder when null), named
+	/// name ("New Virtual Folder" when null; a number follows a name that the parent already has),
+	/// and shows the tree with it. The base keeps the
+	/// virtual folders in the project's settings; a project that reads source groups from its build
+	/// files adds those itself.
+	/// </summary>
+	public virtual void CreateVirtualSubfolder(BuildTarget target, FolderMode mode, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder parent, string name)
+	{
+		if (mode != FolderMode.VirtualFolders || !TryGetVirtualFolder(target, out var root, true) || root == null)
+			throw new NotSupportedException("This project keeps no " + mode + " for its targets");
+		var folder = parent ?? root;
+		string baseName = name ?? "New Virtual Folder", uniqueName = baseName;
+		for (int i = 2; folder.Subfolders.Any(f => f.Name == uniqueName); i++)
+			uniqueName = baseName + " " + i;
+		folder.CreateFolderRecursively(uniqueName);
+		SaveSettings();
+		ReloadSources();
+	}
+
+	/// <summary>
+	/// Makes the tree's nodes anew from the model that the project already holds (after its
+	/// virtual folders or their files changed); a project whose tree shows no virtual folders has
+	/// nothing to make again.
+	/// </summary>
+	public virtual void ReloadSources()
+	{
+	}
+
+	/// <summary>
+	/// Whether the user may change the target's sources (add files, import or pin folders); every
+	/// target of the model takes them through the project's writer.
+	/// </summary>
+	public virtual bool CanModifyTarget(BuildTarget target) => target != null;
+
+	/// <summary>
+	/// The folders that a target can be given beside its source files: its include directories, and
+	/// source folders whose files it builds.
+	/// </summary>
+	public enum SpecialFolderKind
+	{
+		Include,
+		Source,
+	}
+
+	/// <summary>
+	/// Whether the user may add a folder of the kind to the target (reason says why not); the model
+	/// keeps no such folders itself, so only a kind of project that keeps them offers it.
+	/// </summary>
+	public virtual bool CanAddSpecialFolder(BuildTarget target, SpecialFolderKind kind, out string reason, bool quiet)
+	{
+		reason = "This project keeps no " + kind.ToString().ToLower() + " folders for its targets";
+		return false;
+	}
+
+	/// <summary>
+	/// Adds a folder of the kind to the target (path: the folder, or null to let the user pick it;
+	/// filterName: the tree filter the command came from); only a project whose CanAddSpecialFolder
+	/// offers the kind adds it.
+	/// </summary>
+	public virtual void AddSpecialFolder(BuildTarget target, SpecialFolderKind kind, string path, string filterName)
+	{
+		CanAddSpecialFolder(target, kind, out string reason, false);
+		throw new NotSupportedException(reason);
+	}
+
+	/// <summary>
+	/// The kinds of new file that the Add New Item dialog offers for a target: a C++ or C source
+	/// file, or a header, each made empty.
+	/// </summary>
+	public virtual void CollectNewItemTemplates(BuildTarget target, List<VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item> templates)
+	{
+		templates.Add(new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item { Name = "C++ Source File", FileNameBase = "Source.cpp", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.CPlusPlusFile, BuiltinType = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.BuiltinItemType.CPPSource });
+		templates.Add(new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item { Name = "C Source File", FileNameBase = "Source.c", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.CPlusPlusFile, BuiltinType = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.BuiltinItemType.CSource });
+		templates.Add(new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item { Name = "Header File", FileNameBase = "Header.h", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.CPlusPlusFile, BuiltinType = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.BuiltinItemType.CPPHeader });
+	}
+
+	bool PathExists(BrowseSettings path)
+	{
+		if (path.LocalPath == null)
+			return false;
+		if (path.IsRemote && RemoteFileSystem != null)
+			return RemoteFileSystem.FileExists(path.LocalPath) || RemoteFileSystem.DirectoryExists(path.LocalPath);
+		return File.Exists(path.LocalPath) || Directory.Exists(path.LocalPath);
+	}
+
+	/// <summary>
+	/// A name for a new file in the directory (a path of the project, mapped as GetBrowseSettings
+	/// maps it, or with localPath a path on this computer) that nothing there has yet: the name
+	/// itself, else the name with 2, 3, ... before its extension ("main.cpp", "main2.cpp").
+	/// </summary>
+	public string GetUniqueFileName(string directory, string name, bool localPath)
+	{
+		if (directory == null || name == null)
+			return name;
+		BrowseSettings folder = localPath ? new BrowseSettings(directory, directory, false) : GetBrowseSettings(directory);
+		string baseName = Path.GetFileNameWithoutExtension(name), extension = Path.GetExtension(name), candidate = name;
+		for (int i = 2; PathExists(folder.GetChild(candidate)); i++)
+			candidate = baseName + i + extension;
+		return candidate;
+	}
+
+	/// <summary>
+	/// Lets the user pick a folder, starting at the given one; the folder picked, or the default
+	/// (unset) settings when the dialog is cancelled.
+	/// </summary>
+	public virtual BrowseSettings BrowseForFolder(BrowseSettings initialFolder)
+	{
+		string path = AppHost.GUIService.CommonDialogs.ShowOpenFolderDialog("Select a folder", initialFolder.LocalPath);
+		return path == null ? default(BrowseSettings) : new BrowseSettings(path, path, false);
+	}
+
+	/// <summary>
+	/// Lets the user pick files to add, starting in initialFolder; the files picked (none when the
+	/// dialog is cancelled) as entries of baseFolder, and their full paths in files.
+	/// </summary>
+	public virtual ComponentEntry[] BrowseForFiles(BrowseSettings initialFolder, string filter, BrowseSettings baseFolder, out string[] files)
+	{
+		files = AppHost.GUIService.CommonDialogs.ShowMultiFileDialog(new Dravidor.GUI.Portable.Services.MultiFileBrowseRequest("Add Existing Files", filter, initialFolder.LocalPath));
+		if (files == null)
+			return new ComponentEntry[0];
+		var folder = new FolderInfo(baseFolder.LocalPath ?? baseFolder.Path, PathKind.Default);
+		return files.Select(folder.CreateEntry).ToArray();
+	}
+
+	/// <summary>
+	/// Writes a new file with the contents into the folder (with createDirectories, the folders
+	/// missing above it are made first); an existing file is replaced only with overwrite. The
+	/// project's files reached over SSH only are not written here.
+	/// </summary>
+	public void CreateFile(BrowseSettings folder, string name, string contents, bool createDirectories, bool overwrite)
+	{
+		BrowseSettings file = folder.GetChild(name);
+		if (file.LocalPath == null || (file.IsRemote && RemoteFileSystem != null))
+			throw new NotSupportedException("Cannot create " + file.Path + ": the folder is not on this computer");
+		if (!overwrite && File.Exists(file.LocalPath))
+			throw new IOException(file.LocalPath + " already exists");
+		if (createDirectories)
+			Directory.CreateDirectory(Path.GetDirectoryName(file.LocalPath));
+		File.WriteAllText(file.LocalPath, contents ?? "");
+	}
+
+	/// <summary>
 	/// The name under which an item of the tree (a source file, a folder) is stored in the
 	/// project's virtual folders; null for an item that the project does not name.
 	/// </summary>
