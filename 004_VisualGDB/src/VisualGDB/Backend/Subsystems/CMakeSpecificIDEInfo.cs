@@ -1,3 +1,6 @@
+using System.Xml.Serialization;
+using Dravidor.PropertyEngine;
+
 namespace VisualGDB.Backend.Subsystems
 {
 	/// <summary>
@@ -48,5 +51,56 @@ namespace VisualGDB.Backend.Subsystems
 		/// in that context and tells whether the build can go on.
 		/// </summary>
 		internal System.Func<PathSegments, bool> ReconfigureProjectCallback;
+
+		/// <summary>
+		/// What the kind of CMake project adds (an embedded project: its BSP and startup targets).
+		/// </summary>
+		public ExtensionBase Extension;
+
+		[XmlInclude(typeof(EmbeddedCMakeExtension))]
+		public abstract class ExtensionBase
+		{
+		}
+
+		/// <summary>
+		/// The targets of an embedded CMake project that its profile is read from
+		/// (BspContext: ImportToolsUtilities.CreateProjectProfile).
+		/// </summary>
+		public class EmbeddedCMakeExtension : ExtensionBase
+		{
+			public CMakeTargetReference StartupTargetReference;
+			public CMakeTargetReference BSPReference;
+			public CMakeTargetReference TestFWReference;
+			/// <summary>
+			/// The device and BSP that the BSP target resolved to when the project was loaded.
+			/// </summary>
+			public ResolvedBSPParameters Resolved;
+		}
+
+		/// <summary>
+		/// A target of the CMake project by its name and the statement that defines it.
+		/// </summary>
+		public struct CMakeTargetReference
+		{
+			public string Name;
+			public TargetBacktraceEntry Location;
+
+			public CMakeTargetReference(ProjectModel2.ProjectTarget target)
+			{
+				Name = target.RawModel.name;
+				Location = target.BuildRule?.Location ?? default(TargetBacktraceEntry);
+			}
+
+			public bool IsValid => Name != null;
+		}
+
+		public class ResolvedBSPParameters
+		{
+			/// <summary>
+			/// The MCU ID of the device.
+			/// </summary>
+			public string Device;
+			public VisualGDB.Common_GUI.IDAndVersion Reference;
+		}
 	}
 }

@@ -1,3 +1,4 @@
+using System.Xml.Serialization;
 using BSPEngine;
 
 namespace VisualGDB.Backend.Subsystems.Project
@@ -28,6 +29,12 @@ namespace VisualGDB.Backend.Subsystems.Project
 		/// The translator that makes the BSP from a vendor's device package, where there is one.
 		/// </summary>
 		public string BSPTranslatorID;
+		/// <summary>
+		/// The BSP that the translator made from the vendor's project when the project was
+		/// loaded (BspContext); not saved with the profile.
+		/// </summary>
+		[XmlIgnore]
+		public BspTranslator ExternalBSPTranslator;
 		public string OriginatingBSP;
 
 		public string McuID;

@@ -1,0 +1,33 @@
+using BSPEngine;
+
+/// <summary>
+/// A translator of a vendor's device configuration tool (a smart configurator): it finds the
+/// vendor's configuration project in a source folder and reads the device that the project is
+/// configured for. The BSP of a project that uses it is the one device, made by BspTranslator.
+/// </summary>
+public abstract class BspEngine
+{
+	/// <summary>
+	/// The ID that an embedded profile names the translator by (EmbeddedProfile.BSPTranslatorID).
+	/// </summary>
+	public abstract string ID { get; }
+
+	/// <summary>
+	/// Looks for the vendor's configuration project in the directory.
+	/// </summary>
+	public abstract ProjectLookupResult TryTranslateProject(string directory);
+
+	/// <summary>
+	/// The device that the vendor's configuration project at location.FilePath is configured for,
+	/// with its sources, flags and memories.
+	/// </summary>
+	public abstract MCU LoadMCU(FilePathInfo location);
+
+	public struct ProjectLookupResult
+	{
+		/// <summary>
+		/// The vendor's configuration project that was found; null when the directory holds none.
+		/// </summary>
+		public string Success;
+	}
+}
