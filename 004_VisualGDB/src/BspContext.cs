@@ -807,7 +807,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 				SaveProfileInformation();
 			else if (Profile is ArmToolchainSettings)
 			{
-				if (AppHost.ActionRunner.ActiveSession.FindProject(((ProjectContext4)configData).ProjectSettings.SavedFileName)?.GetProject() is BspCMakeProject proj)
+				if (AppHost.ActionRunner.ActiveSession.FindProject(((ProjectContext4)configData).ProjectSettings.SavedFileName)?.GetExposedObject() is BspCMakeProject proj)
 				{
 					// Paths must be relative to the project root, so the "$(ProjectDir)" prefix
 					// and any leading separator are dropped.
@@ -822,7 +822,7 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 				{
 					importedProject.MCUDefinitionFile = mcuFileName;
 					var target = AppHost.ActionRunner.ActiveSession.FindProject(((ProjectContext4)configData).ProjectSettings.SavedFileName);
-					if (target?.GetProject() is BspCMakeProject proj)
+					if (target?.GetExposedObject() is BspCMakeProject proj)
 					{
 						var settings = proj.SubsystemSettings.Project as EmbeddedProjectSubsystemSettings;
 						if (settings?.ImportedProjectProfile != null)

@@ -37,7 +37,7 @@ public class BuildTarget3
 	/// loads itself (a CMake or Vitis project), the project model (a CMakeProjectModel); null
 	/// outside the IDE.
 	/// </summary>
-	public object GetExposedObject() => _VCProject?.Object;
+	public virtual object GetExposedObject() => _VCProject?.Object;
 
 	/// <summary>
 	/// The full paths of the project's files with the extension (".natvis" gives the Natvis files

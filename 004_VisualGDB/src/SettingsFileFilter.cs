@@ -81,6 +81,12 @@ public interface SettingsFileFilter
 	ISettingsConnection TryGetConnection(string settingsFile);
 
 	/// <summary>
+	/// The open project whose settings are kept in the given file (a project that the package
+	/// loads itself keeps them in its project file); null when the solution has none.
+	/// </summary>
+	BuildTarget3 FindProject(string settingsFile);
+
+	/// <summary>
 	/// The projects of the open solution.
 	/// </summary>
 	ISolutionManager ProjectManager { get; }

@@ -1172,6 +1172,22 @@ internal partial class DebugIntegration : SettingsFileFilter, ISolutionManager, 
 	/// </summary>
 	ISettingsConnection SettingsFileFilter.TryGetConnection(string settingsFile) => null;
 
+	/// <summary>
+	/// Only a project that keeps its settings in its own project file (one that the package loads,
+	/// such as a CMake project) is found by its settings file; a VC project keeps them in a
+	/// .vgdbsettings file beside it.
+	/// </summary>
+	BuildTarget3 SettingsFileFilter.FindProject(string settingsFile)
+	{
+		var project = ProjectLocator.FindProjectByFullPath(addIn.Dte2, settingsFile);
+		if (project == null)
+			return null;
+		var model = (project.Object as ProjectNode)?.BusinessObject;
+		if (model != null)
+			return new CMakeConfiguration2(model);
+		return new BuildTarget3(project.FullName, VcProjectFactory.WrapProject(project.DTE.Solution, project));
+	}
+
 	ISolutionManager SettingsFileFilter.ProjectManager => this;
 
 	/// <summary>
