@@ -24,23 +24,23 @@ internal class EmbeddedPackageCheck : IResolver2 {
 
 		bool missing = false;
 		var bd = e.Profile;
-		var packageCatalog = context.a_4;
+		var packageCatalog = new PackageCatalog();
 		IList<BSPEngine.EmbeddedFramework> requiredFrameworks = null;
 
 		if (!IsInPlaceBsp(bd)) {
-			var ib = ResolveBSP(p.m2?.k1, bd, packageCatalog, p.h);
+			var ib = ResolveBSP(p.Toolchain?.ToolchainBinding, bd, packageCatalog, p.ProjectDirectory);
 			// The BSP counts as present only when the exact version the project names was found. A
 			// different version falls through to the repair prompt, which can offer to switch to
 			// it.
 			if (ib.package?.PackageVersion == bd.BspVersion) {
-				// Build rules are checked only when p.q is set, and only for a BSP whose version
+				// Build rules are checked only for a project built with CMake, and only for a BSP whose version
 				// matched exactly.
-				if (p.q && ib.directory != null && !BspFileProcessor.f(ib.directory, null))
-					context.Bind(new FolderPathRef { folderPath = ib.directory }, MessageKind.i, new MissingCMakeRulesPrompt<BoardSupportPackage>(ib.package, ib.directory, ib.package.PackageDescription, BspFileProcessor.UpdateBspFiles), MessageOptions.c);
-			} else if(ib.package == null && ib.downloadSummary == null && p.m2 == null) {
+				if ((p.Configuration.Build is VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings) && ib.directory != null && !BspFileProcessor.f(ib.directory, null))
+					context.Bind(new FolderPathRef { folderPath = ib.directory }, MessageKind.RepairAction, new MissingCMakeRulesPrompt<BoardSupportPackage>(ib.package, ib.directory, ib.package.PackageDescription, BspFileProcessor.UpdateBspFiles), MessageOptions.AutoRepairable);
+			} else if(ib.package == null && ib.downloadSummary == null && p.Toolchain == null) {
 				missing = true;
 			} else {
-				context.Bind(new BspRef { bspId = bd.BspID, bspVersion = bd.BspVersion },  MessageKind.i, new MissingBspPrompt(ib, bd), MessageOptions.a);
+				context.Bind(new BspRef { bspId = bd.BspID, bspVersion = bd.BspVersion },  MessageKind.RepairAction, new MissingBspPrompt(ib, bd), MessageOptions.Default);
 			}
 			// This is null when no BSP was resolved, and in-place BSPs skip this branch
 			// completely, so those projects contribute no BSP-provided frameworks to the framework
@@ -48,14 +48,14 @@ internal class EmbeddedPackageCheck : IResolver2 {
 			requiredFrameworks = ib.package?.Frameworks;
 		}
 
-		var debugSettingsBase = p.y.d;
+		var debugSettingsBase = p.Configuration.Debug;
 		var debugSettings = debugSettingsBase as EmbeddedDebugSubsystemSettings;
 		if (debugSettings != null && debugSettings.DebugMethod.ID != null && !AppHost.FrameworkCatalog.HasDebugMethod(debugSettings.DebugMethod.ID)) {
 			// Only current (non-old) packages that list the project's debug method ID are
 			// considered for download.
-			var edp = packageCatalog.c(delegate(DownloadablePackageCatalog.EDPSummary pkg) { return !pkg.IsOldVersion && pkg.Methods.FirstOrDefault(delegate(DebugMethodSummary m) { return m.ID == debugSettings.DebugMethod.ID; }) != null; }, true);
+			var edp = packageCatalog.FindMatching(delegate(DownloadablePackageCatalog.EDPSummary pkg) { return !pkg.IsOldVersion && pkg.Methods.FirstOrDefault(delegate(DebugMethodSummary m) { return m.ID == debugSettings.DebugMethod.ID; }) != null; }, true);
 			if (edp != null)
-				context.Bind(new DebugMethodRef { debugMethodId = debugSettings.DebugMethod.ID }, MessageKind.i, new MissingPackagePrompt(VisualGDB.Backend.ProjectLoadChecks.ProjectRepairPromptIcon.Debug, edp), MessageOptions.c);
+				context.Bind(new DebugMethodRef { debugMethodId = debugSettings.DebugMethod.ID }, MessageKind.RepairAction, new MissingPackagePrompt(VisualGDB.Backend.ProjectLoadChecks.ProjectRepairPromptIcon.Debug, edp), MessageOptions.AutoRepairable);
 		}
 
 		if (!bd.ReferencedFrameworks.IsNullOrEmpty()) {
@@ -86,26 +86,26 @@ internal class EmbeddedPackageCheck : IResolver2 {
 						brokenFrameworks.Add(epackage);
 				} else if (localPackage != null) {
 					var localDir = Path.Combine(AppHost.FrameworkCatalog.Directories.EFPBase, localPackage.DirectoryName);
-					if (p.q && !FrameworkFileChecks.f(localDir))
-						context.Bind(new FolderPathRef { folderPath = localDir }, MessageKind.i, new MissingCMakeRulesPrompt<EmbeddedFrameworkPackage>(localPackage, localDir, localPackage.PackageDescription, FrameworkFileChecks.b), MessageOptions.c);
+					if ((p.Configuration.Build is VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings) && !FrameworkFileChecks.f(localDir))
+						context.Bind(new FolderPathRef { folderPath = localDir }, MessageKind.RepairAction, new MissingCMakeRulesPrompt<EmbeddedFrameworkPackage>(localPackage, localDir, localPackage.PackageDescription, FrameworkFileChecks.b), MessageOptions.AutoRepairable);
 				}
 			}
 
 			foreach(var sp in brokenFrameworks)
-				context.Bind(new EmbeddedFrameworkPackageRef { packageId = sp.PackageID }, MessageKind.i, new MissingPackagePrompt(VisualGDB.Backend.ProjectLoadChecks.ProjectRepairPromptIcon.Package, sp), MessageOptions.c);
+				context.Bind(new EmbeddedFrameworkPackageRef { packageId = sp.PackageID }, MessageKind.RepairAction, new MissingPackagePrompt(VisualGDB.Backend.ProjectLoadChecks.ProjectRepairPromptIcon.Package, sp), MessageOptions.AutoRepairable);
 		}
 
 		if (bd.TestFrameworkID != null) {
 			string testFrameworkDir;
-			var testFramework = AppHost.j4(bd.TestFrameworkID, out testFrameworkDir);
+			var testFramework = AppHost.FindTestFramework(bd.TestFrameworkID, out testFrameworkDir);
 			if (testFramework != null) {
-				if (p.q && !FrameworkFileChecks.f(testFrameworkDir))
-					context.Bind(new FolderPathRef { folderPath = testFrameworkDir }, MessageKind.i, new MissingCMakeRulesPrompt<VisualGDB.TestEngine.TestFrameworkDefinition>(testFramework, testFrameworkDir, testFramework.Name, FrameworkFileChecks.a), MessageOptions.c);
+				if ((p.Configuration.Build is VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings) && !FrameworkFileChecks.f(testFrameworkDir))
+					context.Bind(new FolderPathRef { folderPath = testFrameworkDir }, MessageKind.RepairAction, new MissingCMakeRulesPrompt<VisualGDB.TestEngine.TestFrameworkDefinition>(testFramework, testFrameworkDir, testFramework.Name, FrameworkFileChecks.a), MessageOptions.AutoRepairable);
 			} else {
 				string testID = bd.TestFrameworkID;
-				var tfpSummary = packageCatalog.c<DownloadablePackageCatalog.TFPSummary>((summary) => summary.PackageID == testID, true);
+				var tfpSummary = packageCatalog.FindMatching<DownloadablePackageCatalog.TFPSummary>((summary) => summary.PackageID == testID, true);
 				if (tfpSummary != null) {
-					context.Bind(new TestFrameworkPackageRef { packageId = tfpSummary.PackageID }, MessageKind.i, new MissingPackagePrompt(VisualGDB.Backend.ProjectLoadChecks.ProjectRepairPromptIcon.Package, tfpSummary), MessageOptions.c);
+					context.Bind(new TestFrameworkPackageRef { packageId = tfpSummary.PackageID }, MessageKind.RepairAction, new MissingPackagePrompt(VisualGDB.Backend.ProjectLoadChecks.ProjectRepairPromptIcon.Package, tfpSummary), MessageOptions.AutoRepairable);
 				}
 			}
 		}
@@ -195,11 +195,11 @@ internal class EmbeddedPackageCheck : IResolver2 {
 			object result;
 			// In this mode no dialog is shown. downloadTarget is never assigned in this method, so
 			// this path always throws.
-			if (AppHost.ActionRunner.h1)
+			if (!AppHost.ActionRunner.IsInteractive)
 				result = downloadTarget ?? throw new System.Exception("Failed to download " + ep.BspID + " " + ep.BspVersion);
 			else {
 				var amb = new AdvancedMessageBox(AppHost.GUIService, msg, "VisualGDB", CommonMessageBoxImageType.Warning, null, buttons.ToArray());
-				AppHost.d3(amb);
+				AppHost.ShowDialog(amb);
 				result = amb.PressedButtonResult;
 			}
 
@@ -248,8 +248,8 @@ internal class EmbeddedPackageCheck : IResolver2 {
 			}
 		}
 		public void ApplyResolution(RepairContext prc, object res) {
-			var bd = prc.c_4;
-			var ep = bd?.b1<BspContext>();
+			var bd = prc.Project;
+			var ep = bd?.GetSubsystem<BspContext>(false);
 			if (ep == null)
 				return;
 			if (res is MissingBspChoice resBsp) {
@@ -258,23 +258,23 @@ internal class EmbeddedPackageCheck : IResolver2 {
 					// ApplyResolution is called again with the same result.
 					if (!resBsp.downloadRequested) {
 						resBsp.downloadRequested = true;
-						prc.u(resBsp.downloadSummary);
+						prc.InstallPackage(resBsp.downloadSummary);
 					}
-					prc.SetResult(PromptResult.d | PromptResult.a);
+					prc.SetResult(PromptResult.Completed | PromptResult.ReloadProject);
 				} else if (resBsp.foundPackage != null) {
 					var bsp = resBsp.foundPackage;
 					// A full reset is forced when the project's version is older than the first
 					// version the new BSP stays compatible with. For example,
 					// FirstCompatibleVersion 2.0 against project version 1.5 compares greater than
 					// zero.
-					bool forceReset = bsp.FirstCompatibleVersion != null && this.ep.BspVersion != null && VersionComparer.a(bsp.FirstCompatibleVersion, this.ep.BspVersion, false) > 0;
-					if (BspManager.IsKeilSynthesized(bd.m2))
+					bool forceReset = bsp.FirstCompatibleVersion != null && this.ep.BspVersion != null && VersionComparer.Compare(bsp.FirstCompatibleVersion, this.ep.BspVersion, false) > 0;
+					if (BspManager.IsKeilSynthesized(bd.Toolchain))
 						forceReset = true;
-					ep.r(bsp, prc.e, true);
+					ep.UpdateBspVersion(bsp, prc.Source, true);
 					if (forceReset)
-						prc.SetResult(PromptResult.c);
-					if (bd.q)
-						prc.SetResult(PromptResult.a);
+						prc.SetResult(PromptResult.SettingsChanged);
+					if (bd.Configuration.Build is VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)
+						prc.SetResult(PromptResult.ReloadProject);
 				}
 			}
 		}
@@ -310,7 +310,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 			// queues the download.
 			if (res is YesNoOption d && !d.Value)
 				return;
-			prc.u(description);
+			prc.InstallPackage(description);
 		}
 	}
 
@@ -334,7 +334,7 @@ internal class EmbeddedPackageCheck : IResolver2 {
 		public void ApplyResolution(RepairContext prc, object res) {
 			// true makes the rules file be generated even if one already exists.
 			copyAction(package, path, true);
-			prc.SetResult(PromptResult.d | PromptResult.a);
+			prc.SetResult(PromptResult.Completed | PromptResult.ReloadProject);
 		}
 	}
 	/// <summary>

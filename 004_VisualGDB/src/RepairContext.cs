@@ -6,10 +6,25 @@ internal class RepairContext : IDataContextBase
 {
 	public PathSegments Project { get; set; }
 
+	/// <summary>
+	/// The project as the IDE holds it (its project file and configurations).
+	/// </summary>
+	public BuildTarget3 Source { get; set; }
+
 	public PromptResult Result { get; private set; }
 
 	public void SetResult(PromptResult result)
 	{
 		Result |= result;
+	}
+
+	/// <summary>
+	/// Downloads and installs a package that the project references (a BSP, debug method, framework
+	/// or test framework), then has the catalog read again so that the project finds it.
+	/// </summary>
+	public void InstallPackage(VisualGDB.Backend.Packages.DownloadablePackageCatalog.PackageSummary package)
+	{
+		PackageInstaller.InstallPackages(new System.Collections.Generic.List<PackageInstaller.PackageInstallJob> { package.ToInstallationJob(null) }, false);
+		AppHost.Reset2();
 	}
 }
