@@ -7,6 +7,46 @@ namespace BSPEngine
     {
         public string OriginalProjectFile;
         public VirtualDirectory RootDirectory;
+        /// <summary>
+        /// The build settings of the original project, one entry per configuration (a single
+        /// entry with no name where the tool has one set of settings for all).
+        /// </summary>
+        public ImportedConfiguration[] Configurations;
+
+        /// <summary>
+        /// The importer that read the project (IExternalProjectImporter.UniqueID), and its settings
+        /// at the time, so that a re-import repeats the original import.
+        /// </summary>
+        public string ImporterID;
+        public System.Xml.XmlElement ImporterSettings;
+
+        public class ImportedConfiguration
+        {
+            public string Name;
+            public InvariantProjectBuildSettings Settings;
+        }
+
+        /// <summary>
+        /// The compiler and linker settings of the original project, independent of the toolchain:
+        /// full paths, macro definitions, libraries and the flags that have no equivalent.
+        /// </summary>
+        public class InvariantProjectBuildSettings
+        {
+            public string[] IncludeDirectories;
+            public string[] PreprocessorMacros;
+            public string[] LibraryDirectories;
+            public string[] LibraryNames;
+            public string[] AdditionalLinkerInputs;
+            public string LinkerScript;
+            public bool GeneratePreprocessorOutput;
+            public string[] ExtraCFLAGS;
+            public string[] ExtraLDFLAGS;
+            /// <summary>
+            /// The language standards as the compiler's -std= option names them (gnu99, c++11).
+            /// </summary>
+            public string CStandard;
+            public string CXXStandard;
+        }
 
         public class VirtualDirectory
         {

@@ -155,7 +155,7 @@ internal class ImportedProjectSynchronizer : IResolver2
 		target.LinkerScript = repl.LinkerScript;
 	}
 
-	private static void ApplySourceFolderUpdate(BuildTarget3 project, SourceAndHeaderFolders folders, VirtualDirectorySnapshot original, ImportedExternalProject.VirtualDirectory replacement)
+	private static void ApplySourceFolderUpdate(BuildTarget3 project, GalleRio.SourceAndHeaderFolders folders, VirtualDirectorySnapshot original, ImportedExternalProject.VirtualDirectory replacement)
 	{
 		// Groups and files are matched by name, ignoring case. Files are matched by file name
 		// only, so two files with the same name in different directories count as one.

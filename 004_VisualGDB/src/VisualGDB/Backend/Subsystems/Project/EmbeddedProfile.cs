@@ -62,6 +62,12 @@ namespace VisualGDB.Backend.Subsystems.Project
 		public PropertyDictionary TestFrameworkProperties;
 
 		/// <summary>
+		/// The other tool's project that this project was imported from; null for a project that
+		/// was not imported.
+		/// </summary>
+		public ImportedProjectProfile ImportedProject;
+
+		/// <summary>
 		/// A copy whose own fields can be changed (the toolchain of the project's build settings)
 		/// while the instance it was made from stays as it was.
 		/// </summary>
