@@ -175,6 +175,10 @@ namespace CppProjectEngine.CodeExplorer
 		ICodeExplorerViewPreset[] Presets { get; }
 		ICodeExplorerViewPreset SelectedPreset { get; set; }
 		void ConfigurePresets();
+		/// <summary>
+		/// The view's details pane, null while the view shows none.
+		/// </summary>
+		ICodeExplorerDetailsView Details { get; }
 	}
 
 	public interface ICodeExplorerViewMode
