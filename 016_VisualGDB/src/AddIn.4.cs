@@ -354,7 +354,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		public IProjectInfo Project
 		{
-			get { return AppHost.Instance.GetProjectRegistry().FindProjectByPath(fullProjectPath); }
+			get { return AppHost.Instance.GetProjectOrNull(fullProjectPath); }
 		}
 
 		public VisualGDBProjectSettings2 Settings

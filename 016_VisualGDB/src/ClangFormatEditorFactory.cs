@@ -56,7 +56,7 @@ internal class ClangFormatEditorFactory : EditorFactoryBase
             {
                 // Names are matched ignoring case, and for duplicate keys the dictionary keeps one
                 // value rather than throwing.
-                _builtInStyles = AppHost.Instance.GetPackage()?.GetMainLanguageServiceComponent()?.InnerService?.ListBuiltInClangFormatStyles()
+                _builtInStyles = VisualGDB.VSPackage.VisualGDBPackageCommon.ProvideActiveInstance(true)?.GetCppLanguageServiceInstance()?.InnerService?.ListBuiltInClangFormatStyles()
                     ?.ToOverridingDictionary(x => x.Key, x => x.Value, StringComparer.InvariantCultureIgnoreCase);
             }
             catch (Exception ex)
@@ -301,7 +301,7 @@ internal class ClangFormatFrame : DocumentDataPane, Microsoft.VisualStudio.TextM
     {
         try
         {
-            var cppLS = (CppLanguageService.CppLanguageServiceObject)AppHost.Instance.GetPackage().GetMainLanguageServiceComponent();
+            var cppLS = VisualGDB.VSPackage.VisualGDBPackageCommon.ProvideActiveInstance().GetCppLanguageServiceInstance();
             var styleSource = cppLS.ServiceWrapper;
             // Only open documents with a C/C++ extension that the language service supports can
             // have the style applied.

@@ -669,7 +669,7 @@ internal class AddToWatchCommand : CodeMapCommandBase
         {
             // With no real-time watch available the command accepts no node kinds, so it never
             // runs on any node.
-            if (AppHost.Instance.GetRealtimeWatch().IsAvailable())
+            if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false))
                 return new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Method };
             return new CodeMapNodeType[0];
         }
@@ -693,7 +693,7 @@ internal class AddToWatchCommand : CodeMapCommandBase
         if (!graph.Entities.TryGetValue(key, out entity))
             throw new Exception("Failed to retireve entity name");
 
-        AppHost.Instance.GetRealtimeWatch().RequestToWatch(new RealtimeWatchRequest.ByClangID
+        AppHost.Instance.ActivateRealTimeWatch(new RealtimeWatchRequest.ByClangID
         {
             ClangGlobalID = entity.GlobalID,
             DemangledName = entity.GetDemangledName(),

@@ -106,7 +106,7 @@ class TextBufferEditor : TextDocument2, ISourceDocument, ILineSource, IPositionP
     {
         // Text reads are marshalled to the UI thread, so this may be called from a background
         // parser.
-        return AppHost.Instance.GetUiThread().ExecuteOnUiThread(() => VsTextExtensions.GetText(textLines, range, includeTrailingNewlines));
+        return AppHost.Invoke(() => VsTextExtensions.GetText(textLines, range, includeTrailingNewlines));
     }
 
     public object Owner => textLines;
@@ -117,7 +117,7 @@ class TextBufferEditor : TextDocument2, ISourceDocument, ILineSource, IPositionP
 
     public TokenSpan GetTokenInfo(SourceCoordinates pos)
     {
-        return AppHost.Instance.GetUiThread().ExecuteOnUiThread(() =>
+        return AppHost.Invoke(() =>
         {
             // Without a code source there is no tokenizer, so a token of kind 0 spanning nothing
             // at the offset is returned.

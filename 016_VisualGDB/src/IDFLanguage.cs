@@ -34,7 +34,7 @@ class PioTokenizer : ITokenizer
         {
             try
             {
-                string[] userTypes = AppHost.Instance.GetLanguagePackage()?.GetCompletionService()?.InnerService?.GetUserTypes();
+                string[] userTypes = VisualGDB.VSPackage.VisualGDBPackageCommon.ProvideActiveInstance(true)?.GetCppLanguageServiceInstance()?.InnerService?.GetUserTypes();
                 if (userTypes != null)
                     customScanner = new LineScanner(userTypes, false);
             }

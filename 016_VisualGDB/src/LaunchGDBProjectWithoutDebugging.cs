@@ -107,7 +107,7 @@ partial class AddIn
             // The terminal opens only after programming succeeds or is cancelled; configuration
             // errors also leave it set.
             if (terminal != null)
-                try { AppHost.Instance.GetTerminalManager().ShowOrCreateTerminal(terminal, settings, options?.ProjectInfo?.RawTerminalResetSequence, null); }
+                try { AppHost.Instance.OpenDeviceTerminal(terminal, settings, options?.ProjectInfo?.RawTerminalResetSequence, null); }
                 catch (Exception e) { ErrorReporter.ReportException(e); }
         }
     }

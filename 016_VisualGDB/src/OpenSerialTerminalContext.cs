@@ -40,7 +40,7 @@ partial class AddIn
                         else
                             associated = null;
                     }
-                    AppHost.Instance.GetTerminalManager().ShowOrCreateTerminal(mode, associated, null, null);
+                    AppHost.Instance.OpenDeviceTerminal(mode, associated, null, null);
                 }
             }
             catch (Exception ex)

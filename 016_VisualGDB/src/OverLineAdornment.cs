@@ -391,7 +391,7 @@ class OverLineSpaceAgent : ISpaceReservationAgent
 
 		if (_isInDisassembly)
 		{
-			var settingsService = AppHost.Instance.GetPackage()?.GetCore()?.InnerService?.Settings;
+			var settingsService = VisualGDB.VSPackage.VisualGDBPackageCommon.ProvideActiveInstance(true)?.GetCppLanguageServiceInstance()?.InnerService?.Settings;
 			if (settingsService != null)
 				settingsService.AddAdornmentSettingsHandler(OnAdornmentSettingsChanged);
 			OnAdornmentSettingsChanged(settingsService?.GetAdornmentSettings());

@@ -150,7 +150,7 @@ public class ProjectWizardBase : IWizardContext
         /// Read once when the host is created, unlike GUIService which is looked up on every
         /// access.
         /// </summary>
-        private readonly IServiceRegistry preferences = AppHost.GetPreferences();
+        private readonly IServiceRegistry preferences = AppHost.GetServiceRegistry();
 
         public WizardHost(ProjectWizardBase wizard)
         {

@@ -218,7 +218,7 @@ partial class TestHostSession : DebugHostBase, ITestHost
 
         // Waits up to the configured timeout off the GUI thread; the completer then reports either
         // the session or the error.
-        AppHost.GetPackage().Invoker.RunBackgroundTaskWithInvokedCompleter<TestHostInfo>(ctx => 
+        AppHost.GUIService.Invoker.RunBackgroundTaskWithInvokedCompleter<TestHostInfo>(ctx => 
         WaitForTestInfo(TestProcessSetupTimeout), (ctx, obj, ex) =>
         {
             if (ex != null)

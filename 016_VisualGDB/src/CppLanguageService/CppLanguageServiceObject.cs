@@ -1131,7 +1131,7 @@ namespace CppLanguageService
 
 			public void OpenCodeExplorer(bool globalsMode, string selectionFQN)
 			{
-				if (AppHost.Instance.GetToolWindows().GetToolWindow(ToolWindowKind.CodeExplorer) is ICodeExplorerToolControl ctrl)
+				if (AppHost.Instance?.ShowToolWindow(ToolWindowKind.CodeExplorer) is ICodeExplorerToolControl ctrl)
 					if (ctrl.Controller is ICodeExplorerController controller)
 					{
 						try

@@ -118,7 +118,7 @@ namespace CyraTecImpl.CMake
         {
             // On Visual Studio 16 and later, quick-info and completion parse requests are
             // cancelled and everything else proceeds. Before 16, nothing is cancelled.
-            if (AppHost.Environment.GetVisualStudioVersion() >= 16)
+            if (AppHost.ActionRunner.IdeVersion >= 16)
             {
                 if (reason == ParseReasonWrapper.QuickInfo)
                     return true;

@@ -101,7 +101,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 	public void OpenFileInEditor(DocumentPath path, SourceCoordinates? coordinates = null)
 	{
 		// -1 for line and offset opens the file without moving the caret.
-		AppHost.Instance.GetDocumentManager().OpenDocument(DocumentPathConverter.ToLocalPath(path),
+		AppHost.Instance.OpenDocument(DocumentPathConverter.ToLocalPath(path),
 			coordinates.HasValue ? coordinates.Value.Line : -1,
 			coordinates.HasValue ? coordinates.Value.CharOffset : -1,
 			OpenDocumentFlags.None);
@@ -163,7 +163,7 @@ public class PackageTerminalTarget : ISmartTerminalTarget
 	{
 		string tempFile = AppHost.GetTempFileName();
 		File.WriteAllText(tempFile, text);
-		AppHost.Instance.GetDocumentManager().OpenDocument(tempFile, -1, -1, OpenDocumentFlags.None);
+		AppHost.Instance.OpenDocument(tempFile, -1, -1, OpenDocumentFlags.None);
 	}
 
 	public DocumentPath ShowFileDialog(DocumentPath path, string title, PortableGUIService guiService)
