@@ -25,6 +25,11 @@ public class AIEngine
 	/// </summary>
 	public readonly GardaTec.IGenericIDEWithGUI Editor;
 
+	/// <summary>
+	/// The model runs that the sessions sent, as the AI diagnostics window lists them.
+	/// </summary>
+	public readonly ObroVex.Engine.ChatLog ChatLog = new ObroVex.Engine.ChatLog(new ObroVex.Interfaces.HttpTransport());
+
 	public AIEngine(string dataDirectory, string workspaceRulesDirectory, GardaTec.IGenericIDEWithGUI editor = null)
 	{
 		Editor = editor;

@@ -1,0 +1,58 @@
+using System;
+using System.Linq;
+using CommonAIClients;
+using ObroVex.Engine;
+using ObroVex.Interfaces;
+using Xunit;
+
+public class AIChatLogTests
+{
+	static AIServiceClientProfile MakeProfile() => new AIServiceClientProfile
+	{
+		Summary = new AIServiceClientSummary(),
+		ModelList = new ModelListParameters { Path = "models", ModelListSelector = "data", ModelIDSelector = "id" },
+		PromptParameters = new PromptParameters
+		{
+			Path = "chat/completions",
+			ModelSelector = "model",
+			MessagesSelector = "messages",
+			MessageRoleSelector = "role",
+			MessageContentSelector = "content",
+			StreamingModeOn = "stream=true",
+		},
+		ReplyParameters = new ReplyParameters
+		{
+			Selectors = new ReplySelectors { Message = "choices[0].message", MessageRole = "role", MessageContent = "content", PromptTokens = "usage.prompt_tokens", ReplyTokens = "usage.completion_tokens" },
+			StreamingModeSelectors = new ReplySelectors { Message = "choices[0].delta" },
+			StreamingModeLinePrefix = "data: ",
+			StreamingModeEOF = "[DONE]",
+		},
+	};
+
+	[Fact]
+	public void ChatLogKeepsEachRunWithItsMessagesAndHowTheServiceAnswered()
+	{
+		using (var server = new LanguageModelServer.LanguageModelServer())
+		using (var client = new ProfileChatClient(new HttpTransport(), new ChatCompletionServiceParameters { URL = server.URL, APIKey = "k", UseStreamingMode = true }, MakeProfile()))
+		{
+			var log = new ChatLog(new HttpTransport());
+			var messages = new ChatMessageBase[] { new TextChatMessage { Origin = ChatMessageOrigin.User, Text = "Rename x to count" } };
+
+			Exception error;
+			using (var request = log.BeginRequest("Rename", new ModelRunInfo { ModelName = "m1" }, messages, null, new ObservableTextBuffer(), null))
+			{
+				error = Assert.ThrowsAny<Exception>(() => client.CreateCompletionRun(request.RunInfo, messages, null).Execute(request));
+				request.Fail(error);
+			}
+
+			Assert.Contains(LanguageModelServer.LanguageModelServer.NoModelMessage, error.Message);
+
+			var run = log.Requests.Single();
+			Assert.Equal("Rename", run.Title);
+			Assert.Equal(ChatLog.RequestState.Failed, run.State);
+			Assert.Same(error, run.Error);
+			Assert.Equal("Rename x to count", ((TextChatMessage)run.Messages.Single()).Text);
+			Assert.Equal(new[] { server.URL + "chat/completions" }, run.URLs);
+		}
+	}
+}
