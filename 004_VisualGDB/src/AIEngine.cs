@@ -28,11 +28,24 @@ public class AIEngine
 	/// <summary>
 	/// The model runs that the sessions sent, as the AI diagnostics window lists them.
 	/// </summary>
-	public readonly ObroVex.Engine.ChatLog ChatLog = new ObroVex.Engine.ChatLog(new ObroVex.Interfaces.HttpTransport());
+	public readonly ObroVex.Engine.ChatLog ChatLog;
+
+	/// <summary>
+	/// The kinds of AI services that endpoints can use (the package registers them).
+	/// </summary>
+	public readonly ObroVex.Engine.ChatProviderRegistry Providers = new ObroVex.Engine.ChatProviderRegistry();
+
+	/// <summary>
+	/// The configured endpoints and models, kept in the Models folder of the data directory.
+	/// </summary>
+	public readonly ObroVex.Engine.LanguageModelStore ModelStore;
 
 	public AIEngine(string dataDirectory, string workspaceRulesDirectory, GardaTec.IGenericIDEWithGUI editor = null)
 	{
 		Editor = editor;
+		var transport = new ObroVex.Interfaces.HttpTransport();
+		ChatLog = new ObroVex.Engine.ChatLog(transport);
+		ModelStore = new ObroVex.Engine.LanguageModelStore(System.IO.Path.Combine(dataDirectory, "Models"), Providers, transport);
 		GlobalSettings = new AISheetSet(dataDirectory);
 		Workspace = new WorkspaceInfo(workspaceRulesDirectory);
 		if (workspaceRulesDirectory != null)

@@ -346,8 +346,8 @@ internal partial class AddIn : StartupProjectController, IDisposable
         {
             this.aiHost = new CppBuildErrorTracker(package, this);
             this.aiEngine = new AIEngine((IServices)AppHost.y2.d(), this.IdeGuiService, null, Path.Combine(AppHost.DataDirectory, "AIEngine"), this.aiHost, w74.VisualGDB);
-            this.aiEngine.i2.k(new EvaluationProvider());
-            AddIn.LoadServiceProfiles(this.aiEngine.i2, Path.Combine(AppHost.DataDirectory, "AIEngine"));
+            this.aiEngine.Providers.Register(new EvaluationProvider());
+            AddIn.LoadServiceProfiles(this.aiEngine.Providers, Path.Combine(AppHost.DataDirectory, "AIEngine"));
             Package.ProjectLoadMonitor.BuildFinished += new Action(aiEngine.m1);
         }
         catch (Exception ex2)
@@ -360,7 +360,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
     /// Every *.aiservice file in ServiceProfiles is loaded and registered. A missing directory
     /// throws from GetFiles to the caller, while a bad individual file is skipped silently.
     /// </summary>
-    private static void LoadServiceProfiles(q41 providers, string directory)
+    private static void LoadServiceProfiles(ObroVex.Engine.ChatProviderRegistry providers, string directory)
     {
         string[] files = Directory.GetFiles(Path.Combine(directory, "ServiceProfiles"), "*.aiservice");
         foreach (string text in files)
@@ -376,7 +376,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
                     AIServiceClientProfile obj = XmlTools.LoadObject<AIServiceClientProfile>(Path.Combine(Path.GetDirectoryName(text), aIServiceClientProfile.Inherit + ".aiservice"));
                     aIServiceClientProfile.ImportBaseProfile(obj);
                 }
-                providers.k(new sy3(aIServiceClientProfile));
+                providers.Register(new ProfileChatProvider(aIServiceClientProfile));
             }
             catch
             {

@@ -60,7 +60,7 @@ public class EvaluationProvider : IChatProvider, IEvaluationProvider
 	public string Category => null;
 	public ChatCompletionServiceDriverFlags DriverFlags => ChatCompletionServiceDriverFlags.SupportsTextPrompts;
 
-	public ChatDriver CreateDriver(ChatRequestContext context, ChatCompletionServiceParameters parameters)
+	public ChatSession CreateDriver(HttpTransport context, ChatCompletionServiceParameters parameters)
 	{
 		return new EvaluationDriver(context, parameters);
 	}
@@ -70,7 +70,7 @@ public class EvaluationProvider : IChatProvider, IEvaluationProvider
 		string _GUID;
 		string _KeyID;
 
-		public EvaluationDriver(ChatRequestContext context, ChatCompletionServiceParameters parameters) : base(context, parameters, _Profile)
+		public EvaluationDriver(HttpTransport context, ChatCompletionServiceParameters parameters) : base(context, parameters, _Profile)
 		{
 			// Seat ID is the formatted machine ID, computed once per driver.
 			_GUID = AddressParser.FormatBytes(new MachineIdProvider().GetMachineId());

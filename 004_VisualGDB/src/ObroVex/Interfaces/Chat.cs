@@ -33,6 +33,7 @@ namespace ObroVex.Interfaces
 		None = 0,
 		NeedsAPIKey = 1,
 		CanRunLocally = 2,
-		FixedEndpoint = 4
+		FixedEndpoint = 4,
+		SupportsTextPrompts = 8
 	}
 }

@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+using ObroVex.Interfaces;
+
+namespace ObroVex.Engine
+{
+	/// <summary>
+	/// The kinds of chat-completion services that the engine's endpoints can use, by provider ID;
+	/// a provider registered again under the same ID replaces the earlier one.
+	/// </summary>
+	public class ChatProviderRegistry
+	{
+		readonly Dictionary<string, IChatProvider> _Providers = new Dictionary<string, IChatProvider>();
+
+		public void Register(IChatProvider provider)
+		{
+			lock (_Providers)
+				_Providers[provider.ProviderId] = provider;
+		}
+
+		public IChatProvider Find(string providerId)
+		{
+			if (providerId == null)
+				return null;
+			lock (_Providers)
+				return _Providers.TryGetValue(providerId, out var provider) ? provider : null;
+		}
+	}
+}
