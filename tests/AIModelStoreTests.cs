@@ -21,6 +21,7 @@ public class AIModelStoreTests
 				{
 					Summary = new AIServiceClientSummary { ID = "local", Name = "Local service" },
 					PromptParameters = new PromptParameters { Path = "chat/completions", ModelSelector = "model", MessagesSelector = "messages", MessageRoleSelector = "role", MessageContentSelector = "content", StreamingModeOn = "stream=true" },
+					ModelList = new ModelListParameters { Path = "models", ModelListSelector = "data", ModelIDSelector = "id" },
 					ReplyParameters = new ReplyParameters
 					{
 						Selectors = new ReplySelectors { Message = "choices[0].message", MessageRole = "role", MessageContent = "content", PromptTokens = "usage.prompt_tokens", ReplyTokens = "usage.completion_tokens" },
@@ -30,7 +31,9 @@ public class AIModelStoreTests
 					},
 				};
 				engine.Providers.Register(new ProfileChatProvider(profile));
-				engine.ModelStore.Endpoints.Add(new ChatCompletionClientSetup { ID = "ep1", ProviderID = "local", Parameters = new ChatCompletionServiceParameters { URL = server.URL, UseStreamingMode = true } });
+				var endpoint = new ChatCompletionClientSetup { ID = "ep1", ProviderID = "local", Parameters = new ChatCompletionServiceParameters { URL = server.URL, UseStreamingMode = true } };
+				engine.ModelStore.Endpoints.Add(endpoint);
+				Assert.Empty(engine.ModelStore.ListModels(endpoint).Models);
 				var key = new LanguageModelKey("ep1", "coder");
 				engine.ModelStore.Models.Add(new LanguageModelSetup { Key = key, DisplayName = "Coder" });
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using ObroVex.Interfaces;
 
 namespace ObroVex.Engine
@@ -15,6 +16,18 @@ namespace ObroVex.Engine
 		{
 			lock (_Providers)
 				_Providers[provider.ProviderId] = provider;
+		}
+
+		/// <summary>
+		/// The registered providers, by display name.
+		/// </summary>
+		public IChatProvider[] All
+		{
+			get
+			{
+				lock (_Providers)
+					return _Providers.Values.OrderBy(p => p.DisplayName).ToArray();
+			}
 		}
 
 		public IChatProvider Find(string providerId)

@@ -37,8 +37,43 @@ namespace ObroVex.Engine
 		public ChatSession OpenChatSession(LanguageModelSetup setup)
 		{
 			var endpoint = Endpoints.GetByKey(setup.Key.EndpointID)?.Current ?? throw new Exception("Unknown AI endpoint: " + setup.Key.EndpointID);
+			return OpenClient(endpoint);
+		}
+
+		/// <summary>
+		/// The models that an endpoint's service offers (as the model import wizard lists them).
+		/// </summary>
+		public ModelListResult ListModels(ChatCompletionClientSetup endpoint)
+		{
+			using (var client = OpenClient(endpoint))
+				return client.ListModels(new TransportContext(_Transport));
+		}
+
+		ChatSession OpenClient(ChatCompletionClientSetup endpoint)
+		{
 			var provider = _Providers.Find(endpoint.ProviderID) ?? throw new Exception("Unknown AI service provider: " + endpoint.ProviderID);
 			return provider.CreateDriver(_Transport, endpoint.Parameters);
+		}
+
+		/// <summary>
+		/// A request that is no model run: it only sends over the transport.
+		/// </summary>
+		class TransportContext : IHttpRequestContext
+		{
+			readonly HttpTransport _Transport;
+
+			public TransportContext(HttpTransport transport)
+			{
+				_Transport = transport;
+			}
+
+			public Stream ExecuteGetRequest(HttpRequest request) => _Transport.Send(request);
+
+			public void CallbackHandler(string text, int kind)
+			{
+			}
+
+			public IModelRunProgress LiveTraceManager => null;
 		}
 	}
 }

@@ -222,6 +222,14 @@ namespace Dravidor.GUI.Portable.Services
 		}
 
 		/// <summary>
+		/// A wizard over the pages, shown by this service when it runs.
+		/// </summary>
+		public Dravidor.GUI.Portable.Dialogs.WizardController CreateWizard(string title, Dravidor.GUI.Portable.Dialogs.WizardPageController[] pages)
+		{
+			return new Dravidor.GUI.Portable.Dialogs.WizardController(title, pages, this, 900, 700);
+		}
+
+		/// <summary>
 		/// Shows the window as a modal dialog over the window that owns it and returns its
 		/// DialogResult.
 		/// </summary>
