@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Controls;
 using Dravidor.GUI.Portable.Dialogs;
 using ObroVex.Engine;
+using ObroVex.GUI.DialogWindows;
 using ObroVex.Interfaces;
 
 namespace ObroVex.Wizards.ModelImport
@@ -51,10 +52,10 @@ namespace ObroVex.Wizards.ModelImport
 			/// <summary>
 			/// Lists the models of the endpoint; a service that cannot list them shows why.
 			/// </summary>
-			public void Configure(ChatCompletionClientSetup setup, string modelTypeHint)
+			public void Configure(ChatCompletionClientSetup setup, ModelKindIcon icon)
 			{
 				_Setup = setup;
-				_Page._Heading.Content = "Models offered by " + (modelTypeHint ?? setup.DisplayName) + ":";
+				_Page._Heading.Content = "Models offered by " + setup.DisplayName + (icon == ModelKindIcon.Unknown ? "" : " (" + icon + ")") + ":";
 				ModelListResult models;
 				try
 				{

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Windows.Controls;
 using Dravidor.GUI.Portable.Dialogs;
 using ObroVex.Engine;
+using ObroVex.GUI.DialogWindows;
 using ObroVex.Interfaces;
 
 namespace ObroVex.Wizards.ModelImport
@@ -62,9 +63,26 @@ namespace ObroVex.Wizards.ModelImport
 			}
 
 			/// <summary>
-			/// The name of the chosen service, shown above its models on the selection page.
+			/// The icon that the models of the chosen service are shown with: the evaluation
+			/// models, a service on this machine, one that needs an API key (cloud), or one at an
+			/// endpoint of the user's own (network).
 			/// </summary>
-			public string ModelTypeHintIcon => CloudDriver?.DisplayName;
+			public ModelKindIcon ModelTypeHintIcon
+			{
+				get
+				{
+					var provider = CloudDriver;
+					if (provider == null)
+						return ModelKindIcon.Unknown;
+					if (provider is IEvaluationProvider)
+						return ModelKindIcon.Evaluation;
+					if ((provider.DriverFlags & ChatCompletionServiceDriverFlags.CanRunLocally) != 0)
+						return ModelKindIcon.Local;
+					if ((provider.DriverFlags & ChatCompletionServiceDriverFlags.NeedsAPIKey) != 0)
+						return ModelKindIcon.Cloud;
+					return ModelKindIcon.Network;
+				}
+			}
 
 			/// <summary>
 			/// A new endpoint of the selected provider, under an ID that no configured endpoint
