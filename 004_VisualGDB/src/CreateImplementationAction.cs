@@ -44,10 +44,10 @@ public partial class CreateImplementationAction : CodeActionBase, IEditAwareActi
         error = default(ActionError);
         try
         {
-            if (!SymbolKindExtensions.IsCallable(resolve.a.r))
+            if (!SymbolKindExtensions.IsCallable(resolve.Kind))
                 return null;
 
-            SourceCoordinates stmt_end = resolve.d.z1(resolve.a.s);
+            SourceCoordinates stmt_end = resolve.ToCoordinates(resolve.Range.EndOffset);
             if (!stmt_end.Valid)
                 return null;
 
@@ -60,11 +60,11 @@ public partial class CreateImplementationAction : CodeActionBase, IEditAwareActi
             // Moves the end one character past the last token, making whole's end exclusive.
             stmt_end.CharOffset = ident_stop.End + 1;
 
-            SourceRange whole = new SourceRange(resolve.d.z1(resolve.a.i), stmt_end);
-            if (!context.d4.c(whole))
+            SourceRange whole = new SourceRange(resolve.ToCoordinates(resolve.Range.StartOffset), stmt_end);
+            if (!context.Actions.IsFree(whole))
                 return null;
 
-            if (context.d4.d(resolve.g.k))
+            if (context.Actions.HasImplementation(resolve.Entity.k))
                 return null;
 
             string decl_text = ((ITextSource)document).TextInRange(whole, true);
@@ -88,7 +88,7 @@ public partial class CreateImplementationAction : CodeActionBase, IEditAwareActi
             if (!decl_end.Valid)
                 return null;
 
-            string sym_name = resolve.g.g;
+            string sym_name = resolve.Entity.ShortName;
             bool is_destructor = false;
             // The signature parser matches the bare name, so a leading tilde is stripped and
             // remembered to choose the Destructor style.
@@ -107,16 +107,16 @@ public partial class CreateImplementationAction : CodeActionBase, IEditAwareActi
                 return null;
 
             ImplementationStyle style;
-            if (resolve.a.r == SymbolKind.q)
+            if (resolve.Kind == SymbolKind.q)
                 style = is_destructor ? ImplementationStyle.Destructor : ImplementationStyle.InitializerList;
             else
                 style = signature.HasMultipleBracketArgs ? ImplementationStyle.ArgumentsPerLine : ImplementationStyle.Default;
 
             // The edit error is computed over the name-to-semicolon span so the editor can mark
             // it.
-            error = EditFactory.b(document, name_part.Location, decl_end);
+            error = new ActionError { Range = new SourceRange(name_part.Location, decl_end) };
 
-            return new CreateImplementationAction(whole, decl_end, name_part.Location, resolve.g, document, context, name_part.Text, style);
+            return new CreateImplementationAction(whole, decl_end, name_part.Location, resolve.Entity, document, context, name_part.Text, style);
         }
         catch
         {

@@ -28,7 +28,7 @@ public partial class CreateImplementationAction
                     implementation_start = SourceRangeHelpers.MapCoordinates(implementation_start, change);
                     name_location = SourceRangeHelpers.MapCoordinates(name_location, change);
                     ActionOutput args = new ActionOutput();
-                    args.a = EditFactory.b(doc, name_location, implementation_start);
+                    args.a = new ActionError { Range = new SourceRange(name_location, implementation_start) };
                     result = args;
                     return ActionStatus.c;
                 }
@@ -51,7 +51,7 @@ public partial class CreateImplementationAction
                         if (changed_content != null && changed_content.Parts != null)
                         {
                             ActionOutput args = new ActionOutput();
-                            args.a = EditFactory.b(doc, name_location, implementation_start);
+                            args.a = new ActionError { Range = new SourceRange(name_location, implementation_start) };
 
                             result = args;
                             return ActionStatus.c;
@@ -152,7 +152,7 @@ public partial class CreateImplementationAction
             if (signature == null || signature.Parts == null)
                 throw new Exception("Cannot parse entity declaration");
 
-            string write_ctx = context.x5(true);
+            string write_ctx = context.FindCounterpartFile(true);
 
             // Swaps the bare declared name for the one returned by entry.b, so the body is written
             // with that form.
@@ -168,10 +168,10 @@ public partial class CreateImplementationAction
                     if (token != null && token.IsIdentifier)
                     {
                         SourceCoordinates token_location = token.Location;
-                        if (SymbolKindExtensions.IsTypeLike(context.o1(token_location).e))
+                        if (SymbolKindExtensions.IsTypeLike(context.GetSymbolAt(token_location).Kind))
                         {
-                            EntityReferences[] references = context.s5(token_location, Lexer2.TokenType.Identifier, null, true, ReferenceFilter.b, FindOptions.c, true, EditorContext.ReferenceMode.d);
-                            if (references != null && references.Length == 1 && references[0].Entity.e != null && SymbolKindExtensions.IsTypeLike(references[0].Entity.b))
+                            EntityReferences[] references = context.FindReferences(token_location, Lexer2.TokenType.Identifier, null, true, ReferenceFilter.b, FindOptions.Declarations, true, EditorContext.ReferenceMode.Default);
+                            if (references != null && references.Length == 1 && references[0].Entity.Name != null && SymbolKindExtensions.IsTypeLike(references[0].Entity.Kind))
                             {
                                 string final = references[0].UserFriendlyName;
                                 int separator = final.LastIndexOf("::");
@@ -190,7 +190,7 @@ public partial class CreateImplementationAction
                 context.Logger.LogException(x, "while trying to resolve nested type names", ProbeOptions.None);
             }
 
-            TokenSignature.SignatureWriter writer = signature.Format(context.CodeSense.Host, argumentsPerLine, context.u3, TokenSignature.OutputMode.Brief, "");
+            TokenSignature.SignatureWriter writer = signature.Format(context.CodeSense.Host, argumentsPerLine, context.Indentation, TokenSignature.OutputMode.Brief, "");
 
             // uint.MaxValue in declaration.i means no details entry exists for the constructor, so
             // no initializer list is written.
@@ -244,12 +244,12 @@ public partial class CreateImplementationAction
             writer.NewLine();
             writer.Append(null, "}");
 
-            context.g5.o1.r1(write_ctx, -1, writer.GetLines(), 0);
+            context.InsertLines(write_ctx, -1, writer.GetLines());
 
-            // After inserting, the entry is passed to d4 and this action to w3.e; in TryCreate, d4
-            // checks ranges and entity keys before offering the action.
-            context.d4.b(entry);
-            context.w3.e(this);
+            // The entity is remembered as implemented, so TryCreate offers no new action for it, and
+            // this action is taken away.
+            context.Actions.MarkImplemented(entry);
+            context.Actions.Remove(this);
         }
         catch (Exception x)
         {

@@ -40,7 +40,39 @@ public class EditorContext
 		IsPrimary = isPrimary;
 		FilePath = document.Path.FullPath;
 		_Locator = locator;
+		Actions = new CodeActionSet(this);
 		_Registration = project.RegisterActiveFile(this);
+	}
+
+	/// <summary>
+	/// The code actions offered in the file (FindActionAt).
+	/// </summary>
+	public readonly CodeActionSet Actions;
+
+	/// <summary>
+	/// How the editor indents the file: a tab until the editor says otherwise.
+	/// </summary>
+	public IndentOptions Indentation = new IndentOptions(4, true);
+
+	/// <summary>
+	/// How FindReferences gets the parse result it searches.
+	/// </summary>
+	public enum ReferenceMode
+	{
+		/// <summary>
+		/// The last parse result while the engine's data did not change and it was complete; else
+		/// the file is parsed again.
+		/// </summary>
+		Default,
+		/// <summary>
+		/// The last parse result while the engine's data did not change, complete or not; the file
+		/// is parsed again when it finds nothing.
+		/// </summary>
+		IncludeReferencingFile,
+		/// <summary>
+		/// Only the last parse result; the file is not parsed again.
+		/// </summary>
+		NoReparse,
 	}
 
 	public ILogger Logger => CodeSense.logger;
@@ -135,6 +167,119 @@ public class EditorContext
 
 		var source = document as ITextSource;
 		return new SyntaxSessions.ScanCursor(position, document.LineCount, i => source?.TextInRange(ZalmeZa.Editor.Coordinates.SourceRange.MakeSingleLine(i, 0, document.GetLineLength(i)), true), lexer);
+	}
+
+	/// <summary>
+	/// The entities that the token at a position names, each with its references of the given
+	/// kinds; null when none. The last parse result is searched first (see ReferenceMode); when it
+	/// finds nothing the file is parsed again. With filterMacros, macros are left out of a result
+	/// that also holds other entities.
+	/// </summary>
+	public EntityReferences[] FindReferences(ZalmeZa.Editor.Coordinates.SourceCoordinates position, Lexer2.TokenType tokenType, string text, bool exactLocation, ReferenceFilter filter, FindOptions options, bool filterMacros, ReferenceMode mode)
+	{
+		EntityReferences[] matches = null;
+		try
+		{
+			using (var handle = AcquireParseResult(false, mode == ReferenceMode.Default))
+				if (handle?.Target != null)
+					matches = CodeSense.GetReferenceLists(Handle, FilePath, handle.Target, position, tokenType, text, exactLocation, filter, options);
+		}
+		catch (Exception ex)
+		{
+			Logger.Log("Could not look up entity references in the previous parse result: " + ex.Message, Constants.Minor);
+		}
+
+		if ((matches == null || matches.Length == 0) && mode != ReferenceMode.NoReparse)
+			using (var handle = AcquireParseResult(true, false))
+				if (handle?.Target != null)
+					matches = CodeSense.GetReferenceLists(Handle, FilePath, handle.Target, position, tokenType, text, exactLocation, filter, options);
+
+		if (filterMacros && matches != null && matches.Length > 1)
+		{
+			var others = Array.FindAll(matches, m => !m.IsMacro);
+			if (others.Length != 0)
+				matches = others;
+		}
+		return matches;
+	}
+
+	/// <summary>
+	/// The entity that the token at a position names (the first one when several match); a default
+	/// value when none does or the file is not parsed yet.
+	/// </summary>
+	public SymbolInfo GetSymbolAt(ZalmeZa.Editor.Coordinates.SourceCoordinates position)
+	{
+		using (var handle = AcquireParseResult(false, false))
+		{
+			if (handle?.Target == null)
+				return default(SymbolInfo);
+			var entities = CodeSense.GetReferenceEntities(Handle, FilePath, handle.Target, position, Lexer2.TokenType.Identifier, null, ReferenceFilter.Default);
+			return entities != null && entities.Length != 0 ? entities[0] : default(SymbolInfo);
+		}
+	}
+
+	/// <summary>
+	/// The file of the other kind with the same name (the source file of a header, for source):
+	/// this file when it is of that kind already, or when the project has no such file.
+	/// </summary>
+	public string FindCounterpartFile(bool source)
+	{
+		if (CMakeProjectModel.IsSourceFile(FilePath) == source)
+			return FilePath;
+		string baseName = Path.GetFileNameWithoutExtension(FilePath);
+		foreach (string file in CodeSense.GetSourceFilePaths())
+			if (StringComparer.InvariantCultureIgnoreCase.Equals(Path.GetFileNameWithoutExtension(file), baseName) && CMakeProjectModel.IsSourceFile(file) == source)
+				return file;
+		return FilePath;
+	}
+
+	/// <summary>
+	/// Writes lines into a file of the project before the given line (-1: at its end); an editor
+	/// that has the file open reloads it, and the project parses it again.
+	/// </summary>
+	public void InsertLines(string path, int line, string[] insertedLines)
+	{
+		string text = File.Exists(path) ? File.ReadAllText(path) : "";
+		string newLine = text.Contains("\r\n") ? "\r\n" : "\n";
+		var lines = new System.Collections.Generic.List<string>(text.Split(new[] { newLine }, StringSplitOptions.None));
+		// A file that ends with a line break splits into a last empty line; the new lines go
+		// before it, so the file still ends with a line break.
+		int end = lines.Count > 0 && lines[lines.Count - 1] == "" ? lines.Count - 1 : lines.Count;
+		lines.InsertRange(line < 0 || line > end ? end : line, insertedLines);
+		File.WriteAllText(path, string.Join(newLine, lines));
+
+		foreach (var file in CodeSense.ActiveFilesSnapshot)
+			if (StringComparer.InvariantCultureIgnoreCase.Equals(file.FilePath, path))
+			{
+				file.Document.Update(UpdateKinds.Full);
+				CodeSense.OnSourceFileChanged(file);
+			}
+	}
+
+	/// <summary>
+	/// The code action offered at a position of the file's editor document, with the span that the
+	/// editor marks for it: one offered already, or a new one for the entity there (an
+	/// implementation for a declared function); null when there is none.
+	/// </summary>
+	public CodeActionBase FindActionAt(ISourceDocument document, ZalmeZa.Editor.Coordinates.SourceCoordinates position, out ActionError error)
+	{
+		error = default(ActionError);
+		CodeActionBase action = Actions.FindAt(position);
+		if (action != null)
+			return action;
+
+		FileHandle handle = Handle;
+		if (handle.d == null)
+			return null;
+
+		ResolveContext resolve = ResolveContext.Resolve(CodeSense.GetExtendedRdbData(handle, FilePath, DependencyFlags.h | DependencyFlags.o, false), CodeSense.ReadSourceText(FilePath), document, position);
+		if (resolve == null)
+			return null;
+
+		action = CreateImplementationAction.TryCreate(this, resolve, document, position, out error);
+		if (action != null)
+			Actions.Add(action);
+		return action;
 	}
 
 	/// <summary>
