@@ -278,7 +278,7 @@ public class EditorContext
 
 		action = CreateImplementationAction.TryCreate(this, resolve, document, position, out error);
 		if (action != null)
-			Actions.Add(action);
+			Actions.Add(action, error, document);
 		return action;
 	}
 

@@ -232,7 +232,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         return this.EditorContext.v(filePath, pos, out typeName);
     }
 
-    public GalleRio.IUniversalSmartTagManager Features { get { return EditorContext.e4; } }
+    public GalleRio.IUniversalSmartTagManager Features { get { return EditorContext.Actions; } }
 
     public AnnotationSource Annotations { get { return EditorContext.a5; } }
 
