@@ -12,7 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using TokenType = Lexer2.TokenType;
 using EditGesture = CompletionCommitHandler.EditGesture;
 
 public class ParseRequestHandler : ISourceParseRequestSink
@@ -24,17 +23,17 @@ public class ParseRequestHandler : ISourceParseRequestSink
 	public ParseRequestHandler(PathUtilities2 host)
 	{
 		Host = host;
-		_contextLogger = host.Logger.CreateScope(EntryLogger.Component.CppParser);
+		_contextLogger = host.Log.CreateScope(EntryLogger.Component.CppParser);
 	}
 
 	public void Submit(SourceParseRequest request)
 	{
-		using (_contextLogger.BeginScope("Parse - " + request, -1, ScopeOptions.Default))
+		using (_contextLogger.BeginOperation("Parse - " + request, -1, ScopeOptions.Default))
 		{
 			var file = request?.Source as EditorContext;
 			if (request?.Editor == null || file == null)
 			{
-				Host.Logger.WriteEntryAt(EntryLogger.EntryType.Error, EntryLogger.Component.CppParser, "Parser invoked without a source object", DateTime.Now);
+				Host.Log.WriteEntryAt(EntryLogger.EntryType.Error, EntryLogger.Component.CppParser, "Parser invoked without a source object", DateTime.Now);
 				return;
 			}
 
@@ -74,22 +73,22 @@ public class ParseRequestHandler : ISourceParseRequestSink
 					bool acceptTokenTypeAsFinalAnswer = false;
 					// Directive and include-path completion apply only when the request has no
 					// immediate part.
-					if (tt == TokenType.PreprocessorDirective && coreRequest.Immediate == null)
+					if (tt == Lexer2.TokenType.PreprocessorDirective && coreRequest.Immediate == null)
 					{
 						codeComplete.Result = new KeywordCompletionProvider(file, coreRequest.Context.Caret.Line, cpos.Start, file.CodeSense.Host.GetPreprocessorDirectives());
 						return;
 					}
-					else if (tt == TokenType.IncludeDirectiveArgument && coreRequest.Immediate == null)
+					else if (tt == Lexer2.TokenType.IncludeDirectiveArgument && coreRequest.Immediate == null)
 					{
 						codeComplete.Result = DoParseIncludeDirectivePath(coreRequest, file);
 						return;
 					}
-					else if (tt == TokenType.Keyword || tt == TokenType.Identifier || tt == TokenType.PreprocessorMacro)
+					else if (tt == Lexer2.TokenType.Keyword || tt == Lexer2.TokenType.Identifier || tt == Lexer2.TokenType.PreprocessorMacro)
 						acceptTokenTypeAsFinalAnswer = true;
-					else if (tt == TokenType.Comment || tt == TokenType.StringLiteral || tt == TokenType.CharacterLiteral)
+					else if (tt == Lexer2.TokenType.Comment || tt == Lexer2.TokenType.StringLiteral || tt == Lexer2.TokenType.CharacterLiteral)
 					{
 						// No completion is offered inside comments and literals.
-						if (_contextLogger.IsVerbose)
+						if (_contextLogger.IsActive)
 							_contextLogger.Log("Ignoring code completion request inside comment/literal at " + Path.GetFileName(file.FilePath) + ":(" + coreRequest.Context.Caret.OneBasedText + ")", Constants.Info);
 						return;
 					}
@@ -133,7 +132,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 									break;
 							}
 						}
-						else if (tt == default(TokenType))
+						else if (tt == default(Lexer2.TokenType))
 						{
 							cpos = cpos.At(coreRequest.Context.Caret.CharOffset);
 							try
@@ -159,7 +158,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 								_contextLogger.LogException(e, "while trying to scan the preceding token", ProbeOptions.None);
 							}
 						}
-						else if (tt == TokenType.Bracket)
+						else if (tt == Lexer2.TokenType.Bracket)
 						{
 							// Spaces and tabs are removed first, so `f( (` also ends with `((`.
 							var trimmed = line.Replace(" ", "").Replace("\t", "");
@@ -199,11 +198,11 @@ public class ParseRequestHandler : ISourceParseRequestSink
 								// Any line starting with a word followed by `:` is taken as a
 								// label candidate.
 								var rx = new Regex(@"^[ \t]*([a-zA-Z0-9_]+):[ \t]*");
-								int count = coreRequest.Editor.LineCount;
+								int count = ((TextDocument2)coreRequest.Editor).LineCount;
 								var labels = new List<string>();
 								for (int i = 0; i < count; i++)
 								{
-									var lt = SourceRangeExtensions.GetLineText(coreRequest.Editor, i);
+									var lt = SourceRangeExtensions.GetLineText((ITextSource)coreRequest.Editor, i);
 									if (lt != null)
 									{
 										var m = rx.Match(lt);
@@ -298,7 +297,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 					var cpos2 = coreRequest.Context.HitToken;
 					if (cpos2.RawType == 0)
 						cpos2 = cpos2.At(coreRequest.Context.Caret.CharOffset);
-					if (SourceRangeHelpers.ToTokenType(cpos2.RawType) == TokenType.IncludeDirectiveArgument)
+					if (SourceRangeHelpers.ToTokenType(cpos2.RawType) == Lexer2.TokenType.IncludeDirectiveArgument)
 					{
 						var path2 = DoGetIncludeFilePath(file, coreRequest);
 						if (path2 != null)
@@ -323,13 +322,13 @@ public class ParseRequestHandler : ISourceParseRequestSink
 					// If nothing is found, the same text is retried as a preprocessor macro,
 					// unless the filter is typename-only.
 					if (references == null && text != null && (jumpOptions & ReferenceFilter.TypenamesOnly) != ReferenceFilter.TypenamesOnly)
-						references = file.FindReferences(coords, TokenType.PreprocessorMacro, text, false, jumpOptions | ReferenceFilter.PreprocessorMacros, findOptions, false, EditorContext.ReferenceMode.IncludeReferencingFile);
+						references = file.FindReferences(coords, Lexer2.TokenType.PreprocessorMacro, text, false, jumpOptions | ReferenceFilter.PreprocessorMacros, findOptions, false, EditorContext.ReferenceMode.IncludeReferencingFile);
 					goTo.Result = new LocationResult(references, file, coords);
 					return;
 				}
 				else if (coreRequest is SourceParseRequest.DataTip dataTip)
 				{
-					dataTip.Result = BuildDataTip(coreRequest.Context.Caret, coreRequest.Editor, coreRequest.Context.HitToken, file, false);
+					dataTip.Result = BuildDataTip(coreRequest.Context.Caret, (TextDocument2)coreRequest.Editor, coreRequest.Context.HitToken, file, false);
 					return;
 				}
 				else if (coreRequest is SourceParseRequest.AnalyzeExpression ae)
@@ -342,7 +341,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 			{
 				// A request that the hover canceled before it was served is dropped. No hit token is
 				// given, so BuildDataTip looks up the token at the location.
-				aqir.Result = BuildDataTip(aqir.Location, request.Editor, default(TokenSpan2), file, true);
+				aqir.Result = BuildDataTip(aqir.Location, (TextDocument2)request.Editor, default(TokenSpan2), file, true);
 			}
 		}
 	}
@@ -354,7 +353,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 			var unit = handle.Target;
 			if (unit != null)
 			{
-				var candidates = file.CodeSense.GetReferenceEntities(file.Handle, file.FilePath, handle.Target, request.Context.Caret, TokenType.Invalid, null, ReferenceFilter.Default);
+				var candidates = file.CodeSense.GetReferenceEntities(file.Handle, file.FilePath, handle.Target, request.Context.Caret, Lexer2.TokenType.Invalid, null, ReferenceFilter.Default);
 				if (candidates != null && candidates.Length != 0)
 				{
 					unit.GetTarget();
@@ -390,7 +389,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 			SymbolId symbol = default(SymbolId);
 			// While debugging, no tooltip is built, but a DataTipInfo with a null tooltip and the
 			// token span is still returned.
-			if (!Host.Environment.IsDebugging)
+			if (!Host.Services.IsDebugging)
 			{
 				var text = ((ITextSource)editor).TextInRange(SourceRange.MakeSingleLine(location.Line, cpos.Start, cpos.End + 1), true);
 				EntityReferences[] refs;
@@ -414,7 +413,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 	{
 		try
 		{
-			return ResolveIncludePath(file, core.Editor, core.Context.Caret);
+			return ResolveIncludePath(file, (TextDocument2)core.Editor, core.Context.Caret);
 		}
 		catch (Exception e)
 		{
@@ -511,7 +510,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 	{
 		try
 		{
-			using (var d = p.CreateScanCursor(immediateRange.InclusiveStart.Line, int.MaxValue, coreRequest.Editor, coreRequest.Context.Text?.Split('\n')))
+			using (var d = p.CreateScanCursor(immediateRange.InclusiveStart.Line, int.MaxValue, (TextDocument2)coreRequest.Editor, coreRequest.Context.Text?.Split('\n')))
 			{
 				var statementStart = FindStatementStart(d, immediateRange.InclusiveStart.Line, int.MaxValue);
 				return new ImmediateCompletionData
@@ -583,7 +582,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 		var location = a.Context.Caret;
 		var ttype = SourceRangeHelpers.ToTokenType(cpos.RawType);
 		// Inside a character or string literal, the lookup position moves to the literal start.
-		if (ttype == TokenType.CharacterLiteral || ttype == TokenType.StringLiteral)
+		if (ttype == Lexer2.TokenType.CharacterLiteral || ttype == Lexer2.TokenType.StringLiteral)
 			location = location.WithCharOffset(cpos.Start);
 		var overloads = file.FindOverloads(location, id);
 		// Null when no overloads are found, so no signature help is shown.
@@ -606,7 +605,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 		if (maxDistance <= 0)
 			maxDistance = int.MaxValue;
 
-		using (var scanner = b.CreateScanCursor(a.Context.Caret.Line, a.Context.Caret.CharOffset, a.Editor, a.Context.Text?.Split('\n')))
+		using (var scanner = b.CreateScanCursor(a.Context.Caret.Line, a.Context.Caret.CharOffset, (TextDocument2)a.Editor, a.Context.Text?.Split('\n')))
 		{
 			var tokens = scanner.GetCurrentTokens();
 			if (tokens == null || tokens.Length == 0)
@@ -614,7 +613,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 
 			foreach (var token in tokens)
 			{
-				if (token.Token.Type == TokenType.Bracket)
+				if (token.Token.Type == Lexer2.TokenType.Bracket)
 				{
 					string text = scanner.GetText(token);
 					if (text.Length >= 1)
@@ -623,7 +622,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 						result.Add(new ScopeInfo(new[] { token.GetRange(), match }));
 					}
 				}
-				else if (token.Token.Type == TokenType.Keyword)
+				else if (token.Token.Type == Lexer2.TokenType.Keyword)
 				{
 					string keyword = scanner.GetText(token);
 					bool handled = false;
@@ -649,7 +648,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 						{
 							if (Math.Abs(previous.Line - caretLine) > maxDistance)
 								break;
-							if (previous.Token.Type == TokenType.Keyword)
+							if (previous.Token.Type == Lexer2.TokenType.Keyword)
 							{
 								string s = scanner.GetText(previous);
 								if (isLoopJump && (s == "for" || s == "while" || s == "do") || isSwitchJump && s == "switch")
@@ -690,13 +689,13 @@ public class ParseRequestHandler : ISourceParseRequestSink
 								break;
 							if (expectElse)
 							{
-								if (previous.Token.Type != TokenType.Keyword)
+								if (previous.Token.Type != Lexer2.TokenType.Keyword)
 									break;
 								if (scanner.GetText(previous) != "else")
 									break;
 								expectElse = false;
 							}
-							else if (previous.Token.Type == TokenType.Keyword && scanner.GetText(previous) == "if")
+							else if (previous.Token.Type == Lexer2.TokenType.Keyword && scanner.GetText(previous) == "if")
 							{
 								expectElse = true;
 								ifToken = previous;
@@ -724,7 +723,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 						}
 					}
 				}
-				else if (token.Token.Type == TokenType.PreprocessorDirective && b.CodeSense.Host.Settings.BracketHighlight.HighlightPreprocessorDirectives)
+				else if (token.Token.Type == Lexer2.TokenType.PreprocessorDirective && b.CodeSense.Host.Settings.BracketHighlight.HighlightPreprocessorDirectives)
 				{
 					var kind = SyntaxSessions.GetDirectiveKind(scanner.GetText(token));
 					if (kind != default(SyntaxSessions.DirectiveKind))
@@ -741,7 +740,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 							{
 								if (Math.Abs(next.Line - caretLine) > maxDistance)
 									break;
-								if (next.Token.Type == TokenType.PreprocessorDirective)
+								if (next.Token.Type == Lexer2.TokenType.PreprocessorDirective)
 								{
 									var nextKind = SyntaxSessions.GetDirectiveKind(scanner.GetText(next));
 									if (nextKind == SyntaxSessions.DirectiveKind.If)
@@ -768,7 +767,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 							{
 								if (Math.Abs(previous.Line - caretLine) > maxDistance)
 									break;
-								if (previous.Token.Type == TokenType.PreprocessorDirective)
+								if (previous.Token.Type == Lexer2.TokenType.PreprocessorDirective)
 								{
 									var previousKind = SyntaxSessions.GetDirectiveKind(scanner.GetText(previous));
 									if (previousKind == SyntaxSessions.DirectiveKind.EndIf)
@@ -790,7 +789,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 							result.Add(new ScopeInfo(ranges.ToArray()));
 					}
 				}
-				else if (token.Token.Type == TokenType.Identifier || token.Token.Type == TokenType.PreprocessorMacro)
+				else if (token.Token.Type == Lexer2.TokenType.Identifier || token.Token.Type == Lexer2.TokenType.PreprocessorMacro)
 				{
 					// Same-symbol highlighting waits until the editor has been idle longer than
 					// the configured delay, because it runs a reference search.
@@ -826,12 +825,13 @@ public class ParseRequestHandler : ISourceParseRequestSink
 									int[] offsets = new int[sorted.Count];
 									for (int i = 0; i < sorted.Count; i++)
 										offsets[i] = sorted[i].Line;
-									if (source.NeedsOffsetConversion)
-										ByteOrderHelper.ConvertOffsets(source.Data, offsets);
+									if (source.HasMultibyteChars)
+										for (int i = 0; i < offsets.Length; i++)
+											offsets[i] = source.ToCharOffset(offsets[i]);
 									for (int i = 0; i < sorted.Count; i++)
 									{
-										var coords = a.Editor.OffsetToCoordinates(offsets[i]);
-										var range = SourceRangeExtensions.GetRangeAt(a.Editor, coords, RangeOptions.Word);
+										var coords = ((ISourceDocument)a.Editor).GetCoordinates(offsets[i]);
+										var range = SourceRangeExtensions.GetRangeAt((ISourceDocument)a.Editor, coords, RangeOptions.Word);
 										if (range.IsValid)
 											ranges.Add(range);
 									}
@@ -860,7 +860,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 		var stack = new Stack<char>();
 		foreach (var token in scanner.Scan(forward, offset + (forward ? 1 : -1), -1, false))
 		{
-			if (token.Token.Type == TokenType.Bracket || token.Token.Type == TokenType.Operator)
+			if (token.Token.Type == Lexer2.TokenType.Bracket || token.Token.Type == Lexer2.TokenType.Operator)
 			{
 				string text = scanner.GetText(token);
 				if (text.Length >= 1)
@@ -887,7 +887,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 						}
 					}
 
-					if (token.Token.Type == TokenType.Bracket)
+					if (token.Token.Type == Lexer2.TokenType.Bracket)
 					{
 						if (Lexer2.IsOpeningBracket(ch) == forward)
 							stack.Push(ch);
@@ -977,7 +977,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 			file.Logger.Log(string.Format("Found {0} include paths for {1}", paths.Length, file.FilePath), Constants.Info);
 
 		List<IncludePathCompletion.IncludeItem> suggestions;
-		using (file.Logger.BeginScope(string.Format("Searching for files in {0} include directories, subdir = {1}", paths?.Length ?? 0, prefix), -1, ScopeOptions.Default))
+		using (file.Logger.BeginOperation(string.Format("Searching for files in {0} include directories, subdir = {1}", paths?.Length ?? 0, prefix), -1, ScopeOptions.Default))
 		{
 			// Quoted includes also list the including file's directory. Remote paths use PathUtil2
 			// to get that parent.
@@ -1052,11 +1052,11 @@ public class ParseRequestHandler : ISourceParseRequestSink
 			{
 				try
 				{
-					using (sourceFile.Logger.BeginScope("Merging code snippets into suggestion list", -1, ScopeOptions.Default))
+					using (sourceFile.Logger.BeginOperation("Merging code snippets into suggestion list", -1, ScopeOptions.Default))
 					{
 						// Snippets starting with `#` are left out here. They are offered by the
 						// preprocessor keyword list instead.
-						var snippets = sourceFile.CodeSense.Host.Environment.GetCodeSnippetList().Where(s => !s.Text.StartsWith("#")).ToList();
+						var snippets = sourceFile.CodeSense.Host.Services.GetCodeSnippetList().Where(s => !s.Text.StartsWith("#")).ToList();
 						if (snippets.Count > 0)
 							filteredList = new CompletionResultSet(filteredList, snippets);
 					}
@@ -1160,7 +1160,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 			var items = new List<ILimitBase>();
 			if (sourceFile.CodeSense.Host.Settings.CodeCompletion.EnableCodeSnippets)
 			{
-				var snippets = sourceFile.CodeSense.Host.Environment.GetCodeSnippetList().Where(s => s.Text.StartsWith("#")).ToList();
+				var snippets = sourceFile.CodeSense.Host.Services.GetCodeSnippetList().Where(s => s.Text.StartsWith("#")).ToList();
 				snippets.Sort((x, y) => CompareKeywords(x.Text, y.Text));
 				int snippetIndex = 0;
 				int keywordIndex = 0;
@@ -1417,7 +1417,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 					{
 						try
 						{
-							using (file.Logger.BeginScope("Parsing function comments for " + Signatures[i].Name, -1, ScopeOptions.Default))
+							using (file.Logger.BeginOperation("Parsing function comments for " + Signatures[i].Name, -1, ScopeOptions.Default))
 							{
 								comment = DocCommentParser.Parse(Signatures[i].Comment);
 								if (comment != null)
