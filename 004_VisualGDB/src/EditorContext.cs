@@ -78,6 +78,18 @@ public class EditorContext
 	public ILogger Logger => CodeSense.logger;
 
 	/// <summary>
+	/// The file was closed (Close): it gets no parse results any more.
+	/// </summary>
+	public bool IsDisposed
+	{
+		get
+		{
+			lock (_Lock)
+				return _Closed;
+		}
+	}
+
+	/// <summary>
 	/// The translation unit the file is parsed as; a default handle while the locator still
 	/// searches for it.
 	/// </summary>

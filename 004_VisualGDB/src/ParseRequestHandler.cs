@@ -271,7 +271,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 					{
 						// OnUnitParsed and the outline reporter run only when a parse result
 						// exists. Otherwise Result stays unset.
-						using (var handle = file.OpenParseResult(false))
+						using (var handle = file.AcquireParseResult(false, false))
 						{
 							if (handle?.Target != null)
 							{
@@ -283,7 +283,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 					}
 					catch (Exception e)
 					{
-						file.DiagnosticsLogger.LogException(e, "while trying to check source for errors", ProbeOptions.None);
+						file.Logger.LogException(e, "while trying to check source for errors", ProbeOptions.None);
 						return;
 					}
 				}
@@ -348,7 +348,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 
 	private EditorContracts.IEditorHost Analyze(EditorContext file, SourceParseRequest.AnalyzeExpression request)
 	{
-		using (var handle = file.OpenParseResult(false))
+		using (var handle = file.AcquireParseResult(false, false))
 		{
 			var unit = handle.Target;
 			if (unit != null)
@@ -1334,7 +1334,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 			}
 			catch (Exception ex)
 			{
-				file.DiagnosticsLogger.LogException(ex, "while trying to report parse results to VS", ProbeOptions.None);
+				file.Logger.LogException(ex, "while trying to report parse results to VS", ProbeOptions.None);
 				return null;
 			}
 		}
@@ -1380,7 +1380,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 			object value = codeSense.Host.CodeJumps.ToDisplayText(tooltip);
 			// A popup is used only for a valid entity. If the tooltip has no display text, the
 			// entity's string form is used.
-			if (entity.IsValid && !codeSense.Host.SuppressCodeJumpPopups)
+			if (entity.IsValid && !codeSense.Host.CodeJumpsSuspended)
 				return codeSense.Host.CodeJumps.CreatePopup(codeSense, entity, value ?? entity.ToString());
 			return value;
 		}

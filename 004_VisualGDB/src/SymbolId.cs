@@ -22,6 +22,11 @@ public struct SymbolId
 	public string Name => Entity.Name;
 
 	/// <summary>
+	/// An entity was found (a default value names none).
+	/// </summary>
+	public bool IsValid => Entity.Name != null;
+
+	/// <summary>
 	/// The entity has a unique name that a search over other files can find: it is named and is
 	/// not of the Medium size class, which searches never report (2_T.ShouldReport).
 	/// </summary>
