@@ -141,6 +141,16 @@ public class EditorContext
 	}
 
 	/// <summary>
+	/// The include directories that the engine searched when it last parsed the file; null when it
+	/// has no parse result.
+	/// </summary>
+	public string[] GetIncludeDirectories()
+	{
+		using (var handle = AcquireParseResult(false, false))
+			return handle?.Target?.Result.IncludeDirectories;
+	}
+
+	/// <summary>
 	/// Records the text that the engine parses for the file from now on (null: the file on disk)
 	/// and warns when its line endings are mixed, as the engine's line numbers then differ from the
 	/// editor's.

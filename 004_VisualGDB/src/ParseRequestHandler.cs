@@ -13,6 +13,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using EditGesture = CompletionCommitHandler.EditGesture;
+using SuggestedHeaderFile = GalleRio.CppEngine.SuggestedHeaderFile;
 
 public class ParseRequestHandler : ISourceParseRequestSink
 {
@@ -55,7 +56,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 					}
 					catch (Exception e)
 					{
-						if (!(e is SyntaxException))
+						if (!(e is CppEngine.Statements.SyntaxException))
 							file.Logger.LogException(e, "while trying to match braces", ProbeOptions.None);
 					}
 				}
