@@ -40,27 +40,6 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		internal virtual CMakeProjectModel.FolderMode Mode => CMakeProjectModel.FolderMode.VirtualFolders;
 
 		/// <summary>
-		/// Takes the file (its path relative to the target, compared as PathComparer does) out of
-		/// this folder and every folder below it; with a new name, the new name stands in its place
-		/// instead.
-		/// </summary>
-		public void RemoveOrRenameAllReferencesToFileRecursively(string file, string newName)
-		{
-			for (int i = Files.Count - 1; i >= 0; i--)
-			{
-				if (!PathComparer.Instance.Equals(Files[i], file))
-					continue;
-				if (newName == null)
-					Files.RemoveAt(i);
-				else
-					Files[i] = newName;
-			}
-
-			foreach (VirtualSourceFolder subfolder in Subfolders)
-				subfolder.RemoveOrRenameAllReferencesToFileRecursively(file, newName);
-		}
-
-		/// <summary>
 		/// Makes the tree nodes of this folder and its subfolders for a target: each folder takes
 		/// the file nodes that it lists (by their paths relative to the target) out of files; the
 		/// nodes that no folder lists stay there. The folders' IDs start with category (the filter
@@ -95,10 +74,6 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		}
 
 		/// <summary>
-		/// A folder of the tree as it is shown for one target: its subfolders and the file nodes
-		/// that it lists.
-		/// </summary>
-		/// <summary>
 		/// Renames the file in this folder and its subfolders (the new name replaces the last part
 		/// of its path), or removes it when newName is empty.
 		/// </summary>
@@ -121,6 +96,10 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 				subfolder.RemoveOrRenameAllReferencesToFileRecursively(fileName, newName);
 		}
 
+		/// <summary>
+		/// A folder of the tree as it is shown for one target: its subfolders and the file nodes
+		/// that it lists.
+		/// </summary>
 		internal class BackendObject<_ProjectType, _IconIndexType, _TargetType> : IIdentifiable
 			where _ProjectType : CMakeProjectModel
 			where _IconIndexType : Enum
