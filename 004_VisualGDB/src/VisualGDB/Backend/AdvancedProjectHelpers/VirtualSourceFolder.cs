@@ -34,6 +34,12 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		protected virtual VirtualSourceFolder CreateSubfolder(string name) => new VirtualSourceFolder { Name = name };
 
 		/// <summary>
+		/// The grouping that the folder belongs to: a folder kept in the project's settings is a
+		/// virtual folder.
+		/// </summary>
+		internal virtual CMakeProjectModel.FolderMode Mode => CMakeProjectModel.FolderMode.VirtualFolders;
+
+		/// <summary>
 		/// Makes the tree nodes of this folder and its subfolders for a target: each folder takes
 		/// the file nodes that it lists (by their paths relative to the target) out of files; the
 		/// nodes that no folder lists stay there. The folders' IDs start with category (the filter
@@ -65,6 +71,29 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 			}
 			result.Children = children.ToArray();
 			return result;
+		}
+
+		/// <summary>
+		/// Renames the file in this folder and its subfolders (the new name replaces the last part
+		/// of its path), or removes it when newName is empty.
+		/// </summary>
+		public void RemoveOrRenameAllReferencesToFileRecursively(string fileName, string newName)
+		{
+			for (int i = Files.Count - 1; i >= 0; i--)
+			{
+				if (!PathComparer.Instance.Equals(Files[i], fileName))
+					continue;
+				if (string.IsNullOrEmpty(newName))
+					Files.RemoveAt(i);
+				else
+				{
+					int slash = Files[i].LastIndexOfAny(new[] { '/', '\\' });
+					Files[i] = Files[i].Substring(0, slash + 1) + newName;
+				}
+			}
+
+			foreach (var subfolder in Subfolders)
+				subfolder.RemoveOrRenameAllReferencesToFileRecursively(fileName, newName);
 		}
 
 		/// <summary>
