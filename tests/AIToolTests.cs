@@ -1,5 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using CommonAIClients;
+using ObroVex.Engine;
+using ObroVex.Interfaces;
 using Xunit;
 using ZalmeZa.FileFormats;
 
@@ -50,5 +56,50 @@ public class AIToolTests
 		((IContextHandler<List<string>>)host.GetRoot().CreateContext(call)).Process(new List<string>());
 		Assert.StartsWith("***", call.Response);
 		Assert.EndsWith("***", call.Response);
+	}
+
+	class ToolCallingService : IHttpRequestContext
+	{
+		public HttpRequest Request;
+
+		public Stream ExecuteGetRequest(HttpRequest request)
+		{
+			Request = request;
+			var reply = "{\"choices\":[{\"message\":{\"role\":\"assistant\",\"content\":\"\",\"tool_calls\":[{\"id\":\"c7\",\"type\":\"function\",\"function\":{\"name\":\"math_Add\",\"arguments\":\"{\\\"a\\\": 1, \\\"b\\\": 2}\"}}]}}],\"usage\":{\"prompt_tokens\":5,\"completion_tokens\":1}}";
+			return new MemoryStream(Encoding.UTF8.GetBytes(reply));
+		}
+
+		public void CallbackHandler(string text, int kind) { }
+		public IModelRunProgress LiveTraceManager => null;
+	}
+
+	[Fact]
+	public void ToolSetIsOfferedToTheModelAndTheCallsItMakesRunItsTools()
+	{
+		var host = new ToolRegistry().CreateRegistrar<List<string>>();
+		host.AddComponent(new MathTools());
+		var toolSet = host.GetRoot();
+		var profile = new AIServiceClientProfile
+		{
+			Summary = new AIServiceClientSummary { DefaultEndpoint = "https://ai.test/" },
+			PromptParameters = new PromptParameters { Path = "chat", ModelSelector = "model", MessagesSelector = "messages", MessageRoleSelector = "role", MessageContentSelector = "content" },
+			ReplyParameters = new ReplyParameters { Selectors = new ReplySelectors { Message = "choices[0].message", MessageRole = "role", MessageContent = "content", PromptTokens = "usage.prompt_tokens", ReplyTokens = "usage.completion_tokens" } },
+		};
+		var service = new ToolCallingService();
+
+		ModelRunOutcome outcome;
+		using (var client = new ProfileChatClient(new HttpTransport(), new ChatCompletionServiceParameters(), profile))
+			outcome = client.CreateCompletionRun(new ModelRunInfo { ModelName = "m" }, new ChatMessageBase[] { new TextChatMessage { Origin = ChatMessageOrigin.User, Text = "1+2?" } }, ToolDefinitions.FromDictionaries(toolSet.Dictionaries)).Execute(service);
+
+		var body = (JSONObject.Dictionary)JsonReader.ParseDocument(service.Request.Body);
+		Assert.Equal("math_Add", ((JSONObject.String)body.TryLookupByPath("tools[0].function.name")).Value);
+
+		var calls = ((JSONObject.List)((TextChatMessage)outcome.Messages.Single()).ParsedMetadata.TryLookupValue("tool_calls")).Contents.OfType<JSONObject.Dictionary>().Select(t => new ComponentContext(t)).ToArray();
+		var requests = ToolSetResolver.Resolve(toolSet, calls);
+		var log = new List<string>();
+		((IContextHandler<List<string>>)requests.Single()).Process(log);
+		Assert.Equal("3", calls[0].Response);
+		Assert.Equal("c7", calls[0].CallID);
+		Assert.Null(ToolDefinitions.FromDictionaries(new JSONObject.Dictionary[0]));
 	}
 }
