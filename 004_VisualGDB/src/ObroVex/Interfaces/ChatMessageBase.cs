@@ -9,5 +9,9 @@ namespace ObroVex.Interfaces
     public abstract class ChatMessageBase
     {
         public ChatMessageOrigin Origin;
+        /// <summary>
+        /// The tokens that the message took, when the service told (0: not known).
+        /// </summary>
+        public int TokenCountIfKnown;
     }
 }

@@ -13,5 +13,7 @@ namespace ObroVex.Session
 		Failed,
 		RawChat,
 		PendingScopeAnalysis,
+		ChangesApplied,
+		NoChanges,
 	}
 }

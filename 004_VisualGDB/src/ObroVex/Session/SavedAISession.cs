@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 using ObroVex.Interfaces;
 using ObroVex.Templates;
 using ZalmeZa.Documents;
+using ZalmeZa.Parsing.SemanticOutline;
+using ZalmeZa.Parsing.SemanticOutline.Patcher;
 
 namespace ObroVex.Session
 {
@@ -15,6 +18,10 @@ namespace ObroVex.Session
 	{
 		public LinearAIEditingStep[] Steps;
 		public SavedAISessionKind Kind;
+		/// <summary>
+		/// What the session's model runs cost, added up.
+		/// </summary>
+		public double TotalCost;
 
 		/// <summary>
 		/// A copy whose file paths went through the translator (to save a session relative to a
@@ -22,7 +29,7 @@ namespace ObroVex.Session
 		/// </summary>
 		public SavedAISession WithPathTransformation(Func<DocumentPath, DocumentPath> translator)
 		{
-			return new SavedAISession { Steps = Steps?.Select(s => s.WithPathTransformation(translator)).ToArray(), Kind = Kind };
+			return new SavedAISession { Steps = Steps?.Select(s => s.WithPathTransformation(translator)).ToArray(), Kind = Kind, TotalCost = TotalCost };
 		}
 
 		/// <summary>
@@ -42,8 +49,40 @@ namespace ObroVex.Session
 			public bool AutoStartNextStep;
 			public AISessionTimelineType Timeline;
 			public PulledScopeSummary PulledScopes;
+			/// <summary>
+			/// The figures of the step's model runs.
+			/// </summary>
+			public ModelRunSummary Summary;
+			/// <summary>
+			/// The generation of the debugger state that the step's prompt included (0: none).
+			/// </summary>
+			public int DebuggerStateGeneration;
 
 			public bool HadToolCalls => ToolCallCount > 0;
+
+			public LinearAIEditingStep()
+			{
+			}
+
+			/// <summary>
+			/// A finished step; the files that it changed are those it has edits for.
+			/// </summary>
+			public LinearAIEditingStep(ScopedAIEditingRequest originalRequest, IEnumerable<EditedFile> editedFiles, ModelRunSummary summary, IEnumerable<ChatMessageBase> addedMessages, string warningMessage,
+				PostprocessingResults postprocessingResult, PulledScopeSummary pulledScopes, int toolCallCount, bool isAutoStarted, bool autoStartNextStep, AISessionTimelineType timeline)
+			{
+				OriginalRequest = originalRequest;
+				EditedFiles = editedFiles?.ToArray() ?? new EditedFile[0];
+				ActuallyChangedFiles = EditedFiles.Where(f => f.SuggestedEdits != null && f.SuggestedEdits.Length > 0).ToArray();
+				Summary = summary;
+				AddedMessages = addedMessages?.ToArray() ?? new ChatMessageBase[0];
+				WarningMessage = warningMessage;
+				PostprocessingResult = postprocessingResult;
+				PulledScopes = pulledScopes;
+				ToolCallCount = toolCallCount;
+				IsAutoStarted = isAutoStarted;
+				AutoStartNextStep = autoStartNextStep;
+				Timeline = timeline;
+			}
 
 			public LinearAIEditingStep WithPathTransformation(Func<DocumentPath, DocumentPath> translator)
 			{
@@ -64,6 +103,10 @@ namespace ObroVex.Session
 			public DocumentPath FullPath;
 			public bool IsWritable;
 			public bool IsNewFile;
+			/// <summary>
+			/// The edits that the step proposes for the file.
+			/// </summary>
+			public CoarseTextEdit[] SuggestedEdits;
 
 			public EditedFile()
 			{
@@ -107,6 +150,20 @@ namespace ObroVex.Session
 
 			public class RegularEdit : PostprocessingResults
 			{
+				/// <summary>
+				/// The scopes that the merge of the reply added to the session.
+				/// </summary>
+				public PersistentScope[] PersistentScopesCreatedByAI;
+				/// <summary>
+				/// The edits of the reply that could not be merged, sent back to the model.
+				/// </summary>
+				public RejectedEdit[] RejectedEdits;
+			}
+
+			public class RejectedEdit
+			{
+				public string EditID;
+				public string Reason;
 			}
 
 			public abstract class NonEditingStepResults : PostprocessingResults
@@ -141,6 +198,16 @@ namespace ObroVex.Session
 			{
 				public string ExtraToolSummary;
 				public ModalResponseToUser ModalResponse;
+				public BatchJobResult[] BatchJobResults;
+
+				/// <summary>
+				/// What one batch debug request that the model made came to.
+				/// </summary>
+				public class BatchJobResult
+				{
+					public string JobID;
+					public string Summary;
+				}
 
 				/// <summary>
 				/// What the session shows the user when it stops for them instead of continuing.
