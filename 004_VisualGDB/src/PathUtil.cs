@@ -40,6 +40,11 @@ public static class PathUtil
 	public static string UserProfilePath => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
 	/// <summary>
+	/// The extension with its dot ("" for a path without one), of paths with either slash.
+	/// </summary>
+	public static string GetExtension(string path) => Path.GetExtension(path ?? "") ?? "";
+
+	/// <summary>
 	/// Expands the %NAME% environment variable references of a path.
 	/// </summary>
 	public static string ExpandSimpleMacro(string path)

@@ -241,7 +241,7 @@ public class Workspace2 : ObservableBase, ResultSink
 	public void ApplyRequestSummary(ScopedAIEditingRequest.RequestScopeSummary request, SummaryFlags changeFlags, StepEventArgs args = default(StepEventArgs))
 	{
 		bool hadScopeChanges = false;
-		var dirtyFiles = args.a?.EditedFiles;
+		var dirtyFiles = args.Step?.EditedFiles;
 
 		if ((changeFlags & SummaryFlags.PrimaryScope) == 0)
 		{

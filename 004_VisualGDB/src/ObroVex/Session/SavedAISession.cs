@@ -160,12 +160,6 @@ namespace ObroVex.Session
 				public RejectedEdit[] RejectedEdits;
 			}
 
-			public class RejectedEdit
-			{
-				public string EditID;
-				public string Reason;
-			}
-
 			public abstract class NonEditingStepResults : PostprocessingResults
 			{
 			}
