@@ -52,6 +52,16 @@ public class AIEngine
 			WorkspaceSettings = new AISheetSet(workspaceRulesDirectory);
 	}
 
+	/// <summary>
+	/// The kinds of snippets that the sheets hold, as the snippet editors are opened for them.
+	/// </summary>
+	[System.Flags]
+	public enum ContentTypeFlags
+	{
+		Guidelines = 1,
+		Techniques = 2,
+	}
+
 	public class WorkspaceInfo
 	{
 		/// <summary>

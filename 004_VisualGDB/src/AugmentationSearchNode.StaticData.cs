@@ -1,6 +1,7 @@
 using ObroVex.GUI.Augmentations;
 using ObroVex.GUI.Models.Augmentations;
 using System;
+using GardaTec;
 
 public partial class AugmentationEditorHost
 {
