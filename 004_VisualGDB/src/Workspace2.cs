@@ -1,6 +1,6 @@
 using MeldeTia;
 using MeldeTia.Tools;
-using ObroVex.Augmentations.AIGuidelineSheet;
+using static ObroVex.Augmentations.AIGuidelineSheet;
 using ObroVex.GUI.Models;
 using ObroVex.Session;
 using ZalmeZa.Parsing.SemanticOutline;
