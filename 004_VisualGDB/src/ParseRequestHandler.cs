@@ -63,12 +63,12 @@ public class ParseRequestHandler : ISourceParseRequestSink
 
 				if (coreRequest is SourceParseRequest.CodeComplete codeComplete)
 				{
-					var cpos = coreRequest.Context.HitToken;
+					var cpos = coreRequest.Context.Token;
 					// A hit token with no type is re-anchored at the caret offset before its type
 					// is read.
-					if (cpos.RawType == 0)
+					if (cpos.Token == 0)
 						cpos = cpos.At(coreRequest.Context.Caret.CharOffset);
-					var tt = SourceRangeHelpers.ToTokenType(cpos.RawType);
+					var tt = SourceRangeHelpers.ToTokenType(cpos.Token);
 					// Set for keywords, identifiers and macros. The query then starts at the token
 					// start so the whole word gets replaced.
 					bool acceptTokenTypeAsFinalAnswer = false;
@@ -295,10 +295,10 @@ public class ParseRequestHandler : ISourceParseRequestSink
 				}
 				else if (coreRequest is SourceParseRequest.GoTo goTo)
 				{
-					var cpos2 = coreRequest.Context.HitToken;
-					if (cpos2.RawType == 0)
+					var cpos2 = coreRequest.Context.Token;
+					if (cpos2.Token == 0)
 						cpos2 = cpos2.At(coreRequest.Context.Caret.CharOffset);
-					if (SourceRangeHelpers.ToTokenType(cpos2.RawType) == Lexer2.TokenType.IncludeDirectiveArgument)
+					if (SourceRangeHelpers.ToTokenType(cpos2.Token) == Lexer2.TokenType.IncludeDirectiveArgument)
 					{
 						var path2 = DoGetIncludeFilePath(file, coreRequest);
 						if (path2 != null)
@@ -308,7 +308,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 					string text = null;
 					// The text is taken only for a typed token. Here End is treated as inclusive,
 					// hence +1.
-					if (cpos2.RawType != 0)
+					if (cpos2.Token != 0)
 						text = ((ITextSource)coreRequest.Editor).TextInRange(SourceRange.MakeSingleLine(coreRequest.Context.Caret.Line, cpos2.Start, cpos2.End + 1), false);
 
 					var jumpOptions = ReferenceFilter.IncludeGlobalSymbols;
@@ -318,7 +318,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 					// Definition requests also search definitions. All other go-to kinds search
 					// declarations only.
 					var findOptions = goTo.GoToCommandKind == ActionKind.Definition ? FindOptions.Declarations | FindOptions.Definitions : FindOptions.Declarations;
-					var references = file.FindReferences(coords, SourceRangeHelpers.ToTokenType(cpos2.RawType), text, false, jumpOptions, findOptions, false, EditorContext.ReferenceMode.IncludeReferencingFile);
+					var references = file.FindReferences(coords, SourceRangeHelpers.ToTokenType(cpos2.Token), text, false, jumpOptions, findOptions, false, EditorContext.ReferenceMode.IncludeReferencingFile);
 
 					// If nothing is found, the same text is retried as a preprocessor macro,
 					// unless the filter is typename-only.
@@ -329,7 +329,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 				}
 				else if (coreRequest is SourceParseRequest.DataTip dataTip)
 				{
-					dataTip.Result = BuildDataTip(coreRequest.Context.Caret, (TextDocument2)coreRequest.Editor, coreRequest.Context.HitToken, file, false);
+					dataTip.Result = BuildDataTip(coreRequest.Context.Caret, (TextDocument2)coreRequest.Editor, coreRequest.Context.Token, file, false);
 					return;
 				}
 				else if (coreRequest is SourceParseRequest.AnalyzeExpression ae)
@@ -342,7 +342,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 			{
 				// A request that the hover canceled before it was served is dropped. No hit token is
 				// given, so BuildDataTip looks up the token at the location.
-				aqir.Result = BuildDataTip(aqir.Location, (TextDocument2)request.Editor, default(TokenSpan2), file, true);
+				aqir.Result = BuildDataTip(aqir.Location, (TextDocument2)request.Editor, default(TokenSpan), file, true);
 			}
 		}
 	}
@@ -376,14 +376,14 @@ public class ParseRequestHandler : ISourceParseRequestSink
 		return null;
 	}
 
-	private DataTipInfo BuildDataTip(SourceCoordinates location, TextDocument2 editor, TokenSpan2 cpos, EditorContext file, bool advanced = false)
+	private DataTipInfo BuildDataTip(SourceCoordinates location, TextDocument2 editor, TokenSpan cpos, EditorContext file, bool advanced = false)
 	{
 		try
 		{
-			if (cpos.RawType == 0)
-				cpos = editor.GetTokenAt(location);
+			if (cpos.Token == 0)
+				cpos = ((ISourceDocument)editor).GetTokenInfo(location);
 
-			if (cpos.RawType == 0)
+			if (cpos.Token == 0)
 				return null;
 
 			TooltipBuilder.TooltipResult tooltip = null;
@@ -394,7 +394,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 			{
 				var text = ((ITextSource)editor).TextInRange(SourceRange.MakeSingleLine(location.Line, cpos.Start, cpos.End + 1), true);
 				EntityReferences[] refs;
-				tooltip = file.BuildTooltip(new SourceCoordinates(location.Line, cpos.Start), SourceRangeHelpers.ToTokenType(cpos.RawType), text, editor, out refs);
+				tooltip = file.BuildTooltip(new SourceCoordinates(location.Line, cpos.Start), SourceRangeHelpers.ToTokenType(cpos.Token), text, editor, out refs);
 				tooltip?.LimitLines(Host.Settings.CodeCompletion.TooltipLineLimit);
 				// A symbol is attached only for advanced requests that resolve to exactly one
 				// annotatable entity.
@@ -579,9 +579,9 @@ public class ParseRequestHandler : ISourceParseRequestSink
 		ImmediateCompletionData id = null;
 		if (a.Immediate is ImmediateCompletionRequest ir && ir.Range.IsValid)
 			id = GetImmediateStatement(a, file, ((ITextSource)a.Editor).TextInRange(SourceRange.MakeSingleLine(a.Context.Caret.Line, 0, a.Context.Caret.CharOffset), true), ir.Range);
-		var cpos = a.Context.HitToken;
+		var cpos = a.Context.Token;
 		var location = a.Context.Caret;
-		var ttype = SourceRangeHelpers.ToTokenType(cpos.RawType);
+		var ttype = SourceRangeHelpers.ToTokenType(cpos.Token);
 		// Inside a character or string literal, the lookup position moves to the literal start.
 		if (ttype == Lexer2.TokenType.CharacterLiteral || ttype == Lexer2.TokenType.StringLiteral)
 			location = location.WithCharOffset(cpos.Start);

@@ -13,4 +13,9 @@ public struct TokenSpan
         Start = start;
         End = end;
     }
+
+    /// <summary>
+    /// The same token kind at another column (a token without a kind re-anchored at the caret).
+    /// </summary>
+    public TokenSpan At(int column) => new TokenSpan(Token, column, column);
 }
