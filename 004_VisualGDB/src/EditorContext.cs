@@ -141,6 +141,15 @@ public class EditorContext
 	}
 
 	/// <summary>
+	/// The code completion list at a position of the file, as the project's code sense computes it
+	/// for the file's translation unit.
+	/// </summary>
+	public CompletionResultSet GetCompletions(int line, int column, CppProjectEngine.Interfaces.AdditionalCompletionContext context, bool showExceptionStatement, bool filterNonExistingFunctions, bool showPreprocessorCompletions, ImmediateCompletionData immediateCompletionData)
+	{
+		return CodeSense.GetCompletions(Handle, FilePath, line, column, context, showExceptionStatement, filterNonExistingFunctions, showPreprocessorCompletions, immediateCompletionData);
+	}
+
+	/// <summary>
 	/// The include directories that the engine searched when it last parsed the file; null when it
 	/// has no parse result.
 	/// </summary>

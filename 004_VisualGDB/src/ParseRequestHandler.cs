@@ -218,7 +218,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 					}
 
 					ImmediateCompletionData immediateCompletionData = null;
-					if (coreRequest.Immediate is ImmediateCompletionRequest ir && ir.Range.IsValid)
+					if (coreRequest.Immediate is ViewRange ir && ir.Range.IsValid)
 						immediateCompletionData = GetImmediateStatement(coreRequest, file, line, ir.Range);
 
 					var replacement = file.GetCompletions(coreRequest.Context.Caret.Line, forcedCaretPos != -1 ? forcedCaretPos : qpos,
@@ -577,7 +577,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 	private OutlineInfo DoParseFunctionSignatures(SourceParseRequest.Core a, EditorContext file)
 	{
 		ImmediateCompletionData id = null;
-		if (a.Immediate is ImmediateCompletionRequest ir && ir.Range.IsValid)
+		if (a.Immediate is ViewRange ir && ir.Range.IsValid)
 			id = GetImmediateStatement(a, file, ((ITextSource)a.Editor).TextInRange(SourceRange.MakeSingleLine(a.Context.Caret.Line, 0, a.Context.Caret.CharOffset), true), ir.Range);
 		var cpos = a.Context.Token;
 		var location = a.Context.Caret;
