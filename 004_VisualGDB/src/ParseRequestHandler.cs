@@ -1456,8 +1456,8 @@ public class ParseRequestHandler : ISourceParseRequestSink
 						result[i].Parameters[j] = new MethodSignatureView.ParameterView { Name = Signatures[i].Parameters[j].Name, Type = Signatures[i].Parameters[j].Type };
 						// Parameter documentation is looked up by parameter name in the parsed
 						// comment.
-						if (comment != null && comment.Properties != null && Signatures[i].Parameters[j].Name != null)
-							comment.Properties.TryGetValue(Signatures[i].Parameters[j].Name, out result[i].Parameters[j].Documentation);
+						if (comment != null && comment.Params != null && Signatures[i].Parameters[j].Name != null)
+							comment.Params.TryGetValue(Signatures[i].Parameters[j].Name, out result[i].Parameters[j].Documentation);
 					}
 				}
 				return result;
