@@ -10,8 +10,8 @@ using ZalmeZa;
 public class ProjectInfo2
 {
   public bool IsEnabled;
-  public ProjectEntry[] Entries;
+  public MemberInfo[] Entries;
   public string Name;
-  public ProjectSection[] Sections;
+  public ParserDiagnostic[] Sections;
   public OutlineNode[] References;
 }

@@ -692,21 +692,21 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
             // The parse time is recorded before the result is processed, so it advances even if
             // applying the result fails.
             base.LastParseTime = a.Timestamp;
-            vi result = (a.Sink as ParseSink)?.resultData?.b(new ParseContext(this, a.View));
+            ProjectInfo2 result = (a.Sink as ParseSink)?.resultData?.Report(new ParseContext(this, a.View));
             if (result != null)
             {
-                ApplyTags(result.b);
-                if (result.c != null)
+                ApplyTags(result.Entries);
+                if (result.Name != null)
                 {
-                    Language.UpdateErrors(result.c, GetFilePath(), result.e);
+                    Language.UpdateErrors(result.Name, GetFilePath(), result.Sections);
                 }
 
-                if (result.a != null)
+                if (result.References != null)
                 {
-                    ApplyHiddenRegionSpans(result.a);
+                    ApplyHiddenRegionSpans(result.References);
                 }
 
-                if (result.d)
+                if (result.IsEnabled)
                 {
                     a.View.GetBuffer(out IVsTextLines ppBuffer);
                     (ppBuffer as IVsTextColorState)?.ReColorizeLines(-1, -1);
@@ -1085,7 +1085,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
         }
     }
 
-    private class ParseContext : tx3
+    private class ParseContext : IAccessRequest
     {
         private readonly CodeSource owner;
 
@@ -1093,7 +1093,7 @@ internal class CodeSource : Source, GalleRio.IUniversalSmartTagBackendClient
 
         private readonly EditorSession session;
 
-        public EditorSession Scope
+        public EditorSession Buffer
         {
             get
             {

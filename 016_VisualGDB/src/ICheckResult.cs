@@ -4,4 +4,8 @@
 /// </summary>
 public interface ICheckResult
 {
+    /// <summary>
+    /// What the parse found in the buffer of the request: null when there is nothing to report.
+    /// </summary>
+    ProjectInfo2 Report(IAccessRequest request);
 }
