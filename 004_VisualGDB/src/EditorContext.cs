@@ -6,9 +6,10 @@ using MeldeTia.Tools;
 /// The code sense of one source file open in an editor (ProjectCodeSense.OpenSourceFile): the
 /// project it is parsed in, the editor's document, the translation unit it is parsed as (found in
 /// the background by its TranslationUnitLocator) and the parse result it last got. It stays among
-/// the project's active files until it is closed.
+/// the project's active files until it is closed. It is the source tree of the parse requests
+/// about the file (SourceParseRequest.Source, CppEditorAdapter.Tree).
 /// </summary>
-public class EditorContext
+public class EditorContext : SourceTree
 {
 	public readonly ProjectCodeSense CodeSense;
 	public readonly IDocumentHandle2 Document;

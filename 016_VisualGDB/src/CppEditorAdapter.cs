@@ -26,12 +26,12 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     {
         EditorContext = h;
         ServiceObject = s;
-        path = h.l;
+        path = h.FilePath;
     }
 
     public SymbolLocation ActiveSnapshot { get { return this.EditorContext.y5(); } }
 
-    public ILogger ErrorLog { get { return this.EditorContext.m; } }
+    public ILogger ErrorLog { get { return this.EditorContext.Logger; } }
     bool disposalCompleted;
 
     /// <summary>
@@ -41,7 +41,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     /// </summary>
     public void Dispose()
     {
-        this.EditorContext.Dispose();
+        this.EditorContext.Close();
         this.EditorContext.f.w1(ActiveSnapshot, EditorContext);
         disposalCompleted = true;
     }
