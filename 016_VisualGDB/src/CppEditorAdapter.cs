@@ -42,7 +42,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     public void Dispose()
     {
         this.EditorContext.Close();
-        this.EditorContext.f.w1(ActiveSnapshot, EditorContext);
+        this.EditorContext.CodeSense.w1(ActiveSnapshot, EditorContext);
         disposalCompleted = true;
     }
 
@@ -117,8 +117,8 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             switch (command)
             {
                 case ExecCommandId.Add_to_CodeMap:
-                    EditorContext.f.k();
-                    EditorContext.f.l3(ActiveSnapshot, path, EditorContext, filePath.a_4(), null);
+                    EditorContext.CodeSense.FlushUnsavedContents();
+                    EditorContext.CodeSense.l3(ActiveSnapshot, path, EditorContext, filePath.a_4(), null);
                     break;
                 case ExecCommandId.Add_Realtime_Watch:
                     // GetEntityReferencesForCommand throws rather than returning an empty array,
@@ -142,7 +142,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         {
             // Every failure is logged and S_OK is still returned, so the shell never sees a failed
             // command.
-            EditorContext.f.z.LogException(ex, "while trying handle context menu command");
+            EditorContext.CodeSense.logger.LogException(ex, "while trying handle context menu command");
         }
         return VSConstants.S_OK;
     }
@@ -161,8 +161,8 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
     {
         if (ServiceObject.InnerService.c3)
         {
-            EditorContext.f.k();
-            EditorContext.f.w3(ActiveSnapshot, path, filePath.a_4(), EditorContext);
+            EditorContext.CodeSense.FlushUnsavedContents();
+            EditorContext.CodeSense.w3(ActiveSnapshot, path, filePath.a_4(), EditorContext);
         }
         (AppHost.o1.r_2()?.r2() as r92)?.a?.Disassembly?.OnActiveDocumentLineChanged(path, caret);
     }
@@ -297,7 +297,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     string firstMatch = null;
                     // Project files are searched first; a match in the same directory wins at
                     // once, and otherwise the first match anywhere is remembered as a fallback.
-                    foreach (var p in EditorContext.f.o4())
+                    foreach (var p in EditorContext.CodeSense.GetSourceFilePaths())
                         if (IsCounterpartFile(p, baseNameWithoutExtension, isHeader))
                         {
                             if (firstMatch == null)
@@ -342,11 +342,11 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
 
                     var sb = ServiceObject.GetService<SVsStatusbar, IVsStatusbar>();
                     if (sb != null)
-                        sb.SetText("No " + (isHeader ? "source" : "header") + " with a name of " + baseNameWithoutExtension + " found in " + EditorContext.f.u4());
+                        sb.SetText("No " + (isHeader ? "source" : "header") + " with a name of " + baseNameWithoutExtension + " found in " + EditorContext.CodeSense.ProjectPath);
                 }
                 catch(Exception ex)
                 {
-                    EditorContext.f.m4.g(ex);
+                    EditorContext.CodeSense.Host.ReportException(ex);
                 }
                 break;
             case ExpansionCommand.OpenIncludeFile:
@@ -401,7 +401,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                 }
                 catch(Exception ex)
                 {
-                    EditorContext.f.m4.g(ex);
+                    EditorContext.CodeSense.Host.ReportException(ex);
                 }
                 break;
         }
@@ -428,7 +428,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
         {
             var cursor = ((EditorView)filePath).Coordinates;
             TokenSpan token = ((ParseContext)filePath).e_2(cursor);
-            EditorContext.f.k();
+            EditorContext.CodeSense.FlushUnsavedContents();
             var entities = EditorContext.r2(cursor.WithCharOffset(token.b), CharClassifier.TokenType.Identifier, null, true, gj5.Any, lf5.None, true, EditorContext.p2.Symbol);
             if (entities == null || entities.Length == 0)
                 throw new Exception("Cannot locate entity at cursor location");
@@ -445,7 +445,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
                     query.d = SearchKind.Relations;
                     query.a = ArrayComparer.SelectToArray<GalleRio.ICodeMapNode, om1.h3>(nodes, node => CodeMapCommandProvider.BuildNodeInfo(node));
                     var request = query.c(null);
-                    var search = new ReferenceSearch(EditorContext.f, ServiceObject.Settings.Indexing.Search.FindReferencesScope, dq2.g, new ReferenceSearch.o[] { request });
+                    var search = new ReferenceSearch(EditorContext.CodeSense, ServiceObject.Settings.Indexing.Search.FindReferencesScope, dq2.g, new ReferenceSearch.o[] { request });
                     z85.c(search, ec.b(entities[0].Entity));
                     // Relations are applied only when the first search request succeeded.
                     if (search.s(0).b)
@@ -462,7 +462,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             if (ex is MissingMethodException)
                 MessageBox.Show("Your Visual Studio version is too old. Please install VS2012 Update 3 or later.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             else
-                EditorContext.f.m4.g(ex);
+                EditorContext.CodeSense.Host.ReportException(ex);
         }
     }
 
