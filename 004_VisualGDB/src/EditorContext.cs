@@ -266,19 +266,22 @@ public class EditorContext : SourceTree
 	}
 
 	/// <summary>
-	/// Writes lines into a file of the project before the given line (-1: at its end); an editor
-	/// that has the file open reloads it, and the project parses it again.
+	/// Writes lines into a file of the project before the given line (-1: at its end), into the
+	/// text that the project reads for it (an editor's unsaved text included); an editor that has
+	/// the file open reloads it, and the project parses it again.
 	/// </summary>
 	public void InsertLines(string path, int line, string[] insertedLines)
 	{
-		string text = File.Exists(path) ? File.ReadAllText(path) : "";
+		CodeSense.FlushUnsavedContents();
+		SourceText source = File.Exists(path) ? CodeSense.ReadSourceText(path) : null;
+		string text = source?.Text ?? "";
 		string newLine = text.Contains("\r\n") ? "\r\n" : "\n";
 		var lines = new System.Collections.Generic.List<string>(text.Split(new[] { newLine }, StringSplitOptions.None));
 		// A file that ends with a line break splits into a last empty line; the new lines go
 		// before it, so the file still ends with a line break.
 		int end = lines.Count > 0 && lines[lines.Count - 1] == "" ? lines.Count - 1 : lines.Count;
 		lines.InsertRange(line < 0 || line > end ? end : line, insertedLines);
-		File.WriteAllText(path, string.Join(newLine, lines));
+		File.WriteAllText(path, string.Join(newLine, lines), new System.Text.UTF8Encoding(source?.HasBom ?? false));
 
 		foreach (var file in CodeSense.ActiveFilesSnapshot)
 			if (StringComparer.InvariantCultureIgnoreCase.Equals(file.FilePath, path))
