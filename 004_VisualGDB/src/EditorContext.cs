@@ -6,9 +6,10 @@ using MeldeTia.Tools;
 /// The code sense of one source file open in an editor (ProjectCodeSense.OpenSourceFile): the
 /// project it is parsed in, the editor's document, the translation unit it is parsed as (found in
 /// the background by its TranslationUnitLocator) and the parse result it last got. It stays among
-/// the project's active files until it is closed.
+/// the project's active files until it is closed. It is the source tree of the parse requests
+/// about the file (SourceParseRequest.Source, CppEditorAdapter.Tree).
 /// </summary>
-public class EditorContext
+public class EditorContext : SourceTree
 {
 	public readonly ProjectCodeSense CodeSense;
 	public readonly IDocumentHandle2 Document;
@@ -141,6 +142,15 @@ public class EditorContext
 	}
 
 	/// <summary>
+	/// The code completion list at a position of the file, as the project's code sense computes it
+	/// for the file's translation unit.
+	/// </summary>
+	public CompletionResultSet GetCompletions(int line, int column, CppProjectEngine.Interfaces.AdditionalCompletionContext context, bool showExceptionStatement, bool filterNonExistingFunctions, bool showPreprocessorCompletions, ImmediateCompletionData immediateCompletionData)
+	{
+		return CodeSense.GetCompletions(Handle, FilePath, line, column, context, showExceptionStatement, filterNonExistingFunctions, showPreprocessorCompletions, immediateCompletionData);
+	}
+
+	/// <summary>
 	/// The include directories that the engine searched when it last parsed the file; null when it
 	/// has no parse result.
 	/// </summary>
@@ -256,19 +266,22 @@ public class EditorContext
 	}
 
 	/// <summary>
-	/// Writes lines into a file of the project before the given line (-1: at its end); an editor
-	/// that has the file open reloads it, and the project parses it again.
+	/// Writes lines into a file of the project before the given line (-1: at its end), into the
+	/// text that the project reads for it (an editor's unsaved text included); an editor that has
+	/// the file open reloads it, and the project parses it again.
 	/// </summary>
 	public void InsertLines(string path, int line, string[] insertedLines)
 	{
-		string text = File.Exists(path) ? File.ReadAllText(path) : "";
+		CodeSense.FlushUnsavedContents();
+		SourceText source = File.Exists(path) ? CodeSense.ReadSourceText(path) : null;
+		string text = source?.Text ?? "";
 		string newLine = text.Contains("\r\n") ? "\r\n" : "\n";
 		var lines = new System.Collections.Generic.List<string>(text.Split(new[] { newLine }, StringSplitOptions.None));
 		// A file that ends with a line break splits into a last empty line; the new lines go
 		// before it, so the file still ends with a line break.
 		int end = lines.Count > 0 && lines[lines.Count - 1] == "" ? lines.Count - 1 : lines.Count;
 		lines.InsertRange(line < 0 || line > end ? end : line, insertedLines);
-		File.WriteAllText(path, string.Join(newLine, lines));
+		File.WriteAllText(path, string.Join(newLine, lines), new System.Text.UTF8Encoding(source?.HasBom ?? false));
 
 		foreach (var file in CodeSense.ActiveFilesSnapshot)
 			if (StringComparer.InvariantCultureIgnoreCase.Equals(file.FilePath, path))
