@@ -138,11 +138,6 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 		throw new NotSupportedException(command + " is not supported for " + (target?.DisplayName ?? Path.GetFileName(target?.FullPath ?? ProjectFilePath ?? "")));
 	}
 
-	/// <summary>
-	/// The tip that the header discovery bar shows for headers that the code model does not find;
-	/// a kind of project that knows why (a missing sdkconfig.h) offers its own, the others none.
-	/// </summary>
-	public virtual CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(GalleRio.CppEngine.MissingHeaderFile[] missingHeaders, bool headersChangedSinceLastCall) => null;
 
 	/// <summary>
 	/// A new code model was handed to code sense (CodeModelUpdater.ConfigurationChanged, seen here

@@ -138,11 +138,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             b = m_Context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(b, m_Context.BuildEnv, false);
 
         var request = new CMakeBuildRequest();
-        ((EntryBase)request).m_Type = VirtualProjectBuildType.Build;
+        ((EntryBase)request).m_Type = ZalmeZa.Building.VirtualProjectBuildType.Build;
         request.d = b;
         request.a = a;
         ((EntryBase)request).OnlyNeedImportedPaths = true;
-        t(request);
+        RequestBuild(request);
     }
 
     public virtual bool CanBuildSourceFile(string a, SingleFileBuildMode b)
@@ -1068,15 +1068,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             bool debugTargetsAdded = false;
             if (ProjectModeSettings.DebugOnlyTargets != null)
             {
-                foreach (var group in model.j)
+                foreach (var group in model.Projects)
                 {
                     if (!debugTargetsAdded && ProjectModeSettings?.DebugOnlyTargets != null)
                     {
                         // Debug-only targets are injected into the first group only; earlier
-                        // injected entries (l != null) are removed first, so repeated updates do
-                        // not duplicate them.
-                        group.i = group.i.EnsureNotNull()
-                            .Where(t => t.l == null)
+                        // injected entries (with a DebugTarget) are removed first, so repeated
+                        // updates do not duplicate them.
+                        group.Targets = group.Targets.EnsureNotNull()
+                            .Where(t => t.DebugTarget == null)
                             .Concat(ProjectModeSettings.DebugOnlyTargets.Select(d => CreateDebugOnlyTarget(group, d)))
                             .WhereNotNull()
                             .ToArray();
@@ -1107,8 +1107,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     SaveSettings();
             }
 
-            if (g8.a(g8.b.l, false) && AppHost.ActionRunner.Settings.CMake.DetectAmbiguousTargets)
-                CheckForMacroDefinedTargets(model?.b);
+            if (EditionChecker.IsAvailable(EditionChecker.Edition.Custom, false) && AppHost.ActionRunner.Settings.CMake.DetectAmbiguousTargets)
+                CheckForMacroDefinedTargets(model?.Targets);
 
             CodeModelProviderBase provider = new IntelliSenseSetupProvider(this, model, m_Context);
             CodeModelUpdater.SetCodeModelProvider(provider, state == NodeMode.Loading);
@@ -1153,10 +1153,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (type == "STATIC_LIBRARY" || type == "SHARED_LIBRARY" || type == "EXECUTABLE")
             {
                 total++;
-                var source = target.k1?.b.a.c;
+                // A target whose statement the build reports but no target definition knows (a
+                // custom macro) cannot be edited.
+                var source = target.BacktraceEntries?.FirstOrDefault().RawFilePath;
                 if (source == null)
                     unknown++;
-                else if (!target.k1.b.e)
+                else if (target.BuildRule?.Definition == null)
                     notEditable++;
             }
         }
@@ -1164,9 +1166,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         // The tip shows when more than half of the targets with a known source location cannot be
         // edited. Example: 10 targets, 2 unknown, 5 not editable; 5 > 8/2, so the tip shows.
         if (notEditable > 0 && notEditable > (total - unknown) / 2)
-            base.h3 = new HighLevelFixTip();
+            HighLevelTip = new HighLevelFixTip();
         else
-            base.h3 = null;
+            HighLevelTip = null;
     }
 
     protected virtual CMakeTargetItem UpdateTargetModel(ProjectModel2 a, bool b, ProjectStateData c, CMakeConfiguration d)
@@ -1187,7 +1189,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public void ShowSourceFile(BrowseSettings b, bool a = false)
     {
-        this.u2(b.e(), a);
+        QueryBuilder.Append(b.GetLocation(), a);
     }
 
     public virtual void OnProjectLoaded()
@@ -1433,7 +1435,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             return a.SourceDirectory;
         try
         {
-            var unique = a.c.Select(x => PathUtil2.ParentDirectory(x.n)).Distinct().ToArray();
+            var unique = a.SourceFilePaths.Select(x => PathUtil2.ParentDirectory(x.Path)).Distinct().ToArray();
             if (unique.Length == 1)
                 return PathUtil2.Combine(a.SourceDirectory, unique[0]);
             if (unique.Length > 1)
@@ -1492,7 +1494,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public LanguageServiceInterfaces.ISymbolFindResultsNode CreateSymbolFindResult(Dravidor.PropertyEngine.TargetBacktraceEntry a)
     {
         var p = GetBrowseSettings(a.RawFilePath);
-        var path = p.GetDocumentDirectory();
+        var path = p.GetLocation();
         if (!path.HasPath)
             throw new Exception("Backtrace entry contains no path");
         var lines = (QueryBuilder.GetOpenDocument(path)?.Lines ?? QueryBuilder.GetParseContext(path, false)?.Lines) ?? throw new Exception($"Failed to open {path}");
@@ -1912,7 +1914,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                       return;
                   // A model that carries an error object still updates the tree but marks the
                   // project failed.
-                  if (a.Model?.p != null)
+                  if (a.Model?.LoadError != null)
                       LoadState = new ProjectLoadState(NodeMode.Failed, true);
                   else
                       LoadState = new ProjectLoadState(NodeMode.Loaded, true);
@@ -1965,13 +1967,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 a.p()?.t_2(line, action);
                 return;
             }
-            a.ReportLine(line, isError ? OutputLineType.RawStderr : OutputLineType.Raw);
+            a.ReportLine(line, isError ? ZalmeZa.Building.OutputLineType.RawStderr : ZalmeZa.Building.OutputLineType.Raw);
         };
 
         try
         {
             server.OutputReceived += forwarder;
-            a.ReportLine("Reconfiguring project due to missing Makefile...", OutputLineType.Raw);
+            a.ReportLine("Reconfiguring project due to missing Makefile...", ZalmeZa.Building.OutputLineType.Raw);
             server.BeginQuery(a.p()?.h_2(), true, null);
         }
         finally
@@ -2044,11 +2046,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             foreach (var target in TargetNodes)
             {
                 targets.Add(target);
-                foreach (var src in target.Target.c)
+                foreach (var src in target.Target.SourceFilePaths)
                 {
-                    if (this.GetBrowseSettings(src.g).i.ToLower() == a.ToLower())
+                    if (this.GetBrowseSettings(src.FullPath).LocalPath?.ToLower() == a.ToLower())
                     {
-                        Diagnostics2.Log.Info("Found " + a + " in the source file list for " + ((SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>)target).o + ".");
+                        Diagnostics2.Log.Info("Found " + a + " in the source file list for " + target.TargetName + ".");
                         selected = target;
                         break;
                     }
@@ -2120,11 +2122,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     public void BuildTarget(ProjectModel2.ProjectTarget b, VirtualProjectBuildType c, bool d = false, bool a = false)
     {
         var request = new CMakeBuildRequest { e = b };
-        ((EntryBase)request).m_Type = c;
+        ((EntryBase)request).m_Type = (ZalmeZa.Building.VirtualProjectBuildType)c;
         request.b = d;
         request.c = a;
         ((EntryBase)request).OnlyNeedImportedPaths = true;
-        t(request);
+        RequestBuild(request);
     }
 
     public virtual bool HasItemTarget(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
@@ -2167,11 +2169,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             foreach (var t in (this.a?.Targets).EnsureNotNull())
             {
-                foreach (var s in t.c)
+                foreach (var s in t.SourceFilePaths)
                 {
                     try
                     {
-                        var p = this.f.GetBrowseSettings(s.g).i;
+                        var p = this.f.GetBrowseSettings(s.FullPath).LocalPath;
                         b.AddFile(new DocumentPath(p, null, null), a.TryGetValue(Path.GetExtension(p), out var fm) && fm);
                     }
                     catch
@@ -2186,7 +2188,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public void b(SourceFileSet b, Dictionary<string, bool> a)
         {
-            if (!this.f.EditManager.IsCacheEmpty)
+            if (!this.f.EditManager.HasNoTargets)
                 foreach (var target in (this.a?.Targets).EnsureNotNull())
                     this.c(b, target, a);
         }
@@ -2196,23 +2198,23 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             CMakeEditManager.TargetState targetFileNamesList = this.f.EditManager.GetTargetState(c);
             if (targetFileNamesList == null) return;
 
-            foreach (var synthesizedImplicitAutogeneratedFile in targetFileNamesList.References)
+            foreach (var synthesizedImplicitAutogeneratedFile in targetFileNamesList.AddedSources.EnsureNotNull())
             {
                 // Synthesized files are added under the target's source directory; originals
                 // listed in a are removed and replaced by their mapped names, if any.
-                var dest = this.f.GetBrowseSettings(c.SourceDirectory + "/" + synthesizedImplicitAutogeneratedFile).i;
+                var dest = this.f.GetBrowseSettings(c.SourceDirectory + "/" + synthesizedImplicitAutogeneratedFile).LocalPath;
                 b.AddFile(new DocumentPath(dest, null, null), a != null
                     ? a.GetOrDefault(Path.GetExtension(dest))
                     : true);
             }
 
-            foreach (var originalAutogeneratedFile in targetFileNamesList.a)
+            foreach (var originalAutogeneratedFile in targetFileNamesList.Overrides.EnsureNotNull())
             {
-                b.RemoveFile(new DocumentPath(this.f.GetBrowseSettings(c.SourceDirectory + "/" + originalAutogeneratedFile.Key).i, null, null));
+                b.RemoveFile(new DocumentPath(this.f.GetBrowseSettings(c.SourceDirectory + "/" + originalAutogeneratedFile.Key).LocalPath, null, null));
                 //safety check when the value is null
-                if (originalAutogeneratedFile.Value.a != null)
+                if (originalAutogeneratedFile.Value?.NewName != null)
                 {
-                    var dest = this.f.GetBrowseSettings(c.SourceDirectory + "/" + originalAutogeneratedFile.Value.a).i;
+                    var dest = this.f.GetBrowseSettings(c.SourceDirectory + "/" + originalAutogeneratedFile.Value.NewName).LocalPath;
                     b.AddFile(new DocumentPath(dest, null, null), a != null
                         ? a.GetOrDefault(Path.GetExtension(dest))
                         : true);
@@ -2229,11 +2231,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             var defs = new List<CodeModelEntry>();
 
             foreach (var target in (this.a?.Targets).EnsureNotNull())
-                if (!(target.e.c.IsNullOrEmpty()))
-                    foreach (var sg in target.e.b.EnsureNotNull())
-                        if (sg.a != null)
+                if (!(target.BuildData.Sources.IsNullOrEmpty()))
+                    foreach (var sg in target.BuildData.CompileGroups.EnsureNotNull())
+                        if (sg.Sources != null)
                         {
-                            var inf = sg.b;
+                            var inf = sg.Group;
                             // Every language except "C" is treated as C++ for this group of flags.
                             var def = new CodeModelEntry(b) { IsCXX = (inf.language != "C") };
                             var defid = def.GetConfiguration();
@@ -2242,17 +2244,17 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                 defid.PreprocessorMacros.Add(CodeModelEntry.PreprocessorMacro.FromAEqualsBForm(macro.define, true));
                             foreach (var include in inf.includes.EnsureNotNull())
                                 defid.IncludeDirectories.Add(new CodeModelEntry.FlagItem { Value = PathHelper.c(include.path), Kind = include.isSystem ? CodeModelEntry.FlagKind.SystemIncludeDirectory : CodeModelEntry.FlagKind.IncludeDirectory });
-                            if (!target.p.link.sysroot.path.IsNullOrEmpty())
-                                defid.AdditionalFlags.Add("--sysroot=" + target.p.link.sysroot.path);
+                            if (!target.RawModel.link.sysroot.path.IsNullOrEmpty())
+                                defid.AdditionalFlags.Add("--sysroot=" + target.RawModel.link.sysroot.path);
 
                             foreach (var frag in inf.compileCommandFragments.EnsureNotNull())
                                 if (!string.IsNullOrEmpty(frag.fragment))
                                     def.AddArguments(global::u.q(frag.fragment), null);
 
-                            foreach (var t in sg.a)
+                            foreach (var t in sg.Sources)
                                 try
                                 {
-                                    var p = this.f.GetBrowseSettings(t.c.g).i;
+                                    var p = this.f.GetBrowseSettings(t.File.FullPath).LocalPath;
                                     map[p] = def;
                                     bool included = false;
                                     if (a != null)
@@ -2273,8 +2275,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 FileMap = map,
                 Entries = defs,
                 ReattachingMode = f.LoadState.IsModelUpdate
-                    ? ExistingFileReattachingMode.UseComparatorWhenPossible
-                    : ExistingFileReattachingMode.OnlyByPath
+                    ? ExistingFileReattachingMode.WhenSourceFilesChanged
+                    : ExistingFileReattachingMode.Always
             };
         }
     }
@@ -2417,7 +2419,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         public void Execute()
         {
-            rx2.c(rx2.b.d1);
+            HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.CustomTargetSchema);
         }
     }
 

@@ -277,6 +277,26 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	/// </summary>
 	public IFileTransferer RemoteFileSystem { get; protected set; }
 
+	/// <summary>
+	/// The tip that the project found for itself when it loaded (targets it cannot edit).
+	/// </summary>
+	protected CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip HighLevelTip;
+
+	/// <summary>
+	/// The tip that the header discovery bar shows for headers that the code model does not find;
+	/// a kind of project that knows why (a missing sdkconfig.h) offers its own, the others the one
+	/// they found when they loaded.
+	/// </summary>
+	public virtual CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(GalleRio.CppEngine.MissingHeaderFile[] missingHeaders, bool headersChangedSinceLastCall) => HighLevelTip;
+
+	/// <summary>
+	/// The project asks the IDE to build it (a target, a single file, an install); the IDE's
+	/// project node runs the build through its solution build manager.
+	/// </summary>
+	public event EventHandler<EntryBase> BuildRequested;
+
+	protected void RequestBuild(EntryBase request) => BuildRequested?.Invoke(this, request);
+
 	readonly Dictionary<string, int> m_SuppressedPaths = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
 
 	/// <summary>

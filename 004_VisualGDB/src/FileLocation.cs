@@ -10,5 +10,7 @@ public class FileLocation
 		Path = path;
 	}
 
+	public bool HasPath => !string.IsNullOrEmpty(Path);
+
 	public override string ToString() => Path;
 }

@@ -12,6 +12,7 @@ public static class HelpTopics
 	{
 		BreakIn,
 		CMakeMultiplatform,
+		CustomTargetSchema,
 		Esp32ArduinoComponent,
 		LinuxDebugger,
 		LinuxLibrariesDiagnosing,
