@@ -516,7 +516,6 @@ internal abstract class BuildSystemBase : CMakeProjectModel, ITargetMatcher<Buil
 	/// </summary>
 	public class QuickCheckBase
 	{
-		const string ChecklistFileName = "UpToDateChecklist.db";
 
 		protected readonly PathSegments Context;
 

@@ -398,7 +398,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         // The project is up to date only when every file in the dependency database still has its
         // recorded write time; any missing file, bad database or mismatch means outdated.
-        var markerFile = Path.Combine(m_WorkDirectory, CMakeProjectModel.f3);
+        var markerFile = Path.Combine(m_WorkDirectory, CMakeProjectModel.ChecklistFileName);
         if (!File.Exists(markerFile))
             return false;
 
@@ -433,7 +433,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     #region CMake Server interface
 
-    protected virtual void FillProjectInfo(IDELevelProjectInfoForBuilding a, BuildConfigurationBase b)
+    protected virtual void FillProjectInfo(IDELevelProjectInfoForDebugging a, BuildConfigurationBase b)
     {
         if (b == null)
             return;
@@ -708,7 +708,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
             m_WorkDirectory = ((fb1)m_Context)?.h;
             Directory.CreateDirectory(m_WorkDirectory);
-            var ffa = new qk(ProjectItemSettings.RedundantTargetMode, ProjectItemSettings.SortTargetsByName);
+            var ffa = new GenerationOptions(ProjectItemSettings.RedundantTargetMode, ProjectItemSettings.SortTargetsByName);
             var cz = new CMakeReplyLoader(m_WorkDirectory, ffa, m_Context);
             var newData = cz.m();
             // Keeps the previous code model when nothing could be read from the build directory,

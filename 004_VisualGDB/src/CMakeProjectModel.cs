@@ -278,6 +278,12 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	public IFileTransferer RemoteFileSystem { get; protected set; }
 
 	/// <summary>
+	/// The files that a build or a configure step read, with their write times, kept beside its
+	/// output: the project is up to date while none of them changed.
+	/// </summary>
+	public const string ChecklistFileName = "UpToDateChecklist.db";
+
+	/// <summary>
 	/// The tip that the project found for itself when it loaded (targets it cannot edit).
 	/// </summary>
 	protected CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip HighLevelTip;

@@ -134,7 +134,7 @@ internal partial class EspIdfCMakeSubsystem : CMakeProject, IProjectFeatureProvi
 
     public ManagedToolchain Toolchain { get => Context?.Toolchain; }
 
-    protected override void FillProjectInfo(IDELevelProjectInfoForBuilding ideParams, BuildConfigurationBase requiredState)
+    protected override void FillProjectInfo(IDELevelProjectInfoForDebugging ideParams, BuildConfigurationBase requiredState)
     {
         base.FillProjectInfo(ideParams, requiredState);
 
