@@ -34,6 +34,12 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		protected virtual VirtualSourceFolder CreateSubfolder(string name) => new VirtualSourceFolder { Name = name };
 
 		/// <summary>
+		/// The grouping that the folder belongs to: a folder kept in the project's settings is a
+		/// virtual folder.
+		/// </summary>
+		internal virtual CMakeProjectModel.FolderMode Mode => CMakeProjectModel.FolderMode.VirtualFolders;
+
+		/// <summary>
 		/// Makes the tree nodes of this folder and its subfolders for a target: each folder takes
 		/// the file nodes that it lists (by their paths relative to the target) out of files; the
 		/// nodes that no folder lists stay there. The folders' IDs start with category (the filter
@@ -68,10 +74,6 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		}
 
 		/// <summary>
-		/// A folder of the tree as it is shown for one target: its subfolders and the file nodes
-		/// that it lists.
-		/// </summary>
-		/// <summary>
 		/// Renames the file in this folder and its subfolders (the new name replaces the last part
 		/// of its path), or removes it when newName is empty.
 		/// </summary>
@@ -94,6 +96,10 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 				subfolder.RemoveOrRenameAllReferencesToFileRecursively(fileName, newName);
 		}
 
+		/// <summary>
+		/// A folder of the tree as it is shown for one target: its subfolders and the file nodes
+		/// that it lists.
+		/// </summary>
 		internal class BackendObject<_ProjectType, _IconIndexType, _TargetType> : IIdentifiable
 			where _ProjectType : CMakeProjectModel
 			where _IconIndexType : Enum

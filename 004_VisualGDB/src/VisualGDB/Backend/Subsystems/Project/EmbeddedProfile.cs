@@ -1,3 +1,4 @@
+using System.Xml.Serialization;
 using BSPEngine;
 
 namespace VisualGDB.Backend.Subsystems.Project
@@ -28,6 +29,12 @@ namespace VisualGDB.Backend.Subsystems.Project
 		/// The translator that makes the BSP from a vendor's device package, where there is one.
 		/// </summary>
 		public string BSPTranslatorID;
+		/// <summary>
+		/// The BSP that the translator made from the vendor's project when the project was
+		/// loaded (BspContext); not saved with the profile.
+		/// </summary>
+		[XmlIgnore]
+		public BspTranslator ExternalBSPTranslator;
 		public string OriginatingBSP;
 
 		public string McuID;
@@ -53,6 +60,12 @@ namespace VisualGDB.Backend.Subsystems.Project
 
 		public string TestFrameworkID;
 		public PropertyDictionary TestFrameworkProperties;
+
+		/// <summary>
+		/// The other tool's project that this project was imported from; null for a project that
+		/// was not imported.
+		/// </summary>
+		public ImportedProjectProfile ImportedProject;
 
 		/// <summary>
 		/// A copy whose own fields can be changed (the toolchain of the project's build settings)
