@@ -142,7 +142,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         request.d = b;
         request.a = a;
         ((EntryBase)request).OnlyNeedImportedPaths = true;
-        RequestBuild(request);
+        RebuildProjectAsync(request);
     }
 
     public virtual bool CanBuildSourceFile(string a, SingleFileBuildMode b)
@@ -2126,7 +2126,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         request.b = d;
         request.c = a;
         ((EntryBase)request).OnlyNeedImportedPaths = true;
-        RequestBuild(request);
+        RebuildProjectAsync(request);
     }
 
     public virtual bool HasItemTarget(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)

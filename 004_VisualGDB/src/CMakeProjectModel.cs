@@ -463,14 +463,6 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	/// </summary>
 	public virtual CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(GalleRio.CppEngine.MissingHeaderFile[] missingHeaders, bool headersChangedSinceLastCall) => HighLevelTip;
 
-	/// <summary>
-	/// The project asks the IDE to build it (a target, a single file, an install); the IDE's
-	/// project node runs the build through its solution build manager.
-	/// </summary>
-	public event EventHandler<EntryBase> BuildRequested;
-
-	protected void RequestBuild(EntryBase request) => BuildRequested?.Invoke(this, request);
-
 	readonly Dictionary<string, int> m_SuppressedPaths = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
 
 	/// <summary>
