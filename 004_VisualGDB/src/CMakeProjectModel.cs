@@ -299,9 +299,10 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 
 	/// <summary>
 	/// The kinds of new file that the Add New Item dialog offers for a target: a C++ or C source
-	/// file, or a header, each made empty.
+	/// file, or a header, each made empty. (Not virtual: a dialog type in a virtual member's
+	/// signature keeps the model's classes from loading where WPF is absent, as under Mono.)
 	/// </summary>
-	public virtual void CollectNewItemTemplates(BuildTarget target, List<VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item> templates)
+	public void CollectNewItemTemplates(BuildTarget target, List<VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item> templates)
 	{
 		templates.Add(new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item { Name = "C++ Source File", FileNameBase = "Source.cpp", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.CPlusPlusFile, BuiltinType = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.BuiltinItemType.CPPSource });
 		templates.Add(new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item { Name = "C Source File", FileNameBase = "Source.c", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.CPlusPlusFile, BuiltinType = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.BuiltinItemType.CSource });
