@@ -377,16 +377,16 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                         Project.AddReferenceDirectory(id);
                         break;
                     case CommandId.AddDebugOnlyTarget:
-                        Project.AddDebugOnlyTarget();
+                        Project.SelectDebugExecutable();
                         break;
                 }
             }
 
             // This selection check also runs after the CommandId switch. When it matches, the base
             // handler is skipped.
-            if (command is ContextCommandId selection && selection == ContextCommandId.g)
+            if (command is ContextCommandId selection && selection == ContextCommandId.StartDebugging)
             {
-                Project.q1(null, false);
+                Project.LaunchDebugSession(Project.ActiveConfiguration, false, false, null);
                 return;
             }
 
@@ -429,7 +429,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                 }
             }
 
-            if (command is ContextCommandId selection && selection == ContextCommandId.g)
+            if (command is ContextCommandId selection && selection == ContextCommandId.StartDebugging)
                 return true;
 
             return base.QueryCommandState(command);

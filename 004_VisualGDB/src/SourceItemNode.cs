@@ -223,9 +223,9 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  }
  if (command is ContextCommandId selection)
  {
- if (selection==ContextCommandId.g)
+ if (selection==ContextCommandId.StartDebugging)
  {
- CommandServiceRegistry.q1();
+ Project.StartDebugSession(false);
  return;
  }
  }
@@ -268,7 +268,7 @@ class SourceItemNode : EmbeddedTreeNode, ITargetHolder<BuildTarget2>
  }
  if (command is ContextCommandId selection)
  {
- if (selection==ContextCommandId.g)
+ if (selection==ContextCommandId.StartDebugging)
  return true;
  }
  if (command is CommandGroup group)

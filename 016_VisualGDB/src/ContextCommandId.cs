@@ -28,4 +28,9 @@ public enum ContextCommandId
 	PinFolderForDragging = 5412,
 	MatchSources = 5413,
 	DetachFolder = 5414,
+	/// <summary>
+	/// Starts debugging from a project's node: the startup target of a CMake project, the program
+	/// of an embedded one.
+	/// </summary>
+	StartDebugging = 5415,
 }
