@@ -81,7 +81,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
         {
             if (item is CMakeFileItem fileItem)
             {
-                if (fileItem.Descriptor?.Owner is ProjectModel2.ProjectTarget fileTarget && fileItem.Descriptor.a is ProjectModel2.BuildConfig.CMakeSourceFile sourceFile)
+                if (fileItem.Descriptor?.Owner is ProjectModel2.ProjectTarget fileTarget && fileItem.Descriptor.Data is ProjectModel2.BuildConfig.CMakeSourceFile sourceFile)
                 {
                     if (!filesByTarget.TryGetValue(fileTarget, out var files))
                         filesByTarget[fileTarget] = files = new List<ProjectModel2.BuildConfig.CMakeSourceFile>();
@@ -101,7 +101,7 @@ internal class FolderItem : TreeItemBase<CMakeProject, CMakeImageIndex, ProjectM
                     if (NativePath.ArePathsEqual(Path.Combine(destinationTarget.FullPath, destinationPath), folderPath))
                         throw new Exception("Cannot move " + folderPath + " inside itself");
 
-                    var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(sourceTarget, destinationTarget, folder.CurrentFolderDescriptor.LastSegment, PathUtil.b1(destinationPath, PathUtil.s(folder.CurrentFolderDescriptor.FilePath), PathSemanticsFlags.Default)) { MoveFiles = true };
+                    var operation = new CMakeEditManager.SourceOperation.FolderMoveOperation(sourceTarget, destinationTarget, folder.CurrentFolderDescriptor.LastSegment, PathUtil.MakeAbsolute(destinationPath, folder.CurrentFolderDescriptor.Name, PathSemanticsFlags.Default)) { MoveFiles = true };
                     hostingProject.EditManager.ExecuteSourceOperation(operation);
                 }
             }
@@ -221,7 +221,7 @@ internal class CMakeGroupNode : TreeNodeBase2
             _Project = hostingProject;
         }
 
-        public object CommandGroupId => CommandId.m1;
+        public object CommandGroupId => CommandId.CMakeConfigMenu;
 
         public void ExecuteCommand(ICommandSource args, object command)
         {
