@@ -22,7 +22,7 @@ class OutputFileItem : FileItemBase
     {
         Style = DefaultFolderKind.Generated;
         IconIndex = CMakeImageIndex.File_Gear;
-        Path2 = builder.CreatePathSelector(backendObject.File?.Path);
+        Path2 = builder.GetBrowseSettings(backendObject.File?.Path);
         SourceFile = backendObject;
         UpdateFilter(backendObject);
     }

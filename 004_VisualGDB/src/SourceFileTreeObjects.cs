@@ -155,7 +155,7 @@ internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderA
 		{
 			if (command is CommandId id && id == CommandId.AddFilter)
 			{
-				VirtualProjectItemFolder newFolder = new VirtualProjectItemFolder { Name = NewFilterName };
+				VirtualProjectItemFolder newFolder = new VirtualProjectItemFolder { Name = VirtualFolderNode<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.DefaultFilterName };
 				// The new folder is added to both the model and the object list before the reload,
 				// so the folder built from it can be selected by its URL afterwards.
 				VirtualFolderObject newObject = new VirtualFolderObject(newFolder, _SourceFile.folder);
