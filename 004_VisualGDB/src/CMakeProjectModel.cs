@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using MeldeTia.Tools;
 
 /// <summary>
 /// The base of every project model that the project tree, the build and the project-load checks
@@ -401,6 +402,32 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	public virtual string StartupAppName => null;
 
 	/// <summary>
+	/// Raised when the project asks the IDE to build it (an item of its tree, an app, a test): the
+	/// IDE's project node starts the solution build of the project, and the build reads the
+	/// request back.
+	/// </summary>
+	public event EventHandler<EntryBase> BuildRequested;
+
+	/// <summary>
+	/// Queues a build of the project in the IDE; the build runs after the call returns. A project
+	/// that no IDE node hosts has nowhere to build.
+	/// </summary>
+	protected void RebuildProjectAsync(EntryBase request)
+	{
+		var handler = BuildRequested ?? throw new InvalidOperationException("No IDE project hosts " + ProjectFilePath + " to build it");
+		handler(this, request);
+	}
+
+	/// <summary>
+	/// After the project's own startup target or app changed: the IDE is asked to make the project
+	/// the solution's startup project as well.
+	/// </summary>
+	protected void SelectMandatoryApplication()
+	{
+		(Host as Dravidor.ProjectSystems.BaseTypes.IVirtualProjectHost)?.SetAsStartupProject();
+	}
+
+	/// <summary>
 	/// Releases what the project holds when the IDE closes it.
 	/// </summary>
 	public virtual void Dispose()
@@ -418,6 +445,41 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	/// are on this computer.
 	/// </summary>
 	public IFileTransferer RemoteFileSystem { get; protected set; }
+
+	readonly Dictionary<string, int> m_SuppressedPaths = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
+
+	/// <summary>
+	/// Holds back the project's reaction to changes of the given files (the project's own edits:
+	/// files it creates, renames or deletes) until the result is disposed.
+	/// </summary>
+	public IDisposable SuppressChangeNotifications(Priority3 priority, string[] paths)
+	{
+		string[] fullPaths = paths.EnsureNotNull().Select(p => Path.GetFullPath(p)).ToArray();
+		lock (m_SuppressedPaths)
+			foreach (var path in fullPaths)
+				m_SuppressedPaths[path] = m_SuppressedPaths.TryGetValue(path, out int count) ? count + 1 : 1;
+
+		return new ActionDisposable(() =>
+		{
+			lock (m_SuppressedPaths)
+				foreach (var path in fullPaths)
+					if (m_SuppressedPaths.TryGetValue(path, out int count) && --count > 0)
+						m_SuppressedPaths[path] = count;
+					else
+						m_SuppressedPaths.Remove(path);
+		});
+	}
+
+	/// <summary>
+	/// A file of the project that its tree node is about to rename on disk: both names are held
+	/// back from change notifications until the returned handle is disposed.
+	/// </summary>
+	public IDisposable RenameLocalFile(string oldPath, string newPath) => SuppressChangeNotifications(Priority3.Medium, new[] { oldPath, newPath });
+
+	/// <summary>
+	/// Files of the project that are about to be deleted (see RenameLocalFile).
+	/// </summary>
+	public IDisposable DeleteLocalFiles(Priority3 priority, string[] paths) => SuppressChangeNotifications(priority, paths);
 
 	/// <summary>
 	/// The configuration that the IDE has made active (null until it sets one).
