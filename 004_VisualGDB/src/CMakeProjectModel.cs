@@ -300,7 +300,8 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 
 	/// <summary>
 	/// The kinds of new file that the Add New Item dialog offers for a target: a C++ or C source
-	/// file, or a header, each made empty.
+	/// file, or a header, each made empty. (Not virtual: a dialog type in a virtual member's
+	/// signature keeps the model's classes from loading where WPF is absent, as under Mono.)
 	/// </summary>
 	public void CollectNewItemTemplates(BuildTarget target, List<VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item> templates)
 	{
