@@ -51,7 +51,7 @@ namespace VisualGDB.Wizard.Embedded
                     // settings.
                     var cfgData = importedProject.Configurations.Length == 1 ? importedProject.Configurations[0] : importedProject.Configurations.FirstOrDefault(x => x.Name == cfgName);
                     if(cfgData?.Settings != null)
-                        ImportedProjectConverter.ToMSBuildSettings(cfgData.Settings, customProperties, prjDir).ApplyTo(cfg);
+                        cfgData.Settings.ToCompilerSettings(customProperties, prjDir).ApplyTo(cfg);
                 }
             }
         }
@@ -235,7 +235,7 @@ namespace VisualGDB.Wizard.Embedded
 
             var msbuildSettings = EmbeddedProfileHelper.GenerateProfile(state.MCUSettings.SelectedMCU, frameworks, frameworkProps, frameworkSelection);
             if (state.Imported3rdPartyProject != null)
-                msbuildSettings.ImportedProject = ImportedProjectConverter.RelocateToProjectDirectory(directory, state.Imported3rdPartyProject);
+                msbuildSettings.ImportedProject = ImportedProjectConverter.CreateProfile(directory, state.Imported3rdPartyProject);
 
             // An in-place BSP stored inside a template keeps the template's BSP subdirectory, and
             // the flag makes each Makefile configuration rewrite its code completion settings
@@ -575,7 +575,7 @@ namespace VisualGDB.Wizard.Embedded
                         ipbs = state.Imported3rdPartyProject.Configurations.FirstOrDefault(x => x.Name == botCfg.Name)?.Settings;
 
                     if (ipbs != null)
-                        baseFlags = baseFlags.Merge(ImportedProjectConverter.ToToolFlags(ipbs, propertyValues, baseDir));
+                        baseFlags = baseFlags.Merge(ImportedProjectConverter.GetToolFlags(ipbs, propertyValues, baseDir, true));
                 }
 
                 var tlc = state.MCUSettings.SelectedToolchain;
