@@ -23,6 +23,25 @@ public abstract class BspEngine
 	/// </summary>
 	public abstract MCU LoadMCU(FilePathInfo location);
 
+	/// <summary>
+	/// Makes the BSP's CMake rules (BSP.cmake, which the CMake configuration writes into
+	/// location.Name) from the vendor's configuration project at location.FilePath.
+	/// </summary>
+	public abstract TranslationResult Translate(FilePathInfo location);
+
+	/// <summary>
+	/// The CMake cache variables that the translated BSP of this version needs.
+	/// </summary>
+	public abstract System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, string>> TranslateDefines(string version);
+
+	public struct TranslationResult
+	{
+		/// <summary>
+		/// The text of BSP.cmake; null when there is nothing to write.
+		/// </summary>
+		public string CMakeContents;
+	}
+
 	public struct ProjectLookupResult
 	{
 		/// <summary>
