@@ -1,9 +1,10 @@
 using BSPEngine;
-using BSPEngine.ImportedExternalProject;
+using static BSPEngine.ImportedExternalProject;
 using MeldeTia.Tools;
 using System.Collections.Generic;
 using System.Linq;
 using VisualGDB.Backend;
+using VisualGDB.Wizard.Windows;
 
 /// <summary>
 /// Contains helpers used to match imported project options to toolchain options
