@@ -30,7 +30,7 @@ using File = System.IO.File;
 using DownloadablePackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog;
 using PackageCatalog = VisualGDB.Backend.Packages.DownloadablePackageCatalog.PackageCatalog;
 
-internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDisposable, IMemoryMapSource, ITestFrameworkSource, ManagedSubsystem
+internal partial class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDisposable, IMemoryMapSource, ITestFrameworkSource, ManagedSubsystem
 {
 	public readonly EmbeddedProjectSubsystemSettings ProjectSettings;
 	public readonly string profileFilePath;
@@ -581,22 +581,6 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		}
 	}
 
-	internal static ConfigurationResult.ProbeState RunToolchainTest(ConfigureOptions options, string[] extraFlags, LoadedBSP.ConfiguredMCU mcu)
-	{
-		if (options.AdditionalTargetPreparation != null)
-			throw new Exception("Internal error: embedded toolchain tester does not support additional target preparation.");
-
-		using (var tester = new ConfigurationResult(options.Toolchain, options.Flags, extraFlags, options.WorkingDirectory, options.Environment, mcu, options.SkipLinking))
-		{
-			// An explicit language runs a single spec query. Auto runs the full detection and
-			// combines the results.
-			if (options.Language != ProbeLanguage.Auto)
-				return new ConfigurationResult.ProbeState { RawSpecs = tester.GetRawGccSpecs(options.Language == ProbeLanguage.Cpp ? "c++" : "c") };
-
-			return CompilerSpecsProvider.RunToolchainTestAction<ConfigurationResult.ProbeState>(new ItemizedAction<ConfigurationResult.ProbeState>(tester.DetectToolchain), ConfigurationResult.CombinedSpecs);
-		}
-	}
-
 	public void ConfigureToolchainTarget(PathSegments segments, ProjectConfiguration.ToolchainSelectionHolder holder, ToolchainKey key, LoadedToolchain toolchain)
 	{
 		holder.CreateController(new ToolchainFilter(ToolchainType.Embedded, toolchain), ToolchainSelectionDefaults.FromKey(key));
@@ -753,42 +737,6 @@ internal class BspContext : EmbeddedProject, ISubsystem, INodeProcessor, IDispos
 		if (configuration.Settings == null)
 			return null;
 		return configuration;
-	}
-
-	public static void ApplyKeilCpuFlags(ToolFlags flags, MCU mcu, KeilExtension keilExtension, ToolchainSubtype toolchainSubtype)
-	{
-		if(keilExtension != null)
-		{
-			var keilCPUType = KnownDataFiles.KeilCPUTypes.Value?.FirstOrDefault(c => c.ID == keilExtension.CPUType);
-			if (keilCPUType != null)
-			{
-				// ARMClassic gets the classic flags in the common flags. ARMv7Clang uses the clang
-				// flags for C and C++ but the classic flags for assembler and linker.
-				if (toolchainSubtype == ToolchainSubtype.ARMClassic)
-					flags.COMMONFLAGS = LoadedBSP.Combine(flags.COMMONFLAGS, keilCPUType.ClassicFlags);
-				else if (toolchainSubtype == ToolchainSubtype.ARMv7Clang)
-				{
-					flags.CFLAGS = LoadedBSP.Combine(flags.CFLAGS, keilCPUType.ClangFlags);
-					flags.CXXFLAGS = LoadedBSP.Combine(flags.CXXFLAGS, keilCPUType.ClangFlags);
-					flags.ASFLAGS = LoadedBSP.Combine(flags.ASFLAGS, keilCPUType.ClassicFlags);
-					flags.LDFLAGS = LoadedBSP.Combine(flags.LDFLAGS, keilCPUType.ClassicFlags);
-				}
-			}
-
-			// 0xFFFFFFFF is treated as not set. Bases are written as 8 hex digits, so 0x20000000
-			// becomes "--rw-base 0x20000000".
-			if (mcu.RAMBase != 0xFFFFFFFF)
-				flags.LDFLAGS = LoadedBSP.Combine(flags.LDFLAGS, string.Format("--rw-base 0x{0:x8}", mcu.RAMBase));
-			
-			if (mcu.FLASHBase != 0xFFFFFFFF)
-				flags.LDFLAGS = LoadedBSP.Combine(flags.LDFLAGS, string.Format("--ro-base 0x{0:x8}", mcu.FLASHBase));
-			
-			if (!string.IsNullOrEmpty(keilExtension.EntryPoint))
-				flags.LDFLAGS = LoadedBSP.Combine(flags.LDFLAGS, "--entry " + keilExtension.EntryPoint);
-			
-			if (!string.IsNullOrEmpty(keilExtension.FirstSymbol))
-				flags.LDFLAGS = LoadedBSP.Combine(flags.LDFLAGS, "--first " + keilExtension.FirstSymbol);
-		}
 	}
 
 	/// <summary>
