@@ -346,7 +346,7 @@ public class LazyControlToolWindow<_ControlClass> : ControlToolWindowBase<_Contr
 			{
 				// Failures while applying the style are ignored, so a missing theme leaves default
 				// visuals rather than breaking window creation.
-				var style = AppHost.Environment.GetHost()?.TryGetSDKVisualStyle();
+				var style = VisualGDBPackageCommon.ProvideActiveInstance(true)?.FontsAndColorsReader;
 				if (style != null)
 					fw.ApplyVisualSettings(style);
 			}

@@ -11,7 +11,7 @@ using ZalmeZa.Tools;
 /// Reads Visual Studio font and colour storage and themed shell colours, and turns them into WPF
 /// and System.Drawing values for the extension's windows and popups.
 /// </summary>
-public class VisualStudioColorProvider : ThemeProviderBase
+public class VisualStudioColorProvider : ThemeProviderBase, GalleRio.CppEngine.IFontsAndColorsReader
 {
 	private readonly VisualGDB.VSPackage.VisualGDBPackageCommon package;
 	private IVsUIShell uiShell;
@@ -117,13 +117,13 @@ public class VisualStudioColorProvider : ThemeProviderBase
 
 		var result = new ColorPair();
 		if (ci[0].crForeground == 0x1000000 && defaultValue != null)
-			result.c = defaultValue.Value.c;
+			result.Primary = defaultValue.Value.Primary;
 		else
-			result.c = WPFTools.ToWPFColor(foreground);
+			result.Primary = WPFTools.ToWPFColor(foreground);
 		if (ci[0].crBackground == 0x1000001 && defaultValue != null)
-			result.b = defaultValue.Value.b;
+			result.Secondary = defaultValue.Value.Secondary;
 		else
-			result.b = WPFTools.ToWPFColor(background);
+			result.Secondary = WPFTools.ToWPFColor(background);
 		return result;
 	}
 
@@ -318,7 +318,7 @@ public class VisualStudioColorProvider : ThemeProviderBase
 					// Plain Text becomes the fallback for each memory item below, so a memory
 					// colour the theme leaves out follows the editor text colour.
 					defaultFGBG = GetGradientColor(store, "Plain Text", textEditorCategory, System.Drawing.Color.Black, System.Drawing.Color.White);
-					result.l(BrushFactory.f(GetGradientColor(store, "Selected Text", textEditorCategory, System.Drawing.SystemColors.HighlightText, System.Drawing.SystemColors.Highlight)));
+					result.Selection = GetGradientColor(store, "Selected Text", textEditorCategory, System.Drawing.SystemColors.HighlightText, System.Drawing.SystemColors.Highlight).ToBrushPair(default, default);
 				}
 				finally
 				{
@@ -331,23 +331,22 @@ public class VisualStudioColorProvider : ThemeProviderBase
 		{
 			try
 			{
-				result.f(BrushFactory.f(GetGradientColor(store, "Memory Address", storeId, System.Drawing.Color.Black, System.Drawing.Color.White, defaultFGBG)));
-				result.d(BrushFactory.f(GetGradientColor(store, "Memory Data", storeId, System.Drawing.Color.Black, System.Drawing.Color.White, defaultFGBG)));
-				result.r(BrushFactory.f(GetGradientColor(store, "Memory Changed", storeId, System.Drawing.Color.Red, System.Drawing.Color.White, defaultFGBG)));
-				result.p(BrushFactory.f(GetGradientColor(store, "Memory Unreadable", storeId, System.Drawing.Color.DarkGray, System.Drawing.Color.White, defaultFGBG)));
+				result.Address = GetGradientColor(store, "Memory Address", storeId, System.Drawing.Color.Black, System.Drawing.Color.White, defaultFGBG).ToBrushPair(default, default);
+				result.Data = GetGradientColor(store, "Memory Data", storeId, System.Drawing.Color.Black, System.Drawing.Color.White, defaultFGBG).ToBrushPair(default, default);
+				result.ChangedData = GetGradientColor(store, "Memory Changed", storeId, System.Drawing.Color.Red, System.Drawing.Color.White, defaultFGBG).ToBrushPair(default, default);
+				result.UnreadableData = GetGradientColor(store, "Memory Unreadable", storeId, System.Drawing.Color.DarkGray, System.Drawing.Color.White, defaultFGBG).ToBrushPair(default, default);
 
 				var font = store.GetFontInfo();
 				if (font != null)
 				{
-					result.g(font.ToTypeface(out var emSize));
-					result.i(emSize);
+					result.Font = font.ToTypeface(out result.FontSize);
 				}
 				else
 				{
-					result.g(new System.Windows.Media.Typeface("Consolas"));
+					result.Font = new System.Windows.Media.Typeface("Consolas");
 					// When no font is stored, this falls back to 10 pt Consolas: 10 * 96 / 72 =
 					// 13.33 device-independent pixels.
-					result.i(10 * 96.0 / 72);
+					result.FontSize = 10 * 96.0 / 72;
 				}
 			}
 			finally
@@ -427,7 +426,7 @@ public class VisualStudioColorProvider : ThemeProviderBase
 			try
 			{
 				result.c = store.GetFontInfo(true).ToTypeface(out result.a);
-				result.b = BrushFactory.f(GetGradientColor(store, "Plain Text", outputCategory, System.Drawing.Color.Black, System.Drawing.Color.White));
+				result.b = GetGradientColor(store, "Plain Text", outputCategory, System.Drawing.Color.Black, System.Drawing.Color.White).ToBrushPair(default, default).Foreground;
 			}
 			finally
 			{
@@ -450,8 +449,8 @@ public class VisualStudioColorProvider : ThemeProviderBase
 				name = "DravidorCppNormalRef"; break;
 			case CodeReferenceHighlightKind.Write:
 				name = "DravidorCppWriteRef"; break;
-			case CodeReferenceHighlightKind.GlobalMacro:
-			case CodeReferenceHighlightKind.LocalMacro:
+			case CodeReferenceHighlightKind.Macro:
+			case CodeReferenceHighlightKind.MacroWrite:
 				name = "DravidorCppMacroRef"; break;
 			default:
 				// Kinds with no registered colourable item get an empty pair, so the caller's
@@ -467,9 +466,9 @@ public class VisualStudioColorProvider : ThemeProviderBase
 		var storeId = GetThemeGuid();
 		var result = default(ColorPair);
 		if (item.bBackgroundValid != 0)
-			result.b = WPFTools.ToWPFColor(DecodeColor(item.crBackground, storeId));
+			result.Secondary = WPFTools.ToWPFColor(DecodeColor(item.crBackground, storeId));
 		if (item.bForegroundValid != 0)
-			result.c = WPFTools.ToWPFColor(DecodeColor(item.crForeground, storeId));
+			result.Primary = WPFTools.ToWPFColor(DecodeColor(item.crForeground, storeId));
 		return result;
 	}
 
@@ -481,12 +480,12 @@ public class VisualStudioColorProvider : ThemeProviderBase
 		{
 			var t = new Dravidor.GUI.Portable.Controls.Specialized.TypedColoredTextBlockBrushes<CodeReferenceHighlightKind>();
 			t.BrushesByType[(int)CodeReferenceHighlightKind.None] = new Dravidor.GUI.Portable.Controls.Specialized.ColoredTextBlockBrushes.BrushPair();
-			t.BrushesByType[(int)CodeReferenceHighlightKind.Normal] = GetReferenceHighlightColors(CodeReferenceHighlightKind.Normal).a(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.Yellow);
-			t.BrushesByType[(int)CodeReferenceHighlightKind.Write] = GetReferenceHighlightColors(CodeReferenceHighlightKind.Write).a(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.Red);
-			t.BrushesByType[(int)CodeReferenceHighlightKind.GlobalMacro] = GetReferenceHighlightColors(CodeReferenceHighlightKind.GlobalMacro).a(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray);
-			t.BrushesByType[(int)CodeReferenceHighlightKind.LocalMacro] = GetReferenceHighlightColors(CodeReferenceHighlightKind.LocalMacro).a(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray);
-			// NoAccess has no colours of its own and is drawn at half transparency.
-			t.BrushesByType[(int)CodeReferenceHighlightKind.NoAccess] = new Dravidor.GUI.Portable.Controls.Specialized.ColoredTextBlockBrushes.BrushPair(null, null)
+			t.BrushesByType[(int)CodeReferenceHighlightKind.Normal] = GetReferenceHighlightColors(CodeReferenceHighlightKind.Normal).ToBrushPair(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.Yellow);
+			t.BrushesByType[(int)CodeReferenceHighlightKind.Write] = GetReferenceHighlightColors(CodeReferenceHighlightKind.Write).ToBrushPair(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.Red);
+			t.BrushesByType[(int)CodeReferenceHighlightKind.Macro] = GetReferenceHighlightColors(CodeReferenceHighlightKind.Macro).ToBrushPair(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray);
+			t.BrushesByType[(int)CodeReferenceHighlightKind.MacroWrite] = GetReferenceHighlightColors(CodeReferenceHighlightKind.MacroWrite).ToBrushPair(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.LightGray);
+			// Inactive text has no colours of its own and is drawn at half transparency.
+			t.BrushesByType[(int)CodeReferenceHighlightKind.InactiveText] = new Dravidor.GUI.Portable.Controls.Specialized.ColoredTextBlockBrushes.BrushPair(null, null)
 			{
 				Transparency = 0.5
 			};
@@ -506,6 +505,133 @@ public class VisualStudioColorProvider : ThemeProviderBase
 			t.MaxHeight = package?.GetCppLanguageServiceInstance()?.Settings.CodeCompletion.MaximumSuggestionPopupHeight ?? 200;
 			return t;
 		});
+	}
+
+	/// <summary>
+	/// The editor's colours and the IDE's environment colours as the language service's windows
+	/// and popups draw with them (GetFontColorTheme in System.Drawing values); the command window
+	/// font is the environment font.
+	/// </summary>
+	public GalleRio.CppEngine.CodeVisualSettings GetCodeVisualSettings()
+	{
+		var theme = GetFontColorTheme();
+		var result = new GalleRio.CppEngine.CodeVisualSettings
+		{
+			TextEditorBackground = theme.SourceCode.TextEditorBackground.ToWinformsColor(),
+			NormalText = theme.SourceCode.NormalText.ToWinformsColor(),
+			Keyword = theme.SourceCode.Keyword.ToWinformsColor(),
+			String = theme.SourceCode.String.ToWinformsColor(),
+			Comment = theme.SourceCode.Comment.ToWinformsColor(),
+			SelectionBackground = theme.SelectionBackground.ToWinformsColor(),
+			SelectionForeground = theme.SelectionForeground.ToWinformsColor(),
+			Link = theme.Link.ToWinformsColor(),
+			Grid = theme.Grid.ToWinformsColor(),
+			ControlBackground = theme.ControlBackground.ToWinformsColor(),
+			ComboBoxText = theme.ComboBoxText.ToWinformsColor(),
+			ComboBoxBackground = theme.ComboBoxBackground.ToWinformsColor(),
+			ComboBoxBorder = theme.ComboBoxBorder.ToWinformsColor(),
+			ComboBoxMouseDownBackground = theme.ComboBoxMouseDownBackground.ToWinformsColor(),
+			ComboBoxMouseDownBorder = theme.ComboBoxMouseDownBorder.ToWinformsColor(),
+			ComboBoxMouseOverBackground = theme.ComboBoxMouseOverBackground.ToWinformsColor(),
+			ComboBoxMouseOverBorder = theme.ComboBoxMouseOverBorder.ToWinformsColor(),
+			ComboBoxGlyph = theme.ComboBoxGlyph.ToWinformsColor(),
+			ComboBoxMouseOverGlyph = theme.ComboBoxMouseOverGlyph.ToWinformsColor(),
+			ToolWindowText = theme.ToolWindowText.ToWinformsColor(),
+			ToolWindowBackground = theme.ToolWindowBackground.ToWinformsColor(),
+			AdvancedListItemSelectionBackground = theme.AdvancedListItemSelectionBackground.ToWinformsColor(),
+			AdvancedListItemBackground = theme.AdvancedListItemBackground.ToWinformsColor(),
+			AdvancedListItemForeground = theme.AdvancedListItemForeground.ToWinformsColor(),
+		};
+		if (theme.TerminalFontData != null)
+			result.CommandWindowFont = theme.TerminalFontData.ToWinformsFont(theme.TerminalFontSize);
+		return result;
+	}
+
+	/// <summary>
+	/// The memory windows' colours and font (GetMemoryViewTheme).
+	/// </summary>
+	public GalleRio.CppEngine.MemoryVisualSettings GetMemoryVisualSettings()
+	{
+		var theme = GetMemoryViewTheme();
+		return new GalleRio.CppEngine.MemoryVisualSettings
+		{
+			Address = ToColorPair(theme.Address),
+			Data = ToColorPair(theme.Data),
+			ChangedData = ToColorPair(theme.ChangedData),
+			UnreadableData = ToColorPair(theme.UnreadableData),
+			Selection = ToColorPair(theme.Selection),
+			Font = theme.Font,
+			FontSize = theme.FontSize,
+		};
+	}
+
+	static GalleRio.CppEngine.ColorPair ToColorPair(Dravidor.GUI.Portable.Controls.Specialized.ColoredTextBlockBrushes.BrushPair brushes)
+	{
+		return new GalleRio.CppEngine.ColorPair { Foreground = brushes.Foreground, Background = brushes.Background };
+	}
+
+	/// <summary>
+	/// The output window's text brush and font (GetOutputWindowColors); no font when the settings
+	/// cannot be read.
+	/// </summary>
+	public GalleRio.CppEngine.OutputWindowVisualSettings GetOutputWindowVisualSettings()
+	{
+		var colors = GetOutputWindowColors();
+		var result = new GalleRio.CppEngine.OutputWindowVisualSettings { TextColors = new GalleRio.CppEngine.ColorPair { Foreground = colors.b } };
+		if (colors.c != null)
+			result.Font = colors.c.ToWinformsFont(colors.a);
+		return result;
+	}
+
+	/// <summary>
+	/// The completion list's and tooltips' colours and font, from the IDE's themed list and tooltip
+	/// colours (GetThemeColors).
+	/// </summary>
+	public GalleRio.CppEngine.CodeCompletionVisualSettings GetCompletionVisualSettings()
+	{
+		var colors = GetThemeColors();
+		var result = new GalleRio.CppEngine.CodeCompletionVisualSettings
+		{
+			ListColor = colors.ListItemBackground.ToWinformsColor(),
+			ListTextColor = colors.ListItemForeground.ToWinformsColor(),
+			SelectedTextBackground = colors.ListItemSelectedBackground.ToWinformsColor(),
+			SelectedTextColor = colors.ListItemSelectedForeground.ToWinformsColor(),
+			ToolTipColor = colors.ToolTipBackground.ToWinformsColor(),
+			ToolTipFrame = colors.ToolTipBorder.ToWinformsColor(),
+			ToolTipText = colors.ToolTipText.ToWinformsColor(),
+			HyperlinkColor = colors.HyperlinkText.ToWinformsColor(),
+		};
+		if (colors.FontTypeface != null)
+			result.Font = colors.FontTypeface.ToWinformsFont(colors.FontSize);
+		return result;
+	}
+
+	/// <summary>
+	/// The colours of highlighted symbol references (the language service's colourable items);
+	/// false for a kind without colours of its own or when neither colour is set.
+	/// </summary>
+	public bool GetSymbolResultHighlightColors(GalleRio.IntelliSense.HighlightBrushType type, out System.Drawing.Color backColor, out System.Drawing.Color foreColor)
+	{
+		CodeReferenceHighlightKind kind;
+		switch (type)
+		{
+			case GalleRio.IntelliSense.HighlightBrushType.Normal:
+				kind = CodeReferenceHighlightKind.Normal; break;
+			case GalleRio.IntelliSense.HighlightBrushType.Write:
+				kind = CodeReferenceHighlightKind.Write; break;
+			case GalleRio.IntelliSense.HighlightBrushType.Macro:
+				kind = CodeReferenceHighlightKind.Macro; break;
+			case GalleRio.IntelliSense.HighlightBrushType.MacroWrite:
+				kind = CodeReferenceHighlightKind.MacroWrite; break;
+			default:
+				backColor = foreColor = default(System.Drawing.Color);
+				return false;
+		}
+
+		var pair = GetReferenceHighlightColors(kind);
+		backColor = pair.Secondary.ToWinformsColor();
+		foreColor = pair.Primary.ToWinformsColor();
+		return pair.Primary != default(System.Windows.Media.Color) || pair.Secondary != default(System.Windows.Media.Color);
 	}
 
 	public struct ThemeColors

@@ -21,7 +21,7 @@ namespace VisualGDB.VSPackage
             // The package instance, its fonts and colors reader, and the read result may each be
             // null; any of them falls back to a default theme, which is logged.
             var pkg = VisualGDBPackageCommon.ProvideActiveInstance(true);
-            var theme = pkg?.FontsAndColorsReader?.ReadMemoryEditorTheme();
+            var theme = pkg?.FontsAndColorsReader?.GetMemoryViewTheme();
             if (!theme.HasValue)
                 Diagnostics2.Log.Info("Failed to load memory editor theme from package instance.");
             return theme ?? default(EditorTheme);

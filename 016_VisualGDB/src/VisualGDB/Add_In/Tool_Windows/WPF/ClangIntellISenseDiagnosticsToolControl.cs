@@ -30,13 +30,13 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 			var log = new FastLogTextBox { IsReadOnly = true };
 			log.SetBinding(DataContextProperty, new Binding("Log"));
-			// The log is shown in the IDE's terminal font when the theme gives one.
-			var font = themeProvider?.LoadMemoryEditorTheme().Colors;
-			if (font?.TerminalFontData != null)
+			// The log is shown in the font of the IDE's memory windows when the theme gives one.
+			var theme = themeProvider?.LoadMemoryEditorTheme();
+			if (theme?.Font != null)
 			{
-				log.FontFamily = font.Value.TerminalFontData.FontFamily;
-				if (font.Value.TerminalFontSize > 0)
-					log.FontSize = font.Value.TerminalFontSize;
+				log.FontFamily = theme.Value.Font.FontFamily;
+				if (theme.Value.FontSize > 0)
+					log.FontSize = theme.Value.FontSize;
 			}
 
 			var panel = new DockPanel();

@@ -25,10 +25,10 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		public MemoryExplorerToolControl(IEditorStyleProvider themeProvider)
 		{
-			// The sizes line up in the IDE's terminal font when the theme gives one.
-			var font = themeProvider?.LoadMemoryEditorTheme().Colors;
-			if (font?.TerminalFontData != null)
-				_Memories.FontFamily = font.Value.TerminalFontData.FontFamily;
+			// The sizes line up in the font of the IDE's memory windows when the theme gives one.
+			var theme = themeProvider?.LoadMemoryEditorTheme();
+			if (theme?.Font != null)
+				_Memories.FontFamily = theme.Value.Font.FontFamily;
 
 			var refresh = new Button { Content = "Refresh", Margin = new Thickness(4), HorizontalAlignment = HorizontalAlignment.Left };
 			refresh.Click += (s, e) => Controller.Refresh(true);
