@@ -175,7 +175,7 @@ internal class CppEditorAdapter : ISourceFile, IDisposable
             int ds = 0;
             // Tokenizes the watch line as an expression; only the last token is kept, and an empty
             // result gives the default token.
-            var r = na.f(new TokenizationRequest(text, -1, null, null, af4.Expression, default(DocumentPath)), ref ds, null, true).d();
+            var r = na.Tokenize(new TokenizationRequest(text, -1, null, null, TokenizationRequestFlags.WatchWindowMode, default(DocumentPath)), ref ds, null, true).GetTokens();
             NativeTokenInfo result = default(NativeTokenInfo);
             if (r != null)
                 foreach (var a in r)

@@ -323,7 +323,7 @@ namespace CppLanguageService
 			private class TokenizationRequestWithDynamicName : TokenizationRequest
 			{
 				readonly ITextBuffer2 _TextBuffer;
-				public TokenizationRequestWithDynamicName(ITextBuffer2 textBuffer, string lineText, int lineNumber, SourceTree sourceObject, ParseResult lastParseResult, TokenizationRequestFlags flags) : base(lineText, lineNumber, sourceObject, lastParseResult, flags)
+				public TokenizationRequestWithDynamicName(ITextBuffer2 textBuffer, string lineText, int lineNumber, EditorContext sourceObject, ParseResult? lastParseResult, TokenizationRequestFlags flags) : base(lineText, lineNumber, sourceObject, lastParseResult, flags)
 				{
 					_TextBuffer = textBuffer;
 				}
