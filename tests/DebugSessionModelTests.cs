@@ -238,6 +238,7 @@ const char *label = ""worker"";
         public readonly List<(DebugStackFrame, FrameActivationMode)> Shown = new List<(DebugStackFrame, FrameActivationMode)>();
         public void ShowToolWindow(DebuggerGuiCommand command) { }
         public void ShowFrameLocation(DebugStackFrame frame, FrameActivationMode mode) => Shown.Add((frame, mode));
+        public void NavigateToLocation(VisualGDBExtensibility.FileAndLine location) { }
     }
 
     [Fact]

@@ -11,4 +11,9 @@ public interface DebuggerGuiService
 	/// source where it has one and the instructions otherwise (Default).
 	/// </summary>
 	void ShowFrameLocation(DebugStackFrame frame, FrameActivationMode mode);
+
+	/// <summary>
+	/// Opens the source file at the line (the tracepoint list goes to a tracepoint's tag so).
+	/// </summary>
+	void NavigateToLocation(VisualGDBExtensibility.FileAndLine location);
 }

@@ -5,7 +5,7 @@ public static class NullableBoolExtensions
         int result;
         // Text that is not an integer yields null rather than false; any positive integer is true,
         // zero or negative is false.
-        if (int.TryParse(source.i, out result))
+        if (int.TryParse(source.State, out result))
         {
             return result > 0;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using GardaTec.Debugging.Tracing.ToolWindows.TracepointListToolControl;
 using Dravidor.GUI.Portable.Tooltips;
 
 namespace GardaTec.Debugging.Tracing

@@ -8,10 +8,11 @@ namespace Dravidor.GUI.Portable.Tools
 	/// Runs the tick handler on the control's dispatcher only while the control is visible; the
 	/// timer starts stopped and follows IsVisible from Loaded on.
 	/// </summary>
-	public class VisibilityBasedTimer
+	public class VisibilityBasedTimer : IDisposable
 	{
 		readonly DispatcherTimer _Timer;
 		readonly Action _TickHandler;
+		bool _Disposed;
 
 		public VisibilityBasedTimer(FrameworkElement control, int period, Action tickHandler, DispatcherPriority? priority = null)
 		{
@@ -20,8 +21,8 @@ namespace Dravidor.GUI.Portable.Tools
 				return;
 
 			_Timer = new DispatcherTimer(TimeSpan.FromMilliseconds(period), priority ?? DispatcherPriority.Normal, HandleTick, control.Dispatcher) { IsEnabled = false };
-			control.Loaded += (s, e) => _Timer.IsEnabled = control.IsVisible;
-			control.IsVisibleChanged += (s, e) => _Timer.IsEnabled = control.IsVisible;
+			control.Loaded += (s, e) => _Timer.IsEnabled = !_Disposed && control.IsVisible;
+			control.IsVisibleChanged += (s, e) => _Timer.IsEnabled = !_Disposed && control.IsVisible;
 		}
 
 		void HandleTick(object sender, EventArgs e)
@@ -35,6 +36,16 @@ namespace Dravidor.GUI.Portable.Tools
 			{
 				Services.PortableGUIService.LogException(ex, "Timer tick failed");
 			}
+		}
+
+		/// <summary>
+		/// Stops the timer for good: the control becoming visible again no longer starts it.
+		/// </summary>
+		public void Dispose()
+		{
+			_Disposed = true;
+			if (_Timer != null)
+				_Timer.IsEnabled = false;
 		}
 
 		/// <summary>

@@ -1,6 +1,5 @@
 using Dravidor;
 using MeldeTia.Tools;
-using Dravidor.Extensibility;
 using Dravidor.GUI.Portable;
 using Dravidor.GUI.Portable.Abstractions;
 using Dravidor.GUI.Portable.Controls.HyperGrid;
@@ -13,8 +12,8 @@ using Dravidor.ObjectSystem.Keyboard;
 using GardaTec.Controls;
 using GardaTec.Debugging.Tracing.ToolWindows.Models;
 using ZalmeZa.Debugging;
-using ZalmeZa.Debugging.Navigation;
 using ZalmeZa.Debugging.Tracing;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 using ZalmeZa.FileFormats.TraceFiles;
 using System;
 using System.Collections.Generic;
@@ -83,24 +82,24 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 // and Space still edit text.
                 if (Model.Tree.SelectedNodes?.Length > 0 && !GUITools.IsFocusedOnTextBox(this))
                 {
-                    if (e.Shortcut.Key == PortableKeyCode.Delete)
+                    if (e.Shortcut.Code == PortableKeyCode.Delete)
                     {
                         Model.Collection.Modify(CodedTracepointNodeCollection.TracepointOperation.Delete, Model.Tree.SelectedNodes);
                         e.IsHandled = true;
                     }
-                    else if (e.Shortcut.Key == PortableKeyCode.Space)
+                    else if (e.Shortcut.Code == PortableKeyCode.Space)
                     {
                         Model.Collection.Modify(CodedTracepointNodeCollection.TracepointOperation.ToggleEnabled, Model.Tree.SelectedNodes);
                         e.IsHandled = true;
                     }
-                    else if (e.Shortcut.Has(PortableKeyCode.X))
+                    else if (e.Shortcut.Code == PortableKeyCode.X)
                     {
                         // X flags the selection for moving. V then moves the flagged nodes into
                         // the selected node.
                         Model.Collection.ToggleNodesFlaggedForMove(Model.Tree.SelectedNodes);
                         e.IsHandled = true;
                     }
-                    else if (e.Shortcut.Has(PortableKeyCode.V))
+                    else if (e.Shortcut.Code == PortableKeyCode.V)
                     {
                         Model.Collection.MoveFlaggedNodes(Model.Tree.SelectedNode);
                         e.IsHandled = true;
@@ -250,7 +249,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 		{
 			// Dragging is offered only in Tree grouping mode. The whole selection is dragged when
 			// there is one, otherwise just the node under the pointer.
-			if (e.OriginalItem is TracepointNodeBase node && Model.GroupingMode == ZalmeZa.Debugging.Tracing.TracepointGroupingMode.Tree)
+			if (e.OriginalItem is TracepointNodeBase node && Model.GroupingMode == ZalmeZa.Debugging.Tracing.TracepointGroupingMode.ByFolder)
 			{
 				e.DraggedItem = Model.Tree.SelectedNodes ?? new TracepointNodeBase[] {node};
 				e.Effects = DragDropEffects.Move;
@@ -328,7 +327,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 _TracingGUI = tracingGUI;
                 _TracingGUI.SessionChanged += _TracingGUI_SessionChanged;
                 _TracingGUI.GUIStateChanged += _TracingGUI_GUIStateChanged;
-                _Preferences = host.IDE.Extensibility.CreateChunk<TracepointPreferences>();
+                _Preferences = ((IChunkFactory)host.IDE.Services).CreateChunk<TracepointPreferences>();
                 _Preferences.Changed += OnPreferencesChanged;
                 // The control must exist before the timer and the visibility monitor below, since
                 // both take it.
@@ -362,7 +361,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 				if (_WorkspacePreferences != null)
 				{
                     _WorkspacePreferences.ItemChanged += OnWorkspacePreferencesEvent;
-					Collection.NodeExpansionManager.ExpansionTracker = _WorkspacePreferences.Item?.TracepointNodeState;
+					Collection.NodeExpansionManager.StoredStates = _WorkspacePreferences.Item?.TracepointNodeState;
 				}
 				UpdateGUIState();
             }
@@ -373,11 +372,11 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 // An empty event reloads the tracker from the container and rebuilds the nodes.
                 if (e is ValueEventArgs<WorkspaceLevelTracingPreferences>.ValueChangedArgs p)
                 {
-                    p.Value.TracepointNodeState = Collection.NodeExpansionManager.ExpansionTracker;
+                    p.Value.TracepointNodeState = Collection.NodeExpansionManager.StoredStates;
                 }
                 else if (e is ValueEventArgs<WorkspaceLevelTracingPreferences>.EmptyEventArgs)
                 {
-                    Collection.NodeExpansionManager.ExpansionTracker = sender.Item?.TracepointNodeState;
+                    Collection.NodeExpansionManager.StoredStates = sender.Item?.TracepointNodeState;
                     RebuildNodesOrDefer();
                 }
             }
@@ -440,7 +439,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 					// selected events and passes an empty set, so highlights left over from the
 					// old session are cleared.
 					OnSelectedEventsChanged(null, null);
-					RaisePropertyChanged(nameof(Navigator));
+					OnPropertyChanged(nameof(Navigator));
 				}
 			}
 
@@ -449,7 +448,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 				// Null events, tracepoints, logical tracepoints and IDs are all dropped. With no
 				// navigator or no selection the result is an empty set, which unselects every
 				// tracepoint.
-				var events = Navigator?.SelectedEvents?.Select(ev => ev?.Tracepoint?.LogicalTracepoint?.UniqueID).Where(c => c != null).ToHashSet() ?? new HashSet<ITagSource>();
+				var events = Navigator?.SelectedEvents?.Select(ev => ev?.Tracepoint?.LogicalTracepoint).Where(c => c != null).ToHashSet() ?? new HashSet<TracepointGroup>();
 				Collection.SetSelectedTracepoints(events);
 
 				// Only nodes from the last layout pass are told to refresh. Rows not currently
@@ -464,17 +463,17 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 				// GUIState and HasEvents both derive from _TracingGUI.State, so both are raised
 				// together.
 				Collection.GUIState = GUIState;
-				RaisePropertyChanged(nameof(GUIState));
-				RaisePropertyChanged(nameof(HasEvents));
+				OnPropertyChanged(nameof(GUIState));
+				OnPropertyChanged(nameof(HasEvents));
             }
 
 			private void OnPreferencesChanged(IValueSource<TracepointPreferences> sender, ValueChangedEventArgs<TracepointPreferences> args)
 			{
-				RaisePropertyChanged(nameof(ShowLocationColumn));
-                RaisePropertyChanged(nameof(ShowSymbolColumn));
-                RaisePropertyChanged(nameof(ShowLevelColumn));
-                RaisePropertyChanged(nameof(GroupingMode));
-				RaisePropertyChanged(nameof(CreateNewTracepointsInSelectedFolder));
+				OnPropertyChanged(nameof(ShowLocationColumn));
+                OnPropertyChanged(nameof(ShowSymbolColumn));
+                OnPropertyChanged(nameof(ShowLevelColumn));
+                OnPropertyChanged(nameof(GroupingMode));
+				OnPropertyChanged(nameof(CreateNewTracepointsInSelectedFolder));
 				// Grouping mode shapes the node structure, so any preference change rebuilds or
 				// defers a rebuild.
 				RebuildNodesOrDefer();
@@ -491,7 +490,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                         return;
                     _Preferences.Fetch().ShowLocationColumn = value;
                     _Preferences.Reset();
-                    RaisePropertyChanged(nameof(ShowLocationColumn));
+                    OnPropertyChanged(nameof(ShowLocationColumn));
                 }
             }
 
@@ -504,7 +503,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                         return;
                     _Preferences.Fetch().ShowSymbolColumn = value;
                     _Preferences.Reset();
-                    RaisePropertyChanged(nameof(ShowSymbolColumn));
+                    OnPropertyChanged(nameof(ShowSymbolColumn));
                 }
             }
 
@@ -517,7 +516,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                         return;
                     _Preferences.Fetch().ShowLevelColumn = value;
                     _Preferences.Reset();
-                    RaisePropertyChanged(nameof(ShowLevelColumn));
+                    OnPropertyChanged(nameof(ShowLevelColumn));
                 }
             }
 
@@ -530,7 +529,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 						return;
 					_Preferences.Fetch().CreateNewTracepointsInSelectedFolder = value;
 					_Preferences.Reset();
-					RaisePropertyChanged(nameof(CreateNewTracepointsInSelectedFolder));
+					OnPropertyChanged(nameof(CreateNewTracepointsInSelectedFolder));
 				}
 			}
 
@@ -550,9 +549,9 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                         return;
                     _Preferences.Fetch().GroupingMode = value;
                     _Preferences.Reset();
-					RaisePropertyChanged(nameof(GroupingMode));
+					OnPropertyChanged(nameof(GroupingMode));
 					// ShowTimestampColumn derives from GroupingMode, so it is raised too.
-					RaisePropertyChanged(nameof(ShowTimestampColumn));
+					OnPropertyChanged(nameof(ShowTimestampColumn));
                 }
             }
 
@@ -566,7 +565,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 					if (_EventsOnlyFilter.IsEnabled == value)
 						return;
 					_EventsOnlyFilter.IsEnabled = value;
-	                RaisePropertyChanged(nameof(ShowTracepointsWithEventsOnly));
+	                OnPropertyChanged(nameof(ShowTracepointsWithEventsOnly));
 				}
             }
 
@@ -592,7 +591,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 				if (_CurrentSource != null)
 					_CurrentSource.ItemListUpdated += OnTracepointsUpdated;
 				OnTracepointsUpdated();
-				RaisePropertyChanged(nameof(IndexingTaskContainer));
+				OnPropertyChanged(nameof(IndexingTaskContainer));
 
 				foreach (var nn in _PresentedNodesTracker.Items)
 					if (nn is TracepointNode node)
@@ -706,7 +705,7 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 						// ScopeController may be null, in which case a null scope is passed. Only
 						// TracepointNode is tested for events; other nodes get a fixed result.
 						var scope = _Model.ScopeController?.SelectedScope;
-						return FilterResult.Create(codedNode.HasEventsForFilter(scope) ? ProgressPhase.Connect : ProgressPhase.Upload);
+						return FilterResult.Create(codedNode.HasEventsForFilter(scope) ? ProgressPhase.Start : ProgressPhase.Connect);
 					}
 					return FilterResult.Create(ProgressPhase.Build);
 				}
@@ -833,15 +832,33 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
                 if (type == TraceNavigationType.Next || type == TraceNavigationType.Previous)
                     if ((evt = session.Navigator.SelectedEvents?.FirstOrDefault()) == null)
                         throw new Exception("Please select an event first");
-                // One iterator covers all selected tracepoints through a list filter. It is
-                // created from the container of the first one.
-                var pos = positions[0].Container.CreateStepIterator(new FrameFilter.ListFrameFilter(positions), evt, null);
 				// Previous and Last search backward. First and Next search forward.
 				var direction = (type == TraceNavigationType.Previous || type == TraceNavigationType.Last) ? NavigationDirection.Backward : NavigationDirection.Forward;
-				if (pos.GetNeighbour(direction) is ITraceEvent result)
+				if (FindNeighbour(session.IterateAllEvents(), positions, evt, direction) is ITraceEvent result)
 					session.Navigator.SetSelectedEvents(EventSelectionReason.EventListNavigation, false, new[] {result});
                 else
                     service.MessageBoxes.Show("Could not find any more events related to selected tracepoints", CommonMessageBoxImageType.Info);
+			}
+
+			/// <summary>
+			/// Walks the session's events from the start event (from the trace's boundary without
+			/// one) to the next event of one of the tracepoints in the direction; null past the end.
+			/// </summary>
+			static ITraceEvent FindNeighbour(TraceEventIterator iterator, TracepointGroup[] tracepoints, ITraceEvent start, NavigationDirection direction)
+			{
+				if (start != null)
+				{
+					ITraceEvent e;
+					while ((e = iterator.Step(NavigationDirection.Forward)) != null && e.SerialNumber != start.SerialNumber)
+					{
+					}
+					if (e == null)
+						return null;
+				}
+				for (var e = iterator.Step(direction); e != null; e = iterator.Step(direction))
+					if (tracepoints.Contains(e.Tracepoint?.LogicalTracepoint))
+						return e;
+				return null;
 			}
 
 			string GetFilterPatternForCreatingNewTracepoint()
@@ -852,13 +869,13 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
 					return null;
 
 				// Walks from the selected node through its parents to the nearest folder.
-				var folderNode = Tree.SelectedNode.Iterate(n => n.ParentNode).FirstOfType<TracepointFolderNode>();
+				var folderNode = ArrayComparer.Iterate(Tree.SelectedNode, n => n.ParentNode).FirstOfType<TracepointFolderNode>();
 				string[] path = folderNode?.GetFolderPath(true);
 				// The extra empty element makes the path end after the folder name, so ["a","b"]
 				// becomes ["a","b",""].
 				if (path != null)
 					path = path.AppendSlow("").ToArray();
-				return path.BuildPathString();
+				return path == null ? null : string.Join("/", path);
 			}
 
 			public override void Dispose()
