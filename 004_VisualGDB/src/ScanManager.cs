@@ -451,7 +451,11 @@ public class ScanManager : ScanServiceBase, IDisposable
 		}
 	}
 
-	public event Action Changed;
+	public override ITagSource[] FoundTracepoints => Tags;
+
+	public override Configuration2 IndexingTaskContainer => Outline;
+
+	public override void RequestRescan(bool force) => MarkDirty(force);
 
 	private void UpdateTagSet(List<TrackedTag> added, List<TrackedTag> removed, bool forceNotify = false)
 	{
@@ -474,7 +478,7 @@ public class ScanManager : ScanServiceBase, IDisposable
 		}
 
 		if (changed)
-			Changed?.Invoke();
+			OnItemListUpdated();
 	}
 
 	#region IDisposable Members
