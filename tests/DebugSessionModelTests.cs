@@ -41,7 +41,7 @@ const char *label = ""worker"";
     {
         Directory.CreateDirectory(dir);
         File.WriteAllText(Path.Combine(dir, "prog.c"), Program);
-        var gcc = Process.Start(new ProcessStartInfo("gcc", "-g3 -O0 -pthread -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
+        var gcc = Process.Start(new ProcessStartInfo("gcc", "-g3 -O0 -pthread -no-pie -o prog prog.c") { WorkingDirectory = dir, UseShellExecute = false });
         gcc.WaitForExit();
         Assert.Equal(0, gcc.ExitCode);
     }
@@ -239,6 +239,24 @@ const char *label = ""worker"";
         public void ShowToolWindow(DebuggerGuiCommand command) { }
         public void ShowFrameLocation(DebugStackFrame frame, FrameActivationMode mode) => Shown.Add((frame, mode));
         public void NavigateToLocation(VisualGDBExtensibility.FileAndLine location) { }
+    }
+
+    [Fact]
+    public void LiveWatchReadsAGlobalOfTheProgramAtItsSymbol()
+    {
+        RunToWorker(WatchFlags.None, stop =>
+        {
+            ulong address = ulong.Parse(stop.Session.EvaluateExpression("(unsigned long)&result", stop.Worker.Id.Number, 0));
+            Assert.True(stop.Session.WriteMemory(address, BitConverter.GetBytes(1234), 4));
+            using (var engine = new LiveWatchEngine(stop.Session, Path.Combine(dir, "prog")))
+            {
+                var controller = new VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchController();
+                controller.Initialize(engine);
+                var result = controller.AddLiveVariable("result");
+                Assert.Equal(address, result.Address);
+                Assert.Equal("1234", result.Value);
+            }
+        });
     }
 
     [Fact]

@@ -39,6 +39,14 @@ public class GdbCompletionHost
 	/// </summary>
 	internal DebugLaunchContext Context { get; }
 
+	LiveWatchEngine _LiveWatchEngine;
+
+	/// <summary>
+	/// The live watch engine of the session (the Live Watch window reads through it): the symbols
+	/// of the launched program and the session's memory reads.
+	/// </summary>
+	public LiveWatchEngine GetLiveWatchEngine() => _LiveWatchEngine ?? (_LiveWatchEngine = new LiveWatchEngine(Session, Context?.LaunchOptions?.ProjectInfo?.TargetPath));
+
 	/// <summary>
 	/// The commands that the user ran in the session's window.
 	/// </summary>

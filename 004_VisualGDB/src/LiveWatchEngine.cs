@@ -1,0 +1,47 @@
+using System;
+using VisualGDBExtensibility.LiveWatch;
+
+/// <summary>
+/// The live watch engine of a GDB debug session (GdbCompletionHost.GetLiveWatchEngine): the
+/// program's global variables and types as its DWARF gives them (LiveSymbolParser, read on first
+/// use), and the target's memory read through the session while the program runs.
+/// </summary>
+public class LiveWatchEngine : ILiveWatchEngine, ILiveMemoryManager, IDisposable
+{
+	readonly GdbSession2 _Session;
+	readonly string _ProgramFile;
+	LiveSymbolParser _Symbols;
+
+	public LiveWatchEngine(GdbSession2 session, string programFile)
+	{
+		_Session = session;
+		_ProgramFile = programFile;
+	}
+
+	public ILiveSymbolParser Symbols
+	{
+		get
+		{
+			if (_Symbols == null)
+			{
+				if (string.IsNullOrEmpty(_ProgramFile))
+					throw new Exception("The debug session names no program file to read the symbols of");
+				_Symbols = new LiveSymbolParser(_ProgramFile);
+			}
+			return _Symbols;
+		}
+	}
+
+	public ILiveMemoryManager Memory => this;
+
+	/// <summary>
+	/// A value that cannot be read has no bytes.
+	/// </summary>
+	public LiveVariableValue ReadMemory(ulong address, int size)
+	{
+		byte[] data = _Session.ReadMemory(address, size, out uint bytesRead);
+		return new LiveVariableValue(DateTime.Now, data != null && data.Length == size ? data : null);
+	}
+
+	public void Dispose() => _Symbols?.Dispose();
+}
