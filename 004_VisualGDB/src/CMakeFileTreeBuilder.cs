@@ -22,7 +22,7 @@ class OutputFileItem : FileItemBase
     {
         Style = DefaultFolderKind.Generated;
         IconIndex = CMakeImageIndex.File_Gear;
-        Path2 = builder.CreatePathSelector(backendObject.File?.Path);
+        Path2 = builder.GetBrowseSettings(backendObject.File?.Path);
         SourceFile = backendObject;
         UpdateFilter(backendObject);
     }
@@ -247,7 +247,7 @@ class AddItemsFolderItem : FolderItemBase<ItemFolder>, ICommandHandler, IFolderA
 
     public string BrowseForFolder(string path)
     {
-        return project.ShowFolderBrowser(new BrowseSettings(path, path, false)).Value;
+        return project.BrowseForFolder(new BrowseSettings(path, path, false)).Path;
     }
 }
 

@@ -12,11 +12,13 @@ public static class HelpTopics
 	{
 		BreakIn,
 		CMakeMultiplatform,
+		CustomTargetSchema,
 		Esp32ArduinoComponent,
 		LinuxDebugger,
 		LinuxLibrariesDiagnosing,
 		LinuxSymbolsLoad,
 		MbedPython,
+		OldCMake,
 		PicoSdkPatching,
 		RunAs,
 		SoftwareTracing,

@@ -1,6 +1,6 @@
 using MeldeTia;
 using MeldeTia.Tools;
-using ObroVex.Augmentations.AIGuidelineSheet;
+using static ObroVex.Augmentations.AIGuidelineSheet;
 using ObroVex.GUI.Models;
 using ObroVex.Session;
 using ZalmeZa.Parsing.SemanticOutline;
@@ -241,7 +241,7 @@ public class Workspace2 : ObservableBase, ResultSink
 	public void ApplyRequestSummary(ScopedAIEditingRequest.RequestScopeSummary request, SummaryFlags changeFlags, StepEventArgs args = default(StepEventArgs))
 	{
 		bool hadScopeChanges = false;
-		var dirtyFiles = args.a?.EditedFiles;
+		var dirtyFiles = args.Step?.EditedFiles;
 
 		if ((changeFlags & SummaryFlags.PrimaryScope) == 0)
 		{
