@@ -59,16 +59,6 @@ internal partial class CMakeEditManager
     }
 
     /// <summary>
-    /// A file that LinkTargetReference creates for a new target: its name (with $$TARGETNAME$$
-    /// for the target's name) and its contents.
-    /// </summary>
-    public class FileTemplate
-    {
-        public string FileName;
-        public string Contents;
-    }
-
-    /// <summary>
     /// How LinkTargetReference links a new target: without asking before a CMakeLists.txt is
     /// created or referenced (NoConfirmation), and opening the first file it created (OpenFile).
     /// </summary>

@@ -226,7 +226,7 @@ class AddItemsFolderItem : FolderItemBase<ItemFolder>, ICommandHandler, IFolderA
         string fullPath = Path.Combine(result.Location, result.FinalName);
         // Only FileTemplate tags can be written, so any other selection fails before anything
         // touches the disk.
-        CMakeEditManager.FileTemplate template = result.Item?.Tag as CMakeEditManager.FileTemplate ?? throw new Exception("Unexpected template tag");
+        FileTemplate template = result.Item?.Tag as FileTemplate ?? throw new Exception("Unexpected template tag");
         // Creates missing directories first, as WriteAllText would fail otherwise; a null template
         // body becomes an empty file.
         Directory.CreateDirectory(Path.GetDirectoryName(fullPath));

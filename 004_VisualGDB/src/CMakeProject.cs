@@ -2298,7 +2298,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             this.a = a1;
             ItemKind = CMakeImageIndex.File_Generic;
             FileFilter = new Dravidor.GUI.Portable.Services.MultiFileBrowseRequest("Add Natvis files", "Natvis files (*.natvis)|*.natvis", a);
-            ItemTemplates = new[] { new AddNewProjectItemWindow.Item { Name = "Debugger Visualization File", FileNameBase = "natvis.natvis", Type = AddNewProjectItemWindow.ItemType.GenericFile, Tag = new CMakeEditManager.FileTemplate { FileName = "natvis.natvis", Contents = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<AutoVisualizer xmlns=\"http://schemas.microsoft.com/vstudio/debugger/natvis/2010\">\n</AutoVisualizer>" } } };
+            ItemTemplates = new[] { new AddNewProjectItemWindow.Item { Name = "Debugger Visualization File", FileNameBase = "natvis.natvis", Type = AddNewProjectItemWindow.ItemType.GenericFile, Tag = new FileTemplate { FileName = "natvis.natvis", Contents = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<AutoVisualizer xmlns=\"http://schemas.microsoft.com/vstudio/debugger/natvis/2010\">\n</AutoVisualizer>" } } };
         }
 
         public override string UniqueID => "<settings file list>";

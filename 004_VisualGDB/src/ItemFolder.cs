@@ -29,7 +29,7 @@ abstract class ItemFolder : IIdentifiable, IItemOwner
     public MultiFileBrowseRequest FileFilter;
 
     /// <summary>
-    /// What the Add New Item dialog offers; each item's Tag is the CMakeEditManager.FileTemplate
+    /// What the Add New Item dialog offers; each item's Tag is the FileTemplate
     /// that the new file is written from.
     /// </summary>
     public AddNewProjectItemWindow.Item[] ItemTemplates;

@@ -122,7 +122,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
                 Name = "Raspberry Pi PIO File",
                 FileNameBase = Path.GetFileNameWithoutExtension(target.Definition.name) + ".pio",
                 Type = AddNewProjectItemWindow.ItemType.GenericFile,
-                Tag = new NewFileTemplate { Contents = ".program " + target.Definition.name + "\r\nloop:\r\n\tjmp loop\r\n\r\n% c-sdk {\r\n //TODO: Add C/C++ code here that should be copied to the generated header file\r\n%}\r\n" }
+                Tag = new FileTemplate { Contents = ".program " + target.Definition.name + "\r\nloop:\r\n\tjmp loop\r\n\r\n% c-sdk {\r\n //TODO: Add C/C++ code here that should be copied to the generated header file\r\n%}\r\n" }
             });
         }
     }

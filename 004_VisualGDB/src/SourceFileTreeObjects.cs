@@ -202,13 +202,13 @@ internal class ProjectItemCreator : ServiceProvider<CMakeProject>, ICommandHandl
 
 			if (result.Item.Tag is SimpleTargetTemplate simpleTemplate)
 			{
-				Project.EditManager.LinkTargetReference(Project.GetBrowseSettings(path), result.FinalName, simpleTemplate.CMakeStatement, new[] { new CMakeEditManager.FileTemplate { FileName = "$$TARGETNAME$$.cpp", Contents = simpleTemplate.SourceText } }, null, CMakeEditManager.LinkOptions.OpenFile);
+				Project.EditManager.LinkTargetReference(Project.GetBrowseSettings(path), result.FinalName, simpleTemplate.CMakeStatement, new[] { new FileTemplate { FileName = "$$TARGETNAME$$.cpp", Contents = simpleTemplate.SourceText } }, null, CMakeEditManager.LinkOptions.OpenFile);
 				return;
 			}
 
 			if (result.Item.Tag is CMakeTargetTemplate template)
 			{
-				Func<string, CMakeEditManager.FileTemplate> loadTemplate = t => new CMakeEditManager.FileTemplate { FileName = t, Contents = File.ReadAllText(Path.Combine(template.Directory, t)) };
+				Func<string, FileTemplate> loadTemplate = t => new FileTemplate { FileName = t, Contents = File.ReadAllText(Path.Combine(template.Directory, t)) };
 				Project.EditManager.LinkTargetReference(Project.GetBrowseSettings(path), result.FinalName, template.CMakeStatementTemplate, template.SourceFileTemplates?.ArraySelect(loadTemplate), template.ExtraFileTemplates?.ArraySelect(loadTemplate), CMakeEditManager.LinkOptions.OpenFile);
 				return;
 			}

@@ -150,7 +150,7 @@ class CommandHandlerBase<ProjectType, TargetType> : ServiceProvider<ProjectType>
 							queuedFiles.AddRange(template.Expand(result));
 						else if (result.Item.Tag is string contents)
 							queuedFiles.Add(new CMakeTargetTemplate.QueuedFile(result.FinalName, contents));
-						else if (result.Item.Tag is CMakeEditManager.FileTemplate fileTemplate && fileTemplate.Contents != null)
+						else if (result.Item.Tag is FileTemplate fileTemplate && fileTemplate.Contents != null)
 							queuedFiles.Add(new CMakeTargetTemplate.QueuedFile(result.FinalName, fileTemplate.Contents));
 						else
 							queuedFiles.Add(new CMakeTargetTemplate.QueuedFile(result.FinalName, ""));
