@@ -49,7 +49,7 @@ class ProjectItemNode : FolderFileItem<BuildSystemBase, ExternalProjectImages.Ex
 /// <summary>
 /// Virtual source folder node using the filter folder icons.
 /// </summary>
-class VirtualSourceFolderNode : lh3<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>
+class VirtualSourceFolderNode : VirtualFolderNode<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2>
 {
     public VirtualSourceFolderNode(BuildSystemBase owner, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<BuildSystemBase, ExternalProjectImages.ExternalProjectImageIndex, BuildTarget2> description, IProjectAnalyzer<BuildSystemBase> analyzer)
         : base(owner, description, analyzer, ExternalProjectImages.ExternalProjectImageIndex.Folder_Filter_Closed, ExternalProjectImages.ExternalProjectImageIndex.Folder_Filter_Open)
