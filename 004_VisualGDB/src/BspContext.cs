@@ -59,7 +59,7 @@ internal partial class BspContext : EmbeddedProject, ISubsystem, INodeProcessor,
 
 		if (settings.QuickDebugProfile != null)
 			Profile = settings.QuickDebugProfile;
-		else if ((Profile = model.ImportedProject?.InitialProfile ?? settings.ImportedProjectProfile) != null)
+		else if ((Profile = model.IdeInfo?.InitialProfile ?? settings.ImportedProjectProfile) != null)
 		{
 			// The toolchain fields are overwritten below, so the profile is cloned first to keep
 			// the model's or settings' own instance unchanged.
@@ -142,7 +142,7 @@ internal partial class BspContext : EmbeddedProject, ISubsystem, INodeProcessor,
 			Profile = XmlTools.LoadObject<EmbeddedProfile>(profileFilePath);
 		}
 
-		_toolchain = TryLoadToolchain(() => AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(null, model.ImportedProject, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.Embedded, _customizationContext));
+		_toolchain = TryLoadToolchain(() => AppHost.FrameworkCatalog.Toolchains.CreateToolchainByID(null, model.IdeInfo, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.Embedded, _customizationContext));
 		// While the project is loading, an unknown toolchain is tolerated so the project can still
 		// open. ToolchainInstance and _materializedToolchain then stay null. In every other
 		// context this throws.

@@ -270,7 +270,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 				// recorded below.
 				if (!EnvironmentService.IsSandboxed(projectContext))
 				{
-					string toolchainFileName = CMakeConfigurationFactory.GetToolchainFileName(projectContext.Configuration.ConfigurationName, projectContext.ImportedProject?.CMakeInfo != null);
+					string toolchainFileName = CMakeConfigurationFactory.GetToolchainFileName(projectContext.Configuration.ConfigurationName, projectContext.IdeInfo?.CMakeInfo != null);
 					string toolchainFile = Path.Combine(manager.Context.ProjectDirectory, toolchainFileName);
 					IProjectEditContext projEditCtx = manager.EditContext;
 					// The file is removed from the sources first, so rewriting it does not add a

@@ -34,9 +34,10 @@ public class ToolchainResolver
 
 	/// <summary>
 	/// The toolchain that a project or template names by its key (an empty version matches any
-	/// version of the ID); null when none of the known toolchains has that ID.
+	/// version of the ID); null when none of the known toolchains has that ID. The project's IDE
+	/// info (BspContext hands it in) does not change which known toolchain that is.
 	/// </summary>
-	public ManagedToolchain CreateToolchainByID(ZalmeZa.Commands.RemoteHostSettings host, ExecutionContext distro, ToolchainKey id, ToolchainType type, ContextFlags flags)
+	public ManagedToolchain CreateToolchainByID(ZalmeZa.Commands.RemoteHostSettings host, VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging ideInfo, ToolchainKey id, ToolchainType type, ContextFlags flags)
 	{
 		if (id.ID == null)
 			return null;

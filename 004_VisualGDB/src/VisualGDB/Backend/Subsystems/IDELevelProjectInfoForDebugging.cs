@@ -22,6 +22,11 @@ namespace VisualGDB.Backend.Subsystems
 		/// The project-specific info of a CMake project; null for other projects.
 		/// </summary>
 		public CMakeSpecificIDEInfo CMakeInfo => ProjectSpecificInfo as CMakeSpecificIDEInfo;
+		/// <summary>
+		/// The device profile that the IDE hands in for an embedded project it has just imported,
+		/// before the project keeps one of its own (BspContext takes it first); null otherwise.
+		/// </summary>
+		public VisualGDB.Backend.Subsystems.Project.EmbeddedProfile InitialProfile;
 		public TracingParameterSet TracingParameters;
 		public string SolutionFile;
 		public string[] AllNatvisFiles;
