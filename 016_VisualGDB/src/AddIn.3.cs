@@ -757,7 +757,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		private EnvDTE.DTE dte;
 		private VisualGDBPackageCommon package;
 		private readonly IProjectServiceHostFeatures ide;
-		private readonly um3 webClient = new um3();
+		private readonly WebClientWrapper webClient = new WebClientWrapper();
 		private readonly s05 statusBar = new NullStatusBar();
 
 		public GuiHostImpl(EnvDTE.DTE dte, VisualGDBPackageCommon package, VisualGDBServices services)
@@ -767,7 +767,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			ide = services;
 			// Every request made through the web client uses the configured proxy when one is set.
 			// Otherwise the request keeps its default proxy.
-			WebClient.b((HttpWebRequest request) =>
+			WebClient.AddRequestHandler((HttpWebRequest request) =>
 			{
 				IWebProxy proxy = AppHost.SystemProxy;
 				if (proxy != null)
@@ -780,7 +780,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 			get { return AppHost.GUIService; }
 		}
 
-		public um3 WebClient
+		public WebClientWrapper WebClient
 		{
 			get { return webClient; }
 		}

@@ -50,7 +50,7 @@ namespace VisualGDB.VSPackage
 						// The accessor is attached only once. It may be null when no debug session
 						// or target is active.
 						if (!GetControl(true).HasAccessor)
-							GetControl(true).AttachMemoryAccessor((int)(uint)o, AppHost.Environment.GetDebugger()?.GetActiveSession()?.Target?.CreateMemoryAccessor());
+							GetControl(true).AttachMemoryAccessor((int)(uint)o, AppHost.Instance?.debugSession?.CurrentSession?.Engine?.GetMemoryAccessor());
 					}
 				}
 			}
