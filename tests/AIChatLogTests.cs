@@ -7,33 +7,11 @@ using Xunit;
 
 public class AIChatLogTests
 {
-	static AIServiceClientProfile MakeProfile() => new AIServiceClientProfile
-	{
-		Summary = new AIServiceClientSummary(),
-		ModelList = new ModelListParameters { Path = "models", ModelListSelector = "data", ModelIDSelector = "id" },
-		PromptParameters = new PromptParameters
-		{
-			Path = "chat/completions",
-			ModelSelector = "model",
-			MessagesSelector = "messages",
-			MessageRoleSelector = "role",
-			MessageContentSelector = "content",
-			StreamingModeOn = "stream=true",
-		},
-		ReplyParameters = new ReplyParameters
-		{
-			Selectors = new ReplySelectors { Message = "choices[0].message", MessageRole = "role", MessageContent = "content", PromptTokens = "usage.prompt_tokens", ReplyTokens = "usage.completion_tokens" },
-			StreamingModeSelectors = new ReplySelectors { Message = "choices[0].delta" },
-			StreamingModeLinePrefix = "data: ",
-			StreamingModeEOF = "[DONE]",
-		},
-	};
-
 	[Fact]
 	public void ChatLogKeepsEachRunWithItsMessagesAndHowTheServiceAnswered()
 	{
 		using (var server = new LanguageModelServer.LanguageModelServer())
-		using (var client = new ProfileChatClient(new HttpTransport(), new ChatCompletionServiceParameters { URL = server.URL, APIKey = "k", UseStreamingMode = true }, MakeProfile()))
+		using (var client = new ProfileChatClient(new HttpTransport(), new ChatCompletionServiceParameters { URL = server.URL, APIKey = "k", UseStreamingMode = true }, AIClientTests.MakeProfile()))
 		{
 			var log = new ChatLog(new HttpTransport());
 			var messages = new ChatMessageBase[] { new TextChatMessage { Origin = ChatMessageOrigin.User, Text = "Rename x to count" } };

@@ -9,7 +9,7 @@ using ZalmeZa.FileFormats;
 
 public class AIClientTests
 {
-	static AIServiceClientProfile MakeProfile() => new AIServiceClientProfile
+	internal static AIServiceClientProfile MakeProfile() => new AIServiceClientProfile
 	{
 		Summary = new AIServiceClientSummary { DefaultEndpoint = "https://ai.test/v1/" },
 		PromptParameters = new PromptParameters
