@@ -24,6 +24,11 @@ public static partial class AppHost
 
 		public bool IsInteractive => false;
 
+		/// <summary>
+		/// Each action runs at once; nothing is queued.
+		/// </summary>
+		public bool HasPendingActions => false;
+
 		public int IdeVersion => 0;
 
 		public VisualGDBSettings Settings => _Settings ?? StoredSettings.Value;

@@ -72,6 +72,12 @@ public static class Dialogs2
 	public static void ShowInfo(string message) => ShowMessage(message);
 
 	/// <summary>
+	/// Tells the user that actions wait in the host's queue (AppHost.ActionRunner.HasPendingActions),
+	/// so that what they open does not seem to be missing.
+	/// </summary>
+	public static void ShowPendingActions() => ShowMessage("Some actions are waiting for the IDE to finish loading. They will run once it has.");
+
+	/// <summary>
 	/// Shows the message only while <paramref name="showAgain"/> is set; the user can turn it off
 	/// ("Do not show this again"), which clears it.
 	/// </summary>

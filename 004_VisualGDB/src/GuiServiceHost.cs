@@ -44,6 +44,10 @@ public partial class GuiServiceHost : ProjectWizardComponent, System.IDisposable
     {
         get { return true; }
     }
+    public bool HasPendingActions
+    {
+        get { return false; }
+    }
     public int IdeVersion
     {
         get { return 0; }

@@ -39,6 +39,12 @@ public partial interface ProjectWizardComponent
 	SettingsFileFilter ActiveSession { get; }
 
 	/// <summary>
+	/// Whether actions wait in the host's queue to run once it is ready (the IDE package queues
+	/// them until its add-in is up); false in hosts that run each action at once.
+	/// </summary>
+	bool HasPendingActions { get; }
+
+	/// <summary>
 	/// Runs an operation of several tasks (topCategoryNames, in order), showing its progress.
 	/// An exception of the operation goes to the error handler, if any, and reaches the caller
 	/// unless the handler marks it handled.

@@ -312,6 +312,11 @@ internal class ServiceHost : ProjectWizardComponent, IDisposable
 		AppHost.BeginInvoke(() => ErrorReporter.ReportException(message));
 	}
 
+	/// <summary>
+	/// Actions that TryDeferAction queued and that wait for the add-in to be created.
+	/// </summary>
+	public bool HasPendingActions => _addIn == null && _deferredActions.Count > 0;
+
 	public bool TryDeferAction(Action action)
 	{
 		// Once the AddIn exists, the action is not queued and the caller is expected to run it
