@@ -1,11 +1,14 @@
+using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Values by key, where setting a key again replaces its value.
+/// Values by key, where setting a key again replaces its value; Values gives them in the order in
+/// which their keys were first set.
 /// </summary>
 public class OrderedDictionary<TKey, TValue>
 {
 	readonly Dictionary<TKey, TValue> _Values;
+	readonly List<TKey> _Order = new List<TKey>();
 
 	public OrderedDictionary(IEqualityComparer<TKey> comparer)
 	{
@@ -15,8 +18,34 @@ public class OrderedDictionary<TKey, TValue>
 	public TValue this[TKey key]
 	{
 		get => _Values[key];
-		set => _Values[key] = value;
+		set
+		{
+			if (!_Values.ContainsKey(key))
+				_Order.Add(key);
+			_Values[key] = value;
+		}
+	}
+
+	public int Count => _Values.Count;
+
+	public IEnumerable<TValue> Values
+	{
+		get
+		{
+			foreach (var key in _Order)
+				yield return _Values[key];
+		}
 	}
 
 	public bool TryGetValue(TKey key, out TValue value) => _Values.TryGetValue(key, out value);
+
+	/// <summary>
+	/// The value of the key; a key not set yet gets the value that the factory makes for it.
+	/// </summary>
+	public TValue GetOrInsert(TKey key, Func<TKey, TValue> factory)
+	{
+		if (!_Values.TryGetValue(key, out var value))
+			this[key] = value = factory(key);
+		return value;
+	}
 }

@@ -50,6 +50,7 @@ namespace VisualGDB.GUI.Portable
 			readonly RuntimeConfigurationSet _RuntimeConfigurations;
 			readonly SettingsUpdater _Updater;
 			readonly Type _OriginalProjectSettingsType, _OriginalDebugSettingsType;
+			readonly CMakeProject _Project;
 			bool _Changed;
 
 			public ConfigurationCollection Configurations { get; }
@@ -71,7 +72,7 @@ namespace VisualGDB.GUI.Portable
 				_Project = project;
 				IsConsolidatedMode = isConsolidatedMode;
 
-				var csettings = project.Settings;
+				var csettings = project.ProjectSettings;
 
 				OrderedDictionary<string, ConfigurationEntry> configurations = new OrderedDictionary<string, ConfigurationEntry>(null);
 				OrderedDictionary<string, ConfigurationEntry> platforms = new OrderedDictionary<string, ConfigurationEntry>(null);

@@ -53,14 +53,14 @@ namespace VisualGDB.WPF.CMake
 
 			public ModelImpl(CMakePresetCollection presets, IToolchainProvider2 fsAccessor, PathSegments optionalProjectContext, CMakeProject project, bool isConsolidatedMode)
 			{
-				_OverrideManager = new OverrideManager(((CMakeProjectModel)project).Settings);
+				_OverrideManager = new OverrideManager(((CMakeProjectModel)project).ProjectSettings);
 				// The presets are reparsed into a copy, so edits stay off the caller's collection
 				// until they are written back.
 				Presets = presets.ReparseIntoCopy(fsAccessor, _OverrideManager);
 				_Project = project;
 				_FSAccessor = fsAccessor;
 				_OptionalProjectContext = optionalProjectContext;
-				InitialSelection = project?.ActiveConfiguration?.Configuration?.Name;
+				InitialSelection = project?.ActiveConfiguration?.ImplicitConfigurationName;
 				ProjectContext = optionalProjectContext;
 				IsConsolidatedMode = isConsolidatedMode;
 
@@ -257,6 +257,7 @@ namespace VisualGDB.WPF.CMake
 
 
 			OverrideManager _OverrideManager;
+			readonly CMakeProject _Project;
 			private readonly IToolchainProvider2 _FSAccessor;
 			private readonly PathSegments _OptionalProjectContext;
 
