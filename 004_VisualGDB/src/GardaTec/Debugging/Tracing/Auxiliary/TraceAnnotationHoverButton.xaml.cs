@@ -15,7 +15,7 @@ namespace GardaTec.Debugging.Tracing.Auxiliary
 	public partial class TraceAnnotationHoverButton : UserControl
 	{
 		public static readonly StyledProperty<StepComment> AnnotationProperty = PortablePropertyFactory<StepComment>.Register<TraceAnnotationHoverButton>(nameof(Annotation));
-		public static readonly StyledProperty<PreferencesStore> PreferencesEngineProperty = PortablePropertyFactory<PreferencesStore>.Register<TraceAnnotationHoverButton>(nameof(PreferencesEngine), null);
+		public static readonly StyledProperty<PreferenceStore> PreferencesEngineProperty = PortablePropertyFactory<PreferenceStore>.Register<TraceAnnotationHoverButton>(nameof(PreferencesEngine), null);
 		public event EventHandler<ReferenceClickedEventArgs> ReferenceClicked;
 		public StepComment Annotation
 		{
@@ -23,7 +23,7 @@ namespace GardaTec.Debugging.Tracing.Auxiliary
 			set => AnnotationProperty.SetValue(this, value);
 		}
 
-		public PreferencesStore PreferencesEngine
+		public PreferenceStore PreferencesEngine
 		{
 			get => PreferencesEngineProperty.GetValue(this);
 			set => PreferencesEngineProperty.SetValue(this, value);

@@ -17,13 +17,6 @@ namespace GardaTec.Debugging.Tracing.ToolWindows
         public TracepointTimestampFormat TimestampFormat;
     }
 
-    [ClassLabelAttribute("Debugger\\Timeline")]
-    public class GlobalTimelinePreferences
-    {
-        public int CommentPopupWidth = 600;
-        public int CommentPopupHeight = 400;
-    };
-
     public partial class RecordedStepCommentsToolWindow: UserControl
     {
 
