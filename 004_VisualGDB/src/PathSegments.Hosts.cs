@@ -1,6 +1,7 @@
 using BSPEngine;
 using System.IO;
 using System.Linq;
+using MeldeTia.Tools;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
@@ -21,6 +22,15 @@ internal partial class PathSegments
 	/// built on this computer.
 	/// </summary>
 	public RemoteHostSettings BuildHost => LinuxProject?.BuildHost;
+
+	/// <summary>
+	/// The synchronized directories of a Linux project that are uploaded at any of the given
+	/// triggers (Debug: before a debug session); none for other projects.
+	/// </summary>
+	public SynchronizedDirectory[] GetSynchronizedDirectories(DirectorySyncTriggers triggers)
+	{
+		return (LinuxProject?.SynchronizedDirectories).EnsureNotNull().Where(d => d != null && (d.Triggers & triggers) != 0).ToArray();
+	}
 
 	/// <summary>
 	/// The machine that the program is deployed to and runs on: a Linux project's deployment host,

@@ -37,6 +37,11 @@ namespace VisualGDB.Backend.Subsystems
 		public List<DependentArtifact> DependentArtifacts = new List<DependentArtifact>();
 		public bool FirstDependentArtifactIsPrimaryTarget;
 		/// <summary>
+		/// The directories that the projects this one references upload before debugging, each
+		/// pointed at its own project's build machine.
+		/// </summary>
+		public List<VisualGDB.Backend.Subsystems.Project.SynchronizedDirectory> SynchronizedDirectoriesFromReferences = new List<VisualGDB.Backend.Subsystems.Project.SynchronizedDirectory>();
+		/// <summary>
 		/// The directory on the target that the project's artifacts are deployed to (a CMake
 		/// project's deployment directory); the debug session knows it as $(DeployDir).
 		/// </summary>

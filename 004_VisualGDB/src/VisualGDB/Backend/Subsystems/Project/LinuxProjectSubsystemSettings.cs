@@ -14,5 +14,9 @@ namespace VisualGDB.Backend.Subsystems.Project
         public RemoteHostSettings BuildHost;
         public RemoteHostSettings DeploymentHost;
         public bool SkipDeploymentTests;
+        /// <summary>
+        /// Directories uploaded to the build or deployment machine, each at its own triggers.
+        /// </summary>
+        public SynchronizedDirectory[] SynchronizedDirectories;
     }
 }
