@@ -300,7 +300,8 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 
 	/// <summary>
 	/// The kinds of new file that the Add New Item dialog offers for a target: a C++ or C source
-	/// file, or a header, each made empty.
+	/// file, or a header, each made empty. (Not virtual: a dialog type in a virtual member's
+	/// signature keeps the model's classes from loading where WPF is absent, as under Mono.)
 	/// </summary>
 	public void CollectNewItemTemplates(BuildTarget target, List<VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item> templates)
 	{
@@ -444,6 +445,24 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	/// are on this computer.
 	/// </summary>
 	public IFileTransferer RemoteFileSystem { get; protected set; }
+
+	/// <summary>
+	/// The files that a build or a configure step read, with their write times, kept beside its
+	/// output: the project is up to date while none of them changed.
+	/// </summary>
+	public const string ChecklistFileName = "UpToDateChecklist.db";
+
+	/// <summary>
+	/// The tip that the project found for itself when it loaded (targets it cannot edit).
+	/// </summary>
+	protected CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip HighLevelTip;
+
+	/// <summary>
+	/// The tip that the header discovery bar shows for headers that the code model does not find;
+	/// a kind of project that knows why (a missing sdkconfig.h) offers its own, the others the one
+	/// they found when they loaded.
+	/// </summary>
+	public virtual CppProjectEngine.Interfaces.IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(GalleRio.CppEngine.MissingHeaderFile[] missingHeaders, bool headersChangedSinceLastCall) => HighLevelTip;
 
 	readonly Dictionary<string, int> m_SuppressedPaths = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
 
