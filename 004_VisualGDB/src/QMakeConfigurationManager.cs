@@ -10,7 +10,7 @@ using VisualGDB.Interfaces.Plugins;
 /// </summary>
 internal class QMakeConfigurationManager : CompilerInfo
 {
-	private ProjectInfo project;
+	private ProjectContext4 project;
 	private string fileName;
 	private QMakeBuildSubsystemSettings settings;
 	public ProjectTargetType TargetType
@@ -20,7 +20,7 @@ internal class QMakeConfigurationManager : CompilerInfo
 			return ProjectTargetType.Executable;
 		}
 	}
-	public IBuildConfiguration Project
+	public ProjectContext4 Project
 	{
 		get
 		{
@@ -41,7 +41,7 @@ internal class QMakeConfigurationManager : CompilerInfo
 			return true;
 		}
 	}
-	public QMakeConfigurationManager(ProjectInfo vendorSpecificManager, QMakeBuildSubsystemSettings settings, string fileName)
+	public QMakeConfigurationManager(ProjectContext4 vendorSpecificManager, QMakeBuildSubsystemSettings settings, string fileName)
 	{
 		project = vendorSpecificManager;
 		this.fileName = fileName;
