@@ -155,7 +155,7 @@ internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderA
 		{
 			if (command is CommandId id && id == CommandId.AddFilter)
 			{
-				VirtualProjectItemFolder newFolder = new VirtualProjectItemFolder { Name = NewFilterName };
+				VirtualProjectItemFolder newFolder = new VirtualProjectItemFolder { Name = VirtualFolderNode<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.DefaultFilterName };
 				// The new folder is added to both the model and the object list before the reload,
 				// so the folder built from it can be selected by its URL afterwards.
 				VirtualFolderObject newObject = new VirtualFolderObject(newFolder, _SourceFile.folder);
@@ -202,13 +202,13 @@ internal class ProjectItemCreator : ServiceProvider<CMakeProject>, ICommandHandl
 
 			if (result.Item.Tag is SimpleTargetTemplate simpleTemplate)
 			{
-				Project.EditManager.LinkTargetReference(Project.GetBrowseSettings(path), result.FinalName, simpleTemplate.CMakeStatement, new[] { new CMakeEditManager.FileTemplate { FileName = "$$TARGETNAME$$.cpp", Contents = simpleTemplate.SourceText } }, null, CMakeEditManager.LinkOptions.OpenFile);
+				Project.EditManager.LinkTargetReference(Project.GetBrowseSettings(path), result.FinalName, simpleTemplate.CMakeStatement, new[] { new FileTemplate { FileName = "$$TARGETNAME$$.cpp", Contents = simpleTemplate.SourceText } }, null, CMakeEditManager.LinkOptions.OpenFile);
 				return;
 			}
 
 			if (result.Item.Tag is CMakeTargetTemplate template)
 			{
-				Func<string, CMakeEditManager.FileTemplate> loadTemplate = t => new CMakeEditManager.FileTemplate { FileName = t, Contents = File.ReadAllText(Path.Combine(template.Directory, t)) };
+				Func<string, FileTemplate> loadTemplate = t => new FileTemplate { FileName = t, Contents = File.ReadAllText(Path.Combine(template.Directory, t)) };
 				Project.EditManager.LinkTargetReference(Project.GetBrowseSettings(path), result.FinalName, template.CMakeStatementTemplate, template.SourceFileTemplates?.ArraySelect(loadTemplate), template.ExtraFileTemplates?.ArraySelect(loadTemplate), CMakeEditManager.LinkOptions.OpenFile);
 				return;
 			}
