@@ -309,7 +309,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 					if (string.IsNullOrEmpty(kv.Key))
 						target = project.GetStartupTarget(true);
 					else
-						target = project.TargetNodes.FirstOrDefault(t => t.TargetID == kv.Key);
+						target = project.TargetNodes.FirstOrDefault(t => t.TargetName == kv.Key);
 
 					if (target == null)
 						throw new Exception("Could not find a target object for " + kv.Key);
@@ -526,14 +526,14 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 		if (project == null)
 			return new LinkerFlagsSnapshot(ParseCMakeFlags(), null);
 
-		CMakeTargetItem target = project.TargetNodes.FirstOrDefault(t => t.TargetID == targetID);
-		if (target?.Target?.FileApiTarget == null)
+		CMakeTargetItem target = project.TargetNodes.FirstOrDefault(t => t.TargetName == targetID);
+		if (target?.Target?.RawModel == null)
 			return default(LinkerFlagsSnapshot);
 
 		List<string> libraries = new List<string>();
 		List<string> libraryDirectories = new List<string>();
 		List<string> linkerInputs = new List<string>();
-		foreach (var fragment in DataExtensions.EnsureNotNull(target.Target.FileApiTarget.link.commandFragments))
+		foreach (var fragment in DataExtensions.EnsureNotNull(target.Target.RawModel.link.commandFragments))
 		{
 			// Each fragment is split on spaces. "-lm" adds library "m", "-L/opt/lib" adds
 			// directory "/opt/lib", "libfoo.a" becomes a linker input, and other dash options are
@@ -554,7 +554,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 			LinkerInputs = linkerInputs.ToArray(),
 			Libraries = libraries.ToArray(),
 			LibraryDirectories = libraryDirectories.ToArray(),
-			Label = target.Target.FileApiTarget.link.sysroot.path,
+			Label = target.Target.RawModel.link.sysroot.path,
 		};
 	}
 

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZalmeZa.Building;
+using VirtualProjectBuildType = VisualGDB.ProjectEngine.VirtualProjectBuildType;
 using VisualGDB.Backend.AdvancedProjectHelpers;
 using static VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
 using VisualGDB.Backend.Subsystems.Build.CMake;
@@ -172,20 +173,20 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         var flagsResolver = new FileFlagsResolver(project.CMakeCache);
         // Object files flagged by the model are dropped before any grouping, so they never appear
         // under the target.
-        FileNode[] objects = target.p1.Where(x => !IsIgnoredSourceFile(x)).ArraySelect(f => new FileNode(f.g.g(folderInfo), Target, flagsResolver.GetFlags(f)) { Data = f });
+        FileNode[] objects = target.BuildData.Sources.EnsureNotNull().Where(x => !IsIgnoredSourceFile(x)).ArraySelect(f => new FileNode(f.File.MakeRelativeTo(folderInfo), Target, flagsResolver.GetFlags(f)) { Data = f });
 
         var ds = project.EditManager.GetTargetState(target);
-        if (ds?.h?.Count > 0)
+        if (ds?.AddedSources?.Count > 0)
         {
-            objects = objects.Concat(ds.h.Select(x => folderInfo.c(x)).Select(x => new FileNode(x, Target, Permissions.None))).ToArray();
+            objects = objects.Concat(ds.AddedSources.Select(x => folderInfo.c(x)).Select(x => new FileNode(x, Target, Permissions.None))).ToArray();
         }
 
-        if (target.o1 != null)
+        if (target.ComponentEntries != null)
         {
             // Files already listed from the model are skipped so that extra entries never produce
             // a duplicate node for the same path.
             var existingEntries = objects.Select(x => x.SourcePath).ToHashSet(null);
-            objects = objects.Concat(target.o1.Where(x => !existingEntries.Contains(x)).Select(x => new FileNode(x.g(folderInfo), Target, Permissions.None))).ToArray();
+            objects = objects.Concat(target.ComponentEntries.Where(x => !existingEntries.Contains(x)).Select(x => new FileNode(x.MakeRelativeTo(folderInfo), Target, Permissions.None))).ToArray();
         }
 
         FilterSourceFiles(ref objects);
@@ -238,7 +239,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                             if (collapsedFilters != null)
                                 entry.Items = collapsedFilters.ToList();
                             else
-                                entry.Items = ResolveItems(project.ProjectItemSettings.GroupSourcesByPaths, new FolderInfo(target.SourceDirectory, PathKind.c), entry.Items, Target, settings, ds?.e, new VirtualFolderItem(target, entry)).ToList();
+                                entry.Items = ResolveItems(project.ProjectItemSettings.GroupSourcesByPaths, new FolderInfo(target.SourceDirectory, PathKind.c), entry.Items, Target, settings, ds?.AttachedEntries, new VirtualFolderItem(target, entry)).ToList();
                         }
                     result = grouping.Values.OrderBy(x => x.Priority).Cast<IIdentifiable>();
                 }
@@ -248,14 +249,14 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
                     if (collapsedFilters != null)
                         result = collapsedFilters;
                     else
-                        result = ResolveItems(project.ProjectItemSettings.GroupSourcesByPaths, new FolderInfo(target.SourceDirectory, PathKind.c), objects, Target, settings, ds?.e, null);
+                        result = ResolveItems(project.ProjectItemSettings.GroupSourcesByPaths, new FolderInfo(target.SourceDirectory, PathKind.c), objects, Target, settings, ds?.AttachedEntries, null);
                 }
             }
 
             // Extra model nodes are appended after the grouped sources regardless of the grouping
             // mode.
-            if (target.s != null && target.s.Length > 0)
-                result = result.Concat(target.s.Cast<IIdentifiable>());
+            if (target.ResourceDirectories != null && target.ResourceDirectories.Length > 0)
+                result = result.Concat(target.ResourceDirectories.Cast<IIdentifiable>());
 
             PrependExtraNodes(ref result);
             return result;
@@ -266,17 +267,17 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
     {
         // Only files with the flag set are candidates for hiding; others stay even if they end in
         // .o or .obj.
-        if (!f.d)
+        if (!f.IsGenerated)
             return false;
-        string extension = PathUtil2.GetFullPathOrNull(f.g.e)?.ToLower();
+        string extension = PathUtil2.GetFullPathOrNull(f.File.FileName)?.ToLower();
         return extension == ".o" || extension == ".obj";
     }
 
     private IEnumerable<IIdentifiable> CreateSourceGroupBackendObjects(FileNode[] objects)
     {
         SourceGroupFolder sourceGroupFolder = new SourceGroupFolder(null);
-        var roots = new Dictionary<string, FileNode>(vj2.b);
-        HashSet<string> excludedFiles = Target.t?.a?.Where(x => x.c == ProjectModel2.t.b).SelectMany(x => x.a.EnsureNotNull()).ToHashSet2(vj2.b);
+        var roots = new Dictionary<string, FileNode>(VirtualSourceFolder.PathComparer.Instance);
+        HashSet<string> excludedFiles = Target.Modifications?.Items.Where(x => x.Type == ProjectModel2.ModificationType.RemovedFiles).SelectMany(x => x.Files.EnsureNotNull()).ToHashSet2(VirtualSourceFolder.PathComparer.Instance);
 
         foreach (var o in objects)
         {
@@ -286,7 +287,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             {
                 if (o.Data is ProjectModel2.BuildConfig.CMakeSourceFile cpp)
                 {
-                    var filter = sourceGroupFolder.CreateFolderRecursively(cpp.e?.a.name);
+                    var filter = sourceGroupFolder.CreateFolderRecursively(cpp.Group?.Group.name);
                     filter.Files.Add(o.FileExtension);
                 }
                 else
@@ -297,8 +298,8 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
             roots[o.FileExtension] = o;
         }
 
-        if (Target.t != null)
-            sourceGroupFolder.b(Target.t);
+        if (Target.Modifications != null)
+            sourceGroupFolder.ApplyModifications(Target.Modifications);
 
         var result = sourceGroupFolder.CreateBackendObjectRecursively<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(project, Target, roots, "(root)");
         // If nothing was moved into a folder, the flat list is returned unchanged instead of an
@@ -310,7 +311,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
 
     protected virtual void PrependExtraNodes(ref IEnumerable<IIdentifiable> children)
     {
-        children = Target.i1.Concat(children);
+        children = Target.Children.Concat(children);
     }
 
     protected virtual void AddSettingsPages(List<PropertyPageEntry> pages)
@@ -718,6 +719,7 @@ internal class CMakeTargetItem : FileItemBase, EditableNode, DragItem, ITargetHo
         private class VariablesPropertyImpl : IValueEditor
         {
             private readonly TargetAdvancedSettingsObject _Object;
+            private const string EditLinkText = "<Edit...>";
 
             public VariablesPropertyImpl(TargetAdvancedSettingsObject obj)
             {

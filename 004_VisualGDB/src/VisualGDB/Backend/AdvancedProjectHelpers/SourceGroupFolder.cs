@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+
 namespace VisualGDB.Backend.AdvancedProjectHelpers
 {
 	/// <summary>
@@ -21,6 +24,51 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		public string FullName => Parent?.FullName == null ? Name : Parent.FullName + "\\" + Name;
 
 		protected override VirtualSourceFolder CreateSubfolder(string name) => new SourceGroupFolder(this) { Name = name };
+
+		/// <summary>
+		/// Replays the edits of the target's source groups that the build has not reported yet, in
+		/// the order they were made: added files join their group, removed files leave it, a created
+		/// group is made under its parent, a renamed group takes its new name and one renamed to
+		/// null goes with its subgroups.
+		/// </summary>
+		internal void ApplyModifications(ProjectModel2.ModificationList modifications)
+		{
+			foreach (ProjectModel2.Modification modification in modifications.Items)
+			{
+				switch (modification.Type)
+				{
+					case ProjectModel2.ModificationType.AddedFiles:
+						CreateFolderRecursively(modification.Group).Files.AddRange(modification.Files ?? new string[0]);
+						break;
+					case ProjectModel2.ModificationType.RemovedFiles:
+						FindFolder(modification.Group)?.Files.RemoveAll(f => modification.Files?.Contains(f, PathComparer.Instance) == true);
+						break;
+					case ProjectModel2.ModificationType.CreatedGroup:
+						CreateFolderRecursively(modification.Group).CreateFolderRecursively(modification.NewName);
+						break;
+					case ProjectModel2.ModificationType.RenamedGroup:
+						int split = modification.Group.LastIndexOfAny(new[] { '\\', '/' });
+						VirtualSourceFolder parent = split < 0 ? this : FindFolder(modification.Group.Substring(0, split));
+						VirtualSourceFolder folder = parent?.Subfolders.FirstOrDefault(f => f.Name == modification.Group.Substring(split + 1));
+						if (folder == null)
+							break;
+						if (modification.NewName == null)
+							parent.Subfolders.Remove(folder);
+						else
+							folder.Name = modification.NewName;
+						break;
+				}
+			}
+		}
+
+		VirtualSourceFolder FindFolder(string path)
+		{
+			VirtualSourceFolder folder = this;
+			foreach (string name in (path ?? "").Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))
+				if ((folder = folder.Subfolders.FirstOrDefault(f => f.Name == name)) == null)
+					break;
+			return folder;
+		}
 
 		internal override CMakeProjectModel.FolderMode Mode => CMakeProjectModel.FolderMode.SourceGroups;
 	}
