@@ -50,7 +50,7 @@ class CMakeConfigurationBuilder
         var pms = m_Settings.ProjectModeSettings;
         if (pms != null)
         {
-            var ctxOverride = ((ProjectContext4)m_Properties).ActiveConfiguration?.ConfigurationNameOverride;
+            var ctxOverride = ((ProjectContext4)m_Properties).IdeInfo?.ConfigurationNameOverride;
             if (ctxOverride != null)
                 expectedConfigurationType = GetConfigurationName(ctxOverride, pms.ConfigurationNameCase);
         }
@@ -206,8 +206,8 @@ class CMakeConfigurationBuilder
             if (!string.IsNullOrEmpty(v))
                 AllEnv.Add(CMakeVariable.FromSingleString(v));
 
-        if (m_Properties.IsARM && ((ProjectContext4)m_Properties).ActiveConfiguration != null && m_Properties.BuildHost == null)
-            AllEnv.Add(new CMakeVariable("PLATFORM", ((ProjectContext4)m_Properties).ActiveConfiguration.ExplicitPlatformName));
+        if (m_Properties.IsARM && ((ProjectContext4)m_Properties).IdeInfo != null && m_Properties.BuildHost == null)
+            AllEnv.Add(new CMakeVariable("PLATFORM", ((ProjectContext4)m_Properties).IdeInfo.ExplicitPlatformName));
 
         var bspContext = m_Properties.GetSubsystem<BspContext>(false);
 
@@ -472,7 +472,7 @@ class CMakeConfigurationBuilder
             // tests; names are joined with spaces.
             if (es.EnabledUnitTests != null)
             {
-                var unitTests = ((ProjectContext4)m_Properties)?.ActiveConfiguration?.CMakeInfo?.HasUnitTests ?? false;
+                var unitTests = ((ProjectContext4)m_Properties)?.IdeInfo?.CMakeInfo?.HasUnitTests ?? false;
                 if (unitTests)
                     AllEnv.Add(new CMakeVariable("TEST_COMPONENTS", string.Join(" ", es.EnabledUnitTests)));
             }
@@ -485,12 +485,12 @@ class CMakeConfigurationBuilder
             RuntimeEnv.Add(new CMakeVariable("ANDROID_SDK", AppHost.ActionRunner.Settings.Android.Tools.SDKPath));
             RuntimeEnv.Add(new CMakeVariable("ANDROID_NDK", AppHost.ActionRunner.Settings.Android.Tools.NDKPath));
 
-            if (((ProjectContext4)m_Properties).ActiveConfiguration?.ExplicitPlatformName != null)
-                AllEnv.Add(new CMakeVariable("ANDROID_ABI", ((ProjectContext4)m_Properties).ActiveConfiguration.ExplicitPlatformName));
+            if (((ProjectContext4)m_Properties).IdeInfo?.ExplicitPlatformName != null)
+                AllEnv.Add(new CMakeVariable("ANDROID_ABI", ((ProjectContext4)m_Properties).IdeInfo.ExplicitPlatformName));
 
             string NDKPath = AppHost.ActionRunner.Settings.Android.Tools.NDKPath.Replace('\\', '/');
 
-            if (((ProjectContext4)m_Properties).ActiveConfiguration?.ExplicitPlatformName != null)
+            if (((ProjectContext4)m_Properties).IdeInfo?.ExplicitPlatformName != null)
                 AllEnv.Add(new CMakeVariable("ANDROID_NDK", NDKPath));
 
             AllEnv.Add(new CMakeVariable("ANDROID_NDK", AppHost.ActionRunner.Settings.Android.Tools.NDKPath.Replace('\\', '/')));
@@ -506,7 +506,7 @@ class CMakeConfigurationBuilder
             if (!string.IsNullOrEmpty(m_Settings.ExistingToolchainFile))
                 toolchainFile = new ToolchainFile(m_Properties.GDBCommands.EncodeCommand(m_Settings.ExistingToolchainFile), false);
             else if (((ProjectContext4)m_Properties).ProjectSettings.CommonSettings?.TestFrameworkID != null || (m_Properties.Toolchain?.UseCompilerWrapper == false && !m_Settings.DisableToolchainFile))
-                toolchainFile = new ToolchainFile(CMakeConfigurationFactory.GetLocalCMakeCustomToolchainFileName(((ProjectContext4)m_Properties).ActiveConfiguration?.ConfigurationNameOverride ?? ((ProjectContext4)m_Properties).ProjectSettings.ConfigurationName, m_Properties.IsSecondStageProject), true);
+                toolchainFile = new ToolchainFile(CMakeConfigurationFactory.GetLocalCMakeCustomToolchainFileName(((ProjectContext4)m_Properties).IdeInfo?.ConfigurationNameOverride ?? ((ProjectContext4)m_Properties).ProjectSettings.ConfigurationName, m_Properties.IsSecondStageProject), true);
         }
 
         var setupContext = new ToolchainSetupContext { Project = m_Properties, Settings = m_Settings, Extension = settings, CacheVariables = AllEnv, RuntimeVariables = RuntimeEnv, SetupEnvironment = setupCommandExecutor, LocalSourcesDirectory = localSourcesDirectory };

@@ -330,7 +330,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
 
         CMakeTargetItem targetItem = items.OfType<CMakeTargetItem>().FirstOrDefault();
         if (targetItem != null)
-            project.ReloadFromFile(targetItem.Path2, false);
+            project.ShowSourceFile(targetItem.Path2, false);
     }
 
     protected class CommandHandlerBase : ProjectItemCreator, DynamicCommandProvider, ICommandHandler
@@ -367,7 +367,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
                         Project.ProjectModeSettings.VirtualFolders.Add(new VirtualProjectItemFolder { Name = "New Virtual Folder" });
                         Project.SaveSettings();
                         Project.ScheduleReload(false);
-                        Project.ReloadFromFile(new BrowseSettings("vfolder://New Virtual Folder"), true);
+                        Project.ShowSourceFile(new BrowseSettings("vfolder://New Virtual Folder"), true);
                         break;
                     case CommandId.ReferenceCMakeFolder:
                         Project.EditManager.AddReferenceToCMakeDirectory(null);

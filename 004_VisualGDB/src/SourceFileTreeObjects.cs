@@ -104,7 +104,7 @@ internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderA
 		// Only the first dragged item that is a target item is re-opened after the reload.
 		CMakeTargetItem firstFile = selection.OfType<CMakeTargetItem>().FirstOrDefault();
 		if (firstFile != null)
-			project.ReloadFromFile(firstFile.Path2, false);
+			project.ShowSourceFile(firstFile.Path2, false);
 	}
 
 	/// <summary>
@@ -163,7 +163,7 @@ internal partial class SourceFilterFolder : FileItemBase, EditableNode, IFolderA
 				_SourceFile.folder.SubfolderObjects.Add(newObject);
 				Project.SaveSettings();
 				Project.ScheduleReload(false);
-				Project.ReloadFromFile(new BrowseSettings(newObject.URL), true);
+				Project.ShowSourceFile(new BrowseSettings(newObject.URL), true);
 				return;
 			}
 			base.ExecuteCommand(args, command);

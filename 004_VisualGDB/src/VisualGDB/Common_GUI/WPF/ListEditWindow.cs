@@ -1,4 +1,5 @@
 using System.Linq;
+using Dravidor.GUI.Portable.FilesAndLists;
 using Dravidor.GUI.WPF.Dialogs;
 
 namespace VisualGDB.Common_GUI.WPF
@@ -17,6 +18,16 @@ namespace VisualGDB.Common_GUI.WPF
 		{
 			var result = MultiStringInputWindow.Run(title, "Enter one entry per line:", items);
 			return result?.Where(s => s != "").ToArray();
+		}
+
+		/// <summary>
+		/// Edits a typed list the same way, telling the user what each line holds (a variable line
+		/// is NAME=VALUE). Returns null when the user cancels.
+		/// </summary>
+		public static string[] Run(string title, ListType type, string[] items, char separator)
+		{
+			string prompt = type == ListType.Variable ? "Enter one NAME=VALUE entry per line:" : "Enter one entry per line:";
+			return MultiStringInputWindow.Run(title, prompt, items)?.Where(s => s != "").ToArray();
 		}
 	}
 }
