@@ -32,10 +32,10 @@ class CMakeBacktraceProvider : ISearchProvider
             try
             {
                 var p = project.GetBrowseSettings(f.RawFilePath);
-                var d = p.GetDocumentDirectory();
+                var d = p.GetLocation();
                 if (!d.HasPath)
                     throw new Exception("Backtrace entry contains no path");
-                var lines = ((CMakeProjectModel)project).VCMonitor.TryReadAnyTextFile(d)?.Lines ?? ((IDocumentServices)((CMakeProjectModel)project).VCMonitor).GetUnderlyingTextFile(d, false)?.TextLines;
+                var lines = ((CMakeProjectModel)project).QueryBuilder.GetOpenDocument(d)?.Lines ?? ((CMakeProjectModel)project).QueryBuilder.GetParseContext(d, false)?.Lines;
                 if (lines == null)
                     throw new Exception("Failed to open " + d);
                 // ZeroBasedLineNumber picks the line, while LineNumber is the one-based value
@@ -43,7 +43,7 @@ class CMakeBacktraceProvider : ISearchProvider
                 var lineContents = lines.TryGet(f.ZeroBasedLineNumber) ?? throw new Exception($"No line {f.LineNumber} in {d}");
                 // GetOrInsert makes frames from the same file share one DocumentEntry per
                 // DocumentPath.
-                m_Matches.Add(new BacktraceResultNode(f, m_DocumentCache.GetOrInsert(p.GetDocumentPath(), path => new DocumentEntry(path)), lineContents));
+                m_Matches.Add(new BacktraceResultNode(f, m_DocumentCache.GetOrInsert(new DocumentPath(p.LocalPath ?? p.Path), path => new DocumentEntry(path)), lineContents));
             }
             catch
             {
