@@ -12,7 +12,7 @@ public class ModuleFilterMap
 
     /// <summary>
     /// Leaves isEnabled untouched when no filter matches, so the caller's default stays in force;
-    /// lookup uses the same full-path normalization as the keys.
+    /// lookup uses the module's file name, as the keys do.
     /// </summary>
     public void GetEnabled(string moduleName, ref bool isEnabled)
     {
