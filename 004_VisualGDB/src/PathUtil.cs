@@ -52,22 +52,20 @@ public static class PathUtil
 		return path == null ? null : Environment.ExpandEnvironmentVariables(path);
 	}
 
+	/// <summary>
+	/// The file name of a path, its last part: PathUtil2.ToFullPath's callers compare it with
+	/// "makefile" or "sdkconfig.h", show it or put it under another directory.
+	/// </summary>
 	public static string ToFullPath(string path)
 	{
-		return Path.GetFullPath(path);
+		return PathUtil2.Normalize(path);
 	}
 
-	public static string GetFullPathOrNull(string path)
-	{
-		try
-		{
-			return string.IsNullOrEmpty(path) ? null : Path.GetFullPath(path);
-		}
-		catch
-		{
-			return null;
-		}
-	}
+	/// <summary>
+	/// The extension of a path with its dot: PathUtil2.GetFullPathOrNull's callers compare it
+	/// with ".mk", ".ino" or ".o".
+	/// </summary>
+	public static string GetFullPathOrNull(string path) => GetExtension(path);
 
 	/// <summary>
 	/// The name that a path stands for: its last part without the extension ("src/app.elf" gives

@@ -32,19 +32,12 @@ public static class PathUtil2
 		return path.Substring(0, lastDot) + newExtension;
 	}
 
-	/// <summary>
-	/// The file name of a path, its last part (callers compare it with "makefile" or
-	/// "sdkconfig.h", show it or put it under another directory).
-	/// </summary>
 	public static string ToFullPath(string path)
 	{
-		return Normalize(path);
+		return PathUtil.ToFullPath(path);
 	}
 
-	/// <summary>
-	/// The extension of a path with its dot (callers compare it with ".mk", ".ino" or ".o").
-	/// </summary>
-	public static string GetFullPathOrNull(string path) => PathUtil.GetExtension(path);
+	public static string GetFullPathOrNull(string path) => PathUtil.GetFullPathOrNull(path);
 
 	/// <summary>
 	/// The last part of a path or URL, after its last slash or backslash ("https://host/a/b.zip"
