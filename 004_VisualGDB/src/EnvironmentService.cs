@@ -260,7 +260,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		// Ninja projects get a configure run as a pre-build step.
 		if (cmakeSettings.IsNinja)
 			steps.AddPreBuildStep(new ConfigureBuildStep(steps.Context, CreateConfigureCommand(project, CreateCommandContext(project, ReportOptions.None), true, null, default(ConfigureArgumentHooks))));
-		steps.AddParser(new CMakeParserFactory(steps.Context));
+		steps.AddParser(new CMakeParserFactory(VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages));
 	}
 
 	public void Process(PropertyPageList cats)
@@ -298,7 +298,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 	{
 		// Trailing separators are trimmed before joining, so the binary directory is not appended
 		// after a doubled slash.
-		return PathUtil.CombinePaths(project.BuildEnv.ExpandVariables(project.BuildDirectory.TrimEnd('/', '\\')), project.BuildEnv.ExpandVariables(cmakeSettings.BinaryDirectory), PathSemanticsFlags.Default);
+		return PathUtil.MakeAbsolute(project.BuildEnv.ExpandVariables(project.BuildDirectory.TrimEnd('/', '\\')), project.BuildEnv.ExpandVariables(cmakeSettings.BinaryDirectory), PathSemanticsFlags.Default);
 	}
 
 	public CMakeConfiguration CreateCommandContext(PathSegments project, ReportOptions options)
@@ -341,7 +341,7 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 		var managedToolchain = project.Toolchain?.Identity as ManagedToolchain;
 		if (managedToolchain == null)
 		{
-			projectContext.ReportMessage("Cannot generate a toolchain definition file for a non-managed toolchain.", OutputLineType.Error);
+			project.ReportLine("Cannot generate a toolchain definition file for a non-managed toolchain.", OutputLineType.Error);
 			return;
 		}
 
@@ -354,16 +354,16 @@ internal class EnvironmentService : BuildSubsystemBase, INodeProcessor, IDisposa
 
 		// The upload is attempted only when the remote content differs from the new local file.
 		// Only an explicit "no" from QueryUploadPermission skips it; a null answer still uploads.
-		if (project.IsRemoteSSHConnection && project.FileTransfer.ReadAllText(toolchainFile) != File.ReadAllText(localFile))
+		if (project.IsRemoteSSHConnection && project.BuildRunner.ReadRemoteText(toolchainFile) != File.ReadAllText(localFile))
 		{
 			bool? upload = project.QueryUploadPermission();
-			if (upload != false && !project.FileTransfer.UploadFile(toolchainFile, localFile, null))
+			if (upload != false && !project.BuildRunner.UploadFile(toolchainFile, localFile, null))
 			{
 				// After a first failed upload, the parent directory is created and the upload is
 				// tried once more. If that also fails, the local file is deleted so the next call
 				// regenerates it instead of taking the early return.
-				project.FileTransfer.CreateDirectory(PathUtil2.ParentDirectory(toolchainFile), null);
-				if (!project.FileTransfer.UploadFile(toolchainFile, localFile, null))
+				project.BuildRunner.TryCreateDirectory(PathUtil2.ParentDirectory(toolchainFile));
+				if (!project.BuildRunner.UploadFile(toolchainFile, localFile, null))
 				{
 					Cleaner.DeleteFileIfExists(localFile);
 					throw new Exception("Failed to upload " + localFile + " to " + toolchainFile);
