@@ -156,8 +156,13 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         string dir;
         if (m_Context?.IsRemote ?? false)
         {
-            using (var session = AppHost.ActionRunner.Connections.a(this.RemoteHost, false))
-                dir = CommandRunner.w2(new ConnectionStream(session.j2), null, null, null, uc1.awx.a, false);
+            using (var runner = AppHost.ActionRunner.Connections.Connect(this.RemoteHost, ConnectionMode.Default, null))
+            {
+                var dlg = new RemoteBrowseDialog(runner, "Add a CMake directory", null, null, null, true);
+                if (AppHost.ShowDialog(dlg) != true)
+                    throw new OperationCanceledException();
+                dir = dlg.SelectedPath;
+            }
         }
         else
         {
@@ -185,7 +190,8 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var host = m_Context.NeedsDeployment ? m_Context.TargetHost : m_Context.BuildHost;
         string path = null;
         if (RemoteHostSettings.IsValid(host))
-            path = pv.u1(null, host, "/", uc1.awx.a);
+            using (var runner = AppHost.ActionRunner.Connections.Connect(host, ConnectionMode.Default, null))
+                path = AppHost.ShowRemoteFileDialog(runner, null, "/", null, Dravidor.GUI.Portable.Services.FileDialogType.Open);
         else
         {
             var dlg = new System.Windows.Forms.OpenFileDialog { Title = "Locate an executable to debug ", Filter = "All files|*.*" };
@@ -834,9 +840,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         m_Client.StatusChanged += (sender, args) => AppHost.BeginInvoke(() =>
         {
             if (!args.c && !string.IsNullOrEmpty(args.a))
-                CommandRunner.a2.d_2?.a2_2("CMake: " + args.a, args.b, args.d);
+                AppHost.ActionRunner.ActiveSession?.ReportProgress("CMake: " + args.a, args.b, args.d);
             else
-                CommandRunner.a2.d_2?.a2_2(null, 0, 0);
+                AppHost.ActionRunner.ActiveSession?.ReportProgress(null, 0, 0);
         });
         m_Client.ErrorOccurred += (sender, args) => ReportError(args.GetException());
         c.ErrorRaised += (sender, args) =>
@@ -1503,6 +1509,15 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         return new SymbolFindResultNode(a, p, text);
     }
 
+    /// <summary>
+    /// Shows where the target is defined: each statement of its backtrace (the line of the CMake
+    /// file that made it, and the calls that led there) in the symbol results window.
+    /// </summary>
+    public void ShowTargetBacktrace(ProjectModel2.ProjectTarget a)
+    {
+        AppHost.ActionRunner.ActiveSession?.PresentSymbolResults(new CMakeBacktraceProvider(a?.BacktraceEntries ?? new Dravidor.PropertyEngine.TargetBacktraceEntry[0], this));
+    }
+
     #region Command-line arguments
 
     public string GetProgramArguments()
@@ -1679,7 +1694,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (RemoteFileSystem == null)
             throw new Exception("This command is only supported for projects configured to access remote filesystem directly via SSH");
 
-        var path = pv.u1(null, m_Context.BuildHost, null, uc1.awx.a);
+        string path;
+        using (var runner = AppHost.ActionRunner.Connections.Connect(m_Context.BuildHost, ConnectionMode.Default, null))
+            path = AppHost.ShowRemoteFileDialog(runner, null, null, null, Dravidor.GUI.Portable.Services.FileDialogType.Open);
         if (path != null)
             QueryBuilder.Append(this.GetBrowseSettings(path).e(), false);
     }

@@ -69,6 +69,18 @@ public interface SettingsFileFilter
     void SetStatus(string text);
 
 	/// <summary>
+	/// Shows the text with a progress bar (current of total) in the host's status bar; a null
+	/// text or a total of 0 or less clears it.
+	/// </summary>
+	void ReportProgress(string text, int current, int total);
+
+	/// <summary>
+	/// Shows the results of the search (a CMake target's backtrace) in the IDE's symbol results
+	/// window.
+	/// </summary>
+	void PresentSymbolResults(ISearchProvider result);
+
+	/// <summary>
 	/// Shows the console of an XSCT session in the IDE's session window (in front if activate
 	/// is set).
 	/// </summary>
