@@ -821,7 +821,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (a)
                 m_Context?.Toolchain?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
 
-            m_Client = new CMakeClient2(new ToolLauncher(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr, dir), c, base.d3, ec.a != 0);
+            m_Client = new CMakeClient2(new ToolLauncher(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr, dir), c, ConfigurationMutex, ec.a != 0);
         }
         else
         {

@@ -31,6 +31,12 @@ internal abstract class CMakeProjectModel : IProjectContext, IResolverContext
 	public string ProjectFilePath => ProjectSettings?.SavedFileName;
 
 	/// <summary>
+	/// Held by the project's CMake client while it configures the project: a run that starts
+	/// before the one before it ended waits for it.
+	/// </summary>
+	protected readonly System.Threading.Mutex ConfigurationMutex = new System.Threading.Mutex();
+
+	/// <summary>
 	/// The rule files that the property pages of the project's editor (its targets' definitions, the
 	/// code-model editor of an embedded project) were made from.
 	/// </summary>
