@@ -9,7 +9,7 @@ public partial class GdbSession2 : GdbSession
 	/// </summary>
 	public BreakWaiter BeginWaitingForBreak() => new BreakWaiter(this);
 
-	public class BreakWaiter : IDisposable
+	public class BreakWaiter : BSPEngine.IHiddenStopAwaiter
 	{
 		readonly ResponseSession _Session;
 		readonly ManualResetEvent _Stopped = new ManualResetEvent(false);
@@ -26,6 +26,8 @@ public partial class GdbSession2 : GdbSession
 		/// True when the target stopped within timeout milliseconds.
 		/// </summary>
 		public bool WaitOne(int timeout) => _Stopped.WaitOne(timeout);
+
+		bool BSPEngine.IHiddenStopAwaiter.WaitForStop(int timeout) => WaitOne(timeout);
 
 		public void Dispose()
 		{

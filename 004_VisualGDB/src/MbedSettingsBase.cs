@@ -176,7 +176,7 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
 
 	public ILoadProgressReporter CreateScopedProgressReporter(string caption, string[] stages) => new LoadProgress(Context, caption, stages);
 
-	public IHiddenStopAwaiter InterceptFirstStoppedEvent() => new StopAwaiter(Session);
+	public IHiddenStopAwaiter InterceptFirstStoppedEvent() => Session.BeginWaitingForBreak();
 
 	public void RequestInitialBreakpoint(string initialHardBreakpointExpression)
 	{
@@ -224,31 +224,6 @@ internal class MbedSettingsBase : DebugSessionBase, ISimpleGDBSession
 	public void SendInformationalOutput(string line)
 	{
 		Context.ReportLine(line, OutputLineType.Info);
-	}
-
-	/// <summary>
-	/// The next stop that GDB reports after it was made.
-	/// </summary>
-	class StopAwaiter : IHiddenStopAwaiter
-	{
-		readonly GdbSession2 _Session;
-		readonly ManualResetEvent _Stopped = new ManualResetEvent(false);
-
-		public StopAwaiter(GdbSession2 session)
-		{
-			_Session = session;
-			_Session.StopReceived += OnStop;
-		}
-
-		void OnStop(ResponseSession session, ItemEventArgs args) => _Stopped.Set();
-
-		public bool WaitForStop(int timeout) => _Stopped.WaitOne(timeout);
-
-		public void Dispose()
-		{
-			_Session.StopReceived -= OnStop;
-			_Stopped.Dispose();
-		}
 	}
 
 	/// <summary>
