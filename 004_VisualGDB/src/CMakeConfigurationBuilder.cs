@@ -240,7 +240,7 @@ class CMakeConfigurationBuilder
             List<ZalmeZa.Commands.ModifiedEnvirionment.Record> ccacheVars = new List<ZalmeZa.Commands.ModifiedEnvirionment.Record>();
             // ccache is located from the source directory in Windows path form; the variables it
             // sets go to the runtime environment, while its executable becomes a cache variable.
-            string ccacheReference = CCacheEnvironment.CreateEnvironment(ccacheVars, sourceDirectory.Replace('/', '\\'), CCacheEnvironment.CCacheOptions.None, CcacheOptions.LocateMode.Auto);
+            string ccacheReference = CCacheEnvironment.CreateEnvironment(ccacheVars, sourceDirectory.Replace('/', '\\'), CCacheEnvironment.CCacheOptions.None, CcacheOptions.LocateMode.Prompt);
             foreach (var cv in ccacheVars)
                 RuntimeEnv.Add(new CMakeVariable(cv.VariableName, cv.Value));
             AllEnv.Add(new CMakeVariable("CCACHE_EXE", ccacheReference.Replace('\\', '/')));

@@ -715,14 +715,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             m_WorkDirectory = ((fb1)m_Context)?.h;
             Directory.CreateDirectory(m_WorkDirectory);
             var ffa = new GenerationOptions(ProjectItemSettings.RedundantTargetMode, ProjectItemSettings.SortTargetsByName);
-            var cz = new CMakeReplyLoader(m_WorkDirectory, ffa, m_Context);
-            var newData = cz.m();
+            var cz = new CMakeReplyLoader(m_WorkDirectory, ffa, m_Context, Diagnostics2.Log, VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMake);
+            var newData = cz.TryLoadCachedCodeModel(null);
             // Keeps the previous code model when nothing could be read from the build directory,
             // so the tree stays populated while CMake runs.
             this.CurrentCodeModel = newData ?? CurrentCodeModel;
             var bs = m_Context.GetSubsystem<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
             var buildDirs = bs.CreateCommandContext(m_Context, ReportOptions.Summary | ReportOptions.Detailed);
-            bool isCygwin = m_Context.l1()?.IsCygwin ?? false;
+            bool isCygwin = m_Context.Toolchain?.Host == PathMode2.Cygwin;
             // Build directories are made absolute only for local non-Cygwin builds; remote and
             // Cygwin paths are not Windows paths and must stay as given.
             if (!m_Context.IsRemote && !isCygwin)
@@ -774,19 +774,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         // Seeds the CMake client options: only "-D" cache definitions are taken from the user's
         // CMake arguments (after variable expansion), then the build-directory extras are
         // appended; a nonzero a enables the debugger port.
-        var ec = new s13.t
+        var ec = new CMakeServerClient.Options
         {
-            c = b.SourceDirectory,
-            b = b.BuildDirectory,
-            e = global::u.q(m_Context.BuildEnv.ExpandVariables(CMakeSettings.CMakeCommand.Arguments))
+            SourceDirectory = b.SourceDirectory,
+            BuildDirectory = b.BuildDirectory,
+            CacheArguments = KeyValueSplitter.SplitArguments(m_Context.BuildEnv.ExpandVariables(CMakeSettings.CMakeCommand.Arguments))
                 .Where(s => s.StartsWith("-D")).Select(CMakeConfiguration.CMakeVariable.FromSingleString).Concat(b.Variables).Select(s => s.ToDefinition(false)).ToArray(),
-            d = CMakeSettings.CMakeMakefileType ?? AppHost.ActionRunner.Settings.CMake.DefaultCMakeGenerator,
-            a = e
+            Generator = CMakeSettings.CMakeMakefileType ?? AppHost.ActionRunner.Settings.CMake.DefaultCMakeGenerator,
+            DebuggerPort = e
         };
 
         var vcr = f.CreateConfigureCommand(m_Context, b, true);
         if (!m_Context.IsRemote && !a)
-            vcr.Command = CommandRunner.r(CommandRunner.t1.d, CommandRunner.u.a);
+            vcr.Command = CcacheOptions.GetCMakePath(CcacheOptions.CMakeLocatorFlag.None, CcacheOptions.LocateMode.Prompt);
 
         var fingerprint = new CMakeFileAPIFallbackKey
         {
@@ -819,9 +819,9 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                 vcr.AppendArguments("--debug-server-port=" + e);
             var dir = vcr.WorkingDirectory;
             if (a)
-                m_Context?.Toolchain?.AdjustCommandLineAction(vcr, CygwinShellMode.InteractiveBash);
+                m_Context?.Toolchain?.PrepareCommand(vcr, CygwinShellMode.InteractiveBash);
 
-            m_Client = new CMakeClient2(new ToolLauncher(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr, dir), c, ConfigurationMutex, ec.a != 0);
+            m_Client = new CMakeClient2(new ToolLauncher(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr, dir), c, ConfigurationMutex, ec.DebuggerPort != 0, Diagnostics2.Log);
         }
         else
         {
@@ -829,18 +829,18 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             if (m_Context.IsRemote)
                 server = new RemoteCMakeServerSession(m_Context.GetCommandRunner(m_Context.BuildHost, false), vcr.Command, vcr.Environment);
             else if (a)
-                server = new py2(m_Context.l1().Location, vcr.Command, vcr.Environment);
+                server = new CygwinCMakeServerSession(m_Context.Toolchain.ToolchainDirectory, vcr.Command, vcr.Environment);
             else
-                server = new eu(vcr.Command, vcr.Environment);
+                server = new LocalCMakeServerSession(vcr.Command, vcr.Environment);
 
-            m_Client = new s13(server, ec, m_Context.IsRemote, c) { r = q2 || !ProjectItemSettings.AutoRefreshProject };
+            m_Client = new CMakeServerClient(server, ec, m_Context.IsRemote, c) { DisableAutomaticReload = !AppHost.ActionRunner.IsInteractive || !ProjectItemSettings.AutoRefreshProject };
         }
 
         m_Client.OutputReceived += (line, isError, action) => u1?.WriteLine(line, isError, action);
         m_Client.StatusChanged += (sender, args) => AppHost.BeginInvoke(() =>
         {
-            if (!args.c && !string.IsNullOrEmpty(args.a))
-                AppHost.ActionRunner.ActiveSession?.ReportProgress("CMake: " + args.a, args.b, args.d);
+            if (!args.Finished && !string.IsNullOrEmpty(args.ProgressText))
+                AppHost.ActionRunner.ActiveSession?.ReportProgress("CMake: " + args.ProgressText, args.Progress, args.ProgressTotal);
             else
                 AppHost.ActionRunner.ActiveSession?.ReportProgress(null, 0, 0);
         });
@@ -861,14 +861,14 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
             // m_OldCMakeWarningShown makes the old-CMake dialog appear at most once per project instance; it only
             // applies to remote or Cygwin builds.
-            if (args.a && !m_OldCMakeWarningShown)
+            if (args.IsCritical && !m_OldCMakeWarningShown)
             {
                 if ((m_Context?.IsRemote ?? false) | a)
                 {
                     m_OldCMakeWarningShown = true;
                     AppHost.BeginInvoke(() =>
                     {
-                        if (Dialogs2.AskYesNo("Looks like you are using an old CMake build (" + args.b + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
+                        if (Dialogs2.AskYesNo("Looks like you are using an old CMake build (" + args.Message + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
                             HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.OldCMake);
                     });
                 }
@@ -1317,7 +1317,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                     {
                         DialogService.i(ex);
                         if (!(ex is OperationCanceledException))
-                            CommandRunner.z2(new DebuggingFailedWindow(ex, runner?.r));
+                            AppHost.ShowDialog(new DebuggingFailedWindow(ex, runner?.r));
                     });
                 }
             }).Start();
@@ -1685,7 +1685,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         }
         finally
         {
-            CommandRunner.z(OnHeadersDiscovered);
+            AppHost.BeginInvoke(OnHeadersDiscovered);
         }
     }
 
@@ -2266,7 +2266,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
                             foreach (var frag in inf.compileCommandFragments.EnsureNotNull())
                                 if (!string.IsNullOrEmpty(frag.fragment))
-                                    def.AddArguments(global::u.q(frag.fragment), null);
+                                    def.AddArguments(KeyValueSplitter.SplitArguments(frag.fragment), null);
 
                             foreach (var t in sg.Sources)
                                 try
@@ -2284,7 +2284,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
             if (a != null)
             {
-                CommandRunner.o2(() => this.b(a, d));
+                AppHost.Invoke(() => this.b(a, d));
             }
 
             return new ProjectModel

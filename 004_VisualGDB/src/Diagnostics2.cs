@@ -42,8 +42,21 @@ internal static class Diagnostics2
 		}
 	}
 
-	public class DiagnosticLog
+	/// <summary>
+	/// The log is also the ILogger of the components that log into the program's own log (the
+	/// CMake clients and their reply loader): a message's flags are not kept, an exception is
+	/// written as an error, an operation as a measured scope.
+	/// </summary>
+	public class DiagnosticLog : ILogger
 	{
+		public bool IsActive => true;
+
+		void ILogger.Log(string text, Constants flags) => Info(text);
+
+		void ILogger.LogException(Exception exception, string text, ProbeOptions options) => Error(exception, text ?? "error");
+
+		IOperationScope ILogger.BeginOperation(string name, int id, ScopeOptions options) => (IOperationScope)Measure(name, -1);
+
 		void Write(string kind, string text)
 		{
 			string line = string.Format("[{0:HH:mm:ss.fff}] {1}{2}", DateTime.Now, kind, text);
@@ -80,7 +93,7 @@ internal static class Diagnostics2
 			return new MeasuredScope(this, operation, minimumMilliseconds);
 		}
 
-		sealed class MeasuredScope : IDisposable
+		sealed class MeasuredScope : IOperationScope
 		{
 			readonly DiagnosticLog _Log;
 			readonly string _Operation;

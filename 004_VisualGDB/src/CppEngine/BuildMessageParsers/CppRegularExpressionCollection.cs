@@ -14,7 +14,7 @@ namespace CppEngine.BuildMessageParsers
 		{
 			public GCCRegexes GCC = new GCCRegexes();
 			public LDRegexes LD = new LDRegexes();
-			public CMakeRegexes CMake = new CMakeRegexes();
+			public ZalmeZa.Tools.CMakeRegexes CMake;
 			public IARRegexes IAR = new IARRegexes();
 			public KeilRegexes Keil = new KeilRegexes();
 			public CXSTM8Regexes CXSTM8 = new CXSTM8Regexes();
@@ -73,28 +73,6 @@ namespace CppEngine.BuildMessageParsers
 			public SerializableRegex DisambiguationMessage;
 			public SerializableRegex Error;
 			public SerializableRegex Warning;
-		}
-
-		public class CMakeRegexes
-		{
-			/// <summary>
-			/// 1 severity, 3 file, 4 line, 5 command.
-			/// </summary>
-			public SerializableRegex Message;
-			/// <summary>
-			/// 1 severity, 3 text.
-			/// </summary>
-			public SerializableRegex GenericMessage;
-			public SerializableRegex MessageLine;
-			/// <summary>
-			/// 1 file.
-			/// </summary>
-			public SerializableRegex SeeAlso;
-			public SerializableRegex CallStackStart;
-			/// <summary>
-			/// 1 file, 2 line, 3 command.
-			/// </summary>
-			public SerializableRegex CallStackEntry;
 		}
 
 		public class IARRegexes

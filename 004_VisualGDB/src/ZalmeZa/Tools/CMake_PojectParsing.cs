@@ -17,13 +17,25 @@ namespace ZalmeZa.Tools
     /// </summary>
     public struct CMakeRegexes
     {
+        /// <summary>
+        /// 1 severity, 3 file, 4 line, 5 command.
+        /// </summary>
         public SerializableRegex Message;
+        /// <summary>
+        /// 1 severity, 3 text.
+        /// </summary>
         public SerializableRegex GenericMessage;
 
 
         public SerializableRegex MessageLine;
         public SerializableRegex CallStackStart;
+        /// <summary>
+        /// 1 file, 2 line, 3 command.
+        /// </summary>
         public SerializableRegex CallStackEntry;
+        /// <summary>
+        /// 1 file.
+        /// </summary>
         public SerializableRegex SeeAlso;
 
 
