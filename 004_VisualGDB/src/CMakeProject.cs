@@ -84,7 +84,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         var cmake = (b.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings;
         var android = cmake?.AndroidExtension;
         if (android != null)
-            return new bh1(a, b, android);
+            return new AndroidNdkProject(a, b, android);
 
         var esp = cmake?.ESPIDFExtension;
         if (esp != null)
@@ -96,6 +96,26 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         return new CMakeProject(a, b);
     }
+
+    /// <summary>
+    /// The new targets that Add->New Item offers on the project (a project kind puts its own
+    /// before the plain CMake ones).
+    /// </summary>
+    public virtual AddNewProjectItemWindow.Item[] GetAddNewItemTemplates() => CreateBuiltInItems();
+
+    /// <summary>
+    /// The plain CMake targets: an executable and a static and a shared library, each defined by
+    /// its add_executable/add_library statement with its first source file.
+    /// </summary>
+    protected AddNewProjectItemWindow.Item[] CreateBuiltInItems() => new[]
+    {
+        new AddNewProjectItemWindow.Item { Name = "Executable", FileNameBase = "Executable", Type = AddNewProjectItemWindow.ItemType.Executable,
+            Tag = new SimpleTargetTemplate { CMakeStatement = "add_executable($$TARGETNAME$$ $$TARGETSOURCES$$)", SourceText = "#include <stdio.h>\n\nint main()\n{\n\tprintf(\"Hello, World!\\n\");\n\treturn 0;\n}\n" } },
+        new AddNewProjectItemWindow.Item { Name = "Static Library", FileNameBase = "StaticLibrary", Type = AddNewProjectItemWindow.ItemType.StaticLibrary,
+            Tag = new SimpleTargetTemplate { CMakeStatement = "add_library($$TARGETNAME$$ STATIC $$TARGETSOURCES$$)", SourceText = "int $$TARGETNAME$$Function()\n{\n\treturn 123;\n}\n" } },
+        new AddNewProjectItemWindow.Item { Name = "Shared Library", FileNameBase = "SharedLibrary", Type = AddNewProjectItemWindow.ItemType.SharedLibrary,
+            Tag = new SimpleTargetTemplate { CMakeStatement = "add_library($$TARGETNAME$$ SHARED $$TARGETSOURCES$$)", SourceText = "int $$TARGETNAME$$Function()\n{\n\treturn 123;\n}\n" } },
+    };
 
     public System.Windows.Forms.ImageList IconImageList => Service.Pages.Images;
     public Guid ProjectGuid { get; private set; }
@@ -1327,6 +1347,56 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     }
 
+    /// <summary>
+    /// The debugger setups that the project's settings list, as the custom-shortcut commands of a
+    /// target's node (null: the project node, which debugs the startup target): each starts
+    /// debugging the target with its setup.
+    /// </summary>
+    public DynamicCommandItem[] CreateDebuggerSetups(CMakeTargetItem a)
+        => ProjectSettings?.DebuggerSetups.EnsureNotNull().Select(setup => (DynamicCommandItem)new DebuggerSetupCommand(this, a, setup)).ToArray();
+
+    void StartDebuggerSetup(CMakeTargetItem target, AlternateDebuggerSetup setup)
+    {
+        var info = new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging();
+        FillLaunchInfo(target, m_ActiveConfiguration, info);
+        var options = new GDBSessionLaunchOptions
+        {
+            MainSettingsFile = new ProjectSettingsFileInfo(ProjectSettings.SavedFileName),
+            ProjectInfo = info,
+            DebuggerSetupName = setup.CommandName,
+        };
+        if (setup.EmbeddedAttach)
+            options.SpecialStartMode = ZalmeZa.Debugging.DebugSessionStartMode.Attach;
+        AppHost.ActionRunner.ActiveSession.OpenGDBSession(options, false);
+    }
+
+    class DebuggerSetupCommand : DynamicCommandItem
+    {
+        readonly CMakeProject _Project;
+        readonly CMakeTargetItem _Target;
+        readonly AlternateDebuggerSetup _Setup;
+
+        public DebuggerSetupCommand(CMakeProject project, CMakeTargetItem target, AlternateDebuggerSetup setup)
+        {
+            _Project = project;
+            _Target = target;
+            _Setup = setup;
+        }
+
+        public void Execute() => _Project.StartDebuggerSetup(_Target, _Setup);
+
+        public override string ToString() => _Setup.CommandName;
+    }
+
+    /// <summary>
+    /// Whether a file of the tree can be copied into the project directory to be edited there
+    /// (the copy of a BSP's or framework's file that an embedded project makes).
+    /// </summary>
+    public virtual bool CanExecuteOperation(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a) => false;
+
+    public virtual void ApplyOperation(SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.FileNode a)
+        => throw new NotSupportedException("Only the files of a BSP or framework can be copied into the project directory");
+
     protected virtual void FillLaunchInfo(CMakeTargetItem c, BuildConfigurationBase a, IDELevelProjectInfoForDebugging b)
     {
         var startup = c ?? m_StartupTarget;
@@ -1370,6 +1440,18 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     #region Parsing cache file
 
     internal CodeModelResult CurrentCodeModel { get => m_CodeModel; set => m_CodeModel = value; }
+
+    /// <summary>
+    /// The CMake files of the last code model (shown under a project that failed to load, so that
+    /// its CMakeLists.txt can be opened and fixed); null before any model was read.
+    /// </summary>
+    public CMakeListsFile GetCMakeFileApiInput() => CurrentCodeModel?.Files;
+
+    /// <summary>
+    /// The project's node in the tree: the project-wide folders under it (CMake files, natvis
+    /// files) are told apart by its label.
+    /// </summary>
+    public AnalysisResult CurrentConfigurationNode => m_RootNode;
 
     ProjectModel2.ProjectTarget CreateDebugOnlyTarget(ProjectModel2.CMakeConfig b, DebugOnlyTarget a)
     {

@@ -128,7 +128,7 @@ class CMakeProjectProvider : IBuildConfiguration
 			UpdateOrCreateToolchainFile(ctx, config, toolchain, toolchainType, (remoteHost == null ? default(TransportType) : remoteHost.Transport));
 
 		var r = new CMakeBuildSubsystemSettings { ConfigurationType = isDebug ? CMakeBuildSubsystemSettings.CMakeBuildType.Debug : CMakeBuildSubsystemSettings.CMakeBuildType.Release, 
-			BinaryDirectory = config?.Name?.Replace(' ', '_') ?? CMakeProject.BuildDirectoryPattern, 
+			BinaryDirectory = config?.Name?.Replace(' ', '_') ?? CMakeProject.DefaultBuildDirectory, 
 			ToolchainID = toolchain.Key,  MakeCommandTemplate = CreateMakeCommand(toolchain), CMakeMakefileType = GetMakefileType() };
 
 		r.CMakeCommand = new CommandLineAction { Command = exe, Environment = r.MakeCommandTemplate.Environment, RemoteHost = RemoteHostSettings.BuildMachineShortcut };

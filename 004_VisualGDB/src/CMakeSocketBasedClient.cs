@@ -106,7 +106,7 @@ public class RemoteCMakeServerSession : CMakeServerSession
 {
 	private CommandRunner2 ssh;
 	public RemoteCMakeServerSession(ZalmeZa.Commands.RemoteHostSettings settings, string command, ZalmeZa.Commands.ModifiedEnvirionment env) : this(AppHost.ActionRunner.Connections.Connect(settings, ConnectionMode.Command, null), command, env) {}
-	private RemoteCMakeServerSession(CommandRunner2 ssh, string command, ZalmeZa.Commands.ModifiedEnvirionment env) : base(command, env, ssh.WorkingDirectory)
+	public RemoteCMakeServerSession(CommandRunner2 ssh, string command, ZalmeZa.Commands.ModifiedEnvirionment env) : base(command, env, ssh.WorkingDirectory)
 	{
 		this.ssh=ssh;
 	}

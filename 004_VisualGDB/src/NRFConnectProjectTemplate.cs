@@ -45,7 +45,7 @@ public class NRFConnectProjectTemplate : ProjectWizardBase3<NrfWizardPageData>
 					Command = "$(DRAVIDOR_CMAKE_PATH)",
 				},
 
-				BinaryDirectory = CMakeProject.BuildDirectoryPattern,
+				BinaryDirectory = CMakeProject.DefaultBuildDirectory,
 				CMakeMakefileType = "Ninja",
 				ProjectModeSettings = new CMakeBuildSubsystemSettings.CMakeProjectModeSettings
 				{

@@ -188,16 +188,16 @@ internal class ProjectItemCreator : ServiceProvider<CMakeProject>, ICommandHandl
 	{
 		if (command is CommandGroup group && group == CommandGroup.AddNewItem)
 		{
-			// With no explicit location, the active document's URL is used. When there is no
-			// LocalRoot, the path is converted to local for the dialog and mapped back to remote
-			// afterwards.
-			string location = _Location.Path ?? Project.ActiveSourceDocument.Url;
-			if (Project.LocalRoot == null)
+			// With no explicit location, the project's source directory is used. Without direct
+			// access to the remote file system, the path is converted to local for the dialog and
+			// mapped back to remote afterwards.
+			string location = _Location.Path ?? Project.ProjectLocation.Path;
+			if (Project.RemoteFileSystem == null)
 				location = Project.GetBrowseSettings(location).LocalPath;
 
 			AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(AppHost.GUIService, Project.GetAddNewItemTemplates(), location, this, null);
 			string path = result.Location;
-			if (Project.LocalRoot == null)
+			if (Project.RemoteFileSystem == null)
 				path = Project.MapLocalPathToRemote(path);
 
 			if (result.Item.Tag is SimpleTargetTemplate simpleTemplate)

@@ -56,7 +56,7 @@ namespace VisualGDB.WPF.Wizards.Common
 			{
 				_Control = control;
 				ToolchainFileInitialDirectory = AppHost.ActionRunner.Settings.CMake.DefaultCMakeToolchainDirectory ?? "";
-				BuildSubdirectory = CMakeProject.BuildDirectoryPattern;
+				BuildSubdirectory = CMakeProject.DefaultBuildDirectory;
 			}
 
 			public void Initialize(ToolchainDefinition toolchain, string projectDir, RemoteHostSettings buildHost, RemoteHostSettings deployHost, string deployDir, string mainSourceDirectory = null, bool useCmakeProjectSubsystem = false)
