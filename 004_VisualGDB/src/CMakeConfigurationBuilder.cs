@@ -136,8 +136,8 @@ class CMakeConfigurationBuilder
         {
             if (m_Properties.Toolchain?.Host == PathMode2.Cygwin)
             {
-                sourceDirectory = m_Properties.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(sourceDirectory, m_Properties.GDBCommands, false) ?? sourceDirectory;
-                LocalRootDirectory = m_Properties.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(Path.GetFullPath(LocalRootDirectory), m_Properties.GDBCommands, false) ?? LocalRootDirectory;
+                sourceDirectory = m_Properties.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(sourceDirectory, m_Properties.BuildEnv, false) ?? sourceDirectory;
+                LocalRootDirectory = m_Properties.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(Path.GetFullPath(LocalRootDirectory), m_Properties.BuildEnv, false) ?? LocalRootDirectory;
             }
         }
 
@@ -182,7 +182,7 @@ class CMakeConfigurationBuilder
             else
                 separator = ";";
 
-            AllEnv.Add(new CMakeVariable("CMAKE_MODULE_PATH", m_Properties.GDBCommands.EncodeCommand(string.Join(separator, m_Settings.ExtraModuleDirectories)).Replace('\\', '/')));
+            AllEnv.Add(new CMakeVariable("CMAKE_MODULE_PATH", m_Properties.BuildEnv.ExpandVariables(string.Join(separator, m_Settings.ExtraModuleDirectories)).Replace('\\', '/')));
         }
 
         if (m_Settings.ExtraPrefixDirectories?.Length > 0)
@@ -193,7 +193,7 @@ class CMakeConfigurationBuilder
             else
                 separator = ";";
 
-            AllEnv.Add(new CMakeVariable("CMAKE_PREFIX_PATH", m_Properties.GDBCommands.EncodeCommand(string.Join(separator, m_Settings.ExtraPrefixDirectories)).Replace('\\', '/')));
+            AllEnv.Add(new CMakeVariable("CMAKE_PREFIX_PATH", m_Properties.BuildEnv.ExpandVariables(string.Join(separator, m_Settings.ExtraPrefixDirectories)).Replace('\\', '/')));
         }
 
         var effectiveCMakeGenerator = m_Settings.CMakeMakefileType ?? AppHost.ActionRunner.Settings.CMake.DefaultCMakeGenerator;
@@ -504,7 +504,7 @@ class CMakeConfigurationBuilder
             // generated per-configuration file is used when a test framework is set or the
             // toolchain needs one and it is not disabled.
             if (!string.IsNullOrEmpty(m_Settings.ExistingToolchainFile))
-                toolchainFile = new ToolchainFile(m_Properties.GDBCommands.EncodeCommand(m_Settings.ExistingToolchainFile), false);
+                toolchainFile = new ToolchainFile(m_Properties.BuildEnv.ExpandVariables(m_Settings.ExistingToolchainFile), false);
             else if (((ProjectContext4)m_Properties).ProjectSettings.CommonSettings?.TestFrameworkID != null || (m_Properties.Toolchain?.UseCompilerWrapper == false && !m_Settings.DisableToolchainFile))
                 toolchainFile = new ToolchainFile(CMakeConfigurationFactory.GetLocalCMakeCustomToolchainFileName(((ProjectContext4)m_Properties).IdeInfo?.ConfigurationNameOverride ?? ((ProjectContext4)m_Properties).ProjectSettings.ConfigurationName, m_Properties.IsSecondStageProject), true);
         }
@@ -568,7 +568,7 @@ class CMakeConfigurationBuilder
             }
             else
             {
-                string shell = Environment.GetEnvironmentVariable("SHELL").OverrideIfDefault("bash");
+                string shell = Environment.GetEnvironmentVariable("SHELL").ReplaceIfNullOrEmpty("bash");
                 string script = "./install.sh && . ./export.sh && env > dravidor_env_cache.txt";
                 string arguments = "-c \"" + script + "\"";
                 action = new CommandLineAction { Command = shell, Arguments = arguments, WorkingDirectory = idfPath };
@@ -577,7 +577,8 @@ class CMakeConfigurationBuilder
             }
 
             m_Properties.ReportCommand(action.CommandLine, OutputLineType.Raw, action);
-            m_Properties.CommandRunner.Run(action.Command, action.Arguments, idfPath, action.Environment, -1, CommandFlags.None, new OutputLineHandler(m_Properties.ReportLine));
+            using (var runner = CommandRunner2.CreateLocal())
+                runner.RunCommand(action.Command, action.Arguments, idfPath, action.Environment, -1, CommandFlags.None, new OutputLineHandler(m_Properties.ReportLine));
 
             // Only variables that differ from this process's environment are kept, so the cache
             // holds what the setup scripts added or changed rather than a full copy of the shell
@@ -627,7 +628,7 @@ class CMakeConfigurationBuilder
             var toolchain = m_Properties.Toolchain;
             if (toolchain != null && toolchain.Host == PathMode2.Cygwin)
             {
-                CommandLineAction makeCommand = m_Properties.GDBCommands.ExpandCommandTemplate(m_Settings.MakeCommandTemplate, true);
+                CommandLineAction makeCommand = m_Settings.MakeCommandTemplate?.ExpandVariables(m_Properties.BuildEnv, true);
                 if (string.IsNullOrEmpty(makeCommand?.Command))
                     return toolchain.GetToolPath(KnownToolchainTool.Make, true);
 

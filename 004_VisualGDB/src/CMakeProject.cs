@@ -1459,7 +1459,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             return null;
 
         var bd = MeldeTia.Tools.DataExtensions.ReplaceIfNullOrEmpty(PathUtil2.ParentDirectory(a.Path), "/");
-        return new ProjectModel2.ProjectTarget(b, new qe2.Message.Reply.CodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = Path.GetFileName(a.Path), fullName = Path.GetFileName(a.Path), artifacts = new[] { a.Path } }) { DebugTarget = a, OutputPath = a.Path };
+        return new ProjectModel2.ProjectTarget(b, new Dravidor.ProjectSystems.CMake.Session.CMakeServerMessage.Reply.CMakeServerCodeModel.Target { buildDirectory = bd, sourceDirectory = bd, type = "EXECUTABLE", name = Path.GetFileName(a.Path), fullName = Path.GetFileName(a.Path), artifacts = new[] { a.Path } }) { DebugTarget = a, OutputPath = a.Path };
     }
 
     #endregion
@@ -1780,7 +1780,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         using (var runner = AppHost.ActionRunner.Connections.Connect(m_Context.BuildHost, ConnectionMode.Default, null))
             path = AppHost.ShowRemoteFileDialog(runner, null, null, null, Dravidor.GUI.Portable.Services.FileDialogType.Open);
         if (path != null)
-            QueryBuilder.Append(this.GetBrowseSettings(path).e(), false);
+            QueryBuilder.Append(this.GetBrowseSettings(path).GetLocation(), false);
     }
 
     protected virtual bool IsBuildableTarget(ProjectModel2.ProjectTarget a)
@@ -1855,7 +1855,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                                 foreach (var h in fc.GetOrInsert(cacheKey, eee => Directory.GetFiles(eee.a, "*", eee.b ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly)))
                                     if (spec.b_2(h))
                                     {
-                                        var rel = RelativePathHelper.c(local, h, false);
+                                        var rel = NativePath.GetRelativePath2(local, h, false);
                                         spec.d.Add(spec.b.CreateEntry(PathUtil2.Combine(dir, rel)));
                                     }
                             }
@@ -2063,7 +2063,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             if (action != null)
             {
-                a.p()?.t_2(line, action);
+                a.ReportCommand(line, ZalmeZa.Building.OutputLineType.Info, action);
                 return;
             }
             a.ReportLine(line, isError ? ZalmeZa.Building.OutputLineType.RawStderr : ZalmeZa.Building.OutputLineType.Raw);
@@ -2073,7 +2073,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         {
             server.OutputReceived += forwarder;
             a.ReportLine("Reconfiguring project due to missing Makefile...", ZalmeZa.Building.OutputLineType.Raw);
-            server.BeginQuery(a.p()?.h_2(), true, null);
+            server.BeginQuery(a.StopEvent, true, null);
         }
         finally
         {
@@ -2342,7 +2342,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             foreach (var macro in inf.defines.EnsureNotNull())
                                 defid.PreprocessorMacros.Add(CodeModelEntry.PreprocessorMacro.FromAEqualsBForm(macro.define, true));
                             foreach (var include in inf.includes.EnsureNotNull())
-                                defid.IncludeDirectories.Add(new CodeModelEntry.FlagItem { Value = PathHelper.c(include.path), Kind = include.isSystem ? CodeModelEntry.FlagKind.SystemIncludeDirectory : CodeModelEntry.FlagKind.IncludeDirectory });
+                                defid.IncludeDirectories.Add(new CodeModelEntry.FlagItem { Value = PathUtil2.NormalizePath(include.path), Kind = include.isSystem ? CodeModelEntry.FlagKind.SystemIncludeDirectory : CodeModelEntry.FlagKind.IncludeDirectory });
                             if (!target.RawModel.link.sysroot.path.IsNullOrEmpty())
                                 defid.AdditionalFlags.Add("--sysroot=" + target.RawModel.link.sysroot.path);
 
@@ -2489,7 +2489,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         public void OnDoubleClick()
         {
             // Line numbers in results start at 1, and the editor call takes them from 0.
-            AppHost.ActionRunner.ActiveSession.OpenSolutionRelativePath(c.i, b.LineNumber - 1, -1, CsvOpenMode.OpenInEditor);
+            AppHost.ActionRunner.ActiveSession.OpenSolutionRelativePath(c.LocalPath, b.LineNumber - 1, -1, CsvOpenMode.OpenInEditor);
         }
 
         public void TriggerTextUpdate()

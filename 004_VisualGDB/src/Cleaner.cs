@@ -261,6 +261,21 @@ public static class Cleaner
     }
 
     /// <summary>
+    /// Writes the text to the file unless the file already holds that text, so that a file a build
+    /// tool reads (a generated CMake script) keeps its time stamp and causes no rebuild; the
+    /// directory is made when it is missing.
+    /// </summary>
+    public static void WriteFile(string path, string contents)
+    {
+        if (File.Exists(path) && File.ReadAllText(path) == contents)
+            return;
+        string dir = Path.GetDirectoryName(path);
+        if (!string.IsNullOrEmpty(dir))
+            Directory.CreateDirectory(dir);
+        File.WriteAllText(path, contents);
+    }
+
+    /// <summary>
     /// Copy one file to another location
     /// </summary>
     public static void CopyFileOverwrite(string sourcePath, string destPath)

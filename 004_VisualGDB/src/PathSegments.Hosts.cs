@@ -100,6 +100,27 @@ internal partial class PathSegments
 	public string ProjectSourceDirectory => IsRemote ? CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(ProjectDirectory, BuildEnv, true) : ProjectDirectory;
 
 	/// <summary>
+	/// The directory of the project's sources on this computer (the project file's directory).
+	/// </summary>
+	public string LocalSourceDirectory => ProjectDirectory;
+
+	/// <summary>
+	/// The directory on this computer that the build configures from: for a CMake build, the one
+	/// of its top CMakeLists.txt (the build settings' relative source directory under the
+	/// sources' directory).
+	/// </summary>
+	public string SourceDirectory
+	{
+		get
+		{
+			string relative = (Configuration.Build as VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings)?.RelativeSourceDirectory;
+			if (string.IsNullOrEmpty(relative) || relative == "." || LocalSourceDirectory == null)
+				return LocalSourceDirectory;
+			return Path.GetFullPath(Path.Combine(LocalSourceDirectory, relative));
+		}
+	}
+
+	/// <summary>
 	/// Where the program runs from on the target: the deployment path of the debug settings, with
 	/// the project's variables expanded, or the program where the build made it.
 	/// </summary>
