@@ -337,7 +337,11 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         SaveSettings();
     }
 
-    public virtual IEnumerable<IIdentifiable> GetSourceProviders()
+    /// <summary>
+    /// The project-wide sections shown after the targets: the CMake files and the extra files
+    /// kept in the project's settings (a project kind adds its own).
+    /// </summary>
+    public virtual IEnumerable<IIdentifiable> GetExtraProjectSections()
     {
         var extraFiles = new SettingsFileSource(Path.GetDirectoryName(ProjectSettings.SavedFileName), m_ModeSettings.ExtraFiles);
         extraFiles.Changed += (sender, e) => SetExtraFiles(extraFiles);
@@ -362,7 +366,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         SaveSettings();
     }
-    public PropertyPageEntry[] CreateSolutionExplorerWrappers()
+    public PropertyPageEntry[] GetSolutionExplorerItems()
     {
         var result = new[] { new PropertyPageEntry { Page = new SolutionExplorerPropertyWrapper(this), PageType = Service.Pages.ItemsPageType } };
         if (IsRemoteBuild)
@@ -1442,6 +1446,19 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
     internal CodeModelResult CurrentCodeModel { get => m_CodeModel; set => m_CodeModel = value; }
 
     /// <summary>
+    /// The startup target's node; when none was chosen and orFirstExecutable is set, the first
+    /// executable target (the one a launch without a choice debugs).
+    /// </summary>
+    public CMakeTargetItem GetStartupTarget(bool orFirstExecutable)
+        => m_StartupTarget ?? (orFirstExecutable ? TargetNodes.FirstOrDefault(t => t.IsExecutable) : null);
+
+    /// <summary>
+    /// The startup target as the project's properties edit it (the executable targets to choose
+    /// from).
+    /// </summary>
+    public IValueEditor StartupTargetEditor => m_StartupTargetProvider;
+
+    /// <summary>
     /// The CMake files of the last code model (shown under a project that failed to load, so that
     /// its CMakeLists.txt can be opened and fixed); null before any model was read.
     /// </summary>
@@ -1666,47 +1683,55 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
     public bool SyncConfigurations()
     {
-        CollectPlatformsAndConfigurations(configurationSource.Configurations, out var initialPlatforms, out var initialConfigurations);
         var rci = new RuntimeConfigurationSet(configurationSource, DefaultConfigurations, new[] { DefaultConfigurationName });
 
         var newCfg = ShowConfigurationDialog(rci, out var f);
 
         if (f)
-        {
-            // An empty list from the manager is stored as null, which makes CreateConfigurations
-            // fall back to the default set.
-            if (newCfg.IsNullOrEmpty())
-                ProjectSettings.Configurations = null;
-            else
-                ProjectSettings.Configurations = newCfg;
-
-            m_Configurations.Update(CreateConfigurations());
-            SaveSettings();
-
-            CollectPlatformsAndConfigurations(configurationSource.Configurations, out var newPlatforms, out var newConfigs);
-
-            CollectPlatformsAndConfigurations(AppHost.ActionRunner.ActiveSession.SolutionConfigurations, out var dPlatforms, out var dConfigs);
-
-            var addedPlatforms = newPlatforms.Except(initialPlatforms).ToArray();
-            // Configurations already in the solution are not offered for addition, and only
-            // removals that exist in the solution are offered.
-            var addedConfigs = newConfigs.Except(initialConfigurations).Except(dConfigs).ToArray();
-            var removedPlatforms = initialPlatforms.Except(newPlatforms).Intersect(dPlatforms).ToArray();
-            var removedConfigs = initialConfigurations.Except(newConfigs).Intersect(dConfigs).ToArray();
-
-            if (addedConfigs.Length != 0 || addedPlatforms.Length != 0 || removedConfigs.Length != 0 || removedPlatforms.Length != 0)
-            {
-                var strs = addedPlatforms.Select(s => $"\tAdd the '{s}' platform").Concat(
-                    addedConfigs.Select(s => $"\tAdd the '{s}' configuration")).Concat(
-                    removedPlatforms.Select(s => $"\tRemove the '{s}' platform")).Concat(
-                    removedConfigs.Select(s => $"\tRemove the '{s}' configuration"));
-
-                if (Dialogs2.Confirm($"Do you want to apply the following changes to the solution:\r\n{string.Join("\r\n", strs.ToArray())}"))
-                    AppHost.ActionRunner.ActiveSession.UpdateSolutionConfigurations(addedPlatforms, addedConfigs, removedPlatforms, removedConfigs);
-            }
-        }
+            ApplySolutionChanges(newCfg);
 
         return f;
+    }
+
+    /// <summary>
+    /// Takes the configurations that the configuration manager or the presets editor made (null
+    /// or empty: the default set), saves them, and offers to add and remove the solution's
+    /// configurations and platforms to match.
+    /// </summary>
+    public void ApplySolutionChanges(List<VisualGDBConfiguration> a)
+    {
+        CollectPlatformsAndConfigurations(configurationSource.Configurations, out var initialPlatforms, out var initialConfigurations);
+        // An empty list from the manager is stored as null, which makes CreateConfigurations
+        // fall back to the default set.
+        if (a.IsNullOrEmpty())
+            ProjectSettings.Configurations = null;
+        else
+            ProjectSettings.Configurations = a;
+
+        m_Configurations.Update(CreateConfigurations());
+        SaveSettings();
+
+        CollectPlatformsAndConfigurations(configurationSource.Configurations, out var newPlatforms, out var newConfigs);
+
+        CollectPlatformsAndConfigurations(AppHost.ActionRunner.ActiveSession.SolutionConfigurations, out var dPlatforms, out var dConfigs);
+
+        var addedPlatforms = newPlatforms.Except(initialPlatforms).ToArray();
+        // Configurations already in the solution are not offered for addition, and only
+        // removals that exist in the solution are offered.
+        var addedConfigs = newConfigs.Except(initialConfigurations).Except(dConfigs).ToArray();
+        var removedPlatforms = initialPlatforms.Except(newPlatforms).Intersect(dPlatforms).ToArray();
+        var removedConfigs = initialConfigurations.Except(newConfigs).Intersect(dConfigs).ToArray();
+
+        if (addedConfigs.Length != 0 || addedPlatforms.Length != 0 || removedConfigs.Length != 0 || removedPlatforms.Length != 0)
+        {
+            var strs = addedPlatforms.Select(s => $"\tAdd the '{s}' platform").Concat(
+                addedConfigs.Select(s => $"\tAdd the '{s}' configuration")).Concat(
+                removedPlatforms.Select(s => $"\tRemove the '{s}' platform")).Concat(
+                removedConfigs.Select(s => $"\tRemove the '{s}' configuration"));
+
+            if (Dialogs2.Confirm($"Do you want to apply the following changes to the solution:\r\n{string.Join("\r\n", strs.ToArray())}"))
+                AppHost.ActionRunner.ActiveSession.UpdateSolutionConfigurations(addedPlatforms, addedConfigs, removedPlatforms, removedConfigs);
+        }
     }
 
     protected virtual List<VisualGDBConfiguration> ShowConfigurationDialog(RuntimeConfigurationSet a, out bool b)
@@ -2545,10 +2570,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             this.h = a;
         }
 
-        public object[] f_2
+        public object[] SuggestedValues
             => h.TargetNodes.Where(a => a.IsExecutable).ToArray();
 
-        public object a_2
+        public object Value
         {
             get => h.m_StartupTarget;
             set
@@ -2560,12 +2585,12 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
             }
         }
 
-        public bool g_2
+        public bool SupportsCustomValues
         {
             get { return false; }
         }
 
-        public bool d_2(object a)
+        public bool IsDefaultValue(object a)
         {
             return false;
         }

@@ -206,7 +206,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
         {
             get
             {
-                return _Item.project.p4;
+                return _Item.project.StartupTargetEditor;
             }
         }
 
@@ -302,7 +302,7 @@ internal class ProjectItem2 : FileItemBase, ISymbolMapper
     {
     }
 
-    public override BrowseNode CreateProperties() => new PropertyBag(new BrowseObject(this), Label, "CMake Project") { d_2 = project.GetSolutionExplorerItems() };
+    public override BrowseNode CreateProperties() => new PropertyBag(new BrowseObject(this), Label, "CMake Project") { Pages = project.GetSolutionExplorerItems() };
 
     /// <summary>
     /// A drop is accepted, as Control, only when every dragged item has a folder parent. An empty

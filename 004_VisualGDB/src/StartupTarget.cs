@@ -1,14 +1,7 @@
 /// <summary>
-/// The startup item of a project as the IDE shows it in its list of startup items: the items to
-/// choose from (f_2) and the chosen one (a_2).
+/// The startup item of a project as the property grid edits it (an IValueEditor): the items to
+/// choose from and the chosen one.
 /// </summary>
-internal interface StartupTarget
+internal interface StartupTarget : IValueEditor
 {
-	object[] f_2 { get; }
-
-	object a_2 { get; set; }
-
-	bool g_2 { get; }
-
-	bool d_2(object a);
 }
