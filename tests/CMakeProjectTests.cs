@@ -108,7 +108,7 @@ public class CMakeProjectTests : IDisposable
     /// <summary>
     /// The file-API client writes its queries into the build directory, runs the configure
     /// command there and hands the reply to the loader, which raises it as a code model with the
-    /// CMake files and the cache.
+    /// CMake files, the cache and the toolchain that the cache's compiler belongs to.
     /// </summary>
     [Fact]
     public void TheFileApiClientConfiguresAndTheLoaderRaisesTheCodeModel()
@@ -116,7 +116,7 @@ public class CMakeProjectTests : IDisposable
         string src = WriteProject(), build = Path.Combine(_Dir, "build");
         Directory.CreateDirectory(build);
         var cmake = new ZalmeZa.Commands.CommandLineAction { Command = "cmake", Arguments = "-G Ninja -DCMAKE_BUILD_TYPE=Debug \"-DAPP_ROOT=" + src.Replace('\\', '/') + "\" \"" + src + "\"", WorkingDirectory = build };
-        var regexes = new ZalmeZa.Tools.CMakeRegexes { ToolchainDetectionVariables = new ZalmeZa.Tools.CMakeToolchainDetectionVariable[0] };
+        var regexes = VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMake;
 
         using (var context = new PathSegments(new VisualGDBProjectSettings2(), null, null, PathSegments.ContextKind.Default, ContextFlags.None, null))
         using (var runner = CommandRunner2.CreateLocal())
@@ -136,6 +136,9 @@ public class CMakeProjectTests : IDisposable
             Assert.Equal(new[] { "app", "util" }, result.Model.Projects.Single().Targets.Select(t => t.RawModel.name).ToArray());
             Assert.Contains(result.Files.Inputs, i => i.path.Replace('\\', '/').EndsWith("src/lib/CMakeLists.txt"));
             Assert.Equal("Debug", result.Cache.entries.Single(e => e.name == "CMAKE_BUILD_TYPE").value);
+            // The toolchain is found from the compiler that the cache names (/usr/bin/cc here) as
+            // the prefix of its gcc.
+            Assert.Equal("/usr/bin/gcc", result.Toolchain.FormatToolName("gcc"));
 
             // The project's cache: entries by key, ${NAME} expanded, paths under a *_ROOT entry made portable.
             IArtifactSource cache = new CMakeCache(result.Cache);
