@@ -39,16 +39,6 @@ internal partial class CMakeEditManager
     }
 
     /// <summary>
-    /// Where a reference of the reference editor comes from (EditableTargetReference.Source).
-    /// </summary>
-    public enum ReferenceSource
-    {
-        Available,
-        CodeModel,
-        Property,
-    }
-
-    /// <summary>
     /// The properties of a target's definition that list the targets it references (its
     /// definition's ReferenceProperties); the default value when the definition names none.
     /// </summary>

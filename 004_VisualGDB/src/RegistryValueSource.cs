@@ -1,14 +1,83 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
 
-internal partial class RegistryValueSource : IStatementList<ProjectItem, ProjectItem.ItemKind>, IItemIndex, IDisposable, IConditionalInvoker, IReadableSettings
+internal partial class RegistryValueSource : IStatementList<ProjectItem, ProjectItem.Factory>, IItemIndex, IDisposable, IConditionalInvoker, IReadableSettings
 {
+	/// <summary>
+	/// The settings of one Vitis app (the section is the app's name), read and written through
+	/// the project's XSCT session: one item a setting that a property rule names.
+	/// </summary>
+	public readonly XilinxVitisProject Project;
+	public readonly string SectionName;
+	readonly List<ProjectItem> _Items = new List<ProjectItem>();
+
+	public RegistryValueSource(XilinxVitisProject project, string sectionName)
+	{
+		Project = project;
+		SectionName = sectionName;
+	}
+
+	public IEnumerable<ProjectItem> Statements => _Items;
+
+	public ProjectItem GetStatement(int index) => _Items[index];
+
+	/// <summary>
+	/// The settings of an app are all there is to it: the item of a setting is made the first
+	/// time a rule names it and found again after that, wherever the rule asks to insert it.
+	/// </summary>
+	public ProjectItem InsertStatement2(InsertPosition position, ProjectItem anchor, ProjectItem.Factory args, out int index)
+	{
+		index = _Items.FindIndex(i => i.Name == args.Name);
+		if (index == -1)
+		{
+			index = _Items.Count;
+			_Items.Add(new ProjectItem(args.Name, this, Project) { Kind = args.Kind });
+		}
+		return _Items[index];
+	}
+
+	/// <summary>
+	/// The values are read again from the workspace the next time they are asked for.
+	/// </summary>
+	public void Synchronize()
+	{
+		foreach (var item in _Items)
+			item.Reset();
+	}
+
+	public void Dispose()
+	{
+		_Items.Clear();
+	}
+
+	/// <summary>
+	/// A setting is changed only through a running XSCT session; without one the action is not
+	/// run and the setting stays as it was.
+	/// </summary>
+	public bool TryInvoke(object target, Action action)
+	{
+		if (Project.XsctInstance == null)
+			return false;
+		action();
+		return true;
+	}
+
+	public string GetValue(string section, string name) => Project.XsctInstance.Settings.GetValue(section, name);
+
+	internal VariableModel.IPropertyContainer CreateValue(string name, ProjectItem.ItemKind kind)
+	{
+		if (kind == ProjectItem.ItemKind.SpaceList)
+			return new SpaceListValue(this, name);
+		return new SemicolonListValue(this, name, kind == ProjectItem.ItemKind.PathList);
+	}
+
 	/// <summary>
 	/// Exposes a setting stored as a semicolon-separated list; when translatePaths is set, items
 	/// are converted between stored and displayed path forms.
 	/// </summary>
-	private class SemicolonListValue : ValueProviderBase, IValueList, VariableModel.IPropertyContainer
+	private class SemicolonListValue : ValueProviderBase, VariableModel.IArrayHolder, VariableModel.IPropertyContainer
 	{
 		readonly RegistryValueSource owner;
 		readonly string name;
@@ -24,7 +93,7 @@ internal partial class RegistryValueSource : IStatementList<ProjectItem, Project
 
 		private XsctSession Model
 		{
-			get { return owner.Project.Context.Model; }
+			get { return owner.Project.XsctInstance; }
 		}
 
 		/// <summary>
@@ -37,7 +106,7 @@ internal partial class RegistryValueSource : IStatementList<ProjectItem, Project
 
 			string[] result = new string[items.Length];
 			for (int i = 0; i < result.Length; i++)
-				result[i] = XilinxVitisProject.TranslatePath(items[i], toStored);
+				result[i] = XilinxVitisProject.AdjustPathForEclipse(items[i], toStored);
 			return result;
 		}
 
@@ -81,7 +150,7 @@ internal partial class RegistryValueSource : IStatementList<ProjectItem, Project
 	/// Space-separated list setting; unlike the semicolon list, a write replaces the whole value at
 	/// once.
 	/// </summary>
-	private class SpaceListValue : ValueProviderBase, IValueList, VariableModel.IPropertyContainer
+	private class SpaceListValue : ValueProviderBase, VariableModel.IArrayHolder, VariableModel.IPropertyContainer
 	{
 		readonly RegistryValueSource owner;
 		readonly string name;
@@ -95,7 +164,7 @@ internal partial class RegistryValueSource : IStatementList<ProjectItem, Project
 
 		private XsctSession Model
 		{
-			get { return owner.Project.Context.Model; }
+			get { return owner.Project.XsctInstance; }
 		}
 
 		protected override string[] Items

@@ -26,10 +26,42 @@ internal partial class VitisItemCommands : TargetResolver<ParsedVitisWorkspace.P
 	/// <summary>
 	/// The app property pages are made from the project's rule files (the project reads them).
 	/// </summary>
+	/// <summary>
+	/// The settings of the workspace's apps that the properties are read from (one source an
+	/// app, kept while the commands live) and the statement rules that make them.
+	/// </summary>
+	readonly AppSettingsFactory _Evaluator;
+	readonly StatementRouter<ProjectItem, ProjectItem.Factory> _Environment = VitisAppSettingRule.CreateRouter();
+
 	public VitisItemCommands(XilinxVitisProject project)
 		: base(null, project)
 	{
 		_Settings = project;
+		_Evaluator = new AppSettingsFactory(project);
+	}
+
+	/// <summary>
+	/// Opens the settings of an app by its name; an app opened before is brought in step with the
+	/// workspace and handed out again.
+	/// </summary>
+	class AppSettingsFactory : IStatementFactory<ProjectItem, ProjectItem.Factory>
+	{
+		readonly XilinxVitisProject _Project;
+		readonly Dictionary<string, RegistryValueSource> _Apps = new Dictionary<string, RegistryValueSource>();
+
+		public AppSettingsFactory(XilinxVitisProject project)
+		{
+			_Project = project;
+		}
+
+		public IStatementList<ProjectItem, ProjectItem.Factory> CreateStatement(string app)
+		{
+			if (_Apps.TryGetValue(app, out var settings))
+				settings.Synchronize();
+			else
+				_Apps[app] = settings = new RegistryValueSource(_Project, app);
+			return settings;
+		}
 	}
 
 	public BuildStatement GetEmptyValue(string PlatformFile)

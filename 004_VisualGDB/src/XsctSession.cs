@@ -15,7 +15,7 @@ using MeldeTia.Tools;
 /// a line that tells the command apart and whether it failed. XSCT runs them in the order they
 /// were sent, so the output belongs to the oldest command still waiting for its end line.
 /// </summary>
-public class XsctSession : IDisposable
+public class XsctSession : IDisposable, IReadableSettings
 {
 	public enum PlatformGenerationMode
 	{
@@ -584,6 +584,14 @@ public class XsctSession : IDisposable
 		string option = kind == ChangeKind.Add ? "-add" : kind == ChangeKind.Remove ? "-remove" : "-set";
 		RunCommand("app config -name " + Quote(app) + " " + option + " " + property + " " + Quote(value));
 	}
+
+	/// <summary>
+	/// The configuration values of the workspace's applications, as the app property rules read
+	/// them (GetValue(app, property); a list comes as one text, its items joined by ';').
+	/// </summary>
+	public IReadableSettings Settings => this;
+
+	string IReadableSettings.GetValue(string app, string property) => string.Join(";", RunCommand("app config -name " + Quote(app) + " " + property).Select(l => l.Trim()).Where(l => l != ""));
 
 	public string[] GetSystemList() => ParseListing(RunCommand("sysproj list"));
 
