@@ -2,8 +2,9 @@ using System.Collections.Generic;
 using System.IO;
 
 /// <summary>
-/// The lines of a text document that the program edits (the partition table's CSV file): read
-/// when opened, each change written back to the file.
+/// The lines of a text document that the program edits (the partition table's CSV file, the CMake
+/// preset files): read when opened; a line set or inserted is written back to the file at once,
+/// lines replaced as a block when UpdateFileOnDisk is called.
 /// </summary>
 public class CsvTable
 {
@@ -30,6 +31,22 @@ public class CsvTable
 	public void InsertLine(int index, string text)
 	{
 		lines.Insert(index < 0 ? lines.Count : index, text);
+		File.WriteAllLines(path, lines);
+	}
+
+	public string[] GetFileContents() => lines.ToArray();
+
+	/// <summary>
+	/// Replaces count lines from index on with the new lines.
+	/// </summary>
+	public void ReplaceText(int index, int count, string[] newLines)
+	{
+		lines.RemoveRange(index, count);
+		lines.InsertRange(index, newLines);
+	}
+
+	public void UpdateFileOnDisk()
+	{
 		File.WriteAllLines(path, lines);
 	}
 }

@@ -177,6 +177,22 @@ public static class Dialogs2
 	public static void ShowError(string format, params object[] args) => ShowError(string.Format(format, args));
 
 	/// <summary>
+	/// Shows the error (its message in place of {0}) with the buttons given and returns the one
+	/// chosen. Without a GUI nobody can choose: the error is logged and the answer is Cancel.
+	/// </summary>
+	public static CommonDialogResult ShowError(string format, Exception ex, CommonMessageBoxButtons buttons)
+	{
+		string message = string.Format(format, ex.Message);
+		var service = AppHost.GUIService;
+		if (service == null)
+		{
+			Diagnostics2.Log.Error(ex, message);
+			return CommonDialogResult.Cancel;
+		}
+		return service.MessageBoxes.Show(new AdvancedMessageBoxRequest(message, buttons, CommonMessageBoxImageType.Error), null);
+	}
+
+	/// <summary>
 	/// Shows the message with Abort, Retry and Ignore and returns the button chosen. Without a GUI
 	/// nobody can choose, the message is logged and the answer is Abort.
 	/// </summary>

@@ -112,7 +112,7 @@ namespace VisualGDB.WPF.CMake
 					{
 						try
 						{
-							var accessor = AppHost.ActionRunner.ActiveSession.CreateFromFullPath(file.FullPath, -1, -1, CsvOpenMode.ReadWrite);
+							var accessor = AppHost.ActionRunner.ActiveSession.Open(file.FullPath, -1, -1, CsvOpenMode.Edit);
 							accessor.ReplaceText(0, accessor.GetFileContents().Length, newLines);
 							accessor.UpdateFileOnDisk();
 							break;
@@ -290,7 +290,7 @@ namespace VisualGDB.WPF.CMake
 						{
 							try
 							{
-								var accessor = AppHost.ActionRunner.ActiveSession.CreateFromFullPath(file.FullPath, -1, -1, CsvOpenMode.ReadWrite);
+								var accessor = AppHost.ActionRunner.ActiveSession.Open(file.FullPath, -1, -1, CsvOpenMode.Edit);
 								accessor.ReplaceText(0, accessor.GetFileContents().Length, newLines);
 								accessor.UpdateFileOnDisk();
 								break;
