@@ -22,9 +22,9 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 	private IdfProjectConfig projectConfig;
 
 	public EspIdfMainItem(EspIdfCMakeProjectModel parent, IdfProjectConfig config)
-		: base(parent, config.MainTarget ?? throw new Exception("Missing main ESP-IDF target"), false)
+		: base(parent, config.ExecutableTarget ?? throw new Exception("Missing main ESP-IDF target"), false)
 	{
-		idfTarget = new StaticLibraryItem(parent, config.BuildTarget, false);
+		idfTarget = new StaticLibraryItem(parent, config.MainComponent, false);
 		IsSingleGroup = true;
 		projectConfig = config;
 		IconIndex = VisualGDB.CMakeClient.CMakeImageIndex.Espressif;
@@ -45,17 +45,17 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 
 	public override FileLocation Value2 => new FileLocation(((CMakeProjectModel)project).MainCMakeFile);
 
-	protected override void AddSettingsPages(List<SourceFileItem> pages)
+	protected override void AddSettingsPages(List<PropertyPageEntry> pages)
 	{
 		base.AddSettingsPages(pages);
 		// RemoveAt with i-- steps back so the element shifted into slot i is not skipped.
 		for (int i = 0; i < pages.Count; i++)
 		{
-			if (pages[i].Content is CMakeTargetItem.TargetDebugSettingsObject)
+			if (pages[i].Page is CMakeTargetItem.TargetDebugSettingsObject)
 				pages.RemoveAt(i--);
 		}
 		// Solution-level pages go before all target pages.
-		pages.InsertRange(0, project.GetSolutionExplorerItems());
+		pages.InsertRange(0, project.CreateSolutionExplorerWrappers());
 	}
 
 	public override bool UpdateFilter(object projectImportEntity)
@@ -66,15 +66,15 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 		if (config == null)
 			return false;
 		projectConfig = config;
-		if (config.MainTarget == null || config.BuildTarget == null)
+		if (config.ExecutableTarget == null || config.MainComponent == null)
 			return false;
 
 		// The build-target item is updated first, and the main target is not evaluated if that
 		// fails.
-		if (!idfTarget.UpdateFilter(config.BuildTarget) || !base.UpdateFilter(config.MainTarget))
+		if (!idfTarget.UpdateFilter(config.MainComponent) || !base.UpdateFilter(config.ExecutableTarget))
 			return false;
 
-		ShortName = PathUtil2.Canonicalize(config.MainTarget.Configuration.name);
+		ShortName = PathUtil2.Canonicalize(config.ExecutableTarget.Configuration.name);
 		return true;
 	}
 
@@ -106,7 +106,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 			if (table.Csv != null && !Path.IsPathRooted(table.Csv))
 			{
 				if (table.Layout == PartitionLayout.Custom)
-					table.Csv = Path.Combine(config.ProjectDirectory, table.Csv);
+					table.Csv = Path.Combine(config.SourceDirectory, table.Csv);
 				else
 					table.Csv = NativePath.CombineAll(new string[] { config.IdfPath, "components", "partition_table", table.Csv });
 			}

@@ -88,7 +88,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
 
         var esp = cmake?.ESPIDFExtension;
         if (esp != null)
-            return new EspIdfCMakeSubsystem(a, b, esp);
+            return new EspIdfCMakeProjectModel(a, b, esp);
 
         var nrf = cmake?.NRFConnectExtension;
         if (nrf != null)

@@ -6,7 +6,7 @@ using System.Text;
 using BSPEngine;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Services;
-using Dravidor.ProjectSystems.CMake.Session.CMakeFileAPIModel;
+using static VisualGDB.Core.CMakeClient.CMakeFileAPIModel;
 using GardaTec.Terminal;
 using ZalmeZa.Building;
 using ZalmeZa.Commands;
@@ -25,15 +25,15 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	private CMakeBuildSubsystemSettings.ESPIDFSettings _settings;
 	private PartitionTableItem _partitionTableItem;
 
-	public EspIdfCMakeProjectModel(s25 host, VisualGDB.VisualGDBProjectSettings2 projectSettings, CMakeBuildSubsystemSettings.ESPIDFSettings IDFSettings, k63 version)
-		: base(host, projectSettings, version)
+	public EspIdfCMakeProjectModel(CMakeProjectService host, VisualGDB.VisualGDBProjectSettings2 projectSettings, CMakeBuildSubsystemSettings.ESPIDFSettings IDFSettings)
+		: base(host, projectSettings)
 	{
 		_settings = IDFSettings;
-		ProjectSettingsList = new PartitionNodeFactory();
+		SourceFileSettings = new PartitionNodeFactory();
 		b4 = true;
 	}
 
-	protected override CMakeEditManager CreateModelBuilder() => new EspIdfProject3(this);
+	protected override CMakeEditManager CreateTargetTracker() => new EspIdfProject3(this);
 
 	protected override Func<BuildOptions, bool> CreateBuildMessageFilter(PathSegments segments, BuildEnvironment2 environment)
 	{
@@ -134,15 +134,15 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	}
 
 	protected override void FillDebugInfo(
-		IDELevelProjectInfoForDebugging generatorInfo, lc1 configuration, CMakeTargetItem item)
+		IDELevelProjectInfoForDebugging generatorInfo, BuildConfigurationBase configuration, CMakeTargetItem item)
 	{
 		base.FillDebugInfo(generatorInfo, configuration, item);
 		try
 		{
-			string dir = ProjectInfo?.i;
+			string dir = ProjectInfo?.BuildDirectory;
 			if (dir == null)
 				throw new Exception("Unable to determine CMake build directory");
-			ESPIDFFlasherArgs data = (ProjectInfo ?? throw new Exception("Unknown flasher args")).j;
+			ESPIDFFlasherArgs data = (ProjectInfo ?? throw new Exception("Unknown flasher args")).FlasherArgs;
 			generatorInfo.AdditionalEmbeddedVariables = CheckoutLocator.c(data, dby, dir);
 		}
 		catch (Exception ex)
@@ -153,9 +153,9 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 	public ToolchainInfo ModelSubsystem => dby?.m2;
 
-	protected override void ConfigureBuildInfo(IDELevelProjectInfoForBuilding buildInfo, lc1 configuration)
+	protected override void FillProjectInfo(IDELevelProjectInfoForDebugging buildInfo, BuildConfigurationBase configuration)
 	{
-		base.ConfigureBuildInfo(buildInfo, configuration);
+		base.FillProjectInfo(buildInfo, configuration);
 		if (buildInfo.CMakeInfo != null)
 		{
 			buildInfo.CMakeInfo.ShowMemoryUsageOutput = true;
@@ -172,15 +172,15 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 			var extension = new CMakeSpecificIDEInfo.ESPIDFExtension
 			{
-				SDKConfigFile = ProjectInfo?.e,
-				ProjectDescription = ProjectInfo?.a
+				SDKConfigFile = ProjectInfo?.SdkConfigPath,
+				ProjectDescription = ProjectInfo?.Description
 			};
 			buildInfo.CMakeInfo.Extension = extension;
 
 			if (IsUnitTestMode)
 			{
 				buildInfo.CMakeInfo.HasUnitTests = true;
-				IEnumerable<ProjectModel2.ProjectTarget> targets = ProjectInfo?.n;
+				IEnumerable<ProjectModel2.ProjectTarget> targets = ProjectInfo?.Components;
 				if (targets == null)
 					extension.TestableComponents = null;
 				else
@@ -190,7 +190,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			}
 		}
 
-		EspIdfSdk sdk = FindSdk();
+		EspIdfLocations sdk = FindSdk();
 		if (sdk != null)
 		{
 			IdfProjectConfig project = ProjectInfo;
@@ -199,8 +199,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				// The GDB name is the monitor tool prefix plus "gdb" and the platform extension,
 				// e.g. "xtensa-esp32-elf-gdb.exe" on Windows. The first matching directory in the
 				// export path order wins.
-				string gdbName = project.a?.monitor_toolprefix + "gdb" + Platform2.ExecutableExtension;
-				EspIdfLocations.ExportEnvironment environment = sdk.j(project.k);
+				string gdbName = project.Description?.monitor_toolprefix + "gdb" + Platform2.ExecutableExtension;
+				EspIdfLocations.ExportEnvironment environment = sdk.GetExportEnvironment(project.IdfPath);
 				Diagnostics2.Log.Info($"Trying to locate {gdbName} for debugging {((CMakeProjectModel)this).x}...");
 				foreach (string dir in environment.Paths)
 				{
@@ -216,13 +216,13 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 	}
 
-	private EspIdfSdk FindSdk()
+	private EspIdfLocations FindSdk()
 	{
-		if (dby?.m2?.e1 is EspIdfSdk sdk)
+		if (dby?.m2?.e1 is EspIdfLocations sdk)
 			return sdk;
 
 		if (dby?.d != null)
-			return yf4.a(AppHost.FrameworkCatalog.SdkManager);
+			return AppHost.FrameworkCatalog.SdkManager;
 
 		return null;
 	}
@@ -245,9 +245,9 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		base.OnBeforeStateApplied(segments, configuration, mode);
 		try
 		{
-			if (mode == NodeMode.d)
+			if (mode == NodeMode.Loaded)
 			{
-				// Only NodeMode.d records IDF_PATH. OnBeforeBuild later compares against this
+				// Only a loaded project records IDF_PATH. OnBeforeBuild later compares against this
 				// value to detect a switch to another checkout.
 				string idfPath = configuration.EnvironmentVariables?.FirstOrDefault(x => x.VariableName == "IDF_PATH")?.Value;
 				if (idfPath != null && configuration.BuildDirectory != null)
@@ -257,6 +257,17 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		catch (Exception ex)
 		{
 			Diagnostics2.Log.Error(ex, "failed to save cached ESP-IDF CMake project info");
+		}
+
+		try
+		{
+			// The partition table view is refreshed once the configure run is over (its log is
+			// closed when the project is no longer loading). Errors are ignored.
+			if (mode != NodeMode.Loading)
+				_partitionTableItem?.Refresh();
+		}
+		catch
+		{
 		}
 	}
 
@@ -310,19 +321,19 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 	private void UpdateSpiffsItems(IdfProjectConfig projectInfo)
 	{
-		foreach (BuildProject spiffs in projectInfo.f.Values)
+		foreach (BuildProject spiffs in projectInfo.Projects.Values)
 		{
 			// Failures are swallowed per image, so one broken SPIFFS target does not hide the
 			// others.
 			try
 			{
-				if (spiffs.b != null)
+				if (spiffs.Settings != null)
 				{
-					string sourceDir = PropertyExtensions.GetString(ModelBuilder.GetTargetProperties(spiffs.b).f("spiffs.source", true));
+					string sourceDir = PropertyExtensions.GetString(ModelBuilder.GetTargetProperties(spiffs.Settings).f("spiffs.source", true));
 					if (sourceDir != null)
 					{
-						string targetDir = MatchesTarget(spiffs.b, null, false);
-						spiffs.c = new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.ContainerNode(
+						string targetDir = MatchesTarget(spiffs.Settings, null, false);
+						spiffs.Node = new SourceNodeBase<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>.ContainerNode(
 							new FolderInfo(targetDir, PathKind.a).c(sourceDir), (IIdentifiable[])null, (IItemOwner)spiffs)
 						{
 							CollapsedIcon = CMakeImageIndex.File_Generic
@@ -339,7 +350,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		{
 			n62 nodeUpdater = new n62(dbx, dby);
 			nodeUpdater.q<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(
-				DataExtensions.WhereNotNullArray(projectInfo.f.Values.Select(p => p.c)));
+				DataExtensions.WhereNotNullArray(projectInfo.Projects.Values.Select(p => p.Node)));
 		}
 		catch
 		{
@@ -367,7 +378,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		if (idfPath != null)
 			idfPath = Path.GetFullPath(idfPath);
 
-		IdfProjectConfig result = new IdfProjectConfig { i = configuration.BuildDirectory, h = configuration.SourceDirectory, k = idfPath };
+		IdfProjectConfig result = new IdfProjectConfig { BuildDirectory = configuration.BuildDirectory, SourceDirectory = configuration.SourceDirectory, IdfPath = idfPath };
 
 		try
 		{
@@ -376,8 +387,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			// A relative config_file is resolved against configuration.SourceDirectory, not the build directory.
 			if (!Path.IsPathRooted(configFile))
 				configFile = Path.Combine(configuration.SourceDirectory, configFile);
-			result.e = Path.GetFullPath(configFile);
-			result.a = description;
+			result.SdkConfigPath = Path.GetFullPath(configFile);
+			result.Description = description;
 		}
 		catch (Exception ex)
 		{
@@ -386,22 +397,20 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		try
 		{
-			if (result.e != null && File.Exists(result.e))
+			if (result.SdkConfigPath != null && File.Exists(result.SdkConfigPath))
 			{
-				McuMessage kconfig = new McuMessage(new global::b.z[0], h34.b, result.e, (VisualGDB.GUI.Portable.Common.Models.KConfigPreferenceCollection)null, (string)null, (string)null);
-				kconfig.g("IDF_CMAKE", "1");
-				result.l = kconfig;
+				result.SdkConfig = new SdkConfigFile(result.SdkConfigPath);
 			}
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.Log.Error(ex, "failed to parse " + result.e);
+			Diagnostics2.Log.Error(ex, "failed to parse " + result.SdkConfigPath);
 		}
 
 		// The project must contain an EXECUTABLE target, otherwise the whole model update falls
 		// back to the base implementation.
-		result.m = model.z.FirstOrDefault(t => t.y.type == "EXECUTABLE") ?? throw new Exception("Failed to locate the primary target of the ESP-IDF project");
-		result.o.f = (state as StringListSettings)?.Entries;
+		result.ExecutableTarget = model.z.FirstOrDefault(t => t.y.type == "EXECUTABLE") ?? throw new Exception("Failed to locate the primary target of the ESP-IDF project");
+		result.UserComponents.Labels = (state as StringListSettings)?.Entries;
 
 		var targetsByDirectory = new Dictionary<string, ProjectModel2.ProjectTarget>(StringComparer.InvariantCultureIgnoreCase);
 		foreach (ProjectModel2.ProjectTarget target in model.z)
@@ -436,12 +445,12 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 						string name = target.y.name;
 						RegexMatch match;
 						// The first regex group is the image name. The build and program targets
-						// of one SPIFFS image share a single entry in result.f, created on first
+						// of one SPIFFS image share a single entry in result.Projects, created on first
 						// use.
 						if ((match = AppHost.FrameworkCatalog.SdkManager.x.a_2.SPIFFSBuildTarget.Match(name)).Success)
-							DataExtensions.GetOrInsertNew(result.f, match.Groups[1].Value).b = target;
+							DataExtensions.GetOrInsertNew(result.Projects, match.Groups[1].Value).Settings = target;
 						else if ((match = AppHost.FrameworkCatalog.SdkManager.x.a_2.SPIFFSProgramTarget.Match(name)).Success)
-							DataExtensions.GetOrInsertNew(result.f, match.Groups[1].Value).a = target;
+							DataExtensions.GetOrInsertNew(result.Projects, match.Groups[1].Value).ProgramTarget = target;
 					}
 				}
 			}
@@ -452,7 +461,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		try
 		{
-			result.j = ReadFlasherArgs(configuration.BuildDirectory);
+			result.FlasherArgs = ReadFlasherArgs(configuration.BuildDirectory);
 		}
 		catch (Exception ex)
 		{
@@ -461,7 +470,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		foreach (ProjectModel2.ProjectTarget target in model.z)
 		{
-			if (target == result.m)
+			if (target == result.ExecutableTarget)
 				continue;
 
 			if (target.y.type == "STATIC_LIBRARY")
@@ -496,25 +505,25 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 					GetHostState(target).d(parent, true);
 				}
 				else if (isInsideIdf)
-					result.c.d(target);
-				else if (result.b == null && IsMainComponent(target.y, settings))
-					result.b = target;
+					result.IdfComponents.Targets.Add(target);
+				else if (result.MainComponent == null && IsMainComponent(target.y, settings))
+					result.MainComponent = target;
 				else
-					result.o.d(target);
+					result.UserComponents.Targets.Add(target);
 			}
 			else
-				result.d.d(target);
+				result.OtherTargets.Targets.Add(target);
 		}
 
 		// If no main component matched, the first ordinary user component is promoted and removed
 		// from that list so it is not shown twice. A project made only of ESP-IDF components is
 		// rejected.
-		if (result.b == null)
+		if (result.MainComponent == null)
 		{
-			if (result.o.e.Count > 0)
+			if (result.UserComponents.Targets.Count > 0)
 			{
-				result.b = result.o.e[0];
-				result.o.e.RemoveAt(0);
+				result.MainComponent = result.UserComponents.Targets[0];
+				result.UserComponents.Targets.RemoveAt(0);
 			}
 			else
 				throw new Exception("Could not find any components outside the ESP-IDF folder");
@@ -646,7 +655,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			case ProjectTreeCommand.OpenComponentMakefile:
 				{
 					IQueryBuilder queryBuilder = ((CMakeProjectModel)this).k5;
-					ProjectModel2.ProjectTarget target = item?.Target ?? ProjectInfo?.b;
+					ProjectModel2.ProjectTarget target = item?.Target ?? ProjectInfo?.MainComponent;
 					// Opens CMakeLists.txt of the selected target, or of the main component when
 					// nothing is selected.
 					queryBuilder.Append(h1(target?.b1 + "/CMakeLists.txt").d(), false);
@@ -692,8 +701,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	{
 		// Source lookups for the executable are redirected to the main component, whose directory
 		// holds the user's sources.
-		if (target == ProjectInfo?.m)
-			target = ProjectInfo.b ?? throw new Exception("Could not find main component for ESP-IDF project.");
+		if (target == ProjectInfo?.ExecutableTarget)
+			target = ProjectInfo.MainComponent ?? throw new Exception("Could not find main component for ESP-IDF project.");
 
 		return base.MatchesTarget(target, sourceFile, forDwarfDebugInfo);
 	}
@@ -713,11 +722,19 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		BuildTargetByName("flash");
 	}
 
-	public override CMakeTargetItem[] Targets
+	/// <summary>
+	/// Opens the serial terminal of the device, with the project's device terminal settings.
+	/// </summary>
+	public void Complete()
+	{
+		AppHost.ActionRunner.ActiveSession.OpenDeviceTerminal(ProjectSettings.DeviceTerminalSettings, ProjectSettings, null, null);
+	}
+
+	public override CMakeTargetItem[] TargetNodes
 	{
 		get
 		{
-			CMakeTargetItem[] items = base.Targets;
+			CMakeTargetItem[] items = base.TargetNodes;
 			// The main item is replaced by its inner item in the returned list.
 			for (int i = 0; i < items.Length; i++)
 			{
@@ -728,14 +745,14 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 	}
 
-	protected override bool IsNonUtilityTarget(ProjectModel2.ProjectTarget target)
+	protected override bool IsBuildableTarget(ProjectModel2.ProjectTarget target)
 	{
 		// The executable is never treated as a non-utility target. Its sources are shown through
 		// the main component instead.
 		if (target?.y.type == "EXECUTABLE")
 			return false;
 
-		return base.IsNonUtilityTarget(target);
+		return base.IsBuildableTarget(target);
 	}
 
 	public bool IsUnitTestMode => ActiveConfiguration is UnresolvedComponentTarget;
@@ -776,21 +793,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		return _partitionTableItem = new PartitionTableItem(this, partitionTable);
 	}
 
-	protected override void DisposeOutputTracker(un1 tracker)
-	{
-		base.DisposeOutputTracker(tracker);
-		try
-		{
-			// The partition table view is refreshed after output tracking ends. Errors are ignored
-			// so disposal always completes.
-			_partitionTableItem?.Refresh();
-		}
-		catch
-		{
-		}
-	}
 
-	private class UnresolvedComponentTarget : lc1
+	private class UnresolvedComponentTarget : BuildConfigurationBase
 	{
 		public UnresolvedComponentTarget(CMakeProject project, string path)
 			: base(project, md4.k(path), (string)null)
@@ -798,8 +802,15 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 	}
 
+	/// <summary>
+	/// The build's flasher_args.json: the images to program by their offsets (paths relative to
+	/// the build directory) and the esptool write_flash options.
+	/// </summary>
 	public partial struct ESPIDFFlasherArgs
 	{
+		public Dictionary<string, string> flash_files;
+		public string[] write_flash_args;
+
 		/// <summary>
 		/// Produces flasher arguments as offset/path pairs followed by write_flash_args. With
 		/// flash_files {"0x1000": "bootloader/bootloader.bin"} and buildDir C:\b, it yields

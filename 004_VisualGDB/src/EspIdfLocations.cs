@@ -142,6 +142,12 @@ public class EspIdfLocations : BuildCommand
 		}
 	}
 
+	/// <summary>
+	/// The paths and variables that ESP-IDF's export script sets for a checkout: its tools.json's
+	/// tools as installed under the tools directory.
+	/// </summary>
+	public ExportEnvironment GetExportEnvironment(string idfPath) => LoadToolsDefinition(idfPath).GetEnvironment(EffectiveBaseDirectory);
+
 	public SearchLocation[] ToolSearchLocations => new SearchLocation[]
 	{
 		new SearchLocation(CheckoutRoot, "IDF checkouts"),

@@ -2,6 +2,7 @@ using MeldeTia.Tools;
 using GardaTec.Dialogs;
 using ZalmeZa.CodeModel;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using VisualGDB.Common_GUI.WPF;
@@ -10,6 +11,20 @@ using Path = System.IO.Path;
 
 internal partial class EspIdfProject3 : CMakeEditManager
 {
+	/// <summary>
+	/// The ESP-IDF project whose scripts are edited; the component directories added and the test
+	/// components created since the last reload (kept as loaded targets until ClearTargets).
+	/// </summary>
+	readonly EspIdfCMakeProjectModel Project;
+	readonly HashSet<string> m_ComponentRefDirs = new HashSet<string>();
+	readonly HashSet<string> m_ExcludedComponents = new HashSet<string>();
+
+	public EspIdfProject3(EspIdfCMakeProjectModel project)
+		: base(project)
+	{
+		Project = project;
+	}
+
 	protected override ComponentLocation GetBaseDefinitions()
 	{
 		return new ComponentLocation(System.IO.Path.Combine(((CMakeProject)Project).Toolchain.Definition.Directory, "espidf"), Diagnostics2.Log, base.GetBaseDefinitions());
@@ -18,12 +33,12 @@ internal partial class EspIdfProject3 : CMakeEditManager
 	{
 		// The root target maps to the main component so that edits land in the main component's
 		// CMakeLists.txt.
-		if (ReferenceEquals(component, Project.ProjectInfo?.RootTarget))
+		if (ReferenceEquals(component, Project.ProjectInfo?.ExecutableTarget))
 			component = Project.ProjectInfo?.MainComponent ?? throw new System.Exception("Failed to locate main ESP-IDF component");
 	}
 	public VariableModel.IRegistry LoadCMakeFile()
 	{
-		var d = Project.ProjectInfo?.MainSourceDir;
+		var d = Project.ProjectInfo?.SourceDirectory;
 		if (d == null)
 			throw new System.Exception("Unknown main source directory");
 		var main = new FolderInfo(d, PathKind.Directory);
@@ -35,7 +50,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 
 	public void AddComponent(AddKind a)
 	{
-		var dir = Project.ProjectInfo?.MainSourceDir;
+		var dir = Project.ProjectInfo?.SourceDirectory;
 		if (dir == null)
 			throw new System.Exception("Unknown main source directory");
 
@@ -146,7 +161,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 
 	public void AddToProjectStatement(string a)
 	{
-		var dir = Project.ProjectInfo?.MainSourceDir;
+		var dir = Project.ProjectInfo?.SourceDirectory;
 		if (dir == null)
 			throw new System.Exception("Unknown main source directory");
 
@@ -187,7 +202,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 
 	public void RemoveComponent(ProjectModel2.ProjectTarget component, bool DeleteFiles)
 	{
-		var dir = Project.ProjectInfo?.MainSourceDir;
+		var dir = Project.ProjectInfo?.SourceDirectory;
 		if (dir == null)
 			throw new System.Exception("Unknown main source directory");
 

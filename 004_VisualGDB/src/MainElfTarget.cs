@@ -27,17 +27,17 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 
 	public override FileLocation Value2 => new FileLocation(((CMakeProjectModel)project).ProjectFileName);
 
-	protected override void AddSettingsPages(List<SourceFileItem> pages)
+	protected override void AddSettingsPages(List<PropertyPageEntry> pages)
 	{
 		base.AddSettingsPages(pages);
 		// Decrementing i after RemoveAt keeps the next page from being skipped. Debug settings
 		// pages are removed because debugging is set per project.
 		for (int i = 0; i < pages.Count; i++)
 		{
-			if (pages[i].Content is CMakeTargetItem.TargetDebugSettingsObject)
+			if (pages[i].Page is CMakeTargetItem.TargetDebugSettingsObject)
 				pages.RemoveAt(i--);
 		}
-		pages.InsertRange(0, project.GetSolutionExplorerItems());
+		pages.InsertRange(0, project.CreateSolutionExplorerWrappers());
 	}
 
 	public override bool UpdateFilter(object node)

@@ -58,6 +58,7 @@ namespace VisualGDB.Backend.Subsystems
 		public ExtensionBase Extension;
 
 		[XmlInclude(typeof(EmbeddedCMakeExtension))]
+		[XmlInclude(typeof(ESPIDFExtension))]
 		public abstract class ExtensionBase
 		{
 		}
@@ -75,6 +76,23 @@ namespace VisualGDB.Backend.Subsystems
 			/// The device and BSP that the BSP target resolved to when the project was loaded.
 			/// </summary>
 			public ResolvedBSPParameters Resolved;
+		}
+
+		/// <summary>
+		/// What an ESP-IDF CMake project adds: its sdkconfig file, the build's project description
+		/// and, in unit test mode, the components whose tests are built (each with its test folder).
+		/// </summary>
+		public class ESPIDFExtension : ExtensionBase
+		{
+			public string SDKConfigFile;
+			public ESPIDFProjectDescription ProjectDescription;
+			public TestableComponentInfo[] TestableComponents;
+
+			public class TestableComponentInfo
+			{
+				public string ComponentName;
+				public string TestPath;
+			}
 		}
 
 		/// <summary>
