@@ -128,7 +128,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 		nodes = new IIdentifiable[] { projectConfig.SdkConfigNode, projectConfig.ComponentsNode }
 			.Concat(idfTarget.GetChildNodes(false))
 			.Concat(new IIdentifiable[] { CreatePartitionTable(), projectConfig.ExtrasNode })
-			.Concat(project.GetExtraProjectSections())
+			.Concat(project.GetSourceProviders())
 			.WhereNotNull();
 	}
 

@@ -44,7 +44,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 		var main = new FolderInfo(d, PathKind.Directory);
 
 		var file = GetProjectFile(string.Format("{0}/{1}", main, "CMakeLists.txt"));
-		var stmt = file.GetOrCreateVariable("EXTRA_COMPONENT_DIRS", "include", InsertPosition.End, false);
+		var stmt = file.GetOrCreateVariable("EXTRA_COMPONENT_DIRS", "include", InsertPosition.After, false);
 		return stmt;
 	}
 
@@ -57,7 +57,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 		var main = new FolderInfo(dir, PathKind.Directory);
 
 		var componentsStmt = LoadCMakeFile();
-		var currentlyAddedComponents = componentsStmt.Entries.ArraySelect(c => c.Value).WhereNotNullArray();
+		var currentlyAddedComponents = componentsStmt.Entries.ArraySelect(c => c.Label2).WhereNotNullArray();
 
 		string component;
 		if (a == AddKind.Empty || a == AddKind.Arduino)
@@ -65,7 +65,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 			// The new component goes in the first listed component directory that exists on disk.
 			// Entries containing "$" hold CMake variables and cannot be resolved here, and a
 			// directory check that throws counts as absent.
-			var defaultDir = currentlyAddedComponents?.Where(s => !s.Contains("$")).Select(s => Project.ResolvePath(main.Combine(s)).FullPath).FirstOrDefault(s =>
+			var defaultDir = currentlyAddedComponents?.Where(s => !s.Contains("$")).Select(s => Project.GetBrowseSettings(main.Combine(s).FullPath).LocalPath).FirstOrDefault(s =>
 			{
 				try
 				{
@@ -78,7 +78,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 			});
 			// If no listed directory exists, "components" under the main source root is used.
 			if (defaultDir == null)
-				defaultDir = Project.ResolvePath(main.Combine("components")).FullPath;
+				defaultDir = Project.GetBrowseSettings(main.Combine("components").FullPath).LocalPath;
 			if (a == AddKind.Empty)
 			{
 				var items = new[] { new AddNewProjectItemWindow.Item() { Name = "ESP-IDF Component", Type = AddNewProjectItemWindow.ItemType.StaticLibrary, FileNameBase = "Component" } };
@@ -103,7 +103,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 					File.WriteAllText(cmakeLists, prefix + $"\nidf_component_register(SRCS \"{result.FinalName}.cpp\" INCLUDE_DIRS \".\")\n");
 				else
 					File.WriteAllText(cmakeLists, prefix + $"\nset(COMPONENT_SRCS \"{result.FinalName}.cpp\")\nset(COMPONENT_ADD_INCLUDEDIRS \".\")\n\nregister_component()\n");
-				component = AppendComponentRefDir(Project.ResolvePath(main.RootPath).FullPath, componentDir);
+				component = AppendComponentRefDir(Project.GetBrowseSettings(main.RootPath.FullPath).LocalPath, componentDir);
 			}
 			else
 			{
@@ -117,17 +117,17 @@ internal partial class EspIdfProject3 : CMakeEditManager
 
 				var gitCmd = GitCommandBuilder.Create(EspressifToolchainInfo.FromToolchain(Project.ModelSubsystem ?? throw new System.Exception("No toolchain")), defaultDir, "clone --recursive https://github.com/espressif/arduino-esp32.git arduino");
 				ProgramRunner.ExecuteAndCaptureOutput(gitCmd, "Cloning Arduino Core", "Failed to clone Arduino core. Check git output.", null);
-				if (Dialogs2.ShowQuestionBox("ESP32 Arduino core cloned and referenced successfully. Do you want to view the instructions on integrating it into the project?"))
+				if (Dialogs2.AskYesNo("ESP32 Arduino core cloned and referenced successfully. Do you want to view the instructions on integrating it into the project?"))
 					HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.Esp32ArduinoComponent);
 
-				component = AppendComponentRefDir(Project.ResolvePath(main.RootPath).FullPath, arduinoCoreDir);
+				component = AppendComponentRefDir(Project.GetBrowseSettings(main.RootPath.FullPath).LocalPath, arduinoCoreDir);
 			}
 		}
 		else
 		{
 			// For an existing component the user picks its CMakeLists.txt, and the component is
 			// that file's directory. A cancelled dialog aborts the whole operation.
-			var selection = Project.BrowseForFiles(Project.ResolvePath(main.Combine("components")), "CMake files|CMakeLists.txt", Project.ResolvePath(main.RootPath), out string[] _);
+			var selection = Project.BrowseForFiles(Project.GetBrowseSettings(main.Combine("components").FullPath), "CMake files|CMakeLists.txt", Project.GetBrowseSettings(main.RootPath.FullPath), out string[] _);
 			var exe = selection?.FirstOrDefault()?.FilePath;
 			if (exe == null)
 				throw new OperationCanceledException();
@@ -142,11 +142,11 @@ internal partial class EspIdfProject3 : CMakeEditManager
 		// skipped, and a folder already listed is not added twice.
 		if (targetDir != "components")
 			if (currentlyAddedComponents == null || !currentlyAddedComponents.Contains(targetDir))
-				componentsStmt.Find(null, InsertPosition.End, targetDir);
+				componentsStmt.Find(null, InsertPosition.After, targetDir);
 		// The full path is recorded in m_ComponentRefDirs, which keeps HasLoadedTargets true and
 		// is passed on by ApplyTargetOverrides until ClearTargets runs.
 		m_ComponentRefDirs.Add(PathUtil2.ToFullPath(component));
-		Project.ReloadConfigurationState();
+		Project.Reconfigure();
 	}
 
 	private string AppendComponentRefDir(string baseDir, string component)
@@ -168,7 +168,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 		var main = new FolderInfo(dir, PathKind.Directory);
 
 		var file = GetProjectFile(string.Format("{0}/{1}", main, "CMakeLists.txt"));
-		var stmt = file.Statements.FirstOrDefault(s => s.Type == "project") ?? throw new System.Exception("Failed to locate the project statement");
+		var stmt = file.Statements.FirstOrDefault(s => s.Name == "project") ?? throw new System.Exception("Failed to locate the project statement");
 		// The argument is appended to the top-level project() statement, and ScheduleModifications
 		// queues the change for writing.
 		stmt.RawItem.AddArguments(new CMakeArgument[] { new CMakeArgument.CMakeArgumentValue(a, true, NewCMakeParser) });
@@ -198,7 +198,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 
 	protected override bool HasLoadedTargets => base.HasLoadedTargets || m_ComponentRefDirs.Count > 0 || m_ExcludedComponents.Count > 0;
 
-	private bool UsingNewESPIDFExtBuildSystem => Project.Targets.FirstOrDefault(t => t.Target.Backtrace?.FirstOrDefault(e => e.StatementName == "idf_component_register")?.StatementName != null) != null;
+	private bool UsingNewESPIDFExtBuildSystem => Project.TargetNodes.FirstOrDefault(t => t.Target?.BacktraceEntries?.Any(e => e.StatementName == "idf_component_register") == true) != null;
 
 	public void RemoveComponent(ProjectModel2.ProjectTarget component, bool DeleteFiles)
 	{
@@ -209,13 +209,13 @@ internal partial class EspIdfProject3 : CMakeEditManager
 		var main = new FolderInfo(dir, PathKind.Directory);
 
 		var file = GetProjectFile(string.Format("{0}/{1}", main, "CMakeLists.txt"));
-		var componentDir = Project.ResolvePath(component.SourceDirectory).FullPath;
+		var componentDir = Project.GetBrowseSettings(component.SourceDirectory).LocalPath;
 		// The component directory is reduced to its parent, in the same relative or GDB-path form
 		// that AddComponent writes, so the lookup below matches the stored value.
-		var relativePath = PathUtil2.ParentDirectory(AppendComponentRefDir(Project.ResolvePath(main.RootPath).FullPath, componentDir));
-		var componentsStmt = file.GetOrCreateVariable("EXTRA_COMPONENT_DIRS", null, InsertPosition.End, false);
+		var relativePath = PathUtil2.ParentDirectory(AppendComponentRefDir(Project.GetBrowseSettings(main.RootPath.FullPath).LocalPath, componentDir));
+		var componentsStmt = file.GetOrCreateVariable("EXTRA_COMPONENT_DIRS", null, InsertPosition.After, false);
 
-		var componentParameter = componentsStmt.Entries?.FirstOrDefault(c => c.Value == relativePath);
+		var componentParameter = componentsStmt.Entries?.FirstOrDefault(c => c.Label2 == relativePath);
 		// Without deleting files, the component can only be removed through its
 		// EXTRA_COMPONENT_DIRS entry, so a missing entry is an error. With DeleteFiles the files
 		// are removed even when no entry exists.
@@ -242,7 +242,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 				removeInCmake = true;
 			else if (DeleteFiles)
 				removeInCmake = false;
-			else if (Dialogs2.ShowQuestionBox($"Removing this component from the project will remove {siblingComponentCount} other components in {componentsDir} as well.\nProceed with the removal?"))
+			else if (Dialogs2.AskYesNo($"Removing this component from the project will remove {siblingComponentCount} other components in {componentsDir} as well.\nProceed with the removal?"))
 				removeInCmake = true;
 			else
 				return;
@@ -250,9 +250,9 @@ internal partial class EspIdfProject3 : CMakeEditManager
 			if (removeInCmake)
 				componentsStmt.Contains(componentParameter);
 		}
-		((TargetState)GetOrCreateTargetRecord(ref component, ResolveMode.Remove, UpdateFlags.None)).IsModified = true;
+		GetOrCreateTargetRecord(ref component, ResolveMode.Remove, UpdateFlags.None).IsPendingDeletion = true;
 
-		Project.ReloadConfigurationState();
+		Project.Reconfigure();
 	}
 
 	public override ItemReferenceRenamer ApplyTargetOverrides(ProjectModel2 p, out ProjectStateData editingApi)
@@ -275,7 +275,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 
 	protected override bool CanEditTarget(ProjectModel2.ProjectTarget component)
 	{
-		return component.Definition.type == "UTILITY";
+		return component.RawModel.type == "UTILITY";
 	}
 
 	public void CreateTestComponent(ProjectModel2.ProjectTarget component)
@@ -298,7 +298,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 		string testFileName = "test_" + compName;
 		// A C++ test file is generated if the component has at least one .cpp source; for example,
 		// a component "led" with only .c sources gets test/test_led.c.
-		if(component.Configuration.Sources?.FirstOrDefault(c => c.Extension?.Matches(".cpp", true) ?? false) != null)
+		if(component.BuildData?.Sources?.FirstOrDefault(c => c.File?.HasExtension(".cpp", false) ?? false) != null)
 			testFileName += ".cpp";
 		else
 			testFileName += ".c";
@@ -315,9 +315,9 @@ internal partial class EspIdfProject3 : CMakeEditManager
 
 		Project.ApplyUnitTestSelection(new[] { compName }, true);
 
-		((CMakeProjectModel)Project).Save();
+		((CMakeProjectModel)Project).SaveSettings();
 
-		Project.ReloadConfigurationState();
+		Project.Reconfigure();
 	}
 
 	public void CreateSpiffsImage(string name, string dir, bool addToProject)
@@ -327,14 +327,14 @@ internal partial class EspIdfProject3 : CMakeEditManager
 		// for the main component, with forward slashes for CMake.
 		string parition = NativePath.GetRelativePath2(Project.MatchesTarget(mainComponent, null, false), dir, false).Replace('\\', '/');
 
-		var file = GetProjectFile(mainComponent.CMakeInfo.Statement.File.RawFilePath);
+		var file = GetProjectFile(mainComponent.BuildRule.Location.RawFilePath);
 		var spiffsStmt = new BuildRequest()
 		{
-			Command = "spiffs_create_partition_image",
+			Name = "spiffs_create_partition_image",
 			Arguments = MeldeTia.Tools.DataExtensions.WhereNotNullArray(new string[] { name, parition, addToProject ? "FLASH_IN_PROJECT" : null })
 		};
-		file.InsertStatement(InsertPosition.End, null, spiffsStmt, out _);
-		Project.ReloadConfigurationState();
+		file.InsertStatement2(InsertPosition.After, null, spiffsStmt, out _);
+		Project.Reconfigure();
 		System.IO.Directory.CreateDirectory(dir); //Avoid CMake errors about missing directories
 	}
 

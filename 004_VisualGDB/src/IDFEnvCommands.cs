@@ -13,6 +13,13 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 internal class ZephyrTarget : CMakeEditManager
 {
     readonly List<string> mNewLibraries = new List<string>();
+    readonly NRFConnectCMakeProject Project;
+
+    public ZephyrTarget(NRFConnectCMakeProject project)
+        : base(project)
+    {
+        Project = project;
+    }
 
     protected override ComponentLocation GetBaseDefinitions() { return new ComponentLocation(Path.Combine(Project.Environment.Settings.SDKDirectory, "nrfconnect"), Diagnostics2.Log, base.GetBaseDefinitions()); }
 
@@ -20,9 +27,9 @@ internal class ZephyrTarget : CMakeEditManager
     {
         // Edits aimed at the root target go to the main component instead, and that component must
         // exist.
-        if (target == Project.CurrentTargets?.RootTarget)
+        if (target == Project.CurrentTargets?.ELFTarget)
         {
-            ProjectModel2.ProjectTarget mainComponent = Project.CurrentTargets?.MainComponent;
+            ProjectModel2.ProjectTarget mainComponent = Project.CurrentTargets?.AppTarget;
             if (mainComponent == null)
                 throw new Exception("Failed to locate main ESP-IDF component");
             target = mainComponent;

@@ -67,7 +67,7 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 		models = new IIdentifiable[] { m_Targets.ZephyrKernelTargets, m_Targets.AppLibraryTargets }
 			.Concat(m_AppComponent.GetChildNodes(false))
 			.Concat(new IIdentifiable[] { m_Targets.NonAppComponent })
-			.Concat(project.GetExtraProjectSections());
+			.Concat(project.GetSourceProviders());
 	}
 
 	public bool IsEnabled { get; private set; }

@@ -28,11 +28,11 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		s_ToolchainFilter = new ToolchainFilter(ToolchainType.ArmEmbeddedGCC, "arm-none-eabi;arm-eabi", null);
 	}
 
-	public NRFConnectCMakeProject(ProjectHost host, VisualGDBProjectSettings2 settings, CMakeBuildSubsystemSettings.NRFConnectSettings des) : base(host, settings, null)
+	public NRFConnectCMakeProject(CMakeProjectService host, VisualGDBProjectSettings2 settings, CMakeBuildSubsystemSettings.NRFConnectSettings des) : base(host, settings)
 	{
 		m_Settings = des;
 		ForceBuildBeforeDebug = true;
-		ProjectSettingsList = new BindingFactory();
+		SourceFileSettings = new BindingFactory();
 	}
 
 	public TargetSet CurrentTargets { get; private set; }
@@ -77,9 +77,9 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		{
 			bool isKernel = rules.ZephyrKernelProject.IsMatch(conf.configuration ?? "");
 			if (isKernel)
-				ret.ZephyrKernelTargets.link_libraries = conf.link_libraries;
-			else if (ret.AppLibraryTargets.link_libraries == null)
-				ret.AppLibraryTargets.link_libraries = conf.link_libraries;
+				ret.ZephyrKernelTargets.Files = conf.link_libraries;
+			else if (ret.AppLibraryTargets.Files == null)
+				ret.AppLibraryTargets.Files = conf.link_libraries;
 
 			foreach (var t in conf.SortedTargets)
 			{
@@ -158,7 +158,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		return conf;
 	}
 
-	protected override CMakeEditManager CreateModelBuilder()
+	protected override CMakeEditManager CreateTargetTracker()
 	{
 		return new ZephyrTarget(this);
 	}
@@ -176,7 +176,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			.ToArray();
 	}
 
-	protected override void OnCodeModelPreview(CodeModelSnapshot snapshot)
+	protected override void OnCodeModelPreview(CodeModelResult snapshot)
 	{
 		// Exchange takes the backup list exactly once. A second preview finds null and restores
 		// nothing.
@@ -191,7 +191,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 	/// The cache is accepted only if the snapshot still sorts into a target set without throwing,
 	/// the same check the live model gets.
 	/// </summary>
-	protected override bool IsCacheValid(CodeModelSnapshot snapshot, CMakeConfiguration configuration, CacheValidationContext context)
+	protected override bool CanReuseCache(CodeModelResult snapshot, CMakeConfiguration configuration, BuildConfigurationBase context)
 	{
 		if (snapshot == null || !CheckCacheConsistency(false, context))
 			return false;
@@ -289,9 +289,9 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		}
 	}
 
-	public override IEnumerable<IIdentifiable> GetExtraProjectSections()
+	public override IEnumerable<IIdentifiable> GetSourceProviders()
 	{
-		var result = base.GetExtraProjectSections();
+		var result = base.GetSourceProviders();
 
 		var ext = ((ProjectContext4)Engine)?.Configuration.Project.Extension as NRFConnectProjectSubsystemSettingsExtension;
 		if (ext != null)
@@ -309,7 +309,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		return result;
 	}
 
-	public IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(MissingHeaderFile[] missingHeaderFiles, bool userHasJustFixedSomething)
+	public override IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(GalleRio.CppEngine.MissingHeaderFile[] missingHeaderFiles, bool userHasJustFixedSomething)
 	{
 		// Only a missing syscall_list.h triggers the tip; one tip instance is created and reused.
 		var missingFile = missingHeaderFiles?.FirstOrDefault(f => PathUtil2.ToFullPath(f.Name).ToLower() == "syscall_list.h");
@@ -347,45 +347,47 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		if (ext.BoardRoot == null)
 			ext.BoardRoot = "$(ProjectDir)";
 		// The state reset makes the next configure pick up the local board copy.
-		ResetProjectState(true);
+		Reconfigure(ReloadMode.ReloadModeClean);
 		Dialogs2.ShowMessage($"Board directory copied to {destination}.\nYou can now edit its contents to apply changes specific to your board.");
 	}
 
-	public class DeviceTreeOverlayItem : SettingsFileListNode<NRFConnectCMakeProject>
+	/// <summary>
+	/// The device tree overlay files of the project (DTC overlays), kept relative to the project's
+	/// directory in the active platform's settings; a change is saved and the project
+	/// reconfigured, so the build takes the new list.
+	/// </summary>
+	public class DeviceTreeOverlayItem : ItemFolder
 	{
-		readonly OpenFileDialogSettings m_DialogSettings;
+		readonly NRFConnectCMakeProject m_Owner;
 		readonly NRFConnectProjectSubsystemSettingsExtension m_Extension;
 
-		public DeviceTreeOverlayItem(NRFConnectCMakeProject owner, NRFConnectProjectSubsystemSettingsExtension ext) : base(owner)
+		public DeviceTreeOverlayItem(NRFConnectCMakeProject owner, NRFConnectProjectSubsystemSettingsExtension ext)
+			: base("DTC Overlay Files", new FolderInfo(Path.GetDirectoryName(owner.ProjectSettings.SavedFileName), PathKind.Directory))
 		{
-			m_DialogSettings = new OpenFileDialogSettings { Filter = "DTC overlay files (*.overlay)|*.overlay", Title = "Add Device Tree Overlay Files" };
+			m_Owner = owner;
 			m_Extension = ext;
-		}
-
-		public override Enum ItemKind => CMakeImageIndex.File_Generic;
-
-		public override string UniqueID => "nrfconnect://overlay_files";
-
-		public override string Title => "DTC Overlay Files";
-
-		public override OpenFileDialogSettings ItemSettings => m_DialogSettings;
-
-		public override AddNewProjectItemWindow.Item[] Templates =>
-			new AddNewProjectItemWindow.Item[]
+			ItemKind = CMakeImageIndex.File_Generic;
+			FileFilter = new Dravidor.GUI.Portable.Services.MultiFileBrowseRequest("Add Device Tree Overlay Files", "DTC overlay files (*.overlay)|*.overlay", Path.GetDirectoryName(owner.ProjectSettings.SavedFileName));
+			string fileName = Path.GetFileNameWithoutExtension(((CMakeProjectModel)owner).ProjectFileName) + ".overlay";
+			ItemTemplates = new AddNewProjectItemWindow.Item[]
 			{
 				new AddNewProjectItemWindow.Item
 				{
 					Name = "Device Tree Overlay File",
-					FileNameBase = Path.GetFileNameWithoutExtension(((CMakeProjectModel)SettingsOwner).ProjectFileName) + ".overlay",
+					FileNameBase = fileName,
 					Type = AddNewProjectItemWindow.ItemType.GenericFile,
-					Tag = new NewFileContents()
+					Tag = new FileTemplate
 					{
-						ContentsToWrite = "/* This is a sample DTC overlay file.\r\n   See https://docs.zephyrproject.org/latest/guides/dts/howtos.html#set-devicetree-overlays for more details */\r\n\r\n&spi0 {\r\n\tstatus = \"okay\";\r\n};"
+						FileName = fileName,
+						Contents = "/* This is a sample DTC overlay file.\r\n   See https://docs.zephyrproject.org/latest/guides/dts/howtos.html#set-devicetree-overlays for more details */\r\n\r\n&spi0 {\r\n\tstatus = \"okay\";\r\n};"
 					},
 				}
 			};
+		}
 
-		protected override string[] OverlayFiles
+		public override string UniqueID => "nrfconnect://overlay_files";
+
+		string[] OverlayFiles
 		{
 			get => m_Extension.OverlayFiles;
 			// Every change is saved and triggers a normal refresh, so the new overlay list takes
@@ -393,9 +395,50 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			set
 			{
 				m_Extension.OverlayFiles = value;
-				SettingsOwner.SaveSettings();
-				SettingsOwner.StartRefresh(CMakeProject.RefreshMode.Normal, null);
+				m_Owner.SaveSettings();
+				m_Owner.Reconfigure();
+				OnChanged();
 			}
+		}
+
+		public override IEnumerable<ComponentEntry> GetItems() => OverlayFiles.EnsureNotNull().Select(f => PathResolver.CreateEntry(f)).ToArray();
+
+		/// <summary>
+		/// A file that is listed already is not added twice.
+		/// </summary>
+		public override void AddFiles(string[] fullPaths)
+		{
+			var files = OverlayFiles.EnsureNotNull().ToList();
+			files.AddRange(fullPaths.Select(f => PathResolver.GetRelativePath(f)).Where(f => !files.Contains(f)).ToArray());
+			OverlayFiles = files.ToArray();
+		}
+
+		public override void RemoveItem(ComponentEntry item)
+		{
+			var files = OverlayFiles.EnsureNotNull().ToList();
+			if (files.RemoveAll(f => StringComparer.InvariantCulture.Compare(f, item.Path) == 0) > 0)
+				OverlayFiles = files.ToArray();
+		}
+
+		/// <summary>
+		/// The directory part of the entry stays; an entry without one becomes the new name.
+		/// </summary>
+		public override NodeResult RenameItem(ComponentEntry item, string newName)
+		{
+			var files = OverlayFiles.EnsureNotNull().ToArray();
+			for (int i = 0; i < files.Length; i++)
+			{
+				if (StringComparer.InvariantCulture.Compare(files[i], item.Path) != 0)
+					continue;
+
+				var old = files[i];
+				var leaf = old.LastIndexOfAny(new[] { '\\', '/' });
+				files[i] = leaf == -1 ? newName : old.Substring(0, leaf + 1) + newName;
+				OverlayFiles = files;
+				return new NodeResult { OldPath = new BrowseSettings(PathResolver.CreateEntry(old).FullPath), NewPath = new BrowseSettings(PathResolver.CreateEntry(files[i]).FullPath) };
+			}
+
+			return default(NodeResult);
 		}
 	}
 

@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using VisualGDB.ExternalProjectSubsystems.Embedded.NRFConnect;
+
+/// <summary>
+/// One group of an nRF Connect project's targets as the project tree shows it (TargetGroupNode):
+/// the libraries of the Zephyr kernel, those of the application, or the other targets; with the
+/// CMake files of the project they come from and the directory they are grouped by paths under.
+/// </summary>
+internal class ResourceReference : IIdentifiable
+{
+	public readonly string Name;
+	public readonly TargetType Type;
+	public readonly List<ProjectModel2.ProjectTarget> Components = new List<ProjectModel2.ProjectTarget>();
+	public string[] Files;
+	public string BaseDirectory;
+
+	public ResourceReference(string name, TargetType type)
+	{
+		Name = name;
+		Type = type;
+	}
+
+	public string UniqueID => "nrfconnect://groups/" + Type;
+
+	public void AddTarget(ProjectModel2.ProjectTarget target) => Components.Add(target);
+}
