@@ -33,6 +33,12 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 		UpdateFilter(config);
 	}
 
+	/// <summary>
+	/// The item of the main component, whose children the main node shows inline; the project's
+	/// target list names it in place of the main node.
+	/// </summary>
+	public StaticLibraryItem MainComponentItem => idfTarget;
+
 	public override bool CanRename() => true;
 
 	public override string GetEditLabel() => Label;

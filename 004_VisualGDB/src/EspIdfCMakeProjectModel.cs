@@ -23,6 +23,13 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	internal static readonly ToolchainFilter AnyEspToolchain = new ToolchainFilter(ToolchainType.Embedded, "xtensa-esp32-elf;esp32;xtensa-lx106-elf;esp8266", (ToolchainSubtype[])null);
 
 	private CMakeBuildSubsystemSettings.ESPIDFSettings _settings;
+
+	/// <summary>
+	/// The file in the build directory that records the IDF_PATH of the last configure run, and
+	/// the subfolder of a component that holds its unit tests.
+	/// </summary>
+	const string IdfPathFileName = "idf_path.txt";
+	const string TestSubdirectory = "test";
 	private PartitionTableItem _partitionTableItem;
 
 	public EspIdfCMakeProjectModel(CMakeProjectService host, VisualGDB.VisualGDBProjectSettings2 projectSettings, CMakeBuildSubsystemSettings.ESPIDFSettings IDFSettings)
@@ -60,7 +67,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		// The filter always returns true. The cache rebuild runs on every message it is given.
 		return el =>
 		{
-			environment.g_2("Rebuilding ESP-IDF environment cache...", false, null);
+			environment.WriteLine("Rebuilding ESP-IDF environment cache...", false, null);
 			cmakeSettings.k(segments, ReportOptions.Detailed);
 			return true;
 		};
@@ -107,7 +114,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		{
 			// This file is written by OnBeforeStateApplied and holds the IDF_PATH used by the last
 			// configure run.
-			string path = Path.Combine(configuration.BuildDirectory, n);
+			string path = Path.Combine(configuration.BuildDirectory, IdfPathFileName);
 			string idfPath = configuration.EnvironmentVariables?.FirstOrDefault(x => x.VariableName == "IDF_PATH")?.Value;
 
 			if (idfPath != null)
@@ -121,7 +128,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				if (StringComparer.InvariantCultureIgnoreCase.Compare(idfPath, old) != 0 && configuration.BuildDirectory.Length >
 					5) // Clean the extra paranoid way as the cache may refer to non-existent files after the initial checkout.
 				{
-					environment?.g_2($"ESP-IDF path changed from {old} to {idfPath}. Deleting {configuration.BuildDirectory}...", false, null);
+					environment?.WriteLine($"ESP-IDF path changed from {old} to {idfPath}. Deleting {configuration.BuildDirectory}...", false, null);
 					ProjectBuildBase.g(Path.GetFullPath(configuration.BuildDirectory), 5d);
 				}
 			}
@@ -143,7 +150,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			if (dir == null)
 				throw new Exception("Unable to determine CMake build directory");
 			ESPIDFFlasherArgs data = (ProjectInfo ?? throw new Exception("Unknown flasher args")).FlasherArgs;
-			generatorInfo.AdditionalEmbeddedVariables = CheckoutLocator.c(data, dby, dir);
+			generatorInfo.AdditionalEmbeddedVariables = CheckoutLocator.c(data, Context, dir);
 		}
 		catch (Exception ex)
 		{
@@ -151,7 +158,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		}
 	}
 
-	public ToolchainInfo ModelSubsystem => dby?.m2;
+	public ToolchainInfo ModelSubsystem => Context?.Toolchain;
 
 	protected override void FillProjectInfo(IDELevelProjectInfoForDebugging buildInfo, BuildConfigurationBase configuration)
 	{
@@ -165,8 +172,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			{
 				Records = new[]
 				{
-					new ModifiedEnvirionment.Record("ESPPORT", dby?.g3.a_2_2_2_2_2(_settings.COMPort) ?? _settings.COMPort),
-					new ModifiedEnvirionment.Record("ESPBAUD", dby?.g3.a_2_2_2_2_2(_settings.BaudRate) ?? _settings.BaudRate),
+					new ModifiedEnvirionment.Record("ESPPORT", Context?.BuildEnv.ExpandVariables(_settings.COMPort) ?? _settings.COMPort),
+					new ModifiedEnvirionment.Record("ESPBAUD", Context?.BuildEnv.ExpandVariables(_settings.BaudRate) ?? _settings.BaudRate),
 				}.Where(r => !string.IsNullOrEmpty(r.Value)).ToList()
 			};
 
@@ -185,7 +192,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 					extension.TestableComponents = null;
 				else
 					extension.TestableComponents = DataExtensions.WhereNotNullArray(targets
-						.Where(t => (t.n1 as HostState)?.a == HostState.HostStateKind.a)
+						.Where(t => (t.State as HostState)?.Kind == HostState.HostStateKind.Configured)
 						.Select(CreateTestableComponentInfo));
 			}
 		}
@@ -201,7 +208,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				// export path order wins.
 				string gdbName = project.Description?.monitor_toolprefix + "gdb" + Platform2.ExecutableExtension;
 				EspIdfLocations.ExportEnvironment environment = sdk.GetExportEnvironment(project.IdfPath);
-				Diagnostics2.Log.Info($"Trying to locate {gdbName} for debugging {((CMakeProjectModel)this).x}...");
+				Diagnostics2.Log.Info($"Trying to locate {gdbName} for debugging {((CMakeProjectModel)this).ProjectFilePath}...");
 				foreach (string dir in environment.Paths)
 				{
 					string candidate = Path.Combine(dir, gdbName);
@@ -218,10 +225,10 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 	private EspIdfLocations FindSdk()
 	{
-		if (dby?.m2?.e1 is EspIdfLocations sdk)
+		if (Context?.Toolchain?.e1 is EspIdfLocations sdk)
 			return sdk;
 
-		if (dby?.d != null)
+		if (Context?.d != null)
 			return AppHost.FrameworkCatalog.SdkManager;
 
 		return null;
@@ -229,14 +236,14 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 	private CMakeSpecificIDEInfo.ESPIDFExtension.TestableComponentInfo CreateTestableComponentInfo(ProjectModel2.ProjectTarget target)
 	{
-		string dir = target?.b1;
+		string dir = target?.SourceDirectory;
 		if (dir == null)
 			return null;
 
 		return new CMakeSpecificIDEInfo.ESPIDFExtension.TestableComponentInfo
 		{
 			ComponentName = Path.GetFileName(dir),
-			TestPath = Path.GetFullPath(Path.Combine(dir, d))
+			TestPath = Path.GetFullPath(Path.Combine(dir, TestSubdirectory))
 		};
 	}
 
@@ -251,7 +258,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				// value to detect a switch to another checkout.
 				string idfPath = configuration.EnvironmentVariables?.FirstOrDefault(x => x.VariableName == "IDF_PATH")?.Value;
 				if (idfPath != null && configuration.BuildDirectory != null)
-					File.WriteAllText(Path.Combine(configuration.BuildDirectory, n), idfPath);
+					File.WriteAllText(Path.Combine(configuration.BuildDirectory, IdfPathFileName), idfPath);
 			}
 		}
 		catch (Exception ex)
@@ -278,9 +285,9 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	/// </summary>
 	private static HostState GetHostState(ProjectModel2.ProjectTarget target)
 	{
-		if (target.n1 is HostState state)
+		if (target.State is HostState state)
 			return state;
-		target.n1 = state = new HostState();
+		target.State = state = new HostState();
 		return state;
 	}
 
@@ -294,8 +301,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 			// The existing main item is reused when it accepts the new project info. Otherwise it
 			// is replaced.
-			if ((y1 as EspIdfMainItem)?.UpdateFilter(projectInfo) != true)
-				y1 = new EspIdfMainItem(this, projectInfo);
+			if ((RootNode as EspIdfMainItem)?.UpdateFilter(projectInfo) != true)
+				RootNode = new EspIdfMainItem(this, projectInfo);
 
 			try
 			{
@@ -306,11 +313,11 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			}
 			catch (Exception ex)
 			{
-				Dialogs2.i1(ex);
+				Dialogs2.ShowException(ex);
 			}
 
-			(y1 as EspIdfMainItem)?.SetEspressifImage(useEspressifImage);
-			return (EspIdfMainItem)y1;
+			(RootNode as EspIdfMainItem)?.SetEspressifImage(useEspressifImage);
+			return (EspIdfMainItem)RootNode;
 		}
 		catch (Exception ex)
 		{
@@ -348,7 +355,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		try
 		{
-			n62 nodeUpdater = new n62(dbx, dby);
+			n62 nodeUpdater = new n62(dbx, Context);
 			nodeUpdater.q<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(
 				DataExtensions.WhereNotNullArray(projectInfo.Projects.Values.Select(p => p.Node)));
 		}
@@ -368,8 +375,8 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	}
 
 	/// <summary>
-	/// Two passes over model.z are needed. The first fills targetsByDirectory, so the second can
-	/// attach a test subfolder (named d) to the component in its parent directory, wherever either
+	/// Two passes over model.Targets are needed. The first fills targetsByDirectory, so the second can
+	/// attach a test subfolder (TestSubdirectory) to the component in its parent directory, wherever either
 	/// appears in the list.
 	/// </summary>
 	private static IdfProjectConfig CreateProjectInfo(ProjectModel2 model, ProjectStateData state, CMakeConfiguration configuration, CMakeBuildSubsystemSettings.ESPIDFSettings settings)
@@ -409,25 +416,25 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		// The project must contain an EXECUTABLE target, otherwise the whole model update falls
 		// back to the base implementation.
-		result.ExecutableTarget = model.z.FirstOrDefault(t => t.y.type == "EXECUTABLE") ?? throw new Exception("Failed to locate the primary target of the ESP-IDF project");
+		result.ExecutableTarget = model.Targets.FirstOrDefault(t => t.RawModel.type == "EXECUTABLE") ?? throw new Exception("Failed to locate the primary target of the ESP-IDF project");
 		result.UserComponents.Labels = (state as StringListSettings)?.Entries;
 
 		var targetsByDirectory = new Dictionary<string, ProjectModel2.ProjectTarget>(StringComparer.InvariantCultureIgnoreCase);
-		foreach (ProjectModel2.ProjectTarget target in model.z)
+		foreach (ProjectModel2.ProjectTarget target in model.Targets)
 		{
 			try
 			{
-				if (target.b1 != null && target.y.type == "STATIC_LIBRARY")
+				if (target.SourceDirectory != null && target.RawModel.type == "STATIC_LIBRARY")
 				{
-					string dir = Path.GetFullPath(target.b1);
+					string dir = Path.GetFullPath(target.SourceDirectory);
 					targetsByDirectory[dir] = target;
-					// A static library is marked testable when it has a d subfolder. It is also
+					// A static library is marked testable when it has a test subfolder. It is also
 					// marked enabled when its folder name is listed in the saved UniqueEntries.
-					if (Directory.Exists(Path.Combine(dir, d)))
+					if (Directory.Exists(Path.Combine(dir, TestSubdirectory)))
 					{
-						GetHostState(target).a = HostState.HostStateKind.a;
+						GetHostState(target).Kind = HostState.HostStateKind.Configured;
 						if ((state as StringListSettings)?.UniqueEntries?.Contains(Path.GetFileName(dir)) ?? false)
-							GetHostState(target).f = true;
+							GetHostState(target).Enabled = true;
 					}
 				}
 			}
@@ -437,12 +444,12 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 			try
 			{
-				if (target.y.type == "UTILITY")
+				if (target.RawModel.type == "UTILITY")
 				{
 					string ruleName = target.u?.gfe?.f.n;
 					if (ruleName == "spiffs_target")
 					{
-						string name = target.y.name;
+						string name = target.RawModel.name;
 						RegexMatch match;
 						// The first regex group is the image name. The build and program targets
 						// of one SPIFFS image share a single entry in result.Projects, created on first
@@ -468,21 +475,21 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			Diagnostics2.Log.Error(ex, "failed to parse flasher args");
 		}
 
-		foreach (ProjectModel2.ProjectTarget target in model.z)
+		foreach (ProjectModel2.ProjectTarget target in model.Targets)
 		{
 			if (target == result.ExecutableTarget)
 				continue;
 
-			if (target.y.type == "STATIC_LIBRARY")
+			if (target.RawModel.type == "STATIC_LIBRARY")
 			{
 				ProjectModel2.ProjectTarget parent = null;
 				bool isInsideIdf;
 				try
 				{
-					string dir = target.b1;
+					string dir = target.SourceDirectory;
 					if (dir != null)
 						dir = Path.GetFullPath(dir);
-					if (StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetFileName(dir), d) == 0)
+					if (StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetFileName(dir), TestSubdirectory) == 0)
 						targetsByDirectory.TryGetValue(Path.GetDirectoryName(dir), out parent);
 					// When idfPath is null, StartsWith throws. The catch then treats the component
 					// as outside ESP-IDF.
@@ -495,18 +502,18 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				}
 
 				if (isInsideIdf)
-					GetHostState(target).b = true;
+					GetHostState(target).IsIdfComponent = true;
 
 				// The test target and its component point to each other, with the flag marking the
 				// back-link. Such tests are not also listed as IDF or user components.
 				if (parent != null)
 				{
-					GetHostState(parent).d(target, false);
-					GetHostState(target).d(parent, true);
+					GetHostState(parent).Link(target, false);
+					GetHostState(target).Link(parent, true);
 				}
 				else if (isInsideIdf)
 					result.IdfComponents.Targets.Add(target);
-				else if (result.MainComponent == null && IsMainComponent(target.y, settings))
+				else if (result.MainComponent == null && IsMainComponent(target.RawModel, settings))
 					result.MainComponent = target;
 				else
 					result.UserComponents.Targets.Add(target);
@@ -534,11 +541,11 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 	public void ReadOrWritePartition(CommandId command, uint offset, uint size)
 	{
-		EnvironmentService cmakeSettings = dby?.s4<EnvironmentService>(false);
+		EnvironmentService cmakeSettings = Context?.GetSubsystem<EnvironmentService>(false);
 		if (cmakeSettings == null)
 			throw new Exception("Failed to locate CMake build subsystem");
 
-		CMakeConfiguration configuration = cmakeSettings.k(dby, ReportOptions.None);
+		CMakeConfiguration configuration = cmakeSettings.k(Context, ReportOptions.None);
 		string esptool = Path.Combine(configuration.EnvironmentVariables.FirstOrDefault(x => x.VariableName == "IDF_PATH")?.Value ?? throw new Exception("Unknown ESP-IDF location"), "components/esptool_py/esptool/esptool.py");
 		if (!File.Exists(esptool))
 			throw new Exception("Missing " + esptool);
@@ -558,7 +565,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			// offset of 36864 and size of 24576 are written as 0x9000 0x6000.
 			ProgramRunner.ExecuteAndCaptureOutput(python.PythonCommand(string.Format("\"{0}\" {1} read_flash 0x{2:x} 0x{3:x} \"{4}\"", esptool, EsptoolArguments, offset, size, Path.GetFileName(fileName)), Path.GetDirectoryName(fileName), null),
 				"Reading memory", "Failed to read FLASH memory", default(HelpTopics.HelpTopic?));
-			Dialogs2.j("Partition contents saved to " + fileName);
+			Dialogs2.ShowMessage("Partition contents saved to " + fileName);
 			return;
 		}
 
@@ -567,7 +574,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			return;
 
 		python.PythonCommand(string.Format("\"{0}\" {1} write_flash 0x{2:x} 0x{3:x} \"{4}\"", esptool, EsptoolArguments, offset, size, Path.GetFileName(sourceFile)), Path.GetDirectoryName(sourceFile), null);
-		Dialogs2.j("Partition contents programmed from " + sourceFile);
+		Dialogs2.ShowMessage("Partition contents programmed from " + sourceFile);
 	}
 
 	/// <summary>
@@ -580,9 +587,9 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		{
 			StringBuilder result = new StringBuilder();
 			if (!DataExtensions.IsNullOrEmpty(_settings.COMPort))
-				result.Append(" --port " + dby.g3.a_2_2_2_2_2(_settings.COMPort));
+				result.Append(" --port " + Context.BuildEnv.ExpandVariables(_settings.COMPort));
 			if (!DataExtensions.IsNullOrEmpty(_settings.BaudRate))
-				result.Append(" --baud " + dby.g3.a_2_2_2_2_2(_settings.BaudRate));
+				result.Append(" --baud " + Context.BuildEnv.ExpandVariables(_settings.BaudRate));
 			return result.ToString();
 		}
 	}
@@ -599,13 +606,13 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	public void SetMainComponent(string folderName)
 	{
 		_settings.MainComponentName = folderName;
-		SaveAndRefresh();
-		t3(CMakeProject.d6.c, null);
+		SaveSettings();
+		Reconfigure();
 	}
 
 	public string ConvertToGdbSourcePath(string sourcePath)
 	{
-		return dby.h.LocalSourcePathToGDBSourcePath(sourcePath, dby.g3, false);
+		return Context.CurrentSourceDirMapping.LocalSourcePathToGDBSourcePath(sourcePath, Context.BuildEnv, false);
 	}
 
 	public bool? CanExecuteCommand(ProjectTreeCommand command, CMakeTargetItem item)
@@ -633,7 +640,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		switch (command)
 		{
 			case ProjectTreeCommand.OpenSmartTerminal:
-				OpenIdfTerminal(null).GoToFolder(new DocumentPath(dby.c, null, default(bool?)));
+				OpenIdfTerminal(null).GoToFolder(new DocumentPath(Context.ProjectDirectory, null, default(bool?)));
 				break;
 			case ProjectTreeCommand.LaunchMenuconfig:
 				OpenIdfTerminal("menuconfig");
@@ -654,11 +661,11 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				break;
 			case ProjectTreeCommand.OpenComponentMakefile:
 				{
-					IQueryBuilder queryBuilder = ((CMakeProjectModel)this).k5;
+					IQueryBuilder queryBuilder = ((CMakeProjectModel)this).QueryBuilder;
 					ProjectModel2.ProjectTarget target = item?.Target ?? ProjectInfo?.MainComponent;
 					// Opens CMakeLists.txt of the selected target, or of the main component when
 					// nothing is selected.
-					queryBuilder.Append(h1(target?.b1 + "/CMakeLists.txt").d(), false);
+					queryBuilder.Append(GetBrowseSettings(target?.SourceDirectory + "/CMakeLists.txt").GetLocation(), false);
 				}
 				break;
 			case ProjectTreeCommand.OpenSerialTerminal:
@@ -669,17 +676,17 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 	private Model OpenIdfTerminal(string arguments = null)
 	{
-		CheckoutLocator idfProj = dby?.b1<CheckoutLocator>();
+		CheckoutLocator idfProj = Context?.GetSubsystem<CheckoutLocator>(false);
 		if (idfProj == null)
 			throw new Exception("Failed to locate ESP-IDF project subsystem");
 
-		EnvironmentService cmakeSettings = dby?.s4<EnvironmentService>(false);
+		EnvironmentService cmakeSettings = Context?.GetSubsystem<EnvironmentService>(false);
 		if (cmakeSettings == null)
 			throw new Exception("Failed to locate CMake build subsystem");
 
 		// The terminal command uses this toolchain's build directory name after -B, so idf.py acts
 		// on the same build tree as the IDE.
-		EspIdfToolchain toolchain = idfProj.m(dby, _settings.IDFCheckout, "sdkconfig", dby.g3.a_2_2_2_2_2(cmakeSettings.a.BinaryDirectory), false, "");
+		EspIdfToolchain toolchain = idfProj.m(Context, _settings.IDFCheckout, "sdkconfig", Context.BuildEnv.ExpandVariables(cmakeSettings.a.BinaryDirectory), false, "");
 
 		var terminal = AppHost.ActionRunner.ActiveSession.x2(global::m3.b) as Model ??
 					   throw new Exception("Failed to open smart terminal");
@@ -687,11 +694,11 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		if (arguments != null)
 		{
 			var artifacts = new List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact>();
-			cmakeSettings.d_2(dby, artifacts);
+			cmakeSettings.d_2(Context, artifacts);
 			var environment = artifacts.OfType<ProjectLevelSmartTerminalContext.NamedEnvironmentWithIcon>().FirstOrDefault();
 			// Without a named environment, the terminal opens but no command is started.
 			if (environment != null)
-				terminal.StartCommand(new GardaTec.Terminal.TerminalProcessRequest("idf.py -B " + toolchain.BuildDirName + " " + arguments, new DocumentPath(dby.c, null, default(bool?)), (ModifiedEnvirionment)environment));
+				terminal.StartCommand(new GardaTec.Terminal.TerminalProcessRequest("idf.py -B " + toolchain.BuildDirName + " " + arguments, new DocumentPath(Context.ProjectDirectory, null, default(bool?)), (ModifiedEnvirionment)environment));
 		}
 
 		return terminal;
@@ -709,12 +716,12 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 	private void BuildTargetByName(string component)
 	{
-		ProjectModel2.ProjectTarget target = CodeModel?.c?.z?.FirstOrDefault(t => t.y.name == component);
+		ProjectModel2.ProjectTarget target = CodeModelTargets.FirstOrDefault(t => t.RawModel.name == component);
 
 		if (target == null)
 			throw new Exception($"Failed to locate the '{component}' target");
 
-		BuildTarget(target, VirtualProjectBuildType.Build, false, true, false);
+		BuildTarget(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, true);
 	}
 
 	public void OnValue(bool? value)
@@ -739,7 +746,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			for (int i = 0; i < items.Length; i++)
 			{
 				if (items[i] is EspIdfMainItem mainItem)
-					items[i] = mainItem.b;
+					items[i] = mainItem.MainComponentItem;
 			}
 			return items;
 		}
@@ -749,7 +756,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	{
 		// The executable is never treated as a non-utility target. Its sources are shown through
 		// the main component instead.
-		if (target?.y.type == "EXECUTABLE")
+		if (target?.RawModel.type == "EXECUTABLE")
 			return false;
 
 		return base.IsBuildableTarget(target);
@@ -761,14 +768,14 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 	{
 		// Test components are identified by their folder name, matching the names stored in
 		// EnabledUnitTests.
-		if (!ApplyUnitTestSelection(DataExtensions.ArraySelect(components, t => Path.GetFileName(t.b1)), enable))
+		if (!ApplyUnitTestSelection(DataExtensions.ArraySelect(components, t => Path.GetFileName(t.SourceDirectory)), enable))
 		{
-			Dialogs2.o("Could not find any test components to update");
+			Dialogs2.ShowWarning("Could not find any test components to update");
 			return;
 		}
 
-		base.k();
-		t3(CMakeProject.d6.c, null);
+		SaveSettings();
+		Reconfigure();
 	}
 
 	public bool ApplyUnitTestSelection(string[] components, bool enable)
@@ -786,7 +793,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		return oldCount != settings.EnabledUnitTests.Length;
 	}
 
-	public EspIdfProject3 ModelBuilder => (EspIdfProject3)base.l;
+	public EspIdfProject3 ModelBuilder => (EspIdfProject3)EditManager;
 
 	internal AnalysisResult CreateOutputTracker(PartitionTableFile partitionTable)
 	{
