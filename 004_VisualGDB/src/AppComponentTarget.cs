@@ -11,7 +11,7 @@ class AppComponentTarget : CMakeTargetItem
 {
 	public AppComponentTarget(NRFConnectCMakeProject settings, ProjectModel2.ProjectTarget target, bool isIndirect = false) : base(settings, target, isIndirect)
 	{
-		if (target.details.type == "STATIC_LIBRARY")
+		if (target.RawModel.type == "STATIC_LIBRARY")
 			IconIndex = CMakeImageIndex.Package;
 	}
 
@@ -38,7 +38,7 @@ class AppComponentTarget : CMakeTargetItem
 	{
 		if (!base.UpdateFilter(node))
 			return false;
-		var info = (node as ProjectModel2.ProjectTarget)?.CustomCache as TargetData;
+		var info = (node as ProjectModel2.ProjectTarget)?.State as TargetData;
 		if (info != null && info.Module != null)
 			ShortName = info.Module;
 		return true;
@@ -46,6 +46,7 @@ class AppComponentTarget : CMakeTargetItem
 
 	protected class ProjectContext : CMakeTargetItem.TargetItemNode
 	{
+		readonly AppComponentTarget TargetItem;
 		NRFConnectCMakeProject owner => (NRFConnectCMakeProject)TargetItem.project;
 
 		public ProjectContext(AppComponentTarget model) : base(model)

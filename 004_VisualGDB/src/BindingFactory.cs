@@ -11,7 +11,7 @@ internal class BindingFactory : ProjectItemFactory
         {
             // Only static library targets get a component node; every other target type uses the
             // standard creation.
-            if (target.y.type == "STATIC_LIBRARY")
+            if (target.RawModel.type == "STATIC_LIBRARY")
                 return new AppComponentTarget(nrfProject, target, false);
 
             return base.CreateItem(project, item);

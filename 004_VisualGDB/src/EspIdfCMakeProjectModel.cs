@@ -291,7 +291,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		return state;
 	}
 
-	protected override CMakeTargetItem UpdateTargetModel(ProjectModel2 model, bool useEspressifImage, ProjectStateData state, CMakeConfiguration configuration)
+	protected override CMakeTargetItem UpdateTargetModel(ProjectModel2 model, bool loadFailed, ProjectStateData state, CMakeConfiguration configuration)
 	{
 		try
 		{
@@ -316,13 +316,13 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 				Dialogs2.ShowException(ex);
 			}
 
-			(RootNode as EspIdfMainItem)?.SetEspressifImage(useEspressifImage);
+			(RootNode as EspIdfMainItem)?.SetEspressifImage(!loadFailed);
 			return (EspIdfMainItem)RootNode;
 		}
 		catch (Exception ex)
 		{
 			Diagnostics2.Log.Error(ex, "Failed to build ESP-IDF-specific CMake target model");
-			return base.UpdateTargetModel(model, useEspressifImage, state, configuration);
+			return base.UpdateTargetModel(model, loadFailed, state, configuration);
 		}
 	}
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using GardaTec.Dialogs;
+using VisualGDB.Common_GUI.WPF;
 using VisualGDB.ExternalProjectSubsystems.Embedded;
 using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 
@@ -81,7 +82,7 @@ internal class ZephyrTarget : CMakeEditManager
     {
         var result = base.ApplyTargetOverrides(model, out state);
         // This replaces whatever state the base call produced with the list of new libraries.
-        state = new ESPIDFMatchProperties() { NewLibraries = mNewLibraries.ToArray() };
+        state = new StringListSettings() { Entries = mNewLibraries.ToArray() };
         return result;
     }
 
@@ -90,7 +91,7 @@ internal class ZephyrTarget : CMakeEditManager
         var filter = base.GetTargetTypeKeywords(target);
         // The "app" component builds an executable, so its keywords swap the static library type
         // for the executable type.
-        if (target?.Component?.name == "app")
+        if (target?.RawModel?.name == "app")
         {
             filter.Add("EXECUTABLE");
             filter.Remove("STATIC_LIBRARY");

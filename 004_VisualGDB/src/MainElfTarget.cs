@@ -7,7 +7,7 @@ using VisualGDB.CMakeClient;
 /// Root project node that joins the kernel ELF target with the app library target under one Nordic
 /// node.
 /// </summary>
-class MainElfTarget : AppComponentTarget, IOutputFilterModel
+class MainElfTarget : AppComponentTarget, IImageSelectable
 {
 	readonly AppComponentTarget m_AppComponent;
 	TargetSet m_Targets;
@@ -25,7 +25,7 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 		UpdateFilter(obj);
 	}
 
-	public override FileLocation Value2 => new FileLocation(((CMakeProjectModel)project).ProjectFileName);
+	public override FileLocation Value2 => new FileLocation(((CMakeProjectModel)project).ProjectFilePath);
 
 	protected override void AddSettingsPages(List<PropertyPageEntry> pages)
 	{
@@ -77,6 +77,11 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 		IsEnabled = enabled;
 		IconIndex = enabled ? CMakeImageIndex.NordicEnabled : CMakeImageIndex.NordicDisabled;
 	}
+
+	/// <summary>
+	/// The main node's image follows the project's load state, as the ESP-IDF main node's does.
+	/// </summary>
+	void IImageSelectable.SetEspressifImage(bool highlighted) => SetEnabled(highlighted);
 
 	protected override CMakeTargetItem.TargetItemNode CreateNode() => new ElfTargetContext(this);
 

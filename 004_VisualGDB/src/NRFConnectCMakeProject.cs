@@ -25,7 +25,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 
 	static NRFConnectCMakeProject()
 	{
-		s_ToolchainFilter = new ToolchainFilter(ToolchainType.ArmEmbeddedGCC, "arm-none-eabi;arm-eabi", null);
+		s_ToolchainFilter = new ToolchainFilter(ToolchainType.Embedded, "arm-none-eabi;arm-eabi", null);
 	}
 
 	public NRFConnectCMakeProject(CMakeProjectService host, VisualGDBProjectSettings2 settings, CMakeBuildSubsystemSettings.NRFConnectSettings des) : base(host, settings)
@@ -37,7 +37,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 
 	public TargetSet CurrentTargets { get; private set; }
 
-	protected override CMakeTargetItem UpdateTargetModel(ProjectModel2 model, bool buildSucceeded, ProjectStateData details, CMakeConfiguration configuration)
+	protected override CMakeTargetItem UpdateTargetModel(ProjectModel2 model, bool loadFailed, ProjectStateData details, CMakeConfiguration configuration)
 	{
 		try
 		{
@@ -49,16 +49,16 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			else
 				fileInfo.AppLibraryTargets.DiscoveryResults = null;
 
-			if ((ResultingModel as MainElfTarget)?.UpdateFilter(fileInfo) != true)
-				ResultingModel = new MainElfTarget(this, fileInfo);
+			if ((RootNode as MainElfTarget)?.UpdateFilter(fileInfo) != true)
+				RootNode = new MainElfTarget(this, fileInfo);
 			CurrentTargets = fileInfo;
-			(ResultingModel as MainElfTarget)?.SetEnabled(buildSucceeded);
-			return (MainElfTarget)ResultingModel;
+			(RootNode as MainElfTarget)?.SetEnabled(!loadFailed);
+			return (MainElfTarget)RootNode;
 		}
 		catch (Exception ex)
 		{
 			Diagnostics2.Log.Error(ex, "Failed to build ESP-IDF-specific CMake target model");
-			return base.UpdateTargetModel(model, buildSucceeded, details, configuration);
+			return base.UpdateTargetModel(model, loadFailed, details, configuration);
 		}
 	}
 
@@ -73,27 +73,27 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		var ret = new TargetSet();
 		var rules = AppHost.FrameworkCatalog.Current.VendorRules.NRFConnectRules;
 
-		foreach (var conf in model.Configurations)
+		foreach (var conf in model.Projects)
 		{
-			bool isKernel = rules.ZephyrKernelProject.IsMatch(conf.configuration ?? "");
+			bool isKernel = rules.ZephyrKernelProject.IsMatch(conf.Name ?? "");
 			if (isKernel)
 				ret.ZephyrKernelTargets.Files = conf.link_libraries;
 			else if (ret.AppLibraryTargets.Files == null)
 				ret.AppLibraryTargets.Files = conf.link_libraries;
 
-			foreach (var t in conf.SortedTargets)
+			foreach (var t in conf.Targets)
 			{
 				// Every target gets a fresh cache, so data from an earlier model never carries
 				// over.
 				var cache = new TargetData();
-				t.CustomCache = cache;
+				t.State = cache;
 				// Only the first matching static library in a non-kernel configuration becomes the
 				// app target; it is then left out of the library groups.
 				if (ret.AppTarget == null && !isKernel)
 				{
-					if (t.details?.type == "STATIC_LIBRARY")
+					if (t.RawModel?.type == "STATIC_LIBRARY")
 					{
-						if (rules.MainAppTarget.IsMatch(t.details?.name ?? ""))
+						if (rules.MainAppTarget.IsMatch(t.RawModel?.name ?? ""))
 						{
 							ret.AppTarget = t;
 							continue;
@@ -105,9 +105,9 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 				// the main ELF; it is left out of every group.
 				if (ret.ELFTarget == null && isKernel)
 				{
-					if (t.details?.type == "EXECUTABLE")
+					if (t.RawModel?.type == "EXECUTABLE")
 					{
-						if (rules.MainOutputTarget.IsMatch(t.details?.name ?? ""))
+						if (rules.MainOutputTarget.IsMatch(t.RawModel?.name ?? ""))
 						{
 							ret.ELFTarget = t;
 							continue;
@@ -115,9 +115,9 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 					}
 				}
 
-				if (t.details?.type == "STATIC_LIBRARY")
+				if (t.RawModel?.type == "STATIC_LIBRARY")
 				{
-					if (t.details.name != null && t.SourceDirectory != null)
+					if (t.RawModel.name != null && t.SourceDirectory != null)
 					{
 						// When no backtrace entry matches, FirstOrDefault yields null and reading
 						// StatementName on it throws; the caller then treats the model as
@@ -129,7 +129,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 							// The module name is taken only when the target name ends with "_"
 							// plus the full source path, so ShortName shows the module rather than
 							// the raw library name.
-							if (t.details.name.EndsWith("_" + moduleName))
+							if (t.RawModel.name.EndsWith("_" + moduleName))
 								cache.Module = moduleName;
 						}
 					}
@@ -184,7 +184,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			file.Restore();
 		base.OnCodeModelPreview(snapshot);
 		// Fixup runs after the base preview, on the directory recorded by the last OnBeforeBuild.
-		NRFConnectHelpers.FixupBuildDirectory(m_BuildDirectory, Engine);
+		NRFConnectHelpers.FixupBuildDirectory(m_BuildDirectory, Context);
 	}
 
 	/// <summary>
@@ -214,7 +214,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		base.OnBeforeStateApplied(engine, configuration, mode);
 		try
 		{
-			CachedInfo = new CachedProjectInfo() { BuildDirectory = configuration.BuildDirectory, Variables = configuration.Variables };
+			CachedInfo = new CachedProjectInfo() { BuildDirectory = configuration.BuildDirectory, MainSourceDirectory = configuration.SourceDirectory, Variables = configuration.Variables };
 		}
 		catch (Exception ex)
 		{
@@ -228,14 +228,14 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		{
 			// Board names of existing platform configurations are given to the dialog so it can
 			// show them as already chosen.
-			var oldPlatforms = ((CMakeProjectModel)this).Targets.Configurations.Where(c => c.PlatformName != null).Select(c => (c.ProjectSettingsExtension as NRFConnectProjectSubsystemSettingsExtension)?.BoardName).WhereNotNull().ToArray();
-			var nrf = NRFConnectHelpers.GetSdkInfo(Engine).InstallDir ?? throw new Exception("Could not locate the NRFConnect SDK directory");
+			var oldPlatforms = ProjectSettings.Configurations.Where(c => c.PlatformName != null).Select(c => (c.ProjectSettingsExtension as NRFConnectProjectSubsystemSettingsExtension)?.BoardName).WhereNotNull().ToArray();
+			var nrf = NRFConnectHelpers.GetSdkInfo(Context).InstallDir ?? throw new Exception("Could not locate the NRFConnect SDK directory");
 
 			string workspaceDir = null;
 			// A relative BoardRoot is expanded and resolved against the project directory; it is
 			// used only when set.
-			if (((ProjectContext4)Engine).Configuration.Project is NRFConnectProjectSubsystemSettings nsettings && !string.IsNullOrEmpty(nsettings.BoardRoot))
-				workspaceDir = Path.Combine(((ProjectContext4)Engine).ProjectDirectory, Engine.Expressions.ExpandPlatformIndependentProperties(nsettings.BoardRoot));
+			if (((ProjectContext4)Context).Configuration.Project is NRFConnectProjectSubsystemSettings nsettings && !string.IsNullOrEmpty(nsettings.BoardRoot))
+				workspaceDir = Path.Combine(((ProjectContext4)Context).ProjectDirectory, Context.Expressions.ExpandPlatformIndependentProperties(nsettings.BoardRoot));
 
 			var platformDialog = new EmbeddedPlatformsWindow(new NRFConnectPlatformSource(nrf, oldPlatforms, workspaceDir));
 
@@ -252,7 +252,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			haveOldPlatforms = false;
 			// Configurations without a platform are always kept. Platform ones are kept only if
 			// their board is still checked; anything dropped or added sets haveOldPlatforms.
-			foreach (var c in ((CMakeProjectModel)this).Targets.Configurations)
+			foreach (var c in ProjectSettings.Configurations)
 			{
 				if (c.PlatformName == null)
 					newConfigurations.Add(c);
@@ -267,7 +267,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 
 			// New boards copy the first debug override found, so they debug the same way as
 			// existing ones.
-			var debugSettings = ((CMakeProjectModel)this).Targets.Configurations.Select(c => c.DebugSettingsOverride).WhereNotNull().FirstOrDefault();
+			var debugSettings = ProjectSettings.Configurations.Select(c => c.DebugSettingsOverride).WhereNotNull().FirstOrDefault();
 			foreach (var p in platforms.Except(used))
 			{
 				newConfigurations.Add(new VisualGDBConfiguration
@@ -293,7 +293,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 	{
 		var result = base.GetSourceProviders();
 
-		var ext = ((ProjectContext4)Engine)?.Configuration.Project.Extension as NRFConnectProjectSubsystemSettingsExtension;
+		var ext = ((ProjectContext4)Context)?.Configuration.Project.Extension as NRFConnectProjectSubsystemSettingsExtension;
 		if (ext != null)
 			result = result.PrependSlow(new DeviceTreeOverlayItem(this, ext));
 
@@ -303,7 +303,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			string name = CMakeCache?.GetValue("BOARD") ?? "Board";
 			// The board node owns its files only when BOARD_DIR differs from ZEPHYR_BASE.
 			var model = new BoardTarget(boardDir, name, !NativePath.ArePathsEqual(boardDir, CMakeCache.GetValue("ZEPHYR_BASE")));
-			setLoadOutput<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(model, true);
+			RefreshNode<CMakeProject, CMakeImageIndex, ProjectModel2.ProjectTarget>(model, true);
 			result = result.PrependSlow<IIdentifiable>(model);
 		}
 		return result;
@@ -326,7 +326,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 
 	public void CopyBoardDirectory(BoardTarget model)
 	{
-		var ext = ((ProjectContext4)Engine)?.Configuration.Project as NRFConnectProjectSubsystemSettings ?? throw new Exception("Undefined project settings extension");
+		var ext = ((ProjectContext4)Context)?.Configuration.Project as NRFConnectProjectSubsystemSettings ?? throw new Exception("Undefined project settings extension");
 		var boardDir = model.Location.FullPath;
 		// Goes three levels up from the board directory. For example, .../boards/arm/nrf52dk gives
 		// a relative name of boards\arm\nrf52dk under its parent.
@@ -336,12 +336,12 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			throw new Exception($"The board directory ({relativeName} under {dir}) doesn't start with 'boards'");
 		// The relative layout is kept under BoardRoot, which defaults to the project directory, so
 		// the build can find the copy the same way.
-		var destination = Path.Combine(Engine.Expressions.ExpandPlatformIndependentProperties(ext.BoardRoot ?? "$(ProjectDir)"), relativeName);
-		if (Directory.Exists(destination) && !Dialogs2.YesNoQuestion($"{destination} already exists. Overwrite it?"))
+		var destination = Path.Combine(Context.Expressions.ExpandPlatformIndependentProperties(ext.BoardRoot ?? "$(ProjectDir)"), relativeName);
+		if (Directory.Exists(destination) && !Dialogs2.AskYesNo($"{destination} already exists. Overwrite it?"))
 			throw new OperationCanceledException();
 
 		Directory.CreateDirectory(destination);
-		Cleaner.CopyDirectory(model.Location.FullPath, destination, null);
+		Cleaner.CopyDirectoryTree(model.Location.FullPath, destination, null);
 		// BoardRoot is saved only after the copy, so a failed copy leaves the settings as they
 		// were.
 		if (ext.BoardRoot == null)
@@ -368,7 +368,7 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 			m_Extension = ext;
 			ItemKind = CMakeImageIndex.File_Generic;
 			FileFilter = new Dravidor.GUI.Portable.Services.MultiFileBrowseRequest("Add Device Tree Overlay Files", "DTC overlay files (*.overlay)|*.overlay", Path.GetDirectoryName(owner.ProjectSettings.SavedFileName));
-			string fileName = Path.GetFileNameWithoutExtension(((CMakeProjectModel)owner).ProjectFileName) + ".overlay";
+			string fileName = Path.GetFileNameWithoutExtension(((CMakeProjectModel)owner).ProjectFilePath) + ".overlay";
 			ItemTemplates = new AddNewProjectItemWindow.Item[]
 			{
 				new AddNewProjectItemWindow.Item
@@ -442,7 +442,14 @@ partial class NRFConnectCMakeProject : CMakeProject, IHighLevelHeaderDiscoveryTi
 		}
 	}
 
+	/// <summary>
+	/// The directories and cache variables of the last configure run, which the edit manager adds
+	/// new libraries under.
+	/// </summary>
 	public partial class CachedProjectInfo
 	{
+		public string BuildDirectory;
+		public string MainSourceDirectory;
+		public List<CMakeConfiguration.CMakeVariable> Variables;
 	}
 }
