@@ -49,7 +49,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 		ShortName = newName;
 	}
 
-	public override FileLocation Value2 => new FileLocation(((CMakeProjectModel)project).MainCMakeFile);
+	public override FileLocation Value2 => new FileLocation(System.IO.Path.Combine(projectConfig.SourceDirectory, "CMakeLists.txt"));
 
 	protected override void AddSettingsPages(List<PropertyPageEntry> pages)
 	{
@@ -80,7 +80,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 		if (!idfTarget.UpdateFilter(config.MainComponent) || !base.UpdateFilter(config.ExecutableTarget))
 			return false;
 
-		ShortName = PathUtil2.Canonicalize(config.ExecutableTarget.Configuration.name);
+		ShortName = PathUtil2.Canonicalize(config.ExecutableTarget.RawModel.name);
 		return true;
 	}
 
@@ -140,7 +140,7 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 
 	public void SetEspressifImage(bool highlighted)
 	{
-		IconIndex = highlighted ? VisualGDB.CMakeClient.CMakeImageIndex.EspressifHighlighted : VisualGDB.CMakeClient.CMakeImageIndex.EspressifDefault;
+		IconIndex = highlighted ? VisualGDB.CMakeClient.CMakeImageIndex.Espressif : VisualGDB.CMakeClient.CMakeImageIndex.EspressifError;
 	}
 
 	protected override CMakeTargetItem.TargetItemNode CreateNode()
@@ -167,15 +167,15 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 					case CommandId.StopBuild:
 						// Stop is offered only during a build. Build, debug and run are blocked
 						// while building, and Rebuild needs the Ready state.
-						return cmakeProject.LoadState.Mode == NodeMode.Loading;
+						return Project.LoadState.Mode == NodeMode.Loading;
 					case CommandId.CollapseAll:
 						return true;
 					case CommandId.Build:
 					case CommandId.StartDebugging:
 					case CommandId.StartWithoutDebugging:
-						return cmakeProject.LoadState.Mode != NodeMode.Loading;
+						return Project.LoadState.Mode != NodeMode.Loading;
 					case CommandId.Rebuild:
-						return cmakeProject.LoadState.Mode == NodeMode.Loaded;
+						return Project.LoadState.Mode == NodeMode.Loaded;
 				}
 			}
 			else if (command is ProjectTreeCommand command2)
@@ -191,27 +191,27 @@ internal class EspIdfMainItem : StaticLibraryItem, IImageSelectable
 				switch (id)
 				{
 					case CommandId.StopBuild:
-						cmakeProject.CancelRunningBuild();
+						Project.Stop();
 						return;
 					case CommandId.Build:
-						cmakeProject.StartBuildAction(CMakeProject.BuildAction.Build, null);
+						Project.StartBuildAction(CMakeProject.BuildAction.Build, null);
 						return;
 					case CommandId.Rebuild:
-						cmakeProject.StartBuildAction(CMakeProject.BuildAction.Rebuild, null);
+						Project.StartBuildAction(CMakeProject.BuildAction.Rebuild, null);
 						return;
 					case CommandId.CollapseAll:
 						// The returned object is disposed at once, so only the collapse itself is
 						// kept.
-						AppHost.ActionRunner.ActiveSession?.SetExpansionMode(NodeExpansionMode.Collapsed, true)?.Dispose();
+						AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, true)?.OnFinished();
 						return;
 					case CommandId.StartDebugging:
 					case CommandId.StartWithoutDebugging:
-						cmakeProject.LaunchDebugSession(id == CommandId.StartDebugging, null);
+						Project.LaunchDebugSession(Project.ActiveConfiguration, false, id == CommandId.StartDebugging, null);
 						return;
 					case CommandId.AddResourceDirectory:
 						// Resource directories are added to the IDF build target, not to the main
 						// target.
-						cmakeProject.EditManager.AddResourceDirectory(mainItem.idfTarget.Target);
+						Project.EditManager.AddResourceDirectory(mainItem.idfTarget.Target);
 						return;
 				}
 			}
@@ -235,8 +235,8 @@ internal class ComponentGroupItem : FolderItemBase<ComponentInfo>
 	public ComponentGroupItem(EspIdfCMakeProjectModel parent, ComponentInfo info)
 		: base(parent,
 			info.Name,
-			info.Type == VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake.TargetType.OtherTarget ? VisualGDB.CMakeClient.CMakeImageIndex.TargetFolder : VisualGDB.CMakeClient.CMakeImageIndex.ComponentFolder,
-			info.Type == VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake.TargetType.OtherTarget ? VisualGDB.CMakeClient.CMakeImageIndex.TargetFolderOpen : VisualGDB.CMakeClient.CMakeImageIndex.ComponentFolderOpen,
+			info.Type == VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake.TargetType.OtherTarget ? VisualGDB.CMakeClient.CMakeImageIndex.Folder_Gear_Closed : VisualGDB.CMakeClient.CMakeImageIndex.Folder_Package_Closed,
+			info.Type == VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake.TargetType.OtherTarget ? VisualGDB.CMakeClient.CMakeImageIndex.Folder_Gear_Open : VisualGDB.CMakeClient.CMakeImageIndex.Folder_Package_Open,
 			info)
 	{
 		Path2 = new BrowseSettings(info.UniqueID);
@@ -306,7 +306,7 @@ internal class ComponentGroupItem : FolderItemBase<ComponentInfo>
 				{
 					// Adding new or existing components is enabled only on custom-component
 					// groups.
-					if (owner.Data.Type == VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake.TargetType.CustomComponent)
+					if (owner.UnderlyingObject.Type == VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake.TargetType.CustomComponent)
 						return true;
 					return false;
 				}

@@ -336,7 +336,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			{
 				if (spiffs.Settings != null)
 				{
-					string sourceDir = PropertyExtensions.GetString(ModelBuilder.GetTargetProperties(spiffs.Settings).f("spiffs.source", true));
+					string sourceDir = PropertyExtensions.GetString(ModelBuilder.GetTargetProperties(spiffs.Settings).FindProperty("spiffs.source", true));
 					if (sourceDir != null)
 					{
 						string targetDir = MatchesTarget(spiffs.Settings, null, false);

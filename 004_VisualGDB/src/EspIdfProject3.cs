@@ -185,8 +185,8 @@ internal partial class EspIdfProject3 : CMakeEditManager
 	{
 		var idfMain = GetOrCreateTargetRecord(ref component, ResolveMode.Edit, UpdateFlags.None);
 
-		var publicRequires = (VariableModel.IRegistry)idfMain.Properties.GetOrCreate("component.requires", true);
-		var privateRequires = (VariableModel.IRegistry)idfMain.Properties.GetOrCreate("component.priv_requires", true);
+		var publicRequires = (VariableModel.IRegistry)idfMain.Properties.FindProperty("component.requires", true);
+		var privateRequires = (VariableModel.IRegistry)idfMain.Properties.FindProperty("component.priv_requires", true);
 
 		var componentName = TryGetSubDirName(component) ?? throw new System.Exception("Failed to determine component name");
 		// The candidate dependencies exclude the component itself and any component whose source

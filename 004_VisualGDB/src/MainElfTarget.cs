@@ -55,7 +55,7 @@ class MainElfTarget : AppComponentTarget, IImageSelectable
 		if (!m_AppComponent.UpdateFilter(obj.AppTarget) || !base.UpdateFilter(obj.ELFTarget))
 			return false;
 
-		ShortName = PathUtil2.Canonicalize(((CMakeProjectModel)project).ProjectFileName);
+		ShortName = PathUtil2.Canonicalize(((CMakeProjectModel)project).ProjectFilePath);
 		return true;
 	}
 
@@ -75,7 +75,7 @@ class MainElfTarget : AppComponentTarget, IImageSelectable
 	public void SetEnabled(bool enabled)
 	{
 		IsEnabled = enabled;
-		IconIndex = enabled ? CMakeImageIndex.NordicEnabled : CMakeImageIndex.NordicDisabled;
+		IconIndex = enabled ? CMakeImageIndex.Nordic : CMakeImageIndex.NordicError;
 	}
 
 	/// <summary>
@@ -127,26 +127,26 @@ class MainElfTarget : AppComponentTarget, IImageSelectable
 				switch (id)
 				{
 					case CommandId.CancelBuild:
-						Project.CancelRunningBuild();
+						Project.Stop();
 						return;
 					case CommandId.Reconfigure:
-						Project.StartRefresh(CMakeProject.RefreshMode.Normal, null);
+						Project.Reconfigure(ReloadMode.ReloadModeDefault);
 						return;
 					case CommandId.CleanReconfigure:
-						Project.StartRefresh(CMakeProject.RefreshMode.Clean, null);
+						Project.Reconfigure(ReloadMode.ReloadModeClean);
 						return;
 					case CommandId.CollapseAll:
-						AppHost.ActionRunner.ActiveSession?.SetAllNodesExpansion(NodeExpansionMode.Collapsed, true)?.Dispose();
+						AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, true)?.OnFinished();
 						return;
 					case CommandId.AddResourceDirectory:
 						Project.EditManager.AddResourceDirectory(m_Target.m_AppComponent.Target);
 						return;
 					case CommandId.StartDebugging:
 					case CommandId.StartWithoutDebugging:
-						Project.LaunchDebugSession(id == CommandId.StartWithoutDebugging, null);
+						Project.LaunchDebugSession(Project.ActiveConfiguration, false, id == CommandId.StartDebugging, null);
 						return;
 					case CommandId.Configure:
-						Project.ShowConfigurationEditor();
+						Project.SyncConfigurations();
 						return;
 				}
 			}

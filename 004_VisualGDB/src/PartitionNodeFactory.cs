@@ -6,7 +6,7 @@ class PartitionNodeFactory : ProjectItemFactory
 
 		if (item is ProjectModel2.ProjectTarget target)
 		{
-			if (target.Definition.type == "STATIC_LIBRARY")
+			if (target.RawModel.type == "STATIC_LIBRARY")
 				return new StaticLibraryItem(model, target, false);
 		}
 		else if (item is ComponentInfo component)

@@ -9,6 +9,11 @@ using VisualGDB.CMakeClient;
 partial class SpiffsPartitionItem : PartitionItem, IFolderOwner
 {
 	/// <summary>
+	/// The option of spiffs_create_partition_image that programs the image with the project.
+	/// </summary>
+	const string FLASH_IN_PROJECT = "FLASH_IN_PROJECT";
+
+	/// <summary>
 	/// Build project named by the entry's dut; set in IsTargetMatch, which the base constructor
 	/// calls through UpdateFilter before this class's constructor body runs.
 	/// </summary>
@@ -47,7 +52,7 @@ partial class SpiffsPartitionItem : PartitionItem, IFolderOwner
 	{
 		base.Delete(deleteContents);
 		if (buildProject.Settings != null)
-			project.PropertyStore.RemoveTarget(buildProject.Settings, false);
+			project.EditManager.RemoveTarget(buildProject.Settings, false);
 	}
 
 	// Spiffs Dir as string
@@ -55,7 +60,7 @@ partial class SpiffsPartitionItem : PartitionItem, IFolderOwner
 	{
 		// The stored source path is relative to the target's directory; an unset path gives an
 		// empty string, not the target directory.
-		string source = PropertyExtensions.GetString(project.PropertyStore.GetProperties(buildProject.Settings).GetProperty("spiffs.source", true));
+		string source = PropertyExtensions.GetString(project.EditManager.GetTargetProperties(buildProject.Settings).FindProperty("spiffs.source", true));
 		if (source == null)
 			return "";
 		return Path.GetFullPath(Path.Combine(project.MatchesTarget(buildProject.Settings, null, false), source));
@@ -64,7 +69,7 @@ partial class SpiffsPartitionItem : PartitionItem, IFolderOwner
 	public override void Rename(string name)
 	{
 		base.Rename(name);
-		PropertyExtensions.SetString(project.PropertyStore.GetProperties(buildProject.Settings).GetProperty("target.name", true), name);
+		PropertyExtensions.SetString(project.EditManager.GetTargetProperties(buildProject.Settings).FindProperty("target.name", true), name);
 	}
 
 	protected override PartitionItem.BrowseObject CreateBrowseObject() => new BrowseObject(this);
@@ -152,7 +157,7 @@ partial class SpiffsPartitionItem : PartitionItem, IFolderOwner
 			get { return _Item.GetSourceDirectory(); }
 			set
 			{
-				PropertySet properties = _Item.project.PropertyStore.GetProperties(_Item.buildProject.Settings);
+				PropertySet properties = _Item.project.EditManager.GetTargetProperties(_Item.buildProject.Settings);
 				// Stored relative to the target directory with forward slashes.
 				var relSrc = NativePath.GetRelativePath2(_Item.project.MatchesTarget(_Item.buildProject.Settings, null, false), value, false)
 					.Replace('\\', '/');
@@ -163,10 +168,10 @@ partial class SpiffsPartitionItem : PartitionItem, IFolderOwner
 		[FormattingException("Program Automatically", null)]
 		public bool ProgramAutomatically
 		{
-			get	{ return PropertyExtensions.GetList(_Item.project.PropertyStore.GetProperties(_Item.buildProject.Settings).GetProperty("spiffs.options", true)).Contains(FLASH_IN_PROJECT); }
+			get	{ return PropertyExtensions.GetList(_Item.project.EditManager.GetTargetProperties(_Item.buildProject.Settings).FindProperty("spiffs.options", true)).Contains(FLASH_IN_PROJECT); }
 			set
 			{
-				var v1 = _Item.project.PropertyStore.GetProperties(_Item.buildProject.Settings).GetProperty("spiffs.options", true) as VariableModel.IRegistry
+				var v1 = _Item.project.EditManager.GetTargetProperties(_Item.buildProject.Settings).FindProperty("spiffs.options", true) as VariableModel.IRegistry
 					?? throw new Exception("Not a list property");
 
 				if (value)

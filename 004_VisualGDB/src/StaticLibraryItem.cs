@@ -26,7 +26,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			IconIndex = VisualGDB.CMakeClient.CMakeImageIndex.UnitTest;
 			ShortName = TestTargetName;
 		}
-		else if (target.Configuration.type == "STATIC_LIBRARY")
+		else if (target.RawModel.type == "STATIC_LIBRARY")
 			IconIndex = VisualGDB.CMakeClient.CMakeImageIndex.Package;
 	}
 
@@ -49,7 +49,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 	{
 		// Only non-default static libraries can be removed (and their files deleted). Every other
 		// target reports None.
-		if (Target.Configuration.type != "STATIC_LIBRARY")
+		if (Target.RawModel.type != "STATIC_LIBRARY")
 			return DeleteFlags.None;
 
 		if (HostStateExtensions.IsDefaultMode(Target))
@@ -182,7 +182,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			if (command is CommandId id)
 			{
 				if (id == CommandId.SetAsStartupComponent)
-					Model.SetMainComponent(item.Target.Configuration.name);
+					Model.SetMainComponent(item.Target.RawModel.name);
 				else if (id == CommandId.DisableUnitTests)
 				{
 					// Only an existing test target is switched off. Otherwise nothing happens here

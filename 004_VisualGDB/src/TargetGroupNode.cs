@@ -11,7 +11,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.NRFConnect;
 /// </summary>
 internal class TargetGroupNode : FolderItemBase<ResourceReference>
 {
-    public TargetGroupNode(NRFConnectCMakeProject p, ResourceReference tgt) : base(p, tgt.Name, (tgt.Type == TargetType.AuxiliaryTarget) ? CMakeImageIndex.UtilityTarget : CMakeImageIndex.Component, (tgt.Type == TargetType.AuxiliaryTarget) ? CMakeImageIndex.UtilityTargetExpanded : CMakeImageIndex.ComponentExpanded, tgt)
+    public TargetGroupNode(NRFConnectCMakeProject p, ResourceReference tgt) : base(p, tgt.Name, (tgt.Type == TargetType.AuxiliaryTarget) ? CMakeImageIndex.Folder_Gear_Closed : CMakeImageIndex.Folder_Package_Closed, (tgt.Type == TargetType.AuxiliaryTarget) ? CMakeImageIndex.Folder_Gear_Open : CMakeImageIndex.Folder_Package_Open, tgt)
     {
         Path2 = new BrowseSettings(tgt.UniqueID);
         Commands = new CommandTarget(this);
