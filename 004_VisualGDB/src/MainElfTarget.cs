@@ -7,7 +7,7 @@ using VisualGDB.CMakeClient;
 /// Root project node that joins the kernel ELF target with the app library target under one Nordic
 /// node.
 /// </summary>
-class MainElfTarget : AppComponentTarget, IOutputFilterModel
+class MainElfTarget : AppComponentTarget, IImageSelectable
 {
 	readonly AppComponentTarget m_AppComponent;
 	TargetSet m_Targets;
@@ -25,19 +25,19 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 		UpdateFilter(obj);
 	}
 
-	public override FileLocation Value2 => new FileLocation(((CMakeProjectModel)project).ProjectFileName);
+	public override FileLocation Value2 => new FileLocation(((CMakeProjectModel)project).ProjectFilePath);
 
-	protected override void AddSettingsPages(List<SourceFileItem> pages)
+	protected override void AddSettingsPages(List<PropertyPageEntry> pages)
 	{
 		base.AddSettingsPages(pages);
 		// Decrementing i after RemoveAt keeps the next page from being skipped. Debug settings
 		// pages are removed because debugging is set per project.
 		for (int i = 0; i < pages.Count; i++)
 		{
-			if (pages[i].Content is CMakeTargetItem.TargetDebugSettingsObject)
+			if (pages[i].Page is CMakeTargetItem.TargetDebugSettingsObject)
 				pages.RemoveAt(i--);
 		}
-		pages.InsertRange(0, project.GetSolutionExplorerItems());
+		pages.InsertRange(0, project.CreateSolutionExplorerWrappers());
 	}
 
 	public override bool UpdateFilter(object node)
@@ -55,7 +55,7 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 		if (!m_AppComponent.UpdateFilter(obj.AppTarget) || !base.UpdateFilter(obj.ELFTarget))
 			return false;
 
-		ShortName = PathUtil2.Canonicalize(((CMakeProjectModel)project).ProjectFileName);
+		ShortName = PathUtil2.Canonicalize(((CMakeProjectModel)project).ProjectFilePath);
 		return true;
 	}
 
@@ -67,7 +67,7 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 		models = new IIdentifiable[] { m_Targets.ZephyrKernelTargets, m_Targets.AppLibraryTargets }
 			.Concat(m_AppComponent.GetChildNodes(false))
 			.Concat(new IIdentifiable[] { m_Targets.NonAppComponent })
-			.Concat(project.GetExtraProjectSections());
+			.Concat(project.GetSourceProviders());
 	}
 
 	public bool IsEnabled { get; private set; }
@@ -75,8 +75,13 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 	public void SetEnabled(bool enabled)
 	{
 		IsEnabled = enabled;
-		IconIndex = enabled ? CMakeImageIndex.NordicEnabled : CMakeImageIndex.NordicDisabled;
+		IconIndex = enabled ? CMakeImageIndex.Nordic : CMakeImageIndex.NordicError;
 	}
+
+	/// <summary>
+	/// The main node's image follows the project's load state, as the ESP-IDF main node's does.
+	/// </summary>
+	void IImageSelectable.SetEspressifImage(bool highlighted) => SetEnabled(highlighted);
 
 	protected override CMakeTargetItem.TargetItemNode CreateNode() => new ElfTargetContext(this);
 
@@ -122,26 +127,26 @@ class MainElfTarget : AppComponentTarget, IOutputFilterModel
 				switch (id)
 				{
 					case CommandId.CancelBuild:
-						Project.CancelRunningBuild();
+						Project.Stop();
 						return;
 					case CommandId.Reconfigure:
-						Project.StartRefresh(CMakeProject.RefreshMode.Normal, null);
+						Project.Reconfigure(ReloadMode.ReloadModeDefault);
 						return;
 					case CommandId.CleanReconfigure:
-						Project.StartRefresh(CMakeProject.RefreshMode.Clean, null);
+						Project.Reconfigure(ReloadMode.ReloadModeClean);
 						return;
 					case CommandId.CollapseAll:
-						AppHost.ActionRunner.ActiveSession?.SetAllNodesExpansion(NodeExpansionMode.Collapsed, true)?.Dispose();
+						AppHost.ActionRunner.ActiveSession?.CreateOutputSink(NodeExpansionMode.Collapsed, true)?.OnFinished();
 						return;
 					case CommandId.AddResourceDirectory:
 						Project.EditManager.AddResourceDirectory(m_Target.m_AppComponent.Target);
 						return;
 					case CommandId.StartDebugging:
 					case CommandId.StartWithoutDebugging:
-						Project.LaunchDebugSession(id == CommandId.StartWithoutDebugging, null);
+						Project.LaunchDebugSession(Project.ActiveConfiguration, false, id == CommandId.StartDebugging, null);
 						return;
 					case CommandId.Configure:
-						Project.ShowConfigurationEditor();
+						Project.SyncConfigurations();
 						return;
 				}
 			}
