@@ -49,6 +49,36 @@ public class CompletionCommitTests
         Assert.Equal("counter", session.LastCommitStringUsed);
     }
 
+    // A snippet entry: it commits itself and notes what the commit handed it.
+    class SelfCommittingItem : CompletionItemBase, ISuggestionCommit
+    {
+        public SourceRange Range;
+        public char Trigger;
+
+        public SelfCommittingItem() : base("for", SpecialCategoryIcon.Snippet) { }
+
+        public void Commit(CompletionSession2 session, SourceRange range)
+        {
+            Range = range;
+            Trigger = session.InitialTriggerCharacter;
+        }
+    }
+
+    [Fact]
+    public void ASelfCommittingEntryGetsTheWordItCompletesInsteadOfItsText()
+    {
+        var view = new LineView { Line = "  fo;", Coordinates = new SourceCoordinates(0, 4) };
+        var item = new SelfCommittingItem();
+        var session = new CompletionSession2(new ILimitBase[] { new CompletionItemBase("foo", SpecialCategoryIcon.None), item }, view, new SourceCoordinates(0, 2), "fo", 1, true, '\t');
+        Assert.True(new TabKeyHandler().HandleKey(session));
+        Assert.Equal("  fo;", view.Line);
+        Assert.Equal(2, item.Range.InclusiveStart.CharOffset);
+        Assert.Equal(4, item.Range.ExclusiveEnd.CharOffset);
+        Assert.Equal('\t', item.Trigger);
+        // Nothing selected: nothing to commit.
+        Assert.False(new TabKeyHandler().HandleKey(new CompletionSession2(new ILimitBase[] { item }, view, default(SourceCoordinates), "fo", 0, false, '\t')));
+    }
+
     [Fact]
     public void CommittingAnIncludeReplacesTheTypedNameAndClosesIt()
     {

@@ -1,4 +1,5 @@
 using MeldeTia.Tools;
+using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.ExtensibilityLinkage.Editors;
 
 public class BaseKeyHandler : CompletionProviderBase, ICompletionInserter
@@ -32,6 +33,13 @@ public class TabKeyHandler : BaseKeyHandler
         var cb = session.CurrentBlock;
         if (cb == null)
             return false;
+
+        // An entry that commits itself (a snippet) gets the word it completes.
+        if (cb is ISuggestionCommit selfCommitting)
+        {
+            selfCommitting.Commit(session, session.TextBuffer.GetRangeAt(session.TextBuffer.Coordinates, RangeOptions.QualifyNext));
+            return true;
+        }
 
         bool processed = false;
         bool handled = false;

@@ -5,17 +5,18 @@ using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.TextManager.Interop;
 using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.ExtensibilityLinkage.Editors;
 
 /// <summary>
 /// Applies completion commits by sending keystrokes through the view's command chain, so editor
 /// handling such as formatting runs as if typed.
 /// </summary>
-class CharacterInputEditor : ICommitContext
+class CharacterInputEditor : CompletionSession2
 {
     private readonly CodeSource _view;
     private readonly IVsTextView _textView;
 
-    public CharacterInputEditor(CodeSource view, IVsTextView textView, CompletionSearcher buffer, EditorView parser, SourceCoordinates p, string originalText, int parseID, bool syntaxHighlighting, char defaultInitialChar) : base(buffer, parser, p, originalText, parseID, syntaxHighlighting, defaultInitialChar)
+    public CharacterInputEditor(CodeSource view, IVsTextView textView, CompletionSearcher buffer, EditorView parser, SourceCoordinates p, string originalText, int parseID, bool syntaxHighlighting, char defaultInitialChar) : base(buffer?.Items, parser, p, originalText, parseID, syntaxHighlighting, defaultInitialChar)
     {
         _view = view;
         _textView = textView;

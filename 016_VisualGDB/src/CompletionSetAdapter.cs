@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using ZalmeZa.Editor.Coordinates;
 
 /// <summary>
-/// Wraps the package completion set so suggestions can be committed through a SuggestionCommitter
+/// Wraps the package completion set so suggestions can be committed through the result's ICompletionInserter
 /// and optionally shown in a custom popup instead of the default window.
 /// </summary>
 class CompletionSetAdapter : CompletionSet
@@ -151,7 +151,7 @@ class CompletionSetAdapter : CompletionSet
             if (_Declarations.IsCommitChar(szUserData, iCompletionCursorOffset, (char)cCommitChar) ||
                 cCommitChar == 0)
             {
-                var committer = _Declarations.dataSource.Committer as SuggestionCommitter;
+                var committer = _Declarations.dataSource.Committer;
                 if (committer != null)
                 {
                     System.Threading.Interlocked.Increment(ref _UpdatingOnCommit);
@@ -165,8 +165,8 @@ class CompletionSetAdapter : CompletionSet
                         var session = new CharacterInputEditor(_Opener, ToOriginalView(_View), coll, new TextBufferAdapter(_View),
                             _Declarations?.Anchor ?? default(SourceCoordinates), szUserData, iCurrentIndex, iCompletionCursorOffset != 0, (char)cCommitChar);
 
-                        bool committed = committer.Commit(session);
-                        pszCompletionText = ((ICommitContext)session).TextToInsert;
+                        bool committed = committer.HandleKey(session);
+                        pszCompletionText = session.TextToInsert;
                         if (committed)
                         {
                             Committed = true;

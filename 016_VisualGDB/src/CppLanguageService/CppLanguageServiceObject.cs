@@ -696,7 +696,7 @@ namespace CppLanguageService
 				return RichTextLine.FromPlainText(text);
 			}
 
-			public void Commit(ICommitContext cctx, SourceRange range)
+			public void Commit(CompletionSession2 cctx, SourceRange range)
 			{
 				if (Expansion.path != null)
 				{
