@@ -7,5 +7,9 @@ namespace VisualGDB
 	public class CMakeQuickDebugPreset : BSPEngine.XmlTools.SerializableObjectWithFileNameTracking
 	{
 		public ZalmeZa.Commands.RemoteHostSettings RemoteHost;
+		/// <summary>
+		/// The CMake run that is debugged: cmake with its arguments, in the build directory.
+		/// </summary>
+		public ZalmeZa.Commands.CommandLineAction Action;
 	}
 }
