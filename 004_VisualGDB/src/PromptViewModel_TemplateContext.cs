@@ -25,7 +25,7 @@ public partial class PromptViewModel
         {
             ErrorSetProvider errorSetProvider = _engine.CodeModel.ErrorSetProvider;
 
-            var errorSets = errorSetProvider.GetErrorSets(default(ErrorSetQuery), host.Options.DocumentPath);
+            var errorSets = errorSetProvider.GetErrorSets(default(ErrorSetQuery), host.Options.Path);
             var preferredSource = _engine.CodeModel.Solution.Sessions.SavedSession.PreferredErrorSource;
 
             IOutlineNode selected = null;

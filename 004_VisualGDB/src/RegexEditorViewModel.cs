@@ -805,7 +805,7 @@ public class RegexEditorViewModel : ObservableBase
 					// The key is read before Models is rebuilt, so the same model can be
 					// reselected, or the first one when it is gone.
 					var key = SelectedModel?.LanguageModel.Key;
-					Models = ShortlistedModelWrapper.CreateFromConfiguration(_regexModel._mainModel.Configuration.AIModels);
+					Models = ShortlistedModelWrapper.CreateFromConfiguration(_regexModel._mainModel.ModelStore.Models.Refresh());
 					// Opening the AI controls abandons any task still running.
 					_runningTask?.Cancel();
 					_runningTask = null;
