@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
+using ZalmeZa.ExtensibilityLinkage.Editors;
 
 /// <summary>
 /// The completions that the engine found at one position (ProjectCodeSense.GetCompletions), with
@@ -7,7 +10,7 @@ using System.Text;
 /// substituted source and the position in it. The engine's buffers hold Count records of three
 /// 32-bit values (kind, priority, name length) and the names one after another.
 /// </summary>
-public class CompletionResultSet
+public class CompletionResultSet : ISuggestionSource
 {
 	public readonly CompletionSession Session;
 	public readonly string ImmediateSource;
@@ -25,7 +28,11 @@ public class CompletionResultSet
 	/// </summary>
 	public bool FilterUnderscored;
 
-	public readonly CompletionItem[] Items;
+	/// <summary>
+	/// The engine's completions, followed by the entries merged in afterwards (code snippets,
+	/// the replacements that a gesture suggests).
+	/// </summary>
+	public ILimitBase[] Items { get; private set; }
 
 	public CompletionResultSet(CompletionSession session, string immediateSource, int immediateLine, int immediateColumn)
 	{
@@ -36,7 +43,42 @@ public class CompletionResultSet
 		Items = ReadItems(session);
 	}
 
+	/// <summary>
+	/// A copy of a result set with more entries (the IDE's code snippets) after its own.
+	/// </summary>
+	public CompletionResultSet(CompletionResultSet source, IEnumerable<ILimitBase> extraItems)
+	{
+		Session = source.Session;
+		ImmediateSource = source.ImmediateSource;
+		ImmediateLine = source.ImmediateLine;
+		ImmediateColumn = source.ImmediateColumn;
+		Template = source.Template;
+		FilterUnderscored = source.FilterUnderscored;
+		Items = source.Items.Concat(extraItems).ToArray();
+	}
+
 	public FileHandle Handle => Session.Unit;
+
+	/// <summary>
+	/// What the engine says about the list as a whole.
+	/// </summary>
+	public CompletionMetadata Metadata => Session.Metadata;
+
+	public void AddItems(IEnumerable<ILimitBase> items)
+	{
+		Items = Items.Concat(items).ToArray();
+	}
+
+	/// <summary>
+	/// The entries that the list shows: with FilterUnderscored, the engine's completions whose
+	/// names start with an underscore are left out.
+	/// </summary>
+	public ILimitBase[] GetItems()
+	{
+		if (!FilterUnderscored)
+			return Items;
+		return Items.Where(i => !(i is CompletionItem c && c.Name.StartsWith("_"))).ToArray();
+	}
 
 	CompletionItem[] ReadItems(CompletionSession session)
 	{
@@ -78,7 +120,7 @@ public class CompletionResultSet
 		public int TextLength;
 	}
 
-	public class CompletionItem
+	public class CompletionItem : ILimitBase
 	{
 		public readonly CompletionResultSet ResultSet;
 		public readonly string Name;
@@ -90,6 +132,18 @@ public class CompletionResultSet
 			Name = name;
 			Info = info;
 		}
+
+		public string Text => Name;
+
+		/// <summary>
+		/// The engine's completions have no flags of their own; the list orders them by Priority.
+		/// </summary>
+		public CompletionItemFlags Flags => CompletionItemFlags.None;
+
+		/// <summary>
+		/// The engine's completion records carry no description of their own.
+		/// </summary>
+		public CompletionDescription BuildDescription(CompletionContext context) => null;
 
 		public override string ToString() => Name;
 	}

@@ -264,7 +264,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 
 					#endregion
 
-					codeComplete.Result = new SuggestionListProvider(file, replacement, coreRequest.Context.Caret.Line, qpos, gesture, ts, coreRequest.Context.IsDelayed);
+					codeComplete.Result = new SuggestionListProvider(file, replacement, coreRequest.Context.Caret.Line, qpos, gesture, ts, coreRequest.Context.IsMatching);
 				}
 				else if (coreRequest is SourceParseRequest.Check check)
 				{
@@ -317,7 +317,7 @@ public class ParseRequestHandler : ISourceParseRequestSink
 						jumpOptions |= ReferenceFilter.NoExpansion;
 					// Definition requests also search definitions. All other go-to kinds search
 					// declarations only.
-					var findOptions = goTo.GoToCommandKind == ActionKind.Definition ? FindOptions.Declarations | FindOptions.Definitions : FindOptions.Declarations;
+					var findOptions = goTo.GoToCommandKind == CommandKind.GotoDefinition ? FindOptions.Declarations | FindOptions.Definitions : FindOptions.Declarations;
 					var references = file.FindReferences(coords, SourceRangeHelpers.ToTokenType(cpos2.Token), text, false, jumpOptions, findOptions, false, EditorContext.ReferenceMode.IncludeReferencingFile);
 
 					// If nothing is found, the same text is retried as a preprocessor macro,

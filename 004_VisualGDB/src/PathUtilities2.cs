@@ -250,6 +250,32 @@ public class PathUtilities2 : ITokenizationService
 		return (Settings.Other.HeaderExtensionsForSymbolSearch ?? "").Split(';').Any(e => e != "." && StringComparer.InvariantCultureIgnoreCase.Equals(e.Trim(), extensionWithDot));
 	}
 
+	/// <summary>
+	/// The preprocessor directives that the completion list offers after a `#`.
+	/// </summary>
+	public string[] GetPreprocessorDirectives() => PreprocessorDirectives;
+
+	static readonly string[] PreprocessorDirectives = { "#define", "#elif", "#else", "#endif", "#error", "#if", "#ifdef", "#ifndef", "#include", "#line", "#pragma", "#undef", "#warning" };
+
+	/// <summary>
+	/// The folders that hold the sources of the open projects (where an expression's source
+	/// files are looked up).
+	/// </summary>
+	public string[] GetSourceDirectories()
+	{
+		return GetProjects().SelectMany(p => p.GetSourceFilePaths() ?? new string[0])
+			.Select(Path.GetDirectoryName)
+			.Where(d => !string.IsNullOrEmpty(d))
+			.Distinct(StringComparer.InvariantCultureIgnoreCase)
+			.ToArray();
+	}
+
+	/// <summary>
+	/// The host's own preview of a committed completion: it has none, so a list whose commit
+	/// handler previews nothing shows no preview.
+	/// </summary>
+	public IPreviewGenerator CreatePreviewGenerator() => null;
+
 	static readonly string[] CodeSenseableExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".ino", ".cu", ".h", ".hpp", ".hxx", ".hh", ".inl", ".ipp", ".tcc" };
 
 	public string ResolveFullPath(DocumentPath path) => path.FullPath;
