@@ -151,6 +151,25 @@ public class EditorContext : SourceTree
 	}
 
 	/// <summary>
+	/// The overloads of the function called at a position of the file (the argument hints of its
+	/// translation unit), with the statement being typed substituted when one is given.
+	/// </summary>
+	public SymbolQuery FindOverloads(ZalmeZa.Editor.Coordinates.SourceCoordinates position, ImmediateCompletionData immediateCompletionData)
+	{
+		return CodeSense.GetArgumentHints(Handle, FilePath, position.Line, position.CharOffset, immediateCompletionData);
+	}
+
+	/// <summary>
+	/// The tooltip of the token at a position of the file (its entities' descriptions, or a
+	/// macro's definition or expansion as the settings ask), with the entities found there.
+	/// </summary>
+	public TooltipBuilder.TooltipResult BuildTooltip(ZalmeZa.Editor.Coordinates.SourceCoordinates position, Lexer2.TokenType tokenType, string text, TextDocument2 document, out EntityReferences[] references)
+	{
+		using (SharedResource.ResourceHandle resource = AcquireParseResult(false, false))
+			return CodeSense.GetMacroTip(Handle, FilePath, resource?.Target, position, tokenType, text, this, document, out references);
+	}
+
+	/// <summary>
 	/// The include directories that the engine searched when it last parsed the file; null when it
 	/// has no parse result.
 	/// </summary>

@@ -1,7 +1,11 @@
 /// <summary>
 /// The result of a symbol lookup at one position (CppSession.CreateSymbolQuery), copied out of
 /// the engine's query before the session releases it: Count entries in the token and line
-/// buffers, as for completions. A default value means that nothing was found.
+/// buffers, as for completions. A default value means that nothing was found. For argument hints
+/// the records are the overloads of the function called at the position: two 32-bit values each
+/// (attributes, parameter count) in the token buffer, and in the line buffer, one after another
+/// and each ended by a zero character, the name, the return type and the comment of each overload
+/// followed by the type and the name of each of its parameters.
 /// </summary>
 public struct SymbolQuery
 {
@@ -24,6 +28,79 @@ public struct SymbolQuery
 		Lines = new byte[lineBytes];
 		int available = (tokenBytes == 0) ? 0 : result.e_2(Tokens, tokenBytes, Lines, lineBytes);
 		Count = System.Math.Min(count, available);
+		Overloads = ReadOverloads(Count, Tokens, Lines);
+	}
+
+	/// <summary>
+	/// The overloads that the query found; null when it found none.
+	/// </summary>
+	public readonly Overload[] Overloads;
+
+	static Overload[] ReadOverloads(int count, byte[] tokens, byte[] lines)
+	{
+		const int RecordSize = 8;
+		count = System.Math.Min(count, (tokens?.Length ?? 0) / RecordSize);
+		if (count <= 0)
+			return null;
+
+		var strings = (lines == null ? "" : System.Text.Encoding.UTF8.GetString(lines)).Split('\0');
+		int next = 0;
+		string NextString() => next < strings.Length ? strings[next++] : null;
+
+		var result = new Overload[count];
+		for (int i = 0; i < count; i++)
+		{
+			var overload = new Overload
+			{
+				Attributes = System.BitConverter.ToInt32(tokens, i * RecordSize),
+				Name = NextString(),
+				ReturnType = NextString(),
+				Comment = ToCommentBlocks(NextString()),
+				Parameters = new Parameter[System.Math.Max(0, System.BitConverter.ToInt32(tokens, i * RecordSize + 4))],
+			};
+			for (int j = 0; j < overload.Parameters.Length; j++)
+				overload.Parameters[j] = new Parameter { Type = NextString(), Name = NextString() };
+			result[i] = overload;
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// The engine gives a declaration's comment as its text without the comment markers; it is
+	/// read as one Doxygen block. Null when there is none.
+	/// </summary>
+	static LineBuffer[] ToCommentBlocks(string comment)
+	{
+		if (string.IsNullOrEmpty(comment))
+			return null;
+		return new[] { new LineBuffer { Source = CommentLineKind.DoxygenBlock, Lines = new System.Collections.Generic.List<string>(comment.Replace("\r", "").Split('\n')), IsComplete = true } };
+	}
+
+	/// <summary>
+	/// One signature of the called function.
+	/// </summary>
+	public class Overload
+	{
+		public string Name;
+		public string ReturnType;
+
+		/// <summary>
+		/// The documentation comment of the declaration.
+		/// </summary>
+		public LineBuffer[] Comment;
+
+		/// <summary>
+		/// The engine's flags of the declaration (static, const, virtual, deprecated...).
+		/// </summary>
+		public int Attributes;
+
+		public Parameter[] Parameters;
+	}
+
+	public struct Parameter
+	{
+		public string Type;
+		public string Name;
 	}
 
 	/// <summary>
