@@ -76,6 +76,11 @@ public class FlowControlStatement : SyntaxNode
 		get { return _Keyword; }
 	}
 
+	public FlowKind Kind
+	{
+		get { return _TransferType; }
+	}
+
 	public StatementNode OwnerBlock
 	{
 		get

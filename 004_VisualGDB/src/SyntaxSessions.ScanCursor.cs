@@ -83,6 +83,37 @@ public static partial class SyntaxSessions
 			return result.ToArray();
 		}
 
+		/// <summary>
+		/// The tokens from (line, offset) to the end of the document, as the statement reader reads
+		/// them: each with the text before it on its line, whose Offset is the line's number.
+		/// Preprocessor directive lines are left out.
+		/// </summary>
+		public IEnumerable<LexerExtensions.TokenInfo> EnumerateTokens(int line, int offset)
+		{
+			for (int l = Math.Max(line, 0); l < _LineCount; l++)
+			{
+				Lexer2.Token[] tokens = GetTokens(l);
+				if (tokens.Length != 0 && tokens[0].Type == Lexer2.TokenType.PreprocessorDirective)
+					continue;
+				var lineText = new LexerExtensions.LineText(_Lines[l]) { Offset = l };
+				for (int i = 0; i < tokens.Length; i++)
+				{
+					if (l == line && tokens[i].Start < offset)
+						continue;
+					int prevEnd = i > 0 ? tokens[i - 1].End : 0;
+					yield return new LexerExtensions.TokenInfo
+					{
+						Line = lineText,
+						Prefix = lineText.Text.Substring(prevEnd, Math.Max(0, tokens[i].Start - prevEnd)),
+						Value = tokens[i].GetText(lineText.Text),
+						IsFirstToken = i == 0,
+						Token = tokens[i],
+						TokenIndex = i,
+					};
+				}
+			}
+		}
+
 		public string GetText(ScanToken token)
 		{
 			GetTokens(token.Line);

@@ -119,6 +119,21 @@ namespace CppEngine.Statements
             get { return _ElseToken.HasText ? _ElseToken : _Keyword; }
         }
 
+        /// <summary>
+        /// 'if', 'while', 'for', 'switch' or 'do'; none for a plain 'else' branch.
+        /// </summary>
+        public LexerExtensions.TokenInfo Keyword => _Keyword;
+
+        /// <summary>
+        /// The 'else' that starts an 'else if' or 'else' branch.
+        /// </summary>
+        public LexerExtensions.TokenInfo ElseToken => _ElseToken;
+
+        /// <summary>
+        /// The 'while' that ends a 'do' loop.
+        /// </summary>
+        public LexerExtensions.TokenInfo WhileToken => _WhileToken;
+
         public override LexerExtensions.TokenInfo LastToken
         {
             get
