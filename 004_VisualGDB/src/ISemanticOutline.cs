@@ -35,6 +35,11 @@ public interface ISemanticOutline
 	DependencyReader.ParseResults Results { get; }
 
 	/// <summary>
+	/// The task comments of the parsed text.
+	/// </summary>
+	ParserDiagnostic[] SectionList { get; }
+
+	/// <summary>
 	/// The byte offset of a position of the parsed text.
 	/// </summary>
 	int ToOffset(SourceCoordinates coordinates, SnapSupport.MappingMode mode);

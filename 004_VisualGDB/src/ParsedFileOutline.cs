@@ -37,6 +37,23 @@ public class ParsedFileOutline : ISemanticOutline
 	public DependencyReader.ParseResults Results => _Results;
 
 	/// <summary>
+	/// The task comments of the parsed text (the comments that start with one of the task keywords
+	/// of the settings), for the IDE's task list.
+	/// </summary>
+	public ParserDiagnostic[] SectionList
+	{
+		get
+		{
+			var settings = new CppEngine.Outlining.StructuralParserSettings
+			{
+				TODOKeywords = (_Project.Host.Settings.Comments.TaskKeywords ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries),
+			};
+			ConditionalTracker.ParseResult blocks = ConditionalTracker.ParseBlocks(FilePath, _Text, _Results, false, settings);
+			return (blocks.TodoItems ?? new TodoItem[0]).Select(t => new ParserDiagnostic { Line = t.Position, Description = t.Text }).ToArray();
+		}
+	}
+
+	/// <summary>
 	/// The text that the project reads for the file now is the parsed one.
 	/// </summary>
 	public bool IsUpToDate
