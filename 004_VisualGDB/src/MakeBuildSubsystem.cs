@@ -153,7 +153,7 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
         try
         {
             Makefile makeVars, makeFlags;
-            GetRawMakeVars(projectInfo.MainSourceDirectoryExpression, info.TargetIndependentConfiguration, out makeVars, out makeFlags);
+            GetRawMakeVars(projectInfo.MainSourceDirectoryExpression, info.BuildEnv, out makeVars, out makeFlags);
 
             ToolFlagsExtendedLinkerGroups flags = makeFlags.ReadToolFlags();
             string outputDir = null;
@@ -174,11 +174,11 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
             result.Directories = new CoverageDirectorySet();
             // This cast throws unless the segments object is a ProjectContext4; the catch below
             // then turns it into null.
-            result.Directories.BaseDirectoryOnWindowsMachine = ((ProjectContext4)info).SourceDir;
+            result.Directories.BaseDirectoryOnWindowsMachine = ((ProjectContext4)info).ProjectDirectory;
             result.BuildTimeDirectoryIsLocal = false;
             // The build directory from the flags file is taken as relative to the source directory
             // on the build machine.
-            result.Directories.BuildTimeDirectoryOnBuildMachine = info.BuildMachineSourceDir + '/' + buildDir;
+            result.Directories.BuildTimeDirectoryOnBuildMachine = info.ProjectSourceDirectory + '/' + buildDir;
             result.Directories.RunTimeDirectoryOnTarget = outputDir;
             return result;
         }
@@ -224,7 +224,7 @@ internal class MakeBuildSubsystem : BuildSubsystemBase, INodeProcessor, IDisposa
 
     public virtual string GetLinkerScriptPath(PathSegments buildconfig)
     {
-        UpdateRawMakeVars(buildconfig.GetSubsystem<ISubsystem>(true), buildconfig.TargetIndependentConfiguration);
+        UpdateRawMakeVars(buildconfig.GetSubsystem<ISubsystem>(true), buildconfig.BuildEnv);
         return BuildInfo.LinkerScript;
     }
 }
