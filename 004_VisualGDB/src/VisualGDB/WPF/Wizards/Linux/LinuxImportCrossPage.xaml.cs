@@ -68,8 +68,8 @@ namespace VisualGDB.WPF.Wizards.Linux
             public override void PreparePage(PageActivationMode activationMode)
             {
                 base.PreparePage(activationMode);
-                if (activationMode == PageActivationMode.PageShownNormally && AppHost.ActionRunner.RefreshAfterRemove)
-                    Dialogs2.ShowRefreshNotice();
+                if (activationMode == PageActivationMode.PageShownNormally && AppHost.ActionRunner.HasPendingActions)
+                    Dialogs2.ShowPendingActions();
             }
 
 
