@@ -117,10 +117,10 @@ namespace VisualGDB.WPF.Wizards.Embedded
 					}
 
 					if (FavoriteDeviceManager != null)
-						FavoriteDeviceManager.LastUsedSourceType = SelectedMCUSource;
+						FavoriteDeviceManager.ViewMode = SelectedMCUSource;
 
-					if (AppHost.ActionRunner.RefreshAfterRemove)
-						Dialogs2.Refresh();
+					if (AppHost.ActionRunner.HasPendingActions)
+						Dialogs2.ShowPendingActions();
 				}
 				else if (ToolchainController != null)
 					ToolchainController.SaveToRegistry();

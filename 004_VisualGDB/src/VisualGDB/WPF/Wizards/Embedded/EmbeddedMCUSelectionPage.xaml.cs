@@ -1,5 +1,4 @@
 using Dravidor.GUI.WPF;
-using static Dravidor.GUI.Portable.Dialogs;
 using VisualGDB.Wizard.Portable.Embedded;
 using VisualGDB.GUI.Portable.Embedded;
 using System.Linq;
@@ -74,12 +73,12 @@ namespace VisualGDB.WPF.Wizards.Embedded
                 if (importedPrj != null)
                 {
                     ToolchainController = new ToolchainSelectionController(new ToolchainFilter(BSPEngine.ToolchainType.GNU_ARM, importedPrj.GNUTargetID, importedPrj.SupportedToolchainSubtypes), ComputeToolchainRequest());
-                    mcuViewMode = favoriteDeviceMgr.LastMCUViewMode;
+                    mcuViewMode = favoriteDeviceMgr.ViewMode;
                 }
                 else if (projectTemplate == null)
                 {
                     ToolchainController = new ToolchainSelectionController(new ToolchainFilter(BSPEngine.ToolchainType.GNU_ARM), ComputeToolchainRequest());
-                    mcuViewMode = favoriteDeviceMgr.LastMCUViewMode;
+                    mcuViewMode = favoriteDeviceMgr.ViewMode;
                 }
                 else
                 {
@@ -120,7 +119,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 	                }
 	                else
 	                {
-		                mcuViewMode = favoriteDeviceMgr.LastMCUViewMode;
+		                mcuViewMode = favoriteDeviceMgr.ViewMode;
 		                if (toolchainInfo?.BSPToolchain != null)
 		                    AppHost.FrameworkCatalog.FindBsp(toolchainInfo?.BSPToolchain, projectTemplate.Profile.BspID, projectTemplate.Profile.BspVersion);
 		                // Only the MCU ID and the saved properties are restored; the other MCU
