@@ -7,6 +7,7 @@ namespace VisualGDB.Backend.Packages.DownloadablePackageCatalog
 	/// One package of the package catalog. The subclasses name the kind of package.
 	/// </summary>
 	[XmlInclude(typeof(BSPSummary))]
+	[XmlInclude(typeof(BSPSourceSummary))]
 	[XmlInclude(typeof(EDPSummary))]
 	[XmlInclude(typeof(EFPSummary))]
 	[XmlInclude(typeof(TFPSummary))]
