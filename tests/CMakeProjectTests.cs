@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BSPEngine;
 using VisualGDB;
 using VisualGDB.Backend.AdvancedProjectHelpers;
@@ -146,6 +148,121 @@ public class CMakeProjectTests : IDisposable
             Assert.Equal("Debug/${UNSET}", cache.Expand("${CMAKE_BUILD_TYPE}/${UNSET}"));
             Assert.Equal("${APP_ROOT}/lib/util.c", cache.RootEncoder.Encode(Path.Combine(src, "lib", "util.c")));
             Assert.Null(cache.RootEncoder.Encode(Path.Combine(_Dir, "other.c")));
+        }
+    }
+
+    /// <summary>
+    /// The server side of the CMake server protocol (cmake -E server, which CMake 3.20 dropped):
+    /// a hello, then a reply to each request, with progress and a message during configure; an
+    /// error for compute once FailCompute is set.
+    /// </summary>
+    class ScriptedCMakeServer : ConnectionBase
+    {
+        readonly Queue<string> _Lines = new Queue<string>();
+        readonly List<string> _Request = new List<string>();
+        public readonly List<string> Requests = new List<string>();
+        public bool FailCompute;
+
+        public event CMakeOutputHandler OutputReceived;
+        public event Action<Exception> ErrorOccurred;
+
+        void Send(string json)
+        {
+            lock (_Lines)
+            {
+                foreach (var line in new[] { "[== \"CMake Server\" ==[", json, "]== \"CMake Server\" ==]" })
+                    _Lines.Enqueue(line);
+                Monitor.PulseAll(_Lines);
+            }
+        }
+
+        public void Connect() => Send("{\"type\":\"hello\",\"supportedProtocolVersions\":[{\"major\":1,\"minor\":0},{\"major\":1,\"minor\":2}]}");
+
+        public string ReadLine()
+        {
+            lock (_Lines)
+            {
+                while (_Lines.Count == 0)
+                    Monitor.Wait(_Lines);
+                return _Lines.Dequeue();
+            }
+        }
+
+        public void SendLine(string msg)
+        {
+            _Request.Add(msg);
+            if (!msg.StartsWith("]=="))
+                return;
+            var request = (ZalmeZa.FileFormats.JSONObject.Dictionary)JsonReader.ParseDocument(_Request[1]);
+            _Request.Clear();
+            Requests.Add(request.Format(ZalmeZa.FileFormats.JSONObject.FormatFlags.SuppressWhitespaces));
+            string type = request.TryGetString("type");
+            string tail = ",\"inReplyTo\":\"" + type + "\",\"cookie\":\"" + request.TryGetString("cookie") + "\"}";
+            if (type == "configure")
+            {
+                Send("{\"type\":\"progress\",\"progressMessage\":\"Configuring\",\"progressMinimum\":0,\"progressMaximum\":10,\"progressCurrent\":5" + tail);
+                Send("{\"type\":\"message\",\"message\":\"-- Configuring done\"" + tail);
+            }
+            if (type == "codemodel")
+                Send("{\"type\":\"reply\",\"configurations\":[{\"name\":\"Debug\",\"projects\":[{\"name\":\"demo\",\"sourceDirectory\":\"/src\",\"buildDirectory\":\"/b\",\"targets\":[{\"name\":\"app\",\"fullName\":\"app\",\"type\":\"EXECUTABLE\",\"sourceDirectory\":\"/src\",\"buildDirectory\":\"/b\",\"artifacts\":[\"/b/app\"],\"fileGroups\":[{\"language\":\"C\",\"sources\":[\"main.c\"]}]}]}]}]" + tail);
+            else if (type == "cmakeInputs")
+                Send("{\"type\":\"reply\",\"sourceDirectory\":\"/src\",\"buildDirectory\":\"/b\",\"buildFiles\":[{\"isCMake\":false,\"isTemporary\":false,\"sources\":[\"CMakeLists.txt\"]}]" + tail);
+            else if (type == "cache")
+                Send("{\"type\":\"reply\",\"cache\":[{\"key\":\"CMAKE_BUILD_TYPE\",\"type\":\"STRING\",\"value\":\"Debug\"}]" + tail);
+            else if (type == "compute" && FailCompute)
+                Send("{\"type\":\"error\",\"errorMessage\":\"Generator failed\"" + tail);
+            else
+                Send("{\"type\":\"reply\"" + tail);
+        }
+
+        public void Shutdown() { }
+
+        public void Dispose() { }
+    }
+
+    /// <summary>
+    /// A CMake without a file-API reply is configured in server mode: the client shakes hands with
+    /// the newest 1.x protocol, configures with the -D arguments, reports progress and messages,
+    /// and the reply loader raises the code model, the CMake files and the cache and keeps them
+    /// for the next load; an error reply is reported, not taken for an old CMake.
+    /// </summary>
+    [Fact]
+    public void TheServerModeClientConfiguresAndTheLoaderKeepsTheCodeModel()
+    {
+        using (var context = new PathSegments(new VisualGDBProjectSettings2(), null, null, PathSegments.ContextKind.Default, ContextFlags.None, null))
+        {
+            var loader = new CMakeReplyLoader(Path.Combine(_Dir, "cache"), new GenerationOptions(CMakeBuildSubsystemSettings.RedundantTargetHideMode.DoNotHide, true), context, null, VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMake);
+            CodeModelResult result = null;
+            StatusEventArgs error = null;
+            loader.CodeModelLoaded += (s, e) => result = e;
+            loader.ErrorRaised += (s, e) => error = e;
+            var server = new ScriptedCMakeServer();
+            var options = new CMakeServerClient.Options { SourceDirectory = "/src", BuildDirectory = "/b", CacheArguments = new[] { "-DA=1" }, Generator = "Ninja" };
+            using (var client = new CMakeServerClient(server, options, false, loader))
+            {
+                var output = new List<string>();
+                var status = new List<StatusEventArgs>();
+                client.OutputReceived += (line, isError, action) => output.Add(line);
+                client.StatusChanged += (s, e) => status.Add(e);
+
+                client.BeginQuery(null, true, "load 1");
+
+                Assert.True(error == null, error?.Exception?.ToString());
+                Assert.Contains("\"minor\":2", server.Requests[0]);
+                Assert.Contains("\"cacheArguments\":[\"-DA=1\"]", server.Requests[1]);
+                Assert.Equal("load 1", result.Context);
+                Assert.Equal("app", result.Model.Projects.Single().Targets.Single().RawModel.name);
+                Assert.Equal("Debug", result.Cache.entries.Single().value);
+                Assert.Contains("-- Configuring done", output);
+                Assert.Contains(status, e => e.ProgressText == "Configuring" && e.Progress == 5 && e.ProgressTotal == 10);
+                Assert.True(status.Last().Finished);
+                Assert.Equal("app", loader.TryLoadCachedCodeModel(null).Model.Projects.Single().Targets.Single().RawModel.name);
+
+                server.FailCompute = true;
+                client.BeginQuery(null, true, null);
+                Assert.Equal("Generator failed", error.Exception.Message);
+                Assert.False(error.IsCritical);
+            }
         }
     }
 

@@ -44,7 +44,7 @@ internal class CMakeServerClient : ClientBase
     readonly List<string> _ServerOutput = new List<string>();
 
     Thread _ReaderThread;
-    bool _Connected, _HelloReceived, _QueryRunning, _Disposed;
+    bool _Connected, _HelloReceived, _QueryRunning, _Disposed, _Closed;
     Exception _ConnectionError;
     int _NextCookie;
 
@@ -60,7 +60,7 @@ internal class CMakeServerClient : ClientBase
 
     public ErrorSink ErrorSink => _Loader;
 
-    public bool IsAvailable => !_Disposed && _ConnectionError == null;
+    public bool IsAvailable => !_Disposed && !_Closed;
 
     public event CMakeOutputHandler OutputReceived;
     public event EventHandler<StatusEventArgs> StatusChanged;
@@ -112,9 +112,11 @@ internal class CMakeServerClient : ClientBase
             }
             catch (Exception ex)
             {
-                // A server that ended before it said hello is a CMake without server mode; what it
-                // printed is reported with the error.
-                if (_HelloReceived || _Disposed)
+                // A disposed client reports nothing; a server that ended before it said hello is a
+                // CMake without server mode, and what it printed is reported with the error.
+                if (_Disposed)
+                    return;
+                if (_HelloReceived)
                     ErrorSink.ReportError(ex, null, false);
                 else
                     ErrorSink.ReportError(ex, FirstOutputLine(), true);
@@ -196,13 +198,17 @@ internal class CMakeServerClient : ClientBase
     JSONObject.Dictionary WaitForMessage(EventWaitHandle cancellationToken)
     {
         var handles = DataExtensions.WhereNotNullArray(new WaitHandle[] { _ReplySignal, _DisposedEvent, cancellationToken });
-        if (WaitHandle.WaitAny(handles) != 0)
-            throw new OperationCanceledException();
-        lock (_Replies)
+        for (; ; )
         {
-            if (_Replies.Count == 0)
-                throw _ConnectionError ?? new Exception("The CMake server connection was closed");
-            return _Replies.Dequeue();
+            lock (_Replies)
+            {
+                if (_Replies.Count > 0)
+                    return _Replies.Dequeue();
+                if (_Closed)
+                    throw _ConnectionError ?? new Exception("The CMake server connection was closed");
+            }
+            if (WaitHandle.WaitAny(handles) != 0)
+                throw new OperationCanceledException();
         }
     }
 
@@ -243,6 +249,8 @@ internal class CMakeServerClient : ClientBase
         }
 
         // Wakes a request that waits for a reply which will not come.
+        lock (_Replies)
+            _Closed = true;
         _ReplySignal.Release();
     }
 
@@ -279,7 +287,11 @@ internal class CMakeServerClient : ClientBase
 
     void OnConnectionFailed(Exception ex)
     {
-        _ConnectionError = ex;
+        lock (_Replies)
+        {
+            _ConnectionError = ex;
+            _Closed = true;
+        }
         _ReplySignal.Release();
         if (!_Disposed)
             ErrorOccurred?.Invoke(this, new ErrorEventArgs(ex));
