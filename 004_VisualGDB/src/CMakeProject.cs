@@ -1886,7 +1886,7 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
                             }
                             else
                             {
-                                SourceFileItem2[] files;
+                                ComponentEntry[] files;
                                 if (spec.c)
                                 {
                                     var cacheKey = new SearchDirectoryKey { a = dir, b = true };
