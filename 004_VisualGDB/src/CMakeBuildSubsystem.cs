@@ -259,8 +259,8 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 				// flags are handled. A later exception, such as an unknown target ID, leaves this
 				// save in place.
 				session.ApplyOverrides(data.CommonSettings, configurationType, data.ConfigFlags, data.MainTargetID, data.MainTarget);
-				if (data.AddedFiles != null && !projectContext.TestFramework)
-					session.SetPathRewriter(projectContext.TestFrameworkReference, RewriteTestFrameworkPaths);
+				if (data.AddedFiles != null && !projectContext.SkipTestFramework)
+					session.SetPathRewriter(projectContext.TestFramework, RewriteTestFrameworkPaths);
 				session.Save(false);
 			}
 
@@ -497,7 +497,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 
 		// A null root outside the test framework edits the project-wide flags: Linker is appended
 		// to CFLAGS and Debugger to CXXFLAGS. Any other case is stored per target.
-		if (root == null && !projectContext.TestFramework)
+		if (root == null && !projectContext.SkipTestFramework)
 		{
 			var buildInfo = GetResolvedSettings();
 			if (!string.IsNullOrEmpty(bundle.Linker))

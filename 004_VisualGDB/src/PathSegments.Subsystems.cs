@@ -27,6 +27,13 @@ internal partial class PathSegments
 	protected DebugSubsystemBase DebugSubsystemInstance => _DebugSubsystem ?? (_DebugSubsystem = DebugSubsystemPlugin?.CreateSubsystem(this, ProjectSubsystem, BuildSubsystemInstance));
 
 	/// <summary>
+	/// The project's unit test framework as its project subsystem selects it with the saved
+	/// settings (a configuration being edited selects it with its pending ones); null for none or a
+	/// subsystem without test frameworks.
+	/// </summary>
+	public virtual TestFrameworkSettings TestFramework => (ProjectSubsystem as ITestFrameworkSource)?.CreateTestFramework(this, null, null);
+
+	/// <summary>
 	/// The first of the project, build and debug subsystems that is a _Ty; the later ones are made
 	/// only when the earlier ones are not. Without one, null, or an exception with throwIfMissing.
 	/// </summary>

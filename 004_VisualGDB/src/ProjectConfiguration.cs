@@ -118,7 +118,7 @@ class ProjectConfiguration:PathSegments
 	/// The project's unit test framework, as its project subsystem selects it (with the pending
 	/// project settings, if any); null for none or a subsystem without test frameworks.
 	/// </summary>
-	public TestFrameworkSettings TestFramework=>(ProjectSubsystem as ITestFrameworkSource)?.CreateTestFramework(this,Settings.First,null);
+	public override TestFrameworkSettings TestFramework=>(ProjectSubsystem as ITestFrameworkSource)?.CreateTestFramework(this,Settings.First,null);
 	public void ApplyRemoteHostSettings()
 	{
 		if(RemoteHostSettings.IsValid(BuildHost))
