@@ -505,7 +505,7 @@ class CMakeConfigurationBuilder
             // toolchain needs one and it is not disabled.
             if (!string.IsNullOrEmpty(m_Settings.ExistingToolchainFile))
                 toolchainFile = new ToolchainFile(m_Properties.BuildEnv.ExpandVariables(m_Settings.ExistingToolchainFile), false);
-            else if (((ProjectContext4)m_Properties).ProjectSettings.CommonSettings?.TestFrameworkID != null || (m_Properties.Toolchain?.UseCompilerWrapper == false && !m_Settings.DisableToolchainFile))
+            else if (m_Properties.TestFramework != null || (m_Properties.Toolchain?.UseCompilerWrapper == false && !m_Settings.DisableToolchainFile))
                 toolchainFile = new ToolchainFile(CMakeConfigurationFactory.GetLocalCMakeCustomToolchainFileName(((ProjectContext4)m_Properties).IdeInfo?.ConfigurationNameOverride ?? ((ProjectContext4)m_Properties).ProjectSettings.ConfigurationName, m_Properties.IsSecondStageProject), true);
         }
 

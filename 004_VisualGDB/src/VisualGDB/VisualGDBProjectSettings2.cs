@@ -39,6 +39,11 @@ namespace VisualGDB
 		public string BuildMessageTemplateFile;
 		public CustomShortcutSettings CustomShortcuts;
 		/// <summary>
+		/// Where a remote project keeps its copy of the unit test framework: the framework's
+		/// local paths in the files added to the project are rewritten to it.
+		/// </summary>
+		public string TestFrameworkSubdirectory;
+		/// <summary>
 		/// Program arguments used before, the most recent first.
 		/// </summary>
 		public List<string> ProgramArgumentsSuggestions;
