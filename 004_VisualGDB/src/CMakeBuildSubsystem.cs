@@ -283,7 +283,7 @@ internal class CMakeBuildSubsystem : IProjectConfigurator, BuildSettingsProvider
 					}
 					else
 					{
-						RemoteHostSettings host = manager.Context.RemoteHost;
+						RemoteHostSettings host = manager.Context.BuildHost;
 						TransportType transportType = host == null ? default(TransportType) : host.Transport;
 						CMakeConfigurationFactory.WriteCMakeToolchainFile(toolchainFile, data.Toolchain, manager.Context.ToolchainType, transportType, cmakeSettings.CMakeSystemName, projectContext.RelativeToolchainPaths, null);
 						projEditCtx.CategorizedFolders.Sources.AddFile(toolchainFileName, null, false);

@@ -557,8 +557,8 @@ class CMakeConfigurationBuilder
                 try
                 {
                     string version = AppHost.FrameworkCatalog.SdkManager.DetectVersion(idfPath);
-                    var pythonTool = AppHost.FrameworkCatalog.SdkManager.GetCompatibleTools(version).FirstOrDefault(t => t.Info.Name == "idf-python");
-                    string pythonDir = pythonTool?.Installations?.FirstOrDefault(inst => inst.Location != null)?.Location;
+                    var pythonTool = AppHost.FrameworkCatalog.SdkManager.GetCompatibleTools(version).FirstOrDefault(t => t.Identity.Name == "idf-python");
+                    string pythonDir = pythonTool?.Installs?.FirstOrDefault(inst => inst.InstallPath != null)?.InstallPath;
                     if (pythonDir != null)
                         action.Environment = ModifiedEnvirionment.FromSingleString("PATH=" + pythonDir + ";%PATH%");
                 }
