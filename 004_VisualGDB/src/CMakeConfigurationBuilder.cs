@@ -93,7 +93,7 @@ class CMakeConfigurationBuilder
         // The relative default ".." is replaced only when BinaryDirectory holds a path separator
         // or '$'.
         if (m_Settings.BinaryDirectory != null && m_Settings.BinaryDirectory.IndexOfAny(new char[] { '\\', '/', '$' }) != -1)
-            binarySubdir = PathUtil.RelativeLocalUnixPath2Abs(
+            binarySubdir = PathUtil.GetRelativePath(
                 PathUtil2.NormalizePath(LocalRootDirectory.Replace('\\', '/')),
                 sourceDirectory,
                 PathUtil.PathSemanticsOptions.Relaxed,
