@@ -118,6 +118,12 @@ internal partial class PathSegments : ProjectContext4
 	}
 
 	/// <summary>
+	/// Held while a build runs in a directory that other builds can run in too (a library that
+	/// several projects build): waits for them, and stops waiting when the user stops this work.
+	/// </summary>
+	public IDisposable LockBuildDirectory(string directory) => BuildLock.Acquire(BuildEnv.ExpandVariables(directory), StopEvent, line => ReportLine(line, OutputLineType.Info));
+
+	/// <summary>
 	/// Set when the user stops the work done for the project; null when it cannot be stopped.
 	/// </summary>
 	public EventWaitHandle StopEvent => Output?.GetStopEvent();

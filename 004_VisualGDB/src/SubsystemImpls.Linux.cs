@@ -40,7 +40,7 @@ class LinuxProjectSubsystemFactory : IProjectSubsystem, IConverterInfo, ISetting
 
     public IResolver2[] ResolveSettings(VisualGDBProjectSettings2 a_Config)
     {
-        return new IResolver2[] { new LinuxProjectComponent(), new TestFrameworkCheck() };
+        return new IResolver2[] { new ToolchainRepairCheck(), new TestFrameworkCheck() };
     }   
 
     public ISubsystem CreateSubsystem(ProjectContext4 a_Context, ContextFlags a_BuildContext)

@@ -447,11 +447,11 @@ class VitisProjectBuilder : ProjectBuildBase2
 				foreach (var platform in platformsToRebuild.Values)
 				{
 					workspaceModel.SetActivePlatform(platform.Name);
-					preserved = controller.k(platform);
+					preserved = controller.LockPlatform(platform);
 					try
 					{
 						// Bitstream files are restored here first, then the object from
-						// controller.k is disposed. Platform regeneration can overwrite the
+						// controller.LockPlatform is disposed. Platform regeneration can overwrite the
 						// .bit/.mmi files. A null result is fine for using.
 						using (PreserveBitstreamFiles(platform))
 						{
@@ -496,7 +496,7 @@ class VitisProjectBuilder : ProjectBuildBase2
 				// below.
 				if (appArtifact.BuildCommand != null && (!notLoaded || app.IsLibrary))
 				{
-					using (context.e4(appArtifact.i))
+					using (context.LockBuildDirectory(appArtifact.BuildCommand.WorkingDirectory))
 					{
 						if (!ProjectBuilder.RunTool(context, context.GetCommandRunner(appArtifact.BuildCommand.RemoteHost, false), appArtifact.BuildCommand))
 						{

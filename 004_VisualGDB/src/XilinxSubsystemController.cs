@@ -12,6 +12,12 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx.Backend;
 internal partial class XilinxSubsystemController
 {
 	/// <summary>
+	/// Held while a platform is regenerated: the projects of apps on the same workspace wait
+	/// until it is done (the builder restores the bitstream files before it lets go).
+	/// </summary>
+	public IDisposable LockPlatform(ParsedVitisWorkspace.ParsedPlatform platform) => BuildLock.Acquire(Path.GetDirectoryName(platform.PlatformFile));
+
+	/// <summary>
 	/// Where the files that a built artifact was made from are recorded: one file per artifact
 	/// under the build directory, named by a hash of the artifact's path; its first line is the
 	/// artifact's path, the others its inputs.
