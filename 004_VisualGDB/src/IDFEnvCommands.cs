@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using GardaTec.Dialogs;
+using VisualGDB.Common_GUI.WPF;
 using VisualGDB.ExternalProjectSubsystems.Embedded;
 using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 
@@ -13,6 +14,13 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 internal class ZephyrTarget : CMakeEditManager
 {
     readonly List<string> mNewLibraries = new List<string>();
+    readonly NRFConnectCMakeProject Project;
+
+    public ZephyrTarget(NRFConnectCMakeProject project)
+        : base(project)
+    {
+        Project = project;
+    }
 
     protected override ComponentLocation GetBaseDefinitions() { return new ComponentLocation(Path.Combine(Project.Environment.Settings.SDKDirectory, "nrfconnect"), Diagnostics2.Log, base.GetBaseDefinitions()); }
 
@@ -20,9 +28,9 @@ internal class ZephyrTarget : CMakeEditManager
     {
         // Edits aimed at the root target go to the main component instead, and that component must
         // exist.
-        if (target == Project.CurrentTargets?.RootTarget)
+        if (target == Project.CurrentTargets?.ELFTarget)
         {
-            ProjectModel2.ProjectTarget mainComponent = Project.CurrentTargets?.MainComponent;
+            ProjectModel2.ProjectTarget mainComponent = Project.CurrentTargets?.AppTarget;
             if (mainComponent == null)
                 throw new Exception("Failed to locate main ESP-IDF component");
             target = mainComponent;
@@ -74,7 +82,7 @@ internal class ZephyrTarget : CMakeEditManager
     {
         var result = base.ApplyTargetOverrides(model, out state);
         // This replaces whatever state the base call produced with the list of new libraries.
-        state = new ESPIDFMatchProperties() { NewLibraries = mNewLibraries.ToArray() };
+        state = new StringListSettings() { Entries = mNewLibraries.ToArray() };
         return result;
     }
 
@@ -83,7 +91,7 @@ internal class ZephyrTarget : CMakeEditManager
         var filter = base.GetTargetTypeKeywords(target);
         // The "app" component builds an executable, so its keywords swap the static library type
         // for the executable type.
-        if (target?.Component?.name == "app")
+        if (target?.RawModel?.name == "app")
         {
             filter.Add("EXECUTABLE");
             filter.Remove("STATIC_LIBRARY");
