@@ -94,6 +94,10 @@ internal partial class CMakeProject : CMakeProjectModel, my1, rq, IDisposable, c
         if (nrf != null)
             return new NRFConnectCMakeProject(a, b, nrf);
 
+        var pico = cmake?.EffectiveExtension as VisualGDB.Integration.RaspberryPi.Subsystems.PicoSDKSettingsExtension;
+        if (pico != null)
+            return new PicoSDKProjectSubsystem(a, b, pico);
+
         return new CMakeProject(a, b);
     }
 

@@ -180,7 +180,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 			lineContext = context;
 		}
 
-		public string FilePath
+		public string Label2
 		{
 			// Argument 1 holds the .pio path; argument 0 is the target name.
 			get { return cmakeStatement.Arguments[1].Value; }
@@ -290,7 +290,7 @@ internal partial class PicoCMakeProjectSubsystem : CMakeEditManager
 				{
 					foreach (var s in dir)
 					{
-						var values = s.Entries.ArraySelect(c => c.FilePath);
+						var values = s.Entries.ArraySelect(c => c.Label2);
 						// Despite the name, this holds the entries that are kept after unwanted
 						// frameworks are taken out.
 						var removedModules = values.Except(unwantedFrameworks).ToArray();

@@ -13,21 +13,22 @@ using CppProjectEngine.Interfaces;
 using GardaTec.Dialogs;
 using GardaTec.Terminal;
 using ZalmeZa.Documents;
+using VisualGDB.Common_GUI.WPF;
 
 internal class PicoSDKProjectSubsystem : CMakeProject
 {
     PicoSDKSettingsExtension RPiSettings;
     string _SdkDirectory;
 
-    public PicoSDKProjectSubsystem(IDEProjectSession Session, VisualGDB.VisualGDBProjectSettings2 VisualGDBProjectSettings, PicoSDKSettingsExtension rpi, IProjectConfigurationCallbacks Callbacks)
-        : base(Session, VisualGDBProjectSettings, Callbacks)
+    public PicoSDKProjectSubsystem(CMakeProjectService host, VisualGDB.VisualGDBProjectSettings2 VisualGDBProjectSettings, PicoSDKSettingsExtension rpi)
+        : base(host, VisualGDBProjectSettings)
     {
         RPiSettings = rpi;
         UsePIO = true;
-        ProjectSettingsList = new NodeRendererFactory();
+        SourceFileSettings = new NodeRendererFactory();
     }
 
-    protected override CMakeEditManager CreateModelBuilder()
+    protected override CMakeEditManager CreateTargetTracker()
     {
         return new PicoCMakeProjectSubsystem(this);
     }
@@ -41,15 +42,15 @@ internal class PicoSDKProjectSubsystem : CMakeProject
     {
         // The folder is reused when its filter accepts the new project model; otherwise it is
         // rebuilt for this model.
-        if ((_SDKReferenceHolder as RaspberryPiFolder)?.UpdateFilter(Project) != true)
-            _SDKReferenceHolder = new RaspberryPiFolder(this, Project);
+        if ((RootNode as RaspberryPiFolder)?.UpdateFilter(Project) != true)
+            RootNode = new RaspberryPiFolder(this, Project);
 
-        var srh = _SDKReferenceHolder as RaspberryPiFolder;
+        var srh = RootNode as RaspberryPiFolder;
         if (srh.IsExecutableSupported != allowExecutables)
             srh.IsExecutableSupported = allowExecutables;
 
         // Targets whose config kind is the SDK's own are never offered as the startup target.
-        var candidates = GetTargetsFromItems(_SDKReferenceHolder).Where(x => !IsPicoSdkProject(x.Target?.Config)).ToArray();
+        var candidates = GetTargetsFromItems(RootNode).Where(x => !IsPicoSdkProject(x.Target?.Config)).ToArray();
 
         // A saved startup target wins by name; if none matches, the first executable is used, and
         // the result is null when neither exists.
@@ -127,15 +128,15 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         }
     }
 
-    protected override void ConfigureBuildInfo(IDELevelProjectInfoForBuilding info, BuildConfigurationBase context)
+    protected override void FillProjectInfo(IDELevelProjectInfoForDebugging info, BuildConfigurationBase context)
     {
-        base.ConfigureBuildInfo(info, context);
+        base.FillProjectInfo(info, context);
         if (info.CMakeInfo != null)
             info.CMakeInfo.ExtraDependencies = PioFiles.Select(x => x.Name).ToArray();
 
         // The GDB override is applied only for the managed Pico SDK toolchain, and only when a GDB
         // executable is found.
-        if (Session?.ActiveConfiguration?.Toolchain is PicoSdkToolchainProvider.PicoSdkManagedToolchain)
+        if (Context?.ActiveConfiguration?.Toolchain is PicoSdkToolchainProvider.PicoSdkManagedToolchain)
         {
             string gdbPath = FindGdbPath();
             if (gdbPath != null)
@@ -145,7 +146,7 @@ internal class PicoSDKProjectSubsystem : CMakeProject
 
     public IEnumerable<PioHeaderGenerator> PioFiles => CodeModelTargets.Select(x => x.Data).OfType<PioHeaderGenerator>();
 
-    public override string FileDialogFilter => base.DefaultFileDialogFilter + "|PIO Files|*.pio";
+    public override string FileFilter => base.FileFilter + "|PIO Files|*.pio";
 
     /// <summary>
     /// Applies each named SDK patch in order and reports the first failure through an error dialog
@@ -272,10 +273,10 @@ internal class PicoSDKProjectSubsystem : CMakeProject
 
     private SmartTerminalToolWindow.ModelImpl OpenPicoTool(string CommandLine = null)
     {
-        if (Session?.GetSubsystem<PicoSDKMcuSubsystem>() == null)
+        if (Context?.GetSubsystem<PicoSDKMcuSubsystem>() == null)
             throw new Exception("Failed to locate PicoSDK project subsystem");
 
-        var build = Session?.GetSubsystem<EnvironmentService>(false);
+        var build = Context?.GetSubsystem<EnvironmentService>(false);
         if (build == null)
             throw new Exception("Failed to locate CMake build subsystem");
 
@@ -286,10 +287,10 @@ internal class PicoSDKProjectSubsystem : CMakeProject
         if (CommandLine != null)
         {
             var artifacts = new List<ProjectLevelSmartTerminalContext.IProjectLevelArtifact>();
-            build.CollectProjectLevelArtifacts(Session, artifacts);
+            build.CollectProjectLevelArtifacts(Context, artifacts);
             var env = Enumerable.OfType<ProjectLevelSmartTerminalContext.NamedEnvironmentWithIcon>(artifacts).FirstOrDefault();
             if (env != null)
-                im.StartCommand(new TerminalProcessRequest("picotool", new DocumentPath(Session.ProjectDirectory, null, null), env));
+                im.StartCommand(new TerminalProcessRequest("picotool", new DocumentPath(Context.ProjectDirectory, null, null), env));
         }
         return im;
     }

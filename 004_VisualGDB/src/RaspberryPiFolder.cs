@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using ZalmeZa.CodeModel;
-using ZalmeZa.CodeModel.CMake;
 using VisualGDB.CMakeClient;
 
 // Group-level node that pulls the Pico SDK targets out of the regular target list.
@@ -41,16 +40,16 @@ internal class RaspberryPiFolder : ProjectItem2
     {
         public ProjectBrowseObject(CMakeProject a) : base(a) { }
 
-        public override bool? CanExecuteCommand(object a)
+        public override bool? QueryCommandState(object a)
         {
             if (a is ProjectTreeCommand)
             {
                 ProjectTreeCommand af = (ProjectTreeCommand)a;
                 // Every ProjectTreeCommand goes to the SDK subsystem, which decides availability; other
                 // command types use the base handler.
-                return ((PicoSDKProjectSubsystem)(object)dbu).CanRunCommand(af, null);
+                return ((PicoSDKProjectSubsystem)Project).CanRunCommand(af, null);
             }
-            return base.CanExecuteCommand(a);
+            return base.QueryCommandState(a);
         }
 
         public override void ExecuteCommand(ICommandSource a, object b)
@@ -58,7 +57,7 @@ internal class RaspberryPiFolder : ProjectItem2
             if (b is ProjectTreeCommand)
             {
                 ProjectTreeCommand af = (ProjectTreeCommand)b;
-                ((PicoSDKProjectSubsystem)(object)dbu).ExecuteCommand(af, null);
+                ((PicoSDKProjectSubsystem)Project).ExecuteCommand(af, null);
                 return;
             }
             base.ExecuteCommand(a, b);
