@@ -49,7 +49,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		var cmakeSettings = segments.GetSubsystem<EnvironmentService>(false) ?? throw new Exception("Failed to obtain CMake build subsystem");
 
-		var ESPIDFSettings = cmakeSettings.a.ProjectModeSettings?.EffectiveExtension as
+		var ESPIDFSettings = cmakeSettings.Settings.ProjectModeSettings?.EffectiveExtension as
 			CMakeBuildSubsystemSettings.ESPIDFSettings;
 
 		string envDir = CheckoutLocator.a(segments, ESPIDFSettings?.IDFCheckout);
@@ -68,7 +68,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		return el =>
 		{
 			environment.WriteLine("Rebuilding ESP-IDF environment cache...", false, null);
-			cmakeSettings.k(segments, ReportOptions.Detailed);
+			cmakeSettings.CreateCommandContext(segments, ReportOptions.Detailed);
 			return true;
 		};
 	}
@@ -545,7 +545,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		if (cmakeSettings == null)
 			throw new Exception("Failed to locate CMake build subsystem");
 
-		CMakeConfiguration configuration = cmakeSettings.k(Context, ReportOptions.None);
+		CMakeConfiguration configuration = cmakeSettings.CreateCommandContext(Context, ReportOptions.None);
 		string esptool = Path.Combine(configuration.EnvironmentVariables.FirstOrDefault(x => x.VariableName == "IDF_PATH")?.Value ?? throw new Exception("Unknown ESP-IDF location"), "components/esptool_py/esptool/esptool.py");
 		if (!File.Exists(esptool))
 			throw new Exception("Missing " + esptool);
@@ -640,7 +640,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		switch (command)
 		{
 			case ProjectTreeCommand.OpenSmartTerminal:
-				OpenIdfTerminal(null).GoToFolder(new DocumentPath(Context.ProjectDirectory, null, default(bool?)));
+				OpenIdfTerminal(null).CurrentDirectory = new DocumentPath(Context.ProjectDirectory, null, default(bool?));
 				break;
 			case ProjectTreeCommand.LaunchMenuconfig:
 				OpenIdfTerminal("menuconfig");
@@ -686,9 +686,9 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 
 		// The terminal command uses this toolchain's build directory name after -B, so idf.py acts
 		// on the same build tree as the IDE.
-		EspIdfToolchain toolchain = idfProj.m(Context, _settings.IDFCheckout, "sdkconfig", Context.BuildEnv.ExpandVariables(cmakeSettings.a.BinaryDirectory), false, "");
+		EspIdfToolchain toolchain = idfProj.m(Context, _settings.IDFCheckout, "sdkconfig", Context.BuildEnv.ExpandVariables(cmakeSettings.Settings.BinaryDirectory), false, "");
 
-		var terminal = AppHost.ActionRunner.ActiveSession.x2(global::m3.b) as Model ??
+		var terminal = AppHost.ActionRunner.ActiveSession.OpenToolWindow(ToolWindowKind.SmartTerminal) as Model ??
 					   throw new Exception("Failed to open smart terminal");
 
 		if (arguments != null)

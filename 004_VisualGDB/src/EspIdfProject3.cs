@@ -27,7 +27,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 
 	protected override ComponentLocation GetBaseDefinitions()
 	{
-		return new ComponentLocation(System.IO.Path.Combine(((CMakeProject)Project).Toolchain.Definition.Directory, "espidf"), Diagnostics2.Log, base.GetBaseDefinitions());
+		return new ComponentLocation(System.IO.Path.Combine(Project.ModelSubsystem?.ToolchainDirectory ?? throw new System.Exception("No toolchain"), "espidf"), Diagnostics2.Log, base.GetBaseDefinitions());
 	}
 	public override void PrepareTarget(ref ProjectModel2.ProjectTarget component, ResolveMode flags)
 	{
@@ -82,7 +82,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 			if (a == AddKind.Empty)
 			{
 				var items = new[] { new AddNewProjectItemWindow.Item() { Name = "ESP-IDF Component", Type = AddNewProjectItemWindow.ItemType.StaticLibrary, FileNameBase = "Component" } };
-				var result = AddNewProjectItemWindow.Run(AppHost.MainWindow, items, defaultDir, new ServiceProvider<EspIdfCMakeProjectModel>(Project), null);
+				var result = AddNewProjectItemWindow.Run(AppHost.GUIService, items, defaultDir, new ServiceProvider<EspIdfCMakeProjectModel>(Project), null);
 				var componentDir = Path.Combine(result.Location, result.FinalName);
 				System.IO.Directory.CreateDirectory(componentDir);
 				var cmakeLists = Path.Combine(componentDir, "CMakeLists.txt");
@@ -94,7 +94,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 				string cppFile = System.IO.Path.Combine(componentDir, result.FinalName + ".cpp");
 				File.WriteAllText(cppFile, "//TODO: add code for your component here");
 
-				((CMakeProjectModel)Project).Editor.OpenDocument(new FileLocation(cppFile), true);
+				Project.ShowSourceFile(Project.GetBrowseSettings(cppFile), true);
 				var prefix = "#Created by VisualGDB. Right-click on the component in Solution Explorer to edit properties using convenient GUI.\n";
 				// The template follows the build system already in use: idf_component_register
 				// when any target was declared through it, otherwise the legacy
@@ -115,7 +115,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 
 				System.IO.Directory.CreateDirectory(defaultDir);
 
-				var gitCmd = GitCommandBuilder.Create(EspressifToolchainInfo.FromToolchain(Project.ModelSubsystem ?? throw new System.Exception("No toolchain")), defaultDir, "clone --recursive https://github.com/espressif/arduino-esp32.git arduino");
+				var gitCmd = GitCommandBuilder.Build(EspressifToolchainInfo.FromToolchain(Project.ModelSubsystem ?? throw new System.Exception("No toolchain")), defaultDir, "clone --recursive https://github.com/espressif/arduino-esp32.git arduino");
 				ProgramRunner.ExecuteAndCaptureOutput(gitCmd, "Cloning Arduino Core", "Failed to clone Arduino core. Check git output.", null);
 				if (Dialogs2.AskYesNo("ESP32 Arduino core cloned and referenced successfully. Do you want to view the instructions on integrating it into the project?"))
 					HelpTopics.OpenHelpTopic(HelpTopics.HelpTopic.Esp32ArduinoComponent);
@@ -298,7 +298,7 @@ internal partial class EspIdfProject3 : CMakeEditManager
 		string testFileName = "test_" + compName;
 		// A C++ test file is generated if the component has at least one .cpp source; for example,
 		// a component "led" with only .c sources gets test/test_led.c.
-		if(component.BuildData?.Sources?.FirstOrDefault(c => c.File?.HasExtension(".cpp", false) ?? false) != null)
+		if(component.BuildData.Sources?.FirstOrDefault(c => c.File?.HasExtension(".cpp", false) ?? false) != null)
 			testFileName += ".cpp";
 		else
 			testFileName += ".c";
