@@ -86,9 +86,9 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 		{
 			for (int i = 0; i < result.Count; i++)
 			{
-				if (md4.l(result[i].h_2) == null)
+				if (md4.l(result[i].ImplicitConfigurationName) == null)
 				{
-					result.Insert(i, new UnresolvedComponentTarget(this, result[i].h_2));
+					result.Insert(i, new UnresolvedComponentTarget(this, result[i].ImplicitConfigurationName));
 					i++;
 				}
 			}
@@ -446,7 +446,7 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 			{
 				if (target.RawModel.type == "UTILITY")
 				{
-					string ruleName = target.u?.gfe?.f.n;
+					string ruleName = target.BuildRule?.Definition?.Name;
 					if (ruleName == "spiffs_target")
 					{
 						string name = target.RawModel.name;
@@ -454,9 +454,9 @@ internal partial class EspIdfCMakeProjectModel : CMakeProject, INullableSink
 						// The first regex group is the image name. The build and program targets
 						// of one SPIFFS image share a single entry in result.Projects, created on first
 						// use.
-						if ((match = AppHost.FrameworkCatalog.SdkManager.x.a_2.SPIFFSBuildTarget.Match(name)).Success)
+						if ((match = AppHost.FrameworkCatalog.SdkManager.Rules.Value.SPIFFSBuildTarget.Match(name)).Success)
 							DataExtensions.GetOrInsertNew(result.Projects, match.Groups[1].Value).Settings = target;
-						else if ((match = AppHost.FrameworkCatalog.SdkManager.x.a_2.SPIFFSProgramTarget.Match(name)).Success)
+						else if ((match = AppHost.FrameworkCatalog.SdkManager.Rules.Value.SPIFFSProgramTarget.Match(name)).Success)
 							DataExtensions.GetOrInsertNew(result.Projects, match.Groups[1].Value).ProgramTarget = target;
 					}
 				}

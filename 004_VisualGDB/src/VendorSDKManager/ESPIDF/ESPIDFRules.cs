@@ -16,6 +16,11 @@ namespace VendorSDKManager.ESPIDF
 		public SDKVersionDetector VersionDetection;
 		public string[] DeviceEnumerationDirectories;
 		public string OpenOCDSearchPath;
+		/// <summary>
+		/// The names of the targets that spiffs_create_partition_image makes for an image: the one
+		/// that builds it and the one that programs it (the first group is the image's name).
+		/// </summary>
+		public SerializableRegex SPIFFSBuildTarget, SPIFFSProgramTarget;
 
 		public class ESPIDFTool
 		{

@@ -19,6 +19,13 @@ namespace VisualGDB.Backend.Subsystems
 		public bool HasUnitTests;
 
 		/// <summary>
+		/// The build prints the program's memory use at its end (embedded projects), and the
+		/// environment the build runs in gets these variables (ESP-IDF's port and baud rate).
+		/// </summary>
+		public bool ShowMemoryUsageOutput;
+		public ZalmeZa.Commands.ModifiedEnvirionment ExtraBuildEnvironment;
+
+		/// <summary>
 		/// The install and staging prefixes from the CMake cache (CMAKE_INSTALL_PREFIX,
 		/// CMAKE_STAGING_PREFIX); null when the cache sets none.
 		/// </summary>

@@ -11,6 +11,16 @@ namespace VisualGDB.Backend.Subsystems
 	{
 		public string TargetPath;
 		/// <summary>
+		/// The GDB that the project's SDK brings (the ESP-IDF or Pico SDK tools), used in place of
+		/// the toolchain's; null keeps the toolchain's.
+		/// </summary>
+		public string GDBExecutableOverride;
+		/// <summary>
+		/// What an embedded project of an SDK adds to the debug session's variables (the ESP-IDF
+		/// flasher's images and options, as a command line).
+		/// </summary>
+		public string AdditionalEmbeddedVariables;
+		/// <summary>
 		/// The configuration and platform the IDE has selected; null leaves the project's own.
 		/// </summary>
 		public string ConfigurationNameOverride;
