@@ -55,7 +55,7 @@ internal class BoardFolderNode : FolderNode<CMakeProject, CMakeImageIndex, Proje
             // This reads the board stored by UpdateFilter, so the filter must have run before this
             // is called.
             if (command is CommandId id && id == CommandId.CopyToProject)
-                return !owner.board.IsLocal;
+                return !owner.board.OwnsLocalFiles;
             return base.QueryCommandState(command);
         }
 

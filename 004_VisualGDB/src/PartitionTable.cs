@@ -221,7 +221,7 @@ public class PartitionTable
 	/// A partition of the table: the Index-th partition line of the CSV file with where the last
 	/// build placed it. The setters rewrite that line in the CSV file and reload the table.
 	/// </summary>
-	public class PartitionEntry
+	public class PartitionEntry : IIdentifiable
 	{
 		public readonly PartitionTable Table;
 		public readonly int Index;
@@ -239,6 +239,12 @@ public class PartitionTable
 		}
 
 		public string Name => Record.Name;
+
+		/// <summary>
+		/// An entry is told apart by its place in the table (the tree node of a partition keeps
+		/// its index).
+		/// </summary>
+		public string UniqueID => "partition:" + Index;
 
 		/// <summary>
 		/// Entries of a built-in layout can be neither renamed nor removed.

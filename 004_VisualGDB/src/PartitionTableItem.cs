@@ -116,7 +116,7 @@ partial class PartitionTableItem : FileItemBase
 		AppHost.ActionRunner.ActiveSession.Open(PartitionFile.Csv, -1, -1, CsvOpenMode.Edit).InsertLine(-1, record.ToCsvLine());
 		if (targetDirectory != null)
 		{
-			Project.ModelBuilder.AddSpiffsImage(record.Name, targetDirectory, autoProgram);
+			Project.ModelBuilder.CreateSpiffsImage(record.Name, targetDirectory, autoProgram);
 			AppHost.ActionRunner.ActiveSession.NotifyChanged(ProjectChangeKind.Targets);
 		}
 		PartitionTableReload();
@@ -142,7 +142,7 @@ partial class PartitionTableItem : FileItemBase
 		UpdateSConfig("PARTITION_TABLE_CUSTOM_FILENAME", SdkConfigFile.Value.FromString(fileName), false);
 		UpdateSConfig("PARTITION_TABLE_FILENAME", SdkConfigFile.Value.FromString(fileName), false);
 		RefreshSDKConfig();
-		Project.ReloadProject(false);
+		Project.Reconfigure();
 	}
 
 	/// <summary>
@@ -248,8 +248,8 @@ partial class PartitionTableItem : FileItemBase
 				switch (rcmd)
 				{
 					case CommandId.BuildPartitionTable:
-						item.Project.BuildTarget(item.Project.CodeModelTargets.FirstOrDefault(t => t.Definition.name == "partition_table_bin")
-							?? throw new Exception("No 'partition_table_bin' target."), VirtualProjectBuildType.Build, false, false, false);
+						item.Project.BuildTarget(item.Project.CodeModelTargets.FirstOrDefault(t => t.RawModel.name == "partition_table_bin")
+							?? throw new Exception("No 'partition_table_bin' target."), VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false);
 						break;
 					case CommandId.ReloadPartitionTable:
 						item.Refresh();

@@ -161,7 +161,7 @@ partial class SpiffsPartitionItem : PartitionItem, IFolderOwner
 				// Stored relative to the target directory with forward slashes.
 				var relSrc = NativePath.GetRelativePath2(_Item.project.MatchesTarget(_Item.buildProject.Settings, null, false), value, false)
 					.Replace('\\', '/');
-				PropertyExtensions.SetString(properties.GetProperty("spiffs.source", true), relSrc);
+				PropertyExtensions.SetString(properties.FindProperty("spiffs.source", true), relSrc);
 			}
 		}
 
@@ -180,7 +180,7 @@ partial class SpiffsPartitionItem : PartitionItem, IFolderOwner
 					return;
 				}
 
-				VariableModel.INamed existing = v1.Entries.FirstOrDefault(t => t.Name == FLASH_IN_PROJECT);
+				VariableModel.INamed existing = v1.Entries.FirstOrDefault(t => t.Label2 == FLASH_IN_PROJECT);
 				if (existing != null)
 					v1.Contains(existing);
 			}

@@ -36,7 +36,7 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 			return false;
 		BrowseSettings location = Path2;
 
-		var name = PathUtil2.Canonicalize(location.GetPath());
+		var name = PathUtil2.Canonicalize(location.Path);
 		// Drops a leading "lib" from the canonical path, so "libfoo" is shown as "foo". A null
 		// name stays null.
 		if (name?.StartsWith("lib") == true)
@@ -59,9 +59,9 @@ internal partial class StaticLibraryItem : CMakeTargetItem
 		// while resolving paths falls back to None.
 		try
 		{
-			if (Target.BinaryFile != null)
+			if (Target.FullPath != null)
 			{
-				var file = Path.GetFullPath(Target.BinaryFile);
+				var file = Path.GetFullPath(Target.FullPath);
 				var idfPath = ((EspIdfCMakeProjectModel)project).ProjectInfo?.IdfPath;
 				if (idfPath != null && NativePath.ArePathsEqual(file, idfPath))
 					return DeleteFlags.None;
