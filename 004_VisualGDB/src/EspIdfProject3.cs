@@ -169,10 +169,10 @@ internal partial class EspIdfProject3 : CMakeEditManager
 
 		var file = GetProjectFile(string.Format("{0}/{1}", main, "CMakeLists.txt"));
 		var stmt = file.Statements.FirstOrDefault(s => s.Name == "project") ?? throw new System.Exception("Failed to locate the project statement");
-		// The argument is appended to the top-level project() statement, and ScheduleModifications
-		// queues the change for writing.
-		stmt.RawItem.AddArguments(new CMakeArgument[] { new CMakeArgument.CMakeArgumentValue(a, true, NewCMakeParser) });
-		stmt.ScheduleModifications(null);
+		// The argument is appended to the top-level project() statement, and SetValue writes the
+		// change (or queues it while a batch is open).
+		stmt.Arguments.Insert(stmt.Arguments.Count, a);
+		stmt.SetValue(this);
 	}
 
 	private static string TryGetSubDirName(ProjectModel2.ProjectTarget component)

@@ -53,20 +53,20 @@ internal class ZephyrTarget : CMakeEditManager
                 FileNameBase = "Library",
             }
         };
-        AddNewProjectItemWindow.RunResult runResult = AddNewProjectItemWindow.Run(AppHost.NewLibraryIcon, aItems, folder.DefaultLocation, new ServiceProvider<NRFConnectCMakeProject>(Project), null);
+        AddNewProjectItemWindow.RunResult runResult = AddNewProjectItemWindow.Run(AppHost.GUIService, aItems, folder.DefaultLocation, new ServiceProvider<NRFConnectCMakeProject>(Project), null);
         if (runResult.Item == null)
             return;
         // The name is recorded before the directory is imported, so it is tracked even if a later
         // step throws.
         mNewLibraries.Add(runResult.FinalName);
 
-        var dir = Project.AddImportedDirectoryAndFlushChanges(Path.Combine(runResult.Location, runResult.FinalName));
+        var dir = Project.GetBrowseSettings(Path.Combine(runResult.Location, runResult.FinalName));
 
         // $$TARGETNAME$$ and $$TARGETSOURCES$$ are placeholders. The new library also links
         // against the current Zephyr library.
         const string cmakeTemplate = "zephyr_library($$TARGETNAME$$)\r\nzephyr_library_sources($$TARGETNAME$$ $$TARGETSOURCES$$)\r\nzephyr_link_libraries(${ZEPHYR_CURRENT_LIBRARY})";
 
-        LinkTargetReference(dir, runResult.FinalName, cmakeTemplate, new CMakeEditManager.EmbeddedProjectItemTemplate[] { new CMakeEditManager.EmbeddedProjectItemTemplate() { Name = "$$TARGETNAME$$.cpp", Content = "//TODO: add your library code here" } }, null, CMakeEditManager.TemplateFlags.AddToBuild | CMakeEditManager.TemplateFlags.OpenFiles);
+        LinkTargetReference(dir, runResult.FinalName, cmakeTemplate, new FileTemplate[] { new FileTemplate() { FileName = "$$TARGETNAME$$.cpp", Contents = "//TODO: add your library code here" } }, null, CMakeEditManager.LinkOptions.OpenFile);
     }
     /// <summary>
     /// Libraries added but not yet reloaded still count as loaded targets.
