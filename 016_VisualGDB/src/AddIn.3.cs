@@ -304,7 +304,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 		return new PathSegments(fallbackSettings, null, null, PathSegments.ContextKind.Default, default(ContextFlags), LaunchSettingsFactory.d(WrapProject(project, true), false), null);
 	}
 
-	private void RunLoadTimeChecks(EnvDTE.Project project, t85 presets, oo1 checkContext)
+	private void RunLoadTimeChecks(EnvDTE.Project project, CMakeProjectModel presets, oo1 checkContext)
 	{
 		// Checks are skipped while load suppression is active or while a wizard build is running.
 		if (LoadSuppressionCount != 0 || ProjectWizardBase.BuildFlags != 0)
@@ -547,7 +547,7 @@ internal partial class AddIn : StartupProjectController, IDisposable
 
 		private void OnLoadedProjectHierarchy(CMakeProjectModel project)
 		{
-			t85 presets = project as t85;
+			CMakeProjectModel presets = project;
 			if (presets != null)
 			{
 				// One oo1 collects results across every project loaded in one batch. It is created
