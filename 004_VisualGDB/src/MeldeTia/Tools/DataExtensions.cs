@@ -241,5 +241,37 @@ namespace MeldeTia.Tools
 			}
 			return null;
 		}
+
+		//The largest of the selected values, or null when there are no items
+		public static int? MaxOrDefault<T>(this IEnumerable<T> items, Func<T, int> selector)
+		{
+			int? result = null;
+			foreach (T item in items.EnsureNotNull())
+			{
+				int value = selector(item);
+				if (result == null || value > result.Value)
+					result = value;
+			}
+			return result;
+		}
+
+		//The first item with the largest key, or the default value when there are no items
+		public static T MaxOrDefaultBy<T, TKey>(this IEnumerable<T> items, Func<T, TKey> keySelector) where TKey : IComparable<TKey>
+		{
+			T result = default(T);
+			TKey best = default(TKey);
+			bool found = false;
+			foreach (T item in items.EnsureNotNull())
+			{
+				TKey key = keySelector(item);
+				if (!found || key.CompareTo(best) > 0)
+				{
+					result = item;
+					best = key;
+					found = true;
+				}
+			}
+			return result;
+		}
 	}
 }
